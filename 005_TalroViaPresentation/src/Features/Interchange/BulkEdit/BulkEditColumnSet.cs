@@ -1,0 +1,75 @@
+using TalroVia.Core.Editions;
+using TalroVia.Presentation.Localisation;
+
+namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
+
+/// <summary>A column set offered by the picker: its identity, its title and whether it
+/// ships.</summary>
+[EditionFeature(Feature.BulkEditAndInterchange)]
+public sealed record BulkEditColumnSetChoice(string Id, string Title, bool Shipped);
+
+/// <summary>
+/// The shipped column sets (§10 IX4): each a list of P2's columns. A set only declares
+/// its columns and how they show by default — <see cref="BulkEditGridViewModel"/>
+/// materialises it and does everything from there, the panel and the manual columns
+/// alike.
+/// </summary>
+[EditionFeature(Feature.BulkEditAndInterchange)]
+public static class BulkEditColumnSets
+{
+    /// <summary>Selling and cost price with the stock they value (Sheet.md §5.4).</summary>
+    public const string PricesAndStock = "prices_and_stock";
+
+    /// <summary>Prices alone.</summary>
+    public const string PricesOnly = "prices_only";
+
+    /// <summary>Sold and purchased in more than one unit (§26, §60.5).</summary>
+    public const string Packs = "packs";
+
+    /// <summary>Stock together with its reorder point (§63).</summary>
+    public const string StockAndReorder = "stock_reorder";
+
+    /// <summary>The supplier and its supply.</summary>
+    public const string Suppliers = "suppliers";
+
+    /// <summary>Medicine detail.</summary>
+    public const string Medicine = "medicine";
+
+    /// <summary>
+    /// The Full variant's set (§10 IX4): Name, Code, Category, the five variant columns,
+    /// Cost, Price, Stock. Under the standard edition the variant columns are absent and
+    /// the set resolves to standard's columns — no variant scheme to show (§79.5).
+    /// </summary>
+    public const string Everything = "everything";
+
+    /// <summary>
+    /// The picker's last row: a new sheet whose shape the first paste fills (§73.3 amended).
+    /// </summary>
+    public const string FinishNew = "finish_new";
+
+    /// <summary>
+    /// How many "Pack n" columns the finish-first-paste set offers (round 6, R8).
+    /// </summary>
+    public const int FinishPackColumns = 6;
+
+    /// <summary>The picker title for <paramref name="id"/> — a resource key the view-model
+    /// resolves under the document culture at activation (IX13, round 6 finish 2).</summary>
+    public static ResourceKey TitleOf(string id) => id switch
+    {
+        PricesOnly => BulkEditGridStringKeys.ColumnsSetPricesOnly,
+        Packs => BulkEditGridStringKeys.ColumnsSetPacks,
+        StockAndReorder => BulkEditGridStringKeys.ColumnsSetStockReorder,
+        Suppliers => BulkEditGridStringKeys.ColumnsSetSuppliers,
+        Medicine => BulkEditGridStringKeys.ColumnsSetMedicine,
+        Everything => BulkEditGridStringKeys.ColumnsSetEverything,
+        FinishNew => BulkEditGridStringKeys.ColumnsSetFinishNew,
+        _ => BulkEditGridStringKeys.ColumnsSetPricesAndStock,
+    };
+
+    /// <summary>The shipped set ids in picker order, Sheet.md's four finds first and
+    /// Everything last.</summary>
+    public static IReadOnlyList<string> Shipped { get; } = new[]
+    {
+        PricesAndStock, PricesOnly, Packs, StockAndReorder, Suppliers, Medicine, Everything,
+    };
+}

@@ -1,0 +1,77 @@
+using System;
+using TalroVia.Application.Interchange;
+using TalroVia.Application.Interchange.BulkEdit;
+using TalroVia.Core.Editions;
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Quantities;
+using TalroVia.Domain.Catalog;
+
+namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
+
+[EditionFeature(Feature.BulkEdit)]
+public sealed record BulkEditDraftValue(
+    int Kind,
+    string? Text = null,
+    long? MoneyScaled = null,
+    string? Currency = null,
+    int? CurrencyDecimals = null,
+    long? QuantityScaled = null,
+    string? Unit = null,
+    int? UnitDecimals = null,
+    Guid? Reference = null,
+    string? Code = null,
+    bool? Flag = null,
+    int? State = null,
+    decimal? Percent = null)
+{
+    /// <summary>
+    /// Flattens a bulk-edit value into primitives for the saved draft: enums become their int
+    /// values, and money and quantity are split into scaled units plus currency or unit code and
+    /// decimal places. A quantity that is not specified leaves all three quantity fields null, the
+    /// same as no quantity at all.
+    /// </summary>
+    public static BulkEditDraftValue From(BulkEditValue value)
+    {
+        ArgumentNullException.ThrowIfNull(value);
+        return new BulkEditDraftValue(
+            (int)value.Kind,
+            value.Text,
+            value.Money?.ScaledUnits,
+            value.Money?.Currency.Code,
+            value.Money?.Currency.DecimalPlaces,
+            value.Quantity is { IsSpecified: true } q ? q.ScaledUnits : null,
+            value.Quantity is { IsSpecified: true } q2 ? q2.Unit.Code : null,
+            value.Quantity is { IsSpecified: true } q3 ? q3.Unit.DecimalPlaces : null,
+            value.Reference,
+            value.Code,
+            value.Flag,
+            value.State is { } s ? (int)s : null,
+            value.Percent);
+    }
+}
+
+/// <summary>
+/// One pending cell change: the product, the column as an int, an optional qualifier, and the value
+/// after the edit.
+/// </summary>
+[EditionFeature(Feature.BulkEdit)]
+public sealed record BulkEditDraftChange(
+    Guid Product,
+    int Column,
+    Guid? Qualifier,
+    BulkEditDraftValue After,
+    bool Filled = false);
+
+/// <summary>
+/// One pending stock adjustment, holding the loaded amount and the delta as scaled integers with
+/// the unit code and its decimal places.
+/// </summary>
+[EditionFeature(Feature.BulkEdit)]
+public sealed record BulkEditDraftStock(
+    Guid Product,
+    Guid? Batch,
+    long LoadedScaled,
+    long DeltaScaled,
+    string Unit,
+    int UnitDecimals,
+    int Reason);

@@ -1,0 +1,110 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Media;
+using TalroVia.Core.Editions;
+using TalroVia.Presentation.Views;
+
+namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
+
+/// <summary>
+/// Bulk Edit page. Holds the item panels and item templates used by the
+/// page's lists: row summaries, "start from row" buttons, the filter grid
+/// and the multi-select filter pickers.
+/// </summary>
+[EditionFeature(TalroVia.Core.Editions.Feature.InterchangeBulkEdit)]
+public sealed partial class BulkEditPageView : UserControl
+{
+    private static class TemplateFactory
+    {
+        /// <summary>
+        /// Virtualizing, so only rows scrolled into view are realized.
+        /// </summary>
+        public static Control BuildRowsPanel() => new VirtualizingStackPanel();
+
+        public static Control BuildRowSummary()
+        {
+            var panel = new StackPanel { Margin = new Thickness(0, 4, 0, 0) };
+
+            var heading = new TextBlock();
+            heading.Bind(TextBlock.TextProperty, new Binding("Heading"));
+            heading.TextWrapping = TextWrapping.Wrap;
+            panel.Children.Add(heading);
+
+            var description = new TextBlock();
+            description.Classes.Add("hint");
+            description.Bind(TextBlock.TextProperty, new Binding("Description"));
+            description.TextWrapping = TextWrapping.Wrap;
+            panel.Children.Add(description);
+
+            return panel;
+        }
+
+        public static Control BuildStartRowButton(BulkEditPageView view)
+        {
+            var button = new Button { Name = "StartRowButton" };
+            button.Classes.Add("start-row");
+            // The "selected" class follows each row's IsSelected, so styles can mark the chosen
+            // start row without a separate template.
+            button.BindClass("selected", new Binding("IsSelected"), null!);
+            // Every button built here subscribes to the owning view's handler, so this template
+            // must be built with that view instance.
+            button.Click += view.OnStartClicked;
+            button.Margin = new Thickness(0, 0, 0, 4);
+
+            var content = new StackPanel { Spacing = 2 };
+            button.Content = content;
+
+            var label = new TextBlock();
+            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.FontWeight = FontWeight.SemiBold;
+            label.TextWrapping = TextWrapping.Wrap;
+            content.Children.Add(label);
+
+            var detail = new TextBlock();
+            detail.Classes.Add("hint");
+            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.TextWrapping = TextWrapping.Wrap;
+            content.Children.Add(detail);
+
+            return button;
+        }
+
+        /// <summary>
+        /// Filters fill two columns row by row; an odd count leaves the last cell empty.
+        /// </summary>
+        public static Control BuildFilterGridPanel() => new UniformGrid
+        {
+            Columns = 2,
+            ColumnSpacing = 12,
+            RowSpacing = 14,
+        };
+
+        public static Control BuildMultiPickerField()
+        {
+            var field = new FilterField();
+            field.Bind(FilterField.LabelProperty, new Binding("Label"));
+
+            var picker = new MultiPickerBox();
+            field.Content = picker;
+            picker.Bind(MultiPickerBox.OptionsProperty, new Binding("Options"));
+            // Two-way so picks made in the picker flow back to the item's SelectedOptions.
+            picker.Bind(MultiPickerBox.SelectedOptionsProperty, new Binding("SelectedOptions") { Mode = BindingMode.TwoWay });
+            picker.Bind(MultiPickerBox.SearchTextProperty, new Binding("SearchText") { Mode = BindingMode.TwoWay });
+            // With local filtering off, the picker shows Options as bound, and narrowing by
+            // SearchText is left to whatever updates Options.
+            picker.FiltersLocally = false;
+            picker.Bind(MultiPickerBox.PlaceholderProperty, new Binding("Placeholder"));
+            picker.Bind(MultiPickerBox.SearchPlaceholderProperty, new Binding("SearchPlaceholder"));
+            picker.Bind(MultiPickerBox.NoResultsTextProperty, new Binding("NoResultsText"));
+            picker.Bind(MultiPickerBox.ClearLabelProperty, new Binding("ClearLabel"));
+            // The box name reuses the field's Label, so both always read the same text.
+            picker.Bind(MultiPickerBox.BoxNameProperty, new Binding("Label"));
+
+            return field;
+        }
+
+        public static Control BuildListPanel() => new VirtualizingStackPanel();
+    }
+}

@@ -1,0 +1,16 @@
+namespace TalroVia.Presentation.Localisation;
+
+/// <summary>What a language change carried (spec 5.4, 8.3).</summary>
+/// <remarks>
+/// The *Previous* is the register's business (spec 3.9 Q2): the confirmation's sale row changes
+/// direction when the script does, which is the whole point of changing direction without changing
+/// meaning.
+/// </remarks>
+public sealed class LanguageChangedEventArgs : EventArgs
+{
+    /// <summary>The language before the switch.</summary>
+    public LanguageTag Previous { get; }
+
+    /// <summary>The language after the switch.</summary>
+    public LanguageTag Current { get; }
+}

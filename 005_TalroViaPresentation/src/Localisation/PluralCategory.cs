@@ -1,0 +1,21 @@
+namespace TalroVia.Presentation.Localisation;
+
+/// <summary>
+/// None is 0 and the default. Zero is 1, not 0, so don't treat the values as counts.
+/// </summary>
+public enum PluralCategory
+{
+    None = 0,
+
+    Zero,
+
+    One,
+
+    Two,
+
+    Few,
+
+    Many,
+
+    Other
+}

@@ -1,0 +1,151 @@
+using TalroVia.Application.Reporting;
+
+namespace TalroVia.Presentation.Navigation;
+
+/// <summary>
+/// WS5 — one navigation request: the destination plus, for reports, the intent.
+/// So a free Sales sentence that resolves to a report lands on that report with
+/// its period, scope and filters, and a dashboard tile lands on the same report
+/// with the same intent, because both built one
+/// <see cref="ReportIntent"/> by the one rule (Doc 04 §2.2 step 2).
+/// </summary>
+public readonly record struct NavigationRequest(
+    NavigationDestination Destination,
+    ReportIntent Intent);
+
+/// <summary>
+/// Doc 08 §6, gap C — a navigation may say WHICH document: the destination
+/// alone is one target, one screen, not a record.
+///
+/// <para>Built by the surface's route builders, read by the screen that can act
+/// on it — never type-tested (P22, Doc 12 §8.3.1). A new target without its own
+/// builder silently opens the wrong page, so each keeps a factory that gives it
+/// its identifier — the same discipline as <see cref="ProductsIntent"/>.</para>
+/// </summary>
+public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
+{
+    /// <summary>
+    /// Private so that every intent comes from a named factory; each factory decides which of the
+    /// optional UIDs it fills and leaves the others null.
+    /// </summary>
+    private PurchasesIntent(
+        PurchasesIntentKind kind,
+        NavigationDestination target,
+        Guid? supplierUid = null,
+        Guid? documentUid = null,
+        Guid? orderUid = null)
+    {
+        // Nothing here is validated: only Page checks the destination, and the Guid factories
+        // accept Guid.Empty as given.
+        Kind = kind;
+        Target = target;
+        SupplierUid = supplierUid;
+        DocumentUid = documentUid;
+        // OrderUid is set only by NewReceipt; every other factory leaves it null, so a screen that
+        // reads it off any other kind gets null.
+        OrderUid = orderUid;
+    }
+
+    /// <summary>
+    /// The kind, not Target, says how to read the UIDs: Order, Receipt, EnterBill, NewReturn and
+    /// Pay all fill DocumentUid, each with a different document type, and several kinds share one
+    /// Target.
+    /// </summary>
+    public PurchasesIntentKind Kind { get; }
+
+    /// <summary>The page that must be showing for the intent to mean anything —
+    /// and what the surface checks before acting, P36.</summary>
+    public NavigationDestination Target { get; }
+    /// <summary>
+    /// Filled by Supplier, NewOrder, NewReceipt and Pay; Pay always fills it, while NewOrder and
+    /// NewReceipt may leave it null for an unchosen supplier.
+    /// </summary>
+    public Guid? SupplierUid { get; }
+
+    /// <summary>The one document the target names and can open: an order, a
+    /// receipt, a bill, a return or a payment — or, for a new bill, the receipt
+    /// it is entered from. Which one an intent carries is read off which
+    /// factory built it, and never off the destination. Null wherever the
+    /// destination alone is the whole of "open it".</summary>
+    public Guid? DocumentUid { get; }
+
+    /// <summary>The order behind a prefilled receipt (Doc 08 §6.4.1 "Select
+    /// other order").</summary>
+    public Guid? OrderUid { get; }
+
+    /// <summary>A Purchases page (Doc 08 §3.4, Doc 13 §12.3).</summary>
+    public static bool IsPurchasesPage(NavigationDestination destination) =>
+        destination is NavigationDestination.PurchasesSuppliers
+            or NavigationDestination.PurchasesOrders or NavigationDestination.PurchasesReceipts
+            or NavigationDestination.PurchasesBills or NavigationDestination.PurchasesReturns
+            or NavigationDestination.PurchasesPayments or NavigationDestination.PurchasesPriceChanges;
+
+    /// <summary>Purchases → that Purchases page, blank (the section's
+    /// default open).</summary>
+    public static PurchasesIntent Page(NavigationDestination page) =>
+        IsPurchasesPage(page)
+            ? new PurchasesIntent(PurchasesIntentKind.OpenPage, page)
+            : throw new ArgumentOutOfRangeException(nameof(page), page, "Not a Purchases page.");
+
+    /// <summary>Purchases → Suppliers showing that supplier's card (Doc 08
+    /// gap C).</summary>
+    public static PurchasesIntent Supplier(Guid supplierUid) =>
+        new(PurchasesIntentKind.ShowSupplier, NavigationDestination.PurchasesSuppliers, supplierUid);
+
+    /// <summary>New purchase order, supplier already chosen and the money
+    /// panel derived (Doc 08 §6.2.2 «Prefilled [Create PO]», §5.3).</summary>
+    public static PurchasesIntent NewOrder(Guid? supplierUid = null) =>
+        new(PurchasesIntentKind.NewOrder, NavigationDestination.PurchasesOrders, supplierUid);
+
+    /// <summary>Open that order's detail by its UID (Doc 08 §3.4).</summary>
+    public static PurchasesIntent Order(Guid orderUid) =>
+        new(PurchasesIntentKind.Order, NavigationDestination.PurchasesOrders, documentUid: orderUid);
+
+    /// <summary>Issued orders not yet on a supplier receipt (Doc 08 §6.2
+    /// «to-receive»).</summary>
+    public static PurchasesIntent OrdersToReceive() =>
+        new(PurchasesIntentKind.OrdersToReceive, NavigationDestination.PurchasesOrders);
+
+    /// <summary>Supplier bills not yet paid (Doc 08 §6.2
+    /// «to-pay»).</summary>
+    public static PurchasesIntent BillsToPay() =>
+        new(PurchasesIntentKind.BillsToPay, NavigationDestination.PurchasesBills);
+
+    /// <summary>New supplier receipt, supplier (and optionally its order) fixed
+    /// by a what-to-do (Doc 08 §6.4.1).</summary>
+    public static PurchasesIntent NewReceipt(Guid? supplierUid = null, Guid? orderUid = null) =>
+        new(PurchasesIntentKind.NewReceipt, NavigationDestination.PurchasesReceipts, supplierUid, orderUid: orderUid);
+
+    /// <summary>Open supplier receipt detail by UID (Doc 08 §3.4 export path).</summary>
+    public static PurchasesIntent Receipt(Guid receiptUid) =>
+        new(PurchasesIntentKind.Receipt, NavigationDestination.PurchasesReceipts, documentUid: receiptUid);
+
+    /// <summary>New supplier bill, entered from that supplier receipt (Doc 08
+    /// §6.4.1).</summary>
+    public static PurchasesIntent EnterBill(Guid receiptUid) =>
+        new(PurchasesIntentKind.EnterBill, NavigationDestination.PurchasesBills, documentUid: receiptUid);
+
+    /// <summary>Open supplier bill detail by UID.</summary>
+    public static PurchasesIntent Bill(Guid billUid) =>
+        new(PurchasesIntentKind.Bill, NavigationDestination.PurchasesBills, documentUid: billUid);
+
+    /// <summary>Payments ▸ New payment — which supplier is being paid (Doc 08
+    /// §6.2.2 «Focus Pay»). The intent carries the bill it came from, if any —
+    /// a bill-less supplier opens the plain form.</summary>
+    public static PurchasesIntent Pay(Guid supplierUid, Guid? billUid = null) =>
+        new(PurchasesIntentKind.Pay, NavigationDestination.PurchasesPayments, supplierUid, billUid);
+
+    /// <summary>Open a payment's detail on the payments register (Doc 07
+    /// §5.3 #15 «View details»).</summary>
+    public static PurchasesIntent Payment(Guid paymentUid) =>
+        new(PurchasesIntentKind.Payment, NavigationDestination.PurchasesPayments, documentUid: paymentUid);
+
+    /// <summary>New supplier return, bill optionally prefilled (Doc 08
+    /// §6.4.4).</summary>
+    public static PurchasesIntent NewReturn(Guid? billUid = null) =>
+        new(PurchasesIntentKind.NewReturn, NavigationDestination.PurchasesReturns, documentUid: billUid);
+
+    /// <summary>Open supplier return detail by UID.</summary>
+    public static PurchasesIntent Return(Guid returnUid) =>
+        new(PurchasesIntentKind.Return, NavigationDestination.PurchasesReturns, documentUid: returnUid);
+}

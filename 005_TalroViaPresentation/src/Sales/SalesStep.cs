@@ -1,0 +1,26 @@
+using TalroVia.Presentation.Containers;
+
+namespace TalroVia.Presentation.Sales;
+
+/// <summary>
+/// Names a Sales flow step's container request, so the flow builds the container POS-002 picks
+/// for it rather than constructing one by hand at each site.
+/// </summary>
+public static class SalesStep
+{
+    /// <summary>
+    /// The tender step's container request.
+    /// </summary>
+    public static ContainerRequest Tender { get; } = new(HasInput: false, HasActions: true, HasPrimaryCta: false, HasBackRoute: false, ComplexityScore: 2, RetainsContext: true);
+
+    /// <summary>
+    /// The completion step, which retains no back route.
+    /// </summary>
+    public static ContainerRequest Completion { get; } = new(HasInput: false, HasActions: true, HasPrimaryCta: false, HasBackRoute: false, ComplexityScore: 0, RetainsContext: true);
+
+    /// <summary>
+    /// The tier POS-002 assigns <paramref name="step"/>.
+    /// </summary>
+    public static ContainerTier TierFor(ContainerRequest step) =>
+        ContainerLadder.TierFor(step);
+}

@@ -1,0 +1,31 @@
+using TalroVia.Application.Sales;
+
+namespace TalroVia.Presentation.Sales;
+
+/// <summary>
+/// Which actions the resizable toolbar offers, in the order it shows them (POS-363
+/// §7.8).
+/// </summary>
+/// <remarks>
+/// Charging leads because it is the workflow's point (§7.11); "More" follows the
+/// line actions, and new sale and clear end the list because they abandon the sale
+/// rather than continue it.
+/// </remarks>
+public static class SalesToolbar
+{
+    /// <summary>The actions in priority order.</summary>
+    public static IReadOnlyList<SalesCommand> Order { get; } =
+    [
+        SalesCommand.OpenPaymentWorkflow,
+        SalesCommand.SelectCustomer,
+        SalesCommand.ChangePrice,
+        SalesCommand.ChangeQuantity,
+        SalesCommand.HoldSale,
+        SalesCommand.ResumeHeldSale,
+        SalesCommand.ApplyInvoiceDiscount,
+        SalesCommand.VoidSelectedLine,
+        SalesCommand.MoreActions,
+        SalesCommand.NewSale,
+        SalesCommand.ClearSale
+    ];
+}

@@ -1,0 +1,326 @@
+using System;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
+
+namespace TalroVia.Presentation;
+
+/// <summary>
+/// The main application window hosting the navigation shell. It mounts the screen a
+/// page composes into the shell's content region and moves keyboard focus with the
+/// menu overlay.
+/// </summary>
+public sealed partial class ShellWindow : Window
+{
+    private void OnMenuOverlayChanged(bool open)
+    {
+        if (open)
+        {
+            focusBeforeMenuOverlay = FocusManager?.GetFocusedElement();
+            // Focus waits a beat: the layer has to be on screen first.
+            Dispatcher.UIThread.Post(() =>
+            {
+                // The overlay may have closed again before this posted callback runs.
+                if (DataContext is ShellViewModel shell && shell.IsMenuOverlayOpen)
+                {
+                    FocusIntoMenus();
+                }
+            }, DispatcherPriority.Loaded);
+            return;
+        }
+
+        // The target is taken and cleared now, so a later opening records its own target and never
+        // reuses this one.
+        var restore = focusBeforeMenuOverlay;
+        focusBeforeMenuOverlay = null;
+        // Something else may already own focus by the time this layer closes. Only
+        // the layer's opening focus is returned.
+        Dispatcher.UIThread.Post(() =>
+        {
+            // A visible element that already holds focus keeps it. Focus is only restored when
+            // nothing visible holds it.
+            if (FocusManager?.GetFocusedElement() is Visual current && current.IsEffectivelyVisible)
+            {
+                return;
+            }
+
+            if (restore is Visual returnTarget
+                && returnTarget.IsEffectivelyVisible
+                && restore is InputElement target
+                && target.IsEffectivelyEnabled)
+            {
+                target.Focus();
+            }
+        }, DispatcherPriority.Background);
+    }
+
+    /// <summary>
+    /// Steps the keyboard into the open overlay: the submenu's selected item first,
+    /// then the rail's.
+    /// </summary>
+    private void FocusIntoMenus()
+    {
+        var submenu = NavigationSubMenu?
+            .GetVisualDescendants().OfType<ListBox>().FirstOrDefault(list => list.Classes.Contains("submenu"));
+        var rail = NavigationRail?.GetVisualDescendants().OfType<ListBox>().FirstOrDefault();
+        foreach (var list in new[] { submenu, rail })
+        {
+            if (list is null || !list.IsEffectivelyVisible)
+            {
+                continue;
+            }
+
+            // With no selection, or no realized container for it, the list itself takes focus.
+            Control? target = list.SelectedIndex >= 0 ? list.ContainerFromIndex(list.SelectedIndex) : null;
+            target ??= list;
+            // When Focus fails, the next list is tried. The submenu comes before the rail.
+            if (target.Focus())
+            {
+                return;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A click on the veil behind the menu overlay dismisses it.
+    /// </summary>
+    private void OnMenuVeilPressed(object? sender, PointerPressedEventArgs e)
+    {
+        (DataContext as ShellViewModel)?.HideMenuOverlay();
+        // Marking the press handled keeps it from reaching anything behind the veil.
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Keeps the lock layer clear of the bands above the page and the status strip
+    /// below it.
+    /// </summary>
+    private void FitLockLayer()
+    {
+        var lockLayer = this.FindControl<ContentControl>("LockLayer");
+        if (lockLayer is null)
+        {
+            return;
+        }
+
+        // Only visible bands count: an invisible band's bounds are stale.
+        var trainingHeight = this.FindControl<Border>("TrainingBand") is { IsVisible: true } trainingBand
+            ? trainingBand.Bounds.Height : 0;
+        var salesOnlyHeight = this.FindControl<Border>("SalesOnlyBand") is { IsVisible: true } salesOnlyBand
+            ? salesOnlyBand.Bounds.Height : 0;
+        var statusStripHeight = this.FindControl<Border>("StatusStrip")?.Bounds.Height ?? 0;
+        var bottom = statusStripHeight;
+
+        lockLayer.Margin = new Thickness(0, trainingHeight + salesOnlyHeight, 0, bottom);
+    }
+
+    /// <summary>
+    /// Keeps the current window size inside the usable room of its screen, after
+    /// fitting the minimum to it.
+    /// </summary>
+    private void FitToScreen()
+    {
+        if (UsableRoom() is not { } room)
+        {
+            return;
+        }
+
+        // The minimum is fitted first so that it cannot hold the size above the room.
+        FitMinimumToScreen();
+        Width = Math.Min(Width, room.Width);
+        Height = Math.Min(Height, room.Height);
+    }
+
+    /// <summary>
+    /// While the window is maximized, caps its height so the frame stays above the
+    /// lower boundary of its own screen's work area, and lifts the cap once the frame
+    /// is clear of that boundary again. Outside maximization any cap is released.
+    /// </summary>
+    private void KeepWithinWorkArea()
+    {
+        // Outside maximization any cap is released, and it is only written when one is set.
+        if (WindowState != WindowState.Maximized)
+        {
+            if (!double.IsPositiveInfinity(MaxHeight))
+            {
+                MaxHeight = double.PositiveInfinity;
+            }
+            return;
+        }
+
+        var screen = Screens.ScreenFromWindow(this);
+        // A zero scaling would break the division below, and a zero height means there is no
+        // layout yet to measure.
+        if (screen is null || screen.Scaling <= 0 || Bounds.Height <= 0)
+        {
+            return;
+        }
+
+        // Capping applies only when the frame spans the work area's width. For example, a width of
+        // 1280 at scaling 1.5 is 1920 device pixels, which passes for a work area 1920 wide.
+        if (!HasReachedWorkAreaWidth(
+            FrameSize?.Width ?? Bounds.Width,
+            RenderScaling,
+            screen.WorkingArea.Width))
+        {
+            return;
+        }
+        // PointToScreen gives device pixels, so the overflow is divided by the screen's scaling to
+        // get window units. For example, a frame bottom at 1100, a work-area bottom at 1040 and
+        // scaling 1.5 give an overflow of 40.
+        var frameBottom = PointToScreen(new Point(0, Bounds.Height)).Y;
+        var overflow = (frameBottom - screen.WorkingArea.Bottom) / screen.Scaling;
+        // The two-unit dead band on each side keeps small rounding from setting and lifting the
+        // cap on alternate ticks.
+        if (overflow > 2)
+        {
+            // The cap never drops below MinHeight, even if the frame still overflows.
+            MaxHeight = Math.Max(MinHeight, Bounds.Height - overflow);
+        }
+        else if (!double.IsPositiveInfinity(MaxHeight) && overflow < -2 && Bounds.Height >= MaxHeight - 0.5)
+        {
+            // "Lifting the limit" must compare against the old limit — that is
+            // what makes this a cap that only releases rather than one that
+            // tracks the current height on every tick.
+            MaxHeight = double.PositiveInfinity;
+        }
+    }
+
+    /// <summary>
+    /// Whether the frame, in device pixels, spans the work area's width within a
+    /// two-pixel tolerance.
+    /// </summary>
+    public static bool HasReachedWorkAreaWidth(double frameWidth, double scaling, int workAreaWidth) =>
+        frameWidth * scaling >= workAreaWidth - 2;
+
+    /// <summary>
+    /// The thickness the window manager wraps around the client area: the frame size
+    /// less the client size, never negative.
+    /// </summary>
+    private Size WindowChrome()
+    {
+        // Before the window is shown or laid out there is no frame to measure, and the chrome is a
+        // zero size.
+        if (FrameSize is not { } frame || ClientSize.Width <= 0 || ClientSize.Height <= 0)
+        {
+            return default;
+        }
+
+        return new Size(
+            Math.Max(0, frame.Width - ClientSize.Width),
+            Math.Max(0, frame.Height - ClientSize.Height));
+    }
+
+    private Size? UsableRoom()
+    {
+        // A window that is not yet placed on a screen is measured against the primary screen.
+        var screen = Screens.ScreenFromWindow(this) ?? Screens.Primary;
+        if (screen?.WorkingArea is not { Width: > 0, Height: > 0 } area)
+        {
+            return null;
+        }
+
+        // For example, a 1920×1040 work area at scaling 1.25 gives 1536×832 units of room.
+        var scale = screen.Scaling > 0 ? screen.Scaling : 1;
+        return new Size(area.Width / scale, area.Height / scale);
+    }
+
+    /// <summary>
+    /// Toggles the navigation rail between collapsed and expanded.
+    /// </summary>
+    private void OnToggleNavigation(object? sender, RoutedEventArgs e)
+    {
+        (DataContext as ShellViewModel)?.ToggleNavigation();
+    }
+
+
+    /// <summary>
+    /// Runs the pressed status element's command. The shell does not subscribe to each
+    /// element's model; the element's own command is the whole behaviour.
+    /// </summary>
+    private void OnStatusElementActivate(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: StatusElementViewModel element })
+        {
+            element.Activate();
+        }
+    }
+
+    /// <summary>
+    /// Activates the pressed status chip.
+    /// </summary>
+    private void OnChipActivate(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: StatusChipViewModel chip })
+        {
+            // The activation is started and not awaited, and no cancellation token is passed.
+            _ = chip.ActivateAsync(default);
+        }
+    }
+
+    /// <summary>
+    /// Activates the licence-condition chip.
+    /// </summary>
+    private void OnLicenceConditionActivate(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is ShellViewModel shell)
+        {
+            shell.ActivateLicenceCondition();
+        }
+    }
+
+    /// <summary>
+    /// Places the screen a page composed in the shell's content region. The shell stays
+    /// ignorant of what it is hosting: no page classes, no areas.
+    /// </summary>
+    public void ShowScreen(Control screen)
+    {
+        ArgumentNullException.ThrowIfNull(screen);
+        var target = this.FindControl<PageHost>(ContentRegionName)
+            ?? throw new InvalidOperationException(
+                $"The shell has no {nameof(PageHost)} named '{ContentRegionName}', so there is nowhere to host a business screen. Check that ShellWindow.axaml still declares it: without it the application starts, shows chrome, and every screen it composes goes nowhere.");
+        // The chrome follows the screen before it shows.
+        (DataContext as ShellViewModel)?.SetChromeless(FullWindowStep.GetIsFullWindow(screen));
+        // The screen itself is checked before its data context.
+        FollowMenuHiding(screen as IHidesMenus ?? screen.DataContext as IHidesMenus);
+        target.Show(screen);
+        // The screen is refreshed after it is placed in the host.
+        RefreshScreenFor(screen);
+    }
+
+    /// <summary>
+    /// Follows whether the shown page hides the menus, whether the screen itself or its
+    /// data context reports it.
+    /// </summary>
+    private void FollowMenuHiding(IHidesMenus? page)
+    {
+        // The previous page is unsubscribed so that its changes no longer reach the shell.
+        if (followedPage is not null)
+        {
+            followedPage.HidesMenusChanged -= OnFollowedPageHidesMenusChanged;
+        }
+
+        followedPage = page;
+        if (page is not null)
+        {
+            page.HidesMenusChanged += OnFollowedPageHidesMenusChanged;
+        }
+
+        (DataContext as ShellViewModel)?.SetHidesMenus(page?.HidesMenus ?? false);
+    }
+
+    /// <summary>
+    /// This reads the followed page rather than the sender, so only the page now shown decides.
+    /// </summary>
+    private void OnFollowedPageHidesMenusChanged(object? sender, EventArgs e)
+    {
+        (DataContext as ShellViewModel)?.SetHidesMenus(followedPage?.HidesMenus ?? false);
+    }
+}

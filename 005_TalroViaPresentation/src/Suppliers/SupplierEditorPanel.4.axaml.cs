@@ -1,0 +1,17 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+
+namespace TalroVia.Presentation.Suppliers;
+
+public sealed partial class SupplierEditorPanel : UserControl
+{
+    public SupplierEditorPanel()
+    {
+        // Loads the AXAML layout and bindings; without it the panel stays empty.
+        InitializeComponent();
+    }
+}
+
+/// <summary>A supplier was created.</summary>
+public sealed record SupplierCreated(Guid SupplierUid, string Name);

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace TalroVia.Presentation.Suppliers;
+
+public sealed partial class SupplierEditorPanel : UserControl
+{
+}

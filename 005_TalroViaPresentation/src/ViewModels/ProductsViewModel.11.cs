@@ -1,0 +1,47 @@
+using System;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using FluentIcons.Common;
+using TalroVia.Application.Catalog.Commands;
+using TalroVia.Application.Catalog.Queries;
+using TalroVia.Application.Common.Pagination;
+using TalroVia.Application.Cqrs;
+using TalroVia.Application.Inventory.Queries;
+using Uri = System.Uri;
+using TalroVia.Application.Procurement.Queries;
+using TalroVia.Core.Monetary;
+using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Customers;
+using TalroVia.Domain.Identity;
+using TalroVia.Domain.Inventory;
+using TalroVia.Domain.Procurement;
+using TalroVia.Domain.Sales;
+using TalroVia.Presentation.Infrastructure;
+using TalroVia.Presentation.Services;
+using TalroVia.Presentation.Views;
+
+namespace TalroVia.Presentation.ViewModels;
+
+/// <summary>
+/// Selects which stock view a slice holds: batches, serials, bonus stock, or movements in or out.
+/// </summary>
+public enum ProductSliceKind
+{
+    Batches,
+    Serials,
+    Bonus,
+    HistoryIn,
+    HistoryOut,
+}
+
+/// <summary>
+/// One line of the live price breakdown; IsStrong and HasRuleAbove are per-row display flags, with
+/// values pre-formatted as text.
+/// </summary>
+public sealed record PricingLiveRow(
+    string Label,
+    string Value,
+    bool IsStrong,
+    bool HasRuleAbove);

@@ -1,0 +1,5 @@
+namespace TalroVia.Presentation.Views;
+
+public sealed partial class CompletionView : Avalonia.Controls.UserControl
+{
+}

@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+
+namespace TalroVia.Presentation.Views;
+
+/// <summary>
+/// The "Continue with Google" sign-in button.
+/// </summary>
+public sealed class GoogleSignInButton : Button
+{
+}

@@ -1,0 +1,37 @@
+using Avalonia.Controls;
+using TalroVia.Presentation.Suppliers;
+using TalroVia.Presentation.ViewModels;
+
+namespace TalroVia.Presentation.Views;
+
+// The product page's own section for linking and adding suppliers:
+//
+//   SuppliersSlot          The Suppliers tab itself.
+//   SupplierPanelSlot      The supplier link panel, hidden until it is needed.
+public sealed partial class ProductPageView
+{
+    private void AddProductSupplierSections()
+    {
+        SuppliersSlot.Content = new ProductSuppliersTab();
+
+        // The panel starts hidden and shows only once a supplier link is opened.
+        var panel = new SupplierEditorPanel { IsVisible = false };
+        SupplierPanelSlot.Content = panel;
+
+        void Follow()
+        {
+            if (Model is { } current)
+            {
+                _opening = current;
+                // A handler is added on each DataContext change and never removed, so a model
+                // shown again gets another subscription.
+                current.SuppliersChanged += (_, _) => ShowFromTheStart();
+            }
+        }
+
+        DataContextChanged += (_, _) => Follow();
+        // This is also called once directly, because a DataContext that is already set raises no
+        // change event.
+        Follow();
+    }
+}

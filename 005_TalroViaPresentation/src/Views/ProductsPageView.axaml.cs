@@ -1,0 +1,71 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TalroVia.Presentation.ViewModels;
+using System.ComponentModel;
+
+namespace TalroVia.Presentation.Views;
+
+public sealed partial class ProductsPageView : UserControl
+{
+    private Avalonia.Vector listOffset;
+
+    public ProductsPageView(ProductsPageViewModel viewModel)
+    {
+        ArgumentNullException.ThrowIfNull(viewModel);
+
+        DataContext = viewModel;
+        InitializeComponent();
+
+        viewModel.PropertyChanged += OnModelChanged;
+    }
+
+    public ProductListView List => ListView;
+
+    public ProductPageView? Page => PageHost.Child as ProductPageView;
+
+    internal static void Observe(Task? running)
+        => ViewTasks.Observe(running);
+
+    private void OnModelChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(ProductsPageViewModel.IsPageOpen)
+            || sender is not ProductsPageViewModel model)
+        {
+            return;
+        }
+
+        var viewport = this.FindAncestorOfType<PageViewport>();
+        if (viewport is not null)
+        {
+            if (model.IsPageOpen)
+            {
+                listOffset = viewport.Offset;
+                viewport.ScrollToOrigin();
+                // The immediate scroll runs before the page is laid out; this second one repeats
+                // it after layout, when the new content's extent is known.
+                Dispatcher.UIThread.Post(
+                    viewport.ScrollToOrigin,
+                    DispatcherPriority.Loaded);
+            }
+            else
+            {
+                // Copied so the posted restore uses the offset saved at opening.
+                var back = listOffset;
+                // Restoring waits for layout so the list has its full height again; set now, the
+                // offset would be clamped to the page's smaller extent.
+                Dispatcher.UIThread.Post(
+                    () => viewport.Offset = back,
+                    DispatcherPriority.Loaded);
+            }
+        }
+
+        if (model.IsPageOpen && model.Page.IsNew)
+        {
+            // Focus is deferred until the page view exists in PageHost; before that Page is null.
+            Dispatcher.UIThread.Post(
+                () => Page?.FocusName(),
+                DispatcherPriority.Loaded);
+        }
+    }
+}

@@ -1,0 +1,288 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+
+using Avalonia.Media;
+
+using Avalonia.Threading;
+using TalroVia.Presentation.Sales;
+using TalroVia.Presentation.ViewModels;
+using System;
+using System.ComponentModel;
+
+namespace TalroVia.Presentation.Views;
+
+public sealed partial class ReturnFlowView : UserControl
+{
+    private static readonly TimeSpan SearchDelay = TimeSpan.FromMilliseconds(300);
+    private readonly DispatcherTimer searchTimer;
+    private ReturnFlowStep lastStep;
+    private bool lastPickerOpen;
+
+    private void OnFlowChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        var flow = Flow;
+        if (flow is null)
+        {
+            return;
+        }
+
+        // An empty or null property name means every property may have changed, so it is treated
+        // like an index change and the highlight and focus checks run too.
+        if (e.PropertyName is null or ""
+            or nameof(ReturnFlowViewModel.SelectedMatchIndex)
+            or nameof(ReturnFlowViewModel.FocusedLineIndex))
+        {
+            KeepHighlightInView();
+            KeepKeyboardInside();
+        }
+
+        // The picker state is tracked separately from the step because closing the picker leaves
+        // the step unchanged, yet focus must return to the step's own control.
+        if (flow.IsReasonPickerOpen != lastPickerOpen)
+        {
+            lastPickerOpen = flow.IsReasonPickerOpen;
+            if (!lastPickerOpen)
+            {
+                FocusStep();
+            }
+        }
+
+        // Refocus only when the step really changes; other property changes would otherwise pull
+        // focus away from whatever the user is typing into.
+        if (flow.Step == lastStep)
+        {
+            return;
+        }
+
+        lastStep = flow.Step;
+        FocusStep();
+    }
+
+private void KeepHighlightInView()
+    {
+        // Posted at Background priority so layout has run and the selected row's bounds are
+        // current before scrolling.
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (Flow is not { IsSurfaceVisible: true } flow || flow.IsReasonPickerOpen)
+            {
+                return;
+            }
+
+            if (this.FindControl<ListSelectionBar>("LineSelectionBar") is not { } selection
+                || selection.SelectedRow() is not { } row)
+            {
+                return;
+            }
+
+            var lineScroller = this.FindControl<ScrollViewer>("LineScroller");
+            // A zero height means the row has not been measured yet, and scrolling to it would
+            // jump to the top.
+            if (lineScroller is not null && row.Bounds.Height > 0)
+            {
+                KeepVisible(lineScroller, this, row.Bounds);
+            }
+
+            // The match list is scrolled only when it is visible and its content is taller than
+            // the viewport.
+            if (this.FindControl<ScrollViewer>("MatchScroller") is { } matches
+                && matches.IsVisible
+                && matches.Extent.Height > matches.Viewport.Height)
+            {
+                KeepVisible(matches, this, row.Bounds);
+            }
+        }, DispatcherPriority.Background);
+    }
+
+    /// <summary>
+    /// If focus has been lost, for example because the focused row was removed, it is put back on
+    /// the current step so the keyboard keeps working inside the flow.
+    /// </summary>
+    private void KeepKeyboardInside()
+    {
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (Flow is { IsSurfaceVisible: true } flow && !flow.IsReasonPickerOpen)
+            {
+                var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+                if (focused is null)
+                {
+                    FocusStep();
+                }
+            }
+        }, DispatcherPriority.Background);
+    }
+
+        public void FocusStep()
+    {
+        // The find and no-receipt steps focus through helpers that post or delegate themselves;
+        // the remaining steps are posted here.
+        if (Flow is { IsFindStep: true })
+        {
+            FocusSearch();
+            return;
+        }
+
+        // While the reason picker is open, the scan field must not take focus from it.
+        if (Flow is { IsNoReceiptItemsStep: true } && Flow.IsReasonPickerOpen is false)
+        {
+            FocusNoReceiptScan();
+            return;
+        }
+
+        Dispatcher.UIThread.Post(() =>
+        {
+            switch (Flow?.Step)
+            {
+                case ReturnFlowStep.ChooseMethod:
+                    FocusAmount();
+                    break;
+                // Reaching Done closes the flow instead of focusing anything.
+                case ReturnFlowStep.Done:
+                    Flow.CloseRequested?.Invoke();
+                    break;
+                case ReturnFlowStep.Confirm:
+                    this.FindControl<Button>("ConfirmButton")?.Focus();
+                    break;
+            }
+        }, DispatcherPriority.Input);
+    }
+
+        private ReturnFlowViewModel? Flow => DataContext as ReturnFlowViewModel;
+
+    public void FocusNoReceiptScan() =>
+        this.FindControl<NoReceiptItemsView>("NoReceiptItemsHost")?.FocusScan();
+
+    private void OnNoReceiptChoose(object? sender, RoutedEventArgs e) =>
+        Flow?.BeginNoReceipt();
+
+    private void OnNoReceiptCustomer(object? sender, RoutedEventArgs e) =>
+        Flow?.NoReceipt?.ChooseCustomer();
+
+    private void OnNoReceiptReview(object? sender, RoutedEventArgs e) =>
+        Flow?.NoReceipt?.Review();
+
+    public void FocusSearch() =>
+        Dispatcher.UIThread.Post(() =>
+            this.FindControl<ScanField>("ReturnSearchBox")?.FocusInput(),
+            DispatcherPriority.Input);
+
+    /// <summary>
+    /// Each keystroke restarts the timer, so a search runs only after typing pauses for SearchDelay
+    /// (300 ms).
+    /// </summary>
+    private void OnSearchTextChanged(object? sender, TextChangedEventArgs e)
+    {
+        searchTimer.Stop();
+        searchTimer.Start();
+    }
+
+    private void OnSwitchModeRequested(object? sender, RoutedEventArgs e)
+    {
+        Flow?.CycleFindMode();
+        FocusSearch();
+    }
+
+    private void OnSearchTimer(object? sender, EventArgs e)
+    {
+        searchTimer.Stop();
+        // The timer can fire after the user has left the find step or after a search has already
+        // run; both cases are ignored.
+        if (Flow is { IsFindStep: true, IsSearchPending: true } flow)
+        {
+            flow.SearchNow();
+        }
+    }
+
+    private void OnMatchPressed(object? sender, PointerPressedEventArgs e)
+    {
+        // Rows carry their receipt Uid in Tag; a press on a row without a Guid tag does nothing
+        // and stays unhandled.
+        if (sender is Control { Tag: Guid receiptUid }
+            && Flow is { } flow)
+        {
+            flow.OpenSale(receiptUid);
+            e.Handled = true;
+        }
+    }
+
+    private void OnBackToCart(object? sender, RoutedEventArgs e) =>
+        Flow?.RequestClose();
+
+    private void OnLinePressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is Control { Tag: Guid lineUid }
+            && Flow is { } flow)
+        {
+            flow.ToggleLine(lineUid);
+            e.Handled = true;
+        }
+    }
+
+    private void OnLineDecrease(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { Tag: Guid lineUid }
+            && Flow is { } flow)
+        {
+            flow.AdjustLine(lineUid, -1);
+            e.Handled = true;
+        }
+    }
+
+    private void OnLineIncrease(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { Tag: Guid lineUid }
+            && Flow is { } flow)
+        {
+            flow.AdjustLine(lineUid, 1);
+            e.Handled = true;
+        }
+    }
+
+    private void OnLineReasonPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is Control { Tag: Guid lineUid }
+            && Flow is { } flow)
+        {
+            flow.ChangeLineReason(lineUid);
+            e.Handled = true;
+        }
+    }
+
+    private void OnContinue(object? sender, RoutedEventArgs e) =>
+        Flow?.Continue();
+
+    private void OnMethodPressed(object? sender, PointerPressedEventArgs e)
+    {
+        // Method rows carry an int index in Tag, not a Guid.
+        if (sender is Control { Tag: int index }
+            && Flow is { } flow)
+        {
+            flow.ChooseMethod(index);
+            e.Handled = true;
+        }
+    }
+
+    private void OnConfirm(object? sender, RoutedEventArgs e) =>
+        Flow?.Confirm();
+
+    private void OnCreditCustomerClicked(object? sender, RoutedEventArgs e) =>
+        Flow?.ChooseCreditCustomer();
+
+    private void OnSearchFocusRequested(object? sender, EventArgs e) =>
+        FocusSearch();
+
+    private void OnScanFocusRequested(object? sender, EventArgs e) =>
+        FocusNoReceiptScan();
+
+    /// <summary>
+    /// 4 is passed through to FocusDeviceCode along with the line Uid.
+    /// </summary>
+    private void OnDeviceCodeFocusRequested(object? sender, Guid lineUid) =>
+        FocusDeviceCode(lineUid, 4);
+
+    private void OnAttachedToTree(object? sender, VisualTreeAttachmentEventArgs e) =>
+        FocusStep();
+}

@@ -1,0 +1,23 @@
+namespace TalroVia.Domain.Licensing;
+
+/// <summary>Whether a licence is a trial or paid.</summary>
+public enum LicenceKind : byte
+{
+    /// <summary>
+    /// Zero is not a defined kind.
+    /// </summary>
+    Trial = 1,
+    Paid = 2,
+}
+
+public enum LicenceTokenDecodeError
+{
+    /// <summary>
+    /// Only UnsupportedVersion and UnsupportedAlgorithm keep their own reason when the validator
+    /// maps these errors.
+    /// </summary>
+    Malformed,
+    UnsupportedVersion,
+    UnsupportedAlgorithm,
+    InvalidClaim,
+}

@@ -1,0 +1,33 @@
+namespace TalroVia.Domain.Security;
+
+/// <summary>
+/// Deliberately collapses "no such user" and "wrong secret" into the single
+/// <see cref="UnknownUserOrWrongSecret"/> verdict, while a suspended or archived user stays
+/// distinct so the operator can be told why the account cannot sign in.
+/// </summary>
+public enum AuthenticationVerdict
+{
+    /// <summary>
+    /// Numbering starts at 1 so an unset zero value is never read as Authenticated.
+    /// </summary>
+    Authenticated = 1,
+
+    PinBeforeFirstPassword = 2,
+
+    UnknownUserOrWrongSecret = 3,
+
+    LockedOut = 4,
+
+    Suspended = 5,
+
+    Archived = 6,
+
+    /// <summary>
+    /// Sign-in succeeded, but the caller must still force a credential change before normal use.
+    /// </summary>
+    AuthenticatedMustChangeCredential = 7,
+
+    PinSaltNotGranted = 8,
+
+    CredentialChangeOnMasterPc = 9,
+}

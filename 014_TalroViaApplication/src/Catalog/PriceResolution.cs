@@ -1,0 +1,10 @@
+using TalroVia.Core.Monetary;
+
+namespace TalroVia.Application.Catalog;
+
+/// <summary>The outcome of asking for a product's selling price.</summary>
+public readonly record struct PriceResolution(
+    PriceResolutionVerdict Verdict,
+    Money Price,
+    bool IsTaxInclusive,
+    PriceSource Source = default);

@@ -1,0 +1,147 @@
+using System.Buffers;
+using TalroVia.Core.Diagnostics;
+using TalroVia.Core.Search;
+
+namespace TalroVia.Application.Catalog.Search;
+
+internal static class CatalogueQuery
+{
+    internal static CatalogueResult Run(CatalogueArrays catalogue, TypedWord[] typed, uint admitted, bool includeArchived, int limit)
+    {
+        var count = catalogue.Uids.Length;
+        var pool = System.Buffers.ArrayPool<uint>.Shared;
+        var pool8 = System.Buffers.ArrayPool<byte>.Shared;
+        var reach = new uint[typed.Length][];
+        var used = new byte[typed.Length][];
+        var counts = new int[typed.Length];
+        var typoDone = new bool[typed.Length];
+
+        try
+        {
+        // Rented arrays may be longer than count and hold stale data, so only the first count
+        // slots are cleared and used.
+        for (var i = 0; i < typed.Length; i++)
+        {
+            reach[i] = pool.Rent(count);
+            Array.Clear(reach[i], 0, count);
+            used[i] = pool8.Rent(count);
+            Array.Clear(used[i], 0, count);
+        }
+
+        // Strict spelling first, then the word's parts when it splits.
+        for (var i = 0; i < typed.Length; i++)
+        {
+            counts[i] = WordMatcher.ReachStrict(catalogue, typed[i], admitted, reach[i], used[i]);
+            // Part matches add to the strict count, so a word counts as reached if either path
+            // reached something.
+            if (typed[i].Parts != null) counts[i] += WordMatcher.ReachByParts(catalogue, typed[i], admitted, reach[i], used[i]);
+        }
+
+        // Typo repairs run only for words that reached nothing.
+        for (var i = 0; i < typed.Length; i++)
+        {
+            if (counts[i] != 0 || typed[i].TypoBudget <= 0) continue;
+            counts[i] = WordMatcher.ReachTypo(catalogue, typed[i], admitted, reach[i], used[i]);
+            typoDone[i] = true;
+        }
+
+        var outcome = Intersect(catalogue, typed, reach, used, counts, admitted, includeArchived, limit);
+        // A second typo pass widens words that matched something strictly, but only when the
+        // intersection came up empty and every missing word has already had its typo pass.
+        if (outcome.Reached == 0 && CanFuzzMore(typed, counts, typoDone))
+        {
+            for (var i = 0; i < typed.Length; i++)
+            {
+                if (typoDone[i] || typed[i].TypoBudget <= 0) continue;
+                counts[i] += WordMatcher.ReachTypo(catalogue, typed[i], admitted, reach[i], used[i]);
+                typoDone[i] = true;
+            }
+            outcome = Intersect(catalogue, typed, reach, used, counts, admitted, includeArchived, limit);
+        }
+
+        return outcome.Top == null ? new CatalogueResult([], false) : ToResult(catalogue, outcome, typed, reach);
+        }
+        finally
+        {
+            // Null checks cover an exception thrown before every slot was rented.
+            foreach (var buffer in reach) if (buffer != null) pool.Return(buffer);
+            foreach (var buffer in used) if (buffer != null) pool8.Return(buffer);
+        }
+    }
+
+    /// True when every word that still misses can yet try typos and some
+    /// word has a typo pass left.
+    private static bool CanFuzzMore(TypedWord[] typed, int[] counts, bool[] typoDone)
+    {
+        var anyWork = false;
+        for (var i = 0; i < typed.Length; i++)
+        {
+            if (counts[i] == 0)
+            {
+                // A missing word that has had its typo pass, or has no budget, cannot change the
+                // empty intersection, so more typo passes would be wasted.
+                if (typoDone[i] || typed[i].TypoBudget == 0) return false;
+            }
+            if (!typoDone[i] && typed[i].TypoBudget > 0) anyWork = true;
+        }
+        return anyWork;
+    }
+
+    private static bool StartsWithFirstWord(CatalogueArrays catalogue, TypedWord first, int ordinal, int bestKind)
+    {
+        var to = catalogue.FirstStart[ordinal + 1];
+        for (var i = catalogue.FirstStart[ordinal]; i < to; i++)
+        {
+            ReadOnlySpan<char> name = catalogue.Words[catalogue.FirstWords[i]];
+            int kind;
+            if (name.SequenceEqual(first.Text.AsSpan()) ||
+                (first.WithoutS != null && name.SequenceEqual(first.WithoutS.AsSpan())) ||
+                (first.WithoutEs != null && name.SequenceEqual(first.WithoutEs.AsSpan())))
+            {
+                kind = 0;
+            }
+            else if (name.StartsWith(first.Text.AsSpan()))
+            {
+                kind = 1;
+            }
+            else
+            {
+                continue;
+            }
+            // Only an exact match counts when bestKind is 0, and only a prefix match when it is 1;
+            // a prefix hit does not satisfy kind 0.
+            if (kind == bestKind) return true;
+        }
+        return false;
+    }
+
+    private readonly record struct Outcome(int Reached, int Matched, TopMatches Top);
+
+    private static CatalogueResult ToResult(CatalogueArrays catalogue, Outcome outcome, TypedWord[] typed, uint[][] reach)
+    {
+        var sorted = outcome.Top.ToSortedArray();
+        var matches = new CatalogueMatch[sorted.Length];
+        for (var rank = 0; rank < sorted.Length; rank++)
+        {
+            var candidate = sorted[rank];
+            matches[rank] = new CatalogueMatch(
+                catalogue.Uids[candidate.Ordinal], MatchRanking.TierOf(candidate.Key), MatchRanking.WeightOf(candidate.Key),
+                catalogue.Words.Materialise(candidate.Word), MatchRanking.EditsOf(candidate.Key),
+                MatchRanking.ReachedOnlyByPack(candidate.Key) ? PackWordsOf(typed, reach, candidate.Ordinal) : null,
+                MatchRanking.InOwnWordsOf(candidate.Key));
+        }
+        // More is reported as true when some matched products fell outside the top list.
+        return new CatalogueResult(matches, outcome.Matched > sorted.Length) { TotalMatched = outcome.Matched };
+    }
+
+    private static string[] PackWordsOf(TypedWord[] typed, uint[][] reach, int ordinal)
+    {
+        List<string> words = [];
+        for (var i = 0; i < typed.Length; i++)
+        {
+            // Only typed words that reached this product through a pack are listed.
+            if (WordMatcher.IsPack(reach[i][ordinal])) words.Add(typed[i].Text);
+        }
+        return words.ToArray();
+    }
+}

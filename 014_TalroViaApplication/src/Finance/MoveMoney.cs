@@ -1,0 +1,15 @@
+namespace TalroVia.Application.Finance;
+
+using TalroVia.Core.Monetary;
+
+/// <summary>
+/// MoveMoney (Phase 15.2).
+/// </summary>
+public readonly record struct MoveMoney(
+    Guid RequestKey,
+    Guid FromAccountUid,
+    Guid ToAccountUid,
+    Money Amount,
+    Money Fee,
+    string Note,
+    Boolean AllowOverdraft = false);

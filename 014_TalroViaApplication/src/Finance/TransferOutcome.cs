@@ -1,0 +1,27 @@
+namespace TalroVia.Application.Finance;
+
+using TalroVia.Core.Monetary;
+
+/// <summary>
+/// TransferOutcome (Phase 15.2).
+/// </summary>
+public readonly record struct TransferOutcome(
+    TransferVerdict Verdict,
+    Guid TransferUid,
+    String DocumentNumber,
+    Boolean Replayed = false)
+{
+    /// <summary>
+    /// The source's balance at the refusal — a rejected draw can be politely explained
+    /// only if the number that refused it travels out too (the same discipline as
+    /// <c>PaymentOutcome.InsufficientTender</c>, Phase 14.5).
+    /// </summary>
+    public Money? Available { get; init; }
+
+    /// <summary>
+    /// How far below zero the source would have gone — the overdraft's shape, reported
+    /// for a sale but refused for a transfer (see <c>transfers.md</c>: overdraw is
+    /// unrepresentable between two wallets).
+    /// </summary>
+    public Money? OverdrawnFrom { get; init; }
+}

@@ -1,0 +1,17 @@
+namespace TalroVia.Application.Inventory;
+
+/// <summary>
+/// Whether an adjustment has been undone (stock adjustment board §7.3, advice §8). The record is kept either way —
+/// voiding does not erase the document.
+/// </summary>
+public enum AdjustmentStatus
+{
+    /// <summary>Posted, and not undone.</summary>
+    Posted = 1,
+
+    /// <summary>Undone by another adjustment; that one is the correcting document.</summary>
+    Voided = 2,
+
+    /// <summary>An adjustment that displaces another one (wat advice §8.B) — itself a document column, not a timing fact.</summary>
+    Void = 3
+}

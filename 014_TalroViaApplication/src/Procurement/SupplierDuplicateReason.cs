@@ -1,0 +1,14 @@
+namespace TalroVia.Application.Procurement;
+
+/// <summary>Which rule an existing supplier was stopped by — for the operator's own words (§56.6.4).</summary>
+public enum SupplierDuplicateReason
+{
+    /// <summary>
+    /// Another supplier already has this phone.
+    /// </summary>
+    SamePhone = 1,
+    /// <summary>
+    /// Another supplier's name is close enough to stop the save.
+    /// </summary>
+    SimilarName,
+}

@@ -1,0 +1,32 @@
+using TalroVia.Application.Security;
+using TalroVia.Core.Editions;
+
+namespace TalroVia.Application.Reporting;
+
+/// <summary>
+/// One report family, run — the family's runner mirrors its catalog (§57).
+/// </summary>
+#pragma warning disable CA1040
+[EditionFeature(Feature.Reports)]
+public interface IReportRunner
+{
+    /// <summary>
+    /// The family this runner serves, matching its catalog's family.
+    /// </summary>
+    ReportFamily Family { get; }
+
+    /// <summary>Whether this runner serves <paramref name="id"/> — no id appears in two family runners.</summary>
+    bool Projects(ReportId id);
+
+    /// <summary>
+    /// Every refusal is a verdict a test can hold to (§30.14.5, §31.10). <paramref name="text"/> carries
+    /// the pre-translated labels (§30.14.1, §51.8.3).
+    /// </summary>
+    Task<ReportRun> RunAsync(
+        ReportDefinition definition,
+        ReportRunRequest request,
+        UserActor actor,
+        ReportText text,
+        CancellationToken cancellationToken);
+}
+#pragma warning restore CA1040

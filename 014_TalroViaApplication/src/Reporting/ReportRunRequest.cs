@@ -1,0 +1,43 @@
+using TalroVia.Core.Editions;
+
+namespace TalroVia.Application.Reporting;
+
+/// <summary>
+/// What a caller asks for — a filter, and the most rows it will be given
+/// (BR26, FEAT-RPT-003 §4.3). Not a database query.
+/// </summary>
+[EditionFeature(Feature.AdvancedReporting)]
+public readonly record struct ReportRunRequest(ReportFilter Filter, int RowLimit)
+{
+    /// <summary>What a run over a preset carries besides the one range that defines it (§4.2.1).</summary>
+    public ReportRange? CompareWith { get; init; }
+
+    /// <summary>
+    /// The one subject a drill-through (BR17) narrows to; null when the report is
+    /// requested fresh.
+    /// </summary>
+    public string? Subject { get; init; }
+
+    /// <summary>
+    /// The one distinguishing value a drill-through may add (RPT-BRI-008) — a
+    /// category or a stock bucket the qualifying interaction named, so the report
+    /// it lands on opens about that, not about the whole catalogue.
+    /// </summary>
+    public string? Variant { get; init; }
+}
+
+/// <summary>
+/// The host's text, handed to the operation and nowhere else inside it
+/// (BR16 — the core names no display string).
+/// </summary>
+[EditionFeature(Feature.AdvancedReporting)]
+public readonly record struct ReportText(
+    Func<string, string> Resolve,
+    TalroVia.Core.Formatting.IValueFormatter Formatter,
+    DateTimeOffset GeneratedAt,
+    string GeneratedAtText,
+    IReadOnlyList<string> FilterLines)
+{
+    /// <summary>Resolves a key, or gives an empty string when no resolver or key is supplied.</summary>
+    public string Of(string key) => Resolve is null || string.IsNullOrEmpty(key) ? string.Empty : Resolve(key);
+}

@@ -1,0 +1,15 @@
+using TalroVia.Domain.Sales;
+
+namespace TalroVia.Application.Sales;
+
+/// <summary>
+/// The order type of the bill being sent, without binding the caller to the bill itself
+/// (FOO-002).
+///
+/// <c>null</c> means the setting is off for this bill.
+/// </summary>
+public interface IFoodServiceOrderTypeAware
+{
+    /// <summary>DINE-IN, TAKEAWAY or DELIVERY - <c>null</c> when FOO-002 is off.</summary>
+    FoodServiceOrderType? OrderType { get; }
+}

@@ -1,0 +1,13 @@
+using TalroVia.Domain.Catalog;
+
+namespace TalroVia.Application.Sales;
+
+/// <summary>
+/// Reads a sale's warranties (PROD-NEXT-312, §6.6) for the sale drill-in (§21.4), which carries them through its own <see cref="ISaleHistoryStore.Detail"/>.
+/// </summary>
+public interface ISaleWarrantyReader
+{
+    /// <param name="saleUid">The committed sale whose warranty rows to read.</param>
+    /// <returns>One entry per line the sale recorded a warranty on, in line order.</returns>
+    IReadOnlyDictionary<int, SoldWarranty> ForSale(Guid saleUid);
+}

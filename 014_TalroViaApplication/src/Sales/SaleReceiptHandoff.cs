@@ -1,0 +1,3 @@
+using TalroVia.Core.Capabilities;
+
+namespace TalroVia.Application.Sales;

@@ -1,0 +1,184 @@
+using TalroVia.Core.Security;
+using TalroVia.Domain.Inventory;
+using TalroVia.Domain.Security;
+using TalroVia.Domain.Sales;
+
+namespace TalroVia.Application.Sales;
+
+/// <summary>
+/// A named sales-counter command — the stable identity the shortcut map (Tech Spec §19.3, §25) binds
+/// a key combination to and the shortcut editor lists. Never a display label: a shortcut map must keep its identity across renames.
+/// </summary>
+public enum SalesCommand
+{
+    /// <summary>
+    /// No command bound.
+    /// </summary>
+    None = 0,
+
+    /// <summary>Start a new sale (§25).</summary>
+    NewSale = 101,
+    /// <summary>
+    /// The numbering runs in ranges: 1xx are counter edits, 2xx payment, 3xx cash, 4xx navigation,
+    /// 5xx page, 6xx anywhere and 7xx screen-specific commands.
+    /// </summary>
+    HoldSale = 102,
+    ResumeHeldSale = 103,
+    SelectCustomer = 104,
+
+    /// <summary>The floating product-search button: focus the one barcode field (Rule 29).</summary>
+    ProductSearch = 106,
+    ChangeQuantity = 107,
+    ChangePrice = 108,
+    ClearSale = 109,
+    DeleteSelectedLine = 110,
+    ApplyDiscount = 112,
+
+    /// <summary>Move the selection one line toward the next line (§25). Clamps at the last line, never wrapping.</summary>
+    NextCartLine = 116,
+
+    /// <summary>Move the selection one line back. Clamps at the first line, never wrapping.</summary>
+    PreviousCartLine = 117,
+    IncreaseQuantity = 118,
+    DecreaseQuantity = 119,
+
+    /// <summary>One step back through the sale being built (§17.1).</summary>
+    UndoLastAction = 121,
+
+    /// <summary>Open the return browser (§20.5, P2-6).</summary>
+    StartReturn = 123,
+
+    /// <summary>Return goods with no receipt present (P2-5-06).</summary>
+    ReturnWithoutReceipt = 128,
+
+    /// <summary>Discount the whole sale (§25).</summary>
+    ApplyInvoiceDiscount = 124,
+    /// <summary>
+    /// Values are stored identities, so a command's number is never reused or moved.
+    /// </summary>
+    FireToKitchen = 125,
+
+    /// <summary>Flip between the two search modes (§15.8, Rule 29).</summary>
+    SwitchSearchMode = 126,
+
+    /// <summary>Assign or clear the sale's salesperson (P42-SALES-STAFF-01, PROD-NEXT-228).</summary>
+    ChooseSalesperson = 127,
+
+    /// <summary>An item the catalogue does not carry, entered for this sale only (§15.6).</summary>
+    OtherItem = 129,
+
+    /// <summary>Focus the one barcode field on the sales counter (Rule 29, P41-SCHED-09).</summary>
+    FindProduct = 130,
+
+    /// <summary>Add the code and keep the field focused for the next code (Rule 29).</summary>
+    FindProductAddAndKeep = 131,
+
+    /// <summary>Finalise — permission-gated exactly like the SELL button (Rule 9).</summary>
+    OpenPayment = 201,
+
+    /// <summary>Print the newest sale's receipt again (P2-15): a non-counting COPY (§17.4).</summary>
+    ReprintLastReceipt = 209,
+
+    /// <summary>Print the open sale as a BILL NOT YET PAID (§17.2, D3-7).</summary>
+    PrintUnpaidBill = 210,
+
+    /// <summary>Send that same unpaid bill as an image (D3-7, §19.7, §23.4).</summary>
+    SendUnpaidBillJpg = 211,
+
+    /// <summary>A drawer pulse only — deliberately never a cash-movement recording (§25).</summary>
+    OpenCashDrawer = 303,
+
+    /// <summary>
+    /// Opens the named area of the app.
+    /// </summary>
+    OpenDashboard = 401,
+    OpenReports = 402,
+    OpenInventory = 403,
+    OpenCustomers = 404,
+    OpenSuppliers = 405,
+    OpenAccounting = 408,
+    OpenSettings = 409,
+    GlobalSearch = 410,
+    ShortcutGuide = 411,
+    LockOrSwitchUser = 412,
+
+    /// <summary>Toggle the slim navigation rail (§15.9 item 6).</summary>
+    ToggleNavigation = 413,
+
+    /// <summary>Open the "More actions" overlay (§24, Mode S1, QV-28).</summary>
+    MoreActions = 414,
+
+    /// <summary>The page's own FIND field (§15.10, §18.4).</summary>
+    PageFind = 501,
+
+    /// <summary>
+    /// The page's own record actions.
+    /// </summary>
+    PageNew = 502,
+    PageSave = 503,
+    PageSaveAndAdd = 504,
+    PagePrint = 505,
+    PageRefresh = 506,
+
+    /// <summary>
+    /// Available on every screen.
+    /// </summary>
+    LockTerminal = 601,
+    ToggleFullScreen = 602,
+    ZoomIn = 603,
+    ZoomOut = 604,
+    ZoomReset = 605,
+    /// <summary>
+    /// Bound only on their own screen routes from ShortcutScreens.
+    /// </summary>
+    CountToggleMode = 701,
+    CountRecount = 702,
+    AttendanceMarkEveryone = 703,
+    ReceiveScan = 704,
+    SetupSearch = 705,
+    DashboardArrange = 706,
+    SignInSwitchUser = 707,
+    LabelsTestPrint = 708,
+
+    /// <summary>Remove every row from the page's working list (§21.2, TD-24).</summary>
+    LabelsClearList = 710,
+    /// <summary>
+    /// 709, 723, 725 and 726 are left unused.
+    /// </summary>
+    LabelsDuplicate = 711,
+    LabelsRename = 712,
+    VariantsFillDown = 713,
+    DeviceCheck = 714,
+
+    /// <summary>Edit Selected on the devices surface (D2-3, §31.4).</summary>
+    BulkEditMenus = 715,
+    BulkEditFillDown = 716,
+    BulkEditCopy = 717,
+    BulkEditPaste = 718,
+    BulkEditUndo = 719,
+    BulkEditRedo = 720,
+    BulkEditChangeSelected = 721,
+    BulkEditNextRefusal = 722,
+
+    /// <summary>Scan into the catalogue library (P41-SCHED-20, §31.6).</summary>
+    LibraryScan = 724,
+
+    /// <summary>The bulk-create chooser on the product catalogue page (P42-CTX-04).</summary>
+    BulkCreateOptions = 727,
+}
+
+/// <summary>
+/// How the shortcut guide groups its named commands (§18.4).
+/// </summary>
+public enum SalesCommandGroup
+{
+    /// <summary>
+    /// The group under which the shortcut guide lists a command.
+    /// </summary>
+    Selling = 1,
+    Payment = 2,
+    CashManagement = 3,
+    Navigation = 4,
+    Page = 5,
+    Anywhere = 6,
+}

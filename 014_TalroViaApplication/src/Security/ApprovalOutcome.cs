@@ -1,0 +1,11 @@
+namespace TalroVia.Application.Security;
+
+/// <summary>The verdict of an approval and the approving identity, if any
+/// (SEC-PRM-007; SEC-RLC-002).</summary>
+public readonly record struct ApprovalOutcome(ApprovalVerdict Verdict, Guid? ApproverUid)
+{
+    /// <summary>
+    /// All verdicts except these two block the operation.
+    /// </summary>
+    public bool MayProceed => Verdict is ApprovalVerdict.Proceeds or ApprovalVerdict.Approved;
+}

@@ -1,0 +1,7 @@
+using TalroVia.Core.Editions;
+
+namespace TalroVia.Application.StaffPay;
+
+/// <summary>Salaries &amp; Wages, and the undated arithmetic beside it (v2060).</summary>
+[EditionFeature(Feature.StaffPay)]
+public readonly record struct StaffOwedRequest;

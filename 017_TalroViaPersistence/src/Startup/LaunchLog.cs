@@ -1,0 +1,37 @@
+using TalroVia.Core.Capabilities;
+using TalroVia.Core.Diagnostics;
+using TalroVia.Persistence.Diagnostics;
+using TalroVia.Persistence.Location;
+
+namespace TalroVia.Persistence.Startup;
+
+/// <summary>
+/// One place every executable opens its log, so the boot, the launch path and every window record
+/// into the same files rather than each inventing a folder of their own.
+///
+/// <para>
+/// The file rotates by size, at 8 MiB, so it cannot fill the disk.
+/// </para>
+/// </summary>
+public static class LaunchLog
+{
+    /// <summary>
+    /// The area name records from the launch path are written under.
+    /// </summary>
+    public const string Area = "persistence.launch";
+
+    /// <summary>The file log configured the way every executable in this family configures one.</summary>
+    public static FileLog Open(DataLocation location, IClock clock, int deviceOrdinal,
+        LogLevel minimum = LogLevel.Information)
+    {
+        // The clock is checked before the location, so a null clock throws even when there is no
+        // location.
+        ArgumentNullException.ThrowIfNull(clock);
+
+        // Without a location there is no folder to write to, and none is invented.
+        if (location is null) { return null!; }
+
+        // 8L forces long arithmetic: 8 × 1024 × 1024 = 8,388,608 bytes per file before rotation.
+        return new FileLog(new LogFile(location.LogFolder, 8L * 1024 * 1024), clock, deviceOrdinal, minimum);
+    }
+}

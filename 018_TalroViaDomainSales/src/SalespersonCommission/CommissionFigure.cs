@@ -1,0 +1,15 @@
+using TalroVia.Core.Editions;
+using TalroVia.Core.Monetary;
+
+namespace TalroVia.Domain.Sales.SalespersonCommission;
+
+/// <summary>
+/// POS-332's computed figure, in the reference's own representation (POS-333):
+/// `sales-commission.js` rounds to *four* decimal places, not to money, because a
+/// redemption is computed again at cash-out from the stored value and a figure
+/// rounded to two there drifted from what was reserved. Held as raw four-decimal units
+/// for the same reason: rounding to a money value here would make the payout
+/// recomputation disagree with what was accrued.
+/// </summary>
+[EditionFeature(Feature.SalespersonCommission)]
+public readonly record struct CommissionFigure(long AmountE4, long RoundingE4);

@@ -1,0 +1,462 @@
+using System.Collections.Concurrent;
+using Avalonia.Controls;
+using AvaloniaApp = Avalonia.Application;
+using TalroVia.Adapters.Cloud.Activation;
+using TalroVia.Adapters.Cloud.Support;
+using TalroVia.Adapters.Cloud.Sync;
+using TalroVia.Adapters.Hardware.Display;
+using TalroVia.Adapters.Hardware.Printing;
+using TalroVia.Adapters.Hardware.Scale;
+using TalroVia.Adapters.Lan.Discovery;
+using TalroVia.Adapters.Lan.Transport;
+using TalroVia.Adapters.Updates;
+using TalroVia.Application;
+using TalroVia.Application.Accounting;
+using TalroVia.Application.Audit;
+using TalroVia.Application.Backup;
+using TalroVia.Application.Cash;
+using TalroVia.Application.Catalog;
+using TalroVia.Application.Tax;
+using TalroVia.Core.Quantities;
+using TalroVia.Application.Customers;
+using TalroVia.Application.Dashboard;
+using TalroVia.Application.Documentation;
+using TalroVia.Application.Finance;
+using TalroVia.Application.Inventory;
+using TalroVia.Application.Network;
+using TalroVia.Application.Payments;
+using TalroVia.Application.Printing;
+using TalroVia.Application.Procurement;
+using TalroVia.Application.Reporting;
+using TalroVia.Application.Returns;
+using TalroVia.Application.Security;
+using TalroVia.Application.Sales;
+using TalroVia.Application.Settings;
+using TalroVia.Application.Settings.CountryTables;
+using TalroVia.Application.Sync;
+using TalroVia.Application.Support;
+using TalroVia.Application.Updates;
+using TalroVia.Core.Auditing;
+using TalroVia.Core.Capabilities;
+using TalroVia.Core.Identity;
+using TalroVia.Core.Localisation;
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Numbering;
+using TalroVia.Core.Payments;
+using TalroVia.Core.ProductUnits;
+using TalroVia.Core.Reference;
+using TalroVia.Core.Sectors;
+using TalroVia.Domain.Accounting;
+using TalroVia.Domain.Cash;
+using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Compliance;
+using TalroVia.Domain.Customers;
+using TalroVia.Domain.Licensing;
+using TalroVia.Domain.Network;
+using TalroVia.Domain.Payments;
+using TalroVia.Domain.Procurement;
+using TalroVia.Domain.Sales;
+using TalroVia.Domain.Security;
+using TalroVia.Domain.Tax;
+using TalroVia.Integration;
+using TalroVia.Integration.Byod;
+using TalroVia.Integration.FiscalDevice;
+using TalroVia.Integration.Installer;
+using TalroVia.Integration.LabelPrinter;
+using TalroVia.Integration.Loyalty;
+using TalroVia.Integration.Payments;
+using TalroVia.Integration.Publicity;
+using TalroVia.Persistence.Audit;
+using TalroVia.Persistence.Backup;
+using TalroVia.Persistence.Backup.DataPurge;
+using TalroVia.Persistence.Catalog;
+using TalroVia.Persistence.Customers;
+using TalroVia.Persistence.Tax;
+using TalroVia.Persistence.Engine;
+using TalroVia.Persistence.Licensing;
+using TalroVia.Persistence.Location;
+using TalroVia.Persistence.Migrations;
+using TalroVia.Persistence.Print;
+using TalroVia.Persistence.Reference.Catalogs;
+using TalroVia.Persistence.Reporting;
+using TalroVia.Persistence.Updates;
+using TalroVia.Presentation.Barcodes;
+using TalroVia.Presentation.Localisation;
+using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.Receipts;
+using TalroVia.Presentation.Sales;
+using TalroVia.Presentation.Shell;
+using TalroVia.Presentation.Status;
+using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Windows;
+using UpdateInfo = TalroVia.Application.Updates.UpdateManifest;
+using TalroVia.Reporting.PrintPreview;
+using TalroVia.Reporting;
+using TalroVia.Sync;
+using TalroVia.Sync.Requests;
+using TalroVia.Core.Documents;
+using PC = TalroVia.Persistence.Administration.PreferenceCodes;
+using FC = TalroVia.Persistence.Administration.FinanceJournalPreferenceCodes;
+using TalroVia.Application.Finance.CoverAdvances;
+using TalroVia.Application.Finance.Expenses;
+using TalroVia.Application.Finance.Banking;
+using TalroVia.Application.Finance.Cheques;
+using TalroVia.Application.Finance.DayBook;
+using TalroVia.Application.Finance.Ledger;
+using TalroVia.Application.Payroll.Administration;
+using TalroVia.Application.Payroll.Attendance;
+using TalroVia.Application.Payroll.Employees;
+using TalroVia.Application.Payroll.Engine;
+using TalroVia.Application.Payroll.Loans;
+using TalroVia.Application.Payroll.MonthEnd;
+using TalroVia.Application.Payroll.MonthEnd.Administration;
+using TalroVia.Application.Payroll.Reporting;
+using TalroVia.Application.Payroll.Security;
+using TalroVia.Application.Payroll.Timesheets;
+using TalroVia.Application.Stock.Opening;
+using TalroVia.Application.Support.Onboarding;
+using TalroVia.Application.Sales.SerialStatus;
+using TalroVia.Presentation.Support.Onboarding;
+using TalroVia.Domain.Inventory;
+using TalroVia.Persistence.Payments;
+using TalroVia.Persistence.Procurement.Administration;
+using TalroVia.Persistence.Setup.Unlock;
+using TalroVia.Persistence.Synchronisation;
+using TalroVia.Persistence.Updates.ApplicationUpdateCommit;
+using TalroVia.Persistence.Audit.History;
+namespace TalroVia.Composition;
+
+public sealed partial class ApplicationHost : IDisposable
+{
+    Task<CompletionDocumentResult> OpenSampleInvoiceAsync(SettingScopeContext scope, InvoiceMetrics metrics,
+        bool? showLogo)
+    {
+        // Without a signed-in user the sample is never composed. The caller gets a Failed result
+        // with empty text and every flag false, the same shape as the failure returned from the
+        // catch below.
+        if (Permissions.UserUid is null)
+            return Task.FromResult(new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty, false, false, false));
+        try
+        {
+            var (receipt, buyer) = SampleInvoice(scope);
+            var document = ComposeInvoice(scope, receipt,
+                InterfaceLanguages.Text(SetupInvoiceStringKeys.SampleBand), metrics, showLogo, buyer: buyer);
+            return completionDocuments.OpenSampleInvoiceAsync(document);
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            return Task.FromResult(new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty, false, false, false));
+        }
+    }
+
+    (FinalisedDocumentReceipt Receipt, InvoiceBuyer Buyer) SampleInvoice(SettingScopeContext scope)
+    {
+        Currency currency = this.BaseCurrency;
+        var piece = Unit.CreateBase("pc", 0);
+        var kilogram = Unit.CreateBase("kg", 0);
+        bool mobile = ReceiptContents.FromBusinessType(BusinessTypes.Parse(BusinessProfiles.Read()?.Sector))
+            == ReceiptContent.Mobile;
+        // A retail sample and a mobile sample, shaped as the real lists are: the device lines carry an IMEI each, the
+        // accessory lines none.
+        var (lines, taxInfo) = mobile
+            ? (new[]
+            {
+                Line(ReceiptDesignPrintingKeys.SampleItemPhone, 1m, 54999m, piece, "MOB-SAM-A15-128",
+                    "356938035643791", 12),
+                Line(ReceiptDesignPrintingKeys.SampleItemProtector, 1m, 800m, piece, "ACC-GLS-A15"),
+            }, new[] { Tax(54999m), Tax(800m) })
+            : (new[]
+        {
+            Line(ReceiptDesignPrintingKeys.SampleItemMilk, 6m, 235m, piece, "MILK-MP-1L"),
+            Line(ReceiptDesignPrintingKeys.SampleItemTea, 10m, 616m, piece, "TEA-TPL-475"),
+            Line(ReceiptDesignPrintingKeys.SampleItemRice, 25m, 285m, kilogram, "RICE-BSM-SK"),
+        }, new[]
+        {
+            Tax(1410m, 18m, 1194.90m, 215.10m),
+            Tax(6160m, 18m, 5220.30m, 939.70m),
+            Tax(7125m),
+        });
+        // Each tax entry's first value is the gross line amount, tax included. In the retail
+        // sample that is 1410 + 6160 + 7125 = 14695.
+        Money netSum = taxInfo.Aggregate(Money.Zero(currency), (sum, line) => sum + line.Item1);
+        // Only lines that carry tax facts add tax. In the retail sample that is 215.10 + 939.70 =
+        // 1154.80, while the rice line contributes none.
+        Money taxSum = taxInfo.SelectMany(line => line.Item2).Aggregate(Money.Zero(currency), (sum, fact) => sum + fact.Tax);
+        // The totals take the net before tax, so gross minus tax. In the retail sample that is
+        // 14695 − 1154.80 = 13540.20. RoundingMode.None keeps the sample exact.
+        var totals = DocumentTotals.Compute(netSum - taxSum, taxSum, RoundingMode.None);
+        DateTimeOffset now = Clock.Effective;
+        // The mobile payments split the gross 55799 (54999 + 800) into 20000 cash and 35799 card,
+        // so the sample settles in full. The retail sample carries no payment.
+        List<FinalisedReceiptPayment> payments = mobile
+            ? [new FinalisedReceiptPayment("cash",
+                InterfaceLanguages.Text(SetupInvoiceStringKeys.SamplePayment),
+                Money.Parse(20_000m, currency), false, false),
+            new FinalisedReceiptPayment("card", InterfaceLanguages.Text(SetupInvoiceStringKeys.SampleCard),
+                Money.Parse(35_799m, currency), false, false)]
+            : [];
+        // Trade-ins are derived from the sample lines, the business country and the payments
+        // already chosen. For that reason they are built after the payments list.
+        var tradeIns = SampleTradeIns(
+            lines, Settings.Effective(SettingsCatalog.BusinessCountry, scope).Value,
+            currency, payments,
+            InterfaceLanguages.Text(ReceiptDesignPrintingKeys.SampleItemTradeIn),
+            InterfaceLanguages.Text(ReceiptDesignPrintingKeys.SampleTradeInNote));
+        // The sample receipt uses an empty Guid and a localised sample number, so it is never a
+        // numbered, stored document.
+        var receipt = new FinalisedDocumentReceipt(Guid.Empty, NumberedDocumentType.Receipt,
+            InterfaceLanguages.Text(ReceiptDesignPrintingKeys.SampleItemNumber), DateOnly.FromDateTime(now.LocalDateTime),
+            totals, lines, payments)
+        {
+            TradeIns = tradeIns,
+            CustomerDisplayName = InterfaceLanguages.Text(mobile
+                ? SetupInvoiceStringKeys.SampleCustomerMobile
+                : SetupInvoiceStringKeys.SampleCustomer),
+            IssuedAt = now,
+            AmountTendered = mobile ? totals.Total : null,
+            Outstanding = mobile ? null : totals.Total,
+            TaxByRate = taxInfo.Any(line => line.Item2.Count > 0)
+                ? TaxByRateBreakdown.Group(taxInfo, taxSum)
+                : null,
+        };
+        // The retail buyer carries a tax number and the mobile buyer an empty one. The printed
+        // buyer block therefore differs between the two samples.
+        var buyer = mobile
+            ? new InvoiceBuyer("0321 5550194", InterfaceLanguages.Text(SetupInvoiceStringKeys.SampleAddressMobile), string.Empty)
+            : new InvoiceBuyer("0321 5550147",
+                InterfaceLanguages.Text(SetupInvoiceStringKeys.SampleAddress), "7712045-6");
+        return (receipt, buyer);
+    }
+
+    /// <summary>
+    /// The automatic alert's whole-branch snapshot (Ram 14 §5.5.3). The encrypted-device LAN guard runs for it as it
+    /// does for a manual one; the completion sentence and the inaccessible message travel back to the Day View.
+    /// </summary>
+    async Task<bool> TakeAlertBackupAsync(CancellationToken cancellationToken)
+    {
+        // The action as the signed-in cashier or owner (Ram 8A S-153d): the acting user, the sticky device, the
+        // location producer. An alert only goes out post-login, so the user is always present here.
+        if (Permissions.BeginActionAs() is not { } actor)
+            return false;
+        // GetDirectoryName returns null for a root path. In that case the datastore is treated as
+        // local and the cadence check decides.
+        var datastoreDirectory = Path.GetDirectoryName(this.DatastorePath);
+        var acrossNetwork = datastoreDirectory is not null && DataLocation.IsNetworkLocation(datastoreDirectory);
+        AlertBackupObservation observation;
+        try
+        {
+            // A backup is taken only when the datastore's folder is a network location, or when
+            // the time since the last completed backup has reached the cadence chosen for today's
+            // date. Otherwise the observation stays at its default and nothing runs.
+            if (acrossNetwork || InternalClock.NowOffset() - await BackupSchedule.LatestCompletedAsync(cancellationToken)
+                >= BackupSchedule.ChoosePeriod(InternalClock.NowOffset().Date).Cadence)
+                observation = await TakeBackup.RunAsync(actor, cancellationToken) is { Succeeded: true } run
+                    ? new AlertBackupObservation(AlertBackupStatus.Taken, null,
+                        TargetOnSystemDrive: run.SpaceWarning is not null, RetentionNotCleared: run.VictimRemovalFailed)
+                    : new AlertBackupObservation(AlertBackupStatus.Inaccessible);
+            else
+                observation = default;
+        }
+        catch (Exception error) when (error is not OperationCanceledException and not OutOfMemoryException)
+        {
+            // Any failure other than cancellation or out-of-memory is reported to the Day View as
+            // Inaccessible rather than thrown. Cancellation still propagates, so the alert cache
+            // is then left untouched.
+            observation = new AlertBackupObservation(AlertBackupStatus.Inaccessible);
+        }
+
+        // First throws if the Day View is not among the visible alerting pages. The observation is
+        // always applied to the Day View's alert cache, never to the page that raised the alert.
+        var alerts = (AlertWorkPresentation)VisibleAlertingPages(true).First(page => ReferenceEquals(page.Route, Route.DayView));
+        alerts.AlertsInformation = PendingBackupAlerts.ApplyBackupObservation(alerts.AlertsInformation, observation);
+        alerts.RequestAlertsRefresh();
+        // Both Taken and Aborted count as handled for the caller. Inaccessible and the default,
+        // not-due observation do not.
+        return observation.Status is AlertBackupStatus.Taken or AlertBackupStatus.Aborted;
+    }
+
+    public TakeBackupOperation TakeBackup { get; private set; }
+    public ScheduledBackup BackupSchedule { get; private set; }
+    public RestoreFromBackupOperation RestoreDatastore { get; private set; }
+    public ChangeBackupFolderOperation ChangeBackupFolder { get; private set; }
+
+    public SqliteHistoryPurgeStore HistoryPurgeStore { get; private set; }
+    public PreviewHistoryPurgeOperation PreviewHistoryPurge { get; private set; }
+    public PurgeHistoryOperation PurgeHistory { get; private set; }
+
+    /// <summary>Post-purge live-surface sweep: pages' cached rows and the Day View alert cache read pre-purge.</summary>
+    void AfterHistoryPurge()
+    {
+        // Cached page rows were read before the purge, so the pages are cleared before the Day
+        // View alerts are refreshed.
+        this.ClearPages();
+        this.ComposeShell().RequestAlertsRefresh();
+        // The pruned journal's ledger entries left with it (Ram 15A S-046a): one mandatory sweep brings the verdict
+        // back in line.
+        _ = Task.Run(() => this.booksCheck.Run(BooksCheckTrigger.AfterPurge));
+    }
+
+    /// <summary>
+    /// Restore's open preview (Ram 14 §5.7.3×§12): decode-only, and an artifact that carries a schema number out of this
+    /// version's reach says so plainly — migrations only run forward over verified data, not in reverse. A family no
+    /// migration reaches on either side stays readable.
+    /// </summary>
+    RestorePreviewInfo? ReadRestorePreview(string artifactPath)
+    {
+        // The guard is checked before anything is decoded. An artifact it refuses never reaches
+        // Preview or the snapshot verifier.
+        if (new PracticeArtifactGuard(() => Permissions.UserUid is not null, () => Location.BackupFolder).Refuses(artifactPath))
+            return RestorePreviewInfo.Refused(RestoreRefusal.SameLocationAsLive);
+        var preview = DatastoreRestore.Preview(this.DatastorePath, artifactPath);
+        if (!preview.Readable)
+            return RestorePreviewInfo.Refused(RestoreRefusal.Unreadable);
+        // The newest schema this build knows is the highest migration version. An artifact above
+        // it can only be refused, because migrations run forward only.
+        var latestSchema = P0Migrations.All().Max(migration => migration.Version);
+        // The snapshot's own schema version (Ram 14 §5.10.9 W-14.53): a database file you copy by hand cannot say what
+        // version it holds, but an encrypted snapshot announces it before anyone decrypts — read from the one seat
+        // the snapshot verifier reads, without unlocking.
+        var verification = SnapshotVerification.Verify(artifactPath, latestSchema);
+        // Refusal precedence: a verified snapshot is accepted. An unverified one is NewerThanApp
+        // only when its announced schema exceeds the newest known one, and Invalid otherwise. The
+        // sales and product counts are passed through in every case.
+        return new RestorePreviewInfo(
+            verification.Verified ? RestoreRefusal.None
+            : verification.SchemaVersion > latestSchema ? RestoreRefusal.NewerThanApp
+            : RestoreRefusal.Invalid,
+            preview.ArtifactSales,
+            preview.ArtifactProducts, preview.LiveSales, preview.LiveProducts, preview.ArtifactTakenOn);
+    }
+
+    /// <summary>The Day View backup watcher's probe (Ram 14 §5.11): is the configured folder there, and what does its volume have left.</summary>
+    BackupTargetProbe ProbeBackupFolder()
+    {
+        try
+        {
+            bool exists = Directory.Exists(this.BackupFolder);
+            string? root = Path.GetPathRoot(Path.GetFullPath(this.BackupFolder));
+            bool onSystemDrive = BackupFolderChoice.IsOnSystemDrive(this.BackupFolder);
+            // When the volume root cannot be resolved or does not exist, the folder is reported
+            // absent and no free-space figure is given. DriveInfo is only built for an existing
+            // root.
+            if (root is null || !Directory.Exists(root))
+                return new BackupTargetProbe(false, null, onSystemDrive);
+            return new BackupTargetProbe(exists, new DriveInfo(root).AvailableFreeSpace, onSystemDrive);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            // If probing the folder throws an I/O, access or argument error, the watcher gets
+            // "present, free space unknown" rather than "missing". The system-drive flag is still
+            // evaluated on its own.
+            return new BackupTargetProbe(true, null, BackupFolderChoice.IsOnSystemDrive(this.BackupFolder));
+        }
+    }
+
+    public BatchAdministration Batches { get; private set; }
+
+    /// <summary>Batches-cut-off seat for Find Consignments and Trace a Batch (Ram 15A S-014d).</summary>
+    public IBatchWriter BatchWriter { get; private set; }
+    internal IBatchTraceStore BatchTraces { get; private set; }
+
+    public FindConsignmentsOperation FindConsignments { get; private set; }
+    public TraceBatchOperation TraceBatch { get; private set; }
+
+    /// <summary>One batch trace card's wiring: the sales-reporting visibility seat (S-104f), names resolved from the
+    /// cached caches (the report's own journey, Ram 11 §9.8), the user's preferences for defaults and the name prompt.</summary>
+    BatchTraceCardViewModel NewBatchTraceCard()
+        => new(this.InterfaceLanguages, this.FormatterNow(), this.FindConsignments, this.TraceBatch, DisplayNameOf,
+            () => this.Permissions.UserUid is null ? null : this.Permissions.BeginActionAs());
+
+    string RestoredLotSentence(RestoredLotNotice notice)
+    {
+        // Arm order matters. Removed wins whatever the reason. Choose picks the text by reason,
+        // with NoLot as its fallback. Every other action is a replacement, again keyed by reason
+        // with NoLot last.
+        var key = (notice.Action, notice.Reason) switch
+        {
+            (RestoredLotAction.Removed, _) => SalesEntryStringKeys.RestoredLotTakenOut,
+            (RestoredLotAction.Choose, RestoredLotReason.Expired) => SalesEntryStringKeys.RestoredLotChooseExpired,
+            (RestoredLotAction.Choose, RestoredLotReason.Unavailable) => SalesEntryStringKeys.RestoredLotChooseUnavailable,
+            (RestoredLotAction.Choose, _) => SalesEntryStringKeys.RestoredLotChooseNoLot,
+            (_, RestoredLotReason.Expired) => SalesEntryStringKeys.RestoredLotReplacedExpired,
+            (_, RestoredLotReason.Unavailable) => SalesEntryStringKeys.RestoredLotReplacedUnavailable,
+            _ => SalesEntryStringKeys.RestoredLotReplacedNoLot,
+        };
+        // Lot numbers are passed through DocumentNumberText.Isolate, so they render intact inside
+        // a translated sentence. The product name is inserted as is.
+        var sentence = InterfaceLanguages.Text(key, new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["product"] = notice.ProductName,
+            ["lot"] = DocumentNumberText.Isolate(notice.OldLotNo),
+            ["newlot"] = DocumentNumberText.Isolate(notice.NewLotNo),
+        });
+        // The MRP clause is appended only when the price was lowered and both the MRP and the new
+        // price are known. A lowered price without either figure adds nothing.
+        if (notice.PriceLowered && notice.Mrp is { } mrp && notice.Price is { } price)
+            sentence += " " + InterfaceLanguages.Text(SalesEntryStringKeys.MrpCapped,
+                new Dictionary<string, string>(StringComparer.Ordinal)
+                {
+                    ["product"] = notice.ProductName, ["mrp"] = SalesText.Amount(FormatterNow(), mrp), ["price"] = SalesText.Amount(FormatterNow(), price)
+                });
+        // The discount clause is independent of the MRP clause. Both can be appended, MRP first.
+        if (notice.DiscountDropped)
+            sentence += " " + InterfaceLanguages.Text(SalesEntryStringKeys.RestoredLotDiscountDropped,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["product"] = notice.ProductName });
+        return sentence;
+    }
+
+    /// <summary>
+    /// The expiry panel is scoped to this branch and register with no third scope value. The action
+    /// factory yields null when nobody is signed in.
+    /// </summary>
+    ExpirySettingsViewModel ExpirySettingsPanel()
+        => new(InterfaceLanguages, Settings,
+            SettingsAdministration, new SettingScopeContext(BranchUid, RegisterUid, null),
+            () => Permissions.UserUid is null ? null : Permissions.BeginActionAs());
+
+    /// <summary>Expiry overview and its one branch-scoped query owner (Ram 15A S-006d).</summary>
+    public ViewExpiryListOperation ExpiryList { get; private set; }
+
+    /// <summary>
+    /// Assemble a customer's live view: the directory-linked account (the party for a linked account and its structural
+    /// domain key for an unlinked one, the same key the unlinked credit sale wrote under, S-I04), over the writer-free
+    /// balance query — Receive Money publishes an account change fresh, and every surface holds one account dictionary.
+    /// </summary>
+    CustomerAccountViewModel ComposeCustomerAccount()
+    {
+        // The balance is read through the same Khata the ledger page reads, so the account view
+        // and Receive Money agree on what is owed.
+        var customer = new CustomerAccountViewModel(InterfaceLanguages, FormatterNow(), Khata, Customers, CustomerGroups,
+            Permissions, Permissions, BaseCurrency, () => Clock.Effective, RouteToCustomerPage, Notifier,
+            CustomerCredit.Limits, () => Settings.Effective(SettingsCatalog.CustomerPortalWhatsAppWeekStart).Value);
+        // The receive and credit-limit panels are built fresh for each composed account view, with
+        // the refund attached after them. A payment method activated since the last view is
+        // therefore offered.
+        customer.AttachPanels(CreateReceiveMoney(), CreateCreditLimit());
+        customer.AttachRefund(CreateRefundMoney());
+        return customer;
+    }
+
+    /// <summary>The Receivables age (S-155b) — running lazily and only while its page is pinned, like every live count.</summary>
+    internal ReceivablesAgeingQuery ReceivablesAgeing => this.receivablesAgeing ??= new ReceivablesAgeingQuery(
+        new SqliteReceivablesAgeingStore(this.writer, this.BaseCurrency, this.ShopDefaultCreditLimitScaledUnits),
+        this.Audit, this.BranchUid, this.RegisterUid);
+
+    /// <summary>One seat for Receive Money — built per call so a method activated in Settings since opening the form is offered now.</summary>
+    internal ReceiveMoneyViewModel CreateReceiveMoney()
+        => new(InterfaceLanguages, formatter: this.FormatterNow(), store: Khata, customers: Customers, actor: Permissions,
+            permissions: Permissions, methods: this.ReceiveMethods, spooler: this.ReceiptSpooler, printerName: () => PrintedBusinessNameOf(BusinessProfiles.Read()), currency: this.BaseCurrency);
+
+    /// <summary>A fresh Credit-limit form (its target is set when a page opens it).</summary>
+    internal CreditLimitViewModel CreateCreditLimit()
+        => new(this.InterfaceLanguages, formatter: this.FormatterNow(), administration: this.CustomerCredit, groups: this.CustomerGroups,
+            actor: this.Permissions, permissions: this.Permissions, currency: this.BaseCurrency, writeOwnership: this.WriteOwnership);
+    /// The live receive-money methods: visible, active built-ins with a behaviour (today Cash and Card).
+    IReadOnlyList<ReceiveMoneyMethod> ReceiveMethods()
+        => [.. PaymentMethods.List().Where(method => method is { IsSelectable: true, BehaviourClass: PaymentBehaviourClass.Cash or PaymentBehaviourClass.Card })
+            .OrderBy(method => method.DisplayOrder)
+            .Select(method => new ReceiveMoneyMethod(method.Uid, PaymentMethodNaming.NameOf(method), method.AccountCode, method.AccountUid))];
+
+    /// <summary>What a customer owes here (The Shared Definition Of "Outstanding") — through the same account view the ledger page reads.</summary>
+    public KhataService Khata { get; private set; }
+}

@@ -1,0 +1,809 @@
+using System.Buffers;
+using TalroVia.Adapters.Cloud;
+using TalroVia.Adapters.Hardware;
+using TalroVia.Adapters.Lan;
+using TalroVia.Adapters.Updates;
+using TalroVia.Application.Authorization;
+using TalroVia.Application.Security;
+using TalroVia.Core.Capabilities;
+using TalroVia.Core.Clock;
+using TalroVia.Core.Physical;
+using TalroVia.Persistence.Device;
+using TalroVia.Persistence.Engine;
+using TalroVia.Persistence.Keyring;
+using TalroVia.Persistence.Location;
+using TalroVia.Domain.Licensing.Entitlement;
+using TalroVia.Domain.Licensing.Clock;
+using TalroVia.Domain.Licensing.Offline;
+using TalroVia.Domain.Payments.Services;
+using TalroVia.Domain.Procurement.Services;
+using TalroVia.Domain.Sales.Fiscal;
+using TalroVia.Domain.Sales.Invoicing;
+using TalroVia.Domain.Sales.Repositories;
+using TalroVia.Domain.Security;
+using TalroVia.Domain.Security.Policy;
+using TalroVia.Persistence.Auth;
+using TalroVia.Persistence.Catalog;
+using TalroVia.Persistence.Cloud;
+using TalroVia.Persistence.Finance;
+using TalroVia.Persistence.Inventory;
+using TalroVia.Persistence.License;
+using TalroVia.Persistence.Migration;
+using TalroVia.Persistence.Network;
+using TalroVia.Persistence.Payments;
+using TalroVia.Persistence.Procurement;
+using TalroVia.Persistence.Risk;
+using TalroVia.Persistence.Sales;
+using TalroVia.Persistence.Security;
+using TalroVia.Persistence.Sync;
+using TalroVia.Persistence.Updates;
+using TalroVia.Reporting.Catalog;
+
+namespace TalroVia.Composition;
+
+public sealed partial class ApplicationHost : IDisposable
+{
+    /// <summary>
+    /// Reads this branch's credential set: the peppers its stored credentials name and the
+    /// credential rows themselves. Null for any branch other than this device's own.
+    /// </summary>
+    private async System.Threading.Tasks.Task<TalroVia.Application.Network.BranchCredentialSet?> ReadBranchCredentialsAsync(System.Guid branchUid, System.Threading.CancellationToken cancellationToken)
+    {
+        // Only this device's branch is read locally. A credential set belongs to the branch it is
+        // sent to, so a read for any other branch would either have to fail or hand back a database
+        // this device has no right to expose.
+        if (branchUid != await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false))
+        {
+            return null;
+        }
+
+        // The read runs on the writer, so it sees the credential table in the same serialised
+        // order as every domain write.
+        var credentials = await writer.Submit(connection => BranchCredentialAccess.Read(connection), cancellationToken).ConfigureAwait(false);
+        // This device's own pepper first, then each further era the stored credentials name, once.
+        // Credentials whose era no pepper on this device resolves are left out.
+        var peppers = new List<DevicePepper> { CredentialPeppers.Own };
+        var replicated = new List<ReplicatedCredential>();
+        foreach (var credential in credentials)
+        {
+            var pepper = CredentialPeppers.For(credential);
+            if (pepper is null)
+            {
+                continue;
+            }
+
+            // Peppers are deduplicated by identifier, so each era appears once however many
+            // credentials name it; the own pepper already sits first and is never added twice.
+            if (!peppers.Any(held => held.IsNamedBy(pepper.Identifier)))
+            {
+                peppers.Add(pepper);
+            }
+
+            // Each replicated row carries a copy of its pepper's identifier, so the receiver can
+            // match the row to the pepper that verifies it.
+            replicated.Add(new ReplicatedCredential(
+                credential.UserUid,
+                credential.Method,
+                credential.Version,
+                credential.Verifier,
+                credential.MustChange,
+                credential.ExpiresAtEffectiveUtc,
+                pepper.Identifier.ToArray()));
+        }
+
+        // The peppers list is never empty: this device's own pepper is always in it, even when no
+        // credential row was kept.
+        return new TalroVia.Application.Network.BranchCredentialSet(branchUid, peppers, replicated);
+    }
+
+    /// <summary>
+    /// Pulls the branch's credential set from <paramref name="role"/>'s first reachable target when
+    /// this device is a till; a head already is the store, and there is nobody upstream to ask.
+    /// </summary>
+    private async System.Threading.Tasks.Task<int> RefreshCredentialsAmongAsync(
+        System.Guid branch,
+        TalroVia.Application.Network.BranchRole role,
+        System.Collections.Generic.IReadOnlyList<ReplicationTarget> targets,
+        System.Threading.CancellationToken cancellationToken)
+    {
+        // A head answers 0, meaning nothing to do, which is kept apart from the -1 below.
+        if (role == TalroVia.Application.Network.BranchRole.Head)
+        {
+            return 0;
+        }
+
+        // No target at all is reported as -1, so a caller can tell "nobody to ask" from "nothing
+        // pulled".
+        if (targets.Count == 0)
+        {
+            return -1;
+        }
+
+        // One address is enough: the set is the branch's, so any member holds the same rows.
+        var target = targets[0];
+        return await RefreshCredentialsFromAsync(target.Address, target.DeviceUid, branch, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async System.Threading.Tasks.Task<int> RefreshCredentialsFromAsync(
+        string address,
+        System.Guid deviceUid,
+        System.Guid branch,
+        System.Threading.CancellationToken cancellationToken)
+    {
+        // A failed dial returns 0 rather than -1; only an empty target list yields -1 here.
+        var opened = await ConnectToPeerAsync(address, null, cancellationToken).ConfigureAwait(false);
+        if (opened is null)
+        {
+            return 0;
+        }
+
+        var peer = opened.Peer;
+        PeerConnection? connection = opened;
+        // The scope disposes the connection on every exit path, including a throw from the pull.
+        await using var _ = new AsyncDisposalScope(DisposeConnectionAsync).WithConnection(connection);
+        return await ReplicationPull.ApplyCredentialsFromPeerAsync(
+            connection,
+            peer.DeviceId,
+            deviceUid,
+            branch,
+            async set =>
+            {
+                // The barrier is consulted only when a set arrived. While a repair says reconcile
+                // only, null is returned and nothing reaches the ring or the table.
+                if (set is not null && await RepairBarrier.ReconcileOnlyAsync(this, cancellationToken).ConfigureAwait(false))
+                {
+                    return null;
+                }
+
+                // The whole apply — peppers into the ring and rows into the table — runs on the
+                // writer, serialised with every domain write.
+                return await writer.Submit(connection =>
+                {
+                    // The applier is built inside the writer callback so it uses that callback's
+                    // connection and no other.
+                    var applier = new CredentialSetApplier(connection, new TalroVia.Persistence.Network.SqliteBranchCredentialStore(connection), clock);
+                    return applier.ApplyAsync(
+                        set,
+                        pepper => CredentialPeppers.Add(pepper, deviceUid),
+                        // Only a set that contained the head's signing pepper moves this till onto
+                        // head-signed authority; any other leaves the mode as it was.
+                        () => TalroVia.Persistence.Network.HeadSignerRegistration.Contains(connection, deviceUid, set?.Peppers),
+                        // Verified against this till's own anchor for the branch, not against the
+                        // announcing peer's claim about itself.
+                        new TalroVia.Persistence.Network.CredentialAuthorityVerifier(
+                            producerUid => TalroVia.Persistence.Security.BranchAuthorityClaimVerifier.Anchored(
+                                new TalroVia.Persistence.Network.BranchAuthorityStore(connection).ReadCurrent(branch)?.Certificate)),
+                        cancellationToken);
+                }, cancellationToken).ConfigureAwait(false);
+            }).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Applies a verified credential set to this device: the peppers it carries, then the branch's
+    /// credential rows. Returns how many entries were admitted, 0 when none were, or -1 when the
+    /// set was rejected.
+    /// </summary>
+    public async Task<int> ApplyBranchCredentialsAsync(TalroVia.Application.Network.BranchCredentialSet set, System.Threading.CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(set);
+
+        // A set from another authority is not applied while a repair is unresolved; the next pull
+        // after the repair carries an equal or dominating set.
+        var barrierUid = set.AuthorityUid;
+        // An empty authority uid skips the barrier entirely. The current authority is read only
+        // when the uid is non-empty, and the barrier only when the authorities differ.
+        if (barrierUid != Guid.Empty
+            && barrierUid != (await CurrentAuthorityAsync(cancellationToken).ConfigureAwait(false)).AuthorityUid
+            && await RepairBarrier.ReconcileOnlyAsync(this, cancellationToken).ConfigureAwait(false))
+        {
+            return 0;
+        }
+
+        // Verified and authorised before either copy is touched, so an unverifiable or
+        // out-of-scope set never lands half-applied.
+        var failures = new List<TalroVia.Application.Network.ReplicationRefusal>();
+        // No producer is expected and the scope is not head-only, so admission rests on the set's
+        // own verification.
+        var admitted = await ReplicationSetEntry.AdmitAsync(
+            set,
+            expectedProducerUid: null,
+            headScoped: false,
+            this,
+            cancellationToken).ConfigureAwait(false);
+
+        int count = admitted.Count;
+        // Nothing admitted means nothing is written and no refusal is reported.
+        if (count == 0)
+        {
+            return 0;
+        }
+
+        // Each admitted item is applied in its own writer submission, so items written before a
+        // refused one stay written.
+        foreach (var item in admitted)
+        {
+            // The lambda captures this per-item local.
+            var adding = item;
+            int written = await writer.Submit(
+                connection =>
+                {
+                    var applier = new CredentialSetApplier(connection, new TalroVia.Persistence.Network.SqliteBranchCredentialStore(connection), clock);
+                    var result = applier.Apply(adding);
+                    // A refused apply becomes -1 so the loop below can tell it from a count of
+                    // zero rows.
+                    return result.Refused ? -1 : result.CredentialCount;
+                },
+                cancellationToken).ConfigureAwait(false);
+
+            if (written < 0)
+            {
+                // A stale authority is reported against its producer; any other refusal is
+                // reported as an invalid batch against the item's authority.
+                failures.Add(adding.StaleAuthority is { } stale
+                    ? new TalroVia.Application.Network.ReplicationRefusal(
+                        TalroVia.Application.Network.ReplicationRefusalReason.StaleAuthority, null, stale.ProducerUid)
+                    : new TalroVia.Application.Network.ReplicationRefusal(
+                        TalroVia.Application.Network.ReplicationRefusalReason.InvalidBatch, 0, adding.AuthorityUid));
+            }
+        }
+
+        var result = ReplicationSetEntry.Report(failures, this, @set.UpstreamAccepts, set.Producer);
+        // A result that is not Rejected returns the admitted count, not the number of rows
+        // actually written, even when some items were refused.
+        return result.Outcome == TalroVia.Sync.ReplicationPushOutcome.Rejected
+            ? -1
+            : count;
+    }
+
+    public TalroVia.Application.Network.RevokeDeviceOperation RevokeDevice { get; private set; }
+
+    /// The branch's one authority, loaded or issued while the host was built. Null until then.
+    public TalroVia.Persistence.Network.BranchAuthorityOutcome BranchAuthority { get; private set; }
+
+    /// <summary>
+    /// The current branch's authority, issuing it when the branch has none (e.g. a branch created
+    /// after first run). Blocking by design: the security operations whose head needs it are sync
+    /// calls that cannot await. Never call it from the UI thread.
+    /// </summary>
+    private Persistence.Network.BranchAuthorityOutcome EnsureAuthorityForCurrentBranch() =>
+        branchAuthority.EnsureIssuedAsync(CurrentBranchUidAsync(CancellationToken.None).GetAwaiter().GetResult()).GetAwaiter().GetResult();
+
+    /// <summary>
+    /// The result of starting LAN discovery: the local peer ceremony always stands, and the
+    /// branch-network ceremony — who may speak about this branch's data — is reported on its own.
+    /// </summary>
+    public TalroVia.Application.Network.DiscoveryStartVerdict? BranchNetwork { get; private set; }
+
+    public TalroVia.Application.Network.RepairFirewallOperation RepairFirewall { get; private set; }
+
+    public BranchReplication Replication
+    {
+        get
+        {
+            // Disposal is checked on every read, so a stale reference throws instead of handing
+            // out the replication object.
+            ObjectDisposedException.ThrowIf(disposed, this);
+            return replication;
+        }
+    }
+
+    /// The outcome of opening the authenticated branch channel; null until it was started.
+    public TalroVia.Adapters.Lan.ChannelVerdict? BranchChannelStatus { get; private set; }
+
+    public BranchChannelRefusal BranchChannelRefusalReason { get; private set; }
+
+    /// <summary>
+    /// On a head, settles what is owed upstream to no particular peer. A failure is logged and
+    /// never thrown; only cancellation propagates.
+    /// </summary>
+    private async System.Threading.Tasks.Task DischargeUpstreamOwedToNobodyAsync(System.Threading.CancellationToken cancellationToken)
+    {
+        try
+        {
+            // Only a head discharges; every other role, including none, returns quietly.
+            if (await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) != Application.Network.BranchRole.Head)
+            {
+                return;
+            }
+
+            // Null peer with 0 acknowledged settles what is owed to no particular device.
+            await SettleUpstreamAsync(TalroVia.Application.Network.BranchRole.Head, peer: null, 0L, cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // This catch must stay ahead of the general one, or cancellation would be logged and
+            // swallowed.
+            throw;
+        }
+        catch (Exception exception)
+        {
+            // Only the exception type name is logged, so no message text reaches the log.
+            Diagnostics.Write(Core.Diagnostics.LogLevel.Warning, SequenceGrantLogArea, "upstream_discharge_alone_failed", [Core.Diagnostics.LogField.Text("error", exception.GetType().Name)]);
+        }
+    }
+
+    private async System.Threading.Tasks.Task<Application.Network.DiscoveryStartVerdict?> StartLanNetworkAsync(System.Threading.CancellationToken cancellationToken)
+    {
+        // Starts discovery; once it knows this device's identity, the branch channel starts
+        // alongside it.
+        return await lan.StartAsync(deviceUid =>
+        {
+            // Public validation is staged before the channel starts, so it is already in place
+            // when the device becomes visible.
+            StagePublicValidationBeforeVisibility();
+            // The start is not awaited here. Its verdict reaches callers through
+            // BranchChannelStatus and BranchChannelRefusalReason.
+            _ = StartBranchChannelAsync(deviceUid, cancellationToken);
+        }, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async System.Threading.Tasks.Task<System.Nullable<TalroVia.Adapters.Lan.ChannelVerdict>> StartBranchChannelAsync(
+        System.Guid deviceUid,
+        System.Threading.CancellationToken cancellationToken)
+    {
+        // One start at a time. A Task cannot be awaited twice, so callers awaiting a
+        // per-await snapshot would trip InvalidOperationException; they all await this one.
+        var starting = branchChannelStarting;
+        // A start already in flight is joined, not repeated.
+        if (starting is not null)
+        {
+            return await starting.ConfigureAwait(false);
+        }
+
+        var channel = OpenBranchChannelAsync(deviceUid, cancellationToken);
+        // The task is published before it is awaited, so a caller arriving meanwhile joins it.
+        branchChannelStarting = channel;
+        try
+        {
+            var verdict = await channel.ConfigureAwait(false);
+            // Disposal can finish while the open is awaited, so this is checked only after it.
+            if (disposed)
+            {
+                // Disposal ran dispose() once; this channel opened after that and must not survive
+                // the host.
+                var orphan = branchChannel;
+                if (orphan is not null)
+                {
+                    branchChannel = null;
+                    await orphan.DisposeAsync().ConfigureAwait(false);
+                    return null;
+                }
+            }
+
+            BranchChannelStatus = verdict;
+            BranchChannelRefusalReason = branchChannel?.Refusal ?? Composition.BranchChannelRefusal.None;
+            return verdict;
+        }
+        finally
+        {
+            // The slot is cleared on success, failure and cancellation alike, so a later call
+            // starts afresh.
+            branchChannelStarting = null;
+        }
+    }
+
+    private async System.Threading.Tasks.Task<System.Nullable<TalroVia.Adapters.Lan.ChannelVerdict>> OpenBranchChannelAsync(
+        System.Guid deviceUid,
+        System.Threading.CancellationToken cancellationToken)
+    {
+        var branch = await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false);
+        // The branch's issues are read before the channel exists, so the channel never serves with
+        // an earlier branch's set.
+        issuesForThisBranch = await IssuesForBranchAsync(branch, cancellationToken).ConfigureAwait(false);
+
+        var channel = new BranchChannel(branchAuthority, new TalroVia.Persistence.Keyring.DeviceKeyPairStore(Location.KeyringFolder, DeviceKeyring), Scheduler, clock, Diagnostics);
+        // The field is set before StartAsync so disposal can reach a channel that is still
+        // starting.
+        branchChannel = channel;
+        return await channel.StartAsync(branch, deviceUid, BranchChannelPort, IsDeviceRevoked, ServePairingAsync, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Issues this device's join offer for its own branch — null when the device is not in one.
+    /// The head shows it as a code; the join wizard takes it as part of the pack.
+    /// </summary>
+    public System.Threading.Tasks.Task<TalroVia.Application.Network.PairingOffer?> OfferPairingAsync(System.Threading.CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        return OfferForCurrentBranchAsync(cancellationToken);
+    }
+
+    private async System.Threading.Tasks.Task<TalroVia.Application.Network.PairingOffer?> OfferForCurrentBranchAsync(System.Threading.CancellationToken cancellationToken)
+    {
+        // Offered for THIS device's own branch.
+        var branch = await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false);
+        // An empty uid means the device is in no branch, so there is nothing to offer.
+        if (branch == Guid.Empty)
+        {
+            return null;
+        }
+
+        return await pairing.OfferAsync(branch, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Removes a till: revokes it so it can never sync again, and — only if the caller asked — releases
+    /// the work it still holds.
+    ///
+    /// Returns <see cref="TalroVia.Application.Network.TillRemovalVerdict.StillHoldsWork"/> — and
+    /// changes nothing — when the till still has unsynced sales. Losing those would be silent data
+    /// loss, so the operator must see them and choose explicitly to discard.
+    /// </summary>
+    public async System.Threading.Tasks.Task<TalroVia.Application.Network.TillRemovalOutcome> RemoveTillAsync(System.Guid deviceUid, string reason, bool evenIfItStillHoldsWork = false, System.Threading.CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        var store = new TalroVia.Persistence.Device.SqliteDevicePairingStore(writer, clock);
+
+        var device = await store.ReadAsync(deviceUid, cancellationToken).ConfigureAwait(false);
+        if (device is null)
+        {
+            // Named, not collapsed: "that device is unknown" must not read as "removed".
+            return TalroVia.Application.Network.TillRemovalOutcome.UnknownDevice;
+        }
+
+        // The removal is stamped with the acting user; without one it is refused rather than
+        // applied locally as if it went through.
+        if (Permissions.UserUid is null)
+        {
+            return TalroVia.Application.Network.TillRemovalOutcome.NotAuthenticated;
+        }
+
+        // What it still holds: what it sold that the branch has not yet acknowledged. Seeing that here —
+        // before the operator chooses yes or no — is what makes the question honest.
+        var stillHeld = await HeldWorkOfAsync(writer, device, cancellationToken).ConfigureAwait(false);
+        // A null stillHeld means nothing is outstanding. Otherwise the removal goes ahead only
+        // with the explicit flag.
+        if (stillHeld != null && !evenIfItStillHoldsWork)
+        {
+            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.StillHoldsWork, stillHeld);
+        }
+
+        // Revocation needs the scheduler, so without one the removal fails before anything is
+        // written.
+        if (Scheduler is null)
+        {
+            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.Failed, stillHeld);
+        }
+
+        // Committed sessions are opened before the request is built, so the unsynced rows below
+        // are read from a settled writer.
+        await OpenCommittedSessionsOnQuiescentWriterAsync(writer, cancellationToken).ConfigureAwait(false);
+
+        // One timestamp and one batch identifier serve the request, the contention closure and the
+        // commit, so all three refer to the same batch.
+        var at = clock.Effective;
+        var identifier = TalroVia.Domain.Catalog.BatchIdentifier.New();
+        // Every unsynced still-held sale goes with the request, so those rows reconcile in the same
+        // batch and the removal stays atomic.
+        var unsynced = device.Ordinal >= 1
+            ? DeviceResolution.StreamUnsyncedSales(identifier, device.Ordinal)
+            : Array.Empty<TalroVia.Application.Sync.SharedRow>();
+
+        var guarded = TalroVia.Application.Security.PermissionGuard.For(TalroVia.Application.Actions.Action.RemovePairedTill);
+        var operation = new RevokeDeviceOperation(
+            async request =>
+            {
+                var receipt = await guarded.AuthorizeAsync(request.Acting, cancellationToken).ConfigureAwait(false);
+                return receipt is null
+                    ? null
+                    : (ISecuredRequest)new RevokeDeviceRequest(
+                        device,
+                        request.Reason,
+                        at,
+                        identifier,
+                        receipt.Stamp,
+                        unsynced,
+                        BranchPossessed: !new TalroVia.Persistence.Network.BranchHandoffJournal(writer, Location.KeyringFolder.Path).HasActiveIntent(),
+                        DeviceRemoved: true);
+            },
+            request => new RevokeDevice(writer, clock, Scheduler, Diagnostics).Revoke(request, BranchState.Available),
+            request =>
+            {
+                // This delegate is synchronous, so the async stores are waited on in place.
+                var written = new SqliteRevokeDeviceStore(writer).RevokeAsync(request, cancellationToken).GetAwaiter().GetResult();
+                // Now that the row exists, close the grants that contended with it.
+                var contended = DeviceResolution.CloseRebootedContenders(
+                    identifier,
+                    written.PreviousGrant,
+                    written.Holder,
+                    request.Now,
+                    (TalroVia.Application.Sync.StreamIdentity subject) =>
+                        new SqliteSequenceGrantStore(writer).IssuedTo(subject, cancellationToken).GetAwaiter().GetResult());
+                // A second revoke runs only when contenders were found, and its result replaces
+                // the first so the diagnostics below see the final grant.
+                if (contended.Count > 0)
+                {
+                    written = new SqliteRevokeDeviceStore(writer).RevokeAsync(request, contended, cancellationToken).GetAwaiter().GetResult();
+                }
+
+                if (Diagnostics != null)
+                {
+                    DeviceResolution.RecordGrantReclamations(Diagnostics, written.PreviousGrant);
+                    DeviceResolution.RecordContentionClosures(Diagnostics, contended);
+                }
+
+                return written;
+            },
+            request => BranchRecovery.CommitAsync(writer, clock, request.BatchIdentifier, cancellationToken));
+
+        // This request holds only device and reason; the first delegate builds the full secured
+        // request after authorisation.
+        var result = await operation.InvokeAsync(Permissions.BeginActionAs(), new RevokeDeviceRequest(device, reason), cancellationToken).ConfigureAwait(false);
+        var (removed, _, failure, _) = result;
+        return new TalroVia.Application.Network.TillRemovalOutcome(
+            removed
+                ? TalroVia.Application.Network.TillRemovalVerdict.Removed
+                : TalroVia.Application.Network.TillRemovalVerdict.Failed,
+            stillHeld,
+            failure);
+    }
+
+    public async System.Threading.Tasks.Task<TalroVia.Application.Network.FirewallRepairOutcome> RepairFirewallAsync(System.Threading.CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        // The unknown reachability is computed first so every refusal path returns the same shape.
+        var unknown = TalroVia.Application.Network.FirewallReachability.Evaluate((TalroVia.Application.Network.FirewallInspection?)null, Environment.ProcessPath);
+        if (!Permissions.UserUid.HasValue)
+        {
+            return new TalroVia.Application.Network.FirewallRepairOutcome(TalroVia.Application.Network.FirewallRepairVerdict.NotPermitted, unknown);
+        }
+
+        var outcome = await RepairFirewall.InvokeAsync(Permissions.BeginActionAs(), new TalroVia.Application.Network.FirewallRepairRequest(), cancellationToken).ConfigureAwait(false);
+        // Anything other than an allowed guard with a result is reported as NotPermitted.
+        return outcome.Verdict == GuardVerdict.Allowed && outcome.Result is not null
+            ? outcome.Result
+            : new TalroVia.Application.Network.FirewallRepairOutcome(TalroVia.Application.Network.FirewallRepairVerdict.NotPermitted, unknown);
+    }
+
+    public System.Threading.Tasks.Task<TalroVia.Persistence.Device.DeviceRecord?> ReadSelfDeviceAsync(System.Threading.CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        return writer.Submit(connection => new DeviceRegistry(connection).ReadSelf(), cancellationToken);
+    }
+
+    public System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<TalroVia.Application.Network.BranchDeviceRow>> ReadBranchDevicesAsync(System.Threading.CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        return writer.Submit(
+            connection => new SqliteBranchTopology(connection, new DeviceRegistry(connection).ReadSelf()?.Ordinal ?? DeviceOrdinal).Read(),
+            cancellationToken);
+    }
+
+    public System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<TalroVia.Application.Sync.BranchStreamRow>> ReadBranchStreamsAsync(System.Threading.CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        return new SqliteBranchStreams(writer).ReadAsync(cancellationToken);
+    }
+
+    public System.Threading.Tasks.Task<TalroVia.Application.Network.BranchJoinOutcome> JoinBranchAsync(TalroVia.Application.Network.UnpairedPeer peer, string typedCode, System.Threading.CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        return joinBranch.JoinAsync(peer, typedCode, cancellationToken);
+    }
+
+    private async System.Threading.Tasks.Task ServePairingAsync(TalroVia.Adapters.Lan.PeerConnection connection, System.Threading.CancellationToken cancellationToken)
+    {
+        var device = await writer
+            .Submit(connection => new DeviceRegistry(connection).ReadSelf(), cancellationToken)
+            .ConfigureAwait(false);
+        // A device without a nickname announces the fixed product name.
+        var name = device?.Nickname ?? "TalroVia";
+        var store = new PairingStore(writer, clock);
+        var pairing = new SelfPairing(store, connection, () => Guid.NewGuid().ToString("N"), name, this.pairing.Dispenses);
+        pairing.SetUnconfirmedReceiveSink((segments, pairs) => writer.Submit(connection =>
+            segments.Count == 0 || new PullApplier(
+                new IdentifierIndex(ScopeOf(connection, TableScope.EntitySignatures)),
+                TableScope.CaptureIndices(ScopeOf(connection, TableScope.StoragePairs)),
+                TableScope.Entity,
+                BatchSignature.PublicKey(TableScope.Entity)).Notify(connection, segments, pairs)));
+
+        // A revoked device must not be able to join as well as sync.
+        await pairing.RunResponderAsync(isDeviceRevoked: IsDeviceRevoked, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ReplicationTarget>> ReplicationTargetsAsync(System.Threading.CancellationToken cancellationToken)
+    {
+        var heard = await BranchPeersOrTypedAddressAsync(cancellationToken, true).ConfigureAwait(false);
+        return await ReplicationTargetsAmongAsync(heard, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Turns already-heard peers into named replication targets.
+    /// </summary>
+    public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ReplicationTarget>> ReplicationTargetsAmongAsync(
+        System.Collections.Generic.IReadOnlyList<Application.Network.DiscoveredPeer> heard,
+        System.Threading.CancellationToken cancellationToken = default)
+    {
+        // On a till this is branch-scoped: discovery also
+        // sees other branches' heads on the LAN, and nothing but the name keeps them apart here.
+        var text = await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false);
+        // With no role, the branch stays Guid.Empty and no configuration is read.
+        var branch = text is Application.Network.BranchRole.Head or Application.Network.BranchRole.Till
+            ? await writer.Submit(connection => new SqliteBranchConfiguration(connection).Read().BranchUid, cancellationToken).ConfigureAwait(false)
+            : Guid.Empty;
+
+        var targets = ReplicationTopology.TargetsFor(
+            text ?? TalroVia.Application.Network.BranchRole.Head,
+            branch,
+            heard,
+            writer,
+            cancellationToken).ToList();
+        // A head must not list itself, since discovery also hears its own responder.
+        ReplicationSelection.ExcludeSelfForHead(targets, text, peer => SelfMatchesResponder(peer));
+
+        ReportTargets(branch, heard.Count, targets.Count);
+
+        return targets;
+    }
+
+    private void ReportTargets(System.Guid branch, int heard, int asking)
+    {
+        // Reported only when the counts change, so a repeated sweep does not flood the log.
+        if (reportedTargets is { } last && last.Item1 == branch && last.Item2 == heard && last.Item3 == asking)
+        {
+            return;
+        }
+
+        reportedTargets = (branch, heard, asking);
+        Diagnostics.Write(
+            heard > 0 && asking == 0 ? TalroVia.Core.Diagnostics.LogLevel.Warning : TalroVia.Core.Diagnostics.LogLevel.Information,
+            "sync.schedule",
+            "sweep_targets",
+            [
+                TalroVia.Core.Diagnostics.LogField.Identifier("branch", branch),
+                TalroVia.Core.Diagnostics.LogField.Number("heard", heard),
+                TalroVia.Core.Diagnostics.LogField.Number("asking", asking),
+            ]);
+    }
+
+    /// <summary>
+    /// Records the stream position a paired peer reported for this device and settles what was
+    /// owed upstream to it. Returns this device's own stream, or null when it has none yet.
+    /// </summary>
+    private TalroVia.Application.Sync.StreamIdentity? SettleFromRequest(DatastoreConnection connection, TalroVia.Application.Network.PeerIdentity asker, TalroVia.Application.Sync.StreamSetRequest request)
+    {
+        var registry = new DeviceRegistry(connection);
+        var self = registry.ReadSelf();
+        // Ordinal and epoch both start at 1; below that this device has no stream to report.
+        if (self is null || self.Ordinal < 1 || self.InstallEpoch < 1L)
+        {
+            return null;
+        }
+
+        var own = new TalroVia.Application.Sync.StreamIdentity(self.Ordinal, self.InstallEpoch);
+        var peer = registry.Read(asker.DeviceUid);
+        // An unknown, unpaired or ordinal-mismatched asker changes nothing and only learns this
+        // device's stream.
+        if (peer is null || peer.AuthState != DeviceAuthState.Paired || peer.Ordinal != request.Self.DeviceOrdinal)
+        {
+            return own;
+        }
+
+        registry.RecordPeerEpoch(asker.DeviceUid, request.Self.InstallEpoch);
+        long acknowledgedThrough = 0L;
+        // If the request does not name this device's own stream, acknowledgedThrough stays 0.
+        foreach (var stream in request.Streams)
+        {
+            if (stream.DeviceOrdinal == self.Ordinal && stream.InstallEpoch == self.InstallEpoch)
+            {
+                acknowledgedThrough = stream.AfterSeq;
+                break;
+            }
+        }
+
+        // Milliseconds times 1000 gives microseconds, for example 1,500 ms becomes 1,500,000.
+        long now = clock.Effective.ToUnixTimeMilliseconds() * 1000L;
+        // A claim is recorded only for a positive sequence; 0 means the peer has nothing to claim.
+        if (request.Self.AfterSeq > 0L)
+        {
+            new SqlitePeerClaimStore(connection).Record(new TalroVia.Application.Sync.PeerClaim(
+                new TalroVia.Application.Sync.StreamIdentity(peer.Ordinal, request.Self.InstallEpoch),
+                peer.Ordinal,
+                request.Self.AfterSeq,
+                null,
+                now));
+        }
+
+        new SqliteUpstreamSettlement(connection).Settle(
+            TalroVia.Application.Network.BranchRole.Head,
+            new TalroVia.Application.Sync.ExpectedPeer(peer.Ordinal, request.Self.InstallEpoch),
+            acknowledgedThrough,
+            now);
+        return own;
+    }
+
+    private System.Threading.Tasks.Task<UpstreamDischargeOutcome> SettleUpstreamAsync(
+        TalroVia.Application.Network.BranchRole role,
+        TalroVia.Application.Sync.ExpectedPeer? peer,
+        long acknowledgedThrough,
+        System.Threading.CancellationToken cancellationToken)
+    {
+        return writer.Submit(
+            connection => new SqliteUpstreamSettlement(connection).Settle(role, peer, acknowledgedThrough, clock.Effective.ToUnixTimeMilliseconds() * 1000L),
+            cancellationToken);
+    }
+
+    // The claim verifier anchored at the branch's current authority certificate, if any.
+    private async System.Threading.Tasks.Task<TalroVia.Application.Sync.ICoordinatorClaimVerifier> ClaimVerifierAsync(System.Guid branch, System.Threading.CancellationToken cancellationToken)
+    {
+        var certificate = (await writer.Submit(connection => new TalroVia.Persistence.Network.BranchAuthorityStore(connection).ReadCurrent(branch), cancellationToken).ConfigureAwait(false))?.Certificate;
+        return TalroVia.Persistence.Security.BranchAuthorityClaimVerifier.Anchored(certificate);
+    }
+
+    private void ReportCoordinator(CoordinatorProof proof)
+    {
+        // The proven coordinator is updated on every call, even when the log line below is
+        // skipped.
+        provenCoordinator = proof.DeviceUid;
+        // Reported only when the proof changes, so a repeated sweep does not flood the log.
+        if (reportedCoordinator is { } last && last.Item1 == proof.DeviceUid && last.Item2 == proof.Asked && last.Item3 == proof.Forgeries)
+        {
+            return;
+        }
+
+        reportedCoordinator = (proof.DeviceUid, proof.Asked, proof.Forgeries);
+        Diagnostics.Write(
+            proof.Forgeries > 0 ? TalroVia.Core.Diagnostics.LogLevel.Warning : TalroVia.Core.Diagnostics.LogLevel.Information,
+            "sync.schedule",
+            "coordinator_claim",
+            [
+                TalroVia.Core.Diagnostics.LogField.Identifier("coordinator", proof.DeviceUid ?? Guid.Empty),
+                TalroVia.Core.Diagnostics.LogField.Number("asked", proof.Asked),
+                TalroVia.Core.Diagnostics.LogField.Number("forged", proof.Forgeries),
+            ]);
+    }
+
+    public System.Threading.Tasks.Task<ReplicationSweep> SyncNowAsync(System.Threading.CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        return replicationSchedule.SweepAsync("manual", cancellationToken);
+    }
+
+    /// <summary>
+    /// A manual sync over branch peers a scan already heard — the same sweep as
+    /// <see cref="SyncNowAsync"/>, aimed at those peers.
+    /// </summary>
+    public async System.Threading.Tasks.Task<ReplicationSweep> SyncNowAmongAsync(
+        System.Collections.Generic.IReadOnlyList<Application.Network.DiscoveredPeer> heard,
+        System.Threading.CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(heard);
+        var targets = await ReplicationTargetsAmongAsync(heard, cancellationToken).ConfigureAwait(false);
+        return await replicationSchedule.SweepAmongAsync("manual", targets, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Opens a connection to the peer at <paramref name="address"/>; null when the dial fails.
+    /// </summary>
+    private async System.Threading.Tasks.Task<PeerConnection?> ConnectToPeerAsync(
+        string address,
+        System.Guid? provenCoordinator,
+        CancellationToken cancellationToken)
+    {
+        var outcome = await lan.ConnectAsync(
+            new PeerAddress(address, BranchChannelPort),
+            PeerCredentialProof.ClaimProof,
+            tlsValidator: null,
+            new CoordinatorAuthority(k => TalroVia.Persistence.Security.DeviceClaimVerifier.OwnedBy(this.provenCoordinator.GetValueOrDefault(), k)),
+            tlsPins: lan.Discovery.Pins(this.provenCoordinator),
+            cancellationToken: cancellationToken).ConfigureAwait(false);
+        // Every outcome other than Connected becomes null, so callers see one failure shape.
+        return outcome is ConnectOutcome.Connected connected ? connected.Connection : null;
+    }
+
+    private async System.Threading.Tasks.Task<TalroVia.Sync.SharedReconcileOutcome> ReconcileSharedDatasetAsync(
+        TalroVia.Sync.SharedReconcileReason reason,
+        System.Collections.Generic.IReadOnlyCollection<TalroVia.Application.Sync.SharedEntityKind> only,
+        System.Threading.CancellationToken cancellationToken)
+    {
+        // A head does not run a repair reconcile against its peers.
+        if (reason == TalroVia.Sync.SharedReconcileReason.Repair && await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) == Application.Network.BranchRole.Head)
+        {
+            // Zero counts and no refusal mean the head's repair is simply not run.
+            return new TalroVia.Sync.SharedReconcileOutcome(reason, 0, 0, 0, [], TalroVia.Sync.ReplicationRefusalReason.None);
+        }
+
+        var targets = await BranchPeersOrTypedAddressAsync(cancellationToken, true).ConfigureAwait(false);
+        return await ReconcileSharedDatasetAmongAsync(targets, reason, only, cancellationToken, null).ConfigureAwait(false);
+    }
+}

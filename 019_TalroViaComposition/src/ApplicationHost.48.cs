@@ -1,0 +1,274 @@
+using System.Net.NetworkInformation;
+using Avalonia;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.Styling;
+using TalroVia.Adapters.Cloud;
+using TalroVia.Adapters.Hardware;
+using TalroVia.Adapters.Lan;
+using TalroVia.Adapters.Updates;
+using TalroVia.Application;
+using TalroVia.Application.Catalog;
+using TalroVia.Application.Customers;
+using TalroVia.Application.Finance;
+using TalroVia.Application.Help;
+using TalroVia.Application.Identity;
+using TalroVia.Application.Importing;
+using TalroVia.Application.Inventory;
+using TalroVia.Application.Maintenance;
+using TalroVia.Application.Notifications;
+using TalroVia.Application.Partnership;
+using TalroVia.Application.Printing;
+using TalroVia.Application.Procurement;
+using TalroVia.Application.Purchasing;
+using TalroVia.Application.Receiving;
+using TalroVia.Application.Reporting;
+using TalroVia.Application.Reports;
+using TalroVia.Application.Reservations;
+using TalroVia.Application.Security;
+using TalroVia.Application.Settings;
+using TalroVia.Application.Stocktakes;
+using TalroVia.Application.Sales;
+using TalroVia.Application.Transfers;
+using TalroVia.Application.Help.Runbooks;
+using TalroVia.Composition.Support;
+using TalroVia.Core.Editions;
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Time;
+using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Finance;
+using TalroVia.Domain.Identity;
+using TalroVia.Domain.Inventory;
+using TalroVia.Domain.Payments;
+using TalroVia.Domain.Sales;
+using TalroVia.Domain.Settings;
+using TalroVia.Persistence.Backup;
+using TalroVia.Persistence.Repair;
+using TalroVia.Persistence.Database;
+using TalroVia.Persistence.Repositories;
+using TalroVia.Presentation.Admin;
+using TalroVia.Presentation.Backups;
+using TalroVia.Presentation.Features.Appearance;
+using TalroVia.Presentation.Features.Catalog;
+using TalroVia.Presentation.Features.Customers;
+using TalroVia.Presentation.Features.Finance;
+using TalroVia.Presentation.Finance;
+using TalroVia.Presentation.Assistance;
+using TalroVia.Presentation.Fleet;
+using TalroVia.Presentation.Identity;
+using TalroVia.Presentation.Import;
+using TalroVia.Presentation.Help;
+using TalroVia.Presentation.Help.Topics;
+using TalroVia.Presentation.Merchandising;
+using TalroVia.Presentation.Notifications;
+using TalroVia.Presentation.OfflineRecovery;
+using TalroVia.Presentation.Partnership;
+using TalroVia.Presentation.Infrastructure;
+using TalroVia.Presentation.Procurement;
+using TalroVia.Presentation.Purchasing;
+using TalroVia.Presentation.Controls;
+using TalroVia.Presentation.Receipts;
+using TalroVia.Presentation.Receiving;
+using TalroVia.Presentation.Returns;
+using TalroVia.Presentation.Settings;
+using TalroVia.Presentation.Stocktaking;
+using TalroVia.Presentation.Expenses;
+using TalroVia.Presentation.Station;
+using TalroVia.Presentation.Reports.Finance;
+using TalroVia.Presentation;
+using TalroVia.Presentation.Site;
+using TalroVia.Presentation.Shifts;
+using TalroVia.Presentation.Staff;
+using TalroVia.Presentation.Transfers;
+using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
+using TalroVia.Presentation.Voice;
+using TalroVia.Presentation.Settings.Maintenance;
+using TalroVia.Presentation.Features.Callboard;
+using TalroVia.Presentation.Features.Community;
+using TalroVia.Presentation.Features.Forecasting;
+using TalroVia.Presentation.Features.Followers;
+using TalroVia.Presentation.Features.Sales;
+using TalroVia.Presentation.Features.StaffPay;
+using TalroVia.Presentation.Receipts.Catalog;
+using TalroVia.Presentation.Service;
+using TalroVia.Presentation.TradeIn;
+using FluentIcons.Common;
+using Symbol = FluentIcons.Common.Symbol;
+using TalroVia.Reporting.Documents;
+using TalroVia.Reporting.Reports;
+using TalroVia.Reporting.Rendering;
+using TalroVia.Sync.Transport;
+using TalroVia.Sync.Transport.Payloads;
+using SalesPaymentMethod = TalroVia.Domain.Sales.PaymentMethod;
+
+namespace TalroVia.Composition;
+
+/// <summary>Composition root instance.</summary>
+public sealed partial class ApplicationHost : IDisposable
+{
+    private sealed class StaffPayPageSources : IStaffPayPageSources
+    {
+        private readonly ApplicationHost _host;
+        private const string SalariesCategoryCode = "salaries";
+
+        public StaffPayPageSources(ApplicationHost host) => _host = host;
+
+        /// <summary>
+        /// Credit card and inactive accounts are excluded; cash accounts come first, then the rest
+        /// by name, ignoring case under the current culture.
+        /// </summary>
+        public IReadOnlyList<PayAccountOption> Accounts() =>
+            _host.Accounts.ListOf(_host.BranchUid, false)
+                .Where(account => account.Kind != AccountKind.CreditCard && account.IsActive)
+                .OrderBy(account => account.Kind == AccountKind.Cash ? 0 : 1)
+                .ThenBy(account => account.Name, StringComparer.CurrentCultureIgnoreCase)
+                .Select(account => new PayAccountOption(
+                    account.Uid,
+                    account.Name,
+                    account.BankName.Length > 0 && !string.Equals(account.BankName, account.Name, StringComparison.OrdinalIgnoreCase) ? account.BankName : string.Empty,
+                    KindOf(account.Kind),
+                    _host.Accounts.BalanceOf(account)))
+                .ToArray();
+
+        public PayDoubleCount? DoubleCount(DateOnly day)
+        {
+            var category = _host.ExpenseCategories.FindByCode(SalariesCategoryCode);
+            if (category is null)
+            {
+                // Without a salaries category there is nothing to compare against, so no warning
+                // is given.
+                return null;
+            }
+
+            // The window runs from the first of the day's month through the day itself, so
+            // salaries recorded later in the month are not counted.
+            var monthStart = new DateOnly(day.Year, day.Month, 1);
+            var page = _host.Expenses.Read(ExpenseQuery.Between(monthStart, day));
+            // Voided expenses are ignored, so a voided salary payment never triggers the warning.
+            var same = page.Item1.Where(expense => expense.CategoryUid == category.Uid && !expense.IsVoided).ToArray();
+            if (same.Length == 0)
+            {
+                return null;
+            }
+
+            // The total starts at zero in the base currency and each amount is added to it; the
+            // addition only works when those amounts share that currency.
+            var total = Money.Zero(_host.BaseCurrency);
+            foreach (var expense in same)
+            {
+                total += expense.Amount;
+            }
+
+            // Only the first matching expense supplies the document number, note and business day;
+            // the count and total cover all of them.
+            var first = same[0];
+            return new PayDoubleCount(same.Length, total, first.DocumentNumber, first.Note, first.BusinessDay);
+        }
+
+        private static AccountKindIcon KindOf(AccountKind kind) => kind switch
+        {
+            AccountKind.Cash => AccountKindIcon.Cash,
+            AccountKind.Bank => AccountKindIcon.Bank,
+            AccountKind.Wallet => AccountKindIcon.Wallet,
+            AccountKind.CreditCard => AccountKindIcon.CreditCard,
+            _ => AccountKindIcon.Generic,
+        };
+    }
+
+    [EditionFeature(Feature.TradeIn)]
+    private sealed partial class HostTradeInSellers : ITradeInSellers
+    {
+        public async Task<TradeInCustomerCreation> CreateAsync(string name, string phone, CancellationToken cancellationToken)
+        {
+            ArgumentNullException.ThrowIfNull(name);
+            ArgumentNullException.ThrowIfNull(phone);
+            var outcome = await _host.CustomerAdmin.Create
+                .InvokeAsync(_host.Permissions.BeginActionAs(), new CustomerEdit { Name = name.Trim(), Phone = phone.Trim() }, cancellationToken).ConfigureAwait(true);
+            // Any guard verdict other than Executed is reported as Forbidden, without looking at
+            // the customer result.
+            if (outcome.Verdict is not GuardVerdict.Executed)
+            {
+                return new TradeInCustomerCreation(null, TradeInCustomerRefusal.Forbidden, string.Empty);
+            }
+
+            var result = outcome.Result;
+            // Name and phone are trimmed both when sent and in the returned seller, so the two
+            // stay the same. Verdicts not listed here fall back to Invalid.
+            return result.Verdict switch
+            {
+                CustomerVerdict.Created => new TradeInCustomerCreation(new TradeInSeller(result.Uid, name.Trim(), phone.Trim(), false), TradeInCustomerRefusal.None, string.Empty),
+                CustomerVerdict.UnsupportedForMigration => new TradeInCustomerCreation(null, TradeInCustomerRefusal.UnsupportedOperation, string.Empty),
+                CustomerVerdict.DuplicatePhone => new TradeInCustomerCreation(null, TradeInCustomerRefusal.DuplicatePhone, result.Candidates.Count > 0 ? result.Candidates[0].Existing.Name : string.Empty),
+                _ => new TradeInCustomerCreation(null, TradeInCustomerRefusal.Invalid, string.Empty),
+            };
+        }
+    }
+
+    public async Task<SaleReprintOutcome> ReprintHistorySaleAsync(TalroVia.Application.Security.UserActor actor, Guid uid, CancellationToken token)
+    {
+        var detail = await ReturnDetails.InvokeAsync(actor, uid, token).ConfigureAwait(true);
+        // A null result is treated like a refusal, so an executed lookup that found nothing still
+        // reports Forbidden rather than NotFound.
+        if (detail.Verdict is not GuardVerdict.Executed || detail.Result is null)
+        {
+            return new SaleReprintOutcome(SaleReprintKind.Forbidden, 0, "");
+        }
+
+        // The history entry is reprinted from the loaded return detail, so the receipt is built
+        // from that detail rather than fetched again by uid.
+        var handoff = await Reprinting.ReprintDocumentAsync(actor, HistoryReturnReceipt(detail.Result), token).ConfigureAwait(true);
+        // A missing printer is checked before the verdict and wins over it, so the caller sees
+        // NoPrinter even when the verdict would be Forbidden or NotFound.
+        if (handoff.NoPrinter)
+        {
+            return new SaleReprintOutcome(SaleReprintKind.NoPrinter, 0, "");
+        }
+        // The queued outcome counts only when the job was actually enqueued; a Queued verdict
+        // without it reports Failed, and only this case carries the copy number and target name.
+        return handoff.Verdict switch
+        {
+            ReprintVerdict.Forbidden => new SaleReprintOutcome(SaleReprintKind.Forbidden, 0, ""),
+            ReprintVerdict.NotFound => new SaleReprintOutcome(SaleReprintKind.NotFound, 0, ""),
+            ReprintVerdict.Queued when handoff.Enqueued => new SaleReprintOutcome(SaleReprintKind.Queued, handoff.CopyNumber, handoff.TargetName),
+            _ => new SaleReprintOutcome(SaleReprintKind.Failed, 0, ""),
+        };
+    }
+
+    public async Task<SaleReprintOutcome> ReprintSaleAsync(TalroVia.Application.Security.UserActor actor, Guid saleUid, CancellationToken token)
+    {
+        var result = await Reprinting.ReprintSaleAsync(actor, saleUid, token: token);
+        // A null reprint result has no verdict to map and is reported as Failed.
+        if (result is null)
+        {
+            return new SaleReprintOutcome(SaleReprintKind.Failed, 0, "");
+        }
+
+        if (result.Value.NoPrinter)
+        {
+            return new SaleReprintOutcome(SaleReprintKind.NoPrinter, 0, "");
+        }
+        return result.Value.Verdict switch
+        {
+            ReprintVerdict.Forbidden => new SaleReprintOutcome(SaleReprintKind.Forbidden, 0, ""),
+            ReprintVerdict.NotFound => new SaleReprintOutcome(SaleReprintKind.NotFound, 0, ""),
+            ReprintVerdict.Queued when result.Value.Enqueued => new SaleReprintOutcome(SaleReprintKind.Queued, result.Value.CopyNumber, result.Value.TargetName),
+            _ => new SaleReprintOutcome(SaleReprintKind.Failed, 0, ""),
+        };
+    }
+
+    public async Task<IReadOnlyList<PickerOption>> FindProductOptionsAsync(string term, CancellationToken token)
+    {
+        // No signed-in user or a blank term returns an empty list without searching.
+        if (Permissions.UserUid is null || string.IsNullOrWhiteSpace(term))
+        {
+            return Array.Empty<PickerOption>();
+        }
+
+        // Archived products are included so older items can still be found, and at most 20 picks
+        // come back.
+        var outcome = await ProductPicking.SearchAsync(term, ProductPickScope.Any with { IncludeArchived = true, Limit = 20 }, token).ConfigureAwait(true);
+        return outcome.Picks.Select(pick => new PickerOption(pick.Uid, pick.Name, pick.Code)).ToArray();
+    }
+}

@@ -1,0 +1,17 @@
+using TalroVia.Application.Catalog;
+using TalroVia.Application.Printing;
+using TalroVia.Presentation.Receipts;
+
+namespace TalroVia.Composition;
+
+public sealed partial class ApplicationHost
+{
+    /// <summary>The label-template definition store the quick toolbar action opens (<c>ACTION_DATA_AUDIT.md</c> B1, §3.1).</summary>
+    public ILabelTemplateStore LabelTemplates { get; private set; } = default!;
+
+    /// <summary>The label-template assignment store the quick toolbar action opens (<c>ACTION_DATA_AUDIT.md</c> B1, §3.1, §3.3).</summary>
+    public ILabelTemplateAssignmentStore LabelTemplateAssignments { get; private set; } = default!;
+
+    /// <summary>The label-template change operation the label-template picker invokes (<c>ACTION_DATA_AUDIT.md</c> B1, §3.1.2).</summary>
+    public ChangeLabelTemplateOperation ChangeLabelTemplate { get; private set; } = default!;
+}

@@ -1,0 +1,8 @@
+namespace TelmeZo.Contracts;
+
+public enum DevicePlatform
+{
+    Windows,
+    Macos,
+    Linux,
+}

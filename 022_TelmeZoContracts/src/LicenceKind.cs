@@ -1,0 +1,7 @@
+namespace TelmeZo.Contracts;
+
+public enum LicenceKind
+{
+    Trial,
+    Paid,
+}

@@ -1,0 +1,13 @@
+namespace TelmeZo.Contracts;
+
+public enum OnboardingBusinessType
+{
+    GroceryGeneral,
+    Pharmacy,
+    ClothingFootwear,
+    MobilesElectronics,
+    RestaurantCafe,
+    WholesaleDistribution,
+    Services,
+    Other,
+}

@@ -1,0 +1,8 @@
+namespace TelmeZo.Contracts;
+
+public enum OnboardingDeviceOutcome
+{
+    Joined,
+    Confirmed,
+    AlreadyActive,
+}

@@ -1,0 +1,8 @@
+namespace TelmeZo.Contracts;
+
+public enum OnboardingRoute
+{
+    NewBusiness,
+    KnownBusiness,
+    TrialUsedOnThisComputer,
+}

@@ -1,0 +1,8 @@
+namespace TelmeZo.Contracts;
+
+public enum ReleaseChannel
+{
+    Stable,
+    Beta,
+    Hotfix,
+}

@@ -1,0 +1,9 @@
+namespace TelmeZo.Contracts;
+
+public enum ReleaseStatus
+{
+    Draft,
+    Published,
+    Halted,
+    Superseded,
+}

@@ -1,0 +1,11 @@
+namespace TelmeZo.Contracts;
+
+public enum TaxRegistrationKind
+{
+    Ntn,
+    Vat,
+    Gst,
+    Tin,
+    Trn,
+    Other,
+}
