@@ -12,5 +12,7 @@ public enum LicenceSubscriptionCode
     Active,
     GraceUnpaid,
     Unpaid,
-    Expired
+    Expired,
+    /// <summary>A code this build doesn't know, read tolerantly from the wire.</summary>
+    NotCurrent
 }
