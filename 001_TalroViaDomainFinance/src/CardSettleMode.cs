@@ -11,4 +11,8 @@ public enum CardSettleMode
 
     /// <summary>A receipt sits in the as-received waiting account; a cash management user transfers it to the linked account.</summary>
     Manual = 3,
+
+    /// <summary>The other names callers use for <see cref="Automatic"/>, the mode a new account starts in.</summary>
+    AutomaticGateway = Automatic,
+    Summary = Automatic,
 }

@@ -13,4 +13,12 @@ public enum ExpenseVerdict
     NoNumberingSeries = 6,
     InsufficientFunds = 7,
     Replayed = 8,
+    CategoryArchived = 9,
+
+    /// <summary>The other names callers use for the members above; each shares its member's value.</summary>
+    NotPositive = AmountRequired,
+    NonPositiveAmount = AmountRequired,
+    NoSeriesConfigured = NoNumberingSeries,
+    WouldGoOverLimit = InsufficientFunds,
+    RefusedInsufficientCash = InsufficientFunds,
 }

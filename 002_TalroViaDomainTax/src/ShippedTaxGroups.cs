@@ -264,9 +264,9 @@ public static class ShippedTaxGroups
             Guid.Parse(uid), code, name, nameUrdu,
             TaxRateType.Percentage, TaxRate.FromPercent(percent), null,
             TaxCalculationBase.NetValue, RoundingMode.Bankers,
-            EffectiveFromUtc: InForceFromUtc,
-            AuthorityKind: authority, AuthorityCode: authorityCode, ReportingCode: reportingCode,
-            IsWithhold: false, LegalReference: legalReference, VerifiedAtUtc: VerifiedUtc,
+            EffectiveFromUtc: InForceFromUtc, EffectiveToUtc: null,
+            Authority: authority, AuthorityCode: authorityCode, ReportingCode: reportingCode,
+            IsActive: true, LegalReference: legalReference, SourceVerifiedUtc: VerifiedUtc,
             Origin: TaxDefinitionOrigin.Shipped, Condition: TaxComponentCondition.Always);
 
     /// <summary>
@@ -275,8 +275,8 @@ public static class ShippedTaxGroups
     /// of shipping a group with a gap. Components stay in the order they are listed, which for
     /// PK-FED-STD-FT means the 18% sales tax comes before the 4% further tax. An empty array gives
     /// a group with no components, which is how the not-taxed, zero-rated, exempt and out-of-scope
-    /// groups are expressed. Every shipped group has FiscalInvoiceMandatory and WithholdByDefault
-    /// set to false, and uid follows the same parsing and identity rules as in Percent.
+    /// groups are expressed. Every shipped group is active and not archived, and uid follows the
+    /// same parsing and identity rules as in Percent.
     /// </summary>
     private static TaxGroup Group(
         string code, string name, string nameUrdu, TaxTreatment treatment,
@@ -284,7 +284,7 @@ public static class ShippedTaxGroups
         new(
             Guid.Parse(uid), code, name, nameUrdu, treatment,
             [.. componentCodes.Select(componentCode => ComponentsByCode[componentCode])],
-            FiscalInvoiceMandatory: false, WithholdByDefault: false,
-            legalReference: legalReference, verifiedAtUtc: VerifiedUtc,
-            origin: TaxDefinitionOrigin.Shipped);
+            IsActive: true, IsArchived: false,
+            LegalReference: legalReference, SourceVerifiedUtc: VerifiedUtc,
+            Origin: TaxDefinitionOrigin.Shipped);
 }

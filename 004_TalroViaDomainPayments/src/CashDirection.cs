@@ -14,4 +14,8 @@ public enum CashDirection
 
     /// <summary>Money goes out: change, a refund, a payout.</summary>
     Out = 2,
+
+    /// <summary>The other names callers use for the directions above; each shares its direction's value.</summary>
+    Deposit = In,
+    Withdrawal = Out,
 }

@@ -39,7 +39,7 @@ public readonly record struct PaymentMethodBehaviour(
                 new(OpensDrawer: true, PermitsChange: true, PermitsOverTender: true,
                     RequiresReference: false),
 
-            PaymentBehaviourClass.BankCard =>
+            PaymentBehaviourClass.BankCard or PaymentBehaviourClass.CardWithDelay =>
                 new(OpensDrawer: false, PermitsChange: false, PermitsOverTender: false,
                     RequiresReference: true),
 
@@ -51,7 +51,14 @@ public readonly record struct PaymentMethodBehaviour(
                 new(OpensDrawer: false, PermitsChange: false, PermitsOverTender: false,
                     RequiresReference: true),
 
-            PaymentBehaviourClass.Other =>
+            PaymentBehaviourClass.Other
+                or PaymentBehaviourClass.TradeIn
+                or PaymentBehaviourClass.SystemExchangeCredit
+                or PaymentBehaviourClass.Internal
+                or PaymentBehaviourClass.External
+                or PaymentBehaviourClass.Refund
+                or PaymentBehaviourClass.Change
+                or PaymentBehaviourClass.SuspenseLiability =>
                 new(OpensDrawer: false, PermitsChange: false, PermitsOverTender: false,
                     RequiresReference: false),
 

@@ -25,6 +25,11 @@ public enum TenderVerdict
 
     /// <summary>Tendered exceeds the payable total but the method does not permit over-tender or change.</summary>
     OverTenderRefused = 4,
+
+    /// <summary>The other names callers use for the verdicts above; each shares its verdict's value.</summary>
+    PartPaid = Underpaid,
+    OverPaid = OverTender,
+    OverTendered = OverTenderRefused,
 }
 
 /// <summary>Immutable result of settling one tender against one document's payable total.</summary>

@@ -8,6 +8,12 @@ public enum LicenceKind : byte
     /// </summary>
     Trial = 1,
     Paid = 2,
+
+    /// <summary>
+    /// The time-limited kind under the name its callers use: the licence whose subscription expiry
+    /// ends it. The same value as <see cref="Trial"/>, so no new kind decodes.
+    /// </summary>
+    Subscription = Trial,
 }
 
 public enum LicenceTokenDecodeError

@@ -13,6 +13,13 @@ public enum LicenceValidationFailure
     WrongDevice,
     NotYetValid,
     Expired,
+
+    /// <summary>Not raised by this validator; callers that judge a revoked lineage name it.</summary>
+    RevokedLineageChain,
+
+    /// <summary>The other names callers use for the failures above; each shares its failure's value.</summary>
+    DeviceBindingMismatch = WrongDevice,
+    ExhaustedConfirmationExpired = Expired,
 }
 
 /// <summary>

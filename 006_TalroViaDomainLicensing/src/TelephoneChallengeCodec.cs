@@ -11,6 +11,12 @@ public enum TelephoneChallengePurpose
     Recovery = 1,
     Onboarding = 2,
     Activation = 3,
+    AccountLogin = 4,
+    Trial = 5,
+
+    /// <summary>The other names callers use for the purposes above; each shares its purpose's value.</summary>
+    Setup = Onboarding,
+    Activate = Activation,
 }
 
 public enum TelephoneChallengeDecodeError
@@ -30,6 +36,9 @@ public enum TelephoneResponseVerdict
     WrongGroup,
     /// <summary>Twenty-eight symbols that differ in more than one group.</summary>
     Wrong,
+
+    /// <summary><see cref="Matches"/>, by its other name.</summary>
+    Accepted = Matches,
 }
 
 /// <summary>The verdict on a typed response and, for one wrong group, its one-based number.</summary>

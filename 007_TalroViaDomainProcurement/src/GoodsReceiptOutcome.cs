@@ -30,13 +30,13 @@ public readonly record struct GoodsReceiptOutcome(
         => new(verdict, Guid.Empty, string.Empty, Money.Zero(currency), null, refusedLine, Replayed: false, null, null, null);
 
     /// <summary>
-    /// The refused outcome of <see cref="GoodsReceiptVerdict.LotExpiryOutOfOrder"/>: the findings are
+    /// The refused outcome of <see cref="GoodsReceiptVerdict.LotOrExpiryRequired"/>: the findings are
     /// carried along, <see cref="RefusedLine"/> is the line of the first of them, and
     /// <see cref="DocumentNumber"/> is left empty like every other refusal here.
     /// </summary>
     public static GoodsReceiptOutcome RefusedForTracking(Currency currency,
         IReadOnlyList<LotExpiryFinding> findings)
-        => new(GoodsReceiptVerdict.LotExpiryOutOfOrder, Guid.Empty, string.Empty, Money.Zero(currency),
+        => new(GoodsReceiptVerdict.LotOrExpiryRequired, Guid.Empty, string.Empty, Money.Zero(currency),
             null, findings.Count > 0 ? findings[0].Line : null, Replayed: false,
             null, null, findings);
 }

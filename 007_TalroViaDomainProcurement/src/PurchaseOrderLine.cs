@@ -46,4 +46,7 @@ public readonly record struct PurchaseOrderLine(
     /// <see cref="LineTotal"/>, an unpriced line's nothing.
     /// </summary>
     public Money CountedTotal(Currency currency) => LineTotal ?? Money.Zero(currency);
+
+    /// <summary>Whether the line carries a unit cost; an unpriced line has no total.</summary>
+    public bool IsPriced => UnitCost is not null;
 }

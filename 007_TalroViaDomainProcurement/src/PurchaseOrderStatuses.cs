@@ -13,7 +13,7 @@ public static class PurchaseOrderStatuses
     /// <see cref="PurchaseOrderStatus.Draft"/> or
     /// <see cref="PurchaseOrderStatus.Sent"/>.
     /// </summary>
-    public static bool IsOpen(PurchaseOrderStatus status)
+    public static bool IsOpen(this PurchaseOrderStatus status)
         => status is PurchaseOrderStatus.Draft or PurchaseOrderStatus.Sent;
 
     /// <summary>

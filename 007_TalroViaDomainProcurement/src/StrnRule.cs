@@ -32,8 +32,8 @@ public sealed class StrnRule : IInputRule
     /// here, so the 13-digit check happens in Validate after normalisation, not per keystroke.
     /// </summary>
     private readonly DigitsRule _digits = new(
-        InputKind.TaxNumber, 17, accommodateSeparators: true, allowDecimal: false,
-        requiredLength: null, foldDigits: true);
+        InputKind.TaxNumber, 17, allowDash: true, asciiOnly: false,
+        exactLength: null, tidy: true);
 
     public InputKind Kind => InputKind.TaxNumber;
 

@@ -30,4 +30,22 @@ public enum AuthenticationVerdict
     PinSaltNotGranted = 8,
 
     CredentialChangeOnMasterPc = 9,
+
+    // The other names callers use for the verdicts above; each shares its verdict's value.
+    Succeeded = Authenticated,
+    PasswordRequired = PinBeforeFirstPassword,
+    InvalidCredentials = UnknownUserOrWrongSecret,
+    NoSuchIdentity = UnknownUserOrWrongSecret,
+    WrongCredential = UnknownUserOrWrongSecret,
+    Refused = UnknownUserOrWrongSecret,
+    Locked = LockedOut,
+    Disabled = Suspended,
+    UnauthorizedDevice = Archived,
+    MustChangePassword = AuthenticatedMustChangeCredential,
+    MustChangeCredential = AuthenticatedMustChangeCredential,
+    ChangeRequired = AuthenticatedMustChangeCredential,
+    AuthenticatedMustChange = AuthenticatedMustChangeCredential,
+    TransferRequired = PinSaltNotGranted,
+    ChangeOnMasterPc = CredentialChangeOnMasterPc,
+    ChangeImportedOutsideScope = CredentialChangeOnMasterPc,
 }

@@ -11,4 +11,15 @@ public enum CredentialVerdict
     PinTooShort = 4,
     PinNotNumeric = 5,
     PasswordReused = 6,
+
+    /// <summary>The other names callers use for the members above; each shares its member's value.</summary>
+    Valid = Accepted,
+    RejectedEmpty = Empty,
+    TooShort = PasswordTooShort,
+    RejectedTooShort = PasswordTooShort,
+    PasswordTooWeak = PasswordTooShort,
+    RejectedWeakPin = PinTooShort,
+    RejectedWrongFormat = PinNotNumeric,
+    Reused = PasswordReused,
+    RejectedReusedPassword = PasswordReused,
 }

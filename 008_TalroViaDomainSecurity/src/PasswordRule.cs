@@ -52,7 +52,7 @@ public sealed class PasswordRule : IInputRule
 
         // Whitespace is allowed, but a control character that does not advance the text, such as a
         // tab or line break, is still refused.
-        return proposed.Length <= MaximumLength && !InputText.HasDisallowedControl(proposed, allowAdvancingWhitespace: false);
+        return proposed.Length <= MaximumLength && !InputText.HasDisallowedControl(proposed, multiLine: false);
     }
 
     /// <inheritdoc />

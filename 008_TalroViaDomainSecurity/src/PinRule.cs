@@ -26,9 +26,7 @@ public sealed class PinRule : IInputRule
     // Digits and nothing else (LIC-CRD-010), leading zeros included.
     private readonly DigitsRule _digits = new(
         kind: InputKind.Pin,
-        maxLength: MaximumLength,
-        allowDecimal: false,
-        allowLeadingZeros: true);
+        maxLength: MaximumLength);
 
     /// <param name="policy">The deployment's credential policy, whose <see cref="CredentialPolicy.PinMinimumLength"/> judges the PIN.</param>
     /// <param name="settingNew">

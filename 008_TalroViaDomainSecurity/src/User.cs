@@ -128,6 +128,12 @@ public enum UserStatus
     Active = 1,
     Suspended = 2,
     Archived = 3,
+
+    /// <summary>The other names callers use for the statuses above; each shares its status's value.</summary>
+    Disabled = Suspended,
+    Inactive = Archived,
+    Departed = Archived,
+    Terminated = Archived,
 }
 
 public enum UserTransitionVerdict

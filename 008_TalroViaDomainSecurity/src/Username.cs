@@ -67,4 +67,7 @@ public enum UsernameVerdict
     Empty = 2,
     TooLong = 3,
     ContainsWhitespaceOrControl = 4,
+
+    /// <summary>Accepted, by its other name.</summary>
+    Valid = Accepted,
 }

@@ -109,7 +109,7 @@ public static class CostFold
                 Quantity: Quantity,
                 FoldedCost: Folded,
                 RecordedCost: Recorded,
-                Variance: Folded - Recorded,
+                Delta: Folded - Recorded,
                 Basis: Basis);
 
         /// <summary>

@@ -366,6 +366,9 @@ public sealed record DeviceCodeParse(
     IReadOnlyList<DeviceCode> Codes,
     IReadOnlyList<DeviceCodeProblem> Problems)
 {
+    /// <summary>True when the reading met no problems; <see cref="FirstCodeRepeated"/> does not count as one.</summary>
+    public bool IsClean => Problems.Count == 0;
+
     /// <summary>
     /// Whether a later repeat of the first kept code was dropped without being reported as a
     /// problem (<see cref="DeviceCodes.ParseMixed"/>). Always
@@ -378,22 +381,22 @@ public sealed record DeviceCodeParse(
 public enum DeviceCodeProblemKind
 {
     /// <summary>An IMEI with something that is not a digit in it.</summary>
-    ImeiNotDigits,
+    ImeiNotDigits = 1,
 
     /// <summary>An IMEI shorter than <see cref="DeviceCodes.ImeiMinDigits"/> digits or longer than <see cref="DeviceCodes.ImeiMaxDigits"/>.</summary>
-    ImeiWrongLength,
+    ImeiWrongLength = 2,
 
     /// <summary>A serial number longer than <see cref="DeviceCodes.SerialMaxLength"/> characters.</summary>
-    SerialTooLong,
+    SerialTooLong = 4,
 
     /// <summary>A serial number with a character that is not a code character, or a comma, in it.</summary>
-    SerialNotPrintable,
+    SerialNotPrintable = 3,
 
     /// <summary>A MAC address that is not twelve hexadecimal digits.</summary>
-    MacMalformed,
+    MacMalformed = 5,
 
     /// <summary>A code repeated later in the same list, compared by canonical spelling.</summary>
-    RepeatedInList,
+    RepeatedInList = 6,
 }
 
 /// <summary>One typed code left out of a device's code list, and why.</summary>

@@ -38,10 +38,10 @@ public static class DeviceTypes
 
     /// <summary>
     /// What the operator may CHOOSE: every declared type except
-    /// <see cref="DeviceType.Stray"/>.
+    /// <see cref="DeviceType.None"/>.
     /// </summary>
     public static IReadOnlyList<DeviceType> Choosable { get; } =
-        Enum.GetValues<DeviceType>().Where(t => t != DeviceType.Stray).ToArray();
+        Enum.GetValues<DeviceType>().Where(t => t != DeviceType.None).ToArray();
 
     /// <summary>
     /// Every type reachable through For must have exactly one spec here; a type left out makes For
@@ -49,7 +49,7 @@ public static class DeviceTypes
     /// </summary>
     private static FrozenDictionary<DeviceType, DeviceTypeSpec> Build()
     {
-        // The full fact list, shared by the two types that carry an IMEI.
+        // The full fact list, for the type that carries an IMEI.
         var report = new[]
         {
             DeviceFactKey.BatteryHealth, DeviceFactKey.BatteryCycles,
@@ -73,11 +73,7 @@ public static class DeviceTypes
                 new[] { SerialNumber, new DeviceCodeAsk(DeviceCodeKind.Imei, 1, true) },
                 report),
 
-            new DeviceTypeSpec(DeviceType.HotSpot,
-                new[] { SerialNumber, new DeviceCodeAsk(DeviceCodeKind.Imei, 0, true) },
-                report),
-
-            new DeviceTypeSpec(DeviceType.Router,
+            new DeviceTypeSpec(DeviceType.Networking,
                 new[] { SerialNumber },
                 new[]
                 {
@@ -87,16 +83,16 @@ public static class DeviceTypes
                 }),
 
             // SERIAL number, optional — the question the shop actually asked.
-            new DeviceTypeSpec(DeviceType.Speaker,
+            new DeviceTypeSpec(DeviceType.Headphones,
                 new[] { new DeviceCodeAsk(DeviceCodeKind.SerialNumber, 0, false) },
                 new[] { DeviceFactKey.CoverStarts, DeviceFactKey.CoverEnds }),
 
-            new DeviceTypeSpec(DeviceType.USBPortProduct,
+            new DeviceTypeSpec(DeviceType.Earbuds,
                 new[] { new DeviceCodeAsk(DeviceCodeKind.SerialNumber, 0, false) },
                 new[] { DeviceFactKey.CoverStarts, DeviceFactKey.CoverEnds }),
 
             // The serial is THE code: weighted and required.
-            new DeviceTypeSpec(DeviceType.Tape,
+            new DeviceTypeSpec(DeviceType.Appliance,
                 new[] { new DeviceCodeAsk(DeviceCodeKind.SerialNumber, 1, true) },
                 new[] { DeviceFactKey.CoverStarts, DeviceFactKey.CoverEnds }),
 
@@ -105,7 +101,7 @@ public static class DeviceTypes
                 new[] { DeviceFactKey.CoverStarts, DeviceFactKey.CoverEnds }),
 
             // Built to be sold on its own; none of the IMEI machinery.
-            new DeviceTypeSpec(DeviceType.Computer, new[] { SerialNumber },
+            new DeviceTypeSpec(DeviceType.Laptop, new[] { SerialNumber },
                 new[] { DeviceFactKey.CoverStarts, DeviceFactKey.CoverEnds }),
         }.ToFrozenDictionary(spec => spec.Type);
     }

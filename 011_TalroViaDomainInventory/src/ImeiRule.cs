@@ -9,10 +9,10 @@ namespace TalroVia.Domain.Inventory;
 public sealed class ImeiRule : IInputRule
 {
     /// <summary>
-    /// Sixteen columns leave room beyond a 15-digit IMEI. Paste is off here, but SanitisePaste
-    /// below still folds digits for a paste that gets through.
+    /// Sixteen columns leave room beyond a 15-digit IMEI. A paste loses its spaces and dashes, and
+    /// SanitisePaste below folds digits of other scripts.
     /// </summary>
-    readonly DigitsRule digits = new(InputKind.Imei, 16, canBePasted: false, ignoresSeparatorsAndSpaces: true, exactLength: null, arabicIndicFolds: true);
+    readonly DigitsRule digits = new(InputKind.Imei, 16, allowDash: false, asciiOnly: false, exactLength: null, tidy: true);
 
     public InputKind Kind => InputKind.Imei;
     public int MaxLength => digits.MaxLength;

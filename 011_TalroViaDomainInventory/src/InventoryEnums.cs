@@ -59,6 +59,9 @@ public enum CostBasis
     Uncosted = 3,
     Receipt = 4,
     SpecificUnit = 5,
+
+    /// <summary>An opening balance, carried in at the cost stated for it.</summary>
+    Opening = 6,
 }
 
 /// <summary>The kind of code a device carries.</summary>
@@ -71,20 +74,6 @@ public enum DeviceCodeKind
     SerialNumber = 1,
     Imei = 2,
     MacAddress = 3,
-}
-
-/// <summary>What is wrong with a device code.</summary>
-public enum DeviceCodeProblemKind
-{
-    /// <summary>
-    /// RepeatedInList is the only problem here about a list of codes, not about a single code.
-    /// </summary>
-    ImeiNotDigits = 1,
-    ImeiWrongLength = 2,
-    SerialNotPrintable = 3,
-    SerialTooLong = 4,
-    MacMalformed = 5,
-    RepeatedInList = 6,
 }
 
 /// <summary>The condition a device is sold in.</summary>
@@ -182,45 +171,6 @@ public enum LocationKind
     Virtual = 7,
 }
 
-/// <summary>The way a movement may change stock.</summary>
-public enum MovementDirection
-{
-    Increase = 1,
-    Decrease = 2,
-    Either = 3,
-}
-
-/// <summary>Why stock moved.</summary>
-public enum MovementReason
-{
-    OpeningStock = 1,
-    Sale = 2,
-    SaleReturn = 3,
-    VoidReversal = 4,
-    PurchaseReceipt = 5,
-    PurchaseReturn = 6,
-    TransferOut = 7,
-    TransferIn = 8,
-    TransferLoss = 9,
-    CountAdjustment = 10,
-    Damage = 11,
-    LossOrTheft = 12,
-    ExpiryWriteOff = 13,
-    Wastage = 14,
-    InternalUse = 15,
-    Found = 16,
-    Correction = 17,
-    AssemblyConsume = 18,
-    AssemblyProduce = 19,
-    CustomerExchange = 20,
-    SampleOrTesting = 21,
-    Donation = 22,
-    CountingError = 23,
-    StockCorrection = 24,
-    VariantChange = 25,
-    CostCorrection = 26,
-}
-
 /// <summary>What is wrong with a serial unit's details.</summary>
 public enum SerialDetailsProblem
 {
@@ -252,14 +202,6 @@ public enum ShortfallDisposition
 {
     LeaveInTransit = 1,
     WriteOffAsLoss = 2,
-}
-
-/// <summary>How much of an item is on hand.</summary>
-public enum StockCondition
-{
-    InStock = 1,
-    LowStock = 2,
-    OutOfStock = 3,
 }
 
 /// <summary>Where a stock count stands.</summary>

@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using TalroVia.Core.Editions; using TalroVia.Core.Extensions; using TalroVia.Core.Monetary; using TalroVia.Core.Quantities;
+using TalroVia.Core.Editions; using TalroVia.Core.Monetary; using TalroVia.Core.Quantities;
 
 namespace TalroVia.Domain.Inventory;
 
@@ -25,8 +25,8 @@ public sealed record StockCount(
     public IReadOnlyList<StockCountLine> Sheet => Lines ?? [];
 
     /// <summary>True while the count has not been finished.</summary>
-    public bool IsOpen => Status is StockCountStatus.Opened or StockCountStatus.BatchInProgress
-        or StockCountStatus.ReadyToFinish or StockCountStatus.Imported;
+    public bool IsOpen => Status is StockCountStatus.Draft or StockCountStatus.InProgress
+        or StockCountStatus.Counted or StockCountStatus.Reviewed;
 
     /// <summary>True while the count accepts readings.</summary>
     public bool AcceptsReadings => Status == StockCountStatus.InProgress;
@@ -87,6 +87,6 @@ public sealed record StockCountLine(
 
     /// <summary>Value difference: difference quantity times unit cost (zero when there is no unit cost).</summary>
     public Money DifferenceValue(bool uncountedToZero, Currency currency) => this.UnitCost is { } cost
-        ? cost.Multiply(this.DifferenceFor(uncountedToZero).ToDecimal())
+        ? cost.Multiply(this.DifferenceFor(uncountedToZero).ToDecimal(), RoundingMode.HalfAwayFromZero)
         : Money.Zero(currency);
 }

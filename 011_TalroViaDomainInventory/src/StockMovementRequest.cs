@@ -82,12 +82,12 @@ public sealed record StockMovementRequest(
         // The two legs differ only in location, direction and reason. Product, quantity, source,
         // batch and pair key are identical, which is what lets the pair be matched and reconciled.
         var from = new StockMovementRequest(
-            productUid, fromLocationUid, quantity, MovementDirection.Out,
+            productUid, fromLocationUid, quantity, MovementDirection.Decrease,
             MovementReason.TransferOut, StockSourceType.Transfer, sourceUid,
             BatchUid: batchUid, TransferPairKey: pairKey);
 
         var to = new StockMovementRequest(
-            productUid, toLocationUid, quantity, MovementDirection.In,
+            productUid, toLocationUid, quantity, MovementDirection.Increase,
             MovementReason.TransferIn, StockSourceType.Transfer, sourceUid,
             BatchUid: batchUid, TransferPairKey: pairKey);
 
@@ -155,7 +155,7 @@ public sealed record StockMovementRequest(
             original.ProductUid,
             original.LocationUid,
             wasDelivery ? -original.QuantityDelta : original.QuantityDelta,
-            wasDelivery ? MovementDirection.In : MovementDirection.Out,
+            wasDelivery ? MovementDirection.Increase : MovementDirection.Decrease,
             reason,
             sourceType,
             sourceUid,

@@ -35,9 +35,9 @@ public static class TransferLifecycle
             or (TransferStatus.Approved, TransferStatus.Cancelled) => true,
 
         (TransferStatus.InTransit, TransferStatus.PartiallyReceived)
-            or (TransferStatus.InTransit, TransferStatus.ReceivedWithDiscrepancy)
+            or (TransferStatus.InTransit, TransferStatus.Received)
             or (TransferStatus.PartiallyReceived, TransferStatus.PartiallyReceived)
-            or (TransferStatus.PartiallyReceived, TransferStatus.ReceivedWithDiscrepancy) => true,
+            or (TransferStatus.PartiallyReceived, TransferStatus.Received) => true,
 
         _ => false,
     };
@@ -69,7 +69,7 @@ public static class TransferLifecycle
 
     /// <summary>
     /// Kept as a status list instead of Permits because receiving settles into either
-    /// PartiallyReceived or ReceivedWithDiscrepancy; the list matches the states Permits lets move
+    /// PartiallyReceived or Received; the list matches the states Permits lets move
     /// into those two.
     /// </summary>
     public static bool CanReceive(TransferStatus status) =>

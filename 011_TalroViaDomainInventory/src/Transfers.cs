@@ -11,13 +11,6 @@ public sealed record TransferReceipt(Guid TransferUid, IReadOnlyList<TransferRec
   public IReadOnlyList<TransferReceiptLine> Lines { get; init; } = Lines ?? Array.Empty<TransferReceiptLine>();
 }
 
-/// <summary>One item received: which issue line, how many, and whether it arrived damaged.</summary>
-/// <param name="IssueLineUid">The issue line this arrival is for.</param>
-/// <param name="QuantityReceived">What arrived.</param>
-/// <param name="Damaged">Whether it arrived damaged.</param>
-[EditionFeature(Feature.Inventory)]
-public sealed record TransferReceiptLine(Guid IssueLineUid, bool Damaged, Quantity QuantityReceived);
-
 /// <summary>
 /// A transfer service operation's answer: the verdict, the transfer and its document number and status, how many
 /// lines moved, and — for a refusal — which product was refused and what was available.

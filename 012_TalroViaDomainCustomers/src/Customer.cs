@@ -66,20 +66,11 @@ public sealed record Customer(
     /// The credit terms as the till actually applies them — the per-customer blocking switch
     /// folded in, so no caller has to remember to look at <see cref="IsCreditBlocked"/> too.
     /// </summary>
-    public CreditTerms EffectiveCredit
-    {
-        get
-        {
-            // Credit is copied before the switch is set, so the record's own Credit is left
-            // untouched when CreditTerms is a struct; were it a class, this would write through to
-            // the shared instance.
-            CreditTerms terms = Credit;
-            // The switch overwrites whatever Credit already held, so a false IsCreditBlocked also
-            // clears a block carried in the terms themselves.
-            terms.IsManuallyBlocked = IsCreditBlocked;
-            return terms;
-        }
-    }
+    public CreditTerms EffectiveCredit =>
+        // A copy of Credit with the switch set, so the record's own Credit is left untouched. The
+        // switch overwrites whatever Credit already held, so a false IsCreditBlocked also clears a
+        // block carried in the terms themselves.
+        Credit with { IsManuallyBlocked = IsCreditBlocked };
 
     /// <summary>
     /// Whether the row <i>means</i> a customer. A blank name <b>and</b> no phone is the only

@@ -55,11 +55,10 @@ public sealed record CategoryExpiryDefaults(
     ExpiryAction? OnExpiry = null)
 {
     /// <summary><c>true</c> when any field carries an override / non-default value — the
-    /// "does this rung say anything" test. <c>Hold</c> is plumbing, not an opinion
-    /// (<see cref="EffectiveExpiryDefaults"/>), so it says nothing here.</summary>
+    /// "does this rung say anything" test; a <c>null</c> action inherits, so it says nothing here.</summary>
     public bool HasOpinion =>
         ExpiryTracked || BatchTracked || ReturnDays is not null || DiscountDays is not null
-        || OnExpiry is ExpiryAction.Discard;
+        || OnExpiry is not null;
 
     /// <summary>The all-inherit / nothing-to-say rung — every field default.</summary>
     public static readonly CategoryExpiryDefaults None = new();

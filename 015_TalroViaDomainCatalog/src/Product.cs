@@ -272,14 +272,14 @@ public sealed record Product
 
     /// <summary>True when the line captures a serial at all.
     /// Derived from <see cref="SerialCaptureMode"/> so the two cannot diverge.</summary>
-    public bool SerialTracked => SerialCaptureMode != SerialCaptureMode.None;
+    public bool SerialTracked => SerialCaptureMode != SerialCaptureMode.Off;
 
     /// <summary>
     /// True when this line permits a second IMEI at all. Derived, never
     /// stored: it is mode-implied.
     /// </summary>
     public bool OffersSecondImei => SerialCaptureMode
-        is SerialCaptureMode.DualRequired or SerialCaptureMode.DualOffered;
+        is SerialCaptureMode.DualRequired or SerialCaptureMode.DualOptional;
 
     /// <summary>True when the second capture cannot be declined.</summary>
     public bool RequiresSecondImei => SerialCaptureMode == SerialCaptureMode.DualRequired;
@@ -288,6 +288,9 @@ public sealed record Product
 
     /// <summary>Non-null when this product is a variant of a parent.</summary>
     public Guid? ParentUid { get; init; }
+
+    /// <summary>True when this product is a variant of a parent (<see cref="ParentUid"/> is set).</summary>
+    public bool IsVariant => ParentUid is not null;
 
     /// <summary>Variant discriminator key (e.g. "500ml", "330ml"). Populated only when ParentUid is set.</summary>
     public string VariantKey { get; init; } = string.Empty;

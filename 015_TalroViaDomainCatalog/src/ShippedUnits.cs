@@ -32,12 +32,12 @@ public static class ShippedUnits
     /// <summary>A unit that is its own base.</summary>
     private static UnitDefinition Base(string code, string name, string nameUrdu, string abbreviation, int decimals,
         bool weight, string uid, UnitClass unitClass) =>
-        new(new Guid(uid), code, name, nameUrdu, abbreviation, decimals, weight, code, 1, unitClass, shipped: false);
+        new(new Guid(uid), code, name, nameUrdu, abbreviation, decimals, weight, code, 1, unitClass, IsArchived: false);
 
     /// <summary>A unit defined as an exact multiple of another unit.</summary>
     private static UnitDefinition Derived(string code, string name, string nameUrdu, string abbreviation, int decimals,
         string baseCode, long factor, string uid, UnitClass unitClass, bool weight = false) =>
-        new(new Guid(uid), code, name, nameUrdu, abbreviation, decimals, weight, baseCode, factor, unitClass, shipped: false);
+        new(new Guid(uid), code, name, nameUrdu, abbreviation, decimals, weight, baseCode, factor, unitClass, IsArchived: false);
 
     /// <summary>
     /// The units the catalogue ships, in a fixed order.

@@ -45,7 +45,7 @@ public sealed record UnitDefinition(
     public bool DecimalsPermitted => DecimalPlaces > 0;
 
     /// <summary><c>true</c> when entering the unit on an item asks the operator for a quantity too.</summary>
-    public bool CapturesQuantityOnAdd => Class is UnitClass.Len or UnitClass.Qty;
+    public bool CapturesQuantityOnAdd => Class is UnitClass.Measurable or UnitClass.TimeBased;
 
     /// <summary>
     /// The <see cref="Core.Quantities.Unit"/> this definition describes. The base is its own anchor;

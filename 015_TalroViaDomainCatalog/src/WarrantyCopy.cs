@@ -30,6 +30,12 @@ public sealed record WarrantyCopy(
         ? WarrantyCalculation.EndOf(new WarrantyCover(Kind, Name, Length, Unit, StartRule), start, start)
         : null);
 
+    /// <summary>
+    /// <c>true</c> when this copy is carried rather than counted: its end was fixed before the sale
+    /// (the rest of a cover the item came with), so it has an explicit <see cref="Ends"/> and no start.
+    /// </summary>
+    public bool IsCarried => Ends is not null && StartsOn is null;
+
     /// <summary><c>true</c> when this copy has no name — as a copy derived from legacy months has.</summary>
     public bool IsLegacy => Name.Length == 0;
 

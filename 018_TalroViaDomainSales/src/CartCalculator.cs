@@ -126,12 +126,12 @@ public static class CartCalculator
         var preRoundOff = net + tax + discounted;
         var roundOffResult = preRoundOff.ApplyDocumentRoundOff(roundOff, mode);
         var totals = DocumentTotals.Compute(
-            net: net,
-            tax: tax,
+            lineSubtotal: net,
+            taxes: tax,
             mode: mode,
-            discount: discounted,
-            surcharge: null,
-            roundOffAdjustment: roundOffResult.Adjustment);
+            discounts: discounted,
+            charges: null,
+            roundOff: roundOffResult.Adjustment);
 
         // Checked before the totals are asserted, so a negative total gets its own fault.
         // Nothing is clamped.
@@ -671,10 +671,10 @@ public static class CartCalculator
             StackBillLeftOut = stacking && line.DiscountChoice.BillDeclined,
             StackHeldBy = stackHeldBy,
             OwnDiscountHeld = ownHeld,
-            GroupPricing = groupPrice ? GroupPriceSource.IgnoresClientDiscount
-                : groupDivisorDecimal is null ? GroupPriceSource.NotApplicable
+            GroupPricing = groupPrice ? GroupPriceSource.SetForGroup
+                : groupDivisorDecimal is null ? GroupPriceSource.Retail
                 : groupHeld ? GroupPriceSource.HeldAtMinimum
-                : GroupPriceSource.Applied,
+                : GroupPriceSource.GroupPercentage,
         };
         return calculation;
     }
@@ -714,7 +714,7 @@ public static class CartCalculator
         var applies = promotionFigure <= manualFigure;
         return applies
             ? (true, promotionHeld, PromotionOutcome.Applied, promotionExtension)
-            : (false, false, line.Discount.IsNone ? PromotionOutcome.Cancelled : PromotionOutcome.LostToManualDiscount, null);
+            : (false, false, line.Discount.IsNone ? PromotionOutcome.BeatenByGroup : PromotionOutcome.BeatenByManual, null);
     }
 
     /// <summary>

@@ -18,6 +18,9 @@ public readonly partial record struct PriceFloor : IEquatable<PriceFloor>
 
     public static PriceFloor None => default;
 
+    /// <summary>Whether the line has a floor at all: <see cref="None"/> has none.</summary>
+    public bool HasFloor => Line is not null;
+
     /// <summary>The per-unit minimum the line floor is derived from (CS-4-VALIDATE-010).</summary>
     public Money? UnitMinimum { get; }
 

@@ -17,4 +17,7 @@ public enum PromotionOutcome
 
     /// <summary>Another promotion was chosen instead.</summary>
     NotChosen = 4,
+
+    /// <summary>The line's discount choice left the promotion out.</summary>
+    SetAside = 5,
 }

@@ -13,4 +13,7 @@ public enum DayStatus
     HalfDay = 2,
     Absent = 3,
     PaidLeave = 4,
+
+    /// <summary>Paid leave, by its shorter name.</summary>
+    Leave = PaidLeave,
 }

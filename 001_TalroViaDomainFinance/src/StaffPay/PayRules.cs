@@ -12,6 +12,12 @@ public enum MonthSplitMode
     /// </summary>
     Fixed26 = 1,
     MonthLessWeeklyHoliday = 2,
+
+    /// <summary>The other names callers use for the members above; each shares its member's value.</summary>
+    FixedDivisor = Fixed26,
+    CalendarMonthLessWeeklyHolidays = MonthLessWeeklyHoliday,
+    CalendarMonthDays = MonthLessWeeklyHoliday,
+    CalendarMonths = MonthLessWeeklyHoliday,
 }
 
 /// <summary>What working a weekly holiday is worth.</summary>
@@ -25,6 +31,11 @@ public enum HolidayWorkPay
 
     /// <summary>One extra day's pay for working the weekly holiday.</summary>
     OneExtraDay = 1,
+
+    /// <summary>The other names callers use for the members above; each shares its member's value.</summary>
+    None = NoExtraPay,
+    NotPaid = NoExtraPay,
+    PaidExtra = OneExtraDay,
 }
 
 /// <summary>The package's payroll options: the currency, the month split, the weekly holidays, the day the week starts on, the standard and half-day minutes, and what working a holiday is worth.</summary>

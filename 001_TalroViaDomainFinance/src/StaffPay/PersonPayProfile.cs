@@ -16,6 +16,18 @@ public enum PayBasisKind
     Week = 2,
     Day = 3,
     Hour = 4,
+
+    /// <summary>
+    /// The other names callers use for the same periods; each shares its period's value, so a
+    /// stored kind reads back the same whichever name wrote it.
+    /// </summary>
+    Monthly = Month,
+    MonthlyFixedAmount = Month,
+    Weekly = Week,
+    Daily = Day,
+    Hourly = Hour,
+    NotPaid = None,
+    EarnNothing = None,
 }
 
 /// <summary>The kinds of line a pay calculation shows.</summary>
@@ -40,11 +52,16 @@ public enum PayLineKind
     Correction = 12,
     NotBelowZero = 13,
     Commission = 14,
-}
 
-/// <summary>A profile's pay basis: a kind, its own agreed rate (how much was paid for a month, week, day or hour), and from which day it holds.</summary>
-[EditionFeature(Feature.StaffPayroll)]
-public sealed record PayBasis(PayBasisKind Kind, Money Rate, DateOnly EffectiveFrom);
+    /// <summary>The other names callers use for the members above; each shares its member's value.</summary>
+    AbsenceDeduction = Absence,
+    AbsentDay = Absence,
+    DailyRate = DaysPresent,
+    HalfDay = HalfDays,
+    PartTimeHours = HoursWorked,
+    StatusHours = HoursByStatus,
+    DayExtra = HolidayWork,
+}
 
 /// <summary>A worker's payroll profile: the pay bases, each with its own rate and the day it holds from, the weekly off days, an optional standard day, shift start, overtime multiplier and overtime amount per hour, whether week-offs and holidays are paid, and the days he joined and left.</summary>
 [EditionFeature(Feature.StaffPayroll)]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using TalroVia.Core.Monetary;
 
 namespace TalroVia.Core.Documents;
@@ -21,7 +22,7 @@ public sealed class DocumentIdentityException : InvalidOperationException
     /// <param name="statedTotal">The total the document states.</param>
     /// <param name="computedTotal">The sum of the named parts.</param>
     public DocumentIdentityException(Money discrepancy, Money statedTotal, Money computedTotal)
-        : base(FormattableString.Invariant(
+        : base(string.Create(CultureInfo.InvariantCulture,
             $"The document does not satisfy X-INT-09: its parts total {computedTotal} but it states {statedTotal}, " +
             $"a discrepancy of {discrepancy}. Finalisation is blocked; nothing is adjusted to make the sum work."))
     {

@@ -40,7 +40,7 @@ public sealed record DocumentTotals
     /// </remarks>
     /// <param name="lineSubtotal">The net of the lines, before the discounts, taxes and charges below.</param>
     /// <param name="taxes">The tax. Zero or more.</param>
-    /// <param name="mode">How the tax was included, which decides how the lines net out to the total.</param>
+    /// <param name="mode">How the tax was included, which decides how the lines net out to the total. Omitted, the default rounding.</param>
     /// <param name="discounts">The discounts. Zero or less.</param>
     /// <param name="charges">The charges and service fees. Zero or more.</param>
     /// <param name="roundOff">The rounding residue (OQ-P2FT-029). Takes either sign.</param>
@@ -54,7 +54,7 @@ public sealed record DocumentTotals
     public static DocumentTotals Compute(
         Money lineSubtotal,
         Money taxes,
-        RoundingMode mode,
+        RoundingMode mode = default,
         Money? discounts = null,
         Money? charges = null,
         Money? roundOff = null,

@@ -141,6 +141,11 @@ public static class EditionFeatures
         Feature.Promotions => Promotions,
         Feature.SalespersonCommission => SalespersonCommission,
         Feature.UnpaidBill => UnpaidBill,
+        // The kitchen seams are food service shapes, reserved with it.
+        Feature.Kds or Feature.KitchenDisplaySystem or Feature.KitchenManagement or Feature.KitchenPrinting
+            or Feature.KitchenTicket or Feature.KitchenTickets => FoodService,
+        // Every other named feature has no toggle of its own and is the same for every edition.
+        _ when Enum.IsDefined(feature) => true,
         _ => throw new ArgumentOutOfRangeException(nameof(feature), feature, null),
     };
 

@@ -86,7 +86,7 @@ public sealed class ValueFormatter : IValueFormatter
     public string Percent(decimal fraction) => ValueFormat.Percent(fraction, Profile);
 
     /// <summary>An amount in words, in the frozen numeral words.</summary>
-    public string AmountInWords(Money amount) => Formatting.AmountInWords.Of(amount, Profile, Numerals);
+    public string? AmountInWords(Money amount) => Formatting.AmountInWords.Of(amount, Profile, Numerals);
 
     /// <summary>A date in the business clock and the frozen calendar.</summary>
     public string DateOf(DateTimeOffset instant) => ValueFormat.DateOf(instant, TimeZone, Profile, Calendar);

@@ -66,6 +66,9 @@ public static class Uuid7
     /// </summary>
     private const int RandomTailOffset = Size - RandomTailBytes; // 8
 
+    /// <summary>Reads a stored identifier back; see <see cref="Uuid7Storage.FromBytes"/>.</summary>
+    public static Guid FromBytes(ReadOnlySpan<byte> stored) => Uuid7Storage.FromBytes(stored);
+
     /// <summary>
     /// Composes a version 7 identifier from values already decided.
     /// </summary>

@@ -36,6 +36,27 @@ public sealed class Uuid7Generator : IIdGenerator
     }
 
     /// <summary>
+    /// Mints the next identifier: the clock's millisecond and the sequence from the advanced state,
+    /// and a random tail from the injected source.
+    /// </summary>
+    public Guid NewId()
+    {
+        long observed = _clock.Effective.ToUnixTimeMilliseconds();
+        long current, next;
+        // Compare-and-swap, so two threads never take the same clock-and-sequence value.
+        do
+        {
+            current = Interlocked.Read(ref _state);
+            next = Advance(current, observed);
+        }
+        while (Interlocked.CompareExchange(ref _state, next, current) != current);
+
+        Span<byte> tail = stackalloc byte[Uuid7.RandomTailBytes];
+        _random.NextBytes(tail);
+        return Uuid7.Compose(next >> Uuid7.CounterBits, (int)(next & Uuid7.CounterMask), tail);
+    }
+
+    /// <summary>
     /// Returns the next state. Example with 12 sequence bits: state for ms 1000 at sequence 5 is
     /// 1000 &lt;&lt; 12 | 5; a later reading of 1001 gives 1001 &lt;&lt; 12 and resets the sequence
     /// to 0.

@@ -20,6 +20,15 @@ namespace TalroVia.Core.Identity;
 /// </remarks>
 public static class Uuid7Storage
 {
+    /// <summary>The bytes a stored identifier takes: <see cref="Uuid7.Size"/>.</summary>
+    public const int Length = Uuid7.Size;
+
+    /// <summary>The same width as <see cref="Length"/>, under the name storage code reads it by.</summary>
+    public const int StorageLength = Length;
+
+    /// <summary>The same width as <see cref="Length"/>, under the name buffer code reads it by.</summary>
+    public const int ByteLength = Length;
+
     /// <summary>
     /// Writes <paramref name="id"/> as 16 bytes in big-endian byte-string order.
     /// </summary>

@@ -96,6 +96,6 @@ public sealed class DigitsRule : IInputRule
         // Only digits count, so dashes do not; "12-34" has four.
         return InputText.CountDigits(text) == exact
             ? InputVerdict.Accepted
-            : InputVerdict.Refuse(InputProblem.NotEnoughDigits, expected: exact);
+            : InputVerdict.Refuse(InputProblem.NotEnoughDigits, length: exact);
     }
 }

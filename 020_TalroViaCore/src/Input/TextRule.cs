@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.Text;
+
 namespace TalroVia.Core.Input;
 
 /// <summary>
@@ -9,16 +12,25 @@ namespace TalroVia.Core.Input;
 /// </summary>
 public sealed class TextRule : IInputRule
 {
-    public TextRule(InputKind kind, int maxLength, bool multiLine, TextTidy tidy)
+    /// <param name="kind">The kind the rule reports.</param>
+    /// <param name="maximumLength">The longest accepted text, in characters.</param>
+    /// <param name="multiline">Whether a line break may stand.</param>
+    /// <param name="tidy">How the text is stored on blur.</param>
+    /// <param name="capitalise">Whether the words presenting the text are capitalised.</param>
+    /// <param name="allowsAccent">Whether a letter may carry an accent.</param>
+    public TextRule(InputKind kind, int maximumLength, bool multiline = false, TextTidy tidy = TextTidy.None,
+        bool capitalise = false, bool allowsAccent = true)
     {
         // A zero or negative length would refuse every keystroke, so it is rejected at
         // construction.
-        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maxLength);
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maximumLength);
 
         Kind = kind;
-        MaxLength = maxLength;
-        MultiLine = multiLine;
+        MaxLength = maximumLength;
+        MultiLine = multiline;
         Tidy = tidy;
+        CapitalisesWords = capitalise;
+        AllowsAccent = allowsAccent;
     }
 
     public InputKind Kind { get; }
@@ -29,12 +41,37 @@ public sealed class TextRule : IInputRule
 
     public TextTidy Tidy { get; }
 
+    /// <inheritdoc />
+    public bool CapitalisesWords { get; }
+
+    /// <summary>Whether a letter may carry an accent; a computer's name may not.</summary>
+    public bool AllowsAccent { get; }
+
     public bool Accepts(string proposed)
     {
         ArgumentNullException.ThrowIfNull(proposed);
         // Line breaks pass only in a multi-line field; other control characters are refused either
         // way.
-        return proposed.Length <= MaxLength && !InputText.HasDisallowedControl(proposed, MultiLine);
+        return proposed.Length <= MaxLength && !InputText.HasDisallowedControl(proposed, MultiLine)
+            && (AllowsAccent || !HasAccent(proposed));
+    }
+
+    /// <summary>Whether a character carries an accent: a combining mark, alone or once decomposed.</summary>
+    private static bool HasAccent(string text)
+    {
+        // A lone surrogate cannot be decomposed; such text is read as it stands.
+        string decomposed;
+        try { decomposed = text.Normalize(NormalizationForm.FormD); }
+        catch (ArgumentException) { decomposed = text; }
+
+        foreach (var c in decomposed)
+        {
+            if (CharUnicodeInfo.GetUnicodeCategory(c) is UnicodeCategory.NonSpacingMark
+                or UnicodeCategory.SpacingCombiningMark or UnicodeCategory.EnclosingMark)
+                return true;
+        }
+
+        return false;
     }
 
     public string SanitisePaste(string pasted)
@@ -53,6 +90,7 @@ public sealed class TextRule : IInputRule
             TextTidy.Trim => text.Trim(),
             TextTidy.Collapse => InputText.Collapse(text),
             TextTidy.Lines => InputText.TrimLines(text),
+            TextTidy.SingleLineUppercase => text.Trim().ToUpperInvariant(),
             _ => text
         };
     }

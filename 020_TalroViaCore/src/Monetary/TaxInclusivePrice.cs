@@ -41,4 +41,39 @@ public static class TaxInclusivePrice
 
         return new TaxComponents(rounded, tax, gross);
     }
+
+    /// <summary>
+    /// Splits <paramref name="gross"/> — a price that ALREADY includes tax — at the sum of
+    /// <paramref name="rates"/>, as <see cref="Decompose"/> does, and shares the tax out over the
+    /// rates, one component per rate.
+    /// </summary>
+    /// <remarks>
+    /// The components are shared in proportion to the rates and add up to the tax exactly (see
+    /// <see cref="Money.Allocate(long[])"/>); where every rate is zero there is no tax, and each
+    /// component is zero. No rates gives the gross back as the net with no components.
+    /// </remarks>
+    /// <returns>The split at the summed rate, and the tax of each rate in the order given.</returns>
+    public static (TaxComponents Totals, Money[] Components) DecomposeComponents(
+        Money gross, ReadOnlySpan<TaxRate> rates, RoundingMode mode = RoundingMode.AwayFromZero)
+    {
+        if (rates.IsEmpty)
+        {
+            return (Decompose(gross, TaxRate.Zero, mode), []);
+        }
+
+        // The rates are summed at their own scale, so 10% and 5% decompose as one 15%.
+        var weights = new long[rates.Length];
+        long summed = 0;
+        for (var i = 0; i < rates.Length; i++)
+        {
+            weights[i] = rates[i].ScaledRate;
+            summed = checked(summed + weights[i]);
+        }
+
+        var total = Decompose(gross, TaxRate.FromScaledRate(summed), mode);
+        var components = summed == 0
+            ? total.Tax.Allocate(rates.Length)
+            : total.Tax.Allocate(weights);
+        return (total, components);
+    }
 }

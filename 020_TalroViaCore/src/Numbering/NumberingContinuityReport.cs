@@ -81,8 +81,7 @@ public sealed record NumberingOccupiedRun
                 nameof(lastNumber),
                 lastNumber,
                 FormattableString.Invariant(
-                    $"An occupied run ends at or above where it begins; {lastNumber} is "
-                    + $"below {firstNumber} (CFG-NUM-007)."));
+                    $"An occupied run ends at or above where it begins; {lastNumber} is below {firstNumber} (CFG-NUM-007)."));
         }
 
         // Enum.IsDefined catches a value cast from an integer that names no member; a null cause
@@ -155,8 +154,7 @@ public sealed record NumberingGapExplanation
                 nameof(lastNumber),
                 lastNumber,
                 FormattableString.Invariant(
-                    $"An explanation ends at or above where it begins; {lastNumber} is "
-                    + $"below {firstNumber} (CFG-NUM-007)."));
+                    $"An explanation ends at or above where it begins; {lastNumber} is below {firstNumber} (CFG-NUM-007)."));
         }
 
         // Only the two causes a record can assert pass; every other NumberingGapCause value is a

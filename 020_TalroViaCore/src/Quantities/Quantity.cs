@@ -92,7 +92,7 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
             throw new ArgumentOutOfRangeException(
                 nameof(amount),
                 amount,
-                FormattableString.Invariant(
+                string.Create(CultureInfo.InvariantCulture,
                     $"The unit '{unit.Code}' permits {unit.DecimalPlaces} decimal place(s); " +
                     $"{amount} carries more. X-MON-02 requires this to be rejected at input, not rounded."));
         }
@@ -123,6 +123,9 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
 
     /// <summary>The quantity in units, as a decimal, for display.</summary>
     public decimal ToDecimal() => _scaledUnits / ScaleFactor;
+
+    /// <summary>The quantity as a decimal in its own unit, not its base unit: <see cref="ToDecimal"/> under the name stock code reads it by.</summary>
+    public decimal AsDecimalInUnit() => ToDecimal();
 
     /// <summary>This quantity re-expressed in its unit's <see cref="Unit.BaseUnit"/>, by the factor alone (CFG-QTY-602). A base unit is returned unchanged. Reads nothing but this value and its own unit: no settings, no session, no device identity.</summary>
     public Quantity ToBase()

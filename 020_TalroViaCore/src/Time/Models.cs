@@ -6,6 +6,9 @@ namespace TalroVia.Core.Time;
 public readonly struct BootSessionId : IEquatable<BootSessionId>
 {
     public const int Size = 16;
+
+    /// <summary>The stored width, the same as <see cref="Size"/>.</summary>
+    public const int ByteLength = Size;
     private readonly Guid _value;
 
     private BootSessionId(Guid value)

@@ -74,11 +74,12 @@ public readonly record struct SessionStartHistory(
                 continue;
             }
 
-            if (entry.Evidence.Confidence == ClockConfidence.Unknown)
+            if (entry.Evidence.Confidence is TimeConfidence.Unknown or TimeConfidence.Trusted)
             {
-                // A record of a start that judged nothing cannot be lumped with the implausible
-                // ones, and treating it as "not trusted" would let an unexamined device read as a
-                // battery problem. It ends the run instead.
+                // A trusted start ends the run of implausible ones. A record of a start that judged
+                // nothing cannot be lumped with the implausible ones either, and treating it as
+                // "not trusted" would let an unexamined device read as a battery problem. It ends
+                // the run instead.
                 everyEpochIntact = false;
                 continue;
             }
