@@ -719,7 +719,7 @@ public static class PayCalculator
 		// Each line is rounded to a whole unit once, and the adjustment is kept beside it. A line
 		// the policy does not round stops the whole calculation.
 		Money gross = Money.FromDecimal(1m, currency).Multiply(exact);
-		RoundOffPolicy policy = RoundOffPolicy.Create(RoundOffStep.Rupee, Money.FromDecimal(1m, currency));
+		RoundOffPolicy policy = RoundOffPolicy.Create(RoundOffStep.One, Money.FromDecimal(1m, currency));
 		RoundOffResult result = gross.ApplyDocumentRoundOff(policy);
 		return result.Applied
 			? (result.Rounded, result.Adjustment)

@@ -12,35 +12,35 @@ namespace TalroVia.Application.Alerts;
 public static class AlertCatalog
 {
     /// <summary>
-    /// The arguments are positional past OutTakesDays: the sixth is an edition feature, where null
+    /// The arguments are positional past HasThreshold: the sixth is an edition feature, where null
     /// means none is named, and the seventh is a flag that is true for most alerts and false only
     /// for the register and backup ones.
     /// </summary>
     public static AlertDefinition LowStock { get; } = new(
         "low_stock", AlertSeverity.Warning, Permissions.AlertViewStock, ReportTarget.Stock,
-        OutTakesDays: false, null, true);
+        HasThreshold: false, null, true);
 
     public static AlertDefinition OutOfStock { get; } = new(
         "out_of_stock", AlertSeverity.Warning, Permissions.AlertViewStock, ReportTarget.Stock,
-        OutTakesDays: false, null, true);
+        HasThreshold: false, null, true);
 
     /// <remarks>
     /// The <b>critical</b> stock condition: a count that has gone below zero.
     /// </remarks>
     public static AlertDefinition NegativeStock { get; } = new(
         "negative_stock", AlertSeverity.Critical, Permissions.AlertViewStock, ReportTarget.Stock,
-        OutTakesDays: false, null, true);
+        HasThreshold: false, null, true);
 
     public static AlertDefinition SupplierPaymentsDue { get; } = new(
         "supplier_payments_due", AlertSeverity.Warning, Permissions.AlertViewCredit,
-        ReportTarget.SupplierPayments, OutTakesDays: true, null, true);
+        ReportTarget.SupplierPayments, HasThreshold: true, null, true);
 
     /// <summary>
     /// Together with the backup alerts, this is the only definition whose final flag is false.
     /// </summary>
     public static AlertDefinition RegisterLeftOpen { get; } = new(
         "register_left_open", AlertSeverity.Warning, Permissions.AlertViewCash,
-        ReportTarget.RegisterSessions, OutTakesDays: true, null, false);
+        ReportTarget.RegisterSessions, HasThreshold: true, null, false);
 
     /// <summary>
     /// The three backup alerts are critical, so every one of them is pinned and stays on screen
@@ -48,50 +48,50 @@ public static class AlertCatalog
     /// </summary>
     public static AlertDefinition StaleBackup { get; } = new(
         "stale_backup", AlertSeverity.Critical, Permissions.AlertViewOperations,
-        ReportTarget.BackupHistory, OutTakesDays: true, Feature.Backup, false);
+        ReportTarget.BackupHistory, HasThreshold: true, Feature.Backup, false);
 
     public static AlertDefinition BackupNotSetUp { get; } = new(
         "backup_not_set_up", AlertSeverity.Critical, Permissions.AlertViewOperations,
-        ReportTarget.BackupHistory, OutTakesDays: false, Feature.Backup, false);
+        ReportTarget.BackupHistory, HasThreshold: false, Feature.Backup, false);
 
     public static AlertDefinition FailedBackup { get; } = new(
         "failed_backup", AlertSeverity.Critical, Permissions.AlertViewOperations,
-        ReportTarget.BackupHistory, OutTakesDays: false, Feature.Backup, false);
+        ReportTarget.BackupHistory, HasThreshold: false, Feature.Backup, false);
 
     /// <summary>
     /// This is the only alert declared with Information severity.
     /// </summary>
     public static AlertDefinition HeldOrderStale { get; } = new(
         "held_order_stale", AlertSeverity.Information, Permissions.AlertViewOperations,
-        ReportTarget.HeldOrders, OutTakesDays: true, null, true);
+        ReportTarget.HeldOrders, HasThreshold: true, null, true);
 
     public static AlertDefinition StalledPendingWork { get; } = new(
         "stalled_pending_work", AlertSeverity.Warning, Permissions.AlertViewOperations,
-        ReportTarget.PendingWork, OutTakesDays: true, null, true);
+        ReportTarget.PendingWork, HasThreshold: true, null, true);
 
     public static AlertDefinition ExpiringProducts { get; } = new(
         "expiring_products", AlertSeverity.Warning, Permissions.AlertViewStock, ReportTarget.Expiry,
-        OutTakesDays: false, Feature.ExpiryTracking, true);
+        HasThreshold: false, Feature.ExpiryTracking, true);
 
     public static AlertDefinition ExpiredProducts { get; } = new(
         "expired_products", AlertSeverity.Warning, Permissions.AlertViewStock, ReportTarget.Expiry,
-        OutTakesDays: false, Feature.ExpiryTracking, true);
+        HasThreshold: false, Feature.ExpiryTracking, true);
 
     public static AlertDefinition CustomersOverdue { get; } = new(
         "overdue_customer_payments", AlertSeverity.Warning, Permissions.AlertViewCredit,
-        ReportTarget.Receivables, OutTakesDays: false, Feature.RetailLayaway, true);
+        ReportTarget.Receivables, HasThreshold: false, Feature.RetailLayaway, true);
 
     public static AlertDefinition ReturnsWithoutReceipt { get; } = new(
         "returns_without_receipt", AlertSeverity.Warning, Permissions.AlertViewOperations,
-        ReportTarget.ReturnsHistory, OutTakesDays: false, null, true);
+        ReportTarget.ReturnsHistory, HasThreshold: false, null, true);
 
     public static AlertDefinition AccountBelowZero { get; } = new(
         "account_below_zero", AlertSeverity.Warning, Permissions.AlertViewCredit, ReportTarget.Account,
-        OutTakesDays: false, null, true);
+        HasThreshold: false, null, true);
 
     public static AlertDefinition DevicesToComplete { get; } = new(
         "devices_to_complete", AlertSeverity.Warning, Permissions.AlertViewStock,
-        ReportTarget.DevicesToComplete, OutTakesDays: false,
+        ReportTarget.DevicesToComplete, HasThreshold: false,
         Feature.Devices, true);
 
     /// <summary>
@@ -100,7 +100,7 @@ public static class AlertCatalog
     /// </summary>
     public static AlertDefinition ImportedProductsNeverStocked { get; } = new(
         "imported_products_never_stocked", AlertSeverity.Warning, Permissions.AlertViewStock,
-        ReportTarget.NeverStockedProducts, OutTakesDays: false,
+        ReportTarget.NeverStockedProducts, HasThreshold: false,
         Feature.StockImport, true);
 
     // ID ⇄ instance, frozen and built once. The array keeps declaration order for a stable listing.

@@ -54,7 +54,7 @@ public sealed class ChangeBackupFolderOperation
         IAuditWriter audit,
         Guid branchUid,
         Guid? registerUid)
-        : base(audit, branchUid, registerUid, roles: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
         ArgumentNullException.ThrowIfNull(current);
         ArgumentNullException.ThrowIfNull(dataFolder);

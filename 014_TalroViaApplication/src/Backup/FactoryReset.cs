@@ -1,7 +1,5 @@
 using System.Text;
-using TalroVia.Application.Confirmation;
 using TalroVia.Application.Security;
-using TalroVia.Core.Common;
 
 namespace TalroVia.Application.Backup;
 

@@ -35,7 +35,7 @@ public sealed class FactoryResetOperation
         IAuditWriter audit,
         Guid branchUid,
         Func<Guid?> registerUid)
-        : base(audit, branchUid, registerUid, roles: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
         ArgumentNullException.ThrowIfNull(store);
         ArgumentNullException.ThrowIfNull(verification);

@@ -19,9 +19,9 @@ public readonly record struct RestoreRequest(string ArtifactPath, string TypedCo
 /// only thing worth handing back: report it and a seller can undo their own restore.
 /// </summary>
 [EditionFeature(Feature.BackupRestore)]
-public readonly record struct RestoreOutcome(int Verdict, string PreRestoreBackupPath)
+public readonly record struct RestoreOutcome(RestoreStagingVerdict Verdict, string PreRestoreBackupPath)
 {
-    public bool Staged => Verdict == 0;
+    public bool Staged => Verdict == RestoreStagingVerdict.Staged;
 }
 
 [EditionFeature(Feature.BackupRestore)]
@@ -30,10 +30,10 @@ public sealed class RestoreFromBackupOperation
 {
     public const string ConfirmationWord = "RESTORE";
 
-    private const int StagedVerdict = 0;
-    private const int ConfirmationMismatchVerdict = 4;
-    private const int PreRestoreBackupFailedVerdict = 5;
-    private const int PracticeArtifactVerdict = 7;
+    private const RestoreStagingVerdict StagedVerdict = RestoreStagingVerdict.Staged;
+    private const RestoreStagingVerdict ConfirmationMismatchVerdict = RestoreStagingVerdict.NotConfirmed;
+    private const RestoreStagingVerdict PreRestoreBackupFailedVerdict = RestoreStagingVerdict.NoSafetyBackup;
+    private const RestoreStagingVerdict PracticeArtifactVerdict = RestoreStagingVerdict.TrainingArtifact;
 
     private readonly IRestoreStaging staging;
     private readonly TakeBackupOperation preRestoreBackup;
@@ -136,9 +136,9 @@ public sealed class RestoreFromBackupOperation
 
         // Staging verdicts pass straight through, so their numbers must not collide with 4, 5 or
         // 7. The safety path is still returned, since the copy was already taken.
-        if ((int)verdict != StagedVerdict)
+        if (verdict != StagedVerdict)
         {
-            return new RestoreOutcome((int)verdict, safety.ArtifactPath);
+            return new RestoreOutcome(verdict, safety.ArtifactPath);
         }
 
         // The audit entry is written only after staging succeeded; before is the safety copy,

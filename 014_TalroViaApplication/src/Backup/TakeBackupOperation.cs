@@ -77,7 +77,7 @@ public sealed class TakeBackupOperation : GuardedOperation<BackupRequest, Backup
         Guid branchUid,
         Guid? registerUid,
         PracticeBackupSource? practice)
-        : base(audit, branchUid, registerUid, roles: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
         ArgumentNullException.ThrowIfNull(history);
         ArgumentNullException.ThrowIfNull(archiver);

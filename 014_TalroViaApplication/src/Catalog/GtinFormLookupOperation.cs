@@ -1,6 +1,5 @@
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
-using TalroVia.Core.IDs;
 using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Application.Catalog;

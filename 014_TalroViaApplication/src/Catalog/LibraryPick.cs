@@ -1,5 +1,4 @@
 using TalroVia.Core.Devices;
-using TalroVia.Core.IDs;
 using TalroVia.Core.Quantities;
 
 namespace TalroVia.Application.Catalog;

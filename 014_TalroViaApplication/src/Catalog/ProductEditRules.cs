@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using TalroVia.Core.Devices;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Printing;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Sales;

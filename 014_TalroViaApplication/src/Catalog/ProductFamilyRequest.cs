@@ -1,10 +1,6 @@
-using TalroVia.Application.Artifacts;
-using TalroVia.Application.Guards;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Guards;
-using TalroVia.Core.Results;
 using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Application.Catalog;

@@ -1,5 +1,4 @@
 using TalroVia.Application.Catalog.Search;
-using TalroVia.Application.Catalog.Units;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;

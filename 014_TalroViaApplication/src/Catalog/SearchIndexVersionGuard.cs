@@ -3,14 +3,6 @@ using TalroVia.Domain.Catalog;
 namespace TalroVia.Application.Catalog;
 
 /// <summary>Outcome of comparing the read-side DB's stamped normaliser version with this build's.</summary>
-public enum SearchIndexVerdict
-{
-    /// <summary>First build to ever write this DB — nothing to re-index, just stamp the version.</summary>
-    Initialised,
-    UpToDate,
-    ReindexRequired,
-}
-
 public readonly record struct SearchIndexCheck(SearchIndexVerdict Verdict, int? StoredVersion, int ExpectedVersion);
 
 /// <summary>

@@ -1,5 +1,3 @@
-using TalroVia.Core.Catalog.Variants;
-using TalroVia.Core.Clock;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
 

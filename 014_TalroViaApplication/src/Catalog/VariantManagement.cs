@@ -1,11 +1,8 @@
-using TalroVia.Application.Guards;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Guards;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
-using TalroVia.Core.Results;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Sales;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Editions.Catalog;
 using TalroVia.Core.Interchange;
 using PermissionsCatalog = TalroVia.Application.Security.Permissions;
 

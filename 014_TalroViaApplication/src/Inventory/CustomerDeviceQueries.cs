@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
@@ -69,4 +70,24 @@ public sealed class ViewCustomerDevicesOperation : GuardedOperation<CustomerDevi
  /// are recorded with the other serial-device entries.
  /// </summary>
  protected override AuditEntityType RefusedEntityType => AuditEntityType.SerialDevice;
+
+ /// <summary>
+ /// Reads one page. Cost figures only for a holder of product.view_cost; the sale and return legs
+ /// only for one who may see sales, and narrowed to the member's own documents without
+ /// sales.view_all, as the sales and returns lists are.
+ /// </summary>
+ protected override Task<CustomerDevicesPage> ExecuteAsync(UserActor actor, CustomerDevicesQuery request,
+  CancellationToken cancellationToken)
+ {
+  ArgumentNullException.ThrowIfNull(actor);
+  ArgumentNullException.ThrowIfNull(request);
+  bool seesAll = actor.Permissions.Has(SaleHistoryQuery.ViewAll);
+  bool seesSales = seesAll || actor.Permissions.Has(Permissions.SalesViewOwn);
+  var scope = new CustomerDeviceSalesScope(
+   Sales: seesSales,
+   Returns: seesSales && actor.Permissions.Has(Permissions.OrderView),
+   OnlyMadeBy: seesAll ? null : actor.UserUid);
+  CustomerDevicesPage page = reads.Page(request, actor.Permissions.Has(Permissions.ProductViewCost), scope);
+  return Task.FromResult(page with { SalesNarrowed = !seesAll });
+ }
 }

@@ -8,7 +8,7 @@ namespace TalroVia.Application.Inventory;
 /// Which device to read back over its life, and which page of its rounds.
 /// </summary>
 [EditionFeature(Feature.Inventory)]
-public sealed record DeviceViewRequest(Guid SerialUid, int PageIndex = 0, int PageSize = DefaultPageSize)
+public sealed record DeviceViewRequest(Guid SerialUid, int PageIndex = 0, int PageSize = DeviceViewRequest.DefaultPageSize)
 {
     /// <summary>
     /// The page size used when the request does not name one; any size asked for is clamped to

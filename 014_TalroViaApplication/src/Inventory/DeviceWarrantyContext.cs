@@ -20,7 +20,7 @@ public sealed record DeviceWarrantyContext(Func<Guid, IReadOnlyList<WarrantyCove
     /// <param name="after">The device's side facts after the change.</param>
     /// <param name="before">The device's side facts before the change.</param>
     /// <returns>The judgement; when there is a problem and its cover is known,
-    /// <see cref="DeviceWarrantyJudgement.MaxEnd"/> carries the furthest end the cover may
+    /// <see cref="DeviceWarrantyJudgement.LatestEnd"/> carries the furthest end the cover may
     /// reach today.</returns>
     public DeviceWarrantyJudgement Judge(Guid productUid, DeviceCondition? condition, DeviceFacts after, DeviceFacts before)
     {
@@ -44,15 +44,3 @@ public sealed record DeviceWarrantyContext(Func<Guid, IReadOnlyList<WarrantyCove
     }
 }
 
-/// <summary>What the carried-warranty desk found about one device facts write. When there
-/// is a problem with a known cover, <see cref="MaxEnd"/> names the furthest end the cover
-/// may reach today - the device screen shows it as "അധികം {date}".</summary>
-/// <param name="Problem">The judgement of the carried-warranty problem.</param>
-/// <param name="Cover">The offending cover.</param>
-/// <param name="MaxEnd">The furthest end the cover may reach today (null when there is no cover).</param>
-/// <param name="CoverName">The offending cover's name.</param>
-public sealed record DeviceWarrantyJudgement(DeviceWarrantyProblem Problem, WarrantyCover? Cover, DateOnly? MaxEnd, string? CoverName)
-{
-    /// <summary>What the desk finds when there is nothing out of the ordinary to report.</summary>
-    public static DeviceWarrantyJudgement Fine { get; } = new(DeviceWarrantyProblem.None, null, null, null);
-}

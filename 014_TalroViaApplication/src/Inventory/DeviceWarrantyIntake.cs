@@ -4,18 +4,6 @@ using TalroVia.Domain.Catalog;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// One cover line, already decoded off the stored JSON for the wizard. Name is what was entered — a
-/// model's label when that cover came off the model, but the cover doesn't care: a free-text line and
-/// a preset line are the same here.
-/// <paramref name="Date"/> is <c>null</c> once the line is known to have started — from the device's
-/// own proof as brought in, the device's own stamp, or the receipt. The wizard tells the difference
-/// itself, by <paramref name="IsOwn"/>.
-/// </summary>
-[EditionFeature(Feature.UntenanteBusinessUnit)]
-public sealed record DeviceCoverLine(string Name, int Length, WarrantyUnit Unit,
-    WarrantyStartRule StartRule, DeviceCoverState State, DateOnly? Date, bool IsOwn);
-
-/// <summary>
 /// The device's cover in one row each, for the wizard to show and ask across.
 /// <para>
 /// <paramref name="Asked"/> is the device's cover with nothing asked — its seeded lines, else any free

@@ -2,13 +2,6 @@ using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Application.Inventory;
 
-/// <summary>Which of the device's covers the intake screen asks about, by the condition
-/// the device turns out to have.</summary>
-public sealed record DeviceWarrantyAsk(
-    IReadOnlyList<WarrantyCover> IfUsed,
-    IReadOnlyList<WarrantyCover> IfNew,
-    IReadOnlyList<WarrantyCover>? IfStillRunning);
-
 /// <summary>One cover on a customer's phone card and how it stands; an ended one the card
 /// marks "முன்பே முடிந்தது".</summary>
 /// <param name="Name">The name of the cover as the device knows it.</param>

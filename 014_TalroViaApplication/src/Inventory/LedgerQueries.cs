@@ -1,7 +1,5 @@
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Paging;
 using TalroVia.Core.Quantities;
-using TalroVia.Application.Archive;
 using TalroVia.Application.Security;
 using TalroVia.Domain.Inventory;
 

@@ -1,6 +1,5 @@
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Units;
 using TalroVia.Application.Security;
 
 namespace TalroVia.Application.Inventory;

@@ -2,7 +2,6 @@ using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Results;
 using TalroVia.Domain.Payments;
 
 namespace TalroVia.Application.Payments;

@@ -39,25 +39,6 @@ public enum LabelDrawKind
     Qr
 }
 
-/// <summary>One thing a composed label asks a printer to put on its medium.</summary>
-[EditionFeature(Feature.Labels)]
-public sealed record LabelDrawing(
-    LabelDrawKind Kind,
-    DotRectangle Box,
-    LabelFieldKind Field,
-    string Text,
-    LabelAlignment Alignment,
-    int RotationDegrees,
-    int PointSizeHundredths,
-    bool Bold,
-    IReadOnlyList<bool>? Modules,
-    int ModuleDots,
-    int BarHeightDots,
-    MonochromeBitmap? Image,
-    bool Inverse = false,
-    bool Strike = false,
-    QrMatrix? QrMatrix = null);
-
 /// <summary>Everything a report fills in for one stock instance.</summary>
 [EditionFeature(Feature.Labels)]
 public readonly record struct LabelFieldValues(

@@ -1,6 +1,5 @@
 using TalroVia.Core.Editions;
-using TalroVia.Core.Errors;
-using TalroVia.Core.Money;
+using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Application.Printing;

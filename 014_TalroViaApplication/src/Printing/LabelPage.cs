@@ -15,31 +15,6 @@ public enum LabelPageKind
     Plain,
 }
 
-/// <summary>
-/// One label on the sheet: where it stands, how big it is, which way it has been turned, and whether
-/// it has already been used. Positions are the label's own top-left corner; the label always fills its
-/// cell exactly.
-/// </summary>
-[EditionFeature(Feature.LabelPrinting)]
-public sealed record LabelPageCell(
-    int XMicrometres,
-    int YMicrometres,
-    int WidthMicrometres,
-    int HeightMicrometres,
-    bool Turned,
-    bool Used);
-
-/// <summary>What the operator is told about why the sheet fits no label.</summary>
-[EditionFeature(Feature.LabelPrinting)]
-public enum LabelPageRefusal
-{
-    /// <summary>The sized document is itself wider than one label.</summary>
-    DocumentWiderThanLabel,
-
-    /// <summary>The sized document is taller than one label.</summary>
-    DocumentTallerThanLabel,
-}
-
 /// <summary>Whether the label's own long side runs along the feed.</summary>
 [EditionFeature(Feature.LabelPrinting)]
 public enum LabelPageOrientation

@@ -5,31 +5,6 @@ using TalroVia.Domain.Sales;
 
 namespace TalroVia.Application.Printing;
 
-/// <summary>Why a weighed label carries no selling price.</summary>
-[EditionFeature(Feature.LabelDesigner)]
-public enum WeighedLabelProblem
-{
-    /// <summary>
-    /// Only this value means the label has printable content.
-    /// </summary>
-    None,
-
-    NoPriceForList,
-
-    MissingPrice,
-
-    NoWeighment,
-
-    BarcodeMismatch,
-
-    InvalidWeighment,
-
-    /// <summary>
-    /// The computed amount could not be held as a money value.
-    /// </summary>
-    UnrepresentableAmount,
-}
-
 /// <summary>
 /// A weighed-product label already decided — the printable content, or the reason there is none.
 /// </summary>

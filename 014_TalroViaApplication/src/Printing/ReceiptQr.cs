@@ -104,22 +104,6 @@ public sealed class ReceiptQrKey
 }
 
 /// <summary>
-/// The outcome of verifying a scanned receipt QR.
-/// </summary>
-/// <remarks>
-/// <see cref="MacFailed"/> is the only verdict that points at a forgery: the shape and the
-/// business agree, and the MAC does not. <see cref="OtherBusiness"/> is a receipt issued
-/// under another business reference.
-/// </remarks>
-public enum ReceiptQrVerdict
-{
-    Verified,
-    Malformed,
-    MacFailed,
-    OtherBusiness,
-}
-
-/// <summary>
 /// Writes and verifies the self-verifiable receipt QR payload.
 /// </summary>
 /// <remarks>

@@ -1,28 +1,5 @@
 namespace TalroVia.Application.Printing;
 
-/// <summary>The result of matching a configured USB printer against what is actually plugged in.</summary>
-public enum UsbPrinterResolution
-{
-    /// <summary>Nothing of that model is connected.</summary>
-    NotConnected = 0,
-
-    /// <summary>Exactly one printer of that model is present, unambiguously.</summary>
-    Found = 1,
-
-    /// <summary>
-    /// Several printers of that exact model are present and identical serial numbers left no one to
-    /// single out. We refuse to guess: sending to the wrong printer opens the cash drawer at the
-    /// wrong counter.
-    /// </summary>
-    Ambiguous = 2,
-}
-
-/// <summary>The outcome of matching a configured printer, together with where the match was found.</summary>
-public readonly record struct UsbPrinterMatch<TDevice>(
-    UsbPrinterResolution Resolution,
-    TDevice? Device,
-    bool MatchedOnAnotherPort);
-
 /// <summary>
 /// Decides whether the printer the user named is the one sitting on the desk today.
 ///

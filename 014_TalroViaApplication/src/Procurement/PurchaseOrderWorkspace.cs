@@ -1,4 +1,3 @@
-using TalroVia.Application.Audit;
 using TalroVia.Application.Security;
 using TalroVia.Core;
 using TalroVia.Core.Auditing;

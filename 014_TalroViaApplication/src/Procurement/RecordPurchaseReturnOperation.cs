@@ -1,6 +1,5 @@
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
-using TalroVia.Core.Identifiers;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Procurement;
 

@@ -33,7 +33,7 @@ public sealed class AddCustomItemOperation(
     private readonly Func<bool> priceIsTaxInclusive =
         priceIsTaxInclusive ?? throw new ArgumentNullException(nameof(priceIsTaxInclusive));
 
-    protected override PermissionKey? RequiredPermission => Permissions.SalesCustomItem;
+    protected override PermissionKey RequiredPermission => Permissions.SalesCustomItem;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override AuditEntityType RefusedEntityType => AuditEntityType.SalesOrder;
 

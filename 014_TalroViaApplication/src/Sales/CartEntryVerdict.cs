@@ -1,4 +1,3 @@
-using TalroVia.Core.Products;
 using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Application.Sales;

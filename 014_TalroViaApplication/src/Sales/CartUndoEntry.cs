@@ -4,19 +4,6 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// One cart mutation's undo record: it knows what to reverse and what to reapply, and goes through the
-/// cart's public gestures to do so.
-/// </summary>
-public interface ICartUndoEntry
-{
-    /// <summary>Reverses the recorded mutation - <c>false</c> when the cart refuses the reversal.</summary>
-    bool Undo(ISalesCart cart);
-
-    /// <summary>Reapplies the recorded mutation - <c>false</c> when the cart refuses it.</summary>
-    bool Redo(ISalesCart cart);
-}
-
-/// <summary>
 /// The base of every cart undo record: bound to the one cart it was recorded on, and refusing to run
 /// against any other.
 /// </summary>

@@ -87,7 +87,7 @@ public sealed class CounterCatalogEntry(
 
         // Serial tracking is honoured only for a Standard product; for any other type the
         // request's TracksSerials and DeviceType are dropped.
-        var tracksSerials = request.TracksSerials && request.Type == ProductType.Standard;
+        var tracksSerials = request.TracksSerials && request.Type == ProductType.Stocked;
         // The product is marked incomplete because the counter supplies only name, price and unit;
         // a null code becomes an empty barcode and null covers an empty list.
         var product = new NewProduct

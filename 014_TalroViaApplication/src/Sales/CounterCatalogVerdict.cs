@@ -6,6 +6,9 @@ namespace TalroVia.Application.Sales;
 /// </summary>
 public enum CounterCatalogVerdict
 {
+    /// <summary>No catalogue action was asked for, so there is no verdict to report.</summary>
+    Unrequested = 0,
+
     /// <summary>A new product was created for the code, and the committed detail is returned.</summary>
     Created = 1,
 

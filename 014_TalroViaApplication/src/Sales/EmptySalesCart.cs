@@ -44,7 +44,7 @@ public sealed class EmptySalesCart : ISalesCart
     /// <summary>
     /// Both halves are the same zero discount, as nothing is on the sale to split.
     /// </summary>
-    public (Money Gross, Money Net) DiscountSplit() => (_totals.Discounts, _totals.Discounts);
+    public (Money ItemDiscounts, Money InvoiceDiscount) DiscountSplit() => (_totals.Discounts, _totals.Discounts);
 
     public bool IsFinalised => false;
 

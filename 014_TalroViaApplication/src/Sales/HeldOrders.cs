@@ -2,7 +2,6 @@ using TalroVia.Application.Sync;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Results;
 using TalroVia.Domain.Sales;
 
 namespace TalroVia.Application.Sales;

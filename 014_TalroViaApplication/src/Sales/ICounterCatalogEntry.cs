@@ -1,6 +1,5 @@
 using TalroVia.Application.Catalog;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Products;
 
 namespace TalroVia.Application.Sales;
 

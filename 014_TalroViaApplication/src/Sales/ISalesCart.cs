@@ -67,7 +67,7 @@ public interface ISalesCart
 
     DocumentTotals Totals { get; }
 
-    (Money LinesGross, Money HeaderDiscount) DiscountSplit();
+    (Money ItemDiscounts, Money InvoiceDiscount) DiscountSplit();
 
     bool IsFinalised { get; }
 

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using TalroVia.Core.Ids;
 
 namespace TalroVia.Application.Sales;
 

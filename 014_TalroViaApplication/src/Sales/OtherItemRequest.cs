@@ -1,4 +1,3 @@
-using TalroVia.Application.Sales.Returns;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;

@@ -14,7 +14,6 @@ using TalroVia.Core.Quantities;
 using TalroVia.Core.Search;
 using TalroVia.Core.Time;
 using TalroVia.Domain.Catalog;
-using TalroVia.Domain.Catalog.Search;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Sales;
 

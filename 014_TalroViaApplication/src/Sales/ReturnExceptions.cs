@@ -1,4 +1,3 @@
-using TalroVia.Application.PointOfSale;
 
 namespace TalroVia.Application.Sales;
 

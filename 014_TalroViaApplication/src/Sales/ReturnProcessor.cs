@@ -1,5 +1,4 @@
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Results;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Sales;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Immutable;
 using TalroVia.Core.Capabilities;
-using TalroVia.Core.Faults;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Payments;
 using TalroVia.Domain.Sales;

@@ -49,7 +49,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
 
     /// <summary>The discount sources a line can carry on its own; the bill discount is not one of them.</summary>
     private const DiscountSources Triggers =
-        DiscountSources.Promotion | DiscountSources.ItemDiscount | DiscountSources.CustomerGroupDiscount;
+        DiscountSources.PromotionOffer | DiscountSources.LineDiscount | DiscountSources.GroupDiscount;
 
     private readonly List<CartLineInput> inputs = [];
 
@@ -1743,7 +1743,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
     /// </summary>
     private static CartEntryVerdict VerdictFor(CartOperationOutcome outcome, bool grew) => outcome switch
     {
-        CartOperationOutcome.Applied => grew ? CartEntryVerdict.Added : CartEntryVerdict.Merged,
+        CartOperationOutcome.Applied => grew ? CartEntryVerdict.Appended : CartEntryVerdict.Merged,
         CartOperationOutcome.RefusedFinalised => CartEntryVerdict.RefusedFinalised,
         CartOperationOutcome.RefusedNoPrice => CartEntryVerdict.RefusedNoPrice,
         CartOperationOutcome.RefusedNegativeQuantity

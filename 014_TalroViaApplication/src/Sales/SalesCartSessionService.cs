@@ -12,42 +12,6 @@ namespace TalroVia.Application.Sales;
 /// <param name="PriceIsTaxInclusive">Declared origin of the explicit pack price, or <c>null</c></param>
 public readonly record struct CartGroupPrice(Money? Retail, Money? SetPrice, Money? Minimum, bool? PriceIsTaxInclusive = null);
 
-/// <summary>The whole-cart routing verdict for one entry attempt</summary>
-public enum CartEntryVerdict
-{
-    /// <summary>
-    /// Despite its name, this verdict leaves Added false, because Added counts only AddedNoWorse
-    /// and AddedAtMrpCeiling.
-    /// </summary>
-    AddedAtGroupPrice,
-
-    /// <summary>
-    /// One of the two verdicts for which Added reports true, alongside AddedAtMrpCeiling.
-    /// </summary>
-    AddedNoWorse,
-
-    /// <summary>
-    /// Added reports true here too, and Capped is where the MRP notice for this verdict belongs.
-    /// </summary>
-    AddedAtMrpCeiling,
-
-    PreservedPackBoundary,
-
-    /// <summary>
-    /// Added stays false for this verdict, so a check on Added alone will not see it.
-    /// </summary>
-    AddedAtSetPrice,
-
-    /// <summary>
-    /// Added stays false here as well, even though the name suggests a staged line.
-    /// </summary>
-    AddedBelowFloor,
-
-    Shortfall,
-
-    UnknownStock
-}
-
 /// <summary>
 /// The result of one cart entry attempt: a stock verdict plus the available pack breakdown, and the
 /// MRP and minimum-price notices when they apply
@@ -65,6 +29,6 @@ public readonly record struct CartEntryResult(
     /// <summary>The minimum-price notice, or <c>null</c></summary>
     public MinimumPriceNotice? PriceHeld { get; init; }
 
-    /// <summary>True when a line was staged (the default path or the ceiling win)</summary>
-    public bool Added => Verdict is CartEntryVerdict.AddedNoWorse or CartEntryVerdict.AddedAtMrpCeiling;
+    /// <summary>True when the product is on the cart: a new line, or added to the line already there</summary>
+    public bool Added => Verdict is CartEntryVerdict.Appended or CartEntryVerdict.Merged;
 }

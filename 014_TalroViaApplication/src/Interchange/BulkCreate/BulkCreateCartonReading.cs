@@ -1,8 +1,5 @@
-using TalroVia.Core.Catalog;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Intake;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Text;
 
 namespace TalroVia.Application.Interchange.BulkCreate;
 

@@ -1,6 +1,5 @@
 using TalroVia.Application.Interchange.BulkEdit;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Intake;
 using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Interchange.BulkCreate;

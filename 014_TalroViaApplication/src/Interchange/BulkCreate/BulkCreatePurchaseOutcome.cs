@@ -18,7 +18,7 @@ namespace TalroVia.Application.Interchange.BulkCreate;
 /// The bill's lines, DTO-clean.
 /// </param>
 /// <param name="Unbilled">The lines of the run that were not billed.</param>
-[EditionFeature(Feature.Bulk_Create)]
+[EditionFeature(Feature.BulkCreate)]
 public sealed record BulkCreatePurchaseOutcome(
     BulkCreatePurchaseVerdict Verdict,
     Guid RunKey,

@@ -6,41 +6,6 @@ using TalroVia.Application.Interchange.Products;
 namespace TalroVia.Application.Interchange.BulkEdit;
 
 /// <summary>
-/// How a typed category path of one edit row resolves against the shop and the batch.
-/// </summary>
-public enum BulkEditCategoryTextKind
-{
-    /// <summary>Blank text: keep the product's category.</summary>
-    Empty,
-    /// <summary>Names a live category of the shop.</summary>
-    Existing,
-    /// <summary>Names a category the plan itself creates.</summary>
-    New,
-    /// <summary>The path is refused; the refusal reason says why.</summary>
-    Refused
-}
-
-/// <summary>
-/// What a typed category name resolved to. <see cref="Uid"/> is the destination when
-/// <see cref="Kind"/> is Existing. <see cref="NewPath"/> is the display path of a
-/// plan-created category, so the preview can show the name an apply will create.
-/// </summary>
-public sealed record BulkEditCategoryText(
-    BulkEditCategoryTextKind Kind,
-    Guid? Uid,
-    string? NewPath,
-    BulkEditRefusalReason? Refusal);
-
-/// <summary>One plan-created category as the preview shows it: the provisional identity the apply maps to the committed entity.</summary>
-public sealed record BulkEditNewCategory(
-    Guid ProvisionalUid,
-    string Name,
-    string? ParentName,
-    Guid? ExistingParentUid,
-    string DisplayPath,
-    int AffectedProducts);
-
-/// <summary>
 /// The create-and-assign stage of a bulk edit. A category cell in the edit file names a path
 /// of one or two segments; a segment that does not exist yet is created by the apply.
 /// <see cref="ProvisionalFor"/> gives each new category a deterministic provisional

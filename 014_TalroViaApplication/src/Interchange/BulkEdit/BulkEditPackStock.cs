@@ -10,7 +10,7 @@ namespace TalroVia.Application.Interchange.BulkEdit;
 /// </summary>
 /// <param name="Counts">How many of each pack size, parallel to the sizes the caller passed.</param>
 /// <param name="LooseScaled">What is left over, in base units scaled by <see cref="BulkEditPackStock.Scale"/>.</param>
-[EditionFeature(Feature.Bulk_Editing)]
+[EditionFeature(Feature.BulkEditing)]
 public sealed record BulkEditPackSplit(IReadOnlyList<long> Counts, long LooseScaled);
 
 /// <summary>
@@ -25,7 +25,7 @@ public sealed record BulkEditPackSplit(IReadOnlyList<long> Counts, long LooseSca
 /// one holds - defined but nothing this codebase decided. All quantities are scaled
 /// (<see cref="Scale"/>), so fractions of a unit survive.
 /// </remarks>
-[EditionFeature(Feature.Bulk_Editing)]
+[EditionFeature(Feature.BulkEditing)]
 public static class BulkEditPackStock
 {
     /// <summary>Scaled quantities are counts scaled by a million.</summary>

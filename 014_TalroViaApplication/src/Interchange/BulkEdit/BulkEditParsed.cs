@@ -9,5 +9,5 @@ namespace TalroVia.Application.Interchange.BulkEdit;
 /// fix the spreadsheet. A target no cell names is not an error - see
 /// <see cref="BulkEditPlanner.Parse"/>.
 /// </remarks>
-[EditionFeature(Feature.Bulk_Editing)]
+[EditionFeature(Feature.BulkEditing)]
 public sealed record BulkEditParsed(BulkEditValue Value, BulkEditRefusalReason? Error);

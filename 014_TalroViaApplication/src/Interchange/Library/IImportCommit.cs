@@ -2,13 +2,6 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Interchange.Library;
 
-/// <summary>
-/// What beginning an Add from Library run returns: the new record's uid, its number and the stamp
-/// its library marks carry this run.
-/// </summary>
-[EditionFeature(Feature.JsonImportExport)]
-public sealed record BeganImportRecord(Guid Uid, string Number, DateOnly Stamp);
-
 /// <summary>Writes an import record and the library links of the products it brought in.</summary>
 [EditionFeature(Feature.JsonImportExport)]
 public interface IImportCommit

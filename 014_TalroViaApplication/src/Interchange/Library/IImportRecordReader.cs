@@ -3,20 +3,6 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Interchange.Library;
 
 /// <summary>
-/// One imported file as the Product Library screen lists it.
-/// </summary>
-[EditionFeature(Feature.JsonImportExport)]
-public sealed record ImportRecordSummary(
-    Guid Uid,
-    string Number,
-    DateOnly Date,
-    string User,
-    int Created,
-    int Updated,
-    int ProductCount,
-    string Kind);
-
-/// <summary>
 /// Reads IMPORT RECORDS for the Product Library screen.
 /// </summary>
 [EditionFeature(Feature.JsonImportExport)]

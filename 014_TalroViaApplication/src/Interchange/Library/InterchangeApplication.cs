@@ -1,8 +1,6 @@
-using TalroVia.Application.Audit;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Inventory;
 using TalroVia.Core.Editions;
-using TalroVia.Domain.Catalog.Library;
 using TalroVia.Domain.Inventory;
 
 namespace TalroVia.Application.Interchange.Library;

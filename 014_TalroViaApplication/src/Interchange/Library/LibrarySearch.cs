@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TalroVia.Application.Catalog.Search;
 using TalroVia.Application.Interchange.Products;
-using TalroVia.Application.Shop;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Search;
 using TalroVia.Domain.Catalog;

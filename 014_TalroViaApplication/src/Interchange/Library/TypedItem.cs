@@ -1,4 +1,3 @@
-using TalroVia.Application.Interchange.Items;
 using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Interchange.Library;

@@ -14,7 +14,7 @@ namespace TalroVia.Application.Interchange.Products;
 /// <param name="Group">Which of the file's bands the column sits in.</param>
 /// <param name="DefaultToken">The default cell offered for the column; <see langword="null"/> when there is none.</param>
 /// <param name="Fixable">Whether a row with this column's problem can be rescued with the default, or is simply left out.</param>
-[EditionFeature(Feature.Import)]
+[EditionFeature(TalroVia.Core.Editions.Feature.Import)]
 public sealed record ProductImportColumn(
     string Name,
     int Ordinal,

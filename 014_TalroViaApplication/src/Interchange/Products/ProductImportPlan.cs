@@ -1,5 +1,4 @@
 using TalroVia.Core.Editions;
-using TalroVia.Core.Localization;
 using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Application.Interchange.Products;

@@ -4,8 +4,6 @@ using TalroVia.Application.Catalog;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Errors;
-using TalroVia.Core.Text;
 using TalroVia.Core.Time;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;

@@ -1,6 +1,4 @@
-using TalroVia.Application._Shared.Context;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Guarding;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Finance;

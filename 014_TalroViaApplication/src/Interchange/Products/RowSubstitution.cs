@@ -2,10 +2,8 @@ namespace TalroVia.Application.Interchange.Products;
 
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Security;
-using TalroVia.Application.Setup;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Errors;
 using TalroVia.Core.Time;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Security;
