@@ -40,7 +40,7 @@ public sealed class AccountBelowZeroAlertSource : IAlertSource
             return Task.FromResult<AlertSourceRead?>(null);
         }
 
-        var branchAccounts = accounts.ListOf(branchUid);
+        var branchAccounts = accounts.ListOf(branchUid, includeArchived: false);
         if (branchAccounts.Count == 0)
         {
             // A branch with no accounts gets an empty reading rather than null, because null here

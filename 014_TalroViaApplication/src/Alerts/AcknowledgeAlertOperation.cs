@@ -36,7 +36,7 @@ public sealed class AcknowledgeAlertOperation : GuardedOperation<AcknowledgeAler
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.AlertAcknowledgement;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Alert;
 
     protected override async Task<AlertAcknowledgement> ExecuteAsync(
         UserActor actor,
@@ -90,8 +90,8 @@ public sealed class AcknowledgeAlertOperation : GuardedOperation<AcknowledgeAler
         {
             await AuditAsync(
                 actor,
-                AuditAction.AlertAcknowledge,
-                AuditEntityType.AlertAcknowledgement,
+                AuditAction.AlertAcknowledged,
+                AuditEntityType.Alert,
                 request.SubjectUid,
                 AuditValue.Absent,
                 AuditValue.FromText(request.Count == 0
@@ -110,8 +110,8 @@ public sealed class AcknowledgeAlertOperation : GuardedOperation<AcknowledgeAler
             request.AlertId,
             request.SubjectUid,
             request.Occurrence,
-            row.AcknowledgedBy,
-            row.AcknowledgedAtUtc,
+            row.ActorUid,
+            row.AtUtc,
             wasFirst,
             row.CountSeen);
     }

@@ -39,6 +39,11 @@ public readonly partial record struct ActiveAlert(
     bool HiddenFromStrip = false)
 {
     /// <summary>
+    /// Someone has marked this occurrence as seen.
+    /// </summary>
+    public bool Acknowledged => AcknowledgedBy is not null;
+
+    /// <summary>
     /// The count has risen past what was seen when the alert was acknowledged.
     /// </summary>
     public bool GotWorse => Acknowledged && Count > SeenCount;

@@ -274,7 +274,7 @@ public sealed class EvaluateAlertsOperation(
                 if (wantLow)
                 {
                     var below = rows
-                        .Where(row => row.Condition == StockCondition.Low)
+                        .Where(row => row.Condition == StockCondition.LowStock)
                         .ToList();
                     Add(pass, low, occurrence, below.Count, StockItems(below));
                 }
@@ -282,7 +282,7 @@ public sealed class EvaluateAlertsOperation(
                 if (wantOut)
                 {
                     var out_rows = rows
-                        .Where(row => row.Condition == StockCondition.Out)
+                        .Where(row => row.Condition == StockCondition.OutOfStock)
                         .ToList();
                     Add(pass, out_, occurrence, out_rows.Count, StockItems(out_rows));
                 }
@@ -331,8 +331,8 @@ public sealed class EvaluateAlertsOperation(
                 return new AlertItem(
                     name?.Name ?? string.Empty,
                     name?.Sku ?? string.Empty,
-                    OnHand: row.OnHand,
-                    Reference: row.Minimum);
+                    Quantity: row.OnHand,
+                    Minimum: row.Minimum);
             })
         ];
     }
@@ -352,8 +352,8 @@ public sealed class EvaluateAlertsOperation(
                 return new AlertItem(
                     name?.Name ?? string.Empty,
                     name?.Sku ?? string.Empty,
-                    OnHand: position.OnHand,
-                    Since: position.WentNegativeAt);
+                    Quantity: position.OnHand,
+                    When: position.WentNegativeAt);
             })
         ];
     }
@@ -409,8 +409,8 @@ public sealed class EvaluateAlertsOperation(
                     bill.Balance.SupplierBillNumber.Length > 0
                         ? bill.Balance.SupplierBillNumber
                         : bill.Balance.DocumentNumber,
-                    Balance: bill.Balance.Outstanding,
-                    Since: bill.Balance.DueAtUtc))
+                    Amount: bill.Balance.Outstanding,
+                    When: bill.Balance.DueAtUtc))
             ]);
         }
     }
@@ -445,7 +445,7 @@ public sealed class EvaluateAlertsOperation(
             .. stranded.Take(TopItems).Select(session => new AlertItem(
                 string.Empty,
                 string.Empty,
-                Since: session.OpenedAtUtc))
+                When: session.OpenedAtUtc))
         ]);
     }
 
@@ -494,8 +494,8 @@ public sealed class EvaluateAlertsOperation(
                 .. stale.Take(TopItems).Select(order => new AlertItem(
                     string.IsNullOrWhiteSpace(order.Name) ? order.Reference : order.Name,
                     order.CustomerName,
-                    Balance: order.Total,
-                    Since: order.HeldAtUtc))
+                    Amount: order.Total,
+                    When: order.HeldAtUtc))
             ]);
         }
 
@@ -528,7 +528,7 @@ public sealed class EvaluateAlertsOperation(
 
         // Every built-in alert uses Guid.Empty as its subject, so each master has at most one
         // episode. The key is then just (Id, Guid.Empty).
-        pass.Found.Add(new ActiveAlert(definition, Guid.Empty, occurrence, count, ItemsShown: items));
+        pass.Found.Add(new ActiveAlert(definition, Guid.Empty, occurrence, count, null, null, Items: items));
     }
 
     private List<ActiveAlert> Merge(
@@ -572,7 +572,7 @@ public sealed class EvaluateAlertsOperation(
             {
                 found[index] = alert with
                 {
-                    AcknowledgedBy = answer.UserUid,
+                    AcknowledgedBy = answer.ActorUid,
                     AcknowledgedAtUtc = answer.AtUtc,
                     SeenCount = answer.CountSeen,
                 };
@@ -636,5 +636,5 @@ public sealed class EvaluateAlertsOperation(
         return (int)settings.EffectiveValue(setting, Scope()).Value.AsNumber();
     }
 
-    private SettingScopeContext Scope() => new(branchUid);
+    private SettingScopeContext Scope() => new(branchUid, null, null);
 }

@@ -135,7 +135,7 @@ public sealed class ChangeBackupFolderOperation
 
         await AuditAsync(
             actor,
-            AuditAction.BackupSettingChanged,
+            AuditAction.BackupFolderChanged,
             AuditEntityType.Backup,
             BackupFolderEntity,
             AuditValue.FromText(previous),

@@ -63,7 +63,7 @@ public sealed class SurveyFactoryResetOperation :
     /// </summary>
     protected override bool BlockedWhileLocked => true;
     protected override TalroVia.Core.Auditing.AuditEntityType RefusedEntityType =>
-        TalroVia.Core.Auditing.AuditEntityType.FactoryReset;
+        TalroVia.Core.Auditing.AuditEntityType.Backup;
 
     /// <inheritdoc/>
     protected override async Task<FactoryResetSurveyOutcome> ExecuteAsync(

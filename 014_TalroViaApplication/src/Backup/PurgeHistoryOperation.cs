@@ -78,7 +78,7 @@ public sealed class PreviewHistoryPurgeOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Datastore;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Operation;
 
     /// <inheritdoc />
     protected override async Task<HistoryPurgePreview> ExecuteAsync(
@@ -143,7 +143,7 @@ public sealed class PurgeHistoryOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Datastore;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Operation;
 
     /// <summary>Whether a backup within <see cref="BackupMaximumAgeSeconds"/> of now has been verified.</summary>
     /// <remarks>Shared by <see cref="PreviewHistoryPurgeOperation"/> and the execute path, which must read the same gate word for word.</remarks>
@@ -236,8 +236,8 @@ public sealed class PurgeHistoryOperation(
         // "a=3; b=10".
         await AuditAsync(
             actor,
-            AuditAction.HistoryPurged,
-            AuditEntityType.Datastore,
+            AuditAction.DataPurged,
+            AuditEntityType.Operation,
             null,
             AuditValue.FromText("history before " + request.KeepFrom.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
             AuditValue.FromText(string.Join(

@@ -133,7 +133,7 @@ public sealed class AddPackLevelOperation : PackLevelOperation<AddPackLevelReque
 
         await AuditAsync(
             actor,
-            AuditAction.ProductUpdated,
+            AuditAction.PackLevelChanged,
             AuditEntityType.Product,
             request.ProductUid,
             AuditValue.Absent,

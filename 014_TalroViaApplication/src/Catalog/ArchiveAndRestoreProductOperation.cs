@@ -24,7 +24,7 @@ public sealed class ArchiveProductOperation : ProductOperation<ArchiveProductReq
         this.stock = stock;
     }
 
-    protected override PermissionKey? RequiredPermission => Permissions.ProductArchive;
+    protected override PermissionKey RequiredPermission => Permissions.ProductArchive;
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
     protected override bool BlockedWhileLocked => true;
 
@@ -47,9 +47,9 @@ public sealed class ArchiveProductOperation : ProductOperation<ArchiveProductReq
         Unit? unit = units.Find(target.UnitCode)?.ToUnit(units.Find);
         if (unit is null)
         {
-            throw new InvalidOperationException(FormattableString.Invariant(
+            throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"Product {target.Uid} is measured in '{target.UnitCode}', which is not in the unit catalogue. " +
-                "CAT-UOM-008 makes a unit archivable and never deletable precisely so that this cannot happen."));
+                $"CAT-UOM-008 makes a unit archivable and never deletable precisely so that this cannot happen."));
         }
 
         // Stock guard: a variant with stock is refused outright. Otherwise the product's stock is rolled up with that of its
@@ -119,7 +119,7 @@ public sealed class RestoreProductOperation : ProductOperation<Guid>
     internal RestoreProductOperation(IProductStore products, IAuditWriter audit, Guid branchUid, Guid? registerUid, BranchRoleSource? branchRole = null)
         : base(products, audit, branchUid, registerUid, branchRole) { }
 
-    protected override PermissionKey? RequiredPermission => Permissions.ProductArchive;
+    protected override PermissionKey RequiredPermission => Permissions.ProductArchive;
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
     protected override bool BlockedWhileLocked => true;
 

@@ -46,7 +46,7 @@ public sealed class ArchivePackLevelOperation : PackLevelOperation<Guid>
 
         await AuditAsync(
             actor,
-            AuditAction.ProductUpdated,
+            AuditAction.PackLevelChanged,
             AuditEntityType.Product,
             before.ProductUid,
             AuditValue.FromText(Render(before, costIsVisible)),

@@ -35,7 +35,7 @@ public sealed class ArchiveUnitOperation
     // See SaveUnitOperation: refused against a locked terminal.
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.UnitDefinition;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Unit;
 
     protected override async Task<UnitOutcome> ExecuteAsync(
         UserActor actor, (Guid Uid, bool Archived) request, CancellationToken cancellationToken)
@@ -76,8 +76,8 @@ public sealed class ArchiveUnitOperation
 
         await this.AuditAsync(
             actor,
-            AuditAction.Update,
-            AuditEntityType.UnitDefinition,
+            AuditAction.UnitChanged,
+            AuditEntityType.Unit,
             saved.Uid,
             AuditValue.FromText(UnitRules.Describe(existing)),
             AuditValue.FromText(UnitRules.Describe(saved)),

@@ -68,7 +68,7 @@ public sealed class AssignBarcodeOperation : ProductOperation<AssignBarcodeReque
             Product? holder = Products.Find(existingAssignment.ProductUid);
             // The holder's name falls back to empty when that product is no longer found, so the
             // outcome still carries a name.
-            return new CatalogEditOutcome(CatalogEditVerdict.BarcodeTaken, request.ProductUid, HolderUid: existingAssignment.ProductUid, HolderName: holder?.Name ?? string.Empty);
+            return new CatalogEditOutcome(CatalogEditVerdict.BarcodeTaken, request.ProductUid, ConflictingProductUid: existingAssignment.ProductUid, ConflictingProductName: holder?.Name ?? string.Empty);
         }
 
         // A pack's barcode must name a pack that exists and belongs to this product.
@@ -95,7 +95,7 @@ public sealed class AssignBarcodeOperation : ProductOperation<AssignBarcodeReque
         // new barcode.
         Products.Update(product);
         // The audit records no prior value and the new code as the after value.
-        await AuditAsync(actor, AuditAction.BarcodeAssigned, AuditEntityType.Product, request.ProductUid,
+        await AuditAsync(actor, AuditAction.BarcodeChanged, AuditEntityType.Product, request.ProductUid,
             AuditValue.Absent, AuditValue.FromText(request.Value), cancellationToken).ConfigureAwait(false);
 
         return new CatalogEditOutcome(CatalogEditVerdict.Applied, request.ProductUid);

@@ -43,7 +43,7 @@ public sealed class BarcodeLookupOperation : GuardedOperation<string, BarcodeLoo
 
     protected override OriginationClass Originates => OriginationClass.None;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PriceResolution;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     protected override Task<BarcodeLookupResult> ExecuteAsync(
         UserActor actor,
@@ -112,7 +112,7 @@ public sealed class BarcodeLookupOperation : GuardedOperation<string, BarcodeLoo
         {
             // Any verdict other than NotDecoded counts, so a shape match can return true even when
             // IsDecoded is false for that reading.
-            if (template.Decode(code).Verdict != BarcodeDecodeVerdict.NotDecoded)
+            if (template.Decode(code).Verdict != BarcodeDecodeVerdict.NotThisTemplate)
             {
                 return true;
             }
@@ -152,6 +152,6 @@ public sealed class BarcodeLookupOperation : GuardedOperation<string, BarcodeLoo
         // a multiplier of 6 stored on a pack code still reports 1.
         return new BarcodeLookupResult(
             Found: true, new ProductHit(product.Uid, product.Name, product.Sku, product.UnitCode,
-                product.RetailPrice, product.State, product.IsIncomplete), multiplier, embedded, pack);
+                product.RetailPrice, product.State, product.IsIncomplete, null, null), multiplier, embedded, pack);
     }
 }

@@ -135,7 +135,7 @@ public sealed class SaveCategoryOperation : GuardedOperation<CategoryEdit, Catal
         }
         // The before and after values are the full pipe-joined Describe shape, so a change to any
         // field shows up in the trail. An insert records Absent as its before value.
-        await AuditAsync(actor, AuditAction.Configured, AuditEntityType.Category, uid, former is null ? AuditValue.Absent : AuditValue.FromText(Describe(former)), AuditValue.FromText(Describe(updated)), cancellationToken).ConfigureAwait(false);
+        await AuditAsync(actor, AuditAction.CategoryChanged, AuditEntityType.Category, uid, former is null ? AuditValue.Absent : AuditValue.FromText(Describe(former)), AuditValue.FromText(Describe(updated)), cancellationToken).ConfigureAwait(false);
         return new CatalogGroupOutcome(CatalogGroupVerdict.Applied, uid);
     }
 
@@ -206,7 +206,7 @@ public sealed class ArchiveCategoryOperation : GuardedOperation<(Guid Uid, bool 
         var updated = current with { IsArchived = request.Archived };
         categories.Update(updated);
         // Only the active/archived state is audited, not the full Describe shape.
-        await AuditAsync(actor, AuditAction.Configured, AuditEntityType.Category, request.Uid, AuditValue.FromText(current.IsArchived ? "archived" : "active"), AuditValue.FromText(updated.IsArchived ? "archived" : "active"), cancellationToken).ConfigureAwait(false);
+        await AuditAsync(actor, AuditAction.CategoryChanged, AuditEntityType.Category, request.Uid, AuditValue.FromText(current.IsArchived ? "archived" : "active"), AuditValue.FromText(updated.IsArchived ? "archived" : "active"), cancellationToken).ConfigureAwait(false);
         return new CatalogGroupOutcome(CatalogGroupVerdict.Applied, request.Uid);
     }
 }
@@ -269,7 +269,7 @@ public sealed class SaveBrandOperation : GuardedOperation<BrandEdit, CatalogGrou
         }
         // The audit holds only the name, so a change to NameUrdu alone is stored but appears in
         // the trail with equal before and after text.
-        await AuditAsync(actor, AuditAction.BrandConfigured, AuditEntityType.Brand, uid, former is null ? AuditValue.Absent : AuditValue.FromText(former.Name), AuditValue.FromText(updated.Name), cancellationToken).ConfigureAwait(false);
+        await AuditAsync(actor, AuditAction.BrandChanged, AuditEntityType.Brand, uid, former is null ? AuditValue.Absent : AuditValue.FromText(former.Name), AuditValue.FromText(updated.Name), cancellationToken).ConfigureAwait(false);
         return new CatalogGroupOutcome(CatalogGroupVerdict.Applied, uid);
     }
 }
@@ -309,7 +309,7 @@ public sealed class ArchiveBrandOperation : GuardedOperation<(Guid Uid, bool Arc
         // still reference it.
         var updated = current with { IsArchived = request.Archived };
         brands.Update(updated);
-        await AuditAsync(actor, AuditAction.BrandConfigured, AuditEntityType.Brand, request.Uid, AuditValue.FromText(current.IsArchived ? "archived" : "active"), AuditValue.FromText(updated.IsArchived ? "archived" : "active"), cancellationToken).ConfigureAwait(false);
+        await AuditAsync(actor, AuditAction.BrandChanged, AuditEntityType.Brand, request.Uid, AuditValue.FromText(current.IsArchived ? "archived" : "active"), AuditValue.FromText(updated.IsArchived ? "archived" : "active"), cancellationToken).ConfigureAwait(false);
         return new CatalogGroupOutcome(CatalogGroupVerdict.Applied, request.Uid);
     }
 }

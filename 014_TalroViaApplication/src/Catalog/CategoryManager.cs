@@ -7,7 +7,7 @@ using TalroVia.Domain.Catalog;
 /// <summary>
 /// The outcome of a catalog group operation, with the number of products it concerned.
 /// </summary>
-public readonly record struct CatalogGroupOutcome(CatalogGroupVerdict Verdict, Guid Uid, int ProductCount);
+public readonly record struct CatalogGroupOutcome(CatalogGroupVerdict Verdict, Guid Uid, int ProductCount = 0);
 
 /// <summary>
 /// A category's tax override, distinguishing three situations a plain nullable could not say apart: leave

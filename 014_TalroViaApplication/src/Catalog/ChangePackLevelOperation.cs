@@ -33,9 +33,9 @@ public sealed class ChangePackLevelOperation : PackLevelOperation<ChangePackLeve
 
         // Everything below is read from the stored level, since the request carries only the
         // fields that change.
-        var before = Packs.Find(request.PackLevelUid);
+        var before = Packs.Find(request.PackUid);
         if (before is null)
-            return new(PackLevelVerdict.UnknownPack, Guid.Empty, request.PackLevelUid, null);
+            return new(PackLevelVerdict.UnknownPack, Guid.Empty, request.PackUid, null);
 
         var product = Products.Find(before.ProductUid);
         if (product is null)
@@ -49,15 +49,11 @@ public sealed class ChangePackLevelOperation : PackLevelOperation<ChangePackLeve
         // Archiving and restoring are operations of their own, so neither goes through here.
         if (before.IsArchived)
             return new(PackLevelVerdict.NoChange, before.ProductUid, before.Uid, null);
-        // A request that flips IsArchived is refused as NoChange; only the archive and restore
-        // operations move that flag.
-        if (request.IsArchived is { } archived && archived != before.IsArchived)
-            return new(PackLevelVerdict.NoChange, before.ProductUid, before.Uid, null);
 
         var unitCode = request.UnitCode ?? before.UnitCode;
 
         if (string.IsNullOrWhiteSpace(unitCode))
-            return new(PackLevelVerdict.CouldNotResolveSize, before.ProductUid, before.Uid, null);
+            return new(PackLevelVerdict.UnknownUnit, before.ProductUid, before.Uid, null);
 
         // Only a unit the request names is checked against the unit store, so a stored unit that
         // has since been archived can still be kept.
@@ -73,8 +69,11 @@ public sealed class ChangePackLevelOperation : PackLevelOperation<ChangePackLeve
         if (existing.Any(level => level.Uid != before.Uid && !level.IsArchived && string.Equals(level.UnitCode, unitCode, StringComparison.Ordinal)))
             return new(PackLevelVerdict.UnitAlreadyAPack, before.ProductUid, before.Uid, null);
 
-        // Carried forward if the request did not say.
-        var factor = request.HoldsCount ?? before.Factor;
+        // Carried forward if the request did not say; a new count is resolved the way an added pack's is.
+        var factor = before.Factor;
+        if (request.HoldsCount is { } holds
+            && ResolveFactor(holds, request.HoldsOfPackUid, existing, out factor) is { } factorVerdict)
+            return new(factorVerdict, before.ProductUid, before.Uid, null);
 
         if (
             !FitsRootBase(factor, productUnit)
@@ -92,12 +91,11 @@ public sealed class ChangePackLevelOperation : PackLevelOperation<ChangePackLeve
             UnitCode = unitCode,
             Factor = factor,
             SellPrice = request.SellPrice ?? before.SellPrice,
-            Cost = request.Cost ?? before.Cost,
+            Cost = request.SetCost ? request.Cost : before.Cost,
             IsSold = request.IsSold ?? before.IsSold,
             IsBought = request.IsBought ?? before.IsBought,
             IsDefaultSell = request.IsDefaultSell ?? before.IsDefaultSell,
             IsDefaultBuy = request.IsDefaultBuy ?? before.IsDefaultBuy,
-            IsArchived = request.IsArchived ?? before.IsArchived,
             Ordinal = request.Ordinal ?? before.Ordinal,
         };
 
@@ -119,7 +117,7 @@ public sealed class ChangePackLevelOperation : PackLevelOperation<ChangePackLeve
             return new(PackLevelVerdict.PriceBelowMinimum, before.ProductUid, before.Uid, null);
 
         // Setting a cost takes the right to see it.
-        if (request.Cost is not null && !costIsVisible)
+        if (request.SetCost && request.Cost is not null && !costIsVisible)
             return new(PackLevelVerdict.CostNotPermitted, before.ProductUid, before.Uid, null);
 
         // A default role on a unit that does not play that role is refused, the same way `AddPackLevelOperation` refuses it.
@@ -138,7 +136,7 @@ public sealed class ChangePackLevelOperation : PackLevelOperation<ChangePackLeve
 
         await AuditAsync(
             actor,
-            AuditAction.ProductUpdated,
+            AuditAction.PackLevelChanged,
             AuditEntityType.Product,
             before.ProductUid,
             AuditValue.FromText(Render(before, costIsVisible)),

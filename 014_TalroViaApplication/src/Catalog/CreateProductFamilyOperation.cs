@@ -155,7 +155,7 @@ public sealed class CreateProductFamilyOperation : GuardedOperation<ProductFamil
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Item;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     /// <inheritdoc />
     protected override Task<ProductFamilyOutcome> ExecuteAsync(
@@ -439,8 +439,7 @@ public sealed class CreateProductFamilyOperation : GuardedOperation<ProductFamil
                     given,
                     variantProduct.Uid,
                     BarcodeGenerator.Classify(given),
-                    SellableUnitNumber: 1,
-                    ReplacedBarcodeUid: null);
+                    QuantityMultiplier: 1);
             }
             else if (options[index].IssueBarcode)
             {
@@ -455,8 +454,7 @@ public sealed class CreateProductFamilyOperation : GuardedOperation<ProductFamil
                     issuedCode,
                     variantProduct.Uid,
                     BarcodeSymbology.Code128,
-                    SellableUnitNumber: 1,
-                    ReplacedBarcodeUid: null);
+                    QuantityMultiplier: 1);
                 // Counts only issued barcodes, not supplied ones. This count feeds BarcodesIssued
                 // and the retry decision for a barcode conflict.
                 issued++;
@@ -522,8 +520,8 @@ public sealed class CreateProductFamilyOperation : GuardedOperation<ProductFamil
     private AuditEvent AuditOf(UserActor actor, Product product, string note, int optionCount, Guid? familyOf = null) =>
         AuditEventOf(
             actor,
-            AuditAction.BulkCreated,
-            AuditEntityType.Item,
+            AuditAction.ProductCreated,
+            AuditEntityType.Product,
             product.Uid,
             AuditValue.Absent,
             AuditValue.FromText(

@@ -69,7 +69,7 @@ public sealed class CreateTradeInProductOperation : ProductOperation<NewTradeInP
 
         // Only the three trade-in forms pass; any other device type returns NotATradeInDevice with
         // an empty uid and nothing is created.
-        if (request.Type is not (DeviceType.TradeInPairingLaptop or DeviceType.TradeInAudioDevice or DeviceType.TradeInPhone))
+        if (request.Type is not (DeviceType.Laptop or DeviceType.OtherElectronics or DeviceType.Phone))
         {
             return Task.FromResult(new CatalogEditOutcome(
                 CatalogEditVerdict.NotATradeInDevice, Guid.Empty, default, "", default, default, ""));
@@ -82,12 +82,12 @@ public sealed class CreateTradeInProductOperation : ProductOperation<NewTradeInP
             Name = request.Name.Trim(),
             Price = Money.Zero(request.Currency),
             UnitCode = request.UnitCode,
-            Type = ProductType.Standard,
+            Type = ProductType.Stocked,
             BrandUid = request.BrandUid,
 
             // A trade-in device is taken in, possibly serial-bearing, and must name its kind -
             // one of the three trade-in forms, or the coordinator can never recognise it.
-            SerialCaptureMode = SerialCaptureMode.Simple,
+            SerialCaptureMode = SerialCaptureMode.OneCode,
             DeviceType = request.Type,
             IsIncomplete = true
         };

@@ -44,7 +44,7 @@ public sealed class EditProductOperation : ProductOperation<Product>
         this.packs = packs;
     }
 
-    protected override PermissionKey? RequiredPermission => Permissions.ProductEdit;
+    protected override PermissionKey RequiredPermission => Permissions.ProductEdit;
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
 
     /// <summary>
@@ -132,7 +132,7 @@ public sealed class EditProductOperation : ProductOperation<Product>
         // prior covers exactly as they were.
         IReadOnlyList<WarrantyCover>? decodable = request.WarrantyCovers;
         // One invalid cover rejects the whole edit; nothing partial is written.
-        if (decodable is not null && decodable.Any(cover => cover.Check() != WarrantyCoverIssue.None))
+        if (decodable is not null && decodable.Any(cover => cover.Check() != WarrantyCoverProblem.None))
         {
             return new CatalogEditOutcome(CatalogEditVerdict.WarrantyCoverInvalid, request.Uid, default, "", default, default, "");
         }
@@ -201,7 +201,7 @@ public sealed class EditProductOperation : ProductOperation<Product>
         request = request with { DeviceType = DeviceTypeFor(request.SerialCaptureMode, request.DeviceType) };
 
         // The device type is locked once the product has moved, like the tracking flags, unless the product was not a device before.
-        if (request.DeviceType != before.DeviceType && before.DeviceType != DeviceType.NotADevice && movements.HasMoved(request.Uid))
+        if (request.DeviceType != before.DeviceType && before.DeviceType != DeviceType.None && movements.HasMoved(request.Uid))
         {
             return new CatalogEditOutcome(CatalogEditVerdict.TrackingFlagLocked, request.Uid, default, "", default, default, "");
         }
@@ -233,7 +233,7 @@ public sealed class EditProductOperation : ProductOperation<Product>
         Products.Update(request with { State = before.State });
 
         // The after-image repeats the State override so the audit matches the stored row exactly.
-        await AuditAsync(actor, AuditAction.ProductRecorded, AuditEntityType.Product, request.Uid,
+        await AuditAsync(actor, AuditAction.ProductEdited, AuditEntityType.Product, request.Uid,
                 before: AuditValue.FromText(Render(before)),
                 after: AuditValue.FromText(Render(request with { State = before.State })),
                 cancellationToken)
@@ -260,9 +260,9 @@ public sealed class EditProductOperation : ProductOperation<Product>
 
         if (request.SerialTracked)
         {
-            // Serial-tracked products are judged only by the completeness gaps, with no supplier
-            // and no medicine details considered.
-            return ProductCompleteness.Gaps(request.CategoryUid, request.TaxGroupUid, supplier: null, managedSerials: true, medicineDetails: false, request.RetailPrice) != ProductCompletenessGap.None;
+            // Serial-tracked products are judged only by the completeness gaps, where only the
+            // category counts for a device-tracked product.
+            return ProductCompleteness.Gaps(request.CategoryUid, request.TaxGroupUid, null, tracksDevices: true, hasVariants: false, request.RetailPrice) != ProductGaps.None;
         }
         if (hadRetail && hadOldRetail)
         {

@@ -24,9 +24,7 @@ public sealed class FindOptionVocabulary : IFindOptionVocabulary
 
     public IReadOnlyList<FindAttributeRow> Attributes()
     {
-        // Vertical templates are included, so their options appear in the drop-down alongside
-        // ordinary attributes.
-        return [.. variants.Attributes(includeVerticalTemplates: true)
+        return [.. variants.Attributes()
             .Select(attribute => new FindAttributeRow(attribute.Uid, attribute.Name))];
     }
 

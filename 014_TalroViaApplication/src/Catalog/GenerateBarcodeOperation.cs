@@ -103,16 +103,16 @@ public sealed class GenerateBarcodeOperation : ProductOperation<GenerateBarcodeR
             Product? holder = Products.Find(existingAssignment.ProductUid);
             // The minted value is returned even on failure so the caller can show which code
             // collided.
-            return new CatalogEditOutcome(CatalogEditVerdict.BarcodeTaken, request.ProductUid, HolderUid: existingAssignment.ProductUid, HolderName: holder?.Name ?? string.Empty, GeneratedValue: generated);
+            return new CatalogEditOutcome(CatalogEditVerdict.BarcodeTaken, request.ProductUid, ConflictingProductUid: existingAssignment.ProductUid, ConflictingProductName: holder?.Name ?? string.Empty, GeneratedBarcode: generated);
         }
 
         // Generated codes always go on the product itself with a multiplier of one, never on a
         // pack.
         barcodes.Add(new BarcodeAssignment(generated, request.ProductUid, BarcodeSymbology.Ean13, 1, PackUid: null));
         Products.Update(product);
-        await AuditAsync(actor, AuditAction.BarcodeAssigned, AuditEntityType.Product, request.ProductUid,
+        await AuditAsync(actor, AuditAction.BarcodeChanged, AuditEntityType.Product, request.ProductUid,
             AuditValue.Absent, AuditValue.FromText(generated), cancellationToken).ConfigureAwait(false);
 
-        return new CatalogEditOutcome(CatalogEditVerdict.Applied, request.ProductUid, GeneratedValue: generated);
+        return new CatalogEditOutcome(CatalogEditVerdict.Applied, request.ProductUid, GeneratedBarcode: generated);
     }
 }

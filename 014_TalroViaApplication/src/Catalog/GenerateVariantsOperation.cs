@@ -56,7 +56,7 @@ public sealed class GenerateVariantsOperation(
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.VariantGeneration;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     protected override async Task<VariantOutcome> ExecuteAsync(
         UserActor actor,
@@ -211,7 +211,7 @@ public sealed class GenerateVariantsOperation(
 
         // Pack levels are copied only for serial-free stock products; any other parent gives each
         // variant none.
-        var packLevelSource = packLevels is not null && parent.Type == ProductType.Stock && !parent.SerialTracked
+        var packLevelSource = packLevels is not null && parent.Type == ProductType.Stocked && !parent.SerialTracked
             ? packLevels.ForProduct(parent.Uid, false)
             : [];
 
@@ -343,8 +343,8 @@ public sealed class GenerateVariantsOperation(
                 // total given after, so both entries exist for a distributed run.
                 await AuditAsync(
                     actor,
-                    AuditAction.VariantsStockDistributed,
-                    AuditEntityType.VariantGeneration,
+                    AuditAction.StockAdjusted,
+                    AuditEntityType.Product,
                     request.ParentUid,
                     AuditValue.FromText(string.Create(
                         System.Globalization.CultureInfo.InvariantCulture,
@@ -353,7 +353,7 @@ public sealed class GenerateVariantsOperation(
                         System.Globalization.CultureInfo.InvariantCulture,
                         $"given to {split.Shares.Count} variants: {split.Shares.Sum(each => each.Quantity.ToDecimal())}")),
                     cancellationToken,
-                    reason: MovementReason.VariantConversion.ToString()).ConfigureAwait(false);
+                    reason: MovementReason.VariantChange.ToString()).ConfigureAwait(false);
             }
             else
             {
@@ -371,8 +371,8 @@ public sealed class GenerateVariantsOperation(
 
         await AuditAsync(
             actor,
-            AuditAction.VariantsGenerated,
-            AuditEntityType.VariantGeneration,
+            AuditAction.ProductCreated,
+            AuditEntityType.Product,
             request.ParentUid,
             AuditValue.Absent,
             AuditValue.FromText(string.Create(

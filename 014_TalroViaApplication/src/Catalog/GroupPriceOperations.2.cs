@@ -112,7 +112,7 @@ public sealed class SetGroupPricesOperation : GuardedOperation<SetGroupPricesReq
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerGroupPrice;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PriceList;
 
     /// <inheritdoc/>
     protected override async Task<GroupPriceChangeOutcome> ExecuteAsync(UserActor actor, SetGroupPricesRequest request, CancellationToken cancellationToken)
@@ -138,7 +138,7 @@ public sealed class SetGroupPricesOperation : GuardedOperation<SetGroupPricesReq
         /* A product stated twice is refused outright, before a row is judged, with every repeated product named. */
         var repeated = request.Changes.GroupBy(change => change.ProductUid)
             .Where(same => same.Count() > 1)
-            .Select(same => new GroupPriceRefusal(same.Key, GroupPriceRefusalReason.Repeated, Price: null, Mrp: null))
+            .Select(same => new GroupPriceRefusal(same.Key, GroupPriceRefusalReason.Repeated, Minimum: null, Ceiling: null))
             .ToArray();
         if (repeated.Length > 0)
         {
@@ -184,8 +184,8 @@ public sealed class SetGroupPricesOperation : GuardedOperation<SetGroupPricesReq
                 group,
                 (change, before, after) => AuditAsync(
                     actor,
-                    AuditAction.GroupPriceSet,
-                    AuditEntityType.CustomerGroupPrice,
+                    AuditAction.PriceListChanged,
+                    AuditEntityType.PriceList,
                     change.ProductUid,
                     before,
                     after,
@@ -237,7 +237,7 @@ public sealed class ClearGroupPriceOperation : GuardedOperation<ClearGroupPriceR
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerGroupPrice;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PriceList;
 
     /// <inheritdoc/>
     protected override async Task<GroupPriceChangeOutcome> ExecuteAsync(UserActor actor, ClearGroupPriceRequest request, CancellationToken cancellationToken)
@@ -275,8 +275,8 @@ public sealed class ClearGroupPriceOperation : GuardedOperation<ClearGroupPriceR
         // "none".
         await GroupPriceRules.AuditAll(result.Written, group, (change, before, after) => AuditAsync(
             actor,
-            AuditAction.GroupPriceSet,
-            AuditEntityType.CustomerGroupPrice,
+            AuditAction.PriceListChanged,
+            AuditEntityType.PriceList,
             change.ProductUid,
             before,
             after,
@@ -338,7 +338,7 @@ public sealed class ViewGroupPriceSummariesOperation : GuardedOperation<GroupPri
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerGroup;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PriceList;
 
     /// <inheritdoc/>
     protected override Task<IReadOnlyList<GroupPriceSummary>> ExecuteAsync(UserActor actor, GroupPriceSummaryRequest request, CancellationToken cancellationToken)
@@ -373,7 +373,7 @@ public sealed class ViewGroupPriceSummariesOperation : GuardedOperation<GroupPri
                     // price on it and the discounted retail price cannot be reached, since a set
                     // price replaces the percentage price for that product.
                     if (!product.GroupsWithSetPrice.Contains(group.Uid)
-                        && GroupUnitPrice.ForPercentage(product.Retail, group.DiscountScaledPercentage, product.Minimum, mode).Unreachable)
+                        && GroupUnitPrice.ForPercentage(product.Retail, group.DiscountScaledPercentage, product.Minimum, mode).Held)
                     {
                         lowered++;
                     }

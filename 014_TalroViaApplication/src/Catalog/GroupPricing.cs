@@ -173,7 +173,7 @@ public sealed class GroupPricing : IGroupPricing, ICartGroupPrices
         if (product.SetPrice is { } set)
         {
             var (price, improper) = GroupUnitPrice.ForSetPrice(set, product.Minimum);
-            return new GroupPrice(price, GroupPriceSource.Set, improper);
+            return new GroupPrice(price, GroupPriceSource.SetForGroup, improper);
         }
 
         // With no SET price and no retail there is nothing to charge; the source still reads
@@ -191,6 +191,6 @@ public sealed class GroupPricing : IGroupPricing, ICartGroupPrices
         // configured rounding mode; dropsMinimum flags a result under the product's floor, and the
         // price is returned either way.
         var (discounted, dropsMinimum) = GroupUnitPrice.ForPercentage(retail, scaledPercentage, product.Minimum, mode);
-        return new GroupPrice(discounted, GroupPriceSource.Discount, dropsMinimum);
+        return new GroupPrice(discounted, GroupPriceSource.GroupPercentage, dropsMinimum);
     }
 }

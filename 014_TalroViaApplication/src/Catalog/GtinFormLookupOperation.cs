@@ -88,7 +88,7 @@ public sealed class GtinFormLookupOperation : GuardedOperation<string, GtinFormL
         if (distinct == 1 && !severalPacks) {
             // The first resolved row carries the answer; it already holds the pack multiplier and
             // pack price.
-            return Task.FromResult(new GtinFormLookupResult(GtinFormOutcome.One, resolved[0].Result));
+            return Task.FromResult(new GtinFormLookupResult(GtinFormOutcome.One, resolved[0].Result, Array.Empty<ProductHit>()));
         }
 
         var hits = new List<ProductHit>();
@@ -100,13 +100,10 @@ public sealed class GtinFormLookupOperation : GuardedOperation<string, GtinFormL
                 continue;   // the label's GTIN-13 and GTIN-14 are one product's; EAN-8 likewise
             }
             // Rows in resolved all have Found set, so Product is taken as present here.
-            var hit = result.Product!;
-            // The flag is set on the shared hit object, so any other holder of the same result
-            // sees it as well.
-            hit.GtinFormsAmbiguous = true;   // one value read two ways already resolved: flag it
+            var hit = result.Product!.Value with { GtinFormsAmbiguous = true };   // one value read two ways already resolved: flag it
             hits.Add(hit);
         }
 
-        return Task.FromResult(new GtinFormLookupResult(GtinFormOutcome.Several, null, hits));
+        return Task.FromResult(new GtinFormLookupResult(GtinFormOutcome.Several, default, hits));
     }
 }

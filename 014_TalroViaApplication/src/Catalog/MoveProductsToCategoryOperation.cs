@@ -207,7 +207,7 @@ public sealed class MoveProductsToCategoryOperation
         {
             await this.AuditAsync(
                 actor,
-                AuditAction.ProductMovedToCategory,
+                AuditAction.ProductEdited,
                 AuditEntityType.Product,
                 after.Uid,
                 AuditValue.FromText(Describe(before.CategoryUid, names)),
@@ -217,7 +217,7 @@ public sealed class MoveProductsToCategoryOperation
         }
 
         return new MoveProductsOutcome(
-            MoveProductsVerdict.Moved,
+            MoveProductsVerdict.Applied,
             planned.Count,
             alreadyThere,
             [.. planned.Select(static each => each.After.Uid)],

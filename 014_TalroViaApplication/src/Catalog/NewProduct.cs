@@ -37,7 +37,7 @@ public sealed record NewProduct
 
     public Guid? TaxGroupUid { get; init; }
 
-    public ProductType Type { get; init; } = ProductType.Physical;
+    public ProductType Type { get; init; } = ProductType.Stocked;
 
     public bool IsWeighed { get; init; }
 
@@ -92,7 +92,7 @@ public sealed record NewProduct
     /// <summary>
     /// Defaults to Warn when no action is given.
     /// </summary>
-    public ExpiryAction OnExpiry { get; init; } = ExpiryAction.Warn;
+    public ExpiryAction OnExpiry { get; init; } = ExpiryAction.WarnAndAllow;
     public bool ReturnableToSupplier { get; init; }
 
     // Warranty & service

@@ -39,7 +39,7 @@ public abstract class PackLevelOperation<TRequest> : GuardedOperation<TRequest, 
 
     protected IUnitStore Units { get; }
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PackLevel;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     /// <summary>True when <paramref name="product"/> is one a pack can attach to — a stocked,
     /// non-serial-tracked product whose unit resolves to an active definition (a derived unit must

@@ -107,9 +107,9 @@ public sealed class PackStockReader
 
             var productUnit = stocked.ProductUnit;
 
-            // Products with no unit, serial-tracked products, services and bundles are skipped and
-            // never broken down into packs.
-            if (productUnit is null || stocked.SerialTracked || stocked.Type is ProductType.Service or ProductType.Bundle)
+            // Products with no unit, serial-tracked products and services are skipped and never
+            // broken down into packs.
+            if (productUnit is null || stocked.SerialTracked || stocked.Type is ProductType.Service)
                 continue;
 
             levels[productUid] = new(

@@ -1,4 +1,5 @@
 using TalroVia.Core.Monetary;
+using TalroVia.Domain.Sales;
 
 namespace TalroVia.Application.Catalog;
 

@@ -1,5 +1,6 @@
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Sales;
 
 namespace TalroVia.Application.Catalog;
 
@@ -16,7 +17,7 @@ public static class PriceResolver
         if (product == null)
         {
             // Tax-inclusive flag is false here only because there is no product to read it from.
-            return new PriceResolution(PriceResolutionVerdict.UnknownProduct, default, false, PriceSource.SaleTime);
+            return new PriceResolution(PriceResolutionVerdict.UnknownProduct, default, false, PriceSource.NotApplicable);
         }
 
         // A manual price is used even when the product has a stored price, and even if it is zero.
@@ -26,20 +27,20 @@ public static class PriceResolver
                 PriceResolutionVerdict.Resolved,
                 entered,
                 product.PriceIsTaxInclusive,
-                PriceSource.ManualEntry);
+                PriceSource.Typed);
         }
 
         // With no manual price and no stored price, the verdict is NoPriceSet; the amount is
         // default and must not be used as a price.
         if (product.RetailPrice is not { } stored)
         {
-            return new PriceResolution(PriceResolutionVerdict.NoPriceSet, default, product.PriceIsTaxInclusive, PriceSource.SaleTime);
+            return new PriceResolution(PriceResolutionVerdict.NoPriceSet, default, product.PriceIsTaxInclusive, PriceSource.NotApplicable);
         }
 
         return new PriceResolution(
             PriceResolutionVerdict.Resolved,
             stored,
             product.PriceIsTaxInclusive,
-            PriceSource.Catalog);
+            PriceSource.UnitPrice);
     }
 }

@@ -67,7 +67,7 @@ internal static class ProductCreationRules
     /// requested type is a defined one.
     /// </summary>
     internal static DeviceType DeviceTypeFor(SerialCaptureMode mode, DeviceType requested)
-        => mode == SerialCaptureMode.None || !DeviceTypes.IsDefined(requested) ? DeviceType.NotSerialTracked : requested;
+        => mode == SerialCaptureMode.Off || !DeviceTypes.IsDefined(requested) ? DeviceType.None : requested;
 
     /// <summary>The covers with their names trimmed.</summary>
     internal static IReadOnlyList<WarrantyCover> TrimmedCovers(IReadOnlyList<WarrantyCover> covers)
@@ -143,7 +143,7 @@ internal static class ProductCreationRules
             return new ProductBuild(CatalogEditVerdict.PriceBelowMinimum, null);
         }
 
-        if (request.WarrantyCovers.Any(cover => cover.Check() != WarrantyCoverFault.None))
+        if (request.WarrantyCovers.Any(cover => cover.Check() != WarrantyCoverProblem.None))
         {
             return new ProductBuild(CatalogEditVerdict.WarrantyCoverInvalid, null);
         }
@@ -164,7 +164,7 @@ internal static class ProductCreationRules
 
         if (request.Barcode.Length > 0)
         {
-            var holder = GtinFormMatch.FindHolder(barcodes, request.Barcode);
+            var holder = GtinFormMatch.FindHolder(barcodes, request.Barcode, null);
             if (holder is not null)
             {
                 // The conflict names the product holding the barcode. If that product cannot be
@@ -225,7 +225,7 @@ internal static class ProductCreationRules
             StorageConditions = request.StorageConditions,
             ShelfLocation = request.ShelfLocation,
             IsMedicine = request.IsMedicine
-                ?? (request.SerialCaptureMode == SerialCaptureMode.None && (medicineByDefault?.Invoke() ?? false)),
+                ?? (request.SerialCaptureMode == SerialCaptureMode.Off && (medicineByDefault?.Invoke() ?? false)),
         };
 
         // An aggregate may not reach the store describing something the

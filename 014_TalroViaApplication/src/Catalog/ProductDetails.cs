@@ -139,7 +139,7 @@ public sealed record ProductDetails
         CostTo = null,
         MinPriceFrom = null,
         MinPriceTo = null,
-        Supplier = Supplier is null ? null : Supplier.Value with { AgreedCost = null },
+        Supplier = Supplier is null ? null : Supplier with { AgreedCost = null },
         Packs = [.. Packs.Select(pack => pack with { Cost = null })],
         Lots = [.. Lots.Select(lot => lot with { Cost = null })],
         Units = [.. Units.Select(unit => unit with { Cost = null })],

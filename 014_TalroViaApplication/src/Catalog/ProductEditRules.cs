@@ -51,7 +51,7 @@ public static class ProductAuditShape
 
     // The default cover is written without the part.
     private static string ForPart(WarrantyCover cover)
-        => cover.For == WarrantyCoverFor.WholeStore
+        => cover.For == WarrantyCoverFor.EveryDevice
             ? string.Empty
             : ":for" + ((int)cover.For).ToString(CultureInfo.InvariantCulture);
 

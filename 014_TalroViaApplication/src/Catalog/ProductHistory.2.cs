@@ -96,7 +96,7 @@ public sealed class ViewProductHistoryOperation : GuardedOperation<ProductHistor
         // lines. Otherwise profit and margin stay null.
         if (withCost && lines.Count > 0)
         {
-            var movements = ledger.Read(new StockLedgerQuery(request.ProductUid, From: request.From, To: request.To))
+            var movements = ledger.Read(new StockLedgerQuery(request.ProductUid, FromBusinessDay: request.From, ToBusinessDay: request.To))
                 .Where(entry => MovementBuckets.BucketOf(entry.Reason, entry.SourceType) == MovementBucket.Sold)
                 .ToList();
             if (movements.Count > 0)
@@ -145,7 +145,7 @@ public sealed class ViewProductHistoryOperation : GuardedOperation<ProductHistor
 
                 var decodedBefore = MoneyOf(before, key, currency);
                 var decodedAfter = MoneyOf(after, key, currency);
-                var created = row.Action == AuditAction.Create;
+                var created = row.Action == AuditAction.ProductCreated;
                 // A create row shows every field it set, with no before value, and skips only
                 // fields that have no readable after value.
                 if (created && decodedAfter is null)

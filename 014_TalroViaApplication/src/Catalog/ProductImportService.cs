@@ -26,11 +26,11 @@ public sealed record ProductListRequest
 	/// Defaults to empty collections, so readers of an unset request never meet null.
 	/// </summary>
 	public IReadOnlyCollection<Guid> Matching { get; init; } = [];
-	public ProductListShow Show { get; init; } = ProductListShow.Active;
+	public ProductListShow Show { get; init; } = ProductListShow.Grouped;
 	public IReadOnlySet<Guid> ExpandedFamilies { get; init; } = new HashSet<Guid>();
 	public IReadOnlySet<Guid> CollapsedFamilies { get; init; } = new HashSet<Guid>();
-	public ProductListBasis Basis { get; init; } = ProductListBasis.ByCashRoundedPrice;
-	public ProductWorklist Worklist { get; init; } = ProductWorklist.None;
+	public ProductListBasis? Basis { get; init; }
+	public ProductWorklist Worklist { get; init; } = ProductWorklist.All;
 	public IReadOnlySet<Guid> AddedByImport { get; init; } = new HashSet<Guid>();
 	public Guid? CategoryUid { get; init; }
 	public Guid? BrandUid { get; init; }

@@ -81,7 +81,7 @@ public static class ProductListComputation
         // The page size is held to 1–200, so a zero or negative size still pages and a huge one
         // cannot ask for the whole catalog at once.
         var pageSize = Math.Clamp(request.PageSize, 1, 200);
-        return request.Show == ProductListShow.Flat
+        return request.Show == ProductListShow.AllRows
             ? PageOfRows(basis, request, candidates.Where(IsListed), rank, sort, descending, pageSize)
             : PageOfFamilies(basis, request, candidates, IsListed, rank, sort, descending, pageSize);
     }
@@ -454,7 +454,7 @@ public static class ProductListComputation
         ProductStockFilter.Any => true,
         ProductStockFilter.InStock => row.OnHand is { ScaledUnits: > 0 },
         ProductStockFilter.Low => row.Stock == StockStatus.Low,
-        ProductStockFilter.Out => row.Stock is StockStatus.Out or StockStatus.Negative,
+        ProductStockFilter.Out => row.Stock is StockStatus.Out or StockStatus.BelowZero,
         _ => throw new ArgumentOutOfRangeException(nameof(filter), filter, "Not a declared stock filter.")
     };
 
@@ -493,7 +493,7 @@ public static class ProductListComputation
                 {
                     // The on-hand stays null when no option has a stock row, which is different
                     // from zero. A parent never gets a stock status.
-                    onHand = (onHand ?? Quantity.Zero) + optionStock.OnHand;
+                    onHand = (onHand ?? Quantity.Zero(optionStock.OnHand.Unit)) + optionStock.OnHand;
                 }
             }
         }

@@ -9,4 +9,7 @@ public enum ProductPriceField
     Cost = 2,
     Minimum = 3,
     Mrp = 4,
+
+    /// <summary>The edit as a whole, carrying no amounts: who last edited the product, and when.</summary>
+    All = 5,
 }

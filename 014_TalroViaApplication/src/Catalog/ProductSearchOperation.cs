@@ -1004,6 +1004,14 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
         return new FamilyRead(options, optionStock, headings);
     }
 
+    /// <summary>
+    /// An option counts toward its family only while it is on sale: not archived, and admitted by
+    /// the edition's availability.
+    /// </summary>
+    private bool IsListedOption(Product option) =>
+        option.State == ProductState.Active
+        && (availability is null || availability.IsAvailable(option.Uid));
+
     private (IReadOnlyDictionary<Guid, string> Brands, IReadOnlyDictionary<Guid, string> Categories) ReadDisplayNames()
     {
         var brandNames = new Dictionary<Guid, string>();

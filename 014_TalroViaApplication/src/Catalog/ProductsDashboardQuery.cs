@@ -78,7 +78,7 @@ public sealed class ProductsDashboardQuery : GuardedOperation<ProductsDashboardR
             today.AddDays(-90),
             current && !before,
             withCost && !before,
-            withHeld ? new StockListScope(branchUid) : null,
+            withHeld ? new StockListScope(branchUid, false, null, null) : null,
             7));
 
         // No stock rows are passed, so the rows reflect the catalogue alone.

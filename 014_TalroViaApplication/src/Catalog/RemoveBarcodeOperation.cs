@@ -48,7 +48,7 @@ public sealed class RemoveBarcodeOperation : ProductOperation<AssignBarcodeReque
         // the code and the after value is absent.
         barcodes.Remove(request.Value);
         Products.Update(product);
-        await AuditAsync(actor, AuditAction.BarcodeAssigned, AuditEntityType.Product, request.ProductUid,
+        await AuditAsync(actor, AuditAction.BarcodeChanged, AuditEntityType.Product, request.ProductUid,
             AuditValue.FromText(request.Value), AuditValue.Absent, cancellationToken).ConfigureAwait(false);
 
         return new CatalogEditOutcome(CatalogEditVerdict.Applied, request.ProductUid);

@@ -61,7 +61,7 @@ public sealed class RestorePackLevelOperation : PackLevelOperation<Guid>
 
         await AuditAsync(
             actor,
-            AuditAction.ProductUpdated,
+            AuditAction.PackLevelChanged,
             AuditEntityType.Product,
             before.ProductUid,
             AuditValue.FromText(Render(before, costIsVisible)),

@@ -43,7 +43,7 @@ public sealed class SaveUnitOperation
     // Refused against a locked terminal.
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.UnitDefinition;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Unit;
 
     protected override async Task<UnitOutcome> ExecuteAsync(
         UserActor actor, UnitEdit request, CancellationToken cancellationToken)
@@ -99,20 +99,19 @@ public sealed class SaveUnitOperation
             return new UnitOutcome(UnitVerdict.DuplicateCode, Guid.Empty, code, 0);
 
         string abbreviation = (request.Abbreviation ?? string.Empty).Trim();
-        // A new unit is always simple and custom-made: it is its own reference with factor 1, has
-        // no plural name and is never shipped.
+        // A new unit is always simple and custom-made: it is its own base with factor 1 and has no
+        // Urdu name.
         UnitDefinition created = new(
             Uid: this.ids.NewId(),
             Code: code,
             Name: name,
-            PluralName: string.Empty,
+            NameUrdu: string.Empty,
             Abbreviation: abbreviation.Length == 0 ? code : abbreviation,
             DecimalPlaces: request.DecimalPlaces,
-            IsComposite: false,
-            ReferenceCode: code,
-            ReferenceFactor: 1,
-            Class: request.Class,
-            IsShipped: false);
+            IsWeight: request.Class == UnitClass.Measurable,
+            BaseCode: code,
+            FactorToBase: 1,
+            Class: request.Class);
 
         this.units.Add(created);
 
@@ -120,8 +119,8 @@ public sealed class SaveUnitOperation
         // trail.
         await this.AuditAsync(
             actor,
-            AuditAction.Update,
-            AuditEntityType.UnitDefinition,
+            AuditAction.UnitChanged,
+            AuditEntityType.Unit,
             created.Uid,
             AuditValue.Absent,
             AuditValue.FromText(UnitRules.Describe(created)),
@@ -179,8 +178,8 @@ public sealed class SaveUnitOperation
 
         await this.AuditAsync(
             actor,
-            AuditAction.Update,
-            AuditEntityType.UnitDefinition,
+            AuditAction.UnitChanged,
+            AuditEntityType.Unit,
             saved.Uid,
             AuditValue.FromText(UnitRules.Describe(before)),
             AuditValue.FromText(UnitRules.Describe(saved)),

@@ -220,7 +220,7 @@ public sealed class SaveVariantGridOperation
                     row,
                     held.TryGetValue(row, out var p) ? p.Name : string.Empty,
                     VariantGridRefusalReason.SkuTaken,
-                    conflictingName: sku));
+                    ConflictingName: sku));
             }
         }
         // Current levels are read before the all-or-nothing check, and only rows whose Minimum is
@@ -247,7 +247,7 @@ public sealed class SaveVariantGridOperation
         {
             await AuditAsync(
                 actor,
-                AuditAction.ProductVariantGridSaved,
+                AuditAction.ProductEdited,
                 AuditEntityType.Product,
                 after.Uid,
                 AuditValue.FromText(Describe(before)),
@@ -261,10 +261,12 @@ public sealed class SaveVariantGridOperation
             // the grid does not carry stay as stored.
             if (existing.TryGetValue(product, out var current))
             {
-                merged = current with { };
-                merged.Minimum = carried.Minimum;
-                merged.ReorderPoint = carried.ReorderPoint;
-                merged.ReorderQuantity = carried.ReorderQuantity;
+                merged = current with
+                {
+                    Minimum = carried.Minimum,
+                    ReorderPoint = carried.ReorderPoint,
+                    ReorderQuantity = carried.ReorderQuantity,
+                };
             }
             var fit = await setLevels.InvokeAsync(
                 actor, merged, cancellationToken).ConfigureAwait(false);
@@ -283,15 +285,15 @@ public sealed class SaveVariantGridOperation
     private static Product Apply(Product stored, VariantGridEdit edit)
     {
         // Copying with "with" leaves the stored product unchanged, so it can still serve as the
-        // audit's before-image and the no-change test.
-        var after = stored with { };
-        // A null field in the edit keeps the stored value; a grid edit can set a column but never
-        // clear it.
-        after.RetailPrice = edit.Price ?? stored.RetailPrice;
-        after.CostPrice = edit.Cost ?? stored.CostPrice;
-        after.MinSellingPrice = edit.MinPrice ?? stored.MinSellingPrice;
-        after.Sku = edit.Sku ?? stored.Sku;
-        return after;
+        // audit's before-image and the no-change test. A null field in the edit keeps the stored
+        // value; a grid edit can set a column but never clear it.
+        return stored with
+        {
+            RetailPrice = edit.Price ?? stored.RetailPrice,
+            CostPrice = edit.Cost ?? stored.CostPrice,
+            MinSellingPrice = edit.MinPrice ?? stored.MinSellingPrice,
+            Sku = edit.Sku ?? stored.Sku,
+        };
     }
 
     /// <summary>
@@ -300,7 +302,7 @@ public sealed class SaveVariantGridOperation
     /// </summary>
     private static string Describe(Product product)
     {
-        return FormattableString.Invariant(
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"price_e4={Scaled(product.RetailPrice)};"
             + $"cost_e4={Scaled(product.CostPrice)};"
             + $"min_price_e4={Scaled(product.MinSellingPrice)};"

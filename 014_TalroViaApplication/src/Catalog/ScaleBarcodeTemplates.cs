@@ -40,7 +40,7 @@ public static class ScaleBarcodeTemplates
         7,
         5,
         minorUnits,
-        EmbeddedDataKind.FixedPrice,
+        EmbeddedDataKind.Price,
         true,
         true,
         true);

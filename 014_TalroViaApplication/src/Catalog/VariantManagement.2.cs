@@ -60,7 +60,7 @@ public sealed class SaveAttributeOperation(
         var uid = request.Uid == Guid.Empty ? ids.NewId() : request.Uid;
         var attribute = request with { Uid = uid, Name = request.Name.Trim(), Code = code };
         variants.SaveAttribute(attribute);
-        await AuditAsync(actor, AuditAction.ProductVariantEdited, AuditEntityType.Product, uid,
+        await AuditAsync(actor, AuditAction.ProductEdited, AuditEntityType.Product, uid,
             before is null ? AuditValue.Absent : AuditValue.FromText(Describe(before)), AuditValue.FromText(before is null ? attribute.Name : Describe(attribute)), cancellationToken).ConfigureAwait(false);
         return new CatalogEditOutcome(CatalogEditVerdict.Applied, uid, Guid.Empty, "", default, default, "");
     }
@@ -137,7 +137,7 @@ public sealed class SaveAttributeValueOperation(
         var uid = request.Uid == Guid.Empty ? ids.NewId() : request.Uid;
         var value = request with { Uid = uid, Name = request.Name.Trim(), Code = code, LabelCode = labelCode };
         variants.SaveValue(value);
-        await AuditAsync(actor, AuditAction.ProductVariantEdited, AuditEntityType.Product, uid,
+        await AuditAsync(actor, AuditAction.ProductEdited, AuditEntityType.Product, uid,
             before is null ? AuditValue.Absent : AuditValue.FromText(Describe(before)), AuditValue.FromText(before is null && labelCode.Length == 0 ? value.Name : Describe(value)), cancellationToken).ConfigureAwait(false);
         return new CatalogEditOutcome(CatalogEditVerdict.Applied, uid, Guid.Empty, "", default, default, "");
     }

@@ -88,7 +88,7 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
     /// </summary>
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Settings;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PriceList;
 
     protected override Task<GroupPricePage> ExecuteAsync(
         UserActor actor, GroupPriceQuery request, CancellationToken cancellationToken)
@@ -102,8 +102,8 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
         if (group is null)
         {
             return Task.FromResult(new GroupPricePage(
-                GroupFound: false, GroupScaledPercentage: 0,
-                Rows: Array.Empty<GroupPriceRow>(), FilteredCount: 0));
+                GroupFound: false, DiscountScaledPercentage: 0,
+                Rows: Array.Empty<GroupPriceRow>(), Matching: 0));
         }
 
         // Limit is held to 1..200, so zero or negative requests still return one row and oversized
@@ -142,9 +142,9 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
             // Paging happens in memory on the narrowed set, so offset and limit are applied after
             // filtering; an offset past the end yields an empty Rows with the true FilteredCount.
             return Task.FromResult(new GroupPricePage(
-                GroupFound: true, GroupScaledPercentage: percentage,
+                GroupFound: true, DiscountScaledPercentage: percentage,
                 Rows: all.Skip(offset).Take(limit).ToArray(),
-                FilteredCount: all.Length));
+                Matching: all.Length));
         }
 
         (IReadOnlyList<GroupPriceProduct> page, int filteredCount) = store.Page(
@@ -158,9 +158,9 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
 
         return Task.FromResult(new GroupPricePage(
             GroupFound: true,
-            GroupScaledPercentage: percentage,
+            DiscountScaledPercentage: percentage,
             Rows: rows,
-            FilteredCount: filteredCount));
+            Matching: filteredCount));
     }
 
     /// <summary>

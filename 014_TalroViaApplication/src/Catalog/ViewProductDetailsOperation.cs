@@ -12,7 +12,7 @@ public sealed class ViewProductDetailsOperation(
     IAuditWriter audit,
     Guid branchUid,
     Guid? registerUid)
-    : GuardedOperation<ProductDetailsRequest, ProductDetails?>(audit, branchUid, registerUid, roles: null)
+    : GuardedOperation<ProductDetailsRequest, ProductDetails?>(audit, branchUid, registerUid, branchRole: null)
 {
     /// <summary>
     /// Lot and unit sources may be null, which leaves those panels unfilled; the details source and

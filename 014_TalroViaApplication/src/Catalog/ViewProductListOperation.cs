@@ -86,7 +86,7 @@ public sealed class ViewProductListOperation : GuardedOperation<ProductListReque
             snapshot,
             StockListComputation
                 .Rows(
-                    this.stock.Read(new StockListScope(this.branchUid, this.levelsInBuild)),
+                    this.stock.Read(new StockListScope(this.branchUid, this.levelsInBuild, null, null)),
                     null,
                     false,
                     day,

@@ -273,7 +273,7 @@ public static class CustomerDisplayProjector
 
         foreach (var code in codes)
         {
-            if (code.Kind == TalroVia.Domain.Inventory.DeviceCodeKind.Serial)
+            if (code.Kind == TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)
             {
                 // Only the first serial-kind code is used. Non-digits are stripped before the last
                 // four are taken, so "AB-12 345" gives "2345".

@@ -102,28 +102,30 @@ public static class CustomerDisplaySampleSale
             {
                 Kind = CustomerDisplayFrameKind.Tender,
                 Tender = new CustomerDisplayTender(
-                    Typed: totals.Total - half,
-                    PartsPaid:
+                    BalanceDue: totals.Total - half,
+                    Paid:
                     [
                         new CustomerDisplayPaid(words.Wallet, half),
                     ],
-                    TenderName: words.Cash),
+                    PayingNow: words.Cash,
+                    Received: totals.Total - half,
+                    ChangeDue: null),
             },
             CustomerDisplayFrameKind.Completed => frame with
             {
                 Kind = CustomerDisplayFrameKind.Completed,
                 Completed = new CustomerDisplayCompleted(
-                    Change: Money.FromDecimal(Math.Ceiling((totals.Total - half).ToDecimal() / 100m) * 100m, currency)
+                    ChangeDue: Money.FromDecimal(Math.Ceiling((totals.Total - half).ToDecimal() / 100m) * 100m, currency)
                         - (totals.Total - half),
-                    PartsPaid:
+                    Received:
                     [
                         new CustomerDisplayPaid(words.Wallet, half),
                         new CustomerDisplayPaid(
                             words.Cash,
                             Money.FromDecimal(Math.Ceiling((totals.Total - half).ToDecimal() / 100m) * 100m, currency)),
                     ],
-                    DocumentNumber: words.SaleNumber,
-                    CompletedAt: now),
+                    SaleNumber: words.SaleNumber,
+                    At: now),
             },
             _ => frame,
         };

@@ -163,7 +163,7 @@ public sealed class AddCustomersToGroupOperation
             // all have run, and the members have already moved.
             writes.Add(AuditAsync(
                 actor,
-                AuditAction.CustomerGroupChanged,
+                AuditAction.PartyFinancialFieldEdited,
                 AuditEntityType.Customer,
                 moved.CustomerUid,
                 AuditValue.FromText(before),

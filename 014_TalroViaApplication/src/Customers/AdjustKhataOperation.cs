@@ -45,7 +45,7 @@ public sealed class AdjustKhataOperation : GuardedOperation<LedgerAdjustment, Kh
     protected override PermissionKey RequiredPermission => Permissions.CustomerAdjustLedger;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerLedgerAdjustment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PartyLedgerEntry;
 
     protected override async Task<KhataOutcome> ExecuteAsync(UserActor actor, LedgerAdjustment request,
         CancellationToken cancellationToken)
@@ -64,7 +64,7 @@ public sealed class AdjustKhataOperation : GuardedOperation<LedgerAdjustment, Kh
 
         // Adjustments are dated by the clock and not by a request date, so a correction always
         // lands on the day it is posted.
-        var msg = new PartyLedgerEntry(entryUid, request.CustomerUid, PartyKind.Customer, LedgerEntryType.Adjustment,
+        var msg = new PartyLedgerEntry(entryUid, request.CustomerUid, PartyKind.Customer, LedgerEntryType.ManualAdjustment,
             null, string.Empty, request.Note.Trim(),
             request.IncreasesWhatIsOwed ? request.Amount : Money.Zero(currency),
             request.IncreasesWhatIsOwed ? Money.Zero(currency) : request.Amount,
@@ -81,7 +81,7 @@ public sealed class AdjustKhataOperation : GuardedOperation<LedgerAdjustment, Kh
 
         // The audit text records both legs and the resulting direction and amount, so the
         // correction can be read without replaying the ledger.
-        await AuditAsync(actor, AuditAction.Add, AuditEntityType.CustomerLedgerAdjustment, entryUid, AuditValue.Absent,
+        await AuditAsync(actor, AuditAction.PartyLedgerAdjusted, AuditEntityType.PartyLedgerEntry, entryUid, AuditValue.Absent,
             AuditValue.FromText(string.Create(CultureInfo.InvariantCulture,
                 $"{msg.Debit.ScaledUnits}Dr/{msg.Credit.ScaledUnits}Cr -> {balance.Direction} {balance.Amount.ScaledUnits}: {request.Note.Trim()}")),
             cancellationToken).ConfigureAwait(false);

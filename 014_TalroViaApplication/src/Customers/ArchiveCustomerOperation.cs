@@ -65,7 +65,7 @@ public sealed class ArchiveCustomerOperation : GuardedOperation<(Guid Uid, bool 
         // records the old and new status as text.
         await AuditAsync(
             actor,
-            AuditAction.CustomerArchived,
+            AuditAction.PartyArchived,
             AuditEntityType.Customer,
             request.Uid,
             AuditValue.FromText(existing.Status.ToString()),

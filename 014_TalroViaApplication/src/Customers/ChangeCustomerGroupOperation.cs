@@ -130,7 +130,7 @@ public sealed class ChangeCustomerGroupOperation : GuardedOperation<ChangeCustom
 
         await AuditAsync(
             actor,
-            AuditAction.CustomerGroupChanged,
+            AuditAction.PartyFinancialFieldEdited,
             AuditEntityType.Customer,
             before.Uid,
             AuditValue.FromText(previous),

@@ -79,7 +79,7 @@ public sealed class CreateCustomerOperation : GuardedOperation<CustomerEdit, Cus
         // The audit delegate fixes the entity type to Customer and closes over this actor, so
         // every write the core makes is attributed to the caller.
         return await CustomerSaveCore.SaveAsync(
-            this.customers, this.groups, this.ids, actor, request, existing: null,
+            this.customers, this.groups, this.ids, actor, request, before: null,
             audit: (action, uid, before, after, token) =>
                 AuditAsync(actor, action, AuditEntityType.Customer, uid, before, after, token),
             this.currency, cancellationToken).ConfigureAwait(false);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using TalroVia.Application.Security;
@@ -73,7 +74,7 @@ public sealed class CreditLimitResolver
         // looking at the walk-in flag or the group.
         if (!customer.Credit.InheritsLimit)
         {
-            return new EffectiveCreditLimit(customer.Credit.Limit, CreditLimitSource.OwnCustomer);
+            return new EffectiveCreditLimit(customer.Credit.Limit, CreditLimitSource.Customer);
         }
 
         // Checked before the group lookup so an inheriting walk-in can never pick up a group limit
@@ -84,7 +85,7 @@ public sealed class CreditLimitResolver
             // with everything else and says nothing about what an unidentified buyer may owe. They
             // are offered no credit at all; the value is here so that a guard which asked anyway
             // would get an answer it can deny on, not one that reads as "no limit configured".
-            return new EffectiveCreditLimit(Money.Zero(currency), CreditLimitSource.OwnCustomer);
+            return new EffectiveCreditLimit(Money.Zero(currency), CreditLimitSource.Customer);
         }
 
         // A group with no limit or a negative one falls through to the shop default; only zero or
@@ -95,7 +96,7 @@ public sealed class CreditLimitResolver
         {
             return new EffectiveCreditLimit(
                 Money.FromScaledUnits(group.CreditLimitScaledUnits!.Value, currency),
-                CreditLimitSource.CustomerGroup);
+                CreditLimitSource.Group);
         }
 
         return new EffectiveCreditLimit(ShopDefault, CreditLimitSource.ShopDefault);
@@ -242,7 +243,7 @@ public sealed class CreditAdministration
         if (customer is null)
         {
             return new CreditVerdict(
-                CreditDecision.Denied,
+                CreditDecision.Block,
                 Money.Zero(Currency),
                 Money.Zero(Currency),
                 Money.Zero(Currency),
@@ -351,7 +352,7 @@ public sealed partial class SetCreditTermsOperation : GuardedOperation<CreditTer
 
         await AuditAsync(
                 actor,
-                AuditAction.CustomerCreditSet,
+                AuditAction.PartyFinancialFieldEdited,
                 AuditEntityType.Customer,
                 request.CustomerUid,
                 AuditValue.FromText(Describe(before.EffectiveCredit)),
@@ -361,4 +362,10 @@ public sealed partial class SetCreditTermsOperation : GuardedOperation<CreditTer
 
         return new CreditTermsOutcome(CreditTermsVerdict.Applied, request.CustomerUid, after.EffectiveCredit);
     }
+
+    /// <summary>The terms in the words the audit trail keeps: limit in scaled units ("none" when
+    /// unlimited), period, policy, block and inheritance.</summary>
+    private static string Describe(CreditTerms terms) =>
+        string.Create(CultureInfo.InvariantCulture,
+            $"limit={(terms.Limit is { } limit ? limit.ScaledUnits.ToString(CultureInfo.InvariantCulture) : "none")};period={terms.PeriodDays};policy={(terms.Policy?.ToString() ?? "default")};blocked={terms.IsManuallyBlocked};inherits={terms.InheritsLimit}");
 }

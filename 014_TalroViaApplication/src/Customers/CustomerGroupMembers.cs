@@ -176,7 +176,7 @@ public sealed class ViewCustomerGroupsOperation : GuardedOperation<bool, Custome
 
     // A refused read still owes a record; these are the customer module's
     // reads.
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerGroup;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Customer;
 
     protected override Task<CustomerGroupListing> ExecuteAsync(
         UserActor actor,
@@ -241,7 +241,7 @@ public sealed class ViewGroupMembersOperation
     protected override PermissionKey RequiredPermission => Permissions.CustomerView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerGroup;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Customer;
 
     protected override Task<GroupMembersPage> ExecuteAsync(
         UserActor actor,
@@ -339,7 +339,7 @@ public sealed class ViewCustomerMembershipOperation
     /// Refusals of this customer read are audited under the group entity type, like the other reads
     /// in this module.
     /// </summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerGroup;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Customer;
 
     protected override Task<CustomerMembership?> ExecuteAsync(
         UserActor actor,

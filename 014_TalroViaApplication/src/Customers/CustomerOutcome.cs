@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Outbox;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Payments;
 using TalroVia.Domain.Security;
@@ -16,7 +15,7 @@ namespace TalroVia.Application.Customers;
 public readonly record struct CustomerOutcome(
     CustomerVerdict Verdict,
     Guid Uid,
-    IReadOnlyList<DuplicateCandidate>? Duplicates)
+    IReadOnlyList<DuplicateCandidate>? Duplicates = null)
 {
     /// <summary>The duplicates found; empty when there were none.</summary>
     public IReadOnlyList<DuplicateCandidate> Candidates => Duplicates ?? System.Array.Empty<DuplicateCandidate>();

@@ -15,22 +15,6 @@ using TalroVia.Domain.Security;
 
 namespace TalroVia.Application.Customers;
 
-/// <summary>Why a receipt did or did not become a ledger entry.</summary>
-public enum CustomerPaymentVerdict
-{
-    Recorded,
-    UnknownCustomer,
-    AmountRequired,
-
-    /// <summary>
-    /// Dated more than a minute before the clock's effective moment by a caller without
-    /// <c>customer.edit_credit</c>. A receipt orders by the moment the money WAS received, so
-    /// only that permission may file it in the past; the caller's identity lands in the audit
-    /// record this operation writes.
-    /// </summary>
-    BackdatingNotPermitted,
-}
-
 /// <summary>Picks the business day of a dated moment: the supplied rule, else its UTC calendar date.</summary>
 internal static class CustomerBusinessDay
 {
@@ -190,15 +174,15 @@ public sealed class ReceiveCustomerPaymentOperation
         // full amount, no source sale.
         var entry = new PartyLedgerEntry(
             Uid: entryUid,
-            CustomerUid: request.CustomerUid,
-            PartyKind: PartyKind.Customer,
-            EntryType: LedgerEntryType.AdvanceCredit,
-            SourceSaleUid: null,
-            Reference: request.Reference.Trim(),
-            ReasonText: Describe(request),
+            PartyUid: request.CustomerUid,
+            Kind: PartyKind.Customer,
+            EntryType: LedgerEntryType.PaymentReceived,
+            DocumentUid: null,
+            DocumentNumber: request.Reference.Trim(),
+            Description: Describe(request),
             Debit: Money.Zero(currency),
             Credit: request.Amount,
-            EffectiveUtc: receivedAt,
+            OccurredAtUtc: receivedAt,
             BranchUid: branch,
             UserUid: actor.UserUid);
 
@@ -230,7 +214,7 @@ public sealed class ReceiveCustomerPaymentOperation
 
         await AuditAsync(
             actor,
-            AuditAction.CustomerPaymentReceived,
+            AuditAction.PartyLedgerAdjusted,
             AuditEntityType.Customer,
             entryUid,
             AuditValue.Absent,

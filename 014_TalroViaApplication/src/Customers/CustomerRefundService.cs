@@ -79,7 +79,7 @@ public sealed class RefundCustomerCreditOperation : GuardedOperation<RefundCusto
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerRefund;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PartyLedgerEntry;
 
     /// <inheritdoc />
     protected override async Task<CustomerRefundOutcome> ExecuteAsync(
@@ -144,7 +144,7 @@ public sealed class VoidCustomerRefundOperation : GuardedOperation<VoidCustomerR
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerRefund;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PartyLedgerEntry;
 
     /// <inheritdoc />
     protected override async Task<CustomerRefundOutcome> ExecuteAsync(

@@ -17,7 +17,7 @@ internal static partial class CustomerSaveCore
 {
     /// <summary>The terms a brand-new customer starts on: nothing owed or granted.</summary>
     private static CreditTerms NoCredit(Core.Monetary.Currency currency) =>
-        new(Money.Zero(currency), LimitDays: 0, BreachPolicy: null, InheritsLimit: false, InheritsDays: true);
+        new(Money.Zero(currency), PeriodDays: 0, Policy: null, IsManuallyBlocked: false, InheritsLimit: false);
 
     /// <summary>
     /// Saves the customer. A request to edit a customer that no longer exists — deleted, or never
@@ -66,7 +66,7 @@ internal static partial class CustomerSaveCore
             // The lookup only covers active customers whose name contains the code, up to 50 of
             // them. A clash with an inactive customer, or one the search misses, is left to the
             // store.
-            var taken = customers.List(nameContains: code, activeOnly: true, limit: 50)
+            var taken = customers.List(term: code, includeArchived: false, limit: 50)
                 .FirstOrDefault(other =>
                     other.Uid != request.Uid && string.Equals(other.Code, code, StringComparison.OrdinalIgnoreCase));
             if (taken is not null)
@@ -113,7 +113,7 @@ internal static partial class CustomerSaveCore
         // primary address.
         if (addressLine.Length > 0 || area.Length > 0 || city.Length > 0 || landmark.Length > 0)
         {
-            addresses.Add(new CustomerAddress(addressLine, area, city, landmark, IsPrimary: true));
+            addresses.Add(new CustomerAddress(addressLine, area, city, landmark, IsDelivery: true));
         }
 
         // A caller without customer.view_pii was handed a card showing no contact details and
@@ -166,7 +166,7 @@ internal static partial class CustomerSaveCore
             // or code. A phone-only duplicate is reported rather than partly saved with a second
             // id attached to the same number.
             var shares = customers
-                .Duplicates(phoneKeys, nationalId: string.Empty, ntn: string.Empty, code: string.Empty, excludingUid: uid)
+                .Duplicates(phoneKeys, cnic: string.Empty, ntn: string.Empty, code: string.Empty, excluding: uid)
                 .Where(candidate => candidate.Reason == DuplicateReason.Phone)
                 .ToArray();
             if (shares.Length > 0)
@@ -182,7 +182,7 @@ internal static partial class CustomerSaveCore
             proposed.Cnic,
             proposed.Ntn,
             proposed.Code,
-            excludingUid: uid);
+            excluding: uid);
 
         try
         {
@@ -201,7 +201,7 @@ internal static partial class CustomerSaveCore
         }
 
         await audit(
-                before is null ? AuditAction.CustomerCreated : AuditAction.CustomerUpdated,
+                before is null ? AuditAction.PartyCreated : AuditAction.PartyFinancialFieldEdited,
                 uid,
                 before is null ? AuditValue.Absent : AuditValue.FromText(Describe(before)),
                 AuditValue.FromText(Describe(proposed)),
@@ -210,6 +210,10 @@ internal static partial class CustomerSaveCore
 
         return new CustomerOutcome(CustomerVerdict.Applied, uid, warnings);
     }
+
+    /// <summary>Whether the group names a credit limit of its own, which its members then carry.</summary>
+    private static bool NamesLimit(ICustomerGroupStore groups, Guid? groupUid) =>
+        groupUid is { } uid && groups.Find(uid) is { CreditLimitScaledUnits: not null };
 
     /// <summary>Whether this save would leave the card as it already was.</summary>
     private static bool Same(Customer left, Customer right) =>

@@ -60,9 +60,9 @@ public sealed class CustomerSeeding
             // group with the same name is added.
             if (!held.Any(group => group.Uid == shipped.Uid || string.Equals(group.Name, shipped.Name, StringComparison.OrdinalIgnoreCase)))
             {
-                // Shipped groups are added with Order 0 and IsDefault false. The fixed uids keep a
-                // rerun of Seed idempotent on every port.
-                groups.Add(new CustomerGroup(shipped.Uid, shipped.Name, Description: string.Empty, ParentGroupUid: null, IsDefault: false, Order: 0, shipped.Colour, ModifiedAt: null));
+                // Shipped groups are added with no price list and no credit limit of their own. The
+                // fixed uids keep a rerun of Seed idempotent on every port.
+                groups.Add(new CustomerGroup(shipped.Uid, shipped.Name, NameUrdu: string.Empty, DefaultPriceListUid: null, Colour: shipped.Colour));
             }
         }
 

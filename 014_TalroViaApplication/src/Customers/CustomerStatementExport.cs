@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Globalization;
 using TalroVia.Application.Printing;
 using TalroVia.Application.Security;
-using TalroVia.Core.Abstractions;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Customers;
@@ -113,7 +112,7 @@ public sealed class RecordStatementExportOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerStatement;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Customer;
 
     /// <inheritdoc />
     protected override async Task<bool> ExecuteAsync(
@@ -129,15 +128,13 @@ public sealed class RecordStatementExportOperation(
         // exposing customer details.
         await AuditAsync(
             actor,
-            AuditAction.PrintRecordRequested,
-            AuditEntityType.CustomerStatement,
+            AuditAction.DataExported,
+            AuditEntityType.Customer,
             request.CustomerUid,
             AuditValue.Absent,
             AuditValue.FromText(
                 string.Create(CultureInfo.InvariantCulture, $"customer_statement {request.Kind} lines={request.Lines} from={request.From:O} to={request.To:O}")),
-            cancellationToken,
-            registerUid: null,
-            reasonText: "").ConfigureAwait(false);
+            cancellationToken).ConfigureAwait(false);
         // The result is always true once the audit write has completed; a failing write throws
         // instead of returning false.
         return true;

@@ -49,8 +49,8 @@ public sealed class CustomersOverdueAlertSource : IAlertSource
         var ageing = this.store.Read(new ReceivablesAgeingRequest(
             ReceivablesView.Overdue,
             Search: string.Empty,
-            Skip: 0,
-            Take: Named,
+            Offset: 0,
+            PageSize: Named,
             Today: this.today(),
             this.utcOffsetMinutes())
         {
@@ -61,7 +61,6 @@ public sealed class CustomersOverdueAlertSource : IAlertSource
             new AlertSourceRead(
                 Count: ageing.Tiles.OverdueCount,
                 Items: [.. ageing.Rows.Select(row => new AlertItem(
-                    Name: row.Name, Detail: string.Empty, OnHand: null, Par: null,
-                    LossAtRisk: row.Overdue, LastSaleAt: null, LastPurchasedOn: null, DaysSilent: row.OldestDays))]));
+                    Name: row.Name, Amount: row.Overdue, Days: row.OldestDays))]));
     }
 }

@@ -79,7 +79,7 @@ public sealed class EditCustomerOperation : GuardedOperation<CustomerEdit, Custo
         Customer? existing = this.customers.Find(request.Uid);
         if (existing is null)
         {
-            return new CustomerOutcome(CustomerVerdict.Unknown, request.Uid, ReplacedAs: null);
+            return new CustomerOutcome(CustomerVerdict.Unknown, request.Uid);
         }
 
         // The record just found is passed as existing, so the core writes over it. Its prior state

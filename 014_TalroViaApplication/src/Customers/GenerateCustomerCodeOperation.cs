@@ -56,10 +56,10 @@ public sealed class GenerateCustomerCodeOperation : GuardedOperation<Guid, Custo
             if (issue.Verdict != SequenceIssueVerdict.Issued)
             {
                 // Exhausted carries through as its own verdict, and every other non-issued verdict
-                // is reported as Unattributable.
+                // is reported as NotGranted.
                 return CustomerCodeOutcome.Refused(issue.Verdict == SequenceIssueVerdict.Exhausted
                     ? CustomerCodeVerdict.Exhausted
-                    : CustomerCodeVerdict.Unattributable);
+                    : CustomerCodeVerdict.NotGranted);
             }
 
             var candidate = CustomerCodeFormat.Render(prefix, issue.Value, scheme.Width);
@@ -73,7 +73,7 @@ public sealed class GenerateCustomerCodeOperation : GuardedOperation<Guid, Custo
             Guid? entityUid = request == Guid.Empty ? null : request;
             // Only a code that is actually returned gets an audit entry, and the entry is written
             // before the code goes back to the screen.
-            await AuditAsync(actor, AuditAction.CreateCustomerCode, AuditEntityType.Customer, entityUid,
+            await AuditAsync(actor, AuditAction.CustomerCodeIssued, AuditEntityType.Customer, entityUid,
                 AuditValue.Absent, AuditValue.FromText(candidate), cancellationToken).ConfigureAwait(false);
 
             return new CustomerCodeOutcome(CustomerCodeVerdict.Issued, candidate);

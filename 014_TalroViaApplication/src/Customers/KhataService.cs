@@ -178,7 +178,7 @@ public sealed class ViewKhataOperation : GuardedOperation<KhataQuery, Khata>
         var khata = KhataBuilder.Build(before, entries, truncated, currency, others);
 
         // A balance and every receipt that built it: an account worth hiding from one cashier.
-        await AuditAsync(actor, AuditAction.Viewed, AuditEntityType.Customer,
+        await AuditAsync(actor, AuditAction.CustomerLedgerViewed, AuditEntityType.Customer,
             request.PartyUid, AuditValue.Absent,
             AuditValue.FromText(string.Create(CultureInfo.InvariantCulture,
                 $"{khata.Rows.Count} entries, {khata.Closing.Direction}{(khata.Others.Count > 0 ? $", {khata.Others.Count} other lines" : string.Empty)}")),

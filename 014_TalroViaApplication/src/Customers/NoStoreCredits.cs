@@ -23,7 +23,7 @@ public sealed class NoStoreCredits : IStoreCreditStore
         => zero;
 
     public StoreCreditBalance BreakdownOf(Guid customerUid)
-        => new(zero, zero, ConfiscatedOn: null);
+        => new(zero, zero, SoonestExpiry: null);
 
     /// <summary>
     /// limit is ignored, and the result is always empty whatever its value.

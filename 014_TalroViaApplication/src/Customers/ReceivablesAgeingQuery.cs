@@ -49,7 +49,7 @@ public sealed class ReceivablesAgeingQuery : GuardedOperation<ReceivablesAgeingR
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PartyLedgerEntry;
 
     protected override async Task<ReceivablesAgeing> ExecuteAsync(
         UserActor actor, ReceivablesAgeingRequest request, CancellationToken cancellationToken)
@@ -62,7 +62,7 @@ public sealed class ReceivablesAgeingQuery : GuardedOperation<ReceivablesAgeingR
 
         // The audit text records only whether a non-blank search was used, never the search
         // itself; a search of spaces counts as none.
-        await AuditAsync(actor, AuditAction.ReceivablesReveal, AuditEntityType.CustomerPayment, entityUid: null,
+        await AuditAsync(actor, AuditAction.CustomerLedgerViewed, AuditEntityType.PartyLedgerEntry, entityUid: null,
             AuditValue.Absent,
             AuditValue.FromText(string.Create(CultureInfo.InvariantCulture,
                 $"receivables {bounded.View}: {page.Rows.Count} of {page.Total.Count} from {page.Offset}{(bounded.Search.Trim().Length > 0 ? " searched" : string.Empty)}")),

@@ -1,5 +1,4 @@
 using TalroVia.Application.Security;
-using TalroVia.Core.Aggregates;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Customers;

@@ -40,7 +40,7 @@ public sealed class RevealPersonalDataOperation : GuardedOperation<Guid, Persona
  // The audit entry lists the personal field names as its reason, never their values, and it goes
  // through SensitiveReads.Record even when the customer is not found.
  return Task.FromResult(SensitiveReads.Record(audit, new SensitiveRead(
- SensitiveReadKind.PersonalDataReveal, actor.UserUid, branchUid,
+ SensitiveReadKind.PersonalData, actor.UserUid, branchUid,
  AuditEntityType.Customer, request)
  {
  RegisterUid = registerUid,

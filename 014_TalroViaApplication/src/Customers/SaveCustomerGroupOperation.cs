@@ -130,8 +130,8 @@ public sealed class SaveCustomerGroupOperation : GuardedOperation<CustomerGroup,
         await AuditAsync(
             actor,
             existing is null || existing.CreditLimitScaledUnits == saved.CreditLimitScaledUnits
-                ? AuditAction.CustomerGroupSettingsChanged
-                : AuditAction.CustomerGroupCreditLimitChanged,
+                ? AuditAction.SettingChanged
+                : AuditAction.PartyFinancialFieldEdited,
             AuditEntityType.Customer,
             uid,
             existing is null ? AuditValue.Absent : AuditValue.FromText(Describe(existing)),

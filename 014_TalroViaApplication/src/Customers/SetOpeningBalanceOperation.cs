@@ -57,7 +57,7 @@ public sealed class SetOpeningBalanceOperation : GuardedOperation<OpeningBalance
     /// Refused while locked, since an opening balance moves money and posts journal entries.
     /// </summary>
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerLedgerEntry;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PartyLedgerEntry;
 
     protected override async Task<KhataOutcome> ExecuteAsync(UserActor actor, OpeningBalanceEntry request,
         CancellationToken cancellationToken)
@@ -72,7 +72,7 @@ public sealed class SetOpeningBalanceOperation : GuardedOperation<OpeningBalance
         if (request.Amount.ScaledUnits <= 0) return new KhataOutcome(KhataVerdict.AmountRequired, Guid.Empty, ledger.BalanceOf(request.CustomerUid));
 
         // One opening balance, once. Refused before anything is written.
-        var existing = ledger.Read(KhataQuery.All(request.CustomerUid)).Entries;
+        var existing = ledger.Read(KhataQuery.All(request.CustomerUid, int.MaxValue)).Entries;
         // This scans every entry for the customer, so the check holds however many adjustments
         // have been posted since.
         if (existing.Any(static entry => entry.EntryType == LedgerEntryType.OpeningBalance))
@@ -103,7 +103,7 @@ public sealed class SetOpeningBalanceOperation : GuardedOperation<OpeningBalance
 
         // The audit is written only after the append succeeds, so a refused or failed opening
         // leaves no Add record.
-        await AuditAsync(actor, AuditAction.Add, AuditEntityType.CustomerLedgerAdjustment, entryUid, AuditValue.Absent,
+        await AuditAsync(actor, AuditAction.PartyLedgerAdjusted, AuditEntityType.PartyLedgerEntry, entryUid, AuditValue.Absent,
             AuditValue.FromText(string.Create(CultureInfo.InvariantCulture,
                 $"opening {money.Debit.ScaledUnits}Dr/{money.Credit.ScaledUnits}Cr as of {request.AsOfUtc:O}: {request.Note.Trim()}")),
             cancellationToken).ConfigureAwait(false);

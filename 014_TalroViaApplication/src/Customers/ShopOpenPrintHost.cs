@@ -68,7 +68,7 @@ public sealed class CustomerBookQuery : GuardedOperation<CustomerBookSearch, Cus
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReportRun;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override Task<CustomerBookResult> ExecuteAsync(
         UserActor actor,

@@ -86,8 +86,8 @@ public readonly record struct StatementFigures(
     public static Money NetOf(LedgerBalance balance) =>
         balance.Direction switch
         {
-            BalanceDirection.Receivable => balance.Amount,
-            BalanceDirection.Credit     => -balance.Amount,
+            BalanceDirection.CustomerOwes => balance.Amount,
+            BalanceDirection.ShopOwes     => -balance.Amount,
             _                           => Money.Zero(balance.Amount.Currency),
         };
 }

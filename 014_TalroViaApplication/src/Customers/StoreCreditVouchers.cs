@@ -86,7 +86,7 @@ public sealed class ViewStoreCreditVouchersOperation :
             // no record.
             await AuditAsync(
                 actor,
-                AuditAction.StoreCreditVouchersViewed,
+                AuditAction.CustomerLedgerViewed,
                 AuditEntityType.StoreCreditVoucher,
                 null,
                 AuditValue.Absent,

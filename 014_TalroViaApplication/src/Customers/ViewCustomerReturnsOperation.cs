@@ -41,7 +41,7 @@ public sealed class ViewCustomerReturnsOperation
     protected override PermissionKey RequiredPermission => Permissions.OrderView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Users;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnDocument;
 
     protected override async Task<CustomerReturnsPage> ExecuteAsync(
         UserActor actor,
@@ -71,10 +71,10 @@ public sealed class ViewCustomerReturnsOperation
         var search = new ReturnHistorySearch(
             bounded,
             offset,
-            Customer: customer,
-            Text: text,
-            From: request.From,
-            To: request.To);
+            CustomerUid: customer,
+            Number: text,
+            FromBusinessDay: request.From,
+            ToBusinessDay: request.To);
 
         var outcome = await list.InvokeAsync(actor, search, cancellationToken).ConfigureAwait(false);
         // Any guard verdict other than Executed, or an executed call with no result, shows as an

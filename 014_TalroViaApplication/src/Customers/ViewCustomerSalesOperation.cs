@@ -62,24 +62,20 @@ public sealed class ViewCustomerSalesOperation(
         if (request.CustomerUid == Guid.Empty || request.CustomerUid == CustomerSeeding.WalkInUid)
             return CustomerSalesPage.Empty;
 
-        // The shared TextInput is left empty and the trimmed text goes in Text instead; blank or
-        // whitespace text searches no fields at all.
+        // The trimmed text goes in Text; blank or whitespace text searches no fields at all.
         var text = (request.Text ?? string.Empty).Trim();
 
         // The limit is kept in 1..200, so 0 asks for one row and 500 for 200; a negative offset
         // starts at the first row.
         var search = new SaleSearch(
-            TextInput: string.Empty,
-            CustomerPartyUid: request.CustomerUid,
-            From: request.From,
-            To: request.To,
-            MinTotalMinor: null,
-            MaxTotalMinor: null,
-            Cashier: null,
-            DocPrefix: null,
+            CustomerUid: request.CustomerUid,
+            FromBusinessDay: request.From,
+            ToBusinessDay: request.To,
             Limit: System.Math.Clamp(request.Limit, 1, 200),
             Text: text,
-            Fields: text.Length == 0 ? SaleTextFields.None : SaleTextFields.All,
+            TextFields: text.Length == 0
+                ? SaleTextFields.None
+                : SaleTextFields.Number | SaleTextFields.Customer | SaleTextFields.Product | SaleTextFields.Sku,
             Offset: System.Math.Max(0, request.Offset));
 
         // The actor is passed through, so the list query runs its own guard and may refuse even
@@ -118,9 +114,9 @@ public sealed class ViewCustomerSalesOperation(
     /// without its figures: its line count, no deposit and no product names.
     /// </summary>
     private static CustomerSaleFacts Unknown(SaleListRow row) =>
-        new(Products: string.Empty,
-            ItemCount: row.Summary.LineCount,
-            DepositRemaining: Money.Zero(row.Summary.Total.Currency),
-            HasDepositOnAccount: false,
-            Payment: string.Empty);
+        new(FirstItem: string.Empty,
+            LineCount: row.Summary.LineCount,
+            OnAccount: Money.Zero(row.Summary.Total.Currency),
+            Replaced: false,
+            CorrectsNumber: string.Empty);
 }

@@ -66,7 +66,7 @@ public sealed class ViewGroupCandidatesOperation : GuardedOperation<GroupCandida
     /// </summary>
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerGroup;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Customer;
 
     protected override Task<GroupCandidatesPage> ExecuteAsync(
         UserActor actor, GroupCandidatesRequest request, CancellationToken cancellationToken)

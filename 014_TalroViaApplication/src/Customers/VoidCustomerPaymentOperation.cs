@@ -2,6 +2,7 @@ using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Monetary;
+using TalroVia.Core.Numbering;
 using TalroVia.Domain.Customers;
 
 namespace TalroVia.Application.Customers;
@@ -14,7 +15,7 @@ namespace TalroVia.Application.Customers;
 public sealed class VoidCustomerPaymentOperation : GuardedOperation<(Guid, Guid, string), CustomerPaymentOutcome>
 {
     /// <summary>
-    /// Caps how far back a void search may reach; nothing in this operation reads it yet.
+    /// Caps how far back a void search may reach.
     /// </summary>
     private const int VoidSearchDepth = 5_000;
 
@@ -27,10 +28,10 @@ public sealed class VoidCustomerPaymentOperation : GuardedOperation<(Guid, Guid,
     /// posted on has to say when it happened, not when the thing it undoes did.</summary>
     private readonly Guid branch;
     /// <summary>
-    /// Null means the shared business-day rule from PartyLedgerMoneyHandlers decides the day; a
-    /// supplied function overrides it, which lets the day boundary be fixed when testing.
+    /// Null means the shared business-day rule (<see cref="CustomerBusinessDay"/>) decides the day;
+    /// a supplied function overrides it, which lets the day boundary be fixed when testing.
     /// </summary>
-    private readonly Func<DateTimeOffset, DateOnly> businessDayOf;
+    private readonly Func<DateTimeOffset, DateOnly>? businessDayOf;
 
     internal VoidCustomerPaymentOperation(
         IPartyLedgerStore ledger,
@@ -47,8 +48,8 @@ public sealed class VoidCustomerPaymentOperation : GuardedOperation<(Guid, Guid,
         this.ids = ids;
         this.clock = clock;
         this.currency = currency;
-        // Null is kept on purpose; ExecuteAsync checks for it and falls back to the shared rule.
-        this.businessDayOf = businessDayOf!;
+        // Null is kept on purpose; ExecuteAsync falls back to the shared rule.
+        this.businessDayOf = businessDayOf;
         branch = branchUid;
     }
 
@@ -62,71 +63,78 @@ public sealed class VoidCustomerPaymentOperation : GuardedOperation<(Guid, Guid,
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PartyLedgerEntry;
 
     /// <inheritdoc />
     protected override async Task<CustomerPaymentOutcome> ExecuteAsync(
         UserActor actor, (Guid, Guid, string) request, CancellationToken cancellationToken)
     {
-        // The whole history of the party is read (no starting day), so both the receipt and any
-        // correction that already points at it are found, however old either is.
-        var entries = this.ledger.EntriesSince(request.Item1, fromDay: null);
-        // The request tuple is (party, receipt, reason). Only a Payment entry can be voided; an
-        // entry with the same uid but another type counts as not found.
+        ArgumentNullException.ThrowIfNull(actor);
+
+        // The party's history is read as deep as a void search may reach, so both the receipt and
+        // any correction that already points at it are found.
+        var entries = this.ledger.Read(KhataQuery.All(request.Item1, VoidSearchDepth), PartyKind.Customer).Entries;
+        // The request tuple is (party, receipt, reason). Only a receipt can be voided; an entry
+        // with the same uid but another type counts as not found.
         var payment = entries
-            .LastOrDefault(entry => entry.Uid == request.Item2 && entry.EntryType == LedgerEntryType.Payment);
+            .LastOrDefault(entry => entry.Uid == request.Item2 && entry.EntryType == LedgerEntryType.PaymentReceived);
         if (payment is null)
         {
-            return Refused(CustomerPaymentVerdict.NotFound);
+            return Refused(CustomerPaymentVerdict.UnknownPayment, request.Item1);
         }
 
         // A receipt that a correction already points at has been voided once.
         if (entries.Any(entry => entry.DocumentUid == request.Item2))
         {
-            return Refused(CustomerPaymentVerdict.AlreadyReversed);
+            return Refused(CustomerPaymentVerdict.AlreadyVoided, request.Item1);
         }
 
-        var now = clock.UtcNow;
-        var today = businessDayOf is null ? PartyLedgerMoneyHandlers.BusinessDayOf(now) : businessDayOf(now);
+        var now = clock.Effective;
+        var today = CustomerBusinessDay.Of(businessDayOf, now);
 
-        // The correction reverses the receipt by moving the same amount out. The receipt row
-        // itself is never touched.
+        // The correction reverses the receipt by exchanging its sides. The receipt row itself is
+        // never touched.
         var entry = new PartyLedgerEntry(
             Uid: ids.NewId(),
             PartyUid: request.Item1,
-            BranchUid: this.branch,
-            ClosingDay: today,
-            EntryType: LedgerEntryType.AdjustmentOut,
-            Amount: payment.Amount,
+            Kind: PartyKind.Customer,
+            EntryType: LedgerEntryType.ManualAdjustment,
             DocumentUid: request.Item2,
-            OccurredAt: now,
-            Reason: request.Item3);
+            DocumentNumber: payment.DocumentNumber,
+            Description: request.Item3,
+            Debit: payment.Credit,
+            Credit: payment.Debit,
+            OccurredAtUtc: now,
+            BranchUid: this.branch,
+            UserUid: actor.UserUid);
 
-        LedgerBalance balance;
-        try
+        // The store writes the reversal with the receipt's own journal turned round, unless a
+        // reversal of it landed first.
+        if (!this.ledger.AppendReversal(entry, NumberedDocumentType.CustomerPayment, today, ids.NewId))
         {
-            // The store refuses entries that land in a closed period; that refusal is mapped to a
-            // verdict instead of escaping as an exception.
-            balance = this.ledger.AcceptOffline(entry, this.Origination()).Balance;
-        }
-        catch (LedgerPeriodClosedException)
-        {
-            return Refused(CustomerPaymentVerdict.DayNotClosed);
+            return Refused(CustomerPaymentVerdict.AlreadyVoided, request.Item1);
         }
 
-        var action = PartyLedgerMoneyHandlers.EntryAction(entry.EntryType);
+        var balance = this.ledger.BalanceOf(request.Item1, PartyKind.Customer);
+
         // The old value holds the voided amount, and the new value holds "receipt:reason", so the
         // trail links the correction back to what it undoes.
-        await this.Audit(
-                action,
+        await AuditAsync(
+                actor,
+                AuditAction.PartyLedgerAdjusted,
+                AuditEntityType.PartyLedgerEntry,
                 entry.Uid,
-                AuditValue.FromText(payment.Amount.Amount.ToString()),
+                AuditValue.FromMoney(payment.Credit),
                 AuditValue.FromText($"{request.Item2}:{request.Item3}"),
                 cancellationToken)
             .ConfigureAwait(false);
 
-        // The balance returned is the one the store computed after appending, not one recalculated
+        // The balance returned is the one the store holds after the append, not one recalculated
         // here.
-        return new CustomerPaymentOutcome(CustomerPaymentVerdict.Reversed, entry, BalanceEffect.Of(entry, balance.Amount));
+        return new CustomerPaymentOutcome(CustomerPaymentVerdict.Recorded, entry.Uid, balance, payment.Credit);
     }
+
+    /// <summary>A refusal, carrying the party's balance as it stands and nothing received.</summary>
+    private CustomerPaymentOutcome Refused(CustomerPaymentVerdict verdict, Guid partyUid) =>
+        new(verdict, Guid.Empty, this.ledger.BalanceOf(partyUid, PartyKind.Customer), Money.Zero(currency));
 }

@@ -43,28 +43,6 @@ public sealed record AccountFundingWrite(
 }
 
 /// <summary>The outcome of the account store's atomic write.</summary>
-public enum AccountFundingWriteStatus
-{
-    /// <summary>The funding was recorded.</summary>
-    Applied,
-
-    /// <summary>
-    /// The account's balance does not cover the movement and <b>nothing moved</b>. The balance
-    /// carried with it is the one the store read.
-    /// </summary>
-    InsufficientBalance,
-
-    /// <summary>The account was archived between the check and the write.</summary>
-    AccountArchived,
-
-    /// <summary>
-    /// The request was settled before under the same key, so the original result is returned and
-    /// the balance is not moved a second time.
-    /// </summary>
-    Replayed,
-}
-
-/// <summary>The outcome of the account store's atomic write.</summary>
 /// <param name="Status">What happened.</param>
 /// <param name="Balance">The balance the account ends with; the balance it still has if nothing moved.</param>
 public readonly record struct AccountFundingWriteResult(AccountFundingWriteStatus Status, Money Balance);

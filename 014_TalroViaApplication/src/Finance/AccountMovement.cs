@@ -61,6 +61,6 @@ public readonly record struct AccountMovement(
 
 	/// <summary>True for the rows that belong to a staff member rather than to a
 	/// till.</summary>
-	public bool IsStaffLine => Source is AccountMovementSource.Salary
-		or AccountMovementSource.Commission or AccountMovementSource.Advance;
+	public bool IsStaffLine => Source is AccountMovementSource.StaffPayment
+		or AccountMovementSource.StaffAdvance or AccountMovementSource.StaffLoan;
 }

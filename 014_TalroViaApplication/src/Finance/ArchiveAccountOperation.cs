@@ -110,16 +110,15 @@ public sealed class ArchiveAccountOperation : GuardedOperation<ArchiveAccount, A
         var result = accounts.Write(new AccountWrite(
             archived,
             branchUid,
-            Create: false,
+            IsNew: false,
             Method: archivedMethod,
-            MethodReferenceUidsToCreate: methodWrite,
-            Journal: new LedgerJournal(Array.Empty<LedgerPosting>()),
-            RefundColumnUids: Array.Empty<Guid>(),
-            CurrentRefundStatusUpdate: default,
-            AsOf: default,
-            RejectIfBalanceNotZero: true,
-            SetUsedAtCounter: false,
-            AuditRow: null));
+            MethodFieldUids: methodWrite,
+            Opening: null,
+            OpeningLedgerUids: Array.Empty<Guid>(),
+            OpeningDay: default,
+            OpeningAt: default,
+            RequireZeroBalance: true,
+            AuditWithin: null));
 
         // Only the balance refusal is mapped to a verdict; any other write result falls through to
         // the audit entry and Applied.

@@ -70,7 +70,7 @@ public sealed class ApproveCardSettlementOperation(
 
     /// <summary>Refused while locked.</summary>
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.BankTransfer;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.CardSettlement;
 
     protected override Task<CardSettlementOutcome> ExecuteAsync(
         UserActor actor, ApproveCardSettlement request, CancellationToken cancellationToken)
@@ -106,7 +106,7 @@ public sealed class SkipCardSettlementOperation(
     protected override PermissionKey RequiredPermission => Permissions.FinanceTransfer;
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.BankTransfer;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.CardSettlement;
 
     protected override async Task<CardSettlementOutcome> ExecuteAsync(
         UserActor actor, SkipCardSettlement request, CancellationToken cancellationToken)
@@ -123,7 +123,7 @@ public sealed class SkipCardSettlementOperation(
         // The audit runs only after the store accepted the skip, so every audit entry matches a
         // row that really moved from waiting to skipped.
         await AuditAsync(
-            actor, AuditAction.ReceiptTendered, AuditEntityType.BankTransfer, record.Uid,
+            actor, AuditAction.CardSettlementSkipped, AuditEntityType.CardSettlement, record.Uid,
             AuditValue.FromText(FormattableString.Invariant($"{record.CardAccountName}: sales of day {record.SaleDay.DayNumber}; status=waiting")),
             AuditValue.FromText(FormattableString.Invariant($"gross={record.Gross.ScaledUnits}; fee={record.Fee.ScaledUnits}; status=skipped")),
             cancellationToken).ConfigureAwait(false);
@@ -141,14 +141,14 @@ public sealed class ViewCardSettlementsOperation(
     Guid branchUid,
     Guid? registerUid)
     : GuardedOperation<int, CardSettlementList>(
-        audit, branchUid, registerUid, branchRoleSource: null)
+        audit, branchUid, registerUid, branchRole: null)
 {
     private readonly ICardSettlementStore settlements = settlements ?? throw new ArgumentNullException(nameof(settlements));
 
     protected override PermissionKey RequiredPermission => Permissions.FinanceView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.BankTransfer;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.CardSettlement;
 
     protected override Task<CardSettlementList> ExecuteAsync(
         UserActor actor, int request, CancellationToken cancellationToken)

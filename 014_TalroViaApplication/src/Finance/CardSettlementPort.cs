@@ -184,8 +184,8 @@ public sealed class CardSettlementPoster
         var bankAfter = written.ToBefore + amount;
         return new AuditEvent
         {
-            Action = AuditAction.CardSettlementPosted,
-            EntityType = AuditEntityType.Transfer,
+            Action = AuditAction.AccountTransferMade,
+            EntityType = AuditEntityType.AccountTransfer,
             EntityUid = written.Uid,
             ActorUid = actorUid,
             BranchUid = branchUid,

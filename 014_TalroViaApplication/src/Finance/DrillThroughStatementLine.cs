@@ -47,7 +47,7 @@ public sealed class DrillThroughStatementLineOperation : GuardedOperation<DrillT
         LedgerAccount? account = ChartOfAccounts.Find(request.AccountCode);
         // The cost-code test stands apart from the account lookup, so a code missing from the
         // chart of accounts is still gated when it is a cost code.
-        if ((account is { } found && found.Section == StatementSection.ProfitAndLoss) || FinancialStatements.IsCostCode(request.AccountCode))
+        if ((account is { } found && found.Type is AccountType.Income or AccountType.Expense) || FinancialStatements.IsCostCode(request.AccountCode))
         {
             // This is checked inside the operation, not through RequiredPermission, because only
             // profit-related lines need the extra right. Every other line opens with Finance.View

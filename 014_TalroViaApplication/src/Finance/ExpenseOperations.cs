@@ -218,7 +218,7 @@ public sealed class RecordExpenseOperation : GuardedOperation<NewExpense, Expens
                 noMoney,
                 recordedAt,
                 category.Name,
-                TrackedAccountUid: account.Uid),
+                AccountUid: account.Uid),
         };
 
         // Only a store that says it audits within its own transaction gets the audit callback; any

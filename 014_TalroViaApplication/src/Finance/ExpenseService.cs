@@ -1,6 +1,5 @@
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Results;
 using TalroVia.Domain.Finance;
 using TalroVia.Domain.Payments;
 

@@ -51,7 +51,7 @@ public sealed class FinanceSeeding
             if (categories.FindByCode(code) is not null)
                 continue;
             categories.Add(
-                new ExpenseCategory(ShippedExpenseCategories.UidOf(code), code, name, ParentUid: null, IsRetired: false));
+                new ExpenseCategory(ShippedExpenseCategories.UidOf(code), code, name, ParentUid: null, IsArchived: false));
             written++;
         }
 

@@ -71,23 +71,23 @@ public static class FinancialStatements
     {
         ArgumentNullException.ThrowIfNull(rollup);
 
-        Money revenueGross = rollup.TotalOf(StatementSection.ProfitRevenue, currency);
-        Money revenueReturns = rollup.TotalOf(StatementSection.ProfitRevenueReturns, currency);
-        Money revenueDiscounts = rollup.TotalOf(StatementSection.ProfitRevenueDiscounts, currency);
+        Money revenueGross = rollup.TotalOf(StatementSection.SalesRevenue, currency);
+        Money revenueReturns = rollup.TotalOf(StatementSection.SalesReturns, currency);
+        Money revenueDiscounts = rollup.TotalOf(StatementSection.DiscountsGiven, currency);
         // The three revenue sections are added as they stand. Returns and discounts therefore
         // reduce net revenue only if their totals arrive negative.
         Money revenueNet = revenueGross + revenueReturns + revenueDiscounts;
 
         // The cost of sales total is read whatever the visibility. It only reaches the output when
         // the caller may see cost.
-        Money costOfSales = rollup.TotalOf(StatementSection.ProfitCostOfSales, currency);
-        Money otherIncome = rollup.TotalOf(StatementSection.ProfitOtherIncome, currency);
+        Money costOfSales = rollup.TotalOf(StatementSection.CostOfGoodsSold, currency);
+        Money otherIncome = rollup.TotalOf(StatementSection.OtherIncome, currency);
         // Without profit visibility, this total leaves out the accounts that hold unit cost and
         // the whole timing section. Such a total is incomplete, so it is not used for profit
         // below.
-        Money totalCogs = CostOf(rollup, StatementSection.ProfitCostOfGoodsSoldPurchases, currency, maySeeCost)
-            + (maySeeCost ? rollup.TotalOf(StatementSection.ProfitCostOfGoodsSoldTiming, currency) : Money.Zero(currency))
-            + CostOf(rollup, StatementSection.ProfitCostOfGoodsSoldInventory, currency, maySeeCost);
+        Money totalCogs = CostOf(rollup, StatementSection.OperatingExpenses, currency, maySeeCost)
+            + (maySeeCost ? rollup.TotalOf(StatementSection.OtherOperating, currency) : Money.Zero(currency))
+            + CostOf(rollup, StatementSection.StockWriteOffs, currency, maySeeCost);
 
         // A withheld statement gets no net profit at all, rather than a figure computed from the
         // reduced cost total.
@@ -109,16 +109,16 @@ public static class FinancialStatements
             lines.Add(Subtotal("finance.statement.gross_profit", revenueNet - costOfSales));
         }
 
-        AddSection(lines, rollup, StatementSection.ProfitOtherIncome, currency);
+        AddSection(lines, rollup, StatementSection.OtherIncome, currency);
         // The cost sections are listed with the same filter as their total above, so the visible
         // lines add up to the reported cost total.
-        AddCostSection(lines, rollup, StatementSection.ProfitCostOfGoodsSoldPurchases, currency, maySeeCost);
+        AddCostSection(lines, rollup, StatementSection.OperatingExpenses, currency, maySeeCost);
         if (maySeeCost)
         {
-            AddSection(lines, rollup, StatementSection.ProfitCostOfGoodsSoldTiming, currency);
+            AddSection(lines, rollup, StatementSection.OtherOperating, currency);
         }
 
-        AddCostSection(lines, rollup, StatementSection.ProfitCostOfGoodsSoldInventory, currency, maySeeCost);
+        AddCostSection(lines, rollup, StatementSection.StockWriteOffs, currency, maySeeCost);
         // The net profit subtotal follows the visibility rule through the nullable value, which is
         // null exactly when cost is withheld.
         if (netProfit.HasValue)
@@ -158,10 +158,10 @@ public static class FinancialStatements
         // the chart's order of sections.
         foreach (StatementSection section in new[]
         {
-            StatementSection.BalanceCurrentAssets,
-            StatementSection.BalanceNonCurrentAssets,
-            StatementSection.BalanceInventoryAssets,
-            StatementSection.BalanceOtherAssets,
+            StatementSection.CashAndBank,
+            StatementSection.Receivables,
+            StatementSection.Inventory,
+            StatementSection.OtherAssets,
         })
         {
             AddSection(assets, rollup, section, currency);
@@ -169,16 +169,16 @@ public static class FinancialStatements
 
         foreach (StatementSection section in new[]
         {
-            StatementSection.BalanceCurrentLiabilities,
-            StatementSection.BalanceNonCurrentLiabilities,
-            StatementSection.BalanceTaxLiabilities,
-            StatementSection.BalanceOtherLiabilities,
+            StatementSection.Payables,
+            StatementSection.CustomerAdvances,
+            StatementSection.TaxPayable,
+            StatementSection.OtherLiabilities,
         })
         {
             AddSection(liabilities, rollup, section, currency);
         }
 
-        AddSection(equity, rollup, StatementSection.BalanceCapitalAndReserves, currency);
+        AddSection(equity, rollup, StatementSection.Equity, currency);
 
         // --- current year closure so the sheet ties to the ledger ---
         //

@@ -46,7 +46,7 @@ namespace TalroVia.Application.Finance;
 /// <para>
 /// The operation is gated by <see cref="Permissions.FinanceAccountManage"/> and declared
 /// <see cref="OriginationClass.CoordinatorOnly"/>; refusals name
-/// <see cref="AuditEntityType.FinancialAccount"/> as what was asked about.
+/// <see cref="AuditEntityType.Account"/> as what was asked about.
 /// </para>
 /// </summary>
 public sealed class FundAccountOperation : GuardedOperation<FundAccount, AccountFundingOutcome>
@@ -102,7 +102,7 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.FinancialAccount;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Account;
 
     /// <summary>
     /// Every guard returns before the store is called, so a refused request writes nothing.
@@ -202,22 +202,22 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
                 // the store writes the audit event inside its own transaction
                 AuditWithin = result => MadeAudit(actor, account, request, note, day, result),
             });
-            // The two paths must map statuses the same way. Replayed reports Posted true with the
+            // The two paths must map statuses the same way. Replayed reports Replayed true with the
             // same before and after, because that balance has already moved. A fresh Applied
-            // reports Posted false with the derived after.
+            // reports Replayed false with the derived after.
             return wrote.Status switch
             {
                 AccountFundingWriteStatus.InsufficientBalance
-                    => new AccountFundingOutcome(AccountFundingVerdict.InsufficientBalance, Guid.Empty, wrote.Balance, wrote.Balance, Posted: false),
+                    => new AccountFundingOutcome(AccountFundingVerdict.InsufficientBalance, Guid.Empty, wrote.Balance, wrote.Balance, Replayed: false),
 
                 AccountFundingWriteStatus.AccountArchived
                     => Refused(AccountFundingVerdict.AccountArchived, wrote.Balance),
 
                 // a repeat of a request that already moved this account's balance
                 AccountFundingWriteStatus.Replayed
-                    => new AccountFundingOutcome(AccountFundingVerdict.Applied, fundingUid, wrote.Balance, wrote.Balance, Posted: true),
+                    => new AccountFundingOutcome(AccountFundingVerdict.Applied, fundingUid, wrote.Balance, wrote.Balance, Replayed: true),
 
-                _ => new AccountFundingOutcome(AccountFundingVerdict.Applied, fundingUid, wrote.Balance, AfterOf(wrote.Balance, request), Posted: false),
+                _ => new AccountFundingOutcome(AccountFundingVerdict.Applied, fundingUid, wrote.Balance, AfterOf(wrote.Balance, request), Replayed: false),
             };
         }
 
@@ -239,7 +239,7 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
                 {
                     return new AccountFundingOutcome(
                         AccountFundingVerdict.InsufficientBalance, Guid.Empty,
-                        written.Balance, written.Balance, Posted: false);
+                        written.Balance, written.Balance, Replayed: false);
                 }
 
             case AccountFundingWriteStatus.AccountArchived:
@@ -250,7 +250,7 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
             case AccountFundingWriteStatus.Replayed:
                 {
                     return new AccountFundingOutcome(
-                        AccountFundingVerdict.Applied, request.RequestKey, written.Balance, written.Balance, Posted: true);
+                        AccountFundingVerdict.Applied, request.RequestKey, written.Balance, written.Balance, Replayed: true);
                 }
 
             default:
@@ -263,7 +263,7 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
                     // balance of 100 with 30 put in gives 130, and 30 taken out gives 70.
                     var after = AfterOf(written.Balance, request);
                     return new AccountFundingOutcome(
-                        AccountFundingVerdict.Applied, request.RequestKey, written.Balance, after, Posted: false);
+                        AccountFundingVerdict.Applied, request.RequestKey, written.Balance, after, Replayed: false);
                 }
         }
     }
@@ -288,9 +288,9 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
         return new AuditEvent
         {
             Action = request.Direction == AccountFundingDirection.In
-                ? AuditAction.TillFundedIn
-                : AuditAction.TillFundedOut,
-            EntityType = AuditEntityType.FinancialAccount,
+                ? AuditAction.AccountMoneyPutIn
+                : AuditAction.AccountMoneyTakenOut,
+            EntityType = AuditEntityType.Account,
             EntityUid = account.Uid,
             ActorUid = actor.UserUid,
             BeforeValue = AuditValue.FromText(FormattableString.Invariant(
@@ -300,7 +300,7 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
             Reason = note,
             BranchUid = branchUid,
             RegisterUid = registerUid,
-            OnlineState = AuditOnlineState.NoNetworkDependency,
+            OnlineState = AuditOnlineState.Unknown,
         };
     }
 
@@ -309,5 +309,5 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
     /// nothing moved.
     /// </summary>
     private static AccountFundingOutcome Refused(AccountFundingVerdict verdict, Money available) =>
-        new(verdict, Guid.Empty, available, available, Posted: false);
+        new(verdict, Guid.Empty, available, available, Replayed: false);
 }

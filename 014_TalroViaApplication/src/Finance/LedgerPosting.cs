@@ -13,10 +13,10 @@ namespace TalroVia.Application.Finance;
 /// </param>
 /// <param name="Debit">The debited amount.</param>
 /// <param name="Credit">The credited amount.</param>
-/// <param name="Description">The row's description.</param>
+/// <param name="Description">The row's description; empty where the journal names none.</param>
 public readonly record struct LedgerPosting(
     int AccountCode,
     Money Debit,
     Money Credit,
-    string Description,
+    string Description = "",
     Guid? AccountUid = null);

@@ -30,7 +30,7 @@ public readonly record struct LedgerJournal(IReadOnlyList<LedgerPosting> Posting
             // other code must not, so balances per instance are never pooled or misfiled.
             if (isMoneyLeg && leg.AccountUid is null)
             {
-                throw new InvalidOperationException(FormattableString.Invariant(
+                throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"A {documentType}'s leg to account {leg.AccountCode} names no account (FIN-ACC-005, ADR-0138 D5). " +
                     $"A posting to 1000, 1100, 1120 or 1150 must carry the uid of the account the money moved in; " +
                     $"a code alone would credit every account that shares it."));
@@ -38,7 +38,7 @@ public readonly record struct LedgerJournal(IReadOnlyList<LedgerPosting> Posting
 
             if (!isMoneyLeg && leg.AccountUid is not null)
             {
-                throw new InvalidOperationException(FormattableString.Invariant(
+                throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"A {documentType}'s leg to account {leg.AccountCode} names an account, but that code is not one money sits in (ADR-0138 D5). " +
                     $"Only 1000, 1100, 1120 and 1150 carry an account uid."));
             }
@@ -48,7 +48,7 @@ public readonly record struct LedgerJournal(IReadOnlyList<LedgerPosting> Posting
         // since every builder below returns only through this check.
         if (debits != credits)
         {
-            throw new InvalidOperationException(FormattableString.Invariant(
+            throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"A {documentType}'s postings must balance (FIN-MDL-005, X-INT-09): debits {debits} against credits {credits}. " +
                 $"The difference is a defect in the posting rule rather than a rounding -- every figure entering a journal is already fixed point."));
         }
@@ -129,7 +129,7 @@ public static class SalesPostings
                 // balance on the trial balance. The settlement snapshots these codes
                 // (PAY-003), so a refund books against the method's own account.
                 _ = ChartOfAccounts.Find(refund.AccountCode)
-                    ?? throw new InvalidOperationException(FormattableString.Invariant(
+                    ?? throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"A refund of {refund.Amount} names account {refund.AccountCode}, which is not in the chart (FIN-MDL-002). " +
                         $"A settlement must snapshot its method's account code (PAY-003)."));
 
@@ -238,7 +238,7 @@ public static class SalesPostings
     {
         // Refused here as well as at the model and the table (FIN-MDL-002).
         _ = ChartOfAccounts.Find(toAccount.Code)
-            ?? throw new InvalidOperationException(FormattableString.Invariant(
+            ?? throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"A customer payment of {amount} names account {toAccount.Code}, which is not in the chart (FIN-MDL-002). " +
                 $"The payment must carry the account its method posts to (PAY-003)."));
 

@@ -32,7 +32,8 @@ public readonly record struct MoneyAccountRow(
 	/// <summary>Days a card charge takes to reach the bank; 0 is instant.</summary>
 	public int SettleAfterDays { get; init; }
 
-	/// <summary>Whether a charge lands in full, or less the fee.</summary>
+	/// <summary>How a card's takings reach the account it settles into; a new account starts
+	/// automatic.</summary>
 	public TalroVia.Domain.Finance.CardSettleMode SettleMode { get; init; }
-				= TalroVia.Domain.Finance.CardSettleMode.Deduct;
+				= TalroVia.Domain.Finance.CardSettleMode.Automatic;
 }

@@ -195,41 +195,6 @@ public sealed class MoneyAccounts(
         };
 }
 
-/// <summary>One account's postings in a period, each with the balance it
-/// left the account at, as the account's own screen lists them.</summary>
-/// <param name="OccurredAt">The instant of the posting.</param>
-/// <param name="Description">What the posting was, in words.</param>
-/// <param name="DocumentNumber">The record the posting belongs to; blank
-/// for money given without one.</param>
-/// <param name="Debit">What came in, zero when none did.</param>
-/// <param name="Credit">What went out, zero when none did.</param>
-/// <param name="Balance">What the account held once this posting was made.
-/// </param>
-/// <param name="ActorName">Who made the posting.</param>
-/// <param name="IsReversal">Whether the posting undoes another.</param>
-/// <param name="IsVoided">Whether its record has since been voided.</param>
-public sealed record AccountMovement(
-    DateTimeOffset OccurredAt,
-    string Description,
-    string DocumentNumber,
-    Money Debit,
-    Money Credit,
-    Money Balance,
-    string ActorName,
-    bool IsReversal,
-    bool IsVoided)
-{
-    /// <summary>What the movement was, named by the source itself.</summary>
-    public AccountMovementSource Source { get; init; } = AccountMovementSource.Other;
-
-    /// <summary>The movement's source code, kept to open its record.</summary>
-    public int SourceType { get; init; }
-
-    /// <summary>The record the movement came from, empty when none did.
-    /// </summary>
-    public Guid SourceUid { get; init; }
-}
-
 /// <summary>Reads what an account's ledger holds.</summary>
 public interface IAccountMovementStore
 {
@@ -268,62 +233,6 @@ public interface IAccountMovementStore
     AccountLegs Read(FinancialAccount account, DateRange? range);
 }
 
-/// <summary>Which record an account movement came from, for its screen to
-/// link the line there. Empty when the movement came from none, an
-/// adjustment or an admin edit.</summary>
-public enum AccountMovementSource
-{
-    /// <summary>No record to open: a correction of money kept or given by
-    /// hand, or an edit by an administrator.</summary>
-    Other,
-
-    /// <summary>The sale behind the movement.</summary>
-    Sale,
-
-    /// <summary>The void of the sale behind the movement.</summary>
-    SaleVoid,
-
-    /// <summary>The return behind the movement.</summary>
-    Return,
-
-    /// <summary>The payment behind the movement.</summary>
-    CustomerPayment,
-
-    /// <summary>The refund behind the movement.</summary>
-    CustomerRefund,
-
-    /// <summary>The payment behind the movement.</summary>
-    SupplierPayment,
-
-    /// <summary>The expense behind the movement.</summary>
-    Expense,
-
-    /// <summary>The movement behind the money.</summary>
-    CashMovement,
-
-    /// <summary>The day the account was opened with.</summary>
-    OpeningBalance,
-
-    /// <summary>The hand-over between two accounts.</summary>
-    Transfer,
-
-    /// <summary>The owner's capital put into the business.</summary>
-    OwnerCapital,
-
-    /// <summary>The owner's drawings, money the business gave the owner
-    /// with nothing owed back, a return of that capital.</summary>
-    OwnerDrawings,
-
-    /// <summary>The slip's paying posting.</summary>
-    StaffPayment,
-
-    /// <summary>The advance behind the money.</summary>
-    StaffAdvance,
-
-    /// <summary>The loan behind the money.</summary>
-    StaffLoan,
-}
-
 /// <summary>Lists the branch's money accounts for a user allowed to view
 /// finance.</summary>
 public sealed class ViewMoneyAccountsOperation(
@@ -350,7 +259,7 @@ public sealed class ViewMoneyAccountsOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Finance;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Account;
 
     /// <inheritdoc />
     protected override Task<IReadOnlyList<MoneyAccountRow>> ExecuteAsync(

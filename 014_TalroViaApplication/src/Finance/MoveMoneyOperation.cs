@@ -43,7 +43,7 @@ public sealed class MoveMoneyOperation : GuardedOperation<MoveMoney, TransferOut
     protected override PermissionKey RequiredPermission => Permissions.FinanceTransfer;
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Transfer;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.AccountTransfer;
 
     protected override async Task<TransferOutcome> ExecuteAsync(
         UserActor actor,
@@ -137,9 +137,7 @@ public sealed class MoveMoneyOperation : GuardedOperation<MoveMoney, TransferOut
             case TransferWriteStatus.InsufficientBalance:
                 // Carries the sending account's balance as the store read it, so the refusal can
                 // show what was available.
-                var shortfall = Refused(TransferVerdict.InsufficientBalance);
-                shortfall.Available = result.FromBefore;
-                return shortfall;
+                return Refused(TransferVerdict.InsufficientBalance) with { Available = result.FromBefore };
 
             case TransferWriteStatus.NoNumberingSeries:
                 return Refused(TransferVerdict.NoNumberingSeries);
@@ -147,7 +145,7 @@ public sealed class MoveMoneyOperation : GuardedOperation<MoveMoney, TransferOut
             // A replay reports Applied with the first transfer's id and number. It writes no new
             // audit row and sets no OverdrawnFrom.
             case TransferWriteStatus.Replayed:
-                return new TransferOutcome(TransferVerdict.Applied, result.Uid, result.DocumentNumber, replayed: true);
+                return new TransferOutcome(TransferVerdict.Applied, result.Uid, result.DocumentNumber, Replayed: true);
         }
 
         // Reached only for a fresh transfer, one not stopped by the cases above. The transfer is
@@ -157,7 +155,7 @@ public sealed class MoveMoneyOperation : GuardedOperation<MoveMoney, TransferOut
             await audit.WriteAsync(MadeAudit(actor, from, to, request, result), cancellationToken).ConfigureAwait(false);
         }
 
-        return new TransferOutcome(TransferVerdict.Applied, result.Uid, result.DocumentNumber, replayed: false)
+        return new TransferOutcome(TransferVerdict.Applied, result.Uid, result.DocumentNumber, Replayed: false)
         {
             // Named on the outcome too: a renderer reading only the returned object must not have to
             // fetch the audit row to say what happened.
@@ -177,8 +175,8 @@ public sealed class MoveMoneyOperation : GuardedOperation<MoveMoney, TransferOut
 
         return new TalroVia.Core.Auditing.AuditEvent
         {
-            Action = AuditAction.FinanceTransferMade,
-            EntityType = AuditEntityType.Transfer,
+            Action = AuditAction.AccountTransferMade,
+            EntityType = AuditEntityType.AccountTransfer,
             EntityUid = written.Uid,
             ActorUid = actor.UserUid,
             BeforeValue = AuditValue.FromText(FormattableString.Invariant(
@@ -188,12 +186,12 @@ public sealed class MoveMoneyOperation : GuardedOperation<MoveMoney, TransferOut
                 + BelowZeroAudit.Suffix(written.OverdrawnFrom, request.Amount + request.Fee, from.Uid.ToString("N"))),
             BranchUid = branchUid,
             RegisterUid = registerUid,
-            OnlineState = AuditOnlineState.Local,
+            OnlineState = AuditOnlineState.Unknown,
         };
     }
 
     /// <summary>
     /// A refusal never carries a document id or number.
     /// </summary>
-    private static TransferOutcome Refused(TransferVerdict verdict) => new(verdict, Guid.Empty, string.Empty, replayed: false);
+    private static TransferOutcome Refused(TransferVerdict verdict) => new(verdict, Guid.Empty, string.Empty, Replayed: false);
 }

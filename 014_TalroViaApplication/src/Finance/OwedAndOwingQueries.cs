@@ -80,11 +80,11 @@ public sealed class ViewOwedCustomersOperation : GuardedOperation<OwedQuery, Owe
         // count is written, never the balances.
         await AuditAsync(
             actor,
-            AuditAction.Viewed,
+            AuditAction.CustomerLedgerViewed,
             AuditEntityType.Customer,
             entityUid: null,
-            oldValue: AuditValue.Absent,
-            newValue: AuditValue.FromText(FormattableString.Invariant($"owed and owing, customers: {side.Count}")),
+            before: AuditValue.Absent,
+            after: AuditValue.FromText(FormattableString.Invariant($"owed and owing, customers: {side.Count}")),
             cancellationToken)
             .ConfigureAwait(false);
 

@@ -16,7 +16,7 @@ public static class PurchasePostings
     /// with the same amount.
     /// </summary>
     public static LedgerJournal TradeInSettlement(Money amount) =>
-        new([Debited(2000, amount), Credited(1950, amount)]).Assert("trade-in settlement");
+        new LedgerJournal([Debited(2000, amount), Credited(1950, amount)]).Assert("trade-in settlement");
 
     /// <summary>
     /// A supplier bill. Inventory is debited and Accounts Payable is credited with the bill's total; where
@@ -82,7 +82,7 @@ public static class PurchasePostings
     }
 
     public static LedgerJournal Payment(Money amount, LedgerAccountRef fromAccount) =>
-        new([Debited(2000, amount), Credited(fromAccount, amount)]).Assert("supplier payment");
+        new LedgerJournal([Debited(2000, amount), Credited(fromAccount, amount)]).Assert("supplier payment");
 
     public static LedgerJournal Return(Money supplierCredit, Money inventoryRelieved)
     {

@@ -44,7 +44,7 @@ public sealed class SaveAccountOperation(
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
 
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.FinancialAccount;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Account;
 
     protected override async Task<AccountOutcome> ExecuteAsync(UserActor actor, SaveAccount request, CancellationToken cancellationToken)
     {
@@ -213,8 +213,8 @@ public sealed class SaveAccountOperation(
 
         var audit = new AuditEvent
         {
-            Action = stored is null ? AccountCreated : AccountUpdated,
-            EntityType = AuditEntityType.FinancialAccount, EntityUid = account.Uid,
+            Action = stored is null ? AccountCreated : AccountEdited,
+            EntityType = AuditEntityType.Account, EntityUid = account.Uid,
             ActorUid = actor.UserUid, BranchUid = branchUid, RegisterUid = this.registerUid,
             BeforeValue = stored is null ? AuditValue.Absent : AuditValue.FromText(Describe(stored, linked, default)),
             AfterValue = AuditValue.FromText(Describe(account, fresh, request.OpeningBalance is { IsZero: false } ? openingBalance : default)),
@@ -265,7 +265,7 @@ public sealed class SaveAccountOperation(
     /// method's name, which payers it reaches, whether it opens the drawer — because without
     /// it a later row says what happened and not what it produced.</summary>
     private static string Describe(FinancialAccount account, PaymentMethod? method, Money opening)
-        => FormattableString.Invariant(
+        => string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{account.Name} kind={account.Kind} code={account.Code} status={account.Status} " +
             $"settlesInto={account.SettlesIntoUid} cardFee={account.CardFeeHundredths} " +
             $"settleAfter={account.SettleAfterDays} settleMode={account.SettleMode} " +

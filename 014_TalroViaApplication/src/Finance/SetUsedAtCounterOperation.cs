@@ -102,20 +102,19 @@ public sealed class SetUsedAtCounterOperation : GuardedOperation<SetUsedAtCounte
         accounts.Write(new AccountWrite(
             account,
             branchUid,
-            Create: false,
+            IsNew: false,
             Method: enabled,
-            MethodReferenceUidsToCreate: enabled.ReferenceFields.Select(_ => ids.NewId()).ToList(),
-            Journal: new LedgerJournal(Array.Empty<LedgerPosting>()),
-            RefundColumnUids: Array.Empty<Guid>(),
-            CurrentRefundStatusUpdate: default,
-            AsOf: default,
-            RejectIfBalanceNotZero: false,
-            SetUsedAtCounter: false,
-            AuditRow: null));
+            MethodFieldUids: enabled.ReferenceFields.Select(_ => ids.NewId()).ToList(),
+            Opening: null,
+            OpeningLedgerUids: Array.Empty<Guid>(),
+            OpeningDay: default,
+            OpeningAt: default,
+            RequireZeroBalance: false,
+            AuditWithin: null));
 
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.AccountCounterToggled,
+            Action = AuditAction.AccountEdited,
             EntityType = AuditEntityType.Account,
             EntityUid = account.Uid,
             ActorUid = actor.UserUid,

@@ -20,7 +20,7 @@ public sealed class ViewBalanceSheetOperation(
     Currency currency,
     Func<DateOnly, DateOnly> financialYearStart)
     : GuardedOperation<StatementRequest, StatementResult<BalanceSheet>>(
-        audit ?? throw new ArgumentNullException(nameof(audit)), branchUid, registerUid, branchRoleSource: null)
+        audit ?? throw new ArgumentNullException(nameof(audit)), branchUid, registerUid, branchRole: null)
 {
     private readonly IFinancialStatementQuery query = query ?? throw new ArgumentNullException(nameof(query));
     private readonly Currency currency = currency;
@@ -37,7 +37,7 @@ public sealed class ViewBalanceSheetOperation(
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReportingOperation;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override Task<StatementResult<BalanceSheet>> ExecuteAsync(
         UserActor actor, StatementRequest request, CancellationToken cancellationToken)

@@ -17,7 +17,7 @@ public sealed class ViewCashFlowOperation(
     Guid? registerUid,
     Currency currency)
     : GuardedOperation<StatementRequest, StatementResult<CashFlow>>(
-        audit ?? throw new ArgumentNullException(nameof(audit)), branchUid, registerUid, branchRoleSource: null)
+        audit ?? throw new ArgumentNullException(nameof(audit)), branchUid, registerUid, branchRole: null)
 {
     private readonly IFinancialStatementQuery query = query ?? throw new ArgumentNullException(nameof(query));
     private readonly Currency currency = currency;
@@ -28,7 +28,7 @@ public sealed class ViewCashFlowOperation(
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReportingOperation;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override Task<StatementResult<CashFlow>> ExecuteAsync(
         UserActor actor, StatementRequest request, CancellationToken cancellationToken)
@@ -37,11 +37,11 @@ public sealed class ViewCashFlowOperation(
         // Opening cash is taken as at the day before From, so a movement dated on From counts only
         // in the flow and never in the opening.
         Money openingCash = this.query.AsAt(request.Range.From.AddDays(-1), request.BranchUid)
-            .TotalOf(Domain.Finance.StatementSection.Cash, this.currency);
+            .TotalOf(Domain.Finance.StatementSection.CashAndBank, this.currency);
         // The closing ledger also feeds the coverage, so coverage describes the whole ledger as at
         // the end date.
         AccountRollup rollup = this.query.AsAt(request.Range.To, request.BranchUid);
-        Money closingCash = rollup.TotalOf(Domain.Finance.StatementSection.Cash, this.currency);
+        Money closingCash = rollup.TotalOf(Domain.Finance.StatementSection.CashAndBank, this.currency);
         // CashFlowOf receives both opening and closing cash beside the movements, so the
         // reconciliation between them is left to it.
         CashFlow flow = FinancialStatements.CashFlowOf(

@@ -41,7 +41,7 @@ public sealed class ViewMoneyPositionOperation
     /// </summary>
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.FinancialAccount;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Account;
 
     protected override Task<IReadOnlyList<AccountPosition>> ExecuteAsync(
         UserActor actor,

@@ -46,7 +46,7 @@ public sealed class ViewMoneyTransfersOperation : GuardedOperation<DateRange, Tr
     protected override bool BlockedWhileLocked => true;
 
     // The refused row's entity type.
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.FinancialTransfer;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.AccountTransfer;
 
     /// <summary>
     /// Returns a completed task because the store read is synchronous; a cancelled token throws

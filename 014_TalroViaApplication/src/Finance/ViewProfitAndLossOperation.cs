@@ -18,7 +18,7 @@ public sealed class ViewProfitAndLossOperation(
     Guid? registerUid,
     Currency currency)
     : GuardedOperation<StatementRequest, StatementResult<ProfitAndLoss>>(
-        audit ?? throw new ArgumentNullException(nameof(audit)), branchUid, registerUid, branchRoleSource: null)
+        audit ?? throw new ArgumentNullException(nameof(audit)), branchUid, registerUid, branchRole: null)
 {
     private readonly IFinancialStatementQuery query = query ?? throw new ArgumentNullException(nameof(query));
     private readonly Currency currency = currency;
@@ -29,7 +29,7 @@ public sealed class ViewProfitAndLossOperation(
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReportingOperation;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override Task<StatementResult<ProfitAndLoss>> ExecuteAsync(
         UserActor actor, StatementRequest request, CancellationToken cancellationToken)

@@ -17,7 +17,7 @@ public sealed class ViewTrialBalanceOperation(
     Guid? registerUid,
     Currency currency)
     : GuardedOperation<StatementRequest, TrialBalance>(
-        audit ?? throw new ArgumentNullException(nameof(audit)), branchUid, registerUid, branchRoleSource: null)
+        audit ?? throw new ArgumentNullException(nameof(audit)), branchUid, registerUid, branchRole: null)
 {
     private readonly IFinancialStatementQuery query = query ?? throw new ArgumentNullException(nameof(query));
     private readonly Currency currency = currency;
@@ -37,7 +37,7 @@ public sealed class ViewTrialBalanceOperation(
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReportingOperation;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     /// <summary>
     /// A trial balance is a point-in-time view, so only the range's end date is read and its start

@@ -47,7 +47,7 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
     protected override bool BlockedWhileLocked => true;
 
     /// <summary>A void is an entry the journal never deletes (FIN-MDL-003).</summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.TransferReversal;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.AccountTransfer;
 
     protected override async Task<TransferOutcome> ExecuteAsync(UserActor actor,
         VoidTransfer request, CancellationToken cancellationToken)
@@ -138,7 +138,7 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
         }
 
         return new TransferOutcome(TransferVerdict.Applied, written.Uid,
-            written.DocumentNumber, IsAVoid: false);
+            written.DocumentNumber);
     }
 
     private AuditEvent VoidedAudit(UserActor actor, FinancialAccount from,
@@ -155,14 +155,14 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
         var belowZero = toAfter.IsNegative ? "; destination_below_zero=true" : string.Empty;
         return new AuditEvent
         {
-            Action = AuditAction.TransferVoided,
-            EntityType = AuditEntityType.TransferReversal,
+            Action = AuditAction.AccountTransferVoided,
+            EntityType = AuditEntityType.AccountTransfer,
             EntityUid = original.Uid,
             ActorUid = actor.UserUid,
-            BeforeValue = AuditValue.FromText(FormattableString.Invariant(
+            BeforeValue = AuditValue.FromText(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{original.DocumentNumber}: {from.Name}={written.FromBefore.ScaledUnits}; " +
                 $"{to.Name}={written.ToBefore.ScaledUnits}")),
-            AfterValue = AuditValue.FromText(FormattableString.Invariant(
+            AfterValue = AuditValue.FromText(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{written.DocumentNumber}: {from.Name}={fromAfter.ScaledUnits}; " +
                 $"{to.Name}={toAfter.ScaledUnits}; amount={original.Amount.ScaledUnits}; " +
                 $"fee={original.Fee.ScaledUnits}{belowZero}")),
@@ -178,5 +178,5 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
     /// verdict alone.
     /// </summary>
     private static TransferOutcome Refused(TransferVerdict verdict) =>
-        new(verdict, Guid.Empty, string.Empty, IsAVoid: false);
+        new(verdict, Guid.Empty, string.Empty);
 }

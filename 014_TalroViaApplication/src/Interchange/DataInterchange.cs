@@ -197,7 +197,7 @@ public sealed class ExportDataOperation : GuardedOperation<ExportRequest, Interc
     protected override PermissionKey RequiredPermission => DataClasses.ExportPermissionOf(dataClass);
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.DataExport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Backup;
 
     protected override async Task<InterchangeOutcome> ExecuteAsync(
         UserActor actor, ExportRequest request, CancellationToken cancellationToken)
@@ -252,7 +252,7 @@ public sealed class ExportDataOperation : GuardedOperation<ExportRequest, Interc
         await audit.WriteAsync(new AuditEvent
         {
             Action = AuditAction.DataExported,
-            EntityType = AuditEntityType.DataExport,
+            EntityType = AuditEntityType.Backup,
             EntityUid = Guid.Empty,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,

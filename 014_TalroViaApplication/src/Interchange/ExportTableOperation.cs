@@ -77,7 +77,7 @@ public sealed class ExportTableOperation
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.TableExport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     /// <inheritdoc />
     protected override async Task<TableExportOutcome> ExecuteAsync(
@@ -133,8 +133,8 @@ public sealed class ExportTableOperation
         // actually asks: which payments.
         await AuditAsync(
             actor,
-            AuditAction.TableExported,
-            AuditEntityType.TableExport,
+            AuditAction.DataExported,
+            AuditEntityType.Report,
             entityUid: null,
             before: AuditValue.Absent,
             after: AuditValue.FromText(FormattableString.Invariant(

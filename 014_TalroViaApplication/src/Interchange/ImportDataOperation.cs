@@ -146,7 +146,7 @@ public sealed class ImportDataOperation : GuardedOperation<ImportRequest, Interc
 
         if (request.PreviewOnly)
         {
-            return new InterchangeOutcome(InterchangeVerdict.Done, valid.Count, duplicates, errored, Results: results);
+            return new InterchangeOutcome(InterchangeVerdict.Done, valid.Count, duplicates, errored, Rows: results);
         }
 
         // Pass two: nothing stored unless every row validated.
@@ -155,7 +155,7 @@ public sealed class ImportDataOperation : GuardedOperation<ImportRequest, Interc
             // Duplicates and errors are still counted and returned here so the bearer can correct
             // the file, but the created count is zero because nothing was stored.
             return new InterchangeOutcome(
-                InterchangeVerdict.RefusedRowsFailed, 0, duplicates, errored, Results: results);
+                InterchangeVerdict.RefusedRowsFailed, 0, duplicates, errored, Rows: results);
         }
 
         int created = 0;
@@ -180,8 +180,7 @@ public sealed class ImportDataOperation : GuardedOperation<ImportRequest, Interc
             RowResult failedRow = byLine[line];
             // The copy is written back, which matters if the row result is a value type: changing
             // the local alone would leave the dictionary entry unchanged.
-            failedRow.Verdict = RowVerdict.Error;
-            failedRow.Problem = problem;
+            failedRow = failedRow with { Verdict = RowVerdict.Error, Problem = problem };
             byLine[line] = failedRow;
             failed++;
         }
@@ -205,7 +204,7 @@ public sealed class ImportDataOperation : GuardedOperation<ImportRequest, Interc
         }, cancellationToken).ConfigureAwait(false);
 
         return new InterchangeOutcome(
-            InterchangeVerdict.Done, created, duplicates, failed, Results: outcome);
+            InterchangeVerdict.Done, created, duplicates, failed, Rows: outcome);
     }
 
     /// <summary>The first index a column name occupies, ignoring case and surrounding

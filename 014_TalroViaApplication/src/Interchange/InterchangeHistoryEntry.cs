@@ -34,8 +34,8 @@ public static class InterchangeAuditText
     public static InterchangeHistoryEntry? Parse(
         AuditAction action, byte[]? afterValue, DateTimeOffset at, Guid actorUid)
     {
-        bool isImport = action == AuditAction.Imported;
-        bool isExport = action == AuditAction.Exported;
+        bool isImport = action == AuditAction.DataImported;
+        bool isExport = action == AuditAction.DataExported;
         if (!isImport && !isExport)
         {
             return null;

@@ -25,9 +25,11 @@ public sealed class XlsxTableRenderer : ITableExportRenderer
         ArgumentNullException.ThrowIfNull(table);
 
         // The header row goes first, hence the capacity of one more than the data rows.
+        // Characters a sheet's XML cannot carry are left out of the text and counted.
+        var dropped = 0;
         var rows = new List<IReadOnlyList<XlsxCell>>(table.Rows.Count + 1)
         {
-            table.Columns.Select(column => new XlsxCell(column.Header, null, XlsxCellStyle.Header)).ToList(),
+            table.Columns.Select(column => new XlsxCell(Representable(column.Header, ref dropped), null, XlsxCellStyle.Header)).ToList(),
         };
 
         foreach (IReadOnlyList<TableExportCell> row in table.Rows)
@@ -38,7 +40,7 @@ public sealed class XlsxTableRenderer : ITableExportRenderer
                 // A row shorter than the column list is padded with default cells, so every sheet
                 // row has one cell per column; extra cells in a longer row are dropped.
                 TableExportCell cell = index < row.Count ? row[index] : default;
-                cells[index] = Cell(table.Columns[index].Kind, cell);
+                cells[index] = Cell(table.Columns[index].Kind, cell, ref dropped);
             }
 
             rows.Add(cells);
@@ -51,18 +53,52 @@ public sealed class XlsxTableRenderer : ITableExportRenderer
 
         using var buffer = new MemoryStream();
         Xlsx.Write(buffer, new XlsxSheet(table.Title, widths, rows, table.MoneyDecimals));
-        return new TableExportRendering(buffer.ToArray());
+        return new TableExportRendering(buffer.ToArray(), dropped);
     }
 
     /// <summary>
     /// A cell with no number falls back to its display text even in a money or count column; the
     /// column kind only picks the numeric style.
     /// </summary>
-    private static XlsxCell Cell(TableCellKind kind, TableExportCell cell) => (kind, cell.Number) switch
+    private static XlsxCell Cell(TableCellKind kind, TableExportCell cell, ref int dropped) => (kind, cell.Number) switch
     {
         (TableCellKind.Money, { } money) => new XlsxCell(Value: money, Style: XlsxCellStyle.Money),
         (TableCellKind.Count, { } count) => new XlsxCell(Value: count, Style: XlsxCellStyle.Number),
         (_, { } number) => new XlsxCell(Value: number, Style: XlsxCellStyle.Plain),
-        _ => new XlsxCell(Text: cell.Display),
+        _ => new XlsxCell(Text: Representable(cell.Display, ref dropped)),
     };
+
+    /// <summary>
+    /// The text without the characters XML 1.0 cannot hold (control characters other than tab and
+    /// line breaks, lone surrogates), adding how many were left out to <paramref name="dropped"/>.
+    /// </summary>
+    private static string? Representable(string? text, ref int dropped)
+    {
+        if (string.IsNullOrEmpty(text))
+        {
+            return text;
+        }
+
+        System.Text.StringBuilder? kept = null;
+        for (int index = 0; index < text.Length; index++)
+        {
+            char character = text[index];
+            bool pair = char.IsHighSurrogate(character) && index + 1 < text.Length && char.IsLowSurrogate(text[index + 1]);
+            if (pair || System.Xml.XmlConvert.IsXmlChar(character))
+            {
+                kept?.Append(character);
+                if (pair)
+                {
+                    kept?.Append(text[++index]);
+                }
+
+                continue;
+            }
+
+            kept ??= new System.Text.StringBuilder(text.Length).Append(text, 0, index);
+            dropped++;
+        }
+
+        return kept?.ToString() ?? text;
+    }
 }

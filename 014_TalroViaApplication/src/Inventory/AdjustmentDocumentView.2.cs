@@ -57,7 +57,7 @@ public sealed class ViewAdjustmentDocumentOperation(
     protected override PermissionKey RequiredPermission => Permissions.InventoryView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Inventory;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockMovement;
 
     /// <summary>
     /// Returns null when no adjustment matches the id. Otherwise it returns one line per adjustment
@@ -84,7 +84,7 @@ public sealed class ViewAdjustmentDocumentOperation(
         var header = showsCost ? page.Rows[0] : page.Rows[0] with { Value = null };
 
         // Feature 085 (msg047): THIS document's ledger rows by its own id — a bounded read.
-        var entries = ledger.Read(new StockLedgerQuery(DocumentUid: request))
+        var entries = ledger.Read(new StockLedgerQuery(SourceUid: request))
             .Where(entry => entry.SourceType == StockSourceType.Adjustment)
             .ToList();
 

@@ -18,6 +18,12 @@ public sealed partial record AdjustmentDocumentView(
     Guid? ReversesUid,
     Guid? ReversedByUid)
 {
+    /// <summary>A later document reversed this one.</summary>
+    public bool IsVoided => ReversedByUid is not null;
+
+    /// <summary>This document is itself the reversal of another.</summary>
+    public bool IsVoid => ReversesUid is not null;
+
     // A document can be voided only when it is neither voided already nor itself a void.
     public bool IsVoidable => !IsVoided && !IsVoid;
 }

@@ -69,7 +69,7 @@ public sealed class ViewAdjustmentLineOperation : GuardedOperation<AdjustmentLin
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.BatchCorrection;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Batch;
 
     protected override Task<AdjustmentLineFacts?> ExecuteAsync(UserActor actor, AdjustmentLineQuery request, CancellationToken cancellationToken)
     {
@@ -83,8 +83,8 @@ public sealed class ViewAdjustmentLineOperation : GuardedOperation<AdjustmentLin
         var seesCost = actor.Permissions.Has(Permissions.ProductViewCost);
         // Non-inventory and service products hold no stock, so they never get a unit cost, batch
         // choices or serial choices; only on-hand is still reported.
-        var movesStock = product.Type is not (ProductType.NonInventory or ProductType.Service);
-        var serialTracked = product.SerialCaptureMode != SerialCaptureMode.None;
+        var movesStock = product.Type is not (ProductType.NonStocked or ProductType.Service);
+        var serialTracked = product.SerialCaptureMode != SerialCaptureMode.Off;
         var stockTracked = product.BatchTracked || product.ExpiryTracked;
         // Serial tracking outranks batch, and batch outranks expiry, so a product that is both
         // serial- and batch-tracked reports as Serial.
@@ -124,7 +124,7 @@ public sealed class ViewAdjustmentLineOperation : GuardedOperation<AdjustmentLin
         var here = batchPositions.AtLocation(request.ProductUid, request.LocationUid, baseUnit)
             .ToDictionary(stock => stock.BatchUid, stock => stock.Quantity);
         var choices = new List<AdjustmentBatchChoice>();
-        foreach (var batch in batches.List(new BatchQuery(request.ProductUid, OnlyInStock: true)))
+        foreach (var batch in batches.List(new BatchQuery(request.ProductUid, IncludeArchived: true)))
         {
             var holds = here.TryGetValue(batch.Uid, out var onHand);
             // A batch that is not active is still listed while this location holds stock of it, so
@@ -144,8 +144,8 @@ public sealed class ViewAdjustmentLineOperation : GuardedOperation<AdjustmentLin
     /// order does not depend on culture.
     /// </summary>
     private List<AdjustmentSerialChoice> UnitsHere(AdjustmentLineQuery request) =>
-        serials.List(new SerialQuery(request.ProductUid, OnlyInStock: false))
-            .Where(unit => unit.State == SerialState.Active && unit.LocationUid == request.LocationUid)
+        serials.List(new SerialQuery(request.ProductUid, IncludeSold: true))
+            .Where(unit => unit.State == SerialState.InStock && unit.LocationUid == request.LocationUid)
             .OrderBy(unit => unit.SerialNo, StringComparer.Ordinal)
             .Select(unit => new AdjustmentSerialChoice(unit.Uid, unit.SerialNo))
             .ToList();

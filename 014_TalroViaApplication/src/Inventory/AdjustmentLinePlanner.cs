@@ -15,7 +15,7 @@ public readonly record struct AdjustmentPlan(
     IReadOnlyList<PlannedAdjustmentLine> Lines)
 {
     /// <summary>Whether the whole document may be applied.</summary>
-    public bool Resolved => Verdict is AdjustmentVerdict.Resolved;
+    public bool Resolved => Verdict is AdjustmentVerdict.Applied;
 
     /// <summary>
     /// A refused plan carries no rows, so nothing partial can be applied.
@@ -68,7 +68,7 @@ public sealed class AdjustmentLinePlanner
         ArgumentNullException.ThrowIfNull(request);
         // On a recount, lines without a named batch post a batchless row even for tracked
         // products.
-        bool bagOpening = request.Reason is MovementReason.InventoryRecount;
+        bool bagOpening = request.Reason is MovementReason.CountAdjustment;
 
         var planned = new List<PlannedAdjustmentLine>(request.Lines.Count);
         // Running balance per batch across all lines of this document, so each line sees what
@@ -79,29 +79,29 @@ public sealed class AdjustmentLinePlanner
         {
             AdjustmentLineRequest line = request.Lines[index];
             if (products.Find(line.ProductUid) is not StockedProduct product)
-                return AdjustmentPlan.Refuse(AdjustmentVerdict.ProductUnknown, index);
+                return AdjustmentPlan.Refuse(AdjustmentVerdict.RefusedUnknownProduct, index);
 
             // Services post no inventory and a zero quantity is nothing — no row in
             // either case.
-            if (product.Type is ProductType.Service or ProductType.VariableUnit || line.Delta.IsZero)
+            if (product.Type is ProductType.Service or ProductType.NonStocked || line.Delta.IsZero)
                 continue;
 
             // All checks and rows work in base units, so a line entered in a larger unit is
             // compared against batch positions correctly.
             Quantity delta = line.Delta.ToBase();
             IReadOnlyList<Guid> units = line.SerialUids ?? [];
-            bool itemized = product.SerialCaptureMode is not SerialCaptureMode.None;
+            bool itemized = product.SerialCaptureMode is not SerialCaptureMode.Off;
             bool batchTracked = product.BatchTracked || product.ExpiryTracked;
 
             // Naming serial units on a product that captures none refuses the whole document.
             if (units.Count > 0 && !itemized)
-                return AdjustmentPlan.Refuse(AdjustmentVerdict.SerialUnitInvalid, index);
+                return AdjustmentPlan.Refuse(AdjustmentVerdict.RefusedSerialNotInStockHere, index);
 
             if (itemized)
             {
                 AdjustmentVerdict verdict = PlanSerialLine(
                     request, index, line, product, delta, units, namedUnits, remaining, planned);
-                if (verdict is not AdjustmentVerdict.Resolved)
+                if (verdict is not AdjustmentVerdict.Applied)
                     return AdjustmentPlan.Refuse(verdict, index);
                 continue;
             }
@@ -110,7 +110,7 @@ public sealed class AdjustmentLinePlanner
             {
                 AdjustmentVerdict verdict = TakeFrom(
                     request.LocationUid, line.ProductUid, uid, product, delta, remaining);
-                if (verdict is not AdjustmentVerdict.Resolved)
+                if (verdict is not AdjustmentVerdict.Applied)
                     return AdjustmentPlan.Refuse(verdict, index);
                 planned.Add(new PlannedAdjustmentLine(
                     index, line.ProductUid, delta, uid, SerialUid: null));
@@ -123,15 +123,15 @@ public sealed class AdjustmentLinePlanner
             // A batch-tracked product needs a named batch; an expiry-tracked one
             // may only leave it out when taking stock away.
             else if (product.BatchTracked || !delta.IsNegative)
-                return AdjustmentPlan.Refuse(AdjustmentVerdict.BatchNotOnHand, index);
+                return AdjustmentPlan.Refuse(AdjustmentVerdict.RefusedBatchShort, index);
             // A negative expiry line with no batch named splits across batches.
             else if (!SplitEarliestExpiryFirst(
                          request.LocationUid, index, line.ProductUid, product, delta, remaining, planned))
-                return AdjustmentPlan.Refuse(AdjustmentVerdict.InsufficientBatchStock, index);
+                return AdjustmentPlan.Refuse(AdjustmentVerdict.RefusedBatchShort, index);
         }
         // Any refusal above returns at once with no rows, so a plan either holds every row or
         // none.
-        return new AdjustmentPlan(AdjustmentVerdict.Resolved, RefusedLine: -1, planned);
+        return new AdjustmentPlan(AdjustmentVerdict.Applied, RefusedLine: -1, planned);
     }
 
     // MARK: Serial lines
@@ -148,14 +148,14 @@ public sealed class AdjustmentLinePlanner
         List<PlannedAdjustmentLine> planned)
     {
         if (!delta.IsNegative)
-            return AdjustmentVerdict.SerialNegativeAdjustmentInvalid;
+            return AdjustmentVerdict.RefusedSerialIncrease;
 
         Quantity unitStep = Quantity.FromDecimal(1m, product.BaseUnit);
         // The unit count must equal the base quantity taken out: a delta of -3 base units needs
         // exactly three distinct units, and a fractional delta such as -2.5 matches no count and
         // is refused.
         if (units.Count == 0 || units.Distinct().Count() != units.Count || -delta.ToDecimal() != units.Count)
-            return AdjustmentVerdict.SerialUnitCountDisagreement;
+            return AdjustmentVerdict.RefusedSerialRequired;
 
         {
             Guid? batchUid = line.BatchUid;
@@ -167,13 +167,13 @@ public sealed class AdjustmentLinePlanner
                 {
                     AdjustmentVerdict verdict = TakeFrom(
                         request.LocationUid, line.ProductUid, existing, product, delta, remaining);
-                    if (verdict is not AdjustmentVerdict.Resolved)
+                    if (verdict is not AdjustmentVerdict.Applied)
                         return verdict;
                 }
                 else
                 {
                     if (product.BatchTracked)
-                        return AdjustmentVerdict.BatchNotOnHand;
+                        return AdjustmentVerdict.RefusedBatchShort;
                     // A batch qualifies only if it alone still covers the whole line; stock is
                     // never split across batches for serial units.
                     BatchStock? fallback = batchPositions.AtLocation(
@@ -182,7 +182,7 @@ public sealed class AdjustmentLinePlanner
                         .Select(each => (BatchStock?)each)
                         .FirstOrDefault();
                     if (fallback is not BatchStock batch)
-                        return AdjustmentVerdict.InsufficientBatchStock;
+                        return AdjustmentVerdict.RefusedBatchShort;
                     batchUid = batch.BatchUid;
                     // The fallback batch is charged the whole line at once, so later lines in the
                     // same document see the reduced amount rather than the stored position.
@@ -195,19 +195,19 @@ public sealed class AdjustmentLinePlanner
                 // namedUnits spans the whole document, so a unit named twice on one line or on two
                 // lines is refused here.
                 if (!namedUnits.Add(unit))
-                    return AdjustmentVerdict.SerialUnitInvalid; // the same unit named on two lines
+                    return AdjustmentVerdict.RefusedSerialNotInStockHere; // the same unit named on two lines
                 Serial? stock = serials.Find(unit);
                 if (stock is null || stock.ProductUid != line.ProductUid
-                    || stock.State is not SerialState.Available
+                    || stock.State is not SerialState.InStock
                     || stock.LocationUid != request.LocationUid)
-                    return AdjustmentVerdict.SerialUnitInvalid;
+                    return AdjustmentVerdict.RefusedSerialNotInStockHere;
                 // Each unit becomes its own row of minus one base unit, carrying the batch it came
                 // out of, or none when the product is not batch- or expiry-tracked.
                 planned.Add(new PlannedAdjustmentLine(
                     index, line.ProductUid, -unitStep, batchUid, unit));
             }
         }
-        return AdjustmentVerdict.Resolved;
+        return AdjustmentVerdict.Applied;
     }
 
     // MARK: Batch lines
@@ -222,7 +222,7 @@ public sealed class AdjustmentLinePlanner
     {
         Batch? batch = batches.Find(batchUid);
         if (batch is null || batch.ProductUid != productUid)
-            return AdjustmentVerdict.BatchUnknown;
+            return AdjustmentVerdict.RefusedUnknownBatch;
         // A batch already drawn on by an earlier line is checked against what that line left, not
         // against the stored position, so two lines cannot both spend the same stock.
         Quantity held = remaining.TryGetValue(batchUid, out Quantity planned)
@@ -231,10 +231,10 @@ public sealed class AdjustmentLinePlanner
         Quantity after = held + delta;
         // A positive delta always passes here; only a take that would go below zero is refused.
         if (after.IsNegative)
-            return AdjustmentVerdict.InsufficientBatchStock;
+            return AdjustmentVerdict.RefusedBatchShort;
         // Recorded only on success, so a refused line leaves the running balance as it was.
         remaining[batchUid] = after;
-        return AdjustmentVerdict.Resolved;
+        return AdjustmentVerdict.Applied;
     }
 
     /// <summary>

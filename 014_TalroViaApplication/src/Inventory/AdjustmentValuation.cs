@@ -55,7 +55,7 @@ public static class AdjustmentValuation
 
             // Unknown products and service types add nothing. So do products with no cost anywhere
             // in the chain.
-            if (product is not null && product.Value.Type is not (ProductType.Service or ProductType.SoftwareService))
+            if (product is not null && product.Value.Type is not (ProductType.Service or ProductType.Service))
             {
                 var unitCost = UnitCostOf(products, positions, line.ProductUid, request.LocationUid);
 

@@ -64,13 +64,13 @@ public sealed class AmendTransferOperation
         {
             // On refusal the id and document number are empty and the status is Dispatched as a
             // placeholder; only the verdict carries meaning.
-            return new TransferOutcome(TransferVerdict.NotPending, Guid.Empty, string.Empty,
-                TransferStatus.Dispatched, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNotPending, Guid.Empty, string.Empty,
+                TransferStatus.InTransit, 0);
         }
         if (!TransferLifecycle.CanAmend(transfer.Status))
         {
-            return new TransferOutcome(TransferVerdict.NotPending, Guid.Empty, string.Empty,
-                TransferStatus.Dispatched, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNotPending, Guid.Empty, string.Empty,
+                TransferStatus.InTransit, 0);
         }
         // A null result means every line passed; any other value is the first refusal and goes
         // back unchanged.
@@ -78,13 +78,13 @@ public sealed class AmendTransferOperation
         if (lines is not null)
         {
             return new TransferOutcome(lines.Value, Guid.Empty, string.Empty,
-                TransferStatus.Dispatched, 0);
+                TransferStatus.InTransit, 0);
         }
         TransferOutcome outcome = await writer
             .AmendAsync(actor.UserUid, transfer, request, cancellationToken)
             .ConfigureAwait(false);
         // A writer refusal is returned as it stands, and no audit record is written for it.
-        if (outcome.Verdict != TransferVerdict.Accepted)
+        if (outcome.Verdict != TransferVerdict.Applied)
         {
             return outcome;
         }
@@ -92,7 +92,7 @@ public sealed class AmendTransferOperation
         // line count. The after-value takes LinesMoved from the outcome.
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.StockTransferAmended,
+            Action = AuditAction.TransferRaised,
             EntityType = AuditEntityType.StockTransfer,
             EntityUid = transfer.Uid,
             ActorUid = actor.UserUid,

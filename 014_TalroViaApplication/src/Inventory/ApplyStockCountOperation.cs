@@ -160,7 +160,7 @@ public sealed class ApplyStockCountOperation
 
         if (sheet is null)
         {
-            return StockCountOutcome.Refused(StockCountVerdict.NotFound, uid);
+            return StockCountOutcome.Refused(StockCountVerdict.UnknownCount, uid);
         }
 
         if (!sheet.IsOpen)
@@ -182,13 +182,13 @@ public sealed class ApplyStockCountOperation
             var verdict = approvals.Check(
                 actor,
                 approver,
-                ApprovableOperation.SizableStockAdjustment,
+                ApprovableOperation.StockAdjustment,
                 Permissions.ApproveStockCount,
                 Math.Abs(sheetBeingApplied.NetValue(currency).ScaledUnits));
 
             if (verdict is not ApprovalAttestationVerdict.Honoured)
             {
-                return StockCountOutcome.Refused(StockCountVerdict.ApprovalUnusable, uid);
+                return StockCountOutcome.Refused(StockCountVerdict.ApproverNotEntitled, uid);
             }
         }
 
@@ -237,17 +237,17 @@ public sealed class ApplyStockCountOperation
         // zeroed, leave nothing to post. The sheet then stays open and no adjustment is written.
         if (lines.Count == 0)
         {
-            return StockCountOutcome.Refused(StockCountVerdict.NothingToApply, uid);
+            return StockCountOutcome.Refused(StockCountVerdict.NoDifferences, uid);
         }
 
         // The count's own uid is the adjustment's idempotency key.
         var newPosting = new NewAdjustment(
             sheetBeingApplied.LocationUid,
-            MovementReason.InventoryCount,
+            MovementReason.CountAdjustment,
             sheetBeingApplied.DocumentNumber,
             lines,
             request.ApprovedBy,
-            IdempotencyKey: request.CountUid);
+            ClientKey: request.CountUid);
 
         // When the closer can do it, the adjustment and the closing of the sheet are
         // written together. Otherwise the adjustment's own idempotency is what keeps a
@@ -276,7 +276,7 @@ public sealed class ApplyStockCountOperation
                 actor.UserUid, registerUid, newPosting, closure, cancellationToken)
                 .ConfigureAwait(false);
 
-            if (attempt.Adjustment.Verdict is not AdjustmentVerdict.InsufficientStock)
+            if (attempt.Adjustment.Verdict is not AdjustmentVerdict.RefusedStockShort)
             {
                 break;
             }
@@ -285,7 +285,7 @@ public sealed class ApplyStockCountOperation
         var outcome = attempt.Adjustment;
 
         // The change did not post; it is reported as the count no longer being open.
-        if (outcome.Verdict is AdjustmentVerdict.Lapsed)
+        if (outcome.Verdict is AdjustmentVerdict.RefusedCountNotOpen)
         {
             return StockCountOutcome.Refused(StockCountVerdict.NotOpen, uid);
         }
@@ -297,7 +297,7 @@ public sealed class ApplyStockCountOperation
                 ? productOfLine[outcome.RefusedLine]
                 : string.Empty;
 
-            return StockCountOutcome.Refused(StockCountVerdict.AdjustmentRefused, uid, outcome.Verdict, name);
+            return StockCountOutcome.Refused(StockCountVerdict.RefusedByAdjustment, uid, outcome.Verdict, name);
         }
 
         // MarkApplied runs only after the adjustment has been applied, so a refused or lapsed
@@ -314,7 +314,7 @@ public sealed class ApplyStockCountOperation
             foreach (var row in AuditRows(actor, newPosting, outcome, sheetBeingApplied, statusBefore))
             {
                 // A replayed change already has its own posted row.
-                if (row.Action == AuditAction.AdjustmentPosted && outcome.Replayed)
+                if (row.Action == AuditAction.StockAdjusted && outcome.Replayed)
                 {
                     continue;
                 }
@@ -359,9 +359,7 @@ public sealed class ApplyStockCountOperation
                 RegisterUid = registerUid,
                 BeforeValue = AuditValue.FromText(FormattableString.Invariant($"{sheet.DocumentNumber} status={(int)statusBefore}")),
                 AfterValue = AuditValue.FromText(FormattableString.Invariant(
-                    $"{sheet.DocumentNumber} -> {adjustment.DocumentNumber} " +
-                    $"lines={adjustment.MovedLines} uncounted_to_zero={sheet.UncountedToZero} " +
-                    $"net_e4={sheet.NetValue(currency).ScaledUnits}"))
+                    $"{sheet.DocumentNumber} -> {adjustment.DocumentNumber} lines={adjustment.MovedLines} uncounted_to_zero={sheet.UncountedToZero} net_e4={sheet.NetValue(currency).ScaledUnits}"))
             }
         ];
     }

@@ -50,12 +50,12 @@ public sealed class ApproveTransferOperation : GuardedOperation<ApproveTransfer,
     {
         ArgumentNullException.ThrowIfNull(actor);
 
-        // An unknown transfer is refused with an empty uid, an empty document number and a Pending
+        // An unknown transfer is refused with an empty uid, an empty document number and a Requested
         // status as placeholders, because there is no real transfer to report.
         var transfer = transfers.Find(request.TransferUid);
         if (transfer is null)
         {
-            return new TransferOutcome(TransferVerdict.RefusedUnknownTransfer, Guid.Empty, "", TransferStatus.Pending, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNotPending, Guid.Empty, "", TransferStatus.Requested, 0);
         }
 
         // Edge-validate only; the authoritative re-evaluation happens in the writer.
@@ -63,13 +63,13 @@ public sealed class ApproveTransferOperation : GuardedOperation<ApproveTransfer,
         {
             // A transfer that is no longer approvable gets the same verdict as an unknown one, so
             // callers cannot tell these two cases apart.
-            return new TransferOutcome(TransferVerdict.RefusedUnknownTransfer, Guid.Empty, "", TransferStatus.Pending, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNotPending, Guid.Empty, "", TransferStatus.Requested, 0);
         }
 
         // The requester may not approve their own transfer.
         if (transfer.RequestedByUid == actor.UserUid)
         {
-            return new TransferOutcome(TransferVerdict.RefusedSelfApproval, Guid.Empty, "", TransferStatus.Pending, 0);
+            return new TransferOutcome(TransferVerdict.RefusedApprovalRequired, Guid.Empty, "", TransferStatus.Requested, 0);
         }
 
         // The writer re-checks the transfer's state itself, because it may have changed between
@@ -82,7 +82,7 @@ public sealed class ApproveTransferOperation : GuardedOperation<ApproveTransfer,
         {
             await audit.WriteAsync(new AuditEvent
             {
-                Action = AuditAction.ApproveTransfer,
+                Action = AuditAction.TransferApproved,
                 EntityType = AuditEntityType.StockTransfer,
                 EntityUid = transfer.Uid,
                 ActorUid = actor.UserUid,

@@ -51,7 +51,7 @@ public sealed class OverrideExpiryOperation : GuardedOperation<ExpiredSaleAttemp
         Guid branchUid,
         Guid? registerUid,
         Func<bool>? reasonRequired = null)
-        : base(audit, branchUid, registerUid, roles: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
         this.reasonRequired = reasonRequired ?? (() => true);
     }
@@ -60,7 +60,7 @@ public sealed class OverrideExpiryOperation : GuardedOperation<ExpiredSaleAttemp
 
     protected override OriginationClass Originates => OriginationClass.None;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.BatchOverride;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Batch;
 
     protected override async Task<BatchOverrideVerdict> ExecuteAsync(
         UserActor actor,
@@ -72,24 +72,24 @@ public sealed class OverrideExpiryOperation : GuardedOperation<ExpiredSaleAttemp
         {
             await AuditAsync(
                     actor,
-                    AuditAction.OverrideRefused,
-                    AuditEntityType.BatchOverride,
+                    AuditAction.OperationRefused,
+                    AuditEntityType.Batch,
                     request.BatchUid,
                     AuditValue.Absent,
                     AuditValue.FromText(Permissions.SalesOverrideExpiry.Name),
                     cancellationToken)
                 .ConfigureAwait(false);
-            return BatchOverrideVerdict.RefusedForbidden;
+            return BatchOverrideVerdict.NeedsApproval;
         }
         if (reasonRequired() && string.IsNullOrWhiteSpace(request.Reason))
         {
-            return BatchOverrideVerdict.RefusedReasonRequired;
+            return BatchOverrideVerdict.ReasonRequired;
         }
 
         await AuditAsync(
                 actor,
-                AuditAction.OverrideOverridden,
-                AuditEntityType.BatchOverride,
+                AuditAction.ApprovalGranted,
+                AuditEntityType.Batch,
                 request.BatchUid,
                 AuditValue.Absent,
                 AuditValue.FromText(BatchOverrideAudit.Expiry(request)),
@@ -97,6 +97,6 @@ public sealed class OverrideExpiryOperation : GuardedOperation<ExpiredSaleAttemp
                 request.ApprovedBy,
                 request.Reason ?? string.Empty)
             .ConfigureAwait(false);
-        return BatchOverrideVerdict.Overridden;
+        return BatchOverrideVerdict.Recorded;
     }
 }

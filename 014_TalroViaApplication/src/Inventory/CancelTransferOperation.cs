@@ -60,25 +60,25 @@ public sealed class CancelTransferOperation
         // throws here.
         if (string.IsNullOrWhiteSpace(request.Reason))
         {
-            return new TransferOutcome(TransferVerdict.ReasonRequired, Guid.Empty,
-                string.Empty, TransferStatus.Dispatched, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNoReason, Guid.Empty,
+                string.Empty, TransferStatus.InTransit, 0);
         }
         StockTransfer? transfer = transfers.Find(request.TransferUid);
         if (transfer is null)
         {
             // An unknown transfer and one that can no longer be cancelled both report NotPending.
-            return new TransferOutcome(TransferVerdict.NotPending, Guid.Empty, string.Empty,
-                TransferStatus.Dispatched, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNotPending, Guid.Empty, string.Empty,
+                TransferStatus.InTransit, 0);
         }
         if (!TransferLifecycle.CanCancel(transfer.Status))
         {
-            return new TransferOutcome(TransferVerdict.NotPending, Guid.Empty, string.Empty,
-                TransferStatus.Dispatched, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNotPending, Guid.Empty, string.Empty,
+                TransferStatus.InTransit, 0);
         }
         TransferOutcome outcome = await writer
             .CancelAsync(actor.UserUid, transfer, request.Reason, cancellationToken)
             .ConfigureAwait(false);
-        if (outcome.Verdict != TransferVerdict.Accepted)
+        if (outcome.Verdict != TransferVerdict.Applied)
         {
             return outcome;
         }
@@ -86,7 +86,7 @@ public sealed class CancelTransferOperation
         // the reason as entered, with no trimming.
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.StockTransferCancelled,
+            Action = AuditAction.TransferCancelled,
             EntityType = AuditEntityType.StockTransfer,
             EntityUid = transfer.Uid,
             ActorUid = actor.UserUid,

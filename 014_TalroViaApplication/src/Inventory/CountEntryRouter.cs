@@ -261,7 +261,7 @@ public sealed class CountEntryRouter
         {
             // One of the named pack is what the scan counts, converted from the product's
             // own unit when it is known.
-            if (!PackConversion.TryToBase(1m, pack, stocks?.ProductUnit ?? unit, ref recorded))
+            if (!PackConversion.TryToBase(1m, pack, stocks?.ProductUnit ?? unit, out recorded))
             {
                 return CountScanResult.Refused(CountScanVerdict.Unavailable, found.ProductName);
             }
@@ -351,7 +351,7 @@ public sealed class CountEntryRouter
             return (
                 true,
                 true,
-                outcome.Result.Product!.Uid,
+                outcome.Result.Product!.Value.Uid,
                 Math.Max(1, outcome.Result.QuantityMultiplier),
                 outcome.Result.Pack);
         }
@@ -375,7 +375,7 @@ public sealed class CountEntryRouter
                 return (
                     true,
                     true,
-                    retryBarcodes.Result.Product!.Uid,
+                    retryBarcodes.Result.Product!.Value.Uid,
                     Math.Max(1, retryBarcodes.Result.QuantityMultiplier),
                     retryBarcodes.Result.Pack);
             }
@@ -396,7 +396,7 @@ public sealed class CountEntryRouter
                 && resolution.Result!.Outcome == GtinFormOutcome.One)
             {
                 var barcode = resolution.Result.Barcode;
-                return (true, true, barcode!.Product.Uid, Math.Max(1, barcode.QuantityMultiplier), barcode.Pack);
+                return (true, true, barcode!.Product!.Value.Uid, Math.Max(1, barcode.QuantityMultiplier), barcode.Pack);
             }
         }
 

@@ -7,14 +7,14 @@ namespace TalroVia.Application.Inventory;
 public readonly record struct CountFileReadResult(
     CountFileVerdict Verdict,
     IReadOnlyList<CountFileRow> Rows,
-    int RowNumber,
-    string Code)
+    int RowNumber = 0,
+    string Code = "")
 {
     /// <summary>
     /// Builds a failed read with no rows, so Lines is empty whenever Ok is false; rowNumber and
     /// code say where reading stopped and why.
     /// </summary>
-    public static CountFileReadResult Faulted(CountFileVerdict verdict, int rowNumber, string code)
+    public static CountFileReadResult Faulted(CountFileVerdict verdict, int rowNumber, string code = "")
         => new(verdict, Array.Empty<CountFileRow>(), rowNumber, code);
 
     /// <summary>Null-safe across the record's compiler default.</summary>

@@ -81,23 +81,23 @@ public sealed class SectionCountOperation
         if (sheet is null)
         {
             return StockCountOutcome.Refused(
-                StockCountVerdict.NotOnFile, request.CountUid,
-                AdjustmentVerdict.None);
+                StockCountVerdict.UnknownCount, request.CountUid,
+                AdjustmentVerdict.Applied);
         }
         // A closed sheet cannot be split, because its counts are already final.
         if (!sheet.IsOpen)
         {
             return StockCountOutcome.Refused(
-                StockCountVerdict.AlreadyClosed, request.CountUid,
-                AdjustmentVerdict.None);
+                StockCountVerdict.NotOpen, request.CountUid,
+                AdjustmentVerdict.Applied);
         }
         // An empty product list is refused before the store is touched, so every section placing
         // moves at least one line.
         if (request.ProductUids.Count == 0)
         {
             return StockCountOutcome.Refused(
-                StockCountVerdict.InvalidSection, request.CountUid,
-                AdjustmentVerdict.None);
+                StockCountVerdict.NothingInScope, request.CountUid,
+                AdjustmentVerdict.Applied);
         }
 
         // A null section is stored as an empty string, so the store never receives null.
@@ -124,8 +124,8 @@ public sealed class SectionCountOperation
         // The count the store reports goes back to the caller as the line count. The uid and text
         // slots this operation has no use for are left as Guid.Empty and an empty string.
         return new StockCountOutcome(
-            StockCountVerdict.Recorded, sheet.Uid, sheet.DocumentNumber,
-            Guid.Empty, string.Empty, moved, AdjustmentVerdict.None);
+            StockCountVerdict.Applied, sheet.Uid, sheet.DocumentNumber,
+            Guid.Empty, string.Empty, moved, AdjustmentVerdict.Applied);
     }
 }
 
@@ -181,16 +181,16 @@ public sealed class AssignCounterOperation
         if (sheet is null)
         {
             return StockCountOutcome.Refused(
-                StockCountVerdict.NotOnFile, request.CountUid,
-                AdjustmentVerdict.None);
+                StockCountVerdict.UnknownCount, request.CountUid,
+                AdjustmentVerdict.Applied);
         }
         // Assigning, or taking back, a sheet that is already closed is refused, just as sectioning
         // one is.
         if (!sheet.IsOpen)
         {
             return StockCountOutcome.Refused(
-                StockCountVerdict.AlreadyClosed, request.CountUid,
-                AdjustmentVerdict.None);
+                StockCountVerdict.NotOpen, request.CountUid,
+                AdjustmentVerdict.Applied);
         }
 
         // One call both gives and takes back. The Assign flag chooses which, and the acting user
@@ -217,7 +217,7 @@ public sealed class AssignCounterOperation
 
         // An assignment always touches exactly one user, so the count returned is a fixed 1.
         return new StockCountOutcome(
-            StockCountVerdict.Recorded, sheet.Uid, sheet.DocumentNumber,
-            Guid.Empty, string.Empty, 1, AdjustmentVerdict.None);
+            StockCountVerdict.Applied, sheet.Uid, sheet.DocumentNumber,
+            Guid.Empty, string.Empty, 1, AdjustmentVerdict.Applied);
     }
 }

@@ -53,7 +53,7 @@ public sealed class CreateAdjustmentOperation : GuardedOperation<NewAdjustment, 
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ManualAdjustment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockAdjustment;
 
     /// <summary>
     /// With no named approver, the valuation is returned so the base guard can check it against the
@@ -77,34 +77,34 @@ public sealed class CreateAdjustmentOperation : GuardedOperation<NewAdjustment, 
         if (AdjustmentReasons.AlwaysNeedsSecondPerson(request.Reason) && request.ApprovedBy is null)
         {
             return new AdjustmentOutcome(
-                AdjustmentVerdict.SecondApproverRequired,
+                AdjustmentVerdict.RefusedSecondPersonRequired,
                 DocumentUid: default,
                 DocumentNumber: string.Empty,
                 MovedLines: 0,
-                SubsidiaryJournalUid: -1,
+                RefusedLine: -1,
                 Replayed: false);
         }
         // When an approver is named, they are always attested, including for small adjustments.
         if (request.ApprovedBy is { } approverUid)
         {
-            // Second-person reasons are attested as RefundWithoutReceipt, and all other reasons as
-            // LargeStockAdjustment. The operation passed decides which rule the approver is held
+            // Second-person reasons are attested as ReturnWithoutReceipt, and all other reasons as
+            // StockAdjustment. The operation passed decides which rule the approver is held
             // to.
             var operation = AdjustmentReasons.AlwaysNeedsSecondPerson(request.Reason)
-                ? ApprovableOperation.RefundWithoutReceipt
-                : ApprovableOperation.LargeStockAdjustment;
+                ? ApprovableOperation.ReturnWithoutReceipt
+                : ApprovableOperation.StockAdjustment;
 
-            // Any verdict other than Honoured is reported as ThresholdExceedsApproverEccLimit,
+            // Any verdict other than Honoured is reported as RefusedApproverNotEntitled,
             // even when the attestation failed for another reason.
             if (this.approvals.Check(actor, approverUid, operation, Permissions.ApproveStockAdjustment, ValueOf(request)) !=
                 ApprovalAttestationVerdict.Honoured)
             {
                 return new AdjustmentOutcome(
-                    AdjustmentVerdict.ThresholdExceedsApproverEccLimit,
+                    AdjustmentVerdict.RefusedApproverNotEntitled,
                     DocumentUid: default,
                     DocumentNumber: string.Empty,
                     MovedLines: 0,
-                    SubsidiaryJournalUid: -1,
+                    RefusedLine: -1,
                     Replayed: false);
             }
         }
@@ -161,7 +161,7 @@ public sealed class CreateAdjustmentOperation : GuardedOperation<NewAdjustment, 
         new()
         {
             Action = AuditAction.StockAdjusted,
-            EntityType = AuditEntityType.ManualAdjustment,
+            EntityType = AuditEntityType.StockAdjustment,
             EntityUid = outcome.DocumentUid,
             ActorUid = actorUid,
             ApproverUid = request.ApprovedBy,

@@ -129,7 +129,7 @@ public sealed class CreateBatchOperation : GuardedOperation<NewBatch, BatchCreat
             request.Mrp,
             request.SupplierUid,
             request.ReceiptUid,
-            BatchState.Available);
+            BatchState.Active);
         // The batch is written before the audit entry, so if the audit call throws the batch is
         // already stored.
         batches.Add(batch);
@@ -137,7 +137,7 @@ public sealed class CreateBatchOperation : GuardedOperation<NewBatch, BatchCreat
         // batch as the after value.
         await AuditAsync(
             actor,
-            AuditAction.BatchUpdated,
+            AuditAction.BatchChanged,
             AuditEntityType.Batch,
             batch.Uid,
             AuditValue.Absent,
@@ -151,6 +151,5 @@ public sealed class CreateBatchOperation : GuardedOperation<NewBatch, BatchCreat
     /// audit text does not vary with locale; a missing value leaves its field empty, e.g. "made=;".
     /// </summary>
     internal static string Describe(Batch batch) => System.FormattableString.Invariant(
-        $"no={batch.BatchNo};made={batch.ManufacturedOn?.DayNumber};expires={batch.ExpiresOn?.DayNumber};"
-        + $"cost={batch.ReceivedCost?.ScaledUnits};mrp={batch.Mrp?.ScaledUnits};state={(int)batch.State}");
+        $"no={batch.BatchNo};made={batch.ManufacturedOn?.DayNumber};expires={batch.ExpiresOn?.DayNumber};cost={batch.ReceivedCost?.ScaledUnits};mrp={batch.Mrp?.ScaledUnits};state={(int)batch.State}");
 }

@@ -196,11 +196,11 @@ public sealed partial class CreateOrdersFromReorderOperation
                         item.Product.DefaultPurchaseCostPerBaseUnit)).ToList()),
                 cancellationToken).ConfigureAwait(false);
             // When the guard does not execute the demand-list draft, its lines are reported as
-            // refused for incomplete procurement configuration, in this operation's currency.
+            // refused for the missing numbering configuration, in this operation's currency.
             var result = outcome.Verdict == GuardVerdict.Executed
                 ? outcome.Result
                 : PurchaseOrderOutcome.Refused(
-                    PurchaseOrderVerdict.IncompleteProcurementConfiguration, this.currency);
+                    PurchaseOrderVerdict.NoNumberingSeries, this.currency);
             if (result.Applied)
             {
                 demandList = result;
@@ -221,5 +221,15 @@ public sealed partial class CreateOrdersFromReorderOperation
         // zero and those lines appear in the not-placed list.
         return new CreateOrdersFromReorderOutcome(
             orders, notPlaced, demandList, demandList is null ? 0 : unassigned.Count);
+    }
+
+    // One key per draft: the client key and the supplier (Guid.Empty for the demand list) hashed
+    // together, so pressing again finds the same drafts and two suppliers never share one.
+    private static Guid KeyFor(Guid clientKey, Guid supplierUid)
+    {
+        Span<byte> both = stackalloc byte[32];
+        clientKey.TryWriteBytes(both[..16]);
+        supplierUid.TryWriteBytes(both[16..]);
+        return new Guid(System.Security.Cryptography.SHA256.HashData(both)[..16]);
     }
 }

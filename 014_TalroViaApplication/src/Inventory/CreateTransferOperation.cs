@@ -56,23 +56,23 @@ public sealed class CreateTransferOperation(
         // The route is checked before the lines, so a request with both a bad route and bad lines
         // reports the route.
         if (TransferGuards.Route(locations, request.SourceLocationUid, request.DestinationLocationUid) is { } routeRefusal)
-            return new TransferOutcome(routeRefusal, Guid.Empty, "", TransferStatus.Posted, 0);
+            return new TransferOutcome(routeRefusal, Guid.Empty, "", TransferStatus.Draft, 0);
 
         // Unlike dispatch, create runs no batch guard; the line guard checks only products and
         // quantities.
         if (TransferGuards.Lines(products, request.Lines) is { } lineRefusal)
-            return new TransferOutcome(lineRefusal, Guid.Empty, "", TransferStatus.Posted, 0);
+            return new TransferOutcome(lineRefusal, Guid.Empty, "", TransferStatus.Draft, 0);
 
         var outcome = await writer.CreateAsync(actor.UserUid, registerUid, request, cancellationToken)
             .ConfigureAwait(false);
         // Only a posted outcome is audited. Any other verdict from the writer is returned
         // unaudited, and a failed audit write surfaces after the transfer was already written.
-        if (outcome.Verdict == TransferVerdict.Posted)
+        if (outcome.Verdict == TransferVerdict.Applied)
             await audit
                 .WriteAsync(
                     new AuditEvent
                     {
-                        Action = AuditAction.TransferCreate,
+                        Action = AuditAction.TransferRaised,
                         EntityType = AuditEntityType.StockTransfer,
                         EntityUid = outcome.TransferUid,
                         ActorUid = actor.UserUid,

@@ -69,7 +69,7 @@ public sealed class ViewCustomerDevicesOperation : GuardedOperation<CustomerDevi
  /// A refused attempt is audited against the serial-device entity type, so refusals of this read
  /// are recorded with the other serial-device entries.
  /// </summary>
- protected override AuditEntityType RefusedEntityType => AuditEntityType.SerialDevice;
+ protected override AuditEntityType RefusedEntityType => AuditEntityType.Serial;
 
  /// <summary>
  /// Reads one page. Cost figures only for a holder of product.view_cost; the sale and return legs

@@ -39,7 +39,12 @@ public sealed record DeviceIntakeRow(
     int? BatteryCycleCount = null,
     string ConditionNote = "",
     DeviceFacts? Facts = null,
-    Guid? ReadmitSerialUid = null);
+    Guid? ReadmitSerialUid = null)
+{
+    /// <summary>Whether the row brings the device's account with it, so a device coming back can
+    /// go straight onto the shelf rather than wait to be checked.</summary>
+    public bool CarriesItsFacts => Facts is not null;
+}
 
 /// <summary>
 /// The verdict on one serial line of a device check (<c>§11.2</c>, KOD-392 five-column table).
@@ -167,14 +172,14 @@ public sealed class CheckDeviceOperation :
         // The amended account (the request's verbatim identity codes) goes with the verdict,
         // carrying the check's note — same device event, its facts account feeding KOD-409 and
         // stamping the check-in's correction number.
-        var checkedUnit = edited with { State = SerialState.ToSell };
+        var checkedUnit = edited with { State = SerialState.InStock };
         var handled = _units.Check(
             checkedUnit,
             actor.UserUid,
-            new DeviceEventDraft(
-                kind: DeviceEventKind.CheckIn,
-                note: checkedUnit.ConditionNote,
-                facts: DeviceEventFacts.Change(unit, checkedUnit)));
+            [new DeviceEventDraft(
+                Kind: DeviceEventKind.Checked,
+                Note: checkedUnit.ConditionNote,
+                FactsJson: DeviceEventFacts.Change(unit, checkedUnit))]);
         // Any result other than Written is reported as NotToCheck, the same verdict as a unit that
         // had left ToCheck, and no audit entry is written for a unit that was not moved.
         if (handled != DeviceWriteResult.Written)
@@ -187,13 +192,13 @@ public sealed class CheckDeviceOperation :
         // and the unit as written.
         await AuditAsync(
             actor,
-            AuditAction.Updated,
+            AuditAction.SerialChecked,
             AuditEntityType.Serial,
             unit.Uid,
             AuditValue.FromText(Describe(unit)),
             AuditValue.FromText(Describe(checkedUnit)),
             cancellationToken,
-            note: checkedUnit.ConditionNote).ConfigureAwait(false);
+            reason: checkedUnit.ConditionNote).ConfigureAwait(false);
         return new DeviceCheckOutcome(DeviceCheckVerdict.Checked);
     }
 

@@ -23,7 +23,7 @@ public sealed record DeviceCodeAssessment(
     /// <summary>
     /// True exactly when the form stands as a sale — the visit may take what stands on this form.
     /// </summary>
-    public bool CanTake => Form is DeviceFormStanding.Clear or DeviceFormStanding.ComingBack;
+    public bool CanTake => Form is DeviceFormStanding.NewDevice or DeviceFormStanding.ComesBack;
 
     /// <summary>
     /// Reads the line-shapes together and draws the one line for the form.
@@ -57,7 +57,7 @@ public sealed record DeviceCodeAssessment(
         // A repeat is read from the kind alone; a repeated code carries no device and never adds
         // to touched.
         bool hasRepeated = verdicts.Any(verdict => verdict.Kind == DeviceCodeVerdictKind.RepeatedInBatch);
-        bool hasHeldByAnother = touched.Exists(device => device.State.IsHeld());
+        bool hasHeldByAnother = touched.Exists(device => SerialStateRules.IsHeld(device.State));
         // A device comes back only when the set touches exactly one device and none is held.
         Serial? comingBack = touched is [{ } single] && !hasHeldByAnother ? single : null;
 
@@ -69,22 +69,22 @@ public sealed record DeviceCodeAssessment(
             DeviceCodeStanding standing = verdict.Kind switch
             {
                 DeviceCodeVerdictKind.RepeatedInBatch => DeviceCodeStanding.RepeatedOnForm,
-                DeviceCodeVerdictKind.New => comingBack is null ? DeviceCodeStanding.FitsThisSale : DeviceCodeStanding.AnotherDevice,
+                DeviceCodeVerdictKind.New => comingBack is null ? DeviceCodeStanding.NewCode : DeviceCodeStanding.NewCode,
                 DeviceCodeVerdictKind.Held => DeviceCodeStanding.HeldByAnother,
                 _ => comingBack is not null && verdict.Device?.Uid == comingBack.Uid
-                    ? DeviceCodeStanding.Returned
-                    : DeviceCodeStanding.UsedUp,
+                    ? DeviceCodeStanding.ThisDevice
+                    : DeviceCodeStanding.OfAnotherDevice,
             };
             lines.Add(new DeviceCodeLine(verdict.Code, standing, verdict.Device));
         }
 
         // Order sets precedence: a repeat outranks too many devices, which outranks a held device.
         // For example, two held devices stand as TooMany, not Stopped.
-        DeviceFormStanding form = hasRepeated ? DeviceFormStanding.SoldTwice
-            : touched.Count >= 2 ? DeviceFormStanding.TooMany
-            : hasHeldByAnother ? DeviceFormStanding.Stopped
-            : comingBack is not null ? DeviceFormStanding.ComingBack
-            : DeviceFormStanding.Clear;
+        DeviceFormStanding form = hasRepeated ? DeviceFormStanding.Repeated
+            : touched.Count >= 2 ? DeviceFormStanding.TwoDevices
+            : hasHeldByAnother ? DeviceFormStanding.InStock
+            : comingBack is not null ? DeviceFormStanding.ComesBack
+            : DeviceFormStanding.NewDevice;
         return new DeviceCodeAssessment(lines, form, comingBack, touched);
     }
 }

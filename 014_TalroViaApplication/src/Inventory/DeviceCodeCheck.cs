@@ -59,7 +59,7 @@ public sealed class DeviceCodeCheck
             // Left with the device attached.
             verdicts.Add(new DeviceCodeVerdict(
                 each,
-                serial.State.IsHeld() ? DeviceCodeVerdictKind.Held : DeviceCodeVerdictKind.Left,
+                SerialStateRules.IsHeld(serial.State) ? DeviceCodeVerdictKind.Held : DeviceCodeVerdictKind.Left,
                 serial));
         }
 

@@ -36,5 +36,8 @@ public enum DeviceInstalledOnVerdict
     DateBeforeTheSale,
 
     /// <summary>The product form records no installation fact of its own — refused rather than handing the movement table a guess.</summary>
-    FactNotForType
+    FactNotForType,
+
+    /// <summary>The device's facts with the new date fail their own checks; the problem says which.</summary>
+    FactsRefused
 }

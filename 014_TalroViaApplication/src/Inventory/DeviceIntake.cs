@@ -78,7 +78,7 @@ public static class DeviceCustomerRules
         }
 
         // Only phones, tablets and laptops must carry a serial number.
-        if (type is not (DeviceType.CellPhone or DeviceType.Tablet or DeviceType.Laptop))
+        if (type is not (DeviceType.Phone or DeviceType.Tablet or DeviceType.Laptop))
         {
             return null;
         }
@@ -88,14 +88,14 @@ public static class DeviceCustomerRules
             return SerialLineVerdict.SerialNumberRequired;
         }
 
-        if (type == DeviceType.CellPhone && !DeviceCodes.CarriesImei(codes))
+        if (type == DeviceType.Phone && !DeviceCodes.CarriesImei(codes))
         {
             return SerialLineVerdict.ImeiRequired;
         }
 
         // A null clearance counts as not cleared, and a null condition is not New, so both still
         // need clearance.
-        if (condition != DeviceCondition.New && locksCleared != true)
+        if (condition != DeviceCondition.NewSealed && locksCleared != true)
         {
             return SerialLineVerdict.LocksNotCleared;
         }

@@ -343,9 +343,9 @@ namespace TalroVia.Application.Inventory
             SerialLineVerdict? detailVerdict = SerialDetails.Check(row.SellingPrice, row.BatteryHealthPercent, row.BatteryCycleCount,
                     (row.ConditionNote ?? string.Empty).Trim()) switch
                 {
-                    SerialDetailsProblem.PriceNegative => SerialLineVerdict.PriceNegative,
-                    SerialDetailsProblem.BatteryOutOfRange => SerialLineVerdict.BatteryOutOfRange,
-                    SerialDetailsProblem.CyclesNegative => SerialLineVerdict.CyclesNegative,
+                    SerialDetailsProblem.NegativePrice => SerialLineVerdict.PriceNegative,
+                    SerialDetailsProblem.BatteryHealthOutOfRange => SerialLineVerdict.BatteryOutOfRange,
+                    SerialDetailsProblem.NegativeCycleCount => SerialLineVerdict.CyclesNegative,
                     SerialDetailsProblem.NoteTooLong => SerialLineVerdict.NoteTooLong,
                     _ => null,
                 };
@@ -367,7 +367,7 @@ namespace TalroVia.Application.Inventory
 
             // Battery facts on a type that does not ask for them are refused.
             if ((row.BatteryHealthPercent is not null && !definition.Asks(DeviceFactKey.BatteryHealth))
-                || (row.BatteryCycleCount is not null && !definition.Asks(DeviceFactKey.BatteryCycleCount)))
+                || (row.BatteryCycleCount is not null && !definition.Asks(DeviceFactKey.BatteryCycles)))
                 return (SerialLineVerdict.FactNotForType, string.Empty);
 
             var next = row.Facts ?? DeviceFacts.Empty;
@@ -439,7 +439,7 @@ namespace TalroVia.Application.Inventory
                     // and the numbers the device did not carry yet are added.
                     var revert = previous with
                     {
-                        State = row.CarriesItsFacts ? SerialState.InStock : SerialState.InStore,
+                        State = row.CarriesItsFacts ? SerialState.InStock : SerialState.ToCheck,
                         LocationUid = locationUid,
                         SoldSaleLineUid = null,
                         ReceivedCost = cost,

@@ -156,7 +156,7 @@ public sealed record DevicePassport
         // differs. Two product covers whose trimmed names match make ToDictionary throw
         // ArgumentException, so names must be unique per product after trimming.
         var contracts = ProductCovers
-            .Where(static cover => cover.For == WarrantyCoverFor.Product)
+            .Where(static cover => cover.For == WarrantyCoverFor.EveryDevice)
             .ToDictionary(static cover => cover.Name.Trim(), cover => DeviceWarranty.MaxEnd(cover, today),
                 StringComparer.Ordinal);
         // The indexer runs after the product covers are added, so the brand end always wins the

@@ -14,20 +14,14 @@ public static class DeviceRoundRules
     /// </summary>
     public static DeviceEntryKind? KindOfMovement(MovementReason reason, bool increase)
     {
-        // Sale issues and vendor dispatches never enter the device's timeline.
-        if (reason is MovementReason.SaleIssue or MovementReason.VendorDispatch)
-        {
-            return null;
-        }
-
         // The direction decides the kind: Correction is RestoredToStock going in and
         // RemovedByCorrection going out, and TransferIn and TransferOut both read as Transferred.
         // Any reason not named falls to AdjustedIn or AdjustedOut.
         return increase
             ? reason switch
             {
-                MovementReason.GoodsReceipt or MovementReason.OneTimePurchase or MovementReason.OpeningBalance => DeviceEntryKind.CameIn,
-                MovementReason.SaleReturn or MovementReason.SaleVoid or MovementReason.PurchaseVoid => DeviceEntryKind.CameBack,
+                MovementReason.PurchaseReceipt or MovementReason.OpeningStock => DeviceEntryKind.CameIn,
+                MovementReason.SaleReturn or MovementReason.VoidReversal => DeviceEntryKind.CameBack,
                 MovementReason.TransferIn => DeviceEntryKind.Transferred,
                 MovementReason.Correction => DeviceEntryKind.RestoredToStock,
                 _ => DeviceEntryKind.AdjustedIn
@@ -37,8 +31,8 @@ public static class DeviceRoundRules
                 MovementReason.Sale => DeviceEntryKind.Sold,
                 MovementReason.PurchaseReturn => DeviceEntryKind.ReturnedToSupplier,
                 MovementReason.TransferOut => DeviceEntryKind.Transferred,
-                MovementReason.Damage or MovementReason.Lost or MovementReason.ExpiredProduct or MovementReason.Theft or MovementReason.InternalUse or MovementReason.SupplierSample
-                    or MovementReason.PromotionalGift or MovementReason.ProductionUse => DeviceEntryKind.WrittenOff,
+                MovementReason.Damage or MovementReason.LossOrTheft or MovementReason.ExpiryWriteOff or MovementReason.InternalUse or MovementReason.SampleOrTesting
+                    or MovementReason.Donation or MovementReason.AssemblyConsume => DeviceEntryKind.WrittenOff,
                 MovementReason.Correction => DeviceEntryKind.RemovedByCorrection,
                 _ => DeviceEntryKind.AdjustedOut
             };

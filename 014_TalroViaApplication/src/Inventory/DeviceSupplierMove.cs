@@ -96,7 +96,7 @@ public sealed class DeviceSupplierMoveOperation : GuardedOperation<DeviceSupplie
 
         // Checks only a named supplier exists; with no supplier given the move still goes ahead
         // and the history records an empty supplier.
-        if (request.SupplierUid is { } chosen && !names.Suppliers(new Uids<Guid>(chosen)).ContainsKey(chosen))
+        if (request.SupplierUid is { } chosen && !names.Suppliers([chosen]).ContainsKey(chosen))
         {
             return DeviceSupplierVerdict.UnknownSupplier;
         }
@@ -117,14 +117,14 @@ public sealed class DeviceSupplierMoveOperation : GuardedOperation<DeviceSupplie
             // Only a unit we still hold can go out. A unit that has been sold is
             // revived only by going back through the sale's own screen, never by a
             // second door quietly.
-            if (device.State is not (SerialState.InStock or SerialState.Reserved))
+            if (device.State is not (SerialState.InStock or SerialState.ToCheck))
             {
                 return DeviceSupplierVerdict.NotInStateToSend;
             }
 
             landsAs = SerialState.WithSupplier;
             eventKind = DeviceEventKind.SentToSupplier;
-            auditAction = AuditAction.DeviceSentToSupplier;
+            auditAction = AuditAction.SerialSentToSupplier;
         }
         else
         {
@@ -133,16 +133,16 @@ public sealed class DeviceSupplierMoveOperation : GuardedOperation<DeviceSupplie
                 return DeviceSupplierVerdict.NotWithSupplier;
             }
 
-            // A return may only land in InStock or Reserved; Sold or any other state requested
+            // A return may only land in InStock or ToCheck; Sold or any other state requested
             // here is refused, so this path never marks a unit sold.
-            if (request.ReturnAs is not (SerialState.InStock or SerialState.Reserved))
+            if (request.ReturnAs is not (SerialState.InStock or SerialState.ToCheck))
             {
                 return DeviceSupplierVerdict.ReturnStateInvalid;
             }
 
             landsAs = request.ReturnAs;
-            eventKind = DeviceEventKind.ReturnedFromSupplier;
-            auditAction = AuditAction.DeviceReturnedFromSupplier;
+            eventKind = DeviceEventKind.BackFromSupplier;
+            auditAction = AuditAction.SerialBackFromSupplier;
         }
 
         var movement = new DeviceEventDraft(

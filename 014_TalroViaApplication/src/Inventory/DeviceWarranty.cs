@@ -18,13 +18,13 @@ public static class DeviceWarranty
 
     /// <summary>Whether the device counts as used: a used or imperfect device.</summary>
     public static bool IsUsed(DeviceCondition? condition) =>
-        condition is DeviceCondition.Used or DeviceCondition.Imperfect;
+        condition is DeviceCondition.Used or DeviceCondition.Refurbished;
 
     /// <summary>Whether the device's warranty clocks have already started before this sale:
     /// a returned, used or imperfect device.</summary>
     public static bool WarrantyAlreadyStarted(DeviceCondition? condition) =>
-        condition is DeviceCondition.Returned or DeviceCondition.Used or
-            DeviceCondition.Imperfect;
+        condition is DeviceCondition.NewOpenBox or DeviceCondition.Used or
+            DeviceCondition.Refurbished;
 
     /// <summary>What the sale stamps on the device: the product's covers the sale gives it,
     /// and for a device whose warranty already started, the carried brand warranty and each
@@ -54,19 +54,19 @@ public static class DeviceWarranty
             var name = cover.Name.Trim();
             if (GivenAtSale(cover, used, started))
             {
-                // A cover given at sale gets no end yet. Its start is the sale day for AtSale
+                // A cover given at sale gets no end yet. Its start is the sale day for FromSale
                 // covers, or the device's recorded start otherwise.
                 copies.Add(TakeOne(cover, name, saleDay, facts));
                 continue;
             }
 
-            // A Used cover the sale doesn't give (the warranty already started) survives only
+            // A NewDevices cover the sale doesn't give (the warranty already started) survives only
             // through its own recorded end, and only if that end hasn't passed by the sale day.
-            // Imperfect covers refused to a returned device are dropped outright.
-            if (started && cover.For == WarrantyCoverFor.Used &&
+            // UsedDevices covers refused to a returned device are dropped outright.
+            if (started && cover.For == WarrantyCoverFor.NewDevices &&
                 facts.CoverEnds.TryGetValue(name, out var kept) && kept >= saleDay)
                 copies.Add(new WarrantyCopy(cover.Kind, name, cover.Length, cover.Unit, cover.StartRule,
-                    WarrantyStart: null, WarrantyEnds: kept));
+                    StartsOn: null, Ends: kept));
         }
 
         return copies;
@@ -80,16 +80,16 @@ public static class DeviceWarranty
         if (!serialTracked)
             return new DeviceWarrantyAsk([], [], null);
 
-        var used = productCovers.Where(cover => cover.For == WarrantyCoverFor.Used).ToArray();
+        var used = productCovers.Where(cover => cover.For == WarrantyCoverFor.NewDevices).ToArray();
         var starters = used.Length != 0 ? used : [PlainBrandCover];
         var ifNew = new List<WarrantyCover>();
-        // Passing used and started as true keeps only News and Imperfect covers.
+        // Passing used and started as true keeps only EveryDevice and UsedDevices covers.
         ifNew.AddRange(productCovers.Where(cover => GivenAtSale(cover, used: true, started: true)));
         var ifUsed = new List<WarrantyCover>();
-        // Passing used and started as false keeps News and Used covers. Of these, only the
-        // OnFirstUse ones are kept, because their clocks can already be running.
+        // Passing used and started as false keeps EveryDevice and NewDevices covers. Of these, only the
+        // FromDate ones are kept, because their clocks can already be running.
         ifUsed.AddRange(productCovers.Where(cover => GivenAtSale(cover, used: false, started: false)
-            && cover.StartRule == WarrantyStartRule.OnFirstUse));
+            && cover.StartRule == WarrantyStartRule.FromDate));
 
         return new DeviceWarrantyAsk(starters, ifNew, ifUsed);
     }
@@ -117,23 +117,23 @@ public static class DeviceWarranty
         ArgumentNullException.ThrowIfNull(productCovers);
         if (IsBrandKey(name))
             return PlainBrandCover;
-        // Only Used covers can be carried. Both sides are trimmed and compared ordinally, so case
+        // Only NewDevices covers can be carried. Both sides are trimmed and compared ordinally, so case
         // differences don't match.
         return productCovers.FirstOrDefault(candidate =>
-            candidate.For == WarrantyCoverFor.Used && string.Equals(candidate.Name.Trim(), name?.Trim(), StringComparison.Ordinal));
+            candidate.For == WarrantyCoverFor.NewDevices && string.Equals(candidate.Name.Trim(), name?.Trim(), StringComparison.Ordinal));
     }
 
     /// <summary>The furthest a cover can reach when its clock starts today.</summary>
     public static DateOnly MaxEnd(WarrantyCover cover, DateOnly today)
     {
         ArgumentNullException.ThrowIfNull(cover);
-        // Forcing AtSale makes today the clock's start whatever the cover's own rule is, giving
+        // Forcing FromSale makes today the clock's start whatever the cover's own rule is, giving
         // the same ceiling for every cover. For the plain brand cover that is ten years from
-        // today. The non-null assertion relies on an AtSale cover always yielding an end.
-        return (cover with
+        // today. The non-null assertion relies on a FromSale cover always yielding an end.
+        return WarrantyCalculation.EndOf(cover with
         {
-            StartRule = WarrantyStartRule.AtSale
-        }).EndOf(today)!.Value;
+            StartRule = WarrantyStartRule.FromSale
+        }, today)!.Value;
     }
 
     /// <summary>Judges the carried-warranty ends an amendment would put back: the first
@@ -219,7 +219,7 @@ public static class DeviceWarranty
             // The product's name is trimmed but the stored copy's name isn't, so a copy saved with
             // spaces won't prefill.
             if (IsBrandKey(copy.Name) || productCovers.Any(cover =>
-                    cover.For == WarrantyCoverFor.Used && string.Equals(cover.Name.Trim(), copy.Name, StringComparison.Ordinal)))
+                    cover.For == WarrantyCoverFor.NewDevices && string.Equals(cover.Name.Trim(), copy.Name, StringComparison.Ordinal)))
                 result[copy.Name] = ends;
         }
         return result;
@@ -249,9 +249,9 @@ public static class DeviceWarranty
             {
                 // Today stands in for the sale day, since the device is held and not yet sold.
                 var copy = TakeOne(cover, name, today, facts);
-                // AtSale covers show no date because their clock begins only when the sale
+                // FromSale covers show no date because their clock begins only when the sale
                 // happens.
-                if (cover.StartRule == WarrantyStartRule.AtSale)
+                if (cover.StartRule == WarrantyStartRule.FromSale)
                     lines.Add(Line(copy, DeviceCoverState.StartsAtSale, null));
                 else if (copy.EndsOn is { } ends)
                     lines.Add(Line(copy, ends < today ? DeviceCoverState.Ended : DeviceCoverState.Running, ends));
@@ -262,10 +262,10 @@ public static class DeviceWarranty
 
             // Carried product covers are listed even when ended, which mirrors the brand line
             // above.
-            if (started && cover.For == WarrantyCoverFor.Used && facts.CoverEnds.TryGetValue(name, out var kept))
+            if (started && cover.For == WarrantyCoverFor.NewDevices && facts.CoverEnds.TryGetValue(name, out var kept))
             {
                 var copy = new WarrantyCopy(cover.Kind, name, cover.Length, cover.Unit, cover.StartRule,
-                    WarrantyStart: null, WarrantyEnds: kept);
+                    StartsOn: null, Ends: kept);
                 lines.Add(Line(copy, kept < today ? DeviceCoverState.Ended : DeviceCoverState.Carried, kept, isOwn: true));
             }
         }
@@ -303,7 +303,7 @@ public static class DeviceWarranty
         // Ended covers the device's facts hold that the sale snapshot doesn't name.
         foreach (var (name, ends) in facts.CoverEnds)
             if (ends < today && sold.Covers.All(copy => !string.Equals(copy.Name, name, StringComparison.Ordinal)))
-                lines.Add(new DeviceCoverLine(name, 0, WarrantyUnit.Day, WarrantyStartRule.AtSale,
+                lines.Add(new DeviceCoverLine(name, 0, WarrantyUnit.Day, WarrantyStartRule.FromSale,
                     DeviceCoverState.Ended, ends, true));
         return lines;
     }
@@ -320,29 +320,29 @@ public static class DeviceWarranty
     /// <summary>Would a sale give this cover to the device - the condition branches of
     /// <see cref="Resolve"/>.</summary>
     private static bool GivenAtSale(WarrantyCover cover, bool used, bool started) =>
-        cover.For == WarrantyCoverFor.News ||
-        (cover.For == WarrantyCoverFor.Imperfect && used) ||
-        (cover.For == WarrantyCoverFor.Used && !started);
+        cover.For == WarrantyCoverFor.EveryDevice ||
+        (cover.For == WarrantyCoverFor.UsedDevices && used) ||
+        (cover.For == WarrantyCoverFor.NewDevices && !started);
 
     private static WarrantyCopy CarriedBrand(DateOnly ends) =>
-        new(WarrantyCoverKind.BrandWarranty, BrandWarrantyKey, 0, WarrantyUnit.Day, WarrantyStartRule.AtSale,
-            WarrantyStart: null, WarrantyEnds: ends);
+        new(WarrantyCoverKind.Brand, BrandWarrantyKey, 0, WarrantyUnit.Day, WarrantyStartRule.FromSale,
+            StartsOn: null, Ends: ends);
 
     private static WarrantyCopy TakeOne(WarrantyCover cover, string name, DateOnly saleDay, DeviceFacts facts) =>
         new(cover.Kind, name, cover.Length, cover.Unit, cover.StartRule,
-            cover.StartRule == WarrantyStartRule.AtSale
+            cover.StartRule == WarrantyStartRule.FromSale
                 ? saleDay
                 : facts.CoverStarts.TryGetValue(name, out var start) ? start : null,
-            WarrantyEnds: null);
+            Ends: null);
 
     private static DeviceCoverLine Line(WarrantyCopy copy, DeviceCoverState state, DateOnly? date, bool isOwn = false) =>
         new(copy.Name, copy.Length, copy.Unit, copy.StartRule, state, date, isOwn);
 
     /// <summary>The brand cover that stands in for a product that configured none: ten
     /// years from the sale.</summary>
-    public static WarrantyCover PlainBrandCover { get; } = new(WarrantyCoverKind.BrandWarranty, BrandWarrantyKey, 10,
-        WarrantyUnit.Year, WarrantyStartRule.AtSale)
+    public static WarrantyCover PlainBrandCover { get; } = new(WarrantyCoverKind.Brand, BrandWarrantyKey, 10,
+        WarrantyUnit.Year, WarrantyStartRule.FromSale)
     {
-        For = WarrantyCoverFor.Used
+        For = WarrantyCoverFor.NewDevices
     };
 }

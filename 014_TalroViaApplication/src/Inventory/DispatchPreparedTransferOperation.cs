@@ -76,21 +76,21 @@ public sealed class DispatchPreparedTransferOperation(
         // 1. existence — before a route is read off a transfer that may not exist.
         var transfer = transfers.Find(request.Dispatch.TransferUid);
         // Refusals carry an empty transfer uid, an empty document number and zero lines moved; the
-        // Posted status there is only a filler, and callers should go by the verdict.
+        // Draft status there is only a filler, and callers should go by the verdict.
         if (transfer is null)
-            return new TransferOutcome(TransferVerdict.NotFound, Guid.Empty, "", TransferStatus.Posted, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNotPending, Guid.Empty, "", TransferStatus.Draft, 0);
 
         // 2. then lifecycle — only a transfer the lifecycle allows to dispatch goes on.
         if (!TransferLifecycle.CanDispatch(transfer.Status))
-            return new TransferOutcome(TransferVerdict.WrongStatus, Guid.Empty, "", TransferStatus.Posted, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNotPending, Guid.Empty, "", TransferStatus.Draft, 0);
 
         // 3. degenerate dispatch — nothing to move is refused.
         if (request.Dispatch.Lines.Count == 0)
-            return new TransferOutcome(TransferVerdict.NoLines, Guid.Empty, "", TransferStatus.Posted, 0);
+            return new TransferOutcome(TransferVerdict.RefusedNoLines, Guid.Empty, "", TransferStatus.Draft, 0);
 
         // 4. the SAME route rule CREATE applies.
         if (TransferGuards.Route(locations, transfer.SourceLocationUid, transfer.DestinationLocationUid) is { } routeRefusal)
-            return new TransferOutcome(routeRefusal, Guid.Empty, "", TransferStatus.Posted, 0);
+            return new TransferOutcome(routeRefusal, Guid.Empty, "", TransferStatus.Draft, 0);
 
         // 5. batch-ownership — a lot must exist, be owned by the line's PRODUCT, and be
         //    addressed on a PRODUCT that tracks consignments; a lot may not ride an untracked
@@ -102,7 +102,7 @@ public sealed class DispatchPreparedTransferOperation(
             request.Dispatch.Lines.Select(line => (
                 ProductOf(transfer, line.LineUid),
                 line.BatchUid is { } lineBatch ? lineBatch : BatchOf(transfer, line.LineUid)))) is { } batchRefusal)
-            return new TransferOutcome(batchRefusal, Guid.Empty, "", TransferStatus.Posted, 0);
+            return new TransferOutcome(batchRefusal, Guid.Empty, "", TransferStatus.Draft, 0);
 
         // 6. the in-transit location — found, or created when this branch has none yet.
         var inTransit = InTransitLocations.FindOrCreate(locations, ids, inTransitName, branchUid);
@@ -113,12 +113,12 @@ public sealed class DispatchPreparedTransferOperation(
             request.ApproverUid, request.ApprovalRuleUid, cancellationToken).ConfigureAwait(false);
 
         // 8. audit — a posted dispatch carries the document and the approver.
-        if (outcome.Verdict == TransferVerdict.Posted)
+        if (outcome.Verdict == TransferVerdict.Applied)
             await audit
                 .WriteAsync(
                     new AuditEvent
                     {
-                        Action = AuditAction.TransferDispatch,
+                        Action = AuditAction.TransferDispatched,
                         EntityType = AuditEntityType.StockTransfer,
                         EntityUid = transfer.Uid,
                         ActorUid = actor.UserUid,
@@ -167,12 +167,12 @@ internal static class TransferGuards
         // This is compared before any lookup, so a route from a location to itself is refused as
         // degenerate even when that location does not exist.
         if (sourceUid == destinationUid)
-            return TransferVerdict.DegenerateRoute;
+            return TransferVerdict.RefusedSameLocation;
         // Both sides are looked up even when the source already fails, and both failures return
         // the same UnknownLocation verdict, so the caller cannot tell which side failed.
         return HoldsStock(locations, sourceUid) && HoldsStock(locations, destinationUid)
             ? null
-            : TransferVerdict.UnknownLocation;
+            : TransferVerdict.RefusedUnknownLocation;
     }
 
     /// <summary>Nonempty, and every line on a product that exists and is not a menu or
@@ -184,19 +184,19 @@ internal static class TransferGuards
     {
         // An empty list is refused before any product lookup.
         if (lines.Count == 0)
-            return TransferVerdict.NoLines;
+            return TransferVerdict.RefusedNoLines;
         foreach (var line in lines)
         {
             // Menu and free-pool products exist but do not move as stock, so they get the same
             // verdict as a missing product.
             if (products.Find(line.ProductUid) is not { } product)
-                return TransferVerdict.NoSuchProduct;
-            if (product.Type is ProductType.Menu or ProductType.FreePool)
-                return TransferVerdict.NoSuchProduct;
+                return TransferVerdict.RefusedUnknownProduct;
+            if (product.Type is ProductType.NonStocked or ProductType.Service)
+                return TransferVerdict.RefusedUnknownProduct;
             // An unspecified, zero or negative quantity is refused as NoLines rather than with a
             // quantity verdict; the first bad line ends the check.
             if (!line.Quantity.IsSpecified || line.Quantity.ScaledUnits <= 0L)
-                return TransferVerdict.NoLines;
+                return TransferVerdict.RefusedNoLines;
         }
         return null;
     }
@@ -218,20 +218,20 @@ internal static class TransferGuards
         {
             // A line whose product cannot be found — a batch needs a PRODUCT.
             if (products.Find(productUid) is not { } product)
-                return TransferVerdict.NoSuchProduct;
+                return TransferVerdict.RefusedUnknownProduct;
             // An untracked product accepts only a null batch; any batch uid on it is refused, even
             // one owned by that product.
             if (!product.TracksConsignments)
             {
                 if (batchUid is not null)
-                    return TransferVerdict.BatchMismatch;
+                    return TransferVerdict.RefusedBatch;
                 continue;
             }
             // A tracked product needs a batch that exists and belongs to this same product. A
             // missing batch, an unknown lot and a lot owned by another product all return
             // BatchMismatch.
             if (batchUid is not { } lot || batches.Find(lot) is not { } batch || batch.ProductUid != productUid)
-                return TransferVerdict.BatchMismatch;
+                return TransferVerdict.RefusedBatch;
         }
         return null;
     }

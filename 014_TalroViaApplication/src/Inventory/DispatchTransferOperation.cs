@@ -74,13 +74,13 @@ public sealed class DispatchTransferOperation
         if (route is not null)
         {
             return new TransferOutcome(route.Value, Guid.Empty, string.Empty,
-                TransferStatus.Dispatched, 0);
+                TransferStatus.InTransit, 0);
         }
         TransferVerdict? lines = TransferGuards.Lines(products, request.Lines);
         if (lines is not null)
         {
             return new TransferOutcome(lines.Value, Guid.Empty, string.Empty,
-                TransferStatus.Dispatched, 0);
+                TransferStatus.InTransit, 0);
         }
         // This can add a location even when the writer then refuses the dispatch, so a refused
         // dispatch may still leave a new in-transit location behind.
@@ -88,7 +88,7 @@ public sealed class DispatchTransferOperation
         TransferOutcome outcome = await writer
             .DispatchAsync(actor.UserUid, registerUid, inTransit, request, cancellationToken)
             .ConfigureAwait(false);
-        if (outcome.Verdict != TransferVerdict.Accepted)
+        if (outcome.Verdict != TransferVerdict.Applied)
         {
             return outcome;
         }
@@ -96,15 +96,14 @@ public sealed class DispatchTransferOperation
         // Location ids use the N format, 32 hex digits with no hyphens.
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.StockTransferDispatched,
+            Action = AuditAction.TransferDispatched,
             EntityType = AuditEntityType.StockTransfer,
             EntityUid = outcome.TransferUid,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
             RegisterUid = registerUid,
             AfterValue = AuditValue.FromText(FormattableString.Invariant(
-                $"{outcome.DocumentNumber} lines={outcome.LinesMoved} " +
-                $"from={request.SourceLocationUid:N} to={request.DestinationLocationUid:N}")),
+                $"{outcome.DocumentNumber} lines={outcome.LinesMoved} from={request.SourceLocationUid:N} to={request.DestinationLocationUid:N}")),
         }, cancellationToken).ConfigureAwait(false);
         return outcome;
     }
@@ -129,7 +128,7 @@ internal static class InTransitLocations
         // archived ones are skipped, so they never block creating a new one.
         foreach (Location candidate in locations.ListOf(branchUid))
         {
-            if (candidate.IsActive && !candidate.IsArchived && candidate.Kind == LocationKind.InTransit)
+            if (candidate.IsActive && !candidate.IsArchived && candidate.Kind == (int)LocationKind.InTransit)
             {
                 return candidate.Uid;
             }
@@ -143,7 +142,7 @@ internal static class InTransitLocations
             BranchUid = branchUid,
             Name = name(),
             Code = "TRANSIT",
-            Kind = LocationKind.InTransit,
+            Kind = (int)LocationKind.InTransit,
             IsSellableFrom = false,
             IsActive = true,
         };

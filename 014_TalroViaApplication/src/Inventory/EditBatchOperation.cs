@@ -7,7 +7,7 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// Reclassifies a batch — mostly <see cref="BatchState.Quarantined"/> ↔
-/// <see cref="BatchState.Available"/>. The number and the product are left
+/// <see cref="BatchState.Active"/>. The number and the product are left
 /// as they were: they are what lets a recall be traced.
 /// </summary>
 [EditionFeature(Feature.Inventory)]
@@ -56,7 +56,7 @@ public sealed class EditBatchOperation : GuardedOperation<Batch, bool>
         batches.Update(next);
         await AuditAsync(
             actor,
-            AuditAction.BatchUpdated,
+            AuditAction.BatchChanged,
             AuditEntityType.Batch,
             request.Uid,
             AuditValue.FromText(CreateBatchOperation.Describe(current)),

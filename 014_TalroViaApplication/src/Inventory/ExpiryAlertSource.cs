@@ -42,13 +42,10 @@ public sealed class ExpiryAlertSource : IAlertSource
             row.ProductName,
             row.BatchNo,
             row.Quantity,
-            Cost: null,
-            Value: null,
-            CreatedAt: null,
-            ExpiresOn: row.ExpiresOn,
-            DaysRemaining: row.DaysRemaining)));
+            Date: row.ExpiresOn,
+            Days: row.DaysRemaining)));
         // TotalRows counts every matching lot, while items holds at most Named rows, so the banner
         // can show "5 of 40".
-        return new AlertSourceRead(page.TotalRows, new ReadOnlyLedger<AlertItem>(items));
+        return new AlertSourceRead(page.TotalRows, items);
     }
 }

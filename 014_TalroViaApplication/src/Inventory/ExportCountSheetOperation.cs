@@ -78,7 +78,7 @@ public sealed class ExportCountSheetOperation
         await audit.WriteAsync(
             new AuditEvent
             {
-                Action = AuditAction.StockCountSheetExported,
+                Action = AuditAction.DataExported,
                 EntityType = AuditEntityType.StockCount,
                 EntityUid = count.Uid,
                 ActorUid = actor.UserUid,

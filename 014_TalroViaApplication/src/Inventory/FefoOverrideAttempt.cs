@@ -108,7 +108,7 @@ public sealed class OverrideFefoOperation : GuardedOperation<FefoOverrideAttempt
         IAuditWriter audit,
         Guid branchUid,
         Guid? registerUid)
-        : base(audit, branchUid, registerUid, roles: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
     }
 
@@ -116,7 +116,7 @@ public sealed class OverrideFefoOperation : GuardedOperation<FefoOverrideAttempt
 
     protected override OriginationClass Originates => OriginationClass.None;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.BatchOverride;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Batch;
 
     protected override async Task<BatchOverrideVerdict> ExecuteAsync(
         UserActor actor,
@@ -128,26 +128,26 @@ public sealed class OverrideFefoOperation : GuardedOperation<FefoOverrideAttempt
         {
             await AuditAsync(
                     actor,
-                    AuditAction.OverrideRefused,
-                    AuditEntityType.BatchOverride,
+                    AuditAction.OperationRefused,
+                    AuditEntityType.Batch,
                     request.ChosenBatchUid,
                     AuditValue.Absent,
                     AuditValue.FromText(Permissions.SalesOverrideFefo.Name),
                     cancellationToken)
                 .ConfigureAwait(false);
-            return BatchOverrideVerdict.RefusedForbidden;
+            return BatchOverrideVerdict.NeedsApproval;
         }
 
         await AuditAsync(
                 actor,
-                AuditAction.OverrideOverridden,
-                AuditEntityType.BatchOverride,
+                AuditAction.ApprovalGranted,
+                AuditEntityType.Batch,
                 request.ChosenBatchUid,
                 AuditValue.Absent,
                 AuditValue.FromText(BatchOverrideAudit.Fefo(request)),
                 cancellationToken,
                 request.ApprovedBy)
             .ConfigureAwait(false);
-        return BatchOverrideVerdict.Overridden;
+        return BatchOverrideVerdict.Recorded;
     }
 }

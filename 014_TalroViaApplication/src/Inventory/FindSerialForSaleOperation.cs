@@ -23,7 +23,7 @@ namespace TalroVia.Application.Inventory;
 /// is the verdict for a code the clerk already read off the goods.
 /// </para>
 /// <para>
-/// Touches nothing: no lock and no audit row for a <see cref="SerialScanVerdict.Sellable"/>
+/// Touches nothing: no lock and no audit row for a <see cref="SerialScanVerdict.Found"/>
 /// scan, so a scanner beeping on a trolley of devices writes nothing and blocks nothing.
 /// </para>
 /// </remarks>
@@ -79,10 +79,10 @@ public sealed class FindSerialForSaleOperation : GuardedOperation<SerialScanQuer
         var verdict = unit.State switch
         {
             SerialState.InStock => unit.LocationUid == request.LocationUid
-                ? SerialScanVerdict.Sellable
-                : SerialScanVerdict.WrongBranch,
+                ? SerialScanVerdict.Found
+                : SerialScanVerdict.NotInStockHere,
             SerialState.Sold => SerialScanVerdict.Sold,
-            SerialState.ToCheck or SerialState.LastLook => SerialScanVerdict.ToCheck,
+            SerialState.ToCheck => SerialScanVerdict.ToCheck,
             SerialState.WithSupplier => SerialScanVerdict.WithSupplier,
             _ => SerialScanVerdict.LeftTheShop,
         };

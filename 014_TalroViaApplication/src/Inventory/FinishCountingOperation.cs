@@ -72,7 +72,7 @@ public sealed class FinishCountingOperation
         if (sheet is null)
         {
             return StockCountOutcome.Refused(
-                StockCountVerdict.NotFound, request.CountUid);
+                StockCountVerdict.UnknownCount, request.CountUid);
         }
 
         // AcceptsReadings is a narrower check than IsOpen, so a sheet that has already finished
@@ -87,10 +87,10 @@ public sealed class FinishCountingOperation
         // moves counting to review and changes no stock. The quantities the sheet
         // commits to are exactly the measured ones, and the apply that follows
         // posts those, corrected for the intervening movement.
-        counts.MoveTo(request.CountUid, StockCountStatus.CountingFinished, actor.UserUid);
+        counts.MoveTo(request.CountUid, StockCountStatus.Counted, actor.UserUid);
 
         await WriteAuditAsync(
-            audit, actor, sheet, StockCountStatus.CountingFinished,
+            audit, actor, sheet, StockCountStatus.Counted,
             branchUid, registerUid, cancellationToken).ConfigureAwait(false);
 
         // Finishing reports Applied with an empty document uid and number, because no adjustment
@@ -100,7 +100,8 @@ public sealed class FinishCountingOperation
             sheet.Uid,
             sheet.DocumentNumber,
             Guid.Empty,
-            string.Empty);
+            string.Empty,
+            MovedLines: 0);
     }
 
     /// <summary>

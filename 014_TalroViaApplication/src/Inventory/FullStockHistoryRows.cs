@@ -23,35 +23,35 @@ public static class MovementBuckets
         {
             MovementReason.PurchaseReceipt
                 or MovementReason.OpeningStock
-                or MovementReason.ProductionOutput => MovementBucket.Received,
+                or MovementReason.AssemblyProduce => MovementBucket.Received,
             MovementReason.Sale
-                or MovementReason.SaleCorrection => MovementBucket.Sold,
+                or MovementReason.VoidReversal => MovementBucket.Sold,
             MovementReason.SaleReturn
                 or MovementReason.PurchaseReturn => MovementBucket.Returned,
-            MovementReason.TransferDispatch
-                or MovementReason.TransferReceipt
-                or MovementReason.TransferVoid => MovementBucket.Transferred,
+            MovementReason.TransferOut
+                or MovementReason.TransferIn
+                or MovementReason.TransferLoss => MovementBucket.Transferred,
             _ => MovementBucket.Adjusted
         };
 
     /// <summary>
-    /// Classifies one movement row. <see cref="MovementReason.SaleCorrection"/> is refined by its
-    /// source document: a <see cref="StockSourceType.PurchaseVoid"/> row is <see cref="MovementBucket.Returned"/>,
-    /// and a <see cref="StockSourceType.SaleVoid"/> row is the inventory restore of a void, so it is
+    /// Classifies one movement row. <see cref="MovementReason.VoidReversal"/> is refined by its
+    /// source document: a <see cref="StockSourceType.PurchaseReceipt"/> row is <see cref="MovementBucket.Returned"/>,
+    /// and a <see cref="StockSourceType.Sale"/> row is the inventory restore of a void, so it is
     /// <see cref="MovementBucket.Received"/>. Transfer voids remain transfer movements.
     /// </summary>
     public static MovementBucket BucketOf(MovementReason reason, StockSourceType sourceType)
     {
         // A sale void restores stock, so its correction row counts as received even though its
         // reason alone would place it under sold.
-        if (reason == MovementReason.SaleCorrection && sourceType == StockSourceType.SaleVoid)
+        if (reason == MovementReason.VoidReversal && sourceType == StockSourceType.Sale)
         {
             return MovementBucket.Received;
         }
 
         // A purchase void sends stock back, so its correction row counts as returned; every other
         // combination falls through to the reason mapping.
-        return reason == MovementReason.SaleCorrection && sourceType == StockSourceType.PurchaseVoid
+        return reason == MovementReason.VoidReversal && sourceType == StockSourceType.PurchaseReceipt
             ? MovementBucket.Returned
             : ByReason(reason);
     }

@@ -144,7 +144,7 @@ public sealed class ImportCountSheetOperation
         await audit.WriteAsync(
             new AuditEvent
             {
-                Action = AuditAction.StockCountSheetExported,
+                Action = AuditAction.DataImported,
                 EntityType = AuditEntityType.StockCount,
                 EntityUid = count.Uid,
                 ActorUid = actor.UserUid,

@@ -53,7 +53,7 @@ public sealed class ViewAdjustmentsOperation :
 
     // A refused query is audited against inventory adjustments.
     protected override TalroVia.Core.Auditing.AuditEntityType RefusedEntityType =>
-        TalroVia.Core.Auditing.AuditEntityType.InventoryAdjustment;
+        TalroVia.Core.Auditing.AuditEntityType.StockAdjustment;
 
     protected override Task<IReadOnlyList<AdjustmentDocumentView>> ExecuteAsync(
         TalroVia.Application.Security.UserActor actor,

@@ -90,7 +90,7 @@ public sealed class ViewNegativeStockOperation : GuardedOperation<int, NegativeS
     protected override PermissionKey RequiredPermission => Permissions.InventoryView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockPosition;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockMovement;
 
     /// <inheritdoc />
     protected override Task<NegativeStockReport> ExecuteAsync(
@@ -173,8 +173,8 @@ internal static class NegativeStockRead
                 row.ProductUid,
                 row.LocationUid,
                 Quantity.FromScaledUnits(row.ScaledUnits, baseUnit),
-                Since: null,
-                Cause: Array.Empty<NegativeCause>());
+                WentNegativeAt: null,
+                Causes: Array.Empty<NegativeCause>());
         }
 
         // The causes run from the crossing entry to the last one read, in the order the ledger
@@ -183,8 +183,8 @@ internal static class NegativeStockRead
             row.ProductUid,
             row.LocationUid,
             Quantity.FromScaledUnits(row.ScaledUnits, baseUnit),
-            Since: entries[start].OccurredAt,
-            Cause: [.. entries.Skip(start)
+            WentNegativeAt: entries[start].OccurredAt,
+            Causes: [.. entries.Skip(start)
                 .Select(entry => NegativeCause.From(entry, mayViewCost))]);
     }
 }

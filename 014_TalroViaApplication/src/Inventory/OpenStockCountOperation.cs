@@ -79,7 +79,7 @@ public sealed class OpenStockCountOperation
         // Refuses before any product lookup, so an empty scope never reaches the store or the
         // audit log.
         if (requested.Count == 0)
-            return StockCountOutcome.Refused(StockCountVerdict.EmptyScope, Guid.Empty, default,
+            return StockCountOutcome.Refused(StockCountVerdict.NothingInScope, Guid.Empty, default,
                 string.Empty);
         var lines = new List<StockCountLine>(requested.Count);
         foreach (Guid productUid in requested)
@@ -91,7 +91,7 @@ public sealed class OpenStockCountOperation
                     string.Empty);
             // Services and composites are skipped silently rather than refused, so a scope of only
             // such products falls through to the empty-lines refusal below.
-            if (product.Value.Type is ProductType.Service or ProductType.Composite)
+            if (product.Value.Type is ProductType.Service or ProductType.NonStocked)
                 continue; // a non-countable kind sits in no count
             // The snapshot is taken per product, so rows of one sheet can carry slightly different
             // times; all rows of one batch-tracked product share it.
@@ -123,16 +123,16 @@ public sealed class OpenStockCountOperation
         // A non-empty request can still produce no rows once non-countable kinds and zero-stock
         // rows are skipped, so emptiness is checked again here.
         if (lines.Count == 0)
-            return StockCountOutcome.Refused(StockCountVerdict.EmptyScope, Guid.Empty, default,
+            return StockCountOutcome.Refused(StockCountVerdict.NothingInScope, Guid.Empty, default,
                 string.Empty);
         // The number starts empty; the store assigns it in Open below.
         var sheet = new StockCount(ids.NewId(), string.Empty, (request.Name ?? string.Empty).Trim(), request.LocationUid,
-            StockCountStatus.Open, request.UncountedToZero, null, lines, today());
+            StockCountStatus.InProgress, request.UncountedToZero, null, lines, today());
         string number = counts.Open(sheet, actor.UserUid);
         // An empty number from the store is treated as a refusal, and no audit entry is written
         // for it.
         if (number.Length == 0)
-            return StockCountOutcome.Refused(StockCountVerdict.StoreRefused, Guid.Empty, default,
+            return StockCountOutcome.Refused(StockCountVerdict.NoNumberingSeries, Guid.Empty, default,
                 string.Empty);
         // Auditing happens only after the store accepted the sheet, so every audit entry names a
         // real sheet number.
@@ -146,7 +146,7 @@ public sealed class OpenStockCountOperation
             RegisterUid = registerUid,
             AfterValue = AuditValue.FromText(FormattableString.Invariant($"{number} lines={lines.Count}")),
         }, cancellationToken).ConfigureAwait(false);
-        return new StockCountOutcome(StockCountVerdict.Accepted, sheet.Uid, number, Guid.Empty, string.Empty, lines.Count);
+        return new StockCountOutcome(StockCountVerdict.Applied, sheet.Uid, number, Guid.Empty, string.Empty, lines.Count);
     }
 
     /// <summary>A batch-tracked product copies EVERY OPEN batch's row at this location (possibly

@@ -55,7 +55,7 @@ public sealed class ReadmitSerialOperation : GuardedOperation<SerialReadmission,
     /// </summary>
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SerialNumber;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Serial;
 
     protected override Task<SerialIntakeOutcome> ExecuteAsync(
         UserActor actor, SerialReadmission request, CancellationToken cancellationToken)
@@ -94,7 +94,7 @@ public sealed class ReadmitSerialOperation : GuardedOperation<SerialReadmission,
                 (action, entity, before, after, reason, token) => AuditAsync(
                     actor,
                     action,
-                    AuditEntityType.SerialNumber,
+                    AuditEntityType.Serial,
                     entity,
                     before,
                     after,
@@ -103,7 +103,7 @@ public sealed class ReadmitSerialOperation : GuardedOperation<SerialReadmission,
             (action, entity, before, after, reason) => AuditEventOf(
                 actor,
                 action,
-                AuditEntityType.SerialNumber,
+                AuditEntityType.Serial,
                 entity,
                 before,
                 after,

@@ -61,19 +61,19 @@ public sealed class ReceiveTransferOperation : GuardedOperation<TransferReceipt,
 
         if (transfer is null)
         {
-            return new TransferOutcome(TransferVerdict.TransferNotReceivable, Guid.Empty, "", TransferStatus.Confirmed, 0, Guid.Empty, null);
+            return new TransferOutcome(TransferVerdict.RefusedNotInTransit, Guid.Empty, "", TransferStatus.InTransit, 0, Guid.Empty, null);
         }
 
-        // Only confirmed or partially received transfers accept stock; any other status is refused
+        // Only in-transit or partially received transfers accept stock; any other status is refused
         // before the lines are examined.
-        if (transfer.Status is not (TransferStatus.Confirmed or TransferStatus.PartiallyReceived))
+        if (transfer.Status is not (TransferStatus.InTransit or TransferStatus.PartiallyReceived))
         {
-            return new TransferOutcome(TransferVerdict.TransferNotReceivable, Guid.Empty, "", TransferStatus.Confirmed, 0, Guid.Empty, null);
+            return new TransferOutcome(TransferVerdict.RefusedNotInTransit, Guid.Empty, "", TransferStatus.InTransit, 0, Guid.Empty, null);
         }
 
         if (request.Lines.Count == 0)
         {
-            return new TransferOutcome(TransferVerdict.NothingToReceive, Guid.Empty, "", TransferStatus.Confirmed, 0, Guid.Empty, null);
+            return new TransferOutcome(TransferVerdict.RefusedNoLines, Guid.Empty, "", TransferStatus.InTransit, 0, Guid.Empty, null);
         }
 
         // Lookup by line Uid so each receipt line is matched to this transfer; a Uid from another
@@ -87,13 +87,13 @@ public sealed class ReceiveTransferOperation : GuardedOperation<TransferReceipt,
             // receipt and nothing is recorded.
             if (!ours.TryGetValue(given.LineUid, out TransferLine? line))
             {
-                return new TransferOutcome(TransferVerdict.TransferNotReceivable, Guid.Empty, "", TransferStatus.Confirmed, 0, Guid.Empty, null);
+                return new TransferOutcome(TransferVerdict.RefusedNotInTransit, Guid.Empty, "", TransferStatus.InTransit, 0, Guid.Empty, null);
             }
 
             // A line with no dispatched quantity cannot be received against.
             if (line.Dispatched is not { } sent)
             {
-                return new TransferOutcome(TransferVerdict.TransferNotReceivable, Guid.Empty, "", TransferStatus.Confirmed, 0, Guid.Empty, null);
+                return new TransferOutcome(TransferVerdict.RefusedNotInTransit, Guid.Empty, "", TransferStatus.InTransit, 0, Guid.Empty, null);
             }
 
             // A line already partly received may take only what is still outstanding; a line never
@@ -102,14 +102,14 @@ public sealed class ReceiveTransferOperation : GuardedOperation<TransferReceipt,
 
             if (!given.Received.IsSpecified || given.Received.IsNegative)
             {
-                return new TransferOutcome(TransferVerdict.InvalidQuantity, Guid.Empty, "", TransferStatus.Confirmed, 0, Guid.Empty, null);
+                return new TransferOutcome(TransferVerdict.RefusedOverReceipt, Guid.Empty, "", TransferStatus.InTransit, 0, Guid.Empty, null);
             }
 
             // Compared in scaled base units so amounts entered in different units compare on one
             // scale; receiving more than is outstanding is refused.
             if (given.Received.ToBase().ScaledUnits > shortfall.ToBase().ScaledUnits)
             {
-                return new TransferOutcome(TransferVerdict.InvalidQuantity, Guid.Empty, "", TransferStatus.Confirmed, 0, Guid.Empty, null);
+                return new TransferOutcome(TransferVerdict.RefusedOverReceipt, Guid.Empty, "", TransferStatus.InTransit, 0, Guid.Empty, null);
             }
 
             // Any count below what is outstanding flags the receipt for a separate discrepancy
@@ -120,9 +120,9 @@ public sealed class ReceiveTransferOperation : GuardedOperation<TransferReceipt,
 
                 // Only a shortfall left awaiting a count must carry a non-blank reason; other
                 // dispositions may leave it empty.
-                if (given.Disposition == ShortfallDisposition.AwaitingCount && string.IsNullOrWhiteSpace(given.DiscrepancyReason))
+                if (given.Disposition == ShortfallDisposition.LeaveInTransit && string.IsNullOrWhiteSpace(given.DiscrepancyReason))
                 {
-                    return new TransferOutcome(TransferVerdict.CauseRequired, Guid.Empty, "", TransferStatus.Confirmed, 0, Guid.Empty, null);
+                    return new TransferOutcome(TransferVerdict.RefusedNoDiscrepancyReason, Guid.Empty, "", TransferStatus.InTransit, 0, Guid.Empty, null);
                 }
             }
         }
@@ -140,7 +140,7 @@ public sealed class ReceiveTransferOperation : GuardedOperation<TransferReceipt,
 
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.StockTransferReceived,
+            Action = AuditAction.TransferReceived,
             EntityType = AuditEntityType.StockTransfer,
             EntityUid = transfer.Uid,
             ActorUid = actor.UserUid,
@@ -159,7 +159,7 @@ public sealed class ReceiveTransferOperation : GuardedOperation<TransferReceipt,
         {
             await audit.WriteAsync(new AuditEvent
             {
-                Action = AuditAction.StockTransferDiscrepancy,
+                Action = AuditAction.TransferDiscrepancyRecorded,
                 EntityType = AuditEntityType.StockTransfer,
                 EntityUid = transfer.Uid,
                 ActorUid = actor.UserUid,

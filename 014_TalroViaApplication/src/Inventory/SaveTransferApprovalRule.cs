@@ -63,7 +63,7 @@ public sealed class SaveTransferApprovalRuleOperation : GuardedOperation<SaveTra
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.StorefrontProduct;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockTransfer;
 
     /// <inheritdoc/>
     protected override async Task<TransferApprovalRuleOutcome> ExecuteAsync(UserActor actor, SaveTransferApprovalRule request, CancellationToken cancellationToken)
@@ -72,7 +72,7 @@ public sealed class SaveTransferApprovalRuleOperation : GuardedOperation<SaveTra
 
         // Only the three known modes pass; any other value, including one cast from an
         // out-of-range number, is refused before anything is stored or audited.
-        if (request.Mode is not (ApprovalMode.RequireAll or ApprovalMode.RequireAboveThreshold or ApprovalMode.RequireNone))
+        if (request.Mode is not (ApprovalMode.AlwaysRequire or ApprovalMode.RequireAboveThreshold or ApprovalMode.AlwaysAllow))
         {
             return new TransferApprovalRuleOutcome(TransferApprovalRuleVerdict.RefusedMode);
         }
@@ -105,8 +105,8 @@ public sealed class SaveTransferApprovalRuleOperation : GuardedOperation<SaveTra
         // no audit entry claiming a change.
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.CreateTransferApprovalRule,
-            EntityType = AuditEntityType.StorefrontProduct,
+            Action = AuditAction.TransferApprovalRuleChanged,
+            EntityType = AuditEntityType.StockTransfer,
             EntityUid = saved.Uid,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
@@ -187,7 +187,7 @@ public sealed class RemoveTransferApprovalRuleOperation : GuardedOperation<Guid,
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.StorefrontProduct;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockTransfer;
 
     /// <inheritdoc/>
     protected override async Task<TransferApprovalRuleOutcome> ExecuteAsync(UserActor actor, Guid request, CancellationToken cancellationToken)
@@ -205,8 +205,8 @@ public sealed class RemoveTransferApprovalRuleOperation : GuardedOperation<Guid,
         // apart only by the "removed" after-value.
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.CreateTransferApprovalRule,
-            EntityType = AuditEntityType.StorefrontProduct,
+            Action = AuditAction.TransferApprovalRuleChanged,
+            EntityType = AuditEntityType.StockTransfer,
             EntityUid = request,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,

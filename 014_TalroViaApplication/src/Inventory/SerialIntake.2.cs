@@ -28,6 +28,12 @@ namespace TalroVia.Application.Inventory
         NoNumberingSeries = 7,
         ClientKeyRequired = 8,
         UnrelatedProducts = 9,
+
+        /// <summary>The units could not be put away: a document still holds them.</summary>
+        UnitReserved = 10,
+
+        /// <summary>The stock write refused the intake for another reason.</summary>
+        MutationRefused = 11,
     }
 
     /// <summary>Why one serial line was accepted or refused.</summary>
@@ -70,6 +76,9 @@ namespace TalroVia.Application.Inventory
         LocksNotCleared = 25,
         MinPriceAbovePrice = 26,
         PriceAboveMrp = 27,
+
+        /// <summary>The number is on record for a unit that has left the shop (sold or written off).</summary>
+        NumberOnRecord = 28,
     }
 
     /// <summary>What a scanned serial resolved to.</summary>

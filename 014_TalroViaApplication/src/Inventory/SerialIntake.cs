@@ -46,26 +46,25 @@ public readonly record struct SerialIntakeLine(
                 continue;
             }
 
-            // The second code is always canonicalised as Imei2, so the duplicate check compares
+            // The second code is always canonicalised as an IMEI, so the duplicate check compares
             // canonical forms: "123, 123" pasted after a primary of 123 adds nothing.
-            var secondCode = DeviceCodes.Canonical(DeviceCodeKind.Imei2, second);
+            var secondCode = DeviceCodes.Canonical(DeviceCodeKind.Imei, second);
             // Only the primary is checked for repeats; two equal entries in the pasted list that
             // differ from the primary are both added.
             if (!string.Equals(secondCode, codes[0].Code, StringComparison.Ordinal))
             {
-                codes.Add(new DeviceCode(secondCode, DeviceCodeKind.Imei2));
+                codes.Add(new DeviceCode(secondCode, DeviceCodeKind.Imei));
             }
         }
 
-        // Condition and both carried costs are always null from a typed line; the receipt's cost
+        // Condition and the row's cost are always null from a typed line; the receipt's cost
         // travels on the header instead.
         return new DeviceIntakeRow(
             ProductUid: productUid,
             Codes: primary.Length == 0 ? [] : codes,
             Condition: null,
             SellingPrice: SellingPrice,
-            CarriedCost: null,
-            CarriedCost2: null,
+            Cost: null,
             BatteryHealthPercent: BatteryHealthPercent,
             BatteryCycleCount: BatteryCycleCount,
             ConditionNote: ConditionNote ?? string.Empty);
@@ -91,7 +90,7 @@ public readonly record struct SerialIntakeLine(
 /// What <i>this receipt</i> paid per unit — the receipt's own fact.
 /// </param>
 /// <param name="SupplierUid">Who it was received from, or <see langword="null" /> — an anonymous receipt.</param>
-/// <param name="Reason">The movement reason of the receipt. Defaults to <see cref="MovementReason.Purchase" />.</param>
+/// <param name="Reason">The movement reason of the receipt. Defaults to <see cref="MovementReason.PurchaseReceipt" />.</param>
 /// <param name="Note">Free reference, e.g. a supplier invoice number. No policy over its shape.</param>
 [EditionFeature(Feature.GeneralProduct)]
 public sealed record SerialIntake(
@@ -100,7 +99,7 @@ public sealed record SerialIntake(
     IReadOnlyList<DeviceIntakeRow> Rows,
     Money? ReceivedCost = null,
     Guid? SupplierUid = null,
-    MovementReason Reason = MovementReason.Purchase,
+    MovementReason Reason = MovementReason.PurchaseReceipt,
     string Note = "")
 {
     /// <summary>Lower the form to the use case's typed input; does not write.</summary>
@@ -112,7 +111,7 @@ public sealed record SerialIntake(
         Guid ProductUid,
         Money? ReceivedCost = null,
         Guid? SupplierUid = null,
-        MovementReason Reason = MovementReason.Purchase,
+        MovementReason Reason = MovementReason.PurchaseReceipt,
         string Note = "")
     {
         // Lines must not be null, but an empty list is accepted and gives a receipt with no rows.

@@ -33,7 +33,7 @@ internal sealed class SerialIntakeEngine(
     /// The movement reasons a serial intake may carry: opening stock or a supplier delivery.
     /// </summary>
     internal static global::System.Collections.Generic.IReadOnlyList<MovementReason> Reasons { get; } =
-        [MovementReason.OpeningStock, MovementReason.SupplierIntake];
+        [MovementReason.OpeningStock, MovementReason.PurchaseReceipt];
 
     /// <summary>
     /// Validates a request up front and only then asks the writer to persist it. A write that reports a
@@ -75,7 +75,7 @@ internal sealed class SerialIntakeEngine(
                 return SerialIntakeOutcome.Refused(SerialIntakeVerdict.UnknownProduct);
             }
 
-            if (product.SerialCaptureMode == SerialCaptureMode.None)
+            if (product.SerialCaptureMode == SerialCaptureMode.Off)
             {
                 return SerialIntakeOutcome.Refused(SerialIntakeVerdict.NotSerialTracked);
             }
@@ -96,7 +96,7 @@ internal sealed class SerialIntakeEngine(
         // changed between planning and writing.
         for (var attempt = 0; attempt < 2; attempt++)
         {
-            var planned = planner.Plan(request.LocationUid, request.SupplierUid, request.ReceivedCost, rows, facts, throwOnError: false);
+            var planned = planner.Plan(request.LocationUid, request.SupplierUid, request.ReceivedCost, rows, facts);
             if (!planned.IsGood)
             {
                 // A failing plan returns its own per-line results with no document, so the caller
@@ -147,7 +147,7 @@ internal sealed class SerialIntakeEngine(
             if (!written.Outcome.Applied)
             {
                 return SerialIntakeOutcome.Refused(
-                    written.Outcome.Verdict == AdjustmentVerdict.QuantityBelowReserved
+                    written.Outcome.Verdict == AdjustmentVerdict.RefusedStockShort
                         ? SerialIntakeVerdict.UnitReserved // a unit a document holds cannot just be put away
                         : SerialIntakeVerdict.MutationRefused);
             }
@@ -167,7 +167,7 @@ internal sealed class SerialIntakeEngine(
         }
 
         // Both attempts conflicted: answer with the line results of a fresh plan
-        var again = planner.Plan(request.LocationUid, request.SupplierUid, request.ReceivedCost, rows, facts, throwOnError: false);
+        var again = planner.Plan(request.LocationUid, request.SupplierUid, request.ReceivedCost, rows, facts);
         // The answer is LinesRefused even when the fresh plan comes back good, since nothing was
         // written.
         return new SerialIntakeOutcome(
@@ -191,7 +191,7 @@ internal sealed class SerialIntakeEngine(
             var unit = units[i];
             entries.Add(planned.Before[i] is { } prior
                 ? new UnitEntry(
-                    AuditAction.SerialReregistered,
+                    AuditAction.SerialReadmitted,
                     unit.Uid,
                     AuditValue.FromText(RegisterSerialOperation.Describe(prior)),
                     AuditValue.FromText(RegisterSerialOperation.Describe(
@@ -199,7 +199,7 @@ internal sealed class SerialIntakeEngine(
                             ? unit with { Codes = [.. unit.Codes, .. rehomed] }
                             : unit)))
                 : new UnitEntry(
-                    AuditAction.SerialReceived,
+                    AuditAction.PurchaseReceived,
                     unit.Uid,
                     AuditValue.Absent,
                     AuditValue.FromText(RegisterSerialOperation.Describe(unit))));

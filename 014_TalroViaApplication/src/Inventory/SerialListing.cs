@@ -83,7 +83,7 @@ public sealed class ViewSerialListOperation
     /// </summary>
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ProductVariant;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     protected override Task<SerialListPage> ExecuteAsync(
         UserActor actor, SerialListRequest request, CancellationToken cancellationToken)

@@ -95,7 +95,7 @@ public sealed class SetDeviceInstalledOnOperation : GuardedOperation<DeviceInsta
             // Carried and legacy covers are left out, so only covers that begin on activation take
             // the date.
             starting = (sale.Warranty?.Covers ?? [])
-                .Where(copy => copy.StartRule == WarrantyStartRule.OnActivation && !copy.IsCarried && !copy.IsLegacy)
+                .Where(copy => copy.StartRule == WarrantyStartRule.FromDate && !copy.IsCarried && !copy.IsLegacy)
                 .Select(copy => copy.Name)
                 .ToList();
         }
@@ -105,7 +105,7 @@ public sealed class SetDeviceInstalledOnOperation : GuardedOperation<DeviceInsta
             // left out.
             starting = DeviceWarranty.LinesForHeld(
                     warranty.CoversOf(before.ProductUid), before.Condition, before.Facts, today)
-                .Where(each => each.StartRule == WarrantyStartRule.OnActivation && !each.IsOwn)
+                .Where(each => each.StartRule == WarrantyStartRule.FromDate && !each.IsOwn)
                 .Select(each => each.Name)
                 .ToList();
         }
@@ -132,15 +132,15 @@ public sealed class SetDeviceInstalledOnOperation : GuardedOperation<DeviceInsta
         if (problem != DeviceFactsProblem.None)
             return new DeviceInstalledOnOutcome(DeviceInstalledOnVerdict.FactsRefused, Problem: problem);
 
-        DeviceEventDraft note = new(DeviceEventKind.FactsChange, string.Empty,
+        DeviceEventDraft note = new(DeviceEventKind.FactsChanged, string.Empty,
             DeviceEventFacts.Change(before, after));
-        DeviceWriteResult result = units.SaveInstalledOn(after, actor.UserUid, note);
+        DeviceWriteResult result = units.SaveInstalledOn(after, actor.UserUid, [note]);
         // Any write result other than Written is reported as not installable.
         if (result != DeviceWriteResult.Written)
             return new DeviceInstalledOnOutcome(DeviceInstalledOnVerdict.UnitNotInstallable);
 
         // The audit follows the write, so a refused write leaves no audit entry.
-        await AuditAsync(actor, AuditAction.DeviceFactsChanged, AuditEntityType.Device, before.Uid,
+        await AuditAsync(actor, AuditAction.SerialFactsChanged, AuditEntityType.Device, before.Uid,
             AuditValue.FromText(UpdateDeviceFactsOperation.Describe(before)),
             AuditValue.FromText(UpdateDeviceFactsOperation.Describe(after)), cancellationToken).ConfigureAwait(false);
         return new DeviceInstalledOnOutcome(DeviceInstalledOnVerdict.Saved);

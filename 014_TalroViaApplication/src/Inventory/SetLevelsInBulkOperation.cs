@@ -124,7 +124,7 @@ public sealed class SetLevelsInBulkOperation(
         {
             await AuditAsync(
                 actor,
-                AuditAction.ReorderLevelsChanged,
+                AuditAction.ProductEdited,
                 AuditEntityType.Product,
                 updated.ProductUid,
                 existing is null

@@ -73,7 +73,7 @@ public sealed class SetReplenishmentLevelsOperation : GuardedOperation<Replenish
         // happened.
         await AuditAsync(
             actor,
-            AuditAction.InventoryReplenishmentLevelsSet,
+            AuditAction.ProductEdited,
             AuditEntityType.Product,
             request.ProductUid,
             before is null ? AuditValue.Absent : AuditValue.FromText(Describe(before)),

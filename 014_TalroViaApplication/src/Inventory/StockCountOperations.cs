@@ -50,30 +50,30 @@ public sealed class MarkCountReviewedOperation
         var sheet = counts.Find(request.CountUid);
         if (sheet is null)
         {
-            return StockCountOutcome.Refused(StockCountVerdict.NotFound, request.CountUid);
+            return StockCountOutcome.Refused(StockCountVerdict.UnknownCount, request.CountUid);
         }
 
         // Only a sheet still in Counting may move to Review; a sheet already in Review, Recount or
         // any later state is refused as NotOpen.
-        if (sheet.Status != StockCountStatus.Counting)
+        if (sheet.Status != StockCountStatus.InProgress)
         {
             return StockCountOutcome.Refused(StockCountVerdict.NotOpen, request.CountUid);
         }
 
         // The status move is stored before the audit entry is written, so the audit only records a
         // transition the store has already accepted.
-        counts.MoveTo(request.CountUid, StockCountStatus.Review, actor.UserUid);
+        counts.MoveTo(request.CountUid, StockCountStatus.Counted, actor.UserUid);
 
         // The audit helper is shared with the finish-counting flow so every transition is logged
         // in the same shape, tagged with the target status.
         await FinishCountingOperation.WriteAuditAsync(
-            audit, actor, sheet, StockCountStatus.Review, branchUid, registerUid, cancellationToken)
+            audit, actor, sheet, StockCountStatus.Counted, branchUid, registerUid, cancellationToken)
             .ConfigureAwait(false);
 
         // The transfer and line-count fields carry no data for this transition, so they are empty
         // and zero.
         return new StockCountOutcome(
-            StockCountVerdict.Ok, sheet.Uid, sheet.DocumentNumber, Guid.Empty, string.Empty, 0);
+            StockCountVerdict.Applied, sheet.Uid, sheet.DocumentNumber, Guid.Empty, string.Empty, 0);
     }
 }
 
@@ -122,7 +122,7 @@ public sealed class CancelStockCountOperation
         var sheet = counts.Find(request.CountUid);
         if (sheet is null)
         {
-            return StockCountOutcome.Refused(StockCountVerdict.NotFound, request.CountUid);
+            return StockCountOutcome.Refused(StockCountVerdict.UnknownCount, request.CountUid);
         }
 
         // IsOpen is used here instead of a single status check, so any status the sheet treats as
@@ -140,11 +140,11 @@ public sealed class CancelStockCountOperation
             .ConfigureAwait(false);
 
         return new StockCountOutcome(
-            StockCountVerdict.Ok, sheet.Uid, sheet.DocumentNumber, Guid.Empty, string.Empty, 0);
+            StockCountVerdict.Applied, sheet.Uid, sheet.DocumentNumber, Guid.Empty, string.Empty, 0);
     }
 }
 
-/// <summary>Send flagged lines back to <see cref="StockCountStatus.Recount"/> and count them
+/// <summary>Send flagged lines back to <see cref="StockCountStatus.InProgress"/> and count them
 /// again. Everything else goes back to counting — a recount sheet is tiny, which is the
 /// point of the flow.</summary>
 [EditionFeature(Feature.StockCount)]
@@ -185,12 +185,12 @@ public sealed class RecountOperation
         var sheet = counts.Find(request.CountUid);
         if (sheet is null)
         {
-            return StockCountOutcome.Refused(StockCountVerdict.NotFound, request.CountUid);
+            return StockCountOutcome.Refused(StockCountVerdict.UnknownCount, request.CountUid);
         }
 
         // Recount is allowed from Counting or Review; a sheet already in Recount is refused.
         if (sheet.Status
-            is not (StockCountStatus.Counting or StockCountStatus.Review))
+            is not (StockCountStatus.InProgress or StockCountStatus.Counted))
         {
             return StockCountOutcome.Refused(StockCountVerdict.NotOpen, request.CountUid);
         }
@@ -199,18 +199,18 @@ public sealed class RecountOperation
         // nothing to count.
         if (request.FlaggedProducts.Count == 0)
         {
-            return StockCountOutcome.Refused(StockCountVerdict.NothingFlagged, request.CountUid);
+            return StockCountOutcome.Refused(StockCountVerdict.NoDifferences, request.CountUid);
         }
 
         // The store returns how many lines it cleared; that number is passed back in the outcome.
         var cleared = counts.OpenRecount(request.CountUid, request.FlaggedProducts, actor.UserUid);
 
         await FinishCountingOperation.WriteAuditAsync(
-            audit, actor, sheet, StockCountStatus.Recount, branchUid, registerUid, cancellationToken)
+            audit, actor, sheet, StockCountStatus.InProgress, branchUid, registerUid, cancellationToken)
             .ConfigureAwait(false);
 
         // Cleared is the only transition result carrying a non-zero line count.
         return new StockCountOutcome(
-            StockCountVerdict.Ok, sheet.Uid, sheet.DocumentNumber, Guid.Empty, string.Empty, cleared);
+            StockCountVerdict.Applied, sheet.Uid, sheet.DocumentNumber, Guid.Empty, string.Empty, cleared);
     }
 }

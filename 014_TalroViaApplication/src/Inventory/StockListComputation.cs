@@ -78,7 +78,7 @@ public static class StockListComputation
         // Archived places and vendor places never count, so two active shelves plus an archived
         // one still show the column, while one shelf plus a vendor does not.
         ArgumentNullException.ThrowIfNull(locations);
-        return locations.Count(location => !location.IsArchived && location.Kind != LocationKind.Vendor) > 1;
+        return locations.Count(location => !location.IsArchived && location.Kind != LocationKind.Virtual) > 1;
     }
 
     /// <summary>
@@ -152,12 +152,37 @@ public static class StockListComputation
             value = sum;
         }
         return new StockTiles(
-            Products: rows.Count,
+            ProductCount: rows.Count,
             Value: value,
             Low: rows.Count(row => row.Status == StockStatus.Low),
             Out: rows.Count(row => row.Status == StockStatus.Out),
             BelowZero: rows.Count(row => row.Status == StockStatus.BelowZero),
-            NearExpiry: expiryInBuild ? rows.Count(row => row.Status == StockStatus.Expiring) : null);
+            Expiring: expiryInBuild ? rows.Count(row => row.Status == StockStatus.Expiring) : null);
+    }
+
+    /// <summary>
+    /// The products whose names the search catalogue matches for <paramref name="search"/>, each
+    /// with its place in the catalogue's ranking (0 is the best match); null when there is no
+    /// search text or no catalogue, so callers fall back to plain name and SKU matching.
+    /// </summary>
+    public static IReadOnlyDictionary<Guid, int>? NameRanks(string? search, Catalog.Search.ProductSearchCatalogue? catalogue)
+    {
+        if (string.IsNullOrWhiteSpace(search) || catalogue is null || catalogue.ProductCount == 0)
+        {
+            return null;
+        }
+
+        // Every product may match, so the limit is the catalogue's size; archived products are
+        // included because the lists filter their own rows.
+        var matches = catalogue.Match(search.Trim(), Catalog.ProductSearchModes.Fields(Catalog.ProductSearchMode.Title),
+            includeArchived: true, limit: catalogue.ProductCount).Matches;
+        var ranks = new Dictionary<Guid, int>(matches.Count);
+        foreach (var match in matches)
+        {
+            ranks.TryAdd(match.ProductUid, ranks.Count);
+        }
+
+        return ranks;
     }
 
     /// <summary>
@@ -288,7 +313,7 @@ public static class StockListComputation
             : (expiryInBuild && (product.BatchTracked || product.ExpiryTracked)
                 && consignments.Any(consignment => consignment.QuantityScaled > 0
                     && consignment.ExpiresOn.DayNumber - today.DayNumber <= NearExpiryDaysFor(product.BatchTracked))) ? StockStatus.Expiring
-            : Replenishment.Classify(onHand, floor) == StockCondition.Low ? StockStatus.Low
+            : Replenishment.Classify(onHand, floor) == StockCondition.LowStock ? StockStatus.Low
             : StockStatus.Ok;
         rows.Add(new StockListRow(product.ProductUid, product.Name, product.VariantKey, product.ParentUid, product.Sku,
             product.HasImage ? product.ProductUid : null, product.CategoryUid,

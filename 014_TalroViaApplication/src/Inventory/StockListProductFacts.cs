@@ -23,5 +23,5 @@ public sealed record StockListProductFacts(
 {
     /// <summary>The strongest tracking the product carries; serial wins outright.</summary>
     public TrackingKind Tracking =>
-        SerialCaptureMode == SerialCaptureMode.None ? BatchTracked ? TrackingKind.Batch : ExpiryTracked ? TrackingKind.Expiry : TrackingKind.None : TrackingKind.Serial;
+        SerialCaptureMode == SerialCaptureMode.Off ? BatchTracked ? TrackingKind.Batch : ExpiryTracked ? TrackingKind.Expiry : TrackingKind.None : TrackingKind.Serial;
 }

@@ -83,7 +83,7 @@ public sealed class ViewProductMovementsOperation : GuardedOperation<ProductMove
     protected override PermissionKey RequiredPermission => Permissions.InventoryView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockLedger;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockMovement;
 
     protected override Task<ProductMovementsView> ExecuteAsync(
         UserActor actor, ProductMovementsRequest request, CancellationToken cancellationToken)
@@ -111,8 +111,8 @@ public sealed class ViewProductMovementsOperation : GuardedOperation<ProductMove
         IReadOnlyList<StockLedgerEntry> lines = ledger.Read(new StockLedgerQuery(
             ProductUid: request.ProductUid,
             LocationUid: request.LocationUid,
-            FromDay: null,
-            ToDay: request.To));
+            FromBusinessDay: null,
+            ToBusinessDay: request.To));
 
         // Opening stock is everything dated before the window opens; the window's own buckets then start from zero, so the page's
         // lines are exactly the difference between the two ends (INV-LDG-007).

@@ -109,7 +109,7 @@ internal static class StockListReader
         var locationFacts = !split
             ? Array.Empty<StockLocationFacts>()
             : Collect(snapshot.Locations.Where(location =>
-                !location.IsArchived && location.Kind != LocationKind.Reserved)
+                !location.IsArchived && location.Kind != LocationKind.Virtual)
                 .OrderBy(location => location.Name, StringComparer.OrdinalIgnoreCase));
         return new StockListPage(list, total, pageIndex, pageSize, tilesBack, showCostBack,
             splitBack, levelsBack, expiryBack, locationFacts);

@@ -322,7 +322,7 @@ public sealed class ViewLowStockOperation : GuardedOperation<
             StockCondition condition = Replenishment.Classify(quantity, found.Minimum);
             // Only products at or above reorder are dropped; every other condition Classify
             // returns is reported.
-            if (condition == StockCondition.AtOrAboveReorder)
+            if (condition == StockCondition.InStock)
             {
                 continue;
             }

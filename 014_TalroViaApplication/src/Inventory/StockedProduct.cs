@@ -30,7 +30,7 @@ namespace TalroVia.Application.Inventory;
 /// <param name="SerialCaptureMode">
 /// Whether receipts and shipments carry named serials, and from where (66c6ce2,
 /// SP-SERIAL-001/002/003). The one default every consumer agrees on is
-/// <see cref="SerialCaptureMode.None"/>.
+/// <see cref="SerialCaptureMode.Off"/>.
 /// </param>
 /// <param name="WarrantyMonths">
 /// How long the warranty a serial bought should run, in calendar months
@@ -77,7 +77,7 @@ public readonly record struct StockedProduct(
     Money? DefaultPurchaseCost,
     bool BatchTracked = false,
     bool ExpiryTracked = false,
-    SerialCaptureMode SerialCaptureMode = SerialCaptureMode.None,
+    SerialCaptureMode SerialCaptureMode = SerialCaptureMode.Off,
     int? WarrantyMonths = null,
     Unit? ProductUnit = null,
     Guid? ParentUid = null,
@@ -95,7 +95,7 @@ public readonly record struct StockedProduct(
     /// <see cref="SerialCaptureMode"/> (SP-SERIAL-002), kept so a consumer that
     /// asks only "is this product serial-tracked?" still reads as a sentence.
     /// </summary>
-    public bool SerialTracked => SerialCaptureMode != SerialCaptureMode.None;
+    public bool SerialTracked => SerialCaptureMode != SerialCaptureMode.Off;
 
     /// <summary>
     /// The default purchase cost per <paramref name="unit"/> of this product —

@@ -27,7 +27,7 @@ public static class TransferValuation
         {
             // Services and composites carry no stock of their own, and an unknown product cannot
             // be valued, so each contributes zero rather than a guess.
-            if (products.Find(productUid) is not { } product || product.Type is ProductType.Service or ProductType.Composite)
+            if (products.Find(productUid) is not { } product || product.Type is ProductType.Service or ProductType.NonStocked)
             {
                 continue;
             }

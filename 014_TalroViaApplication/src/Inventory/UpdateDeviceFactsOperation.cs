@@ -128,7 +128,7 @@ public sealed class UpdateDeviceFactsOperation : GuardedOperation<DeviceFactsCha
         // as an update in the trail.
         await AuditAsync(
                 actor,
-                AuditAction.SerialFactsUpdated,
+                AuditAction.SerialFactsChanged,
                 AuditEntityType.Serial,
                 serial.Uid,
                 AuditValue.FromText(Describe(serial)),
@@ -175,9 +175,9 @@ public sealed class UpdateDeviceFactsOperation : GuardedOperation<DeviceFactsCha
             request.SellingPrice, request.BatteryHealthPercent, request.BatteryCycleCount, note);
         DeviceFactsVerdict? rangeVerdict = rangeProblem switch
         {
-            SerialDetailsProblem.PriceNegative => DeviceFactsVerdict.PriceNegative,
-            SerialDetailsProblem.BatteryOutOfRange => DeviceFactsVerdict.BatteryOutOfRange,
-            SerialDetailsProblem.CyclesNegative => DeviceFactsVerdict.CyclesNegative,
+            SerialDetailsProblem.NegativePrice => DeviceFactsVerdict.PriceNegative,
+            SerialDetailsProblem.BatteryHealthOutOfRange => DeviceFactsVerdict.BatteryOutOfRange,
+            SerialDetailsProblem.NegativeCycleCount => DeviceFactsVerdict.CyclesNegative,
             SerialDetailsProblem.NoteTooLong => DeviceFactsVerdict.NoteTooLong,
             _ => null,
         };

@@ -37,7 +37,7 @@ public sealed class ViewAdjustmentListOperation : GuardedOperation<AdjustmentLis
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.AdjustmentPage;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockAdjustment;
 
     /// <summary>
     /// Rows come back with Value cleared when the actor lacks ProductViewCost; the clamped page

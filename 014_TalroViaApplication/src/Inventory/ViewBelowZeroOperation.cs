@@ -72,7 +72,7 @@ public sealed class ViewBelowZeroOperation : GuardedOperation<int, BelowZeroView
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Inventory;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockMovement;
 
     /// <param name="request">The tile asks for a few; the report keeps the design's 50.</param>
     protected override Task<BelowZeroView> ExecuteAsync(

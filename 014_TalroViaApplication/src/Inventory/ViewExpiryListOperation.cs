@@ -119,7 +119,7 @@ public sealed class ViewExpiryListOperation : Security.GuardedOperation<ExpiryLi
     /// <summary>
     /// A refused attempt is recorded in the audit against stock items.
     /// </summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.StockItem;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     /// <summary>
     /// Builds the window's state: one pass over the holdings in
@@ -300,7 +300,7 @@ public sealed class ViewExpiryListOperation : Security.GuardedOperation<ExpiryLi
             consignment.ProductUid,
             consignment.ProductName,
             consignment.Sku,
-            consignment.BatchTracked ? TrackingKind.Batch : TrackingKind.NotTracked,
+            consignment.BatchTracked ? TrackingKind.Batch : TrackingKind.None,
             consignment.LocationUid,
             consignment.LocationName,
             consignment.ExpiresOn,

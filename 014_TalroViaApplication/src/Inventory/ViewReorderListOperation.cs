@@ -65,7 +65,7 @@ public sealed class ViewReorderListOperation (
 
         // Reads every product, position and level for the branch once, then narrows to the chosen
         // location in memory; archived products drop out here, so their levels are skipped below.
-        var big = source.Read(new StockListScope(branchUid, true));
+        var big = source.Read(new StockListScope(branchUid, true, null, null));
         var tracked = big.Products.Where(product => !product.IsArchived)
             .ToDictionary(product => product.ProductUid);
         // A product with no position at the location is absent from this map and counts as zero
@@ -117,7 +117,7 @@ public sealed class ViewReorderListOperation (
             var include = request.Filter switch
             {
                 ReorderListFilter.NeedsReorder => condition is not StockCondition.InStock,
-                ReorderListFilter.Out => condition is StockCondition.Out,
+                ReorderListFilter.Out => condition is StockCondition.OutOfStock,
                 ReorderListFilter.All => true,
                 _ => throw new ArgumentOutOfRangeException(
                     nameof(request), request.Filter, "Not a declared reorder-list filter."),
@@ -174,8 +174,8 @@ public sealed class ViewReorderListOperation (
             rows,
             // Whether any level is tracked at the location at all: "nothing below minimum" is not the
             // same as "nothing set up", and the screen says the right one.
-            HasTrackedProducts: levels.Count > 0,
-            Low: rows.Count(row => row.Condition is StockCondition.Low),
-            Out: rows.Count(row => row.Condition is StockCondition.Out)));
+            AnyLevelsConfigured: levels.Count > 0,
+            Low: rows.Count(row => row.Condition is StockCondition.LowStock),
+            Out: rows.Count(row => row.Condition is StockCondition.OutOfStock)));
     }
 }

@@ -137,12 +137,12 @@ public sealed class ViewSerialUnitHistoryOperation :
             ? unit
             : unit with { ReceivedCost = null, Cost = null, CostCarriedOver = false };
 
-        // CostVisible lets the caller tell a blanked cost apart from a unit that simply has none.
+        // ShowsCost lets the caller tell a blanked cost apart from a unit that simply has none.
         return Task.FromResult<SerialUnitHistory?>(new SerialUnitHistory(
-            Row: shownRow,
-            History: history,
+            Unit: shownRow,
+            Movements: history,
             Sale: facts,
             WarrantyEndsOn: warrantyEndsOn,
-            CostVisible: canSeeCost));
+            ShowsCost: canSeeCost));
     }
 }

@@ -56,7 +56,7 @@ public sealed class VoidAdjustmentOperation : GuardedOperation<VoidAdjustment, A
         // A document with no ledger entries is valued at zero; opposite-signed entries add up
         // rather than cancel, so a +5 and a -5 cost effect give 10.
         long total = 0;
-        var query = new StockLedgerQuery(DocumentUid: documentUid);
+        var query = new StockLedgerQuery(SourceUid: documentUid);
         foreach (var entry in ledger.Read(query))
         {
             total += Math.Abs(entry.CostEffect.ScaledUnits);
@@ -110,7 +110,7 @@ public sealed class VoidAdjustmentOperation : GuardedOperation<VoidAdjustment, A
         }
 
         // The reason must be the void-of-source reason or one the adjustment reasons permit.
-        if (request.Reason != MovementReason.VoidOfSource && !AdjustmentReasons.Permits(request.Reason))
+        if (request.Reason != MovementReason.VoidReversal && !AdjustmentReasons.Permits(request.Reason))
         {
             return new AdjustmentVoidOutcome(AdjustmentVoidVerdict.RefusedReason);
         }
@@ -160,7 +160,7 @@ public sealed class VoidAdjustmentOperation : GuardedOperation<VoidAdjustment, A
 
         // The writer's own verdict is passed through in Inner so callers can tell why the domain
         // refused.
-        return new AdjustmentVoidOutcome(AdjustmentVoidVerdict.Refused, Inner: outcome.Verdict);
+        return new AdjustmentVoidOutcome(AdjustmentVoidVerdict.RefusedByAdjustment, Inner: outcome.Verdict);
     }
 }
 

@@ -218,7 +218,7 @@ public sealed class DeviceCheckInService : IDisposable
         var judged = judge();
 
         return judged.Kind == LicenceStandingKind.Active
-            ? new DeviceCheckInOutcome(LicenceCheckOutcome.Confirmed, next)
+            ? new DeviceCheckInOutcome(LicenceCheckOutcome.Activated, next)
             : new DeviceCheckInOutcome(LicenceCheckOutcome.NotYet, next);
     }
 
@@ -250,7 +250,7 @@ public sealed class DeviceCheckInService : IDisposable
             await audit!.WriteAsync(new AuditEvent
             {
                 Action = AuditAction.TelephoneGrantRetired,
-                EntityType = AuditEntityType.TelephoneGrant,
+                EntityType = AuditEntityType.Licence,
                 EntityUid = grant.CeremonyUid,
                 ActorUid = actorUid,
                 BeforeValue = AuditValue.FromNumber((long)grant.Kind),
@@ -293,8 +293,8 @@ public sealed class DeviceCheckInService : IDisposable
             ? Honour(wanted)
             : Every;
 
-        // Anything that is not a missing reply, including a null failure, is reported as Other.
-        return new(failure?.NoReply == true ? LicenceCheckOutcome.NoReply : LicenceCheckOutcome.Other, back);
+        // Anything that is not a missing reply, including a null failure, is reported as a server error.
+        return new(failure?.NoReply == true ? LicenceCheckOutcome.Unreachable : LicenceCheckOutcome.ServerError, back);
     }
     #endregion
 }

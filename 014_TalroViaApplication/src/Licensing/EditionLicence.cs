@@ -26,7 +26,6 @@ public static class EditionLicence
     /// no edition at all.
     /// </item>
     /// </list>
-    /// A refresh fits whether it names no edition or another recognised one.
     /// </remarks>
     [SuppressMessage(
         "Design",
@@ -36,23 +35,19 @@ public static class EditionLicence
     {
         ArgumentNullException.ThrowIfNull(claims);
 
-        // A missing edition code is tolerated only on a refresh; any other kind is refused as
-        // naming no edition.
+        // A missing edition code is refused as naming no edition.
         if (claims.EditionCode is null)
-            return claims.Kind == LicenceKind.Refresh ? EditionFit.Fits : EditionFit.NoEdition;
+            return EditionFit.NoEdition;
 
         // The code is present but does not parse to a known edition, which is told apart from a
         // missing code.
         if (claims.Edition is not { } claimed)
             return EditionFit.UnrecognisedEdition;
 
-        // A build with no edition fits no licence that names one, refresh or not.
+        // A build with no edition fits no licence that names one.
         if (build is not { } built)
             return EditionFit.OtherEdition;
 
-        // A refresh is accepted across editions once the claimed edition is recognised.
-        return built == claimed || claims.Kind == LicenceKind.Refresh
-            ? EditionFit.Fits
-            : EditionFit.OtherEdition;
+        return built == claimed ? EditionFit.Fits : EditionFit.OtherEdition;
     }
 }

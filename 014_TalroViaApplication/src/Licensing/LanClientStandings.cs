@@ -39,10 +39,12 @@ public static class LanClientStandings
         ArgumentNullException.ThrowIfNull(masterName);
         ArgumentNullException.ThrowIfNull(evidence);
 
-        // The master's view: the lockout time is carried only when a licence is in force, and no
-        // trial end is carried yet.
+        // The master's view: a licence in force carries its own lock time; otherwise the trial
+        // locks from its end, and with no trial there is nothing to sell under. No trial end is
+        // carried yet.
         var standing = new LicenceStanding(
-            inForce ? LicenceStandingKind.LicenceInForce : LicenceStandingKind.TrialAvailable,
+            inForce ? LicenceStandingKind.Active
+                : trialEnd is null ? LicenceStandingKind.Inactive : LicenceStandingKind.TrialRunning,
             null,
             0,
             supportWhatsApp,
@@ -53,7 +55,7 @@ public static class LanClientStandings
             null,
             null,
             masterName,
-            inForce ? locksFrom : null,
+            inForce ? locksFrom : trialEnd,
             null);
 
         // A missing memory or paid evidence leaves the master's view as it is.

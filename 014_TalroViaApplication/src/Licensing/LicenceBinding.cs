@@ -137,7 +137,7 @@ public sealed class LicenceGate
             // the standing is published.
             audit.WriteAsync(new AuditEvent
             {
-                Action = AuditAction.LicenceEditionChanged,
+                Action = AuditAction.LicenceEditionApplied,
                 EntityType = AuditEntityType.Licence,
                 EntityUid = binding.BusinessUid,
                 ActorUid = actorUid,
@@ -226,7 +226,7 @@ public sealed class LicenceGate
             // LastStanding writes Absent as the before value.
             audit.WriteAsync(new AuditEvent
             {
-                Action = AuditAction.LicenceStandingChanged,
+                Action = AuditAction.EntitlementStateChanged,
                 EntityType = AuditEntityType.Licence,
                 EntityUid = binding.BusinessUid,
                 ActorUid = actorUid,
@@ -268,16 +268,13 @@ public sealed class LicenceGate
         // the local facts count.
         var live = evidence?.Current ?? LicenceEvidence.None;
         return live.Or(new LicenceEvidence(
-            HasBinding: binding is not null,
-            HasUid: binding?.BusinessUid is not null,
-            HasLicence: genuine.Token is not null,
-            HasWaitingLicence: waiting is not null,
-            ManagingElsewhere: false,
-            HasTelephoneGrant: grant is not null,
-            CheckedInElsewhere: learned is not null && learned != DeviceCheckInState.None,
-            BackupConfidenceHeld: false,
-            UnknownEvidence: false,
-            HasAnyCopyOfLicence: memory?.AnyCopyPresent ?? false));
+            BindingRow: binding is not null,
+            BindingNamesBusiness: binding?.BusinessUid is not null,
+            TokenFile: genuine.Token is not null,
+            AsideTokenFile: waiting is not null,
+            TelephoneRows: grant is not null,
+            CheckInRow: learned is not null && learned != DeviceCheckInState.None,
+            MemoryCopyPresent: memory?.AnyCopyPresent ?? false));
     }
 
     private static LicenceLifecycleResult Superseded(LicenceLifecycleResult result, DeviceCheckInState? learned)
@@ -394,7 +391,7 @@ public sealed class TelephoneActivation
         // grant without a record.
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.TelephoneGrantActivated,
+            Action = AuditAction.LicenceActivatedManually,
             EntityType = AuditEntityType.Licence,
             EntityUid = answer.Challenge.CeremonyUid,
             ActorUid = actorUid(),

@@ -122,7 +122,7 @@ public sealed class LicenceLifecycleService
                     Token: token,
                     Failure: asideStore is null
                         ? LicenceLifecycleFailure.OtherEdition
-                        : LicenceLifecycleFailure.OtherEditionSetAside);
+                        : LicenceLifecycleFailure.KeptAside);
         }
         catch (LicenceTokenValidationException exception)
         {

@@ -150,7 +150,7 @@ public sealed class LicenceMemory
 
             // A copy that is present but fails to decode counts as rejected. Only Absent is
             // skipped without a trace.
-            if (answer.Status == LicenceMemoryCopyStatus.Present &&
+            if (answer.Status == LicenceMemoryCopyStatus.Readable &&
                 answer.Body is { } body &&
                 LicenceMemoryCodec.TryDecode(body, out var decoded) &&
                 decoded is not null)

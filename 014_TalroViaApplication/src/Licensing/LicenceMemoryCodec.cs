@@ -31,6 +31,56 @@ public static class LicenceMemoryCodec
     private const int FixedLength = 102;
 
     /// <summary>
+    /// Writes <paramref name="record"/> in the layout <see cref="TryDecode"/> reads: an absent
+    /// business or session key as zero bytes with its flag clear, an absent instant as
+    /// <see cref="NoInstant"/>, an absent token as length zero.
+    /// </summary>
+    /// <exception cref="ArgumentException">A token is longer than <see cref="LicenceMemoryRecord.MaximumTokenBytes"/>.</exception>
+    public static byte[] Encode(LicenceMemoryRecord record)
+    {
+        ArgumentNullException.ThrowIfNull(record);
+        var trial = record.TrialToken ?? [];
+        var paid = record.PaidToken ?? [];
+        if (trial.Length > LicenceMemoryRecord.MaximumTokenBytes || paid.Length > LicenceMemoryRecord.MaximumTokenBytes)
+            throw new ArgumentException("A remembered token is longer than a body may hold.", nameof(record));
+
+        byte flags = 0;
+        if (record.PinnedBusinessUid is not null) flags |= FlagPinned;
+        if (record.PhoneTrial is not null) flags |= FlagPhoneTrial;
+        if (record.PhoneActivation) flags |= FlagPhoneActivation;
+        if (record.LogonKeyHash is not null) flags |= FlagLogonKey;
+        if (record.StartsCountedForEnd is not null) flags |= FlagCountedFor;
+
+        var body = new byte[FixedLength + trial.Length + paid.Length];
+        body[0] = LicenceMemoryRecord.CurrentVersion;
+        body[1] = flags;
+        var at = 2;
+        (record.PinnedBusinessUid ?? Guid.Empty).TryWriteBytes(body.AsSpan(at, 16), bigEndian: true, out _);
+        at += 16;
+        at = WriteLong(body, at, record.FirstWritten.UtcTicks);
+        at = WriteLong(body, at, record.LatestSeen.UtcTicks);
+        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(at), record.StartsAfterEnd);
+        at += 4;
+        BinaryPrimitives.WriteInt32LittleEndian(body.AsSpan(at), record.StartsTotal);
+        at += 4;
+        at = WriteLong(body, at, record.StartsCountedForEnd?.UtcTicks ?? NoInstant);
+        at = WriteLong(body, at, record.SeenAtWrite.UtcTicks);
+        at = WriteLong(body, at, record.TickAtWrite);
+        (record.LogonKeyHash ?? Guid.Empty).TryWriteBytes(body.AsSpan(at, 16), bigEndian: true, out _);
+        at += 16;
+        at = WriteLong(body, at, record.PhoneTrial?.GrantedAt.UtcTicks ?? NoInstant);
+        at = WriteLong(body, at, record.PhoneTrial?.Ends.UtcTicks ?? NoInstant);
+        BinaryPrimitives.WriteUInt16LittleEndian(body.AsSpan(at), (ushort)trial.Length);
+        at += 2;
+        trial.CopyTo(body.AsSpan(at));
+        at += trial.Length;
+        BinaryPrimitives.WriteUInt16LittleEndian(body.AsSpan(at), (ushort)paid.Length);
+        at += 2;
+        paid.CopyTo(body.AsSpan(at));
+        return body;
+    }
+
+    /// <summary>
     /// Reads a body back into a record. Never throws; a body that is too short, of another
     /// version, with oversized tokens or trailing bytes, or with invalid instants gives false
     /// and a null record.

@@ -17,10 +17,10 @@ public sealed record LicenceMemoryMergeResult(LicenceMemoryRecord Record,
     IReadOnlyList<LicenceMemoryRejection> Rejections, bool AnyCopyPresent)
 {
     /// <summary>
-    /// True only when some rejection names BadMac or BadSignature; rejections for any other reason
+    /// True only when some rejection names TagFailed or UnverifiedToken; rejections for any other reason
     /// leave it false, and so does an empty list. It is therefore independent of AnyCopyPresent,
     /// which is set by the caller.
     /// </summary>
     public bool AnyCopyRejected => Rejections.Any(rejection => rejection.Reason is
-        LicenceMemoryRejectionReason.BadMac or LicenceMemoryRejectionReason.BadSignature);
+        LicenceMemoryRejectionReason.TagFailed or LicenceMemoryRejectionReason.UnverifiedToken);
 }

@@ -67,7 +67,7 @@ public static class LicenceMemoryMerge
 
         if (readable.Count == 0)
         {
-            return new LicenceMemoryMergeResult(null, rejections, anyCopyPresent: anyCopyPresent);
+            return new LicenceMemoryMergeResult(null, rejections, AnyCopyPresent: anyCopyPresent);
         }
 
         // Verify each token once, over exactly its own bytes (§16.1). The two
@@ -113,7 +113,7 @@ public static class LicenceMemoryMerge
 
         if (live.Count == 0)
         {
-            return new LicenceMemoryMergeResult(null, rejections, anyCopyPresent: anyCopyPresent);
+            return new LicenceMemoryMergeResult(null, rejections, AnyCopyPresent: anyCopyPresent);
         }
 
         // Each verified token of a live copy must carry the merged pin; the
@@ -154,7 +154,7 @@ public static class LicenceMemoryMerge
             .First();
 
         var derived = new LicenceMemoryRecord(
-            KdfId: 1,
+            Version: LicenceMemoryRecord.CurrentVersion,
             PinnedBusinessUid: pin,
             FirstWritten: live.Min(static copy => copy.Record.FirstWritten),
             LatestSeen: live.Max(static copy => copy.Record.LatestSeen),
@@ -169,7 +169,7 @@ public static class LicenceMemoryMerge
             TickAtWrite: anchor.TickAtWrite,
             LogonKeyHash: anchor.LogonKeyHash);
 
-        return new LicenceMemoryMergeResult(derived, rejections, anyCopyPresent: anyCopyPresent);
+        return new LicenceMemoryMergeResult(derived, rejections, AnyCopyPresent: anyCopyPresent);
 
         // A verified token of another business is refused as foreign; the trial
         // winner is chosen by Supersedes, the paid winner by the later IAT.

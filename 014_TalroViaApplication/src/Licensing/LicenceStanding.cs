@@ -5,7 +5,7 @@ using TalroVia.Domain.Licensing;
 namespace TalroVia.Application.Licensing;
 
 /// <summary>The one answer to "is this POS running a licence, and if so, in good standing?".</summary>
-[TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.App_OnboardingPage)]
+[EditionFeature(Feature.Licensing)]
 public sealed record LicenceStanding(
     LicenceStandingKind Kind,
     DateTimeOffset? TrialEnds,
@@ -27,7 +27,7 @@ public sealed record LicenceStanding(
     public static readonly TimeSpan TrialLockoutGrace = TimeSpan.FromDays(7);
 
     /// <summary>
-    /// The local trial days an ended trial must age before the software begins to close.
+    /// The starts counted after an ended trial at which the software closes for good, grace or not.
     /// </summary>
     public const int TrialLockoutStarts = 20;
 
@@ -126,11 +126,52 @@ public sealed record LicenceStanding(
         return layered with
         {
             Kind = effectiveNow < confirmBy
-                ? LicenceStandingKind.ConfirmComputerDue
+                ? LicenceStandingKind.ConfirmComputer
                 : LicenceStandingKind.ConfirmComputerLapsed,
             ConfirmBy = confirmBy,
             LocksFrom = Earliest(LocksFrom, confirmBy),
         };
+    }
+
+    /// <summary>
+    /// Layers the remembered trial over the standing: the earlier of the standing's own trial end
+    /// and the one the licence memory kept, so removing a trial token never restarts a trial. Once
+    /// that trial has ended the standing is ended; it closes for good when the grace has passed on
+    /// the entitlement clock or when <see cref="TrialLockoutStarts"/> starts have been counted
+    /// after the end.
+    /// </summary>
+    /// <remarks>
+    /// A missing memory or paid evidence leaves the standing as it is, and so does a standing in
+    /// force. An unmanaged PC with no trace of ever being managed keeps its standing.
+    /// </remarks>
+    public LicenceStanding WithLockout(LicenceMemoryView? memory, LicenceEvidence evidence, DateTimeOffset entitlementNow)
+    {
+        ArgumentNullException.ThrowIfNull(evidence);
+
+        if (memory is null || memory.PaidEvidence) return this;
+        if (Kind == LicenceStandingKind.Active) return this;
+        if (Kind == LicenceStandingKind.NotManaged && !evidence.IsManaged) return this;
+        if (Earliest(TrialEnds, memory.TrialEnd) is not { } trialEnd) return this;
+
+        var locksOutFrom = trialEnd + TrialLockoutGrace;
+        var trial = this with
+        {
+            TrialEnds = trialEnd,
+            LocksFrom = Earliest(LocksFrom, trialEnd),
+            LocksOutFrom = Earliest(LocksOutFrom, locksOutFrom),
+        };
+
+        // A trial still running only carries its dates.
+        if (entitlementNow < trialEnd) return trial;
+
+        if (entitlementNow >= locksOutFrom || memory.StartsAfterEnd >= TrialLockoutStarts)
+            return trial with { Kind = LicenceStandingKind.TrialLockedOut };
+
+        // Ended but not yet closed: a standing that would still sell is ended; one already locked
+        // keeps its own reason.
+        return Kind is LicenceStandingKind.NotManaged or LicenceStandingKind.TrialRunning
+            ? trial with { Kind = LicenceStandingKind.TrialEnded }
+            : trial;
     }
 
     /// <summary>
@@ -166,10 +207,10 @@ public sealed record LicenceStanding(
         if (licence is { Failure: LicenceLifecycleFailure.OtherEdition, Token: { } sibling })
         {
             var siblingClaims = sibling.Claims;
-            // A token whose edition code this build cannot map to an edition is judged not genuine
+            // A token whose edition code this build cannot map to an edition is judged not genuine, so inactive,
             // rather than a wrong edition.
             return new(siblingClaims is { EditionCode: not null, Edition: null }
-                    ? LicenceStandingKind.NotGenuine : LicenceStandingKind.WrongEdition,
+                    ? LicenceStandingKind.Inactive : LicenceStandingKind.WrongEdition,
                 null, licence.Failure,
                 siblingClaims.SupportWhatsApp, siblingClaims.BusinessName,
                 siblingClaims.Edition,
@@ -184,7 +225,7 @@ public sealed record LicenceStanding(
                 // The end instant itself already counts as ended. A subscription with no expiry
                 // takes the ended branch, with TrialEnds null.
                 return claims.SubscriptionExpiry is { } ends && effectiveNow < ends
-                    ? new(LicenceStandingKind.TrialActive, ends, LicenceLifecycleFailure.None,
+                    ? new(LicenceStandingKind.TrialRunning, ends, LicenceLifecycleFailure.None,
                         claims.SupportWhatsApp, claims.BusinessName, claims.Edition,
                         Subscriptions: claims.Subscriptions,
                         LocksFrom: LocksFromLicence(claims))
@@ -205,15 +246,15 @@ public sealed record LicenceStanding(
         // end date falls through to the managed check.
         if (telephone is { Kind: TelephoneGrantKind.Trial } trial && trial.Ends is { } ends2)
             return new(effectiveNow < ends2
-                    ? LicenceStandingKind.TrialActive : LicenceStandingKind.TrialEnded,
+                    ? LicenceStandingKind.TrialRunning : LicenceStandingKind.TrialEnded,
                 ends2, LicenceLifecycleFailure.None, null, null,
                 LocksFrom: ends2);
 
         // An unmanaged PC with nothing granted keeps selling with no status item.
         if (!managed) return new(LicenceStandingKind.NotManaged, null, LicenceLifecycleFailure.None, null, null);
 
-        // A managed PC with nothing usable keeps the cloud failure so the screen can say why.
-        return new(LicenceStandingKind.NoLicence, null, licence.Failure, null, null);
+        // A managed PC with nothing usable is inactive and keeps the cloud failure so the screen can say why.
+        return new(LicenceStandingKind.Inactive, null, licence.Failure, null, null);
     }
 
     /// <summary>The instant at which a claim stops authorising selling: just past <c>HardExpiry</c>
@@ -250,5 +291,5 @@ public sealed record LicenceStanding(
     /// Whether the confirmation modal opens on this standing's arrival: a confirm-by date
     /// due or lapsed, as set by <see cref="WithCheckIn"/>.
     /// </summary>
-    public bool OpensConfirmation => Kind is LicenceStandingKind.ConfirmComputerDue or LicenceStandingKind.ConfirmComputerLapsed;
+    public bool OpensConfirmation => Kind is LicenceStandingKind.ConfirmComputer or LicenceStandingKind.ConfirmComputerLapsed;
 }

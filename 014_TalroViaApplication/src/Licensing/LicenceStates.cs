@@ -2,22 +2,6 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Licensing
 {
-    /// <summary>How confirming this computer for the licence went.</summary>
-    [EditionFeature(Feature.Licensing)]
-    public enum ComputerConfirmationOutcome
-    {
-        /// <summary>
-        /// Only Confirmed binds this computer to the licence.
-        /// </summary>
-        Confirmed = 1,
-        DifferentAccount = 2,
-        Cancelled = 3,
-        SignInFailed = 4,
-        NoLinkStored = 5,
-        Unreachable = 6,
-        Refused = 7,
-    }
-
     /// <summary>Whether a licence fits this edition.</summary>
     [EditionFeature(Feature.Licensing)]
     public enum EditionFit
@@ -79,18 +63,6 @@ namespace TalroVia.Application.Licensing
         /// </summary>
         KeptAside,
         Superseded,
-    }
-
-    /// <summary>Whether a licence memory copy was found and accepted.</summary>
-    [EditionFeature(Feature.Licensing)]
-    public enum LicenceMemoryCopyStatus
-    {
-        /// <summary>
-        /// Absent means no copy was found at all.
-        /// </summary>
-        Absent = 1,
-        Present = 2,
-        Rejected = 3,
     }
 
     /// <summary>Why a licence memory copy was rejected.</summary>

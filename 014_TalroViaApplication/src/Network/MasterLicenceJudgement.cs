@@ -95,7 +95,7 @@ public static class MasterLicenceCheck
         var claims = token.Claims;
         // The edition is judged as Terminal: the peer's token must license what this terminal
         // runs.
-        if (EditionLicence.Judge(claims, ProductEdition.Terminal) != LicenceVerdict.Valid)
+        if (EditionLicence.Judge(claims, ProductEdition.Terminal) != EditionFit.Fits)
             return new MasterLicenceJudgement(MasterLicenceVerdict.OtherEdition, token);
 
         // The certificates address the device; the business names the scope.

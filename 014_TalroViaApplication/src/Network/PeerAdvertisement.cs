@@ -126,8 +126,8 @@ public sealed record PeerAdvertisement(
             // Only a version mismatch gets a refusal other than Malformed, so a peer turned away
             // on version alone can be told apart from garbage.
             refusal = source[4] < ProtocolVersion
-                ? PeerAdvertisementRefusal.PeerOlder
-                : PeerAdvertisementRefusal.PeerNewer;
+                ? PeerAdvertisementRefusal.PeerProtocolTooOld
+                : PeerAdvertisementRefusal.PeerProtocolTooNew;
             return false;
         }
         if (source[5] != 0) return false;

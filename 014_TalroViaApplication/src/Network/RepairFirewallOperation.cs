@@ -13,7 +13,7 @@ namespace TalroVia.Application.Network;
 /// there is no business document behind it. A locked session is refused.
 ///
 /// The repair names one kind of changed thing: a machine whose scope was widened and now answers
-/// (<see cref="FirewallRepairVerdict.ScopeWidened"/>). A machine that is already reachable, under
+/// (<see cref="FirewallRepairVerdict.Repaired"/>). A machine that is already reachable, under
 /// policy control, in an unknown state, installed per user or at an unsafe path is recorded and
 /// left as it is. Every outcome is audited.
 /// </summary>
@@ -53,7 +53,7 @@ public sealed class RepairFirewallOperation
     protected override bool BlockedWhileLocked => true;
 
     protected override AuditEntityType RefusedEntityType =>
-        AuditEntityType.FirewallRepair;
+        AuditEntityType.Device;
 
     protected override async Task<FirewallRepairOutcome> ExecuteAsync(
         UserActor actor,
@@ -93,7 +93,7 @@ public sealed class RepairFirewallOperation
 
         // Reached only once the path has passed IsSafeExecutablePath, so the elevated command is
         // never built from a refused path.
-        FirewallElevationVerdict elevation = FirewallRepairPlan.Build(before.ExecutablePath);
+        IReadOnlyList<string> elevation = FirewallRepairPlan.Build(before.ExecutablePath);
         ElevatedRunVerdict verdict = await runner.RunAsync(elevation, cancellationToken)
             .ConfigureAwait(false);
 
@@ -106,8 +106,8 @@ public sealed class RepairFirewallOperation
             await AuditAsync(
                     actor,
                     AuditAction.FirewallRepairDeclined,
-                    AuditEntityType.FirewallRepair,
-                    recordUid: null,
+                    AuditEntityType.Device,
+                    entityUid: null,
                     before: AuditValue.FromText(before.Verdict.ToString()),
                     after: AuditValue.FromText(before.Verdict.ToString()),
                     cancellationToken,
@@ -131,7 +131,7 @@ public sealed class RepairFirewallOperation
         // reported success but left it unreachable is recorded as Failed.
         FirewallRepairVerdict settledVerdict =
             after.Verdict == FirewallReachabilityVerdict.Reachable
-                ? FirewallRepairVerdict.ScopeWidened
+                ? FirewallRepairVerdict.Repaired
                 : FirewallRepairVerdict.Failed;
 
         // The audit pairs the first read with the second, so the record shows the move, for
@@ -141,7 +141,7 @@ public sealed class RepairFirewallOperation
     }
 
     /// <summary>
-    /// Every path but Declined ends here, so each is audited as FirewallRepaired with the verdict
+    /// Every path but Declined ends here, so each is audited as FirewallRepairRun with the verdict
     /// name as the reason; the returned report is the latest one read.
     /// </summary>
     private async Task<FirewallRepairOutcome> RecordAsync(
@@ -151,9 +151,9 @@ public sealed class RepairFirewallOperation
     {
         await AuditAsync(
                 actor,
-                AuditAction.FirewallRepaired,
-                AuditEntityType.FirewallRepair,
-                recordUid: null,
+                AuditAction.FirewallRepairRun,
+                AuditEntityType.Device,
+                entityUid: null,
                 before: AuditValue.FromText(before.Verdict.ToString()),
                 after: AuditValue.FromText(after.Verdict.ToString()),
                 cancellationToken,

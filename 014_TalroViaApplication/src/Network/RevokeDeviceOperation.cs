@@ -72,7 +72,7 @@ public sealed class RevokeDeviceOperation
     protected override bool BlockedWhileLocked => true;
 
     // The refusal row names the same entity as the audit row.
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.BranchSettings;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Device;
 
     protected override async Task<DeviceRevocationOutcome> ExecuteAsync(
         UserActor actor,
@@ -89,8 +89,8 @@ public sealed class RevokeDeviceOperation
         // after RevokeAsync returns, so a revocation that throws writes no row here.
         await AuditAsync(
             actor,
-            AuditAction.BranchDeviceRevoked,
-            AuditEntityType.BranchSettings,
+            AuditAction.DeviceRevoked,
+            AuditEntityType.Device,
             request.DeviceUid,
             outcome.Verdict == DeviceRevocationVerdict.Revoked
                 ? AuditValue.FromText("Authorised")

@@ -32,7 +32,7 @@ public static class SplitBrainAssessment
             // Each clash becomes exactly one finding, with its sighting addresses deduplicated so
             // one device heard twice at the same address lists that address once.
             findings.Add(new SplitBrainFinding(
-                SplitBrainKind.TwoDevicesSameIdentity,
+                SplitBrainKind.DuplicateIdentity,
                 clash.DeviceUid,
                 clash.Ordinal,
                 clash.Name,

@@ -1,6 +1,3 @@
-using TalroVia.Application.Branding;
-using TalroVia.Application.Diagnostics;
-using TalroVia.Domain.Modularity.Shared;
 
 namespace TalroVia.Application.Network;
 

@@ -156,29 +156,26 @@ public sealed class DocumentSeriesSeeder
 
         // An existing series for this type and branch, whatever its settings, blocks seeding. That
         // makes a second run a no-op and leaves a user's edited prefix or width as it is.
-        if (series.FindByBinding(type, branchUid) is not null)
+        if (series.FindByBinding(type, branchUid, registerUid: null) is not null)
         {
             return false;
         }
 
         // An empty Uid asks the save operation for a new series. The default starts at 1, steps by
-        // 1, resets monthly, has no suffix and is the enabled default, so with a width of 6 the
+        // 1, resets monthly, has no suffix and is active, so with a width of 6 the
         // first invoice would be numbered from ADJ- and 1 padded to six digits.
         var defaults = new SaveNumberingSeries(
-            Uid: Guid.Empty,
+            SeriesUid: Guid.Empty,
             DocumentType: type,
             BranchUid: branchUid,
-            LedgerUid: null,
+            RegisterUid: null,
             Prefix: prefix,
             Suffix: string.Empty,
-            Width: width,
+            PaddedWidth: width,
             StartingNumber: 1,
             Increment: 1,
             ResetPeriod: NumberingResetPeriod.Monthly,
-            RolloverAt: null,
-            FixedYear: null,
-            IsDefault: true,
-            IsEnabled: true);
+            IsActive: true);
 
         // The actor holds only the numbering-settings permission, with no limit, so the save's
         // permission check passes without a real user, while a refusal for any other reason still
@@ -186,8 +183,8 @@ public sealed class DocumentSeriesSeeder
         var outcome = await save.InvokeAsync(
                 new UserActor(
                     systemActorUid,
-                    EffectivePermissionSet.Of(new KeyValuePair<PermissionKey, PermissionLimit>(
-                        Permissions.SettingsNumbering, PermissionLimit.Unbounded))),
+                    EffectivePermissionSet.Of([new KeyValuePair<PermissionKey, PermissionLimit>(
+                        Permissions.SettingsNumbering, PermissionLimit.Unbounded)])),
                 defaults,
                 cancellationToken)
             .ConfigureAwait(false);

@@ -60,7 +60,7 @@ public sealed class GapReportOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.NumberingGapReport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     /// <inheritdoc/>
     protected override Task<GapReportOutcome> ExecuteAsync(

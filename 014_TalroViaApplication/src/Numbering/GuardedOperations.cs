@@ -54,7 +54,7 @@ public sealed class RestoreShippedNumberingOperation
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.NumberingSeriesDefinition;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.NumberingSeries;
 
     /// <inheritdoc />
     protected override async Task<RestoreShippedOutcome> ExecuteAsync(
@@ -124,13 +124,12 @@ public sealed class RestoreShippedNumberingOperation
         // read alike in the trail and differ only by action and reason.
         await AuditAsync(
             actor,
-            AuditAction.NumberingSeriesRestored,
-            AuditEntityType.NumberingSeriesDefinition,
+            AuditAction.SettingChanged,
+            AuditEntityType.NumberingSeries,
             found.Uid,
             before: AuditValue.FromText(SaveNumberingSeriesOperation.Render(found)),
             after: AuditValue.FromText(SaveNumberingSeriesOperation.Render(intended)),
             cancellationToken,
-            correlationUid: null,
             reason: AuditReason).ConfigureAwait(false);
 
         return new RestoreShippedOutcome(RestoreShippedVerdict.Applied, found.Uid);

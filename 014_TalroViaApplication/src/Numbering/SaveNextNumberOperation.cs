@@ -42,7 +42,7 @@ public sealed class SaveNextNumberOperation : GuardedOperation<SaveNextNumber, N
         IAuditWriter audit,
         Guid branchUid,
         Guid? registerUid)
-        : base(audit, branchUid, registerUid, roles: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
         ArgumentNullException.ThrowIfNull(series);
         ArgumentNullException.ThrowIfNull(counters);
@@ -120,7 +120,7 @@ public sealed class SaveNextNumberOperation : GuardedOperation<SaveNextNumber, N
         // current next, read before the seed, not re-read afterwards.
         await AuditAsync(
                 actor,
-                AuditAction.SettingsChanged,
+                AuditAction.SettingChanged,
                 AuditEntityType.NumberingSeries,
                 floor.SeriesUid,
                 AuditValue.FromText(string.Create(CultureInfo.InvariantCulture, $"next={floor.CurrentNext.ToString(CultureInfo.InvariantCulture)}")),

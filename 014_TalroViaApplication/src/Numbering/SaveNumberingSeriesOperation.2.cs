@@ -63,7 +63,7 @@ public sealed class SaveNumberingSeriesOperation : GuardedOperation<SaveNumberin
         if (request.SeriesUid != Guid.Empty && existing is null)
         {
             return new NumberingChangeOutcome(
-                NumberingChangeVerdict.SeriesNotFound,
+                NumberingChangeVerdict.UnknownSeries,
                 request.SeriesUid,
                 NumberingSeriesFault.None,
                 null,
@@ -74,7 +74,7 @@ public sealed class SaveNumberingSeriesOperation : GuardedOperation<SaveNumberin
         {
             // Document type is the one part of a series nothing may change.
             return new NumberingChangeOutcome(
-                NumberingChangeVerdict.DocumentTypeLocked,
+                NumberingChangeVerdict.DocumentTypeImmutable,
                 existing.Uid,
                 NumberingSeriesFault.None,
                 null,
@@ -134,13 +134,13 @@ public sealed class SaveNumberingSeriesOperation : GuardedOperation<SaveNumberin
         // never compared, clashed or written.
         if (!candidate.TryBuild(out _, out var fault))
         {
-            return new NumberingChangeOutcome(NumberingChangeVerdict.RuleRejected, candidate.Uid, fault, null, null);
+            return new NumberingChangeOutcome(NumberingChangeVerdict.Invalid, candidate.Uid, fault, null, null);
         }
 
         // An unchanged save writes nothing and leaves no audit entry.
         if (existing == candidate)
         {
-            return new NumberingChangeOutcome(NumberingChangeVerdict.Noop, candidate.Uid, NumberingSeriesFault.None, null, null);
+            return new NumberingChangeOutcome(NumberingChangeVerdict.NoChange, candidate.Uid, NumberingSeriesFault.None, null, null);
         }
 
         if (Conflict(candidate) is { } conflicting)
@@ -155,7 +155,7 @@ public sealed class SaveNumberingSeriesOperation : GuardedOperation<SaveNumberin
             // A branch series on a multi-till install would hand the same number to every
             // till, which is the one thing a numbering series must not do.
             return new NumberingChangeOutcome(
-                NumberingChangeVerdict.BranchScopedSeriesOnMultiTillInstall,
+                NumberingChangeVerdict.UnsafeBranchScopeOnMultiTillBranch,
                 candidate.Uid,
                 NumberingSeriesFault.None,
                 null,
@@ -172,7 +172,7 @@ public sealed class SaveNumberingSeriesOperation : GuardedOperation<SaveNumberin
         {
             // Nothing has been written, and the saver is told why.
             return new NumberingChangeOutcome(
-                NumberingChangeVerdict.WarningsNotAccepted,
+                NumberingChangeVerdict.ConfirmationRequired,
                 candidate.Uid,
                 NumberingSeriesFault.None,
                 warnings,
@@ -195,7 +195,7 @@ public sealed class SaveNumberingSeriesOperation : GuardedOperation<SaveNumberin
         // new series.
         await AuditAsync(
             actor,
-            AuditAction.NumberingSeriesChanged,
+            AuditAction.SettingChanged,
             AuditEntityType.NumberingSeries,
             candidate.Uid,
             existing is null ? AuditValue.Absent : AuditValue.FromText(Render(existing)),
@@ -203,7 +203,7 @@ public sealed class SaveNumberingSeriesOperation : GuardedOperation<SaveNumberin
             cancellationToken).ConfigureAwait(false);
 
         return new NumberingChangeOutcome(
-            NumberingChangeVerdict.Changed,
+            NumberingChangeVerdict.Applied,
             candidate.Uid,
             NumberingSeriesFault.None,
             warnings,

@@ -108,8 +108,8 @@ public sealed class ApplyFoundationSettingOperation :
         if (definition.IsCoordinatorOwned && _branchRole is not null
             && await _branchRole(cancellationToken).ConfigureAwait(false) is BranchRole.Client)
         {
-            await AuditAsync(actor, AuditAction.OnboardingSettingRefused,
-                AuditEntityType.Setting, entityId: null,
+            await AuditAsync(actor, AuditAction.OperationRefusedNotCoordinator,
+                AuditEntityType.Setting, entityUid: null,
                 AuditValue.Absent, AuditValue.FromText(definition.Id), cancellationToken)
                 .ConfigureAwait(false);
             return new FoundationSettingOutcome(FoundationSettingVerdict.NotCoordinator);
@@ -143,8 +143,8 @@ public sealed class ApplyFoundationSettingOperation :
         _settings.Apply(new StoredSetting(definition.Id, SettingScope.Business,
             Guid.Empty, request.Value));
 
-        await AuditAsync(actor, AuditAction.OnboardingSettingChanged,
-            AuditEntityType.Setting, entityId: null,
+        await AuditAsync(actor, AuditAction.SettingChanged,
+            AuditEntityType.Setting, entityUid: null,
             previous is { } was ? was.ToAuditValue() : AuditValue.Absent,
             request.Value.ToAuditValue(), cancellationToken).ConfigureAwait(false);
 

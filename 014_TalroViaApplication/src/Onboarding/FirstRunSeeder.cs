@@ -182,7 +182,7 @@ public sealed class FirstRunSeeder(
     /// <summary>Whether the branch's effective tax registration status is the registered one.</summary>
     public bool IsTaxRegistered() =>
         string.Equals(
-            settings.Effective(SettingsCatalog.TaxRegistrationStatus, new SettingScopeContext(branchUid)).Value,
+            settings.Effective(SettingsCatalog.TaxRegistrationStatus, new SettingScopeContext(branchUid, null, null)).Value,
             RegisteredStatus, StringComparison.Ordinal);
 
     /// <summary>
@@ -380,7 +380,7 @@ public sealed class FirstRunSeeder(
 
         // An existing invoice series is edited by its uid; with none, Guid.Empty asks the save to
         // create one.
-        var invoices = series.FindByBinding(NumberedDocumentType.SalesInvoice, branchUid);
+        var invoices = series.FindByBinding(NumberedDocumentType.SalesInvoice, branchUid, registerUid: null);
 
         var renumbered = await numbering.Save.InvokeAsync(actor, new SaveNumberingSeries(
             invoices?.Uid ?? Guid.Empty, NumberedDocumentType.SalesInvoice, branchUid, null,

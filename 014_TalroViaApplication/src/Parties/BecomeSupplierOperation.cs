@@ -179,7 +179,7 @@ public sealed class BecomeSupplierOperation : GuardedOperation<BecomeSupplierReq
             if (created)
             {
                 await AuditAsync(
-                    actor, AuditAction.SupplierAdded, AuditEntityType.Supplier, supplier.Uid,
+                    actor, AuditAction.PartyCreated, AuditEntityType.Supplier, supplier.Uid,
                     AuditValue.Absent,
                     AuditValue.FromText(supplier.DisplayName + " (customer seller, from customer "
                         + customer.Uid.ToString("D") + ")"),
@@ -230,7 +230,7 @@ public sealed class BecomeSupplierOperation : GuardedOperation<BecomeSupplierReq
             if (cnicToHold)
             {
                 await AuditAsync(
-                    actor, AuditAction.CustomerEdited, AuditEntityType.Customer, customer.Uid,
+                    actor, AuditAction.PartyFinancialFieldEdited, AuditEntityType.Customer, customer.Uid,
                     AuditValue.FromText(customer.Cnic.Length == 0 ? "no-cnic" : "cnic-held"),
                     AuditValue.FromText("cnic-held"), cancellationToken).ConfigureAwait(false);
             }
@@ -238,7 +238,7 @@ public sealed class BecomeSupplierOperation : GuardedOperation<BecomeSupplierReq
             if (newAddress)
             {
                 await AuditAsync(
-                    actor, AuditAction.CustomerEdited, AuditEntityType.Customer, customer.Uid,
+                    actor, AuditAction.PartyFinancialFieldEdited, AuditEntityType.Customer, customer.Uid,
                     AuditValue.FromText("no-address"), AuditValue.FromText("address-held"), cancellationToken)
                     .ConfigureAwait(false);
             }

@@ -84,7 +84,7 @@ public sealed class MakeSupplierOperation : GuardedOperation<Guid, MakeSupplierO
 		suppliers.Update(stored with { CustomerSeller = false });
 		await AuditAsync(
 			actor,
-			AuditAction.MakeSupplierMade,
+			AuditAction.PartyLinked,
 			AuditEntityType.Supplier,
 			stored.Uid,
 			AuditValue.FromText("customer-seller"),

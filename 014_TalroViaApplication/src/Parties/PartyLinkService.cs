@@ -119,7 +119,7 @@ public sealed class PartyLinkService
 		// The limit is applied by the store before linked customers are filtered out. The result
 		// can therefore be shorter than limit, or empty while unlinked customers exist beyond it.
 		// Sorting only orders this batch.
-		rows.AddRange(customers.List(string.Empty, includeWalkIn: false, limit)
+		rows.AddRange(customers.List(string.Empty, includeArchived: false, limit)
 			.Where(customer => !customer.IsWalkIn && !linked.Contains(customer.Uid))
 			.Select(customer => (customer.Uid, DisplayName(customer), customer.PrimaryPhone?.Typed ?? string.Empty))
 			.OrderBy(row => row.Item2, StringComparer.CurrentCultureIgnoreCase));
@@ -144,7 +144,7 @@ public sealed class PartyLinkService
 		var rows = new List<(Guid CustomerUid, string Name)>();
 		// A null term is searched as an empty one. As above, the limit counts rows before
 		// filtering.
-		rows.AddRange(customers.List(term ?? string.Empty, includeWalkIn: false, limit)
+		rows.AddRange(customers.List(term ?? string.Empty, includeArchived: false, limit)
 			.Where(customer => !customer.IsWalkIn && links.OfCustomer(customer.Uid) is null)
 			.Select(customer => (customer.Uid, DisplayName(customer))));
 		return rows;

@@ -159,8 +159,8 @@ internal sealed class CashMovementRecorder(
         await audit(
             actor,
             movement.Direction == CashDirection.Deposit
-                ? AuditAction.CashDeposited
-                : AuditAction.CashWithdrawn,
+                ? AuditAction.CashIn
+                : AuditAction.CashOut,
             AuditEntityType.CashMovement,
             movement.Uid,
             AuditValue.FromText(before.ScaledUnits.ToString(CultureInfo.InvariantCulture)),

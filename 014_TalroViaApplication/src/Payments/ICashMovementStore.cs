@@ -15,7 +15,10 @@ public interface ICashMovementStore
 
     CashMovement Find(Guid uid);
 
-    IReadOnlyList<CashMovement> ForSession(Guid sessionUid, int limit);
+    /// <summary>
+    /// The session's movements, newest first, at most <paramref name="limit"/>; every one when no limit is given.
+    /// </summary>
+    IReadOnlyList<CashMovement> ForSession(Guid sessionUid, int limit = int.MaxValue);
 
     /// <summary>
     /// Net of movements for one session in one currency.

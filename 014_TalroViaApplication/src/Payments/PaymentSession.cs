@@ -437,7 +437,7 @@ public sealed partial class PaymentSession
         // the share here would ignore the lines after it.
         settled.Add(new PaymentLine(settled.Count + 1, Sales.TradeInTender.MethodUid, TradeInTenderName,
             PaymentBehaviourClass.TradeIn, zero, zero, zero, zero, zero, string.Empty,
-            accountCode: 1950, Totals.Currency.Code, userUid, entry.ApprovedByUid ?? Guid.Empty, string.Empty, null, false));
+            AccountCode: 1950, Totals.Currency.Code, userUid, entry.ApprovedByUid ?? Guid.Empty, string.Empty, null, false));
 
         ReallocateTradeIns();
         tendered = DefaultTenderFor(method, continuing: true);
@@ -511,6 +511,13 @@ public sealed partial class PaymentSession
 
         return only;
     }
+
+    /// <summary>
+    /// A method a payout can leave through: one that holds money — a drawer or a bank account — and
+    /// that the shop wired to an account, so the surplus it pays is credited somewhere (PAY-PA-010).
+    /// </summary>
+    private static bool IsPayoutMethod(PaymentMethod candidate)
+        => candidate.HoldsMoney && candidate.AccountCode != 0;
 
     /// <summary>
     /// 1000 is ranked first and 1100 second, which gives the cash-then-bank order described on

@@ -156,7 +156,7 @@ public sealed class OpenRegisterSessionOperation : GuardedOperation<OpenRegister
     {
         // A terminal with no register cannot open a till. The register is read at call time, so
         // registering the terminal later takes effect without rebuilding the service.
-        if (OwnRegisterUid is not { } registerUid)
+        if (OwnRegisterUid is var registerUid && registerUid == Guid.Empty)
         {
             return new RegisterSessionOutcome(RegisterSessionVerdict.Unregistered, null, Guid.Empty);
         }
@@ -167,8 +167,17 @@ public sealed class OpenRegisterSessionOperation : GuardedOperation<OpenRegister
         }
         // Every session opens with a zero float in the branch currency. The opening cash amount is
         // never taken from the request.
-        sessions.Open(new RegisterSession(ids.NewId(), branch, registerUid, actor.UserUid, clock.Effective,
-            Money.Zero(currency)));
+        sessions.Open(new RegisterSession
+        {
+            Uid = ids.NewId(),
+            BranchUid = branch,
+            RegisterUid = registerUid,
+            OpenedByUid = actor.UserUid,
+            OpenedAtUtc = clock.Effective,
+            OpeningFloat = Money.Zero(currency),
+            // The last closed session's counted close; zero at a register's first session.
+            PreviousClose = sessions.LatestFor(registerUid)?.Counted ?? Money.Zero(currency),
+        });
         // The audit entry has no entity id because the new session's id is not kept after it is
         // created. The approver is passed through from the request without being checked here.
         await AuditAsync(actor, AuditAction.RegisterOpened, AuditEntityType.RegisterSession, null,
@@ -218,7 +227,7 @@ public sealed class CloseRegisterSessionOperation : GuardedOperation<CloseRegist
             return new RegisterSessionOutcome(RegisterSessionVerdict.CountNotValid, null, Guid.Empty);
         }
         // The register is always this machine's own till (never caller-supplied).
-        if (OwnRegisterUid is not { } registerUid)
+        if (OwnRegisterUid is var registerUid && registerUid == Guid.Empty)
         {
             return new RegisterSessionOutcome(RegisterSessionVerdict.Unregistered, null, Guid.Empty);
         }
@@ -265,7 +274,7 @@ public sealed class CloseRegisterSessionOperation : GuardedOperation<CloseRegist
         // matches exactly produces a single entry.
         if (variance.ScaledUnits != 0)
         {
-            await AuditAsync(actor, AuditAction.RegisterVarianceAdjusted, AuditEntityType.RegisterSession, closed.Uid,
+            await AuditAsync(actor, AuditAction.CashVarianceRecorded, AuditEntityType.RegisterSession, closed.Uid,
                 AuditValue.FromText(expected.ScaledUnits.ToString(System.Globalization.CultureInfo.InvariantCulture)),
                 AuditValue.FromText(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{request.Counted.ScaledUnits} at close · {request.Reason.Trim()}")),
                 cancellationToken, request.ApprovedByUid).ConfigureAwait(false);

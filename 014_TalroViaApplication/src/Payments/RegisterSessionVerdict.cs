@@ -32,4 +32,7 @@ public enum RegisterSessionVerdict
 
     /// <summary>Reopening is a write against a drawer that has already balanced once, so a reason is owed.</summary>
     ReopenReasonRequired = 9,
+
+    /// <summary>This terminal has no register, so it has no till to open or close.</summary>
+    Unregistered = 10,
 }

@@ -77,7 +77,7 @@ public sealed class ReopenRegisterSessionOperation
         // cleared. A missing count or variance is written as 0. Invariant culture keeps the
         // numbers the same on every machine, and the approver is recorded as secondary actor.
         await AuditAsync(
-            actor, AuditAction.RegisterSessionReopened, AuditEntityType.RegisterSession, session.Uid,
+            actor, AuditAction.RegisterReopened, AuditEntityType.RegisterSession, session.Uid,
             AuditValue.FromText(string.Create(
                 CultureInfo.InvariantCulture,
                 $"closed, counted {session.Counted?.ScaledUnits ?? 0}, variance {session.Variance?.ScaledUnits ?? 0}")),
@@ -85,7 +85,7 @@ public sealed class ReopenRegisterSessionOperation
                 CultureInfo.InvariantCulture,
                 $"reopened ({reopened.ReopenCount}) · {request.Reason.Trim()}")),
             cancellationToken,
-            secondaryActor: request.ApprovedByUid).ConfigureAwait(false);
+            approverUid: request.ApprovedByUid).ConfigureAwait(false);
         // Guid.Empty in the third slot means no other user is involved. Only the AlreadyOpen
         // refusal fills it.
         return new RegisterSessionOutcome(RegisterSessionVerdict.Applied, reopened, Guid.Empty);

@@ -63,7 +63,7 @@ public sealed class SavePaymentMethodOperation
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PaymentMethod;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Setting;
 
     protected override Task<PaymentMethodSaveOutcome> ExecuteAsync(
         UserActor actor, PaymentMethod request, CancellationToken cancellationToken)

@@ -27,7 +27,7 @@ public sealed class PrintGroupPriceListOperation : GuardedOperation<PriceListReq
     protected override PermissionKey RequiredPermission => Permissions.PricingManage;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CustomerGroup;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Customer;
 
     protected override Task<PriceListOutcome> ExecuteAsync(UserActor actor, PriceListRequest request,
         CancellationToken cancellationToken)
@@ -44,7 +44,7 @@ public sealed class PrintGroupPriceListOperation : GuardedOperation<PriceListReq
                 (entity, text) => AuditAsync(
                     actor,
                     AuditAction.PriceListPrinted,
-                    AuditEntityType.CustomerGroup,
+                    AuditEntityType.Customer,
                     entity,
                     AuditValue.Absent,
                     AuditValue.FromText(text),

@@ -29,7 +29,7 @@ public sealed class PrintRetailPriceListOperation : GuardedOperation<PriceListRe
 
   protected override bool BlockedWhileLocked => true;
 
-  protected override AuditEntityType RefusedEntityType => AuditEntityType.All;
+  protected override AuditEntityType RefusedEntityType => AuditEntityType.PriceList;
 
   protected override Task<PriceListOutcome> ExecuteAsync(UserActor actor, PriceListRequest request, CancellationToken cancellationToken)
   {
@@ -48,7 +48,7 @@ public sealed class PrintRetailPriceListOperation : GuardedOperation<PriceListRe
         async (entity, text) => await AuditAsync(
             actor,
             AuditAction.PriceListPrinted,
-            AuditEntityType.All,
+            AuditEntityType.PriceList,
             entity,
             AuditValue.Absent,
             AuditValue.FromText(text),

@@ -41,7 +41,7 @@ public sealed class ArchivePrinterOperation : GuardedOperation<ArchivePrinterReq
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PrinterProfile;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Setting;
 
     /// <inheritdoc />
     protected override async Task<ArchivePrinterVerdict> ExecuteAsync(
@@ -69,7 +69,7 @@ public sealed class ArchivePrinterOperation : GuardedOperation<ArchivePrinterReq
         await AuditAsync(
             actor,
             AuditAction.SettingChanged,
-            AuditEntityType.PrinterProfile,
+            AuditEntityType.Setting,
             configuration.Uid,
             AuditValue.FromText(configuration.Endpoint),
             AuditValue.Absent,

@@ -94,7 +94,7 @@ public sealed class AssignLabelDesignOperation : GuardedOperation<LabelDesignAss
 
 		// The audit is filed against the category, not the design, with absent values standing for
 		// no assignment before or after.
-		await this.AuditAsync(actor, AuditAction.LabelDesignAssigned, AuditEntityType.ProductCategory,
+		await this.AuditAsync(actor, AuditAction.LabelDesignAssigned, AuditEntityType.Category,
 			request.CategoryUid,
 			previous == Guid.Empty ? AuditValue.Absent : AuditValue.FromIdentifier(previous),
 			request.DesignUid == Guid.Empty

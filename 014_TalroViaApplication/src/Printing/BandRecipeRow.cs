@@ -57,7 +57,7 @@ internal sealed class BandRecipeRow : RecipeRow
             var textWidth = columnWidth - logoWidth - (logo ? LogoGap : 0);
             // The fit is measured against the width less the inset while the draft keeps the full
             // text width, leaving margin around the inverse name.
-            var fit = context.Fit(name, textWidth - InverseInset, lineHeight, step, bold: true);
+            var fit = context.Fit(name, textWidth - InverseInset, lineHeight, step, bold: true, step);
             if (!fit.Fits)
             {
                 continue;

@@ -104,7 +104,7 @@ public sealed class ConfigurePrinterOperation : GuardedOperation<PrinterConfigur
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PrinterProfile;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Setting;
 
     /// <summary>
     /// Parses a tidied address into its network host and port — the `host` / `host:port` shape the configuration screen asks for (the port defaults to <see cref="NetworkDefaultPort"/>). The host accepts letters, digits, hyphen, underscore, and dot; the port is decimal and ranged 1-65535.
@@ -260,7 +260,7 @@ public sealed class ConfigurePrinterOperation : GuardedOperation<PrinterConfigur
         await AuditAsync(
             actor,
             AuditAction.SettingChanged,
-            AuditEntityType.PrinterProfile,
+            AuditEntityType.Setting,
             target,
             AuditValue.Absent,
             AuditValue.FromText(configuration.Endpoint),

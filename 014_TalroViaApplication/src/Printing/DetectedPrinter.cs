@@ -65,7 +65,7 @@ public sealed class TestPrintOperation : GuardedOperation<TestPrintRequest, Prin
     /// </summary>
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Printer;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Setting;
 
     protected override Task<PrintOutcome> ExecuteAsync(
         UserActor actor,

@@ -42,7 +42,7 @@ internal sealed class DuoRecipeRow : RecipeRow
             // With no MRP the price is delegated to a plain bold hero text row, which does its own
             // shrinking and fitting.
             return new TextRecipeRow(LabelLeftOutKind.Price, Priority, RecipeTextSize.Hero,
-                [LabelFieldKind.SellingPrice], Bold: true).Plan(context, columnWidth, scaleThousandths, extra);
+                [LabelFieldKind.SellingPrice], bold: true).Plan(context, columnWidth, scaleThousandths, extra);
         }
 
         var heroStart = context.Points(RecipeTextSize.Hero, scaleThousandths);
@@ -57,8 +57,8 @@ internal sealed class DuoRecipeRow : RecipeRow
             var heroPt = Math.Max(700, RecipeContext.HalfPoints(heroStart, step, 100));
             var mrpPt = Math.Max(600, RecipeContext.HalfPoints(heroPt, 1, 2));
             var priceWidth = context.TextWidth(selling, heroPt, bold: true) + PriceSlack;
-            var captionWidth = context.TextWidth(caption, mrpPt);
-            var mrpWidth = context.TextWidth(mrp, mrpPt);
+            var captionWidth = context.TextWidth(caption, mrpPt, bold: false);
+            var mrpWidth = context.TextWidth(mrp, mrpPt, bold: false);
             var pairWidth = captionWidth + CaptionGap + mrpWidth + ValueSlack;
             // The whole row must hold price, gap and the caption-plus-MRP pair; when it does not,
             // the next smaller step is tried rather than clipping.
@@ -105,8 +105,8 @@ internal sealed class DuoRecipeRow : RecipeRow
         // The stacked layout is fixed at 85 percent of the hero; it is not stepped down, so a
         // price still too wide here makes the row unfit.
         var stackedMrp = Math.Max(600, RecipeContext.HalfPoints(stackedPrice, 1, 2));
-        var stackedCaptionWidth = context.TextWidth(caption, stackedMrp);
-        var stackedMrpWidth = context.TextWidth(mrp, stackedMrp);
+        var stackedCaptionWidth = context.TextWidth(caption, stackedMrp, bold: false);
+        var stackedMrpWidth = context.TextWidth(mrp, stackedMrp, bold: false);
         var stackedPriceWidth = context.TextWidth(selling, stackedPrice, bold: true) + PriceSlack;
         if (stackedCaptionWidth + CaptionGap + stackedMrpWidth + ValueSlack > columnWidth
             || stackedPriceWidth > columnWidth)

@@ -36,7 +36,7 @@ public readonly record struct FinalisedTradeIn(
         ArgumentNullException.ThrowIfNull(codes);
         var list = codes.ToList();
         // IMEI is looked for before serial, whatever order the codes arrive in.
-        foreach (var kind in new[] { DeviceCodeKind.Imei, DeviceCodeKind.Serial })
+        foreach (var kind in new[] { DeviceCodeKind.Imei, DeviceCodeKind.SerialNumber })
         {
             foreach (var code in list)
             {
@@ -49,6 +49,6 @@ public readonly record struct FinalisedTradeIn(
         // With no codes at all this yields Serial with an empty code, never an exception.
         return list.Count > 0
             ? (list[0].Kind, list[0].Code)
-            : (DeviceCodeKind.Serial, string.Empty);
+            : (DeviceCodeKind.SerialNumber, string.Empty);
     }
 }

@@ -47,7 +47,7 @@ public sealed class PrintLabelsOperation : GuardedOperation<LabelRun, LabelRunOu
     protected override PermissionKey RequiredPermission => Permissions.LabelPrint;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PrintTicket;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     protected override async Task<LabelRunOutcome> ExecuteAsync(
         UserActor actor,
@@ -66,15 +66,15 @@ public sealed class PrintLabelsOperation : GuardedOperation<LabelRun, LabelRunOu
 
         // The audit record is written only after the ticket is queued. If Enqueue throws, no
         // label-print record exists for the attempt.
-        PrintTicket ticket = this.spooler.Enqueue(document, orderPrint: false);
+        PrintTicket ticket = this.spooler.Enqueue(document, openDrawer: false);
 
         // Cancellation reaching this write comes after the label is already queued, so a queued
         // ticket can be left without its record.
         await this.audit.WriteAsync(
             new AuditEvent
             {
-                Action = AuditAction.PrintLabel,
-                EntityType = AuditEntityType.PrintTicket,
+                Action = AuditAction.LabelsPrinted,
+                EntityType = AuditEntityType.Product,
                 EntityUid = document.DocumentUid,
                 ActorUid = actor.UserUid,
                 BranchUid = this.branchUid,

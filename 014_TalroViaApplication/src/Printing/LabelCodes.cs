@@ -31,7 +31,7 @@ public static class LabelCodes
             LabelCodeType.Ean13 when BarcodeGenerator.IsValidEan13(value) => BarcodeModules.Ean13(value),
             LabelCodeType.UpcA when BarcodeGenerator.IsValidUpcA(value) => LabelSymbols.UpcA(value),
             LabelCodeType.Ean8 when BarcodeGenerator.IsValidEan8(value) => LabelSymbols.Ean8(value),
-            LabelCodeType.Code128 when LabelSymbols.CanEncodeCode128(value) => LabelSymbols.Code128(value).Modules,
+            LabelCodeType.Code128 when BarcodeModules.CanEncodeCode128(value) => BarcodeModules.Code128(value),
             _ => null
         };
     }
@@ -110,7 +110,7 @@ public static class LabelCodes
         var natural = LabelCanvas.FitCode(LabelCodeType.Qr, matrix.Size, int.MaxValue, dotsPerInch, moduleDots);
         // Setting available equal to required makes the result report exactly what the code needs
         // as what is available.
-        var needed = natural; needed.AvailableMicrometres = natural.RequiredMicrometres;
+        var needed = natural with { AvailableMicrometres = natural.RequiredMicrometres };
         return needed;
     }
 

@@ -60,10 +60,10 @@ public static class LabelDesignRules
         }
 
         LabelChoices choices = design.Choices;
-        // Barcodes accept only the stock code or product uid, never free text; shown fields must
+        // Barcodes accept only the barcode or the SKU, never free text; shown fields must
         // be defined and each may appear only once.
         bool sound = Enum.IsDefined(choices.TextSize)
-            && choices.BarcodeValue is LabelCodeValue.StockCode or LabelCodeValue.ProductUid
+            && choices.BarcodeValue is LabelCodeValue.Barcode or LabelCodeValue.Sku
             && Enum.IsDefined(choices.QrValue)
             && choices.Shown.All(field => Enum.IsDefined(field))
             && choices.Shown.Distinct().Count() == choices.Shown.Count

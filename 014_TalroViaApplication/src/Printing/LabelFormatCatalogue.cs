@@ -102,18 +102,12 @@ public static class LabelFormatCatalogue
         // choices for a format outside the catalogue.
         LabelFormatInfo info = Of(format);
         // Shown fields are the read-only default list itself, so a caller that wants a different
-        // set must supply a new list rather than change this one. Name and price both start Large,
-        // the code starts hidden, and the promotion texts start empty.
+        // set must supply a new list rather than change this one. The text starts Large and the QR
+        // starts off.
         return new LabelChoices(
-            ShownFields: info.DefaultFields,
-            NameSize: LabelTextSize.Large,
-            CodeValue: info.DefaultCodeValue,
-            ShowCode: false,
-            CodeSize: LabelCodeValue.Barcode,
-            PromoOffText: "",
-            PromoUntilText: "",
-            PromoOnly: default,
-            PriceSize: LabelTextSize.Large,
+            Shown: info.DefaultFields,
+            TextSize: LabelTextSize.Large,
+            BarcodeValue: info.DefaultCodeValue,
             NameMode: info.DefaultNameMode);
     }
 

@@ -60,6 +60,85 @@ internal sealed class BarcodeRecipeRow : CodeRecipeRow
         return first is { } f ? f.Width : null;
     }
 
+    /// <summary>
+    /// The barcode across the column, with the QR riding on its right when both fit: the bars keep
+    /// the recipe's minimum length and may grow to the row's share of the inner height, never past
+    /// its cap; the digits under the bars take one line of the draft's size.
+    /// </summary>
+    public override RowPlan Plan(RecipeContext context, int columnWidth, int scaleThousandths, RowExtra extra)
+    {
+        // No symbol carries the value at this width, so the row, and with it the layout, does not fit.
+        if (Need(context, columnWidth) is not { } need)
+        {
+            return RowPlan.CannotFit;
+        }
+
+        const int digitsPoint = 800;
+        int digits = digitsPoint * LabelCanvas.MicrometresPerInch / 7200;
+        int least = extra.MinimumBarMicrometres + digits;
+        int most = Math.Max(least, Math.Min(this.capMaximum, (int)(context.InnerHeight * (long)this.capPermille / 1000)));
+
+        QrSecond? second = SecondQr(context);
+        LabelCodeChoice choice = need.Choice;
+        bool withQr = need.WithQr && second is { } beside && beside.Side <= most;
+        // A QR that would stand taller than the row may grow is left out, and the barcode takes the
+        // whole width alone.
+        bool tooBig = need.WithQr && !withQr;
+        if (tooBig)
+        {
+            string code = context.CodeValue(context.Input.Choices.BarcodeValue);
+            if (LabelCodes.Choose(code, LabelCodeType.Auto, columnWidth, context.Dpi) is not { Fit.Fits: true } alone)
+            {
+                return RowPlan.CannotFit;
+            }
+
+            choice = alone;
+        }
+
+        int side = withQr ? second!.Value.Side : 0;
+        int qrDots = withQr ? second!.Value.ModuleDots : 0;
+        int height = Math.Max(least, side);
+        LabelCodeSource source = context.Input.Choices.BarcodeValue == LabelCodeValue.Sku
+            ? LabelCodeSource.Sku
+            : LabelCodeSource.Barcode;
+
+        return new RowPlan
+        {
+            Height = height,
+            MinimumHeight = height,
+            MaximumHeight = Math.Max(height, most),
+            IsFlexible = true,
+            Code = new CodeUse(choice, second is not null, withQr, tooBig),
+            Place = (x, y, allocated, width) =>
+            {
+                int barsWidth = withQr ? width - side - QrGap : width;
+                var drafts = new List<RecipeDraft>
+                {
+                    new()
+                    {
+                        Field = LabelFieldKind.Barcode,
+                        X = x,
+                        Y = y,
+                        Width = barsWidth,
+                        Height = allocated,
+                        PointSizeHundredths = digitsPoint,
+                        Alignment = extra.Align,
+                        CodeType = choice.Type,
+                        CodeSource = source,
+                        ModuleDots = choice.Fit.ModuleDots,
+                    },
+                };
+                if (withQr)
+                {
+                    // The QR sits at the column's right edge, centred on the row's height.
+                    drafts.Add(QrDraft(context, x + width - side, y + (allocated - side) / 2, side, side, qrDots, false));
+                }
+
+                return drafts;
+            },
+        };
+    }
+
     /// <summary>The QR on the right-hand recipes draws the SAME value the
     /// row beside it does, and nothing else; it is never allowed to decide
     /// what width "needs".</summary>
@@ -110,7 +189,7 @@ internal sealed class BarcodeRecipeRow : CodeRecipeRow
             return null;
         }
 
-        BarcodeFit fit = LabelCodes.QrFit(matrix, context.Dpi);
+        BarcodeFit fit = LabelCodes.QrFit(matrix, context.Dpi, 0);
         return new QrSecond(fit.RequiredMicrometres, fit.ModuleDots);
     }
 

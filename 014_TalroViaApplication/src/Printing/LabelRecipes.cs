@@ -56,7 +56,7 @@ public static class LabelRecipes
             // Priority 24 takes part in the same ordering as the format's rows. The search gives
             // up lower numbers first.
             rows.Add(new TextRecipeRow(LabelLeftOutKind.Line, 24, RecipeTextSize.Small,
-                new[] { LabelFieldKind.CustomLine }, htmlEscaped: false));
+                new[] { LabelFieldKind.CustomLine }));
         }
 
         // A QR asked for on a format that has neither a barcode nor a QR of its own is noted
@@ -270,7 +270,7 @@ public static class LabelRecipes
                 LabelLeftOutReason why = !code.QrWanted
                     ? LabelLeftOutReason.NoValue
                     : code.QrTooBig
-                        ? LabelLeftOutReason.CannotShrink
+                        ? LabelLeftOutReason.QrTooLarge
                         : LabelLeftOutReason.NoRoom;
                 leftOut.Add(new LabelLeftOut(LabelLeftOutKind.Qr, why));
             }
@@ -313,22 +313,19 @@ public static class LabelRecipes
                 element.Height,
                 element.PointSizeHundredths,
                 element.Alignment,
-                characters: 0,
-                barcode: null,
-                wrap: true,
-                bold: element.Bold,
-                value: element.CustomText,
-                element.Inverse,
-                element.Strike,
-                sourceQr: element.CodeSource,
-                codeType: element.CodeType,
-                moduleDots: element.ModuleDots));
+                Bold: element.Bold,
+                CustomText: element.CustomText,
+                Inverse: element.Inverse,
+                Strike: element.Strike,
+                CodeSource: element.CodeSource,
+                CodeType: element.CodeType,
+                ModuleDots: element.ModuleDots));
         }
 
         var template = new LabelTemplate(
             Guid.Empty,
             info.Format.ToString(),
-            info.IsShelfEdge ? LabelTemplateKind.ShelfEdge : LabelTemplateKind.Price,
+            info.IsShelfEdge ? LabelTemplateKind.ShelfEdge : LabelTemplateKind.Product,
             elements)
         {
             WidthMicrometres = context.Width,

@@ -84,7 +84,7 @@ public sealed class ChangeLabelTemplateOperation : GuardedOperation<LabelTemplat
             // The audit entry is written only after the save succeeds; a failing audit write
             // surfaces after the template is already stored.
             await AuditAsync(
-                actor, AuditAction.UpdateLabelTemplate, AuditEntityType.LabelTemplate, uid,
+                actor, AuditAction.LabelTemplateChanged, AuditEntityType.LabelTemplate, uid,
                 previous is null ? AuditValue.Absent : AuditValue.FromText(Describe(previous)),
                 AuditValue.FromText(Describe(design with { Uid = uid })),
                 cancellationToken).ConfigureAwait(false);
@@ -182,7 +182,7 @@ public sealed class AssignLabelTemplateOperation : GuardedOperation<LabelTemplat
         else assignments.Assign(request.CategoryUid, request.TemplateUid);
 
         await AuditAsync(
-            actor, AuditAction.UpdateLabelAssignment, AuditEntityType.CategoryLabelAssignment, request.CategoryUid,
+            actor, AuditAction.LabelTemplateAssigned, AuditEntityType.Category, request.CategoryUid,
             previous == Guid.Empty ? AuditValue.Absent : AuditValue.FromIdentifier(previous),
             revoke ? AuditValue.Absent : AuditValue.FromIdentifier(request.TemplateUid),
             cancellationToken).ConfigureAwait(false);

@@ -29,7 +29,7 @@ public sealed class NoSaleDrawerOpen : GuardedOperation<NoSaleDrawerRequest, boo
     protected override PermissionKey RequiredPermission => Permissions.CashOpenDrawer;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Printer;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Register;
 
     protected override async Task<bool> ExecuteAsync(UserActor actor, NoSaleDrawerRequest request, CancellationToken cancellationToken)
     {
@@ -38,7 +38,7 @@ public sealed class NoSaleDrawerOpen : GuardedOperation<NoSaleDrawerRequest, boo
         // when the spooler returns no kick.
         var kick = spooler.EnqueueDrawerKick(uid, DrawerReference(uid));
 
-        await AuditAsync(actor, AuditAction.DrawerOpened, AuditEntityType.Printer,
+        await AuditAsync(actor, AuditAction.DrawerOpened, AuditEntityType.Register,
                 null, AuditValue.Absent, AuditValue.FromText(request.Reason ?? string.Empty), cancellationToken).ConfigureAwait(false);
 
         // False means the spooler queued nothing; the audit entry has already been written either

@@ -67,7 +67,7 @@ internal sealed class PromoPriceRecipeRow : RecipeRow
             return was.Length == 0
                 ? RowPlan.Nothing
                 : new TextRecipeRow(LabelLeftOutKind.Price, Priority, RecipeTextSize.Hero,
-                        new[] { LabelFieldKind.SellingPrice }, htmlEscaped: true, fieldCount: 1)
+                        new[] { LabelFieldKind.SellingPrice })
                     .Plan(context, columnWidth, scaleThousandths, extra);
         }
 
@@ -75,7 +75,7 @@ internal sealed class PromoPriceRecipeRow : RecipeRow
         if (was.Length == 0)
         {
             return new TextRecipeRow(LabelLeftOutKind.PromoPrice, Priority, RecipeTextSize.Hero,
-                    new[] { LabelFieldKind.PromotionPrice }, htmlEscaped: true, fieldCount: 1)
+                    new[] { LabelFieldKind.PromotionPrice })
                 .Plan(context, columnWidth, scaleThousandths, extra);
         }
 

@@ -19,55 +19,58 @@ public static class ReceiptDesignSettings
         // The design is built field by field from the effective value at the given scope, so each
         // setting resolves on its own and an unset one falls back independently of the rest.
         System.ArgumentNullException.ThrowIfNull(settings);
-        var design = new ReceiptDesign { Style = ReceiptStyles.Parse(settings.Effective(SettingsCatalog.ReceiptDesignStyle, scope).Value) };
-        design.Content = ReceiptContents.Parse(settings.Effective(SettingsCatalog.ReceiptDesignContent, scope).Value, businessContent);
-        design.ShowLogo = settings.Effective(SettingsCatalog.ReceiptDesignLogo, scope).Value;
-        design.LogoSize = LogoSizeOf(settings.Effective(SettingsCatalog.ReceiptDesignLogoSize, scope).Value);
-        // Any stored position other than "left", including an empty or unknown token, reads as
-        // centred, so only "left" needs to be stored to move the logo.
-        design.LogoAlignment = settings.Effective(SettingsCatalog.ReceiptDesignLogoPosition, scope).Value == "left" ? ReceiptAlignment.Left : ReceiptAlignment.Centre;
-        design.ShowName = settings.Effective(SettingsCatalog.ReceiptDesignName, scope).Value;
-        design.NameFont = ReceiptFonts.ParseName(settings.Effective(SettingsCatalog.ReceiptDesignNameFont, scope).Value);
-        design.TextFont = ReceiptFonts.ParseText(settings.Effective(SettingsCatalog.ReceiptDesignTextFont, scope).Value);
-        design.NameLarge = settings.Effective(SettingsCatalog.ReceiptDesignNameLarge, scope).Value;
-        design.NameBold = settings.Effective(SettingsCatalog.ReceiptDesignNameBold, scope).Value;
-        // Name lines are trimmed on read, and Changes compares them ordinally, so a value that
-        // differs only by surrounding spaces reads back equal to its trimmed form.
-        design.NameLine = settings.Effective(SettingsCatalog.ReceiptDesignNameLine, scope).Value.Trim();
-        design.NameUrduOn = settings.Effective(SettingsCatalog.ReceiptDesignNameUrduOn, scope).Value;
-        design.NameUrdu = settings.Effective(SettingsCatalog.ReceiptDesignNameUrdu, scope).Value.Trim();
-        design.ShowAddress = settings.Effective(SettingsCatalog.ReceiptDesignAddress, scope).Value;
-        design.ShowTaxNumbers = settings.Effective(SettingsCatalog.ReceiptDesignTaxNumbers, scope).Value;
-        design.ShowDrugLicence = settings.Effective(SettingsCatalog.ReceiptDesignDrugLicence, scope).Value;
-        design.ShowCashier = settings.Effective(SettingsCatalog.ReceiptDesignCashier, scope).Value;
-        design.ShowCustomer = settings.Effective(SettingsCatalog.ReceiptDesignCustomer, scope).Value;
-        design.ShowPayments = settings.Effective(SettingsCatalog.ReceiptDesignPayments, scope).Value;
-        design.ShowTaxByRate = settings.Effective(SettingsCatalog.ReceiptDesignTaxByRate, scope).Value;
-        design.ShowBatch = settings.Effective(SettingsCatalog.ReceiptShowsBatch, scope).Value;
-        design.LongNames = NameModeOf(settings.Effective(SettingsCatalog.ReceiptDesignLongNames, scope).Value);
-        design.ShowSku = settings.Effective(SettingsCatalog.ReceiptDesignSku, scope).Value;
-        design.ShowImei = settings.Effective(SettingsCatalog.ReceiptDesignImei, scope).Value;
-        design.ShowSerial = settings.Effective(SettingsCatalog.ReceiptDesignSerial, scope).Value;
-        design.ShowCondition = settings.Effective(SettingsCatalog.ReceiptDesignCondition, scope).Value;
-        design.ShowPta = settings.Effective(SettingsCatalog.ReceiptDesignPta, scope).Value;
-        design.ShowCarrierLock = settings.Effective(SettingsCatalog.ReceiptDesignCarrier, scope).Value;
-        design.ShowFaults = settings.Effective(SettingsCatalog.ReceiptDesignFaults, scope).Value;
-        // The warranty row is read through WarrantyOf rather than directly, because while its own
-        // setting is unset it follows the IMEI switch.
-        design.ShowWarranty = WarrantyOf(settings, scope);
-        design.ShowBarcode = settings.Effective(SettingsCatalog.ReceiptDesignBarcode, scope).Value;
-        design.ShowMrpSavings = settings.Effective(SettingsCatalog.ReceiptDesignMrpSavings, scope).Value;
-        design.ShowDiscountColumn = settings.Effective(SettingsCatalog.ReceiptDesignDiscountColumn, scope).Value;
-        design.ShowFooter = settings.Effective(SettingsCatalog.ReceiptDesignFooter, scope).Value;
-        // A stored footer holding only the blank marker reads back as an empty list, not null, so
-        // a deliberately blank footer stays distinct from one never saved.
-        design.FooterMessages = OwnFooterLines(settings.Effective(SettingsCatalog.ReceiptDesignFooterLines, scope).Value);
-        design.FooterSizes = ReceiptTextSizes.Parse(settings.Effective(SettingsCatalog.ReceiptDesignFooterSizes, scope).Value);
-        design.FooterUrdu = Lines(settings.Effective(SettingsCatalog.ReceiptDesignFooterUrdu, scope).Value);
-        design.FooterCentred = settings.Effective(SettingsCatalog.ReceiptDesignFooterCentred, scope).Value;
-        design.ShowCode = settings.Effective(SettingsCatalog.ReceiptDesignCode, scope).Value;
-        design.CodeKind = ReceiptCodes.ParseKind(settings.Effective(SettingsCatalog.ReceiptDesignCodeKind, scope).Value);
-        design.CodePlace = ReceiptCodes.ParsePlace(settings.Effective(SettingsCatalog.ReceiptDesignCodePlace, scope).Value);
+        var design = new ReceiptDesign
+        {
+            Style = ReceiptStyles.Parse(settings.Effective(SettingsCatalog.ReceiptDesignStyle, scope).Value),
+            Content = ReceiptContents.Parse(settings.Effective(SettingsCatalog.ReceiptDesignContent, scope).Value, businessContent),
+            ShowLogo = settings.Effective(SettingsCatalog.ReceiptDesignLogo, scope).Value,
+            LogoSize = LogoSizeOf(settings.Effective(SettingsCatalog.ReceiptDesignLogoSize, scope).Value),
+            // Any stored position other than "left", including an empty or unknown token, reads as
+            // centred, so only "left" needs to be stored to move the logo.
+            LogoAlignment = settings.Effective(SettingsCatalog.ReceiptDesignLogoPosition, scope).Value == "left" ? ReceiptAlignment.Left : ReceiptAlignment.Centre,
+            ShowName = settings.Effective(SettingsCatalog.ReceiptDesignName, scope).Value,
+            NameFont = ReceiptFonts.ParseName(settings.Effective(SettingsCatalog.ReceiptDesignNameFont, scope).Value),
+            TextFont = ReceiptFonts.ParseText(settings.Effective(SettingsCatalog.ReceiptDesignTextFont, scope).Value),
+            NameLarge = settings.Effective(SettingsCatalog.ReceiptDesignNameLarge, scope).Value,
+            NameBold = settings.Effective(SettingsCatalog.ReceiptDesignNameBold, scope).Value,
+            // Name lines are trimmed on read, and Changes compares them ordinally, so a value that
+            // differs only by surrounding spaces reads back equal to its trimmed form.
+            NameLine = settings.Effective(SettingsCatalog.ReceiptDesignNameLine, scope).Value.Trim(),
+            NameUrduOn = settings.Effective(SettingsCatalog.ReceiptDesignNameUrduOn, scope).Value,
+            NameUrdu = settings.Effective(SettingsCatalog.ReceiptDesignNameUrdu, scope).Value.Trim(),
+            ShowAddress = settings.Effective(SettingsCatalog.ReceiptDesignAddress, scope).Value,
+            ShowTaxNumbers = settings.Effective(SettingsCatalog.ReceiptDesignTaxNumbers, scope).Value,
+            ShowDrugLicence = settings.Effective(SettingsCatalog.ReceiptDesignDrugLicence, scope).Value,
+            ShowCashier = settings.Effective(SettingsCatalog.ReceiptDesignCashier, scope).Value,
+            ShowCustomer = settings.Effective(SettingsCatalog.ReceiptDesignCustomer, scope).Value,
+            ShowPayments = settings.Effective(SettingsCatalog.ReceiptDesignPayments, scope).Value,
+            ShowTaxByRate = settings.Effective(SettingsCatalog.ReceiptDesignTaxByRate, scope).Value,
+            ShowBatch = settings.Effective(SettingsCatalog.ReceiptShowsBatch, scope).Value,
+            LongNames = NameModeOf(settings.Effective(SettingsCatalog.ReceiptDesignLongNames, scope).Value),
+            ShowSku = settings.Effective(SettingsCatalog.ReceiptDesignSku, scope).Value,
+            ShowImei = settings.Effective(SettingsCatalog.ReceiptDesignImei, scope).Value,
+            ShowSerial = settings.Effective(SettingsCatalog.ReceiptDesignSerial, scope).Value,
+            ShowCondition = settings.Effective(SettingsCatalog.ReceiptDesignCondition, scope).Value,
+            ShowPta = settings.Effective(SettingsCatalog.ReceiptDesignPta, scope).Value,
+            ShowCarrierLock = settings.Effective(SettingsCatalog.ReceiptDesignCarrier, scope).Value,
+            ShowFaults = settings.Effective(SettingsCatalog.ReceiptDesignFaults, scope).Value,
+            // The warranty row is read through WarrantyOf rather than directly, because while its own
+            // setting is unset it follows the IMEI switch.
+            ShowWarranty = WarrantyOf(settings, scope),
+            ShowBarcode = settings.Effective(SettingsCatalog.ReceiptDesignBarcode, scope).Value,
+            ShowMrpSavings = settings.Effective(SettingsCatalog.ReceiptDesignMrpSavings, scope).Value,
+            ShowDiscountColumn = settings.Effective(SettingsCatalog.ReceiptDesignDiscountColumn, scope).Value,
+            ShowFooter = settings.Effective(SettingsCatalog.ReceiptDesignFooter, scope).Value,
+            // A stored footer holding only the blank marker reads back as an empty list, not null, so
+            // a deliberately blank footer stays distinct from one never saved.
+            FooterMessages = OwnFooterLines(settings.Effective(SettingsCatalog.ReceiptDesignFooterLines, scope).Value),
+            FooterSizes = ReceiptTextSizes.Parse(settings.Effective(SettingsCatalog.ReceiptDesignFooterSizes, scope).Value),
+            FooterUrdu = Lines(settings.Effective(SettingsCatalog.ReceiptDesignFooterUrdu, scope).Value),
+            FooterCentred = settings.Effective(SettingsCatalog.ReceiptDesignFooterCentred, scope).Value,
+            ShowCode = settings.Effective(SettingsCatalog.ReceiptDesignCode, scope).Value,
+            CodeKind = ReceiptCodes.ParseKind(settings.Effective(SettingsCatalog.ReceiptDesignCodeKind, scope).Value),
+            CodePlace = ReceiptCodes.ParsePlace(settings.Effective(SettingsCatalog.ReceiptDesignCodePlace, scope).Value),
+        };
         return design;
     }
 

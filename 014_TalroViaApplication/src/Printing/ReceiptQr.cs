@@ -23,14 +23,14 @@ public static class ReceiptQrSlot
     {
         // Non-FBR: the verifiable QR, never the authority payload.
         TaxRegimeState.None => string.IsNullOrEmpty(localPayload) ? null : new ReceiptQr(
-            Payload: localPayload,
-            Kind: ReceiptQrKind.SelfVerifiable),
+            payload: localPayload,
+            kind: ReceiptQrKind.SelfVerifiable),
         TaxRegimeState.FbrDigitalInvoicing => string.IsNullOrEmpty(authorityPayload) ? null : new ReceiptQr(
-            Payload: authorityPayload,
-            Kind: ReceiptQrKind.FbrDigitalInvoicing),
+            payload: authorityPayload,
+            kind: ReceiptQrKind.FbrDigitalInvoicing),
         TaxRegimeState.FbrPointOfSale => string.IsNullOrEmpty(authorityPayload) ? null : new ReceiptQr(
-            Payload: authorityPayload,
-            Kind: ReceiptQrKind.FbrPointOfSale),
+            payload: authorityPayload,
+            kind: ReceiptQrKind.FbrPointOfSale),
         // No code at all rather than a provisional one; the pending notice stands in for it.
         TaxRegimeState.FbrPending => null,
         _ => throw new ArgumentOutOfRangeException(nameof(regime), regime, null),

@@ -28,7 +28,7 @@ public static class ReceiptStyles
     /// <returns>True when the receipt keeps the section; false when the style drops it.</returns>
     public static bool Offers(ReceiptStyle style, ReceiptSection section) => style switch
     {
-        ReceiptStyle.Minimal => section is not (ReceiptSection.Logo or ReceiptSection.Address or ReceiptSection.Barcode or ReceiptSection.QrCode or ReceiptSection.Footer),
+        ReceiptStyle.Minimal => section is not (ReceiptSection.Logo or ReceiptSection.Address or ReceiptSection.Code or ReceiptSection.Footer),
         ReceiptStyle.Compact => section is not (ReceiptSection.Logo or ReceiptSection.TaxByRate),
         _ => true,
     };

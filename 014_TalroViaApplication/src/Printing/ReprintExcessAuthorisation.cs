@@ -19,7 +19,7 @@ public sealed class ReprintExcessAuthorisation : GuardedOperation<ReprintRequest
     protected override PermissionKey RequiredPermission => Permissions.SalesReprintExcess;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Document;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Sale;
 
     /// <summary>
     /// This carries no reprint itself; passing the guard is the authorisation, and true is the only
@@ -29,7 +29,7 @@ public sealed class ReprintExcessAuthorisation : GuardedOperation<ReprintRequest
     {
         // Audited before returning so that every granted excess copy leaves its own entry,
         // independent of whether the reprint then succeeds.
-        await AuditAsync(actor, AuditAction.ReprintExcessAuthorised, AuditEntityType.Document, request.DocumentUid,
+        await AuditAsync(actor, AuditAction.ReceiptReprintedBeyondLimit, AuditEntityType.Sale, request.DocumentUid,
                 AuditValue.Absent, AuditValue.FromText(request.BusinessNumber), cancellationToken).ConfigureAwait(false);
         return true;
     }

@@ -37,7 +37,7 @@ public sealed class ReprintOperation : GuardedOperation<ReprintRequest, ReprintO
     protected override PermissionKey RequiredPermission => Permissions.SalesReprint;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Document;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Sale;
 
     protected override Task<ReprintOutcome> ExecuteAsync(
         UserActor actor, ReprintRequest request, CancellationToken cancellationToken)

@@ -106,5 +106,5 @@ public static class ShippedLabelTemplates
     /// edge.
     /// </summary>
     private static LabelElement Text(int ordinal, LabelFieldKind field, int mediaWidth, int top, int pointsHundredths, bool bold = false, int height = 3500) =>
-        new(ordinal, field, PresetMarginMicrometres, top, mediaWidth - 2 * PresetMarginMicrometres, height, pointsHundredths, ReceiptAlignment.Left, 0, null, bold: bold);
+        new(ordinal, field, PresetMarginMicrometres, top, mediaWidth - 2 * PresetMarginMicrometres, height, pointsHundredths, ReceiptAlignment.Left, 0, null, Bold: bold);
 }

@@ -56,8 +56,8 @@ internal sealed class SizeTitleRecipeRow : RecipeRow
         this.wantsTitle = wantsTitle;
         this.rung = rung;
         titleOnly = new TextRecipeRow(LabelLeftOutKind.Name, priority, RecipeTextSize.Name,
-            [LabelFieldKind.ProductName, LabelFieldKind.ShortName], WrappedLines: -1,
-            SizePermille: TitleMultiplierPermille, AllowScaling: false);
+            [LabelFieldKind.ProductName, LabelFieldKind.ShortName], lines: TextRecipeRow.NameLines,
+            multiplierPermille: TitleMultiplierPermille);
     }
 
     /// <summary>Empty only when there is neither a size code nor a wanted title to draw.</summary>
@@ -182,7 +182,7 @@ internal sealed class SizeTitleRecipeRow : RecipeRow
                 // Here the title must fit within the box height, so it runs over only as many
                 // lines as the box is tall; wrapping past that is left to degraded rungs.
                 var fit = context.Fit(title, titleWidth, boxHeight, titleStart,
-                    bold: false, probeFloor: ReadableNameFloor);
+                    bold: false, minimumPointSizeHundredths: ReadableNameFloor);
                 if (!fit.Fits)
                 {
                     continue;
@@ -247,7 +247,7 @@ internal sealed class SizeTitleRecipeRow : RecipeRow
                 // The title may take three floor-sized lines or the box height, whichever is
                 // larger, so the row can grow taller than the box.
                 var fit = context.Fit(title, titleWidth, Math.Max(wrapInk, boxHeight), sizes.TitleStart,
-                    bold: false, probeFloor: ReadableNameFloor);
+                    bold: false, minimumPointSizeHundredths: ReadableNameFloor);
                 if (!fit.Fits)
                 {
                     continue;
@@ -305,7 +305,7 @@ internal sealed class SizeTitleRecipeRow : RecipeRow
             {
                 // The title spans the full column, independent of the box width.
                 var fit = context.Fit(title, columnWidth, inkBelow, sizes.TitleStart,
-                    bold: false, probeFloor: ReadableNameFloor);
+                    bold: false, minimumPointSizeHundredths: ReadableNameFloor);
                 if (!fit.Fits)
                 {
                     continue;

@@ -47,7 +47,7 @@ public sealed class TrainingReceiptSpooler(IReceiptSpooler inner, Func<string> b
         elements.Add(new ReceiptRule('=', ReceiptRuleKind.Line));
         elements.Add(new ReceiptText(text, ReceiptAlignment.Centre, ReceiptEmphasis.BoldDoubleHeight));
 
-        // Style and name mode are reset to their defaults and collection addressing is dropped;
+        // Style and name mode are reset to their defaults and no permanent line is carried;
         // only the id, business number, marker and the three run and media flags carry over.
         return new ReceiptDocument(
             document.DocumentUid,
@@ -55,8 +55,7 @@ public sealed class TrainingReceiptSpooler(IReceiptSpooler inner, Func<string> b
             elements,
             document.Marker,
             ReceiptStyle.Standard,
-            ReceiptNameMode.Auto,
-            collectionAddressing: null)
+            ReceiptNameMode.Auto)
         {
             IsLabelRun = document.IsLabelRun,
             IsSheetRun = document.IsSheetRun,

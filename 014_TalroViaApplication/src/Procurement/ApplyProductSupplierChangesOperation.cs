@@ -57,7 +57,7 @@ public sealed class ApplyProductSupplierChangesOperation : GuardedOperation<Appl
     protected override PermissionKey RequiredPermission => Permissions.ProductSupplierManage;
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ProductSupplier;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     protected override async Task<ProductSupplierOutcome> ExecuteAsync(
         UserActor actor, ApplyProductSupplierChanges request, CancellationToken cancellationToken)
@@ -71,9 +71,9 @@ public sealed class ApplyProductSupplierChangesOperation : GuardedOperation<Appl
         {
             return new ProductSupplierOutcome(ProductSupplierVerdict.UnknownProduct, productUid, 0, null, null);
         }
-        if (product.Type != ProductType.Simple || products.HasVariants(productUid))
+        if (product.Type != ProductType.Stocked || products.HasVariants(productUid))
         {
-            return new ProductSupplierOutcome(ProductSupplierVerdict.NotConfigurable, productUid, 0, null, null);
+            return new ProductSupplierOutcome(ProductSupplierVerdict.ProductCannotHaveSuppliers, productUid, 0, null, null);
         }
 
         IReadOnlyList<ProductSupplierChange> changes = request.Changes ?? [];
@@ -87,7 +87,7 @@ public sealed class ApplyProductSupplierChangesOperation : GuardedOperation<Appl
         // Only active links are loaded, so an archived link is absent here; relinking a supplier
         // whose old link is archived therefore builds a fresh link row, and the archived-reuse
         // branch in ApplyLink only meets links archived earlier in this same batch.
-        Dictionary<Guid, ProductSupplier> before = links.ForProduct(productUid, activeOnly: true)
+        Dictionary<Guid, ProductSupplier> before = links.ForProduct(productUid, includeArchived: false)
             .ToDictionary(row => row.SupplierUid);
         // Every change edits this working copy, never the loaded snapshot; the final diff compares
         // the two by record equality, so a change that lands back on the original value writes
@@ -188,7 +188,7 @@ public sealed class ApplyProductSupplierChangesOperation : GuardedOperation<Appl
             // audit text.
             AgreedCost? resultCost = resultLink is not null && agreedAfter.TryGetValue(supplier, out AgreedCost? written)
                 ? written : priorCost;
-            await AuditAsync(actor, AuditAction.ProductSupplierChanged, AuditEntityType.ProductSupplier, productUid,
+            await AuditAsync(actor, AuditAction.ProductSupplierChanged, AuditEntityType.Product, productUid,
                 priorLink is null ? AuditValue.Absent
                     : AuditValue.FromText(Render(supplier, priorLink, priorCost, seesCost)),
                 AuditValue.FromText(Render(supplier, resultLink ?? priorLink!, resultCost, seesCost)),
@@ -234,7 +234,7 @@ public sealed class ApplyProductSupplierChangesOperation : GuardedOperation<Appl
             }
             after[link.SupplierUid] = existing is not null
                 ? existing with { IsArchived = false, SupplierCode = code.Length > 0 ? code : existing.SupplierCode }
-                : new ProductSupplier(ids.NewId(), productUid, link.SupplierUid, code);
+                : new ProductSupplier(ids.NewId(), productUid, link.SupplierUid, code, IsPreferred: false, IsArchived: false);
             touched.Add(link.SupplierUid);
         }
         return link.MakePreferred ? ApplyPreferred(link.SupplierUid, productUid, after, touched) : null;

@@ -44,10 +44,10 @@ public sealed class ApprovePurchaseOrderOperation(
             // The caller is recorded as both the acting and the secondary user, since here one
             // person approves alone.
             await AuditAsync(
-                actor, AuditAction.PurchaseOrderApprove, AuditEntityType.PurchaseOrder,
+                actor, AuditAction.PurchaseOrderApproved, AuditEntityType.PurchaseOrder,
                 outcome.OrderUid,
                 before: AuditValue.Absent, after: AuditValue.FromMoney(outcome.Total),
-                cancellationToken, secondaryUserUid: actor.UserUid).ConfigureAwait(false);
+                cancellationToken, approverUid: actor.UserUid).ConfigureAwait(false);
         }
 
         return outcome;
@@ -92,7 +92,7 @@ public sealed class SharePurchaseOrderOperation(
         if (outcome.Applied)
         {
             await AuditAsync(
-                actor, AuditAction.PurchaseOrderShare, AuditEntityType.PurchaseOrder,
+                actor, AuditAction.PurchaseOrderShared, AuditEntityType.PurchaseOrder,
                 outcome.OrderUid, before: AuditValue.Absent,
                 after: AuditValue.FromText(outcome.DocumentNumber), cancellationToken).ConfigureAwait(false);
         }

@@ -51,7 +51,7 @@ public sealed class CancelPurchaseOrderOperation(
         // The reason is trimmed again here in the same way, so the audit holds the same text the
         // writer received.
         await AuditAsync(
-            actor, AuditAction.PurchaseOrderCancel, AuditEntityType.PurchaseOrder,
+            actor, AuditAction.PurchaseOrderCancelled, AuditEntityType.PurchaseOrder,
             outcome.OrderUid,
             before: AuditValue.Absent,
             after: AuditValue.FromNumber((long)outcome.Status), cancellationToken,

@@ -27,8 +27,8 @@ public sealed class ClosePurchaseOrderShortOperation : GuardedOperation<EndPurch
         // account for: whoever let the order be read out of stock could point at "no reason given" and nothing else.
         var reason = (request.Reason ?? string.Empty).Trim();
         // Null, empty and whitespace-only reasons all trim to length zero and are refused as
-        // Invalid before the writer is called.
-        if (reason.Length == 0) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.Invalid, currency);
+        // ReasonRequired before the writer is called.
+        if (reason.Length == 0) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.ReasonRequired, currency);
 
         // No price and a zero amount in the order's currency, since closing short receives
         // nothing.
@@ -38,8 +38,8 @@ public sealed class ClosePurchaseOrderShortOperation : GuardedOperation<EndPurch
         if (result.Applied)
             // The Status written is the resulting one, so the entry reads "closed short" rather than the
             // general verdict code.
-            await AuditAsync(actor, AuditAction.PurchaseOrderUpdated, AuditEntityType.PurchaseOrder, result.OrderUid,
-                             old: AuditValue.FromNumber((int)PurchaseOrderStatus.PartiallyReceived), @new: AuditValue.FromNumber((int)result.Status),
+            await AuditAsync(actor, AuditAction.PurchaseOrderClosedShort, AuditEntityType.PurchaseOrder, result.OrderUid,
+                             before: AuditValue.FromNumber((int)PurchaseOrderStatus.PartReceived), after: AuditValue.FromNumber((int)result.Status),
                              cancellationToken, reason: reason).ConfigureAwait(false);
         return result;
     }

@@ -38,7 +38,7 @@ public sealed class EnterBillOperation : GuardedOperation<EnterBill, EnterBillOu
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     /// <summary>
     /// A payment drawn from the cash drawer needs <see cref="Permissions.CashOut"/>; without it the
@@ -97,8 +97,8 @@ public sealed class EnterBillOperation : GuardedOperation<EnterBill, EnterBillOu
         {
             new AuditEvent
             {
-                Action = AuditAction.PurchaseBillEntered,
-                EntityType = AuditEntityType.PurchaseBill,
+                Action = AuditAction.BillEntered,
+                EntityType = AuditEntityType.Bill,
                 EntityUid = outcome.BillUid,
                 ActorUid = actor.UserUid,
                 BranchUid = branchUid,
@@ -113,8 +113,8 @@ public sealed class EnterBillOperation : GuardedOperation<EnterBill, EnterBillOu
             // A payment recorded with the bill gets its own audit entry beside the bill's.
             events.Add(new AuditEvent
             {
-                Action = AuditAction.SupplierPaymentRecorded,
-                EntityType = AuditEntityType.SupplierPayment,
+                Action = AuditAction.SupplierPaid,
+                EntityType = AuditEntityType.PartyLedgerEntry,
                 EntityUid = outcome.PaymentUid,
                 ActorUid = actor.UserUid,
                 BranchUid = branchUid,

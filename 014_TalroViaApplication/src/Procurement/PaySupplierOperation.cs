@@ -94,7 +94,7 @@ public sealed class PaySupplierOperation : GuardedOperation<PaySupplier, Supplie
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SupplierPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PartyLedgerEntry;
 
     /// <summary>
     /// The amount the elevation gate judges; null when an approver is named or the amount is zero.
@@ -122,7 +122,7 @@ public sealed class PaySupplierOperation : GuardedOperation<PaySupplier, Supplie
             && !actor.Permissions.Has(Permissions.CashOut))
         {
             return SupplierPaymentOutcome.Refused(
-                SupplierPaymentVerdict.CashOutNotPermitted, currency);
+                SupplierPaymentVerdict.DrawerNotPermitted, currency);
         }
         bool auditsWithin = payments is IWritesAuditWithinTransaction w && w.AuditsWithinTransaction;
         // Immutable request update to keep the success audit inside the same DB transaction.
@@ -146,8 +146,8 @@ public sealed class PaySupplierOperation : GuardedOperation<PaySupplier, Supplie
     private AuditEvent SuccessAudit(UserActor actor, PaySupplier request, SupplierPaymentOutcome outcome)
         => new()
         {
-            Action = AuditAction.SupplierPaymentRecorded,
-            EntityType = AuditEntityType.SupplierPayment,
+            Action = AuditAction.SupplierPaid,
+            EntityType = AuditEntityType.PartyLedgerEntry,
             EntityUid = outcome.PaymentUid,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,

@@ -74,7 +74,7 @@ public sealed class ViewPayablesAgeingOperation
         foreach (ListedBill listed in page)
         {
             // Void bills are excluded.
-            if (listed.Status is not BillStatus.Void)
+            if (listed.Status is not BillStatus.Voided)
             {
                 if (listed.Balance.IsOpen)
                 {

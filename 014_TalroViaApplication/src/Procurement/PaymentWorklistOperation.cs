@@ -49,7 +49,7 @@ public sealed class ViewPaymentWorklistOperation : GuardedOperation<PaymentWorkl
         TalroVia.Application.Security.OriginationClass.None;
 
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override Task<PaymentWorklist> ExecuteAsync(
         TalroVia.Application.Security.UserActor actor,

@@ -87,10 +87,10 @@ public sealed class PostSupplierOpeningBalanceOperation : GuardedOperation<Suppl
         // carries the amount.
         var balancing = new PartyLedgerEntry(
             entryId, request.SupplierUid, PartyKind.Supplier, LedgerEntryType.OpeningBalance,
-            SaleUid: null, OriginDeviceUid: string.Empty, OriginSequence: string.Empty,
+            DocumentUid: null, DocumentNumber: null, Description: null,
             Debit: request.ShopOwes ? zero : request.Amount,
             Credit: request.ShopOwes ? request.Amount : zero,
-            At: request.AsOfUtc, BranchUid: branchUid, AuthoredByUid: actor.UserUid);
+            OccurredAtUtc: request.AsOfUtc, BranchUid: branchUid, UserUid: actor.UserUid);
 
         // Legs are built from the same signed amount the audit records: negative when the shop
         // owes the supplier, positive when the supplier owes the shop. For example, ShopOwes with
@@ -107,7 +107,7 @@ public sealed class PostSupplierOpeningBalanceOperation : GuardedOperation<Suppl
         // record is written and the operation does not report Applied.
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.SupplierOpeningBalancePosted,
+            Action = AuditAction.PartyLedgerAdjusted,
             EntityType = AuditEntityType.Supplier,
             EntityUid = request.SupplierUid,
             ActorUid = actor.UserUid,

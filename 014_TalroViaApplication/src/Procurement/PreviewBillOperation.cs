@@ -56,7 +56,7 @@ public sealed class PreviewBillOperation : GuardedOperation<BillPreviewQuestion,
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override Task<BillPreview> ExecuteAsync(UserActor actor, BillPreviewQuestion request, CancellationToken cancellationToken)
     {
@@ -122,7 +122,7 @@ public sealed class PreviewBillOperation : GuardedOperation<BillPreviewQuestion,
             before = ledger.BalanceOf(request.SupplierUid, PartyKind.Supplier);
             // A credit balance is made negative before the bill is taken off. For example, a
             // credit of 150 becomes -150, and with 300 still to pay the result is FromNet(-450).
-            Money signed = before.Value.Direction == BalanceDirection.Credit ? -before.Value.Amount : before.Value.Amount;
+            Money signed = before.Value.Direction == BalanceDirection.ShopOwes ? -before.Value.Amount : before.Value.Amount;
             // A positive supplier balance is what this business owes: the convention the Customers report
             // already uses (positive = they owe the business), so the same arithmetic applies here.
             after = LedgerBalance.FromNet(signed - shouldBe);
@@ -131,8 +131,8 @@ public sealed class PreviewBillOperation : GuardedOperation<BillPreviewQuestion,
         // The paid range is checked only after everything is priced, so a rejected payment still
         // shows its figures. A payment of zero, or one equal to the total, is accepted.
         EnterBillVerdict verdict = paid.IsNegative || paid > priced.BillTotal
-            ? EnterBillVerdict.PaidOutsideRange
-            : EnterBillVerdict.Accepted;
+            ? EnterBillVerdict.PaidExceedsTotal
+            : EnterBillVerdict.Applied;
 
         return Task.FromResult(new BillPreview(
             verdict, priced.Lines, priced.ReceiptsValue, priced.BillTotal, priced.Difference, shouldBe,

@@ -61,5 +61,8 @@ public enum ProductSupplierVerdict
 
     /// <summary>Another writer changed the mapping meanwhile. The page says so plainly (§56.6.4).</summary>
     Raced,
+
+    /// <summary>The store refused the write: this branch may not change the product's suppliers.</summary>
+    BranchNotAuthorized,
 }
 #pragma warning restore CA1040

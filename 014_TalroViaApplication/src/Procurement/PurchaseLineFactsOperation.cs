@@ -32,7 +32,7 @@ public sealed class ViewPurchaseLineFactsOperation
     protected override PermissionKey RequiredPermission => Permissions.PurchaseView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Purchase;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override Task<IReadOnlyList<PurchaseLineFacts>> ExecuteAsync(
         UserActor actor,

@@ -56,17 +56,17 @@ public sealed record PurchaseOrderDetail(
 public static class PurchaseOrderApprovals
 {
     /// <summary>
-    /// Store uid is zero and no quantity is given: the request is judged on the order's value
+    /// The requested units are the order's value: the request is judged on that
     /// alone. A null document number becomes an empty reference.
     /// </summary>
     public static ApprovalRequest For(Money total, string documentNumber) => new(
         ApprovableOperation.PurchaseOrder,
         Permissions.PurchaseOrderCreate,
         Permissions.PurchaseOrderApprove,
-        StoreUid: 0,
-        QuantityScaled: null,
-        ValueAmount: total,
-        Reference: documentNumber ?? string.Empty);
+        RequestedScaledUnits: total.ScaledUnits,
+        OriginalAmount: null,
+        ProposedAmount: total,
+        SubjectDescription: documentNumber ?? string.Empty);
 }
 
 /// <summary>
@@ -86,7 +86,7 @@ public sealed class SavePurchaseOrderDraftOperation
         IAuditWriter audit,
         Guid branchUid,
         Guid? registerUid)
-        : base(audit, branchUid, registerUid, roleSource: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
         // Both collaborators are checked here so a missing one fails at construction rather than
         // on the first save.
@@ -138,7 +138,7 @@ public sealed class SavePurchaseOrderDraftOperation
         // whether the earlier read found the order.
         await AuditAsync(
             actor,
-            request.OrderUid is null ? AuditAction.PurchaseOrderCreated : AuditAction.PurchaseOrderEdited,
+            request.OrderUid is null ? AuditAction.PurchaseOrderCreated : AuditAction.PurchaseOrderDraftEdited,
             AuditEntityType.PurchaseOrder,
             entityUid: outcome.OrderUid,
             before == null

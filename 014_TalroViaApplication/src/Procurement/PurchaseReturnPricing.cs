@@ -25,7 +25,7 @@ public static class PurchaseReturnPricing
                 named.Add(line);
 
         if (named.Count == 0)
-            return Refused(PurchaseReturnVerdict.TooSmall, currency);
+            return Refused(PurchaseReturnVerdict.NoLines, currency);
 
         var priced = new List<PurchaseReturnLine>(named.Count);
         // Running totals in base scaled units per bill line, so several requested lines against
@@ -78,7 +78,7 @@ public static class PurchaseReturnPricing
                     // caller can show what is left.
                     if (returnedFromBatch > heldByBatch.ToBase().ScaledUnits)
                         return new PricedPurchaseReturn(
-                            PurchaseReturnVerdict.LotExceedsReturnable,
+                            PurchaseReturnVerdict.ExceedsLot,
                             Array.Empty<PurchaseReturnLine>(),
                             new PurchaseReturnTotals(Money.Zero(currency)),
                             heldByBatch);
@@ -118,9 +118,9 @@ public static class PurchaseReturnPricing
         // The totals must reconcile with the priced lines; a mismatch refuses the whole return.
         var totals = PurchaseReturnTotals.From(priced, currency);
         if (!totals.Reconciles(priced))
-            return Refused(PurchaseReturnVerdict.InternalError, currency);
+            return Refused(PurchaseReturnVerdict.DoesNotReconcile, currency);
 
-        return new PricedPurchaseReturn(PurchaseReturnVerdict.Priced, priced, totals);
+        return new PricedPurchaseReturn(PurchaseReturnVerdict.Recorded, priced, totals);
     }
 
     private static PurchaseReturnVerdict? DeviceFault(
@@ -131,12 +131,12 @@ public static class PurchaseReturnPricing
         var named = line.SerialUids ?? Array.Empty<Guid>();
 
         if (!source.TracksUnits)
-            return named.Count > 0 ? PurchaseReturnVerdict.UnitNotReturnable : null;
+            return named.Count > 0 ? PurchaseReturnVerdict.DeviceNotReturnable : null;
 
         // One serial per whole unit: 3 serials need exactly 3_000_000 scaled base units. checked
         // stops the product from overflowing.
         if (named.Count == 0 || line.Quantity.ToBase().ScaledUnits != checked(named.Count * 1_000_000L))
-            return PurchaseReturnVerdict.MalformedUnits;
+            return PurchaseReturnVerdict.DevicesRequired;
 
         foreach (var device in named)
         {
@@ -150,7 +150,7 @@ public static class PurchaseReturnPricing
 
             // A serial missing from the line's units counts as not returnable.
             if (!returnable || !namedDevices.Add(device))
-                return PurchaseReturnVerdict.UnitNotReturnable;
+                return PurchaseReturnVerdict.DeviceNotReturnable;
         }
 
         return null;

@@ -38,7 +38,7 @@ public sealed class PreviewQuickPurchaseOperation : GuardedOperation<QuickPurcha
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Ledger;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override Task<QuickPurchasePreview> ExecuteAsync(
         UserActor actor, QuickPurchasePreviewQuestion request, CancellationToken cancellationToken)
@@ -67,16 +67,16 @@ public sealed class PreviewQuickPurchaseOperation : GuardedOperation<QuickPurcha
             now = ledger.BalanceOf(request.SupplierUid, PartyKind.Supplier);
             // Folds the direction into one signed figure: a debit counts as negative, a credit as
             // positive, so the new credit can be subtracted from it.
-            var owed = now.Value.Direction == BalanceDirection.Debit ? -now.Value.Amount : now.Value.Amount;
+            var owed = now.Value.Direction == BalanceDirection.CustomerOwes ? -now.Value.Amount : now.Value.Amount;
             after = LedgerBalance.FromNet(owed - credit);
         }
 
-        // Empty lines are checked first, so a bill with no lines reads NeedsLines even when the
+        // Empty lines are checked first, so a bill with no lines reads NoLines even when the
         // paid amount is also out of range.
         return Task.FromResult(new QuickPurchasePreview(
-            lines.Count == 0 ? PurchaseVerdict.NeedsLines
-                : paid.IsNegative || paid > total ? PurchaseVerdict.Invalid
-                : PurchaseVerdict.Valid,
+            lines.Count == 0 ? PurchaseVerdict.NoLines
+                : paid.IsNegative || paid > total ? PurchaseVerdict.PaidExceedsTotal
+                : PurchaseVerdict.Applied,
             total, paid, credit, now, after));
     }
 }

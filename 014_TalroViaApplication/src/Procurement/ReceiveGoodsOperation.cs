@@ -35,7 +35,7 @@ public sealed class ReceiveGoodsOperation : GuardedOperation<ReceiveGoods, Goods
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Receipt;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.GoodsReceipt;
 
     protected override async Task<GoodsReceiptOutcome> ExecuteAsync(
         UserActor actor, ReceiveGoods request, CancellationToken cancellationToken)
@@ -48,7 +48,7 @@ public sealed class ReceiveGoodsOperation : GuardedOperation<ReceiveGoods, Goods
         {
             var splitting = splitLines.Select((_, index) => index).First(index => request.DevicesOf(index) is not null);
             return GoodsReceiptOutcome.Refused(
-                GoodsReceiptVerdict.SerialSplitRequiresInventorySerialManage, splitLines[0].UnitCost.Currency, splitting);
+                GoodsReceiptVerdict.DevicesNotPermitted, splitLines[0].UnitCost.Currency, splitting);
         }
 
         if (request.Lines is { Count: > 0 } lines && request.HasDevices
@@ -56,7 +56,7 @@ public sealed class ReceiveGoodsOperation : GuardedOperation<ReceiveGoods, Goods
         {
             var receiving = lines.Select((_, index) => index).First(index => request.DevicesOf(index) is not null);
             return GoodsReceiptOutcome.Refused(
-                GoodsReceiptVerdict.CapturingSerialsRequiresInventorySerialManage,
+                GoodsReceiptVerdict.DevicesNotPermitted,
                 lines[0].UnitCost.Currency, receiving);
         }
 
@@ -85,7 +85,7 @@ public sealed class ReceiveGoodsOperation : GuardedOperation<ReceiveGoods, Goods
 
         // The receipt row has no prior value; the document number travels in the detail text
         // instead of the reference argument, which is left empty.
-        await AuditAsync(actor, AuditAction.ReceiptReceived, AuditEntityType.Receipt,
+        await AuditAsync(actor, AuditAction.PurchaseReceived, AuditEntityType.GoodsReceipt,
             outcome.ReceiptUid, AuditValue.Absent, detailNew, cancellationToken, null, string.Empty)
             .ConfigureAwait(false);
 
@@ -97,7 +97,7 @@ public sealed class ReceiveGoodsOperation : GuardedOperation<ReceiveGoods, Goods
     private Task AuditDeviceAsync(UserActor actor, DeviceIntaked device, string documentNumber,
         CancellationToken cancellationToken) =>
         AuditAsync(actor,
-            device.Before is null ? AuditAction.SerialIntake : AuditAction.SerialRetag, AuditEntityType.Serial,
+            device.Before is null ? AuditAction.PurchaseReceived : AuditAction.SerialChanged, AuditEntityType.Serial,
             device.SerialUid, device.Before is { } before ? AuditValue.FromText(before) : AuditValue.Absent,
             AuditValue.FromText(device.After), cancellationToken, null, documentNumber);
 }

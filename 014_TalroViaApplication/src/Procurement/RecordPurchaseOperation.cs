@@ -37,7 +37,7 @@ public sealed class RecordPurchaseOperation : GuardedOperation<RecordPurchase, P
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override async Task<PurchaseOutcome> ExecuteAsync(
         UserActor actor, RecordPurchase request, CancellationToken cancellationToken)
@@ -53,19 +53,19 @@ public sealed class RecordPurchaseOperation : GuardedOperation<RecordPurchase, P
         {
             // Refusals report in the currency of the amount paid, even when the refusal is about
             // devices or order receipt.
-            return PurchaseOutcome.Refused(PurchaseVerdict.CashOutNotPermitted, request.AmountPaid.Currency);
+            return PurchaseOutcome.Refused(PurchaseVerdict.DrawerNotPermitted, request.AmountPaid.Currency);
         }
 
         if (request.HasDevices && !actor.Permissions.Has(Permissions.InventorySerialManage))
         {
-            return PurchaseOutcome.Refused(PurchaseVerdict.DeviceIntakeNotPermitted, request.AmountPaid.Currency);
+            return PurchaseOutcome.Refused(PurchaseVerdict.DevicesNotPermitted, request.AmountPaid.Currency);
         }
 
         // Receiving a supplier order is a distinct gate: creating a bill is
         // not receiving one.
         if (request.OrderUid is not null && !actor.Permissions.Has(Permissions.PurchaseReceive))
         {
-            return PurchaseOutcome.Refused(PurchaseVerdict.ReceiveNotPermitted, request.AmountPaid.Currency);
+            return PurchaseOutcome.Refused(PurchaseVerdict.OrderNotPermitted, request.AmountPaid.Currency);
         }
 
         // Audits commit inside the sink's transaction when the sink
@@ -106,8 +106,8 @@ public sealed class RecordPurchaseOperation : GuardedOperation<RecordPurchase, P
         {
             audits.Add(new AuditEvent
             {
-                Action = intake.Before is null ? AuditAction.Create : AuditAction.Update,
-                EntityType = AuditEntityType.SerialNumber,
+                Action = intake.Before is null ? AuditAction.PurchaseReceived : AuditAction.SerialChanged,
+                EntityType = AuditEntityType.Serial,
                 EntityUid = intake.SerialUid,
                 ActorUid = actor.UserUid,
                 BeforeValue = intake.Before is null ? AuditValue.Absent : AuditValue.FromText(intake.Before),
@@ -116,7 +116,7 @@ public sealed class RecordPurchaseOperation : GuardedOperation<RecordPurchase, P
                 Reason = outcome.ReceiptNumber,
                 BranchUid = branchUid,
                 RegisterUid = registerUid,
-                OnlineState = AuditOnlineState.Synced,
+                OnlineState = AuditOnlineState.Online,
             });
         }
 
@@ -124,8 +124,8 @@ public sealed class RecordPurchaseOperation : GuardedOperation<RecordPurchase, P
         // applied bill leaves at least these two.
         audits.Add(new AuditEvent
         {
-            Action = AuditAction.StockReceived,
-            EntityType = AuditEntityType.Receipt,
+            Action = AuditAction.PurchaseReceived,
+            EntityType = AuditEntityType.GoodsReceipt,
             EntityUid = outcome.ReceiptUid,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
@@ -135,8 +135,8 @@ public sealed class RecordPurchaseOperation : GuardedOperation<RecordPurchase, P
 
         audits.Add(new AuditEvent
         {
-            Action = AuditAction.PurchaseBillRecorded,
-            EntityType = AuditEntityType.PurchaseBill,
+            Action = AuditAction.BillEntered,
+            EntityType = AuditEntityType.Bill,
             EntityUid = outcome.BillUid,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
@@ -150,8 +150,8 @@ public sealed class RecordPurchaseOperation : GuardedOperation<RecordPurchase, P
         {
             audits.Add(new AuditEvent
             {
-                Action = AuditAction.BillPaymentPosted,
-                EntityType = AuditEntityType.BillPayment,
+                Action = AuditAction.SupplierPaid,
+                EntityType = AuditEntityType.PartyLedgerEntry,
                 EntityUid = outcome.PaymentUid,
                 ActorUid = actor.UserUid,
                 BranchUid = branchUid,

@@ -15,8 +15,8 @@ public sealed record RecordPurchaseReturn(
     string? Note,
     Guid? ClientKey = null)
 {
-    /// <summary>The per-request audit continuation — one <see cref="AuditAction.SupplierReturn"/> per
-    /// returned serialised unit, one <see cref="AuditAction.PurchaseReturnRecord"/> per document —
+    /// <summary>The per-request audit continuation — one <see cref="AuditAction.PurchaseReturned"/> per
+    /// returned serialised unit, one <see cref="AuditAction.PurchaseReturned"/> per document —
     /// evaluated off the committed outcome by the writer itself when its transaction also writes the
     /// audit rows. <c>null</c> otherwise.</summary>
     public Func<PurchaseReturnOutcome, IReadOnlyList<AuditEvent>>? AuditWithin { get; init; }
@@ -62,7 +62,7 @@ public sealed class RecordPurchaseReturnOperation
 	protected override bool BlockedWhileLocked => true;
 
 	/// <inheritdoc/>
-	protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseReturn;
+	protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
 	/// <inheritdoc/>
 	protected override async Task<PurchaseReturnOutcome> ExecuteAsync(
@@ -84,7 +84,7 @@ public sealed class RecordPurchaseReturnOperation
 		if (lines is { Count: > 0 }
 			&& lines.Any(static line => line.SerialUids is { Count: > 0 })
 			&& !actor.Permissions.Has(Permissions.InventorySerialManage))
-			return PurchaseReturnOutcome.Refused(PurchaseReturnVerdict.PermissionDenied, currency);
+			return PurchaseReturnOutcome.Refused(PurchaseReturnVerdict.DevicesNotPermitted, currency);
 		// The in-transaction path is chosen only when the writer both implements the capability
 		// interface and reports it active; otherwise this operation writes the audit rows after
 		// the commit.
@@ -117,8 +117,8 @@ public sealed class RecordPurchaseReturnOperation
 		return written;
 	}
 
-	/// <summary>The committed audit entries — <see cref="AuditAction.SupplierReturn"/> for each device
-	/// whose stock left the shop, then the document's <see cref="AuditAction.PurchaseReturnRecord"/> —
+	/// <summary>The committed audit entries — <see cref="AuditAction.PurchaseReturned"/> for each device
+	/// whose stock left the shop, then the document's <see cref="AuditAction.PurchaseReturned"/> —
 	/// named off the committed outcome: its number, its lines, its reason, its receivable line.</summary>
 	private List<AuditEvent> SuccessAudits(
 		UserActor actor, RecordPurchaseReturn request, PurchaseReturnOutcome outcome)
@@ -130,7 +130,7 @@ public sealed class RecordPurchaseReturnOperation
 		foreach (DeviceIntaked device in outcome.Devices ?? [])
 			entries.Add(new AuditEvent
 			{
-				Action = AuditAction.SupplierReturn,
+				Action = AuditAction.PurchaseReturned,
 				EntityType = AuditEntityType.Product,
 				EntityUid = device.SerialUid,
 				ActorUid = actor.UserUid,
@@ -145,16 +145,15 @@ public sealed class RecordPurchaseReturnOperation
 		// units before their document.
 		entries.Add(new AuditEvent
 		{
-			Action = AuditAction.PurchaseReturnRecord,
-			EntityType = AuditEntityType.PurchaseReturn,
+			Action = AuditAction.PurchaseReturned,
+			EntityType = AuditEntityType.Bill,
 			EntityUid = outcome.ReturnUid,
 			ActorUid = actor.UserUid,
 			BranchUid = branchUid,
 			RegisterUid = registerUid,
 			BeforeValue = AuditValue.FromIdentifier(request.BillUid),
 			AfterValue = AuditValue.FromText(FormattableString.Invariant(
-				$"{outcome.DocumentNumber} lines={request.Lines.Count} total={outcome.Total.ScaledUnits} "
-				+ $"reason={request.Reason.Trim()} receivable={outcome.SupplierNowOwesShop}")),
+				$"{outcome.DocumentNumber} lines={request.Lines.Count} total={outcome.Total.ScaledUnits} reason={request.Reason.Trim()} receivable={outcome.SupplierNowOwesShop}")),
 		});
 		return entries;
 	}

@@ -43,14 +43,14 @@ public sealed class SendPurchaseOrderOperation(
         {
             var verdict = approvals.Check(
                 actor, approver, ApprovableOperation.PurchaseOrder,
-                Permissions.PurchaseOrderApprove);
+                Permissions.PurchaseOrderApprove, total.ScaledUnits);
             if (verdict != ApprovalAttestationVerdict.Honoured)
             {
                 // An approval that is not honoured is refused before any I/O;
                 // an approver ID that names the caller counts as self-approval.
                 var reason = approver == actor.UserUid
-                    ? PurchaseOrderVerdict.SelfApprovalNotAllowed
-                    : PurchaseOrderVerdict.ApproverLackedPermission;
+                    ? PurchaseOrderVerdict.CreatorCannotApprove
+                    : PurchaseOrderVerdict.ApproverNotEntitled;
                 return PurchaseOrderOutcome.Refused(reason, total.Currency);
             }
         }
@@ -74,16 +74,16 @@ public sealed class SendPurchaseOrderOperation(
         if (request.ApprovedBy is { } named)
         {
             await AuditAsync(
-                actor, AuditAction.PurchaseOrderApprove,
+                actor, AuditAction.PurchaseOrderApproved,
                 AuditEntityType.PurchaseOrder, outcome.OrderUid,
                 before: AuditValue.Absent,
                 after: AuditValue.FromMoney(outcome.Total),
-                cancellationToken, secondaryUserUid: named).ConfigureAwait(false);
+                cancellationToken, approverUid: named).ConfigureAwait(false);
         }
 
         // The before value is the fixed number 1, not a status read from the order.
         await AuditAsync(
-            actor, AuditAction.PurchaseOrderSend,
+            actor, AuditAction.PurchaseOrderSent,
             AuditEntityType.PurchaseOrder, outcome.OrderUid,
             before: AuditValue.FromNumber(1),
             after: AuditValue.FromNumber((long)outcome.Status),

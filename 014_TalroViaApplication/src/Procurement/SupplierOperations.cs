@@ -155,7 +155,7 @@ public sealed class SaveSupplierOperation : GuardedOperation<SaveSupplier, Suppl
         await audit.WriteAsync(
             new AuditEvent
             {
-                Action = stored is null ? AuditAction.SupplierCreated : AuditAction.SupplierUpdated,
+                Action = stored is null ? AuditAction.PartyCreated : AuditAction.PartyFinancialFieldEdited,
                 EntityType = AuditEntityType.Supplier,
                 EntityUid = candidate.Uid,
                 ActorUid = actor.UserUid,
@@ -248,7 +248,7 @@ public sealed class ArchiveSupplierOperation : GuardedOperation<(Guid Uid, bool 
         await audit.WriteAsync(
             new AuditEvent
             {
-                Action = AuditAction.SupplierStatusChanged,
+                Action = AuditAction.PartyArchived,
                 EntityType = AuditEntityType.Supplier,
                 EntityUid = stored.Uid,
                 ActorUid = actor.UserUid,

@@ -20,7 +20,7 @@ public readonly record struct BillVoidFacts(
     bool HasReturns,
     // How the purchase has seen stock. Import and Receipt both need an
     // invoice-number comparison before Void may be composed; see GapChecks.
-    BillStockSource StockMovedBy = BillStockSource.None,
+    BillStockSource StockMovedBy = BillStockSource.Bill,
     string TradeInSaleNumber = "");
 
 // One row of a statement, newest movement first. Already signed: Amount

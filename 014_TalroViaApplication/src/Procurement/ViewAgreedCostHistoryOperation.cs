@@ -37,7 +37,7 @@ public sealed class ViewAgreedCostHistoryOperation : GuardedOperation<AgreedCost
     /// Refused attempts are audited against the product-supplier pair, matching what the query
     /// reads.
     /// </summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ProductSupplier;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     protected override Task<IReadOnlyList<AgreedCostEntry>> ExecuteAsync(
         UserActor actor, AgreedCostHistoryQuery request, CancellationToken cancellationToken)

@@ -27,7 +27,7 @@ public sealed class ViewBillsToPayOperation : GuardedOperation<BillsToPayQuery, 
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override Task<BillsToPay> ExecuteAsync(UserActor actor, BillsToPayQuery request, CancellationToken cancellationToken)
     {

@@ -29,7 +29,7 @@ public sealed class ViewCustomerBillsOperation : GuardedOperation<PurchaseBillQu
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     /// <summary>Two reads — the bills themselves and, in one round-trip, the lines of every bill on the page.</summary>
     protected override Task<CustomerBillsPage> ExecuteAsync(UserActor actor, PurchaseBillQuery request, CancellationToken cancellationToken)

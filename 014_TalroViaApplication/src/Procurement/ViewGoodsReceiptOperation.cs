@@ -21,7 +21,7 @@ public sealed class ViewGoodsReceiptOperation : GuardedOperation<GoodsReceiptRef
     protected override PermissionKey RequiredPermission => Permissions.PurchaseView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Receipt;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.GoodsReceipt;
 
     /// <summary>
     /// Find runs synchronously and its result is returned as is; what an unknown uid yields is up

@@ -20,7 +20,7 @@ public sealed class ViewGoodsReceiptsOperation : GuardedOperation<GoodsReceiptQu
     protected override PermissionKey RequiredPermission => Permissions.PurchaseView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Receipt;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.GoodsReceipt;
 
     /// <summary>
     /// The query runs synchronously and is wrapped in a completed task. The cancellation token is

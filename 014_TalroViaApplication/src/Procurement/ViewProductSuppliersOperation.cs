@@ -58,17 +58,18 @@ public sealed class ViewProductSuppliersOperation : GuardedOperation<ProductSupp
 
         // Without the cost permission the cost columns and the agreed terms are withheld; the
         // supplier lines themselves are not.
-        var withheld = view with { CostsShown = false };
-
         // Every supplier line is rebuilt with its agreed terms and both cost figures nulled, so no
         // cost reaches the reader through this view's lines.
-        withheld.Suppliers = [.. view.Suppliers.Select(line =>
-            line with { Agreed = null, LastCost = null, PreviousCost = null })];
-
         // Delivered-not-listed entries carry only a last cost, so that is the one figure cleared
         // here; the entries themselves stay visible.
-        withheld.DeliveredNotListed = [.. view.DeliveredNotListed.Select(each =>
-            each with { LastCost = null })];
+        var withheld = view with
+        {
+            CostsShown = false,
+            Suppliers = [.. view.Suppliers.Select(line =>
+                line with { Agreed = null, LastCost = null, PreviousCost = null })],
+            DeliveredNotListed = [.. view.DeliveredNotListed.Select(each =>
+                each with { LastCost = null })],
+        };
 
         return Task.FromResult(withheld);
     }

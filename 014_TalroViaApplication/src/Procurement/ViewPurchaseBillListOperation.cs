@@ -26,7 +26,7 @@ public sealed class ViewPurchaseBillListOperation : GuardedOperation<PurchaseBil
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override Task<PurchaseBillListPage> ExecuteAsync(UserActor actor, PurchaseBillQuery request, CancellationToken cancellationToken)
     {

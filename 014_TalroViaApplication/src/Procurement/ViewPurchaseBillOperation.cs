@@ -30,7 +30,7 @@ public sealed class ViewPurchaseBillOperation : GuardedOperation<PurchaseBillRef
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     /// <summary>
     /// The reference is a struct, so there is no null to check. Its AsOfUtc goes through unchanged,

@@ -23,6 +23,6 @@ public sealed class ViewPurchaseOrderOperation : GuardedOperation<PurchaseOrderR
         // Computed on read, with the live threshold and the approval the order actually carries — nothing is stored,
         // so a changed limit reclassifies every open order rather than the ones that happened to be read.
         return Task.FromResult(d is null ? null
-            : d with { NeedsApproval = PurchaseOrderThreshold.NeedsApproval(d.Total, threshold(), d.Approved is not null, d.UnpricedLines) && d.Status == PurchaseOrderStatus.Ordered });
+            : d with { NeedsApproval = PurchaseOrderThreshold.NeedsApproval(d.Total, threshold(), d.Approved is not null, d.UnpricedLines) && d.Status == PurchaseOrderStatus.Sent });
     }
 }

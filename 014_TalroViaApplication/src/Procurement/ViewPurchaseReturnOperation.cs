@@ -31,7 +31,7 @@ public sealed class ViewPurchaseReturnOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseReturn;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     /// <inheritdoc />
     protected override Task<PurchaseReturnDetail> ExecuteAsync(

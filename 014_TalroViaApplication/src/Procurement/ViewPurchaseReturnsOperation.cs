@@ -32,7 +32,7 @@ public sealed class ViewPurchaseReturnsOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseReturn;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     /// <inheritdoc />
     protected override Task<PurchaseReturnListPage> ExecuteAsync(

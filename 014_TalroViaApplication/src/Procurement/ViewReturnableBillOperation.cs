@@ -33,7 +33,7 @@ public sealed class ViewReturnableBillOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseReturn;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     /// <inheritdoc />
     protected override Task<ReturnableBill> ExecuteAsync(

@@ -32,7 +32,7 @@ public sealed class ViewReturnableBillsOperation(
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseReturn;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     /// <inheritdoc />
     protected override Task<IReadOnlyList<ReturnableBillChoice>> ExecuteAsync(

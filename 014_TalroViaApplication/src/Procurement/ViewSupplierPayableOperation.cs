@@ -60,7 +60,7 @@ public sealed class ViewSupplierPayableOperation : GuardedOperation<SupplierPaya
     protected override bool BlockedWhileLocked => true;
 
     /// <summary>`SupplierPayable` — the refused view of what one supplier is owed.</summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SupplierPayable;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Supplier;
 
     /// <summary>Returns the supplier's open bills, oldest first, and their total.</summary>
     protected override Task<SupplierPayable> ExecuteAsync(
@@ -111,8 +111,8 @@ public sealed class ViewSupplierPayableOperation : GuardedOperation<SupplierPaya
             // A credit balance is money held against the supplier, and a debit balance is an
             // advance the supplier owes back; each side is zero when the balance leans the other
             // way.
-            Money surplus = reading.Direction is BalanceDirection.Credit ? reading.Amount : Money.Zero(this.currency);
-            Money advance = reading.Direction is BalanceDirection.Debit ? reading.Amount : Money.Zero(this.currency);
+            Money surplus = reading.Direction is BalanceDirection.ShopOwes ? reading.Amount : Money.Zero(this.currency);
+            Money advance = reading.Direction is BalanceDirection.CustomerOwes ? reading.Amount : Money.Zero(this.currency);
             supplierOwesYou = advance;
 
             // Only against what the window FULLY shows: a partial subtraction would claim an

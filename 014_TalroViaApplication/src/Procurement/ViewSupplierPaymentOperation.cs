@@ -26,7 +26,7 @@ public sealed class ViewSupplierPaymentOperation : GuardedOperation<Guid, Suppli
     protected override PermissionKey RequiredPermission => Permissions.PurchaseView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Invoice;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override Task<SupplierPaymentRow> ExecuteAsync(UserActor actor, Guid paymentUid, CancellationToken cancellationToken)
     {

@@ -33,7 +33,7 @@ public sealed class VoidGoodsReceiptOperation : GuardedOperation<VoidGoodsReceip
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Receipt;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.GoodsReceipt;
 
     protected override async Task<GoodsReceiptVoidOutcome> ExecuteAsync(
         UserActor actor, VoidGoodsReceipt request, CancellationToken cancellationToken)
@@ -60,7 +60,7 @@ public sealed class VoidGoodsReceiptOperation : GuardedOperation<VoidGoodsReceip
         {
             // The old value is the voided total and the new value is absent, because the receipt
             // stops counting. A refused void writes no row here.
-            await AuditAsync(actor, AuditAction.ReceiptVoided, AuditEntityType.Receipt, request.ReceiptUid,
+            await AuditAsync(actor, AuditAction.GoodsReceiptVoided, AuditEntityType.GoodsReceipt, request.ReceiptUid,
                 AuditValue.FromMoney(outcome.Total), AuditValue.Absent, cancellationToken, null, reason)
                 .ConfigureAwait(false);
         }

@@ -47,7 +47,7 @@ public sealed class VoidPurchaseBillOperation(
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PurchaseBill;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Bill;
 
     protected override async Task<BillVoidOutcome> ExecuteAsync(
         UserActor actor, VoidPurchaseBill request, CancellationToken cancellationToken)
@@ -92,8 +92,8 @@ public sealed class VoidPurchaseBillOperation(
         [
             new()
             {
-                Action = AuditAction.PurchaseBillVoid,
-                EntityType = AuditEntityType.PurchaseBill,
+                Action = AuditAction.BillVoided,
+                EntityType = AuditEntityType.Bill,
                 EntityUid = request.BillUid,
                 ActorUid = actor.UserUid,
                 BranchUid = branchUid,
@@ -111,7 +111,7 @@ public sealed class VoidPurchaseBillOperation(
             // written.
             audits.Add(new AuditEvent
             {
-                Action = AuditAction.GoodsReceiptVoid,
+                Action = AuditAction.GoodsReceiptVoided,
                 EntityType = AuditEntityType.GoodsReceipt,
                 EntityUid = outcome.VoidedReceiptUid,
                 ActorUid = actor.UserUid,

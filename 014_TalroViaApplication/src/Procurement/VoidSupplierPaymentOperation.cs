@@ -27,7 +27,7 @@ public sealed class VoidSupplierPaymentOperation(
         TalroVia.Application.Security.OriginationClass.None;
 
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SupplierPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PartyLedgerEntry;
 
     protected override async Task<SupplierPaymentOutcome> ExecuteAsync(
         TalroVia.Application.Security.UserActor actor,
@@ -41,7 +41,7 @@ public sealed class VoidSupplierPaymentOperation(
         // written, so no void and no success audit exist for it.
         if (request.Reason.Trim().Length == 0)
         {
-            return SupplierPaymentOutcome.Refused(SupplierPaymentVerdict.ReasonMissing, currency);
+            return SupplierPaymentOutcome.Refused(SupplierPaymentVerdict.ReasonRequired, currency);
         }
 
         // Capability-based audit (§11.2): same in-database story as the post.
@@ -82,7 +82,7 @@ public sealed class VoidSupplierPaymentOperation(
         SupplierPaymentOutcome outcome) => new()
     {
         Action = AuditAction.SupplierPaymentVoided,
-        EntityType = AuditEntityType.SupplierPayment,
+        EntityType = AuditEntityType.PartyLedgerEntry,
         EntityUid = outcome.PaymentUid,
         ActorUid = actor.UserUid,
         BranchUid = branchUid,

@@ -41,11 +41,11 @@ public sealed class BranchFreshness : IDataFreshnessSource
         var branches = 0;
         var outOfDate = 0;
 
-        // Every entry counts as a branch. Only Behind and Stale count as out of date.
+        // Every entry counts as a branch. Only Behind and NeverSynced count as out of date.
         foreach (var device in _directory.Read())
         {
             branches++;
-            if (device.SyncState is DeviceSyncState.Behind or DeviceSyncState.Stale)
+            if (device.SyncState is DeviceSyncState.Behind or DeviceSyncState.NeverSynced)
                 outOfDate++;
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Inventory;
 using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Reporting;

@@ -1,7 +1,5 @@
 using System.Collections.Immutable;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Health;
-using TalroVia.Core.Inventory;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Inventory;
 

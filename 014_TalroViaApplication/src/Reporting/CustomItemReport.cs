@@ -4,14 +4,6 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>A custom item over a period, and what it moved for.</summary>
-[EditionFeature(Feature.SalesSuite)]
-public readonly record struct CustomItemRow(
-    System.Guid ItemUid,
-    string ItemName,
-    int SalesThatHadIt,
-    Money Total);
-
 /// <summary>
 /// Which custom items moved, and for how much, over a period.
 ///

@@ -60,7 +60,7 @@ public sealed class CustomerReportCatalog : IReportFamilyCatalog
             ReportDimensions.Location | ReportDimensions.Register | ReportDimensions.Customer
                 | ReportDimensions.Product | ReportDimensions.CustomerGroup,
             Operation, ReportId.For("RPT-SAL-018"),
-            Unavailable: "reports.port.rpt-cus-005.unavailable"),
+            UnavailableNoticeKey: "reports.port.rpt-cus-005.unavailable"),
         new ReportDefinition(ReportId.For("RPT-CUS-008"), ReportFamily.Customer, View, Export,
             "reports.port.rpt-cus-008.name", "reports.port.rpt-cus-008.description",
             ReportDimensions.Customer | ReportDimensions.CustomerGroup,

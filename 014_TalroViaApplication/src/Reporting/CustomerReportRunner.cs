@@ -34,6 +34,9 @@ public sealed class CustomerReportRunner : IReportRunner
 
     public ReportFamily Family => ReportFamily.Customer;
 
+    /// <summary>Whether <paramref name="id"/> is one of this family's reports: the ids the selector maps.</summary>
+    public bool Projects(ReportId id) => Selector(id) is not null;
+
     public async Task<ReportRun> RunAsync(
         ReportDefinition definition,
         ReportRunRequest request,
@@ -512,9 +515,9 @@ public sealed class CustomerReportRunner : IReportRunner
             // Only a sale on credit is a document that opens: a payment, a return, a note,
             // a discount and an adjustment each carry an identity nothing else answers for,
             // so the sale that caused them opens instead. The opening balance has neither.
-            row.Drill = each.EntryType == LedgerEntryType.SaleOnCredit && each.DocumentUid is { } sold
+            row = row with { Drill = each.EntryType == LedgerEntryType.CreditSale && each.DocumentUid is { } sold
                 ? new ReportRowDrill(ReportTarget.SalesHistory, sold.ToString("D", System.Globalization.CultureInfo.InvariantCulture))
-                : null;
+                : null };
 
             rows.Add(row);
         }
@@ -562,7 +565,7 @@ public sealed class CustomerReportRunner : IReportRunner
         string entry = row.EntryType switch
         {
             LedgerEntryType.OpeningBalance => text.Of("reports.customers.row.opening-balance"),
-            LedgerEntryType.SaleOnCredit => text.Of("reports.customers.event.sale-on-credit"),
+            LedgerEntryType.CreditSale => text.Of("reports.customers.event.sale-on-credit"),
             LedgerEntryType.PaymentReceived => text.Of("reports.customers.event.payment-received"),
             LedgerEntryType.Return => text.Of("reports.customers.event.return"),
             LedgerEntryType.Refund => text.Of("reports.customers.event.refund"),
@@ -575,7 +578,7 @@ public sealed class CustomerReportRunner : IReportRunner
 
         // A credit sale, or any entry with an empty description, shows only the sentence with no
         // separator.
-        if (row.EntryType == LedgerEntryType.SaleOnCredit || row.Description.Length == 0)
+        if (row.EntryType == LedgerEntryType.CreditSale || row.Description.Length == 0)
         {
             return entry;
         }

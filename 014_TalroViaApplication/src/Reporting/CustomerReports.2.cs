@@ -1,7 +1,6 @@
 using TalroVia.Application.Finance;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
-using TalroVia.Domain.Common;
 using TalroVia.Domain.Customers;
 
 namespace TalroVia.Application.Reporting;

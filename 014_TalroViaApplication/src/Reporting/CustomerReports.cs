@@ -5,9 +5,6 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Reporting;
 
 [EditionFeature(Feature.LocalReports)]
-public abstract record CustomerReportRow(Guid CustomerUid, string? CustomerName, string? CustomerCode);
-
-[EditionFeature(Feature.LocalReports)]
 public sealed record NewCustomerRow(
     Guid CustomerUid,
     string? CustomerName,

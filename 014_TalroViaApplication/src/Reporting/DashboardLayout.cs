@@ -342,44 +342,6 @@ public sealed class DashboardLayout
 }
 
 /// <summary>
-/// The outcome of saving a dashboard layout. Distinct from the settings
-/// service's own verdicts because the dashboard can write a user's own
-/// layout without the settings administration's permission (a user
-/// arranging their own dashboard is not editing an organisation
-/// preference), and because "nothing changed" is a normal, non-error
-/// outcome here.
-/// </summary>
-public enum DashboardLayoutSaveVerdict
-{
-    /// <summary>Stored.</summary>
-    Saved,
-
-    /// <summary>
-    /// The settings administration refused the change for want of
-    /// permission. The caller keeps its in-memory draft and can retry once
-    /// the grant is back.
-    /// </summary>
-    PermissionDenied,
-
-    /// <summary>
-    /// The resolution context names no user to store the layout for.
-    /// </summary>
-    NoUser,
-
-    /// <summary>
-    /// Nothing to do: the arranged layout is the same as what is already
-    /// stored at the user's scope. Not an error.
-    /// </summary>
-    NoChange,
-
-    /// <summary>
-    /// The store or the settings administration refused the change for
-    /// any other reason.
-    /// </summary>
-    Refused
-}
-
-/// <summary>
 /// A save's outcome <em>and</em> the layout the caller should treat as
 /// real from now on: the merged layout when it was saved, the stored one
 /// otherwise, so the screen never paints a shape that is not the stored

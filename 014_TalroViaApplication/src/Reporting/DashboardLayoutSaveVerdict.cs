@@ -18,4 +18,7 @@ public enum DashboardLayoutSaveVerdict
 
     /// <summary>The store turned the offer away (a tile no dashboard can pin).</summary>
     Refused = 5,
+
+    /// <summary>The screen's name for <see cref="NoChange"/>.</summary>
+    Unchanged = NoChange,
 }

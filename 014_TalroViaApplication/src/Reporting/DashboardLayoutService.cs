@@ -97,16 +97,15 @@ public sealed class DashboardLayoutService
                 : new DashboardLayoutSave(DashboardLayoutSaveVerdict.Refused, stored);
         }
 
-        // Null cancels nothing here; with Reset false, the text replaces what is stored for the
-        // target user.
+        // The value is never null here, so the text replaces what is stored for the target user
+        // rather than resetting it.
         var outcome = await administration.ChangeAsync(
             actor,
             new SettingChange(
                 SettingsCatalog.DashboardLayout.Id,
                 SettingScope.User,
                 targetUid,
-                new SettingValue?(SettingValue.FromText(text)),
-                Reset: false),
+                new SettingValue?(SettingValue.FromText(text))),
             cancellationToken).ConfigureAwait(false);
 
         // Result is read only when the guard reports Executed. Any verdict not mapped here, from

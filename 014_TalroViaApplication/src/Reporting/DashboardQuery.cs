@@ -110,7 +110,7 @@ public sealed class DashboardQuery
             async () =>
             {
                 GuardedOutcome<IReadOnlyList<TalroVia.Domain.Finance.AccountPosition>> outcome =
-                    await money.InvokeAsync(actor, includeZero: false, cancellationToken).ConfigureAwait(false);
+                    await money.InvokeAsync(actor, false, cancellationToken).ConfigureAwait(false);
                 return DashboardWidgetUpdate.Figure(DashboardWidget.Cash, Sum(outcome));
             }).ConfigureAwait(false);
 
@@ -120,7 +120,7 @@ public sealed class DashboardQuery
             async () =>
             {
                 GuardedOutcome<Money> outcome =
-                    await stock.InvokeAsync(actor, includeNonSellable: true, cancellationToken).ConfigureAwait(false);
+                    await stock.InvokeAsync(actor, true, cancellationToken).ConfigureAwait(false);
                 return DashboardWidgetUpdate.Figure(DashboardWidget.StockValue, Value(outcome));
             }).ConfigureAwait(false);
 
@@ -235,7 +235,7 @@ public sealed class DashboardQuery
         IReadOnlyList<(Guid ProductId, Quantity OnHand, Quantity ReorderPoint, StockCondition Condition)> rows = outcome.Result ?? [];
         return new ShelfSummary(
             rows.Count(row => row.Condition is StockCondition.OutOfStock),
-            rows.Count(row => row.Condition is StockCondition.Low));
+            rows.Count(row => row.Condition is StockCondition.LowStock));
     }
 
     private Money? Sum(GuardedOutcome<IReadOnlyList<TalroVia.Domain.Finance.AccountPosition>> outcome)

@@ -14,6 +14,9 @@ public sealed class EmployeeReportRunner(ViewEmployeeReportOperation reports, bo
 
     public ReportFamily Family => ReportFamily.Employee;
 
+    /// <summary>Whether <paramref name="id"/> is one of this family's reports: the ids the selector maps.</summary>
+    public bool Projects(ReportId id) => Selector(id) is not null;
+
     public async Task<ReportRun> RunAsync(
         ReportDefinition definition, ReportRunRequest request, UserActor actor, ReportText text, CancellationToken cancellationToken)
     {
@@ -94,7 +97,7 @@ public sealed class EmployeeReportRunner(ViewEmployeeReportOperation reports, bo
         {
             // The earlier suite is drawn with its own throwaway notice list, so its notices never
             // reach this sheet. Only its tiles are kept.
-            var before = Draw(earlier, text, []).tiles;
+            var before = Draw(earlier, text, []).Tiles;
             // A previous value is attached only when this tile has a number and the earlier run
             // has a tile with the same label that also has one. Labels are the only key, so
             // renaming a tile's text key silently drops its comparison. Name tiles carry no number

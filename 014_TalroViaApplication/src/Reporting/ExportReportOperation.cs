@@ -74,7 +74,7 @@ public sealed class ExportReportOperation : GuardedOperation<ReportFileRequest, 
         // The audit entry is queued before any file is touched. An export that is later cancelled
         // or refused by the folder is therefore still recorded as attempted.
         audit.Enqueue(new SensitiveRead(
-            SensitiveReadKind.ReportExported,
+            SensitiveReadKind.Export,
             actor.UserUid,
             branchUid,
             AuditEntityType.Report,

@@ -27,9 +27,9 @@ public sealed class FinancialReportCatalog : IReportFamilyCatalog
     /// <summary>
     /// Each read builds a new list. Every report here shares the finance view and export
     /// permissions. Only the profit and loss, the balance sheet and the trial balance add the
-    /// profit view, so the cash flow stays visible without it. DetailOf names the report each one
+    /// profit view, so the cash flow stays visible without it. DrillTo names the report each one
     /// drills into: most point to the account statement, and the expense summary points to
-    /// every-expense. Entries with a null DetailOf are marked SensitiveDetail. Money owed and
+    /// every-expense. Entries with a null DrillTo declare no drill. Money owed and
     /// payables carry no dimensions, so they take neither a branch nor a register. The cash report
     /// is the only one that takes a register as well as a branch.
     /// </summary>
@@ -39,75 +39,75 @@ public sealed class FinancialReportCatalog : IReportFamilyCatalog
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.port.rpt-fin-001.name", "reports.port.rpt-fin-001.description",
             ReportDimensions.Branch, typeof(ViewProfitAndLossReportOperation),
-            DetailOf: AccountStatement)
+            DrillTo: AccountStatement)
         { AlsoRequires = Permissions.ReportViewProfit },
 
         new(ReportId.For("RPT-FIN-002"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.port.rpt-fin-002.name", "reports.port.rpt-fin-002.description",
             ReportDimensions.Branch, typeof(ViewBalanceSheetReportOperation),
-            DetailOf: AccountStatement)
+            DrillTo: AccountStatement)
         { AlsoRequires = Permissions.ReportViewProfit },
 
         new(ReportId.For("RPT-FIN-003"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.port.rpt-fin-003.name", "reports.port.rpt-fin-003.description",
             ReportDimensions.Branch, typeof(ViewCashFlowReportOperation),
-            DetailOf: AccountStatement),
+            DrillTo: AccountStatement),
 
         new(ReportId.For("RPT-FIN-004"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.port.rpt-fin-004.name", "reports.port.rpt-fin-004.description",
             ReportDimensions.Branch, typeof(ViewTrialBalanceReportOperation),
-            DetailOf: AccountStatement)
+            DrillTo: AccountStatement)
         { AlsoRequires = Permissions.ReportViewProfit },
 
         new(ReportId.For("RPT-FIN-005"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.financial.name.expenses", "reports.port.rpt-fin-005.description",
             ReportDimensions.Branch, typeof(ViewExpenseSummaryReportOperation),
-            DetailOf: ReportId.For("RPT-FIN-006")),
+            DrillTo: ReportId.For("RPT-FIN-006")),
 
         new(ReportId.For("RPT-FIN-006"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.financial.name.every-expense", "reports.port.rpt-fin-006.description",
             ReportDimensions.Branch, typeof(ViewExpenseDetailReportOperation),
-            DetailOf: null, SensitiveDetail: true),
+            DrillTo: null, DeclaresNoDrill: true),
 
         new(ReportId.For("RPT-FIN-007"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.port.rpt-fin-007.name", "reports.port.rpt-fin-007.description",
             ReportDimensions.Branch, typeof(ViewAccountStatementReportOperation),
-            DetailOf: null, SensitiveDetail: true),
+            DrillTo: null, DeclaresNoDrill: true),
 
         new(ReportId.For("RPT-FIN-008"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.financial.name.bank-and-till", "reports.port.rpt-fin-008.description",
             ReportDimensions.Branch, typeof(ViewMoneyPositionReportOperation),
-            DetailOf: AccountStatement),
+            DrillTo: AccountStatement),
 
         new(ReportId.For("RPT-FIN-009"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.financial.name.money-owed", "reports.port.rpt-fin-009.description",
             ReportDimensions.None, typeof(ViewMoneyOwedReportOperation),
-            DetailOf: null, SensitiveDetail: true),
+            DrillTo: null, DeclaresNoDrill: true),
 
         new(ReportId.For("RPT-FIN-010"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.port.rpt-fin-010.name", "reports.port.rpt-fin-010.description",
             ReportDimensions.None, typeof(ViewPayablesReportOperation),
-            DetailOf: null, SensitiveDetail: true),
+            DrillTo: null, DeclaresNoDrill: true),
 
         new(ReportId.For("RPT-FIN-011"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.port.rpt-fin-011.name", "reports.port.rpt-fin-011.description",
             ReportDimensions.Branch | ReportDimensions.Register, typeof(ViewCashReportOperation),
-            DetailOf: AccountStatement),
+            DrillTo: AccountStatement),
 
         new(ReportId.For("RPT-FIN-013"), ReportFamily.Financial,
             Permissions.ReportViewFinancial, Permissions.ReportExportFinancial,
             "reports.port.rpt-fin-013.name", "reports.port.rpt-fin-013.description",
             ReportDimensions.Branch, typeof(ViewChequeRegisterOperation),
-            DetailOf: null, SensitiveDetail: true),
+            DrillTo: null, DeclaresNoDrill: true),
     ];
 }

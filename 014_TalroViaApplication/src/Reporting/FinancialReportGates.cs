@@ -84,7 +84,7 @@ public sealed class ViewProfitAndLossReportOperation
         {
             await AuditAsync(
                     actor,
-                    TalroVia.Core.Auditing.AuditAction.DocumentViewFailed,
+                    TalroVia.Core.Auditing.AuditAction.OperationRefused,
                     TalroVia.Core.Auditing.AuditEntityType.Report,
                     null,
                     TalroVia.Core.Auditing.AuditValue.Absent,

@@ -42,7 +42,7 @@ public abstract class FinancialReportOperation<TResult> : GuardedOperation<Finan
 
         // A refusal is audited against the report entity with no entity id, and the permission
         // name is recorded as the new value, so the log shows which document was withheld.
-        await AuditAsync(actor, AuditAction.ReportRefused, AuditEntityType.Report, null, AuditValue.Absent,
+        await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, null, AuditValue.Absent,
             AuditValue.FromText(document.Name), cancellationToken).ConfigureAwait(false);
 
         return false;

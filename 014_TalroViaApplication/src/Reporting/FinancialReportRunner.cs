@@ -9,7 +9,6 @@ using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance;
 using TalroVia.Domain.Payments;
 using TalroVia.Domain.Procurement;
-using TalroVia.Domain.Procurement.Goods;
 using TalroVia.Domain.Sales;
 using Money = TalroVia.Core.Monetary.Money;
 using StatementLine = TalroVia.Application.Finance.StatementLine;
@@ -97,6 +96,9 @@ public sealed class FinancialReportRunner : IReportRunner
     /// States that this runner renders the financial family.
     /// </summary>
     public ReportFamily Family => ReportFamily.Financial;
+
+    /// <summary>Whether <paramref name="id"/> is one of this family's reports: the ids the selector maps.</summary>
+    public bool Projects(ReportId id) => Selector(id) is not null;
 
     /// <summary>
     /// Reads the report the definition names through the operation the catalogue named it for.

@@ -67,6 +67,9 @@ public sealed partial class InventoryReportRunner : IReportRunner
 
     public ReportFamily Family => ReportFamily.Inventory;
 
+    /// <summary>Whether <paramref name="id"/> is one of this family's reports: the ids the selector maps.</summary>
+    public bool Projects(ReportId id) => Selector(id) is not null;
+
     public async Task<ReportRun> RunAsync(
         ReportDefinition definition,
         ReportRunRequest request,
@@ -1021,6 +1024,199 @@ public sealed partial class InventoryReportRunner : IReportRunner
         });
     }
 
+    /// <summary>The flow page: one row per product and location, or one product's ledger when
+    /// the filter names a product.</summary>
+    private async Task<ReportRun> FlowPageAsync(
+        ReportDefinition definition,
+        ReportRunRequest request,
+        UserActor actor,
+        ReportText text,
+        CancellationToken cancellationToken)
+    {
+        GuardedOutcome<StockFlowReport> outcome = await flows
+            .InvokeAsync(actor, new InventoryReportRequest(request.Filter, request.RowLimit), cancellationToken)
+            .ConfigureAwait(false);
+
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            return ReportRun.Refused(outcome.Permission!);
+        }
+
+        return ReportRun.Of(Flow(definition, outcome.Result, text, oneProduct: request.Filter.ProductUid is not null));
+    }
+
+    /// <summary>The valuation page: what the stock is worth, one row per category, with the
+    /// selling-price side beside the cost side where the reporter may see cost.</summary>
+    private async Task<ReportRun> ValuationPageAsync(
+        ReportDefinition definition,
+        ReportRunRequest request,
+        UserActor actor,
+        ReportText text,
+        CancellationToken cancellationToken)
+    {
+        GuardedOutcome<StockValuationReport> outcome = await valuations
+            .InvokeAsync(actor, new InventoryReportRequest(request.Filter, request.RowLimit), cancellationToken)
+            .ConfigureAwait(false);
+
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            return ReportRun.Refused(outcome.Permission!);
+        }
+
+        StockValuationReport report = outcome.Result;
+
+        // The comparison range's valuation, for the tiles' previous figures.
+        StockValuationReport? earlier = await EarlierValuationAsync(request, actor, cancellationToken)
+            .ConfigureAwait(false);
+
+        // Cost, profit and margin show only to a reporter who may see cost; the share is taken of
+        // the cost total then, and of the selling-price total otherwise.
+        bool showsCost = report.ShowsCost;
+        Money? basis = showsCost ? report.TotalCost : report.TotalRetail;
+
+        List<ReportColumn> columns = new(7)
+        {
+            new(text.Of("reports.stock.column.category"), ReportCellKind.Text),
+            new(text.Of("reports.stock.column.products"), ReportCellKind.Count),
+        };
+        if (showsCost)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.stock.column.value-at-cost"), ReportCellKind.Money));
+        }
+
+        columns.Add(new ReportColumn(text.Of("reports.stock.column.value-at-selling-price"), ReportCellKind.Money));
+        if (showsCost)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.stock.column.profit-if-all-sold"), ReportCellKind.Money));
+            columns.Add(new ReportColumn(text.Of("reports.stock.column.margin"), ReportCellKind.Percent));
+        }
+
+        columns.Add(new ReportColumn(text.Of("reports.stock.column.share"), ReportCellKind.Percent));
+
+        var rows = new List<ReportRow>();
+        var costs = new List<Money>();
+        bool uncategorised = false;
+        foreach (StockValueCategory category in report.Categories)
+        {
+            // The fold of products without a category carries no uid and reads as no category.
+            uncategorised |= category.CategoryUid is null;
+            List<ReportCell> cells = new(7)
+            {
+                ReportCell.Of(CategoryText(
+                    category.ParentName,
+                    category.CategoryUid is null ? null : category.Name,
+                    text)),
+                ReportCell.Of(text.Formatter.Count(category.Products), category.Products),
+            };
+            if (showsCost)
+            {
+                cells.Add(category.CostValue is { } cost ? Amount(cost, text) : ReportCell.Empty);
+                if (category.CostValue is { } counted)
+                {
+                    costs.Add(counted);
+                }
+            }
+
+            cells.Add(category.RetailValue is { } retail ? Amount(retail, text) : ReportCell.Empty);
+            if (showsCost)
+            {
+                cells.Add(category.Profit is { } profit ? Amount(profit, text) : ReportCell.Empty);
+                cells.Add(PercentPoints(category.Margin, text));
+            }
+
+            cells.Add(Share(showsCost ? category.CostValue : category.RetailValue, basis, text));
+            rows.Add(new ReportRow(cells));
+        }
+
+        List<ReportCell> totalCells = new(7)
+        {
+            ReportCell.Of(Fill(
+                text,
+                "reports.stock.total.categories",
+                ("count", text.Formatter.Count(report.Categories.Count)))),
+            ReportCell.Of(text.Formatter.Count(report.ProductCount), report.ProductCount),
+        };
+        if (showsCost)
+        {
+            totalCells.Add(report.TotalCost is { } totalCost ? Amount(totalCost, text) : ReportCell.Empty);
+        }
+
+        totalCells.Add(report.TotalRetail is { } totalRetail ? Amount(totalRetail, text) : ReportCell.Empty);
+        if (showsCost)
+        {
+            totalCells.Add(report.TotalProfit is { } totalProfit ? Amount(totalProfit, text) : ReportCell.Empty);
+            totalCells.Add(PercentPoints(report.OverallMargin, text));
+        }
+
+        totalCells.Add(ReportCell.Empty);
+
+        List<string> notices = Truncation(report.IsTruncated, text);
+        if (report.ScanCeilingReached)
+        {
+            notices.Add(text.Of("reports.port.notice.scan-ceiling"));
+        }
+
+        if (uncategorised)
+        {
+            notices.Add(text.Of("reports.stock.notice.no-category"));
+        }
+
+        if (showsCost)
+        {
+            AddRoundingNotice(notices, costs, report.TotalCost, text);
+        }
+
+        List<ReportTile> tiles = new();
+        if (showsCost && report.TotalCost is { } valueNow)
+        {
+            tiles.Add(MoneyTile(
+                text.Of("reports.stock.tile.stock-value"),
+                valueNow,
+                text,
+                upIsGood: true,
+                previous: earlier?.TotalCost));
+        }
+
+        if (report.TotalRetail is { } sellingNow)
+        {
+            tiles.Add(MoneyTile(
+                text.Of("reports.stock.tile.value-at-selling"),
+                sellingNow,
+                text,
+                upIsGood: true,
+                previous: earlier?.TotalRetail));
+        }
+
+        if (showsCost && report.TotalProfit is { } profitNow)
+        {
+            tiles.Add(MoneyTile(
+                text.Of("reports.stock.tile.profit"),
+                profitNow,
+                text,
+                upIsGood: true,
+                previous: earlier?.TotalProfit));
+        }
+
+        tiles.Add(CountTile(
+            text.Of("reports.stock.tile.products"),
+            report.ProductCount,
+            text,
+            upIsGood: true,
+            previous: earlier?.ProductCount is { } before ? before : null));
+
+        return ReportRun.Of(ReportSheets.Of(
+            definition,
+            new ReportRange(report.AsAtDay, report.AsAtDay),
+            columns,
+            rows,
+            text,
+            notices) with
+        {
+            Totals = new ReportRow(totalCells),
+            Tiles = tiles,
+        });
+    }
+
     /// <summary>The valuation over the comparison range, or <c>null</c> where there is
     /// none or the operation refuses.</summary>
     private async Task<StockValuationReport?> EarlierValuationAsync(
@@ -1314,7 +1510,7 @@ public sealed partial class InventoryReportRunner : IReportRunner
         {
             switch (by.Reason)
             {
-                case MovementReason.Purchase:
+                case MovementReason.PurchaseReceipt:
                     received += by.Quantity;
                     break;
                 case MovementReason.Sale:
@@ -1323,7 +1519,7 @@ public sealed partial class InventoryReportRunner : IReportRunner
                 case MovementReason.Damage:
                 // Damage and loss are counted under the returned tile. Every reason not listed
                 // here is counted as adjusted.
-                case MovementReason.Lost:
+                case MovementReason.LossOrTheft:
                     returned += by.Quantity;
                     break;
                 default:

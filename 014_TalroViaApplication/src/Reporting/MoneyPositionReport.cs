@@ -97,7 +97,7 @@ public sealed class ViewMoneyPositionReportOperation
 
     protected override PermissionKey RequiredPermission => Permissions.ReportViewFinancial;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.FinancialReport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override async Task<MoneyPositionReport> ExecuteAsync(
         UserActor actor,
@@ -112,11 +112,11 @@ public sealed class ViewMoneyPositionReportOperation
         {
             await AuditAsync(
                 actor,
-                AuditAction.ReportViewDenied,
-                AuditEntityType.FinancialReport,
+                AuditAction.OperationRefused,
+                AuditEntityType.Report,
                 entityUid: null,
-                oldValue: AuditValue.Absent,
-                newValue: AuditValue.FromText(Permissions.FinanceView.Name),
+                before: AuditValue.Absent,
+                after: AuditValue.FromText(Permissions.FinanceView.Name),
                 cancellationToken).ConfigureAwait(false);
             // A refused report keeps default dates and totals and has no rows; NothingHeld is
             // false for it, so it is not mistaken for an empty position.
@@ -136,7 +136,7 @@ public sealed class ViewMoneyPositionReportOperation
         var names = new Dictionary<int, List<string>>();
         // With no branch in the filter, account names come from the operation's own branch while
         // balances and movements are still queried with a null branch.
-        foreach (var account in accounts.ListOf(branch ?? ownBranchUid, activeOnly: true))
+        foreach (var account in accounts.ListOf(branch ?? ownBranchUid, includeArchived: false))
         {
             if (!names.TryGetValue(account.Code, out var list))
             {
@@ -152,7 +152,7 @@ public sealed class ViewMoneyPositionReportOperation
         long taken = 0;
         foreach (var account in ChartOfAccounts.All)
         {
-            if (account.Section != StatementSection.Assets)
+            if (account.Section != StatementSection.CashAndBank)
             {
                 continue;
             }
@@ -195,10 +195,10 @@ public sealed class ViewMoneyPositionReportOperation
             Permissions.ReportViewFinancial,
             to,
             lines,
-            held.TotalOf(StatementSection.Assets, currency))
+            held.TotalOf(StatementSection.CashAndBank, currency))
         {
             From = request.Range.From,
-            OpeningTotal = before.TotalOf(StatementSection.Assets, currency),
+            OpeningTotal = before.TotalOf(StatementSection.CashAndBank, currency),
             InTotal = Money.FromScaledUnits(sold, currency),
             OutTotal = Money.FromScaledUnits(taken, currency),
             Moved = movedSum,

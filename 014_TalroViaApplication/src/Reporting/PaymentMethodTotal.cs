@@ -1,4 +1,3 @@
-using TalroVia.Core.Dates;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;

@@ -14,5 +14,11 @@ public enum PriceDeviationKind
     /// must hold (§29.10.11).
     /// </summary>
     BelowMinimumSellingPrice = 2,
+
+    /// <summary>The store's name for <see cref="AboveMaximumRetailPrice"/>: priced over the ceiling.</summary>
+    Overcharged = AboveMaximumRetailPrice,
+
+    /// <summary>The store's name for <see cref="BelowMinimumSellingPrice"/>: priced under the floor.</summary>
+    Undercharged = BelowMinimumSellingPrice,
 }
 #pragma warning restore CA1040

@@ -6,16 +6,6 @@ using TalroVia.Core.Quantities;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Which way a deviation points.</summary>
-public enum PriceDeviationKind
-{
-    /// <summary>The line was sold below what the menu says it should cost. The common one.</summary>
-    BelowMenu,
-
-    /// <summary>The line was sold above it.</summary>
-    AboveMenu,
-}
-
 /// <summary>One line that was not sold at the price its menu says it should cost.</summary>
 [EditionFeature(Feature.SalesSuite)]
 public readonly record struct PriceDeviationRow(

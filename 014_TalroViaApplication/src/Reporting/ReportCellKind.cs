@@ -23,4 +23,7 @@ public enum ReportCellKind
     /// A day with no time part, shown in the reader's locale.
     /// </summary>
     Date,
+
+    /// <summary>The screen's name for <see cref="Count"/>: a plain number.</summary>
+    Number = Count,
 }

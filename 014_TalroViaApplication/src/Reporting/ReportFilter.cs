@@ -73,6 +73,12 @@ public readonly partial record struct ReportFilter(
     public Guid? TagUid { get; init; }
 
     /// <summary>
+    /// Whether the filter narrows to one cashier's sales, which is reading that person's
+    /// performance rather than the shop's.
+    /// </summary>
+    public bool NarrowsByCashier => CashierUid is not null;
+
+    /// <summary>
     /// An unfiltered report over a single range.
     /// </summary>
     public static ReportFilter Unfiltered(ReportRange range, ReportPreset? preset = null) =>

@@ -3,18 +3,6 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>What a column holds — so the window aligns it the way a cashier reads it.</summary>
-[EditionFeature(Feature.ReportingSuite)]
-public enum ReportCellKind
-{
-    /// <summary>A name, a word, a date.</summary>
-    Text,
-    /// <summary>A count.</summary>
-    Count,
-    /// <summary>Money, shown in the report's currency as a signed decimal.</summary>
-    Amount,
-}
-
 /// <summary>A report's column: what it is called, and how what it holds aligns.</summary>
 [EditionFeature(Feature.ReportingSuite)]
 public readonly record struct ReportColumn(string Heading, ReportCellKind Kind);
@@ -87,7 +75,7 @@ public readonly record struct ReportRowDrill(ReportTarget Target, string Identif
 
 /// <summary>One row of a report: its cells, one per column.</summary>
 [EditionFeature(Feature.ReportingSuite)]
-public readonly record struct ReportRow(IReadOnlyList<ReportCell> Cells)
+public readonly record struct ReportRow(params IReadOnlyList<ReportCell> Cells)
 {
     /// <summary>The row's cells — alias of <see cref="Cells"/> for the window's row contract.</summary>
     public IReadOnlyList<ReportCell> Values => Cells ?? Array.Empty<ReportCell>();

@@ -59,5 +59,14 @@ public enum ReportTarget
     DevicesToComplete = 604,
 
     NeverStockedProducts = 605,
+
+    /// <summary>The shell's name for <see cref="SalesHistory"/>: one sale, opened by its uid.</summary>
+    Sale = SalesHistory,
+
+    /// <summary>The shell's name for <see cref="CustomerStatement"/>.</summary>
+    Statement = CustomerStatement,
+
+    /// <summary>The shell's name for <see cref="GoodsReceipt"/>.</summary>
+    PurchaseReceipt = GoodsReceipt,
 }
 #pragma warning restore CA1040

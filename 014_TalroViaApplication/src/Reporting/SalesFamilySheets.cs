@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Globalization;
-using TalroVia.Core.Dates;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
@@ -271,7 +270,7 @@ internal static class SalesFamilySheets
                 {
                     // The sale identifier is written in invariant "D" form so that the drill
                     // target does not depend on culture.
-                    Drill = new ReportRowDrill(ReportTarget.SaleDetail,
+                    Drill = new ReportRowDrill(ReportTarget.SalesHistory,
                         sale.SaleUid.ToString("D", CultureInfo.InvariantCulture)),
                 });
         }
@@ -330,6 +329,461 @@ internal static class SalesFamilySheets
             RowsFound = report.SalesInWholeSet,
         };
     }
+
+    /// <summary>
+    /// Sales day by day (REP-200): one row per business day, the day still trading marked as
+    /// partial, with the period's headline tiles.
+    /// </summary>
+    internal static ReportSheet Daily(
+        ReportDefinition definition,
+        SalesGroupReport report,
+        ReportText text)
+    {
+        var total = report.Total;
+        var tax = Shows(report, row => row.Tax.ScaledUnits != 0);
+        var returns = total.Returns is not null;
+
+        var columns = new List<ReportColumn>
+        {
+            new(text.Of("reports.sales.column.day"), ReportCellKind.Date),
+            new(text.Of("reports.sales.column.number-of-sales"), ReportCellKind.Count),
+            new(text.Of("reports.port.column.items"), ReportCellKind.Count),
+            new(text.Of("reports.port.column.gross"), ReportCellKind.Money),
+            new(text.Of("reports.port.column.discounts"), ReportCellKind.Money),
+        };
+        if (tax)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.port.column.tax"), ReportCellKind.Money));
+        }
+
+        if (returns)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.port.column.returns"), ReportCellKind.Money));
+        }
+
+        columns.Add(new ReportColumn(text.Of("reports.sales.column.net-sales"), ReportCellKind.Money));
+        columns.Add(new ReportColumn(text.Of("reports.sales.column.average-sale"), ReportCellKind.Money));
+
+        var rows = new List<ReportRow>();
+        foreach (var row in report.Groups)
+        {
+            var day = SalesGroupings.PeriodStart(SalesGrouping.Day, row.Ordinal);
+            rows.Add(new ReportRow(DailyCells(row, tax, returns, DayLabel(day, report.OpenBusinessDay, text), text, day)));
+        }
+
+        var totals = DailyCells(total, tax, returns, Counted(text, "reports.sales.total.days", report.GroupsInWholeSet), text);
+        return ReportSheets.Of(definition, report.Range, columns, rows, text, Notices(report, returns, text)) with
+        {
+            Totals = new ReportRow(totals),
+            Tiles = HeadlineTiles(total, text),
+        };
+    }
+
+    /// <summary>
+    /// Sales by product (REP-202): what each product sold, with cost and profit beside it where
+    /// the reader may see cost, and each product's share of the period.
+    /// </summary>
+    internal static ReportSheet Product(
+        ReportDefinition definition,
+        SalesGroupReport report,
+        ReportText text)
+    {
+        var total = report.Total;
+        var whole = total.NetOfReturns;
+        var cost = report.CostStatus == CostAvailability.Projected;
+
+        var columns = new List<ReportColumn>
+        {
+            new(text.Of("reports.port.column.product"), ReportCellKind.Text),
+            new(text.Of("reports.sales.column.code"), ReportCellKind.Text),
+            new(text.Of("reports.sales.column.sold"), ReportCellKind.Quantity),
+            new(text.Of("reports.sales.column.number-of-sales"), ReportCellKind.Count),
+            new(text.Of("reports.sales.column.net-sales"), ReportCellKind.Money),
+        };
+        if (cost)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.port.column.cost"), ReportCellKind.Money));
+            columns.Add(new ReportColumn(text.Of("reports.sales.column.profit"), ReportCellKind.Money));
+            columns.Add(new ReportColumn(text.Of("reports.port.column.margin"), ReportCellKind.Percent));
+        }
+
+        columns.Add(new ReportColumn(text.Of("reports.sales.column.share"), ReportCellKind.Percent));
+
+        List<ReportCell> Cells(string label, string code, SalesGroupRow row)
+        {
+            var cells = new List<ReportCell>
+            {
+                ReportCell.Of(label),
+                ReportCell.Of(code),
+                QuantityCell(row.NetQuantity, text),
+                ReportCell.Of(text.Formatter.Count(row.Transactions), row.Transactions),
+                Amount(row.NetOfReturns, text),
+            };
+            AddCost(cells, cost, profit: true, row.NetCost, row.NetTaxable, text);
+            cells.Add(ShareCell(row.NetOfReturns, whole, text));
+            return cells;
+        }
+
+        var rows = new List<ReportRow>();
+        foreach (var row in report.Groups)
+        {
+            rows.Add(new ReportRow(Cells(
+                RestLabel(row, "reports.sales.row.all-other-products", text),
+                row.Code,
+                row)));
+        }
+
+        var totals = Cells(Counted(text, "reports.sales.total.products", report.GroupsInWholeSet), string.Empty, total);
+        // Units of different products do not add up, so the sold column stays empty on the total.
+        totals[2] = ReportCell.Empty;
+
+        var tiles = HeadlineTiles(total, text);
+        if (BestOf(report) is { } best)
+        {
+            tiles.Add(new ReportTile(
+                text.Of("reports.sales.tile.best-seller"),
+                best.Label,
+                Number: null,
+                Kind: ReportCellKind.Text)
+            {
+                Caption = text.Of("reports.sales.caption.best-seller")
+                    .Replace("{amount}", text.Formatter.Amount(best.NetOfReturns), StringComparison.Ordinal)
+                    .Replace("{sold}", best.NetQuantity.IsSpecified ? text.Formatter.Quantity(best.NetQuantity) : string.Empty, StringComparison.Ordinal),
+            });
+        }
+
+        return ReportSheets.Of(definition, report.Range, columns, rows, text, Notices(report, total.Returns is not null, text)) with
+        {
+            Totals = new ReportRow(totals),
+            Tiles = tiles,
+        };
+    }
+
+    /// <summary>
+    /// Sales by category or by brand (REP-203): each one's net sales and share, with profit where
+    /// the reader may see it, and a notice where the split changed during the period.
+    /// </summary>
+    internal static ReportSheet Category(
+        ReportDefinition definition,
+        SalesGroupReport report,
+        bool profit,
+        ReportText text)
+    {
+        var brand = report.Grouping == SalesGrouping.Brand;
+        var total = report.Total;
+        var whole = total.NetOfReturns;
+        var cost = profit && report.CostStatus == CostAvailability.Projected;
+
+        var columns = new List<ReportColumn>
+        {
+            new(text.Of(brand ? "reports.port.column.brand" : "reports.port.column.category"), ReportCellKind.Text),
+            new(text.Of("reports.sales.column.number-of-sales"), ReportCellKind.Count),
+            new(text.Of("reports.sales.column.net-sales"), ReportCellKind.Money),
+        };
+        if (cost)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.port.column.cost"), ReportCellKind.Money));
+            columns.Add(new ReportColumn(text.Of("reports.sales.column.profit"), ReportCellKind.Money));
+            columns.Add(new ReportColumn(text.Of("reports.port.column.margin"), ReportCellKind.Percent));
+        }
+
+        columns.Add(new ReportColumn(text.Of("reports.sales.column.share"), ReportCellKind.Percent));
+
+        List<ReportCell> Cells(string label, SalesGroupRow row)
+        {
+            var cells = new List<ReportCell>
+            {
+                ReportCell.Of(label),
+                ReportCell.Of(text.Formatter.Count(row.Transactions), row.Transactions),
+                Amount(row.NetOfReturns, text),
+            };
+            AddCost(cells, cost, profit: true, row.NetCost, row.NetTaxable, text);
+            cells.Add(ShareCell(row.NetOfReturns, whole, text));
+            return cells;
+        }
+
+        var rest = brand ? "reports.sales.row.all-other-brands" : "reports.sales.row.all-other-categories";
+        var rows = new List<ReportRow>();
+        foreach (var row in report.Groups)
+        {
+            rows.Add(new ReportRow(Cells(RestLabel(row, rest, text), row)));
+        }
+
+        var totals = Cells(
+            Counted(text, brand ? "reports.sales.total.brands" : "reports.sales.total.categories", report.GroupsInWholeSet),
+            total);
+
+        var tiles = HeadlineTiles(total, text);
+        if (BestOf(report) is { } top)
+        {
+            tiles.Add(new ReportTile(
+                text.Of(brand ? "reports.sales.tile.top-brand" : "reports.sales.tile.top-category"),
+                top.Label,
+                Number: null,
+                Kind: ReportCellKind.Text)
+            {
+                Caption = ShareCaption("reports.sales.caption.net-after-returns", top.NetOfReturns, whole, text),
+            });
+        }
+
+        var notices = Notices(report, total.Returns is not null, text);
+        // The split is the one recorded at sale time; a period that began before the first
+        // recorded split, or that crosses a changeover, says so.
+        if (report.SnapshotFrom is not { } snapshot || snapshot > report.Range.From)
+        {
+            notices.Add(ChangeoverNotice(report, brand, text));
+        }
+
+        return ReportSheets.Of(definition, report.Range, columns, rows, text, notices) with
+        {
+            Totals = new ReportRow(totals),
+            Tiles = tiles,
+        };
+    }
+
+    /// <summary>
+    /// Sales by cashier (REP-205): what each cashier sold and their share of the period.
+    /// </summary>
+    internal static ReportSheet Cashiers(
+        ReportDefinition definition,
+        SalesGroupReport report,
+        ReportText text)
+    {
+        var total = report.Total;
+        var whole = total.NetOfReturns;
+        var returns = total.Returns is not null;
+
+        var columns = new List<ReportColumn>
+        {
+            new(text.Of("reports.port.column.cashier"), ReportCellKind.Text),
+            new(text.Of("reports.sales.column.number-of-sales"), ReportCellKind.Count),
+            new(text.Of("reports.port.column.items"), ReportCellKind.Count),
+            new(text.Of("reports.port.column.gross"), ReportCellKind.Money),
+            new(text.Of("reports.port.column.discounts"), ReportCellKind.Money),
+        };
+        if (returns)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.port.column.returns"), ReportCellKind.Money));
+        }
+
+        columns.Add(new ReportColumn(text.Of("reports.sales.column.net-sales"), ReportCellKind.Money));
+        columns.Add(new ReportColumn(text.Of("reports.sales.column.average-sale"), ReportCellKind.Money));
+        columns.Add(new ReportColumn(text.Of("reports.sales.column.share"), ReportCellKind.Percent));
+
+        var rows = new List<ReportRow>();
+        foreach (var row in report.Groups)
+        {
+            rows.Add(new ReportRow(CashierCells(RestLabel(row, "reports.sales.row.all-other-cashiers", text), row, returns, whole, text)));
+        }
+
+        var totals = CashierCells(Counted(text, "reports.sales.total.cashiers", report.GroupsInWholeSet), total, returns, whole, text);
+
+        var tiles = HeadlineTiles(total, text);
+        if (BestOf(report) is { } top)
+        {
+            tiles.Add(new ReportTile(
+                text.Of("reports.sales.tile.top-cashier"),
+                top.Label,
+                Number: null,
+                Kind: ReportCellKind.Text)
+            {
+                Caption = ShareCaption("reports.sales.caption.net-after-returns", top.NetOfReturns, whole, text),
+            });
+        }
+
+        return ReportSheets.Of(definition, report.Range, columns, rows, text, Notices(report, returns, text)) with
+        {
+            Totals = new ReportRow(totals),
+            Tiles = tiles,
+        };
+    }
+
+    /// <summary>
+    /// Sales by payment method (REP-206): what each method took and paid back. A sale taken
+    /// against credit is paid on no till method, so its bucket reads as against debt.
+    /// </summary>
+    internal static ReportSheet Methods(
+        ReportDefinition definition,
+        SalesGroupReport report,
+        ReportText text)
+    {
+        var total = report.Total;
+        var whole = total.NetOfReturns;
+
+        var columns = new List<ReportColumn>
+        {
+            new(text.Of("reports.port.column.method"), ReportCellKind.Text),
+            new(text.Of("reports.sales.column.payments"), ReportCellKind.Count),
+            new(text.Of("reports.sales.column.taken"), ReportCellKind.Money),
+            new(text.Of("reports.sales.column.paid-back"), ReportCellKind.Money),
+            new(text.Of("reports.sales.column.net-sales"), ReportCellKind.Money),
+            new(text.Of("reports.sales.column.share"), ReportCellKind.Percent),
+        };
+
+        List<ReportCell> Cells(string label, SalesGroupRow row) =>
+        [
+            ReportCell.Of(label),
+            ReportCell.Of(text.Formatter.Count(row.Transactions), row.Transactions),
+            Amount(row.Net, text),
+            row.Returns is { } back ? Amount(back, text) : ReportCell.Empty,
+            Amount(row.NetOfReturns, text),
+            ShareCell(row.NetOfReturns, whole, text),
+        ];
+
+        var rows = new List<ReportRow>();
+        foreach (var row in report.Groups)
+        {
+            rows.Add(new ReportRow(Cells(RestLabel(row, "reports.sales.row.against-debt", text), row)));
+        }
+
+        var totals = Cells(Counted(text, "reports.sales.total.methods", report.GroupsInWholeSet), total);
+        // Shares of the whole add up to the whole, so the total says nothing in that column.
+        totals[^1] = ReportCell.Empty;
+
+        var tiles = new List<ReportTile>
+        {
+            Tile(text, "reports.sales.tile.taken", total.Net, upIsGood: true),
+        };
+        if (total.Returns is { } paidBack)
+        {
+            tiles.Add(Tile(text, "reports.sales.tile.paid-back", paidBack, upIsGood: false));
+        }
+
+        return ReportSheets.Of(definition, report.Range, columns, rows, text, Notices(report, total.Returns is not null, text)) with
+        {
+            Totals = new ReportRow(totals),
+            Tiles = tiles,
+        };
+    }
+
+    /// <summary>
+    /// Sales by hour of the day (REP-207): each clock hour's trade, with the busiest and quietest
+    /// hours and the lunch and evening windows' share of the day.
+    /// </summary>
+    internal static ReportSheet Hourly(
+        ReportDefinition definition,
+        SalesGroupReport report,
+        ReportText text)
+    {
+        var total = report.Total;
+        var whole = total.NetOfReturns;
+
+        var columns = new List<ReportColumn>
+        {
+            new(text.Of("reports.port.column.hour"), ReportCellKind.Text),
+            new(text.Of("reports.sales.column.number-of-sales"), ReportCellKind.Count),
+            new(text.Of("reports.port.column.items"), ReportCellKind.Count),
+            new(text.Of("reports.sales.column.net-sales"), ReportCellKind.Money),
+            new(text.Of("reports.sales.column.average-sale"), ReportCellKind.Money),
+            new(text.Of("reports.sales.column.share"), ReportCellKind.Percent),
+        };
+
+        List<ReportCell> Cells(string label, SalesGroupRow row) =>
+        [
+            ReportCell.Of(label),
+            ReportCell.Of(text.Formatter.Count(row.Transactions), row.Transactions),
+            ReportCell.Of(text.Formatter.Count(row.Items), row.Items),
+            Amount(row.NetOfReturns, text),
+            Amount(row.AverageNetSale, text),
+            ShareCell(row.NetOfReturns, whole, text),
+        ];
+
+        // The hours are listed in clock order whatever order the store returned them in.
+        var byHour = new Dictionary<int, SalesGroupRow>();
+        foreach (var row in report.Groups)
+        {
+            byHour[(int)row.Ordinal] = row;
+        }
+
+        var rows = new List<ReportRow>();
+        foreach (var (hour, row) in byHour.OrderBy(pair => pair.Key))
+        {
+            rows.Add(new ReportRow(Cells(HourLabel(hour, text), row)));
+        }
+
+        var totals = Cells(Counted(text, "reports.sales.total.hours", report.GroupsInWholeSet), total);
+        totals[^1] = ReportCell.Empty;
+
+        var tiles = HeadlineTiles(total, text);
+        // Only hours that traded compete for busiest and quietest; ties go to the earlier hour.
+        var traded = byHour.Where(pair => pair.Value.Transactions > 0).OrderBy(pair => pair.Key).ToList();
+        if (traded.Count > 0)
+        {
+            var busiest = traded.Aggregate((best, next) =>
+                next.Value.NetOfReturns.ScaledUnits > best.Value.NetOfReturns.ScaledUnits ? next : best);
+            var quietest = traded.Aggregate((low, next) =>
+                next.Value.NetOfReturns.ScaledUnits < low.Value.NetOfReturns.ScaledUnits ? next : low);
+            tiles.Add(HourTile(text, "reports.sales.tile.busiest-hour", busiest.Key, busiest.Value));
+            tiles.Add(HourTile(text, "reports.sales.tile.quietest-hour", quietest.Key, quietest.Value));
+        }
+
+        AddWindowTile(tiles, text, "reports.sales.tile.lunch", byHour, LunchFrom, LunchTo, whole);
+        AddWindowTile(tiles, text, "reports.sales.tile.evening", byHour, EveningFrom, EveningTo, whole);
+
+        return ReportSheets.Of(definition, report.Range, columns, rows, text, Notices(report, total.Returns is not null, text)) with
+        {
+            Totals = new ReportRow(totals),
+            Tiles = tiles,
+        };
+    }
+
+    /// <summary>The three headline tiles every grouped sheet opens with: net sales after
+    /// returns, the number of sales, and the average sale, with returns beside them when the
+    /// period carries a returns figure.</summary>
+    private static List<ReportTile> HeadlineTiles(SalesGroupRow total, ReportText text)
+    {
+        var tiles = new List<ReportTile>
+        {
+            Tile(text, "reports.sales.tile.net-sales", total.NetOfReturns, upIsGood: true,
+                captionKey: "reports.sales.caption.net-after-returns"),
+            new(
+                text.Of("reports.sales.tile.number-of-sales"),
+                text.Formatter.Count(total.Transactions),
+                total.Transactions,
+                ReportCellKind.Count),
+            Tile(text, "reports.sales.tile.average-sale", total.AverageNetSale, upIsGood: true),
+        };
+        if (total.Returns is { } refunded)
+        {
+            tiles.Add(Tile(text, "reports.sales.tile.returns", refunded, upIsGood: false));
+        }
+
+        return tiles;
+    }
+
+    /// <summary>Whether any group, or the total, carries the figure the test looks for.</summary>
+    private static bool Shows(SalesGroupReport report, Func<SalesGroupRow, bool> test) =>
+        test(report.Total) || report.Groups.Any(test);
+
+    /// <summary>The group that sold the most after returns, or <c>null</c> where none sold.
+    /// A group without a label (a rolled-up rest) never wins.</summary>
+    private static SalesGroupRow? BestOf(SalesGroupReport report)
+    {
+        SalesGroupRow? best = null;
+        foreach (var row in report.Groups)
+        {
+            if (string.IsNullOrEmpty(row.Label) || row.NetOfReturns.ScaledUnits <= 0)
+            {
+                continue;
+            }
+
+            if (best is not { } current || row.NetOfReturns.ScaledUnits > current.NetOfReturns.ScaledUnits)
+            {
+                best = row;
+            }
+        }
+
+        return best;
+    }
+
+    /// <summary>A group's own label, or the rest caption for the unnamed group that gathers
+    /// everything past the listed ones.</summary>
+    private static string RestLabel(SalesGroupRow row, string restKey, ReportText text) =>
+        string.IsNullOrEmpty(row.Label) ? text.Of(restKey) : row.Label;
+
+    /// <summary>A count total, "{count} days" and the like.</summary>
+    private static string Counted(ReportText text, string key, int count) =>
+        text.Of(key).Replace("{count}", text.Formatter.Count(count), StringComparison.Ordinal);
 
     private static List<string> Notices(SalesGroupReport report, bool returnsShown, ReportText text)
     {

@@ -57,7 +57,7 @@ public abstract class SalesReportOperation<TRequest, TResult> : GuardedOperation
 
         // The audit row names the missing permission as its after value, so the record shows which
         // right was lacking.
-        await AuditAsync(actor, AuditAction.Refused, AuditEntityType.Report, targetUid: null,
+        await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, entityUid: null,
             before: AuditValue.Absent, after: AuditValue.FromText(Permissions.ReportViewStaffPerformance.Name), cancellationToken).ConfigureAwait(false);
         return false;
     }

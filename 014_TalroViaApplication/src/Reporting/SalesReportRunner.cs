@@ -52,6 +52,9 @@ public sealed partial class SalesReportRunner : IReportRunner
 
     public ReportFamily Family => ReportFamily.Sales;
 
+    /// <summary>Whether <paramref name="id"/> is one of this family's reports: the ids the selector maps.</summary>
+    public bool Projects(ReportId id) => Selector(id) is not null;
+
     public async Task<ReportRun> RunAsync(
         ReportDefinition definition,
         ReportRunRequest request,
@@ -250,6 +253,62 @@ public sealed partial class SalesReportRunner : IReportRunner
             ("rpt-sal-013", SalesGrouping.HourOfDay) => SalesFamilySheets.Hourly(definition, report, text),
             _ => Grouped(definition, report, text),
         };
+
+    /// <summary>
+    /// Any grain without a sheet of its own (months, weekdays, customers, sale types and the
+    /// like): one row per group with its sales, gross, discounts, tax and net, and the period's
+    /// total beneath.
+    /// </summary>
+    private static ReportSheet Grouped(ReportDefinition definition, SalesGroupReport report, ReportText text)
+    {
+        var returns = report.Total.Returns is not null;
+        var columns = new List<ReportColumn>
+        {
+            new(text.Of(HeadingFor(report.Grouping)), ReportCellKind.Text),
+            new(text.Of("reports.sales.column.number-of-sales"), ReportCellKind.Count),
+            new(text.Of("reports.port.column.gross"), ReportCellKind.Money),
+            new(text.Of("reports.port.column.discounts"), ReportCellKind.Money),
+            new(text.Of("reports.port.column.tax"), ReportCellKind.Money),
+            new(text.Of("reports.port.column.net"), ReportCellKind.Money),
+        };
+        if (returns)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.port.column.returns"), ReportCellKind.Money));
+            columns.Add(new ReportColumn(text.Of("reports.sales.column.net-sales"), ReportCellKind.Money));
+        }
+
+        List<ReportCell> Cells(string label, SalesGroupRow row)
+        {
+            var cells = new List<ReportCell>
+            {
+                ReportCell.Of(label),
+                ReportCell.Of(text.Formatter.Count(row.Transactions), row.Transactions),
+                Amount(row.Gross, text),
+                Amount(row.Discounts, text),
+                Amount(row.Tax, text),
+                Amount(row.Net, text),
+            };
+            if (returns)
+            {
+                cells.Add(row.Returns is { } refunded ? Amount(refunded, text) : ReportCell.Empty);
+                cells.Add(Amount(row.NetOfReturns, text));
+            }
+
+            return cells;
+        }
+
+        var rows = new List<ReportRow>();
+        foreach (var row in report.Groups)
+        {
+            rows.Add(new ReportRow(Cells(LabelOf(report.Grouping, row, text), row)));
+        }
+
+        var notices = report.Truncated ? new List<string> { text.Of("reports.port.notice.truncated") } : [];
+        return ReportSheets.Of(definition, report.Range, columns, rows, text, notices) with
+        {
+            Totals = new ReportRow(Cells(text.Of("reports.port.column.total"), report.Total)),
+        };
+    }
 
     /// <summary>
     /// Every period grain shares one heading because the row label already carries the period's

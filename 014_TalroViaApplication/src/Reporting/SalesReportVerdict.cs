@@ -11,6 +11,9 @@ public enum SalesSummaryVerdict
     /// </summary>
     Reported = 1,
     StaffPerformanceRefused = 2,
+
+    /// <summary>The store's name for <see cref="Reported"/>.</summary>
+    Loaded = Reported,
 }
 
 /// <summary>How the whole part answered.</summary>
@@ -30,4 +33,7 @@ public enum SalesSuiteVerdict
     /// let somebody see.
     /// </summary>
     ProfitRefused = 3,
+
+    /// <summary>The store's name for <see cref="Reported"/>.</summary>
+    Available = Reported,
 }

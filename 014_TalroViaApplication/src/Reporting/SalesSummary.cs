@@ -6,17 +6,6 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// How a sales report request was treated: opened, or refused because it narrowed to a cashier without the authority
-/// to read staff performance.
-/// </summary>
-public enum SalesSummaryVerdict
-{
-    Opened,
-
-    StaffPerformanceRefused
-}
-
-/// <summary>
 /// The first report TalroVia ships: everything that sold between <see cref="ReportRange.From"/> and
 /// <see cref="ReportRange.To"/> at a branch.
 ///
@@ -176,7 +165,7 @@ public sealed class ViewSalesSummaryOperation(
         // empty summary is returned.
         if (!actor.Permissions.Has(Permissions.ReportViewStaffPerformance))
         {
-            await AuditAsync(actor, AuditAction.Refused, AuditEntityType.Report, null,
+            await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, null,
                     AuditValue.Absent, AuditValue.FromText(Permissions.ReportViewStaffPerformance.Name), cancellationToken)
                 .ConfigureAwait(false);
 
@@ -185,7 +174,7 @@ public sealed class ViewSalesSummaryOperation(
 
         // Reading a cashier's records is a sensitive read, stamped with who and, where known, the actor's own register.
         return SensitiveReads.Record(audit, new SensitiveRead(
-            SensitiveReadKind.StaffPerformance, actor.UserUid, branchUid, AuditEntityType.Report)
+            SensitiveReadKind.StaffPerformance, actor.UserUid, branchUid, AuditEntityType.Report, null)
             {
                 RegisterUid = OwnRegisterUid == Guid.Empty ? null : OwnRegisterUid,
 

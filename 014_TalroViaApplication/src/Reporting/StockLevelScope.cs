@@ -15,4 +15,7 @@ public enum StockLevelScope
     /// not a reorder to raise.
     /// </summary>
     Out = 2,
+
+    /// <summary>The store's name for <see cref="Low"/>: at or below the reorder level.</summary>
+    AtOrBelow = Low,
 }

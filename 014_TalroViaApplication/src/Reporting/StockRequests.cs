@@ -105,12 +105,12 @@ public readonly record struct StockSummaryRow(
                 return StockShelfStatus.BelowZero;
             }
 
-            // Only Out and Low map to their own shelves; any other condition, including one added
+            // Only OutOfStock and LowStock map to their own shelves; any other condition, including one added
             // to StockCondition later, falls through to InStock.
             return Replenishment.Classify(OnHand, Minimum) switch
             {
-                StockCondition.Out => StockShelfStatus.OutOfStock,
-                StockCondition.Low => StockShelfStatus.Low,
+                StockCondition.OutOfStock => StockShelfStatus.OutOfStock,
+                StockCondition.LowStock => StockShelfStatus.Low,
                 _ => StockShelfStatus.InStock,
             };
         }
@@ -126,30 +126,6 @@ public readonly record struct StockSummaryRow(
     /// </summary>
     public Quantity Available =>
         OnHand.IsSpecified && Expired.IsSpecified ? OnHand - Expired : OnHand;
-}
-
-/// <summary>
-/// Where a product stands against its reorder level, as a shelf.
-/// <para>
-/// The shelves a position is grouped and coloured on. Kept apart from Domain's
-/// <see cref="StockCondition"/> because that one has no reading for a negative quantity,
-/// and the grid has a shelf for it.
-/// </para>
-/// </summary>
-[EditionFeature(Feature.BasicReports)]
-public enum StockShelfStatus
-{
-    /// <summary>Above the reorder level, or no quantity specified.</summary>
-    InStock,
-
-    /// <summary>Not above the reorder level.</summary>
-    Low,
-
-    /// <summary>Zero — reorderable, but nothing shipable today.</summary>
-    OutOfStock,
-
-    /// <summary>Filed negative — the till sold what was never received.</summary>
-    BelowZero,
 }
 
 /// <summary>
@@ -194,24 +170,6 @@ public readonly record struct StockSummaryReport(
     /// Whether no positions were found — the report still carries the date it was taken at.
     /// </summary>
     public bool NothingHeld => MatchedRows == 0;
-}
-
-/// <summary>
-/// Which part of stock on hand a stock-level question is about.
-/// <para>
-/// A named choice rather than a nullable threshold: a consumer that needs low stock says
-/// so, and a consumer that handed in a bare qty value here would have to decide for
-/// itself whether zero belongs to it.
-/// </para>
-/// </summary>
-[EditionFeature(Feature.BasicReports)]
-public enum StockLevelScope
-{
-    /// <summary>At or below the product's reorder level.</summary>
-    Low,
-
-    /// <summary>No stock at all.</summary>
-    Out,
 }
 
 /// <summary>

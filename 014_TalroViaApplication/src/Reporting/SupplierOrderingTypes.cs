@@ -4,20 +4,6 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>A figure a supplier's set of figures can carry.</summary>
-public enum SupplierFigure
-{
-    Outstanding,
-
-    Paid,
-
-    OutflowPayment,
-
-    OutflowReturn,
-
-    OutflowReversal,
-}
-
 /// <summary>
 /// A sparse set of figures — only the keys a report carries appear in it. Money amounts and plain
 /// counts are held side by side.

@@ -47,39 +47,39 @@ public sealed class SupplierReportCatalog : IReportFamilyCatalog
     public IReadOnlyList<ReportDefinition> Definitions =>
     [
         new(Purchases, ReportFamily.Supplier, View, Export,
-            titleKey: "reports.suppliers.bought.name", descriptionKey: "reports.suppliers.bought.description",
-            dimensions: ReportDimensions.Branch | ReportDimensions.Location | ReportDimensions.Product | ReportDimensions.Category | ReportDimensions.Supplier | ReportDimensions.Brand,
-            operation: typeof(ViewSupplierReportOperation), drillTarget: Statement, false, null),
+            NameKey: "reports.suppliers.bought.name", DescriptionKey: "reports.suppliers.bought.description",
+            Honours: ReportDimensions.Branch | ReportDimensions.Location | ReportDimensions.Product | ReportDimensions.Category | ReportDimensions.Supplier | ReportDimensions.Brand,
+            OperationType: typeof(ViewSupplierReportOperation), DrillTo: Statement, false, null),
         new(Payments, ReportFamily.Supplier, View, Export,
-            titleKey: "reports.suppliers.paid.name", descriptionKey: "reports.suppliers.paid.description",
-            dimensions: ReportDimensions.Branch | ReportDimensions.Supplier,
-            operation: typeof(ViewSupplierReportOperation), drillTarget: null, true, null),
+            NameKey: "reports.suppliers.paid.name", DescriptionKey: "reports.suppliers.paid.description",
+            Honours: ReportDimensions.Branch | ReportDimensions.Supplier,
+            OperationType: typeof(ViewSupplierReportOperation), DrillTo: null, true, null),
         new(Payables, ReportFamily.Supplier, View, Export,
-            titleKey: "reports.suppliers.owe.name", descriptionKey: "reports.suppliers.owe.description",
-            dimensions: ReportDimensions.Supplier,
-            operation: typeof(ViewSupplierReportOperation), drillTarget: Statement, false, null)
+            NameKey: "reports.suppliers.owe.name", DescriptionKey: "reports.suppliers.owe.description",
+            Honours: ReportDimensions.Supplier,
+            OperationType: typeof(ViewSupplierReportOperation), DrillTo: Statement, false, null)
         {
             AlsoRequires = Permissions.SupplierViewBalance,
         },
         // A supplier statement is company-wide, so it nominates no drill target of its own.
         new(Statement, ReportFamily.Supplier, View, Export,
-            titleKey: "reports.suppliers.statement.name", descriptionKey: "reports.suppliers.statement.description",
-            dimensions: ReportDimensions.None,
-            operation: typeof(ViewSupplierReportOperation), drillTarget: null, true, null)
+            NameKey: "reports.suppliers.statement.name", DescriptionKey: "reports.suppliers.statement.description",
+            Honours: ReportDimensions.None,
+            OperationType: typeof(ViewSupplierReportOperation), DrillTo: null, true, null)
         {
             AlsoRequires = Permissions.SupplierViewBalance,
         },
         new(PurchaseHistory, ReportFamily.Supplier, View, Export,
-            titleKey: "reports.suppliers.bought-by-product.name", descriptionKey: "reports.suppliers.bought-by-product.description",
-            dimensions: ReportDimensions.Branch | ReportDimensions.Location | ReportDimensions.Product | ReportDimensions.Category | ReportDimensions.Supplier | ReportDimensions.Brand,
-            operation: typeof(ViewSupplierReportOperation), drillTarget: null, true, null),
+            NameKey: "reports.suppliers.bought-by-product.name", DescriptionKey: "reports.suppliers.bought-by-product.description",
+            Honours: ReportDimensions.Branch | ReportDimensions.Location | ReportDimensions.Product | ReportDimensions.Category | ReportDimensions.Supplier | ReportDimensions.Brand,
+            OperationType: typeof(ViewSupplierReportOperation), DrillTo: null, true, null),
         new(PurchaseOrders, ReportFamily.Supplier, View, Export,
-            titleKey: "reports.suppliers.orders.name", descriptionKey: "reports.suppliers.orders.description",
-            dimensions: ReportDimensions.Location | ReportDimensions.Supplier,
-            operation: typeof(ViewSupplierReportOperation), drillTarget: null, true, null),
+            NameKey: "reports.suppliers.orders.name", DescriptionKey: "reports.suppliers.orders.description",
+            Honours: ReportDimensions.Location | ReportDimensions.Supplier,
+            OperationType: typeof(ViewSupplierReportOperation), DrillTo: null, true, null),
         new(PurchaseReturns, ReportFamily.Supplier, View, Export,
-            titleKey: "reports.suppliers.returns.name", descriptionKey: "reports.suppliers.returns.description",
-            dimensions: ReportDimensions.Branch | ReportDimensions.Location | ReportDimensions.Product | ReportDimensions.Category | ReportDimensions.Supplier | ReportDimensions.Brand,
-            operation: typeof(ViewSupplierReportOperation), drillTarget: null, true, null),
+            NameKey: "reports.suppliers.returns.name", DescriptionKey: "reports.suppliers.returns.description",
+            Honours: ReportDimensions.Branch | ReportDimensions.Location | ReportDimensions.Product | ReportDimensions.Category | ReportDimensions.Supplier | ReportDimensions.Brand,
+            OperationType: typeof(ViewSupplierReportOperation), DrillTo: null, true, null),
     ];
 }

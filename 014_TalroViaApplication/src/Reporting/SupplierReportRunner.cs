@@ -30,17 +30,40 @@ public sealed partial class SupplierReportRunner : IReportRunner
 
     public ReportFamily Family => ReportFamily.Supplier;
 
+    /// <summary>Whether <paramref name="id"/> is one of this family's reports: the ids the selector maps.</summary>
+    public bool Projects(ReportId id) => Selector(id) is not null;
+
     public async Task<ReportRun> RunAsync(ReportDefinition definition, ReportRunRequest request, UserActor actor, ReportText text, CancellationToken cancellationToken)
     {
+        ArgumentNullException.ThrowIfNull(definition);
+        ArgumentNullException.ThrowIfNull(actor);
+
         var report = Selector(definition.Id) ?? throw new ArgumentException(
             $"'{definition.Id.Value}' is not a supplier report.", nameof(definition));
 
-        var filter = Scoping(definition, request.Options);
-        var suite = await ReadAsync(actor, report, filter, request.RowLimit > 0 ? request.RowLimit : 0, cancellationToken).ConfigureAwait(false);
-        var earlier = request.Compare && suite.Range is not null
-            ? await ReadAsync(actor, report, filter with { Window = suite.Range.Previous() }, 0, cancellationToken).ConfigureAwait(false)
-            : null;
-        return new ReportRun(Project(definition, suite, text, request.Compare, earlier), 0);
+        var filter = request.Filter;
+        var outcome = await ReadAsync(actor, report, filter, request.RowLimit > 0 ? request.RowLimit : 0, cancellationToken).ConfigureAwait(false);
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            return ReportRun.Refused(outcome.Permission);
+        }
+
+        var suite = outcome.Result;
+
+        // The earlier period is read only where a comparison range was asked for; a refused or
+        // unreported earlier run leaves the tiles without their previous figures.
+        var comparing = request.CompareWith is not null;
+        SupplierReportSuite? earlier = null;
+        if (request.CompareWith is { } prior)
+        {
+            var compared = await ReadAsync(actor, report, filter with { Range = prior }, 0, cancellationToken).ConfigureAwait(false);
+            if (compared.Verdict == GuardVerdict.Executed && compared.Result.Verdict == SupplierReportVerdict.Reported)
+            {
+                earlier = compared.Result;
+            }
+        }
+
+        return ReportRun.Of(Project(definition, suite, text, comparing, earlier));
     }
 
     private Task<GuardedOutcome<SupplierReportSuite>> ReadAsync(UserActor actor, SupplierReport report, ReportFilter filter, int rowLimit, CancellationToken cancellationToken) =>
@@ -139,6 +162,121 @@ public sealed partial class SupplierReportRunner : IReportRunner
         }
 
         return notices;
+    }
+
+    // ---- Report 1: what was bought, supplier by supplier --------------------
+
+    private static Projection Purchases(SupplierReportSuite suite, ReportText text)
+    {
+        // The balance columns show only where the store filled them, which it does for a reader
+        // who may see what is owed.
+        var withBalances = suite.PurchaseRows.Any(row => row.OwedNow is not null)
+            || suite.PurchaseTotals is { OwedNow: not null };
+
+        var columns = new List<ReportColumn>
+        {
+            new(text.Of("reports.suppliers.column.supplier"), ReportCellKind.Text),
+            new(text.Of("reports.suppliers.column.bills"), ReportCellKind.Count),
+            new(text.Of("reports.suppliers.column.on-bills"), ReportCellKind.Money),
+            new(text.Of("reports.suppliers.column.quick"), ReportCellKind.Money),
+            new(text.Of("reports.suppliers.column.sent-back"), ReportCellKind.Money),
+        };
+        if (withBalances)
+        {
+            columns.Add(new ReportColumn(text.Of("reports.suppliers.column.paid"), ReportCellKind.Money));
+            columns.Add(new ReportColumn(text.Of("reports.suppliers.column.owed-at-start"), ReportCellKind.Money));
+            columns.Add(new ReportColumn(text.Of("reports.suppliers.column.owed-now"), ReportCellKind.Money));
+        }
+
+        List<ReportCell> Cells(string label, SupplierPurchaseRow row)
+        {
+            var cells = new List<ReportCell>
+            {
+                ReportCell.Of(label),
+                ReportCell.Of(text.Formatter.Count(row.Bills), row.Bills),
+                Amount(row.Net, text),
+                Amount(row.Quick, text),
+                Amount(row.Returns, text),
+            };
+            if (withBalances)
+            {
+                cells.Add(MaybeAmount(row.Paid, text));
+                cells.Add(MaybeAmount(row.OwedAtStart, text));
+                cells.Add(MaybeAmount(row.OwedNow, text));
+            }
+
+            return cells;
+        }
+
+        var rows = new List<ReportRow>();
+        foreach (var row in suite.PurchaseRows)
+        {
+            // The suppliers past the row limit arrive as one rolled-up row, which leads nowhere.
+            rows.Add(row.IsRollUp
+                ? new ReportRow(Cells(text.Of("reports.suppliers.row.all-other-suppliers"), row))
+                : Drill(Cells(row.SupplierName, row), ReportTarget.SupplierStatement, row.SupplierUid));
+        }
+
+        var figures = suite.Numbers;
+        var suppliers = figures.Has(SupplierFigure.Suppliers)
+            ? figures.Count(SupplierFigure.Suppliers)
+            : suite.PurchaseRows.Count(row => !row.IsRollUp);
+        var totalLabel = Counted(text, "reports.suppliers.total.one", "reports.suppliers.total.many", suppliers);
+        var totals = suite.PurchaseTotals is { } total
+            ? new ReportRow(Cells(totalLabel, total))
+            : new ReportRow(
+            [
+                ReportCell.Of(totalLabel),
+                .. Enumerable.Repeat(ReportCell.Empty, columns.Count - 1),
+            ]);
+
+        var bills = figures.Count(SupplierFigure.Bills);
+        var deliveries = figures.Count(SupplierFigure.Deliveries);
+        var boughtDetail = deliveries > 0
+            ? Fill(
+                text.Of("reports.suppliers.detail.bills-deliveries"),
+                ("bills", text.Formatter.Count(bills)),
+                ("deliveries", text.Formatter.Count(deliveries)))
+            : Counted(text, "reports.suppliers.detail.bills-one", "reports.suppliers.detail.bills", bills);
+        var quickBills = figures.Count(SupplierFigure.QuickBills);
+        var tiles = new List<ReportTile>
+        {
+            MoneyTile(text, "reports.suppliers.tile.bought", figures.Amount(SupplierFigure.Bought, suite.Currency), true, detail: boughtDetail),
+            MoneyTile(
+                text, "reports.suppliers.tile.quick", figures.Amount(SupplierFigure.Quick, suite.Currency), true,
+                detail: Counted(text, "reports.suppliers.detail.quick-one", "reports.suppliers.detail.quick", quickBills)),
+        };
+
+        // Goods that came in without a bill yet are said apart from what is owed. They stand as
+        // of today, so the earlier period never fills in their tile.
+        var notCompared = new List<int>();
+        var notices = new List<string>();
+        var waitingCount = figures.Count(SupplierFigure.WaitingCount);
+        if (figures.Has(SupplierFigure.Waiting) && waitingCount > 0)
+        {
+            notCompared.Add(tiles.Count);
+            tiles.Add(MoneyTile(
+                text, "reports.suppliers.tile.waiting", figures.Amount(SupplierFigure.Waiting, suite.Currency), false,
+                detail: Counted(text, "reports.suppliers.detail.waiting-one", "reports.suppliers.detail.waiting", waitingCount)));
+            notices.Add("reports.suppliers.notice.waiting-not-owed");
+        }
+
+        if (suite.NarrowedToLines)
+        {
+            notices.Add("reports.suppliers.notice.lines-only");
+        }
+
+        if (suite.NarrowedByShelf)
+        {
+            notices.Add("reports.suppliers.notice.location-only");
+        }
+
+        return new Projection(columns, rows, totals, tiles)
+        {
+            Notices = notices,
+            RolledUp = suite.PurchaseRows.Any(row => row.IsRollUp),
+            NotCompared = notCompared,
+        };
     }
 
     // ---- Report 3: money you owe, by how overdue it is ---------------------
@@ -533,18 +671,18 @@ public sealed partial class SupplierReportRunner : IReportRunner
     {
         LedgerEntryType.OpeningBalance => "reports.suppliers.entry.opening-balance",
         LedgerEntryType.CreditSale => "reports.suppliers.entry.bill",
-        LedgerEntryType.SupplierPayment => "reports.suppliers.entry.payment",
-        LedgerEntryType.SalesReturn => "reports.suppliers.entry.return",
-        LedgerEntryType.Adjustment when line.Reduced.ScaledUnits > 0 => "reports.suppliers.entry.voided-bill",
-        LedgerEntryType.Adjustment when line.Billed.ScaledUnits > 0 => "reports.suppliers.entry.voided-payment",
+        LedgerEntryType.PaymentReceived => "reports.suppliers.entry.payment",
+        LedgerEntryType.Return => "reports.suppliers.entry.return",
+        LedgerEntryType.ManualAdjustment when line.Reduced.ScaledUnits > 0 => "reports.suppliers.entry.voided-bill",
+        LedgerEntryType.ManualAdjustment when line.Billed.ScaledUnits > 0 => "reports.suppliers.entry.voided-payment",
         _ => "reports.suppliers.entry.other",
     };
 
     private static ReportTarget StatementTarget(SupplierStatementLine line) => line.EntryType switch
     {
         LedgerEntryType.CreditSale => ReportTarget.PurchaseBill,
-        LedgerEntryType.SupplierPayment => ReportTarget.SupplierPayment,
-        LedgerEntryType.SalesReturn => ReportTarget.PurchaseReturn,
+        LedgerEntryType.PaymentReceived => ReportTarget.SupplierPayment,
+        LedgerEntryType.Return => ReportTarget.PurchaseReturn,
         _ => ReportTarget.None,
     };
 
@@ -636,8 +774,8 @@ public sealed partial class SupplierReportRunner : IReportRunner
     private static string StatusKey(PurchaseOrderStatus status) => status switch
     {
         PurchaseOrderStatus.Draft => "reports.suppliers.status.draft",
-        PurchaseOrderStatus.Processing => "reports.suppliers.status.waiting",
-        PurchaseOrderStatus.PartiallyReceived => "reports.suppliers.status.part-arrived",
+        PurchaseOrderStatus.Sent => "reports.suppliers.status.waiting",
+        PurchaseOrderStatus.PartReceived => "reports.suppliers.status.part-arrived",
         PurchaseOrderStatus.Received => "reports.suppliers.status.arrived",
         PurchaseOrderStatus.Closed => "reports.suppliers.status.closed",
         PurchaseOrderStatus.Cancelled => "reports.suppliers.status.cancelled",

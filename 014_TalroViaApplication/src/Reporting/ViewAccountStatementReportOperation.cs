@@ -54,7 +54,7 @@ public sealed class ViewAccountStatementReportOperation : GuardedOperation<Finan
         // by pulling its postings
         LedgerAccount? chartAccount = ChartOfAccounts.Find(request.AccountCode);
 
-        if (chartAccount is { Section: StatementSection.Profit } && !actor.Permissions.Has(Permissions.ReportViewProfit))
+        if (chartAccount is { Type: AccountType.Income or AccountType.Expense } && !actor.Permissions.Has(Permissions.ReportViewProfit))
             return AccountStatementReport.Refused(Permissions.ReportViewProfit, request.AccountCode);
 
         // The drill-through is a guarded operation of its own, so its refusal is passed on with
@@ -105,22 +105,22 @@ public sealed class ViewAccountStatementReportOperation : GuardedOperation<Finan
         CodeMovement movement = query.Rollup(request.Range, request.Filter.BranchUid).Movements
             .FirstOrDefault(candidate => candidate.AccountCode == request.AccountCode);
 
-        AccountStatementReport report = new(FinancialReportVerdict.Available, Permissions.ReportViewFinancial,
+        AccountStatementReport report = new(FinancialReportVerdict.Reported, Permissions.ReportViewFinancial,
             request.AccountCode, chartAccount?.LabelKey ?? UnclassifiedKey(request.AccountCode), request.Range, openingBalance, rows,
             closingBalance, drill.Result.Truncated)
         {
             Debits = Money.FromScaledUnits(movement.Debits, currency),
-            Credits = Money.FromScaledUnits(movement.Credits, currency)
+            Credits = Money.FromScaledUnits(movement.Credits, currency),
+
+            // Only accounts in the cash-and-bank section are flagged; an account missing from the
+            // chart is treated as not money.
+            IsMoney = chartAccount is { Section: StatementSection.CashAndBank },
+
+            // Several rows can come from one source document, so the ids are de-duplicated before
+            // their numbers are read.
+            Numbers = reports.ReadDocumentNumbers(
+                new List<Guid>(rows.Select(row => row.SourceUid).Distinct())),
         };
-
-        // Only accounts in the Money section are flagged; an account missing from the chart is
-        // treated as not money.
-        report.IsMoney = chartAccount is { Section: StatementSection.Money };
-
-        // Several rows can come from one source document, so the ids are de-duplicated before
-        // their numbers are read.
-        report.Numbers = reports.ReadDocumentNumbers(
-            new List<Guid>(rows.Select(row => row.SourceUid).Distinct()));
 
         return report;
     }

@@ -57,7 +57,7 @@ public sealed class ViewCashierSalesOperation : SalesReportOperation<SalesGroupR
         // The sensitive read is recorded through SensitiveReads with the audit writer, and the
         // read runs as the delegate passed to it. An empty register uid is written as null.
         return Task.FromResult(SensitiveReads.Record(Audit,
-            new SensitiveRead(SensitiveReadKind.ExtendedHistory, actor.UserUid, OwnBranchUid, AuditEntityType.Report, null)
+            new SensitiveRead(SensitiveReadKind.StaffSales, actor.UserUid, OwnBranchUid, AuditEntityType.Report, null)
             {
                 RegisterUid = OwnRegisterUid == Guid.Empty ? null : OwnRegisterUid,
                 Reason = FormattableString.Invariant($"sales-by-cashier {request.Range.From:yyyy-MM-dd}..{request.Range.To:yyyy-MM-dd}"),

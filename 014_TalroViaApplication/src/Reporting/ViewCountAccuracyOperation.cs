@@ -1,8 +1,6 @@
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
-using TalroVia.Core.Authentication;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Errors;
 
 namespace TalroVia.Application.Reporting;
 
@@ -58,7 +56,7 @@ public sealed class ViewCountAccuracyOperation : GuardedOperation<CountAccuracyR
     /// <summary>
     /// The refusal names the report.
     /// </summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.CountAccuracyReport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     /// <summary>
     /// Reads the report. Grouped by counter it needs the staff performance permission as well: without
@@ -84,7 +82,7 @@ public sealed class ViewCountAccuracyOperation : GuardedOperation<CountAccuracyR
                 // permission as the after value.
                 await AuditAsync(
                     actor,
-                    AuditAction.Denied,
+                    AuditAction.OperationRefused,
                     RefusedEntityType,
                     entityUid: null,
                     before: AuditValue.Absent,
@@ -105,10 +103,10 @@ public sealed class ViewCountAccuracyOperation : GuardedOperation<CountAccuracyR
             return SensitiveReads.Record(
                 audit,
                 new SensitiveRead(
-                    SensitiveReadKind.ReportView,
+                    SensitiveReadKind.StaffPerformance,
                     actor.UserUid,
                     branchUid,
-                    AuditEntityType.CountAccuracyReport,
+                    AuditEntityType.Report,
                     null)
                 {
                     RegisterUid = registers(),

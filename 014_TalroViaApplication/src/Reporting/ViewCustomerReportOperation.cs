@@ -95,7 +95,7 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
 
         // The denial records the missing permission's name and no customer, so the refusal row
         // itself discloses no personal data.
-        await AuditAsync(actor, AuditAction.SensitiveDataViewDenied, AuditEntityType.Report, null,
+        await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, null,
             AuditValue.Absent, AuditValue.FromText(Permissions.CustomerViewBalance.Name), cancellationToken).ConfigureAwait(false);
         return CustomerReport.Refused(CustomerReportVerdict.BalanceRefused, request.Kind, request.Range);
     }
@@ -118,7 +118,7 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
 
         return SensitiveReads.Record(
             audit,
-            new SensitiveRead(SensitiveReadKind.PersonalDataViewed, actor.UserUid, branchUid, AuditEntityType.Report, null)
+            new SensitiveRead(SensitiveReadKind.PersonalData, actor.UserUid, branchUid, AuditEntityType.Report, null)
             {
                 RegisterUid = OwnRegisterUid == Guid.Empty ? null : OwnRegisterUid,
                 // Person-free, per the overdue contract: the range is what makes two exports of the same
@@ -144,7 +144,7 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
             // A comparison read never discloses contacts and writes no sensitive-read row,
             // whatever rights the actor holds; the flag passed to the store and the one stamped on
             // the report must stay equal.
-            return FromOverdue(reports.ReadOverdue(request.Filter, request.AsAt, limit, contactsDisclosed: false), request, contactsDisclosed: false);
+            return FromOverdue(reports.ReadOverdue(request.Filter, request.AsAt, limit, includeContacts: false), request, contactsDisclosed: false);
         }
 
         // Holding the balance right but not the personal-data right still yields the overdue list,
@@ -157,12 +157,12 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
             // exists to withhold.
             return SensitiveReads.Record(
                 audit,
-                new SensitiveRead(SensitiveReadKind.PersonalDataViewed, actor.UserUid, branchUid, AuditEntityType.Report, null)
+                new SensitiveRead(SensitiveReadKind.PersonalData, actor.UserUid, branchUid, AuditEntityType.Report, null)
                 {
                     RegisterUid = OwnRegisterUid == Guid.Empty ? null : OwnRegisterUid,
                     Reason = FormattableString.Invariant($"rpt-cus-009 {request.Range.From:yyyy-MM-dd}..{request.Range.To:yyyy-MM-dd}"),
                 },
-                () => FromOverdue(reports.ReadOverdue(request.Filter, request.AsAt, limit, contactsDisclosed: false), request, contactsDisclosed: false));
+                () => FromOverdue(reports.ReadOverdue(request.Filter, request.AsAt, limit, includeContacts: false), request, contactsDisclosed: false));
         }
 
         // Only the holder of both rights reaches this branch: contacts are read and flagged as
@@ -170,12 +170,12 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
         // "phones" to set it apart from the withheld form.
         return SensitiveReads.Record(
             audit,
-            new SensitiveRead(SensitiveReadKind.SensitiveReportFull, actor.UserUid, branchUid, AuditEntityType.Report, null)
+            new SensitiveRead(SensitiveReadKind.PersonalData, actor.UserUid, branchUid, AuditEntityType.Report, null)
             {
                 RegisterUid = OwnRegisterUid == Guid.Empty ? null : OwnRegisterUid,
                 Reason = FormattableString.Invariant($"rpt-cus-009 {request.Range.From:yyyy-MM-dd}..{request.Range.To:yyyy-MM-dd} phones"),
             },
-            () => FromOverdue(reports.ReadOverdue(request.Filter, request.AsAt, limit, contactsDisclosed: true), request, contactsDisclosed: true));
+            () => FromOverdue(reports.ReadOverdue(request.Filter, request.AsAt, limit, includeContacts: true), request, contactsDisclosed: true));
     }
 
     private async Task<CustomerReport> ProfitabilityAsync(UserActor actor, CustomerReportRequest request, int limit, CancellationToken cancellationToken)
@@ -184,7 +184,7 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
         // is returned with no sensitive-read record.
         if (!actor.Permissions.Has(Permissions.ReportViewProfit))
         {
-            await AuditAsync(actor, AuditAction.SensitiveDataViewDenied, AuditEntityType.Report, null,
+            await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, null,
                 AuditValue.Absent, AuditValue.FromText(Permissions.ReportViewProfit.Name), cancellationToken).ConfigureAwait(false);
             // The verdict is ProfitRefused rather than BalanceRefused, so a caller can tell which
             // right was missing.
@@ -205,7 +205,7 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
         // asked for, when one was named.
         return SensitiveReads.Record(
             audit,
-            new SensitiveRead(SensitiveReadKind.PersonalDataViewed, actor.UserUid, branchUid, AuditEntityType.Customer,
+            new SensitiveRead(SensitiveReadKind.PersonalData, actor.UserUid, branchUid, AuditEntityType.Customer,
                 request.Filter.CustomerUid is { } customerUid && customerUid != Guid.Empty ? customerUid : null)
             {
                 RegisterUid = OwnRegisterUid == Guid.Empty ? null : OwnRegisterUid,

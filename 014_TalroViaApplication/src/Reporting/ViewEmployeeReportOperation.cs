@@ -14,7 +14,7 @@ namespace TalroVia.Application.Reporting;
 /// Print is not an operation any more (Chapter 13). This class builds <see cref="EmployeeReportSuite"/>,
 /// and the suite is recomputed from the pinned request rather than carried across.
 ///
-/// Every read is recorded as a <see cref="SensitiveReadKind.ReportViewed"/> row. Its reason is the report
+/// Every read is recorded as a <see cref="SensitiveReadKind.StaffPerformance"/> row. Its reason is the report
 /// id and the date range.
 ///
 /// A cashier needs this screen — it is how she checks her own shift — so <see cref="Permissions.ReportViewEmployee"/>
@@ -62,7 +62,7 @@ public sealed class ViewEmployeeReportOperation
     /// Refusal is audited (see the class doc). The one entity with exactly this meaning, rather than a
     /// borrowed one — a report is not a sale, and the log should not say it was.
     /// </summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.WorkerReport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override async Task<EmployeeReportSuite> ExecuteAsync(
         UserActor actor, EmployeeReportRequest request, CancellationToken cancellationToken)
@@ -83,7 +83,7 @@ public sealed class ViewEmployeeReportOperation
             {
                 // The refusal is written before returning, so naming a colleague always leaves a
                 // PermissionDenied row that names the withheld permission.
-                await AuditAsync(actor, AuditAction.PermissionDenied, AuditEntityType.WorkerReport, null,
+                await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, null,
                     AuditValue.Absent, AuditValue.FromText(Permissions.ReportViewStaffPerformance.Name),
                     cancellationToken, null, "").ConfigureAwait(false);
                 // No SensitiveRead is recorded on this path and the store is never read; the
@@ -102,11 +102,11 @@ public sealed class ViewEmployeeReportOperation
         var pinnedRequest = request with { Filter = filter };
 
         // No OriginationClass, so Record is called bare — there is no Outcome to carry on the record.
-        // What it stamps is the fixed ReportViewed kind and who asked.
+        // What it stamps is the fixed StaffPerformance kind and who asked.
         var suite = SensitiveReads.Record(
             audit,
-            new SensitiveRead(SensitiveReadKind.ReportViewed, actor.UserUid, branchUid,
-                AuditEntityType.WorkerReport)
+            new SensitiveRead(SensitiveReadKind.StaffPerformance, actor.UserUid, branchUid,
+                AuditEntityType.Report, null)
             {
                 RegisterUid = OwnRegisterUid == Guid.Empty ? null : OwnRegisterUid,
                 // What was read — the report and its date range, so two reads of different weeks are not

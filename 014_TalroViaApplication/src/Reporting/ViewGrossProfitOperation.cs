@@ -35,7 +35,7 @@ public sealed class ViewGrossProfitOperation : SalesReportOperation<SalesGroupRe
         // is refused and audited only for profit.
         if (!actor.Permissions.Has(Permissions.ReportViewProfit))
         {
-            await AuditAsync(actor, AuditAction.Refused, AuditEntityType.Report, targetUid: null,
+            await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, entityUid: null,
                 before: AuditValue.Absent, after: AuditValue.FromText(Permissions.ReportViewProfit.Name), cancellationToken).ConfigureAwait(false);
             return SalesGroupReport.Refused(SalesSuiteVerdict.ProfitRefused, request.Grouping, request.Range);
         }
@@ -44,7 +44,7 @@ public sealed class ViewGrossProfitOperation : SalesReportOperation<SalesGroupRe
         // covers narrowing within other groupings.
         if (request.Grouping == SalesGrouping.Cashier && !actor.Permissions.Has(Permissions.ReportViewStaffPerformance))
         {
-            await AuditAsync(actor, AuditAction.Refused, AuditEntityType.Report, targetUid: null,
+            await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, entityUid: null,
                 before: AuditValue.Absent, after: AuditValue.FromText(Permissions.ReportViewStaffPerformance.Name), cancellationToken).ConfigureAwait(false);
             return SalesGroupReport.Refused(SalesSuiteVerdict.StaffPerformanceRefused, request.Grouping, request.Range);
         }

@@ -75,7 +75,7 @@ public sealed class ViewMoneyOwedReportOperation : FinancialReportOperation<Mone
         // DateOnly.MaxValue asks for the statement as at every posting, so held money is the
         // current asset total of the branch in the configured currency.
         Money? held = actor.Permissions.Has(Permissions.FinanceView)
-            ? query.AsAt(DateOnly.MaxValue, request.Filter.BranchUid).TotalOf(StatementSection.Asset, currency)
+            ? query.AsAt(DateOnly.MaxValue, request.Filter.BranchUid).TotalOf(AccountType.Asset, currency)
             : null;
         return new MoneyOwedReport(FinancialReportVerdict.Reported, Permissions.ReportViewFinancial, customers, suppliers, held);
     }

@@ -41,7 +41,7 @@ public sealed class ViewSalesByGroupOperation : SalesReportOperation<SalesGroupR
         // audited on its own and a refused grouping never reaches the filter check.
         if (request.Grouping == SalesGrouping.Cashier && !actor.Permissions.Has(Permissions.ReportViewStaffPerformance))
         {
-            await AuditAsync(actor, AuditAction.Refused, AuditEntityType.Report, targetUid: null,
+            await AuditAsync(actor, AuditAction.OperationRefused, AuditEntityType.Report, entityUid: null,
                 before: AuditValue.Absent, after: AuditValue.FromText(Permissions.ReportViewStaffPerformance.Name), cancellationToken).ConfigureAwait(false);
             return SalesGroupReport.Refused(SalesSuiteVerdict.StaffPerformanceRefused, request.Grouping, request.Range);
         }

@@ -36,7 +36,7 @@ public sealed class ViewSupplierReportOperation
     /// </summary>
     protected override PermissionKey RequiredPermission => Permissions.ReportViewSupplier;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SupplierReport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override Task<SupplierReportSuite> ExecuteAsync(
         UserActor actor, SupplierReportRequest request, CancellationToken cancellationToken)

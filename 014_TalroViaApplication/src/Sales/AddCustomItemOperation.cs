@@ -35,7 +35,7 @@ public sealed class AddCustomItemOperation(
 
     protected override PermissionKey RequiredPermission => Permissions.SalesCustomItem;
     protected override OriginationClass Originates => OriginationClass.None;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SalesOrder;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Sale;
 
     protected override async Task<CartEntryResult> ExecuteAsync(
         UserActor actor, CustomItemRequest request, CancellationToken cancellationToken)
@@ -73,14 +73,14 @@ public sealed class AddCustomItemOperation(
         // The tax-inclusive setting is read at the moment the line is added, not when the
         // operation is built.
         var result = cart.AddLine(new CartEntryRequest(
-            ProductRef: null,
-            Title: description,
+            ProductUid: null,
+            Description: description,
             Sku: string.Empty,
             Quantity: request.Quantity,
             UnitPrice: request.UnitPrice,
             PriceIsTaxInclusive: priceIsTaxInclusive(),
-            TracksSerials: false,
-            HasFixedPrice: false));
+            MergeWithMatchingLine: false,
+            AffectsStock: false));
 
         // Nothing is audited when the cart refuses the line; the cart's own result is returned as
         // it is.
@@ -92,7 +92,7 @@ public sealed class AddCustomItemOperation(
         // The audit is written only after the line is in the cart, so a failing audit write leaves
         // the line added. The values are formatted with the invariant culture so that the scaled
         // integers read the same on every machine.
-        await AuditAsync(actor, AuditAction.SalesCustomLineAdded, AuditEntityType.SalesOrder,
+        await AuditAsync(actor, AuditAction.CustomItemAdded, AuditEntityType.Sale,
                 null, AuditValue.Absent,
                 AuditValue.FromText(System.FormattableString.Invariant(
                     $"qty_e6={request.Quantity.ScaledUnits};unit_price_e4={request.UnitPrice.ScaledUnits};item={description}")),

@@ -24,14 +24,14 @@ public sealed class AuditingShortcutAttemptRecorder(IAuditWriter audit, Guid bra
     // an attempt and not a change.
     audit.Enqueue(new AuditEvent
     {
-      Action = AuditAction.ShortcutAttemptRefused,
-      EntityType = AuditEntityType.SecurityRole,
+      Action = AuditAction.OperationRefused,
+      EntityType = AuditEntityType.Role,
       ActorUid = actor.UserUid,
       BeforeValue = AuditValue.Absent,
       AfterValue = AuditValue.FromText(permission.Name),
       BranchUid = branchUid,
       RegisterUid = registerUid,
-      OnlineState = AuditOnlineState.LanOrOffline
+      OnlineState = AuditOnlineState.Offline
     });
   }
 }

@@ -22,15 +22,15 @@ public readonly record struct CartOperationResult(
     IReadOnlyList<FloorHold>? FloorHolds = null)
 {
     /// <summary>
-    /// Only Added and Updated count as a change; every other outcome, including the two discount
+    /// Only Applied and LineRemoved count as a change; every other outcome, including the two discount
     /// refusals, leaves the cart as it was.
     /// </summary>
-    public bool Changed => Outcome is CartOperationOutcome.Added or CartOperationOutcome.Updated;
+    public bool Changed => Outcome is CartOperationOutcome.Applied or CartOperationOutcome.LineRemoved;
 
     /// <summary>
-    /// True only for the two refusals where a bill discount would push a line below its floor or
-    /// minimum price.
+    /// True only for the two refusals where the bill discount would be more than the edited lines
+    /// leave to discount.
     /// </summary>
     public bool BillDiscountBlockedTheEdit =>
-        Outcome is CartOperationOutcome.DiscountExceedsProductFloor or CartOperationOutcome.DiscountBelowMinimum;
+        Outcome is CartOperationOutcome.RefusedNothingDiscountable or CartOperationOutcome.RefusedDiscountExceedsBill;
 }

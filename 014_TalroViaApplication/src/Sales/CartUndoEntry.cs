@@ -84,7 +84,7 @@ public sealed class AddLineUndoEntry(SalesCart cart, CartLineInput line) : CartU
     public override SalesUndoAction Action => SalesUndoAction.AddLine;
 
     /// <inheritdoc/>
-    protected override bool Reverse() => Removed(this.Owner.RemoveLine(this.line.Id, force: false));
+    protected override bool Reverse() => Removed(this.Owner.RemoveLine(this.line.Id, mayDropBillDiscount: false));
 
     /// <inheritdoc/>
     protected override bool Reapply() => Applied(this.Owner.ReinsertLine(this.line, this.Owner.Lines.Count));
@@ -108,7 +108,7 @@ public sealed class RemoveLineUndoEntry(SalesCart cart, CartLineInput line, int 
     protected override bool Reverse() => Applied(this.Owner.ReinsertLine(this.line, this.index));
 
     /// <inheritdoc/>
-    protected override bool Reapply() => Removed(this.Owner.RemoveLine(this.line.Id, force: false));
+    protected override bool Reapply() => Removed(this.Owner.RemoveLine(this.line.Id, mayDropBillDiscount: false));
 }
 
 /// <summary>SET-PRICE. Each direction passes its stored approver back for the cart to verify.</summary>
@@ -181,8 +181,8 @@ public sealed class ApplyDiscountUndoEntry : CartUndoEntry
     /// <summary>A stored approver is passed back for the cart to verify; without one the edit counts as
     /// within the cashier's own authority.</summary>
     private CartOperationResult Put(ManualDiscount discount, Guid? approver) => approver is { } id
-        ? this.Owner.SetLineDiscount(this.lineId, discount, id, withinAuthority: false)
-        : this.Owner.SetLineDiscount(this.lineId, discount, approver: null, withinAuthority: true);
+        ? this.Owner.SetLineDiscount(this.lineId, discount, belowMinimumApprovedBy: id)
+        : this.Owner.SetLineDiscount(this.lineId, discount, belowMinimumApprovedBy: null);
 }
 
 /// <summary>SET-INVOICE-DISCOUNT - the cart's invoice gesture has no approver or ceiling parameter.</summary>
@@ -223,8 +223,8 @@ public sealed class ChangeQuantityUndoEntry(SalesCart cart, long lineId, decimal
     public override SalesUndoAction Action => SalesUndoAction.ChangeQuantity;
 
     /// <inheritdoc/>
-    protected override bool Reverse() => Applied(this.Owner.SetQuantity(this.lineId, this.before, approver: null, withinAuthority: false));
+    protected override bool Reverse() => Applied(this.Owner.SetQuantity(this.lineId, this.before, negativeStockApprovedBy: null));
 
     /// <inheritdoc/>
-    protected override bool Reapply() => Applied(this.Owner.SetQuantity(this.lineId, this.after, approver: null, withinAuthority: false));
+    protected override bool Reapply() => Applied(this.Owner.SetQuantity(this.lineId, this.after, negativeStockApprovedBy: null));
 }

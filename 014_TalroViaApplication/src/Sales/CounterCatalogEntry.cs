@@ -96,7 +96,7 @@ public sealed class CounterCatalogEntry(
             Price = request.Price,
             UnitCode = request.UnitCode,
             Type = request.Type,
-            SerialCaptureMode = tracksSerials ? SerialCaptureMode.Required : SerialCaptureMode.None,
+            SerialCaptureMode = tracksSerials ? SerialCaptureMode.OneCode : SerialCaptureMode.Off,
             DeviceType = tracksSerials ? request.DeviceType : DeviceType.None,
             Barcode = request.Code ?? string.Empty,
             IsIncomplete = true,

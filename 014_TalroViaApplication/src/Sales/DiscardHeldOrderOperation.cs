@@ -38,7 +38,7 @@ public sealed class DiscardHeldOrderOperation : GuardedOperation<DiscardHeldOrde
         // already happened.
         held.Remove(request.Uid);
 
-        await AuditAsync(actor, AuditAction.Discarded, AuditEntityType.HeldOrder, request.Uid,
+        await AuditAsync(actor, AuditAction.HeldOrderDiscarded, AuditEntityType.HeldOrder, request.Uid,
             AuditValue.FromText(string.Create(CultureInfo.InvariantCulture,
                 $"{summary.Reference} · {summary.LineCount} lines · {summary.Total.ScaledUnits}")),
             AuditValue.FromText(request.Reason.Trim()),

@@ -171,7 +171,7 @@ public static class EntryPricing
                 LinePricingVerdict.NotPositive, default, default, product.PriceIsTaxInclusive);
         }
 
-        if (reading.Kind == EmbeddedDataKind.PieceCount)
+        if (reading.Kind == EmbeddedDataKind.Quantity)
         {
             // A piece count means nothing against a unit that counts fractions.
             if (unit.DecimalPlaces > 0)

@@ -23,7 +23,7 @@ public sealed class FireOrderLinesOperation
     /// </summary>
     public FireOrderLinesOperation(IKitchenFireTarget cart, IAuditWriter audit,
         Guid branchUid, Guid? registerUid)
-        : base(audit, branchUid, registerUid, roleSource: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
         ArgumentNullException.ThrowIfNull(cart);
         this.cart = cart;
@@ -34,7 +34,7 @@ public sealed class FireOrderLinesOperation
     /// </summary>
     protected override PermissionKey RequiredPermission => Permissions.SalesFireToKitchen;
     protected override OriginationClass Originates      => OriginationClass.None;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SaleInProgress;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Sale;
 
     /// <param name="request">The clock for the fire stamp.</param>
     protected override async Task<FireOrderLinesOutcome> ExecuteAsync(
@@ -52,7 +52,7 @@ public sealed class FireOrderLinesOperation
 
         // The audit holds only the count; for three lines the text reads "3 line(s) fired",
         // formatted in the invariant culture so it reads the same on every machine.
-        await AuditAsync(actor, AuditAction.OrderLinesFired, AuditEntityType.SaleInProgress,
+        await AuditAsync(actor, AuditAction.OrderLinesFiredToKitchen, AuditEntityType.Sale,
             entityUid: Guid.Empty, before: AuditValue.Absent, after: AuditValue.FromText(
                 string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"{fired.Count} line(s) fired")), cancellationToken).ConfigureAwait(false);

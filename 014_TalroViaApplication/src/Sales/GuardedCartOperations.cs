@@ -37,14 +37,14 @@ public sealed class AdjustCartQuantityOperation(
     // A negative delta lowers the quantity; the approver id goes with the request for a step that
     // needs negative-stock approval.
     var result = cart.AdjustQuantity(
-      request.LineId, request.Delta, request.NegativeStockApprovedBy, seedThresholdAlert: true);
+      request.LineId, request.Delta, request.NegativeStockApprovedBy, mayDropBillDiscount: true);
 
     // When the adjustment drops the bill discount, that decision leaves an audit row.
     if (result.BillDiscountDropped is { } dropped)
     {
       // The audit is awaited before the result returns, so the caller sees the result only after
       // the row is handed to the writer.
-      await AuditAsync(actor, AuditAction.BillDiscountDropped, AuditEntityType.Discount, null,
+      await AuditAsync(actor, AuditAction.BillDiscountDropped, AuditEntityType.Sale, null,
           BillDiscountDropAudit.Before(dropped), BillDiscountDropAudit.After(dropped), cancellationToken)
         .ConfigureAwait(false);
     }
@@ -67,14 +67,11 @@ internal static class BillDiscountDropAudit
   /// </summary>
   internal static AuditValue Before(BillDiscountDropped dropped) => AuditValue.FromText(
     FormattableString.Invariant(
-      $"kind={(dropped.Discount.IsPercentage ? "percentage" : "amount")};" +
-      $"value_e4={(dropped.Discount.IsPercentage ? dropped.Discount.ScaledPercentage : dropped.Discount.Amount.ScaledUnits)};" +
-      $"taken_e4={dropped.Amount.ScaledUnits}"));
+      $"kind={(dropped.Discount.IsPercentage ? "percentage" : "amount")};value_e4={(dropped.Discount.IsPercentage ? dropped.Discount.ScaledPercentage : dropped.Discount.Amount.ScaledUnits)};taken_e4={dropped.Amount.ScaledUnits}"));
 
   internal static AuditValue After(BillDiscountDropped dropped) => AuditValue.FromText(
     FormattableString.Invariant(
-      $"discount=none;cause={(dropped.Cause == BillDiscountDropCause.LineRemoved ? "line_removed" : "quantity_lowered")};" +
-      $"line={dropped.LineId};product_uid={dropped.ProductUid};item={dropped.ProductName}"));
+      $"discount=none;cause={(dropped.Cause == BillDiscountDropCause.LineRemoved ? "line_removed" : "quantity_lowered")};line={dropped.LineId};product_uid={dropped.ProductUid};item={dropped.ProductName}"));
 }
 
 /// <summary>Taking a line off the bill, the shop screen's trash button: sales-void-line.</summary>
@@ -100,12 +97,12 @@ public sealed class RemoveCartLineOperation(
   {
     // The same audit as the quantity step, through the shared texts, so both causes read alike in
     // the ledger.
-    var result = cart.RemoveLine(request.LineId, seedThresholdAlert: true);
+    var result = cart.RemoveLine(request.LineId, mayDropBillDiscount: true);
 
     // When the removed line takes the bill discount with it, that decision leaves an audit row.
     if (result.BillDiscountDropped is { } dropped)
     {
-      await AuditAsync(actor, AuditAction.BillDiscountDropped, AuditEntityType.Discount, null,
+      await AuditAsync(actor, AuditAction.BillDiscountDropped, AuditEntityType.Sale, null,
           BillDiscountDropAudit.Before(dropped), BillDiscountDropAudit.After(dropped), cancellationToken)
         .ConfigureAwait(false);
     }

@@ -67,7 +67,7 @@ public sealed class HoldOrderOperation : GuardedOperation<
         // different verdicts, so the caller can tell a full range from a passing failure.
         var issued = held.NextReference(branch);
         if (issued.Verdict != SequenceIssueVerdict.Issued)
-            return new HeldOrderOutcome(issued.Verdict == SequenceIssueVerdict.Exhausted ? HeldOrderVerdict.Exhausted : HeldOrderVerdict.SequenceUnavailable, null, Guid.Empty);
+            return new HeldOrderOutcome(issued.Verdict == SequenceIssueVerdict.Exhausted ? HeldOrderVerdict.ReferenceExhausted : HeldOrderVerdict.ReferenceNotGranted, null, Guid.Empty);
 
         var uid = ids.NewId();
         held.Hold(uid, issued.Value, name, actor.UserUid, request.Cart, request.CrossSaleDiscount);
@@ -75,7 +75,7 @@ public sealed class HoldOrderOperation : GuardedOperation<
         // caller sees the row as the store holds it.
         var summary = held.Find(uid)!;
 
-        await AuditAsync(actor, AuditAction.Held, AuditEntityType.HeldOrder, uid,
+        await AuditAsync(actor, AuditAction.SaleHeld, AuditEntityType.HeldOrder, uid,
             AuditValue.Absent,
             AuditValue.FromText(string.Create(CultureInfo.InvariantCulture,
                 $"{issued.Value} · {request.Cart.Lines.Count} lines · {request.CrossSaleDiscount.ScaledUnits}{(name.Length > 0 ? $" · {name}" : string.Empty)}")),

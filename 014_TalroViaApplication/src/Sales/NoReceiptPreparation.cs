@@ -159,19 +159,19 @@ internal sealed class NoReceiptPreparation
 
         if (extra is null)
         {
-            return Refuse(ReturnVerdict.NoReceiptDisabled);
+            return Refuse(ReturnVerdict.NoReceiptNotOffered);
         }
 
         var policy = extra.Policy.Current;
         if (!policy.IsOffered)
         {
-            return Refuse(ReturnVerdict.NoReceiptDisabled);
+            return Refuse(ReturnVerdict.NoReceiptNotOffered);
         }
 
         // An empty or null line list is refused with the quantity verdict.
         if (request.Lines is not { Count: > 0 })
         {
-            return Refuse(ReturnVerdict.QuantityExceedsBalance);
+            return Refuse(ReturnVerdict.NothingSelected);
         }
 
         // The customer must exist and have a non-blank name; a blank id counts as a walk-in.
@@ -179,12 +179,12 @@ internal sealed class NoReceiptPreparation
             || extra.Customer(request.CustomerUid) is not { } party
             || party.Name.Trim().Length == 0)
         {
-            return Refuse(ReturnVerdict.NoReceiptWalkInNotAllowed);
+            return Refuse(ReturnVerdict.CustomerRequired);
         }
 
         if (party.Phone.Trim().Length == 0)
         {
-            return Refuse(ReturnVerdict.NoReceiptPhoneRequired);
+            return Refuse(ReturnVerdict.CustomerNeedsPhone);
         }
 
         // Every refund mode except cash is treated as store credit.
@@ -193,7 +193,7 @@ internal sealed class NoReceiptPreparation
             : RefundMode.StoreCredit;
         if (!reviewOnly && mode == RefundMode.Cash && !policy.AllowsCash)
         {
-            return Refuse(ReturnVerdict.CashRefundNotAllowed);
+            return Refuse(ReturnVerdict.MoneyBackNotOffered);
         }
 
         RefundMethod? creditMethod = null;
@@ -227,40 +227,40 @@ internal sealed class NoReceiptPreparation
 
             if (entered.Reason is null || entered.Reason.Trim().Length == 0)
             {
-                return Refuse(ReturnVerdict.ReturnReasonRequired, i);
+                return Refuse(ReturnVerdict.ReasonRequired, i);
             }
 
             if (SaleReturnReasons.DispositionFor(reason, entered.Reason) is not { } disposition)
             {
-                return Refuse(ReturnVerdict.ReturnReasonUnknown, i);
+                return Refuse(ReturnVerdict.ReasonNotConfigured, i);
             }
 
             // Zero or negative quantities are refused.
             if (entered.Quantity.ScaledUnits <= 0)
             {
-                return Refuse(ReturnVerdict.QuantityExceedsBalance, i);
+                return Refuse(ReturnVerdict.ExceedsRemaining, i);
             }
 
             if (entered.UnitPrice.Currency != currency || entered.UnitPrice.ScaledUnits <= 0)
             {
-                return Refuse(ReturnVerdict.ReturnPriceRequired, i);
+                return Refuse(ReturnVerdict.PriceNotStated, i);
             }
 
             if (products.Find(entered.ProductUid) is not { } product)
             {
-                return Refuse(ReturnVerdict.ReturnProductUnknown, i);
+                return Refuse(ReturnVerdict.UnknownProduct, i);
             }
 
             // Products that capture serials cannot be returned without a receipt.
-            if (product.SerialCaptureMode != SerialCaptureMode.None)
+            if (product.SerialCaptureMode != SerialCaptureMode.Off)
             {
-                return Refuse(ReturnVerdict.NoReceiptNotAllowed, i);
+                return Refuse(ReturnVerdict.SerialNeedsBuyback, i);
             }
 
             var fee = extra.Pricing.Quote(entered.ProductUid, entered.PackLevelUid, request.CustomerUid);
             if (fee.Verdict != LinePricingVerdict.Priced)
             {
-                return Refuse(ReturnVerdict.ReturnLineNotPriced, i);
+                return Refuse(ReturnVerdict.NoPriceToday, i);
             }
 
             // A stated price may equal today's price but not exceed it. The refusal carries
@@ -270,7 +270,7 @@ internal sealed class NoReceiptPreparation
                 return Refuse(ReturnVerdict.PriceAboveToday, i, fee.TodaysUnitPrice);
             }
 
-            var service = product.Type is ProductType.Service or ProductType.NonStock;
+            var service = product.Type is ProductType.Service or ProductType.NonStocked;
             // Services, non-stock items and write-offs move no stock and carry no restock value.
             var valued = !service && disposition != ReturnDisposition.WriteOff;
             Guid? batchUid = null;
@@ -278,7 +278,7 @@ internal sealed class NoReceiptPreparation
 
             if (valued)
             {
-                location = disposition == ReturnDisposition.Return ? QuarantineId() : restockLocation;
+                location = disposition == ReturnDisposition.Quarantine ? QuarantineId() : restockLocation;
 
                 if (product.TracksConsignments)
                 {
@@ -289,7 +289,7 @@ internal sealed class NoReceiptPreparation
                         if (extra.Batches?.Find(batchGiven) is not { } batch
                             || batch.ProductUid != entered.ProductUid)
                         {
-                            return Refuse(ReturnVerdict.ReturnBatchMismatch, i);
+                            return Refuse(ReturnVerdict.UnknownLot, i);
                         }
 
                         batchUid = batch.Uid;
@@ -298,13 +298,13 @@ internal sealed class NoReceiptPreparation
                         if (batch.ExpiresOn is { } expires && expires < day)
                         {
                             location = QuarantineId();
-                            disposition = ReturnDisposition.Return;
+                            disposition = ReturnDisposition.Quarantine;
                         }
                     }
                     else
                     {
                         location = QuarantineId();
-                        disposition = ReturnDisposition.Return;
+                        disposition = ReturnDisposition.Quarantine;
                     }
                 }
             }
@@ -318,7 +318,7 @@ internal sealed class NoReceiptPreparation
                         is not { } unit
                     || unit.ScaledUnits <= 0)
                 {
-                    return Refuse(ReturnVerdict.ReturnStockUnknown, i);
+                    return Refuse(ReturnVerdict.CostUnknown, i);
                 }
 
                 // This multiplies unit cost by the pack's factor to base, not by the quantity
@@ -408,7 +408,7 @@ internal sealed class NoReceiptPreparation
         if (holder != Guid.Empty && plan.Cash.ScaledUnits > held.ScaledUnits)
         {
             return new NoReceiptPrepared(
-                new ReturnOutcome(ReturnVerdict.DrawerCashShort, null, default, held, default), null,
+                new ReturnOutcome(ReturnVerdict.DrawerCannotCover, null, default, held, default), null,
                 Array.Empty<ReturnSettlement>(), Array.Empty<ReturnRestock>(), default, zero, zero, zero,
                 null, null);
         }
@@ -440,8 +440,8 @@ internal sealed class NoReceiptPreparation
             if (attested != ApprovalAttestationVerdict.Honoured)
             {
                 return Refuse(attested == ApprovalAttestationVerdict.SelfApproval
-                    ? ReturnVerdict.SelfApprovalNotAllowed
-                    : ReturnVerdict.ApproverInvalid);
+                    ? ReturnVerdict.ApproverIsRequester
+                    : ReturnVerdict.ApproverNotEntitled);
             }
 
             approved = true;
@@ -472,7 +472,7 @@ internal sealed class NoReceiptPreparation
                 {
                     return new NoReceiptPrepared(
                         new ReturnOutcome(
-                            ReturnVerdict.RefundExceedsPermission, null, default, held, plan.Cash),
+                            ReturnVerdict.RefundNeedsApproval, null, default, held, plan.Cash),
                         null, Array.Empty<ReturnSettlement>(), Array.Empty<ReturnRestock>(),
                         default, zero, zero, zero, null, null);
                 }
@@ -501,7 +501,7 @@ internal sealed class NoReceiptPreparation
         // the customer's balance is passed on its own.
         var document = new ReturnDocument(
             ids.NewId(), string.Empty, Guid.Empty, string.Empty, request.CustomerUid, party.Name.Trim(),
-            TakeReturnOperation.DocumentReason(byLine), byLine, total, zero,
+            TakeReturnOperation.DocumentReason(byLine, string.Empty), byLine, total, zero,
             plan.SettledToKhata, applied + plan.Refunded, now, true)
         {
             // No receipt means no invoice to reference.

@@ -47,7 +47,7 @@ public sealed class OrdersDashboardQuery : GuardedOperation<OrdersDashboardReque
         // returned.
         if (earliest is { } origin && range.To < origin)
             return Task.FromResult(new OrdersDashboardResult(Empty(), !everyone, origin,
-                preserveComparison: comparison is not null));
+                ComparisonDropped: comparison is not null));
         if (earliest is { } second)
         {
             // Only the start is clipped; the end is already known to be on or after the earliest
@@ -70,11 +70,11 @@ public sealed class OrdersDashboardQuery : GuardedOperation<OrdersDashboardReque
             comparison?.From, comparison?.To,
             request.RegisterUid,
             everyone ? null : actor.UserUid,
-            SingleDay: range.From == range.To);
+            Moments: range.From == range.To);
         var result = store.Read(search);
         return Task.FromResult(new OrdersDashboardResult(
             result, !everyone, earliest,
-            preserveComparison: comparisonWithheld));
+            ComparisonDropped: comparisonWithheld));
     }
 
     /// <summary>

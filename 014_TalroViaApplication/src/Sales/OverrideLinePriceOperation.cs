@@ -45,7 +45,7 @@ public sealed class OverrideLinePriceOperation : GuardedOperation<LinePriceOverr
 
     protected override OriginationClass Originates => OriginationClass.None;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SALE_LINE;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.SaleLine;
 
     /// <summary>
     /// Null, because the request carries no quantity for the base class to check.

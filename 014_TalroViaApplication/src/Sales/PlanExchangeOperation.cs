@@ -86,7 +86,7 @@ public sealed class PlanExchangeOperation : GuardedOperation<NewExchange, Exchan
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SaleReturn;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnDocument;
 
     /// <inheritdoc/>
     protected override Task<ExchangeOutcome> ExecuteAsync(
@@ -149,7 +149,7 @@ public sealed class PlanExchangeOperation : GuardedOperation<NewExchange, Exchan
             else
             {
                 return Task.FromResult(new ExchangeOutcome(
-                    ReturnVerdict.RefundPolicyRefused, null, takenGross,
+                    ReturnVerdict.StoreCreditUnavailable, null, takenGross,
                     zero, zero, new(), zero, default));
             }
         }
@@ -195,7 +195,7 @@ public sealed class PlanExchangeOperation : GuardedOperation<NewExchange, Exchan
         if (judged.Session != Guid.Empty && plan.Cash.ScaledUnits > drawnSoFar.ScaledUnits)
         {
             return Task.FromResult(new ExchangeOutcome(
-                ReturnVerdict.DrawerShort, null, takenGross, plan.Refunded,
+                ReturnVerdict.DrawerCannotCover, null, takenGross, plan.Refunded,
                 plan.SettledToKhata, new(), drawnSoFar, default));
         }
 
@@ -207,7 +207,7 @@ public sealed class PlanExchangeOperation : GuardedOperation<NewExchange, Exchan
                 && !actor.Permissions.Has(Permissions.SalesRefund))
             {
                 return Task.FromResult(new ExchangeOutcome(
-                    ReturnVerdict.RefundPermissionRequired, null, takenGross,
+                    ReturnVerdict.RefundNotPermitted, null, takenGross,
                     plan.Refunded, plan.SettledToKhata, new(), drawnSoFar, default));
             }
 
@@ -286,7 +286,7 @@ public sealed class PlanExchangeOperation : GuardedOperation<NewExchange, Exchan
         };
 
         return Task.FromResult(new ExchangeOutcome(
-            ReturnVerdict.Ok,
+            ReturnVerdict.Recorded,
             document,
             takenGross,
             plan.Refunded,

@@ -39,7 +39,7 @@ public sealed class PlanNoReceiptExchangeOperation
         // Passing the replacement total lets preparation set the returned value against the
         // replacement; reviewing is false, so the same checks as a recorded return apply.
         var prepared = preparation.Prepare(actor, request.Return,
-            replacementTotal: request.ReplacementTotal, reviewing: false);
+            replacementTotal: request.ReplacementTotal, reviewOnly: false);
         // On refusal the money fields are zero in the business currency, not default, so callers
         // can still do arithmetic with them.
         if (prepared.Refusal is { } refused)
@@ -53,13 +53,13 @@ public sealed class PlanNoReceiptExchangeOperation
         var document = prepared.Document;
         return Task.FromResult(new ExchangeOutcome(
             ReturnVerdict.Recorded,
-            Return: new ExchangeReturn(document, prepared.Settlement, prepared.Restock,
+            Plan: new ExchangeReturn(document, prepared.Settlement, prepared.Restock,
                 prepared.Context, prepared.Applied),
-            ReplacementTotal: prepared.Total,
-            ReplacementToReceive: document.Refunded - prepared.Applied,
-            ReplacementToKhata: document.SettledToKhata,
-            ReplacementReturned: default,
+            ReturnValue: prepared.Total,
+            RefundDue: document.Refunded - prepared.Applied,
+            SettledToKhata: document.SettledToKhata,
+            RemainingOnLine: default,
             DrawerHolds: prepared.DrawerAfter,
-            DrawerChange: default));
+            RefundCash: default));
     }
 }

@@ -62,7 +62,7 @@ public sealed class PrepareSaleCorrectionOperation : GuardedOperation<SaleCorrec
     /// </summary>
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SaleCorrection;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Sale;
 
     protected override Task<SaleCorrectionOutcome> ExecuteAsync(
         UserActor actor, SaleCorrectionRequest request, CancellationToken cancellationToken)

@@ -47,6 +47,9 @@ public sealed partial record FindProductAnswer(
         Array.Empty<DeviceTailMatch>(),
         Array.Empty<Catalog.Search.SearchSuggestion>());
 
+    /// <summary>The search itself was refused for want of a permission, so no answer is an absence.</summary>
+    public bool IsRefused => Search.Refusal.HasValue;
+
     /// <summary>Text was offered and resolved to nothing of any kind.</summary>
     public bool FoundNothing => Search.HadText && !Search.Refusal.HasValue
         && Search.Hits.Count == 0 && Units.Count == 0;

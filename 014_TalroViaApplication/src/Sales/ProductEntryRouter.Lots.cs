@@ -104,7 +104,7 @@ public sealed partial class ProductEntryRouter
                     ClearPending();
                     PricingRefusal = LinePricingVerdict.BatchExpired;
                     return ProductEntryOutcome.Unresolved;
-                case ExpiryAction.RequireOverride:
+                case ExpiryAction.WarnAndAllow:
                     // The expiry date falls back to today when the lot carries none, so the
                     // override record always has a date.
                     GuardedOutcome<BatchOverrideVerdict> expiry = Settle(expiryOverride!.InvokeAsync(
@@ -184,7 +184,7 @@ public sealed partial class ProductEntryRouter
         Refusal = null;
         // Only lots due for a discount or a return raise the near-expiry notice; a plain or
         // expired lot clears it.
-        NearExpiry = choice.Status is ExpiryStatus.DiscountDue or ExpiryStatus.ReturnDue ? choice : null;
+        NearExpiry = choice.Status is ExpiryStatus.InDiscountWindow or ExpiryStatus.InReturnWindow ? choice : null;
         // The lot's own MRP, converted to the line's unit, replaces the product-level ceiling that
         // was stamped when the line was priced.
         CartEntryRequest request = resolution.Request!.Value with
@@ -434,8 +434,8 @@ public sealed partial class ProductEntryRouter
         // Without a stored lot, the reason is that the product has no lot now; with one, the
         // default is that the lot has gone.
         RestoredLotReason reason = line.BatchUid is null
-            ? RestoredLotReason.NoLongerAvailable
-            : RestoredLotReason.Removed;
+            ? RestoredLotReason.NoLotNamed
+            : RestoredLotReason.Unavailable;
 
         if (line.BatchUid is { } lotUid)
         {
@@ -477,7 +477,7 @@ public sealed partial class ProductEntryRouter
         if (picked is not { } automatic)
         {
             notices.Add(new RestoredLotNotice(
-                line.ProductName, line.BatchNo, reason, RestoredLotAction.NeedsChoice,
+                line.ProductName, line.BatchNo, reason, RestoredLotAction.Choose,
                 string.Empty, false, null, null, !line.Discount.IsNone));
             toChoose.Add(line);
             return null;
@@ -498,8 +498,8 @@ public sealed partial class ProductEntryRouter
         {
             notices.Add(new RestoredLotNotice(
                 line.ProductName, line.BatchNo, reason, RestoredLotAction.Replaced,
-                automatic.Batch.BatchNo, NeedsReasoning: true,
-                Through: mrp, Original: line.UnitPrice));
+                automatic.Batch.BatchNo, PriceLowered: true,
+                Mrp: mrp, Price: line.UnitPrice));
             return MrpCeiling.PricedAtMrp(chosen);
         }
 
@@ -547,7 +547,7 @@ public sealed partial class ProductEntryRouter
 
     /// <summary>Whether the lot may still be sold — unexpired, or the product allows selling expired stock.</summary>
     private static bool LotMaySell(Product product, BatchChoice choice) =>
-        choice.Status != ExpiryStatus.Expired || product.OnExpiry == ExpiryAction.AllowWithOverride;
+        choice.Status != ExpiryStatus.Expired || product.OnExpiry is ExpiryAction.WarnAndAllow or ExpiryAction.Allow;
 
     /// <summary>The lot's MRP per line unit, else what the product carried without it.</summary>
     private Money? LotCeiling(Product product, Unit lineUnit, Batch batch, Money? withoutLot) =>
@@ -802,12 +802,12 @@ public sealed partial class ProductEntryRouter
             Code: ShownCode(unit),
             Condition: unit.Condition is { } state ? (int)state : null,
             BatteryHealthPercent: unit.BatteryHealthPercent,
-            BatteryCycles: unit.BatteryCycleCount,
+            BatteryCycleCount: unit.BatteryCycleCount,
             Note: (unit.ConditionNote ?? string.Empty).Trim(),
             CarrierLocked: unit.Facts.CarrierLocked,
             PtaApproved: precheck,
             LocksCleared: unit.Facts.LocksCleared,
-            UnitFloor: unit.MinPrice,
+            MinimumPrice: unit.MinPrice,
             Covers: [.. CoversOf(unit, product)],
             Codes: [.. unit.Codes.Select(code => new LineDeviceCode(code.Code, (int)code.Kind))]);
     }

@@ -19,7 +19,7 @@ public sealed partial class ProductEntryRouter
     private ProductEntryOutcome OfferVariants(Product parent, string? scannedCode, decimal multiplier, bool quantityGiven)
     {
         // A parent with no sellable variants is refused before anything is held.
-        IReadOnlyList<Product> sellable = products.VariantsOf(parent.Uid);
+        IReadOnlyList<Product> sellable = products.VariantsOf(parent.Uid, includeArchived: false);
         if (sellable.Count == 0)
         {
             held = null;

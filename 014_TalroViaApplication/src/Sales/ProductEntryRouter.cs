@@ -254,6 +254,64 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return lastOutcome = Route(text);
     }
 
+    /// <summary>
+    /// One submission through the entry stages in their order (<see cref="Stages"/>): the exact barcode and
+    /// its embedded-price template, an exact SKU, a device's own code, a GTIN's other forms, then the search.
+    /// The first stage that answers ends the submission.
+    /// </summary>
+    private ProductEntryOutcome Route(string text)
+    {
+        ClearLastSubmission();
+        ParsedEntry parsed = EntryText.Parse(text);
+        // Nothing typed, or a multiplier with no code after it, adds nothing.
+        if (parsed.Code.Length == 0)
+        {
+            return ProductEntryOutcome.Ignored;
+        }
+
+        UserActor actor = actors.BeginActionAs();
+        string code = parsed.Code;
+        decimal multiplier = parsed.Multiplier;
+        bool quantityGiven = parsed.HasMultiplier;
+
+        // One lookup answers both the directly assigned barcode and a printed label's embedded template.
+        GuardedOutcome<BarcodeLookupResult> scanned = Settle(barcodes.InvokeAsync(actor, code));
+        if (scanned.Verdict != GuardVerdict.Executed)
+        {
+            Refusal = scanned.Permission;
+            return ProductEntryOutcome.Unavailable;
+        }
+
+        if (scanned.Result is { Found: true, Product: not null } found)
+        {
+            return AddFromBarcode(actor, code, found, multiplier, quantityGiven);
+        }
+
+        // A typed SKU names one live product outright, with the typed multiplier.
+        if (products.FindBySku(code) is { State: ProductState.Active } bySku)
+        {
+            return Commit(actor, bySku, PriceFor(bySku, multiplier), code, quantityGiven, multiplier);
+        }
+
+        // A device's own code sells that very unit, in an edition that sells devices.
+        if (Stages.Contains(EntryStage.DeviceByCode))
+        {
+            ProductEntryOutcome? device = null;
+            ResolveDeviceCore(actor, code, ref device);
+            if (device is { } resolved)
+            {
+                return resolved;
+            }
+        }
+
+        if (TryGtinForms(actor, code, multiplier, quantityGiven) is { } gtin)
+        {
+            return gtin;
+        }
+
+        return Search(actor, code, multiplier, quantityGiven);
+    }
+
     /// <summary>The keypress preview: opens the merged search and reads its answer, and nothing else looks up an exact code.</summary>
     public ProductEntryOutcome PreviewSearch(string text)
     {
@@ -288,7 +346,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         UserActor actor = actors.BeginActionAs();
         // The actor and the request are fixed now, on the calling thread; only the deferred step
         // reads the database.
-        ProductSearchRequest request = new(parsed.Code, IncludeArchived: false, Limit: 50, SearchMode, AvailableOnly: true, SearchGroup?.Invoke() ?? default, ProductSearchScope.All, AlreadyTagged: null, ForSale: false, true);
+        ProductSearchRequest request = new(parsed.Code, IncludeArchived: false, Limit: 50, SearchMode, ExpandPacks: true, SearchGroup?.Invoke() ?? default, ProductSearchScope.All, Only: null, Suggest: false, true);
 
         // Text shaped like a device code's tail also looks up the devices it ends; their products join the
         // search and the hits are marked with the device's code.
@@ -472,6 +530,66 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return PickFrom(rows, productUid, packUid, openedWholesale);
     }
 
+    /// <summary>
+    /// Adds the row the cashier picked out of a list they were shown. Only an offered row can be picked —
+    /// the product's own row, or the exact pack row — or a family the search opened, which then opens its
+    /// own chooser. A row a device tail marked sells that very unit.
+    /// </summary>
+    private ProductEntryOutcome PickFrom(
+        IReadOnlyList<ProductHit> rows, Guid productUid, Guid? packUid, IReadOnlySet<Guid>? openedWholesale)
+    {
+        ProductHit? picked = null;
+        foreach (ProductHit row in rows)
+        {
+            if (row.Uid == productUid && row.Pack?.LevelUid == packUid)
+            {
+                picked = row;
+                break;
+            }
+        }
+
+        // A pick that names no pack takes the product's first row.
+        if (picked is null && packUid is null)
+        {
+            foreach (ProductHit row in rows)
+            {
+                if (row.Uid == productUid)
+                {
+                    picked = row;
+                    break;
+                }
+            }
+        }
+
+        if (picked is null && openedWholesale?.Contains(productUid) != true)
+        {
+            return ProductEntryOutcome.Unresolved;
+        }
+
+        // The list closes: the line is added (or refused), not shown again.
+        ClearLastSubmission();
+        UserActor actor = actors.BeginActionAs();
+        if (picked is { DeviceCode.Length: > 0 } marked && serials is not null)
+        {
+            ProductEntryOutcome? device = null;
+            ResolveDeviceByCode(actor, marked.DeviceCode, ref device, armsDuplicateWindow: false);
+            if (device is { } resolved)
+            {
+                return resolved;
+            }
+        }
+
+        if (products.Find(productUid) is not { } product)
+        {
+            return ProductEntryOutcome.Unresolved;
+        }
+
+        // A pack row is one box of that pack, taken as given; a plain row is one of the product's own unit.
+        return picked?.Pack is { } pack
+            ? Commit(actor, product, PriceForRow(product, pack, 1m), null, pack.LevelUid is not null, 1m)
+            : Commit(actor, product, PriceFor(product, 1m), null, false, 1m);
+    }
+
     private LinePricing PriceForRow(Product product, PackRow pack, decimal count)
     {
         // A unit that cannot be resolved refuses before any pack is looked at.
@@ -502,11 +620,11 @@ public sealed partial class ProductEntryRouter : IProductEntry
             IncludeArchived: false,
             Limit: 50,
             SearchMode,
-            AvailableOnly: true,
+            ExpandPacks: true,
             SearchGroup?.Invoke() ?? default,
             ProductSearchScope.All,
-            AlreadyTagged: null,
-            ForSale: false,
+            Only: null,
+            Suggest: false,
             true)));
         if (settled.Verdict != GuardVerdict.Executed)
         {
@@ -553,7 +671,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         // A barcode that resolved through the code point resolves again here by UID -- one resolver, used twice.
         IProductStore catalogue = products;
         // The product is read again by uid; one that is gone is treated as an unknown scan.
-        if (catalogue.Find(lookup.Product.Uid) is not { } barcoded)
+        if (lookup.Product is not { } hit || catalogue.Find(hit.Uid) is not { } barcoded)
         {
             return Unresolvable(actor, code);
         }
@@ -1597,11 +1715,11 @@ public sealed partial class ProductEntryRouter : IProductEntry
             IncludeArchived: false,
             Limit: 500,
             ProductSearchMode.Everything,
-            AvailableOnly: true,
+            ExpandPacks: true,
             SearchGroup?.Invoke() ?? default,
             ProductSearchScope.All,
-            AlreadyTagged: null,
-            ForSale: true,
+            Only: null,
+            Suggest: true,
             false);
         Func<IReadOnlyList<DeviceTailMatch>>? devices = null;
         FindDevicesCore(actor, typed, ref devices);
@@ -1631,11 +1749,11 @@ public sealed partial class ProductEntryRouter : IProductEntry
             IncludeArchived: false,
             Limit: 500,
             ProductSearchMode.Everything,
-            AvailableOnly: true,
+            ExpandPacks: true,
             SearchGroup?.Invoke() ?? default,
             ProductSearchScope.All,
-            AlreadyTagged: null,
-            ForSale: false,
+            Only: null,
+            Suggest: false,
             false,
             Filters: filters);
         return () =>

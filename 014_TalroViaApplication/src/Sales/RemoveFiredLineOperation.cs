@@ -19,7 +19,7 @@ public sealed class RemoveFiredLineOperation
 
     public RemoveFiredLineOperation(IKitchenFireTarget cart, IAuditWriter audit,
         Guid branchUid, Guid? registerUid)
-        : base(audit, branchUid, registerUid, roleSource: null)
+        : base(audit, branchUid, registerUid, branchRole: null)
     {
         ArgumentNullException.ThrowIfNull(cart);
         this.cart = cart;
@@ -31,7 +31,7 @@ public sealed class RemoveFiredLineOperation
     /// </summary>
     protected override PermissionKey RequiredPermission => Permissions.SalesFireToKitchen;
     protected override OriginationClass Originates      => OriginationClass.None;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SaleInProgress;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Sale;
 
     protected override async Task<RemoveFiredLineOutcome> ExecuteAsync(
         UserActor actor, RemoveFiredLine request, CancellationToken cancellationToken)
@@ -47,12 +47,12 @@ public sealed class RemoveFiredLineOperation
         // The before value is the removed line as text, name, quantity and scaled unit price, for
         // example "Soup x 2 · 450", so the row still describes what was taken away after it is
         // gone.
-        await AuditAsync(actor, AuditAction.OrderLineRemoved, AuditEntityType.SaleInProgress,
+        await AuditAsync(actor, AuditAction.FiredOrderLineRemoved, AuditEntityType.Sale,
             entityUid: Guid.Empty,
             before: AuditValue.FromText(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{removed.ProductName} x {removed.Quantity.ToDecimal()} · {removed.UnitPrice.ScaledUnits}")),
             after: AuditValue.Absent, cancellationToken,
-            notes: request.Reason.Trim()).ConfigureAwait(false);
+            reason: request.Reason.Trim()).ConfigureAwait(false);
 
         return new RemoveFiredLineOutcome(RemoveFiredLineVerdict.Applied);
     }

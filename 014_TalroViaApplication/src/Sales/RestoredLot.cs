@@ -1,3 +1,4 @@
+using TalroVia.Application.Inventory;
 using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Sales;
@@ -17,7 +18,7 @@ public sealed record RestoredLot
     public required string ProductName { get; init; }
 
     /// <summary>What the restored database holds that it can sell in its place.</summary>
-    public required IReadOnlyList<RestoredLotChoice> Choices { get; init; }
+    public required IReadOnlyList<BatchChoice> Choices { get; init; }
 }
 
 /// <summary>Why a sold lot could not be sold from as printed (TD-23).</summary>
@@ -43,6 +44,6 @@ public enum RestoredLotAction
     /// take the line out.
     /// </summary>
     Replaced = 1,
-    ChooseAgain = 2,
-    TakenOut = 3,
+    Choose = 2,
+    Removed = 3,
 }

@@ -73,14 +73,14 @@ public sealed class ResumeHeldOrderOperation : GuardedOperation<ResumeHeldOrder,
             // The claim is released when the snapshot is gone or the restore is refused, so a busy
             // destination does not leave the order locked to this cashier.
             held.Release(request.Uid);
-            return new HeldOrderOutcome(snapshot is null ? HeldOrderVerdict.Unknown : HeldOrderVerdict.DestinationBusy, summary, Guid.Empty);
+            return new HeldOrderOutcome(snapshot is null ? HeldOrderVerdict.Unknown : HeldOrderVerdict.CartNotEmpty, summary, Guid.Empty);
         }
 
         // The order is removed only after the restore succeeds, so a failure earlier leaves it
         // held and resumable.
         held.Remove(request.Uid);
 
-        await AuditAsync(actor, AuditAction.Resumed, AuditEntityType.HeldOrder, request.Uid,
+        await AuditAsync(actor, AuditAction.SaleResumed, AuditEntityType.HeldOrder, request.Uid,
             AuditValue.FromText(summary.Reference),
             AuditValue.FromText(string.Create(CultureInfo.InvariantCulture,
                 $"resumed · {summary.LineCount} lines · {summary.Total.ScaledUnits}")),
@@ -116,7 +116,7 @@ public sealed class ResumeHeldOrderOperation : GuardedOperation<ResumeHeldOrder,
         if (!held.TakeOwnership(summary.Uid, self, claim.Fence, summary.ClaimFence))
             return new HeldOrderOutcome(HeldOrderVerdict.OwnedByAnotherTill, summary, Guid.Empty);
 
-        await AuditAsync(actor, AuditAction.Resumed, AuditEntityType.HeldOrder, summary.Uid,
+        await AuditAsync(actor, AuditAction.SaleResumed, AuditEntityType.HeldOrder, summary.Uid,
             AuditValue.FromText(string.Create(
                 CultureInfo.InvariantCulture, $"held by till {summary.Owner.DeviceOrdinal} · fence {summary.ClaimFence}")),
             AuditValue.FromText(string.Create(

@@ -103,7 +103,7 @@ public sealed class CorrectReturnOperation : GuardedOperation<
     protected override bool BlockedWhileLocked => true;
 
     /// <summary>Refusals are audited as a return's are — one family of money facts (ADR-0034).</summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnTaken;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnDocument;
 
     /// <inheritdoc />
     protected override async Task<ReturnCorrectionOutcome> ExecuteAsync(

@@ -45,7 +45,7 @@ public sealed class ReturnListQuery : GuardedOperation<ReturnHistorySearch, Retu
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Return;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnDocument;
 
     protected override Task<ReturnListResult> ExecuteAsync(UserActor actor,
         ReturnHistorySearch request, CancellationToken cancellationToken)
@@ -131,7 +131,7 @@ public sealed class ReturnDetailQuery : GuardedOperation<Guid, ReturnHistoryDeta
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Return;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnDocument;
 
     protected override Task<ReturnHistoryDetail?> ExecuteAsync(UserActor actor,
         Guid request, CancellationToken cancellationToken)

@@ -35,18 +35,18 @@ public static class ReturnStockReversal
         ArgumentNullException.ThrowIfNull(stockLedger);
 
         var compensating = new List<StockMovementRequest>();
-        foreach (var entry in stockLedger.Read(new(Document: returnUid)))
+        foreach (var entry in stockLedger.Read(new(SourceUid: returnUid)))
         {
             // Only the return's own restock is undone: entries of any other reason, and negative ones, are left
             // alone. The compensation is the entry's own shape, and its cost is -its cost effect EXACTLY.
-            if (entry.Reason != MovementReason.ReturnFromCustomer || entry.QuantityDelta.IsNegative)
+            if (entry.Reason != MovementReason.SaleReturn || entry.QuantityDelta.IsNegative)
             {
                 continue;
             }
 
             compensating.Add(StockMovementRequest.Compensating(entry,
-                MovementReason.CompensatingEntry,
-                StockSourceType.ReturnNote,
+                MovementReason.VoidReversal,
+                StockSourceType.SaleReturn,
                 returnUid) with
             { ExactCostEffect = -entry.CostEffect });
         }

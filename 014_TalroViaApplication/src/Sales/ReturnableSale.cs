@@ -45,7 +45,7 @@ public sealed class ReturnableSaleQuery : GuardedOperation<Guid, ReturnableSale>
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnTransaction;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnDocument;
 
     protected override Task<ReturnableSale> ExecuteAsync(UserActor actor, Guid request,
         CancellationToken cancellationToken)

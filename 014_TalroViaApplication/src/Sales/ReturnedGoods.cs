@@ -83,15 +83,15 @@ public static class ReturnedUnitState
     /// <param name="disposition">The outcome's disposition.</param>
     /// <returns>The serial state to move the unit to.</returns>
     public static SerialState For(bool restocked, ReturnDisposition disposition) =>
-        restocked && disposition is ReturnDisposition.SellableStock
+        restocked && disposition is ReturnDisposition.Sellable
             ? SerialState.InStock
             : restocked
                 ? SerialState.ReturnedToSupplier
-                : SerialState.Damaged;
+                : SerialState.WrittenOff;
 
     /// <summary>The serialized consequence when the authority-only and wastage axes offer no restock.</summary>
     /// <param name="disposition">The outcome's disposition.</param>
     /// <returns>The serial state to move the unit to.</returns>
     public static SerialState For(ReturnDisposition disposition) =>
-        For(restocked: disposition != ReturnDisposition.NotRestocked, disposition);
+        For(restocked: disposition != ReturnDisposition.WriteOff, disposition);
 }

@@ -36,7 +36,7 @@ public sealed class ReviewNoReceiptReturnOperation
 
         // Reviewing is true, so the preview runs the same checks as the commit but records
         // nothing.
-        var prepared = preparation.Prepare(actor, request, replacementTotal: null, reviewing: true);
+        var prepared = preparation.Prepare(actor, request, replacementTotal: null, reviewOnly: true);
         if (prepared.Refusal is { } refused)
             return Task.FromResult(new NoReceiptReviewOutcome(refused.Verdict,
                 refused.LineIndex, refused.TodaysPrice, null, prepared.Total));
@@ -44,7 +44,7 @@ public sealed class ReviewNoReceiptReturnOperation
         var facts = prepared.Facts!;
         return Task.FromResult(new NoReceiptReviewOutcome(
             facts.Reasons == NoReceiptApprovalReasons.None
-                ? ReturnVerdict.Recorded : ReturnVerdict.NeedsApproval,
+                ? ReturnVerdict.Recorded : ReturnVerdict.NoReceiptNeedsApproval,
             -1, default, facts, prepared.Total));
     }
 }

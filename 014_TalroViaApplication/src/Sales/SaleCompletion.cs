@@ -188,7 +188,7 @@ public sealed class SaleCompletion : GuardedOperation<SaleCompletionRequest, Sal
 
       // One receipt, one printer — if dispatch does not even return, there is no slip.
       return new SaleReceiptHandoff(
-        Printed: false, Printer: Guid.Empty, string.Empty, Spooled: false, PendingCommands: 0, fault);
+        Enqueued: false, JobUid: Guid.Empty, TargetName: string.Empty, DrawerRequested: false, UnrepresentableCharacters: 0, Failure: fault);
     }
   }
 }

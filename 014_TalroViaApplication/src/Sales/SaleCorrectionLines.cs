@@ -119,14 +119,14 @@ public static class SaleCorrectionLines
                 && (manualOverStoredScaled || line.GroupDiscountScaled != 0))
             {
                 // The promotion stood together with the other cuts the line carried.
-                var partners = DiscountSources.Promotion;
-                if (manualOverStoredScaled) partners |= DiscountSources.Manual;
-                if (line.GroupDiscountScaled != 0) partners |= DiscountSources.Group;
+                var partners = DiscountSources.PromotionOffer;
+                if (manualOverStoredScaled) partners |= DiscountSources.LineDiscount;
+                if (line.GroupDiscountScaled != 0) partners |= DiscountSources.GroupDiscount;
                 // When the line itself took an invoice share, the invoice joins the chosen stack;
                 // otherwise the sale-level invoice discount is marked separately.
                 var invoiceLastWins = line.InvoiceDiscountScaled != 0;
                 answer = new DiscountChoice(sources,
-                    invoiceLastWins ? partners | DiscountSources.Invoice : partners,
+                    invoiceLastWins ? partners | DiscountSources.InvoiceDiscount : partners,
                     sale.InvoiceDiscountScaled != 0 && !invoiceLastWins);
             }
             else if (promotion is not null && DiscountStacking.IsConflict(sources))

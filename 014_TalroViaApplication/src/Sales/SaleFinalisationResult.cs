@@ -31,7 +31,7 @@ public readonly record struct SaleFinalisationResult(
     /// ReplayedDocumentUnavailable still counts as a document, because the sale is recorded;
     /// callers that print should check HasPrintableDocument instead.
     /// </summary>
-    public bool HasDocument => Verdict is SaleFinalisationVerdict.Finalised
+    public bool HasDocument => Verdict is SaleFinalisationVerdict.Completed
         or SaleFinalisationVerdict.Replayed
         or SaleFinalisationVerdict.ReplayedDocumentUnavailable;
 
@@ -39,7 +39,7 @@ public readonly record struct SaleFinalisationResult(
     /// <see cref="SaleFinalisationVerdict.ReplayedDocumentUnavailable"/>: the sale is
     /// recorded, but no copy of it is available to print.</summary>
     public bool HasPrintableDocument =>
-        Verdict is SaleFinalisationVerdict.Finalised or SaleFinalisationVerdict.Replayed;
+        Verdict is SaleFinalisationVerdict.Completed or SaleFinalisationVerdict.Replayed;
 
     /// <summary>True when no document exists and the submitted cart is the authority again.</summary>
     public bool IsCartIntact => !HasDocument;
@@ -52,7 +52,7 @@ public readonly record struct SaleFinalisationResult(
     {
         // Every verdict that makes HasDocument true is rejected here, so a result built by this
         // factory always has IsCartIntact true and never offers a document to print.
-        if (verdict is SaleFinalisationVerdict.Finalised or SaleFinalisationVerdict.Replayed
+        if (verdict is SaleFinalisationVerdict.Completed or SaleFinalisationVerdict.Replayed
             or SaleFinalisationVerdict.ReplayedDocumentUnavailable)
         {
             throw new ArgumentException(

@@ -77,13 +77,13 @@ public static class SaleReceipts
         }
 
         return new FinalisedDocumentReceipt(
-            DocumentUid: Guid.Empty,
-            DocumentType: NumberedDocumentType.CashSale,
-            BusinessNumber: token,
-            BusinessDay: businessDay,
-            Totals: cart.Totals,
-            Lines: receiptLines,
-            Payments: [])
+            documentUid: Guid.Empty,
+            documentType: NumberedDocumentType.CashSale,
+            businessNumber: token,
+            businessDay: businessDay,
+            totals: cart.Totals,
+            lines: receiptLines,
+            payments: [])
         {
             IsUnpaidBill = true,
             InvoiceDiscount = invoiceDiscount,
@@ -176,13 +176,13 @@ public static class SaleReceipts
         }
 
         var printed = new FinalisedDocumentReceipt(
-            DocumentUid: result.DocumentUid,
-            DocumentType: NumberedDocumentType.CashSale,
-            BusinessNumber: result.BusinessNumber,
-            BusinessDay: result.BusinessDay,
-            Totals: draft.Totals,
-            Lines: lines,
-            Payments: payments)
+            documentUid: result.DocumentUid,
+            documentType: NumberedDocumentType.CashSale,
+            businessNumber: result.BusinessNumber,
+            businessDay: result.BusinessDay,
+            totals: draft.Totals,
+            lines: lines,
+            payments: payments)
         {
             InvoiceDiscount = BillDiscount(draft),
             TaxByRate = TaxByRateOf(draft),
@@ -193,17 +193,16 @@ public static class SaleReceipts
             GroupName = draft.CustomerGroup.GroupName,
             GroupDiscountScaledPercentage = draft.CustomerGroup.ScaledPercentage,
             PromotionDiscount = PromotionDiscountOf(draft.Lines),
+            CustomerDisplayName = draft.CustomerName.Length > 0 ? draft.CustomerName : null,
+            // A default timestamp means no issue time was recorded, so it prints as absent, not as the
+            // minimum date.
+            IssuedAt = result.IssuedAt == default ? null : result.IssuedAt,
+            CashierDisplayName = draft.CashierName.Length > 0 ? draft.CashierName : null,
+            AmountTendered = TenderedOf(draft.Payment),
+            ChangeDue = draft.Payment.ChangeGiven,
+            // Returned goods appear only when the sale settled an exchange.
+            Returned = draft.Exchange is not { } exchange ? null : ReturnedGoods.Of(exchange.Document, exchange.Settlement),
         };
-        printed.CustomerDisplayName = draft.CustomerName.Length > 0 ? draft.CustomerName : null;
-        // A default timestamp means no issue time was recorded, so it prints as absent, not as the
-        // minimum date.
-        printed.IssuedAt = result.IssuedAt == default ? null : result.IssuedAt;
-        printed.CashierDisplayName = draft.CashierName.Length > 0 ? draft.CashierName : null;
-        printed.AmountTendered = TenderedOf(draft.Payment);
-        printed.ChangeDue = draft.Payment.ChangeGiven;
-        var exchange = draft.Exchange;
-        // Returned goods appear only when the sale settled an exchange.
-        printed.Returned = exchange is null ? null : ReturnedGoods.Of(exchange.Document, exchange.Settlement);
         return printed;
     }
     /// <summary>The line's sellable unit facts as the value they print as, or null when the line sold no identified unit (POS-641).</summary>

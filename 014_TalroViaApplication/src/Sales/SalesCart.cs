@@ -504,7 +504,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
             return failure;
         }
         return new CartOperationResult(CartOperationOutcome.Applied, lineId, unit.DecimalPlaces, available, null,
-            DroppedBillDiscount: dropped, FloorHolds: NewFloorHolds(floorHoldsBefore));
+            BillDiscountDropped: dropped, FloorHolds: NewFloorHolds(floorHoldsBefore));
     }
 
     /// <summary>
@@ -598,7 +598,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
 
         if (price.IsNegative)
         {
-            return new CartOperationResult(CartOperationOutcome.RefusedNegativePrice, lineId, 0, null, null);
+            return new CartOperationResult(CartOperationOutcome.RefusedPriceNegative, lineId, 0, null, null);
         }
 
         var before = inputs[index];
@@ -613,7 +613,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
             {
                 if (MrpCeiling.Exceeds(priced, currency, roundingMode))
                 {
-                    return new CartOperationResult(CartOperationOutcome.RefusedMrpCap, lineId, 0, null, null,
+                    return new CartOperationResult(CartOperationOutcome.RefusedAboveMrp, lineId, 0, null, null,
                         Mrp: new MrpNotice(mrp, price));
                 }
             }
@@ -686,7 +686,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
         {
             return after with { BelowMinimumApproverUid = earlierApprover, BelowMinimumApprovedLineFigure = approvedFigure };
         }
-        refusal = new CartOperationResult(CartOperationOutcome.RefusedBelowMinimum, after.Id, 0, null, null,
+        refusal = new CartOperationResult(CartOperationOutcome.RefusedBelowMinimumPrice, after.Id, 0, null, null,
             BelowMinimum: new BelowMinimumNotice(floor.UnitMinimum.Value, floor.Line.Value, figure,
                 floor.Shortfall(figure).Value));
         // On refusal the judged line is returned but not committed.
@@ -801,7 +801,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
             // than approved.
             if (figure < approvedFigure)
             {
-                return new CartOperationResult(CartOperationOutcome.RefusedBelowMinimum, lineId, 0, null, null,
+                return new CartOperationResult(CartOperationOutcome.RefusedBelowMinimumPrice, lineId, 0, null, null,
                     BelowMinimum: new BelowMinimumNotice(floor.UnitMinimum.Value, floor.Line.Value, figure,
                         floor.Shortfall(figure).Value));
             }
@@ -945,8 +945,8 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
         {
             return failure;
         }
-        return new CartOperationResult(CartOperationOutcome.Removed, lineId, 0, null, null,
-            DroppedBillDiscount: dropped);
+        return new CartOperationResult(CartOperationOutcome.LineRemoved, lineId, 0, null, null,
+            BillDiscountDropped: dropped);
     }
 
     /// <summary>
@@ -1610,6 +1610,24 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
     public IReadOnlyList<CartLineInput> ResolvedLines() => [.. inputs];
 
     /// <summary>
+    /// The committed lines as a sale draft carries them: each input beside the calculation the cart
+    /// committed for it, and whether it is sold by a pack above the product's own unit.
+    /// </summary>
+    public IReadOnlyList<SaleDraftLine> DraftLines()
+    {
+        // Bounded by both counts, since the committed calculation has one line per input.
+        var count = Math.Min(inputs.Count, calculation.Lines.Count);
+        var lines = new SaleDraftLine[count];
+        for (var i = 0; i < count; i++)
+        {
+            var input = inputs[i];
+            lines[i] = new SaleDraftLine(input, calculation.Lines[i],
+                PackFactor.Of(input.Quantity.Unit, OwnUnitOf(input.ProductUid)) > 1);
+        }
+        return lines;
+    }
+
+    /// <summary>
     /// Recalculates <paramref name="next"/> and, when it holds, installs it; when it does not, installs
     /// nothing, raises no change notification, and returns the outcome the fault means. This is the only way
     /// lines and totals reach the cart.
@@ -1627,7 +1645,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
             // with no named outcome maps to RefusedNotCalculable.
             var outcome = exception.Fault switch
             {
-                CartCalculationFault.QuantityOutOfRange => CartOperationOutcome.RefusedQuantityRange,
+                CartCalculationFault.QuantityRange => CartOperationOutcome.RefusedQuantityRange,
                 CartCalculationFault.DiscountExceedsBill => CartOperationOutcome.RefusedDiscountExceedsBill,
                 CartCalculationFault.NothingDiscountable => CartOperationOutcome.RefusedNothingDiscountable,
                 _ => CartOperationOutcome.RefusedNotCalculable,
@@ -1709,7 +1727,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
             if (recalculated.Lines[i].StackApplied != 0)
             {
                 replacedOtherDiscount = (recalculated.Lines[i].StackSetAside
-                    & (DiscountSources.ItemDiscount | DiscountSources.CustomerGroupDiscount)) != 0;
+                    & (DiscountSources.LineDiscount | DiscountSources.GroupDiscount)) != 0;
             }
             // The display lines are built in full before anything is installed. If the calculator
             // threw above, the cart's inputs, lines and totals are all still the previous
@@ -1862,7 +1880,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
                 // from it.
                 var before = FigureOrBefore(line, conflict.Present, DiscountSources.None, true);
                 var amounts = new List<DiscountSourceAmount>(3);
-                foreach (var source in new[] { DiscountSources.Promotion, DiscountSources.ItemDiscount, DiscountSources.CustomerGroupDiscount })
+                foreach (var source in new[] { DiscountSources.PromotionOffer, DiscountSources.LineDiscount, DiscountSources.GroupDiscount })
                 {
                     if ((conflict.Present & source) != 0)
                     {
@@ -2106,7 +2124,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
                     promotion.Name,
                     calculated.PromotionOutcome,
                     -calculated.PromotionDiscount,
-                    calculated.PromotionOutcome is PromotionOutcome.LostToDiscount or PromotionOutcome.SetAside
+                    calculated.PromotionOutcome is PromotionOutcome.BeatenByManual or PromotionOutcome.BeatenByGroup or PromotionOutcome.SetAside
                         ? -(calculated.Discount - calculated.InvoiceDiscount)
                         : Money.Zero(calculated.Gross.Currency),
                     calculated.PromotionHeldAtMinimum,

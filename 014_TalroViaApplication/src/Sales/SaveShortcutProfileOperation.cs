@@ -63,7 +63,7 @@ public sealed class SaveShortcutProfileOperation
         => true;
 
     protected override AuditEntityType RefusedEntityType
-        => AuditEntityType.ShortcutProfile;
+        => AuditEntityType.Setting;
 
     protected override async Task<ShortcutProfileOutcome> ExecuteAsync(
         UserActor actor,
@@ -115,8 +115,8 @@ public sealed class SaveShortcutProfileOperation
         // was saved.
         await AuditAsync(
             actor,
-            AuditAction.ProfileEdited,
-            AuditEntityType.ShortcutProfile,
+            AuditAction.SettingChanged,
+            AuditEntityType.Setting,
             request.RoleUid == Guid.Empty ? null : request.RoleUid,
             before: AuditValue.FromText(Render(before.Where(each => each.RoleUid == request.RoleUid))),
             after: AuditValue.FromText(Render(departures)),

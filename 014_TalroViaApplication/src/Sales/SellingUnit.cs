@@ -11,5 +11,5 @@ public readonly record struct SellingUnit(UnitClass Class, string Abbreviation)
     public string Name { get; init; } = string.Empty;
 
     /// <summary>Whether the price is shown per unit - for weighed and measured units.</summary>
-    public bool ShowsPricePerUnit => this.Class is UnitClass.Weight or UnitClass.Volume;
+    public bool ShowsPricePerUnit => this.Class is UnitClass.Measurable;
 }

@@ -77,7 +77,7 @@ public sealed class TakeNoInvoiceReturnOperation : GuardedOperation<NoInvoiceRet
             return new(ReturnVerdict.Recorded, replayed, default, default, default) { Replayed = true };
 
         var prepared = preparation.Prepare(actor, request, replacementTotal: null,
-            reviewing: false);
+            reviewOnly: false);
         // A refusal returns before anything is written, so no credit operation has been reserved
         // yet and nothing needs abandoning.
         if (prepared.Refusal is { } refused)
@@ -91,7 +91,7 @@ public sealed class TakeNoInvoiceReturnOperation : GuardedOperation<NoInvoiceRet
             return new ReturnOutcome(ReturnVerdict.Recorded, recorded,
                 default, prepared.DrawerAfter, default);
         }
-        catch (SaleRuleRefusedException refused) when (refused.Rule == SaleRule.NoReceiptApproval)
+        catch (SaleRuleRefusedException stale) when (stale.Rule == SaleRule.NoReceiptApproval)
         {
             // Refused at write time: the approval went stale between the decision and the
             // record. The reserved credit operation is abandoned.

@@ -118,7 +118,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.SaleReturn;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnDocument;
 
     internal ReturnPreparation Prepare(
         Guid saleUid,
@@ -133,7 +133,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
 
         if (requestedLines is null || requestedLines.Count == 0)
         {
-            return Refused(ReturnVerdict.Invalid);
+            return Refused(ReturnVerdict.NothingSelected);
         }
 
         // Validated before the write transaction: every line needs a reason (its
@@ -150,22 +150,22 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
             if (trimmed.Length == 0) return Refused(ReturnVerdict.ReasonRequired);
             if (SaleReturnReasons.DispositionFor(configured, trimmed) is not { } disposition)
             {
-                return Refused(ReturnVerdict.UnknownReason);
+                return Refused(ReturnVerdict.ReasonNotConfigured);
             }
 
             reasonsByLine[i] = trimmed;
             dispositions[i] = disposition;
         }
 
-        var needsGoodStock = dispositions.Contains(ReturnDisposition.ReturnToStock);
+        var needsGoodStock = dispositions.Contains(ReturnDisposition.Sellable);
         var needsQuarantine = dispositions.Contains(ReturnDisposition.Quarantine);
         var receivingAt = needsGoodStock ? location() : Guid.Empty;
         var quarantineAt = needsQuarantine ? quarantineLocation() : Guid.Empty;
 
         var session = openSession();
         var original = sales.Find(saleUid);
-        if (original is null) return Refused(ReturnVerdict.NotFound);
-        if (returns.VoidOf(saleUid) is not null) return Refused(ReturnVerdict.OriginalVoided);
+        if (original is null) return Refused(ReturnVerdict.UnknownSale);
+        if (returns.VoidOf(saleUid) is not null) return Refused(ReturnVerdict.SaleVoided);
 
         // The stock movements the sale booked: the restock takes the cost that was
         // actually applied, falling back to the product's default purchase cost.
@@ -182,13 +182,13 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
         {
             var wanted = requestedLines[index];
             var action = dispositions[index];
-            var target = action switch { ReturnDisposition.ReturnToStock => receivingAt, ReturnDisposition.Quarantine => quarantineAt, _ => Guid.Empty };
+            var target = action switch { ReturnDisposition.Sellable => receivingAt, ReturnDisposition.Quarantine => quarantineAt, _ => Guid.Empty };
             var line = original.Lines.FirstOrDefault(each => each.Uid == wanted.SaleLineUid);
-            if (line is null) return Refused(ReturnVerdict.NotFound);
+            if (line is null) return Refused(ReturnVerdict.UnknownSale);
 
             if (wanted.Quantity.Unit.FactorToBase != line.Quantity.Unit.FactorToBase)
             {
-                return Refused(ReturnVerdict.NotFound);
+                return Refused(ReturnVerdict.UnknownSale);
             }
 
             // A serialized line must come back with the serial it was sold with.
@@ -202,7 +202,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
 
             if (!matches)
             {
-                return Refused(ReturnVerdict.IdentifierMismatch);
+                return Refused(ReturnVerdict.SerialMismatch);
             }
 
             var alreadyReturned = returns.ReturnedScaledUnits(line.Uid, excludingReturnUid) + pending.GetValueOrDefault(line.Uid);
@@ -210,7 +210,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
             if (wanted.Quantity.ScaledUnits > available)
             {
                 return Refuse(new ReturnOutcome(
-                    ReturnVerdict.QuantityExceedsRemaining,
+                    ReturnVerdict.ExceedsRemaining,
                     null,
                     Quantity.FromScaledUnits(Math.Max(0L, available), line.Quantity.Unit),
                     zero));
@@ -220,10 +220,10 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
             var product = followed ? null : products.Find(line.ProductUid);
             if (!followed && product is null)
             {
-                return Refused(ReturnVerdict.LineProductMissing);
+                return Refused(ReturnVerdict.UnknownProduct);
             }
 
-            var isStocked = product is { } found && found.Type is not (ProductType.Service or ProductType.NonStock);
+            var isStocked = product is { } found && found.Type is not (ProductType.Service or ProductType.NonStocked);
             var timeBox = isStocked && action != ReturnDisposition.WriteOff;
             var (gross, tax, day, due) = ReturnProportion.Of(line.Quantity, Quantity.FromScaledUnits(alreadyReturned, line.Quantity.Unit), wanted.Quantity, line.Net, line.Discount, line.Tax);
             pending[line.Uid] = pending.GetValueOrDefault(line.Uid) + wanted.Quantity.ScaledUnits;
@@ -317,7 +317,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
             {
                 // Before the refusals: a repeated return would otherwise find its
                 // own quantities already returned.
-                return new ReturnOutcome(ReturnVerdict.Created, previous, default, default) { Replayed = true };
+                return new ReturnOutcome(ReturnVerdict.Recorded, previous, default, default) { Replayed = true };
             }
         }
 
@@ -359,7 +359,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
             }
             else
             {
-                return new ReturnOutcome(ReturnVerdict.StoreCreditNotEnabled, null, default, zero);
+                return new ReturnOutcome(ReturnVerdict.StoreCreditUnavailable, null, default, zero);
             }
         }
         var seeded = refundMethods();
@@ -384,7 +384,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
         var availableToDraw = correction is null ? receipt : receipt + correction.CashInDrawer;
         if (session != Guid.Empty && planning.Cash.ScaledUnits > availableToDraw.ScaledUnits)
         {
-            return new ReturnOutcome(ReturnVerdict.CashExceedsDrawer, null, default, receipt);
+            return new ReturnOutcome(ReturnVerdict.DrawerCannotCover, null, default, receipt);
         }
 
         // A correction refunds only what it adds.
@@ -394,7 +394,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
         {
             if (!actor.Permissions.Has(Permissions.SalesRefund))
             {
-                return new ReturnOutcome(ReturnVerdict.CashierNotEntitled, null, default, receipt);
+                return new ReturnOutcome(ReturnVerdict.RefundNotPermitted, null, default, receipt);
             }
 
             var limit = actor.Permissions is IPermissionLimits limits
@@ -402,7 +402,7 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
                 : PermissionLimit.NotHeld;
             if (!limit.Permits(plannedCash.ScaledUnits))
             {
-                return new ReturnOutcome(ReturnVerdict.RefundOverLimit, null, default, receipt, plannedCash);
+                return new ReturnOutcome(ReturnVerdict.RefundNeedsApproval, null, default, receipt, plannedCash);
             }
         }
 
@@ -443,16 +443,16 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
             if (claim is not null) this.journal!.Abandon(claim, clock.Effective);
             if (refusal.Rule == SaleRule.StoreCreditNeedsProfessional)
             {
-                return new ReturnOutcome(ReturnVerdict.StoreCreditNotEnabled, null, default, zero);
+                return new ReturnOutcome(ReturnVerdict.StoreCreditUnavailable, null, default, zero);
             }
 
             if (refusal.Rule == SaleRule.SaleIsVoided)
             {
-                return new ReturnOutcome(ReturnVerdict.OriginalVoided, null, default, zero);
+                return new ReturnOutcome(ReturnVerdict.SaleVoided, null, default, zero);
             }
 
             return new ReturnOutcome(
-                ReturnVerdict.QuantityExceedsRemaining,
+                ReturnVerdict.ExceedsRemaining,
                 null,
                 Quantity.FromScaledUnits(refusal.FigureScaled, prepared.Lines[Math.Clamp(refusal.LineIndex, 0, prepared.Lines.Count - 1)].Quantity.Unit),
                 zero);
@@ -462,14 +462,14 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
             if (claim is not null) this.journal!.Abandon(claim, clock.Effective);
             // A concurrent return with the same key committed first: report it
             // as a replay.
-            return new ReturnOutcome(ReturnVerdict.Created, conflicting, default, default) { Replayed = true };
+            return new ReturnOutcome(ReturnVerdict.Recorded, conflicting, default, default) { Replayed = true };
         }
         catch
         {
             if (claim is not null) this.journal!.Abandon(claim, clock.Effective);
             throw;
         }
-        return new ReturnOutcome(ReturnVerdict.Created, document, default, receipt - planning.Cash);
+        return new ReturnOutcome(ReturnVerdict.Recorded, document, default, receipt - planning.Cash);
     }
 
     /// <summary>The document's reason: the distinct line reasons in entry order,

@@ -65,11 +65,11 @@ public sealed class TradeInAdmission : ITradeInAdmission
             }
 
             // An approver id on the line is not enough. The attestation must return Honoured for
-            // the TradeIn operation and the ApproveTradeIn permission. Its owner id of 0 matches
+            // the TradeIn operation and the ApproveTradeIn permission. Its requested amount of 0 matches
             // the one the request in TradeInApprovals carries.
             if (tradeIn.Entry.ApprovedByUid is { } approver &&
                 approvals.Check(actor, approver, ApprovableOperation.TradeIn, Permissions.ApproveTradeIn,
-                    ownerUid: 0) == ApprovalAttestationVerdict.Honoured)
+                    requestedScaledUnits: 0) == ApprovalAttestationVerdict.Honoured)
             {
                 continue;
             }

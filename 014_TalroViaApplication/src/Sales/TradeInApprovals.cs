@@ -18,17 +18,17 @@ public static class TradeInApprovals
     {
         ArgumentNullException.ThrowIfNull(details);
         ArgumentNullException.ThrowIfNull(money);
-        // The operation, the two permissions and owner id 0 are the same ones TradeInAdmission
+        // The operation, the two permissions and the zero requested amount are the same ones TradeInAdmission
         // passes when it checks an approval. An approval granted against this request can then be
         // honoured there.
         return new ApprovalRequest(
             ApprovableOperation.TradeIn,
             Permissions.SaleTradeIn,
             Permissions.ApproveTradeIn,
-            ownerUid: 0,
-            outstanding: details.Limit,
-            risk: details.Value,
-            subject: details.Device)
+            RequestedScaledUnits: 0,
+            OriginalAmount: details.Limit,
+            ProposedAmount: details.Value,
+            SubjectDescription: details.Device)
         {
             PromptValues = new Dictionary<string, string>(StringComparer.Ordinal)
             {

@@ -18,8 +18,8 @@ public sealed class UnavailableProductEntry : IProductEntry
         // Blank or whitespace-only input counts as no entry at all, so it reports Nothing rather
         // than NotFound.
         ProductEntryOutcome outcome = string.IsNullOrWhiteSpace(text)
-            ? ProductEntryOutcome.Nothing
-            : ProductEntryOutcome.NotFound;
+            ? ProductEntryOutcome.Ignored
+            : ProductEntryOutcome.Unresolved;
         last = outcome;
         return outcome;
     }
@@ -27,8 +27,8 @@ public sealed class UnavailableProductEntry : IProductEntry
     public ProductEntryOutcome PreviewSearch(string text)
     {
         ProductEntryOutcome outcome = string.IsNullOrWhiteSpace(text)
-            ? ProductEntryOutcome.Nothing
-            : ProductEntryOutcome.NotFound;
+            ? ProductEntryOutcome.Ignored
+            : ProductEntryOutcome.Unresolved;
         last = outcome;
         return outcome;
     }
@@ -41,7 +41,7 @@ public sealed class UnavailableProductEntry : IProductEntry
     /// </summary>
     public ProductEntryOutcome AddWithApproval(Guid approver)
     {
-        const ProductEntryOutcome outcome = ProductEntryOutcome.Nothing;
+        const ProductEntryOutcome outcome = ProductEntryOutcome.Ignored;
         last = outcome;
         return outcome;
     }
@@ -53,7 +53,7 @@ public sealed class UnavailableProductEntry : IProductEntry
     /// </summary>
     public ProductEntryOutcome AddSearchResult(Guid productUid)
     {
-        const ProductEntryOutcome outcome = ProductEntryOutcome.NotFound;
+        const ProductEntryOutcome outcome = ProductEntryOutcome.Unresolved;
         last = outcome;
         return outcome;
     }
@@ -62,14 +62,14 @@ public sealed class UnavailableProductEntry : IProductEntry
 
     public ProductEntryOutcome AddFromBatch(Guid batchUid)
     {
-        const ProductEntryOutcome outcome = ProductEntryOutcome.Nothing;
+        const ProductEntryOutcome outcome = ProductEntryOutcome.Ignored;
         last = outcome;
         return outcome;
     }
 
     public ProductEntryOutcome AddFromBatch(Guid batchUid, string? overrideReason)
     {
-        const ProductEntryOutcome outcome = ProductEntryOutcome.Nothing;
+        const ProductEntryOutcome outcome = ProductEntryOutcome.Ignored;
         last = outcome;
         return outcome;
     }
@@ -78,7 +78,7 @@ public sealed class UnavailableProductEntry : IProductEntry
 
     public ProductEntryOutcome AddWithQuantity(decimal quantity)
     {
-        const ProductEntryOutcome outcome = ProductEntryOutcome.Nothing;
+        const ProductEntryOutcome outcome = ProductEntryOutcome.Ignored;
         last = outcome;
         return outcome;
     }
@@ -87,7 +87,7 @@ public sealed class UnavailableProductEntry : IProductEntry
 
     public ProductEntryOutcome AddVariant(Guid productUid)
     {
-        const ProductEntryOutcome outcome = ProductEntryOutcome.Nothing;
+        const ProductEntryOutcome outcome = ProductEntryOutcome.Ignored;
         last = outcome;
         return outcome;
     }

@@ -68,13 +68,13 @@ public sealed class UndoHistory
         if (cart.IsFinalised)
         {
             // A finalised cart refuses before the stacks are touched, so nothing is popped;
-            // EditLine only fills the action field, as there is no entry to name.
-            return new UndoResult(UndoOutcome.RefusedFinalised, SalesUndoAction.EditLine);
+            // the default action only fills the field, as there is no entry to name.
+            return new UndoResult(UndoOutcome.RefusedFinalised, default(SalesUndoAction));
         }
 
         if (undoable.Count == 0)
         {
-            return new UndoResult(UndoOutcome.NothingToDo, SalesUndoAction.EditLine);
+            return new UndoResult(UndoOutcome.NothingToDo, default(SalesUndoAction));
         }
 
         var entry = undoable[^1];
@@ -100,12 +100,12 @@ public sealed class UndoHistory
 
         if (cart.IsFinalised)
         {
-            return new UndoResult(UndoOutcome.RefusedFinalised, SalesUndoAction.EditLine);
+            return new UndoResult(UndoOutcome.RefusedFinalised, default(SalesUndoAction));
         }
 
         if (redoable.Count == 0)
         {
-            return new UndoResult(UndoOutcome.NothingToDo, SalesUndoAction.EditLine);
+            return new UndoResult(UndoOutcome.NothingToDo, default(SalesUndoAction));
         }
 
         var entry = redoable[^1];

@@ -189,7 +189,7 @@ public abstract class SalespersonOperation<TRequest> : GuardedOperation<TRequest
     /// <summary>Record one person's edit shape — before/after (<b>SEC-009</b>).</summary>
     protected Task AuditPersonAsync(UserActor actor, Guid userUid, string before, string after,
         CancellationToken cancellationToken) =>
-        AuditAsync(actor, AuditAction.SalespersonChanged, AuditEntityType.User, userUid,
+        AuditAsync(actor, AuditAction.UserEdited, AuditEntityType.User, userUid,
             AuditValue.FromText(before), AuditValue.FromText(after), cancellationToken);
 }
 

@@ -43,7 +43,7 @@ public sealed class ViewCommissionEntriesOperation : PayReadOperation<Commission
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Commission;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override string SensitiveReason => "commission-entries";
 

@@ -55,7 +55,7 @@ public sealed class ViewCommissionOperation : PayReadOperation<CommissionOvervie
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Commission;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override string SensitiveReason => "commission";
 
@@ -96,7 +96,7 @@ public sealed class ViewCommissionOperation : PayReadOperation<CommissionOvervie
 
                 IsSalesperson: person.IsSalesperson,
                 OnPay: isOnPay(person.Uid),
-                Departed: departed,
+                HasLeft: departed,
 
                 Earned: Money.FromScaledUnits(f?.EarnedE4 ?? 0, currency),
                 GivenBack: Money.FromScaledUnits(f?.ReturnedE4 ?? 0, currency),

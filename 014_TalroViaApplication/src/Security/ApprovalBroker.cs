@@ -146,7 +146,7 @@ public sealed class ApprovalBroker : IApprovalBroker
 
             await DenyAsync(requester, request, approverUid: null, cancellationToken).ConfigureAwait(false);
 
-            return new ApprovalOutcome(ApprovalVerdict.RequesterLacksPermission);
+            return new ApprovalOutcome(ApprovalVerdict.RefusedRequesterLacksPermission);
 
         }
 
@@ -160,7 +160,7 @@ public sealed class ApprovalBroker : IApprovalBroker
 
                 await DenyAsync(requester, request, approverUid: null, cancellationToken).ConfigureAwait(false);
 
-                return new ApprovalOutcome(ApprovalVerdict.NotOffered);
+                return new ApprovalOutcome(ApprovalVerdict.RefusedUnavailable);
 
 
 
@@ -220,21 +220,21 @@ public sealed class ApprovalBroker : IApprovalBroker
                 // refusals by the clerk are not audited.
                 if (decision != ApprovalConfirmation.SellAtMinimum)
                 {
-                    return new ApprovalOutcome(ApprovalVerdict.Refused);
+                    return new ApprovalOutcome(ApprovalVerdict.Cancelled);
                 }
 
                 await AlternativeAsync(
                     requester,
                     request,
                     cancellationToken).ConfigureAwait(false);
-                return new ApprovalOutcome(ApprovalVerdict.UsedMinimumPrice);
+                return new ApprovalOutcome(ApprovalVerdict.AlternativeChosen);
             }
 
             if (!await prompt.ConfirmAsync(request, cancellationToken).ConfigureAwait(false))
 
             {
 
-                return new ApprovalOutcome(ApprovalVerdict.Refused);
+                return new ApprovalOutcome(ApprovalVerdict.Cancelled);
 
             }
 
@@ -280,7 +280,7 @@ public sealed class ApprovalBroker : IApprovalBroker
             // without an audit entry.
             if (credential is not ApprovalCredential presented)
             {
-                return new ApprovalOutcome(ApprovalVerdict.Refused);
+                return new ApprovalOutcome(ApprovalVerdict.Cancelled);
             }
 
             if (presented.Method == ApprovalMethod.SellAtMinimum)
@@ -301,7 +301,7 @@ public sealed class ApprovalBroker : IApprovalBroker
                     requester,
                     request,
                     cancellationToken).ConfigureAwait(false);
-                return new ApprovalOutcome(ApprovalVerdict.UsedMinimumPrice);
+                return new ApprovalOutcome(ApprovalVerdict.AlternativeChosen);
             }
 
             Guid? identified = await verification.IdentifyAsync(
@@ -338,7 +338,7 @@ public sealed class ApprovalBroker : IApprovalBroker
 
                 await DenyAsync(requester, request, approverUid, cancellationToken).ConfigureAwait(false);
 
-                return new ApprovalOutcome(ApprovalVerdict.SelfApprovalNotAllowed);
+                return new ApprovalOutcome(ApprovalVerdict.RefusedSelfApproval);
 
             }
 
@@ -354,7 +354,7 @@ public sealed class ApprovalBroker : IApprovalBroker
 
                 await DenyAsync(requester, request, approverUid, cancellationToken).ConfigureAwait(false);
 
-                return new ApprovalOutcome(ApprovalVerdict.ApproverLacksPermission);
+                return new ApprovalOutcome(ApprovalVerdict.RefusedApproverLacksPermission);
 
             }
 
@@ -374,7 +374,7 @@ public sealed class ApprovalBroker : IApprovalBroker
 
                 return new ApprovalOutcome(
 
-                    ApprovalVerdict.ApproverCeilingTooLow);
+                    ApprovalVerdict.RefusedApproverLimitTooLow);
 
             }
 
@@ -509,7 +509,7 @@ public sealed class ApprovalBroker : IApprovalBroker
         // The audit entry is written before the grant is remembered, so a failing audit write
         // leaves no remembered grant.
         await WriteAsync(
-            AuditAction.PermissionGrant,
+            AuditAction.ApprovalGranted,
             requester,
             request,
             approver,
@@ -536,7 +536,7 @@ public sealed class ApprovalBroker : IApprovalBroker
         CancellationToken cancellationToken)
     {
         return WriteAsync(
-            AuditAction.PermissionDeny,
+            AuditAction.ApprovalDenied,
             requester,
             request,
             approverUid,
@@ -551,7 +551,7 @@ public sealed class ApprovalBroker : IApprovalBroker
         // The minimum-price sale is logged with no approver, because nobody authorised the
         // requested amount.
         return WriteAsync(
-            AuditAction.PricingStale,
+            AuditAction.ApprovalAlternativeChosen,
             requester,
             request,
             null,
@@ -569,7 +569,7 @@ public sealed class ApprovalBroker : IApprovalBroker
             new AuditEvent
             {
                 Action = action,
-                EntityType = AuditEntityType.ApprovalGrant,
+                EntityType = AuditEntityType.ApprovalRequest,
                 ActorUid = requester.UserUid,
                 ApproverUid = approverUid,
                 BeforeValue = Describe(request.OriginalAmount),
@@ -605,9 +605,9 @@ public sealed class ApprovalBroker : IApprovalBroker
             System.Linq.Enumerable.Select(
                 request.Facts,
                 fact => fact.Value.Replace(';', ',')));
-        // Only the PricingStale entry records the alternative as taken; grants and denials on the
+        // Only the alternative-chosen entry records the alternative as taken; grants and denials on the
         // same request record "none".
-        string key = action == AuditAction.PricingStale
+        string key = action == AuditAction.ApprovalAlternativeChosen
             ? "sell_at_minimum" : "none";
         return FormattableString.Invariant($";alternative={key};facts={facts}");
     }

@@ -2,10 +2,10 @@ namespace TalroVia.Application.Security;
 
 /// <summary>The verdict of an approval and the approving identity, if any
 /// (SEC-PRM-007; SEC-RLC-002).</summary>
-public readonly record struct ApprovalOutcome(ApprovalVerdict Verdict, Guid? ApproverUid)
+public readonly record struct ApprovalOutcome(ApprovalVerdict Verdict, Guid? ApproverUid = null)
 {
     /// <summary>
     /// All verdicts except these two block the operation.
     /// </summary>
-    public bool MayProceed => Verdict is ApprovalVerdict.Proceeds or ApprovalVerdict.Approved;
+    public bool MayProceed => Verdict is ApprovalVerdict.NotRequired or ApprovalVerdict.Approved;
 }

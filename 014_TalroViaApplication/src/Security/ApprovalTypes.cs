@@ -33,21 +33,6 @@ public enum ApprovableOperation
     SellBelowMinimum = 22,
 }
 
-/// <summary>Whether a recorded approval still holds.</summary>
-public enum ApprovalAttestationVerdict
-{
-    /// <summary>
-    /// The recorded approval still stands.
-    /// </summary>
-    Honoured = 1,
-    /// <summary>
-    /// The approver is the same person who asked.
-    /// </summary>
-    SelfApproval = 2,
-    ApproverLacksPermission = 3,
-    ApproverLimitTooLow = 4,
-}
-
 /// <summary>What the approval prompt was closed with.</summary>
 public enum ApprovalConfirmation
 {

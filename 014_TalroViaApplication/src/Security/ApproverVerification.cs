@@ -14,7 +14,7 @@ namespace TalroVia.Application.Security;
 /// </summary>
 /// <remarks>
 /// <para>Every failed claim and locked rejection is audited
-/// (<see cref="SecurityAuditKind.ApprovalIdentification"/>).</para>
+/// (<see cref="AuditAction.LoginFailed"/>).</para>
 /// <para>This is the single seam both the engine (destructive actions) and
 /// the back-office (every supervised surface) reach. A cloud identity can
 /// fill the same seam later with no engine change — the caller holds an
@@ -110,7 +110,7 @@ public sealed class ApproverVerification : IApproverVerification
     /// </summary>
     private async Task<Guid?> RefuseUnsupportedAsync(CancellationToken cancellationToken)
     {
-        await AuditAsync(SecurityAuditKind.ApprovalIdentification, actorUid: null, attempted: null, cancellationToken)
+        await AuditAsync(AuditAction.LoginFailed, actorUid: null, attempted: null, cancellationToken)
             .ConfigureAwait(false);
         return null;
     }
@@ -124,7 +124,7 @@ public sealed class ApproverVerification : IApproverVerification
         if (user is null)
         {
             // An unknown uid — the same honest refusal, no existence signal.
-            await AuditAsync(SecurityAuditKind.ApprovalIdentification, actorUid: null, attempted: null, cancellationToken)
+            await AuditAsync(AuditAction.LoginFailed, actorUid: null, attempted: null, cancellationToken)
                 .ConfigureAwait(false);
             return null;
         }
@@ -155,7 +155,7 @@ public sealed class ApproverVerification : IApproverVerification
         }
 
         // Unknown username: the same honest refusal, no existence signal.
-        await AuditAsync(SecurityAuditKind.ApprovalIdentification, actorUid: null, attempted: username, cancellationToken)
+        await AuditAsync(AuditAction.LoginFailed, actorUid: null, attempted: username, cancellationToken)
             .ConfigureAwait(false);
         return null;
     }
@@ -172,7 +172,7 @@ public sealed class ApproverVerification : IApproverVerification
         {
             // Device-only — can open the till, cannot approve anything
             // (U-018). The same honest refusal as unknown, no signal.
-            await AuditAsync(SecurityAuditKind.ApprovalIdentification, actorUid: null, attempted: username, cancellationToken)
+            await AuditAsync(AuditAction.LoginFailed, actorUid: null, attempted: username, cancellationToken)
                 .ConfigureAwait(false);
             return null;
         }
@@ -207,7 +207,7 @@ public sealed class ApproverVerification : IApproverVerification
         // uid.
         if (user is null)
         {
-            await AuditAsync(SecurityAuditKind.ApprovalIdentification, userUid, attempted: null, cancellationToken)
+            await AuditAsync(AuditAction.LoginFailed, userUid, attempted: null, cancellationToken)
                 .ConfigureAwait(false);
             return null;
         }
@@ -224,7 +224,7 @@ public sealed class ApproverVerification : IApproverVerification
         {
             // The same locked state a login would refuse under — an
             // approval must not sidestep the login lockout (U-029).
-            await AuditAsync(SecurityAuditKind.ApprovalIdentification, user.Uid, user.Username.Display, cancellationToken)
+            await AuditAsync(AuditAction.LoginFailed, user.Uid, user.Username.Display, cancellationToken)
                 .ConfigureAwait(false);
             return null;
         }
@@ -236,7 +236,7 @@ public sealed class ApproverVerification : IApproverVerification
             // Device-only (HasAppAccess is false) or not Active — not an
             // identifiable approver either way (U-009/U-018). The failure
             // counter is untouched: a genuine wrong secret already counted.
-            await AuditAsync(SecurityAuditKind.ApprovalIdentification, user.Uid, user.Username.Display, cancellationToken)
+            await AuditAsync(AuditAction.LoginFailed, user.Uid, user.Username.Display, cancellationToken)
                 .ConfigureAwait(false);
             return null;
         }
@@ -255,7 +255,7 @@ public sealed class ApproverVerification : IApproverVerification
         // The new failure state is written before the audit is awaited. A cancelled or failing
         // audit write therefore does not undo the count.
         failures.Write(user.Uid, failure.RecordFailure(policy, now));
-        await AuditAsync(SecurityAuditKind.ApprovalIdentification, user.Uid, attempted, cancellationToken).ConfigureAwait(false);
+        await AuditAsync(AuditAction.LoginFailed, user.Uid, attempted, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -267,7 +267,7 @@ public sealed class ApproverVerification : IApproverVerification
         return audit.WriteAsync(new AuditEvent
         {
             Action = action,
-            EntityType = AuditEntityType.SecurityEvent,
+            EntityType = AuditEntityType.User,
             EntityUid = null,
             ActorUid = actorUid ?? Guid.Empty,
             AfterValue = attempted is null
@@ -275,7 +275,7 @@ public sealed class ApproverVerification : IApproverVerification
                 : AuditValue.FromText(attempted),
             BranchUid = branchUid,
             RegisterUid = registerUid,
-            OnlineState = AuditOnlineState.NotApplicable,
+            OnlineState = AuditOnlineState.Unknown,
         }, cancellationToken);
     }
 }

@@ -16,7 +16,7 @@ public sealed class ArchiveRoleOperation : RoleOperation<Guid>
     {
     }
 
-    protected override PermissionKey RequiredPermission => TalroVia.Domain.Security.Permissions.RoleManage;
+    protected override PermissionKey RequiredPermission => Permissions.RoleManage;
 
     /// <inheritdoc />
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
@@ -52,7 +52,7 @@ public sealed class ArchiveRoleOperation : RoleOperation<Guid>
 
         await AuditAsync(
                 actor,
-                AuditAction.RolePermissionsEdited,
+                AuditAction.PermissionChanged,
                 AuditEntityType.Role,
                 request,
                 AuditValue.FromFlag(false),

@@ -20,7 +20,7 @@ public sealed class AssignRoleOperation : RoleOperation<RoleAssignment>
         this.assignments = assignments;
     }
 
-    protected override PermissionKey RequiredPermission => TalroVia.Domain.Security.Permissions.UserManage;
+    protected override PermissionKey RequiredPermission => Permissions.UserManage;
 
     /// <inheritdoc />
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
@@ -29,7 +29,7 @@ public sealed class AssignRoleOperation : RoleOperation<RoleAssignment>
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.RoleAssignment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Role;
 
     protected override async Task<RoleEditOutcome> ExecuteAsync(UserActor actor, RoleAssignment request, CancellationToken cancellationToken)
     {
@@ -57,8 +57,8 @@ public sealed class AssignRoleOperation : RoleOperation<RoleAssignment>
 
         await AuditAsync(
                 actor,
-                AuditAction.RoleAssignmentChanged,
-                AuditEntityType.RoleAssignment,
+                AuditAction.RoleChanged,
+                AuditEntityType.Role,
                 request.UserUid,
                 AuditValue.Absent,
                 AuditValue.FromText(role.Name),

@@ -32,17 +32,6 @@ public enum GuardVerdict
     LicenceLocked = 5,
 }
 
-/// <summary>What the inactivity timer asks for.</summary>
-public enum InactivityVerdict
-{
-    /// <summary>
-    /// Idle asks for nothing; Warn warns before the screen locks; Lock locks it.
-    /// </summary>
-    Idle = 1,
-    Warn = 2,
-    Lock = 3,
-}
-
 /// <summary>Where an action may originate.</summary>
 public enum OriginationClass
 {

@@ -123,7 +123,7 @@ public sealed class AuthenticationService : IAuthenticationService
         if (lockout.IsLockedAt(now, policy))
         {
             // The verifier is NOT evaluated here — that is the whole point of a lockout.
-            await this.AuditAsync(AuditAction.UserAccountLocked, user.Uid, username, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.Lockout, user.Uid, username, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(
                 AuthenticationVerdict.Locked,
@@ -155,7 +155,7 @@ public sealed class AuthenticationService : IAuthenticationService
         {
             // A correct password proves WHO they are, so this does not widen account enumeration — it tells
             // a person who already owns the account exactly why it will not open.
-            await this.AuditAsync(AuditAction.AuthenticationFailure, user.Uid, username, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, user.Uid, username, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(refusal.Value, default, default, default, null, null);
         }
@@ -166,7 +166,7 @@ public sealed class AuthenticationService : IAuthenticationService
             // this Client yet.
             this.failures.Write(user.Uid, lockout.RecordSuccess());
 
-            await this.AuditAsync(AuditAction.AuthenticationFailure, user.Uid, username, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, user.Uid, username, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(
                 AuthenticationVerdict.ChangeImportedOutsideScope,
@@ -184,7 +184,7 @@ public sealed class AuthenticationService : IAuthenticationService
         this.Session.RecordPasswordAuthentication(user.Uid);
         this.users.RecordLogin(user.Uid, now);
 
-        await this.AuditAsync(AuditAction.AuthenticationSuccess, user.Uid, username, cancellationToken).ConfigureAwait(false);
+        await this.AuditAsync(AuditAction.Login, user.Uid, username, cancellationToken).ConfigureAwait(false);
 
         return new AuthenticationOutcome(verdict, user.Uid, CredentialMethod.Password, default, null, null);
     }
@@ -196,7 +196,7 @@ public sealed class AuthenticationService : IAuthenticationService
         // A PIN switch needs a session that a password opened first.
         if (this.Session.Level != AuthenticationLevel.Password)
         {
-            await this.AuditAsync(AuditAction.AuthenticationFailure, default, default, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, default, default, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(AuthenticationVerdict.PasswordRequired, default, default, default, null, null);
         }
@@ -207,7 +207,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (saltOutcome.Verdict != PinSaltVerdict.Available)
         {
-            await this.AuditAsync(AuditAction.AuthenticationFailure, default, default, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, default, default, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(AuthenticationVerdict.TransferRequired, default, default, default, null, null);
         }
@@ -237,7 +237,7 @@ public sealed class AuthenticationService : IAuthenticationService
         {
             // No match, SEVERAL matches, and a match on a credential of an account that is itself no
             // longer active are all answered alike: the POS knows nothing about any of them.
-            await this.AuditAsync(AuditAction.AuthenticationFailure, default, default, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, default, default, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(AuthenticationVerdict.InvalidCredentials, default, default, default, null, null);
         }
@@ -248,7 +248,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (user is null || !user.HasAppAccess)
         {
-            await this.AuditAsync(AuditAction.AuthenticationFailure, default, default, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, default, default, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(AuthenticationVerdict.InvalidCredentials, default, default, default, null, null);
         }
@@ -261,7 +261,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (lockout.IsLockedAt(now, policy))
         {
-            await this.AuditAsync(AuditAction.UserAccountLocked, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.Lockout, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(
                 AuthenticationVerdict.Locked,
@@ -274,7 +274,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (refusal is not null)
         {
-            await this.AuditAsync(AuditAction.AuthenticationFailure, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(refusal.Value, default, default, default, null, null);
         }
@@ -285,7 +285,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (credential is null)
         {
-            await this.AuditAsync(AuditAction.AuthenticationFailure, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(AuthenticationVerdict.InvalidCredentials, default, default, default, null, null);
         }
@@ -296,7 +296,7 @@ public sealed class AuthenticationService : IAuthenticationService
         this.Session.RecordPinSwitch(user.Uid);
         this.users.RecordLogin(user.Uid, now);
 
-        await this.AuditAsync(AuditAction.UserSwitchedWithPin, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
+        await this.AuditAsync(AuditAction.UserSwitched, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
 
         return new AuthenticationOutcome(VerdictForCredential(credential, now), user.Uid, CredentialMethod.Pin, default, null, null);
     }
@@ -335,7 +335,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (lockout.IsLockedAt(now, policy))
         {
-            await this.AuditAsync(AuditAction.UserAccountLocked, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.Lockout, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(
                 AuthenticationVerdict.Locked,
@@ -373,7 +373,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (refusal is not null)
         {
-            await this.AuditAsync(AuditAction.AuthenticationFailure, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(refusal.Value, default, default, default, null, null);
         }
@@ -382,7 +382,7 @@ public sealed class AuthenticationService : IAuthenticationService
         {
             this.failures.Write(user.Uid, lockout.RecordSuccess());
 
-            await this.AuditAsync(AuditAction.AuthenticationFailure, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.LoginFailed, user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
 
             return new AuthenticationOutcome(
                 AuthenticationVerdict.ChangeImportedOutsideScope,
@@ -410,7 +410,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         // A different user joining the session is audited as a switch.
         await this.AuditAsync(
-            switchedUser ? AuditAction.UserSwitchedWithPin : AuditAction.AuthenticationSuccess,
+            switchedUser ? AuditAction.UserSwitched : AuditAction.Login,
             user.Uid, user.Username.Display, cancellationToken).ConfigureAwait(false);
 
         return new AuthenticationOutcome(verdict, user.Uid, method, default, null, null);
@@ -427,7 +427,7 @@ public sealed class AuthenticationService : IAuthenticationService
             // Deliberately recorded even though it changes nothing an attacker could abuse: an audit trail
             // that only ever records sign-INS cannot tell a sales register where one cashier ended and the
             // next began.
-            await this.AuditAsync(AuditAction.UserSignedOut, endedUser, default, cancellationToken).ConfigureAwait(false);
+            await this.AuditAsync(AuditAction.Logout, endedUser, default, cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -498,7 +498,7 @@ public sealed class AuthenticationService : IAuthenticationService
         // about the failure is recorded or counted: there is no account to lock.
         await this.SpendTimingDerivationAsync(secret).ConfigureAwait(true);
 
-        await this.AuditAsync(AuditAction.AuthenticationFailure, default, attemptedUsername, cancellationToken).ConfigureAwait(false);
+        await this.AuditAsync(AuditAction.LoginFailed, default, attemptedUsername, cancellationToken).ConfigureAwait(false);
 
         return new AuthenticationOutcome(AuthenticationVerdict.InvalidCredentials, default, default, default, null, null);
     }
@@ -564,7 +564,7 @@ public sealed class AuthenticationService : IAuthenticationService
         var lockedNow = after.IsLockedAt(now, policy) && !before.IsLockedAt(now, policy);
 
         await this.AuditAsync(
-            lockedNow ? AuditAction.UserAccountLocked : AuditAction.AuthenticationFailure,
+            lockedNow ? AuditAction.Lockout : AuditAction.LoginFailed,
             user.Uid, attemptedUsername, cancellationToken).ConfigureAwait(false);
 
         if (lockedNow)

@@ -26,7 +26,7 @@ public sealed class CreateRoleOperation : RoleOperation<NewRole>
         this.ids = ids;
     }
 
-    protected override PermissionKey RequiredPermission => TalroVia.Domain.Security.Permissions.RoleManage;
+    protected override PermissionKey RequiredPermission => Permissions.RoleManage;
 
     /// <inheritdoc />
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;

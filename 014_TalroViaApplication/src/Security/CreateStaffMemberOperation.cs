@@ -82,7 +82,7 @@ public sealed class CreateStaffMemberOperation : StaffMemberOperation<NewStaffMe
 
         // The creation entry has no before value, and its after value is the display form of the
         // handle rather than the normalised one.
-        await AuditPersonAsync(actor, AuditAction.StaffMemberRecorded, user.Uid, AuditValue.Absent,
+        await AuditPersonAsync(actor, AuditAction.UserCreated, user.Uid, AuditValue.Absent,
             AuditValue.FromText(username.Display), cancellationToken).ConfigureAwait(false);
 
         return new StaffMemberOutcome(StaffMemberVerdict.Accepted, user.Uid);

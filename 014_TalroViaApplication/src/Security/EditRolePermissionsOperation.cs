@@ -25,7 +25,7 @@ public sealed class EditRolePermissionsOperation : RoleOperation<EditRolePermiss
         this.assignments = assignments;
     }
 
-    protected override PermissionKey RequiredPermission => TalroVia.Domain.Security.Permissions.RoleManage;
+    protected override PermissionKey RequiredPermission => Permissions.RoleManage;
 
     /// <inheritdoc />
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;

@@ -73,7 +73,7 @@ public sealed class EditStaffDetailsOperation : StaffMemberOperation<StaffMember
 
         // Before and after hold only the changed fields, one field=value line each, in the same
         // order on both sides; for example "phone=123" before and "phone=456" after.
-        await AuditPersonAsync(actor, AuditAction.StaffMemberEdited, request.UserUid,
+        await AuditPersonAsync(actor, AuditAction.UserEdited, request.UserUid,
             AuditValue.FromText(string.Join('\n', before)), AuditValue.FromText(string.Join('\n', after)), cancellationToken).ConfigureAwait(false);
 
         return new StaffMemberOutcome(StaffMemberVerdict.Accepted, request.UserUid);

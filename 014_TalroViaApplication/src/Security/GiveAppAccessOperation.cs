@@ -99,20 +99,20 @@ public sealed class GiveAppAccessOperation : StaffMemberOperation<GiveAppAccessR
         {
             HasAppAccess = true,
             IsAdministrator = makesOwner,
-            PinAsDefault = SignInMethodDefaults.StartsWithPin(makesOwner, role.Uid),
+            PinAsDefault = SignInMethodDefaults.StartsWithPin(makesOwner, [role.Uid]),
             IsSalesperson = person.IsSalesperson | makesSalesperson,
         });
 
         if (makesSalesperson)
         {
-            await AuditPersonAsync(actor, AuditAction.StaffMemberEdited, request.UserUid, AuditValue.FromText(Line("is_salesperson", "0")), AuditValue.FromText(Line("is_salesperson", "1")), cancellationToken).ConfigureAwait(false);
+            await AuditPersonAsync(actor, AuditAction.UserEdited, request.UserUid, AuditValue.FromText(Line("is_salesperson", "0")), AuditValue.FromText(Line("is_salesperson", "1")), cancellationToken).ConfigureAwait(false);
         }
 
         // Always true here, since HasAppAccess was refused above; it mirrors the old-value pattern
         // of the other audit checks.
         if (!person.HasAppAccess)
         {
-            await AuditPersonAsync(actor, AuditAction.StaffMemberEdited, request.UserUid, AuditValue.FromText(Line("has_app_access", "0")), AuditValue.FromText(Line("has_app_access", "1")), cancellationToken).ConfigureAwait(false);
+            await AuditPersonAsync(actor, AuditAction.UserEdited, request.UserUid, AuditValue.FromText(Line("has_app_access", "0")), AuditValue.FromText(Line("has_app_access", "1")), cancellationToken).ConfigureAwait(false);
         }
 
         // The person carries exactly one assignment, and granting the same one again is a no-op rather than a
@@ -120,21 +120,21 @@ public sealed class GiveAppAccessOperation : StaffMemberOperation<GiveAppAccessR
         foreach (Role other in held.Where(each => each.Uid != role.Uid))
         {
             assignments.Unassign(request.UserUid, other.Uid);
-            await AuditPersonAsync(actor, AuditAction.StaffMemberAssignedRole, request.UserUid, AuditValue.FromText(other.Name), AuditValue.Absent, cancellationToken).ConfigureAwait(false);
+            await AuditPersonAsync(actor, AuditAction.RoleChanged, request.UserUid, AuditValue.FromText(other.Name), AuditValue.Absent, cancellationToken).ConfigureAwait(false);
         }
 
         // A role already held keeps its row, and no assigned event is written for it.
         if (held.All(each => each.Uid != role.Uid))
         {
             assignments.Assign(request.UserUid, role.Uid);
-            await AuditPersonAsync(actor, AuditAction.StaffMemberAssignedRole, request.UserUid, AuditValue.Absent, AuditValue.FromText(role.Name), cancellationToken).ConfigureAwait(false);
+            await AuditPersonAsync(actor, AuditAction.RoleChanged, request.UserUid, AuditValue.Absent, AuditValue.FromText(role.Name), cancellationToken).ConfigureAwait(false);
         }
 
         // Written only on a real change in the administrator flag, with the flag values rather
         // than a role name.
         if (makesOwner && !person.IsAdministrator)
         {
-            await AuditPersonAsync(actor, AuditAction.StaffMemberAssignedRole, request.UserUid, AuditValue.FromFlag(false), AuditValue.FromFlag(true), cancellationToken).ConfigureAwait(false);
+            await AuditPersonAsync(actor, AuditAction.RoleChanged, request.UserUid, AuditValue.FromFlag(false), AuditValue.FromFlag(true), cancellationToken).ConfigureAwait(false);
         }
 
         return new StaffMemberOutcome(StaffMemberVerdict.Accepted, request.UserUid);

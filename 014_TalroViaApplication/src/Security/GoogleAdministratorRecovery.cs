@@ -9,7 +9,6 @@ using TalroVia.Core.Formatting;
 using TalroVia.Core.Security;
 using TalroVia.Domain.Licensing;
 using TalroVia.Domain.Security;
-using TalroVia.Domain.Security.Access;
 
 namespace TalroVia.Application.Security;
 
@@ -256,7 +255,7 @@ public sealed class GoogleAdministratorRecovery : IGoogleAdministratorRecovery
         // SEC-BLK-006's own countable action - no secret anywhere on it.
         await audit.WriteAsync(new()
         {
-            Action = AuditAction.AdministratorRecovery,
+            Action = AuditAction.AdministratorPasswordResetByGoogle,
             EntityType = AuditEntityType.User,
             EntityUid = administratorUid,
             ActorUid = administratorUid,

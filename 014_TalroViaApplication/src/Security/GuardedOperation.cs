@@ -1,6 +1,5 @@
 using TalroVia.Application.Network;
 using TalroVia.Core.Auditing;
-using TalroVia.Core.Licensing;
 using TalroVia.Core.Security;
 
 namespace TalroVia.Application.Security;
@@ -119,7 +118,7 @@ public abstract class GuardedOperation<TRequest, TResult>
         // role or limits. Every refusal below is audited before it returns.
         if (!actor.Permissions.Has(permission))
         {
-            await AuditRefusalAsync(actor, AuditAction.PermissionDenied, permission, cancellationToken)
+            await AuditRefusalAsync(actor, AuditAction.OperationRefused, permission, cancellationToken)
                 .ConfigureAwait(false);
             return new(GuardVerdict.PermissionDenied, default!, permission, PermissionLimit.NotHeld, 0);
         }
@@ -128,7 +127,7 @@ public abstract class GuardedOperation<TRequest, TResult>
         // two was missing.
         if (AlsoRequiredPermission is { } second && !actor.Permissions.Has(second))
         {
-            await AuditRefusalAsync(actor, AuditAction.PermissionDenied, second, cancellationToken)
+            await AuditRefusalAsync(actor, AuditAction.OperationRefused, second, cancellationToken)
                 .ConfigureAwait(false);
             return new(GuardVerdict.PermissionDenied, default!, second, PermissionLimit.NotHeld, 0);
         }
@@ -136,7 +135,7 @@ public abstract class GuardedOperation<TRequest, TResult>
         // The lock is consulted only for operations that opt in. All others run while locked.
         if (BlockedWhileLocked && actor.EntitlementLock.RefusesBlockedAction())
         {
-            await AuditRefusalAsync(actor, AuditAction.LicenceLockRefused, permission, cancellationToken)
+            await AuditRefusalAsync(actor, AuditAction.OperationRefusedLicenceLocked, permission, cancellationToken)
                 .ConfigureAwait(false);
             return new(GuardVerdict.LicenceLocked, default!, permission, PermissionLimit.NotHeld, 0);
         }
@@ -151,7 +150,7 @@ public abstract class GuardedOperation<TRequest, TResult>
             // Only the Client role is refused; any other role is allowed to originate.
             if (role == BranchRole.Client)
             {
-                await AuditRefusalAsync(actor, AuditAction.CoordinatorRequired, permission, cancellationToken)
+                await AuditRefusalAsync(actor, AuditAction.OperationRefusedNotCoordinator, permission, cancellationToken)
                     .ConfigureAwait(false);
                 return new(GuardVerdict.NotCoordinator, default!, permission, PermissionLimit.NotHeld, 0);
             }

@@ -47,11 +47,11 @@ public interface IApprovalPrompt
         => Task.FromResult(false);
 
     /// <summary>
-    /// The confirm-only alternative as a confirmation outcome: confirmed when
+    /// The confirm-only alternative as a confirmation outcome: the alternative taken when
     /// <see cref="ConfirmAsync"/> confirms, declined otherwise.
     /// </summary>
     async Task<ApprovalConfirmation> ConfirmWithAlternativeAsync(ApprovalRequest request, CancellationToken cancellationToken = default)
         => await ConfirmAsync(request, cancellationToken).ConfigureAwait(false)
-            ? ApprovalConfirmation.Confirmed
-            : ApprovalConfirmation.Declined;
+            ? ApprovalConfirmation.SellAtMinimum
+            : ApprovalConfirmation.Stopped;
 }

@@ -1,9 +1,6 @@
 using TalroVia.Application.Settings;
-using TalroVia.Core.Audit;
 using TalroVia.Core.Editions;
-using TalroVia.Core.ErrorCodes;
 using TalroVia.Core.Identity;
-using TalroVia.Core.Tasks;
 using TalroVia.Domain.Security;
 
 namespace TalroVia.Application.Security;

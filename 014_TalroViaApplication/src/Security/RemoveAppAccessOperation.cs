@@ -76,17 +76,17 @@ public sealed class RemoveAppAccessOperation : StaffMemberOperation<Guid>
         // Person still holds the pre-update values, which is why the administrator audit below can
         // test IsAdministrator after the write.
         Users.Update(person with { HasAppAccess = false, IsAdministrator = false, PinAsDefault = false });
-        await AuditPersonAsync(actor, AuditAction.StaffMemberEdited, request, AuditValue.FromText(Line("has_app_access", "1")), AuditValue.FromText(Line("has_app_access", "0")), cancellationToken).ConfigureAwait(false);
+        await AuditPersonAsync(actor, AuditAction.UserEdited, request, AuditValue.FromText(Line("has_app_access", "1")), AuditValue.FromText(Line("has_app_access", "0")), cancellationToken).ConfigureAwait(false);
         if (person.IsAdministrator)
         {
-            await AuditPersonAsync(actor, AuditAction.StaffMemberAssignedRole, request, AuditValue.FromFlag(true), AuditValue.FromFlag(false), cancellationToken).ConfigureAwait(false);
+            await AuditPersonAsync(actor, AuditAction.RoleChanged, request, AuditValue.FromFlag(true), AuditValue.FromFlag(false), cancellationToken).ConfigureAwait(false);
         }
 
         // Every assignment is removed, with one event per role naming what left.
         foreach (Role role in assignments.RolesOf(request))
         {
             assignments.Unassign(request, role.Uid);
-            await AuditPersonAsync(actor, AuditAction.StaffMemberAssignedRole, request, AuditValue.FromText(role.Name), AuditValue.Absent, cancellationToken).ConfigureAwait(false);
+            await AuditPersonAsync(actor, AuditAction.RoleChanged, request, AuditValue.FromText(role.Name), AuditValue.Absent, cancellationToken).ConfigureAwait(false);
         }
 
         // Taking the access away also takes the sign-ins off, so a restored account opens with none.
@@ -97,7 +97,7 @@ public sealed class RemoveAppAccessOperation : StaffMemberOperation<Guid>
         {
             await AuditPersonAsync(
                 actor,
-                AuditAction.CredentialChanged,
+                AuditAction.PasswordChanged,
                 request,
                 AuditValue.FromText(Line("credentials", retired.ToString(CultureInfo.InvariantCulture))),
                 AuditValue.FromText(Line("credentials", "0")),

@@ -1,6 +1,5 @@
 using TalroVia.Application.Settings;
 using TalroVia.Core.Editions;
-using TalroVia.Core.ErrorCodes;
 using TalroVia.Domain.Security;
 
 namespace TalroVia.Application.Security;
@@ -61,7 +60,10 @@ public enum RoleHistoryEventKind
     Changed = 2,
     Archived = 3,
     Assigned = 4,
-    Unassigned = 5
+    Unassigned = 5,
+
+    /// <summary>A change to the role's permissions that the guard refused.</summary>
+    PermissionDenied = 6
 }
 
 /// <summary>Why a staff member cannot be archived yet</summary>
@@ -113,7 +115,9 @@ public enum StaffMemberVerdict
     /// <summary>The person has earned money that has not been paid, so cannot be archived until it is</summary>
     StillEarnedNotPaid = 14,
     /// <summary>The person still holds an advance or a loan, so cannot be archived until it is recovered</summary>
-    StillHoldsAdvanceOrLoan = 15
+    StillHoldsAdvanceOrLoan = 15,
+    /// <summary>The person has no access to the app, so holds no role to change</summary>
+    NotInTheApp = 16
 }
 
 /// <summary>Why a user-administration write did or did not go through</summary>

@@ -1,6 +1,4 @@
-using TalroVia.Core.Auth;
 using TalroVia.Core.Auditing;
-using TalroVia.Core.Authorization;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Security;
 using TalroVia.Domain.Security;

@@ -81,7 +81,7 @@ public sealed class RoleHistoryReader : GuardedOperation<RoleHistoryRequest, Rol
         // Creation is a distinct row: a full page of changed rows means some are older.
         RoleAuditRow? creation = changes.Count < limit
             ? changes.LastOrDefault(row =>
-                row.BeforeKind == AuditValueKind.Present && row.BeforeText.Length == 0)
+                row.BeforeKind == AuditValueKind.Text && row.BeforeText.Length == 0)
             : null;
 
         var entries = new List<RoleHistoryEntry>();
@@ -92,7 +92,7 @@ public sealed class RoleHistoryReader : GuardedOperation<RoleHistoryRequest, Rol
         {
             // Denied wins over creation: a denied row is never reported as Created, even when it
             // matched the creation test.
-            RoleHistoryEventKind kind = row.AfterKind == AuditValueKind.Denied
+            RoleHistoryEventKind kind = row.Action == AuditAction.OperationRefused
                 ? RoleHistoryEventKind.PermissionDenied
                 : row == creation ? RoleHistoryEventKind.Created : RoleHistoryEventKind.Changed;
 
@@ -106,11 +106,11 @@ public sealed class RoleHistoryReader : GuardedOperation<RoleHistoryRequest, Rol
         foreach (RoleAuditRow row in assignments)
         {
             // A row whose value is this role's name is the move in; any other is the move away.
-            bool joined = row.AfterKind == AuditValueKind.Present
+            bool joined = row.AfterKind == AuditValueKind.Text
                 && string.Equals(row.AfterText, role.Name, StringComparison.Ordinal);
 
             entries.Add(Entry(row,
-                joined ? RoleHistoryEventKind.MemberJoined : RoleHistoryEventKind.MemberLeft,
+                joined ? RoleHistoryEventKind.Assigned : RoleHistoryEventKind.Unassigned,
                 []));
         }
 

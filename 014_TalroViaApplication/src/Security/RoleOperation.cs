@@ -72,7 +72,7 @@ public abstract class RoleOperation<TRequest> : GuardedOperation<TRequest, RoleE
         var (oldValue, newValue) = RoleDelta.Render(before, after);
         return AuditAsync(
             actor,
-            AuditAction.RolePermissionsEdited,
+            AuditAction.PermissionChanged,
             AuditEntityType.Role,
             roleUid,
             AuditValue.FromText(oldValue),

@@ -163,7 +163,7 @@ public sealed class RoleSeeder
     private void WriteMergeEntry(Guid userUid, AuditValue before, AuditValue after) =>
         audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.RoleStripped,
+            Action = AuditAction.PermissionChanged,
             EntityType = AuditEntityType.User,
             EntityUid = userUid,
             ActorUid = systemActorUid,
@@ -206,9 +206,9 @@ public sealed class RoleSeeder
 
             if (role.Carries(grant.Permission))
             {
-                // Recorded with offered false: the role already held it, nothing was changed and
+                // Recorded as not having changed the role: it already held it, nothing was changed and
                 // nothing is audited.
-                grants.RecordOffered(grant.RoleUid, grant.Permission.Name, offered: false);
+                grants.RecordOffered(grant.RoleUid, grant.Permission.Name, changedTheRole: false);
                 continue;
             }
 
@@ -222,7 +222,7 @@ public sealed class RoleSeeder
             // The role is updated before the ledger row, so a failure between them grants again
             // harmlessly next run since the role then carries it.
             roles.Update(role with { Permissions = after });
-            grants.RecordOffered(grant.RoleUid, grant.Permission.Name, offered: true);
+            grants.RecordOffered(grant.RoleUid, grant.Permission.Name, changedTheRole: true);
             AuditWidening(role, grant);
             applied.Add($"{role.Name}: {grant.Permission.Name}");
         }

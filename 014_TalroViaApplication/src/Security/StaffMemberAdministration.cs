@@ -405,7 +405,7 @@ public sealed class StaffMemberAdministration
         UserAdministrationVerdict.PermissionDenied or UserAdministrationVerdict.SelfElevation => HandOverVerdict.NotAdministrator,
         UserAdministrationVerdict.NotCoordinator => HandOverVerdict.NotCoordinator,
         UserAdministrationVerdict.PinSaltNotGranted => HandOverVerdict.PinSaltNotGranted,
-        UserAdministrationVerdict.CredentialRejected => isPassword ? HandOverVerdict.PasswordRejected : HandOverVerdict.PinRejected,
+        UserAdministrationVerdict.CredentialRejected => isPassword ? HandOverVerdict.PasswordRefused : HandOverVerdict.Refused,
         _ => HandOverVerdict.Refused,
     };
 

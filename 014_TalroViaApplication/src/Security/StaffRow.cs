@@ -27,4 +27,9 @@ public sealed record StaffRow(
     /// cannot sign in.
     /// </summary>
     public bool CanSignIn => HasAppAccess && Status == UserStatus.Active;
+    /// <summary>
+    /// Locked out on this computer at the instant the row was read: the lock's end is only
+    /// carried while the lock holds.
+    /// </summary>
+    public bool IsLockedOutHere => LockedOutUntil is not null;
 }

@@ -2,7 +2,6 @@ using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Rbac;
 using TalroVia.Core.Security;
 using TalroVia.Domain.Security;
 
@@ -100,15 +99,15 @@ public sealed class StaffDirectory
             .Select(user => RowOf(user, now, policy, lockouts[user.Uid], heldRoles[user.Uid]))
             .OrderBy(row => row.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
-        // Retired staff stay in the listed rows but every total except Retired counts only rows
-        // still on the list, so Staff plus Retired equals all rows.
+        // Retired staff stay in the listed rows but every total except Archived counts only rows
+        // still on the list, so OnList plus Archived equals all rows.
         var onList = rows.Where(row => row.IsOnList).ToList();
         var totals = new StaffCounts(
-            Staff: onList.Count,
-            AbleToSignIn: onList.Count(row => row.CanSignIn),
-            CannotSignIn: onList.Count(row => !row.HasAppAccess),
+            OnList: onList.Count,
+            CanSignIn: onList.Count(row => row.CanSignIn),
+            NoAppAccess: onList.Count(row => !row.HasAppAccess),
             LockedOutHere: onList.Count(row => row.IsLockedOutHere),
-            Retired: rows.Count - onList.Count,
+            Archived: rows.Count - onList.Count,
             SignedInToday: onList.Count(row => row.LastSignedInHere is { } at && dayOf(at) == today));
         // The featured lockout is the on-list row whose lock ends last; null when nobody on the
         // list is locked out at this instant.
@@ -160,7 +159,7 @@ public sealed class StaffDirectory
             Status: user.Status,
             LastSignedInHere: user.LastLoginAtEffectiveUtc,
             LockedOutUntil: lockout.IsLockedAt(now, policy) ? lockout.LockedUntilEffectiveUtc : null,
-            ConsecutiveFailures: lockout.ConsecutiveFailures);
+            FailuresHere: lockout.ConsecutiveFailures);
 }
 
 /// <summary>

@@ -22,7 +22,7 @@ public sealed class UnlockStaffMemberOperation : StaffMemberOperation<Guid>
         IAuditWriter audit,
         Guid branchUid,
         Func<Guid?> registerUid)
-        : base(users, audit, branchUid, registerUid)
+        : base(users, audit, branchUid, registerUid, branchRole: null)
     {
         ArgumentNullException.ThrowIfNull(failures);
         this.failures = failures;
@@ -55,7 +55,7 @@ public sealed class UnlockStaffMemberOperation : StaffMemberOperation<Guid>
         failures.Write(request, LockoutState.None);
         await AuditPersonAsync(
             actor,
-            AuditAction.StaffMemberEdited,
+            AuditAction.UserEdited,
             request,
             AuditValue.FromText(Line("lockout_failures", state.ConsecutiveFailures.ToString(CultureInfo.InvariantCulture))),
             AuditValue.FromText(Line("lockout_failures", "0")),

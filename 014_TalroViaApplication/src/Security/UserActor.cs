@@ -1,12 +1,8 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using TalroVia.Application.Procurement;
-using TalroVia.Core.Abstractions;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Security;
-using TalroVia.Domain.Security.Aggregates;
-using TalroVia.Domain.Security.Policies;
-using TalroVia.Domain.Shared.Ids;
 
 namespace TalroVia.Application.Security;
 

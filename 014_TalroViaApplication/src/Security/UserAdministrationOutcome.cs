@@ -11,4 +11,4 @@ namespace TalroVia.Application.Security;
 public readonly record struct UserAdministrationOutcome(
     UserAdministrationVerdict Verdict,
     Guid? UserUid,
-    CredentialVerdict? CredentialVerdict);
+    CredentialVerdict? CredentialVerdict = null);

@@ -1,13 +1,8 @@
 using System.Runtime.CompilerServices;
 using TalroVia.Application.Sales;
-using TalroVia.Core.Abstractions;
 using TalroVia.Core.Auditing;
-using TalroVia.Core.Ids;
 using TalroVia.Core.Security;
 using TalroVia.Core.Time;
-using TalroVia.Domain.Security.Aggregates;
-using TalroVia.Domain.Security.Ports;
-using TalroVia.Domain.Shared.Ids;
 
 namespace TalroVia.Application.Security;
 

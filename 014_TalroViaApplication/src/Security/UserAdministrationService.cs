@@ -122,7 +122,7 @@ public sealed class UserAdministrationService
         await audit.WriteAsync(
             new AuditEvent
             {
-                Action = AuditAction.CredentialPolicyChanged,
+                Action = AuditAction.SettingChanged,
                 EntityType = AuditEntityType.Branch,
                 EntityUid = null,
                 ActorUid = actor.UserUid,
@@ -184,7 +184,7 @@ public sealed class UserAdministrationService
             return new PreparedCredentialOutcome(
                 UserAdministrationVerdict.CredentialRejected,
                 passwordVerdict,
-                Prepared: null);
+                Credentials: null);
         }
 
         var pinVerdict = policy.Judge(CredentialMethod.Pin, pin);
@@ -193,7 +193,7 @@ public sealed class UserAdministrationService
             return new PreparedCredentialOutcome(
                 UserAdministrationVerdict.CredentialRejected,
                 pinVerdict,
-                Prepared: null);
+                Credentials: null);
         }
 
         // The PIN is derived before the password, so a branch without a PIN salt is refused before
@@ -204,7 +204,7 @@ public sealed class UserAdministrationService
             return new PreparedCredentialOutcome(
                 UserAdministrationVerdict.PinSaltNotGranted,
                 CredentialVerdict: null,
-                Prepared: null);
+                Credentials: null);
         }
 
         // No salt is passed for the password. Only the PIN derivation takes the branch salt
@@ -433,7 +433,7 @@ public sealed class UserAdministrationService
     }
 
     internal Task<UserAdministrationOutcome> SuspendCoreAsync(UserActor actor, Guid userUid, CancellationToken cancellationToken) =>
-        TransitionAsync(actor, userUid, AuditAction.UserStatusChanged, static (User user, bool isLast, out User changed) => user.TrySuspend(isLast, out changed), cancellationToken);
+        TransitionAsync(actor, userUid, AuditAction.UserEdited, static (User user, bool isLast, out User changed) => user.TrySuspend(isLast, out changed), cancellationToken);
 
     /// <summary>Reinstates a suspended user.</summary>
     public async Task<UserAdministrationOutcome> ReinstateUserAsync(
@@ -446,7 +446,7 @@ public sealed class UserAdministrationService
     }
 
     internal Task<UserAdministrationOutcome> ReinstateCoreAsync(UserActor actor, Guid userUid, CancellationToken cancellationToken) =>
-        TransitionAsync(actor, userUid, AuditAction.UserStatusChanged, static (User user, bool _, out User changed) => user.TryReinstate(out changed), cancellationToken);
+        TransitionAsync(actor, userUid, AuditAction.UserEdited, static (User user, bool _, out User changed) => user.TryReinstate(out changed), cancellationToken);
 
     /// <summary>Archives a user, with no reason given.</summary>
     public Task<UserAdministrationOutcome> ArchiveUserAsync(
@@ -516,7 +516,7 @@ public sealed class UserAdministrationService
             return new UserAdministrationOutcome(UserAdministrationVerdict.SelfElevation, userUid);
         }
 
-        return await TransitionAsync(actor, userUid, AuditAction.UserRoleChanged, static (User user, bool isLast, out User changed) => user.TryDemote(isLast, out changed), cancellationToken)
+        return await TransitionAsync(actor, userUid, AuditAction.RoleChanged, static (User user, bool isLast, out User changed) => user.TryDemote(isLast, out changed), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -559,7 +559,7 @@ public sealed class UserAdministrationService
 
         users.Update(user with { IsAdministrator = true });
         // The audit records the role flag going from false to true, not the user's status.
-        await AuditAsync(AuditAction.UserRoleChanged, actor, userUid, AuditValue.FromFlag(false), AuditValue.FromFlag(true), cancellationToken)
+        await AuditAsync(AuditAction.RoleChanged, actor, userUid, AuditValue.FromFlag(false), AuditValue.FromFlag(true), cancellationToken)
             .ConfigureAwait(false);
         return new UserAdministrationOutcome(UserAdministrationVerdict.Accepted, userUid);
     }
@@ -618,7 +618,7 @@ public sealed class UserAdministrationService
         }
 
         SetPasswordCredential(actor.UserUid, newPassword.Span, policy, mustChange: false);
-        await AuditAsync(AuditAction.CredentialChanged, actor, actor.UserUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
+        await AuditAsync(AuditAction.PasswordChanged, actor, actor.UserUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
             .ConfigureAwait(false);
         return new UserAdministrationOutcome(UserAdministrationVerdict.Accepted, actor.UserUid);
     }
@@ -666,7 +666,7 @@ public sealed class UserAdministrationService
         }
 
         SetPasswordCredential(provenUserUid, newPassword.Span, policy, mustChange: false);
-        await AuditAsync(AuditAction.CredentialChanged, holder, provenUserUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
+        await AuditAsync(AuditAction.PasswordChanged, holder, provenUserUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
             .ConfigureAwait(false);
         return new UserAdministrationOutcome(UserAdministrationVerdict.Accepted, provenUserUid);
     }
@@ -715,7 +715,7 @@ public sealed class UserAdministrationService
         // Marked for change, so only ChangeCredentialAfterForcedResetAsync will accept the next
         // password for this user.
         SetPasswordCredential(userUid, temporaryPassword.Span, policy, mustChange: true);
-        await AuditAsync(AuditAction.CredentialChanged, actor, userUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
+        await AuditAsync(AuditAction.PasswordChanged, actor, userUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
             .ConfigureAwait(false);
         return new UserAdministrationOutcome(UserAdministrationVerdict.Accepted, userUid);
     }
@@ -767,7 +767,7 @@ public sealed class UserAdministrationService
         }
 
         SavePinCredential(userUid, verifier);
-        await AuditAsync(AuditAction.CredentialChanged, actor, userUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
+        await AuditAsync(AuditAction.PasswordChanged, actor, userUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
             .ConfigureAwait(false);
         return new UserAdministrationOutcome(UserAdministrationVerdict.Accepted, userUid);
     }
@@ -821,7 +821,7 @@ public sealed class UserAdministrationService
         }
 
         SetPasswordCredential(userUid, password.Span, policy, mustChange: false);
-        await AuditAsync(AuditAction.CredentialChanged, actor, userUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
+        await AuditAsync(AuditAction.PasswordChanged, actor, userUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
             .ConfigureAwait(false);
         return new UserAdministrationOutcome(UserAdministrationVerdict.Accepted, userUid);
     }
@@ -868,15 +868,15 @@ public sealed class UserAdministrationService
             await AuditRefusalAsync(actor, request.UserUid, cancellationToken).ConfigureAwait(false);
             return new UserAdministrationOutcome(
                 request.PinAsDefault
-                    ? UserAdministrationVerdict.PinNotSet
-                    : UserAdministrationVerdict.PasswordNotSet,
+                    ? UserAdministrationVerdict.PinRequired
+                    : UserAdministrationVerdict.PasswordRequired,
                 request.UserUid);
         }
 
         users.Update(user with { PinAsDefault = request.PinAsDefault });
-        // Recorded under the status-changed action, with the before and after flags rather than a
+        // Recorded as a user edit, with the before and after flags rather than a
         // status number.
-        await AuditAsync(AuditAction.UserStatusChanged, actor, request.UserUid, AuditValue.FromFlag(user.PinAsDefault), AuditValue.FromFlag(request.PinAsDefault), cancellationToken)
+        await AuditAsync(AuditAction.UserEdited, actor, request.UserUid, AuditValue.FromFlag(user.PinAsDefault), AuditValue.FromFlag(request.PinAsDefault), cancellationToken)
             .ConfigureAwait(false);
         return new UserAdministrationOutcome(UserAdministrationVerdict.Accepted, request.UserUid);
     }
@@ -983,7 +983,7 @@ public sealed class UserAdministrationService
             await AuditRefusalAsync(actor, userUid, cancellationToken).ConfigureAwait(false);
             return new UserAdministrationOutcome(
                 verdict == UserTransitionVerdict.LastActiveAdministrator
-                    ? UserAdministrationVerdict.LastAdministrator
+                    ? UserAdministrationVerdict.LastActiveAdministrator
                     : UserAdministrationVerdict.TransitionNotAvailable,
                 userUid);
         }
@@ -1058,13 +1058,13 @@ public sealed class UserAdministrationService
         }
 
         // This refusal is audited under its own action, not the general refusal action.
-        await AuditAsync(AuditAction.NotCoordinatorRefused, actor, userUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
+        await AuditAsync(AuditAction.OperationRefusedNotCoordinator, actor, userUid, AuditValue.Absent, AuditValue.Absent, cancellationToken)
             .ConfigureAwait(false);
         return new UserAdministrationOutcome(UserAdministrationVerdict.NotCoordinator, userUid);
     }
 
     private Task AuditRefusalAsync(UserActor actor, Guid? entityUid, CancellationToken cancellationToken) =>
-        AuditAsync(AuditAction.UserAdministrationRefused, actor, entityUid, AuditValue.Absent, AuditValue.Absent, cancellationToken);
+        AuditAsync(AuditAction.OperationRefused, actor, entityUid, AuditValue.Absent, AuditValue.Absent, cancellationToken);
 
     private Task AuditAsync(
         AuditAction action,
@@ -1078,7 +1078,7 @@ public sealed class UserAdministrationService
         var auditEvent = new AuditEvent
         {
             Action = action,
-            EntityType = entityUid.HasValue ? AuditEntityType.User : AuditEntityType.System,
+            EntityType = entityUid.HasValue ? AuditEntityType.User : AuditEntityType.None,
             EntityUid = entityUid,
             ActorUid = actor.UserUid,
             BeforeValue = before,

@@ -1,6 +1,7 @@
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
+using TalroVia.Domain.Inventory;
 
 namespace TalroVia.Application.Settings;
 
@@ -30,7 +31,7 @@ public sealed record NewLocation
     public string Code { get; init; } = string.Empty;
 
     /// <summary><see cref="LocationKind"/>, as an int.</summary>
-    public int Kind { get; init; } = (int)LocationKind.Shelf;
+    public int Kind { get; init; } = (int)LocationKind.ShopFloor;
 
     /// <summary>Whether a sale can draw from it directly.</summary>
     public bool IsSellableFrom { get; init; } = true;
@@ -53,7 +54,7 @@ public sealed record EditLocation
     public string Code { get; init; } = string.Empty;
 
     /// <summary><see cref="LocationKind"/>, as an int.</summary>
-    public int Kind { get; init; } = (int)LocationKind.Shelf;
+    public int Kind { get; init; } = (int)LocationKind.ShopFloor;
 
     /// <summary>Whether a sale can draw from it directly.</summary>
     public bool IsSellableFrom { get; init; } = true;

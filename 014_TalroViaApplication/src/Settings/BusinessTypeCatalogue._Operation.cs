@@ -140,10 +140,10 @@ public sealed class BusinessTypeCatalogueApplier(
             }
         }
 
-        // Applied is true even when every row was already present.
-        return new CatalogueOutcome(categoriesAdded, brandsAdded, already, Applied: true, NotCoordinator: false);
+        // Permitted is true even when every row was already present.
+        return new CatalogueOutcome(categoriesAdded, brandsAdded, already, Permitted: true, NotCoordinator: false);
     }
 
     private static CatalogueOutcome Refused(GuardVerdict verdict, IReadOnlyList<string> categoriesAdded, IReadOnlyList<string> brandsAdded, int already)
-        => new(categoriesAdded, brandsAdded, already, Applied: false, NotCoordinator: verdict == GuardVerdict.NotCoordinator);
+        => new(categoriesAdded, brandsAdded, already, Permitted: false, NotCoordinator: verdict == GuardVerdict.NotCoordinator);
 }

@@ -1,4 +1,3 @@
-using TalroVia.Core.Catalog;
 
 namespace TalroVia.Application.Settings;
 

@@ -153,7 +153,7 @@ public sealed class ChangeBusinessCountryOperation : GuardedOperation<BusinessCo
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override Core.Auditing.AuditEntityType RefusedEntityType => Core.Auditing.AuditEntityType.CountryChange;
+    protected override Core.Auditing.AuditEntityType RefusedEntityType => Core.Auditing.AuditEntityType.Setting;
 
     /// <inheritdoc />
     protected override async Task<BusinessCountryOutcome> ExecuteAsync(
@@ -185,16 +185,16 @@ public sealed class ChangeBusinessCountryOperation : GuardedOperation<BusinessCo
 
         // Once anything has traded, only the country is applied and the currency is held;
         // otherwise the preset is applied in full.
-        var scope = plan.HasTraded ? CountryPresetScope.CurrencyHeld : CountryPresetScope.Full;
+        var scope = plan.HasTraded ? CountryPresetScope.SettingsKeepingCurrency : CountryPresetScope.SettingsBeforeTrading;
 
         var outcome = await applier
             .ApplyAsync(actor, plan.Preset, scope, cancellationToken)
             .ConfigureAwait(false);
 
-        // An incomplete apply still returns what it did, under NoLocalOwnership, so the caller can
+        // An incomplete apply still returns what it did, under Incomplete, so the caller can
         // see a partial write.
         return new BusinessCountryOutcome(
-            outcome.Complete ? BusinessCountryVerdict.Applied : BusinessCountryVerdict.NoLocalOwnership,
+            outcome.Complete ? BusinessCountryVerdict.Applied : BusinessCountryVerdict.Incomplete,
             outcome);
     }
 }

@@ -98,7 +98,7 @@ public sealed class BusinessTypePresetApplier
         var written = new List<string>(desired.Count + leaving.Count);
         var kept = new List<string>(desired.Count + leaving.Count);
         // Every value is read before any write is made.
-        SettingScopeContext scope = new(branchUid);
+        SettingScopeContext scope = new(branchUid, null, null);
         // A null value in this list means the business-scope value is removed rather than set.
         List<(SettingDefinition Setting, SettingValue? Value)> wanted = new(desired.Count + leaving.Count);
 

@@ -48,19 +48,16 @@ public static class BusinessTypeUnits
         var seedLists = new Dictionary<BusinessType, string[]>
         {
             [BusinessType.Unspecified] = Counting,
-            [BusinessType.Grocery] = [.. Counting, .. Weighed, .. Imperial],
+            [BusinessType.Kiryana] = [.. Counting, .. Weighed, .. Imperial],
             [BusinessType.Bakery] = [.. Counting, .. Weighed, .. Imperial],
             [BusinessType.Pharmacy] = [.. Counting, .. Weighed, .. PharmacyPacks],
-            [BusinessType.Garment] = [.. Counting, .. Weighed, .. Imperial],
-            [BusinessType.Bridal] = [.. Counting, .. Weighed, .. Imperial],
-            [BusinessType.Tailoring] = [.. Counting, .. Fabric],
-            [BusinessType.Electrical] = [.. Counting, .. Cable],
+            [BusinessType.Apparel] = [.. Counting, .. Weighed, .. Imperial],
+            [BusinessType.Hardware] = [.. Counting, .. Cable],
             [BusinessType.Shoes] = Counting,
             [BusinessType.Electronics] = Counting,
             [BusinessType.Appliances] = Counting,
             [BusinessType.Stationery] = Counting,
             [BusinessType.Cosmetics] = Counting,
-            [BusinessType.Jewellery] = [.. Counting, .. Weighed, .. Imperial, .. Fabric, "square_foot"],
             [BusinessType.Supermarket] = all,
             [BusinessType.General] = all,
         };

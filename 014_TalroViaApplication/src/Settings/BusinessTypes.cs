@@ -1,4 +1,3 @@
-using TalroVia.Core.Catalog;
 using TalroVia.Core.Devices;
 
 namespace TalroVia.Application.Settings;
@@ -199,7 +198,7 @@ public static class BusinessTypes
     /// <summary>What a business of that type sells, for the seeds and the defaults.</summary>
     public static DeviceType DefaultDeviceTypeOf(BusinessType type) => type switch
     {
-        BusinessType.Electronics => DeviceType.Smartphone,
+        BusinessType.Electronics => DeviceType.Phone,
         BusinessType.Computers   => DeviceType.Laptop,
         BusinessType.Appliances  => DeviceType.Appliance,
         _                        => DeviceType.None,

@@ -168,9 +168,9 @@ public abstract class ChangeSettingOperation : GuardedOperation<SettingChange, S
             // slot because there is no scoped entity to name.
             await AuditAsync(
                 actor,
-                AuditAction.SettingRefused,
+                AuditAction.OperationRefused,
                 AuditEntityType.Setting,
-                entityId: null,
+                entityUid: null,
                 AuditValue.Absent,
                 AuditValue.FromText(definition.Id),
                 cancellationToken).ConfigureAwait(false);
@@ -216,7 +216,7 @@ public abstract class ChangeSettingOperation : GuardedOperation<SettingChange, S
         // 4. Confirmation, then backup verification. In that order, so the less
         //    demanding answer is asked first; a setting that demands backup could
         //    not otherwise arrive here unacknowledged.
-        if (definition.Consequence >= ConsequenceClass.Reindexing && !request.ConsequenceAccepted)
+        if (definition.Consequence >= ConsequenceClass.Notable && !request.ConsequenceAccepted)
         {
             return Refuse(SettingChangeVerdict.ConfirmationRequired, definition);
         }
@@ -246,14 +246,14 @@ public abstract class ChangeSettingOperation : GuardedOperation<SettingChange, S
             actor,
             AuditAction.SettingChanged,
             AuditEntityType.Setting,
-            entityId: request.Scope == SettingScope.Business ? null : request.ScopeUid,
+            entityUid: request.Scope == SettingScope.Business ? null : request.ScopeUid,
             oldValue,
             newValue,
             cancellationToken).ConfigureAwait(false);
 
         // Announced only after the audit has been written, so listeners never act on a change with
         // no record. If the audit throws, the write has already happened but nothing is announced.
-        settings.Announce(definition, request.Scope, request.ScopeUid, clearedValue: request.Value is null);
+        settings.Announce(definition, request.Scope, request.ScopeUid, wasReset: request.Value is null);
 
         return new SettingChangeOutcome(SettingChangeVerdict.Applied, definition.Consequence, definition.RestartRequired);
     }

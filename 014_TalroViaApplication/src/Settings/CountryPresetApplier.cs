@@ -5,7 +5,6 @@ using TalroVia.Application.Security;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Localisation;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Results;
 using TalroVia.Core.Time;
 
 namespace TalroVia.Application.Settings;

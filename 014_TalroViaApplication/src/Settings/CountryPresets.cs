@@ -1,4 +1,3 @@
-using TalroVia.Core.Ledgers;
 using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Settings;

@@ -34,7 +34,7 @@ public sealed class CreateBranchOperation : GuardedOperation<NewBranch, Business
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Settings;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Setting;
 
     /// <inheritdoc />
     protected override async Task<BusinessConfigOutcome> ExecuteAsync(UserActor actor, NewBranch request, CancellationToken cancellationToken)
@@ -79,11 +79,11 @@ public sealed class CreateBranchOperation : GuardedOperation<NewBranch, Business
         // The audit logs only the new branch's name, with no prior value, keyed by the new uid.
         await AuditAsync(
                 actor,
-                AuditAction.SettingsChanged,
-                AuditEntityType.Settings,
+                AuditAction.SettingChanged,
+                AuditEntityType.Setting,
                 branch.Uid,
-                auditedValue: AuditValue.Absent,
-                appliedValue: AuditValue.FromText(branch.Name),
+                before: AuditValue.Absent,
+                after: AuditValue.FromText(branch.Name),
                 cancellationToken)
             .ConfigureAwait(false);
 

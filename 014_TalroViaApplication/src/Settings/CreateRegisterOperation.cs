@@ -85,7 +85,7 @@ public sealed class CreateRegisterOperation : GuardedOperation<NewRegister, Busi
         // before value and the trimmed name as the after value.
         registers.Add(register);
 
-        await AuditAsync(actor, AuditAction.ReferenceDataChange, AuditEntityType.Branch,
+        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Branch,
             register.Uid, AuditValue.Absent, AuditValue.FromText(register.Name),
             cancellationToken).ConfigureAwait(false);
         return new BusinessConfigOutcome(BusinessConfigVerdict.Applied, register.Uid);

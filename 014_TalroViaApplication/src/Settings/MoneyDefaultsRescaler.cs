@@ -153,9 +153,9 @@ public sealed class MoneyDefaultsRescaler
 
     private async Task<MoneyDefaultsOutcome?> ChangeAsync(UserActor actor, string id, SettingValue value, List<string> written, CancellationToken cancellationToken)
     {
-        // A reason is always required, so an automatic rescale is recorded the same way as a
-        // person's change of the same setting.
-        var outcome = await administration.ChangeAsync(actor, new SettingChange(id, SettingScope.Business, Guid.Empty, value, RequireReason: true), cancellationToken).ConfigureAwait(false);
+        // The consequence was accepted with the country change that asked for the rescale, so the
+        // write goes through the same door, and is audited the same way, as a person's change.
+        var outcome = await administration.ChangeAsync(actor, new SettingChange(id, SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true), cancellationToken).ConfigureAwait(false);
 
         if (outcome.Verdict != GuardVerdict.Executed)
         {

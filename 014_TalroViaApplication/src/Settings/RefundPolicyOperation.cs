@@ -52,7 +52,7 @@ public sealed class SaveRefundPolicyOperation : GuardedOperation<RefundPolicy, R
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override Core.Auditing.AuditEntityType RefusedEntityType => Core.Auditing.AuditEntityType.ReturnsPolicy;
+    protected override Core.Auditing.AuditEntityType RefusedEntityType => Core.Auditing.AuditEntityType.Setting;
 
     /// <inheritdoc />
     protected override async Task<RefundPolicyOutcome> ExecuteAsync(UserActor actor, RefundPolicy request, CancellationToken cancellationToken)
@@ -93,13 +93,13 @@ public sealed class SaveRefundPolicyOperation : GuardedOperation<RefundPolicy, R
         }
 
         // The audit entry holds the whole policy before and after, as text, not one entry per key.
-        await AuditAsync(actor, Core.Auditing.AuditAction.ConfigurationChanged, Core.Auditing.AuditEntityType.ReturnsPolicy,
+        await AuditAsync(actor, Core.Auditing.AuditAction.SettingChanged, Core.Auditing.AuditEntityType.Setting,
             null, Core.Auditing.AuditValue.FromText(Describe(before)), Core.Auditing.AuditValue.FromText(Describe(request)), cancellationToken).ConfigureAwait(false);
 
         // Listeners are told of the three changed keys now.
-        settings.Announce(SettingsCatalog.ReturnsAllowMoneyBack, SettingScope.Business, Guid.Empty);
-        settings.Announce(SettingsCatalog.ReturnsAllowStoreCredit, SettingScope.Business, Guid.Empty);
-        settings.Announce(SettingsCatalog.ReturnsDefaultExpiry, SettingScope.Business, Guid.Empty);
+        settings.Announce(SettingsCatalog.ReturnsAllowMoneyBack, SettingScope.Business, Guid.Empty, false);
+        settings.Announce(SettingsCatalog.ReturnsAllowStoreCredit, SettingScope.Business, Guid.Empty, false);
+        settings.Announce(SettingsCatalog.ReturnsDefaultExpiry, SettingScope.Business, Guid.Empty, false);
 
         return new RefundPolicyOutcome(RefundPolicyVerdict.Applied, request);
     }

@@ -31,7 +31,7 @@ public sealed class SaveBusinessProfileOperation : GuardedOperation<BusinessProf
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Settings;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Setting;
 
     /// <inheritdoc />
     protected override async Task<BusinessConfigOutcome> ExecuteAsync(UserActor actor, BusinessProfile request, CancellationToken cancellationToken)
@@ -64,11 +64,11 @@ public sealed class SaveBusinessProfileOperation : GuardedOperation<BusinessProf
                 // carries the held and the requested names.
                 await AuditAsync(
                         actor,
-                        AuditAction.BusinessProfileRefused,
-                        AuditEntityType.Settings,
+                        AuditAction.BusinessRenameRefused,
+                        AuditEntityType.Setting,
                         null,
-                        auditedValue: AuditValue.FromText(NameOf(before)),
-                        appliedValue: AuditValue.FromText(NameOf(request)),
+                        before: AuditValue.FromText(NameOf(before)),
+                        after: AuditValue.FromText(NameOf(request)),
                         cancellationToken)
                     .ConfigureAwait(false);
                 return new BusinessConfigOutcome(BusinessConfigVerdict.NameNotPermitted, Guid.Empty);
@@ -81,11 +81,11 @@ public sealed class SaveBusinessProfileOperation : GuardedOperation<BusinessProf
 
         await AuditAsync(
                 actor,
-                AuditAction.SettingsChanged,
-                AuditEntityType.Settings,
+                AuditAction.SettingChanged,
+                AuditEntityType.Setting,
                 null,
-                auditedValue: before is null ? AuditValue.Absent : AuditValue.FromText(NameOf(before)),
-                appliedValue: AuditValue.FromText(NameOf(request)),
+                before: before is null ? AuditValue.Absent : AuditValue.FromText(NameOf(before)),
+                after: AuditValue.FromText(NameOf(request)),
                 cancellationToken)
             .ConfigureAwait(false);
 
@@ -100,11 +100,11 @@ public sealed class SaveBusinessProfileOperation : GuardedOperation<BusinessProf
         {
             await AuditAsync(
                     actor,
-                    AuditAction.SettingsChanged,
-                    AuditEntityType.Settings,
+                    AuditAction.SettingChanged,
+                    AuditEntityType.Setting,
                     null,
-                    auditedValue: AuditValue.FromText("business_type=" + held),
-                    appliedValue: AuditValue.FromText("business_type=" + requested),
+                    before: AuditValue.FromText("business_type=" + held),
+                    after: AuditValue.FromText("business_type=" + requested),
                     cancellationToken)
                 .ConfigureAwait(false);
         }

@@ -64,7 +64,7 @@ public abstract class SettingDefinition
     /// The resource key of the concrete consequence sentence shown above a review — <c>setting.{Id}.consequence</c> — or null
     /// for a <see cref="ConsequenceClass.Routine"/> setting, which is changed without a sentence being demanded of anyone.
     /// </summary>
-    public string? ConsequenceKey => Consequence is ConsequenceClass.Significant or ConsequenceClass.FullImpact
+    public string? ConsequenceKey => Consequence is ConsequenceClass.Notable or ConsequenceClass.Irreversible
         ? "setting." + Id + ".consequence"
         : null;
 

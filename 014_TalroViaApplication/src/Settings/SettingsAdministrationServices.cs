@@ -1,10 +1,7 @@
 using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
-using TalroVia.Core.Audit;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Ledgers;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Settings;
 
 namespace TalroVia.Application.Settings;
 
@@ -167,19 +164,4 @@ public enum SettingTier
     Advanced = 2,
     Preset = 3,
     Onboarding = 4
-}
-
-/// <summary>The kind of value a setting holds</summary>
-public enum SettingValueKind
-{
-    /// <summary>
-    /// Money is its own kind rather than a Number.
-    /// </summary>
-    Flag = 1,
-    Number = 2,
-    Text = 3,
-    /// <summary>
-    /// The last kind. A new one takes 5.
-    /// </summary>
-    Money = 4
 }

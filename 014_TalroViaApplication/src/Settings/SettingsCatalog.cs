@@ -1237,7 +1237,7 @@ public static class SettingsCatalog
             BelowZeroGuard.TokenOf(BelowZeroPolicy.Ask),
             [.. BelowZeroGuard.All.Select(BelowZeroGuard.TokenOf)]);
 
-        // The vocabulary is every CreditCheck token, and the default is FreeBreach's token.
+        // The vocabulary is every CreditCheck token, and the default is WarnOnly's token.
         CreditBreachPolicySetting = Choice(
             "customer.credit_breach_policy",
             SettingGroup.Policies,
@@ -1245,7 +1245,7 @@ public static class SettingsCatalog
             Permissions.SettingsManage,
             ConsequenceClass.Notable,
             SettingTier.Onboarding,
-            CreditCheck.TokenOf(CreditBreachPolicy.FreeBreach),
+            CreditCheck.TokenOf(CreditBreachPolicy.WarnOnly),
             [.. CreditCheck.All.Select(CreditCheck.TokenOf)]);
 
         // The "_e4" in the id marks four-decimal units. Zero means no limit, and negative limits

@@ -69,7 +69,7 @@ public sealed class SettingsService : ISettingsService {
 
         audit.Enqueue(new AuditEvent {
             Action       = AuditAction.SettingChanged,
-            EntityType   = AuditEntityType.AppSetting,
+            EntityType   = AuditEntityType.Setting,
             EntityUid    = null,
             ActorUid     = userUid,
             BeforeValue  = before,

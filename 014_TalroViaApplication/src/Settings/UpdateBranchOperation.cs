@@ -72,7 +72,7 @@ public sealed class UpdateBranchOperation : GuardedOperation<EditBranch, Busines
 
         // Both audit values come from Describe: renaming "North" with code N1 records "North [N1]"
         // then "North Street [N1]".
-        await AuditAsync(actor, AuditAction.ReferenceDataChange, AuditEntityType.Branch,
+        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Branch,
             existing.Uid,
             AuditValue.FromText(Describe(existing.Name, existing.Code)),
             AuditValue.FromText(Describe(name, code)),

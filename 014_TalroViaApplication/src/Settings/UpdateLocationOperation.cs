@@ -56,14 +56,14 @@ public sealed class UpdateLocationOperation : GuardedOperation<EditLocation, Bus
 
         // Enum.IsDefined rejects values outside the declared members, such as an arbitrary integer
         // cast to LocationKind. It runs before the in-transit comparison.
-        if (!Enum.IsDefined(request.Kind))
+        if (!Enum.IsDefined((LocationKind)request.Kind))
         {
             return new BusinessConfigOutcome(BusinessConfigVerdict.UnknownKind, request.Uid);
         }
 
         // This refuses two cases: editing a location that is already in transit, and turning any
         // other location into one.
-        if (before.Kind == LocationKind.InTransit || request.Kind == LocationKind.InTransit)
+        if ((LocationKind)before.Kind == LocationKind.InTransit || (LocationKind)request.Kind == LocationKind.InTransit)
         {
             return new BusinessConfigOutcome(BusinessConfigVerdict.InTransitLocation, request.Uid);
         }
@@ -105,7 +105,7 @@ public sealed class UpdateLocationOperation : GuardedOperation<EditLocation, Bus
         // Describe formats with the invariant culture, giving text such as
         // "name=Front;code=F1;kind=…;sellable=1;address=…". Before and after values are comparable
         // field by field.
-        await AuditAsync(actor, AuditAction.ReferenceDataChange, AuditEntityType.Branch, before.Uid,
+        await AuditAsync(actor, AuditAction.SettingChanged, AuditEntityType.Branch, before.Uid,
             AuditValue.FromText(Describe(before)), AuditValue.FromText(Describe(updated)),
             cancellationToken).ConfigureAwait(false);
         return new BusinessConfigOutcome(BusinessConfigVerdict.Applied, before.Uid);

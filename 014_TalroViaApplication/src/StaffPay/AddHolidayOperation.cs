@@ -35,7 +35,7 @@ public sealed class AddHolidayOperation : GuardedOperation<AddHoliday, StaffPayO
     protected override PermissionKey RequiredPermission => Permissions.PaySetup;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayHoliday;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PaySettings;
 
     protected override async Task<StaffPayOutcome> ExecuteAsync(UserActor actor, AddHoliday request, System.Threading.CancellationToken cancellationToken)
     {
@@ -79,8 +79,8 @@ public sealed class AddHolidayOperation : GuardedOperation<AddHoliday, StaffPayO
         // replayed request leaves no Applied record.
         await this.audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.Applied,
-            EntityType = AuditEntityType.PayHoliday,
+            Action = AuditAction.HolidayAdded,
+            EntityType = AuditEntityType.PaySettings,
             EntityUid = result.Uid,
             BeforeValue = AuditValue.Absent,
             AfterValue = AuditValue.FromText(System.FormattableString.Invariant(

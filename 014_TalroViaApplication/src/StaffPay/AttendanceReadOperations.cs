@@ -38,7 +38,7 @@ public sealed class ViewAttendanceTodayOperation
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Staff;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     /// <inheritdoc />
     protected override async Task<StaffPayView<AttendanceToday>> ExecuteAsync(
@@ -83,7 +83,7 @@ public sealed class ViewAttendanceTodayOperation
             // before the start gives null, not zero.
             var late = shiftStart is { } start
                 && today_day.FirstInMinute is { } arrival
-                && today_day.Kind is AttendanceDayKind.Present or AttendanceDayKind.Late
+                && today_day.Kind is AttendanceDayKind.Present
                 && arrival > start.Hour * 60 + start.Minute
                 ? arrival - (start.Hour * 60 + start.Minute)
                 : (int?)null;
@@ -153,7 +153,7 @@ public sealed class ViewAttendanceRegisterOperation
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Staff;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     /// <inheritdoc />
     protected override async Task<StaffPayView<AttendanceRegister>> ExecuteAsync(
@@ -236,7 +236,7 @@ public sealed class ViewAttendanceDayOperation
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Staff;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     /// <inheritdoc />
     protected override async Task<StaffPayView<AttendanceDayDetail>> ExecuteAsync(
@@ -277,7 +277,7 @@ public sealed class ViewAttendanceDayOperation
             m.Note,
             m.AfterTheDay)));
         history.AddRange(services.Attendance.PunchHistory(request.StaffUid, request.Day).Select(p => new AttendanceChange(
-            p.Kind == PunchKind.In ? AttendanceChangeKind.Arrived : AttendanceChangeKind.Left,
+            p.Kind == PunchKind.In ? AttendanceChangeKind.Entry : AttendanceChangeKind.Exit,
             p.MadeAt,
             Registrar(p.EnteredByUid),
             null,
@@ -348,7 +348,7 @@ public sealed class ViewMissingExitsOperation
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Staff;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     /// <inheritdoc />
     protected override async Task<StaffPayView<MissingExits>> ExecuteAsync(
@@ -370,11 +370,11 @@ public sealed class ViewMissingExitsOperation
             foreach (var item in new AttendanceReader(services)
                          .Read(request.From, request.To, services.Today(), null))
             {
-                // OpenAtMidnight days are expected to carry an arrival. FirstInMinute is
+                // Days whose entry stayed open past midnight are expected to carry an arrival. FirstInMinute is
                 // dereferenced with the null-forgiving operator and would throw if it were
                 // missing.
                 rows.AddRange(item.Days
-                    .Where(static d => d.OpenAtMidnight)
+                    .Where(static d => d.Fact.ExitMissing)
                     .Select(d => new MissingExitRow(
                         item.Person.Uid,
                         PayInputBuilder.NameOf(item.Person),

@@ -40,7 +40,7 @@ public sealed class ViewAttendanceFactsOperation
     /// </summary>
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayDay;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     protected override async Task<StaffPayView<AttendanceFacts>> ExecuteAsync(
         UserActor actor, AttendanceFactsRequest request, CancellationToken cancellationToken)

@@ -13,9 +13,9 @@ public readonly record struct DayPayEffectRequest(
 
 /// <summary>
 /// Breakdown of one day's pay effect; Salary is null where the basis has no salary figure, with
-/// Divisor splitting it into a day rate.
+/// Divisor splitting it into a day rate (zero where there is none).
 /// </summary>
 [EditionFeature(TalroVia.Core.Editions.Feature.StaffPayHR)]
 public sealed record DayPayEffect(
     DayPayEffectKind Kind, PayBasisKind Basis, Money Amount, int Minutes,
-    Money Rate, decimal Multiplier, Money? Salary, int Divisor);
+    Money Rate, decimal Multiplier, Money? Salary = null, int Divisor = 0);

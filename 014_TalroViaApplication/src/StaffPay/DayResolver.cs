@@ -119,7 +119,7 @@ public static class DayResolver
         }
 
         // granular classify (archive classify), plus GHOST days, which carry no stored status
-        // (doc 2 §7.4) yet are real outcomes: unworked → Absent unless a weekly off day or holiday
+        // (doc 2 §7.4) yet are real outcomes: unworked → not marked unless a weekly off day or holiday
         var pastOpen = hasOpen && day < today && status is DayStatus.Present or DayStatus.HalfDay;
         // A past day whose open entry ended up Present or HalfDay is flagged as stayed. Today and
         // later days are not flagged, because the entry may still be closed.
@@ -128,8 +128,8 @@ public static class DayResolver
                 day,
                 status,
                 anyPunches ? worked : null,
-                WasOpenEntryStayed: pastOpen,
-                IsWeeklyOff: isWeekOff,
+                ExitMissing: pastOpen,
+                IsWeekOff: isWeekOff,
                 IsHoliday: isHoliday),
             Kind: !inService ? AttendanceDayKind.NotInService
                 : status switch
@@ -138,7 +138,7 @@ public static class DayResolver
                     DayStatus.HalfDay => AttendanceDayKind.HalfDay,
                     DayStatus.Absent => AttendanceDayKind.Absent,
                     DayStatus.PaidLeave => AttendanceDayKind.PaidLeave,
-                    _ => isWeekOff ? AttendanceDayKind.OffWeekly : isHoliday ? AttendanceDayKind.HolidayOff : AttendanceDayKind.Absent,
+                    _ => isWeekOff ? AttendanceDayKind.WeekOff : isHoliday ? AttendanceDayKind.Holiday : AttendanceDayKind.NotMarked,
                 },
             StatusIsDerived: statusIsDerived,
             FirstInMinute: firstIn,

@@ -1,7 +1,6 @@
 using TalroVia.Application.Finance;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
-using TalroVia.Core.Commands;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance;
@@ -37,7 +36,7 @@ public sealed class FinalPayOperation(
         ArgumentNullException.ThrowIfNull(request);
 
         var (refusal, person) = await PayChecks.PersonAsync(
-            services, branchRole, audit, AuditEntityType.PayFinalSettlement, branchUid, registerUid, actor,
+            services, branchRole, audit, AuditEntityType.Payslip, branchUid, registerUid, actor,
             request.StaffUid, cancellationToken).ConfigureAwait(false);
         if (refusal is { } personRefusal)
             return PayOutcome.Refused(personRefusal);
@@ -88,7 +87,7 @@ public sealed class FinalPayOperation(
                 return PayOutcome.Refused(PayVerdict.UnknownAccount);
         }
 
-        var planned = planner.Plan(request.StaffUid, request.LastDay, includeDay: true);
+        var planned = planner.Plan(request.StaffUid, request.LastDay, includeNotMarkedDays: true);
         PayslipWrite? write = null;
         Money paidNow;
         if (planned.Plan is { } plan)
@@ -125,7 +124,7 @@ public sealed class FinalPayOperation(
                 plan.ObservedBasisRows, plan.Basis, plan.CommissionEntries);
         }
         else if (planned.Refusal is { } refused
-            && (refused == PayVerdict.NoEarningPeriod || refused == PayVerdict.NoDays))
+            && (refused == PayVerdict.RangeEmpty || refused == PayVerdict.NotPaid))
         {
             // With no earnings to plan, only the owed balance is paid.
             paidNow = before.Owed;
@@ -164,7 +163,7 @@ public sealed class FinalPayOperation(
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayFinalSettlement;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     /// <summary>
     /// Records the slip, the payment, each write-off and the completion in the audit trail.
@@ -181,9 +180,9 @@ public sealed class FinalPayOperation(
         // A slip entry is written only when a document number exists and a settlement came back.
         if (outcome.DocumentNumber.Length > 0 && outcome.Settlement is { } settlement)
             await auditor.WriteAsync(
-                AuditAction.PayslipRecorded, AuditEntityType.PayFinalSettlement, outcome.Uid, actor.UserUid,
+                AuditAction.PayslipMade, AuditEntityType.Payslip, outcome.Uid, actor.UserUid,
                 PayAuditor.Balances(staff, before),
-                FormattableString.Invariant(
+                string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"{PayAuditor.Balances(staff, afterPay)};payslip={outcome.DocumentNumber};"
                     + $"to={request.LastDay:yyyy-MM-dd};net_e4={settlement.Net.ScaledUnits};"
                     + $"recovered_e4={settlement.Recovered.ScaledUnits};"
@@ -193,9 +192,9 @@ public sealed class FinalPayOperation(
                 string.Empty, cancellationToken).ConfigureAwait(false);
         if (outcome.PaymentUid != Guid.Empty)
             await auditor.WriteAsync(
-                AuditAction.PayPaymentRecorded, AuditEntityType.PayFinalSettlement, outcome.PaymentUid,
+                AuditAction.StaffPaymentMade, AuditEntityType.Payslip, outcome.PaymentUid,
                 actor.UserUid, PayAuditor.Balances(staff, before),
-                FormattableString.Invariant(
+                string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"{PayAuditor.Balances(staff, afterPay)};payment={outcome.PaymentNumber};"
                     + $"account={account?.Uid:D};paid_e4={(outcome.Settlement?.PaidNow ?? before.Owed).ScaledUnits};final=1"),
                 string.Empty, cancellationToken).ConfigureAwait(false);
@@ -206,27 +205,27 @@ public sealed class FinalPayOperation(
         var loanHeld = afterPay.Loan;
         if (request.AdvanceChoice == FinalPayChoice.WriteOff && !advanceHeld.IsZero)
             await auditor.WriteAsync(
-                AuditAction.PayHoldChanged, AuditEntityType.PayWriteOff, outcome.Uid, actor.UserUid,
+                AuditAction.StaffBalanceWrittenOff, AuditEntityType.StaffAdvance, outcome.Uid, actor.UserUid,
                 PayAuditor.Balances(staff, afterPay),
-                FormattableString.Invariant(
+                string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"staff={staff:D};owed_e4={afterPay.Owed.ScaledUnits};"
                     + $"advance_e4=0;loan_e4={afterPay.Loan.ScaledUnits};kind=advance;"
                     + $"amount_e4={advanceHeld.ScaledUnits};final=1"),
                 reason, cancellationToken).ConfigureAwait(false);
         if (request.LoanChoice == FinalPayChoice.WriteOff && !loanHeld.IsZero)
             await auditor.WriteAsync(
-                AuditAction.PayHoldChanged, AuditEntityType.PayWriteOff, outcome.Uid, actor.UserUid,
+                AuditAction.StaffBalanceWrittenOff, AuditEntityType.StaffAdvance, outcome.Uid, actor.UserUid,
                 PayAuditor.Balances(staff, afterPay),
-                FormattableString.Invariant(
+                string.Create(System.Globalization.CultureInfo.InvariantCulture,
                     $"staff={staff:D};owed_e4={afterPay.Owed.ScaledUnits};"
                     + $"advance_e4={afterPay.Advance.ScaledUnits};loan_e4=0;kind=loan;"
                     + $"amount_e4={loanHeld.ScaledUnits};final=1"),
                 reason, cancellationToken).ConfigureAwait(false);
 
         await auditor.WriteAsync(
-            AuditAction.PayFinalCompleted, AuditEntityType.PayFinalSettlement, outcome.Uid, actor.UserUid,
+            AuditAction.StaffFinalPayMade, AuditEntityType.Payslip, outcome.Uid, actor.UserUid,
             PayAuditor.Balances(staff, before),
-            FormattableString.Invariant(
+            string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"{PayAuditor.Balances(staff, outcome.Balances)};"
                 + $"last_day={request.LastDay:yyyy-MM-dd};"
                 + $"advance={(advanceHeld.IsZero ? "none" : request.AdvanceChoice == FinalPayChoice.WriteOff ? "written_off" : "left_owed")};"
@@ -238,8 +237,8 @@ public sealed class FinalPayOperation(
         UserActor actor, PermissionKey missing, CancellationToken cancellationToken)
         => audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.PayRecordRefused,
-            EntityType = AuditEntityType.PayFinalSettlement,
+            Action = AuditAction.OperationRefused,
+            EntityType = AuditEntityType.Payslip,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
             RegisterUid = registerUid(),

@@ -1,8 +1,6 @@
 using TalroVia.Application.Security;
-using TalroVia.Core.Abstractions;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Persistence.RepositoryPorts;
 using TalroVia.Domain.Finance.StaffPay;
 using DomainUsers = TalroVia.Domain.Security;
 
@@ -71,7 +69,7 @@ public sealed class MarkAttendanceOperation
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Staff;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     protected override async Task<StaffPayOutcome> ExecuteAsync(
         UserActor actor, MarkAttendance request, CancellationToken cancellationToken)
@@ -103,7 +101,7 @@ public sealed class MarkAttendanceOperation
         // even across midnight.
         var today = _services.Today();
         // A future day may still take other statuses, so leave or absence can be booked ahead.
-        if (request.Day > today && request.Status is DayStatus.Present or DayStatus.Paid)
+        if (request.Day > today && request.Status is DayStatus.Present)
             return StaffPayOutcome.Refused(StaffPayVerdict.FutureDayNotPresent);
 
         // The past-day check runs after the future-day check and records a denial in the audit,
@@ -112,7 +110,7 @@ public sealed class MarkAttendanceOperation
         {
             // Denied attempts are audited with no entity uid because nothing was written.
             await AuditAsync(
-                actor, AuditAction.StaffPayDenied, AuditEntityType.Staff, null,
+                actor, AuditAction.OperationRefused, AuditEntityType.Attendance, null,
                 AuditValue.Absent,
                 AuditValue.FromText(hardRefused == StaffPayVerdict.OwnPastDay
                     ? "own_past_day"
@@ -152,8 +150,8 @@ public sealed class MarkAttendanceOperation
         await _audit.WriteAsync(new AuditEvent
         {
             // An after-the-day correction is named for what it IS — a late mark.
-            Action = afterTheDay ? AuditAction.LateMarkRecorded : AuditAction.StaffPayAttendanceSet,
-            EntityType = AuditEntityType.Staff, EntityUid = result.Uid,
+            Action = afterTheDay ? AuditAction.AttendanceChangedAfterTheDay : AuditAction.AttendanceMarked,
+            EntityType = AuditEntityType.Attendance, EntityUid = result.Uid,
             ActorUid = actor.UserUid, BranchUid = _branchUid, RegisterUid = _registerUid(),
             BeforeValue = AuditValue.FromText(StaffPayChecks.Describe(
                 request.StaffUid, request.Day, "status=" + StaffPayChecks.Token(result.PreviousStatus))),
@@ -200,7 +198,7 @@ public sealed class MarkEveryonePresentOperation
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Staff;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     protected override async Task<StaffPayOutcome> ExecuteAsync(
         UserActor actor, MarkEveryonePresent request, CancellationToken cancellationToken)
@@ -222,7 +220,7 @@ public sealed class MarkEveryonePresentOperation
         if (afterTheDay && !actor.Permissions.Has(Permissions.AttendanceEditPast))
         {
             await AuditAsync(
-                actor, AuditAction.StaffPayDenied, AuditEntityType.Staff, null,
+                actor, AuditAction.OperationRefused, AuditEntityType.Attendance, null,
                 AuditValue.Absent, AuditValue.FromText(Permissions.AttendanceEditPast.Name),
                 cancellationToken).ConfigureAwait(false);
             return StaffPayOutcome.Refused(StaffPayVerdict.PastDayNeedsPermission);
@@ -294,8 +292,8 @@ public sealed class MarkEveryonePresentOperation
         foreach (var marked in result.Marked)
             await _audit.WriteAsync(new AuditEvent
             {
-                Action = afterTheDay ? AuditAction.LateMarkRecorded : AuditAction.StaffPayAttendanceSet,
-                EntityType = AuditEntityType.Staff, EntityUid = marked.Uid,
+                Action = afterTheDay ? AuditAction.AttendanceChangedAfterTheDay : AuditAction.AttendanceMarked,
+                EntityType = AuditEntityType.Attendance, EntityUid = marked.Uid,
                 ActorUid = actor.UserUid, BranchUid = _branchUid, RegisterUid = _registerUid(),
                 BeforeValue = AuditValue.FromText(
                     StaffPayChecks.Describe(marked.StaffUid, request.Day, "status=none")),

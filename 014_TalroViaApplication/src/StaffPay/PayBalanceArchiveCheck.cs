@@ -73,7 +73,7 @@ public sealed class PayBalanceArchiveCheck : IStaffArchiveCheck
         // The limit is capped at today, so a future end date never reads days not yet worked.
         if (through > today)
             through = today;
-        var planned = planner.Plan(userUid, through, includeDay: true);
+        var planned = planner.Plan(userUid, through, includeNotMarkedDays: true);
         // A plan the planner refuses to make does not refuse the archive. Only a plan that exists
         // and still shows something unpaid does.
         if (planned.Plan is { } plan

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using TalroVia.Core;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Data;
-using TalroVia.Core.Result;
 using TalroVia.Domain.Finance;
 using TalroVia.Domain.Finance.StaffPay;
 

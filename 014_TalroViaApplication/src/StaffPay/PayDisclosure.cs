@@ -50,8 +50,8 @@ internal static class PayReadAudit
     public static void Record(
         IAuditWriter audit, UserActor actor,
         Guid branchUid, Guid? registerUid, string reason, Guid? entityUid = null) =>
-        audit.Enqueue(new SensitiveRead(SensitiveReadKind.Payroll, actor.UserUid, branchUid,
-            AuditEntityType.PayrollRun, entityUid)
+        audit.Enqueue(new SensitiveRead(SensitiveReadKind.StaffPay, actor.UserUid, branchUid,
+            AuditEntityType.Payslip, entityUid)
         {
             RegisterUid = registerUid,
             Reason = reason,

@@ -1,5 +1,4 @@
 using TalroVia.Application.Reporting;
-using TalroVia.Core.Contracts;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance;

@@ -114,7 +114,7 @@ public sealed class PayInputBuilder
 
         var marks = attendance.LatestMarks(staffUid, from, to);
         var punches = attendance.LatestPunches(staffUid, from, to);
-        var rows = holidays.List(includeRetired: false);
+        var rows = holidays.List(includeRemoved: false);
         // Keyed by day, so two paid claims for the same day would throw here rather than one
         // quietly winning.
         var paidClaims = coverage.PaidDays(staffUid, from, to).ToDictionary(p => p.Day);

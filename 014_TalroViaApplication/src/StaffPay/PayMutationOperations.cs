@@ -55,7 +55,7 @@ public sealed class GiveAdvanceOperation : GuardedOperation<GiveAdvance, PayOutc
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PaySettlement;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffAdvance;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor,
         GiveAdvance request, CancellationToken cancellationToken)
@@ -64,7 +64,7 @@ public sealed class GiveAdvanceOperation : GuardedOperation<GiveAdvance, PayOutc
         ArgumentNullException.ThrowIfNull(request);
 
         (PayVerdict? refused, var user) = await PayChecks
-            .PersonAsync(services, branchRole, audit, AuditEntityType.PaySettlement, branchUid, registerUid,
+            .PersonAsync(services, branchRole, audit, AuditEntityType.StaffAdvance, branchUid, registerUid,
                 actor, request.StaffUid, cancellationToken).ConfigureAwait(false);
         // The person check comes first, so an unknown or out-of-branch person is refused before
         // any amount or account is examined.
@@ -97,7 +97,7 @@ public sealed class GiveAdvanceOperation : GuardedOperation<GiveAdvance, PayOutc
         // Before and after balances come from the store's outcome rather than being computed here,
         // so the audit reflects what the store applied; amounts are logged as scaled units, e.g.
         // 12.5 becomes amount_e4=125000.
-        await auditor.WriteAsync(AuditAction.PayAdvanceGiven, AuditEntityType.PaySettlement,
+        await auditor.WriteAsync(AuditAction.StaffAdvanceGiven, AuditEntityType.StaffAdvance,
             outcome.Uid, actor.UserUid,
             PayAuditor.Balances(request.StaffUid, outcome.BalancesBefore),
             string.Create(CultureInfo.InvariantCulture,
@@ -151,7 +151,7 @@ public sealed class GiveLoanOperation : GuardedOperation<GiveLoan, PayOutcome>
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PaySettlement;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffAdvance;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor,
         GiveLoan request, CancellationToken cancellationToken)
@@ -160,7 +160,7 @@ public sealed class GiveLoanOperation : GuardedOperation<GiveLoan, PayOutcome>
         ArgumentNullException.ThrowIfNull(request);
 
         (PayVerdict? refused, var user) = await PayChecks
-            .PersonAsync(services, branchRole, audit, AuditEntityType.PaySettlement, branchUid, registerUid,
+            .PersonAsync(services, branchRole, audit, AuditEntityType.StaffAdvance, branchUid, registerUid,
                 actor, request.StaffUid, cancellationToken).ConfigureAwait(false);
         if (refused is not null) return PayOutcome.Refused(refused.Value);
 
@@ -187,7 +187,7 @@ public sealed class GiveLoanOperation : GuardedOperation<GiveLoan, PayOutcome>
 
         // The instalment is logged alongside the amount so the audit shows the repayment terms the
         // loan was given with.
-        await auditor.WriteAsync(AuditAction.PayLoanGiven, AuditEntityType.PaySettlement,
+        await auditor.WriteAsync(AuditAction.StaffLoanGiven, AuditEntityType.StaffAdvance,
             outcome.Uid, actor.UserUid,
             PayAuditor.Balances(request.StaffUid, outcome.BalancesBefore),
             string.Create(CultureInfo.InvariantCulture,
@@ -241,7 +241,7 @@ public sealed class RepayLoanOperation : GuardedOperation<RepayLoan, PayOutcome>
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PaySettlement;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffAdvance;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor,
         RepayLoan request, CancellationToken cancellationToken)
@@ -250,7 +250,7 @@ public sealed class RepayLoanOperation : GuardedOperation<RepayLoan, PayOutcome>
         ArgumentNullException.ThrowIfNull(request);
 
         (PayVerdict? refused, var user) = await PayChecks
-            .PersonAsync(services, branchRole, audit, AuditEntityType.PaySettlement, branchUid, registerUid,
+            .PersonAsync(services, branchRole, audit, AuditEntityType.StaffAdvance, branchUid, registerUid,
                 actor, request.StaffUid, cancellationToken).ConfigureAwait(false);
         if (refused is not null) return PayOutcome.Refused(refused.Value);
 
@@ -270,7 +270,7 @@ public sealed class RepayLoanOperation : GuardedOperation<RepayLoan, PayOutcome>
             PayInputBuilder.NameOf(user), account, actor.UserUid));
         if (!outcome.Applied) return outcome;
 
-        await auditor.WriteAsync(AuditAction.PayLoanRepaid, AuditEntityType.PaySettlement,
+        await auditor.WriteAsync(AuditAction.StaffLoanRepaid, AuditEntityType.StaffAdvance,
             outcome.Uid, actor.UserUid,
             PayAuditor.Balances(request.StaffUid, outcome.BalancesBefore),
             string.Create(CultureInfo.InvariantCulture,
@@ -324,7 +324,7 @@ public sealed class ChangeInstalmentOperation : GuardedOperation<ChangeInstalmen
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PaySettlement;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffAdvance;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor,
         ChangeInstalment request, CancellationToken cancellationToken)
@@ -333,7 +333,7 @@ public sealed class ChangeInstalmentOperation : GuardedOperation<ChangeInstalmen
         ArgumentNullException.ThrowIfNull(request);
 
         (PayVerdict? refused, var user) = await PayChecks
-            .PersonAsync(services, branchRole, audit, AuditEntityType.PaySettlement, branchUid, registerUid,
+            .PersonAsync(services, branchRole, audit, AuditEntityType.StaffAdvance, branchUid, registerUid,
                 actor, request.StaffUid, cancellationToken).ConfigureAwait(false);
         if (refused is not null) return PayOutcome.Refused(refused.Value);
 
@@ -353,7 +353,7 @@ public sealed class ChangeInstalmentOperation : GuardedOperation<ChangeInstalmen
 
         // This audit records the instalment rather than balances, because changing the instalment
         // does not move any balance.
-        await auditor.WriteAsync(AuditAction.PayLoanInstalmentChanged, AuditEntityType.PaySettlement,
+        await auditor.WriteAsync(AuditAction.StaffLoanInstalmentChanged, AuditEntityType.StaffAdvance,
             outcome.Uid, actor.UserUid,
             string.Create(CultureInfo.InvariantCulture,
                 $"staff={request.StaffUid:D};loan={request.LoanUid:D};" +
@@ -405,7 +405,7 @@ public sealed class WriteOffOperation : GuardedOperation<WriteOff, PayOutcome>
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PaySettlement;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffAdvance;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor,
         WriteOff request, CancellationToken cancellationToken)
@@ -414,7 +414,7 @@ public sealed class WriteOffOperation : GuardedOperation<WriteOff, PayOutcome>
         ArgumentNullException.ThrowIfNull(request);
 
         (PayVerdict? refused, var user) = await PayChecks
-            .PersonAsync(services, branchRole, audit, AuditEntityType.PaySettlement, branchUid, registerUid,
+            .PersonAsync(services, branchRole, audit, AuditEntityType.StaffAdvance, branchUid, registerUid,
                 actor, request.StaffUid, cancellationToken).ConfigureAwait(false);
         if (refused is not null) return PayOutcome.Refused(refused.Value);
 
@@ -436,7 +436,7 @@ public sealed class WriteOffOperation : GuardedOperation<WriteOff, PayOutcome>
         // The same audit action is used for both kinds; the kind field in the after value is what
         // tells a loan write-off from an advance write-off, and anything that is not Loan is
         // logged as advance.
-        await auditor.WriteAsync(AuditAction.PayAdvanceWrittenOff, AuditEntityType.PaySettlement,
+        await auditor.WriteAsync(AuditAction.StaffBalanceWrittenOff, AuditEntityType.StaffAdvance,
             outcome.Uid, actor.UserUid,
             PayAuditor.Balances(request.StaffUid, outcome.BalancesBefore),
             string.Create(CultureInfo.InvariantCulture,
@@ -490,7 +490,7 @@ public sealed class EnterOpeningBalancesOperation : GuardedOperation<EnterOpenin
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayOpeningBalances;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffOpeningBalance;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor,
         EnterOpeningBalances request, CancellationToken cancellationToken)
@@ -499,7 +499,7 @@ public sealed class EnterOpeningBalancesOperation : GuardedOperation<EnterOpenin
         ArgumentNullException.ThrowIfNull(request);
 
         (PayVerdict? refused, var user) = await PayChecks
-            .PersonAsync(services, branchRole, audit, AuditEntityType.PayOpeningBalances, branchUid,
+            .PersonAsync(services, branchRole, audit, AuditEntityType.StaffOpeningBalance, branchUid,
                 registerUid, actor, request.StaffUid, cancellationToken).ConfigureAwait(false);
         if (refused is not null) return PayOutcome.Refused(refused.Value);
 
@@ -527,8 +527,8 @@ public sealed class EnterOpeningBalancesOperation : GuardedOperation<EnterOpenin
             // missing, so the trail shows which part was blocked.
             await audit.WriteAsync(new AuditEvent
             {
-                Action = AuditAction.AccessDenied,
-                EntityType = AuditEntityType.PayOpeningBalances,
+                Action = AuditAction.OperationRefused,
+                EntityType = AuditEntityType.StaffOpeningBalance,
                 ActorUid = actor.UserUid,
                 BranchUid = branchUid,
                 RegisterUid = registerUid(),
@@ -546,7 +546,7 @@ public sealed class EnterOpeningBalancesOperation : GuardedOperation<EnterOpenin
 
         // All four amounts are logged, zeros included, so the entry shows which parts were entered
         // and which were left empty.
-        await auditor.WriteAsync(AuditAction.PayOpeningBalancesEntered, AuditEntityType.PayOpeningBalances,
+        await auditor.WriteAsync(AuditAction.StaffOpeningBalancesEntered, AuditEntityType.StaffOpeningBalance,
             outcome.Uid, actor.UserUid,
             PayAuditor.Balances(request.StaffUid, outcome.BalancesBefore),
             string.Create(CultureInfo.InvariantCulture,

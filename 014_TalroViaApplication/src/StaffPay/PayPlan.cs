@@ -7,7 +7,8 @@ namespace TalroVia.Application.StaffPay;
 
 /// <summary>
 /// The pay worked out for one person over a date range, with the calculation,
-/// corrections, day records, balances, loans and payslip basis behind it.
+/// corrections, day records, balances, loans and payslip basis behind it. The basis is null
+/// where no paid basis stands at the end of the range, as for a commission-only settlement.
 /// </summary>
 [EditionFeature(Feature.Payroll)]
 public sealed record PayPlan(
@@ -24,7 +25,7 @@ public sealed record PayPlan(
     Money AgreedInstalment,
     int ObservedBasisRows,
     IReadOnlyList<LoanStanding> Loans,
-    PayslipBasis Basis)
+    PayslipBasis? Basis = null)
 {
     /// <summary>
     /// The commission lines behind <see cref="Commission"/>; empty unless set.

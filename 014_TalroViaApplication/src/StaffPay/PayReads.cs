@@ -1,7 +1,5 @@
 using System.Text.Json;
-using TalroVia.Application.Removal;
 using TalroVia.Application.Security;
-using TalroVia.Application.Tender;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
@@ -43,7 +41,7 @@ public sealed class ViewPayListOperation : PayReadOperation<PayListRequest, PayL
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override string? SensitiveReason => "pay-list";
 
@@ -65,8 +63,8 @@ public sealed class ViewPayListOperation : PayReadOperation<PayListRequest, PayL
         // A person with nothing on their basis and no kept hours has no line. Everyone
         // else does, because a set amount is owed without a single day marked.
         foreach (var user in services.Users.List().Where(user =>
-                     user.Status == UserStatus.Active
-                     || (user.Status == UserStatus.Inactive && leavers.ContainsKey(user.Uid))))
+                     user.Status == TalroVia.Domain.Security.UserStatus.Active
+                     || (user.Status == TalroVia.Domain.Security.UserStatus.Inactive && leavers.ContainsKey(user.Uid))))
         {
             var standing = services.Profiles.StandingBases(user.Uid);
 
@@ -75,7 +73,7 @@ public sealed class ViewPayListOperation : PayReadOperation<PayListRequest, PayL
             // A leaver with commission owed always keeps a line, even with no basis and no plan.
             if (departure is null
                 && !standing.Any(basis => basis.Kind != PayBasisKind.None)
-                && planner.Plan(user.Uid, asOf, includeNotMarked: true).Plan is null)
+                && planner.Plan(user.Uid, asOf, includeNotMarkedDays: true).Plan is null)
             {
                 continue;
             }
@@ -96,7 +94,7 @@ public sealed class ViewPayListOperation : PayReadOperation<PayListRequest, PayL
             // below can still add them.
             var balance = balances.TryGetValue(user.Uid, out var seen) ? seen : PayBalances.None(currency);
             var agreedInstalment = ledger.AgreedInstalment(user.Uid);
-            var result = planner.Plan(user.Uid, asOf, includeNotMarked: true);
+            var result = planner.Plan(user.Uid, asOf, includeNotMarkedDays: true);
             var paidThrough = services.Coverage.PaidThrough(user.Uid);
 
             // Loans are only looked up when the loan balance is not zero. Otherwise the row
@@ -234,7 +232,7 @@ public sealed class ViewPayEstimateOperation : PayReadOperation<PayEstimateReque
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     // A figure, not a payment: types do these on a hunch; the record is for a pattern of
     // them, not the keystrokes.
@@ -388,7 +386,7 @@ public sealed class ViewPayslipOperation : PayReadOperation<Guid, PayslipDetail>
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override string? SensitiveReason => "payslip";
 
@@ -440,7 +438,7 @@ public sealed class ViewPayStatementOperation : PayReadOperation<Guid, PayStatem
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override string? SensitiveReason => "pay-statement";
 
@@ -458,7 +456,7 @@ public sealed class ViewPayStatementOperation : PayReadOperation<Guid, PayStatem
 
         // The statement always plans to today with unmarked days included, whatever dates the
         // caller has in mind.
-        var result = planner.Plan(staffUid, services.Today(), includeNotMarked: true);
+        var result = planner.Plan(staffUid, services.Today(), includeNotMarkedDays: true);
         // This is null when the plan is refused, so the statement shows no figure rather than
         // zero.
         Money? earnedSince = result.Plan?.EarnedSince;
@@ -506,7 +504,7 @@ public sealed class ViewPayRegisterOperation : PayReadOperation<PayRegisterQuery
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override string? SensitiveReason => "pay-register";
 
@@ -550,7 +548,7 @@ public sealed class ViewPayDocumentRefsOperation : PayReadOperation<PayDocumentR
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override Task<PayView<IReadOnlyList<PayDocumentRef>>> ReadAsync(
         UserActor actor, PayDocumentRefsRequest request, CancellationToken cancellationToken)

@@ -63,7 +63,7 @@ public sealed class ViewPayRulesOperation : GuardedOperation<PayRulesRequest, St
     /// <summary>
     /// A refused read is recorded against settings changes, since these are the pay settings.
     /// </summary>
-    protected override TalroVia.Core.Auditing.AuditEntityType RefusedEntityType => TalroVia.Core.Auditing.AuditEntityType.SettingsChange;
+    protected override TalroVia.Core.Auditing.AuditEntityType RefusedEntityType => TalroVia.Core.Auditing.AuditEntityType.PaySettings;
 
     protected override async Task<StaffPayView<PayRulesAndHolidays>> ExecuteAsync(
         TalroVia.Application.Security.UserActor actor, PayRulesRequest request, CancellationToken cancellationToken)

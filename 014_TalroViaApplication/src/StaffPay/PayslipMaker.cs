@@ -78,7 +78,7 @@ internal sealed class PayslipMaker
         if (prior is not null)
         {
             var (priorUid, priorNumber) = prior.Value;
-            return new PayOutcome(PayVerdict.SameRequest, priorUid, priorNumber, Guid.Empty,
+            return new PayOutcome(PayVerdict.Replayed, priorUid, priorNumber, Guid.Empty,
                 string.Empty, null, null, null, 0, null);
         }
 
@@ -150,7 +150,7 @@ internal sealed class PayslipMaker
         var made = outcome.Settlement!;
 
         var auditor = cfl;
-        var action = AuditAction.PayslipBooked;
+        var action = AuditAction.PayslipMade;
         var entityType = AuditEntityType.Payslip;
         var entityUid = outcome.Uid;
         var userUid = actor.UserUid;
@@ -172,7 +172,7 @@ internal sealed class PayslipMaker
         if (outcome.PaymentUid != Guid.Empty)
         {
             await cfl.WriteAsync(
-                AuditAction.PayslipPaymentBooked, AuditEntityType.Payslip, outcome.PaymentUid,
+                AuditAction.StaffPaymentMade, AuditEntityType.Payslip, outcome.PaymentUid,
                 actor.UserUid,
                 PayAuditor.Balances(request.StaffUid, outcome.BalancesBefore),
                 FormattableString.Invariant(FormattableStringFactory.Create(

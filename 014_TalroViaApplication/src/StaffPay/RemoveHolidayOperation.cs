@@ -35,7 +35,7 @@ public sealed class RemoveHolidayOperation : GuardedOperation<RemoveHoliday, Sta
     protected override PermissionKey RequiredPermission => Permissions.PaySetup;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayHoliday;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.PaySettings;
 
     protected override async Task<StaffPayOutcome> ExecuteAsync(UserActor actor, RemoveHoliday request, System.Threading.CancellationToken cancellationToken)
     {
@@ -67,8 +67,8 @@ public sealed class RemoveHolidayOperation : GuardedOperation<RemoveHoliday, Sta
         // removed holiday, since the request carries only its uid.
         await this.audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.Voided,
-            EntityType = AuditEntityType.PayHoliday,
+            Action = AuditAction.HolidayRemoved,
+            EntityType = AuditEntityType.PaySettings,
             EntityUid = request.HolidayUid,
             BeforeValue = AuditValue.FromText(System.FormattableString.Invariant(
                 $"first={result.Holiday.FirstDay:yyyy-MM-dd};last={result.Holiday.LastDay:yyyy-MM-dd}")),

@@ -1,10 +1,7 @@
 namespace TalroVia.Application.StaffPay;
 
-using TalroVia.Application.Actions;
-using TalroVia.Application.Audit;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Results;
 using TalroVia.Domain.Finance;
 
 /// <summary>

@@ -6,6 +6,7 @@ using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance;
+using TalroVia.Domain.Finance.StaffPay;
 using TalroVia.Domain.Security;
 using TalroVia.Application.Finance;
 using TalroVia.Application.Sales;
@@ -42,7 +43,7 @@ public sealed class MakePayslipOperation : GuardedOperation<MakePayslip, PayOutc
     protected override PermissionKey RequiredPermission => Permissions.PayPay;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payroll;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor, MakePayslip request, System.Threading.CancellationToken cancellationToken)
     {
@@ -96,7 +97,7 @@ public sealed class PayEveryoneOperation : GuardedOperation<PayEveryone, PayEver
     protected override PermissionKey RequiredPermission => Permissions.PayPay;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payroll;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override async Task<PayEveryoneResult> ExecuteAsync(UserActor actor, PayEveryone request, System.Threading.CancellationToken cancellationToken)
     {
@@ -233,7 +234,7 @@ public sealed class PayOwedOperation : GuardedOperation<PayOwed, PayOutcome>
     protected override PermissionKey RequiredPermission => Permissions.PayPay;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payroll;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor, PayOwed request, System.Threading.CancellationToken cancellationToken)
     {
@@ -241,7 +242,7 @@ public sealed class PayOwedOperation : GuardedOperation<PayOwed, PayOutcome>
         ArgumentNullException.ThrowIfNull(request);
 
         var (verdict, staff) = await PayChecks.PersonAsync(services, branchRole, audit,
-            AuditEntityType.Payroll, branchUid, registerUid, actor, request.StaffUid, cancellationToken).ConfigureAwait(false);
+            AuditEntityType.Payslip, branchUid, registerUid, actor, request.StaffUid, cancellationToken).ConfigureAwait(false);
         if (verdict is not null)
         {
             return PayOutcome.Refused(verdict.Value);
@@ -272,7 +273,7 @@ public sealed class PayOwedOperation : GuardedOperation<PayOwed, PayOutcome>
         // The audit entry records the balances before and after, the payment's document number,
         // the account, and the amount in units of 1/10000. For example, 12.50 is recorded as
         // paid_e4=125000.
-        await auditor.WriteAsync(AuditAction.PayPay, AuditEntityType.Payroll, outcome.Uid, actor.UserUid,
+        await auditor.WriteAsync(AuditAction.StaffPaymentMade, AuditEntityType.Payslip, outcome.Uid, actor.UserUid,
             PayAuditor.Balances(request.StaffUid, outcome.BalancesBefore),
             System.FormattableString.Invariant($"{PayAuditor.Balances(request.StaffUid, outcome.Balances)};payment={outcome.DocumentNumber};account={account.Uid:D};paid_e4={request.Amount.ScaledUnits}"),
             string.Empty, cancellationToken).ConfigureAwait(false);
@@ -317,7 +318,7 @@ public sealed class VoidPayslipOperation : GuardedOperation<VoidPayslip, PayOutc
     protected override PermissionKey RequiredPermission => Permissions.PayVoid;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payroll;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     protected override async Task<PayOutcome> ExecuteAsync(UserActor actor, VoidPayslip request, System.Threading.CancellationToken cancellationToken)
     {
@@ -352,7 +353,7 @@ public sealed class VoidPayslipOperation : GuardedOperation<VoidPayslip, PayOutc
         // request. An administrator who is the last active one is exempt inside IsRefused.
         if (StaffPayOwn.IsRefused(services, actor, detail.Payslip.StaffUid))
         {
-            await StaffPayOwn.AuditRefusalAsync(audit, actor, AuditEntityType.Payroll, branchUid, registerUid(), cancellationToken).ConfigureAwait(false);
+            await StaffPayOwn.AuditRefusalAsync(audit, actor, AuditEntityType.Payslip, branchUid, registerUid(), cancellationToken).ConfigureAwait(false);
             return PayOutcome.Refused(PayVerdict.OwnPay);
         }
 
@@ -366,7 +367,7 @@ public sealed class VoidPayslipOperation : GuardedOperation<VoidPayslip, PayOutc
 
         // The before value records the payslip's number and net amount in units of 1/10000. The
         // after value records how many commission entries the void released.
-        await auditor.WriteAsync(AuditAction.PayVoid, AuditEntityType.Payroll, request.PayslipUid, actor.UserUid,
+        await auditor.WriteAsync(AuditAction.PayslipVoided, AuditEntityType.Payslip, request.PayslipUid, actor.UserUid,
             System.FormattableString.Invariant($"{PayAuditor.Balances(before, outcome.BalancesBefore)};payslip={detail.Payslip.DocumentNumber};net_e4={detail.Payslip.Net.ScaledUnits}"),
             System.FormattableString.Invariant($"{PayAuditor.Balances(before, outcome.Balances)};voided;commission_entries_freed={outcome.CommissionEntries}"),
             reason, cancellationToken).ConfigureAwait(false);

@@ -58,7 +58,7 @@ public sealed class SetPayBasisOperation
 
     /// <inheritdoc />
     protected override AuditEntityType RefusedEntityType
-        => AuditEntityType.StaffPayBasis;
+        => AuditEntityType.PayBasis;
 
     /// <inheritdoc />
     protected override async Task<StaffPayOutcome> ExecuteAsync(
@@ -97,7 +97,7 @@ public sealed class SetPayBasisOperation
         if (StaffPayOwn.IsRefused(services, actor, request.StaffUid))
         {
             await StaffPayOwn.AuditRefusalAsync(audit, actor,
-                    AuditEntityType.StaffPayBasis, branchUid, registerUid(),
+                    AuditEntityType.PayBasis, branchUid, registerUid(),
                     cancellationToken)
                 .ConfigureAwait(false);
             return StaffPayOutcome.Refused(StaffPayVerdict.OwnPay);
@@ -134,8 +134,8 @@ public sealed class SetPayBasisOperation
 
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.StaffPayBasisSet,
-            EntityType = AuditEntityType.StaffPayBasis,
+            Action = AuditAction.PayBasisSet,
+            EntityType = AuditEntityType.PayBasis,
             EntityUid = result.Uid,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
@@ -162,7 +162,7 @@ public sealed class SetPayBasisOperation
         => basis is null
             ? FormattableString.Invariant(
                 $"staff={staffUid:D};kind=none")
-            : FormattableString.Invariant(
+            : string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"staff={staffUid:D};from={basis.Value.From:yyyy-MM-dd};" +
                 $"kind={KindToken(basis.Value.Kind)};" +
                 $"amount_e4={basis.Value.Amount.ScaledUnits}");
@@ -228,7 +228,7 @@ public sealed class SetPayProfileOperation
 
     /// <inheritdoc />
     protected override AuditEntityType RefusedEntityType
-        => AuditEntityType.StaffPayBasis;
+        => AuditEntityType.PayBasis;
 
     /// <inheritdoc />
     protected override async Task<StaffPayOutcome> ExecuteAsync(
@@ -256,7 +256,7 @@ public sealed class SetPayProfileOperation
         if (StaffPayOwn.IsRefused(services, actor, request.StaffUid))
         {
             await StaffPayOwn.AuditRefusalAsync(audit, actor,
-                    AuditEntityType.StaffPayBasis, branchUid, registerUid(),
+                    AuditEntityType.PayBasis, branchUid, registerUid(),
                     cancellationToken)
                 .ConfigureAwait(false);
             return StaffPayOutcome.Refused(StaffPayVerdict.OwnPay);
@@ -270,7 +270,7 @@ public sealed class SetPayProfileOperation
         {
             var copy = new List<DayOfWeek>();
             copy.AddRange(request.WeeklyOffDays.Distinct().Order());
-            offDays = new ReadOnlyView<DayOfWeek>(copy);
+            offDays = copy.AsReadOnly();
         }
 
         var result = services.Profiles.AppendProfile(new ProfileWrite(
@@ -292,8 +292,8 @@ public sealed class SetPayProfileOperation
 
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.StaffPayProfileSet,
-            EntityType = AuditEntityType.StaffPayBasis,
+            Action = AuditAction.PayProfileSet,
+            EntityType = AuditEntityType.PayBasis,
             EntityUid = result.Uid,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
@@ -358,7 +358,7 @@ public sealed class SetPayProfileOperation
         IReadOnlyList<DayOfWeek>? off, int? standardMinutes,
         TimeOnly? shiftStart, decimal? multiplier,
         Money? perHour, bool? paysOffDays)
-        => FormattableString.Invariant(
+        => string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"staff={staffUid:D};off={(off is null
                 ? "shop"
                 : TalroVia.Application.Settings.StaffPayRuleTokens.FormatWeekdays(off))};" +
@@ -426,7 +426,7 @@ public sealed class SetPayRulesOperation
 
     /// <inheritdoc />
     protected override AuditEntityType RefusedEntityType
-        => AuditEntityType.StaffPayRule;
+        => AuditEntityType.PaySettings;
 
     /// <inheritdoc />
     protected override async Task<StaffPayOutcome> ExecuteAsync(
@@ -446,7 +446,7 @@ public sealed class SetPayRulesOperation
 
         var weekly = new List<DayOfWeek>();
         weekly.AddRange(request.WeeklyHolidays.Distinct().Order());
-        IReadOnlyList<DayOfWeek> weeklyView = new ReadOnlyView<DayOfWeek>(weekly);
+        IReadOnlyList<DayOfWeek> weeklyView = weekly.AsReadOnly();
         // HalfDayMinutes must be at least 1 and no greater than StandardDayMinutes. For example,
         // 480 with 240 passes, but 480 with 481 is refused. The weekly limit counts distinct days,
         // as in the profile check.
@@ -486,8 +486,8 @@ public sealed class SetPayRulesOperation
 
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.StaffPayRuleChanged,
-            EntityType = AuditEntityType.StaffPayRule,
+            Action = AuditAction.PaySettingsChanged,
+            EntityType = AuditEntityType.PaySettings,
             EntityUid = null,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,
@@ -505,23 +505,23 @@ public sealed class SetPayRulesOperation
         settings.Announce(
             TalroVia.Application.Settings.SettingsCatalog.StaffPayWeeklyHoliday,
             TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
-            removed: false);
+            wasReset: false);
         settings.Announce(
             TalroVia.Application.Settings.SettingsCatalog.StaffPayMonthSplit,
             TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
-            removed: false);
+            wasReset: false);
         settings.Announce(
             TalroVia.Application.Settings.SettingsCatalog.StaffPayStandardDayMinutes,
             TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
-            removed: false);
+            wasReset: false);
         settings.Announce(
             TalroVia.Application.Settings.SettingsCatalog.StaffPayHalfDayMinutes,
             TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
-            removed: false);
+            wasReset: false);
         settings.Announce(
             TalroVia.Application.Settings.SettingsCatalog.StaffPayHolidayWork,
             TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
-            removed: false);
+            wasReset: false);
 
         // The count 5 is the number of rule settings announced above, not the number of records
         // the store returned.
@@ -535,7 +535,7 @@ public sealed class SetPayRulesOperation
     /// </summary>
     private static string Describe(IReadOnlyList<DayOfWeek> weekly,
         MonthSplitMode split, int standard, int half, HolidayWorkPay work)
-        => FormattableString.Invariant(
+        => string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"{TalroVia.Application.Settings.SettingsCatalog.StaffPayWeeklyHoliday.Id}="
             + $"{TalroVia.Application.Settings.StaffPayRuleTokens.FormatWeekdays(weekly)};"
             + $"{TalroVia.Application.Settings.SettingsCatalog.StaffPayMonthSplit.Id}="

@@ -22,7 +22,7 @@ internal static class StaffPayOwn
         System.Guid branchUid, System.Guid? registerUid, System.Threading.CancellationToken cancellationToken)
         => audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.Denied,
+            Action = AuditAction.OperationRefused,
             EntityType = entityType,
             ActorUid = actor.UserUid,
             BranchUid = branchUid,

@@ -50,7 +50,6 @@ public sealed class PayslipPlanner
         // latest standing payslip's To date when there is one.
         if (basis is null)
             return PlanCommissionOnly(person, parked.Count == 0 ? null : parked.Max(p => p.To), to);
-        PayProfile profile = basis.ToProfile();
 
         // The point the person has been paid through (Rule 3 of the Staff Pay design): their
         // parked payslip's To date, so the plan starts the day after it; otherwise on

@@ -136,13 +136,13 @@ public sealed class SharePayslipOperation : GuardedOperation<SharePayslip, Paysl
         // Only a share that goes ahead is audited: the person, the payslip, and whether the
         // number came from the record or was typed once.
         await auditor.WriteAsync(
-            AuditAction.PayslipSend,
+            AuditAction.PayslipShared,
             AuditEntityType.Payslip,
             detail.Payslip.Uid,
             actor.UserUid,
             FormattableString.Invariant($"staff={detail.Payslip.StaffUid:D};payslip={detail.Payslip.DocumentNumber}"),
             FormattableString.Invariant($"staff={detail.Payslip.StaffUid:D};payslip={detail.Payslip.DocumentNumber};via=whatsapp;number={(fromRecord ? "record" : "typed_once")}"),
-            detailsJson: string.Empty,
+            reason: string.Empty,
             cancellationToken)
             .ConfigureAwait(false);
 

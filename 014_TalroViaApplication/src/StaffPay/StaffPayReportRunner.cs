@@ -142,9 +142,11 @@ public sealed class StaffPayReportRunner : IReportRunner
         var rows = report.Rows.Select(row => Line(row.Name, row.Line, text)).ToList();
         var total = Line(text.Of("stf.report.total"), report.Total, text);
 
-        var wages = MoneyTile(text.Of("stf.report.tile.wages"), report.Total.WagesBooked, text, upIsGood: false);
         // The wages tile caption names how many payslips make up the booked wages figure.
-        wages.Caption = Fill(text.Of("stf.report.caption.payslips"), "count", text.Formatter.Count(report.Payslips));
+        var wages = MoneyTile(text.Of("stf.report.tile.wages"), report.Total.WagesBooked, text, upIsGood: false) with
+        {
+            Caption = Fill(text.Of("stf.report.caption.payslips"), "count", text.Formatter.Count(report.Payslips)),
+        };
         var tiles = new List<ReportTile>(3)
         {
             wages,
@@ -241,10 +243,10 @@ public sealed class StaffPayReportRunner : IReportRunner
     }
 
     private static ReportTile MoneyTile(string label, Money value, ReportText text, bool upIsGood)
-        => new(label, text.Formatter.Amount(value), value.ToDecimal(), ReportCellKind.Money, Delta: null, upIsGood);
+        => new(label, text.Formatter.Amount(value), value.ToDecimal(), ReportCellKind.Money, Previous: null, upIsGood);
 
     private static ReportTile CountTile(string label, int value, ReportText text, bool upIsGood)
-        => new(label, text.Formatter.Count(value), value, ReportCellKind.Count, Delta: null, upIsGood);
+        => new(label, text.Formatter.Count(value), value, ReportCellKind.Count, Previous: null, upIsGood);
 
     internal static ReportRow Line(string label, AttendanceTotals t, int late, ReportText text)
         => new([ReportCell.Of(label), Count(t.Present, text), Count(t.HalfDays, text), Count(t.Absent, text), Count(t.PaidLeave, text), Count(t.WeekOffs, text), Count(t.Holidays, text), Count(t.NotMarked, text), Hours(t.Minutes, text), Count(late, text)]);

@@ -60,7 +60,7 @@ public sealed class ViewAttendanceSummaryReportOperation
     /// this.
     /// </summary>
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffPayReport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override async Task<StaffPayReportView<AttendanceSummaryReport>> ExecuteAsync(
         UserActor actor, StaffPayReportRequest request, CancellationToken cancellationToken)
@@ -175,7 +175,7 @@ public sealed class ViewPayRegisterReportOperation
     protected override PermissionKey? AlsoRequiredPermission => Permissions.PayView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffPayReport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override async Task<StaffPayReportView<PayRegisterReport>> ExecuteAsync(
         UserActor actor, StaffPayReportRequest request, CancellationToken cancellationToken)
@@ -273,7 +273,7 @@ public sealed class ViewAdvancesAndLoansReportOperation
     protected override PermissionKey? AlsoRequiredPermission => Permissions.PayView;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffPayReport;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Report;
 
     protected override async Task<StaffPayReportView<AdvanceLoanReport>> ExecuteAsync(
         UserActor actor, StaffPayReportRequest request, CancellationToken cancellationToken)

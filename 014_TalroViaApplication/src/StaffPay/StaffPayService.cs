@@ -1,6 +1,4 @@
 using TalroVia.Core.Editions;
-using TalroVia.Core.Events;
-using TalroVia.Core.Results;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Finance;
 using TalroVia.Domain.Finance.StaffPay;

@@ -1,7 +1,4 @@
-using TalroVia.Application.Burden;
-using TalroVia.Application.Lookups;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Errors;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance;
 

@@ -32,7 +32,7 @@ public sealed class ViewDayPayEffectOperation(
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayDayEffect;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     protected override async Task<StaffPayView<DayPayEffect>> ExecuteAsync(
         UserActor actor, DayPayEffectRequest request, CancellationToken cancellationToken)

@@ -47,7 +47,7 @@ public sealed class ViewOpeningStateOperation : PayReadOperation<OpeningStateReq
     protected override bool BlockedWhileLocked           => true;
 
     // Refused before a ledger is even read.
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayOpeningRead;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.StaffOpeningBalance;
 
     /// <summary>
     /// The view is built when this runs, so a refused or locked read never calls OpeningEntered on

@@ -1,4 +1,3 @@
-using TalroVia.Application.Removal;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
@@ -41,7 +40,7 @@ public sealed class ViewPayOpeningStateOperation : PayReadOperation<OpeningState
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.PayPayment;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Payslip;
 
     /// <summary>
     /// The whole set of accounts that have entered opening balances is returned. The request

@@ -30,7 +30,7 @@ public sealed class ViewPaySetupOperation(
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
     protected override AuditEntityType RefusedEntityType
-        => AuditEntityType.StaffPaySetup;
+        => AuditEntityType.PaySettings;
 
     protected override async Task<StaffPayView<PersonPaySetup>> ExecuteAsync(
         UserActor actor,
@@ -93,10 +93,10 @@ public sealed class ViewPaySetupOperation(
             : new PayBasis(current.EffectiveFrom, current.Kind, current.Amount);
 
         // The saved flag wins even when it is false. Only when it was never set does the default
-        // follow the current basis: true for DailyWithInstant and false otherwise, including when
-        // no basis is in force.
+        // follow the current basis, as the pay does: true for a monthly basis and false otherwise,
+        // including when no basis is in force.
         bool paysFreeDays = record?.PaysWeekOffsAndHolidays
-            ?? current?.Kind == PayBasisKind.DailyWithInstant;
+            ?? current?.Kind == PayBasisKind.Monthly;
 
         // Each IsShops or IsDefault flag is true exactly when the saved field is null. This lets
         // the editor tell a value inherited from the shop's rules from one saved for this person,

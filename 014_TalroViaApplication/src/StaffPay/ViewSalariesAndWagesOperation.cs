@@ -2,7 +2,6 @@ using TalroVia.Application.Finance;
 using TalroVia.Application.Reporting;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
-using TalroVia.Core.Clock;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
 
@@ -65,7 +64,7 @@ public sealed class ViewSalariesAndWagesOperation(
 		foreach (WageLine line in money.WageLines(from, to, RowLimit))
 		{
 			rows.Add(new WageRow(
-				line.Kind == WageLineKind.Payslip ? WageRowKind.Wages : WageRowKind.HandTyped,
+				line.Kind == WageLineKind.Payslip ? WageRowKind.Payslip : WageRowKind.HandTyped,
 				line.DocumentNumber, line.StaffName, line.From, line.To, line.At, line.ByName,
 				line.Amount, line.PayslipUid));
 		}

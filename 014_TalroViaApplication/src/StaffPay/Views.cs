@@ -57,7 +57,7 @@ public sealed class ViewStaffOwedOperation(
     /// <summary>
     /// A refused read is audited against the attendance-day entity type.
     /// </summary>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.AttendanceDay;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Attendance;
 
     protected override Task<PayView<StaffOwed>> ReadAsync(UserActor actor, StaffOwedRequest request, CancellationToken cancellationToken)
     {
@@ -98,7 +98,7 @@ public sealed class ViewStaffOwedOperation(
         // differently on machines with different culture settings.
         IReadOnlyList<StaffOwedRow> ordered = [.. rows.OrderBy(row => row.Name, StringComparer.CurrentCultureIgnoreCase)];
 
-        return Task.FromResult(new PayView<StaffOwed>(PayReadVerdict.Shown,
+        return Task.FromResult(new PayView<StaffOwed>(PayReadVerdict.Read,
             new StaffOwed(ordered, totalOwed, totalAdvances, totalLoans,
                 statement.BalanceOf(2400, currency), statement.BalanceOf(1600, currency), statement.BalanceOf(1610, currency))));
     }

@@ -32,9 +32,9 @@ public readonly record struct BranchSeeding(SeedingState State, int StreamsSeedi
     public static BranchSeeding Complete => new(SeedingState.Complete, StreamsSeeding: 0, 0, 0);
 
     /// <summary>The single bit a caller's "why are my reads still answering" resolves to.</summary>
-    public bool IsSeeding => State is SeedingState.Awaiting
-        or SeedingState.Syncing
-        or SeedingState.Retrying;
+    public bool IsSeeding => State is SeedingState.Pending
+        or SeedingState.InProgress
+        or SeedingState.Deferred;
 
     /// <summary>
     /// Whether reads may be shown with their "as of" time, i.e. the branch is not seeding.

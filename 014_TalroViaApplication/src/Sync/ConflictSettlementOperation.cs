@@ -91,13 +91,13 @@ public abstract class SettleConflictOperation
         // the log.
         await AuditAsync(
             actor,
-            AuditAction.SyncConflictResolved,
+            AuditAction.SyncConflictSettled,
             AuditEntityType.SyncConflict,
             request.SubjectUid,
             AuditValue.FromText(outcome.Before),
             AuditValue.FromText(outcome.Verdict == SettlementVerdict.Settled ? outcome.After : outcome.Verdict.ToString()),
             cancellationToken,
-            note: request.Note ?? string.Empty).ConfigureAwait(false);
+            reason: request.Note ?? string.Empty).ConfigureAwait(false);
 
         // The outcome goes back unchanged, including a verdict other than Settled; callers must
         // check it.

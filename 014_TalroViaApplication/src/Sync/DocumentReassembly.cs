@@ -4,20 +4,6 @@ using TalroVia.Core.Sync;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// The outcome of offering a slice to a reassembly in progress.
-/// </summary>
-[EditionFeature(Feature.MultiDeviceSync)]
-public enum DocumentReassemblyVerdict
-{
-    /// <summary>The slice was in order and the document is not yet whole.</summary>
-    Incomplete,
-    /// <summary>The last slice arrived and the document can be read.</summary>
-    Complete,
-    /// <summary>The slice does not belong here -- another document, a gap, a disagreement; take nothing.</summary>
-    Refused
-}
-
-/// <summary>
 /// Puts one document back together from its slices, refusing any slice that does not
 /// belong to it.
 /// </summary>

@@ -26,11 +26,11 @@ public static class GoodsReceiptDocumentTables
     [
         // ---- goods receipt ----
         new(
-            table: DocumentTable.GoodsReceipt,
-            tableName: "goods_receipt",
-            @class: ReplicationClass.A,
-            uniqueIndexColumn: "uid",
-            columns:
+            Table: DocumentTable.GoodsReceipt,
+            Name: "goods_receipt",
+            Class: ReplicationClass.A,
+            KeyColumn: "uid",
+            Columns:
             [
                 "uid",
                 "document_number",
@@ -55,7 +55,7 @@ public static class GoodsReceiptDocumentTables
                 // A Quick purchase's bill finds its receipt by this.
                 "operation_uid",
             ],
-            keyDescription: "The document root: a delivery that moved stock in (PUR-RCV-001). " +
+            Remark: "The document root: a delivery that moved stock in (PUR-RCV-001). " +
                 "operation_uid is last because migration 0453 appended it. " +
                 "A receipt written inside a Quick purchase carries that bill's operation, which is " +
                 "how the bill's document finds it.")
@@ -70,11 +70,11 @@ public static class GoodsReceiptDocumentTables
 
         // ---- goods receipt line ----
         new(
-            table: DocumentTable.GoodsReceiptLine,
-            tableName: "goods_receipt_line",
-            @class: ReplicationClass.A,
-            uniqueIndexColumn: "uid",
-            columns:
+            Table: DocumentTable.GoodsReceiptLine,
+            Name: "goods_receipt_line",
+            Class: ReplicationClass.A,
+            KeyColumn: "uid",
+            Columns:
             [
                 "uid",
                 "receipt_uid",
@@ -92,7 +92,7 @@ public static class GoodsReceiptDocumentTables
                 "unit_factor",
                 "unit_quantity_e6",
             ],
-            keyDescription: "Child, REFERENCES goods_receipt(uid): what arrived and at what cost -- the " +
+            Remark: "Child, REFERENCES goods_receipt(uid): what arrived and at what cost -- the " +
                 "cost basis every later sale of that stock is valued from.")
         {
             SoftReferences =

@@ -26,11 +26,11 @@ public static class GoodsReceiptVoidDocumentTables
     private static readonly SaleDocumentTable[] Entries =
     [
         new(
-            table: DocumentTable.GoodsReceiptVoid,
-            tableName: "goods_receipt_void",
-            @class: ReplicationClass.A,
-            uniqueIndexColumn: "uid",
-            columns:
+            Table: DocumentTable.GoodsReceiptVoid,
+            Name: "goods_receipt_void",
+            Class: ReplicationClass.A,
+            KeyColumn: "uid",
+            Columns:
             [
                 "uid",
                 "receipt_uid",
@@ -47,7 +47,7 @@ public static class GoodsReceiptVoidDocumentTables
                 "device_ordinal",
                 "operation_uid",
             ],
-            keyDescription: "The document root: a void is its own document, never an edit of the " +
+            Remark: "The document root: a void is its own document, never an edit of the " +
                 "receipt (X-INT-01). The stock it took back travels with it as stock_ledger rows."),
     ];
 

@@ -26,7 +26,7 @@ public sealed record ClaimOutcome(
     /// May the caller reconstruct and resume the hold in its own cart?
     /// </summary>
     /// <remarks>
-    /// Only for a resumed or taken-over hold.
+    /// Only for a hold this device was granted or already holds.
     /// </remarks>
-    public bool MayResume => Verdict is ClaimVerdict.Resumed or ClaimVerdict.Takeover;
+    public bool MayResume => Verdict is ClaimVerdict.Granted or ClaimVerdict.AlreadyHeld;
 }

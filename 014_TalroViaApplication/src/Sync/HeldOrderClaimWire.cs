@@ -91,15 +91,15 @@ public static class HeldOrderClaimWire
         if (source.Length != VerdictLength) return false;
         // Unknown verdict bytes are rejected before the cast, so an out-of-range byte never
         // becomes a ClaimVerdict value.
-        if (source[0] is not ((byte)ClaimVerdict.Granted or (byte)ClaimVerdict.Held
-            or (byte)ClaimVerdict.Vacant or (byte)ClaimVerdict.Completed)) return false;
+        if (source[0] is not ((byte)ClaimVerdict.Granted or (byte)ClaimVerdict.AlreadyHeld
+            or (byte)ClaimVerdict.HeldByAnother or (byte)ClaimVerdict.CoordinatorUnreachable)) return false;
 
         var verdict = (ClaimVerdict)source[0];
         var holderDeviceOrdinal = BinaryPrimitives.ReadInt32BigEndian(source.Slice(1, 4));
         var fence = BinaryPrimitives.ReadInt64BigEndian(source.Slice(29, 8));
-        // Only Granted and Held must carry a positive fence; Vacant and Completed may carry 0 or
-        // less.
-        if (verdict is ClaimVerdict.Granted or ClaimVerdict.Held && fence < 1) return false;
+        // Only Granted and AlreadyHeld (a lease this claimant now holds) must carry a positive
+        // fence; HeldByAnother and CoordinatorUnreachable may carry 0 or less.
+        if (verdict is ClaimVerdict.Granted or ClaimVerdict.AlreadyHeld && fence < 1) return false;
         var holderUserUid = Uuid7Storage.FromBytes(source.Slice(13, 16));
 
         outcome = new ClaimOutcome(

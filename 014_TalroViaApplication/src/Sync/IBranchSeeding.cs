@@ -1,4 +1,3 @@
-using TalroVia.Core.Constants;
 using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Sync;

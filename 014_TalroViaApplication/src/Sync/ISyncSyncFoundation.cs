@@ -1,7 +1,5 @@
 using TalroVia.Core.Editions;
-using TalroVia.Core.ErrorCodes;
 using TalroVia.Core.Identity;
-using TalroVia.Core.Outbox;
 using TalroVia.Core.Sync;
 
 namespace TalroVia.Application.Sync;

@@ -24,12 +24,12 @@ public static class PurchaseBillReceiptDocumentTables
     private static readonly SaleDocumentTable[] Entries =
     [
         new(
-            table: DocumentTable.PurchaseBillReceipt,
-            tableName: "purchase_bill_receipt",
-            @class: ReplicationClass.A,
-            uniqueIndexColumn: "uid",
-            columns: ["uid", "bill_uid", "receipt_uid"],
-            keyDescription: "Which receipts a bill prices. Written after the bill and the receipt it " +
+            Table: DocumentTable.PurchaseBillReceipt,
+            Name: "purchase_bill_receipt",
+            Class: ReplicationClass.A,
+            KeyColumn: "uid",
+            Columns: ["uid", "bill_uid", "receipt_uid"],
+            Remark: "Which receipts a bill prices. Written after the bill and the receipt it " +
                 "names; a bill raised against receipts written elsewhere names receipts that arrive in " +
                 "their own documents.")
         {

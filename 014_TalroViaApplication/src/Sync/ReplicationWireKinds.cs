@@ -132,14 +132,14 @@ public static class ReplicationWireKinds
           throw new InvalidOperationException($"{entry.Kind} carries '{table}', which no ReplicationCatalog entry classifies (ADR-0075, SYN-LAN-019).");
 
         // Class B is an append-only ledger (ADR-0083 §2), which is what lets one more leg be carried here at all: its rows are signed deltas and are never rewritten.
-        var carriable = classified.Class is ReplicationClass.OriginOwnedDocument or ReplicationClass.AppendLedger;
+        var carriable = classified.Class is ReplicationClass.A or ReplicationClass.B;
         // Class A and Class B are the only classes accepted. Any other class fails here even when
         // the table is also registered as travelling.
         if (!carriable)
           throw new InvalidOperationException($"{entry.Kind} carries '{table}', classified {classified.Class}. Only an origin-owned document (A) or a signed-delta ledger (B) may travel inside a document (ADR-0075).");
 
         // A table registered as travelling nowhere cannot ride inside any document either.
-        if (classified.Travel is ReplicationTravel.None)
+        if (classified.Travel is TravelDirection.None)
           throw new InvalidOperationException($"{entry.Kind} carries '{table}', which is registered as travelling nowhere.");
       }
     }

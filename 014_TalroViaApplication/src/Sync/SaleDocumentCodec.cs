@@ -77,6 +77,140 @@ public static partial class SaleDocumentCodec
     }
 
     /// <summary>
+    /// Writes one document's rows as a documents wire body for the kind it is, the form
+    /// <see cref="TryDecode(ReadOnlySpan{byte}, OplogEntityKind, Guid, out IReadOnlyList{DocumentRow}?, out DocumentMalformation)"/>
+    /// reads back. Rows go in the order given; each writes every column of its table, with an
+    /// absent cell left out of the bitmap. A document that decode would refuse is refused here
+    /// with the same reason, so nothing unreadable is ever put on the wire.
+    /// </summary>
+    public static bool TryEncode(
+        Guid rootUid, OplogEntityKind kind, IReadOnlyList<DocumentRow> rows,
+        out byte[] body, out DocumentMalformation reason)
+    {
+        ArgumentNullException.ThrowIfNull(rows);
+        body = [];
+
+        var root = DocumentTables.RootTableFor(kind);
+        var rootTable = DocumentTables.Of(root);
+
+        // The count travels as an unsigned 16-bit number.
+        if (rows.Count > ushort.MaxValue)
+        {
+            reason = DocumentMalformation.TooLarge;
+            return false;
+        }
+
+        var written = new List<byte>(HeaderLength) { FormatVersion };
+        Span<byte> count = stackalloc byte[2];
+        BinaryPrimitives.WriteUInt16BigEndian(count, (ushort)rows.Count);
+        written.AddRange(count);
+        Span<byte> number = stackalloc byte[8];
+
+        foreach (var row in rows)
+        {
+            // A table outside this kind's set would be refused by the receiver, so it is refused
+            // before it is written.
+            if (!DocumentTables.Carries(kind, (byte)row.Table))
+            {
+                reason = DocumentMalformation.UnknownTable;
+                return false;
+            }
+
+            var table = DocumentTables.Of(row.Table);
+            var columns = table.Columns.Count;
+            if (row.Fields.Count != columns || columns > byte.MaxValue)
+            {
+                reason = DocumentMalformation.ColumnCountDisagrees;
+                return false;
+            }
+
+            written.Add((byte)row.Table);
+            written.Add((byte)columns);
+
+            // One bit per present cell, low bit first, the layout TryDecode walks.
+            var bitmap = new byte[BitmapLength(columns)];
+            for (var c = 0; c < columns; c++)
+            {
+                if (row.Fields[c].HasValue)
+                {
+                    bitmap[c >> 3] |= (byte)(1 << (c & 7));
+                }
+            }
+
+            written.AddRange(bitmap);
+
+            for (var c = 0; c < columns; c++)
+            {
+                if (row.Fields[c] is not { } value)
+                {
+                    continue;
+                }
+
+                switch (value.Kind)
+                {
+                    case DocumentValueKind.Null:
+                        written.Add(1);
+                        break;
+
+                    case DocumentValueKind.Number:
+                        BinaryPrimitives.WriteInt64BigEndian(number, value.Number);
+                        written.Add(2);
+                        written.AddRange(number);
+                        break;
+
+                    case DocumentValueKind.Text:
+                        written.Add(3);
+                        WriteLengthPrefixed(written, System.Text.Encoding.UTF8.GetBytes(value.Text ?? string.Empty));
+                        break;
+
+                    case DocumentValueKind.Blob:
+                        written.Add(4);
+                        WriteLengthPrefixed(written, value.Bytes.Span);
+                        break;
+
+                    default:
+                        reason = DocumentMalformation.UnknownValueKind;
+                        return false;
+                }
+            }
+        }
+
+        // The root checks follow the rows, in the order TryDecode makes them.
+        var roots = rows.Count(row => row.Table == root);
+        if (roots == 0)
+        {
+            reason = DocumentMalformation.NoSaleRow;
+            return false;
+        }
+
+        if (roots > 1)
+        {
+            reason = DocumentMalformation.TwoSaleRows;
+            return false;
+        }
+
+        var key = rows.First(row => row.Table == root).Field(rootTable.KeyColumn);
+        if (!key.HasValue
+            || key.Value.Kind != DocumentValueKind.Blob
+            || !key.Value.Bytes.Span.SequenceEqual(Uid(rootUid)))
+        {
+            reason = DocumentMalformation.WrongSale;
+            return false;
+        }
+
+        // A body past the ceiling could never be fragmented onto the wire.
+        if (written.Count > MaximumBody)
+        {
+            reason = DocumentMalformation.TooLarge;
+            return false;
+        }
+
+        body = [.. written];
+        reason = DocumentMalformation.None;
+        return true;
+    }
+
+    /// <summary>
     /// Reads one document's wire body into rows, given the document kind it is
     /// expected to be -- so documents of different kinds share the framing but not
     /// the table set. The rows are returned in body order; the root table is the

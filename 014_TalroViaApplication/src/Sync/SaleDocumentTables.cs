@@ -1,4 +1,3 @@
-using TalroVia.Application.Replication;
 
 namespace TalroVia.Application.Sync;
 
@@ -391,8 +390,7 @@ public static class SaleDocumentTables
             // both pass this line.
             if (!seen.Add(entry.Table))
                 throw new InvalidOperationException(FormattableString.Invariant(
-                    $"The Sale document register holds {entry.Table} twice, so one of "
-                    + $"the two would be silently unreachable."));
+                    $"The Sale document register holds {entry.Table} twice, so one of the two would be silently unreachable."));
 
             // The lookup is by the entry's Name string, not by its DocumentTable value. A typo in
             // Name fails this check rather than quietly matching nothing at sync time.
@@ -401,32 +399,25 @@ public static class SaleDocumentTables
             // as an unclassified table, not skipped.
             if (registered is null)
                 throw new InvalidOperationException(FormattableString.Invariant(
-                    $"The Sale document carries '{entry.Name}', which no "
-                    + $"ReplicationCatalog entry classifies (ADR-0075, SYN-LAN-019)."));
+                    $"The Sale document carries '{entry.Name}', which no ReplicationCatalog entry classifies (ADR-0075, SYN-LAN-019)."));
             // The catalog is compared first, so a table it calls something other than A or B fails
             // here before the class rule below is reached. The two checks together mean each
             // entry's Class must equal the register's class and must be A or B.
             if (registered.Class != entry.Class)
                 throw new InvalidOperationException(FormattableString.Invariant(
-                    $"The Sale document calls '{entry.Name}' class {entry.Class} and the "
-                    + $"replication register calls it {registered.Class}. Two answers to "
-                    + $"how one table travels is how a product acquires a defect nobody "
-                    + $"can locate."));
+                    $"The Sale document calls '{entry.Name}' class {entry.Class} and the replication register calls it {registered.Class}. Two answers to how one table travels is how a product acquires a defect nobody can locate."));
             // This runs only once the register already agrees with the entry. Adding a class to
             // ReplicationClass does not widen what a document may carry; this line has to change
             // as well.
             if (entry.Class is not (ReplicationClass.A or ReplicationClass.B))
                 throw new InvalidOperationException(FormattableString.Invariant(
-                    $"'{entry.Name}' is class {entry.Class}, and only an origin-owned "
-                    + $"document (A) or a signed-delta ledger (B) may travel inside a "
-                    + $"document (ADR-0075)."));
+                    $"'{entry.Name}' is class {entry.Class}, and only an origin-owned document (A) or a signed-delta ledger (B) may travel inside a document (ADR-0075)."));
             // A table can be correctly classified and still be registered as never leaving its
             // site. Carrying it inside a document would contradict the register, so that case
             // fails too.
-            if (registered.Travel == TravelMode.DoesNotTravel)
+            if (registered.Travel == TravelDirection.None)
                 throw new InvalidOperationException(FormattableString.Invariant(
-                    $"'{entry.Name}' is registered as travelling nowhere, and the "
-                    + $"Sale document carries it."));
+                    $"'{entry.Name}' is registered as travelling nowhere, and the Sale document carries it."));
         }
     }
 

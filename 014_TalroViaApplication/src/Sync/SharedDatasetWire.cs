@@ -808,8 +808,7 @@ public static class SharedRowCodec
             // Example: in a 10-byte payload at position 8, asking for 4 fails, because 8 + 4 > 10.
             if (_at + bytes > _payload.Length)
                 throw new InvalidOperationException(FormattableString.Invariant(
-                    $"A shared row payload ended after {_payload.Length} bytes with {bytes} more expected. " +
-                    "A truncated payload is never decoded as far as it goes."));
+                    $"A shared row payload ended after {_payload.Length} bytes with {bytes} more expected. A truncated payload is never decoded as far as it goes."));
         }
     }
 }

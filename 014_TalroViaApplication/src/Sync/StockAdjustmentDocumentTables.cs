@@ -33,11 +33,11 @@ public static class StockAdjustmentDocumentTables
     private static readonly SaleDocumentTable[] Entries =
     [
         new(
-            table: DocumentTable.AdjustmentDocument,
-            tableName: "adjustment_document",
-            @class: ReplicationClass.A,
-            uniqueIndexColumn: "uid",
-            columns:
+            Table: DocumentTable.AdjustmentDocument,
+            Name: "adjustment_document",
+            Class: ReplicationClass.A,
+            KeyColumn: "uid",
+            Columns:
             [
                 "uid",
                 "document_number",
@@ -61,16 +61,16 @@ public static class StockAdjustmentDocumentTables
                 "client_key",
                 "operation_uid",
             ],
-            keyDescription: "The document root. A void is a row of this table naming the adjustment it " +
+            Remark: "The document root. A void is a row of this table naming the adjustment it " +
                 "reverses in reverses_uid (X-INT-01). operation_uid is last because migration 0453 " +
                 "appended it."),
 
         new(
-            table: DocumentTable.Batch,
-            tableName: "batch",
-            @class: ReplicationClass.A,
-            uniqueIndexColumn: "uid",
-            columns:
+            Table: DocumentTable.Batch,
+            Name: "batch",
+            Class: ReplicationClass.A,
+            KeyColumn: "uid",
+            Columns:
             [
                 "uid",
                 "product_uid",
@@ -84,16 +84,16 @@ public static class StockAdjustmentDocumentTables
                 "state",
                 "created_at_utc",
             ],
-            keyDescription: "A lot the document's lines name, placed before them so the lot is known " +
+            Remark: "A lot the document's lines name, placed before them so the lot is known " +
                 "when its movements arrive (CAT-VAR-028). Inserted when this computer does not hold the " +
                 "uid; never updated by a document."),
 
         new(
-            table: DocumentTable.AdjustmentLine,
-            tableName: "adjustment_line",
-            @class: ReplicationClass.A,
-            uniqueIndexColumn: "uid",
-            columns:
+            Table: DocumentTable.AdjustmentLine,
+            Name: "adjustment_line",
+            Class: ReplicationClass.A,
+            KeyColumn: "uid",
+            Columns:
             [
                 "uid",
                 "document_uid",
@@ -104,7 +104,7 @@ public static class StockAdjustmentDocumentTables
                 "quantity_delta_e6",
                 "unit_cost_e4",
             ],
-            keyDescription: "Child, REFERENCES adjustment_document(uid): what was adjusted and by how " +
+            Remark: "Child, REFERENCES adjustment_document(uid): what was adjusted and by how " +
                 "much -- quantity_delta_e6 is signed."),
     ];
 

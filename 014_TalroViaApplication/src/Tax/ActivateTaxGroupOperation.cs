@@ -99,14 +99,13 @@ public sealed class ActivateTaxGroupOperation
         IReadOnlyList<TaxComponent> granted = ActivateInStore(store, target);
         await AuditAsync(
             actor,
-            AuditAction.TaxAdoptionGranted,
+            AuditAction.SettingChanged,
             AuditEntityType.TaxGroup,
             target.Uid,
             before: AuditValue.FromText(FormattableString.Invariant(
                 $"{target.Code}: inactive")),
             after: AuditValue.FromText(FormattableString.Invariant(
-                $"{target.Code}: ACTIVE, {granted.Count} component(s), " +
-                $"treatment {target.Treatment}")),
+                $"{target.Code}: ACTIVE, {granted.Count} component(s), treatment {target.Treatment}")),
             cancellationToken).ConfigureAwait(false);
         // Fires only after the audit write completes; a cancelled or failed audit leaves the store
         // changed with no onChanged call.

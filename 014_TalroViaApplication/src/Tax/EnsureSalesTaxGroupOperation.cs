@@ -16,7 +16,7 @@ namespace TalroVia.Application.Tax;
 /// under one lock, and a repeat is answered 'Found' so the caller can say "already there" rather than
 /// record a false no-op.
 ///
-/// 0% means no sales tax: the stored account-only exemption group is reused or activated, never
+/// 0% means no sales tax: the stored not-taxed exemption group is reused or activated, never
 /// fabricated. A positive percentage gets one plain percentage component on the net amount.
 /// </summary>
 public sealed class EnsureSalesTaxGroupOperation : GuardedOperation<decimal, EnsureSalesTaxGroupOutcome>
@@ -91,7 +91,7 @@ public sealed class EnsureSalesTaxGroupOperation : GuardedOperation<decimal, Ens
         if (decision.Audit is { } entry)
         {
             await AuditAsync(
-                actor, AuditAction.SettingsTaxGroupSaved, AuditEntityType.TaxGroup, entry.GroupUid,
+                actor, AuditAction.SettingChanged, AuditEntityType.TaxGroup, entry.GroupUid,
                 entry.Before, entry.After, cancellationToken).ConfigureAwait(false);
             // The refresh signal fires only after the audit row is written. A found or refused
             // request never fires it.
@@ -109,8 +109,8 @@ public sealed class EnsureSalesTaxGroupOperation : GuardedOperation<decimal, Ens
         => new(new EnsureSalesTaxGroupOutcome(verdict, groupUid), Audit: null);
 
     /// <summary>
-    /// 0% means no sales tax. An existing reusable account-only group is answered as found; otherwise
-    /// the stored "PK-NONE" exemption group is activated, provided it is not archived, is account-only
+    /// 0% means no sales tax. An existing reusable not-taxed group is answered as found; otherwise
+    /// the stored "PK-NONE" exemption group is activated, provided it is not archived, is not-taxed
     /// and is computable. It is never fabricated.
     /// </summary>
     private Decision DecideNotTaxed()
@@ -127,15 +127,15 @@ public sealed class EnsureSalesTaxGroupOperation : GuardedOperation<decimal, Ens
             return Nothing(EnsureSalesTaxGroupVerdict.Found, reused);
         }
 
-        // Reuse the existing account-only exemption group; never fabricate one.
+        // Reuse the existing not-taxed exemption group; never fabricate one.
         var exemption = groups.FirstOrDefault(g => string.Equals(g.Code, "PK-NONE", StringComparison.Ordinal));
 
         // Each condition refuses the request on its own. An archived, wrongly treated or
         // uncomputable PK-NONE group is left untouched.
         if (exemption is null || exemption.IsArchived
-            || exemption.Treatment != TaxTreatment.AccountOnly || !exemption.IsComputable)
+            || exemption.Treatment != TaxTreatment.NotTaxed || !exemption.IsComputable)
         {
-            return Nothing(EnsureSalesTaxGroupVerdict.Refused);
+            return Nothing(EnsureSalesTaxGroupVerdict.Unavailable);
         }
 
         // The count of activated components is recorded only in the audit text. The group uid in
@@ -168,50 +168,50 @@ public sealed class EnsureSalesTaxGroupOperation : GuardedOperation<decimal, Ens
         // No free code within the bound: refuse rather than overwrite a group someone else owns.
         if (code is null)
         {
-            return Nothing(EnsureSalesTaxGroupVerdict.Refused);
+            return Nothing(EnsureSalesTaxGroupVerdict.Unavailable);
         }
 
         // The name is not checked for uniqueness. Only the code is.
         var name = SalesTaxRates.NameFor(percent);
 
-        // These fields match what IsPlainComponent demands: Percentage, NetAmount,
-        // PositiveInvoice. ValidFromUtc 0 with no end makes it apply at every instant from 0
+        // These fields match what IsPlainComponent demands: Percentage, NetValue,
+        // Always. ValidFromUtc 0 with no end makes it apply at every instant from 0
         // onward. Together these let FindPlainGroup answer Found for this rate on the next visit.
         var component = new TaxComponent(
             Uid: ids.NewId(),
             Code: code,
             Name: name,
-            RegisteredNumber: string.Empty,
+            NameUrdu: null,
             RateType: TaxRateType.Percentage,
             Rate: TalroVia.Core.Monetary.TaxRate.FromPercent(percent),
             FixedAmount: null,
-            CalculationBase: TaxCalculationBase.NetAmount,
+            CalculationBase: TaxCalculationBase.NetValue,
             Rounding: TalroVia.Core.Monetary.RoundingMode.HalfUp,
-            ValidFromUtc: 0L,
-            ValidToUtc: null,
-            AuthorityKind: TaxAuthorityKind.Other,
-            AuthorityName: string.Empty,
+            EffectiveFromUtc: 0L,
+            EffectiveToUtc: null,
+            Authority: TaxAuthorityKind.Other,
             AuthorityCode: string.Empty,
-            AuthorityRemitted: true,
-            Note: string.Empty,
-            LegacyTaxNumber: null,
-            Origin: TaxDefinitionOrigin.Operator,
-            Condition: TaxComponentCondition.PositiveInvoice);
+            ReportingCode: null,
+            IsActive: true,
+            LegalReference: null,
+            SourceVerifiedUtc: null,
+            Origin: TaxDefinitionOrigin.Business,
+            Condition: TaxComponentCondition.Always);
 
-        // DollarAmount treatment is what FindPlainGroup's positive-percentage branch filters on.
+        // Standard treatment is what FindPlainGroup's positive-percentage branch filters on.
         // Any other treatment would never be found again, and each visit would create a new group.
         var group = new TaxGroup(
             Uid: ids.NewId(),
             Code: code,
             Name: name,
-            LedgerCode: string.Empty,
-            Treatment: TaxTreatment.DollarAmount,
+            NameUrdu: null,
+            Treatment: TaxTreatment.Standard,
             Components: new[] { component },
             IsActive: true,
             IsArchived: false,
-            BranchUid: string.Empty,
-            LegacyTaxId: null,
-            Origin: TaxDefinitionOrigin.Operator);
+            LegalReference: null,
+            SourceVerifiedUtc: null,
+            Origin: TaxDefinitionOrigin.Business);
 
         // Component first, so a crash between the two writes can only leave an unreferenced
         // component -- never a group that cannot be computed.

@@ -9,7 +9,7 @@ namespace TalroVia.Application.Tax;
 /// assumes.
 ///
 /// THE RULE. At most ONE plain group is found per percentage between 0 and 100. The 0% group is the
-/// account-only exemption group. A positive percentage is a group holding one plain percentage
+/// not-taxed exemption group. A positive percentage is a group holding one plain percentage
 /// component on the net amount.
 /// </summary>
 public static class SalesTaxRates
@@ -46,9 +46,9 @@ public static class SalesTaxRates
     {
         ArgumentNullException.ThrowIfNull(group);
 
-        // Any treatment other than DollarAmount charges 0 and counts as plain, whatever its
+        // Any treatment other than Standard charges 0 and counts as plain, whatever its
         // components say.
-        if (group.Treatment != TaxTreatment.DollarAmount)
+        if (group.Treatment != TaxTreatment.Standard)
         {
             return new SalesTaxRate(0m, IsPlain: true);
         }
@@ -91,7 +91,7 @@ public static class SalesTaxRates
     /// <summary>
     /// The group standing for exactly this percentage, among those that are adoptable.
     ///
-    /// The 0% group is an account-only one; a positive percentage's group is a percentage group whose
+    /// The 0% group is an not-taxed one; a positive percentage's group is a percentage group whose
     /// plain rate equals the percentage. Among several matches the one with the lowest code (ordinal)
     /// wins. Null for an invalid percentage or when nothing matches.
     /// </summary>
@@ -103,11 +103,11 @@ public static class SalesTaxRates
 
         var candidates = groups.Where(group => group.IsAdoptable);
 
-        // For 0% no rate is computed; any adoptable account-only group qualifies. A positive rate
+        // For 0% no rate is computed; any adoptable not-taxed group qualifies. A positive rate
         // is compared exactly, so 4.75 does not match 4.750001.
         candidates = percent == 0m
-            ? candidates.Where(group => group.Treatment == TaxTreatment.AccountOnly)
-            : candidates.Where(group => group.Treatment == TaxTreatment.DollarAmount
+            ? candidates.Where(group => group.Treatment == TaxTreatment.NotTaxed)
+            : candidates.Where(group => group.Treatment == TaxTreatment.Standard
                 && RateOf(group, instantUtc) is { IsPlain: true, Percent: var p } && p == percent);
 
         // Ordering by code makes the choice repeatable when several groups charge the same rate.
@@ -120,8 +120,8 @@ public static class SalesTaxRates
     /// </summary>
     private static bool IsPlainComponent(TaxComponent component) =>
         component.RateType == TaxRateType.Percentage
-        && component.CalculationBase == TaxCalculationBase.NetAmount
-        && component.Condition == TaxComponentCondition.PositiveInvoice;
+        && component.CalculationBase == TaxCalculationBase.NetValue
+        && component.Condition == TaxComponentCondition.Always;
 
     /// <summary>Round-trip spelling, no grouping: the string is also the tail of the code.</summary>
     private static string Spell(decimal percent) =>

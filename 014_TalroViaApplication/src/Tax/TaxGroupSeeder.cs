@@ -93,7 +93,7 @@ public sealed class TaxGroupSeeder
         // Seeding has no prior state, so the before value is empty text and no register is named.
         audit.Enqueue(new AuditEvent
         {
-            Action = AuditAction.TaxSeeded,
+            Action = AuditAction.SettingChanged,
             EntityType = AuditEntityType.TaxGroup,
             EntityUid = group.Uid,
             ActorUid = systemActorUid,
@@ -102,7 +102,7 @@ public sealed class TaxGroupSeeder
                 $"{group.Code}: seeded INACTIVE with {group.Components.Count} component(s), treatment {group.Treatment}")),
             BranchUid = branchUid,
             RegisterUid = null,
-            OnlineState = AuditOnlineState.OfflineOnly,
+            OnlineState = AuditOnlineState.Offline,
         });
     }
 }

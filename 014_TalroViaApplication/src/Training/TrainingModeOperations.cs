@@ -74,7 +74,7 @@ public abstract class TrainingEntryOperation : GuardedOperation<TrainingModeRequ
         // not read here.
         var after = result.Applied ? Describe(effective.Wanted, effective.Mode) : before;
 
-        await AuditAsync(actor, AuditAction.ModeSet, AuditEntityType.TrainingMode, TrainingEntityUid,
+        await AuditAsync(actor, AuditAction.TrainingModeToggled, AuditEntityType.TrainingMode, TrainingEntityUid,
             AuditValue.FromText(before), AuditValue.FromText(after), cancellationToken).ConfigureAwait(false);
 
         // A shell acts only on Applied; Outcome is the machine-readable reason.
@@ -258,7 +258,7 @@ public sealed class ClearTrainingDataOperation : GuardedOperation<ClearTrainingD
         // The before value is fixed text, not a reading of the store; the after value comes from
         // what the delegate reported.
         await AuditAsync(actor,
-                         AuditAction.TrainingDataCleared,
+                         AuditAction.DataPurged,
                          AuditEntityType.TrainingMode,
                          TrainingEntryOperation.TrainingEntityUid,
                          AuditValue.FromText("training data present"),

@@ -66,7 +66,7 @@ public sealed class BeginUpdateInstallOperation
     protected override OriginationClass Originates => OriginationClass.None;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Control;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.SoftwareUpdate;
 
     /// <inheritdoc/>
     protected override async Task<BeginUpdateInstallOutcome> ExecuteAsync(
@@ -91,8 +91,8 @@ public sealed class BeginUpdateInstallOperation
         // version left and the version installed.
         await AuditAsync(
             actor,
-            AuditAction.RegisterUpdateInstallBegun,
-            AuditEntityType.Control,
+            AuditAction.UpdateInstallStarted,
+            AuditEntityType.SoftwareUpdate,
             UpdateEntity,
             AuditValue.FromText(request.FromVersion.ToString()),
             AuditValue.FromText(request.ToVersion.ToString()),

@@ -63,7 +63,7 @@ public sealed class SetUpdateAutoCheckOperation
     protected override OriginationClass Originates => OriginationClass.None;
 
     /// <inheritdoc/>
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.Control;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.SoftwareUpdate;
 
     /// <inheritdoc/>
     protected override async Task<SetUpdateAutoCheckOutcome> ExecuteAsync(
@@ -100,8 +100,8 @@ public sealed class SetUpdateAutoCheckOperation
         // old value then new.
         await AuditAsync(
             actor,
-            AuditAction.RegisterUpdateAutoCheckSet,
-            AuditEntityType.Control,
+            AuditAction.UpdateAutoCheckChanged,
+            AuditEntityType.SoftwareUpdate,
             AutoCheckEntity,
             AuditValue.FromFlag(before),
             AuditValue.FromFlag(request.Enabled),

@@ -26,8 +26,7 @@ public sealed record UpdateSnapshot(
     UpdateReport? Report)
 {
     /// <summary>Whether the installer process is running, and the cashier must wait.</summary>
-    public bool IsInstalling => Phase is UpdatePhase.Verifying or UpdatePhase.BackingUp
-        or UpdatePhase.Installing;
+    public bool IsInstalling => Phase is UpdatePhase.BackingUp or UpdatePhase.Closing;
 
     /// <summary>Whether an update or check is in flight.</summary>
     public bool IsBusy => Phase == UpdatePhase.Checking || IsInstalling;

@@ -112,34 +112,3 @@ internal static class SqliteCall
         return statement!;
     }
 }
-
-/// <summary>
-/// An engine-reported failure that carries the extended result code, which is
-/// what distinguishes <c>SQLITE_CONSTRAINT_UNIQUE</c> from
-/// <c>SQLITE_CONSTRAINT_CHECK</c> and so decides a duplicate-reference rejection
-/// (FR-009) from a validation rejection.
-/// </summary>
-public sealed class SqliteOperationException : InvalidOperationException
-{
-    /// <summary>Names the operation that failed, the engine's primary and extended codes, and its message.</summary>
-    public SqliteOperationException(string operation, int resultCode, int extendedCode, string engineMessage)
-        : base(FormattableString.Invariant($"SQLite {operation} failed: {engineMessage} ({resultCode}/{extendedCode})"))
-    {
-        Operation = operation;
-        ResultCode = resultCode;
-        ExtendedCode = extendedCode;
-        EngineMessage = engineMessage;
-    }
-
-    /// <summary>Which datastore operation failed.</summary>
-    public string Operation { get; }
-
-    /// <summary>The primary result category (for example <c>SQLITE_CONSTRAINT</c>).</summary>
-    public int ResultCode { get; }
-
-    /// <summary>The extended result code (for example <c>SQLITE_CONSTRAINT_UNIQUE</c>), which is what distinguishes a duplicate reference from a validation rejection.</summary>
-    public int ExtendedCode { get; }
-
-    /// <summary>The database's own description of the failure, quoted here because it names the constraint besides a bare code.</summary>
-    public string EngineMessage { get; }
-}

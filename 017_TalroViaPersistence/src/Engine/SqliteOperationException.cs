@@ -5,9 +5,10 @@ namespace TalroVia.Persistence.Engine;
 /// <c>SQLITE_DONE</c>, which the caller accepts explicitly).
 /// </summary>
 /// <remarks>
-/// <c>ResultCode</c> and <c>ExtendedResultCode</c> are the raw engine codes.
+/// <c>ResultCode</c> and <c>ExtendedResultCode</c> are the raw engine codes; the extended code is
+/// what distinguishes <c>SQLITE_CONSTRAINT_UNIQUE</c> from <c>SQLITE_CONSTRAINT_CHECK</c>.
 /// </remarks>
-public sealed class SqliteOperationException : Exception
+public sealed class SqliteOperationException : InvalidOperationException
 {
     /// <summary>
     /// The message is composed with the invariant culture, so codes and text read the same on any

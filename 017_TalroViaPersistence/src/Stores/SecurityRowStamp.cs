@@ -7,6 +7,7 @@ using TalroVia.Domain.Customers;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Security;
 using TalroVia.Persistence.Engine;
+using SQLitePCL;
 using static SQLitePCL.raw;
 namespace TalroVia.Persistence.Stores;
 

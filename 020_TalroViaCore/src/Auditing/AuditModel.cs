@@ -80,9 +80,11 @@ public enum AuditAction
     TransferApprovalRuleChanged = 414,
     SerialReadmitted = 415,
     SerialFactsChanged = 416,
+    StockCountReviewed = 417,
+    StockCountStatusChanged = 418,
     /// <summary>
-    /// The gap from 416 to 420 is deliberate in effect: numbers 417 to 419 are unused, and filling
-    /// them is allowed, but reusing any listed value is not.
+    /// The gap from 418 to 420 is deliberate in effect: number 419 is unused, and filling it is
+    /// allowed, but reusing any listed value is not.
     /// </summary>
     SerialChecked = 420,
     SerialVariantChanged = 421,
@@ -105,6 +107,8 @@ public enum AuditAction
     PurchaseOrderClosedShort = 512,
     GoodsReceiptVoided = 513,
     PurchaseOrderDraftEdited = 514,
+    PurchaseOrderReopen = 515,
+    SupplierPaymentVoided = 516,
 
     // Customers and suppliers.
     PartyCreated = 601,
@@ -463,6 +467,10 @@ public enum AuditEntityType
     /// </summary>
     CatalogueLibrary = 90,
     ImportRecord = 91,
+    /// <summary>
+    /// One bulk-create run, audited apart from an ordinary file import (<see cref="ImportRecord"/>).
+    /// </summary>
+    BulkCreateRun = 92,
 }
 
 /// <summary>

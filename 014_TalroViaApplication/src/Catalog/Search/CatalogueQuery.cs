@@ -115,6 +115,85 @@ internal static class CatalogueQuery
         return false;
     }
 
+    /// <summary>
+    /// The products every typed word reached, each ranked by its worst word: the kind and edits it
+    /// took, whether the first word opens the name, the weakest field, how many name words were
+    /// left untyped, its popularity and the ranked word's length. Reached counts every product all
+    /// the words reached; Matched counts those the search takes, archived ones only when asked.
+    /// </summary>
+    private static Outcome Intersect(
+        CatalogueArrays catalogue, TypedWord[] typed, uint[][] reach, byte[][] used, int[] counts,
+        uint admitted, bool includeArchived, int limit)
+    {
+        // A word that reached nothing leaves the intersection empty. The admitted categories were
+        // already applied when each word's reach was folded.
+        if (typed.Length == 0 || counts.Any(count => count == 0))
+        {
+            return new Outcome(0, 0, null!);
+        }
+
+        var reached = 0;
+        var matched = 0;
+        TopMatches? top = null;
+        for (var ordinal = 0; ordinal < catalogue.Uids.Length; ordinal++)
+        {
+            uint worst = 0;
+            var edits = 0;
+            var weakest = int.MaxValue;
+            var byPack = false;
+            var inOwnWords = true;
+            var all = true;
+            for (var i = 0; i < typed.Length; i++)
+            {
+                var value = reach[i][ordinal];
+                if (value == 0)
+                {
+                    all = false;
+                    break;
+                }
+
+                // The largest reach is the weakest: kind sorts first, then edits.
+                worst = Math.Max(worst, value);
+                edits += WordMatcher.EditsOf(value);
+                weakest = Math.Min(weakest, (int)WordMatcher.WeightOf(value));
+                byPack |= WordMatcher.IsPack(value);
+                inOwnWords &= used[i][ordinal] != 0;
+            }
+
+            if (!all)
+            {
+                continue;
+            }
+
+            reached++;
+            if (catalogue.Archived[ordinal] && !includeArchived)
+            {
+                continue;
+            }
+
+            matched++;
+            var kind = WordMatcher.KindOf(worst);
+            var firstKind = WordMatcher.KindOf(reach[0][ordinal]);
+            var startsWithFirstWord = firstKind <= WordMatcher.Prefix
+                && StartsWithFirstWord(catalogue, typed[0], ordinal, firstKind);
+            var word = WordMatcher.WordOf(worst);
+            var key = MatchRanking.MakeKey(
+                kind,
+                Math.Min(edits, 31),
+                startsWithFirstWord,
+                weakest,
+                catalogue.Popularity[ordinal],
+                catalogue.Words.LengthOf(word),
+                byPack,
+                inOwnWords,
+                catalogue.NameWordCount[ordinal] - typed.Length);
+            top ??= new TopMatches(limit);
+            top.Offer(new RankedCandidate(key, catalogue.UidRank[ordinal], ordinal, word));
+        }
+
+        return new Outcome(reached, matched, top!);
+    }
+
     private readonly record struct Outcome(int Reached, int Matched, TopMatches Top);
 
     private static CatalogueResult ToResult(CatalogueArrays catalogue, Outcome outcome, TypedWord[] typed, uint[][] reach)

@@ -195,6 +195,143 @@ public sealed partial class FindFilterIndex
         Values = FindFilterValues.Empty;
     }
 
+    /// <summary>
+    /// Lays the input out as the index's cells: one entry per product, a variant pointing at its parent's entry, the
+    /// categories, brands and option values interned, and the products without a parent ordered by their names.
+    /// </summary>
+    private FindFilterIndex(FindFilterInput input)
+    {
+        var products = input.Products;
+        var count = products.Count;
+        uids = new Guid[count];
+        names = new string[count];
+        parent = new int[count];
+        isHeading = new bool[count];
+        category = new int[count];
+        brand = new int[count];
+        price = new decimal[count];
+        hasPrice = new bool[count];
+        optionValues = new int[count][];
+        categoryByName = new(StringComparer.OrdinalIgnoreCase);
+        brandByName = new(StringComparer.OrdinalIgnoreCase);
+        valueByKey = new(StringComparer.Ordinal);
+
+        var entryOf = new Dictionary<Guid, int>(count);
+        for (var entry = 0; entry < count; entry++)
+        {
+            entryOf[products[entry].Uid] = entry;
+        }
+
+        // A name repeated under two ids shares one cell, so a pick by name admits both.
+        var categoryNames = new List<string>();
+        var brandNames = new List<string>();
+        for (var entry = 0; entry < count; entry++)
+        {
+            var product = products[entry];
+            uids[entry] = product.Uid;
+            names[entry] = product.Name ?? string.Empty;
+            hasPrice[entry] = product.Price is not null;
+            price[entry] = product.Price ?? 0m;
+            category[entry] = Intern(product.CategoryUid, input.Categories, categoryByName, categoryNames);
+            brand[entry] = Intern(product.BrandUid, input.Brands, brandByName, brandNames);
+
+            // A variant whose parent is no longer in the catalogue is never admitted.
+            if (product.ParentUid is not { } parentUid)
+            {
+                parent[entry] = -1;
+            }
+            else if (entryOf.TryGetValue(parentUid, out var owner))
+            {
+                parent[entry] = owner;
+                isHeading[owner] = true;
+            }
+            else
+            {
+                parent[entry] = TrashedEntry;
+            }
+        }
+
+        var attributeOf = new Dictionary<Guid, int>();
+        var attributeNames = new List<string>();
+        foreach (var attribute in input.Attributes)
+        {
+            if (attributeOf.TryAdd(attribute.Uid, attributeNames.Count))
+            {
+                attributeNames.Add(attribute.Name);
+            }
+        }
+
+        var valueOf = new Dictionary<Guid, int>();
+        var attributeOfValue = new List<int>();
+        var valueNames = new List<string>();
+        foreach (var value in input.Values)
+        {
+            if (!attributeOf.TryGetValue(value.AttributeUid, out var attribute) || valueOf.ContainsKey(value.Uid))
+            {
+                continue;
+            }
+
+            var index = attributeOfValue.Count;
+            valueOf[value.Uid] = index;
+            attributeOfValue.Add(attribute);
+            valueNames.Add(value.Name);
+            valueByKey.TryAdd(string.Concat(attributeNames[attribute], Join, value.Name), index);
+        }
+
+        valueAttribute = [.. attributeOfValue];
+
+        var carried = new List<int>[count];
+        foreach (var option in input.Options)
+        {
+            if (entryOf.TryGetValue(option.ProductUid, out var entry) && valueOf.TryGetValue(option.ValueUid, out var value))
+            {
+                (carried[entry] ??= []).Add(value);
+            }
+        }
+
+        for (var entry = 0; entry < count; entry++)
+        {
+            optionValues[entry] = carried[entry] is { } values ? [.. values.Distinct()] : [];
+        }
+
+        order = [.. Enumerable.Range(0, count)
+            .Where(entry => parent[entry] == -1)
+            .OrderBy(entry => names[entry], Comparer<string>.Create(NaturalCompare))
+            .ThenBy(entry => uids[entry])];
+
+        // The choices offered are the ones some entry carries, each group in natural order.
+        var usedValues = new HashSet<int>(optionValues.SelectMany(values => values));
+        Values = new FindFilterValues(
+            [.. categoryNames.OrderBy(name => name, Comparer<string>.Create(NaturalCompare))],
+            [.. brandNames.OrderBy(name => name, Comparer<string>.Create(NaturalCompare))],
+            [.. attributeNames
+                .Select((name, attribute) => new FindFilterAttributeChoices(
+                    name,
+                    [.. usedValues.Where(value => valueAttribute[value] == attribute)
+                        .Select(value => valueNames[value])
+                        .Distinct(StringComparer.OrdinalIgnoreCase)
+                        .OrderBy(value => value, Comparer<string>.Create(NaturalCompare))]))
+                .Where(choices => choices.Values.Count > 0)]);
+    }
+
+    /// <summary>The interned cell of a category or brand, or -1 when the entry names none the catalogue knows.</summary>
+    private static int Intern(Guid? uid, IReadOnlyDictionary<Guid, string> known, Dictionary<string, int> byName, List<string> interned)
+    {
+        if (uid is not { } id || !known.TryGetValue(id, out var name) || string.IsNullOrEmpty(name))
+        {
+            return -1;
+        }
+
+        if (!byName.TryGetValue(name, out var cell))
+        {
+            cell = interned.Count;
+            byName[name] = cell;
+            interned.Add(name);
+        }
+
+        return cell;
+    }
+
     /// <summary>The natural order of two names: a differing leading number is settled numerically, then the words.</summary>
     private static int NaturalCompare(string? left, string? right)
     {

@@ -26,7 +26,7 @@ public static class WordTypoMatch
 
         // The budget comes from the typed word alone, as it does in the search. A budget of 0
         // forgives nothing.
-        var budget = TypedWord.Create(typedWord, probeExact: false, idValue: null).TypoBudget;
+        var budget = TypedWord.Create(typedWord).TypoBudget;
 
         // This is the same length cut-off ReachTypo applies: a candidate shorter than the typed
         // length minus the budget can never fall within it.

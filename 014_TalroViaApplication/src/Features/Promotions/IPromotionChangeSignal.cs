@@ -2,6 +2,9 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Features.Promotions;
 
+/// <summary>Reports that the promotion list changed (INV-32, INV-33).
+/// Mutations call it after the commit lands.
+/// </summary>
 [EditionFeature(Feature.Promotions)]
 public interface IPromotionChangeSignal
 {

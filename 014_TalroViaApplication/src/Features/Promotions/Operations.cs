@@ -2,8 +2,6 @@ using System.Globalization;
 using TalroVia.Application.Security;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Entities;
-using TalroVia.Core.Exceptions;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance;
 using TalroVia.Domain.Sales;
@@ -70,8 +68,8 @@ public sealed class SavePromotionOperation(
             request.Name?.Trim() ?? string.Empty,
             request.Description?.Trim() ?? string.Empty,
             request.Kind,
-            request.Kind == PromotionKind.Discount ? request.ScaledPercentage : 0,
-            request.Kind == PromotionKind.FreeItems ? request.AmountPerUnit : null,
+            request.Kind == PromotionKind.Percentage ? request.ScaledPercentage : 0,
+            request.Kind == PromotionKind.Amount ? request.AmountPerUnit : null,
             request.StartsOn,
             request.EndsOn,
             ids,
@@ -108,7 +106,7 @@ public sealed class SavePromotionOperation(
         // product count is recorded as the before-value.
         await AuditAsync(
                 actor,
-                result.Before is null ? AuditAction.PromotionCreate : AuditAction.PromotionUpdate,
+                result.Before is null ? AuditAction.PromotionCreated : AuditAction.PromotionEdited,
                 AuditEntityType.Promotion,
                 promotion.Uid,
                 result.Before is null

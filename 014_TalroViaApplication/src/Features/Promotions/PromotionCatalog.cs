@@ -13,14 +13,6 @@ namespace TalroVia.Application.Features.Promotions;
 [EditionFeature(Feature.Promotions)]
 public readonly record struct PromotedProduct(Guid ProductUid, Promotion Promotion);
 
-/// <summary>Reports that the promotion list changed (INV-32, INV-33).
-/// Mutations call it after the commit lands.
-/// </summary>
-public interface IPromotionChangeSignal
-{
-	void PromotionsChanged();
-}
-
 /// <summary>The shell's in-memory promotion catalogue, built from the
 /// active promotion set by a single-flight debounced timer. Lookups read
 /// the current snapshot without taking the gate.

@@ -45,7 +45,7 @@ public static class PromotionConditions
     }
 
     /// <summary>Whether a mask admits a line's item condition: "any condition" admits every line; otherwise the line's condition must be one the mask names,
-    /// a line without a condition counting as <see cref="DeviceCondition.NewInBox"/>.</summary>
+    /// a line without a condition counting as <see cref="DeviceCondition.NewSealed"/>.</summary>
     /// <param name="mask">The rule's mask.</param>
     /// <param name="condition">The line's carried condition, or <c>null</c> for a line without one.</param>
     /// <returns>Whether the rule applies to the line.</returns>
@@ -53,7 +53,7 @@ public static class PromotionConditions
     {
         // Only the low four bits count; a mask with only higher bits set is treated as "any
         // condition".
-        return (mask & Every) == 0 || (mask & BitOf(condition ?? DeviceCondition.NewInBox)) != 0;
+        return (mask & Every) == 0 || (mask & BitOf(condition ?? DeviceCondition.NewSealed)) != 0;
     }
 
     /// <summary>Whether two masks could admit the same condition — "any condition" overlaps everything, including another "any condition"; otherwise two masks

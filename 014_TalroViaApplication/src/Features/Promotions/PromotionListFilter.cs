@@ -14,4 +14,7 @@ public enum PromotionListFilter
     Draft = 3,
     Ended = 4,
     Stopped = 5,
+
+    /// <summary>The store's name for <see cref="Scheduled"/>: switched on, starting after today.</summary>
+    Upcoming = Scheduled,
 }

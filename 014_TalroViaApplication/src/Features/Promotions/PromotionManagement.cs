@@ -4,19 +4,6 @@ using TalroVia.Domain.Sales;
 
 namespace TalroVia.Application.Features.Promotions;
 
-/// <summary>What slice of promotions the Promotions page is showing.</summary>
-public enum PromotionListFilter
-{
-    /// <summary>Every promotion, running or not.</summary>
-    All,
-
-    /// <summary>Valid and switched on today.</summary>
-    Active,
-
-    /// <summary>Not valid today, or switched off.</summary>
-    Inactive,
-}
-
 /// <param name="Filter">Which slice to return.</param>
 /// <param name="Search">Name to match; empty or blank matches every name.</param>
 /// <param name="Today">The business day validity is judged on — a report date, not a clock one.</param>

@@ -41,7 +41,7 @@ public static class PromotionRules
         {
             PromotionKind.Percentage =>
                 request.ScaledPercentage is >= MinScaledPercentage and <= MaxScaledPercentage,
-            PromotionKind.AmountOff =>
+            PromotionKind.Amount =>
                 request.AmountPerUnit is { ScaledUnits: > 0 } amount
                 && amount.ScaledUnits <= MaxScaledAmount,
             _ => false,

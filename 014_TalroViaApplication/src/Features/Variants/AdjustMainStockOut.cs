@@ -45,7 +45,7 @@ public sealed class AdjustMainStockOut
     public static IReadOnlyList<MovementReason> Reasons { get; } =
     [
         .. from reason in AdjustmentReasons.Selectable
-           where MovementReasons.DirectionOf(reason) is not MovementDirection.Inbound
+           where MovementReasons.DirectionOf(reason) is not MovementDirection.Increase
            select reason,
     ];
 
@@ -74,10 +74,10 @@ public sealed class AdjustMainStockOut
                     Quantity.Zero(stock.BaseUnit) - lot.Quantity, BatchUid: lot.BatchUid));
             }
 
-            // Only units in the Available state are counted. CanMove is never read here, so an
+            // Only units in the InStock state are counted. CanMove is never read here, so an
             // available unit goes into the line whatever that flag says. Three available serials
             // make one line of -3 that carries those three serial ids.
-            var units = place.Units.Where(unit => unit.State is SerialState.Available).Select(unit => unit.SerialUid).ToArray();
+            var units = place.Units.Where(unit => unit.State is SerialState.InStock).Select(unit => unit.SerialUid).ToArray();
             if (units.Length > 0)
             {
                 lines.Add(new AdjustmentLineRequest(stock.ProductUid,
@@ -139,7 +139,7 @@ public sealed class AdjustMainStockOut
 
                 // When the guard verdict is Executed, Result is assumed to be present.
                 var took = outcome.Result!;
-                if (took.Verdict is AdjustmentVerdict.ApprovalRequired)
+                if (took.Verdict is AdjustmentVerdict.RefusedSecondPersonRequired)
                 {
                     approval = StockApprovalRequests.LossOrTheft(actor, valueOf(adjustment), currency, subject);
                 }
@@ -176,7 +176,7 @@ public sealed class AdjustMainStockOut
                     return new AdjustMainStockOutResult(AdjustMainStockOutVerdict.NotPermitted, numbers, null);
                 }
 
-                if (outcome.Result!.Verdict is AdjustmentVerdict.ApprovalRefused)
+                if (outcome.Result!.Verdict is AdjustmentVerdict.RefusedApproverNotEntitled)
                 {
                     return new AdjustMainStockOutResult(AdjustMainStockOutVerdict.ApprovalRefused, numbers, null);
                 }
@@ -187,7 +187,7 @@ public sealed class AdjustMainStockOut
             {
                 // The run stops at the first document that is not applied. Documents posted before
                 // it stay in numbers, and the ones after it are never attempted.
-                return new AdjustMainStockOutResult(AdjustMainStockOutVerdict.Failed, numbers, taken.Verdict);
+                return new AdjustMainStockOutResult(AdjustMainStockOutVerdict.Refused, numbers, taken.Verdict);
             }
 
             // Numbers are kept in the same order as stock.Places, and only documents that were

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TalroVia.Application.Variants;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Inventory;
 

@@ -199,14 +199,14 @@ public sealed class DistributeVariantStockOperation
             // culture.
             await AuditAsync(
                 actor,
-                AuditAction.Adjust,
+                AuditAction.StockAdjusted,
                 AuditEntityType.Product,
                 request.ParentUid,
                 AuditValue.Absent,
-                AuditValue.FromText(FormattableString.Invariant($"{string.Join(",", written.DocumentNumbers ?? Array.Empty<string>())} reason={MovementReason.VariantDistribution} shares={moves.Count} units={request.Units.Count}")),
+                AuditValue.FromText(FormattableString.Invariant($"{string.Join(",", written.DocumentNumbers ?? Array.Empty<string>())} reason={MovementReason.VariantChange} shares={moves.Count} units={request.Units.Count}")),
                 cancellationToken,
                 null,
-                MovementReason.VariantDistribution.ToString()
+                MovementReason.VariantChange.ToString()
             ).ConfigureAwait(false);
         }
 

@@ -99,13 +99,13 @@ public sealed class ParentVariantsReader : IParentVariantSource
         IReadOnlyDictionary<Guid, IReadOnlyList<VariantCoordinate>> coordinates = variants.CoordinatesUnderMany(parentUids);
         // Inactive attributes are read too, so a variant whose attribute was retired still keeps
         // its display order and words.
-        var attributes = variants.Attributes(includeInactive: true).ToDictionary(static each => each.Uid);
+        var attributes = variants.Attributes(includeArchived: true).ToDictionary(static each => each.Uid);
         var values = new Dictionary<Guid, ProductAttributeValue>();
         // Values are loaded only for attributes some variant actually uses, one store call per
         // distinct attribute.
         foreach (Guid attributeUid in coordinates.Values.SelectMany(static each => each).Select(static each => each.AttributeUid).Distinct())
         {
-            foreach (ProductAttributeValue value in variants.Values(attributeUid, includeInactive: true))
+            foreach (ProductAttributeValue value in variants.Values(attributeUid, includeArchived: true))
             {
                 // Later rows overwrite earlier ones with the same uid, so a value seen under two
                 // attributes is stored once.

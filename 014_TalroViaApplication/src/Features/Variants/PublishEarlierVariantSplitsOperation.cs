@@ -29,7 +29,7 @@ public sealed class PublishEarlierVariantSplitsOperation : GuardedOperation<Publ
     }
 
     /// <inheritdoc />
-    protected override PermissionKey? RequiredPermission => Permissions.InventoryAdjust;
+    protected override PermissionKey RequiredPermission => Permissions.InventoryAdjust;
 
     /// <inheritdoc />
     protected override OriginationClass Originates => OriginationClass.None;
@@ -38,7 +38,7 @@ public sealed class PublishEarlierVariantSplitsOperation : GuardedOperation<Publ
     protected override bool BlockedWhileLocked => true;
 
     /// <inheritdoc />
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ProductVariant;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     /// <inheritdoc />
     protected override async Task<EarlierVariantSplitsPublished> ExecuteAsync(UserActor actor, PublishEarlierVariantSplitsRequest request, CancellationToken cancellationToken)
@@ -56,13 +56,13 @@ public sealed class PublishEarlierVariantSplitsOperation : GuardedOperation<Publ
             // write does not undo the posted documents.
             await AuditAsync(
                 actor,
-                AuditAction.PublicationCompleted,
-                AuditEntityType.ProductVariant,
+                AuditAction.StockAdjusted,
+                AuditEntityType.Product,
                 entityUid: null,
                 AuditValue.Absent,
-                AuditValue.FromText(FormattableString.Invariant($"{string.Join(",", published.DocumentNumbers)} reason={MovementReason.EarlierVariantSplit} earlier splits published={published.Documents}")),
+                AuditValue.FromText(FormattableString.Invariant($"{string.Join(",", published.DocumentNumbers)} reason={MovementReason.VariantChange} earlier splits published={published.Documents}")),
                 cancellationToken,
-                reason: MovementReason.EarlierVariantSplit.ToString()).ConfigureAwait(false);
+                reason: MovementReason.VariantChange.ToString()).ConfigureAwait(false);
         }
 
         return published;

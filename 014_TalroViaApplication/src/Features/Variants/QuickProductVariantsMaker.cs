@@ -32,8 +32,8 @@ public sealed class QuickProductVariantsMaker : IQuickProductVariants
     /// <inheritdoc />
     public IReadOnlyList<QuickVariantAxis> Attributes() =>
     [
-        .. variants.Attributes(includeInactive: false)
-            .Select(attribute => new QuickVariantAxis(attribute, variants.Values(attribute.Uid, includeInactive: false)))
+        .. variants.Attributes(includeArchived: false)
+            .Select(attribute => new QuickVariantAxis(attribute, variants.Values(attribute.Uid, includeArchived: false)))
             .Where(static each => each.Values.Count > 0),
     ];
 
@@ -45,7 +45,7 @@ public sealed class QuickProductVariantsMaker : IQuickProductVariants
         // user's permissions and locks.
         GuardedOutcome<VariantOutcome> outcome = await generate.InvokeAsync(
             actors.BeginActionAs(),
-            new GenerateVariantsRequest(parentUid, chosen, Array.Empty<IReadOnlyList<VariantCoordinate>>()),
+            new GenerateVariantsRequest(parentUid, chosen, Array.Empty<IReadOnlyList<VariantCoordinate>>(), VariantSkuPattern.Default),
             cancellationToken).ConfigureAwait(false);
 
         // A permission refusal is reported apart from other guard outcomes so the dialog can say

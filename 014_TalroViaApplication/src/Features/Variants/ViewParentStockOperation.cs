@@ -91,7 +91,7 @@ public sealed class ViewParentStockOperation : GuardedOperation<Guid, ParentStoc
         // Serials are fetched once for the product and filtered per location below; a product
         // without serial tracking gets no unit rows, so nothing is deducted for units.
         IReadOnlyList<Serial> heldUnits = trackedLifecycle
-            ? serials.List(new SerialQuery(ProductUid: product.Uid, ShowInactive: false))
+            ? serials.List(new SerialQuery(ProductUid: product.Uid, IncludeSold: false))
             : Array.Empty<Serial>();
 
         var places = new List<ParentStockPlace>();
@@ -129,7 +129,7 @@ public sealed class ViewParentStockOperation : GuardedOperation<Guid, ParentStoc
             var unitRows = heldUnits
                 .Where(unit => unit.LocationUid == position.LocationUid && SerialStateRules.IsHeld(unit.State))
                 .OrderBy(unit => unit.SerialNo, StringComparer.Ordinal)
-                .Select(unit => new ParentStockUnit(unit.Uid, unit.SerialNo, unit.State))
+                .Select(unit => new ParentStockUnit(unit.Uid, unit.SerialNo, unit.State, unit.State == SerialState.InStock))
                 .ToList();
 
             // Plain = on-hand − every lot's on-hand − 1.000000 per serial unit; a serial-less,
@@ -145,7 +145,7 @@ public sealed class ViewParentStockOperation : GuardedOperation<Guid, ParentStoc
 
         // Every variant that is not retired, by name, so the breakdown shows which children
         // the parent has.
-        var variants = products.VariantsOf(product.Uid, includeRetired: false)
+        var variants = products.VariantsOf(product.Uid, includeArchived: false)
             .OrderBy(each => each.Name, StringComparer.CurrentCulture)
             .Select(each => new ParentStockVariant(each.Uid, each.Name, each.Sku))
             .ToList();

@@ -75,6 +75,8 @@ public enum BulkCreateFamilyRole
     OptionOwn,
     Locked,
     Derived,
+    /// <summary>The head's code, which names the whole family.</summary>
+    ItemKey,
 }
 
 /// <summary>The answer given to a near duplicate.</summary>

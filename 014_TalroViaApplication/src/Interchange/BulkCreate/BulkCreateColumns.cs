@@ -20,6 +20,18 @@ namespace TalroVia.Application.Interchange.BulkCreate
         public const string CartonUnit = "carton";
         public const string StripUnit = "strip";
 
+        /// <summary>The ids of the columns the pack rules name; each is the id its Make call below gives.</summary>
+        public const string Type = "type";
+        public const string StripSize = "strip_size";
+        public const string StripPrice = "strip_price";
+        public const string StripBarcode = "strip_barcode";
+        public const string StripStock = "strip_stock";
+        public const string BoxSize = "box_size";
+        public const string CartonSize = "carton_size";
+        public const string CartonPrice = "carton_price";
+        public const string CartonBarcode = "carton_barcode";
+        public const string CartonStock = "carton_stock";
+
         /// <summary>
         /// Built before ById, which reads it; static fields initialise in textual order, so moving
         /// ById above this line would see a null array.

@@ -48,8 +48,12 @@ public sealed record BulkCreateCellVerdict(
     BulkCreateCellSeverity Severity,
     string Typed,
     /// <summary>Verbatim tokens, for the exact detail lines a report prints.</summary>
-    IReadOnlyList<string> Detail,
-    int? ClashRowKey = null);
+    IReadOnlyList<string>? Detail = null,
+    int? ClashRowKey = null)
+{
+    /// <summary>Verbatim tokens, for the exact detail lines a report prints; empty when a cell has none.</summary>
+    public IReadOnlyList<string> Detail { get; init; } = Detail ?? [];
+}
 
 /// <summary>
 /// One row's overall class together with the per-cell results that produced it, matched to its

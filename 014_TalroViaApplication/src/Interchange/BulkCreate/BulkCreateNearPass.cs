@@ -66,7 +66,7 @@ internal static class BulkCreateNearPass
                         "bulk-create.near.name-in-shop",
                         BulkCreateCellSeverity.Error,
                         entries[at].Cell("name").Trim(),
-                        Candidates:
+                        Detail:
                         [
                             product.Name,
                             product.Sku,

@@ -92,7 +92,7 @@ public static class BulkCreatePackStock
 
         // Any fractional part left in the scaled total means no whole number of pieces, so there
         // is no result.
-        if (!BulkEditPackStock.TryTotal(new Factors<long>(new[] { boxSize, cartonSize, stripSize }), new Factors<long>(new[] { boxes, cartons, strips }), 0, out long total) || total % Scale != 0)
+        if (!BulkEditPackStock.TryTotal(new long[] { boxSize, cartonSize, stripSize }, new long[] { boxes, cartons, strips }, 0, out long total) || total % Scale != 0)
         {
             return null;
         }
@@ -149,7 +149,7 @@ public static class BulkCreatePackStock
         }
 
         // A typed pack gets size 0 here so Split puts nothing in it; its count is not overwritten.
-        BulkEditPackSplit split = BulkEditPackStock.Split(remaining, new Factors<long>(new[] { input.BoxCountTyped ? 0 : boxSize, input.CartonCountTyped ? 0 : cartonSize, input.StripCountTyped ? 0 : stripSize }));
+        BulkEditPackSplit split = BulkEditPackStock.Split(remaining, new long[] { input.BoxCountTyped ? 0 : boxSize, input.CartonCountTyped ? 0 : cartonSize, input.StripCountTyped ? 0 : stripSize });
         // Typed counts come back null so those grids are left as the user typed them.
         return new BulkCreateStockResult(null, input.BoxCountTyped ? null : Say(split.Counts[0]), input.CartonCountTyped ? null : Say(split.Counts[1]), input.StripCountTyped ? null : Say(split.Counts[2]));
     }

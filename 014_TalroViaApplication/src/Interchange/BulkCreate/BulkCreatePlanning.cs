@@ -186,7 +186,7 @@ internal sealed class BulkCreatePlanning
         {
             // A selection exists only when the planner refused nothing; the totals further down
             // read it and fall back to zero or empty lists when it is null.
-            selection = plan.Select(ProductImportMode.ValidRowsOnly).WithoutCompletions();
+            selection = plan.Select(ProductImportMode.ValidRowsOnly, plan.CreateNewTaxonomy).WithoutCompletions();
         }
 
         return new BulkCreatePlanning(
@@ -287,7 +287,7 @@ internal sealed class BulkCreatePlanning
                 rowClasses[line.Entry] = row.CountsAs;
                 reasons[line.Entry] = row.DuplicateReason;
             }
-            else if (row.CountsAs is RowClass.NeedsAttention or RowClass.Invalid
+            else if (row.CountsAs is RowClass.Fixable or RowClass.Invalid
                      && rowClasses[line.Entry] != RowClass.Duplicate)
             {
                 heldOption.Add(line.Entry);
@@ -298,7 +298,7 @@ internal sealed class BulkCreatePlanning
                 string? cell = FamilyCellOf(issue.ProblemKey, line.Entry, chosen)
                     ?? CellOf(issue.Column, line, idByImport, chosen);
                 BulkCreateCellSeverity severity = issue.Severity == CellIssueSeverity.Warning
-                    ? BulkCreateCellSeverity.Advisory : BulkCreateCellSeverity.Error;
+                    ? BulkCreateCellSeverity.Warning : BulkCreateCellSeverity.Error;
                 // An unknown tax group typed as a rate is reported with this module's own key,
                 // since no group could be made for that rate.
                 string key = issue.ProblemKey == "import.cell.unknown-tax-group"
@@ -696,14 +696,14 @@ internal sealed class BulkCreatePlanning
             case DuplicateReason.NameInFile:
                 return new("name", "bulk-create.duplicate.name-in-sheet",
                            BulkCreateCellSeverity.Error, row.Cell("name").Trim(),
-                           ClashRow: EarlierRowWithName(entry));
+                           ClashRowKey: EarlierRowWithName(entry));
             case DuplicateReason.ParentAlreadyHere:
                 return new("name", "bulk-create.duplicate.family-already-here",
                            BulkCreateCellSeverity.Error, string.Empty);
             // An option carrying the same values, on the head the product stands under.
             case DuplicateReason.VariantInFile:
                 return new("name", "bulk-create.duplicate.option-in-sheet",
-                           BulkCreateCellSeverity.Error, string.Empty, ClashRow: EarlierOptionWithSameValues(entry));
+                           BulkCreateCellSeverity.Error, string.Empty, ClashRowKey: EarlierOptionWithSameValues(entry));
             default:
                 return new("name", "bulk-create.duplicate.name-in-shop",
                            BulkCreateCellSeverity.Error, row.Cell("name").Trim());

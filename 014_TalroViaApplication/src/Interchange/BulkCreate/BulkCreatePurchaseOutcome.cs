@@ -28,7 +28,7 @@ public sealed record BulkCreatePurchaseOutcome(
     /// <summary>
     /// True only for the two verdicts on which a persisted row exists.
     /// </summary>
-    public bool Recorded => Verdict is BulkCreatePurchaseVerdict.Flagged or BulkCreatePurchaseVerdict.Recorded;
+    public bool Recorded => Verdict is BulkCreatePurchaseVerdict.AlreadyRecorded or BulkCreatePurchaseVerdict.Recorded;
 
     /// <summary>
     /// Whether the run carries lines yet was not recorded, so a retry under the SAME

@@ -142,7 +142,7 @@ public sealed class BulkCreatePurchaseRecorder
                 unbilled.Add(new BulkCreateUnbilledLine(line.RowKey, line.ProductUid, reason));
             else
             {
-                drawn.Add(purchaseLine!);
+                drawn.Add(purchaseLine!.Value);
                 usedLines.Add(line);
             }
         }
@@ -155,8 +155,8 @@ public sealed class BulkCreatePurchaseRecorder
         var expectedTotal = PurchaseTotals.From(drawn, Money.Zero(currency), currency).Total;
         var request = new RecordPurchase(
             terms.SupplierUid, location(), terms.SupplierBillNumber ?? string.Empty, string.Empty, drawn,
-            Discount: Money.Zero(currency), AmountPaid: terms.AmountPaid, AccountUid: terms.AccountUid,
-            ReceivedAtUtc: terms.ReceivedAtUtc, Note: terms.Note ?? string.Empty, IdempotencyKey: PurchaseKeyOf(terms.RunKey),
+            BillDiscount: Money.Zero(currency), AmountPaid: terms.AmountPaid, AccountUid: terms.AccountUid,
+            ReceivedAtUtc: terms.ReceivedAtUtc, Note: terms.Note ?? string.Empty, ClientKey: PurchaseKeyOf(terms.RunKey),
             PaymentMethodName: terms.PaymentMethodName ?? string.Empty, PaidFromCashDrawer: terms.PaidFromCashDrawer && terms.AmountPaid.ScaledUnits > 0,
             AllowOverdraft: terms.AllowOverdraft);
 
@@ -171,8 +171,8 @@ public sealed class BulkCreatePurchaseRecorder
             // Only an executed call that was not applied, with a funds-related verdict and a
             // positive amount paid, is retried; any other refusal is reported as it stands.
             if (guarded.Verdict == GuardVerdict.Executed && !guarded.Result!.Applied
-                && guarded.Result.Verdict is PurchaseVerdict.PaymentAccountHoldsLess
-                    or PurchaseVerdict.PaymentSecret
+                && guarded.Result.Verdict is PurchaseVerdict.InsufficientFunds
+                    or PurchaseVerdict.ExceedsDrawer
                 && terms.AmountPaid.ScaledUnits > 0)
             {
                 // Read before the retry replaces guarded, so the outcome can still report what the
@@ -203,7 +203,7 @@ public sealed class BulkCreatePurchaseRecorder
         // A replayed bill with a different total means the key belongs to another purchase.
         if (purchase.Replayed && purchase.Total != expectedTotal)
             return new BulkCreatePurchaseOutcome(BulkCreatePurchaseVerdict.KeyUsedByAnotherPurchase, terms.RunKey, usedLines, unbilled);
-        return new BulkCreatePurchaseOutcome(purchase.Replayed ? BulkCreatePurchaseVerdict.Replayed : BulkCreatePurchaseVerdict.Recorded, terms.RunKey, usedLines, unbilled)
+        return new BulkCreatePurchaseOutcome(purchase.Replayed ? BulkCreatePurchaseVerdict.AlreadyRecorded : BulkCreatePurchaseVerdict.Recorded, terms.RunKey, usedLines, unbilled)
         {
             BillUid = purchase.BillUid, BillNumber = purchase.DocumentNumber, ReceiptNumber = purchase.ReceiptNumber, PaymentNumber = purchase.PaymentNumber,
             Total = purchase.Total, Outstanding = purchase.Outstanding, PaymentDeferred = paymentDeferred, NeededNow = paymentDeferred ? terms.AmountPaid : null, Available = paymentDeferred ? available : null,
@@ -253,7 +253,7 @@ public sealed class BulkCreatePurchaseRecorder
         {
             // Pin the line total to the amount the user drew; the cost per base unit is derived from it.
             var lineSubtotal = line.UnitCost.Multiply(line.Quantity, RoundingMode.HalfEven);
-            purchase = new PurchaseLine(line.ProductUid, toBase, WrittenLineTotals.DerivedUnitCost(lineSubtotal, toBase), Money.Zero(currency), LineTotal: lineSubtotal);
+            purchase = new PurchaseLine(line.ProductUid, toBase, WrittenLineTotals.DerivedUnitCost(lineSubtotal, toBase), Money.Zero(currency), LineTotalAsWritten: lineSubtotal);
         }
         return null;
     }

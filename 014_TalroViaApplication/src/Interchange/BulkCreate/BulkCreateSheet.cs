@@ -304,9 +304,8 @@ internal static class BulkCreateSheetBuilder
                 string text;
                 if (optionOfHead)
                 {
-                    // ownPriceChosen is false here, so every option is sorted without regard to
-                    // whether a price was chosen for the option itself.
-                    switch (BulkCreateColumns.FamilyRoleOf(item.Id, ownPriceChosen: false))
+                    // An option row is never the family's head, so its sku reads as the option's own.
+                    switch (BulkCreateColumns.FamilyRoleOf(item.Id, isHead: false))
                     {
                         case BulkCreateFamilyRole.FamilyOwn:
                             // The values the whole family shares are the variant's, on every row.

@@ -99,9 +99,9 @@ public sealed class CheckBulkCreateOperation : GuardedOperation<BulkCreateCheckR
             this.edition(),
             this.currency,
             this.findTaxGroup,
-            taxConfiguration: actor.Permissions.Has(Permissions.SettingsTax),
-            openingStock: actor.Permissions.Has(Permissions.PurchaseBillCreate),
-            medicineByDefault: this.medicineByDefault());
+            canMakeTaxGroup: actor.Permissions.Has(Permissions.SettingsTax),
+            mayRecordPurchase: actor.Permissions.Has(Permissions.PurchaseBillCreate),
+            newProductsAreMedicines: this.medicineByDefault());
         // Planning may take a while on a large table, so cancellation is checked again before the
         // near-match pass.
         cancellationToken.ThrowIfCancellationRequested();

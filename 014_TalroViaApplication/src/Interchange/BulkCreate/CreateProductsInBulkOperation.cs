@@ -168,11 +168,11 @@ public sealed class CreateProductsInBulkOperation : GuardedOperation<BulkCreateR
         {
             var outcome = await ensureTaxGroup.InvokeAsync(actor, rate, cancellationToken).ConfigureAwait(false);
 
-            // Only an executed guard with Created or AlreadyExists and a group id is kept. A
+            // Only an executed guard with Created or Found and a group id is kept. A
             // refused or failed rate is simply left out, so its rows stay unresolved in the
             // re-plan rather than stopping the run.
             if (outcome.Verdict == GuardVerdict.Executed
-                && outcome.Result.Verdict is EnsureSalesTaxGroupVerdict.Created or EnsureSalesTaxGroupVerdict.AlreadyExists
+                && outcome.Result.Verdict is EnsureSalesTaxGroupVerdict.Created or EnsureSalesTaxGroupVerdict.Found
                 && outcome.Result.GroupUid is { } uid)
             {
                 made[rate] = uid;
@@ -228,12 +228,12 @@ public sealed class CreateProductsInBulkOperation : GuardedOperation<BulkCreateR
             // and the re-plan must resolve against state that includes them.
             snapshot = snapshots.Load();
             // The lookup tries the groups made in this run first and falls back to the shared
-            // finder. mayMakeTaxGroups is false so the second pass never asks for groups again;
+            // finder. canMakeTaxGroup is false so the second pass never asks for groups again;
             // the shop flags passed are the ones read once above, so both passes describe the same
             // rows.
             planning = BulkCreatePlanning.Make(
                 request.Entries, request.ColumnIds, snapshot, capabilities, view, currency, tax => made.TryGetValue(tax, out var uid) ? uid : findTaxGroup?.Invoke(tax),
-                mayMakeTaxGroups: false,
+                canMakeTaxGroup: false,
                 mayRecordPurchase,
                 newProductsAreMedicines);
         }
@@ -296,7 +296,7 @@ public sealed class CreateProductsInBulkOperation : GuardedOperation<BulkCreateR
                 {
                     // The refused permission is audited against the supplier bill, with no entity
                     // id since no bill exists.
-                    await AuditAsync(actor, AuditAction.Create, AuditEntityType.SupplierBill, null,
+                    await AuditAsync(actor, AuditAction.BillEntered, AuditEntityType.Bill, null,
                         AuditValue.Absent, AuditValue.FromText(refusal.RefusedPermission), CancellationToken.None)
                         .ConfigureAwait(false);
                 }
@@ -307,7 +307,7 @@ public sealed class CreateProductsInBulkOperation : GuardedOperation<BulkCreateR
 
         // The import record is opened before the write.
         var began = await commit.BeginAsync(
-            new BeginImportRecord(actor.UserUid, ImportRecordKind.ImportFile, SourceName: "bulk-create", Catalogue: null, BulkCreateRunKey: request.ClientKey),
+            new BeginImportRecord(actor.UserUid, ImportRecordKind.ImportFile, SourceLabel: "bulk-create", Catalogue: null, ClientKey: request.ClientKey),
             CancellationToken.None).ConfigureAwait(false);
         // The library is refreshed before and after the write so searches see the state on each
         // side of it.
@@ -350,12 +350,12 @@ public sealed class CreateProductsInBulkOperation : GuardedOperation<BulkCreateR
         // The entity is the BULK-CREATE RUN, not the product file, so an operator
         // reading the timeline can tell it apart from an ordinary file import.
         await AuditAsync(
-            actor, AuditAction.ProductImport, AuditEntityType.BulkCreateRun, Guid.Empty,
+            actor, AuditAction.DataImported, AuditEntityType.BulkCreateRun, Guid.Empty,
             AuditValue.Absent, AuditValue.FromText(Describe(record, run, purchase)), CancellationToken.None)
             .ConfigureAwait(false);
 
         return Finish(
-            run.Cancelled ? BulkCreateVerdict.Cancelled : BulkCreateVerdict.Done,
+            run.Cancelled ? BulkCreateVerdict.Stopped : BulkCreateVerdict.Done,
             ImportRefusal.None, allFilled, run, record, planning, purchase);
     }
 
@@ -480,8 +480,8 @@ public sealed class CreateProductsInBulkOperation : GuardedOperation<BulkCreateR
             {
                 var from = faults.Count > 0;
                 rows.Add(new BulkCreateRowOutcome(
-                    entry.RowKey, from ? BulkCreateRowResult.PartlyCreated : BulkCreateRowResult.Created,
-                    productUid, faults.Select(failure => failure.ProblemKey).ToList()));
+                    entry.RowKey, from ? BulkCreateRowResult.MadeWithSomethingMissing : BulkCreateRowResult.Made,
+                    productUid, faults.Select(failure => failure.ProblemKey).ToList(), verdictRow.Cells));
                 created++;
             }
             else if (faults.Count > 0)
@@ -490,8 +490,8 @@ public sealed class CreateProductsInBulkOperation : GuardedOperation<BulkCreateR
                 // it was created.
                 var partly = faults.Exists(failure => failure.PartlyCreated);
                 rows.Add(new BulkCreateRowOutcome(
-                    entry.RowKey, partly ? BulkCreateRowResult.PartlyCreated : BulkCreateRowResult.Failed, null,
-                    faults.Select(failure => failure.ProblemKey).ToList()));
+                    entry.RowKey, partly ? BulkCreateRowResult.MadeWithSomethingMissing : BulkCreateRowResult.Failed, null,
+                    faults.Select(failure => failure.ProblemKey).ToList(), verdictRow.Cells));
                 created += partly ? 1 : 0;
             }
             else
@@ -502,13 +502,14 @@ public sealed class CreateProductsInBulkOperation : GuardedOperation<BulkCreateR
                 // did reach without a product is an unexpected write failure.
                 rows.Add(verdictRow.Class switch
                 {
-                    BulkCreateRowClass.NeedsAttention => new BulkCreateRowOutcome(entry.RowKey, BulkCreateRowResult.ResolutionBlocked, null, Array.Empty<string>(), verdictRow.Cells),
-                    BulkCreateRowClass.Duplicate => new BulkCreateRowOutcome(entry.RowKey, BulkCreateRowResult.Skipped, null, Array.Empty<string>(), verdictRow.Cells),
+                    BulkCreateRowClass.NeedsAttention => new BulkCreateRowOutcome(entry.RowKey, BulkCreateRowResult.LeftOut, null, Array.Empty<string>(), verdictRow.Cells),
+                    BulkCreateRowClass.Duplicate => new BulkCreateRowOutcome(entry.RowKey, BulkCreateRowResult.Duplicate, null, Array.Empty<string>(), verdictRow.Cells),
                     _ => new BulkCreateRowOutcome(
                         entry.RowKey,
-                        run is null || run.Cancelled ? BulkCreateRowResult.Unresolved : BulkCreateRowResult.Failed,
+                        run is null || run.Cancelled ? BulkCreateRowResult.NotReached : BulkCreateRowResult.Failed,
                         null,
-                        run is null || run.Cancelled ? Array.Empty<string>() : new[] { "import.write.unexpected" }),
+                        run is null || run.Cancelled ? Array.Empty<string>() : new[] { "import.write.unexpected" },
+                        verdictRow.Cells),
                 });
             }
         }

@@ -38,7 +38,7 @@ public sealed class SuggestBulkCreateFromLibraryOperation
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.ImportBatch;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ImportRecord;
 
     protected override Task<BulkCreateSuggestResult> ExecuteAsync(
         UserActor actor, BulkCreateSuggestRequest request, CancellationToken cancellationToken)

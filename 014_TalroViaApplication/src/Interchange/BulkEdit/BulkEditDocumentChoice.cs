@@ -189,12 +189,12 @@ public static class BulkEditStockReasonRules
         if (delta.IsZero || !Enum.IsDefined(reason))
             return false;
 
-        // An In reason with a negative delta contradicts it, and so does an Out reason with a
-        // positive delta. A direction other than In or Out never contradicts.
+        // An increasing reason with a negative delta contradicts it, and so does a decreasing reason with a
+        // positive delta. A reason that moves either way never contradicts.
         return MovementReasons.DirectionOf(reason) switch
         {
-            MovementDirection.In => delta.IsNegative,
-            MovementDirection.Out => !delta.IsNegative,
+            MovementDirection.Increase => delta.IsNegative,
+            MovementDirection.Decrease => !delta.IsNegative,
             _ => false,
         };
     }

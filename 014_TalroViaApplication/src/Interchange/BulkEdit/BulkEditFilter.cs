@@ -31,7 +31,7 @@ public sealed record BulkEditFilter
 
     /// <summary>True when nothing narrows the catalogue and the worksheet is to carry every product.</summary>
     public bool IsEmpty => CategoryUids.Count == 0 && BrandUids.Count == 0
-        && !Exists(Stocks, stock => stock != ProductStockFilter.All)
+        && !Exists(Stocks, stock => stock != ProductStockFilter.Any)
         && !Exists(OptionValues.Values, values => values.Count > 0);
 
     /// <summary>

@@ -244,7 +244,7 @@ public sealed class BulkEditFilterIndex
         {
             // Only regular, non-parent rows are filterable. Parents never become rows, but their
             // facts still supply fallback category and brand.
-            if (row.Kind != ProductListKind.Regular || row.IsParent)
+            if (row.Kind != ProductListRowKind.Product || row.IsParent)
             {
                 continue;
             }
@@ -267,9 +267,9 @@ public sealed class BulkEditFilterIndex
             // OnHand sets no in-stock bit.
             if (row.OnHand is { } onHand && onHand.ScaledUnits > 0) bits |= InStockBit;
             if (row.Stock == StockStatus.Low) bits |= LowBit;
-            // NoBin is folded into the out bit, so the Out filter also matches products with no
-            // bin.
-            if (row.Stock is StockStatus.Out or StockStatus.NoBin) bits |= OutBit;
+            // A row with no stock record (no bin) is folded into the out bit, so the Out filter
+            // also matches products with no bin.
+            if (row.Stock is StockStatus.Out or null) bits |= OutBit;
 
             rows.Add((
                 row.Name,

@@ -107,7 +107,7 @@ public static partial class BulkEditFormula
             // Empty or overlong names are marked Unknown rather than Broken, and resolves is never
             // called for them.
             var resolved = name.Length > 0 && name.Length <= NameLimit && resolves(name);
-            spans.Add(new FormulaSpan(index, inner - index + 1, name, resolved ? FormulaSpanKind.Known : FormulaSpanKind.Unknown));
+            spans.Add(new FormulaSpan(index, inner - index + 1, name, resolved ? FormulaSpanKind.Resolved : FormulaSpanKind.Unknown));
             index = inner + 1;
         }
         return spans;
@@ -173,6 +173,30 @@ public static partial class BulkEditFormula
         // headings.
         startsWith.AddRange(contains);
         return startsWith;
+    }
+
+    /// <summary>
+    /// The key a reference and a column heading are matched by, as Excel matches defined names:
+    /// case does not count, and a space, a hyphen and an underscore are one separator, so
+    /// "{Sale price}", "{sale_price}" and "SALE-PRICE" share the key "sale_price".
+    /// </summary>
+    public static string Key(string name)
+    {
+        var builder = new System.Text.StringBuilder((name ?? string.Empty).Length);
+        var separator = false;
+        foreach (var c in (name ?? string.Empty).Trim())
+        {
+            if (c is ' ' or '-' or '_')
+            {
+                separator = builder.Length > 0;
+                continue;
+            }
+
+            if (separator) builder.Append('_');
+            separator = false;
+            builder.Append(char.ToLowerInvariant(c));
+        }
+        return builder.ToString();
     }
 
     /// <summary>A character a defined name can be typed from, which is what tells a reference from real text after a brace.</summary>

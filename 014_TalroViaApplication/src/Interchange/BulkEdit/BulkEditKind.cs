@@ -54,9 +54,9 @@ public static class BulkEditKindRules
     /// <summary>Whether a column writes a stocked product's running balance,
     /// the level and its two angles (FR-ROW-511).</summary>
     public static bool IsLevelColumn(BulkEditColumn column) =>
-        column is BulkEditColumn.StockLevelQty
-            or BulkEditColumn.StockLevelAverageCost
-            or BulkEditColumn.StockLevelSourceReference;
+        column is BulkEditColumn.OnHand
+            or BulkEditColumn.AverageCost
+            or BulkEditColumn.StockValue;
 
     /// <summary>Whether a value about to be written would set a balance to a
     /// reading other than zero. An empty cell opens a row at zero and holds

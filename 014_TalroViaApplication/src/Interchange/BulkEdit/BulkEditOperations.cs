@@ -82,7 +82,7 @@ public static class BulkEditOperations
             // Nothing to work from, or the worked price came out negative — a Decrease past zero, a
             // MarkupOnCost whose cost is negative. A negative price is never typed into the cell or
             // staged for save.
-            return new(null, false, false, Skip: true);
+            return new(null, false, false, Skipped: true);
 
         // Rounding happens before the MRP test, so the ceiling is checked against the price that
         // would actually be saved.
@@ -90,7 +90,7 @@ public static class BulkEditOperations
 
         // The MRP ceiling is enforced where the rule genuinely applies — a selling value. The cost and
         // the purchase-pack prices are not capped.
-        if (key.Column is BulkEditColumn.SalePrice or BulkEditColumn.WalkInPrice or BulkEditColumn.PackPrice)
+        if (key.Column is BulkEditColumn.SalePrice or BulkEditColumn.GroupPrice or BulkEditColumn.PackPrice)
         {
             var mrp = MrpCeiling.Positive(MoneyAt(effective, new(BulkEditColumn.Mrp)));
             if (mrp is { } ceiling)
@@ -107,7 +107,7 @@ public static class BulkEditOperations
                 // overflows, has no ceiling to test against and is skipped rather than saved
                 // unchecked.
                 if (basisOf is not { } basis)
-                    return new(null, false, false, Skip: true);
+                    return new(null, false, false, Skipped: true);
 
                 var inclusive =
                     effective.TryGetValue(new(BulkEditColumn.PriceIncludesTax), out var inc)
@@ -127,8 +127,8 @@ public static class BulkEditOperations
                     return new(
                         HighestPriceWithin(basis, inclusive, rates),
                         HeldAtMrp: true,
-                        Capped: false,
-                        Skip: false
+                        LeftUnchanged: false,
+                        Skipped: false
                     );
                 }
             }

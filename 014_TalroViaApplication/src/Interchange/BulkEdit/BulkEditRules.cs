@@ -394,7 +394,7 @@ public static class BulkEditRules
                     ? BulkEditVerdict.Refused(BulkEditRefusalReason.KindLockedByStock)
                     : row.Facts.DeviceTracked
                         ? BulkEditVerdict.Refused(BulkEditRefusalReason.KindLockedByDevice)
-                        : type == ProductType.Standard
+                        : type == ProductType.Stocked
                           || (!FlagOf(effective, BulkEditColumn.BatchTracked, row.Facts.LotTracked)
                               && !FlagOf(effective, BulkEditColumn.ExpiryTracked, row.Facts.ExpiryTracked))
                             ? BulkEditVerdict.Ok
@@ -415,9 +415,9 @@ public static class BulkEditRules
     /// </summary>
     private static BulkEditVerdict CheckMedicineDetail(BulkEditRow row,
         IReadOnlyDictionary<BulkEditColumnKey, BulkEditValue> effective, BulkEditValue value, int maximum) =>
-        CheckLength(value, maximum) is { Kind: not BulkEditVerdictKind.Refused } verdict
-            ? CheckMedicineAndSerial(row, effective)
-            : verdict;
+        CheckLength(value, maximum) is { Kind: BulkEditVerdictKind.Refused } verdict
+            ? verdict
+            : CheckMedicineAndSerial(row, effective);
 
     // Medicine and device serial tracking exclude each other.
     private static BulkEditVerdict CheckMedicineAndSerial(BulkEditRow row,
@@ -534,7 +534,7 @@ public static class BulkEditRules
         // price already refuses it.
         if (price.ScaledUnits == 0)
         {
-            return BulkEditVerdict.Advisory(BulkEditRefusalReason.ZeroSalePrice);
+            return BulkEditVerdict.Advisory(BulkEditRefusalReason.ZeroPrice);
         }
 
         return MoneyOf(effective, BulkEditColumn.Cost) is { } basis && price < basis
@@ -648,7 +648,7 @@ public static class BulkEditRules
         var pack = BulkEditPackPriceKey.FindIn(row.Facts.Packs, key);
         if (pack is null)
         {
-            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackQuantityTaken);
+            return BulkEditVerdict.Refused(BulkEditRefusalReason.NotFound);
         }
 
         if (value.Money is not { } price)
@@ -736,7 +736,7 @@ public static class BulkEditRules
         var pack = BulkEditPackPriceKey.FindIn(row.Facts.Packs, key);
         if (pack is null)
         {
-            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackQuantityTaken);
+            return BulkEditVerdict.Refused(BulkEditRefusalReason.NotFound);
         }
 
         // An unspecified quantity counts as empty, the same as a missing one.
@@ -747,30 +747,30 @@ public static class BulkEditRules
 
         if (BulkEditPackStock.CountOf(value) is not { } size)
         {
-            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackSizeInvalid);
+            return BulkEditVerdict.Refused(BulkEditRefusalReason.NotANumber);
         }
 
         // A pack in use keeps its size.
         if (pack.InUse && size != pack.Factor)
         {
-            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackSizeInUse);
+            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackInUse);
         }
 
         // The size must convert to a root-unit size through the unit's factor to base, or it is
         // refused as too large.
         if (!BulkEditPackStock.TryRootSize(size, row.Facts.UnitFactorToBase, out var rootSize))
         {
-            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackSizeTooLarge);
+            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackSizeOutOfRange);
         }
         // A carton must hold whole boxes and a box must hold whole strips, each judged against the
         // sizes as the edit stands.
         if (PackLadder.IsCarton(pack.UnitCode) && !IsWholeBoxes(row, effective, size))
         {
-            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackSizeNotWholeBoxes);
+            return BulkEditVerdict.Refused(BulkEditRefusalReason.CartonNotInBoxes);
         }
         if (PackLadder.IsBox(pack.UnitCode) && !IsWholeStrips(row, effective, size))
         {
-            return BulkEditVerdict.Refused(BulkEditRefusalReason.PackSizeNotWholeStrips);
+            return BulkEditVerdict.Refused(BulkEditRefusalReason.BoxNotInStrips);
         }
 
         // No two packs on one size, stored or as the edit stands.
@@ -781,7 +781,7 @@ public static class BulkEditRules
             if (rung.Qualifier != pack.Qualifier &&
                 (rung.Factor == size || EffectiveFactor(rung, effective) == size))
             {
-                return BulkEditVerdict.Refused(BulkEditRefusalReason.PackSizeTied);
+                return BulkEditVerdict.Refused(BulkEditRefusalReason.PackSizeAlreadyHeld);
             }
         }
 

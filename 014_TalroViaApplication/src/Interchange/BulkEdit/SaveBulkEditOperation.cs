@@ -223,8 +223,8 @@ public sealed class SaveBulkEditOperation : GuardedOperation<SaveBulkEditRequest
             // The value is in this operation's currency and priced from the product and position
             // queries at check time.
             var value = AdjustmentValuation.ValueScaledUnits(this.products, this.positions, adjustment, this.currency);
-            // A reason that always needs a second person asks the approver for AdjustStock; any
-            // other reason asks for AdjustStockBeyondLimit, with the same value.
+            // A reason that always needs a second person asks the approver for StockLoss; any
+            // other reason asks for StockAdjustment, with the same value.
             var alwaysApproval = AdjustmentReasons.AlwaysNeedsSecondPerson(group.Key);
 
             // Big enough that only a second person may move it, and no approval given; or an approval given that does not hold for this group.
@@ -232,7 +232,7 @@ public sealed class SaveBulkEditOperation : GuardedOperation<SaveBulkEditRequest
             // A given approval is checked even for a group within the cashier's own limit, so a
             // dishonoured approval refuses the group all the same.
             var unmet = request.ApprovedBy is { } approved
-                && this.approvals.Check(actor, approved, alwaysApproval ? ApprovableOperation.AdjustStock : ApprovableOperation.AdjustStockBeyondLimit, Permissions.ApproveStockAdjustment, value)
+                && this.approvals.Check(actor, approved, alwaysApproval ? ApprovableOperation.StockLoss : ApprovableOperation.StockAdjustment, Permissions.ApproveStockAdjustment, value)
                     != ApprovalAttestationVerdict.Honoured;
 
             if (big || unmet)

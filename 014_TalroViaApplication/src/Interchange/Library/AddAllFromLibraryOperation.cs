@@ -30,7 +30,7 @@ public sealed class AddAllFromLibraryOperation(
     protected override PermissionKey RequiredPermission => Permissions.ProductCreate;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.LibraryAdd;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ImportRecord;
 
     protected override async Task<AddFromLibraryOutcome> ExecuteAsync(
         UserActor actor, AddAllFromLibraryRequest request, CancellationToken cancellationToken)
@@ -41,7 +41,7 @@ public sealed class AddAllFromLibraryOperation(
         {
             return new AddFromLibraryOutcome(AddFromLibraryVerdict.NotMainComputer,
                 Array.Empty<AddLibraryRefusal>(), null, 0, 0, 0, 0, Array.Empty<AddedLibraryItem>(),
-                AdjustmentVerdict.NothingToDo, 0L, false, 0, 0, 0);
+                AdjustmentVerdict.RefusedNothingToMove, 0L, false, 0, 0, 0);
         }
 
         // Chosen rows are checked against IsInShop up front, so the refusals come first and explain
@@ -69,7 +69,7 @@ public sealed class AddAllFromLibraryOperation(
             if (cancellationToken.IsCancellationRequested)
             {
                 return new AddFromLibraryOutcome(AddFromLibraryVerdict.Stopped, Array.Empty<AddLibraryRefusal>(),
-                    null, 0, 0, skipped, 0, Array.Empty<AddedLibraryItem>(), AdjustmentVerdict.NothingToDo,
+                    null, 0, 0, skipped, 0, Array.Empty<AddedLibraryItem>(), AdjustmentVerdict.RefusedNothingToMove,
                     0L, true, 0, 0, 0);
             }
 
@@ -147,7 +147,7 @@ public sealed class AddAllFromLibraryOperation(
         if (request.Selected is not null && items.Count > MaximumItems)
         {
             return new AddFromLibraryOutcome(AddFromLibraryVerdict.TooMany, Array.Empty<AddLibraryRefusal>(),
-                null, 0, 0, skipped, 0, Array.Empty<AddedLibraryItem>(), AdjustmentVerdict.NothingToDo,
+                null, 0, 0, skipped, 0, Array.Empty<AddedLibraryItem>(), AdjustmentVerdict.RefusedNothingToMove,
                 0L, false, MaximumItems, items.Count - MaximumItems, 0);
         }
 
@@ -156,18 +156,18 @@ public sealed class AddAllFromLibraryOperation(
         if (items.Count == 0)
         {
             return new AddFromLibraryOutcome(AddFromLibraryVerdict.Refused, Array.Empty<AddLibraryRefusal>(),
-                null, 0, 0, skipped, 0, Array.Empty<AddedLibraryItem>(), AdjustmentVerdict.NothingToDo,
+                null, 0, 0, skipped, 0, Array.Empty<AddedLibraryItem>(), AdjustmentVerdict.RefusedNothingToMove,
                 0L, false, 0, 0, 0);
         }
 
         // This path goes through the same guard and the same adder as a single add.
         var adopted = await adder.AddAsync(actor, new AddPlan(items,
             request.Selected is null
-                ? ImportRecordKind.AddAllFromLibrary
+                ? ImportRecordKind.AddAll
                 : ImportRecordKind.AddFromLibrary,
-            string.Empty, request.ClientKey, null, SkipCleared: true,
-            PreExcluded: skipped, AlreadyServiceUids: serialTracked, Progress: request.Progress,
-            Pasting: true), cancellationToken).ConfigureAwait(false);
+            string.Empty, request.ClientKey, null, AllowNoPrice: true,
+            Skipped: skipped, IncompleteItems: serialTracked, Progress: request.Progress,
+            SkipAlreadyInShop: true), cancellationToken).ConfigureAwait(false);
 
         // Only the "add all" path can leave items past the cap, so the limit and count are added
         // just when something was left out.

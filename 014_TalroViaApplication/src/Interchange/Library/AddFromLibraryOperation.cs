@@ -27,7 +27,7 @@ public sealed class AddFromLibraryOperation(
     protected override PermissionKey RequiredPermission => Permissions.ProductCreate;
     protected override OriginationClass Originates => OriginationClass.None;
     protected override bool BlockedWhileLocked => true;
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.LibraryAdd;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.ImportRecord;
 
     protected override async Task<AddFromLibraryOutcome> ExecuteAsync(
         UserActor actor, AddFromLibraryRequest request, CancellationToken cancellationToken)
@@ -44,7 +44,7 @@ public sealed class AddFromLibraryOperation(
             // nothing is written.
             return new AddFromLibraryOutcome(AddFromLibraryVerdict.NotMainComputer,
                 Array.Empty<AddLibraryRefusal>(), null, 0, 0, 0, 0, Array.Empty<AddedLibraryItem>(),
-                AdjustmentVerdict.NothingToDo, 0L, false, 0, 0, 0);
+                AdjustmentVerdict.RefusedNothingToMove, 0L, false, 0, 0, 0);
         }
 
         // The items pass through untouched: the screen has already chosen every option, so nothing
@@ -54,7 +54,9 @@ public sealed class AddFromLibraryOperation(
             ImportRecordKind.AddFromLibrary,
             string.Empty,
             request.ClientKey,
-            request.ApprovedBy);
+            request.ApprovedBy,
+            AllowNoPrice: false,
+            Skipped: 0);
 
         // The outcome comes straight from the adder, with no cap or count added on top.
         return await adder.AddAsync(actor, plan, cancellationToken).ConfigureAwait(false);

@@ -159,7 +159,7 @@ public static class CatalogueRouter
             key, parentKey, unit.IsFamily, row.Line, row.Name, row.Category, row.Brand, row.GenericName, row.SaltComposition,
             row.Strength, row.DosageForm, row.StorageConditions, row.UnitCode, row.Sku, row.Barcode, string.Join('|', row.Tags),
             row.Picture, string.Join(' ', packs), row.Price,
-            row.Mrp, row.BatchTracked is true, row.ExpiryTracked is true, row.SerialCapture is true, unit.Rows);
+            row.Mrp, row.BatchTracked is true, row.ExpiryTracked is true, row.SerialCapture is not (null or TalroVia.Domain.Catalog.SerialCaptureMode.Off), unit.Rows);
     }
 
     /// <summary>One product as the file has it: the line where it begins, every line that names it again, and every cell that came off those lines.</summary>

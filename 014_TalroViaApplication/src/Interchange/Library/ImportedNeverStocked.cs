@@ -62,13 +62,8 @@ public sealed class ImportedProductsNeverStockedAlertSource : IAlertSource
         // The count covers every import the reader returned, not only the five that are named.
         var number = read.Sum(each => each.NeverStocked);
         IReadOnlyList<AlertItem> items = [.. read.Take(Named).Select(each => new AlertItem(
-            Label: string.IsNullOrEmpty(each.Source) ? each.Number : each.Number + " - " + each.Source,
+            Name: string.IsNullOrEmpty(each.Source) ? each.Number : each.Number + " - " + each.Source,
             Reference: each.Number,
-            Quantity: null,
-            Threshold: null,
-            Value: null,
-            CreatedAt: null,
-            OccurredOn: null,
             Days: each.DaysAgo))];
 
         // When no import qualifies, the count is zero and the list empty, rather than a null

@@ -390,7 +390,7 @@ public sealed class LibraryAdder
                 continue;
             }
 
-            if (item is { Discontinued: true, State: LibraryItemState.Library })
+            if (item is { Discontinued: true, State: LibraryItemState.InLibrary })
             {
                 refusals.Add(new AddLibraryRefusal(item.Uid, AddLibraryReason.NotAddable));
                 continue;
@@ -413,7 +413,7 @@ public sealed class LibraryAdder
 
                 existingMain = main;
             }
-            else if (item.State == LibraryItemState.InShop || item is { State: LibraryItemState.Library } && search.IsInShop(item))
+            else if (item.State == LibraryItemState.InShop || item is { State: LibraryItemState.InLibrary } && search.IsInShop(item))
             {
                 if (plan.SkipAlreadyInShop)
                 {
@@ -460,7 +460,7 @@ public sealed class LibraryAdder
             LibraryItemRows? cells = null;
             // The rows are read only for library items that name a pack. Otherwise the cells stay
             // null and any named pack can resolve only against the base unit.
-            if (item.State == LibraryItemState.Library
+            if (item.State == LibraryItemState.InLibrary
                 && (child.PackUnit.Length > 0 || child.PackPrices is { Count: > 0 } || child.PackSizes is { Count: > 0 })
                 && this.store.Rows([item.Uid]).TryGetValue(item.Uid, out var rows))
             {
@@ -701,7 +701,7 @@ public sealed class LibraryAdder
     /// </summary>
     private static bool WritesThroughImporter(Prepared each)
     {
-        return each.Head.State == LibraryItemState.Library || each.ExistingMain is not null;
+        return each.Head.State == LibraryItemState.InLibrary || each.ExistingMain is not null;
     }
 
     /// <summary>True for a figure below zero — never corrected, always refused.</summary>
@@ -723,7 +723,7 @@ public sealed class LibraryAdder
             return AddLibraryReason.NotAddable;
         }
 
-        if (main.State != ProductState.Display)
+        if (main.State != ProductState.Active)
         {
             main = null;
             return AddLibraryReason.FamilyArchived;
@@ -971,7 +971,7 @@ public sealed class LibraryAdder
             var before = result.Added + result.Restored + result.Failed;
             var progress = new InlineProgress<ProductImportProgress>(step =>
             {
-                if (step.Phase is ProductImportPhase.Creating or ProductImportPhase.Updating)
+                if (step.Phase is ProductImportPhase.WritingProducts)
                 {
                     // Progress is offset by what earlier groups and restores already did, so the
                     // count keeps rising across groups.
@@ -1099,9 +1099,9 @@ public sealed class LibraryAdder
         }
 
         var changed = LibraryRowBuilder.PacksOf(cells)
-            .Where(pack => effective.TryGetValue(pack.Unit, out var corrected) && corrected != pack.Size)
-            .OrderBy(pack => pack.Size)
-            .Select(pack => new LibraryPackSizeChange(pack.Unit, pack.Size, effective[pack.Unit]))
+            .Where(pack => effective.TryGetValue(pack.Unit, out var corrected) && corrected != pack.Factor)
+            .OrderBy(pack => pack.Factor)
+            .Select(pack => new LibraryPackSizeChange(pack.Unit, pack.Factor, effective[pack.Unit]))
             .ToArray();
         // An empty set of changes is returned as null, so callers test for one state only.
         return changed.Length == 0 ? null : changed;
@@ -1119,7 +1119,7 @@ public sealed class LibraryAdder
         this.batches.Add(new Batch(uid, productUid, lot.LotNumber.Trim(), null, lot.ExpiresOn,
             // A pack's cost is spread over its base units.
             cost is { } farm ? Money.FromDecimal(factor <= 1 ? farm : decimal.Round(farm / factor, 4, MidpointRounding.AwayFromZero), this.currency) : null, null,
-            null, null, BatchState.Available));
+            null, null, BatchState.Active));
         return uid;
     }
 

@@ -100,7 +100,7 @@ public sealed class DeleteLibraryItemsOperation : GuardedOperation<DeleteLibrary
 
     protected override bool BlockedWhileLocked => true;
 
-    protected override AuditEntityType RefusedEntityType => AuditEntityType.LibraryItem;
+    protected override AuditEntityType RefusedEntityType => AuditEntityType.CatalogueLibrary;
 
     protected override async Task<DeleteLibraryItemsOutcome> ExecuteAsync(UserActor actor,
         DeleteLibraryItemsRequest request, CancellationToken cancellationToken)

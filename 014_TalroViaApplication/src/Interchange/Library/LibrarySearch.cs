@@ -33,8 +33,7 @@ public sealed class LibrarySearch
 {
     // The same columns, the same weights as the catalogue search — the library
     // and the catalogue are ranked on ONE scale.
-    private static readonly SearchWeightMask Fields =
-        new(5, 2, 2, 2, 2, 1, 1, 1);
+    private static readonly SearchWeightMask Fields = SearchWeightMask.All;
 
     private readonly ILibraryStore store;
     private readonly Func<ShopCodes> shopCodes;

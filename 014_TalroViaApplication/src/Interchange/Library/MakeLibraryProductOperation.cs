@@ -59,7 +59,7 @@ public sealed class MakeLibraryProductOperation : GuardedOperation<MakeLibraryPr
 
     /// <summary>The same product the add writes - the refusal sits against what it is about.</summary>
     protected override AuditEntityType RefusedEntityType
-        => AuditEntityType.ShopProductFromLibrary;
+        => AuditEntityType.CatalogueLibrary;
 
     /// <summary>Adds any fresh product through the shared add, then reports the products - one call per selection batch.</summary>
     protected override async Task<MakeLibraryProductOutcome> ExecuteAsync(
@@ -70,7 +70,7 @@ public sealed class MakeLibraryProductOperation : GuardedOperation<MakeLibraryPr
         // and the add goes ahead.
         if (role != null && await role(cancellationToken).ConfigureAwait(false) == BranchRole.Client)
         {
-            return new MakeLibraryProductOutcome(MakeLibraryProductVerdict.OnTabletRefused, null, null, null);
+            return new MakeLibraryProductOutcome(MakeLibraryProductVerdict.NotMainComputer, null, null, null);
         }
 
         // An unknown main item refuses the whole batch before any option is looked at.
@@ -175,7 +175,7 @@ public sealed class MakeLibraryProductOperation : GuardedOperation<MakeLibraryPr
         {
             // The pairs are written as "code=value" joined with ';', using the invariant culture,
             // so decimal separators do not follow the register's locale.
-            await AuditAsync(actor, AuditAction.PackMultiplierChanged, AuditEntityType.ProductUnitIsCataloguePackMultiple,
+            await AuditAsync(actor, AuditAction.PackLevelChanged, AuditEntityType.Product,
                 made.ProductUid,
                 AuditValue.FromText(string.Join(';', sizeChanges.Select(change => FormattableString.Invariant($"{change.UnitCode}={change.Catalogue}")))),
                 AuditValue.FromText(string.Join(';', sizeChanges.Select(change => FormattableString.Invariant($"{change.UnitCode}={change.Shop}")))),
@@ -208,9 +208,9 @@ public sealed class MakeLibraryProductOperation : GuardedOperation<MakeLibraryPr
             return own;
         }
 
-        // Only an item awaiting stock that the library still sees in the shop is searched further.
-        // Every other state counts as not held.
-        if (item.State != LibraryItemState.AwaitingStock || !library.IsInShop(item))
+        // Only an item still in the library that the library sees in the shop (registered by its
+        // barcode or SKU) is searched further. Every other state counts as not held.
+        if (item.State != LibraryItemState.InLibrary || !library.IsInShop(item))
         {
             return null;
         }

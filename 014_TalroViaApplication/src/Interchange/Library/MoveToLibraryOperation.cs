@@ -72,7 +72,7 @@ public sealed class MoveToLibraryOperation : GuardedOperation<MoveToLibraryReque
 
     /// <summary>The same product the template and the archive are about - the refusal sits against it.</summary>
     protected override AuditEntityType RefusedEntityType
-        => AuditEntityType.ShopProductFromLibrary;
+        => AuditEntityType.CatalogueLibrary;
 
     /// <summary>Re-reads every listed product, decides its leg, archives it and records the moves.</summary>
     protected override async Task<MoveToLibraryOutcome> ExecuteAsync(UserActor actor, MoveToLibraryRequest request, CancellationToken cancellationToken)

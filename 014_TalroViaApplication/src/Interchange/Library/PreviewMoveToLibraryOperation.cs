@@ -41,8 +41,8 @@ public sealed class PreviewMoveToLibraryOperation(
         if (role is not null && await role(cancellationToken).ConfigureAwait(false) == BranchRole.Client)
         {
             // All three counts are zero and Decisions is null on refusal, so a caller must check
-            // RefusedOnClient before reading the counts as an empty selection.
-            return new MoveToLibraryPreview(0, 0, 0, RefusedOnClient: true, Decisions: null);
+            // NotMainComputer before reading the counts as an empty selection.
+            return new MoveToLibraryPreview(0, 0, 0, NotMainComputer: true, Decisions: null);
         }
 
         var uids = new List<Guid>();
@@ -61,7 +61,7 @@ public sealed class PreviewMoveToLibraryOperation(
             decisions.Count(each => each.Action == MoveToLibraryAction.Move),
             decisions.Count(each => each.Action == MoveToLibraryAction.Archive),
             decisions.Count(each => each.Action == MoveToLibraryAction.LeaveAlone),
-            RefusedOnClient: false,
+            NotMainComputer: false,
             Decisions: decisions);
     }
 }

@@ -125,7 +125,7 @@ public static class CellParser
         {
             // This runs after the initializer because it needs both parsed values. An explicit
             // serial_capture, even "off", is never overridden.
-            row = row with { SerialCapture = SerialCaptureMode.One };
+            row = row with { SerialCapture = SerialCaptureMode.OneCode };
         }
 
         // Variant rows carry the canonical key and the parsed pairs.
@@ -362,7 +362,7 @@ public static class CellParser
             switch (ProductImportVocabulary.OnExpiryMeaning(CellParser.Compact(typed)))
             {
                 case "block": return ExpiryAction.Block;
-                case "warn": return ExpiryAction.Warn;
+                case "warn": return ExpiryAction.WarnAndAllow;
                 case "allow": return ExpiryAction.Allow;
                 default:
                     Add("on_expiry", typed, "import.cell.bad-enum");
@@ -381,7 +381,7 @@ public static class CellParser
                     // Recorded here for DeviceTypeCell. Both the retired dual word and the current
                     // word mean capture one serial.
                     dualCaptureWord = ProductImportVocabulary.IsRetiredDualWord(CellParser.Compact(typed));
-                    return SerialCaptureMode.One;
+                    return SerialCaptureMode.OneCode;
                 default:
                     Add("serial_capture", typed, "import.cell.bad-enum");
                     return null;
@@ -404,7 +404,7 @@ public static class CellParser
                 case "headphones": return DeviceType.Headphones;
                 case "appliance": return DeviceType.Appliance;
                 case "networking": return DeviceType.Networking;
-                case "other_electronics": return DeviceType.Other;
+                case "other_electronics": return DeviceType.OtherElectronics;
                 default:
                     Add("device_type", typed, "import.cell.bad-enum");
                     return null;

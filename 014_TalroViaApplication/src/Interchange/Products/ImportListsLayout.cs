@@ -81,7 +81,7 @@ internal sealed class ImportListsLayout
             rows.Add(cells);
         }
 
-        return new XlsxWorksheet(sheetName, ListWidths, rows, wrapText: false, showHeader: true);
+        return new XlsxWorksheet(sheetName, ListWidths, rows);
     }
 
     private string RangeOf(int column)

@@ -489,7 +489,7 @@ public sealed class ImportSnapshot
         // the bare name.
         if (category.ParentUid is { } parentUid && CategoryByUid(parentUid) is { } parent)
         {
-            return CategoryPaths.Join(parent.Name, category.Name);
+            return CategoryPaths.Join([parent.Name, category.Name]);
         }
 
         return category.Name;

@@ -57,7 +57,7 @@ public sealed class ImportNameMap
             ArgumentNullException.ThrowIfNull(pair.Key);
             ArgumentNullException.ThrowIfNull(pair.Value);
             // Names that clean and fold to empty are dropped rather than mapping every blank cell.
-            string name = key(CellParser.Clean(pair.Key, trim: false));
+            string name = key(CellParser.Clean(pair.Key, multiline: false));
             // Two source spellings that fold alike, such as differing only in case or spacing,
             // collapse to one key and the later pair overrides the earlier.
             if (name.Length > 0) folded[name] = pair.Value; // last wins: a re-mapped name is the final word
@@ -111,7 +111,7 @@ public sealed class ImportNameMap
                 string key = cells[variantKey];
                 if (key?.Length > 0)
                 {
-                    string? rebuilt = RewriteVariantKey(CellParser.Clean(key, trim: false), map.attributeValues);
+                    string? rebuilt = RewriteVariantKey(CellParser.Clean(key, multiline: false), map.attributeValues);
                     if (rebuilt is not null)
                     {
                         // The row is copied lazily on first change, so unchanged rows keep the
@@ -178,7 +178,7 @@ public sealed class ImportNameMap
     private static void Replace(IReadOnlyList<string> cells, ref string[]? changed, int at, Dictionary<string, string> replacements, Func<string, string> key)
     {
         if (at < 0 || at >= cells.Count || cells[at] is not { Length: > 0 } raw) return;
-        string cell = CellParser.Clean(raw, trim: false);
+        string cell = CellParser.Clean(raw, multiline: false);
         // The lookup key is cleaned and folded, but the replacement is written as the operator's
         // target spelling.
         if (cell.Length == 0 || !replacements.TryGetValue(key(cell), out string? target)) return;

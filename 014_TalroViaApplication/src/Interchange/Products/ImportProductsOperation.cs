@@ -304,16 +304,16 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
             // Reports the upsert as the commit actually wrote it, rather than as it was requested.
             if (routed is not null && began?.Upsert is { } written)
                 routed = routed with { Upsert = written };
-            await AuditAsync(actor, AuditAction.ImportCompleted, AuditEntityType.ImportRecord, Guid.Empty,
-                AuditValue.Absent, AuditValue.FromText(Describe(request.Mode, selection, run, recordSummary, routing.ToLibrary)))
-                .ConfigureAwait(false);
+            await AuditAsync(actor, AuditAction.ImportRecordCompleted, AuditEntityType.ImportRecord, Guid.Empty,
+                AuditValue.Absent, AuditValue.FromText(Describe(request.Mode, selection, run, recordSummary, routing.ToLibrary)),
+                CancellationToken.None).ConfigureAwait(false);
 
             ImportPictureLaunch? attach = run.Cancelled || selection is null
                 ? ImportPictureLaunch.NoPictures
                 : StartPictures(actor, request, selection, run, pictureAttach);
 
             return new ProductImportOutcome(
-                run.Cancelled ? ProductImportVerdict.Cancelled : ProductImportVerdict.Imported,
+                run.Cancelled ? ProductImportVerdict.Cancelled : ProductImportVerdict.Done,
                 planned, selection, run.Result, null, attach) { Routing = routed, Record = recordSummary };
     }
 

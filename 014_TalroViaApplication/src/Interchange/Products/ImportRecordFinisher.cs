@@ -62,8 +62,8 @@ internal static class ImportRecordFinisher
             [.. pending.Select(each => new OpeningStockLine(each.ProductUid, each.Quantity))],
             Links: [],
             null,
-            RecordSeed: ImportRecordFinisher.StockKeyOf(began.RecordUid),
-            OpeningLevels: null)).ConfigureAwait(false);
+            StockKey: ImportRecordFinisher.StockKeyOf(began.RecordUid),
+            Levels: null)).ConfigureAwait(false);
 
         // With no opening stock the commit's stock verdict is not read, so the result goes back
         // unchanged.
@@ -78,7 +78,7 @@ internal static class ImportRecordFinisher
         // added as a failed row after the existing failures.
         var failures = new List<ImportWriteFailure>(result.Failures);
         failures.AddRange(pending.Select(each =>
-            new ImportWriteFailure(each.Line, "import.write.opening-failed")));
+            new ImportWriteFailure(each.Line, "import.write.opening-failed", true)));
         return (commitment.Record, result with { Failures = failures });
     }
 

@@ -87,8 +87,7 @@ internal static class ImportRulesSheet
             ]);
         }
 
-        return new XlsxWorksheet(name, ColumnWidths, rows,
-            FreezeHeaderRows: false, FreezeControlColumns: false);
+        return new XlsxWorksheet(name, ColumnWidths, rows, Frozen: false);
     }
 
     private static IEnumerable<string> EditionNotes(ImportEditionView view)
@@ -287,13 +286,14 @@ internal static class ImportRulesSheet
             _ => "import.workbook.rules.group.core"
         });
 
-        // Each gate adds an edition word after the group, joined by the list separator; an
-        // unlisted gate adds nothing.
+        // Each gate adds an edition word after the group, joined by the list separator: kitchen
+        // columns need more than the basic edition (ImportEditionView.Basic leaves them out), the
+        // other gated groups come with it; packs come with every edition and add nothing.
         return column.Gate switch
         {
-            ImportColumnGate.BasicUp or ImportColumnGate.Professional
+            ImportColumnGate.Kitchen
                 => text + ListSeparator + words.Text("import.workbook.rules.edition.professional"),
-            ImportColumnGate.EnterpriseOnly or ImportColumnGate.TradeBasicUp or ImportColumnGate.TradeOnly
+            ImportColumnGate.Batches or ImportColumnGate.Serials or ImportColumnGate.Variants
                 => text + ListSeparator + words.Text("import.workbook.rules.edition.basic-up"),
             _ => text
         };

@@ -253,9 +253,9 @@ internal static class ImportSelectionBuilder
 
         return new ImportWriteUnit(row.Line, continuationLines, version, packUnit?.Code ?? version.UnitCode,
             category?.Outcome == ResolutionOutcome.Existing ? category.Uid : null,
-            category?.Outcome is ResolutionOutcome.New or ResolutionOutcome.Planned ? category.Path : string.Empty,
+            category?.Outcome is ResolutionOutcome.New ? category.Path : string.Empty,
             brand?.Outcome == ResolutionOutcome.Existing ? brand.Uid : null,
-            brand?.Outcome is ResolutionOutcome.New or ResolutionOutcome.Planned ? brand.Name : string.Empty,
+            brand?.Outcome is ResolutionOutcome.New ? brand.Name : string.Empty,
             group?.Uid, variantRef, levels, false);
     }
 
@@ -274,8 +274,9 @@ internal static class ImportSelectionBuilder
         if (version.Category.Length > 0)
         {
             category = registry.ResolveCategory(version.Category);
-            // Only a New outcome is committed. A later row asking for the same name then resolves
-            // as Planned instead of planning it a second time.
+            // Only a New outcome is committed. The registry keys planned names by their fold, so a
+            // later row asking for the same name resolves to the same plan and is counted against
+            // it instead of planning it a second time.
             if (category.Outcome == ResolutionOutcome.New) registry.Commit(category, line);
         }
         if (version.Brand.Length > 0)

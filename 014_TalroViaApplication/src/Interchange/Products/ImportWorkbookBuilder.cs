@@ -248,8 +248,8 @@ public static class ImportWorkbookBuilder
     /// <summary>A sample value's cell, typed by what the column is: money and numbers stay numbers, everything else stays text.</summary>
     private static XlsxCell SampleCell(ProductImportColumn column, string value) =>
         value.Length == 0 ? ImportCells.Text(string.Empty, XlsxCellStyle.UnitsSample) :
-        column.Kind is ProductImportColumnKind.NonNegativeInt or ProductImportColumnKind.PositiveInt
-            or ProductImportColumnKind.NonNegativeMoney or ProductImportColumnKind.GeneralNumber
+        column.Kind is ProductImportColumnKind.WholeNumber or ProductImportColumnKind.Quantity
+            or ProductImportColumnKind.Money or ProductImportColumnKind.Percent
             && decimal.TryParse(value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal number)
                 ? ImportCells.Number(number, XlsxCellStyle.UnitsSample)
                 : ImportCells.Text(value, XlsxCellStyle.UnitsSample);

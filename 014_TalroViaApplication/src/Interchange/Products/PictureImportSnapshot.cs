@@ -25,9 +25,9 @@ public sealed record PictureImportSnapshot(
         PictureImportStatus.Idle, 0, 0, 0, 0, 0, [], null, 0, string.Empty);
 
     /// <summary>True while a run is still under way, in any of its phases.</summary>
-    public bool IsActive => Status is PictureImportStatus.Counting
-        or PictureImportStatus.TimingTheComputer
-        or PictureImportStatus.InProgress;
+    public bool IsActive => Status is PictureImportStatus.Running
+        or PictureImportStatus.Paused
+        or PictureImportStatus.Stopping;
 
     /// <summary>Whole percentage complete, 0 to 100; a run with nothing to import reports 0.</summary>
     /// <remarks>Truncated and never rounded, so it never reaches 100 before the last picture is read.</remarks>

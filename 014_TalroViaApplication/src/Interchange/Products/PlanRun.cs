@@ -159,13 +159,13 @@ internal sealed class PlanRun(
             this.PlanProduct(parsed.Row, parseIssues, stated);
         }
 
-        // An empty plan is refused whole. SelectionEmptied is reported when the line choice left
+        // An empty plan is refused whole. NothingChosen is reported when the line choice left
         // something out, even if the file also had rows that could not be planned; otherwise
-        // NoCreatableRows is reported.
+        // NoRows is reported.
         if (this.builders.Count is 0)
         {
             return this.Refused(
-                this.choice.SkippedAny ? ImportRefusal.SelectionEmptied : ImportRefusal.NoCreatableRows,
+                this.choice.SkippedAny ? ImportRefusal.NothingChosen : ImportRefusal.NoRows,
                 [],
                 map);
         }
@@ -274,7 +274,7 @@ internal sealed class PlanRun(
         // wrote it.
         return row.RawCells.Count <= ordinal
             ? string.Empty
-            : CellParser.Clean(row.RawCells[ordinal], expandScientific: false);
+            : CellParser.Clean(row.RawCells[ordinal], multiline: false);
     }
 
     /// <summary>A problem the owner fixes before the file imports.</summary>
@@ -1390,7 +1390,7 @@ internal sealed class PlanRun(
         // read as the no-owner case and declined for a resolution the registry made after the
         // apply step skipped the row.
         var parent = builder.ParentIsDuplicate ? null : builder.VariantParent?.Typed;
-        if ((row.SerialCapture ?? parent?.SerialCapture ?? SerialCaptureMode.None) is SerialCaptureMode.None)
+        if ((row.SerialCapture ?? parent?.SerialCapture ?? SerialCaptureMode.Off) is SerialCaptureMode.Off)
         {
             return;
         }
@@ -1417,14 +1417,14 @@ internal sealed class PlanRun(
     private void CheckSerial(RowBuilder builder)
     {
         var row = builder.Typed;
-        if (row.SerialCapture is null or SerialCaptureMode.None)
+        if (row.SerialCapture is null or SerialCaptureMode.Off)
         {
             return;
         }
 
         // An empty type is read as a stocked product, so serial capture is refused only for a type
         // that is explicitly something else.
-        if ((row.Type ?? ProductType.Product) is not ProductType.Product)
+        if ((row.Type ?? ProductType.Stocked) is not ProductType.Stocked)
         {
             builder.Issues.Add(Error(
                 "serial_capture",
@@ -1488,7 +1488,7 @@ internal sealed class PlanRun(
                 string.Empty));
         }
 
-        if (row.SerialCapture is { } mode and not SerialCaptureMode.None)
+        if (row.SerialCapture is { } mode and not SerialCaptureMode.Off)
         {
             builder.Issues.Add(Error(
                 "opening_qty",
@@ -1497,7 +1497,7 @@ internal sealed class PlanRun(
                 string.Empty));
         }
 
-        if ((row.Type ?? ProductType.Product) is not ProductType.Product)
+        if ((row.Type ?? ProductType.Stocked) is not ProductType.Stocked)
         {
             builder.Issues.Add(Error(
                 "opening_qty",
@@ -1909,12 +1909,12 @@ internal sealed class PlanRun(
     private static bool AllowsPacks(ProductImportRow owner)
     {
         // An empty type counts as a stocked product, and an empty serial cell counts as none.
-        if ((owner.Type ?? ProductType.Product) is not ProductType.Product)
+        if ((owner.Type ?? ProductType.Stocked) is not ProductType.Stocked)
         {
             return false;
         }
 
-        return (owner.SerialCapture ?? SerialCaptureMode.None) is SerialCaptureMode.None;
+        return (owner.SerialCapture ?? SerialCaptureMode.Off) is SerialCaptureMode.Off;
     }
 
     /// <summary>the stocked unit a level's own factor counts.</summary>
@@ -2205,8 +2205,8 @@ internal sealed class PlanRun(
             ExistingProductUid = builder.ExistingProductUid,
             PictureTargetUid = builder.PictureTargetUid,
             Typed = builder.Typed,
-            AsTyped = RowSubstitution.Apply(builder.Typed, effective, useSubstitutes: false),
-            Fixed = RowSubstitution.Apply(builder.Typed, effective, useSubstitutes: true),
+            AsTyped = RowSubstitution.Apply(builder.Typed, effective, includeErrors: false),
+            Fixed = RowSubstitution.Apply(builder.Typed, effective, includeErrors: true),
             Issues = effective,
             VariantParentLine = builder.VariantParent?.Typed.Line ?? 0,
             VariantParentUid = builder.VariantParentUid,

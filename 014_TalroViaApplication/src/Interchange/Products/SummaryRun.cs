@@ -114,16 +114,16 @@ internal sealed class SummaryRun(
             NewAttributeValues = newValues,
             NewAttributes = newAttributes,
             UnknownTaxGroups = unknownTaxGroups,
+            ShopUnits = [..snapshot.Units.Where(unit => !unit.IsArchived).Select(unit => new ImportShopUnit(unit.Code, unit.Name, unit.Abbreviation))],
+            ShopCategoryPaths = shopCategoryPaths,
+            ShopBrands = shopBrands,
+            ShopAttributeValues = ShopAttributeValuesOf(),
+            ShopTaxGroups = shopTaxGroups,
+            Products = products,
+            Variants = variants,
+            ChosenProducts = chosenProducts,
+            ChosenVariants = chosenVariants,
         };
-        summary.ShopUnits = [..snapshot.Units.Where(unit => !unit.IsArchived).Select(unit => new ImportShopUnit(unit.Code, unit.Name, unit.Abbreviation))];
-        summary.ShopCategoryPaths = shopCategoryPaths;
-        summary.ShopBrands = shopBrands;
-        summary.ShopAttributeValues = ShopAttributeValuesOf();
-        summary.ShopTaxGroups = shopTaxGroups;
-        summary.Products = products;
-        summary.Variants = variants;
-        summary.ChosenProducts = chosenProducts;
-        summary.ChosenVariants = chosenVariants;
         return summary;
     }
 
@@ -184,7 +184,7 @@ internal sealed class SummaryRun(
             var isVariant = !row.IsContinuation && row.ParentSku.Length > 0;
             var segments = row.IsContinuation
                 ? []
-                : CategoryPaths.Split(CellParser.Clean(row.RawCells[categoryColumn], trimOuter: false));
+                : CategoryPaths.Split(CellParser.Clean(row.RawCells[categoryColumn], multiline: false));
 
             rows.Add(new RowInfo(row.Line,
                 row.IsContinuation ? RowKind.Continuation :
@@ -576,7 +576,7 @@ internal sealed class SummaryRun(
         var resolution = registry.ResolveCategory(CategoryPaths.Join(node.Segments));
         node.Exists = resolution.Outcome == ResolutionOutcome.Existing;
         node.Ambiguous = resolution.Outcome == ResolutionOutcome.Ambiguous;
-        node.Unusable = resolution.Outcome is ResolutionOutcome.Blacklisted or ResolutionOutcome.Reserved;
+        node.Unusable = resolution.Outcome is ResolutionOutcome.Archived or ResolutionOutcome.NameTaken;
         var own = node.Segments[^1];
         // An existing category takes the shop's path. A new one is its own last segment joined
         // under the parent's path, or the bare segment at the root.

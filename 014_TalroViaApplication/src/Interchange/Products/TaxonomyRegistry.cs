@@ -244,7 +244,7 @@ internal sealed class TaxonomyRegistry
         if (live.Count > 1)
         {
             return new CategoryResolution(
-                ResolutionOutcome.AmbiguousCategory, null, string.Empty, Array.Empty<NewCategoryStep>(),
+                ResolutionOutcome.Ambiguous, null, string.Empty, Array.Empty<NewCategoryStep>(),
                 [.. live.ConvertAll(snapshot.PathOf)]);
         }
         if (live.Count == 1)

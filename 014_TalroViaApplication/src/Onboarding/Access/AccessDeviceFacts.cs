@@ -1,4 +1,3 @@
-using TalroVia.Application.Cloud.Licensing;
 using TalroVia.Domain.Security;
 
 namespace TalroVia.Application.Onboarding.Access;

@@ -136,7 +136,7 @@ public sealed class AccessFinishingService : IAccessFinishing
             answer = await CallAsync(state, key, business, facts, ticket, cancellationToken).ConfigureAwait(false);
         }
 
-        var source = business ? DatastoreSealSource.NewBusiness : DatastoreSealSource.JoinedBusiness;
+        var source = business ? DatastoreSealSource.BusinessCreated : DatastoreSealSource.DeviceAdded;
 
         if (answer.Failure is { } failure)
         {
@@ -333,7 +333,7 @@ public sealed class AccessFinishingService : IAccessFinishing
     private async Task<AccessFinishingOutcome> FinishPendingAsync(
         AccessSetupState state,
         FirstRunSeed seed,
-        DatastoreSealSource? source,
+        DatastoreSealSource source,
         Action<AccessFinishingStage>? stageFinished,
         CancellationToken cancellationToken)
     {
@@ -352,7 +352,7 @@ public sealed class AccessFinishingService : IAccessFinishing
 
         return new AccessFinishingOutcome(
             AccessFinishingResult.FinishedRegistrationPending,
-            Shop: new AccessFinishedShop(BusinessId: null, null, null, administrator, true));
+            Shop: new AccessFinishedShop(BusinessId: null, null, null, administrator, true, null));
     }
 
     /// <summary>
@@ -416,13 +416,13 @@ public sealed class AccessFinishingService : IAccessFinishing
 
         await audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.SignInMethodLinked,
-            EntityType = AuditEntityType.UserAccount,
+            Action = AuditAction.EvdeVelAccountLinked,
+            EntityType = AuditEntityType.User,
             ActorUid = administrator,
             BeforeValue = before is null ? AuditValue.Absent : AuditValue.FromText(Label(before.Subject, before.Email)),
             AfterValue = AuditValue.FromText(Label(subject, email)),
             BranchUid = options.BranchUid,
-            OnlineState = AuditOnlineState.LocalOnly
+            OnlineState = AuditOnlineState.Unknown
         }, cancellationToken).ConfigureAwait(false);
     }
 

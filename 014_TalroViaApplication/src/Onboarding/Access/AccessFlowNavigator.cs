@@ -119,8 +119,8 @@ public sealed class AccessFlowNavigator(bool licensed)
         // An unmoved step hands back the very state it was given, so callers can tell "nothing
         // happened" from a move.
         return next is { } movedTo
-            ? new AccessStep(movedTo, Moved: true)
-            : new AccessStep(state, Moved: false);
+            ? new AccessStep(movedTo, Accepted: true)
+            : new AccessStep(state, Accepted: false);
     }
 
     /// <summary>

@@ -83,17 +83,17 @@ public sealed record BusinessTypeChangeSummary(
         // direction it moves to.
         if (BusinessTypes.StartsNewProductsAsMedicine(to) != BusinessTypes.StartsNewProductsAsMedicine(from))
         {
-            changes.Add(new BusinessTypeDifference(BusinessTypes.StartsNewProductsAsMedicine(to) ? BusinessTypeDifferenceKind.NewProductsStartAsMedicine : BusinessTypeDifferenceKind.NewProductsStartAsUnusual));
+            changes.Add(new BusinessTypeDifference(BusinessTypes.StartsNewProductsAsMedicine(to) ? BusinessTypeDifferenceKind.MedicineFieldsShown : BusinessTypeDifferenceKind.MedicineFieldsHidden));
         }
 
         if (BusinessTypes.TracksExpiryByDefault(to) != BusinessTypes.TracksExpiryByDefault(from))
         {
-            changes.Add(new BusinessTypeDifference(BusinessTypes.TracksExpiryByDefault(to) ? BusinessTypeDifferenceKind.TracksExpiryByDefault : BusinessTypeDifferenceKind.NoLongerTracksExpiryByDefault));
+            changes.Add(new BusinessTypeDifference(BusinessTypes.TracksExpiryByDefault(to) ? BusinessTypeDifferenceKind.NewProductsTrackExpiry : BusinessTypeDifferenceKind.NewProductsStopTrackingExpiry));
         }
 
         if (BusinessTypes.TracksSerialsByDefault(to) != BusinessTypes.TracksSerialsByDefault(from))
         {
-            changes.Add(new BusinessTypeDifference(BusinessTypes.TracksSerialsByDefault(to) ? BusinessTypeDifferenceKind.TracksSerialsByDefault : BusinessTypeDifferenceKind.NoLongerTracksSerialsByDefault));
+            changes.Add(new BusinessTypeDifference(BusinessTypes.TracksSerialsByDefault(to) ? BusinessTypeDifferenceKind.NewProductsTrackSerials : BusinessTypeDifferenceKind.NewProductsStopTrackingSerials));
         }
 
         // Without the label designer feature no label difference is reported, even when the new

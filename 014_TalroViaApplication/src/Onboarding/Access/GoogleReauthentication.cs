@@ -238,8 +238,8 @@ public sealed class GoogleReauthentication : IGoogleReauthentication
         // <email>"; the event is marked local-only.
         var @event = new AuditEvent
         {
-            Action = AuditAction.DifferentGoogleAccountPresented,
-            EntityType = AuditEntityType.ProtectedAction,
+            Action = AuditAction.GoogleReauthenticationDifferentAccount,
+            EntityType = AuditEntityType.Operation,
             ActorUid = actorUid,
             BeforeValue = AuditValue.FromText(Label(stored.Subject, stored.Email)),
             AfterValue = AuditValue.FromText(Label(presentedSubject, presentedEmail)),
@@ -251,7 +251,7 @@ public sealed class GoogleReauthentication : IGoogleReauthentication
             },
             BranchUid = branchUid,
             RegisterUid = registerUid(),
-            OnlineState = AuditOnlineState.LocalOnly
+            OnlineState = AuditOnlineState.Unknown
         };
         return audit.WriteAsync(@event, cancellationToken);
     }

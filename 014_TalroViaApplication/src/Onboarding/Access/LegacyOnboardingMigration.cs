@@ -109,15 +109,15 @@ public static class LegacyOnboardingRouting
             return null;
         }
 
-        // Branch name is always left for later steps. A phone not in E.164 is dropped to empty
+        // Owner name is always left for later steps. A phone not in E.164 is dropped to empty
         // rather than being reformatted.
         return new AccessBusinessProfile(
-            businessName: businessName,
-            branchName: string.Empty,
-            city: profile.City.Trim(),
-            address: string.IsNullOrWhiteSpace(profile.Address) ? null : profile.Address.Trim(),
-            phoneE164: IsE164(profile.Phone) ? profile.Phone : string.Empty,
-            taxRegistration: null);
+            Name: businessName,
+            OwnerName: string.Empty,
+            City: profile.City.Trim(),
+            Address: string.IsNullOrWhiteSpace(profile.Address) ? null : profile.Address.Trim(),
+            MobileE164: IsE164(profile.Phone) ? profile.Phone : string.Empty,
+            TaxRegistration: null);
     }
 
     /// <summary>

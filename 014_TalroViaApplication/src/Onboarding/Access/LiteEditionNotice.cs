@@ -182,6 +182,6 @@ public sealed class LiteEditionNotice
     {
         var seal = this.seal.Read();
         // A pending seal, a missing seal or any other source counts as not registered.
-        return seal is { IsPending: false, Source: DatastoreSealSource.TelephoneSetup or DatastoreSealSource.LiteRegistration or DatastoreSealSource.LiteInstaller };
+        return seal is { IsPending: false, Source: DatastoreSealSource.TelephoneSetup or DatastoreSealSource.BusinessCreated or DatastoreSealSource.DeviceAdded };
     }
 }

@@ -102,7 +102,7 @@ public sealed class LiteRegistrationRetry
         // seal at all also counts as handled.
         if (seal is not { IsPending: true } or { Source: DatastoreSealSource.TelephoneSetup })
         {
-            return new LiteRegistrationOutcome(LiteRegistrationResult.AlreadyHandled);
+            return new LiteRegistrationOutcome(LiteRegistrationResult.NothingPending);
         }
 
         var stored = setup.Read();
@@ -110,7 +110,7 @@ public sealed class LiteRegistrationRetry
         // nothing to resend.
         if (stored is not { IsComplete: true, State.IdempotencyKey: { } key, State.CallKind: { } kind })
         {
-            return new LiteRegistrationOutcome(LiteRegistrationResult.NoSavedRequest);
+            return new LiteRegistrationOutcome(LiteRegistrationResult.NotStaged);
         }
 
         var state = stored.State;
@@ -123,7 +123,7 @@ public sealed class LiteRegistrationRetry
         // Outside Lite a device call needs a ticket, so without one nothing is sent.
         if (!business && ticket is null && edition != ProductEdition.Lite)
         {
-            return new LiteRegistrationOutcome(LiteRegistrationResult.NoSavedRequest);
+            return new LiteRegistrationOutcome(LiteRegistrationResult.NotStaged);
         }
 
         var attempt = await CallAsync(state, key, business, facts, ticket, cancellationToken).ConfigureAwait(false);
@@ -140,14 +140,14 @@ public sealed class LiteRegistrationRetry
 
         if (attempt.NotStaged)
         {
-            return new LiteRegistrationOutcome(LiteRegistrationResult.NoSavedRequest);
+            return new LiteRegistrationOutcome(LiteRegistrationResult.NotStaged);
         }
 
         if (attempt.Failure is { } failure)
         {
             return BackgroundRegistrationClasses.Of(failure, ticket is not null) switch
             {
-                BackgroundRegistrationClass.RetryLater => new LiteRegistrationOutcome(LiteRegistrationResult.Deferred, Failure: failure),
+                BackgroundRegistrationClass.RetryLater => new LiteRegistrationOutcome(LiteRegistrationResult.StillUnreachable, Failure: failure),
                 BackgroundRegistrationClass.RefusedForGood => new LiteRegistrationOutcome(LiteRegistrationResult.Refused, Failure: failure),
                 _ => new LiteRegistrationOutcome(LiteRegistrationResult.NeedsSignIn, Failure: failure),
             };
@@ -158,15 +158,15 @@ public sealed class LiteRegistrationRetry
         // With no acceptor or no issued token the licence check is skipped and sealing goes ahead.
         if (licence is not null && token is not null && licence.Accept(token, businessId) == IssuedLicenceVerdict.ForAnotherBusiness)
         {
-            return new LiteRegistrationOutcome(LiteRegistrationResult.AnotherBusinessLicence);
+            return new LiteRegistrationOutcome(LiteRegistrationResult.SealedToAnotherBusiness);
         }
 
-        var source = business ? DatastoreSealSource.LiteRegistration : DatastoreSealSource.LiteInstaller;
+        var source = business ? DatastoreSealSource.BusinessCreated : DatastoreSealSource.DeviceAdded;
         // The seal is written before the pending flag is cleared, so a failure in between leaves
         // the request still pending and retried.
         if (this.seal.Seal(businessId, source, clock.Effective) == DatastoreSealVerdict.SealedToAnotherBusiness)
         {
-            return new LiteRegistrationOutcome(LiteRegistrationResult.AnotherBusinessLicence);
+            return new LiteRegistrationOutcome(LiteRegistrationResult.SealedToAnotherBusiness);
         }
 
         // Clearing the flag records that the saved request is no longer wanted.
@@ -211,7 +211,7 @@ public sealed class LiteRegistrationRetry
 
     private sealed record CallOutcome(Guid BusinessId, IssuedLicenceToken? Token, AccessCallFailure? Failure, bool NotStaged = false)
     {
-        /// <remarks>No request for this kind was staged, which is a <see cref="LiteRegistrationResult.NoSavedRequest"/>.</remarks>
+        /// <remarks>No request for this kind was staged, which is a <see cref="LiteRegistrationResult.NotStaged"/>.</remarks>
         public static readonly CallOutcome Unstaged = new(Guid.Empty, null, null, NotStaged: true);
     }
 }

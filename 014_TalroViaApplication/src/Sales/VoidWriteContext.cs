@@ -1,0 +1,15 @@
+using TalroVia.Core.Monetary;
+
+namespace TalroVia.Application.Sales;
+
+/// <summary>
+/// The customer half a void is written with (ADR-0038 §4): whose khata the voided bill charged, and how
+/// much of it the void credits back.
+/// </summary>
+/// <param name="CustomerUid">The voided bill's customer; the empty uid on a walk-in.</param>
+/// <param name="KhataCredit">
+/// The most the void credits back to <paramref name="CustomerUid"/>'s khata — the sale total the bill (or a
+/// correction's re-sale) opens at; zero on a walk-in, where there is nobody to credit. The store never
+/// credits more than the voided bill actually charged to the khata.
+/// </param>
+public sealed record VoidWriteContext(Guid CustomerUid, Money KhataCredit);

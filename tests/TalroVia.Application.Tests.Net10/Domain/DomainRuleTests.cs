@@ -1,0 +1,56 @@
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Quantities;
+using TalroVia.Domain.Inventory;
+using TalroVia.Domain.Payments;
+using TalroVia.Domain.Procurement;
+
+namespace TalroVia.Application.Tests.Domain;
+
+public sealed class DomainRuleTests
+{
+    private static Money Rs(decimal amount) => Money.FromDecimal(amount, Currency.Pkr);
+
+    [Fact]
+    public void Cash_over_tender_gives_change_and_a_no_change_method_refuses_it()
+    {
+        TenderComputation cash = TenderComputation.Compute(Rs(730m), Rs(1000m),
+            PaymentMethodBehaviour.ForClass(PaymentBehaviourClass.Cash), RoundOffPolicy.None);
+        Assert.Equal((TenderVerdict.OverTender, Rs(270m)), (cash.Verdict, cash.ChangeGiven));
+        Assert.True(cash.CanConfirm);
+
+        TenderComputation card = TenderComputation.Compute(Rs(730m), Rs(1000m),
+            PaymentMethodBehaviour.ForClass(PaymentBehaviourClass.BankCard), RoundOffPolicy.None);
+        Assert.Equal(TenderVerdict.OverTenderRefused, card.Verdict);
+        Assert.False(card.CanConfirm);
+
+        TenderComputation part = TenderComputation.Compute(Rs(730m), Rs(500m),
+            PaymentMethodBehaviour.ForClass(PaymentBehaviourClass.Cash), RoundOffPolicy.None);
+        Assert.Equal((TenderVerdict.Underpaid, Rs(230m)), (part.Verdict, part.RemainingDue));
+    }
+
+    [Fact]
+    public void Stock_issues_at_the_weighted_average_and_an_emptying_issue_takes_the_whole_value()
+    {
+        Unit each = Unit.CreateBase("EA", 0);
+        Quantity Q(decimal n) => Quantity.FromDecimal(n, each);
+
+        StockValuation stock = StockValuation.Empty(each, Currency.Pkr)
+            .Receive(Q(2), Rs(10m)).Result
+            .Receive(Q(1), Rs(13m)).Result;
+        Assert.Equal(Rs(33m), stock.TotalValue);
+
+        StockValuationChange one = stock.Issue(Q(1), null);
+        Assert.Equal(Rs(11m), -one.ValueDelta);
+
+        StockValuationChange rest = one.Result.Issue(Q(2), null);
+        Assert.True(rest.Result.TotalValue.IsZero);
+    }
+
+    [Fact]
+    public void A_purchase_order_reads_received_only_when_every_line_is_covered()
+    {
+        Assert.Equal(PurchaseOrderStatus.PartReceived, PurchaseOrderStatuses.AfterReceipts([(10, 4), (5, 5)]));
+        Assert.Equal(PurchaseOrderStatus.Received, PurchaseOrderStatuses.AfterReceipts([(10, 12), (5, 5)]));
+        Assert.Equal(PurchaseOrderStatus.Sent, PurchaseOrderStatuses.AfterReceipts([]));
+    }
+}
