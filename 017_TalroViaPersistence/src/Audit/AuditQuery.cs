@@ -8,6 +8,12 @@ namespace TalroVia.Persistence.Audit;
 /// </summary>
 public sealed record AuditQuery
 {
+    /// <summary>
+    /// The width of one category's band of action codes: an action's category is its code divided
+    /// by this, as <see cref="AuditActions.CategoryOf"/> computes it.
+    /// </summary>
+    public const int ActionsPerCategory = 100;
+
     /// <summary>Who the action was done by.</summary>
     public Guid? ActorUid { get; init; }
 

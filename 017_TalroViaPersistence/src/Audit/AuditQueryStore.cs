@@ -221,7 +221,7 @@ public sealed class AuditQueryStore
     /// these indices too.
     /// </summary>
     private static AuditLogEntry ReadRow(sqlite3_stmt statement) => new(
-        Sequence: sqlite3_column_int64(statement, 0),
+        Seq: sqlite3_column_int64(statement, 0),
         Uid: Uuid7Storage.FromBytes(sqlite3_column_blob(statement, 1)),
         Action: (AuditAction)sqlite3_column_int(statement, 2),
         EntityType: (AuditEntityType)sqlite3_column_int(statement, 3),
@@ -236,11 +236,11 @@ public sealed class AuditQueryStore
         OnlineState: (AuditOnlineState)sqlite3_column_int(statement, 13),
         Timestamps: new DocumentTimestamps(
             OccurredAtUtc: FromMicroseconds(sqlite3_column_int64(statement, 15)),
-            SysClockUtc: FromMicroseconds(sqlite3_column_int64(statement, 16)),
+            SystemClockUtc: FromMicroseconds(sqlite3_column_int64(statement, 16)),
             Monotonic: new MonotonicReading(
                 BootSessionId.FromBytes(sqlite3_column_blob(statement, 17)),
                 TimeSpan.FromTicks(sqlite3_column_int64(statement, 18) * 10)),
-            TimeConfidence: (TimeConfidence)sqlite3_column_int(statement, 19)),
+            Confidence: (TimeConfidence)sqlite3_column_int(statement, 19)),
         BeforeValue: NullableBlob(statement, 7),
         AfterValue: NullableBlob(statement, 8));
 

@@ -248,10 +248,10 @@ public sealed class AuditWriterService : IAuditWriter, IDisposable
             SqliteOperationException sqlite when sqlite.Message.Contains(
                 "full",
                 StringComparison.OrdinalIgnoreCase) => AuditWriteFailureKind.DiskFull,
-            SqliteOperationException => AuditWriteFailureKind.Storage,
-            ObjectDisposedException => AuditWriteFailureKind.WriterClosed,
-            ArgumentException or InvalidOperationException => AuditWriteFailureKind.InvalidEvent,
-            _ => AuditWriteFailureKind.WriterFailure,
+            SqliteOperationException => AuditWriteFailureKind.DatastoreRejected,
+            ObjectDisposedException => AuditWriteFailureKind.WriterShutDown,
+            ArgumentException or InvalidOperationException => AuditWriteFailureKind.EntryInvalid,
+            _ => AuditWriteFailureKind.Unclassified,
         };
 
     /// <summary>

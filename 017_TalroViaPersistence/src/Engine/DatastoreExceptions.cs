@@ -78,10 +78,10 @@ public sealed class DatastorePragmaException : InvalidOperationException
         DatastoreRole role) =>
         new(
             FormattableString.Invariant(
-                $"PRAGMA {pragma} reads '{actual}' where '{expected}' is required, on the {role} connection to '{path}'. "
-                + $"SQLite accepts an unsupported or misspelled pragma silently and returns no error, so the value read "
-                + $"back is the only evidence a setting is in force; the datastore is not opened without it "
-                + $"(ADR-0002 section 2, PC-03)."),
+                $"PRAGMA {pragma} reads '{actual}' where '{expected}' is required, on the {role} connection to '{path}'. ")
+                + "SQLite accepts an unsupported or misspelled pragma silently and returns no error, so the value read "
+                + "back is the only evidence a setting is in force; the datastore is not opened without it "
+                + "(ADR-0002 section 2, PC-03).",
             pragma,
             expected,
             actual);

@@ -211,7 +211,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
             }
 
             // The truncated flag is set only when an others row exists.
-            return new EmployeeReportSuite(EmployeeReportVerdict.Available, request.Report,
+            return new EmployeeReportSuite(EmployeeReportVerdict.Reported, request.Report,
                 request.Range, null, ranked.Count > limit, clock.Effective, currency)
             {
                 Registers = registers,
@@ -232,14 +232,14 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         // One tally per discount operation, summed into one map, so a cashier's approvals of both
         // kinds count together.
         foreach (var operation in new[]
-                     { ApprovableOperation.WholeBillDiscount, ApprovableOperation.LineDiscount })
+                     { ApprovableOperation.InvoiceDiscount, ApprovableOperation.LineDiscount })
         {
             // The prefix ends in a semicolon, so an operation whose name begins with another's,
             // such as one named like LineDiscount plus a suffix, is not counted as LineDiscount.
             var count = AuditOver(filter) with
             {
-                Action = AuditAction.PinAuthenticated,
-                EntityType = AuditEntityType.ApprovalDecision,
+                Action = AuditAction.ApprovalGranted,
+                EntityType = AuditEntityType.ApprovalRequest,
                 ReasonPrefix = FormattableString.Invariant($"{ApprovalReasonPrefix}{operation};"),
             };
             foreach (var row in audit.Tally(count))
@@ -316,7 +316,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
                 skipped.Sum(each => approvals.GetValueOrDefault(each.UserUid)), currency);
         }
 
-        return new EmployeeReportSuite(EmployeeReportVerdict.Available, request.Report,
+        return new EmployeeReportSuite(EmployeeReportVerdict.Reported, request.Report,
             request.Range, null, ranked.Count > limit, clock.Effective, currency)
         {
             DiscountRows = shown,
@@ -380,7 +380,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
                 others = ReturnFigures.Sum(ranked.Skip(limit)).ToRow(string.Empty, currency);
             }
 
-            return new EmployeeReportSuite(EmployeeReportVerdict.Available, request.Report,
+            return new EmployeeReportSuite(EmployeeReportVerdict.Reported, request.Report,
                 request.Range, null, ranked.Count > limit, clock.Effective, currency)
             {
                 ReturnRows = shown,
@@ -485,7 +485,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
                         string.Empty, string.Empty, skipped.Sum(each => each.Item4));
                 }
 
-                return new EmployeeReportSuite(EmployeeReportVerdict.Available, request.Report,
+                return new EmployeeReportSuite(EmployeeReportVerdict.Reported, request.Report,
                     request.Range, null, ranked.Count > limit, clock.Effective, currency)
                 {
                     VoidRows = shown,
@@ -509,8 +509,8 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         var over = AuditOver(filter) with
         {
             RegisterUid = null,
-            Category = AuditCategory.Security,
-            EntityType = AuditEntityType.ApprovalDecision,
+            Category = AuditCategory.UsersAndSecurity,
+            EntityType = AuditEntityType.ApprovalRequest,
             ReasonPrefix = ApprovalReasonPrefix,
             Limit = limit,
         };
@@ -519,7 +519,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         {
             // Only grant and denial rows become entries. Other actions under the same entity type
             // and prefix are skipped, so the list can be shorter than Limit.
-            if (entry.Action is not (AuditAction.PinAuthenticated or AuditAction.PinDenied))
+            if (entry.Action is not (AuditAction.ApprovalGranted or AuditAction.ApprovalDenied))
             {
                 continue;
             }
@@ -527,7 +527,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
             entries.Add(new ApprovalEntryRow(entry.Timestamps.OccurredAtUtc, operation, subject,
                 entry.ActorUid, NameOf(people, entry.ActorUid), entry.ApproverUid,
                 entry.ApproverUid is { } found ? NameOf(people, found) : string.Empty,
-                AmountOf(entry.AfterValue), entry.Action == AuditAction.PinAuthenticated));
+                AmountOf(entry.AfterValue), entry.Action == AuditAction.ApprovalGranted));
         }
 
         var granted = 0;
@@ -537,7 +537,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         // window even when the entries stop short.
         foreach (var row in audit.Tally(over))
         {
-            if (row.Action == AuditAction.PinAuthenticated)
+            if (row.Action == AuditAction.ApprovalGranted)
             {
                 granted += row.Count;
                 if (row.ApproverUid is { } approver)
@@ -545,7 +545,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
                     byApprover[approver] = byApprover.GetValueOrDefault(approver) + row.Count;
                 }
             }
-            else if (row.Action == AuditAction.PinDenied)
+            else if (row.Action == AuditAction.ApprovalDenied)
             {
                 declined += row.Count;
             }
@@ -557,7 +557,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
             .Select(each => (each.Key, each.Value))
             .FirstOrDefault();
 
-        return new EmployeeReportSuite(EmployeeReportVerdict.Available, request.Report,
+        return new EmployeeReportSuite(EmployeeReportVerdict.Reported, request.Report,
             request.Range, null, granted + declined > entries.Count,
             clock.Effective, currency)
         {
@@ -601,6 +601,23 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         return (operation, subject);
     }
 
+    /// <summary>The amount an approval row carries: its after-value when that is money in the store's
+    /// currency, otherwise none.</summary>
+    private Money? AmountOf(AuditValue value)
+    {
+        if (value.Kind != AuditValueKind.Money)
+        {
+            return null;
+        }
+
+        // Stored as the kind tag, the scaled units as a little-endian Int64, then the ASCII code.
+        var stored = value.ToStorage();
+        var code = System.Text.Encoding.ASCII.GetString(stored, 9, stored.Length - 9);
+        return string.Equals(code, currency.Code, StringComparison.Ordinal)
+            ? Money.FromScaledUnits(System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(stored.AsSpan(1, 8)), currency)
+            : null;
+    }
+
     // MARK: Sign-ins.
 
     // Every sign-in event over the window with the register it was made on, then the counts by
@@ -612,7 +629,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
             (ReadUserNames(connection), ReadRegisterNames(connection)));
         // Limit caps the listed events; the tally below counts every Login-category row in the
         // window.
-        var over = AuditOver(filter) with { Category = AuditCategory.Login, Limit = limit };
+        var over = AuditOver(filter) with { Category = AuditCategory.Authentication, Limit = limit };
         var rows = new List<SignInRow>();
         foreach (var entry in audit.Query(over))
         {
@@ -641,14 +658,14 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
             switch (row.Action)
             {
                 // A device unlock counts as a sign-in alongside a login.
-                case AuditAction.LoginSucceeded or AuditAction.DeviceUnlockSucceeded: signedIn += row.Count; break;
+                case AuditAction.Login or AuditAction.SessionUnlocked: signedIn += row.Count; break;
                 case AuditAction.LoginFailed: wrongPin += row.Count; break;
-                case AuditAction.LoginLockout: lockedOut += row.Count; break;
-                case AuditAction.SwitchResolved: reset += row.Count; break;
+                case AuditAction.Lockout: lockedOut += row.Count; break;
+                case AuditAction.PasswordChanged: reset += row.Count; break;
             }
         }
 
-        return new EmployeeReportSuite(EmployeeReportVerdict.Available, request.Report,
+        return new EmployeeReportSuite(EmployeeReportVerdict.Reported, request.Report,
             request.Range, null, totalCount > rows.Count, clock.Effective, currency)
         {
             SignInRows = rows,
@@ -658,14 +675,14 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
 
     private static SignInEvent? EventOf(AuditAction action) => action switch
     {
-        AuditAction.LoginSucceeded => SignInEvent.SignedIn,
-        AuditAction.LogoutPerformed => SignInEvent.SignedOut,
+        AuditAction.Login => SignInEvent.SignedIn,
+        AuditAction.Logout => SignInEvent.SignedOut,
         AuditAction.LoginFailed => SignInEvent.WrongPin,
-        AuditAction.LoginLockout => SignInEvent.LockedOut,
-        AuditAction.SwitchResolved => SignInEvent.Reset,
-        AuditAction.DeviceLocked => SignInEvent.DeviceLocked,
-        AuditAction.DeviceUnlockSucceeded => SignInEvent.DeviceUnlocked,
-        AuditAction.DeviceUnlockFailed => SignInEvent.DeviceUnlockFailed,
+        AuditAction.Lockout => SignInEvent.LockedOut,
+        AuditAction.PasswordChanged => SignInEvent.CredentialChanged,
+        AuditAction.SessionLocked => SignInEvent.ScreenLocked,
+        AuditAction.SessionUnlocked => SignInEvent.ScreenUnlocked,
+        AuditAction.UserSwitched => SignInEvent.Switched,
         _ => null,
     };
 
@@ -695,7 +712,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         // Sales are limited to finalised business days in the range. Returns and voids use the
         // plain day range on their own table.
         SalesReportPredicates.FinalisedDays(clauses, binds, filter.Range);
-        SalesReportPredicates.SaleDimensions(clauses, binds, filter, registerOnly: false);
+        SalesReportPredicates.SaleDimensions(clauses, binds, filter, lineGrain: false);
         // Clauses and binds are built in step, so the n-th bind fills the n-th clause's argument.
         return CatalogRead.Many(connection,
             SalesReportPredicates.Compose(select, clauses, tail), statement =>
@@ -712,7 +729,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         var clauses = new List<string>();
         var binds = new List<Action<sqlite3_stmt, int>>();
         SalesReportPredicates.Days(clauses, binds, "return_document", filter.Range);
-        SalesReportPredicates.ReturnDimensions(clauses, binds, filter, registerOnly: false);
+        SalesReportPredicates.ReturnDimensions(clauses, binds, filter, lineGrain: false);
         return CatalogRead.Many(connection,
             SalesReportPredicates.Compose(select, clauses, tail), statement =>
             {

@@ -202,12 +202,12 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
             bool unallocatable = total.ReturnedTaxable is not null && total.ReturnedCost is null;
             // Cost is complete only when both totals and the returned cost are known.
             CostAvailability cost = includeCost
-                ? (total.Cost is null || undated.Cost is null || unallocatable ? CostAvailability.Incomplete : CostAvailability.Costed)
-                : CostAvailability.NotRequested;
+                ? (total.Cost is null || undated.Cost is null || unallocatable ? CostAvailability.NotProjected : CostAvailability.Projected)
+                : CostAvailability.Withheld;
 
             // Only category and brand groupings depend on line snapshots, so only they count lines
             // lacking one.
-            int lines = grouping is SalesGrouping.ItemCategory or SalesGrouping.Brand
+            int lines = grouping is SalesGrouping.Category or SalesGrouping.Brand
                 ? ReadLinesWithoutSnapshot(connection, request)
                 : 0;
 
@@ -236,7 +236,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
                 includeCost ? SqliteSalesReportStore.UncostedMovements(connection, request.Filter) : 0,
                 calendar.DayOf(clock.Effective),
                 null,
-                grouping is SalesGrouping.ItemCategory or SalesGrouping.Brand ? ReadSnapshotFrom(connection, grouping) : null);
+                grouping is SalesGrouping.Category or SalesGrouping.Brand ? ReadSnapshotFrom(connection, grouping) : null);
         });
     }
 
@@ -865,7 +865,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
                 0,
                 clock.Effective,
                 currency,
-                CostAvailability.NotRequested,
+                CostAvailability.Withheld,
                 0,
                 0,
                 calendar.DayOf(clock.Effective),
@@ -876,8 +876,8 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
 
     private static bool IsDerived(SalesGrouping grouping)
     {
-        return grouping is SalesGrouping.DayOfMonth or SalesGrouping.WeekOfYear or SalesGrouping.MonthOfYear
-            or SalesGrouping.QuarterOfYear or SalesGrouping.Year or SalesGrouping.HourOfDay or SalesGrouping.DayOfWeek;
+        return grouping is SalesGrouping.Day or SalesGrouping.Week or SalesGrouping.Month
+            or SalesGrouping.Quarter or SalesGrouping.Year or SalesGrouping.HourOfDay or SalesGrouping.DayOfWeek;
     }
 
     // Sales with a payment of method class 3 key as 3, all others as 1.
@@ -900,7 +900,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
 
             // The category recorded on the line wins over the product's current one; a custom line
             // keys apart from every real category.
-            SalesGrouping.ItemCategory => ("FROM sale_line\nJOIN sale ON sale.uid = sale_line.sale_uid\nLEFT JOIN product ON product.uid = sale_line.product_uid\nLEFT JOIN category ON category.uid = product.category_uid",
+            SalesGrouping.Category => ("FROM sale_line\nJOIN sale ON sale.uid = sale_line.sale_uid\nLEFT JOIN product ON product.uid = sale_line.product_uid\nLEFT JOIN category ON category.uid = product.category_uid",
                 OtherItemKeyOr("coalesce(sale_line.category_uid, product.category_uid)"),
                 "coalesce(sale_line.category_name, category.name, '')"),
 
@@ -914,8 +914,8 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
 
             SalesGrouping.SaleType => ("FROM sale", SaleTypeKey, "''"),
 
-            SalesGrouping.DayOfMonth or SalesGrouping.WeekOfYear or SalesGrouping.MonthOfYear
-                or SalesGrouping.QuarterOfYear or SalesGrouping.Year or SalesGrouping.DayOfWeek
+            SalesGrouping.Day or SalesGrouping.Week or SalesGrouping.Month
+                or SalesGrouping.Quarter or SalesGrouping.Year or SalesGrouping.DayOfWeek
                 => ("FROM sale", "sale.business_day", "''"),
 
             SalesGrouping.HourOfDay => ("FROM sale", FormattableString.Invariant($"sale.occurred_at_utc / {HourBucketMicroseconds}"), "''"),
@@ -929,7 +929,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         switch (grouping)
         {
             case SalesGrouping.Product:
-            case SalesGrouping.ItemCategory:
+            case SalesGrouping.Category:
             case SalesGrouping.Brand:
             case SalesGrouping.Customer:
             case SalesGrouping.Cashier:
@@ -952,10 +952,10 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         DateOnly day = DateOnly.FromDayNumber(sqlite3_column_int(statement, 0));
         long ordinal = grouping switch
         {
-            SalesGrouping.DayOfMonth => day.DayNumber,
-            SalesGrouping.WeekOfYear => StartOfWeek(day).DayNumber,
-            SalesGrouping.MonthOfYear => day.Year * 12L + (day.Month - 1),
-            SalesGrouping.QuarterOfYear => day.Year * 4L + (day.Month - 1) / 3,
+            SalesGrouping.Day => day.DayNumber,
+            SalesGrouping.Week => StartOfWeek(day).DayNumber,
+            SalesGrouping.Month => day.Year * 12L + (day.Month - 1),
+            SalesGrouping.Quarter => day.Year * 4L + (day.Month - 1) / 3,
             SalesGrouping.Year => day.Year,
             SalesGrouping.DayOfWeek => (int)day.DayOfWeek,
             _ => throw new ArgumentOutOfRangeException(nameof(grouping)),
@@ -1247,8 +1247,8 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
                 SELECT return_document.occurred_at_utc / {HourBucketMicroseconds}, coalesce(sum(return_document.total_e4), 0) FROM return_document
                 """), false),
 
-            SalesGrouping.DayOfWeek or SalesGrouping.WeekOfYear or SalesGrouping.MonthOfYear
-                or SalesGrouping.QuarterOfYear or SalesGrouping.Year or SalesGrouping.DayOfMonth
+            SalesGrouping.DayOfWeek or SalesGrouping.Week or SalesGrouping.Month
+                or SalesGrouping.Quarter or SalesGrouping.Year or SalesGrouping.Day
                 => ("SELECT return_document.business_day, coalesce(sum(return_document.total_e4), 0) FROM return_document", false),
 
             _ => (string.Empty, false),
@@ -1331,7 +1331,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         List<string> predicates = [];
         List<Action<sqlite3_stmt, int>> binds = [];
         SalesReportPredicates.Days(predicates, binds, "return_document", request.Filter.Range);
-        SalesReportPredicates.ReturnDimensions(predicates, binds, request.Filter, lineAttributable: true);
+        SalesReportPredicates.ReturnDimensions(predicates, binds, request.Filter, lineGrain: true);
 
         sqlite3_stmt statement = SqliteCall.PrepareForRead(connection.Handle, SalesReportPredicates.Compose(projection, predicates, tail));
         try
@@ -1372,7 +1372,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         List<Action<sqlite3_stmt, int>> cogsBinds = [];
         SalesReportPredicates.Days(cogsPredicates, cogsBinds, "return_document", request.Filter.Range);
         SalesReportPredicates.ReturnDimensions(cogsPredicates, cogsBinds, request.Filter,
-            lineAttributable: true);
+            lineGrain: true);
         string visible = SalesReportPredicates.Compose(
             """
             SELECT DISTINCT return_document.uid AS return_uid, return_line.product_uid AS product_uid
@@ -1437,7 +1437,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         List<string> predicates = [];
         List<Action<sqlite3_stmt, int>> binds = [];
         SalesReportPredicates.Days(predicates, binds, "return_document", filter.Range);
-        SalesReportPredicates.ReturnDimensions(predicates, binds, filter, lineAttributable: true);
+        SalesReportPredicates.ReturnDimensions(predicates, binds, filter, lineGrain: true);
 
         long taxable = 0;
         {
@@ -1469,7 +1469,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
             List<string> costPredicates = [];
             List<Action<sqlite3_stmt, int>> costBinds = [];
             SalesReportPredicates.Days(costPredicates, costBinds, "return_document", filter.Range);
-            SalesReportPredicates.ReturnDimensions(costPredicates, costBinds, filter, lineAttributable: true);
+            SalesReportPredicates.ReturnDimensions(costPredicates, costBinds, filter, lineGrain: true);
             string visible = SalesReportPredicates.Compose(
                 """
                 SELECT DISTINCT return_document.uid AS return_uid, return_line.product_uid AS product_uid,
@@ -1685,7 +1685,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         List<string> predicates = [];
         List<Action<sqlite3_stmt, int>> binds = [];
         SalesReportPredicates.Days(predicates, binds, "return_document", filter.Range);
-        SalesReportPredicates.ReturnDimensions(predicates, binds, filter, lineAttributable: false);
+        SalesReportPredicates.ReturnDimensions(predicates, binds, filter, lineGrain: false);
 
         return CatalogRead.Many(
             connection,
@@ -1707,7 +1707,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         List<string> predicates = [];
         List<Action<sqlite3_stmt, int>> binds = [];
         SalesReportPredicates.Days(predicates, binds, "return_document", filter.Range);
-        SalesReportPredicates.ReturnDimensions(predicates, binds, filter, lineAttributable: false);
+        SalesReportPredicates.ReturnDimensions(predicates, binds, filter, lineGrain: false);
 
         sqlite3_stmt statement = SqliteCall.PrepareForRead(connection.Handle, SalesReportPredicates.Compose(
             "SELECT coalesce(sum(return_document.settled_to_khata_e4), 0) FROM return_document",
@@ -1730,7 +1730,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         List<string> predicates = [];
         List<Action<sqlite3_stmt, int>> binds = [];
         SalesReportPredicates.Days(predicates, binds, "return_document", filter.Range);
-        SalesReportPredicates.ReturnDimensions(predicates, binds, filter, lineAttributable: false);
+        SalesReportPredicates.ReturnDimensions(predicates, binds, filter, lineGrain: false);
 
         sqlite3_stmt statement = SqliteCall.PrepareForRead(connection.Handle, SalesReportPredicates.Compose(
             "SELECT coalesce(sum(return_document.total_e4), 0) FROM return_document",
@@ -1866,7 +1866,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         List<string> linePredicates = [];
         List<Action<sqlite3_stmt, int>> lineBinds = [];
         SalesReportPredicates.Days(linePredicates, lineBinds, "return_document", filter.Range);
-        SalesReportPredicates.ReturnDimensions(linePredicates, lineBinds, filter, lineAttributable: true);
+        SalesReportPredicates.ReturnDimensions(linePredicates, lineBinds, filter, lineGrain: true);
 
         int lines = CatalogRead.Count(
             connection,
@@ -1883,7 +1883,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         List<string> predicates = [];
         List<Action<sqlite3_stmt, int>> documentBinds = [];
         SalesReportPredicates.Days(predicates, documentBinds, "return_document", filter.Range);
-        SalesReportPredicates.ReturnDimensions(predicates, documentBinds, filter, lineAttributable: false);
+        SalesReportPredicates.ReturnDimensions(predicates, documentBinds, filter, lineGrain: false);
 
         sqlite3_stmt statement = SqliteCall.PrepareForRead(connection.Handle, SalesReportPredicates.Compose(
                 """
