@@ -117,7 +117,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
         if (!ReleaseVersion.TryParse(installedVersion, out var installed) || !installed.IsRelease)
         {
             return UpdateAvailability.Evaluate(
-                installedVersion, UpdateFetchOutcome.Read, null);
+                installedVersion, UpdateFetchOutcome.Verified, null);
         }
 
         string payload;
@@ -188,7 +188,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
         var items = appcast.Items ?? [];
         var report = UpdateAvailability.Evaluate(
             installedVersion,
-            UpdateFetchOutcome.Read,
+            UpdateFetchOutcome.Verified,
             items.Select(item => new UpdateCandidate(
                 item.Version, item.DownloadLink, item.UpdateSize, item.IsCriticalUpdate, item.Description)).ToArray(),
             channel);
@@ -241,7 +241,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             Report(LogLevel.Warning, "download_failed", LogField.Text("detail", exception.GetType().Name));
-            return new UpdateDownload(UpdateDownloadVerdict.Failed, version, null, 0);
+            return new UpdateDownload(UpdateDownloadVerdict.DownloadFailed, version, null, 0);
         }
 
         // Disk-space before any download, by the launcher's own arithmetic — the declared length
@@ -253,7 +253,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
         if (freeBytes >= 0 && freeBytes < required)
         {
             Report(LogLevel.Warning, "download_no_space", LogField.Text("version", version));
-            return new UpdateDownload(UpdateDownloadVerdict.NoSpace, version, null, required);
+            return new UpdateDownload(UpdateDownloadVerdict.NotEnoughDiskSpace, version, null, required);
         }
 
         // Removes a partial file left by an earlier attempt, so leftover bytes cannot be mixed
@@ -300,7 +300,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
         {
             Report(LogLevel.Warning, "download_failed", LogField.Text("detail", exception.GetType().Name));
             Discard(partial);
-            return new UpdateDownload(UpdateDownloadVerdict.Failed, version, null, 0);
+            return new UpdateDownload(UpdateDownloadVerdict.DownloadFailed, version, null, 0);
         }
 
         // An empty or missing file is treated as a failure even when no error was reported,
@@ -309,7 +309,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
         {
             Report(LogLevel.Warning, "download_failed", LogField.Text("detail", "incomplete"));
             Discard(partial);
-            return new UpdateDownload(UpdateDownloadVerdict.Failed, version, null, 0);
+            return new UpdateDownload(UpdateDownloadVerdict.DownloadFailed, version, null, 0);
         }
 
         // Signature-before-execution across downloads: the bytes on disk must verify against the
@@ -332,11 +332,11 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
         {
             Report(LogLevel.Warning, "download_failed", LogField.Text("detail", exception.GetType().Name));
             Discard(partial);
-            return new UpdateDownload(UpdateDownloadVerdict.Failed, version, null, 0);
+            return new UpdateDownload(UpdateDownloadVerdict.DownloadFailed, version, null, 0);
         }
 
         Report(LogLevel.Info, "download_finished", LogField.Text("version", version));
-        return new UpdateDownload(UpdateDownloadVerdict.Ready, version, target, 0);
+        return new UpdateDownload(UpdateDownloadVerdict.Downloaded, version, target, 0);
     }
 
     /// <inheritdoc />
@@ -386,7 +386,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
                 if (holder.Length > int.MaxValue)
                 {
                     Report(LogLevel.Warning, "installer_not_readable", LogField.Text("detail", "too_large"));
-                    return new UpdateHandoff(UpdateHandoffVerdict.Failed, offered.ToString());
+                    return new UpdateHandoff(UpdateHandoffVerdict.DownloadFailed, offered.ToString());
                 }
 
                 var installer = new byte[(int)holder.Length];
@@ -407,7 +407,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
                 Report(LogLevel.Warning, "installer_not_readable", LogField.Text("detail", exception.GetType().Name));
-                return new UpdateHandoff(UpdateHandoffVerdict.Failed, offered.ToString());
+                return new UpdateHandoff(UpdateHandoffVerdict.DownloadFailed, offered.ToString());
             }
 
             // UseShellExecute is true so that the installer's elevation prompt can appear; if the
@@ -438,7 +438,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
                 if (process is null)
                 {
                     Report(LogLevel.Warning, "installer_did_not_start");
-                    return new UpdateHandoff(UpdateHandoffVerdict.Failed, offered.ToString());
+                    return new UpdateHandoff(UpdateHandoffVerdict.StartFailed, offered.ToString());
                 }
             }
             catch (Win32Exception exception) when (exception.NativeErrorCode == ElevationDeclined)
@@ -449,7 +449,7 @@ public sealed class NetSparkleUpdateCheck : IUpdateCheck
             catch (Exception exception) when (exception is Win32Exception or InvalidOperationException)
             {
                 Report(LogLevel.Warning, "installer_failed_to_start", LogField.Text("detail", exception.GetType().Name));
-                return new UpdateHandoff(UpdateHandoffVerdict.Failed, offered.ToString());
+                return new UpdateHandoff(UpdateHandoffVerdict.StartFailed, offered.ToString());
             }
 
             // Never reports that an upgrade completed: Inno may still prompt to close the running app.

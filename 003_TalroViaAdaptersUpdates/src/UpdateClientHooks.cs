@@ -4,7 +4,7 @@ using System.Diagnostics;
 namespace TalroVia.Adapters.Updates;
 
 /// <summary>
-/// Test seams for the live <see cref="NetSparkleUpdateClient"/>.
+/// Test seams for the live <see cref="NetSparkleUpdateCheck"/>.
 /// </summary>
 public sealed class UpdateClientHooks
 {

@@ -14,7 +14,7 @@ using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation;
 
-public sealed partial class App : Application
+public sealed partial class App : Avalonia.Application
 {
     /// <summary>
     /// Where tokens.xaml is normally found, and where an experiment can point instead.

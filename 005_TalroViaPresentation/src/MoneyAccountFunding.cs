@@ -42,7 +42,7 @@ public sealed class MoneyAccountFunding : IMoneyAccountFunding
             if (!await model.BeginAsync(accountUid, direction).ConfigureAwait(true)) return false;
             // One surface is created on first use and reused for every later session, since the
             // model it binds to is the same instance.
-            var kept = surface ??= new MoneyAccountFundingSurface(model);
+            var kept = surface ??= new MoneyAccountFundingSurface { DataContext = model };
             // Asynchronous continuations keep the awaiting page from resuming inside the Closed
             // handler before the modal is closed.
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);

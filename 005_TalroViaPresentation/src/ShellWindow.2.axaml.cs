@@ -50,7 +50,7 @@ public sealed partial class ShellWindow : Window
         // top.
         var tile = new Grid();
         tile.Bind(AutomationProperties.NameProperty, new Binding(nameof(NavigationItemViewModel.AccessibleName)));
-        tile.Bind(ToolTip.TipProperty, new Binding(nameof(NavigationItemViewModel.ToolTip)));
+        tile.Bind(ToolTip.TipProperty, new Binding(nameof(NavigationItemViewModel.BadgeToolTip)));
 
         // The negative left margin pulls the 3-pixel marker outside the tile's layout slot, to the
         // very left edge of the item.
@@ -88,7 +88,7 @@ public sealed partial class ShellWindow : Window
             StrokeLineCap = PenLineCap.Round,
             StrokeJoin = PenLineJoin.Round
         };
-        glyph.Bind(Path.DataProperty, new Binding(nameof(NavigationItemViewModel.IconData)));
+        glyph.Bind(Path.DataProperty, new Binding(nameof(NavigationItemViewModel.IconGeometry)));
         glyph.Bind(Shape.StrokeProperty, SelectedItemBinding(NavigationTileBrushes.Icon));
         icon.Child = glyph;
 

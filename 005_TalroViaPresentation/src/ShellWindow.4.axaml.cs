@@ -33,21 +33,21 @@ public sealed partial class ShellWindow : Window
         root.Children.Add(chip);
         chip.Classes.Add("status");
         chip.Classes.Add("chip");
-        chip.BindClass("ok", new Binding("IsOk"), null);
-        chip.BindClass("dim", new Binding("IsDim"), null);
-        chip.BindClass("info", new Binding("IsInfo"), null);
+        chip.BindClass("ok", new Binding("IsGood"), null);
+        chip.BindClass("dim", new Binding("IsNeutral"), null);
+        chip.BindClass("info", new Binding("IsWorking"), null);
         chip.BindClass("warn", new Binding("IsWarning"), null);
-        chip.BindClass("fail", new Binding("IsFailure"), null);
-        // The "!" negates the binding, so the chip gets the inert class whenever IsInteractive is
+        chip.BindClass("fail", new Binding("IsProblem"), null);
+        // The "!" negates the binding, so the chip gets the inert class whenever CanActivate is
         // false.
-        chip.BindClass("inert", new Binding("!IsInteractive"), null);
+        chip.BindClass("inert", new Binding("!CanActivate"), null);
         // Clearing MinHeight lets the fixed 28-pixel height apply even if a theme sets a larger
         // minimum height.
         chip.MinHeight = 0;
         chip.Height = 28;
         chip.AddHandler(Button.ClickEvent, OnChipActivate, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        chip.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
-        chip.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
+        chip.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
+        chip.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
 
         var content = new StackPanel
         {
@@ -61,8 +61,8 @@ public sealed partial class ShellWindow : Window
         glyph.Classes.Add("status-glyph");
         // The icon and the loader bind to opposite values of IsBusy, so exactly one of them shows
         // in the slot.
-        glyph.Bind(Visual.IsVisibleProperty, new Binding("!IsBusy"));
-        glyph.Bind(SymbolIcon.SymbolProperty, new Binding("Symbol"));
+        glyph.Bind(Visual.IsVisibleProperty, new Binding("IsStill"));
+        glyph.Bind(SymbolIcon.SymbolProperty, new Binding("Glyph"));
 
         var loader = new BrandLoader
         {
@@ -72,7 +72,7 @@ public sealed partial class ShellWindow : Window
             IsHitTestVisible = false
         };
         content.Children.Add(loader);
-        loader.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
+        loader.Bind(Visual.IsVisibleProperty, new Binding("IsSpinning"));
 
         var reading = new TextBlock();
         content.Children.Add(reading);

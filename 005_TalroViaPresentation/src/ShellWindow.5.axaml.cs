@@ -10,9 +10,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using FluentIcons.Avalonia;
 using TalroVia.Application.Licensing;
-using TalroVia.Application.Operations;
 using TalroVia.Domain.Licensing;
-using TalroVia.Presentation.Services;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation;

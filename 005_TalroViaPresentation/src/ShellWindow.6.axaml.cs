@@ -12,12 +12,12 @@ public sealed partial class ShellWindow : Window
 {
     public ShellWindow()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
     }
 
     /// <summary>
     /// Builds the navigation row; its data context should supply Label, BadgeText, HasBadge,
-    /// ToolTip and AutomationName.
+    /// BadgeToolTip and AccessibleName.
     /// </summary>
     internal static Control BuildNavigationRow()
     {
@@ -31,8 +31,8 @@ public sealed partial class ShellWindow : Window
         // without clashing with other rows.
         var scope = new NameScope();
         NameScope.SetNameScope(row, scope);
-        row.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
-        row.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
+        row.Bind(ToolTip.TipProperty, new Binding("BadgeToolTip"));
+        row.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
 
         // The hover bar is added before the selection bar, so when both show, the selection bar
         // draws on top.

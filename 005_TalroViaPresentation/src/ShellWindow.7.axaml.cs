@@ -29,10 +29,10 @@ public sealed partial class ShellWindow : Window
 
         var iconHost = new Panel { VerticalAlignment = VerticalAlignment.Top };
         // All three icons share one cell; each shows only while its flag (IsInfo, IsWarning,
-        // IsError) is true, so at most one should be set.
+        // IsDanger) is true, so at most one should be set.
         iconHost.Children.Add(CreateToastIcon(Symbol.Info, "BrarivanInfoBrush", "IsInfo"));
         iconHost.Children.Add(CreateToastIcon(Symbol.Warning, "BrarivanWarningTextBrush", "IsWarning"));
-        iconHost.Children.Add(CreateToastIcon(Symbol.ErrorCircle, "BrarivanDangerTextBrush", "IsError"));
+        iconHost.Children.Add(CreateToastIcon(Symbol.ErrorCircle, "BrarivanDangerTextBrush", "IsDanger"));
         layout.Children.Add(iconHost);
 
         var body = new StackPanel
@@ -44,8 +44,8 @@ public sealed partial class ShellWindow : Window
         layout.Children.Add(body);
 
         var message = new TextBlock();
-        // Bindings take the card's DataContext, which must expose Message, HasLink and LinkText.
-        message.Bind(TextBlock.TextProperty, new Binding("Message"));
+        // Bindings take the card's DataContext, which must expose Text, HasLink and LinkText.
+        message.Bind(TextBlock.TextProperty, new Binding("Text"));
         message.TextWrapping = TextWrapping.Wrap;
         body.Children.Add(message);
 

@@ -1,12 +1,17 @@
 using System;
+using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Platform.Storage;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.Status;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 
@@ -19,6 +24,131 @@ namespace TalroVia.Presentation;
 /// </summary>
 public sealed partial class ShellWindow : Window
 {
+    /// <summary>The name the layout gives the region business screens are shown in.</summary>
+    private const string ContentRegionName = "ContentRegion";
+
+    // The element that held focus when the menu overlay opened, given back when it closes.
+    private IInputElement? focusBeforeMenuOverlay;
+
+    // The shown page whose menu hiding the shell follows; null when the page hides nothing.
+    private IHidesMenus? followedPage;
+
+    /// <summary>
+    /// The shell over <paramref name="shell"/>: the layout's lists get their templates, the view
+    /// model's menu overlay and the window's size and place are followed, and scan feedback
+    /// listens to this window.
+    /// </summary>
+    public ShellWindow(ShellViewModel shell)
+        : this()
+    {
+        ArgumentNullException.ThrowIfNull(shell);
+        DataContext = shell;
+
+        // A rail row is its category's tile; the sub-menu and foot rows are items of their own.
+        RailList.ItemTemplate = new FuncDataTemplate<NavigationCategoryViewModel>(
+            (category, _) => new ContentControl { Content = category?.Tile, ContentTemplate = NavigationTileTemplate });
+        FootList.ItemTemplate = NavigationTileTemplate;
+        SubMenuList.ItemTemplate = new FuncDataTemplate<NavigationItemViewModel>((_, _) => BuildNavigationRow());
+        StatusChips.ItemTemplate = new FuncDataTemplate<StatusChipViewModel>((_, _) => BuildStatusChipItem());
+        ToastStack.ItemTemplate = new FuncDataTemplate<ToastEntry>((_, _) => BuildToastCard());
+        LockLayer.ContentTemplate = SignInTemplate;
+
+        shell.PropertyChanged += OnShellPropertyChanged;
+        shell.ScanBeep?.Attach(this);
+        Opened += (_, _) => FitToScreen();
+        PositionChanged += (_, _) => KeepWithinWorkArea();
+        PropertyChanged += (_, e) =>
+        {
+            if (e.Property == WindowStateProperty || e.Property == ClientSizeProperty)
+            {
+                KeepWithinWorkArea();
+            }
+        };
+        // The bands above the page come and go with the session, so the lock layer is fitted on
+        // every layout pass; an unchanged margin costs nothing.
+        LayoutUpdated += (_, _) => FitLockLayer();
+        Closed += (_, _) => shell.PropertyChanged -= OnShellPropertyChanged;
+    }
+
+    private void OnShellPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(ShellViewModel.IsMenuOverlayOpen) && sender is ShellViewModel shell)
+        {
+            OnMenuOverlayChanged(shell.IsMenuOverlayOpen);
+        }
+    }
+
+    /// <summary>
+    /// Opens <paramref name="surface"/> over the whole shell, above the page and its chrome, until
+    /// <see cref="CloseModal"/> takes it away.
+    /// </summary>
+    public void ShowModal(ModalSurface surface)
+    {
+        ArgumentNullException.ThrowIfNull(surface);
+        if (!ModalHost.Children.Contains(surface))
+        {
+            ModalHost.Children.Add(surface);
+        }
+
+        surface.IsOpen = true;
+    }
+
+    /// <summary>Closes a surface <see cref="ShowModal"/> opened; one not open here is ignored.</summary>
+    public void CloseModal(ModalSurface surface)
+    {
+        ArgumentNullException.ThrowIfNull(surface);
+        surface.IsOpen = false;
+        ModalHost.Children.Remove(surface);
+    }
+
+    /// <summary>
+    /// Lowers the window's minimum size to what its screen can hold, less the frame the window
+    /// manager draws, so a small screen never forces the window past its edges.
+    /// </summary>
+    private void FitMinimumToScreen()
+    {
+        if (UsableRoom() is not { } room)
+        {
+            return;
+        }
+
+        var chrome = WindowChrome();
+        MinWidth = Math.Min(MinWidth, Math.Max(0, room.Width - chrome.Width));
+        MinHeight = Math.Min(MinHeight, Math.Max(0, room.Height - chrome.Height));
+    }
+
+    /// <summary>
+    /// After a screen is placed: the lock layer is fitted to the chrome the screen left, and the
+    /// screen takes the keyboard once it is laid out, unless something visible already has it.
+    /// </summary>
+    private void RefreshScreenFor(Control screen)
+    {
+        FitLockLayer();
+        Dispatcher.UIThread.Post(() => RestoreFocusIfLost(screen), DispatcherPriority.Loaded);
+    }
+
+    /// <summary>A press on a notice card puts the notice away.</summary>
+    private void OnToastPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is Control { DataContext: ToastEntry entry } && DataContext is ShellViewModel shell)
+        {
+            shell.Toasts.Dismiss(entry.Id);
+        }
+    }
+
+    /// <summary>A notice's link opens the folder it names, and the notice goes.</summary>
+    private void OnToastLinkClick(object? sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        if (sender is not Control { DataContext: ToastEntry { FolderPath: { } folder } entry })
+        {
+            return;
+        }
+
+        (DataContext as ShellViewModel)?.Toasts.Dismiss(entry.Id);
+        ViewTasks.Observe(Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(folder)));
+    }
+
     private void OnMenuOverlayChanged(bool open)
     {
         if (open)
@@ -175,7 +305,7 @@ public sealed partial class ShellWindow : Window
         // PointToScreen gives device pixels, so the overflow is divided by the screen's scaling to
         // get window units. For example, a frame bottom at 1100, a work-area bottom at 1040 and
         // scaling 1.5 give an overflow of 40.
-        var frameBottom = PointToScreen(new Point(0, Bounds.Height)).Y;
+        var frameBottom = this.PointToScreen(new Point(0, Bounds.Height)).Y;
         var overflow = (frameBottom - screen.WorkingArea.Bottom) / screen.Scaling;
         // The two-unit dead band on each side keeps small rounding from setting and lifting the
         // cap on alternate ticks.

@@ -4,48 +4,6 @@ using TalroVia.Application.Sync;
 namespace TalroVia.Adapters.Lan;
 
 /// <summary>
-/// What one served branch exchange was about.
-/// </summary>
-public enum BranchExchangeKind
-{
-    /// <summary>Something this port did not recognise was asked for, then closed.</summary>
-    Unknown,
-
-    /// <summary>A newly paired branch was enrolled.</summary>
-    Pairing,
-
-    /// <summary>An owner on another terminal asked this terminal to sign it in.</summary>
-    CoordinatorClaim,
-
-    /// <summary>A peer pulled change feed frames.</summary>
-    Replication,
-
-    /// <summary>A peer pulled stream set frames.</summary>
-    StreamSet,
-
-    /// <summary>A peer pulled document frames.</summary>
-    Document,
-
-    /// <summary>A peer pulled the shared document set manifest.</summary>
-    SharedDataset,
-
-    /// <summary>A peer pulled the revocation list.</summary>
-    Revocation,
-
-    /// <summary>A peer pulled the master installation identity.</summary>
-    MasterIdentity,
-
-    /// <summary>A peer pulled the shared document key envelopes.</summary>
-    Credentials,
-
-    /// <summary>A peer asked which build this role ships and whether it may link to it.</summary>
-    PeerVersion,
-
-    /// <summary>A peer renewed a held order lease on a head office terminal.</summary>
-    HeldOrderClaim,
-}
-
-/// <summary>
 /// What one exchange on an accepted branch connection amounted to. Each handler has its own verdict
 /// type; this puts them side by side under one tag so callers log one shape and assert on one
 /// discriminant.
@@ -108,9 +66,7 @@ public static class BranchExchange
         // The one byte is tested against both enums by cast; this relies on pairing and
         // replication kinds having disjoint numeric values, so a value added to either enum must
         // not collide with the other or it will be routed to whichever branch is tested first.
-        if ((PairingMessageKind)kind is PairingMessageKind.Pair
-                 or PairingMessageKind.RenewAuthority
-                 or PairingMessageKind.Revoke)
+        if ((PairingMessageKind)kind is PairingMessageKind.Claim)
         {
             // The original kind is passed along because one handler serves pair, authority renewal
             // and revoke, and it needs to know which of the three it is answering.
@@ -124,7 +80,7 @@ public static class BranchExchange
                 default);
         }
 
-        if ((ReplicationMessageKind)kind == ReplicationMessageKind.Claim)
+        if ((ReplicationMessageKind)kind == ReplicationMessageKind.CoordinatorClaimRequest)
         {
             await ReplicationExchange.ServeClaimAsync(
                 connection, payload, claimSigner, cancellationToken).ConfigureAwait(false);
@@ -145,7 +101,7 @@ public static class BranchExchange
 
         // Manifest and document set requests share one outcome kind; the handler receives the raw
         // kind to tell them apart.
-        if ((ReplicationMessageKind)kind is ReplicationMessageKind.SetManifestRequest or ReplicationMessageKind.DocumentSetRequest)
+        if ((ReplicationMessageKind)kind is ReplicationMessageKind.SharedManifestRequest or ReplicationMessageKind.SharedRowRequest)
         {
             // sharedData may be null here when this role serves no shared dataset; the handler
             // gets it as is.
@@ -164,7 +120,7 @@ public static class BranchExchange
 
         // Revocation, master identity, credentials, version and held order requests each forward
         // an optional delegate or registry that may be null for this role.
-        if ((ReplicationMessageKind)kind == ReplicationMessageKind.RevocationRequest)
+        if ((ReplicationMessageKind)kind == ReplicationMessageKind.RevocationListRequest)
         {
             var verdict = await ReplicationExchange.ServeRevocationsAsync(
                 connection, payload, revocations, serving, cancellationToken).ConfigureAwait(false);
@@ -180,7 +136,7 @@ public static class BranchExchange
             return new BranchExchangeOutcome(BranchExchangeKind.MasterIdentity, default, verdict);
         }
 
-        if ((ReplicationMessageKind)kind == ReplicationMessageKind.CredentialsRequest)
+        if ((ReplicationMessageKind)kind == ReplicationMessageKind.CredentialRequest)
         {
             var verdict = await ReplicationExchange.ServeCredentialsAsync(
                 connection, payload, credentials, serving, cancellationToken).ConfigureAwait(false);
@@ -188,7 +144,7 @@ public static class BranchExchange
             return new BranchExchangeOutcome(BranchExchangeKind.Credentials, default, verdict);
         }
 
-        if ((ReplicationMessageKind)kind == ReplicationMessageKind.PeerVersionRequest)
+        if ((ReplicationMessageKind)kind == ReplicationMessageKind.PeerVersionReport)
         {
             var verdict = await ReplicationExchange.ServePeerVersionAsync(
                 connection, payload, peerVersion, serving, cancellationToken).ConfigureAwait(false);

@@ -8,7 +8,7 @@ namespace TalroVia.Adapters.Lan;
 public static class PairingExchange
 {
     /// <summary>
-    /// Run the whole exchange from the joining branch's side. A <see cref="PairingVerdict.Accepted"/> verdict comes with the
+    /// Run the whole exchange from the joining branch's side. A <see cref="PairingVerdict.Granted"/> verdict comes with the
     /// grant; every other verdict comes alone.
     /// </summary>
     public static async Task<(PairingVerdict Verdict, PairingGrant? Grant)> RequestAsync(PeerConnection connection,
@@ -18,7 +18,7 @@ public static class PairingExchange
         ArgumentNullException.ThrowIfNull(claim);
         // The claim goes out before any read; the answering side reads nothing else first, so this
         // order is the whole protocol.
-        await WriteAsync(connection, PairingMessageKind.PairingClaim, PairingWire.Encode(claim), cancellationToken)
+        await WriteAsync(connection, PairingMessageKind.Claim, PairingWire.Encode(claim), cancellationToken)
             .ConfigureAwait(false);
         // One framed answer, capped at 16384 bytes like every pairing frame, and bounded by the
         // pairing timeout.
@@ -27,13 +27,13 @@ public static class PairingExchange
             .ConfigureAwait(false);
         // A grant counts only when both the kind and the payload decode; a grant kind with an
         // undecodable body falls through.
-        if ((PairingMessageKind)answerKind == PairingMessageKind.PairingGrant && PairingWire.TryDecodeGrant(answerPayload, out var grant))
-            return (PairingVerdict.Accepted, grant);
-        if ((PairingMessageKind)answerKind == PairingMessageKind.PairingRefuse && PairingWire.TryDecodeRefusal(answerPayload, out var refusal))
+        if ((PairingMessageKind)answerKind == PairingMessageKind.Grant && PairingWire.TryDecodeGrant(answerPayload, out var grant))
+            return (PairingVerdict.Granted, grant);
+        if ((PairingMessageKind)answerKind == PairingMessageKind.Refusal && PairingWire.TryDecodeRefusal(answerPayload, out var refusal))
             return (refusal, null);
         // Any other answer, including an unknown kind or an unreadable refusal, is reported as an
         // identity mismatch, never as accepted.
-        return (PairingVerdict.IdentityMismatch, null);
+        return (PairingVerdict.RefusedCodeWrong, null);
     }
 
     /// <summary>
@@ -52,11 +52,11 @@ public static class PairingExchange
         PairingClaim? claim = null;
         // A wrong kind, a failed decode or a null claim are all refused the same way, so redeem is
         // never called with a bad claim.
-        if (kind != PairingMessageKind.PairingClaim || !PairingWire.TryDecodeClaim(payload, out claim) || claim is null)
+        if (kind != PairingMessageKind.Claim || !PairingWire.TryDecodeClaim(payload, out claim) || claim is null)
         {
-            await WriteAsync(connection, PairingMessageKind.PairingRefuse,
-                    PairingWire.Encode(PairingVerdict.IdentityMismatch), cancellationToken).ConfigureAwait(false);
-            return PairingVerdict.IdentityMismatch;
+            await WriteAsync(connection, PairingMessageKind.Refusal,
+                    PairingWire.Encode(PairingVerdict.RefusedCodeWrong), cancellationToken).ConfigureAwait(false);
+            return PairingVerdict.RefusedCodeWrong;
         }
 
         // The local certificate hash goes to redeem so the decision can be tied to the certificate
@@ -64,11 +64,11 @@ public static class PairingExchange
         var outcome = await redeem(claim, connection.LocalCertificateHash, cancellationToken).ConfigureAwait(false);
         // An accepted verdict without a grant cannot be sent as a grant, so it goes out as a
         // refusal carrying Accepted; the caller still receives Accepted.
-        if (outcome.Verdict == PairingVerdict.Accepted && outcome.Grant is { } accepted)
-            await WriteAsync(connection, PairingMessageKind.PairingGrant,
+        if (outcome.Verdict == PairingVerdict.Granted && outcome.Grant is { } accepted)
+            await WriteAsync(connection, PairingMessageKind.Grant,
                 PairingWire.Encode(accepted), cancellationToken).ConfigureAwait(false);
         else
-            await WriteAsync(connection, PairingMessageKind.PairingRefuse,
+            await WriteAsync(connection, PairingMessageKind.Refusal,
                 PairingWire.Encode(outcome.Verdict), cancellationToken).ConfigureAwait(false);
         return outcome.Verdict;
     }

@@ -51,7 +51,7 @@ public sealed class PeerChannelOptions
         // An unpaired branch has nothing to check against, so every peer is answered NoCertificate
         // rather than judged loosely; identity stays null.
         return pinned is null
-            ? PeerTrustVerdict.NoCertificate
+            ? PeerTrustVerdict.RefusedNoCertificate
             : PeerTrustPolicy.Evaluate(presented, pinned, BranchUid, isRevoked, now, out identity);
     }
 }

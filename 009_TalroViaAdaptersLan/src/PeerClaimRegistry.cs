@@ -28,7 +28,7 @@ public sealed class PeerClaimRegistry(Func<CancellationToken, Task<PeerConnectio
         {
             connection = await connect(cancellationToken).ConfigureAwait(false);
             return connection is null
-                ? new ClaimOutcome(ClaimVerdict.Unreachable, null, null, 0, 0)
+                ? new ClaimOutcome(ClaimVerdict.CoordinatorUnreachable, null, null, 0, 0)
                 : await ReplicationExchange.ClaimHeldOrderAsync(connection, request, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception e) when (e is IOException or System.Net.Sockets.SocketException or OperationCanceledException
@@ -36,7 +36,7 @@ public sealed class PeerClaimRegistry(Func<CancellationToken, Task<PeerConnectio
         {
             // Reported once per site so a down peer does not flood diagnostics on every ask.
             Core.Diagnostics.Faults.ReportOnce(e, "PeerClaimRegistry.Ask");
-            return new ClaimOutcome(ClaimVerdict.Unreachable, null, null, 0, 0);
+            return new ClaimOutcome(ClaimVerdict.CoordinatorUnreachable, null, null, 0, 0);
         }
         finally
         {

@@ -12,7 +12,7 @@ public sealed class PeerSharedDataset : ISharedDatasetServer
     /// <summary>
     /// True when the last refusal was an UNREADABLE ANSWER rather than an identified one.
     /// </summary>
-    public bool LastAnswerWasUnreadable => Refusal == TalroVia.Application.Sync.ReplicationRefusal.UndeclaredKind;
+    public bool LastAnswerWasUnreadable => Refusal == TalroVia.Application.Sync.ReplicationRefusal.Unreadable;
 
     private readonly Func<CancellationToken, Task<PeerConnection>> connect;
 

@@ -54,11 +54,11 @@ public readonly record struct ReplicationServingRole(BranchRole Role, int OwnOrd
 {
     /// <summary>Root or own: does this host serve chunks originated by that device?</summary>
     public bool MayServe(int deviceOrdinal)
-        => Role == BranchRole.Root || deviceOrdinal == OwnOrdinal;
+        => Role == BranchRole.Coordinator || deviceOrdinal == OwnOrdinal;
 
     /// <summary>May relay a peer's directory to other peers (LAN-8): root only.</summary>
-    public bool MayRelay => Role == BranchRole.Root;
+    public bool MayRelay => Role == BranchRole.Coordinator;
 
     /// <summary>Arbitrates the offline case-2 scan-in race (LAN-9): the root only.</summary>
-    public bool MayArbitrate => Role == BranchRole.Root;
+    public bool MayArbitrate => Role == BranchRole.Coordinator;
 }

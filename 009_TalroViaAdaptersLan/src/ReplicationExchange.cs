@@ -29,7 +29,7 @@ public static class ReplicationExchange
         // The request goes out in full before the reply is read. A failed write throws here and
         // nothing is read.
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.Request, ReplicationWire.Encode(request),
+            connection, (byte)ReplicationMessageKind.Request, ReplicationWire.Encode(request),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -40,15 +40,15 @@ public static class ReplicationExchange
 
         // A chunk frame that fails to decode falls through to `Unreadable`. It is never read as a
         // refusal, even though the frame kind was correct.
-        if (kind == ReplicationWire.Chunk
+        if (kind == (byte)ReplicationMessageKind.Chunk
             && ReplicationWire.TryDecodeChunk(bytes, out ReplicationChunk? chunk)
             && chunk is not null)
         {
-            return new ReplicationReply(chunk, ReplicationRefusal.None);
+            return new ReplicationReply(chunk, default);
         }
         // Only a refusal the peer actually sent and that decodes is passed through as the peer's
         // reason. Anything else is reported as `Unreadable` below.
-        if (kind == ReplicationWire.Refusal
+        if (kind == (byte)ReplicationMessageKind.Refusal
             && ReplicationWire.TryDecodeRefusal(bytes, out ReplicationRefusal refusal))
         {
             return new ReplicationReply(null, refusal);
@@ -72,7 +72,7 @@ public static class ReplicationExchange
         ArgumentNullException.ThrowIfNull(request);
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.SharedManifestRequest, SharedDatasetWire.Encode(request),
+            connection, (byte)ReplicationMessageKind.SharedManifestRequest, SharedDatasetWire.Encode(request),
             SharedDatasetWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -83,13 +83,13 @@ public static class ReplicationExchange
 
         // The shared-dataset exchange uses `SharedDatasetWire.MaximumPayload` on both sides, not
         // the replication limit. The serving side writes with the same value.
-        if (kind == ReplicationWire.SharedManifestChunk
+        if (kind == (byte)ReplicationMessageKind.SharedManifestPage
             && SharedDatasetWire.TryDecodeManifestPage(bytes, out SharedManifestPage? page)
             && page is not null)
         {
-            return new SharedManifestReply(page, ReplicationRefusal.None);
+            return new SharedManifestReply(page, default);
         }
-        if (kind == ReplicationWire.Refusal
+        if (kind == (byte)ReplicationMessageKind.Refusal
             && ReplicationWire.TryDecodeRefusal(bytes, out ReplicationRefusal refusal))
         {
             return new SharedManifestReply(null, refusal);
@@ -109,7 +109,7 @@ public static class ReplicationExchange
         ArgumentNullException.ThrowIfNull(request);
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.SharedRowRequest, SharedDatasetWire.Encode(request),
+            connection, (byte)ReplicationMessageKind.SharedRowRequest, SharedDatasetWire.Encode(request),
             SharedDatasetWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -118,13 +118,13 @@ public static class ReplicationExchange
             LanEndpoints.ReplicationExchangeTimeout,
             cancellationToken).ConfigureAwait(false);
 
-        if (kind == ReplicationWire.SharedRowChunk
+        if (kind == (byte)ReplicationMessageKind.SharedRowPage
             && SharedDatasetWire.TryDecodeRowPage(bytes, out SharedRowPage? page)
             && page is not null)
         {
-            return new SharedRowReply(page, ReplicationRefusal.None);
+            return new SharedRowReply(page, default);
         }
-        if (kind == ReplicationWire.Refusal
+        if (kind == (byte)ReplicationMessageKind.Refusal
             && ReplicationWire.TryDecodeRefusal(bytes, out ReplicationRefusal refusal))
         {
             return new SharedRowReply(null, refusal);
@@ -143,7 +143,7 @@ public static class ReplicationExchange
         // Stream-set requests and chunks share `ReplicationWire.MaximumPayload` with single-stream
         // chunks.
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.StreamSetRequest, ReplicationWire.Encode(request),
+            connection, (byte)ReplicationMessageKind.StreamSetRequest, ReplicationWire.Encode(request),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -152,13 +152,13 @@ public static class ReplicationExchange
             LanEndpoints.ReplicationExchangeTimeout,
             cancellationToken).ConfigureAwait(false);
 
-        if (kind == ReplicationWire.StreamSetChunk
+        if (kind == (byte)ReplicationMessageKind.StreamSetChunk
             && ReplicationWire.TryDecodeStreamSetChunk(bytes, out StreamSetChunk? chunk)
             && chunk is not null)
         {
-            return new StreamSetReply(chunk, ReplicationRefusal.None);
+            return new StreamSetReply(chunk, default);
         }
-        if (kind == ReplicationWire.Refusal
+        if (kind == (byte)ReplicationMessageKind.Refusal
             && ReplicationWire.TryDecodeRefusal(bytes, out ReplicationRefusal refusal))
         {
             return new StreamSetReply(null, refusal);
@@ -205,7 +205,7 @@ public static class ReplicationExchange
         if (!serving.MayServe(request.DeviceOrdinal))
         {
             await RefuseAsync(
-                connection, ReplicationRefusal.NotHeldByThisPeer, cancellationToken).ConfigureAwait(false);
+                connection, ReplicationRefusal.NotThisTillsStream, cancellationToken).ConfigureAwait(false);
             return ReplicationServeVerdict.RefusedNotThisTillsStream;
         }
 
@@ -220,7 +220,7 @@ public static class ReplicationExchange
         }
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.Chunk, ReplicationWire.Encode(chunk),
+            connection, (byte)ReplicationMessageKind.Chunk, ReplicationWire.Encode(chunk),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         // `Served` means a chunk frame was written. Every other verdict above means a refusal
@@ -258,7 +258,7 @@ public static class ReplicationExchange
         if (!serving.MayRelay)
         {
             await RefuseAsync(
-                connection, ReplicationRefusal.NotHeldByThisPeer, cancellationToken).ConfigureAwait(false);
+                connection, ReplicationRefusal.NotThisTillsStream, cancellationToken).ConfigureAwait(false);
             return ReplicationServeVerdict.RefusedNotThisTillsStream;
         }
 
@@ -281,7 +281,7 @@ public static class ReplicationExchange
         }
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.StreamSetChunk, ReplicationWire.Encode(chunk),
+            connection, (byte)ReplicationMessageKind.StreamSetChunk, ReplicationWire.Encode(chunk),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
         return ReplicationServeVerdict.Served;
     }
@@ -315,7 +315,7 @@ public static class ReplicationExchange
         if (!serving.MayRelay)
         {
             await RefuseAsync(
-                connection, ReplicationRefusal.NotHeldByThisPeer, cancellationToken).ConfigureAwait(false);
+                connection, ReplicationRefusal.NotThisTillsStream, cancellationToken).ConfigureAwait(false);
             return ReplicationServeVerdict.RefusedNotThisTillsStream;
         }
         // A missing server is checked only after pairing and role. A peer that is unpaired or not
@@ -350,7 +350,7 @@ public static class ReplicationExchange
             }
 
             await BranchFraming.WriteAsync(
-                connection, ReplicationWire.SharedManifestChunk, SharedDatasetWire.Encode(page),
+                connection, (byte)ReplicationMessageKind.SharedManifestPage, SharedDatasetWire.Encode(page),
                 SharedDatasetWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
         }
         else
@@ -372,7 +372,7 @@ public static class ReplicationExchange
             }
 
             await BranchFraming.WriteAsync(
-                connection, ReplicationWire.SharedRowChunk, SharedDatasetWire.Encode(page),
+                connection, (byte)ReplicationMessageKind.SharedRowPage, SharedDatasetWire.Encode(page),
                 SharedDatasetWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
         }
 
@@ -397,7 +397,7 @@ public static class ReplicationExchange
         // Documents use `DocumentWire.MaximumPayload` for both the request and the reply. The
         // serving side writes its chunk with the same limit.
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.DocumentRequest, DocumentWire.Encode(request),
+            connection, (byte)ReplicationMessageKind.DocumentRequest, DocumentWire.Encode(request),
             DocumentWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -411,24 +411,24 @@ public static class ReplicationExchange
         // never runs, and `refusal` stays `Unreadable`.
         var refusal = ReplicationRefusal.Unreadable;
         // `TryDecodeChunk` reports a local decode refusal through `refusal` even when it fails.
-        // The final return reads it so that `UnknownStream` survives and is not flattened into
+        // The final return reads it so that `DocumentPartsDisagree` survives and is not flattened into
         // `Unreadable`.
-        if (kind == ReplicationWire.DocumentChunk
+        if (kind == (byte)ReplicationMessageKind.DocumentChunk
             && DocumentWire.TryDecodeChunk(bytes, out DocumentChunk? chunk, out refusal)
             && chunk is not null)
         {
-            return new DocumentReply(chunk, ReplicationRefusal.None);
+            return new DocumentReply(chunk, default);
         }
-        if (kind == ReplicationWire.Refusal
+        if (kind == (byte)ReplicationMessageKind.Refusal
             && ReplicationWire.TryDecodeRefusal(bytes, out ReplicationRefusal peerRefusal))
         {
             return new DocumentReply(null, peerRefusal);
         }
 
-        // Only `UnknownStream` from the local decode is passed through. Any other local decode
+        // Only `DocumentPartsDisagree` from the local decode is passed through. Any other local decode
         // outcome, including one the decoder did not set, is reported as `Unreadable`.
-        return new DocumentReply(null, refusal == ReplicationRefusal.UnknownStream
-            ? ReplicationRefusal.UnknownStream
+        return new DocumentReply(null, refusal == ReplicationRefusal.DocumentPartsDisagree
+            ? ReplicationRefusal.DocumentPartsDisagree
             : ReplicationRefusal.Unreadable);
     }
 
@@ -469,7 +469,7 @@ public static class ReplicationExchange
         if (!serving.MayServe(request.DeviceOrdinal))
         {
             await RefuseAsync(
-                connection, ReplicationRefusal.NotHeldByThisPeer, cancellationToken).ConfigureAwait(false);
+                connection, ReplicationRefusal.NotThisTillsStream, cancellationToken).ConfigureAwait(false);
             return ReplicationServeVerdict.RefusedNotThisTillsStream;
         }
 
@@ -482,7 +482,7 @@ public static class ReplicationExchange
         }
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.DocumentChunk, DocumentWire.Encode(chunk),
+            connection, (byte)ReplicationMessageKind.DocumentChunk, DocumentWire.Encode(chunk),
             DocumentWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
         return ReplicationServeVerdict.Served;
     }
@@ -490,8 +490,8 @@ public static class ReplicationExchange
     /// <summary>Asks the peer on <paramref name="connection"/> to prove it is the coordinator, and checks the answer.</summary>
     /// <remarks>
     /// The proof is checked through <paramref name="verifier"/>. A reply that is not a readable proof is
-    /// <see cref="CoordinatorClaimVerdict.NotMaster"/>, an empty proof is <see cref="CoordinatorClaimVerdict.Unanswered"/>,
-    /// and a signature that does not verify is <see cref="CoordinatorClaimVerdict.MasterUnverified"/>.
+    /// <see cref="CoordinatorClaimVerdict.Declined"/>, an empty proof is <see cref="CoordinatorClaimVerdict.Unavailable"/>,
+    /// and a signature that does not verify is <see cref="CoordinatorClaimVerdict.Forged"/>.
     /// </remarks>
     public static async Task<CoordinatorClaimVerdict> ClaimAsync(
         PeerConnection connection,
@@ -503,7 +503,7 @@ public static class ReplicationExchange
         ArgumentNullException.ThrowIfNull(verifier);
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.CoordinatorClaim, CoordinatorClaim.Encode(challenge),
+            connection, (byte)ReplicationMessageKind.CoordinatorClaimRequest, CoordinatorClaim.Encode(challenge),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -512,25 +512,25 @@ public static class ReplicationExchange
             LanEndpoints.ReplicationExchangeTimeout,
             cancellationToken).ConfigureAwait(false);
 
-        // Anything short of a well-formed proof is NotMaster, whether the reply was a refusal or a reply this
+        // Anything short of a well-formed proof is Declined, whether the reply was a refusal or a reply this
         // build cannot read.
-        if (kind != ReplicationWire.CoordinatorProof
+        if (kind != (byte)ReplicationMessageKind.CoordinatorClaimProof
             || !CoordinatorClaim.TryDecodeProof(bytes, out byte[]? signature))
         {
-            return CoordinatorClaimVerdict.NotMaster;
+            return CoordinatorClaimVerdict.Declined;
         }
         // An empty answer is the well-formed shape a peer sends when it has nothing to sign with.
         if (signature!.Length == 0)
         {
-            return CoordinatorClaimVerdict.Unanswered;
+            return CoordinatorClaimVerdict.Unavailable;
         }
 
         // The verifier checks the signature against the payload built from the challenge this side
         // sent, never against anything taken from the reply. A proof made for a different
         // challenge therefore does not verify.
         return verifier.Verifies(CoordinatorClaim.PayloadFor(challenge), signature)
-            ? CoordinatorClaimVerdict.Verified
-            : CoordinatorClaimVerdict.MasterUnverified;
+            ? CoordinatorClaimVerdict.Proved
+            : CoordinatorClaimVerdict.Forged;
     }
 
     /// <summary>Answers a claim challenge with a signature from <paramref name="signer"/>.</summary>
@@ -558,8 +558,8 @@ public static class ReplicationExchange
         }
 
         // An unreadable challenge gets a refusal frame, not an empty proof. `ClaimAsync` reports
-        // that as `NotMaster`, whereas a peer with nothing to sign with is reported as
-        // `Unanswered`.
+        // that as `Declined`, whereas a peer with nothing to sign with is reported as
+        // `Unavailable`.
         if (!CoordinatorClaim.TryDecodeChallenge(payload, out CoordinatorClaimChallenge challenge))
         {
             await RefuseAsync(
@@ -568,13 +568,13 @@ public static class ReplicationExchange
         }
 
         // A signer that returns null still produces a reply. It is sent as an empty proof, which
-        // `ClaimAsync` reads as `Unanswered` and not as `NotMaster`. The return value tells the
+        // `ClaimAsync` reads as `Unavailable` and not as `Declined`. The return value tells the
         // caller that no signature went out.
         byte[]? signature = signer.Sign(CoordinatorClaim.PayloadFor(challenge));
 
         await BranchFraming.WriteAsync(
             connection,
-            ReplicationWire.CoordinatorProof,
+            (byte)ReplicationMessageKind.CoordinatorClaimProof,
             CoordinatorClaim.Encode(signature ?? Array.Empty<byte>()),
             ReplicationWire.MaximumPayload,
             cancellationToken).ConfigureAwait(false);
@@ -594,7 +594,7 @@ public static class ReplicationExchange
         ArgumentNullException.ThrowIfNull(request);
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.ClaimRequest, HeldOrderClaimWire.Encode(request),
+            connection, (byte)ReplicationMessageKind.HeldOrderClaimRequest, HeldOrderClaimWire.Encode(request),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -606,10 +606,10 @@ public static class ReplicationExchange
         // Any reply other than a decodable verdict, including a refusal frame, becomes
         // `Unavailable` with no names and zero counters. A caller cannot tell a coordinator's
         // refusal from an unreadable reply.
-        return kind == ReplicationWire.ClaimVerdict
+        return kind == (byte)ReplicationMessageKind.HeldOrderClaimVerdict
             && HeldOrderClaimWire.TryDecodeVerdict(bytes, out ClaimOutcome outcome)
             ? outcome
-            : new ClaimOutcome(ClaimVerdict.Unavailable, null, null, 0L, 0L);
+            : new ClaimOutcome(ClaimVerdict.CoordinatorUnreachable, null, null, 0L, 0L);
     }
 
     /// <summary>Answers a held-order claim from <paramref name="registry"/>.</summary>
@@ -652,7 +652,7 @@ public static class ReplicationExchange
         // `registry.Claim` runs only after pairing, role and decode have all passed, so a refused
         // or unreadable claim never reaches the registry.
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.ClaimVerdict,
+            connection, (byte)ReplicationMessageKind.HeldOrderClaimVerdict,
             HeldOrderClaimWire.Encode(registry.Claim(request)), ReplicationWire.MaximumPayload,
             cancellationToken).ConfigureAwait(false);
         return ReplicationServeVerdict.Served;
@@ -671,7 +671,7 @@ public static class ReplicationExchange
         // The branch is sent in the request and is checked again in the reply below, so a reply
         // that names a different branch is discarded.
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.RevocationRequest, RevocationWire.EncodeRequest(branchUid),
+            connection, (byte)ReplicationMessageKind.RevocationListRequest, RevocationWire.EncodeRequest(branchUid),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -683,7 +683,7 @@ public static class ReplicationExchange
         // The branch named inside the reply must equal the one asked about. A well-formed list for
         // another branch is discarded just like a refusal, so `null` never means "no revocations";
         // an empty list does.
-        if (kind != ReplicationWire.RevocationList
+        if (kind != (byte)ReplicationMessageKind.RevocationList
             || !RevocationWire.TryDecode(bytes, out Guid named, out IReadOnlyList<RevokedDevice> devices)
             || named != branchUid)
         {
@@ -743,7 +743,7 @@ public static class ReplicationExchange
         }
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.RevocationList,
+            connection, (byte)ReplicationMessageKind.RevocationList,
             RevocationWire.Encode(branchUid, devices), ReplicationWire.MaximumPayload,
             cancellationToken).ConfigureAwait(false);
         return ReplicationServeVerdict.Served;
@@ -756,7 +756,7 @@ public static class ReplicationExchange
         ArgumentNullException.ThrowIfNull(connection);
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.MasterIdentityRequest, MasterIdentityWire.EncodeRequest(branchUid),
+            connection, (byte)ReplicationMessageKind.MasterIdentityRequest, MasterIdentityWire.EncodeRequest(branchUid),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -765,7 +765,7 @@ public static class ReplicationExchange
             LanEndpoints.ReplicationExchangeTimeout,
             cancellationToken).ConfigureAwait(false);
 
-        if (kind != ReplicationWire.MasterIdentity
+        if (kind != (byte)ReplicationMessageKind.MasterIdentity
             || !MasterIdentityWire.TryDecode(bytes, out MasterIdentity? identity)
             || identity is null)
         {
@@ -838,7 +838,7 @@ public static class ReplicationExchange
         // This uses the same 2,097,152-byte limit as the read in `FetchMasterIdentityAsync`. The
         // two must stay equal.
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.MasterIdentity, bytes, 2_097_152,
+            connection, (byte)ReplicationMessageKind.MasterIdentity, bytes, 2_097_152,
             cancellationToken).ConfigureAwait(false);
         return ReplicationServeVerdict.Served;
     }
@@ -850,7 +850,7 @@ public static class ReplicationExchange
         ArgumentNullException.ThrowIfNull(connection);
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.BranchCredentialRequest, BranchCredentialWire.EncodeRequest(branchUid),
+            connection, (byte)ReplicationMessageKind.CredentialRequest, BranchCredentialWire.EncodeRequest(branchUid),
             ReplicationWire.MaximumPayload, cancellationToken).ConfigureAwait(false);
 
         (byte kind, byte[] bytes) = await BranchFraming.ReadAsync(
@@ -859,7 +859,7 @@ public static class ReplicationExchange
             LanEndpoints.ReplicationExchangeTimeout,
             cancellationToken).ConfigureAwait(false);
 
-        if (kind != ReplicationWire.BranchCredential
+        if (kind != (byte)ReplicationMessageKind.Credentials
             || !BranchCredentialWire.TryDecode(bytes, out BranchCredentialSet? set)
             || set is null)
         {
@@ -931,7 +931,7 @@ public static class ReplicationExchange
         // This uses the same 1,048,576-byte limit as the read in `FetchCredentialsAsync`. The two
         // must stay equal.
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.BranchCredential, bytes, 1_048_576,
+            connection, (byte)ReplicationMessageKind.Credentials, bytes, 1_048_576,
             cancellationToken).ConfigureAwait(false);
         return ReplicationServeVerdict.Served;
     }
@@ -953,13 +953,13 @@ public static class ReplicationExchange
         }
 
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.PeerVersion, bytes, ReplicationWire.MaximumPayload, cancellationToken)
+            connection, (byte)ReplicationMessageKind.PeerVersionReport, bytes, ReplicationWire.MaximumPayload, cancellationToken)
             .ConfigureAwait(false);
 
         (byte kind, byte[] ack) = await BranchFraming.ReadAsync(
             connection, 1, LanEndpoints.ReplicationExchangeTimeout, cancellationToken).ConfigureAwait(false);
 
-        return kind == ReplicationWire.PeerVersionAck && PeerVersionWire.IsAck(ack);
+        return kind == (byte)ReplicationMessageKind.PeerVersionAck && PeerVersionWire.IsAck(ack);
     }
 
     /// <summary>Records the version a peer reported over <paramref name="connection"/>.</summary>
@@ -1017,7 +1017,7 @@ public static class ReplicationExchange
         // The acknowledgement is written with a one-byte limit, matching the one-byte read limit
         // in `ReportVersionAsync`. Growing the ack means changing both limits together.
         await BranchFraming.WriteAsync(
-            connection, ReplicationWire.PeerVersionAck, PeerVersionWire.EncodeAck(),
+            connection, (byte)ReplicationMessageKind.PeerVersionAck, PeerVersionWire.EncodeAck(),
             1, cancellationToken).ConfigureAwait(false);
         return ReplicationServeVerdict.Served;
     }
@@ -1030,7 +1030,7 @@ public static class ReplicationExchange
         PeerConnection connection, ReplicationRefusal refusal, CancellationToken cancellationToken)
     {
         return BranchFraming.WriteAsync(
-            connection, ReplicationWire.Refusal, ReplicationWire.Encode(refusal),
+            connection, (byte)ReplicationMessageKind.Refusal, ReplicationWire.Encode(refusal),
             ReplicationWire.MaximumPayload, cancellationToken);
     }
 }

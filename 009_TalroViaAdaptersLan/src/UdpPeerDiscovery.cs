@@ -30,8 +30,8 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
     private readonly ConcurrentDictionary<string, DateTimeOffset> answered = new(StringComparer.Ordinal);
     private readonly IdentityClashWatch clashWatch = new(
         LanEndpoints.PeerFreshness,
-        maximumTracked: 256,
-        maximumDissenters: 8);
+        maximumDevices: 256,
+        maximumSightingsPerDevice: 8);
 
     private readonly int discoveryPort;
     private readonly Action<PeerNudge, IPAddress>? onNudge;
@@ -387,13 +387,13 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
     {
         if (!ManualMasterAddress.TryParse(text, out var parsed, out var problem) || parsed is null)
         {
-            return new ManualAddressResult(ManualAddressVerdict.Malformed, string.Empty, null, null, problem);
+            return new ManualAddressResult(ManualAddressVerdict.NotAnAddress, string.Empty, null, null, problem);
         }
 
         var client = socket;
         if (disposed || client is null)
         {
-            return new ManualAddressResult(ManualAddressVerdict.DiscoveryUnavailable, parsed!.Host, null, null);
+            return new ManualAddressResult(ManualAddressVerdict.CannotListen, parsed!.Host, null, null);
         }
 
         // A hostname resolves through one IPv4 lookup.
@@ -413,7 +413,7 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
 
             if (address is null)
             {
-                return new ManualAddressResult(ManualAddressVerdict.Unresolvable, parsed.Host, null, null);
+                return new ManualAddressResult(ManualAddressVerdict.NameNotFound, parsed.Host, null, null);
             }
         }
 
@@ -423,8 +423,8 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
         if (IsThisComputer(address))
         {
             // This computer's own listener hears its own announcements back, so asking itself proves nothing.
-            return new ManualAddressResult(ManualAddressVerdict.Malformed, addressText, null, null,
-                ManualAddressProblem.ThisComputer);
+            return new ManualAddressResult(ManualAddressVerdict.NotAnAddress, addressText, null, null,
+                ManualAddressProblem.NotAnotherComputer);
         }
 
         // Stamped on the system clock, the one the listener stamps discoveries with.
@@ -447,12 +447,12 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
         }
         catch (SocketException)
         {
-            return new ManualAddressResult(ManualAddressVerdict.Silent, addressText, null, null);
+            return new ManualAddressResult(ManualAddressVerdict.NothingAnswered, addressText, null, null);
         }
         catch (ObjectDisposedException)
         {
             // Shutdown closed the socket between the check above and this send.
-            return new ManualAddressResult(ManualAddressVerdict.DiscoveryUnavailable, addressText, null, null);
+            return new ManualAddressResult(ManualAddressVerdict.CannotListen, addressText, null, null);
         }
 
         DiscoveredPeer? answer = null;
@@ -476,12 +476,12 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
             // Silence here covers both a missing answer within ProbeWait and a cancelled wait; a
             // cancelled probe is reported as Silent instead of throwing, unless the Delay itself
             // throws.
-            return new ManualAddressResult(ManualAddressVerdict.Silent, addressText, null, null);
+            return new ManualAddressResult(ManualAddressVerdict.NothingAnswered, addressText, null, null);
         }
 
         if (expectedBranch is { } branch && answer.Advertisement.BranchUid != branch)
         {
-            return new ManualAddressResult(ManualAddressVerdict.DifferentSubnet, addressText, answer, null);
+            return new ManualAddressResult(ManualAddressVerdict.AnotherShop, addressText, answer, null);
         }
 
         // The portal machine rides the answer, so a short wait on top of the listen already paid for.
@@ -513,15 +513,15 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
 
         if (beacon is null)
         {
-            return new ManualAddressResult(ManualAddressVerdict.NoMasterPc, addressText, answer, null);
+            return new ManualAddressResult(ManualAddressVerdict.NotTheMasterPc, addressText, answer, null);
         }
 
-        // The result is rebuilt with PeerSource.ManualProbe and recorded again under the same
+        // The result is rebuilt with PeerSource.ManualAddress and recorded again under the same
         // device id. That replaces the Announcement entry the listener stored, and it refreshes
         // lastHeard.
-        var endpoint = new DiscoveredPeer(answer.Advertisement, addressText, PeerSource.ManualProbe);
+        var endpoint = new DiscoveredPeer(answer.Advertisement, addressText, PeerSource.ManualAddress);
         Record(endpoint, clock.SystemUtc);
-        return new ManualAddressResult(ManualAddressVerdict.Connected, addressText, endpoint, beacon);
+        return new ManualAddressResult(ManualAddressVerdict.Found, addressText, endpoint, beacon);
     }
 
     /// <summary>The first directory entry whose announcement came from this address, heard since the probe
@@ -602,8 +602,8 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
             {
                 // A datagram that is plainly ours but from another protocol version says one thing in the
                 // log: the address is right, the software isn't.
-                if (refusal is PeerAdvertisementRefusal.OtherDirection
-                    or PeerAdvertisementRefusal.AnotherNetwork)
+                if (refusal is PeerAdvertisementRefusal.PeerProtocolTooOld
+                    or PeerAdvertisementRefusal.PeerProtocolTooNew)
                 {
                     ReportProtocolMismatch(refusal, received.RemoteEndPoint.Address.ToString());
                 }
@@ -625,7 +625,7 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
                 continue;
             }
 
-            Record(new DiscoveredPeer(heard, heardFrom.ToString(), PeerSource.Announcement), clock.SystemUtc);
+            Record(new DiscoveredPeer(heard, heardFrom.ToString(), PeerSource.Broadcast), clock.SystemUtc);
         }
     }
 

@@ -28,7 +28,7 @@ public sealed class WindowsElevatedFirewallCommands : IElevatedFirewallCommandRu
 
     /// <summary>
     /// Joins the given netsh argument strings into one elevated cmd run behind a single consent
-    /// prompt. It reports Declined, LaunchFailed or Completed, and Completed means only that cmd
+    /// prompt. It reports Declined, Failed or Ran, and Ran means only that cmd
     /// exited, not that each netsh succeeded.
     /// </summary>
     public async Task<ElevatedRunVerdict> RunAsync(IReadOnlyList<string> netshArguments,
@@ -39,7 +39,7 @@ public sealed class WindowsElevatedFirewallCommands : IElevatedFirewallCommandRu
         // failure without starting a process.
         if (netshArguments.Count == 0 || !System.OperatingSystem.IsWindows())
         {
-            return ElevatedRunVerdict.LaunchFailed;
+            return ElevatedRunVerdict.Failed;
         }
 
         // Every argument becomes one "netsh ..." command, the commands joined with " & ";
@@ -64,7 +64,7 @@ public sealed class WindowsElevatedFirewallCommands : IElevatedFirewallCommandRu
             using var process = Process.Start(info);
             if (process is null)
             {
-                return ElevatedRunVerdict.LaunchFailed;
+                return ElevatedRunVerdict.Failed;
             }
 
             // WaitForExitAsync under a linked deadline; a timeout or cancellation reports
@@ -80,12 +80,12 @@ public sealed class WindowsElevatedFirewallCommands : IElevatedFirewallCommandRu
             catch (OperationCanceledException)
             {
                 // The elevated process is not killed here; it is only abandoned by this caller.
-                return ElevatedRunVerdict.LaunchFailed;
+                return ElevatedRunVerdict.Failed;
             }
 
             // The exit code is not read, so a failing netsh inside the compound still reports
-            // Completed.
-            return ElevatedRunVerdict.Completed;
+            // Ran.
+            return ElevatedRunVerdict.Ran;
         }
         catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled)
         {
@@ -95,11 +95,11 @@ public sealed class WindowsElevatedFirewallCommands : IElevatedFirewallCommandRu
         {
             // Any other native launch error, such as a missing executable, is a launch failure
             // rather than a decline.
-            return ElevatedRunVerdict.LaunchFailed;
+            return ElevatedRunVerdict.Failed;
         }
         catch (System.InvalidOperationException)
         {
-            return ElevatedRunVerdict.LaunchFailed;
+            return ElevatedRunVerdict.Failed;
         }
     }
 }

@@ -96,7 +96,7 @@ public sealed class WindowsFirewallInspector : IFirewallInspector
 
         return Convert.ToInt32(value, CultureInfo.InvariantCulture) switch
         {
-            ModifyStateOk => FirewallPolicyModifyState.Ok,
+            ModifyStateOk => FirewallPolicyModifyState.Allowed,
             ModifyStateGroupPolicyOverride => FirewallPolicyModifyState.GroupPolicyOverride,
             ModifyStateInboundBlocked => FirewallPolicyModifyState.InboundBlocked,
             _ => FirewallPolicyModifyState.Unknown
@@ -166,8 +166,8 @@ public sealed class WindowsFirewallInspector : IFirewallInspector
         // Only a value of 2 maps to Out; any other value, including a failed read that gives 0,
         // becomes In.
         var direction = Number(GetProperty(rule, "Direction")) == 2
-            ? FirewallRuleDirection.Out
-            : FirewallRuleDirection.In;
+            ? FirewallRuleDirection.Outbound
+            : FirewallRuleDirection.Inbound;
         // Only a value of 1 maps to Allow; anything else, including 0 from a failed read, becomes
         // Block.
         var action = Number(GetProperty(rule, "Action")) == 1

@@ -66,7 +66,7 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
         // Identify is posted without the device proof, so it never passes through the signing
         // transport and cannot fail with the device-key failure.
         var reply = await SendUnsignedAsync("onboarding/identify", body, cancellationToken).ConfigureAwait(false);
-        return Answer(
+        return Answer<OnboardingIdentifyResponse, IdentifyResult>(
             "identify", reply, success: [200], sentTicket: false,
             map: AccessCloudMapping.FromWire);
     }
@@ -81,7 +81,7 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
             .ConfigureAwait(false);
         // Both 201 and 200 count as success, so a repeated post with the same idempotency key that
         // the server answers with 200 still reads as created.
-        return Answer(
+        return Answer<OnboardingBusinessResponse, BusinessCreated>(
             "create_business", reply, success: [201, 200], sentTicket: request.Ticket is not null,
             map: AccessCloudMapping.FromWire);
     }
@@ -94,7 +94,7 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
         var body = Serialise(AccessCloudMapping.ToWire(request));
         var reply = await SendSignedAsync("onboarding/devices", body, request.IdempotencyKey, request.Ticket, cancellationToken)
             .ConfigureAwait(false);
-        return Answer(
+        return Answer<OnboardingDeviceResponse, DeviceAdded>(
             "add_device", reply, success: [201, 200], sentTicket: request.Ticket is not null,
             map: AccessCloudMapping.FromWire);
     }
@@ -106,10 +106,10 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
         ArgumentNullException.ThrowIfNull(request);
         var body = Serialise(AccessCloudMapping.ToWire(request));
         // Check-in carries neither an idempotency key nor a ticket, so an expired-ticket code on
-        // it is read as NoAnswer.
+        // it is read as Unreachable.
         var reply = await SendSignedAsync("devices/self/check-in", body, idempotencyKey: null, ticket: null, cancellationToken)
             .ConfigureAwait(false);
-        return Answer(
+        return Answer<DeviceCheckInResponse, CheckInResult>(
             "check_in", reply, success: [200], sentTicket: false,
             map: AccessCloudMapping.FromWire);
     }
@@ -171,18 +171,18 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
                     if (value is null)
                     {
                         failure = new AccessCallFailure(
-                            AccessCallFailureKind.UnreadableAnswer, UnreadableAnswer, string.Empty, null, reply.Status);
+                            AccessCallFailureKind.Other, UnreadableAnswer, string.Empty, null, reply.Status);
                     }
                 }
                 catch (WireException)
                 {
                     failure = new AccessCallFailure(
-                        AccessCallFailureKind.UnreadableAnswer, UnreadableAnswer, string.Empty, null, reply.Status);
+                        AccessCallFailureKind.Other, UnreadableAnswer, string.Empty, null, reply.Status);
                 }
                 catch (FormatException)
                 {
                     failure = new AccessCallFailure(
-                        AccessCallFailureKind.UnreadableAnswer, UnreadableAnswer, string.Empty, null, reply.Status);
+                        AccessCallFailureKind.Other, UnreadableAnswer, string.Empty, null, reply.Status);
                 }
             }
             else
@@ -272,7 +272,7 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
         catch (DeviceAuthenticationException)
         {
             return new Reply(0, [], null, new AccessCallFailure(
-                AccessCallFailureKind.Unknown, DeviceKeyUnavailable, string.Empty));
+                AccessCallFailureKind.Other, DeviceKeyUnavailable, string.Empty));
         }
     }
 
@@ -282,7 +282,7 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
         /// One shared no-answer reply: status 0, empty body, no retry hint.
         /// </summary>
         public static readonly Reply NoAnswer = new(
-            0, [], null, new AccessCallFailure(AccessCallFailureKind.NoAnswer, string.Empty, string.Empty));
+            0, [], null, new AccessCallFailure(AccessCallFailureKind.Unreachable, string.Empty, string.Empty));
 
         /// <summary>
         /// Only the status is printed, keeping the body out of any log or debugger text.

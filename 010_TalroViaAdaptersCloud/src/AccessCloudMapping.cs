@@ -29,8 +29,8 @@ internal static class AccessCloudMapping
         Edition(request.Edition));
 
     /// <summary>
-    /// The profile's licence slot is always sent empty. A tax registration is sent only when the
-    /// request carries one, with its kind read case- and space-insensitively.
+    /// A tax registration is sent only when the request carries one, with its kind read case- and
+    /// space-insensitively.
     /// </summary>
     public static OnboardingBusinessRequest ToWire(CreateBusinessRequest request) => new(
         BusinessType(request.BusinessType),
@@ -43,8 +43,7 @@ internal static class AccessCloudMapping
             request.Profile.MobileE164,
             request.Profile.TaxRegistration is { } tax
                 ? new TelmeZo.Contracts.TaxRegistration(TaxKind(tax.Kind), tax.Value)
-                : null,
-            Licence: null),
+                : null),
         new OnboardingAdministrator(request.AdministratorUsername, request.AdministratorDisplayName),
         Registration(request.Device, request.SoftFingerprint, request.ComputerName),
         Signals(request.MachineSignals),
@@ -67,8 +66,8 @@ internal static class AccessCloudMapping
         request.AppVersion,
         request.Reason switch
         {
-            TalroVia.Application.Onboarding.Access.CheckInReason.Periodic => TelmeZo.Contracts.CheckInReason.Periodic,
-            TalroVia.Application.Onboarding.Access.CheckInReason.ApplicationStart => TelmeZo.Contracts.CheckInReason.ApplicationStart,
+            TalroVia.Application.Onboarding.Access.CheckInReason.Scheduled => TelmeZo.Contracts.CheckInReason.Scheduled,
+            TalroVia.Application.Onboarding.Access.CheckInReason.CheckNow => TelmeZo.Contracts.CheckInReason.CheckNow,
             _ => throw new ArgumentOutOfRangeException(nameof(request), request.Reason, "A check-in has two reasons."),
         },
         Edition(request.Edition),
@@ -79,11 +78,11 @@ internal static class AccessCloudMapping
     /// checks.
     /// </summary>
     public static DeviceEditionNoticeRequest ToWire(EditionNoticeRequest request) => new(
-        ContractVersion: 1,
-        ApplicationEdition: Edition(request.Edition),
+        SchemaVersion: 1,
+        Edition: Edition(request.Edition),
         AppVersion: request.AppVersion,
-        Soft: Fingerprint(request.SoftFingerprint),
-        Signals: Signals(request.MachineSignals));
+        SoftFingerprint: Fingerprint(request.SoftFingerprint),
+        MachineSignals: Signals(request.MachineSignals));
 
     public static IdentifyResult? FromWire(OnboardingIdentifyResponse wire)
     {
@@ -93,18 +92,18 @@ internal static class AccessCloudMapping
         {
             return null;
         }
-        // A route this build does not know becomes None, which turns the whole answer into null.
+        // A route this build does not know becomes null, which turns the whole answer into null.
         var route = wire.Route switch
         {
             OnboardingRoute.NewBusiness => IdentifyRoute.NewBusiness,
-            OnboardingRoute.AddDevice => IdentifyRoute.AddDevice,
-            OnboardingRoute.ExistingDevice => IdentifyRoute.ExistingDevice,
-            _ => IdentifyRoute.None,
+            OnboardingRoute.KnownBusiness => IdentifyRoute.KnownBusiness,
+            OnboardingRoute.TrialUsedOnThisComputer => IdentifyRoute.TrialUsedOnThisComputer,
+            _ => (IdentifyRoute?)null,
         };
         KnownBusiness? known = null;
-        // Only the add-device route carries a known business. For the other routes it is ignored
-        // even when present.
-        if (route is IdentifyRoute.AddDevice)
+        // Only the known-business route carries a known business. For the other routes it is
+        // ignored even when present.
+        if (route is IdentifyRoute.KnownBusiness)
         {
             var wireKnown = wire.KnownBusiness;
             var standing = wireKnown is not null ? Standing(wireKnown.Licence) : null;
@@ -120,9 +119,9 @@ internal static class AccessCloudMapping
                 wireKnown.Administrator.DisplayName,
                 standing);
         }
-        return route is IdentifyRoute.None
+        return route is not { } answered
             ? null
-            : new IdentifyResult(route, new OnboardingTicket(wire.Ticket.Value, Instant(wire.Ticket.ExpiresAt)), wire.Account.Email, wire.Account.DisplayName, known, Support(wire.Support));
+            : new IdentifyResult(answered, new OnboardingTicket(wire.Ticket.Value, Instant(wire.Ticket.ExpiresAt)), wire.Account.Email, wire.Account.DisplayName, known, Support(wire.Support));
     }
 
     public static BusinessCreated? FromWire(OnboardingBusinessResponse wire)
@@ -164,13 +163,13 @@ internal static class AccessCloudMapping
         // read.
         var outcome = wire.Outcome switch
         {
-            OnboardingDeviceOutcome.Added => DeviceAddedOutcome.Added,
-            OnboardingDeviceOutcome.AlreadyOnTheList => DeviceAddedOutcome.AlreadyKnown,
-            OnboardingDeviceOutcome.DeviceCapExceeded => DeviceAddedOutcome.CapExceeded,
-            _ => DeviceAddedOutcome.None,
+            OnboardingDeviceOutcome.Joined => DeviceAddedOutcome.Joined,
+            OnboardingDeviceOutcome.Confirmed => DeviceAddedOutcome.Confirmed,
+            OnboardingDeviceOutcome.AlreadyActive => DeviceAddedOutcome.AlreadyActive,
+            _ => (DeviceAddedOutcome?)null,
         };
-        return outcome is not DeviceAddedOutcome.None
-            ? new DeviceAdded(Guid.Parse(wire.BusinessId, CultureInfo.InvariantCulture), outcome, wire.Ordinal, standing, token, Support(wire.Support), wire.BusinessRecord is { } record ? Record(record) : null)
+        return outcome is { } added
+            ? new DeviceAdded(Guid.Parse(wire.BusinessId, CultureInfo.InvariantCulture), added, wire.Ordinal, standing, token, Support(wire.Support), wire.BusinessRecord is { } record ? Record(record) : null)
             : null;
     }
 
@@ -219,7 +218,7 @@ internal static class AccessCloudMapping
     /// despite the suppression.
     /// </summary>
     private static SoftFingerprintV1 Fingerprint(SoftFingerprint fingerprint) => new(
-        ContractVersion: 1,
+        FingerprintVersion: 1,
         Platform: Platform(fingerprint.Platform),
         InstallationId: Hash(fingerprint.InstallationId)!,
         OsVersion: fingerprint.OsVersion,
@@ -248,63 +247,63 @@ internal static class AccessCloudMapping
     private static DevicePlatform Platform(AccessPlatform platform) => platform switch
     {
         AccessPlatform.Windows => DevicePlatform.Windows,
-        AccessPlatform.Android => DevicePlatform.Android,
-        AccessPlatform.Ios => DevicePlatform.Ios,
+        AccessPlatform.MacOs => DevicePlatform.Macos,
+        AccessPlatform.Linux => DevicePlatform.Linux,
         _ => throw new ArgumentOutOfRangeException(nameof(platform), platform, "The contract names three platforms."),
     };
 
     private static ProductEdition Edition(TalroVia.Core.Editions.ProductEdition edition) => edition switch
     {
-        TalroVia.Core.Editions.ProductEdition.NanoPos => TelmeZo.Contracts.ProductEdition.NanoPos,
         TalroVia.Core.Editions.ProductEdition.Lite => TelmeZo.Contracts.ProductEdition.Lite,
-        TalroVia.Core.Editions.ProductEdition.Standard => TelmeZo.Contracts.ProductEdition.Standard,
+        TalroVia.Core.Editions.ProductEdition.Basic => TelmeZo.Contracts.ProductEdition.Basic,
+        TalroVia.Core.Editions.ProductEdition.Professional => TelmeZo.Contracts.ProductEdition.Professional,
         _ => throw new ArgumentOutOfRangeException(nameof(edition), edition, "A build is one of three editions."),
     };
 
     /// <summary>Absence, or an edition this build does not know, is "unspecified".</summary>
     private static TalroVia.Core.Editions.ProductEdition? Edition(ProductEdition? edition) => edition switch
     {
-        TelmeZo.Contracts.ProductEdition.NanoPos => TalroVia.Core.Editions.ProductEdition.NanoPos,
         TelmeZo.Contracts.ProductEdition.Lite => TalroVia.Core.Editions.ProductEdition.Lite,
-        TelmeZo.Contracts.ProductEdition.Standard => TalroVia.Core.Editions.ProductEdition.Standard,
+        TelmeZo.Contracts.ProductEdition.Basic => TalroVia.Core.Editions.ProductEdition.Basic,
+        TelmeZo.Contracts.ProductEdition.Professional => TalroVia.Core.Editions.ProductEdition.Professional,
         _ => null,
     };
 
     /// <summary>
     /// The wire has fewer business kinds than the application. Extra kinds fold into the nearest
-    /// wire kind, so Cosmetics becomes Pharmacy and Clothing becomes Other. Reading back cannot
-    /// restore them.
+    /// wire kind, so Cosmetics becomes Pharmacy and Shoes becomes ClothingFootwear. Reading back
+    /// cannot restore them.
     /// </summary>
     private static OnboardingBusinessType BusinessType(AccessBusinessType type) => type switch
     {
-        AccessBusinessType.Grocery => OnboardingBusinessType.Grocery,
-        AccessBusinessType.GeneralStore => OnboardingBusinessType.GeneralStore,
-        AccessBusinessType.Restaurant => OnboardingBusinessType.Restaurant,
+        AccessBusinessType.GroceryGeneral => OnboardingBusinessType.GroceryGeneral,
         AccessBusinessType.Pharmacy => OnboardingBusinessType.Pharmacy,
-        AccessBusinessType.Electronics => OnboardingBusinessType.Electronics,
-        AccessBusinessType.ConstructionHardware => OnboardingBusinessType.ConstructionHardware,
-        AccessBusinessType.AutoParts => OnboardingBusinessType.AutoParts,
+        AccessBusinessType.ClothingFootwear => OnboardingBusinessType.ClothingFootwear,
+        AccessBusinessType.MobilesElectronics => OnboardingBusinessType.MobilesElectronics,
+        AccessBusinessType.RestaurantCafe => OnboardingBusinessType.RestaurantCafe,
+        AccessBusinessType.WholesaleDistribution => OnboardingBusinessType.WholesaleDistribution,
+        AccessBusinessType.Services => OnboardingBusinessType.Services,
         AccessBusinessType.Other => OnboardingBusinessType.Other,
-        AccessBusinessType.Clothing => OnboardingBusinessType.Other,
-        AccessBusinessType.BakerySweets => OnboardingBusinessType.Restaurant,
-        AccessBusinessType.FootwearLeather => OnboardingBusinessType.Other,
-        AccessBusinessType.Cosmetics => OnboardingBusinessType.Pharmacy,
-        AccessBusinessType.MedicalSupplies => OnboardingBusinessType.Pharmacy,
-        AccessBusinessType.ToysGifts => OnboardingBusinessType.Other,
+        AccessBusinessType.Bakery => OnboardingBusinessType.RestaurantCafe,
+        AccessBusinessType.Shoes => OnboardingBusinessType.ClothingFootwear,
+        AccessBusinessType.Supermarket => OnboardingBusinessType.GroceryGeneral,
+        AccessBusinessType.Computers => OnboardingBusinessType.MobilesElectronics,
+        AccessBusinessType.Appliances => OnboardingBusinessType.MobilesElectronics,
         AccessBusinessType.Stationery => OnboardingBusinessType.Other,
+        AccessBusinessType.Cosmetics => OnboardingBusinessType.Pharmacy,
         _ => OnboardingBusinessType.Other,
     };
 
     /// <summary>A kind the wire names that this build does not know reads as "Other".</summary>
     private static AccessBusinessType BusinessType(OnboardingBusinessType type) => type switch
     {
-        OnboardingBusinessType.Grocery => AccessBusinessType.Grocery,
-        OnboardingBusinessType.GeneralStore => AccessBusinessType.GeneralStore,
-        OnboardingBusinessType.Restaurant => AccessBusinessType.Restaurant,
+        OnboardingBusinessType.GroceryGeneral => AccessBusinessType.GroceryGeneral,
         OnboardingBusinessType.Pharmacy => AccessBusinessType.Pharmacy,
-        OnboardingBusinessType.Electronics => AccessBusinessType.Electronics,
-        OnboardingBusinessType.ConstructionHardware => AccessBusinessType.ConstructionHardware,
-        OnboardingBusinessType.AutoParts => AccessBusinessType.AutoParts,
+        OnboardingBusinessType.ClothingFootwear => AccessBusinessType.ClothingFootwear,
+        OnboardingBusinessType.MobilesElectronics => AccessBusinessType.MobilesElectronics,
+        OnboardingBusinessType.RestaurantCafe => AccessBusinessType.RestaurantCafe,
+        OnboardingBusinessType.WholesaleDistribution => AccessBusinessType.WholesaleDistribution,
+        OnboardingBusinessType.Services => AccessBusinessType.Services,
         _ => AccessBusinessType.Other,
     };
 
@@ -339,11 +338,11 @@ internal static class AccessCloudMapping
         // expression.
         var kind = standing.Standing switch
         {
-            LicenceStandingKind.Licensed => CloudStanding.Licensed,
-            LicenceStandingKind.TrialActive => CloudStanding.TrialActive,
-            LicenceStandingKind.TrialExpired => CloudStanding.TrialExpired,
-            LicenceStandingKind.Expired => CloudStanding.Expired,
-            LicenceStandingKind.PinNotSet => CloudStanding.PinNotSet,
+            LicenceStandingKind.Active => CloudStanding.Active,
+            LicenceStandingKind.Trial => CloudStanding.Trial,
+            LicenceStandingKind.TrialEnded => CloudStanding.TrialEnded,
+            LicenceStandingKind.Blocked => CloudStanding.Blocked,
+            LicenceStandingKind.Registered => CloudStanding.Registered,
             _ => (CloudStanding?)null,
         };
         return kind is not { } resolved
@@ -360,7 +359,7 @@ internal static class AccessCloudMapping
         var kind = licence.LicenceKind switch
         {
             TelmeZo.Contracts.LicenceKind.Trial => LicenceTokenKind.Trial,
-            TelmeZo.Contracts.LicenceKind.Subscription => LicenceTokenKind.Subscription,
+            TelmeZo.Contracts.LicenceKind.Paid => LicenceTokenKind.Paid,
             _ => (LicenceTokenKind?)null,
         };
         // Only token schema versions 2 and 3 are accepted, with a known licence kind. Anything

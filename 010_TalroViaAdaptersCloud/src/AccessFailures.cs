@@ -25,10 +25,10 @@ public static class AccessFailures
         {
             // The chosen-name flow recovers from scratch; every other post
             // carried no ticket, so the same code is not its answer there.
-            "auth.ticket_expired" => sentTicket ? AccessCallFailureKind.TicketExpired : AccessCallFailureKind.NoAnswer,
-            "device.replayed_nonce" => AccessCallFailureKind.NoAnswer,
+            "auth.ticket_expired" => sentTicket ? AccessCallFailureKind.TicketExpired : AccessCallFailureKind.Unreachable,
+            "device.replayed_nonce" => AccessCallFailureKind.Unreachable,
             "device.revoked" => AccessCallFailureKind.DeviceRevoked,
-            "validation.invalid_field" => AccessCallFailureKind.InvalidField,
+            "validation.invalid_field" => AccessCallFailureKind.FieldRejected,
             "licence.trial_used_on_this_computer" => AccessCallFailureKind.TrialUsedOnThisComputer,
             "licence.business_exists" => AccessCallFailureKind.BusinessExists,
             "auth.ticket_required" => AccessCallFailureKind.TicketRequired,
@@ -37,7 +37,7 @@ public static class AccessFailures
             "licence.device_business_mismatch" => AccessCallFailureKind.DeviceBusinessMismatch,
             "licence.not_activated" => AccessCallFailureKind.NotActivated,
             "validation.idempotency_key_conflict" => AccessCallFailureKind.IdempotencyKeyConflict,
-            "auth.invalid_id_token" => AccessCallFailureKind.InvalidIdToken,
+            "auth.invalid_id_token" => AccessCallFailureKind.IdTokenRefused,
             "auth.email_unverified" => AccessCallFailureKind.EmailUnverified,
             "device.clock_skew" => AccessCallFailureKind.ClockSkew,
             "auth.rate_limited" => AccessCallFailureKind.RateLimited,
@@ -46,14 +46,14 @@ public static class AccessFailures
                 // A throttled answer without its own code is still rate
                 // limiting.
                 429 => AccessCallFailureKind.RateLimited,
-                >= 500 => AccessCallFailureKind.NoAnswer,
-                _ => AccessCallFailureKind.Unknown,
+                >= 500 => AccessCallFailureKind.Unreachable,
+                _ => AccessCallFailureKind.Other,
             },
         };
         return new AccessCallFailure(
             kind,
             code,
-            kind == AccessCallFailureKind.InvalidField ? field : string.Empty,
+            kind == AccessCallFailureKind.FieldRejected ? field : string.Empty,
             kind == AccessCallFailureKind.RateLimited ? retryAfter : null,
             status);
     }

@@ -39,10 +39,10 @@ public sealed class CloudTelemetryHttpClient : ICloudTelemetryClient
             return response.StatusCode is >= 200 and < 300
                 ? DeviceCloudOperationResult.Success(response.StatusCode, response.Body)
                 : DeviceCloudOperationResult.Refused(
-                    response.StatusCode == 401 ? DeviceCloudFailure.AuthFailed : DeviceCloudFailure.Rejected,
+                    response.StatusCode == 401 ? DeviceCloudFailure.DeviceAuthenticationFailed : DeviceCloudFailure.ServerRejected,
                     response.StatusCode);
         }
-        catch (HttpRequestException) { return DeviceCloudOperationResult.Refused(DeviceCloudFailure.Unreachable); }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { return DeviceCloudOperationResult.Refused(DeviceCloudFailure.Unreachable); }
+        catch (HttpRequestException) { return DeviceCloudOperationResult.Refused(DeviceCloudFailure.NetworkUnavailable); }
+        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested) { return DeviceCloudOperationResult.Refused(DeviceCloudFailure.NetworkUnavailable); }
     }
 }

@@ -33,8 +33,8 @@ public static class ContractJson
             TypeInfoResolver = resolver,
             Converters =
             {
-                new TolerantEnumConverter<OnboardingBusinessType>(unknown: OnboardingBusinessType.Unknown),
-                new TolerantEnumConverter<TaxRegistrationKind>(unknown: TaxRegistrationKind.Unknown),
+                new TolerantEnumConverter<OnboardingBusinessType>(unknown: OnboardingBusinessType.Other),
+                new TolerantEnumConverter<TaxRegistrationKind>(unknown: TaxRegistrationKind.Other),
                 new TolerantEnumConverter<LicenceSubscriptionCode>(unknown: LicenceSubscriptionCode.NotCurrent),
                 new JsonStringEnumConverter(JsonNamingPolicy.SnakeCaseLower, allowIntegerValues: false),
             },

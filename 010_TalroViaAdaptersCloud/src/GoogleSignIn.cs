@@ -45,7 +45,7 @@ namespace TalroVia.Adapters.Cloud;
 /// <b>Refusal is neutral, and time is distrusted.</b> Every ending is a
 /// <see cref="TalroVia.Application.Licensing.GoogleSignInStatus" />, with Google error codes carried only in their
 /// plain lowercase shape. A token endpoint whose date, or a TLS certificate whose validity window, contradicts the
-/// system clock reports <see cref="TalroVia.Application.Licensing.GoogleSignInStatus.ClockChecksDisagree" /> and
+/// system clock reports <see cref="TalroVia.Application.Licensing.GoogleSignInStatus.ClockWrong" /> and
 /// changes nothing.
 /// </para>
 /// <b>Thread-safety:</b> instances are safe for concurrent use; the key-set cache is replaced whole by a single
@@ -98,7 +98,7 @@ public sealed class GoogleSignIn : IGoogleSignIn
     /// The OAuth client ID this program presents; a composition may override it, every test does. It must name the
     /// same client the <paramref name="clientSecret" /> belongs to: the token exchange sends this pair together, and
     /// Google refuses any other combination — which this software surfaces as
-    /// <see cref="GoogleSignInStatus.GoogleReturnedAnError" />. An empty string, or a value that is nothing but white
+    /// <see cref="GoogleSignInStatus.ExchangeFailed" />. An empty string, or a value that is nothing but white
     /// space, keeps the built-in client ID.
     /// </param>
     /// <exception cref="ArgumentNullException" />
@@ -135,7 +135,7 @@ public sealed class GoogleSignIn : IGoogleSignIn
         // browser.
         if( !clientSecret.IsConfigured )
         {
-            return GoogleSignInOutcome.Ended( GoogleSignInStatus.Unconfigured );
+            return GoogleSignInOutcome.Ended( GoogleSignInStatus.ClientSecretUnavailable );
         }
 
         using LoopbackRedirectListener? listener = LoopbackRedirectListener.TryStart( callbackPage.Title, callbackPage.Message );
@@ -143,7 +143,7 @@ public sealed class GoogleSignIn : IGoogleSignIn
         // the flow cannot begin.
         if( listener is null )
         {
-            return GoogleSignInOutcome.Ended( GoogleSignInStatus.CallbackListenerUnavailable );
+            return GoogleSignInOutcome.Ended( GoogleSignInStatus.LoopbackUnavailable );
         }
 
         (PkceChallenge pkce, string state, string nonce) = BeginFlow();
@@ -151,7 +151,7 @@ public sealed class GoogleSignIn : IGoogleSignIn
         // waiting still has a listener for whatever delivers the address another way.
         if( !browser.TryOpen( BuildAuthorisationUri( listener.RedirectUri, pkce.CodeChallenge, state, nonce ) ) && !keepWaitingWhenBrowserWillNotOpen )
         {
-            return GoogleSignInOutcome.Ended( GoogleSignInStatus.BrowserWouldNotOpen );
+            return GoogleSignInOutcome.Ended( GoogleSignInStatus.BrowserUnavailable );
         }
 
         using CancellationTokenSource wait = CancellationTokenSource.CreateLinkedTokenSource( cancellationToken );
@@ -171,12 +171,12 @@ public sealed class GoogleSignIn : IGoogleSignIn
         {
             // Only an error shaped like a short lowercase code makes it into the reason. Any other
             // value leaves just "google_error".
-            return string.Equals( callback.Error, ConsentDeclinedError, StringComparison.Ordinal ) ? GoogleSignInOutcome.Ended( GoogleSignInStatus.ConsentWasDeclined ) : GoogleSignInOutcome.Ended( GoogleSignInStatus.GoogleReturnedAnError, "google_error" + ReasonSuffix( callback.Error ) );
+            return string.Equals( callback.Error, ConsentDeclinedError, StringComparison.Ordinal ) ? GoogleSignInOutcome.Ended( GoogleSignInStatus.ConsentDeclined ) : GoogleSignInOutcome.Ended( GoogleSignInStatus.ExchangeFailed, "google_error" + ReasonSuffix( callback.Error ) );
         }
 
         if( !callback.HasCode )
         {
-            return GoogleSignInOutcome.Ended( GoogleSignInStatus.GoogleReturnedAnError, "callback_without_code" );
+            return GoogleSignInOutcome.Ended( GoogleSignInStatus.ExchangeFailed, "callback_without_code" );
         }
 
         return await CompleteAsync( callback.Code, pkce.CodeVerifier, listener.RedirectUri, nonce, cancellationToken ).ConfigureAwait( false );
@@ -245,7 +245,7 @@ public sealed class GoogleSignIn : IGoogleSignIn
         }
         catch( GoogleClientSecretUnavailableException )
         {
-            return GoogleSignInOutcome.Ended( GoogleSignInStatus.Unconfigured );
+            return GoogleSignInOutcome.Ended( GoogleSignInStatus.ClientSecretUnavailable );
         }
 
         try
@@ -257,7 +257,7 @@ public sealed class GoogleSignIn : IGoogleSignIn
             {
                 // With no ID token the reason is kept as it stands; only a clock-flagged failure
                 // turns into ClockChecksDisagree.
-                return GoogleSignInOutcome.Ended( exchange.ClockSuspected ? GoogleSignInStatus.ClockChecksDisagree : GoogleSignInStatus.GoogleReturnedAnError, exchange.Reason );
+                return GoogleSignInOutcome.Ended( exchange.ClockSuspected ? GoogleSignInStatus.ClockWrong : GoogleSignInStatus.ExchangeFailed, exchange.Reason );
             }
 
             // The expectations read the clock once, after the exchange, so expiry is judged
@@ -432,7 +432,7 @@ public sealed class GoogleSignIn : IGoogleSignIn
             keys = await FetchSigningKeysAsync( cancellationToken ).ConfigureAwait( false );
             if( keys is null )
             {
-                return GoogleSignInOutcome.Ended( GoogleSignInStatus.KeysUnavailable );
+                return GoogleSignInOutcome.Ended( GoogleSignInStatus.SigningKeysUnavailable );
             }
 
             // Concurrent first sign-ins may each fetch the keys; the last write wins, and any of
@@ -443,14 +443,14 @@ public sealed class GoogleSignIn : IGoogleSignIn
         GoogleIdTokenVerification verification = GoogleIdTokenVerifier.Verify( idToken, keys, expectations );
         // The refetch happens only for an unknown key, never for a bad signature or expiry, so a
         // forged token cannot make the keys be fetched again and again.
-        if( verification.Verdict is GoogleIdTokenVerdict.UnknownKey )
+        if( verification.Verdict is GoogleIdTokenVerdict.SigningKeyUnknown )
         {
             // Google may rotate its published keys; a set that does not carry this key is refetched once and the
             // check repeated — never in a loop.
             GoogleJsonWebKeySet? refreshed = await FetchSigningKeysAsync( cancellationToken ).ConfigureAwait( false );
             if( refreshed is null )
             {
-                return GoogleSignInOutcome.Ended( GoogleSignInStatus.KeysUnavailable );
+                return GoogleSignInOutcome.Ended( GoogleSignInStatus.SigningKeysUnavailable );
             }
 
             signingKeys = refreshed;

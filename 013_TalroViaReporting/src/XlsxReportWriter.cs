@@ -41,7 +41,7 @@ public sealed class XlsxReportWriter : IReportWriter
     public string Extension => ".xlsx";
 
     /// <inheritdoc />
-    public ReportFormat Format => ReportFormat.Xlsx;
+    public ReportFormat Format => ReportFormat.Spreadsheet;
 
     /// <inheritdoc />
     public void Write(

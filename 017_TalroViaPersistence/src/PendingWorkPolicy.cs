@@ -1,4 +1,5 @@
 using TalroVia.Persistence.Stores;
+using TalroVia.Persistence.Sync;
 
 namespace TalroVia.Persistence;
 

@@ -73,9 +73,9 @@ public sealed class SqliteBranchSeedingSource : IBranchSeedingSource
         // The total is never taken as less than the runs already known plus one.
         branches = Math.Max(branches, runs + 1);
 
-        // A deferred incident outranks open runs, so a branch with both reports incomplete.
-        SeedingState state = deferred > 0 ? SeedingState.Incomplete
-            : open > 0 ? SeedingState.Seeding : SeedingState.Complete;
+        // A deferred incident outranks open runs, so a branch with both reports deferred.
+        SeedingState state = deferred > 0 ? SeedingState.Deferred
+            : open > 0 ? SeedingState.InProgress : SeedingState.Complete;
         return new BranchSeeding(state, runs, Math.Max(branches - runs, 0), branches);
     }
 

@@ -6,7 +6,6 @@ using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Units;
 using TalroVia.Domain.Sales;
 using TalroVia.Persistence.Stores;
 using TalroVia.Presentation.Localisation;

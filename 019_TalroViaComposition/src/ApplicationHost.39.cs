@@ -5,7 +5,6 @@ using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
-using TalroVia.Domain.Locations;
 using TalroVia.Persistence.Procurement;
 using TalroVia.Persistence.Recovery;
 using TalroVia.Persistence.Stores;

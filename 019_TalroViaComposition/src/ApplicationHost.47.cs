@@ -12,7 +12,6 @@ using TalroVia.Core.Devices;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;
-using TalroVia.Presentation.Customers;
 using TalroVia.Presentation.TradeIn;
 using TalroVia.Presentation.ViewModels;
 using SecurityPermissions = TalroVia.Application.Security.Permissions;

@@ -1,6 +1,4 @@
 using TalroVia.Application.Network;
-using TalroVia.Application.Network.Internal;
-using TalroVia.Application.Network.Internal.Replication;
 using TalroVia.Application.Sync;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;

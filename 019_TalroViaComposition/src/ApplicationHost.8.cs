@@ -2,9 +2,7 @@ using TalroVia.Application.Security;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Sales;
-using TalroVia.Presentation.Framework;
 using TalroVia.Presentation.Sales;
-using TalroVia.Presentation.Settings;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Composition;

@@ -17,7 +17,6 @@ using TalroVia.Presentation.Licensing;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Setup;
-using TalroVia.Presentation.Theme;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 

@@ -65,7 +65,7 @@ public sealed class ChunkApplier
 
         if (chunk.DeviceOrdinal < 1 || chunk.InstallEpoch < 1)
         {
-            return ChunkRejection.InputInvalid;
+            return ChunkRejection.Impossible;
         }
 
         // Starting at zero means the first operation passes with any Seq of 1 or more, since Seq
@@ -79,11 +79,11 @@ public sealed class ChunkApplier
                 || coordinate.InstallEpoch < 1
                 || coordinate.Seq < 1)
             {
-                return ChunkRejection.InputInvalid;
+                return ChunkRejection.Impossible;
             }
 
             // This is checked after the positivity test, so a zero or negative coordinate reports
-            // InputInvalid rather than CoordinateMismatch.
+            // Impossible rather than MixedStream.
             if (coordinate.DeviceOrdinal != chunk.DeviceOrdinal
                 || coordinate.InstallEpoch != chunk.InstallEpoch)
             {
@@ -91,7 +91,7 @@ public sealed class ChunkApplier
                 // this stream's chunk, or the same device's ordinal with
                 // a different install epoch, is a transport mix-up — not
                 // merely a gap in this stream.
-                return ChunkRejection.CoordinateMismatch;
+                return ChunkRejection.MixedStream;
             }
 
             // Equal sequences fail too, so a duplicated operation is refused the same as a
@@ -115,7 +115,7 @@ public sealed class ChunkApplier
             // well-shaped-JSON but nonsense row-ref shape.
             if (operation.EntityUid == System.Guid.Empty)
             {
-                return ChunkRejection.InputInvalid;
+                return ChunkRejection.Impossible;
             }
         }
 
@@ -198,7 +198,7 @@ public sealed class ChunkApplier
         // is applied.
         if (gathered.Documents is null)
         {
-            return ChunkApplyResult.Refused(ChunkRejection.DocumentsMissing);
+            return ChunkApplyResult.Refused(ChunkRejection.DocumentUnavailable);
         }
 
         ChunkApplyResult applied = await sink

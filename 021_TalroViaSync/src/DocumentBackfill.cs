@@ -51,7 +51,7 @@ public sealed class DocumentBackfill
         if (gathered.Documents is not { } chunk)
         {
             return new DocumentBackfillSlice(
-                asked, applied: 0, alreadyHeld: 0, OplogCoordinate.None, gathered.Refusal);
+                asked, Written: 0, AlreadyHeld: 0, OplogCoordinate.None, gathered.Refusal);
         }
 
         // The reported slice is built from the apply's result, not from what was asked, because

@@ -17,7 +17,7 @@ public readonly record struct DocumentBackfillSlice(
     int Written,
     int AlreadyHeld,
     OplogCoordinate Through,
-    ReplicationRefusal Refusal)
+    ReplicationRefusal Refusal = default)
 {
     /// <summary>
     /// Whether the request was answered rather than refused.
@@ -28,7 +28,7 @@ public readonly record struct DocumentBackfillSlice(
     /// written a partial prefix, and an answer to a narrower half may
     /// have advanced nothing because both of its rows were already held.
     /// </remarks>
-    public bool WasAnswered => Refusal == ReplicationRefusal.None;
+    public bool WasAnswered => Refusal == default;
 
     /// <summary>
     /// Whether cursor A has moved across this slice's range — the

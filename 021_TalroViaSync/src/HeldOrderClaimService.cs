@@ -48,14 +48,14 @@ public sealed class HeldOrderClaimService : IHeldOrderArbiter
         ArgumentOutOfRangeException.ThrowIfLessThan(request.DeviceOrdinal, 1);
 
         // Reachability is checked before the registry, so an unreachable coordinator yields its
-        // own verdict with no holder, zero applied-through and zero attempts, never a claim
+        // own verdict with no holder, zero fence and zero install epoch, never a claim
         // decided locally.
         if (!reachability.IsReachable)
         {
             return new ClaimOutcome(
                 ClaimVerdict.CoordinatorUnreachable,
-                HolderOrdinal: null, HolderTerminalUid: null,
-                HolderAppliedThrough: 0, AttemptsSinceLastSuccess: 0);
+                HolderDeviceOrdinal: null, HolderUserUid: null,
+                Fence: 0, HolderInstallEpoch: 0);
         }
 
         return registry.Claim(request);

@@ -39,13 +39,13 @@ public sealed class IncidentReporter
         // ordinals used elsewhere.
         ArgumentOutOfRangeException.ThrowIfLessThan(peerDeviceOrdinal, 1);
 
-        // All chunk rejections share the ChunkRefused reason; the specific rejection value is
+        // All chunk rejections share the ChunkMalformed reason; the specific rejection value is
         // checked but not stored in the incident.
         return log.Record(new SyncIncident(
-            SyncIncidentKind.Rejected,
-            SyncIncidentReason.ChunkRefused,
+            SyncIncidentKind.MalformedRejected,
+            SyncIncidentReason.ChunkMalformed,
             peerDeviceOrdinal,
-            SubjectUid: null,
+            EntityUid: null,
             DetectedAtUtc: detectedAtUtc));
     }
 
@@ -56,10 +56,10 @@ public sealed class IncidentReporter
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(peerDeviceOrdinal, 1);
         return log.Record(new SyncIncident(
-            SyncIncidentKind.Rejected,
+            SyncIncidentKind.MalformedRejected,
             SyncIncidentReason.FrameUnreadable,
             peerDeviceOrdinal,
-            SubjectUid: null,
+            EntityUid: null,
             DetectedAtUtc: detectedAtUtc));
     }
 
@@ -68,8 +68,8 @@ public sealed class IncidentReporter
     /// means the two devices already disagree about what happened.</summary>
     public Guid DuplicateCoordinate(OplogCoordinate coordinate, Guid entityUid, long detectedAtUtc)
         => log.Record(new SyncIncident(
-            SyncIncidentKind.Conflicted,
-            SyncIncidentReason.CoordinateConflicted,
+            SyncIncidentKind.ImpossibleStateDisclosed,
+            SyncIncidentReason.DuplicateCoordinate,
             coordinate.DeviceOrdinal,
             entityUid,
             detectedAtUtc));
@@ -80,7 +80,7 @@ public sealed class IncidentReporter
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(coordinate.DeviceOrdinal, 1);
         return log.Record(new SyncIncident(
-            SyncIncidentKind.Conflicted,
+            SyncIncidentKind.ImpossibleStateDisclosed,
             SyncIncidentReason.CoordinateWithoutDocument,
             coordinate.DeviceOrdinal,
             entityUid,
@@ -93,10 +93,10 @@ public sealed class IncidentReporter
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(peerDeviceOrdinal, 1);
         return log.Record(new SyncIncident(
-            SyncIncidentKind.Conflicted,
+            SyncIncidentKind.ImpossibleStateDisclosed,
             SyncIncidentReason.ImplausibleRemoteStamp,
             peerDeviceOrdinal,
-            SubjectUid: null,
+            EntityUid: null,
             DetectedAtUtc: detectedAtUtc));
     }
 
@@ -106,9 +106,9 @@ public sealed class IncidentReporter
     {
         // The rejection reasons describe refused data, while this method records merged data that
         // was kept, so passing one here would mislabel the incident.
-        if (reason is SyncIncidentReason.ChunkRefused
+        if (reason is SyncIncidentReason.ChunkMalformed
             or SyncIncidentReason.FrameUnreadable
-            or SyncIncidentReason.RowRefused)
+            or SyncIncidentReason.UnknownEntityKind)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(reason), "A rejection reason is not an impossible merged state: one refused data, the other kept it.");
@@ -118,7 +118,7 @@ public sealed class IncidentReporter
         // Any other reason, including the other conflict reasons, is passed through unchanged with
         // the entity it concerns.
         return log.Record(new SyncIncident(
-            SyncIncidentKind.Conflicted,
+            SyncIncidentKind.ImpossibleStateDisclosed,
             reason,
             peerDeviceOrdinal,
             entityUid,

@@ -9,7 +9,7 @@ namespace TalroVia.Sync;
 public sealed class SharedDatasetReconciler
 {
     /// <summary>The first kind the other side may not carry; from it on, an unreadable first manifest answer marks the kind unsupported instead of declining the pass.</summary>
-    private const SharedEntityKind OptionalFrom = SharedEntityKind.PictureTable;
+    private const SharedEntityKind OptionalFrom = SharedEntityKind.ProductImage;
 
     /// <summary>The local working table.</summary>
     private readonly ISharedDatasetLocal local;
@@ -54,7 +54,7 @@ public sealed class SharedDatasetReconciler
 
             // The user table is reconciled only when a caller names it explicitly; a pass over
             // every kind leaves it out.
-            if (only is null && kind == SharedEntityKind.UserTable)
+            if (only is null && kind == SharedEntityKind.User)
             {
                 continue;
             }

@@ -6,7 +6,7 @@ namespace TelmeZo.Contracts;
 /// Edition and MachineSignals default to null, so a check-in that leaves them out still binds.
 /// </summary>
 public sealed record DeviceCheckInRequest(
-    string HeldTokenId,
+    string? HeldTokenId,
     SoftFingerprintV1 SoftFingerprint,
     string AppVersion,
     CheckInReason Reason,
@@ -33,6 +33,6 @@ public sealed record DeviceCheckInResponse(
     IssuedLicence? Licence,
     string BusinessName,
     long RevocationEpoch,
-    string ConfirmComputerBy,
+    string? ConfirmComputerBy,
     SupportContact Support,
     int NextCheckInAfterSeconds);

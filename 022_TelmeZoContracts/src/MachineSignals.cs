@@ -6,6 +6,6 @@ namespace TelmeZo.Contracts;
 /// </summary>
 public sealed record MachineSignals(
     DevicePlatform Platform,
-    string InstallationId,
-    string HardwareId,
-    string SystemDiskId);
+    string? InstallationId,
+    string? HardwareId,
+    string? SystemDiskId);

@@ -10,8 +10,8 @@ public sealed record SupportContact(string PhoneE164, string WhatsappE164);
 /// </summary>
 public sealed record LicenceStanding(
     LicenceStandingKind Standing,
-    string TrialEndsAt,
-    string ValidUntil,
+    string? TrialEndsAt,
+    string? ValidUntil,
     ProductEdition? Edition = null
 );
 

@@ -5,7 +5,7 @@ namespace TelmeZo.Contracts;
 /// the public HTTP request DTOs.
 /// </summary>
 public sealed record OnboardingBusinessRecord(
-    string Country,
+    string? Country,
     OnboardingBusinessType BusinessType,
     OnboardingBusinessRecordProfile Profile);
 
@@ -14,9 +14,9 @@ public sealed record OnboardingBusinessRecord(
 /// </summary>
 public sealed record OnboardingBusinessRecordProfile(
     string Name,
-    string OwnerName,
+    string? OwnerName,
     string City,
-    string Province,
     string Address,
     string PhoneE164,
-    TaxRegistration TaxRegistration);
+    TaxRegistration? TaxRegistration,
+    string? Province = null);

@@ -23,7 +23,7 @@ public sealed record OnboardingBusinessProfile(
     string City,
     string Address,
     string PhoneE164,
-    TaxRegistration TaxRegistration,
+    TaxRegistration? TaxRegistration,
     string? Province = null);
 
 /// <summary>

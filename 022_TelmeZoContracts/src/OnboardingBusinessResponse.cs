@@ -4,5 +4,5 @@ namespace TelmeZo.Contracts
  /// <summary>
  /// Standing is written as its enum name, so renaming members changes the wire format.
  /// </summary>
- public sealed record OnboardingBusinessResponse(int SchemaVersion,string BusinessId,string DeviceId,int Ordinal,string OnboardedAt,[property:JsonConverter(typeof(JsonStringEnumConverter))] LicenceStanding Standing,IssuedLicence Licence,SupportContact Support);
+ public sealed record OnboardingBusinessResponse(int SchemaVersion,string BusinessId,string DeviceId,int Ordinal,string OnboardedAt,LicenceStanding Standing,IssuedLicence? Licence,SupportContact Support);
 }

@@ -11,6 +11,6 @@ namespace TelmeZo.Contracts
  /// <summary>
  /// BusinessRecord is optional and defaults to null when omitted.
  /// </summary>
- public sealed record OnboardingDeviceResponse(int SchemaVersion,string BusinessId,string DeviceId,int Ordinal,[property:JsonConverter(typeof(JsonStringEnumConverter))] OnboardingDeviceOutcome Outcome,[property:JsonConverter(typeof(JsonStringEnumConverter))] LicenceStanding Standing,IssuedLicence Licence,SupportContact Support,OnboardingBusinessRecord? BusinessRecord=null);
+ public sealed record OnboardingDeviceResponse(int SchemaVersion,string BusinessId,string DeviceId,int Ordinal,[property:JsonConverter(typeof(JsonStringEnumConverter))] OnboardingDeviceOutcome Outcome,LicenceStanding Standing,IssuedLicence? Licence,SupportContact Support,OnboardingBusinessRecord? BusinessRecord=null);
  public sealed record OnboardingDeviceRequest(OnboardingDeviceRegistration Device,[property:JsonConverter(typeof(JsonStringEnumConverter))] ProductEdition? Edition=null);
 }

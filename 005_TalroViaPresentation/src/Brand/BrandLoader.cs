@@ -202,6 +202,97 @@ public sealed partial class BrandLoader : Control
             animate);
     }
 
+    /// <summary>
+    /// Lowers a spine into a polyline whose points lie <see cref="FallbackStep"/> apart along it,
+    /// for the drawing path that cannot reach the platform geometry. Only a path geometry's figures
+    /// can be read from outside the platform; any other geometry, or one with no length, gives
+    /// null.
+    /// </summary>
+    private static BrandLoaderPolyline? Sample(Geometry geometry)
+    {
+        if (geometry is not PathGeometry path || path.Figures is not { Count: > 0 } figures)
+        {
+            return null;
+        }
+
+        // The figures are flattened into one run of points: curves are cut into short chords.
+        var flat = new List<Point>();
+        foreach (var figure in figures)
+        {
+            var current = figure.StartPoint;
+            flat.Add(current);
+            foreach (var segment in figure.Segments ?? [])
+            {
+                switch (segment)
+                {
+                    case LineSegment line:
+                        flat.Add(current = line.Point);
+                        break;
+                    case BezierSegment cubic:
+                        for (var i = 1; i <= 16; i++)
+                        {
+                            var t = i / 16.0;
+                            var u = 1 - t;
+                            flat.Add(new Point(
+                                (u * u * u * current.X) + (3 * u * u * t * cubic.Point1.X) + (3 * u * t * t * cubic.Point2.X) + (t * t * t * cubic.Point3.X),
+                                (u * u * u * current.Y) + (3 * u * u * t * cubic.Point1.Y) + (3 * u * t * t * cubic.Point2.Y) + (t * t * t * cubic.Point3.Y)));
+                        }
+
+                        current = cubic.Point3;
+                        break;
+                    case QuadraticBezierSegment quadratic:
+                        for (var i = 1; i <= 16; i++)
+                        {
+                            var t = i / 16.0;
+                            var u = 1 - t;
+                            flat.Add(new Point(
+                                (u * u * current.X) + (2 * u * t * quadratic.Point1.X) + (t * t * quadratic.Point2.X),
+                                (u * u * current.Y) + (2 * u * t * quadratic.Point1.Y) + (t * t * quadratic.Point2.Y)));
+                        }
+
+                        current = quadratic.Point2;
+                        break;
+                    case ArcSegment arc:
+                        // An arc is taken as its chord: the spines are drawn with Béziers.
+                        flat.Add(current = arc.Point);
+                        break;
+                }
+            }
+        }
+
+        // The run is walked once and a point is dropped every FallbackStep of its length.
+        var points = new List<Point> { flat[0] };
+        double length = 0;
+        var nextMark = FallbackStep;
+        for (var i = 1; i < flat.Count; i++)
+        {
+            var a = flat[i - 1];
+            var b = flat[i];
+            var span = Math.Sqrt(((b.X - a.X) * (b.X - a.X)) + ((b.Y - a.Y) * (b.Y - a.Y)));
+            while (span > 0 && nextMark <= length + span)
+            {
+                var blend = (nextMark - length) / span;
+                points.Add(new Point(a.X + ((b.X - a.X) * blend), a.Y + ((b.Y - a.Y) * blend)));
+                nextMark += FallbackStep;
+            }
+
+            length += span;
+        }
+
+        if (length <= 0)
+        {
+            return null;
+        }
+
+        // The last point closes the run wherever it ends, so the final segment may be shorter.
+        if (points[^1] != flat[^1])
+        {
+            points.Add(flat[^1]);
+        }
+
+        return new BrandLoaderPolyline([.. points], length, FallbackStep);
+    }
+
     private bool TryFindGeometry(string key, out Geometry geometry)
     {
         if (this.TryFindResource(key, ActualThemeVariant, out var resource) && resource is Geometry found)

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using TalroVia.Core.Input;
 using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Controls;
 
@@ -73,6 +74,10 @@ public sealed partial class ScanField : TemplatedControl
         AvaloniaProperty.RegisterDirect<ScanField, bool>(
             nameof(ShowSearchIcon),
             @field => @field.ShowSearchIcon);
+
+    /// <summary>The template's inner box and its optional mode switch, found in OnApplyTemplate.</summary>
+    private ValidatedTextBox? box;
+    private Button? switchMode;
 
     public ScanField()
     {

@@ -49,6 +49,28 @@ public sealed class ScanBeepListener : IDisposable
         else Dispatcher.UIThread.Post(Detach);
     }
 
+    /// Listens to every key-down the window sees, tunnelling and already handled ones too, until
+    /// the window closes or another window is attached.
+    public void Attach(Window window)
+    {
+        ArgumentNullException.ThrowIfNull(window);
+        if (ReferenceEquals(attached, window)) return;
+        Detach();
+        attached = window;
+        window.AddHandler(InputElement.KeyDownEvent, OnKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel, handledEventsToo: true);
+        window.Closed += OnWindowClosed;
+    }
+
+    /// Stops listening and drops any burst in progress.
+    private void Detach()
+    {
+        if (attached is not { } window) return;
+        attached = null;
+        window.RemoveHandler(InputElement.KeyDownEvent, OnKeyDown);
+        window.Closed -= OnWindowClosed;
+        Reset();
+    }
+
     /// Counts one key-down : scanner input or typing.
     public void Observe(Key key, KeyModifiers modifiers, object? source)
     {

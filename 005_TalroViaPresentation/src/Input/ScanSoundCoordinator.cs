@@ -186,7 +186,7 @@ public sealed class ScanSoundCoordinator : IScanFeedback, IDisposable
     // A one-shot timer is disposed here because Remove took the tone out of the list that
     // cancellation walks.
     tone.Timer?.Dispose();
-    inner.Report(ProductEntryOutcome.Resolved);
+    inner.Report(ProductEntryOutcome.Added);
   }
 
   private void CancelWaiting()

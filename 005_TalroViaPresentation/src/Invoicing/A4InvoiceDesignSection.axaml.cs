@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
-using TalroVia.Application.Paths;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Setup;

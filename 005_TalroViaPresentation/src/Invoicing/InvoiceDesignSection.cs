@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using TalroVia.Application.BusinessProfiles;
 using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Invoicing;

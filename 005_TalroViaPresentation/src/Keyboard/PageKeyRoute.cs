@@ -81,12 +81,9 @@ public static class PageKeyRoute
         ArgumentNullException.ThrowIfNull(root);
         foreach (var descendant in root.GetVisualDescendants())
         {
-            // The visibility check binds only to the ApprovalLayer pattern, because "and" binds
-            // tighter than "or"; an open ModalSurface or an open dialog counts even when hidden.
+            // An open ModalSurface or an open dialog counts even when hidden.
             if (descendant is ModalSurface { IsOpen: true }
-                or ModalLayer { IsDialogOpen: true }
-                or ApprovalLayer { IsPromptOpen: true }
-                && descendant.IsEffectivelyVisible)
+                or ModalLayer { IsDialogOpen: true })
             {
                 return true;
             }
@@ -174,6 +171,20 @@ public sealed class PageKeys
         Uses = [.. this.uses];
     }
 
+    /// <summary>The keys of a screen that answers none: it declares no command, so no chord is handed to it.</summary>
+    public static PageKeys None { get; } = new();
+
+    /// <summary>The same empty set as <see cref="None"/>.</summary>
+    public static PageKeys Empty => None;
+
+    private PageKeys()
+    {
+        localiser = null!;
+        Screen = string.Empty;
+        uses = [];
+        Uses = [];
+    }
+
     /// <summary>The screen these keys belong to, named once (ADR-0147 D6).</summary>
     public string Screen { get; }
 
@@ -181,7 +192,7 @@ public sealed class PageKeys
     public IReadOnlyList<SalesCommand> Uses { get; }
 
     /// <summary>The profile the keys answer and label from (ADR-0147 D3).</summary>
-    public ShortcutMap Map => localiser.Keyboard;
+    public ShortcutMap Map => localiser?.Keyboard ?? ShortcutMap.Shipped;
 
     /// <summary>Whether a command is the one the person pressed.</summary>
     public bool Matches(SalesCommand command, KeyEventArgs e)

@@ -11,7 +11,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using FluentIcons.Avalonia;
-using TalroVia.Presentation.Dialog;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Keyboard;

@@ -152,4 +152,7 @@ public static class CatalogueLibraryBuyingStringKeys
 
     /// The lines that still need pack prices.
     public static readonly ResourceKey PackPricesNeeded = ResourceKey.For("library.buying.pack_prices.needed");
+
+    // Keys the screens ask for that this class had not declared.
+    public static readonly ResourceKey Pick = ResourceKey.For("library.buying.pack_sizes.pick");
 }

@@ -1,4 +1,3 @@
-using TalroVia.Application.Reports;
 
 namespace TalroVia.Presentation.Localisation;
 

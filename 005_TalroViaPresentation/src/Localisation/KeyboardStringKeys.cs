@@ -334,4 +334,8 @@ public static class KeyboardStringKeys
     /// groups.
     /// </summary>
     public static readonly ResourceKey MethodKeyRefused = ResourceKey.For("keyboard.edit.method_refused");
+
+    // Keys the screens ask for that this class had not declared.
+    public static readonly ResourceKey EditAllPages = ResourceKey.For("keyboard.edit.all_pages");
+    public static readonly ResourceKey EditPageOwn = ResourceKey.For("keyboard.edit.page_own");
 }

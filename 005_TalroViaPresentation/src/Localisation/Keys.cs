@@ -538,7 +538,7 @@ public static class DeviceConflictStringKeys
 /// trade-in; a Trial never asks.</para>
 /// </summary>
 [EditionFeature(Feature.TradeIn)]
-public static class DeviceFromCustomerStringKeys
+public static partial class DeviceFromCustomerStringKeys
 {
     // ---- the saves' reasons ---------------------------------------------------------
 

@@ -1,4 +1,3 @@
-using TalroVia.Application.Kitchen;
 
 namespace TalroVia.Presentation.Localisation;
 

@@ -1,4 +1,3 @@
-using TalroVia.Application.Labels;
 using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Presentation.Localisation;

@@ -8,6 +8,12 @@ namespace TalroVia.Presentation.Localisation;
 /// </remarks>
 public sealed class LanguageChangedEventArgs : EventArgs
 {
+    public LanguageChangedEventArgs(LanguageTag previous, LanguageTag current)
+    {
+        Previous = previous;
+        Current = current;
+    }
+
     /// <summary>The language before the switch.</summary>
     public LanguageTag Previous { get; }
 

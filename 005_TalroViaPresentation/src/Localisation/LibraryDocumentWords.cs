@@ -14,9 +14,9 @@ public static class LibraryDocumentWords
     public static ResourceKey Key(LibraryDocument document) => document switch
     {
         LibraryDocument.Receipt => CatalogueLibraryBuyingStringKeys.DocReceipt,
-        LibraryDocument.PurchaseInvoice => CatalogueLibraryBuyingStringKeys.DocPurchase,
-        LibraryDocument.SupplierOrder => CatalogueLibraryBuyingStringKeys.DocOrder,
-        LibraryDocument.StockAdjustment => CatalogueLibraryBuyingStringKeys.DocAdjustment,
+        LibraryDocument.Purchase => CatalogueLibraryBuyingStringKeys.DocPurchase,
+        LibraryDocument.Order => CatalogueLibraryBuyingStringKeys.DocOrder,
+        LibraryDocument.Adjustment => CatalogueLibraryBuyingStringKeys.DocAdjustment,
         _ => CatalogueLibraryBuyingStringKeys.DocDevices,
     };
 
@@ -27,9 +27,9 @@ public static class LibraryDocumentWords
     public static ResourceKey FooterKey(LibraryDocument document) => document switch
     {
         LibraryDocument.Receipt => CatalogueLibraryBuyingStringKeys.FooterReceipt,
-        LibraryDocument.PurchaseInvoice => CatalogueLibraryBuyingStringKeys.FooterPurchase,
-        LibraryDocument.SupplierOrder => CatalogueLibraryBuyingStringKeys.FooterOrder,
-        LibraryDocument.StockAdjustment => CatalogueLibraryBuyingStringKeys.FooterAdjustment,
+        LibraryDocument.Purchase => CatalogueLibraryBuyingStringKeys.FooterPurchase,
+        LibraryDocument.Order => CatalogueLibraryBuyingStringKeys.FooterOrder,
+        LibraryDocument.Adjustment => CatalogueLibraryBuyingStringKeys.FooterAdjustment,
         _ => CatalogueLibraryBuyingStringKeys.FooterDevices,
     };
 }

@@ -1,4 +1,3 @@
-using TalroVia.Core.Temporal;
 
 namespace TalroVia.Presentation.Localisation;
 

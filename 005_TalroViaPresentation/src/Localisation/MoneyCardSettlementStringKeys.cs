@@ -39,7 +39,7 @@ public static class MoneyCardSettlementStringKeys
     public static readonly ResourceKey WaitingHint = ResourceKey.For("money.card.waiting_hint");
     /// <summary>
     /// These keys are for each waiting card sale's row. RowHoldsLess appears alongside
-    /// RefusedHoldsLess, which is returned for CardSettlementVerdict.HoldsLess.
+    /// RefusedHoldsLess, which is returned for CardSettlementVerdict.CardHoldsLess.
     /// </summary>
     public static readonly ResourceKey RowTitle = ResourceKey.For("money.card.row_title");
     public static readonly ResourceKey RowFigures = ResourceKey.For("money.card.row_figures");
@@ -81,13 +81,13 @@ public static class MoneyCardSettlementStringKeys
     public static ResourceKey? RefusalFor(TalroVia.Application.Finance.CardSettlementVerdict verdict) =>
         verdict switch
         {
-            TalroVia.Application.Finance.CardSettlementVerdict.Approved => null,
+            TalroVia.Application.Finance.CardSettlementVerdict.Applied => null,
             TalroVia.Application.Finance.CardSettlementVerdict.Unknown => RefusedUnknown,
             TalroVia.Application.Finance.CardSettlementVerdict.NotWaiting => RefusedNotWaiting,
-            TalroVia.Application.Finance.CardSettlementVerdict.HoldsLess => RefusedHoldsLess,
+            TalroVia.Application.Finance.CardSettlementVerdict.CardHoldsLess => RefusedHoldsLess,
             TalroVia.Application.Finance.CardSettlementVerdict.ReceivedInvalid => RefusedReceivedInvalid,
             TalroVia.Application.Finance.CardSettlementVerdict.AccountUnavailable => RefusedAccountUnavailable,
-            TalroVia.Application.Finance.CardSettlementVerdict.NoNumbering => RefusedNoNumbering,
+            TalroVia.Application.Finance.CardSettlementVerdict.NoNumberingSeries => RefusedNoNumbering,
             _ => throw new System.ArgumentOutOfRangeException(
                 nameof(verdict),
                 verdict,

@@ -80,14 +80,13 @@ public static class MoneyFundingStringKeys
     /// </summary>
     public static ResourceKey? RefusalFor(AccountFundingVerdict verdict) => verdict switch
     {
-        AccountFundingVerdict.Valid => null,
+        AccountFundingVerdict.Applied => null,
         AccountFundingVerdict.AmountRequired => RefusedKey,
-        AccountFundingVerdict.AmountNotPositive => ReasonAmount,
         AccountFundingVerdict.AmountTooLarge => RefusedTooLarge,
-        AccountFundingVerdict.NoteRequired => RefusedNote,
+        AccountFundingVerdict.NoteTooLong => RefusedNote,
         AccountFundingVerdict.UnknownAccount => RefusedUnknown,
         AccountFundingVerdict.AccountArchived => RefusedArchived,
-        AccountFundingVerdict.DayNotOpen => ReasonDay,
+        AccountFundingVerdict.DayInFuture => ReasonDay,
         AccountFundingVerdict.InsufficientBalance => ReasonInsufficient,
         _ => RefusedFailed
     };

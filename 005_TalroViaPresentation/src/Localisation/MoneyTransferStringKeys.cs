@@ -180,10 +180,10 @@ public static class MoneyTransferStringKeys
         // for each verdict, so the default is the only guard, and it fires at run time.
         switch (verdict)
         {
-            // Approved is the only verdict that maps to null. Callers treat null as "nothing to
+            // Applied is the only verdict that maps to null. Callers treat null as "nothing to
             // show", so any key returned for it would put a refusal sentence on a transfer that
             // went through.
-            case TransferVerdict.Approved:             return null;
+            case TransferVerdict.Applied:             return null;
             case TransferVerdict.SameAccount:          return RefusedSameAccount;
             case TransferVerdict.AmountRequired:       return RefusedAmountRequired;
             case TransferVerdict.FeeBelowZero:         return RefusedFeeBelowZero;
@@ -191,20 +191,16 @@ public static class MoneyTransferStringKeys
             case TransferVerdict.UnknownAccount:       return RefusedUnknownAccount;
             case TransferVerdict.AccountArchived:      return RefusedAccountArchived;
             // The verdict and the key are named differently here. A search for
-            // "InsufficientInAccount" will not find the key, and a search for
+            // "InsufficientBalance" will not find the key, and a search for
             // "RefusedInsufficient" will not find the verdict.
-            case TransferVerdict.InsufficientInAccount:return RefusedInsufficient;
-            case TransferVerdict.NoSeriesConfigured:   return RefusedNoSeries;
+            case TransferVerdict.InsufficientBalance:return RefusedInsufficient;
+            case TransferVerdict.NoNumberingSeries:   return RefusedNoSeries;
             case TransferVerdict.UnknownTransfer:      return RefusedUnknownTransfer;
             case TransferVerdict.ReasonRequired:       return RefusedReasonRequired;
             case TransferVerdict.AlreadyVoided:        return RefusedAlreadyVoided;
-            // This is also a name mismatch. The verdict says "AlreadySpent" and the key says
-            // "Spent"; keep them paired by hand.
-            case TransferVerdict.DestinationAlreadySpent: return RefusedDestinationSpent;
+            case TransferVerdict.DestinationSpent: return RefusedDestinationSpent;
             case TransferVerdict.IsAVoid:              return RefusedIsAVoid;
-            // TransferKeyRequired maps to RefusedKeyRequired, not to a key named after the
-            // transfer key.
-            case TransferVerdict.TransferKeyRequired:  return RefusedKeyRequired;
+            case TransferVerdict.KeyRequired:  return RefusedKeyRequired;
             default:
                 // No fallback key here. An unlisted verdict throws at lookup time rather than
                 // showing another verdict's sentence, so adding a verdict means adding its case
@@ -390,4 +386,12 @@ public static class MoneyTransferStringKeys
             ["profit_note_plain"] = ProfitNote,
             ["detail_void"] = DetailVoidButton,
         };
+
+    // Keys the screens ask for that this class had not declared.
+    public static readonly ResourceKey BusyCommit = ResourceKey.For("money.transfers.busy.commit");
+    public static readonly ResourceKey RefusalFeeNotMoney = ResourceKey.For("money.transfers.refusal.fee_not_money");
+    public static readonly ResourceKey RefusalFeeReachesAmount = ResourceKey.For("money.transfers.refusal.fee_reaches_amount");
+    public static readonly ResourceKey RefusalInsufficient = ResourceKey.For("money.transfers.refusal.insufficient");
+    public static readonly ResourceKey RefusalNothingToMove = ResourceKey.For("money.transfers.refusal.nothing_to_move");
+    public static readonly ResourceKey RefusedNotVoid = ResourceKey.For("money.transfers.refused.not_void");
 }

@@ -1,4 +1,3 @@
-using TalroVia.Application.Localisation;
 
 namespace TalroVia.Presentation.Localisation;
 

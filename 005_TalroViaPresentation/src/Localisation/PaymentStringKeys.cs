@@ -453,9 +453,9 @@ public static class PaymentStringKeys
     /// </summary>
     public static ResourceKey Refusal(PaymentOpenOutcome outcome) => outcome switch
     {
-        PaymentOpenOutcome.RefusedRegisterSession => RefusedRegisterSession,
-        PaymentOpenOutcome.RefusedNoMethod => RefusedNoMethod,
-        PaymentOpenOutcome.RefusedUnbalanced => RefusedUnbalanced,
+        PaymentOpenOutcome.RefusedRegisterSessionRequired => RefusedRegisterSession,
+        PaymentOpenOutcome.RefusedNoSelectableMethod => RefusedNoMethod,
+        PaymentOpenOutcome.RefusedTotalsUnbalanced => RefusedUnbalanced,
         _ => throw new ArgumentOutOfRangeException(nameof(outcome), outcome, "Opened is not a refusal and has no message."),
     };
 

@@ -17,5 +17,11 @@ public enum PluralCategory
 
     Many,
 
-    Other
+    Other,
+
+    /// <summary>
+    /// Names the cardinal rule set itself, not a form: a catalogue may not use it as a plural
+    /// form's name.
+    /// </summary>
+    Cardinal
 }

@@ -196,4 +196,8 @@ public static class ProductDetailsStringKeys
 
     /// <summary>The " - " a line runs label and value together with.</summary>
     public static readonly ResourceKey Separator = ResourceKey.For("products.details.separator");
+
+    // Keys the screens ask for that this class had not declared.
+    public static readonly ResourceKey LotFrozen = ResourceKey.For("products.details.lot_frozen");
+    public static readonly ResourceKey LotHeld = ResourceKey.For("products.details.lot_held");
 }

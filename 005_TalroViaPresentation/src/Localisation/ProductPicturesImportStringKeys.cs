@@ -23,9 +23,9 @@ public static class ProductPicturesImportStringKeys
         ImportPictureProblem.Link => ProblemLink,
         ImportPictureProblem.NotSaved => ProblemNotSaved,
         ImportPictureProblem.ProductRemoved => ProblemProductRemoved,
-        ImportPictureProblem.AnotherRow => ProblemAnotherRow,
+        ImportPictureProblem.AnotherRowHasIt => ProblemAnotherRow,
         ImportPictureProblem.PathNotClear => ProblemPathNotClear,
-        ImportPictureProblem.OtherComputer => ProblemOtherComputer,
+        ImportPictureProblem.OnAnotherComputer => ProblemOtherComputer,
         ImportPictureProblem.TooManyPixels => ProblemTooManyPixels,
         _ => null,
     };

@@ -22,7 +22,7 @@ public static class ReceiptDesignPrintingKeys
             ReceiptContent.Grocery => [GroceryThanks, GroceryExchange, GroceryNoReturn],
             ReceiptContent.Clothing => [ClothingThanks, ClothingExchange, ClothingSaleItems, ClothingTags],
             ReceiptContent.Pharmacy => [PharmacyThanks, PharmacyReturn, PharmacyChildren],
-            ReceiptContent.MobileRepair => [MobileThanks, MobileWarranty, MobileDamage],
+            ReceiptContent.Mobile => [MobileThanks, MobileWarranty, MobileDamage],
             _ => [PrintingStringKeys.FooterThankYou],
         };
 

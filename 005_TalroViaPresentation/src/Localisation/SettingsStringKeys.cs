@@ -390,4 +390,12 @@ public static class SettingsStringKeys
     /// The last four keys are the refusals and partial outcomes a country change can end with.
     /// </summary>
     public static readonly ResourceKey CountryIncomplete = ResourceKey.For("settings.country.incomplete");
+
+    // Keys the screens ask for that this class had not declared.
+    public static readonly ResourceKey ShortcutsCancelScanPlace = ResourceKey.For("settings.shortcuts.cancel_scan_place");
+    public static readonly ResourceKey ShortcutsGroupLine = ResourceKey.For("settings.shortcuts.group_line");
+    public static readonly ResourceKey ShortcutsGroupMove = ResourceKey.For("settings.shortcuts.group_move");
+    public static readonly ResourceKey ShortcutsGroupNumbers = ResourceKey.For("settings.shortcuts.group_numbers");
+    public static readonly ResourceKey ShortcutsGroupPage = ResourceKey.For("settings.shortcuts.group_page");
+    public static readonly ResourceKey ShortcutsGroupTender = ResourceKey.For("settings.shortcuts.group_tender");
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TalroVia.Localisation;
 
 namespace TalroVia.Presentation.Localisation;
 

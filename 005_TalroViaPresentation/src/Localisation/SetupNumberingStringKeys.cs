@@ -65,7 +65,7 @@ public static class SetupNumberingStringKeys
 	// ─── What the "Number to use next" check says back ───
 	public static readonly ResourceKey NextUsed = ResourceKey.For("setup.numbering.next.used");
 	/// <summary>
-	/// Returned by Refusal for NextNumberVerdict.BelowStart.
+	/// Returned by Refusal for NextNumberVerdict.BelowStartingNumber.
 	/// </summary>
 	public static readonly ResourceKey NextBelowStart = ResourceKey.For("setup.numbering.next.below_start");
 	public static readonly ResourceKey NextOutOfRange = ResourceKey.For("setup.numbering.next.out_of_range");
@@ -211,10 +211,10 @@ public static class SetupNumberingStringKeys
     /// </summary>
     public static ResourceKey? Refusal(NextNumberVerdict verdict) => verdict switch
     {
-        NextNumberVerdict.Used => NextUsed,
-        NextNumberVerdict.BelowStart => NextBelowStart,
+        NextNumberVerdict.NotAboveHighestUsed => NextUsed,
+        NextNumberVerdict.BelowStartingNumber => NextBelowStart,
         NextNumberVerdict.OutOfRange => NextOutOfRange,
-        NextNumberVerdict.Failed => NextFailed,
+        NextNumberVerdict.Invalid => NextFailed,
         _ => null,
     };
 

@@ -16,8 +16,8 @@ public static class SignInStringKeys
     /// </summary>
     public static ResourceKey Refusal(AuthenticationVerdict verdict) => verdict switch
     {
+        // NoSuchIdentity and WrongCredential (PIN / Password) are one verdict value.
         AuthenticationVerdict.NoSuchIdentity => Failure,
-        AuthenticationVerdict.WrongCredential => Failure,              // PIN / Password
         AuthenticationVerdict.LockedOut => LockedOut,
         AuthenticationVerdict.Suspended => Suspended,
         AuthenticationVerdict.Archived => Archived,

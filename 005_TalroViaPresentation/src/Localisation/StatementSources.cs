@@ -1,5 +1,4 @@
 using TalroVia.Application.Finance;
-using TalroVia.Application.StaffAdvancesLoans;
 
 namespace TalroVia.Presentation.Localisation;
 

@@ -1001,4 +1001,10 @@ public static class StringKeys
     /// <summary>Sale entry — the regions, the words the totals panel prints, the modes, the
     /// confirmation, and the chord guide.</summary>
     public static readonly ResourceKey SalesCommandFireToKitchen = ResourceKey.For("sales.command.fire_to_kitchen");
+
+    // Keys the screens ask for that this class had not declared.
+    public static readonly ResourceKey ChangesError = ResourceKey.For("settings.changes.error");
+    public static readonly ResourceKey ChangesNone = ResourceKey.For("settings.changes.none");
+    public static readonly ResourceKey ChangesPartlySaved = ResourceKey.For("settings.changes.partly_saved");
+    public static readonly ResourceKey ChangesSaved = ResourceKey.For("settings.changes.saved");
 }

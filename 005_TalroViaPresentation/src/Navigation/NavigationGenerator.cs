@@ -1009,6 +1009,34 @@ public static partial class NavigationGenerator
         return false;
     }
 
+    /// <summary>
+    /// The one visibility rule every generator applies to a row: the destination is in this
+    /// build, it is not a main-computer-only page on a till, it is not a category head whose every
+    /// page is deferred or out of the build, and the person holds its permission or any one its
+    /// union admits. A row with no permission passes the last test.
+    /// </summary>
+    private static bool IsPermitted(NavigationEntry entry, IPermissionSet permissions, bool onMainComputer)
+    {
+        if (!DestinationFeature.IsInBuild(entry.Destination))
+        {
+            return false;
+        }
+
+        if (!onMainComputer && MainComputerOnly.Contains(entry.Destination))
+        {
+            return false;
+        }
+
+        if (AllPagesDeferred(entry.Destination))
+        {
+            return false;
+        }
+
+        return entry.RequiredPermission is not { } required
+            || permissions.Has(required)
+            || AdmittedByAny(entry.Destination).Any(permissions.Has);
+    }
+
     /// <summary>Permissions admitted alongside a destination's own: any one of them opens
     /// it. A destination with no entry here has no union beyond its own permission.</summary>
     public static IReadOnlyList<PermissionKey> AdmittedByAny(NavigationDestination destination)

@@ -78,7 +78,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
         destination is NavigationDestination.PurchasesSuppliers
             or NavigationDestination.PurchasesOrders or NavigationDestination.PurchasesReceipts
             or NavigationDestination.PurchasesBills or NavigationDestination.PurchasesReturns
-            or NavigationDestination.PurchasesPayments or NavigationDestination.PurchasesPriceChanges;
+            or NavigationDestination.PurchasesPayments;
 
     /// <summary>Purchases → that Purchases page, blank (the section's
     /// default open).</summary>
@@ -99,7 +99,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
 
     /// <summary>Open that order's detail by its UID (Doc 08 §3.4).</summary>
     public static PurchasesIntent Order(Guid orderUid) =>
-        new(PurchasesIntentKind.Order, NavigationDestination.PurchasesOrders, documentUid: orderUid);
+        new(PurchasesIntentKind.ShowOrder, NavigationDestination.PurchasesOrders, documentUid: orderUid);
 
     /// <summary>Issued orders not yet on a supplier receipt (Doc 08 §6.2
     /// «to-receive»).</summary>
@@ -118,7 +118,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
 
     /// <summary>Open supplier receipt detail by UID (Doc 08 §3.4 export path).</summary>
     public static PurchasesIntent Receipt(Guid receiptUid) =>
-        new(PurchasesIntentKind.Receipt, NavigationDestination.PurchasesReceipts, documentUid: receiptUid);
+        new(PurchasesIntentKind.ShowReceipt, NavigationDestination.PurchasesReceipts, documentUid: receiptUid);
 
     /// <summary>New supplier bill, entered from that supplier receipt (Doc 08
     /// §6.4.1).</summary>
@@ -127,7 +127,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
 
     /// <summary>Open supplier bill detail by UID.</summary>
     public static PurchasesIntent Bill(Guid billUid) =>
-        new(PurchasesIntentKind.Bill, NavigationDestination.PurchasesBills, documentUid: billUid);
+        new(PurchasesIntentKind.ShowBill, NavigationDestination.PurchasesBills, documentUid: billUid);
 
     /// <summary>Payments ▸ New payment — which supplier is being paid (Doc 08
     /// §6.2.2 «Focus Pay»). The intent carries the bill it came from, if any —
@@ -138,7 +138,7 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
     /// <summary>Open a payment's detail on the payments register (Doc 07
     /// §5.3 #15 «View details»).</summary>
     public static PurchasesIntent Payment(Guid paymentUid) =>
-        new(PurchasesIntentKind.Payment, NavigationDestination.PurchasesPayments, documentUid: paymentUid);
+        new(PurchasesIntentKind.ShowPayment, NavigationDestination.PurchasesPayments, documentUid: paymentUid);
 
     /// <summary>New supplier return, bill optionally prefilled (Doc 08
     /// §6.4.4).</summary>
@@ -147,5 +147,5 @@ public sealed record PurchasesIntent : IEquatable<PurchasesIntent>
 
     /// <summary>Open supplier return detail by UID.</summary>
     public static PurchasesIntent Return(Guid returnUid) =>
-        new(PurchasesIntentKind.Return, NavigationDestination.PurchasesReturns, documentUid: returnUid);
+        new(PurchasesIntentKind.ShowReturn, NavigationDestination.PurchasesReturns, documentUid: returnUid);
 }

@@ -9,7 +9,7 @@ namespace TalroVia.Presentation.Navigation;
 public sealed record NavigationEntry(
     NavigationDestination Destination,
     ResourceKey Label,
-    PermissionKey? RequiredPermission,
+    PermissionKey? RequiredPermission = null,
     string? Icon = null);
 
 /// <summary>

@@ -97,8 +97,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
     public static bool IsProductsPage(NavigationDestination destination) =>
         destination
             is NavigationDestination.ProductsProducts or NavigationDestination.ProductsCategories
-            or NavigationDestination.ProductsBrands or NavigationDestination.ProductsPriceLists
-            or NavigationDestination.ProductsUnits or NavigationDestination.ProductsTags;
+            or NavigationDestination.ProductsPriceLists;
 
     /// <summary>Products → a Doc 09 §5 page — a product register, the tag
     /// register (§5.4) or a shelf. Carries no item.</summary>
@@ -159,7 +158,7 @@ public sealed record ProductsIntent : IEquatable<ProductsIntent>
     /// (P17) — opens the group's own screen, never a maintenance screen opened
     /// over a non-Products page.</summary>
     public static ProductsIntent GroupPrices(Guid groupUid, Guid? productUid = null) =>
-        new(ProductsIntentKind.OpenGroupPrices, NavigationDestination.ProductsPriceLists,
+        new(ProductsIntentKind.ShowGroupPrices, NavigationDestination.ProductsPriceLists,
             productUid: productUid, groupUid: groupUid);
 
     /// <summary>Navigate to that product's own page for distribution (Doc 09

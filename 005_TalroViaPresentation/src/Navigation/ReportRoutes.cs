@@ -25,7 +25,7 @@ public static class ReportRoutes
     }
 
     /// <summary>
-    /// Several reports share one destination, for example CashByAccount and MoneyAccountMovements
+    /// Several reports share one destination, for example MoneyPosition and Account
     /// both open MoneyAccounts, so this mapping can't be reversed; a report missing from the list
     /// falls to None instead of throwing.
     /// </summary>
@@ -33,48 +33,40 @@ public static class ReportRoutes
         target switch
         {
             // Reports workspace
-            ReportTarget.Overview => NavigationDestination.Sales,
             ReportTarget.SalesSummary => NavigationDestination.ReportsSales,
 
             // Money — ADR-0165
-            ReportTarget.CashByAccount => NavigationDestination.MoneyAccounts,
-            ReportTarget.DailyTakings => NavigationDestination.MoneyStatements,
-            ReportTarget.PosTerminalReconciliation => NavigationDestination.CashManagement,
-
-            // Purchases (the Vendors root reports on the bill register it subordinates)
-            ReportTarget.PurchasesSummary => NavigationDestination.PurchasesBills,
+            ReportTarget.MoneyPosition => NavigationDestination.MoneyAccounts,
+            ReportTarget.RegisterSessions => NavigationDestination.CashManagement,
 
             // Suppliers — root + sub-pages (Slice 201).
-            ReportTarget.SupplierSummary => NavigationDestination.ReportsSuppliers,
-            ReportTarget.SupplierBillLedger => NavigationDestination.PurchasesBills,
-            ReportTarget.SupplierOrderLedger => NavigationDestination.PurchasesOrders,
-            ReportTarget.SupplierReceiptLedger => NavigationDestination.PurchasesReceipts,
-            ReportTarget.SupplierReturnLedger => NavigationDestination.PurchasesReturns,
-            ReportTarget.SupplierPaymentLedger => NavigationDestination.PurchasesPayments,
+            ReportTarget.SupplierStatement => NavigationDestination.ReportsSuppliers,
+            ReportTarget.PurchaseBill => NavigationDestination.PurchasesBills,
+            ReportTarget.PurchaseOrder => NavigationDestination.PurchasesOrders,
+            ReportTarget.GoodsReceipt => NavigationDestination.PurchasesReceipts,
+            ReportTarget.PurchaseReturn => NavigationDestination.PurchasesReturns,
+            ReportTarget.SupplierPayment => NavigationDestination.PurchasesPayments,
 
             // Customers — credit + statements + sales history (S202).
-            ReportTarget.CustomerCreditOutstanding => NavigationDestination.CustomerCredit,
+            ReportTarget.Receivables => NavigationDestination.CustomerCredit,
             ReportTarget.CustomerStatement => NavigationDestination.CustomerStatements,
-            ReportTarget.CustomerSalesHistory => NavigationDestination.SalesHistory,
+            ReportTarget.SalesHistory => NavigationDestination.SalesHistory,
 
             // Inventory (ADR-0133 D6 — its own workspace)
-            ReportTarget.StockOnHand => NavigationDestination.StockOnHand,
-            ReportTarget.ExpiringBatches => NavigationDestination.StockBatches,
-            ReportTarget.ProductsDevices => NavigationDestination.ProductsDevices,
-            ReportTarget.ProductsProducts => NavigationDestination.ProductsProducts,
+            ReportTarget.Stock => NavigationDestination.StockOnHand,
+            ReportTarget.Expiry => NavigationDestination.StockBatches,
+            ReportTarget.DevicesToComplete => NavigationDestination.ProductsDevices,
+            ReportTarget.NeverStockedProducts => NavigationDestination.ProductsProducts,
 
             // Cash-flow ledger — its own register page
-            ReportTarget.ExpenseSummary => NavigationDestination.MoneyExpenses,
-            ReportTarget.MoneyAccountMovements => NavigationDestination.MoneyAccounts,
+            ReportTarget.Expenses => NavigationDestination.MoneyExpenses,
+            ReportTarget.Account => NavigationDestination.MoneyAccounts,
 
             // Sale returns — root-level report (Slice 198)
-            ReportTarget.SaleReturnSummary => NavigationDestination.Returns,
+            ReportTarget.ReturnsHistory => NavigationDestination.Returns,
 
             // Settings → Backup (Slice 206)
-            ReportTarget.BackupHealth => NavigationDestination.SetupBackup,
-
-            // Network (ADR-0149 D5)
-            ReportTarget.NetworkHealth => NavigationDestination.SetupNetwork,
+            ReportTarget.BackupHistory => NavigationDestination.SetupBackup,
 
             _ => NavigationDestination.None,
         };

@@ -113,15 +113,17 @@ public sealed record ReportsIntent
     /// <see cref="ReportsFilterPrefill.None"/>, when the caller passed none).</summary>
     public ReportsFilterPrefill Prefill { get; }
 
-    /// <summary>True for exactly the seven Reports destinations this intent
+    /// <summary>True for exactly the nine Reports destinations this intent
     /// accepts. One predicate, so <see cref="Page"/> and <see cref="Report"/>
     /// share the same guard.</summary>
     public static bool IsReportsPage(NavigationDestination destination) =>
         destination is NavigationDestination.Reports
-            or NavigationDestination.ReportsInsights
-            or NavigationDestination.ReportsExports
-            or NavigationDestination.ReportsSaved
+            or NavigationDestination.ReportsDashboard
+            or NavigationDestination.ReportsSales
+            or NavigationDestination.ReportsStock
+            or NavigationDestination.ReportsCustomers
+            or NavigationDestination.ReportsSuppliers
             or NavigationDestination.ReportsFinancial
-            or NavigationDestination.ReportsInApp
-            or NavigationDestination.ReportsInAppWallet;
+            or NavigationDestination.ReportsStaff
+            or NavigationDestination.ReportsAlerts;
 }

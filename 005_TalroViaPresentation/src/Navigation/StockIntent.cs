@@ -119,7 +119,7 @@ public sealed record StockIntent
 
     /// <summary>Draft a disposal — a write-off is filed through the ordinary adjustment register.</summary>
     public static StockIntent WriteOff(Guid productUid, Guid batchUid)
-        => new(StockIntentKind.NewAdjustment, NavigationDestination.StockAdjustments, productUid, batchUid, reason: MovementReason.WriteOff);
+        => new(StockIntentKind.NewAdjustment, NavigationDestination.StockAdjustments, productUid, batchUid, reason: MovementReason.ExpiryWriteOff);
 
     /// <summary>Select one adjustment document in the register.</summary>
     public static StockIntent Adjustment(Guid adjustmentUid)
@@ -139,7 +139,7 @@ public sealed record StockIntent
 
     /// <summary>Trace one serial — its whole chain, not the unit alone (ADR-0116).</summary>
     public static StockIntent Serial(Guid serialUid)
-        => new(StockIntentKind.TraceSerial, NavigationDestination.ProductsDevices, serialUid: serialUid);
+        => new(StockIntentKind.ShowSerial, NavigationDestination.ProductsDevices, serialUid: serialUid);
 
     /// <summary>Open Serials with the product picker focused — the usual entry (Slice 147).</summary>
     public static StockIntent AddSerials(Guid productUid)

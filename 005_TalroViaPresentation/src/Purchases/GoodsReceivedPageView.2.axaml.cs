@@ -4,9 +4,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using TalroVia.Application.Purchases;
 using TalroVia.Application.Sales;
-using TalroVia.Domain.Inventory.ReceiveGoods;
 using TalroVia.Presentation.Suppliers;
 using TalroVia.Presentation.Views;
 

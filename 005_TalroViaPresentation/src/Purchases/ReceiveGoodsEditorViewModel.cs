@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Linq;
 using Avalonia.Controls;
-using TalroVia.Application.Async;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Catalog.Search;
 using TalroVia.Application.Procurement;

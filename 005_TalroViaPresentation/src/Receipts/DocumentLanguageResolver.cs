@@ -1,4 +1,3 @@
-using TalroVia.Application.Receipts;
 using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.Receipts;

@@ -4,15 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using TalroVia.Application.Common.Localization;
 using TalroVia.Presentation.Navigation;
-using TalroVia.Presentation.Sales.ViewModels;
-using TalroVia.Presentation.Sales.ViewModels.Cart;
-using TalroVia.Presentation.Sales.ViewModels.Categories;
-using TalroVia.Presentation.Sales.ViewModels.Payment;
-using TalroVia.Presentation.Sales.ViewModels.Products;
-using TalroVia.Presentation.Sales.ViewModels.Receipt;
-using TalroVia.Presentation.Sales.ViewModels.Shifts;
 
 namespace TalroVia.Presentation.Sales;
 

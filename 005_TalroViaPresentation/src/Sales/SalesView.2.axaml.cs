@@ -1,7 +1,6 @@
 namespace TalroVia.Presentation.Sales;
 
 using Avalonia.Controls;
-using TalroVia.Application.Sales.Dtos;
 using TalroVia.Presentation.Navigation;
 using PosBuildInfo = TalroVia.Presentation.BuildInfo;
 

@@ -1,4 +1,3 @@
-using TalroVia.Application.PriceListImports;
 using System.Collections.Immutable;
 using System.IO;
 using Avalonia.Automation;
@@ -14,7 +13,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
-using TalroVia.Application.AppEvents;
 using TalroVia.Application.Reporting;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;
@@ -23,11 +21,8 @@ using TalroVia.Domain.Sales;
 using TalroVia.Domain.Payments;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
-using TalroVia.Domain.Shared;
-using TalroVia.Presentation.Dialogs;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Receipts;
-using TalroVia.Presentation.Services;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 

@@ -1,4 +1,3 @@
-using TalroVia.Core.Exceptions;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 using Avalonia.Controls;

@@ -8,19 +8,10 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
-using TalroVia.Application.Configuration;
-using TalroVia.Application.Localization;
-using TalroVia.Application.Returns;
 using TalroVia.Application.Security;
 using TalroVia.Application.Sales;
-using TalroVia.Application.Stock;
-using TalroVia.Domain.Common;
 using TalroVia.Domain.Sales;
 using TalroVia.Domain.Security;
-using TalroVia.Presentation.Inventory;
-using TalroVia.Presentation.Returns;
-using TalroVia.Presentation.Services;
-using TalroVia.Presentation.Settings;
 
 namespace TalroVia.Presentation.Setup;
 

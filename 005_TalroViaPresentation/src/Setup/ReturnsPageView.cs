@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml.Templates;
-using TalroVia.Presentation.Setup.Pages;
 
 namespace TalroVia.Presentation.Setup;
 

@@ -22,6 +22,9 @@ public enum StatusAlertSeverity
     Info = 0,
     Warning = 1,
     Danger = 2,
+
+    /// <summary>The other name callers use for <see cref="Info"/>; it shares its value.</summary>
+    Information = Info,
 }
 
 public enum StatusChipTone

@@ -13,6 +13,9 @@ public sealed record StatusChipReading(
     StatusChipTone Tone,
     bool Spinning = false)
 {
+    /// <summary>The symbol a chip shows while its retry is running, whatever its probe reads.</summary>
+    public static Symbol RetryingGlyph => Symbol.ArrowSync;
+
     /// <summary>
     /// Hidden is one shared instance; the glyph cast is never drawn because Visible is false, and
     /// Text and Tooltip are empty.

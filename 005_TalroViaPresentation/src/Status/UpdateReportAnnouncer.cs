@@ -71,7 +71,7 @@ public sealed class UpdateReportAnnouncer
             // Only a clean report is consumed, and only after it has been announced.
             ConsumeCleanReport();
         }
-        else if (report.Outcome == UpdateReportOutcome.InstallerRefused)
+        else if (report.Outcome == UpdateReportOutcome.NotInstalled)
         {
             notifier.Warning(localiser.Text(UpdateStringKeys.NoticeNotInstalled, vars));
         }

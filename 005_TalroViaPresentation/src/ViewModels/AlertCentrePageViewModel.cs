@@ -2,7 +2,6 @@ namespace TalroVia.Presentation.ViewModels;
 
 using System.Collections.ObjectModel;
 using TalroVia.Application.Alerts;
-using TalroVia.Application.Purchases;
 using TalroVia.Application.Reporting;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;

@@ -2,19 +2,12 @@ namespace TalroVia.Presentation.ViewModels;
 
 using global::Avalonia.Media.Imaging;
 using FluentIcons.Common;
-using TalroVia.Application.Consignment;
 using TalroVia.Application.Integration;
-using TalroVia.Application.Permissions;
-using TalroVia.Application.Services;
 using TalroVia.Application.Sync;
-using TalroVia.Application.Validation;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Inventory;
-using TalroVia.Presentation.Factories;
-using TalroVia.Presentation.Security;
-using TalroVia.Presentation.Services;
 
 /// <summary>Where a batch's remaining stock sits right now.</summary>
 [EditionFeature(Feature.Inventory)]

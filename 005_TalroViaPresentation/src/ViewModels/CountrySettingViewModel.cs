@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using TalroVia.Application.Network;
-using TalroVia.Application.PointOfSale;
 using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
 using TalroVia.Core.Diagnostics;

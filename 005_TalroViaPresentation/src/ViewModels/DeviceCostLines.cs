@@ -1,5 +1,4 @@
 using TalroVia.Application.Inventory;
-using TalroVia.Application.Ordering;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Catalog;
 

@@ -5,7 +5,6 @@ using TalroVia.Core.Formatting;
 using TalroVia.Domain.Finance;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Purchases;
-using TalroVia.Presentation.Services;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -8,7 +8,6 @@ using TalroVia.Application.Security;
 using TalroVia.Core;
 using TalroVia.Core.Formatting;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Models;
 using TalroVia.Presentation.Navigation;
 
 using TalroVia.Presentation.Status;

@@ -1,21 +1,15 @@
 using System.Collections.Concurrent;
 using FluentIcons.Common;
-using TalroVia.Application.Errors;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.Security;
 using TalroVia.Core.Formatting;
-using TalroVia.Core.Naming;
 using TalroVia.Domain.Inventory;
 using TalroVia.Application.Sales;
 using TalroVia.Presentation.Keyboard;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
-using TalroVia.Presentation.Errors;
 using TalroVia.Core;
 using TalroVia.Presentation.Purchases;
-using TalroVia.Presentation.Reports;
-using TalroVia.Presentation.Reports.Tables;
-using TalroVia.Presentation.Reports.Transactions;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.ViewModels;

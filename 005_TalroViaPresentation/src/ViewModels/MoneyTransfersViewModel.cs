@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using TalroVia.Application.Finance;
-using TalroVia.Application.Monetary;
 using TalroVia.Application.Network;
 using TalroVia.Application.Security;
 using TalroVia.Core.Capabilities;

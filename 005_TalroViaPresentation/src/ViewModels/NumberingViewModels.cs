@@ -3,9 +3,7 @@ using System.Globalization;
 using FluentIcons.Common;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Numbering;
-using TalroVia.Presentation.Data;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Services;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -1,10 +1,6 @@
 using System;
-using TalroVia.Application.Catalog.Commands;
-using TalroVia.Application.Catalog.Queries;
-using TalroVia.Application.Cqrs;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
-using TalroVia.Presentation.Infrastructure;
 
 namespace TalroVia.Presentation.ViewModels;
 

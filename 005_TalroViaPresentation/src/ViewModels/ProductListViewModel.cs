@@ -15,7 +15,6 @@ using TalroVia.Presentation.Catalog;
 using TalroVia.Presentation.Keyboard;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Sales;
-using TalroVia.Presentation.Theme;
 using TalroVia.Presentation.Views;
 using InventoryTracking = TalroVia.Application.Inventory.TrackingKind;
 using StockStatus = TalroVia.Application.Inventory.StockStatus;

@@ -6,7 +6,6 @@ using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
 using TalroVia.Domain.Catalog;
-using TalroVia.Presentation.Globalisation;
 using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -1,15 +1,11 @@
 using System.Net.Mail;
 using System.ComponentModel;
 using TalroVia.Application.Catalog;
-using TalroVia.Application.Client;
-using TalroVia.Application.Platform;
 using TalroVia.Application.Security;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Finance;
-using TalroVia.Domain.Settings;
-using TalroVia.Domain.Stock;
 using GuardedPurchaseOutcome = TalroVia.Application.Security.GuardedOutcome<
     TalroVia.Application.Procurement.ReceiveGoodsOutcome>;
 

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using TalroVia.Application.Accounting;
-using TalroVia.Application.Branches;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Customers;
-using TalroVia.Application.Devices;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Licensing;
 using TalroVia.Application.Payments;
@@ -22,7 +19,6 @@ using TalroVia.Domain.Licensing;
 using TalroVia.Domain.Payments;
 using TalroVia.Domain.Sales;
 using TalroVia.Domain.Security;
-using TalroVia.Domain.Shops;
 
 namespace TalroVia.Presentation.ViewModels;
 

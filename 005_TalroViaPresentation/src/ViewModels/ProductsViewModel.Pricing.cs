@@ -1,6 +1,5 @@
 using System.Globalization;
 using TalroVia.Application.Catalog;
-using TalroVia.Application.Localisation;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Sales;

@@ -1,13 +1,9 @@
 using System.Runtime.CompilerServices;
-using TalroVia.Application.Barcodes;
 using TalroVia.Application.Catalog;
-using TalroVia.Application.People;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Domain.Catalog;
-using TalroVia.Presentation.Features.Products.Variants;
 using TalroVia.Presentation.Features.Variants;
-using TalroVia.Presentation.Interaction;
 using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using TalroVia.Application.Input;
-using TalroVia.Application.Pricing;
 using TalroVia.Application.Procurement;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using TalroVia.Application.Procurement;
-using TalroVia.Application.Sales.Edit;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Input;

@@ -17,7 +17,6 @@ using TalroVia.Application.Procurement;
 using TalroVia.Application.PurchaseDocuments;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
-using TalroVia.Application.Suppliers;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Input;

@@ -1,17 +1,12 @@
 using System.ComponentModel;
 
-using TalroVia.Application.Accounts;
 using TalroVia.Application.Catalog;
-using TalroVia.Application.Dashboard;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.Security;
-using TalroVia.Application.Suppliers;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Input;
 using TalroVia.Core.Monetary;
 using TalroVia.Presentation.Catalog;
-using TalroVia.Presentation.Devices;
-using TalroVia.Presentation.Commands;
 using TalroVia.Presentation.Keyboard;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
@@ -24,7 +19,6 @@ using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Procurement;
-using TalroVia.Presentation.Customers;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Quantities;
 

@@ -1,8 +1,6 @@
 using Avalonia.Media;
 using TalroVia.Application.Customers;
 using TalroVia.Application.Sales;
-using TalroVia.Presentation.Localization;
-using TalroVia.Presentation.Shell;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -2,7 +2,6 @@ namespace TalroVia.Presentation.ViewModels;
 
 using FluentIcons.Common;
 using TalroVia.Application.Sales;
-using TalroVia.Application.Shell;
 using System;
 
 /// <summary>

@@ -4,11 +4,8 @@ using System.Linq;
 
 using TalroVia.Application.Security;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Permissions;
 using TalroVia.Core.Security;
-using TalroVia.Core.Settings;
 using TalroVia.Domain.Security;
-using TalroVia.Presentation.Services;
 
 using static TalroVia.Presentation.Services.ThaiLangFilter;
 

@@ -1,7 +1,6 @@
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
-using TalroVia.Application.Sessions;
 using TalroVia.Core;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
@@ -11,8 +10,6 @@ using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Sales;
-using TalroVia.Presentation.Diagnostics;
-using TalroVia.Presentation.Editions.Notes;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Status;
 using TalroVia.Presentation.Sales;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TalroVia.Application.Catalog;
 using TalroVia.Core;
-using TalroVia.Core.Catalog;
 using TalroVia.Core.Devices;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;

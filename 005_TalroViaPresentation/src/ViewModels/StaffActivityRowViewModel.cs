@@ -1,4 +1,3 @@
-using TalroVia.Application.Abstractions;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Views;
 

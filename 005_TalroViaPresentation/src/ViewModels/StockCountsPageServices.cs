@@ -2,7 +2,6 @@ using System.Threading.Channels;
 using Avalonia.Platform.Storage;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Inventory;
-using TalroVia.Application.Platform;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
@@ -12,7 +11,6 @@ using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;
 using TalroVia.Presentation.Input;
 using TalroVia.Presentation.Navigation;
-using TalroVia.Presentation.Reporting;
 
 namespace TalroVia.Presentation.ViewModels;
 

@@ -12,8 +12,6 @@ using TalroVia.Presentation.Catalog;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Views;
-using TalroVia.Presentation.ViewModels.Components;
-using TalroVia.Presentation.ViewModels.Base;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>

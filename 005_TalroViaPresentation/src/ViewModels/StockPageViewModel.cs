@@ -2,7 +2,6 @@ using TalroVia.Core.Time;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Sales;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Messages;
 using TalroVia.Presentation.Navigation;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -4,7 +4,6 @@ using TalroVia.Application.PurchaseDocuments;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Exceptions;
 using TalroVia.Core.Formatting;
 using TalroVia.Domain.Procurement;
 using TalroVia.Presentation.Localisation;

@@ -7,7 +7,6 @@ using TalroVia.Application.Payments;
 using TalroVia.Application.Security;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Inventory;
-using TalroVia.Presentation.Inventory;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.TradeIn;
 

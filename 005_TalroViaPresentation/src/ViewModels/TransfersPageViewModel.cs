@@ -9,7 +9,6 @@ using TalroVia.Presentation.Keyboard;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Purchases;
-using TalroVia.Presentation.ViewModels.Catalogue;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using TalroVia.Core.Editions;
-using TalroVia.Core.EntityBase;
 using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Presentation.ViewModels;

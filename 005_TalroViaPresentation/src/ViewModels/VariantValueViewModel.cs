@@ -1,5 +1,4 @@
 using TalroVia.Core.Editions;
-using TalroVia.Core.EntityBase;
 using TalroVia.Domain.Catalog;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -1,14 +1,10 @@
 using TalroVia.Application.Inventory;
-using TalroVia.Application.Persistence;
 using TalroVia.Application.Procurement;
-using TalroVia.Application.Purchasing;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
-using TalroVia.Application.Users;
 using TalroVia.Core;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Persistence;
 using TalroVia.Core.Quantities;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Inventory;

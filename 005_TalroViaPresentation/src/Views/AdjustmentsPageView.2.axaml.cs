@@ -8,8 +8,6 @@ using Avalonia.Media;
 using FluentIcons.Common;
 using FluentIcons.Avalonia;
 using TalroVia.Application.Catalog.Search;
-using TalroVia.Application.Inventory.Adjustments;
-using TalroVia.Application.Inventory.Absences;
 using TalroVia.Domain.Inventory;
 
 namespace TalroVia.Presentation.Views;
@@ -20,11 +18,6 @@ namespace TalroVia.Presentation.Views;
 /// </summary>
 public sealed partial class AdjustmentsPageView : Avalonia.Controls.UserControl
 {
-    /// <summary>
-    /// The static templates below are built once for the type, before the first view exists, and
-    /// every view shares them. Each time a template is applied it creates new controls.
-    /// </summary>
-    public AdjustmentsPageView() => InitializeComponent();
 
     // Panel horizontal de las opciones.
     internal static readonly FuncTemplate<Panel?> OptionsItemsPanel = new(() => new WrapPanel

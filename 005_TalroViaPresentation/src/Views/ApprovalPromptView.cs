@@ -8,7 +8,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Tokens;
 using TalroVia.Presentation.ViewModels;
 using DispatcherPriority = Avalonia.Threading.DispatcherPriority;
 

@@ -5,8 +5,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using TalroVia.Application.Features.CashManagement;
-using TalroVia.Presentation.Services;
 using TalroVia.Presentation.ViewModels;
 using System.Threading.Tasks;
 
@@ -115,6 +113,8 @@ public sealed partial class CashManagementView : UserControl
         if (DataContext is CashManagementViewModel vm)
         {
             vm.RequestTransfer += OnRequestTransferAsync;
+            // Only a CashManagementViewModel gets the print handler, and it prints this view.
+            vm.PrintRequested += (_, _) => PrintHelper.Print(this);
             await vm.LoadAsync();
         }
     }

@@ -13,14 +13,6 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class CashManagementView : UserControl
 {
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        // Only a CashManagementViewModel gets the print handler, and it prints this view. Any
-        // other DataContext attaches nothing.
-        if (DataContext is CashManagementViewModel vm)
-            vm.PrintRequested += (_, _) => PrintHelper.Print(this);
-    }
 
     /// <summary>
     /// Builds one history entry bound to Stamp, Title, AmountText, Notes and ClosingDetail. The

@@ -22,7 +22,7 @@ public sealed partial class CompletionView : UserControl
 {
     public CompletionView() => InitializeComponent();
 
-    private void OnDestinationPressed(object? sender, PointerPressedEventArgs e)
+    private void OnJammedDestinationPressed(object? sender, PointerPressedEventArgs e)
     {
         // Recovery runs only while some destination is jammed; clicks at other times do nothing.
         // The task is discarded, so any exception it raises is not observed here.
@@ -53,7 +53,7 @@ public sealed partial class CompletionView : UserControl
         card.Bind(Control.TagProperty, new Binding());
         // Direct and Bubble are both registered so the press is caught whether it lands on the
         // border itself or on a child such as the label or an icon.
-        card.AddHandler(PointerPressedEvent, OnDestinationPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        card.AddHandler(PointerPressedEvent, OnJammedDestinationPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         card.Bind(AutomationProperties.NameProperty, new Binding("Label"));
 
         // Columns hold the arrow, the icon, the text that takes the remaining width, and the

@@ -16,6 +16,19 @@ public sealed partial class CustomerHistoryView : UserControl
     private readonly CustomerHistoryViewModel model;
     private bool focusWanted;
 
+    /// <summary>
+    /// Shows the history the customers page opened, seating each tab's own panel once.
+    /// </summary>
+    public CustomerHistoryView(CustomerHistoryViewModel model)
+    {
+        this.model = model;
+        InitializeComponent();
+        DataContext = model;
+        model.PropertyChanged += OnModelPropertyChanged;
+        AddBoughtFromPanel();
+        AddDevicesPanel();
+    }
+
     public CustomerHistoryViewModel Model => model;
 
     public void FocusSearch() => SearchBox.FocusInput();
@@ -107,6 +120,8 @@ public sealed partial class CustomerHistoryView : UserControl
             e.Handled = true;
         }
     }
+
+    private void FocusSearchBox() => SearchBox.FocusInput();
 
     // Carries out a focus request that arrived before the tabs were shown.
     private void OnModelPropertyChanged(object? sender, PropertyChangedEventArgs e)

@@ -12,11 +12,6 @@ namespace TalroVia.Presentation.Views;
 [EditionFeature(Feature.CustomerCredit)]
 public sealed partial class CustomerStatementsView : UserControl, IPageViewLifecycle
 {
-    /// <summary>
-    /// Builds the controls declared in CustomerStatementsView.axaml, including the named pickers
-    /// and buttons; it must run before anything touches them.
-    /// </summary>
-    public CustomerStatementsView() => InitializeComponent();
 
     /// <summary>
     /// Each return to this page figures the statement again.

@@ -16,7 +16,6 @@ using TalroVia.Presentation.Sales;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.CustomerCredit)]
 public sealed partial class CustomerStatementsView : UserControl, IPageViewLifecycle
 {
     public CustomerStatementsView()

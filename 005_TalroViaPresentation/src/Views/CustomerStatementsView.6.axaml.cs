@@ -5,17 +5,14 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using TalroVia.Application.Abstractions;
 using TalroVia.Core;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Sales;
 using TalroVia.Presentation.Navigation;
-using TalroVia.Presentation.Accessibility;
 using System;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.StatementsAging)]
 public sealed partial class CustomerStatementsView : UserControl, IPageViewLifecycle
 {
     private static Control BuildEntryWhat()

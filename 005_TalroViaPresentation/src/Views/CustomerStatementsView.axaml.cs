@@ -5,7 +5,6 @@ using Avalonia.Controls;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Resources;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;

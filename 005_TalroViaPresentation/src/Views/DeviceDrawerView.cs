@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using TalroVia.Presentation.Shell;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.ViewModels;
 

@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using TalroVia.Application.Catalog;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Inventory;
-using TalroVia.Presentation.Validation;
 
 namespace TalroVia.Presentation.Views;
 

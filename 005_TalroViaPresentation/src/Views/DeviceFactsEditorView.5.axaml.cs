@@ -6,10 +6,8 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.SerialNumbers)]
 public sealed partial class DeviceFactsEditorView : UserControl
 {
-    public DeviceFactsEditorView() => InitializeComponent();
 
     /// <summary>
     /// Binding paths are strings resolved against each item at run time, so renaming an item

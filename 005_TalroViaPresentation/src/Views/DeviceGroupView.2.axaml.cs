@@ -11,10 +11,8 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.Inventory)]
 public sealed partial class DeviceGroupView : UserControl
 {
-    public DeviceGroupView() => InitializeComponent();
 
     private void OnRemoveRow(object? sender, RoutedEventArgs e)
     {

@@ -15,7 +15,6 @@ using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.Ecr)]
 public sealed partial class DeviceGroupView : UserControl
 {
     private void OnPasteLinePressed(object? sender, PointerPressedEventArgs e)

@@ -14,7 +14,6 @@ namespace TalroVia.Presentation.Views;
 /// Wires the code boxes (Enter moves to the card's second box or on to the next scan), the row delete,
 /// the row status mark, the group's remove, and the paste panel.
 /// </summary>
-[EditionFeature(Feature.PosOperation)]
 public sealed partial class DeviceGroupView : UserControl
 {
     private DeviceGroupViewModel? Group => DataContext as DeviceGroupViewModel;

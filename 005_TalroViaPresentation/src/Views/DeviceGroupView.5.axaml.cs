@@ -18,7 +18,6 @@ namespace TalroVia.Presentation.Views;
 /// <summary>
 /// One row of serial boxes per incoming line. Owns focus movement between the boxes.
 /// </summary>
-[EditionFeature(Feature.SerialNumbers)]
 public sealed partial class DeviceGroupView : UserControl
 {
     static readonly ITemplate<Panel?> FirstHeadsPanel = new FuncTemplate<Panel?>(() =>

@@ -9,20 +9,13 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using TalroVia.Application.Input;
-using TalroVia.Application.Services;
-using TalroVia.Core.Controls.Field;
-using TalroVia.Core.Dialogs;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Feedback;
 using TalroVia.Core.Input;
 using TalroVia.Domain.Inventory;
-using TalroVia.Presentation.Layout;
 using TalroVia.Presentation.ViewModels;
-using TalroVia.Presentation.Services;
 
 namespace TalroVia.Presentation.Views
 {
-    [EditionFeature(Feature.ServerApi)]
     public sealed partial class DeviceGroupView : UserControl
     {
         protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
@@ -57,10 +50,6 @@ namespace TalroVia.Presentation.Views
 
         private DeviceGroupViewModel _viewModel = null!;
 
-        public DeviceGroupView()
-        {
-            InitializeComponent();
-        }
 
         private void OnActionMenuClick(object? sender, RoutedEventArgs e)
         {

@@ -259,7 +259,7 @@ public sealed class FieldRow : Panel
     double EffectiveMinColumnWidth()
         => double.IsFinite(MinColumnWidth) && MinColumnWidth > 0 ? MinColumnWidth : DefaultMinColumnWidth;
 
-    static int CountVisible(Controls children)
+    static int CountVisible(Avalonia.Controls.Controls children)
     {
         var total = 0;
         for (var i = 0; i < children.Count; i++)
@@ -274,7 +274,7 @@ public sealed class FieldRow : Panel
     }
 
     // Index of the first visible child at or after from, or -1 when none remains.
-    static int NextVisible(Controls children, int from)
+    static int NextVisible(Avalonia.Controls.Controls children, int from)
     {
         for (var i = from; i < children.Count; i++)
         {
@@ -287,7 +287,7 @@ public sealed class FieldRow : Panel
         return -1;
     }
 
-    static void MeasureHidden(Controls children, double width)
+    static void MeasureHidden(Avalonia.Controls.Controls children, double width)
     {
         var rect = new Size(width, double.PositiveInfinity);
         for (var i = 0; i < children.Count; i++)

@@ -16,6 +16,10 @@ public static partial class FitInputText
     public static readonly AttachedProperty<double> MinimumSizeProperty
         = AvaloniaProperty.RegisterAttached<Control, double>("MinimumSize", typeof(FitInputText), 0d);
 
+    public static double GetMinimumSize(Control control) => control.GetValue(MinimumSizeProperty);
+
+    public static void SetMinimumSize(Control control, double value) => control.SetValue(MinimumSizeProperty, value);
+
     // The measure is exact, so reverting the moment the text is narrower than the field flickers:
     // each change to the size changes the measure.
     private const double Slack = 6d;

@@ -10,7 +10,6 @@ using TalroVia.Presentation.Setup;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.ImportExport)]
 public sealed partial class ImportExportPageView : UserControl
 {
     public ImportExportPageView(ImportExportPageViewModel viewModel)

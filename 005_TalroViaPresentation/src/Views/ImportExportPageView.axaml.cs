@@ -14,68 +14,6 @@ namespace TalroVia.Presentation.Views;
 [EditionFeature(Feature.ImportExport)]
 public sealed partial class ImportExportPageView : UserControl
 {
-    public ImportExportPageView()
-    {
-        InitializeComponent();
-    }
-
-    private ImportExportPageViewModel? Model => DataContext as ImportExportPageViewModel;
-
-    private void OnKeyDownBubbled(object sender, KeyEventArgs e)
-    {
-        // Escape is only claimed when no other handler took it and no modifier is held, so
-        // shortcuts like Shift+Escape still reach other handlers.
-        if (e.Handled || e.Key != Key.Escape || e.KeyModifiers != KeyModifiers.None)
-        {
-            return;
-        }
-
-        // Marks the key handled only when the wizard actually cancelled, so Escape keeps bubbling
-        // to parent handlers when no wizard step is open.
-        if (Model?.Flow.CancelWizard() == true)
-        {
-            e.Handled = true;
-        }
-    }
-
-    private void OnChooseFile(object sender, RoutedEventArgs e)
-    {
-        if (Model is { } model)
-        {
-            // Handlers are synchronous, so each started task is passed to Observe instead of
-            // awaited; the click returns at once.
-            ImportStepsView.Observe(ImportStepsView.ChooseFileAsync(this, model.Flow));
-        }
-    }
-
-    private void OnDownloadTemplate(object sender, RoutedEventArgs e)
-    {
-        if (Model is { } model)
-        {
-            ImportStepsView.Observe(model.Flow.DownloadTemplateAsync());
-        }
-    }
-
-    private void OnOpenProductImport(object sender, RoutedEventArgs e) => Model?.OpenProductImport();
-
-    private void OnHistoryWhenClicked(object sender, RoutedEventArgs e) => Model?.ToggleHistoryOrder();
-
-    private void OnExport(object sender, RoutedEventArgs e)
-    {
-        if (Model is { } model)
-        {
-            // The Export button saves without opening the file afterwards.
-            ImportStepsView.Observe(model.ExportAsync(openWhenDone: false));
-        }
-    }
-
-    private void OnSaveAnyway(object sender, RoutedEventArgs e)
-    {
-        if (Model is { } model)
-        {
-            ImportStepsView.Observe(model.SaveAnywayAsync());
-        }
-    }
 
     /// <summary>
     /// Bridges the interchange layer to the platform save dialog, which needs a visual owner to

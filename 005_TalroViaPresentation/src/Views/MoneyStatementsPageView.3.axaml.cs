@@ -9,10 +9,8 @@ using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.Finance)]
 public sealed partial class MoneyStatementsPageView : UserControl
 {
-    public MoneyStatementsPageView() => InitializeComponent();
 
     private static partial class StatementCardTemplates
     {

@@ -3,7 +3,6 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.FinanceAdv)]
 public sealed partial class MoneyStatementsPageView : UserControl
 {
 }

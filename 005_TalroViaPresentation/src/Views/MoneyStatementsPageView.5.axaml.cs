@@ -11,7 +11,6 @@ using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.Ledger)]
 public sealed partial class MoneyStatementsPageView : UserControl
 {
     public MoneyStatementsPageView() => AvaloniaXamlLoader.Load(this);

@@ -4,7 +4,6 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.AdvancedReports)]
 public sealed partial class MoneyStatementsPageView : UserControl
 {
 }

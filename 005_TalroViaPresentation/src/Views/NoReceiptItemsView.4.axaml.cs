@@ -16,7 +16,6 @@ namespace TalroVia.Presentation.Views;
 /// and which one is picked are the view-model's.</summary>
 public sealed partial class NoReceiptItemsView : UserControl
 {
-    public NoReceiptItemsView() => InitializeComponent();
 
     /// <summary>One lot row: a card marked selected or expired that carries its lot in the Tag,
     /// with the lot's title over a wrapping caption.</summary>

@@ -1,4 +1,3 @@
-using TalroVia.Presentation.Models;
 using TalroVia.Presentation.ViewModels;
 using Avalonia;
 using Avalonia.Automation;
@@ -16,10 +15,6 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class PaymentView : UserControl
 {
-    public PaymentView()
-    {
-        InitializeComponent();
-    }
 
     private async void OnManageTradeInCustomer(object? sender, RoutedEventArgs e)
     {

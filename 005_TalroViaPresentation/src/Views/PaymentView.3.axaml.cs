@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using TalroVia.Application.DTOs.POS;
-using TalroVia.Core.Result;
 
 namespace TalroVia.Presentation.Views
 {
@@ -14,19 +12,6 @@ namespace TalroVia.Presentation.Views
     /// </summary>
     public sealed partial class PaymentView : UserControl
     {
-        public PaymentView()
-        {
-            AvaloniaXamlLoader.Load(this);
-
-            // Tunnel routing lets this handler see key presses before the focused child, such as
-            // the reference box, so a key marked handled here never reaches it.
-            this.AddHandler(
-                InputElement.KeyDownEvent,
-                OnRootKeyDown,
-                RoutingStrategies.Tunnel
-            );
-        }
-
         private void OnRootKeyDown(object? sender, KeyEventArgs e)
         {
             // F9 is swallowed while the dialog is shown so it cannot reach any control inside the

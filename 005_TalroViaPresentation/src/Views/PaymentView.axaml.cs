@@ -63,6 +63,9 @@ public sealed partial class PaymentView : UserControl
     private PaymentView()
     {
         InitializeComponent();
+        // Tunnel routing lets OnRootKeyDown see key presses before the focused child, such as
+        // the reference box, so a key marked handled there never reaches it.
+        AddHandler(InputElement.KeyDownEvent, OnRootKeyDown, RoutingStrategies.Tunnel);
         AttachTradeInSections();
         AttachStoreCreditSections();
         // Loaded covers the first showing; later Show calls focus by posting instead, because

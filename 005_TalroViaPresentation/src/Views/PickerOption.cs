@@ -9,8 +9,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Reporting;
-using TalroVia.Presentation.Theming;
 
 namespace TalroVia.Presentation.Views;
 

@@ -13,7 +13,6 @@ namespace TalroVia.Presentation.Views;
 /// <summary>
 /// A PIN entered as a fixed number of digits, as one control.
 /// </summary>
-[PseudoClasses(":invalid")]
 public sealed partial class PinBox : TemplatedControl
 {
     private sealed class PinDigitsRule : IInputRule

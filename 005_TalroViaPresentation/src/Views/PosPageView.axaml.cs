@@ -2,10 +2,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using FluentIcons.Common;
-using TalroVia.Application.Finance.Supporting;
 using TalroVia.Application.Sales;
-using TalroVia.Application.Sales.Checkout;
-using TalroVia.Domain.Finance.Conciliation;
 
 namespace TalroVia.Presentation.Views;
 

@@ -27,10 +27,6 @@ public sealed partial class ProductDetailsBody : UserControl
     /// </summary>
     private ItemsControl OptionGrid = null!;
 
-    public ProductDetailsBody()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Builds the whole tree in code. The name scope is completed only after OptionGrid is

@@ -12,10 +12,6 @@ using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Procurement;
 using TalroVia.Domain.Sales;
-using TalroVia.Presentation.Admin;
-using TalroVia.Presentation.Common;
-using TalroVia.Presentation.Inventory;
-using TalroVia.Presentation.Procurement;
 using TalroVia.Presentation.Sales;
 using Avalonia.Media.Imaging;
 
@@ -24,7 +20,6 @@ namespace TalroVia.Presentation.Views;
 // Full-screen Product Details for the active catalog item.
 public sealed partial class ProductDetailsBody : UserControl
 {
-    public ProductDetailsBody() => InitializeComponent();
 
     // One row of the pack list: status chip, description, two figures and a note.
     private static Control BuildPackRow()

@@ -6,10 +6,6 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class ProductDetailsBody : UserControl
 {
-    public ProductDetailsBody()
-    {
-        InitializeComponent();
-    }
 
     private void OnOptionChosen(object? sender, RoutedEventArgs e)
     {

@@ -5,16 +5,11 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
-using TalroVia.Presentation.Theme;
 
 namespace TalroVia.Presentation.Views;
 
 public sealed partial class ProductPageView : UserControl
 {
-    public ProductPageView()
-    {
-        InitializeComponent();
-    }
 
     // ----- Colour swatch item: filled swatch, "no colour" swatch and selection tick -----
 

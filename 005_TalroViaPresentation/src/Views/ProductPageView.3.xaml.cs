@@ -7,12 +7,6 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class ProductPageView : UserControl
 {
-    public ProductPageView()
-    {
-        // Loads the XAML-declared content. It must run before anything else in the constructor
-        // touches the control tree.
-        InitializeComponent();
-    }
 
     // ─── row: Name + Status / SKU / MinStock + MRP ───────────────────────────
     private Border BuildHeaderBorder() =>

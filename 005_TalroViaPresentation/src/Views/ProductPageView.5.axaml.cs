@@ -10,10 +10,6 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class ProductPageView : UserControl
 {
-    public ProductPageView()
-    {
-        InitializeComponent();
-    }
 
     internal static FuncDataTemplate<object> NameItemTemplate { get; } = new((_, _) => BuildNameItem());
 

@@ -6,17 +6,12 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using TalroVia.Presentation.Localization;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;
 
 public sealed partial class ProductPageView : UserControl
 {
-    public ProductPageView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Header and row grids share these star columns and 16-pixel side margins so each heading

@@ -21,22 +21,8 @@ namespace TalroVia.Presentation.Views;
 /// </summary>
 public sealed partial class ProductPageView : UserControl
 {
-    private const double ActionBarBreakWidth = 720d;
-
-    public event EventHandler? BackRequested;
-    public ProductPageView() { InitializeComponent();
-        ActionBarGrid.SizeChanged += OnActionBarSizeChanged; }
 
     private ProductsViewModel? opening;
-
-    private ProductsViewModel? Model => DataContext as ProductsViewModel;
-
-    private void ShapeActionBar(bool narrow) {
-        // Return early while the class already matches, so column definitions are rebuilt only
-        // when the bar crosses between narrow and wide.
-        if (ActionBarGrid.Classes.Contains("narrow") == narrow) return;
-        ActionBarGrid.Classes.Set("narrow", narrow);
-        ActionBarGrid.ColumnDefinitions = new ColumnDefinitions(narrow ? "*" : "*,Auto"); }
 
     protected override void OnDataContextChanged(EventArgs e) {
         base.OnDataContextChanged(e);
@@ -48,12 +34,6 @@ public sealed partial class ProductPageView : UserControl
             opening.Opened += OnProductOpened;
             // Run once now too, because a model that is already open raises no new Opened.
             OnProductOpened(opening, EventArgs.Empty); } }
-
-    // Opening resets the tabs' scroll offsets twice — at Loaded, and once more at Background —
-    // so no tab's ScrollViewer keeps a leftover offset and the content starts from the top.
-    private void OnProductOpened(object? sender, EventArgs e) {
-        Dispatcher.UIThread.Post(ShowFromTheStart, DispatcherPriority.Loaded);
-        Dispatcher.UIThread.Post(ShowFromTheStart, DispatcherPriority.Background); }
 
     private void ShowFromTheStart() {
         foreach (var viewer in PageTabs.Items.OfType<TabItem>()
@@ -108,45 +88,6 @@ public sealed partial class ProductPageView : UserControl
         if (e.KeyModifiers == KeyModifiers.None && e.Key == Key.Enter && model.IsArchiveOpen) {
             e.Handled = true; ProductsPageView.Observe(model.ConfirmArchiveAsync()); return; } }
 
-    private void OnKeyDownBubble(object? sender, KeyEventArgs e) {
-        if (e.Handled) return;
-        if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None) {
-            // With a dialog open, Esc is left unhandled here and Back never runs.
-            if (Model is { IsDialogOpen: false }) { e.Handled = true; Back(); } } }
-
-    // Any field edit marks the form dirty.
-    private void OnFieldEdited(object? sender, RoutedEventArgs e) => Model?.NotifyEdited();
-    private void Back() {
-        if (Model is not { } model) return;
-        // When RequestLeave returns true the page leaves at once. Otherwise DoBack is handed over
-        // for it to call.
-        if (model.RequestLeave(DoBack)) DoBack(); }
-    /// <summary>
-    /// The form is cancelled before BackRequested is raised, so listeners see the page already
-    /// reset.
-    /// </summary>
-    private void DoBack() { Model?.CancelForm(); BackRequested?.Invoke(this, EventArgs.Empty); }
-    private async Task SaveAndFocusAsync(ProductsViewModel model, bool addAnother) {
-        // ConfigureAwait(true) keeps the continuation on the UI thread, since FocusField touches
-        // controls.
-        var verdict = await model.SaveAsync(addAnother).ConfigureAwait(true);
-        // Focus moves only when the save was not written and the summary has at least one entry.
-        if (verdict != CatalogEditVerdict.Written && model.HasErrorSummary && model.ErrorSummary.Count > 0)
-            FocusField(model.ErrorSummary[0].FieldName); }
-    /// <summary>Saves the form; a failed save focuses the first field in error, and
-    /// save-and-add puts focus back on the name.</summary>
-    private void Save(bool addAnother) {
-        if (Model is not { } model) return;
-        ProductsPageView.Observe(SaveAndFocusAsync(model, addAnother));
-        // This runs as soon as the save starts, not after it finishes. The posted focus lands at
-        // Loaded priority.
-        if (addAnother) FocusName(); }
-
-    private void OnBack(object? sender, RoutedEventArgs e) => Back();
-    private void OnCancel(object? sender, RoutedEventArgs e) => Back();
-    private void OnSave(object? sender, RoutedEventArgs e) => Save(false);
-    private void OnSaveAndAddAnother(object? sender, RoutedEventArgs e) => Save(true);
-
     // --- tab Ctrl+Tab cycling with focus reset -------------------------------------------------
 
     private void OnTabsKeyDown(object? sender, KeyEventArgs e) {
@@ -167,9 +108,6 @@ public sealed partial class ProductPageView : UserControl
     private void FocusFirstField() =>
         PageTabs.GetVisualDescendants().OfType<TextBox>()
             .FirstOrDefault(box => box is { IsEffectivelyEnabled: true, IsEffectivelyVisible: true })?.Focus();
-
-    private void OnErrorLine(object? sender, RoutedEventArgs e) {
-        if (sender is Control { Tag: string fieldName }) FocusField(fieldName); }
     private void FocusField(string fieldName) {
         if (string.IsNullOrEmpty(fieldName) || Model is not { } model) return;
         var field = this.FindControl<Control>(fieldName);
@@ -191,82 +129,6 @@ public sealed partial class ProductPageView : UserControl
                 .FirstOrDefault(each => each.Focusable && each.IsEffectivelyEnabled && each.IsEffectivelyVisible)?.Focus();
         else if (field is AffixBox && field.GetVisualDescendants().OfType<TextBox>().FirstOrDefault() is { } digits) digits.Focus(); // int/money box -> digits part
         else field.Focus(); }
-
-    // --- dialog footers + popups ---------------------------------------------------------------
-
-    private void OnArchive(object? sender, RoutedEventArgs e) {
-        if (Model is { ProductUid: { } uid } model) ProductsPageView.Observe(model.ArchiveAsync(uid)); }
-    private void OnArchiveKeep(object? sender, RoutedEventArgs e) => Model?.CloseArchive();
-    private void OnArchiveConfirm(object? sender, RoutedEventArgs e) { if (Model is { } model) ProductsPageView.Observe(model.ConfirmArchiveAsync()); }
-    private void OnRestore(object? sender, RoutedEventArgs e) { if (Model is { } model) ProductsPageView.Observe(model.RestoreThisAsync()); }
-    private void OnLeaveKeep(object? sender, RoutedEventArgs e) => Model?.KeepEditing();
-    private void OnLeaveDiscard(object? sender, RoutedEventArgs e) => Model?.ConfirmLeave();
-    private void OnDismissDialog(object? sender, RoutedEventArgs e) {
-        if (Model is not { } model) return;
-        // The scrim closes one sheet, in this order: the leave prompt, the supplier panel,
-        // the group editor, the confirmation, the variant dialog, and lastly the archive prompt.
-        if (model.IsLeaveOpen) { model.KeepEditing(); return; }
-        if (model.TryDismissSupplierPanel()) return;
-        if (model.IsGroupEditorOpen) { model.CloseGroupEditor(); return; }
-        if (model.Confirm.IsOpen) { model.Confirm.Close(); return; }
-        if (model.TryDismissVariantDialog()) return;
-        // This is the fallback when none of the sheets above was open.
-        model.CloseArchive(); }
-
-    private void OnConfirm(object? sender, RoutedEventArgs e) {
-        if (Model is { Confirm.Prompt: { } prompt }) ProductsPageView.Observe(prompt.ConfirmAsync()); }
-    private void OnCancelConfirmation(object? sender, RoutedEventArgs e) => Model?.Confirm.Close();
-
-    private async void OnChooseImage(object? sender, RoutedEventArgs e) {
-        if (Model is not { } model || TopLevel.GetTopLevel(this) is not { } top) return;
-        var files = await top.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions {
-            AllowMultiple = false,
-            FileTypeFilter = [FilePickerFileTypes.ImagePng, FilePickerFileTypes.ImageJpg],
-        });
-        // An empty result means the picker was cancelled, and the picture stays as it was.
-        if (files.Count == 0) return;
-        await using var file = await files[0].OpenReadAsync();
-        // The whole file is read into memory and handed over as one array.
-        using var bytes = new MemoryStream();
-        await file.CopyToAsync(bytes);
-        model.ChoosePicture(bytes.ToArray());
-    }
-    private void OnRemoveImage(object? sender, RoutedEventArgs e) => Model?.RemovePicture();
-
-    private async void OnNewCategoryInline(object? sender, EventArgs e) {
-        if (Model is not { } model) return;
-        // The picker's typed query seeds the new category, or null when the sender is not a
-        // PickerBox. The sheet's name gets focus only when it actually opened.
-        if (await model.BeginNewCategoryAsync((sender as PickerBox)?.ActionQuery).ConfigureAwait(true))
-            CategoryEditor.FocusName(); }
-
-    private async void OnNewBrandInline(object? sender, EventArgs e) {
-        if (Model is not { } model) return;
-        if (await model.BeginNewBrandAsync((sender as PickerBox)?.ActionQuery).ConfigureAwait(true))
-            BrandEditor.FocusName(); }
-
-    private void OnRemoveBarcode(object? sender, RoutedEventArgs e) {
-        if (Model is { } model && (sender as Control)?.Tag is string barcode)
-            ProductsPageView.Observe(model.RemoveBarcodeAsync(barcode)); }
-    private void OnGenerateBarcode(object? sender, RoutedEventArgs e) {
-        if (Model is { } model) ProductsPageView.Observe(ShowBarcodesOnceAsync(model.AddRandomBarcodeAsync())); }
-
-    /// <summary>Scrolls the barcode list into view once, and only when the barcode was
-    /// accepted.</summary>
-    private async Task ShowBarcodesOnceAsync(Task<bool> accepting) {
-        // A refused barcode leaves the scroll position alone.
-        if (!await accepting.ConfigureAwait(true)) return;
-        // Background priority lets the list take in the new barcode before it is brought into
-        // view.
-        Dispatcher.UIThread.Post(() => {
-            if (ProductBarcodeList.IsVisible) ProductBarcodeList.BringIntoView();
-        }, DispatcherPriority.Background);
-    }
-
-    private void OnAddPack(object? sender, RoutedEventArgs e) {
-        // A null row means no pack was added, so nothing is focused. Loaded priority lets the new
-        // row be realized first.
-        if (Model?.AddPack() is { } row) Dispatcher.UIThread.Post(() => FocusPackUnit(row), DispatcherPriority.Loaded); }
     /// <summary>Jump focus to the new row's picker box so a unit can be typed straight away.
     /// The box is located by its own row, so a different row's box is never picked.</summary>
     private void FocusPackUnit(PackRowViewModel row) =>

@@ -273,6 +273,25 @@ public sealed partial class ProductPicker : TemplatedControl, IPopoverOwner
     }
 
     /// <summary>
+    /// Called once the panel has closed. A close the layer made on its own (not through HideList)
+    /// ends the edit too, so half-typed text is not left behind a closed list.
+    /// </summary>
+    public void OnPopoverClosed(bool restoreFocus)
+    {
+        isOpen = false;
+        PseudoClasses.Set(OpenPseudoClass, false);
+        if (!hidingSelf && isEditing)
+        {
+            EndEditing();
+        }
+
+        if (restoreFocus)
+        {
+            Focus();
+        }
+    }
+
+    /// <summary>
     /// Any non-null uid is replaced by the uid of the held product, so a uid can only be cleared
     /// from outside, never pointed at a row the box does not hold; with no product held it coerces
     /// to null.

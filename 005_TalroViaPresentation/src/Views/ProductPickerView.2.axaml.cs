@@ -285,16 +285,4 @@ public partial class ProductPickerView : UserControl
     /// Dynamic lookups, so theme changes restyle the picker live.
     /// </summary>
     private static DynamicResourceExtension Res(string key) => new(key);
-
-    /// <summary>
-    /// Runs the browse command directly because the button has no Command binding; with no
-    /// view-model DataContext the click does nothing.
-    /// </summary>
-    private void OnSeeAllClicked(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is ProductPickerViewModel vm)
-        {
-            vm.OpenBrowseCommand.Execute(null);
-        }
-    }
 }

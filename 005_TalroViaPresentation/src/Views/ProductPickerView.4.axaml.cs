@@ -16,7 +16,6 @@ namespace TalroVia.Presentation.Views;
 /// </summary>
 public partial class ProductPickerView : UserControl
 {
-    public ProductPickerView() => InitializeComponent();
 
     protected override void OnDataContextChanged(System.EventArgs e)
     {

@@ -16,7 +16,6 @@ namespace TalroVia.Presentation.Views;
 /// Pro-edition variants panel. Each option group is rendered as a row
 /// with its name, an all-values toggle and a wrapping list of value chips.
 /// </summary>
-[EditionFeature(Feature.ProductVariants)]
 public sealed partial class ProductVariantsTab : UserControl
 {
     /// <summary>

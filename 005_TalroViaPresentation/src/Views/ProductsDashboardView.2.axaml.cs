@@ -22,10 +22,6 @@ public sealed partial class ProductsDashboardView : UserControl
     /// </summary>
     private static readonly FuncDataTemplate<object> ProductRowTemplate = new(BuildProductRow);
 
-    public ProductsDashboardView()
-    {
-        InitializeComponent();
-    }
 
     private static Control BuildProductRow(object? item, INameScope scope)
     {

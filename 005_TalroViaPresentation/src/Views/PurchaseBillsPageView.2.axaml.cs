@@ -13,10 +13,8 @@ namespace TalroVia.Presentation.Views;
 /// The purchase-bills page: the list of supplier bills, the lines waiting for a price,
 /// what is owed, one bill, and entering a bill.
 /// </summary>
-[EditionFeature(Feature.SupplierReturns)]
 public sealed partial class PurchaseBillsPageView : UserControl
 {
-    public PurchaseBillsPageView() => InitializeComponent();
 
     /// <summary>
     /// Moves the focus to where the page opens.

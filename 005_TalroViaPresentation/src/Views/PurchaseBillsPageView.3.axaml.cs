@@ -1,5 +1,4 @@
 using Avalonia;
-using TalroVia.Application.Orchestration;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Finance;
 using TalroVia.Domain.Procurement;
@@ -19,13 +18,8 @@ using TalroVia.Domain.Payments;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(TalroVia.Core.Editions.Feature.StandardPosReports)]
 public sealed partial class PurchaseBillsPageView : UserControl
 {
-    public PurchaseBillsPageView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Each template builds fresh controls per row and binds by property name strings, so renaming

@@ -5,7 +5,6 @@ using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.PurchaseInvoices)]
 public sealed partial class PurchaseBillsPageView : UserControl
 {
     public PurchaseBillsPageView()
@@ -32,21 +31,5 @@ public sealed partial class PurchaseBillsPageView : UserControl
         // The list reloads only after a saved payment, and the refresh is not awaited.
         if (paymentWindowVm.DidSave)
             _ = ((PurchaseBillsPageViewModel)DataContext!).RefreshAuthorizedAsync();
-    }
-
-    private void OnPaySupplier(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not PurchaseBillsPageViewModel vm)
-            return;
-        if (vm.Bills.Count == 0)
-            return;
-
-        // A click from outside a row button pays the first bill, which is why the empty-list check
-        // above must stay.
-        var bill = sender is Button { DataContext: PurchaseBillRowViewModel row }
-            ? row
-            : vm.Bills[0];
-
-        _ = vm.PaySupplierForBillAsync(bill);
     }
 }

@@ -12,7 +12,6 @@ using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Input;
-using TalroVia.Presentation.Selling;
 
 namespace TalroVia.Presentation.Views;
 

@@ -12,10 +12,6 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
 {
-    public ReturnsHistoryView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// These templates are static and shared. Each build creates fresh controls, ignores the data
@@ -54,6 +50,12 @@ public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
             ? viewModel.OnDeactivatedAsync()
             : Task.CompletedTask;
     }
+
+    /// <summary>Each showing activates the view model, so returns reload whenever the page opens.</summary>
+    public void OnPageShown(bool firstTime) => SerialNumbersPageView.Observe(OnActivatedAsync());
+
+    /// <summary>Hiding the page deactivates the view model.</summary>
+    public void OnPageHidden() => SerialNumbersPageView.Observe(OnDeactivatedAsync());
 
     private void OnFiltersKeyDown(object? sender, KeyEventArgs args)
     {

@@ -21,7 +21,4 @@ public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
         if (DataContext is ReturnsHistoryViewModel viewModel)
             viewModel.Refresh();
     }
-
-    private void InitializeComponent()
-        => AvaloniaXamlLoader.Load(this);
 }

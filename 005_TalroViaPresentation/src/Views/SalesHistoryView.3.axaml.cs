@@ -11,8 +11,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Presentation.ViewModels;
-using TalroVia.Presentation.ViewModels.Common;
-using TalroVia.Presentation.Themes;
 using System;
 using System.Threading.Tasks;
 
@@ -71,7 +69,7 @@ public sealed partial class SalesHistoryView : UserControl
     }
 
     private void ClosedWorkflowFieldGotFocus(object? sender,
-        GotFocusEventArgs e)
+        FocusChangedEventArgs e)
     {
         // Focusing a field removes the red border set below and restores the styled brush.
         if (e.Source is TextBox box)

@@ -2,7 +2,6 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using TalroVia.Application.Catalog.Units;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;

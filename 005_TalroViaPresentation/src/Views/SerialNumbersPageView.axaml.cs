@@ -12,9 +12,7 @@ using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using TalroVia.Application.Interchange;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
-using TalroVia.Presentation.Resources;
 using TalroVia.Presentation.ViewModels;
-using TalroVia.Presentation.ViewModels.Checkout;
 
 namespace TalroVia.Presentation.Views;
 

@@ -8,7 +8,6 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Views;
 
-[EditionFeature(Feature.Inventory)]
 public sealed partial class StockCountsPageView : UserControl
 {
     /// <summary>

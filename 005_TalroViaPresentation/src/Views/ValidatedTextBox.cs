@@ -59,6 +59,46 @@ namespace TalroVia.Presentation.Views
             return true;
         }
 
+        public static readonly StyledProperty<IInputRule?> RuleProperty =
+            AvaloniaProperty.Register<ValidatedTextBox, IInputRule?>(nameof(Rule));
+
+        public static readonly StyledProperty<InputKind> KindProperty =
+            AvaloniaProperty.Register<ValidatedTextBox, InputKind>(nameof(Kind));
+
+        public static readonly DirectProperty<ValidatedTextBox, InputVerdict> VerdictProperty =
+            AvaloniaProperty.RegisterDirect<ValidatedTextBox, InputVerdict>(nameof(Verdict), box => box.Verdict);
+
+        public static readonly StyledProperty<InputField?> FieldProperty =
+            AvaloniaProperty.Register<ValidatedTextBox, InputField?>(nameof(Field));
+
+        public static readonly StyledProperty<bool?> CapitaliseProperty =
+            AvaloniaProperty.Register<ValidatedTextBox, bool?>(nameof(Capitalise));
+
+        /// <summary>
+        /// The shop's number and date conventions, which the kind rules (money, quantity, percent) are built from;
+        /// inherited, so the shell sets it once on its window.
+        /// </summary>
+        public static readonly AttachedProperty<FormatProfile?> ShopProfileProperty =
+            AvaloniaProperty.RegisterAttached<ValidatedTextBox, Control, FormatProfile?>("ShopProfile", inherits: true);
+
+        public static FormatProfile? GetShopProfile(Control control) => control.GetValue(ShopProfileProperty);
+
+        public static void SetShopProfile(Control control, FormatProfile? value) => control.SetValue(ShopProfileProperty, value);
+
+        private InputVerdict _verdict;
+        private string _textAtFocus;
+        private IInputRule? _kindRule;
+        private FormatProfile? _kindRuleProfile;
+        private InputField? _subscribed;
+        private int _autoRegroups;
+        private bool _autoSuspended;
+        private bool _typing;
+        private bool _syncing;
+        private bool _regrouping;
+        private bool _regroupQueued;
+
+        private FormatProfile ShopProfile => GetValue(ShopProfileProperty) ?? FormatProfile.Default;
+
         public IInputRule? Rule
         {
             get => GetValue(RuleProperty);

@@ -130,6 +130,47 @@ public static class MasterIdentityWire
         identity = new MasterIdentity(businessId, licence, profile, directory);
         return true;
     }
+    /// <summary>
+    /// The reply TryDecode reads, in the current version's layout: the business id, the licence
+    /// relay, the profile with its logo, then the branch directory.
+    /// </summary>
+    /// <exception cref="ArgumentOutOfRangeException">A text field is longer than
+    /// <see cref="MaximumFieldBytes"/>, there are more than <see cref="MaximumLocations"/>
+    /// locations, or the whole reply is larger than <see cref="MaximumPayload"/>.</exception>
+    public static byte[] Encode(MasterIdentity identity)
+    {
+        ArgumentNullException.ThrowIfNull(identity);
+        using var stream = new MemoryStream();
+        stream.WriteByte(Version);
+        WriteUid(stream, identity.BranchUid);
+
+        stream.WriteByte((byte)(identity.Licence is null ? 0 : 1));
+        if (identity.Licence is not null) stream.Write(PairingWire.EncodeRelay(identity.Licence));
+
+        stream.WriteByte((byte)(identity.Profile is null ? 0 : 1));
+        if (identity.Profile is { } profile)
+        {
+            foreach (var field in Fields(profile)) WriteText(stream, field);
+            Span<byte> length = stackalloc byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(length, profile.Logo?.Length ?? -1);
+            stream.Write(length);
+            if (profile.Logo is not null) stream.Write(profile.Logo);
+            WriteText(stream, profile.LogoMediaType);
+        }
+
+        stream.WriteByte((byte)(identity.Directory is null ? 0 : 1));
+        if (identity.Directory is { } directory)
+        {
+            ArgumentOutOfRangeException.ThrowIfGreaterThan(directory.Locations.Count, MaximumLocations);
+            WriteBranch(stream, directory.Branch);
+            stream.WriteByte((byte)directory.Locations.Count);
+            foreach (var location in directory.Locations) WriteLocation(stream, location);
+        }
+
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(stream.Length, (long)MaximumPayload);
+        return stream.ToArray();
+    }
+
     private static void WriteBranch(Stream stream, Branch branch)
     {
         WriteUid(stream, branch.Uid);

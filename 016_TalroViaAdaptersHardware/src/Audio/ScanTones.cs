@@ -28,18 +28,18 @@ public static class ScanTones
     /// </summary>
     public static ScanTone For(ProductEntryOutcome outcome) => outcome switch
     {
-        ProductEntryOutcome.Sold => ScanTone.Success,
+        ProductEntryOutcome.Added => ScanTone.Success,
 
         // A refusal is still an audible event.
-        ProductEntryOutcome.Restricted => ScanTone.Failure,
-        ProductEntryOutcome.Unpriced => ScanTone.Failure,
+        ProductEntryOutcome.Unavailable => ScanTone.Failure,
 
         // A plain search found a product but added nothing.
-        ProductEntryOutcome.Shown => ScanTone.Silent,
+        ProductEntryOutcome.SearchOpened => ScanTone.Silent,
 
-        ProductEntryOutcome.Idle => ScanTone.Silent,
+        ProductEntryOutcome.Ignored => ScanTone.Silent,
+        ProductEntryOutcome.AwaitingInput => ScanTone.Silent,
 
-        ProductEntryOutcome.Invalid => ScanTone.Failure,
+        ProductEntryOutcome.Unresolved => ScanTone.Failure,
 
         _ => throw new ArgumentOutOfRangeException(
             nameof(outcome),

@@ -72,7 +72,7 @@ public static class EscPosRenderer
             builder.AddRange(Emphasis(line.Emphasis, line.Scale));
             builder.AddRange(Encode(line.Text, ref unrepresentable));
             // Reset after every line, so bold or enlarged text never carries into the next line.
-            builder.AddRange(Emphasis(ReceiptEmphasis.Regular));
+            builder.AddRange(Emphasis(ReceiptEmphasis.Normal));
             builder.Add(LineFeed);
         }
 
@@ -124,8 +124,8 @@ public static class EscPosRenderer
 
     private static IEnumerable<byte> Emphasis(ReceiptEmphasis emphasis, int scale = 1)
     {
-        var emphasised = (byte)(emphasis is ReceiptEmphasis.Emphasised or ReceiptEmphasis.EmphasisedLarge ? 1 : 0);
-        var tall = (byte)(emphasis is ReceiptEmphasis.Large or ReceiptEmphasis.EmphasisedLarge ? 1 : 0);
+        var emphasised = (byte)(emphasis is ReceiptEmphasis.Bold or ReceiptEmphasis.BoldDoubleHeight ? 1 : 0);
+        var tall = (byte)(emphasis is ReceiptEmphasis.DoubleHeight or ReceiptEmphasis.BoldDoubleHeight ? 1 : 0);
 
         // A scale above one enlarges both width and height, up to three times.
         if (scale > 1)
@@ -243,7 +243,7 @@ public static class EscPosRenderer
         _ => 0x49,                      // `I` — Code 128
     };
 
-    private static List<byte> Raster(MonochromeBitmap bitmap)
+    internal static List<byte> Raster(MonochromeBitmap bitmap)
     {
         // One GS v 0 per band of at most 128 rows.
         var output = new List<byte>();

@@ -3,9 +3,6 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Adapters.Hardware.Invoice;
 
 [EditionFeature(Feature.BasicBilling)]
-public abstract record InvoiceMark;
-
-[EditionFeature(Feature.BasicBilling)]
 public readonly record struct InvoiceColour(byte Red, byte Green, byte Blue)
 {
     /// <summary>

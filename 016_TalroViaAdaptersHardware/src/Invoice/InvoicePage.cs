@@ -3,11 +3,6 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Adapters.Hardware.Invoice;
 
-/// <summary>
-/// Base type for items placed on a page; it has no edition attribute, only the concrete marks do.
-/// </summary>
-public abstract record InvoiceMark;
-
 [EditionFeature(Feature.InvoicePrint)]
 public sealed record InvoicePage(double Width, double Height, IReadOnlyList<InvoiceMark> Marks);
 

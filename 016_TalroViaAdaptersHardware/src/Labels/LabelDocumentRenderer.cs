@@ -57,7 +57,7 @@ public static class LabelDocumentRenderer
             gap = Math.Max(0, media.GapMicrometres);
             // An out-of-range mark value falls back to Gap, which is the same default used when
             // the document carries no label media.
-            mark = Enum.IsDefined(media.Mark) ? media.Mark : LabelMediaMark.Gap;
+            mark = Enum.IsDefined((LabelMediaMark)media.Mark) ? (LabelMediaMark)media.Mark : LabelMediaMark.Gap;
         }
 
         return (gap, mark);

@@ -63,7 +63,7 @@ public static class ReceiptLayout
             // by enlarging the image; its text and barcode fields are then unused.
             drawn.Add(image is null
                 ? line
-                : new LaidOutLine(string.Empty, ReceiptEmphasis.Regular, ReceiptAlignment.Left, null,
+                : new LaidOutLine(string.Empty, ReceiptEmphasis.Normal, ReceiptAlignment.Left, null,
                     BarcodeSymbology.Code128, line.Scale > 1 ? image.Enlarged(line.Scale) : image));
         }
         return drawn;
@@ -106,12 +106,12 @@ public static class ReceiptLayout
         int reserved = pack.Length + 1;
         return mode switch
         {
-            ReceiptNameMode.Truncated =>
+            ReceiptNameMode.Cut =>
                 room - reserved >= 1
                     ? [(item.Name.Length <= room - reserved ? item.Name : item.Name[..(room - reserved)]) + " " + pack]
                     : [.. ProductNameLines(item, room, mode), .. Wrap(pack, room)],
-            ReceiptNameMode.Shortened => AttachPack(Wrap(item.ShortName is { Length: > 0 } shortName ? shortName : item.Name, room), pack, room),
-            ReceiptNameMode.Full => AttachPack(Wrap(item.Name, room), pack, room),
+            ReceiptNameMode.ShortReceiptName => AttachPack(Wrap(item.ShortName is { Length: > 0 } shortName ? shortName : item.Name, room), pack, room),
+            ReceiptNameMode.Wrap => AttachPack(Wrap(item.Name, room), pack, room),
             _ =>
                 item.Name.Length + reserved <= room
                     ? [item.Name + " " + pack]
@@ -152,9 +152,9 @@ public static class ReceiptLayout
     private static IReadOnlyList<string> ProductNameLines(ReceiptLineItem item, int room, ReceiptNameMode mode) =>
         mode switch
         {
-            ReceiptNameMode.Truncated => [item.Name.Length <= room ? item.Name : item.Name[..room]],
-            ReceiptNameMode.Shortened => Wrap(item.ShortName is { Length: > 0 } shortName ? shortName : item.Name, room),
-            ReceiptNameMode.Full => Wrap(item.Name, room),
+            ReceiptNameMode.Cut => [item.Name.Length <= room ? item.Name : item.Name[..room]],
+            ReceiptNameMode.ShortReceiptName => Wrap(item.ShortName is { Length: > 0 } shortName ? shortName : item.Name, room),
+            ReceiptNameMode.Wrap => Wrap(item.Name, room),
             _ => Wrap(item.Name.Length <= room ? item.Name
                 : item.ShortName is { Length: > 0 } shortName && shortName.Length <= room ? shortName : item.Name, room),
         };
@@ -199,18 +199,17 @@ public static class ReceiptLayout
 
         public void Marker()
         {
-            // A QuantityHeld marker prints no banner.
-            if (document.Marker is not { } marker || marker.Kind is ReceiptMarkerKind.QuantityHeld)
+            if (document.Marker is not { } marker)
             {
                 return;
             }
 
             /* The banner first, then its attribution wrapped and centred under
                it, closed by a rule of `=`. */
-            Lines.Add(new(Centre(marker.BannerText, width), ReceiptEmphasis.Strong, ReceiptAlignment.Center));
+            Lines.Add(new(Centre(marker.BannerText, width), ReceiptEmphasis.Bold, ReceiptAlignment.Centre));
             Lines.AddRange(Wrap(marker.AttributionText, width)
-                .Select(text => new LaidOutLine(Centre(text, width), ReceiptEmphasis.Regular, ReceiptAlignment.Center)));
-            Lines.Add(new(new string('=', width), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                .Select(text => new LaidOutLine(Centre(text, width), ReceiptEmphasis.Normal, ReceiptAlignment.Centre)));
+            Lines.Add(new(new string('=', width), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
         }
 
         public void PermanentLine()
@@ -232,22 +231,22 @@ public static class ReceiptLayout
                 return;
             }
 
-            Lines.Add(new(string.Empty, ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+            Lines.Add(new(string.Empty, ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             if (line.Image is { } previewImage)
             {
-                Lines.Add(new(string.Empty, ReceiptEmphasis.Regular, ReceiptAlignment.Center, Image: previewImage));
+                Lines.Add(new(string.Empty, ReceiptEmphasis.Normal, ReceiptAlignment.Centre, Image: previewImage));
                 return;
             }
 
             Lines.AddRange(Wrap(line.Text, width)
-                .Select(part => new LaidOutLine(Centre(part, width), ReceiptEmphasis.Regular, ReceiptAlignment.Center)));
+                .Select(part => new LaidOutLine(Centre(part, width), ReceiptEmphasis.Normal, ReceiptAlignment.Centre)));
         }
 
         public void Element(ReceiptElement element)
         {
             // Only the box-bordered style draws frames; in every other style all elements go to
             // Plain.
-            if (style is ReceiptStyle.BoxBordered && Boxed(element))
+            if (style is ReceiptStyle.Boxed && Boxed(element))
             {
                 return;
             }
@@ -257,7 +256,7 @@ public static class ReceiptLayout
 
         private void Edge(char left, char fill, char right)
             => Lines.Add(new(left + new string(fill, width - 2) + right,
-                ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                ReceiptEmphasis.Normal, ReceiptAlignment.Left));
 
         private void Row(string content, ReceiptEmphasis emphasis)
         {
@@ -304,20 +303,20 @@ public static class ReceiptLayout
                 return;
             }
 
-            Lines.Add(new(TableEdge('├', '┴', '┴', '┤'), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+            Lines.Add(new(TableEdge('├', '┴', '┴', '┤'), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             tableOpen = false;
         }
 
         private void OpenTable()
         {
-            Lines.Add(new(TableEdge('├', '┬', '┬', '┤'), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+            Lines.Add(new(TableEdge('├', '┬', '┬', '┤'), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             tableOpen = true;
         }
 
         /// <summary>Draws the element inside the frame and tells whether it did.</summary>
         private bool Boxed(ReceiptElement element)
         {
-            if (element is ReceiptRule { Kind: ReceiptRuleKind.FrameStart })
+            if (element is ReceiptRule { Kind: ReceiptRuleKind.BoxTop })
             {
                 // Opening a frame ends any table, so a table never spans two frames.
                 CloseTable();
@@ -326,7 +325,7 @@ public static class ReceiptLayout
                 return true;
             }
 
-            if (element is ReceiptRule { Kind: ReceiptRuleKind.FrameEnd })
+            if (element is ReceiptRule { Kind: ReceiptRuleKind.BoxBottom })
             {
                 CloseTable();
                 // A FrameEnd with no open frame draws nothing but is still consumed.
@@ -376,7 +375,7 @@ public static class ReceiptLayout
                 {
                     string body = text.Alignment switch
                     {
-                        ReceiptAlignment.Center => Centre(part, Inner),
+                        ReceiptAlignment.Centre => Centre(part, Inner),
                         ReceiptAlignment.Right => part.PadLeft(Inner - 1),
                         _ => " " + part,
                     };
@@ -415,7 +414,7 @@ public static class ReceiptLayout
 
             if (element is ReceiptImage boxedImage)
             {
-                Lines.Add(new(string.Empty, ReceiptEmphasis.Regular, boxedImage.Alignment,
+                Lines.Add(new(string.Empty, ReceiptEmphasis.Normal, boxedImage.Alignment,
                     Image: BoxedImage.Frame(boxedImage.Bitmap, width, ReceiptRaster.DotsAcross(profile.Width), boxedImage.Alignment)));
                 return true;
             }
@@ -436,12 +435,12 @@ public static class ReceiptLayout
         private void PlainStamp(string text)
         {
             int interior = width - 2;
-            Lines.Add(new(string.Empty, ReceiptEmphasis.Regular, ReceiptAlignment.Left));
-            Lines.Add(new('┏' + new string('━', interior) + '┓', ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+            Lines.Add(new(string.Empty, ReceiptEmphasis.Normal, ReceiptAlignment.Left));
+            Lines.Add(new('┏' + new string('━', interior) + '┓', ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             // Centre returns text longer than the room unchanged, so the slice cuts it back to the
             // interior width.
-            Lines.Add(new('┃' + Centre(Stamped(text, interior), interior)[..interior] + '┃', ReceiptEmphasis.Strong, ReceiptAlignment.Left));
-            Lines.Add(new('┗' + new string('━', interior) + '┛', ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+            Lines.Add(new('┃' + Centre(Stamped(text, interior), interior)[..interior] + '┃', ReceiptEmphasis.Bold, ReceiptAlignment.Left));
+            Lines.Add(new('┗' + new string('━', interior) + '┛', ReceiptEmphasis.Normal, ReceiptAlignment.Left));
         }
 
         private void BoxedStamp(string text)
@@ -449,26 +448,26 @@ public static class ReceiptLayout
             // Four columns are left for the leading space, the two stamp borders and the row's own
             // padding.
             int upper = Inner - 4;
-            Row(" ┏" + new string('━', upper) + "┓", ReceiptEmphasis.Regular);
-            Row(" ┃" + Centre(Stamped(text, upper), upper)[..upper] + "┃", ReceiptEmphasis.Strong);
-            Row(" ┗" + new string('━', upper) + "┛", ReceiptEmphasis.Regular);
+            Row(" ┏" + new string('━', upper) + "┓", ReceiptEmphasis.Normal);
+            Row(" ┃" + Centre(Stamped(text, upper), upper)[..upper] + "┃", ReceiptEmphasis.Bold);
+            Row(" ┗" + new string('━', upper) + "┛", ReceiptEmphasis.Normal);
         }
 
         private void BoxedItem(ReceiptLineItem item)
         {
-            Lines.Add(new(TableEdge('├', '┼', '┼', '┤'), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+            Lines.Add(new(TableEdge('├', '┼', '┼', '┤'), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             // Two columns less than the cell leave room for the name's leading space and a margin.
             IReadOnlyList<string> nameParts = NameLines(item, NameColumn - 2, document.NameMode);
             for (int part = 0; part < nameParts.Count; part++)
             {
                 Cell(nameParts[part], part == 0 ? item.Quantity : string.Empty,
-                    part == 0 ? item.Amount : string.Empty, ReceiptEmphasis.Regular);
+                    part == 0 ? item.Amount : string.Empty, ReceiptEmphasis.Normal);
             }
 
             // Extras get two more columns of indent than the name.
             foreach (string extra in Extras(item, NameColumn - 4))
             {
-                Cell("  " + extra, string.Empty, string.Empty, ReceiptEmphasis.Regular);
+                Cell("  " + extra, string.Empty, string.Empty, ReceiptEmphasis.Normal);
             }
         }
 
@@ -493,19 +492,19 @@ public static class ReceiptLayout
                     break;
 
                 // In styles without frames, frame markers draw nothing.
-                case ReceiptRule rule when rule.Kind is ReceiptRuleKind.FrameStart or ReceiptRuleKind.FrameEnd:
+                case ReceiptRule rule when rule.Kind is ReceiptRuleKind.BoxTop or ReceiptRuleKind.BoxBottom:
                     break;
 
                 case ReceiptRule rule:
                     // A dashed rule ignores the rule's character.
                     Lines.Add(new(rule.Kind == ReceiptRuleKind.Dashed ? Dashed(width) : new string(rule.Character, width),
-                        ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                        ReceiptEmphasis.Normal, ReceiptAlignment.Left));
                     break;
 
                 case ReceiptBlank blank:
                     for (int line = 0; line < blank.Lines; line++)
                     {
-                        Lines.Add(new(string.Empty, ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                        Lines.Add(new(string.Empty, ReceiptEmphasis.Normal, ReceiptAlignment.Left));
                     }
 
                     break;
@@ -536,16 +535,16 @@ public static class ReceiptLayout
                 case ReceiptLineItem item:
                     Lines.AddRange(style switch
                     {
-                        ReceiptStyle.MinimalList => MinimalItem(item),
-                        ReceiptStyle.CompactList => CompactItem(item),
-                        ReceiptStyle.TaxColumns => TaxColumnItem(item),
+                        ReceiptStyle.Minimal => MinimalItem(item),
+                        ReceiptStyle.Compact => CompactItem(item),
+                        ReceiptStyle.TaxColumn => TaxColumnItem(item),
                         _ when item.Discount is not null => TaxColumnItem(item),
                         _ => LineItem(item, width, document.NameMode),
                     });
                     break;
 
                 case ReceiptBarcode barcode:
-                    Lines.Add(new(Centre(barcode.Value, width), ReceiptEmphasis.Regular, ReceiptAlignment.Center,
+                    Lines.Add(new(Centre(barcode.Value, width), ReceiptEmphasis.Normal, ReceiptAlignment.Centre,
                         barcode.Value, barcode.Symbology));
                     break;
 
@@ -554,7 +553,7 @@ public static class ReceiptLayout
                     break;
 
                 case ReceiptImage image:
-                    Lines.Add(new(string.Empty, ReceiptEmphasis.Regular, image.Alignment, Image: image.Bitmap));
+                    Lines.Add(new(string.Empty, ReceiptEmphasis.Normal, image.Alignment, Image: image.Bitmap));
                     break;
 
                 default:
@@ -573,25 +572,25 @@ public static class ReceiptLayout
             /* Smaller modules on compact receipts and for small codes. A payload
                that cannot be drawn as a code is printed as text instead. */
             MonochromeBitmap? image = ReceiptQrRaster.Render(qr.Payload, ReceiptRaster.DotsAcross(profile.Width),
-                style is ReceiptStyle.CompactList || qr.Small ? 3 : 5);
+                style is ReceiptStyle.Compact || qr.Small ? 3 : 5);
             // A payload that cannot be rendered is printed as wrapped, centred text and gets no
             // caption.
             if (image is null)
             {
                 foreach (string part in Wrap(qr.Payload, width))
                 {
-                    Lines.Add(new(Centre(part, width), ReceiptEmphasis.Regular, ReceiptAlignment.Center));
+                    Lines.Add(new(Centre(part, width), ReceiptEmphasis.Normal, ReceiptAlignment.Centre));
                 }
 
                 return;
             }
 
-            Lines.Add(new(string.Empty, ReceiptEmphasis.Regular, ReceiptAlignment.Center, Image: image));
+            Lines.Add(new(string.Empty, ReceiptEmphasis.Normal, ReceiptAlignment.Centre, Image: image));
             if (qr.Caption is { Length: > 0 } caption)
             {
                 foreach (string part in Wrap(Printable(caption), width))
                 {
-                    Lines.Add(new(Centre(part, width), ReceiptEmphasis.Regular, ReceiptAlignment.Center));
+                    Lines.Add(new(Centre(part, width), ReceiptEmphasis.Normal, ReceiptAlignment.Centre));
                 }
             }
         }
@@ -612,12 +611,12 @@ public static class ReceiptLayout
             {
                 // Continuation name lines are indented by four and carry no figures.
                 part.Add(new(index == 0 ? AmountLine(lead + nameParts[index], item.Amount, width) : ("    " + nameParts[index]).PadRight(width),
-                    ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                    ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             }
 
             foreach (string extra in Extras(item, width - 4))
             {
-                part.Add(new(("    " + extra).PadRight(width), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                part.Add(new(("    " + extra).PadRight(width), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             }
 
             return part;
@@ -705,16 +704,16 @@ public static class ReceiptLayout
             int nameWidth = TaxColumnWidths().Name;
             IReadOnlyList<string> nameLines = NameLines(item, nameWidth, document.NameMode);
             part.Add(new(TaxColumnRow(nameLines[0], item.Quantity, item.UnitPrice, item.TaxPercent ?? string.Empty,
-                item.Discount ?? string.Empty, item.Amount), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                item.Discount ?? string.Empty, item.Amount), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             for (int line = 1; line < nameLines.Count; line++)
             {
                 // Continuation name lines are padded to the full width but carry no figures.
-                part.Add(new(nameLines[line].PadRight(width), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                part.Add(new(nameLines[line].PadRight(width), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             }
 
             foreach (string extra in Extras(item, nameWidth - 2))
             {
-                part.Add(new(("  " + extra).PadRight(width), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                part.Add(new(("  " + extra).PadRight(width), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             }
 
             return part;
@@ -739,16 +738,16 @@ public static class ReceiptLayout
             int nameRoom = Math.Max(8, (wide ? width - (6 + figureWidth + 1 + figureWidth) : width - (6 + figureWidth)) - quantityWidth);
             IReadOnlyList<string> nameParts = NameLines(item, nameRoom, document.NameMode);
             part.Add(new(item.Quantity.PadLeft(4) + ' ' + nameParts[0].PadRight(nameRoom) + (wide ? " " + item.UnitPrice.PadLeft(figureWidth) : string.Empty) + ' ' + item.Amount.PadLeft(figureWidth),
-                ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                ReceiptEmphasis.Normal, ReceiptAlignment.Left));
 
             for (int line = 1; line < nameParts.Count; line++)
             {
-                part.Add(new((new string(' ', 5) + nameParts[line]).PadRight(width), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                part.Add(new((new string(' ', 5) + nameParts[line]).PadRight(width), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             }
 
             foreach (string extra in Extras(item, width - 4 - 1))
             {
-                part.Add(new((new string(' ', 5) + extra).PadRight(width), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+                part.Add(new((new string(' ', 5) + extra).PadRight(width), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
             }
 
             return part;
@@ -762,21 +761,21 @@ public static class ReceiptLayout
     private static List<LaidOutLine> LineItem(ReceiptLineItem item, int width, ReceiptNameMode mode)
     {
         List<LaidOutLine> lines = [];
-        lines.AddRange(NameLines(item, width, mode).Select(part => new LaidOutLine(part.PadRight(width), ReceiptEmphasis.Regular, ReceiptAlignment.Left)));
+        lines.AddRange(NameLines(item, width, mode).Select(part => new LaidOutLine(part.PadRight(width), ReceiptEmphasis.Normal, ReceiptAlignment.Left)));
 
         // The quantity and unit price are indented by two under the name, with the amount at the
         // right edge.
         string left = "  " + item.Quantity + " x " + item.UnitPrice;
-        lines.Add(new(AmountLine(left, item.Amount, width), ReceiptEmphasis.Regular, ReceiptAlignment.Left));
+        lines.Add(new(AmountLine(left, item.Amount, width), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
 
         lines.AddRange(Extras(item, width - 2)
-            .Select(extra => new LaidOutLine(("  " + extra).PadRight(width), ReceiptEmphasis.Regular, ReceiptAlignment.Left)));
+            .Select(extra => new LaidOutLine(("  " + extra).PadRight(width), ReceiptEmphasis.Normal, ReceiptAlignment.Left)));
 
         /* The line's own note, under the figure row it belongs to. */
         if (item.Note is { Length: > 0 } note)
         {
             lines.AddRange(Wrap(note, width - 2)
-                .Select(line => new LaidOutLine(("  " + line).PadRight(width), ReceiptEmphasis.Regular, ReceiptAlignment.Left)));
+                .Select(line => new LaidOutLine(("  " + line).PadRight(width), ReceiptEmphasis.Normal, ReceiptAlignment.Left)));
         }
 
         return lines;
@@ -784,7 +783,7 @@ public static class ReceiptLayout
 
     private static string Align(string text, int width, ReceiptAlignment alignment) => alignment switch
     {
-        ReceiptAlignment.Center => Centre(text, width),
+        ReceiptAlignment.Centre => Centre(text, width),
         ReceiptAlignment.Right => text.Length >= width ? text : text.PadLeft(width),
         _ => text.Length >= width ? text : text.PadRight(width),
     };

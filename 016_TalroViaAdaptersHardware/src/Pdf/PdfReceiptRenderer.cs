@@ -128,8 +128,8 @@ public static class PdfReceiptRenderer
                 cursorY -= barcodeHeight;
             }
 
-            bool bold = emphasis is ReceiptEmphasis.Bold or ReceiptEmphasis.BoldDouble;
-            double size = emphasis is ReceiptEmphasis.Double or ReceiptEmphasis.BoldDouble
+            bool bold = emphasis is ReceiptEmphasis.Bold or ReceiptEmphasis.BoldDoubleHeight;
+            double size = emphasis is ReceiptEmphasis.DoubleHeight or ReceiptEmphasis.BoldDoubleHeight
                 ? advance * 1.35
                 : advance;
             if (scale > 1)
@@ -164,8 +164,8 @@ public static class PdfReceiptRenderer
     /// </summary>
     private static double MillimetresWide(PaperWidth width) => width switch
     {
-        PaperWidth.Narrow58 => 58,
-        PaperWidth.Wide80 => 80,
+        PaperWidth.Mm58 => 58,
+        PaperWidth.Mm80 => 80,
         PaperWidth.A4 => 210,
         _ => 80
     };

@@ -65,7 +65,7 @@ internal static class PurchaseSheetLayout
     /// Helvetica widths are in thousandths of an em. For example, 500 units at 10 pt is 5 pt.
     /// </summary>
     internal static double Measure(string text, double size, bool bold) =>
-        HelveticaMetrics.Width(text, bold ? InvoiceFont.HelveticaBold : InvoiceFont.Helvetica) * size / 1000;
+        HelveticaMetrics.Width(text, bold ? InvoiceFont.Bold : InvoiceFont.Regular) * size / 1000;
 
     /// <summary>
     /// The order of the steps is the page order. Header must run first because it opens the first

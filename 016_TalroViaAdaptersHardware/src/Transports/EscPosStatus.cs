@@ -49,7 +49,7 @@ internal static class EscPosStatus
         // Any bit of 0x60 set means paper end, e.g. a reply of 0x72 fails while 0x12 passes.
         if (paper is byte paperByte && (paperByte & 0x60) != 0)
             return PrintOutcome.Failed(
-                PrintFailureReason.PaperOut,
+                PrintFailureReason.OutOfPaper,
                 string.Create(CultureInfo.InvariantCulture, $"Paper end reported (DLE EOT 4 = 0x{paperByte:X2})."));
 
         var recoverable = await QueryAsync(channel, 2, deadline).ConfigureAwait(false);
@@ -57,7 +57,7 @@ internal static class EscPosStatus
         // error.
         if (recoverable is byte faultByte && (faultByte & 0x44) != 0)
             return PrintOutcome.Failed(
-                PrintFailureReason.PrinterFault,
+                PrintFailureReason.DeviceFault,
                 string.Create(CultureInfo.InvariantCulture, $"{((faultByte & 0x04) != 0 ? "Cover open" : "Printer error")} reported (DLE EOT 2 = 0x{faultByte:X2})."));
 
         // A null here is no proof the printer is fine, since a timed-out or rejected query also

@@ -33,7 +33,7 @@ public sealed class NetworkReceiptPrinter : TalroVia.Application.Printing.IRecei
     public string Name { get; }
 
     public TalroVia.Application.Printing.PrintTargetKind Target =>
-        TalroVia.Application.Printing.PrintTargetKind.NetworkLan;
+        TalroVia.Application.Printing.PrintTargetKind.EscPosNetwork;
 
     public async System.Threading.Tasks.Task<TalroVia.Application.Printing.PrintOutcome> SendAsync(
         System.ReadOnlyMemory<byte> payload,
@@ -52,7 +52,7 @@ public sealed class NetworkReceiptPrinter : TalroVia.Application.Printing.IRecei
         if (!profile.DrawerAttached)
         {
             return TalroVia.Application.Printing.PrintOutcome.Failed(
-                TalroVia.Application.Printing.PrintFailureReason.ProtocolRejected,
+                TalroVia.Application.Printing.PrintFailureReason.DeviceFault,
                 "No drawer is wired to this printer's kick port.");
         }
 
@@ -107,7 +107,7 @@ public sealed class NetworkReceiptPrinter : TalroVia.Application.Printing.IRecei
         catch (System.ObjectDisposedException fault)
         {
             return TalroVia.Application.Printing.PrintOutcome.Failed(
-                TalroVia.Application.Printing.PrintFailureReason.ConnectionLost,
+                TalroVia.Application.Printing.PrintFailureReason.Unreachable,
                 fault.Message);
         }
     }
@@ -141,7 +141,7 @@ public sealed class PdfFileReceiptPrinter : TalroVia.Application.Printing.IRecei
     public string Name { get; }
 
     public TalroVia.Application.Printing.PrintTargetKind Target =>
-        TalroVia.Application.Printing.PrintTargetKind.PdfDocument;
+        TalroVia.Application.Printing.PrintTargetKind.PdfFile;
 
     public string FileStem { get; set; } = "receipt";
 
@@ -178,13 +178,13 @@ public sealed class PdfFileReceiptPrinter : TalroVia.Application.Printing.IRecei
         catch (System.IO.IOException fault)
         {
             return TalroVia.Application.Printing.PrintOutcome.Failed(
-                TalroVia.Application.Printing.PrintFailureReason.StorageFailed,
+                TalroVia.Application.Printing.PrintFailureReason.FallbackWriteFailed,
                 fault.Message);
         }
         catch (System.UnauthorizedAccessException fault)
         {
             return TalroVia.Application.Printing.PrintOutcome.Failed(
-                TalroVia.Application.Printing.PrintFailureReason.StorageFailed,
+                TalroVia.Application.Printing.PrintFailureReason.FallbackWriteFailed,
                 fault.Message);
         }
     }
@@ -194,7 +194,7 @@ public sealed class PdfFileReceiptPrinter : TalroVia.Application.Printing.IRecei
         System.Threading.CancellationToken cancellationToken = default)
     {
         return System.Threading.Tasks.Task.FromResult(TalroVia.Application.Printing.PrintOutcome.Failed(
-            TalroVia.Application.Printing.PrintFailureReason.ProtocolRejected,
+            TalroVia.Application.Printing.PrintFailureReason.DeviceFault,
             "The PDF fallback has no drawer."));
     }
 

@@ -37,13 +37,13 @@ public sealed class PrinterDiscovery : IPrinterDiscovery
         foreach (var attached in usbPrinters)
         {
             found.Add(new DetectedPrinter(
-                DetectedPrinterRoute.UsbDirect,
-                Label: attached.Address.ProductName.Length > 0 ? attached.Address.ProductName : attached.Address.Format(),
-                Destination: attached.Address.Format(),
+                DetectedPrinterRoute.Usb,
+                DisplayName: attached.Address.ProductName.Length > 0 ? attached.Address.ProductName : attached.Address.Format(),
+                Endpoint: attached.Address.Format(),
                 PortName: attached.PortName,
                 DriverName: string.Empty,
                 IsVirtual: false,
-                ResolvedDestination: string.Empty));
+                SameDeviceAs: null));
         }
 
         // Only paired devices whose class of device may be a printer are listed; unpaired ones
@@ -52,12 +52,12 @@ public sealed class PrinterDiscovery : IPrinterDiscovery
         {
             found.Add(new DetectedPrinter(
                 DetectedPrinterRoute.Bluetooth,
-                Label: device.Address.Name.Length > 0 ? device.Address.Name : device.Address.AddressText,
-                Destination: device.Address.Format(),
+                DisplayName: device.Address.Name.Length > 0 ? device.Address.Name : device.Address.AddressText,
+                Endpoint: device.Address.Format(),
                 PortName: device.Address.AddressText,
                 DriverName: string.Empty,
                 IsVirtual: false,
-                ResolvedDestination: string.Empty));
+                SameDeviceAs: null));
         }
 
         foreach (var queue in spooler?.Queues() ?? [])
@@ -67,15 +67,15 @@ public sealed class PrinterDiscovery : IPrinterDiscovery
                 device.PortName.Length > 0 &&
                 string.Equals(device.PortName, queue.PortName, StringComparison.OrdinalIgnoreCase));
 
-            // ResolvedDestination stays empty when no USB device shares the queue's port.
+            // SameDeviceAs stays null when no USB device shares the queue's port.
             found.Add(new DetectedPrinter(
                 DetectedPrinterRoute.WindowsQueue,
-                Label: queue.Name,
-                Destination: queue.Name,
+                DisplayName: queue.Name,
+                Endpoint: queue.Name,
                 PortName: queue.PortName,
                 DriverName: queue.DriverName,
                 IsVirtual: queue.IsVirtual,
-                ResolvedDestination: behind?.Address.Format() ?? string.Empty));
+                SameDeviceAs: behind?.Address.Format()));
         }
 
         return new PrinterSurvey(found, radio.RadioOn);

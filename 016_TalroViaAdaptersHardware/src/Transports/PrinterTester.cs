@@ -50,7 +50,7 @@ public sealed class PrinterTester : IPrinterTester
 
             // The drawer pulse is always left out, so a test page never opens the cash drawer.
             RenderedDocument rendered = local
-                ?? EscPosRenderer.Render(page, printer.Profile, includeDrawerPulse: false);
+                ?? EscPosRenderer.Render(page, printer.Profile, openDrawer: false);
 
             return await renderer.SendAsync(rendered.Payload, Timeout, cancellationToken).ConfigureAwait(false);
         }, cancellationToken).ConfigureAwait(false);

@@ -17,16 +17,16 @@ public static class SocketFaultClassifier
         // ICMP host-down, never reached the host.
         SocketError.HostDown => PrintFailureReason.Unreachable,
         // DNS failure / network routing.
-        SocketError.HostNotFound => PrintFailureReason.HostUnreachable,
-        SocketError.HostUnreachable => PrintFailureReason.HostUnreachable,
-        SocketError.NetworkUnreachable => PrintFailureReason.HostUnreachable,
-        SocketError.NetworkDown => PrintFailureReason.HostUnreachable,
-        SocketError.AddressNotAvailable => PrintFailureReason.HostUnreachable,
+        SocketError.HostNotFound => PrintFailureReason.Unreachable,
+        SocketError.HostUnreachable => PrintFailureReason.Unreachable,
+        SocketError.NetworkUnreachable => PrintFailureReason.Unreachable,
+        SocketError.NetworkDown => PrintFailureReason.Unreachable,
+        SocketError.AddressNotAvailable => PrintFailureReason.Unreachable,
         // Send or connect timeout — printer not responding in time.
-        SocketError.TimedOut => PrintFailureReason.Timeout,
+        SocketError.TimedOut => PrintFailureReason.TimedOut,
         // Connection severed mid-stream — jam/transport drop.
-        SocketError.ConnectionReset => PrintFailureReason.PrinterFault,
-        SocketError.ConnectionAborted => PrintFailureReason.PrinterFault,
+        SocketError.ConnectionReset => PrintFailureReason.DeviceFault,
+        SocketError.ConnectionAborted => PrintFailureReason.DeviceFault,
         _ => PrintFailureReason.Unknown
     };
 }

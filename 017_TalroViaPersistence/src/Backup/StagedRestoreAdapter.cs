@@ -37,16 +37,17 @@ public sealed class StagedRestoreAdapter : IRestoreStaging
         // Only the file name of the artifact is recorded, not its folder. The schema hash is left
         // empty and the app version is this build's, not one read from the backup.
         var origin = new RestoreOrigin(
-            TriggerKind: "backup_page",
-            SourcePath: Path.GetFileName(artifactPath),
-            SourceAppVersion: _runningVersion ?? string.Empty,
-            SourceSchemaHash: string.Empty,
-            StagedAtUtc: _now(),
-            RequestedByUid: trace.ActorUid,
+            Source: RestoreOrigin.BackupPage,
+            BackupFileName: Path.GetFileName(artifactPath),
+            RunningVersion: _runningVersion ?? string.Empty,
+            NewerVersion: string.Empty,
+            StagedUtc: _now(),
+            SignedInUid: trace.ActorUid,
             SafetyBackup: new SafetyBackupFacts(
                 safety.Uid, safety.StartedAtUtc, safety.FinishedAtUtc, safety.ArtifactPath,
                 safety.ArtifactBytes, safety.Detail, safety.ControlTotals, safety.SchemaVersion));
 
-        return DatastoreRestore.Stage(folder, artifactPath, _expectedSchemaVersion, origin);
+        // Both verdicts share one numbering (0 to 7), so the cast carries the meaning across.
+        return (RestoreStagingVerdict)DatastoreRestore.Stage(folder, artifactPath, _expectedSchemaVersion, origin);
     }
 }

@@ -159,7 +159,7 @@ public sealed class SqliteReceivablesAgeingStore : IReceivablesAgeingStore
         void BindFilter(sqlite3_stmt statement)
         {
             SQLitePCL.raw.sqlite3_bind_int(statement, 1, (int)PartyKind.Customer);
-            SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)PartyLedgerEntryType.Credit);
+            SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)LedgerEntryType.PaymentReceived);
             SQLitePCL.raw.sqlite3_bind_text(statement, 3, today);
             SQLitePCL.raw.sqlite3_bind_int64(statement, 4, offsetSeconds);
             SQLitePCL.raw.sqlite3_bind_text(statement, 5, folded);

@@ -24,20 +24,20 @@ public sealed class BranchIdentityService(DatastoreWriter writer, BranchAuthorit
         writer.Submit(connection => BranchIdentityReader.Read(connection, launchBranchUid), cancellationToken);
     async Task<BranchRole> IBranchRole.CurrentAsync(CancellationToken cancellationToken)
     {
-        // With no branch identity the register is Unclaimed, and neither the certificate nor the
-        // key is read.
-        if (await CurrentAsync(cancellationToken).ConfigureAwait(false) is not { } current) return BranchRole.Unclaimed;
+        // With no branch identity the register stands alone and originates its own work, as a
+        // coordinator does; neither the certificate nor the key is read.
+        if (await CurrentAsync(cancellationToken).ConfigureAwait(false) is not { } current) return BranchRole.Coordinator;
         var certificate = await writer.Submit(
             connection => new BranchAuthorityStore(connection).ReadCurrent(current),
             cancellationToken).ConfigureAwait(false);
-        // A branch with no stored authority certificate is also Unclaimed, whether or not a key
-        // exists.
-        if (certificate is null) return BranchRole.Unclaimed;
-        // The key is disposed when the method returns. A missing key gives CannotVerify rather
-        // than Unclaimed.
+        // A branch with no stored authority certificate has no coordinator to defer to either,
+        // whether or not a key exists.
+        if (certificate is null) return BranchRole.Coordinator;
+        // The key is disposed when the method returns. Only the machine whose own authority key
+        // signed the branch certificate coordinates; a missing key makes this machine a client.
         using var key = keys.Load();
-        if (key is null) return BranchRole.CannotVerify;
+        if (key is null) return BranchRole.Client;
         using X509Certificate2 authority = X509CertificateLoader.LoadCertificate(certificate.Certificate);
-        return BranchAuthorityPolicy.KeySignedAuthority(key, authority) ? BranchRole.Unclaimed : BranchRole.CannotVerify;
+        return BranchAuthorityPolicy.KeySignedAuthority(key, authority) ? BranchRole.Coordinator : BranchRole.Client;
     }
 }

@@ -105,7 +105,7 @@ public sealed class FinalisationTransaction
         // nothing.
         new OutboxRepository(connection).Enqueue(ids.NewId(), OutboxKind.LanUpstream,
             LanUpstreamItem.Encode(new LanUpstreamItem(appended.Coordinate, OplogEntityKind.Sale, command.DocumentUid)),
-            deviceOrdinal, now: command.EffectiveTime.ToUnixTimeMilliseconds() * 1000L);
+            deviceOrdinal, occurredAtUtc: command.EffectiveTime.ToUnixTimeMilliseconds() * 1000L);
 
         // The operation is marked complete last, just before commit, so a retry that finds it
         // complete always finds the document rows committed with it.
@@ -133,7 +133,7 @@ public sealed class FinalisationTransaction
 
         // A completed operation whose document row cannot be found is reported as its own outcome,
         // not treated as a fresh finalisation.
-        var outcome = found ? FinalisationOutcome.Replayed : FinalisationOutcome.ReplayDocumentMissing;
+        var outcome = found ? FinalisationOutcome.Replayed : FinalisationOutcome.ReplayedDocumentUnavailable;
         return new FinalisationResult(outcome, replay.Original.ResultUid, number, day, occurredAt, Refusal: null);
     }
 

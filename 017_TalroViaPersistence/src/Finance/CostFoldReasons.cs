@@ -9,11 +9,11 @@ public static class CostFoldReasons
 {
     /// <summary>
     /// Only these reasons post a money fact. Every other replayed reason moves quantity and cost
-    /// without a posting.
+    /// without a posting. They are the reasons 2, 3, 4 and 20 the pending-days query picks.
     /// </summary>
     public static bool Posts(MovementReason reason) =>
-        reason is MovementReason.Sold or MovementReason.SaleReturned or MovementReason.StockAdjusted
-            or MovementReason.WrittenOff;
+        reason is MovementReason.Sale or MovementReason.SaleReturn or MovementReason.VoidReversal
+            or MovementReason.CustomerExchange;
 
     /// <summary>
     /// Whether the reason is replayed by the pool. Every known reason is; an unknown one throws rather
@@ -21,18 +21,18 @@ public static class CostFoldReasons
     /// </summary>
     public static bool IsReplayed(MovementReason reason) => reason switch
     {
-        >= MovementReason.Received and <= MovementReason.WidenIn => true,
+        >= MovementReason.OpeningStock and <= MovementReason.CostCorrection => true,
         _ => throw new ArgumentOutOfRangeException(nameof(reason), reason,
             "A movement reason must say whether the cost fold replays it (O1333). "
             + "Falling through would leave it out of the pool and nothing would say so."),
     };
 
     /// <summary>
-    /// Whether the row is a purchase reversal rather than a shrinkage adjustment. Both carry the same
+    /// Whether the row is a purchase reversal rather than a sale-side one. Both carry the same
     /// reason; the origin - source type 4, a purchase receipt - is what separates them.
     /// </summary>
     public static bool IsPurchaseSideReversal(MovementReason reason, int sourceType) =>
-        reason == MovementReason.StockAdjusted && sourceType == 4; // source_type_purchase_receipt
+        reason == MovementReason.VoidReversal && sourceType == 4; // source_type_purchase_receipt
 
     /// <summary>Every replayed reason as an ordered 'n,n,n' list.</summary>
     internal static string ReplayedReasonList { get; } = string.Join(',', MovementReasons.All

@@ -47,7 +47,7 @@ public sealed class SqliteAccountFundingStore : IAccountFundingStore, IWritesAud
         var timestamps = this.stamp.Take();
         // Source type 101 marks a contribution and 102 a withdrawal; the duplicate check looks for
         // both codes.
-        var sourceType = write.Direction == AccountFundingDirection.Contribute ? 101 : 102;
+        var sourceType = write.Direction == AccountFundingDirection.In ? 101 : 102;
         // Legs and timestamps are built before the write lock is taken, so all legs of one posting
         // share one stamp.
         var legs = LedgerRows.Described(write.Journal, write.LedgerUids, sourceType,
@@ -72,19 +72,19 @@ public sealed class SqliteAccountFundingStore : IAccountFundingStore, IWritesAud
                 {
                     SqliteCall.Execute(connection.Handle, "ROLLBACK;");
                     return new AccountFundingWriteResult(
-                        AccountFundingWriteStatus.AlreadyWritten, balance);
+                        AccountFundingWriteStatus.Replayed, balance);
                 }
 
                 if (IsActive(connection, write.Account.Uid) == false)
                 {
                     SqliteCall.Execute(connection.Handle, "ROLLBACK;");
                     return new AccountFundingWriteResult(
-                        AccountFundingWriteStatus.AccountNotActive, balance);
+                        AccountFundingWriteStatus.AccountArchived, balance);
                 }
 
                 // Withdrawing exactly the whole balance is allowed; only a shortfall of one scaled
                 // unit or more is refused.
-                if (write.Direction == AccountFundingDirection.Withdraw
+                if (write.Direction == AccountFundingDirection.Out
                     && locked < write.Amount.ScaledUnits)
                 {
                     SqliteCall.Execute(connection.Handle, "ROLLBACK;");

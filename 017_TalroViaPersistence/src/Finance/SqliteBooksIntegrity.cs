@@ -1,4 +1,5 @@
 using System.Globalization;
+using TalroVia.Application.Customers;
 using TalroVia.Application.Finance;
 using SQLitePCL;
 using TalroVia.Core.Identity;
@@ -7,7 +8,6 @@ using TalroVia.Domain.Finance;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Payments;
 using TalroVia.Domain.Sales;
-using TalroVia.Persistence.Catalog;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Sales;
 
@@ -100,8 +100,8 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
     private static readonly string WaitingReceipts = FormattableString.Invariant($"""
         SELECT sum(l.cost_effect_e4)
         FROM stock_ledger l
-        WHERE l.source_type = {(int)StockSource.GoodsReceipt}
-          AND l.reason = {(int)StockReason.Receipt}
+        WHERE l.source_type = {(int)StockSourceType.PurchaseReceipt}
+          AND l.reason = {(int)MovementReason.PurchaseReceipt}
           AND l.source_uid IN (
             SELECT r.uid FROM goods_receipt r
             WHERE NOT EXISTS (SELECT 1 FROM goods_receipt_void gv WHERE gv.receipt_uid = r.uid)
@@ -191,7 +191,7 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             var credit = Int64(row, 3);
             // Every financial document must balance on its own, whatever its source type.
             if (debit != credit)
-                collector.Add(new BooksFinding(BooksDiscrepancy.DocumentUnbalanced, Uid(row, 1), "", BooksFigureKind.Money, debit, credit));
+                collector.Add(new BooksFinding(BooksDiscrepancy.DocumentDoesNotBalance, Uid(row, 1), "", BooksFigureKind.Money, debit, credit));
             // Only sale, return and return-void documents are gathered, for the missing-document
             // check later; the earliest day per source records that the source has posted at all.
             if (posted.TryGetValue(source, out var uids))
@@ -221,16 +221,16 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
         var receivable = Net(accounts, ReceivableCode, true);
         var customers = customerDebit - customerCredit;
         if (receivable != customers)
-            collector.Add(new BooksFinding(BooksDiscrepancy.ReceivableLedgerDrift, Guid.Empty, "", BooksFigureKind.Money, customers, receivable));
+            collector.Add(new BooksFinding(BooksDiscrepancy.ReceivablesDisagreeWithKhata, Guid.Empty, "", BooksFigureKind.Money, customers, receivable));
         var payable = Net(accounts, PayableCode, false);
         var suppliers = supplierCredit - supplierDebit;
         if (payable != suppliers)
-            collector.Add(new BooksFinding(BooksDiscrepancy.PayableLedgerDrift, Guid.Empty, "", BooksFigureKind.Money, suppliers, payable));
+            collector.Add(new BooksFinding(BooksDiscrepancy.PayablesDisagreeWithSuppliers, Guid.Empty, "", BooksFigureKind.Money, suppliers, payable));
         var clearing = Net(accounts, TradeInClearingCode, true);
         // Trade-in clearing must net to zero once every trade-in is settled, so any balance is
         // reported.
         if (clearing != 0)
-            collector.Add(new BooksFinding(BooksDiscrepancy.TradeInClearingOpen, Guid.Empty, "", BooksFigureKind.Money, 0, clearing));
+            collector.Add(new BooksFinding(BooksDiscrepancy.TradeInClearingNotZero, Guid.Empty, "", BooksFigureKind.Money, 0, clearing));
 
         long vouchers = 0;
         Read(connection, StoreCreditSums, _ => { }, row =>
@@ -240,14 +240,14 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             // other direction adds nothing.
             vouchers += Int(row, 0) switch
             {
-                (int)StoreCreditDirection.Issue => amount,
-                (int)StoreCreditDirection.Redeem or (int)StoreCreditDirection.Reverse => -amount,
+                (int)StoreCreditDirection.Issued => amount,
+                (int)StoreCreditDirection.Redeemed or (int)StoreCreditDirection.Revoked => -amount,
                 _ => 0,
             };
         });
         var storeCredit = Net(accounts, StoreCreditCode, false);
         if (storeCredit != vouchers)
-            collector.Add(new BooksFinding(BooksDiscrepancy.StoreCreditLedgerDrift, Guid.Empty, "", BooksFigureKind.Money, vouchers, storeCredit));
+            collector.Add(new BooksFinding(BooksDiscrepancy.StoreCreditDisagreesWithVouchers, Guid.Empty, "", BooksFigureKind.Money, vouchers, storeCredit));
 
         long shelves = 0;
         var stockEntries = 0;
@@ -268,7 +268,7 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             // books, so their cost comes off before comparing.
             var stock = shelves - waiting;
             if (Math.Abs(inventory - stock) > 0)
-                collector.Add(new BooksFinding(BooksDiscrepancy.StockLedgerDrift, Guid.Empty, "", BooksFigureKind.Money, stock, inventory));
+                collector.Add(new BooksFinding(BooksDiscrepancy.InventoryDisagreesWithStock, Guid.Empty, "", BooksFigureKind.Money, stock, inventory));
         }
 
         var batches = CheckBatches(connection, collector);
@@ -335,14 +335,14 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             // all; the loop after this reads those leftovers.
             var actual = held.Remove(key, out var value) ? value : 0;
             if (actual != expected)
-                collector.Add(new BooksFinding(BooksDiscrepancy.BatchStockDrift, key.Batch, "", BooksFigureKind.Quantity, expected, actual));
+                collector.Add(new BooksFinding(BooksDiscrepancy.BatchDisagreesWithLedger, key.Batch, "", BooksFigureKind.Quantity, expected, actual));
         });
         // A batch position with no ledger rows should be zero; a nonzero one counts as drift
         // against an expected zero and is counted as examined as well.
         foreach (var pair in held.Where(pair => pair.Value != 0))
         {
             examined++;
-            collector.Add(new BooksFinding(BooksDiscrepancy.BatchStockDrift, pair.Key.Batch, "", BooksFigureKind.Quantity, 0, pair.Value));
+            collector.Add(new BooksFinding(BooksDiscrepancy.BatchDisagreesWithLedger, pair.Key.Batch, "", BooksFigureKind.Quantity, 0, pair.Value));
         }
 
         return examined;
@@ -361,12 +361,12 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             var state = (SerialState)Int(row, 2);
             // A serial with no ledger rows is counted as examined but never flagged.
             if (!net.TryGetValue(uid, out var sum)) return;
-            var held = state == SerialState.Held || state == SerialState.Reserved;
+            var held = state == SerialState.WrittenOff || state == SerialState.ReturnedToSupplier;
             var sold = state == SerialState.Sold;
-            // A held or reserved unit must not show a net positive ledger quantity, and a sold
-            // unit must not show a net negative one; any other state is not judged.
+            // A written-off or returned unit must not show a net positive ledger quantity, and a
+            // sold unit must not show a net negative one; any other state is not judged.
             if ((held && sum > 0) || (sold && sum < 0))
-                collector.Add(new BooksFinding(BooksDiscrepancy.SerialLedgerDrift, uid, Text(row, 1), BooksFigureKind.Quantity, 0, sum));
+                collector.Add(new BooksFinding(BooksDiscrepancy.SerialDisagreesWithLedger, uid, Text(row, 1), BooksFigureKind.Quantity, 0, sum));
         });
 
         return examined;
@@ -398,9 +398,9 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             // three units expect 3,000,000.
             var expectedQuantity = count * 1_000_000L;
             if (money != value)
-                collector.Add(new BooksFinding(BooksDiscrepancy.DeviceStockDrift, product, "", BooksFigureKind.Money, value, money));
+                collector.Add(new BooksFinding(BooksDiscrepancy.DeviceStockDisagreesWithUnits, product, "", BooksFigureKind.Money, value, money));
             if (quantity != expectedQuantity)
-                collector.Add(new BooksFinding(BooksDiscrepancy.DeviceStockDrift, product, "", BooksFigureKind.Quantity, expectedQuantity, quantity));
+                collector.Add(new BooksFinding(BooksDiscrepancy.DeviceStockDisagreesWithUnits, product, "", BooksFigureKind.Quantity, expectedQuantity, quantity));
         }
 
         return examined;
@@ -423,7 +423,7 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             // credit; a payment with no journal rows posts as zero.
             var posted = legs.TryGetValue(uid, out var leg) ? leg.Credit - leg.Debit : 0;
             if (posted != credit)
-                collector.Add(new BooksFinding(BooksDiscrepancy.CustomerPaymentBooksMismatch, uid, Text(row, 1), BooksFigureKind.Money, credit, posted));
+                collector.Add(new BooksFinding(BooksDiscrepancy.PaymentLegsDisagree, uid, Text(row, 1), BooksFigureKind.Money, credit, posted));
         });
         Read(connection, CustomerManualEntries, _ => { }, row =>
         {
@@ -437,7 +437,7 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             // its party-ledger debit.
             var posted = legs.TryGetValue(uid, out var leg) ? leg.Debit - leg.Credit : 0;
             if (posted != debit)
-                collector.Add(new BooksFinding(BooksDiscrepancy.CustomerPaymentBooksMismatch, uid, Text(row, 2), BooksFigureKind.Money, debit, posted));
+                collector.Add(new BooksFinding(BooksDiscrepancy.PaymentLegsDisagree, uid, Text(row, 2), BooksFigureKind.Money, debit, posted));
         });
 
         return examined;
@@ -464,7 +464,7 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             // Zero-total rows carry no money and need no journal document, so only nonzero totals
             // are checked against the posted uids.
             if (total != 0 && !uids.Contains(Uid(row, 0)))
-                collector.Add(new BooksFinding(BooksDiscrepancy.MissingBooksDocument, Uid(row, 0), Text(row, 1), BooksFigureKind.Money, total, 0));
+                collector.Add(new BooksFinding(BooksDiscrepancy.DocumentHasNoPostings, Uid(row, 0), Text(row, 1), BooksFigureKind.Money, total, 0));
         });
         return examined;
     }
@@ -473,9 +473,9 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
     // session, plus cash movements, less cash paid out on live returns.
     private static int CheckSessions(DatastoreConnection connection, Collector collector)
     {
-        var cashMethodClass = (int)PaymentMethodClass.Cash;
-        var movementIn = (int)CashMovementDirection.In;
-        var saleLive = (int)SaleStatus.CompletedVat;
+        var cashMethodClass = 1;
+        var movementIn = 1;
+        var saleLive = 0;
 
         var sessions = new List<(Guid Uid, long Float, long Closing)>();
         Read(connection, ClosedSessions, _ => { }, row => sessions.Add((Uid(row, 0), Int64(row, 1), Int64(row, 2))));
@@ -508,7 +508,7 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
             // A session with no cash activity is expected to close on its opening float alone.
             var expected = floatMoney + cash.GetValueOrDefault(session);
             if (expected != closing)
-                collector.Add(new BooksFinding(BooksDiscrepancy.CashSessionMismatch, session, "", BooksFigureKind.Money, expected, closing));
+                collector.Add(new BooksFinding(BooksDiscrepancy.SessionExpectedCashDisagrees, session, "", BooksFigureKind.Money, expected, closing));
         }
         return sessions.Count;
     }
@@ -517,7 +517,7 @@ public sealed class SqliteBooksIntegrity(DatastoreWriter writer) : IBooksIntegri
     private static bool CostFoldHasWork(DatastoreConnection connection)
     {
         var pending = false;
-        Read(connection, SqliteCostFoldRunner.PendingDaysSql, statement =>
+        Read(connection, CostFoldPending.PendingDaysSql, statement =>
         {
             raw.sqlite3_bind_int(statement, 1, 5100);
             raw.sqlite3_bind_int(statement, 2, 2);

@@ -60,9 +60,9 @@ public sealed class SqliteCardSettlementStore : ICardSettlementStore
             SecurityRowStamp.BindUid(statement, 1, card.Uid);
             raw.sqlite3_bind_int(statement, 2, MoneyAccountReads.OwnsLegacyLines(card) ? 1 : 0);
             raw.sqlite3_bind_int(statement, 3, card.Code);
-            raw.sqlite3_bind_int(statement, 4, (int)LedgerSource.OpeningBalance);
-            raw.sqlite3_bind_int(statement, 5, (int)LedgerSource.DayCarry);
-            raw.sqlite3_bind_int(statement, 6, (int)LedgerSource.DayReset);
+            raw.sqlite3_bind_int(statement, 4, LedgerSourceTypes.AccountOpening);
+            raw.sqlite3_bind_int(statement, 5, LedgerSourceTypes.PurgeOpening);
+            raw.sqlite3_bind_int(statement, 6, LedgerSourceTypes.PurgeOpening);
             raw.sqlite3_bind_int(statement, 7, upToDay.DayNumber);
         }, statement => new UnsettledLeg(
             Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),

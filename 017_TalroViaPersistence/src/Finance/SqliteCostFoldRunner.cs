@@ -1,7 +1,6 @@
 using TalroVia.Application.Sync;
 
 using TalroVia.Core.Capabilities;
-using TalroVia.Core.Identifiers;
 using TalroVia.Core.Idempotency;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Sync;
@@ -22,39 +21,6 @@ public readonly record struct CostFoldBranchContext(Guid BranchUid, int DeviceOr
 /// </summary>
 public sealed class SqliteCostFoldRunner : ICostFoldRunner
 {
-    /// <summary>
-    /// Pending days come from two branches. The first covers movements of reasons 2, 3, 4 and 20
-    /// that have no fold input row and no financial posting under the bound account and source
-    /// type; reason 4 with source type 4 is never picked. The second covers days whose latest
-    /// successful run saw a different replay input count than the ledger now holds up to that day.
-    /// </summary>
-    internal static readonly string PendingDaysSql =
-        "SELECT business_day FROM (" + "\n"
-        + "    SELECT DISTINCT m.business_day AS business_day" + "\n"
-        + "    FROM stock_ledger AS m" + "\n"
-        + "    WHERE m.reason IN (2, 3, 4, 20)" + "\n"
-        + "      AND NOT (m.reason = 4 AND m.source_type = 4)" + "\n"
-        + "      AND NOT EXISTS (" + "\n"
-        + "            SELECT 1 FROM cost_fold_input AS i WHERE i.stock_ledger_uid = m.uid)" + "\n"
-        + "      AND NOT EXISTS (" + "\n"
-        + "            SELECT 1 FROM financial_ledger AS f" + "\n"
-        + "            WHERE f.source_uid = m.source_uid" + "\n"
-        + "              AND f.account_code = ?1" + "\n"
-        + "              AND f.source_type = ?2)" + "\n"
-        + "    UNION" + "\n"
-        + "    SELECT DISTINCT r.business_day" + "\n"
-        + "    FROM cost_fold_run AS r" + "\n"
-        + "    JOIN cost_fold_horizon AS h ON h.run_uid = r.uid" + "\n"
-        + "    WHERE r.outcome = 1" + "\n"
-        + "      AND r.generation = (" + "\n"
-        + "            SELECT max(r2.generation) FROM cost_fold_run AS r2" + "\n"
-        + "            WHERE r2.business_day = r.business_day AND r2.outcome = 1)" + "\n"
-        + "      AND h.replay_inputs <> (" + "\n"
-        + "            SELECT count(*) FROM stock_ledger AS m2" + "\n"
-        + "            WHERE m2.business_day <= r.business_day" + "\n"
-        + "              AND m2.reason IN (" + CostFoldReasons.ReplayedReasonList + ")))" + "\n"
-        + "ORDER BY business_day" + "\n"
-        + "LIMIT ?3;";
     private readonly DatastoreWriter writer;
     private readonly IClock clock;
     private readonly IIdGenerator ids;
@@ -122,7 +88,7 @@ public sealed class SqliteCostFoldRunner : ICostFoldRunner
                 branch.Confidence),
             ids, branch.SystemActorUid, branch.AppVersion, operation, oplog);
     private static IReadOnlyList<int> Pending(DatastoreConnection connection, int limit)
-        => CatalogRead.Many(connection, PendingDaysSql,
+        => CatalogRead.Many(connection, CostFoldPending.PendingDaysSql,
             statement =>
             {
                 // Parameters 1 and 2 fill the account code and source type in the financial ledger

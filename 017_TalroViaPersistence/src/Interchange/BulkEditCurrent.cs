@@ -39,7 +39,7 @@ internal sealed class BulkEditCurrent
     }
 
     internal static bool IsPackColumn(BulkEditColumn column) =>
-        column is BulkEditColumn.PackSellPrice or BulkEditColumn.PackContains;
+        column is BulkEditColumn.PackPrice or BulkEditColumn.PackSize;
 
     /// <summary>
     /// Must list exactly the columns Apply handles; a column added here but not to Apply throws
@@ -47,15 +47,15 @@ internal sealed class BulkEditCurrent
     /// </summary>
     internal static bool IsProductRowColumn(BulkEditColumn column) => column is
         BulkEditColumn.Name or BulkEditColumn.ReceiptName or BulkEditColumn.Sku or BulkEditColumn.Description or BulkEditColumn.ShelfLocation
-        or BulkEditColumn.Category or BulkEditColumn.Brand or BulkEditColumn.Unit or BulkEditColumn.Active or BulkEditColumn.Qualities
-        or BulkEditColumn.RetailPrice or BulkEditColumn.CostPrice or BulkEditColumn.MinSellingPrice or BulkEditColumn.Mrp
-        or BulkEditColumn.TaxInclusive or BulkEditColumn.TaxGroup or BulkEditColumn.NoDiscount or BulkEditColumn.EditPrice
+        or BulkEditColumn.Category or BulkEditColumn.Brand or BulkEditColumn.Unit or BulkEditColumn.Status or BulkEditColumn.Kind
+        or BulkEditColumn.SalePrice or BulkEditColumn.Cost or BulkEditColumn.MinPrice or BulkEditColumn.Mrp
+        or BulkEditColumn.PriceIncludesTax or BulkEditColumn.TaxGroup or BulkEditColumn.NoDiscount or BulkEditColumn.PriceChangeAllowed
         or BulkEditColumn.GenericName or BulkEditColumn.SaltComposition or BulkEditColumn.Strength or BulkEditColumn.DosageForm or BulkEditColumn.StorageConditions
-        or BulkEditColumn.MedicineTagged or BulkEditColumn.BatchTracked or BulkEditColumn.ExpiryTracked;
+        or BulkEditColumn.Medicine or BulkEditColumn.BatchTracked or BulkEditColumn.ExpiryTracked;
 
     internal static bool IsSupplierColumn(BulkEditColumn column) =>
         column is BulkEditColumn.PreferredSupplier
-        or BulkEditColumn.SupplierProductCode or BulkEditColumn.AgreedCost;
+        or BulkEditColumn.SupplierCode or BulkEditColumn.AgreedCost;
 
     /// <summary>
     /// Level columns are decided by the shared kind rules, so both places agree on which columns
@@ -114,25 +114,25 @@ internal sealed class BulkEditCurrent
                 return BulkEditValue.OfReference(product.BrandUid);
             case BulkEditColumn.Unit:
                 return BulkEditValue.OfCode(product.UnitCode);
-            case BulkEditColumn.Qualities:
+            case BulkEditColumn.Kind:
                 return BulkEditValue.OfCode(BulkEditKindRules.WordOf(product.Type));
-            case BulkEditColumn.Active:
+            case BulkEditColumn.Status:
                 return BulkEditValue.OfState(product.State);
-            case BulkEditColumn.RetailPrice:
+            case BulkEditColumn.SalePrice:
                 return BulkEditValue.OfMoney(product.RetailPrice);
-            case BulkEditColumn.CostPrice:
+            case BulkEditColumn.Cost:
                 return BulkEditValue.OfMoney(product.CostPrice);
-            case BulkEditColumn.MinSellingPrice:
+            case BulkEditColumn.MinPrice:
                 return BulkEditValue.OfMoney(product.MinSellingPrice);
             case BulkEditColumn.Mrp:
                 return BulkEditValue.OfMoney(product.Mrp);
-            case BulkEditColumn.TaxInclusive:
+            case BulkEditColumn.PriceIncludesTax:
                 return BulkEditValue.OfFlag(product.PriceIsTaxInclusive);
             case BulkEditColumn.TaxGroup:
                 return BulkEditValue.OfReference(product.TaxGroupUid);
             case BulkEditColumn.NoDiscount:
                 return BulkEditValue.OfFlag(product.DiscountProhibited);
-            case BulkEditColumn.EditPrice:
+            case BulkEditColumn.PriceChangeAllowed:
                 return BulkEditValue.OfFlag(product.PriceChangeAllowed);
             case BulkEditColumn.GenericName:
                 return BulkEditValue.OfText(product.GenericName);
@@ -144,7 +144,7 @@ internal sealed class BulkEditCurrent
                 return BulkEditValue.OfText(product.DosageForm);
             case BulkEditColumn.StorageConditions:
                 return BulkEditValue.OfText(product.StorageConditions);
-            case BulkEditColumn.MedicineTagged:
+            case BulkEditColumn.Medicine:
                 // Either stored flag marks the product as a medicine here, while Apply sets only
                 // IsMedicine, so clearing this column leaves CarriesMedicineDetails as it was and
                 // the column can still read as set.
@@ -160,25 +160,25 @@ internal sealed class BulkEditCurrent
                 var groupUid = key.Qualifier;
                 return BulkEditValue.OfMoney(groupUid is not null
                     ? groupPrices.ReadOn(connection, groupUid.Value, product.Uid).Override : null);
-            case BulkEditColumn.PackSellPrice:
+            case BulkEditColumn.PackPrice:
                 var packSellPrice = BulkEditPackPriceKey.FindIn(state.Packs ?? Array.Empty<PackLevel>(), key.Qualifier)?.SellPrice;
                 // A pack price of zero or less reads as no price, so an unpriced pack shows empty
                 // rather than as a zero price.
                 return BulkEditValue.OfMoney(packSellPrice is { ScaledUnits: > 0 } ? packSellPrice : null);
-            case BulkEditColumn.PackContains:
+            case BulkEditColumn.PackSize:
                 var chosen = BulkEditPackPriceKey.FindIn(state.Packs ?? Array.Empty<PackLevel>(), key.Qualifier);
                 // A pack the qualifier does not match reads as an empty quantity rather than
                 // failing.
                 return chosen is null ? BulkEditValue.OfQuantity(null) : BulkEditPackStock.ValueOfCount(chosen.Factor);
-            case BulkEditColumn.LowStock:
-                return Level(state.Levels?.LowLevelScaled, baseUnit);
-            case BulkEditColumn.Target:
-                return Level(state.Levels?.OrderUpToScaled, baseUnit);
-            case BulkEditColumn.OnOrder:
-                return Level(state.Levels?.OnOrderOverrideScaled, baseUnit);
+            case BulkEditColumn.WarnAt:
+                return Level(state.Levels?.Minimum, baseUnit);
+            case BulkEditColumn.ReorderAt:
+                return Level(state.Levels?.ReorderPoint, baseUnit);
+            case BulkEditColumn.ReorderQuantity:
+                return Level(state.Levels?.Quantity, baseUnit);
             case BulkEditColumn.PreferredSupplier:
                 return BulkEditValue.OfReference(state.Preferred?.SupplierUid);
-            case BulkEditColumn.SupplierProductCode:
+            case BulkEditColumn.SupplierCode:
                 return BulkEditValue.OfText(state.Preferred?.SupplierCode);
             case BulkEditColumn.AgreedCost:
                 return BulkEditValue.OfMoney(state.Agreed?.PerBaseUnit);
@@ -234,22 +234,22 @@ internal sealed class BulkEditCurrent
             BulkEditColumn.Category => product with { CategoryUid = value.Reference },
             BulkEditColumn.Brand => product with { BrandUid = value.Reference },
             BulkEditColumn.Unit => product with { UnitCode = value.Code ?? product.UnitCode },
-            BulkEditColumn.Qualities => product with { Type = BulkEditKindRules.TypeOf(value.Code) ?? product.Type },
-            BulkEditColumn.Active => product with { State = value.State ?? product.State },
-            BulkEditColumn.RetailPrice => product with { RetailPrice = value.Money },
-            BulkEditColumn.CostPrice => product with { CostPrice = value.Money },
-            BulkEditColumn.MinSellingPrice => product with { MinSellingPrice = value.Money },
+            BulkEditColumn.Kind => product with { Type = BulkEditKindRules.TypeOf(value.Code) ?? product.Type },
+            BulkEditColumn.Status => product with { State = value.State ?? product.State },
+            BulkEditColumn.SalePrice => product with { RetailPrice = value.Money },
+            BulkEditColumn.Cost => product with { CostPrice = value.Money },
+            BulkEditColumn.MinPrice => product with { MinSellingPrice = value.Money },
             BulkEditColumn.Mrp => product with { Mrp = value.Money },
-            BulkEditColumn.TaxInclusive => product with { PriceIsTaxInclusive = value.Flag == true },
+            BulkEditColumn.PriceIncludesTax => product with { PriceIsTaxInclusive = value.Flag == true },
             BulkEditColumn.TaxGroup => product with { TaxGroupUid = value.Reference },
             BulkEditColumn.NoDiscount => product with { DiscountProhibited = value.Flag == true },
-            BulkEditColumn.EditPrice => product with { PriceChangeAllowed = value.Flag == true },
+            BulkEditColumn.PriceChangeAllowed => product with { PriceChangeAllowed = value.Flag == true },
             BulkEditColumn.GenericName => product with { GenericName = value.Text ?? string.Empty },
             BulkEditColumn.SaltComposition => product with { SaltComposition = value.Text ?? string.Empty },
             BulkEditColumn.Strength => product with { Strength = value.Text ?? string.Empty },
             BulkEditColumn.DosageForm => product with { DosageForm = value.Text ?? string.Empty },
             BulkEditColumn.StorageConditions => product with { StorageConditions = value.Text ?? string.Empty },
-            BulkEditColumn.MedicineTagged => product with { IsMedicine = value.Flag == true },
+            BulkEditColumn.Medicine => product with { IsMedicine = value.Flag == true },
             BulkEditColumn.BatchTracked => product with { BatchTracked = value.Flag == true },
             BulkEditColumn.ExpiryTracked => product with { ExpiryTracked = value.Flag == true },
             _ => throw new ArgumentOutOfRangeException(nameof(column), column, "This column is not stored on the product row."),

@@ -15,7 +15,7 @@ namespace TalroVia.Persistence.Interchange;
 internal sealed record BulkEditProductState(
     Product Product,
     bool HasOptions,
-    (long Design, long Fit, long Configuration)? Levels,
+    (long Minimum, long ReorderPoint, long Quantity)? Levels,
     IReadOnlyList<ProductSupplier> Links,
     AgreedCost Agreed,
     IReadOnlyList<PackLevel>? Packs = null)

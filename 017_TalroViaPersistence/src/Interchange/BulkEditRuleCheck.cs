@@ -38,7 +38,7 @@ public sealed class BulkEditRuleCheck : IBulkEditRuleCheck
 
     // Products this batch archives: a variant archived together with its parent passes the variant check
     var doneAsProducts = new HashSet<Guid>(input.Changes
-        .Where(change => change.Key.Column == BulkEditColumn.State && change.After.State == ProductState.Archived)
+        .Where(change => change.Key.Column == BulkEditColumn.Status && change.After.State == ProductState.Archived)
         .Select(change => change.ProductUid));
 
     foreach (var moved in input.Changes.GroupBy(change => change.ProductUid))
@@ -67,7 +67,7 @@ public sealed class BulkEditRuleCheck : IBulkEditRuleCheck
         var verdict = BulkEditRules.Check(row, after, change.Key, change.After, lookups);
         // The variant-archive check runs only on State changes that are not already refused, and
         // never on an undo. If it refuses, its verdict replaces the first one.
-        if (verdict.Kind != BulkEditVerdictKind.Refused && !input.IsUndo && change.Key.Column == BulkEditColumn.State)
+        if (verdict.Kind != BulkEditVerdictKind.Refused && !input.IsUndo && change.Key.Column == BulkEditColumn.Status)
         {
           var variant = BulkEditRules.CheckVariantArchive(row.ParentUid, change.After, row.ParentUid is Guid parent && doneAsProducts.Contains(parent));
           if (variant.Kind == BulkEditVerdictKind.Refused)
@@ -110,7 +110,7 @@ public sealed class BulkEditRuleCheck : IBulkEditRuleCheck
         product.IsMedicine || product.CarriesMedicineDetails);
     // HasOptions counts as true unless it is explicitly false, so an unknown value is treated as
     // having options.
-    return new BulkEditRow(uid, product.ParentUid, stored.HasOptions != false, product.Name, null, stored.Values, new Dictionary<BulkEditColumnKey, BulkEditLockReason>(), facts);
+    return new BulkEditRow(uid, product.ParentUid, stored.HasOptions != false ? 1 : 0, product.Name, string.Empty, stored.Values, new Dictionary<BulkEditColumnKey, BulkEditLockReason>(), facts);
   }
 
   private static List<BulkEditPackFact> PacksOf(DatastoreConnection connection, Product product)
@@ -133,7 +133,7 @@ public sealed class BulkEditRuleCheck : IBulkEditRuleCheck
         // A NULL or zero stored price gives no sell price. Otherwise the stored scaled integer
         // becomes Money in the product's currency.
         var sellPrice = currency is { } money && SQLitePCL.raw.sqlite3_column_type(read, 4) != SQLitePCL.raw.SQLITE_NULL && SQLitePCL.raw.sqlite3_column_int64(read, 4) != 0
-            ? Core.Monetary.Money.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(read, 4), money)
+            ? (Core.Monetary.Money?)Core.Monetary.Money.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(read, 4), money)
             : null;
 
         // A pack counts as used only when its size converts exactly to the product's root unit
@@ -187,7 +187,7 @@ public sealed class BulkEditRuleCheck : IBulkEditRuleCheck
     var reasons = AdjustmentReasons.Selectable;
     var serialSettings = Array.Empty<string>();
     var currencies = Array.Empty<string>();
-    var barcodeOwners = BarcodeOwners(connection, input.Changes.Where(change => change.Key.Column == BulkEditColumn.Barcodes).Select(change => (change.After.Text ?? string.Empty).Trim()).ToList());
+    var barcodeOwners = BarcodeOwners(connection, input.Changes.Where(change => change.Key.Column == BulkEditColumn.Barcode).Select(change => (change.After.Text ?? string.Empty).Trim()).ToList());
     return new BulkEditLookups(categories, brands, units, taxGroups, suppliers, customerGroups, reasons, serialSettings, currencies, skuOwners, ratesByGroup, taxRatesFor, barcodeOwners);
   }
 

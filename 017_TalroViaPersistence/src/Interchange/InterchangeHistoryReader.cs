@@ -35,12 +35,12 @@ public sealed class InterchangeHistoryReader : IInterchangeHistorySource
         var found = new List<InterchangeHistoryEntry>();
         AddFrom(queries.Query(new AuditQuery
         {
-            Action = AuditAction.InterchangeProductsImported,
+            Action = AuditAction.DataImported,
             Limit = limit,
         }), found);
         AddFrom(queries.Query(new AuditQuery
         {
-            Action = AuditAction.InterchangeProductsExported,
+            Action = AuditAction.DataExported,
             Limit = limit * ExportOverRead,
         }), found);
 

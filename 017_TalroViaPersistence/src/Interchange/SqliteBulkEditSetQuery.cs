@@ -194,13 +194,13 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
 
         // Each of these flags skips a whole read when its columns are hidden by permission or
         // edition. Hidden figures are therefore never fetched, not just never shown.
-        var needsPositions = IsShown(BulkEditColumn.Stock) || IsShown(BulkEditColumn.AverageCost)
+        var needsPositions = IsShown(BulkEditColumn.OnHand) || IsShown(BulkEditColumn.AverageCost)
             || IsShown(BulkEditColumn.StockValue);
-        var needsLevels = IsShown(BulkEditColumn.ReorderLevel) || IsShown(BulkEditColumn.ReorderPoint)
+        var needsLevels = IsShown(BulkEditColumn.WarnAt) || IsShown(BulkEditColumn.ReorderAt)
             || IsShown(BulkEditColumn.ReorderQuantity);
         var needsGroups = facts.CustomerGroups.Count > 0 && IsShown(BulkEditColumn.GroupPrice);
-        var needsLinks = IsShown(BulkEditColumn.PreferredSupplier) || IsShown(BulkEditColumn.SupplierProductCode)
-            || IsShown(BulkEditColumn.SupplierDiscount);
+        var needsLinks = IsShown(BulkEditColumn.PreferredSupplier) || IsShown(BulkEditColumn.SupplierCode)
+            || IsShown(BulkEditColumn.AgreedCost);
         var barcode = IsShown(BulkEditColumn.Barcode);
 
         // Moves and packs are read for every chunk regardless of the columns. Unit, type and pack
@@ -631,7 +631,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
 
             // These three columns expand per pack unit used anywhere in the batch. With no packs
             // in the batch, none of them appear.
-            if (column is BulkEditColumn.PackPrice or BulkEditColumn.PackQuantity or BulkEditColumn.AdjustPack)
+            if (column is BulkEditColumn.PackPrice or BulkEditColumn.PackSize or BulkEditColumn.PackStock)
             {
                 // One column per pack unit any product in the batch uses, the smallest first.
                 columns.AddRange(facts.PackLevels.Values.SelectMany(levels => levels)
@@ -663,7 +663,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
                 return BulkEditValue.OfText(product.Name);
             case BulkEditColumn.ReceiptName:
                 return BulkEditValue.OfText(product.ReceiptName);
-            case BulkEditColumn.Code:
+            case BulkEditColumn.Sku:
                 return BulkEditValue.OfText(product.Sku);
             case BulkEditColumn.Barcode:
                 return BulkEditValue.OfText(facts.PrimaryBarcode.GetValueOrDefault(product.Uid, string.Empty));
@@ -677,21 +677,21 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
                 return BulkEditValue.OfReference(product.BrandUid);
             case BulkEditColumn.Unit:
                 return BulkEditValue.OfCode(product.UnitCode);
-            case BulkEditColumn.State:
+            case BulkEditColumn.Status:
                 return BulkEditValue.OfState(product.State);
-            case BulkEditColumn.Selling:
+            case BulkEditColumn.SalePrice:
                 return BulkEditValue.OfMoney(product.RetailPrice);
             case BulkEditColumn.Cost:
                 return BulkEditValue.OfMoney(product.CostPrice);
-            case BulkEditColumn.MinimumSelling:
+            case BulkEditColumn.MinPrice:
                 return BulkEditValue.OfMoney(product.MinSellingPrice);
             case BulkEditColumn.Mrp:
                 return BulkEditValue.OfMoney(product.Mrp);
-            case BulkEditColumn.TaxInclusive:
+            case BulkEditColumn.PriceIncludesTax:
                 return BulkEditValue.OfFlag(product.PriceIsTaxInclusive);
             case BulkEditColumn.TaxGroup:
                 return BulkEditValue.OfReference(product.TaxGroupUid);
-            case BulkEditColumn.NonDiscountable:
+            case BulkEditColumn.NoDiscount:
                 return BulkEditValue.OfFlag(product.DiscountProhibited);
             case BulkEditColumn.PriceChangeAllowed:
                 return BulkEditValue.OfFlag(product.PriceChangeAllowed);
@@ -706,14 +706,14 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
                     facts.PackLevels.GetValueOrDefault(product.Uid), key);
                 return BulkEditValue.OfMoney(level?.SellPrice);
             }
-            case BulkEditColumn.PackQuantity:
+            case BulkEditColumn.PackSize:
             {
                 var level = BulkEditPackPriceKey.FindIn(
                     facts.PackLevels.GetValueOrDefault(product.Uid), key);
                 // A product that lacks this pack unit shows an empty cell rather than zero.
                 return level is null ? BulkEditValue.OfQuantity(null) : BulkEditPackStock.ValueOfCount(level.Factor);
             }
-            case BulkEditColumn.AdjustPack:
+            case BulkEditColumn.PackStock:
             {
                 var levels = facts.PackLevels.GetValueOrDefault(product.Uid);
                 // Only on a stocked line or a head.
@@ -733,28 +733,28 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
             }
             case BulkEditColumn.Profit:
                 return BulkEditValue.OfMoney(BulkEditProfit.Of(product.RetailPrice, product.CostPrice));
-            case BulkEditColumn.Type:
+            case BulkEditColumn.Kind:
                 return BulkEditValue.OfCode(BulkEditKindRules.WordOf(product.Type));
-            case BulkEditColumn.Stock:
+            case BulkEditColumn.OnHand:
                 // Only stocked goods and heads show a figure. Any other row shows an empty cell,
                 // not zero.
                 return BulkEditValue.OfQuantity(stocks || isHead
                     ? Quantity.FromScaledUnits(position?.Qty ?? 0L, baseUnit) : null);
-            case BulkEditColumn.ReorderLevel:
+            case BulkEditColumn.WarnAt:
                 return BulkEditValue.OfQuantity(LevelOf(product, isHead, stocks, facts, baseUnit, level => level.Minimum));
-            case BulkEditColumn.ReorderPoint:
+            case BulkEditColumn.ReorderAt:
                 return BulkEditValue.OfQuantity(LevelOf(product, isHead, stocks, facts, baseUnit, level => level.Reorder));
             case BulkEditColumn.ReorderQuantity:
                 return BulkEditValue.OfQuantity(LevelOf(product, isHead, stocks, facts, baseUnit, level => level.Quantity));
             case BulkEditColumn.PreferredSupplier:
                 return BulkEditValue.OfReference(link?.SupplierUid);
-            case BulkEditColumn.SupplierProductCode:
+            case BulkEditColumn.SupplierCode:
                 return BulkEditValue.OfText(link?.Code ?? string.Empty);
-            case BulkEditColumn.SupplierDiscount:
+            case BulkEditColumn.AgreedCost:
                 return BulkEditValue.OfMoney(link?.AgreedCostE4 is { } agreed ? Money.FromScaledUnits(agreed, currency) : null);
-            case BulkEditColumn.Generic:
+            case BulkEditColumn.GenericName:
                 return BulkEditValue.OfText(product.GenericName);
-            case BulkEditColumn.Salt:
+            case BulkEditColumn.SaltComposition:
                 return BulkEditValue.OfText(product.SaltComposition);
             case BulkEditColumn.Strength:
                 return BulkEditValue.OfText(product.Strength);
@@ -770,7 +770,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
                 return BulkEditValue.OfFlag(product.BatchTracked);
             case BulkEditColumn.ExpiryTracked:
                 return BulkEditValue.OfFlag(product.ExpiryTracked);
-            case BulkEditColumn.MarkupPercent:
+            case BulkEditColumn.Markup:
                 // Basis points are divided by 100 to give a percentage, so 1250 reads as 12.5.
                 return BulkEditValue.OfPercent(product.MarkupBasisPoints is { } basis ? basis / 100m : null);
             case BulkEditColumn.AverageCost:
@@ -790,6 +790,57 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
                 // throws.
                 throw new ArgumentOutOfRangeException(nameof(key), key.Column, "Unknown bulk edit column.");
         }
+    }
+
+    /// <summary>
+    /// One product's row: a value and a lock for every shown column, and the facts the rules check
+    /// against. A head's position is the sum of its variants' positions at the location.
+    /// </summary>
+    private BulkEditRow RowOf(Product product, IReadOnlyDictionary<Guid, Product> loaded,
+        IReadOnlyDictionary<Guid, StockedProduct> stock, Facts facts, HashSet<BulkEditColumnKey> shown, bool coordinator)
+    {
+        var uid = product.Uid;
+        var stocked = stock.TryGetValue(uid, out var found) ? found : (StockedProduct?)null;
+        var isHead = stocked?.HasVariants == true;
+        var isVariant = product.ParentUid is not null;
+        var stocks = !isHead && product.Type == ProductType.Stocked;
+        var baseUnit = stocked?.BaseUnit ?? Unit.CreateBase(product.UnitCode, 0);
+        var deviceTracked = product.SerialCaptureMode != SerialCaptureMode.Off;
+        var moved = facts.Moved.Contains(uid);
+        var hasPacks = facts.WithPacks.Contains(uid);
+        var ownPacks = (IReadOnlyList<BulkEditPackFact>?)facts.PackLevels.GetValueOrDefault(uid) ?? Array.Empty<BulkEditPackFact>();
+        (long Qty, long Value)? position = isHead
+            ? facts.OptionPositions.TryGetValue(uid, out var sums)
+                ? (sums.Sum(sum => sum.Qty), sums.Sum(sum => sum.Value)) : null
+            : facts.Positions.TryGetValue(uid, out var held) ? held : null;
+        var link = facts.Preferred.GetValueOrDefault(uid);
+
+        var values = new Dictionary<BulkEditColumnKey, BulkEditValue>();
+        var locks = new Dictionary<BulkEditColumnKey, BulkEditLockReason>();
+        foreach (var key in shown)
+        {
+            values[key] = ValueOf(key, product, baseUnit, stocks, isHead, position, facts, link);
+            locks[key] = LockOf(key, stocks, isHead, deviceTracked, moved, hasPacks, coordinator, ownPacks,
+                product.BatchTracked, isVariant);
+        }
+
+        var label = isVariant && facts.OptionWords.TryGetValue(uid, out var words) ? string.Join(" / ", words) : string.Empty;
+        var options = isHead ? Math.Max(1, loaded.Values.Count(other => other.ParentUid == uid)) : 0;
+        var rowFacts = new BulkEditRowFacts(
+            product.UnitCode,
+            baseUnit.DecimalPlaces,
+            product.Type,
+            moved,
+            hasPacks,
+            product.BatchTracked,
+            product.ExpiryTracked,
+            deviceTracked,
+            product.IsIncomplete,
+            link?.LinkUid,
+            ownPacks,
+            facts.UnitFactors.GetValueOrDefault(uid, 1L),
+            IsMedicine: product.IsMedicine || product.CarriesMedicineDetails);
+        return new BulkEditRow(uid, product.ParentUid, options, product.Name, label, values, locks, rowFacts);
     }
 
     /// <summary>The reorder row behind a cell, where this location runs one at all.</summary>
@@ -816,7 +867,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         // A variant's name is composed — the cell reads it and writes nothing back.
         if (isVariant && column == BulkEditColumn.Name)
         {
-            return BulkEditLockReason.Composed;
+            return BulkEditLockReason.VariantNameComposed;
         }
 
         if (BulkEditColumns.EditGrant(column) is not { } grant || !permissions.Has(grant))
@@ -828,62 +879,62 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         // heads and plain products included.
         if (!coordinator)
         {
-            return BulkEditLockReason.VariantCoordinated;
+            return BulkEditLockReason.ClientComputer;
         }
 
         // A head edits only family-shared columns. Its stock cell carries an advisory reason
         // instead of the general family one.
         if (isHead && !BulkEditColumns.IsFamilyShared(column))
         {
-            return column == BulkEditColumn.Stock
-                ? BulkEditLockReason.FamilyStockAdvisory : BulkEditLockReason.FamilyUnshared;
+            return column == BulkEditColumn.OnHand
+                ? BulkEditLockReason.FamilySumOfOptions : BulkEditLockReason.SetOnEachOption;
         }
 
         switch (column)
         {
             case BulkEditColumn.PackPrice:
                 return BulkEditPackPriceKey.FindIn(ownPacks, key) is not null
-                    ? BulkEditLockReason.None : BulkEditLockReason.NoPackLevel;
-            case BulkEditColumn.PackQuantity:
+                    ? BulkEditLockReason.None : BulkEditLockReason.NoSuchPack;
+            case BulkEditColumn.PackSize:
             {
                 if (BulkEditPackPriceKey.FindIn(ownPacks, key) is not { } level)
                 {
-                    return BulkEditLockReason.NoPackLevel;
+                    return BulkEditLockReason.NoSuchPack;
                 }
 
                 return level.InUse ? BulkEditLockReason.PackInUse : BulkEditLockReason.None;
             }
-            case BulkEditColumn.AdjustPack:
+            case BulkEditColumn.PackStock:
             {
                 // The checks run in this order: pack present, stocked, device tracking, lot
                 // tracking.
                 return BulkEditPackPriceKey.FindIn(ownPacks, key) is null
-                    ? BulkEditLockReason.NoPackLevel
+                    ? BulkEditLockReason.NoSuchPack
                     : !stocks
                         ? BulkEditLockReason.NotStocked
                         : deviceTracked
                             ? BulkEditLockReason.DeviceTracked
-                            : lotTracked ? BulkEditLockReason.LotTracked : BulkEditLockReason.None;
+                            : lotTracked ? BulkEditLockReason.TrackedByLot : BulkEditLockReason.None;
             }
             case BulkEditColumn.Unit:
                 // A unit under packs, or one stock has already moved in, stays as it is.
-                return hasPacks ? BulkEditLockReason.HasPacks
-                    : moved ? BulkEditLockReason.Moved : BulkEditLockReason.None;
-            case BulkEditColumn.Type:
-                return hasPacks ? BulkEditLockReason.HasPacks
-                    : moved ? BulkEditLockReason.Moved
+                return hasPacks ? BulkEditLockReason.PackLevelsExist
+                    : moved ? BulkEditLockReason.StockHasMoved : BulkEditLockReason.None;
+            case BulkEditColumn.Kind:
+                return hasPacks ? BulkEditLockReason.PackLevelsExist
+                    : moved ? BulkEditLockReason.StockHasMoved
                     : deviceTracked ? BulkEditLockReason.DeviceTracked : BulkEditLockReason.None;
             case BulkEditColumn.BatchTracked:
             case BulkEditColumn.ExpiryTracked:
                 // Tracking flags freeze once the product has any stock ledger entry at all, at any
                 // location.
-                return moved ? BulkEditLockReason.Moved : BulkEditLockReason.None;
-            case BulkEditColumn.Stock:
+                return moved ? BulkEditLockReason.StockHasMoved : BulkEditLockReason.None;
+            case BulkEditColumn.OnHand:
                 return stocks
                     ? (deviceTracked ? BulkEditLockReason.DeviceTracked : BulkEditLockReason.None)
                     : BulkEditLockReason.NotStocked;
-            case BulkEditColumn.ReorderLevel:
-            case BulkEditColumn.ReorderPoint:
+            case BulkEditColumn.WarnAt:
+            case BulkEditColumn.ReorderAt:
             case BulkEditColumn.ReorderQuantity:
                 return stocks ? BulkEditLockReason.None : BulkEditLockReason.NotStocked;
             default:

@@ -70,9 +70,9 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
         var unknown = new List<string>();
         IReadOnlyList<Guid> uids = source.Kind switch
         {
-            BulkEditSourceKind.AllProducts => Query(
+            BulkEditSourceKind.AllActive => Query(
                 "SELECT p.uid FROM product p WHERE p.state = 1 ORDER BY p.name COLLATE NOCASE, p.uid;", _ => { }),
-            BulkEditSourceKind.CurrentFilter => source.Selection is { } selection
+            BulkEditSourceKind.Filter => source.Selection is { } selection
                 ? ReadFilterIndex().Resolve(selection)
                 : FromList(source.Filter ?? new ProductListRequest()),
             BulkEditSourceKind.Category => InCategory(source.Uid, source.IncludeSubcategories),
@@ -90,8 +90,8 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
                 arguments => arguments.Add(value)),
             BulkEditSourceKind.Document => OnDocument(source.DocumentKind, source.Uid),
             BulkEditSourceKind.Worklist => OnWorklist(source.Worklist),
-            BulkEditSourceKind.Barcodes => FromCodes(source.Codes, unknown),
-            BulkEditSourceKind.Explicit => Existing(source.ProductUids),
+            BulkEditSourceKind.Codes => FromCodes(source.Codes, unknown),
+            BulkEditSourceKind.Products => Existing(source.ProductUids),
             _ => throw new ArgumentOutOfRangeException(nameof(source), source.Kind, "Unknown bulk edit source."),
         };
         // Every source can yield repeats, such as a file naming one code twice or a product
@@ -155,9 +155,7 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
             SqlitePurchaseOrderReads.Read(
                 connection,
                 FormattableString.Invariant(
-                    $"SELECT d.uid, {sql.Number}, {sql.Party}, COALESCE({sql.At}, 0), ({sql.Count})\n"
-                    + $"FROM {sql.From}\n{where}\n"
-                    + $"ORDER BY COALESCE({sql.At}, 0) DESC, d.uid DESC\nLIMIT {limitParameter};"),
+                    $"SELECT d.uid, {sql.Number}, {sql.Party}, COALESCE({sql.At}, 0), ({sql.Count})\nFROM {sql.From}\n{where}\nORDER BY COALESCE({sql.At}, 0) DESC, d.uid DESC\nLIMIT {limitParameter};"),
                 arguments,
                 row => found.Add(new BulkEditDocumentChoice(
                     ProcurementRead.Uid(row, 0), ProcurementRead.Text(row, 1), ProcurementRead.Text(row, 2),
@@ -236,8 +234,8 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
         => kind switch
         {
             BulkEditDocumentKind.Transfer => EditionFeatures.Has(Feature.MultiStore),
-            BulkEditDocumentKind.PromotionList => EditionFeatures.Has(Feature.Promotions),
-            BulkEditDocumentKind.PriceGroup => EditionFeatures.Has(Feature.PriceGroups),
+            BulkEditDocumentKind.Promotion => EditionFeatures.Has(Feature.Promotions),
+            BulkEditDocumentKind.PriceList => EditionFeatures.Has(Feature.PriceGroups),
             _ => true,
         };
 
@@ -248,7 +246,7 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
     private static DocumentSql SqlFor(BulkEditDocumentKind kind)
         => kind switch
         {
-            BulkEditDocumentKind.GoodsReceipt => new(
+            BulkEditDocumentKind.GoodsReceived => new(
                 "goods_receipt d JOIN supplier s ON s.uid = d.supplier_uid",
                 "d.document_number", "s.name", "d.occurred_at_utc", false,
                 "SELECT COUNT(DISTINCT l.product_uid) FROM goods_receipt_line l WHERE l.receipt_uid = d.uid"),
@@ -268,7 +266,7 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
                 "stock_count d JOIN location s ON s.uid = d.location_uid",
                 "d.document_number", "s.name", "d.occurred_at_utc", false,
                 "SELECT COUNT(DISTINCT l.product_uid) FROM stock_count_line l WHERE l.count_uid = d.uid"),
-            BulkEditDocumentKind.Adjustment => new(
+            BulkEditDocumentKind.StockAdjustment => new(
                 "adjustment_document d JOIN location s ON s.uid = d.location_uid",
                 "d.document_number", "s.name", "d.occurred_at_utc", false,
                 "SELECT COUNT(DISTINCT l.product_uid) FROM adjustment_line l WHERE l.document_uid = d.uid"),
@@ -277,16 +275,16 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
                 + "JOIN location t ON t.uid = d.destination_location_uid",
                 "d.document_number", "(s.name || ' → ' || t.name)", "d.sys_clock_utc", false,
                 "SELECT COUNT(DISTINCT l.product_uid) FROM transfer_line l WHERE l.document_uid = d.uid"),
-            BulkEditDocumentKind.PriceGroup => new(
+            BulkEditDocumentKind.PriceList => new(
                 "customer_group d",
                 "d.name", "d.name",
                 "(SELECT MAX(g.updated_at_utc) FROM group_price g WHERE g.group_uid = d.uid)", true,
                 "SELECT COUNT(*) FROM group_price g WHERE g.group_uid = d.uid AND g.price_e4 IS NOT NULL"),
-            BulkEditDocumentKind.PromotionList => new(
+            BulkEditDocumentKind.Promotion => new(
                 "promotion d",
                 "d.name", "''", "d.created_at_utc", true,
                 "SELECT COUNT(*) FROM promotion_product p WHERE p.promotion_uid = d.uid AND p.is_removed = 0"),
-            BulkEditDocumentKind.Import => new(
+            BulkEditDocumentKind.ImportRecord => new(
                 "import_record d",
                 "d.number", "d.source_label", "d.occurred_at_utc", true,
                 "SELECT COUNT(*) FROM import_record_product p WHERE p.record_uid = d.uid"),
@@ -505,16 +503,16 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
 
         var table = which switch
         {
-            BulkEditDocumentKind.GoodsReceipt => "SELECT product_uid FROM goods_receipt_line WHERE receipt_uid = ?1",
+            BulkEditDocumentKind.GoodsReceived => "SELECT product_uid FROM goods_receipt_line WHERE receipt_uid = ?1",
             BulkEditDocumentKind.PurchaseOrder => "SELECT product_uid FROM purchase_order_line WHERE order_uid = ?1",
             BulkEditDocumentKind.PurchaseBill => "SELECT product_uid FROM purchase_bill_line WHERE bill_uid = ?1",
             BulkEditDocumentKind.PurchaseReturn => "SELECT product_uid FROM purchase_return_line WHERE return_uid = ?1",
             BulkEditDocumentKind.StockCount => "SELECT product_uid FROM stock_count_line WHERE count_uid = ?1",
-            BulkEditDocumentKind.Adjustment => "SELECT product_uid FROM adjustment_line WHERE document_uid = ?1",
+            BulkEditDocumentKind.StockAdjustment => "SELECT product_uid FROM adjustment_line WHERE document_uid = ?1",
             BulkEditDocumentKind.Transfer => "SELECT product_uid FROM transfer_line WHERE document_uid = ?1",
-            BulkEditDocumentKind.PriceGroup => "SELECT product_uid FROM group_price WHERE group_uid = ?1 AND price_e4 IS NOT NULL",
-            BulkEditDocumentKind.PromotionList => "SELECT product_uid FROM promotion_product WHERE promotion_uid = ?1 AND is_removed = 0",
-            BulkEditDocumentKind.Import => "SELECT product_uid FROM import_record_product WHERE record_uid = ?1",
+            BulkEditDocumentKind.PriceList => "SELECT product_uid FROM group_price WHERE group_uid = ?1 AND price_e4 IS NOT NULL",
+            BulkEditDocumentKind.Promotion => "SELECT product_uid FROM promotion_product WHERE promotion_uid = ?1 AND is_removed = 0",
+            BulkEditDocumentKind.ImportRecord => "SELECT product_uid FROM import_record_product WHERE record_uid = ?1",
             _ => throw new ArgumentOutOfRangeException(nameof(kind), which, "Unknown document kind."),
         };
         // The IN subquery lists a product once however many lines it has. Products follow name
@@ -528,14 +526,14 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
         => worklist switch
         {
             null => [],
-            BulkEditWorklist.MissingCost => FromList(new ProductListRequest { Worklist = ProductWorklist.MissingCost }),
-            BulkEditWorklist.MissingPrices => FromList(new ProductListRequest { Worklist = ProductWorklist.MissingPrices }),
-            BulkEditWorklist.MissingImages => FromList(new ProductListRequest { Worklist = ProductWorklist.MissingImages }),
-            BulkEditWorklist.MissingRelations => FromList(new ProductListRequest { Worklist = ProductWorklist.MissingRelations }),
-            BulkEditWorklist.ZeroStock => FromList(new ProductListRequest { Stock = ProductStockFilter.ZeroStock }),
-            BulkEditWorklist.BelowReorderLevel => FromList(new ProductListRequest { Stock = ProductStockFilter.BelowReorderLevel }),
-            BulkEditWorklist.NeedingReorder => NeedingReorder(),
-            BulkEditWorklist.NearExpiry => NearExpiry(),
+            BulkEditWorklist.Incomplete => FromList(new ProductListRequest { Worklist = ProductWorklist.Incomplete }),
+            BulkEditWorklist.NoBarcode => FromList(new ProductListRequest { Worklist = ProductWorklist.NoBarcode }),
+            BulkEditWorklist.NoCategory => FromList(new ProductListRequest { Worklist = ProductWorklist.NoCategory }),
+            BulkEditWorklist.NotSoldIn90Days => FromList(new ProductListRequest { Worklist = ProductWorklist.NotSold }),
+            BulkEditWorklist.OutOfStock => FromList(new ProductListRequest { Stock = ProductStockFilter.Out }),
+            BulkEditWorklist.LowStock => FromList(new ProductListRequest { Stock = ProductStockFilter.Low }),
+            BulkEditWorklist.Reorder => NeedingReorder(),
+            BulkEditWorklist.Expiring => NearExpiry(),
             _ => throw new ArgumentOutOfRangeException(nameof(worklist), worklist, "Unknown worklist."),
         };
 
@@ -561,10 +559,10 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
 
         // One accumulator read, shared with the stock list, so levels and on-hand come from the
         // same snapshot and can never disagree about which lines are in.
-        var stock = stockList.Read(new StockListScope(branchUid, levelsInBuild));
+        var stock = stockList.Read(new StockListScope(branchUid, levelsInBuild, null, null));
         // ToDictionary throws if the rows ever name one product twice.
         var stockByProduct = StockListComputation
-            .Rows(stock, location: null, includeArchived: false, today, zeroValueOnly: false, obsoleteOnly: false)
+            .Rows(stock, locationUid: null, split: false, today, showsCost: false, expiryInBuild: false)
             .ToDictionary(row => row.ProductUid);
         return (snapshot, stockByProduct);
     }
@@ -583,7 +581,7 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
         }
         // The location is read per call, so a change of default applies to the next request.
         var location = defaultLocation();
-        var stock = stockList.Read(new StockListScope(branchUid, IncludeLevels: true));
+        var stock = stockList.Read(new StockListScope(branchUid, IncludeLevels: true, ExpiryHorizon: null, BarcodeProbe: null));
         // Archived products have no fact entry, so their levels are skipped.
         var facts = stock.Products.Where(product => !product.IsArchived)
             .ToDictionary(product => product.ProductUid);
@@ -601,7 +599,7 @@ public sealed class SqliteBulkEditSources : IBulkEditSources
             var quantity = TalroVia.Core.Quantities.Quantity.FromScaledUnits(
                 onHand.GetValueOrDefault(level.ProductUid), product.BaseUnit);
             var minimum = TalroVia.Core.Quantities.Quantity.FromScaledUnits(level.MinimumScaled, product.BaseUnit);
-            if (Replenishment.Classify(quantity, minimum) != StockCondition.BelowReorderLevel)
+            if (Replenishment.Classify(quantity, minimum) != StockCondition.InStock)
             {
                 flagged.Add((product.Name, product.ProductUid));
             }

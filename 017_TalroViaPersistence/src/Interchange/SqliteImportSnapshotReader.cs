@@ -97,7 +97,7 @@ public sealed class SqliteImportSnapshotReader : IImportSnapshotSource
         foreach (var usage in this.variants.ValuesWithUsage())
         {
             // ValuesWithUsage reports archived values too; the import only sees live ones.
-            if (usage.Value.State != TalroVia.Domain.Catalog.ProductState.Live)
+            if (usage.Value.State != TalroVia.Domain.Catalog.ProductState.Active)
                 continue;
 
             if (!valuesByAttribute.TryGetValue(usage.Value.AttributeUid, out var values))

@@ -131,7 +131,7 @@ public sealed class SqliteProductPictureBatchWriter : IProductPictureBatchWriter
         if (product is null)
         {
             // Deleted between analysis and write: the picture has no owner.
-            return PictureAttach.ProductGone;
+            return PictureAttach.ProductMissing;
         }
 
         // A product already carrying a picture keeps it. A concurrent import
@@ -140,7 +140,7 @@ public sealed class SqliteProductPictureBatchWriter : IProductPictureBatchWriter
         // so a peer's picture is never lost.
         if (product.ImageHash.Length > 0 || (product.Image is not null && product.Image.Length > 0))
         {
-            return PictureAttach.AlreadyExists;
+            return PictureAttach.KeptOwn;
         }
 
         SecurityRowStamp.Execute(
@@ -162,7 +162,7 @@ public sealed class SqliteProductPictureBatchWriter : IProductPictureBatchWriter
         {
             // Improbable given the re-check above, but the conditional
             // UPDATE is the real protection; never overwrite a peer.
-            return PictureAttach.AlreadyExists;
+            return PictureAttach.KeptOwn;
         }
 
         // The audit row is written inside the same transaction as the UPDATE, so an attach is
@@ -171,7 +171,7 @@ public sealed class SqliteProductPictureBatchWriter : IProductPictureBatchWriter
             connection,
             new AuditEvent
             {
-                Action = AuditAction.MasterDataChange,
+                Action = AuditAction.ProductEdited,
                 EntityType = AuditEntityType.Product,
                 EntityUid = item.ProductUid,
                 ActorUid = actorUid,

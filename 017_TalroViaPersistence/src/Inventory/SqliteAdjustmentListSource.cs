@@ -56,9 +56,9 @@ public sealed class SqliteAdjustmentListSource(DatastoreWriter writer, Currency 
         var statusClause = request.Status switch
         {
             null => string.Empty,
-            AdjustmentStatus.Open => " AND d.reverses_uid IS NULL AND NOT EXISTS (SELECT 1 FROM adjustment_document v WHERE v.reverses_uid = d.uid)",
-            AdjustmentStatus.Approved => " AND EXISTS (SELECT 1 FROM adjustment_document v WHERE v.reverses_uid = d.uid)",
-            AdjustmentStatus.Voided => " AND d.reverses_uid IS NOT NULL",
+            AdjustmentStatus.Posted => " AND d.reverses_uid IS NULL AND NOT EXISTS (SELECT 1 FROM adjustment_document v WHERE v.reverses_uid = d.uid)",
+            AdjustmentStatus.Voided => " AND EXISTS (SELECT 1 FROM adjustment_document v WHERE v.reverses_uid = d.uid)",
+            AdjustmentStatus.Void => " AND d.reverses_uid IS NOT NULL",
             _ => throw new ArgumentOutOfRangeException(nameof(request), request.Status, "Not a declared adjustment status."),
         };
 
@@ -121,7 +121,7 @@ public sealed class SqliteAdjustmentListSource(DatastoreWriter writer, Currency 
         AdjustmentListRow Read(sqlite3_stmt statement)
         {
             // Column 12 is reverses_uid and column 13 is the uid of the document that reverses
-            // this one; both are null when the document is Open.
+            // this one; both are null when the document is Posted and not undone.
             var reversal = InventoryRead.OptionalUid(statement, 12);
             var approverUid = InventoryRead.OptionalUid(statement, 13);
             // The cost effect column holds scaled units (the _e4 suffix), which are passed to
@@ -140,7 +140,7 @@ public sealed class SqliteAdjustmentListSource(DatastoreWriter writer, Currency 
                 SqliteStockNameDirectory.Text(statement, 9),
                 InventoryRead.OptionalUid(statement, 10),
                 SqliteStockNameDirectory.Text(statement, 11),
-                reversal is not null ? AdjustmentStatus.Voided : approverUid is not null ? AdjustmentStatus.Approved : AdjustmentStatus.Open,
+                reversal is not null ? AdjustmentStatus.Void : approverUid is not null ? AdjustmentStatus.Voided : AdjustmentStatus.Posted,
                 reversal,
                 approverUid,
                 Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 14), currency));

@@ -143,9 +143,9 @@ public sealed class SqliteCustomerDeviceReads : ICustomerDeviceReads
             }, statement =>
             {
                 var direction = (CustomerDeviceDirection)raw.sqlite3_column_int(statement, 1);
-                // Only the amounts of ClawedBack rows are hidden without cost permission; every
+                // Only the amounts of BoughtFromThem rows are hidden without cost permission; every
                 // other direction always carries its amount.
-                Money? cost = direction == CustomerDeviceDirection.ClawedBack && !includeCost
+                Money? cost = direction == CustomerDeviceDirection.BoughtFromThem && !includeCost
                     ? null : Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 5), currency);
                 return new CustomerDeviceRow(
                     Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
@@ -159,8 +159,8 @@ public sealed class SqliteCustomerDeviceReads : ICustomerDeviceReads
                     raw.sqlite3_column_int(statement, 6) != 0,
                     raw.sqlite3_column_int(statement, 7) != 0);
             });
-            // HasMaker is always false here, whatever the maker scope was.
-            return new CustomerDevicesPage(rows, total, HasMaker: false);
+            // SalesNarrowed is always false here, whatever the maker scope was.
+            return new CustomerDevicesPage(rows, total, SalesNarrowed: false);
         });
     }
 }

@@ -53,7 +53,7 @@ public sealed class SqliteDeviceConflictSource : IDeviceConflictSource
                 // Numbered marks ?1..?n line up with BindUid(index + 1); the sale reads reuse the
                 // same string with the same binding order. For 3 cards: "?1, ?2, ?3".
                 var marks = string.Join(", ", Enumerable.Range(1, chunk.Length).Select(number => "?" + number.ToString(CultureInfo.InvariantCulture)));
-                var located = connection.Many("""
+                var located = CatalogRead.Many(connection, """
                     SELECT s.uid, p.name, p.device_type, COALESCE(l.name, ''), COALESCE(su.name, ''),
                            (SELECT MAX(business_day) FROM stock_ledger WHERE serial_uid = s.uid AND qty_delta_e6 > 0),
                            (SELECT MAX(business_day) FROM stock_ledger WHERE serial_uid = s.uid AND qty_delta_e6 < 0),
@@ -69,7 +69,7 @@ public sealed class SqliteDeviceConflictSource : IDeviceConflictSource
                     {
                         for (var index = 0; index < chunk.Length; index++)
                         {
-                            statement.BindUid(index + 1, chunk[index]);
+                            SecurityRowStamp.BindUid(statement, index + 1, chunk[index]);
                         }
                     }, Row);
 
@@ -119,9 +119,9 @@ public sealed class SqliteDeviceConflictSource : IDeviceConflictSource
         // Rows come in ledger uid order and each later row overwrites the earlier one, so the last
         // issue by uid per card is the one kept.
         var newest = new Dictionary<Guid, Guid>();
-        foreach (var (serial, sale) in connection.Many(
-            FormattableString.Invariant($"SELECT serial_uid, source_uid FROM stock_ledger\nWHERE serial_uid IN ({marks}) AND source_type = {(int)StockSourceType.SalesIssue} AND qty_delta_e6 < 0\nORDER BY uid;"),
-            statement => { for (var index = 0; index < chunk.Length; index++) { statement.BindUid(index + 1, chunk[index]); } },
+        foreach (var (serial, sale) in CatalogRead.Many(connection,
+            FormattableString.Invariant($"SELECT serial_uid, source_uid FROM stock_ledger\nWHERE serial_uid IN ({marks}) AND source_type = {(int)StockSourceType.Sale} AND qty_delta_e6 < 0\nORDER BY uid;"),
+            statement => { for (var index = 0; index < chunk.Length; index++) { SecurityRowStamp.BindUid(statement, index + 1, chunk[index]); } },
             statement => (InventoryRead.Uid(statement, 0), InventoryRead.Uid(statement, 1))))
         {
             newest[serial] = sale;
@@ -134,9 +134,9 @@ public sealed class SqliteDeviceConflictSource : IDeviceConflictSource
             return result;
         }
 
-        foreach (var (serial, sale, day, json, months) in connection.Many(
+        foreach (var (serial, sale, day, json, months) in CatalogRead.Many(connection,
             FormattableString.Invariant($"SELECT l.serial_uid, s.uid, s.business_day, COALESCE(l.warranty_json, ''), l.warranty_months\nFROM sale_line l JOIN sale s ON s.uid = l.sale_uid\nWHERE l.serial_uid IN ({marks});"),
-            statement => { for (var index = 0; index < chunk.Length; index++) { statement.BindUid(index + 1, chunk[index]); } },
+            statement => { for (var index = 0; index < chunk.Length; index++) { SecurityRowStamp.BindUid(statement, index + 1, chunk[index]); } },
             statement => (InventoryRead.Uid(statement, 0), InventoryRead.Uid(statement, 1), DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 2)),
                 Text(statement, 3), raw.sqlite3_column_type(statement, 4) == raw.SQLITE_NULL ? (int?)null : raw.sqlite3_column_int(statement, 4))))
         {
@@ -159,13 +159,13 @@ public sealed class SqliteDeviceConflictSource : IDeviceConflictSource
         new DeviceConflictFacts(
             SerialUid: InventoryRead.Uid(statement, 0),
             ProductName: Text(statement, 1),
-            Model: (DeviceType)raw.sqlite3_column_int(statement, 2),
-            Location: Text(statement, 3),
-            Supplier: Text(statement, 4),
-            LastReceived: Day(statement, 5),
-            LastSold: Day(statement, 6),
-            LastSoldTo: Text(statement, 7),
-            Charge: CatalogRead.NullableMoney(statement, 8, currency)),
+            DeviceType: (DeviceType)raw.sqlite3_column_int(statement, 2),
+            LocationName: Text(statement, 3),
+            SupplierName: Text(statement, 4),
+            CameInOn: Day(statement, 5),
+            LeftOn: Day(statement, 6),
+            BuyerName: Text(statement, 7),
+            SoldFor: CatalogRead.NullableMoney(statement, 8, currency)),
         InventoryRead.Uid(statement, 9));
 
     /// <summary>

@@ -17,7 +17,7 @@ public sealed class SqliteDeviceTailSource : IDeviceTailSource
     /// The held count counts every in-stock or on-display serial of the product, not just matching
     /// codes. Exact matches sort first, then newest created, with uid as a stable tiebreak.
     /// </summary>
-    private static readonly string Sql = FormattableString.Invariant($"SELECT c.code, s.uid, s.product_uid, s.condition, s.selling_price_e4, s.facts_json,\n       p.name, p.sku, p.unit_code, p.retail_price_e4,\n       COALESCE(b.name, ''), COALESCE(cat.name, ''),\n       (SELECT count(*) FROM serial h WHERE h.product_uid = s.product_uid AND h.state IN ({(int)SerialState.InStock}, {(int)SerialState.OnDisplay}))\nFROM serial_code c\nJOIN serial s ON s.uid = c.serial_uid\nJOIN product p ON p.uid = s.product_uid\nLEFT JOIN brand b ON b.uid = p.brand_uid\nLEFT JOIN category cat ON cat.uid = p.category_uid\nWHERE c.code LIKE ?1 AND s.state IN ({(int)SerialState.InStock}, {(int)SerialState.OnDisplay})\nORDER BY (c.code = ?2 COLLATE NOCASE) DESC, s.created_at_utc DESC, s.uid\nLIMIT ?3;");
+    private static readonly string Sql = FormattableString.Invariant($"SELECT c.code, s.uid, s.product_uid, s.condition, s.selling_price_e4, s.facts_json,\n       p.name, p.sku, p.unit_code, p.retail_price_e4,\n       COALESCE(b.name, ''), COALESCE(cat.name, ''),\n       (SELECT count(*) FROM serial h WHERE h.product_uid = s.product_uid AND h.state IN ({(int)SerialState.InStock}, {(int)SerialState.ToCheck}))\nFROM serial_code c\nJOIN serial s ON s.uid = c.serial_uid\nJOIN product p ON p.uid = s.product_uid\nLEFT JOIN brand b ON b.uid = p.brand_uid\nLEFT JOIN category cat ON cat.uid = p.category_uid\nWHERE c.code LIKE ?1 AND s.state IN ({(int)SerialState.InStock}, {(int)SerialState.ToCheck})\nORDER BY (c.code = ?2 COLLATE NOCASE) DESC, s.created_at_utc DESC, s.uid\nLIMIT ?3;");
 
     private readonly DatastoreWriter writer;
     private readonly Currency currency;
@@ -44,7 +44,7 @@ public sealed class SqliteDeviceTailSource : IDeviceTailSource
         // larger one is capped.
         var limit = Math.Clamp(request.Max, 1, 200);
         var currency = this.currency;
-        var rows = writer.Read(connection => connection.Many(Sql, statement =>
+        var rows = writer.Read(connection => CatalogRead.Many(connection, Sql, statement =>
             {
                 // The leading wildcard makes LIKE match codes ending in the tail; ?2 is the bare
                 // tail so a full-code match ranks first.

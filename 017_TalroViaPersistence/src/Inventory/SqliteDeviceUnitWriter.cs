@@ -16,7 +16,7 @@ namespace TalroVia.Persistence.Inventory;
 
 /// <summary>Writes a device's corrected row together with the events recording the correction,
 /// in one transaction. When replication is in use, the events carry the operation's key.</summary>
-[EditionFeature(Feature.Multi_Branch)]
+[EditionFeature(Feature.MultiBranch)]
 public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
 {
     private const string InsertEvent = """
@@ -25,13 +25,13 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
         """;
 
     /// <summary>
-    /// The update applies only while the device is in a held state or consumed; any other state
-    /// changes no row and the write reports Stale.
+    /// The update applies only while the device is in a held state or sold (consumed); any other state
+    /// changes no row and the write reports NotInExpectedState.
     /// </summary>
     private static readonly string InstalledOnSql = FormattableString.Invariant(
         $"""
         UPDATE serial SET facts_json = ?2
-        WHERE uid = ?1 AND state IN ({string.Join(", ", SerialStateRules.Held.Append(SerialState.Consumed).Select(
+        WHERE uid = ?1 AND state IN ({string.Join(", ", SerialStateRules.Held.Append(SerialState.Sold).Select(
             state => ((int)state).ToString(CultureInfo.InvariantCulture)))});
         """);
 
@@ -80,8 +80,8 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
             var update = SqliteSerialStore.UpdateFactsRow(after);
             SecurityRowStamp.Execute(connection, update.Sql, update.Bind);
             // Zero changed rows means the row was missing or no longer matched the update's
-            // conditions, so the work returns Stale and the transaction rolls back without events.
-            if (SQLitePCL.raw.sqlite3_changes(connection.Handle) <= 0) return DeviceWriteResult.Stale;
+            // conditions, so the work returns NotInExpectedState and the transaction rolls back without events.
+            if (SQLitePCL.raw.sqlite3_changes(connection.Handle) <= 0) return DeviceWriteResult.NotInExpectedState;
             return Append(connection, stamped, operation);
         });
     }
@@ -101,7 +101,7 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
                 SecurityRowStamp.BindUid(statement, 1, after.Uid);
                 SQLitePCL.raw.sqlite3_bind_text(statement, 2, after.FactsJson);
             });
-            if (SQLitePCL.raw.sqlite3_changes(connection.Handle) <= 0) return DeviceWriteResult.Stale;
+            if (SQLitePCL.raw.sqlite3_changes(connection.Handle) <= 0) return DeviceWriteResult.NotInExpectedState;
             return Append(connection, stamped, operation);
         });
     }
@@ -124,10 +124,10 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
                 """, statement =>
             {
                 SecurityRowStamp.BindUid(statement, 1, after.Uid);
-                SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)SerialState.Available);
+                SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)SerialState.InStock);
                 SQLitePCL.raw.sqlite3_bind_int(statement, 3, (int)SerialState.InRepair);
             });
-            if (SQLitePCL.raw.sqlite3_changes(connection.Handle) == 0) return DeviceWriteResult.Stale;
+            if (SQLitePCL.raw.sqlite3_changes(connection.Handle) == 0) return DeviceWriteResult.NotInExpectedState;
 
             // The facts update runs only after the state move matched, so a stale check leaves
             // both the state and the facts untouched.
@@ -164,7 +164,7 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
                 SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)toState);
                 SQLitePCL.raw.sqlite3_bind_int(statement, 3, (int)fromState);
             });
-            if (SQLitePCL.raw.sqlite3_changes(connection.Handle) <= 0) return DeviceWriteResult.Stale;
+            if (SQLitePCL.raw.sqlite3_changes(connection.Handle) <= 0) return DeviceWriteResult.NotInExpectedState;
             return Append(connection, stamped, operation);
         });
     }
@@ -225,7 +225,7 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
             var row = EventRow(evt, operation?.Key.Value);
             SecurityRowStamp.Execute(connection, row.Sql, row.Bind);
         }
-        return DeviceWriteResult.Committed;
+        return DeviceWriteResult.Written;
     }
 
     /// <summary>One transaction around the correction, its events and the operation's oplog entry.</summary>
@@ -247,15 +247,15 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
                     // The oplog entry is queued inside the same transaction, so it commits or
                     // rolls back together with the row and events; events[0] is safe here because
                     // an operation exists only when events are present.
-                    if (outcome == DeviceWriteResult.Committed && operation is not null && oplog is not null)
+                    if (outcome == DeviceWriteResult.Written && operation is not null && oplog is not null)
                     {
                         DeviceUpdateReplication.Queue(connection, oplog, ids, operation, events[0].Uid,
                             clock.Effective, deviceOrdinal);
                     }
 
-                    // A Stale outcome rolls back here rather than throwing, so the caller receives
+                    // A NotInExpectedState outcome rolls back here rather than throwing, so the caller receives
                     // the result and the operation is abandoned below.
-                    SqliteCall.Execute(connection.Handle, outcome == DeviceWriteResult.Committed ? "COMMIT;" : "ROLLBACK;");
+                    SqliteCall.Execute(connection.Handle, outcome == DeviceWriteResult.Written ? "COMMIT;" : "ROLLBACK;");
                     return outcome;
                 }
                 catch
@@ -274,7 +274,7 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
         }
 
         // A write that did not commit gives up its operation.
-        if (result != DeviceWriteResult.Committed) Abandon(operation);
+        if (result != DeviceWriteResult.Written) Abandon(operation);
         return result;
     }
 

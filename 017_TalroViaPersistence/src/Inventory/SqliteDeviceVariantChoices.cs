@@ -10,7 +10,7 @@ namespace TalroVia.Persistence.Inventory;
 /// <summary>The products a device variant can move among: the product itself first, then the other
 /// active, serial-tracked products with the same parent and device type, each labelled by its
 /// variant attribute values when it has any. A product without a parent has no choices.</summary>
-[EditionFeature(Feature.Multi_Branch)]
+[EditionFeature(Feature.MultiBranch)]
 public sealed class SqliteDeviceVariantChoices : IDeviceVariantChoices
 {
     private readonly DatastoreWriter writer;

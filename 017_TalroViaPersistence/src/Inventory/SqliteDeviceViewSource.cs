@@ -241,7 +241,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
         var carried = CatalogRead.Many(
             connection,
             "SELECT 1 FROM trade_in WHERE serial_uid = ?1 LIMIT 1;",
-            statement => statement.BindUid(1, unit.Uid),
+            statement => SecurityRowStamp.BindUid(statement, 1, unit.Uid),
             statement => raw.sqlite3_column_int(statement, 0)).Any();
         var passport = new DevicePassport
         {
@@ -316,7 +316,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
             """,
             statement =>
             {
-                statement.BindUid(1, unit.ProductUid);
+                SecurityRowStamp.BindUid(statement, 1, unit.ProductUid);
                 CatalogRead.BindNullableUid(statement, 2, unit.LocationUid);
                 CatalogRead.BindNullableUid(statement, 3, unit.SupplierUid);
             },
@@ -339,7 +339,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
             SELECT uid, qty_delta_e6, cost_effect_e4, reason, source_type, source_uid, user_uid, location_uid, occurred_at_utc, business_day
             FROM stock_ledger WHERE serial_uid = ?1;
             """,
-            statement => statement.BindUid(1, serialUid),
+            statement => SecurityRowStamp.BindUid(statement, 1, serialUid),
             statement => new LedgerRow(
                 raw.sqlite3_column_blob(statement, 0).ToArray(),
                 InventoryRead.Uid(statement, 0),
@@ -365,7 +365,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
         foreach (var (key, evt) in CatalogRead.Many(
             connection,
             "SELECT uid, kind, at_utc, business_day, actor, note, facts_json, document_uid FROM serial_event WHERE serial_uid = ?1;",
-            statement => statement.BindUid(1, serialUid),
+            statement => SecurityRowStamp.BindUid(statement, 1, serialUid),
             statement => (raw.sqlite3_column_blob(statement, 0).ToArray(), new DeviceEvent(
                 InventoryRead.Uid(statement, 0),
                 serialUid,
@@ -587,7 +587,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
                 FormattableString.Invariant($"SELECT {columns} FROM {from} WHERE {key} IN ({Placeholders(slice.Length, 2)});"),
                 statement =>
                 {
-                    statement.BindUid(1, serialUid);
+                    SecurityRowStamp.BindUid(statement, 1, serialUid);
                     BindList(statement, slice, 2);
                 },
                 read))
@@ -607,7 +607,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
     {
         for (var offset = 0; offset < uids.Length; offset++)
         {
-            statement.BindUid(first + offset, uids[offset]);
+            SecurityRowStamp.BindUid(statement, first + offset, uids[offset]);
         }
     }
 

@@ -49,7 +49,7 @@ public sealed class SqliteIncompleteWorkSource : IIncompleteWorkSource
       // the page is capped.
       var devices = CatalogRead.Count(
         connection,
-        $"SELECT count(*) FROM serial s {SqliteSerialListSource.SerialJoins}"
+        $"SELECT count(*) FROM serial s {SqliteSerialListSource.CountJoins}"
           + $" WHERE {SqliteSerialListSource.IncompletePredicate};",
         _ => { });
       // This count uses the same ProductPredicate as the page below, so the badge total and the
@@ -64,26 +64,26 @@ public sealed class SqliteIncompleteWorkSource : IIncompleteWorkSource
         : CatalogRead.Many(
           connection,
           $"SELECT s.uid, s.serial_no, COALESCE(pp.name, p.name),"
-            + SqliteStockNameDirectory.VariantLabelSql
+            + SqliteSerialListSource.VariantLabelSql
             + $", s.created_at_utc, s.selling_price_e4, COALESCE(sup.customer_seller, 0), p.retail_price_e4\n"
-            + $"FROM serial s {SqliteSerialListSource.SerialJoins}\n"
+            + $"FROM serial s {SqliteSerialListSource.CountJoins}\n"
             + "LEFT JOIN product pp ON pp.uid = p.parent_uid\nWHERE "
             + $"{SqliteSerialListSource.IncompletePredicate}\nORDER BY s.created_at_utc ASC, s.uid ASC LIMIT {take};",
           null,
           statement => new IncompleteDeviceItem(
-            Uid: InventoryRead.Uid(statement, 0),
-            Model: Text(statement, 2),
+            SerialUid: InventoryRead.Uid(statement, 0),
+            Name: Text(statement, 2),
             // The inbox shows the variation's choices, not the line name
             // alone.
-            Variant: SqliteSerialListSource.VariantLabel(Text(statement, 3)),
-            Sku: Text(statement, 1),
+            VariantLabel: SqliteSerialListSource.VariantLabel(Text(statement, 3)),
+            Code: Text(statement, 1),
             // The sold-at price of the record and the product's retail
             // price decide the price gaps.
             Gaps: DeviceCompleteness.Gaps(
               raw.sqlite3_column_int(statement, 6) == 1,
               CatalogRead.NullableMoney(statement, 5, currency),
               CatalogRead.NullableMoney(statement, 7, currency)),
-            CreatedUtc: DateTimeOffset.FromUnixTimeSeconds(
+            CameIn: DateTimeOffset.FromUnixTimeSeconds(
               raw.sqlite3_column_int64(statement, 4))));
       // Ordering by name without case, then uid, keeps the page stable when two products share a
       // name.
@@ -98,16 +98,16 @@ public sealed class SqliteIncompleteWorkSource : IIncompleteWorkSource
             + $"WHERE {ProductPredicate}\nORDER BY p.name COLLATE NOCASE ASC, p.uid ASC LIMIT {take};",
           null,
           statement => new IncompleteProductItem(
-            Uid: InventoryRead.Uid(statement, 0),
+            ProductUid: InventoryRead.Uid(statement, 0),
             Name: Text(statement, 1),
             Sku: Text(statement, 2),
             Gaps: ProductCompleteness.Gaps(
-              category: InventoryRead.OptionalUid(statement, 3),
-              taxGroup: InventoryRead.OptionalUid(statement, 4),
-              inheritedTaxGroup: InventoryRead.OptionalUid(statement, 5),
-              tracksSerials: raw.sqlite3_column_int(statement, 6) != 0,
-              hasVariations: raw.sqlite3_column_int(statement, 8) == 1,
-              retailPriceE4: CatalogRead.NullableMoney(statement, 7, currency))));
+              categoryUid: InventoryRead.OptionalUid(statement, 3),
+              productTaxGroupUid: InventoryRead.OptionalUid(statement, 4),
+              categoryTaxGroupUid: InventoryRead.OptionalUid(statement, 5),
+              tracksDevices: raw.sqlite3_column_int(statement, 6) != 0,
+              hasVariants: raw.sqlite3_column_int(statement, 8) == 1,
+              price: CatalogRead.NullableMoney(statement, 7, currency))));
       // Counts are not the list lengths: devices may exceed deviceItems.Count when more rows match
       // than take allows.
       return new IncompleteWork(devices, products, deviceItems, productItems);

@@ -72,7 +72,7 @@ public sealed class SqliteProductLotSource : IProductLotSource
             total += qty;
             // Lots already past the return threshold still count toward the total but not toward
             // the sellable quantity.
-            if (status != ExpiryStatus.EXPIRED_RETURNED) selling += qty;
+            if (status != ExpiryStatus.Expired) selling += qty;
         }
         // Lots without an expiry sort last; ties on date are broken by lot number, compared
         // ordinally.

@@ -26,7 +26,7 @@ public sealed class SqliteProductNameQuery : IProductNameQuery, IProductFilterQu
                statement => SecurityRowStamp.BindUid(statement, 1, productUid),
                statement => SQLitePCL.raw.sqlite3_column_text(statement, 0).utf8_to_string())) ?? string.Empty;
 
-    public (Guid? Uid, string Name) CategoryOf(Guid productUid)
+    public (Guid? CategoryUid, string CategoryName) CategoryOf(Guid productUid)
     {
         var rows = writer.Read(connection => CatalogRead.Many(connection,
             """
@@ -80,17 +80,17 @@ public sealed class SqliteProductNameQuery : IProductNameQuery, IProductFilterQu
             statement => Uuid7Storage.FromBytes(SQLitePCL.raw.sqlite3_column_blob(statement, 0))));
 
     /// <summary>
-    /// Picks the products a count scope covers. Stocked and AtLocation share one list; AllProducts
+    /// Picks the products a count scope covers. Location takes the stocked list; Full
     /// ignores the location; the rest narrow the stocked products by their subjects.
     /// </summary>
     public IReadOnlyList<Guid> InScope(CountScope scope, Guid locationUid)
     {
-        if (scope.Kind is CountScopeKind.Stocked or CountScopeKind.AtLocation)
+        if (scope.Kind is CountScopeKind.Location)
         {
             return StockedAt(locationUid);
         }
 
-        if (scope.Kind == CountScopeKind.AllProducts)
+        if (scope.Kind == CountScopeKind.Full)
         {
             return writer.Read(connection => CatalogRead.Many(connection, AllProductsSql, null,
                 row => Uuid7Storage.FromBytes(SQLitePCL.raw.sqlite3_column_blob(row, 0))));
@@ -108,7 +108,7 @@ public sealed class SqliteProductNameQuery : IProductNameQuery, IProductFilterQu
         var placeholders = string.Join(", ", Enumerable.Range(2, subjects.Count).Select(index => "?" + index));
         var sql = scope.Kind switch
         {
-            CountScopeKind.ByCategory => $"""
+            CountScopeKind.Category => $"""
                 SELECT stock_position.product_uid
                 FROM stock_position
                 JOIN product ON product.uid = stock_position.product_uid
@@ -118,7 +118,7 @@ public sealed class SqliteProductNameQuery : IProductNameQuery, IProductFilterQu
                 GROUP BY stock_position.product_uid
                 ORDER BY product.name COLLATE NOCASE, stock_position.product_uid;
                 """,
-            CountScopeKind.ByBrand => $"""
+            CountScopeKind.Brand => $"""
                 SELECT stock_position.product_uid
                 FROM stock_position
                 JOIN product ON product.uid = stock_position.product_uid
@@ -128,7 +128,7 @@ public sealed class SqliteProductNameQuery : IProductNameQuery, IProductFilterQu
                 GROUP BY stock_position.product_uid
                 ORDER BY product.name COLLATE NOCASE, stock_position.product_uid;
                 """,
-            CountScopeKind.BySupplier => $"""
+            CountScopeKind.Supplier => $"""
                 SELECT stock_position.product_uid
                 FROM stock_position
                 JOIN product ON product.uid = stock_position.product_uid

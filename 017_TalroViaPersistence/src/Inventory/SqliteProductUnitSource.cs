@@ -139,7 +139,7 @@ public sealed class SqliteProductUnitSource : IProductUnitSource
     // PTA approval is read only on markets that ask for it.
     var reads = DeviceFactsPolicy.AsksForPta(country);
     return new ProductUnits(
-      units: [.. rows.Select(row =>
+      Units: [.. rows.Select(row =>
       {
         // A corrupt stored document is not a reason to abort the whole
         // disclosure.
@@ -158,7 +158,7 @@ public sealed class SqliteProductUnitSource : IProductUnitSource
           row.Note,
           row.Cost is { } cost ? Money.FromScaledUnits(cost, currency) : null);
       })],
-      total: total);
+      Count: total);
   }
 
   /// <summary>

@@ -230,7 +230,7 @@ public sealed class SqliteSerialListSource : ISerialListSource
                 _ => 0,
             };
         return new SerialListPage(rows, total, request.PageIndex, request.PageSize, counts,
-            Renderable: true, Capped: false, MatchingUnits: refs);
+            ShowsCost: true, MatchingUnits: refs);
     }
 
     /// <summary>
@@ -316,7 +316,7 @@ public sealed class SqliteSerialListSource : ISerialListSource
 
     /// <summary>
     /// Product gaps are read only for products marked incomplete (column 30); the unit is counted
-    /// as tracked stock with no special units.
+    /// as a device-tracked product, which needs no price of its own.
     /// </summary>
     private static ProductGaps ProductGapsOf(sqlite3_stmt statement) =>
         raw.sqlite3_column_int(statement, 30) != 1
@@ -325,7 +325,7 @@ public sealed class SqliteSerialListSource : ISerialListSource
                 InventoryRead.OptionalUid(statement, 31),
                 InventoryRead.OptionalUid(statement, 32),
                 InventoryRead.OptionalUid(statement, 33),
-                hasTrackedStock: true, hasSpecialUnits: false);
+                tracksDevices: true, hasVariants: false, price: null);
 
     // The product's axis values, joined by the unit separator in the attributes' display order;
     // shown separated by a middle dot.

@@ -122,7 +122,7 @@ public sealed class SqliteStockCountStore : IStockCountStore
         ArgumentNullException.ThrowIfNull(count);
 
         var definition = NumberingSeriesResolver.Resolve(
-            series, NumberedDocumentType.StockCount, branchUid);
+            series, NumberedDocumentType.StockCount, branchUid, registerUid: null);
         // An empty string, not an exception, is the answer when no series is configured for this
         // branch or the series cannot be built; no row is written in that case.
         if (definition is null || !definition.TryBuild(out var resolved, out _))
@@ -172,7 +172,7 @@ public sealed class SqliteStockCountStore : IStockCountStore
                         raw.sqlite3_bind_text(statement, 7, count.Name);
                         // A new count always starts open, whatever status the caller's object
                         // carries.
-                        raw.sqlite3_bind_int(statement, 8, (int)StockCountStatus.Open);
+                        raw.sqlite3_bind_int(statement, 8, (int)StockCountStatus.InProgress);
                         raw.sqlite3_bind_int(statement, 9, count.UncountedToZero ? 1 : 0);
                         SecurityRowStamp.BindUid(statement, 10, actorUid);
                         raw.sqlite3_bind_int64(statement, 11, occurredAt.ToUnixTimeSeconds());
@@ -419,7 +419,7 @@ public sealed class SqliteStockCountStore : IStockCountStore
         bool uncountedToZero)
     {
         SecurityRowStamp.BindUid(statement, 1, countUid);
-        raw.sqlite3_bind_int(statement, 2, (int)StockCountStatus.Audited);
+        raw.sqlite3_bind_int(statement, 2, (int)StockCountStatus.Applied);
         SecurityRowStamp.BindUid(statement, 3, adjustmentUid);
         CatalogRead.BindNullableUid(statement, 4, approverUid);
         raw.sqlite3_bind_int(statement, 5, uncountedToZero ? 1 : 0);
@@ -679,8 +679,8 @@ public sealed class SqliteStockCountStore : IStockCountStore
 
                 return CountImportOutcome.Refused(
                     CountImportVerdict.AlreadyImported,
-                    imported: 0,
-                    refusedCounterCode: string.Empty);
+                    rowNumber: 0,
+                    code: string.Empty);
             }
 
             try

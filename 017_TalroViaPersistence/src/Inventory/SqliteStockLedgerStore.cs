@@ -65,7 +65,7 @@ public sealed class SqliteStockLedgerStore : IStockLedgerQuery, IProductMovement
             // LIMIT 1 stops at the first matching row, because only whether one exists matters.
             using var statement = SqliteCall.PrepareForRead(connection.Handle,
                 "SELECT 1 FROM stock_ledger WHERE product_uid = ?1 LIMIT 1;");
-            statement.BindUid(1, productUid);
+            SecurityRowStamp.BindUid(statement, 1, productUid);
             // Step returns true exactly when a row came back, which is the answer.
             return SqliteCall.Step(statement, connection.Handle);
         });
@@ -90,13 +90,13 @@ public sealed class SqliteStockLedgerStore : IStockLedgerQuery, IProductMovement
                  WHERE product_uid = ?1 AND total_qty_e6 <> 0;
                 """);
 
-            statement.BindUid(1, productUid);
+            SecurityRowStamp.BindUid(statement, 1, productUid);
 
             while (SqliteCall.Step(statement, connection.Handle))
             {
                 positions.Add(new ParentStockPosition(
                     LocationUid: Uuid7Storage.FromBytes(SQLitePCL.raw.sqlite3_column_blob(statement, 0)),
-                    Quantity: Quantity.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(statement, 1), product.BaseUnit)));
+                    OnHand: Quantity.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(statement, 1), product.BaseUnit)));
             }
 
             return positions;
@@ -222,14 +222,14 @@ public sealed class SqliteStockLedgerStore : IStockLedgerQuery, IProductMovement
                    AND occurred_at_utc <= ?4;
                 """);
 
-            statement.BindUid(1, productUid);
-            statement.BindUid(2, locationUid);
+            SecurityRowStamp.BindUid(statement, 1, productUid);
+            SecurityRowStamp.BindUid(statement, 2, locationUid);
             SQLitePCL.raw.sqlite3_bind_int64(statement, 3, CountInstants.ToMicroseconds(after));
             SQLitePCL.raw.sqlite3_bind_int64(statement, 4, CountInstants.ToMicroseconds(until));
 
             if (batchUid is { } batch)
             {
-                statement.BindUid(5, batch);
+                SecurityRowStamp.BindUid(statement, 5, batch);
             }
             else
             {
@@ -253,7 +253,7 @@ public sealed class SqliteStockLedgerStore : IStockLedgerQuery, IProductMovement
         }
 
         predicates.Add(predicate);
-        binders.Add((statement, index) => statement.BindUid(index, uid));
+        binders.Add((statement, index) => SecurityRowStamp.BindUid(statement, index, uid));
     }
 
     private static RawEntry ReadRaw(SQLitePCL.sqlite3_stmt statement)
@@ -289,7 +289,7 @@ public sealed class SqliteStockLedgerStore : IStockLedgerQuery, IProductMovement
             BatchUid: row.BatchUid,
             SerialUid: row.SerialUid,
             QuantityDelta: Quantity.FromScaledUnits(row.QuantityDeltaScaled, baseUnit),
-            UnitCost: Money.FromScaledUnits(row.UnitCostScaled, currency),
+            UnitCostApplied: Money.FromScaledUnits(row.UnitCostScaled, currency),
             CostEffect: Money.FromScaledUnits(row.CostEffectScaled, currency),
             Basis: (CostBasis)row.Basis,
             Reason: (MovementReason)row.Reason,
@@ -298,7 +298,7 @@ public sealed class SqliteStockLedgerStore : IStockLedgerQuery, IProductMovement
             CorrectsUid: row.CorrectsUid,
             UserUid: row.UserUid,
             RegisterUid: row.RegisterUid,
-            OccurredAtUtc: DateTimeOffset.FromUnixTimeMilliseconds(row.OccurredAtMicroseconds / 1000),
+            OccurredAt: DateTimeOffset.FromUnixTimeMilliseconds(row.OccurredAtMicroseconds / 1000),
             BusinessDay: DateOnly.FromDayNumber(row.BusinessDayNumber));
     }
 

@@ -29,7 +29,7 @@ public sealed class SqliteStockNameDirectory(DatastoreWriter writer) : IStockNam
         [StockSourceType.PurchaseReturn] = ("purchase_return", "document_number", "''"),
         [StockSourceType.Transfer] = ("transfer_document", "document_number", "''"),
         [StockSourceType.Adjustment] = ("adjustment_document", "document_number", "note"),
-        [StockSourceType.StockCount] = ("stock_count", "document_number", "''"),
+        [StockSourceType.Count] = ("stock_count", "document_number", "''"),
     };
 
     public IReadOnlyDictionary<Guid, StockDocumentFacts> Documents(IReadOnlyCollection<StockDocumentRef> documents)

@@ -29,8 +29,8 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
         // refused as VariantMissing.
         var familyVariants = new HashSet<Guid>(CatalogRead.Many(connection,
             "SELECT uid FROM product WHERE parent_uid = ?1 AND state = 1;",
-            statement => statement.BindUid(1, request.ParentUid),
-            statement => statement.Uid(0)));
+            statement => SecurityRowStamp.BindUid(statement, 1, request.ParentUid),
+            statement => InventoryRead.Uid(statement, 0)));
 
         var held = new Dictionary<Guid, long>();
         var lotHeld = new Dictionary<(Guid Source, Guid Location), long>();
@@ -52,15 +52,15 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
                     SELECT batch_no, manufactured_on, expires_on, received_cost_e4, mrp_e4, supplier_uid, receipt_uid
                       FROM batch WHERE uid = ?1 AND product_uid = ?2;
                     """,
-                    statement => { statement.BindUid(1, source); statement.BindUid(2, request.ParentUid); },
+                    statement => { SecurityRowStamp.BindUid(statement, 1, source); SecurityRowStamp.BindUid(statement, 2, request.ParentUid); },
                     statement => new SourceLot(
-                        statement.Text(0),
+                        SqliteStockNameDirectory.Text(statement, 0),
                         ReportRead.NullableInt64(statement, 1),
                         ReportRead.NullableInt64(statement, 2),
                         ReportRead.NullableInt64(statement, 3),
                         ReportRead.NullableInt64(statement, 4),
-                        statement.NullableUid(5),
-                        statement.NullableUid(6)));
+                        InventoryRead.OptionalUid(statement, 5),
+                        InventoryRead.OptionalUid(statement, 6)));
                 // The lookup is restricted to the parent's own lots, so a lot uid belonging to
                 // another product is never loaded. Its moves then fail the LotMissing check.
                 if (rows.Count > 0)
@@ -75,7 +75,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
             {
                 lotHeld[(source, move.LocationUid)] = DistributionReads.FirstOrZero(CatalogRead.Many(connection,
                     "SELECT qty_e6 FROM batch_position WHERE batch_uid = ?1 AND location_uid = ?2;",
-                    statement => { statement.BindUid(1, source); statement.BindUid(2, move.LocationUid); },
+                    statement => { SecurityRowStamp.BindUid(statement, 1, source); SecurityRowStamp.BindUid(statement, 2, move.LocationUid); },
                     statement => raw.sqlite3_column_int64(statement, 0)));
             }
         }
@@ -92,8 +92,8 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
 
             var rows = CatalogRead.Many(connection,
                 "SELECT uid, expires_on FROM batch WHERE product_uid = ?1 AND batch_no = ?2;",
-                statement => { statement.BindUid(1, move.VariantUid); raw.sqlite3_bind_text(statement, 2, source.Number); },
-                statement => (statement.Uid(0), ReportRead.NullableInt64(statement, 1)));
+                statement => { SecurityRowStamp.BindUid(statement, 1, move.VariantUid); raw.sqlite3_bind_text(statement, 2, source.Number); },
+                statement => (InventoryRead.Uid(statement, 0), ReportRead.NullableInt64(statement, 1)));
             if (rows.Count > 0)
             {
                 variantLots[(move.VariantUid, source.Number)] = rows[0];
@@ -128,19 +128,19 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
     {
         long totalUnits = DistributionReads.FirstOrZero(CatalogRead.Many(connection,
             "SELECT total_qty_e6 FROM stock_position WHERE product_uid = ?1 AND location_uid = ?2;",
-            statement => { statement.BindUid(1, parentUid); statement.BindUid(2, locationUid); },
+            statement => { SecurityRowStamp.BindUid(statement, 1, parentUid); SecurityRowStamp.BindUid(statement, 2, locationUid); },
             statement => raw.sqlite3_column_int64(statement, 0)));
         long inLots = DistributionReads.FirstOrZero(CatalogRead.Many(connection,
             """
             SELECT COALESCE(SUM(qty_e6), 0) FROM batch_position
              WHERE location_uid = ?2 AND batch_uid IN (SELECT uid FROM batch WHERE product_uid = ?1);
             """,
-            statement => { statement.BindUid(1, parentUid); statement.BindUid(2, locationUid); },
+            statement => { SecurityRowStamp.BindUid(statement, 1, parentUid); SecurityRowStamp.BindUid(statement, 2, locationUid); },
             statement => raw.sqlite3_column_int64(statement, 0)));
         long plainSerials = DistributionReads.FirstOrZero(CatalogRead.Many(connection,
             FormattableString.Invariant(
                 $"SELECT count(*) FROM serial WHERE product_uid = ?1 AND location_uid = ?2 AND state IN ({HeldSerialStates});"),
-            statement => { statement.BindUid(1, parentUid); statement.BindUid(2, locationUid); },
+            statement => { SecurityRowStamp.BindUid(statement, 1, parentUid); SecurityRowStamp.BindUid(statement, 2, locationUid); },
             statement => raw.sqlite3_column_int64(statement, 0)));
         // Quantities are kept as scaled integers with six decimal places, so each held serial row
         // counts as one whole unit: 3 serials subtract 3_000_000. The result can be negative when
@@ -325,7 +325,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
                 raw.sqlite3_bind_int(statement, 2, 7);
                 raw.sqlite3_bind_int(statement, 3, 8);
             },
-            statement => statement.Uid(0)));
+            statement => InventoryRead.Uid(statement, 0)));
         // When nothing is waiting, the call returns before any journal operation is opened.
         if (sources.Count == 0)
         {
@@ -390,7 +390,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
         // source as done.
         return CatalogRead.Many(connection,
             "SELECT 1 FROM adjustment_document WHERE uid = ?1;",
-            statement => statement.BindUid(1, source),
+            statement => SecurityRowStamp.BindUid(statement, 1, source),
             statement => raw.sqlite3_column_int(statement, 0)).Count > 0;
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-using TalroVia.Application.Inventory.StockDocuments;
 using TalroVia.Application.Sync;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Idempotency;

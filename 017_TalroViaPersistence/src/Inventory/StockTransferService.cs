@@ -1,3 +1,4 @@
+using TalroVia.Domain.Catalog;
 using System.Globalization;
 using System.Linq;
 using TalroVia.Application.Inventory;
@@ -121,7 +122,7 @@ public sealed class StockTransferService : ITransferWriter
         // stock transfer series is refused without side effects.
         var definition = ResolveSeries();
         if (definition is null || !definition.TryBuild(out var resolved, out _))
-            return new(TransferVerdict.FlowNotConfigured, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            return new(TransferVerdict.RefusedNoNumberingSeries, Guid.Empty, "", TransferStatus.InTransit, 0);
 
         var transferUid = ids.NewId();
         // Splits a serialised line into one entry per unit. A line of 3 serialised units becomes 3
@@ -158,7 +159,7 @@ public sealed class StockTransferService : ITransferWriter
 
         // Only reached with an empty request, because TryExpand refuses every line it cannot move.
         if (movements.Count == 0)
-            return new(TransferVerdict.InvalidLines, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            return new(TransferVerdict.RefusedNoLines, Guid.Empty, "", TransferStatus.InTransit, 0);
 
         var sourceLocationUid = request.SourceLocationUid;
         // Filled inside the finalise callback. It stays empty unless the transaction reaches
@@ -166,7 +167,7 @@ public sealed class StockTransferService : ITransferWriter
         var documentNumber = string.Empty;
         // The policy is read once, before the transaction, so one dispatch judges every line by
         // the same policy.
-        var policy = negativeStock?.Invoke() ?? NegativeStockPolicy.Allow;
+        var policy = negativeStock?.Invoke() ?? NegativeStockPolicy.Allowed;
         // The journal entry is opened before the write and abandoned in every refusal below, so a
         // refused dispatch leaves no open operation.
         var operation = journal.Open(deviceOrdinal, OplogEntityKind.StockedProductTransfer, clock.Effective);
@@ -226,18 +227,18 @@ public sealed class StockTransferService : ITransferWriter
         catch (TransferStockShortException @short)
         {
             journal.Abandon(operation, clock.Effective);
-            return new(TransferVerdict.InsufficientStock, Guid.Empty, "", TransferStatus.Dispatched, 0,
+            return new(TransferVerdict.RefusedStockShort, Guid.Empty, "", TransferStatus.InTransit, 0,
                 @short.ProductUid, @short.Available);
         }
         catch (TransferSerialException fault)
         {
             journal.Abandon(operation, clock.Effective);
-            return new(fault.VariantMoved ? TransferVerdict.SerialVariantMoved : TransferVerdict.SerialUnavailable,
-                Guid.Empty, "", TransferStatus.Dispatched, 0, fault.ProductUid);
+            return new(fault.VariantMoved ? TransferVerdict.RefusedDeviceVariantMoved : TransferVerdict.RefusedSerial,
+                Guid.Empty, "", TransferStatus.InTransit, 0, fault.ProductUid);
         }
 
         // The count is the stored lines. A serialised line counts once per unit.
-        return new(TransferVerdict.Accepted, transferUid, documentNumber, TransferStatus.Dispatched, lines.Count);
+        return new(TransferVerdict.Applied, transferUid, documentNumber, TransferStatus.InTransit, lines.Count);
     }
 
     /// <inheritdoc />
@@ -259,17 +260,17 @@ public sealed class StockTransferService : ITransferWriter
         // A transfer without an in-transit location was never dispatched, so there is nothing to
         // receive from.
         if (transfer.InTransitLocationUid is not { } inTransitLocationUid)
-            return new(TransferVerdict.NotInTransit, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            return new(TransferVerdict.RefusedNotInTransit, Guid.Empty, "", TransferStatus.InTransit, 0);
 
         foreach (var each in receipt.Lines)
         {
             // A line that is not on the transfer, or was never dispatched, refuses the whole
             // receipt before anything is written.
             if (!originals.TryGetValue(each.LineUid, out var original))
-                return new(TransferVerdict.NotInTransit, Guid.Empty, "", TransferStatus.Dispatched, 0);
+                return new(TransferVerdict.RefusedNotInTransit, Guid.Empty, "", TransferStatus.InTransit, 0);
 
             if (original.Dispatched is not { } dispatched)
-                return new(TransferVerdict.NotInTransit, Guid.Empty, "", TransferStatus.Dispatched, 0);
+                return new(TransferVerdict.RefusedNotInTransit, Guid.Empty, "", TransferStatus.InTransit, 0);
             // Quantities add up across receipts. With 10 dispatched, 4 already received and 5
             // received now, cumulative is 9 and outstanding is 1.
             var alreadyReceived = original.Received ?? Quantity.Zero(dispatched.Unit);
@@ -295,15 +296,15 @@ public sealed class StockTransferService : ITransferWriter
             // A write-off applies only to a real shortfall the operator chose to write off.
             // Otherwise the shortfall stays outstanding for a later receipt.
             var writeOff = !outstanding.IsZero
-                           && each.Disposition == ShortfallDisposition.WriteOff;
+                           && each.Disposition == ShortfallDisposition.WriteOffAsLoss;
             if (writeOff)
             {
                 // The shortfall leaves the in-transit location as a write-off and does not reach
                 // the destination. With 10 dispatched and 9 received, 1 is written off there.
                 movements.Add(new StockMovementRequest(
                     original.ProductUid, inTransitLocationUid, outstanding,
-                    MovementDirection.Out, MovementReason.WriteOff,
-                    StockSourceType.StockTransfer, transfer.Uid, SourceBatchUid: original.BatchUid,
+                    MovementDirection.Decrease, MovementReason.TransferLoss,
+                    StockSourceType.Transfer, transfer.Uid, BatchUid: original.BatchUid,
                     SerialUid: original.SerialUid));
                 // A written-off unit is marked written off at the in-transit location and does not
                 // move to the destination.
@@ -368,9 +369,9 @@ public sealed class StockTransferService : ITransferWriter
             }
             catch (TransferRaceException)
             {
-                return new(TransferVerdict.ConcurrentUpdate, Guid.Empty, "", TransferStatus.Dispatched, 0);
+                return new(TransferVerdict.RefusedRaced, Guid.Empty, "", TransferStatus.InTransit, 0);
             }
-            return new(TransferVerdict.Accepted, transfer.Uid, transfer.DocumentNumber, status, 0);
+            return new(TransferVerdict.Applied, transfer.Uid, transfer.DocumentNumber, status, 0);
         }
 
         var operation = journal.Open(deviceOrdinal, OplogEntityKind.StockedProductTransfer, clock.Effective);
@@ -415,17 +416,17 @@ public sealed class StockTransferService : ITransferWriter
         catch (TransferRaceException)
         {
             journal.Abandon(operation, clock.Effective);
-            return new(TransferVerdict.ConcurrentUpdate, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            return new(TransferVerdict.RefusedRaced, Guid.Empty, "", TransferStatus.InTransit, 0);
         }
         catch (TransferSerialException fault)
         {
             journal.Abandon(operation, clock.Effective);
-            return new(TransferVerdict.SerialVariantMoved, Guid.Empty, "", TransferStatus.Dispatched, 0,
+            return new(TransferVerdict.RefusedDeviceVariantMoved, Guid.Empty, "", TransferStatus.InTransit, 0,
                 fault.ProductUid);
         }
 
         // The count here is stock movements, not lines.
-        return new(TransferVerdict.Accepted, transfer.Uid, transfer.DocumentNumber, status, movements.Count);
+        return new(TransferVerdict.Applied, transfer.Uid, transfer.DocumentNumber, status, movements.Count);
     }
 
     /// <summary>
@@ -441,7 +442,7 @@ public sealed class StockTransferService : ITransferWriter
 
         var definition = ResolveSeries();
         if (definition is null || !definition.TryBuild(out var resolved, out _))
-            return new(TransferVerdict.FlowNotConfigured, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            return new(TransferVerdict.RefusedNoNumberingSeries, Guid.Empty, "", TransferStatus.InTransit, 0);
 
         if (!TryResolveLines(request.Lines, request.SourceLocationUid, out var lines, out var refusal))
             return refusal;
@@ -450,8 +451,8 @@ public sealed class StockTransferService : ITransferWriter
         var raisedAt = clock.Effective;
         var businessDay = calendar.DayOf(raisedAt);
         // A demand replenishment opens awaiting approval. Any other origin opens as a draft.
-        var opening = request.Origin == TransferOrigin.DemandReplenishment
-            ? TransferStatus.AwaitingApproval
+        var opening = request.Origin == TransferOrigin.Destination
+            ? TransferStatus.Requested
             : TransferStatus.Draft;
         string documentNumber;
 
@@ -474,7 +475,7 @@ public sealed class StockTransferService : ITransferWriter
             return allocation.DocumentNumber;
         }, CancellationToken.None).ConfigureAwait(false);
 
-        return new(TransferVerdict.Accepted, transferUid, documentNumber, opening, lines.Count);
+        return new(TransferVerdict.Applied, transferUid, documentNumber, opening, lines.Count);
     }
 
     /// <summary>
@@ -523,8 +524,8 @@ public sealed class StockTransferService : ITransferWriter
         }, CancellationToken.None).ConfigureAwait(false);
 
         return applied
-            ? new(TransferVerdict.Accepted, transfer.Uid, transfer.DocumentNumber, transfer.Status, lines.Count)
-            : new(TransferVerdict.ConcurrentUpdate, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            ? new(TransferVerdict.Applied, transfer.Uid, transfer.DocumentNumber, transfer.Status, lines.Count)
+            : new(TransferVerdict.RefusedRaced, Guid.Empty, "", TransferStatus.InTransit, 0);
     }
 
     /// <summary>Cancels an unshipped transfer with a recorded reason (FR-INVENTORY-607).</summary>
@@ -536,7 +537,7 @@ public sealed class StockTransferService : ITransferWriter
         ArgumentNullException.ThrowIfNull(transfer);
         // A blank or whitespace reason is refused before any write.
         if (string.IsNullOrWhiteSpace(reason))
-            return new(TransferVerdict.ReasonRequired, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            return new(TransferVerdict.RefusedNoReason, Guid.Empty, "", TransferStatus.InTransit, 0);
 
         var cancelledAt = clock.Effective;
         cancellationToken.ThrowIfCancellationRequested();
@@ -562,8 +563,8 @@ public sealed class StockTransferService : ITransferWriter
         }, CancellationToken.None).ConfigureAwait(false);
 
         return applied
-            ? new(TransferVerdict.Accepted, transfer.Uid, transfer.DocumentNumber, TransferStatus.Cancelled, 0)
-            : new(TransferVerdict.ConcurrentUpdate, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            ? new(TransferVerdict.Applied, transfer.Uid, transfer.DocumentNumber, TransferStatus.Cancelled, 0)
+            : new(TransferVerdict.RefusedRaced, Guid.Empty, "", TransferStatus.InTransit, 0);
     }
 
     /// <summary>Approves a transfer that awaits approval (FR-INVENTORY-109).</summary>
@@ -602,9 +603,9 @@ public sealed class StockTransferService : ITransferWriter
         }, CancellationToken.None).ConfigureAwait(false);
 
         return applied
-            ? new(TransferVerdict.Accepted, transfer.Uid, transfer.DocumentNumber,
+            ? new(TransferVerdict.Applied, transfer.Uid, transfer.DocumentNumber,
                 TransferStatus.Approved, 0)
-            : new(TransferVerdict.ConcurrentUpdate, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            : new(TransferVerdict.RefusedRaced, Guid.Empty, "", TransferStatus.InTransit, 0);
     }
 
     /// <summary>
@@ -634,11 +635,11 @@ public sealed class StockTransferService : ITransferWriter
             // A requested line must already belong to the transfer. Unknown lines refuse the whole
             // dispatch before anything is written.
             if (!originals.TryGetValue(each.LineUid, out var original))
-                return new(TransferVerdict.UnknownLine, Guid.Empty, "", TransferStatus.Dispatched, 0);
+                return new(TransferVerdict.RefusedNoLines, Guid.Empty, "", TransferStatus.InTransit, 0);
             if (!each.Dispatched.IsSpecified || each.Dispatched.ScaledUnits <= 0)
-                return new(TransferVerdict.InvalidLines, Guid.Empty, "", TransferStatus.Dispatched, 0);
+                return new(TransferVerdict.RefusedNoLines, Guid.Empty, "", TransferStatus.InTransit, 0);
             if (products.Find(original.ProductUid) is not { } product)
-                return new(TransferVerdict.ProductUnknown, Guid.Empty, "", TransferStatus.Dispatched, 0);
+                return new(TransferVerdict.RefusedUnknownProduct, Guid.Empty, "", TransferStatus.InTransit, 0);
             measured[original.ProductUid] = product;
             var (issue, produce) = StockMovementRequest.TransferPair(
                 original.ProductUid, transfer.SourceLocationUid, inTransitLocationUid,
@@ -655,11 +656,11 @@ public sealed class StockTransferService : ITransferWriter
         }
 
         if (movements.Count == 0)
-            return new(TransferVerdict.InvalidLines, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            return new(TransferVerdict.RefusedNoLines, Guid.Empty, "", TransferStatus.InTransit, 0);
 
         // Lines not in this set are deleted when the dispatch commits.
         var dispatchedLineUids = loaded.Select(line => line.LineUid).ToHashSet();
-        var policy = negativeStock?.Invoke() ?? NegativeStockPolicy.Allow;
+        var policy = negativeStock?.Invoke() ?? NegativeStockPolicy.Allowed;
         var operation = journal.Open(deviceOrdinal, OplogEntityKind.StockedProductTransfer, clock.Effective);
         var eventUid = ids.NewId();
 
@@ -674,7 +675,7 @@ public sealed class StockTransferService : ITransferWriter
                     // dispatched or cancelled is refused before any stock check or line write.
                     SecurityRowStamp.Execute(connection, FormattableString.Invariant($"""
                         UPDATE transfer_document
-                           SET status = {(int)TransferStatus.Dispatched},
+                           SET status = {(int)TransferStatus.InTransit},
                                in_transit_location_uid = ?2,
                                dispatched_by_uid = ?3,
                                dispatched_at_utc = ?4,
@@ -683,7 +684,7 @@ public sealed class StockTransferService : ITransferWriter
                                approved_at_utc = COALESCE(?7, approved_at_utc),
                                approval_rule_uid = COALESCE(?8, approval_rule_uid)
                          WHERE uid = ?1
-                           AND status IN ({StatusesThatPermit(TransferStatus.Dispatched)});
+                           AND status IN ({StatusesThatPermit(TransferStatus.InTransit)});
                         """), statement =>
                     {
                         SecurityRowStamp.BindUid(statement, 1, transfer.Uid);
@@ -740,22 +741,22 @@ public sealed class StockTransferService : ITransferWriter
         catch (TransferRaceException)
         {
             journal.Abandon(operation, clock.Effective);
-            return new(TransferVerdict.ConcurrentUpdate, Guid.Empty, "", TransferStatus.Dispatched, 0);
+            return new(TransferVerdict.RefusedRaced, Guid.Empty, "", TransferStatus.InTransit, 0);
         }
         catch (TransferStockShortException @short)
         {
             journal.Abandon(operation, clock.Effective);
-            return new(TransferVerdict.InsufficientStock, Guid.Empty, "", TransferStatus.Dispatched, 0,
+            return new(TransferVerdict.RefusedStockShort, Guid.Empty, "", TransferStatus.InTransit, 0,
                 @short.ProductUid, @short.Available);
         }
         catch (TransferSerialException fault)
         {
             journal.Abandon(operation, clock.Effective);
-            return new(fault.VariantMoved ? TransferVerdict.SerialVariantMoved : TransferVerdict.SerialUnavailable,
-                Guid.Empty, "", TransferStatus.Dispatched, 0, fault.ProductUid);
+            return new(fault.VariantMoved ? TransferVerdict.RefusedDeviceVariantMoved : TransferVerdict.RefusedSerial,
+                Guid.Empty, "", TransferStatus.InTransit, 0, fault.ProductUid);
         }
 
-        return new(TransferVerdict.Accepted, transfer.Uid, transfer.DocumentNumber, TransferStatus.Dispatched,
+        return new(TransferVerdict.Applied, transfer.Uid, transfer.DocumentNumber, TransferStatus.InTransit,
             loaded.Count);
     }
 
@@ -863,7 +864,7 @@ public sealed class StockTransferService : ITransferWriter
     }
 
     private NumberingSeriesDefinition? ResolveSeries()
-        => NumberingSeriesResolver.Resolve(series, NumberedDocumentType.StockTransfer, branchUid);
+        => NumberingSeriesResolver.Resolve(series, NumberedDocumentType.StockTransfer, branchUid, registerUid: null);
 
     private bool TryResolveLines(IReadOnlyList<TransferLineRequest> requests,
                                  Guid sourceLocationUid,
@@ -910,14 +911,14 @@ public sealed class StockTransferService : ITransferWriter
         {
             if (products.Find(each.ProductUid) is not { } product)
             {
-                refusal = new(TransferVerdict.ProductUnknown, Guid.Empty, "",
-                    TransferStatus.Dispatched, 0);
+                refusal = new(TransferVerdict.RefusedUnknownProduct, Guid.Empty, "",
+                    TransferStatus.InTransit, 0);
                 return false;
             }
             if (!each.Quantity.IsSpecified || each.Quantity.ScaledUnits <= 0)
             {
-                refusal = new(TransferVerdict.InvalidLines, Guid.Empty, "",
-                    TransferStatus.Dispatched, 0);
+                refusal = new(TransferVerdict.RefusedNoLines, Guid.Empty, "",
+                    TransferStatus.InTransit, 0);
                 return false;
             }
 
@@ -927,11 +928,11 @@ public sealed class StockTransferService : ITransferWriter
             {
                 // A product without serial capture must not name units. Naming any is refused as
                 // SerialUnavailable.
-                case SerialCaptureMode.None:
+                case SerialCaptureMode.Off:
                     if (units.Count > 0)
                     {
-                        refusal = new(TransferVerdict.SerialUnavailable, default, "",
-                            TransferStatus.Dispatched, 0, each.ProductUid);
+                        refusal = new(TransferVerdict.RefusedSerial, default, "",
+                            TransferStatus.InTransit, 0, each.ProductUid);
                         return false;
                     }
                     moving.Add(new(each.ProductUid, product, each.Quantity, each.BatchUid, null));
@@ -943,8 +944,8 @@ public sealed class StockTransferService : ITransferWriter
                     if (units.Count == 0 || units.Distinct().Count() != units.Count
                         || each.Quantity.ToBase().ToDecimal() != units.Count || serials is null)
                     {
-                        refusal = new(TransferVerdict.SerialUnavailable, default, "",
-                            TransferStatus.Dispatched, 0, each.ProductUid);
+                        refusal = new(TransferVerdict.RefusedSerial, default, "",
+                            TransferStatus.InTransit, 0, each.ProductUid);
                         return false;
                     }
                     // Each unit moves as exactly one base unit of the product.
@@ -957,11 +958,11 @@ public sealed class StockTransferService : ITransferWriter
                         if (!claimedUnits.Add(serialUid)
                             || serials.Find(serialUid) is not { } serial
                             || serial.ProductUid != each.ProductUid
-                            || serial.State != SerialState.Held
+                            || serial.State != SerialState.InStock
                             || serial.LocationUid != sourceLocationUid)
                         {
-                            refusal = new(TransferVerdict.SerialUnavailable, default, "",
-                                TransferStatus.Dispatched, 0, each.ProductUid);
+                            refusal = new(TransferVerdict.RefusedSerial, default, "",
+                                TransferStatus.InTransit, 0, each.ProductUid);
                             return false;
                         }
                         moving.Add(new(each.ProductUid, product, oneUnit, each.BatchUid, serialUid));
@@ -997,7 +998,7 @@ public sealed class StockTransferService : ITransferWriter
             if (serialUid is { } chosen
                 && (SqliteSerialStore.StateWithin(connection, chosen) is not
                         ({ } state, { } location)
-                    || state != SerialState.Held || location != sourceLocationUid))
+                    || state != SerialState.InStock || location != sourceLocationUid))
                 throw new TransferSerialException(productUid, false);
             // A unit now recorded under another product is refused with VariantMoved set, so the
             // screen can tell the two failures apart.
@@ -1070,7 +1071,7 @@ public sealed class StockTransferService : ITransferWriter
             raw.sqlite3_bind_text(statement, 11, request.Note ?? string.Empty);
             // Only a demand replenishment records who requested it and when. A draft leaves the
             // request columns NULL.
-            if (request.Origin == TransferOrigin.DemandReplenishment)
+            if (request.Origin == TransferOrigin.Destination)
             {
                 SecurityRowStamp.BindUid(statement, 12, actorUid);
                 raw.sqlite3_bind_int64(statement, 13, raisedAt.ToUnixTimeSeconds());
@@ -1140,7 +1141,7 @@ public sealed class StockTransferService : ITransferWriter
             SecurityRowStamp.BindUid(statement, 7, branchUid);
             SecurityRowStamp.BindUid(statement, 8, request.DestinationLocationUid);
             SecurityRowStamp.BindUid(statement, 9, inTransitLocationUid);
-            raw.sqlite3_bind_int(statement, 10, (int)TransferStatus.Dispatched);
+            raw.sqlite3_bind_int(statement, 10, (int)TransferStatus.InTransit);
             raw.sqlite3_bind_text(statement, 11, request.Reference ?? string.Empty);
             raw.sqlite3_bind_text(statement, 12, request.Note ?? string.Empty);
             SecurityRowStamp.BindUid(statement, 13, actorUid);

@@ -36,7 +36,7 @@ public sealed class KeyringLicenceMemoryCopy : ILicenceMemoryCopy
     /// This is unauthenticated exactly when the envelope is written without a tag.
     /// </summary>
     public bool Authenticated => keyring.Protection !=
-        DeviceKeyProtection.Unprotected;
+        DeviceKeyProtection.None;
 
     public LicenceMemoryCopyAnswer Read()
     {
@@ -47,7 +47,7 @@ public sealed class KeyringLicenceMemoryCopy : ILicenceMemoryCopy
             if (!File.Exists(path))
             {
                 return new LicenceMemoryCopyAnswer(
-                    LicenceMemoryCopyStatus.Unavailable, 
+                    LicenceMemoryCopyStatus.Absent, 
                     null);
             }
 
@@ -56,13 +56,13 @@ public sealed class KeyringLicenceMemoryCopy : ILicenceMemoryCopy
         catch (IOException)
         {
             return new LicenceMemoryCopyAnswer(
-                LicenceMemoryCopyStatus.Unavailable, 
+                LicenceMemoryCopyStatus.Unreadable, 
                 null);
         }
         catch (UnauthorizedAccessException)
         {
             return new LicenceMemoryCopyAnswer(
-                LicenceMemoryCopyStatus.Unavailable, 
+                LicenceMemoryCopyStatus.Unreadable, 
                 null);
         }
 
@@ -72,8 +72,8 @@ public sealed class KeyringLicenceMemoryCopy : ILicenceMemoryCopy
         
         // A copy this key cannot open is set aside, so it neither stands in the way of
         // the next write nor keeps being read as forged.
-        if (answer.Status == LicenceMemoryCopyStatus.Forged && 
-            keyring.Protection != DeviceKeyProtection.Unprotected)
+        if (answer.Status == LicenceMemoryCopyStatus.Unreadable && 
+            keyring.Protection != DeviceKeyProtection.None)
         {
             SetAside();
         }

@@ -29,7 +29,7 @@ public static class LicenceMemoryEnvelope
     {
         ArgumentNullException.ThrowIfNull(keyring);
         
-        if (keyring.Protection == DeviceKeyProtection.Unprotected)
+        if (keyring.Protection == DeviceKeyProtection.None)
         {
             // The untagged layout is the marker byte, then the body, with nothing after it.
             var wrapped = new byte[1 + body.Length];
@@ -56,14 +56,14 @@ public static class LicenceMemoryEnvelope
         ArgumentNullException.ThrowIfNull(keyring);
         
         var machineProtectsKey = keyring.Protection !=
-            DeviceKeyProtection.Unprotected;
+            DeviceKeyProtection.None;
 
         // A record needs its marker and at least one body byte, so an empty body never opens as
         // intact.
         if (stored.Length < 2)
         {
             return new LicenceMemoryCopyAnswer(
-                LicenceMemoryCopyStatus.Forged, 
+                LicenceMemoryCopyStatus.Unreadable, 
                 null);
         }
 
@@ -72,7 +72,7 @@ public static class LicenceMemoryEnvelope
         if (stored[0] == Untagged && !machineProtectsKey)
         {
             return new LicenceMemoryCopyAnswer(
-                LicenceMemoryCopyStatus.Intact, 
+                LicenceMemoryCopyStatus.Readable, 
                 stored[1..].ToArray());
         }
 
@@ -82,7 +82,7 @@ public static class LicenceMemoryEnvelope
             stored.Length <= 1 + TagSize)
         {
             return new LicenceMemoryCopyAnswer(
-                LicenceMemoryCopyStatus.Forged, 
+                LicenceMemoryCopyStatus.Unreadable, 
                 null);
         }
 
@@ -100,7 +100,7 @@ public static class LicenceMemoryEnvelope
         catch (InvalidOperationException)
         {
             return new LicenceMemoryCopyAnswer(
-                LicenceMemoryCopyStatus.Forged, 
+                LicenceMemoryCopyStatus.Unreadable, 
                 null);
         }
 
@@ -110,12 +110,12 @@ public static class LicenceMemoryEnvelope
             stored[^TagSize..]))
         {
             return new LicenceMemoryCopyAnswer(
-                LicenceMemoryCopyStatus.Forged, 
+                LicenceMemoryCopyStatus.Unreadable, 
                 null);
         }
 
         return new LicenceMemoryCopyAnswer(
-            LicenceMemoryCopyStatus.Intact, 
+            LicenceMemoryCopyStatus.Readable, 
             body.ToArray());
     }
 }

@@ -29,7 +29,7 @@ public sealed class PlatformLicenceMemoryCopy : ILicenceMemoryCopy
     public string Name => "platform";
 
     public bool Authenticated => keyring.Protection !=
-        DeviceKeyProtection.Unprotected;
+        DeviceKeyProtection.None;
 
     public LicenceMemoryCopyAnswer Read()
     {
@@ -39,7 +39,7 @@ public sealed class PlatformLicenceMemoryCopy : ILicenceMemoryCopy
         if (stored is null)
         {
             return new LicenceMemoryCopyAnswer(
-                LicenceMemoryCopyStatus.Unavailable, 
+                LicenceMemoryCopyStatus.Absent, 
                 null);
         }
 

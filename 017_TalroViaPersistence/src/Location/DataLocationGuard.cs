@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace TalroVia.Persistence.Location;
 
 /// <summary>
@@ -21,33 +19,18 @@ public sealed class DataLocationGuard
     public static DataLocationGuard ForThisMachine() => new(new MachineVolumeFacts());
 
     /// <summary>
-    /// The folder of the default data location: the machine-wide application data folder where
-    /// the platform has one, else the user's local application data.
-    /// </summary>
-    public static string DefaultFolder()
-    {
-        var common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        var root = OperatingSystem.IsWindows() && common.Length > 0
-            ? common
-            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        return Path.Combine(root, "TelmeZo", "TalroVia");
-    }
-
-    /// <summary>
     /// The configured folder (or the default when none is configured), made absolute and checked.
     /// </summary>
     /// <exception cref="DataLocationRefusedException">The folder is on the network or cloud-synced.</exception>
     /// <exception cref="ArgumentException">The configured text is not a usable path.</exception>
     public DataLocation Resolve(string? configuredFolder)
     {
-        var folder = string.IsNullOrWhiteSpace(configuredFolder)
-            ? DefaultFolder()
-            : Path.GetFullPath(configuredFolder.Trim());
-        if (FolderSafetyClassifier.Classify(folder, volumes) is { } refusal)
+        var location = DataLocationResolver.ForThisMachine().Resolve(configuredFolder);
+        if (FolderSafetyClassifier.Classify(location.Folder, volumes) is { } refusal)
         {
-            throw new DataLocationRefusedException(folder, refusal);
+            throw new DataLocationRefusedException(location.Folder, refusal);
         }
 
-        return new DataLocation(folder);
+        return location;
     }
 }

@@ -23,31 +23,3 @@ public sealed record Migration(
     MigrationClassification Classification,
     string Sql,
     System.Func<TalroVia.Persistence.Engine.DatastoreConnection, string?>? Preflight = null);
-
-/// <summary>The declared, checkable delivery class of a migration - FR-MNT-012:
-/// every migration declares its class; the three staging classes exist because
-/// large or slow migrations must never run on the disposable path
-/// (migrations.md hard rule 8; SYN-UPG-002; section 3).</summary>
-public enum MigrationClassification
-{
-    /// <summary>Ordinary, online-safe: small enough and lock-clean that the runner
-    /// applies it inline - the path a launch-admitted migration takes
-    /// (migrations.md section 4).</summary>
-    Ordinary,
-
-    /// <summary>Expensive: large-data, longer-running, or heavier maintenance
-    /// activity; applied only through its staged module, never back on the
-    /// disposable path (migrations.md sections 3, 6).</summary>
-    Expensive,
-
-    /// <summary>Destructive: removes data, makes concurrent writes unsafe, or
-    /// carries recovery or rebuild risk; applied only through its staged module
-    /// with its recovery path proven before it is admitted (migrations.md
-    /// sections 3, 6).</summary>
-    Destructive,
-
-    /// <summary>Cross-domain corrective work - truly cross-domain only, a narrow
-    /// bucket, not a catch-all for inconvenient corrections (migrations.md
-    /// section 3); same staging posture as the other two staged classes.</summary>
-    CrossDomainCorrective,
-}

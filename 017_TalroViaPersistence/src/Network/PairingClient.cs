@@ -152,8 +152,8 @@ public sealed class PairingClient
                         subject: authoritySubject,
                         certificate: grant.AuthorityCertificate,
                         serial: authoritySerial,
-                        notBeforeUtc: authorityNotBefore,
-                        notAfterUtc: authorityNotAfter,
+                        notBefore: authorityNotBefore,
+                        notAfter: authorityNotAfter,
                         clock: clock,
                         confidence: confidence,
                         deviceOrdinal: before);
@@ -205,7 +205,7 @@ public sealed class PairingClient
         // row here that says so — both numbers, written as exactly what was committed.
         audit.Enqueue(new AuditEvent
         {
-            Action = AuditAction.NetworkOrdinalAssigned,
+            Action = AuditAction.DeviceRegistered,
             EntityType = AuditEntityType.Device,
             EntityUid = self.Uid,
             ActorUid = actorUid,

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using TalroVia.Application.Network;
 using TalroVia.Application.Printing;
 using TalroVia.Application.Security;
+using TalroVia.Application.Sync;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Diagnostics;
@@ -118,7 +119,7 @@ public sealed class PairingService
             {
                 // Superseded in the same transaction the new offer commits in:
                 // two live codes for one branch are never both real (PAIR-02).
-                store.Update(earlier with { State = PairingState.Cancelled });
+                store.Update(earlier with { State = PairingState.Closed });
                 live.TryRemove(earlier.Uid, out _);
             }
 
@@ -151,7 +152,7 @@ public sealed class PairingService
         {
             log.Write(LogLevel.Warning, LogArea, "pairing_refused_not_coordinator",
                 LogField.Identifier("device", claim.DeviceUid)); // PII-free
-            return Refuse(claim, PairingVerdict.NotOffered);
+            return Refuse(claim, PairingVerdict.RefusedNotOffered);
         }
 
         // The licence relay is fetched before the write transaction opens, and
@@ -166,7 +167,7 @@ public sealed class PairingService
             cancellationToken).ConfigureAwait(false);
         if (authority is null)
         {
-            return Refuse(claim, PairingVerdict.NotOffered);
+            return Refuse(claim, PairingVerdict.RefusedNotOffered);
         }
 
         var existing = await writer.Submit(connection => new DeviceCertificateStore(connection).Read(claim.DeviceUid),
@@ -175,7 +176,7 @@ public sealed class PairingService
         // again and receives a new certificate.
         if (existing is { IsRevoked: false })
         {
-            return Refuse(claim, PairingVerdict.AlreadyPaired);
+            return Refuse(claim, PairingVerdict.RefusedAlreadyPaired);
         }
 
         var pending = await writer.Submit(connection => new PairingSessionStore(connection).Offered(claim.BranchUid),
@@ -185,7 +186,7 @@ public sealed class PairingService
         // refused as not offered, because the code itself is never stored.
         if (pending.Count == 0 || !live.TryGetValue(pending[0].Uid, out var code))
         {
-            return Refuse(claim, PairingVerdict.NotOffered);
+            return Refuse(claim, PairingVerdict.RefusedNotOffered);
         }
 
         var session = pending[0];
@@ -200,14 +201,14 @@ public sealed class PairingService
         // A refusal still writes the advanced session, so failed attempts are counted durably. The
         // code is dropped from memory only once the session is cancelled or locked, so a wrong
         // guess leaves the code usable until then.
-        if (verdict != PairingVerdict.Admitted)
+        if (verdict != PairingVerdict.Granted)
         {
             await writer.Submit(connection =>
             {
                 new PairingSessionStore(connection).Update(advanced);
                 return 0;
             }, cancellationToken).ConfigureAwait(false);
-            if (advanced.State is PairingState.Cancelled or PairingState.ExhaustedLocked)
+            if (advanced.State is PairingState.Closed)
             {
                 live.TryRemove(session.Uid, out _);
             }
@@ -220,7 +221,7 @@ public sealed class PairingService
         // issuing a certificate, ordinal or block.
         if (claim.RequestsMasterLicence && (relay is null || !relay.InForce || relay.Token is not { Length: > 0 and <= 4096 }))
         {
-            return Refuse(claim, PairingVerdict.MasterLicenceUnavailable);
+            return Refuse(claim, PairingVerdict.RefusedMasterUnlicensed);
         }
 
         var grant = await GrantAsync(claim, authority, advanced, cancellationToken).ConfigureAwait(false);
@@ -232,7 +233,7 @@ public sealed class PairingService
         // The code is removed only after the grant commits. If GrantAsync throws, the code stays
         // in memory and the stored session keeps its prior state.
         live.TryRemove(session.Uid, out _);
-        return new PairingOutcome(PairingVerdict.Admitted, grant);
+        return new PairingOutcome(PairingVerdict.Granted, grant);
     }
 
     private async Task<PairingGrant> GrantAsync(
@@ -276,9 +277,12 @@ public sealed class PairingService
             // The device's own existing-row window: one statement, and the
             // snapshot its sync will run on already counts it.
             var allocator = new SequenceGrantAllocator(connection, clock, confidence, deviceOrdinal);
-            allocator.Allocate(
-                claim.BranchUid, record.Ordinal, 1, SequenceKind.Incremental, string.Empty,
-                SequenceGrantAllocator.BlockSize(SequenceKind.Incremental));
+            foreach (var kind in Enum.GetValues<SequenceKind>())
+            {
+                allocator.Allocate(
+                    claim.BranchUid, record.Ordinal, 1, kind, string.Empty,
+                    SequenceGrantAllocator.BlockSize(kind));
+            }
 
             // The certificate and the ordinal travel together and here:
             // a device never holds a certificate the roster does not know.
@@ -315,7 +319,7 @@ public sealed class PairingService
             Action = AuditAction.DeviceRegistered, EntityType = AuditEntityType.Device, EntityUid = claim.DeviceUid,
             ActorUid = actorUid, BeforeValue = AuditValue.Absent,
             AfterValue = AuditValue.FromText(FormattableString.Invariant($"ordinal={ordinal} serial={Convert.ToHexString(serial)}")),
-            Reason = string.Empty, BranchUid = claim.BranchUid, RegisterUid = null, OnlineState = AuditOnlineState.DesktopMode,
+            Reason = string.Empty, BranchUid = claim.BranchUid, RegisterUid = null, OnlineState = AuditOnlineState.Unknown,
         });
 
         log.Write(LogLevel.Information, LogArea, "pairing_granted",
@@ -334,7 +338,7 @@ public sealed class PairingService
         {
             Action = AuditAction.DeviceRegistered, EntityType = AuditEntityType.Device, EntityUid = claim.DeviceUid,
             ActorUid = actorUid, BeforeValue = AuditValue.Absent, AfterValue = AuditValue.FromText(verdict.ToString()),
-            Reason = string.Empty, BranchUid = claim.BranchUid, RegisterUid = null, OnlineState = AuditOnlineState.DesktopMode,
+            Reason = string.Empty, BranchUid = claim.BranchUid, RegisterUid = null, OnlineState = AuditOnlineState.Unknown,
         });
         log.Write(LogLevel.Warning, LogArea, "pairing_refused",
             LogField.Identifier("device", claim.DeviceUid), LogField.Text("verdict", verdict.ToString())); // PII-free, the code never

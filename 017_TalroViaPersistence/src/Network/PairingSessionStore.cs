@@ -150,9 +150,7 @@ public sealed class PairingSessionStore
         var sessions = new List<PairingSessionRecord>();
         var statement = SqliteCall.PrepareForRead(
             connection.Handle,
-            FormattableString.Invariant($"SELECT {Columns} FROM device_pairing WHERE branch_uid = ?1 "
-                                        + $"AND state = {(int)PairingState.Offered} "
-                                        + "ORDER BY created_at_utc, uid;"));
+            FormattableString.Invariant($"SELECT {Columns} FROM device_pairing WHERE branch_uid = ?1 AND state = {(int)PairingState.Offered} ORDER BY created_at_utc, uid;"));
         try
         {
             SecurityRowStamp.BindUid(statement, 1, branchUid);

@@ -63,7 +63,7 @@ public sealed class SqliteClaimRegistry : IClaimRegistry
                            // A refusal returns fence 0 and writes nothing, so the lease held by
                            // the other till stays untouched.
                            return new ClaimOutcome(
-                               ClaimVerdict.HeldByOther,
+                               ClaimVerdict.HeldByAnother,
                                holder.Ordinal,
                                holder.UserUid,
                                0L,
@@ -103,7 +103,7 @@ public sealed class SqliteClaimRegistry : IClaimRegistry
                                stamp.BindDeviceAndTime(statement, 7, timestamps);
                            });
                        return new ClaimOutcome(
-                           current is null ? ClaimVerdict.Acquired : ClaimVerdict.Renewed,
+                           current is null ? ClaimVerdict.Granted : ClaimVerdict.AlreadyHeld,
                            request.DeviceOrdinal,
                            request.UserUid,
                            fence,

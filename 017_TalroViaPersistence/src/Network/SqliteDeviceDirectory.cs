@@ -58,14 +58,14 @@ public sealed class SqliteDeviceDirectory : IDeviceDirectory
                 DeviceRecord? device = registry.Read(deviceUid);
                 if (device is null)
                 {
-                    return new DeviceRevocationOutcome(DeviceRevocationVerdict.NotFound, string.Empty);
+                    return new DeviceRevocationOutcome(DeviceRevocationVerdict.UnknownDevice, string.Empty);
                 }
 
                 // The server's own device is refused before any certificate or auth state is
                 // touched.
                 if (device.IsSelf)
                 {
-                    return new DeviceRevocationOutcome(DeviceRevocationVerdict.SelfRefused, device.Name);
+                    return new DeviceRevocationOutcome(DeviceRevocationVerdict.RefusedSelf, device.Name);
                 }
 
                 var certificates = new DeviceCertificateStore(connection);
@@ -74,7 +74,7 @@ public sealed class SqliteDeviceDirectory : IDeviceDirectory
                 bool removed = certificates.Revoke(deviceUid, revokedAt, reason);
                 registry.SetAuthState(deviceUid, DeviceAuthState.Revoked);
                 return new DeviceRevocationOutcome(
-                    removed ? DeviceRevocationVerdict.Revoked : DeviceRevocationVerdict.NotRegistered,
+                    removed ? DeviceRevocationVerdict.Revoked : DeviceRevocationVerdict.AlreadyRevoked,
                     device.Name);
             },
             cancellationToken).ConfigureAwait(false);

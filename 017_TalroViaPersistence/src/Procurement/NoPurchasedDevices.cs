@@ -62,9 +62,9 @@ public sealed class NoPurchasedDevices : IPurchasedDevices
             else
             {
                 // A serial-tracked product is always refused here, even when it carries units;
-                // none carried gives NothingCarried, any other count gives WrongCount.
+                // none carried gives LineNeedsDevices, any other count gives CountDiffers.
                 return Faulted(
-                    carried == 0 ? DeviceFault.NothingCarried : DeviceFault.WrongCount,
+                    carried == 0 ? DeviceFault.LineNeedsDevices : DeviceFault.CountDiffers,
                     line);
             }
         }

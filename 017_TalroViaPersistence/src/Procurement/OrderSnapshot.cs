@@ -131,7 +131,7 @@ internal static class PackedLineGuard
         // all in that case.
         switch (Domain.Procurement.PackedLines.Check(unitCode, factor, count, quantity))
         {
-            case Domain.Procurement.PackFault.Fine:
+            case Domain.Procurement.PackFault.None:
                 break;
             default:
                 return PackedLineFinding.Inconsistent;

@@ -73,7 +73,7 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
 
         // Series resolution and the timestamp are taken before the replay check, so both run even
         // when the request turns out to be a repeat.
-        var resolved = series.Resolve(NumberingDocumentType.PurchaseOrder);
+        var definition = NumberingSeriesResolver.Resolve(series, NumberedDocumentType.PurchaseOrder, branchUid, registerUid: null);
         var timestamps = stamp.Take();
 
         // A repeated client key returns the stored order as it stands now, not the draft just
@@ -85,31 +85,48 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
         var supplier = suppliers.Find(draft.SupplierUid);
         // An empty supplier uid is allowed and is stored as NULL; any other uid must name an
         // active supplier.
-        if (draft.SupplierUid != Guid.Empty && supplier is not { IsActive: true })
+        if (draft.SupplierUid != Guid.Empty && supplier is not { Status: SupplierStatus.Active })
             return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.UnknownSupplier, currency, null);
 
-        var location = writer.Read(connection => Exactly1.Count("SELECT COUNT(1),0 FROM stock_location WHERE uid = ?1 AND is_active = 1;",
-            connection.Handle,
+        var location = writer.Read(connection => CatalogRead.Count(connection,
+            "SELECT count(*) FROM stock_location WHERE uid = ?1 AND is_active = 1;",
             statement => SecurityRowStamp.BindUid(statement, 1, draft.LocationUid)));
         // The count query must return exactly 1, so an unknown or inactive location is refused
         // before any write.
-        if (location.First is not 1) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.UnknownLocation, currency, null);
+        // The verdicts name no location, so an order for an unknown place is refused as an unknown order.
+        if (location != 1) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.UnknownOrder, currency, null);
 
         if (LineRefusal(draft.Lines) is { } lineRefusal)
             return lineRefusal;
 
-        // A null sum is refused as an invalid line even when every line passed its own checks.
-        if (WrittenLineTotals.Sum(draft.Lines.Select(line => line.LineTotalAsWritten), currency) is not { } total)
-            return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.InvalidLine, currency, null);
+        // A sum that overflows is refused as an invalid line even when every line passed its own checks.
+        Money total;
+        try
+        {
+            total = draft.Lines.Aggregate(Money.Zero(currency), (sum, line) => sum + line.CountedTotal(currency));
+        }
+        catch (OverflowException)
+        {
+            return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.LineTotalInvalid, currency, null);
+        }
 
-        var businessDay = calendar.BusinessDayOn(timestamps.OccurredAtUtc);
+        // Only a new order draws a number, so only it needs a series that builds.
+        NumberingSeries? numbering = null;
+        if (draft.OrderUid is null)
+        {
+            if (definition is null || !definition.TryBuild(out var built, out _))
+                return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.NoNumberingSeries, currency, null);
+            numbering = built;
+        }
+
+        var businessDay = calendar.DayOf(timestamps.OccurredAtUtc);
         var isNew = draft.OrderUid is null;
 
-        var orderUid = draft.OrderUid ?? ids.NewUid();
-        var seriesUid = resolved.SeriesUid ?? Guid.Empty;
+        var orderUid = draft.OrderUid ?? ids.NewId();
+        var seriesUid = definition?.Uid ?? Guid.Empty;
         // Line uids are made before the transaction so the transaction body does not call the id
         // generator.
-        var lineUids = draft.Lines.Select(_ => ids.NewUid()).ToList();
+        var lineUids = draft.Lines.Select(_ => ids.NewId()).ToList();
 
         // The database work runs inside one immediate transaction; all checks above read outside
         // it, so only the number allocation, the status recheck and the writes are atomic
@@ -122,7 +139,7 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
                 // The counter store is built on the transaction's connection, so a number is only
                 // consumed if the order insert commits with it.
                 var allocation = new NumberingAllocator(new SqliteNumberingCounterStore(connection, deviceOrdinal))
-                    .Allocate(resolved, timestamps.OccurredAtUtc, calendar);
+                    .Allocate(numbering!, timestamps.OccurredAtUtc, calendar);
                 documentNumber = allocation.DocumentNumber;
                 InsertOrder(connection, orderUid, allocation, seriesUid, draft, total,
                     actorUid, timestamps, businessDay);
@@ -137,7 +154,7 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
                     // The status is read again inside the transaction, so an order approved since
                     // the request was made is refused rather than overwritten.
                     case { Status: not PurchaseOrderStatus.Draft }:
-                        return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.NotEditable, currency, null);
+                        return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.WrongStatus, currency, null);
                 }
 
                 documentNumber = present.DocumentNumber;
@@ -152,7 +169,7 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
             for (var index = 0; index < draft.Lines.Count; index++)
                 InsertLine(connection, lineUids[index], orderUid, index + 1, draft.Lines[index]);
 
-            return new PurchaseOrderOutcome(PurchaseOrderVerdict.Recorded, orderUid,
+            return new PurchaseOrderOutcome(PurchaseOrderVerdict.Applied, orderUid,
                 documentNumber, PurchaseOrderStatus.Draft, total, null, false);
         }), CancellationToken.None).ConfigureAwait(false);
     }
@@ -175,72 +192,79 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
             var facts = OrderFacts.Read(connection, act.OrderUid, currency);
             if (facts is null) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.UnknownOrder, currency, null);
 
-            switch (act)
+            switch (act.Kind)
             {
-                case PurchaseOrderAct.Approve:
+                case PurchaseOrderActKind.Approve:
                 {
                     if (facts.Status is not PurchaseOrderStatus.Draft)
-                        return Reject(PurchaseOrderVerdict.NotEditable);
+                        return Reject(PurchaseOrderVerdict.WrongStatus);
 
+                    // An approval is recorded on the draft; sending it is a separate act.
                     SetPair(connection, facts.OrderUid, "approved_by", "approved_at_utc", actorUid, at);
-                    SetStatus(connection, facts.OrderUid, PurchaseOrderStatus.Approved);
-                    return Recorded(PurchaseOrderStatus.Approved);
+                    return Recorded(PurchaseOrderStatus.Draft);
                 }
-                case PurchaseOrderAct.SetStatus set:
+                case PurchaseOrderActKind.Send:
+                case PurchaseOrderActKind.MarkShared:
                 {
-                    var status = set.Status;
-                    // The requested status must be one PurchaseOrderTransitions.FromDraft accepts,
-                    // and the order must already be Sent or Shared; any other pair is refused as
-                    // not editable.
-                    if (!PurchaseOrderTransitions.FromDraft(status))
-                        return Reject(PurchaseOrderVerdict.NotEditable);
+                    var status = PurchaseOrderStatus.Sent;
+                    // Only a draft may be sent, to the one status PurchaseOrderTransitions.FromDraft
+                    // accepts; acknowledging a shared edit re-sends an order already sent.
+                    if (!PurchaseOrderTransitions.FromDraft(status)
+                        || (act.Kind == PurchaseOrderActKind.Send && facts.Status is not PurchaseOrderStatus.Draft)
+                        || (act.Kind == PurchaseOrderActKind.MarkShared && facts.Status is not PurchaseOrderStatus.Sent))
+                        return Reject(PurchaseOrderVerdict.WrongStatus);
 
-                    if (facts.Status is not (PurchaseOrderStatus.Sent or PurchaseOrderStatus.Shared))
-                        return Reject(PurchaseOrderVerdict.NotEditable);
+                    // An order above the approval threshold goes out only with an approval, the
+                    // one named with this act or one already recorded on the draft.
+                    if (act.Kind == PurchaseOrderActKind.Send && act.ApprovalThreshold.ScaledUnits > 0
+                        && facts.Total > act.ApprovalThreshold && act.ApprovedBy is null && facts.ApprovedBy is null)
+                        return Reject(PurchaseOrderVerdict.ApprovalRequired);
 
+                    if (act.ApprovedBy is { } approver)
+                        SetPair(connection, facts.OrderUid, "approved_by", "approved_at_utc", approver, at);
                     SetStatus(connection, facts.OrderUid, status);
                     return Recorded(status);
                 }
-                case PurchaseOrderAct.Reopen:
+                case PurchaseOrderActKind.Reopen:
                 {
                     if (!PurchaseOrderTransitions.CanReopen(facts.Status))
-                        return Reject(PurchaseOrderVerdict.NotEditable);
+                        return Reject(PurchaseOrderVerdict.WrongStatus);
 
                     Reopen(connection, facts.OrderUid);
                     return Recorded(PurchaseOrderStatus.Draft);
                 }
-                case PurchaseOrderAct.Close:
+                case PurchaseOrderActKind.CloseShort:
                 {
                     // Close and Cancel need a non-blank reason; the reason is trimmed first, so
                     // whitespace alone counts as empty.
                     if (reason.Length == 0) return Reject(PurchaseOrderVerdict.ReasonRequired);
 
                     if (!PurchaseOrderTransitions.CanClose(facts.Status))
-                        return Reject(PurchaseOrderVerdict.NotEditable);
+                        return Reject(PurchaseOrderVerdict.WrongStatus);
 
                     End(connection, facts.OrderUid, PurchaseOrderStatus.Closed, actorUid, at, reason);
                     return Recorded(PurchaseOrderStatus.Closed);
                 }
-                case PurchaseOrderAct.Cancel:
+                case PurchaseOrderActKind.Cancel:
                 {
                     if (reason.Length == 0) return Reject(PurchaseOrderVerdict.ReasonRequired);
 
                     if (!PurchaseOrderTransitions.CanCancel(facts.Status))
-                        return Reject(PurchaseOrderVerdict.NotEditable);
+                        return Reject(PurchaseOrderVerdict.WrongStatus);
 
                     End(connection, facts.OrderUid, PurchaseOrderStatus.Cancelled, actorUid, at, reason);
                     return Recorded(PurchaseOrderStatus.Cancelled);
                 }
             }
             // Any act type not matched above is refused without writing.
-            return Reject(PurchaseOrderVerdict.NotEditable);
+            return Reject(PurchaseOrderVerdict.WrongStatus);
 
             // Refusals report the order as it is in the store, with its current status and total.
             PurchaseOrderOutcome Reject(PurchaseOrderVerdict verdict) =>
                 new PurchaseOrderOutcome(verdict, facts.OrderUid, facts.DocumentNumber, facts.Status, facts.Total, null, false);
 
             PurchaseOrderOutcome Recorded(PurchaseOrderStatus status) =>
-                new PurchaseOrderOutcome(PurchaseOrderVerdict.Recorded, facts.OrderUid, facts.DocumentNumber, status, facts.Total, null, false);
+                new PurchaseOrderOutcome(PurchaseOrderVerdict.Applied, facts.OrderUid, facts.DocumentNumber, status, facts.Total, null, false);
         }), CancellationToken.None).ConfigureAwait(false);
     }
 
@@ -279,35 +303,35 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
             var product = products.Find(line.ProductUid);
 
             if (product is null) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.UnknownProduct, currency, index);
-            // Service and bundle products cannot be ordered, since purchase order lines must be
+            // Service and non-stocked products cannot be ordered, since purchase order lines must be
             // stocked.
-            if (product.Value.Type is ProductType.Service or ProductType.Bundle) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.UnstockedLine, currency, index);
+            if (product.Value.Type is ProductType.Service or ProductType.NonStocked) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.LineIsNotStocked, currency, index);
 
             // Quantity must be specified and strictly positive.
-            if (line.Quantity is not { IsSpecified: true, IsZero: false, IsNegative: false })  return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.NonPositiveQuantity, currency, index);
+            if (line.Quantity is not { IsSpecified: true, IsZero: false, IsNegative: false })  return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.QuantityNotPositive, currency, index);
 
             // The quantity must already be in the product's base unit; no unit conversion is done
             // here.
-            if (!line.Quantity.Unit.Equals(product.Value.BaseUnit)) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.UnitMismatch, currency, index);
+            if (!line.Quantity.Unit.Equals(product.Value.BaseUnit)) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.QuantityNotInBaseUnit, currency, index);
 
             if (line.UnitCost is { } cost)
             {
-                if (cost.IsNegative) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.NegativeCost, currency, index);
+                if (cost.IsNegative) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.CostNegative, currency, index);
 
                 // When a unit cost is given, any written line total must agree with cost times
                 // quantity.
                 if (WrittenLineTotals.Check(line.LineTotalAsWritten, cost, line.Quantity) != WrittenTotalFault.None)
-                    return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.WrittenTotalDisagrees, currency, index);
+                    return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.LineTotalInvalid, currency, index);
             }
-            else if (line.LineTotalAsWritten.HasValue) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.WrittenTotalDisagrees, currency, index);
+            else if (line.LineTotalAsWritten.HasValue) return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.LineTotalInvalid, currency, index);
 
             // Pack details are checked against the product through the writer, so this may read
             // the datastore once per line.
             switch (PackedLineGuard.Check(writer, line.ProductUid, product.Value, line.PackUnitCode, line.PackFactor,
                          line.PackQuantity, line.Quantity))
             {
-                case PackedLineFinding.Inconsistent: return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.InconsistentPack, currency, index);
-                case PackedLineFinding.NotAvailable:  return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.PackNotFound, currency, index);
+                case PackedLineFinding.Inconsistent: return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.PackInvalid, currency, index);
+                case PackedLineFinding.NotAvailable:  return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.PackNotAvailable, currency, index);
             }
         }
         return null;
@@ -329,7 +353,7 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
 
                 return SqliteCall.Step(statement, connection.Handle)
                     ? new PurchaseOrderOutcome(
-                        PurchaseOrderVerdict.Recorded,
+                        PurchaseOrderVerdict.Applied,
                         ProcurementRead.Uid(statement, 0),
                         ProcurementRead.Text(statement, 1),
                         (PurchaseOrderStatus)raw.sqlite3_column_int(statement, 2),

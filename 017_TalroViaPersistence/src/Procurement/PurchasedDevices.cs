@@ -161,7 +161,7 @@ internal sealed class PurchasedDevices : IDeviceCargo
 
             // Gives one cost per device, indexed by rank, so row rank and cost rank stay paired in
             // LineUnits.
-            perLine[i] = UnitCost.Split(line.LineTotal, count);
+            perLine[i] = line.LineTotal.Allocate(count);
             // Keyed by product, so two lines of the same product leave a single entry.
             tracked[line.ProductUid] = product;
 
@@ -200,13 +200,13 @@ internal sealed class PurchasedDevices : IDeviceCargo
             var findings = new List<DeviceFinding>();
             findings.AddRange(plan.Results
                 .Select((each, position) => (each, At: origin[position]))
-                .Where(each => each.each.Verdict != SerialLineVerdict.Free)
+                .Where(each => each.each.Verdict != SerialLineVerdict.Ok)
                 .Select(each => new DeviceFinding(
                     each.At.Line, each.At.Rank, (int)each.each.Verdict, each.each.Code,
                     each.each.ConflictUid, each.each.OtherConflictUid)));
             // Per-device findings replace the line index, which stays zero. The caller must read
             // Findings for where each conflict sits.
-            return new(DeviceFault.UnitsConflict, 0, findings, null);
+            return new(DeviceFault.Refused, 0, findings, null);
         }
 
         var placed = plan;
@@ -275,9 +275,9 @@ internal sealed class PurchasedDevices : IDeviceCargo
                         mine.Units[j].ProductUid,
                         locationUid,
                         unit,
-                        MovementDirection.StockIn,
-                        MovementReason.PurchaseReceived,
-                        StockSourceType.GoodsReceipt,
+                        MovementDirection.Increase,
+                        MovementReason.PurchaseReceipt,
+                        StockSourceType.PurchaseReceipt,
                         receiptUid,
                         mine.Costs[j],
                         BatchUid: stock[i].BatchUid,
@@ -387,10 +387,10 @@ internal sealed class PurchasedDevices : IDeviceCargo
             }
 
             var state = SqliteSerialStore.StateWithin(connection, serial);
-            // A unit counts as still in place only while it is held or in stock at the location it
+            // A unit counts as still in place only while it is waiting to be checked or in stock at the location it
             // was received into. A missing serial row counts as moved.
             if (state is null ||
-                state.Value.State is not (SerialState.Held or SerialState.InStock) ||
+                state.Value.State is not (SerialState.ToCheck or SerialState.InStock) ||
                 state.Value.LocationUid != entry.LocationUid)
             {
                 return true;
@@ -407,15 +407,15 @@ internal sealed class PurchasedDevices : IDeviceCargo
         return false;
     }
 
-    /// <summary>The rows that void each received unit, leaving it from held or in stock.</summary>
+    /// <summary>The rows that void each received unit, leaving it from to-check or in stock.</summary>
     internal static IReadOnlyList<FinalisationRow> VoidRows(IReadOnlyList<StockLedgerEntry> received)
     {
         var rows = new List<FinalisationRow>();
-        // Only serial entries produce rows. Each unit leaves for Voided, and only from Held or
-        // InStock.
+        // Only serial entries produce rows. Each unit leaves for ReturnedToSupplier, and only from ToCheck
+        // or InStock.
         rows.AddRange(received.Where(entry => entry.SerialUid is not null)
             .Select(entry => SqliteSerialStore.LeaveRow(
-                entry.SerialUid!.Value, SerialState.Voided, null, SerialState.Held, SerialState.InStock)));
+                entry.SerialUid!.Value, SerialState.ReturnedToSupplier, null, SerialState.ToCheck, SerialState.InStock)));
         return rows;
     }
 

@@ -109,23 +109,23 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
                 """,
                 arguments,
                 row => rows.Add(new GoodsReceiptRow(
-                    row.Uid(0),
-                    row.Text(1),
-                    row.Uid(2),
-                    row.Text(3),
-                    row.OptionalUid(4),
-                    row.Text(5),
-                    row.Uid(6),
+                    ProcurementRead.Uid(row, 0),
+                    ProcurementRead.Text(row, 1),
+                    ProcurementRead.Uid(row, 2),
+                    ProcurementRead.Text(row, 3),
+                    ProcurementRead.OptionalUid(row, 4),
+                    ProcurementRead.Text(row, 5),
+                    ProcurementRead.Uid(row, 6),
                     DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(row, 7)),
-                    row.Text(8),
+                    ProcurementRead.Text(row, 8),
                     Money.FromScaledUnits(raw.sqlite3_column_int64(row, 9), currency),
                     raw.sqlite3_column_int(row, 10),
                     raw.sqlite3_column_int(row, 11) != 0,
                     raw.sqlite3_column_int(row, 12) != 0,
-                    row.Text(13),
+                    ProcurementRead.Text(row, 13),
                     raw.sqlite3_column_int(row, 14) != 0,
-                    row.Text(15),
-                    row.OptionalUid(16))));
+                    ProcurementRead.Text(row, 15),
+                    ProcurementRead.OptionalUid(row, 16))));
 
             // What still owes a bill, by value: the queue badge counts every goods receipt that
             // says so — the list may be filtered down, the badge is not.
@@ -138,7 +138,7 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
             SqlitePurchaseOrderReads.Read(connection, $$"""
                 SELECT r.total_e4 FROM goods_receipt r WHERE r.branch_uid = ?1 AND {{waiting}};
                 """,
-                statement => statement.BindUid(1, branchUid),
+                statement => SecurityRowStamp.BindUid(statement, 1, branchUid),
                 row =>
                 {
                     waitingCount++;
@@ -173,27 +173,27 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
                 LEFT JOIN app_user vu ON vu.uid = v.user_uid
                 WHERE r.uid = ?1;
                 """,
-                statement => statement.BindUid(1, receiptUid),
+                statement => SecurityRowStamp.BindUid(statement, 1, receiptUid),
                 row => found = new Header(
-                    row.Uid(0),
-                    row.Text(1),
-                    row.Uid(2),
-                    row.Text(3),
-                    row.OptionalUid(4),
-                    row.Text(5),
-                    row.Uid(6),
+                    ProcurementRead.Uid(row, 0),
+                    ProcurementRead.Text(row, 1),
+                    ProcurementRead.Uid(row, 2),
+                    ProcurementRead.Text(row, 3),
+                    ProcurementRead.OptionalUid(row, 4),
+                    ProcurementRead.Text(row, 5),
+                    ProcurementRead.Uid(row, 6),
                     DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(row, 7)),
-                    row.Text(8),
-                    row.Text(9),
+                    ProcurementRead.Text(row, 8),
+                    ProcurementRead.Text(row, 9),
                     raw.sqlite3_column_int64(row, 10),
                     raw.sqlite3_column_int(row, 11) != 0,
-                    row.Text(12),
-                    new(row.Uid(13), row.Text(14), DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(row, 15))),
-                    row.OptionalUid(16) is { } voidedBy
-                        ? new DocumentAct(voidedBy, row.Text(17), DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(row, 18)))
+                    ProcurementRead.Text(row, 12),
+                    new(ProcurementRead.Uid(row, 13), ProcurementRead.Text(row, 14), DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(row, 15))),
+                    ProcurementRead.OptionalUid(row, 16) is { } voidedBy
+                        ? new DocumentAct(voidedBy, ProcurementRead.Text(row, 17), DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(row, 18)))
                         : null,
-                    row.Text(19),
-                    row.OptionalUid(20)));
+                    ProcurementRead.Text(row, 19),
+                    ProcurementRead.OptionalUid(row, 20)));
 
             List<RawLine> read = [];
             int units = 0;
@@ -210,19 +210,19 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
                     WHERE l.receipt_uid = ?1
                     ORDER BY l.line_no;
                     """,
-                    statement => statement.BindUid(1, receiptUid),
+                    statement => SecurityRowStamp.BindUid(statement, 1, receiptUid),
                     row => read.Add(new RawLine(
-                        row.Uid(0),
+                        ProcurementRead.Uid(row, 0),
                         raw.sqlite3_column_int(row, 1),
-                        row.Uid(2),
-                        row.Text(3),
-                        row.OptionalUid(4),
+                        ProcurementRead.Uid(row, 2),
+                        ProcurementRead.Text(row, 3),
+                        ProcurementRead.OptionalUid(row, 4),
                         raw.sqlite3_column_int64(row, 5),
                         raw.sqlite3_column_int64(row, 6),
                         raw.sqlite3_column_int64(row, 7),
-                        row.OptionalDay(8),
-                        row.Text(9),
-                        row.OptionalUid(10),
+                        ProcurementRead.OptionalDay(row, 8),
+                        ProcurementRead.Text(row, 9),
+                        ProcurementRead.OptionalUid(row, 10),
                         PackedLineColumns.Code(row, 11),
                         PackedLineColumns.Factor(row, 12),
                         PackedLineColumns.Count(row, 13))));
@@ -233,7 +233,7 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
                     SELECT count(DISTINCT serial_uid) FROM stock_ledger
                     WHERE source_uid = ?1 AND serial_uid IS NOT NULL AND qty_delta_e6 > 0;
                     """,
-                    statement => statement.BindUid(1, receiptUid),
+                    statement => SecurityRowStamp.BindUid(statement, 1, receiptUid),
                     row => units = raw.sqlite3_column_int(row, 0));
             }
             return (found, read, units);
@@ -331,7 +331,7 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
             SqlitePurchaseOrderReads.Read(connection,
                 $"SELECT product_uid FROM product_supplier WHERE supplier_uid = {supplier} AND is_archived = 0;",
                 arguments,
-                row => listed.Add(row.Uid(0)));
+                row => listed.Add(ProcurementRead.Uid(row, 0)));
 
             // The products are the union of those delivered by this supplier and those it lists
             // and has not archived. Duplicates are removed so each one is looked up only once.
@@ -345,11 +345,11 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
             {
                 var sql = new SqlArguments(); string placeholders = string.Join(",", chunk.Select(sql.Add));
                 SqlitePurchaseOrderReads.Read(connection, $"SELECT uid, name FROM product WHERE uid IN ({placeholders});", sql,
-                    row => productNames[row.Uid(0)] = row.Text(1));
+                    row => productNames[ProcurementRead.Uid(row, 0)] = ProcurementRead.Text(row, 1));
                 SqlitePurchaseOrderReads.Read(connection,
                     $"SELECT product_uid, SUM(total_qty_e6) FROM stock_position WHERE product_uid IN ({placeholders}) GROUP BY product_uid;",
                     sql,
-                    row => stockNow[row.Uid(0)] = raw.sqlite3_column_int64(row, 1));
+                    row => stockNow[ProcurementRead.Uid(row, 0)] = raw.sqlite3_column_int64(row, 1));
             }
             return (delivered, productNames, stockNow, SupplierAgreements.Read(connection, supplierUid, context));
         });

@@ -84,15 +84,15 @@ ORDER BY ps.is_preferred DESC, s.name COLLATE NOCASE, ps.uid;", product)),
                 .Select(line => new ProductSupplierLine(
                     LinkUid: line.LinkUid,
                     SupplierUid: line.SupplierUid,
-                    Name: line.Name,
-                    Archived: line.Archived,
-                    Code: line.Code,
-                    Preferred: line.Preferred,
+                    SupplierName: line.Name,
+                    SupplierArchived: line.Archived,
+                    SupplierCode: line.Code,
+                    IsPreferred: line.Preferred,
                     Agreed: line.Agreed,
-                    LastUnitCost: deliveries.GetValueOrDefault(line.SupplierUid) is { Count: > 0 } received
+                    LastCost: deliveries.GetValueOrDefault(line.SupplierUid) is { Count: > 0 } received
                         ? received[0].UnitCost(currency)
                         : null,
-                    PreviousUnitCost: deliveries.GetValueOrDefault(line.SupplierUid) is { Count: > 1 } older
+                    PreviousCost: deliveries.GetValueOrDefault(line.SupplierUid) is { Count: > 1 } older
                         ? older[1].UnitCost(currency)
                         : null,
                     LastBoughtAtUtc: deliveries.GetValueOrDefault(line.SupplierUid) is { Count: > 0 } last
@@ -133,7 +133,7 @@ ORDER BY ps.is_preferred DESC, s.name COLLATE NOCASE, ps.uid;", product)),
                 .Select(supplier => new DeliveredNotListed(
                     SupplierUid: supplier,
                     SupplierName: names[supplier],
-                    LastUnitCost: deliveries[supplier][0].UnitCost(currency),
+                    LastCost: deliveries[supplier][0].UnitCost(currency),
                     LastBoughtAtUtc: DateTimeOffset.FromUnixTimeSeconds(deliveries[supplier][0].ReceivedAtUtc)))
                 .OrderByDescending(each => each.LastBoughtAtUtc)
                 .ThenBy(each => each.SupplierName, StringComparer.OrdinalIgnoreCase)
@@ -182,8 +182,8 @@ ORDER BY c.effective_day DESC, c.occurred_at_utc DESC, c.uid DESC;", product, su
                                 currency)
                             : null,
                         EffectiveDay: DateOnly.FromDayNumber(day),
-                        Author: Text(row, 5),
-                        RecordedAtUtc: SecurityRowStamp.FromMicroseconds(raw.sqlite3_column_int64(row, 6))));
+                        UserName: Text(row, 5),
+                        AtUtc: SecurityRowStamp.FromMicroseconds(raw.sqlite3_column_int64(row, 6))));
                 });
 
             // The cast lets the lambda's result type match the IReadOnlyList that the method

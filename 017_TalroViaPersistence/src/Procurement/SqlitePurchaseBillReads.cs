@@ -493,10 +493,10 @@ public sealed class SqlitePurchaseBillReads : IPurchaseBillReads
     private static string StatusSql(string asOf) =>
         $"""
         (CASE
-           WHEN EXISTS (SELECT 1 FROM purchase_bill_void vs WHERE vs.bill_uid = b.uid) THEN {(int)BillStatus.Void}
+           WHEN EXISTS (SELECT 1 FROM purchase_bill_void vs WHERE vs.bill_uid = b.uid) THEN {(int)BillStatus.Voided}
            WHEN b.total_e4 <= {Paid} THEN {(int)BillStatus.Paid}
            WHEN b.due_at_utc > 0 AND {asOf} - b.due_at_utc >= {SecondsPerDay} THEN {(int)BillStatus.Overdue}
-           WHEN b.amount_paid_e4 + {AllocatedSql} > 0 THEN {(int)BillStatus.PartlyPaid}
+           WHEN b.amount_paid_e4 + {AllocatedSql} > 0 THEN {(int)BillStatus.PartiallyPaid}
            ELSE {(int)BillStatus.Unpaid}
          END)
         """;

@@ -1,3 +1,4 @@
+using TalroVia.Domain.Customers;
 using TalroVia.Application.Procurement;
 using TalroVia.Core.Monetary;
 using TalroVia.Persistence.Engine;
@@ -147,15 +148,15 @@ public sealed class SqlitePurchaseMoneyIntegrity : IPurchaseMoneyIntegrity
         Add(connection, findings, PurchaseMoneyDiscrepancy.PaymentNotPosted, PaymentNotPosted,
             statement => { Local(statement); SQLitePCL.raw.sqlite3_bind_int(statement, 2, 16); });
         Add(connection, findings, PurchaseMoneyDiscrepancy.CashMovementMissing, CashMovementMissing, Local);
-        Add(connection, findings, PurchaseMoneyDiscrepancy.AllocatedToPaymentDisagrees, AllocatedDisagrees, _ => { });
+        Add(connection, findings, PurchaseMoneyDiscrepancy.AllocatedDisagrees, AllocatedDisagrees, _ => { });
         Add(connection, findings, PurchaseMoneyDiscrepancy.ReversalDisagrees, ReversalDisagrees, _ => { });
-        Add(connection, findings, PurchaseMoneyDiscrepancy.BillSettledMoreThanTotal, BillOverSettled, _ => { });
+        Add(connection, findings, PurchaseMoneyDiscrepancy.BillOverSettled, BillOverSettled, _ => { });
         Add(connection, findings, PurchaseMoneyDiscrepancy.AccountEntryWithoutPayment, AccountEntryWithoutPayment,
             statement =>
             {
                 SQLitePCL.raw.sqlite3_bind_int(statement, 1, (int)PartyKind.Supplier);
-                SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)PartyEntryType.Credit);
-                SQLitePCL.raw.sqlite3_bind_int(statement, 3, (int)PartyEntryType.Settlement);
+                SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)LedgerEntryType.CreditNote);
+                SQLitePCL.raw.sqlite3_bind_int(statement, 3, (int)LedgerEntryType.PaymentReceived);
             });
         var payments = 0;
         var bills = 0;

@@ -209,7 +209,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
             sqlite3_stmt statement = SqliteCall.PrepareForRead(connection.Handle, sql);
             try
             {
-                statement.BindUid(1, orderUid);
+                SecurityRowStamp.BindUid(statement, 1, orderUid);
                 head = SqliteCall.Step(statement, connection.Handle) ? new OrderHeader(
                     ProcurementRead.Uid(statement, 0),
                     ProcurementRead.Text(statement, 1),
@@ -408,8 +408,8 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
                  """),
             statement =>
             {
-                statement.BindUid(1, locationUid);
-                statement.BindUid(2, branchUid);
+                SecurityRowStamp.BindUid(statement, 1, locationUid);
+                SecurityRowStamp.BindUid(statement, 2, branchUid);
             },
             row =>
             {
@@ -437,7 +437,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
                 ProcurementRead.OptionalDay(row, 2), raw.sqlite3_column_int64(row, 3))));
         // Proposal lists are counted by their stored total further down, so their lines are never
         // loaded.
-        Dictionary<Guid, List<LineAmounts>> lines = LinesOf(connection, open.Where(order => order.Status != PurchaseOrderStatus.ProposedList).Select(order => order.Uid).ToList());
+        Dictionary<Guid, List<LineAmounts>> lines = LinesOf(connection, open.Where(order => order.Status != PurchaseOrderStatus.Draft).Select(order => order.Uid).ToList());
         int outstanding = 0;
         int late = 0;
         int proposals = 0;
@@ -446,7 +446,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
         Money inProgress = Money.Zero(currency);
         foreach ((Guid order, PurchaseOrderStatus status, DateOnly? expected, long total) in open)
         {
-            if (status == PurchaseOrderStatus.ProposedList)
+            if (status == PurchaseOrderStatus.Draft)
             {
                 proposals++;
                 inProgress += Money.FromScaledUnits(total, currency);
@@ -580,10 +580,10 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
         // E.g. total 10000 (e4) for 3 units at cost 3333: 3333 × 3 = 9999 ≠ 10000, so with 1 unit
         // outstanding the value is round(10000 × 1/3) = 3333. Rounding is half away from zero on
         // both paths.
-        return unitCost.Multiply(orderedE6 / (decimal)DomainNumbers.E6, RoundingMode.HalfAwayFromZero)
+        return unitCost.Multiply(orderedE6 / 1_000_000m, RoundingMode.HalfAwayFromZero)
                    .ScaledUnits ==
                totalE4
-            ? unitCost.Multiply(outstandingE6 / (decimal)DomainNumbers.E6, RoundingMode.HalfAwayFromZero)
+            ? unitCost.Multiply(outstandingE6 / 1_000_000m, RoundingMode.HalfAwayFromZero)
             : Money.FromScaledUnits(
                 (long)decimal.Round(totalE4 * (decimal)outstandingE6 / orderedE6, 0, MidpointRounding.AwayFromZero),
                 currency);
@@ -606,7 +606,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
                 DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(statement, first + 2)))
             : null;
 
-    private static Action<sqlite3_stmt> Bind(Guid uid) => statement => statement.BindUid(1, uid);
+    private static Action<sqlite3_stmt> Bind(Guid uid) => statement => SecurityRowStamp.BindUid(statement, 1, uid);
 
     private static long? Scalar(DatastoreConnection connection, string sql, SqlArguments arguments)
     {

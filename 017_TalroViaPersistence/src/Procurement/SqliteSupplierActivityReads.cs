@@ -1,3 +1,4 @@
+using TalroVia.Domain.Inventory;
 using TalroVia.Application.Procurement;
 using TalroVia.Core.Security;
 using TalroVia.Persistence.Engine;
@@ -43,8 +44,8 @@ public sealed class SqliteSupplierActivityReads(
             {
                 var args = new SqlArguments();
                 var stockIn = args.Add(
-                    (long)StockReason.ReceivedFromSupplier);
-                var source = args.Add((long)StockSource.Receipt);
+                    (long)MovementReason.PurchaseReceipt);
+                var source = args.Add((long)StockSourceType.PurchaseReceipt);
                 // Each IN list needs its own placeholders, so the same uids are bound a second
                 // time for the bill branch.
                 var uids = string.Join(",", 

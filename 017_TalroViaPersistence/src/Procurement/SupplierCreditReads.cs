@@ -1,7 +1,7 @@
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Security;
 using TalroVia.Domain.Procurement;
-using TalroVia.Domain.Settlement;
+using TalroVia.Domain.Customers;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Stores;
 

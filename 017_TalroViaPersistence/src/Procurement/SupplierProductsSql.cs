@@ -1,3 +1,4 @@
+using TalroVia.Domain.Inventory;
 using TalroVia.Core.Security;
 
 namespace TalroVia.Persistence.Procurement;
@@ -20,8 +21,8 @@ internal static class SupplierProductsSql
                  WHERE ps.product_uid = {productUid} AND ps.is_archived = 0 AND ps.supplier_uid IN ({supplierList}))
          OR {productUid} IN (SELECT l.product_uid
                              FROM stock_ledger l
-                             WHERE l.source_type = {(int)StockSource.Receipt}
-                               AND l.reason = {(int)StockReason.ReceivedFromSupplier}
+                             WHERE l.source_type = {(int)StockSourceType.PurchaseReceipt}
+                               AND l.reason = {(int)MovementReason.PurchaseReceipt}
                                AND l.source_uid IN (SELECT r.uid FROM goods_receipt r
                                                      WHERE r.supplier_uid IN ({supplierList})
                                                        AND NOT EXISTS (SELECT 1 FROM goods_receipt_void v WHERE v.receipt_uid = r.uid)

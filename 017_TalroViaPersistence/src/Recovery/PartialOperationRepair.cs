@@ -32,12 +32,12 @@ public static class PartialOperationRepair
     // A repair is auditable (ADR-0099). Both actions are registered against the Operation
     // category and aggregate kind: neither changes a balance, which makes the Stock category
     // the wrong one, and the Operation aggregate is the row being repaired.
-    private const AuditAction RepairAction = AuditAction.OperationRecoveredCommitted;
+    private const AuditAction RepairAction = AuditAction.OperationCompletedByRecovery;
     /// <summary>
     /// Both actions share AuditActions.CategoryOf, so their category follows whatever that mapping
     /// assigns to each action.
     /// </summary>
-    private const AuditAction RollbackAction = AuditAction.OperationRecoveredRolledBack;
+    private const AuditAction RollbackAction = AuditAction.OperationAbandonedByRecovery;
 
     // The fixed set of states the repair may enter. A literal, never concatenated caller text
     // (the same rule SqliteCall.ExecuteRaw holds the bound-parameter path to).
@@ -306,7 +306,7 @@ public static class PartialOperationRepair
             Uid = uid,
             Category = (int)AuditActions.CategoryOf(action),
             Action = (int)action,
-            EntityType = (int)AggregateType.Operation,
+            EntityType = (int)AuditEntityType.Operation,
             EntityUid = entityUid,
             ActorUid = actor.ActorUid,
             BeforeValue = [(byte)OpenState],
@@ -315,7 +315,7 @@ public static class PartialOperationRepair
             DeviceOrdinal = actor.DeviceOrdinal,
             OccurredAtUtc = ToEpochMicroseconds(clock.Effective),
             SysClockUtc = ToEpochMicroseconds(clock.SystemUtc),
-            OnlineState = (int)OnlineState.Unknown,
+            OnlineState = (int)AuditOnlineState.Unknown,
             BootSessionId = bootSession,
             MonoTicks = (long)clock.Monotonic.Elapsed.TotalMicroseconds,
             TimeConfidence = (int)TimeConfidence.Disputed,

@@ -149,8 +149,7 @@ public sealed class RecoveryPass
         // treated as a host defect, never as zero.
         TimeSpan elapsed = monotonic.Read().Since(started)
             ?? throw new InvalidOperationException(FormattableString.Invariant(
-                $"The boot session changed while phase {phase} was running, so its duration cannot be known. " +
-                "Reporting it as zero would falsify the NFR-PERF-009 evidence."));
+                $"The boot session changed while phase {phase} was running, so its duration cannot be known. Reporting it as zero would falsify the NFR-PERF-009 evidence."));
 
         return new RecoveryPhaseOutcome(phase, elapsed, unimplemented);
     }

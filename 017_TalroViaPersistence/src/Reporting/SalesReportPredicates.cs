@@ -107,20 +107,20 @@ static class SalesReportPredicates
         if (filter.SaleType is { } saleType) ApplySaleType(predicates, binds, saleType);
     }
 
-    /// <summary>A Cash / Card sale is classified by its payments' <see cref="PaymentMethodClass"/>: a Card sale took at least one card-class payment, a Cash sale took none. Any other sale type matches no sale.</summary>
+    /// <summary>A Retail / Credit sale is classified by its payments' <see cref="PaymentMethodClass"/>: a Credit sale took at least one credit-class (3) payment, a Retail sale took none. Any other sale type matches no sale.</summary>
     internal static void ApplySaleType(List<string> predicates, List<Action<sqlite3_stmt, int>> binds, SaleTypeFilter saleType)
     {
         ArgumentNullException.ThrowIfNull(predicates);
         ArgumentNullException.ThrowIfNull(binds);
         switch (saleType)
         {
-            case SaleTypeFilter.Cash:
+            case SaleTypeFilter.Retail:
                 predicates.Add("NOT EXISTS (SELECT 1 FROM payment pc WHERE pc.sale_uid = sale.uid AND pc.method_class = )");
-                // Both cases compare against the same method_class value, 3. Cash is its negation,
-                // so a sale with no payments at all counts as Cash.
+                // Both cases compare against the same method_class value, 3. Retail is its negation,
+                // so a sale with no payments at all counts as Retail.
                 binds.Add((statement, index) => raw.sqlite3_bind_int(statement, index, 3));
                 break;
-            case SaleTypeFilter.Card:
+            case SaleTypeFilter.Credit:
                 predicates.Add("EXISTS (SELECT 1 FROM payment pc WHERE pc.sale_uid = sale.uid AND pc.method_class = )");
                 binds.Add((statement, index) => raw.sqlite3_bind_int(statement, index, 3));
                 break;

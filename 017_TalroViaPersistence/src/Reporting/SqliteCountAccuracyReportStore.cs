@@ -235,9 +235,9 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
         // Worst first: the highest shrinkage rate leads.
         groups.Sort(static (left, right) => right.ShrinkageRate.CompareTo(left.ShrinkageRate));
 
-        // Only the Read verdict is produced here.
+        // Only the Reported verdict is produced here.
         return new CountAccuracyReport(
-            Verdict: CountAccuracyVerdict.Read,
+            Verdict: CountAccuracyVerdict.Reported,
             Grouping: request.Grouping,
             Groups: groups,
             MatchedGroups: matched,
@@ -245,8 +245,8 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
             Lines: lines,
             ShrinkageScaledUnits: shrinkage,
             ShrinkageValue: includeValue ? Money.FromDecimal(value, currency) : null,
-            LegacyCounts: legacy,
-            IncludesValue: includeValue);
+            ExcludedLegacyCounts: legacy,
+            ShowsValue: includeValue);
     }
 
     /// <summary>The shrinkage rate: the share of what should have been there that is not accounted for.</summary>
@@ -259,7 +259,7 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
         {
             CountAccuracyGrouping.Category => new GroupKey(row.CategoryUid, row.CategoryName, null),
             CountAccuracyGrouping.Location => new GroupKey(row.LocationUid, string.Empty, null),
-            CountAccuracyGrouping.Month => new GroupKey(
+            CountAccuracyGrouping.Period => new GroupKey(
                 null,
                 string.Empty,
                 new DateOnly(row.BusinessDay.Year, row.BusinessDay.Month, 1)),
@@ -452,9 +452,9 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
     }
 
     /// <summary>One group's position in the grouping being folded.</summary>
-    /// <param name="SubjectUid">The counter, category, or location the group is about; none under <see cref="CountAccuracyGrouping.Month"/>.</param>
+    /// <param name="SubjectUid">The counter, category, or location the group is about; none under <see cref="CountAccuracyGrouping.Period"/>.</param>
     /// <param name="SubjectName">The captured name under a category grouping.</param>
-    /// <param name="Period">The first day of the month under <see cref="CountAccuracyGrouping.Month"/>.</param>
+    /// <param name="Period">The first day of the month under <see cref="CountAccuracyGrouping.Period"/>.</param>
     private readonly record struct GroupKey(Guid? SubjectUid, string SubjectName, DateOnly? Period);
 
     /// <summary>A group's partial fold, carried in base units and in money.</summary>

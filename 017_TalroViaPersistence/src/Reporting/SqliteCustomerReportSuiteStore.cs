@@ -73,12 +73,12 @@ public sealed class SqliteCustomerReportSuiteStore(
     {
         int bound = Bound(limit);
         ReceivablesAgeing page = receivables.Read(RequestFor(
-            ReceivablesView.Age, filter, asAt, bound, null));
+            ReceivablesView.OweYou, filter, asAt, bound, null));
 
         // The worst wait in scope comes from the same engine, so the two
         // figures cannot disagree.
         ReceivablesAgeing longest = receivables.Read(RequestFor(
-            ReceivablesView.Age, filter, asAt, 1, ReceivablesSort.Wait));
+            ReceivablesView.OweYou, filter, asAt, 1, ReceivablesSort.LongestWait));
 
         ReceivablesTotal total = page.Total;
         BillAgeing ageing = new(
@@ -88,7 +88,7 @@ public sealed class SqliteCustomerReportSuiteStore(
             Days61To90: total.Days61To90,
             Over90: total.Over90,
             OldestDays: longest.Rows.Count > 0 ? longest.Rows[0].OldestDays ?? 0 : 0,
-            OldestBillOn: null);
+            LastPaidUtc: null);
 
         IReadOnlyList<CustomerAgeingRow> rows = [.. page.Rows.Select(row => new CustomerAgeingRow(
             row.CustomerUid, row.Name, string.Empty, row.GroupName, Ageing(row)))];
@@ -107,14 +107,14 @@ public sealed class SqliteCustomerReportSuiteStore(
 
         // The top customer is the engine's top of the worst-first sort (RPT-CUS-005).
         ReceivablesAgeing byAge = receivables.Read(RequestFor(
-            ReceivablesView.Overdue, filter, asAt, bound, ReceivablesSort.Age));
+            ReceivablesView.Overdue, filter, asAt, bound, ReceivablesSort.MostOverdue));
         ReceivablesAgeing byWait = receivables.Read(RequestFor(
-            ReceivablesView.Overdue, filter, asAt, 1, ReceivablesSort.Wait));
+            ReceivablesView.Overdue, filter, asAt, 1, ReceivablesSort.LongestWait));
 
         // A one-row Age read is used only for its total, which is the full balance in scope and
         // not just the overdue part.
         ReceivablesAgeing everything = receivables.Read(RequestFor(
-            ReceivablesView.Age, filter, asAt, 1, null));
+            ReceivablesView.OweYou, filter, asAt, 1, null));
 
         ReceivablesTotal total = byAge.Total;
         BillAgeing ageing = new(
@@ -124,7 +124,7 @@ public sealed class SqliteCustomerReportSuiteStore(
             Days61To90: total.Days61To90,
             Over90: total.Over90,
             OldestDays: byWait.Rows.Count > 0 ? byWait.Rows[0].OldestDays ?? 0 : 0,
-            OldestBillOn: null);
+            LastPaidUtc: null);
 
         // The contact columns are filled only when asked for (RPT-AUD-003).
         IReadOnlyList<OverdueCustomerRow> rows = [.. byAge.Rows.Select(row => new OverdueCustomerRow(
@@ -164,7 +164,7 @@ public sealed class SqliteCustomerReportSuiteStore(
         Days61To90: row.Days61To90,
         Over90: row.Over90,
         OldestDays: row.OldestDays ?? 0,
-        OldestBillOn: row.LastMoneyIn);  // the last payment, not the sale (RPT-CUS-002)
+        LastPaidUtc: row.LastMoneyIn);  // the last payment, not the sale (RPT-CUS-002)
 
     /// <summary>
     /// With no rows this returns null rather than a zero-day wait.

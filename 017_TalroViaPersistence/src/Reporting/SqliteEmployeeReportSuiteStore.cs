@@ -601,18 +601,17 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         return (operation, subject);
     }
 
-    /// <summary>The amount an approval row carries: its after-value when that is money in the store's
-    /// currency, otherwise none.</summary>
-    private Money? AmountOf(AuditValue value)
+    /// <summary>The amount an approval row carries: its stored after-value when that is money in the
+    /// store's currency, otherwise none.</summary>
+    private Money? AmountOf(byte[]? stored)
     {
-        if (value.Kind != AuditValueKind.Money)
+        // Stored as the kind tag, the scaled units as a little-endian Int64, then the ASCII code.
+        if (stored is not { Length: 12 } || stored[0] != (byte)AuditValueKind.Money)
         {
             return null;
         }
 
-        // Stored as the kind tag, the scaled units as a little-endian Int64, then the ASCII code.
-        var stored = value.ToStorage();
-        var code = System.Text.Encoding.ASCII.GetString(stored, 9, stored.Length - 9);
+        var code = System.Text.Encoding.ASCII.GetString(stored, 9, 3);
         return string.Equals(code, currency.Code, StringComparison.Ordinal)
             ? Money.FromScaledUnits(System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(stored.AsSpan(1, 8)), currency)
             : null;

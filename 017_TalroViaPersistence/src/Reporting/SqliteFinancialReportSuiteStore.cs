@@ -31,7 +31,7 @@ public sealed class SqliteFinancialReportSuiteStore : IFinancialReportSuiteStore
     private static readonly string CashAndBankCodes = string.Join(
         ", ",
         ChartOfAccounts.All
-            .Where(account => account.Section == StatementSection.Balance)
+            .Where(account => account.Section == StatementSection.CashAndBank)
             .Select(account => account.Code.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
     private static readonly (string Table, string Number)[] NumberedDocuments =
@@ -55,9 +55,9 @@ public sealed class SqliteFinancialReportSuiteStore : IFinancialReportSuiteStore
     }
 
     public (
-        IReadOnlyList<ExpenseCategoryTotal> Categories,
+        IReadOnlyList<ExpenseCategoryTotal> Totals,
         Money Total,
-        int Count,
+        int Account,
         bool Truncated) ReadExpenseSummary(ReportFilter filter, int limit)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
@@ -109,7 +109,7 @@ public sealed class SqliteFinancialReportSuiteStore : IFinancialReportSuiteStore
     public (
         IReadOnlyList<ExpenseDetailRow> Rows,
         Money Total,
-        int Count,
+        int Account,
         bool Truncated) ReadExpenseDetail(ReportFilter filter, int limit)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
@@ -165,10 +165,10 @@ public sealed class SqliteFinancialReportSuiteStore : IFinancialReportSuiteStore
     /// <summary>One row per (day × register) that moved cash, with its debit
     /// and credit totals on the cash account; zero-net pairs still appear.</summary>
     public (
-        IReadOnlyList<CashDayRow> Rows,
-        Money Debits,
-        Money Credits,
-        int Count,
+        IReadOnlyList<CashDayRow> Days,
+        Money Opening,
+        Money Closing,
+        int Account,
         bool Truncated) ReadCashReport(ReportFilter filter, int limit)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
@@ -220,9 +220,9 @@ public sealed class SqliteFinancialReportSuiteStore : IFinancialReportSuiteStore
     /// payment's own reference fields. Only live sales count — a cancelled
     /// or voided sale's cheques do not.</summary>
     public (
-        IReadOnlyList<ChequeRow> Rows,
+        IReadOnlyList<ChequeRow> Cheques,
         Money Total,
-        int Count,
+        int Account,
         bool Truncated) ReadChequeRegister(ReportFilter filter, int limit)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
@@ -359,8 +359,8 @@ public sealed class SqliteFinancialReportSuiteStore : IFinancialReportSuiteStore
     }
 
     public (
-        IReadOnlyList<ReceivableDocument> Documents,
-        IReadOnlyList<CustomerCreditPosition> Credits,
+        IReadOnlyList<ReceivableDocument> Receivables,
+        IReadOnlyList<CustomerCreditPosition> Credit,
         bool Truncated) ReadOpenReceivables(ReportFilter filter, int limit)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
@@ -488,7 +488,7 @@ public sealed class SqliteFinancialReportSuiteStore : IFinancialReportSuiteStore
         return numbers.Count > 0 ? numbers[0] : string.Empty;
     }
 
-    public (Money Amount, int Count) ReadOwnMoves(ReportFilter filter)
+    public (Money Total, int Lines) ReadOwnMoves(ReportFilter filter)
     {
         return writer.ReadInBackground(connection =>
         {

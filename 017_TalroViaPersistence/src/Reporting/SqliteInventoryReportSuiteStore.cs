@@ -975,7 +975,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
                     NearValue = includeValue ? near : null,
                     SupplierCount = suppliers.Count,
                     WithoutSupplier = withoutSupplier,
-                    HorizonDays = request.Scope == ExpiryScope.Horizon ? request.HorizonDays : 0,
+                    HorizonDays = request.Scope == ExpiryScope.Within ? request.HorizonDays : 0,
                 };
 
                 return result;
@@ -984,9 +984,9 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
 
     private static bool StatusWanted(ExpiryScope scope, ExpiryStatus status) => scope switch
     {
-        ExpiryScope.Attention => status is ExpiryStatus.ReturnWindow or ExpiryStatus.DiscountWindow,
+        ExpiryScope.Warning => status is ExpiryStatus.InReturnWindow or ExpiryStatus.InDiscountWindow,
         ExpiryScope.Expired => status is ExpiryStatus.Expired,
-        ExpiryScope.Horizon => status is not (ExpiryStatus.NoExpiry or ExpiryStatus.Expired),
+        ExpiryScope.Within => status is not (ExpiryStatus.NotTracked or ExpiryStatus.Expired),
         _ => false,
     };
 
@@ -1034,7 +1034,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
             predicates.Add(SqlPredicate.Bound("bt.expires_on < "));
             binds.Add((statement, index) => sqlite3_bind_int(statement, index, asAt.DayNumber));
         }
-        else if (scope == ExpiryScope.Horizon)
+        else if (scope == ExpiryScope.Within)
         {
             predicates.Add(SqlPredicate.Bound("bt.expires_on >= "));
             binds.Add((statement, index) => sqlite3_bind_int(statement, index, asAt.DayNumber));
@@ -1146,7 +1146,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
 
                 // Any scope other than AtOrBelow is treated as the out-of-stock check.
                 StockCondition wanted = request.Scope == StockLevelScope.AtOrBelow
-                    ? StockCondition.AtOrBelow
+                    ? StockCondition.LowStock
                     : StockCondition.OutOfStock;
 
                 var rows = new List<StockLevelRow>();
@@ -1329,7 +1329,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
             (statement, index) => sqlite3_bind_int(statement, index, from.DayNumber),
             (statement, index) => sqlite3_bind_int(statement, index, (int)MovementReason.Sale),
             (statement, index) => sqlite3_bind_int(statement, index, (int)MovementReason.SaleReturn),
-            (statement, index) => sqlite3_bind_int(statement, index, (int)MovementReason.SaleVoid),
+            (statement, index) => sqlite3_bind_int(statement, index, (int)MovementReason.VoidReversal),
         };
 
         // The pre-filter matches the scope's starting table. Final membership is still decided by

@@ -4,7 +4,6 @@ using TalroVia.Core.Editions;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
-using TalroVia.Persistence.Catalog;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Sales;
 using TalroVia.Persistence.Stores;
@@ -181,7 +180,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
         var binds = new List<Action<SQLitePCL.sqlite3_stmt, int>>();
         FinalisedDays(predicates, binds, filter.Range);
         SaleDimensions(predicates, binds, filter);
-        return connection.Many(
+        return CatalogRead.Many(connection,
             Compose(
                 "SELECT payment.method_name, count(*), coalesce(sum(payment.amount_e4), 0)\n" +
                 "FROM payment\n" +
@@ -257,7 +256,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
         // The with-cost query has product_uid first, shifting every later column by one; all reads
         // below are offset from nameColumn.
         var nameColumn = includeCost ? 1 : 0;
-        var rows = connection.Many(
+        var rows = CatalogRead.Many(connection,
             sql,
             statement => Bind(statement, binds),
             statement =>
@@ -372,7 +371,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
         var page = truncated || byName.Count > limit;
         if (!includeCost)
         {
-            return new ProductRead(products, null, CostAvailability.Unavailable, 0, 0, page);
+            return new ProductRead(products, null, CostAvailability.Withheld, 0, 0, page);
         }
 
         // Period cost is read from sale movements over the whole filter, independent of the page,
@@ -381,7 +380,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
         return new ProductRead(
             products,
             cost,
-            cost is null ? CostAvailability.Undetermined : CostAvailability.Available,
+            cost is null ? CostAvailability.NotProjected : CostAvailability.Projected,
             unfoldedDays,
             UncostedMovements(connection, filter),
             page);
@@ -413,7 +412,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
         Days(predicates, binds, "return_document", filter.Range);
         ReturnDimensions(predicates, binds, filter);
         var result = new Dictionary<string, (long Movements, long Net)>(StringComparer.Ordinal);
-        foreach (var (name, quantity, net) in connection.Many(
+        foreach (var (name, quantity, net) in CatalogRead.Many(connection,
                 Compose(sql, predicates, group),
                 statement => Bind(statement, binds),
                 statement => (
@@ -467,7 +466,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
             "LEFT JOIN " + fold + " AS f ON f.movement_uid = m.uid\n" +
             "GROUP BY g.product_uid;";
         var result = new Dictionary<Guid, FoldedCost>();
-        foreach (var (productUid, cost) in connection.Many(
+        foreach (var (productUid, cost) in CatalogRead.Many(connection,
                      sql,
                      statement => Bind(statement, binds),
                      statement => (
@@ -486,7 +485,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
     internal static int UncostedMovements(
         DatastoreConnection connection,
         ReportFilter filter)
-        => connection.Many(
+        => CatalogRead.Many(connection,
             UncostedMovementsSql,
             statement =>
             {
@@ -524,7 +523,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
             predicates,
             $"GROUP BY m.product_uid LIMIT ?{limitIndex};");
         var result = new Dictionary<Guid, FoldedCost>();
-        foreach (var (productUid, cost) in connection.Many(
+        foreach (var (productUid, cost) in CatalogRead.Many(connection,
             sql,
             statement => Bind(statement, binds),
             statement => (
@@ -547,7 +546,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
         var binds = new List<Action<SQLitePCL.sqlite3_stmt, int>>();
         FinalisedDays(predicates, binds, filter.Range);
         SaleDimensions(predicates, binds, filter);
-        var row = connection.Many(Compose(PeriodCostSql, predicates, ";"),
+        var row = CatalogRead.Many(connection, Compose(PeriodCostSql, predicates, ";"),
             statement => Bind(statement, binds),
             statement => (ReadFoldedCost(statement),
                 raw.sqlite3_column_int(statement, 4))).FirstOrDefault();

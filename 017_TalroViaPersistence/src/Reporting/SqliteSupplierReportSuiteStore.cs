@@ -125,7 +125,7 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
     {
         // The payables ageing and the statement are balances: without leave
         // to see balances they are withheld whole.
-        if (!includeBalances && request.Report is SupplierReport.Ageing or SupplierReport.Statement)
+        if (!includeBalances && request.Report is SupplierReport.PayablesAgeing or SupplierReport.Statement)
             return SupplierReportSuite.Withheld(request.Report, request.Range, currency);
 
         // A request without a positive row limit gets a page of 500 rows; the roll-up rows and the
@@ -134,12 +134,12 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
 
         return request.Report switch
         {
-            SupplierReport.Ageing => ReadAgeing(request, limit),
-            SupplierReport.Pending => ReadOrders(request, limit),
+            SupplierReport.PayablesAgeing => ReadAgeing(request, limit),
+            SupplierReport.PurchaseOrders => ReadOrders(request, limit),
             SupplierReport.Purchases => ReadPurchases(request, limit, includeBalances),
             SupplierReport.Payments => ReadPayments(request, limit),
             SupplierReport.Statement => ReadStatement(request, limit),
-            SupplierReport.History => ReadProductHistory(request, limit, includeCost),
+            SupplierReport.PurchaseHistory => ReadProductHistory(request, limit, includeCost),
             SupplierReport.Returns => ReadReturns(request, limit),
             _ => throw new ArgumentOutOfRangeException(nameof(request)),
         };
@@ -231,14 +231,14 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
         var lateDays = totals.Rows.Count > 1 ? totals.Rows[1].ToDaysInclusive ?? 0 : 0;
 
         var figures = new SupplierFigures()
-            .With(SupplierFigure.Outstanding, totals.Outstanding)
-            .With(SupplierFigure.Opening, Money.FromScaledUnits(openingOwed, currency))
-            .With(SupplierFigure.SuppliersOwed, (long)positions.Count)
+            .With(SupplierFigure.OwedNow, totals.Outstanding)
+            .With(SupplierFigure.OwedAtStart, Money.FromScaledUnits(openingOwed, currency))
+            .With(SupplierFigure.OwingSuppliers, (long)positions.Count)
             .With(SupplierFigure.ActiveSuppliers, activeSuppliers)
-            .With(SupplierFigure.Overdue, overdue)
-            .With(SupplierFigure.LateDays, (long)lateDays)
-            .With(SupplierFigure.Payments, paidIn.Total)
-            .With(SupplierFigure.PaymentCount, (long)paidIn.Count);
+            .With(SupplierFigure.OwedOverFirstBand, overdue)
+            .With(SupplierFigure.FirstBandDays, (long)lateDays)
+            .With(SupplierFigure.Paid, paidIn.Total)
+            .With(SupplierFigure.PaidCount, (long)paidIn.Count);
 
         return Suite(request, page.Count, totals.Outstanding,
                 truncated || ranked.Count > limit, Ageing: page)
@@ -307,7 +307,7 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
 
         // Each status is read on its own, with its own ceiling of FoldCeiling + 1. One bill over
         // the ceiling in either status marks the whole answer truncated.
-        foreach (var status in new[] { BillStatus.Accepted, BillStatus.PartiallyPaid })
+        foreach (var status in new[] { BillStatus.Unpaid, BillStatus.PartiallyPaid })
         {
             // One row is asked for beyond the ceiling; getting it back is what shows the status
             // was cut.
@@ -515,14 +515,14 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
 
             var figures = new SupplierFigures()
                 .With(SupplierFigure.Suppliers, (long)ranked.Count)
-                .With(SupplierFigure.Purchased, Money.FromScaledUnits(total.Net, currency))
+                .With(SupplierFigure.Bought, Money.FromScaledUnits(total.Net, currency))
                 .With(SupplierFigure.Bills, (long)total.Bills)
                 .With(SupplierFigure.Deliveries, (long)deliveries)
-                .With(SupplierFigure.QuickPurchases, Money.FromScaledUnits(total.Quick, currency))
-                .With(SupplierFigure.QuickPurchaseBills, (long)total.QuickBills)
-                .With(SupplierFigure.WaitingValue, Money.FromScaledUnits(waiting.Value, currency))
-                .With(SupplierFigure.WaitingDeliveries, (long)waiting.Count)
-                .With(SupplierFigure.Returns, Money.FromScaledUnits(total.Returns, currency));
+                .With(SupplierFigure.Quick, Money.FromScaledUnits(total.Quick, currency))
+                .With(SupplierFigure.QuickBills, (long)total.QuickBills)
+                .With(SupplierFigure.Waiting, Money.FromScaledUnits(waiting.Value, currency))
+                .With(SupplierFigure.WaitingCount, (long)waiting.Count)
+                .With(SupplierFigure.SentBack, Money.FromScaledUnits(total.Returns, currency));
 
             return Suite(request, page.Count, Money.FromScaledUnits(total.Net, currency),
                     ranked.Count > limit, Purchases: page)
@@ -753,8 +753,8 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
 
             if (includeCost)
                 figures
-                    .With(SupplierFigure.Purchased, Money.FromScaledUnits(lineTotal, currency))
-                    .With(SupplierFigure.RisenProducts, (long)risen);
+                    .With(SupplierFigure.Bought, Money.FromScaledUnits(lineTotal, currency))
+                    .With(SupplierFigure.CostsWentUp, (long)risen);
 
             return Suite(request, page.Count,
                     Money.FromScaledUnits(lineTotal, currency),
@@ -871,11 +871,11 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
             var paidTotal = PaidIn(connection, filter);
 
             var figures = new SupplierFigures()
-                .With(SupplierFigure.Payments, paidTotal.Total)
-                .With(SupplierFigure.PaymentCount, (long)paidTotal.Count)
-                .With(SupplierFigure.Cash, paidTotal.Cash)
-                .With(SupplierFigure.Bank, paidTotal.Bank)
-                .With(SupplierFigure.Wallet, paidTotal.Wallet);
+                .With(SupplierFigure.Paid, paidTotal.Total)
+                .With(SupplierFigure.PaidCount, (long)paidTotal.Count)
+                .With(SupplierFigure.PaidInCash, paidTotal.Cash)
+                .With(SupplierFigure.PaidByBank, paidTotal.Bank)
+                .With(SupplierFigure.PaidByWallet, paidTotal.Wallet);
 
             return Suite(request, rows.Count, paidTotal.Total,
                     read.Count > limit, Payments: rows)
@@ -1083,12 +1083,12 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
                 paymentCount);
 
             var figures = new SupplierFigures()
-                .With(SupplierFigure.Opening, book.Opening)
-                .With(SupplierFigure.Outstanding, book.Closing)
+                .With(SupplierFigure.OwedAtStart, book.Opening)
+                .With(SupplierFigure.OwedNow, book.Closing)
                 .With(SupplierFigure.Billed, book.Billed)
                 .With(SupplierFigure.Reduced, book.Reduced)
                 .With(SupplierFigure.Bills, (long)billCount)
-                .With(SupplierFigure.PaymentCount, (long)paymentCount);
+                .With(SupplierFigure.PaidCount, (long)paymentCount);
 
             return Suite(request, page.Count, book.Closing,
                     entries.Count > limit, Statement: page)
@@ -1118,7 +1118,7 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
 
         var open = orders.List(Query() with
         {
-            Statuses = [PurchaseOrderStatus.Confirmed, PurchaseOrderStatus.Partial],
+            Statuses = [PurchaseOrderStatus.Sent, PurchaseOrderStatus.PartReceived],
         });
 
         var drafts = orders.List(Query() with { Statuses = [PurchaseOrderStatus.Draft] });
@@ -1159,14 +1159,14 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
             var toPlace = Money.Zero(currency);
             foreach (var row in drafts.Items.Where(static row => !row.IsDemandList)) toPlace += row.Total;
             var figures = new SupplierFigures()
-                .With(SupplierFigure.Orders, (long)inPeriod.Items.Count(row => row.Status != PurchaseOrderStatus.Draft && row.Status != PurchaseOrderStatus.Cancelled))
-                .With(SupplierFigure.OpenOrders, (long)open.Items.Count)
-                .With(SupplierFigure.OrdersInTransit, inTransit)
-                .With(SupplierFigure.OverdueOrders, (long)open.Items.Count(row => row.DaysLate > 0))
-                .With(SupplierFigure.Draft, (long)drafts.Items.Count(static row => !row.IsDemandList))
+                .With(SupplierFigure.OrdersMade, (long)inPeriod.Items.Count(row => row.Status != PurchaseOrderStatus.Draft && row.Status != PurchaseOrderStatus.Cancelled))
+                .With(SupplierFigure.OrdersOpen, (long)open.Items.Count)
+                .With(SupplierFigure.OrdersStillToCome, inTransit)
+                .With(SupplierFigure.OrdersLate, (long)open.Items.Count(row => row.DaysLate > 0))
+                .With(SupplierFigure.Drafts, (long)drafts.Items.Count(static row => !row.IsDemandList))
                 .With(SupplierFigure.DraftValue, toPlace)
-                .With(SupplierFigure.OrderedValue, orderedValue)
-                .With(SupplierFigure.ArrivedValue, arrived);
+                .With(SupplierFigure.Ordered, orderedValue)
+                .With(SupplierFigure.Arrived, arrived);
 
             return Suite(request, rows.Count, orderedValue,
                     truncated || page.Count > limit, Orders: rows)
@@ -1375,9 +1375,9 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
             }
 
             var figures = new SupplierFigures()
-                .With(SupplierFigure.Returns, Money.FromScaledUnits(totalE4, currency))
-                .With(SupplierFigure.ReturnCount, (long)returns)
-                .With(SupplierFigure.SuppliersReturned, (long)suppliers);
+                .With(SupplierFigure.SentBack, Money.FromScaledUnits(totalE4, currency))
+                .With(SupplierFigure.Returns, (long)returns)
+                .With(SupplierFigure.ReturnedSuppliers, (long)suppliers);
 
             return Suite(request, rows.Count,
                     Money.FromScaledUnits(totalE4, currency),
@@ -1453,7 +1453,7 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
         IReadOnlyList<ProductPurchaseRow>? ProductHistory = null,
         IReadOnlyList<PurchaseReturnReportRow>? Returns = null,
         IReadOnlyList<SupplierOrderRow>? Orders = null)
-        => new(SupplierReportVerdict.Balances, request.Report, request.Range,
+        => new(SupplierReportVerdict.Reported, request.Report, request.Range,
             Purchases ?? Array.Empty<SupplierPurchaseRow>(),
             Payments ?? Array.Empty<SupplierPaymentReportRow>(),
             Ageing ?? Array.Empty<PayablesAgeingRow>(),
@@ -1572,6 +1572,13 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
     }
 
     /// <summary>A line-level narrowing: product, category or brand.</summary>
+    /// <summary>True when the filter narrows to product lines: a product, category or brand.</summary>
+    private static bool LineScoped(ReportFilter filter)
+        => filter.ProductUid is not null || filter.CategoryUid is not null || filter.BrandUid is not null;
+
+    /// <summary>True when the filter narrows to one location's shelf.</summary>
+    private static bool ShelfScoped(ReportFilter filter) => filter.LocationUid is not null;
+
     private static void LineScope(
         List<string> where,
         SqlArguments arguments,

@@ -85,7 +85,7 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
         foreach (OpenLine line in open)
         {
             decimal outstanding = OutstandingValue(line);
-            if (totals.TryGetValue(line.TransferUid, out InTransitTransfer? existing))
+            if (totals.TryGetValue(line.TransferUid, out InTransitTransfer existing))
             {
                 // Later lines of the same transfer add their outstanding value and line count; the
                 // other fields stay those of the first line.
@@ -105,7 +105,7 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
                 DocumentNumber: line.DocumentNumber,
                 SourceLocationUid: line.SourceLocationUid,
                 DestinationLocationUid: line.DestinationLocationUid,
-                DaysInTransit: Math.Max(0, today.DayNumber - line.DispatchedBusinessDay),
+                DaysOut: Math.Max(0, today.DayNumber - line.DispatchedBusinessDay),
                 Lines: 1,
                 Value: Money.FromDecimal(outstanding, currency));
         }
@@ -206,11 +206,11 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
                 SourceLocationUid: pair.Key.Source,
                 DestinationLocationUid: pair.Key.Destination,
                 Transfers: pair.Value.Transfers,
-                DispatchedQuantity: pair.Value.DispatchedScaledUnits,
-                ReceivedQuantity: pair.Value.ReceivedScaledUnits,
+                DispatchedScaledUnits: pair.Value.DispatchedScaledUnits,
+                ReceivedScaledUnits: pair.Value.ReceivedScaledUnits,
                 Value: Money.FromDecimal(pair.Value.Value, currency),
                 ShortfallValue: Money.FromDecimal(pair.Value.ShortfallValue, currency),
-                CompletedTransfers: pair.Value.Completed,
+                Completed: pair.Value.Completed,
                 TransitDays: pair.Value.TransitDays))
             .OrderByDescending(route => route.Transfers)
             .ThenBy(route => route.SourceLocationUid)];

@@ -30,7 +30,7 @@ internal static class ReturnVoidRuleChecks
         // Only a return with no session of its own, taken on a session since closed, is refused
         // here, and only when some cash has already been repaid against it.
         if (plan.Record.WasClosedSession && plan.Record.SessionUid == Guid.Empty && CashRefunded(connection, plan.Record.ReturnUid) > 0)
-            throw new ReturnVoidRefusedException(ReturnVoidVerdict.CashAlreadyRepaid, plan.Original.BusinessNumber);
+            throw new ReturnVoidRefusedException(ReturnVoidVerdict.NoOpenSession, plan.Original.BusinessNumber);
     }
 
     /// <summary>Refuses a return that is already voided, corrected by another return or exchanged against, and then
@@ -47,10 +47,10 @@ internal static class ReturnVoidRuleChecks
         // replacing return's business number, or empty when it has no document row.
         var correction = ReadUid(connection, "SELECT replacement_return_uid FROM return_correction WHERE replaces_return_uid = ?1;", returnUid);
         if (correction is { } correctedBy)
-            throw new ReturnVoidRefusedException(ReturnVoidVerdict.CorrectedByAnotherReturn, ReadText(connection, "SELECT business_number FROM return_document WHERE uid = ?1;", correctedBy));
+            throw new ReturnVoidRefusedException(ReturnVoidVerdict.AlreadyReplaced, ReadText(connection, "SELECT business_number FROM return_document WHERE uid = ?1;", correctedBy));
 
         if (Exists(connection, "SELECT 1 FROM exchange_link WHERE return_uid = ?1 LIMIT 1;", returnUid))
-            throw new ReturnVoidRefusedException(ReturnVoidVerdict.ExchangedAgainst, plan.Original.BusinessNumber);
+            throw new ReturnVoidRefusedException(ReturnVoidVerdict.IsExchange, plan.Original.BusinessNumber);
 
         // Vouchers, units, stock and cash are checked only after the already-voided, corrected and
         // exchanged refusals, so those three verdicts take precedence.
@@ -67,7 +67,7 @@ internal static class ReturnVoidRuleChecks
         bool handled = false;
         VerifyIssuedVouchers(connection, plan, ref handled);
         if (!handled && Exists(connection, "SELECT 1 FROM store_credit_issue WHERE document_uid = ?1 LIMIT 1;", plan.Record.ReturnUid))
-            throw new ReturnVoidRefusedException(ReturnVoidVerdict.VoucherUnverified, plan.Original.BusinessNumber);
+            throw new ReturnVoidRefusedException(ReturnVoidVerdict.StoreCreditSpent, plan.Original.BusinessNumber);
     }
 
     /// <summary>Every voucher the return issued must still be live on its holder with nothing spent from it.</summary>
@@ -78,7 +78,7 @@ internal static class ReturnVoidRuleChecks
         handled = true;
         foreach (var voucher in IssuedBy(connection, plan.Record.ReturnUid))
             if (!StoreCreditRows.IssuesOn(connection, voucher.Holder, out _).Any(issue => issue.Uid == voucher.IssueUid && issue.Left == issue.Amount))
-                throw new ReturnVoidRefusedException(ReturnVoidVerdict.VoucherAlreadySpent, voucher.Number);
+                throw new ReturnVoidRefusedException(ReturnVoidVerdict.StoreCreditSpent, voucher.Number);
     }
 
     /// <summary>Every serial unit the return took back must still be in the state the return left it in, not sold again,
@@ -107,19 +107,19 @@ internal static class ReturnVoidRuleChecks
             // to a named place and the unit still records one, so a unit with no recorded location
             // passes.
             if (unitRow.State != (int)expected || unitRow.Sold || (line.Restocked && line.DestinationLocationUid != Guid.Empty && unitRow.Location is not null && unitRow.Location != line.DestinationLocationUid))
-                throw new ReturnVoidRefusedException(ReturnVoidVerdict.UnitMoved, string.IsNullOrEmpty(unitRow.Number) ? line.ProductName : line.ProductName + " " + unitRow.Number);
+                throw new ReturnVoidRefusedException(ReturnVoidVerdict.DeviceMovedOn, string.IsNullOrEmpty(unitRow.Number) ? line.ProductName : line.ProductName + " " + unitRow.Number);
         }
     }
 
-    /// <summary>Why the policy downgrades: the Reversal stocks units out again, and a Negative policy never rejects a
-    /// shortfall, so it is checked as Refuse here.</summary>
+    /// <summary>Why the policy downgrades: the Reversal stocks units out again, and an Allowed policy never rejects a
+    /// shortfall, so it is checked as Blocked here.</summary>
     private static void VerifyStock(DatastoreConnection connection, ReturnVoidPlan plan)
     {
         if (plan.Reversal.Count == 0 || plan.Products.Count == 0)
             return;
-        // Voiding stocks the returned units out again, and a Negative policy would let that
-        // shortfall through, so it is checked as Refuse; other policies are passed on unchanged.
-        var policy = plan.NegativeStock == NegativeStockPolicy.Negative ? NegativeStockPolicy.Refuse : plan.NegativeStock;
+        // Voiding stocks the returned units out again, and an Allowed policy would let that
+        // shortfall through, so it is checked as Blocked; other policies are passed on unchanged.
+        var policy = plan.NegativeStock == NegativeStockPolicy.Allowed ? NegativeStockPolicy.Blocked : plan.NegativeStock;
         if (StockAvailability.FirstShortfallWithin(connection, plan.Reversal, plan.Products, policy, false) is not { } shortfall)
             return;
         var take = plan.Reversal[shortfall.MovementIndex];
@@ -127,7 +127,7 @@ internal static class ReturnVoidRuleChecks
         // A shortfall on a batch-tracked take is reported as the batch being unavailable,
         // otherwise as stock that cannot be remade; the product name falls back to empty when no
         // original line matches.
-        throw new ReturnVoidRefusedException(take.BatchUid is not null ? ReturnVoidVerdict.BatchUnavailable : ReturnVoidVerdict.CannotRemakeStock, product, shortfall.Available.ToString());
+        throw new ReturnVoidRefusedException(take.BatchUid is not null ? ReturnVoidVerdict.LotShort : ReturnVoidVerdict.StockShort, product, shortfall.Available.ToString());
     }
 
     /// <summary>How much cash has been repaid against one return.</summary>

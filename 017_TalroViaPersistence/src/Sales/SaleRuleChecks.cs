@@ -63,7 +63,7 @@ internal static class SaleRuleChecks
 
             if (DeviceCompleteness.NeedsPrice(customerItem, sellingPrice, retailPrice))
             {
-                throw new SaleRuleRefusedException(SaleRule.DevicesHavePrice, 0, line);
+                throw new SaleRuleRefusedException(SaleRule.DeviceNeedsPrice, 0, line);
             }
         }
     }
@@ -84,7 +84,7 @@ internal static class SaleRuleChecks
         // Any void record at all closes the sale to returns.
         if (Exists(connection, "SELECT 1 FROM void_record WHERE sale_uid = ?1 LIMIT 1;", document.SaleUid))
         {
-            throw new SaleRuleRefusedException(SaleRule.ReturnAgainstVoidedSale, 0, -1);
+            throw new SaleRuleRefusedException(SaleRule.SaleIsVoided, 0, -1);
         }
 
         var alreadyInsideThis = new Dictionary<Guid, long>();
@@ -140,7 +140,7 @@ internal static class SaleRuleChecks
             if (candidate.Quantity.ScaledUnits > alreadyCounted)
             {
                 throw new SaleRuleRefusedException(
-                    SaleRule.ReturnMayNotExceedSold, Math.Max(0, alreadyCounted), line);
+                    SaleRule.ReturnExceedsRemaining, Math.Max(0, alreadyCounted), line);
             }
 
             // The running total per sale line lets two lines of one return share the remaining
@@ -166,7 +166,7 @@ internal static class SaleRuleChecks
             "SELECT 1 FROM return_document WHERE sale_uid = ?1 AND " +
                 ReturnStanding.Live("return_document.uid") + " LIMIT 1;", saleUid))
         {
-            throw new SaleRuleRefusedException(SaleRule.ReturnsRemainLive, 0, -1);
+            throw new SaleRuleRefusedException(SaleRule.SaleHasReturns, 0, -1);
         }
     }
 
@@ -272,7 +272,7 @@ internal static class SaleRuleChecks
         if (!verdict.Permits)
         {
             throw new SaleRuleRefusedException(
-                SaleRule.CreditLimitExceeded, verdict.Shortfall.ScaledUnits, -1);
+                SaleRule.CreditLimit, verdict.Shortfall.ScaledUnits, -1);
         }
     }
 
@@ -288,7 +288,7 @@ internal static class SaleRuleChecks
         ArgumentNullException.ThrowIfNull(draft);
         ArgumentNullException.ThrowIfNull(prepared);
 
-        if (policy != NegativeStockPolicy.Block)
+        if (policy != NegativeStockPolicy.Blocked)
         {
             return;
         }
@@ -309,11 +309,11 @@ internal static class SaleRuleChecks
 
             // Only the sale's own outflow counts against the pool it would
             // empty; other outflows cost the sale nothing specific.
-            if (request.Direction == MovementDirection.Out && request.Reason == MovementReason.Sold)
+            if (request.Direction == MovementDirection.Decrease && request.Reason == MovementReason.Sale)
             {
                 sold[key] = sold.GetValueOrDefault(key) + scaled;
             }
-            else if (request.Direction == MovementDirection.In)
+            else if (request.Direction == MovementDirection.Increase)
             {
                 added[key] = added.GetValueOrDefault(key) + scaled;
             }
@@ -354,7 +354,7 @@ internal static class SaleRuleChecks
                 }
 
                 throw new SaleRuleRefusedException(
-                    SaleRule.NegativeStockBlocked, Math.Max(0, after), line);
+                    SaleRule.NegativeStock, Math.Max(0, after), line);
             }
         }
     }
@@ -389,7 +389,7 @@ internal static class SaleRuleChecks
                 statement => raw.sqlite3_column_text(statement, 0).utf8_to_string());
 
             throw new SaleRuleRefusedException(
-                SaleRule.ParentHoldsNoStock, 0, line,
+                SaleRule.FamilyHoldsStock, 0, line,
                 names.Count > 0 ? names[0] : draft.Lines[line].Input.ProductName);
         }
     }
@@ -417,7 +417,7 @@ internal static class SaleRuleChecks
 
             if (input.UnitPrice.IsZero)
             {
-                throw new SaleRuleRefusedException(SaleRule.LineTotalPositive, 0, line, input.ProductName);
+                throw new SaleRuleRefusedException(SaleRule.PriceIsZero, 0, line, input.ProductName);
             }
         }
     }
@@ -473,7 +473,7 @@ internal static class SaleRuleChecks
             // A product that is not found does not refuse a typed price.
             if (rows.Count > 0 && !rows[0])
             {
-                throw new SaleRuleRefusedException(SaleRule.TypedPriceNotAllowed, 0, line, input.ProductName);
+                throw new SaleRuleRefusedException(SaleRule.PriceChangeNotAllowed, 0, line, input.ProductName);
             }
         }
     }
@@ -513,7 +513,7 @@ internal static class SaleRuleChecks
 
             if (tracked)
             {
-                throw new SaleRuleRefusedException(SaleRule.LotRequired, 0, line, input.ProductName);
+                throw new SaleRuleRefusedException(SaleRule.LotNotNamed, 0, line, input.ProductName);
             }
         }
     }
@@ -626,7 +626,7 @@ internal static class SaleRuleChecks
                 if (MrpCeiling.Exceeds(input, ceiling, draft.Currency, mode))
                 {
                     throw new SaleRuleRefusedException(
-                        SaleRule.MrpExceeded, ceiling.ScaledUnits, line, input.ProductName);
+                        SaleRule.AboveMrp, ceiling.ScaledUnits, line, input.ProductName);
                 }
 
                 // Lines that are skipped keep a null ceiling. AtOrAboveMinimum reads this list by
@@ -638,7 +638,7 @@ internal static class SaleRuleChecks
             {
                 // The ceiling arithmetic must fail closed and name its rule.
                 throw new SaleRuleRefusedException(
-                    SaleRule.MrpExceeded, 0, line, input.ProductName);
+                    SaleRule.AboveMrp, 0, line, input.ProductName);
             }
         }
 
@@ -752,12 +752,12 @@ internal static class SaleRuleChecks
                 }
 
                 throw new SaleRuleRefusedException(
-                    SaleRule.PriceBelowMinimum, floorLine.ScaledUnits, line, input.ProductName);
+                    SaleRule.BelowMinimumPrice, floorLine.ScaledUnits, line, input.ProductName);
             }
             catch (Exception exception) when (exception is OverflowException or CartCalculationException)
             {
                 throw new SaleRuleRefusedException(
-                    SaleRule.PriceBelowMinimum, 0, line, input.ProductName);
+                    SaleRule.BelowMinimumPrice, 0, line, input.ProductName);
             }
         }
 

@@ -15,7 +15,7 @@ public sealed class SqliteNoReceiptFacts(DatastoreWriter writer, Currency curren
     /// Reads go through the writer so they see the writer's committed state; Guid.Empty is passed
     /// in the last argument of every check here.
     /// </summary>
-    public (Money Sales, int Returns) DayOf(Guid userUid, DateOnly businessDay) =>
+    public (Money Total, int Transactions) DayOf(Guid userUid, DateOnly businessDay) =>
         writer.Read(connection => NoReceiptRuleChecks.DayOf(connection, userUid, businessDay, currency, Guid.Empty));
 
     public IReadOnlyDictionary<Guid, long> SoldNotReturned(IReadOnlyCollection<Guid> productUids, DateOnly fromDay)

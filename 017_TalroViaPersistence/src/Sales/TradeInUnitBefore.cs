@@ -75,18 +75,18 @@ internal static class TradeInUnitBefore
         // A missing flag restores as false, not as an error.
         bool carriedOver = root.TryGetProperty("costCarriedOver", out var cco) && cco.GetBoolean();
 
-        // The WHERE clause restores the unit only while it is ReservedForSale or NotInStock; in
+        // The WHERE clause restores the unit only while it is InStock or ToCheck, as the trade-in left it; in
         // any other state the update changes no row.
-        FormattableString update = $"UPDATE serial SET\n" +
-            $"  state = ?2, location_uid = ?3, sold_sale_line_uid = ?4,\n" +
-            $"  received_cost_e4 = ?5, supplier_uid = ?6, receipt_uid = ?7,\n" +
-            $"  selling_price_e4 = ?8, battery_health_percent = ?9, battery_cycle_count = ?10,\n" +
-            $"  condition_note = ?11, condition = ?12, min_price_e4 = ?13, facts_json = ?14,\n" +
-            $"  cost_e4 = ?15, cost_carried_over = ?16\n" +
-            $"WHERE uid = ?1 AND state IN ({(int)SerialUnitState.ReservedForSale}, {(int)SerialUnitState.NotInStock});";
+        string update = "UPDATE serial SET\n" +
+            "  state = ?2, location_uid = ?3, sold_sale_line_uid = ?4,\n" +
+            "  received_cost_e4 = ?5, supplier_uid = ?6, receipt_uid = ?7,\n" +
+            "  selling_price_e4 = ?8, battery_health_percent = ?9, battery_cycle_count = ?10,\n" +
+            "  condition_note = ?11, condition = ?12, min_price_e4 = ?13, facts_json = ?14,\n" +
+            "  cost_e4 = ?15, cost_carried_over = ?16\n" +
+            FormattableString.Invariant($"WHERE uid = ?1 AND state IN ({(int)SerialState.InStock}, {(int)SerialState.ToCheck});");
         // Invariant formatting keeps the state numbers in the SQL as plain digits whatever the
         // current culture.
-        return new FinalisationRow(FormattableString.Invariant(update), statement =>
+        return new FinalisationRow(update, statement =>
         {
             // Bind indexes must match the ?N markers in the SQL above; ?1 is the unit's uid in the
             // WHERE clause.

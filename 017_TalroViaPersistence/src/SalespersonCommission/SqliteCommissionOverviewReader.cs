@@ -88,11 +88,11 @@ public sealed class SqliteCommissionOverviewReader : ICommissionOverviewReader
                 var payableE4 = split.Payable.Sum(entry => entry.AmountE4);
                 var notRecoveredE4 = split.NotRecovered.Sum(entry => entry.AmountE4);
                 figures.Add(new CommissionStaffFigures(staff,
-                        earnedE4: accounted.earned, givenBackE4: accounted.givenBack,
-                        paidE4: paidRow.paid,
-                        documentNumbers: (paidRow.documents ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries)
+                        EarnedE4: accounted.earned, ReturnedE4: accounted.givenBack,
+                        SettledE4: paidRow.paid,
+                        PayslipNumbers: (paidRow.documents ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries)
                             .Order(StringComparer.Ordinal).ToList(),
-                        awaitingE4: unsettled.amount - notRecoveredE4, unsettledCount: unsettled.count - split.NotRecovered.Count)
+                        WaitingE4: unsettled.amount - notRecoveredE4, WaitingCount: unsettled.count - split.NotRecovered.Count)
                     { HeldE4 = heldE4, HeldUntil = split.Held.Count == 0 ? null : split.Held.Min(item => item.ReadyOn),
                          HeldCount = split.Held.Count, PayableE4 = payableE4, PayableCount = split.Payable.Count,
                          NotRecoveredE4 = notRecoveredE4, NotRecoveredCount = split.NotRecovered.Count, LeftOn = split.LeftOn });
@@ -123,7 +123,7 @@ public sealed class SqliteCommissionOverviewReader : ICommissionOverviewReader
                 Money.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(statement, 5), currency), SQLitePCL.raw.sqlite3_column_int(statement, 6),
                 Money.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(statement, 7), currency),
                 SQLitePCL.raw.sqlite3_column_type(statement, 8) == SQLitePCL.raw.SQLITE_NULL ? Guid.Empty : Uid(statement, 8),
-                SQLitePCL.raw.sqlite3_column_text(statement, 9).utf8_to_string() ?? string.Empty, SQLitePCL.raw.sqlite3_column_int(statement, 10) == (int)CommissionBasisKind.Discretionary)));
+                SQLitePCL.raw.sqlite3_column_text(statement, 9).utf8_to_string() ?? string.Empty, SQLitePCL.raw.sqlite3_column_int(statement, 10) == (int)CommissionBasis.Amount)));
 
     /// <summary>
     /// Every uid column is read as a Uuid7Storage blob, matching BindUid on the write side.

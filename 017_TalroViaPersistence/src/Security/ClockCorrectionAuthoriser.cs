@@ -51,11 +51,11 @@ public sealed class ClockCorrectionAuthoriser : IClockCorrectionAuthoriser
 		UserActor actor = actors.BeginActionAs();
 		PermissionKey permission = PermissionKey.For(request.Permission);
 		if (!actor.Permissions.Has(permission)) {
-			Record(AuditActions.ClockRecoveryDenied, actor, request, AuditValue.FromText(request.Permission));
+			Record(AuditAction.OperationRefused, actor, request, AuditValue.FromText(request.Permission));
 			return ClockCorrectionAuthorisation.Denied;
 		}
 
-		Guid uid = Record(AuditActions.ClockRecoveryGranted, actor, request, AuditValue.FromText(Instant(request.MarkAfter)));
+		Guid uid = Record(AuditAction.HighWaterMarkCorrected, actor, request, AuditValue.FromText(Instant(request.MarkAfter)));
 		return ClockCorrectionAuthorisation.Granted(uid);
 	}
 
@@ -72,7 +72,7 @@ public sealed class ClockCorrectionAuthoriser : IClockCorrectionAuthoriser
 						Uid = Storage(uid),
 						Category = (int)AuditActions.CategoryOf(action),
 						Action = (int)action,
-						EntityType = (int)AuditEntityType.StockTake,
+						EntityType = (int)AuditEntityType.Device,
 						EntityUid = null,
 						ActorUid = Storage(actor.UserUid),
 						ApproverUid = null,
@@ -82,7 +82,7 @@ public sealed class ClockCorrectionAuthoriser : IClockCorrectionAuthoriser
 						BranchUid = Storage(branchUid),
 						RegisterUid = null,
 						AppVersion = terminal.AppVersion,
-						OnlineState = (int)OnlineState.Offline,
+						OnlineState = (int)AuditOnlineState.Offline,
 						DeviceOrdinal = request.DeviceOrdinal,
 						OccurredAtUtc = Microseconds(evidence.OccurredAtUtc),
 						SysClockUtc = Microseconds(evidence.SystemClockUtc),

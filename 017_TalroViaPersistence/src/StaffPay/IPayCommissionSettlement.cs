@@ -23,7 +23,7 @@ public interface IPayCommissionSettlement
         Guid staffUid,
         IReadOnlyList<PayCommissionEntry> entries,
         IReadOnlyList<Guid> uids,
-        PayEvidence evidence);
+        StaffPayRowStamp evidence);
 
     /// <summary>
     /// A count of the rows settled by that payslip.

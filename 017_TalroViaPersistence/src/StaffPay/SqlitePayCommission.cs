@@ -4,6 +4,7 @@ using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance.StaffPay;
 using TalroVia.Persistence.Engine;
+using TalroVia.Persistence.SalespersonCommission;
 using TalroVia.Persistence.Stores;
 
 namespace TalroVia.Persistence.StaffPay;
@@ -81,7 +82,7 @@ public sealed class SqlitePayCommission : IPayCommissionSource, IPayCommissionSe
         });
 
     public void Settle(DatastoreConnection connection, Guid payslipUid, Guid staffUid,
-        IReadOnlyList<PayCommissionEntry> entries, IReadOnlyList<Guid> uids, PayEvidence evidence)
+        IReadOnlyList<PayCommissionEntry> entries, IReadOnlyList<Guid> uids, StaffPayRowStamp evidence)
     {
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentNullException.ThrowIfNull(entries);

@@ -161,7 +161,7 @@ public sealed class SqlitePayLedgerReader : IPayLedgerReader
         "SELECT count(*) FROM staff_pay_basis WHERE staff_uid = ?1 AND effective_from <= ?2;",
         statement => { SecurityRowStamp.BindUid(statement, 1, staffUid); StaffPayColumns.BindDay(statement, 2, day); }));
 
-    public (Guid Uid, string Number)? PayslipOfRequest(Guid requestKey)
+    public (Guid, string)? PayslipOfRequest(Guid requestKey)
     {
         // An empty request key returns null without reading.
         if (requestKey == Guid.Empty) return null;
@@ -231,7 +231,7 @@ public sealed class SqlitePayLedgerReader : IPayLedgerReader
         // As of the moment the pay was made: who changed the adjusted days, and the advances its recovery covered.
         long at = payslip.MadeAt.ToUnixTimeSeconds();
         var changes = ChangesOf(connection, payslip.StaffUid,
-            lines.Where(line => line.Origin == PayslipLineOrigin.Adjustment).Select(line => line.From).ToList(), at);
+            lines.Where(line => line.Origin == PayslipLineOrigin.Correction).Select(line => line.From).ToList(), at);
         // The advances listed are the ones that this payslip's recovered amount covered as of when
         // it was made.
         var advances = AdvancesCovering(connection, payslip.StaffUid, payslip.Recovered, at);
@@ -437,7 +437,7 @@ ORDER BY l.rowid;",
 
     // ---- The headers behind the entries and the exports ----
 
-    public IReadOnlyList<PayDocumentRef> DocumentsOf(IReadOnlyList<(int Type, Guid Uid)> sources)
+    public IReadOnlyList<PayDocumentRef> DocumentsOf(IReadOnlyList<(int, Guid)> sources)
     {
         ArgumentNullException.ThrowIfNull(sources);
         // An empty list returns at once without opening a read.

@@ -63,7 +63,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
     /// halves together, after sorting by business day, then time, then number, newest first.
     /// </summary>
     public IReadOnlyList<WageLine> WageLines(DateOnly from, DateOnly last, int limit) =>
-        writer.ReadInBackground(connection => connection.Many($"""
+        writer.ReadInBackground(connection => CatalogRead.Many(connection, $"""
             SELECT 1, p.uid, p.document_number, p.staff_uid, p.staff_name, p.from_day, p.to_day, p.business_day,
                    p.occurred_at_utc, {Who("p.made_by_uid")}, p.net_e4 - p.commission_e4, p.uid
             FROM payslip p WHERE p.business_day BETWEEN ?1 AND ?2
@@ -90,7 +90,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
     /// Every category carrying that code is included.
     /// </summary>
     public IReadOnlyList<HandTypedSalary> HandTypedSalaries(DateOnly from, DateOnly last, int limit) =>
-        writer.ReadInBackground(connection => connection.Many(
+        writer.ReadInBackground(connection => CatalogRead.Many(connection,
             $"""
             SELECT e.uid, e.document_number, e.note, e.payee, e.business_day, e.occurred_at_utc, {Who("e.user_uid")}, e.amount_e4
             FROM expense e
@@ -140,7 +140,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
     /// payslip's net less its commission; the line uid is the payslip's own.
     /// </summary>
     public IReadOnlyList<WageLine> StandingPayslips(DateOnly from, DateOnly last, int limit) =>
-        writer.ReadInBackground(connection => connection.Many(
+        writer.ReadInBackground(connection => CatalogRead.Many(connection,
             $"""
             SELECT 1, p.uid, p.document_number, p.staff_uid, p.staff_name, p.from_day, p.to_day, p.business_day,
                    p.occurred_at_utc, {Who("p.made_by_uid")}, p.net_e4 - p.commission_e4
@@ -165,12 +165,12 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
     /// The count and amount of the live payslips in the window, the same figures as the rows of
     /// <see cref="StandingPayslips"/> without the limit.
     /// </summary>
-    public (int Count, Money Amount) StandingPayslipTotals(DateOnly from, DateOnly last) =>
+    public (int Count, Money Total) StandingPayslipTotals(DateOnly from, DateOnly last) =>
         writer.ReadInBackground(connection =>
         {
             // An aggregate without GROUP BY always returns exactly one row, so [0] exists even
             // when no payslip matches. coalesce turns the empty sum into 0.
-            var (count, net) = connection.Many(
+            var (count, net) = CatalogRead.Many(connection,
                 """
                 SELECT count(*), coalesce(sum(p.net_e4 - p.commission_e4), 0)
                 FROM payslip p
@@ -188,7 +188,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
     /// </summary>
     public bool IsSalariesCategory(Guid categoryUid) =>
         writer.Read(connection => PayDb.Scalar(connection, "SELECT count(*) FROM expense_category WHERE uid = ?1 AND code = 'salaries';",
-            statement => statement.BindUid(1, categoryUid)) > 0);
+            statement => SecurityRowStamp.BindUid(statement, 1, categoryUid)) > 0);
 
     /// <summary>
     /// The pay register: per staff the window's movements and the commission owed up to the last day, listed where any
@@ -199,7 +199,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
         {
             // Window movements are grouped per staff member. The void and payment rows may belong
             // to staff who have no payslip in the window.
-            var lines = connection.Many(
+            var lines = CatalogRead.Many(connection,
                 $"""
                 WITH {Movements}
                 SELECT staff_uid, sum(earned), sum(additions), sum(deductions), sum(recovered), sum(paid), sum(commission)
@@ -210,7 +210,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
                     Deductions: raw.sqlite3_column_int64(statement, 3), Recovered: raw.sqlite3_column_int64(statement, 4),
                     Paid: raw.sqlite3_column_int64(statement, 5), Commission: raw.sqlite3_column_int64(statement, 6)));
             // Commission owed is read from the ledger up to the last day, the same scope as the window's total below.
-            var commission = connection.Many(
+            var commission = CatalogRead.Many(connection,
                 "SELECT staff_uid, sum(owed_delta_e4) FROM staff_pay_line WHERE business_day <= ?1 GROUP BY staff_uid;",
                 statement => BindDay(statement, 1, last),
                 statement => (Staff: Uid(statement, 0), Owed: raw.sqlite3_column_int64(statement, 1))).ToDictionary(pair => pair.Staff, pair => pair.Owed);
@@ -235,7 +235,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
             }
             // This repeats the Movements text inline rather than using the constant; the two must
             // stay identical, or the totals row stops matching the sum of the per-staff rows.
-            var totals = connection.Many("""
+            var totals = CatalogRead.Many(connection, """
                 WITH m(staff_uid, earned, additions, deductions, recovered, paid, payslips, commission) AS (
                   SELECT p.staff_uid, p.earned_e4 + p.corrections_e4, p.additions_e4, p.deductions_e4,
                          p.recovered_e4 + p.instalment_e4, 0, 1, p.commission_e4
@@ -276,7 +276,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
         {
             // HAVING drops members whose advance and loan both net to zero. The totals below sum
             // every line up to the day, so they still equal the sum of the listed members.
-            var balances = connection.Many(
+            var balances = CatalogRead.Many(connection,
                 """
                 SELECT staff_uid, sum(advance_delta_e4), sum(loan_delta_e4)
                 FROM staff_pay_line WHERE business_day <= ?1
@@ -289,7 +289,7 @@ public sealed class SqliteStaffPayMoneyReader(DatastoreWriter writer, Currency c
             // Each listed member costs one more query to read their default instalment.
             foreach (var (uid, advanceScaled, loanScaled) in balances)
                 lines.Add(new AdvanceLoanLine(uid, Of(advanceScaled), Of(loanScaled), PayDb.DefaultInstalment(connection, uid, currency)));
-            var (totalAdvance, totalLoan) = connection.Many(
+            var (totalAdvance, totalLoan) = CatalogRead.Many(connection,
                 "SELECT coalesce(sum(advance_delta_e4), 0), coalesce(sum(loan_delta_e4), 0)\nFROM staff_pay_line WHERE business_day <= ?1;",
                 statement => BindDay(statement, 1, asAt),
                 statement => (Advance: raw.sqlite3_column_int64(statement, 0), Loan: raw.sqlite3_column_int64(statement, 1)))[0];

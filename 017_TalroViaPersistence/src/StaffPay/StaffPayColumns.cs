@@ -16,7 +16,7 @@ namespace TalroVia.Persistence.StaffPay;
 /// <c>SystemUtc</c> from the clock, together with the business day, the time confidence and the device ordinal.
 /// </remarks>
 [EditionFeature(Feature.StaffPayLedger)]
-internal readonly record struct StaffPayRowStamp(
+public readonly record struct StaffPayRowStamp(
     long OccurredAtUtc, int BusinessDay, long SysClockUtc, int Confidence, int DeviceOrdinal)
 {
     /// <summary>

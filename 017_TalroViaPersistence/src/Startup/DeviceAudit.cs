@@ -37,7 +37,7 @@ public static class DeviceAudit
                 Reason = string.Empty,
                 BranchUid = branchUid,
                 RegisterUid = null,
-                OnlineState = AuditOnlineState.NotChecked,
+                OnlineState = AuditOnlineState.Unknown,
             });
             count++;
         }
@@ -46,7 +46,7 @@ public static class DeviceAudit
         {
             audit.Enqueue(new AuditEvent
             {
-                Action = AuditAction.DeviceEpochAdvanced,
+                Action = AuditAction.InstallEpochAdvanced,
                 EntityType = AuditEntityType.Device,
                 EntityUid = result.DeviceUid,
                 ActorUid = actorUid,
@@ -55,7 +55,7 @@ public static class DeviceAudit
                 Reason = string.Empty,
                 BranchUid = branchUid,
                 RegisterUid = null,
-                OnlineState = AuditOnlineState.NotChecked,
+                OnlineState = AuditOnlineState.Unknown,
             });
             count++;
         }

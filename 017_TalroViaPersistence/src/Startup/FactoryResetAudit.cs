@@ -37,7 +37,7 @@ public static class FactoryResetAudit
         await audit.WriteAsync(new AuditEvent
         {
             Action = AuditAction.FactoryResetPerformed,
-            EntityType = AuditEntityType.DataLocation,
+            EntityType = AuditEntityType.None,
             EntityUid = null,
             ActorUid = actor,
             BeforeValue = AuditValue.FromText("cleared=shop_data,licence_token,lan_material kept=device_identity"),
@@ -48,7 +48,7 @@ public static class FactoryResetAudit
             Reason = "factory_reset",
             BranchUid = branchUid,
             RegisterUid = null,
-            OnlineState = AuditOnlineState.NotChecked,
+            OnlineState = AuditOnlineState.Unknown,
         }, cancellationToken).ConfigureAwait(false);
 
         // The note is deleted only after the write returns; if WriteAsync throws, this line is

@@ -30,11 +30,11 @@ public static class LaunchAudit
         }
 
         // The action splits only on Started, so a refused launch that passed migrations is still
-        // recorded, as LaunchRefused.
+        // recorded, as ApplicationLaunchRefused.
         audit.Enqueue(new AuditEvent
         {
-            Action = result.Started ? AuditAction.LaunchTimed : AuditAction.LaunchRefused,
-            EntityType = AuditEntityType.Launch,
+            Action = result.Started ? AuditAction.ApplicationLaunched : AuditAction.ApplicationLaunchRefused,
+            EntityType = AuditEntityType.None,
             // No entity uid: a launch is not an entity.
             EntityUid = null,
             ActorUid = actorUid,
@@ -43,7 +43,7 @@ public static class LaunchAudit
             Reason = string.Empty,
             BranchUid = branchUid,
             RegisterUid = null,
-            OnlineState = AuditOnlineState.Local,
+            OnlineState = AuditOnlineState.Unknown,
         });
         return true;
     }

@@ -304,7 +304,7 @@ public sealed class LaunchSequence
 
             return LaunchVerdict.Refuse(
                 LaunchPhase.OpenDatastore,
-                IsInUse(failure) ? LaunchRefusal.DatastoreInUse : LaunchRefusal.DatastoreUnavailable,
+                IsInUse(failure) ? LaunchRefusal.DatastoreInUse : LaunchRefusal.DatastoreUnopenable,
                 LaunchOffer.Retry,
                 failure.Message,
                 TimeSpan.Zero);
@@ -440,10 +440,10 @@ public sealed class LaunchSequence
             TalroVia.Persistence.Device.DeviceRecord? existing = registry.ReadSelf();
             if (existing is not null)
             {
-                // An already registered device ignores any carry file, marking it Superseded so it
-                // is still deleted below.
+                // An already registered device ignores any carry file: its own row wins, and the
+                // file is still deleted below.
                 carryOutcome = location is { } here && DeviceCarry.Exists(here.KeyringFolder)
-                    ? DeviceCarryOutcome.Superseded
+                    ? DeviceCarryOutcome.SelfRowWon
                     : DeviceCarryOutcome.NoCarry;
                 return existing;
             }

@@ -48,8 +48,8 @@ public static class RestoreAudit
 
         var @event = new AuditEvent
         {
-            Action = AuditAction.DatastoreRestored,
-            EntityType = AuditEntityType.Datastore,
+            Action = AuditAction.BackupRestoredAtLaunch,
+            EntityType = AuditEntityType.Backup,
             EntityUid = null,
             ActorUid = actorUid,
             BeforeValue = AuditValue.FromText(before),

@@ -18,11 +18,12 @@ namespace TalroVia.Persistence.Stores;
 internal static class CatalogRead
 {
     /// <summary>Runs <paramref name="sql"/> and maps every row it yields, in the order stepped.</summary>
+    /// <returns>The rows, as a read-only list so it meets an empty-array fallback in inference.</returns>
     /// <param name="connection">The connection the query runs on.</param>
     /// <param name="sql">The statement; its values are bound by <paramref name="bind"/>.</param>
     /// <param name="bind">Binds the statement's parameters, or <c>null</c> when it has none.</param>
     /// <param name="map">Reads one row while the statement is positioned on it.</param>
-    internal static List<T> Many<T>(
+    internal static IReadOnlyList<T> Many<T>(
         DatastoreConnection connection,
         string sql,
         Action<sqlite3_stmt>? bind,
@@ -49,7 +50,7 @@ internal static class CatalogRead
     }
 
     /// <summary>Runs a statement with no parameters and maps every row it yields.</summary>
-    internal static List<T> Many<T>(DatastoreConnection connection, string sql, Func<sqlite3_stmt, T> step) =>
+    internal static IReadOnlyList<T> Many<T>(DatastoreConnection connection, string sql, Func<sqlite3_stmt, T> step) =>
         Many(connection, sql, bind: null, step);
 
     /// <summary>The first row the query yields, mapped; <c>null</c> (the default) when it yields none.</summary>

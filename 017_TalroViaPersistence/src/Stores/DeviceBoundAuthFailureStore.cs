@@ -107,8 +107,8 @@ public sealed class DeviceBoundAuthFailureStore(
         AuditEvent report = new()
         {
             Action = status == DeviceLockoutRecordStatus.Rejected
-                ? AuditAction.AccountDeviceLockoutUnavailable
-                : AuditAction.AccountDeviceLockoutStoreMissing,
+                ? AuditAction.DeviceLockoutRecordRejected
+                : AuditAction.DeviceLockoutRecordMissing,
             EntityType = AuditEntityType.User,
             EntityUid = userUid,
             ActorUid = Guid.Empty,

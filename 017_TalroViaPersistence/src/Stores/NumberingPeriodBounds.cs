@@ -35,8 +35,7 @@ internal static class NumberingPeriodBounds
             NumberingResetPeriod.BusinessYear or NumberingResetPeriod.FiscalYear
                 => (start, start.AddYears(1).AddDays(-1)),
             _ => throw new InvalidOperationException(FormattableString.Invariant(
-                $"Numbering reset rule {period.Reset} has no business-day range. A rule was added to " +
-                $"{nameof(NumberingResetPeriod)} without one (CFG-NUM-004).")),
+                $"Numbering reset rule {period.Reset} has no business-day range. A rule was added to {nameof(NumberingResetPeriod)} without one (CFG-NUM-004).")),
         };
     }
 }

@@ -147,8 +147,8 @@ LIMIT ?9 OFFSET ?10;");
             // debtors among 40 matches reports 12, not 40.
             int filtered = filter switch
             {
-                CustomerBookFilter.Debtors => counts.debtors,
-                CustomerBookFilter.Creditors => counts.creditors,
+                CustomerBookFilter.OweYou => counts.debtors,
+                CustomerBookFilter.YouOwe => counts.creditors,
                 _ => counts.all,
             };
 
@@ -205,7 +205,7 @@ FROM (
             Balance: withBalances
                 ? LedgerBalance.FromNet(Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 8), currency))
                 : null,
-            LastMovementUtc: withBalances && moved
+            LastEntryAtUtc: withBalances && moved
                 ? DateTimeOffset.FromUnixTimeMilliseconds(raw.sqlite3_column_int64(statement, 9) / 1000)
                 : null);
     }

@@ -14,7 +14,7 @@ namespace TalroVia.Persistence.Stores;
 
 /// <summary>
 /// <see cref="ICustomerCodeSequenceStore"/> over the customer number's own counter, issued through
-/// the local sequence grant for <see cref="SequenceKind.CustomerNumber"/>.
+/// the local sequence grant for <see cref="SequenceKind.CustomerCode"/>.
 /// </summary>
 public sealed class SqliteCustomerCodeSequenceStore : ICustomerCodeSequenceStore
 {
@@ -69,14 +69,14 @@ public sealed class SqliteCustomerCodeSequenceStore : ICustomerCodeSequenceStore
         // call is refused instead of throwing.
         if (self is null)
         {
-            return SequenceIssue.Refused(SequenceIssueVerdict.IdentityMissing);
+            return SequenceIssue.Refused(SequenceIssueVerdict.NotGranted);
         }
 
         // The constructor's deviceOrdinal goes to the allocator, while the issue itself is keyed
         // by the registry's self.Ordinal and InstallEpoch.
         SequenceGrantAllocator allocator = new(connection, clock, confidence, deviceOrdinal);
         return take
-            ? allocator.IssueNext(self.Ordinal, self.InstallEpoch, SequenceKind.CustomerNumber, prefix)
-            : allocator.PeekNext(self.Ordinal, self.InstallEpoch, SequenceKind.CustomerNumber, prefix);
+            ? allocator.IssueNext(self.Ordinal, self.InstallEpoch, SequenceKind.CustomerCode, prefix)
+            : allocator.PeekNext(self.Ordinal, self.InstallEpoch, SequenceKind.CustomerCode, prefix);
     }
 }

@@ -51,7 +51,7 @@ public sealed class SqliteCustomerGroupMemberStore : ICustomerGroupMemberStore
                     new GroupCustomerCounts(raw.sqlite3_column_int(statement, 1), raw.sqlite3_column_int(statement, 2))))
             .ToDictionary(row => row.Item1, row => row.Item2));
 
-    public (IReadOnlyList<GroupMember> Rows, int Total) Members(Guid groupUid, bool includeArchived, bool withBalances, bool withPhone, int limit, int offset)
+    public (IReadOnlyList<GroupMember> Members, int Matching) Members(Guid groupUid, bool includeArchived, bool withBalances, bool withPhone, int limit, int offset)
     {
         // Limit must be at least 1 and offset at least 0; other values throw before any query
         // runs.
@@ -102,7 +102,7 @@ public sealed class SqliteCustomerGroupMemberStore : ICustomerGroupMemberStore
                     raw.sqlite3_bind_int(statement, 4, offset);
                 },
                 statement => new GroupMember(
-                    CustomerUid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
+                    Uid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
                     Name: raw.sqlite3_column_text(statement, 1).utf8_to_string(),
                     NameUrdu: raw.sqlite3_column_text(statement, 2).utf8_to_string(),
                     Phone: raw.sqlite3_column_text(statement, 4).utf8_to_string(),
@@ -113,7 +113,7 @@ public sealed class SqliteCustomerGroupMemberStore : ICustomerGroupMemberStore
         });
     }
 
-    public (IReadOnlyList<GroupCandidate> Rows, int Total) Candidates(Guid groupUid, string term, bool withPhone, int limit, int offset)
+    public (IReadOnlyList<GroupCandidate> Candidates, int Matching) Candidates(Guid groupUid, string term, bool withPhone, int limit, int offset)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
         ArgumentOutOfRangeException.ThrowIfNegative(offset);
@@ -164,12 +164,12 @@ public sealed class SqliteCustomerGroupMemberStore : ICustomerGroupMemberStore
                     raw.sqlite3_bind_int(statement, 8, offset);
                 },
                 statement => new GroupCandidate(
-                    CustomerUid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
+                    Uid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
                     Name: raw.sqlite3_column_text(statement, 1).utf8_to_string(),
                     NameUrdu: raw.sqlite3_column_text(statement, 2).utf8_to_string(),
                     Phone: raw.sqlite3_column_text(statement, 5).utf8_to_string(),
-                    CurrentGroupUid: CatalogRead.NullableUid(statement, 3),
-                    CurrentGroupName: raw.sqlite3_column_text(statement, 4).utf8_to_string()));
+                    GroupUid: CatalogRead.NullableUid(statement, 3),
+                    GroupName: raw.sqlite3_column_text(statement, 4).utf8_to_string()));
 
             return (rows, total);
         });
@@ -239,7 +239,7 @@ public sealed class SqliteCustomerGroupMemberStore : ICustomerGroupMemberStore
                     // not found rather than treated as an error.
                     if (existing.Count == 0)
                     {
-                        skipped.Add(new SkippedCustomer(uid, AddCustomersSkipReason.CustomerNotFound));
+                        skipped.Add(new SkippedCustomer(uid, AddCustomersSkipReason.Unknown));
                         continue;
                     }
 

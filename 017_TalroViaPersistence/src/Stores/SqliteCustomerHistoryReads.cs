@@ -92,10 +92,10 @@ WHERE r.uid IN (" + Markers(count) + ");";
                 statement => (
                     Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
                     new CustomerSaleFacts(
-                        FirstLine: raw.sqlite3_column_text(statement, 1).utf8_to_string() ?? string.Empty,
-                        ItemCount: raw.sqlite3_column_int(statement, 2),
-                        CreditTendered: Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 3), currency),
-                        CorrectsAnother: raw.sqlite3_column_int(statement, 4) != 0,
+                        FirstItem: raw.sqlite3_column_text(statement, 1).utf8_to_string() ?? string.Empty,
+                        LineCount: raw.sqlite3_column_int(statement, 2),
+                        OnAccount: Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 3), currency),
+                        Replaced: raw.sqlite3_column_int(statement, 4) != 0,
                         CorrectsNumber: raw.sqlite3_column_text(statement, 5).utf8_to_string() ?? string.Empty))))
             {
                 // Uids with no sale row are absent from the result, so callers must treat a
@@ -131,8 +131,8 @@ WHERE r.uid IN (" + Markers(count) + ");";
                 statement => (
                     Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
                     new CustomerReturnItems(
-                        FirstLine: raw.sqlite3_column_text(statement, 1).utf8_to_string() ?? string.Empty,
-                        ItemCount: raw.sqlite3_column_int(statement, 2)))))
+                        FirstItem: raw.sqlite3_column_text(statement, 1).utf8_to_string() ?? string.Empty,
+                        LineCount: raw.sqlite3_column_int(statement, 2)))))
             {
                 // A return uid with no return_document row yields no entry.
                 items[uid] = entry;

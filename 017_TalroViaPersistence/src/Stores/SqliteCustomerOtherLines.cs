@@ -26,7 +26,7 @@ public sealed class SqliteCustomerOtherLines : ICustomerOtherLines
         this.currency = currency;
     }
 
-    public (IReadOnlyList<KhataMemo> Lines, bool AnyBeyond) Read(
+    public (IReadOnlyList<KhataMemo> Memos, bool HasMore) Read(
         Guid customerUid, DateTimeOffset? since, DateTimeOffset? until, int limit)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
@@ -77,12 +77,12 @@ public sealed class SqliteCustomerOtherLines : ICustomerOtherLines
 
     // Columns: uid, business_number, sale standing (0/1/2), occurred_at_utc, paid, methods csv.
     private KhataMemo Sale(SQLitePCL.sqlite3_stmt statement) =>
-        new(KhataMemoKind.Sale,
+        new(KhataMemoKind.SalePaid,
             SQLitePCL.raw.sqlite3_column_int(statement, 2) switch
             {
                 1 => KhataMemoState.Voided,
-                2 => KhataMemoState.Replaced,
-                _ => KhataMemoState.Current,
+                2 => KhataMemoState.Corrected,
+                _ => KhataMemoState.Standing,
             },
             Uuid7Storage.FromBytes(SQLitePCL.raw.sqlite3_column_blob(statement, 0)),
             SQLitePCL.raw.sqlite3_column_text(statement, 1).utf8_to_string(),
@@ -92,12 +92,12 @@ public sealed class SqliteCustomerOtherLines : ICustomerOtherLines
 
     // Columns: uid, business_number, occurred_at_utc, refunded, methods csv, return standing (0/1/2).
     private KhataMemo Return(SQLitePCL.sqlite3_stmt statement) =>
-        new(KhataMemoKind.Return,
+        new(KhataMemoKind.ReturnRefunded,
             SQLitePCL.raw.sqlite3_column_int(statement, 5) switch
             {
                 1 => KhataMemoState.Voided,
-                2 => KhataMemoState.Replaced,
-                _ => KhataMemoState.Current,
+                2 => KhataMemoState.Corrected,
+                _ => KhataMemoState.Standing,
             },
             Uuid7Storage.FromBytes(SQLitePCL.raw.sqlite3_column_blob(statement, 0)),
             SQLitePCL.raw.sqlite3_column_text(statement, 1).utf8_to_string(),
@@ -107,8 +107,8 @@ public sealed class SqliteCustomerOtherLines : ICustomerOtherLines
 
     // Columns: uid, document_number, occurred_at_utc, total, paid, voided (0/1).
     private KhataMemo Bill(SQLitePCL.sqlite3_stmt statement) =>
-        new(KhataMemoKind.Bill,
-            SQLitePCL.raw.sqlite3_column_int(statement, 5) == 1 ? KhataMemoState.Voided : KhataMemoState.Current,
+        new(KhataMemoKind.BoughtFromCustomer,
+            SQLitePCL.raw.sqlite3_column_int(statement, 5) == 1 ? KhataMemoState.Voided : KhataMemoState.Standing,
             Uuid7Storage.FromBytes(SQLitePCL.raw.sqlite3_column_blob(statement, 0)),
             SQLitePCL.raw.sqlite3_column_text(statement, 1).utf8_to_string(), string.Empty,
             Money.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(statement, 3), currency),

@@ -47,7 +47,7 @@ public sealed class SqliteDatastoreSealStore : IDatastoreSealStore
             // writer can land between the check and the seal.
             var current = ReadInternal(connection)?.BusinessId;
             if (current is not null)
-                return current == businessId ? DatastoreSealVerdict.Idempotent : DatastoreSealVerdict.Occupied;
+                return current == businessId ? DatastoreSealVerdict.AlreadySealedToThisBusiness : DatastoreSealVerdict.SealedToAnotherBusiness;
 
             // Upgrades a pending row from RecordPending in place, keeping its recorded_at_utc; the
             // WHERE guard leaves an already-bound row untouched.
@@ -104,7 +104,7 @@ public sealed class SqliteDatastoreSealStore : IDatastoreSealStore
                     : null,
                 Enum.GetNames<DatastoreSealSource>().Contains(source, StringComparer.Ordinal)
                     ? Enum.Parse<DatastoreSealSource>(source)
-                    : DatastoreSealSource.Legacy,
+                    : DatastoreSealSource.BusinessCreated,
                 Parse(raw.sqlite3_column_text(statement, 2).utf8_to_string()),
                 raw.sqlite3_column_type(statement, 3) != raw.SQLITE_NULL
                     ? Parse(raw.sqlite3_column_text(statement, 3).utf8_to_string())

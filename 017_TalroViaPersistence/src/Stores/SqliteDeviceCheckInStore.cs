@@ -9,7 +9,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Stores;
 
 /// <summary>Device check-in state, one single-statement mutation at a time (no interactive transaction).</summary>
-[EditionFeature(Feature.Multi_Device)]
+[EditionFeature(Feature.MultiDevice)]
 public sealed class SqliteDeviceCheckInStore : IDeviceCheckInStore
 {
     private readonly DatastoreWriter writer;

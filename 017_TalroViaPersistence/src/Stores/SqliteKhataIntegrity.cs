@@ -1,6 +1,8 @@
 using TalroVia.Application.Customers;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
+using TalroVia.Domain.Customers;
+using TalroVia.Domain.Payments;
 using TalroVia.Persistence.Engine;
 
 namespace TalroVia.Persistence.Stores;
@@ -81,8 +83,8 @@ public sealed class SqliteKhataIntegrity : IKhataIntegrity
             {
                 // Binding rather than formatting keeps the condition on the typed enum; the
                 // literal side must never become something the caller could reach as input.
-                SQLitePCL.raw.sqlite3_bind_int(statement, 1, (int)TenderMethodClass.CreditOnAccount);
-                SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)LedgerEntryType.Sale);
+                SQLitePCL.raw.sqlite3_bind_int(statement, 1, (int)PaymentBehaviourClass.CreditOnAccount);
+                SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)LedgerEntryType.CreditSale);
 
                 while (SqliteCall.Step(statement, connection.Handle))
                 {

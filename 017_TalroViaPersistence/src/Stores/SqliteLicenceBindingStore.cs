@@ -10,7 +10,7 @@ namespace TalroVia.Persistence.Stores;
 /// <summary>
 /// Licence binding evidence in the datastore. Each mutation is one single-statement DML.
 /// </summary>
-[EditionFeature(Feature.Multi_Device)]
+[EditionFeature(Feature.MultiDevice)]
 public sealed class SqliteLicenceBindingStore : ILicenceBindingStore
 {
     private readonly DatastoreWriter writer;

@@ -45,12 +45,12 @@ public sealed class SqliteOnboardingStateStore : IOnboardingStateStore
 
     /// <summary>
     /// Writes the header and the answered step together, so the resume point and the answer either
-    /// both land or neither does. A NotStarted status is refused before anything is stamped or
+    /// both land or neither does. A Pending status is refused before anything is stamped or
     /// submitted.
     /// </summary>
     public void RecordStep(OnboardingStep answered, OnboardingStepStatus status, OnboardingStep resumeAt)
     {
-        if (status == OnboardingStepStatus.NotStarted)
+        if (status == OnboardingStepStatus.Pending)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(status), status,
@@ -106,7 +106,7 @@ public sealed class SqliteOnboardingStateStore : IOnboardingStateStore
 
     public void RecordAnswer(OnboardingStep answered, OnboardingStepStatus status)
     {
-        if (status == OnboardingStepStatus.NotStarted)
+        if (status == OnboardingStepStatus.Pending)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(status), status,
@@ -237,7 +237,7 @@ public sealed class SqliteOnboardingStateStore : IOnboardingStateStore
                 SecurityRowStamp.BindNullableInstant(statement, 3, completedAt);
                 // The stamp takes parameters 4 to 9. Those positions must match the column order
                 // in the INSERT list above.
-                stamp.BindDeviceAndTime(statement, ordinal: 4, timestamps);
+                stamp.BindDeviceAndTime(statement, firstIndex: 4, timestamps);
             });
     }
 
@@ -269,7 +269,7 @@ public sealed class SqliteOnboardingStateStore : IOnboardingStateStore
                 raw.sqlite3_bind_int(statement, 2, (int)status);
                 // Here the stamp starts at parameter 3, because the step row has no completion
                 // columns.
-                stamp.BindDeviceAndTime(statement, ordinal: 3, timestamps);
+                stamp.BindDeviceAndTime(statement, firstIndex: 3, timestamps);
             });
     }
 

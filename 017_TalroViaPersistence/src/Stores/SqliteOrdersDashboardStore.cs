@@ -109,8 +109,7 @@ public sealed class SqliteOrdersDashboardStore : IOrdersDashboardStore
                     Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
                     SecurityRowStamp.FromMicroseconds(raw.sqlite3_column_int64(statement, 1))))
                 .ToDictionary(row => row.Item1, row => row.Item2);
-            read.LastSaleByRegister = last;
-            return read;
+            return read with { LastSaleByRegister = last };
         });
     }
     // One row per business day: a day with no sales is simply absent from the rows, which the

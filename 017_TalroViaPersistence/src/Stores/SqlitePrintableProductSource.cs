@@ -67,7 +67,7 @@ public sealed class SqlitePrintableProductSource(DatastoreWriter writer) : IPrin
             row.Uid, LineName(row, byVariant[row.Uid]), row.UnitShort,
             row.CategoryUid, row.BrandUid, row.IsArchived, row.InStock, row.PriceIncludesTax)));
 
-        return new ListSnapshot<PrintableProduct>(result);
+        return result.AsReadOnly();
     }
 
     private static string LineName(Row row, IEnumerable<Coordinate> coordinates)

@@ -6,6 +6,7 @@ using SQLitePCL;
 
 using TalroVia.Application.Catalog;
 using TalroVia.Core.Monetary;
+using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Inventory;
 
@@ -137,6 +138,199 @@ public sealed partial class SqliteProductDetailsSource(DatastoreWriter writer, C
         // The currency is captured before the read, so the whole page prices in one currency for
         // one consistent pass.
         return writer.Read(connection => ReadOn(connection, request, money));
+    }
+
+    private const string BrandSql =
+        """
+        SELECT name FROM brand WHERE uid = ?1;
+        """;
+
+    private const string CategorySql =
+        """
+        SELECT name, parent_uid FROM category WHERE uid = ?1;
+        """;
+
+    private const string LotsSql =
+        """
+        SELECT b.uid, b.batch_no, b.expires_on, b.mrp_e4, b.received_cost_e4,
+               COALESCE((SELECT sum(bp.qty_e6) FROM batch_position bp WHERE bp.batch_uid = b.uid), 0)
+        FROM batch b
+        WHERE b.product_uid = ?1
+        ORDER BY b.expires_on IS NULL, b.expires_on, b.batch_no;
+        """;
+
+    /// <summary>
+    /// Reads the product and, when it is an option, the product it belongs to, then everything
+    /// the page shows, all on the one connection.
+    /// </summary>
+    private static ProductDetails ReadOn(DatastoreConnection connection, ProductDetailsRequest request, Currency currency)
+    {
+        var rows = CatalogRead.Many(connection, ProductsSql, statement => SecurityRowStamp.BindUid(statement, 1, request.ProductUid),
+            statement => new ProductRow(
+                InventoryRead.Uid(statement, 0), Text(statement, 1), Text(statement, 2), Text(statement, 3),
+                NullableLong(statement, 4), NullableLong(statement, 5), InventoryRead.OptionalUid(statement, 6),
+                InventoryRead.OptionalUid(statement, 7), raw.sqlite3_column_int(statement, 8) == 2,
+                InventoryRead.OptionalUid(statement, 9), raw.sqlite3_column_type(statement, 10) == raw.SQLITE_NULL ? null : Text(statement, 10),
+                raw.sqlite3_column_int(statement, 11) == 1, raw.sqlite3_column_int(statement, 12) == 1,
+                raw.sqlite3_column_int(statement, 13) == 1, raw.sqlite3_column_int(statement, 14) != 0,
+                Text(statement, 15), Text(statement, 16), Text(statement, 17), Text(statement, 18), Text(statement, 19),
+                NullableLong(statement, 20), NullableLong(statement, 21)));
+        var product = rows.FirstOrDefault(row => row.Uid == request.ProductUid)
+            ?? throw new KeyNotFoundException(FormattableString.Invariant($"No product {request.ProductUid} is recorded."));
+        var heading = product.ParentUid is { } parentUid ? rows.FirstOrDefault(row => row.Uid == parentUid) ?? product : product;
+
+        var unit = CatalogRead.One(connection, UnitSql, statement => raw.sqlite3_bind_text(statement, 1, product.UnitCode),
+            statement => new UnitBox(Text(statement, 0), Text(statement, 1), Math.Max(1L, raw.sqlite3_column_int64(statement, 2))))
+            ?? new UnitBox(product.UnitCode, product.UnitCode, 1);
+
+        // Stock covers the heading and every option under it; an option's page shows its own.
+        var stock = CatalogRead.Many(connection, StockSql, statement => SecurityRowStamp.BindUid(statement, 1, heading.Uid),
+            statement => (Product: InventoryRead.Uid(statement, 0), Location: InventoryRead.Uid(statement, 1),
+                Quantity: raw.sqlite3_column_int64(statement, 2), Value: raw.sqlite3_column_int64(statement, 3)));
+        var stockByProduct = stock.GroupBy(row => row.Product).ToDictionary(group => group.Key, group => group.Sum(row => row.Quantity));
+        var ownStock = product == heading ? stock : [.. stock.Where(row => row.Product == product.Uid)];
+        var locations = CatalogRead.Many(connection, LocationsSql, null,
+            statement => (Uid: InventoryRead.Uid(statement, 0), Name: Text(statement, 1)));
+        var places = locations
+            .Select(location => new ProductPlaceStock(location.Uid, location.Name,
+                InOwnUnit(ownStock.Where(row => row.Location == location.Uid).Sum(row => row.Quantity), unit.Factor)))
+            .Where(place => place.Quantity != 0)
+            .ToList();
+        var totalQty = ownStock.Sum(row => row.Quantity);
+
+        // A heading's prices span its live options; a simple product or an option is one point.
+        var children = product == heading
+            ? CatalogRead.Many(connection, ChildrenSql, statement => SecurityRowStamp.BindUid(statement, 1, heading.Uid),
+                statement => (Uid: InventoryRead.Uid(statement, 0), Archived: raw.sqlite3_column_int(statement, 1) == 2,
+                    Price: NullableLong(statement, 2), Mrp: NullableLong(statement, 3)))
+            : [];
+        long? priceLow = null, priceHigh = null, mrpLow = null, mrpHigh = null, costLow = null, costHigh = null, minLow = null, minHigh = null;
+        if (children.Count > 0)
+        {
+            foreach (var child in children.Where(child => !child.Archived))
+            {
+                Widen(child.Price, ref priceLow, ref priceHigh);
+                Widen(child.Mrp, ref mrpLow, ref mrpHigh);
+            }
+
+            foreach (var (cost, minimum) in CatalogRead.Many(connection, ChildrenCostSql,
+                         statement => SecurityRowStamp.BindUid(statement, 1, heading.Uid),
+                         statement => (NullableLong(statement, 0), NullableLong(statement, 1))))
+            {
+                Widen(cost, ref costLow, ref costHigh);
+                Widen(minimum, ref minLow, ref minHigh);
+            }
+        }
+        else
+        {
+            Widen(product.Price, ref priceLow, ref priceHigh);
+            Widen(product.Mrp, ref mrpLow, ref mrpHigh);
+            Widen(product.Cost, ref costLow, ref costHigh);
+            Widen(product.MinPrice, ref minLow, ref minHigh);
+        }
+
+        var (grid, optionWords) = product == heading && children.Count > 0
+            ? ReadOptions(connection, heading.Uid, children, stockByProduct, unit.Factor, currency)
+            : (null, new Dictionary<Guid, IReadOnlyList<string>>());
+        if (product != heading)
+        {
+            optionWords = ReadOptions(connection, heading.Uid, [], stockByProduct, unit.Factor, currency).OptionWords;
+        }
+
+        var packs = ReadPacks(connection, product, unit.Name, unit.Abbreviation, unit.Factor, totalQty, currency);
+        var barcodes = CatalogRead.Many(connection, BarcodesSql, statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, heading.Uid);
+                raw.sqlite3_bind_int(statement, 2, Math.Max(0, request.MaxBarcodes));
+            },
+            statement => (Value: Text(statement, 0), Product: InventoryRead.Uid(statement, 1), Pack: InventoryRead.OptionalUid(statement, 2)));
+        var barcodeCount = CatalogRead.Count(connection, BarcodeCountSql, statement => SecurityRowStamp.BindUid(statement, 1, heading.Uid));
+
+        var brand = heading.BrandUid is { } brandUid
+            ? CatalogRead.One(connection, BrandSql, statement => SecurityRowStamp.BindUid(statement, 1, brandUid),
+                statement => new NameBox(Text(statement, 0)))?.Name ?? string.Empty
+            : string.Empty;
+
+        // The category path is walked up to the root; a loop in the parents stops the walk.
+        var path = new List<string>();
+        var seen = new HashSet<Guid>();
+        for (var category = heading.CategoryUid; category is { } current && seen.Add(current);)
+        {
+            var box = CatalogRead.One(connection, CategorySql, statement => SecurityRowStamp.BindUid(statement, 1, current),
+                statement => new CategoryBox(Text(statement, 0), InventoryRead.OptionalUid(statement, 1)));
+            if (box is null) break;
+            path.Insert(0, box.Name);
+            category = box.Parent;
+        }
+
+        var today = DateOnly.FromDateTime(DateTime.Now);
+        var lots = product.BatchTracked || product.ExpiryTracked
+            ? CatalogRead.Many(connection, LotsSql, statement => SecurityRowStamp.BindUid(statement, 1, product.Uid),
+                statement =>
+                {
+                    DateOnly? expires = raw.sqlite3_column_type(statement, 2) == raw.SQLITE_NULL
+                        ? null
+                        : DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 2));
+                    return new ProductLotDetail(
+                        InventoryRead.Uid(statement, 0),
+                        raw.sqlite3_column_type(statement, 1) == raw.SQLITE_NULL ? null : Text(statement, 1),
+                        expires,
+                        InOwnUnit(raw.sqlite3_column_int64(statement, 5), unit.Factor),
+                        ExpiryClassification.Classify(expires, today, null, null),
+                        expires is { } day ? day.DayNumber - today.DayNumber : null,
+                        Priced(NullableLong(statement, 3), currency),
+                        Priced(NullableLong(statement, 4), currency));
+                })
+            : [];
+        var medicine = heading.Generic.Length > 0
+            ? new ProductMedicineDetails(heading.Generic, heading.Salt.Length > 0 ? heading.Salt : null,
+                heading.Strength.Length > 0 ? heading.Strength : null, heading.Form, heading.Storage)
+            : null;
+
+        return new ProductDetails
+        {
+            ProductUid = product.Uid,
+            HeadingUid = heading.Uid,
+            Name = product.Name,
+            OptionWords = optionWords.GetValueOrDefault(product.Uid) ?? [],
+            IsOption = product != heading,
+            HasOptions = grid is not null,
+            IsArchived = product.IsArchived,
+            PictureHash = product.ImageHash ?? heading.ImageHash,
+            Brand = brand,
+            CategoryPath = path,
+            Sku = product.Sku,
+            UnitCode = product.UnitCode,
+            UnitName = unit.Name,
+            UnitAbbreviation = unit.Abbreviation,
+            IsLotTracked = product.BatchTracked,
+            IsSerialTracked = product.SerialTracked,
+            PriceFrom = Priced(priceLow, currency),
+            PriceTo = Priced(priceHigh, currency),
+            MrpFrom = Priced(mrpLow, currency),
+            MrpTo = Priced(mrpHigh, currency),
+            CostFrom = Priced(costLow, currency),
+            CostTo = Priced(costHigh, currency),
+            MinPriceFrom = Priced(minLow, currency),
+            MinPriceTo = Priced(minHigh, currency),
+            PriceUnitName = unit.Name,
+            Places = places,
+            TotalStock = InOwnUnit(totalQty, unit.Factor),
+            StockValue = Money.FromScaledUnits(ownStock.Sum(row => row.Value), currency),
+            Options = grid,
+            Barcodes = [.. barcodes.Select(code => new ProductBarcodeDetail(code.Value, code.Product,
+                optionWords.GetValueOrDefault(code.Product) ?? [],
+                code.Pack is { } pack ? packs.FirstOrDefault(level => level.PackUid == pack)?.Name : null))],
+            BarcodeCount = barcodeCount,
+            Supplier = ReadSupplier(connection, heading.Uid, currency),
+            Medicine = medicine,
+            Packs = packs,
+            Lots = [.. lots.Take(Math.Max(0, request.MaxLots))],
+            LotCount = lots.Count,
+            LotsOnHand = lots.Sum(lot => lot.Quantity),
+            LotsSellable = lots.Where(lot => lot.Status != ExpiryStatus.Expired).Sum(lot => lot.Quantity),
+            ShowsCost = true,
+        };
     }
 
     private static (ProductOptionsGrid? Grid, Dictionary<Guid, IReadOnlyList<string>> OptionWords) ReadOptions(

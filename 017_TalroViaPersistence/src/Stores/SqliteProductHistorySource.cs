@@ -121,8 +121,8 @@ public sealed class SqliteProductHistorySource : IProductHistorySource
                 // Both bounds bind as microseconds, the same unit the stamps are read back with.
                 raw.sqlite3_bind_int64(statement, 3, SecurityRowStamp.ToMicroseconds(fromUtc));
                 raw.sqlite3_bind_int64(statement, 4, SecurityRowStamp.ToMicroseconds(beforeUtc));
-                raw.sqlite3_bind_int(statement, 5, (int)AuditAction.ProductChange);
-                raw.sqlite3_bind_int(statement, 6, (int)AuditAction.ProductActivation);
+                raw.sqlite3_bind_int(statement, 5, (int)AuditAction.ProductEdited);
+                raw.sqlite3_bind_int(statement, 6, (int)AuditAction.ProductCreated);
             },
             statement => new ProductAuditRow(
                 SecurityRowStamp.FromMicroseconds(raw.sqlite3_column_int64(statement, 0)),

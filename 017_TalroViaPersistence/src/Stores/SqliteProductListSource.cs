@@ -187,10 +187,10 @@ public sealed class SqliteProductListSource : IProductListSource
 
     /// <summary>
     /// Precedence is serial, then batch, then expiry: a product flagged for both batch and expiry
-    /// reports Batch, and any serial mode other than None wins over both.
+    /// reports Batch, and any serial mode other than Off wins over both.
     /// </summary>
     private static TrackingKind Tracking(bool expiry, bool batch, SerialCaptureMode serial) =>
-        serial != SerialCaptureMode.None ? TrackingKind.Serial
+        serial != SerialCaptureMode.Off ? TrackingKind.Serial
         : batch ? TrackingKind.Batch
         : expiry ? TrackingKind.Expiry : TrackingKind.None;
 

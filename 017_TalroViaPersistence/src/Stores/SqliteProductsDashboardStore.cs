@@ -246,7 +246,7 @@ public sealed class SqliteProductsDashboardStore : IProductsDashboardStore
                 $"JOIN stock_ledger AS m\n" +
                 $"  ON m.source_uid = g.sale_uid\n" +
                 $" AND m.product_uid = g.product_uid\n" +
-                $" AND m.reason IN ({(int)StockMovementReason.Sale}, {(int)StockMovementReason.VoidReinstatement})\n" +
+                $" AND m.reason IN ({(int)MovementReason.Sale}, {(int)MovementReason.VoidReversal})\n" +
                 $"LEFT JOIN (\n" +
                 $"    SELECT i.stock_ledger_uid AS movement_uid, sum(i.cost_effect_e4) AS effect_e4\n" +
                 $"    FROM cost_fold_input AS i\n" +
@@ -301,7 +301,7 @@ public sealed class SqliteProductsDashboardStore : IProductsDashboardStore
                 $"JOIN stock_ledger AS m\n" +
                 $"  ON m.source_uid = g.return_uid\n" +
                 $" AND m.product_uid = g.product_uid\n" +
-                $" AND m.reason = {(int)StockMovementReason.ReturnToSupplier}\n" +
+                $" AND m.reason = {(int)MovementReason.SaleReturn}\n" +
                 $"LEFT JOIN (\n" +
                 $"    SELECT i.stock_ledger_uid AS movement_uid, sum(i.cost_effect_e4) AS effect_e4\n" +
                 $"    FROM cost_fold_input AS i\n" +

@@ -13,7 +13,7 @@ namespace TalroVia.Persistence.Stores;
 /// promotions return null; an invalid kind or terms likewise, so an inapplicable promotion simply
 /// does not surface on labels.
 /// </summary>
-[EditionFeature(Feature.Stateless_FastMode)]
+[EditionFeature(Feature.Promotions)]
 public sealed class SqlitePromotionLabelReads : IPromotionLabelReads
 {
     private readonly DatastoreWriter writer;
@@ -76,9 +76,9 @@ public sealed class SqlitePromotionLabelReads : IPromotionLabelReads
             var endsOn = DateOnly.FromDayNumber(EndsDay);
             return (PromotionKind)Kind switch
             {
-                PromotionKind.ReducePercentage when ScaledPercentage > 0 && ScaledPercentage <= 1_000_000
+                PromotionKind.Percentage when ScaledPercentage > 0 && ScaledPercentage <= 1_000_000
                     => LinePromotion.OfPercentage(Uid, Name, ScaledPercentage, endsOn),
-                PromotionKind.ReduceAmount when AmountE4 > 0
+                PromotionKind.Amount when AmountE4 > 0
                     => LinePromotion.OfAmount(Uid, Name, Core.Monetary.Money.FromScaledUnits(AmountE4, amountCurrency), endsOn),
                 _ => null,
             };

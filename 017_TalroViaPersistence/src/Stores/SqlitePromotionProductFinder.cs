@@ -16,7 +16,7 @@ namespace TalroVia.Persistence.Stores;
 
 /// <summary>The promotion catalogue matcher: every SELLABLE product (no children), searched with the same name ranking as
 /// the stock list, narrowed by the finder's OPTIONAL filters. Every filter is "no selection = all".</summary>
-[EditionFeature(Feature.PosSys_SalePromotionScheduling)]
+[EditionFeature(Feature.Promotions)]
 public sealed class SqlitePromotionProductFinder : IPromotionProductFinder
 {
     /// <summary>Binds per statement.</summary>
@@ -224,7 +224,7 @@ public sealed class SqlitePromotionProductFinder : IPromotionProductFinder
         // is bound.
         string inList = string.Join(", ", conditionsValue.Select(condition => ((int)condition).ToString(CultureInfo.InvariantCulture)));
         // "Brand New" IS "no condition recorded": it adds the NULL branch.
-        string unset = conditionsValue.Contains(DeviceCondition.None) ? " OR s.condition IS NULL" : string.Empty;
+        string unset = conditionsValue.Contains(DeviceCondition.NewSealed) ? " OR s.condition IS NULL" : string.Empty;
         // Binding through mark appends to the shared bind list, so this placeholder number follows
         // every filter added before it.
         string locationClause = query.LocationUid is { } location ? " AND s.location_uid = " + mark((statement, index) => SecurityRowStamp.BindUid(statement, index, location)) : string.Empty;

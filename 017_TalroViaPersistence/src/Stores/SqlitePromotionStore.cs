@@ -151,7 +151,7 @@ public sealed class SqlitePromotionStore : IPromotionStore, IPromotionSalesSumma
                 var result = SaveInside(connection, write, refuse);
                 // Every verdict other than Saved rolls back, so a refused, overlapping or
                 // unchanged save leaves the database as it was.
-                SqliteCall.Execute(connection.Handle, result.Verdict == SavePromotionVerdict.Saved ? "COMMIT;" : "ROLLBACK;");
+                SqliteCall.Execute(connection.Handle, result.Verdict == SavePromotionVerdict.Applied ? "COMMIT;" : "ROLLBACK;");
                 return result;
             }
             catch
@@ -219,7 +219,7 @@ public sealed class SqlitePromotionStore : IPromotionStore, IPromotionSalesSumma
             // commits nothing.
             if (before is null || before.State == PromotionState.Stopped)
             {
-                return Result(SavePromotionVerdict.NoChanges, before?.Uid ?? Guid.Empty, before, beforeProducts);
+                return Result(SavePromotionVerdict.NoChange, before?.Uid ?? Guid.Empty, before, beforeProducts);
             }
 
             // Stop changes only the state and the stop day; the product set and the other fields
@@ -229,7 +229,7 @@ public sealed class SqlitePromotionStore : IPromotionStore, IPromotionSalesSumma
             return Applied(before, beforeProducts, stopped, beforeProducts, 0, 0);
         }
 
-        var toState = write.Intent == PromotionSaveIntent.Publish ? PromotionState.Running : PromotionState.Draft;
+        var toState = write.Intent == PromotionSaveIntent.Activate ? PromotionState.Active : PromotionState.Draft;
 
         // Putting the products in a set drops duplicates, so wanted.Count is the number of
         // distinct products.
@@ -258,7 +258,7 @@ public sealed class SqlitePromotionStore : IPromotionStore, IPromotionSalesSumma
             write.Description,
             write.Kind,
             write.Kind == PromotionKind.Percentage ? write.ScaledPercentage : 0L,
-            write.Kind == PromotionKind.FixedAmount ? write.AmountPerUnit : null,
+            write.Kind == PromotionKind.Amount ? write.AmountPerUnit : null,
             write.StartsOn,
             write.EndsOn,
             toState,
@@ -268,12 +268,12 @@ public sealed class SqlitePromotionStore : IPromotionStore, IPromotionSalesSumma
         // Nothing changed is "No changes".
         if (before is not null && before == resulting && toAdd.Length == 0 && toRemove.Length == 0)
         {
-            return Result(SavePromotionVerdict.NoChanges, uid, before, beforeProducts);
+            return Result(SavePromotionVerdict.NoChange, uid, before, beforeProducts);
         }
 
         // The overlap check runs only for a running result, with the modified
         // row excluded.
-        if (toState == PromotionState.Running)
+        if (toState == PromotionState.Active)
         {
             // The full wanted set is checked, including products that were already attached, and
             // the promotion's own uid is excluded so it does not conflict with itself.
@@ -284,7 +284,7 @@ public sealed class SqlitePromotionStore : IPromotionStore, IPromotionSalesSumma
             if (overlaps.Count > 0)
             {
                 return new PromotionSaveResult(
-                    SavePromotionVerdict.OverlapRefused, uid, before, beforeProducts,
+                    SavePromotionVerdict.Conflicts, uid, before, beforeProducts,
                     null, beforeProducts, 0, 0, overlaps);
             }
         }
@@ -482,7 +482,7 @@ public sealed class SqlitePromotionStore : IPromotionStore, IPromotionSalesSumma
             raw.sqlite3_column_text(statement, 2).utf8_to_string(),
             kind,
             raw.sqlite3_column_type(statement, 4) == raw.SQLITE_NULL ? 0L : raw.sqlite3_column_int64(statement, 4),
-            kind == PromotionKind.FixedAmount ? CatalogRead.NullableMoney(statement, 5, currency) : null,
+            kind == PromotionKind.Amount ? CatalogRead.NullableMoney(statement, 5, currency) : null,
             DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 6)),
             DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 7)),
             (PromotionState)raw.sqlite3_column_int(statement, 8),
@@ -506,5 +506,5 @@ public sealed class SqlitePromotionStore : IPromotionStore, IPromotionSalesSumma
         int afterProducts,
         int added,
         int removed)
-        => new(SavePromotionVerdict.Saved, after.Uid, before, beforeProducts, after, afterProducts, added, removed, []);
+        => new(SavePromotionVerdict.Applied, after.Uid, before, beforeProducts, after, afterProducts, added, removed, []);
 }

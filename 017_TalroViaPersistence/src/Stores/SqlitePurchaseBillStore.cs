@@ -244,10 +244,10 @@ public sealed class SqlitePurchaseBillStore : IPurchaseBillStore, ISupplierPayme
           + "LIMIT ?11;",
             BillColumns,
             AnyStatus,
-            (int)BillStatus.Void,
+            (int)BillStatus.Voided,
             (int)BillStatus.Unpaid, PaymentsNet, NetAllocated,
             (int)BillStatus.PartiallyPaid, PaymentsNet, NetAllocated,
-            (int)BillStatus.Resolved, NetAllocated,
+            (int)BillStatus.Paid, NetAllocated,
             (int)BillStatus.Overdue, NetAllocated);
 
         return this.writer.Read<IReadOnlyList<ListedBill>>(connection =>
@@ -255,14 +255,14 @@ public sealed class SqlitePurchaseBillStore : IPurchaseBillStore, ISupplierPayme
             {
                 // The uid is always bound, Guid.Empty when there is no supplier filter. The ?1
                 // flag then turns the comparison off, so the empty uid is never matched.
-                SecurityRowStamp.BindUid(statement, 2, query.SupplierUid is { } supplierUid ? supplierUid : Guid.Empty);
-                raw.sqlite3_bind_int(statement, 1, query.SupplierUid is null ? 0 : 1);
-                raw.sqlite3_bind_int(statement, 3, query.FromDay is null ? 0 : 1);
+                SecurityRowStamp.BindUid(statement, 2, query.SupplierUid);
+                raw.sqlite3_bind_int(statement, 1, query.SupplierUid == Guid.Empty ? 0 : 1);
+                raw.sqlite3_bind_int(statement, 3, query.From is null ? 0 : 1);
                 // The day flag and the day value are bound as a pair, because SQLite leaves an
                 // unbound parameter NULL. The value 0 is only a filler behind a flag of 0.
-                raw.sqlite3_bind_int(statement, 4, query.FromDay.HasValue ? query.FromDay.Value.DayNumber : 0);
-                raw.sqlite3_bind_int(statement, 5, query.ToDay is null ? 0 : 1);
-                raw.sqlite3_bind_int(statement, 6, query.ToDay.HasValue ? query.ToDay.Value.DayNumber : 0);
+                raw.sqlite3_bind_int(statement, 4, query.From.HasValue ? query.From.Value.DayNumber : 0);
+                raw.sqlite3_bind_int(statement, 5, query.To is null ? 0 : 1);
+                raw.sqlite3_bind_int(statement, 6, query.To.HasValue ? query.To.Value.DayNumber : 0);
                 raw.sqlite3_bind_int(statement, 7, query.MinimumTotal is null ? 0 : 1);
                 // MinimumTotal is compared in scaled units, the same e4 scale total_e4 is stored
                 // in.
@@ -378,12 +378,12 @@ public sealed class SqlitePurchaseBillStore : IPurchaseBillStore, ISupplierPayme
     {
         if (voided)
         {
-            return BillStatus.Void;
+            return BillStatus.Voided;
         }
 
         if (!balance.IsOpen)
         {
-            return BillStatus.Resolved;
+            return BillStatus.Paid;
         }
 
         if (balance.DaysOverdue(asOfUtc) > 0)

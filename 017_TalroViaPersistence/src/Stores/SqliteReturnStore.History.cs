@@ -161,7 +161,7 @@ public sealed partial class SqliteReturnStore
         ReturnReceiptKind[] receipts = (search.Receipts ?? []).Distinct().ToArray();
         if (receipts.Length == 1)
         {
-            predicates.Add(receipts[0] == ReturnReceiptKind.WithoutInvoice
+            predicates.Add(receipts[0] == ReturnReceiptKind.Without
                 ? "d.is_without_invoice = 1" : "d.is_without_invoice = 0");
         }
         ReturnStatusKind[] statuses = (search.Statuses ?? []).Distinct().ToArray();
@@ -170,7 +170,7 @@ public sealed partial class SqliteReturnStore
             // status comes from the correction and void joins; all three statuses means no filter
             predicates.Add("(" + string.Join(" OR ", statuses.Select(status => status switch
             {
-                ReturnStatusKind.Active => "(rv.uid IS NULL AND rc_by.replacement_return_uid IS NULL)",
+                ReturnStatusKind.Standing => "(rv.uid IS NULL AND rc_by.replacement_return_uid IS NULL)",
                 ReturnStatusKind.Replaced => "rc_by.replacement_return_uid IS NOT NULL",
                 _ => "rv.uid IS NOT NULL",
             })) + ")");

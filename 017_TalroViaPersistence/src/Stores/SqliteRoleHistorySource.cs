@@ -48,7 +48,7 @@ public sealed class SqliteRoleHistorySource(DatastoreWriter writer) : IRoleHisto
             {
                 sqlite3_bind_int(statement, 1, (int)AuditEntityType.Role);
                 SecurityRowStamp.BindUid(statement, 2, roleUid);
-                sqlite3_bind_int(statement, 3, (int)AuditAction.UpdateGranularPermissions);
+                sqlite3_bind_int(statement, 3, (int)AuditAction.PermissionChanged);
                 // The limit is bound as given; nothing here rejects zero or a negative value.
                 sqlite3_bind_int(statement, 4, limit);
             },
@@ -77,7 +77,7 @@ public sealed class SqliteRoleHistorySource(DatastoreWriter writer) : IRoleHisto
             sql,
             bind: statement =>
             {
-                sqlite3_bind_int(statement, 1, (int)AuditAction.AssignRoleToUser);
+                sqlite3_bind_int(statement, 1, (int)AuditAction.RoleChanged);
                 sqlite3_bind_int(statement, 2, (int)AuditEntityType.User);
                 sqlite3_bind_blob(statement, 3, stored);
                 sqlite3_bind_int(statement, 4, limit);
@@ -170,14 +170,14 @@ public sealed class SqliteRoleHistorySource(DatastoreWriter writer) : IRoleHisto
     {
         if (sqlite3_column_type(statement, index) == raw.SQLITE_NULL)
         {
-            return (AuditValueKind.Null, string.Empty);
+            return (AuditValueKind.Absent, string.Empty);
         }
 
         ReadOnlySpan<byte> bytes = sqlite3_column_blob(statement, index);
         // An empty blob is treated the same as SQL NULL.
         if (bytes.Length == 0)
         {
-            return (AuditValueKind.Null, string.Empty);
+            return (AuditValueKind.Absent, string.Empty);
         }
 
         var kind = (AuditValueKind)bytes[0];

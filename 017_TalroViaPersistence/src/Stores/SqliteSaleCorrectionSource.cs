@@ -42,32 +42,32 @@ public sealed class SqliteSaleCorrectionSource : ISaleCorrectionSource
                """,
                statement => SecurityRowStamp.BindUid(statement, 1, saleUid),
                statement => new StoredHeader(
-                   BusinessNumber: statement.column_text(0).utf8_to_string(),
-                   CustomerUid: Uuid7Storage.FromBytes(statement.column_blob(1)),
-                   CustomerName: statement.column_text(2).utf8_to_string(),
+                   BusinessNumber: raw.sqlite3_column_text(statement, 0).utf8_to_string(),
+                   CustomerUid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 1)),
+                   CustomerName: raw.sqlite3_column_text(statement, 2).utf8_to_string(),
                    GroupUid: CatalogRead.NullableUid(statement, 3) ?? Guid.Empty,
-                   GroupName: statement.column_text(4).utf8_to_string(),
-                   GroupPercentage: statement.column_int64(5),
-                   InvoiceDiscount: statement.column_int64(6),
-                   Total: statement.column_int64(7),
-                   SessionUid: Uuid7Storage.FromBytes(statement.column_blob(8)),
-                   UsedStoreCredit: statement.column_int(9) == 1,
-                   IsExchange: statement.column_int(10) == 1,
+                   GroupName: raw.sqlite3_column_text(statement, 4).utf8_to_string(),
+                   GroupPercentage: raw.sqlite3_column_int64(statement, 5),
+                   InvoiceDiscount: raw.sqlite3_column_int64(statement, 6),
+                   Total: raw.sqlite3_column_int64(statement, 7),
+                   SessionUid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 8)),
+                   UsedStoreCredit: raw.sqlite3_column_int(statement, 9) == 1,
+                   IsExchange: raw.sqlite3_column_int(statement, 10) == 1,
                    SalespersonUid: CatalogRead.NullableUid(statement, 11) ?? Guid.Empty,
-                   HasTradeIn: statement.column_int(12) == 1)) is { } header
+                   HasTradeIn: raw.sqlite3_column_int(statement, 12) == 1)) is { } header
                ? new StoredSale(
                    Uid: saleUid,
                    BusinessNumber: header.BusinessNumber,
                    CustomerUid: header.CustomerUid,
                    CustomerName: header.CustomerName,
-                   GroupUid: header.GroupUid,
-                   GroupName: header.GroupName,
-                   GroupPercentage: header.GroupPercentage,
-                   InvoiceDiscount: header.InvoiceDiscount,
-                   Total: header.Total,
+                   CustomerGroupUid: header.GroupUid,
+                   CustomerGroupName: header.GroupName,
+                   CustomerGroupScaledPercentage: header.GroupPercentage,
+                   InvoiceDiscountScaled: header.InvoiceDiscount,
+                   TotalScaled: header.Total,
                    SessionUid: header.SessionUid,
                    UsedStoreCredit: header.UsedStoreCredit,
-                   IsExchange: header.IsExchange,
+                   IsExchangeReplacement: header.IsExchange,
                    Lines: Lines(connection, saleUid),
                    SalespersonUid: header.SalespersonUid,
                    HasTradeIn: header.HasTradeIn)
@@ -89,7 +89,7 @@ public sealed class SqliteSaleCorrectionSource : ISaleCorrectionSource
                       ORDER BY sale_line.line_no, sale_line_tax.ordinal;
                      """,
                      statement => SecurityRowStamp.BindUid(statement, 1, saleUid),
-                     statement => (Uuid7Storage.FromBytes(statement.column_blob(0)), statement.column_int64(1))))
+                     statement => (Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)), raw.sqlite3_column_int64(statement, 1))))
         {
             // Starts a list the first time a line's uid appears; later rows for the same line
             // append to it.
@@ -120,58 +120,58 @@ public sealed class SqliteSaleCorrectionSource : ISaleCorrectionSource
             statement => SecurityRowStamp.BindUid(statement, 1, saleUid),
             statement =>
             {
-                var lineUid = Uuid7Storage.FromBytes(statement.column_blob(0));
+                var lineUid = Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0));
                 // A line with no tax rows gets an empty list rather than a missing entry, so Taxes
                 // is never null.
                 var taxes = taxesByLine.TryGetValue(lineUid, out var found) ? found : new List<StoredSaleTax>();
                 // Rebuilds the pack unit from the line's unit name and precision plus the three
                 // PackLineReads columns.
                 var unit = PackLineReads.Rebuild(
-                    statement.column_text(5).utf8_to_string(),
-                    statement.column_int(6),
-                    statement.column_int64(21),
-                    statement.column_text(22).utf8_to_string(),
-                    statement.column_int(23));
+                    raw.sqlite3_column_text(statement, 5).utf8_to_string(),
+                    raw.sqlite3_column_int(statement, 6),
+                    raw.sqlite3_column_int64(statement, 21),
+                    raw.sqlite3_column_text(statement, 22).utf8_to_string(),
+                    raw.sqlite3_column_int(statement, 23));
                 // Column type 5 is SQLite's NULL type. A NULL promotion uid means the line carried
                 // no promotion, so no promotion record is built. The same test keeps a NULL floor
                 // and NULL warranty as null instead of reading them as zero.
-                var promotion = statement.column_type(24) == 5
+                var promotion = raw.sqlite3_column_type(statement, 24) == 5
                     ? null
                     : new StoredLinePromotion(
-                        JobUid: Uuid7Storage.FromBytes(statement.column_blob(24)),
-                        Kind: statement.column_text(25).utf8_to_string(),
-                        Value: statement.column_int(26),
-                        Discount: statement.column_int64(27),
-                        EndsOn: (int)statement.column_int64(28),
-                        Floor: statement.column_type(30) == 5 ? null : statement.column_int64(30));
+                        Uid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 24)),
+                        Name: raw.sqlite3_column_text(statement, 25).utf8_to_string() ?? string.Empty,
+                        Kind: raw.sqlite3_column_int(statement, 26),
+                        ValueScaled: raw.sqlite3_column_int64(statement, 27),
+                        EndsDay: (int)raw.sqlite3_column_int64(statement, 28),
+                        FloorScaled: raw.sqlite3_column_type(statement, 30) == 5 ? null : raw.sqlite3_column_int64(statement, 30));
                 // Fields are read by column position, so any change to the SELECT list must keep
                 // these indexes in step.
                 return new StoredSaleLine(
-                    LineNo: statement.column_int64(1),
-                    ProductUid: Uuid7Storage.FromBytes(statement.column_blob(2)),
-                    ProductName: statement.column_text(3).utf8_to_string(),
-                    ProductSku: statement.column_text(4).utf8_to_string(),
-                    UnitName: statement.column_text(5).utf8_to_string(),
-                    UnitPrecision: statement.column_int(6),
-                    QuantityMillis: statement.column_int64(7),
-                    UnitPrice: statement.column_int64(8),
-                    Discount: statement.column_int64(9),
-                    InvoiceDiscount: statement.column_int64(10),
-                    GroupDiscount: statement.column_int64(11),
-                    Net: statement.column_int64(12),
-                    Tax: statement.column_int64(13),
-                    Gross: statement.column_int64(14),
+                    LineNo: raw.sqlite3_column_int64(statement, 1),
+                    ProductUid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 2)),
+                    ProductName: raw.sqlite3_column_text(statement, 3).utf8_to_string(),
+                    Sku: raw.sqlite3_column_text(statement, 4).utf8_to_string(),
+                    UnitCode: raw.sqlite3_column_text(statement, 5).utf8_to_string(),
+                    UnitPlaces: raw.sqlite3_column_int(statement, 6),
+                    QuantityScaled: raw.sqlite3_column_int64(statement, 7),
+                    UnitPriceScaled: raw.sqlite3_column_int64(statement, 8),
+                    DiscountScaled: raw.sqlite3_column_int64(statement, 9),
+                    InvoiceDiscountScaled: raw.sqlite3_column_int64(statement, 10),
+                    GroupDiscountScaled: raw.sqlite3_column_int64(statement, 11),
+                    NetScaled: raw.sqlite3_column_int64(statement, 12),
+                    TaxScaled: raw.sqlite3_column_int64(statement, 13),
+                    GrossScaled: raw.sqlite3_column_int64(statement, 14),
                     BatchUid: CatalogRead.NullableUid(statement, 15),
-                    BatchCode: statement.column_text(16).utf8_to_string(),
+                    BatchNo: raw.sqlite3_column_text(statement, 16).utf8_to_string(),
                     SerialUid: CatalogRead.NullableUid(statement, 17),
-                    SerialCode: statement.column_text(18).utf8_to_string(),
-                    Imei2: statement.column_text(19).utf8_to_string(),
-                    WarrantyMonths: statement.column_type(20) == 5 ? null : statement.column_int(20),
+                    SerialNo: raw.sqlite3_column_text(statement, 18).utf8_to_string(),
+                    Imei2: raw.sqlite3_column_text(statement, 19).utf8_to_string(),
+                    WarrantyMonths: raw.sqlite3_column_type(statement, 20) == 5 ? null : raw.sqlite3_column_int(statement, 20),
                     Taxes: taxes,
-                    SaleUnit: unit,
+                    RebuiltUnit: unit,
                     Promotion: promotion,
-                    Mrp: statement.column_int64(29),
-                    NetLine: statement.column_type(31) == 5 ? null : statement.column_int64(31));
+                    PromotionDiscountScaled: promotion is null ? 0 : raw.sqlite3_column_int64(statement, 29),
+                    MrpScaled: raw.sqlite3_column_type(statement, 31) == 5 ? null : raw.sqlite3_column_int64(statement, 31));
             });
     }
 

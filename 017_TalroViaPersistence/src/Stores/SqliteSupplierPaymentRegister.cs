@@ -110,14 +110,14 @@ public sealed class SqliteSupplierPaymentRegister : ISupplierPaymentRegister
                 // Each optional filter binds a 0/1 flag next to its value, so an absent supplier
                 // or date turns its clause into a no-op rather than matching a zero value.
                 raw.sqlite3_bind_int(statement, 1, filter.SupplierUid.HasValue ? 1 : 0);
-                SecurityRowStamp.BindOptionalUid(statement, 2, filter.SupplierUid);
+                CatalogRead.BindNullableUid(statement, 2, filter.SupplierUid);
                 raw.sqlite3_bind_text(statement, 3, filter.Method ?? string.Empty);
-                raw.sqlite3_bind_int(statement, 4, filter.DateFrom.HasValue ? 1 : 0);
+                raw.sqlite3_bind_int(statement, 4, filter.From.HasValue ? 1 : 0);
                 // Business days are stored as DayNumber integers, so the from/to bounds compare as
                 // plain integers and both ends are inclusive.
-                raw.sqlite3_bind_int(statement, 5, filter.DateFrom?.DayNumber ?? 0);
-                raw.sqlite3_bind_int(statement, 6, filter.DateTo.HasValue ? 1 : 0);
-                raw.sqlite3_bind_int(statement, 7, filter.DateTo?.DayNumber ?? 0);
+                raw.sqlite3_bind_int(statement, 5, filter.From?.DayNumber ?? 0);
+                raw.sqlite3_bind_int(statement, 6, filter.To.HasValue ? 1 : 0);
+                raw.sqlite3_bind_int(statement, 7, filter.To?.DayNumber ?? 0);
                 raw.sqlite3_bind_text(statement, 8, term);
                 raw.sqlite3_bind_int64(statement, 9, bound);
             }, ReadHead);

@@ -144,6 +144,6 @@ internal static class SqliteWarrantyCovers
         DateOnly saleDay,
         out IReadOnlyList<WarrantyCopy> taken)
     {
-        taken = TalroVia.Application.Inventory.DeviceWarranty.Resolve(covers, allKept: true, condition, facts, saleDay);
+        taken = TalroVia.Application.Inventory.DeviceWarranty.Resolve(covers, serialTracked: true, condition, facts, saleDay);
     }
 }

@@ -22,27 +22,25 @@ public sealed class StaffActivityReader(AuditQueryStore audit) : IStaffActivityS
     private const int ApprovalWindow = 200;
 
     /// <summary>
-    /// VoidSale appears here as well: the actor who voided gets a SaleApproval event naming the
-    /// approver as counterparty.
+    /// SaleVoided appears here as well: the actor who voided gets a SaleVoided event naming the
+    /// approver as the other party.
     /// </summary>
     private static readonly (AuditAction Action, StaffEventKind Kind)[] ActorActions =
     [
-        (AuditAction.CreateUser, StaffEventKind.CreatedAccount),
-        (AuditAction.CreateFirstTimeOwner, StaffEventKind.CreatedAccount),
-        (AuditAction.SignIn, StaffEventKind.SignedIn),
-        (AuditAction.FailedSignIn, StaffEventKind.FailedSignIn),
-        (AuditAction.SignOut, StaffEventKind.SignedOut),
-        (AuditAction.CompleteSale, StaffEventKind.CompletedSale),
-        (AuditAction.VoidSale, StaffEventKind.SaleApproval),
+        (AuditAction.Login, StaffEventKind.SignedIn),
+        (AuditAction.LoginFailed, StaffEventKind.WrongPin),
+        (AuditAction.Lockout, StaffEventKind.LockedOut),
+        (AuditAction.SessionLocked, StaffEventKind.ScreenLocked),
+        (AuditAction.SaleVoided, StaffEventKind.SaleVoided),
     ];
 
     private static readonly AuditAction[] RecordActions =
     [
-        AuditAction.UpdatePinCode,
-        AuditAction.UpdateUser,
-        AuditAction.UpdateRole,
-        AuditAction.AssignRoleToUser,
-        AuditAction.RevokeTokensOfUser,
+        AuditAction.UserCreated,
+        AuditAction.PasswordChanged,
+        AuditAction.UserEdited,
+        AuditAction.RoleChanged,
+        AuditAction.UserArchived,
     ];
 
     private static readonly byte[] AccessGiven = AuditValue.FromText("has_app_access=1").ToStorage();
@@ -72,8 +70,8 @@ public sealed class StaffActivityReader(AuditQueryStore audit) : IStaffActivityS
                 events.Add(new StaffEvent(
                     entry.Timestamps.OccurredAtUtc,
                     kind,
-                    Counterparty: action == AuditAction.VoidSale ? entry.ApproverUid : null,
-                    ComputerUid: entry.RegisterUid));
+                    OtherUid: action == AuditAction.SaleVoided ? entry.ApproverUid : null,
+                    RegisterUid: entry.RegisterUid));
             }
         }
 
@@ -103,7 +101,7 @@ public sealed class StaffActivityReader(AuditQueryStore audit) : IStaffActivityS
         // history is searched, not the whole log.
         foreach (AuditLogEntry entry in audit.Query(new AuditQuery
                  {
-                     Action = AuditAction.VoidSale,
+                     Action = AuditAction.SaleVoided,
                      Limit = ApprovalWindow,
                  }))
         {
@@ -113,9 +111,9 @@ public sealed class StaffActivityReader(AuditQueryStore audit) : IStaffActivityS
             {
                 events.Add(new StaffEvent(
                     entry.Timestamps.OccurredAtUtc,
-                    StaffEventKind.VoidApproval,
-                    Counterparty: entry.ActorUid,
-                    ComputerUid: entry.RegisterUid));
+                    StaffEventKind.ApprovalGiven,
+                    OtherUid: entry.ActorUid,
+                    RegisterUid: entry.RegisterUid));
             }
         }
 
@@ -128,23 +126,23 @@ public sealed class StaffActivityReader(AuditQueryStore audit) : IStaffActivityS
     {
         DateTimeOffset at = entry.Timestamps.OccurredAtUtc;
         // Case order matters: the two exact access values must be tested before the plain
-        // UpdateUser case, which catches every other user edit as a details change.
+        // UserEdited case, which catches every other user edit as a details change.
         return entry.Action switch
         {
-            AuditAction.UpdatePinCode => new StaffEvent(
-                at, StaffEventKind.PinChanged, Counterparty: entry.ActorUid, entry.RegisterUid),
-            AuditAction.UpdateRole => new StaffEvent(
-                at, StaffEventKind.RoleChanged, Counterparty: entry.ActorUid, entry.RegisterUid),
-            AuditAction.AssignRoleToUser => new StaffEvent(
-                at, StaffEventKind.RoleReceived, Counterparty: entry.ActorUid, entry.RegisterUid),
-            AuditAction.RevokeTokensOfUser => new StaffEvent(
-                at, StaffEventKind.AccessRevoked, Counterparty: entry.ActorUid, entry.RegisterUid),
-            AuditAction.UpdateUser when Same(entry.AfterValue, AccessGiven) =>
-                new StaffEvent(at, StaffEventKind.AccessChanged, Counterparty: entry.ActorUid, entry.RegisterUid, true),
-            AuditAction.UpdateUser when Same(entry.AfterValue, AccessRemoved) =>
-                new StaffEvent(at, StaffEventKind.AccessChanged, Counterparty: entry.ActorUid, entry.RegisterUid),
-            AuditAction.UpdateUser =>
-                new StaffEvent(at, StaffEventKind.DetailsChanged, Counterparty: entry.ActorUid, entry.RegisterUid),
+            AuditAction.UserCreated => new StaffEvent(
+                at, StaffEventKind.Added, OtherUid: entry.ActorUid, entry.RegisterUid),
+            AuditAction.PasswordChanged => new StaffEvent(
+                at, StaffEventKind.CredentialChanged, OtherUid: entry.ActorUid, entry.RegisterUid),
+            AuditAction.RoleChanged => new StaffEvent(
+                at, StaffEventKind.RoleChanged, OtherUid: entry.ActorUid, entry.RegisterUid),
+            AuditAction.UserArchived => new StaffEvent(
+                at, StaffEventKind.Archived, OtherUid: entry.ActorUid, entry.RegisterUid),
+            AuditAction.UserEdited when Same(entry.AfterValue, AccessGiven) =>
+                new StaffEvent(at, StaffEventKind.AccessChanged, OtherUid: entry.ActorUid, entry.RegisterUid, true),
+            AuditAction.UserEdited when Same(entry.AfterValue, AccessRemoved) =>
+                new StaffEvent(at, StaffEventKind.AccessChanged, OtherUid: entry.ActorUid, entry.RegisterUid),
+            AuditAction.UserEdited =>
+                new StaffEvent(at, StaffEventKind.DetailsChanged, OtherUid: entry.ActorUid, entry.RegisterUid),
             _ => null,
         };
     }

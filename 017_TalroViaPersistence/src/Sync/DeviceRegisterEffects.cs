@@ -150,7 +150,7 @@ internal static class DeviceRegisterEffects
 		}
 
 		switch (value.Value.Kind) {
-			case DocumentValueKind.Integer:
+			case DocumentValueKind.Number:
 				raw.sqlite3_bind_int64(statement, index, value.Value.Number);
 				break;
 			case DocumentValueKind.Text:

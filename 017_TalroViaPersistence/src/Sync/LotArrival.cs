@@ -32,7 +32,7 @@ internal static class LotArrival
     {
         // A batch with no lot rows may still carry stock pointing at an alias recorded by an
         // earlier batch, so the alias table is checked before the rows are returned untouched.
-        bool creation = rows.Any(row => row.Table == TalroVia.Application.Sync.DocumentTable.Lot);
+        bool creation = rows.Any(row => row.Table == TalroVia.Application.Sync.DocumentTable.Batch);
         bool aliases = Exists(connection, "SELECT 1 FROM batch_alias LIMIT 1;");
         if (!creation && !aliases)
         {
@@ -45,7 +45,7 @@ internal static class LotArrival
         for (int index = 0; index < rows.Count; index++)
         {
             var row = rows[index];
-            if (row.Table != TalroVia.Application.Sync.DocumentTable.Lot)
+            if (row.Table != TalroVia.Application.Sync.DocumentTable.Batch)
             {
                 continue;
             }
@@ -121,7 +121,7 @@ internal static class LotArrival
                 continue;
             }
 
-            if (row.Table == TalroVia.Application.Sync.DocumentTable.Lot)
+            if (row.Table == TalroVia.Application.Sync.DocumentTable.Batch)
             {
                 written.Add(row);
                 continue;
@@ -138,7 +138,7 @@ internal static class LotArrival
             // Only a binary reference of uid length can name a lot. Anything else passes through
             // as it came.
             if (ordinal < 0
-                || row.Fields[ordinal] is not { Kind: TalroVia.Application.Sync.DocumentValueKind.Binary } value
+                || row.Fields[ordinal] is not { Kind: TalroVia.Application.Sync.DocumentValueKind.Blob } value
                 || value.Bytes.Length != TalroVia.Core.Identity.Uuid7Storage.StorageLength)
             {
                 written.Add(row);
@@ -213,14 +213,14 @@ internal static class LotArrival
         var log = new SqliteSyncIncidentLog(connection, ids);
         // The check is keyed by reason, peer and lot uid, so a redelivered creation discloses
         // once.
-        if (log.AlreadyRecorded(TalroVia.Application.Sync.SyncIncidentReason.BatchNumberTaken, peerDeviceOrdinal, line))
+        if (log.AlreadyRecorded(TalroVia.Application.Sync.SyncIncidentReason.LotClash, peerDeviceOrdinal, line))
         {
             return;
         }
 
         log.Record(new TalroVia.Application.Sync.SyncIncident(
-            TalroVia.Application.Sync.SyncIncidentKind.Notice,
-            TalroVia.Application.Sync.SyncIncidentReason.BatchNumberTaken,
+            TalroVia.Application.Sync.SyncIncidentKind.ImpossibleStateDisclosed,
+            TalroVia.Application.Sync.SyncIncidentReason.LotClash,
             peerDeviceOrdinal,
             line,
             detectedAtUtc));
@@ -231,7 +231,7 @@ internal static class LotArrival
     /// </summary>
     private static bool SameExpiry(long? local, TalroVia.Application.Sync.DocumentValue? incoming)
     {
-        return incoming is { Kind: TalroVia.Application.Sync.DocumentValueKind.Integer }
+        return incoming is { Kind: TalroVia.Application.Sync.DocumentValueKind.Number }
             ? local == incoming.Value.Number
             : local is null;
     }
@@ -334,7 +334,7 @@ internal static class LotArrival
     {
         // Only a binary value of uid length counts. A wrong kind or length reads as absent, so the
         // row is skipped.
-        return row.Field(column) is { Kind: TalroVia.Application.Sync.DocumentValueKind.Binary } value
+        return row.Field(column) is { Kind: TalroVia.Application.Sync.DocumentValueKind.Blob } value
             && value.Bytes.Length == TalroVia.Core.Identity.Uuid7Storage.StorageLength
             ? value.Bytes.ToArray()
             : null;

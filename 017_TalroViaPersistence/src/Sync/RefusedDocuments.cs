@@ -40,9 +40,9 @@ internal static class RefusedDocuments
         var header = rows.FirstOrDefault(row => row.Table == TalroVia.Application.Sync.DocumentTable.Operation);
         // Without an operation header holding a uid-length uid and an integer time, nothing is
         // kept. The caller's oplog handling goes on regardless.
-        if (header?.Field("uid") is not { Kind: TalroVia.Application.Sync.DocumentValueKind.Binary } operation
+        if (header?.Field("uid") is not { Kind: TalroVia.Application.Sync.DocumentValueKind.Blob } operation
             || operation.Bytes.Length != TalroVia.Core.Identity.Uuid7Storage.StorageLength
-            || header.Field("occurred_at_utc") is not { Kind: TalroVia.Application.Sync.DocumentValueKind.Integer } occurredAt)
+            || header.Field("occurred_at_utc") is not { Kind: TalroVia.Application.Sync.DocumentValueKind.Number } occurredAt)
         {
             return;
         }

@@ -45,7 +45,7 @@ public sealed class RelayClaimRecorder
                 answered.Chunk.DeviceOrdinal, answered.Chunk.InstallEpoch);
             // This claim is the relay's own report of how far it holds the stream.
             if (store.Record(new TalroVia.Application.Sync.PeerClaim(
-                identity, relayOrdinal, answered.HeldThroughSeq, OriginAckSeq: null, atUtc)))
+                identity, relayOrdinal, answered.HeldThroughSeq, OutboxDepth: null, atUtc)))
             {
                 recorded++;
             }
@@ -57,7 +57,7 @@ public sealed class RelayClaimRecorder
                 // This claim is entered as the origin's own, keyed by the origin's device ordinal
                 // rather than the relay's.
                 if (store.Record(new TalroVia.Application.Sync.PeerClaim(
-                    identity, identity.DeviceOrdinal, answered.OriginClaimedLatestSeq, OriginAckSeq: null, atUtc)))
+                    identity, identity.DeviceOrdinal, answered.OriginClaimedLatestSeq, OutboxDepth: null, atUtc)))
                 {
                     recorded++;
                 }

@@ -205,7 +205,7 @@ public sealed class SaleDocumentWriter
             // A stock line adjusts the timeline instead of landing on it, because two devices
             // sell the same stock independently without ever holding each other's row (BR3,
             // OPEN-PIPE-SYNC-2 P0). It is not a duplicate and is not written yet.
-            if (row.Table == DocumentTable.StockMovement)
+            if (row.Table == DocumentTable.StockLedger)
             {
                 // Stock lines are returned to the caller to apply later and are counted neither as
                 // written nor as duplicates.
@@ -368,7 +368,7 @@ public sealed class SaleDocumentWriter
             case DocumentValueKind.Null:
                 SQLitePCL.raw.sqlite3_bind_null(statement, index);
                 break;
-            case DocumentValueKind.Integer:
+            case DocumentValueKind.Number:
                 SQLitePCL.raw.sqlite3_bind_int64(statement, index, value.Number);
                 break;
             case DocumentValueKind.Text:

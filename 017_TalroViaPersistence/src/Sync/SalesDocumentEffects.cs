@@ -125,14 +125,14 @@ internal static class SalesDocumentEffects
         }
 
         var log = new SqliteSyncIncidentLog(connection, ids);
-        if (log.AlreadyRecorded(SyncIncidentReason.DocumentReferenceMissing, peerDeviceOrdinal, rootUid))
+        if (log.AlreadyRecorded(SyncIncidentReason.CoordinateWithoutDocument, peerDeviceOrdinal, rootUid))
         {
             return;
         }
 
         log.Record(new SyncIncident(
-            SyncIncidentKind.DocumentRefused,
-            SyncIncidentReason.DocumentReferenceMissing,
+            SyncIncidentKind.MalformedRejected,
+            SyncIncidentReason.CoordinateWithoutDocument,
             peerDeviceOrdinal,
             rootUid,
             detectedAtUtc));
@@ -286,7 +286,7 @@ internal static class SalesDocumentEffects
         var value = row.Field(column);
 
         // Absent or non-integer values read as 0.
-        return value is { Kind: DocumentValueKind.Integer } ? value.Value.Number : 0;
+        return value is { Kind: DocumentValueKind.Number } ? value.Value.Number : 0;
     }
 
     private static bool Exists(DatastoreConnection connection, string sql, params byte[][] blobs)
@@ -407,6 +407,6 @@ internal static class SalesDocumentEffects
  WHERE uid IN (SELECT sl.serial_uid
                  FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
                 WHERE rl.return_uid = ?1 AND sl.serial_uid IS NOT NULL)
-   AND state IN ({TalroVia.Domain.Inventory.SerialState.InStock:D}, {TalroVia.Domain.Inventory.SerialState.Returned:D}, {TalroVia.Domain.Inventory.SerialState.Defective:D})
+   AND state IN ({TalroVia.Domain.Inventory.SerialState.InStock:D}, {TalroVia.Domain.Inventory.SerialState.ToCheck:D}, {TalroVia.Domain.Inventory.SerialState.InRepair:D})
    AND sold_sale_line_uid IS NULL;");
 }

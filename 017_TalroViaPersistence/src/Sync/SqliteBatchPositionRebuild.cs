@@ -84,8 +84,8 @@ public sealed class SqliteBatchPositionRebuild : IBatchPositionRebuild
             if (quantity < 0)
             {
                 incidents.Record(new SyncIncident(
-                    SyncIncidentKind.Anomaly,
-                    SyncIncidentReason.NegativeProjectionTotal,
+                    SyncIncidentKind.ImpossibleStateDisclosed,
+                    SyncIncidentReason.NegativeStockAfterMerge,
                     placement.OriginDeviceOrdinal,
                     placement.BatchUid,
                     detectedAt));

@@ -52,10 +52,10 @@ public sealed class SqliteConflictSettlement : IConflictSettlementStore
             connection => request.Subject switch
             {
                 SettlementSubject.RecordClash => SettleRecordClash(connection, request, userUid, resolution, at),
-                SettlementSubject.SyncIncident => AcknowledgeIncident(connection, request, userUid, resolution, at),
-                SettlementSubject.AccountNameClash => RenameAccount(connection, request, userUid, resolution, at),
-                SettlementSubject.ProductCodeClash => KeepLocalProduct(connection, request, userUid, resolution, at),
-                _ => new ConflictSettlementOutcome(SettlementVerdict.Unexpected, Open, Open),
+                SettlementSubject.Incident => AcknowledgeIncident(connection, request, userUid, resolution, at),
+                SettlementSubject.AccountClash => RenameAccount(connection, request, userUid, resolution, at),
+                SettlementSubject.ProductClash => KeepLocalProduct(connection, request, userUid, resolution, at),
+                _ => new ConflictSettlementOutcome(SettlementVerdict.UnknownSubject, Open, Open),
             }, cancellationToken);
     }
 
@@ -76,7 +76,7 @@ public sealed class SqliteConflictSettlement : IConflictSettlementStore
         // An unknown clash is answered as Unexpected without writing anything, so no resolution
         // row can refer to a missing subject.
         if (!Exists(connection, "SELECT 1 FROM oplog_conflict WHERE uid = ?1;", request.SubjectUid)) {
-            return new ConflictSettlementOutcome(SettlementVerdict.Unexpected, Open, Open);
+            return new ConflictSettlementOutcome(SettlementVerdict.UnknownSubject, Open, Open);
         }
 
         // The durable answer wins. Refusing twice replays the same answer, so
@@ -100,13 +100,13 @@ public sealed class SqliteConflictSettlement : IConflictSettlementStore
         long at)
     {
         if (!Exists(connection, "SELECT 1 FROM sync_incident WHERE uid = ?1;", request.SubjectUid)) {
-            return new ConflictSettlementOutcome(SettlementVerdict.Unexpected, Open, Open);
+            return new ConflictSettlementOutcome(SettlementVerdict.UnknownSubject, Open, Open);
         }
 
         // An incident that already carries an acknowledgement counts as settled even when no
         // resolution row exists, so an acknowledgement written by another path is replayed and
         // never stamped a second time.
-        if (IsSettled(connection, SettlementSubject.SyncIncident, request.SubjectUid)
+        if (IsSettled(connection, SettlementSubject.Incident, request.SubjectUid)
             || !Exists(connection,
                 "SELECT 1 FROM sync_incident WHERE uid = ?1 AND acknowledged_at_utc IS NULL;",
                 request.SubjectUid)) {
@@ -123,7 +123,7 @@ public sealed class SqliteConflictSettlement : IConflictSettlementStore
                 raw.sqlite3_bind_int64(statement, 2, at);
             });
 
-        Insert(connection, resolution, SettlementSubject.SyncIncident, request,
+        Insert(connection, resolution, SettlementSubject.Incident, request,
             2, detail: string.Empty, userUid, at);
         return new ConflictSettlementOutcome(
             SettlementVerdict.Settled, "Unacknowledged", "Acknowledged");
@@ -139,12 +139,12 @@ public sealed class SqliteConflictSettlement : IConflictSettlementStore
         string? currentName = ReadText(connection,
             "SELECT username FROM app_user WHERE uid = ?1;", request.SubjectUid);
         if (currentName is null) {
-            return new ConflictSettlementOutcome(SettlementVerdict.Unexpected, Open, Open);
+            return new ConflictSettlementOutcome(SettlementVerdict.UnknownSubject, Open, Open);
         }
 
         // The name is read first so a replay reports the account's current name, which after a
         // settled rename is the new one.
-        if (IsSettled(connection, SettlementSubject.AccountNameClash, request.SubjectUid)) {
+        if (IsSettled(connection, SettlementSubject.AccountClash, request.SubjectUid)) {
             return new ConflictSettlementOutcome(SettlementVerdict.AlreadySettled, currentName, currentName);
         }
 
@@ -152,21 +152,21 @@ public sealed class SqliteConflictSettlement : IConflictSettlementStore
         // or one equal to the subject, skips this check and is still recorded as given.
         if (request.OtherUid is Guid other && other != request.SubjectUid
             && !Exists(connection, "SELECT 1 FROM app_user WHERE uid = ?1;", other)) {
-            return new ConflictSettlementOutcome(SettlementVerdict.RequestMismatch, currentName, currentName);
+            return new ConflictSettlementOutcome(SettlementVerdict.NotInConflict, currentName, currentName);
         }
 
         // Only a Valid verdict passes; the stored name is the normalised form, and the display
         // form keeps what the operator typed.
         if (Username.TryCreate(request.NewUsername, out Username proposed) != UsernameVerdict.Valid) {
             return new ConflictSettlementOutcome(
-                SettlementVerdict.UnacceptableName, currentName, currentName);
+                SettlementVerdict.NameInvalid, currentName, currentName);
         }
 
         // Free against the accounts that exist AND every username ever used.
         if (Exists(connection, "SELECT 1 FROM app_user WHERE username = ?1;", proposed.Normalised)
             || Exists(connection, "SELECT 1 FROM username_reservation WHERE username = ?1;", proposed.Normalised)) {
             return new ConflictSettlementOutcome(
-                SettlementVerdict.NameAlreadyTaken, currentName, currentName);
+                SettlementVerdict.NameNotAvailable, currentName, currentName);
         }
 
         SecurityRowStamp.Execute(connection,
@@ -193,7 +193,7 @@ VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8);",
                 stamp.BindDeviceAndTime(statement, 3, timestamps);
             });
 
-        Insert(connection, resolution, SettlementSubject.AccountNameClash, request,
+        Insert(connection, resolution, SettlementSubject.AccountClash, request,
             3,
             detail: currentName + " -> " + proposed.Normalised, userUid, at);
         return new ConflictSettlementOutcome(
@@ -211,22 +211,22 @@ VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8);",
         // as Unexpected before the replay check; a missing product after that is a RequestMismatch
         // instead.
         if (request.SubjectUid == Guid.Empty) {
-            return new ConflictSettlementOutcome(SettlementVerdict.Unexpected, Open, Open);
+            return new ConflictSettlementOutcome(SettlementVerdict.UnknownSubject, Open, Open);
         }
 
         // Replay comes before the product lookup, so a repeat request still reads the first answer
         // even if the product has since been removed.
-        if (IsSettled(connection, SettlementSubject.ProductCodeClash, request.SubjectUid)) {
+        if (IsSettled(connection, SettlementSubject.ProductClash, request.SubjectUid)) {
             return new ConflictSettlementOutcome(
                 SettlementVerdict.AlreadySettled, "KeptLocalProduct", "KeptLocalProduct");
         }
 
         // The local product must still be there; this is not a deletion.
         if (!Exists(connection, "SELECT 1 FROM product WHERE uid = ?1;", request.SubjectUid)) {
-            return new ConflictSettlementOutcome(SettlementVerdict.RequestMismatch, Open, Open);
+            return new ConflictSettlementOutcome(SettlementVerdict.NotInConflict, Open, Open);
         }
 
-        Insert(connection, resolution, SettlementSubject.ProductCodeClash, request,
+        Insert(connection, resolution, SettlementSubject.ProductClash, request,
             4,
             detail: "kept the local product; the arriving product was not written",
             userUid, at);

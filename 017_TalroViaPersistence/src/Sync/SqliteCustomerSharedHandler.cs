@@ -148,8 +148,7 @@ public sealed class SqliteCustomerSharedHandler : ISharedEntityHandler
         if (uid != row.Key.Uid)
         {
             throw new InvalidOperationException(FormattableString.Invariant(
-                $"A {table.Name} payload describes {uid:N} and arrived keyed {row.Key}. A body and its " +
-                $"envelope naming two rows is never applied to either."));
+                $"A {table.Name} payload describes {uid:N} and arrived keyed {row.Key}. A body and its envelope naming two rows is never applied to either."));
         }
 
         // Minted once and shared by the parent row and its children.
@@ -203,8 +202,7 @@ public sealed class SqliteCustomerSharedHandler : ISharedEntityHandler
                 Enumerable.Range(1, child.Columns.Count + 6)
                     .Select(i => FormattableString.Invariant($"?{i}")));
             SharedTableRows.Execute(connection, FormattableString.Invariant(
-                $"INSERT INTO {child.Name} ({columns}, device_ordinal, occurred_at_utc, sys_clock_utc, " +
-                $"boot_session_id, mono_ticks, time_confidence) VALUES ({holes});"),
+                $"INSERT INTO {child.Name} ({columns}, device_ordinal, occurred_at_utc, sys_clock_utc, boot_session_id, mono_ticks, time_confidence) VALUES ({holes});"),
                 statement =>
                 {
                     SharedTableRows.Bind(statement, values);

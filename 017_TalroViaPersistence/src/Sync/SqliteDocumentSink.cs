@@ -251,7 +251,7 @@ public sealed class SqliteDocumentSink : IDocumentSink
         foreach (var movement in movements)
         {
             // Movements without a 16-byte guid batch_uid are left out of the touched batches.
-            if (movement.Row?.Field("batch_uid") is { Kind: DocumentValueKind.Guid } value
+            if (movement.Row?.Field("batch_uid") is { Kind: DocumentValueKind.Blob } value
                 && value.Bytes.Length == 16)
             {
                 yield return new BatchPlacement(

@@ -64,17 +64,17 @@ public sealed class SqliteDocumentSource : IDocumentSource
     /// by the table's generic predicate.</summary>
     private static readonly Dictionary<(OplogEntityKind Kind, DocumentTable Table), string> SalesKindPredicates = new()
     {
-        [(OplogEntityKind.SaleVoid, DocumentTable.LedgerEntry)] = FormattableString.Invariant($"source_type = 2 AND reason = {VoidReversalReason} AND source_uid = (SELECT sale_uid FROM void_record WHERE uid = ?1) ORDER BY uid"),
-        [(OplogEntityKind.SaleVoid, DocumentTable.FinancialEntry)] = "document_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.SaleVoid, DocumentTable.LiquidityMovement)] = FormattableString.Invariant($"source_type = {SalesInvoiceFinancialSource} AND source_uid = ?1 ORDER BY uid"),
-        [(OplogEntityKind.SaleReturn, DocumentTable.LedgerEntry)] = FormattableString.Invariant($"source_type = {SaleReturnStockSource} AND source_uid IN {ReturnFamily} AND NOT (reason = {VoidReversalReason} AND source_uid IN (SELECT return_uid FROM return_void)) ORDER BY uid"),
-        [(OplogEntityKind.SaleReturn, DocumentTable.FinancialEntry)] = $"document_uid IN (?1, (SELECT replaces_return_uid FROM return_correction WHERE replacement_return_uid = ?1)) ORDER BY uid",
-        [(OplogEntityKind.SaleReturn, DocumentTable.LiquidityMovement)] = FormattableString.Invariant($"source_type = {SalesReturnFinancialSource} AND source_uid IN {ReturnFamily} ORDER BY uid"),
-        [(OplogEntityKind.ReturnVoid, DocumentTable.LedgerEntry)] = FormattableString.Invariant($"source_type = {SaleReturnStockSource} AND reason = {VoidReversalReason} AND source_uid = (SELECT return_uid FROM return_void WHERE uid = ?1) ORDER BY uid"),
-        [(OplogEntityKind.ReturnVoid, DocumentTable.FinancialEntry)] = "document_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.ReturnVoid, DocumentTable.LiquidityMovement)] = FormattableString.Invariant($"source_type = {ReturnVoidFinancialSource} AND source_uid = ?1 ORDER BY uid"),
-        [(OplogEntityKind.CustomerPayment, DocumentTable.FinancialEntry)] = "uid = ?1",
-        [(OplogEntityKind.CustomerPayment, DocumentTable.LiquidityMovement)] = FormattableString.Invariant($"source_type = {CustomerPaymentFinancialSource} AND source_uid = ?1 ORDER BY uid")
+        [(OplogEntityKind.SaleVoid, DocumentTable.StockLedger)] = FormattableString.Invariant($"source_type = 2 AND reason = {VoidReversalReason} AND source_uid = (SELECT sale_uid FROM void_record WHERE uid = ?1) ORDER BY uid"),
+        [(OplogEntityKind.SaleVoid, DocumentTable.PartyLedger)] = "document_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.SaleVoid, DocumentTable.FinancialLedger)] = FormattableString.Invariant($"source_type = {SalesInvoiceFinancialSource} AND source_uid = ?1 ORDER BY uid"),
+        [(OplogEntityKind.SaleReturn, DocumentTable.StockLedger)] = FormattableString.Invariant($"source_type = {SaleReturnStockSource} AND source_uid IN {ReturnFamily} AND NOT (reason = {VoidReversalReason} AND source_uid IN (SELECT return_uid FROM return_void)) ORDER BY uid"),
+        [(OplogEntityKind.SaleReturn, DocumentTable.PartyLedger)] = $"document_uid IN (?1, (SELECT replaces_return_uid FROM return_correction WHERE replacement_return_uid = ?1)) ORDER BY uid",
+        [(OplogEntityKind.SaleReturn, DocumentTable.FinancialLedger)] = FormattableString.Invariant($"source_type = {SalesReturnFinancialSource} AND source_uid IN {ReturnFamily} ORDER BY uid"),
+        [(OplogEntityKind.ReturnVoid, DocumentTable.StockLedger)] = FormattableString.Invariant($"source_type = {SaleReturnStockSource} AND reason = {VoidReversalReason} AND source_uid = (SELECT return_uid FROM return_void WHERE uid = ?1) ORDER BY uid"),
+        [(OplogEntityKind.ReturnVoid, DocumentTable.PartyLedger)] = "document_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.ReturnVoid, DocumentTable.FinancialLedger)] = FormattableString.Invariant($"source_type = {ReturnVoidFinancialSource} AND source_uid = ?1 ORDER BY uid"),
+        [(OplogEntityKind.CustomerPayment, DocumentTable.PartyLedger)] = "uid = ?1",
+        [(OplogEntityKind.CustomerPayment, DocumentTable.FinancialLedger)] = FormattableString.Invariant($"source_type = {CustomerPaymentFinancialSource} AND source_uid = ?1 ORDER BY uid")
     };
 
     /// <summary>The one predicate per table, over the kind's root uid.</summary>
@@ -82,37 +82,39 @@ public sealed class SqliteDocumentSource : IDocumentSource
     {
         [DocumentTable.Sale] = "uid = ?1",
         [DocumentTable.SaleLine] = "sale_uid = ?1 ORDER BY line_no",
-        [DocumentTable.SaleLineLot] = "sale_line_uid IN (SELECT uid FROM sale_line WHERE sale_uid = ?1) ORDER BY sale_line_uid, ordinal",
-        [DocumentTable.SaleLineDiscount] = "sale_uid = ?1 ORDER BY line_no",
-        [DocumentTable.SaleTax] = "sale_uid = ?1",
-        [DocumentTable.SaleCostAllocation] = "sale_uid = ?1",
-        [DocumentTable.SaleSerial] = "sale_uid = ?1 ORDER BY position",
-        [DocumentTable.LedgerEntry] = VoidlessStock,
-        [DocumentTable.FinancialEntry] = "document_uid = ?1 ORDER BY uid",
-        [DocumentTable.LiquidityMovement] = "source_type = 2 AND source_uid = ?1 ORDER BY uid",
+        [DocumentTable.SaleLineTax] = "sale_line_uid IN (SELECT uid FROM sale_line WHERE sale_uid = ?1) ORDER BY sale_line_uid, uid",
+        [DocumentTable.Payment] = "sale_uid = ?1 ORDER BY line_no",
+        [DocumentTable.CreditApproval] = "sale_uid = ?1",
+        [DocumentTable.CreditInvoice] = "sale_uid = ?1",
+        [DocumentTable.TradeIn] = "sale_uid = ?1 ORDER BY position",
+        [DocumentTable.SalesCommissionEntry] = "source_uid = ?1 ORDER BY uid",
+        [DocumentTable.SalesCommissionCarry] = "sale_uid = ?1 ORDER BY uid",
+        [DocumentTable.StockLedger] = VoidlessStock,
+        [DocumentTable.PartyLedger] = "document_uid = ?1 ORDER BY uid",
+        [DocumentTable.FinancialLedger] = "source_type = 2 AND source_uid = ?1 ORDER BY uid",
         [DocumentTable.VoidRecord] = "uid = ?1",
-        [DocumentTable.BillLine] = "bill_uid = ?1 ORDER BY line_no",
-        [DocumentTable.Bill] = "uid = ?1",
-        [DocumentTable.BillSettlement] = "bill_uid = ?1 ORDER BY uid",
-        [DocumentTable.Customer] = "uid = ?1",
-        [DocumentTable.SaleReturn] = "uid = ?1",
-        [DocumentTable.SaleReturnLine] = "return_uid = ?1 ORDER BY line_no",
-        [DocumentTable.CustomerPayment] = "uid = ?1",
-        [DocumentTable.PaymentAllocation] = "payment_uid = ?1 ORDER BY uid",
-        [DocumentTable.SalePayment] = "uid = ?1",
+        [DocumentTable.PurchaseBillLine] = "bill_uid = ?1 ORDER BY line_no",
+        [DocumentTable.TradeInSeller] = "bill_uid = ?1 ORDER BY uid",
+        [DocumentTable.PurchaseBill] = "uid = ?1",
+        [DocumentTable.PurchaseReturn] = "uid = ?1",
+        [DocumentTable.PurchaseReturnLine] = "return_uid = ?1 ORDER BY line_no",
+        [DocumentTable.SupplierPayment] = "uid = ?1",
+        [DocumentTable.Expense] = "uid = ?1",
+        [DocumentTable.CostFoldRun] = "uid = ?1",
+        [DocumentTable.StoreCreditEntry] = "uid = ?1",
+        [DocumentTable.ReturnSettlement] = "return_uid = ?1 ORDER BY line_no",
+        [DocumentTable.KhataDocument] = "uid = ?1",
+        [DocumentTable.SupplierPaymentAllocation] = "payment_uid = ?1 ORDER BY uid",
+        [DocumentTable.AccountTransfer] = "uid = ?1",
+        [DocumentTable.ExpenseVoid] = "uid = ?1",
         [DocumentTable.CustomerRefund] = "uid = ?1",
-        [DocumentTable.CreditAllocation] = "(document_uid = ?1 OR document_uid IN (SELECT return_uid FROM exchange_link WHERE sale_uid = ?1)) ORDER BY uid",
-        [DocumentTable.ReturnCreditSettlement] = "source_uid = ?1 ORDER BY uid",
-        [DocumentTable.ReturnValueLedger] = "sale_uid = ?1 ORDER BY uid",
-        [DocumentTable.ReturnHeader] = "uid = ?1",
-        [DocumentTable.ReturnExchange] = "uid = ?1",
-        [DocumentTable.VoidReversalRecord] = "void_uid = ?1",
+        [DocumentTable.StoreCreditMovement] = "(document_uid = ?1 OR document_uid IN (SELECT return_uid FROM exchange_link WHERE sale_uid = ?1)) ORDER BY uid",
+        [DocumentTable.ReturnDocument] = "uid = ?1",
+        [DocumentTable.ExchangeLink] = "return_uid = ?1",
+        [DocumentTable.SaleCorrection] = "void_uid = ?1",
         [DocumentTable.ReturnVoid] = "uid = ?1",
         [DocumentTable.ReturnLine] = "return_uid = ?1 ORDER BY line_no",
-        [DocumentTable.ReturnConditionQuantity] = "return_uid = ?1 ORDER BY line_no",
         [DocumentTable.ReturnCorrection] = "replacement_return_uid = ?1",
-        [DocumentTable.ReturnConditionAllocation] = "return_uid = ?1",
-        [DocumentTable.ReturnRefund] = "uid = ?1",
         [DocumentTable.GoodsReceipt] = "uid = ?1",
         [DocumentTable.GoodsReceiptLine] = "receipt_uid = ?1 ORDER BY line_no",
         [DocumentTable.PurchaseBillReceipt] = "bill_uid = ?1 ORDER BY uid",
@@ -121,10 +123,8 @@ public sealed class SqliteDocumentSource : IDocumentSource
         [DocumentTable.AdjustmentLine] = "document_uid = ?1 ORDER BY line_no",
         [DocumentTable.Batch] = "uid IN (SELECT batch_uid FROM adjustment_line WHERE document_uid = ?1 AND batch_uid IS NOT NULL) ORDER BY uid",
         [DocumentTable.BatchEvent] = "uid = ?1",
-        [DocumentTable.TransferHeader] = "uid = ?1",
-        [DocumentTable.TransferLine] = "uid = ?1",
-        [DocumentTable.RegisterSummary] = "uid = ?1",
-        [DocumentTable.RegisterDeclaration] = "uid = ?1",
+        [DocumentTable.AdjustmentDocument] = "uid = ?1",
+        [DocumentTable.TransferEvent] = "uid = ?1",
         [DocumentTable.CashMovement] = "uid IN (SELECT cash_movement_uid FROM supplier_payment WHERE uid = ?1) ORDER BY uid"
     };
 
@@ -132,41 +132,41 @@ public sealed class SqliteDocumentSource : IDocumentSource
     /// table's generic one. Keyed by kind AND table.</summary>
     private static readonly Dictionary<(OplogEntityKind Kind, DocumentTable Table), string> KindPredicates = new()
     {
-        [(OplogEntityKind.CashPayout, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.CashDrop, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.ExpenseVoid, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.Expense, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.CashPayout, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.CashDrop, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.ExpenseVoid, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.Expense, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
         [(OplogEntityKind.BillConfirm, DocumentTable.GoodsReceipt)] = $"operation_uid = {BillOperation}",
         [(OplogEntityKind.BillConfirm, DocumentTable.GoodsReceiptLine)] =
             $"receipt_uid IN (SELECT uid FROM goods_receipt WHERE operation_uid = {BillOperation}) ORDER BY receipt_uid, line_no",
-        [(OplogEntityKind.BillConfirm, DocumentTable.LedgerEntry)] = $"(source_uid = ?1 OR source_uid IN (SELECT uid FROM goods_receipt WHERE operation_uid = {BillOperation})) ORDER BY uid",
-        [(OplogEntityKind.BillConfirm, DocumentTable.FinancialEntry)] = "document_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.BillConfirm, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.BillConfirm, DocumentTable.StockLedger)] = $"(source_uid = ?1 OR source_uid IN (SELECT uid FROM goods_receipt WHERE operation_uid = {BillOperation})) ORDER BY uid",
+        [(OplogEntityKind.BillConfirm, DocumentTable.PartyLedger)] = "document_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.BillConfirm, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
         [(OplogEntityKind.BillVoid, DocumentTable.GoodsReceiptVoid)] = $"operation_uid = {BillVoidOperation}",
-        [(OplogEntityKind.BillVoid, DocumentTable.LedgerEntry)] = $"(source_uid = ?1 OR source_uid IN (SELECT uid FROM goods_receipt_void WHERE operation_uid = {BillVoidOperation})) ORDER BY uid",
-        [(OplogEntityKind.BillVoid, DocumentTable.FinancialEntry)] = $"uid = (SELECT ledger_entry_uid FROM purchase_bill_void WHERE uid = ?1)",
-        [(OplogEntityKind.BillVoid, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.ProcurementStock, DocumentTable.LedgerEntry)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.ProcurementStock, DocumentTable.FinancialEntry)] = "document_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.ProcurementStock, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.SupplierPayment, DocumentTable.FinancialEntry)] = "document_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.SupplierPayment, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.CustomerRefund, DocumentTable.FinancialEntry)] = $"uid = (SELECT ledger_entry_uid FROM customer_refund WHERE uid = ?1)",
-        [(OplogEntityKind.CustomerRefund, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.BillVoid, DocumentTable.StockLedger)] = $"(source_uid = ?1 OR source_uid IN (SELECT uid FROM goods_receipt_void WHERE operation_uid = {BillVoidOperation})) ORDER BY uid",
+        [(OplogEntityKind.BillVoid, DocumentTable.PartyLedger)] = $"uid = (SELECT ledger_entry_uid FROM purchase_bill_void WHERE uid = ?1)",
+        [(OplogEntityKind.BillVoid, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.ProcurementStock, DocumentTable.StockLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.ProcurementStock, DocumentTable.PartyLedger)] = "document_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.ProcurementStock, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.SupplierPayment, DocumentTable.PartyLedger)] = "document_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.SupplierPayment, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.CustomerRefund, DocumentTable.PartyLedger)] = $"uid = (SELECT ledger_entry_uid FROM customer_refund WHERE uid = ?1)",
+        [(OplogEntityKind.CustomerRefund, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
         [(OplogEntityKind.CustomerRefund, DocumentTable.CashMovement)] = $"uid IN (SELECT cash_movement_uid FROM customer_refund WHERE uid = ?1) ORDER BY uid",
-        [(OplogEntityKind.SaleVoid, DocumentTable.CreditAllocation)] = "document_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.ReturnVoid, DocumentTable.CreditAllocation)] = "document_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.GoodsReceipt, DocumentTable.LedgerEntry)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.StockCount, DocumentTable.LedgerEntry)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.SaleVoid, DocumentTable.StoreCreditMovement)] = "document_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.ReturnVoid, DocumentTable.StoreCreditMovement)] = "document_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.GoodsReceipt, DocumentTable.StockLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.StockCount, DocumentTable.StockLedger)] = "source_uid = ?1 ORDER BY uid",
         [(OplogEntityKind.GoodsReceipt, DocumentTable.Batch)] = "receipt_uid = ?1 ORDER BY uid",
         [(OplogEntityKind.BillConfirm, DocumentTable.Batch)] =
             $"(receipt_uid = ?1 OR receipt_uid IN (SELECT uid FROM goods_receipt WHERE operation_uid = {BillOperation}))" +
             $" ORDER BY uid",
         [(OplogEntityKind.BatchCorrection, DocumentTable.Batch)] =
             "uid = (SELECT batch_uid FROM batch_event WHERE uid = ?1)",
-        [(OplogEntityKind.StockAdjustment, DocumentTable.LedgerEntry)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.StockAdjustment, DocumentTable.LiquidityMovement)] = "source_uid = ?1 ORDER BY uid",
-        [(OplogEntityKind.TransferConfirm, DocumentTable.LedgerEntry)] = "source_uid = (SELECT transfer_uid FROM transfer_event WHERE uid = ?1) ORDER BY uid"
+        [(OplogEntityKind.StockAdjustment, DocumentTable.StockLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.StockAdjustment, DocumentTable.FinancialLedger)] = "source_uid = ?1 ORDER BY uid",
+        [(OplogEntityKind.TransferConfirm, DocumentTable.StockLedger)] = "source_uid = (SELECT transfer_uid FROM transfer_event WHERE uid = ?1) ORDER BY uid"
     };
 
     /// <summary>
@@ -187,18 +187,18 @@ public sealed class SqliteDocumentSource : IDocumentSource
         // predicate or the generic one.
         return table switch
         {
-            DocumentTable.SerialAvailability => kind != OplogEntityKind.SerialMovement
+            DocumentTable.SerialEvent => kind != OplogEntityKind.SerialMovement
                 ? DocumentIsRoot
                 : "operation_uid = (SELECT operation_uid FROM serial_event WHERE uid = ?1) ORDER BY uid",
 
             // A bill reads the serials of every receipt posted under its operation.
-            DocumentTable.GoodsReceiptSerial => kind != OplogEntityKind.BillConfirm
+            DocumentTable.GoodsReceiptLineUnit => kind != OplogEntityKind.BillConfirm
                 ? "line_uid IN (SELECT uid FROM goods_receipt_line WHERE receipt_uid = ?1) ORDER BY line_uid, serial_uid"
                 : "line_uid IN (SELECT uid FROM goods_receipt_line WHERE receipt_uid IN (SELECT uid FROM goods_receipt WHERE operation_uid = (SELECT operation_uid FROM purchase_bill WHERE uid = ?1))) ORDER BY line_uid, serial_uid",
 
-            DocumentTable.SerialUnit =>
+            DocumentTable.Serial =>
                 "uid IN " + DocumentUnits(kind) + " ORDER BY uid",
-            DocumentTable.SerialEvent =>
+            DocumentTable.SerialCode =>
                 "serial_uid IN " + DocumentUnits(kind) + " ORDER BY serial_uid, position",
             _ => null
         };
@@ -218,7 +218,7 @@ public sealed class SqliteDocumentSource : IDocumentSource
         // voidless filter "source_type = 2 AND source_uid = ?1 AND reason <> 4 ORDER BY uid"
         // becomes the same text without " ORDER BY uid". A trailing ORDER BY cannot sit inside the
         // IN subquery, so it must be cut away.
-        var stock = KindPredicate(kind, DocumentTable.LedgerEntry) ?? Predicates[DocumentTable.LedgerEntry];
+        var stock = KindPredicate(kind, DocumentTable.StockLedger) ?? Predicates[DocumentTable.StockLedger];
         // LastIndexOf cuts only the final ORDER BY. Every predicate here puts its ordering at the
         // end, so any earlier text, subqueries included, stays whole.
         var orderAt = stock.LastIndexOf(" ORDER BY", StringComparison.Ordinal);

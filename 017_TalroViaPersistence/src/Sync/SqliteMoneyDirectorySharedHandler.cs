@@ -81,7 +81,7 @@ public sealed class SqliteMoneyDirectorySharedHandler : ISharedEntityHandler
     /// <summary>Category first, so a category whose parent has not yet arrived is deferred.</summary>
     public static IReadOnlyList<SharedTable> CarriedTables { get; } = [Category, Account];
 
-    public SharedEntityKind Kind => SharedEntityKind.MoneyDirectoryRows;
+    public SharedEntityKind Kind => SharedEntityKind.MoneyDirectory;
 
     public IReadOnlyList<SharedManifestEntry> Manifest() =>
         Rows().Select(row => new SharedManifestEntry(Kind, SharedEntityKey.ForUid(row.Uid),
@@ -210,7 +210,7 @@ public sealed class SqliteMoneyDirectorySharedHandler : ISharedEntityHandler
             // When no other local row holds the code, Guid.Empty is reported as the holder. This
             // happens when the clash was on the primary key itself.
             return new SharedRefusal(Kind, uid, holder.Count > 0 ? holder[0] : Guid.Empty, code,
-                SharedRefusalReason.Duplicate);
+                SharedRefusalReason.DirectoryClash);
         }
 
         var name = values[AccountNameColumn] as string ?? string.Empty;
@@ -236,7 +236,7 @@ public sealed class SqliteMoneyDirectorySharedHandler : ISharedEntityHandler
         // Guid.Empty is reported when neither the key nor the name matched a different local
         // account.
         return new SharedRefusal(Kind, uid, collidesBy.Count > 0 ? collidesBy[0] : Guid.Empty, name,
-            SharedRefusalReason.Duplicate);
+            SharedRefusalReason.DirectoryClash);
     }
 
     /// <summary>

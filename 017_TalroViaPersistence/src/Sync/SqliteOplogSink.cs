@@ -142,7 +142,7 @@ public sealed class SqliteOplogSink : IOplogSink
             // Any placement other than inserted, already held or conflicted refuses the whole
             // chunk, and Atomically then rolls back everything written so far.
             if (!Place(connection, operation, ref applied, ref alreadyHeld, ref clamped, conflicts))
-                return ChunkApplyResult.Refused(ChunkRejection.CoordinateMalformed);
+                return ChunkApplyResult.Refused(ChunkRejection.Impossible);
         }
 
         // What cannot be placed against a missing parent is held here rather
@@ -163,7 +163,7 @@ public sealed class SqliteOplogSink : IOplogSink
         foreach (var operation in Releasable(connection, deferrals, chunk))
         {
             if (!Place(connection, operation, ref applied, ref alreadyHeld, ref clamped, conflicts))
-                return ChunkApplyResult.Refused(ChunkRejection.CoordinateMalformed);
+                return ChunkApplyResult.Refused(ChunkRejection.Impossible);
             // The deferral row is released only after placement succeeds; a refusal rolls back the
             // release together with everything else.
             deferrals.Release(operation.Coordinate);
@@ -334,7 +334,7 @@ public sealed class SqliteOplogSink : IOplogSink
             // Only movements that carry a 16-byte big-endian GUID batch_uid are reported as
             // touched batches.
             var batch = movement.Row?.Field("batch_uid");
-            if (batch is { Kind: DocumentValueKind.Guid, Bytes.Length: 16 })
+            if (batch is { Kind: DocumentValueKind.Blob, Bytes.Length: 16 })
             {
                 touched.Add(new BatchPlacement(
                     new Guid(batch.Value.Bytes.Span, bigEndian: true),

@@ -47,9 +47,9 @@ public sealed class SqlitePendingWorkQuery : IPendingWorkQuery
             {
                 // The parameters bind enum values as integers, so they must match the stored kind,
                 // state and auth_state columns.
-                raw.sqlite3_bind_int(statement, 1, (int)OutboxState.Sent);
+                raw.sqlite3_bind_int(statement, 1, (int)OutboxState.Done);
                 raw.sqlite3_bind_int(statement, 2, (int)OutboxKind.LanUpstream);
-                raw.sqlite3_bind_int(statement, 3, (int)NodeAuthState.Authorized);
+                raw.sqlite3_bind_int(statement, 3, (int)TalroVia.Persistence.Device.DeviceAuthState.Authorised);
             },
             ReadRow));
 
@@ -76,9 +76,9 @@ public sealed class SqlitePendingWorkQuery : IPendingWorkQuery
 
     /// <summary>The honest reason for an unfinished outbox group.</summary>
     public static PendingWorkReason ReasonFor(OutboxState state, int attempts)
-        => state == OutboxState.Failed ? PendingWorkReason.PendingAttention
-            : attempts <= 0 ? PendingWorkReason.PendingNeverSeen
-            : PendingWorkReason.PendingRetrying;
+        => state == OutboxState.Failed ? PendingWorkReason.SetAside
+            : attempts <= 0 ? PendingWorkReason.NotYetAttempted
+            : PendingWorkReason.Retrying;
 
     /// <summary>
     /// Column order must follow the SELECT list: kind, count, oldest time, attempts, state.

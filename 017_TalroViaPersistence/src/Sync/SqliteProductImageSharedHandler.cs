@@ -38,7 +38,7 @@ public sealed class SqliteProductImageSharedHandler : ISharedEntityHandler
             return (0, 0);
         }
         var held = new HashSet<string>();
-        foreach (var hash in pictures.Held().Select(each => each.Hash))
+        foreach (var hash in pictures.Held().Select(each => each.Item2))
         {
             held.Add(hash);
         }
@@ -97,8 +97,8 @@ public sealed class SqliteProductImageSharedHandler : ISharedEntityHandler
         // centre cannot supply.
         result.AddRange(
             pictures.Held()
-                .Where(held => wanted.Contains(held.Hash))
-                .Select(held => new SharedManifestEntry(SharedEntityKind.ProductImage, SharedEntityKey.ForUid(held.Uid), ProductImageIdentity.ManifestHashOf(held.Hash))));
+                .Where(held => wanted.Contains(held.Item2))
+                .Select(held => new SharedManifestEntry(SharedEntityKind.ProductImage, SharedEntityKey.ForUid(held.Item1), ProductImageIdentity.ManifestHashOf(held.Item2))));
         return result;
     }
 
@@ -122,7 +122,7 @@ public sealed class SqliteProductImageSharedHandler : ISharedEntityHandler
             }
             // Whatever bytes this centre holds for that uid, regardless of whether some product
             // row still names its hash.
-            result.AddRange(pictures.Read(
+            result.AddRange(pictures.Read<IReadOnlyList<SharedRow>>(
                 c => CatalogRead.Many(
                     c,
                     "SELECT uid, hash, media_type, byte_length, data FROM product_image WHERE uid = ?1;",
@@ -187,7 +187,7 @@ public sealed class SqliteProductImageSharedHandler : ISharedEntityHandler
                 row.Key.Uid,
                 Guid.Empty,
                 ProductImageIdentity.ForAudit(hash),
-                SharedRefusalReason.Malformed);
+                SharedRefusalReason.ContentMismatch);
         }
         // Only the hash, media type and bytes are passed on; the carried uid and length were used
         // for checking and are not stored separately.

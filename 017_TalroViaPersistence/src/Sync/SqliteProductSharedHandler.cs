@@ -233,7 +233,7 @@ public sealed class SqliteProductSharedHandler : ISharedEntityHandler
             }
         }
         return new SharedRefusal(Kind, uid, other,
-            other != Guid.Empty ? sku : name, SharedRefusalReason.NaturalKeyTaken);
+            other != Guid.Empty ? sku : name, SharedRefusalReason.NaturalKeyClash);
     }
 
     private void ReplaceChildren(Guid productUid, SharedRowCodec.Reader reader,

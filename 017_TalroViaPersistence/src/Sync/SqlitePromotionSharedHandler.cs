@@ -266,7 +266,7 @@ public sealed partial class SqlitePromotionSharedHandler : ISharedEntityHandler
         uid,
         Guid.Empty,
         header[NameColumn] as string ?? string.Empty,
-        SharedRefusalReason.ConstraintViolation);
+        SharedRefusalReason.PromotionIncomplete);
 
     /// <summary>
     /// The links held locally for a promotion, counted and folded into one digest the
@@ -289,6 +289,29 @@ public sealed partial class SqlitePromotionSharedHandler : ISharedEntityHandler
                 return 0;
             });
         return (count, SharedRowCodec.ContentHash(writer.ToArray()));
+    }
+
+    /// <summary>
+    /// The key one part travels under: part 0 is the promotion's own uid, so a promotion that fits
+    /// one body keeps its name; every later part takes a name derived from the uid and the part
+    /// number alone, the same on every device.
+    /// </summary>
+    private static Guid PartKey(Guid uid, int part)
+    {
+        if (part == 0)
+        {
+            return uid;
+        }
+
+        Span<byte> seed = stackalloc byte[20];
+        uid.TryWriteBytes(seed[..16], bigEndian: true, out _);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(seed[16..], part);
+        Span<byte> digest = stackalloc byte[32];
+        System.Security.Cryptography.SHA256.HashData(seed, digest);
+        // Version 8 (name-derived, RFC 9562) and the RFC variant bits, so the key reads as a uid.
+        digest[6] = (byte)((digest[6] & 0x0F) | 0x80);
+        digest[8] = (byte)((digest[8] & 0x3F) | 0x80);
+        return new Guid(digest[..16], bigEndian: true);
     }
 
     /// <summary>

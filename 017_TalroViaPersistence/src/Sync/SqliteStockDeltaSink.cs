@@ -70,7 +70,7 @@ public sealed class SqliteStockDeltaSink : IStockDeltaSink
         // ledger row, so the totals stay untouched and a redelivery cannot count twice.
         if (!rows.WriteRow(row))
         {
-            return StockDeltaOutcome.ReferenceMissing;
+            return StockDeltaOutcome.AlreadyApplied;
         }
 
         (long value, long quantity) = Position(delta.ProductUid, delta.LocationUid);

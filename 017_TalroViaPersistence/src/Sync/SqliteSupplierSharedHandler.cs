@@ -124,8 +124,7 @@ public sealed class SqliteSupplierSharedHandler : ISharedEntityHandler
         if (uid != row.Key.Uid)
         {
             throw new InvalidOperationException(FormattableString.Invariant(
-                $"A supplier payload describes {uid:N} and arrived keyed {row.Key}. " +
-                $"A body and its envelope naming two rows is never applied to either."));
+                $"A supplier payload describes {uid:N} and arrived keyed {row.Key}. A body and its envelope naming two rows is never applied to either."));
         }
 
         // One timestamp is taken per write, so the device and time columns bound after the

@@ -46,7 +46,7 @@ public sealed class SqliteUpstreamSettlement
     {
         // A device that isn't a branch has no peers of its own, so without a heard peer it has
         // nothing to settle.
-        if (role != BranchRole.Branch && peer is null)
+        if (role != BranchRole.Coordinator && peer is null)
         {
             return default;
         }
@@ -67,7 +67,7 @@ public sealed class SqliteUpstreamSettlement
         {
             cursors.Advance(
                 new TalroVia.Core.Sync.OplogCoordinate(heard.DeviceOrdinal, heard.InstallEpoch, acknowledgedThrough),
-                SyncDirection.Upstream,
+                SyncDirection.Outbound,
                 atUtc);
         }
 
@@ -78,7 +78,7 @@ public sealed class SqliteUpstreamSettlement
         // the shared head.
         var acknowledged = UpstreamDischarge.AcknowledgedByAll(
             expected,
-            peerExpect => cursors.Read(peerExpect.DeviceOrdinal, peerExpect.InstallEpoch, SyncDirection.Upstream).Seq);
+            peerExpect => cursors.Read(peerExpect.DeviceOrdinal, peerExpect.InstallEpoch, SyncDirection.Outbound).Seq);
 
         var self_ = new StreamIdentity(self.Ordinal, self.InstallEpoch);
         var outbox = new OutboxRepository(connection);
@@ -94,7 +94,7 @@ public sealed class SqliteUpstreamSettlement
                 continue;
             }
 
-            if (!LanUpstreamItem.TryDecode(item.Payload, ref decoded))
+            if (!LanUpstreamItem.TryDecode(item.Payload, out decoded))
             {
                 // A payload that won't decode is counted as outstanding and left in the outbox,
                 // never removed.
@@ -126,7 +126,7 @@ public sealed class SqliteUpstreamSettlement
         DeviceRegistry registry,
         Guid branchUid)
     {
-        if (role != BranchRole.Branch)
+        if (role != BranchRole.Coordinator)
         {
             return peer is { } heard ? [heard] : Array.Empty<ExpectedPeer>();
         }

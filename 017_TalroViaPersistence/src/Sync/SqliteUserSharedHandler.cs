@@ -25,7 +25,7 @@ namespace TalroVia.Persistence.Sync
     /// <para>
     /// <b>Two usernames for one uid.</b> A row arriving under a username this database
     /// already holds for a <i>different</i> uid is refused outright and named, rather than
-    /// copied and silently doubling one name; see <see cref="SharedRefusalReason.ContentClash"/>.
+    /// copied and silently doubling one name; see <see cref="SharedRefusalReason.ContentMismatch"/>.
     /// </para>
     /// <para>
     /// <b>Older shapes, read into one comparable shape.</b> A user row arriving in an older
@@ -240,7 +240,7 @@ namespace TalroVia.Persistence.Sync
             // reported.
             Guid? holder = UidHolding(username);
             return holder is null || holder.Value == arriving ? null
-                : new SharedRefusal(Kind, arriving, holder.Value, username, SharedRefusalReason.ContentClash);
+                : new SharedRefusal(Kind, arriving, holder.Value, username, SharedRefusalReason.ContentMismatch);
         }
 
         /// <summary>Whether this database holds the given uid.</summary>

@@ -284,11 +284,11 @@ VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8, ?9, ?10, ?11);";
         var incidents = new SqliteSyncIncidentLog(connection, ids);
         // The incident is keyed by reason, peer and customer, so reapplying the same row records
         // it only once.
-        if (!incidents.AlreadyRecorded(SyncIncidentReason.TradeInSellerDiverged, peerDeviceOrdinal, customerUid))
+        if (!incidents.AlreadyRecorded(SyncIncidentReason.SellerLinkConflict, peerDeviceOrdinal, customerUid))
         {
             incidents.Record(new SyncIncident(
-                SyncIncidentKind.Truth,
-                SyncIncidentReason.TradeInSellerDiverged,
+                SyncIncidentKind.ImpossibleStateDisclosed,
+                SyncIncidentReason.SellerLinkConflict,
                 peerDeviceOrdinal,
                 customerUid,
                 detectedAtUtc));
@@ -322,7 +322,7 @@ VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8, ?9, ?10, ?11);";
 
     private static long Number(DocumentRow row, string column)
     {
-        if (row.Field(column) is { Kind: DocumentValueKind.Integer } value)
+        if (row.Field(column) is { Kind: DocumentValueKind.Number } value)
         {
             return value.Number;
         }

@@ -117,7 +117,7 @@ public static class TrainingMode
     /// <param name="monotonicTime">The boot-epoch clock the copy's freshness duty runs on #R8.</param>
     /// <returns>Whether the intent file was written.</returns>
     public static bool Enter(string liveFolder, string liveDatastorePath, IMonotonicTime monotonicTime)
-        => Enter(liveFolder, liveDatastorePath, monotonicTime, TrainingEntryMode.RestartFresh).Applied;
+        => Enter(liveFolder, liveDatastorePath, monotonicTime, TrainingEntryMode.Refresh).Applied;
 
     /// <summary>
     /// Turns training mode on, either discarding the old sandbox or resuming it.
@@ -142,7 +142,7 @@ public static class TrainingMode
         ArgumentNullException.ThrowIfNull(monotonicTime);
         // Any other value, including an undefined cast integer, is refused before anything is
         // created or deleted.
-        if (mode is not (TrainingEntryMode.RestartFresh or TrainingEntryMode.Resume))
+        if (mode is not (TrainingEntryMode.Refresh or TrainingEntryMode.Resume))
         {
             throw new ArgumentOutOfRangeException(nameof(mode));
         }
@@ -165,7 +165,7 @@ public static class TrainingMode
         {
             // A failed snapshot returns before the intent file is written, so the next launch
             // still opens the live datastore.
-            return new TrainingEntryResult(TrainingEntryOutcome.FreshnessFailed, copied.Failure);
+            return new TrainingEntryResult(TrainingEntryOutcome.CopyFailed, copied.Failure);
         }
 
         // A copied sandbox's series are marked, so a printed TRN number and a live one can never be the indistinguishable pair #A29 exists to prevent.
@@ -278,12 +278,12 @@ public static class TrainingMode
         {
             // Resume never creates a sandbox; a missing or unreadable copy is refused instead of
             // falling back to a fresh one.
-            return TrainingEntryResult.Refused(TrainingEntryOutcome.NothingToResume);
+            return TrainingEntryResult.Refused(TrainingEntryOutcome.RefusedNothingToResume);
         }
 
         if (!ReconcilePepper(liveFolder, trainingFolder))
         {
-            return TrainingEntryResult.Refused(TrainingEntryOutcome.PepperMismatch);
+            return TrainingEntryResult.Refused(TrainingEntryOutcome.RefusedPepperDiffers);
         }
 
         // As in a fresh entry, the intent file is written only after every check has passed.

@@ -1,6 +1,5 @@
 using TalroVia.Application.Onboarding.Access;
 using TalroVia.Core.Formatting;
-using TalroVia.Presentation.Access.Readiness;
 using TalroVia.Presentation.Help;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.ViewModels;

@@ -11,8 +11,6 @@ using TalroVia.Application.Interchange.Products;
 using TalroVia.Core;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Inventory;
-using TalroVia.Presentation.Resources;
-using TalroVia.Presentation.Ui;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 using AvaloniaBrush = Avalonia.Media.IBrush;

@@ -1,16 +1,11 @@
 using System.Collections.ObjectModel;
 using TalroVia.Application.Interchange.Products;
-using TalroVia.Application.People;
 using TalroVia.Application.Security;
-using TalroVia.Application.Services;
-using TalroVia.Application.Time;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Fiduciary;
 using TalroVia.Core.Interchange;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Purchases;
 using TalroVia.Presentation.Setup;
-using TalroVia.Presentation.Theming;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Features.Interchange;

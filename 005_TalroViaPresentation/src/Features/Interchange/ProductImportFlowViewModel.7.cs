@@ -1,14 +1,9 @@
 using Avalonia.Media;
-using TalroVia.Application.Caching;
 using TalroVia.Application.Interchange;
-using TalroVia.Application.Interchange.Modes;
 using TalroVia.Application.Interchange.Products;
-using TalroVia.Application.Mobile;
-using TalroVia.Application.Workspaces;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
-using TalroVia.Presentation.Portability;
 using TalroVia.Presentation.Purchases;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;

@@ -1,11 +1,7 @@
 using Avalonia.Threading;
-using TalroVia.Application.Operations;
-using TalroVia.Application.Interchange.Patterns;
 using TalroVia.Application.Interchange.Products;
-using TalroVia.Application.RemoteAccess;
 using TalroVia.Application.Security;
 using TalroVia.Core.Interchange;
-using TalroVia.Presentation.Features.RemoteAccess;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Features.Interchange;

@@ -3,8 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
-using TalroVia.Application.Abstractions;
-using TalroVia.Application.Features.Interchange;
 using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Features.Interchange;
 [EditionFeature(Feature.CatalogInterchange)]

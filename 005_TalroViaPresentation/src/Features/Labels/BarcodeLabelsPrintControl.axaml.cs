@@ -1,7 +1,5 @@
 using Avalonia.Controls;
-using TalroVia.Core.Barcodes;
 using TalroVia.Core.Input;
-using TalroVia.Presentation.Shared.Brand;
 
 
 namespace TalroVia.Presentation.Features.Labels;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using TalroVia.Core.Input;
-using TalroVia.Core.Ui;
 
 
 namespace TalroVia.Presentation.Features.Labels;

@@ -5,7 +5,6 @@ using TalroVia.Application.Inventory;
 using TalroVia.Application.Printing;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Printing;
 using TalroVia.Core.Search;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Licensing;

@@ -1,14 +1,7 @@
 using System;
 using Avalonia.Media;
 using FluentIcons.Common;
-using TalroVia.Application.Catalog.Items;
-using TalroVia.Core.Barcodes;
 using TalroVia.Core.Input;
-using TalroVia.Core.Media.Quagga;
-using TalroVia.Core.Ui;
-using TalroVia.Core.Ui.Toasts;
-using TalroVia.Presentation.Shared.Brand;
-using TalroVia.Presentation.Shared.Messenger.Messages;
 
 namespace TalroVia.Presentation.Features.Labels;
 

@@ -10,7 +10,6 @@ using TalroVia.Application.Printing;
 using TalroVia.Application.Security;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Model;
 using TalroVia.Presentation.ViewModels;
 
 /// <summary>

@@ -7,7 +7,6 @@ using System.Linq;
 using TalroVia.Application.Printing;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Model;
 using TalroVia.Presentation.Receipts;
 using TalroVia.Presentation.ViewModels;
 

@@ -6,12 +6,8 @@ using Avalonia.Media;
 using Avalonia.VisualTree;
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
-using TalroVia.Application.Services.Products;
-using TalroVia.Core.Barcodes;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Sales;
-using TalroVia.Presentation.Services;
-using TalroVia.Presentation.Shell;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Features.Labels;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using TalroVia.Core.Abstractions;
-using TalroVia.Core.Entities;
 using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Features.Promotions;

@@ -9,7 +9,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
-using TalroVia.Presentation.Icons;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Features.Promotions;

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using TalroVia.Core.Editions;
-using TalroVia.Presentation.Features.ReceiptSettings.ViewModels;
 
 namespace TalroVia.Presentation.Features.ReceiptSettings;
 

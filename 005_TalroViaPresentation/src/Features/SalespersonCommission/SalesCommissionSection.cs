@@ -8,7 +8,6 @@ using TalroVia.Application.Settings;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
-using TalroVia.Presentation.Features.Home;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Setup;
 using TalroVia.Presentation.ViewModels;

@@ -1,8 +1,6 @@
 using TalroVia.Application.SalespersonCommission;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Logging;
-using TalroVia.Presentation.Notifications;
 using TalroVia.Presentation.ViewModels;
 namespace TalroVia.Presentation.Features.SalespersonCommission;
 [EditionFeature(Feature.SalespersonCommission)]

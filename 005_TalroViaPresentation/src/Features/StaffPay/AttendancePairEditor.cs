@@ -1,7 +1,6 @@
 using TalroVia.Application.StaffPay;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Input;
-using TalroVia.Core.Localization;
 
 namespace TalroVia.Presentation.Features.StaffPay;
 

@@ -1,8 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using TalroVia.Presentation.Helpers;
-using TalroVia.Application.Releases;
 using global::System.Runtime.CompilerServices;
 
 using TalroVia.Core.Editions;

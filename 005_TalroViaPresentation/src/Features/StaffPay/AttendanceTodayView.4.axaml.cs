@@ -5,9 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using TalroVia.Application.Common;
 using TalroVia.Core.Editions;
-using TalroVia.Presentation.Services.StaffClock;
 
 namespace TalroVia.Presentation.Features.StaffPay;
 

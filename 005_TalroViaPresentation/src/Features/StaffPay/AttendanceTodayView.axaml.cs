@@ -7,7 +7,6 @@ using Avalonia.VisualTree;
 namespace TalroVia.Presentation.Features.StaffPay;
 
 using TalroVia.Core.Editions;
-using TalroVia.Core.Localization;
 using TalroVia.Presentation.Views;
 
 /// <summary>

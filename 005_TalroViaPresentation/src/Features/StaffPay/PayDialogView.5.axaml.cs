@@ -6,7 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
 using TalroVia.Core.Editions;
-using TalroVia.Presentation.Features.StaffPay.DTOs;
 
 namespace TalroVia.Presentation.Features.StaffPay;
 

@@ -4,7 +4,6 @@ using TalroVia.Application.Security;
 using TalroVia.Application.StaffPay;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
-using TalroVia.Core.Money;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Purchases;

@@ -2,7 +2,6 @@ using TalroVia.Core.Editions;
 using TalroVia.Presentation.Keyboard;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
-using TalroVia.Presentation.Resources;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 

@@ -18,7 +18,6 @@ using TalroVia.Domain.Finance.StaffPay;
 using TalroVia.Presentation.Keyboard;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Purchases;
-using TalroVia.Presentation.Validation;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 

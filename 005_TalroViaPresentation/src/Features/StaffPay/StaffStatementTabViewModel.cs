@@ -6,7 +6,6 @@ using TalroVia.Application.Security;
 using TalroVia.Application.StaffPay;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Tenancy;
 using TalroVia.Domain.Finance.StaffPay;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;

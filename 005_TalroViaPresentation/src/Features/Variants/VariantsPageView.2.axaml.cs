@@ -6,7 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Core.Editions;
-using TalroVia.Presentation.Shell;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Features.Variants;

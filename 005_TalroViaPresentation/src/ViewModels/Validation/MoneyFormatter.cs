@@ -1,6 +1,4 @@
 using System.Globalization;
-using TalroVia.Application.Money;
-using TalroVia.Core.Money;
 
 namespace TalroVia.Presentation.ViewModels.Validation;
 

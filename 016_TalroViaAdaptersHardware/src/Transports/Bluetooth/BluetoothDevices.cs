@@ -88,7 +88,7 @@ public sealed class WindowsBluetoothDirectory : IBluetoothDirectory
     {
         Socket socket;
         // RFCOMM shares its protocol number (3) with ProtocolType.Ggp.
-        try { socket = new Socket(AddressFamily.Bluetooth, SocketType.Stream, ProtocolType.Ggp); }
+        try { socket = new Socket(BluetoothEndPoint.Family, SocketType.Stream, ProtocolType.Ggp); }
         catch (SocketException fault) { return new BluetoothConnect(null, fault.SocketErrorCode); }
         // The connect is started with no token, so it always begins; cancellation can only stop
         // the wait below, never the connect itself.

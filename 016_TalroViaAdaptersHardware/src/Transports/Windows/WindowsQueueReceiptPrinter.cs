@@ -57,7 +57,7 @@ public sealed class WindowsQueueReceiptPrinter : IReceiptPrinter
     }
 
     public string Name { get; }
-    public PrintTargetKind Target => PrintTargetKind.SystemQueue;
+    public PrintTargetKind Target => PrintTargetKind.EscPosWindowsQueue;
 
     /// <summary>
     /// Hands the rendered payload to the driver and waits, on a background task,
@@ -76,7 +76,7 @@ public sealed class WindowsQueueReceiptPrinter : IReceiptPrinter
         profile.DrawerAttached
             ? AttemptAsync(EscPosRenderer.DrawerKick(profile.DrawerKickPulseMilliseconds), timeout, cancellationToken)
             : Task.FromResult(PrintOutcome.Failed(
-                PrintFailureReason.NotWired,
+                PrintFailureReason.DeviceFault,
                 "No drawer is wired to this printer's kick port."));
 
     /// <summary>
@@ -92,13 +92,13 @@ public sealed class WindowsQueueReceiptPrinter : IReceiptPrinter
             return submitted.Win32Error switch
             {
                 InvalidPrinterName => PrintOutcome.Failed(
-                    PrintFailureReason.Offline,
+                    PrintFailureReason.PrinterOffline,
                     FormattableString.Invariant($"Windows has no printer called '{this.queue}' any more.")),
                 1804 => PrintOutcome.Failed(
-                    PrintFailureReason.Unsupported,
+                    PrintFailureReason.DriverRejectsRawCommands,
                     FormattableString.Invariant($"The driver of '{this.queue}' refused RAW data (ERROR_INVALID_DATATYPE).")),
                 _ => PrintOutcome.Failed(
-                    PrintFailureReason.Transport,
+                    PrintFailureReason.QueueUnavailable,
                     FormattableString.Invariant($"Windows refused the job for '{this.queue}' (Win32 error {submitted.Win32Error}).")),
             };
         }
@@ -120,7 +120,7 @@ public sealed class WindowsQueueReceiptPrinter : IReceiptPrinter
             {
                 // Cancelled in Windows, which is not a fault — but the caller still
                 // has a job that did not print, and shouldn't pretend otherwise.
-                return PrintOutcome.Failed(PrintFailureReason.Transport, "The job was deleted in Windows before it printed.");
+                return PrintOutcome.Failed(PrintFailureReason.QueueUnavailable, "The job was deleted in Windows before it printed.");
             }
             // Faults end the wait at once instead of running out the timeout, since these states
             // will not clear on their own.
@@ -135,8 +135,8 @@ public sealed class WindowsQueueReceiptPrinter : IReceiptPrinter
                 return GiveUp(
                     submitted.JobId,
                     (state.PrinterStatus & (PrinterOffline | PrinterNotAvailable)) is not 0
-                        ? PrintFailureReason.Offline
-                        : PrintFailureReason.Timeout,
+                        ? PrintFailureReason.PrinterOffline
+                        : PrintFailureReason.TimedOut,
                     state);
             }
 
@@ -157,18 +157,18 @@ public sealed class WindowsQueueReceiptPrinter : IReceiptPrinter
         // fault.
         if ((job & JobPaperOut) is not 0 || (printer & PrinterPaperOut) is not 0)
         {
-            return PrintFailureReason.PaperOut;
+            return PrintFailureReason.OutOfPaper;
         }
 
         if ((job & JobOffline) is not 0 || (printer & (PrinterOffline | PrinterNotAvailable)) is not 0)
         {
-            return PrintFailureReason.Offline;
+            return PrintFailureReason.PrinterOffline;
         }
 
         if ((job & (JobError | JobBlocked | JobUserIntervention)) is not 0 ||
             (printer & (PrinterError | PrinterUserIntervention)) is not 0)
         {
-            return PrintFailureReason.PrinterReportedFault;
+            return PrintFailureReason.DeviceFault;
         }
 
         return null;
@@ -183,7 +183,7 @@ public sealed class WindowsQueueReceiptPrinter : IReceiptPrinter
         // SpoolRejected instead of the cause found.
         if (!this.spooler.Delete(this.queue, jobId))
         {
-            return PrintOutcome.Failed(PrintFailureReason.SpoolRejected, $"{detail} Windows would not delete it.");
+            return PrintOutcome.Failed(PrintFailureReason.HeldByWindows, $"{detail} Windows would not delete it.");
         }
 
         return PrintOutcome.Failed(reason, $"{detail} Deleted from the Windows queue.");
@@ -217,7 +217,7 @@ public sealed class WindowsQueueReceiptPrinter : IReceiptPrinter
         if (first != background)
         {
             return PrintOutcome.Failed(
-                PrintFailureReason.SpoolRejected,
+                PrintFailureReason.HeldByWindows,
                 FormattableString.Invariant($"Windows did not answer for '{this.queue}' within {(timeout + timeout).TotalSeconds:0.#} s; it may still hold the job."));
         }
 

@@ -110,7 +110,7 @@ internal static class StockSteps
     [
         new(
             Name: "stock on hand and value per product, location and lot",
-            Sql: """
+            Query: """
                 SELECT hex(product_uid) || '/' || hex(location_uid) || '/' || coalesce(hex(batch_uid), '') AS k,
                        sum(qty_delta_e6) AS a, sum(cost_effect_e4) AS b
                 FROM stock_ledger
@@ -120,7 +120,7 @@ internal static class StockSteps
 
         new(
             Name: "stock on hand and value per product and location",
-            Sql: """
+            Query: """
                 SELECT hex(product_uid) || '/' || hex(location_uid) AS k, sum(qty_delta_e6) AS a, sum(cost_effect_e4) AS b
                 FROM stock_ledger
                 GROUP BY product_uid, location_uid
@@ -129,7 +129,7 @@ internal static class StockSteps
 
         new(
             Name: "stock value per product",
-            Sql: """
+            Query: """
                 SELECT hex(product_uid) AS k, sum(qty_delta_e6) AS a, sum(cost_effect_e4) AS b
                 FROM stock_ledger
                 GROUP BY product_uid
@@ -138,7 +138,7 @@ internal static class StockSteps
 
         new(
             Name: "quantity per lot and location",
-            Sql: """
+            Query: """
                 SELECT hex(batch_uid) || '/' || hex(location_uid) AS k, sum(qty_delta_e6) AS a, 0 AS b
                 FROM stock_ledger
                 WHERE batch_uid IS NOT NULL
@@ -148,17 +148,17 @@ internal static class StockSteps
 
         new(
             Name: "cached stock position",
-            Sql: "SELECT hex(product_uid) || '/' || hex(location_uid) AS k, total_qty_e6 AS a, total_value_e4 AS b FROM stock_position"),
+            Query: "SELECT hex(product_uid) || '/' || hex(location_uid) AS k, total_qty_e6 AS a, total_value_e4 AS b FROM stock_position"),
 
         new(
             Name: "cached lot position",
-            Sql: "SELECT hex(batch_uid) || '/' || hex(location_uid) AS k, qty_e6 AS a, 0 AS b FROM batch_position"),
+            Query: "SELECT hex(batch_uid) || '/' || hex(location_uid) AS k, qty_e6 AS a, 0 AS b FROM batch_position"),
 
         // Serial-tracked ledger rows are never deleted, so their count and their value
         // must come out of the purge exactly as they went in.
         new(
             Name: "serial-tracked stock rows kept",
-            Sql: "SELECT 'serial' AS k, count(*) AS a, coalesce(sum(cost_effect_e4), 0) AS b FROM stock_ledger WHERE serial_uid IS NOT NULL"),
+            Query: "SELECT 'serial' AS k, count(*) AS a, coalesce(sum(cost_effect_e4), 0) AS b FROM stock_ledger WHERE serial_uid IS NOT NULL"),
     ];
 
     // ─── Shared ──────────────────────────────────────────────────────────────
@@ -280,7 +280,7 @@ internal static class StockSteps
                 $"""
                 INSERT INTO purge_stock_cnt
                 SELECT uid FROM stock_count
-                WHERE status IN ({N((long)StockCountStatus.Committed)}, {N((long)StockCountStatus.Cancelled)}) AND business_day < {day};
+                WHERE status IN ({N((long)StockCountStatus.Applied)}, {N((long)StockCountStatus.Cancelled)}) AND business_day < {day};
                 """);
 
             // Stock counts are written first. The adjustment select below needs purge_stock_cnt to
@@ -338,9 +338,9 @@ internal static class StockSteps
                 $"""
                 INSERT OR IGNORE INTO purge_doc
                 SELECT t.uid, '{TransferKind}' FROM transfer_document t
-                WHERE ((t.status = {N((long)StockTransferStatus.Received)}
+                WHERE ((t.status = {N((long)TransferStatus.Received)}
                         AND coalesce(t.received_business_day, t.dispatched_business_day) < {day})
-                       OR (t.status = {N((long)StockTransferStatus.Cancelled)} AND t.cancelled_at_utc < {instant}))
+                       OR (t.status = {N((long)TransferStatus.Cancelled)} AND t.cancelled_at_utc < {instant}))
                   AND NOT EXISTS (SELECT 1 FROM transfer_line l WHERE l.document_uid = t.uid AND l.serial_uid IS NOT NULL)
                   AND NOT EXISTS (SELECT 1 FROM stock_ledger s
                                   WHERE s.source_type = {N((long)StockSourceType.Transfer)} AND s.source_uid = t.uid AND s.serial_uid IS NOT NULL);
@@ -421,7 +421,7 @@ internal static class StockSteps
             // A row is a candidate when its document is being purged, or when it is an
             // opening row from before the cutoff day.
             string purge = "(m.source_uid IN (SELECT uid FROM purge_doc)"
-                         + " OR (m.source_type = " + N((long)StockSourceType.Opening) + " AND m.business_day < " + day + "))";
+                         + " OR (m.source_type = " + N((long)StockSourceType.OpeningBalance) + " AND m.business_day < " + day + "))";
 
             // This is only counted, for the report. These candidate rows are kept because their
             // product has serial history.
@@ -757,7 +757,7 @@ internal static class StockSteps
             }
 
             // Already one opening row per lot: deleting them would write them back.
-            if (deleted.All(row => row.SourceType == (int)StockSourceType.Opening) && deleted.Count == groups.Count)
+            if (deleted.All(row => row.SourceType == (int)StockSourceType.OpeningBalance) && deleted.Count == groups.Count)
             {
                 return Verdict.AlreadyOpening;
             }
@@ -1074,7 +1074,7 @@ internal static class StockSteps
                     cost_basis, corrects_uid, layer_uid, layer_receipt_uid, layer_remaining_e6)
                 SELECT
                     uid, product_uid, batch_uid, NULL, location_uid, qty_e6, unit_cost_e4, cost_e4,
-                    {{N((long)MovementReason.OpeningBalance)}}, {{N((long)StockSourceType.Opening)}}, {{context.RunUidLiteral}}, zeroblob(16), NULL,
+                    {{N((long)MovementReason.OpeningStock)}}, {{N((long)StockSourceType.OpeningBalance)}}, {{context.RunUidLiteral}}, zeroblob(16), NULL,
                     {{N(context.CutoffDay - 1)}}, device_ordinal,
                     occurred_at_utc, {{N(context.RunMicros)}}, zeroblob(16), 0, 0,
                     {{N((long)CostBasis.Opening)}}, NULL, NULL, NULL, NULL
@@ -1113,7 +1113,7 @@ internal static class StockSteps
 
             // Opening rows change the fold's inputs only when opening balances are a replayed
             // reason. Otherwise only the removed rows count.
-            long kept = CostFoldReasons.IsReplayed(MovementReason.OpeningBalance)
+            long kept = CostFoldReasons.IsReplayed(MovementReason.OpeningStock)
                 ? context.Scalar("SELECT count(*) FROM purge_stock_open;")
                 : 0;
 

@@ -5,6 +5,7 @@ using TalroVia.Persistence.Device;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Keyring;
 using TalroVia.Persistence.Location;
+using TalroVia.Persistence.Stores;
 using TalroVia.Persistence.Training;
 using static System.FormattableString;
 
@@ -142,7 +143,7 @@ public sealed class FactoryResetStore : IFactoryResetStore
     private async Task<FactoryResetBlock> FirstBlockAsync(bool deleteBackups, CancellationToken cancellationToken)
     {
         // The role check comes first; a remote client refuses before any local database read.
-        if (await branchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) == BranchRole.RemoteClient)
+        if (await branchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) == BranchRole.Client)
             return FactoryResetBlock.ServerElsewhere;
         // A no before the keyring can be touched at all: once the key is
         // gone, cloud messages cannot be opened and the peer's row on this
@@ -172,7 +173,7 @@ public sealed class FactoryResetStore : IFactoryResetStore
     private bool ActivePeersExist() =>
         writer.Read(connection => SqliteCall.ScalarInteger(
             connection.Handle,
-            Invariant($"SELECT count(*) FROM device WHERE is_self = 0 AND auth_state = {(int)DeviceAuthState.Active};"))) > 0L;
+            Invariant($"SELECT count(*) FROM device WHERE is_self = 0 AND auth_state = {(int)DeviceAuthState.Authorised};"))) > 0L;
 
     /// <summary>
     /// The device uid, for <see cref="DeviceCarry"/>. A marker written
@@ -213,10 +214,10 @@ public sealed class FactoryResetStore : IFactoryResetStore
             Scalar("SELECT count(*) FROM app_user WHERE status <> 3;"),
             Scalar("SELECT count(*) FROM register_session WHERE closed_at_utc IS NULL;"),
             Scalar(Invariant($"""
-                SELECT count(*) FROM outbox WHERE state <> {(int)OutboxState.Confirmed} AND (
-                  kind IN ({(int)OutboxKind.StockMovement}, {(int)OutboxKind.SyncMeta}, {(int)OutboxKind.ShiftOpened})
-                  OR (kind = {(int)OutboxKind.BarrierCheckpoint}
-                      AND EXISTS (SELECT 1 FROM device WHERE is_self = 0 AND auth_state = {(int)DeviceAuthState.Active})));
+                SELECT count(*) FROM outbox WHERE state <> {(int)OutboxState.Done} AND (
+                  kind = {(int)OutboxKind.Sync}
+                  OR (kind = {(int)OutboxKind.LanUpstream}
+                      AND EXISTS (SELECT 1 FROM device WHERE is_self = 0 AND auth_state = {(int)DeviceAuthState.Authorised})));
                 """)));
     });
 

@@ -75,10 +75,10 @@ public sealed class SqlitePromotedProductSource : IPromotedProductSource
         var kind = (PromotionKind)raw.sqlite3_column_int(statement, 4);
         var name = raw.sqlite3_column_text(statement, 2).utf8_to_string();
         var description = raw.sqlite3_column_text(statement, 3).utf8_to_string();
-        // The percentage column is read only for PercentageOff and stays 0 otherwise; the amount
-        // is read only for AmountOff and stays null otherwise.
-        var percentage = kind == PromotionKind.PercentageOff ? raw.sqlite3_column_int64(statement, 5) : 0;
-        var amount = kind == PromotionKind.AmountOff
+        // The percentage column is read only for Percentage and stays 0 otherwise; the amount
+        // is read only for Amount and stays null otherwise.
+        var percentage = kind == PromotionKind.Percentage ? raw.sqlite3_column_int64(statement, 5) : 0;
+        var amount = kind == PromotionKind.Amount
             ? Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 6), currency)
             : (Money?)null;
         var starts = DateOnly.FromDayNumber((int)raw.sqlite3_column_int64(statement, 7));

@@ -83,7 +83,7 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
             var existing = writer.Read<(Guid Uid, string Number)?>((connection) => RecordByKey(connection, key));
             if (existing is not null)
             {
-                return new BeganImportRecord(existing.Value.Uid, existing.Value.Number, null, Reheard: true);
+                return new BeganImportRecord(existing.Value.Uid, existing.Value.Number, null, Replayed: true);
             }
         }
 
@@ -109,8 +109,8 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
                     sourceUid = synced.SourceUid;
                     audit.Append(connection, new AuditEvent
                     {
-                        Action = AuditAction.CatalogueSynced,
-                        EntityType = AuditEntityType.LibrarySource,
+                        Action = AuditAction.CatalogueLibraryUpdated,
+                        EntityType = AuditEntityType.CatalogueLibrary,
                         EntityUid = synced.SourceUid,
                         ActorUid = request.ActorUid,
                         BranchUid = branchUid,
@@ -151,7 +151,7 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
                     });
 
                 SqliteCall.Execute(connection.Handle, "COMMIT;");
-                return new BeganImportRecord(recordUid, number, synced, Reheard: false);
+                return new BeganImportRecord(recordUid, number, synced, Replayed: false);
             }
             catch
             {
@@ -239,7 +239,7 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
 
         // A record that is already completed is returned as it stands, so a repeated complete adds
         // no stock a second time.
-        if (existing.State is ImportRecordState.Completed)
+        if (existing.State is ImportRecordState.Complete)
         {
             return new CompletedImportRecord(true, default, existing);
         }
@@ -250,20 +250,20 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
         var stockVerdict = default(AdjustmentVerdict);
         const int openingStockChunk = 1000;
         // Stock goes in chunks of a thousand lines: 2,500 lines make three documents of 1,000,
-        // 1,000 and 500, all numbered with the record's number.
+        // 1,000 and 500, each noted with the record's number.
         for (var offset = 0; offset < request.Stock.Count; offset += openingStockChunk)
         {
             var chunk = request.Stock.Skip(offset).Take(openingStockChunk).Select(line => new AdjustmentLineRequest(
                 ProductUid: line.ProductUid,
-                AmountChange: line.Quantity,
+                Delta: line.Quantity,
                 BatchUid: line.BatchUid,
                 SerialUids: null,
-                ExpiryInvalidated: false)).ToArray();
+                ZeroOut: false)).ToArray();
 
             var prepared = adjustments.PrepareApply(new NewAdjustment(
                 LocationUid: request.LocationUid,
                 Reason: MovementReason.OpeningStock,
-                DocumentNumber: existing.Number,
+                Note: existing.Number,
                 Lines: chunk,
                 ApprovedBy: request.ApprovedBy));
             // One refused chunk drops every chunk prepared so far, so opening stock goes in whole
@@ -286,8 +286,8 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
         {
             var instant = adjustments.TakeInstant();
             var committed = await adjustments.CommitManyAsync(request.ActorUid, request.RegisterUid, documents,
-                configure: null,
-                afterWrite: (connection, committed) =>
+                before: null,
+                after: (connection, committed) =>
                 {
                     // Finish runs inside the write that commits the stock, so the stock and the
                     // completed record land together or not at all.
@@ -445,7 +445,7 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
 
         audit.Append(connection, new AuditEvent
         {
-            Action = AuditAction.ImportCommitted,
+            Action = AuditAction.ImportRecordCompleted,
             EntityType = AuditEntityType.ImportRecord,
             EntityUid = request.RecordUid,
             ActorUid = request.ActorUid,
@@ -485,7 +485,7 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
             store.Upsert(connection, next, timestamps);
             audit.Append(connection, new AuditEvent
             {
-                Action = AuditAction.Adjusted,
+                Action = AuditAction.StockAdjusted,
                 EntityType = AuditEntityType.Product,
                 EntityUid = line.ProductUid,
                 ActorUid = request.ActorUid,
@@ -559,8 +559,8 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
                 // source was touched and the entity is Guid.Empty.
                 audit.Append(connection, new AuditEvent
                 {
-                    Action = AuditAction.Repointed,
-                    EntityType = AuditEntityType.LibrarySource,
+                    Action = AuditAction.ProductsMovedToLibrary,
+                    EntityType = AuditEntityType.CatalogueLibrary,
                     EntityUid = movedSource ?? Guid.Empty,
                     ActorUid = actorUid,
                     BranchUid = branchUid,

@@ -228,9 +228,9 @@ public sealed class SqliteLibraryDeletion : ILibraryDeletion
         var subject = description.Length > 0 ? description : string.Join("; ", firstNames);
         audit.Append(connection, new AuditEvent
         {
-            Action = AuditAction.LibraryItemsDeleted,
+            Action = AuditAction.CatalogueLibraryItemsDeleted,
             // The one touched source when there is exactly one, else an empty uid for a set across several.
-            EntityType = AuditEntityType.LibraryItem,
+            EntityType = AuditEntityType.CatalogueLibrary,
             EntityUid = touched.Count == 1 ? touched[0].SourceUid : Guid.Empty,
             ActorUid = actorUid,
             BranchUid = branchUid,

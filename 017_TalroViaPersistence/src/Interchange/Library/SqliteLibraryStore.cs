@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using TalroVia.Application.Interchange.Library;
+using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Identity;
 using TalroVia.Persistence.Engine;
@@ -159,7 +160,7 @@ public sealed class SqliteLibraryStore(DatastoreWriter writer) : ILibraryStore, 
     /// <summary>
     /// Every state except Deleted is counted, so archived products are included.
     /// </summary>
-    public int ShopProductCount() => writer.Read(connection => (int)(SqliteCall.ScalarInteger(connection.Handle, FormattableString.Invariant($"SELECT COUNT(*) FROM product WHERE state <> {(int)ProductState.Deleted};")) ?? 0));
+    public int ShopProductCount() => writer.Read(connection => (int)(SqliteCall.ScalarInteger(connection.Handle, FormattableString.Invariant($"SELECT COUNT(*) FROM product WHERE state IN ({(int)TalroVia.Domain.Catalog.ProductState.Active}, {(int)TalroVia.Domain.Catalog.ProductState.Archived});")) ?? 0));
 
     public ShopCodes ShopCodes() => writer.Read(connection =>
     {
@@ -322,9 +323,9 @@ public sealed class SqliteLibraryStore(DatastoreWriter writer) : ILibraryStore, 
             var uses = new Dictionary<Guid, ProductUse>();
             // Each probe's table set is fixed, so its result maps onto exactly one ProductUse
             // flag.
-            Mark(uses, productUids, UsedAmong(connection, ChipTables, productUids), ProductUse.Transactions);
-            Mark(uses, productUids, UsedAmong(connection, ["group_price"], productUids), ProductUse.Pricing);
-            Mark(uses, productUids, UsedAmong(connection, ["promotion_product"], productUids), ProductUse.Promotion);
+            Mark(uses, productUids, UsedAmong(connection, ChipTables, productUids), ProductUse.History);
+            Mark(uses, productUids, UsedAmong(connection, ["group_price"], productUids), ProductUse.OnPriceList);
+            Mark(uses, productUids, UsedAmong(connection, ["promotion_product"], productUids), ProductUse.InPromotion);
             Mark(uses, productUids, EditedProducts(connection, productUids), ProductUse.Edited);
             return uses;
         });
@@ -504,9 +505,8 @@ public sealed class SqliteLibraryStore(DatastoreWriter writer) : ILibraryStore, 
     /// <summary>Audit actions that record a product changing after creation.</summary>
     private static readonly int[] EditActions =
     [
-        (int)AuditAction.Update, (int)AuditAction.Rename, (int)AuditAction.SkuChange,
-        (int)AuditAction.BarcodeAssign, (int)AuditAction.BarcodeRemove, (int)AuditAction.Archive,
-        (int)AuditAction.Restore, (int)AuditAction.Delete
+        (int)AuditAction.ProductEdited, (int)AuditAction.PriceChanged, (int)AuditAction.BarcodeChanged,
+        (int)AuditAction.ProductArchived, (int)AuditAction.ProductRestored
     ];
 
     /// <summary>The import-record columns <see cref="ReadRecord"/> reads.</summary>

@@ -6,7 +6,6 @@ using TalroVia.Core.Input;
 using TalroVia.Core.Monetary;
 using TalroVia.Presentation.Features.Interchange.BulkEdit;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Services;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 

@@ -1,11 +1,9 @@
 using System.Collections.ObjectModel;
 using TalroVia.Application.Input;
 using TalroVia.Application.Interchange.BulkCreate;
-using TalroVia.Application.Procurement.RecordPurchase;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Input;
-using TalroVia.Core.Logging;
 using TalroVia.Core.Monetary;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Suppliers;

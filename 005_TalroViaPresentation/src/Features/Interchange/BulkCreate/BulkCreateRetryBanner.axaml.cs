@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Identification;
 using Avalonia.Interactivity;
 
 namespace TalroVia.Presentation.Features.Interchange.BulkCreate;

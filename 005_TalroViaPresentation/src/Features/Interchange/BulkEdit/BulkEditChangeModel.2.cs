@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Avalonia.Controls;
-using TalroVia.Presentation.Localization;
 
 namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 

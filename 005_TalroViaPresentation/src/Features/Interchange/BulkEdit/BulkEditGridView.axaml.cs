@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Application.Interchange.BulkEdit;
 using TalroVia.Core.Editions;
-using TalroVia.Presentation.Theming;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Features.Interchange.BulkEdit;

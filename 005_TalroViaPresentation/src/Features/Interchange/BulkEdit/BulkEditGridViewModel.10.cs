@@ -1,17 +1,9 @@
 using System.ComponentModel;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Interchange.BulkEdit;
-using TalroVia.Application.Interchange.Export;
-using TalroVia.Application.Shell;
-using TalroVia.Application.Work.Bench;
-using TalroVia.Application.Work.Bench.Core;
-using TalroVia.Core.Commands;
 using TalroVia.Core.Editions;
-using TalroVia.Core.QoL;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Tax;
-using TalroVia.Presentation.Dialogs;
-using TalroVia.Presentation.Support;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Features.Interchange.BulkEdit;

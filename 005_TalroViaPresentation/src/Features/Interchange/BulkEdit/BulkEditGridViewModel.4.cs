@@ -8,7 +8,6 @@ using TalroVia.Core.Localisation;
 using TalroVia.Core.Quantities;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;
-using TalroVia.Presentation.Shell.Commands;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 

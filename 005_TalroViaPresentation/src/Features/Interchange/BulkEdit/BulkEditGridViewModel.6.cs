@@ -3,7 +3,6 @@ using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
 using TalroVia.Application.Interchange.BulkEdit;
 using TalroVia.Presentation.Localisation;
-using TalroVia.Presentation.Resources;
 using TalroVia.Presentation.Status;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using TalroVia.Application.Interchange;
 using TalroVia.Application.Interchange.BulkEdit;
-using TalroVia.Core.Commands;
 using TalroVia.Core.Editions;
 using TalroVia.Domain.Security;
 using TalroVia.Presentation.Localisation;

@@ -1,10 +1,7 @@
 using TalroVia.Application.Interchange.Library;
 using TalroVia.Core.Editions;
-using TalroVia.Core.Errors;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
-using TalroVia.Core.Results;
-using TalroVia.Core.Validation;
 using TalroVia.Presentation.Input;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Status;

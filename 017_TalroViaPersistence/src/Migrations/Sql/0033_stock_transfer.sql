@@ -1,0 +1,51 @@
+-- 0033_stock_transfer: stock transfer.
+
+CREATE TABLE transfer_document (
+  uid BLOB NOT NULL PRIMARY KEY,
+  document_number TEXT,
+  series_uid BLOB,
+  business_number INTEGER,
+  source_branch_uid BLOB,
+  source_location_uid BLOB,
+  destination_branch_uid BLOB,
+  destination_location_uid BLOB,
+  in_transit_location_uid BLOB,
+  status INTEGER,
+  reference TEXT,
+  note TEXT,
+  requested_by_uid BLOB,
+  requested_at_utc INTEGER,
+  requested_business_day INTEGER,
+  approver_uid BLOB,
+  approved_at_utc INTEGER,
+  approval_rule_uid BLOB,
+  dispatched_by_uid BLOB,
+  dispatched_at_utc INTEGER,
+  dispatched_business_day INTEGER,
+  received_by_uid BLOB,
+  received_at_utc INTEGER,
+  received_business_day INTEGER,
+  cancelled_by_uid BLOB,
+  cancelled_at_utc INTEGER,
+  cancellation_reason TEXT,
+  sys_clock_utc INTEGER,
+  time_confidence INTEGER,
+  device_ordinal INTEGER
+);
+
+CREATE TABLE transfer_line (
+  uid BLOB NOT NULL PRIMARY KEY,
+  document_uid BLOB,
+  line_no INTEGER,
+  product_uid BLOB,
+  product_name TEXT,
+  unit_name TEXT,
+  unit_precision INTEGER,
+  batch_uid BLOB,
+  serial_uid BLOB,
+  requested_qty_e6 INTEGER,
+  dispatched_qty_e6 INTEGER,
+  received_qty_e6 INTEGER,
+  discrepancy_reason TEXT,
+  unit_cost_e4 INTEGER
+);

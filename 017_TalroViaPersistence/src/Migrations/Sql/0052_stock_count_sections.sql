@@ -1,0 +1,3 @@
+-- 0052_stock_count_sections: stock count sections.
+
+ALTER TABLE stock_count_line ADD COLUMN section TEXT;

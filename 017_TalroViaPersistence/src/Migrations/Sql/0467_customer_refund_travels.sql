@@ -1,0 +1,3 @@
+-- 0467_customer_refund_travels: customer refund travels.
+
+-- Nothing to add: the tables and columns this step names are created with their tables.

@@ -1,0 +1,85 @@
+using SQLitePCL;
+using TalroVia.Core.Monetary;
+using TalroVia.Domain.Inventory;
+using TalroVia.Persistence.Engine;
+using TalroVia.Persistence.Stores;
+
+namespace TalroVia.Persistence.Sales;
+
+/// <summary>
+/// The facts a return without a receipt is judged against, read on the caller's
+/// connection: what one cashier has already refunded without a receipt that day, and
+/// how much of each product the branch has sold and not had back since a day.
+/// </summary>
+internal static class NoReceiptRuleChecks
+{
+    private const string DaySql = """
+        SELECT coalesce(sum(return_document.total_e4), 0), count(*)
+          FROM return_document
+         WHERE return_document.user_uid = ?1
+           AND return_document.business_day = ?2
+           AND return_document.is_without_invoice = 1
+           AND return_document.uid <> ?3
+           AND
+        """;
+
+    /// <summary>
+    /// The total and count of the live returns without a receipt the user took on the day,
+    /// leaving out <paramref name="exceptReturnUid"/> (the return being corrected, or empty).
+    /// </summary>
+    internal static (Money Total, int Transactions) DayOf(
+        DatastoreConnection connection, Guid userUid, DateOnly businessDay, Currency currency, Guid exceptReturnUid)
+    {
+        var row = CatalogRead.Many(connection, DaySql + " " + ReturnStanding.Live("return_document.uid") + ";",
+            statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, userUid);
+                raw.sqlite3_bind_int(statement, 2, businessDay.DayNumber);
+                SecurityRowStamp.BindUid(statement, 3, exceptReturnUid);
+            },
+            statement => (raw.sqlite3_column_int64(statement, 0), raw.sqlite3_column_int(statement, 1)))[0];
+        return (Money.FromScaledUnits(row.Item1, currency), row.Item2);
+    }
+
+    /// <summary>
+    /// Per product, the base quantity sold and not brought back since <paramref name="fromDay"/>:
+    /// the sale and return movements of the stock ledger netted (voids included, as their
+    /// reversal rows), leaving out the movements of <paramref name="exceptReturnUid"/>.
+    /// Every asked product has an entry; none sold reads 0.
+    /// </summary>
+    internal static IReadOnlyDictionary<Guid, long> SoldNotReturned(
+        DatastoreConnection connection, IReadOnlyCollection<Guid> productUids, DateOnly fromDay, Guid exceptReturnUid)
+    {
+        ArgumentNullException.ThrowIfNull(productUids);
+        var result = new Dictionary<Guid, long>();
+        foreach (var product in productUids.Distinct())
+        {
+            var net = CatalogRead.Many(connection,
+                """
+                SELECT coalesce(sum(qty_delta_e6), 0)
+                  FROM stock_ledger
+                 WHERE product_uid = ?1
+                   AND business_day >= ?2
+                   AND source_type IN (?3, ?4)
+                   AND reason IN (?5, ?6, ?7)
+                   AND source_uid <> ?8;
+                """,
+                statement =>
+                {
+                    SecurityRowStamp.BindUid(statement, 1, product);
+                    raw.sqlite3_bind_int(statement, 2, fromDay.DayNumber);
+                    raw.sqlite3_bind_int(statement, 3, (int)StockSourceType.Sale);
+                    raw.sqlite3_bind_int(statement, 4, (int)StockSourceType.SaleReturn);
+                    raw.sqlite3_bind_int(statement, 5, (int)MovementReason.Sale);
+                    raw.sqlite3_bind_int(statement, 6, (int)MovementReason.SaleReturn);
+                    raw.sqlite3_bind_int(statement, 7, (int)MovementReason.VoidReversal);
+                    SecurityRowStamp.BindUid(statement, 8, exceptReturnUid);
+                },
+                statement => raw.sqlite3_column_int64(statement, 0))[0];
+            // Sales leave stock as negative deltas, so what is still out is the negated net.
+            result[product] = Math.Max(0L, -net);
+        }
+
+        return result;
+    }
+}
