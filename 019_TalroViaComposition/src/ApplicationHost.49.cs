@@ -56,6 +56,7 @@ using TalroVia.Presentation.Receipts;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 using TalroVia.Sync;
+using TalroVia.Presentation.Theme;
 
 namespace TalroVia.Composition;
 

@@ -19,6 +19,7 @@ using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Setup;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
+using TalroVia.Presentation.Theme;
 
 namespace TalroVia.Composition;
 

@@ -33,4 +33,4 @@ public readonly record struct FoundPrinterViewModel(
     string Key,
     string Name,
     string Description,
-    Application.Printing.DetectedPrinterRoute Route = Application.Printing.DetectedPrinterRoute.LanEscPos);
+    Application.Printing.DetectedPrinterRoute Route = default);

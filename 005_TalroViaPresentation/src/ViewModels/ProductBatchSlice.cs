@@ -52,7 +52,7 @@ public static class ProductBatchSlice
 
             // A refused read and a product without batches both give null, so the slice is never
             // built from zero rows.
-            if (outcome.Verdict != GuardVerdict.Performed
+            if (outcome.Verdict != GuardVerdict.Executed
                 || outcome.Result?.Rows is not { Count: > 0 } rows)
             {
                 return null;
@@ -130,7 +130,7 @@ public static class ProductBatchSlice
         }
 
         return new ProductStockSlice(
-            Kind: numbered ? ProductSliceKind.Batches : ProductSliceKind.Expiry,
+            Kind: numbered ? ProductSliceKind.Batch : ProductSliceKind.Expiry,
             Frame: arithmetic,
             Rows: shown,
             HasRisk: !expired.IsZero,

@@ -518,7 +518,7 @@ public sealed class ProductDetailsPanelViewModel : LocalisedViewModel
             }
             // Any verdict other than Succeeded is shown as a refusal, so no partial details
             // appear.
-            if (outcome.Verdict != GuardVerdict.Succeeded)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 Draw(PanelState.Refused, read: null, bitmap: null);
                 return;

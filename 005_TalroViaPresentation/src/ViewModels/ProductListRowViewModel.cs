@@ -36,7 +36,7 @@ public sealed record ProductListRowViewModel(
     DateTimeOffset CreatedSort = default,
     ProductRowMark? Mark = null,
     BrarivanTableRowGroup RowGroup = BrarivanTableRowGroup.None,
-    ProductListFamily Family = ProductListFamily.Single,
+    ProductListFamily Family = ProductListFamily.None,
     bool IsShowAllLink = false,
     string ExpanderName = "",
     IReadOnlyList<TextSegment>? NameSegments = null,
@@ -52,7 +52,7 @@ public sealed record ProductListRowViewModel(
     /// <summary>
     /// Any family state other than Single, expanded or collapsed, shows an expander.
     /// </summary>
-    public bool HasExpander => Family != ProductListFamily.Single;
+    public bool HasExpander => Family != ProductListFamily.None;
     public bool IsExpanded => Family == ProductListFamily.Expanded;
     /// <summary>
     /// IsProductRow and IsLine are always opposites, so exactly one applies to every row.

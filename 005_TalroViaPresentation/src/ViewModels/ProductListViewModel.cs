@@ -18,6 +18,7 @@ using TalroVia.Presentation.Sales;
 using TalroVia.Presentation.Views;
 using InventoryTracking = TalroVia.Application.Inventory.TrackingKind;
 using StockStatus = TalroVia.Application.Inventory.StockStatus;
+using TalroVia.Presentation.Theme;
 
 namespace TalroVia.Presentation.ViewModels;
 
@@ -401,7 +402,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         ProductListRequest request = Request(0, 1) with { IncludeMatchingUids = true };
         GuardedOutcome<ProductListPage> result = await Task.Run(() => ((GuardedOperation<ProductListRequest, ProductListPage>)list).InvokeAsync(who, request, cancellationToken), cancellationToken).ConfigureAwait(true);
         // An empty match set sends nothing to bulk edit.
-        if (result is { Verdict: GuardVerdict.Ok, Result.MatchingUids: { Count: > 0 } matching })
+        if (result is { Verdict: GuardVerdict.Executed, Result.MatchingUids: { Count: > 0 } matching })
         {
             route([.. matching]);
         }
@@ -496,7 +497,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             rowSelection?.Changed();
         }
 
-        if (result is { Verdict: GuardVerdict.Ok, Result.MatchingUids: { } uids })
+        if (result is { Verdict: GuardVerdict.Executed, Result.MatchingUids: { } uids })
         {
             // Only the first SelectAllCap ids, 5,000, are added. Ids already picked keep their
             // first place in the press order.
@@ -798,7 +799,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             GuardedOutcome<ProductListPage> work = await ((GuardedOperation<ProductListRequest, ProductListPage>)list).InvokeAsync(who, request, cancellationToken).ConfigureAwait(false);
 
             IReadOnlyDictionary<Guid, Avalonia.Media.Imaging.Bitmap> pictureBitmaps = NoPictures;
-            if (work is { Verdict: GuardVerdict.Ok, Result: { } page })
+            if (work is { Verdict: GuardVerdict.Executed, Result: { } page })
             {
                 // Only rows that report a picture are considered, and a product appearing twice on
                 // a page is fetched once.
@@ -818,17 +819,17 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             }
 
             // Pack counts for the rows that hold stock.
-            PackStockView fromShelf = packStock is not null && work is { Verdict: GuardVerdict.Ok, Result: { } counted }
+            PackStockView fromShelf = packStock is not null && work is { Verdict: GuardVerdict.Executed, Result: { } counted }
                 ? packStock.Read(counted.Rows.Where(row => row.OnHand is { ScaledUnits: > 0 }).Select(row => row.ProductUid))
                 : PackStockView.None;
 
             // Where each found product matched, for the rows this page carries.
-            IReadOnlyDictionary<Guid, ProductHighlight> marks = forTerm.Length > 0 && request.Matching is not null && work is { Verdict: GuardVerdict.Ok, Result: { } ranked }
+            IReadOnlyDictionary<Guid, ProductHighlight> marks = forTerm.Length > 0 && request.Matching is not null && work is { Verdict: GuardVerdict.Executed, Result: { } ranked }
                 ? ProductListMarks.Compute(forTerm, ranked.Rows)
                 : ProductListMarks.None;
 
             // The never-stocked decisions for the page's own rows.
-            IReadOnlyDictionary<Guid, ProductTidyDecision> whats = tidyAsked is not null && work is { Verdict: GuardVerdict.Ok, Result: { } asked }
+            IReadOnlyDictionary<Guid, ProductTidyDecision> whats = tidyAsked is not null && work is { Verdict: GuardVerdict.Executed, Result: { } asked }
                 ? await ReadTidyReasonsAsync(tidyAsked, asked.Rows, cancellationToken).ConfigureAwait(false)
                 : NoTidyReasons;
 
@@ -843,11 +844,11 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             return;
         }
 
-        if (read is not { Verdict: GuardVerdict.Ok, Result: { } loaded })
+        if (read is not { Verdict: GuardVerdict.Executed, Result: { } loaded })
         {
             // A Forbidden verdict gets the locked back-office sentence. Any other failure gets the
             // general refusal.
-            Refuse(read.Verdict == GuardVerdict.Forbidden ? Localiser.Text(AccessStringKeys.LockedBackOffice) : Localiser.Text(ProductsPageStringKeys.ListRefused));
+            Refuse(read.Verdict == GuardVerdict.LicenceLocked ? Localiser.Text(AccessStringKeys.LockedBackOffice) : Localiser.Text(ProductsPageStringKeys.ListRefused));
 
             return;
         }
@@ -939,7 +940,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             return;
         }
 
-        if (found.Verdict != GuardVerdict.Ok)
+        if (found.Verdict != GuardVerdict.Executed)
         {
             Refuse(Localiser.Text(ProductsPageStringKeys.ListRefused));
 
@@ -1060,7 +1061,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             // example, 450 matching rows take 3 reads, and at the cap 100 reads return 20,000
             // rows.
             GuardedOutcome<ProductListPage> read = await ((GuardedOperation<ProductListRequest, ProductListPage>)list).InvokeAsync(who, Request(page, 200) with { Show = ProductListShow.AllRows }, cancellationToken).ConfigureAwait(true);
-            if (read is not { Verdict: GuardVerdict.Ok, Result: { } shown })
+            if (read is not { Verdict: GuardVerdict.Executed, Result: { } shown })
             {
                 // One failed page refuses the whole export rather than writing a partial file.
                 SetExportMessage(Localiser.Text(StockOnHandStringKeys.ExportRefused));

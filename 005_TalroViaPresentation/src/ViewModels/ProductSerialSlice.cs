@@ -56,7 +56,7 @@ public static class ProductSerialSlice
             rows.AddRange(page.Rows.Select(row => Row(row, localiser, format)));
             // A serial slice carries no plain slice rows; its units go in the serial row list.
             return new ProductStockSlice(
-                ProductSliceKind.Serials, summary, Array.Empty<ProductSliceRow>(), false,
+                ProductSliceKind.Serial, summary, Array.Empty<ProductSliceRow>(), false,
                 rows.AsReadOnly());
         };
     }

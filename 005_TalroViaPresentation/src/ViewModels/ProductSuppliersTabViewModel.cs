@@ -447,7 +447,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
             .ConfigureAwait(true);
 
         row.HistoryLines.Clear();
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result is { Count: > 0 } entries)
         {
             var units = row.Units;
@@ -506,9 +506,9 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
 
         // A guard refusal never reaches the domain. InputInvalid shows the locked back-office
         // line, and any other verdict shows the not-permitted line.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } result)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } result)
         {
-            notifier.Warning(Localiser.Text(outcome.Verdict == GuardVerdict.InputInvalid
+            notifier.Warning(Localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                 ? AccessStringKeys.LockedBackOffice
                 : ProductSuppliersStringKeys.RefusedNotPermitted));
             Retain(uid);
@@ -589,7 +589,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
         costsShown = false;
         canEdit = ReadCanEdit();
         baselineRows = Array.Empty<ProductSupplierLine>();
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result is { } view)
         {
             costsShown = view.CostsShown;

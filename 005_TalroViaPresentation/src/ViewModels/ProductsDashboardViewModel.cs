@@ -185,12 +185,12 @@ public sealed partial class ProductsDashboardViewModel : LocalisedViewModel, IKe
                     .ConfigureAwait(false);
                 // The coverage clock is only read for an allowed result. A refused read leaves
                 // coverage null, and the provenance line is then blank.
-                return (result, result.Verdict == GuardVerdict.Allowed ? clock() : null);
+                return (result, result.Verdict == GuardVerdict.Executed ? clock() : null);
             }, token).ConfigureAwait(true);
             // A read that was superseded, cancelled or disposed while it ran drops its result
             // here. Painting it would overwrite the figures of the newer read or of a hidden page.
             if (disposed || mine != generation) return;
-            if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } result)
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } result)
             { Refuse(); return; }
             Refusal = string.Empty; Notice = string.Empty;
             // The applied selection is stored together with the result it produced. Labels then

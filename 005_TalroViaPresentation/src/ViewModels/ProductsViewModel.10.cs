@@ -25,7 +25,8 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         int added = PackRows.Count(row => row.IsStaged);
         int archived = PackRows.Count(row => row.IsMarkedArchived);
         int restored = PackRows.Count(row => row.IsRestoring);
-        int changed = PackRows.Count(PackRowChanged);
+        // A staged, archived or restored row counts only under that heading, never also as changed.
+        int changed = PackRows.Count(row => !row.IsStaged && !row.IsMarkedArchived && !row.IsRestoring && PackRowChanged(row));
         var parts = new List<string>();
         void Part(ResourceKey key, int count)
         {
@@ -261,7 +262,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
                 row.Issue = PackRowIssue.Refused;
                 // Only a guard denial raises the toast. Catalogue verdicts are worded on the row
                 // alone.
-                if (barcode.Verdict != GuardVerdict.Granted)
+                if (barcode.Verdict != GuardVerdict.Executed)
                 {
                     // a denial also balloons over the screen
                     packsRefusalToast = Localiser.Text(ProductsPageStringKeys.PackToastRefused,
@@ -305,7 +306,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     {
         // Unchanged counts as accepted, so a call that finds nothing to change does not stop the
         // save.
-        return outcome.Verdict == GuardVerdict.Granted
+        return outcome.Verdict == GuardVerdict.Executed
             && (outcome.Result.Verdict == PackLevelVerdict.Saved || outcome.Result.Verdict == PackLevelVerdict.Unchanged);
     }
 
@@ -403,7 +404,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     /// <summary>Words the refusal shown over a pack.</summary>
     private string RefusalOf(GuardedOutcome<PackLevelOutcome> outcome, PackRowViewModel row)
     {
-        if (outcome.Verdict != GuardVerdict.Granted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             return RefusedText(outcome.Verdict, ProductsStringKeys.RefusedNotPermitted);
         }
@@ -437,7 +438,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     /// <summary>Words the refusal a barcode assignment met.</summary>
     private string BarcodeRefusal(GuardedOutcome<CatalogEditOutcome> outcome)
     {
-        if (outcome.Verdict != GuardVerdict.Granted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             return RefusedText(outcome.Verdict, ProductsStringKeys.RefusedNotPermitted);
         }

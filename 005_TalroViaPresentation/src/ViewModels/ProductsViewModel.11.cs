@@ -16,18 +16,6 @@ using TalroVia.Presentation.Views;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// Selects which stock view a slice holds: batches, serials, bonus stock, or movements in or out.
-/// </summary>
-public enum ProductSliceKind
-{
-    Batches,
-    Serials,
-    Bonus,
-    HistoryIn,
-    HistoryOut,
-}
-
-/// <summary>
 /// One line of the live price breakdown; IsStrong and HasRuleAbove are per-row display flags, with
 /// values pre-formatted as text.
 /// </summary>

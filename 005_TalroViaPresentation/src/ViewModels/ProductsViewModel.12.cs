@@ -1,6 +1,7 @@
 using TalroVia.Application.Network;
 using TalroVia.Application.Settings;
 using TalroVia.Domain.Catalog;
+using Brand = TalroVia.Domain.Catalog.Brand;
 using TalroVia.Domain.Procurement;
 
 namespace TalroVia.Presentation.ViewModels;

@@ -101,7 +101,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     }
 
     private static bool BarcodeWasAssigned(GuardedOutcome<CatalogEditOutcome> outcome) =>
-        outcome.Verdict == GuardVerdict.Allowed
+        outcome.Verdict == GuardVerdict.Executed
         && outcome.Result.Verdict is CatalogEditVerdict.BarcodeAssigned or CatalogEditVerdict.Reassigned;
 
     // Already held on this form: staged, or saved on the product being edited.

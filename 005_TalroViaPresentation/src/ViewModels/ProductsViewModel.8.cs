@@ -34,7 +34,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             // A missing product is reported as allowed with a NotFound result, so callers must
             // check the inner verdict as well as the guard verdict.
             return new GuardedOutcome<CatalogEditOutcome>(
-                GuardVerdict.Allowed,
+                GuardVerdict.Executed,
                 new CatalogEditOutcome(CatalogEditVerdict.NotFound, uid, default, string.Empty, default, default, string.Empty),
                 Permissions.ProductEdit,
                 PermissionLimit.Unbounded,
@@ -98,7 +98,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             cancellationToken);
         // Barcodes are assigned only after an allowed edit that actually changed the product; a
         // refused, not-found or unchanged edit is returned as-is and staged codes are kept.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result.Verdict != CatalogEditVerdict.Changed || stagedBarcodes.Count == 0)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result.Verdict != CatalogEditVerdict.Changed || stagedBarcodes.Count == 0)
         {
             return outcome;
         }

@@ -45,7 +45,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         // both unreadable.
         if(!decimal.TryParse(Price, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out decimal amount) || amount < 0)
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = PriceUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -54,7 +54,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
 
         if(!TryReadCost(out Money? costPrice))
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = CostUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -63,7 +63,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
 
         if(!TryReadMarkup(out int? markupBasisPoints))
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = MarkupUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -72,7 +72,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
 
         if(!TryReadMinPrice(out Money? minSellingPrice))
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = MinPriceUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -81,7 +81,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
 
         if(!TryReadMrp(out Money? mrp))
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = MrpUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -90,7 +90,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
 
         if(!LevelsAreReadable())
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = LevelUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -99,7 +99,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
 
         if(!ExpiryBoxesAreReadable())
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = ExpiryUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -111,7 +111,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         IReadOnlyList<WarrantyCover>? warrantyCovers = WarrantyCovers.Check() ? WarrantyCovers.ToCovers() : null;
         if(warrantyCovers is null)
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = CatalogEditVerdict.CoverUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -122,7 +122,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         // An MRP is a ceiling only when one was typed. A price equal to the MRP is accepted.
         if(mrp is not null && price > mrp.Value)
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = CatalogEditVerdict.PriceAboveMrp;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -137,7 +137,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         // floor of 10.00 is refused even though both are above zero.
         if(floor is not null && price.ScaledUnits < floor.Value.ScaledUnits)
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = CatalogEditVerdict.PriceBelowPackFloor;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -149,7 +149,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         TaxGroupSave group = await ResolveTaxGroupForSaveAsync(cancellationToken).ConfigureAwait(true);
         if(group.Refusal != TaxRefusal.None)
         {
-            lastGuardVerdict = GuardVerdict.Succeeded;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = CatalogEditVerdict.TaxGroupUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
@@ -191,7 +191,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
             }, cancellationToken);
 
         Record(outcome);
-        if(outcome.Verdict == GuardVerdict.Succeeded && outcome.Result.Verdict == CatalogEditVerdict.Succeeded)
+        if(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Succeeded)
         {
             lastAction = ProductsAction.Saved;
             medicineReminder = MedicineReminderText();

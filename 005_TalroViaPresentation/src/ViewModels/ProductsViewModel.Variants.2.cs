@@ -128,8 +128,6 @@ public sealed partial class ProductsViewModel
 		}
 	}
 
-	private string newAttributeValuesProblem = string.Empty;
-
 	public string NewAttributeValuesProblem => newAttributeValuesProblem;
 
 	public bool HasNewAttributeValuesProblem => newAttributeValuesProblem.Length > 0;

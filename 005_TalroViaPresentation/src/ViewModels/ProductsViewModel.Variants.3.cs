@@ -97,7 +97,7 @@ public sealed partial class ProductsViewModel
 
         // Any guard refusal reloads the page and reports Refused, whatever the generation itself
         // would have said; no grid, lock or banner work follows.
-        if (outcome.Verdict != GuardVerdict.Permitted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refresh();
             return CatalogEditVerdict.Refused;
@@ -250,7 +250,7 @@ public sealed partial class ProductsViewModel
             await VariantGrid.SaveConfirmedAsync(cancellationToken);
             // A save that passed the guard can still refuse single rows; any refused row marks the
             // tab failed, but the steps that follow still run.
-            if (VariantGrid.LastVerdict != GuardVerdict.Permitted || VariantGrid.LastResult.RefusedRows.Count > 0)
+            if (VariantGrid.LastVerdict != GuardVerdict.Executed || VariantGrid.LastResult.RefusedRows.Count > 0)
             {
                 notifier.Warning(VariantGrid.Status);
                 stagedVariantsFailed = true;
@@ -566,7 +566,7 @@ public sealed partial class ProductsViewModel
             }, cancellationToken).ConfigureAwait(false);
             // A guard refusal comes back as Refused so the form can say "not permitted" rather
             // than "write failed".
-            if (outcome.Verdict != GuardVerdict.Permitted)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 // Every further attempt would fail the same way, so stop.
                 return new VariantMade(null, Array.Empty<ProductAttributeValue>(), Array.Empty<string>(), Refused: true);
@@ -726,7 +726,7 @@ public sealed partial class ProductsViewModel
                 // The guard let the check through; the refusal is the catalog's own, recorded as
                 // BarcodeTaken with the holder's uid and name so the page reports it like a
                 // refused save.
-                lastGuardVerdict = GuardVerdict.Permitted;
+                lastGuardVerdict = GuardVerdict.Executed;
                 lastVerdict = CatalogEditVerdict.BarcodeTaken;
                 lastOutcome = new CatalogEditOutcome(
                     CatalogEditVerdict.BarcodeTaken,

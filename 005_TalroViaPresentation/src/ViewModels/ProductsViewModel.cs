@@ -504,7 +504,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         if (levelsWritten)
         {
             lastAction = ProductsAction.LevelsSaved;
-            lastGuardVerdict = GuardVerdict.Allowed;
+            lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = CatalogEditVerdict.Saved;
         }
 
@@ -576,7 +576,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             actors.BeginActionAs(),
             new ReplenishmentQuery(store, productUid),
             CancellationToken.None).GetAwaiter().GetResult();
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result.Levels is not { } levels)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result.Levels is not { } levels)
         {
             // A product with no row is as quiet as a new one.
             return;
@@ -632,18 +632,18 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         }
         var outcome = await inventory.SetLevels.InvokeAsync(
             actor, wanted, cancellationToken).ConfigureAwait(true);
-        if (outcome.Verdict is GuardVerdict.NothingAllowed or GuardVerdict.NotGranted)
+        if (outcome.Verdict is GuardVerdict.LicenceLocked or GuardVerdict.PermissionDenied)
         {
             // The boxes stay as typed: a refusal is a prompt to fix the text,
             // not to lose it.
             levelsRefused = true;
-            levelsLocked = outcome.Verdict == GuardVerdict.NothingAllowed;
+            levelsLocked = outcome.Verdict == GuardVerdict.LicenceLocked;
             return true;
         }
         // Recorded as read even when the outcome was not Allowed, so a repeat Save with the same
         // values does nothing.
         levelsAsRead = wanted;
-        levelsWritten = outcome.Verdict == GuardVerdict.Allowed && outcome.Result;
+        levelsWritten = outcome.Verdict == GuardVerdict.Executed && outcome.Result;
         return true;
     }
 

@@ -1035,16 +1035,16 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
             }
             var actor = services.Actors.BeginActionAs();
             var saved = await services.Purchasing.SaveDraft.InvokeAsync(actor, draft, cancellationToken);
-            if (saved.Verdict != GuardVerdict.Allowed || !saved.Result.Applied)
+            if (saved.Verdict != GuardVerdict.Executed || !saved.Result.Applied)
             {
                 // The refused line is named in the sentence and shows it too.
-                int? refused = saved.Verdict == GuardVerdict.Allowed ? saved.Result.RefusedLine : null;
+                int? refused = saved.Verdict == GuardVerdict.Executed ? saved.Result.RefusedLine : null;
                 // RefusedLine is taken as an index into Lines; it is bounds-checked because the
                 // guard's list and the screen's can differ, and an index out of range simply names
                 // no product.
                 var refusedProduct = refused is int index && index >= 0 && index < Lines.Count
                     ? Lines[index].ProductName : string.Empty;
-                var sentence = saved.Verdict == GuardVerdict.Allowed
+                var sentence = saved.Verdict == GuardVerdict.Executed
                     ? PurchaseOrdersText.Verdict(Localiser, saved.Result.Verdict, refusedProduct)
                     : PurchaseOrdersText.GuardRefusal(Localiser, saved.Verdict);
                 if (refused is int at && at >= 0 && at < Lines.Count && Lines[at] is PurchaseOrderLineViewModel refusedLine)
@@ -1064,7 +1064,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
             // result does not carry them; a refused read leaves the old values in place.
             var read = await services.Purchasing.Order.InvokeAsync(actor,
                 new PurchaseOrderReference(saved.Result.OrderUid), cancellationToken);
-            if (read.Verdict == GuardVerdict.Allowed && read.Result is not null)
+            if (read.Verdict == GuardVerdict.Executed && read.Result is not null)
             {
                 isApproved = read.Result.Approved is not null;
                 isShared = read.Result.Shared is not null;
@@ -1115,7 +1115,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
 
         // Only a NeedsApproval verdict leads to asking; any other refusal falls through to the
         // failure below.
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == PurchaseOrderVerdict.NeedsApproval)
         {
             var unpriced = UnpricedCount;
@@ -1153,9 +1153,9 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
                 actor, new SendPurchaseOrder(saved.OrderUid, verdict.ApproverUid), cancellationToken);
         }
 
-        if (outcome.Verdict != GuardVerdict.Allowed || !outcome.Result.Applied)
+        if (outcome.Verdict != GuardVerdict.Executed || !outcome.Result.Applied)
         {
-            var sentence = outcome.Verdict == GuardVerdict.Allowed
+            var sentence = outcome.Verdict == GuardVerdict.Executed
                 ? PurchaseOrdersText.Verdict(Localiser, outcome.Result.Verdict, string.Empty)
                 : PurchaseOrdersText.GuardRefusal(Localiser, outcome.Verdict);
             SetFailure(sentence);
@@ -1178,9 +1178,9 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
         var outcome = await services.Purchasing.Approve
             .InvokeAsync(services.Actors.BeginActionAs(), new PurchaseOrderReference(uid),
                 cancellationToken);
-        if (outcome.Verdict != GuardVerdict.Allowed || !outcome.Result.Applied)
+        if (outcome.Verdict != GuardVerdict.Executed || !outcome.Result.Applied)
         {
-            SetFailure(outcome.Verdict == GuardVerdict.Allowed
+            SetFailure(outcome.Verdict == GuardVerdict.Executed
                 ? PurchaseOrdersText.Verdict(Localiser, outcome.Result.Verdict, string.Empty)
                 : PurchaseOrdersText.GuardRefusal(Localiser, outcome.Verdict));
             return;
@@ -1823,7 +1823,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
                 new PurchaseLineFactsQuery(supplier, location, products), cancellationToken);
         // A refused or empty facts read gives no facts; lines keep their default costs and stock
         // rather than fail.
-        return guarded.Verdict == GuardVerdict.Allowed && guarded.Result is not null
+        return guarded.Verdict == GuardVerdict.Executed && guarded.Result is not null
             ? guarded.Result : System.Array.Empty<PurchaseLineFacts>();
     }
 

@@ -62,9 +62,9 @@ public sealed partial class PurchaseOrdersPageViewModel
 
             // Applied false under a Proceed verdict means the service refused on its own grounds,
             // named by the result's verdict.
-            if (answer.Verdict != GuardVerdict.Proceed || !answer.Result.Applied)
+            if (answer.Verdict != GuardVerdict.Executed || !answer.Result.Applied)
             {
-                notifier.Danger(answer.Verdict == GuardVerdict.Proceed
+                notifier.Danger(answer.Verdict == GuardVerdict.Executed
                     ? PurchaseOrdersText.Verdict(Localiser, answer.Result.Verdict, string.Empty)
                     : PurchaseOrdersText.GuardRefusal(Localiser, answer.Verdict));
 
@@ -121,9 +121,9 @@ public sealed partial class PurchaseOrdersPageViewModel
             ? await services.Purchasing.CloseShort.InvokeAsync(actor, command, cancellationToken)
             : await services.Purchasing.Cancel.InvokeAsync(actor, command, cancellationToken);
 
-        if (answer.Verdict != GuardVerdict.Proceed || !answer.Result.Applied)
+        if (answer.Verdict != GuardVerdict.Executed || !answer.Result.Applied)
         {
-            notifier.Danger(answer.Verdict == GuardVerdict.Proceed
+            notifier.Danger(answer.Verdict == GuardVerdict.Executed
                 ? PurchaseOrdersText.Verdict(Localiser, answer.Result.Verdict, string.Empty)
                 : PurchaseOrdersText.GuardRefusal(Localiser, answer.Verdict));
             // The dialog is already closed above; Refresh only shows that, and the order is left

@@ -455,7 +455,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
 
         // On a refused or empty answer, rows, tiles and the total are cleared, so no stale rows
         // show beside the refusal.
-        if (answer.Verdict != GuardVerdict.Proceed || answer.Result is not { } page)
+        if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } page)
         {
             listRefusal = PurchaseOrdersText.GuardRefusal(Localiser, answer.Verdict);
             Rows.Clear();
@@ -533,7 +533,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
         var oldestLate = 0;
         // Chip counts and the late query are skipped when the main read is refused, leaving every
         // count at zero.
-        if (answer.Verdict == GuardVerdict.Proceed
+        if (answer.Verdict == GuardVerdict.Executed
             && answer.Result is not null)
         {
             // One query per status, run one after another; each asks for a single row and uses
@@ -549,7 +549,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
                 {
                     Today = services.Today(), LateOnly = true, Limit = 500
                 }, cancellationToken).ConfigureAwait(false);
-                if (lateOrder.Verdict == GuardVerdict.Proceed && lateOrder.Result is { } lateRows)
+                if (lateOrder.Verdict == GuardVerdict.Executed && lateOrder.Result is { } lateRows)
                     oldestLate = lateRows.Items.Select(row => row.DaysLate).DefaultIfEmpty(0).Max();
             }
         }
@@ -658,7 +658,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
         }, cancellationToken);
 
         // A refused count shows as zero rather than failing the whole read.
-        return answer.Verdict == GuardVerdict.Proceed && answer.Result is { } page ? page.TotalCount : 0;
+        return answer.Verdict == GuardVerdict.Executed && answer.Result is { } page ? page.TotalCount : 0;
     }
 
     /// <summary>
@@ -908,7 +908,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
     {
         var actor = services.Actors.BeginActionAs();
         var answer = await services.Purchasing.Order.InvokeAsync(actor, new(orderUid), cancellationToken);
-        if (answer.Verdict != GuardVerdict.Proceed || answer.Result is not { } order)
+        if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } order)
         {
             Refuse(PurchaseOrdersText.GuardRefusal(Localiser, answer.Verdict));
             return null;
@@ -963,7 +963,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
         var answer = await services.Purchasing.Order.InvokeAsync(
             services.Actors.BeginActionAs(), new PurchaseOrderReference(orderUid), cancellationToken);
         // On a refusal the screen keeps the order it already shows.
-        if (answer.Verdict == GuardVerdict.Proceed && answer.Result is { } order)
+        if (answer.Verdict == GuardVerdict.Executed && answer.Result is { } order)
         {
             SetDetail(order);
             Refresh();
@@ -1133,7 +1133,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
     {
         var answer = await services.Purchasing.Order.InvokeAsync(
             services.Actors.BeginActionAs(), new PurchaseOrderReference(orderUid), cancellationToken);
-        if (answer.Verdict != GuardVerdict.Proceed || answer.Result is not { } order)
+        if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } order)
         {
             notifier.Warning(PurchaseOrdersText.GuardRefusal(Localiser, answer.Verdict));
             return;

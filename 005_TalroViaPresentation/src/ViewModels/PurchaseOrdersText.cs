@@ -60,7 +60,7 @@ public static class PurchaseOrdersText
     public static string GuardRefusal(ILocaliser localiser, GuardVerdict verdict)
     {
         ArgumentNullException.ThrowIfNull(localiser);
-        return localiser.Text(verdict == GuardVerdict.DeniedBackOffice
+        return localiser.Text(verdict == GuardVerdict.LicenceLocked
             ? AccessStringKeys.LockedBackOffice
             : PurchaseOrdersStringKeys.NotPermitted);
     }

@@ -664,7 +664,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 			return;
 		}
 
-		if (outcome.Verdict != GuardVerdict.Allowed)
+		if (outcome.Verdict != GuardVerdict.Executed)
 		{
 			// On refusal the old rows and tiles are dropped, so figures the actor may not see do
 			// not stay on screen. The refusal text leads instead.
@@ -914,8 +914,8 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 
 	private string RefusalFor(GuardVerdict verdict) => verdict switch
 	{
-		GuardVerdict.StepUpRequired => CoordinatorSentence.For(writeOwnership?.Read() ?? CoordinatorStanding.Solo, Localiser),
-		GuardVerdict.SettingsLocked => Localiser.Text(AccessStringKeys.LockedBackOffice),
+		GuardVerdict.NotCoordinator => CoordinatorSentence.For(writeOwnership?.Read() ?? CoordinatorStanding.Solo, Localiser),
+		GuardVerdict.LicenceLocked => Localiser.Text(AccessStringKeys.LockedBackOffice),
 		_ => Localiser.Text(PurchaseReturnsStringKeys.NotPermitted),
 	};
 
@@ -958,7 +958,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		// The override rule (POS-042).
 		var actor = actors.BeginActionAs();
 		var outcome = await reads.Detail.InvokeAsync(actor, new PurchaseReturnReference(returnUid), cancellationToken).ConfigureAwait(true);
-		if (outcome.Verdict != GuardVerdict.Allowed)
+		if (outcome.Verdict != GuardVerdict.Executed)
 		{
 			// A refusal only warns and leaves the current surface as it was; it does not switch to
 			// the list.
@@ -1369,7 +1369,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 			var loaded = await reads.Bills.InvokeAsync(actor, new ReturnableBillsQuery(supplier, BillLimit), cancellationToken).ConfigureAwait(true);
 			// A refusal leaves billOptions empty, so HasNoBills and the refusal text show
 			// together.
-			if (loaded.Verdict == GuardVerdict.Allowed && loaded.Result is { } bills)
+			if (loaded.Verdict == GuardVerdict.Executed && loaded.Result is { } bills)
 			{
 				billOptions.AddRange(bills);
 			}
@@ -1410,7 +1410,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 	{
 		var actor = actors.BeginActionAs();
 		var loaded = await reads.Bill.InvokeAsync(actor, new ReturnableBillReference(billUid), cancellationToken).ConfigureAwait(true);
-		if (loaded.Verdict != GuardVerdict.Allowed)
+		if (loaded.Verdict != GuardVerdict.Executed)
 		{
 			editorRefusal = RefusalFor(loaded.Verdict);
 			return;
@@ -1559,7 +1559,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 			new RecordPurchaseReturn(currentBill.BillUid, [.. ready.Priced.Lines], reason.Reason, note.Trim(), ClientKey: clientKey),
 			cancellationToken).ConfigureAwait(true);
 
-		if (operation.Verdict != GuardVerdict.Allowed)
+		if (operation.Verdict != GuardVerdict.Executed)
 		{
 			editorRefusal = RefusalFor(operation.Verdict);
 			return false;
@@ -1745,7 +1745,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		// The override rule (POS-042).
 		var actor = actors.BeginActionAs();
 		var loaded = await reads.Bill.InvokeAsync(actor, new ReturnableBillReference(billUid), cancellationToken).ConfigureAwait(true);
-		if (loaded.Verdict != GuardVerdict.Allowed)
+		if (loaded.Verdict != GuardVerdict.Executed)
 		{
 			editorRefusal = RefusalFor(loaded.Verdict);
 			return;

@@ -109,9 +109,9 @@ public sealed class QuickCustomerDialogViewModel : LocalisedViewModel
             }, cancellationToken).ConfigureAwait(true);
             // Any verdict other than Proceed ends here, and guarded.Result is never read on that
             // path.
-            if (guarded.Verdict != GuardVerdict.Proceed)
+            if (guarded.Verdict != GuardVerdict.Executed)
                 return Refuse(localiser.Text(
-                    guarded.Verdict == GuardVerdict.LockedBackOffice
+                    guarded.Verdict == GuardVerdict.LicenceLocked
                         ? AccessStringKeys.LockedBackOffice
                         : QuickPurchaseStringKeys.NcVDenied));
 

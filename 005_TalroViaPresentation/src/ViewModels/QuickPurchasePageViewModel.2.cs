@@ -739,7 +739,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         }
         // Any verdict other than Allowed ends the scan with the guard's text; nothing is added and
         // no choices are listed.
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             SayScan(GuardText(outcome.Verdict));
             return;

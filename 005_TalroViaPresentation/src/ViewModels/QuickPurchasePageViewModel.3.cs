@@ -382,7 +382,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         var result = new Dictionary<Guid, PurchaseLineFacts>();
         // Any verdict but success yields an empty map; callers then build lines with no last cost
         // rather than failing the scan.
-        if (outcome.Verdict == GuardVerdict.Succeeded)
+        if (outcome.Verdict == GuardVerdict.Executed)
         {
             // A repeated product in the result keeps the last fact.
             foreach (PurchaseLineFacts fact in outcome.Result ?? Array.Empty<PurchaseLineFacts>())

@@ -113,7 +113,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         {
             GuardedOutcome<SupplierPayable> credit = await Task.Run(
                 () => payable.InvokeAsync(actor, new SupplierPayableQuestion(supplier), cancellationToken), cancellationToken).ConfigureAwait(true);
-            if (credit.Verdict != GuardVerdict.Completed || credit.Result?.Credit is not { ScaledUnits: > 0 } held) return SayCreditNotApplied(name);
+            if (credit.Verdict != GuardVerdict.Executed || credit.Result?.Credit is not { ScaledUnits: > 0 } held) return SayCreditNotApplied(name);
             // The credit applied is the smaller of the held credit and the bill total; with 300
             // held against a 250 bill, 250 is applied and 50 stays held.
             Money apply = held < wanted ? held : wanted;
@@ -121,7 +121,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
             GuardedOutcome<SupplierPaymentOutcome> outcome = await Task.Run(
                 () => pay.InvokeAsync(actor, new PaySupplierCreditRequest(SusuaNote.Of(supplier, Localiser), apply, billUid),
                     cancellationToken), cancellationToken).ConfigureAwait(true);
-            return outcome.Verdict == GuardVerdict.Completed && outcome.Result is { Applied: true }
+            return outcome.Verdict == GuardVerdict.Executed && outcome.Result is { Applied: true }
                 ? Say(QuickPurchaseStringKeys.DoneCredit, ("credit", formatter.Amount(apply)), ("supplier", name))
                 : SayCreditNotApplied(name);
         }
@@ -159,7 +159,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         Guid customerUid = seller.IsCustomer ? seller.Uid : seller.CustomerUid ?? Guid.Empty;
         GuardedOutcome<BecomeSupplierOutcome> outcome = await Task.Run(
             () => become.InvokeAsync(actor, new BecomeSupplierRequest(customerUid, cnic, address), cancellationToken), cancellationToken).ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Completed) { SetRefusal(GuardText(outcome.Verdict)); return null; }
+        if (outcome.Verdict != GuardVerdict.Executed) { SetRefusal(GuardText(outcome.Verdict)); return null; }
         // The service may need an id even when none was typed; the seller is refused with a
         // message under the id box rather than a page refusal.
         if (outcome.Result!.Verdict == BecomeSupplierVerdict.IdentityRequired)
@@ -193,7 +193,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         // A newer preview started while this one ran; its result wins, so this stale one writes
         // nothing.
         if (generation != previewGeneration) return;
-        preview = outcome.Verdict == GuardVerdict.Completed ? outcome.Result : null;
+        preview = outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
         string before = paidText;
         FollowTotal();
         Notify(nameof(ShowsCreditTick)); Notify(nameof(CreditTickText));

@@ -449,9 +449,9 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         ILocaliser localiser = Localiser;
         ResourceKey key = verdict switch
         {
-            TalroVia.Application.Security.GuardVerdict.Denied => QuickPurchaseStringKeys.VDenied,
-            TalroVia.Application.Security.GuardVerdict.BadApproval => AccessStringKeys.LockedBackOffice,
-            TalroVia.Application.Security.GuardVerdict.NotACoordinator => QuickPurchaseStringKeys.VNotCoordinator,
+            TalroVia.Application.Security.GuardVerdict.PermissionDenied => QuickPurchaseStringKeys.VDenied,
+            TalroVia.Application.Security.GuardVerdict.LicenceLocked => AccessStringKeys.LockedBackOffice,
+            TalroVia.Application.Security.GuardVerdict.NotCoordinator => QuickPurchaseStringKeys.VNotCoordinator,
             _ => QuickPurchaseStringKeys.VOther,
         };
 
@@ -610,7 +610,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
                 cancellationToken), cancellationToken).ConfigureAwait(true);
 
         // A refused read and an allowed one that does not include the product both give null.
-        return read.Verdict == TalroVia.Application.Security.GuardVerdict.Allowed
+        return read.Verdict == TalroVia.Application.Security.GuardVerdict.Executed
             ? (read.Result ?? []).FirstOrDefault(row => row.ProductUid == productUid)
             : null;
     }

@@ -196,7 +196,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 
             // A balance that cannot be read, or a guard that did not complete, leaves the balance
             // line empty instead of failing the done panel.
-            if (read.Verdict is GuardVerdict.Completed && read.Result.BalanceNow is { } balance)
+            if (read.Verdict is GuardVerdict.Executed && read.Result.BalanceNow is { } balance)
             {
                 doneBalance = balance.Direction switch
                 {

@@ -97,7 +97,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 			GuardedOutcome<PurchaseOutcome> outcome = await Task.Run(() => services.Purchases.RecordAsync(actor, request, cancellationToken), cancellationToken).ConfigureAwait(true);
 
 			// a short account may be answered by another account, a later payment, or paying anyway
-			while (outcome.Verdict == GuardVerdict.Allowed
+			while (outcome.Verdict == GuardVerdict.Executed
 				&& outcome.Result.Verdict is PurchaseVerdict.InsufficientFunds or PurchaseVerdict.InsufficientDrawerFunds
 				&& services.FundsGuidance is { } guidance
 				&& request.AmountPaid.ScaledUnits > 0L)
@@ -150,7 +150,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 				outcome = await Task.Run(() => services.Purchases.RecordAsync(actor, again, cancellationToken), cancellationToken).ConfigureAwait(true);
 			}
 
-			if (outcome.Verdict != GuardVerdict.Allowed)
+			if (outcome.Verdict != GuardVerdict.Executed)
 			{
 				SetRefusal(GuardText(outcome.Verdict));
 				return;

@@ -439,7 +439,7 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
 
             // Nothing is recorded here and the drawer stays open with its typed text, so the
             // cashier can press again. The finally block resets busy on this path too.
-            if (outcome.Verdict is not GuardVerdict.Ok)
+            if (outcome.Verdict is not GuardVerdict.Executed)
             {
                 // The guard's answer is for the whole operation: a stale
                 // revision or a failed write says so without saying who lost.

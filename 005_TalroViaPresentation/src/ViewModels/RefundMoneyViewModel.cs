@@ -351,7 +351,7 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
 
             // A guard refusal is reported as UnknownParty to the caller, whatever the guard
             // verdict was; only the refusal text tells them apart.
-            if (guarded.Verdict is not GuardVerdict.Allowed)
+            if (guarded.Verdict is not GuardVerdict.Executed)
             {
                 refusal = CreditRefusals.For(guarded.Verdict, Localiser, Application.Network.CoordinatorStanding.Solo);
                 return CustomerRefundVerdict.UnknownParty;

@@ -593,7 +593,7 @@ public sealed partial class ReorderLevelsViewModel : LocalisedViewModel
         addNotice = string.Empty;
         // A verdict other than completed, or a completed one with no page, both end up as a
         // refusal line with no results.
-        if (listed is not { Verdict: GuardVerdict.Completed, Result: { } page })
+        if (listed is not { Verdict: GuardVerdict.Executed, Result: { } page })
         {
             addNotice = Refusal(listed.Verdict);
             Refresh();
@@ -704,7 +704,7 @@ public sealed partial class ReorderLevelsViewModel : LocalisedViewModel
             actors.BeginActionAs(),
             new BulkLevels(locationUid, lines),
             cancellationToken);
-        if (saved is not { Verdict: GuardVerdict.Completed, Result: { } outcome })
+        if (saved is not { Verdict: GuardVerdict.Executed, Result: { } outcome })
         {
             SetNotice(
                 saved.Verdict == GuardVerdict.PermissionDenied
@@ -783,8 +783,8 @@ public sealed partial class ReorderLevelsViewModel : LocalisedViewModel
 
     private string Refusal(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.SubscriptionLapsed => CoordinatorSentence.For(writeOwnership?.Read() ?? CoordinatorStanding.Solo, Localiser),
-        GuardVerdict.LockRefused => Localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.NotCoordinator => CoordinatorSentence.For(writeOwnership?.Read() ?? CoordinatorStanding.Solo, Localiser),
+        GuardVerdict.LicenceLocked => Localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => Localiser.Text(ReorderPageStringKeys.NotPermitted),
     };
 

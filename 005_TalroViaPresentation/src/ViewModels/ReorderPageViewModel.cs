@@ -508,7 +508,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
             // Pack stock is read only for allowed reads, and only for rows with a non-zero
             // suggested or reorder quantity. With no reader attached, or on a refusal, the view is
             // None.
-            var packs = packStock is not null && read.Verdict == GuardVerdict.Allowed && read.Result is { } rows
+            var packs = packStock is not null && read.Verdict == GuardVerdict.Executed && read.Result is { } rows
                 ? packStock.Read(rows.Rows.Where(row => row.SuggestedQuantity.ScaledUnits > 0 || row.ReorderQuantity.ScaledUnits > 0).Select(row => row.ProductUid))
                 : PackStockView.None;
             return (read, packs);
@@ -522,7 +522,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
 
         // A refusal clears the list, so HasList and IsNoLevels both turn false and only the
         // refusal sentence shows. A missing result is treated as a refusal.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } loaded)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } loaded)
         {
             last = null;
             refusal = RefusalFor(outcome.Verdict);
@@ -966,8 +966,8 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
     /// <summary>The one refusal sentence for what the read answered.</summary>
     private string RefusalFor(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.IdleExpired => CoordinatorSentence.For(writeOwnership?.Read() ?? CoordinatorStanding.Solo, Localiser),
-        GuardVerdict.IdleLocked => Localiser.Text(TalroVia.Presentation.Localisation.AccessStringKeys.LockedBackOffice),
+        GuardVerdict.NotCoordinator => CoordinatorSentence.For(writeOwnership?.Read() ?? CoordinatorStanding.Solo, Localiser),
+        GuardVerdict.LicenceLocked => Localiser.Text(TalroVia.Presentation.Localisation.AccessStringKeys.LockedBackOffice),
         _ => Localiser.Text(ReorderPageStringKeys.NotPermitted)
     };
 

@@ -49,7 +49,7 @@ public sealed class ReportExportViewModel : INotifyPropertyChanged
         string reportName,
         string? detail = null,
         bool offersAllColumns = true,
-        ReportFormat initialFormat = ReportFormat.Excel)
+        ReportFormat initialFormat = ReportFormat.Spreadsheet)
     {
         ArgumentNullException.ThrowIfNull(text);
         this.text = text;
@@ -59,7 +59,7 @@ public sealed class ReportExportViewModel : INotifyPropertyChanged
         Formats =
         [
             new ReportExportFormatOption(ReportFormat.Pdf, text.ExportPdf),
-            new ReportExportFormatOption(ReportFormat.Excel, text.ExportExcel),
+            new ReportExportFormatOption(ReportFormat.Spreadsheet, text.ExportExcel),
             new ReportExportFormatOption(ReportFormat.Csv, text.ExportCsv),
         ];
         // The shown-columns choice comes first because the constructor picks index 0, so the form

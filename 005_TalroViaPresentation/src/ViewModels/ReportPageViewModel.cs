@@ -914,7 +914,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
     {
         switch (outcome.Verdict)
         {
-            case GuardVerdict.Succeeded:
+            case GuardVerdict.Executed:
                 var result = outcome.Result;
                 switch (result.Verdict)
                 {
@@ -932,7 +932,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
                         break;
                 }
                 break;
-            case GuardVerdict.Locked:
+            case GuardVerdict.LicenceLocked:
                 SayExport(services.Localiser.Text(ReportsHostStringKeys.ExportLocked), ExportTone.Warning);
                 break;
             default:

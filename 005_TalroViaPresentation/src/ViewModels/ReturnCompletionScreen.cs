@@ -34,27 +34,6 @@ public sealed record ReturnCompletionFacts(
     public bool WithoutReceipt { get; init; }
 }
 
-/// <summary>A returned item: its name, the quantity back, the original line's
-/// unit price (excluding tax), its already formatted net amount, and whether
-/// the line was a weighed item (<see cref="Quantity"/> is a decimal quantity
-/// in base units, printed without a trailing unit suffix).</summary>
-/// <param name="Quantity">The returned quantity; a decimal only for a
-/// weighed line.</param>
-public sealed record ReturnCompletionLine(
-    string ItemName,
-    decimal Quantity,
-    Money UnitPrice,
-    string AmountText,
-    bool Weighed = false);
-
-/// <summary>One settlement row of the new sale: the resolved method name, the
-/// already-formatted amount, and the method's Urdu caption where one is mapped.
-/// Negative rows are refunds paid back out, mirroring the receipt.</summary>
-public sealed record ReturnCompletionSettlement(
-    string MethodName,
-    string AmountText,
-    string? Urdu = null);
-
 /// <summary>Store credit just minted for a POS-only return, printed on the return
 /// receipt. The amount travels as the typed <see cref="Money"/> plus its Urdu words
 /// so the thermal receipt renders the Urdu line, which the plain amount text alone

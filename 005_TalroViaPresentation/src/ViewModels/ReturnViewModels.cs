@@ -21,7 +21,7 @@ public sealed record ReturnRefundOptions(
     bool AllowMoneyBack = true,
     bool AllowStoreCredit = true,
     bool CustomerHasPhone = true,
-    StoreCreditExpiryKind DefaultExpiry = StoreCreditExpiryKind.FreeChoice,
+    StoreCreditExpiryKind DefaultExpiry = StoreCreditExpiryKind.None,
     DateOnly Today = default,
     ReturnWindowFacts? Window = null);
 

@@ -669,7 +669,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
         {
             if (who is null)
             {
-                Refuse(GuardVerdict.Denied);
+                Refuse(GuardVerdict.PermissionDenied);
                 return;
             }
             // Names are needed to render rows and the processor filter. A failure here falls
@@ -679,7 +679,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
             GuardedOutcome<ReturnListResult> outcome = await Task.Run(
                 () => list.InvokeAsync(who, search, token), token).ConfigureAwait(true);
             if (disposed || mine != generation) return;
-            if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not ReturnListResult result)
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not ReturnListResult result)
             {
                 Refuse(outcome.Verdict);
                 return;
@@ -819,11 +819,11 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
             // The generation is checked only after both awaits, so a cancel or newer read discards
             // this result.
             if (mine != generation || disposed) return;
-            if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not ReturnHistoryDetail read)
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not ReturnHistoryDetail read)
             {
                 // A locked back office gets its own message. Every other refusal reads as not
                 // found.
-                Notice = outcome.Verdict == GuardVerdict.Locked
+                Notice = outcome.Verdict == GuardVerdict.LicenceLocked
                     ? localiser.Text(TalroVia.Presentation.Localisation.AccessStringKeys.LockedBackOffice)
                     : Words["not_found"];
                 return;
@@ -1027,9 +1027,9 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
             {
                 GuardedOutcome<ReturnListResult> outcome = await Task.Run(
                     () => list.InvokeAsync(who, search with { Limit = 500, Offset = offset }, CancellationToken.None)).ConfigureAwait(true);
-                if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not ReturnListResult result)
+                if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not ReturnListResult result)
                 {
-                    ExportMessage = localiser.Text(outcome.Verdict == GuardVerdict.Locked
+                    ExportMessage = localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                         ? TalroVia.Presentation.Localisation.AccessStringKeys.LockedBackOffice
                         : SalesHistoryStringKeys.ExportRefused);
                     return;
@@ -1170,7 +1170,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
 
     private void Refuse(GuardVerdict verdict)
     {
-        Refusal = verdict == GuardVerdict.Locked
+        Refusal = verdict == GuardVerdict.LicenceLocked
             ? localiser.Text(TalroVia.Presentation.Localisation.AccessStringKeys.LockedBackOffice)
             : Words["refused"];
         Rows.Clear();

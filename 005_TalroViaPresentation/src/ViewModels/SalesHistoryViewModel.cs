@@ -1231,9 +1231,9 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
             }
             // Locked and any other refusal each get their own text; the rows are cleared rather
             // than left stale.
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
-                Refuse(Localiser.Text(outcome.Verdict == GuardVerdict.Locked
+                Refuse(Localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                     ? SalesHistoryStringKeys.RefusedLocked
                     : SalesHistoryStringKeys.RefusedView));
                 return;
@@ -1304,7 +1304,7 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
                 // The register name is looked up only for an allowed read that returned a sale;
                 // otherwise it stays empty.
                 GuardedOutcome<SaleDetail> result = await details.InvokeAsync(who, uid, cancellationToken).ConfigureAwait(false);
-                string name = result.Verdict == GuardVerdict.Allowed && result.Result is { } read
+                string name = result.Verdict == GuardVerdict.Executed && result.Result is { } read
                     ? lookups.RegisterName(read.RegisterUid)
                     : string.Empty;
                 return (result, name);
@@ -1312,7 +1312,7 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
             cancellationToken).ConfigureAwait(true);
         // A refusal and a missing sale look the same here: both show as not found, and the drawer
         // stays as it was.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } found)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } found)
         {
             notFound = Localiser.Text(SalesHistoryStringKeys.NotFound);
             Notify(nameof(NotFound));
@@ -1717,7 +1717,7 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
             GuardedOutcome<SaleListResult> read = await list.InvokeAsync(
                     who, BuildSearch(ExportBatch, offset), cancellationToken)
                 .ConfigureAwait(true);
-            if (read.Verdict != GuardVerdict.Allowed)
+            if (read.Verdict != GuardVerdict.Executed)
             {
                 SetExportMessage(Localiser.Text(SalesHistoryStringKeys.ExportRefused));
                 return;

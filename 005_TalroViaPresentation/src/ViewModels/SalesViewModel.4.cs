@@ -303,7 +303,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     {
         // A denied guard wins over any verdict the outcome carries. Unknown verdicts also fall
         // back to the not-permitted message.
-        heldOutcome = guard != GuardVerdict.Allowed
+        heldOutcome = guard != GuardVerdict.Executed
             ? Localiser.Text(SalesEntryStringKeys.HeldNotPermitted)
             : outcome.Verdict switch
             {
@@ -323,7 +323,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // The toast counts as a success only when the guard allowed the hold and the hold
         // succeeded.
         RaiseToast(SalesToastKind.HeldOutcome, heldOutcome,
-            Outcome(guard == GuardVerdict.Allowed && outcome.Verdict == HeldOrderVerdict.Succeeded));
+            Outcome(guard == GuardVerdict.Executed && outcome.Verdict == HeldOrderVerdict.Succeeded));
     }
 
     /// <summary>Reports what a resume did: on success clears the undo history and closes the list.</summary>

@@ -450,7 +450,7 @@ public sealed partial class SerialNumbersPageViewModel : LocalisedViewModel, IKe
             var outcome = await list.InvokeAsync(who, request, cancellationToken).ConfigureAwait(false);
             // If the list was refused, the location count is left at 0 and the locations source is
             // never queried.
-            return (Outcome: outcome, Locations: outcome.Verdict == GuardVerdict.Allowed && outcome.Result is not null ? sources.Locations().Count : 0);
+            return (Outcome: outcome, Locations: outcome.Verdict == GuardVerdict.Executed && outcome.Result is not null ? sources.Locations().Count : 0);
         }, cancellationToken);
 
         // Only a list already on screen says it is updating, and only when the answer outlasts the pause, so nothing flickers.
@@ -474,7 +474,7 @@ public sealed partial class SerialNumbersPageViewModel : LocalisedViewModel, IKe
         // page to decide whether the layout changed and needs LayoutChanged.
         var columns = ShowsPta;
 
-        if (result.Verdict != GuardVerdict.Allowed || result.Result is null)
+        if (result.Verdict != GuardVerdict.Executed || result.Result is null)
         {
             last = null;
             Refusal = SerialRefusals.For(result.Verdict, Localiser, ownership);
@@ -777,7 +777,7 @@ public sealed partial class SerialNumbersPageViewModel : LocalisedViewModel, IKe
         try
         {
             var outcome = await Task.Run(() => list.InvokeAsync(who, request, cancellationToken), cancellationToken);
-            if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result?.MatchingUnits is null) return;
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result?.MatchingUnits is null) return;
             // Never more than the cap, whatever the filter answers with.
             foreach (var matching in outcome.Result.MatchingUnits.Take(SelectAllCap))
             {

@@ -54,12 +54,12 @@ internal static class SerialRefusals
         // added later, gets the generic not-permitted text.
         var reason = verdict switch
         {
-            GuardVerdict.ClientMode
+            GuardVerdict.NotCoordinator
                 => CoordinatorSentence.For(
                     ownership?.Read()
                         ?? TalroVia.Application.Network.CoordinatorStanding.Solo,
                     localiser),
-            GuardVerdict.BackOffice
+            GuardVerdict.LicenceLocked
                 => localiser.Text(AccessStringKeys.LockedBackOffice),
             _ => localiser.Text(SerialPageStringKeys.NotPermitted),
         };

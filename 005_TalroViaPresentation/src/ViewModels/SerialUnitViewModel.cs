@@ -570,7 +570,7 @@ public sealed partial class SerialUnitViewModel : LocalisedViewModel
         GuardedOutcome<DeviceView> read = await Task.Run(() => view.InvokeAsync(who, request, cancellationToken), cancellationToken).ConfigureAwait(true);
         // A guard refusal yields null, the same as a missing unit, so callers cannot tell the two
         // apart except through Refusal.
-        if (read.Verdict != GuardVerdict.Allowed)
+        if (read.Verdict != GuardVerdict.Executed)
         {
             refusal = SerialRefusals.For(read.Verdict, Localiser, ownership);
             Notify(nameof(Refusal));

@@ -361,7 +361,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// synchronous click that opens the condition's screen.
     /// </summary>
     public void SetLicenceCondition(
-        Func<string> text, Action activate, Symbol glyph = Symbol.TimerSound)
+        Func<string> text, Action activate, Symbol glyph = Symbol.Timer)
     {
         _licenceConditionText = text;
         _licenceConditionActivate = activate;

@@ -468,7 +468,7 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
             standing = latestStanding;
             // Anything other than an admitted verdict with a result, including an admitted verdict
             // with none, clears the loaded list.
-            if (outcome.Verdict == GuardVerdict.Admitted && outcome.Result is { } read)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result is { } read)
             {
                 loaded = read;
                 refusal = string.Empty;
@@ -477,7 +477,7 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
             else
             {
                 loaded = null;
-                refusal = outcome.Verdict == GuardVerdict.LockedOut
+                refusal = outcome.Verdict == GuardVerdict.LicenceLocked
                     ? services.Localiser.Text(AccessStringKeys.LockedBackOffice)
                     : services.Localiser.Text(StaffMembersStringKeys.Refused);
             }
@@ -826,9 +826,9 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
         var actor = services.Actors.BeginActionAs();
         // Run off the UI thread; only a refusal is written to the page, never a partial file.
         var outcome = await Task.Run(() => services.File.InvokeAsync(actor, userUid)).ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Admitted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
-            refusal = outcome.Verdict == GuardVerdict.LockedOut
+            refusal = outcome.Verdict == GuardVerdict.LicenceLocked
                 ? services.Localiser.Text(AccessStringKeys.LockedBackOffice)
                 : services.Localiser.Text(StaffMembersStringKeys.Refused);
             return null;

@@ -337,7 +337,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
             // not-held dash for its last change and no history rows.
             var outcome = await services.History.InvokeAsync(actor, new RoleHistoryRequest(role.Uid, HistoryLimit), cancellationToken)
                 .ConfigureAwait(false);
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result is { } history)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result is { } history)
                 readHistories[role.Uid] = history;
         }
 
@@ -641,7 +641,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         // inside a dialog that has already gone.
         Close();
 
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == RoleEditVerdict.Edited)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Edited)
         {
             // After the dialog closes, in one window — grand_cru.md §17.
             await LoadAsync(cancellationToken);
@@ -677,11 +677,11 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
 
         // The role can pick up a holder between the check in BeginArchive and this call; the
         // service's own refusal then shows the current holders instead of a plain error.
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == RoleEditVerdict.RoleInUse)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.RoleInUse)
         {
             ShowInUse(People(services.Assignments.HoldersOf(open.Role.Uid)));
         }
-        else if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == RoleEditVerdict.Edited)
+        else if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Edited)
         {
             // The role is closed before the reload, so Rebuild does not try to reopen the role
             // that was just archived.
@@ -730,7 +730,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         var outcome = await services.Copier
             .CopyAsync(services.Actors.BeginActionAs(), newName.Trim(), source.Uid, cancellationToken);
 
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == RoleEditVerdict.Edited)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Edited)
         {
             // Unlike a refused save, a refused copy keeps the dialog open with the reason inside
             // it, so the typed name is not lost.
@@ -794,7 +794,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
     /// <summary>Stated, not teased — CODE.md §4.3. A cancelled still is room for "Try again".</summary>
     private string RefusalOf(GuardedOutcome<RoleEditOutcome> outcome) => outcome.Verdict switch
     {
-        GuardVerdict.Allowed => outcome.Result.Verdict switch
+        GuardVerdict.Executed => outcome.Result.Verdict switch
         {
             RoleEditVerdict.AuthorityLost => words.T(StaffRolesStringKeys.RefusedSelf),
             RoleEditVerdict.CoreIncomplete => words.T(StaffRolesStringKeys.RefusedCore),
@@ -804,8 +804,8 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
             RoleEditVerdict.RoleInUse => words.Plural(StaffRolesStringKeys.InUseCount, outcome.Result.HolderCount),
             _ => words.T(StaffRolesStringKeys.NothingChanged),
         },
-        GuardVerdict.NeedsConfirmation => CoordinatorSentence.For(standing, services.Localiser),
-        GuardVerdict.NoSession => words.T(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.NotCoordinator => CoordinatorSentence.For(standing, services.Localiser),
+        GuardVerdict.LicenceLocked => words.T(AccessStringKeys.LockedBackOffice),
         _ => words.T(StaffRolesStringKeys.RefusedPermission),
     };
 

@@ -10,7 +10,7 @@ namespace TalroVia.Presentation.ViewModels;
 public readonly record struct StatementSentenceRun(
     string Text,
     StatementRunKind Kind,
-    StatementDirection Direction = StatementDirection.Unmarked)
+    StatementDirection Direction = default)
 {
     /// <summary>True when this span should read with the amounts.</summary>
     public bool IsAmount => Kind == StatementRunKind.Amount;

@@ -15,7 +15,7 @@ using TalroVia.Presentation.Navigation;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>Dependencies for <see cref="StockCountsPage"/>: the Stock module's operations plus the catalog lookups the count document displays by name. Gated by the Inventory.Counts edition feature.</summary>
-[EditionFeature (Feature.Inventory_Counts)]
+[EditionFeature (Feature.StockCounts)]
 public sealed record StockCountsPageServices
 {
     public required OpenStockCountOperation Open { get; init; }

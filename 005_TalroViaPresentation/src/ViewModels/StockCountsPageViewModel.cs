@@ -671,8 +671,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     /// <summary>Outcomes of finishing, applying and cancelling, which the shell refuses one at a time rather than listing on screen.</summary>
     private string GuardSentence(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.MissingCapability => Localiser.Text(StockCountStringKeys.RefusedNotCoordinator),
-        GuardVerdict.Locked => Localiser.Text(StockCountStringKeys.RefusedLocked),
+        GuardVerdict.NotCoordinator => Localiser.Text(StockCountStringKeys.RefusedNotCoordinator),
+        GuardVerdict.LicenceLocked => Localiser.Text(StockCountStringKeys.RefusedLocked),
         _ => Localiser.Text(StockCountStringKeys.RefusedPermission),
     };
 
@@ -1281,7 +1281,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         var outcome = await services.Finish.InvokeAsync(actor, CountTransition.Of(current.Uid), cancellationToken).ConfigureAwait(true);
         // A refusal by the guard is reported as NotOpen to the caller. The sentence shown says the
         // real reason.
-        if (outcome.Verdict != GuardVerdict.Granted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refuse(GuardSentence(outcome.Verdict));
             return StockCountVerdict.NotOpen;
@@ -1331,7 +1331,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         var outcome = await services.Recount
             .InvokeAsync(actor, new CountTransition(current.Uid, products), cancellationToken)
             .ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Granted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refuse(GuardSentence(outcome.Verdict));
             return StockCountVerdict.NotOpen;
@@ -1429,12 +1429,12 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         var outcome = result.Outcome;
         // An apply that needed approval but did not get it explains the approval outcome rather
         // than the permission.
-        if (outcome.Verdict == GuardVerdict.NeedsApproval)
+        if (outcome.Verdict == GuardVerdict.ApprovalRequired)
         {
             Refuse(ApprovalSentence(result.Approval));
             return StockCountVerdict.UnknownSheet;
         }
-        if (outcome.Verdict != GuardVerdict.Granted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refuse(GuardSentence(outcome.Verdict));
             return StockCountVerdict.UnknownSheet;
@@ -1484,7 +1484,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         // The cancel dialog is closed before the await, for the same reason as apply.
         IsCancelOpen = false;
         var outcome = await services.Cancel.InvokeAsync(actor, CountTransition.Of(current.Uid), cancellationToken).ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Granted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refuse(GuardSentence(outcome.Verdict));
             return StockCountVerdict.NotOpen;
@@ -1512,7 +1512,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
             return CountExportOutcome.Refused(CountExportVerdict.UnknownSheet);
         }
         var outcome = await services.Export.InvokeAsync(actor, current.Uid, cancellationToken).ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Granted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refuse(GuardSentence(outcome.Verdict));
             return CountExportOutcome.Refused(CountExportVerdict.UnknownSheet);
@@ -1543,7 +1543,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         var outcome = await services.Import
             .InvokeAsync(actor, new CountImportRequest(current.Uid, text ?? string.Empty), cancellationToken)
             .ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Granted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refuse(GuardSentence(outcome.Verdict));
             return CountImportVerdict.NotOpen;

@@ -12,6 +12,7 @@ using TalroVia.Presentation.Catalog;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Views;
+using TrackingKind = TalroVia.Presentation.Views.TrackingKind;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
@@ -292,7 +293,7 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
 
         // A guard verdict other than Proceed, or a missing result, empties the page and keeps only
         // the refusal text.
-        if (outcome.Verdict != GuardVerdict.Proceed || outcome.Result is null)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
         {
             refusal = StockOnHandViewModel.RefusalFor(outcome.Verdict, Localiser);
             Clear();

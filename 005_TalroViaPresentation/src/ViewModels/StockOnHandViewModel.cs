@@ -177,7 +177,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
 
     /// <summary>The sentence for the screen the shop tried to open — the read's own refusal word (INV-PERM-006, SEC-ERR-005).</summary>
     internal static string RefusalFor(GuardVerdict verdict, ILocaliser localiser) =>
-        verdict == GuardVerdict.StepUpExpired
+        verdict == GuardVerdict.LicenceLocked
             ? localiser.Text(AccessStringKeys.LockedBackOffice)
             : localiser.Text(StockOnHandStringKeys.Refused);
 
@@ -388,7 +388,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         if (loadVersion != version) return;
         // Any verdict other than Allowed, or an allowed read without a page, clears the grid and
         // shows the refusal sentence instead.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is null)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
         {
             Refuse(RefusalFor(outcome.Verdict, Localiser));
             return;
@@ -449,7 +449,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
             }, cancellationToken).ConfigureAwait(true);
 
             // One refused page aborts the whole export, and nothing is handed to the exporter.
-            if (reported.Verdict != GuardVerdict.Allowed || reported.Result is null)
+            if (reported.Verdict != GuardVerdict.Executed || reported.Result is null)
             {
                 SayExport(Localiser.Text(StockOnHandStringKeys.ExportRefused), problem: true);
                 return;

@@ -122,7 +122,7 @@ public sealed class StoreCreditOwedTabViewModel : LocalisedViewModel
             .ConfigureAwait(true);
         // Any verdict other than Completed clears the report, so a refused or failed read shows
         // the empty table and the tab is not offered.
-        report = outcome.Verdict == GuardVerdict.Completed ? outcome.Result : null;
+        report = outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
         // A fresh load always starts at the first page, since the old index may lie past the new
         // report's end; the field is set directly so no slice runs before Resolve rebuilds
         // everything.

@@ -1121,7 +1121,7 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
                 cancellationToken).ConfigureAwait(true);
             // Only an Allow verdict whose result was applied counts as written. Every other
             // outcome shows its refusal and keeps the form open with the user's input.
-            if (reported.Verdict != GuardVerdict.Allow || reported.Result is not { Applied: true })
+            if (reported.Verdict != GuardVerdict.Executed || reported.Result is not { Applied: true })
             {
                 editRefusal = RefusalOf(reported);
                 return;
@@ -1244,7 +1244,7 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
                 cancellationToken).ConfigureAwait(true);
             // The success sentence names the amount the write reports it took back, which may
             // differ from the figure the confirmation showed.
-            if (reported.Verdict != GuardVerdict.Allow || reported.Result is not { Applied: true } confirmed)
+            if (reported.Verdict != GuardVerdict.Executed || reported.Result is not { Applied: true } confirmed)
             {
                 revokeRefusal = RefusalOf(reported);
                 return;
@@ -1314,7 +1314,7 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
             {
                 return;
             }
-            if (outcome.Verdict != GuardVerdict.Allow || outcome.Result is not { } book)
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } book)
             {
                 // A refusal is not a book: keeping the old rows on screen would
                 // let the user keep acting on vouchers they may no longer touch.
@@ -1322,7 +1322,7 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
                 all = Array.Empty<StoreCreditVoucher>();
                 visible = Array.Empty<StoreCreditVoucher>();
                 failure = string.Empty;
-                refusal = outcome.Verdict == GuardVerdict.Locked
+                refusal = outcome.Verdict == GuardVerdict.LicenceLocked
                     ? services.Localiser.Text(global::TalroVia.Presentation.Localisation.AccessStringKeys.LockedBackOffice)
                     : services.Localiser.Text(StoreCreditVouchersStringKeys.Refused);
             }
@@ -1486,7 +1486,7 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
                 () => services.View.InvokeAsync(actor, query, CancellationToken.None)).ConfigureAwait(true);
             // Only an Allow verdict yields a detail. A refusal and a failed read both come back as
             // null, and callers treat them alike.
-            StoreCreditVoucherDetail? detail = outcome.Verdict == GuardVerdict.Allow ? outcome.Result?.Detail : null;
+            StoreCreditVoucherDetail? detail = outcome.Verdict == GuardVerdict.Executed ? outcome.Result?.Detail : null;
             if (detail is not null)
             {
                 await ResolvePeopleAsync(detail).ConfigureAwait(true);
@@ -1539,11 +1539,11 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
     private string RefusalOf(GuardedOutcome<StoreCreditVoucherChange> outcome)
     {
         var localiser = services.Localiser;
-        if (outcome.Verdict == GuardVerdict.Locked)
+        if (outcome.Verdict == GuardVerdict.LicenceLocked)
         {
             return localiser.Text(StoreCreditVouchersStringKeys.RefuseLocked);
         }
-        if (outcome.Verdict != GuardVerdict.Allow || outcome.Result is not { } change)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } change)
         {
             return localiser.Text(StoreCreditVouchersStringKeys.RefuseNotPermitted);
         }

@@ -617,7 +617,7 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
 
         // A refused or empty read leaves payable null. The dialog then shows only the refusal,
         // with no owed line, bills or default amount.
-        if (read is not { Verdict: GuardVerdict.Confirmed, Result: { } card })
+        if (read is not { Verdict: GuardVerdict.Executed, Result: { } card })
         {
             refusal = Refused(read.Verdict, SupplierPaymentsStringKeys.RefuseGeneric);
             Recompute();
@@ -803,7 +803,7 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
                 .ConfigureAwait(true);
 
             // A payment the money would not cover is put to the user, and sent again on their answer.
-            while (verdict is { Verdict: GuardVerdict.Confirmed, Result: { } shortfall }
+            while (verdict is { Verdict: GuardVerdict.Executed, Result: { } shortfall }
                 && shortfall.Verdict is SupplierPaymentVerdict.ExceedsCash or SupplierPaymentVerdict.WouldGoBelowZero
                 && services.FundsGuidance is { } guidance)
             {
@@ -847,11 +847,11 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
                     .ConfigureAwait(true);
             }
 
-            if (verdict.Verdict != GuardVerdict.Confirmed)
+            if (verdict.Verdict != GuardVerdict.Executed)
             {
                 // An over-limit refusal names the user's limit where one is held. Other refusals
                 // fall back to the generic wording or the locked message.
-                refusal = verdict.Verdict == GuardVerdict.OverLimit
+                refusal = verdict.Verdict == GuardVerdict.PermissionDenied
                     ? OverLimit(verdict.Limit)
                     : Refused(verdict.Verdict, SupplierPaymentsStringKeys.RefuseGeneric);
 
@@ -1431,7 +1431,7 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
 
     string Refused(GuardVerdict verdict, ResourceKey otherwise) => verdict switch
     {
-        GuardVerdict.LockedExplain => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.LicenceLocked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => services.Localiser.Text(otherwise),
     };
 

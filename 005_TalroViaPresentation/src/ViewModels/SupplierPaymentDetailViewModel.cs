@@ -115,12 +115,12 @@ public sealed class SupplierPaymentDetailViewModel : LocalisedViewModel
         if (mine != generation) return false;
         // A permitted call with no result means the payment was not found; any other verdict means
         // the user was refused. Both leave the page closed and empty.
-        if (outcome.Verdict != GuardVerdict.Permitted || outcome.Result is not { } shown)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } shown)
         {
             row = null;
             IsOpen = false;
             services.Notifier.Warning(services.Localiser.Text(
-                outcome.Verdict == GuardVerdict.Permitted
+                outcome.Verdict == GuardVerdict.Executed
                     ? SupplierPaymentsStringKeys.DetailNotFound
                     : SupplierPaymentsStringKeys.Refused));
             Refresh();
@@ -282,9 +282,9 @@ public sealed class SupplierPaymentDetailViewModel : LocalisedViewModel
                 .ConfigureAwait(true);
             // A refusal by the guard is shown inside the dialog, which stays open; a locked back
             // office gets its own message.
-            if (result.Verdict != GuardVerdict.Permitted)
+            if (result.Verdict != GuardVerdict.Executed)
             {
-                voidRefusal = result.Verdict == GuardVerdict.DeniedLocked
+                voidRefusal = result.Verdict == GuardVerdict.LicenceLocked
                     ? services.Localiser.Text(AccessStringKeys.LockedBackOffice)
                     : services.Localiser.Text(SupplierPaymentsStringKeys.VoidRefuseNotPermitted);
                 Refresh();

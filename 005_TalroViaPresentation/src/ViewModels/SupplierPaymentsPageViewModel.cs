@@ -234,7 +234,7 @@ public sealed class SupplierPaymentsPageViewModel : LocalisedViewModel, IKeyboar
             // Any verdict other than Allowed, or an Allowed outcome with no result, clears rows,
             // tiles and the truncation flag so a refusal never shows stale data beside its
             // message.
-            if (outcome is not { Verdict: GuardVerdict.Allowed, Result: { } view })
+            if (outcome is not { Verdict: GuardVerdict.Executed, Result: { } view })
             {
                 this.loaded = [];
                 this.tiles = null;
@@ -242,7 +242,7 @@ public sealed class SupplierPaymentsPageViewModel : LocalisedViewModel, IKeyboar
                 this.failure = string.Empty;
                 // A scope denial gets the locked back-office text; every other refusal gets the
                 // page's own refused text.
-                this.refusal = outcome.Verdict is GuardVerdict.ScopeDenied
+                this.refusal = outcome.Verdict is GuardVerdict.LicenceLocked
                     ? this.services.Localiser.Text(AccessStringKeys.LockedBackOffice)
                     : this.services.Localiser.Text(SupplierPaymentsStringKeys.Refused);
             }

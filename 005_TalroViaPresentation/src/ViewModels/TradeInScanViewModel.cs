@@ -169,13 +169,13 @@ public sealed class TradeInScanViewModel : LocalisedViewModel, ITradeInPanel
         if (mine != version || !ReferenceEquals(payment, current))
             return;
 
-        if (response.Verdict == GuardVerdict.LockedElsewhere)
+        if (response.Verdict == GuardVerdict.LicenceLocked)
         {
             Finish(mine, localiser.Text(AccessStringKeys.LockedBackOffice));
             return;
         }
 
-        if (response.Verdict == GuardVerdict.Refused)
+        if (response.Verdict == GuardVerdict.PermissionDenied)
         {
             Finish(mine, localiser.Text(TradeInStringKeys.CheckDenied));
             return;
@@ -183,7 +183,7 @@ public sealed class TradeInScanViewModel : LocalisedViewModel, ITradeInPanel
 
         // A completed check must answer every code sent, one verdict each, or the answer is
         // treated as a failed check.
-        if (response.Verdict != GuardVerdict.Completed
+        if (response.Verdict != GuardVerdict.Executed
             || response.Result is not { Count: var count } results
             || count != parsed.Codes.Count)
         {

@@ -154,7 +154,7 @@ public sealed class TrainingSettingsViewModel : LocalisedViewModel
             await this.clear.InvokeAsync(resolved, default, cancellationToken).ConfigureAwait(true);
         // A refused guard is reported first; only a successful guard reaches the clear result,
         // where a refusal in training takes precedence over the cleared flag.
-        this.Status = outcome.Verdict is not GuardVerdict.Success
+        this.Status = outcome.Verdict is not GuardVerdict.Executed
             ? this.Localiser.Text(RefusalKey(outcome.Verdict))
             : outcome.Result.RefusedInTraining
                 ? this.Localiser.Text(TrainingStringKeys.ClearRefusedInTraining)
@@ -190,13 +190,13 @@ public sealed class TrainingSettingsViewModel : LocalisedViewModel
     /// </summary>
     private static ResourceKey RefusalKey(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.Forbidden => AccessStringKeys.LockedBackOffice,
+        GuardVerdict.LicenceLocked => AccessStringKeys.LockedBackOffice,
         _ => TrainingStringKeys.Refused,
     };
 
     private void Report(GuardedOutcome<TrainingModeOutcome> outcome)
     {
-        if (outcome.Verdict is not GuardVerdict.Success)
+        if (outcome.Verdict is not GuardVerdict.Executed)
         {
             this.Status = this.Localiser.Text(RefusalKey(outcome.Verdict));
             this.StatusDetail = string.Empty;

@@ -256,11 +256,11 @@ public sealed class TransferDetailViewModel : LocalisedViewModel
             Notify(nameof(VoidNeedsReason));
         }
 
-        if (outcome.Verdict != GuardVerdict.Passed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             // A Failed verdict gets one generic refusal; any other non-passing verdict is worded
             // from the outcome the guard returned.
-            refusal = outcome.Verdict == GuardVerdict.Failed
+            refusal = outcome.Verdict == GuardVerdict.PermissionDenied
                 ? services.Localiser.Text(MoneyTransferStringKeys.RefusedNotVoid)
                 : VoidRefusalText(outcome.Outcome);
             Notify(nameof(HasRefusal));
@@ -545,7 +545,7 @@ public sealed class TransferDetailViewModel : LocalisedViewModel
                 actor, new AccountStatementRequest(account, day), cancellationToken),
             cancellationToken).ConfigureAwait(true);
         // Any verdict other than Passed is treated as an unreadable statement.
-        return outcome.Verdict == GuardVerdict.Passed ? outcome.Result : null;
+        return outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
     }
 
     /// <summary>

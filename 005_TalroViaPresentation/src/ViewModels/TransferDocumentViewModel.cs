@@ -10,6 +10,7 @@ using TalroVia.Presentation.Keyboard;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Purchases;
 using TalroVia.Presentation.Views;
+using TrackingKind = TalroVia.Presentation.Views.TrackingKind;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
@@ -758,7 +759,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
             page.Actors.BeginActionAs(), new ApproveTransfer(transfer.Uid, preview.RuleUid), cancellationToken).ConfigureAwait(true);
         // A self-approval refusal is put in the banner and the document is not reloaded, so the
         // page stays as it was.
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == TransferVerdict.SelfApprovalForbidden)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == TransferVerdict.SelfApprovalForbidden)
         {
             approvalRefusal = page.Localiser.Text(TransferStrings.RefusedSelfApproval);
             Refresh();
@@ -869,7 +870,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
             page.Actors.BeginActionAs(), new TransferReceipt(transfer.Uid, receipt), cancellationToken).ConfigureAwait(true);
         // Receiving mode is left only on a success. Any refusal keeps the typed arrived quantities
         // on screen for correcting.
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == TransferVerdict.Activated)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == TransferVerdict.Activated)
             receiving = false;
         return await AfterAsync(outcome, transfer.Uid,
             _ => anyShort
@@ -1169,9 +1170,9 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     {
         // A guard refusal other than not-authorised sets no text of its own and only refreshes the
         // page.
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
-            if (outcome.Verdict == GuardVerdict.NotAuthorised) Refusal = page.Localiser.Text(AccessStrings.LockedBackOffice);
+            if (outcome.Verdict == GuardVerdict.LicenceLocked) Refusal = page.Localiser.Text(AccessStrings.LockedBackOffice);
             Refresh();
             return null;
         }
@@ -1208,7 +1209,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
                 new TalroVia.Application.Inventory.TransferListRequest(scope, ReadLimit), cancellationToken).ConfigureAwait(true);
             // A list this actor may not read is skipped rather than failing the reload; the other
             // scopes may still hold the document.
-            if (listed.Verdict != GuardVerdict.Allowed) continue;
+            if (listed.Verdict != GuardVerdict.Executed) continue;
             // The document is looked for in drafts, then on the road, then recent, and the first
             // match wins. Each list is capped at ReadLimit, so a transfer beyond the cap in every
             // list is not found, and the previous stored copy stays.

@@ -19,7 +19,7 @@ internal static class TransferRefusals
         var key = verdict switch
         {
             GuardVerdict.NotCoordinator => MoneyTransferStringKeys.RefusedNotCoordinator,
-            GuardVerdict.LockedBackOffice => AccessStringKeys.LockedBackOffice,
+            GuardVerdict.LicenceLocked => AccessStringKeys.LockedBackOffice,
             _ => MoneyTransferStringKeys.RefusedNotPermitted
         };
 

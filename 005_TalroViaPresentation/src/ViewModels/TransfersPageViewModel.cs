@@ -446,7 +446,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
     /// clerk may not see then shows nothing instead of failing the load.
     /// </summary>
     private static IReadOnlyList<StockTransfer> Read(GuardedOutcome<IReadOnlyList<StockTransfer>> outcome) =>
-        outcome.Verdict == GuardVerdict.Allowed ? outcome.Result ?? Array.Empty<StockTransfer>() : Array.Empty<StockTransfer>();
+        outcome.Verdict == GuardVerdict.Executed ? outcome.Result ?? Array.Empty<StockTransfer>() : Array.Empty<StockTransfer>();
 
     private async Task<TransfersRead> ReadAsync(UserActor actor, CancellationToken cancellationToken)
     {

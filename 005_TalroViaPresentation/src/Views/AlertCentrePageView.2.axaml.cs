@@ -54,7 +54,7 @@ public sealed partial class AlertCentrePageView : UserControl
         if (this.IsEffectivelyVisible
             && DataContext is AlertCentrePageViewModel vm
             && vm.IsHistoryTab
-            && vm.PageKeys.Matches(SalesCommand.ToggleFindBar, e))
+            && vm.PageKeys.Matches(SalesCommand.PageFind, e))
         {
             // Only when every check above holds is the key swallowed. Otherwise it carries on
             // tunnelling untouched, so Ctrl+F still reaches children on other tabs.

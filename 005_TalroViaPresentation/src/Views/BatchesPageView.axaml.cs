@@ -116,7 +116,7 @@ public sealed partial class BatchesPageView : UserControl
 
         // The search shortcut is ignored while the trace or any dialog is open, since the search
         // field sits on the list page, which is hidden while tracing.
-        if (model.PageKeys.Matches(SalesCommand.FocusSearch, e) &&
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) &&
             !model.IsTracing &&
             !model.IsAnyDialogOpen)
         {

@@ -441,7 +441,7 @@ public partial class BrarivanTable : TemplatedControl
     // MARK: - Export
 
     void OnExportPdf(object? sender, RoutedEventArgs e) => RequestExport(TableExportFormat.Pdf);
-    void OnExportExcel(object? sender, RoutedEventArgs e) => RequestExport(TableExportFormat.Excel);
+    void OnExportExcel(object? sender, RoutedEventArgs e) => RequestExport(TableExportFormat.Xlsx);
     void OnExportCsv(object? sender, RoutedEventArgs e) => RequestExport(TableExportFormat.Csv);
 
     void RequestExport(TableExportFormat format)
@@ -1046,7 +1046,7 @@ public partial class BrarivanTable : TemplatedControl
     /// One row made of cells on the shared tracks, so its values line up with
     /// the header's columns.
     /// </summary>
-    static Border Row(BrarivanTableColumn[] columns, bool isTotals = false)
+    internal static Border Row(BrarivanTableColumn[] columns, bool isTotals = false)
     {
         var panel = new BrarivanTableRowPanel();
         // The dividers come first among the children, so the cells are drawn over them.

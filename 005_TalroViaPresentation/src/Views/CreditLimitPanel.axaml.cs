@@ -20,7 +20,7 @@ public sealed partial class CreditLimitPanel : UserControl
 
         // The shortcut only saves while the leave question is closed; the same save key pressed
         // during that dialog is left unhandled, so it cannot save behind the confirmation.
-        if (model.LeaveQuestion is { IsOpen: false } && model.PageKeys.Matches(SalesCommand.SaveBooking, e))
+        if (model.LeaveQuestion is { IsOpen: false } && model.PageKeys.Matches(SalesCommand.PageSave, e))
         {
             e.Handled = true;
             Observe(model.SaveAsync());

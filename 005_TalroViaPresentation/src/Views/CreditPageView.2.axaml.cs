@@ -49,7 +49,7 @@ public sealed partial class CreditPageView : UserControl
         }
 
         // This is skipped while a dialog is open so that focus is not pulled away from the dialog.
-        if (model.PageKeys.Matches(SalesCommand.Search, e) && !model.IsAnyDialogOpen)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) && !model.IsAnyDialogOpen)
         {
             e.Handled = true;
             Search.FocusInput();

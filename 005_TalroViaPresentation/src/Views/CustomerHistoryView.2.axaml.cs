@@ -150,14 +150,14 @@ public sealed partial class CustomerHistoryView : UserControl
     /// a plain Enter goes back.</summary>
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (model.PageKeys.Matches(SalesCommand.FocusSearch, e))
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e))
         {
             FocusSearch();
             e.Handled = true;
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.RefreshList, e))
+        if (model.PageKeys.Matches(SalesCommand.PageRefresh, e))
         {
             Refresh();
             e.Handled = true;

@@ -104,12 +104,12 @@ public sealed partial class CustomerHistoryView : UserControl
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         // Search is checked before Refresh, so a gesture matching both only focuses the search.
-        if (model.PageKeys.Matches(SalesCommand.Search, e))
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e))
         {
             SearchBox.FocusInput();
             e.Handled = true;
         }
-        else if (model.PageKeys.Matches(SalesCommand.Refresh, e))
+        else if (model.PageKeys.Matches(SalesCommand.PageRefresh, e))
         {
             ViewTasks.Observe(model.RefreshAsync(), "/_/src/Presentation/Views/CustomerHistoryView.axaml.cs");
             e.Handled = true;

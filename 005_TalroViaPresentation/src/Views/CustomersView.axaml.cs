@@ -274,7 +274,7 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
     {
         // Open for edit: persist from anywhere on the form (Escape is the
         // cancel, by the layer).
-        if (model.PageKeys.Matches(SalesCommand.Checkout, e) && model.IsFormShowing)
+        if (model.PageKeys.Matches(SalesCommand.OpenPayment, e) && model.IsFormShowing)
         {
             // Save is checked before the dialog guard, so the checkout key still saves while a
             // dialog is open over the form.

@@ -57,7 +57,7 @@ public sealed partial class DashboardView : UserControl
             return;
         }
 
-        if (viewModel.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.OpenDashboardArrange, e))
+        if (viewModel.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.DashboardArrange, e))
         {
             // Ctrl+Alt+A is marked handled even when the dialog is already open, so it never
             // reaches other handlers; it does not reopen the dialog or reset pending edits.

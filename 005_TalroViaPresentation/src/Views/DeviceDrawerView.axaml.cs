@@ -26,7 +26,7 @@ public sealed partial class DeviceDrawerView : UserControl
         var model = Model;
         // A closed or hidden drawer must not save on the shortcut.
         if (model is not { IsOpen: true } || !IsEffectivelyVisible) return;
-        if (model.PageKeys.Matches(SalesCommand.SaveDevice, e))
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e))
         {
             // Marked handled before saving so the key does not go on to child controls.
             e.Handled = true;

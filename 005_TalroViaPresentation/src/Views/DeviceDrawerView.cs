@@ -21,7 +21,7 @@ public sealed partial class DeviceDrawerView : UserControl
         // closed or hidden, so the save shortcut cannot fire from an invisible drawer.
         if (e.Handled || Model is not { IsOpen: true } viewModel || !IsEffectivelyVisible)
             return;
-        if (!viewModel.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.SaveMerge, e))
+        if (!viewModel.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageSave, e))
             return;
 
         // Marked handled before the save starts so the same key press does not also trigger the

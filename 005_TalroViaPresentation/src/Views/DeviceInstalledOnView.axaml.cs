@@ -19,7 +19,7 @@ public sealed partial class DeviceInstalledOnView : UserControl
         if (e.Handled || Model is not { IsOpen: true } model || !IsEffectivelyVisible)
             return;
 
-        if (model.PageKeys.Matches(SalesCommand.Save, e))
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e))
         {
             // Marked handled before saving starts so parent views don't act on the same key.
             e.Handled = true;

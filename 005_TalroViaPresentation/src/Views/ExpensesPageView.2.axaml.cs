@@ -94,20 +94,20 @@ public sealed partial class ExpensesPageView : UserControl
         var model = Model;
         if (model is null) return;
 
-        if (model.PageKeys.Matches(SalesCommand.Find, e) && model.IsList
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model.IsList
             && !model.IsAnyDialogOpen && model.ShowsList)
         { e.Handled = true; ListBar.FocusSearch(); return; }
 
         // CanRecord is part of the match, so the shortcut is left unhandled when recording isn't
         // allowed.
-        if (model.PageKeys.Matches(SalesCommand.PageNewRecord, e) && model is { IsList: true, CanRecord: true, IsAnyDialogOpen: false })
+        if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model is { IsList: true, CanRecord: true, IsAnyDialogOpen: false })
         { e.Handled = true; Observe(model.BeginRecordAsync()); return; }
 
         // Save shortcuts apply only to an open form with no leave question showing.
         if (!model.Form.IsOpen || model.LeaveQuestion.IsOpen) return;
-        if (model.PageKeys.Matches(SalesCommand.SaveRecord, e))
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e))
         { e.Handled = true; Observe(model.Form.SaveAsync()); }
-        else if (model.PageKeys.Matches(SalesCommand.SaveAndAddAnother, e))
+        else if (model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e))
         { e.Handled = true; Observe(model.Form.SaveAndAddAnotherAsync()); }
     }
 

@@ -79,7 +79,7 @@ public sealed partial class ExpensesPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.Find, e)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e)
             && model.IsList && !model.IsAnyDialogOpen && model.ShowsList)
         {
             // Marking the key handled keeps the find shortcut from reaching the focused control as
@@ -89,7 +89,7 @@ public sealed partial class ExpensesPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.New, e)
+        if (model.PageKeys.Matches(SalesCommand.PageNew, e)
             && model is { IsList: true, CanRecord: true, IsAnyDialogOpen: false })
         {
             e.Handled = true;
@@ -105,7 +105,7 @@ public sealed partial class ExpensesPageView : UserControl
         }
 
         // Save and save-and-add-another are tried in order; only one runs per key press.
-        if (model.PageKeys.Matches(SalesCommand.Save, e))
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e))
         {
             e.Handled = true;
             Observe(model.Form.SaveAsync());

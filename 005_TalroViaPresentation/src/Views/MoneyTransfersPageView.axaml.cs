@@ -63,7 +63,7 @@ public sealed partial class MoneyTransfersPageView : UserControl
 
         // Starting a new transfer by shortcut requires the list view with no dialog open; the New
         // button only checks CanMove.
-        if (page.PageKeys.Matches(SalesCommand.AddTransfer, e) && page is { IsList: true, CanMove: true, IsAnyDialogOpen: false })
+        if (page.PageKeys.Matches(SalesCommand.PageNew, e) && page is { IsList: true, CanMove: true, IsAnyDialogOpen: false })
         {
             e.Handled = true;
             Observe(page.BeginNewAsync());
@@ -74,7 +74,7 @@ public sealed partial class MoneyTransfersPageView : UserControl
         // answered first.
         if (page.New.IsOpen && !page.LeaveQuestion.IsOpen)
         {
-            if (page.PageKeys.Matches(SalesCommand.SaveSetup, e))
+            if (page.PageKeys.Matches(SalesCommand.PageSave, e))
             {
                 e.Handled = true;
                 Observe(page.New.SubmitAsync());

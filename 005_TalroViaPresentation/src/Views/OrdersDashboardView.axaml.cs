@@ -33,7 +33,7 @@ public sealed partial class OrdersDashboardView : UserControl
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (model.PageKeys.Matches(SalesCommand.RefreshOrders, e))
+        if (model.PageKeys.Matches(SalesCommand.PageRefresh, e))
         {
             model.LoadAsync();
             // Marking the key handled stops the refresh key from also reaching parent handlers.

@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
+using TalroVia.Presentation.Theme;
 
 namespace TalroVia.Presentation.Views;
 

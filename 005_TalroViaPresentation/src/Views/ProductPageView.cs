@@ -64,9 +64,9 @@ public sealed partial class ProductPageView : UserControl
         // on a Brand sheet saves that Brand and keeps the sheet open.
         // While one of its sheets is open, the page's own keys stay off.
         if (model.GroupEditor is { } editor && model.IsGroupEditorOpen) {
-            if (model.IsCategoryEditorOpen && editor.PageKeys.Matches(SalesCommand.Save, e)) {
+            if (model.IsCategoryEditorOpen && editor.PageKeys.Matches(SalesCommand.PageSave, e)) {
                 e.Handled = true; ProductsPageView.Observe(editor.SaveCategoryAsync()); return; }
-            if (model.IsBrandEditorOpen && editor.PageKeys.Matches(SalesCommand.SaveAndAddAnother, e)) {
+            if (model.IsBrandEditorOpen && editor.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e)) {
                 e.Handled = true; ProductsPageView.Observe(editor.SaveBrandAsync(true)); return; }
             // Enter on a Brand sheet saves it and closes the sheet; a focused button keeps its own Enter.
             if (model.IsBrandEditorOpen && e.KeyModifiers == KeyModifiers.None && e.Key == Key.Enter
@@ -76,12 +76,12 @@ public sealed partial class ProductPageView : UserControl
             // never reach the form underneath.
             return;
         }
-        if (model.PageKeys.Matches(SalesCommand.Save, e) && !model.IsDialogOpen && model.IsWriteAllowed) {
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e) && !model.IsDialogOpen && model.IsWriteAllowed) {
             e.Handled = true; Save(false); return; }
-        if (model.PageKeys.Matches(SalesCommand.SaveAndAddAnother, e) && !model.IsDialogOpen && model.CanSaveAndAddHere) {
+        if (model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e) && !model.IsDialogOpen && model.CanSaveAndAddHere) {
             e.Handled = true; Save(true);  return; }
         // Fill down across the variant list, where the edition has variants.
-        if (EditionFeatures.Has(Feature.ProductVariants) && model.PageKeys.Matches(SalesCommand.FillDownSelection, e)
+        if (EditionFeatures.Has(Feature.ProductVariants) && model.PageKeys.Matches(SalesCommand.VariantsFillDown, e)
             && model.TryFillVariantsDown()) { e.Handled = true; return; }
         // Reached only when no earlier rule took the key, so an archive prompt's Enter never
         // competes with a barcode box.

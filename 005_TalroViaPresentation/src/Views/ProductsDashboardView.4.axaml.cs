@@ -73,7 +73,7 @@ public sealed partial class ProductsDashboardView : UserControl
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         // The shared sales/search refresh chord re-reads; Escape cancels while reading.
-        if (model.PageKeys.Matches(SalesCommand.RefreshSales, e))
+        if (model.PageKeys.Matches(SalesCommand.PageRefresh, e))
         {
             model.LoadAsync();
             e.Handled = true;

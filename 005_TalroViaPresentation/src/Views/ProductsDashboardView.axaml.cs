@@ -41,7 +41,7 @@ public sealed partial class ProductsDashboardView : UserControl
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (model.PageKeys.Matches(SalesCommand.RefreshReport, e))
+        if (model.PageKeys.Matches(SalesCommand.PageRefresh, e))
         {
             // Refresh — re-count the products numbers.
             model.LoadAsync();

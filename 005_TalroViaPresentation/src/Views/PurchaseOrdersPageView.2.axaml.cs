@@ -148,7 +148,7 @@ public sealed partial class PurchaseOrdersPageView : UserControl
         if (model.IsList)
         {
             // Without write access the key is not handled and passes on to the focused control.
-            if (model.PageKeys.Matches(SalesCommand.NewQuote, e) && model.CanWrite)
+            if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model.CanWrite)
             {
                 e.Handled = true;
                 model.BeginNew();
@@ -156,7 +156,7 @@ public sealed partial class PurchaseOrdersPageView : UserControl
             }
 
             // While the list query has failed, the search box is not focused.
-            if (model.PageKeys.Matches(SalesCommand.Search, e) && !model.IsListRefused)
+            if (model.PageKeys.Matches(SalesCommand.PageFind, e) && !model.IsListRefused)
             {
                 e.Handled = true;
                 ListBar.FocusSearch();

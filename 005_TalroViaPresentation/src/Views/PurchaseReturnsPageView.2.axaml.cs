@@ -91,17 +91,17 @@ public sealed partial class PurchaseReturnsPageView : UserControl
     {
         var model = Model;
         if (model is null) return;
-        if (model.PageKeys.Matches(SalesCommand.Save, e) && model.IsEditor)
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.IsEditor)
         {
             e.Handled = true;
             Observe(model.SaveAsync());
         }
-        else if (model.PageKeys.Matches(SalesCommand.NewBill, e) && model is { IsList: true, CanReturn: true })
+        else if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model is { IsList: true, CanReturn: true })
         {
             e.Handled = true;
             BeginNew(model);
         }
-        else if (model.PageKeys.Matches(SalesCommand.FocusSearch, e) && model is { IsList: true, ShowsFilters: true })
+        else if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model is { IsList: true, ShowsFilters: true })
         {
             e.Handled = true;
             ListBar.FocusSearch();

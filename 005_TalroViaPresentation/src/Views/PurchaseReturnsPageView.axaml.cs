@@ -61,17 +61,17 @@ public sealed partial class PurchaseReturnsPageView : UserControl
 
         // Each shortcut also requires the page state it applies to. A shortcut pressed in the
         // wrong mode is left unhandled and goes on to other controls.
-        if (model.PageKeys.Matches(Application.Sales.SalesCommand.Save, e) && model.IsEditor)
+        if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageSave, e) && model.IsEditor)
         {
             e.Handled = true;
             Observe(model.SaveAsync());
         }
-        else if (model.PageKeys.Matches(Application.Sales.SalesCommand.NewDocument, e) && model is { IsList: true, CanReturn: true })
+        else if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageNew, e) && model is { IsList: true, CanReturn: true })
         {
             e.Handled = true;
             BeginNew(model);
         }
-        else if (model.PageKeys.Matches(Application.Sales.SalesCommand.Search, e) && model is { IsList: true, ShowsFilters: true })
+        else if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageFind, e) && model is { IsList: true, ShowsFilters: true })
         {
             e.Handled = true;
             ListBar.FocusSearch();

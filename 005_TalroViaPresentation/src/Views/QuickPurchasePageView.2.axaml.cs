@@ -389,7 +389,7 @@ public sealed partial class QuickPurchasePageView : UserControl
         }
 
         // Only on the form; on the finished page the save shortcut is left unhandled.
-        if (model.PageKeys.Matches(SalesCommand.Save, e) && model.IsForm)
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.IsForm)
         {
             e.Handled = true;
             Observe(model.SaveAsync());

@@ -30,13 +30,13 @@ public sealed partial class ReorderPageView : UserControl
             return;
         }
         // The search field is hidden when there is no list, so focusing it then would do nothing.
-        if (model.PageKeys.Matches(SalesCommand.Search, e) && !model.IsAnyDialogOpen && model.HasList)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) && !model.IsAnyDialogOpen && model.HasList)
         {
             e.Handled = true;
             Search.FocusInput();
             return;
         }
-        if (model.PageKeys.Matches(SalesCommand.Save, e) && model.ShowsLevels)
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.ShowsLevels)
         {
             e.Handled = true;
             // Save only acts while the levels panel is showing, so the key is left to other

@@ -94,7 +94,7 @@ public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
                 model.CancelRead();
                 e.Handled = true;
             }
-            else if (model.PageKeys.Matches(SalesCommand.FocusQuickSearch, e) && model.IsListOpen)
+            else if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model.IsListOpen)
             {
                 NumberBox.Focus();
                 e.Handled = true;

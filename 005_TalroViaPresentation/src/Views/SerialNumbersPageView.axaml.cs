@@ -176,14 +176,14 @@ public sealed partial class SerialNumbersPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.Find, e))
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e))
         {
             e.Handled = true;
             Search.FocusInput();
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.NewItem, e) && model.CanAdd)
+        if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model.CanAdd)
         {
             e.Handled = true;
             model.BeginAdd();

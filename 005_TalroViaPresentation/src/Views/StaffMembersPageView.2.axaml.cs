@@ -115,21 +115,21 @@ public sealed partial class StaffMembersPageView : UserControl
         {
             return;
         }
-        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.FindOnPage, e)
+        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageFind, e)
             && model.ShowsList && !model.IsAnyDialogOpen)
         {
             e.Handled = true;
             ListBar.FocusSearch();
             return;
         }
-        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.NewLine, e)
+        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageNew, e)
             && model is { ShowsList: true, CanAdd: true } && !model.IsAnyDialogOpen)
         {
             e.Handled = true;
             model.BeginNew();
             return;
         }
-        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.Save, e))
+        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageSave, e))
         {
             e.Handled = true;
             Observe(model.SaveAsync());

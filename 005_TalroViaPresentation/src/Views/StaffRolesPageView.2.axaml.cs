@@ -103,7 +103,7 @@ public sealed partial class StaffRolesPageView : UserControl
             }
             return;
         }
-        if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageRequestNew, e)
+        if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageNew, e)
             && model is { IsList: true, ShowsNewRole: true, IsAnyDialogOpen: false })
         {
             e.Handled = true;

@@ -38,14 +38,14 @@ public sealed partial class StaffRolesPageView : UserControl
 
         // Find applies only on the role side's first tab with no dialog open. Otherwise the key
         // passes through.
-        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.FindInPage, e)
+        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageFind, e)
             && model is { IsRole: true, IsAnyDialogOpen: false }
             && model.Role is { SelectedTab: 0 })
         {
             e.Handled = true;
             PermissionFind.FocusInput();
         }
-        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.Save, e))
+        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageSave, e))
         {
             e.Handled = true;
             // While the create dialog is open, Save creates the new role instead of saving the
@@ -55,7 +55,7 @@ public sealed partial class StaffRolesPageView : UserControl
             else if (model is { IsList: true, ShowsLimitsSave: true, CanSaveLimits: true, IsAnyDialogOpen: false })
                 Observe(model.SaveLimitsAsync());
         }
-        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.NewRecord, e)
+        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageNew, e)
             && model is { IsList: true, ShowsNewRole: true, IsAnyDialogOpen: false })
         {
             e.Handled = true;

@@ -131,7 +131,7 @@ public sealed partial class StoreCreditVouchersPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.FocusSearch, e)
+        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageFind, e)
             && !model.IsAnyDialogOpen
             && model.ShowsList)
         {

@@ -99,7 +99,7 @@ public sealed partial class SupplierPaymentsPageView : UserControl
         if (model is null) return;
         // When the conditions fail the key is not marked handled and carries on to the focused
         // control.
-        if (model.PageKeys.Matches(SalesCommand.FocusCustomerSearch, e)
+        if (model.PageKeys.Matches(SalesCommand.SelectCustomer, e)
             && model.IsList && !model.IsAnyDialogOpen && model.ShowsList)
         { e.Handled = true; ListBar.FocusSearch(); return; }
         if (model.PageKeys.Matches(SalesCommand.RecordPayment, e)

@@ -48,7 +48,7 @@ public sealed partial class SupplierPaymentsPageView : UserControl
         if (Model is null) return;
         // The search shortcut applies only on the list with no dialog open, leaving the key to
         // other handlers elsewhere.
-        if (Model.PageKeys.Matches(SalesCommand.FocusSearch, e) && Model.IsList && !Model.IsAnyDialogOpen && Model.ShowsList)
+        if (Model.PageKeys.Matches(SalesCommand.PageFind, e) && Model.IsList && !Model.IsAnyDialogOpen && Model.ShowsList)
         {
             e.Handled = true;
             ListBar.FocusSearch();

@@ -56,9 +56,9 @@ public sealed class TrackingBadge : Border
     /// </summary>
     public static Symbol GlyphFor(TrackingKind kind) => kind switch
     {
-        TrackingKind.Expiry => Symbol.ExpirationDate,
+        TrackingKind.Expiry => Symbol.Calendar,
         TrackingKind.Batch => Symbol.QrCode,
-        TrackingKind.Serial => Symbol.Barcode,
+        TrackingKind.Serial => Symbol.BarcodeScanner,
         _ => Symbol.Warning,
     };
 

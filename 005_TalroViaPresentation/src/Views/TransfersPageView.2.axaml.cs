@@ -46,7 +46,7 @@ public sealed partial class TransfersPageView : UserControl
                 e.Handled = true;
                 model.NewTransfer();
             }
-            else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.Search, e) && model.IsListShowing)
+            else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageFind, e) && model.IsListShowing)
             {
                 e.Handled = true;
                 Search.FocusInput();
@@ -57,14 +57,14 @@ public sealed partial class TransfersPageView : UserControl
 
         // Transfer shortcuts reuse the sales key bindings: Checkout saves, Hold submits,
         // AttachNote writes the note file.
-        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.Checkout, e))
+        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.OpenPayment, e))
         {
             e.Handled = true;
             // A new document is saved as a draft; an existing one saves its changes. The task is
             // not awaited here.
             Observe(document.IsNew ? document.SaveDraftAsync() : document.SaveChangesAsync());
         }
-        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.Hold, e))
+        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.HoldSale, e))
         {
             e.Handled = true;
             Observe(Submit(document));

@@ -32,12 +32,12 @@ public sealed partial class TransfersPageView : UserControl
         if (document is null)
         {
             // No transfer open: a new transfer or the search.
-            if (model.PageKeys.Matches(SalesCommand.NewDocument, e) && model.CanCreate)
+            if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model.CanCreate)
             {
                 e.Handled = true;
                 model.NewTransfer();
             }
-            else if (model.PageKeys.Matches(SalesCommand.OpenSearch, e) && model.IsListShowing)
+            else if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model.IsListShowing)
             {
                 e.Handled = true;
                 Search.FocusInput();
@@ -46,7 +46,7 @@ public sealed partial class TransfersPageView : UserControl
         }
 
         // Inside a transfer: save (or save a draft), submit it, save its note as a file, go back.
-        if (model.PageKeys.Matches(SalesCommand.SaveDocument, e))
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e))
         {
             e.Handled = true;
             // A transfer never saved yet is stored as a draft, while an existing one has its

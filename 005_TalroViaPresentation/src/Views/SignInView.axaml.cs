@@ -1,0 +1,37 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using TalroVia.Presentation.ViewModels;
+
+namespace TalroVia.Presentation.Views;
+
+/// <summary>
+/// The lock screen: pick a staff member, then sign in with their password or PIN; a forced credential change
+/// replaces the sign-in block until it is done or cancelled.
+/// </summary>
+public sealed partial class SignInView : UserControl
+{
+    private readonly SignInViewModel model;
+
+    public SignInView(SignInViewModel model)
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        this.model = model;
+        DataContext = model;
+        InitializeComponent();
+    }
+
+    private void OnSubmit(object? sender, RoutedEventArgs e) =>
+        SerialNumbersPageView.Observe(model.IsPinMode ? model.SignInWithPinAsync() : model.SubmitAsync());
+
+    private void OnSwitchMethod(object? sender, RoutedEventArgs e) => model.SwitchMethod();
+
+    private void OnClear(object? sender, RoutedEventArgs e) => model.Clear();
+
+    private void OnForgotPassword(object? sender, RoutedEventArgs e) => model.ForgotPassword();
+
+    private void OnChangeSubmit(object? sender, RoutedEventArgs e) =>
+        SerialNumbersPageView.Observe(model.ChangeCredentialAsync());
+
+    private void OnChangeCancel(object? sender, RoutedEventArgs e) => model.CancelChange();
+}
