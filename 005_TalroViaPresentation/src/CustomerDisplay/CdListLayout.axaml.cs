@@ -10,7 +10,7 @@ namespace TalroVia.Presentation.CustomerDisplay;
 /// tax and amount, and the side pane in a column of its own. The figures
 /// are fitted to their cell with the shared
 /// <see cref="TalroVia.Presentation.Views.FitFigure"/>.</summary>
-[EditionFeature(Feature.Customer_Display)]
+[EditionFeature(Feature.CustomerDisplay)]
 public sealed partial class CdListLayout : UserControl
 {
     public CdListLayout()

@@ -1,11 +1,10 @@
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
 using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.CustomerDisplay;
 
 /// <summary>Scheme-A 顧客螢幕：左 購物明細、右 CdSide（寬版）。</summary>
 [EditionFeature(Feature.CustomerDisplaySplitLayout)]
-public sealed class CdSplitLayout : UserControl
+public sealed partial class CdSplitLayout : UserControl
 {
 	/// <summary>
 	/// Loads the XAML split layout: cart rows on the left, a roomy CdSide on the right.
@@ -15,14 +14,4 @@ public sealed class CdSplitLayout : UserControl
 		InitializeComponent();
 	}
 
-	/// <summary>
-	/// Passing false skips loading the XAML.
-	/// </summary>
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-		{
-			AvaloniaXamlLoader.Load(this);
-		}
-	}
 }

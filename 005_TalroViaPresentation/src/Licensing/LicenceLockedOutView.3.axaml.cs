@@ -13,7 +13,6 @@ namespace TalroVia.Presentation.Licensing;
 
 /// <summary>The licence gate's code-behind: focus and keyboard handling around the view-model's check-now and
 /// by-phone paths.</summary>
-[EditionFeature(Feature.NavigationBar)]
 public sealed partial class LicenceLockedOutView : UserControl
 {
     public LicenceLockedOutView(LicenceLockedOutViewModel viewModel)
@@ -97,67 +96,6 @@ public sealed partial class LicenceLockedOutView : UserControl
     private void RequestFocus()
     {
         Dispatcher.UIThread.Post(FocusPrimary, DispatcherPriority.Loaded);
-    }
-
-    private async Task PressPrimaryAsync()
-    {
-        // In by-phone mode, Return submits the response code by the same path as the submit
-        // button.
-        if (Model.IsByPhone)
-        {
-            await Model.ActivateAsync();
-            return;
-        }
-
-        // The focused button handles Return itself; pressing it here too would act twice.
-        if (this.FindControl<Button>("ByPhoneButton") is { IsKeyboardFocusWithin: true })
-        {
-            return;
-        }
-
-        if (Model.IsByPhonePrimary)
-        {
-            Model.ShowByPhone();
-            RequestFocus();
-            return;
-        }
-
-        await CheckNowAsync();
-    }
-
-    /// The check that contacts the server; the shared path so Return does what the button does.
-    private async Task CheckNowAsync()
-    {
-        // The check runs only if this returns true. Otherwise the window is still hidden and shown
-        // again, but nothing is awaited.
-        bool started = Model.TryBeginCheckNow();
-        Button? checkNowButton = this.FindControl<Button>("CheckNowButton");
-        if (checkNowButton is not null)
-        {
-            checkNowButton.IsEnabled = false;
-        }
-        try
-        {
-            await Dispatcher.UIThread.InvokeAsync(() => (TopLevel.GetTopLevel(this) as Window)?.Hide());
-            if (started)
-            {
-                await Model.FinishCheckNowAsync();
-            }
-        }
-        finally
-        {
-            // This runs even when the check throws, so the button is re-enabled and the window
-            // shown again before the exception reaches Observe.
-            if (checkNowButton is not null)
-            {
-                checkNowButton.IsEnabled = true;
-            }
-            await Dispatcher.UIThread.InvokeAsync(() =>
-            {
-                (TopLevel.GetTopLevel(this) as Window)?.Show();
-                RequestFocus();
-            });
-        }
     }
 
     private void OnCheckNow(object? sender, RoutedEventArgs e)

@@ -5,12 +5,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using TalroVia.Application.Procurement;
+using TalroVia.Application.Reporting;
 using TalroVia.Application.Security;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Procurement;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Status;
+using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Purchases;
 
@@ -79,8 +81,19 @@ public sealed class ReturnUnitChoice : INotifyPropertyChanged
     }
 }
 
+/// <summary>The purchase lists' date filter: a duration picker that starts on "any date" and offers the short presets.</summary>
 public static class PurchaseDateFilter
 {
+    private static readonly ReportPreset[] Presets =
+    [
+        ReportPreset.Today, ReportPreset.Yesterday, ReportPreset.Last7Days, ReportPreset.Last30Days,
+        ReportPreset.ThisMonth, ReportPreset.PreviousMonth, ReportPreset.ThisYear,
+    ];
+
+    public static DurationPickerViewModel Create(ILocaliser localiser, IValueFormatter formatter,
+        Func<DateOnly> today, Func<DayOfWeek> firstDayOfWeek) =>
+        new(localiser, formatter, today, firstDayOfWeek, null, Presets, ReportPreset.Last30Days, null, null, null,
+            startsOnAnyDate: true);
 }
 
 /// <summary>Buying the product's mark-up, mathematics alone.</summary>

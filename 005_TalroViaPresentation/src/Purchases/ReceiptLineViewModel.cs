@@ -5,6 +5,7 @@ using TalroVia.Application.Catalog;
 using TalroVia.Application.Input;
 using TalroVia.Application.Procurement;
 using TalroVia.Core.Formatting;
+using TalroVia.Core.Input;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
 using TalroVia.Domain.Catalog;

@@ -71,7 +71,7 @@ public sealed record LabelRunOutput
     /// <summary>
     /// Plain sheets, cut as asked.
     /// </summary>
-    public static LabelRunOutput Plain(LabelCutStyle cut = LabelCutStyle.None) =>
+    public static LabelRunOutput Plain(LabelCutStyle cut = default) =>
         new(LabelRunOutputKind.Plain, 0, 1, 0, 0, cut);
 }
 

@@ -98,7 +98,7 @@ public sealed class LabelSubjectBuilder
         LinePromotion? promotion = null,
         LabelDevice? device = null,
         Guid? sizeAttributeUid = null,
-        LabelNameMode nameMode = LabelNameMode.Variant,
+        LabelNameMode nameMode = LabelNameMode.FullName,
         LabelWeighedInput? weighed = null)
     {
         // The remaining parameters may be null; each null takes the fallback chosen below.

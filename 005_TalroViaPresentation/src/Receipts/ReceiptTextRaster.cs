@@ -209,10 +209,10 @@ public static class ReceiptTextRaster
         }
     }
 
-    public static MonochromeBitmap? UrduName(string text, int dotsWide, ReceiptAlignment alignment = ReceiptAlignment.Center)
+    public static MonochromeBitmap? UrduName(string text, int dotsWide, ReceiptAlignment alignment = ReceiptAlignment.Centre)
         => Urdu(text, dotsWide, name: true, alignment);
 
-    public static MonochromeBitmap? UrduFooter(string text, int dotsWide, ReceiptAlignment alignment = ReceiptAlignment.Center)
+    public static MonochromeBitmap? UrduFooter(string text, int dotsWide, ReceiptAlignment alignment = ReceiptAlignment.Centre)
         => Urdu(text, dotsWide, name: false, alignment);
 
     /// <summary>The wordmark and support number as one auto-fitted line, with the WhatsApp mark

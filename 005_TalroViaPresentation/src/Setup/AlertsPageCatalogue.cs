@@ -48,7 +48,7 @@ public static class AlertsPageGlyphs
 /// Prefix, Unit, CountKey and the confirm keys are optional, so a kind may lack any of those
 /// labels.
 /// </summary>
-[EditionFeature (Feature.SettingsConfiguration)]
+[EditionFeature (TalroVia.Core.Editions.Feature.SettingsConfiguration)]
 public sealed record AlertKind (
 	AlertDefinition Definition
 	, SettingDefinition<bool> Enabled

@@ -17,8 +17,8 @@ public sealed record ReturnGoesChoiceViewModel(ReturnDisposition Kind, string Na
     public bool IsSellable => !IsHeld && !IsWrittenOff;
 
     /// <summary>Whether this entry is the held destination.</summary>
-    public bool IsHeld => Kind == ReturnDisposition.Held;
+    public bool IsHeld => Kind == ReturnDisposition.Quarantine;
 
     /// <summary>Whether this entry is the written-off destination.</summary>
-    public bool IsWrittenOff => Kind == ReturnDisposition.WrittenOff;
+    public bool IsWrittenOff => Kind == ReturnDisposition.WriteOff;
 }

@@ -523,8 +523,8 @@ public sealed class VariantValueMaker
                     cancellationToken).ConfigureAwait(false);
 
                 // Only a label code collision gets a further alternative.
-                if (result.Verdict != Application.Security.GuardVerdict.Granted
-                    || result.Result.Verdict != CatalogEditVerdict.AttributeLabelCodeConflict)
+                if (result.Verdict != Application.Security.GuardVerdict.Executed
+                    || result.Result.Verdict != CatalogEditVerdict.LabelCodeTaken)
                 {
                     break;
                 }
@@ -533,12 +533,12 @@ public sealed class VariantValueMaker
             // A guard refusal is reported through the Refused flag alone. The verdict slot holds
             // Succeeded only as a filler, so callers must check Refused before they read the
             // verdict.
-            if (result.Verdict != Application.Security.GuardVerdict.Granted)
+            if (result.Verdict != Application.Security.GuardVerdict.Executed)
             {
-                return (null, true, CatalogEditVerdict.Succeeded, Guid.Empty);
+                return (null, true, CatalogEditVerdict.Applied, Guid.Empty);
             }
 
-            if (result.Result.Verdict == CatalogEditVerdict.Succeeded)
+            if (result.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 // The value handed back is rebuilt from the inputs and the Uid the write returned.
                 // Its label code is the normalised form of the alternative that took, which may
@@ -551,18 +551,18 @@ public sealed class VariantValueMaker
                         Code = code,
                         LabelCode = Domain.Catalog.ValueLabelCode.Normalise(label),
                         DisplayOrder = displayOrder,
-                    }, false, CatalogEditVerdict.Succeeded, Guid.Empty);
+                    }, false, CatalogEditVerdict.Applied, Guid.Empty);
             }
 
             // Only a short-code clash moves on to the next code. Any other failure is returned
             // straight away, together with the Uid the result names as holder.
-            if (result.Result.Verdict != CatalogEditVerdict.AttributeValueCodeConflict)
+            if (result.Result.Verdict != CatalogEditVerdict.LabelCodeTaken)
             {
                 return (null, false, result.Result.Verdict, result.Result.ProductUid);
             }
         }
 
-        return (null, false, CatalogEditVerdict.AttributeValueCodeConflict, Guid.Empty);
+        return (null, false, CatalogEditVerdict.LabelCodeTaken, Guid.Empty);
     }
 
     /// <summary>
@@ -592,7 +592,7 @@ public sealed class VariantValueMaker
 
         if (made is null)
         {
-            if (verdict == CatalogEditVerdict.AttributeLabelCodeConflict)
+            if (verdict == CatalogEditVerdict.LabelCodeTaken)
             {
                 // The name of the value holding the code is found only among the values this row
                 // shows. When the holder is not among them, the message gets an empty name.
@@ -607,7 +607,7 @@ public sealed class VariantValueMaker
                 return false;
             }
 
-            if (verdict == CatalogEditVerdict.InvalidAttributeInput)
+            if (verdict == CatalogEditVerdict.LabelCodeInvalid)
             {
                 attribute.SetLabelCodeProblem(localiser.Text(
                     Features.Variants.VariantsTabStringKeys.LabelCodeInvalid,

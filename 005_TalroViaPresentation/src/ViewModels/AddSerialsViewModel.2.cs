@@ -288,12 +288,12 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
             intake,
             null,
             null,
-            selectedReason?.Reason ?? MovementReason.Receipt,
+            selectedReason?.Reason ?? MovementReason.PurchaseReceipt,
             NoteField.Text.Trim());
         // The store call runs on the thread pool. ConfigureAwait(true) brings the result back to
         // the UI context for the page updates below.
         var outcome = await Task.Run(() => register.InvokeAsync(stockActor, stockIntake, cancellationToken), cancellationToken).ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } result)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } result)
         {
             // A refusal from the guard has no cause check, so it stays until the next post
             // attempt.
@@ -302,7 +302,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         }
         switch (result.Verdict)
         {
-            case SerialIntakeVerdict.Recorded:
+            case SerialIntakeVerdict.Registered:
             {
                 var notice = WithPastedNote(Localiser.Plural(
                     AddDevicesStringKeys.AddedNotice,
@@ -337,7 +337,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
                     {
                         continue;
                     }
-                    var failed = line.Verdict != SerialLineVerdict.Accepted;
+                    var failed = line.Verdict != SerialLineVerdict.Ok;
                     refused += failed ? 1 : 0;
                     var row = rows[line.Index];
                     row.SetResult(failed ? Localiser.Text(SerialRefusals.LineKey(line.Verdict)) : string.Empty);
@@ -363,8 +363,8 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
                     SerialIntakeVerdict.UnknownProduct => SerialPageStringKeys.RefusedUnknownProduct,
                     SerialIntakeVerdict.NotSerialTracked => SerialPageStringKeys.RefusedNotSerialTracked,
                     SerialIntakeVerdict.NoLines => SerialPageStringKeys.RefusedNoLines,
-                    SerialIntakeVerdict.InvalidReason => SerialPageStringKeys.RefusedReason,
-                    SerialIntakeVerdict.NumberingFailed => SerialPageStringKeys.RefusedNumbering,
+                    SerialIntakeVerdict.ReasonNotAllowed => SerialPageStringKeys.RefusedReason,
+                    SerialIntakeVerdict.NoNumberingSeries => SerialPageStringKeys.RefusedNumbering,
                     _ => SerialPageStringKeys.RefusedClientKey,
                 });
                 return result;
@@ -425,7 +425,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         }
         if (group.SecondKind == DeviceCodeKind.Imei)
         {
-            return !DeviceCodes.Parse(DeviceCodeKind.Serial, row.SerialField.Text).Codes.Any(code => DeviceCodes.IsImeiAsSerial(code.Code));
+            return !DeviceCodes.Parse(DeviceCodeKind.SerialNumber, row.SerialField.Text).Codes.Any(code => DeviceCodes.IsImeiAsSerial(code.Code));
         }
         return true;
     }

@@ -58,7 +58,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
 
         if (SecondIsMissing(row))
         {
-            string key = group.SecondKind == DeviceCodeKind.Mac
+            string key = group.SecondKind == DeviceCodeKind.MacAddress
                 ? AddDevicesStringKeys.StatusNeedsMac
                 : AddDevicesStringKeys.StatusNeedsImei;
             return Localiser.Text(key);
@@ -94,7 +94,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         // A line still being checked is left alone even if now incomplete; the check's answer or
         // the next reconsider settles it.
         if (!complete
-            && row.State is DeviceRowState.Ready or DeviceRowState.Conflict)
+            && row.State is DeviceRowState.Ready or DeviceRowState.Held)
         {
             SetIncomplete(row);
         }
@@ -113,7 +113,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
             changed > 0
                 ? Localiser.Text(AddDevicesStringKeys.StatusChanged)
                 : Localiser.Text(AddDevicesStringKeys.StatusReady),
-            changed > 0 ? StatusTone.Info : StatusTone.Good);
+            changed > 0 ? StatusTone.Info : StatusTone.Positive);
     }
 
     private void Retotal()
@@ -579,11 +579,11 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
 
         // A result whose length differs from the codes sent cannot be split back onto rows, so it
         // is treated like a failed check rather than applied partly.
-        if (outcome.Verdict != GuardVerdict.Ok
+        if (outcome.Verdict != GuardVerdict.Executed
             || outcome.Result is null
             || outcome.Result.Count != codes.Count)
         {
-            refusal = outcome.Verdict == GuardVerdict.Ok
+            refusal = outcome.Verdict == GuardVerdict.Executed
                 ? Localiser.Text(AddDevicesStringKeys.CheckFailed)
                 : SerialRefusals.For(outcome.Verdict, Localiser, ownership);
             EndChecking(items.Select(item => item.Row));

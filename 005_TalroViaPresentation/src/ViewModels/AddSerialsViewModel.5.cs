@@ -20,7 +20,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
 
         // Codes that point at two different devices are refused outright, before any held, left or
         // repeated check, since no single device can be offered for a decision.
-        if (verdict.Form == DeviceFormStanding.LinkedElsewhere)
+        if (verdict.Form == DeviceFormStanding.TwoDevices)
         {
             row.SetResult(Localiser.Text(
                 TalroVia.Presentation.Localisation.DeviceFromCustomerStringKeys.LineCodesOfTwoDevices));
@@ -58,7 +58,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
                     Views.StatusTone.Warn, left);
             }
         }
-        else if (verdicts.Any(verdict => verdict.Kind == DeviceCodeVerdictKind.DuplicateInInput))
+        else if (verdicts.Any(verdict => verdict.Kind == DeviceCodeVerdictKind.RepeatedInBatch))
         {
             row.SetState(DeviceRowState.Repeated,
                 Localiser.Text(AddDevicesStringKeys.StatusTwice),
@@ -245,10 +245,10 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         // A result whose count differs from the codes sent cannot be sliced back onto lines by
         // position, so it is treated as a failed check. For example, 3 lines with 2, 1 and 2 codes
         // need exactly 5 verdicts.
-        if (outcome.Verdict != GuardVerdict.Ok || outcome.Result is null
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null
             || outcome.Result.Count != codes.Count)
         {
-            refusal = outcome.Verdict == GuardVerdict.Ok
+            refusal = outcome.Verdict == GuardVerdict.Executed
                 ? Localiser.Text(AddDevicesStringKeys.CheckFailed)
                 : SerialRefusals.For(outcome.Verdict, Localiser, ownership);
             Notify(nameof(Refusal));
@@ -315,7 +315,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
 
         // The count shown is the number of SKU codes on the line; with none, the plain sentence is
         // used instead of a plural.
-        int ready = line.Codes.Count(code => code.Kind == DeviceCodeKind.Sku);
+        int ready = line.Codes.Count(code => code.Kind == DeviceCodeKind.SerialNumber);
         line.Set(DevicePasteState.Ready,
             ready > 0
                 ? Localiser.Plural(AddDevicesStringKeys.LineReady, ready,
@@ -506,7 +506,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         owners[field] = (group, row);
     }
 
-    private static Money? Price(InputField field, String currency) =>
+    private static Money? Price(InputField field, Currency currency) =>
         field.Text.Trim().Length > 0 && field.TryGetMoney(currency, out Money price) ? price : null;
 
     /// <summary>

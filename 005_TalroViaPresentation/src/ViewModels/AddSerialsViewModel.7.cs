@@ -154,8 +154,8 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         // Retries only while the guard allows the call, the refusal is a funds shortfall, guidance
         // is available and money is still being paid; after Pay later the amount is zero, so the
         // loop always ends on its next check.
-        while (result.Verdict == GuardVerdict.Allowed
-            && result.Outcome.Verdict is PurchaseVerdict.InsufficientFunds or PurchaseVerdict.InsufficientDrawerCash
+        while (result.Verdict == GuardVerdict.Executed
+            && result.Outcome.Verdict is PurchaseVerdict.InsufficientFunds or PurchaseVerdict.ExceedsDrawer
             && fundsGuidance is { } guidance
             && buy.AmountPaid.ScaledUnits > 0)
         {
@@ -166,7 +166,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
                 : result.Outcome.AvailableInAccount ?? result.Outcome.AvailableInDrawer;
             FundsAnswer answer = await guidance.AskAsync(new FundsShortfall(payWith?.Account?.Name ?? string.Empty, available, buy.AmountPaid, bill.SellerName, buy.AccountUid, buy.PaidFromCashDrawer,
                 FundsOffer.OtherAccount | FundsOffer.PayLater | FundsOffer.PayAnyway, null), cancellationToken).ConfigureAwait(true);
-            if (answer == FundsAnswer.Cancel) break;
+            if (answer == FundsAnswer.Back) break;
             // Choosing another account sends the operator back to the billing fields instead of
             // retrying here.
             if (answer == FundsAnswer.OtherAccount)
@@ -185,7 +185,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
             result = await Task.Run(() => seam.BuyAsync(actor, again, cancellationToken), cancellationToken).ConfigureAwait(true);
         }
 
-        if (result.Verdict != GuardVerdict.Allowed)
+        if (result.Verdict != GuardVerdict.Executed)
         {
             refusal = SerialRefusals.For(result.Verdict, Localiser, ownership);
             return null;
@@ -209,13 +209,13 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         // Results are numbered by their position in the returned devices, not by the order of the
         // submitted rows.
         SerialLineResult[] results = added
-            .Select((unit, position) => new SerialLineResult(position, SerialLineVerdict.Added, unit, "", default, default))
+            .Select((unit, position) => new SerialLineResult(position, SerialLineVerdict.Ok, unit, "", default, default))
             .ToArray();
         FinishDocument(document);
         // The added-devices view opens only when label printing is available and at least one
         // device came back; otherwise completion is raised with the notice.
         if (printAddedLabels != null && added.Count > 0) OpenAdded(notice, added);
         else Completed?.Invoke(this, notice);
-        return new SerialIntakeOutcome(SerialIntakeVerdict.Added, results, bought.BillUid, bought.DocumentNumber, bought.Replayed);
+        return new SerialIntakeOutcome(SerialIntakeVerdict.Registered, results, bought.BillUid, bought.DocumentNumber, bought.Replayed);
     }
 }

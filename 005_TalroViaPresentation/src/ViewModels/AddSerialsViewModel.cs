@@ -145,7 +145,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         }
         // Each page instance gets its own draft key at build time.
         clientKey = ids.NewId();
-        PageKeys = new PageKeys(localiser, null, new[] { SalesCommand.SaveDocument, SalesCommand.CheckCodes });
+        PageKeys = new PageKeys(localiser, null, new[] { SalesCommand.PageSave, SalesCommand.DeviceCheck });
         // The localised texts are resolved once here, before the first bind.
         Resolve();
     }
@@ -477,8 +477,8 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
                 ["count"] = Formatter.Count(AllGroups.Sum(group => group.Paste?.ReadyCount ?? 0)),
             })
         : Localiser.Text(IsBought ? AddDevicesStringKeys.ExplainBought : AddDevicesStringKeys.Explain);
-    public string SaveKey => PageKeys.Label(SalesCommand.SaveDocument);
-    public string CheckKey => PageKeys.Label(SalesCommand.CheckCodes);
+    public string SaveKey => PageKeys.Label(SalesCommand.PageSave);
+    public string CheckKey => PageKeys.Label(SalesCommand.DeviceCheck);
     public string StateText => Localiser.Text(HasWork
         ? StockStringKeys.DocumentUnsaved : StockStringKeys.DocumentNothingToSave);
     public string BarLead => HasWork

@@ -75,10 +75,10 @@ public sealed class AdjustmentLineViewModel : LocalisedViewModel
             : new PackStockLabels(packs, formatter);
 
         PriceBox = new InputField(
-            InputRules.Money(formatter.Profile, optional: false, canBeZero: true),
+            InputRules.Money(formatter.Profile, allowZero: true),
             localiser);
         MrpBox = new InputField(
-            InputRules.Money(formatter.Profile, optional: false, canBeZero: true),
+            InputRules.Money(formatter.Profile, allowZero: true),
             localiser);
 
         // The unit rows are built once from the facts. Ticking any of them runs OnUnitsChanged.
@@ -563,8 +563,7 @@ public sealed class AdjustmentLineViewModel : LocalisedViewModel
                 Facts.ProductUid,
                 Quantity.Zero(Facts.BaseUnit),
                 BatchUid: null,
-                SerialUids: null,
-                IsMain: false
+                SerialUids: null
             );
             return true;
         }

@@ -82,9 +82,9 @@ public static class AdjustmentsPageText
         // generic message.
         var key = verdict switch
         {
-            GuardVerdict.MissingCapability => AdjustmentsStringKeys.Denied,
-            GuardVerdict.SessionLocked => AccessStringKeys.LockedBackOffice,
-            GuardVerdict.NoQualifiedApprover => AdjustmentsStringKeys.NotCoordinator,
+            GuardVerdict.PermissionDenied => AdjustmentsStringKeys.Denied,
+            GuardVerdict.LicenceLocked => AccessStringKeys.LockedBackOffice,
+            GuardVerdict.ApprovalRequired => AdjustmentsStringKeys.NotCoordinator,
             // Operator(0)/branding(1) never reach the back office;
             // Allowed/MissingApproval cannot be the blocked verdict.
             _ => AdjustmentsStringKeys.VerdictOther,
@@ -103,12 +103,12 @@ public static class AdjustmentsPageText
         // sees.
         var key = verdict switch
         {
-            ApprovalVerdict.UnknownRequester => ApprovalStringKeys.RefusedUnknown,
-            ApprovalVerdict.RequesterLacksCapability => ApprovalStringKeys.RefusedPermission,
-            ApprovalVerdict.AmountExceedsLimit => ApprovalStringKeys.RefusedLimit,
-            ApprovalVerdict.SelfApprovalForbidden => ApprovalStringKeys.RefusedSelfApproval,
-            ApprovalVerdict.ApproverUnknown => AdjustmentsStringKeys.BannerUnavailable,
-            ApprovalVerdict.ApproverMissingCapability => AdjustmentsStringKeys.BannerRequesterLacks,
+            ApprovalVerdict.RefusedUnavailable => ApprovalStringKeys.RefusedUnknown,
+            ApprovalVerdict.RefusedRequesterLacksPermission => ApprovalStringKeys.RefusedPermission,
+            ApprovalVerdict.RefusedApproverLimitTooLow => ApprovalStringKeys.RefusedLimit,
+            ApprovalVerdict.RefusedSelfApproval => ApprovalStringKeys.RefusedSelfApproval,
+            ApprovalVerdict.Denied => AdjustmentsStringKeys.BannerUnavailable,
+            ApprovalVerdict.RefusedApproverLacksPermission => AdjustmentsStringKeys.BannerRequesterLacks,
             _ => AdjustmentsStringKeys.VerdictOther,
         };
         // The refusal keys are rendered without tokens, so the texts cannot name the requester or
@@ -129,20 +129,20 @@ public static class AdjustmentsPageText
         // VerdictOther text, and nothing else fails.
         var key = verdict switch
         {
-            AdjustmentVerdict.NeedLines => AdjustmentsStringKeys.NeedLines,
-            AdjustmentVerdict.MissingReason => AdjustmentsStringKeys.VerdictReason,
-            AdjustmentVerdict.NoSeries => AdjustmentsStringKeys.VerdictNoSeries,
-            AdjustmentVerdict.UnknownProduct => AdjustmentsStringKeys.VerdictUnknownProduct,
-            AdjustmentVerdict.NothingToMove => AdjustmentsStringKeys.VerdictNothingToMove,
-            AdjustmentVerdict.BatchRequired => AdjustmentsStringKeys.VerdictBatchRequired,
-            AdjustmentVerdict.UnknownBatch => AdjustmentsStringKeys.VerdictUnknownBatch,
-            AdjustmentVerdict.BatchInsufficient => AdjustmentsStringKeys.VerdictBatchShort,
-            AdjustmentVerdict.StockInsufficient => AdjustmentsStringKeys.VerdictStockShort,
-            AdjustmentVerdict.SerialRequired => AdjustmentsStringKeys.VerdictSerialRequired,
-            AdjustmentVerdict.SerialNotAvailable => AdjustmentsStringKeys.VerdictSerialNotHere,
-            AdjustmentVerdict.SerialIncreaseLine => AdjustmentsStringKeys.SerialIncreaseLine,
-            AdjustmentVerdict.SecondPerson => AdjustmentsStringKeys.VerdictSecondPerson,
-            AdjustmentVerdict.ApproverInvalid => AdjustmentsStringKeys.BannerApproverNotEntitled,
+            AdjustmentVerdict.RefusedNoLines => AdjustmentsStringKeys.NeedLines,
+            AdjustmentVerdict.RefusedReason => AdjustmentsStringKeys.VerdictReason,
+            AdjustmentVerdict.RefusedNoNumberingSeries => AdjustmentsStringKeys.VerdictNoSeries,
+            AdjustmentVerdict.RefusedUnknownProduct => AdjustmentsStringKeys.VerdictUnknownProduct,
+            AdjustmentVerdict.RefusedNothingToMove => AdjustmentsStringKeys.VerdictNothingToMove,
+            AdjustmentVerdict.RefusedBatchRequired => AdjustmentsStringKeys.VerdictBatchRequired,
+            AdjustmentVerdict.RefusedUnknownBatch => AdjustmentsStringKeys.VerdictUnknownBatch,
+            AdjustmentVerdict.RefusedBatchShort => AdjustmentsStringKeys.VerdictBatchShort,
+            AdjustmentVerdict.RefusedStockShort => AdjustmentsStringKeys.VerdictStockShort,
+            AdjustmentVerdict.RefusedSerialRequired => AdjustmentsStringKeys.VerdictSerialRequired,
+            AdjustmentVerdict.RefusedSerialNotInStockHere => AdjustmentsStringKeys.VerdictSerialNotHere,
+            AdjustmentVerdict.RefusedSerialIncrease => AdjustmentsStringKeys.SerialIncreaseLine,
+            AdjustmentVerdict.RefusedSecondPersonRequired => AdjustmentsStringKeys.VerdictSecondPerson,
+            AdjustmentVerdict.RefusedApproverNotEntitled => AdjustmentsStringKeys.BannerApproverNotEntitled,
             _ => AdjustmentsStringKeys.VerdictOther,
         };
         // The "product" and "available" tokens are always passed, even to keys that never use
@@ -167,20 +167,20 @@ public static class AdjustmentsPageText
         // falls back to VoidOther rather than to the adjustment-screen wording.
         var key = outcome.Verdict switch
         {
-            AdjustmentVoidVerdict.UnknownInstruction => AdjustmentsStringKeys.VoidUnknown,
+            AdjustmentVoidVerdict.UnknownDocument => AdjustmentsStringKeys.VoidUnknown,
             AdjustmentVoidVerdict.AlreadyVoided => AdjustmentsStringKeys.VoidAlreadyVoided,
-            AdjustmentVoidVerdict.ReferencedIsAVoid => AdjustmentsStringKeys.VoidIsAVoid,
-            AdjustmentVoidVerdict.NothingToVoid => AdjustmentsStringKeys.VoidNoLines,
-            AdjustmentVoidVerdict.Inverted => outcome.Inner switch
+            AdjustmentVoidVerdict.IsItselfAVoid => AdjustmentsStringKeys.VoidIsAVoid,
+            AdjustmentVoidVerdict.NoLines => AdjustmentsStringKeys.VoidNoLines,
+            AdjustmentVoidVerdict.RefusedByAdjustment => outcome.Inner switch
             {
-                AdjustmentVerdict.BatchInsufficient => AdjustmentsStringKeys.VoidStockMoved,
-                AdjustmentVerdict.StockInsufficient => AdjustmentsStringKeys.VoidStockShort,
-                AdjustmentVerdict.SerialNotAvailable => AdjustmentsStringKeys.VoidUnitMoved,
-                AdjustmentVerdict.NoSeries => AdjustmentsStringKeys.VerdictNoSeries,
+                AdjustmentVerdict.RefusedBatchShort => AdjustmentsStringKeys.VoidStockMoved,
+                AdjustmentVerdict.RefusedStockShort => AdjustmentsStringKeys.VoidStockShort,
+                AdjustmentVerdict.RefusedSerialNotInStockHere => AdjustmentsStringKeys.VoidUnitMoved,
+                AdjustmentVerdict.RefusedNoNumberingSeries => AdjustmentsStringKeys.VerdictNoSeries,
                 _ => AdjustmentsStringKeys.VoidOther,
             },
-            AdjustmentVoidVerdict.BadReason => AdjustmentsStringKeys.VoidBadReason,
-            AdjustmentVoidVerdict.ApproverInvalid => AdjustmentsStringKeys.BannerApproverNotEntitled,
+            AdjustmentVoidVerdict.RefusedReason => AdjustmentsStringKeys.VoidBadReason,
+            AdjustmentVoidVerdict.RefusedApproverNotEntitled => AdjustmentsStringKeys.BannerApproverNotEntitled,
             _ => AdjustmentsStringKeys.VoidOther,
         };
         // Only the "number" token is supplied. The product and live stock levels that a

@@ -236,7 +236,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
 
     public ObservableCollection<IdentityCell> DocumentFacts { get; } = [];
     public ObservableCollection<AdjustmentDetailLineViewModel> DocumentLines => DocumentPaging.Page;
-    public PagedRows<AdjustmentDetailLineViewModel> DocumentPaging { get; } = new(DocumentPageSize);
+    public PagedRows<AdjustmentDetailLineViewModel> DocumentPaging { get; } = new();
 
     public string ReversesText { get; private set; } = string.Empty;
     public bool HasReverses => ReversesText.Length > 0;
@@ -446,15 +446,15 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
         // Only an allowed, empty filtered page costs a second read. It asks for one unfiltered row
         // on page zero. Any row there means the shop has history, so the page shows the
         // filtered-empty text instead of the first-use prompt.
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result is { TotalRows: 0 })
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result is { TotalRows: 0 })
         {
             var shoppingPage = await Task.Run(
                     () => services.List.InvokeAsync(actor, new AdjustmentListRequest { PageIndex = 0, PageSize = 1 }, cancellationToken),
                     cancellationToken)
                 .ConfigureAwait(true);
-            shopHasEvidence = shoppingPage.Verdict == GuardVerdict.Allowed && shoppingPage.Result is { TotalRows: > 0 };
+            shopHasEvidence = shoppingPage.Verdict == GuardVerdict.Executed && shoppingPage.Result is { TotalRows: > 0 };
         }
-        else if (outcome.Verdict == GuardVerdict.Allowed)
+        else if (outcome.Verdict == GuardVerdict.Executed)
         {
             // An allowed answer with rows already proves history, so the unfiltered read is
             // skipped.
@@ -473,13 +473,13 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
 
         // A refusal empties the grid and zeroes the total, so PageCount falls back to 1 and
         // ShowsTable and IsEmptyShop both turn false while ListRefusal is shown.
-        if (outcome is not { Verdict: GuardVerdict.Allowed, Result: { } page })
+        if (outcome is not { Verdict: GuardVerdict.Executed, Result: { } page })
         {
             Rows.Clear();
             listRefusal = outcome.Verdict switch
             {
-                GuardVerdict.Denied => Localiser.Text(AdjustmentsStringKeys.ListDenied),
-                GuardVerdict.LockedBySession => Localiser.Text(AccessStringKeys.LockedBackOffice),
+                GuardVerdict.PermissionDenied => Localiser.Text(AdjustmentsStringKeys.ListDenied),
+                GuardVerdict.LicenceLocked => Localiser.Text(AccessStringKeys.LockedBackOffice),
                 _ => AdjustmentsPageText.Guard(Localiser, outcome.Verdict),
             };
             totalRows = 0;
@@ -572,7 +572,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
             var result = await services.Document.InvokeAsync(actor, uid, cancellationToken).ConfigureAwait(false);
             // Pack stock is read only for an allowed, found document, and within the same
             // background task, so the lines and their pack labels come from one round trip.
-            var read = services.PackStock is null || result is not { Verdict: GuardVerdict.Allowed, Result: { } found }
+            var read = services.PackStock is null || result is not { Verdict: GuardVerdict.Executed, Result: { } found }
                 ? PackStockView.None
                 : services.PackStock.Read(found.Lines.Select(static line => line.ProductUid));
             return (result, read);
@@ -581,7 +581,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
 
         // Any open resets the void banner. A banner from one document must not appear on another.
         voidBannerVisible = false;
-        if (outcome is not { Verdict: GuardVerdict.Allowed, Result: { } loaded })
+        if (outcome is not { Verdict: GuardVerdict.Executed, Result: { } loaded })
         {
             // On refusal the page falls back to the list and shows the sentence there too, through
             // listRefusal. document keeps its last value, so CanVoid and the facts still reflect
@@ -589,7 +589,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
             listRefusal = string.Empty;
             // An allowed verdict with no result means the document was not found. Any other
             // verdict is rendered as the guard's sentence.
-            documentRefusal = outcome.Verdict == GuardVerdict.Allowed
+            documentRefusal = outcome.Verdict == GuardVerdict.Executed
                 ? Localiser.Text(AdjustmentsStringKeys.DetailNotFound)
                 : AdjustmentsPageText.Guard(Localiser, outcome.Verdict);
             mode = AdjustmentsPageMode.List;
@@ -800,7 +800,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
 
         // Above the signed-in limit: ask the broker once, then finish the same attempt with the
         // approver it named.
-        if (outcome.Verdict == GuardVerdict.NeedsApproval)
+        if (outcome.Verdict == GuardVerdict.ApprovalRequired)
         {
             // The banner is shown before the broker is asked so the user sees why the approval
             // prompt appears.
@@ -827,7 +827,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
             if (!approved.MayProceed || approved.ApproverUid is not { } approvedUid)
             {
                 ShowVoidBanner(approved.Verdict == ApprovalVerdict.Cancelled
-                        ? ApprovalBannerState.NeedsApproval : ApprovalBannerState.Unavailable,
+                        ? ApprovalBannerState.NeedsApproval : ApprovalBannerState.Refused,
                     approved.Verdict == ApprovalVerdict.Cancelled ? voidBannerLead
                         : AdjustmentsPageText.BrokerRefusal(Localiser, approved.Verdict),
                     Localiser.Text(approved.Verdict == ApprovalVerdict.Cancelled
@@ -843,18 +843,18 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
 
         // A guard refusal at this stage, including a document voided by someone else first, clears
         // the banner through SetDocumentRefusal.
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             SetDocumentRefusal(AdjustmentsPageText.Guard(Localiser, outcome.Verdict));
             return null;
         }
 
         var voided = outcome.Result;
-        if (voided.Verdict != AdjustmentVoidVerdict.Allowed)
+        if (voided.Verdict != AdjustmentVoidVerdict.Applied)
         {
             // An approver found without the right to approve is shown on the banner; every other
             // refusal is the document's own sentence.
-            if (voided.Verdict == AdjustmentVoidVerdict.ApproverNotEntitled)
+            if (voided.Verdict == AdjustmentVoidVerdict.RefusedApproverNotEntitled)
             {
                 ShowVoidBanner(ApprovalBannerState.Refused,
                     Localiser.Text(AdjustmentsStringKeys.BannerApproverNotEntitled),
@@ -895,7 +895,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
     protected override void Resolve()
     {
         NewLabel = Localiser.Text(AdjustmentsStringKeys.NewAdjustment);
-        NewKey = PageKeys.Label(SalesCommand.AdjustInventory);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
         // The editor's key labels depend on the same language, so they are refreshed here with the
         // page's own.
         Editor?.RefreshKeys();
@@ -993,9 +993,9 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
             var chosen = selectedReasonFilter?.Reason;
             ReasonFilters.Clear();
             ReasonFilters.Add(new AdjustmentReasonChoice(null, Localiser.Text(AdjustmentsStringKeys.FilterReasonAll)));
-            // The filter offers the selectable reasons plus AdjustIn and AdjustOut, so documents
+            // The filter offers the selectable reasons plus CountAdjustment and Correction, so documents
             // posted under those reasons can still be found.
-            foreach (var reason in AdjustmentReasons.Selectable.Append(MovementReason.AdjustIn).Append(MovementReason.AdjustOut))
+            foreach (var reason in AdjustmentReasons.Selectable.Append(MovementReason.CountAdjustment).Append(MovementReason.Correction))
             {
                 ReasonFilters.Add(new AdjustmentReasonChoice(reason, Localiser.Text(ReasonKey(reason))));
             }
@@ -1005,8 +1005,8 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
 
             var voidChosen = selectedVoidReason?.Reason;
             VoidReasons.Clear();
-            // AdjustOut leads the void reasons, so it is what BeginVoid picks first.
-            VoidReasons.Add(new AdjustmentReasonChoice(MovementReason.AdjustOut, Localiser.Text(ReasonKey(MovementReason.AdjustOut))));
+            // Correction leads the void reasons, so it is what BeginVoid picks first.
+            VoidReasons.Add(new AdjustmentReasonChoice(MovementReason.Correction, Localiser.Text(ReasonKey(MovementReason.Correction))));
             foreach (var reason in AdjustmentReasons.Selectable)
             {
                 VoidReasons.Add(new AdjustmentReasonChoice(reason, Localiser.Text(ReasonKey(reason))));
@@ -1031,7 +1031,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
         var header = current.Header;
 
         DocumentStatus = StatusWord(header.Status);
-        DocumentStatusTone = header.Status == AdjustmentStatus.Posted ? StatusTone.Success : StatusTone.Muted;
+        DocumentStatusTone = header.Status == AdjustmentStatus.Posted ? StatusTone.Positive : StatusTone.Neutral;
         DocumentReason = Localiser.Text(ReasonKey(header.Reason));
         DocumentPosted = Formatter.DateAndTime(header.OccurredAt);
         // The approver's name is shown only when both an approver id and a non-empty name exist.
@@ -1043,7 +1043,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
         {
             // The value is signed from the money itself: negative, zero or positive. A document
             // without a value shows no Value fact.
-            DocumentValueSign = value.IsNegative ? QuantitySign.Negative : value.IsZero ? QuantitySign.Zero : QuantitySign.Positive;
+            DocumentValueSign = value.IsNegative ? QuantitySign.Decrease : value.IsZero ? QuantitySign.Zero : QuantitySign.Increase;
             DocumentValue = SignedFigures.OfMoney(Formatter, value);
         }
         else
@@ -1059,7 +1059,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
             DocumentFacts.Add(new IdentityCell(FactNote, header.Note));
         }
 
-        DocumentFacts.Add(new IdentityCell(FactPosted, DocumentPosted, RightAligned: true));
+        DocumentFacts.Add(new IdentityCell(FactPosted, DocumentPosted, IsLeftToRight: true));
         DocumentFacts.Add(new IdentityCell(FactBy, header.UserName));
         DocumentFacts.Add(new IdentityCell(FactApprover, DocumentApprover));
         // The location fact follows the list's rule: shown only when the shop has more than one
@@ -1071,7 +1071,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
 
         if (DocumentValue.Length > 0)
         {
-            DocumentFacts.Add(new IdentityCell(FactValue, DocumentValue, RightAligned: true));
+            DocumentFacts.Add(new IdentityCell(FactValue, DocumentValue, IsLeftToRight: true));
         }
 
         ReversesText = current.ReversesNumber.Length > 0
@@ -1088,7 +1088,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
     private string StatusWord(AdjustmentStatus status) => Localiser.Text(status switch
     {
         AdjustmentStatus.Voided => AdjustmentsStringKeys.StatusVoided,
-        AdjustmentStatus.VoidsAnother => AdjustmentsStringKeys.StatusVoid,
+        AdjustmentStatus.Void => AdjustmentsStringKeys.StatusVoid,
         _ => AdjustmentsStringKeys.StatusPosted,
     });
 
@@ -1096,7 +1096,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
     {
         // A row without a value is treated as zero-signed and shows empty text, so the Value
         // column never reads as a loss or gain it doesn't carry.
-        var sign = row.Value is { } v ? v.IsNegative ? QuantitySign.Negative : v.IsZero ? QuantitySign.Zero : QuantitySign.Positive : QuantitySign.Zero;
+        var sign = row.Value is { } v ? v.IsNegative ? QuantitySign.Decrease : v.IsZero ? QuantitySign.Zero : QuantitySign.Increase : QuantitySign.Zero;
         var value = row.Value is { } money ? SignedFigures.OfMoney(Formatter, money) : string.Empty;
 
         return new AdjustmentListRowViewModel(
@@ -1111,7 +1111,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
             sign,
             row.ApproverName,
             StatusWord(row.Status),
-            row.Status == AdjustmentStatus.Posted ? StatusTone.Success : StatusTone.Muted,
+            row.Status == AdjustmentStatus.Posted ? StatusTone.Positive : StatusTone.Neutral,
             row.Status == AdjustmentStatus.Voided,
             row.OccurredAt);
     }
@@ -1144,7 +1144,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
             sign,
             value,
             line.Value is { } m
-                ? m.IsNegative ? QuantitySign.Negative : m.IsZero ? QuantitySign.Zero : QuantitySign.Positive
+                ? m.IsNegative ? QuantitySign.Decrease : m.IsZero ? QuantitySign.Zero : QuantitySign.Increase
                 : QuantitySign.Zero,
             SignedPackText.Of(documentPacks, line.ProductUid, line.Change));
     }

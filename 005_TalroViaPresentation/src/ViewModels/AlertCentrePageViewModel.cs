@@ -367,6 +367,43 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
             DashboardStringKeys.AlertAcknowledgedOnce, cancellationToken);
     }
 
+    /// <summary>
+    /// Records an acknowledgement of one alert occurrence (a count of zero shows it again), says so, and
+    /// re-reads the alerts; a refusal is said instead and nothing changes.
+    /// </summary>
+    private async Task RecordAsync(string alertId, Guid subjectUid, DateOnly occurrence, int count,
+        ResourceKey doneKey, CancellationToken cancellationToken)
+    {
+        var who = services.Actor();
+        var request = new AcknowledgeAlertRequest(alertId, subjectUid, occurrence, count);
+        var outcome = await Task.Run(() => services.Acknowledge.InvokeAsync(who, request, cancellationToken), cancellationToken)
+            .ConfigureAwait(true);
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            services.Notifier.Warning(Localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
+                ? AccessStringKeys.LockedBackOffice
+                : DashboardStringKeys.AlertAcknowledgeRefused));
+            return;
+        }
+        services.Notifier.Info(Localiser.Text(doneKey));
+        await ReloadAsync(cancellationToken).ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// The names of the people who acknowledged the rows of a history page, read once per page; a refused
+    /// read or an unknown person gives no name.
+    /// </summary>
+    private static Dictionary<Guid, string> NamesBehind(GuardedOutcome<AlertHistoryPage> outcome, IUserStore users)
+    {
+        var names = new Dictionary<Guid, string>();
+        if (outcome.Verdict != GuardVerdict.Executed) return names;
+        foreach (var uid in outcome.Result.Rows.Select(row => row.SeenBy).OfType<Guid>().Distinct())
+        {
+            if (users.Find(uid) is { } user) names[uid] = StaffRoleWording.PersonName(user);
+        }
+        return names;
+    }
+
     /// <summary>Shows a seen alert again.</summary>
     public async Task ShowAgainAsync(AlertSeenRowViewModel row, CancellationToken cancellationToken = default)
     {
@@ -449,7 +486,7 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
     /// <inheritdoc cref="LocalisedViewModel.Resolve" />
     protected override void Resolve()
     {
-        FindKey = PageKeys.Label(SalesCommand.Search);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
         Words = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["title"] = Localiser.Text(AlertCentreStringKeys.Title),
@@ -568,7 +605,7 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
 
             // A refused verdict is kept apart from a failure: the evaluation is replaced by an
             // empty one for the same day, and NothingForYou shows instead of the failure state.
-            refused = outcome.Verdict != GuardVerdict.Allowed;
+            refused = outcome.Verdict != GuardVerdict.Executed;
             evaluation = refused ? new AlertEvaluation(day, Array.Empty<ActiveAlert>()) : outcome.Result;
             evaluated = true;
             failed = false;
@@ -784,6 +821,53 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
         return (string.Empty, false);
     }
 
+    /// <summary>How many of an alert's items a card lists before saying how many more there are.</summary>
+    const int CardItemLimit = 5;
+
+    /// <summary>
+    /// One open alert as its card: what it is and how serious, its count and message, the first of its items,
+    /// where Open goes, the fix it offers, and the mark-seen, check-again and hide-from-strip actions.
+    /// </summary>
+    AlertCardViewModel CardFor(ActiveAlert alert, bool mayMark, DateOnly today, DateTimeOffset now)
+    {
+        var definition = alert.Definition;
+        var title = Localiser.Text(AlertCentreStringKeys.TitleOf(definition));
+        var allItems = alert.Items ?? Array.Empty<AlertItem>();
+        var lines = AlertItemLines.Compose(definition, allItems.Take(CardItemLimit).ToList(), Localiser, Formatter, today, now);
+        // The items cut from the card are named by count, against the alert's own count when that is larger.
+        var more = Math.Max(alert.Count, allItems.Count) - lines.Count;
+        var intent = IntentTo(definition.Target, ReportFilter.Unfiltered(new ReportRange(today, today)));
+        var (fixLabel, replacesOpen) = FixOf(AlertFixes.For(definition.Id), intent);
+        var checkedAt = checkedAgain.TryGetValue(definition.Id, out var at) ? at : (DateTimeOffset?)null;
+
+        return new AlertCardViewModel(
+            definition.Id,
+            alert.SubjectUid,
+            alert.Occurrence,
+            definition.Severity,
+            alert.Count,
+            GlyphOf(definition.Severity),
+            Localiser.Text(DashboardStringKeys.SeverityOf(definition.Severity)),
+            title,
+            CountPhrase(definition, alert.Count),
+            Localiser.Text(DashboardStringKeys.MessageOf(definition), Count(alert.Count)),
+            ReturnedNoteOf(alert),
+            lines,
+            more > 0 && lines.Count > 0 ? Localiser.Plural(AlertCentreStringKeys.ItemsMore, more, Count(more)) : string.Empty,
+            Localiser.Text(AlertCentreStringKeys.CardItemsName, One("title", title)),
+            Localiser.Text(DashboardStringKeys.OpenOf(definition)),
+            intent,
+            intent.CanOpen && !replacesOpen,
+            fixLabel,
+            !backingUp,
+            mayMark && !alert.IsPinned,
+            Localiser.Text(AlertCentreStringKeys.CardMarkSeenName, One("title", title)),
+            Localiser.Text(AlertCentreStringKeys.CardCheckAgainName, One("title", title)),
+            checkedAt is { } when ? Localiser.Text(AlertCentreStringKeys.CardCheckedAgain, One("at", Formatter.TimeOf(when))) : string.Empty,
+            alert.HiddenFromStrip,
+            Localiser.Text(AlertCentreStringKeys.CardHideFromStripName, One("title", title)));
+    }
+
     string ReturnedNoteOf(ActiveAlert alert)
     {
         // The got-worse note needs a worsening, an earlier seen count and an acknowledgement time;
@@ -937,7 +1021,7 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
                     return (result, NamesBehind(result, users));
                 }, token);
 
-                if (outcome.Verdict != GuardVerdict.Allowed)
+                if (outcome.Verdict != GuardVerdict.Executed)
                 {
                     // A refused history read is thrown so it ends up in the failure state below,
                     // unlike the alert read, which shows NothingForYou.

@@ -15,7 +15,7 @@ namespace TalroVia.Presentation.ViewModels;
     string Detail,
     string Figure,
     string Aside,
-    bool IsDanger)
+    bool IsDanger = false)
 {
     /// <summary>Whether there is something under the name to show on a second line.</summary>
     public bool HasDetail => Detail.Length > 0;

@@ -74,7 +74,7 @@ public static class AlertItemLines
 					string.Empty,
 					item.Quantity is { } below ? formatter.Quantity(below) : string.Empty,
 					string.Empty,
-					IsAlert: true);
+					IsDanger: true);
 			// A bill is flagged once its due moment is earlier than now; a payment due later today
 			// is not flagged yet.
 			case AlertCentreIds.SupplierPaymentsDue:
@@ -113,7 +113,7 @@ public static class AlertItemLines
 					item.Days is { } late
 						? localiser.Plural(AlertCentreStringKeys.ItemLate, late, Pair("count", formatter.Count(late)))
 						: string.Empty,
-					IsAlert: true);
+					IsDanger: true);
 			// When the device stands for a product, its reference is dropped and the name is
 			// wrapped in the product text.
 			case AlertCentreIds.DevicesToComplete:
@@ -130,7 +130,7 @@ public static class AlertItemLines
 					string.Empty,
 					item.Amount is { } balance ? formatter.Amount(balance) : string.Empty,
 					string.Empty,
-					IsAlert: true);
+					IsDanger: true);
 			// An open register shows its opening time in place of the name; the name shows only
 			// when no time is given.
 			case AlertCentreIds.RegisterLeftOpen:
@@ -155,7 +155,7 @@ public static class AlertItemLines
 	{
 		var words = new List<string>();
 		// A missing price is named once, whether the device gap or the product gap reports it.
-		if (item.DeviceLeft.HasFlag(TalroVia.Domain.Inventory.DeviceGaps.ProductPrice)
+		if (item.DeviceLeft.HasFlag(TalroVia.Domain.Inventory.DeviceGaps.Price)
 			|| item.ProductLeft.HasFlag(TalroVia.Domain.Catalog.ProductGaps.Price))
 		{
 			words.Add(localiser.Text(AlertCentreStringKeys.ItemLeftPrice));
@@ -166,7 +166,7 @@ public static class AlertItemLines
 			words.Add(localiser.Text(AlertCentreStringKeys.ItemLeftCategory));
 		}
 
-		if (item.ProductLeft.HasFlag(TalroVia.Domain.Catalog.ProductGaps.Tax))
+		if (item.ProductLeft.HasFlag(TalroVia.Domain.Catalog.ProductGaps.SalesTax))
 		{
 			words.Add(localiser.Text(AlertCentreStringKeys.ItemLeftTax));
 		}

@@ -57,14 +57,14 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
         {
             string label = words.T(pair.Kind switch
             {
-                PermissionLimitKind.DiscountPercentUpTo => StaffRolesStringKeys.LimitDiscount,
-                PermissionLimitKind.MoneyBackPerDay => StaffRolesStringKeys.LimitMoneyBack,
+                PermissionLimitKind.Discount => StaffRolesStringKeys.LimitDiscount,
+                PermissionLimitKind.MoneyBack => StaffRolesStringKeys.LimitMoneyBack,
                 _ => StaffRolesStringKeys.LimitStock,
             });
             string help = words.T(pair.Kind switch
             {
-                PermissionLimitKind.DiscountPercentUpTo => StaffRolesStringKeys.LimitDiscountHelp,
-                PermissionLimitKind.MoneyBackPerDay => StaffRolesStringKeys.LimitMoneyBackHelp,
+                PermissionLimitKind.Discount => StaffRolesStringKeys.LimitDiscountHelp,
+                PermissionLimitKind.MoneyBack => StaffRolesStringKeys.LimitMoneyBackHelp,
                 _ => StaffRolesStringKeys.LimitStockHelp,
             });
             var cells = new List<LimitCell>();
@@ -85,7 +85,7 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
                 };
                 // Money and stock limits share the currency affix. Only the discount takes a
                 // percent sign after the number.
-                if (pair.Kind != PermissionLimitKind.DiscountPercentUpTo) (cell.Affix, cell.AffixBefore) = moneyAffix;
+                if (pair.Kind != PermissionLimitKind.Discount) (cell.Affix, cell.AffixBefore) = moneyAffix;
                 else { cell.Affix = "%"; cell.AffixBefore = false; } // 5% after the number
                 cell.Edited += OnEdited;
                 cells.Add(cell);
@@ -96,7 +96,7 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
             string stops = ladder.Count == 0 ? words.T(StaffRolesStringKeys.NotHeld)
                 : ladder[0].Approvers.Count > 0
                     ? words.T(StaffRolesStringKeys.AboveBy,
-                        ("roles", words.Join(ladder[0].Approvers.Select(words.RoleName).ToList(), useAnd: true)))
+                        ("roles", words.Join(ladder[0].Approvers.Select(words.RoleName).ToList(), or: false)))
                     : words.T(StaffRolesStringKeys.AboveNobody);
             Rows.Add(new LimitRow(pair.Kind, label, help, cells, stops));
         }
@@ -110,7 +110,7 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
         // CountDiffers true.
         List<long> counts = countRoles.Select(role => role.Permissions[CountApply].ScaledUnits).Distinct().ToList();
         countCeiling = counts.Count == 0 ? null : counts.Min();
-        CountOriginal = countCeiling is null ? string.Empty : words.LimitBoxText(PermissionLimitKind.OperationalCountPerDay, PermissionLimit.UpTo(countCeiling.Value));
+        CountOriginal = countCeiling is null ? string.Empty : words.LimitBoxText(PermissionLimitKind.StockChange, PermissionLimit.UpTo(countCeiling.Value));
         countText = CountOriginal;
         // The stored limit that CountChanged compares the box against. If the box is left at the
         // smallest number, nothing changes, even for roles that stored a larger one.
@@ -172,7 +172,7 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
     public bool CountAffixBefore { get; }
 
     // The read-only answer, in the count's own words.
-    public string CountFigure => countCeiling is { } number ? words.LimitText(PermissionLimitKind.OperationalCountPerDay, PermissionLimit.UpTo(number)) : string.Empty;
+    public string CountFigure => countCeiling is { } number ? words.LimitText(PermissionLimitKind.StockChange, PermissionLimit.UpTo(number)) : string.Empty;
 
     // The count's approval chain, its first two steps.
     public string WhoApproves { get; }
@@ -206,15 +206,15 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
                     editsByRole[cell.Role.Uid] = edits = new List<PermissionLineEdit>();
                 // Every edited cell goes in as held, because only held, non-owner cells were made
                 // editable.
-                edits.Add(new PermissionLineEdit(line, held: true, limit));
+                edits.Add(new PermissionLineEdit(line, On: true, limit));
             }
         }
         PermissionLimit? newCount = null;
         if (CountChanged)
         {
-            if (!words.TryReadLimit(PermissionLimitKind.OperationalCountPerDay, countText, out PermissionLimit count))
+            if (!words.TryReadLimit(PermissionLimitKind.StockChange, countText, out PermissionLimit count))
             {
-                invalid = PermissionLimitKind.OperationalCountPerDay;
+                invalid = PermissionLimitKind.StockChange;
                 return null;
             }
             newCount = count;
@@ -244,7 +244,7 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
 
     string Who(IReadOnlyList<Role> roles)
     {
-        LimitedPermissionPair pair = PermissionLabelMap.PairFor(PermissionLimitKind.OperationalCountPerDay);
+        LimitedPermissionPair pair = PermissionLabelMap.PairFor(PermissionLimitKind.StockChange);
         IReadOnlyList<ApprovalStep> ladder = ApprovalLadder.For(roles, pair);
         if (ladder.Count == 0) return words.T(StaffRolesStringKeys.WhoNone);
         var parts = new List<string>();
@@ -253,11 +253,11 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
         for (int i = 0; i < Math.Min(2, ladder.Count); i++)
         {
             ApprovalStep step = ladder[i];
-            string limit = words.LimitText(PermissionLimitKind.OperationalCountPerDay, PermissionLimit.UpTo(step.Ceiling));
+            string limit = words.LimitText(PermissionLimitKind.StockChange, PermissionLimit.UpTo(step.Ceiling));
             string doer = words.RoleName(step.Doer);
             parts.Add(step.Approvers.Count > 0
                 ? words.T(i == 0 ? StaffRolesStringKeys.WhoFirst : StaffRolesStringKeys.WhoNext,
-                    ("limit", limit), ("role", doer), ("roles", words.Join(step.Approvers.Select(words.RoleName).ToList(), useAnd: true)))
+                    ("limit", limit), ("role", doer), ("roles", words.Join(step.Approvers.Select(words.RoleName).ToList(), or: false)))
                 : words.T(StaffRolesStringKeys.WhoNobody, ("limit", limit), ("role", doer)));
         }
         // The steps are joined with a space into one sentence run.
@@ -276,7 +276,7 @@ public sealed class ApprovalLimitsViewModel : INotifyPropertyChanged
     /// differences then do not mark the count as edited.
     /// </summary>
     bool CountChanged => !LimitCell.SameAsStored(countText, CountOriginal, countHeld,
-        text => words.TryReadLimit(PermissionLimitKind.OperationalCountPerDay, text, out PermissionLimit value) ? value : null);
+        text => words.TryReadLimit(PermissionLimitKind.StockChange, text, out PermissionLimit value) ? value : null);
 
     internal static bool AnyLimitHeld(Role role) => TalroVia.Application.Security.PermissionLabelMap.LimitedPermissionPairs
         .Select(pair => PermissionLabelMap.LimitOf(role.Permissions, pair.Kind)).Any(limit => limit.IsHeld);

@@ -297,8 +297,8 @@ public sealed partial class ApprovalPromptViewModel : LocalisedViewModel
             RequesterName = "-",
             Approvers =
             [
-                new SignInCandidate(Guid.NewGuid(), "warm.up", "Warm Up", ["-"], false, false, false, true),
-                new SignInCandidate(Guid.NewGuid(), "warm.down", "Warm Down", ["-"], false, false, false, true),
+                new SignInCandidate(Guid.NewGuid(), "warm.up", "Warm Up", ["-"], false, false, false, true, null),
+                new SignInCandidate(Guid.NewGuid(), "warm.down", "Warm Down", ["-"], false, false, false, true, null),
             ],
         };
 
@@ -494,7 +494,7 @@ public sealed partial class ApprovalPromptViewModel : LocalisedViewModel
             return;
         }
 
-        ApprovalMethod method = ApprovalMethod.LocalPassword;
+        ApprovalMethod method = ApprovalMethod.Password;
 
         // The username comes from the candidate, not the row, so a row whose Uid is missing from
         // the candidates would throw here.

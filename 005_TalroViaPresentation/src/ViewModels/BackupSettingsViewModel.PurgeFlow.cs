@@ -63,7 +63,7 @@ public sealed partial class BackupSettingsViewModel
                 return;
             }
 
-            if (result.Verdict == GuardVerdict.Allowed)
+            if (result.Verdict == GuardVerdict.Executed)
             {
                 this.counted = result.Result;
                 this.countedFor = day;
@@ -71,7 +71,7 @@ public sealed partial class BackupSettingsViewModel
             }
             else
             {
-                this.purgeNoticeKey = result.Verdict == GuardVerdict.GateClosed
+                this.purgeNoticeKey = result.Verdict == GuardVerdict.LicenceLocked
                     ? AccessStringKeys.LockedBackOffice : SetupBackupPurgeStringKeys.RefusedPermission;
             }
         }
@@ -244,9 +244,9 @@ public sealed partial class BackupSettingsViewModel
 
         // Cleared only on the paths that reach here; the catch clears it itself.
         this.purging = false;
-        if (result.Verdict != GuardVerdict.Allowed)
+        if (result.Verdict != GuardVerdict.Executed)
         {
-            this.dialogMessageKey = result.Verdict == GuardVerdict.GateClosed
+            this.dialogMessageKey = result.Verdict == GuardVerdict.LicenceLocked
                 ? AccessStringKeys.LockedBackOffice : SetupBackupPurgeStringKeys.RefusedPermission;
             this.NotifyPurgeState();
             this.NotifyPurgeDialog();

@@ -39,22 +39,22 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
     {
         new SettingSpec("backup.take", SetupBackupStringKeys.TakeLabel, SetupBackupStringKeys.TakeHint, "backup",
                         Synonyms: SetupBackupStringKeys.TakeSynonyms, Permission: Permissions.BackupManage,
-                        Edition: Feature.DailyBackups, Sensitive: false),
+                        Feature: Feature.DailyBackups, ThisComputer: false),
         new SettingSpec("backup.folder", SetupBackupStringKeys.FolderLabel, SetupBackupStringKeys.FolderHint, "backup",
                         Synonyms: SetupBackupStringKeys.FolderSynonyms, Permission: Permissions.BackupManage,
-                        Edition: Feature.DailyBackups, Sensitive: true),
+                        Feature: Feature.DailyBackups, ThisComputer: true),
         new SettingSpec("backup.schedule", SetupBackupStringKeys.ScheduleLabel, SetupBackupStringKeys.ScheduleHint, "backup",
                         Synonyms: SetupBackupStringKeys.ScheduleSynonyms, Permission: Permissions.BackupManage,
-                        Edition: Feature.DailyBackups, Sensitive: false),
+                        Feature: Feature.DailyBackups, ThisComputer: false),
         new SettingSpec("backup.history", SetupBackupStringKeys.HistoryLabel, SetupBackupStringKeys.HistoryHint, "backup",
                         Synonyms: SetupBackupStringKeys.HistorySynonyms, Permission: Permissions.BackupManage,
-                        Edition: Feature.DailyBackups, Sensitive: false),
+                        Feature: Feature.DailyBackups, ThisComputer: false),
         new SettingSpec("backup.restore", SetupBackupStringKeys.RestoreLabel, SetupBackupStringKeys.RestoreHint, "restore",
                         Synonyms: SetupBackupStringKeys.RestoreSynonyms, Permission: Permissions.BackupRestore,
-                        Edition: Feature.DailyBackups, Sensitive: false),
+                        Feature: Feature.DailyBackups, ThisComputer: false),
         new SettingSpec("backup.purge", SetupBackupPurgeStringKeys.Label, SetupBackupPurgeStringKeys.Hint, "history",
                         Synonyms: SetupBackupPurgeStringKeys.Synonyms, Permission: Permissions.DataPurge,
-                        Edition: Feature.DailyBackups, Sensitive: false),
+                        Feature: Feature.DailyBackups, ThisComputer: false),
     };
 
     /// <summary>The page's tab keys.</summary>
@@ -633,13 +633,13 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
             // changed.
             GuardedOutcome<BackupRecord> result = await this.take.InvokeAsync(
                 by, new BackupRequest(BackupTrigger.Manual), cancellationToken).ConfigureAwait(true);
-            if (result.Verdict == GuardVerdict.GateClosed)
+            if (result.Verdict == GuardVerdict.LicenceLocked)
             {
                 this.actionNotice = this.Localiser.Text(AccessStringKeys.LockedBackOffice);
                 return null;
             }
 
-            if (result.Verdict != GuardVerdict.Allowed)
+            if (result.Verdict != GuardVerdict.Executed)
             {
                 this.actionNotice = this.Localiser.Text(SettingsStringKeys.BackupNotPermitted);
                 return null;
@@ -683,7 +683,7 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
 
         this.fileChoice = new RestoreChoiceViewModel(
             path, name, this.Localiser.Text(SetupBackupStringKeys.FileRowDetail), bytes > 0 ? Size(bytes) : string.Empty,
-            string.Empty, StatusTone.Neutral, null);
+            string.Empty, Views.StatusTone.Neutral, null);
         // Rebuilds the list with the file row first, then selects it, which starts its preview
         // read.
         this.ReloadHistory();
@@ -726,8 +726,8 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
                     ["products"] = this.formatter.Count(info.ArtifactProducts),
                 }),
                 this.Localiser.Text(SetupBackupStringKeys.ConfirmButton),
-                RequiredPhrase: "RESTORE",
-                CaseInsensitive: true),
+                // The typed word is matched ignoring case.
+                ConfirmationWord: "RESTORE"),
             () => this.RunRestoreAsync(chosen, info, dialog!.TypedWord),
             this.CancelRestoreConfirm);
         this.confirm = dialog;
@@ -837,9 +837,9 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
 
         GuardedOutcome<RestoreOutcome> result = await this.restore.InvokeAsync(
             by, new RestoreRequest(artifactPath, typedConfirmation), cancellationToken).ConfigureAwait(true);
-        if (result.Verdict != GuardVerdict.Allowed)
+        if (result.Verdict != GuardVerdict.Executed)
         {
-            this.restoreStatus = this.Localiser.Text(result.Verdict == GuardVerdict.GateClosed
+            this.restoreStatus = this.Localiser.Text(result.Verdict == GuardVerdict.LicenceLocked
                 ? AccessStringKeys.LockedBackOffice : SettingsStringKeys.BackupNotPermitted);
             return RestoreStagingVerdict.NotConfirmed;
         }
@@ -989,7 +989,7 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
             foreach (BackupRecord record in recent.Where(record => record.Outcome is BackupOutcome.Verified
                          or BackupOutcome.Unchecked && record.ArtifactPath.Length > 0))
             {
-                (string stateText, StatusTone stateTone) = this.Pill(record.Outcome);
+                (string stateText, Views.StatusTone stateTone) = this.Pill(record.Outcome);
                 this.choices.Add(new RestoreChoiceViewModel(
                     record.ArtifactPath, this.When(record.StartedAtUtc),
                     this.Localiser.Text(TriggerKey(record.Trigger)), record.ArtifactBytes > 0 ? Size(record.ArtifactBytes) : string.Empty,
@@ -1029,7 +1029,7 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
 
         foreach (BackupRecord record in ordered)
         {
-            (string stateText, StatusTone stateTone) = this.Pill(record.Outcome);
+            (string stateText, Views.StatusTone stateTone) = this.Pill(record.Outcome);
             this.rows.Add(new BackupRowViewModel(
                 this.When(record.StartedAtUtc),
                 this.Localiser.Text(TriggerKey(record.Trigger)),
@@ -1409,12 +1409,12 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
         => this.formatter.DateAndTime(DateTimeOffset.FromUnixTimeSeconds(unixSeconds));
 
     /// <summary>The badge word and tone for one backup-run outcome.</summary>
-    private (string Text, StatusTone Tone) Pill(BackupOutcome outcome) => outcome switch
+    private (string Text, Views.StatusTone Tone) Pill(BackupOutcome outcome) => outcome switch
     {
-        BackupOutcome.Verified => (this.Localiser.Text(SetupBackupStringKeys.PillChecked), StatusTone.Positive),
-        BackupOutcome.Unchecked => (this.Localiser.Text(SetupBackupStringKeys.PillUnchecked), StatusTone.Warn),
-        BackupOutcome.Running => (this.Localiser.Text(SetupBackupStringKeys.PillRunning), StatusTone.Neutral),
-        _ => (this.Localiser.Text(SetupBackupStringKeys.PillFailed), StatusTone.Danger),
+        BackupOutcome.Verified => (this.Localiser.Text(SetupBackupStringKeys.PillChecked), Views.StatusTone.Positive),
+        BackupOutcome.Unchecked => (this.Localiser.Text(SetupBackupStringKeys.PillUnchecked), Views.StatusTone.Warn),
+        BackupOutcome.Running => (this.Localiser.Text(SetupBackupStringKeys.PillRunning), Views.StatusTone.Neutral),
+        _ => (this.Localiser.Text(SetupBackupStringKeys.PillFailed), Views.StatusTone.Danger),
     };
 
     private static ResourceKey TriggerKey(BackupTrigger trigger) => trigger switch

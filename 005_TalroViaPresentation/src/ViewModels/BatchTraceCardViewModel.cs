@@ -195,7 +195,7 @@ public sealed class BatchTraceCardViewModel : LocalisedViewModel, IReportCard
         // all; the candidates it returns are not used, and visibility follows the verdict alone.
         GuardedOutcome<IReadOnlyList<BatchTraceCandidate>> probe =
             await consignments.InvokeAsync(who, string.Empty, cancellationToken).ConfigureAwait(true);
-        ShowsBatchTrace = probe.Verdict == GuardVerdict.Permitted;
+        ShowsBatchTrace = probe.Verdict == GuardVerdict.Executed;
         Notify(string.Empty);
     }
 
@@ -230,7 +230,7 @@ public sealed class BatchTraceCardViewModel : LocalisedViewModel, IReportCard
                 .ConfigureAwait(true);
         // A refusal here hides the card as well as returning, so a permission withdrawn after
         // RefreshAsync is reflected without waiting for the next refresh.
-        if (outcome.Verdict != GuardVerdict.Permitted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             ShowsBatchTrace = false;
             Notify(string.Empty);
@@ -282,7 +282,7 @@ public sealed class BatchTraceCardViewModel : LocalisedViewModel, IReportCard
         GuardedOutcome<BatchTrace> outcome = await traces.InvokeAsync(who, batchUid, cancellationToken).ConfigureAwait(true);
         // A permitted verdict with no result is treated as a failure, so RenderTrace is never
         // handed null.
-        if (outcome.Verdict != GuardVerdict.Permitted || outcome.Result is null)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
         {
             Notify(string.Empty);
             return false;

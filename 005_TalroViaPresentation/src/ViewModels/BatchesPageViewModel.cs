@@ -63,8 +63,8 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
     private IDisposable? leaveRegistration;
     private bool settingsOffered;
     private int loadGeneration;
-    private ExpiryListOrder order = ExpiryListOrder.ByDate;
-    private ExpiryListFilter filter = ExpiryListFilter.Needs;
+    private ExpiryListOrder order = ExpiryListOrder.ByExpiry;
+    private ExpiryListFilter filter = ExpiryListFilter.NeedsAction;
     private int pageIndex;
 
     /// <summary>The last page the worker fetched.</summary>
@@ -162,7 +162,7 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         }
 
         Affix = MoneyAffix.From(formatter);
-        PageKeys = new PageKeys(localiser, target: null, [SalesCommand.FindProduct]);
+        PageKeys = new PageKeys(localiser, null, [SalesCommand.FindProduct]);
         Resolve();
     }
 
@@ -377,7 +377,7 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
             }
 
             selectedView = value;
-            var next = value.Key == ViewBatchKey ? ExpiryListOrder.ByBatch : ExpiryListOrder.ByDate;
+            var next = value.Key == ViewBatchKey ? ExpiryListOrder.ByBatch : ExpiryListOrder.ByExpiry;
             if (next != order)
             {
                 order = next;
@@ -610,14 +610,14 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
                 var read = await list.InvokeAsync(actor, request, cancellationToken).ConfigureAwait(false);
 
                 // Stock on hand in packs for the products on this page, read on the same worker.
-                var packLevels = packStock is not null && read.Verdict == GuardVerdict.Granted && read.Result is { } page
+                var packLevels = packStock is not null && read.Verdict == GuardVerdict.Executed && read.Result is { } page
                     ? packStock.Read(page.Rows.Select(row => row.ProductUid))
                     : PackStockView.None;
 
                 // A business with no batch tracking is carrying nothing at all — that second question is
                 // only worth its query when the first one came back empty, and only then when nothing is
                 // being searched for (a search that caught nothing is about the search, not the tracking).
-                var emptyOfAll = read.Verdict == GuardVerdict.Granted
+                var emptyOfAll = read.Verdict == GuardVerdict.Executed
                     && read.Result is { TotalRows: 0 }
                     && searchedAtStart.Length == 0
                     && (filterAtStart == ExpiryListFilter.All || await HoldsNothingAsync(actor, cancellationToken).ConfigureAwait(false));
@@ -642,11 +642,11 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         // A refused or empty answer clears the previous page. Without this the old rows and tiles
         // would stay on screen beside a refusal. Clearing nothingTracked also stops a refusal from
         // being read as "nothing tracked".
-        if (read.Verdict != GuardVerdict.Granted || read.Result is null)
+        if (read.Verdict != GuardVerdict.Executed || read.Result is null)
         {
             last = null;
             nothingTracked = false;
-            Refusal = read.Verdict == GuardVerdict.LockedToAnotherRole
+            Refusal = read.Verdict == GuardVerdict.LicenceLocked
                 ? Localiser.Text(AccessStringKeys.LockedBackOffice)
                 : Localiser.Text(BatchesStringKeys.NotPermitted);
             Rows.Clear();
@@ -736,7 +736,7 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         // When a read fails or is refused, the trace is replaced by a notice rather than the
         // worklist. IsTracing stays true, so the operator is not silently dropped back onto
         // different rows.
-        if (read.Verdict != GuardVerdict.Granted || read.Result is not { } view)
+        if (read.Verdict != GuardVerdict.Executed || read.Result is not { } view)
         {
             trace = null;
             traceNotice = Localiser.Text(BatchesStringKeys.TraceUnavailable);
@@ -866,7 +866,7 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         // matters. A refused probe counts as "not empty", so a refusal never shows the "nothing
         // tracked" state.
         var probe = await list.InvokeAsync(actor, Request(string.Empty, ExpiryListFilter.All, 0, 1), cancellationToken).ConfigureAwait(true);
-        return probe.Verdict == GuardVerdict.Granted && probe.Result is { TotalRows: 0 };
+        return probe.Verdict == GuardVerdict.Executed && probe.Result is { TotalRows: 0 };
     }
 
     private ExpiryListRequest Request(string search, ExpiryListFilter chosen, int page, int size) => new()
@@ -941,8 +941,8 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         // batch-tracked stock.
         WindowLead = Localiser.Text(BatchesStringKeys.WindowLead, new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["expiry"] = Formatter.Count(StockListComputation.NearExpiryDaysFor(viewBatch: false)),
-            ["batch"] = Formatter.Count(StockListComputation.NearExpiryDaysFor(viewBatch: true)),
+            ["expiry"] = Formatter.Count(StockListComputation.NearExpiryDaysFor(batchTracked: false)),
+            ["batch"] = Formatter.Count(StockListComputation.NearExpiryDaysFor(batchTracked: true)),
         });
         WindowText = Localiser.Text(BatchesStringKeys.WindowText);
     }
@@ -988,7 +988,7 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
 
             Chips.Clear();
             Chips.Add(new ChipOption(
-                KeyOf(ExpiryListFilter.Needs),
+                KeyOf(ExpiryListFilter.NeedsAction),
                 Localiser.Text(BatchesStringKeys.ChipNeeds),
                 totals is null ? string.Empty : Formatter.Count(totals.ExpiredCount + totals.NearExpiryCount),
                 StatTone.Warn));
@@ -1057,8 +1057,8 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
                 row.Tracking == TalroVia.Application.Inventory.TrackingKind.Batch
                     ? StockStringKeys.TrackingBatch
                     : StockStringKeys.TrackingExpiry),
-            canWriteOff: row.IsExpired && canAdjust,
-            packSecondary: packLabels.SecondaryOf(row.ProductUid, row.Quantity));
+            CanWriteOff: row.IsExpired && canAdjust,
+            QuantityPacks: packLabels.SecondaryOf(row.ProductUid, row.Quantity));
     }
 
     /// <summary>
@@ -1236,6 +1236,6 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         "expired" => ExpiryListFilter.Expired,
         "near" => ExpiryListFilter.NearExpiry,
         "all" => ExpiryListFilter.All,
-        _ => ExpiryListFilter.Needs,
+        _ => ExpiryListFilter.NeedsAction,
     };
 }

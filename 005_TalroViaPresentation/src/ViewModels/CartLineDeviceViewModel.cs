@@ -29,8 +29,8 @@ public sealed class CartLineDeviceViewModel : LocalisedViewModel
     /// panel.
     /// </summary>
     private LineDevice facts = new(
-        Code: string.Empty, Condition: null, BatteryHealthPercent: null, StorageGb: null, Colour: string.Empty,
-        CarrierLocked: null, PtaApproved: null, LocksCleared: null, EvaluatedPriceMinor: null,
+        Code: string.Empty, Condition: null, BatteryHealthPercent: null, BatteryCycleCount: null, Note: null,
+        CarrierLocked: null, PtaApproved: null, LocksCleared: null, MinimumPrice: null,
         Covers: [], Codes: null);
 
     public CartLineDeviceViewModel(ILocaliser localiser, IValueFormatter formatter)

@@ -377,11 +377,11 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
             ? await cash.ExportOtherTill.InvokeAsync(actors.BeginActionAs(), request, cancellationToken).ConfigureAwait(true)
             : await cash.Export.InvokeAsync(actors.BeginActionAs(), request, cancellationToken).ConfigureAwait(true);
 
-        if (outcome.Verdict != GuardVerdict.Success)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             // Only a locked back office gets a spoken status; any other refusal returns -1
             // silently.
-            if (outcome.Verdict == GuardVerdict.PortalLocked)
+            if (outcome.Verdict == GuardVerdict.LicenceLocked)
             {
                 Status = Localiser.Text(AccessStringKeys.LockedBackOffice);
                 Refresh();
@@ -398,7 +398,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
     /// <summary>The spoken sentence for a guard verdict that is neither success nor approval: tills use
     /// the shared back-office-locked sentence but otherwise keep the "not permitted" wording (DP-1.3f).</summary>
     private string NotPermittedSentence(GuardVerdict verdict)
-        => Localiser.Text(verdict == GuardVerdict.PortalLocked ? AccessStringKeys.LockedBackOffice : CashStringKeys.NotPermitted);
+        => Localiser.Text(verdict == GuardVerdict.LicenceLocked ? AccessStringKeys.LockedBackOffice : CashStringKeys.NotPermitted);
 
     /// <summary>Reads the movements page for the filters in effect; unfiltered, the session's own list is used.</summary>
     public async Task ReloadMovementsAsync(CancellationToken cancellationToken = default)
@@ -413,7 +413,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         // Unfiltered, the field is null so BuildMovements falls back to the session's own list.
         // Filtered but refused, it becomes an empty page rather than null, so a refusal never
         // quietly shows the unfiltered session list in its place.
-        filtered = IsFiltered ? outcome.Verdict == GuardVerdict.Success ? outcome.Result : CashMovementPage.Empty : null;
+        filtered = IsFiltered ? outcome.Verdict == GuardVerdict.Executed ? outcome.Result : CashMovementPage.Empty : null;
         Refresh();
     }
 
@@ -442,7 +442,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
             : await sessions.History.InvokeAsync(actors.BeginActionAs(), filter, cancellationToken).ConfigureAwait(true);
         // A refused or empty history both render as an empty list; a null result counts as no
         // rows.
-        RenderSessions(outcome.Verdict == GuardVerdict.Success ? outcome.Result ?? [] : []);
+        RenderSessions(outcome.Verdict == GuardVerdict.Executed ? outcome.Result ?? [] : []);
     }
 
     /// <summary>The dates of the period in effect — exactly what <see cref="ExportMovementsAsync"/>
@@ -527,10 +527,10 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         if (session is not null && CanReport)
         {
             var outcome = await sessions.Report.InvokeAsync(actors.BeginActionAs(), session.Uid, cancellationToken).ConfigureAwait(true);
-            lastReport = outcome.Verdict == GuardVerdict.Success ? outcome.Result : null;
+            lastReport = outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
             // A refused report keeps the session's opening float in otherwise empty totals, so the
             // float still shows.
-            totals = outcome.Verdict == GuardVerdict.Success ? outcome.Result.Totals : SessionTotals.Empty(session.OpeningFloat);
+            totals = outcome.Verdict == GuardVerdict.Executed ? outcome.Result.Totals : SessionTotals.Empty(session.OpeningFloat);
         }
         else
         {
@@ -552,20 +552,20 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         {
             Status = Localiser.Text(CashStringKeys.AmountUnreadable);
             Refresh();
-            return RegisterSessionVerdict.NotAnAmount;
+            return RegisterSessionVerdict.CountNotValid;
         }
 
         var outcome = await sessions.Open.InvokeAsync(actors.BeginActionAs(),
             new OpenRegisterSession(registerUid(), floatMoney, Reason, Note), cancellationToken).ConfigureAwait(true);
 
-        if (outcome.Verdict != GuardVerdict.Success)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Status = NotPermittedSentence(outcome.Verdict);
             Refresh();
-            return RegisterSessionVerdict.NotAnAmount;
+            return RegisterSessionVerdict.CountNotValid;
         }
 
-        if (outcome.Result.Verdict != RegisterSessionVerdict.Ok)
+        if (outcome.Result.Verdict != RegisterSessionVerdict.Applied)
         {
             Status = Describe(outcome.Result.Verdict);
             Refresh();
@@ -585,7 +585,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         Refresh();
         SessionChanged?.Invoke(this, EventArgs.Empty);
 
-        return RegisterSessionVerdict.Ok;
+        return RegisterSessionVerdict.Applied;
     }
 
     /// <summary>Raised after the register has been opened or closed, so the screen behind can refresh.</summary>
@@ -599,30 +599,30 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         {
             Status = Localiser.Text(CashStringKeys.AmountUnreadable);
             Refresh();
-            return RegisterSessionVerdict.NotAnAmount;
+            return RegisterSessionVerdict.CountNotValid;
         }
 
         // Closing goes through the injected delegate rather than the session service directly,
         // with the till of this device.
         var outcome = await closeTill(actors.BeginActionAs(),
-            new CloseRegisterSession(registerUid(), countedMoney, Reason, Note), cancellationToken).ConfigureAwait(true);
+            new CloseRegisterSession(registerUid(), countedMoney, Reason, Note, ApprovedByUid: null), cancellationToken).ConfigureAwait(true);
 
         // Closing may need a second person's approval; a refusal is said as such.
         if (outcome.Verdict == GuardVerdict.ApprovalRequired)
         {
             Status = Localiser.Text(CashStringKeys.CloseApprovalRefused);
             Refresh();
-            return RegisterSessionVerdict.NotAnAmount;
+            return RegisterSessionVerdict.CountNotValid;
         }
 
-        if (outcome.Verdict != GuardVerdict.Success)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Status = NotPermittedSentence(outcome.Verdict);
             Refresh();
-            return RegisterSessionVerdict.NotAnAmount;
+            return RegisterSessionVerdict.CountNotValid;
         }
 
-        if (outcome.Result.Verdict != RegisterSessionVerdict.Ok)
+        if (outcome.Result.Verdict != RegisterSessionVerdict.Applied)
         {
             Status = Describe(outcome.Result.Verdict);
             Refresh();
@@ -644,7 +644,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
 
         await RefreshAsync(cancellationToken).ConfigureAwait(true);
         // A refused report leaves nothing to print — the close still went through.
-        lastReport = final.Verdict == GuardVerdict.Success ? final.Result : null;
+        lastReport = final.Verdict == GuardVerdict.Executed ? final.Result : null;
 
         // A variance of zero scaled units is a square close. Anything else names the counted
         // amount and the spoken variance, for example counted 95.00 against 100.00 expected.
@@ -660,7 +660,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         // Raised only after a successful close, once the status and report are in place.
         SessionChanged?.Invoke(this, EventArgs.Empty);
 
-        return RegisterSessionVerdict.Ok;
+        return RegisterSessionVerdict.Applied;
     }
 
     /// <summary>Records cash coming into the drawer of the open till.</summary>
@@ -913,10 +913,10 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         {
             Status = Localiser.Text(CashStringKeys.AmountUnreadable);
             Refresh();
-            return CashMovementVerdict.NotAnAmount;
+            return CashMovementVerdict.AmountRequired;
         }
 
-        var request = new NewCashMovement(direction, amount, MovementReason);
+        var request = new NewCashMovement(direction, amount, MovementReason, Note: null, Reverses: null, ApprovedBy: null);
         var outcome = direction == CashDirection.In
             ? await cash.In.InvokeAsync(actors.BeginActionAs(), request, cancellationToken).ConfigureAwait(true)
             : await cash.Out.InvokeAsync(actors.BeginActionAs(), request, cancellationToken).ConfigureAwait(true);
@@ -926,17 +926,17 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         {
             Status = Localiser.Text(CashStringKeys.ApprovalNeeded);
             Refresh();
-            return CashMovementVerdict.NotAnAmount;
+            return CashMovementVerdict.AmountRequired;
         }
 
-        if (outcome.Verdict != GuardVerdict.Success)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Status = NotPermittedSentence(outcome.Verdict);
             Refresh();
-            return CashMovementVerdict.NotAnAmount;
+            return CashMovementVerdict.AmountRequired;
         }
 
-        if (outcome.Result.Verdict != CashMovementVerdict.Ok)
+        if (outcome.Result.Verdict != CashMovementVerdict.Recorded)
         {
             Status = DescribeMovement(outcome.Result);
             Refresh();
@@ -959,12 +959,12 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
             });
         Refresh();
 
-        return CashMovementVerdict.Ok;
+        return CashMovementVerdict.Recorded;
     }
 
     private string DescribeMovement(CashMovementOutcome outcome) => outcome.Verdict switch
     {
-        CashMovementVerdict.Insufficient => Localiser.Text(CashStringKeys.ExceedsDrawer,
+        CashMovementVerdict.ExceedsDrawer => Localiser.Text(CashStringKeys.ExceedsDrawer,
             new Dictionary<string, string>(StringComparer.Ordinal) { ["amount"] = Format(outcome.Available) }),
         CashMovementVerdict.NoOpenSession => Localiser.Text(CashStringKeys.NoOpenSession),
         CashMovementVerdict.ReasonRequired => Localiser.Text(CashStringKeys.MovementReasonRequired),
@@ -1027,7 +1027,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
     {
         RegisterSessionVerdict.AlreadyOpen => Localiser.Text(CashStringKeys.AlreadyOpen),
         RegisterSessionVerdict.NotOpen => Localiser.Text(CashStringKeys.NotOpen),
-        RegisterSessionVerdict.ReasonRequired => Localiser.Text(CashStringKeys.OpeningReasonRequired),
+        RegisterSessionVerdict.OpeningReasonRequired => Localiser.Text(CashStringKeys.OpeningReasonRequired),
         RegisterSessionVerdict.ClosingReasonRequired => Localiser.Text(CashStringKeys.ClosingReasonRequired),
         _ => Localiser.Text(CashStringKeys.AmountUnreadable)
     };

@@ -289,9 +289,9 @@ public sealed partial class CompletionViewModel
         // Any kind not listed is described as a network printer.
         ResourceKey kind = printer.Target switch
         {
-            PrintTargetKind.Usb => PaymentStringKeys.CompletionPrinterUsb,
-            PrintTargetKind.Windows => PaymentStringKeys.CompletionPrinterWindows,
-            PrintTargetKind.Bluetooth => PaymentStringKeys.CompletionPrinterBluetooth,
+            PrintTargetKind.EscPosUsb => PaymentStringKeys.CompletionPrinterUsb,
+            PrintTargetKind.EscPosWindowsQueue => PaymentStringKeys.CompletionPrinterWindows,
+            PrintTargetKind.EscPosBluetooth => PaymentStringKeys.CompletionPrinterBluetooth,
             _ => PaymentStringKeys.CompletionPrinterNetwork,
         };
 

@@ -71,4 +71,10 @@ public sealed partial class CompletionViewModel
 
         Refresh();
     }
+
+    /// <summary>Whether the share prompt (the number to send the document to) is open over the screen.</summary>
+    public bool IsSharePromptOpen => _sharing is not null;
+
+    /// <summary>Whether there is change to give back: a positive amount due to the customer.</summary>
+    public bool HasChangeDue => _changeDue.ScaledUnits > 0;
 }

@@ -1,3 +1,4 @@
+using TalroVia.Presentation.Localisation;
 using System.ComponentModel;
 
 namespace TalroVia.Presentation.ViewModels;

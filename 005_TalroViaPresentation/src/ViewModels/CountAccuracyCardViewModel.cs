@@ -248,7 +248,7 @@ public sealed partial class CountAccuracyCardViewModel : LocalisedViewModel, IRe
     {
         AccuracyRows.Clear();
         AccuracyShowsValue = report.ShowsValue;
-        AccuracyRefusedNotice = report.Verdict == CountAccuracyVerdict.Refused
+        AccuracyRefusedNotice = report.Verdict == CountAccuracyVerdict.StaffPerformanceRefused
             ? Localiser.Text(ReportsStringKeys.AccuracyRefused)
             : string.Empty;
         AccuracyNoCountsNotice = report.NoCountsPerformed
@@ -297,13 +297,13 @@ public sealed partial class CountAccuracyCardViewModel : LocalisedViewModel, IRe
     {
         return grouping switch
         {
-            CountAccuracyGrouping.ByCategory => group.IsNamed
+            CountAccuracyGrouping.Category => group.IsNamed
                 ? group.SubjectName
                 : Localiser.Text(ReportsStringKeys.AccuracyUncategorised),
-            CountAccuracyGrouping.ByLocation => group.SubjectUid is { } location
+            CountAccuracyGrouping.Location => group.SubjectUid is { } location
                 ? locationName(location)
                 : string.Empty,
-            CountAccuracyGrouping.ByPeriod => group.Period is { } day
+            CountAccuracyGrouping.Period => group.Period is { } day
                 ? Formatter.BusinessDate(day)
                 : string.Empty,
             _ => group.SubjectUid is { } counter
@@ -335,14 +335,14 @@ public sealed partial class CountAccuracyCardViewModel : LocalisedViewModel, IRe
         // Same rule as the period: an unnamed choice means first use and falls back to
         // by-category, otherwise the selected grouping survives the rebuild.
         var grouping = string.IsNullOrEmpty(AccuracyGrouping.Name)
-            ? CountAccuracyGrouping.ByCategory
+            ? CountAccuracyGrouping.Category
             : AccuracyGrouping.Grouping;
 
         // Clear and refill, not replace: the collection instance is get-only and bound by the
         // view, so a new instance would not be seen.
         AccuracyPeriods.Clear();
         AccuracyPeriods.Add(new CountAccuracyPeriodChoiceViewModel(
-            CountAccuracyPeriod.OneMonth,
+            CountAccuracyPeriod.ThisMonth,
             Localiser.Text(ReportsStringKeys.AccuracyPeriodThisMonth)));
         AccuracyPeriods.Add(new CountAccuracyPeriodChoiceViewModel(
             CountAccuracyPeriod.ThreeMonths,
@@ -362,16 +362,16 @@ public sealed partial class CountAccuracyCardViewModel : LocalisedViewModel, IRe
 
         AccuracyGroupings.Clear();
         AccuracyGroupings.Add(new CountAccuracyGroupingChoiceViewModel(
-            CountAccuracyGrouping.ByCategory,
+            CountAccuracyGrouping.Category,
             Localiser.Text(ReportsStringKeys.AccuracyByCategory)));
         AccuracyGroupings.Add(new CountAccuracyGroupingChoiceViewModel(
-            CountAccuracyGrouping.ByLocation,
+            CountAccuracyGrouping.Location,
             Localiser.Text(ReportsStringKeys.AccuracyByLocation)));
         AccuracyGroupings.Add(new CountAccuracyGroupingChoiceViewModel(
-            CountAccuracyGrouping.ByPeriod,
+            CountAccuracyGrouping.Period,
             Localiser.Text(ReportsStringKeys.AccuracyByPeriod)));
         AccuracyGroupings.Add(new CountAccuracyGroupingChoiceViewModel(
-            CountAccuracyGrouping.ByCounter,
+            CountAccuracyGrouping.Counter,
             Localiser.Text(ReportsStringKeys.AccuracyByCounter)));
         // Matched again by Grouping for the same reason as the period; an unmatched grouping falls
         // back to the first entry, by category.

@@ -213,24 +213,24 @@ public sealed class CountrySettingViewModel : TalroVia.Presentation.ViewModels.L
 
         var guarded = await operation.InvokeAsync(
             user,
-            new BusinessCountryChange(plan.Preset.Code, plan.ResultingCurrency, Undo: true),
+            new BusinessCountryChange(plan.Preset.Code, plan.ResultingCurrency, ConsequenceAccepted: true),
             cancellationToken);
 
         switch (guarded.Verdict)
         {
-            case GuardVerdict.CoordinatorRequired:
+            case GuardVerdict.NotCoordinator:
                 // A receipt number and an invoice date cannot be split across two machines, and currency
                 // is part of the same answer — so all three come together under whoever holds the key.
                 SetStatus(CoordinatorSentence.For(writeOwnership?.Read() ?? CoordinatorStanding.Solo, localiser));
                 return null;
-            case GuardVerdict.LockedOut:
+            case GuardVerdict.LicenceLocked:
                 // Locked outranks the permission sentence, exactly as for security authority. Coordinating
                 // completes a change that another machine can be holding half of, so it must not be offered
                 // while the sign-in that could begin it is closed.
                 SetStatus(localiser.Text(AccessStringKeys.LockedBackOffice));
                 return null;
             // Every verdict other than the three named is shown as a permission refusal.
-            case not GuardVerdict.Proceed:
+            case not GuardVerdict.Executed:
                 SetStatus(localiser.Text(SettingsStringKeys.RefusedPermission));
                 return null;
         }
@@ -244,7 +244,7 @@ public sealed class CountrySettingViewModel : TalroVia.Presentation.ViewModels.L
             BusinessCountryVerdict.Applied => localiser.Text(SettingsStringKeys.CountryApplied, Values(plan)),
             BusinessCountryVerdict.NotListed => localiser.Text(SettingsStringKeys.CountryNotListed),
             BusinessCountryVerdict.PlanChanged => localiser.Text(SettingsStringKeys.CountryPlanChanged),
-            BusinessCountryVerdict.CannotRescale => localiser.Text(SettingsStringKeys.CountryCannotRescale),
+            BusinessCountryVerdict.CurrencyCannotBeRescaled => localiser.Text(SettingsStringKeys.CountryCannotRescale),
             _ => localiser.Text(SettingsStringKeys.CountryIncomplete),
         };
 
@@ -315,7 +315,7 @@ public sealed class CountrySettingViewModel : TalroVia.Presentation.ViewModels.L
     /// <summary>The stored country, which is what the list and the Undo direction are both read from.</summary>
     private string Held() =>
         settings.StoredAt(new SettingKey(
-            SettingsCatalog.BusinessCountry.Id, SettingScope.Database, Guid.Empty))?.AsText()
+            SettingsCatalog.BusinessCountry.Id, SettingScope.Business, Guid.Empty))?.AsText()
         ?? SettingsCatalog.BusinessCountry.Default;
 
     private List<CountryChoiceViewModel> Choices()

@@ -76,7 +76,7 @@ public sealed partial class CreditLimitViewModel : LocalisedViewModel
         ArgumentNullException.ThrowIfNull(permissions);
         Localiser = localiser;
         Formatter = formatter;
-        PageKeys = new PageKeys(localiser, page: null, SalesCommand.Save);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageSave);
         this.credit = credit;
         this.groups = groups;
         this.actors = actors;
@@ -214,7 +214,7 @@ public sealed partial class CreditLimitViewModel : LocalisedViewModel
     public PageKeys PageKeys { get; }
 
     /// <summary>The save button's mark, from its command.</summary>
-    public string SaveKey => PageKeys.Label(SalesCommand.Save);
+    public string SaveKey => PageKeys.Label(SalesCommand.PageSave);
     public bool CanSave
     {
         get
@@ -240,7 +240,7 @@ public sealed partial class CreditLimitViewModel : LocalisedViewModel
                 refusal = Localiser.Text(CreditPageStringKeys.AmountUnreadable);
                 limitRefusal = true;
                 Refresh();
-                return CreditTermsVerdict.AmountUnreadable;
+                return CreditTermsVerdict.LimitNegative;
             }
             limit = read;
         }
@@ -266,9 +266,9 @@ public sealed partial class CreditLimitViewModel : LocalisedViewModel
                 user,
                 new CreditTermsEdit(
                     customer.Uid, limit, customer.Credit.PeriodDays, breach,
-                    customer.IsCreditBlocked, MayClearIndependence: mode == CreditLimitMode.Inherit),
+                    customer.IsCreditBlocked, InheritLimit: mode == CreditLimitMode.Inherit),
                 cancellationToken);
-            if (outcome.Verdict != GuardVerdict.Granted)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 // A refused guard leaves limitRefusal as it was, so the message shows above the
                 // buttons unless an unreadable-amount refusal is still standing.
@@ -277,21 +277,21 @@ public sealed partial class CreditLimitViewModel : LocalisedViewModel
             }
             switch (outcome.Result.Verdict)
             {
-                case CreditTermsVerdict.Updated:
+                case CreditTermsVerdict.Applied:
                     // Close runs before Saved, so a handler on Saved finds the screen already shut
                     // and CustomerUid already Guid.Empty; the uid travels in the event argument
                     // for that reason.
                     Close();
                     Saved?.Invoke(this, customer.Uid);
                     break;
-                case CreditTermsVerdict.AlreadyThere:
+                case CreditTermsVerdict.NoChange:
                     Close();
                     break;
                 default:
                     refusal = Localiser.Text(outcome.Result.Verdict switch
                     {
-                        CreditTermsVerdict.WalkIn    => CreditPageStringKeys.LimitWalkIn,
-                        CreditTermsVerdict.AmountUnreadable
+                        CreditTermsVerdict.WalkInTakesNoCredit    => CreditPageStringKeys.LimitWalkIn,
+                        CreditTermsVerdict.LimitNegative
                                                      => CreditPageStringKeys.AmountUnreadable,
                         CreditTermsVerdict.UnknownCustomer
                                                      => CreditPageStringKeys.UnknownCustomer,
@@ -299,7 +299,7 @@ public sealed partial class CreditLimitViewModel : LocalisedViewModel
                     });
                     // Only an unreadable amount is shown under the field; every other server
                     // refusal goes to the panel.
-                    limitRefusal = outcome.Result.Verdict == CreditTermsVerdict.AmountUnreadable;
+                    limitRefusal = outcome.Result.Verdict == CreditTermsVerdict.LimitNegative;
                     break;
             }
             return outcome.Result.Verdict;
@@ -428,9 +428,9 @@ public sealed partial class CreditLimitViewModel : LocalisedViewModel
         Modes.Add(new CreditLimitModeChoice(CreditLimitMode.Unlimited,
             Localiser.Text(CreditPageStringKeys.LimitNone)));
         Policies.Clear();
-        Policies.Add(new CreditBreachChoice(CreditBreachPolicy.WarnAtPdq, Localiser.Text(CreditPageStringKeys.PolicyWarn)));
-        Policies.Add(new CreditBreachChoice(CreditBreachPolicy.NeedsApproval, Localiser.Text(CreditPageStringKeys.PolicyApproval)));
-        Policies.Add(new CreditBreachChoice(CreditBreachPolicy.Blocked, Localiser.Text(CreditPageStringKeys.PolicyBlock)));
+        Policies.Add(new CreditBreachChoice(CreditBreachPolicy.WarnOnly, Localiser.Text(CreditPageStringKeys.PolicyWarn)));
+        Policies.Add(new CreditBreachChoice(CreditBreachPolicy.RequireApproval, Localiser.Text(CreditPageStringKeys.PolicyApproval)));
+        Policies.Add(new CreditBreachChoice(CreditBreachPolicy.Block, Localiser.Text(CreditPageStringKeys.PolicyBlock)));
         // The selection is remapped by policy value onto the new choice object, since the old
         // object left the list; First throws if a policy ever lacks a choice here.
         if (policy is { } inForce)

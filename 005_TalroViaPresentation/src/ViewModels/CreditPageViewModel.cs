@@ -52,7 +52,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
     private Func<TableExportFormat, RecordExportData, Func<byte[], CancellationToken,
         Task<bool>>, bool, CancellationToken, Task<RecordExportOutcome>>? export;
     private bool canExport;
-    private ReceivablesView view = ReceivablesView.OwedToYou;
+    private ReceivablesView view = ReceivablesView.OweYou;
     private string searchText = string.Empty;
     private string searched = string.Empty;
     private string remindMessage = string.Empty;
@@ -115,7 +115,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
         Refund = refund;
         Affix = MoneyAffix.From(formatter);
         PageKeys = new PageKeys(localiser, null,
-            SalesCommand.Find, SalesCommand.EditCredit);
+            SalesCommand.PageFind);
         // A settled receipt or a saved limit reloads the page and says what it did.
         Receive.Completed += (_, _) =>
         {
@@ -265,7 +265,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
     /// <summary>
     /// Whether the customers owing money are in view. Withheld while the page is refused.
     /// </summary>
-    public bool IsOweYou => view == ReceivablesView.OwedToYou && !IsRefused;
+    public bool IsOweYou => view == ReceivablesView.OweYou && !IsRefused;
 
     /// <summary>Whether the overdue customers are in view. Withheld while the page is refused.</summary>
     public bool IsOverdue => view == ReceivablesView.Overdue && !IsRefused;
@@ -473,7 +473,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
             // The standing is only needed to explain a refusal. An allowed result with a value
             // skips the read and uses Solo. When no ownership query is given, Solo is used as
             // well.
-            var standing = outcome.Verdict is GuardVerdict.Allowed && outcome.Result is not null
+            var standing = outcome.Verdict is GuardVerdict.Executed && outcome.Result is not null
                 ? CoordinatorStanding.Solo
                 : (writeOwnership?.Read() ?? CoordinatorStanding.Solo);
             return (outcome, standing);
@@ -488,7 +488,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
         }
         // An Allowed verdict whose Result is null is handled here as a refusal too. The table is
         // cleared so that no stale rows stay under the refusal text.
-        if (outcome is not { Verdict: GuardVerdict.Allowed, Result: { } ageing })
+        if (outcome is not { Verdict: GuardVerdict.Executed, Result: { } ageing })
         {
             // The verdict names the reason, so the owner is told rather than shown a list
             // that would wrongly read as "there is no money owed".
@@ -584,7 +584,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
         var listing = await query.InvokeAsync(session, new ReceivablesAgeingRequest(
             ReceivablesView.Overdue, searched, 0, 200,
             today(), utcOffsetMinutes()), cancellationToken);
-        if (listing.Verdict is not GuardVerdict.Allowed || listing.Result is not { } overdue)
+        if (listing.Verdict is not GuardVerdict.Executed || listing.Result is not { } overdue)
         {
             // A refused listing is warned about here rather than written to Refusal, so the page's
             // own list and tiles stay as they were loaded.
@@ -844,7 +844,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
         SearchPlaceholder = Localiser.Text(CreditListStringKeys.Search);
         SearchName = Localiser.Text(CreditListStringKeys.SearchName);
         SearchClearLabel = Localiser.Text(CreditListStringKeys.SearchClear);
-        FindKey = PageKeys.Label(SalesCommand.Find);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
         Limit.RefreshKeys();
         OwedLabel = Localiser.Text(CreditListStringKeys.TileOwed);
         YouOweLabel = Localiser.Text(CreditListStringKeys.TileYouOwe);
@@ -936,7 +936,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
         try
         {
             Chips.Clear();
-            Chips.Add(new ChipOption(KeyOf(ReceivablesView.OwedToYou),
+            Chips.Add(new ChipOption(KeyOf(ReceivablesView.OweYou),
                 Localiser.Text(CreditListStringKeys.ChipOweYou),
                 tiles is null ? string.Empty : Formatter.Count(tiles.OwedCount), StatTone.Warn));
             Chips.Add(new ChipOption(KeyOf(ReceivablesView.Overdue),
@@ -998,7 +998,7 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
             string.Empty, string.Empty, false, string.Empty, string.Empty,
             // The shared payable tone: a debt reads the way every payable figure in the app reads.
             view == ReceivablesView.YouOwe ? BalanceDirection.YouOwe : BalanceDirection.OwesYou,
-            false, false, false));
+            false, false, false, Source: null));
         foreach (var row in ageing.Rows)
         {
             rows.Add(new CreditRowViewModel(
@@ -1017,18 +1017,18 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
                 // an owed amount reads the way every payable figure in the app reads.
                 row.Balance.Direction switch
                 {
-                    CustomerBalance.OwesYou => BalanceDirection.OwesYou,
-                    CustomerBalance.YouOwe => BalanceDirection.YouOwe,
+                    CustomerBalance.CustomerOwes => BalanceDirection.OwesYou,
+                    CustomerBalance.ShopOwes => BalanceDirection.YouOwe,
                     _ => BalanceDirection.Clear,
                 },
-                canReceive && row.Balance.Direction == CustomerBalance.OwesYou,
+                canReceive && row.Balance.Direction == CustomerBalance.CustomerOwes,
                 row.Phone.Length > 0 || row.CanonicalPhone.Length > 0,
                 canLimit,
-                source: row,
-                receiveLabel: ReceiveLabel, remindLabel: RemindLabel,
+                Source: row,
+                ReceiveLabel: ReceiveLabel, RemindLabel: RemindLabel,
                 // Refundable is a customer with a credit to put back.
-                canRefund: canRefund && row.Balance.Direction == CustomerBalance.YouOwe,
-                refundLabel: RefundLabel));
+                CanRefund: canRefund && row.Balance.Direction == CustomerBalance.ShopOwes,
+                RefundLabel: RefundLabel));
         }
         Rows.ReplaceAll(rows);
     }
@@ -1076,6 +1076,6 @@ public sealed class CreditPageViewModel : LocalisedViewModel, IKeyboardScreen, I
     {
         "overdue" => ReceivablesView.Overdue,
         "you-owe" => ReceivablesView.YouOwe,
-        _ => ReceivablesView.OwedToYou,
+        _ => ReceivablesView.OweYou,
     };
 }

@@ -16,8 +16,8 @@ internal static class CreditRefusals
         GuardVerdict verdict, ILocaliser localiser, CoordinatorStanding standing) =>
         verdict switch
         {
-            GuardVerdict.NeedsAnApproval => CoordinatorSentence.For(standing, localiser),
-            GuardVerdict.Locked => localiser.Text(AccessStringKeys.LockedBackOffice),
+            GuardVerdict.ApprovalRequired => CoordinatorSentence.For(standing, localiser),
+            GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
             _ => localiser.Text(CreditPageStringKeys.NotPermitted),
         };
 }

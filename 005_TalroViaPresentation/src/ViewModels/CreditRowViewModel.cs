@@ -27,7 +27,7 @@ public sealed record CreditRowViewModel(
     bool CanReceive,
     bool CanRemind,
     bool CanEditLimit,
-    ReceivableRow Source,
+    ReceivableRow? Source,
     string ReceiveLabel = "",
     string RemindLabel = "",
     bool CanRefund = false,

@@ -169,7 +169,7 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
 
     public int TotalRows => allLines.Count;
 
-    public TalroVia.Presentation.Views.TableChromeText TableChrome { get; private set; } = new();
+    public TalroVia.Presentation.Views.TableChromeText TableChrome { get; private set; } = null!;
 
     /// <summary>Shown when the account has no entries.</summary>
     public string EmptyText { get; private set; } = string.Empty;
@@ -222,7 +222,7 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
     /// customer's favour.</summary>
     public bool CanRefundCredit =>
         RefundCredit is not null && RefundMoneyPanel?.CanRefund == true
-        && customer is { IsWalkIn: false } && current.Direction == LedgerDirection.Customer;
+        && customer is { IsWalkIn: false } && current.Direction == LedgerDirection.ShopOwes;
 
     /// <summary>Whether the current actor can edit this account's credit
     /// limit.</summary>
@@ -306,6 +306,17 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         CloseDialog();
         IsOpen = true;
         return ReadAsync(cancellationToken);
+    }
+
+    /// <summary>Whether the account is read over a chosen range rather than whole.</summary>
+    private bool HasRange => from is not null || to is not null;
+
+    /// <summary>The void overlay's title and confirm label: a refund's own words when a refund is voided.</summary>
+    private void ApplyVoidWords()
+    {
+        bool refund = voiding?.RefundUid is not null;
+        VoidTitle = Localiser.Text(refund ? CreditRefundStringKeys.VoidTitle : CustomerPageStringKeys.VoidTitle);
+        VoidConfirmLabel = Localiser.Text(refund ? CreditRefundStringKeys.VoidConfirm : CustomerPageStringKeys.VoidConfirm);
     }
 
     /// <summary>Re-reads the open account.</summary>
@@ -405,9 +416,9 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         // cannot post twice.
         if (voiding?.RefundUid is not { } refundUid || posting
             || khata.Refunds is not { } refunds)
-            return CustomerRefundVerdict.Refused;
+            return CustomerRefundVerdict.UnknownRefund;
         if (!InputForm.Check(VoidReasonField))
-            return CustomerRefundVerdict.Invalid;
+            return CustomerRefundVerdict.ReasonRequired;
 
         posting = true;
         try
@@ -419,24 +430,24 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
             var outcome = await Task
                 .Run(() => refunds.Void.InvokeAsync(actor, new VoidCustomerRefund(refundUid, reason), cancellationToken), cancellationToken)
                 .ConfigureAwait(true);
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 DialogError = CreditRefusals.For(outcome.Verdict, Localiser, CoordinatorStanding.Solo);
                 Notify(string.Empty);
-                return CustomerRefundVerdict.Refused;
+                return CustomerRefundVerdict.UnknownRefund;
             }
             var verdict = outcome.Result!.Verdict;
             if (verdict != CustomerRefundVerdict.Recorded)
             {
-                if (verdict == CustomerRefundVerdict.Invalid)
+                if (verdict == CustomerRefundVerdict.ReasonRequired)
                     VoidReasonField.Refuse(Localiser.Text(CustomersStringKeys.RefusedReasonRequired));
                 else
                 {
                     DialogError = Localiser.Text(verdict switch
                     {
                         CustomerRefundVerdict.AlreadyVoided => CreditRefundStringKeys.VoidRefusedAlready,
-                        CustomerRefundVerdict.Refused => CreditRefundStringKeys.VoidRefusedUnknown,
-                        CustomerRefundVerdict.SeriesEnded => CreditRefundStringKeys.VoidRefusedSeries,
+                        CustomerRefundVerdict.UnknownRefund => CreditRefundStringKeys.VoidRefusedUnknown,
+                        CustomerRefundVerdict.NoNumberingSeries => CreditRefundStringKeys.VoidRefusedSeries,
                         _ => CustomersStringKeys.RefusedNotPermitted,
                     });
                 }
@@ -467,8 +478,8 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
     public async Task<CustomerPaymentVerdict> VoidAsync(CancellationToken cancellationToken = default)
     {
         // Only a payment row passes here; refund rows go through VoidRefundAsync.
-        if (voiding is not { RefundUid: null } || posting) return CustomerPaymentVerdict.Refused;
-        if (!InputForm.Check(VoidReasonField)) return CustomerPaymentVerdict.Invalid;
+        if (voiding is not { RefundUid: null } || posting) return CustomerPaymentVerdict.UnknownPayment;
+        if (!InputForm.Check(VoidReasonField)) return CustomerPaymentVerdict.ReasonRequired;
 
         posting = true;
         try
@@ -479,18 +490,18 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
             var outcome = await khata.Payments.Void
                 .InvokeAsync(actor, (CustomerUid, paymentUid, reason), cancellationToken)
                 .ConfigureAwait(true);
-            if (outcome.Verdict is not GuardVerdict.Allowed)
+            if (outcome.Verdict is not GuardVerdict.Executed)
             {
                 DialogError = Localiser.Text(CustomersStringKeys.RefusedNotPermitted);
                 Notify(string.Empty);
-                return CustomerPaymentVerdict.Refused;
+                return CustomerPaymentVerdict.UnknownPayment;
             }
             var verdict = outcome.Result!.Verdict;
             if (verdict is not CustomerPaymentVerdict.Recorded)
             {
                 // The domain said no: nothing changed, and the words stay on
                 // the overlay.
-                if (verdict is CustomerPaymentVerdict.Invalid)
+                if (verdict is CustomerPaymentVerdict.ReasonRequired)
                     VoidReasonField.Refuse(Localiser.Text(CustomersStringKeys.RefusedReasonRequired));
                 else
                 {
@@ -895,8 +906,8 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
                 var outcome = await khata.View.InvokeAsync(actor, query, cancellationToken).ConfigureAwait(false);
                 // The balance is read only when the view was allowed; a refused read leaves the
                 // balance at its default value.
-                var balance = outcome.Verdict is GuardVerdict.Allowed
-                    ? khata.Balances.BalanceOf(uid, PartyKind.Person)
+                var balance = outcome.Verdict is GuardVerdict.Executed
+                    ? khata.Balances.BalanceOf(uid, PartyKind.Customer)
                     : default;
                 var limit = record is null || limits is null ? (EffectiveCreditLimit?)null : limits.Resolve(record);
                 return (record, outcome, balance, limit);
@@ -909,7 +920,7 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
             limitInForce = limit;
             // A refused view or a deleted customer clears the lines and facts, so no earlier
             // account's figures stay on screen beside the notice.
-            if (outcome.Verdict is not GuardVerdict.Allowed || found is null)
+            if (outcome.Verdict is not GuardVerdict.Executed || found is null)
             {
                 read = null;
                 allLines.Clear();
@@ -971,15 +982,15 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
             : string.Empty;
         Sentence = Localiser.Text(current.Direction switch
         {
-            LedgerDirection.Shop => CustomerPageStringKeys.AccountOwesYou,
-            LedgerDirection.Customer => CustomerPageStringKeys.AccountYouOwe,
+            LedgerDirection.CustomerOwes => CustomerPageStringKeys.AccountOwesYou,
+            LedgerDirection.ShopOwes => CustomerPageStringKeys.AccountYouOwe,
             _ => CustomerPageStringKeys.AccountClear,
         }, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["name"] = Title,
         });
         // A clear balance shows zero in the account's currency, whatever amount the balance holds.
-        Figure = Formatter.AmountPlain(current.Direction == LedgerDirection.Clear ? Money.Zero(currency) : current.Amount);
+        Figure = Formatter.AmountPlain(current.Direction == LedgerDirection.Settled ? Money.Zero(currency) : current.Amount);
         FigureDirection = Direction(current.Direction);
         RenderLines();
         RenderFacts(shown);
@@ -1237,18 +1248,18 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
 
     private string Caption(LedgerDirection direction) => direction switch
     {
-        LedgerDirection.Shop => Localiser.Text(CustomerPageStringKeys.CaptionOwesYou),
-        LedgerDirection.Customer => Localiser.Text(CustomerPageStringKeys.CaptionYouOwe),
+        LedgerDirection.CustomerOwes => Localiser.Text(CustomerPageStringKeys.CaptionOwesYou),
+        LedgerDirection.ShopOwes => Localiser.Text(CustomerPageStringKeys.CaptionYouOwe),
         _ => string.Empty,
     };
 
     private string InWords(LedgerBalance balance) => balance.Direction switch
     {
-        LedgerDirection.Shop => Localiser.Text(CustomerPageStringKeys.RowOwesYou, new Dictionary<string, string>(StringComparer.Ordinal)
+        LedgerDirection.CustomerOwes => Localiser.Text(CustomerPageStringKeys.RowOwesYou, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["amount"] = Formatter.AmountPlain(balance.Amount),
         }),
-        LedgerDirection.Customer => Localiser.Text(CustomerPageStringKeys.RowYouOwe, new Dictionary<string, string>(StringComparer.Ordinal)
+        LedgerDirection.ShopOwes => Localiser.Text(CustomerPageStringKeys.RowYouOwe, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["amount"] = Formatter.AmountPlain(balance.Amount),
         }),
@@ -1257,8 +1268,8 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
 
     internal static BalanceDirection Direction(LedgerDirection direction) => direction switch
     {
-        LedgerDirection.Shop => BalanceDirection.OwesYou,
-        LedgerDirection.Customer => BalanceDirection.YouOwe,
+        LedgerDirection.CustomerOwes => BalanceDirection.OwesYou,
+        LedgerDirection.ShopOwes => BalanceDirection.YouOwe,
         _ => BalanceDirection.Clear,
     };
 

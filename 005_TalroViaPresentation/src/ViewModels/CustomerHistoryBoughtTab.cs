@@ -69,7 +69,7 @@ public sealed class CustomerHistoryBoughtTab : CustomerHistoryTab
         }, cancellationToken).ConfigureAwait(false);
         // A refused guard and a missing result both come back as null, so the base tab gets no
         // page instead of an error.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is null)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
         {
             return null;
         }
@@ -94,7 +94,7 @@ public sealed class CustomerHistoryBoughtTab : CustomerHistoryTab
         var outcome = await details.InvokeAsync(
             actor, new PurchaseBillReference(document.Uid, now()), cancellationToken).ConfigureAwait(false);
         // Same as the list: refused or empty means no lines, not an empty list.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } bill)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } bill)
         {
             return null;
         }
@@ -126,7 +126,7 @@ public sealed class CustomerHistoryBoughtTab : CustomerHistoryTab
         });
 
     // A person the business has never bought from is nothing to scroll.
-    protected override (string Line1, string Line2) EmptyStateFor(string name)
+    protected override (string Heading, string Body) EmptyStateFor(string name)
         => (Localiser.Text(CustomerHistoryStringKeys.EmptyBoughtFromHeading, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["name"] = name,
@@ -183,17 +183,17 @@ public sealed class CustomerHistoryBoughtTab : CustomerHistoryTab
                 : string.Empty,
             items.LineCount > 0) with
         {
-            Stamp = string.Empty,
-            PillText = statusLine,
-            PillTone = statusTone,
+            Time = string.Empty,
+            Tag = statusLine,
+            TagTone = statusTone,
             // The plain figures the money columns are summed from a page at a
             // time, so the foot total checks out row by row.
-            Price = total,
-            Subtotal = Formatter.AmountPlain(bill.Paid),
+            Second = total,
+            Third = Formatter.AmountPlain(bill.Paid),
             Total = Formatter.AmountPlain(bill.Outstanding),
             OpenText = OpenWord(openBill),
-            StateText = state,
-            StateTone = stateTone,
+            Status = state,
+            StatusTone = stateTone,
         };
     }
 

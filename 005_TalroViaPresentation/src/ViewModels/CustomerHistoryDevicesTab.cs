@@ -69,7 +69,7 @@ public sealed class CustomerHistoryDevicesTab : CustomerHistoryTab
             .ConfigureAwait(false);
         // A denied or empty outcome yields null rather than an exception, leaving the caller to
         // treat the read as producing no page.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is null)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
         {
             return null;
         }
@@ -129,7 +129,7 @@ public sealed class CustomerHistoryDevicesTab : CustomerHistoryTab
             total,
             new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = Formatter.Count(total) });
 
-    protected override (string Heading, string Hint) EmptyStateFor(string name)
+    protected override (string Heading, string Body) EmptyStateFor(string name)
     {
         // When the sales side was narrowed, an empty list may only mean the search ran out of
         // budget, so the heading says so instead of claiming the customer has no devices.
@@ -147,10 +147,10 @@ public sealed class CustomerHistoryDevicesTab : CustomerHistoryTab
     {
         (string doing, StatusTone directionTone) = device.Direction switch
         {
-            CustomerDeviceDirection.SoldToCustomer => (
+            CustomerDeviceDirection.SoldToThem => (
                 Localiser.Text(CustomerHistoryStringKeys.DirectionBought),
                 StatusTone.Info),
-            CustomerDeviceDirection.SoldByCustomer => (
+            CustomerDeviceDirection.BoughtFromThem => (
                 Localiser.Text(CustomerHistoryStringKeys.DirectionSold),
                 StatusTone.Positive),
             _ => (
@@ -174,20 +174,16 @@ public sealed class CustomerHistoryDevicesTab : CustomerHistoryTab
             device.Product,
             string.Join(", ", [device.Product, device.Code, doing, device.DocumentNumber]),
             canOpen: openDevice is not null,
-            detailText: openDevice is null
+            openName: openDevice is null
                 ? string.Empty
                 : Localiser.Text(
                     CustomerHistoryStringKeys.OpenNamed,
                     new Dictionary<string, string>(StringComparer.Ordinal) { ["number"] = device.Code }),
-            showWhen: false,
-            barcode: device.Code,
-            code: string.Empty,
-            codeTone: StatusTone.Neutral,
-            which: doing,
-            whichRepeats: true,
+            isExpandable: false,
+            code: device.Code,
+            detail: doing,
             detailTone: directionTone,
             total: device.Amount is { } amount ? Formatter.AmountPlain(amount) : string.Empty,
-            extra: string.Empty,
             status: state,
             statusTone: stateTone) with
         { OpenText = OpenWord(openDevice) };

@@ -60,7 +60,7 @@ public sealed class CustomerHistoryReturnsTab : CustomerHistoryTab
             await returns.InvokeAsync(actor, query, cancellationToken).ConfigureAwait(false);
         // A denied guard and an allowed call with no result both yield null, so the caller cannot
         // tell them apart from this value.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is null)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
         {
             return null;
         }
@@ -78,7 +78,7 @@ public sealed class CustomerHistoryReturnsTab : CustomerHistoryTab
     {
         GuardedOutcome<ReturnHistoryDetail> outcome =
             await details.InvokeAsync(actor, document.Uid, cancellationToken).ConfigureAwait(false);
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } read)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } read)
         {
             return null;
         }
@@ -109,7 +109,7 @@ public sealed class CustomerHistoryReturnsTab : CustomerHistoryTab
             new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = Formatter.Count(total) });
 
     /// <inheritdoc />
-    protected override (string Heading, string Text) EmptyStateFor(string name) => (
+    protected override (string Heading, string Body) EmptyStateFor(string name) => (
         Localiser.Text(CustomerHistoryStringKeys.EmptyReturnsHeading,
             new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = name }),
         Localiser.Text(CustomerHistoryStringKeys.EmptyReturnsText));

@@ -66,7 +66,7 @@ public sealed class CustomerHistorySalesTab : CustomerHistoryTab {
             cancellationToken).ConfigureAwait(false);
         // A denied read and a missing result both come back as null, so the caller gets no page
         // rather than an empty one and can tell "not allowed" from "no sales".
-        if (read.Verdict != GuardVerdict.Allowed || read.Result is null) {
+        if (read.Verdict != GuardVerdict.Executed || read.Result is null) {
             return null;
         }
         var result = read.Result;
@@ -90,7 +90,7 @@ public sealed class CustomerHistorySalesTab : CustomerHistoryTab {
         var read = await details.InvokeAsync(actor, document.Uid, cancellationToken).ConfigureAwait(false);
         // As with the page read, a refused or empty detail read yields null and the row does not
         // expand.
-        if (read.Verdict != GuardVerdict.Allowed || read.Result is null) {
+        if (read.Verdict != GuardVerdict.Executed || read.Result is null) {
             return null;
         }
         var sale = read.Result;

@@ -376,6 +376,16 @@ public abstract partial class CustomerHistoryTab : LocalisedViewModel, IDisposab
         EmptyText = tabContext is { IsFiltered: true } ? FilteredEmptyText(tabContext) : string.Empty;
     }
 
+    /// <summary>Why a narrowed read came back empty: by its search, by its period, or by both.</summary>
+    private string FilteredEmptyText(CustomerHistoryContext context)
+    {
+        bool searched = context.Text.Trim().Length > 0;
+        var key = searched && !context.IsDated ? CustomerHistoryStringKeys.EmptyFilteredSearch
+            : context.IsDated && !searched ? CustomerHistoryStringKeys.EmptyFilteredPeriod
+            : CustomerHistoryStringKeys.EmptyFiltered;
+        return Localiser.Text(key);
+    }
+
     /// <summary>Re-reading the same customer keeps the lines already opened; a changed customer
     /// starts with none.</summary>
     private void Apply(CustomerHistoryContext context, int page, CustomerHistoryPageData data)

@@ -38,4 +38,11 @@ public sealed record CustomerHistoryLinks(
 /// <param name="Period">The period key, or <see langword="null"/> for
 /// any period.</param>
 public sealed record CustomerHistoryContext(
-    Guid CustomerUid, string Name, Guid? SupplierUid, DateOnly? From, DateOnly? To, string Text, string? Period);
+    Guid CustomerUid, string Name, Guid? SupplierUid, DateOnly? From, DateOnly? To, string Text, string? Period)
+{
+    /// <summary>Whether a search or a period narrows the read, so an empty answer means "nothing matches".</summary>
+    public bool IsFiltered => Text.Trim().Length > 0 || IsDated;
+
+    /// <summary>Whether a period or dates narrow the read.</summary>
+    public bool IsDated => From is not null || To is not null || Period is not null;
+}

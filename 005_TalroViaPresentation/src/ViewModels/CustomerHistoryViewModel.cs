@@ -279,7 +279,7 @@ public sealed class CustomerHistoryViewModel : LocalisedViewModel, IDisposable
         FullStatementLabel = Localiser.Text(CustomerPageStringKeys.FullStatement);
         PeriodLabel = Localiser.Text(CustomersStringKeys.StatementPeriodLabel);
         SearchLabel = Localiser.Text(CustomerHistoryStringKeys.SearchLabel);
-        SearchKey = PageKeys.Label(SalesCommand.FocusSearch);
+        SearchKey = PageKeys.Label(SalesCommand.PageFind);
         SearchClear = Localiser.Text(CustomerHistoryStringKeys.SearchClear);
         TabsName = Localiser.Text(CustomerHistoryStringKeys.TabsName);
         Refusal = Localiser.Text(CustomerHistoryStringKeys.Refused);

@@ -186,7 +186,7 @@ public sealed class CustomerStatementsViewModel : LocalisedViewModel, IKeyboardS
     /// the statement or the order changes
     /// </summary>
     public IReadOnlyList<StatementRow> Rows => composedRows ??= readIsHeld && !IsEmptyPeriod
-        ? Presented(Composer().Rows(currentKhata, currentPeriod, withOpening: false))
+        ? Presented(Composer().Rows(currentKhata, currentPeriod, forPaper: false))
         : [];
 
     /// <summary>Which lines column the printout sorts by</summary>
@@ -520,9 +520,9 @@ public sealed class CustomerStatementsViewModel : LocalisedViewModel, IKeyboardS
             var outcome = await Task.Run(() => sources.View(actor, query, token), token).ConfigureAwait(true);
             if (disposed) return;
 
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
-                error = localiser.Text(outcome.Verdict == GuardVerdict.Locked
+                error = localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                     ? AccessStringKeys.LockedBackOffice
                     : CustomerStatementsStringKeys.Refused);
 
@@ -634,7 +634,7 @@ public sealed class CustomerStatementsViewModel : LocalisedViewModel, IKeyboardS
 
         try
         {
-            if (!await RecordExportAsync(StatementExportKind.Shared, cancellationToken).ConfigureAwait(true))
+            if (!await RecordExportAsync(StatementExportKind.Share, cancellationToken).ConfigureAwait(true))
             {
                 Say(localiser.Text(CustomerStatementsStringKeys.Refused), StatementMessageTone.Warning);
                 return;
@@ -732,7 +732,7 @@ public sealed class CustomerStatementsViewModel : LocalisedViewModel, IKeyboardS
             new StatementExportRequest(current!.Uid, kind, currentPeriod.From, currentPeriod.To, currentFigures.Lines),
             cancellationToken).ConfigureAwait(true);
 
-        return outcome.Verdict == GuardVerdict.Allowed;
+        return outcome.Verdict == GuardVerdict.Executed;
     }
 
     /// <summary>

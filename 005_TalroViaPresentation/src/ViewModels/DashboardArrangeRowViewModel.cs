@@ -15,4 +15,8 @@ public readonly record struct DashboardArrangeRowViewModel(
     string Name,
     bool IsHidden,
     bool CanRemove,
-    string StateText);
+    string StateText)
+{
+    /// <summary>No row chosen in the arrange list.</summary>
+    public static DashboardArrangeRowViewModel Empty { get; } = new(DashboardWidget.None, string.Empty, false, false, string.Empty);
+}

@@ -92,12 +92,12 @@ public sealed partial class DashboardViewModel : LocalisedViewModel, IKeyboardSc
     private static readonly DashboardWidget[] Widgets =
     [
         DashboardWidget.Cash,
-        DashboardWidget.Stock,
+        DashboardWidget.StockValue,
         DashboardWidget.Receivables,
-        DashboardWidget.Profit,
-        DashboardWidget.Sales,
+        DashboardWidget.TodaysProfit,
+        DashboardWidget.TodaysSales,
         DashboardWidget.Shelves,
-        DashboardWidget.Trend,
+        DashboardWidget.SalesTrend,
     ];
 
     /// <summary>
@@ -123,7 +123,6 @@ public sealed partial class DashboardViewModel : LocalisedViewModel, IKeyboardSc
         IValueFormatter formatter,
         Currency currency,
         Func<ReportIntent, bool>? navigate = null)
-        : base(localiser)
     {
         this.dashboard = dashboard ?? throw new ArgumentNullException(nameof(dashboard));
         this.layouts = layouts ?? throw new ArgumentNullException(nameof(layouts));

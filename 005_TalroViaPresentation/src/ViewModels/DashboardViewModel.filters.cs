@@ -269,7 +269,7 @@ public sealed partial class DashboardViewModel
 
         // Returns true only when at least one widget actually loaded. If all widgets were refused
         // or failed, the result is false.
-        return !token.IsCancellationRequested && arrived.Values.Any(update => update.Outcome == DashboardWidgetOutcome.Loaded);
+        return !token.IsCancellationRequested && arrived.Values.Any(update => update.Outcome == DashboardWidgetOutcome.Read);
     }
 
     /// <summary>Every widget's work, off the UI thread, yielded as it finishes.</summary>
@@ -574,7 +574,7 @@ public sealed partial class DashboardViewModel
         var notePeriodOnly = Localiser.Text(DashboardStringKeys.NotePeriodOnly);
 
         // What arrived about the chosen day — it feeds the staff refusal and the period cards.
-        var day = arrived.TryGetValue(DashboardWidget.Sales, out var dayUpdate) ? dayUpdate.Sales : null;
+        var day = arrived.TryGetValue(DashboardWidget.TodaysSales, out var dayUpdate) ? dayUpdate.Sales : null;
         // A staff refusal for Sales hides both period cards and shows the refusal notice instead.
         HasStaffRefusal = day is { Verdict: SalesSummaryVerdict.StaffPerformanceRefused };
         HasNoMatch = false;
@@ -588,16 +588,16 @@ public sealed partial class DashboardViewModel
                 case DashboardWidget.Cash:
                     Add(widget, DashboardStringKeys.Cash, notePosition);
                     break;
-                case DashboardWidget.Stock:
+                case DashboardWidget.StockValue:
                     Add(widget, DashboardStringKeys.StockValue, notePosition);
                     break;
                 case DashboardWidget.Receivables:
                     Add(widget, DashboardStringKeys.Receivables, notePosition);
                     break;
-                case DashboardWidget.Profit:
+                case DashboardWidget.TodaysProfit:
                     Add(widget, DashboardStringKeys.Profit, notePeriodOnly);
                     break;
-                case DashboardWidget.Sales:
+                case DashboardWidget.TodaysSales:
                     AddPeriodCards(day);
                     break;
             }
@@ -609,21 +609,21 @@ public sealed partial class DashboardViewModel
         RenderSections();
         // The nothing-permitted notice appears only when every widget has answered and all were
         // refused. A single failure or loaded figure is enough to suppress it.
-        HasNothing = pending.Count == 0 && arrived.Count > 0 && arrived.Values.All(update => update.Outcome == DashboardWidgetOutcome.Refused);
+        HasNothing = pending.Count == 0 && arrived.Count > 0 && arrived.Values.All(update => update.Outcome == DashboardWidgetOutcome.Withheld);
         RenderProvenance(day);
     }
 
     /// <summary>The period cards: loading placeholders, a failed card, the no-match notice, or the two real figures.</summary>
     private void AddPeriodCards(SalesSummary? day)
     {
-        if (pending.Contains(DashboardWidget.Sales))
+        if (pending.Contains(DashboardWidget.TodaysSales))
         {
             cards.Add(Skeleton(DashboardStringKeys.Takings, string.Empty));
             cards.Add(Skeleton(DashboardStringKeys.Sales, string.Empty));
             return;
         }
 
-        if (Failed(DashboardWidget.Sales))
+        if (Failed(DashboardWidget.TodaysSales))
         {
             // A failed Sales widget shows one broken card, not two.
             cards.Add(Broken(DashboardStringKeys.Takings, string.Empty));
@@ -637,25 +637,25 @@ public sealed partial class DashboardViewModel
             if (figures.NothingHappened)
             {
                 HasNoMatch = true;
-                NoMatchNotice = Localiser.Text(applied.HasDimension
+                NoMatchNotice = Localiser.Text((applied.LocationUid is not null || applied.RegisterUid is not null || applied.CashierUid is not null || applied.ProductUid is not null)
                     ? DashboardStringKeys.NothingMatched
                     : DashboardStringKeys.NothingHappened);
             }
             else
             {
-                var intent = IntentFor(DashboardWidget.Sales);
+                var intent = IntentFor(DashboardWidget.TodaysSales);
                 cards.Add(new DashboardCardViewModel(
                     Localiser.Text(DashboardStringKeys.Takings),
                     Formatter.Amount(figures.Net),
                     string.Empty,
-                    IsLoading: false,
+                    IsPending: false,
                     HasFailed: false,
                     intent));
                 cards.Add(new DashboardCardViewModel(
                     Localiser.Text(DashboardStringKeys.Sales),
                     Formatter.Count(figures.Transactions),
                     string.Empty,
-                    IsLoading: false,
+                    IsPending: false,
                     HasFailed: false,
                     intent));
             }
@@ -670,7 +670,7 @@ public sealed partial class DashboardViewModel
         trendValues.Clear();
 
         // The trend's own loaded figures.
-        if (arrived.TryGetValue(DashboardWidget.Trend, out var week) && week.Days is not null)
+        if (arrived.TryGetValue(DashboardWidget.SalesTrend, out var week) && week.Days is not null)
         {
             foreach (var day in week.Days)
             {
@@ -691,7 +691,7 @@ public sealed partial class DashboardViewModel
         {
             // A visible section appears only while it is loading, has failed, or has content. A
             // loaded but empty trend shows no section.
-            if (widget == DashboardWidget.Trend && (trendRows.Count > 0 || pending.Contains(widget) || Failed(widget)))
+            if (widget == DashboardWidget.SalesTrend && (trendRows.Count > 0 || pending.Contains(widget) || Failed(widget)))
             {
                 sectionRows.Add(new DashboardTrendSectionViewModel(Localiser.Text(DashboardStringKeys.TrendHeading), pending.Contains(widget), Failed(widget)));
             }
@@ -760,7 +760,7 @@ public sealed partial class DashboardViewModel
 
         ArrangeNotice = string.Empty;
         IsArrangeOpen = true;
-        FillArrangeRows(workingOrder.Count > 0 ? workingOrder[0] : DashboardWidget.Empty);
+        FillArrangeRows(workingOrder.Count > 0 ? workingOrder[0] : DashboardWidget.None);
         Notify(nameof(IsArrangeOpen));
         Notify(nameof(ArrangeNotice));
     }
@@ -778,7 +778,7 @@ public sealed partial class DashboardViewModel
     /// <summary>Moves the selected widget one position earlier (-1) or later (+1) in the working order.</summary>
     public void MoveSelected(int delta)
     {
-        if (!IsArrangeOpen || ArrangeSelection.Widget == DashboardWidget.Empty)
+        if (!IsArrangeOpen || ArrangeSelection.Widget == DashboardWidget.None)
         {
             return;
         }
@@ -800,7 +800,7 @@ public sealed partial class DashboardViewModel
     /// <summary>Shows or hides the selected widget — the four core cards cannot be hidden.</summary>
     public void SetSelectedVisible(bool visible)
     {
-        if (!IsArrangeOpen || ArrangeSelection.Widget == DashboardWidget.Empty)
+        if (!IsArrangeOpen || ArrangeSelection.Widget == DashboardWidget.None)
         {
             return;
         }
@@ -863,7 +863,7 @@ public sealed partial class DashboardViewModel
 
     /// <summary>A widget may appear in the editor only once its figure has arrived and was not refused.</summary>
     private bool Arrangeable(DashboardWidget widget) =>
-        arrived.TryGetValue(widget, out var update) && update.Outcome != DashboardWidgetOutcome.Refused;
+        arrived.TryGetValue(widget, out var update) && update.Outcome != DashboardWidgetOutcome.Withheld;
 
     private void FillArrangeRows(DashboardWidget select)
     {
@@ -897,11 +897,11 @@ public sealed partial class DashboardViewModel
     private string NameOfWidget(DashboardWidget widget) => widget switch
     {
         DashboardWidget.Cash => Localiser.Text(DashboardStringKeys.Cash),
-        DashboardWidget.Stock => Localiser.Text(DashboardStringKeys.StockValue),
+        DashboardWidget.StockValue => Localiser.Text(DashboardStringKeys.StockValue),
         DashboardWidget.Receivables => Localiser.Text(DashboardStringKeys.Receivables),
-        DashboardWidget.Profit => Localiser.Text(DashboardStringKeys.Profit),
-        DashboardWidget.Sales => Localiser.Text(DashboardStringKeys.WidgetSales),
-        DashboardWidget.Trend => Localiser.Text(DashboardStringKeys.TrendHeading),
+        DashboardWidget.TodaysProfit => Localiser.Text(DashboardStringKeys.Profit),
+        DashboardWidget.TodaysSales => Localiser.Text(DashboardStringKeys.WidgetSales),
+        DashboardWidget.SalesTrend => Localiser.Text(DashboardStringKeys.TrendHeading),
         DashboardWidget.Shelves => Localiser.Text(DashboardStringKeys.ShelvesHeading),
         _ => Localiser.Text(DashboardStringKeys.Title),
     };
@@ -910,10 +910,10 @@ public sealed partial class DashboardViewModel
         => arrived.TryGetValue(widget, out var update) && update.Outcome == DashboardWidgetOutcome.Failed;
 
     private DashboardCardViewModel Skeleton(ResourceKey caption, string note)
-        => new(Localiser.Text(caption), string.Empty, note, IsLoading: true, HasFailed: false);
+        => new(Localiser.Text(caption), string.Empty, note, IsPending: true, HasFailed: false);
 
     private DashboardCardViewModel Broken(ResourceKey caption, string note)
-        => new(Localiser.Text(caption), string.Empty, note, IsLoading: false, HasFailed: true);
+        => new(Localiser.Text(caption), string.Empty, note, IsPending: false, HasFailed: true);
 
     /// <summary>
     /// Throws if the preset is not in Presets.
@@ -937,7 +937,7 @@ public sealed partial class DashboardViewModel
                 Localiser.Text(caption),
                 Formatter.Amount(amount),
                 note,
-                IsLoading: false,
+                IsPending: false,
                 HasFailed: false,
                 IntentFor(widget)));
         }
@@ -976,7 +976,7 @@ public sealed partial class DashboardViewModel
         // The report is reachable only if it appears in the navigation generated from this user's
         // permissions. Otherwise the card is shown but cannot be tapped.
         var permitted = NavigationGenerator
-            .Generate(permissions, adminMode: true)
+            .Generate(permissions)
             .Any(entry => entry.Destination == destination);
 
         return permitted ? new ReportIntent(target, filter) : ReportIntent.NotClickable;

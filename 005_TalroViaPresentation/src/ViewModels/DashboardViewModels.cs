@@ -35,7 +35,11 @@ public readonly record struct DashboardPresetChoiceViewModel(ReportPreset Preset
 
 /// <summary>An entity offered by a dashboard pick box.</summary>
 [EditionFeature(global::TalroVia.Core.Editions.Feature.ProductCatalog)]
-public readonly record struct DashboardChoiceViewModel(Guid? Uid, string Name);
+public readonly record struct DashboardChoiceViewModel(Guid? Uid, string Name)
+{
+    /// <summary>No particular entity: the box reads "all" and filters nothing.</summary>
+    public static DashboardChoiceViewModel All { get; } = new(null, string.Empty);
+}
 
 /// <summary>What one dashboard widget shows.</summary>
 [EditionFeature(global::TalroVia.Core.Editions.Feature.ProductCatalog)]
@@ -81,7 +85,7 @@ public sealed class DashboardTrendSectionViewModel : DashboardSectionViewModel
 	/// The widget is fixed to the takings trend; only the heading and the state flags vary.
 	/// </summary>
 	public DashboardTrendSectionViewModel(string heading, bool isPending, bool hasFailed)
-		: base(DashboardWidget.TakingsTrend, heading, isPending, hasFailed)
+		: base(DashboardWidget.SalesTrend, heading, isPending, hasFailed)
 	{
 	}
 }
@@ -94,7 +98,7 @@ public sealed class DashboardShelvesSectionViewModel : DashboardSectionViewModel
 	/// The widget is fixed to the top shelves; only the heading and the state flags vary.
 	/// </summary>
 	public DashboardShelvesSectionViewModel(string heading, bool isPending, bool hasFailed)
-		: base(DashboardWidget.TopShelves, heading, isPending, hasFailed)
+		: base(DashboardWidget.Shelves, heading, isPending, hasFailed)
 	{
 	}
 }

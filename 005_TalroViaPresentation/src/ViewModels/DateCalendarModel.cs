@@ -338,23 +338,23 @@ public sealed class DayCell : INotifyPropertyChanged
     /// Each changed field raises its own notification. Changed fires at most once per call, and
     /// only if something differed.
     /// </summary>
-    internal void Update(DateOnly newDate, string newText, string newAutomationName, bool start, bool end, bool inRange,
-        bool today, bool outside, bool selectable, bool cursor, bool roundLeft, bool roundRight)
+    internal void Update(DateOnly newDate, string newText, string newAutomationName, bool isChosen, bool isEnd, bool inRange,
+        bool isToday, bool isPadding, bool selectable, bool highlighted, bool isRowStart, bool isRowEnd)
     {
         bool changed = false;
         int state = State();
         changed |= Set(ref date, newDate, nameof(Date));
         changed |= Set(ref text, newText, nameof(Text));
         changed |= Set(ref automationName, newAutomationName, nameof(AutomationName));
-        changed |= Set(ref isStart, start, nameof(IsStart));
-        changed |= Set(ref isEnd, end, nameof(IsEnd));
+        changed |= Set(ref isStart, isChosen, nameof(IsStart));
+        changed |= Set(ref this.isEnd, isEnd, nameof(IsEnd));
         changed |= Set(ref isInRange, inRange, nameof(IsInRange));
-        changed |= Set(ref isToday, today, nameof(IsToday));
-        changed |= Set(ref isOutside, outside, nameof(IsOutside));
+        changed |= Set(ref this.isToday, isToday, nameof(IsToday));
+        changed |= Set(ref isOutside, isPadding, nameof(IsOutside));
         changed |= Set(ref isSelectable, selectable, nameof(IsSelectable));
-        changed |= Set(ref isCursor, cursor, nameof(IsCursor));
-        changed |= Set(ref bandRoundedLeft, roundLeft, nameof(IsBandRoundedLeft));
-        changed |= Set(ref bandRoundedRight, roundRight, nameof(IsBandRoundedRight));
+        changed |= Set(ref isCursor, highlighted, nameof(IsCursor));
+        changed |= Set(ref bandRoundedLeft, isRowStart, nameof(IsBandRoundedLeft));
+        changed |= Set(ref bandRoundedRight, isRowEnd, nameof(IsBandRoundedRight));
         if (changed)
         {
             // StateName is notified only when one of the five flags it is built from has changed.

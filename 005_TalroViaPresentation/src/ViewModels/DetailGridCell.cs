@@ -27,8 +27,8 @@ public sealed record DetailGridCell(
     bool IsArchived)
 {
     /// <summary>Whether the cell names an axis rather than one of its values.</summary>
-    public bool IsHeading => this.Kind is DetailGridCellKind.CorrelationHeading
-                              or DetailGridCellKind.PlanogramHeading;
+    public bool IsHeading => this.Kind is DetailGridCellKind.ColumnHeading
+                              or DetailGridCellKind.RowHeading;
 
     /// <summary>Whether the cell is something a click can ask for.</summary>
     public bool IsOption => this.Kind is DetailGridCellKind.Cell;

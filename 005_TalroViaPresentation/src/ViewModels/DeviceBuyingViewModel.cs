@@ -381,6 +381,21 @@ public sealed partial class DeviceBuyingViewModel : LocalisedViewModel
         }
     }
 
+    /// <summary>Whether the chosen seller is one of the shop's customers rather than a supplier.</summary>
+    public bool IsCustomerSeller =>
+        selectedSeller is { Key: Guid uid } && sellers.Any(seller => seller.Uid == uid && seller.IsCustomer);
+
+    /// <summary>Reads the paid box as money in the business's format; blank or unreadable text reads as nothing.</summary>
+    private bool TryReadPaid(out Money paid)
+    {
+        paid = Money.Zero(formatter.Profile.Currency);
+        return paidText.Trim().Length > 0 && formatter.TryParseAmount(paidText, out paid);
+    }
+
+    /// <summary>Whether two texts read as the same amount, however each is written ("5000" and "5,000.00").</summary>
+    private bool SamePaidAmount(string first, string second) =>
+        formatter.TryParseAmount(first, out var a) && formatter.TryParseAmount(second, out var b) && a == b;
+
     private string paidText = string.Empty;
 
     /// <summary>How much is paid now.</summary>
@@ -895,7 +910,7 @@ public sealed partial class DeviceBuyingViewModel : LocalisedViewModel
 
         // A missing CNIC is shown on the CNIC row. Any other refusal falls through to the general
         // seller message below.
-        if (resolution.Refusal == BecomeSupplierVerdict.MissingCnic)
+        if (resolution.Refusal == BecomeSupplierVerdict.CnicRequired)
         {
             cnicMessage = localiser.Text(DeviceBuyingStringKeys.VCnicRequired);
             Notify(nameof(CnicMessage));
@@ -1017,8 +1032,8 @@ public sealed partial class DeviceBuyingViewModel : LocalisedViewModel
         foreach (var seller in sellers)
         {
             SellerOptions.Add(seller.IsCustomer
-                ? new PickerOption(seller.Uid, seller.Name, seller.Phone, tone: StatusTone.Positive, search: customers)
-                : new PickerOption(seller.Uid, seller.Name, seller.Phone, tone: StatusTone.Info, search: suppliers));
+                ? new PickerOption(seller.Uid, seller.Name, seller.Phone, Badge: customers, BadgeTone: StatusTone.Positive)
+                : new PickerOption(seller.Uid, seller.Name, seller.Phone, Badge: suppliers, BadgeTone: StatusTone.Info));
         }
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using TalroVia.Application.Input;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Security;
 using TalroVia.Core.Devices;
@@ -43,7 +44,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
     private DeviceWarrantyAsk warrantyAsk = new([], [], null);
 
     private DeviceCaptureHost? host;
-    private DeviceTypeSpec spec = DeviceTypes.For(DeviceType.Mobile);
+    private DeviceTypeSpec spec = DeviceTypes.For(DeviceType.Phone);
     private DeviceConditionChoice selectedCondition = null!;
     private bool isOpen;
     private bool changed;
@@ -67,10 +68,104 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
         this.permissions = permissions;
         this.names = names;
         this.country = country ?? (() => "");
-        this.currency = defaultCurrency == default ? Currency.INR : defaultCurrency;
+        this.currency = defaultCurrency == default ? Currency.Create("INR", 2) : defaultCurrency;
         this.coversOf = coversOf;
         this.today = today ?? (() => DateOnly.FromDateTime(DateTime.Now));
-        Affix = new MoneyAffix(formatter, this.currency.Symbol, priceCeiling);
+        Affix = MoneyAffix.From(formatter);
+
+        Rows = new ObservableCollection<DeviceCaptureRowViewModel>();
+        // Every condition a device can be in, in the order the picker offers them.
+        Conditions = [.. new[] { DeviceCondition.NewSealed, DeviceCondition.NewOpenBox, DeviceCondition.Used, DeviceCondition.Refurbished }
+            .Select(condition => new DeviceConditionChoice(condition, ConditionName(condition)))];
+        selectedCondition = Conditions[0];
+        ScanField = new InputField(InputRules.For(InputKind.DeviceCode), localiser);
+        PriceField = new InputField(InputRules.Money(formatter.Profile), localiser);
+        MinPriceField = new InputField(InputRules.Money(formatter.Profile), localiser);
+        CostField = new InputField(InputRules.Money(formatter.Profile), localiser);
+        // The batch price is judged against the MRP, its floor against the batch price.
+        PriceField.Judgement = () => PriceJudgement(PriceField);
+        MinPriceField.Judgement = () => MinPriceJudgement(MinPriceField, null);
+        PriceField.PropertyChanged += OnBatchPriceChanged;
+        MinPriceField.PropertyChanged += OnBatchPriceChanged;
+        // Leaving with typed devices asks first; discarding closes the panel.
+        LeaveQuestion = new DraftLeaveQuestion(localiser, Close);
+        Resolve();
+    }
+
+    /// <summary>
+    /// Adds one row, filled from an existing entry when one is given (its codes, facts and prices),
+    /// carrying the cost the entry came in with.
+    /// </summary>
+    private DeviceCaptureRowViewModel Add(DeviceUnitEntry? entry, Money? cost)
+    {
+        var profile = formatter.Profile;
+        var row = new DeviceCaptureRowViewModel(
+            this,
+            new InputField(SerialsAreSeveral ? InputRules.DeviceCodeList(DeviceCodeKind.SerialNumber) : InputRules.For(InputKind.SerialNumber), localiser),
+            new InputField(SecondIsSeveral ? InputRules.DeviceCodeList(SecondKind)
+                : InputRules.For(SecondKind == DeviceCodeKind.MacAddress ? InputKind.MacAddress : InputKind.Imei), localiser),
+            new InputField(InputRules.WholeNumber(profile, 0, 100), localiser),
+            new InputField(InputRules.WholeNumber(profile, 0), localiser),
+            new InputField(InputRules.Money(profile), localiser),
+            new InputField(InputRules.Money(profile), localiser),
+            new InputField(InputRules.Money(profile), localiser),
+            new InputField(InputRules.ShortText(DeviceConditionNoteLength), localiser),
+            localiser.Text(DeviceCaptureStringKeys.LinkRemove),
+            localiser.Text(DeviceCaptureStringKeys.RowOpen));
+        row.PriceField.Judgement = () => PriceJudgement(row.PriceField);
+        row.MinPriceField.Judgement = () => MinPriceJudgement(row.MinPriceField, row.PriceField);
+        row.CarriedCost = cost;
+        row.SetCoverBoxes(DeviceWarrantyWords.Boxes(localiser, formatter, warrantyAsk.Asked, today()));
+        row.SetStartBoxes(DeviceWarrantyWords.StartBoxes(localiser, formatter, warrantyAsk.StartableAtIntake, today()));
+        row.StartPta(DefaultsPta);
+        if (entry is not null) Fill(row, entry);
+        row.Changed += OnRowChanged;
+        Rows.Add(row);
+        row.Number = Rows.Count;
+        Flags(row);
+        return row;
+    }
+
+    /// <summary>The longest condition note a row takes.</summary>
+    private const int DeviceConditionNoteLength = 500;
+
+    /// <summary>Whether a code is shown in the second column (an IMEI or MAC address the type asks for) rather than as the serial.</summary>
+    private bool CarriesTheSecondColumn(DeviceCode code) => ShowsSecond && code.Kind == SecondKind;
+
+    /// <summary>
+    /// A ready row as the entry the host records: its codes, its condition (its own or the line's), its
+    /// prices (its own or the batch's), battery, note, the facts it was asked, and the unit it takes back in.
+    /// </summary>
+    private DeviceUnitEntry ToEntry(DeviceCaptureRowViewModel row)
+    {
+        int? Whole(InputField field) =>
+            field.Text.Trim().Length > 0 && field.TryGetNumber(out var value) ? (int)value : null;
+
+        var ends = new SortedDictionary<string, DateOnly>(StringComparer.Ordinal);
+        foreach (var box in row.CoverEnds)
+            if (box.TryRead(out var end) && end is { } day) ends[box.CoverName] = day;
+        var starts = new SortedDictionary<string, DateOnly>(StringComparer.Ordinal);
+        foreach (var box in row.CoverStarts)
+            if (box.TryRead(out var start) && start is { } day) starts[box.CoverName] = day;
+
+        var facts = new DeviceFacts
+        {
+            PtaApproved = row.ShowsPta ? row.Pta : null,
+            CarrierLocked = row.ShowsCarrier ? row.Carrier : null,
+            LocksCleared = row.ShowsLocks ? row.LocksCleared : null,
+            CoverEnds = ends,
+            CoverStarts = starts,
+        };
+        return new DeviceUnitEntry(
+            row.CodesToSend(SecondKind),
+            row.ConditionOverride?.Value ?? selectedCondition.Value,
+            ReadMoney(row.PriceField) ?? ReadMoney(PriceField),
+            ReadMoney(row.MinPriceField) ?? ReadMoney(MinPriceField),
+            row.ShowsConditionFacts ? Whole(row.BatteryField) : null,
+            row.ShowsConditionFacts ? Whole(row.CyclesField) : null,
+            row.NoteField.Text.Trim(),
+            facts,
+            row.ReadmitUid);
     }
 
     /// <summary>
@@ -144,37 +239,37 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
     }
 
     /// <summary>Whether the header carries a second (IMEI or MAC) column at all.</summary>
-    public bool ShowsSecond => spec.Codes.Any(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Mac);
+    public bool ShowsSecond => spec.Codes.Any(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.MacAddress);
 
     /// <summary>Whether the serial column holds more than one.</summary>
-    public bool SerialsAreSeveral => spec.Codes.Any(ask => ask.Kind == DeviceCodeKind.Serial && ask.AllowsSeveral);
+    public bool SerialsAreSeveral => spec.Codes.Any(ask => ask.Kind == DeviceCodeKind.SerialNumber && ask.AllowsSeveral);
 
     /// <summary>Whether the IMEI column holds more than one — dual-SIM.</summary>
     public bool SecondIsSeveral => spec.Codes.Any(ask => ask.Kind == DeviceCodeKind.Imei && ask.AllowsSeveral);
 
     /// <summary>Whether the second column is required — when the type asks for at least one IMEI
     /// or MAC.</summary>
-    public bool NeedsSecond => spec.Codes.Any(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Mac && ask.Minimum >= 1);
+    public bool NeedsSecond => spec.Codes.Any(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.MacAddress && ask.Minimum >= 1);
 
     /// <summary>The kind the second column holds — an IMEI, or a MAC.</summary>
-    public DeviceCodeKind SecondKind => spec.Codes.Where(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Mac)
+    public DeviceCodeKind SecondKind => spec.Codes.Where(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.MacAddress)
         .Select(ask => ask.Kind).DefaultIfEmpty(DeviceCodeKind.Imei).First();
 
     /// <summary>Its column's header.</summary>
-    public string SecondHeader => localiser.Text(SecondKind == DeviceCodeKind.Mac
+    public string SecondHeader => localiser.Text(SecondKind == DeviceCodeKind.MacAddress
         ? DeviceCaptureStringKeys.ColumnMac
         : DeviceCaptureStringKeys.ColumnImei);
 
     /// <summary>The serial column gives way to two codes when there are two to hold.</summary>
     public double SerialWidth => ShowsSecond ? 150 : 260;
 
-    public bool ShowsConditionFacts => spec.Asks(DeviceFactKey.Battery) &&
-        selectedCondition.Value != DeviceCondition.NewFactorySealed;
-    public bool ShowsPta => asksPta && spec.Asks(DeviceFactKey.Pta);
-    public bool ShowsCarrier => spec.Asks(DeviceFactKey.Carrier);
-    public bool ShowsLocks => spec.Asks(DeviceFactKey.Locked) &&
-        selectedCondition.Value != DeviceCondition.NewFactorySealed;
-    public bool ShowsNote => selectedCondition.Value != DeviceCondition.NewFactorySealed;
+    public bool ShowsConditionFacts => spec.Asks(DeviceFactKey.BatteryHealth) &&
+        selectedCondition.Value != DeviceCondition.NewSealed;
+    public bool ShowsPta => asksPta && spec.Asks(DeviceFactKey.PtaApproved);
+    public bool ShowsCarrier => spec.Asks(DeviceFactKey.CarrierLocked);
+    public bool ShowsLocks => spec.Asks(DeviceFactKey.LocksCleared) &&
+        selectedCondition.Value != DeviceCondition.NewSealed;
+    public bool ShowsNote => selectedCondition.Value != DeviceCondition.NewSealed;
 
     /// <summary>The purchase cost, where the host gives one — seen only by those permitted to see
     /// costs.</summary>
@@ -343,12 +438,12 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
     /// "* Required" against the second column; from a customer, only a phone asks for one.
     /// </summary>
     public string SecondRequiredText =>
-        FromCustomer && spec.Type != DeviceType.Mobile
+        FromCustomer && spec.Type != DeviceType.Phone
             ? string.Empty
             : localiser.Text(CommonStringKeys.Required);
 
     private bool NeedsSerial =>
-        spec.Type is DeviceType.Mobile or DeviceType.Tablet or DeviceType.Laptop;
+        spec.Type is DeviceType.Phone or DeviceType.Tablet or DeviceType.Laptop;
 
     /// <summary>
     /// Why a customer's devices can't be put away yet, named in words; empty when nothing is
@@ -392,10 +487,10 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
         var codes = row.CodesTyped(SecondKind);
 
         // Only phones, tablets and laptops must give a serial.
-        if (NeedsSerial && !codes.Any(code => code.Kind == DeviceCodeKind.Serial))
+        if (NeedsSerial && !codes.Any(code => code.Kind == DeviceCodeKind.SerialNumber))
             return DeviceFromCustomerStringKeys.MissingSerial;
         // From a customer, only a phone must give an IMEI.
-        if (spec.Type == DeviceType.Mobile && !DeviceCodes.CarriesImei(codes))
+        if (spec.Type == DeviceType.Phone && !DeviceCodes.CarriesImei(codes))
             return DeviceFromCustomerStringKeys.MissingImei;
         // Offered, so it must be answered.
         return row.ShowsLocks && !row.LocksCleared ? DeviceFromCustomerStringKeys.MissingLocks : null;
@@ -428,7 +523,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
         // The line's condition comes from the first existing entry that gives one, else New
         // factory sealed; entries that differ become row overrides in Fill.
         var first = document.Current.FirstOrDefault(entry => entry.Condition is not null)?.Condition
-            ?? DeviceCondition.NewFactorySealed;
+            ?? DeviceCondition.NewSealed;
         // First throws if Conditions holds no choice for that value, so every DeviceCondition must
         // be offered.
         selectedCondition = Conditions.First(each => each.Value == first);
@@ -583,7 +678,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
         // Only rows whose verdict points to a unit have an action.
         if (row.Verdict is not { Device: { } device } verdict) return;
 
-        if (verdict.Kind is DeviceCodeVerdictKind.OnShelf)
+        if (verdict.Kind is DeviceCodeVerdictKind.Held)
         {
             OpenDeviceRequested?.Invoke(this, verdict.Code.Code);
             return;
@@ -895,9 +990,9 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
     {
         var ordered = entry.Codes.ToArray();
         var serials = ordered.Where(code =>
-            code.Kind == DeviceCodeKind.Serial || !CarriesTheSecondColumn(code)).ToArray();
+            code.Kind == DeviceCodeKind.SerialNumber || !CarriesTheSecondColumn(code)).ToArray();
         var seconds = ordered.Where(code =>
-            code.Kind != DeviceCodeKind.Serial && CarriesTheSecondColumn(code)).ToArray();
+            code.Kind != DeviceCodeKind.SerialNumber && CarriesTheSecondColumn(code)).ToArray();
         // A device that must give a serial but carries only an IMEI has its first IMEI shown as
         // the serial as well.
         if (NeedsSerial && serials.Length == 0 && seconds.Length > 0 && seconds[0].Kind == DeviceCodeKind.Imei)
@@ -959,17 +1054,17 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
     private void Flags(DeviceCaptureRowViewModel row)
     {
         var condition = row.ConditionOverride?.Value ?? selectedCondition.Value;
-        var sealedUnit = condition == DeviceCondition.NewFactorySealed;
+        var sealedUnit = condition == DeviceCondition.NewSealed;
 
         row.ShowsSecond = ShowsSecond;
         // An IMEI typed in the serial box already meets the IMEI need, so the second box is then
         // optional.
         row.SecondField.IsRequired = NeedsSecond &&
             (SecondKind != DeviceCodeKind.Imei || !row.SerialHoldsImei());
-        row.ShowsConditionFacts = !sealedUnit && spec.Asks(DeviceFactKey.Battery);
-        row.ShowsPta = asksPta && spec.Asks(DeviceFactKey.Pta);
-        row.ShowsCarrier = spec.Asks(DeviceFactKey.Carrier);
-        row.ShowsLocks = !sealedUnit && spec.Asks(DeviceFactKey.Locked);
+        row.ShowsConditionFacts = !sealedUnit && spec.Asks(DeviceFactKey.BatteryHealth);
+        row.ShowsPta = asksPta && spec.Asks(DeviceFactKey.PtaApproved);
+        row.ShowsCarrier = spec.Asks(DeviceFactKey.CarrierLocked);
+        row.ShowsLocks = !sealedUnit && spec.Asks(DeviceFactKey.LocksCleared);
         // Locks must be answered only from a customer, and only where the question is shown.
         row.LocksRequired = FromCustomer && row.ShowsLocks;
         row.ShowsNote = !sealedUnit;
@@ -1107,7 +1202,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
             {
                 var mark = new DeviceCodeLineView(
                     localiser.Text(DeviceFromCustomerStringKeys.LineRepeated,
-                        Arguments(("code", repeated))), Repeat: true);
+                        Arguments(("code", repeated))), IsProblem: true);
                 // The repeat mark goes on the second box when the repeated code is typed there,
                 // else on the serial box.
                 var serialCodes = row.ShowsSecond &&
@@ -1166,7 +1261,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
 
         // A verdict list of a different length could not be split back to rows, so it is treated
         // as a failed check.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } verdicts ||
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } verdicts ||
             verdicts.Count != flat.Count)
         {
             Failed();
@@ -1207,7 +1302,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
                 // Findings are split by box: a code typed in the serial box gets its lines there,
                 // others under the second box.
                 var serialCodes = new HashSet<string>(
-                    DeviceCodes.Parse(DeviceCodeKind.Serial, row.SerialField.Text).Codes.Select(code => code.Code),
+                    DeviceCodes.Parse(DeviceCodeKind.SerialNumber, row.SerialField.Text).Codes.Select(code => code.Code),
                     StringComparer.Ordinal);
                 row.SetCodeLines(LinesOf(assessment, serialCodes, facts, serialBox: true),
                     LinesOf(assessment, serialCodes, facts, serialBox: false));
@@ -1226,10 +1321,10 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
             }
 
             var onShelf = chunk.FirstOrDefault(verdict =>
-                verdict.Kind is DeviceCodeVerdictKind.OnShelf && verdict.Device is not null);
+                verdict.Kind is DeviceCodeVerdictKind.Held && verdict.Device is not null);
             // A unit that left stock leads only when none of the codes is on the shelf.
             var departed = chunk.FirstOrDefault(verdict =>
-                verdict.Kind is DeviceCodeVerdictKind.Departed && verdict.Device is not null);
+                verdict.Kind is DeviceCodeVerdictKind.Left && verdict.Device is not null);
             // A code on the shelf outranks one that left: the row is Held even when another of its
             // codes leads to a departed unit.
             var lead = onShelf ?? departed;
@@ -1244,7 +1339,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
             facts.TryGetValue(device.Uid, out var read);
             row.Known = read;
 
-            if (lead.Kind == DeviceCodeVerdictKind.OnShelf)
+            if (lead.Kind == DeviceCodeVerdictKind.Held)
             {
                 row.SetState(DeviceCaptureRowState.Held, localiser.Text(DeviceCaptureStringKeys.PillHeld),
                     StatusTone.Danger, lead, HeldSentence(read),
@@ -1291,21 +1386,21 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
             {
                 DeviceCodeStanding.New =>
                     new DeviceCodeLineView(localiser.Text(DeviceFromCustomerStringKeys.LineNew,
-                        Arguments(("code", code))), Repeat: false),
-                DeviceCodeStanding.Others =>
+                        Arguments(("code", code))), IsProblem: false),
+                DeviceCodeStanding.ThisDevice =>
                     new DeviceCodeLineView(localiser.Text(DeviceFromCustomerStringKeys.LineThis,
-                        Arguments(("code", code))), Repeat: false),
-                DeviceCodeStanding.Next =>
+                        Arguments(("code", code))), IsProblem: false),
+                DeviceCodeStanding.NewCode =>
                     new DeviceCodeLineView(localiser.Text(DeviceFromCustomerStringKeys.LineNewCode,
-                        Arguments(("code", code))), Repeat: false),
-                DeviceCodeStanding.Held =>
+                        Arguments(("code", code))), IsProblem: false),
+                DeviceCodeStanding.HeldByAnother =>
                     new DeviceCodeLineView(localiser.Text(DeviceFromCustomerStringKeys.LineHeld,
-                        Arguments(("code", code), ("device", device))), Repeat: true),
-                DeviceCodeStanding.OtherCode =>
+                        Arguments(("code", code), ("device", device))), IsProblem: true),
+                DeviceCodeStanding.OfAnotherDevice =>
                     new DeviceCodeLineView(localiser.Text(DeviceFromCustomerStringKeys.LineOther,
-                        Arguments(("code", code), ("device", device))), Repeat: true),
+                        Arguments(("code", code), ("device", device))), IsProblem: true),
                 _ => new DeviceCodeLineView(localiser.Text(DeviceFromCustomerStringKeys.LineRepeated,
-                    Arguments(("code", code))), Repeat: true),
+                    Arguments(("code", code))), IsProblem: true),
             });
         }
         return lines;
@@ -1607,7 +1702,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
 
     private string ConditionName(DeviceCondition value) => localiser.Text(value switch
     {
-        DeviceCondition.NewFactorySealed => DeviceStringKeys.ConditionNewSealed,
+        DeviceCondition.NewSealed => DeviceStringKeys.ConditionNewSealed,
         DeviceCondition.NewOpenBox => DeviceStringKeys.ConditionNewOpenBox,
         DeviceCondition.Used => DeviceStringKeys.ConditionUsed,
         _ => DeviceStringKeys.ConditionRefurbished,

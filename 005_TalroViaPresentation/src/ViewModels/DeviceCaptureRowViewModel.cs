@@ -638,7 +638,7 @@ public sealed class DeviceCaptureRowViewModel : INotifyPropertyChanged
         // A customer's unit reads the first field as serials; otherwise each code's kind is
         // read from its shape.
         var first = Panel.FromCustomer
-            ? DeviceCodes.Parse(DeviceCodeKind.Serial, SerialField.Text).Codes
+            ? DeviceCodes.Parse(DeviceCodeKind.SerialNumber, SerialField.Text).Codes
             : DeviceCodes.ParseMixed(SerialField.Text, false).Codes;
         result.AddRange(first);
         if (ShowsSecond)
@@ -661,14 +661,14 @@ public sealed class DeviceCaptureRowViewModel : INotifyPropertyChanged
 
     /// <summary>Whether the serial field holds an IMEI typed as a serial.</summary>
     public bool SerialHoldsImei() => DeviceCodes
-        .Parse(DeviceCodeKind.Serial, SerialField.Text).Codes
+        .Parse(DeviceCodeKind.SerialNumber, SerialField.Text).Codes
         .Any(code => DeviceCodes.IsImeiAsSerial(code.Code));
 
     public string? RepeatedCode(DeviceCodeKind secondKind)
     {
         // A customer's unit reads the first field as serials; otherwise each code's kind is
         // read from its shape.
-        var first = Panel.FromCustomer ? DeviceCodeKind.Serial : (DeviceCodeKind?)null;
+        var first = Panel.FromCustomer ? DeviceCodeKind.SerialNumber : (DeviceCodeKind?)null;
         var repeat = FirstRepeat(Typed(first, SerialField.Text));
         // A repeat in the serial field is reported before one in the second field. The second
         // field is checked only while it is shown. Each field is checked on its own, so a code

@@ -52,13 +52,13 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
         Formatter = formatter;
         Affix = MoneyAffix.From(formatter);
         PriceField = new InputField(
-            InputRules.Money(formatter.Profile, negativeAllowed: false, mediumDecimalsAllowed: true),
+            InputRules.Money(formatter.Profile, allowNegative: false),
             localiser)
         {
             IsRequired = true,
         };
         MinPriceField = new InputField(
-            InputRules.Money(formatter.Profile, negativeAllowed: false, mediumDecimalsAllowed: true),
+            InputRules.Money(formatter.Profile, allowNegative: false),
             localiser);
         Resolve();
     }
@@ -136,7 +136,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
     public bool IsVisible
     {
         get => open is not null
-            && open.Passport.Gaps.HasFlag(DeviceGaps.InitialEntry)
+            && open.Passport.Gaps != DeviceGaps.None
             && permissions.Has(Permissions.InventorySerialManage);
     }
 
@@ -301,7 +301,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
                 () => update.InvokeAsync(who, change, cancellationToken), CancellationToken.None).ConfigureAwait(true);
             // A guard refusal (permission or ownership) is reported as a card-level message, not
             // on a field.
-            if (outcome.Verdict is not GuardVerdict.Passed)
+            if (outcome.Verdict is not GuardVerdict.Executed)
             {
                 SetMessage(SerialRefusals.For(outcome.Verdict, Localiser, ownership));
                 return false;
@@ -311,17 +311,17 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
             {
                 // NoChange counts as success so the cart still submits when the typed values equal
                 // the stored ones.
-                case DeviceFactsVerdict.Applied or DeviceFactsVerdict.NoChange:
+                case DeviceFactsVerdict.Saved or DeviceFactsVerdict.NoChange:
                     notifier.Info(Localiser.Text(IncompleteDeviceStringKeys.CardSaved));
                     Saved?.Invoke(this, EventArgs.Empty);
                     return true;
-                case DeviceFactsVerdict.NegativeCost:
+                case DeviceFactsVerdict.PriceNegative:
                     PriceField.Refuse(Localiser.Text(SerialPageStringKeys.RefusedPriceNegative));
                     return false;
-                case DeviceFactsVerdict.NegativeFloor:
+                case DeviceFactsVerdict.MinPriceNegative:
                     MinPriceField.Refuse(Localiser.Text(DeviceScreenStringKeys.RefusedMinPriceNegative));
                     return false;
-                case DeviceFactsVerdict.LineMinPriceAbovePrice:
+                case DeviceFactsVerdict.MinPriceAbovePrice:
                     MinPriceField.Refuse(Localiser.Text(SerialPageStringKeys.LineMinPriceAbovePrice));
                     return false;
                 // Any other verdict gets a generic not-saved message rather than a field refusal.
@@ -363,7 +363,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
             ? Localiser.Text(
                 IsVisible ? IncompleteDeviceStringKeys.CardProductToo : IncompleteDeviceStringKeys.CardProductOnly,
                 new Dictionary<string, string>(StringComparer.Ordinal)
-                    { ["what"] = IncompleteWords.OfProduct(Localiser, p.ProductGaps, phrase: true) })
+                    { ["what"] = IncompleteWords.OfProduct(Localiser, p.ProductGaps, andText: true) })
             : string.Empty;
     }
 

@@ -50,6 +50,9 @@ public sealed partial class DeviceConflictViewModel : LocalisedViewModel,
     /// <summary>Which colour the condition is said in.</summary>
     public StatusTone StateTone { get; private set; }
 
+    /// <summary>Whether the scan found the device held here; false when it left (sold) or no conflict is open.</summary>
+    public bool IsHeld => verdict is { Kind: DeviceCodeVerdictKind.Held };
+
     /// <summary>Whether the scan did not find the device held, which decides what the ribbon shows.</summary>
     public bool IsLeft => !IsHeld;
 
@@ -115,7 +118,7 @@ public sealed partial class DeviceConflictViewModel : LocalisedViewModel,
         ArgumentNullException.ThrowIfNull(document);
         // Only a held or sold verdict that names a device opens the notice; any other verdict
         // leaves the current state untouched.
-        if (document.Verdict is not { Device: not null, Kind: DeviceCodeVerdictKind.Held or DeviceCodeVerdictKind.Sold })
+        if (document.Verdict is not { Device: not null, Kind: DeviceCodeVerdictKind.Held or DeviceCodeVerdictKind.Left })
         {
             return;
         }
@@ -133,7 +136,7 @@ public sealed partial class DeviceConflictViewModel : LocalisedViewModel,
 
         // The first show uses the plain device type; ReadAsync shows it again with the type from
         // the facts once they arrive.
-        Passport.Show(device, DeviceType.Device, country(), permissions.Has(Permissions.ProductViewCost));
+        Passport.Show(device, DeviceType.None, country(), permissions.Has(Permissions.ProductViewCost));
         isOpen = true;
         Resolve();
         Notify(string.Empty);
@@ -185,7 +188,7 @@ public sealed partial class DeviceConflictViewModel : LocalisedViewModel,
         {
             DeviceConflictChoice.RemoveLine => true,
             DeviceConflictChoice.OpenDevice => live.Kind is DeviceCodeVerdictKind.Held,
-            DeviceConflictChoice.ReceiveAgain => live.Kind is DeviceCodeVerdictKind.Sold,
+            DeviceConflictChoice.ReceiveAgain => live.Kind is DeviceCodeVerdictKind.Left,
             _ => false,
         };
 
@@ -194,7 +197,7 @@ public sealed partial class DeviceConflictViewModel : LocalisedViewModel,
             return;
         }
 
-        var result = new DeviceConflictResult(choice, live.Kind is DeviceCodeVerdictKind.Sold
+        var result = new DeviceConflictResult(choice, live.Kind is DeviceCodeVerdictKind.Left
             ? DeviceConflictKind.Sold : DeviceConflictKind.Held, device.Uid, live.Code.Code);
         // Released before the document hears the result, so a handler that begins a new conflict
         // is not undone by this one closing afterwards.
@@ -305,7 +308,7 @@ public sealed partial class DeviceConflictViewModel : LocalisedViewModel,
     private (string Text, StatusTone Tone) StateOf(SerialState state) => state switch
     {
         SerialState.InStock => (localiser.Text(SerialPageStringKeys.StateInStock), StatusTone.Positive),
-        SerialState.InTransit or SerialState.Received => (localiser.Text(SerialPageStringKeys.StateToCheck), StatusTone.Warn),
+        SerialState.ToCheck => (localiser.Text(SerialPageStringKeys.StateToCheck), StatusTone.Warn),
         SerialState.WithSupplier => (localiser.Text(DeviceConflictStringKeys.StateWithSupplier), StatusTone.Warn),
         SerialState.Sold => (localiser.Text(SerialPageStringKeys.StateSold), StatusTone.Neutral),
         SerialState.WrittenOff => (localiser.Text(SerialPageStringKeys.StateWrittenOff), StatusTone.Danger),

@@ -208,25 +208,25 @@ public sealed class DeviceCustomerDialogViewModel : LocalisedViewModel
                     new CustomerEdit { Name = name, Phone = phone },
                     cancellationToken).ConfigureAwait(true);
             }
-            if (outcome.Verdict != GuardVerdict.Allow)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 // A locked back office gets its own message; any other refusal of the staff rights
                 // is worded for an add or a change.
-                return Refuse(localiser.Text(outcome.Verdict == GuardVerdict.Locked
+                return Refuse(localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                     ? AccessStringKeys.LockedBackOffice
                     : baseline is not null ? DeviceBuyingStringKeys.EcVDenied : DeviceBuyingStringKeys.NcVDenied));
             }
             var result = outcome.Result;
             // Updated only counts as success while editing; on an add, only Added does.
-            if (result.Verdict != CustomerVerdict.Added
-                && !(baseline is not null && result.Verdict == CustomerVerdict.Updated))
+            if (result.Verdict != CustomerVerdict.Applied
+                && !(baseline is not null && result.Verdict == CustomerVerdict.Applied))
             {
                 // A taken number names the customer already holding it where one is returned, or
                 // else repeats the number typed.
                 var message = result.Verdict switch
                 {
-                    CustomerVerdict.NeedsName => localiser.Text(DeviceBuyingStringKeys.NcVName),
-                    CustomerVerdict.PhoneTaken => localiser.Text(DeviceBuyingStringKeys.NcVPhoneTaken, new Dictionary<string, string>
+                    CustomerVerdict.NameOrPhoneRequired => localiser.Text(DeviceBuyingStringKeys.NcVName),
+                    CustomerVerdict.DuplicatePhone => localiser.Text(DeviceBuyingStringKeys.NcVPhoneTaken, new Dictionary<string, string>
                     {
                         ["customer"] = result.Candidates.Count > 0 ? result.Candidates[0].Existing.Name : phone,
                     }),

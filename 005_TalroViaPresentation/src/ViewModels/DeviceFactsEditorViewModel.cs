@@ -155,10 +155,10 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
         facts = new DeviceFactsFormatter(localiser, formatter);
         conditions = new ObservableCollection<DeviceConditionChoice>
         {
-            new(DeviceCondition.New, string.Empty),
+            new(DeviceCondition.NewSealed, string.Empty),
             new(DeviceCondition.Refurbished, string.Empty),
             new(DeviceCondition.Used, string.Empty),
-            new(DeviceCondition.Faulty, string.Empty),
+            new(DeviceCondition.NewOpenBox, string.Empty),
         };
 
         Affix = MoneyAffix.From(formatter);
@@ -512,8 +512,8 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
     {
         // Only covers started by company installation get a box; names are trimmed so the lookups
         // below match catalogue names with stray spaces.
-        installedNames = [.. DeviceWarranty.GivenAtSaleTo(device.ProductCovers, asked: true, condition)
-            .Where(cover => cover.StartRule == WarrantyStartRule.CompanyInstallation)
+        installedNames = [.. DeviceWarranty.GivenAtSaleTo(device.ProductCovers, serialTracked: true, condition)
+            .Where(cover => cover.StartRule == WarrantyStartRule.FromDate)
             .Select(cover => cover.Name.Trim())];
         if (installedNames.Count == 0)
         {
@@ -552,7 +552,7 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
         // With a unit open, the list is worked out again from the held condition; without one it
         // falls back to what the ask gave.
         var extra = setup is { } open
-            ? DeviceWarranty.GivenAtSaleTo(open.Device.ProductCovers, asked: true, selectedCondition?.Value ?? open.Device.Condition)
+            ? DeviceWarranty.GivenAtSaleTo(open.Device.ProductCovers, serialTracked: true, selectedCondition?.Value ?? open.Device.Condition)
             : alsoGiven;
         warrantyAlso = extra.Count == 0
             ? string.Empty
@@ -685,7 +685,7 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
     {
         switch (verdict)
         {
-            case DeviceCostVerdict.ReasonMissing:
+            case DeviceCostVerdict.ReasonRequired:
                 CostReasonField.Refuse(Localiser.Text(DeviceScreenStringKeys.EditorCostReasonRequired));
                 break;
             case DeviceCostVerdict.ReasonTooLong:
@@ -699,14 +699,14 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
             default:
                 CostField.Refuse(Localiser.Text(verdict switch
                 {
-                    DeviceCostVerdict.NotOnHand => DeviceScreenStringKeys.RefusedCostNotHeld,
-                    DeviceCostVerdict.NoLocation => DeviceScreenStringKeys.RefusedCostNoLocation,
-                    DeviceCostVerdict.CostUnknown => DeviceScreenStringKeys.RefusedCostUnknown,
+                    DeviceCostVerdict.UnitNotHeld => DeviceScreenStringKeys.RefusedCostNotHeld,
+                    DeviceCostVerdict.UnitHasNoLocation => DeviceScreenStringKeys.RefusedCostNoLocation,
+                    DeviceCostVerdict.UnitCostUnknown => DeviceScreenStringKeys.RefusedCostUnknown,
                     DeviceCostVerdict.NoChange => DeviceScreenStringKeys.RefusedCostNoChange,
-                    DeviceCostVerdict.Negative => DeviceScreenStringKeys.RefusedCostNegative,
-                    DeviceCostVerdict.CurrencyMismatch => DeviceScreenStringKeys.RefusedCostCurrency,
-                    DeviceCostVerdict.NumberingProtected => DeviceScreenStringKeys.RefusedCostNumbering,
-                    DeviceCostVerdict.FixedByTradeIn => DeviceScreenStringKeys.RefusedCostTradeIn,
+                    DeviceCostVerdict.CostNegative => DeviceScreenStringKeys.RefusedCostNegative,
+                    DeviceCostVerdict.WrongCurrency => DeviceScreenStringKeys.RefusedCostCurrency,
+                    DeviceCostVerdict.NoNumberingSeries => DeviceScreenStringKeys.RefusedCostNumbering,
+                    DeviceCostVerdict.CostFixedByTradeIn => DeviceScreenStringKeys.RefusedCostTradeIn,
                     _ => DeviceScreenStringKeys.RefusedCostChanged,
                 }));
                 break;
@@ -908,16 +908,16 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
     {
         switch (outcome.Verdict)
         {
-            case DeviceFactsVerdict.WarrantyStartMissing:
-            case DeviceFactsVerdict.WarrantyEndPastMaximum:
-            case DeviceFactsVerdict.WarrantyStartPastEnd:
-            case DeviceFactsVerdict.WarrantyEndMissing:
+            case DeviceFactsVerdict.WarrantyNotUsed:
+            case DeviceFactsVerdict.WarrantyNotANewDeviceCover:
+            case DeviceFactsVerdict.WarrantyBeyondLength:
+            case DeviceFactsVerdict.WarrantyAlreadyEnded:
                 var problem = outcome.Verdict switch
                 {
-                    DeviceFactsVerdict.WarrantyStartMissing => DeviceWarrantyProblem.PreSaleUnknown,
-                    DeviceFactsVerdict.WarrantyEndPastMaximum => DeviceWarrantyProblem.PastTightestMaximum,
-                    DeviceFactsVerdict.WarrantyStartPastEnd => DeviceWarrantyProblem.StartsAfterEnd,
-                    _ => DeviceWarrantyProblem.EndMissing,
+                    DeviceFactsVerdict.WarrantyNotUsed => DeviceWarrantyProblem.NotUsed,
+                    DeviceFactsVerdict.WarrantyNotANewDeviceCover => DeviceWarrantyProblem.NotANewDeviceCover,
+                    DeviceFactsVerdict.WarrantyBeyondLength => DeviceWarrantyProblem.BeyondLength,
+                    _ => DeviceWarrantyProblem.AlreadyEnded,
                 };
                 var sentence = DeviceWarrantyWords.Refusal(Localiser, Formatter, problem, outcome.Cover, outcome.CoverName, outcome.LatestEnd);
                 // A verdict naming a cover with no box here goes above the whole editor, so it is
@@ -958,7 +958,7 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
                 SetGeneralRefusal(Localiser.Text(outcome.Verdict switch
                 {
                     DeviceFactsVerdict.UnknownSerial => SerialPageStringKeys.RefusedUnknownSerial,
-                    DeviceFactsVerdict.NotHeld => DeviceScreenStringKeys.RefusedNotHeld,
+                    DeviceFactsVerdict.UnitNotHeld => DeviceScreenStringKeys.RefusedNotHeld,
                     _ => DeviceScreenStringKeys.RefusedFactNotForType,
                 }));
                 break;
@@ -971,10 +971,10 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
     {
         switch (outcome.Verdict)
         {
-            case DeviceCheckVerdict.SellingPriceMissing:
+            case DeviceCheckVerdict.PriceRequired:
                 PriceField.Refuse(Localiser.Text(DeviceScreenStringKeys.EditorPriceRequired));
                 break;
-            case DeviceCheckVerdict.FactRefused:
+            case DeviceCheckVerdict.FactsRefused:
                 // A fact refusal wrapped in a check outcome is routed through the fact overload,
                 // so it lands on the same boxes.
                 ShowRefusal(outcome.Facts);
@@ -995,13 +995,13 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
         var key = verdict switch
         {
             DeviceVariantVerdict.UnknownSerial => SerialPageStringKeys.RefusedUnknownSerial,
-            DeviceVariantVerdict.NotOnHand => DeviceScreenStringKeys.RefusedVariantUnitNotHeld,
-            DeviceVariantVerdict.NoLocation => DeviceScreenStringKeys.RefusedVariantNoLocation,
-            DeviceVariantVerdict.NothingPaidForIt => DeviceScreenStringKeys.RefusedVariantNoCost,
-            DeviceVariantVerdict.TargetUnavailable => DeviceScreenStringKeys.RefusedVariantNotSibling,
+            DeviceVariantVerdict.UnitNotHeld => DeviceScreenStringKeys.RefusedVariantUnitNotHeld,
+            DeviceVariantVerdict.UnitHasNoLocation => DeviceScreenStringKeys.RefusedVariantNoLocation,
+            DeviceVariantVerdict.UnitCostUnknown => DeviceScreenStringKeys.RefusedVariantNoCost,
+            DeviceVariantVerdict.NotASibling => DeviceScreenStringKeys.RefusedVariantNotSibling,
             DeviceVariantVerdict.TargetNotADevice => DeviceScreenStringKeys.RefusedVariantNotDevice,
             DeviceVariantVerdict.TargetArchived => DeviceScreenStringKeys.RefusedVariantArchived,
-            DeviceVariantVerdict.NumberingProtected => DeviceScreenStringKeys.RefusedVariantNumbering,
+            DeviceVariantVerdict.NoNumberingSeries => DeviceScreenStringKeys.RefusedVariantNumbering,
             DeviceVariantVerdict.NoteTooLong => DeviceScreenStringKeys.RefusedVariantNote,
             _ => DeviceScreenStringKeys.RefusedVariantNotSibling,
         };
@@ -1094,7 +1094,7 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
         CostReasonPlaceholder = Localiser.Text(DeviceScreenStringKeys.EditorCostReasonPlaceholder);
         CostReasonHint = Localiser.Text(DeviceScreenStringKeys.EditorCostReasonHint);
         BatteryLabel = facts.Label(DeviceFactKey.BatteryHealth);
-        CyclesLabel = facts.Label(DeviceFactKey.CycleCount);
+        CyclesLabel = facts.Label(DeviceFactKey.BatteryCycles);
         PercentMark = Localiser.Text(DeviceScreenStringKeys.PercentMark);
         NoteLabel = facts.FaultsLabel;
         NotePlaceholder = Localiser.Text(DeviceScreenStringKeys.EditorFaultsPlaceholder);

@@ -188,7 +188,7 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
     /// Only sealed counts as new. Open box, used and refurbished all price per line.
     /// </summary>
     public bool IsNew
-        => selectedCondition.Value == DeviceCondition.Sealed;
+        => selectedCondition.Value == DeviceCondition.NewSealed;
 
     public MoneyAffix Affix { get; }
 
@@ -281,24 +281,24 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
 
     /// <summary>Which of the type's two device codes the second box asks for: the second IMEI where that is the one asked.</summary>
     public DeviceCodeKind SecondKind
-        => spec.Codes.FirstOrDefault(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Imei2).Kind switch
+        => spec.Codes.FirstOrDefault(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Imei).Kind switch
         {
-            DeviceCodeKind.Imei2 => DeviceCodeKind.Imei2,
+            DeviceCodeKind.Imei => DeviceCodeKind.Imei,
             _ => DeviceCodeKind.Imei,
         };
 
     public bool ShowsSecond
-        => spec.Codes.Any(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Imei2);
+        => spec.Codes.Any(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Imei);
 
     public bool ShowsConditionFacts
-        => selectedCondition.Value != DeviceCondition.Sealed
-            && (spec.Asks(DeviceFactKey.HasWarranty) || spec.Asks(DeviceFactKey.HasAppleCare));
+        => selectedCondition.Value != DeviceCondition.NewSealed
+            && (spec.Asks(DeviceFactKey.CoverStarts) || spec.Asks(DeviceFactKey.CoverEnds));
 
     public bool ShowsPta
-        => spec.Asks(DeviceFactKey.AllowedPersonalUseInCountry) && asksPta;
+        => spec.Asks(DeviceFactKey.PtaApproved) && asksPta;
 
     public bool ShowsCarrier
-        => spec.Asks(DeviceFactKey.Carrier);
+        => spec.Asks(DeviceFactKey.CarrierLocked);
 
     internal bool FromCustomer
     {
@@ -326,7 +326,7 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
     /// new - a sealed unit has had no chance to take either lock.
     /// </summary>
     public bool ShowsLocks
-        => fromCustomer && spec.Asks(DeviceFactKey.ActivationLockOff) && selectedCondition.Value != DeviceCondition.Sealed;
+        => fromCustomer && spec.Asks(DeviceFactKey.LocksCleared) && selectedCondition.Value != DeviceCondition.NewSealed;
 
     /// <summary>Off where nothing is priced at all: a customer may hand over a device the shop resells on their behalf.</summary>
     public bool ShowsPrices
@@ -394,16 +394,16 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
         => today();
 
     public bool SerialsAreSeveral
-        => spec.Codes.Any(ask => ask.Kind == DeviceCodeKind.Serial && ask.AllowsSeveral);
+        => spec.Codes.Any(ask => ask.Kind == DeviceCodeKind.SerialNumber && ask.AllowsSeveral);
 
     public bool SecondIsSeveral
         => spec.Codes.Any(ask => ask.Kind == DeviceCodeKind.Imei && ask.AllowsSeveral);
 
     internal bool NeedsSerial
-        => spec.Codes.Any(ask => ask.Kind == DeviceCodeKind.Serial && ask.Minimum >= 1);
+        => spec.Codes.Any(ask => ask.Kind == DeviceCodeKind.SerialNumber && ask.Minimum >= 1);
 
     internal bool NeedsSecond
-        => spec.Codes.Any(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Imei2 && ask.Minimum >= 1);
+        => spec.Codes.Any(ask => ask.Kind is DeviceCodeKind.Imei or DeviceCodeKind.Imei && ask.Minimum >= 1);
 
     public DevicePasteViewModel? Paste { get; internal set; }
 
@@ -544,8 +544,8 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
 
     private void RebuildWarranty()
     {
-        // canStartNow is always true here, so covers that can start at intake are always offered.
-        var ask = DeviceWarranty.AskedAtIntake(CoversNow, canStartNow: true);
+        // The group holds serial-tracked units, so covers that can start at intake are always offered.
+        var ask = DeviceWarranty.AskedAtIntake(CoversNow, serialTracked: true);
         asked = ask.Asked;
         startable = ask.StartableAtIntake;
         foreach (var row in Rows)
@@ -596,9 +596,23 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
         row.PricePlaceholder = PricePlaceholder;
     }
 
+    /// <summary>
+    /// The rule of a box for one kind of device code: a list of codes where the box takes several, else one
+    /// code checked as that kind (an IMEI's check digit, a MAC address's form, a serial's length).
+    /// </summary>
+    private static IInputRule DeviceCodeBoxRule(DeviceCodeKind kind, bool several) =>
+        several
+            ? InputRules.DeviceCodeList(kind)
+            : InputRules.For(kind switch
+            {
+                DeviceCodeKind.Imei => InputKind.Imei,
+                DeviceCodeKind.MacAddress => InputKind.MacAddress,
+                _ => InputKind.SerialNumber,
+            });
+
     private IInputRule SerialRule()
-        => SerialsAreSeveral ? DeviceCodeBoxRule(DeviceCodeKind.Serial, several: true)
-                             : DeviceCodeBoxRule(DeviceCodeKind.Serial, several: false);
+        => SerialsAreSeveral ? DeviceCodeBoxRule(DeviceCodeKind.SerialNumber, several: true)
+                             : DeviceCodeBoxRule(DeviceCodeKind.SerialNumber, several: false);
 
     private void OnRowChanged(object? sender, DeviceRowChange change)
     {
@@ -810,8 +824,8 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
     private string ConditionName(DeviceCondition value)
         => localiser.Text(value switch
         {
-            DeviceCondition.Sealed => DeviceStringKeys.ConditionNewSealed,
-            DeviceCondition.OpenBox => DeviceStringKeys.ConditionNewOpenBox,
+            DeviceCondition.NewSealed => DeviceStringKeys.ConditionNewSealed,
+            DeviceCondition.NewOpenBox => DeviceStringKeys.ConditionNewOpenBox,
             DeviceCondition.Used => DeviceStringKeys.ConditionUsed,
             _ => DeviceStringKeys.ConditionRefurbished,
         });

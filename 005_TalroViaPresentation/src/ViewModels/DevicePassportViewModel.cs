@@ -216,7 +216,7 @@ public sealed class DevicePassportViewModel : LocalisedViewModel
         },
             DeviceFactsPolicy.Asks(
                 deviceType,
-                DeviceFactKey.Pta,
+                DeviceFactKey.PtaApproved,
                 businessCountry ?? string.Empty), mayShowCost);
     }
 
@@ -293,28 +293,28 @@ public sealed class DevicePassportViewModel : LocalisedViewModel
         }
         TypeText = facts.TypeName(device.DeviceType);
         var spec = DeviceTypes.For(device.DeviceType);
-        var codes = DeviceScreenWords.CodesOf(device.Codes);
+        var codes = DeviceScreenWords.CodesOf(device.Codes, string.Empty);
 
         if (device.VariantLabel.Length > 0)
             lines.Add(new PassportLine(Localiser.Text(DeviceScreenStringKeys.PassportVariant), device.VariantLabel));
 
         // Each code family gets its own row. A family with no code is no row at all — a wristwatch carries no MAC, and blanking it would read as a recorded absence.
         AddCodes(codes, DeviceCodeKind.Imei, DeviceScreenStringKeys.PassportImei);
-        AddCodes(codes, DeviceCodeKind.Serial, DeviceScreenStringKeys.PassportSerialNumber);
-        AddCodes(codes, DeviceCodeKind.Mac, DeviceScreenStringKeys.PassportMac);
+        AddCodes(codes, DeviceCodeKind.SerialNumber, DeviceScreenStringKeys.PassportSerialNumber);
+        AddCodes(codes, DeviceCodeKind.MacAddress, DeviceScreenStringKeys.PassportMac);
 
         lines.Add(device.Condition is { } condition
             ? new PassportLine(facts.ConditionLabel, facts.ConditionName(condition))
             : new PassportLine(facts.ConditionLabel, Localiser.Text(DeviceStringKeys.AnswerNotRecorded), IsMuted: true));
         // The battery, Google lock and IMEI-check rows appear only on the detailed card.
         // Condition, PTA, carrier lock and faults appear in both modes.
-        if (!Compact && spec.Asks(DeviceFactKey.Battery)) lines.Add(BatteryRow(device));
+        if (!Compact && spec.Asks(DeviceFactKey.BatteryHealth)) lines.Add(BatteryRow(device));
         // PTA needs both the type to ask it and the caller to allow it. The answer is muted when
         // it was not recorded.
-        if (spec.Asks(DeviceFactKey.Pta) && showsPta) lines.Add(AnswerRow(facts.Label(DeviceFactKey.Pta), device.Facts.PtaApproved));
-        if (spec.Asks(DeviceFactKey.CarrierLock)) lines.Add(AnswerRow(facts.Label(DeviceFactKey.CarrierLock), device.Facts.CarrierLocked));
-        if (!Compact && spec.Asks(DeviceFactKey.GoogleLock)) lines.Add(AnswerRow(facts.Label(DeviceFactKey.GoogleLock), device.Facts.LocksCleared));
-        if (!Compact && spec.Asks(DeviceFactKey.ImeiChecked)) lines.Add(ImeiCheckedRow(device));
+        if (spec.Asks(DeviceFactKey.PtaApproved) && showsPta) lines.Add(AnswerRow(facts.Label(DeviceFactKey.PtaApproved), device.Facts.PtaApproved));
+        if (spec.Asks(DeviceFactKey.CarrierLocked)) lines.Add(AnswerRow(facts.Label(DeviceFactKey.CarrierLocked), device.Facts.CarrierLocked));
+        if (!Compact && spec.Asks(DeviceFactKey.LocksCleared)) lines.Add(AnswerRow(facts.Label(DeviceFactKey.LocksCleared), device.Facts.LocksCleared));
+        if (!Compact && spec.Asks(DeviceFactKey.ImeiCheckedOn)) lines.Add(ImeiCheckedRow(device));
 
         var faults = facts.FaultsLabel;
         // The note is trimmed before the test, so a note of only whitespace reads as none written.
@@ -345,9 +345,9 @@ public sealed class DevicePassportViewModel : LocalisedViewModel
         values["end"] = line.Date is { } through ? Formatter.BusinessDate(through) : string.Empty;
         var key = line.State switch
         {
-            DeviceCoverState.AwaitingSaleStart => DeviceScreenStringKeys.CoverNotStartedSale,
-            DeviceCoverState.AwaitingInstall => DeviceWarrantyStringKeys.LineStartsInstall,
-            DeviceCoverState.OpenEnded => DeviceWarrantyStringKeys.LineCarried,
+            DeviceCoverState.StartsAtSale => DeviceScreenStringKeys.CoverNotStartedSale,
+            DeviceCoverState.Pending => DeviceWarrantyStringKeys.LineStartsInstall,
+            DeviceCoverState.Carried => DeviceWarrantyStringKeys.LineCarried,
             DeviceCoverState.Ended => DeviceWarrantyStringKeys.CoverLineEnded,
             _ => DeviceWarrantyStringKeys.LineUntil,
         };

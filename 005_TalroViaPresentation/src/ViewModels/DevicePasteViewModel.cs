@@ -163,6 +163,9 @@ public sealed class DevicePasteViewModel : INotifyPropertyChanged
     /// <inheritdoc />
     public event PropertyChangedEventHandler? PropertyChanged;
 
+    /// <summary>The device group the pasted codes are added to.</summary>
+    public DeviceGroupViewModel Group => group;
+
     /// <summary>
     /// Gets the rule the numbers are held to as they are written.
     /// </summary>
@@ -403,7 +406,7 @@ public sealed class DevicePasteViewModel : INotifyPropertyChanged
             {
                 paste.Set(
                     DevicePasteState.Fix,
-                    localiser.Text(group.SecondKind == DeviceCodeKind.Mac
+                    localiser.Text(group.SecondKind == DeviceCodeKind.MacAddress
                         ? AddDevicesStringKeys.StatusNeedsMac
                         : AddDevicesStringKeys.StatusNeedsImei));
             }

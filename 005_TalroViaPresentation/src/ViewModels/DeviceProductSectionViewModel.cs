@@ -349,7 +349,7 @@ public sealed class DeviceProductSectionViewModel : INotifyPropertyChanged
     {
         // An accessory without variants shows no kind, so HasKind is false and the kind label is
         // hidden. Other types always name their device type.
-        if (shown.DeviceType == DeviceType.Accessory)
+        if (shown.DeviceType == DeviceType.None)
         {
             return shown.HasVariants
                 ? localiser.Plural(AddDevicesStringKeys.HintVariantsOnly, shown.Variants.Count, new Dictionary<string, string>(StringComparer.Ordinal)

@@ -55,7 +55,7 @@ public sealed class DeviceGroupWords
         NumberHeader = localiser.Text(AddDevicesStringKeys.ColumnNumber);
         SerialHeader = localiser.Text(SerialPageStringKeys.UnitsNumberSerial);
         // The second code column reads as MACs for MAC groups and as IMEIs for every other kind.
-        SecondHeader = localiser.Text(group.SecondKind == DeviceCodeKind.Mac
+        SecondHeader = localiser.Text(group.SecondKind == DeviceCodeKind.MacAddress
             ? AddDevicesStringKeys.ColumnMacs
             : AddDevicesStringKeys.ColumnImeis);
         BatteryHeader = localiser.Text(AddDevicesStringKeys.ColumnBattery);
@@ -221,7 +221,7 @@ public sealed class DeviceInstalledOnViewModel : LocalisedViewModel
         // The clock is injectable so the future-date bound and cover list can be fixed in tests;
         // the default is the local calendar day.
         this.today = today ?? (() => DateOnly.FromDateTime(DateTime.Now));
-        PageKeys = new PageKeys(localiser, "devices", SalesCommand.DeviceInstalledOn);
+        PageKeys = new PageKeys(localiser, "devices", SalesCommand.PageSave);
         Resolve();
     }
 
@@ -230,7 +230,7 @@ public sealed class DeviceInstalledOnViewModel : LocalisedViewModel
         // Only covers whose start rule is a recorded date and that are not the shop's own are
         // offered; covers starting on sale or by other rules are left to their own rules.
         IReadOnlyList<DeviceCoverLine> result = [.. view.Passport.CoverLinesOn(day)
-            .Where(line => line.StartRule == WarrantyStartRule.RecordedOnDate && !line.IsOwn)];
+            .Where(line => line.StartRule == WarrantyStartRule.FromDate && !line.IsOwn)];
         return result;
     }
 
@@ -260,7 +260,7 @@ public sealed class DeviceInstalledOnViewModel : LocalisedViewModel
             // negative length still yields an end one unit after the start.
             DateOnly? ends = installed is { } on
                 ? WarrantyCalculation.EndOf(
-                    new WarrantyCover(WarrantyCoverKind.Cover, cover.Line.Name, Math.Max(1, cover.Line.Length), cover.Line.Unit, WarrantyStartRule.RecordedOnDate),
+                    new WarrantyCover(WarrantyCoverKind.Shop, cover.Line.Name, Math.Max(1, cover.Line.Length), cover.Line.Unit, WarrantyStartRule.FromDate),
                     on,
                     on)
                 : null;
@@ -278,10 +278,10 @@ public sealed class DeviceInstalledOnViewModel : LocalisedViewModel
         return Localiser.Text(
             outcome.Verdict switch
             {
-                DeviceInstalledOnVerdict.Future => DeviceWarrantyStringKeys.InstalledFuture,
-                DeviceInstalledOnVerdict.BeforeSale => DeviceWarrantyStringKeys.InstalledBeforeSale,
-                DeviceInstalledOnVerdict.NoCover => DeviceWarrantyStringKeys.InstalledNoCover,
-                DeviceInstalledOnVerdict.NotInstallable => DeviceWarrantyStringKeys.InstalledNotInstallable,
+                DeviceInstalledOnVerdict.DateInTheFuture => DeviceWarrantyStringKeys.InstalledFuture,
+                DeviceInstalledOnVerdict.DateBeforeTheSale => DeviceWarrantyStringKeys.InstalledBeforeSale,
+                DeviceInstalledOnVerdict.NoCoverStartsOnADate => DeviceWarrantyStringKeys.InstalledNoCover,
+                DeviceInstalledOnVerdict.UnitNotInstallable => DeviceWarrantyStringKeys.InstalledNotInstallable,
                 DeviceInstalledOnVerdict.UnknownSerial => SerialPageStringKeys.RefusedUnknownSerial,
                 _ => DeviceScreenStringKeys.RefusedFactNotForType,
             },
@@ -329,7 +329,7 @@ public sealed class DeviceInstalledOnViewModel : LocalisedViewModel
         // end.
         DeviceCoverLine first = lines[0];
         WarrantyCover scale = new(
-            WarrantyCoverKind.Cover, first.Name, Math.Max(1, first.Length), first.Unit, WarrantyStartRule.RecordedOnDate);
+            WarrantyCoverKind.Shop, first.Name, Math.Max(1, first.Length), first.Unit, WarrantyStartRule.FromDate);
         // The date rule runs from the sale day to today, so the box refuses a future day or one
         // before the sale as it is typed, ahead of the server check.
         dateBox = new CoverEndBox(
@@ -441,7 +441,7 @@ public sealed class DeviceInstalledOnViewModel : LocalisedViewModel
             // A guard verdict other than Evaluated means the operation never judged the date, such
             // as when the actor lacks rights or the write belongs elsewhere, so the guard's own
             // wording is shown.
-            if (outcome.Verdict != GuardVerdict.Evaluated)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 box.Error = SerialRefusals.For(outcome.Verdict, Localiser, ownership);
                 return false;
@@ -449,9 +449,9 @@ public sealed class DeviceInstalledOnViewModel : LocalisedViewModel
 
             // Unchanged counts as success and closes the form, but only Done raises the saved
             // notice, since nothing was written.
-            if (outcome.Result.Verdict is DeviceInstalledOnVerdict.Done or DeviceInstalledOnVerdict.Unchanged)
+            if (outcome.Result.Verdict is DeviceInstalledOnVerdict.Saved or DeviceInstalledOnVerdict.NoChange)
             {
-                if (outcome.Result.Verdict is DeviceInstalledOnVerdict.Done)
+                if (outcome.Result.Verdict is DeviceInstalledOnVerdict.Saved)
                 {
                     notifier.Info(Localiser.Text(DeviceWarrantyStringKeys.InstalledSaved));
                 }
@@ -542,7 +542,7 @@ public sealed class DeviceInstalledOnViewModel : LocalisedViewModel
         SaveText = Localiser.Text(SerialPageStringKeys.Save);
         CancelText = Localiser.Text(SerialPageStringKeys.Cancel);
         EscapeKey = Localiser.Text(SerialPageStringKeys.KeyEscape);
-        SaveKey = PageKeys.Label(SalesCommand.DeviceInstalledOn);
+        SaveKey = PageKeys.Label(SalesCommand.PageSave);
     }
 }
 

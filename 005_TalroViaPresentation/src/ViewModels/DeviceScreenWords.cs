@@ -43,10 +43,10 @@ internal static class DeviceScreenWords
     internal static ResourceKey StateKey(SerialState state) => state switch
     {
         SerialState.Sold => SerialPageStringKeys.StateSold,
-        SerialState.Damaged => SerialPageStringKeys.StateToCheck,
-        SerialState.Disposed => SerialPageStringKeys.StateWrittenOff,
+        SerialState.ToCheck => SerialPageStringKeys.StateToCheck,
+        SerialState.WrittenOff => SerialPageStringKeys.StateWrittenOff,
         SerialState.InRepair => DeviceScreenStringKeys.ChipWithSupplier,
-        SerialState.Returned => DeviceScreenStringKeys.ChipReturnedToSupplier,
+        SerialState.ReturnedToSupplier => DeviceScreenStringKeys.ChipReturnedToSupplier,
         _ => SerialPageStringKeys.StateInStock,
     };
 
@@ -57,8 +57,8 @@ internal static class DeviceScreenWords
     internal static StatusTone ToneOf(SerialState state) => state switch
     {
         SerialState.InStock => StatusTone.Positive,
-        SerialState.Damaged => StatusTone.Warn,
-        SerialState.Disposed => StatusTone.Danger,
+        SerialState.ToCheck => StatusTone.Warn,
+        SerialState.WrittenOff => StatusTone.Danger,
         SerialState.InRepair => StatusTone.Info,
         _ => StatusTone.Neutral,
     };

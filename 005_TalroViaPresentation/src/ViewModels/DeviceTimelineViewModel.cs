@@ -229,14 +229,14 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
 
         switch (entry.Kind)
         {
-            case ApplicationInventory.DeviceEntryKind.Sale:
+            case ApplicationInventory.DeviceEntryKind.Sold:
                 Add(detail, document);
                 // Sales leave out PTA and the other kinds keep it. PTA is also shown only when the
                 // loaded view turns it on through ShowsPta.
                 detail.AddRange(ShortFacts(entry.Facts, includeCondition: true, includePta: false));
                 break;
 
-            case ApplicationInventory.DeviceEntryKind.Return:
+            case ApplicationInventory.DeviceEntryKind.CameBack:
                 Add(detail, document);
                 Add(detail, entry.Note);
                 if (entry.Price is { } givenBack)
@@ -245,9 +245,9 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
                 }
                 break;
 
-            case ApplicationInventory.DeviceEntryKind.Wrote:
-            case ApplicationInventory.DeviceEntryKind.AdjustIn:
-            case ApplicationInventory.DeviceEntryKind.AdjustOut:
+            case ApplicationInventory.DeviceEntryKind.WrittenOff:
+            case ApplicationInventory.DeviceEntryKind.AdjustedIn:
+            case ApplicationInventory.DeviceEntryKind.AdjustedOut:
                 if (entry.Reason is { } reason)
                 {
                     Add(detail, Localiser.Text(ResourceKey.For(MovementReasons.ResourceKeyOf(reason))));
@@ -256,7 +256,7 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
                 Add(detail, entry.Note);
                 break;
 
-            case ApplicationInventory.DeviceEntryKind.Condition:
+            case ApplicationInventory.DeviceEntryKind.Checked:
             case ApplicationInventory.DeviceEntryKind.FactsChanged:
                 // A condition check already names the condition in its title, so only a
                 // FactsChanged entry repeats it in the details.
@@ -264,14 +264,14 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
                 Add(detail, entry.Note);
                 break;
 
-            case ApplicationInventory.DeviceEntryKind.Priced:
+            case ApplicationInventory.DeviceEntryKind.PriceChanged:
                 if (entry.MinPrice is { } minimum)
                 {
                     Add(detail, Localiser.Text(DeviceScreenStringKeys.EntryLowest, Args(("amount", Formatter.AmountPlain(minimum)))));
                 }
                 break;
 
-            case ApplicationInventory.DeviceEntryKind.Changed:
+            case ApplicationInventory.DeviceEntryKind.VariantChanged:
                 // An empty old product name leaves out the "from" part. The title always names the
                 // new variant, even if that name is empty.
                 if (entry.FromProductName.Length > 0)
@@ -281,8 +281,8 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
                 Add(detail, entry.Note);
                 break;
 
-            case ApplicationInventory.DeviceEntryKind.Sent:
-            case ApplicationInventory.DeviceEntryKind.Back:
+            case ApplicationInventory.DeviceEntryKind.SentToSupplier:
+            case ApplicationInventory.DeviceEntryKind.BackFromSupplier:
                 Add(detail, entry.Note);
                 break;
 
@@ -377,37 +377,37 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
         var named = party.Length > 0;
         return entry.Kind switch
         {
-            ApplicationInventory.DeviceEntryKind.Bought when named
+            ApplicationInventory.DeviceEntryKind.CameIn when named
                 && round.Index > 1
                 && entry.PartyIsAlsoCustomer
                 && entry.PartyKind == ApplicationInventory.DevicePartyKind.Customer =>
                 Localiser.Text(DeviceScreenStringKeys.EntryBoughtBackFrom, Args(("party", party))),
-            ApplicationInventory.DeviceEntryKind.Bought when named => Localiser.Text(DeviceScreenStringKeys.EntryBoughtFrom, Args(("party", party))),
-            ApplicationInventory.DeviceEntryKind.Bought => Localiser.Text(DeviceScreenStringKeys.EntryCameIn),
-            ApplicationInventory.DeviceEntryKind.Sale when named => Localiser.Text(DeviceScreenStringKeys.EntrySoldTo, Args(("party", party))),
-            ApplicationInventory.DeviceEntryKind.Sale => Localiser.Text(DeviceScreenStringKeys.EntrySold),
-            ApplicationInventory.DeviceEntryKind.Return when entry.Reason == MovementReason.SaleVoided => Localiser.Text(DeviceScreenStringKeys.EntrySaleVoided),
-            ApplicationInventory.DeviceEntryKind.Return when named => Localiser.Text(DeviceScreenStringKeys.EntryCameBackFrom, Args(("party", party))),
-            ApplicationInventory.DeviceEntryKind.Return => Localiser.Text(DeviceScreenStringKeys.EntryCameBack),
-            ApplicationInventory.DeviceEntryKind.CustomerVoided => Localiser.Text(DeviceScreenStringKeys.EntryReturnVoided),
-            ApplicationInventory.DeviceEntryKind.VendorReturn when named => Localiser.Text(DeviceScreenStringKeys.EntryReturnedToSupplierTo, Args(("party", party))),
-            ApplicationInventory.DeviceEntryKind.VendorReturn => Localiser.Text(DeviceScreenStringKeys.EntryReturnedToSupplier),
-            ApplicationInventory.DeviceEntryKind.Wrote => Localiser.Text(DeviceScreenStringKeys.EntryWrittenOff),
-            ApplicationInventory.DeviceEntryKind.Transfer when entry.Reason == MovementReason.TransferIn => Localiser.Text(DeviceScreenStringKeys.EntryTransferIn, Args(("location", entry.LocationName))),
-            ApplicationInventory.DeviceEntryKind.Transfer => Localiser.Text(DeviceScreenStringKeys.EntryTransferOut, Args(("location", entry.LocationName))),
-            ApplicationInventory.DeviceEntryKind.Restored => Localiser.Text(DeviceScreenStringKeys.EntryRestored),
-            ApplicationInventory.DeviceEntryKind.Removed => Localiser.Text(DeviceScreenStringKeys.EntryRemoved),
-            ApplicationInventory.DeviceEntryKind.AdjustIn => Localiser.Text(DeviceScreenStringKeys.EntryAdjustedIn),
-            ApplicationInventory.DeviceEntryKind.AdjustOut => Localiser.Text(DeviceScreenStringKeys.EntryAdjustedOut),
-            ApplicationInventory.DeviceEntryKind.Condition when entry.Facts?.Condition is { } condition => Localiser.Text(DeviceScreenStringKeys.EntryChecked, Args(("condition", facts.ConditionName(condition)))),
-            ApplicationInventory.DeviceEntryKind.Condition => Localiser.Text(DeviceScreenStringKeys.EntryCheckedPlain),
-            ApplicationInventory.DeviceEntryKind.Priced => Localiser.Text(DeviceScreenStringKeys.EntryPriceSet),
+            ApplicationInventory.DeviceEntryKind.CameIn when named => Localiser.Text(DeviceScreenStringKeys.EntryBoughtFrom, Args(("party", party))),
+            ApplicationInventory.DeviceEntryKind.CameIn => Localiser.Text(DeviceScreenStringKeys.EntryCameIn),
+            ApplicationInventory.DeviceEntryKind.Sold when named => Localiser.Text(DeviceScreenStringKeys.EntrySoldTo, Args(("party", party))),
+            ApplicationInventory.DeviceEntryKind.Sold => Localiser.Text(DeviceScreenStringKeys.EntrySold),
+            ApplicationInventory.DeviceEntryKind.CameBack when entry.Reason == MovementReason.VoidReversal => Localiser.Text(DeviceScreenStringKeys.EntrySaleVoided),
+            ApplicationInventory.DeviceEntryKind.CameBack when named => Localiser.Text(DeviceScreenStringKeys.EntryCameBackFrom, Args(("party", party))),
+            ApplicationInventory.DeviceEntryKind.CameBack => Localiser.Text(DeviceScreenStringKeys.EntryCameBack),
+            ApplicationInventory.DeviceEntryKind.ReturnVoided => Localiser.Text(DeviceScreenStringKeys.EntryReturnVoided),
+            ApplicationInventory.DeviceEntryKind.ReturnedToSupplier when named => Localiser.Text(DeviceScreenStringKeys.EntryReturnedToSupplierTo, Args(("party", party))),
+            ApplicationInventory.DeviceEntryKind.ReturnedToSupplier => Localiser.Text(DeviceScreenStringKeys.EntryReturnedToSupplier),
+            ApplicationInventory.DeviceEntryKind.WrittenOff => Localiser.Text(DeviceScreenStringKeys.EntryWrittenOff),
+            ApplicationInventory.DeviceEntryKind.Transferred when entry.Reason == MovementReason.TransferIn => Localiser.Text(DeviceScreenStringKeys.EntryTransferIn, Args(("location", entry.LocationName))),
+            ApplicationInventory.DeviceEntryKind.Transferred => Localiser.Text(DeviceScreenStringKeys.EntryTransferOut, Args(("location", entry.LocationName))),
+            ApplicationInventory.DeviceEntryKind.RestoredToStock => Localiser.Text(DeviceScreenStringKeys.EntryRestored),
+            ApplicationInventory.DeviceEntryKind.RemovedByCorrection => Localiser.Text(DeviceScreenStringKeys.EntryRemoved),
+            ApplicationInventory.DeviceEntryKind.AdjustedIn => Localiser.Text(DeviceScreenStringKeys.EntryAdjustedIn),
+            ApplicationInventory.DeviceEntryKind.AdjustedOut => Localiser.Text(DeviceScreenStringKeys.EntryAdjustedOut),
+            ApplicationInventory.DeviceEntryKind.Checked when entry.Facts?.Condition is { } condition => Localiser.Text(DeviceScreenStringKeys.EntryChecked, Args(("condition", facts.ConditionName(condition)))),
+            ApplicationInventory.DeviceEntryKind.Checked => Localiser.Text(DeviceScreenStringKeys.EntryCheckedPlain),
+            ApplicationInventory.DeviceEntryKind.PriceChanged => Localiser.Text(DeviceScreenStringKeys.EntryPriceSet),
             ApplicationInventory.DeviceEntryKind.FactsChanged => Localiser.Text(DeviceScreenStringKeys.EntryFactsChanged),
-            ApplicationInventory.DeviceEntryKind.Changed => Localiser.Text(DeviceScreenStringKeys.EntryVariantChanged, Args(("variant", entry.ToProductName))),
-            ApplicationInventory.DeviceEntryKind.Cost => Localiser.Text(DeviceScreenStringKeys.EntryCostCorrected),
-            ApplicationInventory.DeviceEntryKind.Sent when named => Localiser.Text(DeviceScreenStringKeys.EntrySentToSupplier, Args(("party", party))),
-            ApplicationInventory.DeviceEntryKind.Sent => Localiser.Text(DeviceScreenStringKeys.EntrySentToSupplierPlain),
-            ApplicationInventory.DeviceEntryKind.Back when named => Localiser.Text(DeviceScreenStringKeys.EntryBackFromSupplier, Args(("party", party))),
+            ApplicationInventory.DeviceEntryKind.VariantChanged => Localiser.Text(DeviceScreenStringKeys.EntryVariantChanged, Args(("variant", entry.ToProductName))),
+            ApplicationInventory.DeviceEntryKind.CostCorrected => Localiser.Text(DeviceScreenStringKeys.EntryCostCorrected),
+            ApplicationInventory.DeviceEntryKind.SentToSupplier when named => Localiser.Text(DeviceScreenStringKeys.EntrySentToSupplier, Args(("party", party))),
+            ApplicationInventory.DeviceEntryKind.SentToSupplier => Localiser.Text(DeviceScreenStringKeys.EntrySentToSupplierPlain),
+            ApplicationInventory.DeviceEntryKind.BackFromSupplier when named => Localiser.Text(DeviceScreenStringKeys.EntryBackFromSupplier, Args(("party", party))),
             _ => Localiser.Text(DeviceScreenStringKeys.EntryBackFromSupplierPlain),
         };
     }
@@ -418,13 +418,13 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
         // Return shows its refund in the details instead.
         Money? amount = entry.Kind switch
         {
-            ApplicationInventory.DeviceEntryKind.Sale => entry.Price,
-            ApplicationInventory.DeviceEntryKind.Bought
-                or ApplicationInventory.DeviceEntryKind.VendorReturn
-                or ApplicationInventory.DeviceEntryKind.Wrote
-                or ApplicationInventory.DeviceEntryKind.AdjustIn => entry.Cost,
-            ApplicationInventory.DeviceEntryKind.Condition
-                or ApplicationInventory.DeviceEntryKind.Priced => entry.Price,
+            ApplicationInventory.DeviceEntryKind.Sold => entry.Price,
+            ApplicationInventory.DeviceEntryKind.CameIn
+                or ApplicationInventory.DeviceEntryKind.ReturnedToSupplier
+                or ApplicationInventory.DeviceEntryKind.WrittenOff
+                or ApplicationInventory.DeviceEntryKind.AdjustedIn => entry.Cost,
+            ApplicationInventory.DeviceEntryKind.Checked
+                or ApplicationInventory.DeviceEntryKind.PriceChanged => entry.Price,
             _ => null,
         };
 
@@ -442,7 +442,7 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
         ResourceKey? key = entry.DocumentKind switch
         {
             ApplicationInventory.DeviceDocumentKind.Sale => DeviceScreenStringKeys.DocSale,
-            ApplicationInventory.DeviceDocumentKind.Return => DeviceScreenStringKeys.DocReturn,
+            ApplicationInventory.DeviceDocumentKind.SaleReturn => DeviceScreenStringKeys.DocReturn,
             ApplicationInventory.DeviceDocumentKind.GoodsReceipt => DeviceScreenStringKeys.DocGoodsReceipt,
             ApplicationInventory.DeviceDocumentKind.PurchaseBill => DeviceScreenStringKeys.DocPurchaseBill,
             ApplicationInventory.DeviceDocumentKind.PurchaseReturn => DeviceScreenStringKeys.DocPurchaseReturn,
@@ -493,10 +493,10 @@ public sealed class DeviceTimelineViewModel : LocalisedViewModel
     private static StatusTone ToneOf(ApplicationInventory.DeviceEntryKind kind) =>
         kind switch
         {
-            ApplicationInventory.DeviceEntryKind.Bought => StatusTone.Positive,
-            ApplicationInventory.DeviceEntryKind.Sale => StatusTone.Info,
-            ApplicationInventory.DeviceEntryKind.Return or ApplicationInventory.DeviceEntryKind.CustomerVoided => StatusTone.Warn,
-            ApplicationInventory.DeviceEntryKind.Wrote or ApplicationInventory.DeviceEntryKind.Removed => StatusTone.Danger,
+            ApplicationInventory.DeviceEntryKind.CameIn => StatusTone.Positive,
+            ApplicationInventory.DeviceEntryKind.Sold => StatusTone.Info,
+            ApplicationInventory.DeviceEntryKind.CameBack or ApplicationInventory.DeviceEntryKind.ReturnVoided => StatusTone.Warn,
+            ApplicationInventory.DeviceEntryKind.WrittenOff or ApplicationInventory.DeviceEntryKind.RemovedByCorrection => StatusTone.Danger,
             _ => StatusTone.Neutral,
         };
 

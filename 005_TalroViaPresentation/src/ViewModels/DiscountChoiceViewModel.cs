@@ -72,9 +72,9 @@ public sealed class DiscountChoiceViewModel : LocalisedViewModel
     public string EscKey { get; private set; }
     public IReadOnlyList<DiscountChoiceRow> Rows { get; private set; }
 
-    public bool OffersPromotion => (question.Offered & DiscountSources.Promotion) != 0;
-    public bool OffersLine => (question.Offered & DiscountSources.Line) != 0;
-    public bool OffersGroup => (question.Offered & DiscountSources.Group) != 0;
+    public bool OffersPromotion => (question.Offered & DiscountSources.PromotionOffer) != 0;
+    public bool OffersLine => (question.Offered & DiscountSources.LineDiscount) != 0;
+    public bool OffersGroup => (question.Offered & DiscountSources.GroupDiscount) != 0;
     public bool OffersBill => question.BillDiscountPresent;
 
     public bool PromotionTicked
@@ -127,7 +127,7 @@ public sealed class DiscountChoiceViewModel : LocalisedViewModel
     {
         // The bill discount is tracked by a separate flag, not in Offered, so it is added here
         // only when present.
-        Answer(question.Offered | (question.BillDiscountPresent ? DiscountSources.Bill : DiscountSources.None));
+        Answer(question.Offered | (question.BillDiscountPresent ? DiscountSources.InvoiceDiscount : DiscountSources.None));
     }
 
     public void ChooseTicked()
@@ -157,8 +157,8 @@ public sealed class DiscountChoiceViewModel : LocalisedViewModel
         // The refusal text is resolved only while a refusal stands, so a language change does not
         // bring back a cleared message.
         RefusedText = refused ? localiser.Text(DiscountChoiceStringKeys.Refused) : string.Empty;
-        EnterKey = SalesText.Chord(localiser, ShortcutChord.Of(ShortcutKey.ConfirmOperation));
-        EscKey = SalesText.Chord(localiser, ShortcutChord.Of(ShortcutKey.Cancel));
+        EnterKey = SalesText.Chord(localiser, ShortcutChord.Of(ShortcutKey.Enter));
+        EscKey = SalesText.Chord(localiser, ShortcutChord.Of(ShortcutKey.Escape));
 
         List<DiscountChoiceRow> rows = new(question.Lines.Count);
         foreach (DiscountChoiceLine line in question.Lines)
@@ -200,18 +200,18 @@ public sealed class DiscountChoiceViewModel : LocalisedViewModel
     /// is ignored.
     /// </summary>
     private DiscountSources Ticked =>
-        (tickPromotion && OffersPromotion ? DiscountSources.Promotion : DiscountSources.None) |
-        (tickLine && OffersLine ? DiscountSources.Line : DiscountSources.None) |
-        (tickGroup && OffersGroup ? DiscountSources.Group : DiscountSources.None) |
-        (tickBill && OffersBill ? DiscountSources.Bill : DiscountSources.None);
+        (tickPromotion && OffersPromotion ? DiscountSources.PromotionOffer : DiscountSources.None) |
+        (tickLine && OffersLine ? DiscountSources.LineDiscount : DiscountSources.None) |
+        (tickGroup && OffersGroup ? DiscountSources.GroupDiscount : DiscountSources.None) |
+        (tickBill && OffersBill ? DiscountSources.InvoiceDiscount : DiscountSources.None);
 
     private string SourceName(DiscountSources source)
     {
         return localiser.Text(source switch
         {
-            DiscountSources.Promotion => DiscountChoiceStringKeys.SourcePromotion,
-            DiscountSources.Line => DiscountChoiceStringKeys.SourceLine,
-            DiscountSources.Group => DiscountChoiceStringKeys.SourceGroup,
+            DiscountSources.PromotionOffer => DiscountChoiceStringKeys.SourcePromotion,
+            DiscountSources.LineDiscount => DiscountChoiceStringKeys.SourceLine,
+            DiscountSources.GroupDiscount => DiscountChoiceStringKeys.SourceGroup,
             _ => DiscountChoiceStringKeys.SourceBill
         });
     }

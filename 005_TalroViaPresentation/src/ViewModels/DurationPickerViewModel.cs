@@ -366,6 +366,13 @@ public sealed partial class DurationPickerViewModel : LocalisedViewModel
         return true;
     }
 
+    /// <summary>Reads a typed day in the business's date format; blank or unreadable text is no day.</summary>
+    private bool TryReadDay(string? text, out DateOnly day)
+    {
+        day = default;
+        return !string.IsNullOrWhiteSpace(text) && DateInput.TryParse(text.Trim(), formatter.Profile, out day);
+    }
+
     /// <summary>
     /// Parses the second field. An empty one is allowed while a single day is being chosen, and a
     /// date before the first one is pulled up to it.

@@ -95,6 +95,11 @@ public sealed partial class EditableMoneyCell : INotifyPropertyChanged
     /// <summary>Reads the entry as money in the formatter's currency.</summary>
     public bool TryRead(out Money amount) => Field.TryGetMoney(formatter.Profile.Currency, out amount);
 
+    /// <summary>Whether the entry no longer reads as the baseline: typed over it, cleared, or unreadable.</summary>
+    public bool IsEdited => Baseline is { } baseline
+        ? !(TryRead(out Money amount) && amount == baseline)
+        : !IsEmpty;
+
     /// <summary>Whether the entry reads as money below the floor.</summary>
     public bool IsBelowFloor
     {

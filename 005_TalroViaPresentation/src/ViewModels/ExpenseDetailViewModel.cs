@@ -167,7 +167,7 @@ public sealed partial class ExpenseDetailViewModel : LocalisedViewModel
 
             // A refused verdict or an empty result returns false before anything is touched, so
             // whatever page was showing stays as it was.
-            if (outcome.Verdict is not GuardVerdict.Allowed || outcome.Result?.Expense is null) return false;
+            if (outcome.Verdict is not GuardVerdict.Executed || outcome.Result?.Expense is null) return false;
 
             shown = outcome.Result;
             refusal = string.Empty;

@@ -33,8 +33,8 @@ public sealed partial class ExpenseFormViewModel : LocalisedViewModel
     private Guid? openedAccountUid;
     public IReadOnlyDictionary<string, string> Words { get; private set; } = new Dictionary<string, string>();
     public string EscapeKey { get; private set; } = string.Empty;
-    public string SaveKey => keys.Label(SalesCommand.ConfirmPayment);
-    public string SaveAnotherKey => keys.Label(SalesCommand.RecordAnother);
+    public string SaveKey => keys.Label(SalesCommand.PageSave);
+    public string SaveAnotherKey => keys.Label(SalesCommand.PageSaveAndAdd);
     public MoneyAffix Affix { get; }
     public global::TalroVia.Core.Formatting.IValueFormatter Formatter => services.Formatter;
     public AccountPickerText AccountText { get; }
@@ -79,7 +79,7 @@ public sealed partial class ExpenseFormViewModel : LocalisedViewModel
     {
         ArgumentNullException.ThrowIfNull(services);
         this.services = services;
-        keys = new PageKeys(services.Localiser, null, SalesCommand.ConfirmPayment, SalesCommand.RecordAnother);
+        keys = new PageKeys(services.Localiser, null, SalesCommand.PageSave, SalesCommand.PageSaveAndAdd);
         Affix = MoneyAffix.From(services.Formatter);
         AccountText = AccountPickerText.From(services.Localiser);
         Resolve();
@@ -150,7 +150,7 @@ public sealed partial class ExpenseFormViewModel : LocalisedViewModel
             var actor = services.Actors.BeginActionAs();
             var outcome = await Task.Run(() => services.Form.InvokeAsync(actor, true, cancellationToken), cancellationToken).ConfigureAwait(true);
             // A stale, refused or empty read leaves Categories and Accounts as they were.
-            if (mine != generation || outcome.Verdict != GuardVerdict.Success || outcome.Result is not { } options) return false;
+            if (mine != generation || outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } options) return false;
             var categories = new List<PickerOption>();
             categories.AddRange(options.Categories.Select(category => new PickerOption(category.Uid, category.Name, string.Empty, null, string.Empty)));
             Categories = categories.AsReadOnly();
@@ -187,14 +187,14 @@ public sealed partial class ExpenseFormViewModel : LocalisedViewModel
                 // The same requestKey is sent on every retry of this entry, so a repeated send
                 // after PayAnyway or PutMoney carries the same key as the first attempt; a new key
                 // is drawn only when a fresh entry starts.
-                var request = new NewExpense(category, account.Uid, amount, string.Empty, string.Empty, note.Trim(), RequestKey: requestKey) { AllowOverdraft = overdrawingAccepted };
+                var request = new NewExpense(category, account.Uid, amount, string.Empty, string.Empty, note.Trim(), RequestUid: requestKey) { AllowOverdraft = overdrawingAccepted };
                 var outcome = await Task.Run(() => services.Record.InvokeAsync(actor, request, cancellationToken), cancellationToken).ConfigureAwait(true);
                 // the account would go over its limit: ask the cashier what to do, and repeat the save with their answer.
-                if (outcome is { Verdict: GuardVerdict.Success, Result.Verdict: ExpenseVerdict.WouldGoOverLimit } && services.FundsGuidance is { } guidance)
+                if (outcome is { Verdict: GuardVerdict.Executed, Result.Verdict: ExpenseVerdict.WouldGoOverLimit } && services.FundsGuidance is { } guidance)
                 {
                     // The available balance is passed only to a cashier holding FinanceView;
                     // without it the shortfall is shown with no figure.
-                    var answer = await guidance.AskAsync(new FundsShortfall(account.Name, services.Permissions.Has(Permissions.FinanceView) ? outcome.Result.Available : null, amount, string.Empty, account.Uid), cancellationToken).ConfigureAwait(true);
+                    var answer = await guidance.AskAsync(new FundsShortfall(account.Name, services.Permissions.Has(Permissions.FinanceView) ? outcome.Result.Available : null, amount, string.Empty, account.Uid, IsTill: false, FundsOffer.OtherAccount | FundsOffer.PayAnyway), cancellationToken).ConfigureAwait(true);
                     if (answer == FundsAnswer.PayAnyway) { overdrawingAccepted = true; continue; }
                     // The message is placed under the account field, so picking another account
                     // clears it through ClearFieldMessage.
@@ -209,13 +209,13 @@ public sealed partial class ExpenseFormViewModel : LocalisedViewModel
                     refusal = ReasonFor(outcome.Result.Verdict, account.Name);
                     return false;
                 }
-                if (outcome.Verdict != GuardVerdict.Success)
+                if (outcome.Verdict != GuardVerdict.Executed)
                 {
                     refusalField = RefusedField.None;
                     refusal = outcome.Verdict switch
                     {
-                        GuardVerdict.OverGrant => services.Localiser.Text(ExpensesStringKeys.RefuseOverLimit),
-                        GuardVerdict.Locked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
+                        GuardVerdict.PermissionDenied => services.Localiser.Text(ExpensesStringKeys.RefuseOverLimit),
+                        GuardVerdict.LicenceLocked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
                         _ => services.Localiser.Text(ExpensesStringKeys.RefuseNotPermitted),
                     };
                     return false;
@@ -305,6 +305,39 @@ public sealed partial class ExpenseFormViewModel : LocalisedViewModel
         Notify(nameof(AmountMessage));
         Notify(nameof(CategoryMessage));
         Notify(nameof(AccountMessage));
+    }
+
+    /// <summary>
+    /// Rebuilds the sentence beside Amount: what the chosen account is left holding once this expense is
+    /// paid, in warning colours when that goes below zero; until an account with a known balance and a
+    /// readable amount are both there, the plain "no balance" line.
+    /// </summary>
+    private void RefreshSentence(bool notify)
+    {
+        var localiser = services.Localiser;
+        var formatter = services.Formatter;
+        if (selectedAccount is { Balance: { } balance } account
+            && formatter.TryParseAmount(amountText, out var amount) && !amount.IsZero && !amount.IsNegative
+            && amount.Currency == balance.Currency)
+        {
+            var leaves = balance - amount;
+            Sentence = localiser.Text(ExpensesStringKeys.FormLeaves, new Dictionary<string, string>
+            {
+                ["account"] = account.Name,
+                ["amount"] = formatter.Amount(amount),
+                ["balance"] = formatter.Amount(leaves),
+            });
+            SentenceTone = leaves.IsNegative ? InlineNoticeTone.Warning : InlineNoticeTone.Positive;
+        }
+        else
+        {
+            Sentence = localiser.Text(ExpensesStringKeys.FormLeavesNoBalance);
+            SentenceTone = InlineNoticeTone.Neutral;
+        }
+        if (!notify) return;
+        Notify(nameof(Sentence));
+        Notify(nameof(HasSentence));
+        Notify(nameof(SentenceTone));
     }
 
     /// <summary>

@@ -77,10 +77,8 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
             services.Localiser,
             null,
             [
-                SalesCommand.FocusSearch,
-                SalesCommand.NewDocument,
-                SalesCommand.Queue,
-                SalesCommand.PaySupplier,
+                SalesCommand.PageFind,
+                SalesCommand.PageNew,
             ]);
         Form = new ExpenseFormViewModel(services);
         Detail = new ExpenseDetailViewModel(services);
@@ -325,6 +323,9 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
     /// </summary>
     public bool IsEmptyShop => hasLoaded && loaded.Count == 0 && !IsNarrowed && !IsRefused && !HasFailure;
 
+    /// <summary>Whether a chosen date range or an applied search narrows the read.</summary>
+    private bool IsNarrowed => fromDate is not null || toDate is not null || searched.Length > 0;
+
     public bool ShowsList => !IsEmptyShop && !IsRefused;
 
     /// <summary>The open record is on screen and the list is not (A10.3 contract 5).</summary>
@@ -410,7 +411,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
             shownFrom = from;
             shownTo = to;
 
-            if (outcome.Verdict == GuardVerdict.Allowed
+            if (outcome.Verdict == GuardVerdict.Executed
                 && outcome.Result is { } view)
             {
                 refusal = string.Empty;
@@ -444,7 +445,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
                 failure = string.Empty;
                 // A lockout gets its own back-office wording; any other non-allowed verdict reads
                 // as a plain refusal.
-                refusal = outcome.Verdict == GuardVerdict.LockedOut
+                refusal = outcome.Verdict == GuardVerdict.LicenceLocked
                     ? services.Localiser.Text(AccessStringKeys.LockedBackOffice)
                     : services.Localiser.Text(ExpensesStringKeys.Refused);
             }
@@ -612,8 +613,8 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
         Words = ExpensesStringKeys.Labels.ToDictionary(pair => pair.Key, pair => localiser.Text(pair.Value));
         TableChrome = TableChromeText.From(localiser, formatter);
         EscapeKey = localiser.Text(StringKeys.SalesKeyEscape);
-        NewKey = PageKeys.Label(SalesCommand.NewDocument);
-        FindKey = PageKeys.Label(SalesCommand.FocusSearch);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
         Form.RefreshKeys();
         Tiles = TilesOf();
         RebuildRows();
@@ -751,6 +752,24 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
             .Skip(pageIndex * PageSize)
             .Take(PageSize)
             .Select(RowOf));
+    }
+
+    /// <summary>One bill as the list shows it, a voided one named as such rather than left out.</summary>
+    private ExpenseListRowViewModel RowOf(ExpenseRecord record)
+    {
+        var localiser = services.Localiser;
+        var formatter = services.Formatter;
+        return new ExpenseListRowViewModel(
+            record.Uid,
+            record.DocumentNumber,
+            formatter.DateAndTime(record.OccurredAtUtc),
+            record.CategoryName,
+            record.Note,
+            record.AccountName,
+            record.ByName,
+            formatter.Amount(record.Amount),
+            record.IsVoided,
+            record.IsVoided ? localiser.Text(ExpensesStringKeys.PillVoided) : string.Empty);
     }
 
     private void OnSaved(object? sender, ExpenseSaved saved)

@@ -148,6 +148,26 @@ public sealed partial class ExpirySettingsViewModel : LocalisedViewModel
     /// <summary>
     /// Replaces the list with the shipped one, in order.
     /// </summary>
+    /// <summary>
+    /// Opens the window on the settings as stored: whether a reason is required and the reasons list, which
+    /// become the baseline the window's edits are measured against.
+    /// </summary>
+    public void Open()
+    {
+        savedRequired = settings.Effective(SettingsCatalog.ExpiryOverrideReasonRequired, context).Value;
+        var stored = StoredReasons();
+        savedReasons = string.Join(Separator, stored);
+        required = savedRequired;
+        Reasons.SetValues(stored);
+        notice = string.Empty;
+        isOpen = true;
+        Redraw();
+    }
+
+    /// <summary>The reasons list in force, parsed from its stored value.</summary>
+    IReadOnlyList<string> StoredReasons() =>
+        ExpiryOverrideReasons.Parse(settings.Effective(SettingsCatalog.ExpiryOverrideReasons, context).Value);
+
     public void UseShippedList()
     {
         // The shipped text goes through the same parser as a stored value, so the list matches
@@ -274,18 +294,17 @@ public sealed partial class ExpirySettingsViewModel : LocalisedViewModel
     {
         var outcome = await administration.ChangeAsync(
                 who,
-                new SettingChange(id, SettingScope.Global, Guid.Empty, value),
+                new SettingChange(id, SettingScope.Business, Guid.Empty, value),
                 cancellationToken);
 
-        // A reset counts as success in the same way as an applied change.
-        if (outcome.Verdict == GuardVerdict.Performed && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.Reset)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is SettingChangeVerdict.Applied)
         {
             return null;
         }
 
         // The settings verdict exists only when the guard performed the change. Otherwise it is
         // null and the guard verdict decides the message.
-        return (outcome.Verdict, outcome.Verdict == GuardVerdict.Performed ? outcome.Result.Verdict : null);
+        return (outcome.Verdict, outcome.Verdict == GuardVerdict.Executed ? outcome.Result.Verdict : null);
     }
 
     protected override void Resolve()
@@ -315,16 +334,16 @@ public sealed partial class ExpirySettingsViewModel : LocalisedViewModel
     /// </summary>
     static ResourceKey Explain((GuardVerdict Guard, SettingChangeVerdict? Verdict) refusal) => refusal switch
     {
-        (GuardVerdict.ShellLocked, _) => AccessStringKeys.LockedBackOffice,
-        (GuardVerdict.Refused, _) => ExpirySettingsStringKeys.RefusedPermission,
+        (GuardVerdict.LicenceLocked, _) => AccessStringKeys.LockedBackOffice,
+        (GuardVerdict.PermissionDenied, _) => ExpirySettingsStringKeys.RefusedPermission,
         (_, SettingChangeVerdict.NotCoordinator) => ExpirySettingsStringKeys.RefusedNotCoordinator,
         _ => ExpirySettingsStringKeys.RefusedOther,
     };
 
     static int Rank((GuardVerdict Guard, SettingChangeVerdict? Verdict) refusal) => refusal switch
     {
-        (GuardVerdict.ShellLocked, _) => 0,
-        (GuardVerdict.Refused, _) => 1,
+        (GuardVerdict.LicenceLocked, _) => 0,
+        (GuardVerdict.PermissionDenied, _) => 1,
         (_, SettingChangeVerdict.NotCoordinator) => 2,
         _ => 3,
     };

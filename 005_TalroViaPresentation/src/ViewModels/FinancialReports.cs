@@ -81,12 +81,10 @@ public static class FinancialReports
                 }),
                 ReportTabDefinition.Report(MoneyOwed, new()
                 {
-                    Period = ReportPreset.None,
                     ColumnWidths = Widths(240, 200, 200),
                 })
             ],
-            initialTab: 6,
-            initialPeriodPreset: ReportPreset.ThisWeek);
+            DefaultPeriod: ReportPreset.ThisWeek);
     }
 
     /// <summary>

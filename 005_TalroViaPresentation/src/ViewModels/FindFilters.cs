@@ -122,7 +122,7 @@ internal static partial class FindFilters
         }
 
         // Relevance keeps the order the search returned.
-        if (state.Sort != FindSort.Relevance)
+        if (state.Sort != FindSort.BestMatch)
         {
             hits = Sorted(hits, kept, state.Sort);
         }
@@ -138,7 +138,7 @@ internal static partial class FindFilters
     private static ProductHit UnitHit(DeviceTailMatch unit) =>
         new(unit.UnitUid, unit.ProductName, unit.Sku, unit.UnitCode, unit.Price, ProductState.Active,
             false, Quantity.FromDecimal(unit.HeldCount,
-                Core.Quantities.Unit.CreateBase(unit.UnitCode.Length == 0 ? "piece" : unit.UnitCode)),
+                Core.Quantities.Unit.CreateBase(unit.UnitCode.Length == 0 ? "piece" : unit.UnitCode, 0)),
             StockCondition.InStock)
         {
             DeviceCode = unit.Code,
@@ -171,7 +171,7 @@ internal static partial class FindFilters
         {
             var kept = unit.Condition switch
             {
-                DeviceCondition.New or DeviceCondition.OpenBox => ConditionNew,
+                DeviceCondition.NewSealed or DeviceCondition.NewOpenBox => ConditionNew,
                 DeviceCondition.Used or DeviceCondition.Refurbished => ConditionUsed,
                 _ => null,
             };
@@ -189,6 +189,28 @@ internal static partial class FindFilters
     /// <summary>
     /// Ordinary rows carry no variant options, so any picked option hides them all.
     /// </summary>
+    /// <summary>
+    /// A family as the filters leave it: dropped when its category or brand does not match or none of its
+    /// options passes, otherwise carrying only the passing options and their price span.
+    /// </summary>
+    private static FamilySummary? Narrow(FamilySummary family, FindFilterState state)
+    {
+        if (state.Category is not null && !string.Equals(family.Category, state.Category, StringComparison.OrdinalIgnoreCase))
+            return null;
+        if (state.Brand is not null && !string.Equals(family.Brand, state.Brand, StringComparison.OrdinalIgnoreCase))
+            return null;
+        var options = family.Options.Where(option => PassesOption(option, state)).ToList();
+        if (options.Count == 0) return null;
+        if (options.Count == family.Options.Count) return family;
+        var prices = options.Select(option => option.RetailPrice).OfType<Core.Monetary.Money>().ToList();
+        return family with
+        {
+            Options = options,
+            LowestPrice = prices.Count == 0 ? null : prices.Aggregate((low, next) => next < low ? next : low),
+            HighestPrice = prices.Count == 0 ? null : prices.Aggregate((high, next) => next > high ? next : high),
+        };
+    }
+
     private static bool PassesOrdinary(ProductHit hit, FindFilterState state) =>
         (state.Category is null
          || string.Equals(hit.Category, state.Category, StringComparison.OrdinalIgnoreCase))

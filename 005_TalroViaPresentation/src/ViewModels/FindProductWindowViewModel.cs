@@ -49,7 +49,7 @@ public sealed partial class FindProductWindowViewModel : LocalisedViewModel, IDi
         this.host = host;
         this.dispatch = dispatch;
         this.log = log ?? NullLog.Instance;
-        Picker = new ProductPickerViewModel(localiser, formatter, packWords, rowsAreClickable: true, rowsRight: true);
+        Picker = new ProductPickerViewModel(localiser, formatter, packWords, inWindow: true);
         // The selection is recomputed whenever the picker cursor moves, including moves the picker
         // makes on its own.
         Picker.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ProductPickerViewModel.SelectedIndex)) UpdateSelection(); };
@@ -355,6 +355,16 @@ public sealed partial class FindProductWindowViewModel : LocalisedViewModel, IDi
                 dispatch(() => { if (mine == generation && isOpen) BeginSearch(); });
             },
             CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+    }
+
+    /// <summary>Drops a scheduled search that has not started yet.</summary>
+    private void CancelPending()
+    {
+        var wait = debounce;
+        debounce = null;
+        if (wait is null) return;
+        wait.Cancel();
+        wait.Dispose();
     }
 
     private void BeginSearch(bool immediate = false)
@@ -749,7 +759,7 @@ public sealed partial class FindProductWindowViewModel : LocalisedViewModel, IDi
         }
         // A changed quantity counts as success just like a new line; any other outcome keeps the
         // window open and shows the host's notice.
-        var done = outcome is ProductEntryOutcome.Done or ProductEntryOutcome.QuantityChanged;
+        var done = outcome is ProductEntryOutcome.Added;
         notice = done ? string.Empty : host.AddNotice;
         Notify(nameof(Notice));
         Notify(nameof(HasNotice));
@@ -824,7 +834,7 @@ public sealed partial class FindProductWindowViewModel : LocalisedViewModel, IDi
         CloseLabel = Localiser.Text(FindWindowStringKeys.Close);
         AddKeepLabel = Localiser.Text(FindWindowStringKeys.AddKeep);
         // The add-and-keep caption is built from the keyboard's chord for that command.
-        AddKeepKey = SalesText.Chord(Localiser, Localiser.Keyboard.ChordFor(SalesCommand.AddKeep));
+        AddKeepKey = SalesText.Chord(Localiser, Localiser.Keyboard.ChordFor(SalesCommand.FindProductAddAndKeep));
         EscapeKey = Localiser.Text(StringKeys.SalesKeyEscape);
         EnterKey = Localiser.Text(StringKeys.SalesKeyEnter);
         HintSelect = Localiser.Text(FindProductStringKeys.HintSelect);

@@ -536,7 +536,7 @@ public sealed partial class FormatSettingsViewModel : LocalisedViewModel
             // A guard refusal counts as a denial unless it is the licence lock. Denied comes out
             // true only when every refusal was a denial, so one licence lock or one result refusal
             // makes it false.
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 refused++;
                 if (outcome.Verdict == GuardVerdict.LicenceLocked)
@@ -554,7 +554,7 @@ public sealed partial class FormatSettingsViewModel : LocalisedViewModel
             {
                 applied++;
             }
-            else if (outcome.Result.Verdict != SettingChangeVerdict.Unchanged)
+            else if (outcome.Result.Verdict != SettingChangeVerdict.NoChange)
             {
                 refused++;
             }
@@ -606,6 +606,41 @@ public sealed partial class FormatSettingsViewModel : LocalisedViewModel
             }
         }
         return values;
+    }
+
+    /// <summary>
+    /// Puts back the stored choices (the values in force for this scope) and makes them the baseline the
+    /// pending count is taken against; the previews are redrawn from them.
+    /// </summary>
+    private void Reload()
+    {
+        SettingValue Read(SettingDefinition definition) => _settings.EffectiveValue(definition, _context).Value;
+
+        _presentation = Read(SettingsCatalog.CurrencyPresentation).AsText();
+        _grouping = Read(SettingsCatalog.DigitGrouping).AsText();
+        _digits = Read(SettingsCatalog.DigitRendering).AsText();
+        _negative = Read(SettingsCatalog.NegativeAmountForm).AsText();
+        _displayDecimals = Read(SettingsCatalog.DisplayDecimals).AsNumber();
+        _datePattern = Read(SettingsCatalog.DateFormat).AsText();
+        _twelveHourClock = Read(SettingsCatalog.TwelveHourClock).AsFlag();
+        _firstDayOfWeek = Read(SettingsCatalog.FirstDayOfWeek).AsNumber();
+        _amountInWords = Read(SettingsCatalog.DocumentAmountInWords).AsFlag();
+        _documentLanguage = Read(SettingsCatalog.DocumentLanguage).AsText();
+        _bilingualArrangement = Read(SettingsCatalog.DocumentBilingualArrangement).AsText();
+        _currencySymbol = Read(SettingsCatalog.CurrencySymbol).AsText();
+        _symbolBefore = Read(SettingsCatalog.CurrencySymbolBefore).AsFlag();
+        _symbolSpace = Read(SettingsCatalog.CurrencySymbolSpace).AsFlag();
+        _decimalSeparator = Read(SettingsCatalog.DecimalSeparator).AsText();
+        _groupSeparator = Read(SettingsCatalog.GroupSeparator).AsText();
+
+        // Both language settings join the baseline whether or not they take part now, so choosing
+        // bilingual later compares against what is stored rather than counting as pending.
+        var baseline = new Dictionary<string, SettingValue>(StringComparer.Ordinal);
+        foreach (var (definition, value) in PendingValues()) baseline[definition.Id] = value;
+        baseline[SettingsCatalog.DocumentLanguage.Id] = SettingValue.FromText(_documentLanguage);
+        baseline[SettingsCatalog.DocumentBilingualArrangement.Id] = SettingValue.FromText(_bilingualArrangement);
+        _baseline = baseline;
+        RenderPreviews();
     }
 
     /// <summary>The section's values followed by the symbol and separator ones.</summary>

@@ -186,7 +186,7 @@ public sealed class FundsGuidanceViewModel : LocalisedViewModel, IFundsGuidance
         ArgumentNullException.ThrowIfNull(shortfall);
 
         // With the policy on print-and-allow there is nothing to decide and nothing to ask.
-        if (shortfall.Offer.HasFlag(FundsOffer.PayAnyway) && PolicyNow?.Invoke() == BelowZeroPolicy.PermitAndNote)
+        if (shortfall.Offer.HasFlag(FundsOffer.PayAnyway) && PolicyNow?.Invoke() == BelowZeroPolicy.Allow)
         {
             return FundsAnswer.PayAnyway;
         }

@@ -31,15 +31,9 @@ public sealed class GuardedActionGate
         ArgumentNullException.ThrowIfNull(subject);
         ArgumentNullException.ThrowIfNull(perform);
 
-        // Checks run Unavailable, then Approval, then Confirmation, so an action flagged for both
-        // approval and confirmation gets approval only.
+        // Checks run Approval, then Confirmation, so an action flagged for both approval and
+        // confirmation gets approval only.
         ActionSafeguard safeguard = GuardedActionPolicy.Requires(action);
-
-        // An unreachable safeguard refuses before anything else, even where an approval grade is present — nobody could be asked, so nothing was authorised.
-        if (safeguard.HasFlag(ActionSafeguard.Unavailable))
-        {
-            return GuardedActionVerdict.SafeguardUnavailable;
-        }
 
         // A supervisor's sign-off is asked of the screen rather than of a typed passcode — the supervisor is already in front of it, and can see what they would be authorising.
         if (safeguard.HasFlag(ActionSafeguard.Approval))
@@ -64,14 +58,14 @@ public sealed class GuardedActionGate
         return GuardedActionVerdict.SafeguardUnavailable;
     }
 
-    /// <summary>Whether the action asks why it is being taken, before anything else happens — the flag <see cref="ActionSafeguard.RequiresReason"/>, which is independent of whatever safeguard the grade adds.</summary>
-    public static bool RequiresReason(GuardedAction action) => GuardedActionPolicy.Requires(action).HasFlag(ActionSafeguard.RequiresReason);
+    /// <summary>Whether the action asks why it is being taken, before anything else happens — the flag <see cref="ActionSafeguard.Reason"/>, which is independent of whatever safeguard the grade adds.</summary>
+    public static bool RequiresReason(GuardedAction action) => GuardedActionPolicy.Requires(action).HasFlag(ActionSafeguard.Reason);
 
     /// <summary>Which confirmation card performing this action opens — one card of the shared control per action that needs one.</summary>
     /// <exception cref="ArgumentOutOfRangeException">Raised with the offending value named, for an action that has no confirmation card.</exception>
     public static ConfirmableAction ConfirmableActionFor(GuardedAction action) => action switch
     {
-        GuardedAction.ClearCurrentSale => ConfirmableAction.ClearSale,
+        GuardedAction.ClearEntireSale => ConfirmableAction.ClearSale,
         GuardedAction.CloseRegister => ConfirmableAction.CloseRegister,
         _ => throw new ArgumentOutOfRangeException(nameof(action), action, "Every confirmation-safeguarded action needs a card of its own; an unnamed one would put an empty prompt in front of a cashier."),
     };

@@ -234,7 +234,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
     /// <summary>Drive over the network: the only route by address, and the
     /// default when nothing has been chosen yet.</summary>
-    public bool IsNetworkForm => FormTarget == PrintTargetKind.Network;
+    public bool IsNetworkForm => FormTarget == PrintTargetKind.EscPosNetwork;
 
     /// <summary>The printer was found rather than named.</summary>
     public bool IsFoundForm => !IsNetworkForm;
@@ -251,14 +251,14 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
     /// </summary>
     public bool IsRouteUsb
     {
-        get => FormTarget == PrintTargetKind.Usb;
-        set { if (value && _usbEndpoint.Length > 0) { ChooseRoute(PrintTargetKind.Usb); } }
+        get => FormTarget == PrintTargetKind.EscPosUsb;
+        set { if (value && _usbEndpoint.Length > 0) { ChooseRoute(PrintTargetKind.EscPosUsb); } }
     }
 
     public bool IsRouteWindows
     {
-        get => FormTarget == PrintTargetKind.Windows;
-        set { if (value && _queueEndpoint.Length > 0) { ChooseRoute(PrintTargetKind.Windows); } }
+        get => FormTarget == PrintTargetKind.EscPosWindowsQueue;
+        set { if (value && _queueEndpoint.Length > 0) { ChooseRoute(PrintTargetKind.EscPosWindowsQueue); } }
     }
 
     /// <summary>The endpoints the found branches carry, kept apart because the
@@ -269,7 +269,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
     private string _bluetoothEndpoint = string.Empty;
 
-    private PrintTargetKind _formTarget = PrintTargetKind.Network;
+    private PrintTargetKind _formTarget = PrintTargetKind.EscPosNetwork;
 
     private string _name = string.Empty;
 
@@ -515,15 +515,15 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
                 // The Windows queue for the same USB device is looked up as well, so
                 // CanChooseRoute can offer both routes for it.
                 _queueEndpoint = QueueOnSameDevice(chosen.Endpoint)?.Endpoint ?? string.Empty;
-                _formTarget = PrintTargetKind.Usb;
+                _formTarget = PrintTargetKind.EscPosUsb;
                 break;
             case DetectedPrinterRoute.Bluetooth:
                 _bluetoothEndpoint = chosen.Endpoint;
-                _formTarget = PrintTargetKind.Bluetooth;
+                _formTarget = PrintTargetKind.EscPosBluetooth;
                 break;
             default:
                 _queueEndpoint = chosen.Endpoint;
-                _formTarget = PrintTargetKind.Windows;
+                _formTarget = PrintTargetKind.EscPosWindowsQueue;
                 break;
         }
 
@@ -533,7 +533,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
     public void BeginAddNetwork()
     {
         ResetForm();
-        _formTarget = PrintTargetKind.Network;
+        _formTarget = PrintTargetKind.EscPosNetwork;
         OpenForm(HardwareStringKeys.FormTitleNew);
     }
 
@@ -554,11 +554,11 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
         switch (printer.Target)
         {
-            case PrintTargetKind.Usb:
+            case PrintTargetKind.EscPosUsb:
                 _usbEndpoint = printer.Endpoint;
                 _queueEndpoint = QueueOnSameDevice(printer.Endpoint)?.Endpoint ?? string.Empty;
                 break;
-            case PrintTargetKind.Windows:
+            case PrintTargetKind.EscPosWindowsQueue:
                 _queueEndpoint = printer.Endpoint;
                 // For a stored Windows queue, the USB endpoint is taken from the queue that was
                 // found to belong to the same device, so the form can offer both routes. Before
@@ -566,7 +566,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
                 _usbEndpoint = _detected.FirstOrDefault(found =>
                     found.Route == DetectedPrinterRoute.WindowsQueue && found.Endpoint == printer.Endpoint)?.SameDeviceAs ?? string.Empty;
                 break;
-            case PrintTargetKind.Bluetooth:
+            case PrintTargetKind.EscPosBluetooth:
                 _bluetoothEndpoint = printer.Endpoint;
                 break;
             default:
@@ -576,7 +576,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
                 break;
         }
 
-        IsLabelPrinter = printer.Profile.Width == PaperWidth.Label;
+        IsLabelPrinter = printer.Profile.Width == PaperWidth.LabelRoll;
         // A label printer also sets this to true, but FormWidth checks for a label printer first,
         // so the paper choice does not apply to it.
         IsEightyMillimetre = printer.Profile.Width != PaperWidth.Mm58;
@@ -613,7 +613,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         if (actor is null)
         {
             SetFormStatus(_localiser.Text(HardwareStringKeys.RefusedPermission));
-            return PrinterConfigurationVerdict.NotPermitted;
+            return PrinterConfigurationVerdict.None;
         }
 
         // Feed before cut is sent as 5 plus the form's extra lines, the inverse of what BeginEdit
@@ -627,13 +627,13 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
                 IsActive: true, Language, DotsPerInch, _formTarget, Cut, 5 + FeedLinesBeforeCut, DrawerPulseMilliseconds),
             cancellationToken);
 
-        if (outcome.Verdict != GuardVerdict.Permitted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             // Any refusal by the guard returns NotPermitted. The licence lock is flagged apart
             // from the others so the page can word it differently.
             SaveRefusedByLicenceLock = outcome.Verdict == GuardVerdict.LicenceLocked;
             SetFormStatus(GuardRefusal(outcome.Verdict));
-            return PrinterConfigurationVerdict.NotPermitted;
+            return PrinterConfigurationVerdict.None;
         }
 
         PrinterConfigurationVerdict verdict = outcome.Result.Verdict;
@@ -686,7 +686,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
                 printer.Target, printer.Profile.Cut, printer.Profile.FeedLinesBeforeCut, printer.Profile.DrawerKickPulseMilliseconds),
             cancellationToken);
 
-        SetStatus(outcome.Verdict != GuardVerdict.Permitted
+        SetStatus(outcome.Verdict != GuardVerdict.Executed
             ? GuardRefusal(outcome.Verdict)
             : outcome.Result.Verdict == PrinterConfigurationVerdict.Saved
                 ? _localiser.Text(HardwareStringKeys.Saved)
@@ -734,8 +734,8 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
         // A printer counts as removed only when the guard permits and the operation reports it
         // archived. The lists are reloaded either way.
-        bool removed = outcome.Verdict == GuardVerdict.Permitted && outcome.Result == ArchivePrinterVerdict.Archived;
-        SetStatus(outcome.Verdict != GuardVerdict.Permitted
+        bool removed = outcome.Verdict == GuardVerdict.Executed && outcome.Result == ArchivePrinterVerdict.Archived;
+        SetStatus(outcome.Verdict != GuardVerdict.Executed
             ? GuardRefusal(outcome.Verdict)
             : _localiser.Text(removed ? SetupHardwareStringKeys.Removed : SetupHardwareStringKeys.RemoveRefused));
 
@@ -767,25 +767,25 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         // here, before anything is sent.
         if (CharactersPerLine is < 24 or > 160)
         {
-            SetFormStatus(Refusal(PrinterConfigurationVerdict.BadColumns));
+            SetFormStatus(Refusal(PrinterConfigurationVerdict.RefusedColumnsOutOfRange));
             return null;
         }
 
         if (DotsPerInch is < 100 or > 1200)
         {
-            SetFormStatus(Refusal(PrinterConfigurationVerdict.BadDotsPerInch));
+            SetFormStatus(Refusal(PrinterConfigurationVerdict.RefusedResolutionOutOfRange));
             return null;
         }
 
         if (FeedLinesBeforeCut is < 0 or > 11)
         {
-            SetFormStatus(Refusal(PrinterConfigurationVerdict.BadFeedBeforeCut));
+            SetFormStatus(Refusal(PrinterConfigurationVerdict.RefusedFeedLinesOutOfRange));
             return null;
         }
 
         if (DrawerPulseMilliseconds is < 2 or > 510)
         {
-            SetFormStatus(Refusal(PrinterConfigurationVerdict.BadDrawerPulse));
+            SetFormStatus(Refusal(PrinterConfigurationVerdict.RefusedDrawerPulseOutOfRange));
             return null;
         }
 
@@ -794,7 +794,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         var printer = new PrinterConfiguration(
             _editing, _deviceOrdinal,
             PrinterName.Trim().Length > 0 ? PrinterName.Trim() : ConnectionSummary,
-            _formTarget, normalised, PrinterProfile.Create(FormWidth, CharactersPerLine, Cut, 5 + FeedLinesBeforeCut, DrawerPulseMilliseconds, Language: Language, DotsPerInch: DotsPerInch),
+            _formTarget, normalised, PrinterProfile.Create(FormWidth, CharactersPerLine, Cut, 5 + FeedLinesBeforeCut, DrawerPulseMilliseconds, language: Language, dotsPerInch: DotsPerInch),
             IsDefault: false, IsActive: true);
 
         PrintOutcome? outcome = await TestAsync(printer, cancellationToken);
@@ -888,13 +888,13 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
     /// network printer, and moved with the route for one that was found.</summary>
     private string FormEndpoint => FormTarget switch
     {
-        PrintTargetKind.Usb => _usbEndpoint,
-        PrintTargetKind.Windows => _queueEndpoint,
-        PrintTargetKind.Bluetooth => _bluetoothEndpoint,
+        PrintTargetKind.EscPosUsb => _usbEndpoint,
+        PrintTargetKind.EscPosWindowsQueue => _queueEndpoint,
+        PrintTargetKind.EscPosBluetooth => _bluetoothEndpoint,
         _ => Endpoint,
     };
 
-    private PaperWidth FormWidth => IsLabelPrinter ? PaperWidth.Label
+    private PaperWidth FormWidth => IsLabelPrinter ? PaperWidth.LabelRoll
         : IsEightyMillimetre ? PaperWidth.Mm80 : PaperWidth.Mm58;
 
     /// <summary>
@@ -937,7 +937,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
         // An ambiguous or near match gives null. Pairing a queue with the wrong unit would show or
         // drive the wrong printer.
-        return match.Resolution == UsbPrinterResolution.Exact ? match.Device.Printer : null;
+        return match.Resolution == UsbPrinterResolution.Found ? match.Device.Printer : null;
     }
 
     private async Task<PrintOutcome?> TestAsync(PrinterConfiguration printer, CancellationToken cancellationToken)
@@ -955,7 +955,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         GuardedOutcome<PrintOutcome> outcome = await _testPrint.InvokeAsync(
             actor, new TestPrintRequest(printer, document), cancellationToken);
 
-        if (outcome.Verdict != GuardVerdict.Permitted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             SetFormOrPageStatus(GuardRefusal(outcome.Verdict));
             return null;
@@ -983,14 +983,14 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
     private string Refusal(PrinterConfigurationVerdict verdict) => verdict switch
     {
-        PrinterConfigurationVerdict.BadName => _localiser.Text(HardwareStringKeys.RefusedName),
-        PrinterConfigurationVerdict.NameTaken => _localiser.Text(HardwareStringKeys.RefusedNameTaken),
-        PrinterConfigurationVerdict.BadAddress => _localiser.Text(HardwareStringKeys.RefusedAddress),
-        PrinterConfigurationVerdict.BadDotsPerInch => _localiser.Text(HardwareStringKeys.RefusedResolution),
-        PrinterConfigurationVerdict.BadFeedBeforeCut => _localiser.Text(SetupHardwareStringKeys.RefusedFeed),
-        PrinterConfigurationVerdict.BadDrawerPulse => _localiser.Text(SetupHardwareStringKeys.RefusedPulse),
-        PrinterConfigurationVerdict.SharedWithActive => _localiser.Text(SetupHardwareStringKeys.RefusedShared),
-        PrinterConfigurationVerdict.BadColumns => _localiser.Text(
+        PrinterConfigurationVerdict.RefusedNameMissing => _localiser.Text(HardwareStringKeys.RefusedName),
+        PrinterConfigurationVerdict.RefusedNameTaken => _localiser.Text(HardwareStringKeys.RefusedNameTaken),
+        PrinterConfigurationVerdict.RefusedEndpointInvalid => _localiser.Text(HardwareStringKeys.RefusedAddress),
+        PrinterConfigurationVerdict.RefusedResolutionOutOfRange => _localiser.Text(HardwareStringKeys.RefusedResolution),
+        PrinterConfigurationVerdict.RefusedFeedLinesOutOfRange => _localiser.Text(SetupHardwareStringKeys.RefusedFeed),
+        PrinterConfigurationVerdict.RefusedDrawerPulseOutOfRange => _localiser.Text(SetupHardwareStringKeys.RefusedPulse),
+        PrinterConfigurationVerdict.RefusedSharedPrinterWithDrawer => _localiser.Text(SetupHardwareStringKeys.RefusedShared),
+        PrinterConfigurationVerdict.RefusedColumnsOutOfRange => _localiser.Text(
             HardwareStringKeys.RefusedColumns,
             new Dictionary<string, string>
             {
@@ -1010,7 +1010,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         _usbEndpoint = string.Empty;
         _queueEndpoint = string.Empty;
         _bluetoothEndpoint = string.Empty;
-        _formTarget = PrintTargetKind.Network;
+        _formTarget = PrintTargetKind.EscPosNetwork;
         PrinterName = string.Empty;
         Endpoint = string.Empty;
         IsEightyMillimetre = true;
@@ -1038,9 +1038,9 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         // address yet it is empty.
         ConnectionSummary = FormTarget switch
         {
-            PrintTargetKind.Usb => Via(HardwareStringKeys.ViaUsb, UsbName(_usbEndpoint)),
-            PrintTargetKind.Windows => Via(HardwareStringKeys.ViaWindows, _queueEndpoint),
-            PrintTargetKind.Bluetooth => Via(HardwareStringKeys.ViaBluetooth, BluetoothName(_bluetoothEndpoint)),
+            PrintTargetKind.EscPosUsb => Via(HardwareStringKeys.ViaUsb, UsbName(_usbEndpoint)),
+            PrintTargetKind.EscPosWindowsQueue => Via(HardwareStringKeys.ViaWindows, _queueEndpoint),
+            PrintTargetKind.EscPosBluetooth => Via(HardwareStringKeys.ViaBluetooth, BluetoothName(_bluetoothEndpoint)),
             _ => Endpoint.Length > 0 ? Via(HardwareStringKeys.ViaNetwork, Endpoint, "address") : string.Empty,
         };
 
@@ -1074,7 +1074,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         _formTarget = target;
         // Only USB and Windows can be chosen between. The route setters call this only for those
         // two.
-        ConnectionSummary = target == PrintTargetKind.Usb
+        ConnectionSummary = target == PrintTargetKind.EscPosUsb
             ? Via(HardwareStringKeys.ViaUsb, UsbName(_usbEndpoint))
             : Via(HardwareStringKeys.ViaWindows, _queueEndpoint);
 
@@ -1124,15 +1124,15 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         // exists that decides whether a find is offered.
         bool IsSetUp(DetectedPrinter device) => configured.Any(printer => printer.Target switch
         {
-            PrintTargetKind.Usb => UsbDeviceFor(printer.Endpoint, usb) is DetectedPrinter same
+            PrintTargetKind.EscPosUsb => UsbDeviceFor(printer.Endpoint, usb) is DetectedPrinter same
                 && (device.Route == DetectedPrinterRoute.Usb
                     ? string.Equals(device.Endpoint, same.Endpoint, StringComparison.Ordinal)
                     : device.SameDeviceAs.Length > 0 && string.Equals(device.SameDeviceAs, same.Endpoint, StringComparison.Ordinal)),
-            PrintTargetKind.Windows => device.Route == DetectedPrinterRoute.WindowsQueue
+            PrintTargetKind.EscPosWindowsQueue => device.Route == DetectedPrinterRoute.WindowsQueue
                 ? string.Equals(printer.Endpoint, device.Endpoint, StringComparison.OrdinalIgnoreCase)
                 : queues.Any(queue => queue.SameDeviceAs == device.Endpoint
                     && string.Equals(queue.Endpoint, printer.Endpoint, StringComparison.OrdinalIgnoreCase)),
-            PrintTargetKind.Bluetooth => device.Route == DetectedPrinterRoute.Bluetooth && SameBluetoothPrinter(printer.Endpoint, device.Endpoint),
+            PrintTargetKind.EscPosBluetooth => device.Route == DetectedPrinterRoute.Bluetooth && SameBluetoothPrinter(printer.Endpoint, device.Endpoint),
             _ => false,
         });
 
@@ -1210,11 +1210,11 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
         switch (printer.Target)
         {
-            case PrintTargetKind.Usb:
+            case PrintTargetKind.EscPosUsb:
                 viaSummary = Via(HardwareStringKeys.ViaUsb, UsbName(printer.Endpoint));
                 state = UsbState(printer.Endpoint, usb, out caution);
                 break;
-            case PrintTargetKind.Windows:
+            case PrintTargetKind.EscPosWindowsQueue:
                 viaSummary = Via(HardwareStringKeys.ViaWindows, printer.Endpoint);
                 // Before any survey, a Windows row carries no state and no caution, instead of
                 // claiming the queue is missing.
@@ -1226,7 +1226,7 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
                     caution = !installed;
                 }
                 break;
-            case PrintTargetKind.Bluetooth:
+            case PrintTargetKind.EscPosBluetooth:
                 viaSummary = Via(HardwareStringKeys.ViaBluetooth, BluetoothName(printer.Endpoint));
                 state = BluetoothState(printer.Endpoint, bluetooth, out caution);
                 break;
@@ -1239,11 +1239,11 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
         return new ConfiguredPrinterViewModel(
             printer.Uid, printer.Name, viaSummary, state, caution,
             printer.IsDefault && printer.IsActive ? _localiser.Text(HardwareStringKeys.DefaultMarker) : string.Empty,
-            HasDrawer: printer.IsDefault && printer.IsActive && printer.Profile.DrawerAttached && printer.Target.IsEscPos(),
             // The default printer's own row offers testing the drawer,
             // whatever route the station reaches it by.
             CanOpenDrawer: printer.IsDefault && printer.IsActive,
-            Width: printer.Profile.Width switch
+            IsDefault: printer.IsDefault,
+            Paper: printer.Profile.Width switch
             {
                 PaperWidth.Mm58 => _localiser.Text(HardwareStringKeys.Paper58),
                 PaperWidth.Mm80 => _localiser.Text(HardwareStringKeys.Paper80),
@@ -1272,18 +1272,18 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
         // A serial number outranks being on a different port: the printer
         // set up and saved as it was heard is still the one there.
-        bool serialOnDifferentPort = match.Resolution == UsbPrinterResolution.Exact
+        bool serialOnDifferentPort = match.Resolution == UsbPrinterResolution.Found
             && address.Serial.Length > 0
             && string.Equals(match.Device.Serial, address.Serial, StringComparison.OrdinalIgnoreCase);
         bool onDifferentPort = match.OnAnotherPort && !serialOnDifferentPort;
         // A row that is connected, off the port it was set up on but proven
         // the same unit by its serial, is not flagged.
-        caution = match.Resolution != UsbPrinterResolution.Exact || onDifferentPort;
+        caution = match.Resolution != UsbPrinterResolution.Found || onDifferentPort;
 
         return match.Resolution switch
         {
-            UsbPrinterResolution.Exact when onDifferentPort => _localiser.Text(HardwareStringKeys.StateOtherPort),
-            UsbPrinterResolution.Exact => _localiser.Text(HardwareStringKeys.StateConnected),
+            UsbPrinterResolution.Found when onDifferentPort => _localiser.Text(HardwareStringKeys.StateOtherPort),
+            UsbPrinterResolution.Found => _localiser.Text(HardwareStringKeys.StateConnected),
             // More than one unit would be told apart by nothing but guess
             // order, and a guess about a printer is one this page refuses
             // to make.

@@ -34,7 +34,7 @@ public sealed class HelpViewModel : LocalisedViewModel, IKeyboardScreen
         this.localiser = localiser;
 
         // Plain screen (no commands of its own).
-        PageKeys = new PageKeys(localiser);
+        PageKeys = new PageKeys(localiser, null);
 
         // Empty until Resolve runs just below, so the properties are never null even before the
         // localiser has answered.

@@ -1,3 +1,4 @@
+using TalroVia.Application.Catalog;
 using TalroVia.Application.Catalog.Search;
 using TalroVia.Application.Sales;
 using TalroVia.Presentation.Views;

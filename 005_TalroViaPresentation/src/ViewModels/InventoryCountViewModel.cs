@@ -286,6 +286,26 @@ public sealed partial class CountLineViewModel : INotifyPropertyChanged
     /// Total is empty whenever there is no setup, the boxes cannot be read, or reading yields no
     /// quantity; otherwise the setup's formatter renders the summed quantity.
     /// </summary>
+    /// <summary>
+    /// Sums the packaging boxes into one quantity of the product: each box's typed count of its level,
+    /// turned into base units. Empty boxes count nothing; a box whose text does not read as a count fails the
+    /// whole read; no box typed at all reads as no quantity.
+    /// </summary>
+    private bool TryReadBoxes(out Quantity? counted)
+    {
+        counted = null;
+        if (setup is null) return false;
+        foreach (var box in Boxes)
+        {
+            var text = box.Text.Trim();
+            if (text.Length == 0) continue;
+            if (box.Rule is not NumericRule rule || !rule.TryRead(text, out decimal packs) || packs < 0m) return false;
+            var inBase = Quantity.FromDecimal(packs, box.Level.AsUnit(setup.ProductUnit)).ToBase();
+            counted = counted is { } sum ? sum + inBase : inBase;
+        }
+        return true;
+    }
+
     private void RecomputeTotal()
     {
         Total = setup is not null &&

@@ -153,7 +153,7 @@ public sealed class LabelPrinterTabViewModel : LocalisedViewModel, ISettingsPage
             // A printer at 50 mm is already the label printer, so its stored values are reused.
             // Picking "none" finds no row, which leaves language and resolution untouched. They
             // are then ignored, because EditCount and SaveAsync skip them without a printer.
-            if (configured is not null && configured.Profile.Width == PaperWidth.Mm50)
+            if (configured is not null && configured.Profile.Width == PaperWidth.LabelRoll)
             {
                 language = configured.Profile.Language;
                 dotsPerInch = configured.Profile.DotsPerInch;
@@ -266,7 +266,7 @@ public sealed class LabelPrinterTabViewModel : LocalisedViewModel, ISettingsPage
             // resolution.
             var target = printer with
             {
-                Profile = PrinterProfile.Create(PaperWidth.Mm50, printer.Profile.CharactersPerLine, printer.Profile.Cut,
+                Profile = PrinterProfile.Create(PaperWidth.LabelRoll, printer.Profile.CharactersPerLine, printer.Profile.Cut,
                     printer.Profile.FeedLinesBeforeCut, printer.Profile.DrawerKickPulseMilliseconds,
                     false, language, dotsPerInch),
             };
@@ -274,9 +274,9 @@ public sealed class LabelPrinterTabViewModel : LocalisedViewModel, ISettingsPage
             var outcome = await testPrint.InvokeAsync(who, new TestPrintRequest(target, document), cancellationToken).ConfigureAwait(true);
             // Locked means the licence keeps the device locked. Any other non-completed verdict is
             // reported as missing permission.
-            if (outcome.Verdict != GuardVerdict.Completed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
-                Say(InlineNoticeTone.Warning, localiser.Text(outcome.Verdict == GuardVerdict.Locked
+                Say(InlineNoticeTone.Warning, localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                     ? AccessStringKeys.LockedBackOffice
                     : HardwareStringKeys.RefusedPermission));
                 return;
@@ -406,7 +406,7 @@ public sealed class LabelPrinterTabViewModel : LocalisedViewModel, ISettingsPage
                 case PrinterConfigurationVerdict.Saved: applied++; break;
                 // Unchanged here means the guard refused the write, so it counts as a permission
                 // refusal and permissionOnly stays true.
-                case PrinterConfigurationVerdict.Unchanged: refused++; break;
+                case PrinterConfigurationVerdict.None: refused++; break;
                 default: refused++; permissionOnly = false; break;
             }
         }
@@ -416,18 +416,17 @@ public sealed class LabelPrinterTabViewModel : LocalisedViewModel, ISettingsPage
         {
             // The incoming printer keeps its own characters per line. Only the width, language and
             // resolution come from the page.
-            var request = RequestOf(chosen, PaperWidth.Mm50, chosen.Profile.CharactersPerLine, language, dotsPerInch);
+            var request = RequestOf(chosen, PaperWidth.LabelRoll, chosen.Profile.CharactersPerLine, language, dotsPerInch);
             switch (await WritePrinterAsync(who, request, cancellationToken).ConfigureAwait(true))
             {
                 case PrinterConfigurationVerdict.Saved:
                     applied++;
                     break;
-                case PrinterConfigurationVerdict.Unchanged:
+                case PrinterConfigurationVerdict.None:
                     refused++;
                     break;
-                // A licence lock is not a permission refusal. WritePrinterAsync has already set
-                // saveRefusedByLicenceLock.
-                case PrinterConfigurationVerdict.LockedByLicence:
+                // A resolution the printer refuses is named on its own.
+                case PrinterConfigurationVerdict.RefusedResolutionOutOfRange:
                     refused++;
                     permissionOnly = false;
                     Say(InlineNoticeTone.Warning, localiser.Text(HardwareStringKeys.RefusedResolution));
@@ -457,12 +456,12 @@ public sealed class LabelPrinterTabViewModel : LocalisedViewModel, ISettingsPage
         var outcome = await configure.InvokeAsync(who, request, cancellationToken).ConfigureAwait(true);
         // Any guard lock during a save sets this flag, and it stays set until the next save resets
         // it. A second write in the same save cannot clear it.
-        saveRefusedByLicenceLock |= outcome.Verdict == GuardVerdict.Locked;
+        saveRefusedByLicenceLock |= outcome.Verdict == GuardVerdict.LicenceLocked;
         // A guard refusal comes back as Unchanged, and the callers count Unchanged as a
         // permission-only refusal. Only Completed passes the store's own verdict through.
-        return outcome.Verdict == GuardVerdict.Completed
+        return outcome.Verdict == GuardVerdict.Executed
             ? outcome.Result.Verdict
-            : PrinterConfigurationVerdict.Unchanged;
+            : PrinterConfigurationVerdict.None;
     }
 
     private void Load(IReadOnlyList<PrinterConfiguration>? given = null)
@@ -473,7 +472,7 @@ public sealed class LabelPrinterTabViewModel : LocalisedViewModel, ISettingsPage
 
         // The saved designee is the first active printer at 50 mm. If several are at 50 mm, the
         // later ones are not seen as designated.
-        var saved = configured.FirstOrDefault(printer => printer.Profile.Width == PaperWidth.Mm50);
+        var saved = configured.FirstOrDefault(printer => printer.Profile.Width == PaperWidth.LabelRoll);
         savedUid = saved?.Uid ?? Guid.Empty;
         // With no designee, the saved values become the label defaults of Tspl and 203 dpi. These
         // match what picking an unconfigured printer uses in SelectedChoice.
@@ -506,7 +505,7 @@ public sealed class LabelPrinterTabViewModel : LocalisedViewModel, ISettingsPage
         // A default printer is only offered if it is already at 50 mm. A receipt default therefore
         // cannot be picked, while an existing label designee stays listed.
         choices.AddRange(configured
-            .Where(printer => !printer.IsDefault || printer.Profile.Width == PaperWidth.Mm50)
+            .Where(printer => !printer.IsDefault || printer.Profile.Width == PaperWidth.LabelRoll)
             .Select(printer => new LabelPrinterChoice(printer.Uid, printer.Name)));
         Choices = choices;
 

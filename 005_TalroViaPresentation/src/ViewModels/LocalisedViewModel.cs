@@ -1,6 +1,7 @@
 namespace TalroVia.Presentation.ViewModels;
 
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 /// <summary>
 /// A view-model whose words are <b>resolved</b> through a localiser. <c>INotifyPropertyChanged</c>,
@@ -43,5 +44,5 @@ public abstract class LocalisedViewModel : INotifyPropertyChanged
   protected abstract void Resolve();
 
   /// <summary>Raises <see cref="INotifyPropertyChanged.PropertyChanged"/> for the named property.</summary>
-  protected void Notify(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+  protected void Notify([CallerMemberName] string propertyName = "") => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 }

@@ -6,6 +6,7 @@ using TalroVia.Core.Editions;
 using TalroVia.Domain.Inventory;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Setup;
+using TalroVia.Presentation.ViewModels.Locations;
 using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.ViewModels;
@@ -349,8 +350,8 @@ public sealed class LocationSettingsViewModel : LocalisedViewModel, IHostedSetti
 
         // The form closes only when the guard allows the save and the store reports Saved. Every
         // other outcome leaves it open with the message that Applied sets.
-        if (outcome.Verdict == GuardVerdict.Allowed
-            && outcome.Result.Verdict == BusinessConfigVerdict.Saved)
+        if (outcome.Verdict == GuardVerdict.Executed
+            && outcome.Result.Verdict == BusinessConfigVerdict.Applied)
         {
             IsFormOpen = false;
             editing = null;
@@ -374,7 +375,7 @@ public sealed class LocationSettingsViewModel : LocalisedViewModel, IHostedSetti
             () => ArchiveConfirmedAsync(uid, true, cancellationToken),
             null);
 
-        return Task.FromResult(BusinessConfigVerdict.Pending);
+        return Task.FromResult(BusinessConfigVerdict.ConfirmationRequired);
     }
 
     private async Task<BusinessConfigVerdict> ArchiveConfirmedAsync(Guid uid, bool archive, CancellationToken cancellationToken)
@@ -383,7 +384,7 @@ public sealed class LocationSettingsViewModel : LocalisedViewModel, IHostedSetti
         if (user is null)
         {
             Confirm.Close();
-            return BusinessConfigVerdict.NotFound;
+            return BusinessConfigVerdict.UnknownLocation;
         }
 
         var outcome = await business.ArchiveLocation
@@ -597,14 +598,14 @@ public sealed class LocationSettingsViewModel : LocalisedViewModel, IHostedSetti
     {
         // A refusal by the guard is reported to callers as NotFound. Locked access gets its own
         // back-office message, and any other refusal shows the generic not-allowed text.
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
-            Status = Localiser.Text(outcome.Verdict == GuardVerdict.Locked
+            Status = Localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                 ? AccessStringKeys.LockedBackOffice
                 : SettingsStringKeys.LocationsNotAllowed);
             nameRefused = false;
             Refresh();
-            return BusinessConfigVerdict.NotFound;
+            return BusinessConfigVerdict.UnknownLocation;
         }
 
         var verdict = outcome.Result.Verdict;
@@ -618,13 +619,13 @@ public sealed class LocationSettingsViewModel : LocalisedViewModel, IHostedSetti
 
     private string SentenceFor(BusinessConfigVerdict verdict) => verdict switch
     {
-        BusinessConfigVerdict.Saved => string.Empty,
+        BusinessConfigVerdict.Applied => string.Empty,
         BusinessConfigVerdict.NameRequired => Localiser.Text(SettingsStringKeys.LocationsNameRequired),
         BusinessConfigVerdict.HoldsStock => Localiser.Text(SettingsStringKeys.LocationsHoldsStock),
-        BusinessConfigVerdict.LastSellable => Localiser.Text(SettingsStringKeys.LocationsLastSellable),
-        BusinessConfigVerdict.InTransit => Localiser.Text(SettingsStringKeys.LocationsInTransit),
+        BusinessConfigVerdict.LastSellableLocation => Localiser.Text(SettingsStringKeys.LocationsLastSellable),
+        BusinessConfigVerdict.InTransitLocation => Localiser.Text(SettingsStringKeys.LocationsInTransit),
         BusinessConfigVerdict.UnknownKind => Localiser.Text(SettingsStringKeys.LocationsUnknownKind),
-        BusinessConfigVerdict.NotFound => Localiser.Text(SettingsStringKeys.LocationsUnknown),
+        BusinessConfigVerdict.UnknownLocation => Localiser.Text(SettingsStringKeys.LocationsUnknown),
         BusinessConfigVerdict.NoChange => Localiser.Text(SettingsStringKeys.LocationsNoChange),
         _ => Localiser.Text(SettingsStringKeys.LocationsNotSaved)
     };

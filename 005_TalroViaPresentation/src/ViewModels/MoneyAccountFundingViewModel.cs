@@ -45,7 +45,7 @@ public sealed partial class MoneyAccountFundingViewModel : LocalisedViewModel
     private readonly INotifier? notifier;
 
     private FundingAccountView account;
-    private AccountFundingDirection direction = AccountFundingDirection.PutIn;
+    private AccountFundingDirection direction = AccountFundingDirection.In;
     private string amountText = string.Empty;
     private DateOnly? day;
     private string note = string.Empty;
@@ -142,7 +142,7 @@ public sealed partial class MoneyAccountFundingViewModel : LocalisedViewModel
     public AccountFundingDirection Direction => direction;
 
     /// <summary>Whether this operation puts value in; the title, wording, and one-key choices in the row read this.</summary>
-    public bool IsPutIn => direction == AccountFundingDirection.PutIn;
+    public bool IsPutIn => direction == AccountFundingDirection.In;
 
     /// <summary>Whether the balance-after read is being shown as owing rather than held; the display colours the read from this.</summary>
     public bool BalanceAfterIsNegative { get; private set; }
@@ -345,6 +345,24 @@ public sealed partial class MoneyAccountFundingViewModel : LocalisedViewModel
         ReasonText = isOpen ? ReasonFor(parsed, amount) : string.Empty;
     }
 
+    /// <summary>Reads the typed amount in the location's number format.</summary>
+    private bool TryReadAmount(out Money amount) => formatter.TryParseAmount(amountText, out amount);
+
+    /// <summary>
+    /// Why the move cannot be submitted as typed, or empty when it can: no amount, an unreadable or
+    /// non-positive one, a day in the future, or taking out more than the account holds.
+    /// </summary>
+    private string ReasonFor(bool parsed, Money amount)
+    {
+        if (amountText.Trim().Length == 0) return localiser.Text(MoneyFundingStringKeys.ReasonAmount);
+        if (!parsed) return localiser.Text(MoneyFundingStringKeys.ReasonUnreadable);
+        if (amount.IsZero || amount.IsNegative) return localiser.Text(MoneyFundingStringKeys.ReasonAmount);
+        if (day is { } chosen && chosen > today()) return localiser.Text(MoneyFundingStringKeys.ReasonDay);
+        if (!IsPutIn && amount.Currency == account.Balance.Currency && amount > account.Balance)
+            return InsufficientSentence(account.Balance);
+        return string.Empty;
+    }
+
     /// <summary>The figure the refusal sentences name as their maximum, digits in the invariant form.</summary>
     private static string MaxNote => 500.ToString(CultureInfo.InvariantCulture);
 
@@ -368,7 +386,7 @@ public sealed partial class MoneyAccountFundingViewModel : LocalisedViewModel
     {
         // Insufficient funds is handled first, because its sentence carries the available figure,
         // which the other verdicts lack.
-        if (result.Verdict == AccountFundingVerdict.InsufficientFunds) return InsufficientSentence(result.Available);
+        if (result.Verdict == AccountFundingVerdict.InsufficientBalance) return InsufficientSentence(result.Available);
 
         // A verdict with no mapped key yields an empty string, which reads as no refusal.
         return MoneyFundingStringKeys.RefusalFor(result.Verdict) is { } key

@@ -55,7 +55,7 @@ public sealed record MoneyStatementRow(
     public bool IsChild => Kind == MoneyStatementRowKind.Child;
 
     /// <summary>True when this row is a plain line or a child account.</summary>
-    public bool IsPlain => Kind is MoneyStatementRowKind.Plain or MoneyStatementRowKind.Child;
+    public bool IsPlain => Kind is MoneyStatementRowKind.Line or MoneyStatementRowKind.Child;
 
     /// <summary>
     /// True when this line points at one named account, so drilling it has something to open.

@@ -49,8 +49,7 @@ public sealed partial class MoneyTransfersPageViewModel : LocalisedViewModel, IK
     this.PageKeys = new PageKeys(
       services.Localiser,
       null,
-      SalesCommand.MoneyTransferNew,
-      SalesCommand.MoneyTransferCardSettlement);
+      SalesCommand.PageNew);
     this.New = new NewTransferViewModel(services);
     this.Detail = new TransferDetailViewModel(services);
     this.New.Moved += this.OnMoved;
@@ -210,7 +209,7 @@ public sealed partial class MoneyTransfersPageViewModel : LocalisedViewModel, IK
       if (this.disposed || mine != this.generation)
         return;
 
-      if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result is { } result)
+      if (outcome.Verdict == GuardVerdict.Executed && outcome.Result is { } result)
       {
         this.refusal = string.Empty;
         this.failure = string.Empty;
@@ -222,7 +221,7 @@ public sealed partial class MoneyTransfersPageViewModel : LocalisedViewModel, IK
         // ShowsList hides the table.
         this.loaded = null;
         this.failure = string.Empty;
-        this.refusal = outcome.Verdict == GuardVerdict.Locked
+        this.refusal = outcome.Verdict == GuardVerdict.LicenceLocked
           ? this.services.Localiser.Text(AccessStringKeys.LockedBackOffice)
           : this.services.Localiser.Text(MoneyTransferStringKeys.Refused);
       }
@@ -313,7 +312,7 @@ public sealed partial class MoneyTransfersPageViewModel : LocalisedViewModel, IK
 
     this.TableChrome = TableChromeText.From(localiser, format);
     this.EscapeKey = localiser.Text(StringKeys.SalesKeyEscape);
-    this.NewKey = this.PageKeys.Label(SalesCommand.MoneyTransferNew);
+    this.NewKey = this.PageKeys.Label(SalesCommand.PageNew);
     this.New.RefreshKeys();
     this.Tiles = this.TilesOf();
     this.RebuildRows();
@@ -423,6 +422,18 @@ public sealed partial class MoneyTransfersPageViewModel : LocalisedViewModel, IK
     // The returned task is not awaited here; LoadAsync reports its own failures through the
     // failure text.
     this.LoadAsync();
+  }
+
+  /// <summary>
+  /// Opens one transfer of the loaded list in the detail pane; a transfer no longer in the list opens
+  /// nothing.
+  /// </summary>
+  public async Task OpenTransferAsync(Guid uid, CancellationToken cancellationToken = default)
+  {
+    if (this.loaded?.Rows.FirstOrDefault(row => row.Uid == uid) is not { } record)
+      return;
+    await this.Detail.OpenAsync(record, cancellationToken).ConfigureAwait(true);
+    this.Refresh();
   }
 
   private async void OnVoided(object? sender, string voidNumber)

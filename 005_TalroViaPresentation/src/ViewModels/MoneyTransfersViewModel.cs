@@ -54,6 +54,18 @@ public sealed record MoneyTransfersServices(
     /// <summary>The response-time policy sample; optional.</summary>
     public System.Func<BelowZeroPolicy>? PolicyNow { get; init; }
 
+    /// <summary>
+    /// Asks the manager whether a transfer may take an account below zero. Without a guidance service
+    /// the answer is Back, so nothing moves.
+    /// </summary>
+    public async Task<FundsAnswer> DecideFundsWith(string accountName, Money amount, CancellationToken cancellationToken = default)
+    {
+        if (FundsGuidance is not { } guidance) return FundsAnswer.Back;
+        return await guidance.AskAsync(
+            new FundsShortfall(accountName, null, amount, string.Empty, null, IsTill: false, FundsOffer.PayAnyway),
+            cancellationToken).ConfigureAwait(true);
+    }
+
     /// <summary>The last read write-ownership standing of this node.</summary>
     public CoordinatorStanding Standing => Volatile.Read(in standing);
 

@@ -55,7 +55,7 @@ public sealed class NavigationItemViewModel : LocalisedViewModel
     /// </summary>
     public Geometry? IconGeometry =>
         Icon is not null
-        && Application.Current is { } app
+        && Avalonia.Application.Current is { } app
         && app.TryGetResource(Icon, app.ActualThemeVariant, out var value)
             ? value as Geometry
             : null;

@@ -133,6 +133,22 @@ public sealed class CoverEndBox : INotifyPropertyChanged
     /// <summary>True when something other than white space is typed.</summary>
     public bool HasValue => !string.IsNullOrWhiteSpace(text);
 
+    /// <summary>
+    /// Reads the typed date. An empty box reads as no date and succeeds; text that is not a date in the
+    /// business's date order fails.
+    /// </summary>
+    internal bool TryRead(out DateOnly? day)
+    {
+        day = null;
+        if (!HasValue) return true;
+        if (Rule is DateRule rule && rule.TryRead(text.Trim(), out DateOnly read))
+        {
+            day = read;
+            return true;
+        }
+        return false;
+    }
+
     /// <summary>Carries another box's error and hint forward when a refresh makes a new box over the same cover.</summary>
     internal void CarryFrom(CoverEndBox before)
     {
@@ -246,15 +262,15 @@ internal static class DeviceWarrantyWords
     ///
     /// <param name="localiser">The program's words.</param>
     /// <param name="length">How long.</param>
-    /// <param name="unit">The unit from <see cref="WarrantyUnit.Days"/> through <see cref="WarrantyUnit.Years"/>.</param>
+    /// <param name="unit">The unit from <see cref="WarrantyUnit.Day"/> through <see cref="WarrantyUnit.Years"/>.</param>
     /// <returns>The phrase, e.g. "30 days".</returns>
     internal static string Length(ILocaliser localiser, int length, WarrantyUnit unit)
     {
         // Any unit other than days or months, years included, is worded as years.
         ResourceKey key = unit switch
         {
-            WarrantyUnit.Days => DeviceScreenStringKeys.CoverDays,
-            WarrantyUnit.Months => DeviceScreenStringKeys.CoverMonths,
+            WarrantyUnit.Day => DeviceScreenStringKeys.CoverDays,
+            WarrantyUnit.Month => DeviceScreenStringKeys.CoverMonths,
             _ => DeviceScreenStringKeys.CoverYears,
         };
 
@@ -414,10 +430,10 @@ internal static class DeviceWarrantyWords
         // TooFar, and any problem not listed above, gets the too-far wording.
         ResourceKey key = problem switch
         {
-            DeviceWarrantyProblem.NotTaken => DeviceWarrantyStringKeys.RefusedNotUsed,
-            DeviceWarrantyProblem.NotACover => DeviceWarrantyStringKeys.RefusedNotACover,
-            DeviceWarrantyProblem.Ended => DeviceWarrantyStringKeys.RefusedEnded,
-            DeviceWarrantyProblem.StartsInFuture => DeviceWarrantyStringKeys.RefusedStartFuture,
+            DeviceWarrantyProblem.NotUsed => DeviceWarrantyStringKeys.RefusedNotUsed,
+            DeviceWarrantyProblem.NotANewDeviceCover => DeviceWarrantyStringKeys.RefusedNotACover,
+            DeviceWarrantyProblem.AlreadyEnded => DeviceWarrantyStringKeys.RefusedEnded,
+            DeviceWarrantyProblem.StartInFuture => DeviceWarrantyStringKeys.RefusedStartFuture,
             _ => DeviceWarrantyStringKeys.RefusedTooFar,
         };
 

@@ -63,7 +63,7 @@ public sealed partial class NewTransferViewModel : LocalisedViewModel
         this.services = services;
         Affix = MoneyAffix.From(services.Formatter);
         PickerText = TalroVia.Presentation.Views.AccountPickerText.From(services.Localiser);
-        keys = new PageKeys(services.Localiser, null, SalesCommand.Virtual);
+        keys = new PageKeys(services.Localiser, null, SalesCommand.PageSave);
         Resolve();
     }
 
@@ -81,7 +81,7 @@ public sealed partial class NewTransferViewModel : LocalisedViewModel
 
     public bool IsOpen { get; private set; }
 
-    public string SubmitKey => keys.Label(SalesCommand.Virtual);
+    public string SubmitKey => keys.Label(SalesCommand.PageSave);
 
     public TalroVia.Presentation.Views.AccountChoice? From
     {
@@ -203,7 +203,7 @@ public sealed partial class NewTransferViewModel : LocalisedViewModel
             .ConfigureAwait(true);
         // When the guard did not run or returned no list, the page stays closed and keeps its
         // previous rows.
-        if (guarded.Verdict != GuardVerdict.Ran || guarded.Result is not { } listed) return;
+        if (guarded.Verdict != GuardVerdict.Executed || guarded.Result is not { } listed) return;
         rows = listed;
 
         Accounts = [.. listed.Select(row =>
@@ -285,15 +285,15 @@ public sealed partial class NewTransferViewModel : LocalisedViewModel
         }
 
         var actor = services.Actors.BeginActionAs();
-        var answer = FundsAnswer.Decline;
+        var answer = FundsAnswer.Back;
         var allow = false;
         if (insufficient)
         {
             // A bank account only (the branch above already refused every other kind): the
             // standing switch decides up front, else the manager is asked before anything
             // moves. The asking posts nothing while it is open.
-            var policy = services.PolicyNow?.Invoke() ?? BelowZeroPolicy.AskEachTime;
-            if (policy == BelowZeroPolicy.AllowWithoutAsking)
+            var policy = services.PolicyNow?.Invoke() ?? BelowZeroPolicy.Ask;
+            if (policy == BelowZeroPolicy.Allow)
             {
                 allow = true;
             }
@@ -306,11 +306,11 @@ public sealed partial class NewTransferViewModel : LocalisedViewModel
             }
             else
             {
-                // The manager's answer decides the allow flag. Only AllowThisOnce sets it, and
-                // Decline ends the submit with nothing posted.
+                // The manager's answer decides the allow flag. Only PayAnyway sets it, and
+                // Back ends the submit with nothing posted.
                 answer = await services.DecideFundsWith(source.Name, amount, cancellationToken).ConfigureAwait(true);
-                if (answer == FundsAnswer.Decline) return false;
-                allow = answer == FundsAnswer.AllowThisOnce;
+                if (answer == FundsAnswer.Back) return false;
+                allow = answer == FundsAnswer.PayAnyway;
             }
         }
 
@@ -427,12 +427,12 @@ public sealed partial class NewTransferViewModel : LocalisedViewModel
         var balance = from.Balance ?? Money.Zero(services.Currency);
         if (amount + (feeRead ? fee : Money.Zero(services.Currency)) <= balance)
             return (string.Empty, string.Empty);
-        var policy = services.PolicyNow?.Invoke() ?? BelowZeroPolicy.AskEachTime;
+        var policy = services.PolicyNow?.Invoke() ?? BelowZeroPolicy.Ask;
         // Under any policy except Refuse, an overdraft is only explained, never refused, while
         // typing. This holds for every account kind, even though the commit refuses non-bank
         // accounts.
         if (policy != BelowZeroPolicy.Refuse)
-            return (string.Empty, localiser.Text(policy == BelowZeroPolicy.AllowWithoutAsking
+            return (string.Empty, localiser.Text(policy == BelowZeroPolicy.Allow
                 ? MoneyTransferStringKeys.BelowZeroAllow : MoneyTransferStringKeys.BelowZeroAsk,
                 new Dictionary<string, string>
                 {

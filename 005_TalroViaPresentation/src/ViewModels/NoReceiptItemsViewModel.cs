@@ -439,7 +439,7 @@ public sealed class NoReceiptItemsViewModel : LocalisedViewModel
         ClearNotice();
         // A lot-tracked line headed anywhere but the written-off bucket needs a lot; the asker
         // runs once per line.
-        if (entry.Hit.TracksLots && entry.Disposition != ReturnDisposition.WrittenOff && !entry.LotAsked)
+        if (entry.Hit.TracksLots && entry.Disposition != ReturnDisposition.WriteOff && !entry.LotAsked)
         {
             entry.LotAsked = true;
             Run(OpenLotPickerAsync(entry));
@@ -799,13 +799,13 @@ public sealed class NoReceiptItemsViewModel : LocalisedViewModel
             ReturnDisposition? translated = each.Disposition;
             // A lot counts as valid only when one is chosen and it is not expired; a missing or
             // expired lot moves a shelf-bound tracked line to damaged for display.
-            if (translated == ReturnDisposition.Shelf && each.Hit.TracksLots && each.Lot is not { IsExpired: false })
-                translated = ReturnDisposition.Damaged;
+            if (translated == ReturnDisposition.Sellable && each.Hit.TracksLots && each.Lot is not { IsExpired: false })
+                translated = ReturnDisposition.Quarantine;
             string destination = translated switch
             {
-                ReturnDisposition.Shelf => localiser.Text(NoReceiptStringKeys.DestinationShelf),
-                ReturnDisposition.Damaged => localiser.Text(NoReceiptStringKeys.DestinationDamaged),
-                ReturnDisposition.WrittenOff => localiser.Text(NoReceiptStringKeys.DestinationWrittenOff),
+                ReturnDisposition.Sellable => localiser.Text(NoReceiptStringKeys.DestinationShelf),
+                ReturnDisposition.Quarantine => localiser.Text(NoReceiptStringKeys.DestinationDamaged),
+                ReturnDisposition.WriteOff => localiser.Text(NoReceiptStringKeys.DestinationWrittenOff),
                 _ => string.Empty
             };
             string lot = each.Lot is { } chosen
@@ -827,7 +827,7 @@ public sealed class NoReceiptItemsViewModel : LocalisedViewModel
                 formatter.AmountPlain(Line(each)),
                 each.Reason.Length > 0 ? each.Reason : string.Empty,
                 destination,
-                translated == ReturnDisposition.Shelf,
+                translated == ReturnDisposition.Sellable,
                 belowToday,
                 lot,
                 i == focused));

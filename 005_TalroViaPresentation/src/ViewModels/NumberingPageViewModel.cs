@@ -769,13 +769,13 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
             // A permitted call with no report carries a store fault and shows that fault; a
             // refusal shows the locked or generic failure text. Either way the gap table is
             // emptied.
-            if (outcome.Verdict != GuardVerdict.Permitted || outcome.Result?.Report is null)
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result?.Report is null)
             {
                 gapRows = Array.Empty<NumberingGapRow>();
                 checkLimits = new();
-                checkNotice = outcome.Verdict == GuardVerdict.Permitted && outcome.Result is not null
+                checkNotice = outcome.Verdict == GuardVerdict.Executed && outcome.Result is not null
                     ? Localiser.Text(NumberingStringKeys.Fault(outcome.Result.Fault))
-                    : Localiser.Text(outcome.Verdict == GuardVerdict.LockedBackOffice
+                    : Localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                         ? AccessStringKeys.LockedBackOffice
                         : SetupNumberingStringKeys.CheckFailed);
                 return;
@@ -827,7 +827,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
             group.Sync([.. rows.Where(row => row.Group == group.Kind)]);
         }
 
-        var open = rows.FirstOrDefault(row => row.Group == NumberingGroup.Invoices && row.IsConfigured);
+        var open = rows.FirstOrDefault(row => row.Group == NumberingGroup.Selling && row.IsConfigured);
         AnatomyStart = open?.Definition?.Prefix ?? string.Empty;
         // The anatomy example pads the next counter to the series width with invariant digits.
         // Example: next 42 with width 5 gives "00042".
@@ -1011,9 +1011,9 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
         var name = OpenRow?.Name ?? string.Empty;
         var outcome = await restoreOperation.InvokeAsync(who, new RestoreShippedNumbering(uid)).ConfigureAwait(true);
         CloseRestore();
-        if (outcome.Verdict != GuardVerdict.Permitted)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
-            panelRefusal = Localiser.Text(outcome.Verdict == GuardVerdict.LockedBackOffice
+            panelRefusal = Localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                 ? AccessStringKeys.LockedBackOffice
                 : SetupNumberingStringKeys.NotPermitted);
             NotifyPanel();
@@ -1024,13 +1024,13 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
         // other verdict keeps the panel open with a refusal.
         switch (outcome.Result.Verdict)
         {
-            case RestoreShippedVerdict.Restored:
+            case RestoreShippedVerdict.Applied:
                 resultNote = Localiser.Text(SetupNumberingStringKeys.RestoreDone, new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = name });
                 break;
-            case RestoreShippedVerdict.AlreadyShipped:
+            case RestoreShippedVerdict.NoChange:
                 resultNote = Localiser.Text(SetupNumberingStringKeys.RestoreSame);
                 break;
-            case RestoreShippedVerdict.NoShippedDefault:
+            case RestoreShippedVerdict.NoShippedNumbering:
                 panelRefusal = Localiser.Text(SetupNumberingStringKeys.RestoreNone);
                 NotifyPanel();
                 return;
@@ -1105,7 +1105,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
                     return new SettingsSaveResult(0, 1, OnlyPermissionFailures: false, LicenceLocked: false);
 
                 case NumberingChangeVerdict.NoMatches:
-                case NumberingChangeVerdict.AlreadyCurrent:
+                case NumberingChangeVerdict.NoChange:
                     applied++;
                     break;
 
@@ -1164,14 +1164,14 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
                 var outcome = await nextNumberOperation
                     .InvokeAsync(who, new SaveNextNumber(uid, typed, now(), calendar), cancellationToken)
                     .ConfigureAwait(true);
-                if (outcome.Verdict == GuardVerdict.LockedBackOffice)
+                if (outcome.Verdict == GuardVerdict.LicenceLocked)
                 {
                     panelRefusal = Localiser.Text(AccessStringKeys.LockedBackOffice);
                     refused++;
                     licenceLocked = true;
                     onlyPermission = false;
                 }
-                else if (outcome.Verdict != GuardVerdict.Permitted)
+                else if (outcome.Verdict != GuardVerdict.Executed)
                 {
                     panelRefusal = Localiser.Text(SetupNumberingStringKeys.NotPermitted);
                     refused++;
@@ -1181,7 +1181,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
                     var result = outcome.Result!;
                     switch (result.Verdict)
                     {
-                        case NextNumberVerdict.Saved:
+                        case NextNumberVerdict.Applied:
                             applied++;
                             resultNote = Localiser.Text(
                                 SetupNumberingStringKeys.NextSaved,

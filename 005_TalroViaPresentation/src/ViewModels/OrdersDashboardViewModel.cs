@@ -43,7 +43,7 @@ public sealed partial class OrdersDashboardViewModel
     private int generation;
     private bool disposed;
     private OrdersDashboardResult? last;
-    private ReportRange appliedRange = null!;
+    private ReportRange appliedRange;
     private IReadOnlyList<DashboardMethod> lastMethods = [];
     private DashboardCoverage lastCoverage = null!;
     private bool registersRead;
@@ -269,7 +269,7 @@ public sealed partial class OrdersDashboardViewModel
                 var outcome = await query.InvokeAsync(who!,
                     new OrdersDashboardRequest(range, comparison, registerUid), token).ConfigureAwait(false);
 
-                return outcome.Verdict is GuardVerdict.Permitted && outcome.Result is not null
+                return outcome.Verdict is GuardVerdict.Executed && outcome.Result is not null
                     ? new Loaded(outcome, lookups.Methods?.Invoke() ?? [], lookups.Coverage(), registers)
                     : new Loaded(outcome, [], null!, registers);
             }, token).ConfigureAwait(true);
@@ -285,7 +285,7 @@ public sealed partial class OrdersDashboardViewModel
             if (registers is not null) ApplyRegisters(registers);
 
             // Anything but a permitted result reads as a refusal here and holds no figure.
-            if (outcome.Verdict is not GuardVerdict.Permitted || outcome.Result is null)
+            if (outcome.Verdict is not GuardVerdict.Executed || outcome.Result is null)
             {
                 Refuse();
                 return;
@@ -351,13 +351,13 @@ public sealed partial class OrdersDashboardViewModel
 
         // An open-ended choice has no range of its own (§7 inv.5), so re-entering the
         // page re-resolves the still-held choice against the fresh clock when the day
-        // turned — otherwise the page would show yesterday named Today. FromDate still
+        // turned — otherwise the page would show yesterday named Today. Custom still
         // waits for Apply: only Today and the open-ended presets slide on their own.
         var selection = Duration.Selection;
 
         // A preset is reselected only when it is still offered and its range, computed against
         // today, differs from the held one. An unchanged day causes no extra selection.
-        if (selection.Preset != ReportPreset.FromDate
+        if (selection.Preset != ReportPreset.Custom
             && Duration.AvailablePresets.Contains(selection.Preset)
             && ReportRange.Of(selection.Preset, today(), firstDayOfWeek()) != selection.Range)
         {
@@ -748,6 +748,22 @@ public sealed partial class OrdersDashboardViewModel
         XTicks = HourTicks(curve);
         // The curve's own cutoff hour, shared by the guide and the snaps.
         double? nowHour = curve.NowHour is { } cutoff ? (double)cutoff : null;
+
+        // The cumulative curve hour by hour up to now, then one point at the current instant carrying
+        // the period's total so far, so the line ends where the day stands.
+        List<ChartPoint> Points(IReadOnlyList<Money> values, Money total)
+        {
+            var points = new List<ChartPoint>(values.Count + 1);
+            for (var index = 0; index < values.Count; index++)
+            {
+                double x = curve.StartHour + index;
+                if (nowHour is { } cut && x > cut) break;
+                points.Add(new ChartPoint(x, Plot(values[index])));
+            }
+            if (nowHour is { } end && (points.Count == 0 || points[^1].X < end))
+                points.Add(new ChartPoint(end, Plot(total)));
+            return points;
+        }
 
         var currentPoints = Points(curve.Current, read.Sales);
         ReturnSeries = HasReturns ? Points(curve.Returned, read.Returns) : [];

@@ -365,13 +365,13 @@ public sealed class OwedPageViewModel : LocalisedViewModel, IPageLifecycle, IDra
                 var customersOutcome = await services.Customers.InvokeAsync(actor, default, cancellationToken).ConfigureAwait(false);
                 // Any verdict other than Allow leaves the side null, and a null side is later
                 // treated as refused rather than empty.
-                customersSide = customersOutcome.Verdict is GuardVerdict.Allow ? customersOutcome.Result : null;
+                customersSide = customersOutcome.Verdict is GuardVerdict.Executed ? customersOutcome.Result : null;
             }
 
             if (wantSuppliers)
             {
                 var suppliersOutcome = await services.Suppliers.InvokeAsync(actor, default, cancellationToken).ConfigureAwait(false);
-                suppliersSide = suppliersOutcome.Verdict is GuardVerdict.Allow ? suppliersOutcome.Result : null;
+                suppliersSide = suppliersOutcome.Verdict is GuardVerdict.Executed ? suppliersOutcome.Result : null;
             }
 
             return (read, customersSide, suppliersSide);

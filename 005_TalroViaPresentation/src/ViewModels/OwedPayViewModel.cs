@@ -302,8 +302,8 @@ public sealed class OwedPayViewModel : LocalisedViewModel
                         paid,
                         SupplierName,
                         account.Uid,
-                        OfferAutoFund: false,
-                        FundsOffer.PayCancel),
+                        IsTill: false,
+                        FundsOffer.PayAnyway),
                     cancellationToken).ConfigureAwait(true)
                 : null;
             // PayAnyway turns the funds guard off for this payment. PutMoney goes ahead with the
@@ -345,19 +345,18 @@ public sealed class OwedPayViewModel : LocalisedViewModel
                     string.Empty,
                     note.Trim(),
                     PaymentAllocationChoice.OldestFirst,
-                    SkipFundsGuard: skipFunds),
+                    ApprovedBy: null,
+                    AllowOverdraft: skipFunds),
                 cancellationToken);
             // A guard verdict other than Ok means nothing was written. The page stays open with
             // the reason, and the finally block refreshes it.
-            if (outcome.Verdict != Application.Security.GuardVerdict.Ok)
+            if (outcome.Verdict != Application.Security.GuardVerdict.Executed)
             {
-                var locked = outcome.Verdict == Application.Security.GuardVerdict.Locked
+                var locked = outcome.Verdict == Application.Security.GuardVerdict.LicenceLocked
                     ? Localiser.Text(AccessStringKeys.LockedBackOffice)
-                    : outcome.Verdict == Application.Security.GuardVerdict.ReauthenticationExpired
+                    : outcome.Verdict == Application.Security.GuardVerdict.ApprovalRequired
                         ? Localiser.Text(MoneyOwedStringKeys.PayOverLimit)
-                        : outcome.Verdict == Application.Security.GuardVerdict.ServerFailed
-                            ? Localiser.Text(MoneyOwedStringKeys.Failed)
-                            : Localiser.Text(MoneyOwedStringKeys.PayNotPermitted);
+                        : Localiser.Text(MoneyOwedStringKeys.PayNotPermitted);
                 refusal = locked;
                 return false;
             }
@@ -367,7 +366,7 @@ public sealed class OwedPayViewModel : LocalisedViewModel
             // Verdicts not listed fall back to the general failure text.
             if (!result.Applied)
             {
-                var refusedReason = result.Verdict == SupplierPaymentVerdict.Overdraw
+                var refusedReason = result.Verdict == SupplierPaymentVerdict.ExceedsDrawer
                     ? Localiser.Text(MoneyOwedStringKeys.PayOverdraw, new Dictionary<string, string>(System.StringComparer.Ordinal)
                     {
                         ["account"] = account.Name,
@@ -377,8 +376,8 @@ public sealed class OwedPayViewModel : LocalisedViewModel
                     {
                         SupplierPaymentVerdict.AmountRequired => MoneyOwedStringKeys.PayAmountRequired,
                         SupplierPaymentVerdict.UnknownSupplier => MoneyOwedStringKeys.PayUnknownSupplier,
-                        SupplierPaymentVerdict.FundNotPermitted => MoneyOwedStringKeys.PayDrawerNotPermitted,
-                        SupplierPaymentVerdict.NotEnoughInFund => MoneyOwedStringKeys.PayExceedsDrawer,
+                        SupplierPaymentVerdict.DrawerNotPermitted => MoneyOwedStringKeys.PayDrawerNotPermitted,
+                        SupplierPaymentVerdict.InsufficientFunds => MoneyOwedStringKeys.PayExceedsDrawer,
                         _ => MoneyOwedStringKeys.Failed,
                     });
                 refusal = refusedReason;
@@ -501,4 +500,11 @@ public sealed class OwedPayViewModel : LocalisedViewModel
     }
 
     private enum RefusedField { None, Amount, Account }
+
+    /// <summary>Reads a typed amount in the business's number format; blank or unreadable text reads as nothing.</summary>
+    private bool TryReadAmount(string text, out Money amount)
+    {
+        amount = default;
+        return text.Trim().Length > 0 && Formatter.TryParseAmount(text, out amount);
+    }
 }

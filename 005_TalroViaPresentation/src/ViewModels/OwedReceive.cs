@@ -8,6 +8,7 @@ using TalroVia.Core.Monetary;
 using TalroVia.Domain.Customers;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Views;
+using LedgerDirection = TalroVia.Domain.Customers.BalanceDirection;
 
 namespace TalroVia.Presentation.ViewModels;
 
@@ -56,7 +57,7 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
         Affix = MoneyAffix.From(services.Formatter);
         // A settled zero balance in the shop currency stands in until a customer is begun, so
         // Resolve and PreviewFor always have a balance and currency to work with.
-        now = new LedgerBalance(BalanceDirection.Settled, Money.Zero(services.Currency));
+        now = new LedgerBalance(LedgerDirection.Settled, Money.Zero(services.Currency));
         // This fills every label at construction; IsOpen is still false here, so the owes
         // sentence, preview and account change stay empty.
         Resolve();
@@ -213,6 +214,13 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
     /// <summary>The refusal shown beside the amount field; empty when it is not about the amount.</summary>
     public string AmountMessage => refusalAtAmount ? refusal : string.Empty;
 
+    /// <summary>Reads a typed amount in the business's number format; blank or unreadable text reads as nothing.</summary>
+    private bool TryReadAmount(string text, out Money amount)
+    {
+        amount = default;
+        return text.Trim().Length > 0 && Formatter.TryParseAmount(text, out amount);
+    }
+
     /// <summary>Whether a payment can be submitted: the view is not busy, a way is chosen and the amount reads.</summary>
     public bool CanSubmit
     {
@@ -266,7 +274,7 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
 
         // A customer who owes opens on the whole of it, which the shopkeeper edits down to what actually
         // arrived; otherwise the amount starts empty.
-        amountText = now.Direction is BalanceDirection.Owed ? Formatter.Editable(now.Amount) : string.Empty;
+        amountText = now.Direction is LedgerDirection.CustomerOwes ? Formatter.Editable(now.Amount) : string.Empty;
 
         // Fresh each time from the current sources.
         Ways.Clear();
@@ -305,7 +313,7 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
     {
         if (busy || !IsOpen)
         {
-            return CustomerPaymentVerdict.Invalid;
+            return CustomerPaymentVerdict.AmountRequired;
         }
 
         // This is reset so a refusal from a later step lands in the panel rather than beside the
@@ -319,7 +327,7 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
             refusal = Localiser.Text(AmountText.Trim().Length is 0 ? MoneyOwedStringKeys.ReceiveAmountRequired : MoneyOwedStringKeys.AmountUnreadable);
             refusalAtAmount = true;
             Refresh();
-            return CustomerPaymentVerdict.Invalid;
+            return CustomerPaymentVerdict.AmountRequired;
         }
 
         // A null selection and a choice without a way both end here.
@@ -327,7 +335,7 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
         {
             refusal = Localiser.Text(MoneyOwedStringKeys.ReceiveNoWay);
             Refresh();
-            return CustomerPaymentVerdict.Invalid;
+            return CustomerPaymentVerdict.AmountRequired;
         }
 
         // Busy is set before the await, so a second submit during the payment returns Invalid at
@@ -340,9 +348,9 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
             var draft = new CustomerPayment(
                 CustomerUid,
                 amount,
-                Method: way.Name,
+                MethodName: way.Name,
                 Reference: string.Empty,
-                PaidAt: null,
+                ReceivedAtUtc: null,
                 Note: note.Trim(),
                 AccountCode: way.AccountCode,
                 AccountUid: way.AccountUid);
@@ -351,26 +359,25 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
             var verdict = await services.Khata.Payments.Receive.InvokeAsync(actor, draft, cancellationToken);
 
             // Any guard refusal reports Unknown to the caller, whatever the reason. The wording
-            // shown still tells full-login, failure and no-permission apart.
-            if (verdict.Verdict is not GuardVerdict.Granted)
+            // shown still tells the licence lock and no-permission apart.
+            if (verdict.Verdict is not GuardVerdict.Executed)
             {
                 refusal = verdict.Verdict switch
                 {
-                    GuardVerdict.RequiresFullLogin => Localiser.Text(AccessStringKeys.LockedBackOffice),
-                    GuardVerdict.Failed => Localiser.Text(MoneyOwedStringKeys.Failed),
+                    GuardVerdict.LicenceLocked => Localiser.Text(AccessStringKeys.LockedBackOffice),
                     _ => Localiser.Text(MoneyOwedStringKeys.ReceiveNotPermitted),
                 };
-                return CustomerPaymentVerdict.Unknown;
+                return CustomerPaymentVerdict.UnknownCustomer;
             }
 
             // A result that was not performed is passed back unchanged, with its refusal shown in
             // the panel because refusalAtAmount was reset earlier.
-            if (verdict.Result.Verdict is not CustomerPaymentVerdict.Performed)
+            if (verdict.Result.Verdict is not CustomerPaymentVerdict.Recorded)
             {
                 refusal = Localiser.Text(verdict.Result.Verdict switch
                 {
-                    CustomerPaymentVerdict.Unknown => MoneyOwedStringKeys.ReceiveUnknownCustomer,
-                    CustomerPaymentVerdict.Invalid => MoneyOwedStringKeys.ReceiveAmountRequired,
+                    CustomerPaymentVerdict.UnknownCustomer => MoneyOwedStringKeys.ReceiveUnknownCustomer,
+                    CustomerPaymentVerdict.AmountRequired => MoneyOwedStringKeys.ReceiveAmountRequired,
                     _ => MoneyOwedStringKeys.Failed,
                 });
                 return verdict.Result.Verdict;
@@ -381,7 +388,7 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
             // the draft already cleared.
             Close();
             Completed?.Invoke(this, new OwedReceived(name, verdict.Result.Received));
-            return CustomerPaymentVerdict.Performed;
+            return CustomerPaymentVerdict.Recorded;
         }
         finally
         {
@@ -408,7 +415,7 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
     protected override void Resolve()
     {
         // CustomerName is empty until a customer is begun, so the title names no one before then.
-        Title = Localiser.Text(MoneyOwedStringKeys.ReceiveTitle, args: new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = CustomerName });
+        Title = Localiser.Text(MoneyOwedStringKeys.ReceiveTitle, arguments: new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = CustomerName });
         AmountLabel = Localiser.Text(MoneyOwedStringKeys.ReceiveAmount);
         HowLabel = Localiser.Text(MoneyOwedStringKeys.ReceiveHow);
         NoteLabel = Localiser.Text(MoneyOwedStringKeys.Note);
@@ -420,13 +427,13 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
         ArrivesLabel = Localiser.Text(MoneyOwedStringKeys.ReceiveArrives);
 
         // What the customer owes, only shown once open.
-        OwesSentence = IsOpen && now.Direction is BalanceDirection.Owed
-            ? Localiser.Text(MoneyOwedStringKeys.ReceiveOwes, args: new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = CustomerName, ["amount"] = Formatter.Amount(now.Amount) })
+        OwesSentence = IsOpen && now.Direction is LedgerDirection.CustomerOwes
+            ? Localiser.Text(MoneyOwedStringKeys.ReceiveOwes, arguments: new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = CustomerName, ["amount"] = Formatter.Amount(now.Amount) })
             : string.Empty;
 
         var readable = TryReadAmount(AmountText, out var received);
         SubmitLabel = readable
-            ? Localiser.Text(MoneyOwedStringKeys.ReceiveSubmitAmount, args: new Dictionary<string, string>(StringComparer.Ordinal) { ["amount"] = Formatter.Amount(received) })
+            ? Localiser.Text(MoneyOwedStringKeys.ReceiveSubmitAmount, arguments: new Dictionary<string, string>(StringComparer.Ordinal) { ["amount"] = Formatter.Amount(received) })
             : Localiser.Text(MoneyOwedStringKeys.ReceiveSubmit);
 
         if (IsOpen && readable)
@@ -476,8 +483,8 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
         // cases.
         var magnitude = now.Direction switch
         {
-            BalanceDirection.Owed => now.Amount,
-            BalanceDirection.Owes => -now.Amount,
+            LedgerDirection.CustomerOwes => now.Amount,
+            LedgerDirection.ShopOwes => -now.Amount,
             _ => Money.Zero(services.Currency),
         };
         // For example, owing 500 and receiving 200 leaves 300, which still owes. Holding 100 in
@@ -495,12 +502,12 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
         // overpays, which is the only case flagged as a warning.
         if (after.ScaledUnits > 0)
         {
-            return (Localiser.Text(MoneyOwedStringKeys.ReceiveStillOwes, args: values), false);
+            return (Localiser.Text(MoneyOwedStringKeys.ReceiveStillOwes, arguments: values), false);
         }
 
         return after.ScaledUnits is 0
-            ? (Localiser.Text(MoneyOwedStringKeys.ReceiveClears, args: values), false)
-            : (Localiser.Text(MoneyOwedStringKeys.ReceiveOverpays, args: values), true);
+            ? (Localiser.Text(MoneyOwedStringKeys.ReceiveClears, arguments: values), false)
+            : (Localiser.Text(MoneyOwedStringKeys.ReceiveOverpays, arguments: values), true);
     }
 
     private void Close()

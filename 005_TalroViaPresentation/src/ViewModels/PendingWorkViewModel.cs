@@ -98,8 +98,8 @@ public sealed class PendingWorkViewModel : LocalisedViewModel
     /// </summary>
     private static ResourceKey KeyFor(PendingWorkReason reason) => reason switch
     {
-        PendingWorkReason.NoAttempt => SettingsStringKeys.PendingReasonNotAttempted,
-        PendingWorkReason.EarliestRetryUtc => SettingsStringKeys.PendingReasonRetrying,
+        PendingWorkReason.NotYetAttempted => SettingsStringKeys.PendingReasonNotAttempted,
+        PendingWorkReason.Retrying => SettingsStringKeys.PendingReasonRetrying,
         _ => SettingsStringKeys.PendingReasonSetAside,
     };
 

@@ -53,8 +53,8 @@ public sealed class PickerListRow : INotifyPropertyChanged
     /// <inheritdoc cref="PickerOption.HasInitials"/>
     public bool HasInitials => option.HasInitials;
 
-    /// <inheritdoc cref="PickerOption.HasGlyph"/>
-    public bool HasGlyph => option.HasGlyph;
+    /// <summary>Whether the option shows a glyph rather than initials.</summary>
+    public bool HasGlyph => option.Glyph is not null;
 
     /// <inheritdoc cref="PickerOption.GlyphSymbol"/>
     public FluentIcons.Common.Symbol GlyphSymbol => option.GlyphSymbol;

@@ -42,9 +42,9 @@ public static class ProductBatchSlice
                     new ExpiryListRequest
                     {
                         ProductUid = productUid,
-                        Filter = ExpiryListFilter.Everything,
+                        Filter = ExpiryListFilter.All,
                         // Soonest first.
-                        Order = ExpiryListOrder.Soonest,
+                        Order = ExpiryListOrder.ByExpiry,
                         PageSize = PageSize,
                     },
                     cancellationToken)
@@ -120,21 +120,22 @@ public static class ProductBatchSlice
             var (status, tone) = Status(row, localiser, formatter);
 
             shown.Add(new ProductSliceRow(
-                Primary: numbered ? row.BatchNo : expires,
-                Secondary: numbered ? expires : row.LocationName,
+                Key: numbered ? row.BatchNo : expires,
+                Second: numbered ? expires : row.LocationName,
                 Quantity: formatter.Quantity(row.Quantity),
                 Status: status,
-                StatusTone: tone,
+                Tone: tone,
                 Note: ReferenceEquals(row, nextRisk) ? localiser.Text(ProductsPageStringKeys.SliceSoldFirst) : string.Empty,
-                NavigatesToBatchesOf: row.BatchUid));
+                BatchUid: row.BatchUid,
+                SerialUid: null));
         }
 
         return new ProductStockSlice(
             Kind: numbered ? ProductSliceKind.Batch : ProductSliceKind.Expiry,
-            Frame: arithmetic,
+            Arithmetic: arithmetic,
             Rows: shown,
-            HasRisk: !expired.IsZero,
-            Serials: null);
+            HasExpired: !expired.IsZero,
+            SerialRows: null);
     }
 
     /// <summary>

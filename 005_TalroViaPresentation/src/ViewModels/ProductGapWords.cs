@@ -38,7 +38,7 @@ public static class ProductGapWords
             parts.Add(localiser.Text(ProductGapStringKeys.GapCategory));
         }
 
-        if (gaps.HasFlag(ProductGaps.Tax))
+        if (gaps.HasFlag(ProductGaps.SalesTax))
         {
             parts.Add(localiser.Text(ProductGapStringKeys.GapTax));
         }

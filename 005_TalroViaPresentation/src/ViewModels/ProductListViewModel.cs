@@ -202,7 +202,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         packLabels = PackStockLabels.Plain(formatter);
         // The page's two keys are focusing the search and creating a product. Their labels are
         // read in Resolve.
-        PageKeys = new PageKeys(localiser, "products", [SalesCommand.FocusProductsSearch, SalesCommand.NewProduct]);
+        PageKeys = new PageKeys(localiser, "products", [SalesCommand.PageFind, SalesCommand.PageNew]);
         // Resolve runs once here so every label and choice exists before the first load.
         Resolve();
     }
@@ -976,7 +976,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
     {
         categoryUid = null;
         brandUid = null;
-        stock = ProductStockFilter.All;
+        stock = ProductStockFilter.Any;
         pageIndex = 0;
         // Clearing keeps the worklist and the search. Only the category, brand and stock filters
         // are reset.
@@ -1126,7 +1126,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
     public string ExportFormatName(TableExportFormat format) => format switch
     {
         TableExportFormat.Pdf => TableChrome.ExportPdf,
-        TableExportFormat.Excel => TableChrome.ExportExcel,
+        TableExportFormat.Xlsx => TableChrome.ExportExcel,
         _ => TableChrome.ExportCsv,
     };
 
@@ -1161,7 +1161,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
     /// The filter panel stays open whenever a filter is in force, even if the user toggled it
     /// closed.
     /// </summary>
-    public bool IsFiltersOpen => filtersOpen || categoryUid is not null || brandUid is not null || stock != ProductStockFilter.All;
+    public bool IsFiltersOpen => filtersOpen || categoryUid is not null || brandUid is not null || stock != ProductStockFilter.Any;
 
     public ProductFilterChoice? SelectedCategory
     {
@@ -1349,8 +1349,8 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         SearchPlaceholder = Localiser.Text(ProductsPageStringKeys.SearchPlaceholder);
         SearchName = Localiser.Text(ProductsPageStringKeys.SearchName);
         SearchClearLabel = Localiser.Text(StockOnHandStringKeys.SearchClear);
-        FindKey = PageKeys.Label(SalesCommand.FocusProductsSearch);
-        NewKey = PageKeys.Label(SalesCommand.NewProduct);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
         FiltersLabel = Localiser.Text(ProductsPageStringKeys.Filters);
         NewLabel = Localiser.Text(ProductsPageStringKeys.NewProduct);
         Notify(nameof(PrintLabelsLabel));
@@ -1554,7 +1554,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
 
             List<ProductStockChoice> stocks =
             [
-                new ProductStockChoice(ProductStockFilter.All, Localiser.Text(ProductsPageStringKeys.StockAny)),
+                new ProductStockChoice(ProductStockFilter.Any, Localiser.Text(ProductsPageStringKeys.StockAny)),
                 new ProductStockChoice(ProductStockFilter.InStock, Localiser.Text(ProductsPageStringKeys.StockInStock)),
             ];
             // The Low stock state is offered only in editions that track low stock. The other
@@ -1594,7 +1594,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             [
                 new ProductShowChoice(ProductListShow.Grouped, Localiser.Text(ProductsPageStringKeys.ShowGrouped)),
                 new ProductShowChoice(ProductListShow.AllRows, Localiser.Text(ProductsPageStringKeys.ShowAllRows)),
-                new ProductShowChoice(ProductListShow.MainOnly, Localiser.Text(ProductsPageStringKeys.ShowMainOnly)),
+                new ProductShowChoice(ProductListShow.MainProductsOnly, Localiser.Text(ProductsPageStringKeys.ShowMainOnly)),
             ];
             Refill(ShowChoices, choices);
             // The show in force must be one of the three choices built here, or First finds no
@@ -1640,7 +1640,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         bool grouped = false;
         foreach (ProductListRow row in page.Rows)
         {
-            if (row.Kind == ProductListRowKind.ShowAll)
+            if (row.Kind == ProductListRowKind.ShowAllOptions)
             {
                 built.Add(ShowAllLink(row, nothing));
 
@@ -1708,7 +1708,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             BrarivanTableRowGroup group = underParent
                 ? BrarivanTableRowGroup.Member
                 : parentsShown.Contains(row.ProductUid) || row.Family == ProductListFamily.Expanded
-                    ? BrarivanTableRowGroup.Parent
+                    ? BrarivanTableRowGroup.Head
                     : BrarivanTableRowGroup.None;
             string familyLabel = row.Family == ProductListFamily.None
                 ? string.Empty
@@ -1763,7 +1763,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             name = ViewModels.SearchText.Join(
                 row.Words.Select(word => ViewModels.SearchText.Of(
                     word,
-                    found.Fields.FirstOrDefault(each => each.Field == HighlightField.Variant && string.Equals(each.Text, word, StringComparison.Ordinal))?.Spans)),
+                    found.Fields.FirstOrDefault(each => each.Field == HighlightField.Options && string.Equals(each.Text, word, StringComparison.Ordinal))?.Spans)),
                 variantSeparator);
         }
         else if (found.Name is { } named && string.Equals(named.Text, shownName, StringComparison.Ordinal))
@@ -1815,7 +1815,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         HighlightField.Brand => FindProductStringKeys.LabelBrand,
         HighlightField.Category => FindProductStringKeys.LabelCategory,
         HighlightField.GenericName => FindProductStringKeys.LabelGenericName,
-        HighlightField.Salt => FindProductStringKeys.LabelSalt,
+        HighlightField.SaltComposition => FindProductStringKeys.LabelSalt,
         HighlightField.Tag => FindProductStringKeys.LabelTag,
         HighlightField.Barcode => FindProductStringKeys.LabelBarcode,
         _ => FindProductStringKeys.LabelCloseMatch,
@@ -1826,7 +1826,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         HighlightField.Brand => FindProductStringKeys.FoundByBrand,
         HighlightField.Category => FindProductStringKeys.FoundByCategory,
         HighlightField.GenericName => FindProductStringKeys.FoundByGenericName,
-        HighlightField.Salt => FindProductStringKeys.FoundBySalt,
+        HighlightField.SaltComposition => FindProductStringKeys.FoundBySalt,
         HighlightField.Tag => FindProductStringKeys.FoundByTag,
         HighlightField.Barcode => FindProductStringKeys.FoundByBarcode,
         _ => FindProductStringKeys.FoundByCloseMatch,
@@ -1930,7 +1930,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
             parts.Add(brand.Name);
         }
 
-        if (stock != ProductStockFilter.All && selectedStock is { } stockChoice)
+        if (stock != ProductStockFilter.Any && selectedStock is { } stockChoice)
         {
             parts.Add(stockChoice.Name);
         }

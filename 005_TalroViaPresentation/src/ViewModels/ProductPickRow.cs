@@ -111,7 +111,7 @@ public sealed class ProductPickerWords
         {
             // Only Low and OutOfStock add a warning. Any other condition adds nothing to the
             // detail line.
-            if (condition == StockCondition.Low)
+            if (condition == StockCondition.LowStock)
                 parts.Add(localiser.Text(SalesEntryStringKeys.ResultLowStock));
             else if (condition == StockCondition.OutOfStock)
                 parts.Add(localiser.Text(SalesEntryStringKeys.ResultOutOfStock));

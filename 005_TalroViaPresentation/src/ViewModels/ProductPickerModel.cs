@@ -761,7 +761,7 @@ public sealed class ProductPickerModel : INotifyPropertyChanged
         for (int i = 0; i < marking; i++)
         {
             ProductPickRow row = rows[i];
-            if (row.Kind != ProductPickRowKind.Pick)
+            if (row.Kind != ProductPickRowKind.Product)
             {
                 continue;
             }
@@ -774,7 +774,7 @@ public sealed class ProductPickerModel : INotifyPropertyChanged
                 // A variant joins a family either directly under a parent with that name, or under
                 // a sibling already marked as part of the family, so a run of variants chains down
                 // from one parent.
-                underFamily = above.Kind == ProductPickRowKind.Pick
+                underFamily = above.Kind == ProductPickRowKind.Product
                     && (above.Pick.HasVariants && string.Equals(above.Pick.Name, pick.ParentName, StringComparison.Ordinal)
                         || above.IsUnderFamily && string.Equals(above.Pick.ParentName, pick.ParentName, StringComparison.Ordinal));
             }

@@ -13,7 +13,7 @@ namespace TalroVia.Presentation.ViewModels;
 public readonly record struct ExpiryActionChoiceViewModel(ExpiryAction Action, string Name)
 {
     /// <summary>The stored value for <see cref="Action"/>, clamping anything undefined to warn-only.</summary>
-    public ExpiryAction StoredAction => Enum.IsDefined(Action) ? Action : ExpiryAction.WarnOnly;
+    public ExpiryAction StoredAction => Enum.IsDefined(Action) ? Action : ExpiryAction.WarnAndAllow;
 }
 
 /// <summary>

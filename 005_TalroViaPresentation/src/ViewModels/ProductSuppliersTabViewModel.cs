@@ -222,6 +222,20 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
 
     public bool CanCreateSupplier => canCreateSupplier;
 
+    /// <summary>Whether the supplier picked in the add box can be added: one is picked, it is not on the list yet,
+    /// and the list may be edited.</summary>
+    public bool CanAddChosen => canEdit && chosen.Uid is Guid uid && !Rows.Any(row => row.SupplierUid == uid);
+
+    /// <summary>The key an agreed-cost box stands for when the list is compared with what is saved: its scaled
+    /// units in invariant form when the text reads as money, otherwise the trimmed text, so "5" and "5.00" match.</summary>
+    private string AgreedKey(string text)
+    {
+        string trimmed = text.Trim();
+        return trimmed.Length > 0 && NumericInput.TryParseAmount(trimmed, Formatter.Profile, Formatter.Profile.Currency, out Money money)
+            ? money.ScaledUnits.ToString(CultureInfo.InvariantCulture)
+            : trimmed;
+    }
+
     /// <summary>
     /// Wires the no-match action (V1.5 A8.7): &quot;New supplier &apos;X&apos;&quot; (the
     /// create right; picking it opens the one dialog) then the link right.
@@ -517,7 +531,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
 
         // Unchanged is treated as success with no toast, because the domain found nothing to
         // apply. Every other unapplied verdict keeps the edits.
-        if (!result.Applied && result.Verdict != ProductSupplierVerdict.Unchanged)
+        if (!result.Applied && result.Verdict != ProductSupplierVerdict.NothingToDo)
         {
             // Any other refusal (a supplier taken mid-edit) shows its own
             // line under the base copy; the product waits for the next save.
@@ -748,7 +762,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
             && each.RootFactor == quoted.RootFactor
             && each.PackUid == quoted.PackUid)
             ?? units.FirstOrDefault(each => cost.Quoted is null && each.RootFactor == 1 && each.PackUid is null)
-            ?? (units.Count > 0 ? units[0] : new CostUnitChoice(string.Empty, 1));
+            ?? (units.Count > 0 ? units[0] : new CostUnitChoice(string.Empty, 1, null));
         // The amount is scaled to the chosen unit's root factor. For example, a base cost of 0.50
         // shown in a unit with factor 12 reads 6.00.
         var amount = cost.CostFor(unit.RootFactor);
@@ -794,7 +808,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
             {
                 // A new link always starts unpreferred. A star set on it is sent as a separate
                 // SetPreferredSupplier right after.
-                changes.Add(new LinkSupplier(row.SupplierUid, code, IsPreferred: false));
+                changes.Add(new LinkSupplier(row.SupplierUid, code, MakePreferred: false));
             }
             else if (row.Read.SupplierCode != code)
             {
@@ -823,6 +837,40 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
             changes.Add(new ClearPreferredSupplier());
         }
 
+        return true;
+    }
+
+    /// <summary>
+    /// Adds the agreed-cost change one row's box asks for: a cleared box ends a held cost, a different amount or
+    /// unit sets a new one. False, with the refusal said, when the box does not read as a cost.
+    /// </summary>
+    private bool TryCostChange(ProductSupplierRowViewModel row, List<ProductSupplierChange> changes)
+    {
+        string typed = row.AgreedText.Trim();
+        AgreedCost? held = row.Read?.Agreed;
+        if (typed.Length == 0)
+        {
+            if (held is not null)
+            {
+                changes.Add(new EndAgreedCost(row.SupplierUid));
+            }
+
+            return true;
+        }
+
+        if (!NumericInput.TryParseAmount(typed, Formatter.Profile, Formatter.Profile.Currency, out Money amount) || amount.IsNegative)
+        {
+            notifier.Warning(Localiser.Text(ProductSuppliersStringKeys.RefusedCostInvalid));
+            return false;
+        }
+
+        CostUnitChoice unit = row.SelectedUnit ?? new CostUnitChoice(string.Empty, 1, null);
+        if (held is not null && SameUnit(held, unit) && held.CostFor(unit.RootFactor) == amount)
+        {
+            return true;
+        }
+
+        changes.Add(new SetAgreedCost(row.SupplierUid, amount, unit.RootFactor, unit.PackUid));
         return true;
     }
 
@@ -856,7 +904,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
                     ["product"] = ProductNameOf(outcome.ConflictProductUid),
                     ["supplier"] = supplier,
                 }),
-            ProductSupplierVerdict.NotPermitted
+            ProductSupplierVerdict.CostNotPermitted
                 => Localiser.Text(ProductSuppliersStringKeys.RefusedCostNotPermitted),
             ProductSupplierVerdict.CostInvalid
                 => Localiser.Text(ProductSuppliersStringKeys.RefusedCostInvalid),

@@ -384,7 +384,7 @@ public sealed partial class ProductsDashboardViewModel : LocalisedViewModel, IKe
         SoldLabel = applied.Preset switch
         {
             ReportPreset.Today => Words["sold_today"],
-            ReportPreset.Month => Words["sold_month"],
+            ReportPreset.ThisMonth => Words["sold_month"],
             _ => Words["sold_period"],
         };
         SoldText = formatter.Count(sales.SoldCount);

@@ -60,10 +60,8 @@ public sealed class ProductsPageViewModel : LocalisedViewModel, IKeyboardScreen,
 
         PageKeys = new PageKeys(localiser, "products", new[]
         {
-            SalesCommand.ProductsSave,
-            SalesCommand.ProductsNew,
-            SalesCommand.ProductsCancel,
-            SalesCommand.ProductsSyncNow,
+            SalesCommand.PageSave,
+            SalesCommand.PageNew,
         });
 
         // This fills the title and keys once now, since the base only calls Resolve again on later

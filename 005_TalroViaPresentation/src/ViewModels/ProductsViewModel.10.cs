@@ -231,7 +231,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
                 }
 
                 // An Unchanged verdict is accepted but not counted.
-                if (changed.Result.Verdict == PackLevelVerdict.Saved)
+                if (changed.Result.Verdict == PackLevelVerdict.Applied)
                 {
                     Counted(row);
                 }
@@ -292,7 +292,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
                 return Leftovers(rows, workDone, failed, uids);
             }
 
-            if (outcome.Result.Verdict == PackLevelVerdict.Saved)
+            if (outcome.Result.Verdict == PackLevelVerdict.Applied)
             {
                 Counted(row);
             }
@@ -307,7 +307,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         // Unchanged counts as accepted, so a call that finds nothing to change does not stop the
         // save.
         return outcome.Verdict == GuardVerdict.Executed
-            && (outcome.Result.Verdict == PackLevelVerdict.Saved || outcome.Result.Verdict == PackLevelVerdict.Unchanged);
+            && (outcome.Result.Verdict == PackLevelVerdict.Applied || outcome.Result.Verdict == PackLevelVerdict.NoChange);
     }
 
     /// <summary>A row's holds count: what a pack is worth in the unit it holds, read from its text.</summary>
@@ -412,20 +412,20 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         ResourceKey key = outcome.Result.Verdict switch
         {
             PackLevelVerdict.UnknownProduct => ProductsPageStringKeys.PackVerdictUnknownProduct,
-            PackLevelVerdict.CannotHavePacks => ProductsPageStringKeys.PackVerdictCannotHavePacks,
+            PackLevelVerdict.ProductCannotHavePacks => ProductsPageStringKeys.PackVerdictCannotHavePacks,
             PackLevelVerdict.UnknownUnit => ProductsPageStringKeys.PackVerdictUnknownUnit,
             PackLevelVerdict.UnitIsTheBase => ProductsPageStringKeys.PackVerdictUnitIsTheBase,
             PackLevelVerdict.UnitAlreadyAPack => ProductsPageStringKeys.PackVerdictUnitAlreadyAPack,
-            PackLevelVerdict.NotWhole => ProductsPageStringKeys.PackHoldsNotWhole,
-            PackLevelVerdict.OutOfRange => ProductsPageStringKeys.PackVerdictOutOfRange,
-            PackLevelVerdict.FactorHeld => ProductsPageStringKeys.PackVerdictFactorHeld,
+            PackLevelVerdict.FactorNotWhole => ProductsPageStringKeys.PackHoldsNotWhole,
+            PackLevelVerdict.FactorOutOfRange => ProductsPageStringKeys.PackVerdictOutOfRange,
+            PackLevelVerdict.FactorAlreadyHeld => ProductsPageStringKeys.PackVerdictFactorHeld,
             PackLevelVerdict.PriceMissing => ProductsPageStringKeys.PackPriceMissing,
             PackLevelVerdict.PriceNegative => ProductsPageStringKeys.PackVerdictPriceNegative,
             PackLevelVerdict.PriceAboveMrp => ProductsPageStringKeys.PackVerdictPriceAboveMrp,
             PackLevelVerdict.PriceBelowMinimum =>
                 ProductsPageStringKeys.PackVerdictPriceBelowMinimumPlain,
-            PackLevelVerdict.FactorUnknown => ProductsPageStringKeys.PackHoldsChoose,
-            PackLevelVerdict.InUse => ProductsPageStringKeys.PackVerdictInUse,
+            PackLevelVerdict.HoldsNotFound => ProductsPageStringKeys.PackHoldsChoose,
+            PackLevelVerdict.PackInUse => ProductsPageStringKeys.PackVerdictInUse,
             PackLevelVerdict.UnknownPack => ProductsPageStringKeys.PackVerdictUnknownPack,
             PackLevelVerdict.PackArchived => ProductsPageStringKeys.PackVerdictArchived,
             PackLevelVerdict.CostNotPermitted => ProductsPageStringKeys.PackVerdictCostNotPermitted,
@@ -445,12 +445,12 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
 
         return outcome.Result.Verdict switch
         {
-            CatalogEditVerdict.BarcodeBelongsToOtherProduct => Localiser.Text(
+            CatalogEditVerdict.BarcodeTaken => Localiser.Text(
                 ProductsStringKeys.RefusedBarcodeTaken,
                 new Dictionary<string, string> { ["product"] = outcome.Result.ConflictingProductName }),
-            CatalogEditVerdict.BarcodeUnencodableSymbology =>
+            CatalogEditVerdict.BarcodeUnencodable =>
                 Localiser.Text(ProductsStringKeys.RefusedBarcodeUnencodable),
-            CatalogEditVerdict.PackArchived or CatalogEditVerdict.UnknownPack => Localiser.Text(ProductsPageStringKeys.PackVerdictArchived,
+            CatalogEditVerdict.PackArchived or CatalogEditVerdict.PackNotFound => Localiser.Text(ProductsPageStringKeys.PackVerdictArchived,
                 new Dictionary<string, string> { ["pack"] = string.Empty }),
             _ => Localiser.Text(ProductsPageStringKeys.PackBarcodeUnknown),
         };

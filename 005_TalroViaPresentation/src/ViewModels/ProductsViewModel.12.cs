@@ -1,7 +1,6 @@
 using TalroVia.Application.Network;
 using TalroVia.Application.Settings;
 using TalroVia.Domain.Catalog;
-using Brand = TalroVia.Domain.Catalog.Brand;
 using TalroVia.Domain.Procurement;
 
 namespace TalroVia.Presentation.ViewModels;
@@ -15,7 +14,7 @@ internal sealed record ProductsReferences(
     Guid? DefaultLocation,
     IReadOnlyList<UnitDefinition> Units,
     IReadOnlyList<Category> Categories,
-    IReadOnlyList<Brand> Brands,
+    IReadOnlyList<TalroVia.Domain.Catalog.Brand> Brands,
     IReadOnlyList<Location> Locations,
     IReadOnlyList<Supplier> Suppliers)
 {

@@ -807,16 +807,13 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         // fields share one InlineCreateField type but write to different stores.
         NewCategory = new InlineCreateField(CreateCategoryInlineAsync);
         NewBrand = new InlineCreateField(CreateBrandInlineAsync);
-        // The function keys offered depend on the edition. The mark-defective key is added only
-        // when the Pharmacy feature is present; otherwise only save and cancel are registered for
-        // the "products" page.
+        // The "products" page answers save and the variants fill-down; the shipped profile has no
+        // page key for cancel or mark-defective.
         PageKeys = new PageKeys(
             localiser,
             "products",
-            EditionFeatures.Has(Feature.Pharmacy)
-                ? new[] { SalesCommand.FunctionKeySave, SalesCommand.FunctionKeyCancel,
-                          SalesCommand.FunctionKeyMarkDefective }
-                : new[] { SalesCommand.FunctionKeySave, SalesCommand.FunctionKeyCancel });
+            SalesCommand.PageSave,
+            SalesCommand.VariantsFillDown);
         // The tags editor and Resolve run last, after every store, collection and delegate above
         // has been assigned, so anything they read is already in place.
         TagsEditor = CreateTagsEditor();

@@ -158,7 +158,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         // Lot and expiry are set only where the tracking toggles apply: a stock item that is not a
         // parent and not serial tracked.
         if (!OffersBatchTracking || !ShowsTrackingToggles || openedIsParent || SerialTracked
-            || ChosenKind != ProductType.StockItem)
+            || ChosenKind != ProductType.Stocked)
         {
             return;
         }
@@ -264,7 +264,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
                 return PacksUnavailable.Parent;
             }
 
-            if (ChosenKind != ProductType.StockItem)
+            if (ChosenKind != ProductType.Stocked)
             {
                 return PacksUnavailable.NotStocked;
             }

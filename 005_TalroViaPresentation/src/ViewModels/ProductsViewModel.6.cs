@@ -184,7 +184,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         {
             return code;
         }
-        if (definition.Class != UnitClass.Piece)
+        if (definition.Class != UnitClass.Countable)
         {
             return definition.Abbreviation.Length > 0 ? definition.Abbreviation : definition.Name;
         }

@@ -7,7 +7,7 @@ using TalroVia.Core.Quantities;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Finance;
 using GuardedPurchaseOutcome = TalroVia.Application.Security.GuardedOutcome<
-    TalroVia.Application.Procurement.ReceiveGoodsOutcome>;
+    TalroVia.Domain.Procurement.GoodsReceiptOutcome>;
 
 namespace TalroVia.Presentation.ViewModels;
 
@@ -35,7 +35,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             // check the inner verdict as well as the guard verdict.
             return new GuardedOutcome<CatalogEditOutcome>(
                 GuardVerdict.Executed,
-                new CatalogEditOutcome(CatalogEditVerdict.NotFound, uid, default, string.Empty, default, default, string.Empty),
+                new CatalogEditOutcome(CatalogEditVerdict.UnknownProduct, uid, default, string.Empty, default, default, string.Empty),
                 Permissions.ProductEdit,
                 PermissionLimit.Unbounded,
                 0);

@@ -112,10 +112,10 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         if(warrantyCovers is null)
         {
             lastGuardVerdict = GuardVerdict.Executed;
-            lastVerdict = CatalogEditVerdict.CoverUnreadable;
+            lastVerdict = CatalogEditVerdict.WarrantyCoverInvalid;
             SelectTabOwningTheRefusal();
             Refresh();
-            return CatalogEditVerdict.CoverUnreadable;
+            return CatalogEditVerdict.WarrantyCoverInvalid;
         }
 
         Money price = Money.FromDecimal(amount, currency);
@@ -138,10 +138,10 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         if(floor is not null && price.ScaledUnits < floor.Value.ScaledUnits)
         {
             lastGuardVerdict = GuardVerdict.Executed;
-            lastVerdict = CatalogEditVerdict.PriceBelowPackFloor;
+            lastVerdict = CatalogEditVerdict.PriceBelowMinimum;
             SelectTabOwningTheRefusal();
             Refresh();
-            return CatalogEditVerdict.PriceBelowPackFloor;
+            return CatalogEditVerdict.PriceBelowMinimum;
         }
 
         // Tax is resolved last among the checks because it is the only one that awaits. A bad
@@ -150,10 +150,10 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         if(group.Refusal != TaxRefusal.None)
         {
             lastGuardVerdict = GuardVerdict.Executed;
-            lastVerdict = CatalogEditVerdict.TaxGroupUnreadable;
+            lastVerdict = CatalogEditVerdict.UnknownClassification;
             SelectTabOwningTheRefusal();
             Refresh();
-            return CatalogEditVerdict.TaxGroupUnreadable;
+            return CatalogEditVerdict.UnknownClassification;
         }
 
         UserActor actor = actors.BeginActionAs();
@@ -191,7 +191,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
             }, cancellationToken);
 
         Record(outcome);
-        if(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Succeeded)
+        if(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
         {
             lastAction = ProductsAction.Saved;
             medicineReminder = MedicineReminderText();

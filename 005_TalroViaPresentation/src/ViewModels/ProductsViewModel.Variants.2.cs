@@ -446,7 +446,7 @@ public sealed partial class ProductsViewModel
 	/// </summary>
 	public bool SplitsStock => ShowsVariants && editing is { } uid && existingVariantKeys.Count == 0
 		&& held is { } onHand && onHand.Quantity.ToDecimal() > 0
-		&& !BatchTracked && !ExpiryTracked && serialCapture == SerialCaptureMode.None
+		&& !BatchTracked && !ExpiryTracked && serialCapture == SerialCaptureMode.Off
 		&& ProductUnit() is { IsBase: true };
 
 	public bool HasStockSplitLine => StockSplitLine.Length > 0;

@@ -106,7 +106,7 @@ public sealed partial class ProductsViewModel
         var describe = DescribeOutcome(outcome.Result);
         // Saved and NothingChanged both count as success for the notice; SkuTaken, StockMoved and
         // the rest are shown as warnings.
-        var done = outcome.Result.Verdict is CatalogEditVerdict.Saved or CatalogEditVerdict.NothingChanged;
+        var done = outcome.Result.Verdict is CatalogEditVerdict.Applied or CatalogEditVerdict.NoChange;
         if (done)
         {
             notifier.Info(describe);
@@ -118,7 +118,7 @@ public sealed partial class ProductsViewModel
 
         // Only a save changes the grid, the locks and the known keys; NothingChanged leaves them
         // as they were.
-        if (outcome.Result.Verdict == CatalogEditVerdict.Saved)
+        if (outcome.Result.Verdict == CatalogEditVerdict.Applied)
         {
             // New rows are started at the levels typed on the Variants tab, keyed by combination;
             // without new rows a plain reload is enough.
@@ -262,8 +262,8 @@ public sealed partial class ProductsViewModel
             var starter = await GenerateVariantsForAsync(parentUid, cancellationToken);
             // Joined with |= so a grid save that failed earlier stays marked failed even when
             // generation succeeds.
-            stagedVariantsFailed |= starter != CatalogEditVerdict.Saved
-                && starter != CatalogEditVerdict.NothingChanged;
+            stagedVariantsFailed |= starter != CatalogEditVerdict.Applied
+                && starter != CatalogEditVerdict.NoChange;
         }
 
         // And the staged barcodes after those: they may belong to a variant
@@ -324,7 +324,7 @@ public sealed partial class ProductsViewModel
     /// </summary>
     public string NewAttributeAction => CanMakeVariantVocabulary ? VariantWords.NewAttribute : string.Empty;
 
-    public string VariantsFillDownKey => PageKeys.Label(SalesCommand.FillDown);
+    public string VariantsFillDownKey => PageKeys.Label(SalesCommand.VariantsFillDown);
 
     public bool CanManageOptionsHere => HasShopAttributes && CanManageOptions;
 
@@ -572,7 +572,7 @@ public sealed partial class ProductsViewModel
                 return new VariantMade(null, Array.Empty<ProductAttributeValue>(), Array.Empty<string>(), Refused: true);
             }
 
-            if (outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 saved = new ProductAttribute
                 {

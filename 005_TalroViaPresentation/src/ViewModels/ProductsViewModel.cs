@@ -505,7 +505,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         {
             lastAction = ProductsAction.LevelsSaved;
             lastGuardVerdict = GuardVerdict.Executed;
-            lastVerdict = CatalogEditVerdict.Saved;
+            lastVerdict = CatalogEditVerdict.Applied;
         }
 
         Refresh();
@@ -604,7 +604,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         // A missing location, a non-stock product or a product without a base unit has nothing to
         // save, which counts as success.
         if (StockLocation.Uid is not { } storeUid
-            || products.Find(productUid) is not { Type: ProductType.Stock } product
+            || products.Find(productUid) is not { Type: ProductType.Stocked } product
             || BaseUnitOf(product) is not { } unit)
         {
             return true;
@@ -817,7 +817,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         reorderUnitRefusal = string.Empty;
         if (editing is not { } productUid
             || packLevels is null
-            || products.Find(productUid) is not { Type: ProductType.Stock, SerialCaptureMode: SerialCaptureMode.None } product
+            || products.Find(productUid) is not { Type: ProductType.Stocked, SerialCaptureMode: SerialCaptureMode.Off } product
             || ProductUnitOf(product) is not { } own)
         {
             // Adding has no row to vary; a product whose unit cannot be

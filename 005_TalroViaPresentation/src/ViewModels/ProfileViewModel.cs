@@ -361,7 +361,7 @@ public sealed partial class ProfileViewModel : LocalisedViewModel, IPageLifecycl
             actors.BeginActionAs(),
             newPassword.AsMemory(),
             cancellationToken).ConfigureAwait(true);
-        if (outcome.Verdict == UserAdministrationVerdict.Changed)
+        if (outcome.Verdict == UserAdministrationVerdict.Accepted)
         {
             // Both drafts are cleared only on a change. On a refusal they stay so the person can
             // adjust them.
@@ -379,7 +379,7 @@ public sealed partial class ProfileViewModel : LocalisedViewModel, IPageLifecycl
         // Reloading after the save updates credential presence and which cards render. The status
         // set above survives because it is not the load-failure line.
         await LoadAsync(cancellationToken).ConfigureAwait(true);
-        return outcome.Verdict == UserAdministrationVerdict.Changed;
+        return outcome.Verdict == UserAdministrationVerdict.Accepted;
     }
 
     /// <summary>
@@ -403,7 +403,7 @@ public sealed partial class ProfileViewModel : LocalisedViewModel, IPageLifecycl
             actor.UserUid,
             newPin.AsMemory(),
             cancellationToken).ConfigureAwait(true);
-        if (outcome.Verdict == UserAdministrationVerdict.Changed)
+        if (outcome.Verdict == UserAdministrationVerdict.Accepted)
         {
             newPin = string.Empty;
             confirmPin = string.Empty;
@@ -415,7 +415,7 @@ public sealed partial class ProfileViewModel : LocalisedViewModel, IPageLifecycl
         }
 
         await LoadAsync(cancellationToken).ConfigureAwait(true);
-        return outcome.Verdict == UserAdministrationVerdict.Changed;
+        return outcome.Verdict == UserAdministrationVerdict.Accepted;
     }
 
     /// <summary>
@@ -489,15 +489,15 @@ public sealed partial class ProfileViewModel : LocalisedViewModel, IPageLifecycl
         // the shared refusal mapping.
         status = outcome.Verdict switch
         {
-            UserAdministrationVerdict.Changed => ProfileStringKeys.SignInMethodSaved,
-            UserAdministrationVerdict.PinDefaultRequiresPinCredential => ProfileStringKeys.PinDefaultNeedsPin,
-            UserAdministrationVerdict.PinDefaultRequiresPasswordCredential => ProfileStringKeys.PinDefaultNeedsPassword,
+            UserAdministrationVerdict.Accepted => ProfileStringKeys.SignInMethodSaved,
+            UserAdministrationVerdict.PinRequired => ProfileStringKeys.PinDefaultNeedsPin,
+            UserAdministrationVerdict.PasswordRequired => ProfileStringKeys.PinDefaultNeedsPassword,
             _ => RefusalFor(outcome),
         };
         // Reloading picks up the persisted toggle and credential state. The status just set is
         // kept for the same reason as after a password save.
         await LoadAsync(cancellationToken).ConfigureAwait(true);
-        return outcome.Verdict == UserAdministrationVerdict.Changed;
+        return outcome.Verdict == UserAdministrationVerdict.Accepted;
     }
 
     /// <inheritdoc />
@@ -533,7 +533,7 @@ public sealed partial class ProfileViewModel : LocalisedViewModel, IPageLifecycl
     private static ResourceKey RefusalFor(UserAdministrationOutcome outcome) =>
         outcome switch
         {
-            { Verdict: UserAdministrationVerdict.ChangeOnMasterPc } => ProfileStringKeys.ChangeOnMasterPc,
+            { Verdict: UserAdministrationVerdict.NotCoordinator } => ProfileStringKeys.ChangeOnMasterPc,
             { CredentialVerdict: CredentialVerdict.RejectedTooShort } => ProfileStringKeys.PasswordTooShort,
             { CredentialVerdict: CredentialVerdict.RejectedReusedPassword } => ProfileStringKeys.PasswordReused,
             { CredentialVerdict: CredentialVerdict.RejectedWrongFormat } => ProfileStringKeys.PinWrongLength,
@@ -548,7 +548,7 @@ public sealed partial class ProfileViewModel : LocalisedViewModel, IPageLifecycl
     /// <see cref="RefusalFor"/>.
     /// </summary>
     private static ResourceKey OwnCredentialRefusalFor(UserAdministrationOutcome outcome) =>
-        outcome.Verdict == UserAdministrationVerdict.Unauthorized
+        outcome.Verdict == UserAdministrationVerdict.PermissionDenied
             ? ProfileStringKeys.AskOwner
             : RefusalFor(outcome);
 

@@ -35,19 +35,19 @@ public sealed class PurchaseBillListRowViewModel
         IsLate = source.DaysOverdue > 0 && source.Status == BillStatus.Overdue;
         Total = formatter.AmountPlain(source.Total);
         // Paid and void bills show the zero wording whatever Outstanding holds.
-        Owed = source.Status is BillStatus.Paid or BillStatus.Void
+        Owed = source.Status is BillStatus.Paid or BillStatus.Voided
             ? localiser.Text(PurchaseBillsStringKeys.Zero)
             : formatter.AmountPlain(source.Outstanding);
         (StatusText, StatusTone) = PurchaseBillWords.Status(source.Status, localiser);
         // The part payment made so far, for a bill paid in part or overdue.
-        PaidLine = source.Status is BillStatus.PartPaid or BillStatus.Overdue && source.Paid.ScaledUnits > 0
+        PaidLine = source.Status is BillStatus.PartiallyPaid or BillStatus.Overdue && source.Paid.ScaledUnits > 0
             ? localiser.Text(PurchaseBillsStringKeys.RowPaid, new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["amount"] = formatter.Amount(source.Paid),
             })
             : string.Empty;
         // A void bill is drawn struck through, as well as in the danger tone from its status.
-        IsStruck = source.Status == BillStatus.Void;
+        IsStruck = source.Status == BillStatus.Voided;
     }
 
     public Guid Uid { get; }

@@ -14,10 +14,10 @@ internal static class PurchaseBillWords
     /// <summary>what one bill reads as, to be told; the tone it is drawn in.</summary>
     internal static (string Text, StatusTone Tone) Status(BillStatus status, ILocaliser localiser) => status switch
     {
-        BillStatus.Void => (localiser.Text(PurchaseBillsStringKeys.StatusVoided), StatusTone.Danger),
+        BillStatus.Voided => (localiser.Text(PurchaseBillsStringKeys.StatusVoided), StatusTone.Danger),
         BillStatus.Paid => (localiser.Text(PurchaseBillsStringKeys.StatusPaid), StatusTone.Positive),
         BillStatus.Overdue => (localiser.Text(PurchaseBillsStringKeys.StatusOverdue), StatusTone.Danger),
-        BillStatus.PartPaid => (localiser.Text(PurchaseBillsStringKeys.StatusPart), StatusTone.Warn),
+        BillStatus.PartiallyPaid => (localiser.Text(PurchaseBillsStringKeys.StatusPart), StatusTone.Warn),
         _ => (localiser.Text(PurchaseBillsStringKeys.StatusUnpaid), StatusTone.Info),
     };
 
@@ -25,7 +25,7 @@ internal static class PurchaseBillWords
     internal static string Due(PurchaseBillRow row, DateTimeOffset now, ILocaliser localiser, IValueFormatter formatter)
     {
         // A settled or voided bill is due nothing, so the due cell is left blank.
-        if (row.Status is BillStatus.Paid or BillStatus.Void)
+        if (row.Status is BillStatus.Paid or BillStatus.Voided)
         {
             return string.Empty;
         }

@@ -55,6 +55,44 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
     /// — carrying the field's typed text, to be the name the new supplier card opens with.</summary>
     public event EventHandler<string>? AddSupplierRequested;
 
+    /// <summary>
+    /// A new, empty order for the page: the active suppliers by name, the page's places with the working one
+    /// chosen, today as the order date, and costs shown only to someone who may see them.
+    /// </summary>
+    public PurchaseOrderEditorViewModel(
+        ILocaliser localiser,
+        IValueFormatter formatter,
+        PurchaseOrderPageServices services,
+        TalroVia.Presentation.Status.INotifier notifier,
+        SupplierQuickAdd? supplierQuickAdd = null)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(notifier);
+        Localiser = localiser;
+        Formatter = formatter;
+        this.services = services;
+        this.notifier = notifier;
+        this.supplierQuickAdd = supplierQuickAdd;
+        showsCost = services.Permissions.Has(Permissions.ProductViewCost);
+        DateRule = TalroVia.Application.Input.InputRules.Date(formatter.Profile);
+        Suppliers = new ObservableCollection<CategoryChoiceViewModel>(services.Suppliers.List(SupplierQuery.Active(500))
+            .OrderBy(supplier => supplier.DisplayName, StringComparer.CurrentCultureIgnoreCase)
+            .Select(supplier => new CategoryChoiceViewModel(supplier.Uid, supplier.DisplayName)));
+        RebuildSupplierOptions();
+        Locations = new ObservableCollection<PurchaseLocationChoice>(services.Locations());
+        Guid working = services.LocationUid();
+        selectedLocation = Locations.FirstOrDefault(place => place.Uid == working) ?? Locations.FirstOrDefault()!;
+        orderDate = services.Today();
+        Lines = new ObservableCollection<IProductLineRow>();
+        Found = new ObservableCollection<PurchaseFoundProduct>();
+        EmptyLines = new EmptyLinesNotice(localiser, formatter);
+        ProductScope = TalroVia.Application.Catalog.ProductPickScope.StockTracked;
+        entryPacks = new EntryPackState(productUid => ReadEntryPackChoices(productUid), NotifyEntryPacks);
+        Resolve();
+    }
+
     public ILocaliser Localiser { get; }
 
     public IValueFormatter Formatter { get; }
@@ -165,6 +203,9 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
 
     /// <summary>The page's picking — the suppliers in the standing set, sorted by name.</summary>
     public ObservableCollection<CategoryChoiceViewModel> Suppliers { get; }
+
+    /// <summary>Whether a supplier is chosen for the order.</summary>
+    public bool HasSupplier => selectedSupplier is not null;
 
     public CategoryChoiceViewModel? SelectedSupplier
     {
@@ -574,7 +615,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
             // shows no approval chip and Send is the primary action.
             return HasSupplier
                 && PurchaseOrderThreshold.NeedsApproval(TotalOf(Typed()), services.ApprovalThreshold(),
-                    approved: isApproved, unpricedLineCount: UnpricedCount);
+                    approved: isApproved, unpricedLines: UnpricedCount);
         }
     }
 
@@ -589,7 +630,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
         get
         {
             return HasSupplier && PurchaseOrderThreshold.NeededBecauseUnpriced(
-                TotalOf(Typed()), services.ApprovalThreshold(), approved: isApproved, unpricedLineCount: UnpricedCount);
+                TotalOf(Typed()), services.ApprovalThreshold(), approved: isApproved, unpricedLines: UnpricedCount);
         }
     }
 
@@ -831,8 +872,8 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
             Lines.Add(new PurchaseOrderLineViewModel(Localiser, Formatter, services.Currency, line.ProductUid,
                 line.ProductName, string.Empty, line.Ordered.Unit,
                 new Quantity?(line.Ordered), line.UnitCost, showsCost,
-                null, OnLineChanged, packSet, product?.ProductUnit, line.Pack, line.LineTotal,
-                defaultCost: product?.DefaultPurchaseCost));
+                null, OnLineChanged, packSet, product?.ProductUnit, line.Pack ?? WrittenPack.None, line.LineTotal,
+                productCost: product?.DefaultPurchaseCost));
         }
         // Loading sets values through the lines, which mark the screen dirty; it is cleared after
         // so a freshly opened order has no unsaved work.
@@ -904,8 +945,8 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
         var live = matches.Where(hit => hit.GtinFormsAmbiguous || hit.State != ProductState.Archived).ToList();
 
         // A single exact code match is the product that was scanned.
-        var verbatim = live.Count(hit => hit.MatchTier == SearchMatchTier.Code) == 1
-            ? live.First(hit => hit.MatchTier == SearchMatchTier.Code)
+        var verbatim = live.Count(hit => hit.MatchTier == SearchMatchTier.Exact) == 1
+            ? live.First(hit => hit.MatchTier == SearchMatchTier.Exact)
             : default(ProductHit?);
 
         if (live.Count == 0)
@@ -1116,13 +1157,13 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
         // Only a NeedsApproval verdict leads to asking; any other refusal falls through to the
         // failure below.
         if (outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Verdict == PurchaseOrderVerdict.NeedsApproval)
+            && outcome.Result.Verdict == PurchaseOrderVerdict.ApprovalRequired)
         {
             var unpriced = UnpricedCount;
             // Decides whether the prompt mentions the unpriced count; approved is false because
             // the send itself just said approval is still needed.
             var needsApproval = PurchaseOrderThreshold.NeededBecauseUnpriced(saved.Total,
-                services.ApprovalThreshold(), approved: false, unpricedLineCount: unpriced);
+                services.ApprovalThreshold(), approved: false, unpricedLines: unpriced);
             var values = new Dictionary<string, string>
             {
                 ["document"] = saved.DocumentNumber,
@@ -1136,7 +1177,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
 
             // Someone who may approve is asked, rather than the user at this screen.
             var decision = PurchaseOrderApprovals.For(saved.Total, saved.DocumentNumber);
-            decision.PromptValues = values;
+            decision = decision with { PromptValues = values };
             var verdict = await services.Approvals.RequestAsync(actor, decision, cancellationToken);
             // Proceeding needs a named approver; without one the second send could not say who
             // approved.
@@ -1439,7 +1480,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
             return AddLibraryItem(library, enteredQuantity, enteredCost, entryChoice);
         }
         // A product that exists but is not saleable is refused the same way as one not found.
-        if (stocked is not { } product || product.Type != ProductType.Saleable)
+        if (stocked is not { } product || product.Type != ProductType.Stocked)
         {
             SetRefusal(Localiser.Text(PurchaseOrdersStringKeys.ProblemNotStocked));
             return false;
@@ -1472,7 +1513,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
         packSets.TryGetValue(productUid, out var packSet);
         var line = new PurchaseOrderLineViewModel(Localiser, Formatter, services.Currency, productUid,
             name, sku, product.BaseUnit, suggested, cost, showsCost, fact, OnLineChanged, packSet,
-            product.ProductUnit, defaultCost: product.DefaultPurchaseCost);
+            product.ProductUnit, productCost: product.DefaultPurchaseCost);
         // Typed entry values are read against the product's own unit unless a pack was chosen.
         var hadEntry = !string.IsNullOrEmpty(enteredQuantity) || !string.IsNullOrEmpty(enteredCost);
         // The pack is chosen by precedence: a scanned pack code first, then the pack picked in the
@@ -1761,7 +1802,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
         {
             // A variant that is missing or not saleable is named in the outcome and skipped; the
             // rest are still added.
-            if (!stocked.TryGetValue(variant.Uid, out var product) || product.Type != ProductType.Saleable)
+            if (!stocked.TryGetValue(variant.Uid, out var product) || product.Type != ProductType.Stocked)
             {
                 problems.Add(variant.Name + ": " + Localiser.Text(PurchaseOrdersStringKeys.ProblemNotStocked));
                 continue;
@@ -1772,7 +1813,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
                 variant.Name, variant.Sku, product.BaseUnit, null,
                 demandMode ? null : fact?.SuggestedCost ?? product.DefaultPurchaseCost,
                 showsCost, fact, OnLineChanged, packSet, product.ProductUnit,
-                defaultCost: product.DefaultPurchaseCost);
+                productCost: product.DefaultPurchaseCost);
             var first = PackEntry.StartingChoice(line.PackChoices);
             if (!first.IsOwn)
             {

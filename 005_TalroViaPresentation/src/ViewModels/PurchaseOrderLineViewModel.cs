@@ -86,7 +86,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
             ? total.Divide(written.Count!.Value)
             : cost;
         Cost = new InputField(
-            InputRules.Money(formatter.Profile, signed: false, maximum: null),
+            InputRules.Money(formatter.Profile, allowNegative: false, maximum: null),
             localiser)
         {
             Text = showsCost && pressed is { } c ? formatter.Editable(c) : string.Empty
@@ -267,6 +267,55 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
     /// <summary>The cost for one unit of this line's product, exactly as keyed (ADR-0056); present but left blank while
     /// showing the cost is turned off (ADR-0078).</summary>
     public InputField Cost { get; }
+
+    /// <summary>
+    /// Reads the row as an order line: a positive count in the unit being typed, posted in base units; the cost
+    /// keyed (per pack on a pack row, whose total is kept as written), none when the box is blank, or the quoted
+    /// cost while costs are hidden. False while the count or a keyed cost does not read.
+    /// </summary>
+    public bool TryRead(out TalroVia.Domain.Procurement.PurchaseOrderLine line)
+    {
+        line = default;
+        if (!Quantity.TryGetQuantity(selected.EntryUnit, out var typed) || typed.ToDecimal() <= 0m
+            || PackEntry.ToBase(typed, selected) is not { } posted)
+        {
+            return false;
+        }
+
+        Money? unitCost = hiddenCost;
+        Money? writtenTotal = null;
+        if (showsCost)
+        {
+            unitCost = null;
+            if (Cost.Text.Trim().Length > 0)
+            {
+                if (!Cost.TryGetMoney(currency, out var keyed) || keyed.IsNegative)
+                {
+                    return false;
+                }
+
+                if (selected.IsOwn)
+                {
+                    unitCost = keyed;
+                }
+                else
+                {
+                    writtenTotal = keyed.Multiply(typed.ToDecimal());
+                    unitCost = PackEntry.DerivedCost(writtenTotal.Value, posted);
+                }
+            }
+        }
+
+        line = new TalroVia.Domain.Procurement.PurchaseOrderLine(
+            ProductUid,
+            posted,
+            unitCost,
+            writtenTotal,
+            selected.IsOwn ? null : selected.UnitCode,
+            selected.IsOwn ? 1 : selected.RootFactor,
+            selected.IsOwn ? null : typed.ToDecimal());
+        return true;
+    }
 
     /// <summary>Whether no cost is known for this line — left blank at entry, or never quoted at all (ADR-0053).</summary>
     public bool HasNoCost =>

@@ -52,8 +52,8 @@ public sealed partial class PurchaseOrdersPageViewModel
         var arrived = line.Received.IsZero
             ? Localiser.Text(PurchaseOrdersStringKeys.NothingYet)
             : string.Empty;
-        var ordered = line.Pack.IsPack
-            ? PackEntry.Written(Localiser, Formatter, line.Pack, line.Ordered, services.UnitNames)
+        var ordered = line.Pack is { IsPack: true } pack
+            ? PackEntry.Written(Localiser, Formatter, pack, line.Ordered, services.UnitNames)
             : Formatter.QuantityPlain(line.Ordered);
         var received = Formatter.QuantityPlain(line.Received);
         var toCome = Formatter.QuantityPlain(line.StillToCome);
@@ -61,7 +61,7 @@ public sealed partial class PurchaseOrdersPageViewModel
         // unit cost or the line total is missing.
         var cost = !ShowsCost ? string.Empty
             : line.UnitCost is { } cents && line.LineTotal is { } total
-                ? PackEntry.CostEachWritten(Localiser, Formatter, line.Pack, total, services.UnitNames) ?? Formatter.AmountPlain(cents)
+                ? PackEntry.CostEachWritten(Localiser, Formatter, line.Pack ?? WrittenPack.None, total, services.UnitNames) ?? Formatter.AmountPlain(cents)
                 : Localiser.Text(PurchaseOrdersStringKeys.CostToConfirm);
 
         return new PurchaseOrderDetailLineViewModel(line.ProductName, arrived, ordered, received, toCome, cost);
@@ -116,7 +116,7 @@ public sealed partial class PurchaseOrdersPageViewModel
     int ExpectedLateDays(PurchaseOrderDetail order, DateOnly expected)
     {
         // Only an order still awaiting goods can be late; other statuses give 0.
-        if (order.Status is not PurchaseOrderStatus.Sent and not PurchaseOrderStatus.PartiallyReceived)
+        if (order.Status is not PurchaseOrderStatus.Sent and not PurchaseOrderStatus.PartReceived)
             return 0;
         // Whole days between the two dates, never below zero; expected on the 3rd and today the
         // 5th gives 2.

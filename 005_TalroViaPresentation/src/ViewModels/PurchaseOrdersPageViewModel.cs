@@ -33,7 +33,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
     /// </summary>
     static readonly PurchaseOrderStatus[] ChipStatuses =
     [
-        PurchaseOrderStatus.Draft, PurchaseOrderStatus.Sent, PurchaseOrderStatus.PartiallyReceived,
+        PurchaseOrderStatus.Draft, PurchaseOrderStatus.Sent, PurchaseOrderStatus.PartReceived,
         PurchaseOrderStatus.Received, PurchaseOrderStatus.Closed, PurchaseOrderStatus.Cancelled,
     ];
 
@@ -384,9 +384,9 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
         SearchPlaceholder = Localiser.Text(PurchaseOrdersStringKeys.Search);
         SearchName = Localiser.Text(PurchaseOrdersStringKeys.SearchName);
         SearchClearLabel = Localiser.Text(PurchaseOrdersStringKeys.SearchClear);
-        FindKey = PageKeys.Label(SalesCommand.PurchaseOrdersFind);
-        NewKey = PageKeys.Label(SalesCommand.PurchaseOrdersNew);
-        SaveKey = PageKeys.Label(SalesCommand.PurchaseOrdersSave);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
+        SaveKey = PageKeys.Label(SalesCommand.PageSave);
         CancelLabel = Localiser.Text(PurchaseOrdersStringKeys.EditorCancel);
         EscapeKey = Localiser.Text(PurchaseOrdersStringKeys.KeyEscape);
         NewLabel = Localiser.Text(PurchaseOrdersStringKeys.New);
@@ -636,6 +636,50 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
         finally { reconciling = false; }
     }
 
+    /// <summary>The list's question as the page stands: the chip's statuses (or its demand lists, or its orders with
+    /// costs to confirm), the supplier and place filters, the dates, the total range and the search text, for one page
+    /// of rows from <paramref name="offset"/>.</summary>
+    PurchaseOrderQuery QueryFor(IReadOnlyList<PurchaseOrderStatus> statuses, int offset, int limit) => new()
+    {
+        Today = services.Today(),
+        Statuses = statuses,
+        SupplierUid = supplierFilter?.Uid,
+        LocationUid = locationFilter is { } place && place.Uid != Guid.Empty ? place.Uid : null,
+        From = FromDate,
+        To = ToDate,
+        MinimumTotal = MinimumTotal.TryGetMoney(services.Currency, out var least) ? least : null,
+        MaximumTotal = MaximumTotal.TryGetMoney(services.Currency, out var most) ? most : null,
+        DemandListsOnly = selectedChip?.Key == ChipDemandKey,
+        CostsToConfirmOnly = selectedChip?.Key == ChipUnpricedKey,
+        Search = searchText.Trim(),
+        Offset = offset,
+        Limit = limit,
+    };
+
+    /// <summary>One order as the list draws it: a demand list names no supplier yet, a late order says by how many
+    /// days, and a total that leaves out unpriced lines says how many.</summary>
+    PurchaseOrderListRowViewModel RowOf(PurchaseOrderRow row) => new(
+        row.OrderUid,
+        row.DocumentNumber,
+        Formatter.BusinessDate(row.OrderDate),
+        row.IsDemandList ? Localiser.Text(PurchaseOrdersStringKeys.NoSupplierYet) : row.SupplierName,
+        Localiser.Plural(PurchaseOrdersStringKeys.RowLines, row.LineCount,
+            new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = Formatter.Count(row.LineCount) }),
+        Formatter.AmountPlain(row.Total),
+        row.ExpectedDate is { } expected ? Formatter.BusinessDate(expected) : string.Empty,
+        row.DaysLate > 0,
+        row.DaysLate > 0
+            ? Localiser.Text(PurchaseOrdersStringKeys.DaysLate, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = Formatter.Count(row.DaysLate) })
+            : string.Empty,
+        PurchaseOrdersText.StatusWord(Localiser, row.Status),
+        PurchaseOrdersText.ToneOf(row.Status),
+        row.SharedAtUtc is not null,
+        row.UnpricedLines > 0
+            ? Localiser.Plural(PurchaseOrdersStringKeys.TotalExcludes, row.UnpricedLines,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = Formatter.Count(row.UnpricedLines) })
+            : string.Empty,
+        row.IsDemandList);
+
     /// <summary>The one status a chip names, if it names one at all — the demand lists' own chip has no status key.</summary>
     static PurchaseOrderStatus[] StatusesOf(string? key) =>
         ChipStatuses.Where(status => ChipKey(status) == key).ToArray();
@@ -644,7 +688,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
     {
         PurchaseOrderStatus.Draft => "draft",
         PurchaseOrderStatus.Sent => "sent",
-        PurchaseOrderStatus.PartiallyReceived => "part",
+        PurchaseOrderStatus.PartReceived => "part",
         PurchaseOrderStatus.Received => "received",
         PurchaseOrderStatus.Closed => "closed",
         _ => "cancelled",
@@ -1013,14 +1057,14 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
     /// </summary>
     public bool CanShareOrder => CanWrite
         && detail is { } order
-        && order.Status is PurchaseOrderStatus.Draft or PurchaseOrderStatus.Sent or PurchaseOrderStatus.PartiallyReceived
+        && order.Status is PurchaseOrderStatus.Draft or PurchaseOrderStatus.Sent or PurchaseOrderStatus.PartReceived
         && !order.IsDemandList;
 
     /// <summary>
     /// Receiving also needs the receipts page to be openable, as it is routed to below.
     /// </summary>
     public bool CanReceive =>
-        detail is { Status: PurchaseOrderStatus.Sent or PurchaseOrderStatus.PartiallyReceived }
+        detail is { Status: PurchaseOrderStatus.Sent or PurchaseOrderStatus.PartReceived }
         && services.Permissions.Has(Permissions.PurchaseReceive)
         && services.CanOpen(NavigationDestination.PurchasesReceipts);
 
@@ -1029,7 +1073,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
             ? PurchaseOrdersStringKeys.ReceiveRest
             : PurchaseOrdersStringKeys.ReceiveGoods);
 
-    public bool CanClose => CanWrite && detail is { Status: PurchaseOrderStatus.PartiallyReceived };
+    public bool CanClose => CanWrite && detail is { Status: PurchaseOrderStatus.PartReceived };
 
     /// <summary>
     /// Only a sent order, with no unvoided receipt against it, can be cancelled; voided receipts do
@@ -1156,6 +1200,17 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
             mode = PurchaseOrdersPageMode.Order;
         }
         Refresh();
+    }
+
+    /// <summary>A sent order leaves the editor: it is said, and opens on its own screen, which also refreshes what the list
+    /// holds of it.</summary>
+    private void OnEditorSent(object? sender, (Guid OrderUid, string Number) sent)
+    {
+        notifier.Info(Localiser.Text(PurchaseOrdersStringKeys.Sent, new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["number"] = sent.Number,
+        }));
+        _ = OpenOrderAsync(sent.OrderUid);
     }
 
     public Task OpenAsync(PurchaseOrderListRowViewModel row)

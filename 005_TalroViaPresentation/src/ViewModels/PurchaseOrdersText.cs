@@ -26,32 +26,32 @@ public static class PurchaseOrdersText
     public static string Verdict(ILocaliser localiser, PurchaseOrderVerdict verdict, string product = "")
     {
         ArgumentNullException.ThrowIfNull(localiser);
-        return verdict == PurchaseOrderVerdict.OutOfStock && product.Length > 0
+        return verdict == PurchaseOrderVerdict.PackNotAvailable && product.Length > 0
             ? localiser.Text(PurchasePackStringKeys.VNotAvailable, new Dictionary<string, string>(StringComparer.Ordinal) { ["product"] = product })
             : verdict switch
             {
-                PurchaseOrderVerdict.OutOfStock => localiser.Text(PurchasePackStringKeys.VNotAvailableAny),
-                PurchaseOrderVerdict.Invalid => localiser.Text(PurchasePackStringKeys.VInvalid),
-                PurchaseOrderVerdict.TotalsWrong => localiser.Text(PurchasePackStringKeys.VTotal),
+                PurchaseOrderVerdict.PackNotAvailable => localiser.Text(PurchasePackStringKeys.VNotAvailableAny),
+                PurchaseOrderVerdict.PackInvalid => localiser.Text(PurchasePackStringKeys.VInvalid),
+                PurchaseOrderVerdict.LineTotalInvalid => localiser.Text(PurchasePackStringKeys.VTotal),
 
                 // NOT FOUND AND NOT TO THIS COMPANY BOTH - nothing of the order's is named.
-                PurchaseOrderVerdict.SupplierNotFound or PurchaseOrderVerdict.SupplierNotInCompany
+                PurchaseOrderVerdict.UnknownSupplier or PurchaseOrderVerdict.SupplierRequired
                     => localiser.Text(PurchaseOrdersStringKeys.VerdictSupplier),
-                PurchaseOrderVerdict.OrderHasNoLines => localiser.Text(PurchaseOrdersStringKeys.VerdictNoLines),
-                PurchaseOrderVerdict.BadQuantity => localiser.Text(PurchaseOrdersStringKeys.ProblemQuantity),
-                PurchaseOrderVerdict.BadUnitCost => localiser.Text(PurchaseOrdersStringKeys.ProblemCost),
-                PurchaseOrderVerdict.ProductNotFound => localiser.Text(PurchaseOrdersStringKeys.ProblemUnknownProduct),
-                PurchaseOrderVerdict.NotStockItem => localiser.Text(PurchaseOrdersStringKeys.ProblemNotStocked),
-                PurchaseOrderVerdict.WrongUnit => localiser.Text(PurchaseOrdersStringKeys.ProblemUnit),
-                PurchaseOrderVerdict.BadExpectedDate => localiser.Text(PurchaseOrdersStringKeys.VerdictExpected),
-                PurchaseOrderVerdict.NumberingUnavailable => localiser.Text(PurchaseOrdersStringKeys.VerdictNumbering),
+                PurchaseOrderVerdict.NoLines => localiser.Text(PurchaseOrdersStringKeys.VerdictNoLines),
+                PurchaseOrderVerdict.QuantityNotPositive => localiser.Text(PurchaseOrdersStringKeys.ProblemQuantity),
+                PurchaseOrderVerdict.CostNegative => localiser.Text(PurchaseOrdersStringKeys.ProblemCost),
+                PurchaseOrderVerdict.UnknownProduct => localiser.Text(PurchaseOrdersStringKeys.ProblemUnknownProduct),
+                PurchaseOrderVerdict.LineIsNotStocked => localiser.Text(PurchaseOrdersStringKeys.ProblemNotStocked),
+                PurchaseOrderVerdict.QuantityNotInBaseUnit => localiser.Text(PurchaseOrdersStringKeys.ProblemUnit),
+                PurchaseOrderVerdict.ExpectedBeforeOrderDate => localiser.Text(PurchaseOrdersStringKeys.VerdictExpected),
+                PurchaseOrderVerdict.NoNumberingSeries => localiser.Text(PurchaseOrdersStringKeys.VerdictNumbering),
 
                 // Both wrong-status stories share one sentence.
-                PurchaseOrderVerdict.NotADraft or PurchaseOrderVerdict.NotFinalised
+                PurchaseOrderVerdict.WrongStatus
                     => localiser.Text(PurchaseOrdersStringKeys.VerdictWrongStatus),
-                PurchaseOrderVerdict.SelfApprovalRefused => localiser.Text(PurchaseOrdersStringKeys.VerdictCreator),
-                PurchaseOrderVerdict.NotApprover => localiser.Text(PurchaseOrdersStringKeys.VerdictApprover),
-                PurchaseOrderVerdict.NothingOutstanding => localiser.Text(PurchaseOrdersStringKeys.VerdictHasReceipts),
+                PurchaseOrderVerdict.CreatorCannotApprove => localiser.Text(PurchaseOrdersStringKeys.VerdictCreator),
+                PurchaseOrderVerdict.ApproverNotEntitled => localiser.Text(PurchaseOrdersStringKeys.VerdictApprover),
+                PurchaseOrderVerdict.HasReceipts => localiser.Text(PurchaseOrdersStringKeys.VerdictHasReceipts),
                 _ => localiser.Text(PurchaseOrdersStringKeys.VerdictOther),
             };
     }
@@ -74,11 +74,11 @@ public static class PurchaseOrdersText
         Dictionary<string, string> args = new(StringComparer.Ordinal) { ["number"] = number };
         return verdict switch
         {
-            ApprovalVerdict.AttemptCancelled => localiser.Text(PurchaseOrdersStringKeys.ApprovalCancelled, args),
-            ApprovalVerdict.TokenUnknown => localiser.Text(ApprovalStringKeys.RefusedUnknown),
-            ApprovalVerdict.TokenNotUsable => localiser.Text(ApprovalStringKeys.RefusedPermission),
-            ApprovalVerdict.AmountExceedsLimit => localiser.Text(ApprovalStringKeys.RefusedLimit),
-            ApprovalVerdict.SelfApprovalRefused => localiser.Text(ApprovalStringKeys.RefusedSelfApproval),
+            ApprovalVerdict.Cancelled => localiser.Text(PurchaseOrdersStringKeys.ApprovalCancelled, args),
+            ApprovalVerdict.RefusedUnavailable => localiser.Text(ApprovalStringKeys.RefusedUnknown),
+            ApprovalVerdict.RefusedApproverLacksPermission => localiser.Text(ApprovalStringKeys.RefusedPermission),
+            ApprovalVerdict.RefusedApproverLimitTooLow => localiser.Text(ApprovalStringKeys.RefusedLimit),
+            ApprovalVerdict.RefusedSelfApproval => localiser.Text(ApprovalStringKeys.RefusedSelfApproval),
             _ => localiser.Text(PurchaseOrdersStringKeys.ApprovalRefused, args),
         };
     }
@@ -91,7 +91,7 @@ public static class PurchaseOrdersText
         {
             PurchaseOrderStatus.Draft => PurchaseOrdersStringKeys.StatusDraft,
             PurchaseOrderStatus.Sent => PurchaseOrdersStringKeys.StatusSent,
-            PurchaseOrderStatus.PartiallyReceived => PurchaseOrdersStringKeys.StatusPart,
+            PurchaseOrderStatus.PartReceived => PurchaseOrdersStringKeys.StatusPart,
             PurchaseOrderStatus.Received => PurchaseOrdersStringKeys.StatusReceived,
             PurchaseOrderStatus.Closed => PurchaseOrdersStringKeys.StatusClosed,
             PurchaseOrderStatus.Cancelled => PurchaseOrdersStringKeys.StatusCancelled,
@@ -107,7 +107,7 @@ public static class PurchaseOrdersText
     {
         PurchaseOrderStatus.Draft => StatusTone.Neutral,
         PurchaseOrderStatus.Sent => StatusTone.Info,
-        PurchaseOrderStatus.PartiallyReceived => StatusTone.Warn,
+        PurchaseOrderStatus.PartReceived => StatusTone.Warn,
         PurchaseOrderStatus.Received => StatusTone.Positive,
         _ => StatusTone.Neutral,
     };

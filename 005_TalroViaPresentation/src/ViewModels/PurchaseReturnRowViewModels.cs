@@ -6,6 +6,7 @@ using TalroVia.Core.Input;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
 using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Procurement;
 using TalroVia.Presentation.Catalog;
 using TalroVia.Presentation.Localisation;
@@ -223,11 +224,11 @@ public sealed partial class ReturnLineRowViewModel : IProductLineRow, INotifyPro
 
     /// <summary>Why a unit cannot be ticked, said beside it; empty when it can go back.</summary>
     private static string UnitReason(ReturnableUnit unit, ILocaliser localiser) => unit.CanReturn ? string.Empty
-        : localiser.Text(unit.State switch
+        : localiser.Text((SerialState)unit.State switch
         {
             SerialState.Sold => PurchaseReturnsStringKeys.UnitSold,
             SerialState.WrittenOff => PurchaseReturnsStringKeys.UnitWrittenOff,
-            SerialState.Returned => PurchaseReturnsStringKeys.UnitReturned,
+            SerialState.ReturnedToSupplier => PurchaseReturnsStringKeys.UnitReturned,
             _ => PurchaseReturnsStringKeys.UnitUnavailable,
         });
 

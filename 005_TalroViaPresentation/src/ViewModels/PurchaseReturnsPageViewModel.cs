@@ -140,7 +140,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 	public ObservableCollection<PurchaseReturnChoice> SupplierFilters { get; } = [];
 	public ObservableCollection<PurchaseReturnReasonChoice> ReasonFilters { get; } = [];
 
-	public Symbol EmptyGlyph { get; } = Symbol.ArrowReturnLeft;
+	public Symbol EmptyGlyph { get; } = Symbol.ArrowUndo;
 
 	public BatchCollection<PurchaseReturnListRowViewModel> Rows { get; } = [];
 
@@ -1125,7 +1125,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 				["bill"] = value.BillNumber,
 				["date"] = Formatter.BusinessDate(value.BillDay),
 			}),
-			mono: true));
+			IsLeftToRight: true));
 
 		foreach (var line in value.Lines)
 		{
@@ -1570,10 +1570,10 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		{
 			// Only the Exceeds and LotHolds verdicts carry the quantity still returnable; the
 			// other sentences get an empty placeholder.
-			editorRefusal = Localiser.Text(RefusalKey(outcome.Verdict), Named("quantity", outcome.Verdict is PurchaseReturnVerdict.Exceeds or PurchaseReturnVerdict.LotHolds ? Formatter.Quantity(outcome.Returnable) : string.Empty));
+			editorRefusal = Localiser.Text(RefusalKey(outcome.Verdict), Named("quantity", outcome.Verdict is PurchaseReturnVerdict.ExceedsReturnable or PurchaseReturnVerdict.ExceedsLot ? Formatter.Quantity(outcome.Returnable) : string.Empty));
 
 			// A changed bill reloads what can still go back, so a retry is against truth.
-			if (outcome.Verdict is PurchaseReturnVerdict.Exceeds or PurchaseReturnVerdict.LotHolds or PurchaseReturnVerdict.Changed or PurchaseReturnVerdict.DeviceGone)
+			if (outcome.Verdict is PurchaseReturnVerdict.ExceedsReturnable or PurchaseReturnVerdict.ExceedsLot or PurchaseReturnVerdict.BillChanged or PurchaseReturnVerdict.DeviceNotReturnable)
 			{
 				await LoadBillAsync(currentBill.BillUid, cancellationToken).ConfigureAwait(true);
 			}
@@ -1600,18 +1600,18 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 	/// <summary>The guarded operation's refusal as a sentence.</summary>
 	private static ResourceKey RefusalKey(PurchaseReturnVerdict verdict) => verdict switch
 	{
-		PurchaseReturnVerdict.Exceeds => PurchaseReturnsStringKeys.RefusedExceeds,
-		PurchaseReturnVerdict.LotHolds => PurchaseReturnsStringKeys.RefusedLotHolds,
-		PurchaseReturnVerdict.NeedsLot => PurchaseReturnsStringKeys.RefusedLotRequired,
-		PurchaseReturnVerdict.Changed => PurchaseReturnsStringKeys.RefusedChanged,
+		PurchaseReturnVerdict.ExceedsReturnable => PurchaseReturnsStringKeys.RefusedExceeds,
+		PurchaseReturnVerdict.ExceedsLot => PurchaseReturnsStringKeys.RefusedLotHolds,
+		PurchaseReturnVerdict.LotRequired => PurchaseReturnsStringKeys.RefusedLotRequired,
+		PurchaseReturnVerdict.BillChanged => PurchaseReturnsStringKeys.RefusedChanged,
 		PurchaseReturnVerdict.DevicesRequired => PurchaseReturnsStringKeys.RefusedDevicesRequired,
-		PurchaseReturnVerdict.DeviceGone => PurchaseReturnsStringKeys.RefusedDeviceGone,
+		PurchaseReturnVerdict.DeviceNotReturnable => PurchaseReturnsStringKeys.RefusedDeviceGone,
 		PurchaseReturnVerdict.DeviceVariantMoved => PurchaseReturnsStringKeys.RefusedDeviceVariantMoved,
-		PurchaseReturnVerdict.DevicePermission => PurchaseReturnsStringKeys.RefusedDevicePermission,
+		PurchaseReturnVerdict.DevicesNotPermitted => PurchaseReturnsStringKeys.RefusedDevicePermission,
 		PurchaseReturnVerdict.NoLines => PurchaseReturnsStringKeys.NeedLines,
-		PurchaseReturnVerdict.NoReason => PurchaseReturnsStringKeys.NeedReason,
-		PurchaseReturnVerdict.NoSeries => PurchaseReturnsStringKeys.RefusedNoSeries,
-		PurchaseReturnVerdict.BillGone or PurchaseReturnVerdict.SupplierGone => PurchaseReturnsStringKeys.BillGone,
+		PurchaseReturnVerdict.ReasonRequired => PurchaseReturnsStringKeys.NeedReason,
+		PurchaseReturnVerdict.NoNumberingSeries => PurchaseReturnsStringKeys.RefusedNoSeries,
+		PurchaseReturnVerdict.UnknownBill or PurchaseReturnVerdict.SupplierGone => PurchaseReturnsStringKeys.BillGone,
 		_ => PurchaseReturnsStringKeys.RefusedOther,
 	};
 
@@ -1926,9 +1926,9 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		// an empty name.
 		var balance = priced.Kind switch
 		{
-			ReturnBalanceKind.OweLess => MoneySentence.Compose(Localiser, MoneySentenceKind.OweLess, total, Formatter.Amount(priced.Now), Formatter.Amount(priced.Then)),
-			ReturnBalanceKind.TheyOwe => MoneySentence.Compose(Localiser, MoneySentenceKind.TheyOwe, total, Formatter.Amount(priced.Now), Formatter.Amount(priced.Then)),
-			ReturnBalanceKind.OwedMore => Localiser.Text(PurchaseReturnsStringKeys.SentenceOwedMore, new Dictionary<string, string>(StringComparer.Ordinal)
+			ReturnBalanceKind.ShopOwesLess => MoneySentence.Compose(Localiser, MoneySentenceKind.OweLess, total, Formatter.Amount(priced.Now), Formatter.Amount(priced.Then)),
+			ReturnBalanceKind.SupplierWillOwe => MoneySentence.Compose(Localiser, MoneySentenceKind.TheyOwe, total, Formatter.Amount(priced.Now), Formatter.Amount(priced.Then)),
+			ReturnBalanceKind.SupplierOwesMore => Localiser.Text(PurchaseReturnsStringKeys.SentenceOwedMore, new Dictionary<string, string>(StringComparer.Ordinal)
 			{
 				["supplier"] = supplier,
 				["now"] = Formatter.Amount(priced.Now),
@@ -1943,9 +1943,9 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 
 		SentenceTone = priced.Kind switch
 		{
-			ReturnBalanceKind.TheyOwe => MoneySentence.ToneOf(MoneySentenceKind.TheyOwe),
-			ReturnBalanceKind.OwedMore => InlineNoticeTone.Warning,
-			ReturnBalanceKind.OweLess => MoneySentence.ToneOf(MoneySentenceKind.OweLess),
+			ReturnBalanceKind.SupplierWillOwe => MoneySentence.ToneOf(MoneySentenceKind.TheyOwe),
+			ReturnBalanceKind.SupplierOwesMore => InlineNoticeTone.Warning,
+			ReturnBalanceKind.ShopOwesLess => MoneySentence.ToneOf(MoneySentenceKind.OweLess),
 			_ => InlineNoticeTone.Positive,
 		};
 
@@ -1954,7 +1954,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 
 		// The extra receivable line appears only when the return leaves the supplier owing the
 		// shop, and it states the amount after the return.
-		if (priced.Kind == ReturnBalanceKind.TheyOwe)
+		if (priced.Kind == ReturnBalanceKind.SupplierWillOwe)
 		{
 			ReceivableLine = Localiser.Text(
 				PurchaseReturnsStringKeys.SentenceReceivable,

@@ -31,7 +31,7 @@ public sealed class PurchasesPagePendingViewModel : LocalisedViewModel
 
     public NavigationDestination Page { get; }
 
-    public Symbol Glyph { get; } = Symbol.ClipboardTextLtr;
+    public Symbol Glyph { get; } = Symbol.Clipboard;
 
     public string Heading { get; private set; } = string.Empty;
 

@@ -116,14 +116,14 @@ public sealed class QuickCustomerDialogViewModel : LocalisedViewModel
                         : QuickPurchaseStringKeys.NcVDenied));
 
             var outcome = guarded.Result;
-            if (outcome.Verdict != CustomerVerdict.Saved)
+            if (outcome.Verdict != CustomerVerdict.Applied)
             {
                 // A taken phone names the first existing candidate when the outcome lists one, and
                 // falls back to the typed phone when the list is empty.
                 string why = outcome.Verdict switch
                 {
-                    CustomerVerdict.NameMissing => localiser.Text(QuickPurchaseStringKeys.NcVName),
-                    CustomerVerdict.PhoneTaken => localiser.Text(
+                    CustomerVerdict.NameOrPhoneRequired => localiser.Text(QuickPurchaseStringKeys.NcVName),
+                    CustomerVerdict.DuplicatePhone => localiser.Text(
                         QuickPurchaseStringKeys.NcVPhoneTaken,
                         new Dictionary<string, string>
                         {

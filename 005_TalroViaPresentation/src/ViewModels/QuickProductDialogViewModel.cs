@@ -319,7 +319,7 @@ public sealed class QuickProductDialogViewModel : LocalisedViewModel
         {
             case QuickVariantsVerdict.NotAllowed:
                 return localiser.Text(QuickProductVariantsStringKeys.NotAllowed, words);
-            case QuickVariantsVerdict.Collision:
+            case QuickVariantsVerdict.SkuTaken:
                 words["sku"] = outcome.CollidingSku;
                 words["holder"] = outcome.HeldByName;
                 return localiser.Text(QuickProductVariantsStringKeys.SkuTaken, words);
@@ -432,7 +432,7 @@ public sealed class QuickProductDialogViewModel : LocalisedViewModel
             select new PickerOption(
                 Key: each.Attribute.Uid,
                 Title: each.Name,
-                Caption: localiser.Text(
+                Detail: localiser.Text(
                     VariantsTabStringKeys.AttributeValueCount,
                     new Dictionary<string, string>(StringComparer.Ordinal)
                     {
@@ -1022,11 +1022,11 @@ public sealed class QuickProductDialogViewModel : LocalisedViewModel
                 // product that already holds the code.
                 string verdict = created.Verdict switch
                 {
-                    CounterCatalogVerdict.DeniedByLicense => localiser.Text(QuickPurchaseStringKeys.NpVDenied),
-                    CounterCatalogVerdict.NameTaken => localiser.Text(QuickPurchaseStringKeys.NpVName),
-                    CounterCatalogVerdict.UnitUnavailable => localiser.Text(QuickPurchaseStringKeys.NpVUnit),
+                    CounterCatalogVerdict.PermissionRefused => localiser.Text(QuickPurchaseStringKeys.NpVDenied),
+                    CounterCatalogVerdict.MandatoryFieldMissing => localiser.Text(QuickPurchaseStringKeys.NpVName),
+                    CounterCatalogVerdict.UnknownUnit => localiser.Text(QuickPurchaseStringKeys.NpVUnit),
                     CounterCatalogVerdict.ProductLimitReached => localiser.Text(ProductsStringKeys.RefusedProductLimit),
-                    CounterCatalogVerdict.BarcodeTaken => localiser.Text(QuickPurchaseStringKeys.NpVTaken,
+                    CounterCatalogVerdict.CodeTaken => localiser.Text(QuickPurchaseStringKeys.NpVTaken,
                         new Dictionary<string, string>(StringComparer.Ordinal)
                         {
                             ["product"] = created.ConflictingProductName,

@@ -378,6 +378,35 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         }
     }
 
+    /// <summary>Whether the purchase asks about the seller of its devices: it carries a device line.</summary>
+    public bool AsksSellerDevices => HasDeviceLines;
+
+    /// <summary>Reads the paid box in the business's number format: blank is nothing paid; a negative or unreadable
+    /// amount does not read.</summary>
+    private bool TryReadPaid(out TalroVia.Core.Monetary.Money paid)
+    {
+        if (paidText.Trim().Length == 0)
+        {
+            paid = TalroVia.Core.Monetary.Money.Zero(services.Currency);
+            return true;
+        }
+
+        return NumericInput.TryParseAmount(paidText, formatter.Profile, services.Currency, out paid) && !paid.IsNegative;
+    }
+
+    /// <summary>Whether two paid texts say the same amount — "500" and "500.00", or both blank.</summary>
+    private bool SamePaidAmount(string first, string second)
+    {
+        if (string.Equals(first.Trim(), second.Trim(), StringComparison.Ordinal))
+        {
+            return true;
+        }
+
+        return NumericInput.TryParseAmount(first, formatter.Profile, services.Currency, out var one)
+            && NumericInput.TryParseAmount(second, formatter.Profile, services.Currency, out var other)
+            && one == other;
+    }
+
     public string PaidText
     {
         get => paidText;

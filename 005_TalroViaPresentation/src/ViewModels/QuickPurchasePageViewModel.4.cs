@@ -162,7 +162,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         if (outcome.Verdict != GuardVerdict.Executed) { SetRefusal(GuardText(outcome.Verdict)); return null; }
         // The service may need an id even when none was typed; the seller is refused with a
         // message under the id box rather than a page refusal.
-        if (outcome.Result!.Verdict == BecomeSupplierVerdict.IdentityRequired)
+        if (outcome.Result!.Verdict == BecomeSupplierVerdict.CnicRequired)
         {
             sellerCnicMessage = Localiser.Text(QuickPurchaseStringKeys.VCnicRequired);
             Notify(nameof(SellerCnicMessage));
@@ -272,7 +272,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
     {
         Dictionary<string, string> words = QuickPurchaseStringKeys.Labels.ToDictionary(pair => pair.Key, pair => Localiser.Text(pair.Value));
         EmptyLines.Refresh();
-        words["key_save"] = PageKeys.Label(SalesCommand.CompleteCustomerInput);
+        words["key_save"] = PageKeys.Label(SalesCommand.PageSave);
         Words = words;
         // The chosen scan mode survives the list being rebuilt for the new culture, falling back
         // to steps the first time.

@@ -11,6 +11,7 @@ using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Purchases;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Views;
+using BalanceDirection = TalroVia.Domain.Customers.BalanceDirection;
 
 namespace TalroVia.Presentation.ViewModels;
 
@@ -287,8 +288,8 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
     /// </summary>
     private Money CreditOffered =>
         canApplyCredit && !isDone
-        && preview is { Verdict: PurchaseVerdict.Purchased or PurchaseVerdict.PaidExceeds } offering
-        && offering.BalanceNow is { Direction: BalanceDirection.Credit } balance
+        && preview is { Verdict: PurchaseVerdict.Applied or PurchaseVerdict.PaidExceedsTotal } offering
+        && offering.BalanceNow is { Direction: BalanceDirection.CustomerOwes } balance
             ? (balance.Amount < offering.Total ? balance.Amount : offering.Total)
             : Money.Zero(services.Currency);
 
@@ -398,7 +399,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         tone = InlineNoticeTone.Positive;
 
         if (isDone || !showsCost || !canSeeBalance
-            || preview is not { Verdict: PurchaseVerdict.Purchased or PurchaseVerdict.PaidExceeds } offering)
+            || preview is not { Verdict: PurchaseVerdict.Applied or PurchaseVerdict.PaidExceedsTotal } offering)
         {
             return string.Empty;
         }
@@ -408,8 +409,8 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         if (offering.OwedMore.ScaledUnits <= 0
             || offering.BalanceNow is not { } before
             || offering.BalanceAfter is not { } after
-            || before.Direction == BalanceDirection.Credit
-            || after.Direction == BalanceDirection.Credit)
+            || before.Direction == BalanceDirection.CustomerOwes
+            || after.Direction == BalanceDirection.CustomerOwes)
         {
             return string.Empty;
         }
@@ -464,7 +465,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
     /// </summary>
     private void MarkRefusedLines(PurchaseOutcome result)
     {
-        if (result.Verdict == PurchaseVerdict.LotExpiry)
+        if (result.Verdict == PurchaseVerdict.LotOrExpiryRequired)
         {
             LineBoxFocusEventArgs? landing = null;
 
@@ -493,10 +494,10 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
             return;
         }
 
-        if (result.Verdict == PurchaseVerdict.LotExpiryDiffersAny
+        if (result.Verdict == PurchaseVerdict.LotExpiryDiffers
             && result.RefusedLine is { } pooled and >= 0 && pooled < Lines.Count)
         {
-            Lines[pooled].Refuse(GoodsReceivedText.Save(Localiser, GoodsReceiptVerdict.LotExpiry, Lines[pooled].ProductName));
+            Lines[pooled].Refuse(GoodsReceivedText.Save(Localiser, GoodsReceiptVerdict.LotOrExpiryRequired, Lines[pooled].ProductName));
 
             // The expiry box where the line shows one, otherwise its lot box.
             LineBoxFocusRequested?.Invoke(this, new LineBoxFocusEventArgs(
@@ -516,24 +517,24 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
             PurchaseVerdict.UnknownSupplier => Localiser.Text(QuickPurchaseStringKeys.VUnknownSupplier),
             PurchaseVerdict.NoLines => Localiser.Text(QuickPurchaseStringKeys.VNoLines),
             PurchaseVerdict.UnknownProduct => Localiser.Text(QuickPurchaseStringKeys.VUnknownProduct),
-            PurchaseVerdict.ExceedsStock => Localiser.Text(QuickPurchaseStringKeys.VNotStocked),
-            PurchaseVerdict.NotTracked => Localiser.Text(QuickPurchaseStringKeys.VSerial),
-            PurchaseVerdict.LotExpiry => Localiser.Text(QuickPurchaseStringKeys.VLotExpiry),
-            PurchaseVerdict.LotExpiryDiffersAny => Localiser.Text(GoodsReceivedStringKeys.VLotExpiryDiffersAny),
-            PurchaseVerdict.DevicesRemaining => Localiser.Text(PurchaseDeviceStringKeys.RefusedDevicesQuick),
-            PurchaseVerdict.TooManyDevices => Localiser.Text(PurchaseDeviceStringKeys.RefusedCountQuick),
-            PurchaseVerdict.DeviceNotPermitted => Localiser.Text(PurchaseDeviceStringKeys.RefusedPermission),
-            PurchaseVerdict.DeviceNotAvailable => Localiser.Text(PurchaseDeviceStringKeys.RefusedUnavailable),
+            PurchaseVerdict.LineIsNotStocked => Localiser.Text(QuickPurchaseStringKeys.VNotStocked),
+            PurchaseVerdict.LineIsSerialTracked => Localiser.Text(QuickPurchaseStringKeys.VSerial),
+            PurchaseVerdict.LotOrExpiryRequired => Localiser.Text(QuickPurchaseStringKeys.VLotExpiry),
+            PurchaseVerdict.LotExpiryDiffers => Localiser.Text(GoodsReceivedStringKeys.VLotExpiryDiffersAny),
+            PurchaseVerdict.DeviceCountDiffers => Localiser.Text(PurchaseDeviceStringKeys.RefusedDevicesQuick),
+            PurchaseVerdict.DevicesRefused => Localiser.Text(PurchaseDeviceStringKeys.RefusedCountQuick),
+            PurchaseVerdict.DevicesNotPermitted => Localiser.Text(PurchaseDeviceStringKeys.RefusedPermission),
+            PurchaseVerdict.DevicesNotAvailable => Localiser.Text(PurchaseDeviceStringKeys.RefusedUnavailable),
             PurchaseVerdict.PackNotAvailable => Localiser.Text(PurchasePackStringKeys.VNotAvailableAny),
-            PurchaseVerdict.BadPack => Localiser.Text(PurchasePackStringKeys.VInvalid),
-            PurchaseVerdict.PackMismatch => Localiser.Text(PurchasePackStringKeys.VTotal),
-            PurchaseVerdict.PaidExceeds => Localiser.Text(QuickPurchaseStringKeys.VPaidExceeds),
-            PurchaseVerdict.MethodNeedsNumber or PurchaseVerdict.NumberAlreadyUsed
-                or PurchaseVerdict.UnknownMethod => Localiser.Text(QuickPurchaseStringKeys.VNoSeries),
-            PurchaseVerdict.MethodOutOfService => Localiser.Text(QuickPurchaseStringKeys.VDrawer),
-            PurchaseVerdict.ExceedsCash => Say(QuickPurchaseStringKeys.VExceedsDrawer,
+            PurchaseVerdict.PackInvalid => Localiser.Text(PurchasePackStringKeys.VInvalid),
+            PurchaseVerdict.LineTotalInvalid => Localiser.Text(PurchasePackStringKeys.VTotal),
+            PurchaseVerdict.PaidExceedsTotal => Localiser.Text(QuickPurchaseStringKeys.VPaidExceeds),
+            PurchaseVerdict.NoNumberingSeries or PurchaseVerdict.NoReceiptSeries
+                or PurchaseVerdict.NoPaymentSeries => Localiser.Text(QuickPurchaseStringKeys.VNoSeries),
+            PurchaseVerdict.DrawerNotPermitted => Localiser.Text(QuickPurchaseStringKeys.VDrawer),
+            PurchaseVerdict.ExceedsDrawer => Say(QuickPurchaseStringKeys.VExceedsDrawer,
                 ("available", formatter.Amount(result.AvailableInDrawer ?? Money.Zero(services.Currency)))),
-            PurchaseVerdict.ExceedsBank => Localiser.Text(QuickPurchaseStringKeys.VInsufficient),
+            PurchaseVerdict.InsufficientFunds => Localiser.Text(QuickPurchaseStringKeys.VInsufficient),
 
             _ => Localiser.Text(QuickPurchaseStringKeys.VOther),
         };

@@ -21,6 +21,7 @@ using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Procurement;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Quantities;
+using BalanceDirection = TalroVia.Domain.Customers.BalanceDirection;
 
 namespace TalroVia.Presentation.ViewModels;
 public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKeyboardScreen, IPageLifecycle, IPageKeepGate, IDraftSource
@@ -200,10 +201,10 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
             {
                 doneBalance = balance.Direction switch
                 {
-                    BalanceDirection.Payable => Say(QuickPurchaseStringKeys.DoneOwe,
+                    BalanceDirection.ShopOwes => Say(QuickPurchaseStringKeys.DoneOwe,
                         ("supplier", name),
                         ("balance", formatter.Amount(balance.Amount))),
-                    BalanceDirection.Receivable => Say(QuickPurchaseStringKeys.DoneTheyOwe,
+                    BalanceDirection.CustomerOwes => Say(QuickPurchaseStringKeys.DoneTheyOwe,
                         ("supplier", name),
                         ("balance", formatter.Amount(balance.Amount))),
                     _ => Say(QuickPurchaseStringKeys.DoneClear, ("supplier", name))

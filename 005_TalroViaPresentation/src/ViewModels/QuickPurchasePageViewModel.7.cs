@@ -98,7 +98,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 
 			// a short account may be answered by another account, a later payment, or paying anyway
 			while (outcome.Verdict == GuardVerdict.Executed
-				&& outcome.Result.Verdict is PurchaseVerdict.InsufficientFunds or PurchaseVerdict.InsufficientDrawerFunds
+				&& outcome.Result.Verdict is PurchaseVerdict.InsufficientFunds or PurchaseVerdict.ExceedsDrawer
 				&& services.FundsGuidance is { } guidance
 				&& request.AmountPaid.ScaledUnits > 0L)
 			{
@@ -116,7 +116,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 					null), cancellationToken).ConfigureAwait(true);
 				// Cancel leaves the loop with the short outcome, which then shows as a refusal
 				// below.
-				if (answer == FundsAnswer.Cancel)
+				if (answer == FundsAnswer.Back)
 					break;
 
 				if (answer == FundsAnswer.OtherAccount)

@@ -49,6 +49,6 @@ public interface IQuickPurchaseSources
     Task<ReceiptPackScan?> ScanPackAsync(string barcode, CancellationToken cancellationToken) =>
         Task.FromResult<ReceiptPackScan?>(null);
 
-    /// <summary>The shop's business type; an unwired read answers services.</summary>
-    BusinessType ShopBusinessType() => BusinessType.Services;
+    /// <summary>The shop's business type; an unwired read answers a general shop.</summary>
+    BusinessType ShopBusinessType() => BusinessType.General;
 }

@@ -14,6 +14,7 @@ using TalroVia.Core.Monetary;
 using TalroVia.Domain.Customers;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Views;
+using BalanceDirection = TalroVia.Domain.Customers.BalanceDirection;
 
 namespace TalroVia.Presentation.ViewModels;
 
@@ -112,7 +113,6 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
         IReceiptSpooler spooler,
         Func<string> shopName,
         Currency currency)
-        : base(localiser)
     {
         ArgumentNullException.ThrowIfNull(localiser);
         ArgumentNullException.ThrowIfNull(formatter);
@@ -183,7 +183,7 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
     /// sentence the preview uses — a repayment of money the shop owes goes the
     /// other way round, and the words have to say so.
     /// </summary>
-    public bool OwesNow => now.Direction == BalanceDirection.Owed;
+    public bool OwesNow => now.Direction == BalanceDirection.CustomerOwes;
 
     public string AmountLabel { get; private set; } = string.Empty;
     public string MethodLabel { get; private set; } = string.Empty;
@@ -385,7 +385,7 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
     {
         if (busy || !IsOpen)
         {
-            return CustomerPaymentVerdict.Invalid;
+            return CustomerPaymentVerdict.AmountRequired;
         }
 
         // The amount is read again at press time rather than trusting CanSubmit, because the typed
@@ -400,7 +400,7 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
 
             Refresh();
 
-            return CustomerPaymentVerdict.Invalid;
+            return CustomerPaymentVerdict.AmountRequired;
         }
 
         ReceiveMoneyMethodChoice? method = SelectedMethod;
@@ -411,7 +411,7 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
 
             Refresh();
 
-            return CustomerPaymentVerdict.Invalid;
+            return CustomerPaymentVerdict.AmountRequired;
         }
 
         // Set before the first await, so a second press that arrives while the write is still
@@ -451,12 +451,12 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
                 return CustomerPaymentVerdict.UnknownCustomer;
             }
 
-            if (outcome.Result.Verdict is not CustomerPaymentVerdict.Success)
+            if (outcome.Result.Verdict is not CustomerPaymentVerdict.Recorded)
             {
                 refusal = outcome.Result.Verdict switch
                 {
-                    CustomerPaymentVerdict.Invalid => Localiser.Text(CreditPageStringKeys.ReceiveAmountRequired),
-                    CustomerPaymentVerdict.BackdatedBeforeBalance => Localiser.Text(CreditPageStringKeys.ReceiveBackdating),
+                    CustomerPaymentVerdict.AmountRequired => Localiser.Text(CreditPageStringKeys.ReceiveAmountRequired),
+                    CustomerPaymentVerdict.BackdatingNotPermitted => Localiser.Text(CreditPageStringKeys.ReceiveBackdating),
                     CustomerPaymentVerdict.UnknownCustomer => Localiser.Text(CreditPageStringKeys.UnknownCustomer),
                     _ => Localiser.Text(CreditPageStringKeys.NotPermitted)
                 };
@@ -488,7 +488,7 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
 
             Completed?.Invoke(this, new ReceivedMoney(paidCustomerUid, outcome.Result.Received, outcome.Result.EntryUid));
 
-            return CustomerPaymentVerdict.Success;
+            return CustomerPaymentVerdict.Recorded;
         }
         finally
         {
@@ -572,8 +572,8 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
         // A Settled balance, and any direction this switch does not name, counts as owing nothing.
         Money owedNow = now.Direction switch
         {
-            BalanceDirection.Owed => now.Amount,
-            BalanceDirection.Credit => -now.Amount,
+            BalanceDirection.CustomerOwes => now.Amount,
+            BalanceDirection.ShopOwes => -now.Amount,
             _ => Money.Zero(currency)
         };
 
@@ -607,8 +607,8 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
         // are flagged as warnings.
         return now.Direction switch
         {
-            BalanceDirection.Owed => (Localiser.Text(CreditPageStringKeys.PreviewOverpays, tokens), true),
-            BalanceDirection.Credit => (Localiser.Text(CreditPageStringKeys.PreviewInCredit, tokens), true),
+            BalanceDirection.CustomerOwes => (Localiser.Text(CreditPageStringKeys.PreviewOverpays, tokens), true),
+            BalanceDirection.ShopOwes => (Localiser.Text(CreditPageStringKeys.PreviewInCredit, tokens), true),
             _ => (Localiser.Text(CreditPageStringKeys.PreviewFromSettled, tokens), true)
         };
     }
@@ -625,12 +625,12 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
     /// </summary>
     private string BalanceSentence(LedgerBalance balance) => balance.Direction switch
     {
-        BalanceDirection.Owed => Localiser.Text(CreditPageStringKeys.BalanceOwesYou, new Dictionary<string, string>
+        BalanceDirection.CustomerOwes => Localiser.Text(CreditPageStringKeys.BalanceOwesYou, new Dictionary<string, string>
         {
             ["name"] = CustomerName,
             ["amount"] = Formatter.Amount(balance.Amount)
         }),
-        BalanceDirection.Credit => Localiser.Text(CreditPageStringKeys.BalanceYouOwe, new Dictionary<string, string>
+        BalanceDirection.ShopOwes => Localiser.Text(CreditPageStringKeys.BalanceYouOwe, new Dictionary<string, string>
         {
             ["name"] = CustomerName,
             ["amount"] = Formatter.Amount(balance.Amount)
@@ -659,6 +659,11 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
         // Raised after Refresh, so a handler that moves focus sees the drawer's closed state.
         Closed?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>Reads a typed amount in the business's number format and currency; only a positive amount
+    /// counts as read.</summary>
+    private bool TryReadAmount(string text, out Money amount) =>
+        NumericInput.TryParseAmount(text, Formatter.Profile, currency, out amount) && amount.ScaledUnits > 0;
 }
 
 /// <summary>

@@ -11,6 +11,7 @@ using TalroVia.Core.Monetary;
 using TalroVia.Domain.Customers;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Views;
+using BalanceDirection = TalroVia.Domain.Customers.BalanceDirection;
 
 namespace TalroVia.Presentation.ViewModels;
 
@@ -71,7 +72,7 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
         this.currency = currency;
         // An Even zero balance until BeginAsync reads the real one, so HeldScaled is zero before
         // the first opening.
-        now = new(BalanceDirection.Even, Money.Zero(currency));
+        now = new(BalanceDirection.Settled, Money.Zero(currency));
         Affix = MoneyAffix.From(formatter);
 
         // Called here so the labels exist before the first opening; the customer name in the title
@@ -207,7 +208,7 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
 
     /// <summary>The credit the customer holds, in scaled units; zero when they hold none.</summary>
     private long HeldScaled =>
-        now.Direction == BalanceDirection.WeOwe ? now.Amount.ScaledUnits : 0L;
+        now.Direction == BalanceDirection.ShopOwes ? now.Amount.ScaledUnits : 0L;
 
     /// <summary>Shows the dialog for one customer.</summary>
     /// <remarks>
@@ -313,7 +314,7 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
         {
             refusal = Localiser.Text(CreditRefundStringKeys.RefusedNoMethod);
             Refresh();
-            return CustomerRefundVerdict.MethodRequired;
+            return CustomerRefundVerdict.AccountRequired;
         }
 
         // Raised before the await so the button disables at once; the finally clears it on every
@@ -354,13 +355,13 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
             if (guarded.Verdict is not GuardVerdict.Executed)
             {
                 refusal = CreditRefusals.For(guarded.Verdict, Localiser, Application.Network.CoordinatorStanding.Solo);
-                return CustomerRefundVerdict.UnknownParty;
+                return CustomerRefundVerdict.UnknownCustomer;
             }
 
             // The result is read only once the guard allowed the call.
             var result = guarded.Result!;
 
-            if (result.Verdict is not CustomerRefundVerdict.Refunded)
+            if (result.Verdict is not CustomerRefundVerdict.Recorded)
             {
                 refusal = RefusalFor(result);
                 return result.Verdict;
@@ -384,7 +385,7 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
             Close();
 
             Completed?.Invoke(this, new RefundedMoney(refunded, result.Amount, result.DocumentNumber!));
-            return CustomerRefundVerdict.Refunded;
+            return CustomerRefundVerdict.Recorded;
         }
         finally
         {
@@ -480,9 +481,9 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
     /// <summary>What a refusal reads as, in the customer's words.</summary>
     private string RefusalFor(CustomerRefundOutcome result) => result.Verdict switch
     {
-        CustomerRefundVerdict.UnknownParty => Localiser.Text(CreditPageStringKeys.UnknownCustomer),
+        CustomerRefundVerdict.UnknownCustomer => Localiser.Text(CreditPageStringKeys.UnknownCustomer),
         CustomerRefundVerdict.AmountRequired => Localiser.Text(CreditRefundStringKeys.RefusedAmountRequired),
-        CustomerRefundVerdict.NothingToRefund => Localiser.Text(
+        CustomerRefundVerdict.NoCreditHeld => Localiser.Text(
             CreditRefundStringKeys.RefusedNoCredit,
             new Dictionary<string, string>(StringComparer.Ordinal)
             {
@@ -495,15 +496,15 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
                 ["name"] = CustomerName,
                 ["amount"] = Formatter.Amount(result.Limit),
             }),
-        CustomerRefundVerdict.ExceedsDrawer => Localiser.Text(
+        CustomerRefundVerdict.DrawerCannotCover => Localiser.Text(
             CreditRefundStringKeys.RefusedDrawer,
             new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["amount"] = Formatter.Amount(result.Limit),
             }),
-        CustomerRefundVerdict.RequiresApproval => Localiser.Text(CreditRefundStringKeys.RefusedApproval),
-        CustomerRefundVerdict.NoDocumentSeries => Localiser.Text(CreditRefundStringKeys.RefusedSeries),
-        CustomerRefundVerdict.MethodRequired => Localiser.Text(CreditRefundStringKeys.RefusedAccount),
+        CustomerRefundVerdict.NeedsApproval => Localiser.Text(CreditRefundStringKeys.RefusedApproval),
+        CustomerRefundVerdict.NoNumberingSeries => Localiser.Text(CreditRefundStringKeys.RefusedSeries),
+        CustomerRefundVerdict.AccountRequired => Localiser.Text(CreditRefundStringKeys.RefusedAccount),
         _ => Localiser.Text(CreditPageStringKeys.NotPermitted),
     };
 
@@ -518,4 +519,9 @@ public sealed partial class RefundMoneyViewModel : LocalisedViewModel
 
         Closed?.Invoke(this, EventArgs.Empty);
     }
+
+    /// <summary>Reads a typed amount in the business's number format and currency; only a positive amount
+    /// counts as read.</summary>
+    private bool TryReadAmount(string text, out Money amount) =>
+        NumericInput.TryParseAmount(text, Formatter.Profile, currency, out amount) && amount.ScaledUnits > 0;
 }

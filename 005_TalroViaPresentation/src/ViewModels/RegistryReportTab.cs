@@ -9,4 +9,4 @@ namespace TalroVia.Presentation.ViewModels;
 [EditionFeature(Feature.Reporting)]
 public sealed record RegistryReportTab(
     ReportId Id,
-    ReportTabOptions Options) : ReportTabDefinition;
+    ReportTabOptions Options) : ReportTabDefinition(Id.Value);

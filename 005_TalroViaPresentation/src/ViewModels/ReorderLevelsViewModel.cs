@@ -309,7 +309,7 @@ public sealed partial class ReorderLevelsViewModel : LocalisedViewModel
         this.actors = actors;
         this.writeOwnership = writeOwnership;
         scanFilter = new ScanEntryFilter(scanInput ?? new ScanInputSettings());
-        keys = new PageKeys(localiser, closeHotkey: null, SalesCommand.ReorderSave);
+        keys = new PageKeys(localiser, null, SalesCommand.PageSave);
         // Every add, remove, replace or clear passes through here. This keeps the counted subtitle
         // and save label in step with the rows.
         Rows.CollectionChanged += (_, _) => Refresh();
@@ -459,7 +459,7 @@ public sealed partial class ReorderLevelsViewModel : LocalisedViewModel
     public bool CanSave => Rows.Count > 0;
 
     /// <summary>The key the save button is pressed with, in words.</summary>
-    public string SaveKey => keys.Label(SalesCommand.ReorderSave);
+    public string SaveKey => keys.Label(SalesCommand.PageSave);
 
     /// <summary>Opens the page over a set of rows already found to work out, each with what the company has the product at.</summary>
     public void Begin(
@@ -740,6 +740,37 @@ public sealed partial class ReorderLevelsViewModel : LocalisedViewModel
         Saved?.Invoke(this, outcome.Saved);
         Close();
         return true;
+    }
+
+    /// <summary>Reads one of a row's three level boxes in the row's unit. A box that does not read marks the row
+    /// refused, naming the text, and the first such box is the one the view ducks into.</summary>
+    /// <param name="box">0, 1 or 2: the minimum, reorder point or order quantity.</param>
+    private bool Read(ReorderLevelsRowViewModel row, string text, int box, out Quantity level)
+    {
+        level = default;
+        if (row.Rule is NumericRule numeric && numeric.TryRead(text.Trim(), out decimal value))
+        {
+            try
+            {
+                level = Quantity.FromDecimal(value, row.Seed.Unit);
+                return true;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                // Out of the unit's range: refused below like any unreadable text.
+            }
+        }
+
+        row.SetResult(
+            Localiser.Text(ReorderPageStringKeys.LevelsUnreadable, new Dictionary<string, string>(StringComparer.Ordinal) { ["text"] = text }),
+            refused: true);
+        if (FirstRefusedRow is null)
+        {
+            FirstRefusedRow = row;
+            FirstRefusedBox = box;
+        }
+
+        return false;
     }
 
     /// <summary>Closes when there is no work to lose, otherwise asks first.</summary>

@@ -116,7 +116,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         };
         Levels.Closed += (_, _) => NotifyDialog();
         Levels.PropertyChanged += (_, _) => NotifyDialog();
-        PageKeys = new PageKeys(localiser, null, SalesCommand.FocusSearch, SalesCommand.FocusTable);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind);
         // Words are resolved once here, so bound text is filled before the first load. Later
         // changes go through Refresh.
         Resolve();
@@ -674,7 +674,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
     public string ExportFormatName(TableExportFormat format) => format switch
     {
         TableExportFormat.Pdf => TableChrome.ExportPdf,
-        TableExportFormat.Excel => TableChrome.ExportExcel,
+        TableExportFormat.Xlsx => TableChrome.ExportExcel,
         _ => TableChrome.ExportCsv
     };
 
@@ -736,7 +736,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         SearchPlaceholder = Localiser.Text(ReorderPageStringKeys.Search);
         SearchName = Localiser.Text(ReorderPageStringKeys.SearchName);
         SearchClearLabel = Localiser.Text(ReorderPageStringKeys.SearchClear);
-        FindKey = PageKeys.Label(SalesCommand.FocusSearch);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
         Levels.RefreshKeys();
         PrintLabel = Localiser.Text(ReorderPageStringKeys.Print);
         SetLevelsLabel = Localiser.Text(ReorderPageStringKeys.SetLevels);
@@ -811,7 +811,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
 
     /// <summary>A row as the dialog's seed.</summary>
     private static ReorderLevelsSeed Seed(ReorderListRow row) => new(
-        row.ProductUid, row.Name, row.OnHand.Unit, row.OnHand, Source: row);
+        row.ProductUid, row.Name, row.OnHand.Unit, row.OnHand, Levels: row);
 
     /// <summary>
     /// ToDictionary throws on a duplicate ProductUid, so this relies on the list holding each
@@ -887,9 +887,9 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         filtered = page.Rows
             .Where(row => chip switch
             {
-                ReorderChip.Low => row.Condition == StockCondition.Low,
-                ReorderChip.Out => row.Condition == StockCondition.Out,
-                _ => row.Condition != StockCondition.Ok
+                ReorderChip.Low => row.Condition == StockCondition.LowStock,
+                ReorderChip.Out => row.Condition == StockCondition.OutOfStock,
+                _ => row.Condition != StockCondition.InStock
             })
             .Where(row => term.Length == 0
                 || row.Name.Contains(term, StringComparison.OrdinalIgnoreCase)
@@ -940,7 +940,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         KeptPageRefresh.Replace(Rows, filtered
             .Skip(pageIndex * PageSize)
             .Take(PageSize)
-            .Select(row => new ReorderRowViewModel(row, Formatter, Localiser, selectable: canSelect, checkedNow: selected.Contains(row.ProductUid), onChecked: OnSelectionChanged, packLabels: packLabels))
+            .Select(row => new ReorderRowViewModel(row, Formatter, Localiser, canSelect: canSelect, isSelected: selected.Contains(row.ProductUid), selectionChanged: OnSelectionChanged, packs: packLabels))
             .ToList());
     }
 
@@ -1008,7 +1008,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
 
     private static Localisation.ResourceKey ReasonOf(ReorderNotPlacedReason reason) => reason switch
     {
-        ReorderNotPlacedReason.NoSupplier => ReorderOrdersStringKeys.ReasonNoSupplier,
+        ReorderNotPlacedReason.NoPreferredSupplier => ReorderOrdersStringKeys.ReasonNoSupplier,
         ReorderNotPlacedReason.NothingToOrder => ReorderOrdersStringKeys.ReasonNothing,
         ReorderNotPlacedReason.UnknownProduct => ReorderOrdersStringKeys.ReasonUnknown,
         _ => ReorderOrdersStringKeys.ReasonRefused

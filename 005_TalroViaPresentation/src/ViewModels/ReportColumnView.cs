@@ -1,6 +1,7 @@
 using TalroVia.Application.Interchange;
 using TalroVia.Application.Reporting;
 using TalroVia.Core.Editions;
+using TableCellKind = TalroVia.Presentation.Views.TableCellKind;
 
 namespace TalroVia.Presentation.ViewModels;
 

@@ -27,10 +27,10 @@ public static class ReportComparison
                 return new ReportRange(range.From.AddDays(-7), range.To.AddDays(-7));
 
             case ReportPreset.ThisMonth:
-            case ReportPreset.LastMonth:
+            case ReportPreset.PreviousMonth:
                 {
                     // A whole month is set against the whole month before it.
-                    var wholeMonth = preset is ReportPreset.LastMonth;
+                    var wholeMonth = preset is ReportPreset.PreviousMonth;
 
                     // The start shifts back one month as it stands; only the end may be pushed out
                     // to the month's last day.

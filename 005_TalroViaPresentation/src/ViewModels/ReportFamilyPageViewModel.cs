@@ -337,6 +337,21 @@ public sealed partial class ReportFamilyPageViewModel : LocalisedViewModel, IPag
         Notify(string.Empty);
     }
 
+    /// <summary>The picker's name for a tab, or null when the tab is not shown here: a registry report that
+    /// is not in the catalogue or that the user may not view, a bespoke tab whose permission or edition
+    /// feature is missing.</summary>
+    private string? Label(ReportTabDefinition tab) => tab switch
+    {
+        RegistryReportTab report => ReportCatalog.Find(report.Id) is { } definition && services.Permissions.Has(definition.View)
+            ? services.Localiser.Text(ResourceKey.For(definition.NameKey))
+            : null,
+        BespokeReportTab bespokeTab => (bespokeTab.View is not { } view || services.Permissions.Has(view))
+            && (bespokeTab.RequiredFeature is not { } feature || EditionFeatures.Has(feature))
+            ? services.Localiser.Text(bespokeTab.Label)
+            : null,
+        _ => null,
+    };
+
     private void OnPageChanged(object? sender, PropertyChangedEventArgs e)
     {
         // A null or empty property name means every property changed, so the dialog flags are

@@ -65,9 +65,8 @@ public sealed class ReportHostFilters
         // both lists gets no control.
         foreach (var dimension in options.BarFirst.Concat(Order).Distinct())
         {
-            // None and Date never get a bar control: None marks the subject entry, and Date gets
-            // no case in Build either.
-            if (!definition.Narrows(dimension) || dimension is ReportDimensions.None or ReportDimensions.Date)
+            // None never gets a bar control: it marks the subject entry.
+            if (!definition.Narrows(dimension) || dimension is ReportDimensions.None)
                 continue;
 
             var entry = Build(dimension, sources, permissions);
@@ -325,7 +324,7 @@ public sealed class ReportHostFilters
                     new(2.ToString(CultureInfo.InvariantCulture), localiser.Text(ReportsHostStringKeys.SaleTypeWholesale)),
                     new(3.ToString(CultureInfo.InvariantCulture), localiser.Text(ReportsHostStringKeys.SaleTypeCredit)),
                 ];
-                return new Entry(dimension, "how", Symbol.ShoppingBagPeople,
+                return new Entry(dimension, "how", Symbol.ShoppingBag,
                     new ReportFilterSpec("sale_type", localiser.Text(ReportsHostStringKeys.FilterSaleType),
                         ReportFilterKind.SingleChoice, types, localiser.Text(ReportsHostStringKeys.AnySaleType))
                     { AsChips = true });

@@ -33,7 +33,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
         ReportPreset.Yesterday,
         ReportPreset.ThisWeek,
         ReportPreset.ThisMonth,
-        ReportPreset.KhataEntireHistory,
+        ReportPreset.Custom,
     ];
 
     private readonly ReportHostServices services;
@@ -579,7 +579,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
             var run = await runs.RunAsync(definition, request, actor, words, token).ConfigureAwait(false);
             // Freshness is read only for a successful run with a sheet; refused and blocked runs
             // get null.
-            return (run, run.Verdict == ReportRunVerdict.Succeeded && run.Sheet is not null ? freshness.Read() : null);
+            return (run, run.Verdict == ReportRunVerdict.Produced && run.Sheet is not null ? freshness.Read() : null);
         }, token);
     }
 
@@ -615,7 +615,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
         switch (run.Verdict)
         {
             // A success that carries no sheet falls through to the default "not projected" block.
-            case ReportRunVerdict.Succeeded when run.Sheet is { } sheet:
+            case ReportRunVerdict.Produced when run.Sheet is { } sheet:
                 this.sheet = sheet;
                 RenderSheet(sheet);
                 SetState(sheet.IsEmpty ? ReportPageState.Empty : ReportPageState.Ready);
@@ -624,7 +624,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
                 Block(services.Localiser.Text(ReportsHostStringKeys.Refused));
                 break;
             // A blocked run without a notice key also falls through to the default.
-            case ReportRunVerdict.Blocked when !string.IsNullOrEmpty(run.NoticeKey):
+            case ReportRunVerdict.UnavailableByConstruction when !string.IsNullOrEmpty(run.NoticeKey):
                 Block(services.Localiser.Text(ResourceKey.For(run.NoticeKey)));
                 break;
             default:
@@ -769,7 +769,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
         // Three buttons are always shown inline and the rest count as "more": 5 buttons give 2,
         // and 2 buttons give 0.
         MoreCount = Math.Max(0, buttons.Count - Math.Min(3, buttons.Count));
-        var chips = new[] { new ReportFilterChip(PeriodChipKey, ReportMadeLine.Join(Period.Name, Period.Dates), Removable: false) }
+        var chips = new[] { new ReportFilterChip(PeriodChipKey, ReportMadeLine.Join(Period.Name, Period.Dates), CanRemove: false) }
             .Concat(filters.Chips()).ToList();
         Chips = chips;
         Notify(nameof(FilterButtons));
@@ -918,16 +918,16 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
                 var result = outcome.Result;
                 switch (result.Verdict)
                 {
-                    case ReportExportVerdict.Saved:
+                    case ReportExportVerdict.Written:
                         // Only a save sets the reveal path; every other outcome goes through
                         // SayExport with a warning tone, which clears it.
                         exportedPath = result.Path!;
                         SayExport(services.Localiser.Text(ReportsHostStringKeys.ExportSaved, Args(("file", Path.GetFileName(result.Path)!))), ExportTone.Info);
                         break;
-                    case ReportExportVerdict.NothingToSave:
+                    case ReportExportVerdict.NothingToExport:
                         SayExport(services.Localiser.Text(ReportsHostStringKeys.ExportNothing), ExportTone.Warning);
                         break;
-                    case ReportExportVerdict.FolderNotWritable:
+                    case ReportExportVerdict.FolderRefused:
                         SayExport(services.Localiser.Text(ReportsHostStringKeys.ExportFolderRefused, Args(("folder", folder))), ExportTone.Warning);
                         break;
                 }

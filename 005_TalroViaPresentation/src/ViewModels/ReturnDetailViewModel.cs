@@ -1,5 +1,6 @@
 using TalroVia.Application.Sales;
 using TalroVia.Core.Formatting;
+using TalroVia.Domain.Sales;
 using TalroVia.Presentation.Sales;
 using TalroVia.Presentation.Views;
 using System;
@@ -36,13 +37,13 @@ public sealed class ReturnDetailViewModel
             _ => StatusTone.Neutral
         };
         Outcome = words[header.Outcome == ReturnOutcomeKind.Exchange ? "exchange" : "refund"];
-        Tone = header.Outcome == ReturnOutcomeKind.Exchange ? StatusTone.Accent : StatusTone.Success;
+        Tone = header.Outcome == ReturnOutcomeKind.Exchange ? StatusTone.Info : StatusTone.Positive;
 
         Cells =
         [
             Cell("date", RecordText.KeepTimeTogether(formatter.DateAndTime(header.OccurredAtUtc)), emphasis: true),
             new IdentityCell(words["original_sale"], header.WithoutInvoice ? words["without_invoice"] : header.SaleNumber,
-                Emphasis: !header.WithoutInvoice),
+                IsLeftToRight: !header.WithoutInvoice),
             Cell("branch", Known(lookups.BranchName?.Invoke(header.BranchUid) ?? string.Empty)),
             Cell("register", Known(lookups.RegisterName(header.RegisterUid))),
             Cell("processor", EmployeeName(header.UserUid)),
@@ -59,7 +60,7 @@ public sealed class ReturnDetailViewModel
             // named by whether the unit went back into stock.
             var fate = line.Disposition switch
             {
-                ReturnDisposition.Held => words["held"],
+                ReturnDisposition.Quarantine => words["held"],
                 ReturnDisposition.WriteOff => words["write_off"],
                 _ => line.Restocked ? words["sellable"] : words["no_stock"]
             };
@@ -72,7 +73,7 @@ public sealed class ReturnDetailViewModel
                 string.Join(" · ", new[] { row.Serial, row.Imei2 }.Where(code => code.Length > 0)),
                 fate,
                 line.DestinationLocationUid == Guid.Empty ? string.Empty : lookups.LocationName(line.DestinationLocationUid),
-                line.Disposition == ReturnDisposition.Returned ? StatusTone.Success : StatusTone.Warn);
+                line.Disposition == ReturnDisposition.Sellable ? StatusTone.Positive : StatusTone.Warn);
         })];
 
         Summary =

@@ -304,7 +304,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
     public string ExportFormatName(TableExportFormat format) => format switch
     {
         TableExportFormat.Pdf => TableChrome.ExportPdf,
-        TableExportFormat.Excel => TableChrome.ExportExcel,
+        TableExportFormat.Xlsx => TableChrome.ExportExcel,
         _ => TableChrome.ExportCsv,
     };
 
@@ -422,7 +422,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
                 ReturnCorrectionStartKind.CartNotEmpty => ReturnCorrectionStringKeys.CartNotEmpty,
                 ReturnCorrectionStartKind.Declined => outcome.Verdict switch
                 {
-                    ReturnCorrectionVerdict.Reason => ReturnCorrectionStringKeys.ReasonRequired,
+                    ReturnCorrectionVerdict.ReasonRequired => ReturnCorrectionStringKeys.ReasonRequired,
                     ReturnCorrectionVerdict.UnknownReturn => ReturnCorrectionStringKeys.UnknownReturn,
                     ReturnCorrectionVerdict.AlreadyReplaced => ReturnCorrectionStringKeys.AlreadyReplaced,
                     ReturnCorrectionVerdict.AlreadyVoided => ReturnCorrectionStringKeys.AlreadyVoided,
@@ -564,7 +564,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
         string number = DocumentNumberText.Isolate(outcome.Detail);
         return outcome.Verdict switch
         {
-            ReturnVoidVerdict.Reason => localiser.Text(ReturnVoidStringKeys.ReasonRequired),
+            ReturnVoidVerdict.ReasonRequired => localiser.Text(ReturnVoidStringKeys.ReasonRequired),
             ReturnVoidVerdict.UnknownReturn => localiser.Text(ReturnVoidStringKeys.UnknownReturn),
             ReturnVoidVerdict.AlreadyVoided => localiser.Text(ReturnVoidStringKeys.AlreadyVoided, Pairs(("number", number))),
             ReturnVoidVerdict.AlreadyReplaced => localiser.Text(ReturnVoidStringKeys.AlreadyReplaced, Pairs(("number", number))),
@@ -1142,8 +1142,8 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
         outcomes = [.. OutcomeOptions.Where(option => outcomes.Any(chosen => Equals(chosen.Key, option.Key)))];
         ReceiptOptions =
         [
-            new(ReturnReceiptKind.WithReceipt, Words["with_receipt"], string.Empty),
-            new(ReturnReceiptKind.WithoutReceipt, Words["without_receipt"], string.Empty),
+            new(ReturnReceiptKind.With, Words["with_receipt"], string.Empty),
+            new(ReturnReceiptKind.Without, Words["without_receipt"], string.Empty),
         ];
         receipts = [.. ReceiptOptions.Where(option => receipts.Any(chosen => Equals(chosen.Key, option.Key)))];
         StatusOptions =
@@ -1290,7 +1290,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
         h.Reason,
         SettlementText(h),
         Words[h.Outcome == ReturnOutcomeKind.Exchange ? "exchange" : "refund"],
-        h.Outcome == ReturnOutcomeKind.Exchange ? StatusTone.Active : StatusTone.Warn,
+        h.Outcome == ReturnOutcomeKind.Exchange ? StatusTone.Positive : StatusTone.Warn,
         formatter.AmountPlain(-h.Total),
         Words[h.Status switch { ReturnStatusKind.Replaced => "status_replaced", ReturnStatusKind.Voided => "status_voided", _ => "status_standing" }],
         h.Status switch { ReturnStatusKind.Replaced => StatusTone.Warn, ReturnStatusKind.Voided => StatusTone.Danger, _ => StatusTone.Neutral });

@@ -7,8 +7,6 @@ using TalroVia.Core.Editions;
 using TalroVia.Core.Security;
 using TalroVia.Domain.Security;
 
-using static TalroVia.Presentation.Services.ThaiLangFilter;
-
 namespace TalroVia.Presentation.ViewModels;
 
 [EditionFeature(Feature.RoleBasedPermissions)]

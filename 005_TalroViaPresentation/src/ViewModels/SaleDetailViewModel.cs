@@ -37,7 +37,7 @@ public sealed class SaleDetailViewModel
         // The trade-in note shows only for a trade-in sale settled as completed or corrected; a
         // voided or any other settlement hides it even when the sale carries a trade-in.
         ShowsTradeInNote = HasTradeIn
-            && detail.Settlement is SaleSettlement.Completed or SaleSettlement.Corrected;
+            && detail.Settlement is SaleSettlement.Paid or SaleSettlement.OnCredit or SaleSettlement.PartlyRefunded;
         TradeInCorrectNote = localiser.Text(TradeInUndoStringKeys.CorrectHasTradeIn);
 
         // A walk-in sale carries the zero identity; a customer without a name reads as walk-in too.
@@ -55,10 +55,10 @@ public sealed class SaleDetailViewModel
                 localiser.Text(SalesHistoryStringKeys.IdDate),
                 RecordText.KeepTimeTogether(formatter.DateAndTime(summary.OccurredAtUtc))),
             new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdItems), formatter.Count(summary.LineCount)),
-            new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdBranch), branch, subtle: false),
-            new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdRegister), register, subtle: false),
-            new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdServedBy), servedBy, subtle: false),
-            new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdCustomer), customerName, subtle: false),
+            new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdBranch), branch),
+            new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdRegister), register),
+            new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdServedBy), servedBy),
+            new IdentityCell(localiser.Text(SalesHistoryStringKeys.IdCustomer), customerName),
         ];
 
         Lines =

@@ -72,17 +72,17 @@ public sealed class SalesCommandButtonViewModel : LocalisedViewModel
     public bool IsPrimary { get; }
 
     /// <summary>Whether the control drives Void, the one destructive action on a document in progress.</summary>
-    public bool IsDestructive => Command == SalesCommand.Void;
+    public bool IsDestructive => Command == SalesCommand.ClearSale;
 
     /// <summary>Whether the control is drawn in the right rail rather than the bottom bar.</summary>
-    public bool IsDrawnInRail => Command is SalesCommand.Edit or SalesCommand.ApplyDiscount;
+    public bool IsDrawnInRail => Command is SalesCommand.ChangeQuantity or SalesCommand.ApplyDiscount;
 
     /// <summary>
     /// Whether the control is drawn at the bar's trailing edge rather than its start
     /// (blueprint <see href="docs/07-module-sales-and-pos/sales-ux-blueprint.md">§10.2</see>): Void,
     /// the one destructive action on a document in progress.
     /// </summary>
-    public bool IsTrailing => Command == SalesCommand.Void;
+    public bool IsTrailing => Command == SalesCommand.ClearSale;
 
     /// <summary>Whether the control is drawn in the bottom bar rather than the rail or the trailing edge.</summary>
     public bool IsDrawnInBar => !IsDrawnInRail && !IsTrailing;

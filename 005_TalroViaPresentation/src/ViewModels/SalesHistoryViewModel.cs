@@ -909,7 +909,7 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
             PageSize: limit,
             InvoiceReference: invoiceQuery.Trim(),
             InvoiceFilter: invoiceQuery.Trim().Length > 0
-                ? SaleTextFields.Invoice
+                ? SaleTextFields.Number
                 : SaleTextFields.None,
             Offset: offset,
             Column: SortOf(sortColumn),
@@ -943,8 +943,8 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
     private static SaleSortColumn SortOf(string path) => path switch
     {
         "Total" => SaleSortColumn.Total,
-        "Items" => SaleSortColumn.LineCount,
-        _ => SaleSortColumn.OccurredAt
+        "Items" => SaleSortColumn.Items,
+        _ => SaleSortColumn.Date
     };
 
     private void Apply(SaleListResult result)
@@ -1075,7 +1075,7 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
     {
         var columns = new[]
         {
-            new RecordExportColumn(ColumnReceipt, RightAligned: false),
+            new RecordExportColumn(ColumnReceipt, IsMoney: false),
             new RecordExportColumn(ColumnDate, false),
             new RecordExportColumn(ColumnCustomer, false),
             new RecordExportColumn(ColumnPayment, false),
@@ -1451,13 +1451,13 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
                 SaleCorrectionStartKind.Declined => begun.Verdict switch
                 {
                     SaleCorrectionVerdict.ReasonRequired => SalesHistoryStringKeys.CorrectReasonRequired,
-                    SaleCorrectionVerdict.DocumentNotFound => SalesHistoryStringKeys.CorrectUnknownSale,
+                    SaleCorrectionVerdict.UnknownSale => SalesHistoryStringKeys.CorrectUnknownSale,
                     SaleCorrectionVerdict.AlreadyVoided => SalesHistoryStringKeys.CorrectAlreadyVoided,
                     SaleCorrectionVerdict.HasReturns => SalesHistoryStringKeys.CorrectHasReturns,
                     SaleCorrectionVerdict.IsExchange => SalesHistoryStringKeys.CorrectIsExchange,
                     SaleCorrectionVerdict.UsedStoreCredit => SalesHistoryStringKeys.CorrectUsedStoreCredit,
                     SaleCorrectionVerdict.SessionClosed => SalesHistoryStringKeys.CorrectSessionClosed,
-                    SaleCorrectionVerdict.SessionNotReopenable => SalesHistoryStringKeys.CorrectNotReopenable,
+                    SaleCorrectionVerdict.NotReopenable => SalesHistoryStringKeys.CorrectNotReopenable,
                     SaleCorrectionVerdict.HasTradeIn => TradeInUndoStringKeys.CorrectHasTradeIn,
                     _ => SalesHistoryStringKeys.CorrectFailed
                 },
@@ -1553,21 +1553,21 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
                 SaleVoidKind.Declined => result.Verdict switch
                 {
                     VoidVerdict.ReasonRequired => SalesHistoryStringKeys.VoidReasonRequired,
-                    VoidVerdict.DocumentNotFound => SalesHistoryStringKeys.CorrectUnknownSale,
+                    VoidVerdict.UnknownSale => SalesHistoryStringKeys.CorrectUnknownSale,
                     VoidVerdict.AlreadyVoided => SalesHistoryStringKeys.VoidAlreadyVoided,
-                    VoidVerdict.HasReturns => SalesHistoryStringKeys.VoidHasReturns,
+                    VoidVerdict.PartlyReturned => SalesHistoryStringKeys.VoidHasReturns,
                     VoidVerdict.IsExchange => SalesHistoryStringKeys.VoidIsExchange,
-                    VoidVerdict.NoClosedSession => SalesHistoryStringKeys.VoidNoSession,
+                    VoidVerdict.NoOpenSession => SalesHistoryStringKeys.VoidNoSession,
                     VoidVerdict.TradeInDeviceGone => TradeInUndoStringKeys.VoidDeviceGone,
-                    VoidVerdict.TradeInNoDeviceNamed => TradeInUndoStringKeys.VoidDeviceUnknown,
+                    VoidVerdict.TradeInDeviceUnknown => TradeInUndoStringKeys.VoidDeviceUnknown,
                     VoidVerdict.TradeInNeedsProfessional => TradeInUndoStringKeys.VoidNeedsProfessional,
-                    VoidVerdict.StoreCreditSpent => StoreCreditStringKeys.VoidNeedsProfessional,
+                    VoidVerdict.StoreCreditNeedsProfessional => StoreCreditStringKeys.VoidNeedsProfessional,
                     _ => SalesHistoryStringKeys.VoidFailed
                 },
                 _ => SalesHistoryStringKeys.VoidFailed
             };
             // Only the two device verdicts fill a device name into their text.
-            receiptMessage = result.Verdict is VoidVerdict.TradeInDeviceGone or VoidVerdict.TradeInNoDeviceNamed
+            receiptMessage = result.Verdict is VoidVerdict.TradeInDeviceGone or VoidVerdict.TradeInDeviceUnknown
                 ? Localiser.Text(key,
                     new Dictionary<string, string>(StringComparer.Ordinal) { ["device"] = result.Detail })
                 : Localiser.Text(key);
@@ -1675,7 +1675,7 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
         => format switch
         {
             TableExportFormat.Pdf => TableChrome.ExportPdf,
-            TableExportFormat.Excel => TableChrome.ExportExcel,
+            TableExportFormat.Xlsx => TableChrome.ExportExcel,
             _ => TableChrome.ExportCsv
         };
 

@@ -63,7 +63,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
                 Refresh();
             }
             else if (noticeCleared) { Refresh(); } // the notice disappears the moment its line stops being true
-            return ProductEntryOutcome.None; // Nothing was reported, looked up, or refused.
+            return ProductEntryOutcome.Ignored; // Nothing was reported, looked up, or refused.
         }
         if (!HasPreviewableText(entryText))
         {
@@ -72,7 +72,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             if (string.Equals(previewedText, entryText, System.StringComparison.Ordinal))
             {
                 CancelPendingPreview();
-                return HasSearchResults ? ProductEntryOutcome.SearchResults : ProductEntryOutcome.None;
+                return HasSearchResults ? ProductEntryOutcome.SearchOpened : ProductEntryOutcome.Ignored;
             }
             bool closedPreview = previewedText.Length > 0;
             bool closedResults = HasSearchResults;
@@ -85,25 +85,25 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
                 // it did not render refresh here.
                 if (!closedResults) { Refresh(); }
             }
-            return ProductEntryOutcome.None;
+            return ProductEntryOutcome.Ignored;
         }
         if (HasSearchResults && string.Equals(previewedText, entryText, System.StringComparison.Ordinal))
         {
             CancelPendingPreview();
-            return ProductEntryOutcome.SearchResults;
+            return ProductEntryOutcome.SearchOpened;
         }
         // While an approval is open the preview steps aside; the text stays put, so the ordinary preview paths below resume once it is answered.
         if (IsApprovalOpen)
         {
             previewedText = entryText;
-            return ProductEntryOutcome.None;
+            return ProductEntryOutcome.Ignored;
         }
         // A preview already running against the same words must not be restarted.
         string? pending = pendingPreviewText;
         // Restarting would bump the generation and throw away the running search's result for
         // identical text.
         if (pending is not null && string.Equals(pending, entryText, System.StringComparison.Ordinal))
-            return ProductEntryOutcome.None;
+            return ProductEntryOutcome.Ignored;
         CancelPendingPreview();
         if (searchesOffThread)
         {
@@ -111,7 +111,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             if (search is not null)
             {
                 StartBackgroundPreview(entryText, search);   // The page stays interactive while it runs.
-                return ProductEntryOutcome.None; // No rows to announce yet.
+                return ProductEntryOutcome.Ignored; // No rows to announce yet.
             }
         }
         previewedText = entryText;
@@ -237,7 +237,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // results the pick works from.
         CancelPendingPreview();
         // A tile the picker handles itself puts nothing into the cart.
-        if (Picker.Activate(productUid)) return ProductEntryOutcome.SearchResults;
+        if (Picker.Activate(productUid)) return ProductEntryOutcome.SearchOpened;
 
         // A hit that carries a device code answers by that code, through the same path as a scanned code.
         if (Picker.Find(productUid) is { DeviceCode.Length: > 0 } parent) return SubmitCode(parent.DeviceCode);
@@ -254,7 +254,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         ReportEntry(outcome);
         SyncSearchResults();
         SyncCounterPrompts();
-        if (outcome == ProductEntryOutcome.AwaitingVariant && words.Length > 0) NarrowVariantChoicesTo(words);
+        if (outcome == ProductEntryOutcome.AwaitingInput && words.Length > 0) NarrowVariantChoicesTo(words);
         previewedText = entryText;
         Refresh();
         RequestEntryFocus(); // The picked row moves the caret out of the box; put it back.

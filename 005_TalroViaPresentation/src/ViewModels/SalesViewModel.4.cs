@@ -307,15 +307,15 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             ? Localiser.Text(SalesEntryStringKeys.HeldNotPermitted)
             : outcome.Verdict switch
             {
-                HeldOrderVerdict.Succeeded => Localiser.Text(SalesEntryStringKeys.HeldSaved, new Dictionary<string, string>
+                HeldOrderVerdict.Applied => Localiser.Text(SalesEntryStringKeys.HeldSaved, new Dictionary<string, string>
                 {
                     ["reference"] = outcome.Summary?.Reference ?? string.Empty,
                 }),
-                HeldOrderVerdict.EmptyCart => Localiser.Text(SalesEntryStringKeys.HeldNothingToHold),
+                HeldOrderVerdict.NothingToHold => Localiser.Text(SalesEntryStringKeys.HeldNothingToHold),
                 HeldOrderVerdict.NameRequired => Localiser.Text(SalesEntryStringKeys.HeldNameRequired),
-                HeldOrderVerdict.ReferenceSourceNotGranted =>
+                HeldOrderVerdict.ReferenceNotGranted =>
                     Localiser.Text(SalesEntryStringKeys.HeldReferenceNotGranted),
-                HeldOrderVerdict.ReferenceSourceExhausted =>
+                HeldOrderVerdict.ReferenceExhausted =>
                     Localiser.Text(SalesEntryStringKeys.HeldReferenceExhausted),
                 _ => Localiser.Text(SalesEntryStringKeys.HeldNotPermitted),
             };
@@ -323,7 +323,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // The toast counts as a success only when the guard allowed the hold and the hold
         // succeeded.
         RaiseToast(SalesToastKind.HeldOutcome, heldOutcome,
-            Outcome(guard == GuardVerdict.Executed && outcome.Verdict == HeldOrderVerdict.Succeeded));
+            Outcome(guard == GuardVerdict.Executed && outcome.Verdict == HeldOrderVerdict.Applied));
     }
 
     /// <summary>Reports what a resume did: on success clears the undo history and closes the list.</summary>
@@ -331,7 +331,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     {
         heldOutcome = verdict switch
         {
-            HeldOrderVerdict.Succeeded => Localiser.Text(SalesEntryStringKeys.HeldResumed, new Dictionary<string, string>
+            HeldOrderVerdict.Applied => Localiser.Text(SalesEntryStringKeys.HeldResumed, new Dictionary<string, string>
             {
                 ["reference"] = summary?.Reference ?? string.Empty,
             }),
@@ -347,7 +347,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         };
         // After a failed resume the basket may still exist or may have been taken, so the list is
         // rebuilt. After a success the list is closed instead.
-        if (verdict == HeldOrderVerdict.Succeeded)
+        if (verdict == HeldOrderVerdict.Applied)
         {
             // Resuming a held basket replaces the cart wholesale, so the operator's undo is
             // reset with it.
@@ -364,7 +364,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             RefreshHeldBaskets();
         }
         Refresh();
-        RaiseToast(SalesToastKind.HeldOutcome, heldOutcome, Outcome(verdict == HeldOrderVerdict.Succeeded));
+        RaiseToast(SalesToastKind.HeldOutcome, heldOutcome, Outcome(verdict == HeldOrderVerdict.Applied));
     }
 
     /// <summary>Reports what a discard did and refreshes the list.</summary>
@@ -372,13 +372,13 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     {
         heldOutcome = verdict switch
         {
-            HeldOrderVerdict.Succeeded => Localiser.Text(SalesEntryStringKeys.HeldDiscarded),
+            HeldOrderVerdict.Applied => Localiser.Text(SalesEntryStringKeys.HeldDiscarded),
             HeldOrderVerdict.AlreadyClaimed => Localiser.Text(SalesEntryStringKeys.HeldAlreadyClaimed),
             _ => Localiser.Text(SalesEntryStringKeys.HeldNotPermitted),
         };
         RefreshHeldBaskets();
         Refresh();
-        RaiseToast(SalesToastKind.HeldOutcome, heldOutcome, Outcome(verdict == HeldOrderVerdict.Succeeded));
+        RaiseToast(SalesToastKind.HeldOutcome, heldOutcome, Outcome(verdict == HeldOrderVerdict.Applied));
     }
 
     /// <summary>Takes a refreshed held count.</summary>

@@ -593,7 +593,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             return;
         }
 
-        if (feedback.CartRefusal == CartEntryVerdict.InsufficientInventory)
+        if (feedback.CartRefusal == CartEntryVerdict.RefusedNegativeStock)
         {
             SayStockRefusal(feedback.RefusedProductName, feedback.AvailableQuantity, feedback.RequiredQuantity);
         }

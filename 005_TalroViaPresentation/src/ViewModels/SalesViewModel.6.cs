@@ -85,7 +85,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         return new PackLineFacts(
             PackWords,
             ownUnit,
-            negativeStockRefuses: cart.NegativeStockPolicy == NegativeStockPolicy.Refuse,
+            negativeStockRefuses: cart.NegativeStockPolicy == NegativeStockPolicy.Blocked,
             roundingMode: cart.RoundingMode);
     }
 
@@ -1014,14 +1014,14 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         {
             OtherItemVerdict.NotOffered => Localiser.Text(SalesOtherItemStringKeys.NotOffered),
             OtherItemVerdict.PermissionRefused => Localiser.Text(SalesOtherItemStringKeys.PermissionRefused),
-            OtherItemVerdict.EmptyName => Localiser.Text(SalesOtherItemStringKeys.NameRequired),
-            OtherItemVerdict.NonPositivePrice => Localiser.Text(SalesOtherItemStringKeys.PriceNotPositive),
-            OtherItemVerdict.NonPositiveQuantity => Localiser.Text(SalesOtherItemStringKeys.QuantityNotPositive),
-            OtherItemVerdict.ProductNotSaved => Localiser.Text(outcome.ProductVerdict switch
+            OtherItemVerdict.NameNotAccepted => Localiser.Text(SalesOtherItemStringKeys.NameRequired),
+            OtherItemVerdict.PriceNotPositive => Localiser.Text(SalesOtherItemStringKeys.PriceNotPositive),
+            OtherItemVerdict.QuantityNotAccepted => Localiser.Text(SalesOtherItemStringKeys.QuantityNotPositive),
+            OtherItemVerdict.ProductNotCreated => Localiser.Text(outcome.ProductVerdict switch
             {
-                CounterCatalogVerdict.Refused => SalesOtherItemStringKeys.ProductPermission,
+                CounterCatalogVerdict.PermissionRefused => SalesOtherItemStringKeys.ProductPermission,
                 CounterCatalogVerdict.BaseNotSingle => SalesOtherItemStringKeys.ProductUnit,
-                CounterCatalogVerdict.ActiveLimitReached => ProductsStringKeys.RefusedProductLimit,
+                CounterCatalogVerdict.ProductLimitReached => ProductsStringKeys.RefusedProductLimit,
                 _ => SalesOtherItemStringKeys.ProductFailed,
             }),
             OtherItemVerdict.CartDeclined => Localiser.Text(SalesOtherItemStringKeys.CartDeclined),

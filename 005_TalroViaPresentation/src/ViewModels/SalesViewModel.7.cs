@@ -102,7 +102,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// </summary>
     private void ClearRefusedRowsAnswered(ProductEntryOutcome outcome)
     {
-        if (outcome != ProductEntryOutcome.AddedLine || refusedRows.Count == 0)
+        if (outcome != ProductEntryOutcome.Added || refusedRows.Count == 0)
         {
             return;
         }
@@ -427,12 +427,12 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // Verdicts not listed here give no toast; the caller sees nothing extra for them.
         var key = last.PricingRefusal switch
         {
-            LinePricingVerdict.NoLot => SalesRefusedRowStringKeys.ToastNoLot,
-            LinePricingVerdict.LotExpired => SalesRefusedRowStringKeys.ToastLotExpired,
+            LinePricingVerdict.NoBatchAvailable => SalesRefusedRowStringKeys.ToastNoLot,
+            LinePricingVerdict.BatchExpired => SalesRefusedRowStringKeys.ToastLotExpired,
             LinePricingVerdict.QuantityBelowLotMinimum => SalesRefusedRowStringKeys.ToastLabelQuantity,
             LinePricingVerdict.BoundaryLimit
             or LinePricingVerdict.StepMismatch => SalesRefusedRowStringKeys.ToastQuantity,
-            LinePricingVerdict.NoVariant => SalesRefusedRowStringKeys.ToastNoVariant,
+            LinePricingVerdict.NoSellableVariant => SalesRefusedRowStringKeys.ToastNoVariant,
 
             _ => null as ResourceKey?,
         };

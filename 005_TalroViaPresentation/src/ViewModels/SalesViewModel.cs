@@ -135,7 +135,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // value.
         LineQuantityField.Text = Formatter.Count(1);
         LineQuantityField.Refuse(Localiser.Text(SalesEntryStringKeys.AddCountScanned));
-        feedback.Report(ProductEntryOutcome.Refused);
+        feedback.Report(ProductEntryOutcome.Unavailable);
         // Raised again so the view puts focus back on the count box after the refusal.
         CaptureOpened?.Invoke(this, CartCaptureKind.LineQuantity);
     }
@@ -308,7 +308,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
 
         Picker = new ProductPickerViewModel(localiser, formatter, PackWords, true, false)
         {
-            RefusesWhenEmpty = () => cart.NegativeStockPolicy == NegativeStockPolicy.Block,
+            RefusesWhenEmpty = () => cart.NegativeStockPolicy == NegativeStockPolicy.Blocked,
         };
         AttachPicker = new ProductPickerViewModel(localiser, formatter, null, false, false);
         Confirm = new ConfirmationGate(() => Localiser);
@@ -415,7 +415,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public string SearchModeName { get; private set; } = string.Empty;
 
     public bool IsModeEverything => entry.SearchMode == ProductSearchMode.Everything;
-    public bool IsModeBarcode => entry.SearchMode == ProductSearchMode.BarcodeOrCode;
+    public bool IsModeBarcode => entry.SearchMode == ProductSearchMode.Barcode;
     public bool IsModeTitle => entry.SearchMode == ProductSearchMode.Title;
 
     public string SwitchModeLabel { get; private set; } = string.Empty;
@@ -427,8 +427,8 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // What has been typed is kept — it means something else now.
         entry.SearchMode = entry.SearchMode switch
         {
-            ProductSearchMode.Everything => ProductSearchMode.BarcodeOrCode,
-            ProductSearchMode.BarcodeOrCode => ProductSearchMode.Title,
+            ProductSearchMode.Everything => ProductSearchMode.Barcode,
+            ProductSearchMode.Barcode => ProductSearchMode.Title,
             _ => ProductSearchMode.Everything,
         };
         // A preview still waiting would answer for the old mode, so it is cancelled first.

@@ -186,8 +186,8 @@ private string leadLabel = string.Empty;
         {
             // The option row is just its own chips on one line.
             this.optionChips = [.. this.hit.OptionWords.Select(word => new OptionChip(
-                word, marks?.Fields.Any(each => each.Field == HighlightField.Option
-                    && string.Equals(each.Text, word, StringComparison.Ordinal)) is true))];
+                [new TextSegment(word, marks?.Fields.Any(each => each.Field == HighlightField.Options
+                    && string.Equals(each.Text, word, StringComparison.Ordinal)) is true)]))];
             return;
         }
 
@@ -203,7 +203,7 @@ private string leadLabel = string.Empty;
             // A close match has no type of its own — it may be the name, a brand or any
             // other field — so it names itself; the reason lands in its own language.
             this.leadLabel = LabelOf(lead.Field, lead.Text);
-            if (lead.Field == HighlightField.SpellCorrected)
+            if (lead.Field == HighlightField.CloseMatch)
             {
                 string sentence = this.Localiser.Text(
                     FindProductStringKeys.CloseMatchSentence,
@@ -296,10 +296,10 @@ private string leadLabel = string.Empty;
         HighlightField.Brand => FindProductStringKeys.LabelBrand,
         HighlightField.Category => FindProductStringKeys.LabelCategory,
         HighlightField.GenericName => FindProductStringKeys.LabelGenericName,
-        HighlightField.Salt => FindProductStringKeys.LabelSalt,
+        HighlightField.SaltComposition => FindProductStringKeys.LabelSalt,
         HighlightField.Tag => FindProductStringKeys.LabelTag,
         HighlightField.Barcode => FindProductStringKeys.LabelBarcode,
-        HighlightField.Imei => text.All(char.IsAsciiDigit) ? FindProductStringKeys.LabelImei : FindProductStringKeys.LabelSerial,
+        HighlightField.DeviceCode => text.All(char.IsAsciiDigit) ? FindProductStringKeys.LabelImei : FindProductStringKeys.LabelSerial,
         _ => FindProductStringKeys.LabelCloseMatch,
     });
 

@@ -11,7 +11,7 @@ public static class SearchText
     /// <summary>A single non-highlighted segment, or nothing when <paramref name="text"/> is
     /// empty — so holders can lay this out unconditionally.</summary>
     public static IReadOnlyList<TextSegment> Plain(string text) =>
-        text.Length == 0 ? Array.Empty<TextSegment>() : new[] { new TextSegment(text, Highlight: false) };
+        text.Length == 0 ? Array.Empty<TextSegment>() : new[] { new TextSegment(text, IsMarked: false) };
 
     /// <summary>Segments for <paramref name="text"/> with <paramref name="spans"/> marked. An
     /// empty span set yields the whole text as one plain segment — no per-character splitting
@@ -24,7 +24,7 @@ public static class SearchText
         }
         if (spans is null || spans.Count == 0)
         {
-            return new[] { new TextSegment(text, Highlight: false) };
+            return new[] { new TextSegment(text, IsMarked: false) };
         }
 
         // Assumes spans are sorted and non-overlapping (query tokens are).
@@ -41,9 +41,9 @@ public static class SearchText
             // Adjacent spans produce no empty plain segment between them.
             if (span.Start > cursor)
             {
-                segments.Add(new TextSegment(text[cursor..span.Start], Highlight: false));
+                segments.Add(new TextSegment(text[cursor..span.Start], IsMarked: false));
             }
-            segments.Add(new TextSegment(text.Substring(span.Start, span.Length), Highlight: true));
+            segments.Add(new TextSegment(text.Substring(span.Start, span.Length), IsMarked: true));
             // End is taken as one past the last highlighted character, so text between spans
             // starts here. Example: spans (0,3) and (5,2) on "abcdefgh" give "abc", "de", "fg",
             // "h".
@@ -53,7 +53,7 @@ public static class SearchText
         // visible as plain.
         if (cursor < text.Length)
         {
-            segments.Add(new TextSegment(text[cursor..], Highlight: false));
+            segments.Add(new TextSegment(text[cursor..], IsMarked: false));
         }
         return segments;
     }
@@ -73,7 +73,7 @@ public static class SearchText
             // doubled or leading separators.
             if (result.Count > 0)
             {
-                result.Add(new TextSegment(separator, Highlight: false));
+                result.Add(new TextSegment(separator, IsMarked: false));
             }
             result.AddRange(part);
         }

@@ -127,7 +127,7 @@ public sealed partial class SerialNumbersPageViewModel : LocalisedViewModel, IKe
         Unit.BackRequested += (_, _) => ShowListAsync();
         Add.Left += (_, _) => ShowListAsync();
         Add.Completed += (_, done) => { this.notifier.Info(done); _ = ShowListAsync(); };
-        PageKeys = new PageKeys(localiser, "devices", SalesCommand.FindPhone, SalesCommand.NewPhone, SalesCommand.ShowAll, SalesCommand.CheckTheDevice, SalesCommand.PrintLabels);
+        PageKeys = new PageKeys(localiser, "devices", SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.DeviceCheck, SalesCommand.PagePrint);
         // A device code scanned into the arrivals form opens that unit; when something is being typed the change is never taken silently.
         Add.OpenDeviceRequested += (_, code) =>
         {
@@ -581,8 +581,8 @@ public sealed partial class SerialNumbersPageViewModel : LocalisedViewModel, IKe
         SearchPlaceholder = Localiser.Text(SerialPageStringKeys.Search);
         SearchName = Localiser.Text(SerialPageStringKeys.SearchName);
         SearchClearLabel = Localiser.Text(SerialPageStringKeys.SearchClear);
-        FindKey = PageKeys.Label(SalesCommand.FindPhone);
-        AddKey = PageKeys.Label(SalesCommand.NewPhone);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
+        AddKey = PageKeys.Label(SalesCommand.PageNew);
         Unit.RefreshKeys();
         Add.RefreshKeys();
         AddLabel = Localiser.Text(SerialPageStringKeys.Add);

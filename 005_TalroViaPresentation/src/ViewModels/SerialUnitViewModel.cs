@@ -236,19 +236,19 @@ public sealed partial class SerialUnitViewModel : LocalisedViewModel
 
     /// <summary>Whether the check command is offered — the command that clears <see cref="SerialState.ReturnedToCheck"/>.</summary>
     /// <returns><c>false</c> without a unit open, any state but <see cref="SerialState.ReturnedToCheck"/>, and without <see cref="Permissions.InventorySerialManage"/>.</returns>
-    public bool CanCheck => current?.Passport is { } d && d.State == SerialState.ReturnedToCheck
+    public bool CanCheck => current?.Passport is { } d && d.State == SerialState.ToCheck
         && permissions.Has(Permissions.InventorySerialManage);
 
     /// <summary>Whether the write-off command is offered.</summary>
     /// <returns><c>false</c> without a route, over no unit, any state but <see cref="SerialState.ReturnedToCheck"/>, and without <see cref="Permissions.InventoryAdjust"/>.</returns>
-    public bool CanWriteOff => writeOffRoute is not null && current?.Passport is { } d && d.State == SerialState.ReturnedToCheck
+    public bool CanWriteOff => writeOffRoute is not null && current?.Passport is { } d && d.State == SerialState.ToCheck
         && permissions.Has(Permissions.InventoryAdjust);
 
     /// <summary>Whether the print-label command is offered — a route the shell wired, and a unit in the shop or with its supplier.</summary>
-    public bool CanPrintLabel => printLabelRoute is not null && current?.Passport is { State: SerialState.InShop or SerialState.WithSupplier };
+    public bool CanPrintLabel => printLabelRoute is not null && current?.Passport is { State: SerialState.InStock or SerialState.WithSupplier };
 
     /// <summary>Whether the open unit is one returned to be checked.</summary>
-    public bool IsToCheck => current?.Passport is { State: SerialState.ReturnedToCheck };
+    public bool IsToCheck => current?.Passport is { State: SerialState.ToCheck };
 
     /// <summary>Whether copying details has anything to copy — only over a unit.</summary>
     public bool CanCopyDetails => current is not null;
@@ -594,9 +594,9 @@ public sealed partial class SerialUnitViewModel : LocalisedViewModel
             var parties = result.Rounds
                 .SelectMany(round => round.Entries)
                 .Where(entry => entry.PartyUid is not null
-                    && (entry.PartyKind == DevicePartyKind.Legal
-                        || (entry.PartyKind == DevicePartyKind.Natural && entry.PartyIsAlsoCustomer)))
-                .Select(entry => new DevicePartyRef(entry.PartyUid!.Value, Customer: entry.PartyKind == DevicePartyKind.Natural))
+                    && (entry.PartyKind == DevicePartyKind.Supplier
+                        || (entry.PartyKind == DevicePartyKind.Customer && entry.PartyIsAlsoCustomer)))
+                .Select(entry => new DevicePartyRef(entry.PartyUid!.Value, IsSupplier: entry.PartyKind == DevicePartyKind.Supplier))
                 .Distinct()
                 .ToArray();
             // The contact lookup is skipped entirely when no round names a qualifying party.
@@ -687,8 +687,8 @@ public sealed partial class SerialUnitViewModel : LocalisedViewModel
         // always shows some date rather than failing.
         var until = cover.State switch
         {
-            DeviceCoverState.WaitsOnSale => Localiser.Text(DeviceScreenStringKeys.StripStartsWhenSold),
-            DeviceCoverState.WaitsOnInstallation => Localiser.Text(DeviceWarrantyStringKeys.StripStartsOnInstallation),
+            DeviceCoverState.StartsAtSale => Localiser.Text(DeviceScreenStringKeys.StripStartsWhenSold),
+            DeviceCoverState.Pending => Localiser.Text(DeviceWarrantyStringKeys.StripStartsOnInstallation),
             DeviceCoverState.Ended => Localiser.Text(DeviceWarrantyStringKeys.StripEnded, Args(("date", Formatter.BusinessDate(cover.Date ?? today())))),
             _ => Localiser.Text(DeviceScreenStringKeys.StripUntil, Args(("date", Formatter.BusinessDate(cover.Date ?? today())))),
         };

@@ -132,6 +132,56 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     {
     }
 
+    /// <summary>
+    /// The shell every other constructor comes to: the localiser, the permissions that build the menu,
+    /// the switchable languages (null with one language), the training flag, the alert rail's source
+    /// (null for none), and the alert slot and toast passage (their own when null).
+    /// </summary>
+    private ShellViewModel(
+        ILocaliser localiser,
+        IPermissionSet permissions,
+        IInterfaceLanguage? languages,
+        bool isTrainingSession,
+        IAlertTally? alerts,
+        Func<UserActor?>? actor,
+        Func<DateOnly>? today,
+        StatusAlertSlot? alertSlot,
+        ToastHost? toasts)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(permissions);
+        Localiser = localiser;
+        _language = languages;
+        _permissionsNow = permissions;
+        IsTrainingSession = isTrainingSession;
+        alertTally = alerts;
+        alertsActor = actor;
+        alertsToday = today;
+        _alertSlot = alertSlot ?? new StatusAlertSlot();
+        Toasts = toasts ?? new ToastHost(ToastHost.Lifetime, (after, run) => Avalonia.Threading.DispatcherTimer.RunOnce(run, after));
+        _alertResting = string.Empty;
+        _business = new StatusElementViewModel(localiser, StringKeys.StatusBusiness, StatusState.Unknown);
+        _register = new StatusElementViewModel(localiser, StringKeys.StatusRegister, StatusState.Unknown);
+        _user = new StatusElementViewModel(localiser, StringKeys.StatusUser, StatusState.Unknown);
+        // The alerts chip stands only when the rail has a source to count from.
+        _alerts = alerts is null
+            ? null!
+            : new StatusElementViewModel(localiser, StringKeys.StatusAlerts, StatusState.Ok, StringKeys.StatusAlertsNone, OpenAlertCentre);
+        _categories = [];
+        _foot = [];
+        _navigation = [];
+        Chips = [];
+        Status = BuildStatusStrip();
+        if (_language is not null)
+        {
+            _language.LanguageChanged += OnLanguageChanged;
+        }
+        Localiser.Keyboard.Changed += OnKeyboardChanged;
+        _alertSlot.Changed += OnAlertSlotChanged;
+        // Builds the menu and the landing screen, then resolves every word.
+        ApplyPermissions(permissions);
+    }
+
     /// <summary>The service behind <see cref="Text"/>, kept for the chooser's labels and layout.</summary>
     public ILocaliser Localiser { get; }
 
@@ -1298,7 +1348,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         LockLabel = Localiser.Text(SessionStringKeys.Lock);
         // Key legends come from the current keyboard map, so a remapped chord shows here after the
         // next refresh.
-        LockKey = KeyLegend(SalesCommand.LockWorkstation);
+        LockKey = KeyLegend(SalesCommand.LockTerminal);
         SignOutLabel = Localiser.Text(SessionStringKeys.SignOut);
         ProfileLabel = Localiser.Text(StringKeys.NavigationProfile);
         HelpLabel = Localiser.Text(HelpStringKeys.Navigation);
@@ -1527,8 +1577,8 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         var count = tallied.Count;
         // Severity takes precedence over count. Any critical alert makes the chip an error even at
         // a count of one; otherwise any alert is a warning and zero is Ok.
-        var state = tallied.AnyCritical ? StatusState.Error
-            : count > 0 ? StatusState.Warning
+        var state = tallied.AnyCritical ? StatusState.Failed
+            : count > 0 ? StatusState.Degraded
             : StatusState.Ok;
         // Counts up to the cap use the plural form with the number. Example: 0 reads as the "none"
         // text, 3 as the plural text with "3", 9 as the plural text with "9", and 10 or more as

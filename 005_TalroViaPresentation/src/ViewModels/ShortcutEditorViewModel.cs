@@ -152,7 +152,7 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 	public string DiscardLabel { get; private set; } = string.Empty;
 	public string SaveLabel { get; private set; } = string.Empty;
 	public string RestoreLabel { get; private set; } = string.Empty;
-	public string SaveKey => SalesText.Chord(Localiser, Localiser.Keyboard.ChordFor(SalesCommand.KeyboardToggleEditing));
+	public string SaveKey => SalesText.Chord(Localiser, Localiser.Keyboard.ChordFor(SalesCommand.PageSave));
 	public bool HasSaveKey => SaveKey.Length > 0;
 	public string ApplyLabel { get; private set; } = string.Empty;
 	public string WaitingLabel { get; private set; } = string.Empty;
@@ -500,7 +500,7 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 		{
 			var reason = chord.Key is ShortcutKey.F4 && chord.Modifiers.HasFlag(ShortcutModifiers.Alt)
 				? KeyboardStringKeys.EditorRefusedSystem
-				: chord.Key is ShortcutKey.Plus or ShortcutKey.Hyphen
+				: chord.Key is ShortcutKey.Plus or ShortcutKey.Minus
 					? KeyboardStringKeys.EditorRefusedFixed
 					: KeyboardStringKeys.EditorRefusedTyping;
 
@@ -1212,7 +1212,7 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 					Say(Localiser.Text(SettingsStringKeys.ShortcutsNotPermitted));
 					break;
 
-				case ShortcutEditOutcome.Conflicted:
+				case ShortcutEditOutcome.Conflicts:
 					// When the store reports conflicts, they replace the local ones. Recompute
 					// then recomputes from pending, so the status comes from pending.
 					conflicts = result.Conflicts ?? [];

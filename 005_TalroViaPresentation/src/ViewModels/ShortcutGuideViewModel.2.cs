@@ -382,7 +382,7 @@ public sealed class ShortcutGuideViewModel : LocalisedViewModel
         // Two kinds share the no-command shape and a place, and must not collapse into one row.
         // A custom entry has a single key by contract, so its chord is already bound; offering
         // Change on it would let someone add a second key they never asked for.
-        if (entry.Command == SalesCommand.None || entry.Command == SalesCommand.ToggleHelp)
+        if (entry.Command == SalesCommand.None || entry.Command == SalesCommand.ShortcutGuide)
             return new ShortcutEditEntry(entry.Command, () => entry.Name, () => Localiser.Text(KeyboardStringKeys.PlaceEverywhere), ShortcutEditKind.CustomBound, Chord: entry.Chord);
 
         return new ShortcutEditEntry(entry.Command, () => entry.Name, () => ShortcutPlaceText.OfCommand(Localiser, entry.Command), ShortcutEditKind.Catalogue);
@@ -595,7 +595,7 @@ public sealed class ShortcutGuideViewModel : LocalisedViewModel
     {
         // When no key is bound to the guide the chord text is empty, and the hint without a key is
         // used instead.
-        string key = SalesText.Chord(Localiser, map.ChordFor(SalesCommand.ShowGuide));
+        string key = SalesText.Chord(Localiser, map.ChordFor(SalesCommand.ShortcutGuide));
         return key.Length > 0
             ? Localiser.Text(KeyboardStringKeys.NoneHintWithKey, new Dictionary<string, string> { ["key"] = key })
             : Localiser.Text(KeyboardStringKeys.NoneHint);

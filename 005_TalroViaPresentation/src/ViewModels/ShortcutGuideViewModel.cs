@@ -186,11 +186,11 @@ public sealed class ShortcutGuideGroupViewModel : LocalisedViewModel
     /// </summary>
     public Symbol Icon => Group switch
     {
-        SalesCommandGroup.OpenSale => Symbol.Add,
-        SalesCommandGroup.Settle => Symbol.Money,
-        SalesCommandGroup.Display => Symbol.Desktop,
-        SalesCommandGroup.Window => Symbol.Window,
-        SalesCommandGroup.Till => Symbol.LockClosed,
+        SalesCommandGroup.Selling => Symbol.Add,
+        SalesCommandGroup.Payment => Symbol.Money,
+        SalesCommandGroup.Navigation => Symbol.Desktop,
+        SalesCommandGroup.Anywhere => Symbol.Window,
+        SalesCommandGroup.CashManagement => Symbol.LockClosed,
         _ => Symbol.Clock,
     };
 

@@ -22,8 +22,8 @@ public static class ShortcutPlaceText
         // it has one, else falls back to the page phrase.
         return binding.Scope switch
         {
-            ShortcutScope.Local => localiser.Text(KeyboardStringKeys.PlaceCounter),
-            ShortcutScope.Global => localiser.Text(KeyboardStringKeys.PlaceEverywhere),
+            ShortcutScope.Page => localiser.Text(KeyboardStringKeys.PlaceCounter),
+            ShortcutScope.Everywhere => localiser.Text(KeyboardStringKeys.PlaceEverywhere),
             ShortcutScope.Window => localiser.Text(KeyboardStringKeys.PlaceWindow),
             _ => binding.Screen is { } screen
                 ? localiser.Text(KeyboardStringKeys.PlaceScreen, new Dictionary<string, string>(System.StringComparer.Ordinal) { ["screen"] = localiser.Text(ScreenName(screen)) })

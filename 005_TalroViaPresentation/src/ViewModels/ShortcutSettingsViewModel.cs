@@ -203,8 +203,8 @@ public sealed class ShortcutSettingsViewModel : LocalisedViewModel, IHostedSetti
         // failure.
         return await Editor.SaveAsync(cancellationToken) switch
         {
-            ShortcutEditOutcome.Saved => ShortcutProfileVerdict.Saved,
-            ShortcutEditOutcome.Clash => ShortcutProfileVerdict.Invalid,
+            ShortcutEditOutcome.Saved => ShortcutProfileVerdict.Applied,
+            ShortcutEditOutcome.Conflicts => ShortcutProfileVerdict.Unusable,
             _ => ShortcutProfileVerdict.Write,
         };
     }
@@ -317,7 +317,7 @@ public sealed class ShortcutSettingsViewModel : LocalisedViewModel, IHostedSetti
 
             // Every command but Cancel is a plain single key; Cancel is shown as a clear row
             // carrying its current chord.
-            if (command != SalesCommand.Cancel)
+            if (command != SalesCommand.ClearSale)
             {
                 return new ShortcutEditEntry(
                     command,
@@ -360,7 +360,7 @@ public sealed class ShortcutSettingsViewModel : LocalisedViewModel, IHostedSetti
                 default));
         }
 
-        Section("g2", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupTender), Symbol.PayMoney, method);
+        Section("g2", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupTender), Symbol.Money, method);
         Section("g3", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupNumbers), Symbol.NumberSymbol, Entries(binding => binding.Group == SalesCommandGroup.Quantity));
         Section("g4", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupPage), Symbol.Add, Entries(binding => binding.Group == SalesCommandGroup.PageActions));
 
@@ -368,8 +368,8 @@ public sealed class ShortcutSettingsViewModel : LocalisedViewModel, IHostedSetti
         var cancel = Entries(binding => binding.Group == SalesCommandGroup.Line);
         // This row has no command and shows a fixed Delete chord; it is not one of the shipped
         // bindings.
-        cancel.Add(new ShortcutEditEntry(SalesCommand.None, () => ConsoleCommands.NameOf(Localiser, SalesCommand.ScanAlways), () => Localiser.Text(SettingsStringKeys.ShortcutsCancelScanPlace), ShortcutEditKind.Clear, default, ShortcutChord.Of(ShortcutKey.Delete)));
-        Section("g6", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupLine), Symbol.Pound, cancel);
+        cancel.Add(new ShortcutEditEntry(SalesCommand.None, () => ConsoleCommands.NameOf(Localiser, SalesCommand.ProductSearch), () => Localiser.Text(SettingsStringKeys.ShortcutsCancelScanPlace), ShortcutEditKind.Clear, default, ShortcutChord.Of(ShortcutKey.Delete)));
+        Section("g6", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupLine), Symbol.NumberSymbol, cancel);
 
         Section("page-every", () => Localiser.Text(KeyboardStringKeys.EditAllPages), Symbol.Attach, Entries(binding => binding.Group == SalesCommandGroup.Open && binding.Screen is null));
 

@@ -67,7 +67,7 @@ public sealed class SignInViewModel : LocalisedViewModel, IKeyboardScreen
         ArgumentNullException.ThrowIfNull(changeForcedCredential);
 
         _localiser = localiser;
-        PageKeys = new PageKeys(localiser, "signin", SalesCommand.ChangePassword);
+        PageKeys = new PageKeys(localiser, "signin", SalesCommand.SignInSwitchUser);
         _authentication = authentication;
         _permissions = permissions;
         _shopName = shopName;
@@ -131,7 +131,7 @@ public sealed class SignInViewModel : LocalisedViewModel, IKeyboardScreen
     public string ShowPasswordLabel { get; private set; } = string.Empty;
     public string HidePasswordLabel { get; private set; } = string.Empty;
     public string CapsLockText { get; private set; } = string.Empty;
-    public IInputRule PasswordRule { get; } = InputRules.Password(CredentialPolicy.Default, permitEmpty: false);
+    public IInputRule PasswordRule { get; } = InputRules.Password(CredentialPolicy.Default);
     /// <remarks>Empty until an attempt has been refused.</remarks>
     public string Refusal { get; private set; } = string.Empty;
 
@@ -210,7 +210,7 @@ public sealed class SignInViewModel : LocalisedViewModel, IKeyboardScreen
     public bool ShowsAskAdministrator => HasSelection && !IsAdministratorSelected;
 
     public PageKeys PageKeys { get; }
-    public string SwitchKey => PageKeys.Label(SalesCommand.ChangePassword);
+    public string SwitchKey => PageKeys.Label(SalesCommand.SignInSwitchUser);
 
     public string PinName => _localiser.Text(AccessStringKeys.PinAccessible, new Dictionary<string, string>
     {
@@ -401,7 +401,7 @@ public sealed class SignInViewModel : LocalisedViewModel, IKeyboardScreen
         try
         {
             UserAdministrationOutcome changed = await _changeForcedCredential(uid, _newPassword.AsMemory(), cancellationToken);
-            if (changed.Verdict != UserAdministrationVerdict.Completed)
+            if (changed.Verdict != UserAdministrationVerdict.Accepted)
             {
                 // CredentialVerdict is only consulted after a non-Completed verdict; any reason
                 // not listed falls back to the general refusal text.
@@ -486,7 +486,7 @@ public sealed class SignInViewModel : LocalisedViewModel, IKeyboardScreen
             var list = new List<SignInUserRow>();
             list.AddRange(_candidates.Values.Select(Describe)
                 .OrderBy(row => row.DisplayName, System.StringComparer.CurrentCultureIgnoreCase));
-            Users = new ResourceList<SignInUserRow>(list);
+            Users = list.AsReadOnly();
             if (_selected is not null)
                 _selected = Users.FirstOrDefault(row => row.Uid == _selected.Uid);
         }

@@ -491,6 +491,9 @@ public sealed partial class StaffMemberViewModel : LocalisedViewModel {
     /// <summary>Whether there is one.</summary>
     public bool HasArchiveError => archiveError.Length > 0;
 
+    /// <summary>Whether the hand-over dialog (give access, reset, unlock and reset) is open.</summary>
+    public bool IsHandOverOpen => handOver is not null;
+
     /// <summary>Whether either dialog is open.</summary>
     public bool IsDialogOpen => IsHandOverOpen || isArchiveOpen;
 
@@ -782,7 +785,7 @@ public sealed partial class StaffMemberViewModel : LocalisedViewModel {
                     .ConfigureAwait(true);
 
                 // Unchanged counts as success, because the role wanted may already be held.
-                if (roleChange.Verdict is not (StaffMemberVerdict.Applied or StaffMemberVerdict.Unchanged)) {
+                if (roleChange.Verdict is not (StaffMemberVerdict.Accepted or StaffMemberVerdict.NoChange)) {
                     error = RefusalText(roleChange.Verdict);
                     return;
                 }
@@ -1057,13 +1060,13 @@ public sealed partial class StaffMemberViewModel : LocalisedViewModel {
         Dictionary<string, string> minimum = new() { ["minimum"] = services.Formatter.Count(services.PasswordMinimumLength()) };
 
         return outcome.Verdict switch {
-            HandOverVerdict.PinNotDigits => localiser.Text(StaffMembersStringKeys.HandOverPinDigits),
+            HandOverVerdict.PinNotFourDigits => localiser.Text(StaffMembersStringKeys.HandOverPinDigits),
             HandOverVerdict.PinsDiffer => localiser.Text(StaffMembersStringKeys.HandOverPinsDiffer),
             HandOverVerdict.PasswordTooShort => localiser.Text(StaffMembersStringKeys.HandOverPasswordShort, minimum),
             HandOverVerdict.PasswordsDiffer => localiser.Text(StaffMembersStringKeys.HandOverPasswordsDiffer),
             HandOverVerdict.PasswordRefused => localiser.Text(StaffMembersStringKeys.HandOverPasswordRefused),
-            HandOverVerdict.NotOwner => localiser.Text(StaffMembersStringKeys.HandOverNotOwner),
-            HandOverVerdict.NoSalt => localiser.Text(StaffMembersStringKeys.HandOverNoSalt),
+            HandOverVerdict.NotAdministrator => localiser.Text(StaffMembersStringKeys.HandOverNotOwner),
+            HandOverVerdict.PinSaltNotGranted => localiser.Text(StaffMembersStringKeys.HandOverNoSalt),
             HandOverVerdict.NotCoordinator => CoordinatorText(),
             HandOverVerdict.AccessRefused when outcome.Access is StaffMemberVerdict access => RefusalText(access),
             _ => localiser.Text(StaffMembersStringKeys.HandOverFailed),
@@ -1075,17 +1078,17 @@ public sealed partial class StaffMemberViewModel : LocalisedViewModel {
 
         return verdict switch {
             StaffMemberVerdict.NameRequired => localiser.Text(StaffMembersStringKeys.NameRequired),
-            StaffMemberVerdict.LastOwner => localiser.Text(StaffMembersStringKeys.RefusedLastOwner, Named(file.Row.Name)),
-            StaffMemberVerdict.OwnAccount => localiser.Text(StaffMembersStringKeys.RefusedOwn),
-            StaffMemberVerdict.NotOwner => localiser.Text(StaffMembersStringKeys.RefusedNotOwner),
-            StaffMemberVerdict.RoleNotAllowed => localiser.Text(StaffMembersStringKeys.RefusedRole),
+            StaffMemberVerdict.LastActiveAdministrator => localiser.Text(StaffMembersStringKeys.RefusedLastOwner, Named(file.Row.Name)),
+            StaffMemberVerdict.OwnRecord => localiser.Text(StaffMembersStringKeys.RefusedOwn),
+            StaffMemberVerdict.NotAdministrator => localiser.Text(StaffMembersStringKeys.RefusedNotOwner),
+            StaffMemberVerdict.UnknownRole => localiser.Text(StaffMembersStringKeys.RefusedRole),
             StaffMemberVerdict.Archived => localiser.Text(StaffMembersStringKeys.RefusedArchived),
-            StaffMemberVerdict.NoPermission => localiser.Text(StaffMembersStringKeys.RefusedPermission),
-            StaffMemberVerdict.OwedPay => localiser.Text(StaffMembersStringKeys.RefusedOwedPay, Named(file.Row.Name)),
-            StaffMemberVerdict.EarnedUnpaid => localiser.Text(StaffMembersStringKeys.RefusedEarnedUnpaid, Named(file.Row.Name)),
-            StaffMemberVerdict.HoldsDebt => localiser.Text(StaffMembersStringKeys.RefusedHoldsDebt, Named(file.Row.Name)),
+            StaffMemberVerdict.PermissionDenied => localiser.Text(StaffMembersStringKeys.RefusedPermission),
+            StaffMemberVerdict.StillOwedPay => localiser.Text(StaffMembersStringKeys.RefusedOwedPay, Named(file.Row.Name)),
+            StaffMemberVerdict.StillEarnedNotPaid => localiser.Text(StaffMembersStringKeys.RefusedEarnedUnpaid, Named(file.Row.Name)),
+            StaffMemberVerdict.StillHoldsAdvanceOrLoan => localiser.Text(StaffMembersStringKeys.RefusedHoldsDebt, Named(file.Row.Name)),
             StaffMemberVerdict.NotCoordinator => CoordinatorText(),
-            StaffMemberVerdict.BackOfficeLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
+            StaffMemberVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
             _ => localiser.Text(StaffMembersStringKeys.RefusedFailed),
         };
     }

@@ -89,7 +89,7 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
             new StaffPageTab(StaffPageSection.Access, services.Localiser, StaffMembersStringKeys.CardAccess),
             new StaffPageTab(StaffPageSection.Activity, services.Localiser, StaffMembersStringKeys.CardActivity),
         ];
-        PageKeys = new PageKeys(services.Localiser, null, [SalesCommand.PageFind, SalesCommand.Create, SalesCommand.PageSave]);
+        PageKeys = new PageKeys(services.Localiser, null, [SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PageSave]);
         LeaveQuestion = new DraftLeaveQuestion(services.Localiser, DiscardDraft);
         LeaveQuestion.PropertyChanged += (_, _) => NotifyLayer();
         Resolve();
@@ -424,7 +424,7 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
         TableChrome = TableChromeText.From(localiser, formatter);
         EscapeKey = localiser.Text(StringKeys.SalesKeyEscape);
         EnterKey = localiser.Text(StringKeys.SalesKeyEnter);
-        NewKey = PageKeys.Label(SalesCommand.Create);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
         FindKey = PageKeys.Label(SalesCommand.PageFind);
         SaveKey = PageKeys.Label(SalesCommand.PageSave);
         foreach (var tab in pageTabs) tab.Refresh();
@@ -596,9 +596,9 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
             {
                 newError = outcome.Verdict switch
                 {
-                    StaffMemberVerdict.CoordinatorStandingUnsupported => CoordinatorNotice,
-                    StaffMemberVerdict.LockedOut => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
-                    StaffMemberVerdict.NotAllowed => services.Localiser.Text(StaffMembersStringKeys.RefusedPermission),
+                    StaffMemberVerdict.NotCoordinator => CoordinatorNotice,
+                    StaffMemberVerdict.LicenceLocked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
+                    StaffMemberVerdict.PermissionDenied => services.Localiser.Text(StaffMembersStringKeys.RefusedPermission),
                     StaffMemberVerdict.NameRequired => services.Localiser.Text(StaffMembersStringKeys.NameRequired),
                     _ => services.Localiser.Text(StaffMembersStringKeys.RefusedFailed),
                 };

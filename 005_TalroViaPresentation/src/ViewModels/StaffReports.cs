@@ -13,7 +13,7 @@ public static class StaffReports
     /// <summary>
     /// Shared by five of the six tabs; the tab that groups by person alone gives its own array.
     /// </summary>
-    private static readonly ReportDimensions[] ComputerAndPerson = [ReportDimensions.Computer, ReportDimensions.Person];
+    private static readonly ReportDimensions[] ComputerAndPerson = [ReportDimensions.Register, ReportDimensions.Cashier];
     /// <summary>
     /// Keys start at 1, so column 0 keeps whatever width the page gives it by default; only the
     /// last two tabs set column 0.
@@ -37,16 +37,16 @@ public static class StaffReports
 
     /// <summary>The staff family and its six report tabs.</summary>
     public static ReportFamilyDefinition Definition { get; } = new(
-        ReportFamily.Staff,
+        ReportFamily.Employee,
         Tabs:
         [
             ReportTabDefinition.Report(ReportId.For("RPT-EMP-001"), new ReportTabOptions { BarFirst = ComputerAndPerson, ColumnWidths = Figures }),
             ReportTabDefinition.Report(ReportId.For("RPT-EMP-002"), new ReportTabOptions { BarFirst = ComputerAndPerson, ColumnWidths = DiscountColumns }),
             ReportTabDefinition.Report(ReportId.For("RPT-EMP-003"), new ReportTabOptions { BarFirst = ComputerAndPerson, ColumnWidths = ReturnColumns }),
-            ReportTabDefinition.Report(ReportId.For("RPT-EMP-004"), new ReportTabOptions { BarFirst = ComputerAndPerson, ColumnWidths = new() { [1] = 130, [2] = 150, [3] = 320, [4] = 200 } }),
+            ReportTabDefinition.Report(ReportId.For("RPT-EMP-004"), new ReportTabOptions { BarFirst = ComputerAndPerson, ColumnWidths = new Dictionary<int, double> { [1] = 130, [2] = 150, [3] = 320, [4] = 200 } }),
             ReportTabDefinition.Report(ReportId.For("RPT-EMP-008"), new ReportTabOptions
-                { BarFirst = [ReportDimensions.Person], ColumnWidths = new() { [0] = 190, [1] = 400, [2] = 180, [3] = 180, [4] = 140 } }),
-            ReportTabDefinition.Report(ReportId.For("RPT-EMP-011"), new ReportTabOptions { BarFirst = ComputerAndPerson, ColumnWidths = new() { [0] = 220, [1] = 280, [2] = 240 } }),
+                { BarFirst = [ReportDimensions.Cashier], ColumnWidths = new Dictionary<int, double> { [0] = 190, [1] = 400, [2] = 180, [3] = 180, [4] = 140 } }),
+            ReportTabDefinition.Report(ReportId.For("RPT-EMP-011"), new ReportTabOptions { BarFirst = ComputerAndPerson, ColumnWidths = new Dictionary<int, double> { [0] = 220, [1] = 280, [2] = 240 } }),
         ],
         6,
         ReportPreset.ThisMonth);

@@ -70,8 +70,8 @@ public sealed class StaffRoleEditorViewModel : INotifyPropertyChanged
                 (string affix, bool before) = moneyAffix;
                 // Percent limits always show "%" after the number; money limits take the caller's
                 // affix and its side.
-                row.LimitAffix = line.Pair.Kind == PermissionLimitKind.Percent ? "%" : affix;
-                row.LimitAffixBefore = line.Pair.Kind == PermissionLimitKind.Percent ? false : before;
+                row.LimitAffix = line.Pair.Kind == PermissionLimitKind.Discount ? "%" : affix;
+                row.LimitAffixBefore = line.Pair.Kind == PermissionLimitKind.Discount ? false : before;
             }
 
             row.Edited += this.OnRowEdited;
@@ -81,10 +81,10 @@ public sealed class StaffRoleEditorViewModel : INotifyPropertyChanged
 
         // Opens on the first menu holding a line that is on, in map order; when the role holds
         // nothing it falls back to the catalogue menu.
-        this.selectedMenu = Enumerable.FirstOrDefault(PermissionLabelMap.Menus, menu => Enumerable.Any(this.byMenu[menu], row => row.CurrentState == PermissionLineState.On), PermissionMenu.Catalogue);
+        this.selectedMenu = Enumerable.FirstOrDefault(PermissionLabelMap.Menus, menu => Enumerable.Any(this.byMenu[menu], row => row.CurrentState == PermissionLineState.On), PermissionMenu.Products);
         foreach (PermissionMenu menu in PermissionLabelMap.Menus)
         {
-            var menuRow = new RoleMenuRow(menu, words.MenuName(menu), string.Empty, showsCount: true, allChecked: false);
+            var menuRow = new RoleMenuRow(menu, words.MenuName(menu), string.Empty, isNone: true, isAll: false);
             this.menuRows[menu] = menuRow;
             this.Menus.Add(menuRow);
             // Must run after the row is stored in menuRows, which RefreshMenu indexes without a
@@ -284,7 +284,7 @@ public sealed class StaffRoleEditorViewModel : INotifyPropertyChanged
             // one.
             if (!row.IsOn)
             {
-                edits.Add(new PermissionLineEdit(row.Line, on: false, PermissionLimit.NotHeld));
+                edits.Add(new PermissionLineEdit(row.Line, On: false, PermissionLimit.NotHeld));
                 continue;
             }
 
@@ -305,7 +305,7 @@ public sealed class StaffRoleEditorViewModel : INotifyPropertyChanged
                 return null;
             }
 
-            edits.Add(new PermissionLineEdit(row.Line, on: true, limit));
+            edits.Add(new PermissionLineEdit(row.Line, On: true, limit));
         }
 
         return edits;
@@ -378,7 +378,7 @@ public sealed class StaffRoleEditorViewModel : INotifyPropertyChanged
                 : this.words.T(StaffRolesStringKeys.MenuCount, ("on", this.words.Plain(on)), ("total", this.words.Plain(rows.Count)));
         // The count is shown only when nothing in the menu is on; otherwise the all-checked mark
         // or the row's own display carries it.
-        this.menuRows[menu].Update(count, showsCount: on == 0, allChecked: this.IsFixed || on == rows.Count);
+        this.menuRows[menu].Update(count, none: on == 0, all: this.IsFixed || on == rows.Count);
     }
 
     /// <summary>The footer note, shown while the count line is changed and a threshold text is
@@ -548,7 +548,7 @@ public sealed class StaffRoleEditorViewModel : INotifyPropertyChanged
             can = [.. Enumerable.Select(Enumerable.Take(on, 3), row => this.words.LinePhrase(row.Line, PermissionLimit.Unbounded))];
         }
 
-        this.CanText = this.words.T(StaffRolesStringKeys.SentenceItems, ("items", this.words.Join(can, brief: false)));
+        this.CanText = this.words.T(StaffRolesStringKeys.SentenceItems, ("items", this.words.Join(can, or: false)));
 
         // Withheld lines are phrased as the things the role cannot do, the three highest ranked.
         List<string> cannot = [.. Enumerable.Select(Enumerable.Take(Enumerable.OrderBy(Enumerable.Where(off, row => row.Line.CannotRank > 0), row => row.Line.CannotRank), 3), row => this.words.LinePhrase(row.Line, PermissionLimit.Unbounded))];
@@ -559,7 +559,7 @@ public sealed class StaffRoleEditorViewModel : INotifyPropertyChanged
         }
 
         this.CannotLead = this.words.T(StaffRolesStringKeys.CannotLead, ("role", this.Name));
-        this.CannotText = this.words.T(StaffRolesStringKeys.SentenceItems, ("items", this.words.Join(cannot, brief: true)));
+        this.CannotText = this.words.T(StaffRolesStringKeys.SentenceItems, ("items", this.words.Join(cannot, or: true)));
     }
 
     private void Notify(string name) => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));

@@ -208,7 +208,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         this.services = services;
         words = new StaffRoleWording(services);
         Affix = MoneyAffix.From(services.Formatter);
-        PageKeys = new PageKeys(services.Localiser, null, SalesCommand.FindCustomer, SalesCommand.NewSale, SalesCommand.SaveSale);
+        PageKeys = new PageKeys(services.Localiser, null, SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PageSave);
         LeaveQuestion = new DraftLeaveQuestion(services.Localiser, DiscardDraft);
         // Any change in the leave question can alter dialog visibility, width and accessible name,
         // so every binding is refreshed.
@@ -388,9 +388,9 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
                 words.Plain(people.Count),
                 string.Join(words.T(StaffRolesStringKeys.JoinSeparator),
                     people.Select(person => FirstName(person.Name))),
-                Line(PermissionLimitKind.Percentage),
-                Line(PermissionLimitKind.Money),
-                Line(PermissionLimitKind.Count),
+                Line(PermissionLimitKind.Discount),
+                Line(PermissionLimitKind.MoneyBack),
+                Line(PermissionLimitKind.StockChange),
                 words.T(seesCost ? StaffRolesStringKeys.CostShown : StaffRolesStringKeys.CostHidden),
                 lastChanged,
                 isOwner,
@@ -405,8 +405,8 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
                     : words.LimitText(kind, PermissionLabelMap.LimitOf(role.Permissions, kind));
         }
 
-        // Rows are matched by identity so the selected row stays selected across a reload.
-        RolePaging.Replace(rows, keepSelectionByIdentity: true);
+        // The page is kept across a reload, so the row in view stays in view.
+        RolePaging.Replace(rows, keepPage: true);
         Caption = words.Plural(StaffRolesStringKeys.TableCaption, rows.Count);
         // Every rebuild discards an unsaved approval-limits copy; OnShown avoids reaching here
         // while that copy has changes.
@@ -496,11 +496,11 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
                     columns = [(words.T(StaffRolesStringKeys.HistoryArchived),
                         dash, words.T(StaffRolesStringKeys.Archived))];
                     break;
-                case RoleHistoryEventKind.AssignmentAdded:
+                case RoleHistoryEventKind.Assigned:
                     columns = [(words.T(StaffRolesStringKeys.HistoryAssigned,
                         ("person", subject)), dash, role)];
                     break;
-                case RoleHistoryEventKind.AssignmentRemoved:
+                case RoleHistoryEventKind.Unassigned:
                     columns = [(words.T(StaffRolesStringKeys.HistoryUnassigned,
                         ("person", subject)), role, dash)];
                     break;
@@ -586,7 +586,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         // should speak of a percentage or of money.
         if (edits is null)
         {
-            SetRefusal(words.T(role.InvalidRow.Line.Limit == PermissionLimitKind.Percentage
+            SetRefusal(words.T(role.InvalidRow.Line.Limit == PermissionLimitKind.Discount
                 ? StaffRolesStringKeys.InvalidPercent : StaffRolesStringKeys.InvalidMoney));
             return;
         }
@@ -641,7 +641,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         // inside a dialog that has already gone.
         Close();
 
-        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Edited)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Applied)
         {
             // After the dialog closes, in one window — grand_cru.md §17.
             await LoadAsync(cancellationToken);
@@ -681,7 +681,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         {
             ShowInUse(People(services.Assignments.HoldersOf(open.Role.Uid)));
         }
-        else if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Edited)
+        else if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Applied)
         {
             // The role is closed before the reload, so Rebuild does not try to reopen the role
             // that was just archived.
@@ -730,7 +730,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         var outcome = await services.Copier
             .CopyAsync(services.Actors.BeginActionAs(), newName.Trim(), source.Uid, cancellationToken);
 
-        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Edited)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Applied)
         {
             // Unlike a refused save, a refused copy keeps the dialog open with the reason inside
             // it, so the typed name is not lost.
@@ -796,11 +796,11 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
     {
         GuardVerdict.Executed => outcome.Result.Verdict switch
         {
-            RoleEditVerdict.AuthorityLost => words.T(StaffRolesStringKeys.RefusedSelf),
-            RoleEditVerdict.CoreIncomplete => words.T(StaffRolesStringKeys.RefusedCore),
+            RoleEditVerdict.SelfElevation => words.T(StaffRolesStringKeys.RefusedSelf),
+            RoleEditVerdict.AdministratorCoreRemoved => words.T(StaffRolesStringKeys.RefusedCore),
             RoleEditVerdict.UndeclaredPermission => words.T(StaffRolesStringKeys.RefusedUndeclared),
-            RoleEditVerdict.NameInvalid => words.T(StaffRolesStringKeys.RefusedName),
-            RoleEditVerdict.Unknown => words.T(StaffRolesStringKeys.RefusedUnknown),
+            RoleEditVerdict.NameTaken => words.T(StaffRolesStringKeys.RefusedName),
+            RoleEditVerdict.UnknownRole => words.T(StaffRolesStringKeys.RefusedUnknown),
             RoleEditVerdict.RoleInUse => words.Plural(StaffRolesStringKeys.InUseCount, outcome.Result.HolderCount),
             _ => words.T(StaffRolesStringKeys.NothingChanged),
         },
@@ -867,9 +867,9 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         TableChrome = TableChromeText.From(localiser, services.Formatter);
         EscapeKey = localiser.Text(StringKeys.SalesKeyEscape);
         EnterKey = localiser.Text(StringKeys.SalesKeyEnter);
-        SaveKey = PageKeys.Label(SalesCommand.SaveSale);
+        SaveKey = PageKeys.Label(SalesCommand.PageSave);
         NewKey = PageKeys.Label(SalesCommand.NewSale);
-        FindKey = PageKeys.Label(SalesCommand.FindCustomer);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
         Rebuild();
     }
 

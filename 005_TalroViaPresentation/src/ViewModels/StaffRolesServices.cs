@@ -135,7 +135,7 @@ public sealed class StaffRoleWording
         {
             return T(StaffRolesStringKeys.NoLimit);
         }
-        return kind == PermissionLimitKind.Percent
+        return kind == PermissionLimitKind.Discount
             ? services.Formatter.Percent(limit.ScaledUnits / 1_000_000m)
             : services.Formatter.Amount(Money.FromScaledUnits(limit.ScaledUnits, services.Currency));
     }
@@ -144,9 +144,51 @@ public sealed class StaffRoleWording
     public string LimitBoxText(PermissionLimitKind kind, PermissionLimit limit) =>
         !limit.IsHeld || limit.IsUnbounded
             ? string.Empty
-            : kind == PermissionLimitKind.Percent
+            : kind == PermissionLimitKind.Discount
                 ? services.Formatter.Number(limit.ScaledUnits / 10_000m, 4)
                 : services.Formatter.Editable(Money.FromScaledUnits(limit.ScaledUnits, services.Currency));
+
+    /// <summary>
+    /// Reads a limit box back, the inverse of <see cref="LimitBoxText"/>: an empty box is no ceiling; a
+    /// discount is a percentage from 0 to 100, money back an amount, a stock change a whole count. Text
+    /// that does not read, or a negative figure, is refused.
+    /// </summary>
+    public bool TryReadLimit(PermissionLimitKind kind, string? text, out PermissionLimit limit)
+    {
+        limit = PermissionLimit.Unbounded;
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            return true;
+        }
+
+        switch (kind)
+        {
+            case PermissionLimitKind.Discount:
+                if (NumericInput.TryParse(text, services.Formatter.Profile, out decimal percent) && percent is >= 0m and <= 100m)
+                {
+                    limit = PermissionLimit.UpTo((long)decimal.Round(percent * 10_000m, MidpointRounding.AwayFromZero));
+                    return true;
+                }
+
+                return false;
+            case PermissionLimitKind.MoneyBack:
+                if (NumericInput.TryParseAmount(text, services.Formatter.Profile, services.Currency, out Money amount) && amount.ScaledUnits >= 0)
+                {
+                    limit = PermissionLimit.UpTo(amount.ScaledUnits);
+                    return true;
+                }
+
+                return false;
+            default:
+                if (NumericInput.TryParse(text, services.Formatter.Profile, out decimal count) && count >= 0m && count == decimal.Truncate(count) && count <= long.MaxValue)
+                {
+                    limit = PermissionLimit.UpTo((long)count);
+                    return true;
+                }
+
+                return false;
+        }
+    }
 
     /// <summary>Items joined by the locale's own connective.</summary>
     public string Join(IReadOnlyList<string> items, bool or)
@@ -174,8 +216,8 @@ public sealed class StaffRoleWording
         ArgumentNullException.ThrowIfNull(items);
         return [.. items.Select(item => item.Kind switch
         {
-            RoleChangeKind.Added => T(StaffRolesStringKeys.AuditOn, ("line", LineLabel(item.Line))),
-            RoleChangeKind.Removed => T(StaffRolesStringKeys.AuditOff, ("line", LineLabel(item.Line))),
+            RoleChangeKind.TurnedOn => T(StaffRolesStringKeys.AuditOn, ("line", LineLabel(item.Line))),
+            RoleChangeKind.TurnedOff => T(StaffRolesStringKeys.AuditOff, ("line", LineLabel(item.Line))),
             RoleChangeKind.LimitChanged => T(StaffRolesStringKeys.AuditLimit,
                 ("line", LineLabel(item.Line)), ("before", LimitText(item.Line.Limit, item.Before)),
                 ("after", LimitText(item.Line.Limit, item.After))),
@@ -192,8 +234,8 @@ public sealed class StaffRoleWording
         return item.Kind switch
         {
             // Added: before the line was off, after it is on.
-            RoleChangeKind.Added => (LineLabel(item.Line), off, on),
-            RoleChangeKind.Removed => (LineLabel(item.Line), on, off),
+            RoleChangeKind.TurnedOn => (LineLabel(item.Line), off, on),
+            RoleChangeKind.TurnedOff => (LineLabel(item.Line), on, off),
             // Before is what the line said, after what it says now.
             RoleChangeKind.LimitChanged => (T(StaffRolesStringKeys.HistoryLimit, ("line", LineLabel(item.Line))),
                 LimitText(item.Line.Limit, item.Before), LimitText(item.Line.Limit, item.After)),
@@ -213,8 +255,8 @@ public sealed class StaffRoleWording
         RoleChangeItem item = items[0];
         return item.Kind switch
         {
-            RoleChangeKind.Added => T(StaffRolesStringKeys.PersonGets, ("line", LineLabel(item.Line))),
-            RoleChangeKind.Removed => T(StaffRolesStringKeys.PersonLoses, ("line", LineLabel(item.Line))),
+            RoleChangeKind.TurnedOn => T(StaffRolesStringKeys.PersonGets, ("line", LineLabel(item.Line))),
+            RoleChangeKind.TurnedOff => T(StaffRolesStringKeys.PersonLoses, ("line", LineLabel(item.Line))),
             RoleChangeKind.LimitChanged => T(StaffRolesStringKeys.PersonLimit, ("line", LineLabel(item.Line))),
             _ => Plural(StaffRolesStringKeys.PersonChanges, item.OtherCount)
         };

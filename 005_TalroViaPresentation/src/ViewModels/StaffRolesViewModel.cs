@@ -129,7 +129,7 @@ public sealed class PermissionLineRow : INotifyPropertyChanged
 
     public string LimitBoxName => Label;
 
-    public InputKind LimitKind => Line.Limit == PermissionLimitKind.Quantity ? InputKind.Toggle : InputKind.Numeric;
+    public InputKind LimitKind => Line.Limit == PermissionLimitKind.StockChange ? InputKind.Toggle : InputKind.Numeric;
 
     /// <summary>
     /// The cap only counts toward a change while the line is on; a switched-off line with edited
@@ -252,7 +252,7 @@ public sealed class PermissionLineRow : INotifyPropertyChanged
     /// once touched it is NotHeld.
     /// </summary>
     public PermissionLineState CurrentState => !isOn
-        ? ShowsPartly ? PermissionLineState.Partly : PermissionLineState.NotHeld
+        ? ShowsPartly ? PermissionLineState.Partly : PermissionLineState.Off
         : PermissionLineState.On;
 
     private void Changed()
@@ -298,7 +298,7 @@ public sealed class LimitCell(
 
     public string Affix { get; set; } = string.Empty;
 
-    public InputKind BoxKind => Kind == PermissionLimitKind.Quantity ? InputKind.Toggle : InputKind.Numeric;
+    public InputKind BoxKind => Kind == PermissionLimitKind.StockChange ? InputKind.Toggle : InputKind.Numeric;
 
     public bool AffixBefore { get; set; }
 

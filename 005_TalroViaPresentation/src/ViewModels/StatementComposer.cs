@@ -95,16 +95,16 @@ public sealed class StatementComposer
     /// <summary>Whose side a balance sits on, in the worded statement's terms (S-05.06).</summary>
     public static StatementDirection DirectionOf(LedgerBalance balance) => balance.Direction switch
     {
-        BalanceDirection.Receivable => StatementDirection.Receivable,
-        BalanceDirection.Payable => StatementDirection.Payable,
+        BalanceDirection.CustomerOwes => StatementDirection.OwesYou,
+        BalanceDirection.ShopOwes => StatementDirection.YouOwe,
         _ => StatementDirection.Settled,
     };
 
     /// <summary>The caption a figure wears (S-05.06); settled carries none (S-05.11).</summary>
     public string Caption(StatementDirection direction) => direction switch
     {
-        StatementDirection.Receivable => localiser.Text(CustomerStatementsStringKeys.DirectionOwesYou),
-        StatementDirection.Payable => localiser.Text(CustomerStatementsStringKeys.DirectionYouOwe),
+        StatementDirection.OwesYou => localiser.Text(CustomerStatementsStringKeys.DirectionOwesYou),
+        StatementDirection.YouOwe => localiser.Text(CustomerStatementsStringKeys.DirectionYouOwe),
         _ => string.Empty,
     };
 
@@ -114,8 +114,8 @@ public sealed class StatementComposer
     /// <summary>The balance as a sentence (S-05.06) — the one the fuller statement repeats.</summary>
     public string BalanceText(LedgerBalance balance) => balance.Direction switch
     {
-        BalanceDirection.Receivable => Text(CustomerStatementsStringKeys.BalanceOwesYou, ("amount", Money(balance.Amount))),
-        BalanceDirection.Payable => Text(CustomerStatementsStringKeys.BalanceYouOwe, ("amount", Money(balance.Amount))),
+        BalanceDirection.CustomerOwes => Text(CustomerStatementsStringKeys.BalanceOwesYou, ("amount", Money(balance.Amount))),
+        BalanceDirection.ShopOwes => Text(CustomerStatementsStringKeys.BalanceYouOwe, ("amount", Money(balance.Amount))),
         _ => localiser.Text(CustomerStatementsStringKeys.BalanceSettled),
     };
 
@@ -133,7 +133,7 @@ public sealed class StatementComposer
         [
             new StatementFigureCell(
                 StatementFigureRole.Opening,
-                Text(opening == StatementDirection.Payable ? CustomerStatementsStringKeys.FigureOpeningOwe : CustomerStatementsStringKeys.FigureOpeningOwed, ("date", ShortDay(period.From))),
+                Text(opening == StatementDirection.YouOwe ? CustomerStatementsStringKeys.FigureOpeningOwe : CustomerStatementsStringKeys.FigureOpeningOwed, ("date", ShortDay(period.From))),
                 Money(figures.Opening.Amount),
                 string.Empty,
                 opening),
@@ -168,8 +168,8 @@ public sealed class StatementComposer
     {
         var key = closing.Direction switch
         {
-            BalanceDirection.Receivable => CustomerStatementsStringKeys.SentenceOwesYou,
-            BalanceDirection.Payable => CustomerStatementsStringKeys.SentenceYouOwe,
+            BalanceDirection.CustomerOwes => CustomerStatementsStringKeys.SentenceOwesYou,
+            BalanceDirection.ShopOwes => CustomerStatementsStringKeys.SentenceYouOwe,
             _ => CustomerStatementsStringKeys.SentenceSettled,
         };
 
@@ -231,12 +231,12 @@ public sealed class StatementComposer
             LedgerEntryType.OpeningBalance => CustomerStatementsStringKeys.EntryOpeningBalance,
             LedgerEntryType.CreditSale => CustomerStatementsStringKeys.EntryCreditSale,
             LedgerEntryType.PaymentReceived => CustomerStatementsStringKeys.EntryPayment,
-            LedgerEntryType.ReturnCreditAdded => CustomerStatementsStringKeys.EntryReturn,
-            LedgerEntryType.RefundRecorded => CustomerStatementsStringKeys.EntryRefund,
+            LedgerEntryType.Return => CustomerStatementsStringKeys.EntryReturn,
+            LedgerEntryType.Refund => CustomerStatementsStringKeys.EntryRefund,
             LedgerEntryType.CreditNote => CustomerStatementsStringKeys.EntryCreditNote,
             LedgerEntryType.DebitNote => CustomerStatementsStringKeys.EntryDebitNote,
             LedgerEntryType.LateDiscount => CustomerStatementsStringKeys.EntryLateDiscount,
-            LedgerEntryType.WriteOffShare => CustomerStatementsStringKeys.EntryWriteOff,
+            LedgerEntryType.WriteOff => CustomerStatementsStringKeys.EntryWriteOff,
             LedgerEntryType.ManualAdjustment => CustomerStatementsStringKeys.EntryAdjustment,
             _ => throw new ArgumentOutOfRangeException(nameof(entry), entry.EntryType, "Every ledger entry type needs a word on a statement."),
         };
@@ -327,16 +327,16 @@ public sealed class StatementComposer
 
         var key = memo.Kind switch
         {
-            KhataMemoKind.CashSaleCompleted => CustomerStatementsStringKeys.OtherSalePaid,
-            KhataMemoKind.CashRefundCompleted => CustomerStatementsStringKeys.OtherReturnRefunded,
-            KhataMemoKind.PurchaseInvoiceRecorded => forPaper ? CustomerStatementsStringKeys.PaperOtherBought : CustomerStatementsStringKeys.OtherBought,
+            KhataMemoKind.SalePaid => CustomerStatementsStringKeys.OtherSalePaid,
+            KhataMemoKind.ReturnRefunded => CustomerStatementsStringKeys.OtherReturnRefunded,
+            KhataMemoKind.BoughtFromCustomer => forPaper ? CustomerStatementsStringKeys.PaperOtherBought : CustomerStatementsStringKeys.OtherBought,
             _ => throw new ArgumentOutOfRangeException(nameof(memo), memo.Kind, "Every kind of line that moves no balance needs a word on a statement."),
         };
 
         var what = localiser.Text(key);
-        // Any state other than Active is worded as Voided or else Corrected; a state beyond these
+        // Any state other than Standing is worded as Voided or else Corrected; a state beyond these
         // two would read as Corrected.
-        if (memo.State != KhataMemoState.Active)
+        if (memo.State != KhataMemoState.Standing)
         {
             what = Text(
                 CustomerStatementsStringKeys.OtherWithState,
@@ -362,7 +362,7 @@ public sealed class StatementComposer
 
         // The supplier-side note is only for the screen; the paper copy uses its own wording key
         // for a purchase instead.
-        if (memo.Kind == KhataMemoKind.PurchaseInvoiceRecorded && !forPaper)
+        if (memo.Kind == KhataMemoKind.BoughtFromCustomer && !forPaper)
         {
             details.Add(localiser.Text(CustomerStatementsStringKeys.OtherDetailSupplierSide));
         }
@@ -388,9 +388,9 @@ public sealed class StatementComposer
             localiser.Text(CustomerStatementsStringKeys.OtherBalance),
             StatementDirection.Settled,
             string.Empty,
-            isOpening: false,
-            at: memo.OccurredAtUtc,
-            isInfo: true);
+            IsOpening: false,
+            At: memo.OccurredAtUtc,
+            IsInfo: true);
     }
 
     /// <summary>
@@ -498,8 +498,8 @@ public sealed class StatementComposer
         // customer rather than the shop.
         var key = closing.Direction switch
         {
-            BalanceDirection.Receivable => CustomerStatementsStringKeys.PaperSentenceCustomerOwes,
-            BalanceDirection.Payable => CustomerStatementsStringKeys.PaperSentenceShopOwes,
+            BalanceDirection.CustomerOwes => CustomerStatementsStringKeys.PaperSentenceCustomerOwes,
+            BalanceDirection.ShopOwes => CustomerStatementsStringKeys.PaperSentenceShopOwes,
             _ => CustomerStatementsStringKeys.PaperSentenceSettled,
         };
 
@@ -512,8 +512,8 @@ public sealed class StatementComposer
     /// </summary>
     private string PaperValue(LedgerBalance balance) => balance.Direction switch
     {
-        BalanceDirection.Receivable => Text(CustomerStatementsStringKeys.PaperValueToPay, ("amount", Money(balance.Amount))),
-        BalanceDirection.Payable => Text(CustomerStatementsStringKeys.PaperValueInCredit, ("amount", Money(balance.Amount))),
+        BalanceDirection.CustomerOwes => Text(CustomerStatementsStringKeys.PaperValueToPay, ("amount", Money(balance.Amount))),
+        BalanceDirection.ShopOwes => Text(CustomerStatementsStringKeys.PaperValueInCredit, ("amount", Money(balance.Amount))),
         _ => Money(balance.Amount),
     };
 
@@ -533,8 +533,8 @@ public sealed class StatementComposer
         var direction = DirectionOf(balance);
         var caption = direction switch
         {
-            StatementDirection.Receivable => localiser.Text(forPaper ? CustomerStatementsStringKeys.PaperDirectionToPay : CustomerStatementsStringKeys.DirectionOwesYou),
-            StatementDirection.Payable => localiser.Text(forPaper ? CustomerStatementsStringKeys.PaperDirectionInCredit : CustomerStatementsStringKeys.DirectionYouOwe),
+            StatementDirection.OwesYou => localiser.Text(forPaper ? CustomerStatementsStringKeys.PaperDirectionToPay : CustomerStatementsStringKeys.DirectionOwesYou),
+            StatementDirection.YouOwe => localiser.Text(forPaper ? CustomerStatementsStringKeys.PaperDirectionInCredit : CustomerStatementsStringKeys.DirectionYouOwe),
             _ => string.Empty,
         };
 

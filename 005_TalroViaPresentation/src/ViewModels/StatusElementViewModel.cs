@@ -32,7 +32,7 @@ public sealed class StatusElementViewModel : LocalisedViewModel
     /// The leading symbol, with a placeholder default so a caller that
     /// forgets one shows at review rather than shipping a blank.
     /// </summary>
-    public Symbol Glyph { get; init; } = Symbol.NewClothes;
+    public Symbol Glyph { get; init; } = Symbol.ClothesHanger;
 
     /// <summary>
     /// Whether this element draws a word for its state. A caller that

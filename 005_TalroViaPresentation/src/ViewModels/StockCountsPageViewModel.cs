@@ -188,7 +188,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
             Notify(nameof(DialogPlacement));
             Notify(nameof(DialogWidth));
         };
-        PageKeys = new PageKeys(localiser, "counts", new[] { SalesCommand.FindInList, SalesCommand.Finish, SalesCommand.ToggleSign, SalesCommand.PriceOverride });
+        PageKeys = new PageKeys(localiser, "counts", new[] { SalesCommand.PageNew, SalesCommand.PageSaveAndAdd, SalesCommand.CountToggleMode, SalesCommand.CountRecount });
         // Resolve runs before the first render so the mode lists and table chrome exist when
         // bindings first read them.
         Resolve();
@@ -545,8 +545,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     /// <summary>How a header status lands in its chip; each open chip holds two statuses.</summary>
     private static Func<StockCount, bool> InChip(string key) => key switch
     {
-        ChipCounting => count => count.Status is StockCountStatus.Counting or StockCountStatus.Counted,
-        ChipReview => count => count.Status is StockCountStatus.UnderReview or StockCountStatus.Corrected,
+        ChipCounting => count => count.Status is StockCountStatus.InProgress or StockCountStatus.Counted,
+        ChipReview => count => count.Status is StockCountStatus.Counted or StockCountStatus.Reviewed,
         ChipApplied => count => count.Status == StockCountStatus.Applied,
         ChipCancelled => count => count.Status == StockCountStatus.Cancelled,
         _ => _ => true,
@@ -624,7 +624,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
                 }
                 break;
             case (int)CountScopeKind.Supplier:
-                foreach (var subject in services.Suppliers.List())
+                foreach (var subject in services.Suppliers.List(TalroVia.Application.Procurement.SupplierQuery.Active(500)))
                 {
                     Subjects.Add(new CountChoiceViewModel((int)CountScopeKind.Supplier, subject.Uid, subject.Name, string.Empty));
                 }
@@ -652,7 +652,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         foreach (var location in places)
         {
             // Archived locations and shrinkage locations are never offered for counting.
-            if (!location.IsArchived && location.Kind != (int)LocationKind.Shrinkage)
+            if (!location.IsArchived && location.Kind != (int)LocationKind.Damaged)
             {
                 LocationChoices.Add(new CountChoiceViewModel(location.Kind, location.Uid, location.Name, string.Empty));
             }
@@ -662,8 +662,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
 
     private static StatusTone ToneOf(StockCountStatus status) => status switch
     {
-        StockCountStatus.Counting or StockCountStatus.Counted => StatusTone.Info,
-        StockCountStatus.UnderReview or StockCountStatus.Corrected => StatusTone.Warn,
+        StockCountStatus.InProgress or StockCountStatus.Counted => StatusTone.Info,
+        StockCountStatus.Counted or StockCountStatus.Reviewed => StatusTone.Warn,
         StockCountStatus.Applied => StatusTone.Positive,
         _ => StatusTone.Neutral,
     };
@@ -770,7 +770,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     public bool IsMatched => (IsReview || IsRecord) && Lines.Count == 0;
     public bool ShowsDifferences => (IsReview || IsRecord) && Lines.Count > 0;
     public bool CanFinish => sheet is { AcceptsReadings: true };
-    public bool CanRecount => CanReview && sheet is { Status: StockCountStatus.UnderReview or StockCountStatus.Corrected } && Lines.Count > 0;
+    public bool CanRecount => CanReview && sheet is { Status: StockCountStatus.Counted or StockCountStatus.Reviewed } && Lines.Count > 0;
     public bool ShowsApply => CanApply && IsReview && sheet is { IsOpen: true };
     public bool ShowsCancel => CanCreate && sheet is { IsOpen: true };
     public bool CanImport => sheet is { AcceptsReadings: true };
@@ -926,13 +926,13 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         var result = services.Scanner.SubmitProduct(sheet.Uid, productUid, scanAccumulates, quantity);
         switch (result.Verdict)
         {
-            case CountScanVerdict.Counted:
+            case CountScanVerdict.Recorded:
                 ScanQuantity = string.Empty;
                 justCounted = (result.ProductUid, sheet.Sheet.FirstOrDefault(line => line.ProductUid == result.ProductUid)?.BatchUid);
                 ClearScanInfo();
                 AfterRecord(sheet.Uid);
                 return true;
-            case CountScanVerdict.ChooseBatch:
+            case CountScanVerdict.NeedsBatch:
                 OpenBatchChooser(string.Empty, quantity, result);
                 return false;
             default:
@@ -1027,7 +1027,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         }
         CategoryOptions = services.Categories.List().Select(category => new PickerOption(category.Uid, category.Name)).ToArray();
         BrandOptions = services.Brands.List().Select(brand => new PickerOption(brand.Uid, brand.Name)).ToArray();
-        SupplierOptions = services.Suppliers.List().Select(supplier => new PickerOption(supplier.Uid, supplier.Name)).ToArray();
+        SupplierOptions = services.Suppliers.List(TalroVia.Application.Procurement.SupplierQuery.Active(500)).Select(supplier => new PickerOption(supplier.Uid, supplier.Name)).ToArray();
         Notify(nameof(CategoryOptions));
         Notify(nameof(BrandOptions));
         Notify(nameof(SupplierOptions));
@@ -1113,8 +1113,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         // Applied and cancelled sheets open as a record.
         Mode = sheet.Status switch
         {
-            StockCountStatus.Counting or StockCountStatus.Counted => StockCountsMode.Counting,
-            StockCountStatus.UnderReview or StockCountStatus.Corrected => CanReview ? StockCountsMode.Review : StockCountsMode.Finished,
+            StockCountStatus.InProgress or StockCountStatus.Counted => StockCountsMode.Counting,
+            StockCountStatus.Counted or StockCountStatus.Reviewed => CanReview ? StockCountsMode.Review : StockCountsMode.Finished,
             _ => StockCountsMode.Record,
         };
         // The disclosure must be read before RenderSheet, because the difference rows and their
@@ -1130,7 +1130,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         RenderSheet();
         // Opening a sheet that is UnderReview in review mode marks it reviewed. A sheet that is
         // already Corrected is not marked again.
-        if (Mode == StockCountsMode.Review && sheet.Status == StockCountStatus.UnderReview)
+        if (Mode == StockCountsMode.Review && sheet.Status == StockCountStatus.Counted)
         {
             return MarkReviewedAsync(sheet.Uid);
         }
@@ -1172,7 +1172,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         var result = services.Scanner.Submit(current.Uid, code, scanAccumulates, quantity);
         switch (result.Verdict)
         {
-            case CountScanVerdict.Counted:
+            case CountScanVerdict.Recorded:
                 ScanQuantity = string.Empty;
                 // The line marked as just counted is the first sheet line of that product. Where a
                 // product has several batch lines, that is the earliest of them.
@@ -1180,11 +1180,11 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
                 SayPackScan(result);
                 AfterRecord(current.Uid);
                 return true;
-            case CountScanVerdict.ChooseBatch:
+            case CountScanVerdict.NeedsBatch:
                 OpenBatchChooser(code, quantity, result);
                 return false;
             // Empty input is refused silently; the page only repaints.
-            case CountScanVerdict.Empty:
+            case CountScanVerdict.Ignored:
                 Refresh();
                 return false;
             default:
@@ -1271,12 +1271,12 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     {
         if (sheet is not { } current)
         {
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         var actor = services.Actor.Invoke();
         if (actor is null)
         {
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         var outcome = await services.Finish.InvokeAsync(actor, CountTransition.Of(current.Uid), cancellationToken).ConfigureAwait(true);
         // A refusal by the guard is reported as NotOpen to the caller. The sentence shown says the
@@ -1314,17 +1314,17 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     {
         if (sheet is not { } current)
         {
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         var actor = services.Actor.Invoke();
         if (actor is null)
         {
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         // Only counted lines whose difference is not zero go back for recount. Products with
         // several batch lines are listed once.
         var products = current.Sheet
-            .Where(line => line.IsCounted && !line.DifferenceFor(false).IsZero)
+            .Where(line => line.Counted is not null && !line.DifferenceFor(false).IsZero)
             .Select(line => line.ProductUid)
             .Distinct()
             .ToArray();
@@ -1361,7 +1361,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
 
         int changed = 0;
         var net = Money.Zero(services.Currency);
-        foreach (var line in sheet.Sheet.Where(line => line.IsCounted))
+        foreach (var line in sheet.Sheet.Where(line => line.Counted is not null))
         {
             // The delta to apply is the difference less what moved while the line was being
             // counted. A line explained by sales moves nothing.
@@ -1380,7 +1380,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
 
         UncountedChoices.Clear();
         // Uncounted lines that expect zero are left out. Zeroing them would change nothing.
-        var uncounted = sheet.Sheet.Where(line => !line.IsCounted && !line.Expected.IsZero).ToArray();
+        var uncounted = sheet.Sheet.Where(line => line.Counted is null && !line.Expected.IsZero).ToArray();
         if (uncounted.Length > 0)
         {
             var removed = Money.Zero(services.Currency);
@@ -1413,12 +1413,12 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     {
         if (sheet is not { } current)
         {
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         var actor = services.Actor.Invoke();
         if (actor is null)
         {
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         // The dialog closes before the await, so a second Enter cannot apply twice.
         IsApplyOpen = false;
@@ -1432,12 +1432,12 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         if (outcome.Verdict == GuardVerdict.ApprovalRequired)
         {
             Refuse(ApprovalSentence(result.Approval));
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refuse(GuardSentence(outcome.Verdict));
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         var applied = outcome.Result;
         if (!applied.Applied)
@@ -1474,12 +1474,12 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     {
         if (sheet is not { } current)
         {
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         var actor = services.Actor.Invoke();
         if (actor is null)
         {
-            return StockCountVerdict.UnknownSheet;
+            return StockCountVerdict.UnknownCount;
         }
         // The cancel dialog is closed before the await, for the same reason as apply.
         IsCancelOpen = false;
@@ -1504,18 +1504,18 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     {
         if (sheet is not { } current)
         {
-            return CountExportOutcome.Refused(CountExportVerdict.UnknownSheet);
+            return CountExportOutcome.Refused(CountExportVerdict.UnknownCount);
         }
         var actor = services.Actor.Invoke();
         if (actor is null)
         {
-            return CountExportOutcome.Refused(CountExportVerdict.UnknownSheet);
+            return CountExportOutcome.Refused(CountExportVerdict.UnknownCount);
         }
         var outcome = await services.Export.InvokeAsync(actor, current.Uid, cancellationToken).ConfigureAwait(true);
         if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refuse(GuardSentence(outcome.Verdict));
-            return CountExportOutcome.Refused(CountExportVerdict.UnknownSheet);
+            return CountExportOutcome.Refused(CountExportVerdict.UnknownCount);
         }
         // Anything other than an export with lines is shown as nothing to export.
         if (outcome.Result.Verdict == CountExportVerdict.Exported)
@@ -1533,12 +1533,12 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     {
         if (sheet is not { } current)
         {
-            return CountImportVerdict.UnknownSheet;
+            return CountImportVerdict.UnknownCount;
         }
         var actor = services.Actor.Invoke();
         if (actor is null)
         {
-            return CountImportVerdict.UnknownSheet;
+            return CountImportVerdict.UnknownCount;
         }
         var outcome = await services.Import
             .InvokeAsync(actor, new CountImportRequest(current.Uid, text ?? string.Empty), cancellationToken)
@@ -1583,7 +1583,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         }
         if (isNewOpen)
         {
-            if (Is(SalesCommand.Finish, chord))
+            if (Is(SalesCommand.PageSaveAndAdd, chord))
             {
                 await OpenAsync(cancellationToken).ConfigureAwait(true);
                 return CountCommand.Start;
@@ -1611,27 +1611,27 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
             // open.
             return none && chord.Key == ShortcutKey.Enter && RecordBatch() ? CountCommand.RecordBatch : CountCommand.None;
         }
-        else if (Mode == StockCountsMode.List && Is(SalesCommand.FindInList, chord) && CanCreate)
+        else if (Mode == StockCountsMode.List && Is(SalesCommand.PageNew, chord) && CanCreate)
         {
             BeginNew();
             return CountCommand.NewCount;
         }
-        else if (Mode == StockCountsMode.Counting && Is(SalesCommand.ToggleSign, chord))
+        else if (Mode == StockCountsMode.Counting && Is(SalesCommand.CountToggleMode, chord))
         {
             ScanAccumulates = !ScanAccumulates;
             return CountCommand.ToggleMode;
         }
-        else if (Mode == StockCountsMode.Counting && Is(SalesCommand.Finish, chord))
+        else if (Mode == StockCountsMode.Counting && Is(SalesCommand.PageSaveAndAdd, chord))
         {
             await FinishAsync(cancellationToken).ConfigureAwait(true);
             return CountCommand.Finish;
         }
-        else if (Mode == StockCountsMode.Review && Is(SalesCommand.PriceOverride, chord) && CanRecount)
+        else if (Mode == StockCountsMode.Review && Is(SalesCommand.CountRecount, chord) && CanRecount)
         {
             await RecountAsync(cancellationToken).ConfigureAwait(true);
             return CountCommand.Recount;
         }
-        else if (Mode == StockCountsMode.Review && Is(SalesCommand.Finish, chord) && ShowsApply)
+        else if (Mode == StockCountsMode.Review && Is(SalesCommand.PageSaveAndAdd, chord) && ShowsApply)
         {
             BeginApply();
             return CountCommand.BeginApply;
@@ -1729,7 +1729,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     {
         // The difference is kept quiet for blind counters and for lines not counted yet, so the
         // expected figure cannot be worked out from it.
-        if (IsBlind || line is null || !line.IsCounted)
+        if (IsBlind || line is null || line.Counted is null)
         {
             row.Difference = string.Empty;
             row.DifferenceSign = QuantitySign.Zero;
@@ -1928,7 +1928,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     private PackUnitNames? UnitNamesOfPage(string code)
     {
         var unit = packs.Units.FirstOrDefault(unit => string.Equals(unit.Code, code, StringComparison.Ordinal));
-        return unit is null ? null : new PackUnitNames(unit.Abbreviation, unit.Name, unit.Class == UnitClass.Pack);
+        return unit is null ? null : new PackUnitNames(unit.Abbreviation, unit.Name, unit.Class == UnitClass.Countable);
     }
 
     /// <summary>Sums with the result's own units, so packs and pieces counted in one band speak both.</summary>
@@ -1972,9 +1972,9 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
 
     private string ScanSentence(CountScanResult result) => result.Verdict switch
     {
-        CountScanVerdict.UnresolvedCode => Localiser.Text(StockCountStringKeys.ScanUnresolved),
+        CountScanVerdict.Unresolved => Localiser.Text(StockCountStringKeys.ScanUnresolved),
         CountScanVerdict.OutOfScope => Localiser.Text(StockCountStringKeys.ScanOutOfScope, Named(("product", result.ProductName))),
-        CountScanVerdict.SheetClosed => Localiser.Text(StockCountStringKeys.NotOpen),
+        CountScanVerdict.NoOpenSheet => Localiser.Text(StockCountStringKeys.NotOpen),
         _ => Localiser.Text(StockCountStringKeys.ScanUnavailable),
     };
 
@@ -1983,9 +1983,9 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         StockCountVerdict.NoDifferences => Localiser.Text(StockCountStringKeys.NoDifferences),
         StockCountVerdict.NotOpen => Localiser.Text(StockCountStringKeys.NotOpen),
         StockCountVerdict.CorrectionNotMarked => Localiser.Text(StockCountStringKeys.ApproverNotEntitled),
-        StockCountVerdict.AdjustmentFailed => Localiser.Text(StockCountStringKeys.RefusedByAdjustment, Named(("reason", AdjustmentSentence(outcome.Inner, outcome.Subject)))),
-        StockCountVerdict.OutOfScope => Localiser.Text(StockCountStringKeys.NothingInScope),
-        StockCountVerdict.UnavailableSeries => Localiser.Text(StockCountStringKeys.NoSeries),
+        StockCountVerdict.RefusedByAdjustment => Localiser.Text(StockCountStringKeys.RefusedByAdjustment, Named(("reason", AdjustmentSentence(outcome.Inner, outcome.Subject)))),
+        StockCountVerdict.NothingInScope => Localiser.Text(StockCountStringKeys.NothingInScope),
+        StockCountVerdict.NoNumberingSeries => Localiser.Text(StockCountStringKeys.NoSeries),
         StockCountVerdict.UnknownProduct => Localiser.Text(StockCountStringKeys.UnknownProduct),
         _ => Localiser.Text(StockCountStringKeys.UnknownCount),
     };
@@ -1993,15 +1993,15 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     /// <summary>The distinct inner verdicts of the shared adjustment post, in this domain's wording.</summary>
     private string AdjustmentSentence(AdjustmentVerdict inner, string subject) => inner switch
     {
-        AdjustmentVerdict.UnavailableSeries => Localiser.Text(StockCountStringKeys.InnerNoSeries),
-        AdjustmentVerdict.BatchNotInStock => Localiser.Text(StockCountStringKeys.InnerBatchShort),
-        AdjustmentVerdict.BatchRequired or AdjustmentVerdict.UnknownBatch
+        AdjustmentVerdict.RefusedNoNumberingSeries => Localiser.Text(StockCountStringKeys.InnerNoSeries),
+        AdjustmentVerdict.RefusedBatchShort => Localiser.Text(StockCountStringKeys.InnerBatchShort),
+        AdjustmentVerdict.RefusedBatchRequired or AdjustmentVerdict.RefusedUnknownBatch
             => Localiser.Text(StockCountStringKeys.InnerBatch),
-        AdjustmentVerdict.SerialRequired or AdjustmentVerdict.UnknownSerial or AdjustmentVerdict.SerialUnavailable
+        AdjustmentVerdict.RefusedSerialRequired or AdjustmentVerdict.UnknownSerial or AdjustmentVerdict.RefusedSerialNotInStockHere
             => Localiser.Text(StockCountStringKeys.InnerSerial, Named(("product", subject))),
-        AdjustmentVerdict.UnknownFromBranch => Localiser.Text(StockCountStringKeys.InnerMoved),
-        AdjustmentVerdict.UnknownProduct => Localiser.Text(StockCountStringKeys.InnerUnknownProduct),
-        AdjustmentVerdict.NegativeNotAllowed or AdjustmentVerdict.ApprovalNotPermitted
+        AdjustmentVerdict.RefusedUnknownDocument => Localiser.Text(StockCountStringKeys.InnerMoved),
+        AdjustmentVerdict.RefusedUnknownProduct => Localiser.Text(StockCountStringKeys.InnerUnknownProduct),
+        AdjustmentVerdict.RefusedStockShort or AdjustmentVerdict.RefusedApproverNotEntitled
             => Localiser.Text(StockCountStringKeys.InnerApproval),
         _ => Localiser.Text(StockCountStringKeys.InnerOther),
     };
@@ -2010,11 +2010,11 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     private string ApprovalSentence(ApprovalVerdict? verdict) => verdict switch
     {
         ApprovalVerdict.Cancelled => Localiser.Text(StockCountStringKeys.ApprovalCancelled),
-        ApprovalVerdict.Rejected => Localiser.Text(StockCountStringKeys.ApprovalDenied),
-        ApprovalVerdict.NotPermitted => Localiser.Text(StockCountStringKeys.ApprovalLacksPermission),
-        ApprovalVerdict.LimitTooLow => Localiser.Text(StockCountStringKeys.ApprovalLimitTooLow),
-        ApprovalVerdict.SelfApproval => Localiser.Text(StockCountStringKeys.ApprovalSelf),
-        ApprovalVerdict.InvalidReference => Localiser.Text(StockCountStringKeys.RefusedPermission),
+        ApprovalVerdict.Denied => Localiser.Text(StockCountStringKeys.ApprovalDenied),
+        ApprovalVerdict.RefusedApproverLacksPermission => Localiser.Text(StockCountStringKeys.ApprovalLacksPermission),
+        ApprovalVerdict.RefusedApproverLimitTooLow => Localiser.Text(StockCountStringKeys.ApprovalLimitTooLow),
+        ApprovalVerdict.RefusedSelfApproval => Localiser.Text(StockCountStringKeys.ApprovalSelf),
+        ApprovalVerdict.RefusedUnavailable => Localiser.Text(StockCountStringKeys.RefusedPermission),
         _ => Localiser.Text(StockCountStringKeys.ApprovalUnavailable),
     };
 
@@ -2031,8 +2031,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
             CountImportVerdict.AlreadyImported => Localiser.Text(StockCountStringKeys.ImportRepeated),
             CountImportVerdict.UnknownCode => Localiser.Text(StockCountStringKeys.ImportUnknownCode, values),
             CountImportVerdict.OutOfScope => Localiser.Text(StockCountStringKeys.ImportOutOfScope, values),
-            CountImportVerdict.BadQuantity or CountImportVerdict.BadUnit => Localiser.Text(StockCountStringKeys.ImportBadQuantity, values),
-            CountImportVerdict.BadRow or CountImportVerdict.MissingColumn or CountImportVerdict.ForeignColumn => Localiser.Text(StockCountStringKeys.ImportBadRow, values),
+            CountImportVerdict.UnreadableQuantity or CountImportVerdict.BadUnit => Localiser.Text(StockCountStringKeys.ImportBadQuantity, values),
+            CountImportVerdict.MissingCode or CountImportVerdict.NoHeader or CountImportVerdict.ForeignColumn => Localiser.Text(StockCountStringKeys.ImportBadRow, values),
             CountImportVerdict.NotOpen => Localiser.Text(StockCountStringKeys.NotOpen),
             _ => Localiser.Text(StockCountStringKeys.ImportUnreadable),
         };
@@ -2041,7 +2041,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     // Elements bound by the content page; laid out where the window is used.
     public TableChromeText TableChrome { get; private set; } = null!;
     public string NewCountLabel => Text(StockCountStringKeys.NewCount);
-    public string NewKey => PageKeys.Label(SalesCommand.FindInList);
+    public string NewKey => PageKeys.Label(SalesCommand.PageNew);
     public string ChipsName => Text(StockCountStringKeys.ChipsName);
     public string AccuracyLabel => Text(StockCountStringKeys.AccuracyLink);
     public string ColumnCount => Text(StockCountStringKeys.ColumnCount);
@@ -2062,9 +2062,9 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     public string CloseLabel => Text(StockCountStringKeys.Close);
     public string EscapeKey => Text(StockCountStringKeys.KeyEscape);
     public string EnterKey => Text(StockCountStringKeys.KeyEnter);
-    public string ControlEnterKey => PageKeys.Label(SalesCommand.Finish);
-    public string ModeKey => PageKeys.Label(SalesCommand.ToggleSign);
-    public string RecountKey => PageKeys.Label(SalesCommand.PriceOverride);
+    public string ControlEnterKey => PageKeys.Label(SalesCommand.PageSaveAndAdd);
+    public string ModeKey => PageKeys.Label(SalesCommand.CountToggleMode);
+    public string RecountKey => PageKeys.Label(SalesCommand.CountRecount);
     public string BackLabel => Text(StockCountStringKeys.Back);
     public string ScanLabel => Text(StockCountStringKeys.ScanLabel);
     public string ScanPlaceholder => Text(StockCountStringKeys.ScanPlaceholder);

@@ -485,7 +485,7 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
         {
             var change = row.Change;
             // Zero is its own sign, so a zero change is not styled as an increase.
-            var sign = change.IsZero ? QuantitySign.Zero : change.IsNegative ? QuantitySign.Negative : QuantitySign.Positive;
+            var sign = change.IsZero ? QuantitySign.Zero : change.IsNegative ? QuantitySign.Decrease : QuantitySign.Increase;
             // A row with no document number shows the Nothing text and is never openable.
             // Otherwise it is openable only where its source list is reachable.
             lines.Add(new StockMovementLineViewModel(

@@ -118,9 +118,9 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         packLabels = PackStockLabels.Plain(formatter);
         Affix = MoneyAffix.From(formatter);
         PageKeys = new PageKeys(localiser,
-            actions: null,
-            SalesCommand.StockOnHandFind,
-            SalesCommand.StockOnHandNew);
+            null,
+            SalesCommand.PageFind,
+            SalesCommand.PageNew);
 
         // Labels and collections are filled once here, before any load, so the view binds to
         // localised text straight away.
@@ -607,7 +607,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
             return;
         }
 
-        if (CanAdjust) links.Route(StockIntent.NewAdjustment(MovementReason.Receipt));
+        if (CanAdjust) links.Route(StockIntent.NewAdjustment(MovementReason.PurchaseReceipt));
     }
 
     public void Adjust(StockBelowZeroRowViewModel row)
@@ -631,8 +631,8 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         SearchPlaceholder = Localiser.Text(StockOnHandStringKeys.SearchPlaceholder);
         SearchName = Localiser.Text(StockOnHandStringKeys.SearchName);
         SearchClearLabel = Localiser.Text(StockOnHandStringKeys.SearchClear);
-        FindKey = PageKeys.Label(SalesCommand.StockOnHandFind);
-        NewKey = PageKeys.Label(SalesCommand.StockOnHandNew);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
         CountStockLabel = Localiser.Text(StockOnHandStringKeys.CountStock);
         AdjustStockLabel = Localiser.Text(StockOnHandStringKeys.AdjustStock);
         LocationName = Localiser.Text(StockOnHandStringKeys.LocationName);
@@ -693,7 +693,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
             Localiser.Text(StockOnHandStringKeys.TileValue),
             tileValue,
             Counted(StockOnHandStringKeys.TileValueDetail, tiles.ProductCount),
-            StatTone.Neutral, Currency: Affix.Text, CurrencyBefore: Affix.Before);
+            StatTone.Neutral, Affix: Affix.Text, AffixBefore: Affix.Before, Target: null);
         StockTileViewModel inStockTile = Plain(StockOnHandStringKeys.TileInStock, inStock,
             Counted(StockOnHandStringKeys.TileInStockDetail, tiles.ProductCount), StatTone.Neutral);
         StockTileViewModel outTile = Plain(StockOnHandStringKeys.TileOut, tiles.Out,
@@ -853,7 +853,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
                 row.LocationUid,
                 row.CategoryName.Length > 0 ? row.CategoryName : noCategory,
                 Formatter.Quantity(row.OnHand),
-                row.Status == StockStatus.Below,
+                row.Status == StockStatus.Low,
                 row.Status is StockStatus.Low or StockStatus.Out,
                 row.ReorderPoint is { } reorder ? Formatter.Quantity(reorder) : unknown,
                 row.Value is { } amount ? Formatter.AmountPlain(amount) : string.Empty,
@@ -975,7 +975,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         columns.Add(new RecordExportColumn(ColumnCategory));
         columns.Add(new RecordExportColumn(ColumnOnHand));
         if (showsLevels) columns.Add(new RecordExportColumn(ColumnReorderAt));
-        if (showsCost) columns.Add(new RecordExportColumn(ColumnValue, Money: true));
+        if (showsCost) columns.Add(new RecordExportColumn(ColumnValue, IsMoney: true));
         columns.Add(new RecordExportColumn(ColumnStatus));
 
         var lines = new List<IReadOnlyList<RecordExportCell>>();
@@ -1064,7 +1064,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
     {
         StockStatus.Low => Localiser.Text(StockOnHandStringKeys.StatusLow),
         StockStatus.Out => Localiser.Text(StockOnHandStringKeys.StatusOut),
-        StockStatus.Below => Localiser.Text(StockOnHandStringKeys.StatusBelow),
+        StockStatus.BelowZero => Localiser.Text(StockOnHandStringKeys.StatusBelow),
         StockStatus.Expiring => Localiser.Text(StockOnHandStringKeys.StatusExpiring),
         _ => Localiser.Text(StockOnHandStringKeys.StatusOk),
     };
@@ -1072,7 +1072,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
     private static StatusTone StatusToneOf(StockStatus status) => status switch
     {
         StockStatus.Low or StockStatus.Expiring => StatusTone.Warn,
-        StockStatus.Out or StockStatus.Below => StatusTone.Danger,
+        StockStatus.Out or StockStatus.Low => StatusTone.Danger,
         _ => StatusTone.Positive,
     };
 

@@ -131,7 +131,7 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
         usedThisMonth = Money.Zero(services.Currency);
         Affix = MoneyAffix.From(services.Formatter);
         DateRule = InputRules.Date(services.Formatter.Profile, null, null);
-        PageKeys = new PageKeys(services.Localiser, null, new[] { SalesCommand.ScanProduct, SalesCommand.SaveDocument });
+        PageKeys = new PageKeys(services.Localiser, null, new[] { SalesCommand.PageFind, SalesCommand.PageSave });
         LeaveQuestion = new DraftLeaveQuestion(services.Localiser, BackToDetail);
         // The dialog flags and accessible name depend on the leave question, so any change to it
         // is forwarded.
@@ -364,8 +364,8 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
     public event EventHandler? FindFocusRequested;
 
     /// <summary>The page's keys — hold Ctrl to reveal the row.
-    /// Scan (<see cref="SalesCommand.ScanProduct"/>) focuses the one box that
-    /// also finds and scans; save (<see cref="SalesCommand.SaveDocument"/>)
+    /// Scan (<see cref="SalesCommand.PageFind"/>) focuses the one box that
+    /// also finds and scans; save (<see cref="SalesCommand.PageSave"/>)
     /// confirms the open surface.</summary>
     public PageKeys PageKeys { get; }
 
@@ -400,8 +400,8 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
         Words = StoreCreditVouchersStringKeys.Labels.ToDictionary(pair => pair.Key, pair => localiser.Text(pair.Value));
         TableChrome = TableChromeText.From(localiser, format);
         EscapeKey = localiser.Text(StringKeys.SalesKeyEscape);
-        FindKey = PageKeys.Label(SalesCommand.ScanProduct);
-        SaveKey = PageKeys.Label(SalesCommand.SaveDocument);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
+        SaveKey = PageKeys.Label(SalesCommand.PageSave);
         var now = services.Now();
         ReconcileChips();
         // A scan that matched one of this shop's vouchers is the list, whatever
@@ -807,6 +807,10 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
         // A revoked voucher can neither be changed nor taken back again.
         get => CanManage && current is not null && current.Voucher.Status != StoreCreditVoucherStatus.Revoked;
     }
+
+    /// <summary>Whether the voucher on screen may be taken back: the same standing as changing it, since a
+    /// revoked voucher can be neither.</summary>
+    public bool CanRevokeDetail => CanChangeDetail;
 
     /// <summary>Whether the detail on screen has the shop's printer to write
     /// to.</summary>
@@ -1435,7 +1439,7 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
         // The same cue a product scan that found nothing sounds.
         if (scanProblem.Length > 0)
         {
-            services.Sound?.Report(ProductEntryOutcome.NotFound);
+            services.Sound?.Report(ProductEntryOutcome.Unresolved);
             services.Notifier?.Warning(scanProblem);
         }
         Refresh();

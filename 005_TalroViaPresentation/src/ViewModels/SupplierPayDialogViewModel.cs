@@ -804,7 +804,7 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
 
             // A payment the money would not cover is put to the user, and sent again on their answer.
             while (verdict is { Verdict: GuardVerdict.Executed, Result: { } shortfall }
-                && shortfall.Verdict is SupplierPaymentVerdict.ExceedsCash or SupplierPaymentVerdict.WouldGoBelowZero
+                && shortfall.Verdict is SupplierPaymentVerdict.ExceedsDrawer or SupplierPaymentVerdict.WouldGoBelowZero
                 && services.FundsGuidance is { } guidance)
             {
                 // The available sum goes to the prompt only when the user may read account
@@ -812,7 +812,7 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
                 var answer = await guidance.AskAsync(
                         new FundsShortfall(account?.Name ?? string.Empty,
                             CanSeeAccountBalance ? shortfall.Available : null,
-                            cash, supplierName, account?.Uid, untouchesBank, FundsOffer.PayElsewhere),
+                            cash, supplierName, account?.Uid, untouchesBank, FundsOffer.OtherAccount),
                         cancellationToken)
                     .ConfigureAwait(true);
 
@@ -1449,14 +1449,14 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
 
     string ReasonFor(SupplierPaymentOutcome result, string accountName) => result.Verdict switch
     {
-        SupplierPaymentVerdict.InvalidAmount => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseAmount),
+        SupplierPaymentVerdict.AmountRequired => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseAmount),
         SupplierPaymentVerdict.CreditChanged => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseCreditChanged),
         SupplierPaymentVerdict.UnknownSupplier => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseUnknownSupplier),
         SupplierPaymentVerdict.SupplierMismatch
-            or SupplierPaymentVerdict.BillNotOpen => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNotOpen),
-        SupplierPaymentVerdict.UnknownSeries => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNoSeries),
-        SupplierPaymentVerdict.ShortOfCash => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseDrawer),
-        SupplierPaymentVerdict.ExceedsCash => services.Localiser.Text(
+            or SupplierPaymentVerdict.AllocationNotOpen => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNotOpen),
+        SupplierPaymentVerdict.NoNumberingSeries => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNoSeries),
+        SupplierPaymentVerdict.InsufficientFunds => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseDrawer),
+        SupplierPaymentVerdict.ExceedsDrawer => services.Localiser.Text(
             SupplierPaymentsStringKeys.RefuseExceedsDrawer,
             new Dictionary<string, string>(StringComparer.Ordinal)
             {

@@ -298,12 +298,12 @@ public sealed class SupplierPaymentDetailViewModel : LocalisedViewModel
                 // message, naming the credit note or the sale that blocks the void.
                 string message = body.Verdict switch
                 {
-                    SupplierPaymentVerdict.PaymentAlreadyVoided =>
+                    SupplierPaymentVerdict.AlreadyVoided =>
                         services.Localiser.Text(SupplierPaymentsStringKeys.VoidRefuseAlready),
-                    SupplierPaymentVerdict.CreditNoteInUse =>
+                    SupplierPaymentVerdict.CreditInUse =>
                         services.Localiser.Text(SupplierPaymentsStringKeys.VoidRefuseCreditInUse,
                             new Dictionary<string, string> { ["number"] = body.DocumentNumber }),
-                    SupplierPaymentVerdict.PaymentCameFromTradeIn =>
+                    SupplierPaymentVerdict.FromTradeIn =>
                         services.Localiser.Text(TradeInUndoStringKeys.CameFromTradeIn,
                             new Dictionary<string, string>
                             {

@@ -61,7 +61,7 @@ public sealed class SupplierPaymentsPageViewModel : LocalisedViewModel, IKeyboar
             this.pageIndex = 0;
             _ = this.LoadAsync();
         };
-        this.PageKeys = new PageKeys(services.Localiser, trailing: [SalesCommand.Find, SalesCommand.NewRecord]);
+        this.PageKeys = new PageKeys(services.Localiser, null, SalesCommand.PageFind, SalesCommand.PageNew);
         this.Pay = new SupplierPayDialogViewModel(services);
         this.Detail = new SupplierPaymentDetailViewModel(services, route, canNavigate);
         this.Pay.Paid += this.OnPaid;
@@ -419,8 +419,8 @@ public sealed class SupplierPaymentsPageViewModel : LocalisedViewModel, IKeyboar
         this.Words = SupplierPaymentsStringKeys.Labels.ToDictionary(pair => pair.Key, pair => localiser.Text(pair.Value));
         this.TableChrome = TableChromeText.From(localiser, format);
         this.EscapeKey = localiser.Text(StringKeys.SalesKeyEscape);
-        this.NewKey = this.PageKeys.Label(SalesCommand.NewRecord);
-        this.FindKey = this.PageKeys.Label(SalesCommand.Find);
+        this.NewKey = this.PageKeys.Label(SalesCommand.PageNew);
+        this.FindKey = this.PageKeys.Label(SalesCommand.PageFind);
         this.Tiles = this.TilesOf();
         // Chips are rebuilt before rows because RebuildChips may reset a chip key that no longer
         // exists, and the rows must use the corrected key.

@@ -18,12 +18,12 @@ public static class SupplierReports
     /// match the number of entries, so adding or removing a tab means checking it too.
     /// </summary>
     public static ReportFamilyDefinition Definition { get; } = new(
-        TalroVia.Application.Reporting.ReportFamily.Suppliers,
+        TalroVia.Application.Reporting.ReportFamily.Supplier,
         new[]
         {
             ReportTabDefinition.Report(
                 TalroVia.Application.Reporting.ReportId.For("RPT-SUP-003"),
-                new ReportTabOptions { Period = TalroVia.Application.Reporting.ReportPreset.Month }),
+                new ReportTabOptions { Period = TalroVia.Application.Reporting.ReportPreset.ThisMonth }),
             ReportTabDefinition.Report(
                 TalroVia.Application.Reporting.ReportId.For("RPT-SUP-001")),
             ReportTabDefinition.Report(
@@ -38,7 +38,7 @@ public static class SupplierReports
                         TalroVia.Presentation.Localisation.ReportsSuppliersStringKeys.SubjectLabel,
                         TalroVia.Presentation.Localisation.ReportsSuppliersStringKeys.SubjectPrompt)
                     {
-                        Dimension = TalroVia.Application.Reporting.ReportDimensions.Provider,
+                        Dimension = TalroVia.Application.Reporting.ReportDimensions.Supplier,
                     },
                 }),
             ReportTabDefinition.Report(
@@ -47,5 +47,5 @@ public static class SupplierReports
                 TalroVia.Application.Reporting.ReportId.For("RPT-SUP-007")),
         },
         7,
-        TalroVia.Application.Reporting.ReportPreset.Month);
+        TalroVia.Application.Reporting.ReportPreset.ThisMonth);
 }

@@ -13,13 +13,13 @@ public static class TradeInDeviceTypes
     [
         DeviceType.Phone,
         DeviceType.Laptop,
-        DeviceType.OtherDevice,
+        DeviceType.OtherElectronics,
     ];
 
     /// <summary>True for a device type that is taken in.</summary>
     public static bool IsTradeInType(DeviceType type)
     {
         // Must list the same types as Taken; the two are kept apart and nothing ties them.
-        return type is DeviceType.Phone or DeviceType.Laptop or DeviceType.OtherDevice;
+        return type is DeviceType.Phone or DeviceType.Laptop or DeviceType.OtherElectronics;
     }
 }

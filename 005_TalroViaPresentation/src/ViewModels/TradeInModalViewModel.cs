@@ -1041,10 +1041,10 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
             refusal = verdict switch
             {
                 TradeInVerdict.ValueNotPositive => localiser.Text(TradeInStringKeys.VerdictValueNotPositive),
-                TradeInVerdict.NotInUnits => localiser.Text(TradeInStringKeys.VerdictNotInUnits),
-                TradeInVerdict.AlreadyApplied => localiser.Text(TradeInStringKeys.VerdictAlreadyApplied),
+                TradeInVerdict.ValueNotInCurrencyUnits => localiser.Text(TradeInStringKeys.VerdictNotInUnits),
+                TradeInVerdict.DeviceAlreadyApplied => localiser.Text(TradeInStringKeys.VerdictAlreadyApplied),
                 TradeInVerdict.NothingDue => localiser.Text(TradeInStringKeys.VerdictNothingDue),
-                TradeInVerdict.CreditBlocks => localiser.Text(TradeInStringKeys.VerdictCreditBlocks),
+                TradeInVerdict.CreditBlocksPayout => localiser.Text(TradeInStringKeys.VerdictCreditBlocks),
                 _ => localiser.Text(TradeInStringKeys.VerdictFailed)
             };
         }

@@ -193,7 +193,7 @@ public sealed class TradeInScanViewModel : LocalisedViewModel, ITradeInPanel
 
         DeviceCodeAssessment assessment = DeviceCodeAssessment.Assess(results);
         // A device already sellable or held is in stock, so it cannot be taken in again.
-        if (assessment.Form is DeviceFormStanding.Sellable or DeviceFormStanding.Held)
+        if (assessment.Form is DeviceFormStanding.InStock)
         {
             Finish(
                 mine,
@@ -207,7 +207,7 @@ public sealed class TradeInScanViewModel : LocalisedViewModel, ITradeInPanel
 
         // Only an unknown code, or text that is not a device code, may go on to intake; any other
         // standing is refused.
-        if (assessment.Form is not (DeviceFormStanding.Unknown or DeviceFormStanding.NotACode))
+        if (assessment.Form is not (DeviceFormStanding.NewDevice or DeviceFormStanding.ComesBack or DeviceFormStanding.Empty))
         {
             Finish(mine, localiser.Text(TradeInStringKeys.CheckFailed));
             return;
@@ -221,7 +221,7 @@ public sealed class TradeInScanViewModel : LocalisedViewModel, ITradeInPanel
             TradeInProduct? owner;
             try
             {
-                owner = await services.Catalogue.FindAsync(coming.ProductUid).ConfigureAwait(true);
+                owner = await services.Catalogue.FindAsync(coming.ProductUid, CancellationToken.None).ConfigureAwait(true);
             }
             catch (InvalidOperationException)
             {

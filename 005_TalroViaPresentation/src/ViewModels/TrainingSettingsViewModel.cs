@@ -209,9 +209,9 @@ public sealed class TrainingSettingsViewModel : LocalisedViewModel
         // maps to its own message and any unlisted one falls back to the enter-failed text.
         this.Status = this.Localiser.Text(result.Entry switch
         {
-            TrainingEntryOutcome.RestartRequired => TrainingStringKeys.RestartRequired,
-            TrainingEntryOutcome.RefusedPepper => TrainingStringKeys.ResumeRefusedPepper,
-            TrainingEntryOutcome.UnreadableTrail => TrainingStringKeys.ResumeRefusedUnreadable,
+            TrainingEntryOutcome.Applied => TrainingStringKeys.RestartRequired,
+            TrainingEntryOutcome.RefusedPepperDiffers => TrainingStringKeys.ResumeRefusedPepper,
+            TrainingEntryOutcome.RefusedNothingToResume => TrainingStringKeys.ResumeRefusedUnreadable,
             _ => TrainingStringKeys.EnterFailed,
         });
         // The result's failure text is shown beneath the status as its detail.

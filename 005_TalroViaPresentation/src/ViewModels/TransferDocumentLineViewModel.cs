@@ -76,7 +76,10 @@ public sealed partial class TransferDocumentLineViewModel
     /// <summary>True when the line is drawn from batches or
     /// serials, so the grid keeps a batch column.</summary>
     public bool TracksBatch =>
-        Tracking is TrackingKind.ByBatch or TrackingKind.BySerial;
+        Tracking is TrackingKind.Batch or TrackingKind.Serial;
+
+    /// <summary>True when the line moves one serial-numbered unit.</summary>
+    public bool IsSerialLine => Tracking == TrackingKind.Serial;
 
     // ---- editable ending quantity ----------------------------
     /// <summary>Stays raw text until commit, so a half-typed

@@ -85,7 +85,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         this.page = page;
         stored = transfer;
         // The page's keys are the sales commands, relabelled here as save, submit and print.
-        keys = new PageKeys(page.Localiser, null, [SalesCommand.NewSale, SalesCommand.Submit, SalesCommand.Print]);
+        keys = new PageKeys(page.Localiser, null, [SalesCommand.PageNew, SalesCommand.PageSave, SalesCommand.PagePrint]);
         IReadOnlyList<TransferPlaceViewModel> places = page.StockPlaces();
         if (transfer is null)
         {
@@ -503,10 +503,10 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     public string SaveKey => keys.Label(SalesCommand.NewSale);
 
     /// <summary>The key that submits.</summary>
-    public string SubmitKey => keys.Label(SalesCommand.Submit);
+    public string SubmitKey => keys.Label(SalesCommand.PageSave);
 
     /// <summary>The key that prints.</summary>
-    public string PrintKey => keys.Label(SalesCommand.Print);
+    public string PrintKey => keys.Label(SalesCommand.PagePrint);
 
     /// <summary>The mark of a required field.</summary>
     public string RequiredText => page.Localiser.Text(CommonStrings.Required);
@@ -700,7 +700,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         // Fully received lines have nothing outstanding and are skipped. Each remaining line is
         // received in full and left on the road, so no reason is needed.
         List<TransferReceiptLine> lines = Lines.Where(line => !line.Outstanding.IsZero)
-            .Select(line => new TransferReceiptLine(line.LineUid, line.Outstanding, ShortfallDisposition.Left, string.Empty))
+            .Select(line => new TransferReceiptLine(line.LineUid, line.Outstanding, ShortfallDisposition.LeaveInTransit, string.Empty))
             .ToList();
         GuardedOutcome<TransferOutcome> outcome = await page.Operations.Receive(
             page.Actors.BeginActionAs(), new TransferReceipt(transfer.Uid, lines), cancellationToken).ConfigureAwait(true);
@@ -719,11 +719,11 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
 
     /// <summary>Stores the transfer as a draft — nothing leaves, and it can still be cancelled cheaply.</summary>
     public Task<TransferVerdict?> SaveDraftAsync(CancellationToken cancellationToken = default) =>
-        CreateAsync(TransferOrigin.Draft, cancellationToken);
+        CreateAsync(TransferOrigin.Source, cancellationToken);
 
     /// <summary>Stores the transfer as a request for stock.</summary>
     public Task<TransferVerdict?> RequestAsync(CancellationToken cancellationToken = default) =>
-        CreateAsync(TransferOrigin.Request, cancellationToken);
+        CreateAsync(TransferOrigin.Destination, cancellationToken);
 
     /// <summary>Creates and sends the transfer as one step.</summary>
     public async Task<TransferVerdict?> SendNowAsync(CancellationToken cancellationToken = default)
@@ -759,7 +759,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
             page.Actors.BeginActionAs(), new ApproveTransfer(transfer.Uid, preview.RuleUid), cancellationToken).ConfigureAwait(true);
         // A self-approval refusal is put in the banner and the document is not reloaded, so the
         // page stays as it was.
-        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == TransferVerdict.SelfApprovalForbidden)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == TransferVerdict.RefusedApprovalRequired)
         {
             approvalRefusal = page.Localiser.Text(TransferStrings.RefusedSelfApproval);
             Refresh();
@@ -778,7 +778,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
             TransferVerdict? saved = await SaveChangesAsync(cancellationToken).ConfigureAwait(true);
             // The dispatch goes ahead only on the freshly stored document. A refused save is
             // returned as it is, so lines that did not save are never sent.
-            if (saved != TransferVerdict.Activated || stored is null) return saved;
+            if (saved != TransferVerdict.Applied || stored is null) return saved;
         }
         StockTransfer transfer = stored;
         List<TransferDispatchLine> lines = new(transfer.Lines.Count);
@@ -857,7 +857,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         if (anyShort && writeOff && recorded.Length == 0)
         {
             Refuse(page.Localiser.Text(TransferStrings.RefusedNoDiscrepancyReason));
-            return TransferVerdict.DiscrepancyReasonRequired;
+            return TransferVerdict.RefusedNoDiscrepancyReason;
         }
         // One reason is recorded on every receipt line, including lines that arrived in full. It
         // is applied after the loop because the reason is only checked once every line has been
@@ -870,7 +870,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
             page.Actors.BeginActionAs(), new TransferReceipt(transfer.Uid, receipt), cancellationToken).ConfigureAwait(true);
         // Receiving mode is left only on a success. Any refusal keeps the typed arrived quantities
         // on screen for correcting.
-        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == TransferVerdict.Activated)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == TransferVerdict.Applied)
             receiving = false;
         return await AfterAsync(outcome, transfer.Uid,
             _ => anyShort
@@ -918,7 +918,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
                 Refusal = string.Empty;
                 Refresh();
                 return true;
-            case RecordExportKind.Failed or RecordExportKind.Unwritable:
+            case RecordExportKind.FileFailed or RecordExportKind.FileFailed:
                 page.Notifier.Warning(page.Localiser.Text(TransferStrings.NoteNotSaved));
                 return false;
             default:
@@ -1144,7 +1144,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         // A new transfer's uid is known only from the outcome, so the reload is keyed by the uid
         // the outcome carries.
         return await AfterAsync(outcome, outcome.Result.TransferUid,
-            result => page.Text(origin == TransferOrigin.Request ? TransferStrings.Requested : TransferStrings.Saved,
+            result => page.Text(origin == TransferOrigin.Destination ? TransferStrings.Requested : TransferStrings.Saved,
                 ("number", result.DocumentNumber)), cancellationToken).ConfigureAwait(true);
     }
 
@@ -1156,7 +1156,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         {
             approvalRefusal = page.Localiser.Text(TransferStrings.RefusedApproval);
             Refresh();
-            return TransferVerdict.SelfApprovalForbidden;
+            return TransferVerdict.RefusedApprovalRequired;
         }
         return await AfterAsync(outcome, outcome.Result.TransferUid,
             result => page.Text(TransferStrings.Dispatched, ("number", result.DocumentNumber)), cancellationToken).ConfigureAwait(true);
@@ -1177,14 +1177,14 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
             return null;
         }
         TransferOutcome result = outcome.Result;
-        if (result.Verdict != TransferVerdict.Activated)
+        if (result.Verdict != TransferVerdict.Applied)
         {
             // Refusal wording may name a product. The name comes from the page's lines, and an
             // unknown product gets an empty name.
             Refusal = page.RefusalFor(result, uid => Lines.FirstOrDefault(line => line.ProductUid == uid)?.ProductName ?? string.Empty);
             // After a concurrent save or a transfer already done, the page holds stale data, so
             // the document is read again to show what the service now has.
-            if (result.Verdict is TransferVerdict.ConcurrentSave or TransferVerdict.TransferAlreadyDone && stored is not null)
+            if (result.Verdict is TransferVerdict.RefusedRaced or TransferVerdict.RefusedNotPending && stored is not null)
                 await ReloadAsync(stored.Uid, cancellationToken).ConfigureAwait(true);
             Refresh();
             return result.Verdict;
@@ -1628,7 +1628,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
 
     /// <summary>The disposition the two choices resolve to.</summary>
     private ShortfallDisposition Disposition =>
-        writeOff ? ShortfallDisposition.WrittenOff : ShortfallDisposition.Left;
+        writeOff ? ShortfallDisposition.WriteOffAsLoss : ShortfallDisposition.LeaveInTransit;
 
     /// <summary> The name of the place the stock leaves. </summary>
     private string PlaceNameOfSource() =>

@@ -168,20 +168,20 @@ public sealed class TransferPageContext
     /// </summary>
     public string RefusalFor(TransferVerdict verdict) => verdict switch
     {
-        TransferVerdict.Accepted => string.Empty,
-        TransferVerdict.NoLines => Localiser.Text(TransferStringKeys.RefusedNoLines),
-        TransferVerdict.SameLocation => Localiser.Text(TransferStringKeys.RefusedSameLocation),
-        TransferVerdict.UnknownLocation => Localiser.Text(TransferStringKeys.RefusedUnknownLocation),
-        TransferVerdict.UnknownProduct => Localiser.Text(TransferStringKeys.RefusedUnknownProduct),
-        TransferVerdict.LineNotMarkedBySerial => Localiser.Text(TransferStringKeys.RefusedNoSeries),
-        TransferVerdict.NotInTransit => Localiser.Text(TransferStringKeys.RefusedNotInTransit),
-        TransferVerdict.OverReceipt => Localiser.Text(TransferStringKeys.RefusedOverReceipt),
-        TransferVerdict.DiscrepancyWithoutReceived => Localiser.Text(TransferStringKeys.RefusedNoDiscrepancyReason),
-        TransferVerdict.NotPending => Localiser.Text(TransferStringKeys.RefusedNotPending),
-        TransferVerdict.CancellationWithoutReason => Localiser.Text(TransferStringKeys.RefusedNoCancelReason),
-        TransferVerdict.Raced => Localiser.Text(TransferStringKeys.RefusedRaced),
-        TransferVerdict.BatchWithoutExpiry => Localiser.Text(TransferStringKeys.RefusedBatch),
-        TransferVerdict.CannotSelfApprove => Localiser.Text(TransferStringKeys.RefusedApproval),
+        TransferVerdict.Applied => string.Empty,
+        TransferVerdict.RefusedNoLines => Localiser.Text(TransferStringKeys.RefusedNoLines),
+        TransferVerdict.RefusedSameLocation => Localiser.Text(TransferStringKeys.RefusedSameLocation),
+        TransferVerdict.RefusedUnknownLocation => Localiser.Text(TransferStringKeys.RefusedUnknownLocation),
+        TransferVerdict.RefusedUnknownProduct => Localiser.Text(TransferStringKeys.RefusedUnknownProduct),
+        TransferVerdict.RefusedNoNumberingSeries => Localiser.Text(TransferStringKeys.RefusedNoSeries),
+        TransferVerdict.RefusedNotInTransit => Localiser.Text(TransferStringKeys.RefusedNotInTransit),
+        TransferVerdict.RefusedOverReceipt => Localiser.Text(TransferStringKeys.RefusedOverReceipt),
+        TransferVerdict.RefusedNoDiscrepancyReason => Localiser.Text(TransferStringKeys.RefusedNoDiscrepancyReason),
+        TransferVerdict.RefusedNotPending => Localiser.Text(TransferStringKeys.RefusedNotPending),
+        TransferVerdict.RefusedNoReason => Localiser.Text(TransferStringKeys.RefusedNoCancelReason),
+        TransferVerdict.RefusedRaced => Localiser.Text(TransferStringKeys.RefusedRaced),
+        TransferVerdict.RefusedBatch => Localiser.Text(TransferStringKeys.RefusedBatch),
+        TransferVerdict.RefusedApprovalRequired => Localiser.Text(TransferStringKeys.RefusedApproval),
         _ => Localiser.Text(TransferStringKeys.RefusedNotPending)
     };
 
@@ -200,12 +200,12 @@ public sealed class TransferPageContext
         // plain message.
         return outcome.Verdict switch
         {
-            TransferVerdict.StockShort => Text(TransferStringKeys.RefusedStockShort,
+            TransferVerdict.RefusedStockShort => Text(TransferStringKeys.RefusedStockShort,
                 ("product", product), ("available",
                     outcome.Available is { } available ? Formatter.Quantity(available) : string.Empty)),
-            TransferVerdict.LineNotMarkedByBatch => Text(TransferStringKeys.RefusedSerialUnits,
+            TransferVerdict.RefusedSerial => Text(TransferStringKeys.RefusedSerialUnits,
                 ("product", product)),
-            TransferVerdict.SerialUnavailable => Text(TransferStringKeys.RefusedDeviceVariantMoved,
+            TransferVerdict.RefusedDeviceVariantMoved => Text(TransferStringKeys.RefusedDeviceVariantMoved,
                 ("product", product)),
             _ => RefusalFor(outcome.Verdict)
         };

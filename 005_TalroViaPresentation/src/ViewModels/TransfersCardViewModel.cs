@@ -65,12 +65,12 @@ public sealed class TransfersCardViewModel : LocalisedViewModel, IReportCard
     {
         // The today date is read per refresh, not fixed at construction, so days out stay current;
         // ConfigureAwait(true) keeps the render on the UI context that owns the collections.
-        var summary = await _transfers.ViewAsync(who, range.From, range.To, _today(), cancellationToken).ConfigureAwait(true);
-        // On a failed or empty result the lists and open value keep the previous refresh's figures
+        var summary = await _transfers.InvokeAsync(who, new TransferSummaryRequest(range, _today()), cancellationToken).ConfigureAwait(true);
+        // On a refused or empty result the lists and open value keep the previous refresh's figures
         // rather than clearing.
-        if (summary.IsSuccess && summary.Result is not null)
+        if (summary.Verdict == GuardVerdict.Executed && summary.Result is { } result)
         {
-            RenderTransfers(summary.Result);
+            RenderTransfers(result);
         }
     }
 

@@ -81,7 +81,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
         // Discarding an open draft goes through the document itself.
         LeaveQuestion = new DraftLeaveQuestion(page.Localiser, DiscardDraft);
         LeaveQuestion.PropertyChanged += (_, _) => NotifyDialogs();
-        this.PageKeys = new PageKeys(page.Localiser, alsoHave: [SalesCommand.Search, SalesCommand.NewTransfer, SalesCommand.NewTransferOnTheRoad, SalesCommand.NewTransferReceipt, SalesCommand.NewTransferReturn]);
+        this.PageKeys = new PageKeys(page.Localiser, null, SalesCommand.PageFind, SalesCommand.PageNew);
         this.Resolve();
     }
 
@@ -371,7 +371,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
             return;
         }
 
-        Open(new TransferDocumentViewModel(page));
+        Open(new TransferDocumentViewModel(page, null));
     }
 
     /// <summary>Opens a transfer from the list.</summary>
@@ -412,9 +412,9 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
         SearchPlaceholder = localiser.Text(TransferStringKeys.SearchPlaceholder);
         SearchName = localiser.Text(TransferStringKeys.SearchName);
         SearchClearLabel = localiser.Text(TransferStringKeys.SearchClear);
-        FindKey = PageKeys.Label(SalesCommand.Search);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
         NewLabel = localiser.Text(TransferStringKeys.NewTransfer);
-        NewKey = PageKeys.Label(SalesCommand.NewTransfer);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
 
         document?.RefreshKeys();
         ChipsName = localiser.Text(TransferStringKeys.ChipsName);
@@ -452,7 +452,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
     {
         var awaitingApproval = await page.Operations.List(
                 actor,
-                new TransferListRequest(TransferListScope.AwaitingApproval, ReadLimit),
+                new TransferListRequest(TransferListScope.Pending, ReadLimit),
                 cancellationToken)
             .ConfigureAwait(false);
         var pending = await page.Operations.List(
@@ -669,7 +669,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
             TransferStatus.Received => Named(TransferStringKeys.WhoReceived, transfer.ReceivedByUid),
             TransferStatus.InTransit or TransferStatus.PartiallyReceived =>
                 Named(TransferStringKeys.WhoSent, transfer.DispatchedByUid),
-            TransferStatus.AwaitingApproval =>
+            TransferStatus.Requested =>
                 Named(TransferStringKeys.WhoApproved, transfer.ApproverUid),
             _ => Named(TransferStringKeys.WhoAsked, transfer.RequestedByUid),
         };

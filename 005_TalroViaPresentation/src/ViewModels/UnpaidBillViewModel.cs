@@ -289,8 +289,8 @@ public sealed class UnpaidBillViewModel : LocalisedViewModel
         SendReceiptLabel = localiser.Text(UnpaidBillStringKeys.ModalSendReceipt);
         SendInvoiceLabel = localiser.Text(UnpaidBillStringKeys.ModalSendInvoice);
         DoneLabel = localiser.Text(UnpaidBillStringKeys.ModalDone);
-        PrintKey = SalesText.Chord(localiser, localiser.Keyboard.ChordFor(SalesCommand.SecondPrintSummary));
-        InvoiceKey = SalesText.Chord(localiser, localiser.Keyboard.ChordFor(SalesCommand.SecondPrintInvoice));
+        PrintKey = SalesText.Chord(localiser, localiser.Keyboard.ChordFor(SalesCommand.PrintUnpaidBill));
+        InvoiceKey = SalesText.Chord(localiser, localiser.Keyboard.ChordFor(SalesCommand.SendUnpaidBillJpg));
         // Receipt and done are bound to the fixed Enter and Escape keys, which match
         // PerformDefaultAsync and the esc hint, while print and invoice follow the keyboard's
         // configured chords.

@@ -51,8 +51,8 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     [
         new(UpdateReportCheck.Backup),
         new(UpdateReportCheck.Migrations),
-        new(UpdateReportCheck.BooksChecked),
-        new(UpdateReportCheck.File),
+        new(UpdateReportCheck.Books),
+        new(UpdateReportCheck.DataFile),
     ];
 
     private readonly UpdateProgressRow[] progressRows =
@@ -328,7 +328,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
             // user flipped then snaps back to the value the snapshot actually holds.
             if (value == current.AutoCheck || !CanChangeAutoCheck)
             {
-                Notify();
+                Notify(nameof(AutoCheckOn));
                 return;
             }
 
@@ -403,7 +403,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
             }
 
             sessionTicked = value;
-            Notify();
+            Notify(nameof(SessionTicked));
             // CanConfirm depends on the tick. Without this second notification the confirm button
             // would not enable or disable as the box changes.
             Notify(nameof(CanConfirm));
@@ -438,7 +438,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
             return current.Phase switch
             {
                 UpdatePhase.BackingUp => 2,
-                UpdatePhase.Finishing => 3,
+                UpdatePhase.Closing => 3,
                 _ => installRequested ? 1 : 0,
             };
         }
@@ -599,7 +599,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
             // Keeps the progress state from never being released when the
             // install throws.
             result = new UpdateInstallResult(
-                UpdateInstallVerdict.CheckMissing,
+                UpdateInstallVerdict.DidNotStart,
                 DidNotStart: null);
         }
 
@@ -615,7 +615,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         // ended.
         switch (result.Verdict)
         {
-            case UpdateInstallVerdict.SessionRefused:
+            case UpdateInstallVerdict.TillSessionOpen:
                 // The flow refused because a session is open. The dialog comes back with the
                 // warning shown and the box unticked, so the user has to tick again before
                 // retrying.
@@ -624,14 +624,14 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
                 confirmOpen = true;
                 break;
 
-            case UpdateInstallVerdict.CloseRequested:
+            case UpdateInstallVerdict.SaleOnScreen:
                 installNotice = Localiser.Text(UpdateStringKeys.SaleOnScreen);
                 break;
 
-            case UpdateInstallVerdict.OfferGone:
-            case UpdateInstallVerdict.AlreadyCurrent:
-            case UpdateInstallVerdict.CheckMissing:
-            case UpdateInstallVerdict.PermissionLost:
+            case UpdateInstallVerdict.NothingToInstall:
+            case UpdateInstallVerdict.AlreadyRunning:
+            case UpdateInstallVerdict.DidNotStart:
+            case UpdateInstallVerdict.NotPermitted:
                 installNotice = Localiser.Text(HelpStringKeys.UpdateNotOffered);
                 break;
         }
@@ -854,7 +854,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         // withheld while the confirm dialog is up or an install is running, which also gates
         // Remind and Skip.
         CanUpdate = HeroIsOffer && !state.IsBusy
-            && state.Phase is UpdatePhase.Available or UpdatePhase.Failed
+            && state.Phase is UpdatePhase.Available or UpdatePhase.DidNotStart
             && !confirmOpen && !installRequested;
 
         ShowsCashierNote = offer is not null && !bypassesPreference;
@@ -874,16 +874,47 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         ResolveDialogs(state);
     }
 
+    /// <summary>The result banners off the last run that did not start (ARCHBOOK §12.14.1.3-6): a declined
+    /// update is told plainly; one stopped for its backup names the reason and offers another backup or
+    /// the backup settings; any other is the failure banner.</summary>
+    private void ResolveBanners(UpdateSnapshot state)
+    {
+        UpdateDidNotStart? why = state.Phase == UpdatePhase.DidNotStart ? state.DidNotStart : null;
+        bool declined = why?.Reason == UpdateDidNotStartReason.Declined;
+        bool backup = why?.Reason is UpdateDidNotStartReason.BackupFailed
+            or UpdateDidNotStartReason.FolderNotWritable
+            or UpdateDidNotStartReason.NotEnoughDiskSpace;
+
+        HasNotStartedInfo = declined;
+        HasNotStartedWarning = backup;
+        HasFailure = why is not null && !declined && !backup;
+        NotStartedLead = declined ? Localiser.Text(UpdateStringKeys.DeclinedTitle)
+            : backup ? Localiser.Text(UpdateStringKeys.NotStartedTitle)
+            : string.Empty;
+        NotStartedText = declined ? Localiser.Text(UpdateStringKeys.DeclinedBody)
+            : backup && why is { } stopped ? Localiser.Text(UpdateStringKeys.NotStartedBackup) + " " + Localiser.Text(
+                stopped.Reason == UpdateDidNotStartReason.NotEnoughDiskSpace ? UpdateStringKeys.NotStartedDisk : BackupReason(stopped))
+            : string.Empty;
+        FailureLead = HasFailure ? Localiser.Text(UpdateStringKeys.NotStartedTitle) : string.Empty;
+        FailureText = HasFailure ? Localiser.Text(UpdateStringKeys.NotStartedStart) : string.Empty;
+        // Another backup is worth taking only when the last one failed on its own; a folder or disk
+        // problem is mended in the backup settings first.
+        ShowsNotStartedRetry = backup && why?.Reason == UpdateDidNotStartReason.BackupFailed
+            && why.BackupFailure is not (UpdateBackupFailure.FolderNotWritable or UpdateBackupFailure.NoRoom);
+        ShowsOpenBackupSettings = backup && !ShowsNotStartedRetry;
+        NotStartedRetryCaption = Localiser.Text(UpdateStringKeys.BackupNow);
+    }
+
     /// <summary>Picks the backup line for a reason the update did not start
     /// (ARCHBOOK §12.14.1.5). One sentence per outcome, never the wording of the
     /// error it came from.</summary>
     private static ResourceKey BackupReason(UpdateDidNotStart why) => why.Reason switch
     {
-        UpdateDidNotStartReason.BackupFolderUnsafe => UpdateStringKeys.ReasonFolder,
+        UpdateDidNotStartReason.FolderNotWritable => UpdateStringKeys.ReasonFolder,
         _ => why.BackupFailure switch
         {
-            UpdateBackupFailure.FolderUnsafe => UpdateStringKeys.ReasonFolder,
-            UpdateBackupFailure.InsufficientSpace => UpdateStringKeys.ReasonNoRoom,
+            UpdateBackupFailure.FolderNotWritable => UpdateStringKeys.ReasonFolder,
+            UpdateBackupFailure.NoRoom => UpdateStringKeys.ReasonNoRoom,
             UpdateBackupFailure.NotVerified => UpdateStringKeys.ReasonNotVerified,
             _ => UpdateStringKeys.ReasonNotTaken,
         },
@@ -931,7 +962,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         }
 
         string toVersion = shown.ToVersion.ToString();
-        bool complete = shown.Outcome == UpdateReportOutcome.Complete;
+        bool complete = shown.Outcome == UpdateReportOutcome.Installed;
 
         ReportDate = formatter.DateAndTime(shown.WrittenUtc);
         // Hide is offered only once the report is complete, so a report still being written cannot
@@ -1041,7 +1072,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
                 UpdateReportCheck.Migrations => (
                     Text(UpdateStringKeys.LineMigrationsOk, ("version", version)),
                     Localiser.Text(UpdateStringKeys.LineMigrationsOkText)),
-                UpdateReportCheck.BooksChecked => (
+                UpdateReportCheck.Books => (
                     Localiser.Text(UpdateStringKeys.LineBooksOk),
                     Localiser.Text(UpdateStringKeys.LineBooksOkText)),
                 _ => (Localiser.Text(UpdateStringKeys.LineFileOk),
@@ -1053,7 +1084,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         {
             UpdateReportCheck.Backup => UpdateStringKeys.NameBackup,
             UpdateReportCheck.Migrations => UpdateStringKeys.NameMigrations,
-            UpdateReportCheck.BooksChecked => UpdateStringKeys.NameBooks,
+            UpdateReportCheck.Books => UpdateStringKeys.NameBooks,
             _ => UpdateStringKeys.NameFile,
         });
 
@@ -1179,15 +1210,15 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
-            verdict = UpdateCommandVerdict.PreferenceFailed;
+            verdict = UpdateCommandVerdict.NotSaved;
         }
 
         // Verdicts not listed here clear the notice line.
         installNotice = verdict switch
         {
-            UpdateCommandVerdict.SessionRefused or UpdateCommandVerdict.PermissionLost
+            UpdateCommandVerdict.NotPermitted or UpdateCommandVerdict.LicenceLocked
                 => Localiser.Text(HelpStringKeys.UpdateNotOffered),
-            UpdateCommandVerdict.PreferenceFailed => Localiser.Text(UpdateStringKeys.AutoNotSaved),
+            UpdateCommandVerdict.NotSaved => Localiser.Text(UpdateStringKeys.AutoNotSaved),
             _ => string.Empty,
         };
         Apply(flow.Snapshot, force: true);

@@ -98,7 +98,7 @@ public sealed class VariantAttributeViewModel : LocalisedViewModel
             chosen.AddRange(from each in Values where each.IsChosen select each.Value.Uid);
             // Built from Values in their collection order, so the ids follow the attribute's
             // order, not the order of ticking.
-            return new NormalList<Guid>(chosen);
+            return chosen.AsReadOnly();
         }
     }
 

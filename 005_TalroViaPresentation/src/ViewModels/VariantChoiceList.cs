@@ -98,6 +98,26 @@ public sealed partial class VariantChoiceList
     }
 
     /// <summary>
+    /// Fills <see cref="Shown"/> from <see cref="Choices"/>: every choice whose summary holds each word of
+    /// the filter (any case), in source order. The highlight goes back to the first row.
+    /// </summary>
+    public void Apply()
+    {
+        string[] words = filter.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        Shown.Clear();
+        foreach (VariantChoiceViewModel choice in Choices)
+        {
+            if (words.All(word => choice.Summary.Contains(word, StringComparison.CurrentCultureIgnoreCase)))
+            {
+                Shown.Add(choice);
+            }
+        }
+
+        SelectedIndex = 0;
+        changed(VariantChoiceChange.Match);
+    }
+
+    /// <summary>
     /// Empties the filter. False when the filter was already empty, so the next handler
     /// sees the key.
     /// </summary>

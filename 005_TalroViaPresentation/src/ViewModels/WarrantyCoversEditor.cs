@@ -433,8 +433,8 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
     {
         // Where devices are tracked, a new line defaults to new devices. Otherwise it applies to
         // every device, since the pick is hidden.
-        var who = ShowsFor ? WarrantyCoverFor.NewDevice : WarrantyCoverFor.EveryDevice;
-        var row = NewRow(WarrantyCoverKind.Custom, ChoiceOf(unitChoices, 2), ChoiceOf(ruleChoices, 1), ChoiceOf(forChoices, (int)who));
+        var who = ShowsFor ? WarrantyCoverFor.NewDevices : WarrantyCoverFor.EveryDevice;
+        var row = NewRow(WarrantyCoverKind.Other, ChoiceOf(unitChoices, 2), ChoiceOf(ruleChoices, 1), ChoiceOf(forChoices, (int)who));
         rows.Add(row);
         edited();
         return row;
@@ -487,7 +487,7 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
             // always fails.
             var lengthGood = TryLength(row, out var length)
                 && length >= 1
-                && length <= WarrantyCover.MaxLength(row.Unit?.Value is int value ? (WarrantyUnit)value : WarrantyUnit.Months);
+                && length <= WarrantyCover.MaxLength(row.Unit?.Value is int value ? (WarrantyUnit)value : WarrantyUnit.Month);
 
             row.NameInvalid = !nameGood;
             row.LengthInvalid = !lengthGood;
@@ -556,9 +556,9 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
         // language. Existing rows still point at the old ones until rebound below.
         unitChoices = new WarrantyChoice[]
         {
-            new((int)WarrantyUnit.Days, localiser.Text(WarrantyStringKeys.UnitDays)),
-            new((int)WarrantyUnit.Months, localiser.Text(WarrantyStringKeys.UnitMonths)),
-            new((int)WarrantyUnit.Years, localiser.Text(WarrantyStringKeys.UnitYears)),
+            new((int)WarrantyUnit.Day, localiser.Text(WarrantyStringKeys.UnitDays)),
+            new((int)WarrantyUnit.Month, localiser.Text(WarrantyStringKeys.UnitMonths)),
+            new((int)WarrantyUnit.Year, localiser.Text(WarrantyStringKeys.UnitYears)),
         };
 
         ruleChoices = new WarrantyChoice[]
@@ -569,8 +569,8 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
 
         forChoices = new WarrantyChoice[]
         {
-            new((int)WarrantyCoverFor.NewDevice, localiser.Text(WarrantyStringKeys.ForNew)),
-            new((int)WarrantyCoverFor.UsedDevice, localiser.Text(WarrantyStringKeys.ForUsed)),
+            new((int)WarrantyCoverFor.NewDevices, localiser.Text(WarrantyStringKeys.ForNew)),
+            new((int)WarrantyCoverFor.UsedDevices, localiser.Text(WarrantyStringKeys.ForUsed)),
             new((int)WarrantyCoverFor.EveryDevice, localiser.Text(WarrantyStringKeys.ForEvery)),
         };
 
@@ -581,7 +581,7 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
             // Re-pick the correct one for the other language; what the number
             // box and the words after it mean does not change with the language.
             row.Rebind(
-                ChoiceOf(unitChoices, row.Unit?.Value ?? (int)WarrantyUnit.Months),
+                ChoiceOf(unitChoices, row.Unit?.Value ?? (int)WarrantyUnit.Month),
                 ChoiceOf(ruleChoices, row.Rule?.Value ?? (int)WarrantyCoverRule.FromSale),
                 ChoiceOf(forChoices, row.For?.Value ?? (int)WarrantyCoverFor.EveryDevice));
             Name(row);

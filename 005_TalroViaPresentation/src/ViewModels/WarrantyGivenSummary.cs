@@ -75,19 +75,19 @@ public sealed class WarrantyGivenSummary : LocalisedViewModel
         string none = localiser.Text(WarrantyStringKeys.SummaryNoWarranty);
         string nothing = localiser.Text(WarrantyStringKeys.SummaryNothing);
 
-        // courierSale is true in every query here, so the summary shows covers as given on a
-        // courier sale.
+        // serialTracked is true in every query here, so the summary shows covers as given on a
+        // serial-tracked device.
         IReadOnlyList<WarrantyCover> givenToNew = DeviceWarranty.GivenAtSaleTo(
             covers,
-            courierSale: true,
-            condition: DeviceCondition.New);
+            serialTracked: true,
+            condition: DeviceCondition.NewSealed);
         // The new-device row never shows intake asks; its At intake cell is always the nothing
         // text.
         string newDeviceText = givenToNew.Count == 0
             ? none
             : string.Join("; ", givenToNew.Select(cover => { return Words(localiser, cover); }));
 
-        DeviceWarrantyAsk asked = DeviceWarranty.AskedAtIntake(covers, courierSale: true);
+        DeviceWarrantyAsk asked = DeviceWarranty.AskedAtIntake(covers, serialTracked: true);
         // Covers asked at intake are named by their localised names, not the raw cover names.
         string[] askedNames = asked.Asked.Select(cover => { return WarrantyCoverNames.Of(localiser, cover.Name); })
             .ToArray();
@@ -141,11 +141,11 @@ public sealed class WarrantyGivenSummary : LocalisedViewModel
                 nothing),
             new WarrantyGivenRow(
                 localiser.Text(WarrantyStringKeys.SummaryOpenDevice),
-                RestText(DeviceWarranty.GivenAtSaleTo(covers, courierSale: true, condition: DeviceCondition.UsedOpenBox)),
+                RestText(DeviceWarranty.GivenAtSaleTo(covers, serialTracked: true, condition: DeviceCondition.NewOpenBox)),
                 askedMark),
             new WarrantyGivenRow(
                 localiser.Text(WarrantyStringKeys.SummaryUsedDevice),
-                RestText(DeviceWarranty.GivenAtSaleTo(covers, courierSale: true, condition: DeviceCondition.Used)),
+                RestText(DeviceWarranty.GivenAtSaleTo(covers, serialTracked: true, condition: DeviceCondition.Used)),
                 askedMark),
         ];
     }
@@ -166,8 +166,8 @@ public sealed class WarrantyGivenSummary : LocalisedViewModel
         return localiser.Plural(
             cover.Unit switch
             {
-                WarrantyUnit.Days => WarrantyStringKeys.SummaryDays,
-                WarrantyUnit.Months => WarrantyStringKeys.SummaryMonths,
+                WarrantyUnit.Day => WarrantyStringKeys.SummaryDays,
+                WarrantyUnit.Month => WarrantyStringKeys.SummaryMonths,
                 _ => WarrantyStringKeys.SummaryYears,
             },
             cover.Length,

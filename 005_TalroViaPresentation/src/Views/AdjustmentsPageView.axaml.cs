@@ -14,17 +14,17 @@ namespace TalroVia.Presentation.Views
             void SetMode(bool isList)
             {
                 // Replace swaps the whole class list, so "active" is never left on both borders.
-                if (FindControl<Border>("PART_ListMode") is { } l)
+                if (this.FindControl<Border>("PART_ListMode") is { } l)
                     l.Classes.Replace(isList ? new System.Collections.Generic.List<string> { "toolbar-flat", "active" } : new System.Collections.Generic.List<string> { "toolbar-flat" });
-                if (FindControl<Border>("PART_EntriesMode") is { } e)
+                if (this.FindControl<Border>("PART_EntriesMode") is { } e)
                     e.Classes.Replace(isList ? new System.Collections.Generic.List<string> { "toolbar-flat" } : new System.Collections.Generic.List<string> { "toolbar-flat", "active" });
             }
 
             // The list mode is shown as active from the start.
             SetMode(true);
-            if (FindControl<Border>("PART_ListMode") is { } sl)
+            if (this.FindControl<Border>("PART_ListMode") is { } sl)
                 sl.PointerPressed += (_, _) => SetMode(true);
-            if (FindControl<Border>("PART_EntriesMode") is { } se)
+            if (this.FindControl<Border>("PART_EntriesMode") is { } se)
                 se.PointerPressed += (_, _) => SetMode(false);
         }
     }

@@ -32,6 +32,9 @@ public sealed partial class ApprovalPromptView : UserControl
     private static readonly Size WarmArea = new(1366, 768);
 
     private readonly Border card;
+    private readonly Button? continueButton;
+    private readonly Button? sellAtMinimumButton;
+    private readonly ListBox? approverList;
     private readonly PasswordBox passwordEntry;
     private readonly Grid approverStep;
 

@@ -139,7 +139,7 @@ public sealed partial class BatchesPageView : UserControl
     {
         // Clearing the field runs the search at once, so an emptied box never leaves a filtered list.
         if (change.Property == SearchField.TextProperty
-            && string.IsNullOrEmpty(change.GetNewValue<string>()) && DataContext is BatchesPageViewModel
+            && string.IsNullOrEmpty(change.NewValue as string) && DataContext is BatchesPageViewModel
             { IsSearching: true } model)
         {
             model.SearchText = string.Empty;

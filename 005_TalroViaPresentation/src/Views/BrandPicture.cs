@@ -1,3 +1,5 @@
+using Avalonia;
+
 namespace TalroVia.Presentation.Views;
 
 /// <summary>

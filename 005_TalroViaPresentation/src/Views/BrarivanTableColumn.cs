@@ -57,6 +57,9 @@ public class BrarivanTableColumn : StyledElement
 
     public string? Key { get => GetValue(KeyProperty); set => SetValue(KeyProperty, value); }
 
+    /// <summary>Whether a click on the header sorts by this column; the name some screens read.</summary>
+    public bool CanSort => IsSortable;
+
     /// <summary>
     /// The row property the column sorts by: the one named, else the column's key, else the path its binding reads.
     /// </summary>

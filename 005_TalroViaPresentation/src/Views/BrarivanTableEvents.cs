@@ -7,6 +7,14 @@ namespace TalroVia.Presentation.Views;
 
 public sealed class BrarivanTableSortRequestedEventArgs : RoutedEventArgs
 {
+    public BrarivanTableSortRequestedEventArgs(RoutedEvent routedEvent, BrarivanTableColumn column, string memberPath, ListSortDirection direction)
+        : base(routedEvent)
+    {
+        Column = column;
+        MemberPath = memberPath;
+        Direction = direction;
+    }
+
     public BrarivanTableColumn Column { get; }
     public string MemberPath { get; }
     public ListSortDirection Direction { get; }
@@ -14,11 +22,23 @@ public sealed class BrarivanTableSortRequestedEventArgs : RoutedEventArgs
 
 public sealed class TableExportRequestedEventArgs : RoutedEventArgs
 {
+    public TableExportRequestedEventArgs(RoutedEvent routedEvent, TableExportFormat format)
+        : base(routedEvent)
+    {
+        Format = format;
+    }
+
     public TableExportFormat Format { get; }
 }
 
 public sealed class BrarivanTableItemInvokedEventArgs : RoutedEventArgs
 {
+    public BrarivanTableItemInvokedEventArgs(RoutedEvent routedEvent, object item)
+        : base(routedEvent)
+    {
+        Item = item;
+    }
+
     public object Item { get; }
 }
 

@@ -109,7 +109,7 @@ public sealed partial class CashManagementView : UserControl
     /// </summary>
     private static void Observe(System.Threading.Tasks.Task work)
     {
-        _ = ViewTasks.ObserveAndRethrow(work);
+        ViewTasks.ObserveAndRethrow(work);
     }
 
     private void OnPrintReport(object? sender, RoutedEventArgs e)

@@ -207,8 +207,11 @@ public static partial class ComboBoxSearch
     /// <summary>Per-ComboBox state: the filter bar, the filtered list and the highlighted row.</summary>
     private sealed partial class Session
     {
+        private readonly ComboBox combo;
         private readonly Popup popup;
         private readonly ScrollViewer scroll;
+        /// <summary>The filter box, made the first time the drop-down opens.</summary>
+        private TextBox? box;
         private readonly Border bar;
         private readonly TextBlock empty;
         private readonly List<int> visible = new();

@@ -104,6 +104,19 @@ public sealed partial class DashboardView : UserControl
         }
     }
 
+    // Puts the keyboard back on the arrange list's selected row once the list has re-laid itself out.
+    private void KeepFocusInArrangeList() => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+    {
+        if (ArrangeList.SelectedItem is { } item && ArrangeList.ContainerFromItem(item) is { } row)
+        {
+            row.Focus();
+        }
+        else
+        {
+            ArrangeList.Focus();
+        }
+    }, Avalonia.Threading.DispatcherPriority.Background);
+
     private void OnCardOpen(object? sender, RoutedEventArgs e)
     {
         if (this.DataContext is DashboardViewModel viewModel

@@ -1,3 +1,4 @@
+using System.Linq;
 namespace TalroVia.Presentation.Views;
 
 using Avalonia;
@@ -256,6 +257,16 @@ public sealed partial class DatePickerPanel : TemplatedControl
     private void Pick(DateOnly day)
     {
         onPick?.Invoke(day);
+    }
+
+    // Gives the keyboard to the day cell the cursor stands on, or to the panel while that cell is not built.
+    private void FocusCursor()
+    {
+        var cell = this.GetVisualDescendants().OfType<DurationDayCell>().FirstOrDefault(day => day.Cell is { IsCursor: true });
+        if (cell?.Focus() != true)
+        {
+            Focus();
+        }
     }
 
     // The repeater rebuilds its cells as the cursor moves, so focus put

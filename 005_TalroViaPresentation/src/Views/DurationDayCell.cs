@@ -157,6 +157,91 @@ public sealed partial class DurationDayCell : Control
 
     private void OnCellChanged(object? sender, EventArgs e) => Sync();
 
+    // Brings the cell's focusability, name and drawing up to date with its day.
+    private void Sync()
+    {
+        Focusable = cell is { IsSelectable: true };
+        Cursor = cell is { IsSelectable: true } ? new Cursor(StandardCursorType.Hand) : null;
+        AutomationProperties.SetName(this, cell?.AutomationName);
+        Redraw();
+    }
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        // Space is remembered on press and chooses on release (see OnKeyUp); Enter chooses at once.
+        if (e.Key == Key.Space)
+        {
+            pressed = true;
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Enter && e.KeyModifiers == KeyModifiers.None)
+        {
+            Choose();
+            e.Handled = true;
+        }
+    }
+
+    protected override void OnPointerEntered(PointerEventArgs e)
+    {
+        base.OnPointerEntered(e);
+        hovered = true;
+        Redraw();
+    }
+
+    protected override void OnPointerExited(PointerEventArgs e)
+    {
+        base.OnPointerExited(e);
+        hovered = false;
+        pressed = false;
+        Redraw();
+    }
+
+    protected override void OnPointerReleased(PointerReleasedEventArgs e)
+    {
+        base.OnPointerReleased(e);
+        if (e.InitialPressMouseButton == MouseButton.Left && hovered)
+        {
+            Choose();
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>
+    /// Draws the day: the range band behind in-range days (rounded where the range starts or ends), a filled disc on
+    /// the range's ends, a hover disc, a ring on today, then the number.
+    /// </summary>
+    public override void Render(DrawingContext context)
+    {
+        if (cell is not { } day || GetPalette(this) is not { } palette)
+            return;
+
+        var disc = DiscBounds;
+        bool disabled = !day.IsSelectable;
+        bool ends = day.IsStart || day.IsEnd;
+        if (day.IsInRange)
+        {
+            var radius = day.IsBandRoundedLeft && day.IsBandRoundedRight ? palette.BandBoth
+                : day.IsBandRoundedLeft ? palette.BandLeft
+                : day.IsBandRoundedRight ? palette.BandRight
+                : default;
+            double left = day.IsBandRoundedLeft ? Math.Max(0, Bounds.Width / 2d - BandInset) : 0;
+            double right = day.IsBandRoundedRight ? Math.Min(Bounds.Width, Bounds.Width / 2d + BandInset) : Bounds.Width;
+            context.DrawRectangle(palette.Band, null, new RoundedRect(new Rect(left, disc.Y, right - left, disc.Height), radius));
+        }
+
+        if (ends)
+            context.DrawRectangle(palette.Primary, null, new RoundedRect(disc, palette.DiscRadius));
+        else if (hovered && !disabled)
+            context.DrawRectangle(palette.Hover, null, new RoundedRect(disc, palette.DiscRadius));
+
+        if (day.IsToday && !ends)
+            context.DrawRectangle(null, new Pen(palette.Primary, BorderThickness),
+                new RoundedRect(disc.Deflate(BorderThickness / 2d), palette.DiscRadius));
+
+        DrawLabel(context, day, palette, disc, disabled, ends);
+    }
+
     private void Redraw() => InvalidateVisual();
 
     private void DrawLabel(
@@ -207,6 +292,12 @@ public sealed partial class DurationDayCell : Control
     private sealed partial class DurationDayCellPeer : ControlAutomationPeer, IInvokeProvider
     {
         private DurationDayCell owner;
+
+        public DurationDayCellPeer(DurationDayCell owner)
+            : base(owner)
+        {
+            this.owner = owner;
+        }
 
         protected override AutomationControlType GetAutomationControlTypeCore() =>
             AutomationControlType.Button;

@@ -33,6 +33,7 @@ public sealed partial class FindProductWindowView : UserControl
     private static readonly Size WarmArea = new(1366.0, 768.0);
 
     private readonly Border card;
+    private readonly TextBox? searchBox;
 
     /// <summary>The area the finder is sized against; null until one is reachable.</summary>
     private Control? reference;

@@ -139,6 +139,8 @@ public sealed partial class HelpView : UserControl, IPageViewLifecycle
         }
     }
 
+    private void FocusConfirm() => UpdateConfirmButton.Focus();
+
     /// <summary>
     /// Called for any property change on the update state, so it checks IsConfirmOpen itself rather
     /// than the property name.

@@ -29,7 +29,58 @@ public sealed partial class ListSelectionBar : StackPanel
         AvaloniaProperty.Register<ListSelectionBar, string?>(nameof(DeselectName));
 
     private readonly TextBlock selectedCount;
+    private readonly Button selectAll;
+    private readonly Button deselect;
     private IListSelection? watched;
+
+    /// <summary>
+    /// The bar reads "N selected", then offers to choose every row or none; it shows only while rows can be chosen
+    /// and some are.
+    /// </summary>
+    public ListSelectionBar()
+    {
+        Orientation = Avalonia.Layout.Orientation.Horizontal;
+        Spacing = 12;
+        Classes.Add("list-selection-bar");
+        selectedCount = new TextBlock { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        selectAll = new Button();
+        selectAll.Classes.Add("link");
+        selectAll.Click += OnSelectAll;
+        deselect = new Button();
+        deselect.Classes.Add("link");
+        deselect.Click += OnDeselect;
+        Children.Add(selectedCount);
+        Children.Add(selectAll);
+        Children.Add(deselect);
+        Show();
+    }
+
+    protected override void OnAttachedToLogicalTree(LogicalTreeAttachmentEventArgs e)
+    {
+        base.OnAttachedToLogicalTree(e);
+        Watch(Selection);
+        Show();
+    }
+
+    protected override void OnDetachedFromLogicalTree(LogicalTreeAttachmentEventArgs e)
+    {
+        base.OnDetachedFromLogicalTree(e);
+        if (watched is not null)
+            watched.PropertyChanged -= OnSelectionMoved;
+    }
+
+    // Brings the count, the two actions' words and names, and the bar's own visibility up to date.
+    private void Show()
+    {
+        var selection = Selection;
+        int count = selection?.SelectedCount ?? 0;
+        IsVisible = selection is { CanSelect: true } && count > 0;
+        selectedCount.Text = Text?.SelectedCount(count) ?? string.Empty;
+        selectAll.Content = Text?.SelectAll;
+        deselect.Content = Text?.Deselect;
+        Avalonia.Automation.AutomationProperties.SetName(selectAll, SelectAllName ?? Text?.SelectAll);
+        Avalonia.Automation.AutomationProperties.SetName(deselect, DeselectName ?? Text?.Deselect);
+    }
 
     /// <summary>Gets or sets the selection this bar drives.</summary>
     public IListSelection? Selection
@@ -74,7 +125,7 @@ public sealed partial class ListSelectionBar : StackPanel
         // and stops listening to the old one.
         if (change.Property == SelectionProperty)
         {
-            Watch(change.GetNewValue<IListSelection?>());
+            Watch(change.NewValue as IListSelection);
             Show();
             return;
         }

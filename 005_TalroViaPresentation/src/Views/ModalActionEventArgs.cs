@@ -7,6 +7,12 @@ using Avalonia.Interactivity;
 /// </summary>
 public sealed class ModalActionEventArgs : RoutedEventArgs
 {
+    public ModalActionEventArgs(RoutedEvent routedEvent, string? action)
+        : base(routedEvent)
+    {
+        Action = action;
+    }
+
     /// <summary>
     /// Null when the shell commits without naming an action.
     /// </summary>

@@ -1,3 +1,4 @@
+using System.Linq;
 using TalroVia.Presentation.Containers;
 using Avalonia;
 using Avalonia.Controls;
@@ -230,7 +231,7 @@ public sealed partial class ModalLayer : ContentControl
 
         // Focus is captured before Reconcile posts any focus move, so the opener recorded is the
         // element focused before the dialog took focus.
-        presence.Update(isOpen);
+        presence.Update(isOpen, !TalroVia.Presentation.Theme.ReducedMotion.IsPreferred);
         if (isOpen)
         {
             openedFrom = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() as Control;
@@ -367,6 +368,24 @@ public sealed partial class ModalLayer : ContentControl
         var target = openedFrom;
         openedFrom = null;
         Restore(target);
+    }
+
+    // Puts the keyboard back where it was before the dialog opened, when that control is still on screen.
+    private static void Restore(Control? target)
+    {
+        if (target is { IsEffectivelyVisible: true, IsEffectivelyEnabled: true } && target.IsAttachedToVisualTree())
+        {
+            target.Focus();
+        }
+    }
+
+    // Gives the keyboard to the first control inside the named presenter that can take it.
+    private void FocusFirstControlIn(string partName)
+    {
+        var presenter = this.GetVisualDescendants().OfType<Control>().FirstOrDefault(control => control.Name == partName);
+        var first = presenter?.GetVisualDescendants().OfType<Avalonia.Input.InputElement>()
+            .FirstOrDefault(element => element is { Focusable: true, IsEffectivelyVisible: true, IsEffectivelyEnabled: true });
+        first?.Focus();
     }
 
     private void RestoreFocusToPanelOpener()

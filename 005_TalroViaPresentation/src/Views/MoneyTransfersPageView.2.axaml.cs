@@ -184,8 +184,8 @@ public sealed partial class MoneyTransfersPageView : UserControl
         if (e.Source is Visual source)
         {
             return source.FindAncestorOfType<Button>(includeSelf: true) != null
-                || source.FindAncestorOfType<Controls.PickerBox>(includeSelf: true) is { IsOpen: true }
-                || Controls.OpenDropDown.Owns(source);
+                || source.FindAncestorOfType<PickerBox>(includeSelf: true) is { IsOpen: true }
+                || OpenDropDown.Owns(source);
         }
 
         return false;

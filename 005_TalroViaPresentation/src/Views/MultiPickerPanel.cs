@@ -23,6 +23,8 @@ public sealed partial class MultiPickerPanel : TemplatedControl
     private const int PreparedRows = 8;
 
     private MultiPickerModel? followed;
+    private ListBox? list;
+    private TextBox? search;
     private Point? lastPointer;
     private bool pointerDriven;
 

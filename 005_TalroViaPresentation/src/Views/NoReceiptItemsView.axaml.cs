@@ -44,7 +44,7 @@ public sealed partial class NoReceiptItemsView : UserControl
     }
 
     void OnLookupUnresolved(object? sender, System.EventArgs e) =>
-        ScanSound.ReportIfScanned(this, ProductEntryOutcome.NeedsChoice);
+        ScanSound.ReportIfScanned(this, ProductEntryOutcome.AwaitingInput);
 
     public void FocusScan()
     {

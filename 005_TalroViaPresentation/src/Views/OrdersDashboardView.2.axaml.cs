@@ -91,7 +91,7 @@ public sealed partial class OrdersDashboardView : UserControl
         // Lets staff type to filter the register list. The selection still flows two-way through
         // SelectedRegister.
         ComboBoxSearch.SetDynamic(RegisterBox, true);
-        RegisterBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedRegister", BindingMode.TwoWay));
+        RegisterBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedRegister") { Mode = BindingMode.TwoWay });
         RegisterBox.Bind(AutomationProperties.NameProperty, new Binding("Strings.RegisterFilter"));
         registerFilter.Children.Add(RegisterBox);
 

@@ -60,5 +60,5 @@ public sealed partial class OwedPayPanel : UserControl
 	private void OnCancel(object? sender, RoutedEventArgs e)
 		=> (DataContext as OwedPayViewModel)?.RequestClose();
 
-	private static void Observe(Task running) => running.Observe();
+	private static void Observe(Task running) => ViewTasks.Observe(running);
 }

@@ -61,5 +61,5 @@ public sealed partial class OwedReceivePanel : UserControl
 	private void OnCancel(object? sender, RoutedEventArgs e)
 		=> (DataContext as OwedReceiveViewModel)?.RequestClose();
 
-	private static void Observe(Task running) => running.Observe();
+	private static void Observe(Task running) => ViewTasks.Observe(running);
 }

@@ -87,6 +87,7 @@ public sealed partial class PasswordBox : TemplatedControl
 
     public PasswordBox(Func<bool> capsLock)
     {
+        Template = new Avalonia.Controls.Templates.FuncControlTemplate<PasswordBox>(BuildParts);
         // A null source is rejected here, so every later caps-lock check can call it without a
         // null test.
         ArgumentNullException.ThrowIfNull(capsLock);
@@ -158,6 +159,51 @@ public sealed partial class PasswordBox : TemplatedControl
     /// <summary>Ends any in-progress peek with the field hidden again.</summary>
     public void Conceal() => SetCurrentValue(IsRevealedProperty, false);
 
+    private ValidatedTextBox? _box;
+    private ToggleButton? _reveal;
+
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        base.OnApplyTemplate(e);
+        if (_box is not null)
+        {
+            _box.GotFocus -= OnBoxFocusChanged;
+            _box.LostFocus -= OnBoxFocusChanged;
+            _box.RemoveHandler(KeyDownEvent, OnBoxKey);
+            _box.RemoveHandler(KeyUpEvent, OnBoxKey);
+        }
+
+        _box = e.NameScope.Find<ValidatedTextBox>(BoxPart);
+        _reveal = e.NameScope.Find<ToggleButton>(RevealPart);
+        if (_box is not null)
+        {
+            _box.GotFocus += OnBoxFocusChanged;
+            _box.LostFocus += OnBoxFocusChanged;
+            // Seen even when the box handled the key, so the advisory follows every press of Caps Lock.
+            _box.AddHandler(KeyDownEvent, OnBoxKey, RoutingStrategies.Bubble, handledEventsToo: true);
+            _box.AddHandler(KeyUpEvent, OnBoxKey, RoutingStrategies.Bubble, handledEventsToo: true);
+        }
+
+        ApplyMask();
+        UpdateCapsLock();
+    }
+
+    // Masks the typed characters unless the shop asked to see them, and names the reveal button for what it will do.
+    private void ApplyMask()
+    {
+        if (_box is not null)
+            _box.PasswordChar = IsRevealed ? default : MaskCharacter;
+        PseudoClasses.Set(RevealedPseudoClass, IsRevealed);
+        SetAndRaise(RevealNameProperty, ref _revealName, IsRevealed ? HideLabel : ShowLabel);
+    }
+
+    // The caps-lock advisory shows only while the box has the keyboard and Caps Lock is on.
+    private void UpdateCapsLock()
+    {
+        bool warn = _box is { IsKeyboardFocusWithin: true } && _capsLock();
+        SetAndRaise(CapsLockAdvisoryProperty, ref _capsLockAdvisory, warn ? CapsLockText : null);
+    }
+
     /// <summary>
     /// Changes to the revealed state or to either button label re-run the mask, so the masking and
     /// the reveal button's name follow the latest values.
@@ -193,5 +239,30 @@ public sealed partial class PasswordBox : TemplatedControl
     private void OnBoxKey(object? sender, KeyEventArgs e)
     {
         UpdateCapsLock();
+    }
+
+    // The masked box, the reveal toggle at its end, and the caps-lock advisory under it.
+    private static Control BuildParts(PasswordBox owner, INameScope scope)
+    {
+        var box = new ValidatedTextBox { Name = BoxPart, PasswordChar = MaskCharacter };
+        box.Bind(TextBox.TextProperty, new Avalonia.Data.TemplateBinding(TextProperty) { Mode = Avalonia.Data.BindingMode.TwoWay });
+        box.Bind(ValidatedTextBox.RuleProperty, new Avalonia.Data.TemplateBinding(RuleProperty));
+        box.Bind(ValidatedTextBox.FieldProperty, new Avalonia.Data.TemplateBinding(FieldProperty));
+        box.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Avalonia.Data.TemplateBinding(BoxNameProperty));
+        scope.Register(BoxPart, box);
+
+        var reveal = new ToggleButton { Name = RevealPart, Content = new FluentIcons.Avalonia.SymbolIcon { Symbol = FluentIcons.Common.Symbol.Eye } };
+        reveal.Bind(ToggleButton.IsCheckedProperty, new Avalonia.Data.TemplateBinding(IsRevealedProperty) { Mode = Avalonia.Data.BindingMode.TwoWay });
+        reveal.Bind(IsVisibleProperty, new Avalonia.Data.TemplateBinding(ShowRevealProperty));
+        reveal.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Avalonia.Data.TemplateBinding(RevealNameProperty));
+        scope.Register(RevealPart, reveal);
+        DockPanel.SetDock(reveal, Dock.Right);
+
+        var advisory = new TextBlock { TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        advisory.Classes.Add("caps-lock");
+        advisory.Bind(TextBlock.TextProperty, new Avalonia.Data.TemplateBinding(CapsLockAdvisoryProperty));
+        advisory.Bind(IsVisibleProperty, new Avalonia.Data.TemplateBinding(CapsLockAdvisoryProperty) { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
+
+        return new StackPanel { Spacing = 4, Children = { new DockPanel { Children = { reveal, box } }, advisory } };
     }
 }

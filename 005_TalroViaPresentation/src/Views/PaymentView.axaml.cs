@@ -149,7 +149,7 @@ public sealed partial class PaymentView : UserControl
 
     /// <summary>A refused voucher reads the same Refused tone {TH-VOUCHERUI-07}.</summary>
     private void OnVoucherRefused(object? sender, EventArgs e) =>
-        ScanSound.ReportIfScanned(this, ProductEntryOutcome.Refused);
+        ScanSound.ReportIfScanned(this, ProductEntryOutcome.Unavailable);
 
     /// <summary>Relanding in voucher mode focuses the entry, same frame as the amount box {TH-VOUCHERUI-14}.</summary>
     private void FocusVoucherBox() => voucherEntry?.FocusBox();

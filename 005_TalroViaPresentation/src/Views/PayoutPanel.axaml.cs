@@ -1,3 +1,4 @@
+using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using TalroVia.Core.Editions;
@@ -14,6 +15,19 @@ public sealed partial class PayoutPanel : Border
     {
         // Builds the bound layout from the XAML markup.
         InitializeComponent();
+    }
+
+    /// <summary>
+    /// Gives the keyboard to the payout choice (the chosen method, else the list); false when the panel or its list
+    /// is not shown yet and cannot take focus.
+    /// </summary>
+    public bool FocusChoice()
+    {
+        if (!IsEffectivelyVisible || !PayoutChoiceList.IsEffectivelyVisible)
+            return false;
+        if (PayoutChoiceList.SelectedItem is { } chosen && PayoutChoiceList.ContainerFromItem(chosen) is { } row)
+            return row.Focus();
+        return PayoutChoiceList.Focus();
     }
 
     /// <summary>

@@ -721,6 +721,23 @@ public sealed partial class PickerBox : TemplatedControl, IPopoverOwner
 	static readonly TimeSpan SearchDebounce = TimeSpan.FromMilliseconds(150);
 
 	private readonly DispatcherTimer debounce;
+
+	/// <summary>
+	/// The list model and the typing pause are the box's own; the keys are seen before the inner text box, so the
+	/// arrows, Enter and Escape drive the list rather than the caret.
+	/// </summary>
+	public PickerBox()
+	{
+		matches = Array.Empty<PickerOption>();
+		displayText = string.Empty;
+		model = new PickerListModel();
+		model.ChoiceRequested += OnChoiceRequested;
+		model.ActionRequested += OnActionRequested;
+		model.SecondActionRequested += OnSecondActionRequested;
+		debounce = new DispatcherTimer { Interval = SearchDebounce };
+		debounce.Tick += OnDebounceTick;
+		AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+	}
 	private readonly PickerListModel model;
 	private IReadOnlyList<PickerOption> matches;
 	private string displayText;
@@ -731,6 +748,8 @@ public sealed partial class PickerBox : TemplatedControl, IPopoverOwner
 	private INotifyCollectionChanged? observedOptions;
 	private bool optionsRefilterPosted;
 	private PopoverLayer? openIn;
+	private TextBox? box;
+	private Button? clear;
 	private Border? frame;
 
 	public static readonly DirectProperty<PickerBox, IReadOnlyList<PickerOption>> MatchesProperty =

@@ -111,6 +111,178 @@ public sealed partial class PopoverLayer : Panel
     }
 
     /// <summary>
+    /// The one surface of type <typeparamref name="T"/> this layer keeps, made by <paramref name="create"/> the
+    /// first time and reused after; a surface waits hidden until it is shown.
+    /// </summary>
+    public T Surface<T>(Func<T> create) where T : Control
+    {
+        ArgumentNullException.ThrowIfNull(create);
+        if (surfaces.TryGetValue(typeof(T), out Control? existing))
+        {
+            return (T)existing;
+        }
+
+        T made = create();
+        made.IsVisible = false;
+        surfaces[typeof(T)] = made;
+        Children.Add(made);
+        return made;
+    }
+
+    /// <summary>
+    /// Lays a surface out once while nothing is showing, invisibly, so its first real showing is quick. Surfaces
+    /// asked for while a popover is open or another is warming wait their turn.
+    /// </summary>
+    public void Prepare(Control surface)
+    {
+        ArgumentNullException.ThrowIfNull(surface);
+        if (prepared.Contains(surface) || surface == warming || surface == shown)
+        {
+            return;
+        }
+
+        if (owner is not null || warming is not null)
+        {
+            if (!waiting.Contains(surface))
+            {
+                waiting.Add(surface);
+            }
+
+            return;
+        }
+
+        if (!Children.Contains(surface))
+        {
+            Children.Add(surface);
+        }
+
+        warming = surface;
+        surface.Opacity = 0;
+        surface.IsHitTestVisible = false;
+        surface.IsVisible = true;
+        InvalidateMeasure();
+        Dispatcher.UIThread.Post(() => FinishWarming(surface), DispatcherPriority.Background);
+    }
+
+    /// <summary>
+    /// Opens <paramref name="surface"/> for <paramref name="popoverOwner"/> under (or, without room, above)
+    /// <paramref name="field"/>. A modal popover consumes a press outside it; an interactive one leaves presses on
+    /// its field to the field. A surface that takes focus gets it from its owner's OnPopoverOpened. Any other open
+    /// popover closes first. False when the layer is not in a window yet.
+    /// </summary>
+    public bool Show(IPopoverOwner popoverOwner, Control field, Control surface, PopoverAlignment align,
+        bool takesFocus, bool modal, bool interactive)
+    {
+        ArgumentNullException.ThrowIfNull(popoverOwner);
+        ArgumentNullException.ThrowIfNull(field);
+        ArgumentNullException.ThrowIfNull(surface);
+        if (TopLevel.GetTopLevel(this) is null)
+        {
+            return false;
+        }
+
+        if (owner is not null)
+        {
+            Close(false);
+        }
+
+        if (!Children.Contains(surface))
+        {
+            Children.Add(surface);
+        }
+
+        if (warming == surface)
+        {
+            EndWarming(surface);
+        }
+
+        owner = popoverOwner;
+        target = field;
+        alignment = align;
+        matchFieldWidth = true;
+        fieldPressKeepsOpen = interactive;
+        outsidePressPassesThrough = !modal;
+        shown = surface;
+        surface.IsVisible = true;
+        SubscribeToWindow();
+        InvalidateMeasure();
+        InvalidateArrange();
+
+        // The owner hears of the opening once the surface has been laid out, so it can move focus into it.
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (owner == popoverOwner && shown == surface)
+            {
+                popoverOwner.OnPopoverOpened();
+            }
+        }, DispatcherPriority.Loaded);
+        return true;
+    }
+
+    /// <summary>Keeps the layer as large as the overlay it lives in (or a fallback room before that is laid out).</summary>
+    private void SizeToHost()
+    {
+        Size room = fallbackHost is { Bounds: { Width: > 0, Height: > 0 } bounds } ? bounds.Size : FallbackRoom;
+        Width = room.Width;
+        Height = room.Height;
+    }
+
+    private void FinishWarming(Control surface)
+    {
+        if (warming != surface)
+        {
+            return;
+        }
+
+        EndWarming(surface);
+        surface.IsVisible = surface == shown;
+        WarmNext();
+    }
+
+    private void EndWarming(Control surface)
+    {
+        warming = null;
+        prepared.Add(surface);
+        surface.Opacity = 1;
+        surface.IsHitTestVisible = true;
+    }
+
+    private void SubscribeToWindow()
+    {
+        UnsubscribeFromWindow();
+        topLevel = TopLevel.GetTopLevel(this);
+        if (topLevel is null)
+        {
+            return;
+        }
+
+        topLevel.AddHandler(PointerPressedEvent, OnPointerPressed, RoutingStrategies.Tunnel);
+        if (topLevel is WindowBase window)
+        {
+            window.Deactivated += OnWindowDeactivated;
+        }
+
+        LayoutUpdated += OnLayoutUpdated;
+    }
+
+    private void UnsubscribeFromWindow()
+    {
+        LayoutUpdated -= OnLayoutUpdated;
+        if (topLevel is null)
+        {
+            return;
+        }
+
+        topLevel.RemoveHandler(PointerPressedEvent, OnPointerPressed);
+        if (topLevel is WindowBase window)
+        {
+            window.Deactivated -= OnWindowDeactivated;
+        }
+
+        topLevel = null;
+    }
+
+    /// <summary>
     /// Ignores the call unless the caller is the current owner, so a stale owner cannot close
     /// another owner's popover.
     /// </summary>

@@ -30,6 +30,8 @@ public sealed partial class ProductPageView : UserControl
         // The three section builders run after InitializeComponent, since they fill slots and the
         // dialog host that the markup creates.
         InitializeComponent();
+        // Tunnelling, so the save keys and Enter in the barcode boxes are seen whichever field has focus.
+        AddHandler(KeyDownEvent, OnKeyDownTunnel, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddVariantSections();
         AddReorderSections();
         AddProductSupplierSections();

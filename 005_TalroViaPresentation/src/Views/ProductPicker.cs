@@ -320,7 +320,7 @@ public sealed partial class ProductPicker : TemplatedControl, IPopoverOwner
         // event.
         if (model.FoundNothing)
         {
-            ScanSound.ReportIfScanned(this, ProductEntryOutcome.NotFound);
+            ScanSound.ReportIfScanned(this, ProductEntryOutcome.Unresolved);
             RaiseEvent(new ProductNotFoundEventArgs(ProductNotFoundEvent, model.Query.Trim()));
         }
 

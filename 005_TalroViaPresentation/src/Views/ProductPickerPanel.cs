@@ -64,7 +64,7 @@ public sealed class ProductPickerPanel : TemplatedControl
                                     null,
                                     null,
                                     false,
-                                    TalroVia.Core.Search.SearchMatchTier.None),
+                                    default(TalroVia.Application.Catalog.SearchMatchTier)),
                                 words));
         }
 

@@ -51,7 +51,7 @@ public sealed partial class ProductStockControlTab : UserControl
         if (DataContext is ProductsViewModel vm)
         {
             // The handler stays synchronous; the reset task goes to Observe and is not awaited.
-            _ = ProductsPageView.Observe(vm.ResetLevelsAsync());
+            ProductsPageView.Observe(vm.ResetLevelsAsync());
         }
     }
 }

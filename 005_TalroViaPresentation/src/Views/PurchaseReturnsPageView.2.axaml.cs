@@ -69,7 +69,7 @@ public sealed partial class PurchaseReturnsPageView : UserControl
     private void OnModelChanged(object? sender, PropertyChangedEventArgs e) => SyncColumns();
 
     private void OnScanUnresolved(object? sender, EventArgs e)
-        => TalroVia.Presentation.Input.ScanSound.ReportIfScanned(this, ProductEntryOutcome.NotFound);
+        => TalroVia.Presentation.Input.ScanSound.ReportIfScanned(this, ProductEntryOutcome.Unresolved);
 
     private void SyncColumns()
     {

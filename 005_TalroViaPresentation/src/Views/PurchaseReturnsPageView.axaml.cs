@@ -33,7 +33,7 @@ public sealed partial class PurchaseReturnsPageView : UserControl
     void OnModelChanged(object? sender, PropertyChangedEventArgs e) => SyncColumns();
 
     void OnScanUnresolved(object? sender, EventArgs e) =>
-        ScanSound.ReportIfScanned(this, TalroVia.Application.Sales.ProductEntryOutcome.NotFound);
+        ScanSound.ReportIfScanned(this, TalroVia.Application.Sales.ProductEntryOutcome.Unresolved);
 
     /// <summary>Keeps the document table's cost columns in step with whether the model shows cost.</summary>
     void SyncColumns()

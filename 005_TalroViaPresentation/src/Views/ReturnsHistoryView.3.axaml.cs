@@ -24,6 +24,9 @@ namespace TalroVia.Presentation.Views;
 /// </summary>
 public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
 {
+    private ReturnsHistoryViewModel model = null!;
+    private Func<Guid, Task<SalesHistoryView?>>? openSale;
+
     public ReturnsHistoryView(
         ReturnsHistoryViewModel model,
         Func<Guid, Task<SalesHistoryView?>>? openSale = null)

@@ -8,6 +8,9 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
 {
+    /// <summary>The page's view model: the one it was opened on, else whatever the page is bound to.</summary>
+    private ReturnsHistoryViewModel ViewModel => DataContext as ReturnsHistoryViewModel ?? model;
+
     private void OnRow(object? sender, BrarivanTableItemInvokedEventArgs e)
     {
         // Only rows of ReturnRowViewModel open a return; any other invoked item is ignored.

@@ -163,6 +163,52 @@ public static class ScrollHold
         }
     }
 
+    /// <summary>
+    /// Holds a table's bar and column header at the top of the page's viewport (under the page's own held row, when
+    /// there is one) while the table's body still has room below them; the band they take is reserved as the
+    /// holder's inset, so bring-into-view keeps rows clear of it.
+    /// </summary>
+    internal static void Update(ScrollViewer scroller, Control holder, Border? row, Control? bar, Control header, double bodyHeight)
+    {
+        Control? shownBar = bar is { IsVisible: true } ? bar : null;
+        Control first = shownBar ?? header;
+        double stackHeight = (shownBar?.Bounds.Height ?? 0) + header.Bounds.Height;
+        if (!holder.IsEffectivelyVisible || stackHeight > scroller.Viewport.Height * MaxStackShare
+            || first.TranslatePoint(default, scroller) is not { } firstAt)
+        {
+            Release(scroller, holder, null, bar, header);
+            return;
+        }
+
+        // The band starts under the page's held row; the positions read include the current shift, which is taken off.
+        double top = 0;
+        if (row is { IsVisible: true } && row.Classes.Contains(HeldClass)
+            && row.TranslatePoint(new Point(0, row.Bounds.Height), scroller) is { } rowBottom)
+        {
+            top = Math.Max(0, rowBottom.Y);
+        }
+
+        double current = (first.RenderTransform as TranslateTransform)?.Y ?? 0;
+        double natural = firstAt.Y - current;
+        double room = Math.Max(0, bodyHeight - header.Bounds.Height);
+        double shift = Math.Clamp(top - natural, 0, room);
+
+        EnsureSurface(header);
+        if (shownBar is not null)
+        {
+            EnsureSurface(shownBar);
+            Move(shownBar, shift);
+        }
+
+        bool moved = Move(header, shift);
+        header.Classes.Set(HeldClass, shift > 0);
+        SetInset(scroller, holder, shift > 0 ? top + stackHeight : 0);
+        if (moved)
+        {
+            PopoverLayer.Follow(header);
+        }
+    }
+
     /// <summary>Drops a scroller's record of one holder.</summary>
     internal static void Forget(ScrollViewer scroller, object? holder)
     {

@@ -73,6 +73,8 @@ public sealed partial class SearchField : TemplatedControl
 
     private bool hasText;
     private bool hasKeyHint;
+    private ValidatedTextBox? box;
+    private Button? clear;
 
     public SearchField()
     {

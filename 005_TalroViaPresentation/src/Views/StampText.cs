@@ -53,4 +53,28 @@ public sealed partial class StampText : TextBlock
     /// Rebuilt on theme change so the brush looked up by MutedBrushKey follows the active variant.
     /// </summary>
     public StampText() => ActualThemeVariantChanged += (_, _) => Rebuild();
+
+    /// <summary>
+    /// Writes the stamp: a stamp that ends in a clock time keeps its date at full size and shows the time smaller,
+    /// in the muted colour; any other stamp is shown as it is.
+    /// </summary>
+    private void Rebuild()
+    {
+        var stamp = Stamp;
+        var match = string.IsNullOrEmpty(stamp) ? Match.Empty : Clock.Match(stamp);
+        Text = null;
+        Inlines?.Clear();
+        if (!match.Success)
+        {
+            Text = stamp;
+            return;
+        }
+
+        var inlines = Inlines ??= new Avalonia.Controls.Documents.InlineCollection();
+        inlines.Add(new Avalonia.Controls.Documents.Run(match.Groups["date"].Value));
+        var time = new Avalonia.Controls.Documents.Run(" " + match.Groups["time"].Value) { FontSize = FontSize * TimeRatio };
+        if (this.TryFindResource(MutedBrushKey, ActualThemeVariant, out object? brush) && brush is IBrush muted)
+            time.Foreground = muted;
+        inlines.Add(time);
+    }
 }

@@ -63,7 +63,7 @@ public sealed partial class StoreCreditVouchersPageView : UserControl
 
     private static void Observe(Task running)
     {
-        _ = ViewTasks.Observe(running);
+        ViewTasks.Observe(running);
     }
 
     private void OnModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

@@ -2,7 +2,9 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
+using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -56,12 +58,115 @@ public sealed partial class TimePickerCell : Control
     /// <inheritdoc/>
     protected override Size MeasureOverride(Size availableSize) => new(0, CellHeight);
 
+    public TimePickerCell()
+    {
+        Focusable = true;
+        Cursor = new Cursor(StandardCursorType.Hand);
+    }
+
+    /// <summary>Writes the cell's reading and whether it is the chosen one; only a change redraws it.</summary>
+    public void Set(string value, bool chosen)
+    {
+        if (text == value && isChosen == chosen)
+            return;
+        text = value;
+        isChosen = chosen;
+        InvalidateVisual();
+    }
+
+    /// <summary>Chooses this cell: the picker hears it as a click.</summary>
+    public void Choose() => RaiseEvent(new RoutedEventArgs(ClickEvent) { Source = this });
+
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Key == Key.Space)
+        {
+            pressed = true;
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Enter && e.KeyModifiers == KeyModifiers.None)
+        {
+            Choose();
+            e.Handled = true;
+        }
+    }
+
+    protected override void OnPointerEntered(PointerEventArgs e)
+    {
+        base.OnPointerEntered(e);
+        hovered = true;
+        InvalidateVisual();
+    }
+
+    protected override void OnPointerExited(PointerEventArgs e)
+    {
+        base.OnPointerExited(e);
+        hovered = false;
+        pressed = false;
+        InvalidateVisual();
+    }
+
+    protected override void OnPointerReleased(PointerReleasedEventArgs e)
+    {
+        base.OnPointerReleased(e);
+        if (e.InitialPressMouseButton == MouseButton.Left && hovered)
+        {
+            Choose();
+            e.Handled = true;
+        }
+    }
+
+    /// <summary>
+    /// Draws the reading in a pill: filled for the chosen cell, shaded on hover, ringed while it has the keyboard;
+    /// colours come from the picker's shared day palette.
+    /// </summary>
+    public override void Render(DrawingContext context)
+    {
+        if (DurationDayCell.GetPalette(this) is not { } palette || text.Length == 0)
+            return;
+
+        var pill = new Rect(Bounds.Size).Deflate(new Thickness(2, 0));
+        if (isChosen)
+            context.DrawRectangle(palette.Primary, null, new RoundedRect(pill, palette.DiscRadius));
+        else if (hovered)
+            context.DrawRectangle(palette.Hover, null, new RoundedRect(pill, palette.DiscRadius));
+        if (IsKeyboardFocusWithin)
+            context.DrawRectangle(null, new Pen(palette.Primary, RingThickness), new RoundedRect(pill.Deflate(RingThickness / 2), palette.DiscRadius));
+
+        var brush = isChosen ? palette.OnPrimary : palette.Text;
+        var weight = isChosen ? FontWeight.SemiBold : FontWeight.Normal;
+        var family = TextElement.GetFontFamily(this);
+        // The laid-out text is rebuilt only when what it shows changes.
+        if (label is null || labelText != text || labelBrush != brush || labelWeight != weight
+            || labelSize != palette.FontSize || !ReferenceEquals(labelFamily, family))
+        {
+            label = new FormattedText(text, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
+                new Typeface(family, weight: weight), palette.FontSize, brush);
+            labelText = text;
+            labelBrush = brush;
+            labelWeight = weight;
+            labelSize = palette.FontSize;
+            labelFamily = family;
+        }
+
+        context.DrawText(label, new Point(
+            pill.X + Math.Round((pill.Width - Math.Ceiling(label.Width)) / 2),
+            pill.Y + Math.Round((pill.Height - Math.Ceiling(label.Height)) / 2)));
+    }
+
     /// <inheritdoc/>
     protected override AutomationPeer OnCreateAutomationPeer() => new TimePickerCellPeer(this);
 
     private sealed partial class TimePickerCellPeer : ControlAutomationPeer, IInvokeProvider
     {
         private TimePickerCell cell;
+
+        public TimePickerCellPeer(TimePickerCell cell)
+            : base(cell)
+        {
+            this.cell = cell;
+        }
 
         protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Button;
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Globalization;
 using Avalonia;
 using Avalonia.Automation;
@@ -373,6 +374,104 @@ public sealed partial class TimePickerPanel : TemplatedControl
     }
 
     private void Take(TimeOnly time) => this.onPick?.Invoke(time);
+
+    public TimePickerPanel()
+    {
+        this.hourCells = new TimePickerCell[24];
+        this.minuteCells = new TimePickerCell[60 / MinuteStep];
+        this.periodCells = new TimePickerCell[2];
+        this.Focusable = true;
+        this.AddHandler(TimePickerCell.ClickEvent, this.OnCellClick);
+        this.ActualThemeVariantChanged += this.OnThemeVariantChanged;
+        this.Template = new Avalonia.Controls.Templates.FuncControlTemplate<TimePickerPanel>(BuildParts);
+    }
+
+    /// <summary>Gives the keyboard to the chosen hour, or the first hour when none is chosen.</summary>
+    public void FocusInitial() => FocusChosen(this.hourCells);
+
+    /// <summary>Gives the keyboard to the chosen minute, or the first minute when none is chosen.</summary>
+    public void FocusMinutes() => FocusChosen(this.minuteCells);
+
+    private void FocusChosen(TimePickerCell[] cells)
+    {
+        var target = cells.FirstOrDefault(cell => cell is { IsChosen: true, IsEffectivelyVisible: true })
+                     ?? cells.FirstOrDefault(cell => cell is { IsEffectivelyVisible: true });
+        if (target?.Focus() != true)
+        {
+            this.Focus();
+        }
+    }
+
+    /// <summary>
+    /// Lays the grids out for the current clock: twelve hours and the AM/PM pair, or twenty-four hours and no pair;
+    /// nothing changes while the clock is the one already laid out.
+    /// </summary>
+    private void EnsureLayout()
+    {
+        if (this.laidOutTwelve == this.twelve)
+        {
+            return;
+        }
+
+        this.laidOutTwelve = this.twelve;
+        int hours = this.twelve ? 12 : 24;
+        SetRows(this.hoursGrid, (hours + Columns - 1) / Columns);
+        for (int position = 0; position < this.hourCells.Length; position++)
+        {
+            if (this.hourCells[position] is { } cell)
+            {
+                cell.IsVisible = position < hours;
+            }
+        }
+
+        SetRows(this.minutesGrid, (this.minuteCells.Length + Columns - 1) / Columns);
+        SetRows(this.periodGrid, 1);
+        if (this.periodGrid is not null)
+        {
+            this.periodGrid.IsVisible = this.twelve;
+        }
+    }
+
+    private static void SetRows(Grid? grid, int rows)
+    {
+        if (grid is null)
+        {
+            return;
+        }
+
+        grid.RowDefinitions.Clear();
+        for (int row = 0; row < rows; row++)
+        {
+            grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        }
+    }
+
+    // The header reading, then the hours, the minutes and the AM/PM pair under their labels.
+    private static Control BuildParts(TimePickerPanel owner, INameScope scope)
+    {
+        TextBlock Label(AvaloniaProperty property)
+        {
+            var label = new TextBlock();
+            label.Classes.Add("hint");
+            label.Bind(TextBlock.TextProperty, new Avalonia.Data.TemplateBinding(property));
+            return label;
+        }
+
+        var header = new TextBlock { FontWeight = Avalonia.Media.FontWeight.SemiBold };
+        header.Bind(TextBlock.TextProperty, new Avalonia.Data.TemplateBinding(HeaderTextProperty));
+        var hours = new Grid { Name = HoursPart };
+        var minutes = new Grid { Name = MinutesPart };
+        var period = new Grid { Name = PeriodPart };
+        scope.Register(HoursPart, hours);
+        scope.Register(MinutesPart, minutes);
+        scope.Register(PeriodPart, period);
+        return new StackPanel
+        {
+            Spacing = 6,
+            Margin = new Thickness(12),
+            Children = { header, Label(HourLabelProperty), hours, Label(MinuteLabelProperty), minutes, period },
+        };
+    }
 
     /// <summary>The grid a cell belongs to, its cells and column count.</summary>
     private (TimePickerCell[] Cells, int Count, int Columns) GroupOf(TimePickerCell cell)

@@ -108,6 +108,7 @@ public sealed partial class TokenListEditor : TemplatedControl
         RoutedEvent.Register<TokenListEditor, TokenListEditorEventArgs>(nameof(MoveDownRequested), RoutingStrategies.Bubble);
 
     private AffixBox? entry;
+    private Button? add;
 
     public TokenListEditor()
     {

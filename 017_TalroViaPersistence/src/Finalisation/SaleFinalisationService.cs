@@ -99,14 +99,14 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             if (!seen.Add(unitUid))
             {
                 throw new SaleRuleRefusedException(
-                    SaleRule.SerialNotInStock, 0, index) { Subject = input.SerialNo };
+                    SaleRule.SerialUnavailable, 0, index) { Subject = input.SerialNo };
             }
 
             // The piece test comes before any database read, so a wrong quantity is refused even
             // for a unit that is not stocked.
             if (!CartLineInput.IsOneDevicePiece(input.Quantity))
             {
-                throw new SaleRuleRefusedException(SaleRule.SerialQuantityNotOne, 0, index)
+                throw new SaleRuleRefusedException(SaleRule.DeviceIsOnePiece, 0, index)
                 {
                     Subject = input.SerialNo,
                 };
@@ -115,7 +115,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             var state = SqliteSerialStore.StateWithin(connection, unitUid);
             var stockedHere = state is { } read
                 && read.State == SerialState.InStock
-                && read.Location == draft.LocationUid;
+                && read.LocationUid == draft.LocationUid;
             // The voided sale is consulted only when the unit fails the shelf test and this sale
             // is a correction. A unit on this shelf never triggers that read.
             var soldUnderVoid = !stockedHere
@@ -125,7 +125,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
 
             if (!stockedHere && !soldUnderVoid)
             {
-                throw new SaleRuleRefusedException(SaleRule.SerialNotInStock, 0, index)
+                throw new SaleRuleRefusedException(SaleRule.SerialUnavailable, 0, index)
                 {
                     Subject = input.SerialNo,
                 };
@@ -137,7 +137,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
                 && stockedProduct != input.ProductUid)
             {
                 throw new SaleRuleRefusedException(
-                    SaleRule.SerialBelongsToAnotherProduct, 0, index) { Subject = input.SerialNo };
+                    SaleRule.DeviceVariantMoved, 0, index) { Subject = input.SerialNo };
             }
         }
     }
@@ -200,53 +200,60 @@ public sealed class SaleFinalisationService : ISaleFinalisation
 
         var verdict = rule.Rule switch
         {
-            SaleRule.TenderShortOfTotal => SaleFinalisationVerdict.TenderShortOfTotal,
-            SaleRule.TenderNotRecognised => SaleFinalisationVerdict.TenderNotRecognised,
-            SaleRule.TenderExceedsTotal => SaleFinalisationVerdict.TenderExceedsTotal,
-            SaleRule.LineBelowMinimum => SaleFinalisationVerdict.LineBelowMinimum,
-            SaleRule.LineHasNoPrice => SaleFinalisationVerdict.LineHasNoPrice,
-            SaleRule.LineNotForSale => SaleFinalisationVerdict.LineNotForSale,
-            SaleRule.NecklaceNotFree => SaleFinalisationVerdict.NecklaceNotFree,
-            SaleRule.NegativeStockBlocked => SaleFinalisationVerdict.NegativeStockBlocked,
-            SaleRule.BelowCost => SaleFinalisationVerdict.LineBelowCost,
-            SaleRule.LineAboveMrp => SaleFinalisationVerdict.LineAboveMrp,
-            SaleRule.SerialNotInStock => SaleFinalisationVerdict.SerialNotInStock,
-            SaleRule.SerialBelongsToAnotherProduct => SaleFinalisationVerdict.SerialBelongsToAnotherProduct,
-            SaleRule.SerialQuantityNotOne => SaleFinalisationVerdict.QuantityMustBeOne,
-            SaleRule.TradeInNotOffered => SaleFinalisationVerdict.TradeInNotOffered,
-            SaleRule.TradeInUnavailable => SaleFinalisationVerdict.TradeInUnavailable,
-            // The store-credit rule and the credit limit refuse under the
-            // same verdict.
-            SaleRule.StoreCreditInsufficient
-                or SaleRule.CreditLimitExceeded =>
-                SaleFinalisationVerdict.StoreCreditRefused,
-            SaleRule.DeviceHasNoPrice => SaleFinalisationVerdict.DeviceHasNoPrice,
+            SaleRule.ReturnExceedsRemaining
+                or SaleRule.NoReceiptApproval => SaleFinalisationVerdict.RefusedReturnConflict,
+            SaleRule.NoOpenSession => SaleFinalisationVerdict.RefusedRegisterSessionRequired,
+            SaleRule.BelowMinimumPrice => SaleFinalisationVerdict.RefusedBelowMinimumPrice,
+            SaleRule.PriceIsZero => SaleFinalisationVerdict.RefusedPriceIsZero,
+            SaleRule.PriceChangeNotAllowed => SaleFinalisationVerdict.RefusedPriceChangeNotAllowed,
+            SaleRule.ProductUnavailable => SaleFinalisationVerdict.RefusedProductUnavailable,
+            SaleRule.FamilyHoldsStock => SaleFinalisationVerdict.RefusedFamilyHoldsStock,
+            SaleRule.NegativeStock => SaleFinalisationVerdict.RefusedNegativeStock,
+            SaleRule.AboveMrp => SaleFinalisationVerdict.RefusedAboveMrp,
+            SaleRule.LotNotNamed => SaleFinalisationVerdict.RefusedLotNotNamed,
+            SaleRule.SerialUnavailable => SaleFinalisationVerdict.RefusedSerialUnavailable,
+            SaleRule.DeviceVariantMoved => SaleFinalisationVerdict.RefusedDeviceVariantMoved,
+            SaleRule.DeviceIsOnePiece => SaleFinalisationVerdict.RefusedDeviceIsOnePiece,
+            SaleRule.TradeInSeller => SaleFinalisationVerdict.RefusedTradeInSeller,
+            SaleRule.TradeInDevice
+                or SaleRule.TradeInDeviceUnknown => SaleFinalisationVerdict.RefusedTradeInDevice,
+            SaleRule.TradeInDeviceGone => SaleFinalisationVerdict.RefusedTradeInUnavailable,
+            SaleRule.TradeInNeedsProfessional => SaleFinalisationVerdict.RefusedTradeInNotPermitted,
+            SaleRule.StoreCreditShort
+                or SaleRule.StoreCreditNeedsProfessional => SaleFinalisationVerdict.RefusedStoreCreditShort,
+            SaleRule.CreditLimit => SaleFinalisationVerdict.RefusedCreditLimit,
+            SaleRule.CreditNeedsCustomer => SaleFinalisationVerdict.RefusedCreditNeedsCustomer,
+            SaleRule.DeviceNeedsPrice => SaleFinalisationVerdict.RefusedDeviceNeedsPrice,
             SaleRule.SaleAlreadyVoided
-                or SaleRule.SaleAlreadyCorrected => SaleFinalisationVerdict.DocumentConflict,
-            _ => SaleFinalisationVerdict.EligibilityRefused,
+                or SaleRule.SaleIsVoided
+                or SaleRule.SaleHasReturns => SaleFinalisationVerdict.RefusedCorrectionConflict,
+            _ => SaleFinalisationVerdict.RefusedDurableWriteFailed,
         };
 
-        // A figure is carried only for a short tender, converted from scaled units in the sale's
-        // currency.
-        Money? figure = rule.Rule == SaleRule.TenderShortOfTotal
+        // A figure is carried only for the money rules that measured one, converted from scaled
+        // units in the sale's currency.
+        Money? figure = rule.Rule is SaleRule.StoreCreditShort or SaleRule.CreditLimit
             ? Money.FromScaledUnits(rule.FigureScaled, draft.Currency)
             : null;
         var result = SaleFinalisationResult.Refused(verdict, draft.Currency, rule.LineIndex, figure);
-        result.OffendingSerialNo = rule.Rule is SaleRule.SerialNotInStock
-            or SaleRule.SerialBelongsToAnotherProduct or SaleRule.SerialQuantityNotOne
-            or SaleRule.TradeInUnavailable
-            ? rule.Subject
-            : rule.Rule is SaleRule.LineBelowMinimum && rule.LineIndex >= 0
-                && rule.LineIndex < draft.Lines.Count
-                    ? draft.Lines[rule.LineIndex].Input.SerialNo
-                    : string.Empty;
-        // The product name is shown only for the rules that name a product; every other refusal
-        // shows an empty name.
-        result.RefusedProductName = rule.Rule is SaleRule.LineHasNoPrice
-            or SaleRule.LineNotForSale or SaleRule.NegativeStockBlocked or SaleRule.BelowCost
-            or SaleRule.LineAboveMrp or SaleRule.DeviceHasNoPrice or SaleRule.NecklaceNotFree
-                ? rule.ProductName
-                : string.Empty;
+        result = result with
+        {
+            OffendingSerialNo = rule.Rule is SaleRule.SerialUnavailable
+                or SaleRule.DeviceVariantMoved or SaleRule.DeviceIsOnePiece
+                or SaleRule.TradeInDeviceGone
+                ? rule.Subject
+                : rule.Rule is SaleRule.BelowMinimumPrice && rule.LineIndex >= 0
+                    && rule.LineIndex < draft.Lines.Count
+                        ? draft.Lines[rule.LineIndex].Input.SerialNo
+                        : string.Empty,
+            // The product name is shown only for the rules that name a product; every other
+            // refusal shows an empty name.
+            RefusedProductName = rule.Rule is SaleRule.PriceIsZero
+                or SaleRule.ProductUnavailable or SaleRule.NegativeStock or SaleRule.BelowMinimumPrice
+                or SaleRule.AboveMrp or SaleRule.DeviceNeedsPrice or SaleRule.FamilyHoldsStock
+                    ? rule.ProductName
+                    : string.Empty,
+        };
         return result;
     }
 
@@ -278,7 +285,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         if (definition is null || !definition.TryBuild(out var numberingSeries, out var fault))
         {
             return SaleFinalisationResult.Refused(
-                SaleFinalisationVerdict.SeriesUnusable,
+                SaleFinalisationVerdict.RefusedNoNumberingSeries,
                 draft.Currency,
                 -1);
         }
@@ -291,7 +298,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             if (exchangeReturns is null)
             {
                 return SaleFinalisationResult.Refused(
-                    SaleFinalisationVerdict.ReturnRejected, draft.Currency, -1);
+                    SaleFinalisationVerdict.RefusedExchangeUnavailable, draft.Currency, -1);
             }
 
             // A settlement that throws ArgumentException is reported as a rejected return instead
@@ -304,7 +311,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             catch (ArgumentException)
             {
                 return SaleFinalisationResult.Refused(
-                    SaleFinalisationVerdict.ReturnRejected, draft.Currency, -1);
+                    SaleFinalisationVerdict.RefusedExchangeUnavailable, draft.Currency, -1);
             }
         }
 
@@ -313,7 +320,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         if (draft.Correction is not null && corrections is null)
         {
             return SaleFinalisationResult.Refused(
-                SaleFinalisationVerdict.CorrectionRejected, draft.Currency, -1);
+                SaleFinalisationVerdict.RefusedCorrectionUnavailable, draft.Currency, -1);
         }
 
         // A fresh document id is drawn on every press. A replay answers with the id stored by the
@@ -333,7 +340,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             if (buyer is null)
             {
                 return SaleFinalisationResult.Refused(
-                    SaleFinalisationVerdict.TradeInNotSupported, draft.Currency, -1);
+                    SaleFinalisationVerdict.RefusedTradeInUnavailable, draft.Currency, -1);
             }
 
             tradePlan = buyer.Prepare(draft);
@@ -384,11 +391,11 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         catch (ArgumentException)
         {
             return SaleFinalisationResult.Refused(
-                SaleFinalisationVerdict.StockRejected, draft.Currency);
+                SaleFinalisationVerdict.RefusedLineQuantity, draft.Currency);
         }
 
         // With no rules, negative stock blocks the sale and the country is empty.
-        var stockPolicy = rules?.NegativeStock() ?? NegativeStockPolicy.BlockSale;
+        var stockPolicy = rules?.NegativeStock() ?? NegativeStockPolicy.Blocked;
         var country = rules?.Country() ?? string.Empty;
         // A credit rule is looked up only for a named customer who tenders store credit.
         FinalisationCreditRule? creditRule = rules is not null && draft.CustomerUid != Guid.Empty
@@ -434,7 +441,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
                 rules.ReturnWindowDays(), context.BusinessDay, userUid))
         {
             return SaleFinalisationResult.Refused(
-                SaleFinalisationVerdict.ReturnWindowClosed, draft.Currency);
+                SaleFinalisationVerdict.RefusedExchangeOutsideWindow, draft.Currency);
         }
 
         // The correction's void carries the sale's clock reading and business
@@ -492,19 +499,19 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             when (exchange is not null && IsReturnKeyConflict(failure))
         {
             return SaleFinalisationResult.Refused(
-                SaleFinalisationVerdict.EligibilityRefused, draft.Currency);
+                SaleFinalisationVerdict.RefusedReturnConflict, draft.Currency);
         }
         catch (SqliteOperationException failure)
             when (correction is not null && IsCorrectionConflict(failure))
         {
             return SaleFinalisationResult.Refused(
-                SaleFinalisationVerdict.DocumentConflict, draft.Currency);
+                SaleFinalisationVerdict.RefusedCorrectionConflict, draft.Currency);
         }
         catch (SqliteOperationException failure) when (IsMediumFailure(failure))
         {
             // A full medium is a retryable verdict, not a commit fault.
             return SaleFinalisationResult.Refused(
-                SaleFinalisationVerdict.MediumFailure, draft.Currency);
+                SaleFinalisationVerdict.RefusedDurableWriteFailed, draft.Currency);
         }
 
         var result = Translate(committed, draft, calendar);
@@ -512,7 +519,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         // commit carries them.
         if (committed.Outcome == FinalisationOutcome.Committed)
         {
-            result.LineMrps = lineMrps;
+            result = result with { LineMrps = lineMrps };
         }
 
         // The exchange return's number rides the sale's answer.
@@ -674,7 +681,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
                 exchangeInstant,
                 rows,
                 chainTo: default,
-                exchangeResolution: new DocumentOperation(draft.Payment.Operation.Key));
+                exchangeResolution: new DocumentOperation(draft.Payment.Operation.Key, draft.Payment.Operation));
             onReturnNumbered(returned.BusinessNumber);
             rows.Add(ExchangeLinkRow(
                 returned.Uid, context.DocumentUid, exchange.AppliedToSale,
@@ -691,7 +698,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
                 context.Timestamps);
             corrections.BuildRows(
                 connection, correction.Void, correction.Context, ids.NewId(), exchangeInstant, rows,
-                exchangeResolution: new DocumentOperation(draft.Payment.Operation.Key));
+                exchangeResolution: new DocumentOperation(draft.Payment.Operation.Key, draft.Payment.Operation));
             rows.Add(corrections.CorrectionLinkRow(
                 correction.Void, context.DocumentUid, exchangeInstant));
             corrections.AuditCorrection(
@@ -800,7 +807,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         if (spent is null)
         {
             throw new SaleRuleRefusedException(
-                SaleRule.StoreCreditInsufficient, 0, -1);
+                SaleRule.StoreCreditShort, 0, -1);
         }
 
         // One spent row is written per voucher portion taken, each linked back to its issuing
@@ -810,7 +817,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             rows.Add(StoreCreditRows.Entry(
                 ids.NewId(),
                 issueEntryUid,
-                StoreCreditDirection.Spent,
+                StoreCreditDirection.Redeemed,
                 Money.FromScaledUnits(takenScaled, draft.Currency),
                 context.DocumentUid,
                 businessNumber,
@@ -841,7 +848,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             if (isCreditClass)
             {
                 throw new SaleRuleRefusedException(
-                    SaleRule.StoreCreditInsufficient, 0, -1);
+                    SaleRule.StoreCreditShort, 0, -1);
             }
         }
     }
@@ -859,7 +866,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         {
             if (draft.Lines[index].Input.SerialUid is not null)
             {
-                throw new SaleRuleRefusedException(SaleRule.SerialNotInStock, 0, index)
+                throw new SaleRuleRefusedException(SaleRule.SerialUnavailable, 0, index)
                 {
                     Subject = draft.Lines[index].Input.SerialNo,
                 };
@@ -1048,7 +1055,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         committed.Outcome switch
         {
             FinalisationOutcome.Committed => new SaleFinalisationResult(
-                SaleFinalisationVerdict.Committed,
+                SaleFinalisationVerdict.Completed,
                 committed.DocumentUid,
                 committed.BusinessNumber,
                 committed.BusinessDay,
@@ -1059,7 +1066,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             },
 
             FinalisationOutcome.Replayed => new SaleFinalisationResult(
-                SaleFinalisationVerdict.AlreadyCompleted,
+                SaleFinalisationVerdict.Replayed,
                 committed.DocumentUid,
                 committed.BusinessNumber,
                 committed.BusinessDay,
@@ -1071,7 +1078,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
 
             FinalisationOutcome.ReplayedDocumentUnavailable =>
                 new SaleFinalisationResult(
-                    SaleFinalisationVerdict.AlreadyCompletedDocumentUnavailable,
+                    SaleFinalisationVerdict.ReplayedDocumentUnavailable,
                     committed.DocumentUid,
                     committed.BusinessNumber,
                     committed.BusinessDay,
@@ -1081,6 +1088,6 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             // Collision, read miss and unknown are "this press did not
             // complete, re-drive".
             _ => SaleFinalisationResult.Refused(
-                SaleFinalisationVerdict.NotCompleted, draft.Currency),
+                SaleFinalisationVerdict.RefusedDurableWriteFailed, draft.Currency),
         };
 }

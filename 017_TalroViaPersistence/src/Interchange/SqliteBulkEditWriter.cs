@@ -421,7 +421,7 @@ public sealed class SqliteBulkEditWriter : IBulkEditWriter
                 }
                 else if (column == BulkEditColumn.GroupPrice && change.Key.Qualifier is { } group2)
                 {
-                    SqliteGroupPriceStore.WriteOn(connection, group2, product.Uid, after.Money, SecurityRowStamp.ToMicroseconds(timestamps.OccurredAtUtc));
+                    SqliteGroupPriceStore.WriteOn(connection, group2, product.Uid, after.Money, stamp, timestamps);
                 }
                 else if (IsLevel(column))
                 {
@@ -581,17 +581,8 @@ public sealed class SqliteBulkEditWriter : IBulkEditWriter
             return;
         }
 
-        SecurityRowStamp.Execute(connection, """
-            INSERT INTO product_barcode (value, product_uid, symbology, quantity_multiplier, pack_uid, device_ordinal, occurred_at_utc)
-            VALUES (?1, ?2, '', 1, NULL, ?3, ?4);
-            """,
-            statement =>
-            {
-                sqlite3_bind_text(statement, 1, code);
-                SecurityRowStamp.BindUid(statement, 2, productUid);
-                sqlite3_bind_int(statement, 3, stamp.DeviceOrdinal);
-                sqlite3_bind_int64(statement, 4, SecurityRowStamp.ToMicroseconds(timestamps.OccurredAtUtc));
-            });
+        SqliteBarcodeStore.InsertOn(connection, new BarcodeAssignment(code, productUid, SqliteBarcodeStore.SymbologyOf(code)),
+            stamp.DeviceOrdinal, SecurityRowStamp.ToMicroseconds(timestamps.OccurredAtUtc));
     }
 
     private void Record(

@@ -70,7 +70,7 @@ public sealed class SqliteDeviceDirectory : IDeviceDirectory
 
                 var certificates = new DeviceCertificateStore(connection);
                 // The device is marked revoked even when no certificate was removed. That case
-                // returns NotRegistered instead of Revoked.
+                // returns AlreadyRevoked instead of Revoked.
                 bool removed = certificates.Revoke(deviceUid, revokedAt, reason);
                 registry.SetAuthState(deviceUid, DeviceAuthState.Revoked);
                 return new DeviceRevocationOutcome(

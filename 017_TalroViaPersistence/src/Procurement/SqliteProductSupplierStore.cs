@@ -3,6 +3,7 @@ using TalroVia.Core.Capabilities;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
+using TalroVia.Core.Time;
 using TalroVia.Domain.Procurement;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Stores;
@@ -31,7 +32,12 @@ public sealed class SqliteProductSupplierStore : IProductSupplierStore
     private readonly Currency currency;
     private readonly IClock clock;
 
-    public SqliteProductSupplierStore(DatastoreWriter writer, Currency currency, IClock clock)
+    /// <param name="writer">The datastore.</param>
+    /// <param name="clock">When an agreed cost was recorded.</param>
+    /// <param name="confidence">Taken for the composition's shape; the cost history records its instant alone.</param>
+    /// <param name="deviceOrdinal">Taken for the composition's shape, as <paramref name="confidence"/>.</param>
+    /// <param name="currency">The shop's currency, which every agreed cost is read in.</param>
+    public SqliteProductSupplierStore(DatastoreWriter writer, IClock clock, Func<TimeConfidence> confidence, int deviceOrdinal, Currency currency)
     {
         ArgumentNullException.ThrowIfNull(writer);
         ArgumentNullException.ThrowIfNull(clock);

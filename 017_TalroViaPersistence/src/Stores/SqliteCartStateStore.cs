@@ -85,14 +85,7 @@ public sealed class SqliteCartStateStore : ICartStateWriter
                         SecurityRowStamp.BindUid(statement, 16, state.SalespersonUid);
                         stamp.BindDeviceAndTime(statement, 17, timestamps);
                     });
-                var position = 0;
-                foreach (var line in state.Lines)
-                {
-                    var at = position++;
-                    SecurityRowStamp.Execute(connection, FormattableString.Invariant(
-                        $"INSERT INTO cart_state_line (register_uid, position, {LineColumns}) VALUES ({Holes(1, 43)});"),
-                        statement => BindLine(statement, state.RegisterUid, at, line));
-                }
+                WriteLines(connection, "cart_state_line", "register_uid", state.RegisterUid, state.Lines);
 
                 SqliteCall.Execute(connection.Handle, "COMMIT;");
             }
@@ -139,11 +132,7 @@ public sealed class SqliteCartStateStore : ICartStateWriter
             return null;
         }
 
-        var lines = CatalogRead.Many(connection,
-            FormattableString.Invariant($"SELECT {LineColumns} FROM cart_state_line WHERE register_uid = ?1 ORDER BY position;"),
-            statement => SecurityRowStamp.BindUid(statement, 1, registerUid),
-            statement => ReadLine(statement, header.Currency));
-        return header with { Lines = lines };
+        return header with { Lines = ReadLines(connection, "cart_state_line", "register_uid", registerUid, header.Currency) };
     }
 
     /// <summary>Removes the register's saved cart on the caller's connection.</summary>
@@ -155,6 +144,27 @@ public sealed class SqliteCartStateStore : ICartStateWriter
         SecurityRowStamp.Execute(connection, "DELETE FROM cart_state WHERE register_uid = ?1;",
             statement => SecurityRowStamp.BindUid(statement, 1, registerUid));
     }
+
+    /// <summary>
+    /// Writes basket lines, in order, under one key of a line table shaped like <c>cart_state_line</c>
+    /// (the held-order lines share the shape), inside the caller's transaction.
+    /// </summary>
+    internal static void WriteLines(DatastoreConnection connection, string table, string keyColumn, Guid key, IReadOnlyList<CartLineInput> lines)
+    {
+        var sql = FormattableString.Invariant($"INSERT INTO {table} ({keyColumn}, position, {LineColumns}) VALUES ({Holes(1, 43)});");
+        for (var position = 0; position < lines.Count; position++)
+        {
+            var at = position;
+            SecurityRowStamp.Execute(connection, sql, statement => BindLine(statement, key, at, lines[at]));
+        }
+    }
+
+    /// <summary>The basket lines stored under one key of a line table shaped like <c>cart_state_line</c>, in order.</summary>
+    internal static IReadOnlyList<CartLineInput> ReadLines(DatastoreConnection connection, string table, string keyColumn, Guid key, Currency currency) =>
+        CatalogRead.Many(connection,
+            FormattableString.Invariant($"SELECT {LineColumns} FROM {table} WHERE {keyColumn} = ?1 ORDER BY position;"),
+            statement => SecurityRowStamp.BindUid(statement, 1, key),
+            statement => ReadLine(statement, currency));
 
     private static void BindLine(sqlite3_stmt statement, Guid registerUid, int position, CartLineInput line)
     {

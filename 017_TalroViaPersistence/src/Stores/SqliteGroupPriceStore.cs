@@ -1,8 +1,10 @@
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Catalog.Search;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
+using TalroVia.Core.Time;
 using TalroVia.Domain.Catalog;
 using TalroVia.Persistence.Engine;
 using SQLitePCL;
@@ -26,15 +28,27 @@ public sealed class SqliteGroupPriceStore : IGroupPriceStore
 
     private readonly DatastoreWriter writer;
     private readonly Currency currency;
-    private readonly IClock clock;
+    private readonly SecurityRowStamp stamp;
+    private readonly ISearchCatalogueHost? catalogue;
 
-    public SqliteGroupPriceStore(DatastoreWriter writer, Currency currency, IClock clock)
+    /// <param name="writer">The datastore.</param>
+    /// <param name="clock">Stamps each written price.</param>
+    /// <param name="confidence">The clock's standing, stamped beside it.</param>
+    /// <param name="deviceOrdinal">This computer, stamped on each written price.</param>
+    /// <param name="ids">Taken for the composition's shape: a price row is keyed by its group and product and mints no id.</param>
+    /// <param name="currency">The shop's currency, which every price is held in.</param>
+    /// <param name="catalogue">The search catalogue, whose name ranking a page search follows when there is one.</param>
+    public SqliteGroupPriceStore(DatastoreWriter writer, IClock clock, Func<TimeConfidence> confidence, int deviceOrdinal,
+        IIdGenerator ids, Currency currency, ISearchCatalogueHost? catalogue = null)
     {
         ArgumentNullException.ThrowIfNull(writer);
         ArgumentNullException.ThrowIfNull(clock);
+        ArgumentNullException.ThrowIfNull(confidence);
+        ArgumentNullException.ThrowIfNull(ids);
         this.writer = writer;
         this.currency = currency;
-        this.clock = clock;
+        this.catalogue = catalogue;
+        stamp = new SecurityRowStamp(clock, confidence, deviceOrdinal);
     }
 
     /// <inheritdoc />
@@ -46,7 +60,7 @@ public sealed class SqliteGroupPriceStore : IGroupPriceStore
     {
         ArgumentNullException.ThrowIfNull(writes);
         ArgumentNullException.ThrowIfNull(refuse);
-        var now = SecurityRowStamp.ToMicroseconds(clock.Effective);
+        var timestamps = stamp.Take();
         return writer.Submit(connection =>
         {
             SqliteCall.Execute(connection.Handle, "BEGIN IMMEDIATE;");
@@ -84,7 +98,7 @@ public sealed class SqliteGroupPriceStore : IGroupPriceStore
 
                 foreach (var change in changes)
                 {
-                    WriteOn(connection, groupUid, change.ProductUid, change.After, now);
+                    WriteOn(connection, groupUid, change.ProductUid, change.After, stamp, timestamps);
                 }
 
                 SqliteCall.Execute(connection.Handle, "COMMIT;");
@@ -162,12 +176,17 @@ public sealed class SqliteGroupPriceStore : IGroupPriceStore
 
     /// <summary>
     /// Sets (or, with no price, clears) the group's price on one product inside the caller's
-    /// transaction, stamped with <paramref name="nowMicroseconds"/>.
+    /// transaction, stamped with the writer's device and time.
     /// </summary>
-    internal static void WriteOn(DatastoreConnection connection, Guid groupUid, Guid productUid, Money? price, long nowMicroseconds) =>
+    internal static void WriteOn(DatastoreConnection connection, Guid groupUid, Guid productUid, Money? price,
+        SecurityRowStamp stamp, DocumentTimestamps timestamps) =>
         SecurityRowStamp.Execute(connection, """
-            INSERT INTO group_price (group_uid, product_uid, price_e4, updated_at_utc) VALUES (?1, ?2, ?3, ?4)
-            ON CONFLICT(group_uid, product_uid) DO UPDATE SET price_e4 = excluded.price_e4, updated_at_utc = excluded.updated_at_utc;
+            INSERT INTO group_price (group_uid, product_uid, price_e4, updated_at_utc,
+              device_ordinal, occurred_at_utc, sys_clock_utc, boot_session_id, mono_ticks, time_confidence)
+            VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8, ?9, ?10)
+            ON CONFLICT(group_uid, product_uid) DO UPDATE SET price_e4 = excluded.price_e4, updated_at_utc = excluded.updated_at_utc,
+              device_ordinal = excluded.device_ordinal, occurred_at_utc = excluded.occurred_at_utc, sys_clock_utc = excluded.sys_clock_utc,
+              boot_session_id = excluded.boot_session_id, mono_ticks = excluded.mono_ticks, time_confidence = excluded.time_confidence;
             """,
             statement =>
             {
@@ -175,7 +194,8 @@ public sealed class SqliteGroupPriceStore : IGroupPriceStore
                 SecurityRowStamp.BindUid(statement, 2, productUid);
                 if (price is { } money) sqlite3_bind_int64(statement, 3, money.ScaledUnits);
                 else sqlite3_bind_null(statement, 3);
-                sqlite3_bind_int64(statement, 4, nowMicroseconds);
+                sqlite3_bind_int64(statement, 4, SecurityRowStamp.ToMicroseconds(timestamps.OccurredAtUtc));
+                stamp.BindDeviceAndTime(statement, 5, timestamps);
             });
 
     /// <summary>The group's override on one product, on the caller's connection; null when none is set.</summary>
@@ -207,8 +227,11 @@ public sealed class SqliteGroupPriceStore : IGroupPriceStore
                 "SELECT coalesce(discount_pct_e4, 0) FROM customer_group WHERE uid = ?1;",
                 statement => SecurityRowStamp.BindUid(statement, 1, groupUid),
                 statement => sqlite3_column_int64(statement, 0));
+            // The catalogue's own name ranking, where one is built, decides which names a search
+            // matches and in what order; without it a plain substring of name or code matches.
+            var ranks = catalogue is null ? null : TalroVia.Application.Inventory.StockListComputation.NameRanks(search, catalogue.Current);
             var conditions = new List<string> { "p.state = ?2" };
-            if (needle.Length > 0) conditions.Add("(instr(lower(p.name), ?3) > 0 OR instr(lower(p.sku), ?3) > 0)");
+            if (needle.Length > 0 && ranks is null) conditions.Add("(instr(lower(p.name), ?3) > 0 OR instr(lower(p.sku), ?3) > 0)");
             if (brandUid is not null) conditions.Add("p.brand_uid = ?4");
             if (categories is { Length: > 0 })
             {
@@ -232,7 +255,9 @@ public sealed class SqliteGroupPriceStore : IGroupPriceStore
                     for (var index = 0; index < (categories?.Length ?? 0); index++) SecurityRowStamp.BindUid(statement, index + 5, categories![index]);
                 },
                 ReadProduct);
-            IEnumerable<GroupPriceProduct> matching = rows;
+            IEnumerable<GroupPriceProduct> matching = ranks is null
+                ? rows
+                : rows.Where(row => ranks.ContainsKey(row.ProductUid)).OrderBy(row => ranks[row.ProductUid]);
             if (filter == GroupPriceFilter.HeldAtMinimum)
             {
                 // Held at the floor: with no set price, the group's discount would take the retail

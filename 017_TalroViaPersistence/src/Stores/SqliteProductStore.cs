@@ -19,7 +19,7 @@ namespace TalroVia.Persistence.Stores;
 /// scaled integers; an empty picture hash is stored as NULL so a picture attach can test for it.
 /// </summary>
 [EditionFeature(Feature.Products)]
-public sealed class SqliteProductStore : IProductStore
+public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWriter
 {
     /// <summary>The product columns in the order <see cref="ReadRow"/> reads and <see cref="Bind"/> binds them.</summary>
     private static readonly string[] Columns =
@@ -190,6 +190,18 @@ public sealed class SqliteProductStore : IProductStore
     {
         ArgumentNullException.ThrowIfNull(product);
         Write(connection => InsertOn(connection, product));
+    }
+
+    /// <summary>Adds the product and its first barcode in one transaction: neither lands without the other.</summary>
+    public void AddWithBarcode(Product product, BarcodeAssignment barcode)
+    {
+        ArgumentNullException.ThrowIfNull(product);
+        ArgumentNullException.ThrowIfNull(barcode);
+        Write(connection =>
+        {
+            InsertOn(connection, product);
+            SqliteBarcodeStore.InsertOn(connection, barcode, stamp.DeviceOrdinal, SecurityRowStamp.ToMicroseconds(stamp.EffectiveUtc));
+        });
     }
 
     /// <inheritdoc />

@@ -73,7 +73,7 @@ public sealed class SqliteConflictSettlement : IConflictSettlementStore
         Guid resolution,
         long at)
     {
-        // An unknown clash is answered as Unexpected without writing anything, so no resolution
+        // An unknown clash is answered as an unknown subject without writing anything, so no resolution
         // row can refer to a missing subject.
         if (!Exists(connection, "SELECT 1 FROM oplog_conflict WHERE uid = ?1;", request.SubjectUid)) {
             return new ConflictSettlementOutcome(SettlementVerdict.UnknownSubject, Open, Open);
@@ -208,7 +208,7 @@ VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8);",
         long at)
     {
         // There is no product-clash table to look up, so an empty uid is the only request refused
-        // as Unexpected before the replay check; a missing product after that is a RequestMismatch
+        // as an unknown subject before the replay check; a missing product after that is not in conflict
         // instead.
         if (request.SubjectUid == Guid.Empty) {
             return new ConflictSettlementOutcome(SettlementVerdict.UnknownSubject, Open, Open);

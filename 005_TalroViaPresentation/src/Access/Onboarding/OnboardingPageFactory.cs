@@ -84,7 +84,7 @@ public sealed class OnboardingPageFactory
                 viewModel => new CountryPageView(viewModel)),
             AccessPage.BusinessProfile => Build(
                 new BusinessProfilePageViewModel(_flow, _localiser, _presets),
-                viewModel => new BusinessProfilePageView(viewModel)),
+                viewModel => new BusinessProfilePageView { DataContext = viewModel }),
             AccessPage.Administrator or AccessPage.AdministratorRestore => Build(
                 new AdministratorPageViewModel(_flow, _localiser),
                 viewModel => new AdministratorPageView(viewModel)),

@@ -253,8 +253,8 @@ public sealed class ChangeGroupViewModel : LocalisedViewModel
 
             // Any guard refusal or missing result shows the unavailable banner, leaves the
             // customer unset, and the panel open with no choices, so CanMove stays false.
-            if (read.Verdict != GuardVerdict.Run ||
-                listing.Verdict != GuardVerdict.Run ||
+            if (read.Verdict != GuardVerdict.Executed ||
+                listing.Verdict != GuardVerdict.Executed ||
                 read.Result is not { } found ||
                 listing.Result is not { } roster)
             {
@@ -343,7 +343,7 @@ public sealed class ChangeGroupViewModel : LocalisedViewModel
 
             switch (outcome.Verdict)
             {
-                case GuardVerdict.Run
+                case GuardVerdict.Executed
                     when outcome.Result is { Verdict: CustomerVerdict.Succeeded }:
                     notifier.Info(choice.GroupUid is null
                         ? localiser.Text(
@@ -363,41 +363,41 @@ public sealed class ChangeGroupViewModel : LocalisedViewModel
                     return true;
 
                 // Unchanged closes the sheet but reports false, since nothing was written.
-                case GuardVerdict.Run
+                case GuardVerdict.Executed
                     when outcome.Result is { Verdict: CustomerVerdict.Unchanged }:
                     // Already on that board; the sheet closes.
                     Close();
                     return false;
 
-                case GuardVerdict.Run
+                case GuardVerdict.Executed
                     when outcome.Result is { Verdict: CustomerVerdict.PriceGroupNotOfferable }:
                     banner = localiser.Text(CustomerGroupsStringKeys.ChangeErrorGroup);
                     return false;
 
-                case GuardVerdict.Run
+                case GuardVerdict.Executed
                     when outcome.Result is { Verdict: CustomerVerdict.UnknownCustomer }:
                     banner = localiser.Text(CustomerGroupsStringKeys.ChangeErrorCustomer);
                     return false;
 
-                case GuardVerdict.Run
+                case GuardVerdict.Executed
                     when outcome.Result is { Verdict: CustomerVerdict.CoordinatorStandingRequired }:
                     banner = localiser.Text(CustomerGroupsStringKeys.ErrorCreditPermission);
                     return false;
 
                 // Any other successful-guard result, including a null result, falls back to the
                 // generic failure banner.
-                case GuardVerdict.Run:
+                case GuardVerdict.Executed:
                     banner = localiser.Text(CustomerGroupsStringKeys.ChangeErrorFailed);
                     return false;
 
-                case GuardVerdict.CoordinatorRequired:
-                case GuardVerdict.BackOfficeRequired:
+                case GuardVerdict.NotCoordinator:
+                case GuardVerdict.LicenceLocked:
                     // The inner default arm can't be reached from the two cases above; it only
                     // keeps the switch expression exhaustive.
                     banner = outcome.Verdict switch
                     {
-                        GuardVerdict.CoordinatorRequired => CoordinatorSentence.For(standing, localiser),
-                        GuardVerdict.BackOfficeRequired =>
+                        GuardVerdict.NotCoordinator => CoordinatorSentence.For(standing, localiser),
+                        GuardVerdict.LicenceLocked =>
                             localiser.Text(TalroVia.Presentation.Localisation.AccessStringKeys.LockedBackOffice),
                         _ => localiser.Text(CustomerGroupsStringKeys.ChangeErrorPermission),
                     };

@@ -123,7 +123,7 @@ public sealed partial class CustomerGroupsView : UserControl, IPageViewLifecycle
         {
             // The save key saves the form wherever focus is. A question about leaving
             // owns the keyboard while it is open.
-            if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.Save, e) && !model.LeaveQuestion.IsOpen)
+            if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageSave, e) && !model.LeaveQuestion.IsOpen)
             {
                 e.Handled = true;
                 _ = model.SaveEditorAsync();
@@ -156,7 +156,7 @@ public sealed partial class CustomerGroupsView : UserControl, IPageViewLifecycle
 
         if (model.IsListOpen)
         {
-            if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.Find, e))
+            if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageFind, e))
             {
                 e.Handled = true;
                 FindBox.FocusInput();
@@ -226,7 +226,7 @@ public sealed partial class CustomerGroupsView : UserControl, IPageViewLifecycle
     private void OnAddCustomersKeyDown(KeyEventArgs e)
     {
         // Checked before the modifier test because the save binding may carry modifiers.
-        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.Save, e))
+        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageSave, e))
         {
             e.Handled = true;
             model.SaveAddCustomersAsync();

@@ -196,7 +196,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         CreateLeaveQuestion();
         // The page keys reuse the sales commands for find, new and save. Their labels become
         // KeyFind, KeyNew and KeySave.
-        PageKeys = new(localiser, actions: [SalesCommand.FindSale, SalesCommand.NewSale, SalesCommand.SaveSale]);
+        PageKeys = new(localiser, actions: [SalesCommand.PageFind, SalesCommand.NewSale, SalesCommand.PageSave]);
         this.actor = actor;
         this.route = route;
         this.writeOwnership = writeOwnership;
@@ -700,7 +700,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             {
                 return false;
             }
-            if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Allowed ||
+            if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Executed ||
                 outcome.Result is not { } result)
             {
                 addBanner = RefusedText(outcome.Verdict, CustomerGroupsStringKeys.AddErrorPermission);
@@ -796,7 +796,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             {
                 return;
             }
-            if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Allowed ||
+            if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Executed ||
                 outcome.Result is not { Group: not null } page)
             {
                 addReadFailed = true;
@@ -993,9 +993,9 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         SelectionText = ListSelectionText.From(localiser, formatter);
         KeyEscape = localiser.Text(StringKeys.SalesKeyEscape);
         KeyEnter = localiser.Text(StringKeys.SalesKeyEnter);
-        KeySave = PageKeys.Label(SalesCommand.SaveSale);
+        KeySave = PageKeys.Label(SalesCommand.PageSave);
         KeyNew = PageKeys.Label(SalesCommand.NewSale);
-        KeyFind = PageKeys.Label(SalesCommand.FindSale);
+        KeyFind = PageKeys.Label(SalesCommand.PageFind);
         Rebuild();
         RebuildMembers();
         RebuildEditorText();
@@ -1029,7 +1029,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             {
                 return;
             }
-            if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Allowed ||
+            if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Executed ||
                 outcome.Result is not { } page)
             {
                 notice = RefusedText(outcome.Verdict, CustomerGroupsStringKeys.Failed);
@@ -1226,7 +1226,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
                 return;
             }
             standing = currentStanding;
-            if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Allowed ||
+            if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Executed ||
                 outcome.Result is null)
             {
                 Refuse(outcome.Verdict);
@@ -1486,7 +1486,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             }
             // Done and NothingToDo both close the editor; only Done
             // says "Saved".
-            if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Allowed &&
+            if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
                 outcome.Result.Verdict is CustomerVerdict.Done or CustomerVerdict.NothingToDo)
             {
                 var added = outcome.Result.Verdict == CustomerVerdict.Done;
@@ -1543,7 +1543,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         // A refused or empty count read is treated as 0 customers, which opens the confirm
         // question. The service still refuses to archive a group that has active customers, and
         // that refusal is handled in ConfirmArchiveAsync.
-        var customers = outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Allowed
+        var customers = outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed
             ? outcome.Result?.Customers ?? 0
             : 0;
         ShowArchiveDialog(group, customers);
@@ -1579,7 +1579,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
 
             // Customers were added since the question opened, so the
             // dialog is shown again as a refusal.
-            if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Allowed &&
+            if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
                 outcome.Result.Verdict == CustomerVerdict.GroupHasActiveCustomers)
             {
                 var later = await Task.Run(() => viewMembers.InvokeAsync(
@@ -1591,7 +1591,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
                 return;
             }
 
-            if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Allowed &&
+            if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
                 outcome.Result.Verdict is CustomerVerdict.Done or CustomerVerdict.NothingToDo)
             {
                 notifier.Info(localiser.Text(CustomerGroupsStringKeys.ArchivedToast, Args(("name", group.Name))));
@@ -1672,7 +1672,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             {
                 return;
             }
-            if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Allowed &&
+            if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
                 outcome.Result.Verdict is CustomerVerdict.Done or CustomerVerdict.NothingToDo)
             {
                 notifier.Info(localiser.Text(CustomerGroupsStringKeys.RestoredToast, Args(("name", group.Name))));
@@ -1680,7 +1680,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
                 return;
             }
 
-            notifier.Warning(outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Allowed &&
+            notifier.Warning(outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
                              outcome.Result.Verdict == CustomerVerdict.DuplicateName
                 ? localiser.Text(CustomerGroupsStringKeys.ErrorDuplicate, Args(("name", group.Name)))
                 : RefusedText(outcome.Verdict, CustomerGroupsStringKeys.ActionFailed));
@@ -1719,7 +1719,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
 
     private void ShowSaveRefusal(Application.Security.GuardedOutcome<CustomerOutcome> outcome, string name)
     {
-        if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Allowed)
+        if (outcome.Verdict != global::TalroVia.Application.Security.GuardVerdict.Executed)
         {
             editorBanner = RefusedText(outcome.Verdict, CustomerGroupsStringKeys.ErrorPermission);
             return;
@@ -1751,18 +1751,18 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
     /// reported the same way everywhere.</summary>
     private string RefusedText(global::TalroVia.Application.Security.GuardVerdict verdict, ResourceKey otherwise) => verdict switch
     {
-        global::TalroVia.Application.Security.GuardVerdict.CoordinatorRequired => CoordinatorSentence.For(standing, localiser),
-        global::TalroVia.Application.Security.GuardVerdict.Locked => localiser.Text(AccessStringKeys.LockedBackOffice),
+        global::TalroVia.Application.Security.GuardVerdict.NotCoordinator => CoordinatorSentence.For(standing, localiser),
+        global::TalroVia.Application.Security.GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => localiser.Text(otherwise),
     };
 
     /// <summary>Empties the list and says why it cannot be shown.</summary>
-    private void Refuse(global::TalroVia.Application.Security.GuardVerdict verdict = global::TalroVia.Application.Security.GuardVerdict.PermissionRequired)
+    private void Refuse(global::TalroVia.Application.Security.GuardVerdict verdict = global::TalroVia.Application.Security.GuardVerdict.PermissionDenied)
     {
         summaries = Array.Empty<CustomerGroupSummary>();
         // Only a locked back office gets its own sentence. Every other refusal shows the general
         // text.
-        refusal = verdict == global::TalroVia.Application.Security.GuardVerdict.Locked
+        refusal = verdict == global::TalroVia.Application.Security.GuardVerdict.LicenceLocked
             ? localiser.Text(AccessStringKeys.LockedBackOffice)
             : localiser.Text(CustomerGroupsStringKeys.Refused);
         Rebuild();

@@ -60,7 +60,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             // ConfigureAwait(true) brings the rest back to the page's thread, which the fields and
             // the bound collections below need.
             GuardedOutcome<ProductImportOutcome> outcome = await Task.Run(() => svc.CheckAsync(Request(input, who, create, progress), who)).ConfigureAwait(true);
-            if (outcome.Verdict != GuardVerdict.Completed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 message = VerdictMessage(outcome.Verdict);
             }

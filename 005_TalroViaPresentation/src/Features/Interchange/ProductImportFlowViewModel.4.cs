@@ -300,7 +300,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             TimeSpan elapsed = Stopwatch.GetElapsedTime(began);
             // Picture launch notes receive the import outcome only when the guard said Done; in
             // every other case they are told there is nothing.
-            NotePictureLaunch(outcome.Verdict == GuardVerdict.Done ? outcome.Result : null);
+            NotePictureLaunch(outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null);
 
             // A started picture run learns how many products the import created.
             ProductImportOutcome? places = outcome.Result;
@@ -436,7 +436,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         outcomeResult = null;
         // Plan and selection come from the written outcome when there is one. Otherwise they fall
         // back to the check data, so the downloads still describe what was attempted.
-        ProductImportOutcome? places = outcome.Verdict == GuardVerdict.Done ? outcome.Result : null;
+        ProductImportOutcome? places = outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
         lastPlan = places?.Plan ?? checkData?.Plan;
         lastSelection = places?.Selection ?? checkData?.Selections[mode];
         lastMode = mode;
@@ -484,15 +484,15 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
                 ProductImportVerdict.Refused => RefusalMessage(places.Plan),
                 _ => outcome.Verdict switch
                 {
-                    GuardVerdict.NotPermitted => Text(SetupImportStringKeys.FailNotPermitted),
-                    GuardVerdict.Locked => Text(SetupImportStringKeys.FailLocked),
+                    GuardVerdict.PermissionDenied => Text(SetupImportStringKeys.FailNotPermitted),
+                    GuardVerdict.LicenceLocked => Text(SetupImportStringKeys.FailLocked),
                     _ => Text(SetupImportStringKeys.FailGeneric)
                 }
             };
             // Check again is offered unless the route awaits approval, the operator lacks permission, or the
             // work is locked.
             outcomeNeedsCheck = places?.Verdict != ProductImportVerdict.RouteChanged
-                && outcome.Verdict is not GuardVerdict.NotPermitted and not GuardVerdict.Locked;
+                && outcome.Verdict is not GuardVerdict.PermissionDenied and not GuardVerdict.LicenceLocked;
         }
 
         hasOutcome = true;

@@ -124,8 +124,6 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 
 	const int ExampleVariants = 3;
 
-	const int ExampleLength = 30;
-
 	/// <summary>The example shown for each column of the file, the distinct values read down the first lines joined with a middle dot – <c>null</c> where no cell in the inspected lines has a word.</summary>
 	static string[] ExamplesOf(TabularSheet source, int width)
 	{
@@ -331,7 +329,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 				}
 				return summarise(who, rows, exclude, CancellationToken.None);
 			}).ConfigureAwait(true);
-			if (outcome.Verdict != GuardVerdict.Done) message = VerdictMessage(outcome.Verdict);
+			if (outcome.Verdict != GuardVerdict.Executed) message = VerdictMessage(outcome.Verdict);
 			else if (outcome.Result is { IsUsable: true } done) found = done;
 			else message = Text(SetupImportStringKeys.CheckRefused);
 		}

@@ -380,7 +380,7 @@ public sealed partial class ProductImportFlowViewModel
             // The summary runs off the UI thread. ConfigureAwait(true) returns to the UI thread,
             // because the fields and notifications after it belong to the view.
             GuardedOutcome<ImportFileSummary> guarded = await Task.Run(() => summarise(who, rows, null, CancellationToken.None)).ConfigureAwait(true);
-            if (guarded.Verdict != GuardVerdict.Allowed)
+            if (guarded.Verdict != GuardVerdict.Executed)
             {
                 message = VerdictMessage(guarded.Verdict);
             }
@@ -426,8 +426,8 @@ public sealed partial class ProductImportFlowViewModel
 
     private string VerdictMessage(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.Unauthenticated => Text(SetupImportStringKeys.FailNotPermitted),
-        GuardVerdict.Locked => Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.PermissionDenied => Text(SetupImportStringKeys.FailNotPermitted),
+        GuardVerdict.LicenceLocked => Text(AccessStringKeys.LockedBackOffice),
         _ => Text(SetupImportStringKeys.CheckRefused),
     };
 

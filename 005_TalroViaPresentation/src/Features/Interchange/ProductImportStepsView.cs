@@ -5,7 +5,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Features.Interchange;
-[EditionFeature(Feature.CatalogInterchange)]
 public sealed partial class ProductImportStepsView : UserControl
 {
     private static Grid BuildPreviewLegend()

@@ -55,9 +55,9 @@ public sealed class BarcodeLabelsPageViewModel
             localiser,
             "labels",
             [
-                SalesCommand.KeyboardHelp,
+                SalesCommand.ShortcutGuide,
                 SalesCommand.DraftAction,
-                SalesCommand.ReprintLast,
+                SalesCommand.ReprintLastReceipt,
                 SalesCommand.CloseTransaction,
             ]);
         facts = BarcodeLabelsPrinterFacts.None;

@@ -126,7 +126,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         localiser = services.Localiser;
         formatter = services.Formatter;
         PageKeys = new PageKeys(localiser, "labels",
-            [SalesCommand.Search, SalesCommand.ClearList, SalesCommand.PrintLabels, SalesCommand.PreviewLabels]);
+            [SalesCommand.PageFind, SalesCommand.LabelsClearList, SalesCommand.PagePrint, SalesCommand.PreviewLabels]);
         packs = LabelStocks.Packs
             .Select(pack => new BarcodeLabelsPackChoice(pack, string.Empty, string.Empty))
             .ToList();

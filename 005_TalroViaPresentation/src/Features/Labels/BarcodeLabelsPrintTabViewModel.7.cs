@@ -55,8 +55,8 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     public string PageName => T(IsPreCut ? BarcodeLabelsPrintStringKeys.PageName : BarcodeLabelsPrintStringKeys.PageNamePlain);
     public string PreviewFailed => T(BarcodeLabelsPrintStringKeys.PreviewFailed);
     public string TestOneLabel => T(BarcodeLabelsPrintStringKeys.TestOne);
-    public string TestKey => PageKeys.Label(SalesCommand.DesignLabelsTest);
-    public string PrintKey => PageKeys.Label(SalesCommand.DesignLabelsPrint);
+    public string TestKey => PageKeys.Label(SalesCommand.LabelsTestPrint);
+    public string PrintKey => PageKeys.Label(SalesCommand.PagePrint);
     public string EscapeKey => T(BarcodeLabelsPrintStringKeys.KeyEsc);
     public string DialogTitle => T(BarcodeLabelsPrintStringKeys.DialogTitle);
     public string CancelLabel => T(BarcodeLabelsPrintStringKeys.Cancel);

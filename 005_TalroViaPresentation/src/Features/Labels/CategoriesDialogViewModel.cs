@@ -386,7 +386,7 @@ public sealed class CategoriesDialogViewModel : LocalisedViewModel
 
                 // A guard refusal and a design refusal are told apart so each gets its own
                 // sentence; either one stops the run, leaving earlier writes in place.
-                if (outcome.Verdict is not GuardVerdict.Accepted)
+                if (outcome.Verdict is not GuardVerdict.Executed)
                 {
                     Say(DesignsRefusals.Of(words, outcome.Verdict));
                     return false;

@@ -12,14 +12,8 @@ using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Features.Labels;
 
-[EditionFeature(Feature.BarcodePrinting)]
 public sealed partial class DesignEditorView : UserControl
 {
-    public DesignEditorView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one hint row bound to the row's data context, which must expose Message, IsTip,
     /// IsWarning and IsInfo. All three icons share column 0, so the row shows at most one icon when

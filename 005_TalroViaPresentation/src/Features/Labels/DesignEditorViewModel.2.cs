@@ -718,7 +718,7 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
             var outcome = await services.SaveDesign(candidate).ConfigureAwait(true);
             // The permission verdict is checked first; only an approved call has a design result
             // to read.
-            if (outcome.Verdict is not GuardVerdict.Approved)
+            if (outcome.Verdict is not GuardVerdict.Executed)
             {
                 Say(DesignsRefusals.Of(words, outcome.Verdict));
                 return false;

@@ -9,7 +9,7 @@ namespace TalroVia.Presentation.Features.Labels;
 
 // Designs list grid. Routes tile menu actions to the page view model.
 [EditionFeature(Feature.LabelDesigner)]
-public sealed class DesignsListView : UserControl
+public sealed partial class DesignsListView : UserControl
 {
     /// <summary>
     /// Null until a DesignsPageViewModel is set as DataContext; every handler then does nothing.

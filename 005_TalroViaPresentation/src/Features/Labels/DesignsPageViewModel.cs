@@ -478,7 +478,7 @@ public sealed partial class DesignsPageViewModel : LocalisedViewModel
 
         var outcome = await services.SaveStock(stored with { IsActive = false }).ConfigureAwait(true);
         CloseDialog();
-        if (outcome.Verdict != GuardVerdict.Performed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Say(DesignsRefusals.Of(words, outcome.Verdict), InlineNoticeTone.Danger);
             return;
@@ -572,7 +572,7 @@ public sealed partial class DesignsPageViewModel : LocalisedViewModel
         try
         {
             var outcome = await services.SaveDesign(design with { Name = name }).ConfigureAwait(true);
-            if (outcome.Verdict != GuardVerdict.Performed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 SayRename(DesignsRefusals.Of(words, outcome.Verdict));
                 return;
@@ -972,7 +972,7 @@ public sealed partial class DesignsPageViewModel : LocalisedViewModel
 
     private bool Succeeded(GuardedOutcome<LabelDesignOutcome> outcome, string name)
     {
-        if (outcome.Verdict != GuardVerdict.Performed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Say(DesignsRefusals.Of(words, outcome.Verdict), InlineNoticeTone.Danger);
             return false;
@@ -989,7 +989,7 @@ public sealed partial class DesignsPageViewModel : LocalisedViewModel
 
     private bool SucceededTemplate(GuardedOutcome<LabelTemplateOutcome> outcome)
     {
-        if (outcome.Verdict != GuardVerdict.Performed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Say(DesignsRefusals.Of(words, outcome.Verdict), InlineNoticeTone.Danger);
             return false;

@@ -19,9 +19,9 @@ public static class DesignsRefusals
         // callers check success before calling.
         return verdict switch
         {
-            GuardVerdict.RefusedPermission => words.Text(BarcodeLabelsDesignsStringKeys.RefusedPermission),
-            GuardVerdict.RefusedCoordinator => words.Text(BarcodeLabelsDesignsStringKeys.RefusedCoordinator),
-            GuardVerdict.RefusedLicence => words.Text(BarcodeLabelsDesignsStringKeys.RefusedLicence),
+            GuardVerdict.PermissionDenied => words.Text(BarcodeLabelsDesignsStringKeys.RefusedPermission),
+            GuardVerdict.NotCoordinator => words.Text(BarcodeLabelsDesignsStringKeys.RefusedCoordinator),
+            GuardVerdict.LicenceLocked => words.Text(BarcodeLabelsDesignsStringKeys.RefusedLicence),
             _ => words.Text(BarcodeLabelsDesignsStringKeys.RefusedFailed),
         };
     }

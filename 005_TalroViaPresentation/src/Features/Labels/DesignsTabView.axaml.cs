@@ -73,7 +73,7 @@ public sealed partial class DesignsTabView : UserControl
             case DesignsMode.Paper:
             case DesignsMode.Format:
                 // On Paper and Format, the print key moves forward instead of printing.
-                if (Keys.Matches(SalesCommand.Print, e))
+                if (Keys.Matches(SalesCommand.PagePrint, e))
                 {
                     e.Handled = true;
                     // Fire and forget: the key is marked handled before the step finishes.
@@ -86,7 +86,7 @@ public sealed partial class DesignsTabView : UserControl
                 }
                 break;
             case DesignsMode.Editor:
-                if (Keys.Matches(SalesCommand.Save, e))
+                if (Keys.Matches(SalesCommand.PageSave, e))
                 {
                     e.Handled = true;
                     _ = model.SaveEditorAsync();

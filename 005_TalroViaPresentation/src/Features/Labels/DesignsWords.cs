@@ -37,12 +37,12 @@ public sealed class DesignsWords
         Keys = new PageKeys(
             localiser,
             "labels",
-            SalesCommand.Find,
-            SalesCommand.New,
-            SalesCommand.Save,
+            SalesCommand.PageFind,
+            SalesCommand.PageNew,
+            SalesCommand.PageSave,
             SalesCommand.Next,
-            SalesCommand.Duplicate,
-            SalesCommand.Rename);
+            SalesCommand.LabelsDuplicate,
+            SalesCommand.LabelsRename);
     }
 
     public PageKeys Keys { get; }
@@ -72,11 +72,11 @@ public sealed class DesignsWords
 
     public string KeyDelete => localiser.Text(StringKeys.SalesKeyDelete);
 
-    public string KeySave => Keys.Label(SalesCommand.Save);
+    public string KeySave => Keys.Label(SalesCommand.PageSave);
 
-    public string KeyNew => Keys.Label(SalesCommand.New);
+    public string KeyNew => Keys.Label(SalesCommand.PageNew);
 
-    public string KeyFind => Keys.Label(SalesCommand.Find);
+    public string KeyFind => Keys.Label(SalesCommand.PageFind);
 
     public string KeyNext => Keys.Label(SalesCommand.Next);
 
@@ -87,9 +87,9 @@ public sealed class DesignsWords
     /// </summary>
     public string KeyBack => Chord(localiser.Text(StringKeys.SalesKeyAlt), "←");
 
-    public string KeyDuplicate => Keys.Label(SalesCommand.Duplicate);
+    public string KeyDuplicate => Keys.Label(SalesCommand.LabelsDuplicate);
 
-    public string KeyRename => Keys.Label(SalesCommand.Rename);
+    public string KeyRename => Keys.Label(SalesCommand.LabelsRename);
 
     /// <summary>
     /// Parts are joined with the localised separator word, not with Separator, so a chord reads the

@@ -1915,9 +1915,9 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
                 cancellationToken).ConfigureAwait(true);
             // A guard refusal closes the box; a locked back office gets its own sentence rather
             // than the general refusal.
-            if (guarded.Verdict != GuardVerdict.Allowed)
+            if (guarded.Verdict != GuardVerdict.Executed)
             {
-                CloseSettle(guarded.Verdict == GuardVerdict.Locked
+                CloseSettle(guarded.Verdict == GuardVerdict.LicenceLocked
                     ? Localiser.Text(AccessStringKeys.LockedBackOffice)
                     : Words["SettleRefused"], InlineNoticeTone.Warning);
                 return;

@@ -147,12 +147,12 @@ public sealed partial class PriceListsPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.FocusSearch, e))
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e))
         {
             e.Handled = true;
             Search.FocusInput();
         }
-        else if (model.PageKeys.Matches(SalesCommand.SaveValue, e) && model.HasPending)
+        else if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.HasPending)
         {
             e.Handled = true;
             Observe(model.SaveAsync());

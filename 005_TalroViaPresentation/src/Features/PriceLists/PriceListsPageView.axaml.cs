@@ -141,7 +141,7 @@ public sealed partial class PriceListsPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.FocusSearch, e))
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e))
         {
             e.Handled = true;
             Search.FocusInput();
@@ -150,7 +150,7 @@ public sealed partial class PriceListsPageView : UserControl
 
         // Save is left unhandled when nothing is pending, so the key can still reach other
         // handlers.
-        if (model.PageKeys.Matches(SalesCommand.Save, e) && model.HasPending)
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.HasPending)
         {
             e.Handled = true;
             Observe(model.SaveAsync(CancellationToken.None));

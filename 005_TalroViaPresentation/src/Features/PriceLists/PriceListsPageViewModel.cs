@@ -86,7 +86,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
         this.writeOwnership = writeOwnership;
         // Only the two that change what is on the page get a letter; find is what every page
         // answers and back is Escape's own — neither is worth a badge on a screen this busy.
-        PageKeys = new PageKeys(localiser, null, new SalesCommand[] { SalesCommand.Find, SalesCommand.Save });
+        PageKeys = new PageKeys(localiser, null, new SalesCommand[] { SalesCommand.PageFind, SalesCommand.PageSave });
         Resolve();
     }
 
@@ -324,7 +324,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
         try {
             var who = actor();
             if (who is null) {
-                Refuse(GuardVerdict.Unauthenticated);
+                Refuse(GuardVerdict.PermissionDenied);
                 return;
             }
 
@@ -356,7 +356,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
                 Resolve();
             }
 
-            if (outcome is not { Verdict: GuardVerdict.Allowed, Result: { } rows }) {
+            if (outcome is not { Verdict: GuardVerdict.Executed, Result: { } rows }) {
                 Refuse(outcome.Verdict);
                 return;
             }
@@ -488,7 +488,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
         try {
             var who = actor();
             if (who is null) {
-                Refuse(GuardVerdict.Unauthenticated);
+                Refuse(GuardVerdict.PermissionDenied);
                 return;
             }
 
@@ -506,7 +506,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
                 return;
             }
 
-            if (outcome is not { Verdict: GuardVerdict.Allowed, Result: { } page }) {
+            if (outcome is not { Verdict: GuardVerdict.Executed, Result: { } page }) {
                 gridRefusal = RefusedText(outcome.Verdict, PriceListsStringKeys.Failed);
                 gridPage = null;
                 Rows.Clear();
@@ -657,7 +657,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
 
                 // A refusal of the whole request stops before any clear is sent, so nothing from
                 // this save is half-applied on the client side.
-                if (outcome is not { Verdict: GuardVerdict.Allowed, Result: { } done }) {
+                if (outcome is not { Verdict: GuardVerdict.Executed, Result: { } done }) {
                     return Stop(RefusedText(outcome.Verdict, PriceListsStringKeys.Refused));
                 }
 
@@ -692,7 +692,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
                     () => pricing.ClearGroupPrice.InvokeAsync(who, new ClearGroupPriceRequest(group.GroupUid, edit.ProductUid), cancellationToken), cancellationToken).ConfigureAwait(true);
                 // A failed clear is counted and the loop carries on; it stays pending so the next
                 // save tries it again.
-                if (outcome is { Verdict: GuardVerdict.Allowed, Result: { } result }
+                if (outcome is { Verdict: GuardVerdict.Executed, Result: { } result }
                     && result.Verdict is GroupPriceVerdict.Allowed or GroupPriceVerdict.Unchanged) {
                     done = result;
                     saved += done.Changed;
@@ -782,8 +782,8 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
             ["bar_discard"] = localiser.Text(PriceListsStringKeys.BarDiscard),
             ["bar_save"] = localiser.Text(PriceListsStringKeys.BarSave),
             ["key_escape"] = localiser.Text(PriceListsStringKeys.KeyEscape),
-            ["key_save"] = PageKeys.Label(SalesCommand.Save),
-            ["key_find"] = PageKeys.Label(SalesCommand.Find),
+            ["key_save"] = PageKeys.Label(SalesCommand.PageSave),
+            ["key_find"] = PageKeys.Label(SalesCommand.PageFind),
             ["leave_title"] = localiser.Text(PriceListsStringKeys.LeaveTitle),
             ["leave_keep"] = localiser.Text(PriceListsStringKeys.LeaveKeep),
             ["leave_discard"] = localiser.Text(PriceListsStringKeys.LeaveDiscard),
@@ -841,9 +841,9 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
     private Dictionary<string, string> Amount(string name, decimal amount) => Args((name, formatter.AmountPlain(Money.FromDecimal(amount, formatter.Profile.Currency))));
 
     private string RefusedText(GuardVerdict verdict, ResourceKey otherwise) => verdict switch {
-        GuardVerdict.NetworkRefused => CoordinatorSentence.For(standing, localiser),
-        GuardVerdict.AuthenticationRequired => localiser.Text(AccessStringKeys.LockedBackOffice),
-        GuardVerdict.Unauthenticated => localiser.Text(PriceListsStringKeys.Refused),
+        GuardVerdict.NotCoordinator => CoordinatorSentence.For(standing, localiser),
+        GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.PermissionDenied => localiser.Text(PriceListsStringKeys.Refused),
         _ => localiser.Text(otherwise),
     };
 

@@ -30,7 +30,7 @@ public sealed partial class PrintPriceListsView : UserControl
 
         // Setting Handled in the tunnel phase keeps the print shortcut from reaching the focused
         // field; it is acted on only while CanCreate holds.
-        if (model.PageKeys.Matches(Application.Sales.SalesCommand.Print, e) && model.CanCreate)
+        if (model.PageKeys.Matches(Application.Sales.SalesCommand.PagePrint, e) && model.CanCreate)
         {
             e.Handled = true;
             Observe(model.CreateAsync()); // same command as the button

@@ -217,7 +217,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
         this.now = now;
         this.ownership = ownership;
         this.picking = picking;
-        PageKeys = new PageKeys(localiser, null, SalesCommand.PrintPriceList);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PagePrint);
         Resolve();
     }
 
@@ -615,7 +615,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
             var groups = await Task.Run(() => readGroups(who, cancellationToken), cancellationToken)
                 .ConfigureAwait(true);
 
-            if (groups.Verdict == GuardVerdict.Allowed && groups.Result is { } summaries)
+            if (groups.Verdict == GuardVerdict.Executed && groups.Result is { } summaries)
             {
                 // Archived groups get no tile.
                 foreach (var group in summaries.Where(group => !group.IsArchived))
@@ -722,7 +722,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
         ticked.Clear();
         Categories.Clear();
 
-        if (answer.Verdict != GuardVerdict.Allowed || answer.Result is not { } tree)
+        if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } tree)
         {
             return;
         }
@@ -790,7 +790,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
             Brands.Add(new PriceListBrandOption(null, Localiser.Text(PrintPriceListsStringKeys.AnyBrand)));
         }
 
-        if (answer.Verdict == GuardVerdict.Allowed && answer.Result is { } page)
+        if (answer.Verdict == GuardVerdict.Executed && answer.Result is { } page)
         {
             foreach (var row in page.Rows)
             {
@@ -980,7 +980,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
 
         busy = false;
 
-        if (guarded.Verdict != GuardVerdict.Allowed || guarded.Result is null)
+        if (guarded.Verdict != GuardVerdict.Executed || guarded.Result is null)
         {
             outcome = null;
             refusal = RefusalFor(guarded.Verdict);
@@ -1067,7 +1067,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
             busy = false;
         }
 
-        if (guarded.Verdict != GuardVerdict.Allowed || guarded.Result is null)
+        if (guarded.Verdict != GuardVerdict.Executed || guarded.Result is null)
         {
             refusal = RefusalFor(guarded.Verdict);
             Refresh();
@@ -1404,7 +1404,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
         PreviousLabel = Localiser.Text(PrintPriceListsStringKeys.PreviewPrevious);
         NextLabel = Localiser.Text(PrintPriceListsStringKeys.PreviewNext);
         CreateLabel = Localiser.Text(PrintPriceListsStringKeys.Create);
-        CreateKey = PageKeys.Label(SalesCommand.PrintPriceList);
+        CreateKey = PageKeys.Label(SalesCommand.PagePrint);
         LeaveOutLabel = Localiser.Text(PrintPriceListsStringKeys.LeaveOut);
         NotPermittedText = Localiser.Text(PrintPriceListsStringKeys.NotPermitted);
         ChooseTitle = Localiser.Text(PrintPriceListsStringKeys.ChooseTitle);
@@ -1575,10 +1575,10 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
     /// </summary>
     private string RefusalFor(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.LockedReadOnly => CoordinatorSentence.For(
+        GuardVerdict.NotCoordinator => CoordinatorSentence.For(
             ownership?.Read() ?? CoordinatorStanding.Solo,
             Localiser),
-        GuardVerdict.LockedOut => Localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.LicenceLocked => Localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => Localiser.Text(PrintPriceListsStringKeys.NotPermitted),
     };
 

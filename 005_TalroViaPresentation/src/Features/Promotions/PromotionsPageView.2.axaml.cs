@@ -138,12 +138,12 @@ public sealed partial class PromotionsPageView : UserControl
         if (model.IsList)
         {
             // The new gesture starts a promotion; the search gesture moves to the search field.
-            if (model.PageKeys.Matches(SalesCommand.PromotionNew, e) && model.CanStartNew)
+            if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model.CanStartNew)
             {
                 e.Handled = true;
                 model.StartNew();
             }
-            else if (model.PageKeys.Matches(SalesCommand.PromotionFocusSearch, e))
+            else if (model.PageKeys.Matches(SalesCommand.PageFind, e))
             {
                 e.Handled = true;
                 Search.FocusInput();
@@ -171,7 +171,7 @@ public sealed partial class PromotionsPageView : UserControl
 
         // In the flow, the search gesture focuses the product finder, and only while the products
         // step is shown.
-        if (model.PageKeys.Matches(SalesCommand.PromotionFocusSearch, e) && model.ShowProducts)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model.ShowProducts)
         {
             e.Handled = true;
             FinderBox.FocusInput();

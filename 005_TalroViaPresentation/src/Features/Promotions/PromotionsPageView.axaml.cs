@@ -138,7 +138,7 @@ public sealed partial class PromotionsPageView : UserControl
                 e.Handled = true;
                 model.StartNew();
             }
-            else if (model.PageKeys.Matches(SalesCommand.FocusSearch, e))
+            else if (model.PageKeys.Matches(SalesCommand.PageFind, e))
             {
                 e.Handled = true;
                 Search.FocusInput();
@@ -148,7 +148,7 @@ public sealed partial class PromotionsPageView : UserControl
 
         if (model.IsDetail)
         {
-            if (model.PageKeys.Matches(SalesCommand.PrintLabels, e) && model.CanPrintLabels)
+            if (model.PageKeys.Matches(SalesCommand.PagePrint, e) && model.CanPrintLabels)
             {
                 e.Handled = true;
                 model.PrintLabels();
@@ -162,7 +162,7 @@ public sealed partial class PromotionsPageView : UserControl
         }
 
         // The search key focuses the products step's find box.
-        if (model.PageKeys.Matches(SalesCommand.FocusSearch, e) && model.ShowProducts)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model.ShowProducts)
         {
             e.Handled = true;
             FinderBox.FocusInput();

@@ -98,11 +98,11 @@ public sealed partial class PromotionsPageViewModel
         scanFilter = new ScanEntryFilter(scanInput ?? new ScanInputSettings(), null);
         PageKeys = new PageKeys(localiser, null,
         [
-            SalesCommand.PromotionsFind,
-            SalesCommand.PromotionsNew,
-            SalesCommand.PromotionsSave,
+            SalesCommand.PageFind,
+            SalesCommand.PageNew,
+            SalesCommand.PageSave,
             SalesCommand.PromotionsNext,
-            SalesCommand.PromotionsPrint
+            SalesCommand.PagePrint
         ]);
         Wizard = new WizardHostViewModel(localiser,
         [
@@ -319,11 +319,11 @@ public sealed partial class PromotionsPageViewModel
             ["detail_status"] = localiser.Text(PromotionsStringKeys.DetailStatus),
             ["dialog_name"] = localiser.Text(PromotionsStringKeys.DialogName),
 
-            ["key_find"] = PageKeys.Label(SalesCommand.PromotionsFind),
-            ["key_new"] = PageKeys.Label(SalesCommand.PromotionsNew),
-            ["key_save"] = PageKeys.Label(SalesCommand.PromotionsSave),
+            ["key_find"] = PageKeys.Label(SalesCommand.PageFind),
+            ["key_new"] = PageKeys.Label(SalesCommand.PageNew),
+            ["key_save"] = PageKeys.Label(SalesCommand.PageSave),
             ["key_next"] = PageKeys.Label(SalesCommand.PromotionsNext),
-            ["key_print"] = PageKeys.Label(SalesCommand.PromotionsPrint)
+            ["key_print"] = PageKeys.Label(SalesCommand.PagePrint)
         };
 
         TableChrome = TableChromeText.From(localiser, formatter);
@@ -386,14 +386,14 @@ public sealed partial class PromotionsPageViewModel
     /// <summary>Maps a refusal to the sentence it earns on this page.</summary>
     private string RefusedText(GuardVerdict verdict, ResourceKey otherwise) => verdict switch
     {
-        GuardVerdict.NotBackOffice => CoordinatorSentence.For(standing, localiser),
-        GuardVerdict.Locked => localiser.Text(AccessStringKeys.LockedBackOffice),
-        GuardVerdict.NotPermitted => localiser.Text(PromotionsStringKeys.Refused),
+        GuardVerdict.NotCoordinator => CoordinatorSentence.For(standing, localiser),
+        GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.PermissionDenied => localiser.Text(PromotionsStringKeys.Refused),
         _ => localiser.Text(otherwise)
     };
 
     /// <summary>Refuses the list when nobody is signed in.</summary>
-    private void RefuseNobody() => Refuse(GuardVerdict.NotPermitted);
+    private void RefuseNobody() => Refuse(GuardVerdict.PermissionDenied);
 
     internal static void Observe(Task running) => ViewTasks.Observe(running);
 }
@@ -487,7 +487,7 @@ public sealed partial class PromotionsPageViewModel
                 IReadOnlyList<PromotionProductRow> products = [];
                 // Products are read only for a granted campaign that holds some; every other case
                 // paints an empty breakdown.
-                if (fetched.Verdict == GuardVerdict.Granted
+                if (fetched.Verdict == GuardVerdict.Executed
                     && fetched.Result is { ProductUids.Count: > 0 } campaign)
                 {
                     // The products are described under this campaign's own days, uid and device
@@ -509,7 +509,7 @@ public sealed partial class PromotionsPageViewModel
             detailUid = uid;
             // A refusal and a missing campaign both land on the detail page with a sentence,
             // instead of throwing.
-            if (answer.Verdict != GuardVerdict.Granted)
+            if (answer.Verdict != GuardVerdict.Executed)
             {
                 detail = null;
                 DetailGone = RefusedText(answer.Verdict, PromotionsStringKeys.Failed);
@@ -609,7 +609,7 @@ public sealed partial class PromotionsPageViewModel
             var answer = await Task.Run(() => promotions.Save.InvokeAsync(who,
                 SavePromotionRequest.StopOf(uid), default)).ConfigureAwait(true);
             if (disposed) return;
-            if (answer.Verdict != GuardVerdict.Granted || answer.Result is not { } outcome)
+            if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } outcome)
             {
                 notifier.Warning(RefusedText(answer.Verdict, PromotionsStringKeys.Failed));
                 return;
@@ -867,7 +867,7 @@ public sealed partial class PromotionsPageViewModel
             var answer = await Task.Run(() => promotions.Duplicate.InvokeAsync(who, sourceUid, cancellationToken),
                 cancellationToken).ConfigureAwait(true);
             if (disposed) return;
-            if (answer.Verdict != GuardVerdict.Granted)
+            if (answer.Verdict != GuardVerdict.Executed)
             {
                 notifier.Warning(RefusedText(answer.Verdict, PromotionsStringKeys.Failed));
                 return;
@@ -1227,7 +1227,7 @@ public sealed partial class PromotionsPageViewModel
                 cancellationToken).ConfigureAwait(true);
             // A page disposed during the save shows no toast and takes no further step.
             if (disposed) return;
-            if (answer.Verdict != GuardVerdict.Granted || answer.Result is not { } outcome)
+            if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } outcome)
             {
                 notifier.Warning(RefusedText(answer.Verdict, PromotionsStringKeys.Failed));
                 return;
@@ -1474,7 +1474,7 @@ public sealed partial class PromotionsPageViewModel
                 ApplyNames(names);
                 namesStale = false;
             }
-            if (answer.Verdict != GuardVerdict.Granted || answer.Result is not { } page)
+            if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } page)
             {
                 Refuse(answer.Verdict);
                 return;
@@ -1881,7 +1881,7 @@ public sealed partial class PromotionsPageViewModel
             // Not cancelled by token; the ticket is what keeps an outdated page from landing.
             var answer = await Task.Run(() => promotions.Find.InvokeAsync(who, query, default)).ConfigureAwait(true);
             if (disposed || mine != finderVersion) return;
-            if (answer.Verdict != GuardVerdict.Granted || answer.Result is not { } page)
+            if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } page)
             {
                 foundPage = null;
                 foundRows.Clear();
@@ -1943,7 +1943,7 @@ public sealed partial class PromotionsPageViewModel
             if (disposed) return;
             // Only an exact single match is added. No match, or several, counts as unresolved and
             // the text stays for the operator.
-            if (answer.Verdict == GuardVerdict.Granted && answer.Result is { Count: 1 } rows)
+            if (answer.Verdict == GuardVerdict.Executed && answer.Result is { Count: 1 } rows)
             {
                 AddRows(rows);
                 finderText = string.Empty;
@@ -2012,7 +2012,7 @@ public sealed partial class PromotionsPageViewModel
                 new PromotionFinderAsk(PromotionFinderAskKind.Query, query, query.Window, null, string.Empty),
                 default)).ConfigureAwait(true);
             if (disposed) return;
-            if (answer.Verdict != GuardVerdict.Granted || answer.Result is not { } rows)
+            if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } rows)
             {
                 notifier.Warning(RefusedText(answer.Verdict, PromotionsStringKeys.Failed));
                 return;
@@ -2342,7 +2342,7 @@ public sealed partial class PromotionsPageViewModel
                 new PromotionFinderAsk(PromotionFinderAskKind.Named, null, window, uids, string.Empty), cancellationToken),
                 cancellationToken).ConfigureAwait(true);
             // A refused read keeps what is held; only a granted read may drop products.
-            if (disposed || answer.Verdict != GuardVerdict.Granted || answer.Result is not { } rows) return;
+            if (disposed || answer.Verdict != GuardVerdict.Executed || answer.Result is not { } rows) return;
 
             var found = rows.Select(row => row.ProductUid).ToHashSet();
             // Held products missing from the answer no longer exist and are dropped from both the

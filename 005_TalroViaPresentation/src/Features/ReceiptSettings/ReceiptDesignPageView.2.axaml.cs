@@ -11,22 +11,8 @@ namespace TalroVia.Presentation.Features.ReceiptSettings;
 /// (tick to show it on the paper), and the row's button opens the block's own settings — all
 /// next to a live preview.
 /// </summary>
-[EditionFeature(Feature.CustomReceipts)]
 public sealed partial class ReceiptDesignPageView : UserControl
 {
-    public ReceiptDesignPageView() => InitializeComponent();
-
-    // Opens the row's content dialog from double-click.
-    private void OnRowDoubleClick(object? sender, TappedEventArgs e)
-    {
-        Open(sender);
-        // Marked handled so the double-click stops at this row.
-        e.Handled = true;
-    }
-
-    // The row's button → the block's settings.
-    private async void OnRowClick(object? sender, RoutedEventArgs e) => await Open(sender);
-
     // Moves the block up/down the live preview (and the emitted paper).
     private void OnMoveUp(object? sender, RoutedEventArgs e)
     {

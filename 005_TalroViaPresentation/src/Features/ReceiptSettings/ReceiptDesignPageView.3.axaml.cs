@@ -14,14 +14,8 @@ namespace TalroVia.Presentation.Features.ReceiptSettings;
 /// The visual receipt designer — the preview is a faithful emulation of the receipt paper,
 /// not sample rows in a table.
 /// </summary>
-[EditionFeature(Feature.Pos)]
 public sealed partial class ReceiptDesignPageView : UserControl
 {
-    public ReceiptDesignPageView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one preview row that holds both a text host and an image in the same Panel; the bound
     /// IsText and IsImage flags decide which one shows.

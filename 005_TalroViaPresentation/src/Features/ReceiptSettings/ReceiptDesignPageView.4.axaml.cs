@@ -13,7 +13,6 @@ namespace TalroVia.Presentation.Features.ReceiptSettings
     /// <summary>
     /// The receipt designer page: how the printed sale slip looks.
     /// </summary>
-    [EditionFeature(Feature.Facilities)]
     public sealed partial class ReceiptDesignPageView : UserControl
     {
         private const Symbol RemoveFooterSymbol = (Symbol)112;

@@ -983,7 +983,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
                     new SettingChange(definition.Id, SettingScope.Business, Guid.Empty, value, false),
                     cancellationToken);
                 // A change the store reports as already in place counts as applied, not refused.
-                var ok = outcome.Verdict is GuardVerdict.Proceed
+                var ok = outcome.Verdict is GuardVerdict.Executed
                     && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.Unchanged;
                 if (ok)
                 {

@@ -311,8 +311,8 @@ public sealed class CommissionPageViewModel : LocalisedViewModel, IPayPageSurfac
 
     private string? Refusal<T>(GuardedOutcome<T> outcome) => outcome.Verdict switch
     {
-        GuardVerdict.Allowed => null,
-        GuardVerdict.Locked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.Executed => null,
+        GuardVerdict.LicenceLocked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
         GuardVerdict.NotCoordinator => services.Localiser.Text(PayVerdictStringKeys.NotCoordinator),
         _ => services.Localiser.Text(StaffPayStringKeys.Refused)
     };

@@ -688,7 +688,7 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
 
             // Any verdict other than Allowed clears the effect rather than keeping the previous
             // one.
-            effect = outcome.Verdict == GuardVerdict.Allowed ? outcome.Result?.Value : null;
+            effect = outcome.Verdict == GuardVerdict.Executed ? outcome.Result?.Value : null;
         }
         catch (Exception fault) when (fault is not OutOfMemoryException)
         {

@@ -97,7 +97,7 @@ public sealed partial class AttendancePaySettingsViewModel : LocalisedViewModel,
         ArgumentNullException.ThrowIfNull(services);
         this.services = services;
 
-        PageKeys = new PageKeys(services.Localiser, null, SalesCommand.Save);
+        PageKeys = new PageKeys(services.Localiser, null, SalesCommand.PageSave);
         DateRule = InputRules.Date(services.Formatter.Profile);
         StandardField = new TalroVia.Presentation.ViewModels.InputField(
             NumericRule.Quantity(services.Formatter.Profile, HoursUnit),
@@ -152,7 +152,7 @@ public sealed partial class AttendancePaySettingsViewModel : LocalisedViewModel,
     public PageKeys PageKeys { get; }
 
     /// <summary>Save's key — the accelerator the caller reads; the button's annotation is the shown form.</summary>
-    public string SaveKey => PageKeys.Label(SalesCommand.Save);
+    public string SaveKey => PageKeys.Label(SalesCommand.PageSave);
 
     /// <summary>Escape — what closes a dialog and abandons the draft.</summary>
     public string EscapeKey { get; private set; } = string.Empty;
@@ -524,7 +524,7 @@ public sealed partial class AttendancePaySettingsViewModel : LocalisedViewModel,
 
         // The view is used only when the guard granted the call and the read itself reports Read.
         // Any other verdict ends as a failure sentence and no baseline.
-        var view = result.Verdict == GuardVerdict.Granted ? result.Result : null;
+        var view = result.Verdict == GuardVerdict.Executed ? result.Result : null;
         var read = view is { Verdict: StaffPayReadVerdict.Read } ? view.Value : null;
         if (read == null)
         {
@@ -532,7 +532,7 @@ public sealed partial class AttendancePaySettingsViewModel : LocalisedViewModel,
             // back-office lock when the PIN guard locked, else the general load failure.
             failure = view != null && StaffPayVerdictText.KeyOf(view.Verdict) is { } answer
                 ? services.Localiser.Text(answer)
-                : result.Verdict == GuardVerdict.PinLocked
+                : result.Verdict == GuardVerdict.LicenceLocked
                     ? services.Localiser.Text(AccessStringKeys.LockedBackOffice)
                     : services.Localiser.Text(StaffSetupStringKeys.LoadFailed);
             // With no baseline, IsLoaded, IsDirty and CanSave all turn false, so nothing can be

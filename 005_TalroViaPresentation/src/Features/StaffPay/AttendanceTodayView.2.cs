@@ -22,7 +22,6 @@ namespace TalroVia.Presentation.Features.StaffPay;
 /// Every staff member who is still clocked in is rendered as a warning
 /// notice with an exit-time editor and a save button.
 /// </summary>
-[EditionFeature(Feature.DailyStaffPayroll)]
 public sealed partial class AttendanceTodayView : UserControl
 {
     /// <summary>

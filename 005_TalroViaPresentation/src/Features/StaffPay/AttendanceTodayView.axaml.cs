@@ -14,7 +14,6 @@ using TalroVia.Presentation.Views;
 /// deliberate things (clock one person in, clock one person out, type out a missing exit), forwards the
 /// gesture to the day's model.
 /// </summary>
-[EditionFeature(Feature.TrackingStaffPayroll)]
 public sealed partial class AttendanceTodayView : UserControl
 {
     public AttendanceTodayView() => InitializeComponent();

@@ -46,7 +46,7 @@ public sealed class AttendanceWording
         // MarkEveryoneKey look up. A command missing here would have no label entry in this table.
         Keys = new PageKeys(
             services.Localiser, "attendance",
-            SalesCommand.SaveAttendance, SalesCommand.SelfAttendanceBoth);
+            SalesCommand.PageSave, SalesCommand.SelfAttendanceBoth);
     }
 
     /// <summary>The screen's own key table.</summary>
@@ -69,7 +69,7 @@ public sealed class AttendanceWording
         services.Localiser.Text(StringKeys.SalesKeyEscape);
 
     /// <summary>The save command's key label.</summary>
-    public string SaveKey => Keys.Label(SalesCommand.SaveAttendance);
+    public string SaveKey => Keys.Label(SalesCommand.PageSave);
 
     /// <summary>The "mark them all" command's key label.</summary>
     public string MarkEveryoneKey => Keys.Label(SalesCommand.SelfAttendanceBoth);
@@ -179,9 +179,9 @@ public sealed class AttendanceWording
     /// </summary>
     public string Refusal<T>(GuardedOutcome<T> outcome) => outcome.Verdict switch
     {
-        GuardVerdict.Allowed => null,
-        GuardVerdict.NotAuthorised => services.Localiser.Text(NotCoordinator),
-        GuardVerdict.Locked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.Executed => null,
+        GuardVerdict.PermissionDenied => services.Localiser.Text(NotCoordinator),
+        GuardVerdict.LicenceLocked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => services.Localiser.Text(StaffAttendanceStringKeys.Refused),
     };
 

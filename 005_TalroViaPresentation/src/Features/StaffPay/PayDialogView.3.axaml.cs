@@ -14,7 +14,6 @@ using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Features.StaffPay;
 
-[EditionFeature(Feature.FinanceCore)]
 public sealed partial class PayDialogView : UserControl
 {
     /// <summary>

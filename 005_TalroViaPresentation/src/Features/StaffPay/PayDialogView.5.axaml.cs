@@ -20,14 +20,8 @@ namespace TalroVia.Presentation.Features.StaffPay;
 /// - Si falta dinero: queda en cuenta (deuda del customer).
 /// - Si sobra: se muestra vuelto.
 /// </summary>
-[EditionFeature(Feature.StaffPayment)]
 public sealed partial class PayDialogView : UserControl
 {
-    public PayDialogView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Texto de ayuda enlazado al propio dato, con estilo "hint" y ajuste de línea.
     /// </summary>

@@ -845,7 +845,7 @@ public sealed partial class PayDialogViewModel : PayFormViewModel, IDisposable
 
         // A refused day read hides the fix and shows the no-fix message, but the earlier date may
         // still be offered.
-        if (dayRead.Verdict != GuardVerdict.Allowed)
+        if (dayRead.Verdict != GuardVerdict.Executed)
         {
             canFixHeld = false;
         }

@@ -91,37 +91,3 @@ public sealed class PayLineEditorViewModel : INotifyPropertyChanged
 
     private void Raise(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
 }
-
-/// <summary>The pay register.</summary>
-[EditionFeature(Feature.StaffPay)]
-public sealed partial class PayRegisterView : UserControl
-{
-    public PayRegisterView() => InitializeComponent();
-
-    private PayRegisterViewModel? Model => DataContext as PayRegisterViewModel;
-
-    private void OnBack(object? sender, RoutedEventArgs e) => Model?.Close();
-
-    /// <summary>
-    /// The header was clicked. The click travels up from whichever column was pressed, so one handler
-    /// here serves all columns without naming them.
-    /// </summary>
-    private void OnSortRequested(object? sender, BrarivanTableSortRequestedEventArgs e)
-    {
-        // Only the direction is passed on. Whatever column raised it, the register sorts by date.
-        Model?.SortByDate(e.Direction);
-        // Marked handled so the request stops bubbling once the register has sorted.
-        e.Handled = true;
-    }
-
-    private void OnOpenRow(object? sender, RoutedEventArgs e)
-    {
-        // The row comes from the pressed control's DataContext, so one handler serves every row.
-        // Clicks without a row model or view model do nothing.
-        if (Model is { } model &&
-            (sender as Control)?.DataContext is PayRegisterRowViewModel row)
-        {
-            model.OpenRow(row);
-        }
-    }
-}

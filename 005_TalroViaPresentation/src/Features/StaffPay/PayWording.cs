@@ -44,7 +44,7 @@ public sealed class PayWording
         // conventions the page shows amounts and days in.
         TimeRule = new TimeRule(services.Formatter.Profile);
         DateRule = Date(services.Formatter.Profile);
-        Keys = new PageKeys(services.Localiser, null, SalesCommand.Confirm, SalesCommand.Find);
+        Keys = new PageKeys(services.Localiser, null, SalesCommand.Confirm, SalesCommand.PageFind);
     }
 
     /// <summary>The page's key verbs and their wording words.</summary>
@@ -66,7 +66,7 @@ public sealed class PayWording
     public string SaveKey => Keys.Label(SalesCommand.Confirm);
 
     /// <summary>The displayed name of the find key.</summary>
-    public string FindKey => Keys.Label(SalesCommand.Find);
+    public string FindKey => Keys.Label(SalesCommand.PageFind);
 
     /// <summary>The resolved wording words, built once at page construction.</summary>
     public IReadOnlyDictionary<string, string> Words()
@@ -218,9 +218,9 @@ public sealed class PayWording
     /// <summary>The owner-visible message the page shows a refused guard outcome with.</summary>
     public string? Refusal<T>(GuardedOutcome<T> outcome) => outcome.Verdict switch
     {
-        GuardVerdict.Permitted => null,
-        GuardVerdict.NotLicensed => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
-        GuardVerdict.Forbidden => services.Localiser.Text(PayReadKeys.NotCoordinator),
+        GuardVerdict.Executed => null,
+        GuardVerdict.LicenceLocked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.PermissionDenied => services.Localiser.Text(PayReadKeys.NotCoordinator),
         _ => services.Localiser.Text(CommandKeys.Refused),
     };
 

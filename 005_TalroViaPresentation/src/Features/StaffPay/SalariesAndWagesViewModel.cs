@@ -270,14 +270,14 @@ public sealed partial class SalariesAndWagesViewModel : LocalisedViewModel, IDis
 
         // A book is kept only when the guard completed and the read itself reports Read with a
         // value. Any other outcome leaves read null, which also makes HasTotal false.
-        read = settled.Verdict == GuardVerdict.Completed && settled.Result is { Verdict: PayReadVerdict.Read, Value: { } pay }
+        read = settled.Verdict == GuardVerdict.Executed && settled.Result is { Verdict: PayReadVerdict.Read, Value: { } pay }
             ? pay
             : null;
         // A policy refusal gets its own wording. Every other unsettled outcome, including a guard
         // that did not complete, falls to the general refused wording. A settled read clears the
         // failure, so HasFailure is false.
         failure = read is null
-            ? (settled.Verdict == GuardVerdict.Completed && settled.Result is { Verdict: PayReadVerdict.RefusedByPolicy }
+            ? (settled.Verdict == GuardVerdict.Executed && settled.Result is { Verdict: PayReadVerdict.RefusedByPolicy }
                 ? services.Localiser.Text(StaffMoneyStringKeys.SalariesClient)
                 : services.Localiser.Text(StaffMoneyStringKeys.SalariesRefused))
             : string.Empty;
@@ -330,6 +330,69 @@ public sealed partial class SalariesAndWagesViewModel : LocalisedViewModel, IDis
     /// <param name="format">Cuts the row's date and time.</param>
     /// <param name="localiser">Turns the keys into words.</param>
     /// <returns>The shown row.</returns>
+    /// <summary>Words the screen, and lays the book the last read settled on out as tiles, rows, the total and the notices under it.</summary>
+    protected override void Resolve()
+    {
+        ILocaliser localiser = services.Localiser;
+        IValueFormatter format = services.Formatter;
+
+        Title = localiser.Text(StaffMoneyStringKeys.SalariesTitle);
+        BackText = localiser.Text(StaffMoneyStringKeys.SalariesBack);
+        Separator = localiser.Text(StaffMoneyStringKeys.SalariesSeparator);
+        string period = StaffMoneyWording.Period(localiser, format, range.From, range.To);
+        RangeText = localiser.Text(StaffMoneyStringKeys.SalariesRange, new Dictionary<string, string> { ["range"] = period });
+        TableName = localiser.Text(StaffMoneyStringKeys.SalariesTableName);
+        ColumnWhen = localiser.Text(StaffMoneyStringKeys.SalariesColWhen);
+        ColumnWhat = localiser.Text(StaffMoneyStringKeys.SalariesColWhat);
+        ColumnDocument = localiser.Text(StaffMoneyStringKeys.SalariesColDocument);
+        ColumnBy = localiser.Text(StaffMoneyStringKeys.SalariesColBy);
+        ColumnAmount = localiser.Text(StaffMoneyStringKeys.SalariesColAmount);
+        EmptyText = localiser.Text(StaffMoneyStringKeys.SalariesEmpty);
+        TableChrome = TableChromeText.From(localiser, format);
+        TotalLabel = localiser.Text(StaffMoneyStringKeys.SalariesTotal);
+
+        // Without a settled book there is nothing to lay out: no tiles, rows, total or notices.
+        if (read is not { } book)
+        {
+            Tiles = [];
+            allRows = [];
+            Total = string.Empty;
+            TwiceNotice = string.Empty;
+            BasisNotice = string.Empty;
+            MoreNotice = string.Empty;
+            Slice();
+            return;
+        }
+
+        List<SummaryTileItem> tiles =
+        [
+            new("total", localiser.Text(StaffMoneyStringKeys.SalariesTileTotal), format.AmountPlain(book.Total),
+                localiser.Text(StaffMoneyStringKeys.SalariesTileTotalLine)),
+            new("payslips", localiser.Text(StaffMoneyStringKeys.SalariesTilePayslips), format.Count(book.Payslips),
+                localiser.Text(StaffMoneyStringKeys.SalariesTilePayslipsLine,
+                    new Dictionary<string, string> { ["amount"] = format.AmountPlain(book.FromPayslips) })),
+        ];
+        // Pay earned but not yet on a payslip is shown only when the read could work it out.
+        if (book.NotOnPayslipYet is { } notYet)
+        {
+            tiles.Add(new("not_yet", localiser.Text(StaffMoneyStringKeys.SalariesTileNotYet), format.AmountPlain(notYet),
+                localiser.Text(StaffMoneyStringKeys.SalariesTileNotYetLine)));
+        }
+
+        Tiles = tiles;
+        allRows = [.. book.Rows.Select(row => RowOf(row, format, localiser))];
+        Total = format.AmountPlain(book.Total);
+        // Salaries typed by hand stand beside the payslips' wages, so the book says the two are added.
+        TwiceNotice = book.HasHandTyped ? localiser.Text(StaffMoneyStringKeys.SalariesNoticeTwice) : string.Empty;
+        BasisNotice = book.AdvancesHeld is { } held && !held.IsZero
+            ? localiser.Text(StaffMoneyStringKeys.SalariesNoticeBasis, new Dictionary<string, string> { ["amount"] = format.AmountPlain(held) })
+            : localiser.Text(StaffMoneyStringKeys.SalariesNoticeBasisNoAdvance);
+        MoreNotice = book.Truncated ? localiser.Text(StaffMoneyStringKeys.SalariesMore) : string.Empty;
+        // The page asked for may no longer exist after a new read or a change of words.
+        pageIndex = Math.Clamp(pageIndex, 0, Math.Max(0, PageCount - 1));
+        Slice();
+    }
+
     private SalariesRowViewModel RowOf(WageRow row, IValueFormatter format, ILocaliser localiser)
     {
         // The date and time come from the formatter, and the invariant join only controls the

@@ -612,7 +612,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
         // A refused guard, a read that did not come back as Read, and a missing value are all
         // treated the same way. None of them replaces what was shown last.
-        if (outcome.Verdict != GuardVerdict.Permitted || outcome.Result?.Verdict != StaffPayReadVerdict.Read
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result?.Verdict != StaffPayReadVerdict.Read
             || outcome.Result.Value is not { } shown)
         {
             // On the first open there is no earlier reading to keep, so the tab marks itself

@@ -204,7 +204,7 @@ public sealed partial class StaffPayPageView : UserControl
         if (model is null) return;
         // Save is taken over only while a dialog is open. Otherwise the key is left for other
         // handlers.
-        if (model.PageKeys.Matches(SalesCommand.Save, e) && model.IsAnyDialogOpen)
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.IsAnyDialogOpen)
         {
             e.Handled = true;
             // Pending TimeBox text is committed first so that the save picks up values still being
@@ -215,7 +215,7 @@ public sealed partial class StaffPayPageView : UserControl
         }
 
         // Search focus is taken only when the list is showing and no dialog covers it.
-        if (model.PageKeys.Matches(SalesCommand.FindSale, e)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e)
             && !model.IsAnyDialogOpen
             && model.ShowsListView
             && model.ShowsContent)

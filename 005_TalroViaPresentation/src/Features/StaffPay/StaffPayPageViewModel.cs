@@ -747,8 +747,8 @@ public sealed class StaffPayPageViewModel : LocalisedViewModel, IKeyboardScreen,
 			.ConfigureAwait(false);
 		string? refused = read.Verdict switch
 		{
-			GuardVerdict.Denied => services.Localiser.Text(StaffPayStringKeys.PageRefused),
-			GuardVerdict.WrongState => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
+			GuardVerdict.PermissionDenied => services.Localiser.Text(StaffPayStringKeys.PageRefused),
+			GuardVerdict.LicenceLocked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
 			_ => wording.Refusal(read) ?? (read.Result is { } view ? wording.Refusal(view.Verdict) : null),
 		};
 		PayList? snapshot;

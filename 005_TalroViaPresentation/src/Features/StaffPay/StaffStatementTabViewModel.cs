@@ -281,14 +281,14 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
         var setup = await services.PaySetup.InvokeAsync(who, staffUid).ConfigureAwait(false);
         // Any guard refusal, non-Done verdict, missing value or missing current basis makes the
         // whole read fail. The card is never composed from part of the data.
-        if (setup.Verdict != GuardVerdict.Ran || setup.Result is not { Verdict: StaffPayReadVerdict.Done } sv
+        if (setup.Verdict != GuardVerdict.Executed || setup.Result is not { Verdict: StaffPayReadVerdict.Done } sv
             || sv.Value is null || sv.Value.Current is null)
         {
             return null;
         }
 
         var statement = await services.Statement.InvokeAsync(who, staffUid).ConfigureAwait(false);
-        if (statement.Verdict != GuardVerdict.Ran || statement.Result is not { Verdict: PayReadVerdict.Done } rv
+        if (statement.Verdict != GuardVerdict.Executed || statement.Result is not { Verdict: PayReadVerdict.Done } rv
             || rv.Value is null)
         {
             return null;
@@ -296,7 +296,7 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
 
         var estimate = await services.Estimate.InvokeAsync(who, new PayEstimateRequest(staffUid, today))
             .ConfigureAwait(false);
-        if (estimate.Verdict != GuardVerdict.Ran || estimate.Result is not { Verdict: PayReadVerdict.Done } ev
+        if (estimate.Verdict != GuardVerdict.Executed || estimate.Result is not { Verdict: PayReadVerdict.Done } ev
             || ev.Value is null)
         {
             return null;
@@ -307,7 +307,7 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
         var register = await services.Register
             .InvokeAsync(who, new PayRegisterQuery(staffUid, new DateOnly(2000, 1, 1), today, 1000))
             .ConfigureAwait(false);
-        if (register.Verdict != GuardVerdict.Ran || register.Result is not { Verdict: PayReadVerdict.Done } rgv
+        if (register.Verdict != GuardVerdict.Executed || register.Result is not { Verdict: PayReadVerdict.Done } rgv
             || rgv.Value is null)
         {
             return null;

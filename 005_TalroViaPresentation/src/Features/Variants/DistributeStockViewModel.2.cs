@@ -342,7 +342,7 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
         // context so bound properties are set there. A verdict other than Allowed gives null.
         GuardedOutcome<ParentStockBreakdown> outcome = await Task.Run(
             () => services.Read.InvokeAsync(actor, uid)).ConfigureAwait(true);
-        return outcome.Verdict == GuardVerdict.Allowed ? outcome.Result : null;
+        return outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
     }
 
     private async Task ReloadAsync()
@@ -601,12 +601,12 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
         var request = new DistributeVariantStockRequest(parentUid, distributeKey, shares, moves, string.Empty);
         GuardedOutcome<VariantStockDistributionWrite> outcome = await Task.Run(
             () => services.Write.InvokeAsync(actor, request)).ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             Message = Localiser.Text(outcome.Verdict switch
             {
-                GuardVerdict.NeedsApproval => DistributeStockStringKeys.NeedsAdjust,
-                GuardVerdict.LockedBackOffice => AccessStringKeys.LockedBackOffice,
+                GuardVerdict.ApprovalRequired => DistributeStockStringKeys.NeedsAdjust,
+                GuardVerdict.LicenceLocked => AccessStringKeys.LockedBackOffice,
                 _ => DistributeStockStringKeys.Refused
             });
             return false;

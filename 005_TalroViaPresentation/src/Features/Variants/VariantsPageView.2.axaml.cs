@@ -91,12 +91,12 @@ public sealed partial class VariantsPageView : UserControl
         // neither is open.
         if (model.IsUnitPanelOpen)
         {
-            if (model.PageKeys.Matches(Application.Sales.SalesCommand.Save, e))
+            if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageSave, e))
             {
                 e.Handled = true;
                 _ = model.SaveUnitAsync(false);
             }
-            else if (model.PageKeys.Matches(Application.Sales.SalesCommand.SaveAndAddAnother, e))
+            else if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageSaveAndAdd, e))
             {
                 e.Handled = true;
                 _ = model.SaveUnitAsync(true);
@@ -104,7 +104,7 @@ public sealed partial class VariantsPageView : UserControl
         }
         else if (model.IsAttributeDialogOpen)
         {
-            if (model.PageKeys.Matches(Application.Sales.SalesCommand.Save, e)
+            if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageSave, e)
                 || (e.KeyModifiers == KeyModifiers.None && enter && e.Source is TextBox))
             {
                 e.Handled = true;
@@ -133,7 +133,7 @@ public sealed partial class VariantsPageView : UserControl
             else
                 model.BeginNewAttribute();
         }
-        else if (model.PageKeys.Matches(Application.Sales.SalesCommand.Search, e) && model.ShowsUnits)
+        else if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageFind, e) && model.ShowsUnits)
         {
             e.Handled = true;
             UnitFind.FocusInput();

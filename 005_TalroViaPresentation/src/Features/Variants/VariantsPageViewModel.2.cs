@@ -297,7 +297,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => catalogue.SaveUnit.InvokeAsync(who, request)).ConfigureAwait(true);
             if (disposed) return false;
-            if (outcome.Verdict == GuardVerdict.Allowed &&
+            if (outcome.Verdict == GuardVerdict.Executed &&
                 outcome.Result.Verdict is UnitVerdict.Saved or UnitVerdict.SavedLocalOnly)
             {
                 // A save that stayed local is still a success but gets no toast.
@@ -346,7 +346,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => catalogue.ArchiveUnit.InvokeAsync(who, (unit.Unit.Uid, archive))).ConfigureAwait(true);
             if (disposed) return false;
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict is UnitVerdict.Saved or UnitVerdict.SavedLocalOnly)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is UnitVerdict.Saved or UnitVerdict.SavedLocalOnly)
             {
                 notifier.Info(localiser.Text(archive ? VariantsPageStringKeys.ToastUnitArchived : VariantsPageStringKeys.ToastUnitRestored, Args(("name", unit.Unit.Name))));
                 isSaving = false;
@@ -382,7 +382,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             var outcome = await Task.Run(() => catalogue.UnitSummaries.InvokeAsync(who, includeArchived, cancellationToken), cancellationToken).ConfigureAwait(true);
             // A stale read publishes nothing and leaves busy and notify to the newer read.
             if (disposed || generation != unitsGeneration) return;
-            if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is null)
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
             {
                 Refuse(outcome.Verdict);
                 return;
@@ -418,7 +418,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
     /// is about where there is one.</summary>
     private void ShowUnitRefusal(GuardedOutcome<UnitOutcome> outcome)
     {
-        if (outcome.Verdict != GuardVerdict.Allowed) { unitBanner = RefusedText(outcome.Verdict); return; }
+        if (outcome.Verdict != GuardVerdict.Executed) { unitBanner = RefusedText(outcome.Verdict); return; }
         switch (outcome.Result.Verdict)
         {
             case UnitVerdict.NeedsName:

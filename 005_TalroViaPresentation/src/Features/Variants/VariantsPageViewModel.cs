@@ -588,7 +588,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             if (disposed) return false;
             // A save counts only when both the guard and the catalogue allow it; anything else
             // goes to the refusal text.
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
             {
                 isAttributeDialogOpen = false;
                 // The new attribute opens after the read, because the rebuild keeps whichever Uid
@@ -630,7 +630,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await WriteAttributeAsync(who, starter.Name, starter.Code).ConfigureAwait(true);
             if (disposed) return;
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
             {
                 selectedAttributeUid = outcome.Result.ProductUid;
                 notifier.Info(localiser.Text(VariantsPageStringKeys.ToastAttributeAdded, Args(("name", starter.Name))));
@@ -714,9 +714,9 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 })).ConfigureAwait(true);
                 labelAttempt++;
                 // A label code already used by another value is retried with the next alternative.
-            } while (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.LabelCodeUsed && labelAttempt <= 9);
+            } while (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.LabelCodeUsed && labelAttempt <= 9);
             if (disposed) return false;
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
             {
                 notifier.Info(localiser.Text(VariantsPageStringKeys.ToastValueAdded, Args(("name", name), ("attribute", open.Attribute.Name))));
                 ClearValueEntry();
@@ -725,7 +725,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 ValueAdded?.Invoke(this, System.EventArgs.Empty);
                 return true;
             }
-            if (outcome.Verdict == GuardVerdict.Allowed &&
+            if (outcome.Verdict == GuardVerdict.Executed &&
                 outcome.Result.Verdict is CatalogEditVerdict.LabelCodeUsed or CatalogEditVerdict.LabelCodeInvalid)
             {
                 // The message names the label code the alternatives came from, not the last one
@@ -733,7 +733,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 valueBanner = LabelCodeRefusalText(outcome.Result, labelCode);
                 return false;
             }
-            if (outcome.Verdict == GuardVerdict.Allowed &&
+            if (outcome.Verdict == GuardVerdict.Executed &&
                 outcome.Result.Verdict == CatalogEditVerdict.CodeTaken)
             {
                 var taken = code;
@@ -830,7 +830,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => saveValue.InvokeAsync(who, request)).ConfigureAwait(true);
             if (disposed) return false;
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
             {
                 notifier.Info(localiser.Text(VariantsPageStringKeys.ToastValueSaved, Args(("name", name))));
                 ClearValueEntry();
@@ -839,7 +839,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 ValueAdded?.Invoke(this, System.EventArgs.Empty);
                 return true;
             }
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.CodeTaken)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.CodeTaken)
             {
                 var taken = code;
                 NewValueCodeField.Refuse(CodeTakenText(taken, outcome.Result.ProductUid));
@@ -847,7 +847,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 return false;
             }
             // Here the label refusal also goes on the label code field, which only the edit shows.
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict is CatalogEditVerdict.LabelCodeUsed or CatalogEditVerdict.LabelCodeInvalid)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is CatalogEditVerdict.LabelCodeUsed or CatalogEditVerdict.LabelCodeInvalid)
             {
                 var refusal = LabelCodeRefusalText(outcome.Result, labelCode);
                 EditValueLabelCodeField.Refuse(refusal);
@@ -856,7 +856,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             }
             // The catalogue can still refuse a code change on a value that came into use after
             // this page last read it.
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse)
             {
                 valueBanner = localiser.Text(VariantsPageStringKeys.ErrorValueInUseCode, Args(("name", summary.Value.Name)));
                 return false;
@@ -893,7 +893,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => saveValue.InvokeAsync(who, request)).ConfigureAwait(true);
             if (disposed) return;
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
             {
                 notifier.Info(ArchivedToast(summary, archive));
                 isSaving = false;
@@ -902,7 +902,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             }
             // A value in use cannot be archived; the count in the message comes from this page's
             // last read.
-            notifier.Warning(outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse
+            notifier.Warning(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse
                 ? localiser.Plural(VariantsPageStringKeys.ErrorValueInUse, summary.VariantCount, Args(("name", summary.Value.Name), ("count", formatter.Count(summary.VariantCount))))
                 : WriteRefusalText(outcome, summary.Value.Code));
         }
@@ -932,7 +932,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => saveAttribute.InvokeAsync(who, request)).ConfigureAwait(true);
             if (disposed) return;
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
             {
                 notifier.Info(localiser.Text(archive ? VariantsPageStringKeys.ToastArchived : VariantsPageStringKeys.ToastRestored, Args(("name", open.Attribute.Name))));
                 isSaving = false;
@@ -941,7 +941,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             }
             // The catalogue reports an attribute whose values are in use with the same
             // value-in-use verdict.
-            notifier.Warning(outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse
+            notifier.Warning(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse
                 ? localiser.Text(VariantsPageStringKeys.ErrorAttributeInUse, Args(("name", open.Attribute.Name)))
                 : WriteRefusalText(outcome, open.Attribute.Code));
         }
@@ -974,7 +974,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             var outcome = await Task.Run(() => catalogue.AttributeSummaries.InvokeAsync(who, includeArchived, cancellationToken), cancellationToken).ConfigureAwait(true);
             // A stale read publishes nothing and leaves busy and notify to the newer read.
             if (disposed || generation != attributesGeneration) return;
-            if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is null)
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
             {
                 // A refusal, or an allowed read with no result, clears both lists and replaces the
                 // page with the refusal.
@@ -1027,14 +1027,14 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
     /// <summary>Puts a refused save's answer on the code field when the code is taken, otherwise on the box.</summary>
     private void ShowAttributeRefusal(GuardedOutcome<CatalogEditOutcome> outcome, string code)
     {
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.CodeTaken)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.CodeTaken)
             AttributeCodeField.Refuse(CodeTakenText(code, outcome.Result.ProductUid));
         else dialogBanner = WriteRefusalText(outcome, code);
     }
 
     private string WriteRefusalText(GuardedOutcome<CatalogEditOutcome> outcome, string code)
     {
-        if (outcome.Verdict != GuardVerdict.Allowed) return RefusedText(outcome.Verdict);
+        if (outcome.Verdict != GuardVerdict.Executed) return RefusedText(outcome.Verdict);
         return outcome.Result.Verdict switch
         {
             CatalogEditVerdict.NeedsBothKeys => localiser.Text(VariantsPageStringKeys.ErrorNeedsBoth),
@@ -1229,16 +1229,16 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
     private string RefusedText(GuardVerdict verdict) => verdict switch
     {
         GuardVerdict.NotCoordinator => CoordinatorSentence.For(standing, localiser),
-        GuardVerdict.BackOfficeLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => localiser.Text(VariantsPageStringKeys.NotPermitted),
     };
 
-    private void RefuseNobodySignedIn() => Refuse(GuardVerdict.NotSignedIn);
+    private void RefuseNobodySignedIn() => Refuse(GuardVerdict.PermissionDenied);
 
     private void Refuse(GuardVerdict verdict)
     {
         // A locked back office gets its own message; every other refusal gets the general one.
-        refusal = verdict == GuardVerdict.BackOfficeLocked
+        refusal = verdict == GuardVerdict.LicenceLocked
             ? localiser.Text(AccessStringKeys.LockedBackOffice)
             : localiser.Text(VariantsPageStringKeys.Refused);
         notice = string.Empty;

@@ -45,14 +45,35 @@ CREATE TABLE branch_authority (
 CREATE TABLE location (
   uid BLOB NOT NULL PRIMARY KEY,
   branch_uid BLOB,
-  is_archived INTEGER,
+  name TEXT,
+  code TEXT,
   kind INTEGER,
-  name TEXT
+  address TEXT,
+  is_sellable_from INTEGER,
+  is_active INTEGER,
+  is_archived INTEGER,
+  device_ordinal INTEGER,
+  occurred_at_utc INTEGER,
+  sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
+  time_confidence INTEGER
 );
 
 CREATE TABLE register (
   uid BLOB NOT NULL PRIMARY KEY,
-  name TEXT
+  branch_uid BLOB,
+  name TEXT,
+  code TEXT,
+  default_sell_from_uid BLOB,
+  is_active INTEGER,
+  is_archived INTEGER,
+  device_ordinal INTEGER,
+  occurred_at_utc INTEGER,
+  sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
+  time_confidence INTEGER
 );
 
 CREATE TABLE stock_location (
@@ -130,6 +151,25 @@ CREATE TABLE clock_correction (
   time_confidence INTEGER,
   authorising_audit_uid BLOB,
   PRIMARY KEY (device_ordinal, seq)
+);
+
+CREATE TABLE branch (
+  uid BLOB NOT NULL PRIMARY KEY,
+  name TEXT,
+  code TEXT,
+  address TEXT,
+  city TEXT,
+  province TEXT,
+  phone TEXT,
+  time_zone_id TEXT,
+  is_active INTEGER,
+  is_archived INTEGER,
+  device_ordinal INTEGER,
+  occurred_at_utc INTEGER,
+  sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
+  time_confidence INTEGER
 );
 
 INSERT INTO maintenance_guard (id, v) VALUES (0, 0);

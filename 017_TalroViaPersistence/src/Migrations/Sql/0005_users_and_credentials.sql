@@ -55,5 +55,31 @@ CREATE TABLE username_reservation (
   time_confidence INTEGER
 );
 
+CREATE TABLE user_credential (
+  user_uid BLOB,
+  method INTEGER,
+  verifier TEXT,
+  must_change INTEGER,
+  expires_at_utc INTEGER,
+  version INTEGER,
+  pepper_id BLOB,
+  set_at_utc INTEGER,
+  verifier_value BLOB,
+  is_retired INTEGER,
+  device_ordinal INTEGER,
+  occurred_at_utc INTEGER,
+  sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
+  time_confidence INTEGER,
+  PRIMARY KEY (user_uid, method)
+);
+
+CREATE TABLE password_history (
+  user_uid BLOB,
+  verifier TEXT,
+  set_at_utc INTEGER
+);
+
 INSERT INTO credential_policy (id, password_min_length, password_expiry_days, password_reuse_depth, pin_min_length, lockout_threshold, lockout_seconds, device_ordinal)
 VALUES (0, 6, 0, 5, 4, 20, 900, 0);

@@ -81,11 +81,11 @@ CREATE TABLE brand (
   name TEXT,
   name_urdu TEXT,
   is_archived INTEGER,
-  boot_session_id TEXT,
   device_ordinal INTEGER,
-  mono_ticks INTEGER,
   occurred_at_utc INTEGER,
   sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
   time_confidence INTEGER
 );
 
@@ -100,11 +100,11 @@ CREATE TABLE unit (
   base_code TEXT,
   factor_to_base INTEGER,
   is_archived INTEGER,
-  boot_session_id TEXT,
   device_ordinal INTEGER,
-  mono_ticks INTEGER,
   occurred_at_utc INTEGER,
   sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
   time_confidence INTEGER
 );
 

@@ -11,11 +11,11 @@ CREATE TABLE tax_group (
   legal_reference TEXT,
   source_verified_utc INTEGER,
   origin INTEGER,
-  boot_session_id TEXT,
   device_ordinal INTEGER,
-  mono_ticks INTEGER,
   occurred_at_utc INTEGER,
   sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
   time_confidence INTEGER
 );
 
@@ -39,11 +39,11 @@ CREATE TABLE tax_component (
   source_verified_utc INTEGER,
   origin INTEGER,
   condition_kind INTEGER,
-  boot_session_id TEXT,
   device_ordinal INTEGER,
-  mono_ticks INTEGER,
   occurred_at_utc INTEGER,
   sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
   time_confidence INTEGER
 );
 

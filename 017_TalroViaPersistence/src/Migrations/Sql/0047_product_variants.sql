@@ -7,11 +7,11 @@ CREATE TABLE product_attribute (
   code TEXT,
   display_order INTEGER,
   state INTEGER,
-  boot_session_id TEXT,
   device_ordinal INTEGER,
-  mono_ticks INTEGER,
   occurred_at_utc INTEGER,
   sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
   time_confidence INTEGER
 );
 
@@ -23,11 +23,11 @@ CREATE TABLE product_attribute_value (
   code TEXT,
   display_order INTEGER,
   state INTEGER,
-  boot_session_id TEXT,
   device_ordinal INTEGER,
-  mono_ticks INTEGER,
   occurred_at_utc INTEGER,
   sys_clock_utc INTEGER,
+  boot_session_id TEXT,
+  mono_ticks INTEGER,
   time_confidence INTEGER
 );
 

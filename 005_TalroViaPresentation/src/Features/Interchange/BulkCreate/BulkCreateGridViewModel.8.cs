@@ -713,7 +713,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 return;
             }
 
-            if (call.Verdict != Application.Security.GuardVerdict.Proceed || call.Result is not { } answer ||
+            if (call.Verdict != Application.Security.GuardVerdict.Executed || call.Result is not { } answer ||
                 (answer.Suggestions.Count == 0 && answer.ExistingMatches.Count == 0))
             {
                 Suggestions.Dismiss();

@@ -35,6 +35,17 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// per-catalogue lists, how a re-price's money is worked out, and the shared Change toast.</summary>
     private sealed partial class ChangeHost : IChangeSelectedHost
     {
+        private readonly BulkCreateGridViewModel qxn;
+
+        public ChangeHost(BulkCreateGridViewModel owner) => this.qxn = owner;
+
+        public ILocaliser Localiser => qxn.localiser;
+
+        public IValueFormatter Formatter => qxn.formatter;
+
+        /// <summary>The same threshold as the bulk-edit grid: from this many cells on, the plan is worked out off the screen's thread.</summary>
+        public int AsyncThreshold => 2000;
+
         public bool TryTargets(out List<(int Row, int Spec)> found, out int rowsSelected)
         {
             found = [];
@@ -458,5 +469,5 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         public event EventHandler? Reset;
     }
 
-    private readonly record struct CellState(string Text, bool Filled, bool Cleared, bool Typed);
+    private readonly partial record struct CellState(string Text, bool Filled, bool Cleared, bool Typed);
 }

@@ -353,7 +353,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             // refusals), so a tripping grain — the category lock works
             // whole-tree (07_the-catalogue.md) — lands as the sheet's own
             // one overlay on every non-blank row, the Composer's rule.
-            refusal = call.Verdict is GuardVerdict.Allowed ? null : call.Verdict;
+            refusal = call.Verdict is GuardVerdict.Executed ? null : call.Verdict;
             // Refusal is raised before the rows are applied, so a listener can read the grain's
             // answer before the per-row verdicts change.
             Notify(nameof(Refusal));
@@ -385,7 +385,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// again", "The notice") — the rows' own next live check re-draws
     /// every forecast from this SAME snapshot's aggregate, so the skipped
     /// pass costs nothing once the dialog closes.</summary>
-    /// <remarks>Returns <see cref="GuardVerdict.Allowed"/> when no refusal
+    /// <remarks>Returns <see cref="GuardVerdict.Executed"/> when no refusal
     /// is recorded (the call itself throws on a cancelled fetch,
     /// propagating to the caller) — the editor's prime turns any refusal
     /// into showing its own notice instead of the dialog
@@ -400,7 +400,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         var call = await System.Threading.Tasks.Task
             .Run(() => check(request, cancellationToken), cancellationToken)
             .ConfigureAwait(true);
-        refusal = call.Verdict is GuardVerdict.Allowed ? null : call.Verdict;
+        refusal = call.Verdict is GuardVerdict.Executed ? null : call.Verdict;
         Notify(nameof(Refusal));
         // Only the row verdicts are guarded by the generation. The refusal above reflects this
         // fresh shop read and is set regardless.
@@ -460,7 +460,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             // the safety, the grid's overlay is the surface, not row
             // refusals), so a tripping grain lands as the sheet's own one
             // overlay on every non-blank row, the Composer's rule.
-            refusal = call.Verdict is GuardVerdict.Allowed ? null : call.Verdict;
+            refusal = call.Verdict is GuardVerdict.Executed ? null : call.Verdict;
             Notify(nameof(Refusal));
             if (call.Check is { } answer)
             {

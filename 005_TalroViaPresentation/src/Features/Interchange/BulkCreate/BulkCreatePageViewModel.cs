@@ -122,22 +122,22 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         Grid.UseLibrarySuggestions(services.SuggestFromLibrary);
         List<SalesCommand> bindings =
         [
-            SalesCommand.ImportTogglePageMenus,
+            SalesCommand.BulkEditMenus,
             SalesCommand.ImportFillSelectionAcross,
-            SalesCommand.ImportCopy,
-            SalesCommand.ImportPaste,
-            SalesCommand.ImportUndo,
-            SalesCommand.ImportRedo,
-            SalesCommand.ImportChangeSelected,
-            SalesCommand.ImportFixNext,
+            SalesCommand.BulkEditCopy,
+            SalesCommand.BulkEditPaste,
+            SalesCommand.BulkEditUndo,
+            SalesCommand.BulkEditRedo,
+            SalesCommand.BulkEditChangeSelected,
+            SalesCommand.BulkEditNextRefusal,
             SalesCommand.ImportCheckNow,
-            SalesCommand.ImportFocusFind,
-            SalesCommand.ImportFillSelectionDown,
+            SalesCommand.PageFind,
+            SalesCommand.BulkEditFillDown,
         ];
         optionsPanel = services.CreateOptionsPanel?.Invoke();
         if (optionsPanel is not null)
         {
-            bindings.Add(SalesCommand.ImportEditOptions);
+            bindings.Add(SalesCommand.BulkCreateOptions);
         }
 
         PageKeys = new PageKeys(localiser, "bulk-edit", [.. bindings]);
@@ -322,7 +322,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             // loading before anything else is read.
             await services.PrepareColumns().ConfigureAwait(true);
             GuardVerdict verdict = await Grid.PrimeShopAsync(cancellationToken).ConfigureAwait(true);
-            if (verdict != GuardVerdict.Allow)
+            if (verdict != GuardVerdict.Executed)
             {
                 SetNotice(GuardText(verdict));
                 return;
@@ -371,7 +371,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                 // The shop's own columns and the live access, so showing the page again shows what
                 // happens now, not what the heads on it were drawn with the last time.
                 GuardVerdict verdict = await Grid.PrimeShopAsync(CancellationTokenSource.CreateLinkedTokenSource(shownLifetime.Token, lifetime.Token).Token).ConfigureAwait(true);
-                if (verdict != GuardVerdict.Allow)
+                if (verdict != GuardVerdict.Executed)
                 {
                     SetNotice(GuardText(verdict));
                     return;
@@ -488,7 +488,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             BulkCreateCheckCall call = await Grid.CheckNowAsync(refresh: true, linked.Token).ConfigureAwait(true);
             // A refused guard sets the notice and goes back to the sheet, with no partial review
             // left up.
-            if (call.Verdict != GuardVerdict.Allow)
+            if (call.Verdict != GuardVerdict.Executed)
             {
                 SetNotice(GuardText(call.Verdict));
                 SetStep(BulkCreateStep.Sheet);
@@ -642,7 +642,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             return BulkEditKeyResult.NotHandled;
         }
 
-        if (PageKeys.Matches(SalesCommand.ImportTogglePageMenus, key, modifiers))
+        if (PageKeys.Matches(SalesCommand.BulkEditMenus, key, modifiers))
         {
             ToggleMenus();
             return BulkEditKeyResult.Handled;
@@ -684,7 +684,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             return editing ? BulkEditKeyResult.HandledCloseEditor : BulkEditKeyResult.Handled;
         }
 
-        if (PageKeys.Matches(SalesCommand.ImportFillSelectionDown, key, modifiers))
+        if (PageKeys.Matches(SalesCommand.BulkEditFillDown, key, modifiers))
         {
             // A focused text box that is not the cell editor keeps the key as its own.
             if (textFocused && !editing)
@@ -698,13 +698,13 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             return editing ? BulkEditKeyResult.HandledCloseEditor : BulkEditKeyResult.Handled;
         }
 
-        if (PageKeys.Matches(SalesCommand.ImportFocusFind, key, modifiers))
+        if (PageKeys.Matches(SalesCommand.PageFind, key, modifiers))
         {
             FocusFindRequested?.Invoke(this, EventArgs.Empty);
             return BulkEditKeyResult.HandledFocusFind;
         }
 
-        if (optionsPanel is not null && PageKeys.Matches(SalesCommand.ImportEditOptions, key, modifiers))
+        if (optionsPanel is not null && PageKeys.Matches(SalesCommand.BulkCreateOptions, key, modifiers))
         {
             if (editing)
             {
@@ -727,27 +727,27 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         {
             Grid.FillDown();
         }
-        else if (PageKeys.Matches(SalesCommand.ImportUndo, key, modifiers))
+        else if (PageKeys.Matches(SalesCommand.BulkEditUndo, key, modifiers))
         {
             Grid.Undo();
         }
-        else if (PageKeys.Matches(SalesCommand.ImportRedo, key, modifiers))
+        else if (PageKeys.Matches(SalesCommand.BulkEditRedo, key, modifiers))
         {
             Grid.Redo();
         }
-        else if (PageKeys.Matches(SalesCommand.ImportChangeSelected, key, modifiers))
+        else if (PageKeys.Matches(SalesCommand.BulkEditChangeSelected, key, modifiers))
         {
             Grid.OpenChangeSelected();
         }
-        else if (PageKeys.Matches(SalesCommand.ImportFixNext, key, modifiers))
+        else if (PageKeys.Matches(SalesCommand.BulkEditNextRefusal, key, modifiers))
         {
             Grid.NextRefusal();
         }
-        else if (PageKeys.Matches(SalesCommand.ImportCopy, key, modifiers))
+        else if (PageKeys.Matches(SalesCommand.BulkEditCopy, key, modifiers))
         {
             _ = CopyAsync();
         }
-        else if (PageKeys.Matches(SalesCommand.ImportPaste, key, modifiers))
+        else if (PageKeys.Matches(SalesCommand.BulkEditPaste, key, modifiers))
         {
             _ = PasteAsync();
         }
@@ -781,17 +781,17 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
 
     protected override void Resolve()
     {
-        MenusKey = PageKeys.Label(SalesCommand.ImportTogglePageMenus);
+        MenusKey = PageKeys.Label(SalesCommand.BulkEditMenus);
         ReviewKey = PageKeys.Label(SalesCommand.ImportCheckNow);
         BackKey = localiser.Text(BulkEditGridStringKeys.KeysEsc);
         Grid.KeyHints = string.Empty;
-        Grid.FindKeyHint = PageKeys.Label(SalesCommand.ImportFocusFind);
-        Grid.ChangeKeyHint = PageKeys.Label(SalesCommand.ImportChangeSelected);
+        Grid.FindKeyHint = PageKeys.Label(SalesCommand.PageFind);
+        Grid.ChangeKeyHint = PageKeys.Label(SalesCommand.BulkEditChangeSelected);
         if (optionsPanel is not null)
         {
-            Grid.OptionsKeyHint = PageKeys.Label(SalesCommand.ImportEditOptions);
+            Grid.OptionsKeyHint = PageKeys.Label(SalesCommand.BulkCreateOptions);
         }
-        Grid.FillSelectionKeyHint = PageKeys.Label(SalesCommand.ImportFillSelectionDown);
+        Grid.FillSelectionKeyHint = PageKeys.Label(SalesCommand.BulkEditFillDown);
         optionsPanel?.Refresh();
         Purchase.Refresh();
         Words = new Dictionary<string, string>(StringComparer.Ordinal)
@@ -1578,7 +1578,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
     {
         // A guard refusal, or a call with no outcome, puts up the page notice and goes back to the
         // sheet.
-        if (call.Verdict != GuardVerdict.Allow || call.Outcome is not { } outcome)
+        if (call.Verdict != GuardVerdict.Executed || call.Outcome is not { } outcome)
         {
             SetNotice(GuardText(call.Verdict));
             SetStep(BulkCreateStep.Sheet);
@@ -1833,9 +1833,9 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
 
     private string GuardText(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.Deny => localiser.Text(BulkCreateStringKeys.NotAllowed),
-        GuardVerdict.NotMain => localiser.Text(BulkCreateStringKeys.NotMain),
-        GuardVerdict.Locked => localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.PermissionDenied => localiser.Text(BulkCreateStringKeys.NotAllowed),
+        GuardVerdict.NotCoordinator => localiser.Text(BulkCreateStringKeys.NotMain),
+        GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => localiser.Text(BulkCreateStringKeys.Refused),
     };
 
@@ -2340,12 +2340,12 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
     private string NotRecordedReason(BulkCreatePurchaseOutcome purchase)
     {
         // A guard that did not allow the bill is explained before the bill's own verdict.
-        if (purchase.Guard is { } guardVerdict && guardVerdict != GuardVerdict.Allow)
+        if (purchase.Guard is { } guardVerdict && guardVerdict != GuardVerdict.Executed)
         {
             return guardVerdict switch
             {
-                GuardVerdict.NotMain => localiser.Text(BulkCreateStringKeys.NotMain),
-                GuardVerdict.Locked => localiser.Text(AccessStringKeys.LockedBackOffice),
+                GuardVerdict.NotCoordinator => localiser.Text(BulkCreateStringKeys.NotMain),
+                GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
                 _ => localiser.Text(BulkCreateBoughtStringKeys.VOther),
             };
         }

@@ -8,17 +8,8 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 /// Bulk Edit "Change selected" pane: a two-choice Action group, a
 /// "What will happen" live preview, and the cancel / apply buttons.
 /// </summary>
-[EditionFeature(Feature.MultiWindow)]
 public sealed partial class BulkEditChangeSelectedView : UserControl
 {
-    /// <summary>
-    /// InitializeComponent loads the XAML that wires the buttons to OnCancel and OnApply.
-    /// </summary>
-    public BulkEditChangeSelectedView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Null when the DataContext is unset or holds another type, so the Cancel and Apply handlers
     /// then do nothing instead of throwing.

@@ -1074,11 +1074,11 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
                 .ConfigureAwait(false);
             // Denied and locked are said; any other failure carries no page,
             // so the panel shows none of it.
-            var page = call.Verdict == GuardVerdict.Allowed ? call.Page : null;
+            var page = call.Verdict == GuardVerdict.Executed ? call.Page : null;
             var said = call.Verdict switch
             {
-                GuardVerdict.Denied => localiser.Text(BulkEditImportStringKeys.Denied),
-                GuardVerdict.Locked => localiser.Text(AccessStringKeys.LockedBackOffice),
+                GuardVerdict.PermissionDenied => localiser.Text(BulkEditImportStringKeys.Denied),
+                GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
                 _ => string.Empty,
             };
             if (page is null)

@@ -190,6 +190,9 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         OnCreated();
     }
 
+    /// <summary>Runs once the constructor has built the sheet source and resolved the words.</summary>
+    partial void OnCreated();
+
     public BulkEditChangeModel ChangeDialog => changeDialog ??= new BulkEditChangeModel(this);
 
     /// <summary>

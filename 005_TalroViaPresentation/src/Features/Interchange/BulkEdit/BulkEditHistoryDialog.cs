@@ -532,7 +532,7 @@ public sealed partial class BulkEditHistoryModel : INotifyPropertyChanged
     {
         // A guard verdict other than Proceed, or a call with no outcome, is reported before any
         // refusal is looked at.
-        if (call.Verdict != GuardVerdict.Proceed || call.Outcome is null)
+        if (call.Verdict != GuardVerdict.Executed || call.Outcome is null)
         {
             return AdjustmentsPageText.Guard(localiser, call.Verdict);
         }

@@ -74,16 +74,16 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         this.PageKeys = new PageKeys(
             localiser,
             "bulk-edit",
-            SalesCommand.Menus,
-            SalesCommand.FillDown,
-            SalesCommand.Copy,
-            SalesCommand.Paste,
-            SalesCommand.Undo,
-            SalesCommand.Redo,
+            SalesCommand.BulkEditMenus,
+            SalesCommand.BulkEditFillDown,
+            SalesCommand.BulkEditCopy,
+            SalesCommand.BulkEditPaste,
+            SalesCommand.BulkEditUndo,
+            SalesCommand.BulkEditRedo,
             SalesCommand.OpenLine,
-            SalesCommand.NextHeld,
-            SalesCommand.Save,
-            SalesCommand.Find,
+            SalesCommand.BulkEditNextRefusal,
+            SalesCommand.PageSave,
+            SalesCommand.PageFind,
             SalesCommand.Open);
         this.Choose = new BulkEditChooseModel(localiser, formatter, services);
         this.Review = new BulkEditReviewModel(localiser, formatter, grid, services);
@@ -749,7 +749,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
             return BulkEditKeyResult.NotHandled;
         }
 
-        if (this.PageKeys.Matches(SalesCommand.Menus, key, modifiers))
+        if (this.PageKeys.Matches(SalesCommand.BulkEditMenus, key, modifiers))
         {
             this.ToggleMenus();
             return BulkEditKeyResult.Handled;
@@ -784,7 +784,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
     private BulkEditKeyResult HandleReviewKey(Key key, KeyModifiers modifiers)
     {
         // The save key from the Grid bar saves on this screen.
-        if (this.PageKeys.Matches(SalesCommand.Save, key, modifiers))
+        if (this.PageKeys.Matches(SalesCommand.PageSave, key, modifiers))
         {
             // The save key is always consumed on review, even when saving is not allowed, so it
             // never reaches anything underneath.
@@ -818,7 +818,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         }
 
         // Keys that work even while a box is open.
-        if (this.PageKeys.Matches(SalesCommand.Save, key, modifiers))
+        if (this.PageKeys.Matches(SalesCommand.PageSave, key, modifiers))
         {
             _ = this.ReviewAsync(this.lifetime.Token);
             // HandledCloseEditor tells the view to close the cell editor, so its text is not left
@@ -840,7 +840,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
             return editing ? BulkEditKeyResult.HandledCloseEditor : BulkEditKeyResult.Handled;
         }
 
-        if (this.PageKeys.Matches(SalesCommand.Find, key, modifiers))
+        if (this.PageKeys.Matches(SalesCommand.PageFind, key, modifiers))
         {
             this.FocusFindRequested?.Invoke(this, EventArgs.Empty);
             return BulkEditKeyResult.HandledFocusFind;
@@ -854,15 +854,15 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         }
 
         // Grid keys below - never while any box has focus.
-        if (this.PageKeys.Matches(SalesCommand.FillDown, key, modifiers))
+        if (this.PageKeys.Matches(SalesCommand.BulkEditFillDown, key, modifiers))
         {
             this.Grid.FillDown();
         }
-        else if (this.PageKeys.Matches(SalesCommand.Undo, key, modifiers))
+        else if (this.PageKeys.Matches(SalesCommand.BulkEditUndo, key, modifiers))
         {
             this.Grid.Undo();
         }
-        else if (this.PageKeys.Matches(SalesCommand.Redo, key, modifiers))
+        else if (this.PageKeys.Matches(SalesCommand.BulkEditRedo, key, modifiers))
         {
             this.Grid.Redo();
         }
@@ -870,15 +870,15 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         {
             this.Grid.OpenChangeSelected();
         }
-        else if (this.PageKeys.Matches(SalesCommand.NextHeld, key, modifiers))
+        else if (this.PageKeys.Matches(SalesCommand.BulkEditNextRefusal, key, modifiers))
         {
             this.Grid.NextRefusal();
         }
-        else if (this.PageKeys.Matches(SalesCommand.Copy, key, modifiers))
+        else if (this.PageKeys.Matches(SalesCommand.BulkEditCopy, key, modifiers))
         {
             _ = this.CopyAsync();
         }
-        else if (this.PageKeys.Matches(SalesCommand.Paste, key, modifiers))
+        else if (this.PageKeys.Matches(SalesCommand.BulkEditPaste, key, modifiers))
         {
             _ = this.PasteAsync();
         }
@@ -910,15 +910,15 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
 
     protected override void Resolve()
     {
-        this.MenusKey = this.PageKeys.Label(SalesCommand.Menus);
-        this.ReviewKey = this.PageKeys.Label(SalesCommand.Save);
+        this.MenusKey = this.PageKeys.Label(SalesCommand.BulkEditMenus);
+        this.ReviewKey = this.PageKeys.Label(SalesCommand.PageSave);
 
         // The review and history screens show the same back key the dialogs use.
         this.BackKey = this.localiser.Text(BulkEditGridStringKeys.KeysEsc);
 
         // The Grid bar names only the find and change keys.
         this.Grid.KeyHints = string.Empty;
-        this.Grid.FindKeyHint = this.PageKeys.Label(SalesCommand.Find);
+        this.Grid.FindKeyHint = this.PageKeys.Label(SalesCommand.PageFind);
         this.Grid.ChangeKeyHint = this.PageKeys.Label(SalesCommand.OpenLine);
 
         // The source screen names its Open key, and the menus words are built here so the
@@ -1786,7 +1786,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
     {
         // A guard refusal, or an allowed call that came back with no outcome, is shown as a guard
         // message. The review state stays as it was, so the shop can try again.
-        if (call.Verdict != GuardVerdict.Allowed || call.Outcome is null)
+        if (call.Verdict != GuardVerdict.Executed || call.Outcome is null)
         {
             this.services.Notifier.Warning(this.GuardText(call.Verdict));
             return;
@@ -1877,9 +1877,9 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
 
     private string GuardText(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.PermissionError => this.localiser.Text(BulkEditPageStringKeys.PageNotAllowed),
-        GuardVerdict.NotMainDevice => this.localiser.Text(BulkEditPageStringKeys.PageNotMain),
-        GuardVerdict.LockedError => this.localiser.Text(BulkEditPageStringKeys.PageLocked),
+        GuardVerdict.PermissionDenied => this.localiser.Text(BulkEditPageStringKeys.PageNotAllowed),
+        GuardVerdict.NotCoordinator => this.localiser.Text(BulkEditPageStringKeys.PageNotMain),
+        GuardVerdict.LicenceLocked => this.localiser.Text(BulkEditPageStringKeys.PageLocked),
         _ => AdjustmentsPageText.Guard(this.localiser, verdict),
     };
 }

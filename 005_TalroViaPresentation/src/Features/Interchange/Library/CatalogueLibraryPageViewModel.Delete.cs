@@ -127,7 +127,7 @@ public sealed partial class CatalogueLibraryPageViewModel
             var request = new DeleteLibraryItemsRequest(deleteUids, key, FilterWords());
             var delivered = await Task.Run(() => services.DeleteItems(request, linked.Token), linked.Token).ConfigureAwait(true);
 
-            if (delivered.Verdict != GuardVerdict.Allowed || delivered.Result is null)
+            if (delivered.Verdict != GuardVerdict.Executed || delivered.Result is null)
             {
                 isDeleteOpen = false;
                 deleteKey = null;

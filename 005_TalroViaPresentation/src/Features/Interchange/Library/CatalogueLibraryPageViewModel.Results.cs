@@ -190,7 +190,7 @@ public sealed partial class CatalogueLibraryPageViewModel
             var delivered = await Task.Run(
                 () => services.AddAll(request with { Progress = progress.Report }, token), CancellationToken.None).ConfigureAwait(true);
 
-            if (delivered.Verdict != GuardVerdict.Allowed || delivered.Result is null)
+            if (delivered.Verdict != GuardVerdict.Executed || delivered.Result is null)
             {
                 services.Notifier.Danger(RefusalOf(delivered.Verdict));
                 // A refusal counts as reached, so the key is spent and the next press is a new

@@ -337,7 +337,7 @@ public sealed partial class CatalogueLibraryPageViewModel
             var request = BuildRequest(0, 1, LibraryInShopFilter.OnlyNotInShop);
             var delivered = await Task.Run(() => services.SelectMatches(request, linked.Token), linked.Token).ConfigureAwait(true);
 
-            if (delivered.Verdict != GuardVerdict.Allowed || delivered.Result is null)
+            if (delivered.Verdict != GuardVerdict.Executed || delivered.Result is null)
             {
                 services.Notifier.Danger(RefusalOf(delivered.Verdict));
                 return;

@@ -66,7 +66,7 @@ public sealed partial class CatalogueLibraryPageViewModel
             familyFacts.Clear();
             var sourced = await Task.Run(() => services.Sources(cancellationToken), cancellationToken).ConfigureAwait(true);
             // A refused read of the sources keeps the sources the page already had.
-            if (sourced.Verdict == GuardVerdict.Allowed && sourced.Result is not null)
+            if (sourced.Verdict == GuardVerdict.Executed && sourced.Result is not null)
             {
                 sources = sourced.Result;
                 ApplySources();

@@ -153,7 +153,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
         ArgumentNullException.ThrowIfNull(services);
         this.services = services;
         PageKeys = new PageKeys(services.Localiser, "catalogue-library",
-            [SalesCommand.ItemSearch, SalesCommand.ProductAdd, SalesCommand.LibrarySave, SalesCommand.LibraryScan]);
+            [SalesCommand.PageFind, SalesCommand.ProductAdd, SalesCommand.PageSave, SalesCommand.LibraryScan]);
         SourceChoices = [];
         CategoryChoices = [];
         BrandChoices = [];
@@ -182,9 +182,9 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
         // key used below must be in the table.
         words = CatalogueLibraryPageStringKeys.Table.ToDictionary(entry => entry.Item1, entry => localiser.Text(entry.Item2), StringComparer.Ordinal);
         TableChrome = TableChromeText.From(localiser, services.Formatter);
-        FindKey = PageKeys.Label(SalesCommand.ItemSearch);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
         NewKey = PageKeys.Label(SalesCommand.ProductAdd);
-        SaveKey = PageKeys.Label(SalesCommand.LibrarySave);
+        SaveKey = PageKeys.Label(SalesCommand.PageSave);
         ScanKey = PageKeys.Label(SalesCommand.LibraryScan);
         // The currency affix goes into both price headings, so they change with the shop's
         // currency.
@@ -248,7 +248,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             familyFacts.Clear();
 
             var sourced = await Task.Run(() => services.Sources(linked.Token), linked.Token).ConfigureAwait(true);
-            if (sourced.Verdict != GuardVerdict.Allowed || sourced.Result is null)
+            if (sourced.Verdict != GuardVerdict.Executed || sourced.Result is null)
             {
                 SetState(LibraryPageState.Failed);
                 return;
@@ -618,7 +618,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             {
                 return;
             }
-            if (result.Verdict != GuardVerdict.Allowed || result.Result is null)
+            if (result.Verdict != GuardVerdict.Executed || result.Result is null)
             {
                 return;
             }
@@ -786,7 +786,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
         {
             return false;
         }
-        if (PageKeys.Matches(SalesCommand.LibrarySave, key, modifiers))
+        if (PageKeys.Matches(SalesCommand.PageSave, key, modifiers))
         {
             // The save key is taken even when nothing can be added, so it never reaches another
             // handler.
@@ -796,7 +796,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             }
             return true;
         }
-        if (PageKeys.Matches(SalesCommand.ItemSearch, key, modifiers))
+        if (PageKeys.Matches(SalesCommand.PageFind, key, modifiers))
         {
             FocusSearchRequested?.Invoke(this, EventArgs.Empty);
             return true;
@@ -1230,8 +1230,8 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
 
     private string RefusalOf(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.Denied => Words["result_denied"],
-        GuardVerdict.InsufficientPrivilege => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.PermissionDenied => Words["result_denied"],
+        GuardVerdict.LicenceLocked => services.Localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => Words["result_not_done"],
     };
 

@@ -255,10 +255,10 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 	}
 
 	private LibraryMade Answer(LibraryMakeLine line, LibraryCall<MakeLibraryProductOutcome> call) {
-		if (call.Verdict != GuardVerdict.Allowed || call.Result is not { } outcome) {
+		if (call.Verdict != GuardVerdict.Executed || call.Result is not { } outcome) {
 			string reason = call.Verdict switch {
-				GuardVerdict.Denied => localiser.Text(CatalogueLibraryPageStringKeys.ResultDenied),
-				GuardVerdict.Locked => localiser.Text(AccessStringKeys.LockedBackOffice),
+				GuardVerdict.PermissionDenied => localiser.Text(CatalogueLibraryPageStringKeys.ResultDenied),
+				GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
 				_ => localiser.Text(CatalogueLibraryPageStringKeys.ResultNotDone)
 			};
 

@@ -751,5 +751,8 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         // Complete marks the scope as finished, so every control that needs a name must be
         // registered above this call.
         scope.Complete();
+
+        // The handlers follow whichever panel model the DataContext holds.
+        DataContextChanged += (_, _) => Watch();
     }
 }

@@ -9,19 +9,12 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Features.Variants.BulkCreateOptions;
 
-[EditionFeature(Feature.Variants)]
 public sealed partial class BulkCreateOptionsPanel : UserControl
 {
     private const double PreparedWidth = 560;
     private const double PreparedHeight = 700;
 
     private BulkCreateOptionsPanelModel? watched;
-
-    public BulkCreateOptionsPanel()
-    {
-        AvaloniaXamlLoader.Load(this);
-        DataContextChanged += (_, _) => Watch();
-    }
 
     private BulkCreateOptionsPanelModel? Model => DataContext as BulkCreateOptionsPanelModel;
 
@@ -73,6 +66,19 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
             model.ShowAllAttributes();
         else
             model.AddCard(name);
+    }
+
+    // Every add chip the layout builds shares this handler; the clicked chip's item says which
+    // attribute to add as a card, or, for the "more" chip, that every attribute should show.
+    private void OnAddAnother(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (Model is not { } model || (sender as Control)?.DataContext is not OptionAddChip chip)
+            return;
+
+        if (chip.IsMore)
+            model.ShowAllAttributes();
+        else
+            model.AddCard(chip.Name);
     }
 
     private void OnRemoveCard(object? sender, Avalonia.Interactivity.RoutedEventArgs e)

@@ -1,0 +1,122 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using TalroVia.Adapters.Lan;
+using TalroVia.Application.Network;
+using TalroVia.Application.Sync;
+using TalroVia.Application.Tests.Persistence;
+using TalroVia.Core.Diagnostics;
+using TalroVia.Core.Identity;
+using TalroVia.Core.Idempotency;
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Time;
+using TalroVia.Domain.Inventory;
+using TalroVia.Persistence.Device;
+using TalroVia.Persistence.Engine;
+using TalroVia.Persistence.Inventory;
+using TalroVia.Persistence.Location;
+using TalroVia.Persistence.Migrations;
+using TalroVia.Persistence.Startup;
+using TalroVia.Persistence.Stores;
+using TalroVia.Persistence.Sync;
+using TalroVia.Sync;
+
+namespace TalroVia.Application.Tests.Adapters;
+
+public sealed class ReplicationTests
+{
+    private static readonly TestClock Clock = new();
+    private static readonly Uuid7Generator Ids = new(Clock, Clock);
+
+    private static Task<LaunchResult> LaunchAsync(string folder) => new LaunchSequence(new LaunchOptions
+    {
+        LocationGuard = DataLocationGuard.ForThisMachine(),
+        ConfiguredDataFolder = folder,
+        Migrations = P0Migrations.All(),
+        Clock = Clock,
+        Monotonic = Clock,
+        Ids = Ids,
+        AnchorEffectiveTime = _ => { },
+        PlausibilityFloor = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero),
+        DeviceMaterial = _ => DeviceMaterial.None,
+        AppVersion = "1.0.0",
+        SystemActorUid = Guid.Parse("00000000-0000-7000-8000-000000000001"),
+        SystemBranchUid = Guid.Parse("00000000-0000-7000-8000-000000000002"),
+    }).RunAsync();
+
+    private static OplogWriter OplogOf(LaunchResult launch) =>
+        new(launch.DeviceOrdinal, launch.DeviceInstallEpoch ?? 1, new HybridLogicalClock(Clock), Ids);
+
+    private static X509Certificate2 Issue(X509Certificate2 authority, Guid device, Guid branch)
+    {
+        using ECDsa key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        CertificateRequest request = new($"CN={device:N}, OU={branch:N}", key, HashAlgorithmName.SHA256);
+        using X509Certificate2 issued = request.Create(authority, DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1), Guid.NewGuid().ToByteArray()[..8]);
+        return issued.CopyWithPrivateKey(key);
+    }
+
+    private sealed class NoClaims : ICoordinatorClaimSigner
+    {
+        public byte[] Sign(ReadOnlySpan<byte> payload) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task A_batch_edit_written_on_one_till_reaches_the_other_tills_oplog_over_mutual_tls()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "talrovia-lan-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using LaunchResult a = await LaunchAsync(Path.Combine(root, "a"));
+            using LaunchResult b = await LaunchAsync(Path.Combine(root, "b"));
+            Assert.True(a.Started && b.Started);
+
+            SqliteBatchStore batches = new(a.Writer!, Clock, Currency.Pkr);
+            batches.UseReplication(new OperationJournal(new WriterOperationStore(a.Writer!), Ids), OplogOf(a), Ids, a.DeviceOrdinal);
+            Batch batch = new(Guid.NewGuid(), Guid.NewGuid(), "LOT-7", null, new DateOnly(2027, 1, 31), null, null, null, null, BatchState.Active);
+            batches.Add(batch);
+            batches.Update(batch with { ExpiresOn = new DateOnly(2027, 3, 31) });
+            StreamPosition written = Assert.Single(await a.Writer!.Submit(c => new SqliteOplogSource(c).Streams()));
+
+            using ECDsa authorityKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            CertificateRequest authorityRequest = new("CN=Branch authority", authorityKey, HashAlgorithmName.SHA256);
+            authorityRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+            authorityRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
+            using X509Certificate2 authority = authorityRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(2));
+            Guid branch = Guid.NewGuid();
+            PeerChannelOptions serving = new(branch, Issue(authority, Guid.NewGuid(), branch), authority, _ => false);
+            PeerChannelOptions asking = new(branch, Issue(authority, Guid.NewGuid(), branch), authority, _ => false);
+
+            TcpListener listener = new(IPAddress.Loopback, 0);
+            listener.Start();
+            Task<BranchExchangeOutcome> served = Task.Run(async () =>
+            {
+                ChannelOutcome accepted = await MtlsChannel.AcceptAsync(await listener.AcceptTcpClientAsync(), serving, Clock, NullLog.Instance);
+                await using PeerConnection connection = accepted.Connection!;
+                return await BranchExchange.ServeAsync(connection,
+                    (_, _, _) => throw new NotSupportedException(),
+                    (request, token) => a.Writer!.Submit(c => new ChunkPlanner(new SqliteOplogSource(c), ChunkBudget.Default)
+                        .Plan(request.DeviceOrdinal, request.InstallEpoch, request.After), token),
+                    (_, _, _) => throw new NotSupportedException(),
+                    (_, _) => throw new NotSupportedException(),
+                    new NoClaims(), new ReplicationServingRole(BranchRole.Coordinator, a.DeviceOrdinal));
+            });
+
+            ChannelOutcome opened = await MtlsChannel.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, asking, Clock, NullLog.Instance);
+            Assert.Equal(ChannelVerdict.Open, opened.Verdict);
+            await using PeerConnection channel = opened.Connection!;
+            ReplicationReply reply = await ReplicationExchange.RequestAsync(channel, new ReplicationRequest(written.DeviceOrdinal, written.InstallEpoch, 0));
+            Assert.Equal(ReplicationServeVerdict.Served, (await served).Replication);
+            listener.Stop();
+
+            ChunkApplier applier = new(new SqliteOplogSink(b.Writer!, OplogOf(b), Clock, Ids), new SqliteBatchPositionRebuild(b.Writer!, Ids, Clock));
+            ChunkApplyResult applied = await applier.ApplyAsync(reply.Chunk!, CancellationToken.None);
+            Assert.Equal((1, ChunkRejection.None), (applied.Applied, applied.Rejection));
+            Assert.Contains(written, await b.Writer!.Submit(c => new SqliteOplogSource(c).Streams()));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+}
