@@ -202,7 +202,7 @@ public sealed partial class ApplicationHost : IDisposable
             new BusinessCountryChange(preset.Code, plan.ResultingCurrency, CurrencyChangeAcknowledged: true),
             cancellationToken).ConfigureAwait(false);
         // The guard verdict is checked before Result is read.
-        if (guarded.Verdict != GuardVerdict.Completed)
+        if (guarded.Verdict != GuardVerdict.Executed)
         {
             return new DevSeedOutcome(DevSeedVerdict.Refused, FormattableString.Invariant(
                 $"The country was refused to the system identity ({guarded.Verdict})."));

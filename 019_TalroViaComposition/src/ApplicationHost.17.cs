@@ -85,7 +85,7 @@ public sealed partial class ApplicationHost : IDisposable
                 .ConfigureAwait(false);
             // Both Changed and Unchanged count as success, so a business that is already
             // registered reports true. A denied guard reports false.
-            return outcome.Verdict == GuardVerdict.Allowed &&
+            return outcome.Verdict == GuardVerdict.Executed &&
                    outcome.Result.Verdict is SettingChangeVerdict.Changed or SettingChangeVerdict.Unchanged;
         }, cancellationToken);
 
@@ -240,7 +240,7 @@ public sealed partial class ApplicationHost : IDisposable
         var outcome = await Task.Run(
                 () => BarcodeLookup.InvokeAsync(actor, barcode, cancellationToken), cancellationToken)
             .ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
             return null;
 
         var found = outcome.Result;
@@ -252,7 +252,7 @@ public sealed partial class ApplicationHost : IDisposable
             var extended = await Task.Run(
                     () => GtinFormLookup.InvokeAsync(actor, barcode, cancellationToken), cancellationToken)
                 .ConfigureAwait(true);
-            if (extended.Verdict == GuardVerdict.Allowed && extended.Result.Outcome == GtinFormOutcome.Added)
+            if (extended.Verdict == GuardVerdict.Executed && extended.Result.Outcome == GtinFormOutcome.Added)
                 found = extended.Result.Barcode;
         }
         // A barcode that resolves to a product but to no pack level gives null, the same as a
@@ -283,7 +283,7 @@ public sealed partial class ApplicationHost : IDisposable
                 cancellationToken);
             // A denied read or an empty result yields an empty list rather than an error, so the
             // order screen just adds nothing.
-            if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is null)
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
                 return Array.Empty<LowStockSuggestion>();
 
             // Outage rows and rows with a zero suggested quantity are dropped, and the supplier is
@@ -312,7 +312,7 @@ public sealed partial class ApplicationHost : IDisposable
                     cancellationToken),
                 cancellationToken)
             .ConfigureAwait(true);
-        return outcome.Verdict == GuardVerdict.Allowed
+        return outcome.Verdict == GuardVerdict.Executed
             ? outcome.Result.Hits
             : Array.Empty<ProductHit>();
     }

@@ -62,7 +62,7 @@ public sealed partial class ApplicationHost : IDisposable
         var opened = await correct.InvokeAsync(actor, new ReturnCorrectionRequest(returnUid, reason), cancellationToken).ConfigureAwait(true);
         // The guard's verdict is checked first. The correction's own verdict is only read once the
         // guard has allowed the call, and it is passed back so the page can explain the refusal.
-        if (opened.Verdict != GuardVerdict.Allowed) return new ReturnCorrectionStart(ReturnCorrectionStartKind.NotAvailable);
+        if (opened.Verdict != GuardVerdict.Executed) return new ReturnCorrectionStart(ReturnCorrectionStartKind.NotAvailable);
         if (opened.Result.Verdict != ReturnCorrectionVerdict.Allowed || opened.Result.Original is not { } original) return new ReturnCorrectionStart(ReturnCorrectionStartKind.StartRefused, opened.Result.Verdict);
         // A correction starts with no cart item names, because the cart was just confirmed empty.
         var flow = NewReturnFlow(screen, cart, editors, []);
@@ -97,7 +97,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             // The detail only counts when the guard allowed the read and a row came back. Anything
             // else collapses to null.
-            var detail = (await ReturnDetails.InvokeAsync(actor, uid, token).ConfigureAwait(true)) is { Verdict: GuardVerdict.Allowed, Result: { } row }
+            var detail = (await ReturnDetails.InvokeAsync(actor, uid, token).ConfigureAwait(true)) is { Verdict: GuardVerdict.Executed, Result: { } row }
                 ? row : null;
             if (detail is null) return new SaleInvoiceOutcome(SaleInvoiceKind.NotAvailable, null, "", 0);
             var copy = await Reprinting.TakeDocumentCopyAsync(actor, HistoryReturnReceipt(detail), token).ConfigureAwait(true);
@@ -176,7 +176,7 @@ public sealed partial class ApplicationHost : IDisposable
             var outcome = await operation.InvokeAsync(actor, new ReturnVoidRequest(returnUid, reason), cancellationToken);
             // A guard refusal is reported as Unavailable. Refusal details are only carried for the
             // command's own refusal.
-            if (outcome.Verdict != GuardVerdict.Allowed) return new ReturnVoidResult(ReturnVoidKind.Unavailable, ReturnVoidVerdict.PersonNotFound);
+            if (outcome.Verdict != GuardVerdict.Executed) return new ReturnVoidResult(ReturnVoidKind.Unavailable, ReturnVoidVerdict.PersonNotFound);
             var result = outcome.Result;
             return result.Verdict == ReturnVoidVerdict.Voided
                 ? new ReturnVoidResult(ReturnVoidKind.Voided, result.Verdict)

@@ -317,10 +317,10 @@ public sealed partial class ApplicationHost : IDisposable
         var practiceSource = isLiveSession
             ? new TalroVia.Application.Backup.PracticeBackupSource(static () => TalroVia.Persistence.Training.TrainingMode.IsActive,
                 () => File.Exists(practiceDatastorePath),
-                new TalroVia.Persistence.Backup.DatastoreArchiver(practiceDatastorePath, monotonic, TalroVia.Persistence.Migrations.P0Migrations.All().Max(m => m.Number)))
+                new TalroVia.Persistence.Backup.DatastoreArchiver(practiceDatastorePath, monotonic, TalroVia.Persistence.Migrations.P0Migrations.All().Max(m => m.Version)))
             : null;
         TakeBackup = new TalroVia.Application.Backup.TakeBackupOperation(BackupHistory,
-            new TalroVia.Persistence.Backup.DatastoreArchiver(location.DatastorePath, monotonic, TalroVia.Persistence.Migrations.P0Migrations.All().Max(m => m.Number)),
+            new TalroVia.Persistence.Backup.DatastoreArchiver(location.DatastorePath, monotonic, TalroVia.Persistence.Migrations.P0Migrations.All().Max(m => m.Version)),
             ids, clock, () => scope.BackupFolder,
             audit, BranchUid, RegisterUid, practiceSource);
         ChangeBackupFolder = new TalroVia.Application.Backup.ChangeBackupFolderOperation(() => scope.BackupFolder,
@@ -328,7 +328,7 @@ public sealed partial class ApplicationHost : IDisposable
             audit, BranchUid, RegisterUid);
         BackupSchedule = new TalroVia.Application.Backup.ScheduledBackup(BackupHistory, TakeBackup, clock, SystemIdentity.SystemActorUid);
         RestoreDatastore = new TalroVia.Application.Backup.RestoreFromBackupOperation(
-            new PagesDroppedWhenStaged(new TalroVia.Persistence.Backup.StagedRestoreAdapter(location.Folder, TalroVia.Persistence.Migrations.P0Migrations.All().Max(m => m.Number),
+            new PagesDroppedWhenStaged(new TalroVia.Persistence.Backup.StagedRestoreAdapter(location.Folder, TalroVia.Persistence.Migrations.P0Migrations.All().Max(m => m.Version),
                 NewerDataRefusal.RunningVersion(SystemIdentity.AppVersion), () => clock.SystemUtc), ClearPages),
             TakeBackup, audit, BranchUid, RegisterUid,
             new TalroVia.Application.Backup.PracticeArtifactGuard(() => isLiveSession && File.Exists(practiceDatastorePath),

@@ -44,9 +44,6 @@ using TalroVia.Presentation.Sales;
 using TalroVia.Presentation.Status;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
-using static TalroVia.Presentation.UI.AvaloniaTypes;
-using static TalroVia.Presentation.UI.Icons;
-using static TalroVia.Presentation.UI.ViewIcon;
 
 namespace TalroVia.Composition;
 

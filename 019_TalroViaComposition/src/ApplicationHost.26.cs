@@ -349,7 +349,7 @@ namespace TalroVia.Composition
             var packs = new Dictionary<Guid, IReadOnlyList<LibraryPackFacts>>();
             // A refused or empty read gives an empty dictionary, not an error. Callers cannot tell
             // a refusal from items that have no packs.
-            if (result.Verdict != GuardVerdict.Performed || result.Result is null)
+            if (result.Verdict != GuardVerdict.Executed || result.Result is null)
             {
                 return packs;
             }

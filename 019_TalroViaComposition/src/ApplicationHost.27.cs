@@ -259,7 +259,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         var outcome = await SearchLibrary.InvokeAsync(Permissions.BeginActionAs(), request, cancellationToken);
 
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is null)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null)
         {
             return new(outcome.Verdict, null);
         }

@@ -38,7 +38,6 @@ using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.ViewModels;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
-using static TalroVia.Composition.Cli.CliProbe;
 
 namespace TalroVia.Composition;
 
@@ -67,7 +66,7 @@ public sealed partial class ApplicationHost : IDisposable
             cancellationToken);
         // Refused and null results both become an empty dictionary, so callers cannot tell a
         // refusal from items that have no cells.
-        return outcome.Verdict == GuardVerdict.Permitted && outcome.Result != null
+        return outcome.Verdict == GuardVerdict.Executed && outcome.Result != null
             ? outcome.Result
             : new Dictionary<Guid, LibraryItemCells>();
     }
@@ -92,7 +91,7 @@ public sealed partial class ApplicationHost : IDisposable
                 await LibraryPriceChanges.InvokeAsync(actor, source, cancellationToken);
             // A refused source is skipped and the remaining sources are still read, so the result
             // can be partial.
-            if (outcome.Verdict == GuardVerdict.Permitted && outcome.Result != null)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result != null)
             {
                 changes.AddRange(outcome.Result);
             }
@@ -164,7 +163,7 @@ public sealed partial class ApplicationHost : IDisposable
                 Permissions.BeginActionAs(),
                 new ImportRecordsRequest(skip, take),
                 cancellationToken).ConfigureAwait(false);
-        return outcome.Verdict == GuardVerdict.Permitted ? outcome.Result : null;
+        return outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
     }
 
     /// <summary>
@@ -180,7 +179,7 @@ public sealed partial class ApplicationHost : IDisposable
                 Permissions.BeginActionAs(),
                 new ImportRecordReadRequest(recordUid, string.Empty, 0, take),
                 cancellationToken).ConfigureAwait(false);
-        return outcome.Verdict == GuardVerdict.Permitted ? outcome.Result : null;
+        return outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
     }
 
     /// <summary>
@@ -394,7 +393,7 @@ public sealed partial class ApplicationHost : IDisposable
                     new ImportRecordReadRequest(
                         recordUid, string.Empty, skip, ImportFilterPage),
                     cancellationToken).ConfigureAwait(false);
-            if (outcome.Verdict != GuardVerdict.Permitted
+            if (outcome.Verdict != GuardVerdict.Executed
                 || outcome.Result is not { } detail)
             {
                 // A refusal on any page drops the whole filter rather than returning a partial
@@ -430,7 +429,7 @@ public sealed partial class ApplicationHost : IDisposable
                 Permissions.BeginActionAs(),
                 new MoveToLibraryRequest(productUids),
                 cancellationToken).ConfigureAwait(false);
-        if (outcome.Verdict != GuardVerdict.Permitted || outcome.Result is not { } preview)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } preview)
         {
             return null;
         }
@@ -461,7 +460,7 @@ public sealed partial class ApplicationHost : IDisposable
                 cancellationToken).ConfigureAwait(false);
         // A refusal returns zeros with applied set to false, which lets callers tell a refused
         // move from a move that touched nothing.
-        return outcome.Verdict == GuardVerdict.Permitted && outcome.Result is { } result
+        return outcome.Verdict == GuardVerdict.Executed && outcome.Result is { } result
             ? new ProductTidyResult(
                 result.Moved, result.Archived, result.LeftAlone, result.Refused,
                 result.NotMainComputer, true)

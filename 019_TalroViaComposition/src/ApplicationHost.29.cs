@@ -128,7 +128,7 @@ public sealed partial class ApplicationHost : IDisposable
         if (Permissions.UserUid is null)
         {
             var denied = new GuardedOutcome<TResult>(
-                GuardVerdict.DeniedMissingRight, default,
+                GuardVerdict.PermissionDenied, default,
                 TalroVia.Application.Security.Permissions.LabelTemplateManage, PermissionLimit.NotHeld, requiredRank: 0);
             return Task.FromResult(denied);
         }

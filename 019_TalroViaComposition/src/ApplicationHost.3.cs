@@ -203,7 +203,7 @@ public sealed partial class ApplicationHost : IDisposable
                         BranchUid, RegisterUid,
                         SignedInBusinessUser.Current,
                         "Licence lockout started",
-                        $$"""{"at":{{JsonSerializer.Serialize(Clock.Now)}},"reason":"{{reason}}"}"""),
+                        $$"""{"at":{{JsonSerializer.Serialize(Clock.Effective)}},"reason":"{{reason}}"}"""),
                         token).ConfigureAwait(false);
                 }
                 catch (Exception error) when (error is not OutOfMemoryException)

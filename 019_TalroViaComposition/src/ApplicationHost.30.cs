@@ -302,21 +302,6 @@ public sealed partial class ApplicationHost : IDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task<Application.Network.DiscoveryStartVerdict?> StartLanNetworkAsync(System.Threading.CancellationToken cancellationToken)
-    {
-        // Starts discovery; once it knows this device's identity, the branch channel starts
-        // alongside it.
-        return await lan.StartAsync(deviceUid =>
-        {
-            // Public validation is staged before the channel starts, so it is already in place
-            // when the device becomes visible.
-            StagePublicValidationBeforeVisibility();
-            // The start is not awaited here. Its verdict reaches callers through
-            // BranchChannelStatus and BranchChannelRefusalReason.
-            _ = StartBranchChannelAsync(deviceUid, cancellationToken);
-        }, cancellationToken).ConfigureAwait(false);
-    }
-
     private async System.Threading.Tasks.Task<System.Nullable<TalroVia.Adapters.Lan.ChannelVerdict>> StartBranchChannelAsync(
         System.Guid deviceUid,
         System.Threading.CancellationToken cancellationToken)
@@ -530,7 +515,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         var outcome = await RepairFirewall.InvokeAsync(Permissions.BeginActionAs(), new TalroVia.Application.Network.FirewallRepairRequest(), cancellationToken).ConfigureAwait(false);
         // Anything other than an allowed guard with a result is reported as NotPermitted.
-        return outcome.Verdict == GuardVerdict.Allowed && outcome.Result is not null
+        return outcome.Verdict == GuardVerdict.Executed && outcome.Result is not null
             ? outcome.Result
             : new TalroVia.Application.Network.FirewallRepairOutcome(TalroVia.Application.Network.FirewallRepairVerdict.NotPermitted, unknown);
     }

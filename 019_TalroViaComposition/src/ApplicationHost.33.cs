@@ -160,7 +160,7 @@ public sealed partial class ApplicationHost : IDisposable
         var salesOutcome = await reports.InvokeAsync(
             actor, Application.Reporting.EmployeeReportRequest.For(Application.Reporting.EmployeeReport.Sales, filter),
             cancellationToken).ConfigureAwait(false);
-        if (salesOutcome is not { Verdict: Application.Security.GuardVerdict.Completed, Result: { } sales })
+        if (salesOutcome is not { Verdict: Application.Security.GuardVerdict.Executed, Result: { } sales })
         {
             return null;
         }
@@ -173,7 +173,7 @@ public sealed partial class ApplicationHost : IDisposable
         var refundOutcome = await reports.InvokeAsync(
             actor, Application.Reporting.EmployeeReportRequest.For(Application.Reporting.EmployeeReport.VoidsAndRefunds, filter),
             cancellationToken).ConfigureAwait(false);
-        if (refundOutcome is not { Verdict: Application.Security.GuardVerdict.Completed, Result: { } voids })
+        if (refundOutcome is not { Verdict: Application.Security.GuardVerdict.Executed, Result: { } voids })
         {
             return null;
         }
@@ -198,7 +198,7 @@ public sealed partial class ApplicationHost : IDisposable
         ref Application.StaffPay.IPayCommissionSource source,
         ref Persistence.StaffPay.IPayCommissionSettlement settlement)
     {
-        var commission = new Persistence.SalespersonCommission.SqlitePayCommission(
+        var commission = new Persistence.StaffPay.SqlitePayCommission(
             writer, BaseCurrency, CommissionHoldDays);
         source = commission;
         settlement = commission;

@@ -52,7 +52,7 @@ public sealed partial class ApplicationHost : IDisposable
                         .ConfigureAwait(false);
                 // Any guard refusal or non-Ok read also gives null; only an allowed, Ok result
                 // with a register value goes on.
-                if (read.Verdict is not GuardVerdict.Allowed ||
+                if (read.Verdict is not GuardVerdict.Executed ||
                     read.Result is not { Verdict: PayReadVerdict.Ok, Value: { } payRegister })
                 {
                     return null;
@@ -334,7 +334,7 @@ public sealed partial class ApplicationHost : IDisposable
         GuardedOutcome<StoreCreditOwedReport> outcome = this.ViewStoreCreditOwed
             .InvokeAsync(actor, true, default)
             .GetAwaiter().GetResult();
-        if (outcome.Verdict is not GuardVerdict.Allowed || outcome.Result is not { } report)
+        if (outcome.Verdict is not GuardVerdict.Executed || outcome.Result is not { } report)
         {
             return string.Empty;
         }
@@ -380,7 +380,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         GuardedOutcome<StoreCreditOwedReport> outcome = await this.ViewStoreCreditOwed
             .InvokeAsync(actor, true, cancellationToken).ConfigureAwait(false);
-        return outcome.Verdict is not GuardVerdict.Allowed || outcome.Result is not { } report
+        return outcome.Verdict is not GuardVerdict.Executed || outcome.Result is not { } report
             ? null
             : new StoreCreditOwedFigures(
                 report.OwedInTotal,

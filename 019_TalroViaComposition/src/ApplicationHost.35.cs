@@ -286,7 +286,7 @@ public sealed partial class ApplicationHost : IDisposable
                 cancellationToken).ConfigureAwait(false);
         // Any verdict other than Allowed is reported as a refusal, with the verdict named in the
         // text.
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             return new DevSeedOutcome(DevSeedVerdict.Refused, FormattableString.Invariant($"The operation was refused: {outcome.Verdict}."));
         }

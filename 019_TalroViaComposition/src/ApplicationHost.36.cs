@@ -335,8 +335,6 @@ public sealed partial class ApplicationHost : IDisposable
     private IReadOnlyList<CashNamedChoiceViewModel> RegisterChoices()
         => [.. Registers.ListOf(BranchUid).Select(each => new CashNamedChoiceViewModel(each.Uid, each.Name))];
 
-    /// <summary>The directory holding this installation's backup files.</summary>
-    private string BackupFolderPath() => BackupFolder;
 
     /// <summary>Requests the business-alerts bell re-read its counts; the host composes the shell first.</summary>
     private void HostAlertsRefreshSubscriber(object? sender, EventArgs e)

@@ -261,11 +261,6 @@ public sealed partial class ApplicationHost : IDisposable
         return Clock.Effective;
     }
 
-    private DateOnly BusinessDayOf(DateTimeOffset instant)
-    {
-        return BusinessCalendar().DayOf(instant);
-    }
-
     private bool CanNavigate6(NavigationDestination target)
     {
         return ComposeShell().CanNavigateTo(target);
@@ -399,7 +394,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The call is not cancellable, so once started a no-sale drawer open is not abandoned part
         // way.
         var outcome = await NoSaleDrawer.InvokeAsync(actor, new NoSaleDrawerRequest(reason), CancellationToken.None);
-        if (outcome.Verdict != GuardVerdict.Allowed) { return null; }
+        if (outcome.Verdict != GuardVerdict.Executed) { return null; }
         return outcome.Result;
     }
 

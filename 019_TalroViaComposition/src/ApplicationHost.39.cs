@@ -225,7 +225,7 @@ public sealed partial class ApplicationHost : IDisposable
             var outcome = await host.Catalog.Edit.InvokeAsync(actor, product with { CostPrice = cost }, cancellationToken);
             // Both gates must pass: the guard let the call through and the catalogue reported
             // Saved; a refused guard or any other edit verdict gives false.
-            return outcome.Verdict == GuardVerdict.Proceeded && outcome.Result.Verdict == CatalogEditVerdict.Saved;
+            return outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved;
         }
     }
 
@@ -260,7 +260,7 @@ public sealed partial class ApplicationHost : IDisposable
                 .ConfigureAwait(false);
             // A guard refusal comes back as null, apart from an empty page, so the caller can tell
             // "not allowed" from "none".
-            return outcome.Verdict == GuardVerdict.Proceeded ? outcome.Result : null;
+            return outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null;
         }
 
         public async Task<IReadOnlyList<SupplierProduct>?> ProductsAsync(UserActor who, Guid supplierUid, CancellationToken cancellationToken)
@@ -268,7 +268,7 @@ public sealed partial class ApplicationHost : IDisposable
             var outcome = await Task.Run(() => host.Purchasing.SupplierProducts.InvokeAsync(
                 who, new SupplierReference(supplierUid), cancellationToken), cancellationToken).ConfigureAwait(false);
             // Allowed but no result turns into an empty list; only a refusal gives null.
-            return outcome.Verdict == GuardVerdict.Proceeded ? outcome.Result ?? [] : null;
+            return outcome.Verdict == GuardVerdict.Executed ? outcome.Result ?? [] : null;
         }
 
         /// <summary>Orders waiting + late from the ONE order screen's own count (F265 — the two screens
@@ -286,14 +286,14 @@ public sealed partial class ApplicationHost : IDisposable
                 who, new GoodsReceiptQuery { Limit = 5 }, cancellationToken), cancellationToken).ConfigureAwait(false);
             // Null only when both asks were refused; if one passes the facts still show, with the
             // refused side zeroed or blank.
-            if (orders.Verdict != GuardVerdict.Proceeded && receipts.Verdict != GuardVerdict.Proceeded) return null;
+            if (orders.Verdict != GuardVerdict.Executed && receipts.Verdict != GuardVerdict.Executed) return null;
             // The first non-voided row of the five newest; if all five are voided there is no
             // newest and time and name stay empty.
-            var newest = receipts.Verdict == GuardVerdict.Proceeded
+            var newest = receipts.Verdict == GuardVerdict.Executed
                 ? receipts.Result?.Items.FirstOrDefault(row => !row.IsVoided) : null;
             // A refused or result-less order ask shows zero waiting and zero late.
-            return new(orders.Verdict == GuardVerdict.Proceeded ? orders.Result?.Tiles.Waiting ?? 0 : 0,
-                orders.Verdict == GuardVerdict.Proceeded ? orders.Result?.Tiles.Late ?? 0 : 0,
+            return new(orders.Verdict == GuardVerdict.Executed ? orders.Result?.Tiles.Waiting ?? 0 : 0,
+                orders.Verdict == GuardVerdict.Executed ? orders.Result?.Tiles.Late ?? 0 : 0,
                 newest?.ReceivedAtUtc, newest?.SupplierName ?? string.Empty);
         }
     }

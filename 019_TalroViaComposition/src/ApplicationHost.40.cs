@@ -266,7 +266,7 @@ public sealed partial class ApplicationHost : IDisposable
 
             shell.PostNotice(new(language.Text(StatusChipStringKeys.BackupStarted), StatusAlertSeverity.Information));
             GuardedOutcome<BackupRecord> outcome = await host.TakeBackup.InvokeAsync(
-                host.Permissions.BeginActionAs(), new BackupRequest(BackupTrigger.OperatorManual),
+                host.Permissions.BeginActionAs(), new BackupRequest(BackupTrigger.Manual),
                 cancellationToken).ConfigureAwait(true);
             // RequiresTicket is checked before the general refusal so that it gets the back-office
             // lock message instead of the plain "not permitted" one.
@@ -276,7 +276,7 @@ public sealed partial class ApplicationHost : IDisposable
                 return;
             }
 
-            if (outcome.Verdict != GuardVerdict.Permitted)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 shell.PostNotice(new(language.Text(SettingsStringKeys.BackupNotPermitted), StatusAlertSeverity.Danger));
                 return;
@@ -286,8 +286,8 @@ public sealed partial class ApplicationHost : IDisposable
             // error notice.
             StatusAlert notice = outcome.Result?.Outcome switch
             {
-                BackupOutcome.Succeeded => new(language.Text(StatusChipStringKeys.BackupDone), StatusAlertSeverity.Information),
-                BackupOutcome.Interrupted => new(language.Text(StatusChipStringKeys.BackupUnchecked), StatusAlertSeverity.Warning),
+                BackupOutcome.Verified => new(language.Text(StatusChipStringKeys.BackupDone), StatusAlertSeverity.Information),
+                BackupOutcome.Unchecked => new(language.Text(StatusChipStringKeys.BackupUnchecked), StatusAlertSeverity.Warning),
                 _ => new(language.Text(StatusChipStringKeys.BackupError), StatusAlertSeverity.Danger),
             };
             shell.PostNotice(notice);

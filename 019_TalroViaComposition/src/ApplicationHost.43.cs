@@ -112,7 +112,7 @@ public sealed partial class ApplicationHost : IDisposable
             // Any verdict other than Allowed maps to not allowed, and the print result is dropped.
             return outcome.Verdict switch
             {
-                GuardVerdict.Allowed => new ReceiptTest(ReceiptTestKind.Printed, printer.Name, outcome.Result),
+                GuardVerdict.Executed => new ReceiptTest(ReceiptTestKind.Printed, printer.Name, outcome.Result),
                 _ => new ReceiptTest(ReceiptTestKind.NotAllowed, printer.Name, null),
             };
         }

@@ -39,7 +39,7 @@ public sealed partial class ApplicationHost : IDisposable
             GuardedOutcome<IReadOnlyList<DeviceCodeVerdict>> outcome = await Task.Run(
                 () => bch.InvokeAsync(actor, parsed.Codes, cancellationToken), cancellationToken).ConfigureAwait(true);
             // A refused or failed check counts as not found, not as an error.
-            if (outcome.Verdict != GuardVerdict.Succeeded || outcome.Result is null) return null;
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null) return null;
             // First unit, found or taken.
             DeviceCodeVerdict? verdict = outcome.Result.FirstOrDefault(
                 v => v.Device is not null && v.Kind is DeviceCodeVerdictKind.ExistingInStock or DeviceCodeVerdictKind.ExistingSold);
@@ -93,7 +93,7 @@ public sealed partial class ApplicationHost : IDisposable
             if (parsed.Codes.Count == 0 || !parsed.IsClean) return null;
             GuardedOutcome<IReadOnlyList<DeviceCodeVerdict>> outcome = await Task.Run(
                 () => check.InvokeAsync(actor, parsed.Codes, cancellationToken), cancellationToken).ConfigureAwait(true);
-            if (outcome.Verdict != GuardVerdict.Succeeded || outcome.Result is null) return null;
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null) return null;
             // Only a sold unit that still points at its sale line can be traced to a sale; a sold
             // verdict without a line falls through to the not-found test.
             DeviceCodeVerdict? taken = outcome.Result.FirstOrDefault(

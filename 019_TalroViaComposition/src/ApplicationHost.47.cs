@@ -61,7 +61,7 @@ public sealed partial class ApplicationHost : IDisposable
                 return new TradeInProductCreation(null, TradeInProductRefusal.Licence);
             }
 
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 return new TradeInProductCreation(null, TradeInProductRefusal.Failed);
             }
@@ -292,7 +292,7 @@ public sealed partial class ApplicationHost : IDisposable
             GuardedOutcome<CustomerOutcome> outcome = await host.Customers.Create.InvokeAsync(
                 host.Permissions.BeginActionAs(), form.ToInput(), cancellationToken).ConfigureAwait(true);
 
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 return new TradeInCustomerCreation(
                     TradeInCustomerRefusal.Failed, string.Empty, Guid.Empty);

@@ -115,35 +115,6 @@ public sealed partial class ApplicationHost : IDisposable
         };
     }
 
-    [EditionFeature(Feature.TradeIn)]
-    private sealed partial class HostTradeInSellers : ITradeInSellers
-    {
-        public async Task<TradeInCustomerCreation> CreateAsync(string name, string phone, CancellationToken cancellationToken)
-        {
-            ArgumentNullException.ThrowIfNull(name);
-            ArgumentNullException.ThrowIfNull(phone);
-            var outcome = await _host.CustomerAdmin.Create
-                .InvokeAsync(_host.Permissions.BeginActionAs(), new CustomerEdit { Name = name.Trim(), Phone = phone.Trim() }, cancellationToken).ConfigureAwait(true);
-            // Any guard verdict other than Executed is reported as Forbidden, without looking at
-            // the customer result.
-            if (outcome.Verdict is not GuardVerdict.Executed)
-            {
-                return new TradeInCustomerCreation(null, TradeInCustomerRefusal.Forbidden, string.Empty);
-            }
-
-            var result = outcome.Result;
-            // Name and phone are trimmed both when sent and in the returned seller, so the two
-            // stay the same. Verdicts not listed here fall back to Invalid.
-            return result.Verdict switch
-            {
-                CustomerVerdict.Created => new TradeInCustomerCreation(new TradeInSeller(result.Uid, name.Trim(), phone.Trim(), false), TradeInCustomerRefusal.None, string.Empty),
-                CustomerVerdict.UnsupportedForMigration => new TradeInCustomerCreation(null, TradeInCustomerRefusal.UnsupportedOperation, string.Empty),
-                CustomerVerdict.DuplicatePhone => new TradeInCustomerCreation(null, TradeInCustomerRefusal.DuplicatePhone, result.Candidates.Count > 0 ? result.Candidates[0].Existing.Name : string.Empty),
-                _ => new TradeInCustomerCreation(null, TradeInCustomerRefusal.Invalid, string.Empty),
-            };
-        }
-    }
-
     public async Task<SaleReprintOutcome> ReprintHistorySaleAsync(TalroVia.Application.Security.UserActor actor, Guid uid, CancellationToken token)
     {
         var detail = await ReturnDetails.InvokeAsync(actor, uid, token).ConfigureAwait(true);

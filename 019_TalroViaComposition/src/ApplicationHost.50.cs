@@ -138,7 +138,6 @@ public sealed partial class ApplicationHost : IDisposable
         return new BulkEditImportsCall(outcome.Verdict, outcome.Result);
     }
 
-    private bool CanImportProducts() => Permissions.Has(Permission.ProductImport);
 
     /// <summary>What the bulk-create screen may do right now, read from the business type, the edition and the operator's permissions.</summary>
     private BulkCreateAccess BulkCreateAccessNow()
@@ -161,7 +160,6 @@ public sealed partial class ApplicationHost : IDisposable
     private static BulkCreatePurchaseLists BulkCreatePurchaseListsOf(IQuickPurchaseSources purchaseSources) =>
         new([.. purchaseSources.Suppliers()], [.. purchaseSources.Methods()], [.. purchaseSources.Accounts()]);
 
-    private DateTimeOffset EffectiveNow() => Clock.Effective;
 
     /// <summary>The name of the "piece" unit, its code when it has no name, or empty when the shop has none.</summary>
     private string PieceUnitName()

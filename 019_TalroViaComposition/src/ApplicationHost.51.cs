@@ -113,18 +113,6 @@ public sealed partial class ApplicationHost : IDisposable
         return this.BusinessCalendar().DayOf(instant);
     }
 
-    /// <summary>Today's business day, by the effective clock.</summary>
-    private DateOnly BusinessToday()
-    {
-        return this.BusinessCalendar().DayOf(this.Clock.Effective);
-    }
-
-    private string RegisterName(Guid uid)
-    {
-        // An unknown register yields an empty name, not null.
-        return this.Registers.Find(uid)?.Name ?? string.Empty;
-    }
-
     private IReadOnlyList<IStaffPersonTab> StaffPersonTabs(Guid staffUid, StaffMemberAdministration administration)
     {
         var tabs = new List<IStaffPersonTab>();
@@ -184,7 +172,7 @@ public sealed partial class ApplicationHost : IDisposable
             .ConfigureAwait(continueOnCapturedContext: true);
         // Any verdict other than Allowed reports a denial with zero rows, and the export result is
         // not read at all.
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             return new RecordExportOutcome(RecordExportKind.Denied, 0, 0);
         }

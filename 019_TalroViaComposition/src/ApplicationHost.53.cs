@@ -59,7 +59,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         Guid? belowMinimumApprover = null;
         BelowMinimumNotice? heldAtMinimum = null;
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Outcome == CartOperationOutcome.BelowMinimum
             && outcome.Result.BelowMinimum is { } notice)
         {
@@ -98,7 +98,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         screen.CloseDiscountPrompt();
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             // Only a manager-approved attempt that the guard still refuses gets a message; when no
             // approval was given, the escalation flow has already spoken to the cashier, so this

@@ -32,7 +32,7 @@ public sealed partial class ApplicationHost : IDisposable
     async System.Threading.Tasks.Task HandleExchange(ReturnFlowViewModel flow, SalesCart cart, SalesViewModel screen, UserActor actor, ExchangeReturn plan)
     {
         var payment = await PaymentOpen.InvokeAsync(actor, new OpenPaymentRequest(cart.Totals), CancellationToken.None).ConfigureAwait(true);
-        if (payment.Verdict != GuardVerdict.Completed)
+        if (payment.Verdict != GuardVerdict.Executed)
         {
             flow.ShowNotice(InterfaceLanguages.Text(SalesReturnStringKeys.NotPermitted), error: true);
             return;
@@ -88,7 +88,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The manager prompt opens only when both the correction and its inner return ask for
         // approval. A correction that needs approval in any other form falls through to the
         // refusal report further down.
-        if (outcome.Verdict == GuardVerdict.Completed && outcome.Result.Verdict == ReturnCorrectionVerdict.ManagerApprovalRequired && outcome.Result.Return.Verdict == ReturnVerdict.ApprovalRequired)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == ReturnCorrectionVerdict.ManagerApprovalRequired && outcome.Result.Return.Verdict == ReturnVerdict.ApprovalRequired)
         {
             var approver = await AuthoriseRefundAsync(screen, actor, replacement.Reason, outcome.Result.Return.RefundCash).ConfigureAwait(true);
             // If approval is declined, the refusal is reported with the first attempt's verdict,
@@ -101,7 +101,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
         // When the guard stops the call, the return details are unknown, so the refusal is built
         // from neutral values, with zero in the base currency.
-        if (outcome.Verdict != GuardVerdict.Completed) { flow.ReportRefusal(outcome.Verdict, ReturnVerdict.Authorized, default, Money.Zero(BaseCurrency)); return; }
+        if (outcome.Verdict != GuardVerdict.Executed) { flow.ReportRefusal(outcome.Verdict, ReturnVerdict.Authorized, default, Money.Zero(BaseCurrency)); return; }
         if (outcome.Result.Verdict == ReturnCorrectionVerdict.Corrected && outcome.Result.Return.Document is { } document) { ShowReturnCompletion(screen, document, string.Empty, ""); return; }
         // Reached when the second attempt still asks for approval, or when the inner return had
         // some other verdict. The manager is not asked again.

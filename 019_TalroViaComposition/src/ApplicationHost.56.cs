@@ -46,7 +46,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The service is asked again after each approval; a plain return can pass two gates in
         // turn, first a no-receipt approver and then a refund authorisation, and each gate is only
         // reached when the previous call is allowed.
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == ReturnVerdict.NoReceiptApprovalRequired
             && outcome.Result.NoReceipt is { } facts)
         {
@@ -69,7 +69,7 @@ public sealed partial class ApplicationHost : IDisposable
                 .InvokeAsync(actor, request, CancellationToken.None).ConfigureAwait(true);
         }
 
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == ReturnVerdict.RefundAuthorisationRequired)
         {
             Guid? authoriser = await AuthoriseRefundAsync(screen, actor,
@@ -92,7 +92,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Any verdict other than Completed, or a completed result without a document, ends here as
         // a refusal, including a retry that is refused again.
-        if (outcome.Verdict != GuardVerdict.Allowed
+        if (outcome.Verdict != GuardVerdict.Executed
             || outcome.Result.Verdict != ReturnVerdict.Completed
             || outcome.Result.Document is not { } document)
         {
@@ -145,7 +145,7 @@ public sealed partial class ApplicationHost : IDisposable
             .ConfigureAwait(true);
 
         // When the guard refuses, the result is not read and the discard is reported as refused.
-        screen.ReportDiscard(outcome.Verdict != GuardVerdict.Allowed
+        screen.ReportDiscard(outcome.Verdict != GuardVerdict.Executed
             ? HeldOrderVerdict.Refused
             : outcome.Result.Verdict);
         // Without a register, the held count is taken for the NoRegister key.

@@ -201,10 +201,10 @@ public sealed partial class ApplicationHost : IDisposable
 
         // If the retried step is not allowed, the caller still gets the original refusal rather
         // than the retry's result.
-        return result.Verdict == GuardVerdict.Allowed ? result.Result : refusal;
+        return result.Verdict == GuardVerdict.Executed ? result.Result : refusal;
     }
 
-    public async Task<IReadOnlyList<LabelRunProductMatch>> FindLabelRunProductsAsync(string text, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<LabelRunProductMatch>> FindLabelRunProductsAsync(string text, CancellationToken cancellationToken = default)
     {
         // A null or blank search text yields an empty list without any lookup.
         string term = (text ?? string.Empty).Trim();
@@ -288,7 +288,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Both the guard and the store must succeed; a guard pass whose hold was not made leaves
         // the cart as it was.
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == HeldOrderVerdict.Held)
         {
             cart.Clear();
@@ -298,7 +298,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The count is refreshed even on failure; without a register id the store is asked with
         // its NoRegister value.
         screen.RefreshHeldCount(HeldOrderStore.Count(RegisterUid ?? SqliteCartStateStore.NoRegister));
-        return outcome.Verdict == GuardVerdict.Allowed
+        return outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == HeldOrderVerdict.Held;
     }
 }

@@ -74,7 +74,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         var grant = Permissions.BeginActionAs();
         var found = await ReturnableSaleRead.InvokeAsync(grant, uid, CancellationToken.None).ConfigureAwait(true);
-        if (found.Verdict is not GuardVerdict.Accepted || found.Result.Document is null)
+        if (found.Verdict is not GuardVerdict.Executed || found.Result.Document is null)
         {
             // A failed read is reported with the guard's own verdict. A voided sale is reported
             // below as accepted but refused with SaleVoided.
@@ -85,7 +85,7 @@ public sealed partial class ApplicationHost : IDisposable
         var document = found.Result.Document;
         if (ReturnDocuments.VoidOf(uid) is not null)
         {
-            flow.ReportRefusal(GuardVerdict.Accepted, ReturnVerdict.SaleVoided, default(Quantity), Money.Zero(BaseCurrency));
+            flow.ReportRefusal(GuardVerdict.Executed, ReturnVerdict.SaleVoided, default(Quantity), Money.Zero(BaseCurrency));
             return;
         }
 

@@ -166,7 +166,7 @@ public sealed partial class ApplicationHost : IDisposable
     private void ConstructCustomerDisplay(EmbeddedCatalogSource catalogSource, SettingScopeContext scope)
     {
         customerDisplayLanguage = new CustomerDisplayLanguageResolver(catalogSource,
-            () => InterfaceLanguageName(scope), MissingResourcePolicy.FallbackWithMarker,
+            () => InterfaceLanguageName(scope), MissingResourcePolicy.ReportAndMark,
             interfaceLanguage.MissingStrings);
         // Only setting changes that affect the customer display trigger a re-apply. Profile writes
         // re-apply unconditionally, and only when the profile store is the SQLite one.

@@ -44,7 +44,7 @@ public sealed partial class ApplicationHost : IDisposable
             AcceptsVouchers = GivesStoreCredit(),
         });
         // A guarded open that is not allowed returns without a message here.
-        if (opened.Verdict != GuardVerdict.Allowed) return;
+        if (opened.Verdict != GuardVerdict.Executed) return;
         var outcome = opened.Result;
         if (outcome.Outcome != PaymentOpenOutcome.Ready)
         {
@@ -164,7 +164,7 @@ public sealed partial class ApplicationHost : IDisposable
             .InvokeAsync(actor, exchange, CancellationToken.None).ConfigureAwait(true);
         // Only an out-of-window result that carries its window asks for an approver. Every other
         // refusal goes straight to the check below.
-        if (planned.Verdict == GuardVerdict.Allowed
+        if (planned.Verdict == GuardVerdict.Executed
             && planned.Result.Verdict == ReturnVerdict.OutsideWindow
             && planned.Result.Window is { } window)
         {
@@ -187,7 +187,7 @@ public sealed partial class ApplicationHost : IDisposable
                 .ConfigureAwait(true);
         }
         // This check covers both the first plan and the replan.
-        if (planned.Verdict != GuardVerdict.Allowed
+        if (planned.Verdict != GuardVerdict.Executed
             || planned.Result.Verdict != ReturnVerdict.Accepted
             || planned.Result.Plan is null)
         {

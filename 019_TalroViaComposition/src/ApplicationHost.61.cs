@@ -39,7 +39,7 @@ public sealed partial class ApplicationHost : IDisposable
                 new NoReceiptExchange(plan, replacementTotal),
                 CancellationToken.None).ConfigureAwait(true);
 
-        if (planned.Verdict == GuardVerdict.Allowed
+        if (planned.Verdict == GuardVerdict.Executed
             && planned.Result.Verdict == ReturnVerdict.MissingNoReceiptApproval
             && planned.Result.NoReceipt is { } facts)
         {
@@ -67,7 +67,7 @@ public sealed partial class ApplicationHost : IDisposable
                 CancellationToken.None).ConfigureAwait(true);
         }
 
-        if (planned.Verdict == GuardVerdict.Allowed
+        if (planned.Verdict == GuardVerdict.Executed
             && planned.Result.Verdict == ReturnVerdict.RefundLimitExceeded)
         {
             Guid? authorised = await AuthoriseRefundAsync(
@@ -94,7 +94,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // A Blocked guard, any verdict but Fulfilled, or a missing plan all end here, including a
         // verdict still unresolved after both approval steps.
-        if (planned.Verdict != GuardVerdict.Allowed
+        if (planned.Verdict != GuardVerdict.Executed
             || planned.Result.Verdict != ReturnVerdict.Fulfilled
             || planned.Result.Plan is null)
         {

@@ -103,7 +103,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Devices and lots are restored only when the guard allowed the action and the resume
         // succeeded; other outcomes leave them untouched.
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == HeldOrderVerdict.Resumed)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == HeldOrderVerdict.Resumed)
         {
             this.RestoreMovedDevices(movedCodes);
             this.ResumeRestoredLots(lotNotices, lotChoices);
@@ -112,7 +112,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // A guard refusal is reported as Refused, whatever verdict the result carries.
         screen.ReportResume(
-            outcome.Verdict == GuardVerdict.Allowed ? outcome.Result.Verdict : HeldOrderVerdict.Refused,
+            outcome.Verdict == GuardVerdict.Executed ? outcome.Result.Verdict : HeldOrderVerdict.Refused,
             outcome.Result.Summary);
         // The held-order count is refreshed on every path past the empty-cart check, including
         // failures.
@@ -139,7 +139,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Only Accepted and NeedsApproval continue; every other verdict, or a refused guard, ends
         // the flow with a zero refund in the base currency.
-        if (outcome.Verdict != GuardVerdict.Allowed
+        if (outcome.Verdict != GuardVerdict.Executed
             || outcome.Result.Verdict is not (ReturnVerdict.Accepted or ReturnVerdict.NeedsApproval))
         {
             flow.ReportNoReceiptRefusal(
@@ -189,7 +189,7 @@ public sealed partial class ApplicationHost : IDisposable
             if (approver is not { } approverUid)
             {
                 flow.ReportNoReceiptRefusal(
-                    GuardVerdict.Allowed,
+                    GuardVerdict.Executed,
                     ReturnVerdict.NeedsApproval,
                     -1,
                     default,

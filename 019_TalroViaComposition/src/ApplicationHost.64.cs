@@ -92,7 +92,7 @@ public sealed partial class ApplicationHost : IDisposable
         // then matches its batch by number.
         var existing = await Batches.List.InvokeAsync(actor, new BatchQuery(product.Uid, true), cancellationToken)
             .ConfigureAwait(false);
-        if (existing.Verdict != GuardVerdict.Allowed)
+        if (existing.Verdict != GuardVerdict.Executed)
         {
             return (0, 0, System.FormattableString.Invariant($"the lots of {sku} could not be read ({existing.Verdict})"));
         }
@@ -126,7 +126,7 @@ public sealed partial class ApplicationHost : IDisposable
                     null), cancellationToken)
                     .ConfigureAwait(false);
 
-                if (existed.Verdict != GuardVerdict.Allowed
+                if (existed.Verdict != GuardVerdict.Executed
                     || existed.Result is not { Verdict: BatchCreationVerdict.Created } result)
                 {
                     return (created, 0, System.FormattableString.Invariant(
@@ -154,7 +154,7 @@ public sealed partial class ApplicationHost : IDisposable
             ApplicationUid: LotsKeyOf(catalogue, sku)), cancellationToken)
             .ConfigureAwait(false);
 
-        if (adjusted.Verdict != GuardVerdict.Allowed)
+        if (adjusted.Verdict != GuardVerdict.Executed)
         {
             return (created, 0, System.FormattableString.Invariant(
                 $"the stock of {sku} was refused to the system identity ({adjusted.Verdict})"));

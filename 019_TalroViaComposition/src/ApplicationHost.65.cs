@@ -60,7 +60,7 @@ public sealed partial class ApplicationHost : IDisposable
         GuardedOutcome<ProductImportOutcome> guarded = await ImportProducts.InvokeAsync(actor,
             new ProductImportRequest(catalogue.SheetRows, ProductImportMode.SkipExisting, true, false, null, null),
             cancellationToken).ConfigureAwait(false);
-        if (guarded.Verdict != GuardVerdict.Allowed)
+        if (guarded.Verdict != GuardVerdict.Executed)
             return new DevSeedOutcome(DevSeedVerdict.Refused, FormattableString.Invariant(
                 $"The import was refused to the system identity ({guarded.Verdict})."));
 
@@ -130,7 +130,7 @@ public sealed partial class ApplicationHost : IDisposable
             new OpenPaymentRequest(cart.Totals, null), cancellationToken).ConfigureAwait(false);
         // Both a refused guard and an allowed call that opened no session end the sale before any
         // money is tendered.
-        if (opened.Verdict != GuardVerdict.Allowed || opened.Result.Session is not { } session)
+        if (opened.Verdict != GuardVerdict.Executed || opened.Result.Session is not { } session)
             return (false, FormattableString.Invariant(
                 $"the sales of the devices were left out: the payment dialog refused ({opened.Verdict}, {opened.Result.Outcome})"));
 

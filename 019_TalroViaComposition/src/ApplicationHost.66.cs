@@ -19,7 +19,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// and starts the replication schedule once. Returns <c>null</c> when the branch network is
     /// switched off or the device has no identity yet.
     /// </summary>
-    public async Task<DiscoveryStartVerdict?> StartBranchNetworkAsync(CancellationToken cancellationToken)
+    private async Task<DiscoveryStartVerdict?> StartLanNetworkAsync(CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
         await DischargeUpstreamOwedToNobodyAsync(cancellationToken).ConfigureAwait(false);
@@ -121,7 +121,7 @@ public sealed partial class ApplicationHost : IDisposable
             new BackupRequest(BackupTrigger.Manual),
             cancellationToken).ConfigureAwait(true);
 
-        return outcome.Verdict == GuardVerdict.Allowed
-            && outcome.Result?.Outcome == BackupOutcome.Succeeded;
+        return outcome.Verdict == GuardVerdict.Executed
+            && outcome.Result?.Outcome == BackupOutcome.Verified;
     }
 }

@@ -32,7 +32,7 @@ public sealed partial class ApplicationHost : IDisposable
         var outcome = await editors.Quantity.InvokeAsync(actor,
             new CartQuantityStep(line.Id, delta, null));
         // Anything the guard did not complete ends here, with nothing recorded or said.
-        if (outcome.Verdict != GuardVerdict.Completed) return;
+        if (outcome.Verdict != GuardVerdict.Executed) return;
         var result = outcome.Result;
         if (result.Outcome == CartOperationOutcome.NeedsOversellApproval)
             result = await EscalateQuantityStepAsync(screen, editors, actor, line, delta, result);
@@ -141,7 +141,7 @@ public sealed partial class ApplicationHost : IDisposable
         var outcome = await editors.Price.InvokeAsync(actor, new LinePriceOverride(line.Id, price, deviation));
         Guid? belowMinimumApprover = null;
         BelowMinimumNotice? soldAtMinimum = null;
-        if (outcome.Verdict == GuardVerdict.Completed &&
+        if (outcome.Verdict == GuardVerdict.Executed &&
             outcome.Result.Outcome == CartOperationOutcome.BelowMinimumNotAllowed &&
             outcome.Result.BelowMinimum is { } minimumNotice)
         {
@@ -165,13 +165,13 @@ public sealed partial class ApplicationHost : IDisposable
                     new LinePriceOverride(line.Id, price, deviation));
                 // Still below the minimum with a line discount standing: lift the
                 // discount, record it as undoable, and apply the minimum again.
-                if (outcome.Verdict == GuardVerdict.Completed &&
+                if (outcome.Verdict == GuardVerdict.Executed &&
                     outcome.Result.Outcome == CartOperationOutcome.BelowMinimumNotAllowed &&
                     cart.Find(line.Id) is { } discounted && !discounted.Discount.IsNone)
                 {
                     var lift = await editors.Discount.InvokeAsync(actor,
                         new LineDiscountRequest(line.Id, ManualDiscount.None));
-                    if (lift.Verdict == GuardVerdict.Completed &&
+                    if (lift.Verdict == GuardVerdict.Executed &&
                         lift.Result.Outcome == CartOperationOutcome.Changed)
                     {
                         // The entry restores both the lifted discount and the approver that stood
@@ -197,7 +197,7 @@ public sealed partial class ApplicationHost : IDisposable
         screen.ClosePricePrompt();
         // The prompt closes whatever the verdict; only a completed edit goes on to record or
         // explain.
-        if (outcome.Verdict != GuardVerdict.Completed) return;
+        if (outcome.Verdict != GuardVerdict.Executed) return;
         switch (outcome.Result.Outcome)
         {
             case CartOperationOutcome.Changed:
@@ -332,14 +332,14 @@ public sealed partial class ApplicationHost : IDisposable
         var request = new InvoiceDiscountRequest(discount, discount.PercentageAgainst(bill));
         var outcome = await editors.InvoiceDiscount.InvokeAsync(actor, request);
         var offeredEscalation = false;
-        if (outcome.Verdict == GuardVerdict.NeedsAuthorisation)
+        if (outcome.Verdict == GuardVerdict.ApprovalRequired)
             (outcome, offeredEscalation) = await EscalateInvoiceDiscountAsync(screen, editors, actor, request, bill);
         screen.CloseDiscountPrompt();
-        if (outcome.Verdict != GuardVerdict.Completed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             // An approval that was asked for and not granted is said; the amount
             // is not applied.
-            if (offeredEscalation && outcome.Verdict == GuardVerdict.NeedsAuthorisation)
+            if (offeredEscalation && outcome.Verdict == GuardVerdict.ApprovalRequired)
                 screen.SayDiscountApprovalNotApplied();
             return;
         }

@@ -319,7 +319,7 @@ public sealed partial class ApplicationHost : IDisposable
     private IReceiptPrinter? ResolvePrinter(PrintJob job)
     {
         var receipts = Path.Combine(Location.Folder, ReceiptFolderName);
-        if (job.Target == PrintTargetKind.File)
+        if (job.Target == PrintTargetKind.PdfFile)
         {
             // A relative target name is written into the receipts folder under the datastore
             // folder. A rooted name is used as given.
@@ -342,7 +342,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     private IReceiptPrinter? BuildPrinter(PrinterConfiguration printer) => printer.Target switch
     {
-        PrintTargetKind.Network => NetworkPrinter(printer),
+        PrintTargetKind.EscPosNetwork => NetworkPrinter(printer),
         PrintTargetKind.Usb when UsbPrinterAddress.TryParse(printer.Endpoint, out var usb) =>
             new UsbDirectReceiptPrinter(printer.Name, usb, printer.Profile, UsbPrinters, WindowsUsbPrinterEnumerator.Open),
         PrintTargetKind.WindowsQueue when WindowsPrinters is { } spooler && printer.Endpoint.Length > 0 =>
@@ -373,7 +373,7 @@ public sealed partial class ApplicationHost : IDisposable
             PrintTargetKind.Usb when UsbPrinterAddress.TryParse(printer.Endpoint, out var printerAddress) =>
                 WindowsPrinters?.Queues().FirstOrDefault(queue => string.Equals(queue.Name, queueName, StringComparison.OrdinalIgnoreCase)) is { } queue
                     && queue.PortName.StartsWith("USB", StringComparison.OrdinalIgnoreCase)
-                    && UsbPrinterResolver.Resolve(printerAddress, UsbPrinters.Attached(), device => device.Address) is { Resolution: UsbPrinterResolution.Matched, Device: { } device }
+                    && UsbPrinterResolver.Resolve(printerAddress, UsbPrinters.Attached(), device => device.Address) is { Resolution: UsbPrinterResolution.Found, Device: { } device }
                     && string.Equals(device.PortName, queue.PortName, StringComparison.OrdinalIgnoreCase),
             _ => false,
         };

@@ -103,7 +103,7 @@ public sealed partial class ApplicationHost : IDisposable
                     cancellationToken)
                 .ConfigureAwait(false);
 
-            if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { Registered: true })
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { Registered: true })
             {
                 // At most four refused lines are quoted, which keeps the failure text short when a
                 // large family is turned away.
@@ -266,7 +266,7 @@ public sealed partial class ApplicationHost : IDisposable
                             cancellationToken)
                         .ConfigureAwait(false);
 
-                    if (response.Verdict != GuardVerdict.Allowed ||
+                    if (response.Verdict != GuardVerdict.Executed ||
                         response.Result.Verdict is not (DeviceFactsVerdict.Saved or DeviceFactsVerdict.Unchanged))
                     {
                         refused = $"the price of {record.SerialNo} was not set ({response.Verdict}, {response.Result?.Verdict})";

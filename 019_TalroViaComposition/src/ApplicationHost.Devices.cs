@@ -127,7 +127,7 @@ public sealed partial class ApplicationHost
             }, cancellationToken).ConfigureAwait(false);
             // A refused listing or one with no result gives an empty list, the same as a supplier
             // with no open orders.
-            if (listing.Verdict != ApplicationSecurity.GuardVerdict.Allowed || listing.Result is not { } page) return [];
+            if (listing.Verdict != ApplicationSecurity.GuardVerdict.Executed || listing.Result is not { } page) return [];
             var found = new List<DeviceOrderChoice>();
             // Whether a product is serial-tracked is asked once per product, not once per line.
             var tracked = new Dictionary<Guid, bool>();
@@ -138,7 +138,7 @@ public sealed partial class ApplicationHost
                 var reading = await host.Purchasing.Order.InvokeAsync(
                     actor, new ApplicationProcurement.PurchaseOrderReference(order.OrderUid), cancellationToken).ConfigureAwait(false);
                 // An order whose reading is refused is skipped rather than failing the whole list.
-                if (reading.Verdict != ApplicationSecurity.GuardVerdict.Allowed || reading.Result is not { } detail) continue;
+                if (reading.Verdict != ApplicationSecurity.GuardVerdict.Executed || reading.Result is not { } detail) continue;
                 var lines = detail.Lines
                     .Where(line => line.StillToCome.ToDecimal() >= 1m
                         && (tracked.TryGetValue(line.ProductUid, out var onTag) ? onTag
@@ -222,7 +222,7 @@ public sealed partial class ApplicationHost
                 // verdict stays Allowed because the guard let the action through and the refusal
                 // is in the outcome.
                 if (host.StockedProducts.Find(line.ProductUid) is not { } product)
-                    return new DeviceBuyResult(ApplicationSecurity.GuardVerdict.Allowed,
+                    return new DeviceBuyResult(ApplicationSecurity.GuardVerdict.Executed,
                         PurchaseOutcome.Refused(PurchaseVerdict.ProductUnknown, host.BaseCurrency));
                 // The quantity is the number of device units on the line, in the product's base
                 // unit, so three devices make a quantity of 3.

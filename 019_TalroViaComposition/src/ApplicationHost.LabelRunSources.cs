@@ -162,15 +162,4 @@ public sealed partial class ApplicationHost
         }
         return null;
     }
-
-    /// <summary>
-    /// The active products the terms name, as candidates (§5.6): the run’s plain text box
-    /// (<c>LABEL_RUN_ROADMAP.md</c> §2.5), the Work With Labels line box and anything else with no more
-    /// specific reading find it this way.
-    /// </summary>
-    public async Task<IReadOnlyList<LabelRunProductMatch>> FindLabelRunProductsAsync(string text, CancellationToken cancellationToken = default)
-    {
-        var containing = await this.Catalog.Products.FindPagedAsync(new ProductPageQuery(text, ProductStateFilter.Active), cancellationToken);
-        return [.. containing.Items.Select(product => new LabelRunProductMatch(product.Uid, product.Name, false, System.Guid.Empty))];
-    }
 }

@@ -173,6 +173,9 @@ public sealed partial class ApplicationHost
     /// </summary>
     internal static ProductEdition? BuildEdition => ProductEditions.Parse(SystemIdentity.Edition);
 
+    /// <summary>The build edition, or Basic where the stamp names none.</summary>
+    internal static ProductEdition BuildEditionOrBasic => BuildEdition ?? ProductEdition.Basic;
+
     /// <summary>
     /// <paramref name="computerName"/> is an override for the line's own name; without it the name comes
     /// from the access setup store.

@@ -14,11 +14,6 @@ public sealed partial class ApplicationHost
         return ComposeShell().CanNavigateTo(target);
     }
 
-    private DateOnly BusinessToday()
-    {
-        return BusinessCalendar().DayOf(Clock.Effective);
-    }
-
     private DateTimeOffset EffectiveNow()
     {
         return Clock.Effective;

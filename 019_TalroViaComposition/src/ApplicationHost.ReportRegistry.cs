@@ -26,7 +26,7 @@ public sealed partial class ApplicationHost
         // every family shares these three instances.
         var writers = new Dictionary<ReportFormat, IReportWriter>
         {
-            [ReportFormat.Xlsx] = new XlsxReportWriter(),
+            [ReportFormat.Spreadsheet] = new XlsxReportWriter(),
             [ReportFormat.Csv] = new CsvReportWriter(),
             [ReportFormat.Pdf] = new PdfReportWriter(),
         };

@@ -164,8 +164,8 @@ public sealed partial class ApplicationHost : IDisposable
                 () => Permissions.BeginActionAs(),
                 BusinessDayNow,
                 () => BusinessCalendar().FirstDayOfWeek,
-                () => clock.Now,
-                (from, to) => BusinessCalendar().Range(from, to),
+                () => clock.Effective,
+                (from, to) => BusinessCalendar().Bounds(from, to),
                 SetAlertStripHidden),
             OpenFromAlert,
             shell.CanNavigateTo,
@@ -322,7 +322,7 @@ public sealed partial class ApplicationHost : IDisposable
             var outcome = await Alerts.InvokeAsync(actor, day, cancellationToken).ConfigureAwait(false);
             // A refused guard yields null, the same as having no user, so callers cannot tell a
             // refusal from a missing user.
-            return outcome.Verdict == TalroVia.Application.Security.GuardVerdict.Permitted
+            return outcome.Verdict == TalroVia.Application.Security.GuardVerdict.Executed
                 ? outcome.Result
                 : null;
         }, cancellationToken);

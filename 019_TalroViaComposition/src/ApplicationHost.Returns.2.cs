@@ -53,7 +53,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Only an allowed guard with a known window asks for window approval; without a window the
         // sale falls through to refusal.
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == ReturnVerdict.OutsideWindow
             && outcome.Result.Window is { } window)
         {
@@ -71,7 +71,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Runs after the window step too, so one return can need both approvals and take three
         // attempts.
-        if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == ReturnVerdict.RefundNeedsApproval)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == ReturnVerdict.RefundNeedsApproval)
         {
             Guid? refundApprover = await AuthoriseRefundAsync(screen, actor, request.Reason, outcome.Result.RefundCash)
                 .ConfigureAwait(true);
@@ -86,7 +86,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         // Accepted without a document is refused rather than shown as complete.
-        if (outcome.Verdict == GuardVerdict.Allowed
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == ReturnVerdict.Accepted
             && outcome.Result.Document is { } document)
         {

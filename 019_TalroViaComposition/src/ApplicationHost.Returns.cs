@@ -133,7 +133,7 @@ public sealed partial class ApplicationHost
         var outcome = await Returns.Void
             .InvokeAsync(actor, new SaleVoid(saleUid, reason, null), cancellationToken);
 
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             // A permission refusal carries no void verdict, customer or detail, only the kind.
             return new SaleVoidResult(SaleVoidKind.NotPermitted, default, string.Empty, null, string.Empty);

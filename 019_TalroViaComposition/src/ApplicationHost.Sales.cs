@@ -47,7 +47,7 @@ public sealed partial class ApplicationHost : IDisposable
         GuardedOutcome<CartOperationResult> outcome = await editors.Removal.InvokeAsync(
             Permissions.BeginActionAs(), new CartLineRemoval(selected.Id));
         // A denied or unconfirmed permission check leaves the cart untouched and records nothing.
-        if (outcome.Verdict is not GuardVerdict.Allowed)
+        if (outcome.Verdict is not GuardVerdict.Executed)
         {
             return;
         }
@@ -364,7 +364,7 @@ public sealed partial class ApplicationHost : IDisposable
         GuardedOutcome<CartOperationResult> outcome = await editors.InvoiceDiscount.InvokeAsync(
             Permissions.BeginActionAs(), new InvoiceDiscountRequest(ManualDiscount.None));
         // A denied guard, or an edit that changed nothing, records no undo step.
-        if (outcome.Verdict is not GuardVerdict.Allowed || outcome.Result.Outcome is not CartOperationOutcome.Changed)
+        if (outcome.Verdict is not GuardVerdict.Executed || outcome.Result.Outcome is not CartOperationOutcome.Changed)
         {
             return;
         }
@@ -428,7 +428,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         GuardedOutcome<bool> gate = await NoSaleDrawer.InvokeAsync(
             Permissions.BeginActionAs(), new NoSaleDrawerRequest(reason));
-        if (gate.Verdict is not GuardVerdict.Allowed)
+        if (gate.Verdict is not GuardVerdict.Executed)
         {
             return;
         }

@@ -194,7 +194,7 @@ public sealed partial class ApplicationHost
                 this.InterfaceLanguages,
                 this.FormatterNow(),
                 () => this.BusinessCalendar().DayOf(this.Clock.Effective),
-                () => this.Ids.New(),
+                () => this.Ids.NewId(),
                 () => this.Clock.Effective,
                 staffId => this.Registers.Find(staffId)?.Name ?? string.Empty)
             {

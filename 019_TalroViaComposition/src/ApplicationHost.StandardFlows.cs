@@ -58,7 +58,7 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         }
 
         var outcome = await operation.InvokeAsync(actor, new(saleUid, reason), cancellationToken).ConfigureAwait(true);
-        if (outcome.Verdict != GuardVerdict.Proceed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             return new(SaleCorrectionStartKind.RefusedDenied);
         }

@@ -155,7 +155,7 @@ public sealed partial class ApplicationHost
                 .ConfigureAwait(false);
             // Only products that both pass the guard and are saved are counted; refused or
             // rejected items are skipped without stopping the loop.
-            if (outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
             {
                 created++;
             }

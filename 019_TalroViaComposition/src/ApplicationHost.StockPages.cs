@@ -287,6 +287,9 @@ public sealed partial class ApplicationHost
         return screen;
     }
 
+    /// <summary>The data-folder subfolder downloaded installers are kept in.</summary>
+    private const string UpdateFolderName = "updates";
+
     /// <summary>Wires the flow's components into a <see cref="UpdateCoordinator"/>; its permission and audit identity
     /// is the acting branch's and the signed-in user's, resolved per call.</summary>
     private void ConstructUpdateFlow()

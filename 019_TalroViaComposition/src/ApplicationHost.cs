@@ -202,7 +202,7 @@ public sealed partial class ApplicationHost : IDisposable
         // Uses the first receipt series that has no fault. With none, the next number is an empty
         // string.
         var nextReceiptNumber = NumberingQueries.List(BusinessCalendar())
-            .FirstOrDefault(preview => preview.Definition.DocumentType == NumberedDocumentType.Receipt
+            .FirstOrDefault(preview => preview.Definition.DocumentType == NumberedDocumentType.SalesInvoice
                 && preview.Fault == NumberingSeriesFault.None)
             ?.NextDocumentNumber ?? string.Empty;
         // Counts only enabled, unarchived methods that are not of the Internal class.

@@ -45,7 +45,7 @@ internal sealed class ProductFamilyWriterAdapter : IProductFamilyWriter
 
         // Any verdict other than Allowed stops the write before the outcome is read, and it
         // carries no line because no row was judged.
-        if (guarded.Verdict != GuardVerdict.Allowed)
+        if (guarded.Verdict != GuardVerdict.Executed)
         {
             return Failed(
                 ProductFamilyWriteVerdict.NotPermitted,

@@ -175,7 +175,7 @@ public sealed partial class ProductImportExecutor(
             CancellationToken.None).ConfigureAwait(false);
         // Both the guard and the operation must apply; a refusal at either level just leaves the
         // category out of the map.
-        if (outcome.Verdict == GuardVerdict.Applied
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == CatalogGroupVerdict.Applied)
         {
             // Recorded under the full folded path, which is what TryResolveTaxonomy and child
@@ -191,7 +191,7 @@ public sealed partial class ProductImportExecutor(
             run.Actor,
             new BrandEdit(Guid.Empty, brand.Name, string.Empty),
             CancellationToken.None).ConfigureAwait(false);
-        if (outcome.Verdict == GuardVerdict.Applied
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == CatalogGroupVerdict.Applied)
         {
             // Keyed by folded name, matching the lookup in TryResolveTaxonomy.
@@ -212,7 +212,7 @@ public sealed partial class ProductImportExecutor(
                 DisplayOrder = vocabulary.NextAttributeOrder++,
             },
             CancellationToken.None).ConfigureAwait(false);
-        if (outcome.Verdict == GuardVerdict.Applied && outcome.Result.Verdict == CatalogEditVerdict.Applied)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
         {
             // The uid comes back in the outcome's ProductUid field.
             run.Attributes[ImportText.Fold(attribute.Name)] = outcome.Result.ProductUid;
@@ -245,13 +245,13 @@ public sealed partial class ProductImportExecutor(
             CancellationToken.None).ConfigureAwait(false);
         // A suggested label the operation rejects is dropped and the value saved once more with an
         // empty label, so a bad label alone never loses the value.
-        if (outcome.Verdict == GuardVerdict.Applied
+        if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict == CatalogEditVerdict.ValueLabelInvalid)
             outcome = await saveValue.InvokeAsync(
                 run.Actor,
                 row with { LabelCode = string.Empty },
                 CancellationToken.None).ConfigureAwait(false);
-        if (outcome.Verdict == GuardVerdict.Applied && outcome.Result.Verdict == CatalogEditVerdict.Applied)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
         {
             // The key joins the folded attribute and value with a control character that folded
             // text is not expected to contain, so "A"+"BC" and "AB"+"C" stay apart.
@@ -582,7 +582,7 @@ public sealed partial class ProductImportExecutor(
                 CancellationToken.None).ConfigureAwait(false);
             // A guard refusal and a failed operation report different keys; both mark the row
             // partly written.
-            if (set.Verdict != GuardVerdict.Applied)
+            if (set.Verdict != GuardVerdict.Executed)
                 return Failed(unit, RefusalKey(set.Verdict), true);
             if (!set.Result) return Failed(unit, "import.write.reorder-failed", true);
         }
@@ -609,7 +609,7 @@ public sealed partial class ProductImportExecutor(
                             null),
                     ]),
                 CancellationToken.None).ConfigureAwait(false);
-            if (stock.Verdict != GuardVerdict.Applied)
+            if (stock.Verdict != GuardVerdict.Executed)
                 return Failed(unit, RefusalKey(stock.Verdict), true);
             if (!stock.Result.Applied)
                 return Failed(unit, "import.write.opening-failed", true);
@@ -672,7 +672,7 @@ public sealed partial class ProductImportExecutor(
         // Only codes this writer minted are swapped on a clash, at most MadeCodeAttempts more
         // tries; a clash on a typed code is reported as it stands.
         for (var attempt = 0; attempt < MadeCodeAttempts
-            && created.Verdict == GuardVerdict.Applied; attempt++)
+            && created.Verdict == GuardVerdict.Executed; attempt++)
         {
             CatalogEditOutcome outcome = created.Result;
             if (issueSku && outcome.Verdict == CatalogEditVerdict.SkuInUse)
@@ -695,7 +695,7 @@ public sealed partial class ProductImportExecutor(
             else break;
         }
         // A guard refusal comes first; otherwise the operation's verdict is mapped to its own key.
-        if (created.Verdict != GuardVerdict.Applied) return ProductStep.Fail(Failed(unit,
+        if (created.Verdict != GuardVerdict.Executed) return ProductStep.Fail(Failed(unit,
             RefusalKey(created.Verdict), false));
         CatalogEditOutcome made = created.Result;
         return made.Verdict != CatalogEditVerdict.Applied ? ProductStep.Fail(Failed(unit, KeyOf(made.Verdict), false))
@@ -806,7 +806,7 @@ public sealed partial class ProductImportExecutor(
                 CancellationToken.None).ConfigureAwait(false);
             // Only a barcode-in-use clash is retried with a new code; success or any other outcome
             // ends the loop, unreported.
-            if (outcome.Verdict != GuardVerdict.Applied
+            if (outcome.Verdict != GuardVerdict.Executed
                 || outcome.Result.Verdict != CatalogEditVerdict.BarcodeInUse) return;
             code = null;
         }
@@ -847,7 +847,7 @@ public sealed partial class ProductImportExecutor(
             new GenerateVariantsRequest(
                 parentUid.Value, choices, [], NoGeneratedSku, false, string.Empty),
             CancellationToken.None).ConfigureAwait(false);
-        if (generated.Verdict != GuardVerdict.Applied)
+        if (generated.Verdict != GuardVerdict.Executed)
             return ProductStep.Fail(Failed(unit, RefusalKey(generated.Verdict), false));
         // Zero or several children means the combination was not made as asked, e.g. it already
         // existed.
@@ -880,7 +880,7 @@ public sealed partial class ProductImportExecutor(
             run.Actor,
             completed,
             CancellationToken.None).ConfigureAwait(false);
-        if (edited.Verdict == GuardVerdict.Applied && edited.Result.Verdict == CatalogEditVerdict.Applied)
+        if (edited.Verdict == GuardVerdict.Executed && edited.Result.Verdict == CatalogEditVerdict.Applied)
             return ProductStep.Ok(variantUid.Value, completed.UnitCode);
         // A completion that failed leaves the generated shell behind, so archive it rather than
         // keep a child missing the row's columns.
@@ -888,7 +888,7 @@ public sealed partial class ProductImportExecutor(
             run.Actor,
             new ArchiveProductRequest(variantUid.Value, true),
             CancellationToken.None).ConfigureAwait(false);
-        string key = edited.Verdict != GuardVerdict.Applied
+        string key = edited.Verdict != GuardVerdict.Executed
             ? RefusalKey(edited.Verdict) : KeyOf(edited.Result.Verdict);
         // The generic product refusal is reported as a variant failure, since the child was
         // generated.
@@ -984,7 +984,7 @@ public sealed partial class ProductImportExecutor(
             CancellationToken.None).ConfigureAwait(false);
         // The pack exists after a guard-applied success only; either failure reports the row as
         // partly written.
-        if (outcome.Verdict != GuardVerdict.Applied)
+        if (outcome.Verdict != GuardVerdict.Executed)
             return FailedAt(line, RefusalKey(outcome.Verdict), true);
         if (outcome.Result.Verdict != PackLevelVerdict.Applied)
             return FailedAt(line, "import.write.pack-failed", true);
@@ -1111,7 +1111,7 @@ public sealed partial class ProductImportExecutor(
                         Quantity.FromDecimal(row.ReorderPoint.GetValueOrDefault(), model),
                         Quantity.FromDecimal(row.ReorderQuantity.GetValueOrDefault(), model)),
                     CancellationToken.None).ConfigureAwait(false);
-                if (set.Verdict != GuardVerdict.Applied)
+                if (set.Verdict != GuardVerdict.Executed)
                     return FailedAt(completion.Line, RefusalKey(set.Verdict), true);
                 if (!set.Result) return FailedAt(completion.Line, "import.write.reorder-failed", true);
                 wrote = true;
@@ -1137,7 +1137,7 @@ public sealed partial class ProductImportExecutor(
                     ],
                     ClientKey: OpeningKeyOf(completion.ProductUid)),
                 CancellationToken.None).ConfigureAwait(false);
-            if (stock.Verdict != GuardVerdict.Applied)
+            if (stock.Verdict != GuardVerdict.Executed)
                 return FailedAt(completion.Line, RefusalKey(stock.Verdict), true);
             if (!stock.Result.Applied)
                 return FailedAt(completion.Line, "import.write.opening-failed", true);
@@ -1217,7 +1217,7 @@ public sealed partial class ProductImportExecutor(
     /// <summary>Classifies a barcode assignment: a code the product already holds counts as set;
     /// every other refusal keys itself.</summary>
     private static string? KeyOfBarcode(GuardedOutcome<CatalogEditOutcome> outcome)
-        => outcome.Verdict != GuardVerdict.Applied
+        => outcome.Verdict != GuardVerdict.Executed
             ? RefusalKey(outcome.Verdict)
             : outcome.Result.Verdict is CatalogEditVerdict.Applied or CatalogEditVerdict.BarcodeAlreadyAssigned
                 ? null : KeyOf(outcome.Result.Verdict);

@@ -152,14 +152,14 @@ internal sealed class ProductTaxRates : IProductTaxRates
         GuardedOutcome<EnsureSalesTaxGroupOutcome> outcome = await ensure(percent, cancellationToken).ConfigureAwait(false);
         return outcome.Verdict switch
         {
-            GuardVerdict.Applied => outcome.Result.Verdict switch
+            GuardVerdict.Executed => outcome.Result.Verdict switch
             {
                 EnsureSalesTaxGroupVerdict.Adopted => new SalesTaxGroupResult(SalesTaxGroupVerdict.Adopted, outcome.Result.GroupUid),
                 EnsureSalesTaxGroupVerdict.Created => new SalesTaxGroupResult(SalesTaxGroupVerdict.Created, outcome.Result.GroupUid),
                 EnsureSalesTaxGroupVerdict.Invalid => new SalesTaxGroupResult(SalesTaxGroupVerdict.Invalid, null),
                 _ => new SalesTaxGroupResult(SalesTaxGroupVerdict.Failed, null),
             },
-            GuardVerdict.Forbidden => new SalesTaxGroupResult(SalesTaxGroupVerdict.NeedsTaxPermission, null),
+            GuardVerdict.PermissionDenied => new SalesTaxGroupResult(SalesTaxGroupVerdict.NeedsTaxPermission, null),
             _ => new SalesTaxGroupResult(SalesTaxGroupVerdict.Failed, null),
         };
     }

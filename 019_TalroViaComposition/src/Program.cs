@@ -405,7 +405,7 @@ public static class Program
         // A fresh in-memory language store is used so the splash and refusals work without reading
         // settings from the refused data store.
         var language = new InterfaceLanguage(
-            new EmbeddedCatalogSource(), new InMemoryInterfaceLanguageStore());
+            new EmbeddedCatalogSource(), new InMemoryInterfaceLanguageStore(), MissingResourcePolicy.ReportAndMark);
         if (!string.IsNullOrWhiteSpace(languageCode))
         {
             // An unrecognised code leaves the default language in place rather than stopping the

@@ -6,22 +6,6 @@ using TalroVia.Core.Sync;
 
 namespace TalroVia.Composition;
 
-/// <summary>The sealed reason one replication pull ended; only <see cref="Merged"/> changed bytes.</summary>
-[EditionFeature(Feature.SyncReplication)]
-public enum ReplicationPullVerdict
-{
-    /// <summary>The pull ended before its first stream; the refusal says why.</summary>
-    Refused,
-    /// <summary>Peer identity or a device record could no longer be read; transport was not attempted.</summary>
-    IdentityUnavailable,
-    /// <summary>The peer was unreachable, answered invalidly, or finished changing during its retries.</summary>
-    SourceUnavailable,
-    /// <summary>The verified source page was validated and then refused by repository convergence.</summary>
-    MergeRefused,
-    /// <summary>The verified source page converged and the ordinary host-owned cursors were published.</summary>
-    Merged
-}
-
 /// <summary>One replication pull's tallies and its sealed verdict.</summary>
 [EditionFeature(Feature.SyncReplication)]
 public readonly record struct ReplicationPullOutcome(

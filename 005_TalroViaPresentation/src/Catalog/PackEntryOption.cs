@@ -71,6 +71,36 @@ public sealed class PackEntryPicker : System.ComponentModel.INotifyPropertyChang
    public PackLevel? Level => selected.Level;
 
    /// <summary>
+   /// The typed count in the product's own unit: as is for the base, times the level's factor for a pack level.
+   /// False when the result does not fit the unit (too many decimal places, or out of range).
+   /// </summary>
+   public bool TryToBase(decimal typed, out Quantity baseQuantity)
+   {
+      baseQuantity = Quantity.Zero(ProductUnit);
+      decimal amount;
+      try
+      {
+         amount = selected.Level is { } level ? typed * level.Factor : typed;
+      }
+      catch (OverflowException)
+      {
+         return false;
+      }
+
+      if (decimal.Round(amount, ProductUnit.DecimalPlaces, MidpointRounding.AwayFromZero) != amount)
+         return false;
+      try
+      {
+         baseQuantity = Quantity.FromDecimal(amount, ProductUnit);
+         return true;
+      }
+      catch (ArgumentOutOfRangeException)
+      {
+         return false;
+      }
+   }
+
+   /// <summary>
    /// The picker for a stored view — the base first, then the levels by rising factor; null when the product
    /// carries no levels at all.
    /// </summary>

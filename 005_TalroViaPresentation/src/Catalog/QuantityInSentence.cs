@@ -15,7 +15,7 @@ public static class QuantityInSentence
     /// </summary>
     private static readonly Dictionary<string, PackUnitNames> Shipped =
         ShippedUnits.All.ToDictionary(unit => unit.Code,
-            unit => new PackUnitNames(unit.Abbreviation, unit.Name, unit.Class == UnitClass.Count), StringComparer.Ordinal);
+            unit => new PackUnitNames(unit.Abbreviation, unit.Name, unit.Class == UnitClass.Countable), StringComparer.Ordinal);
 
     public static string Say(ILocaliser localiser, IValueFormatter formatter, Quantity quantity, PackUnitNameSource? names = null)
     {

@@ -113,8 +113,8 @@ public sealed class CustomerDisplayChipSource : IStatusChipSource
 
     private StatusChipReading Reading(ResourceKey text, ResourceKey tooltip, StatusChipTone tone) =>
         new(
-            IsEnabled: true,
-            Icon: Symbol.Desktop,
+            Visible: true,
+            Glyph: Symbol.Desktop,
             Text: localiser.Text(text),
             Tooltip: localiser.Text(tooltip),
             Tone: tone);

@@ -1299,6 +1299,13 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
         return register(spec, () => slot.IsDirty, () => slot.DiffersFromShipped, reset);
     }
 
+    /// <summary>A tracked setting starting from its effective value for this page's scope context.</summary>
+    private Slot<T> Of<T>(SettingDefinition<T> definition)
+    {
+        var context = _context;
+        return new Slot<T>(definition, _settings.Effective(definition, ref context).Value);
+    }
+
     /// <summary>One tracked setting held as SAVED + CURRENT.</summary>
     private sealed class Slot<T>(SettingDefinition<T> definition, T saved) : ISlot
     {

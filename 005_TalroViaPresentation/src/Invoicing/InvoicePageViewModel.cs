@@ -466,12 +466,12 @@ public abstract partial class InvoicePageViewModel : SettingsPageViewModel
             new SettingChange(id, SettingScope.Tenant, Guid.Empty, value, false), cancellationToken);
         // A write counts as applied when the guard allows it and the value was stored or already
         // equal, so saving an unchanged value is not a refusal.
-        var applied = outcome.Verdict == GuardVerdict.Allowed && outcome.Result.Verdict is
-            SettingChangeVerdict.Applied or SettingChangeVerdict.ValueUnchanged;
+        var applied = outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is
+            SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange;
         // These two flags describe only the most recent write and are read right after it by the
         // save loop.
         lastWasPermission = !applied && outcome.Verdict == GuardVerdict.PermissionDenied;
-        lastWasLocked = !applied && outcome.Verdict == GuardVerdict.LicenceRequired;
+        lastWasLocked = !applied && outcome.Verdict == GuardVerdict.LicenceLocked;
         return applied;
     }
 

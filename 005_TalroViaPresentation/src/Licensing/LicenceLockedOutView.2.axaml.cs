@@ -224,8 +224,8 @@ public sealed class LicenceLockedOutViewModel : LocalisedViewModel
     /// </summary>
     public InlineNoticeTone AnswerTone => answer switch
     {
-        LicenceCheckOutcome.Unlocked => InlineNoticeTone.Positive,
-        LicenceCheckOutcome.StillLocked => InlineNoticeTone.Info,
+        LicenceCheckOutcome.Activated => InlineNoticeTone.Positive,
+        LicenceCheckOutcome.NotYet => InlineNoticeTone.Info,
         _ => InlineNoticeTone.Warning,
     };
 
@@ -293,7 +293,7 @@ public sealed class LicenceLockedOutViewModel : LocalisedViewModel
         answer = result;
         Refresh();
 
-        if (result == LicenceCheckOutcome.Unlocked)
+        if (result == LicenceCheckOutcome.Activated)
         {
             // This fires only for Unlocked. StillLocked, Unreachable and ServerError leave the
             // screen locked and only show their answer.
@@ -378,7 +378,7 @@ public sealed class LicenceLockedOutViewModel : LocalisedViewModel
             return;
         }
 
-        answer = LicenceCheckOutcome.Unlocked;
+        answer = LicenceCheckOutcome.Activated;
         Refresh();
         RaiseUnlocked();
     }
@@ -422,8 +422,8 @@ public sealed class LicenceLockedOutViewModel : LocalisedViewModel
             ? localiser.Text(AccessStringKeys.ActivateChecking)
             : answer switch
             {
-                LicenceCheckOutcome.Unlocked => localiser.Text(AccessStringKeys.ActivateActivated),
-                LicenceCheckOutcome.StillLocked => localiser.Text(IsClient
+                LicenceCheckOutcome.Activated => localiser.Text(AccessStringKeys.ActivateActivated),
+                LicenceCheckOutcome.NotYet => localiser.Text(IsClient
                     ? MasterPcStringKeys.CheckAgainNotYet : LicenceLockoutStringKeys.AnswerNotYet),
                 LicenceCheckOutcome.Unreachable => localiser.Text(IsClient
                     ? MasterPcStringKeys.CheckAgainUnreachable : LicenceLockoutStringKeys.AnswerUnreachable),

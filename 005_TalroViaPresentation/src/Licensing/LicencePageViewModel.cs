@@ -52,49 +52,49 @@ public sealed class LicencePageViewModel : SettingsPageViewModel
     [
         new("licence.state", SetupLicenceStringKeys.RowStateLabel,
             SetupLicenceStringKeys.RowStateExplanation, LicenceTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowStateSynonyms,
-            LicenceFeature: Feature.Flow),
+            Synonyms: SetupLicenceStringKeys.RowStateSynonyms,
+            Feature: Feature.Flow),
         new("licence.business", SetupLicenceStringKeys.RowBusinessLabel,
             SetupLicenceStringKeys.RowBusinessExplanation, LicenceTab,
-            LicenceFeature: Feature.Flow),
+            Feature: Feature.Flow),
         new("licence.account", SetupLicenceStringKeys.RowAccountLabel,
             SetupLicenceStringKeys.RowAccountExplanation, LicenceTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowAccountSynonyms,
-            LicenceFeature: Feature.Flow),
+            Synonyms: SetupLicenceStringKeys.RowAccountSynonyms,
+            Feature: Feature.Flow),
         new("licence.issued", SetupLicenceStringKeys.RowIssuedLabel,
             SetupLicenceStringKeys.RowIssuedExplanation, LicenceTab,
-            LicenceFeature: Feature.Flow),
+            Feature: Feature.Flow),
         new("licence.computer", SetupLicenceStringKeys.RowComputerLabel,
             SetupLicenceStringKeys.RowComputerExplanation, LicenceTab,
-            LicenceFeature: Feature.Flow),
+            Feature: Feature.Flow),
         new("licence.device_code", SetupLicenceStringKeys.RowDeviceCodeLabel,
             SetupLicenceStringKeys.RowDeviceCodeExplanation, LicenceTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowDeviceCodeSynonyms,
-            LicenceFeature: Feature.Flow),
+            Synonyms: SetupLicenceStringKeys.RowDeviceCodeSynonyms,
+            Feature: Feature.Flow),
         new("licence.computer_code", SetupLicenceStringKeys.RowComputerCodeLabel,
             SetupLicenceStringKeys.RowComputerCodeExplanation, LicenceTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowComputerCodeSynonyms,
-            LicenceFeature: Feature.Flow),
+            Synonyms: SetupLicenceStringKeys.RowComputerCodeSynonyms,
+            Feature: Feature.Flow),
         new("licence.last_check", SetupLicenceStringKeys.RowLastCheckLabel,
             SetupLicenceStringKeys.RowLastCheckExplanation, LicenceTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowLastCheckSynonyms,
-            LicenceFeature: Feature.Flow),
+            Synonyms: SetupLicenceStringKeys.RowLastCheckSynonyms,
+            Feature: Feature.Flow),
         new("licence.moving", SetupLicenceStringKeys.RowMovingLabel,
             SetupLicenceStringKeys.RowMovingExplanation, LicenceTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowMovingSynonyms,
-            LicenceFeature: Feature.Flow),
+            Synonyms: SetupLicenceStringKeys.RowMovingSynonyms,
+            Feature: Feature.Flow),
         new("licence.subscriptions", SetupLicenceStringKeys.RowSubscriptionsLabel,
             SetupLicenceStringKeys.RowSubscriptionsExplanation, SubscriptionsTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowSubscriptionsSynonyms,
-            LicenceFeature: Feature.Flow),
+            Synonyms: SetupLicenceStringKeys.RowSubscriptionsSynonyms,
+            Feature: Feature.Flow),
         new("licence.contact", SetupLicenceStringKeys.RowContactLabel,
             SetupLicenceStringKeys.RowContactExplanation, SubscriptionsTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowContactSynonyms,
-            LicenceFeature: Feature.Flow),
+            Synonyms: SetupLicenceStringKeys.RowContactSynonyms,
+            Feature: Feature.Flow),
         new("licence.pricing", SetupLicenceStringKeys.RowPricingLabel,
             SetupLicenceStringKeys.RowPricingExplanation, SubscriptionsTab,
-            SearchSynonyms: SetupLicenceStringKeys.RowPricingSynonyms,
-            LicenceFeature: Feature.Flow)
+            Synonyms: SetupLicenceStringKeys.RowPricingSynonyms,
+            Feature: Feature.Flow)
     ];
 
     public LicencePageViewModel(
@@ -434,7 +434,7 @@ public sealed class LicencePageViewModel : SettingsPageViewModel
     {
         // Clears the card both when no trial is on record and when its end has already passed, so
         // a trial that ran out between two checks shows no card rather than zero or negative days.
-        if (current is not { Kind: LicenceStandingKind.Trial, TrialEnds: { } ends } || ends <= at)
+        if (current is not { Kind: LicenceStandingKind.TrialRunning, TrialEnds: { } ends } || ends <= at)
         {
             HasTrial = false;
             TrialFraction = 0;

@@ -244,7 +244,7 @@ public sealed class LicenceSettingsViewModel : LocalisedViewModel
             case LicenceStandingKind.None:
                 return localiser.Text(LicenceStringKeys.StateNone);
 
-            case LicenceStandingKind.Trial when current.TrialEnds is { } ends:
+            case LicenceStandingKind.TrialRunning when current.TrialEnds is { } ends:
                 return localiser.Text(LicenceStringKeys.StateTrial, Values("date", format.DateOf(ends)));
 
             case LicenceStandingKind.Grace when current.TrialEnds is { } grace && current.LocksOutFrom is { } locks:
@@ -277,10 +277,10 @@ public sealed class LicenceSettingsViewModel : LocalisedViewModel
             case LicenceStandingKind.UpdateRequired:
                 return localiser.Text(LicenceStringKeys.StateUpdateRequired);
 
-            case LicenceStandingKind.ComputerConfirmation when current.ConfirmBy is { } confirm:
+            case LicenceStandingKind.ConfirmComputer when current.ConfirmBy is { } confirm:
                 return localiser.Text(LicenceStringKeys.StateConfirm, Values("date", format.DateOf(confirm)));
 
-            case LicenceStandingKind.ComputerConfirmationLapsed:
+            case LicenceStandingKind.ConfirmComputerLapsed:
                 return localiser.Text(LicenceStringKeys.StateConfirmLapsed);
 
             default:

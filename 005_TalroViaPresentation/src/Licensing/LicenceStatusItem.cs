@@ -26,7 +26,7 @@ public static class LicenceStatusItem
 
         (TrialStanding state, DateTimeOffset at) = standing.Kind switch
         {
-            LicenceStandingKind.Trial => (TrialStanding.OnDefault, standing.TrialEnds ?? now),
+            LicenceStandingKind.TrialRunning => (TrialStanding.OnDefault, standing.TrialEnds ?? now),
 
             LicenceStandingKind.Grace => standing.LocksOutFrom is { } locksOutFrom
                 ? (TrialStanding.EndedLocksSoon, locksOutFrom)
@@ -40,7 +40,7 @@ public static class LicenceStatusItem
 
             LicenceStandingKind.UpdateRequired => (TrialStanding.UpdateRequired, now),
 
-            LicenceStandingKind.ComputerConfirmation when standing.ConfirmBy is { } confirmBy && now < confirmBy =>
+            LicenceStandingKind.ConfirmComputer when standing.ConfirmBy is { } confirmBy && now < confirmBy =>
                 (TrialStanding.ConfirmComputer, confirmBy),
 
             _ => (TrialStanding.LicenceInactive, now),

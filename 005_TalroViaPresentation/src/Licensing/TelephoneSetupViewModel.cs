@@ -88,7 +88,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
   /// answer, or the trial is registered.
   /// </summary>
   public bool CanActivate => !finishing && ((availability == TelephoneSetupAvailability.Challenge && Entry.HasChallenge)
-                                            || availability == TelephoneSetupAvailability.Registered);
+                                            || availability == TelephoneSetupAvailability.AlreadyRegistered);
 
   public bool IsFinishing => finishing;
 
@@ -104,7 +104,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
 
     // The offer can already carry a registered trial, in which case it is finished straight away
     // without asking for an answer.
-    if (offer is { Availability: TelephoneSetupAvailability.Registered, Trial: { } trial })
+    if (offer is { Availability: TelephoneSetupAvailability.AlreadyRegistered, Trial: { } trial })
       await FinishAsync(trial).ConfigureAwait(true);
   }
 
@@ -115,7 +115,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
 
     // On a registered screen, activating starts over through BeginAsync rather than answering a
     // challenge again.
-    if (availability == TelephoneSetupAvailability.Registered)
+    if (availability == TelephoneSetupAvailability.AlreadyRegistered)
     {
       await BeginAsync().ConfigureAwait(true);
 
@@ -217,7 +217,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
 
     // The state becomes Registered even when completion returns false, so activating again
     // restarts through BeginAsync; Completed is raised only on success.
-    availability = TelephoneSetupAvailability.Registered;
+    availability = TelephoneSetupAvailability.AlreadyRegistered;
 
     Refresh();
 

@@ -162,7 +162,7 @@ public sealed class CustomerSellerViewModel : LocalisedViewModel
                 await service.MakeSupplier.InvokeAsync(actors.BeginActionAs(), customerUid, cancellationToken).ConfigureAwait(true);
             // Any verdict other than Completed means the guard refused; Locked gets its own
             // message and everything else reads as missing permission.
-            if (outcome.Verdict != GuardVerdict.Completed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 notifier.Warning(Localiser.Text(outcome.Verdict == GuardVerdict.Locked
                     ? AccessStringKeys.LockedBackOffice

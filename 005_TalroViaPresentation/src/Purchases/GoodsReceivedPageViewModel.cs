@@ -534,12 +534,12 @@ public sealed partial class GoodsReceivedPageViewModel(
 
         // An allowed verdict with no result is treated as a refusal too, and it falls to the
         // generic guard wording.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } page)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } page)
         {
             Rows.Clear();
             listRefusal = outcome.Verdict switch
             {
-                GuardVerdict.WrongPermission => Localiser.Text(GoodsReceivedStringKeys.ListDenied),
+                GuardVerdict.PermissionDenied => Localiser.Text(GoodsReceivedStringKeys.ListDenied),
                 GuardVerdict.LockedBackOffice => Localiser.Text(AccessStringKeys.LockedBackOffice),
                 _ => GoodsReceivedText.Guard(Localiser, outcome.Verdict),
             };
@@ -585,7 +585,7 @@ public sealed partial class GoodsReceivedPageViewModel(
         // rather than replacing fresher ones.
         if (generation != tilesGeneration) return;
 
-        if (monthRead.Verdict == GuardVerdict.Allowed && monthRead.Result is { } month)
+        if (monthRead.Verdict == GuardVerdict.Executed && monthRead.Result is { } month)
         {
             string month_Aside = GoodsReceivedText.Say(Localiser, GoodsReceivedStringKeys.TileMonthSince,
                 ("date", formatter.BusinessDate(first)));
@@ -624,7 +624,7 @@ public sealed partial class GoodsReceivedPageViewModel(
             }
         }
 
-        if (orders.Verdict == GuardVerdict.Allowed && orders.Result is { } ousPage)
+        if (orders.Verdict == GuardVerdict.Executed && orders.Result is { } ousPage)
         {
             PurchaseOrderTiles ous = ousPage.Tiles;
             built.Add(new SummaryTileItem(
@@ -715,11 +715,11 @@ public sealed partial class GoodsReceivedPageViewModel(
     {
         GuardedOutcome<GoodsReceiptDetail> outcome = await services.Purchasing.Receipt.InvokeAsync(
             services.Actors.BeginActionAs(), new GoodsReceiptReference(uid), cancellationToken);
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result is not { } detail)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not { } detail)
         {
             // Allowed with no result means the receipt was not found. Either way the message goes
             // to the list refusal, since the page falls back to the list.
-            listRefusal = outcome.Verdict == GuardVerdict.Allowed ? Localiser.Text(GoodsReceivedStringKeys.NotFound) : GoodsReceivedText.Guard(Localiser, outcome.Verdict);
+            listRefusal = outcome.Verdict == GuardVerdict.Executed ? Localiser.Text(GoodsReceivedStringKeys.NotFound) : GoodsReceivedText.Guard(Localiser, outcome.Verdict);
             mode = GoodsReceivedMode.List;
             Refresh();
             return false;
@@ -865,7 +865,7 @@ public sealed partial class GoodsReceivedPageViewModel(
         // not in the prompt.
         voidPrompt = null;
         Refresh();
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             SetDocumentRefusal(GoodsReceivedText.Guard(Localiser, outcome.Verdict));
             return;

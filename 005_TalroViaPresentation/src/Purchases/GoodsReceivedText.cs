@@ -63,7 +63,7 @@ public static class GoodsReceivedText
         // later to the enum, shows the generic refusal.
         var key = verdict switch
         {
-            GuardVerdict.Denied => GoodsReceivedStringKeys.VDenied,
+            GuardVerdict.PermissionDenied => GoodsReceivedStringKeys.VDenied,
             GuardVerdict.LockedBackOffice => AccessStringKeys.LockedBackOffice,
             GuardVerdict.NotCoordinator => GoodsReceivedStringKeys.VNotCoordinator,
             _ => GoodsReceivedStringKeys.VOther,

@@ -110,7 +110,7 @@ public static class LibraryLines
         var baseShort = item.BaseUnitShort.Length > 0 ? item.BaseUnitShort : baseCode;
         var units = new List<UnitDefinition>
         {
-            new(System.Guid.Empty, baseCode, item.BaseUnitName.Length > 0 ? item.BaseUnitName : baseShort, string.Empty, baseShort, 0, false, baseCode, 1, UnitClass.Count, false),
+            new(System.Guid.Empty, baseCode, item.BaseUnitName.Length > 0 ? item.BaseUnitName : baseShort, string.Empty, baseShort, 0, false, baseCode, 1, UnitClass.Countable, false),
         };
         var levels = item.Packs
             .OrderBy(pack => pack.Factor)
@@ -120,7 +120,7 @@ public static class LibraryLines
         // lookups must go by unit code, not position.
         foreach (var pack in item.Packs)
         {
-            units.Add(new UnitDefinition(System.Guid.Empty, pack.UnitCode, pack.Name, string.Empty, pack.Abbreviation, 0, false, pack.UnitCode, 1, UnitClass.Count, false));
+            units.Add(new UnitDefinition(System.Guid.Empty, pack.UnitCode, pack.Name, string.Empty, pack.Abbreviation, 0, false, pack.UnitCode, 1, UnitClass.Countable, false));
         }
 
         Dictionary<System.Guid, PackProductLevels> products = new()

@@ -914,7 +914,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             return;
         }
 
-        if (search.Verdict != GuardVerdict.Proceed)
+        if (search.Verdict != GuardVerdict.Executed)
         {
             SetScanNotice(GoodsReceivedText.Guard(Localiser, search.Verdict));
             return;
@@ -1449,7 +1449,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             cancellationToken).ConfigureAwait(true);
 
         var map = new Dictionary<Guid, PurchaseLineFacts>();
-        if (read.Verdict == GuardVerdict.Proceed)
+        if (read.Verdict == GuardVerdict.Executed)
         {
             foreach (var row in read.Result ?? Array.Empty<PurchaseLineFacts>())
             {
@@ -1735,7 +1735,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 services.Actors.BeginActionAs(),
                 new PurchaseLineFactsQuery(supplier, place, [productUid]),
                 cancellationToken);
-        return read.Verdict == GuardVerdict.Proceed
+        return read.Verdict == GuardVerdict.Executed
             ? (read.Result ?? []).FirstOrDefault(row => row.ProductUid == productUid)
             : null;
     }
@@ -1778,7 +1778,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                     Limit = 50,
                 },
                 cancellationToken);
-            if (page.Verdict == GuardVerdict.Proceed)
+            if (page.Verdict == GuardVerdict.Executed)
             {
                 foreach (var row in page.Result?.Rows ?? Array.Empty<PurchaseOrderRow>())
                 {
@@ -1835,7 +1835,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             cancellationToken);
         // A refused or closed order changes nothing. The previous order, supplier and lines all
         // stay as they were.
-        if (read.Verdict != GuardVerdict.Proceed)
+        if (read.Verdict != GuardVerdict.Executed)
         {
             SetRefusal(GoodsReceivedText.Guard(Localiser, read.Verdict));
             return;
@@ -2310,7 +2310,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 services.Actors.BeginActionAs(),
                 new AverageCostQuestion(line.Product.ProductUid, place, built.Quantity, built.UnitCost, built.LineTotalAsWritten),
                 cancellationToken);
-            var average = preview.Verdict == GuardVerdict.Proceed ? preview.Result : null;
+            var average = preview.Verdict == GuardVerdict.Executed ? preview.Result : null;
             var inOwnUnit = QuantityInOwnUnit(built.Quantity, line.Product.ProductUnit, ownFactor);
             // Example of the figure on file: 24 base units with a factor of 12 is 2 own units, and
             // 2 × 100 is 200.
@@ -2422,7 +2422,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 Lines.Select(static line => line.IsDeviceLine ? line.Devices : null!).ToArray());
             var received = await services.Purchasing.Receive.InvokeAsync(actor, request, cancellationToken);
 
-            if (received.Verdict != GuardVerdict.Proceed)
+            if (received.Verdict != GuardVerdict.Executed)
             {
                 SetRefusal(GoodsReceivedText.Guard(Localiser, received.Verdict));
                 return;

@@ -314,7 +314,7 @@ public static class InvoiceComposer
         var totals = document.Totals;
         List<InvoiceTotal> rows =
         [
-            new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelSubtotal), SalesText.Amount(formatter, totals.LineSubtotal), InvoiceTotalKind.Normal),
+            new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelSubtotal), SalesText.Amount(formatter, totals.LineSubtotal), InvoiceTotalKind.Ordinary),
         ];
 
         var invoiceDiscount = document.InvoiceDiscount;
@@ -336,15 +336,15 @@ public static class InvoiceComposer
             // discount so the two rows are not read as one figure.
             rows.Add(new InvoiceTotal(
                 localiser.Text(invoiceDiscount.HasValue ? PrintingStringKeys.LabelItemDiscount : PrintingStringKeys.LabelDiscount),
-                SalesText.Amount(formatter, itemDiscount), InvoiceTotalKind.Normal));
+                SalesText.Amount(formatter, itemDiscount), InvoiceTotalKind.Ordinary));
         }
         if (document.PromotionDiscount is { } promotion && !promotion.IsZero)
         {
-            rows.Add(new InvoiceTotal(localiser.Text(PromotionCounterStringKeys.ReceiptTotal), SalesText.Amount(formatter, promotion), InvoiceTotalKind.Normal));
+            rows.Add(new InvoiceTotal(localiser.Text(PromotionCounterStringKeys.ReceiptTotal), SalesText.Amount(formatter, promotion), InvoiceTotalKind.Ordinary));
         }
         if (invoiceDiscount is { } invoice && !invoice.IsZero)
         {
-            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelInvoiceDiscount), SalesText.Amount(formatter, invoice), InvoiceTotalKind.Normal));
+            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelInvoiceDiscount), SalesText.Amount(formatter, invoice), InvoiceTotalKind.Ordinary));
         }
         if (document.GroupDiscount is { } group && !group.IsZero)
         {
@@ -353,25 +353,25 @@ public static class InvoiceComposer
                 {
                     ["percent"] = formatter.Percent((decimal)document.GroupDiscountScaledPercentage / 1_000_000m),
                 }),
-                SalesText.Amount(formatter, group), InvoiceTotalKind.Normal));
+                SalesText.Amount(formatter, group), InvoiceTotalKind.Ordinary));
         }
         if (!totals.Charges.IsZero)
         {
-            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelCharges), SalesText.Amount(formatter, totals.Charges), InvoiceTotalKind.Normal));
+            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelCharges), SalesText.Amount(formatter, totals.Charges), InvoiceTotalKind.Ordinary));
         }
         // A tax invoice always shows its tax row, even at zero; other documents hide a zero tax.
         if (!totals.Taxes.IsZero || showZeroTax)
         {
-            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelTax), SalesText.Amount(formatter, totals.Taxes), InvoiceTotalKind.Normal));
+            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelTax), SalesText.Amount(formatter, totals.Taxes), InvoiceTotalKind.Ordinary));
         }
         if (!totals.RoundOff.IsZero)
         {
-            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelRoundOff), SalesText.Amount(formatter, totals.RoundOff), InvoiceTotalKind.Normal));
+            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelRoundOff), SalesText.Amount(formatter, totals.RoundOff), InvoiceTotalKind.Ordinary));
         }
         rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelTotal), SalesText.Amount(formatter, totals.Total), InvoiceTotalKind.Grand));
         if (document.Outstanding is { } outstanding && !outstanding.IsZero)
         {
-            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelOutstanding), SalesText.Amount(formatter, outstanding), InvoiceTotalKind.Outstanding));
+            rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.LabelOutstanding), SalesText.Amount(formatter, outstanding), InvoiceTotalKind.Balance));
         }
         // Savings are never claimed on a return; only a positive saving is printed.
         if (document.DocumentType != NumberedDocumentType.Return)
@@ -379,7 +379,7 @@ public static class InvoiceComposer
             var saved = ReceiptComposer.SavedTotal(document, showMrpSavings);
             if (saved.ScaledUnits > 0L)
             {
-                rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.YouSavedLabel), SalesText.Amount(formatter, saved), InvoiceTotalKind.Normal));
+                rows.Add(new InvoiceTotal(localiser.Text(PrintingStringKeys.YouSavedLabel), SalesText.Amount(formatter, saved), InvoiceTotalKind.Ordinary));
             }
         }
         return rows;

@@ -149,7 +149,7 @@ public static class LabelRasteriser
 
         int left = alignment switch
         {
-            ReceiptAlignment.Center => (box.Width - ink.Width) / 2,
+            ReceiptAlignment.Centre => (box.Width - ink.Width) / 2,
             ReceiptAlignment.Right => box.Width - padding - ink.Width,
             _ => padding,
         };
@@ -227,7 +227,7 @@ public static class LabelRasteriser
             int left = overflows
                 ? drawing.Alignment switch
                 {
-                    ReceiptAlignment.Center => (size.Width - width) / 2,
+                    ReceiptAlignment.Centre => (size.Width - width) / 2,
                     ReceiptAlignment.Right => size.Width - width,
                     _ => 0,
                 }

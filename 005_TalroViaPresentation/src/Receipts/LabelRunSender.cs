@@ -53,7 +53,7 @@ public sealed class LabelRunSender
         var guarded = await print.InvokeAsync(actor, new LabelRun(run.Document, run.Labels), cancellationToken).ConfigureAwait(true);
         // Any verdict other than Allowed, including partial ones, is reported as null and no
         // cursor is stored.
-        if (guarded.Verdict is not GuardVerdict.Allowed)
+        if (guarded.Verdict is not GuardVerdict.Executed)
         {
             return null;
         }
@@ -82,7 +82,7 @@ public sealed class LabelRunSender
         // A test sheet counts as one label and never touches the sheet cursor, so it does not
         // shift where the next run starts.
         var guarded = await print.InvokeAsync(actor, new LabelRun(testSheet, 1), cancellationToken).ConfigureAwait(true);
-        return guarded.Verdict is not GuardVerdict.Allowed
+        return guarded.Verdict is not GuardVerdict.Executed
             ? null
             : new LabelRunSent(guarded.Result.Verdict, guarded.Result.Labels, guarded.Result.TargetName, FileName: guarded.Result.FileName);
     }

@@ -72,7 +72,7 @@ public static class LabelTextShaping
         {
             TextAlignment = alignment switch
             {
-                ReceiptAlignment.Center => TextAlignment.Center,
+                ReceiptAlignment.Centre => TextAlignment.Center,
                 ReceiptAlignment.Right => TextAlignment.Right,
                 _ => TextAlignment.Left,
             },

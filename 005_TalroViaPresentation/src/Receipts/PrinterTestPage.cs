@@ -36,24 +36,24 @@ public static class PrinterTestPage
                 {
                     ["name"] = printerName,
                 }), ReceiptAlignment.Centre, ReceiptEmphasis.Normal),
-                new ReceiptRule('-', ReceiptRuleKind.Rule),
+                new ReceiptRule('-', ReceiptRuleKind.Line),
 
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestRuler), ReceiptAlignment.Left, ReceiptEmphasis.Normal),
                 new ReceiptText(Ruler(charactersPerLine), ReceiptAlignment.Left, ReceiptEmphasis.Normal),
-                new ReceiptRule('-', ReceiptRuleKind.Rule),
+                new ReceiptRule('-', ReceiptRuleKind.Line),
 
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestBold), ReceiptAlignment.Left, ReceiptEmphasis.Bold),
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestTall), ReceiptAlignment.Left, ReceiptEmphasis.Tall),
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestCharacters), ReceiptAlignment.Left, ReceiptEmphasis.Normal),
                 new ReceiptText(CharacterSample, ReceiptAlignment.Left, ReceiptEmphasis.Normal),
-                new ReceiptRule('-', ReceiptRuleKind.Rule),
+                new ReceiptRule('-', ReceiptRuleKind.Line),
 
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestCodes), ReceiptAlignment.Left, ReceiptEmphasis.Normal),
                 new ReceiptBarcode(CodeValue, Domain.Catalog.BarcodeSymbology.Code128),
                 new ReceiptText(CodeValue, ReceiptAlignment.Centre, ReceiptEmphasis.Normal),
                 new ReceiptQr(CodeValue, ReceiptQrKind.Url),
 
-                new ReceiptRule('-', ReceiptRuleKind.Rule),
+                new ReceiptRule('-', ReceiptRuleKind.Line),
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestDone), ReceiptAlignment.Centre, ReceiptEmphasis.Normal),
             ]);
     }

@@ -137,7 +137,7 @@ public static class ReceiptTextRaster
             int spare = columns - line.Length;
             int start = alignment switch
             {
-                ReceiptAlignment.Center => spare / 2,
+                ReceiptAlignment.Centre => spare / 2,
                 ReceiptAlignment.Right => spare,
                 _ => 0,
             };
@@ -278,7 +278,7 @@ public static class ReceiptTextRaster
             formatted.MaxTextWidth = dotsWide;
             // Any alignment other than Center is drawn right-aligned, which is the starting side
             // for right-to-left text.
-            formatted.TextAlignment = alignment == ReceiptAlignment.Center ? TextAlignment.Center : TextAlignment.Right;
+            formatted.TextAlignment = alignment == ReceiptAlignment.Centre ? TextAlignment.Center : TextAlignment.Right;
             int height = Math.Max(1, (int)Math.Ceiling(formatted.Height) + 4);
             return Rasterise(new PixelSize(dotsWide, height), context => context.DrawText(formatted, new Point(0, 2)));
         }

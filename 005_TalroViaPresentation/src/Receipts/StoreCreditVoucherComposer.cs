@@ -98,22 +98,22 @@ public static class StoreCreditVoucherComposer
 
         List<ReceiptElement> elements =
         [
-            new ReceiptText(sheet.ShopName, ReceiptAlignment.Center, ReceiptEmphasis.Strong),
+            new ReceiptText(sheet.ShopName, ReceiptAlignment.Centre, ReceiptEmphasis.Strong),
         ];
         // An empty detail line is omitted rather than printed as a blank centred row.
         if (sheet.ShopDetail.Length > 0)
         {
-            elements.Add(new ReceiptText(sheet.ShopDetail, ReceiptAlignment.Center, ReceiptEmphasis.Normal));
+            elements.Add(new ReceiptText(sheet.ShopDetail, ReceiptAlignment.Centre, ReceiptEmphasis.Normal));
         }
 
         elements.Add(new ReceiptBlank());
         elements.Add(new ReceiptRule());
-        elements.Add(new ReceiptText(sheet.Heading, ReceiptAlignment.Center, ReceiptEmphasis.Document));
+        elements.Add(new ReceiptText(sheet.Heading, ReceiptAlignment.Centre, ReceiptEmphasis.Document));
         elements.Add(new ReceiptRule());
 
         elements.Add(new ReceiptBlank());
-        elements.Add(new ReceiptText(sheet.Amount, ReceiptAlignment.Center, ReceiptEmphasis.Document));
-        elements.Add(new ReceiptText(sheet.AmountCaption, ReceiptAlignment.Center, ReceiptEmphasis.Normal));
+        elements.Add(new ReceiptText(sheet.Amount, ReceiptAlignment.Centre, ReceiptEmphasis.Document));
+        elements.Add(new ReceiptText(sheet.AmountCaption, ReceiptAlignment.Centre, ReceiptEmphasis.Normal));
         elements.Add(new ReceiptBlank());
 
         elements.Add(new ReceiptRule('-'));
@@ -135,7 +135,7 @@ public static class StoreCreditVoucherComposer
 
         foreach (var line in sheet.Terms)
         {
-            elements.Add(new ReceiptText(line, ReceiptAlignment.Center, ReceiptEmphasis.Normal));
+            elements.Add(new ReceiptText(line, ReceiptAlignment.Centre, ReceiptEmphasis.Normal));
         }
 
         return elements;

@@ -131,9 +131,9 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     /// <see cref="AffixBox"/>.</summary>
     private void AdvanceOtherItem(SalesViewModel screen)
     {
-        if (FindControl<ValidatedTextBox>("OtherItemNameBox") is { IsKeyboardFocusWithin: true })
+        if (this.FindControl<ValidatedTextBox>("OtherItemNameBox") is { IsKeyboardFocusWithin: true })
         {
-            if (FindControl<AffixBox>("OtherItemPriceBox") is {} box &&
+            if (this.FindControl<AffixBox>("OtherItemPriceBox") is {} box &&
                 box.GetVisualDescendants().OfType<TextBox>().FirstOrDefault() is { } text)
             {
                 text.Focus();
@@ -143,8 +143,8 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         }
         // Also reached when the name box has focus but the price box has no inner TextBox yet.
         // Then neither move applies and the item is confirmed.
-        if (FindControl<AffixBox>("OtherItemPriceBox") is { IsKeyboardFocusWithin: true } &&
-            FindControl<ValidatedTextBox>("OtherItemQuantityBox") is { } quantity)
+        if (this.FindControl<AffixBox>("OtherItemPriceBox") is { IsKeyboardFocusWithin: true } &&
+            this.FindControl<ValidatedTextBox>("OtherItemQuantityBox") is { } quantity)
         {
             quantity.Focus();
             quantity.SelectAll();
@@ -205,14 +205,14 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         Screen?.RequestCommand(SalesCommand.AddCustomer);
 
     private ProductSearchField? SearchField =>
-        FindControl<ProductSearchField>("ProductSearch");
+        this.FindControl<ProductSearchField>("ProductSearch");
 
     /// <summary>
     /// Lands the operator in the product search field.
     /// </summary>
     private void FocusEntry() => SearchField?.FocusEntry();
 
-    private ModalHost? ModalSurfaces => FindControl<ModalHost>("SalesModalHost");
+    private ModalHost? ModalSurfaces => this.FindControl<ModalHost>("SalesModalHost");
 
     /// <summary>
     /// A missing modal host counts as no modal open.
@@ -524,7 +524,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     /// </summary>
     private void OnLineChangedRecently(object? sender, int row)
     {
-        FindControl<ListBox>("CartLines")?.ScrollIntoView(row);
+        this.FindControl<ListBox>("CartLines")?.ScrollIntoView(row);
         // While hidden no timer runs, so a marker cannot outlive the hidden period waiting for a
         // tick.
         if (hiddenByHost)
@@ -565,7 +565,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     /// </summary>
     private void SyncCartInertness()
     {
-        if (FindControl<Control>("CartLayer") is not { } cart || Screen is not { } screen)
+        if (this.FindControl<Control>("CartLayer") is not { } cart || Screen is not { } screen)
         {
             return;
         }
@@ -580,7 +580,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     private void OnPaymentSurfaceChanged(object? sender, EventArgs e)
     {
         SyncCartInertness();
-        if (FindControl<ContentControl>("PaymentHost") is not { } host)
+        if (this.FindControl<ContentControl>("PaymentHost") is not { } host)
         {
             return;
         }
@@ -628,7 +628,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             // Checked again when the timer fires, since payment may have opened during the two
             // seconds.
             if (Screen is { IsPaymentOpen: false } &&
-                FindControl<ContentControl>("PaymentHost") is { } host)
+                this.FindControl<ContentControl>("PaymentHost") is { } host)
             {
                 paymentView ??= KeepPaymentView(host);
                 // With no top level yet, Warm receives an empty size.
@@ -654,7 +654,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             // A zero or missing window size skips the warm-up, since measuring at no size would
             // not lay out the real surface.
             if (Screen?.TradeInModal is { IsOpen: false } &&
-                FindControl<ContentControl>("TradeInHost") is { } host &&
+                this.FindControl<ContentControl>("TradeInHost") is { } host &&
                 TopLevel.GetTopLevel(this)?.ClientSize is { Width: > 0, Height: > 0 } size)
             {
                 // Measure and Arrange are run by hand so the trade-in layout cost is paid now, not
@@ -681,7 +681,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         // With no search view-model or no host, null is returned and nothing is cached, so a later
         // call tries again.
         if (Screen?.FindProduct is not { } search ||
-            FindControl<ContentControl>("FindProductHost") is not { } host)
+            this.FindControl<ContentControl>("FindProductHost") is not { } host)
         {
             return null;
         }
@@ -737,7 +737,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     private void OnCompletionSurfaceChanged(object? sender, EventArgs e)
     {
         SyncCartInertness();
-        if (FindControl<ContentControl>("CompletionHost") is not { } host)
+        if (this.FindControl<ContentControl>("CompletionHost") is not { } host)
         {
             return;
         }

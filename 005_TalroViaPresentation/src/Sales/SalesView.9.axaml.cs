@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.IO;
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;

@@ -400,8 +400,8 @@ public sealed partial class AlertsPageViewModel : SettingsPageViewModel
 
             // An unchanged result counts as applied as well, so a value that already matched is
             // still taken as saved.
-            if (outcome.Verdict is GuardVerdict.Allowed
-                && outcome.Result!.Verdict is SettingChangeVerdict.Changed or SettingChangeVerdict.Unchanged)
+            if (outcome.Verdict is GuardVerdict.Executed
+                && outcome.Result!.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
             {
                 applied++;
                 return true;

@@ -258,9 +258,9 @@ public sealed partial class BusinessFacts
     private string RefusalSentence(SettingChangeVerdict verdict) => localiser.Text(verdict switch
     {
         SettingChangeVerdict.BackupRequired => SettingsStringKeys.BackupRequired,
-        SettingChangeVerdict.NotPossibleAfterHistory => SettingsStringKeys.LockedByHistory,
+        SettingChangeVerdict.LockedByHistory => SettingsStringKeys.LockedByHistory,
         SettingChangeVerdict.ConfirmationRequired => SettingsStringKeys.ConfirmationRequired,
-        SettingChangeVerdict.InvalidValue => SettingsStringKeys.ValueRejected,
+        SettingChangeVerdict.ValueRejected => SettingsStringKeys.ValueRejected,
         SettingChangeVerdict.WrongKind => SettingsStringKeys.WrongKind,
         _ => SettingsStringKeys.RefusedOther
     });

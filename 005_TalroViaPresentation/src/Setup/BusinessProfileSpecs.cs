@@ -59,38 +59,38 @@ public static class BusinessProfileSpecs
             Name,
             SettingsStringKeys.ShopTradingName,
             null,
-            tab: TabShop,
-            synonyms: null),
+            TabKey: TabShop,
+            Synonyms: null),
         new(
             Phone,
             SettingsStringKeys.ShopPhone,
             SetupBusinessStringKeys.PhoneHint,
-            tab: TabShop),
+            TabKey: TabShop),
         new(
             Email,
             SettingsStringKeys.ShopEmail,
             null,
-            tab: TabShop),
+            TabKey: TabShop),
         new(
             Website,
             SettingsStringKeys.ShopWebsite,
             null,
-            tab: TabShop),
+            TabKey: TabShop),
         new(
             Address,
             SettingsStringKeys.ShopAddress,
             null,
-            tab: TabShop),
+            TabKey: TabShop),
         new(
             City,
             SettingsStringKeys.ShopCity,
             null,
-            tab: TabShop),
+            TabKey: TabShop),
         new(
             Province,
             SettingsStringKeys.ShopProvince,
             null,
-            tab: TabShop),
+            TabKey: TabShop),
         .. showsLogo
             ? new[]
             {
@@ -98,8 +98,8 @@ public static class BusinessProfileSpecs
                     Logo,
                     SettingsStringKeys.ShopLogoHeading,
                     SetupBusinessStringKeys.LogoCardNote,
-                    tab: TabShop,
-                    visibleInEdition: Feature.UpdatedLogo),
+                    TabKey: TabShop,
+                    Feature: Feature.UpdatedLogo),
             }
             : Array.Empty<SettingSpec>(),
         For(SettingsCatalog.BusinessTaxRegistrationNumber, TabShop),
@@ -110,8 +110,8 @@ public static class BusinessProfileSpecs
             "tax.registration_status",
             SetupBusinessStringKeys.TaxChargesLabel,
             SetupBusinessStringKeys.TaxChargesHint,
-            tab: TabShop,
-            synonyms: SetupBusinessStringKeys.TaxChargesSynonyms,
+            TabKey: TabShop,
+            Synonyms: SetupBusinessStringKeys.TaxChargesSynonyms,
             requiredPermission: Permissions.SettingsTax),
         .. showsDrugLicence
             ? new[]
@@ -129,7 +129,7 @@ public static class BusinessProfileSpecs
                     SettingsStringKeys.BusinessTypeLabel,
                     SettingsStringKeys.BusinessTypeHint,
                     TabType,
-                    visibleInEdition: Feature.PharmaciesAndDrugStores),
+                    Feature: Feature.PharmaciesAndDrugStores),
             }
             : Array.Empty<SettingSpec>(),
         .. showsPages
@@ -140,7 +140,7 @@ public static class BusinessProfileSpecs
             Money,
             SetupBusinessStringKeys.MoneyLabel,
             SetupBusinessStringKeys.MoneyHint,
-            tab: TabFormats),
+            TabKey: TabFormats),
         For(SettingsCatalog.CurrencyPresentation, TabFormats),
         For(SettingsCatalog.DigitGrouping, TabFormats),
         .. showsDocumentLanguage ? new[] { For(SettingsCatalog.DocumentLanguage, TabFormats), } : Array.Empty<SettingSpec>(),
@@ -162,13 +162,13 @@ public static class BusinessProfileSpecs
             SetupBusinessStringKeys.RoundLabel,
             SetupBusinessStringKeys.RoundHint,
             TabFormats,
-            synonyms: SetupBusinessStringKeys.RoundSynonyms),
+            Synonyms: SetupBusinessStringKeys.RoundSynonyms),
         new SettingSpec(
             RoundDirection,
             SetupBusinessStringKeys.DirectionLabel,
             SetupBusinessStringKeys.DirectionHint,
             TabFormats,
-            synonyms: SetupBusinessStringKeys.RoundSynonyms),
+            Synonyms: SetupBusinessStringKeys.RoundSynonyms),
     ];
 
     /// <summary>
@@ -179,6 +179,6 @@ public static class BusinessProfileSpecs
         definition.Id,
         SettingsStringKeys.Label(definition),
         SettingsStringKeys.Explanation(definition),
-        tab: tab,
-        synonyms: synonyms);
+        TabKey: tab,
+        Synonyms: synonyms);
 }

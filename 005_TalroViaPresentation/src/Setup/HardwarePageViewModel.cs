@@ -1218,7 +1218,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
                     GuardedOutcome<SettingChangeOutcome> outcome = await administration.ChangeAsync(who,
                         new SettingChange(slot.Definition.Id, scope, scopeId, slot.CurrentValue, true),
                         cancellationToken);
-                    if (outcome.Verdict != GuardVerdict.Allowed)
+                    if (outcome.Verdict != GuardVerdict.Executed)
                     {
                         refused++;
                         if (outcome.Verdict == GuardVerdict.LicenceLocked)
@@ -1232,7 +1232,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
                         slot.Commit();
                         applied++;
                     }
-                    else if (outcome.Result.Verdict == SettingChangeVerdict.Unchanged)
+                    else if (outcome.Result.Verdict == SettingChangeVerdict.NoChange)
                     {
                         slot.Commit();
                     }
@@ -1594,19 +1594,19 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
                 new(SettingsCatalog.PrintPolicyThresholdScaledUnits.Id, SetupHardwareStringKeys.ThresholdLabel,
                     SetupHardwareStringKeys.ThresholdHint, RulesTab,
                     null, ReceiptPermission,
-                    editionFeature: Feature.ConditionalPrinting),
+                    Feature: Feature.ConditionalPrinting),
                 new(SettingsCatalog.ReceiptCopies.Id, SetupHardwareStringKeys.CopiesLabel,
                     SetupHardwareStringKeys.CopiesHint, RulesTab,
                     null, ReceiptPermission,
-                    editionFeature: Feature.ConditionalPrinting),
+                    Feature: Feature.ConditionalPrinting),
                 new(SettingsCatalog.ReprintFreeCopies.Id, SetupHardwareStringKeys.ReprintLabel,
                     SetupHardwareStringKeys.ReprintHint, RulesTab,
                     null, ReceiptPermission,
-                    editionFeature: Feature.ConditionalPrinting),
+                    Feature: Feature.ConditionalPrinting),
                 new(SettingsCatalog.ReceiptPrinterShared.Id, SetupHardwareStringKeys.SharedLabel,
                     SetupHardwareStringKeys.SharedHint, RulesTab,
                     SetupHardwareStringKeys.SharedSynonyms, Permissions.SettingsHardware,
-                    editionFeature: Feature.MultiLocation),
+                    Feature: Feature.MultiLocation),
             ]);
         }
         // The pole rows stay off this page's specs.
@@ -1622,7 +1622,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
                 SetupHardwareLabelStringKeys.Title,
                 SetupHardwareLabelStringKeys.SearchHint, LabelTab,
                 SetupHardwareLabelStringKeys.SearchSynonyms, Permissions.SettingsHardware,
-                editionFeature: Feature.LabelPrinting));
+                Feature: Feature.LabelPrinting));
         }
         return specs;
     }
@@ -1738,6 +1738,6 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
         ResourceKey? synonyms = null) => new(
             definition.Id, label, hint, DisplayTab, synonyms,
             Permissions.SettingsHardware,
-            editionFeature: Feature.CustomerDisplay,
+            Feature: Feature.CustomerDisplay,
             forBeginner: true);
 }

@@ -174,43 +174,43 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
                 SetupImportStringKeys.SearchImportCustomers,
                 SetupImportStringKeys.SearchImportCustomersText,
                 ImportTabKey,
-                RequiredPermission: DataClasses.ImportPermissionOf(DataClass.Customers),
-                RequiredFeature: Feature.InterchangeImportExport),
+                Permission: DataClasses.ImportPermissionOf(DataClass.Customers),
+                Feature: Feature.InterchangeImportExport),
             new(
                 "import.suppliers",
                 SetupImportStringKeys.SearchImportSuppliers,
                 SetupImportStringKeys.SearchImportSuppliersText,
                 ImportTabKey,
-                RequiredPermission: DataClasses.ImportPermissionOf(DataClass.Suppliers),
-                RequiredFeature: Feature.InterchangeImportExport),
+                Permission: DataClasses.ImportPermissionOf(DataClass.Suppliers),
+                Feature: Feature.InterchangeImportExport),
             new(
                 "export.products",
                 SetupImportStringKeys.SearchExportProducts,
                 SetupImportStringKeys.SearchExportProductsText,
                 ExportTabKey,
-                RequiredPermission: DataClasses.ExportPermissionOf(DataClass.Products),
-                RequiredFeature: Feature.InterchangeImportExport),
+                Permission: DataClasses.ExportPermissionOf(DataClass.Products),
+                Feature: Feature.InterchangeImportExport),
             new(
                 "export.customers",
                 SetupImportStringKeys.SearchExportCustomers,
                 SetupImportStringKeys.SearchExportCustomersText,
                 ExportTabKey,
-                RequiredPermission: DataClasses.ExportPermissionOf(DataClass.Customers),
-                RequiredFeature: Feature.InterchangeImportExport),
+                Permission: DataClasses.ExportPermissionOf(DataClass.Customers),
+                Feature: Feature.InterchangeImportExport),
             new(
                 "export.suppliers",
                 SetupImportStringKeys.SearchExportSuppliers,
                 SetupImportStringKeys.SearchExportSuppliersText,
                 ExportTabKey,
-                RequiredPermission: DataClasses.ExportPermissionOf(DataClass.Suppliers),
-                RequiredFeature: Feature.InterchangeImportExport),
+                Permission: DataClasses.ExportPermissionOf(DataClass.Suppliers),
+                Feature: Feature.InterchangeImportExport),
             new(
                 "history.list",
                 SetupImportStringKeys.SearchHistory,
                 SetupImportStringKeys.SearchHistoryText,
                 HistoryTabKey,
-                RequiredPermission: Permissions.AuditView,
-                RequiredFeature: Feature.InterchangeImportExport),
+                Permission: Permissions.AuditView,
+                Feature: Feature.InterchangeImportExport),
         ];
 
     /// <summary>The classes imported on the desk — products are imported
@@ -661,7 +661,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
             // The pattern needs both the guard to complete and the interchange result to be Done;
             // a completed guard with any other result is a failure, and a guard that did not
             // complete is a refusal.
-            if (outcome is { Verdict: GuardVerdict.Completed, Result.Verdict: InterchangeVerdict.Done })
+            if (outcome is { Verdict: GuardVerdict.Executed, Result.Verdict: InterchangeVerdict.Done })
             {
                 SetExportStatus(
                     Localiser.Plural(
@@ -670,7 +670,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
                         ImportFlowViewModel.Args(("path", outcome.Result.Path))),
                     InlineNoticeTone.Positive);
             }
-            else if (outcome.Verdict == GuardVerdict.Completed)
+            else if (outcome.Verdict == GuardVerdict.Executed)
             {
                 SetExportStatus(
                     Localiser.Text(SetupImportStringKeys.ExportFailed),
@@ -796,7 +796,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
         // The held list is newest first, so the first import found is the latest one; with no
         // import at all the subtitle falls back to its default text.
         var lastImport = historyLines.FindIndex(
-            line => line.Entry.Kind == InterchangeEventKind.Imported);
+            line => line.Entry.Kind == InterchangeEventKind.Import);
         lastImportLine = lastImport < 0
             ? string.Empty
             : Localiser.Text(
@@ -819,7 +819,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
     {
         var keep = selectedHistoryFilter?.Key;
         var imports = historyLines.Count(
-            line => line.Entry.Kind == InterchangeEventKind.Imported);
+            line => line.Entry.Kind == InterchangeEventKind.Import);
         // Every entry that is not an import is counted as an export, so the All count always
         // equals imports plus exports.
         var exports = historyLines.Count - imports;
@@ -861,7 +861,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
         // held list must stay sorted newest first.
         foreach (var (entry, who) in historyNewestFirst ? historyLines : historyLines.AsEnumerable().Reverse())
         {
-            var imported = entry.Kind == InterchangeEventKind.Imported;
+            var imported = entry.Kind == InterchangeEventKind.Import;
             if (filter == "imports" && !imported)
             {
                 continue;
@@ -877,7 +877,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
                 Localiser.Text(imported
                     ? SetupImportStringKeys.HistoryKindImport
                     : SetupImportStringKeys.HistoryKindExport),
-                imported ? StatusTone.Positive : StatusTone.Info,
+                imported ? Views.StatusTone.Positive : Views.StatusTone.Info,
                 WhatOf(entry),
                 HowOf(entry),
                 ImportFlowViewModel.WhoOf(Localiser, who)));
@@ -916,7 +916,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
     {
         // An export's event says what it wrote; an import's, what it
         // changed.
-        if (entry.Kind == InterchangeEventKind.Exported)
+        if (entry.Kind == InterchangeEventKind.Export)
         {
             return entry.IsTemplate
                 ? Localiser.Text(SetupImportStringKeys.HistoryTemplate)

@@ -525,13 +525,13 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
             this.calls--;
         }
 
-        if (exported.Verdict == GuardVerdict.Allowed && exported.Result.Verdict == InterchangeVerdict.Succeeded)
+        if (exported.Verdict == GuardVerdict.Executed && exported.Result.Verdict == InterchangeVerdict.Done)
         {
             this.SetTemplateStatus(
                 this.Localiser.Text(SetupImportStringKeys.TemplateSaved, ImportFlowViewModel.Args(("path", exported.Result.Path))),
                 InlineNoticeTone.Positive);
         }
-        else if (exported.Verdict == GuardVerdict.NotPermitted)
+        else if (exported.Verdict == GuardVerdict.PermissionDenied)
         {
             this.SetTemplateStatus(this.Localiser.Text(SetupImportStringKeys.TemplateRefused), InlineNoticeTone.Warning);
         }
@@ -572,7 +572,7 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
                         made = exported;
                         // Returns no bytes on a refusal or failure, so nothing is written to the
                         // chosen place.
-                        return exported.Verdict == GuardVerdict.Allowed && exported.Result.Verdict == InterchangeVerdict.Succeeded
+                        return exported.Verdict == GuardVerdict.Executed && exported.Result.Verdict == InterchangeVerdict.Done
                             ? await System.IO.File.ReadAllBytesAsync(exported.Result.Path, token).ConfigureAwait(true)
                             : null;
                     }
@@ -604,7 +604,7 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
             {
                 this.SetTemplateStatus(string.Empty, InlineNoticeTone.Positive);
             }
-            else if (made is { Verdict: GuardVerdict.NotPermitted })
+            else if (made is { Verdict: GuardVerdict.PermissionDenied })
             {
                 this.SetTemplateStatus(this.Localiser.Text(SetupImportStringKeys.TemplateRefused), InlineNoticeTone.Warning);
             }
@@ -810,9 +810,9 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
         this.failedCount = 0;
         // A guard refusal leaves all counts at zero and only sets the message, so HasCheckResult
         // and CheckPassed stay false.
-        if (checked_.Verdict != GuardVerdict.Allowed)
+        if (checked_.Verdict != GuardVerdict.Executed)
         {
-            this.checkMessage = checked_.Verdict == GuardVerdict.NotPermitted
+            this.checkMessage = checked_.Verdict == GuardVerdict.PermissionDenied
                 ? this.Localiser.Text(SetupImportStringKeys.FailNotPermitted)
                 : this.Localiser.Text(SetupImportStringKeys.CheckRefused);
         }
@@ -821,16 +821,16 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
             var outcome = checked_.Result;
             switch (outcome.Verdict)
             {
-                case InterchangeVerdict.Succeeded:
+                case InterchangeVerdict.Done:
                     this.readyCount = outcome.Created;
                     this.skippedCount = outcome.Skipped;
                     this.failedCount = outcome.Failed;
                     this.FillCheckLists(outcome.Rows);
                     break;
-                case InterchangeVerdict.HeaderRefused:
+                case InterchangeVerdict.RefusedHeader:
                     this.checkMessage = this.Localiser.Text(SetupImportStringKeys.CheckHeaderRefused);
                     break;
-                case InterchangeVerdict.PlannedEmpty:
+                case InterchangeVerdict.RefusedEmpty:
                     this.checkMessage = this.Localiser.Text(SetupImportStringKeys.CheckEmpty);
                     break;
                 default:

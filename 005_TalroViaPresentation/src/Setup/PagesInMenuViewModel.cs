@@ -117,7 +117,7 @@ public sealed partial class PagesInMenuViewModel
 
         // Any guard verdict other than Allowed counts as one failure; only RestartDismissed and
         // Lacked set their flags.
-        if (outcome.Verdict is not GuardVerdict.Allowed)
+        if (outcome.Verdict is not GuardVerdict.Executed)
         {
             return (0, 1, outcome.Verdict is GuardVerdict.RestartDismissed, outcome.Verdict is GuardVerdict.Lacked);
         }

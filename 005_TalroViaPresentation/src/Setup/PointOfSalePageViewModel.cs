@@ -638,10 +638,10 @@ public sealed class PointOfSalePageViewModel : SettingsPageViewModel
                 new SettingChange(change.Definition.Id, change.Scope, change.ScopeUid, change.Value, Confirmed: true),
                 cancellationToken);
 
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 refused++;
-                if (outcome.Verdict == GuardVerdict.Forbidden)
+                if (outcome.Verdict == GuardVerdict.PermissionDenied)
                 {
                     permissionRefusals++;
                 }

@@ -69,52 +69,52 @@ public static class PointOfSaleSettings
     public static SettingSpec Stock { get; } = new(
         SettingsCatalog.NegativeStockPolicySetting.Id, SetupPosStringKeys.StockLabel,
         SetupPosStringKeys.StockHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.StockSynonyms, Feature: Feature.PointOfSale);
+        Synonyms: SetupPosStringKeys.StockSynonyms, Feature: Feature.PointOfSale);
 
     /// <summary>The below-zero policy — <see cref="SellingTab">Selling</see>.</summary>
     public static SettingSpec BelowZero { get; } = new(
         SettingsCatalog.BelowZeroPolicySetting.Id, SetupPosStringKeys.BelowZeroLabel,
         SetupPosStringKeys.BelowZeroHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.BelowZeroSynonyms, Feature: Feature.PointOfSale);
+        Synonyms: SetupPosStringKeys.BelowZeroSynonyms, Feature: Feature.PointOfSale);
 
     /// <summary>The credit-breach policy — <see cref="SellingTab">Selling</see>, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.CreditBreachPolicySetting"/>.</summary>
     public static SettingSpec Breach { get; } = new(
         SettingsCatalog.CreditBreachPolicySetting.Id, SetupPosStringKeys.BreachLabel,
         SetupPosStringKeys.BreachHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.BreachSynonyms, Feature: Feature.PointOfSale);
+        Synonyms: SetupPosStringKeys.BreachSynonyms, Feature: Feature.PointOfSale);
 
     /// <summary>The default credit limit — <see cref="SellingTab">Selling</see>, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.CreditDefaultLimitSetting"/>.</summary>
     public static SettingSpec DefaultLimit { get; } = new(
         SettingsCatalog.CreditDefaultLimitSetting.Id, SetupPosStringKeys.DefaultLimitLabel,
         SetupPosStringKeys.DefaultLimitHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.DefaultLimitSynonyms, Feature: Feature.PointOfSale);
+        Synonyms: SetupPosStringKeys.DefaultLimitSynonyms, Feature: Feature.PointOfSale);
 
     /// <summary>The trade-in limit — <see cref="SellingTab">Selling</see>; gated on the returns feature.</summary>
     public static SettingSpec TradeInLimit { get; } = new(
         SettingsCatalog.TradeInLimitSetting.Id, SetupPosStringKeys.TradeInLimitLabel,
         SetupPosStringKeys.TradeInLimitHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.TradeInLimitSynonyms, Feature: Feature.ReturnsRefunds);
+        Synonyms: SetupPosStringKeys.TradeInLimitSynonyms, Feature: Feature.ReturnsRefunds);
 
     /// <summary>Buying from customers — <see cref="SellingTab">Selling</see>.</summary>
     public static SettingSpec BuyFromCustomers { get; } = new(
         SettingsCatalog.BuyFromCustomers.Id, SetupPosStringKeys.BuyFromCustomersLabel,
         SetupPosStringKeys.BuyFromCustomersHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.BuyFromCustomersSynonyms, Feature: Feature.PointOfSale);
+        Synonyms: SetupPosStringKeys.BuyFromCustomersSynonyms, Feature: Feature.PointOfSale);
 
     /// <summary>Whether receiving goods requires a lot and expiry — <see cref="SellingTab">Selling</see>; gated on the lots feature.</summary>
     public static SettingSpec ReceiveRequiresLot { get; } = new(
         SettingsCatalog.ReceiveRequiresLotAndExpiry.Id, SetupPosStringKeys.ReceiveRequiresLotLabel,
         SetupPosStringKeys.ReceiveRequiresLotHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.ReceiveRequiresLotSynonyms, Feature: Feature.Lots);
+        Synonyms: SetupPosStringKeys.ReceiveRequiresLotSynonyms, Feature: Feature.Lots);
 
     /// <summary>Show the price boxes when purchasing — <see cref="GoodsTab">Goods</see>, next to its group-mates
     /// <see cref="PriceRoundStep"/> and <see cref="SetLotMrp"/>.</summary>
     public static SettingSpec ShowPriceBoxes { get; } = new(
         SettingsCatalog.PurchaseShowPriceBoxes.Id, SetupPosStringKeys.ShowPriceBoxesLabel,
         SetupPosStringKeys.ShowPriceBoxesHint, GoodsTab,
-        SynonymsResourceKey: SetupPosStringKeys.ShowPriceBoxesSynonyms,
+        Synonyms: SetupPosStringKeys.ShowPriceBoxesSynonyms,
         Feature: Feature.PointOfSale);
 
     /// <summary>Purchase price round step — <see cref="GoodsTab">Goods</see>, backed by
@@ -122,55 +122,55 @@ public static class PointOfSaleSettings
     public static SettingSpec PriceRoundStep { get; } = new(
         SettingsCatalog.PurchasePriceRoundStep.Id, SetupPosStringKeys.PriceRoundStepLabel,
         SetupPosStringKeys.PriceRoundStepHint, GoodsTab,
-        SynonymsResourceKey: SetupPosStringKeys.PriceRoundStepSynonyms,
+        Synonyms: SetupPosStringKeys.PriceRoundStepSynonyms,
         Feature: Feature.PointOfSale);
 
     /// <summary>Set the lot's MRP when purchasing — <see cref="GoodsTab">Goods</see>; gated on the lots feature.</summary>
     public static SettingSpec SetLotMrp { get; } = new(
         SettingsCatalog.PurchaseSetLotMrp.Id, SetupPosStringKeys.SetLotMrpLabel,
         SetupPosStringKeys.SetLotMrpHint, GoodsTab,
-        SynonymsResourceKey: SetupPosStringKeys.SetLotMrpSynonyms,
+        Synonyms: SetupPosStringKeys.SetLotMrpSynonyms,
         Feature: Feature.Lots);
 
     /// <summary>Auto-add on repeat scan — <see cref="SellingTab">Selling</see>; no synonyms.</summary>
     public static SettingSpec Repeat { get; } = new(
         SettingsCatalog.RepeatScanIncrements.Id, SetupPosStringKeys.RepeatLabel,
         SetupPosStringKeys.RepeatHint, SellingTab,
-        SynonymsResourceKey: null, Feature: Feature.PointOfSale);
+        Synonyms: null, Feature: Feature.PointOfSale);
 
     /// <summary>The "Other Item" feature — <see cref="SellingTab">Selling</see>.</summary>
     public static SettingSpec OtherItem { get; } = new(
         SettingsCatalog.OtherItemEnabled.Id, SetupPosStringKeys.OtherItemLabel,
         SetupPosStringKeys.OtherItemHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.OtherItemSynonyms, Feature: Feature.PointOfSale);
+        Synonyms: SetupPosStringKeys.OtherItemSynonyms, Feature: Feature.PointOfSale);
 
     /// <summary>Play the scan beep — <see cref="SellingTab">Selling</see>; default-on, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.ScanSound"/>.</summary>
     public static SettingSpec Beep { get; } = new(
         SettingsCatalog.ScanSound.Id, SetupPosStringKeys.BeepLabel,
         SetupPosStringKeys.BeepHint, SellingTab,
-        SynonymsResourceKey: null, Feature: Feature.PointOfSale, Default: true);
+        Synonyms: null, Feature: Feature.PointOfSale, Default: true);
 
     /// <summary>Scanner Enter does Tender — <see cref="SellingTab">Selling</see>; default-on, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.TenderPrefilled"/>.</summary>
     public static SettingSpec Tender { get; } = new(
         SettingsCatalog.TenderPrefilled.Id, SetupPosStringKeys.TenderLabel,
         SetupPosStringKeys.TenderHint, SellingTab,
-        SynonymsResourceKey: null, Feature: Feature.PointOfSale, Default: true);
+        Synonyms: null, Feature: Feature.PointOfSale, Default: true);
 
     /// <summary>Ask quantity on add — <see cref="SellingTab">Selling</see>; default-on, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.AskQuantityOnAdd"/>.</summary>
     public static SettingSpec AskQuantity { get; } = new(
         SettingsCatalog.AskQuantityOnAdd.Id, SetupPosStringKeys.AskQuantityLabel,
         SetupPosStringKeys.AskQuantityHint, SellingTab,
-        SynonymsResourceKey: SetupPosStringKeys.AskQuantitySynonyms, Feature: Feature.PointOfSale, Default: true);
+        Synonyms: SetupPosStringKeys.AskQuantitySynonyms, Feature: Feature.PointOfSale, Default: true);
 
     /// <summary>Hold name required — <see cref="HeldTab">Held bills</see>, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.HoldNameRequired"/>.</summary>
     public static SettingSpec HoldName { get; } = new(
         SettingsCatalog.HoldNameRequired.Id, SetupPosStringKeys.HoldNameLabel,
         SetupPosStringKeys.HoldNameHint, HeldTab,
-        SynonymsResourceKey: SetupPosStringKeys.HoldNameSynonyms, Feature: Feature.PointOfSale);
+        Synonyms: SetupPosStringKeys.HoldNameSynonyms, Feature: Feature.PointOfSale);
 
     // ---- settings rendered by hosted tab views ----
 
@@ -179,14 +179,14 @@ public static class PointOfSaleSettings
     public static SettingSpec Keys { get; } = new(
         KeysId, SetupPosStringKeys.KeysLabel,
         SetupPosStringKeys.KeysHint, ShortcutsTab,
-        SynonymsResourceKey: SetupPosStringKeys.KeysSynonyms, Feature: Feature.PointOfSale);
+        Synonyms: SetupPosStringKeys.KeysSynonyms, Feature: Feature.PointOfSale);
 
     /// <summary>The <see cref="PayId">Pay</see> setting — the <see cref="PayTab">Pay</see> tab. Gated twice: the edition
     /// (<see cref="Feature.HrAttendance"/>) and the permission (<see cref="Permissions.PaySetup"/>).</summary>
     public static SettingSpec Pay { get; } = new(
         PayId, SetupPosStringKeys.PayLabel,
         SetupPosStringKeys.PayHint, PayTab,
-        SynonymsResourceKey: SetupPosStringKeys.PaySynonyms,
+        Synonyms: SetupPosStringKeys.PaySynonyms,
         Permission: Permissions.PaySetup, Feature: Feature.HrAttendance);
 
     /// <summary>The <see cref="LocationsId">Locations</see> setting — the multi-location toggle in the
@@ -194,7 +194,7 @@ public static class PointOfSaleSettings
     public static SettingSpec Locations { get; } = new(
         LocationsId, SetupPosStringKeys.LocationsLabel,
         SetupPosStringKeys.LocationsHint, MoreTab,
-        SynonymsResourceKey: SetupPosStringKeys.LocationsSynonyms,
+        Synonyms: SetupPosStringKeys.LocationsSynonyms,
         Feature: Feature.Locations);
 
     /// <summary>Every setting, in display order.</summary>

@@ -48,24 +48,24 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
     private static readonly SettingSpec MoneyBackSpec = new(
         SettingsCatalog.ReturnsAllowMoneyBack.Id, SetupReturnsStringKeys.MoneyBackLabel,
         SetupReturnsStringKeys.MoneyBackExplanation, MoneyBackTab,
-        synonyms: SetupReturnsStringKeys.MoneyBackSynonyms);
+        Synonyms: SetupReturnsStringKeys.MoneyBackSynonyms);
     private static readonly SettingSpec StoreCreditSpec = new(
         SettingsCatalog.ReturnsAllowStoreCredit.Id, SetupReturnsStringKeys.StoreCreditLabel,
         SetupReturnsStringKeys.StoreCreditExplanation, MoneyBackTab,
-        synonyms: SetupReturnsStringKeys.StoreCreditSynonyms, requiredFeature: Feature.StoreCredit);
+        Synonyms: SetupReturnsStringKeys.StoreCreditSynonyms, Feature: Feature.StoreCredit);
     private static readonly SettingSpec ExpirySpec = new(
         SettingsCatalog.ReturnsDefaultExpiry.Id, SetupReturnsStringKeys.ExpiryLabel,
         SetupReturnsStringKeys.ExpiryExplanation, MoneyBackTab,
-        synonyms: SetupReturnsStringKeys.ExpirySynonyms, requiredFeature: Feature.StoreCredit);
+        Synonyms: SetupReturnsStringKeys.ExpirySynonyms, Feature: Feature.StoreCredit);
     private static readonly SettingSpec ReasonsSpec = new(
         SettingsCatalog.SaleReturnReasons.Id, SetupReturnsStringKeys.ReasonsLabel,
         SetupReturnsStringKeys.ReasonsExplanation, ReasonsTab,
-        synonyms: SetupReturnsStringKeys.ReasonsSynonyms);
+        Synonyms: SetupReturnsStringKeys.ReasonsSynonyms);
     private static readonly SettingSpec SupplierReasonsSpec = new(
         SettingsCatalog.PurchaseReturnReasons.Id, SetupReturnsStringKeys.SupplierReasonsLabel,
         SetupReturnsStringKeys.SupplierReasonsExplanation, ReasonsTab,
-        synonyms: SetupReturnsStringKeys.SupplierReasonsSynonyms,
-        requiredFeature: Feature.PurchaseReturns);
+        Synonyms: SetupReturnsStringKeys.SupplierReasonsSynonyms,
+        Feature: Feature.PurchaseReturns);
     private static readonly SettingSpec NoReceiptModeSpec = new(
         SettingsCatalog.ReturnsNoReceiptMode.Id,
         ResourceKey.For("setting.returns.no_receipt_mode.label"),
@@ -266,8 +266,8 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
                 () => AllowStoreCredit = SettingsCatalog.ReturnsAllowStoreCredit.Default);
             ExpiryRow = RegisterSetting(ExpirySpec,
                 () => expiryKind != savedPolicy.DefaultExpiry.Kind,
-                () => expiryKind != StoreCreditExpiryKind.Never,
-                () => SelectChoice(StoreCreditExpiryKind.Never));
+                () => expiryKind != StoreCreditExpiryKind.None,
+                () => SelectChoice(StoreCreditExpiryKind.None));
         }
         RegisterWindowRow();
         ReasonsRow = RegisterSetting(ReasonsSpec,
@@ -326,14 +326,14 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
                 offersStoreCredit && allowStoreCredit,
                 new StoreCreditExpiry(expiryKind));
             var outcome = await saveRefundPolicy.InvokeAsync(subject, policy, cancellationToken);
-            if (outcome.Verdict == GuardVerdict.Applied
+            if (outcome.Verdict == GuardVerdict.Executed
                 && outcome.Result.Verdict is RefundPolicyVerdict.Saved or RefundPolicyVerdict.Unchanged)
                 applied += edits;
             else
             {
                 refused += edits;
-                onlyPermission &= outcome.Verdict == GuardVerdict.NotPermitted;
-                licenceLocked |= outcome.Verdict == GuardVerdict.WaitingForLicence;
+                onlyPermission &= outcome.Verdict == GuardVerdict.PermissionDenied;
+                licenceLocked |= outcome.Verdict == GuardVerdict.LicenceLocked;
             }
             // The policy is re-read after every attempt, whether it succeeded or not, so the dirty
             // checks compare against what the source now holds.
@@ -354,8 +354,8 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
                     new SettingChange(SettingsCatalog.SaleReturnReasons.Id,
                         SettingScope.Administration, Guid.Empty, SettingValue.FromText(Serialise())),
                     cancellationToken);
-                if (outcome.Verdict == GuardVerdict.Applied
-                    && outcome.Result.Verdict is SettingChangeVerdict.Saved or SettingChangeVerdict.Unchanged)
+                if (outcome.Verdict == GuardVerdict.Executed
+                    && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
                 {
                     applied++;
                     // The saved text is taken from the list as it was sent. Clearing the added set
@@ -367,8 +367,8 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
                 else
                 {
                     refused++;
-                    onlyPermission &= outcome.Verdict == GuardVerdict.NotPermitted;
-                    licenceLocked |= outcome.Verdict == GuardVerdict.WaitingForLicence;
+                    onlyPermission &= outcome.Verdict == GuardVerdict.PermissionDenied;
+                    licenceLocked |= outcome.Verdict == GuardVerdict.LicenceLocked;
                 }
             }
         }
@@ -386,8 +386,8 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
                         SettingScope.Administration, Guid.Empty,
                         SettingValue.FromText(SerialiseSupplier())),
                     cancellationToken);
-                if (outcome.Verdict == GuardVerdict.Applied
-                    && outcome.Result.Verdict is SettingChangeVerdict.Saved or SettingChangeVerdict.Unchanged)
+                if (outcome.Verdict == GuardVerdict.Executed
+                    && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
                 {
                     applied++;
                     savedSupplierReasons = SerialiseSupplier();
@@ -395,8 +395,8 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
                 else
                 {
                     refused++;
-                    onlyPermission &= outcome.Verdict == GuardVerdict.NotPermitted;
-                    licenceLocked |= outcome.Verdict == GuardVerdict.WaitingForLicence;
+                    onlyPermission &= outcome.Verdict == GuardVerdict.PermissionDenied;
+                    licenceLocked |= outcome.Verdict == GuardVerdict.LicenceLocked;
                 }
             }
         }
@@ -437,14 +437,14 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
         var outcome = await administration.ChangeAsync(who, new SettingChange(
             SettingsCatalog.ReturnsWindowDays.Id, SettingScope.Administration, Guid.Empty,
             SettingValue.FromNumber(typed)), cancellationToken);
-        if (outcome.Verdict == GuardVerdict.Applied
-            && outcome.Result.Verdict is SettingChangeVerdict.Saved or SettingChangeVerdict.Unchanged)
+        if (outcome.Verdict == GuardVerdict.Executed
+            && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
         {
             windowSaved = typed;
             return (1, 0, true, false);
         }
-        return (0, 1, outcome.Verdict == GuardVerdict.NotPermitted,
-            outcome.Verdict == GuardVerdict.WaitingForLicence);
+        return (0, 1, outcome.Verdict == GuardVerdict.PermissionDenied,
+            outcome.Verdict == GuardVerdict.LicenceLocked);
     }
 
     private void DiscardWindow()
@@ -515,8 +515,8 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
         {
             var outcome = await administration.ChangeAsync(who, new SettingChange(definition.Id,
                 SettingScope.Administration, Guid.Empty, value), cancellationToken);
-            if (outcome.Verdict == GuardVerdict.Applied
-                && outcome.Result.Verdict is SettingChangeVerdict.Saved or SettingChangeVerdict.Unchanged)
+            if (outcome.Verdict == GuardVerdict.Executed
+                && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
             {
                 applied++;
                 commit();
@@ -524,8 +524,8 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
             else
             {
                 refused++;
-                onlyPermission &= outcome.Verdict == GuardVerdict.NotPermitted;
-                licenceLocked |= outcome.Verdict == GuardVerdict.WaitingForLicence;
+                onlyPermission &= outcome.Verdict == GuardVerdict.PermissionDenied;
+                licenceLocked |= outcome.Verdict == GuardVerdict.LicenceLocked;
             }
         }
 
@@ -875,7 +875,7 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
 
     /// <summary>Empty when store credit is off, so its description line goes quiet.</summary>
     public string PreviewCreditSub => OffersStoreCreditNow
-        ? expiryKind == StoreCreditExpiryKind.Never
+        ? expiryKind == StoreCreditExpiryKind.None
             ? Word("preview_credit_sub_none")
             : Localiser.Text(SetupReturnsStringKeys.PreviewCreditSub, new Dictionary<string, string>
             { ["expiry"] = Localiser.Text(StoreCreditStringKeys.ExpiryName(expiryKind)) })

@@ -239,14 +239,14 @@ public sealed partial class RoundingSettingsViewModel
 
             // Guard refusals are counted before any result is read; Result is read only once the
             // guard allowed the change.
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 refused++;
-                if (outcome.Verdict == GuardVerdict.Denied)
+                if (outcome.Verdict == GuardVerdict.PermissionDenied)
                 {
                     permissionRefusals++;
                 }
-                else if (outcome.Verdict == GuardVerdict.LicenceRequired)
+                else if (outcome.Verdict == GuardVerdict.LicenceLocked)
                 {
                     licenceLocked = true;
                 }
@@ -257,7 +257,7 @@ public sealed partial class RoundingSettingsViewModel
 
             switch (outcome.Result!.Verdict)
             {
-                case SettingChangeVerdict.Changed:
+                case SettingChangeVerdict.Applied:
                 // NoChange also commits, since the stored value already matches and the row should
                 // stop showing as pending.
                 case SettingChangeVerdict.NoChange:

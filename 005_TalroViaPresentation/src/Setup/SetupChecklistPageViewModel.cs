@@ -48,7 +48,7 @@ public sealed class SetupChecklistPageViewModel : SettingsPageViewModel
     public static readonly IReadOnlyList<SettingSpec> Specs =
     [
         new("checklist.page", SetupChecklistStringKeys.Title,
-            SearchHint: SetupChecklistStringKeys.SearchHint,
+            Explanation: SetupChecklistStringKeys.SearchHint,
             Synonyms: SetupChecklistStringKeys.SearchSynonyms),
     ];
 }

@@ -361,7 +361,7 @@ public sealed class StartOverPanelViewModel : LocalisedViewModel
             // A newer count or EndStep has taken over; this result must not be bound, and the
             // finally block leaves loading to the newer ticket.
             if (ticket != loadTicket) return;
-            if (outcome.Verdict != GuardVerdict.Allowed)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 // Dropping the survey on a guard refusal hides the facts and keeps CanStart false,
                 // since CanStart needs a count.
@@ -542,7 +542,7 @@ public sealed class StartOverPanelViewModel : LocalisedViewModel
             Array.Clear(secret);
         }
         running = false;
-        if (outcome.Verdict != GuardVerdict.Allowed)
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
             CloseDialog();
             // A guard refusal at confirm time drops the count too, so Start cannot be offered

@@ -344,7 +344,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
         // Close, Open and a successful save also bump the generation, so an old answer must match
         // both the number and the open state before it replaces the offers.
         if (mine != generation || !isOpen) return;
-        ShowOffers(outcome.Verdict == GuardVerdict.Applied ? outcome.Result.Items : []);
+        ShowOffers(outcome.Verdict == GuardVerdict.Executed ? outcome.Result.Items : []);
     }
 
     public async Task<bool> SaveAsync()
@@ -399,7 +399,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
 
             var request = Request();
             var outcome = await Task.Run(() => administration.Save.InvokeAsync(who, request)).ConfigureAwait(true);
-            if (outcome.Verdict != GuardVerdict.Applied)
+            if (outcome.Verdict != GuardVerdict.Executed)
             {
                 notifier.Warning(RefusedText(outcome.Verdict));
                 return false;
@@ -488,7 +488,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
             who, new SupplierDuplicateQuestion(NameField.Text.Trim(), PhoneField.Text.Trim(), Guid.Empty))).ConfigureAwait(true);
         // With no matches, or a lookup the guard did not apply, the save goes ahead; a failed
         // duplicate check never blocks a supplier from being created.
-        if (outcome.Verdict != GuardVerdict.Applied || outcome.Result.Items.Count == 0)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result.Items.Count == 0)
         {
             ShowOffers([]);
             return true;

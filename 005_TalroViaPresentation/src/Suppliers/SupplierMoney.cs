@@ -282,7 +282,7 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 
 		// A denied or failed ledger query reads as null, the same as a missing permission, so the
 		// tab cannot tell the two apart.
-		if (q.Verdict != GuardVerdict.Ok)
+		if (q.Verdict != GuardVerdict.Executed)
 		{
 			return null;
 		}
@@ -343,9 +343,9 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 
 		return outcome.Verdict switch
 		{
-			GuardVerdict.Ok => outcome.Result.Verdict == SupplierVerdict.Ok ? SupplierOpeningResult.Applied : SupplierOpeningResult.Conflict,
+			GuardVerdict.Executed => outcome.Result.Verdict == SupplierVerdict.Ok ? SupplierOpeningResult.Applied : SupplierOpeningResult.Conflict,
 			GuardVerdict.Invalid => SupplierOpeningResult.Locked,
-			GuardVerdict.Denied => SupplierOpeningResult.NotPermitted,
+			GuardVerdict.PermissionDenied => SupplierOpeningResult.NotPermitted,
 			_ => SupplierOpeningResult.Failed,
 		};
 	}
@@ -366,7 +366,7 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 				() => procurement.BillList.InvokeAsync(who, new BillQueryRequest(query, asOf), cancellationToken),
 				cancellationToken).ConfigureAwait(false);
 
-			if (outcome.Verdict != GuardVerdict.Ok)
+			if (outcome.Verdict != GuardVerdict.Executed)
 			{
 				return null;
 			}

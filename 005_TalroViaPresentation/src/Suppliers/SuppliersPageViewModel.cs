@@ -310,7 +310,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
 
             AdoptStanding(directory);
 
-            if (found.Verdict != GuardVerdict.Allowed)
+            if (found.Verdict != GuardVerdict.Executed)
             {
                 Refuse(found.Verdict);
                 return;
@@ -511,7 +511,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
             cancellationToken).ConfigureAwait(true);
 
         // A refused count reads as zero rather than failing the load.
-        return all.Verdict == GuardVerdict.Allowed ? all.Result.Items.Count : 0;
+        return all.Verdict == GuardVerdict.Executed ? all.Result.Items.Count : 0;
     }
 
     private SupplierListRow RowOf(
@@ -833,7 +833,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
             // Each supplier read has its own number, separate from the list's. Opening another
             // supplier or going back to the list makes this answer stale.
             if (disposed || mine != supplierGeneration) return;
-            if (found.Verdict != GuardVerdict.Allowed)
+            if (found.Verdict != GuardVerdict.Executed)
             {
                 notifier.Warning(RefusedText(found.Verdict, SuppliersPageStringKeys.Refused));
                 NotifyState();
@@ -967,7 +967,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
 
         // Both the guard and the domain verdict must allow it. Either refusal shows a warning and
         // leaves the supplier as it was.
-        if (outcome.Verdict != GuardVerdict.Allowed || outcome.Result.Verdict != SupplierVerdict.Applied)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result.Verdict != SupplierVerdict.Applied)
         {
             notifier.Warning(RefusedText(outcome.Verdict, SuppliersPageStringKeys.ErrorPermission));
             return;

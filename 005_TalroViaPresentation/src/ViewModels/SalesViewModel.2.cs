@@ -151,7 +151,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     {
         // Layers are popped top-down, each only if it is the current top. A layer buried under
         // another is left for the teardown calls that follow it.
-        if (layers.Top == SalesOverlayKind.LinePicker)
+        if (layers.Top == SalesOverlayKind.VariantChoice)
         {
             layers.Escape();
         }
@@ -196,7 +196,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public int OverlayDepth => layers.Depth;
 
     /// <summary>True while the drawer prompt is open.</summary>
-    public bool IsDrawerPromptOpen => layers.Top == SalesOverlayKind.DrawerPrompt;
+    public bool IsDrawerPromptOpen => layers.Top == SalesOverlayKind.DrawerReason;
 
     /// <summary>The reason code the barber will be asked to give, shown beside the entry field.</summary>
     public string DrawerReason { get; set; } = string.Empty;
@@ -223,7 +223,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public bool HasToastDrawerOutcome => ToastDrawerOutcome.Length > 0;
 
     /// <summary>True while the per-line price prompt is open.</summary>
-    public bool IsPricePromptOpen => layers.Top == SalesOverlayKind.PricePrompt;
+    public bool IsPricePromptOpen => layers.Top == SalesOverlayKind.LineEditor;
 
     /// <summary>What line the price override applies to.</summary>
     public string PriceTitle { get; private set; } = string.Empty;
@@ -313,7 +313,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         priceConfirm = confirm;
         PriceTitle = Localiser.Text(SalesEntryStringKeys.PriceTitle, new Dictionary<string, string>(StringComparer.Ordinal) { ["product"] = lineName ?? string.Empty });
         PriceCurrentText = Localiser.Text(SalesEntryStringKeys.PriceCurrent, new Dictionary<string, string>(StringComparer.Ordinal) { ["price"] = currentPrice ?? string.Empty });
-        OpenOverlay(SalesOverlayKind.PricePrompt);
+        OpenOverlay(SalesOverlayKind.LineEditor);
         Refresh();
         CaptureOpened?.Invoke(this, CartCaptureKind.LinePrice);
     }
@@ -378,7 +378,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     }
 
     /// <summary>True while the per-line qty prompt is open.</summary>
-    public bool IsLineQuantityPromptOpen => layers.Top == SalesOverlayKind.LineQuantityPrompt;
+    public bool IsLineQuantityPromptOpen => layers.Top == SalesOverlayKind.LineQuantity;
 
     /// <summary>The prompt's own heading phrase (#177).</summary>
     public string LineQuantityTitle { get; private set; } = string.Empty;
@@ -427,7 +427,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // plain quantity label.
         LineQuantityLabel = pack is not null ? PackWords.QuantityLabel(pack.UnitCode) : Localiser.Text(SalesEntryStringKeys.LineQuantityLabel);
         LineQuantityCurrentText = Localiser.Text(SalesEntryStringKeys.LineQuantityCurrent, new Dictionary<string, string>(StringComparer.Ordinal) { ["quantity"] = currentQuantity ?? string.Empty });
-        OpenOverlay(SalesOverlayKind.LineQuantityPrompt);
+        OpenOverlay(SalesOverlayKind.LineQuantity);
         Refresh();
         CaptureOpened?.Invoke(this, CartCaptureKind.LineQuantity);
     }
@@ -487,7 +487,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// Kept private. Hosts read the bill-discount case through TenderBillDiscountPromptOpen, which
     /// also checks the per-line flag.
     /// </summary>
-    private bool IsDiscountPromptOpen => layers.Top == SalesOverlayKind.DiscountPrompt;
+    private bool IsDiscountPromptOpen => layers.Top == SalesOverlayKind.DiscountEditor;
 
     /// <summary>True while the prompt is the till-level bill discount rather than a per-line one.</summary>
     public bool TenderBillDiscountPromptOpen => IsDiscountPromptOpen && !discountIsPerLine;
@@ -549,7 +549,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>The entry's canonical money affix — the currency on a money amount, <c>%</c> on a percent —
     /// drawn by whichever side the prefix rules name (ux_canon.md §9.4).</summary>
     public MoneyAffix DiscountAffix => IsDiscountPercentage
-        ? new MoneyAffix("%", after: false)
+        ? new MoneyAffix("%", Before: true)
         : MoneyAffix.From(Formatter);
 
     public string DiscountModeAmountLabel => Localiser.Text(SalesEntryStringKeys.DiscountModeAmount);
@@ -633,7 +633,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         DiscountLabel = Localiser.Text(SalesEntryStringKeys.DiscountLabel);
         DiscountCurrentText = Localiser.Text(SalesEntryStringKeys.DiscountCurrent, new Dictionary<string, string>(StringComparer.Ordinal) { ["amount"] = lineTotal ?? string.Empty });
         DiscountHeadroomText = string.IsNullOrEmpty(headroom) ? string.Empty : Localiser.Text(SalesEntryStringKeys.DiscountFloorHeadroom, new Dictionary<string, string>(StringComparer.Ordinal) { ["amount"] = headroom });
-        OpenOverlay(SalesOverlayKind.DiscountPrompt);
+        OpenOverlay(SalesOverlayKind.DiscountEditor);
         Refresh();
         CaptureOpened?.Invoke(this, CartCaptureKind.LineDiscount);
     }
@@ -712,7 +712,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         DiscountTitle = Localiser.Text(SalesEntryStringKeys.InvoiceDiscountTitle);
         DiscountLabel = Localiser.Text(SalesEntryStringKeys.DiscountLabel);
         DiscountCurrentText = Localiser.Text(SalesEntryStringKeys.InvoiceDiscountCurrent, new Dictionary<string, string>(StringComparer.Ordinal) { ["amount"] = billTotal });
-        OpenOverlay(SalesOverlayKind.DiscountPrompt);
+        OpenOverlay(SalesOverlayKind.DiscountEditor);
     }
 
     /// <summary>Shows the invoice discount cannot reduce the bill below zero.</summary>

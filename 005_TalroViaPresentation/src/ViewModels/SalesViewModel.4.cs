@@ -56,8 +56,8 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             : null;
         var group = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["group"] = parts.CustomerGroup.GroupName,
-            ["percent"] = formatter.Percent((decimal)parts.CustomerGroup.ScaledPercentage / 1_000_000m),
+            ["group"] = parts.CustomerGroup?.GroupName ?? string.Empty,
+            ["percent"] = formatter.Percent((decimal)(parts.CustomerGroup?.ScaledPercentage ?? 0) / 1_000_000m),
         };
 
         // The order of this list is the order the ladder shows on screen, from subtotal down to
@@ -102,7 +102,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     // open/close handling that drives the cart.
 
     /// <summary>True while the customer surface is open.</summary>
-    public bool IsCustomerPickerOpen => layers.Top is SalesOverlayKind.CustomerPicker
+    public bool IsCustomerPickerOpen => layers.Top is SalesOverlayKind.CustomerSearch
         && !IsCustomerQuickAddOpen;
 
     /// <summary>The customer checkpoint's own heading.</summary>
@@ -455,7 +455,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // or detached.
         exchangeFromSale.Clear();
         stepGate?.NoteTransition();
-        layers.Open(SalesOverlayKind.ReturnSurface);
+        layers.Open(SalesOverlayKind.Returns);
         returnSurfaceShown = true;
         Refresh();
         ReturnFlowSurfaceChanged?.Invoke(this, EventArgs.Empty);
@@ -477,7 +477,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         exchangeFromSale.Clear();
         // The surface layer is escaped only when it is on top. If it is not, another layer stays
         // open.
-        if (layers.Top is SalesOverlayKind.ReturnSurface)
+        if (layers.Top is SalesOverlayKind.Returns)
         {
             layers.Escape();
         }
@@ -511,9 +511,9 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // surface opens over it straight away.
         CloseReturnFlow(focusEntry: false);
         Completion = new CompletionViewModel(
-            Localiser, Formatter, completion, refunded, CompletionDocuments, print: null,
-            returnFacts: facts,
-            sellText: SalesText.Chord(Localiser, ChordFor(SalesCommand.Begin)));
+            Localiser, Formatter, completion, refunded, CompletionDocuments,
+            returned: facts,
+            mainKeystroke: SalesText.Chord(Localiser, ChordFor(SalesCommand.NewSale)));
         layers.Open(SalesOverlayKind.Completion);
         stepGate?.NoteTransition();
         Refresh();
@@ -535,9 +535,9 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             return;
         }
         Completion = new CompletionViewModel(Localiser, Formatter, completion,
-            Money.Zero(receipt.Totals.Total.Currency), documents, print: null,
-            returnFacts: null,
-            sellText: SalesText.Chord(Localiser, ChordFor(SalesCommand.Begin)));
+            Money.Zero(receipt.Totals.Total.Currency), documents,
+            returned: null,
+            mainKeystroke: SalesText.Chord(Localiser, ChordFor(SalesCommand.NewSale)));
         layers.Open(SalesOverlayKind.Completion);
         stepGate?.NoteTransition();
         Refresh();
@@ -580,11 +580,11 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             returnSurfaceShown = shown;
             if (shown)
             {
-                layers.Open(SalesOverlayKind.ReturnSurface);
+                layers.Open(SalesOverlayKind.Returns);
             }
             else
             {
-                if (layers.Top is SalesOverlayKind.ReturnSurface)
+                if (layers.Top is SalesOverlayKind.Returns)
                 {
                     layers.Escape();
                 }
@@ -623,9 +623,9 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
 
     // The commands a return refuses while it is open.
     private static bool ExchangeRefuses(SalesCommand command) => command is
-        SalesCommand.Customer or SalesCommand.QuickAddCustomer or SalesCommand.DatedOffer or
-        SalesCommand.VariantPicker or SalesCommand.Payment or SalesCommand.Discount or
-        SalesCommand.Return or SalesCommand.Total;
+        SalesCommand.SelectCustomer or SalesCommand.QuickAddCustomer or SalesCommand.DatedOffer or
+        SalesCommand.VariantPicker or SalesCommand.OpenPayment or SalesCommand.ApplyDiscount or
+        SalesCommand.StartReturn or SalesCommand.Total;
 
     /// <summary>The returning half's heading. Empty until a return opens.</summary>
     public string ExchangeReturningHeading { get; private set; } = string.Empty;

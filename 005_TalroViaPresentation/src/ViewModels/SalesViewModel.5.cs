@@ -126,7 +126,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
                 binding,
                 false,
                 true,
-                binding.Command == SalesCommand.LineDiscount ? ReturnFlowStringKeys.LineDiscount : null));
+                binding.Command == SalesCommand.ApplyDiscount ? ReturnFlowStringKeys.LineDiscount : null));
         }
     }
 
@@ -168,7 +168,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // Matches are loaded for an empty term before the overlay opens, so the picker never
         // appears with an unfilled list.
         RefreshCustomerMatches();
-        OpenOverlay(SalesOverlayKind.CustomerPicker);
+        OpenOverlay(SalesOverlayKind.CustomerSearch);
         Refresh();
     }
 
@@ -528,24 +528,24 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     {
         switch (command)
         {
-            case SalesCommand.Undo:
+            case SalesCommand.UndoLastAction:
                 Undo();
                 return;
-            case SalesCommand.Guide:
+            case SalesCommand.ShortcutGuide:
                 // The guide is rebuilt on every open with rights as of NOW.
                 Guide.RebuildFor(acting.Permissions);
-                OpenOverlay(SalesOverlayKind.Guide);
+                OpenOverlay(SalesOverlayKind.ShortcutGuide);
                 return;
-            case SalesCommand.SearchOrScan:
+            case SalesCommand.ProductSearch:
                 RequestEntryFocus();
                 return;
-            case SalesCommand.SearchModeCycle:
+            case SalesCommand.SwitchSearchMode:
                 CycleSearchMode();
                 return;
-            case SalesCommand.SelectDown:
+            case SalesCommand.NextCartLine:
                 MoveSelection(1);
                 return;
-            case SalesCommand.SelectUp:
+            case SalesCommand.PreviousCartLine:
                 MoveSelection(-1);
                 return;
             case SalesCommand.MoreActions:
@@ -584,7 +584,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         SayEntryRefusal(feedback);
         // All three figures and the pack levels must be present for the pack wording; any missing
         // one drops to the plain stock sentence below.
-        if (feedback.CartRefusal is CartEntryVerdict.InsufficientInventory
+        if (feedback.CartRefusal is CartEntryVerdict.RefusedNegativeStock
             && feedback.RequiredQuantity is { } required
             && feedback.AvailableQuantity is { } available
             && feedback.AvailableBreakdown is { } levels)

@@ -85,8 +85,8 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         return new PackLineFacts(
             PackWords,
             ownUnit,
-            negativeStockRefuses: cart.NegativeStockPolicy == NegativeStockPolicy.Blocked,
-            roundingMode: cart.RoundingMode);
+            PastStockAllowed: cart.NegativeStockPolicy != NegativeStockPolicy.Blocked,
+            Rounding: cart.RoundingMode);
     }
 
     /// <summary>
@@ -136,7 +136,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         }
 
         // Pay on an empty cart does nothing, except in a return.
-        if (command == SalesCommand.Pay && cart.IsEmpty && !IsExchangeMode)
+        if (command == SalesCommand.OpenPayment && cart.IsEmpty && !IsExchangeMode)
         {
             Refresh();
 
@@ -144,7 +144,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         }
 
         // A refused row keeps the cart from paying, except in a return.
-        if (command == SalesCommand.Pay && HasRefusedRows && !IsExchangeMode)
+        if (command == SalesCommand.OpenPayment && HasRefusedRows && !IsExchangeMode)
         {
             SayPayBlockedByRefusedRow();
             Refresh();
@@ -194,11 +194,11 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
 
         for (var index = 0; index < desired.Count; index++)
         {
-            var prominent = desired[index].Command == SalesCommand.Pay;
+            var prominent = desired[index].Command == SalesCommand.OpenPayment;
 
             // Pay is offered only when the cart holds something and no refused row
             // blocks it.
-            var enabled = desired[index].Command != SalesCommand.Pay || !cart.IsEmpty && !HasRefusedRows;
+            var enabled = desired[index].Command != SalesCommand.OpenPayment || !cart.IsEmpty && !HasRefusedRows;
 
             // Reuse the existing item when only its keystroke moved.
             if (index < Toolbar.Count && Toolbar[index].Command == desired[index].Command)
@@ -211,7 +211,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             else Toolbar.Add(new SalesCommandButtonViewModel(Localiser, desired[index], prominent, enabled));
 
             // The held count rides the hold-and-recall button's own badge.
-            Toolbar[index].SetBadge(desired[index].Command == SalesCommand.HoldAndRecall ? heldCount : 0);
+            Toolbar[index].SetBadge(desired[index].Command == SalesCommand.HoldSale ? heldCount : 0);
         }
 
         var pay = PayButton;
@@ -277,7 +277,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
 
         var canPoint = Enumerable.Any(
             router.PermittedBindings(actors.BeginActionAs().Permissions),
-            static binding => binding.Command == SalesCommand.ProductDetails);
+            static binding => binding.Command == SalesCommand.FindProduct);
 
         for (var index = 0; index < cartLines.Count; index++)
         {
@@ -755,14 +755,14 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     [MemberNotNull(nameof(OtherItemNameField), nameof(OtherItemPriceField), nameof(OtherItemQuantityField))]
     private void InitialiseOtherItem(ILocaliser localiser, FormatProfile profile, Func<decimal, string> bound)
     {
-        OtherItemNameField = new InputField(InputRules.For(InputKind.OtherItemName), localiser, eventDriven: true, bound)
+        OtherItemNameField = new InputField(InputRules.For(InputKind.OtherItemName), localiser, true, bound)
         {
             MessageOverride = v => v.Problem == InputProblem.Empty
                 ? localiser.Text(SalesOtherItemStringKeys.NameRequired)
                 : null,
         };
 
-        OtherItemPriceField = new InputField(InputRules.Money(profile), localiser, eventDriven: true, bound)
+        OtherItemPriceField = new InputField(InputRules.Money(profile), localiser, true, bound)
         {
             MessageOverride = v => v.Problem is InputProblem.Empty or InputProblem.BelowMinimum or InputProblem.AboveMaximum
                 ? localiser.Text(SalesOtherItemStringKeys.PriceNotPositive)
@@ -771,7 +771,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
 
         // Quantity must be a whole number of at least one with no upper bound given. The false
         // argument is passed as it stands.
-        OtherItemQuantityField = new InputField(InputRules.WholeNumber(profile, 1, null, false), localiser, eventDriven: true, bound)
+        OtherItemQuantityField = new InputField(InputRules.WholeNumber(profile, 1, null, false), localiser, true, bound)
         {
             MessageOverride = v => v.Problem is InputProblem.Empty or InputProblem.NotRecognised or InputProblem.BelowMinimum or InputProblem.AboveMaximum or InputProblem.NotNumeric
                 ? localiser.Text(SalesOtherItemStringKeys.QuantityNotPositive)
@@ -1020,7 +1020,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             OtherItemVerdict.ProductNotCreated => Localiser.Text(outcome.ProductVerdict switch
             {
                 CounterCatalogVerdict.PermissionRefused => SalesOtherItemStringKeys.ProductPermission,
-                CounterCatalogVerdict.BaseNotSingle => SalesOtherItemStringKeys.ProductUnit,
+                CounterCatalogVerdict.UnknownUnit => SalesOtherItemStringKeys.ProductUnit,
                 CounterCatalogVerdict.ProductLimitReached => ProductsStringKeys.RefusedProductLimit,
                 _ => SalesOtherItemStringKeys.ProductFailed,
             }),

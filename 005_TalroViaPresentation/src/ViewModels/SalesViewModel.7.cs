@@ -32,10 +32,10 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     {
         SalesCommand.FindProduct,
         SalesCommand.ChangeUnit,
-        SalesCommand.Pay,
-        SalesCommand.Discount,
-        SalesCommand.DiscountBasket,
-        SalesCommand.ChooseCustomer,
+        SalesCommand.OpenPayment,
+        SalesCommand.ApplyDiscount,
+        SalesCommand.ApplyInvoiceDiscount,
+        SalesCommand.SelectCustomer,
         SalesCommand.ToggleFulfilment,
     };
 
@@ -44,14 +44,14 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// </summary>
     public static IReadOnlySet<SalesCommand> RefusedWhileCapturing { get; } = new HashSet<SalesCommand>
     {
-        SalesCommand.ProductLookup,
-        SalesCommand.ExchangeReturns,
+        SalesCommand.FindProduct,
+        SalesCommand.StartReturn,
         SalesCommand.FinishDialogue,
-        SalesCommand.ChangeCustomer,
-        SalesCommand.RemoveLine,
+        SalesCommand.SelectCustomer,
+        SalesCommand.DeleteSelectedLine,
         SalesCommand.SplitLine,
         SalesCommand.CancelDialogue,
-        SalesCommand.ClearCart,
+        SalesCommand.ClearSale,
         SalesCommand.ChangeQuantity,
         SalesCommand.Delivery,
     };
@@ -59,7 +59,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>The exchange dialogue's toolbar, in its order.</summary>
     private static readonly SalesCommand[] ExchangeToolbarOrder =
     [
-        SalesCommand.ExchangeReturns,
+        SalesCommand.StartReturn,
         SalesCommand.ExchangeReceipt,
         SalesCommand.FinishDialogue,
         SalesCommand.CancelDialogue,
@@ -410,12 +410,12 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// </summary>
     private static readonly HashSet<SalesCommand> BasketEndingCommands =
     [
-        SalesCommand.ClearCart,
-        SalesCommand.Retrieve,
+        SalesCommand.ClearSale,
+        SalesCommand.ResumeHeldSale,
         SalesCommand.CloseDay,
-        SalesCommand.Report,
-        SalesCommand.Products,
-        SalesCommand.CustomerAccount,
+        SalesCommand.OpenReports,
+        SalesCommand.OpenInventory,
+        SalesCommand.OpenCustomers,
     ];
 #pragma warning restore CA1861
 
@@ -429,9 +429,8 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         {
             LinePricingVerdict.NoBatchAvailable => SalesRefusedRowStringKeys.ToastNoLot,
             LinePricingVerdict.BatchExpired => SalesRefusedRowStringKeys.ToastLotExpired,
-            LinePricingVerdict.QuantityBelowLotMinimum => SalesRefusedRowStringKeys.ToastLabelQuantity,
-            LinePricingVerdict.BoundaryLimit
-            or LinePricingVerdict.StepMismatch => SalesRefusedRowStringKeys.ToastQuantity,
+            LinePricingVerdict.QuantityNotOnLabel => SalesRefusedRowStringKeys.ToastLabelQuantity,
+            LinePricingVerdict.PrecisionRefused => SalesRefusedRowStringKeys.ToastQuantity,
             LinePricingVerdict.NoSellableVariant => SalesRefusedRowStringKeys.ToastNoVariant,
 
             _ => null as ResourceKey?,

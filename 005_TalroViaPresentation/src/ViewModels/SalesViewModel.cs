@@ -142,7 +142,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
 
     void ReportEntry(ProductEntryOutcome outcome) =>
         // Asking is not confirming.
-        feedback.Report(outcome is ProductEntryOutcome.PendingQuantity && entry.PendingQuantity is { IsCount: true } ? default : outcome);
+        feedback.Report(outcome is ProductEntryOutcome.AwaitingInput && entry.PendingQuantity is { IsCount: true } ? default : outcome);
 
     void OpenAddCount(PendingQuantityPrompt counting)
     {
@@ -479,10 +479,10 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public ObservableCollection<SalesCommandButtonViewModel> Toolbar { get; } = new();
     public ObservableCollection<SalesCommandButtonViewModel> ExchangeToolbar { get; } = new();
 
-    public SalesCommandButtonViewModel? PayButton => Toolbar.FirstOrDefault(button => button.Command == SalesCommand.Pay);
+    public SalesCommandButtonViewModel? PayButton => Toolbar.FirstOrDefault(button => button.Command == SalesCommand.OpenPayment);
     public SalesCommandButtonViewModel? TrailingButton => Toolbar.FirstOrDefault(button => button.IsTrailing);
 
-    public string CustomerKeystroke => Toolbar.FirstOrDefault(button => button.Command == SalesCommand.Customer)?.Keystroke ?? string.Empty;
+    public string CustomerKeystroke => Toolbar.FirstOrDefault(button => button.Command == SalesCommand.SelectCustomer)?.Keystroke ?? string.Empty;
     public bool HasCustomerKeystroke => CustomerKeystroke.Length > 0;
 
     public bool HasBrowsePanel => HasSearchResults || HasBrowseNoMatchHint || HasSearchRebuildNotice || IsSearchSlow || HasUnresolvedOffer;

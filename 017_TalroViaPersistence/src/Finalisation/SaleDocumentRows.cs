@@ -116,7 +116,10 @@ internal static class SaleDocumentRows
                 SecurityRowStamp.BindUid(statement, 3, seriesUid);
                 raw.sqlite3_bind_text(statement, 4, businessNumber);
                 raw.sqlite3_bind_int64(statement, 5, number);
-                raw.sqlite3_bind_int(statement, 6, draft.Exchange is null ? 1 : 2);
+                // Sale types follow the reports' classes: a sale with a credit-class tender is a
+                // credit sale (3), any other a retail sale (1).
+                raw.sqlite3_bind_int(statement, 6,
+                    draft.Payment.Lines.Any(tender => tender.MethodClass == PaymentBehaviourClass.Credit) ? 3 : 1);
                 OptionalUid(statement, 7, draft.RegisterUid);
                 OptionalUid(statement, 8, draft.SessionUid);
                 SecurityRowStamp.BindUid(statement, 9, draft.LocationUid);

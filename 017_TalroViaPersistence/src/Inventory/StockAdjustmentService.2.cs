@@ -4,7 +4,6 @@ using TalroVia.Application.Inventory;
 using TalroVia.Application.Numbering;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
-using TalroVia.Core.Errors;
 using TalroVia.Core.Idempotency;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Numbering;
@@ -40,30 +39,26 @@ public sealed partial class StockAdjustmentService
     /// </summary>
     internal PrepareOutcome PrepareVoid(AdjustmentVoidRequest request)
     {
-        var rows = ledger.Read(new StockLedgerQuery(DocumentUid: request.DocumentUid));
+        var rows = ledger.Read(new StockLedgerQuery(SourceUid: request.DocumentUid));
         // A document uid with no ledger rows is reported as an unknown target, and no void series
         // is resolved for it.
         if (rows.Count == 0)
         {
-            return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.UnknownTarget, default, string.Empty, 0, -1, false, null));
+            return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.RefusedUnknownDocument, default, string.Empty, 0, -1, false, null));
         }
-        // A document that already carries a reversal row is refused, so no document is undone
-        // twice.
-        if (rows.Any(entry => entry.Reason == MovementReason.StockReversal))
+        // A document that is already reversed, or is itself a reversal, is refused, so no
+        // document is undone twice.
+        if (reads.Read(connection => CatalogRead.Count(connection,
+            "SELECT count(*) FROM adjustment_document WHERE reverses_uid = ?1 OR (uid = ?1 AND reverses_uid IS NOT NULL);",
+            statement => SecurityRowStamp.BindUid(statement, 1, request.DocumentUid))) > 0)
         {
-            return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.Reversed, default, string.Empty, 0, -1, false, null));
-        }
-        // An Adjustment-reason row on the target document also reports Reversed. The void reads
-        // the refusal the same way as a reversal.
-        if (rows.Any(entry => entry.Reason == MovementReason.Adjustment))
-        {
-            return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.Reversed, default, string.Empty, 0, -1, false, null));
+            return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.RefusedAlreadyReversed, default, string.Empty, 0, -1, false, null));
         }
 
         var resolved = ResolveSeries();
         if (resolved is not { } series)
         {
-            return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.NoSeries, default, string.Empty, 0, -1, false, null));
+            return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.RefusedNoNumberingSeries, default, string.Empty, 0, -1, false, null));
         }
 
         var document = ids.NewId();
@@ -74,15 +69,22 @@ public sealed partial class StockAdjustmentService
         {
             // Negating the cost the ledger already pinned reverses the row at its
             // original value.
-            movements.Add(StockMovementRequest
-                .Compensating(entry, MovementReason.VoidOfMistakenRecord, StockSourceType.Adjustment, document)
-                with
-                {
-                    // The compensating row reuses the pinned cost rather than revaluing it. The
-                    // cost effect is the exact negation of the original, so the row and its void
-                    // net to zero value.
-                    ExactCostEffect = -entry.CostEffect,
-                });
+            movements.Add(new StockMovementRequest(
+                entry.ProductUid,
+                entry.LocationUid,
+                entry.QuantityDelta.IsNegative ? -entry.QuantityDelta : entry.QuantityDelta,
+                entry.QuantityDelta.IsNegative ? MovementDirection.Increase : MovementDirection.Decrease,
+                request.Reason,
+                StockSourceType.Adjustment,
+                document,
+                UnitCost: entry.UnitCostApplied,
+                CorrectsUid: entry.Uid,
+                BatchUid: entry.BatchUid,
+                SerialUid: entry.SerialUid,
+                // The compensating row reuses the pinned cost rather than revaluing it. The cost
+                // effect is the exact negation of the original, so the row and its void net to
+                // zero value.
+                ExactCostEffect: -entry.CostEffect));
             // The void line carries the opposite sign of the original quantity, in the same unit.
             // An intake of +3 becomes a line of -3.
             var delta = Quantity.Zero(entry.QuantityDelta.Unit) - entry.QuantityDelta;
@@ -99,7 +101,7 @@ public sealed partial class StockAdjustmentService
                 serialMoves.Add(new SerialMove(
                     lines.Count - 1,
                     serialised,
-                    delta.IsNegative ? SerialState.LeftStock : SerialState.InStock,
+                    delta.IsNegative ? SerialState.WrittenOff : SerialState.InStock,
                     entry.LocationUid));
             }
         }
@@ -110,15 +112,15 @@ public sealed partial class StockAdjustmentService
             // sits now. If the current state does not premise the undo — something
             // else has moved the unit since — the document names exactly that line
             // and attempts no write.
-            var target = move.State == SerialState.LeftStock ? SerialState.InStock : SerialState.LeftStock;
+            var leaving = move.State != SerialState.InStock;
             var unit = serials.Find(move.SerialUid);
             // A missing unit, a state that has moved on, or a product that differs from the line
             // all refuse the void. The refusal names this line and writes nothing.
-            if (unit is null || unit.State != target
-                || (target == SerialState.InStock && unit.LocationUid != move.LocationUid)
+            if (unit is null || (leaving ? unit.State != SerialState.InStock : SerialStateRules.IsHeld(unit.State))
+                || (leaving && unit.LocationUid != move.LocationUid)
                 || unit.ProductUid != lines[move.Line].ProductUid)
             {
-                return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.SerialStateChanged, default, string.Empty, 0, move.Line, false, null));
+                return PrepareOutcome.Refused(new AdjustmentOutcome(AdjustmentVerdict.RefusedStockMoved, default, string.Empty, 0, move.Line, false, null));
             }
         }
 
@@ -129,7 +131,7 @@ public sealed partial class StockAdjustmentService
             [.. lines.Select(each => new AdjustmentLineRequest(each.ProductUid, each.Delta, each.BatchUid))],
             ApprovedBy: request.ApprovedBy,
             ClientKey: request.DocumentUid,
-            ReversesUid: null);
+            ReversesUid: request.DocumentUid);
 
         return PrepareOutcome.Ready(new PreparedAdjustment(document, request2, series, movements, lines, serialMoves));
     }
@@ -150,7 +152,7 @@ public sealed partial class StockAdjustmentService
         // A null task is replaced by a completed SerialStateChanged result that lists no units and
         // reports no write.
         return written ?? Task.FromResult(new SerialIntakeWrite(
-            new AdjustmentOutcome(AdjustmentVerdict.SerialStateChanged, default, string.Empty, 0, -1, false, null),
+            new AdjustmentOutcome(AdjustmentVerdict.RefusedStockMoved, default, string.Empty, 0, -1, false, null),
             Array.Empty<Guid>(),
             false));
     }
@@ -201,12 +203,13 @@ public sealed partial class StockAdjustmentService
         Action<DatastoreConnection>? before,
         Func<DatastoreConnection, IReadOnlyList<AdjustmentCommitted>, IReadOnlyList<FinalisationRow>> after,
         StockMovementInstant at,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        SerialIntakePlan? intake = null)
     {
         ArgumentNullException.ThrowIfNull(documents);
 
-        // With no policy source configured, the default is WarnAndSave.
-        var policy = negativeStock?.Invoke() ?? NegativeStockPolicy.WarnAndSave;
+        // With no policy source configured, stock may go below zero.
+        var policy = negativeStock?.Invoke() ?? NegativeStockPolicy.Allowed;
 
         // The shortfall scan reads only measured lines, so the product table is
         // fetched once per touched product over the whole batch.
@@ -218,13 +221,13 @@ public sealed partial class StockAdjustmentService
             offsets.Add(movements.Count);
             // Opening-balance documents are never measured for shortfall. Their outgoing movements
             // add no products to the scan.
-            if (document.Request.Reason != MovementReason.OpeningBalance)
+            if (document.Request.Reason != MovementReason.OpeningStock)
             {
                 foreach (var movement in document.Movements)
                 {
                     // Only outgoing movements can cause a shortfall. Each product is looked up at
                     // most once per batch.
-                    if (movement.Direction != MovementDirection.Out || measured.ContainsKey(movement.ProductUid))
+                    if (movement.Direction != MovementDirection.Decrease || measured.ContainsKey(movement.ProductUid))
                     {
                         continue;
                     }
@@ -292,7 +295,7 @@ public sealed partial class StockAdjustmentService
                         // line is 4 - 3 = 1.
                         var owner = offsets.FindLastIndex(offset => offset <= lack.MovementIndex);
                         throw new AdjustmentRefusal(
-                            AdjustmentVerdict.InsufficientStock,
+                            AdjustmentVerdict.RefusedStockShort,
                             documents[owner].Lines[lack.MovementIndex - offsets[owner]].RequestLine,
                             lack.Available,
                             owner);
@@ -315,7 +318,7 @@ public sealed partial class StockAdjustmentService
                             document.Numbering,
                             document.Lines,
                             document.SerialRows,
-                            null,
+                            intake,
                             operations[index].Key!.Value,
                             out var number));
                         committed.Add(new AdjustmentCommitted(document.DocumentUid, number, document.Movements.Count, instant));
@@ -372,7 +375,7 @@ public sealed partial class StockAdjustmentService
         for (var index = 0; index < documents.Count; index++)
         {
             outcomes.Add(new AdjustmentOutcome(
-                AdjustmentVerdict.Recorded,
+                AdjustmentVerdict.Applied,
                 documents[index].DocumentUid,
                 committed[index].DocumentNumber,
                 documents[index].Movements.Count,
@@ -436,7 +439,7 @@ public sealed partial class StockAdjustmentService
                 if (current is null || SerialStateRules.IsHeld(current.Value.Item1))
                 {
                     // The refusal names the unit's index in the intake plan as the line.
-                    throw new AdjustmentRefusal(AdjustmentVerdict.SerialStateChanged, index, null, 0);
+                    throw new AdjustmentRefusal(AdjustmentVerdict.RefusedStockMoved, index, null, 0);
                 }
 
                 var codes = intake.Readmissions[unit.Uid];
@@ -475,7 +478,7 @@ public sealed partial class StockAdjustmentService
                 // A negative line on a serialised unit takes that unit out of stock.
                 if (line.Delta.IsNegative)
                 {
-                    finalisation.Add(units.StateRow(serialUid, SerialState.LeftStock, request.LocationUid));
+                    finalisation.Add(units.StateRow(serialUid, SerialState.WrittenOff, null));
                 }
             }
         }

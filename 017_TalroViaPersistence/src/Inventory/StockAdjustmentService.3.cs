@@ -11,24 +11,24 @@ public sealed partial class StockAdjustmentService
         IEarlierVariantSplitPublisher, TalroVia.Core.Auditing.IWritesAuditWithinTransaction
 {
     /// <summary>What a variant move checks about the unit and its source and target variants.</summary>
-    private readonly partial record struct VariantMoveFacts
+    private readonly partial struct VariantMoveFacts
     {
         /// <summary>
         /// Nullable, so a unit without a recorded cost is kept apart from one costed at zero.
         /// </summary>
-        public long? CostE4 { get; init; }
-        public Guid? FromParent { get; init; }
-        public int FromCapture { get; init; }
-        public int FromDeviceType { get; init; }
-        public int FromState { get; init; }
+        public long? CostE4 { get => _costE4; init => _costE4 = value; }
+        public Guid? FromParent { get => _fromParent; init => _fromParent = value; }
+        public int FromCapture { get => _fromCapture; init => _fromCapture = value; }
+        public int FromDeviceType { get => _fromDeviceType; init => _fromDeviceType = value; }
+        public int FromState { get => _fromState; init => _fromState = value; }
         /// <summary>
         /// When false, the To fields hold their defaults and carry no facts about the target.
         /// </summary>
-        public bool ToExists { get; init; }
-        public Guid? ToParent { get; init; }
-        public int ToCapture { get; init; }
-        public int ToDeviceType { get; init; }
-        public int ToState { get; init; }
+        public bool ToExists { get => _toExists; init => _toExists = value; }
+        public Guid? ToParent { get => _toParent; init => _toParent = value; }
+        public int ToCapture { get => _toCapture; init => _toCapture = value; }
+        public int ToDeviceType { get => _toDeviceType; init => _toDeviceType = value; }
+        public int ToState { get => _toState; init => _toState = value; }
 
         /// <summary>
         /// Deconstruct also hands out UnitExists, ProductUid, State and LocationUid, which this
@@ -62,7 +62,7 @@ public sealed partial class StockAdjustmentService
     /// <summary>One journal line with its REQUEST line.</summary>
     internal readonly record struct DocumentLine(
         Guid Uid, int LineNo, int RequestLine, Guid ProductUid, Quantity Delta,
-        Guid? BatchUid, Guid? SerialUid, Money? UnitCost);
+        Guid? BatchUid, Guid? SerialUid, Money? UnitCost = null);
 
     /// <summary>A verdict refusing the whole adjustment.</summary>
     internal sealed class AdjustmentRefusal(AdjustmentVerdict verdict, int line,

@@ -28,12 +28,12 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
         ArgumentNullException.ThrowIfNull(request);
         if (request.ClientKey == Guid.Empty)
         {
-            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.MissingClientKey, null, null, false, default, null);
+            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.ClientKeyRequired, null, null, false, default, null);
         }
 
         // A null note counts as empty, and the length limit is checked after trimming.
         string note = (request.Note ?? string.Empty).Trim();
-        if (note.Length > 1000)
+        if (note.Length > NoteLimit)
         {
             return new VariantStockDistributionWrite(VariantStockDistributionVerdict.NoteTooLong, null, null, false, default, null);
         }
@@ -41,13 +41,18 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
         // A request needs at least one quantity move or serial unit.
         if (request.Moves.Count == 0 && request.Units.Count == 0)
         {
-            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.NoLines, null, null, false, default, null);
+            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.NothingToMove, null, null, false, default, null);
         }
 
         StockedProduct? found = this.products.Find(request.ParentUid);
-        if (found is not { Type: ProductType.Variant } parent)
+        if (found is not { } parent)
         {
-            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.ParentNotVariant, null, null, false, default, null);
+            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.UnknownProduct, null, null, false, default, null);
+        }
+
+        if (!parent.HasVariants)
+        {
+            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.NotAMainProduct, null, null, false, default, null);
         }
 
         // Shape, then references; which locations a document touches is read from
@@ -60,7 +65,7 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
             // is refused as an invalid reference.
             if (serial?.LocationUid is null)
             {
-                return new VariantStockDistributionWrite(VariantStockDistributionVerdict.InvalidReference, null, null, false, default, null);
+                return new VariantStockDistributionWrite(VariantStockDistributionVerdict.UnitNotHeld, null, null, false, default, null);
             }
 
             units[unit.SerialUid] = serial;
@@ -86,11 +91,11 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
         // Guarded only after the replay check, so a retried distribution that already committed
         // still replays. The guard applies only when quantity moves are present; unit moves alone
         // may still proceed on a serialised parent.
-        if (parent.SerialCaptureMode != SerialCaptureMode.None && request.Moves.Count > 0)
+        if (parent.SerialCaptureMode != SerialCaptureMode.Off && request.Moves.Count > 0)
         {
             // A serialised parent moves serials only: a unitless move cannot say which
             // units arrived.
-            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.SerialCaptureRequired, null, null, false, default, null);
+            return new VariantStockDistributionWrite(VariantStockDistributionVerdict.QuantityNotAllowed, null, null, false, default, null);
         }
 
         if (this.ResolveSeries() is not { } numbering)
@@ -98,7 +103,7 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
             return new VariantStockDistributionWrite(VariantStockDistributionVerdict.NoNumberingSeries, null, null, false, default, null);
         }
 
-        DistributionResolved resolved = this.reads.Read(connection => ResolveDistribution(connection, request, units));
+        DistributionResolved resolved = this.reads.Read(connection => ResolveDistribution(connection, request, parent));
         VariantStockDistributionWrite? refused = JudgeDistribution(resolved, request, units);
         if (refused is not null)
         {
@@ -120,7 +125,8 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
             // A move naming a batch is tied to that batch's lot for the variant; a move with no
             // batch carries no lot.
             Guid? lot = move.BatchUid is { } referenced ? this.LotFor(resolved, newLots, referenced, move.VariantUid) : null;
-            this.AddShare(movements, perLocation[move.LocationUid], request.ParentUid, move.VariantUid, move.LocationUid, move.Quantity.ToBase(), move.BatchUid, lot);
+            this.AddShare(movements, perLocation[move.LocationUid], request.ParentUid, move.VariantUid, move.LocationUid, move.Quantity.ToBase(), move.BatchUid, lot,
+                this.ValuedCostOf(request.ParentUid, move.LocationUid, parent));
         }
 
         List<(Serial Serial, Guid VariantUid, Money Cost, Guid Batch)> unitRows = [];
@@ -133,15 +139,16 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
             // has refused any request whose serials lack a resolved cost.
             Money cost = Money.FromScaledUnits(resolved.UnitCostE4![unit.SerialUid], this.currency);
             Quantity one = Quantity.FromDecimal(decimal.One, parent.BaseUnit);
-            // Each serial moves one base unit out of the parent and one in to the variant. Both
-            // movements carry the serial as their source line so each can be traced to that unit.
-            movements.Add(new StockMovementRequest(request.ParentUid, location, one, MovementDirection.Out, MovementReason.Allocation, StockSourceType.Distribution, share.Uid, SourceLineUid: serial.Uid));
-            movements.Add(new StockMovementRequest(unit.VariantUid, location, one, MovementDirection.In, MovementReason.Allocation, StockSourceType.Distribution, share.Uid, cost, SourceLineUid: serial.Uid));
+            // Each serial moves one base unit out of the parent and one in to the variant, both at
+            // the unit's own cost. Both movements carry the serial so each can be traced to that
+            // unit.
+            movements.Add(new StockMovementRequest(request.ParentUid, location, one, MovementDirection.Decrease, MovementReason.VariantChange, StockSourceType.Adjustment, share.Uid, cost, SerialUid: serial.Uid));
+            movements.Add(new StockMovementRequest(unit.VariantUid, location, one, MovementDirection.Increase, MovementReason.VariantChange, StockSourceType.Adjustment, share.Uid, cost, SerialUid: serial.Uid));
             // Line numbers are one-based and continue from the lines already on this location's
             // document. Each serial adds a parent line of minus one with no cost and a variant
             // line of plus one at the resolved cost.
-            share.Lines.Add(new(this.ids.NewId(), share.Lines.Count + 1, 0, request.ParentUid, Quantity.Zero(one.Unit) - one, null, SerialUid: serial.Uid, UnitCost: null));
-            share.Lines.Add(new(this.ids.NewId(), share.Lines.Count + 1, 0, unit.VariantUid, one, null, SerialUid: serial.Uid, UnitCost: cost));
+            share.Lines.Add(new(this.ids.NewId(), share.Lines.Count + 1, share.Lines.Count, request.ParentUid, Quantity.Zero(one.Unit) - one, null, SerialUid: serial.Uid, UnitCost: null));
+            share.Lines.Add(new(this.ids.NewId(), share.Lines.Count + 1, share.Lines.Count, unit.VariantUid, one, null, SerialUid: serial.Uid, UnitCost: cost));
             unitRows.Add((serial, unit.VariantUid, cost, share.Uid));
         }
 
@@ -161,29 +168,38 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
                 movements,
                 (connection, instant) =>
                 {
-                    List<FinalisationRow> rows = [];
+                    // The variant lots this run opens come first, so the movements into them find
+                    // their lot.
+                    List<FinalisationRow> rows = [.. newLots.Select(lot => LotRow(lot, instant.OccurredAtUtc.ToUnixTimeSeconds()))];
+                    numbers.Clear();
                     foreach ((Guid location, DistributionDocument share) in perLocation)
                     {
-                        (Adjustment document, string wire) = BuildDistribution(request, share, location, actorUid, registerUid, instant, numbering.Item1);
-                        AdjustmentChain.Prepare(connection, this.factory.Current, operations[location], document, numbering.Item1, actorUid, instant, wire);
-                        rows.AddRange(AdjustmentChain.PreparedRows(connection, this.factory.Current, document).Item2);
+                        // Each location's share is its own adjustment document, numbered inside
+                        // this write and keyed so a retry finds it.
+                        NewAdjustment document = new(location, MovementReason.VariantChange, note, [], ClientKey: share.Key);
+                        rows.AddRange(this.BuildRows(connection, instant, actorUid, share.Uid, document, numbering,
+                            share.Lines, [], null, operations[location].Key.Value, out string number));
+                        numbers[location] = number;
+                    }
+
+                    foreach ((Serial serial, Guid variantUid, Money _, Guid _) in unitRows)
+                    {
+                        rows.Add(UnitProductRow(serial.Uid, request.ParentUid, variantUid));
                     }
 
                     return rows;
                 },
-                (connection, instant, entries) =>
+                (connection, instant, _) =>
                 {
-                    List<FinalisationRow> rows = [];
                     foreach ((Guid location, DistributionDocument share) in perLocation)
                     {
-                        // The documents are rebuilt from the same request, share and instant as in
-                        // the first callback, so the rows are prepared for the same documents with
-                        // the appended entries.
-                        Adjustment document = BuildDistribution(request, share, location, actorUid, registerUid, instant, numbering.Item1).Item1;
-                        rows.AddRange(AdjustmentChain.PreparedRows(connection, this.factory.Current, document, entries).Item2);
+                        // Replication is queued on the same connection, so a document is never
+                        // recorded without its sync row.
+                        StockDocumentReplication.QueueAdjustment(connection, this.oplog, this.ids, operations[location],
+                            share.Uid, instant.Timestamps.OccurredAtUtc, this.deviceOrdinal);
                     }
 
-                    return rows;
+                    return [];
                 },
                 cancellationToken: cancellationToken).ConfigureAwait(false);
         }
@@ -202,7 +218,7 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
             // documents are found whatever the order of arrival. With no replay found, the request
             // is reported as rejected earlier.
             VariantStockDistributionWrite? raced = this.ReplayedDistribution(locations.Select(location => DistributionKey(request.ClientKey, location)));
-            return raced ?? new VariantStockDistributionWrite(VariantStockDistributionVerdict.OutboxRejectedEarlier, null, null, false, default, null);
+            return raced ?? new VariantStockDistributionWrite(VariantStockDistributionVerdict.StockMoved, null, null, false, default, null);
         }
 
         return new VariantStockDistributionWrite(VariantStockDistributionVerdict.Applied,

@@ -12,7 +12,7 @@ namespace TalroVia.Persistence.Inventory;
 
 public sealed partial class StockAdjustmentService
 {
-    async Task<SerialIntakeWrite> IAdjustmentWriter.WriteAsync(SerialIntakePlan plan, Guid actorUid, Guid? registerUid,
+    private async Task<SerialIntakeWrite> RegisterSerialsCoreAsync(Guid actorUid, Guid? registerUid, SerialIntakePlan plan,
         CancellationToken cancellationToken)
     {
         // A repeated client key returns the earlier outcome and its stored units, so a retry
@@ -20,22 +20,22 @@ public sealed partial class StockAdjustmentService
         var replay = Replay(plan.ClientKey);
 
         if (replay is { } settled)
-            return new SerialIntakeWrite(settled, UnitsOf(settled.DocumentUid));
+            return new SerialIntakeWrite(settled, UnitsOf(settled.DocumentUid), false);
 
         // Empty plans stop here, before any series is resolved or any id is issued.
         if (plan.Units.Count == 0)
             return new SerialIntakeWrite(
-                new AdjustmentOutcome(AdjustmentVerdict.NoLines, default, string.Empty, 0, -1, false, null), []);
+                new AdjustmentOutcome(AdjustmentVerdict.RefusedNoLines, default, string.Empty, 0, -1, false, null), [], false);
 
         if (!AdjustmentReasons.PermitsForNewDocument(plan.Reason))
             return new SerialIntakeWrite(
-                new AdjustmentOutcome(AdjustmentVerdict.InvalidReason, default, string.Empty, 0, -1, false, null), []);
+                new AdjustmentOutcome(AdjustmentVerdict.RefusedReason, default, string.Empty, 0, -1, false, null), [], false);
 
         var series = ResolveSeries();
 
         if (series is not (var definition, var reserved))
             return new SerialIntakeWrite(
-                new AdjustmentOutcome(AdjustmentVerdict.MissingNumberingSeries, default, string.Empty, 0, -1, false, null), []);
+                new AdjustmentOutcome(AdjustmentVerdict.RefusedNoNumberingSeries, default, string.Empty, 0, -1, false, null), [], false);
 
         var productUids = plan.Units.Select(static unit => unit.ProductUid).Distinct().ToArray();
         var catalogue = new Dictionary<Guid, StockedProduct>(productUids.Length);
@@ -46,7 +46,7 @@ public sealed partial class StockAdjustmentService
             // products.
             if (products.Find(productUid) is not { } product)
                 return new SerialIntakeWrite(
-                    new AdjustmentOutcome(AdjustmentVerdict.UnknownProduct, default, string.Empty, 0, -1, false, null), []);
+                    new AdjustmentOutcome(AdjustmentVerdict.RefusedUnknownProduct, default, string.Empty, 0, -1, false, null), [], false);
 
             catalogue[productUid] = product;
         }
@@ -79,20 +79,20 @@ public sealed partial class StockAdjustmentService
                 Direction: MovementDirection.Increase,
                 Reason: plan.Reason,
                 SourceType: StockSourceType.Adjustment,
-                SourceDocumentUid: documentUid,
+                SourceUid: documentUid,
                 UnitCost: cost,
                 SerialUid: unit.Uid));
 
-            // LineNumber is 1-based and MovementIndex is 0-based, both read before this Add. The
+            // LineNo is 1-based and RequestLine is 0-based, both read before this Add. The
             // third unit gets line 3, which points at movements[2]. This pairing holds only while
             // each loop pass adds one movement and one line in the same order.
             lines.Add(new DocumentLine(
                 Uid: ids.NewId(),
-                LineNumber: lines.Count + 1,
-                MovementIndex: lines.Count,
+                LineNo: lines.Count + 1,
+                RequestLine: lines.Count,
                 ProductUid: unit.ProductUid,
-                BaseQuantity: Quantity.FromDecimal(1m, product.BaseUnit),
-                GroupUid: null,
+                Delta: Quantity.FromDecimal(1m, product.BaseUnit),
+                BatchUid: null,
                 SerialUid: unit.Uid,
                 UnitCost: cost));
         }
@@ -108,10 +108,10 @@ public sealed partial class StockAdjustmentService
 
             productLines.Add(new AdjustmentLineRequest(
                 ProductUid: productUid,
-                BaseQuantity: Quantity.FromDecimal(count, product.BaseUnit),
-                GroupUid: null,
-                Serials: null,
-                DropsUnitSerial: false));
+                Delta: Quantity.FromDecimal(count, product.BaseUnit),
+                BatchUid: null,
+                SerialUids: null,
+                ZeroOut: false));
         }
 
         var draft = new NewAdjustment(
@@ -119,8 +119,6 @@ public sealed partial class StockAdjustmentService
             Reason: plan.Reason,
             Note: plan.Note ?? string.Empty,
             Lines: productLines,
-            CountUid: null,
-            LotUid: null,
             ClientKey: plan.ClientKey);
 
         try
@@ -152,16 +150,10 @@ public sealed partial class StockAdjustmentService
                     (definition, reserved),
                     movements,
                     lines,
-                    null,
-                    cancellationToken,
                     plan,
-                    null,
-                    executorWithin)
+                    executorWithin,
+                    cancellationToken)
                 .ConfigureAwait(false);
-
-            // A client key reused with different content reports no units.
-            if (outcome.Verdict == AdjustmentVerdict.ClientKeyConflict)
-                return new SerialIntakeWrite(outcome, [], Conflicted: true);
 
             // The commit can itself find the client key already settled. In that case the stored
             // document's units are returned, not the units from this plan.
@@ -169,12 +161,12 @@ public sealed partial class StockAdjustmentService
                 ? UnitsOf(outcome.DocumentUid)
                 : [.. plan.Units.Select(each => each.Uid)];
 
-            return new SerialIntakeWrite(outcome, uids);
+            return new SerialIntakeWrite(outcome, uids, false);
         }
         catch (SqliteOperationException exception) when (exception.ResultCode == 19)
         {
             return new SerialIntakeWrite(
-                new AdjustmentOutcome(AdjustmentVerdict.Conflict, default, string.Empty, 0, -1, false, null), [], Conflicted: true);
+                new AdjustmentOutcome(AdjustmentVerdict.RefusedStockMoved, default, string.Empty, 0, -1, false, null), [], Conflicted: true);
         }
     }
 }

@@ -1,4 +1,8 @@
 using System.Text;
+using TalroVia.Core.Idempotency;
+using TalroVia.Core.Monetary;
+using TalroVia.Persistence.Finalisation;
+using TalroVia.Persistence.Stores;
 using TalroVia.Application.Inventory;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Quantities;
@@ -94,6 +98,99 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
             CostE4 = this.CostE4; MrpE4 = this.MrpE4; SupplierUid = this.SupplierUid; ReceiptUid = this.ReceiptUid;
         }
     }
+
+
+    private readonly partial struct SourceLot
+    {
+        public SourceLot(string number, long? manufacturedOn, long? expiresOn, long? costE4, long? mrpE4,
+            Guid? supplierUid, Guid? receiptUid)
+        {
+            Number = number;
+            ManufacturedOn = manufacturedOn;
+            ExpiresOn = expiresOn;
+            CostE4 = costE4;
+            MrpE4 = mrpE4;
+            SupplierUid = supplierUid;
+            ReceiptUid = receiptUid;
+        }
+
+        public string Number { get; }
+        public long? ManufacturedOn { get; }
+        public long? ExpiresOn { get; }
+        public long? CostE4 { get; }
+        public long? MrpE4 { get; }
+        public Guid? SupplierUid { get; }
+        public Guid? ReceiptUid { get; }
+    }
+
+    /// <summary>
+    /// Moves a main product's stock onto its variants: plain quantities per location and lot, and
+    /// serialised units one by one. Each location's share is one adjustment document.
+    /// </summary>
+    public Task<VariantStockDistributionWrite> DistributeToVariantsAsync(
+        Guid actorUid, Guid? registerUid, VariantStockDistribution request, CancellationToken cancellationToken = default) =>
+        PerformVariantDistributionAsync(request, actorUid, registerUid, cancellationToken);
+
+    // One location's client key: the request's key and the location, so a retry finds every
+    // document the first attempt wrote.
+    private static Guid DistributionKey(Guid clientKey, Guid locationUid)
+    {
+        Span<byte> both = stackalloc byte[32];
+        clientKey.TryWriteBytes(both[..16]);
+        locationUid.TryWriteBytes(both[16..]);
+        Span<byte> hash = stackalloc byte[32];
+        System.Security.Cryptography.SHA256.HashData(both, hash);
+        return new Guid(hash[..16]);
+    }
+
+    // A distribution whose every share is already recorded, answered as the first one was.
+    private VariantStockDistributionWrite? ReplayedDistribution(IEnumerable<Guid> keys)
+    {
+        var uids = new List<Guid>();
+        var numbers = new List<string>();
+        foreach (var key in keys)
+        {
+            if (Replay(key) is not { } recorded)
+            {
+                return null;
+            }
+
+            uids.Add(recorded.DocumentUid);
+            numbers.Add(recorded.DocumentNumber);
+        }
+
+        return uids.Count == 0
+            ? null
+            : new VariantStockDistributionWrite(VariantStockDistributionVerdict.Applied, uids, numbers, true, default, null);
+    }
+
+    // One plain move: out of the main product, into the variant at the value it left at.
+    private void AddShare(
+        List<StockMovementRequest> movements, DistributionDocument share, Guid parentUid, Guid variantUid,
+        Guid locationUid, Quantity quantity, Guid? sourceLot, Guid? variantLot, Money? unitCost)
+    {
+        movements.Add(new StockMovementRequest(parentUid, locationUid, quantity, MovementDirection.Decrease,
+            MovementReason.VariantChange, StockSourceType.Adjustment, share.Uid, BatchUid: sourceLot));
+        movements.Add(new StockMovementRequest(variantUid, locationUid, quantity, MovementDirection.Increase,
+            MovementReason.VariantChange, StockSourceType.Adjustment, share.Uid, UnitCost: unitCost, BatchUid: variantLot));
+        share.Lines.Add(new DocumentLine(ids.NewId(), share.Lines.Count + 1, share.Lines.Count, parentUid,
+            Quantity.Zero(quantity.Unit) - quantity, sourceLot, null));
+        share.Lines.Add(new DocumentLine(ids.NewId(), share.Lines.Count + 1, share.Lines.Count, variantUid,
+            quantity, variantLot, null, unitCost));
+    }
+
+    private void AbandonAll(Dictionary<Guid, OpenOperation> operations) => AbandonAll([.. operations.Values]);
+
+    // The row that gives a unit its new product, guarded on the product it had when read.
+    private static FinalisationRow UnitProductRow(Guid serialUid, Guid fromProductUid, Guid toProductUid) =>
+        new(
+            "UPDATE serial SET product_uid = ?2 WHERE uid = ?1 AND product_uid = ?3;",
+            statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, serialUid);
+                SecurityRowStamp.BindUid(statement, 2, toProductUid);
+                SecurityRowStamp.BindUid(statement, 3, fromProductUid);
+            });
 
     private sealed record NewVariantLot(Guid Uid, Guid VariantUid, SourceLot Source);
 
@@ -194,5 +291,39 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
         public Guid ProductUid { get => _productUid; init => _productUid = value; }
         public SerialState State { get => _state; init => _state = value; }
         public Guid? LocationUid { get => _locationUid; init => _locationUid = value; }
+
+        public static bool operator !=(VariantMoveFacts left, VariantMoveFacts right) => !(left == right);
+
+        public static bool operator ==(VariantMoveFacts left, VariantMoveFacts right) => left.Equals(right);
+
+        public override bool Equals(object? obj) => obj is VariantMoveFacts other && Equals(other);
+
+        /// <summary>Two fact sets are equal only when every one of their fourteen members matches.</summary>
+        public bool Equals(VariantMoveFacts other) =>
+            _unitExists == other._unitExists && _productUid == other._productUid && _state == other._state
+            && _locationUid == other._locationUid && _costE4 == other._costE4 && _fromParent == other._fromParent
+            && _fromCapture == other._fromCapture && _fromDeviceType == other._fromDeviceType
+            && _fromState == other._fromState && _toExists == other._toExists && _toParent == other._toParent
+            && _toCapture == other._toCapture && _toDeviceType == other._toDeviceType && _toState == other._toState;
+
+        public override int GetHashCode()
+        {
+            var hash = new HashCode();
+            hash.Add(_unitExists);
+            hash.Add(_productUid);
+            hash.Add(_state);
+            hash.Add(_locationUid);
+            hash.Add(_costE4);
+            hash.Add(_fromParent);
+            hash.Add(_fromCapture);
+            hash.Add(_fromDeviceType);
+            hash.Add(_fromState);
+            hash.Add(_toExists);
+            hash.Add(_toParent);
+            hash.Add(_toCapture);
+            hash.Add(_toDeviceType);
+            hash.Add(_toState);
+            return hash.ToHashCode();
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Features.Promotions;

@@ -94,8 +94,8 @@ public sealed partial class StaffAttendancePageView : UserControl
         box.Bind(TimeBox.RuleProperty, new Binding("Rule"));
         // Text and Value are both two-way, so the raw text and the parsed time each stay in step
         // with the editor.
-        box.Bind(TimeBox.TextProperty, new Binding(textPath, BindingMode.TwoWay));
-        box.Bind(TimeBox.ValueProperty, new Binding(valuePath, BindingMode.TwoWay));
+        box.Bind(TimeBox.TextProperty, new Binding(textPath) { Mode = BindingMode.TwoWay });
+        box.Bind(TimeBox.ValueProperty, new Binding(valuePath) { Mode = BindingMode.TwoWay });
         box.Bind(TimeBox.PlaceholderProperty, new Binding("Placeholder"));
         box.Bind(TimeBox.AccessibleNameProperty, new Binding(labelPath));
         field.Children.Add(box);

@@ -270,7 +270,7 @@ public sealed class SqliteImportCommit : IImportCommit, ILibraryMoves
             // or not at all; the refusal's verdict is what the caller gets back.
             if (prepared.Prepared is not { } document)
             {
-                stockVerdict = prepared.Refusal!.Verdict;
+                stockVerdict = prepared.Refusal!.Value.Verdict;
                 documents.Clear();
                 break;
             }

@@ -1,0 +1,522 @@
+using System.Collections.ObjectModel;
+using FluentIcons.Common;
+using TalroVia.Application.Customers;
+using TalroVia.Application.Input;
+using TalroVia.Application.Payments;
+using TalroVia.Application.Sales;
+using TalroVia.Core.Formatting;
+using TalroVia.Core.Input;
+using TalroVia.Core.Monetary;
+using TalroVia.Domain.Payments;
+using TalroVia.Presentation.Localisation;
+
+namespace TalroVia.Presentation.ViewModels;
+
+/// <summary>
+/// The payment screen over the sale: the methods, the amount taken on the chosen one, split
+/// tenders, quick tenders, vouchers, and the confirmation that hands the settled payment to the
+/// sale's completion. Every figure comes from the open <see cref="PaymentSession"/>.
+/// </summary>
+public sealed class PaymentViewModel : LocalisedViewModel
+{
+    private readonly Func<PaymentComposition, CancellationToken, Task<SaleConfirmationOutcome>> complete;
+    private readonly Action cancel;
+    private readonly List<StoreCreditVoucherUse> voucherUses = new();
+    private TenderComputation current;
+    private bool busy;
+    private bool settled;
+    private bool cancelled;
+
+    /// <param name="localiser">The interface language.</param>
+    /// <param name="formatter">How figures are written.</param>
+    /// <param name="session">The open payment session the screen tenders against.</param>
+    /// <param name="customerName">The sale's customer as shown.</param>
+    /// <param name="payKeystroke">The key that takes the payment.</param>
+    /// <param name="complete">Completes the sale with the settled payment.</param>
+    /// <param name="cancel">Cancels the open payment.</param>
+    /// <param name="credit">What the screen knows about selling on the customer's account.</param>
+    /// <param name="billDiscount">The bill discount on the sale.</param>
+    /// <param name="selectCustomer">Asks for a customer from the payment screen.</param>
+    public PaymentViewModel(
+        ILocaliser localiser,
+        IValueFormatter formatter,
+        PaymentSession session,
+        string customerName,
+        string payKeystroke,
+        Func<PaymentComposition, CancellationToken, Task<SaleConfirmationOutcome>> complete,
+        Action cancel,
+        CreditSaleContext? credit = null,
+        Money? billDiscount = null,
+        Func<Task>? selectCustomer = null)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(session);
+        ArgumentNullException.ThrowIfNull(complete);
+        ArgumentNullException.ThrowIfNull(cancel);
+        Localiser = localiser;
+        Formatter = formatter;
+        Session = session;
+        CustomerName = customerName ?? string.Empty;
+        PayKeystroke = payKeystroke ?? string.Empty;
+        this.complete = complete;
+        this.cancel = cancel;
+        Credit = credit;
+        BillDiscount = billDiscount ?? Money.Zero(session.Totals.Currency);
+        SelectCustomer = selectCustomer;
+        AmountField = new InputField(InputRules.Money(formatter.Profile, false, true, null, null, true, null), localiser, true,
+            value => formatter.Number(value, 2));
+        current = session.Current;
+        RebuildMethods();
+        ResetAmount();
+        Resolve();
+    }
+
+    public ILocaliser Localiser { get; }
+    public IValueFormatter Formatter { get; }
+    public PaymentSession Session { get; }
+    public string CustomerName { get; }
+    public string PayKeystroke { get; }
+    public CreditSaleContext? Credit { get; }
+    public Money BillDiscount { get; }
+    public Func<Task>? SelectCustomer { get; }
+
+    public string ConfirmChordText { get; init; } = string.Empty;
+    public Func<string, VoucherScanOutcome>? VoucherLookup { get; init; }
+    public bool CustomerSelectable { get; init; }
+    public string CustomerKeystroke { get; init; } = string.Empty;
+    public string CustomerNote { get; init; } = string.Empty;
+    public bool IsCustomerCreditBlocked { get; init; }
+
+    /// <summary>Runs when the sale's customer changed under an open tender.</summary>
+    public Func<Task>? CustomerChanged { get; init; }
+
+    /// <summary>Raised once the sale is completed; the host closes the screen and shows the completion.</summary>
+    public event EventHandler<PaymentSettledEventArgs>? Settled;
+
+    /// <summary>Raised when the amount box is put back for the next tender.</summary>
+    public event EventHandler? TenderBoxReset;
+
+    /// <summary>Raised when a scanned voucher is refused.</summary>
+    public event EventHandler? VoucherRefused;
+
+    /// <summary>The amount typed for the chosen method.</summary>
+    public InputField AmountField { get; }
+
+    /// <summary>The voucher number typed or scanned.</summary>
+    public string VoucherCode { get; set; } = string.Empty;
+
+    public ObservableCollection<PaymentMethodOption> Methods { get; } = new();
+    public IReadOnlyList<QuickTenderOption> QuickTenders { get; private set; } = Array.Empty<QuickTenderOption>();
+    public IReadOnlyList<string> QuickTenderTexts { get; private set; } = Array.Empty<string>();
+    public IReadOnlyList<string> TenderLines { get; private set; } = Array.Empty<string>();
+
+    /// <summary>The vouchers spent on this payment.</summary>
+    public IReadOnlyList<StoreCreditVoucherUse> VoucherUses => voucherUses;
+
+    /// <summary>The trade-ins taken against this payment.</summary>
+    public IReadOnlyList<TradeInEntry> AppliedTradeIns => Session.TradeIns;
+
+    /// <summary>The customer the trade-ins are bought from.</summary>
+    public Guid TradeInCustomerUid => Credit?.CustomerUid ?? Guid.Empty;
+
+    /// <summary>The trade-in customer's name as shown.</summary>
+    public string TradeInCustomerName => CustomerName;
+
+    /// <summary>The trade-in slot the host fills, if trade-ins are taken.</summary>
+    public ITradeInPanel? TradeInPanel { get; private set; }
+
+    /// <summary>Whether Enter at the takings feeds the trade-in slot.</summary>
+    public bool ShowsTradeInScan => TradeInPanel is not null && SelectedMethod.BehaviourClass == PaymentBehaviourClass.TradeIn;
+
+    /// <summary>The method being tendered.</summary>
+    public PaymentMethod SelectedMethod
+    {
+        get => Session.Method;
+        set
+        {
+            if (value is null || IsFrozen || value.Uid == Session.Method.Uid) return;
+            current = Session.SelectMethod(value);
+            RebuildMethods();
+            ResetAmount();
+            Refresh();
+        }
+    }
+
+    public Guid SelectedMethodUid => Session.Method.Uid;
+    public string MethodName => NameOf(Session.Method);
+    public Guid MethodUid => Session.Method.Uid;
+
+    /// <summary>Whether the chosen method takes a voucher number instead of an amount.</summary>
+    public bool IsVoucherMode => VoucherLookup is not null && Session.Method.BehaviourClass == PaymentBehaviourClass.Prepaid;
+
+    /// <summary>Whether the trade-ins are worth more than the sale, so money goes out.</summary>
+    public bool IsPayingOut => Session.IsPayingOut;
+
+    /// <summary>Set once the customer changed under the tender; nothing more can be taken on it.</summary>
+    public bool IsFrozen { get; private set; }
+
+    public bool IsBusy => busy;
+    public bool HasTenders => Session.SettledLines.Count > 0;
+    public bool CanConfirm => !IsFrozen && !busy && current.CanConfirm;
+
+    /// <summary>The tender as last computed; the customer display mirrors it.</summary>
+    public TenderComputation Displayed => current;
+
+    public string TotalText { get; private set; } = string.Empty;
+    public string TenderedText { get; private set; } = string.Empty;
+    public string RemainingText { get; private set; } = string.Empty;
+    public string ChangeText { get; private set; } = string.Empty;
+    public string Refusal { get; private set; } = string.Empty;
+    public bool HasRefusal => Refusal.Length > 0;
+
+    public string TotalLabel { get; private set; } = string.Empty;
+    public string TenderedLabel { get; private set; } = string.Empty;
+    public string RemainingLabel { get; private set; } = string.Empty;
+    public string ChangeLabel { get; private set; } = string.Empty;
+    public string ConfirmLabel { get; private set; } = string.Empty;
+    public string CancelLabel { get; private set; } = string.Empty;
+    public string AddTenderLabel { get; private set; } = string.Empty;
+
+    /// <summary>The icon a method shows, by what the method does with the money.</summary>
+    public static Symbol IconFor(PaymentMethod method)
+    {
+        ArgumentNullException.ThrowIfNull(method);
+        return method.BehaviourClass switch
+        {
+            PaymentBehaviourClass.Cash => Symbol.Money,
+            PaymentBehaviourClass.BankCard or PaymentBehaviourClass.CardWithDelay => Symbol.Payment,
+            PaymentBehaviourClass.Credit => Symbol.PersonMoney,
+            PaymentBehaviourClass.Prepaid => Symbol.Wallet,
+            PaymentBehaviourClass.TradeIn => Symbol.ArrowSwap,
+            PaymentBehaviourClass.SystemExchangeCredit or PaymentBehaviourClass.Refund => Symbol.ReceiptMoney,
+            _ => Symbol.Building,
+        };
+    }
+
+    /// <summary>Chooses the method <paramref name="methodUid"/>.</summary>
+    public void SelectMethod(Guid methodUid)
+    {
+        if (Methods.FirstOrDefault(option => option.Uid == methodUid) is { IsAvailable: true } option) SelectedMethod = option.Method;
+    }
+
+    /// <summary>Chooses the method bound to the key <paramref name="token"/>; false when none is.</summary>
+    public bool SelectMethodByShortcut(string token)
+    {
+        if (string.IsNullOrEmpty(token)) return false;
+        var option = Methods.FirstOrDefault(each => each.IsAvailable
+            && string.Equals(each.ShortcutToken, token, StringComparison.OrdinalIgnoreCase));
+        if (option is null) return false;
+        SelectedMethod = option.Method;
+        return true;
+    }
+
+    /// <summary>Takes the typed amount on the chosen method.</summary>
+    public void ApplyEntered()
+    {
+        if (IsFrozen || busy) return;
+        if (!AmountField.TryGetMoney(Session.Totals.Currency, out var amount) || amount.IsNegative)
+        {
+            if (!AmountField.HasMessage) AmountField.Refuse(Localiser.Text(PaymentStringKeys.BlockedUnderpaid));
+            return;
+        }
+
+        Take(amount);
+    }
+
+    /// <summary>Takes the <paramref name="position"/>th quick tender (1-based).</summary>
+    public void ApplyQuickTender(int position)
+    {
+        if (IsFrozen || busy || position < 1 || position > QuickTenders.Count) return;
+        Take(QuickTenders[position - 1].Tendered);
+    }
+
+    /// <summary>Keeps what was taken on the chosen method as one tender line and opens the next.</summary>
+    public void AddTender()
+    {
+        if (IsFrozen || busy) return;
+        current = Session.AddTender();
+        RebuildMethods();
+        ResetAmount();
+        Refresh();
+    }
+
+    /// <summary>Takes tender line <paramref name="lineNo"/> off the payment.</summary>
+    public void RemoveTender(int lineNo)
+    {
+        if (IsFrozen || busy || Session.IsLocked(lineNo)) return;
+        var line = lineNo >= 1 && lineNo <= Session.SettledLines.Count ? Session.SettledLines[lineNo - 1] : null;
+        current = Session.RemoveTender(lineNo);
+        // A voucher line taken off gives its voucher back.
+        if (line is not null && voucherUses.FindIndex(use => use.Redeemed == line.Amount) is var spent and >= 0
+            && line.MethodClass == PaymentBehaviourClass.Prepaid)
+        {
+            voucherUses.RemoveAt(spent);
+        }
+        RebuildMethods();
+        ResetAmount();
+        Refresh();
+    }
+
+    /// <summary>Spends the scanned voucher against what is still owed.</summary>
+    public void ApplyVoucher()
+    {
+        if (IsFrozen || busy || VoucherLookup is not { } lookup) return;
+        var code = VoucherCode.Trim();
+        if (code.Length == 0) return;
+
+        var outcome = lookup(code);
+        if (!outcome.Applied || voucherUses.Any(use => use.IssueUid == outcome.IssueUid))
+        {
+            Refusal = outcome.Applied ? Localiser.Text(PaymentStringKeys.VoucherAlready) : outcome.Message;
+            VoucherRefused?.Invoke(this, EventArgs.Empty);
+            Refresh();
+            return;
+        }
+
+        var owed = Session.Outstanding;
+        var spend = outcome.Remaining < owed ? outcome.Remaining : owed;
+        var method = Session.Method;
+        Session.ApplyCredit(method.Uid, NameOf(method), method.BehaviourClass, method.AccountCode, spend);
+        voucherUses.Add(new StoreCreditVoucherUse(outcome.IssueUid, outcome.Number, outcome.Issued, spend, outcome.Remaining - spend, outcome.LastDay));
+        current = Session.Current;
+        VoucherCode = string.Empty;
+        Refusal = string.Empty;
+        RebuildMethods();
+        ResetAmount();
+        Refresh();
+    }
+
+    /// <summary>Lets the host put its trade-in slot on the screen.</summary>
+    public void AttachTradeInPanel(ITradeInPanel? panel)
+    {
+        if (ReferenceEquals(TradeInPanel, panel)) return;
+        TradeInPanel?.Detach(this);
+        TradeInPanel = panel;
+        panel?.Attach(this);
+        Notify(nameof(TradeInPanel));
+        Notify(nameof(ShowsTradeInScan));
+    }
+
+    /// <summary>
+    /// Confirms the payment: the session composes the settled lines and the sale is completed
+    /// with them. A refusal keeps the screen open with the reason.
+    /// </summary>
+    public async Task ConfirmAsync(CancellationToken cancellationToken)
+    {
+        if (IsFrozen || busy || settled) return;
+        if (!current.CanConfirm && !IsPayingOut)
+        {
+            Refusal = Localiser.Text(current.Verdict == TenderVerdict.OverTenderRefused
+                ? PaymentStringKeys.BlockedOverTender
+                : PaymentStringKeys.BlockedUnderpaid);
+            Refresh();
+            return;
+        }
+
+        var composition = Session.Confirm();
+        if (composition is null)
+        {
+            Refusal = Localiser.Text(PaymentStringKeys.BlockedReferenceRequired);
+            Refresh();
+            return;
+        }
+
+        busy = true;
+        Refusal = string.Empty;
+        Refresh();
+        var change = current.ChangeGiven;
+        try
+        {
+            var outcome = await complete(composition, cancellationToken).ConfigureAwait(true);
+            if (outcome.Accepted && outcome.Completion is { IsCompleted: true })
+            {
+                settled = true;
+                Settled?.Invoke(this, new PaymentSettledEventArgs(outcome, change));
+                return;
+            }
+
+            Refusal = Localiser.Text(PaymentStringKeys.CompletionOutcomeFailed);
+        }
+        finally
+        {
+            busy = false;
+            Refresh();
+        }
+    }
+
+    /// <summary>Removes the sale's bill discount from the payment screen; null when the host offers no way.</summary>
+    public Func<Task>? RemoveBillDiscount { get; init; }
+
+    /// <summary>Whether the short-payment question is open.</summary>
+    public bool IsShortfallOpen { get; private set; }
+
+    /// <summary>
+    /// Asks what to do when the typed amount leaves part of the bill owed on a method that does
+    /// not carry a balance. True when the question opened, so the confirm waits for the answer.
+    /// </summary>
+    public bool TryOpenShortfallPrompt(bool always)
+    {
+        if (IsFrozen || busy || IsPayingOut) return false;
+        if (AmountField.TryGetMoney(Session.Totals.Currency, out var entered) && !entered.IsNegative && entered != current.Tendered)
+        {
+            current = Session.Tender(entered);
+        }
+
+        var owes = current.Verdict == TenderVerdict.Underpaid && current.RemainingDue.ScaledUnits > 0;
+        if (!owes || (!always && Session.Method.BehaviourClass == PaymentBehaviourClass.Credit)) return false;
+        IsShortfallOpen = true;
+        Refresh();
+        return true;
+    }
+
+    /// <summary>The shortfall's "split": keeps what was taken and opens a tender for the rest.</summary>
+    public void SplitShortfall()
+    {
+        if (!IsShortfallOpen) return;
+        IsShortfallOpen = false;
+        AddTender();
+    }
+
+    /// <summary>The shortfall's "back": closes the question so the amount can be typed again.</summary>
+    public void CloseShortfall()
+    {
+        if (!IsShortfallOpen) return;
+        IsShortfallOpen = false;
+        TenderBoxReset?.Invoke(this, EventArgs.Empty);
+        Refresh();
+    }
+
+    /// <summary>Appraises the scanned or typed trade-in code through the host's trade-in slot.</summary>
+    public Task ScanTradeInAsync() => TradeInPanel?.ScanAsync() ?? Task.CompletedTask;
+
+    /// <summary>Opens trade-in line <paramref name="lineNo"/> for editing.</summary>
+    public Task EditTradeInAsync(int lineNo) =>
+        TradeInPanel is { } panel && Session.TradeInOf(lineNo) is { } entry ? panel.EditAsync(lineNo, entry) : Task.CompletedTask;
+
+    /// <summary>Changes who the trade-ins are bought from: the sale's customer.</summary>
+    public Task EditTradeInCustomerAsync() => SelectCustomer?.Invoke() ?? Task.CompletedTask;
+
+    /// <summary>Takes the trade-in lines off the payment.</summary>
+    public Task RemoveTradeInAsync()
+    {
+        if (IsFrozen || busy) return Task.CompletedTask;
+        for (var lineNo = Session.SettledLines.Count; lineNo >= 1; lineNo--)
+        {
+            if (Session.IsTradeInLine(lineNo)) current = Session.RemoveTender(lineNo);
+        }
+
+        RebuildMethods();
+        ResetAmount();
+        Refresh();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Removes the bill discount, then puts the tender back to the new total.</summary>
+    public async Task RemoveBillDiscountAsync()
+    {
+        if (IsFrozen || busy || RemoveBillDiscount is not { } remove) return;
+        await remove().ConfigureAwait(true);
+        current = Session.Current;
+        ResetAmount();
+        Refresh();
+    }
+
+    /// <summary>The currency the sale is paid in.</summary>
+    public Currency SaleCurrency => Session.Totals.Currency;
+
+    /// <summary>Takes a trade-in against the payment.</summary>
+    public TradeInVerdict ApplyTradeIn(TradeInEntry entry) => AfterTradeIn(Session.ApplyTradeIn(entry));
+
+    /// <summary>Replaces trade-in line <paramref name="lineNo"/>.</summary>
+    public TradeInVerdict ReplaceTradeIn(int lineNo, TradeInEntry entry) => AfterTradeIn(Session.ReplaceTradeIn(lineNo, entry));
+
+    /// <summary>The trade-in form closed: the keyboard goes back to the amount box.</summary>
+    public void TradeInFormClosed() => TenderBoxReset?.Invoke(this, EventArgs.Empty);
+
+    private TradeInVerdict AfterTradeIn(TradeInVerdict verdict)
+    {
+        if (verdict == TradeInVerdict.Applied)
+        {
+            current = Session.Current;
+            RebuildMethods();
+            ResetAmount();
+            Notify(nameof(AppliedTradeIns));
+            Notify(nameof(IsPayingOut));
+            Refresh();
+        }
+
+        return verdict;
+    }
+
+    /// <summary>Cancels the open payment unless it already settled.</summary>
+    public void Cancel()
+    {
+        if (settled || cancelled) return;
+        cancelled = true;
+        cancel();
+    }
+
+    /// <summary>The customer changed under the tender: nothing more can be taken on it.</summary>
+    public void FreezeForCustomerChange()
+    {
+        if (IsFrozen) return;
+        IsFrozen = true;
+        Refusal = Localiser.Text(PaymentStringKeys.CustomerChangeBlocked);
+        Refresh();
+    }
+
+    private void Take(Money amount)
+    {
+        current = Session.Tender(amount);
+        Refusal = current.Verdict == TenderVerdict.OverTenderRefused ? Localiser.Text(PaymentStringKeys.BlockedOverTender) : string.Empty;
+        Refresh();
+    }
+
+    private void ResetAmount()
+    {
+        AmountField.Clear();
+        var owed = Session.Outstanding;
+        if (owed.ScaledUnits > 0) AmountField.Text = Formatter.Editable(owed);
+        QuickTenders = Session.QuickTenderOptions;
+        QuickTenderTexts = QuickTenders.Select(option => Formatter.Amount(option.Tendered)).ToArray();
+        TenderBoxReset?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void RebuildMethods()
+    {
+        var chosen = Session.Method.Uid;
+        var unavailable = Session.UnavailableMethods.Select(each => each.Method.Uid).ToHashSet();
+        Methods.Clear();
+        foreach (var method in Session.AvailableMethods)
+        {
+            Methods.Add(new PaymentMethodOption(method, NameOf(method), IconFor(method),
+                method.IsSelectable && !unavailable.Contains(method.Uid), method.Uid == chosen));
+        }
+    }
+
+    private string NameOf(PaymentMethod method) =>
+        method.CustomName.Length > 0 ? method.CustomName
+        : method.NameKey.Length > 0 ? Localiser.Text(ResourceKey.For(method.NameKey))
+        : method.Code;
+
+    /// <inheritdoc />
+    protected override void Resolve()
+    {
+        TotalLabel = Localiser.Text(PaymentStringKeys.LabelTotalPayable);
+        TenderedLabel = Localiser.Text(PaymentStringKeys.LabelTendered);
+        RemainingLabel = Localiser.Text(PaymentStringKeys.LabelRemainingDue);
+        ChangeLabel = Localiser.Text(PaymentStringKeys.LabelChangeDue);
+        ConfirmLabel = Localiser.Text(PaymentStringKeys.ActionConfirm);
+        CancelLabel = Localiser.Text(PaymentStringKeys.ActionCancel);
+        AddTenderLabel = Localiser.Text(PaymentStringKeys.ActionAddTender);
+
+        TotalText = Formatter.Amount(current.TotalPayable);
+        TenderedText = Formatter.Amount(current.Tendered);
+        RemainingText = Formatter.Amount(current.RemainingDue);
+        ChangeText = Formatter.Amount(current.ChangeGiven);
+        TenderLines = Session.SettledLines
+            .Select(line => $"{line.MethodName} {Formatter.Amount(line.Amount)}")
+            .ToArray();
+    }
+}
