@@ -12,4 +12,6 @@ public enum ProductEntryOutcome
     Unresolved,
     Unavailable,
     AwaitingInput,
+    /// <summary>The entry completed the sale.</summary>
+    SaleCompleted,
 }

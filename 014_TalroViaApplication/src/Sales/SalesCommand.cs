@@ -72,9 +72,23 @@ public enum SalesCommand
 
     /// <summary>Add the code and keep the field focused for the next code (Rule 29).</summary>
     FindProductAddAndKeep = 131,
+    ChangeUnit = 105,
+    SplitLine = 111,
+    ToggleFulfilment = 113,
+    Delivery = 114,
+    QuickAddCustomer = 115,
+    DatedOffer = 120,
+    VariantPicker = 122,
+    ExchangeReceipt = 132,
+    ExchangeSettle = 133,
+    Total = 134,
+    FinishDialogue = 135,
+    CancelDialogue = 136,
 
     /// <summary>Finalise — permission-gated exactly like the SELL button (Rule 9).</summary>
     OpenPayment = 201,
+    ConfirmPayment = 202,
+    FinishSale = 203,
 
     /// <summary>Print the newest sale's receipt again (P2-15): a non-counting COPY (§17.4).</summary>
     ReprintLastReceipt = 209,
@@ -87,6 +101,7 @@ public enum SalesCommand
 
     /// <summary>A drawer pulse only — deliberately never a cash-movement recording (§25).</summary>
     OpenCashDrawer = 303,
+    CloseDay = 304,
 
     /// <summary>
     /// Opens the named area of the app.

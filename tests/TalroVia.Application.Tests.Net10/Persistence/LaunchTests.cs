@@ -2,6 +2,7 @@ using TalroVia.Application.Backup;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Time;
+using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;
 using TalroVia.Persistence.Stores;
 using TalroVia.Persistence.Backup;
@@ -135,6 +136,28 @@ public sealed class LaunchTests
         {
             Directory.Delete(folder, recursive: true);
             Directory.Delete(folder + "-backups", recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task A_product_saved_in_the_data_store_reads_back_by_uid_and_sku()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "talrovia-product-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using LaunchResult launch = await new LaunchSequence(OptionsFor(folder)).RunAsync();
+            SqliteProductStore products = new(launch.Writer!, Currency.Pkr, new TestClock(), () => TimeConfidence.Trusted, launch.DeviceOrdinal);
+            Product saved = Product.Create(Guid.NewGuid(), "Basmati Rice 1kg", Money.FromDecimal(450m, Currency.Pkr), "EA")! with { Sku = "RICE-1KG" };
+            products.Add(saved);
+
+            Product? read = products.Find(saved.Uid);
+            Assert.NotNull(read);
+            Assert.Equal(("Basmati Rice 1kg", Money.FromDecimal(450m, Currency.Pkr)), (read.Name, read.RetailPrice));
+            Assert.Equal(saved.Uid, products.FindBySku("RICE-1KG")?.Uid);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
         }
     }
 }

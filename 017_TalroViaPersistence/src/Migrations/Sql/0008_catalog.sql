@@ -26,7 +26,7 @@ CREATE TABLE product (
   price_change_allowed INTEGER,
   discount_prohibited INTEGER,
   is_favourite INTEGER,
-  tile_colour TEXT,
+  tile_colour INTEGER,
   expiry_tracked INTEGER,
   batch_tracked INTEGER,
   expiry_return_days INTEGER,

@@ -1,9 +1,9 @@
 -- 0447_party_link: party link.
 
 CREATE TABLE party_link (
-  uid BLOB NOT NULL PRIMARY KEY,
   customer_uid BLOB,
   supplier_uid BLOB,
+  uid BLOB,
   user_uid BLOB,
   device_ordinal INTEGER,
   occurred_at_utc INTEGER,
@@ -11,5 +11,5 @@ CREATE TABLE party_link (
   boot_session_id TEXT,
   mono_ticks INTEGER,
   time_confidence INTEGER,
-  UNIQUE (customer_uid, supplier_uid)
+  PRIMARY KEY (customer_uid, supplier_uid)
 );

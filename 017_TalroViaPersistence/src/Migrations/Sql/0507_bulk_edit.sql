@@ -3,7 +3,7 @@
 CREATE TABLE bulk_edit (
   uid BLOB NOT NULL PRIMARY KEY,
   change_count INTEGER,
-  client_key BLOB,
+  client_key TEXT,
   made_by_uid BLOB,
   occurred_at_utc INTEGER,
   product_count INTEGER,
@@ -23,7 +23,7 @@ CREATE TABLE bulk_edit_change (
   column_id INTEGER,
   product_name TEXT,
   product_uid BLOB,
-  qualifier BLOB,
+  qualifier TEXT,
   value_kind INTEGER
 );
 
