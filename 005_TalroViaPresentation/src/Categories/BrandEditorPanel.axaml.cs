@@ -20,6 +20,9 @@ public sealed partial class BrandEditorPanel : UserControl
     /// </summary>
     private CategoriesPageViewModel? Model => DataContext as CategoriesPageViewModel;
 
+    /// <summary>Puts the cursor in the name box when the editor opens.</summary>
+    public void FocusName() => BrandNameBox.Focus();
+
     private void OnBrandSave(object? sender, RoutedEventArgs e)
     {
         // The save task is handed to Observe instead of awaited, so the click handler stays

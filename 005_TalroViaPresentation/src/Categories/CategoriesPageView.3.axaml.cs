@@ -240,7 +240,7 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
         // page shortcuts never fire behind a dialog.
         if (model.IsEditorOpen)
         {
-            if (model.PageKeys.Matches(SalesCommand.FinishSale, e))
+            if (model.PageKeys.Matches(SalesCommand.PageSave, e))
             {
                 e.Handled = true;
                 Observe(model.SaveCategoryAsync());
@@ -251,7 +251,7 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
 
         if (model.IsArchiveOpen)
         {
-            if (model.PageKeys.Matches(SalesCommand.Pay, e))
+            if (model.PageKeys.Matches(SalesCommand.PageSave, e))
             {
                 e.Handled = true;
                 Observe(model.MoveAndArchiveAsync());
@@ -264,7 +264,7 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
         {
             // The page's confirm key saves; a plain Enter saves too, unless focus is on a button,
             // which presses itself on Enter instead.
-            if (model.PageKeys.Matches(SalesCommand.Pay, e))
+            if (model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e))
             {
                 e.Handled = true;
                 Observe(model.SaveBrandAsync(true));
@@ -278,12 +278,12 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.FocusSearch, e))
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e))
         {
             e.Handled = true;
             FindBox.FocusInput();
         }
-        else if (model.PageKeys.Matches(SalesCommand.NewSale, e) && model.CanManage)
+        else if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model.CanManage)
         {
             e.Handled = true;
             model.BeginNewCategory();

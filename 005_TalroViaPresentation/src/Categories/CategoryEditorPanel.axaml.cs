@@ -15,6 +15,9 @@ public sealed partial class CategoryEditorPanel : UserControl
    /// </summary>
    private CategoriesPageViewModel? Model => DataContext as CategoriesPageViewModel;
 
+   /// <summary>Puts the cursor in the name box when the editor opens.</summary>
+   public void FocusName() => NameBox.Focus();
+
    private void OnEditorCloseRequested(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
       => Model?.CloseEditor();
 
