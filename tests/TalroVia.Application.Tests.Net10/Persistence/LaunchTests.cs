@@ -15,7 +15,7 @@ namespace TalroVia.Application.Tests.Persistence;
 
 public sealed class LaunchTests
 {
-    private static LaunchOptions OptionsFor(string folder)
+    internal static LaunchOptions OptionsFor(string folder)
     {
         TestClock clock = new();
         return new LaunchOptions
