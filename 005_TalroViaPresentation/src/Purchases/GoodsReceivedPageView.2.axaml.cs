@@ -232,28 +232,28 @@ public sealed partial class GoodsReceivedPageView : UserControl
 		if (model.IsAnyDialogOpen) return;
 
 		// The checks run in turn, and the first one that matches handles the key and stops.
-		if (model.PageKeys.Matches(SalesCommand.SaveReceipt, e) && model.IsEditor && model.Editor is { } saving)
+		if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.IsEditor && model.Editor is { } saving)
 		{
 			e.Handled = true;
-			Observe(saving.SaveAsync(toBill: false));
+			Observe(saving.SaveAsync(thenEnterBill: false));
 			return;
 		}
 
-		if (model.PageKeys.Matches(SalesCommand.NewReceipt, e) && model.IsEditor)
+		if (model.PageKeys.Matches(SalesCommand.ReceiveScan, e) && model.IsEditor)
 		{
 			e.Handled = true;
 			LineGrid.FocusScan();
 			return;
 		}
 
-		if (model.PageKeys.Matches(SalesCommand.AddReceipt, e) && model is { IsList: true, CanReceive: true })
+		if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model is { IsList: true, CanReceive: true })
 		{
 			e.Handled = true;
 			BeginNew(model);
 			return;
 		}
 
-		if (model.PageKeys.Matches(SalesCommand.FindReceipt, e) && model.IsList)
+		if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model.IsList)
 		{
 			e.Handled = true;
 			ListBar.FocusSearch();
@@ -437,12 +437,12 @@ public sealed partial class GoodsReceivedPageView : UserControl
 
 	private void OnSave(object? sender, RoutedEventArgs e)
 	{
-		if (Model?.Editor is { } editor) Observe(editor.SaveAsync(toBill: false));
+		if (Model?.Editor is { } editor) Observe(editor.SaveAsync(thenEnterBill: false));
 	}
 
 	private void OnSaveBill(object? sender, RoutedEventArgs e)
 	{
-		if (Model?.Editor is { } editor) Observe(editor.SaveAsync(toBill: true));
+		if (Model?.Editor is { } editor) Observe(editor.SaveAsync(thenEnterBill: true));
 	}
 
 	/// <summary>Back out of the question, so nothing has been filed yet.</summary>

@@ -31,7 +31,7 @@ public sealed partial class GoodsReceivedPageViewModel(
     INotifier notifier,
     PurchasesIntent intent = null,
     PageKeys pageKeys = null,
-    DraftLeaveGuard draftLeave = null) : LocalisedViewModel(localiser), IKeyboardScreen, IPageLifecycle, IDraftSource
+    DraftLeaveGuard draftLeave = null) : LocalisedViewModel, IKeyboardScreen, IPageLifecycle, IDraftSource
     {
     public const int PageSize = 15;
 
@@ -55,7 +55,7 @@ public sealed partial class GoodsReceivedPageViewModel(
     public string RequiredText => Localiser.Text(CommonStringKeys.Required);
 
     /// <summary>Reads the purchase date with the standard date rule.</summary>
-    public IInputRule DateRule { get; } = TalroVia.Core.Input.DateRule.Standard();
+    public IInputRule DateRule { get; } = new TalroVia.Core.Input.DateRule(formatter.Profile);
 
     private IDisposable draftRegistration;
 
@@ -540,7 +540,7 @@ public sealed partial class GoodsReceivedPageViewModel(
             listRefusal = outcome.Verdict switch
             {
                 GuardVerdict.PermissionDenied => Localiser.Text(GoodsReceivedStringKeys.ListDenied),
-                GuardVerdict.LockedBackOffice => Localiser.Text(AccessStringKeys.LockedBackOffice),
+                GuardVerdict.LicenceLocked => Localiser.Text(AccessStringKeys.LockedBackOffice),
                 _ => GoodsReceivedText.Guard(Localiser, outcome.Verdict),
             };
             // With the refusal set and no rows, ShowsTable and IsEmptyShop both turn false.
@@ -605,7 +605,7 @@ public sealed partial class GoodsReceivedPageViewModel(
                 Localiser.Text(GoodsReceivedStringKeys.TileMonth),
                 formatter.Count(month.Items.Count(row => !row.IsVoided)),
                 month_Aside,
-                StatTone.Neutral, hasValue: true));
+                StatTone.Neutral));
 
             if (services.BillsExist)
             {
@@ -620,7 +620,7 @@ public sealed partial class GoodsReceivedPageViewModel(
                         ? GoodsReceivedText.Say(Localiser, GoodsReceivedStringKeys.TileWaitingWorth, ("amount", formatter.Amount(month.WaitingForBillValue)))
                         : Localiser.Text(GoodsReceivedStringKeys.TileWaitingNone),
                     month.WaitingForBill > 0 ? StatTone.Warning : StatTone.Neutral,
-                    hasValue: true, progressing: month.WaitingForBill > 0));
+                    IsInteractive: false));
             }
         }
 
@@ -635,8 +635,7 @@ public sealed partial class GoodsReceivedPageViewModel(
                     ? GoodsReceivedText.Say(Localiser, GoodsReceivedStringKeys.TileOrdersLate, ("count", formatter.Count(ous.Late)))
                     : Localiser.Text(GoodsReceivedStringKeys.TileOrdersNoneLate),
                 ous.Late > 0 ? StatTone.Danger : StatTone.Neutral,
-                hasValue: true,
-                clickable: services.CanOpen(NavigationDestination.PurchasesOrders)));
+                IsInteractive: services.CanOpen(NavigationDestination.PurchasesOrders)));
         }
 
         tiles = built;
@@ -1038,7 +1037,7 @@ public sealed partial class GoodsReceivedPageViewModel(
             row.IsVoided,
             Localiser.Text(GoodsReceivedStringKeys.StatusVoided),
             Localiser.Text(GoodsReceivedStringKeys.BillNotExpected),
-            billLinkUid: services.BillsExist && services.CanOpen(NavigationDestination.PurchasesBills) ? row.BillUid : null,
+            BillLinkUid: services.BillsExist && services.CanOpen(NavigationDestination.PurchasesBills) ? row.BillUid : null,
             GoodsReceivedText.Say(Localiser, GoodsReceivedStringKeys.OpenBill, ("bill", row.BillNumber)));
     }
 

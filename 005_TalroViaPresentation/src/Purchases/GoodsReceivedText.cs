@@ -42,10 +42,10 @@ public static class GoodsReceivedText
         foreach (var use in keys.Uses)
             if (use switch
             {
-                SalesCommand.Scan => "key_scan",
-                SalesCommand.Search => "key_find",
-                SalesCommand.New => "key_new",
-                SalesCommand.Save => "key_save",
+                SalesCommand.ReceiveScan => "key_scan",
+                SalesCommand.PageFind => "key_find",
+                SalesCommand.PageNew => "key_new",
+                SalesCommand.PageSave => "key_save",
                 _ => null,
             } is { } name)
                 words[name] = keys.Label(use);
@@ -64,7 +64,7 @@ public static class GoodsReceivedText
         var key = verdict switch
         {
             GuardVerdict.PermissionDenied => GoodsReceivedStringKeys.VDenied,
-            GuardVerdict.LockedBackOffice => AccessStringKeys.LockedBackOffice,
+            GuardVerdict.LicenceLocked => AccessStringKeys.LockedBackOffice,
             GuardVerdict.NotCoordinator => GoodsReceivedStringKeys.VNotCoordinator,
             _ => GoodsReceivedStringKeys.VOther,
         };
@@ -78,44 +78,44 @@ public static class GoodsReceivedText
         // empty default instead.
         ArgumentNullException.ThrowIfNull(localiser);
         // Without a product name these verdicts fall back to their unnamed words.
-        if (verdict is GoodsReceiptVerdict.DeviceUnavailable)
+        if (verdict is GoodsReceiptVerdict.PackNotAvailable)
             return product.Length > 0
                 ? Say(localiser, PurchasePackStringKeys.VNotAvailable, ("product", product))
                 : localiser.Text(PurchasePackStringKeys.VNotAvailableAny);
         // This check must stay ahead of the switch below, or a tracking conflict would reach the
         // generic word and lose the product's name.
-        if (verdict is GoodsReceiptVerdict.TrackingConflict)
+        if (verdict is GoodsReceiptVerdict.LotExpiryDiffers)
             return product.Length > 0
                 ? Say(localiser, GoodsReceivedStringKeys.VLotExpiryDiffers, ("product", product))
                 : localiser.Text(GoodsReceivedStringKeys.VLotExpiryDiffersAny);
-        // Verdicts not listed here, including DeviceUnavailable if its check above were removed,
+        // Verdicts not listed here, including PackNotAvailable if its check above were removed,
         // fall back to the generic refusal.
         var key = verdict switch
         {
-            GoodsReceiptVerdict.NoSupplier => GoodsReceivedStringKeys.VSupplierRequired,
+            GoodsReceiptVerdict.SupplierRequired => GoodsReceivedStringKeys.VSupplierRequired,
             GoodsReceiptVerdict.UnknownSupplier => GoodsReceivedStringKeys.VUnknownSupplier,
             GoodsReceiptVerdict.NoLines => GoodsReceivedStringKeys.VNoLines,
             GoodsReceiptVerdict.UnknownProduct => GoodsReceivedStringKeys.VUnknownProduct,
-            GoodsReceiptVerdict.NotStocked => GoodsReceivedStringKeys.VNotStocked,
-            GoodsReceiptVerdict.InvalidQuantity => GoodsReceivedStringKeys.VQuantity,
-            GoodsReceiptVerdict.NotBaseUnit => GoodsReceivedStringKeys.VBaseUnit,
-            GoodsReceiptVerdict.InvalidCost => GoodsReceivedStringKeys.VCostNegative,
-            GoodsReceiptVerdict.CostRequired => GoodsReceivedStringKeys.VCostMissing,
-            GoodsReceiptVerdict.NoSeriesListed => GoodsReceivedStringKeys.VNoSeries,
+            GoodsReceiptVerdict.LineIsNotStocked => GoodsReceivedStringKeys.VNotStocked,
+            GoodsReceiptVerdict.QuantityNotPositive => GoodsReceivedStringKeys.VQuantity,
+            GoodsReceiptVerdict.QuantityNotInBaseUnit => GoodsReceivedStringKeys.VBaseUnit,
+            GoodsReceiptVerdict.CostNegative => GoodsReceivedStringKeys.VCostNegative,
+            GoodsReceiptVerdict.CostMissing => GoodsReceivedStringKeys.VCostMissing,
+            GoodsReceiptVerdict.NoNumberingSeries => GoodsReceivedStringKeys.VNoSeries,
             GoodsReceiptVerdict.UnknownOrder => GoodsReceivedStringKeys.VUnknownOrder,
             GoodsReceiptVerdict.OrderSupplierMismatch => GoodsReceivedStringKeys.VOrderSupplier,
-            GoodsReceiptVerdict.OrderClosed => GoodsReceivedStringKeys.VOrderClosed,
-            GoodsReceiptVerdict.OrderLineMismatch => GoodsReceivedStringKeys.VOrderLine,
-            GoodsReceiptVerdict.OverReceipt => GoodsReceivedStringKeys.VBeyond,
-            GoodsReceiptVerdict.SerialNotExpected => GoodsReceivedStringKeys.VSerial,
-            GoodsReceiptVerdict.RefusedDevices => PurchaseDeviceStringKeys.RefusedDevices,
-            GoodsReceiptVerdict.RefusedCount => PurchaseDeviceStringKeys.RefusedCount,
-            GoodsReceiptVerdict.RefusedPermission => PurchaseDeviceStringKeys.RefusedPermission,
-            GoodsReceiptVerdict.RefusedUnavailable => PurchaseDeviceStringKeys.RefusedUnavailable,
-            GoodsReceiptVerdict.RefusedAddDevices => PurchaseDeviceStringKeys.RefusedAddDevices,
-            GoodsReceiptVerdict.CaseUnset => PurchasePackStringKeys.VInvalid,
-            GoodsReceiptVerdict.LineTotalMismatch => PurchasePackStringKeys.VTotal,
-            GoodsReceiptVerdict.LotExpiryConflict => GoodsReceivedStringKeys.VLotExpiry,
+            GoodsReceiptVerdict.OrderNotOpen => GoodsReceivedStringKeys.VOrderClosed,
+            GoodsReceiptVerdict.UnknownOrderLine => GoodsReceivedStringKeys.VOrderLine,
+            GoodsReceiptVerdict.OverReceiptBeyondTolerance => GoodsReceivedStringKeys.VBeyond,
+            GoodsReceiptVerdict.LineIsSerialTracked => GoodsReceivedStringKeys.VSerial,
+            GoodsReceiptVerdict.DevicesRefused => PurchaseDeviceStringKeys.RefusedDevices,
+            GoodsReceiptVerdict.DeviceCountDiffers => PurchaseDeviceStringKeys.RefusedCount,
+            GoodsReceiptVerdict.DevicesNotPermitted => PurchaseDeviceStringKeys.RefusedPermission,
+            GoodsReceiptVerdict.DevicesNotAvailable => PurchaseDeviceStringKeys.RefusedUnavailable,
+            GoodsReceiptVerdict.DevicesAreBoughtOnAddDevices => PurchaseDeviceStringKeys.RefusedAddDevices,
+            GoodsReceiptVerdict.PackInvalid => PurchasePackStringKeys.VInvalid,
+            GoodsReceiptVerdict.LineTotalInvalid => PurchasePackStringKeys.VTotal,
+            GoodsReceiptVerdict.LotOrExpiryRequired => GoodsReceivedStringKeys.VLotExpiry,
             _ => GoodsReceivedStringKeys.VOther,
         };
         return localiser.Text(key);
@@ -152,19 +152,19 @@ public static class GoodsReceivedText
         ArgumentNullException.ThrowIfNull(localiser);
         var key = verdict switch
         {
-            GoodsReceiptVoidVerdict.PartOfBill => GoodsReceivedStringKeys.VoidBilled,
-            GoodsReceiptVoidVerdict.Moved => GoodsReceivedStringKeys.VoidMoved,
+            GoodsReceiptVoidVerdict.BilledReceipt => GoodsReceivedStringKeys.VoidBilled,
+            GoodsReceiptVoidVerdict.StockAlreadyMoved => GoodsReceivedStringKeys.VoidMoved,
             GoodsReceiptVoidVerdict.AlreadyVoided => GoodsReceivedStringKeys.VoidAlready,
-            GoodsReceiptVoidVerdict.Unknown => GoodsReceivedStringKeys.VoidUnknown,
+            GoodsReceiptVoidVerdict.UnknownReceipt => GoodsReceivedStringKeys.VoidUnknown,
             GoodsReceiptVoidVerdict.ReasonRequired => GoodsReceivedStringKeys.VoidReasonRequired,
             _ => GoodsReceivedStringKeys.VoidOther,
         };
         // An empty or null bill number cannot fill the bill placeholder, so it takes the unnamed
         // billed word instead.
-        if (verdict is GoodsReceiptVoidVerdict.PartOfBill && !string.IsNullOrEmpty(billNumber))
+        if (verdict is GoodsReceiptVoidVerdict.BilledReceipt && !string.IsNullOrEmpty(billNumber))
             return Say(localiser, key, ("bill", billNumber));
         // A bill that cannot be named gets the unnamed word.
-        return verdict is GoodsReceiptVoidVerdict.PartOfBill
+        return verdict is GoodsReceiptVoidVerdict.BilledReceipt
             ? localiser.Text(GoodsReceivedStringKeys.VoidBilledUnnamed)
             : localiser.Text(key);
     }

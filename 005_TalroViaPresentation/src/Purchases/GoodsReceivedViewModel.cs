@@ -139,9 +139,10 @@ public static class PurchasePriceMath
     /// <param name="roundStep">The round-off step in force.</param>
     public static decimal StepSize(int roundStep) => roundStep switch
     {
-        1 => RoundOffSteps.Size(RoundOffStep.Paisa25),
-        10 => RoundOffSteps.Size(RoundOffStep.Rupee),
-        _ => RoundOffSteps.Size(RoundOffStep.Paisa50),
+        // Core has no quarter step, so the quarter is written as its size.
+        1 => 0.25m,
+        10 => RoundOffSteps.Size(RoundOffStep.One),
+        _ => RoundOffSteps.Size(RoundOffStep.Half),
     };
 
     /// <summary>The mark-up an amount stands over its cost by, or nothing when the cost is nothing.</summary>
@@ -399,12 +400,12 @@ public sealed class PurchasePriceSave
 
     private static ResourceKey? ReasonOf(PurchasePriceVerdict verdict) => verdict switch
     {
-        PurchasePriceVerdict.Applied or PurchasePriceVerdict.SellingInstead => null,
-        PurchasePriceVerdict.AboveMrp => PurchasePriceStringKeys.ReasonAboveMrp,
+        PurchasePriceVerdict.Applied or PurchasePriceVerdict.Unchanged => null,
+        PurchasePriceVerdict.PriceAboveMrp => PurchasePriceStringKeys.ReasonAboveMrp,
         PurchasePriceVerdict.NotPermitted => PurchasePriceStringKeys.ReasonNotPermitted,
-        PurchasePriceVerdict.NotAtThisStore => PurchasePriceStringKeys.ReasonNotHere,
-        PurchasePriceVerdict.NotFound => PurchasePriceStringKeys.ReasonMissing,
-        PurchasePriceVerdict.Negative => PurchasePriceStringKeys.ReasonNegative,
+        PurchasePriceVerdict.NotOnThisComputer => PurchasePriceStringKeys.ReasonNotHere,
+        PurchasePriceVerdict.ProductMissing => PurchasePriceStringKeys.ReasonMissing,
+        PurchasePriceVerdict.PriceNegative => PurchasePriceStringKeys.ReasonNegative,
         _ => PurchasePriceStringKeys.ReasonRefused,
     };
 

@@ -8,7 +8,7 @@ namespace TalroVia.Presentation.Receipts;
 /// </summary>
 [EditionFeature(Feature.LabelPrinting)]
 public readonly record struct LabelRunSourceLine(
-    Guid ProductUid, int Copies, Guid BatchUid,
+    Guid ProductUid, int Copies, Guid BatchUid = default,
     Guid PackUid = default,
     Domain.Sales.LinePromotion? Promotion = null,
     LabelDevice? Device = null);

@@ -200,7 +200,7 @@ public sealed partial class DesignedLabelComposer
 
 		var document = new ReceiptDocument(runUid,
 			localiser.Text(LabelStringKeys.RunName), elements,
-			null, ReceiptStyle.Label, ReceiptNameMode.None)
+			null, ReceiptStyle.Minimal, ReceiptNameMode.Auto)
 		{
 			IsLabelRun = !isSheet,
 			IsSheetRun = isSheet,
@@ -232,7 +232,7 @@ public sealed partial class DesignedLabelComposer
 
 		return new ReceiptDocument(runUid, localiser.Text(LabelStringKeys.RunName),
 			pages.Select(page => (ReceiptElement)new ReceiptImage(page)).ToList(),
-			null, ReceiptStyle.Label, ReceiptNameMode.None) { IsSheetRun = true };
+			null, ReceiptStyle.Minimal, ReceiptNameMode.Auto) { IsSheetRun = true };
 	}
 
 	/// <summary>One row's picture — the foreground colour is the printed ink.</summary>
@@ -338,8 +338,8 @@ public sealed partial class DesignedLabelComposer
 		if (levelLine || weighedLine)
 			choices = choices with
 			{
-				BarcodeValue = LabelCodeValue.Plain,
-				QrValue = choices.QrValue == LabelCodeValue.Sku ? LabelCodeValue.Plain : choices.QrValue,
+				BarcodeValue = LabelCodeValue.Barcode,
+				QrValue = choices.QrValue == LabelCodeValue.Sku ? LabelCodeValue.Barcode : choices.QrValue,
 			};
 		else if (request.SkuAsBarcode)
 			choices = choices with { BarcodeValue = LabelCodeValue.Sku };
@@ -495,8 +495,8 @@ public sealed partial class DesignedLabelComposer
 			{
 				// A level line cannot print a fixed code, because the level's own code would never
 				// appear on it.
-				if (element.CodeSource == LabelCodeSource.Static) return true;
-				if (element.IsBarcode && element.CodeSource == LabelCodeSource.Plain
+				if (element.CodeSource == LabelCodeSource.Text) return true;
+				if (element.IsBarcode && element.CodeSource == LabelCodeSource.Barcode
 					&& !LabelCanvas.DrawsBars(element, request.Subject.Barcode, dpi))
 					return true;
 			}

@@ -56,7 +56,7 @@ public sealed record LabelRunOutput
         ArgumentOutOfRangeException.ThrowIfLessThan(printerDotsPerInch, 1);
 
         return new(
-            LabelRunOutputKind.Roll, printerDotsPerInch, 1, 0, 0, LabelCutStyle.None);
+            LabelRunOutputKind.Roll, printerDotsPerInch, 1, 0, 0, default);
     }
 
     /// <summary>
@@ -66,7 +66,7 @@ public sealed record LabelRunOutput
     public static LabelRunOutput PreCut(int startLabel = 1, 
         int nudgeXMicrometres = 0, int nudgeYMicrometres = 0) =>
         new(LabelRunOutputKind.PreCut, 0, Math.Max(1, startLabel), 
-            nudgeXMicrometres, nudgeYMicrometres, LabelCutStyle.None);
+            nudgeXMicrometres, nudgeYMicrometres, default);
 
     /// <summary>
     /// Plain sheets, cut as asked.

@@ -36,7 +36,7 @@ public sealed class DeviceFactsFormatter
 
     /// <summary>What the unit is; empty when the type is unspecified.</summary>
     public string TypeName(DeviceType type)
-        => type == DeviceType.Unspecified ? string.Empty : localiser.Text(DeviceStringKeys.OfType(type));
+        => type == DeviceType.None ? string.Empty : localiser.Text(DeviceStringKeys.OfType(type));
 
     /// <summary>One answer, with its own text when not recorded.</summary>
     public string Answer(bool? answer)
@@ -45,14 +45,14 @@ public sealed class DeviceFactsFormatter
 
     public string Label(DeviceFactKey fact) => localiser.Text(fact switch
     {
-        DeviceFactKey.BatteryHealthPercent => DeviceStringKeys.LabelBatteryHealth,
-        DeviceFactKey.BatteryCycleCount => DeviceStringKeys.LabelBatteryCycles,
+        DeviceFactKey.BatteryHealth => DeviceStringKeys.LabelBatteryHealth,
+        DeviceFactKey.BatteryCycles => DeviceStringKeys.LabelBatteryCycles,
         DeviceFactKey.CarrierLocked => DeviceStringKeys.LabelCarrierLocked,
         DeviceFactKey.PtaApproved => DeviceStringKeys.LabelPtaApproved,
         DeviceFactKey.LocksCleared => DeviceStringKeys.LabelLocksCleared,
-        DeviceFactKey.ImeiChecked => DeviceStringKeys.LabelImeiChecked,
-        DeviceFactKey.CoverageStarts => DeviceStringKeys.LabelCoverStarts,
-        DeviceFactKey.CoverageEnds => DeviceStringKeys.LabelCoverEnds,
+        DeviceFactKey.ImeiCheckedOn => DeviceStringKeys.LabelImeiChecked,
+        DeviceFactKey.CoverStarts => DeviceStringKeys.LabelCoverStarts,
+        DeviceFactKey.CoverEnds => DeviceStringKeys.LabelCoverEnds,
         _ => throw new ArgumentOutOfRangeException(nameof(fact), fact, "A fact must be one of the declared members."),
     });
 
@@ -128,7 +128,7 @@ public sealed class DeviceFactsFormatter
         ArgumentNullException.ThrowIfNull(copy);
         var lines = new List<string>();
         foreach (var (kind, key) in new (DeviceCodeKind Kind, ResourceKey Key)[]
-                 { (DeviceCodeKind.Imei, ReceiptDesignPrintingKeys.Imei), (DeviceCodeKind.SerialNumber, DeviceStringKeys.PaperSerialNumber), (DeviceCodeKind.Hardware, DeviceStringKeys.PaperMacAddress) })
+                 { (DeviceCodeKind.Imei, ReceiptDesignPrintingKeys.Imei), (DeviceCodeKind.SerialNumber, DeviceStringKeys.PaperSerialNumber), (DeviceCodeKind.MacAddress, DeviceStringKeys.PaperMacAddress) })
         {
             // The serial switch controls both the serial number and the hardware address.
             if (kind == DeviceCodeKind.Imei ? !imei : !serial) continue;

@@ -38,7 +38,7 @@ public static partial class LabelFieldResolver
     /// <returns>The values, plus the logo when the business set one.</returns>
     /// <exception cref="ArgumentNullException">A parameter was <see langword="null"/>.</exception>
     public static LabelFieldValues Resolve(LabelSubject subject, ILocaliser localiser, IValueFormatter formatter) =>
-        Resolve(subject, localiser, formatter, LabelNameMode.Local);
+        Resolve(subject, localiser, formatter, LabelNameMode.FullName);
 
     /// <summary>
     /// Every field the subject can offer, naming it as the name mode asks; a field with no value is left out.
@@ -56,9 +56,9 @@ public static partial class LabelFieldResolver
 
         // The main product's name is used only in Main mode and only when it is non-empty;
         // otherwise the product's own name is shown.
-        Put(text, LabelFieldKind.Name, nameMode == LabelNameMode.Main && subject.MainProductName.Length > 0 ? subject.MainProductName : product.Name);
-        Put(text, LabelFieldKind.NameUrdu, product.NameUrdu);
-        Put(text, LabelFieldKind.NameHindi, product.ReceiptName);
+        Put(text, LabelFieldKind.ProductName, nameMode == LabelNameMode.MainProduct && subject.MainProductName.Length > 0 ? subject.MainProductName : product.Name);
+        Put(text, LabelFieldKind.ProductNameUrdu, product.NameUrdu);
+        Put(text, LabelFieldKind.ShortName, product.ReceiptName);
         Put(text, LabelFieldKind.Sku, product.Sku);
         Put(text, LabelFieldKind.Barcode, subject.Barcode);
 
@@ -67,19 +67,19 @@ public static partial class LabelFieldResolver
         // A missing or zero price leaves the Price field out rather than printing a zero.
         if (price is { } sellingPrice && !sellingPrice.IsZero)
         {
-            Put(text, LabelFieldKind.Price, formatter.Amount(sellingPrice));
+            Put(text, LabelFieldKind.SellingPrice, formatter.Amount(sellingPrice));
         }
 
         // The batch's own MRP; failing that, the product's, and only on the MRP format.
-        var mrp = subject.Batch?.Mrp ?? (format == LabelFormat.Mrp ? product.Mrp : null);
+        var mrp = subject.Batch?.Mrp ?? (format == LabelFormat.MrpAndPrice ? product.Mrp : null);
 
         // The MRP belongs to the single unit, so a pack level's label leaves it off.
         if (subject.Level is null && mrp is { } markedMrp)
         {
-            Put(text, LabelFieldKind.Mrp, formatter.Amount(markedMrp));
+            Put(text, LabelFieldKind.MaximumRetailPrice, formatter.Amount(markedMrp));
         }
 
-        Put(text, LabelFieldKind.Variant, subject.VariantWords);
+        Put(text, LabelFieldKind.VariantAttributes, subject.VariantWords);
         Put(text, LabelFieldKind.SizeCode, subject.SizeCode);
         Put(text, LabelFieldKind.SizeName, subject.SizeName);
         PutPromotion(text, subject, price, localiser, formatter);
@@ -101,16 +101,16 @@ public static partial class LabelFieldResolver
             }
         }
 
-        Put(text, LabelFieldKind.UnitCode, subject.Level?.UnitCode ?? product.UnitCode);
+        Put(text, LabelFieldKind.Unit, subject.Level?.UnitCode ?? product.UnitCode);
 
         Put(text, LabelFieldKind.Category, subject.CategoryName);
-        Put(text, LabelFieldKind.Business, subject.BusinessName);
+        Put(text, LabelFieldKind.BusinessName, subject.BusinessName);
         Put(text, LabelFieldKind.Brand, subject.Brand);
         // The Company field carries the shop's phone number.
-        Put(text, LabelFieldKind.Company, subject.ShopPhone);
+        Put(text, LabelFieldKind.ShopPhone, subject.ShopPhone);
 
         // The subject's generic name, else the product's own.
-        Put(text, LabelFieldKind.Generic, subject.GenericName.Length > 0 ? subject.GenericName : product.GenericName);
+        Put(text, LabelFieldKind.GenericName, subject.GenericName.Length > 0 ? subject.GenericName : product.GenericName);
 
         Put(text, LabelFieldKind.Warranty, WarrantyWords(subject, localiser));
 
@@ -176,7 +176,7 @@ public static partial class LabelFieldResolver
         }
 
         Put(text, LabelFieldKind.PromotionPrice, formatter.Amount(after));
-        Put(text, LabelFieldKind.PromotionValidity, formatter.BusinessDate(promotion.Line.EndsOn));
+        Put(text, LabelFieldKind.PromotionUntil, formatter.BusinessDate(promotion.Line.EndsOn));
 
         // Integer division drops the fraction rather than rounding, so a label never claims more
         // off than the offer gives.
@@ -184,7 +184,7 @@ public static partial class LabelFieldResolver
 
         if (percent > 0)
         {
-            Put(text, LabelFieldKind.PromotionBenefit, localiser.Text(LabelStringKeys.PromotionOff, new Dictionary<string, string> { ["percent"] = percent.ToString(CultureInfo.InvariantCulture) }));
+            Put(text, LabelFieldKind.PromotionOff, localiser.Text(LabelStringKeys.PromotionOff, new Dictionary<string, string> { ["percent"] = percent.ToString(CultureInfo.InvariantCulture) }));
         }
     }
 
@@ -202,24 +202,24 @@ public static partial class LabelFieldResolver
         // A zero or negative weight prints no net-weight line.
         if (weighed.NetWeightKg > 0)
         {
-            Put(text, LabelFieldKind.WeighedWeight, localiser.Text(LabelStringKeys.WeighedNet, new Dictionary<string, string> { ["weight"] = formatter.QuantityPlain(Quantity.FromDecimal(weighed.NetWeightKg, Kilogram)) }));
+            Put(text, LabelFieldKind.Weight, localiser.Text(LabelStringKeys.WeighedNet, new Dictionary<string, string> { ["weight"] = formatter.QuantityPlain(Quantity.FromDecimal(weighed.NetWeightKg, Kilogram)) }));
         }
 
         if (weighed.PricePerKg is { } rate)
         {
-            Put(text, LabelFieldKind.WeighedPerKg, localiser.Text(LabelStringKeys.WeighedPerKg, new Dictionary<string, string> { ["price"] = formatter.Amount(rate) }));
+            Put(text, LabelFieldKind.PricePerKg, localiser.Text(LabelStringKeys.WeighedPerKg, new Dictionary<string, string> { ["price"] = formatter.Amount(rate) }));
         }
 
         // An unset packed date is the default value, which is treated as unknown rather than
         // printed.
         if (weighed.PackedOn != default)
         {
-            Put(text, LabelFieldKind.WeighedPacked, localiser.Text(LabelStringKeys.WeighedPacked, new Dictionary<string, string> { ["date"] = formatter.BusinessDate(weighed.PackedOn) }));
+            Put(text, LabelFieldKind.PackedDate, localiser.Text(LabelStringKeys.WeighedPacked, new Dictionary<string, string> { ["date"] = formatter.BusinessDate(weighed.PackedOn) }));
         }
 
         if (weighed.BestBefore is { } bestBefore)
         {
-            Put(text, LabelFieldKind.WeighedBestBefore, localiser.Text(LabelStringKeys.WeighedBestBefore, new Dictionary<string, string> { ["date"] = formatter.BusinessDate(bestBefore) }));
+            Put(text, LabelFieldKind.BestBefore, localiser.Text(LabelStringKeys.WeighedBestBefore, new Dictionary<string, string> { ["date"] = formatter.BusinessDate(bestBefore) }));
         }
     }
 

@@ -47,7 +47,7 @@ public sealed class LabelRunSender
         // so callers can tell "nothing to print" apart from a refusal.
         if (run.Document is null || run.Labels <= 0)
         {
-            return new LabelRunSent(LabelRunVerdict.NothingToPrint, 0, string.Empty);
+            return new LabelRunSent(LabelRunVerdict.RefusedNothingToPrint, 0, string.Empty);
         }
 
         var guarded = await print.InvokeAsync(actor, new LabelRun(run.Document, run.Labels), cancellationToken).ConfigureAwait(true);
@@ -62,7 +62,7 @@ public sealed class LabelRunSender
         int? nextStartLabel = null;
         // The cursor only moves after a sent run and only when a pack code is known; a failed or
         // empty-code run leaves the stored start untouched.
-        if (outcome.Verdict is LabelRunVerdict.Sent && run.PackCode.Length > 0)
+        if (outcome.Verdict is LabelRunVerdict.Queued && run.PackCode.Length > 0)
         {
             // Doorlopend: precies aangesloten óp het deel op het blad dat ná dit van
             // gebruik is geraakt — de startplaats van de eerstvolgende run op dit blad.

@@ -145,7 +145,7 @@ public sealed class LabelSubjectBuilder
             sizeAttributeUid is { } chosen ? AttributeOf(chosen)?.Name ?? string.Empty : string.Empty,
 
             // The parent's name, only in the family name mode.
-            nameMode == LabelNameMode.Family ? MainNameOf(product) : string.Empty,
+            nameMode == LabelNameMode.MainProduct ? MainNameOf(product) : string.Empty,
             weighedLabel);
     }
 

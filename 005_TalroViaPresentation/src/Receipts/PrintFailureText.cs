@@ -57,7 +57,7 @@ public static class PrintFailureText
 
         // With no printer configured there is no drawer to kick, so that case gets its own message
         // instead of a device reason; every other reason collapses into one drawer failure line.
-        return localiser.Text(reason == PrintFailureReason.NoPrinter
+        return localiser.Text(reason == PrintFailureReason.NoPrinterConfigured
             ? PrintingStringKeys.NoDrawer
             : PrintingStringKeys.DrawerFailed);
     }
@@ -65,18 +65,18 @@ public static class PrintFailureText
     /// <summary>The device state a printing line names.</summary>
     public static ResourceKey Reason(PrintFailureReason reason) => reason switch
     {
-        PrintFailureReason.NoPrinter => PrintingStringKeys.ReasonNoPrinter,
+        PrintFailureReason.NoPrinterConfigured => PrintingStringKeys.ReasonNoPrinter,
         PrintFailureReason.OutOfPaper => PrintingStringKeys.ReasonOutOfPaper,
-        PrintFailureReason.Offline => PrintingStringKeys.ReasonOffline,
+        PrintFailureReason.PrinterOffline => PrintingStringKeys.ReasonOffline,
         PrintFailureReason.Unreachable => PrintingStringKeys.ReasonUnreachable,
         PrintFailureReason.TimedOut => PrintingStringKeys.ReasonTimedOut,
         PrintFailureReason.DeviceFault => PrintingStringKeys.ReasonDeviceFault,
         PrintFailureReason.FallbackWriteFailed => PrintingStringKeys.ReasonFallbackWriteFailed,
-        PrintFailureReason.PrintQueueUnavailable => PrintingStringKeys.ReasonQueueUnavailable,
-        PrintFailureReason.InUse => PrintingStringKeys.ReasonInUse,
+        PrintFailureReason.QueueUnavailable => PrintingStringKeys.ReasonQueueUnavailable,
+        PrintFailureReason.InUseByAnotherProgram => PrintingStringKeys.ReasonInUse,
         PrintFailureReason.HeldByWindows => PrintingStringKeys.ReasonHeldByWindows,
         PrintFailureReason.AmbiguousPrinter => PrintingStringKeys.ReasonAmbiguousPrinter,
-        PrintFailureReason.DriverRejectsRaw => PrintingStringKeys.ReasonDriverRejectsRaw,
+        PrintFailureReason.DriverRejectsRawCommands => PrintingStringKeys.ReasonDriverRejectsRaw,
         PrintFailureReason.BluetoothOff => PrintingStringKeys.ReasonBluetoothOff,
         PrintFailureReason.BluetoothNotPaired => PrintingStringKeys.ReasonBluetoothNotPaired,
         PrintFailureReason.BluetoothNotReached => PrintingStringKeys.ReasonBluetoothNotReached,

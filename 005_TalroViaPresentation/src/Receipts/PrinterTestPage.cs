@@ -31,7 +31,7 @@ public static class PrinterTestPage
             number: CodeValue,
             elements:
             [
-                new ReceiptText(localiser.Text(HardwareStringKeys.TestTitle), ReceiptAlignment.Centre, ReceiptEmphasis.Heading),
+                new ReceiptText(localiser.Text(HardwareStringKeys.TestTitle), ReceiptAlignment.Centre, ReceiptEmphasis.BoldDoubleHeight),
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestPrinter, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["name"] = printerName,
@@ -43,7 +43,7 @@ public static class PrinterTestPage
                 new ReceiptRule('-', ReceiptRuleKind.Line),
 
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestBold), ReceiptAlignment.Left, ReceiptEmphasis.Bold),
-                new ReceiptText(localiser.Text(HardwareStringKeys.TestTall), ReceiptAlignment.Left, ReceiptEmphasis.Tall),
+                new ReceiptText(localiser.Text(HardwareStringKeys.TestTall), ReceiptAlignment.Left, ReceiptEmphasis.DoubleHeight),
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestCharacters), ReceiptAlignment.Left, ReceiptEmphasis.Normal),
                 new ReceiptText(CharacterSample, ReceiptAlignment.Left, ReceiptEmphasis.Normal),
                 new ReceiptRule('-', ReceiptRuleKind.Line),
@@ -51,7 +51,7 @@ public static class PrinterTestPage
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestCodes), ReceiptAlignment.Left, ReceiptEmphasis.Normal),
                 new ReceiptBarcode(CodeValue, Domain.Catalog.BarcodeSymbology.Code128),
                 new ReceiptText(CodeValue, ReceiptAlignment.Centre, ReceiptEmphasis.Normal),
-                new ReceiptQr(CodeValue, ReceiptQrKind.Url),
+                new ReceiptQr(CodeValue, ReceiptQrKind.SelfVerifiable),
 
                 new ReceiptRule('-', ReceiptRuleKind.Line),
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestDone), ReceiptAlignment.Centre, ReceiptEmphasis.Normal),

@@ -39,8 +39,8 @@ public static class ReceiptBoxPainter
     /// </summary>
     private static double Span(BoxStroke stroke, double thickness) => stroke switch
     {
-        BoxStroke.Single => thickness,
-        BoxStroke.Double => thickness * 3,
+        BoxStroke.Light => thickness,
+        BoxStroke.Twin => thickness * 3,
         BoxStroke.Heavy => thickness * 2,
         _ => 0,
     };
@@ -54,7 +54,7 @@ public static class ReceiptBoxPainter
         }
         switch (stroke)
         {
-            case BoxStroke.Double:
+            case BoxStroke.Twin:
                 // The two bars sit one thickness either side of the centre line, leaving a gap of
                 // one thickness between them.
                 Bar(context, brush, horizontal, start, end - start, across - thickness, thickness);

@@ -98,7 +98,7 @@ public static class StoreCreditVoucherComposer
 
         List<ReceiptElement> elements =
         [
-            new ReceiptText(sheet.ShopName, ReceiptAlignment.Centre, ReceiptEmphasis.Strong),
+            new ReceiptText(sheet.ShopName, ReceiptAlignment.Centre, ReceiptEmphasis.Bold),
         ];
         // An empty detail line is omitted rather than printed as a blank centred row.
         if (sheet.ShopDetail.Length > 0)
@@ -108,11 +108,11 @@ public static class StoreCreditVoucherComposer
 
         elements.Add(new ReceiptBlank());
         elements.Add(new ReceiptRule());
-        elements.Add(new ReceiptText(sheet.Heading, ReceiptAlignment.Centre, ReceiptEmphasis.Document));
+        elements.Add(new ReceiptText(sheet.Heading, ReceiptAlignment.Centre, ReceiptEmphasis.BoldDoubleHeight));
         elements.Add(new ReceiptRule());
 
         elements.Add(new ReceiptBlank());
-        elements.Add(new ReceiptText(sheet.Amount, ReceiptAlignment.Centre, ReceiptEmphasis.Document));
+        elements.Add(new ReceiptText(sheet.Amount, ReceiptAlignment.Centre, ReceiptEmphasis.BoldDoubleHeight));
         elements.Add(new ReceiptText(sheet.AmountCaption, ReceiptAlignment.Centre, ReceiptEmphasis.Normal));
         elements.Add(new ReceiptBlank());
 
@@ -129,7 +129,7 @@ public static class StoreCreditVoucherComposer
         // gap is left.
         if (sheet.QrPayload.Length > 0)
         {
-            elements.Add(new ReceiptQr(sheet.QrPayload, ReceiptQrKind.Voucher, sheet.QrCaption));
+            elements.Add(new ReceiptQr(sheet.QrPayload, ReceiptQrKind.SelfVerifiable, sheet.QrCaption));
             elements.Add(new ReceiptBlank());
         }
 

@@ -97,8 +97,8 @@ internal static class WarrantyOnPaper
     /// </summary>
     private static ResourceKey CoverKeyOf(WarrantyUnit unit) => unit switch
     {
-        WarrantyUnit.Days => WarrantyStringKeys.CoverDays,
-        WarrantyUnit.Months => WarrantyStringKeys.CoverMonths,
+        WarrantyUnit.Day => WarrantyStringKeys.CoverDays,
+        WarrantyUnit.Month => WarrantyStringKeys.CoverMonths,
         _ => WarrantyStringKeys.CoverYears
     };
 }

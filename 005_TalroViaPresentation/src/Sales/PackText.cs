@@ -68,7 +68,7 @@ public sealed class PackText
 
         // Device units read as nouns ("2 phones") and go through the sibilant rule below; other
         // units keep their abbreviation and use UnitPlural instead.
-        if (found.Class == UnitClass.Device)
+        if (found.Class == UnitClass.Countable)
         {
             string name = found.Name.Length > 0 ? found.Name
                         : found.Abbreviation.Length > 0 ? found.Abbreviation
@@ -258,7 +258,7 @@ public sealed class PackText
         SellingUnit? unit = units(shown.Unit.Code);
         // A device count is shown as the bare number, because the sentence around it already names
         // the device.
-        if (unit is { Class: UnitClass.Device }) return formatter.QuantityPlain(shown);
+        if (unit is { Class: UnitClass.Countable }) return formatter.QuantityPlain(shown);
         return formatter.QuantityPlain(shown) + " " + Words(shown.Unit.Code, shown.ToDecimal() == 1m);
     }
 

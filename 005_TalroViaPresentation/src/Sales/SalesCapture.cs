@@ -14,39 +14,39 @@ public static class SalesCapture
 
     /// <summary>The unit buttons' quantity box.</summary>
     public static ContainerRequest Quantity { get; } = new(
-        Text: true, ProposedNumber: false, UnitName: false, Photo: false, Count: 2, Sentence: true);
+        FieldCount: 2);
 
     /// <summary>
     /// The batch box has the same request as the quantity box, including its weight of 2.
     /// </summary>
     public static ContainerRequest Batch { get; } = new(
-        Text: true, ProposedNumber: false, UnitName: false, Photo: false, Count: 2, Sentence: true);
+        FieldCount: 2);
 
     /// <summary>
     /// Weight 1, the same as the other per-line boxes.
     /// </summary>
     public static ContainerRequest Variant { get; } = new(
-        Text: true, ProposedNumber: false, UnitName: false, Photo: false, Count: 1, Sentence: true);
+        FieldCount: 1);
 
     /// <summary>
     /// A line price box weighs 1; only the quantity, batch and serial boxes weigh 2.
     /// </summary>
     public static ContainerRequest LinePrice { get; } = new(
-        Text: true, ProposedNumber: false, UnitName: false, Photo: false, Count: 1, Sentence: true);
+        FieldCount: 1);
 
     /// <summary>A cart line's quantity box.</summary>
     public static ContainerRequest LineQuantity { get; } = new(
-        Text: true, ProposedNumber: false, UnitName: false, Photo: false, Count: 1, Sentence: true);
+        FieldCount: 1);
 
     /// <summary>
     /// A line discount box weighs 1.
     /// </summary>
     public static ContainerRequest LineDiscount { get; } = new(
-        Text: true, ProposedNumber: false, UnitName: false, Photo: false, Count: 1, Sentence: true);
+        FieldCount: 1);
 
     /// <summary>The serial box.</summary>
     public static ContainerRequest Serial { get; } = new(
-        Text: true, ProposedNumber: false, UnitName: false, Photo: false, Count: 2, Sentence: true);
+        FieldCount: 2);
 
     /// <summary>Every request above.</summary>
     public static IReadOnlyList<ContainerRequest> All { get; } =

@@ -161,7 +161,7 @@ public static class SalesKeyMap
         Avalonia.Input.Key.Add or Avalonia.Input.Key.OemPlus => ShortcutKey.Plus,
         Avalonia.Input.Key.Subtract or Avalonia.Input.Key.OemMinus => ShortcutKey.Minus,
         Avalonia.Input.Key.Divide or Avalonia.Input.Key.OemQuestion => ShortcutKey.Slash,
-        Avalonia.Input.Key.D0 or Avalonia.Input.Key.NumPad0 => ShortcutKey.D0,
+        Avalonia.Input.Key.D0 or Avalonia.Input.Key.NumPad0 => ShortcutKey.Zero,
         _ => ShortcutKey.None,
     };
 
@@ -208,18 +208,17 @@ public static class SalesEntryRouter
     public static NavigationDestination Destination(SalesEntry entry, TalroVia.Application.Security.IPermissionSet permissions)
     {
         // The permissions argument is checked before the switch. A null permission set fails even
-        // for Home or Search, which never consult it, so a missing argument cannot go unnoticed
+        // for an open entry, which never consults it, so a missing argument cannot go unnoticed
         // until a Stock entry arrives.
         ArgumentNullException.ThrowIfNull(permissions);
-        // Home and Search always land on Sales without consulting permissions. Only Stock defers
-        // to the landing screen, and it passes hasOpenSession as true because a sales entry is
-        // only made with a session open. Any other entry value throws rather than falling back to
-        // a default destination.
+        // An open entry lands on Sales and one that needs the register opened first lands on cash
+        // management. Only an entry refused by permission defers to the landing screen. Any other
+        // entry value throws rather than falling back to a default destination.
         return entry switch
         {
-            SalesEntry.Home => NavigationDestination.Sales,
-            SalesEntry.Search => NavigationDestination.Sales,
-            SalesEntry.Stock => NavigationGenerator.LandingScreen(permissions, hasOpenSession: true),
+            SalesEntry.OpenSales => NavigationDestination.Sales,
+            SalesEntry.OpenRegisterFirst => NavigationDestination.CashManagement,
+            SalesEntry.ElsewhereByPermission => NavigationGenerator.LandingScreen(permissions),
             _ => throw new ArgumentOutOfRangeException(nameof(entry), entry, "Every entry decision must land somewhere; POS-004's fallback is total."),
         };
     }
@@ -242,12 +241,12 @@ public static class SalesMoreActions
     public static NavigationDestination? DestinationOf(SalesCommand command)
         => command switch
         {
-            SalesCommand.OpenAnalytics => NavigationDestination.ReportsDashboard,
-            SalesCommand.OpenSalesReports => NavigationDestination.ReportsSales,
+            SalesCommand.OpenDashboard => NavigationDestination.ReportsDashboard,
+            SalesCommand.OpenReports => NavigationDestination.ReportsSales,
             SalesCommand.OpenInventory => NavigationDestination.Inventory,
             SalesCommand.OpenCustomers => NavigationDestination.Customers,
             SalesCommand.OpenSuppliers => NavigationDestination.Suppliers,
-            SalesCommand.OpenMoney => NavigationDestination.Money,
+            SalesCommand.OpenAccounting => NavigationDestination.Money,
             SalesCommand.OpenSettings => NavigationDestination.Settings,
             _ => null,
         };
@@ -261,30 +260,22 @@ public static class SalesMoreActions
     /// </remarks>
     public static IReadOnlyList<MoreActionEntry> Order { get; } =
     [
-        new(SalesCommand.HelpAndShortcuts,   Symbol.Keyboard),
-        new(SalesCommand.ShowActiveTransaction, Symbol.Eye),
-        new(SalesCommand.EditActiveTransaction, Symbol.Edit),
-        new(SalesCommand.SaveDraft,          Symbol.Save),
-        new(SalesCommand.Resume,             Symbol.Save),
-        new(SalesCommand.VoidCurrentCart,    Symbol.Delete),
-        new(SalesCommand.VoidReturnTransaction, Symbol.ArrowUndo),
-        new(SalesCommand.Quote,              Symbol.TextQuote),
-        new(SalesCommand.WorkOrder,          Symbol.Wrench),
-        new(SalesCommand.ConvertWorkshop,    Symbol.ArrowSwap),
-        new(SalesCommand.AddPayment,         Symbol.Payment),
-        new(SalesCommand.OpenEndOfDay,       Symbol.Clock),
+        new(SalesCommand.ShortcutGuide,      Symbol.Keyboard),
+        new(SalesCommand.HoldSale,           Symbol.Save),
+        new(SalesCommand.ResumeHeldSale,       Symbol.Save),
+        new(SalesCommand.ClearSale,          Symbol.Delete),
+        new(SalesCommand.OpenPayment,        Symbol.Payment),
+        new(SalesCommand.CloseDay,           Symbol.Clock),
         new(SalesCommand.OpenCashDrawer,     Symbol.Wallet),
-        new(SalesCommand.OpenPriceCheck,     Symbol.Search),
+        new(SalesCommand.FindProduct,        Symbol.Search),
         new(SalesCommand.OpenCustomers,      Symbol.People),
         new(SalesCommand.OpenInventory,      Symbol.Box),
-        new(SalesCommand.OpenSalesReports,   Symbol.Document),
-        new(SalesCommand.OpenAnalytics,      Symbol.Poll),
+        new(SalesCommand.OpenReports,        Symbol.Document),
+        new(SalesCommand.OpenDashboard,      Symbol.Poll),
         new(SalesCommand.OpenSuppliers,      Symbol.VehicleTruck),
-        new(SalesCommand.OpenMoney,          Symbol.Money),
+        new(SalesCommand.OpenAccounting,        Symbol.Money),
         new(SalesCommand.OpenSettings,       Symbol.Settings),
         new(SalesCommand.ApplyDiscount,      Symbol.Tag),
         new(SalesCommand.ChangeQuantity,     Symbol.NumberSymbol),
-        new(SalesCommand.NextAsm,            Symbol.Move),
-        new(SalesCommand.SummarizeCart,      Symbol.Receipt),
     ];
 }

@@ -11,12 +11,12 @@ public static class SalesStep
     /// <summary>
     /// The tender step's container request.
     /// </summary>
-    public static ContainerRequest Tender { get; } = new(HasInput: false, HasActions: true, HasPrimaryCta: false, HasBackRoute: false, ComplexityScore: 2, RetainsContext: true);
+    public static ContainerRequest Tender { get; } = new(NeedsTheScreenBehindIt: true, FieldCount: 2);
 
     /// <summary>
     /// The completion step, which retains no back route.
     /// </summary>
-    public static ContainerRequest Completion { get; } = new(HasInput: false, HasActions: true, HasPrimaryCta: false, HasBackRoute: false, ComplexityScore: 0, RetainsContext: true);
+    public static ContainerRequest Completion { get; } = new(NeedsTheScreenBehindIt: true, FieldCount: 0);
 
     /// <summary>
     /// The tier POS-002 assigns <paramref name="step"/>.

@@ -16,14 +16,14 @@ public static class SalesToolbar
     /// <summary>The actions in priority order.</summary>
     public static IReadOnlyList<SalesCommand> Order { get; } =
     [
-        SalesCommand.OpenPaymentWorkflow,
+        SalesCommand.OpenPayment,
         SalesCommand.SelectCustomer,
         SalesCommand.ChangePrice,
         SalesCommand.ChangeQuantity,
         SalesCommand.HoldSale,
         SalesCommand.ResumeHeldSale,
         SalesCommand.ApplyInvoiceDiscount,
-        SalesCommand.VoidSelectedLine,
+        SalesCommand.DeleteSelectedLine,
         SalesCommand.MoreActions,
         SalesCommand.NewSale,
         SalesCommand.ClearSale

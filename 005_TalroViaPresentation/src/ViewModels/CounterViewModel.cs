@@ -12,6 +12,13 @@ namespace TalroVia.Presentation.ViewModels;
 /// </summary>
 public sealed class SalesCommandRequestedEventArgs : EventArgs
 {
+    /// <summary>Asks a listener to take on <paramref name="command"/>, with the payment method it names, if any.</summary>
+    public SalesCommandRequestedEventArgs(SalesCommand command, Guid paymentMethodUid = default)
+    {
+        Command = command;
+        PaymentMethodUid = paymentMethodUid;
+    }
+
     /// <summary>
     /// The command the listener is asked to take on; it is fixed at construction and cannot change
     /// while listeners answer.

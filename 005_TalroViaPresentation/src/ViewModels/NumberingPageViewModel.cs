@@ -62,7 +62,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
     };
 
     private static SettingSpec Spec(string id, ResourceKey label, ResourceKey hint, string tab) =>
-        new(id, label, hint, tab, RequiredPermission: Permissions.SettingsNumbering, RequiredFeature: Feature.Numbering);
+        new(id, label, hint, tab, Permission: Permissions.SettingsNumbering, Feature: Feature.Numbering);
 
     private static readonly (string Name, ResourceKey Key)[] WordKeys =
     {
@@ -198,20 +198,20 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
         startsWithRow = RegisterSetting(
             Specs[0],
             isDirty: () => editor is not null && saved is not null && editor.Prefix != saved.Prefix,
-            differsFromShippedNow: () => DiffersFromShippedBy(shipped => editor!.Prefix != shipped.Prefix),
-            restore: () => ApplyShipped(shipped => editor!.Prefix = shipped.Prefix));
+            differsFromShipped: () => DiffersFromShippedBy(shipped => editor!.Prefix != shipped.Prefix),
+            reset: () => ApplyShipped(shipped => editor!.Prefix = shipped.Prefix));
 
         endsWithRow = RegisterSetting(
             Specs[1],
             isDirty: () => editor is not null && saved is not null && editor.Suffix != saved.Suffix,
-            differsFromShippedNow: () => DiffersFromShippedBy(shipped => editor!.Suffix != shipped.Suffix),
-            restore: () => ApplyShipped(shipped => editor!.Suffix = shipped.Suffix));
+            differsFromShipped: () => DiffersFromShippedBy(shipped => editor!.Suffix != shipped.Suffix),
+            reset: () => ApplyShipped(shipped => editor!.Suffix = shipped.Suffix));
 
         digitsRow = RegisterSetting(
             Specs[2],
             isDirty: () => editor is not null && saved is not null && editor.PaddedWidth != saved.PaddedWidth,
-            differsFromShippedNow: () => DiffersFromShippedBy(shipped => editor!.PaddedWidth != shipped.PaddedWidth),
-            restore: () => ApplyShipped(shipped => editor!.PaddedWidth = shipped.PaddedWidth));
+            differsFromShipped: () => DiffersFromShippedBy(shipped => editor!.PaddedWidth != shipped.PaddedWidth),
+            reset: () => ApplyShipped(shipped => editor!.PaddedWidth = shipped.PaddedWidth));
 
         //// Next number is dirty-only and carries no shipped value.
         nextRow = RegisterSetting(
@@ -221,8 +221,8 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
         againRow = RegisterSetting(
             Specs[4],
             isDirty: () => editor is not null && saved is not null && editor.ResetPeriod != saved.ResetPeriod,
-            differsFromShippedNow: () => DiffersFromShippedBy(shipped => editor!.ResetPeriod != shipped.ResetPeriod),
-            restore: () => ApplyShipped(shipped => editor!.ResetPeriod = shipped.ResetPeriod));
+            differsFromShipped: () => DiffersFromShippedBy(shipped => editor!.ResetPeriod != shipped.ResetPeriod),
+            reset: () => ApplyShipped(shipped => editor!.ResetPeriod = shipped.ResetPeriod));
 
         restoreRow = RegisterSetting(Specs[5]);
         missingRow = RegisterSetting(Specs[6]);
@@ -1034,7 +1034,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
                 panelRefusal = Localiser.Text(SetupNumberingStringKeys.RestoreNone);
                 NotifyPanel();
                 return;
-            case RestoreShippedVerdict.StoreFault:
+            case RestoreShippedVerdict.Invalid when outcome.Result.Fault != NumberingSeriesFault.None:
                 panelRefusal = Localiser.Text(NumberingStringKeys.Fault(outcome.Result.Fault));
                 NotifyPanel();
                 return;
@@ -1064,14 +1064,14 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
     {
         if (editor is null || saved is null)
         {
-            return SettingsSaveResult.AllApplied();
+            return SettingsSaveResult.AllApplied(0);
         }
 
         var who = actor();
         if (who is null)
         {
             // No signed-in actor counts as one permission-only refusal.
-            return new SettingsSaveResult(0, 1, OnlyPermissionFailures: true);
+            return new SettingsSaveResult(0, 1, NotPermitted: true);
         }
 
         var uid = saved.Uid;
@@ -1098,20 +1098,20 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
         {
             switch (await numbers.SaveAsync(accepting, cancellationToken).ConfigureAwait(true))
             {
-                case NumberingChangeVerdict.SupersededAfterSave:
+                case NumberingChangeVerdict.ConfirmationRequired:
                     NotifyPanel();
-                    // Superseded means the series changed underneath the save; nothing is counted
-                    // as applied and the panel is only renotified, not reattached.
-                    return new SettingsSaveResult(0, 1, OnlyPermissionFailures: false, LicenceLocked: false);
+                    // The save waits for its warnings to be accepted; nothing is counted as applied
+                    // and the panel is only renotified, not reattached.
+                    return new SettingsSaveResult(0, 1, NotPermitted: false, LicenceLocked: false);
 
-                case NumberingChangeVerdict.NoMatches:
+                case NumberingChangeVerdict.Applied:
                 case NumberingChangeVerdict.NoChange:
                     applied++;
                     break;
 
                 // A licence lock, a refusal without a status and one with a status are reported
                 // apart; only the bare refusal stays a permission-only failure.
-                case NumberingChangeVerdict.NotPermitted:
+                case null:
                     if (numbers.SaveRefusedByLicenceLock)
                     {
                         panelRefusal = numbers.Status;
@@ -1145,7 +1145,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
             if (refused > 0)
             {
                 NotifyPanel();
-                return new SettingsSaveResult(applied, refused, OnlyPermissionFailures: onlyPermission && applied == 0, LicenceLocked: licenceLocked);
+                return new SettingsSaveResult(applied, refused, NotPermitted: onlyPermission && applied == 0, LicenceLocked: licenceLocked);
             }
         }
 
@@ -1193,7 +1193,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
                         case NextNumberVerdict.NoChange:
                             applied++;
                             break;
-                        case NextNumberVerdict.StoreFault:
+                        case NextNumberVerdict.Invalid when result.Fault != NumberingSeriesFault.None:
                             panelRefusal = Localiser.Text(NumberingStringKeys.Fault(result.Fault));
                             refused++;
                             onlyPermission = false;
@@ -1232,7 +1232,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
         }
 
         NotifyPanel();
-        return new SettingsSaveResult(applied, refused, OnlyPermissionFailures: onlyPermission && applied == 0, LicenceLocked: licenceLocked);
+        return new SettingsSaveResult(applied, refused, NotPermitted: onlyPermission && applied == 0, LicenceLocked: licenceLocked);
     }
 
     private string NextRefusal(NextNumberOutcome result, long typed)

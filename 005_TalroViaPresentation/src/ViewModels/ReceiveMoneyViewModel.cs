@@ -197,6 +197,25 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
     /// <summary>The status line said after the last payment was taken.</summary>
     public string LastReceivedSentence { get; private set; } = string.Empty;
 
+    /// <summary>Whether there is a recorded payment whose receipt may be printed.</summary>
+    public bool CanPrintReceipt => lastPayment is not null;
+
+    /// <summary>Spools the receipt of the last recorded payment for the chosen printer; does nothing before one.</summary>
+    public void PrintReceipt()
+    {
+        if (lastPayment is not { } payment) return;
+        var document = CashAndKhataDocuments.PaymentReceipt(payment.EntryUid, string.Empty, payment, lastPaidBy,
+            new DocumentCaptions(shopName(),
+                Localiser.Text(CreditPageStringKeys.ReceiptHeading),
+                new Dictionary<string, string>(StringComparer.Ordinal)
+                {
+                    [CashAndKhataDocuments.Amount] = Localiser.Text(CreditPageStringKeys.ReceiptAmount),
+                    [CashAndKhataDocuments.Balance] = Localiser.Text(CreditPageStringKeys.ReceiptBalance)
+                },
+                Formatter.AmountPlain));
+        spooler.Enqueue(document, false);
+    }
+
     public string RequiredText => Localiser.Text(CommonStringKeys.Required);
 
     /// <summary>

@@ -43,7 +43,7 @@ public static class ReportDrills
         // returns null.
         switch (drill.Target)
         {
-            case ReportTarget.SalesBreakdown
+            case ReportTarget.SalesSummary
                 when SalesDrill.TryRead(drill.Identifier, out var title, out var dimension, out var value):
                 {
                     // A day opens on that day alone.
@@ -70,12 +70,12 @@ public static class ReportDrills
                     // read as a brand.
                     var prefill = dimension switch
                     {
-                        SalesDrill.Dimension.Cardholder => new ReportsFilterPrefill(
-                            from, to, null, null, entity, null, null),
-                        SalesDrill.Dimension.Employee => new ReportsFilterPrefill(
-                            from, to, null, null, null, entity, null),
-                        SalesDrill.Dimension.PaymentType => new ReportsFilterPrefill(
-                            from, to, null, null, null, null, entity),
+                        SalesDrill.Dimension.Product => new ReportsFilterPrefill(
+                            from, to, ProductUid: entity),
+                        SalesDrill.Dimension.Category => new ReportsFilterPrefill(
+                            from, to, CategoryUid: entity),
+                        SalesDrill.Dimension.Cashier => new ReportsFilterPrefill(
+                            from, to, EmployeeUid: entity),
                         _ => new ReportsFilterPrefill(from, to, null, null, null, null, null) { BrandUid = entity }
                     };
 
@@ -84,23 +84,23 @@ public static class ReportDrills
 
             // A category identifier is tried first; only when it fails does the same target try it
             // as a shelf.
-            case ReportTarget.Category
+            case ReportTarget.Stock
                 when StockDrill.TryParseCategory(drill.Identifier, out var category):
                 return ReportsIntent.Report(NavigationDestination.ReportsStock, StockSummaryReport,
                     new ReportsFilterPrefill(null, null, null, null, null, category, null));
 
             // Only the shelf is kept from this parse; the second result is dropped.
-            case ReportTarget.Category
+            case ReportTarget.Stock
                 when StockDrill.TryParseShelf(drill.Identifier, out var shelf, out _):
                 return ReportsIntent.Report(NavigationDestination.ReportsStock, StockMovementReport,
                     new ReportsFilterPrefill(null, null, null, null, shelf, null, null));
 
             // The Guid is written in D form and invariant culture, so the subject text never
             // depends on the user's culture.
-            case ReportTarget.Supplier
+            case ReportTarget.SupplierStatement
                 when Guid.TryParse(drill.Identifier, out var supplier):
                 // The statement opens with the supplier's id as its subject.
-                return ReportsIntent.Report(NavigationDestination.ReportsPurchases, SupplierStatementReport,
+                return ReportsIntent.Report(NavigationDestination.ReportsSuppliers, SupplierStatementReport,
                     new ReportsFilterPrefill(from, to, null, supplier, null, null, null)
                         { Subject = supplier.ToString("D", CultureInfo.InvariantCulture) });
         }

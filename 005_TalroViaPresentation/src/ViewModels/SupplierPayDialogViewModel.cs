@@ -804,7 +804,7 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
 
             // A payment the money would not cover is put to the user, and sent again on their answer.
             while (verdict is { Verdict: GuardVerdict.Executed, Result: { } shortfall }
-                && shortfall.Verdict is SupplierPaymentVerdict.ExceedsDrawer or SupplierPaymentVerdict.WouldGoBelowZero
+                && shortfall.Verdict is SupplierPaymentVerdict.ExceedsDrawer or SupplierPaymentVerdict.OverAllocated
                 && services.FundsGuidance is { } guidance)
             {
                 // The available sum goes to the prompt only when the user may read account
@@ -818,7 +818,7 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
 
                 // With no answer the loop ends. The shortfall result below then becomes the
                 // refusal.
-                if (answer is FundsAnswer.None)
+                if (answer is FundsAnswer.Back)
                 {
                     break;
                 }
@@ -858,10 +858,11 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
                 return false;
             }
 
-            if (verdict.Result is not { } result || !result.Applied)
+            var result = verdict.Result;
+            if (!result.Applied)
             {
                 // Names the chosen account in the reason, or the method when there is no account.
-                refusal = ReasonFor(result!, account?.Name ?? method.Method.Name);
+                refusal = ReasonFor(result, account?.Name ?? method.Method.Name);
 
                 return false;
             }
@@ -1447,13 +1448,18 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
                 ["limit"] = services.Formatter.Amount(Money.FromScaledUnits(limit.ScaledUnits, services.Currency)),
             });
 
+    /// <summary>
+    /// The typed cash amount in the shop's money; <c>false</c> while it is blank, unreadable or below zero.
+    /// </summary>
+    bool TryReadCash(out Money cash) =>
+        services.Formatter.TryParseAmount(amountText.Trim(), out cash) && cash.ScaledUnits >= 0;
+
     string ReasonFor(SupplierPaymentOutcome result, string accountName) => result.Verdict switch
     {
         SupplierPaymentVerdict.AmountRequired => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseAmount),
         SupplierPaymentVerdict.CreditChanged => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseCreditChanged),
         SupplierPaymentVerdict.UnknownSupplier => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseUnknownSupplier),
-        SupplierPaymentVerdict.SupplierMismatch
-            or SupplierPaymentVerdict.AllocationNotOpen => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNotOpen),
+        SupplierPaymentVerdict.AllocationNotOpen => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNotOpen),
         SupplierPaymentVerdict.NoNumberingSeries => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNoSeries),
         SupplierPaymentVerdict.InsufficientFunds => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseDrawer),
         SupplierPaymentVerdict.ExceedsDrawer => services.Localiser.Text(
@@ -1462,7 +1468,7 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
             {
                 ["available"] = services.Formatter.Amount(result.Available),
             }),
-        SupplierPaymentVerdict.WouldGoBelowZero => CanSeeAccountBalance
+        SupplierPaymentVerdict.OverAllocated => CanSeeAccountBalance
             ? services.Localiser.Text(SupplierPaymentsStringKeys.RefuseInsufficient,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {

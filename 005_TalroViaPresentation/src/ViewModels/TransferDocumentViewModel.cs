@@ -216,6 +216,9 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     /// <summary> True when any line is per batch or per expiry, so a Batch column is worth its place. </summary>
     public bool ShowsBatchColumn => Lines.Any(line => line.TracksBatch);
 
+    /// <summary> True once the transfer has been sent, so the table shows what was sent and what arrived. </summary>
+    public bool ShowsSent => stored?.DispatchedAt is not null;
+
     /// <summary> True while the table shows the quantity being entered rather than what was sent. </summary>
     public bool ShowsQuantity => !ShowsSent;
 
@@ -261,10 +264,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     ///   section title or create row.</summary>
     public ProductPickerWords ProductWords => productWords ??= new ProductPickerWords(
         page.Localiser, page.Formatter,
-        sectionTitle: null,
-        noMatch: _ => ProductNoMatch,
-        createLabel: null,
-        discontinuedHidden: false);
+        noMatch: _ => ProductNoMatch);
 
     /// <summary> The quantity being typed, as written. Validated again when the line is added. </summary>
     public string EntryQuantity
@@ -327,42 +327,65 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
 
     #region Document text
 
-    /// <summary>Back.</summary> public string BackText { get; private set; } = string.Empty;
-    /// <summary>Title.</summary> public string Title { get; private set; } = string.Empty;
-    /// <summary>Badge.</summary> public string Badge { get; private set; } = string.Empty;
-    /// <summary>Aside.</summary> public string Aside { get; private set; } = string.Empty;
-    /// <summary>DetailsHeading.</summary> public string DetailsHeading { get; private set; } = string.Empty;
+    /// <summary>Back.</summary>
+    public string BackText { get; private set; } = string.Empty;
+    /// <summary>Title.</summary>
+    public string Title { get; private set; } = string.Empty;
+    /// <summary>Badge.</summary>
+    public string Badge { get; private set; } = string.Empty;
+    /// <summary>Aside.</summary>
+    public string Aside { get; private set; } = string.Empty;
+    /// <summary>DetailsHeading.</summary>
+    public string DetailsHeading { get; private set; } = string.Empty;
 
-    /// <summary>TransferDocumentFromLabel.</summary> public string FromLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentToLabel.</summary> public string ToLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentFromHint.</summary> public string FromHint { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentToHint.</summary> public string ToHint { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentReferenceLabel.</summary> public string ReferenceLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentNoteLabel.</summary> public string NoteLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentFromLabel.</summary>
+    public string FromLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentToLabel.</summary>
+    public string ToLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentFromHint.</summary>
+    public string FromHint { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentToHint.</summary>
+    public string ToHint { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentReferenceLabel.</summary>
+    public string ReferenceLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentNoteLabel.</summary>
+    public string NoteLabel { get; private set; } = string.Empty;
 
     /// <summary>TransferDocumentPlaces.</summary>
     public ObservableCollection<TransferPlaceViewModel> Places { get; } = new();
 
-    /// <summary>TransferDocumentReference.</summary> public string Reference { get; set; } = string.Empty;
-    /// <summary>TransferDocumentNote.</summary> public string Note { get; set; } = string.Empty;
+    /// <summary>TransferDocumentReference.</summary>
+    public string Reference { get; set; } = string.Empty;
+    /// <summary>TransferDocumentNote.</summary>
+    public string Note { get; set; } = string.Empty;
 
     /// <summary>TransferDocumentFacts.</summary>
     public ObservableCollection<TransferFactViewModel> Facts { get; } = new();
 
-    /// <summary>LinesHeading.</summary> public string LinesHeading { get; private set; } = string.Empty;
+    /// <summary>LinesHeading.</summary>
+    public string LinesHeading { get; private set; } = string.Empty;
 
     /// <summary>TableLines.</summary>
     public ObservableCollection<TransferDocumentLineViewModel> Lines { get; } = new();
 
-    /// <summary>ColumnProduct.</summary> public string ColumnProduct { get; private set; } = string.Empty;
-    /// <summary>ColumnBatch.</summary> public string ColumnBatch { get; private set; } = string.Empty;
-    /// <summary>ColumnQuantity.</summary> public string ColumnQuantity { get; private set; } = string.Empty;
-    /// <summary>ColumnLeft.</summary> public string ColumnLeft { get; private set; } = string.Empty;
-    /// <summary>ColumnSent.</summary> public string ColumnSent { get; private set; } = string.Empty;
-    /// <summary>ColumnArrived.</summary> public string ColumnArrived { get; private set; } = string.Empty;
-    /// <summary>ColumnMissing.</summary> public string ColumnMissing { get; private set; } = string.Empty;
-    /// <summary>ColumnValue.</summary> public string ColumnValue { get; private set; } = string.Empty;
-    /// <summary>LinesEmpty.</summary> public string LinesEmpty { get; private set; } = string.Empty;
+    /// <summary>ColumnProduct.</summary>
+    public string ColumnProduct { get; private set; } = string.Empty;
+    /// <summary>ColumnBatch.</summary>
+    public string ColumnBatch { get; private set; } = string.Empty;
+    /// <summary>ColumnQuantity.</summary>
+    public string ColumnQuantity { get; private set; } = string.Empty;
+    /// <summary>ColumnLeft.</summary>
+    public string ColumnLeft { get; private set; } = string.Empty;
+    /// <summary>ColumnSent.</summary>
+    public string ColumnSent { get; private set; } = string.Empty;
+    /// <summary>ColumnArrived.</summary>
+    public string ColumnArrived { get; private set; } = string.Empty;
+    /// <summary>ColumnMissing.</summary>
+    public string ColumnMissing { get; private set; } = string.Empty;
+    /// <summary>ColumnValue.</summary>
+    public string ColumnValue { get; private set; } = string.Empty;
+    /// <summary>LinesEmpty.</summary>
+    public string LinesEmpty { get; private set; } = string.Empty;
 
     /// <summary>The products a line may be added from.</summary>
     public ObservableCollection<PickerOption> ProductOptions { get; } = new();
@@ -374,38 +397,65 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     /// tracking at the source is chosen).</summary>
     public ObservableCollection<AdjustmentUnitOption> EntryUnits { get; } = new();
 
-    /// <summary>TransferDocumentProductPlaceholder.</summary> public string ProductPlaceholder { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentProductLabel.</summary> public string ProductLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentProductNoMatch.</summary> public string ProductNoMatch { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentQuantityLabel.</summary> public string QuantityLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentAddLine.</summary> public string AddLineLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentRemoveLine.</summary> public string RemoveLineLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentBatchFixedHint.</summary> public string BatchFixedHint { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentSummaryLines.</summary> public string SummaryLinesLabel { get; private set; } = string.Empty;
-    /// <summary>The lines' count on the page, as it is now.</summary> public string SummaryLines { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentSummaryValue.</summary> public string SummaryValueLabel { get; private set; } = string.Empty;
-    /// <summary>What the transfer moves at cost.</summary> public string SummaryValue { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentMovesAtCost.</summary> public string MovesAtCost { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentProductPlaceholder.</summary>
+    public string ProductPlaceholder { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentProductLabel.</summary>
+    public string ProductLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentProductNoMatch.</summary>
+    public string ProductNoMatch { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentQuantityLabel.</summary>
+    public string QuantityLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentAddLine.</summary>
+    public string AddLineLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentRemoveLine.</summary>
+    public string RemoveLineLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentBatchFixedHint.</summary>
+    public string BatchFixedHint { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentSummaryLines.</summary>
+    public string SummaryLinesLabel { get; private set; } = string.Empty;
+    /// <summary>The lines' count on the page, as it is now.</summary>
+    public string SummaryLines { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentSummaryValue.</summary>
+    public string SummaryValueLabel { get; private set; } = string.Empty;
+    /// <summary>What the transfer moves at cost.</summary>
+    public string SummaryValue { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentMovesAtCost.</summary>
+    public string MovesAtCost { get; private set; } = string.Empty;
 
-    /// <summary>TransferDocumentBannerLead.</summary> public string BannerLead { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentBannerLead.</summary>
+    public string BannerLead { get; private set; } = string.Empty;
     /// <summary>The banner's sentence.</summary>
     public string BannerText { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentBannerAction.</summary> public string BannerAction { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentBannerAction.</summary>
+    public string BannerAction { get; private set; } = string.Empty;
 
-    /// <summary>TransferDocumentAsk.</summary> public string AskLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentSaveDraft.</summary> public string SaveDraftLabel { get; private set; } = string.Empty;
-    /// <summary>SendNow.</summary> public string SendNowLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentSaveChanges.</summary> public string SaveChangesLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentCancelTransfer.</summary> public string CancelTransferLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentDispatch.</summary> public string DispatchLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentBeginReceive.</summary> public string BeginReceiveLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentReceive.</summary> public string ReceiveLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentSaveNote.</summary> public string SaveNoteLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentCancel.</summary> public string CancelLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentKeyEscape.</summary> public string EscapeKey { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentKeyEnter.</summary> public string EnterKey { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentAsk.</summary>
+    public string AskLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentSaveDraft.</summary>
+    public string SaveDraftLabel { get; private set; } = string.Empty;
+    /// <summary>SendNow.</summary>
+    public string SendNowLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentSaveChanges.</summary>
+    public string SaveChangesLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelTransfer.</summary>
+    public string CancelTransferLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentDispatch.</summary>
+    public string DispatchLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentBeginReceive.</summary>
+    public string BeginReceiveLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentReceive.</summary>
+    public string ReceiveLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentSaveNote.</summary>
+    public string SaveNoteLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancel.</summary>
+    public string CancelLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentKeyEscape.</summary>
+    public string EscapeKey { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentKeyEnter.</summary>
+    public string EnterKey { get; private set; } = string.Empty;
 
-    /// <summary>Why the last command was refused, or empty.</summary> public string Refusal { get; private set; } = string.Empty;
+    /// <summary>Why the last command was refused, or empty.</summary>
+    public string Refusal { get; private set; } = string.Empty;
 
     #endregion
 
@@ -417,16 +467,24 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     /// <summary>The reasons a written-off shortfall may be given.</summary>
     public ObservableCollection<TransferReasonViewModel> Reasons { get; } = new();
 
-    /// <summary>TransferDocumentReasonNote.</summary> public string ReasonNote { get; set; } = string.Empty;
+    /// <summary>TransferDocumentReasonNote.</summary>
+    public string ReasonNote { get; set; } = string.Empty;
 
-    /// <summary>TransferDocumentShortfallHeading.</summary> public string ShortfallHeading { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentShortfallLeave.</summary> public string LeaveTitle { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentShortfallLeaveLine.</summary> public string LeaveLine { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentShortfallWriteOff.</summary> public string WriteOffTitle { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentShortfallWriteOffLine.</summary> public string WriteOffLine { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentShortfallHeading.</summary>
+    public string ShortfallHeading { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentShortfallLeave.</summary>
+    public string LeaveTitle { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentShortfallLeaveLine.</summary>
+    public string LeaveLine { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentShortfallWriteOff.</summary>
+    public string WriteOffTitle { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentShortfallWriteOffLine.</summary>
+    public string WriteOffLine { get; private set; } = string.Empty;
 
-    /// <summary>TransferDocumentReasonLabel.</summary> public string ReasonLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentReasonNoteLabel.</summary> public string ReasonNoteLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentReasonLabel.</summary>
+    public string ReasonLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentReasonNoteLabel.</summary>
+    public string ReasonNoteLabel { get; private set; } = string.Empty;
 
     #endregion
 
@@ -435,17 +493,26 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     /// <summary> The cancellation reason being typed. Empty is refused when the cancel goes on. </summary>
     public string CancelReason { get; set; } = string.Empty;
 
-    /// <summary>TransferDocumentCancelRefusal.</summary> public string CancelRefusal { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelRefusal.</summary>
+    public string CancelRefusal { get; private set; } = string.Empty;
 
-    /// <summary>TransferDocumentCancelReasonTitle.</summary> public string CancelReasonTitle { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentCancelReasonHint.</summary> public string CancelReasonHint { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentCancelNext.</summary> public string CancelNextLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentCancelBack.</summary> public string CancelBackLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelReasonTitle.</summary>
+    public string CancelReasonTitle { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelReasonHint.</summary>
+    public string CancelReasonHint { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelNext.</summary>
+    public string CancelNextLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelBack.</summary>
+    public string CancelBackLabel { get; private set; } = string.Empty;
 
-    /// <summary>TransferDocumentCancelConfirmTitle.</summary> public string CancelConfirmTitle { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentCancelConfirmText.</summary> public string CancelConfirmText { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentCancelKeep.</summary> public string CancelKeepLabel { get; private set; } = string.Empty;
-    /// <summary>TransferDocumentCancelConfirm.</summary> public string CancelConfirmLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelConfirmTitle.</summary>
+    public string CancelConfirmTitle { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelConfirmText.</summary>
+    public string CancelConfirmText { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelKeep.</summary>
+    public string CancelKeepLabel { get; private set; } = string.Empty;
+    /// <summary>TransferDocumentCancelConfirm.</summary>
+    public string CancelConfirmLabel { get; private set; } = string.Empty;
 
     /// <summary>TransferDocumentCancelChoices.</summary>
     public ObservableCollection<TransferChoiceViewModel> CancelChoices { get; } = new();
@@ -862,7 +929,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         // One reason is recorded on every receipt line, including lines that arrived in full. It
         // is applied after the loop because the reason is only checked once every line has been
         // read.
-        List<TransferReceiptLine> receipt = lines.Select(line => line with { Reason = recorded }).ToList();
+        List<TransferReceiptLine> receipt = lines.Select(line => line with { DiscrepancyReason = recorded }).ToList();
         // The choice is captured before the await so that the notice later names the disposition
         // that was actually sent.
         bool wroteOff = writeOff;
@@ -1203,7 +1270,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     public async Task ReloadAsync(Guid transferUid, CancellationToken cancellationToken = default)
     {
         UserActor actor = page.Actors.BeginActionAs();
-        foreach (TransferListScope scope in new[] { TransferListScope.Drafts, TransferListScope.OnRoad, TransferListScope.Recent })
+        foreach (TransferListScope scope in new[] { TransferListScope.Pending, TransferListScope.Open, TransferListScope.All })
         {
             GuardedOutcome<IReadOnlyList<StockTransfer>> listed = await page.Operations.List(actor,
                 new TalroVia.Application.Inventory.TransferListRequest(scope, ReadLimit), cancellationToken).ConfigureAwait(true);
@@ -1533,6 +1600,33 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         Notify(nameof(HasNoEntryUnits));
     }
 
+    /// <summary>
+    ///   Settles what the entry offers from the current source: stock-kept products, and the chosen product's
+    ///   units and packs read again there.
+    /// </summary>
+    private void ResolveProducts()
+    {
+        ProductScope = ProductPickScope.StockTracked;
+        Notify(nameof(ProductScope));
+        // A closed document takes no lines, so nothing is offered; an open one re-reads its chosen product.
+        if (!CanEditLines) ProductOptions.Clear();
+        else if (entryProduct is not null) SetEntry(entryProduct);
+    }
+
+    /// <summary>
+    ///   Reads whether the lines as they stand need approval on this route, and what they move at cost. Lines that
+    ///   do not read yet, or a route not yet whole, leave no preview.
+    /// </summary>
+    private void ReadPreview()
+    {
+        Guid source = SourceUid();
+        Guid destination = stored is { } transfer ? transfer.DestinationLocationUid : to?.Uid ?? Guid.Empty;
+        preview = source != Guid.Empty && destination != Guid.Empty && Lines.Count > 0
+            && TryRequests(out List<TransferLineRequest> requests, quiet: true)
+                ? page.Reads.Preview(source, destination, requests)
+                : default;
+    }
+
     private static ProductPick PickOf(Guid uid, string name) =>
         new(uid, name, string.Empty, [], string.Empty, string.Empty, null, null, null, false, default);
 
@@ -1567,7 +1661,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         }
         add(TransferStrings.From, page.PlaceName(transfer.SourceLocationUid));
         add(TransferStrings.To, page.PlaceName(transfer.DestinationLocationUid));
-        add(TransferStrings.FactStatus, page.StatusOf(transfer.Status).Text);
+        add(TransferStrings.FactStatus, page.StatusOf(transfer.Status).Label);
         // The reference and note are listed as facts only once they can no longer be typed, so
         // they are not shown twice.
         if (!CanEditText)
@@ -1630,6 +1724,9 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     private ShortfallDisposition Disposition =>
         writeOff ? ShortfallDisposition.WriteOffAsLoss : ShortfallDisposition.LeaveInTransit;
 
+    /// <summary> The place the stock leaves: the stored transfer's source, else the chosen one, else none. </summary>
+    private Guid SourceUid() => stored is { } transfer ? transfer.SourceLocationUid : from?.Uid ?? Guid.Empty;
+
     /// <summary> The name of the place the stock leaves. </summary>
     private string PlaceNameOfSource() =>
         stored is { } transfer ? page.PlaceName(transfer.SourceLocationUid) : from?.Name ?? string.Empty;
@@ -1652,6 +1749,9 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     }
 
     #endregion
+
+    /// <summary>True when the product's lines together would take more than the source holds.</summary>
+    private static bool ShortOfStock(TransferDocumentLineViewModel line) => line.IsOverStock && line.SourceOnHand is not null;
 
     /// <summary>True when the arrived quantity typed for the line is below what is outstanding.</summary>
     private static bool IsShortLine(TransferDocumentLineViewModel line)

@@ -64,7 +64,7 @@ public sealed partial class AddSerialsView : UserControl
         // every device group checks for pasted serials.
         if (IsEffectivelyVisible
             && model.Buying is not { Customer.IsOpen: true }
-            && model.PageKeys.Matches(SalesCommand.FinishAndPrint, e)
+            && model.PageKeys.Matches(SalesCommand.DeviceCheck, e)
             && !model.IsAnyDialogOpen)
         {
             // The shortcut is consumed even when no device group exists, so it never reaches other

@@ -14,6 +14,14 @@ public sealed partial class BrarivanSheet : Control
     /// <summary>The text box a cell is edited in, which can refuse characters a numeric cell cannot hold.</summary>
     private sealed partial class SheetEditorBox : TextBox
     {
+        private TextPresenter? presenter;
+
+        /// <summary>Whether the cell being edited refuses everything but digits and number punctuation.</summary>
+        public bool NumbersOnly { get; set; }
+
+        /// <summary>Whether the cell being edited also takes a formula's letters, spaces and braces.</summary>
+        public bool AllowsFormulas { get; set; }
+
         /// <summary>
         /// Falls back to a visual-tree search. If that finds nothing, the field stays null and the
         /// search runs again on the next access.

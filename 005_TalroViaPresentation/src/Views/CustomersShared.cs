@@ -33,7 +33,7 @@ public sealed class StatementDirectionConverter : IValueConverter
         {
             StatementDirection.YouOwe => BalanceDirection.YouOwe,
             StatementDirection.OwesYou => BalanceDirection.OwesYou,
-            StatementDirection.Clear => BalanceDirection.Clear,
+            StatementDirection.Settled => BalanceDirection.Clear,
 
             // A summary line's balance, which runs both sides.
             null => BalanceDirection.Clear,

@@ -2,6 +2,8 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 
 namespace TalroVia.Presentation.Views;
 
@@ -51,5 +53,44 @@ public static partial class FocusTrap
         // Marking the key handled stops the default Tab navigation from moving focus out of the
         // region.
         e.Handled = true;
+    }
+
+    private static void OnIsActiveChanged(Control region, AvaloniaPropertyChangedEventArgs change)
+    {
+        // Removing first keeps one handler however often the flag is set to true.
+        region.RemoveHandler(InputElement.KeyDownEvent, OnKeyDown);
+        if (change.GetNewValue<bool>())
+        {
+            // Tunnelling sees Tab before a child control can move focus on its own.
+            region.AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        }
+    }
+
+    /// <summary>Moves focus to the next (or previous) tab stop inside the region, wrapping at either end.</summary>
+    private static void MoveFocus(Control region, bool forward)
+    {
+        var stops = region.GetVisualDescendants()
+            .OfType<InputElement>()
+            .Where(element => element.Focusable && element.IsTabStop && element.IsEffectivelyVisible && element.IsEffectivelyEnabled)
+            .ToList();
+        if (stops.Count == 0)
+        {
+            return;
+        }
+
+        var focused = TopLevel.GetTopLevel(region)?.FocusManager?.GetFocusedElement();
+        var index = focused is null ? -1 : stops.FindIndex(stop => ReferenceEquals(stop, focused)
+            || (focused is Visual visual && stop.IsVisualAncestorOf(visual)));
+        int next;
+        if (index < 0)
+        {
+            next = forward ? 0 : stops.Count - 1;
+        }
+        else
+        {
+            next = (index + (forward ? 1 : -1) + stops.Count) % stops.Count;
+        }
+
+        stops[next].Focus(NavigationMethod.Tab, e: KeyModifiers.None);
     }
 }

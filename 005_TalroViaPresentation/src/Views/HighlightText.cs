@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Media;
 using TalroVia.Presentation.ViewModels;
 
@@ -45,6 +46,40 @@ public sealed partial class HighlightText : TextBlock
             // The lead label is not part of the segments, so a change to it alone still needs the
             // current segments rebuilt around it.
             Rebuild(Segments);
+        }
+    }
+
+    /// <summary>
+    /// Lays the text out again: the lead label (when set) and a space, then every segment as its own run, a marked
+    /// segment in bold and in the brand text colour. No segments leave only the lead label.
+    /// </summary>
+    private void Rebuild(IReadOnlyList<TextSegment>? segments)
+    {
+        var inlines = Inlines ??= new InlineCollection();
+        inlines.Clear();
+        if (!string.IsNullOrEmpty(LeadLabel))
+        {
+            inlines.Add(new Run(LeadLabel + " "));
+        }
+
+        if (segments is null)
+        {
+            return;
+        }
+
+        foreach (var segment in segments)
+        {
+            var run = new Run(segment.Text);
+            if (segment.IsMarked)
+            {
+                run.FontWeight = FontWeight.Bold;
+                if (Resolve("BrarivanBrandTextBrush") is { } brush)
+                {
+                    run.Foreground = brush;
+                }
+            }
+
+            inlines.Add(run);
         }
     }
 

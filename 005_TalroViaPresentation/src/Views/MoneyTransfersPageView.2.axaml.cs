@@ -145,7 +145,7 @@ public sealed partial class MoneyTransfersPageView : UserControl
 
         // The new-transfer shortcut acts only on the list, with moving allowed and no dialog open;
         // otherwise the key passes on.
-        if (model.PageKeys.Matches(SalesCommand.Report, e)
+        if (model.PageKeys.Matches(SalesCommand.PageNew, e)
             && model.IsList && model.CanMove && !model.IsAnyDialogOpen)
         {
             e.Handled = true;
@@ -160,7 +160,7 @@ public sealed partial class MoneyTransfersPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.Repeat, e))
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e))
         {
             e.Handled = true;
             Observe(model.New.SubmitAsync());

@@ -137,7 +137,7 @@ public sealed partial class PurchaseOrdersPageView : UserControl
 
         // The save key saves the open draft.
         if (model is { IsEditor: true, Editor: { } saving }
-            && model.PageKeys.Matches(SalesCommand.SaveAndPrint, e))
+            && model.PageKeys.Matches(SalesCommand.PageSave, e))
         {
             e.Handled = true;
             Observe(saving.SaveAsync());

@@ -34,7 +34,7 @@ public sealed partial class ReorderPageView : UserControl
             return;
         // Find is left unhandled while a dialog is open or there is no list, so the key can reach
         // other handlers.
-        if (model.PageKeys.Matches(SalesCommand.FindProduct, e) && !model.IsAnyDialogOpen && model.HasList)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) && !model.IsAnyDialogOpen && model.HasList)
         {
             e.Handled = true;
             Search.FocusInput();
@@ -42,7 +42,7 @@ public sealed partial class ReorderPageView : UserControl
         }
         // Confirm only acts while the levels panel is shown; otherwise the key passes through
         // unhandled.
-        if (!model.PageKeys.Matches(SalesCommand.Confirm, e) || !model.ShowsLevels)
+        if (!model.PageKeys.Matches(SalesCommand.PageSave, e) || !model.ShowsLevels)
             return;
         e.Handled = true;
         // The handler cannot await, so the save is started and handed to Observe instead.

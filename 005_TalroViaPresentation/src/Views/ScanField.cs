@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml.Templates;
+using TalroVia.Application.Input;
 using TalroVia.Core.Input;
 using TalroVia.Presentation.ViewModels;
 
@@ -30,7 +31,7 @@ namespace TalroVia.Presentation.Views
         /// null.
         /// </summary>
         public static readonly StyledProperty<IInputRule> RuleProperty =
-            AvaloniaProperty.Register<ScanField, IInputRule>(nameof(Rule), AllowAnything.Instance);
+            AvaloniaProperty.Register<ScanField, IInputRule>(nameof(Rule), InputRules.For(InputKind.FreeText));
 
         public static readonly StyledProperty<InputKind> KindProperty =
             AvaloniaProperty.Register<ScanField, InputKind>(nameof(Kind));

@@ -162,7 +162,7 @@ public sealed partial class SerialNumbersPageView : UserControl
         }
 
         // Enter while the unit is open drives its Check device.
-        if (model.IsUnit && model.PageKeys.Matches(SalesCommand.Confirm, e)
+        if (model.IsUnit && model.PageKeys.Matches(SalesCommand.DeviceCheck, e)
             && model.Unit.CanCheck && !model.Unit.IsDrawerOpen)
         {
             e.Handled = true;

@@ -74,7 +74,7 @@ public sealed partial class StaffRolesPageView : UserControl
             return;
         }
         // The edit key opens the permission search while editing a role.
-        if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageEditItem, e)
+        if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageFind, e)
             && model is { IsRole: true, IsAnyDialogOpen: false, Role.SelectedTab: 0 })
         {
             e.Handled = true;

@@ -144,7 +144,7 @@ public sealed partial class StoreCreditVouchersPageView : UserControl
         // saving.
         if (model.IsEditOpen
             && !model.LeaveQuestion.IsOpen
-            && model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.ConfirmAction, e))
+            && model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageSave, e))
         {
             e.Handled = true;
             Observe(model.SaveEditAsync());

@@ -99,10 +99,10 @@ public sealed partial class SupplierPaymentsPageView : UserControl
         if (model is null) return;
         // When the conditions fail the key is not marked handled and carries on to the focused
         // control.
-        if (model.PageKeys.Matches(SalesCommand.SelectCustomer, e)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e)
             && model.IsList && !model.IsAnyDialogOpen && model.ShowsList)
         { e.Handled = true; ListBar.FocusSearch(); return; }
-        if (model.PageKeys.Matches(SalesCommand.RecordPayment, e)
+        if (model.PageKeys.Matches(SalesCommand.PageNew, e)
             && model is { IsList: true, CanPay: true, IsAnyDialogOpen: false })
         { e.Handled = true; Observe(model.BeginPayAsync()); return; }
         // Enter (no modifier) records the open form, unless the focused control takes the key itself.

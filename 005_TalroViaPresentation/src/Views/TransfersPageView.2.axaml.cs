@@ -41,7 +41,7 @@ public sealed partial class TransfersPageView : UserControl
         {
             // With no document open, only new and search apply, and returning keeps document
             // shortcuts from firing.
-            if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.NewSale, e) && model.CanCreate)
+            if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PageNew, e) && model.CanCreate)
             {
                 e.Handled = true;
                 model.NewTransfer();
@@ -69,7 +69,7 @@ public sealed partial class TransfersPageView : UserControl
             e.Handled = true;
             Observe(Submit(document));
         }
-        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.AttachNote, e))
+        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.PagePrint, e))
         {
             e.Handled = true;
             TransferDocumentView.SaveNoteFile(this, document);

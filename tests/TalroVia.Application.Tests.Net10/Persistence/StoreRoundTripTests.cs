@@ -1,4 +1,9 @@
+using TalroVia.Application.Numbering;
+using TalroVia.Application.Procurement;
+using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
+using TalroVia.Core.Numbering;
+using TalroVia.Domain.Payments;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
 using TalroVia.Core.Identity;
@@ -9,6 +14,7 @@ using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Procurement;
 using TalroVia.Persistence.Inventory;
 using TalroVia.Persistence.Finance;
+using TalroVia.Persistence.Procurement;
 using TalroVia.Persistence.Startup;
 using TalroVia.Persistence.Stores;
 
@@ -102,5 +108,65 @@ public sealed class StoreRoundTripTests
         Assert.NotNull(read);
         Assert.Equal(("S-0001", "Karachi Grains", "0321 7654321", 30), (read.Code, read.Name, read.PrimaryPhone.Typed, read.PaymentTermsDays));
         Assert.True(suppliers.CodeIsTaken("S-0001", Guid.Empty));
+    });
+
+    [Fact]
+    public Task A_purchase_order_saved_as_a_draft_reads_back_numbered_with_its_lines() => InFreshStore("order", async launch =>
+    {
+        TestClock clock = new();
+        Uuid7Generator ids = new(clock, clock);
+        var writer = launch.Writer!;
+        Guid branch = launch.SystemBranchUid, store = Guid.NewGuid();
+        new SqliteLocationStore(writer, clock, () => TimeConfidence.Trusted, launch.DeviceOrdinal).Add(new Location { Uid = store, BranchUid = branch, Name = "Back store" });
+        SqliteUnitStore units = new(writer, clock, () => TimeConfidence.Trusted, launch.DeviceOrdinal);
+        units.Add(new UnitDefinition(Guid.NewGuid(), "EA", "Each", "", "ea", 0, false, "EA", 1, UnitClass.Countable));
+        Product oil = Product.Create(Guid.NewGuid(), "Cooking Oil 5L", Money.FromDecimal(2900m, Currency.Pkr), "EA")!;
+        new SqliteProductStore(writer, Currency.Pkr, clock, () => TimeConfidence.Trusted, launch.DeviceOrdinal).Add(oil);
+        SqliteStockedProductReader stocked = new(writer, units, Currency.Pkr);
+        SqliteSupplierStore suppliers = new(writer, ids, clock, () => TimeConfidence.Trusted, launch.DeviceOrdinal);
+        Supplier grains = new(Guid.NewGuid(), "S-0001", "Karachi Grains", null, "", "", [], null, null, "", null, null, 0, 0, null, SupplierStatus.Active);
+        suppliers.Add(grains);
+        SqliteNumberingSeriesStore series = new(writer, clock, () => TimeConfidence.Trusted, launch.DeviceOrdinal);
+        series.Add(new NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = NumberedDocumentType.PurchaseOrder, BranchUid = branch, BranchCode = "MAIN",
+            Prefix = DocumentSeriesSeeder.ShippedPurchaseOrderPrefix, PaddedWidth = DocumentSeriesSeeder.ShippedWidth, ResetPeriod = NumberingResetPeriod.Never,
+        });
+        PurchaseOrderService orders = new(writer, series, suppliers, stocked, ids, clock, () => TimeConfidence.Trusted,
+            BusinessDayCalendar.Create(BusinessTimeZone.Resolve("UTC"), TimeOnly.MinValue), Currency.Pkr, branch, launch.DeviceOrdinal);
+        Unit each = stocked.Find(oil.Uid)!.Value.BaseUnit;
+
+        PurchaseOrderOutcome saved = await orders.SaveDraftAsync(Guid.NewGuid(), new PurchaseOrderDraft(Guid.NewGuid(), null, grains.Uid, store,
+            new DateOnly(2026, 12, 1), null, "", [new PurchaseOrderLine(oil.Uid, Quantity.FromDecimal(6m, each), Money.FromDecimal(2500m, Currency.Pkr))]));
+
+        Assert.Equal(PurchaseOrderVerdict.Applied, saved.Verdict);
+        PurchaseOrderDetail read = new SqlitePurchaseOrderReads(writer, stocked, Currency.Pkr, branch).Find(saved.OrderUid)!;
+        Assert.Equal(("PO-000001", grains.Uid, store), (read.DocumentNumber, read.SupplierUid, read.LocationUid));
+        Assert.Equal(Money.FromDecimal(15000m, Currency.Pkr), saved.Total);
+    });
+
+    [Fact]
+    public Task A_cash_movement_appended_reads_back_for_its_session() => InFreshStore("cash", launch =>
+    {
+        TestClock clock = new();
+        SqliteCashMovementStore cash = new(launch.Writer!, Currency.Pkr, clock, () => TimeConfidence.Trusted, launch.DeviceOrdinal);
+        Guid session = Guid.NewGuid();
+        CashMovement payout = new(Guid.NewGuid(), launch.SystemBranchUid, Guid.NewGuid(), session, CashDirection.Out,
+            Money.FromDecimal(500m, Currency.Pkr), "Tea", "", Guid.NewGuid(), Guid.Empty, null, clock.Effective);
+        cash.Append(payout);
+
+        Assert.Equal((payout.Uid, payout.Amount), (cash.Find(payout.Uid).Uid, cash.Find(payout.Uid).Amount));
+        Assert.Equal(Money.FromDecimal(-500m, Currency.Pkr), cash.NetFor(session, Currency.Pkr));
+    });
+
+    [Fact]
+    public Task A_staff_role_added_reads_back_by_uid_and_name() => InFreshStore("role", launch =>
+    {
+        SqliteRoleStore roles = new(launch.Writer!, new TestClock(), () => TimeConfidence.Trusted, launch.DeviceOrdinal);
+        Role cashier = new() { Uid = Guid.NewGuid(), Name = "Senior Cashier", Description = "Runs the counter" };
+        roles.Add(cashier);
+
+        Assert.Equal(("Senior Cashier", "Runs the counter"), (roles.Find(cashier.Uid)?.Name, roles.Find(cashier.Uid)?.Description));
+        Assert.Equal(cashier.Uid, roles.FindByName(cashier.NormalisedName)?.Uid);
     });
 }

@@ -152,7 +152,7 @@ public sealed class BarcodeLabelsPrintRow : System.ComponentModel.INotifyPropert
     /// <summary>
     /// False when the design has no Design; only the weight-label format counts as weighed.
     /// </summary>
-    public bool IsWeighed => Request.Design.Design?.Format == LabelFormatDefinition.WeightLabel;
+    public bool IsWeighed => Request.Design.Design?.Format == LabelFormatDefinition.WeighedItem;
     public string WeightText
     {
         get => weightText;
@@ -447,5 +447,5 @@ public sealed record BarcodeLabelsPrinterFacts(
     /// <summary>
     /// A shared instance for when no printer is known, with HasPrinter false and empty Name.
     /// </summary>
-    public static BarcodeLabelsPrinterFacts None { get; } = new(false, string.Empty, PrinterLanguage.Raw, 203, PrintTargetKind.OsSpool, false);
+    public static BarcodeLabelsPrinterFacts None { get; } = new(false, string.Empty, PrinterLanguage.Tspl, 203, PrintTargetKind.EscPosWindowsQueue, false);
 }

@@ -55,10 +55,10 @@ public sealed class BarcodeLabelsPageViewModel
             localiser,
             "labels",
             [
-                SalesCommand.ShortcutGuide,
-                SalesCommand.DraftAction,
-                SalesCommand.ReprintLastReceipt,
-                SalesCommand.CloseTransaction,
+                SalesCommand.LabelsTestPrint,
+                SalesCommand.LabelsClearList,
+                SalesCommand.LabelsDuplicate,
+                SalesCommand.LabelsRename,
             ]);
         facts = BarcodeLabelsPrinterFacts.None;
         Resolve();
@@ -202,9 +202,9 @@ public sealed class BarcodeLabelsPageViewModel
     /// </summary>
     private string ConnectionName(PrintTargetKind target) => localiser.Text(target switch
     {
-        PrintTargetKind.UsbRaw => BarcodeLabelsPageStringKeys.ConnectionUsb,
-        PrintTargetKind.WindowsSpooler => BarcodeLabelsPageStringKeys.ConnectionWindows,
-        PrintTargetKind.BluetoothPort => BarcodeLabelsPageStringKeys.ConnectionBluetooth,
+        PrintTargetKind.EscPosUsb => BarcodeLabelsPageStringKeys.ConnectionUsb,
+        PrintTargetKind.EscPosWindowsQueue => BarcodeLabelsPageStringKeys.ConnectionWindows,
+        PrintTargetKind.EscPosBluetooth => BarcodeLabelsPageStringKeys.ConnectionBluetooth,
         _ => BarcodeLabelsPageStringKeys.ConnectionNetwork,
     });
 

@@ -39,7 +39,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     private BarcodeLabelsPrinterFacts printer = BarcodeLabelsPrinterFacts.None;
     private BarcodeLabelsOutput output = BarcodeLabelsOutput.Sheet;
     private BarcodeLabelsPaper paper = BarcodeLabelsPaper.Plain;
-    private LabelCutStyle cut = LabelCutStyle.PartialCut;
+    private LabelCutStyle cut = LabelCutStyle.Ruler;
     private BarcodeLabelsPackChoice selectedPack;
     private BarcodeLabelsDesignChoice selectedDesign;
     private BarcodeLabelsPrintRow selectedRow;
@@ -126,7 +126,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         localiser = services.Localiser;
         formatter = services.Formatter;
         PageKeys = new PageKeys(localiser, "labels",
-            [SalesCommand.PageFind, SalesCommand.LabelsClearList, SalesCommand.PagePrint, SalesCommand.PreviewLabels]);
+            [SalesCommand.PageFind, SalesCommand.LabelsClearList, SalesCommand.PagePrint, SalesCommand.LabelsTestPrint]);
         packs = LabelStocks.Packs
             .Select(pack => new BarcodeLabelsPackChoice(pack, string.Empty, string.Empty))
             .ToList();
@@ -247,7 +247,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
             // The view may clear its selection while rows remain; that is ignored so a row always
             // stays selected when there are any.
             if (value == null && Rows.Count > 0) return;
-            Select(value);
+            Select(value, 1);
         }
     }
 
@@ -352,7 +352,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
             // Choices set by code while settingSourceChoice is true must not add rows; only a user
             // pick adds them.
             if (settingSourceChoice || value == null) return;
-            AddFromChoice(value, category: true);
+            AddFromChoice(value, isCategory: true);
         }
     }
 
@@ -362,7 +362,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         set
         {
             if (settingSourceChoice || value == null) return;
-            AddFromChoice(value, category: false);
+            AddFromChoice(value, isCategory: false);
         }
     }
 
@@ -438,10 +438,10 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     public int CutIndex
     {
         // Any index other than 0 means partial cut.
-        get => cut == LabelCutStyle.FullCut ? 0 : 1;
+        get => cut == LabelCutStyle.Scissors ? 0 : 1;
         set
         {
-            var wanted = value == 0 ? LabelCutStyle.FullCut : LabelCutStyle.PartialCut;
+            var wanted = value == 0 ? LabelCutStyle.Scissors : LabelCutStyle.Ruler;
             if (wanted == cut) return;
             cut = wanted;
             Notify(nameof(CutIndex));

@@ -1,3 +1,4 @@
+using TalroVia.Application.Catalog;
 using TalroVia.Domain.Sales;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
@@ -30,7 +31,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
                 {
                     if (devices.Count > 0)
                     {
-                        AddLines(devices, pickSimilar: true, copiesOrigin: LabelCopiesOrigin.Default);
+                        AddLines(devices, select: true, origin: LabelCopiesOrigin.Default);
                     }
                     else
                     {
@@ -40,7 +41,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
                     return;
                 }
 
-                AddLines(ApplicationLines(intent.ProductUids), pickSimilar: true);
+                AddLines(ApplicationLines(intent.ProductUids), select: true);
                 return;
 
             case BarcodeLabelsIntentKind.PrintGoodsReceived:
@@ -68,7 +69,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
             case BarcodeLabelsIntentKind.PrintDevices:
                 if (devices is not null && devices.Count > 0)
                 {
-                    AddLines(devices, pickSimilar: true, copiesOrigin: LabelCopiesOrigin.Default);
+                    AddLines(devices, select: true, origin: LabelCopiesOrigin.Default);
                 }
                 else
                 {
@@ -104,7 +105,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         var before = Rows.Count;
         // Similar barcodes are only picked when the sheet was empty before, so adding to an
         // existing batch keeps what is on it.
-        AddLines(promotion.Lines, pickSimilar: before == 0, copiesOrigin: LabelCopiesOrigin.FromSource);
+        AddLines(promotion.Lines, select: before == 0, origin: LabelCopiesOrigin.FromSource);
         // Checking the row count catches a promotion whose lines added no new row, which is
         // reported as empty and leaves the banner as it was.
         if (promotion.Lines.Count == 0 || Rows.Count == before)
@@ -172,7 +173,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     public void AddMatch(LabelRunProductMatch match)
     {
         ArgumentNullException.ThrowIfNull(match);
-        var row = AddLines([new LabelRunSourceLine(match.ProductUid, 1, PackUid: match.PackUid)], pickSimilar: true);
+        var row = AddLines([new LabelRunSourceLine(match.ProductUid, 1, PackUid: match.PackUid)], select: true);
         Matches.Clear();
         SearchText = string.Empty;
         Notify(nameof(ShowsMatches));
@@ -229,8 +230,8 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         }
 
         var row = AddLines([new LabelRunSourceLine(match.ProductUid, copies, PackUid: match.PackUid)],
-            pickSimilar: true,
-            copiesOrigin: takesStockCopies ? LabelCopiesOrigin.FromStock : LabelCopiesOrigin.Default);
+            select: true,
+            origin: takesStockCopies ? LabelCopiesOrigin.FromStock : LabelCopiesOrigin.Default);
         Matches.Clear();
         SearchText = string.Empty;
         Notify(nameof(ShowsMatches));
@@ -241,6 +242,20 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
                 : localiser.Text(BarcodeLabelsPrintStringKeys.SearchAdded, Args(("name", row.Name))),
                 noStock);
         }
+    }
+
+    /// <summary>
+    /// Adds a product picked in the search box, at the pack its scanned barcode named; a
+    /// family pick is added as its variants.
+    /// </summary>
+    public Task AddPickAsync(ProductPick pick)
+    {
+        ArgumentNullException.ThrowIfNull(pick);
+        Guid pack = scannedPacks.TryGetValue(pick.Uid, out Guid scanned) ? scanned : Guid.Empty;
+        return AddMatchAsync(new LabelRunProductMatch(pick.Uid, pick.Name, pick.MatchTier == SearchMatchTier.Exact, pack)
+        {
+            VariantUids = pick.Variants is { Count: > 0 } variants ? [.. variants.Select(variant => variant.Uid)] : null!,
+        });
     }
 
     /// <summary>
@@ -278,8 +293,8 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
                 stock is null || noStock || listed.Contains(uid) ? 1 : held[uid]))
             .ToList();
 
-        AddLines(lines, pickSimilar: true,
-            copiesOrigin: stock is null || noStock ? LabelCopiesOrigin.Default : LabelCopiesOrigin.FromStock);
+        AddLines(lines, select: true,
+            origin: stock is null || noStock ? LabelCopiesOrigin.Default : LabelCopiesOrigin.FromStock);
         if (noStock && stock is not null)
         {
             Say(localiser.Text(BarcodeLabelsPrintStringKeys.StockZero,
@@ -457,7 +472,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     {
         var label = document?.Number ?? string.Empty;
         var before = Rows.Count;
-        AddLines(lines, pickSimilar: before == 0, copiesOrigin: LabelCopiesOrigin.FromSource);
+        AddLines(lines, select: before == 0, origin: LabelCopiesOrigin.FromSource);
         // A document whose lines were all merged into rows already present still counts as added,
         // so only lines with no matching row on the sheet report it as empty.
         if (lines.Count == 0 || (Rows.Count == before && !lines.Any(line => Rows.Any(row => row.ProductUid == line.ProductUid))))
@@ -487,7 +502,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
             ? services.LinesOfCategory(choice.Uid, 1)
             : services.LinesOfSupplier(choice.Uid, 1);
         var before = Rows.Count;
-        AddLines(lines, pickSimilar: before == 0);
+        AddLines(lines, select: before == 0);
         Say(lines.Count is 0
             ? localiser.Text(BarcodeLabelsPrintStringKeys.SourceEmpty, Args(("source", choice.Name)))
             : localiser.Plural(BarcodeLabelsPrintStringKeys.SourceAdded, lines.Count,

@@ -196,7 +196,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         // Clear runs before the settings reset, so its refresh sees an empty list.
         Clear();
         paper = BarcodeLabelsPaper.Plain;
-        cut = LabelCutStyle.EndOfJob;
+        cut = LabelCutStyle.Ruler;
         nudgeAcross = NudgeText(0m);
         nudgeDown = NudgeText(0m);
         setAllText = "1";

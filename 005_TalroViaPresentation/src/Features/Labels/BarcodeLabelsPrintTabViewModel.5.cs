@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Printing;
+using TalroVia.Application.Security;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
@@ -75,7 +76,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     /// <summary>
     /// Converts to millimetres with one decimal, for example 12500 µm gives 12.5.
     /// </summary>
-    string Millimetres(int micrometres) => formatter.Number(micrometres / 1000m, decimals: 1);
+    string Millimetres(int micrometres) => formatter.Number(micrometres / 1000m, 1);
 
     string NudgeText(decimal millimetres) => formatter.QuantityPlain(Quantity.FromDecimal(millimetres, Millimetre));
 
@@ -153,9 +154,9 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
 
     public IListSelection DeviceSelection => deviceSelection ??= new ListSelection(
         () => deviceRows.Count(row => row.IsTicked),
-        changed: null,
+        canSelect: null,
         selectAll: SelectAllDevices,
-        deselectAll: DeselectAllDevices);
+        deselect: DeselectAllDevices);
 
     public string DeviceAddTickedLabel => T(BarcodeLabelsPrintStringKeys.DevicesAddTicked);
 
@@ -349,7 +350,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
             return;
         }
 
-        AddLines(lines, countFromHere: true, LabelCopiesOrigin.Default);
+        AddLines(lines, select: true, LabelCopiesOrigin.Default);
         Say(localiser.Text(BarcodeLabelsPrintStringKeys.DevicesAdded, Args(
             ("count", formatter.Count(lines.Count)),
             ("name", name))));
@@ -369,7 +370,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
 
     public LabelRunPageSummary? PageSummary => pageSummary;
 
-    public int PageFillFrom => pageSummary?.Fill(pageIndex).From ?? 1;
+    public int PageFillFrom => pageSummary?.Fill(pageIndex).Start ?? 1;
 
     public int PageFillCount => pageSummary?.Fill(pageIndex).Count ?? 0;
 
@@ -469,6 +470,107 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         _ => LabelRunOutput.PreCut(startLabel, NudgeMicrometres(nudgeAcross), NudgeMicrometres(nudgeDown)),
     };
 
+    /// <summary>A row's label as the run prints it: its own copies and its SKU-as-barcode choice.</summary>
+    static DesignedLabelRequest MapRequest(BarcodeLabelsPrintRow row) =>
+        row.Request with { Copies = row.Copies, SkuAsBarcode = row.SkuAsBarcode };
+
+    /// <summary>A typed nudge in millimetres as micrometres; text that is not a number nudges nothing.</summary>
+    int NudgeMicrometres(string millimetres) =>
+        NumericInput.TryParse(millimetres, formatter.Profile, out decimal read) ? (int)Math.Round(read * 1000m) : 0;
+
+    /// <summary>The weight typed on a row (none without a row), packed today, with the best-before days entered.</summary>
+    LabelWeighedInput WeighedInputOf(BarcodeLabelsPrintRow? row)
+    {
+        decimal weight = row is not null && NumericInput.TryParse(row.WeightText, formatter.Profile, out decimal kg) ? kg : 0m;
+        int days = NumericInput.TryParse(bestBeforeDaysText, formatter.Profile, out decimal read) ? (int)read : 0;
+        return new LabelWeighedInput(weight, Today(), days);
+    }
+
+    /// <summary>
+    /// Composes the run, or one copy of the selected label for a test, and sends it: a roll to
+    /// the label printer, a sheet saved as a file. A pre-cut sheet then starts at the next free label.
+    /// </summary>
+    async Task SendRunAsync(bool test)
+    {
+        // Only one run at a time, and only what the page currently offers to print.
+        if (IsAnyDialogOpen || !(test ? CanTest : CanPrint))
+        {
+            return;
+        }
+
+        UserActor? actor = services.Actor();
+        if (actor is null)
+        {
+            return;
+        }
+
+        // Everything the run reads is captured before awaiting, so edits during the send do not
+        // change what is printed.
+        LabelRunOutput target = CurrentOutput();
+        List<DesignedLabelRequest> requests = test
+            ? [MapRequest(selectedRow!) with { Copies = 1 }]
+            : Rows.Select(MapRequest).ToList();
+        DesignedLabelComposer compose = composer;
+        string packCode = selectedPack.Stock.Code;
+        Guid runUid = services.NewRunUid();
+
+        sendCts?.Dispose();
+        CancellationTokenSource source = new CancellationTokenSource();
+        sendCts = source;
+        sendingSheet = IsSheet;
+        sheetTestSheet = false;
+        lastWasTest = test;
+        dialogLead = T(IsSheet ? BarcodeLabelsSheetStringKeys.Saving : BarcodeLabelsPrintStringKeys.Sending);
+        dialogText = string.Empty;
+        dialogNext = string.Empty;
+        SetDialog(BarcodeLabelsDialog.Sending);
+
+        try
+        {
+            LabelRunComposition run = await OnPoolGated(() => compose.Compose(runUid, requests, target), source.Token);
+            source.Token.ThrowIfCancellationRequested();
+
+            LabelRunSent? sent = await services.Sender.SendAsync(actor, run, source.Token);
+            if (sent is null || sent.Verdict != LabelRunVerdict.Queued)
+            {
+                ShowNotSent(T(BarcodeLabelsPrintStringKeys.NotSentText));
+                return;
+            }
+
+            // The sender has stored the next free label of a pre-cut sheet; the page shows it too.
+            if (sent.NextStartLabel is int next && IsPreCut)
+            {
+                startLabel = next;
+                RememberStartLabelHere(packCode, next);
+                Notify(nameof(StartLabel));
+                dialogNext = T(BarcodeLabelsPrintStringKeys.NextSheet);
+            }
+
+            if (IsSheet && sent.FileName.Length > 0)
+            {
+                await ShowSheetSavedAsync(sent, false, source.Token);
+                return;
+            }
+
+            dialogLead = T(BarcodeLabelsPrintStringKeys.Sent);
+            dialogText = T(BarcodeLabelsPrintStringKeys.SentText);
+            SetDialog(BarcodeLabelsDialog.Sent);
+        }
+        catch (OperationCanceledException)
+        {
+            SetDialog(BarcodeLabelsDialog.None);
+        }
+        catch (Exception)
+        {
+            ShowNotSent(T(BarcodeLabelsPrintStringKeys.NotSentText));
+        }
+        finally
+        {
+            UpdateTexts();
+            ScheduleRefresh();
+        }
+    }
+
     static Computed Compute(Snapshot snapshot, CancellationToken token)
     {
         var composer = snapshot.Composer;
@@ -557,11 +659,11 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
                 continue;
             }
 
-            if (design.Format == LabelFormat.Barcode && subject.SizeCode.Length == 0)
+            if (design.Format == LabelFormat.SizeCode && subject.SizeCode.Length == 0)
             {
                 sku += row.Copies;
             }
-            else if (design.Format == LabelFormat.WeighedBarcode && subject.SizeName.Length == 0)
+            else if (design.Format == LabelFormat.SizeWords && subject.SizeName.Length == 0)
             {
                 weighed += row.Copies;
             }

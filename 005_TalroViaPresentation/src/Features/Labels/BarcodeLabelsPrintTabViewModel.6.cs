@@ -61,13 +61,13 @@ namespace TalroVia.Presentation.Features.Labels
 
             switch (problem.Reason)
             {
-                case LabelUnsuitableReason.NoBarcodeRoom:
+                case LabelUnsuitableReason.NoBarcodeFits:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldNoBarcode,
                         Args(("needed", Millimetres(problem.RequiredMicrometres)), ("width", Millimetres(request.Design.WidthMicrometres)), ("available", Millimetres(problem.AvailableMicrometres))));
                 case LabelUnsuitableReason.PaperTooSmall:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldPaperSmall,
                         Args(("width", Millimetres(problem.MinimumWidthMicrometres)), ("height", Millimetres(problem.MinimumHeightMicrometres))));
-                case LabelUnsuitableReason.QrCodeTooLarge:
+                case LabelUnsuitableReason.QrTooLarge:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldQrTooLarge,
                         Args(("needed", Millimetres(problem.RequiredMicrometres)), ("available", Millimetres(problem.AvailableMicrometres))));
                 // Unsuitable reasons without their own wording fall back to a general no-room
@@ -88,13 +88,13 @@ namespace TalroVia.Presentation.Features.Labels
             {
                 case WeighedLabelProblem.NoWeight:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldWeighedNoWeight);
-                case WeighedLabelProblem.NotKilograms:
+                case WeighedLabelProblem.NotSoldByKilogram:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldWeighedNotKg);
                 case WeighedLabelProblem.NoPrice:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldWeighedNoPrice);
                 case WeighedLabelProblem.NoItemCode:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldWeighedNoItemCode, Args(("digits", formatter.Count(weighed.Digits))));
-                case WeighedLabelProblem.NoLayout:
+                case WeighedLabelProblem.NoScaleLayout:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldWeighedNoLayout);
                 case WeighedLabelProblem.PriceTooLarge:
                     return localiser.Text(BarcodeLabelsPrintStringKeys.HoldWeighedPriceTooLarge,
@@ -386,7 +386,7 @@ namespace TalroVia.Presentation.Features.Labels
 
                 LabelRunSent? sent = await services.Sender.SendTestSheetAsync(actor, document, source.Token);
 
-                if (sent is null || sent.Verdict != LabelRunVerdict.Sent)
+                if (sent is null || sent.Verdict != LabelRunVerdict.Queued)
                 {
                     ShowNotSent(T(BarcodeLabelsPrintStringKeys.NotSentText));
                     return;

@@ -347,7 +347,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         // request list is bounds-checked on its own because it is a separate list from the plan
         // rows. Only a too-small barcode gets the detailed size wording.
         if (plannedIndex >= 0
-            && plan!.Rows[plannedIndex] is { Unsuitable: { Reason: LabelUnsuitableReason.BarcodeTooSmall } unsuitable }
+            && plan!.Rows[plannedIndex] is { Unsuitable: { Reason: LabelUnsuitableReason.NoBarcodeFits } unsuitable }
             && plannedIndex < planRequests.Count)
         {
             var request = planRequests[plannedIndex];

@@ -154,7 +154,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel
             string query = (text ?? string.Empty).Trim();
             // Blank or whitespace-only input returns empty without reaching the barcode lookup or
             // the search.
-            if (query.Length == 0) return ProductPickResult.Empty;
+            if (query.Length == 0) return new ProductPickResult([], false);
             BarcodeLabelsPrintServices services = owner.services;
             Func<string, LabelRunProductMatch?>? lookup = services.FindBarcode;
             LabelRunProductMatch? exact = lookup is null
@@ -182,15 +182,14 @@ public sealed partial class BarcodeLabelsPrintTabViewModel
                             null,
                             null,
                             false,
-                            SearchMatchTier.ExactAlternateCode),
+                            SearchMatchTier.Exact),
                     ],
-                    false,
                     false);
             }
             IProductPicking? picking = services.Picking;
             // With no picking service, a barcode miss ends as an empty result.
             return picking is null
-                ? ProductPickResult.Empty
+                ? new ProductPickResult([], false)
                 : await picking.SearchAsync(query, scope, cancellationToken).ConfigureAwait(true);
         }
     }

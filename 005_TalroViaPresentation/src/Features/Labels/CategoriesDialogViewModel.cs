@@ -392,7 +392,7 @@ public sealed class CategoriesDialogViewModel : LocalisedViewModel
                     return false;
                 }
 
-                if (outcome.Result.Verdict is not LabelDesignVerdict.Succeeded)
+                if (outcome.Result.Verdict is not LabelDesignVerdict.Saved)
                 {
                     Say(DesignsRefusals.OfDesign(words, outcome.Result, DesignName));
                     return false;

@@ -89,7 +89,7 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
     private IReadOnlyList<LabelSizeAttributeChoice> sizeAttributes = Array.Empty<LabelSizeAttributeChoice>();
 
     private LabelTextSize sizeTextSize = LabelTextSize.Large;
-    private LabelNameMode nameMode = LabelNameMode.Full;
+    private LabelNameMode nameMode = LabelNameMode.FullName;
 
     /// <summary>The longest QR text the editor lets you keep.</summary>
     public const int QrTextMaximum = 120;
@@ -777,7 +777,7 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
             line.Trim(),
             info.Offers(LabelShownField.SizeAttribute) ? sizeAttributeUid : null,
             format == LabelFormat.SizeTags ? sizeTextSize : LabelTextSize.Large,
-            info.Offers(LabelShownField.Name) ? nameMode : LabelNameMode.Full);
+            info.Offers(LabelShownField.Name) ? nameMode : LabelNameMode.FullName);
     }
 
     /// <summary>Takes the display names the user sees.</summary>
@@ -803,8 +803,8 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
         SizeTextSizes.Add(new DesignChoice(words.Text(BarcodeLabelsDesignsStringKeys.SizeLarge), (int)LabelTextSize.Large));
 
         NameModes.Clear();
-        NameModes.Add(new DesignChoice(words.Text(BarcodeLabelsDesignsStringKeys.CustomNameModeFull), (int)LabelNameMode.Full));
-        NameModes.Add(new DesignChoice(words.Text(BarcodeLabelsDesignsStringKeys.CustomNameModeMain), (int)LabelNameMode.MainOnly));
+        NameModes.Add(new DesignChoice(words.Text(BarcodeLabelsDesignsStringKeys.CustomNameModeFull), (int)LabelNameMode.FullName));
+        NameModes.Add(new DesignChoice(words.Text(BarcodeLabelsDesignsStringKeys.CustomNameModeMain), (int)LabelNameMode.MainProduct));
 
         QrFormatValues.Clear();
         QrFormatValues.Add(new DesignChoice(words.Text(BarcodeLabelsDesignsStringKeys.ValueQrBarcode), (int)LabelCodeValue.Barcode));

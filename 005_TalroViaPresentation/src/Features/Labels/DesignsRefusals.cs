@@ -35,13 +35,13 @@ public static class DesignsRefusals
             LabelDesignVerdict.RefusedNameMissing => words.Text(BarcodeLabelsDesignsStringKeys.RefusedNameMissing),
             LabelDesignVerdict.RefusedNameTaken => words.Text(BarcodeLabelsDesignsStringKeys.RefusedNameTaken, ("name", name)),
             LabelDesignVerdict.RefusedUnknownStock => words.Text(BarcodeLabelsDesignsStringKeys.RefusedUnknownStock),
-            LabelDesignVerdict.RefusedLineLong => words.Text(BarcodeLabelsDesignsStringKeys.RefusedLineLong, ("max", words.Formatter.Count(40L))),
-            LabelDesignVerdict.RefusedQrLong => words.Text(BarcodeLabelsDesignsStringKeys.RefusedQrLong, ("max", words.Formatter.Count(120L))),
-            LabelDesignVerdict.RefusedQrMissing => words.Text(BarcodeLabelsDesignsStringKeys.RefusedQrMissing),
+            LabelDesignVerdict.RefusedLineTooLong => words.Text(BarcodeLabelsDesignsStringKeys.RefusedLineLong, ("max", words.Formatter.Count(40L))),
+            LabelDesignVerdict.RefusedQrTextTooLong => words.Text(BarcodeLabelsDesignsStringKeys.RefusedQrLong, ("max", words.Formatter.Count(120L))),
+            LabelDesignVerdict.RefusedQrTextMissing => words.Text(BarcodeLabelsDesignsStringKeys.RefusedQrMissing),
             LabelDesignVerdict.RefusedStale => words.Text(BarcodeLabelsDesignsStringKeys.RefusedStale, ("when", words.When(outcome.UpdatedAtUtc))),
             LabelDesignVerdict.RefusedUnknownDesign => words.Text(BarcodeLabelsDesignsStringKeys.RefusedUnknownDesign),
-            LabelDesignVerdict.RefusedArchivedDesign => words.Text(BarcodeLabelsDesignsStringKeys.RefusedArchivedDesign),
-            LabelDesignVerdict.RefusedNameLong or LabelDesignVerdict.RefusedLayout => words.Text(BarcodeLabelsDesignsStringKeys.RefusedInvalid),
+            LabelDesignVerdict.RefusedDesignArchived => words.Text(BarcodeLabelsDesignsStringKeys.RefusedArchivedDesign),
+            LabelDesignVerdict.RefusedUnknownFormat or LabelDesignVerdict.RefusedChoiceInvalid => words.Text(BarcodeLabelsDesignsStringKeys.RefusedInvalid),
             _ => words.Text(BarcodeLabelsDesignsStringKeys.RefusedFailed),
         };
     }
@@ -53,8 +53,8 @@ public static class DesignsRefusals
         return outcome.Verdict switch
         {
             LabelStockVerdict.RefusedNameTaken => words.Text(BarcodeLabelsDesignsStringKeys.AddNameTaken, ("name", name)),
-            LabelStockVerdict.RefusedSizeRange => words.Text(BarcodeLabelsDesignsStringKeys.AddRange, ("min", words.Mm(10000)), ("max", words.Mm(500000))),
-            LabelStockVerdict.RefusedShape => words.Text(BarcodeLabelsDesignsStringKeys.AddShape),
+            LabelStockVerdict.RefusedSizeOutOfRange => words.Text(BarcodeLabelsDesignsStringKeys.AddRange, ("min", words.Mm(10000)), ("max", words.Mm(500000))),
+            LabelStockVerdict.RefusedShapeInvalid => words.Text(BarcodeLabelsDesignsStringKeys.AddShape),
             LabelStockVerdict.RefusedInUse => words.Text(BarcodeLabelsDesignsStringKeys.PaperInUse, ("name", name)),
             LabelStockVerdict.RefusedStale => words.Text(BarcodeLabelsDesignsStringKeys.RefusedStale, ("when", words.When(outcome.UpdatedAtUtc))),
             LabelStockVerdict.RefusedNameMissing => words.Text(BarcodeLabelsDesignsStringKeys.RefusedNameMissing),
@@ -69,8 +69,8 @@ public static class DesignsRefusals
         return outcome.Verdict switch
         {
             LabelTemplateVerdict.RefusedStale => words.Text(BarcodeLabelsDesignsStringKeys.RefusedStale, ("when", words.When(outcome.UpdatedAtUtc))),
-            LabelTemplateVerdict.RefusedUnknownDesign => words.Text(BarcodeLabelsDesignsStringKeys.RefusedUnknownDesign),
-            LabelTemplateVerdict.RefusedOlder => words.Text(BarcodeLabelsDesignsStringKeys.RefusedOlder),
+            LabelTemplateVerdict.RefusedUnknownTemplate => words.Text(BarcodeLabelsDesignsStringKeys.RefusedUnknownDesign),
+            LabelTemplateVerdict.RefusedWillNotPrint => words.Text(BarcodeLabelsDesignsStringKeys.RefusedOlder),
             _ => words.Text(BarcodeLabelsDesignsStringKeys.RefusedFailed),
         };
     }

@@ -40,7 +40,7 @@ public sealed class DesignsWords
             SalesCommand.PageFind,
             SalesCommand.PageNew,
             SalesCommand.PageSave,
-            SalesCommand.Next,
+            SalesCommand.PagePrint,
             SalesCommand.LabelsDuplicate,
             SalesCommand.LabelsRename);
     }
@@ -78,7 +78,7 @@ public sealed class DesignsWords
 
     public string KeyFind => Keys.Label(SalesCommand.PageFind);
 
-    public string KeyNext => Keys.Label(SalesCommand.Next);
+    public string KeyNext => Keys.Label(SalesCommand.PagePrint);
 
     /// <summary>
     /// The back chord is fixed as the Alt word plus an arrow, joined by the localised key
@@ -159,7 +159,7 @@ public sealed class DesignsWords
         // A user stock shows its stored Name as it is, with no lookup. Any other kind goes through
         // StockNameKey, which throws for a code it has no name for, so a new shipped code needs a
         // key there first.
-        return stock.Kind == LabelStockKind.User ? stock.Name : Text(StockNameKey(stock.Code));
+        return stock.Kind == LabelStockKind.Custom ? stock.Name : Text(StockNameKey(stock.Code));
     }
 
     // What a shipped roll is used for; any other stock, or a roll with no one use, says nothing.
@@ -171,7 +171,7 @@ public sealed class DesignsWords
         // Only shipped stock gets a use line. A user stock always says nothing, even if its code
         // matches a shipped one, because StockUseKey is asked only for shipped kinds. A shipped
         // code that StockUseKey maps to null, such as the A4 sheets, also says nothing.
-        return stock.Kind != LabelStockKind.Shipped || StockUseKey(stock.Code) is not { } key
+        return stock.Kind == LabelStockKind.Custom || StockUseKey(stock.Code) is not { } key
             ? string.Empty
             : Text(key);
     }
@@ -184,8 +184,8 @@ public sealed class DesignsWords
     public string LeftOutName(LabelLeftOutKind kind) => kind switch
     {
         LabelLeftOutKind.Qr => Text(BarcodeLabelsDesignsStringKeys.LeftOutQr),
-        LabelLeftOutKind.DesignLine => Text(BarcodeLabelsDesignsStringKeys.LeftOutLine),
-        LabelLeftOutKind.DesignBarcode => Text(BarcodeLabelsDesignsStringKeys.LeftOutBarcode),
+        LabelLeftOutKind.Line => Text(BarcodeLabelsDesignsStringKeys.LeftOutLine),
+        LabelLeftOutKind.Barcode => Text(BarcodeLabelsDesignsStringKeys.LeftOutBarcode),
         _ => FieldName(ShownOf(kind)),
     };
 
@@ -211,7 +211,7 @@ public sealed class DesignsWords
                 ("format", FormatName(format)),
                 ("minimum", Size(unsuitable.MinimumWidthMicrometres, unsuitable.MinimumHeightMicrometres)),
                 ("size", size)),
-            LabelUnsuitableReason.NoBarcode => Text(
+            LabelUnsuitableReason.NoBarcodeFits => Text(
                 BarcodeLabelsDesignsStringKeys.UnsuitableNoBarcode,
                 ("size", size),
                 ("type", CodeName(unsuitable.CodeType)),
@@ -250,8 +250,8 @@ public sealed class DesignsWords
         return leftOut.Reason switch
         {
             LabelLeftOutReason.NoValue => Text(BarcodeLabelsDesignsStringKeys.ReasonNoValue),
-            LabelLeftOutReason.QrBeside => Text(BarcodeLabelsDesignsStringKeys.ReasonQrBeside, ("size", size)),
-            LabelLeftOutReason.QrLargerThanCode => Text(BarcodeLabelsDesignsStringKeys.ReasonQrLarge),
+            LabelLeftOutReason.QrNoRoomBesideBarcode => Text(BarcodeLabelsDesignsStringKeys.ReasonQrBeside, ("size", size)),
+            LabelLeftOutReason.QrTooLarge => Text(BarcodeLabelsDesignsStringKeys.ReasonQrLarge),
             _ => Text(BarcodeLabelsDesignsStringKeys.ReasonNoRoom, ("size", size)),
         };
     }
@@ -265,9 +265,9 @@ public sealed class DesignsWords
         // wording. Every new LabelNote needs an arm here.
         return note switch
         {
-            LabelNote.ShortName => Text(BarcodeLabelsDesignsStringKeys.NoteShortName, ("size", Size(stock.WidthMicrometres, stock.HeightMicrometres))),
-            LabelNote.QrNeedsBarcode => Text(BarcodeLabelsDesignsStringKeys.NoteQrNeedsBarcode),
-            LabelNote.QrEmpty => Text(BarcodeLabelsDesignsStringKeys.NoteQrEmpty),
+            LabelNote.ShortNameUsed => Text(BarcodeLabelsDesignsStringKeys.NoteShortName, ("size", Size(stock.WidthMicrometres, stock.HeightMicrometres))),
+            LabelNote.QrNeedsABarcode => Text(BarcodeLabelsDesignsStringKeys.NoteQrNeedsBarcode),
+            LabelNote.QrSourceEmpty => Text(BarcodeLabelsDesignsStringKeys.NoteQrEmpty),
             _ => throw new ArgumentOutOfRangeException(nameof(note), note, "A note this build has no words for."),
         };
     }
@@ -298,7 +298,7 @@ public sealed class DesignsWords
         LabelLeftOutKind.Name => LabelShownField.Name,
         LabelLeftOutKind.Price => LabelShownField.Price,
         LabelLeftOutKind.Mrp => LabelShownField.Mrp,
-        LabelLeftOutKind.Shop => LabelShownField.Shop,
+        LabelLeftOutKind.ShopName => LabelShownField.ShopName,
         LabelLeftOutKind.Logo => LabelShownField.Logo,
         LabelLeftOutKind.Sku => LabelShownField.Sku,
         LabelLeftOutKind.Variant => LabelShownField.Variant,
@@ -309,8 +309,8 @@ public sealed class DesignsWords
         LabelLeftOutKind.Brand => LabelShownField.Brand,
         LabelLeftOutKind.Category => LabelShownField.Category,
         LabelLeftOutKind.Warranty => LabelShownField.Warranty,
-        LabelLeftOutKind.Generic => LabelShownField.Generic,
-        LabelLeftOutKind.Phone => LabelShownField.Phone,
+        LabelLeftOutKind.GenericName => LabelShownField.GenericName,
+        LabelLeftOutKind.ShopPhone => LabelShownField.ShopPhone,
         LabelLeftOutKind.Size => LabelShownField.Size,
         LabelLeftOutKind.PromoPrice => LabelShownField.PromoPrice,
         LabelLeftOutKind.PromoOff => LabelShownField.PromoOff,
@@ -331,7 +331,7 @@ public sealed class DesignsWords
         LabelShownField.Name => BarcodeLabelsDesignsStringKeys.TickName,
         LabelShownField.Price => BarcodeLabelsDesignsStringKeys.TickPrice,
         LabelShownField.Mrp => BarcodeLabelsDesignsStringKeys.TickMrp,
-        LabelShownField.Shop => BarcodeLabelsDesignsStringKeys.TickShop,
+        LabelShownField.ShopName => BarcodeLabelsDesignsStringKeys.TickShop,
         LabelShownField.Logo => BarcodeLabelsDesignsStringKeys.TickLogo,
         LabelShownField.Sku => BarcodeLabelsDesignsStringKeys.TickSku,
         LabelShownField.Variant => BarcodeLabelsDesignsStringKeys.TickVariant,
@@ -342,8 +342,8 @@ public sealed class DesignsWords
         LabelShownField.Brand => BarcodeLabelsDesignsStringKeys.TickBrand,
         LabelShownField.Category => BarcodeLabelsDesignsStringKeys.TickCategory,
         LabelShownField.Warranty => BarcodeLabelsDesignsStringKeys.TickWarranty,
-        LabelShownField.Generic => BarcodeLabelsDesignsStringKeys.TickGeneric,
-        LabelShownField.Phone => BarcodeLabelsDesignsStringKeys.TickPhone,
+        LabelShownField.GenericName => BarcodeLabelsDesignsStringKeys.TickGeneric,
+        LabelShownField.ShopPhone => BarcodeLabelsDesignsStringKeys.TickPhone,
         LabelShownField.Size => BarcodeLabelsDesignsStringKeys.TickSize,
         LabelShownField.PromoPrice => BarcodeLabelsDesignsStringKeys.TickPromoPrice,
         LabelShownField.PromoOff => BarcodeLabelsDesignsStringKeys.TickPromoOff,
@@ -362,27 +362,27 @@ public sealed class DesignsWords
     private static ResourceKey FormatNameKey(LabelFormat format) => format switch
     {
         LabelFormat.Classic => BarcodeLabelsDesignsStringKeys.FormatClassicName,
-        LabelFormat.Pricefirst => BarcodeLabelsDesignsStringKeys.FormatPricefirstName,
-        LabelFormat.Shopname => BarcodeLabelsDesignsStringKeys.FormatShopnameName,
-        LabelFormat.Brandfirst => BarcodeLabelsDesignsStringKeys.FormatBrandfirstName,
-        LabelFormat.Mrp => BarcodeLabelsDesignsStringKeys.FormatMrpName,
-        LabelFormat.Barcodeonly => BarcodeLabelsDesignsStringKeys.FormatBarcodeonlyName,
-        LabelFormat.Noprice => BarcodeLabelsDesignsStringKeys.FormatNopriceName,
-        LabelFormat.Qr => BarcodeLabelsDesignsStringKeys.FormatQrName,
+        LabelFormat.PriceFirst => BarcodeLabelsDesignsStringKeys.FormatPricefirstName,
+        LabelFormat.ShopName => BarcodeLabelsDesignsStringKeys.FormatShopnameName,
+        LabelFormat.BrandFirst => BarcodeLabelsDesignsStringKeys.FormatBrandfirstName,
+        LabelFormat.MrpAndPrice => BarcodeLabelsDesignsStringKeys.FormatMrpName,
+        LabelFormat.BarcodeOnly => BarcodeLabelsDesignsStringKeys.FormatBarcodeonlyName,
+        LabelFormat.NoPrice => BarcodeLabelsDesignsStringKeys.FormatNopriceName,
+        LabelFormat.QrCode => BarcodeLabelsDesignsStringKeys.FormatQrName,
         LabelFormat.Pharmacy => BarcodeLabelsDesignsStringKeys.FormatPharmacyName,
-        LabelFormat.Expiry => BarcodeLabelsDesignsStringKeys.FormatExpiryName,
+        LabelFormat.ExpiryFirst => BarcodeLabelsDesignsStringKeys.FormatExpiryName,
         LabelFormat.Warranty => BarcodeLabelsDesignsStringKeys.FormatWarrantyName,
         LabelFormat.Garment => BarcodeLabelsDesignsStringKeys.FormatGarmentName,
-        LabelFormat.Sizecode => BarcodeLabelsDesignsStringKeys.FormatSizecodeName,
-        LabelFormat.Sizewords => BarcodeLabelsDesignsStringKeys.FormatSizewordsName,
-        LabelFormat.Bigbox => BarcodeLabelsDesignsStringKeys.FormatBigboxName,
-        LabelFormat.Shelf => BarcodeLabelsDesignsStringKeys.FormatShelfName,
-        LabelFormat.Pricetag => BarcodeLabelsDesignsStringKeys.FormatPricetagName,
-        LabelFormat.Promo => BarcodeLabelsDesignsStringKeys.FormatPromoName,
+        LabelFormat.SizeCode => BarcodeLabelsDesignsStringKeys.FormatSizecodeName,
+        LabelFormat.SizeWords => BarcodeLabelsDesignsStringKeys.FormatSizewordsName,
+        LabelFormat.BigBox => BarcodeLabelsDesignsStringKeys.FormatBigboxName,
+        LabelFormat.ShelfEdge => BarcodeLabelsDesignsStringKeys.FormatShelfName,
+        LabelFormat.PriceTag => BarcodeLabelsDesignsStringKeys.FormatPricetagName,
+        LabelFormat.Promotion => BarcodeLabelsDesignsStringKeys.FormatPromoName,
         LabelFormat.Electronics => BarcodeLabelsDesignsStringKeys.FormatElectronicsName,
         LabelFormat.Phone => BarcodeLabelsDesignsStringKeys.FormatPhoneName,
-        LabelFormat.Weighed => BarcodeLabelsDesignsStringKeys.FormatWeighedName,
-        LabelFormat.Batchexpiry => BarcodeLabelsDesignsStringKeys.FormatBatchexpiryName,
+        LabelFormat.WeighedItem => BarcodeLabelsDesignsStringKeys.FormatWeighedName,
+        LabelFormat.BatchExpiry => BarcodeLabelsDesignsStringKeys.FormatBatchexpiryName,
         _ => throw new ArgumentOutOfRangeException(nameof(format), format, "Not one of the ready formats."),
     };
 
@@ -393,27 +393,27 @@ public sealed class DesignsWords
     private static ResourceKey FormatPurposeKey(LabelFormat format) => format switch
     {
         LabelFormat.Classic => BarcodeLabelsDesignsStringKeys.FormatClassicPurpose,
-        LabelFormat.Pricefirst => BarcodeLabelsDesignsStringKeys.FormatPricefirstPurpose,
-        LabelFormat.Shopname => BarcodeLabelsDesignsStringKeys.FormatShopnamePurpose,
-        LabelFormat.Brandfirst => BarcodeLabelsDesignsStringKeys.FormatBrandfirstPurpose,
-        LabelFormat.Mrp => BarcodeLabelsDesignsStringKeys.FormatMrpPurpose,
-        LabelFormat.Barcodeonly => BarcodeLabelsDesignsStringKeys.FormatBarcodeonlyPurpose,
-        LabelFormat.Noprice => BarcodeLabelsDesignsStringKeys.FormatNopricePurpose,
-        LabelFormat.Qr => BarcodeLabelsDesignsStringKeys.FormatQrPurpose,
+        LabelFormat.PriceFirst => BarcodeLabelsDesignsStringKeys.FormatPricefirstPurpose,
+        LabelFormat.ShopName => BarcodeLabelsDesignsStringKeys.FormatShopnamePurpose,
+        LabelFormat.BrandFirst => BarcodeLabelsDesignsStringKeys.FormatBrandfirstPurpose,
+        LabelFormat.MrpAndPrice => BarcodeLabelsDesignsStringKeys.FormatMrpPurpose,
+        LabelFormat.BarcodeOnly => BarcodeLabelsDesignsStringKeys.FormatBarcodeonlyPurpose,
+        LabelFormat.NoPrice => BarcodeLabelsDesignsStringKeys.FormatNopricePurpose,
+        LabelFormat.QrCode => BarcodeLabelsDesignsStringKeys.FormatQrPurpose,
         LabelFormat.Pharmacy => BarcodeLabelsDesignsStringKeys.FormatPharmacyPurpose,
-        LabelFormat.Expiry => BarcodeLabelsDesignsStringKeys.FormatExpiryPurpose,
+        LabelFormat.ExpiryFirst => BarcodeLabelsDesignsStringKeys.FormatExpiryPurpose,
         LabelFormat.Warranty => BarcodeLabelsDesignsStringKeys.FormatWarrantyPurpose,
         LabelFormat.Garment => BarcodeLabelsDesignsStringKeys.FormatGarmentPurpose,
-        LabelFormat.Sizecode => BarcodeLabelsDesignsStringKeys.FormatSizecodePurpose,
-        LabelFormat.Sizewords => BarcodeLabelsDesignsStringKeys.FormatSizewordsPurpose,
-        LabelFormat.Bigbox => BarcodeLabelsDesignsStringKeys.FormatBigboxPurpose,
-        LabelFormat.Shelf => BarcodeLabelsDesignsStringKeys.FormatShelfPurpose,
-        LabelFormat.Pricetag => BarcodeLabelsDesignsStringKeys.FormatPricetagPurpose,
-        LabelFormat.Promo => BarcodeLabelsDesignsStringKeys.FormatPromoPurpose,
+        LabelFormat.SizeCode => BarcodeLabelsDesignsStringKeys.FormatSizecodePurpose,
+        LabelFormat.SizeWords => BarcodeLabelsDesignsStringKeys.FormatSizewordsPurpose,
+        LabelFormat.BigBox => BarcodeLabelsDesignsStringKeys.FormatBigboxPurpose,
+        LabelFormat.ShelfEdge => BarcodeLabelsDesignsStringKeys.FormatShelfPurpose,
+        LabelFormat.PriceTag => BarcodeLabelsDesignsStringKeys.FormatPricetagPurpose,
+        LabelFormat.Promotion => BarcodeLabelsDesignsStringKeys.FormatPromoPurpose,
         LabelFormat.Electronics => BarcodeLabelsDesignsStringKeys.FormatElectronicsPurpose,
         LabelFormat.Phone => BarcodeLabelsDesignsStringKeys.FormatPhonePurpose,
-        LabelFormat.Weighed => BarcodeLabelsDesignsStringKeys.FormatWeighedPurpose,
-        LabelFormat.Batchexpiry => BarcodeLabelsDesignsStringKeys.FormatBatchexpiryPurpose,
+        LabelFormat.WeighedItem => BarcodeLabelsDesignsStringKeys.FormatWeighedPurpose,
+        LabelFormat.BatchExpiry => BarcodeLabelsDesignsStringKeys.FormatBatchexpiryPurpose,
         _ => throw new ArgumentOutOfRangeException(nameof(format), format, "Not one of the ready formats."),
     };
 

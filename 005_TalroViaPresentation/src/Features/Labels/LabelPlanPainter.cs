@@ -60,7 +60,7 @@ public static partial class LabelPlanPainter
         // Only the first code with a positive module size sets the snap. Other codes on the same
         // label may not land on whole pixels.
         foreach (var drawing in plan.Drawings)
-            if (drawing.Kind is LabelDrawKind.Barcode or LabelDrawKind.QrCode && drawing.ModuleDots > 0)
+            if (drawing.Kind is LabelDrawKind.Bars or LabelDrawKind.Qr && drawing.ModuleDots > 0)
             {
                 module = drawing.ModuleDots;
                 break;
@@ -122,7 +122,7 @@ public static partial class LabelPlanPainter
             foreach (var drawing in plan.Drawings)
                 switch (drawing.Kind)
                 {
-                    case LabelDrawKind.Barcode:
+                    case LabelDrawKind.Bars:
                         DrawBars(context, drawing);
                         if (drawing.Text.Length > 0)
                             DrawText(context, drawing, LabelRasteriser.DigitsBox(drawing), picture.RightToLeft, plan.DotsPerInch);
@@ -132,7 +132,7 @@ public static partial class LabelPlanPainter
                         DrawImage(context, drawing);
                         break;
 
-                    case LabelDrawKind.QrCode:
+                    case LabelDrawKind.Qr:
                         DrawQr(context, drawing);
                         break;
 
@@ -216,7 +216,7 @@ public static partial class LabelPlanPainter
         var qr = drawing.Qr!;
         var moduleDots = drawing.ModuleDots;
         // Half the code type's quiet zone is used on each side.
-        var quietZone = LabelCanvas.QuietZoneModules(LabelCodeType.QrCode) / 2;
+        var quietZone = LabelCanvas.QuietZoneModules(LabelCodeType.Qr) / 2;
         var spanDots = (qr.Size + 2 * quietZone) * moduleDots;
         var left = drawing.Alignment switch
         {
@@ -226,7 +226,7 @@ public static partial class LabelPlanPainter
         };
         // Only centred codes are centred vertically, and never above the box top. Left and right
         // codes hang from the box top.
-        var top = drawing.Alignment == ReceiptAlignment.Center
+        var top = drawing.Alignment == ReceiptAlignment.Centre
             ? drawing.Box.Y + Math.Max(0, (drawing.Box.Height - spanDots) / 2)
             : drawing.Box.Y;
 
@@ -303,7 +303,7 @@ public static partial class LabelPlanPainter
         // alignment.
         var left = !wraps ? 0 : drawing.Alignment switch
         {
-            ReceiptAlignment.Center => (inkWidth - width) / 2,
+            ReceiptAlignment.Centre => (inkWidth - width) / 2,
             ReceiptAlignment.Right => inkWidth - width,
             _ => 0,
         };

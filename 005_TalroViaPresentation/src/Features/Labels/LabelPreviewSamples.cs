@@ -61,12 +61,12 @@ public static class LabelPreviewSamples {
     /// sample, only not a family-specific one.
     /// </summary>
     private static Kind KindOf(LabelFormat format) => format switch {
-        LabelFormat.PharmacyShelf or LabelFormat.PharmacyEnvelope or LabelFormat.PharmacyBag => Kind.Pharmacy,
-        LabelFormat.WeighedScale => Kind.Weighed,
-        LabelFormat.WarrantyTicket => Kind.Warranty,
-        LabelFormat.DeviceIdentifier or LabelFormat.DeviceIdentifierCompact => Kind.Device,
-        LabelFormat.FixedPriceTicket or LabelFormat.SizeWaistFlag or LabelFormat.SizeWaistAgeFlag => Kind.Garment,
-        LabelFormat.PromotionTicket => Kind.Promotion,
+        LabelFormat.Pharmacy => Kind.Pharmacy,
+        LabelFormat.WeighedItem => Kind.Weighed,
+        LabelFormat.Warranty => Kind.Warranty,
+        LabelFormat.Electronics or LabelFormat.Phone => Kind.Device,
+        LabelFormat.Garment or LabelFormat.SizeCode or LabelFormat.SizeWords => Kind.Garment,
+        LabelFormat.Promotion => Kind.Promotion,
         _ => Kind.General
     };
 
@@ -119,7 +119,7 @@ public static class LabelPreviewSamples {
         // barcode actually chosen. Taking the builder's value would describe a different code for
         // weighed and device samples.
         var subject = builder.Build(product, batch, localiser.Text(words.Category), null, promotion, device,
-            defaultMode: LabelNameMode.Consumer) with {
+            defaultMode: LabelNameMode.FullName) with {
             Barcode = barcode,
             Symbology = BarcodeGenerator.Classify(barcode),
             Weighed = weighed,

@@ -86,7 +86,7 @@ public static class LabelSizeFit
         // and not on what the user picked.
         var qrChoices = new LabelChoices(new[] { LabelShownField.Name, LabelShownField.Price },
             LabelTextSize.Medium, LabelCodeValue.Sku,
-            true, LabelCodeValue.Sku, "|", "", null, LabelTextSize.Normal, LabelNameMode.Full);
+            true, LabelCodeValue.Sku, "|", "", null, LabelTextSize.Medium, LabelNameMode.FullName);
         var qrExplanation = composer.Explain(LabelDesignDrawing.RequestFor(LabelFormat.QrCode, noCode, qrChoices, sample.Subject), output);
         var longest = qrExplanation.Qr;
 

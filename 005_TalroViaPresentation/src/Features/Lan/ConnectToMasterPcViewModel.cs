@@ -322,7 +322,7 @@ public sealed class ConnectToMasterPcViewModel : LocalisedViewModel, IAccessPage
         ShowFace(ConnectToMasterPcFace.Connecting);
         // Set before the await so the checklist shows its first row running while the code is
         // sent.
-        stage = MasterPcConnectStage.Transferring;
+        stage = MasterPcConnectStage.CheckingCode;
         ConnectingHeading = localiser.Text(MasterPcStringKeys.ConnectingHeading, Named(("name", TitleOf(choice.Found))));
         Redraw();
 
@@ -335,12 +335,12 @@ public sealed class ConnectToMasterPcViewModel : LocalisedViewModel, IAccessPage
             })),
             cancellation.Token).ConfigureAwait(true);
 
-        // Both results mean this machine joined; WelcomeButNotSword joins with the shop still
+        // Both results mean this machine joined; PreparingIncomplete joins with its preparing still
         // pending.
-        if (outcome.Result is MasterPcConnectResult.Welcome or MasterPcConnectResult.WelcomeButNotSword)
+        if (outcome.Result is MasterPcConnectResult.Connected or MasterPcConnectResult.PreparingIncomplete)
         {
             joined = choice.Found;
-            pending = outcome.Result == MasterPcConnectResult.WelcomeButNotSword;
+            pending = outcome.Result == MasterPcConnectResult.PreparingIncomplete;
 
             // The caller learns of the join, true only when not pending, before listening stops
             // and the face changes.
@@ -437,7 +437,7 @@ public sealed class ConnectToMasterPcViewModel : LocalisedViewModel, IAccessPage
         var verdict = await connector.ListenAsync(cancellation.Token).ConfigureAwait(true);
         // Only a listen that began is read for Master PCs; otherwise the list holds at most the
         // typed one.
-        listening = verdict is DiscoveryStartVerdict.Begun;
+        listening = verdict is DiscoveryStartVerdict.Started;
 
         // A listen that could not begin ends the search at once.
         searched = !listening;
@@ -518,13 +518,13 @@ public sealed class ConnectToMasterPcViewModel : LocalisedViewModel, IAccessPage
 
     private IReadOnlyList<ChecklistStage> StagesNow()
     {
-        // No stage, as after a refusal, shows the first row running. Example: Setting marks row 0
+        // No stage, as after a refusal, shows the first row running. Example: CheckingLicence marks row 0
         // done, row 1 running, row 2 pending.
         var reached = stage switch
         {
-            MasterPcConnectStage.Transferring => 0,
-            MasterPcConnectStage.Setting => 1,
-            MasterPcConnectStage.Committing => 2,
+            MasterPcConnectStage.CheckingCode => 0,
+            MasterPcConnectStage.CheckingLicence => 1,
+            MasterPcConnectStage.Preparing => 2,
             _ => 0,
         };
 
@@ -545,28 +545,28 @@ public sealed class ConnectToMasterPcViewModel : LocalisedViewModel, IAccessPage
         switch (result)
         {
             // The last wrong try reads as "too many wrong tries".
-            case MasterPcConnectResult.PinMismatch when wrongTries + 1 >= TriesPerCode:
-            case MasterPcConnectResult.TooManyWrongTries:
+            case MasterPcConnectResult.CodeWrong when wrongTries + 1 >= TriesPerCode:
+            case MasterPcConnectResult.TooManyTries:
                 wrongTries = 0;
                 Code.Clear();
                 Code.Refuse(localiser.Text(MasterPcStringKeys.TooManyTries));
                 break;
 
-            case MasterPcConnectResult.PinMismatch:
+            case MasterPcConnectResult.CodeWrong:
                 wrongTries++;
                 // Example: the first wrong try leaves 5 - 1 = 4, shown through the plural text.
                 var left = TriesPerCode - wrongTries;
                 Code.Refuse(localiser.Plural(MasterPcStringKeys.CodeWrong, left, Named(("count", left.ToString(System.Globalization.CultureInfo.CurrentCulture)))));
                 break;
 
-            case MasterPcConnectResult.Expired:
-            case MasterPcConnectResult.PendingExpired:
+            case MasterPcConnectResult.CodeExpired:
+            case MasterPcConnectResult.NoCodeShown:
                 // An expired code ends its tries; the next code starts a fresh count.
                 wrongTries = 0;
                 Code.Refuse(localiser.Text(MasterPcStringKeys.Expired));
                 break;
 
-            case MasterPcConnectResult.NotSwordActivation:
+            case MasterPcConnectResult.NotValidLicence:
                 Code.Refuse(localiser.Text(MasterPcStringKeys.NotValidLicence));
                 break;
 
@@ -574,11 +574,11 @@ public sealed class ConnectToMasterPcViewModel : LocalisedViewModel, IAccessPage
                 Code.Refuse(localiser.Text(MasterPcStringKeys.AlreadyPaired));
                 break;
 
-            case MasterPcConnectResult.Malformed:
+            case MasterPcConnectResult.CodeMalformed:
                 Code.Refuse(localiser.Text(MasterPcStringKeys.CodeMalformed));
                 break;
 
-            case MasterPcConnectResult.Refused:
+            case MasterPcConnectResult.CannotPair:
                 Code.Refuse(localiser.Text(MasterPcStringKeys.CannotPair));
                 break;
 
@@ -617,21 +617,21 @@ public sealed class ConnectToMasterPcViewModel : LocalisedViewModel, IAccessPage
             : localiser.Text(MasterPcStringKeys.RowLine, Named(("shop", found.ShopName!)));
 
     /// <summary>
-    /// Turns a look that found nothing usable into the text explaining why; an Invalid address is
+    /// Turns a look that found nothing usable into the text explaining why; a NotAnAddress address is
     /// told apart by its problem.
     /// </summary>
     private static ResourceKey AddressWord(ManualAddressResult result) => result.Verdict switch
     {
-        ManualAddressVerdict.Invalid => result.Problem switch
+        ManualAddressVerdict.NotAnAddress => result.Problem switch
         {
             ManualAddressProblem.Empty => SetupNetworkStringKeys.AddrEmpty,
-            ManualAddressProblem.Port => SetupNetworkStringKeys.AddrPort,
-            ManualAddressProblem.Self => SetupNetworkStringKeys.AddrSelf,
+            ManualAddressProblem.PortNotUsed => SetupNetworkStringKeys.AddrPort,
+            ManualAddressProblem.NotAnotherComputer => SetupNetworkStringKeys.AddrSelf,
             _ => SetupNetworkStringKeys.AddrNotAddress,
         },
         ManualAddressVerdict.NameNotFound => SetupNetworkStringKeys.AddrNameNotFound,
-        ManualAddressVerdict.OtherShop => SetupNetworkStringKeys.AddrOtherShop,
-        ManualAddressVerdict.NotMaster => SetupNetworkStringKeys.AddrNotMaster,
+        ManualAddressVerdict.AnotherShop => SetupNetworkStringKeys.AddrOtherShop,
+        ManualAddressVerdict.NotTheMasterPc => SetupNetworkStringKeys.AddrNotMaster,
         ManualAddressVerdict.CannotListen => SetupNetworkStringKeys.AddrCannotListen,
         _ => SetupNetworkStringKeys.AddrNothing,
     };

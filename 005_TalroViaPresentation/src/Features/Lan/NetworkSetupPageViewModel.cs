@@ -289,7 +289,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
 
     protected override Task<SettingsSaveResult> SaveCoreAsync(CancellationToken cancellationToken) =>
         // Unreachable in practice: Network has no fields.
-        Task.FromResult(SettingsSaveResult.AllApplied());
+        Task.FromResult(SettingsSaveResult.AllApplied(0));
 
     protected override void DiscardCore()
     {
@@ -320,7 +320,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
                 ? master.Detail + " · " + Words["MasterLine"]
                 : Words["MasterLine"];
     public string MasterPresence => master?.PresenceText ?? string.Empty;
-    public StatusTone MasterPresenceTone => master?.PresenceTone ?? StatusTone.Neutral;
+    public StatusTone MasterPresenceTone => master?.PresenceTone ?? Views.StatusTone.Neutral;
     public bool HasMasterPresence => MasterPresence.Length > 0;
     public bool MasterIsThisComputer => master?.IsThisComputer ?? false;
     public string MasterLastExchange => masterLastText;
@@ -377,14 +377,14 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
             string total = progress.Total.ToString("N0", CultureInfo.CurrentCulture);
             return progress.State switch
             {
-                ProductPictureState.Complete => Localiser.Plural(
+                ProductPictureState.AllHeld => Localiser.Plural(
                     SetupNetworkStringKeys.PicturesAllHeld, progress.Total,
                     Args(("count", total))),
-                ProductPictureState.Partial => Localiser.Plural(
+                ProductPictureState.Arriving => Localiser.Plural(
                     SetupNetworkStringKeys.PicturesArriving, progress.Total,
                     Args(("held", progress.Held.ToString("N0", CultureInfo.CurrentCulture)),
                         ("count", total))),
-                ProductPictureState.OutOfStep => Localiser.Plural(
+                ProductPictureState.NotOnMainComputer => Localiser.Plural(
                     SetupNetworkStringKeys.PicturesNotOnMaster, progress.Missing,
                     Args(("count", progress.Missing.ToString("N0", CultureInfo.CurrentCulture)))),
                 _ => string.Empty,
@@ -412,7 +412,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         Notify(nameof(HasPicturesLine));
         // True only while pictures are still arriving, which the caller can use to decide whether
         // to poll again, every PicturesRefreshInterval.
-        return progress.State == ProductPictureState.Partial;
+        return progress.State == ProductPictureState.Arriving;
     }
 
     /// <summary>The first line of facts, worded for the master or for a client.</summary>
@@ -476,7 +476,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         // The name shown is whatever the till holds afterwards, not what was typed, so a name the
         // till trims or refuses cannot be mistaken for saved.
         var verdict = thisTill.Rename(thisName);
-        SetNotice(verdict == TillNameVerdict.Changed ? Words["NameSaved"] : Words["NameUnchanged"], InlineNoticeTone.Positive);
+        SetNotice(verdict == TillNameVerdict.Applied ? Words["NameSaved"] : Words["NameUnchanged"], InlineNoticeTone.Positive);
         savedName = thisTill.Name();
         thisName = savedName;
         Notify(nameof(ThisName));
@@ -788,7 +788,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         // The first pass is not forced; a till that still holds data is met with the dialog built
         // again with the force word and a note of what would be lost, and only confirming that
         // second dialog passes force through.
-        if (outcome.Verdict == TillRemovalVerdict.StillHoldsData)
+        if (outcome.Verdict == TillRemovalVerdict.RefusedStillHolding)
         {
             // The till still holds data: the dialog is rebuilt to ask again, this time with the
             // word that forces the removal.
@@ -801,13 +801,13 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         // back blank.
         var name = string.IsNullOrWhiteSpace(outcome.TillName) ? row.Name : outcome.TillName;
         var message = Localiser.Text(RemoveKeyFor(outcome.Verdict), Args(("name", name)));
-        SetNotice(message, outcome.Verdict is TillRemovalVerdict.Removed or TillRemovalVerdict.AlreadyGone
+        SetNotice(message, outcome.Verdict is TillRemovalVerdict.Removed or TillRemovalVerdict.AlreadyRemoved
             ? InlineNoticeTone.Positive
             : InlineNoticeTone.Warning);
         removeDialog = null;
         // After a failure the reason and the open computer are kept, so the user can try again
         // without typing it a second time.
-        if (outcome.Verdict is TillRemovalVerdict.Removed or TillRemovalVerdict.AlreadyGone)
+        if (outcome.Verdict is TillRemovalVerdict.Removed or TillRemovalVerdict.AlreadyRemoved)
         {
             removeReason = string.Empty;
             opened = null;
@@ -821,10 +821,10 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
     private static ResourceKey RemoveKeyFor(TillRemovalVerdict verdict) => verdict switch
     {
         TillRemovalVerdict.Removed => SetupNetworkStringKeys.RemoveDone,
-        TillRemovalVerdict.AlreadyGone => SetupNetworkStringKeys.RemoveAlready,
-        TillRemovalVerdict.NotHere => SetupNetworkStringKeys.RemoveNotFound,
-        TillRemovalVerdict.ThisComputer => SetupNetworkStringKeys.RemoveThisComputer,
-        TillRemovalVerdict.NotPermitted => SetupNetworkStringKeys.RemoveNotAllowed,
+        TillRemovalVerdict.AlreadyRemoved => SetupNetworkStringKeys.RemoveAlready,
+        TillRemovalVerdict.NotFound => SetupNetworkStringKeys.RemoveNotFound,
+        TillRemovalVerdict.RefusedThisComputer => SetupNetworkStringKeys.RemoveThisComputer,
+        TillRemovalVerdict.NotAllowed => SetupNetworkStringKeys.RemoveNotAllowed,
         _ => SetupNetworkStringKeys.RemoveFailed,
     };
 
@@ -930,11 +930,11 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         firewallNotice = Localiser.Text(outcome.Verdict switch
         {
             FirewallRepairVerdict.Repaired => SetupNetworkStringKeys.FwRepaired,
-            FirewallRepairVerdict.AlreadyAcceptable => SetupNetworkStringKeys.FwAlready,
-            FirewallRepairVerdict.GroupPolicy => SetupNetworkStringKeys.FwPolicy,
-            FirewallRepairVerdict.Cancelled => SetupNetworkStringKeys.FwDeclined,
-            FirewallRepairVerdict.WouldRepeat => SetupNetworkStringKeys.FwPerUser,
-            FirewallRepairVerdict.NotAuthorised => SetupNetworkStringKeys.FwNotAllowed,
+            FirewallRepairVerdict.AlreadyCorrect => SetupNetworkStringKeys.FwAlready,
+            FirewallRepairVerdict.RefusedByPolicy => SetupNetworkStringKeys.FwPolicy,
+            FirewallRepairVerdict.Declined => SetupNetworkStringKeys.FwDeclined,
+            FirewallRepairVerdict.PerUserInstallation => SetupNetworkStringKeys.FwPerUser,
+            FirewallRepairVerdict.NotAllowed => SetupNetworkStringKeys.FwNotAllowed,
             _ => SetupNetworkStringKeys.FwFailed,
         });
         Notify(nameof(FirewallNotice));
@@ -1081,8 +1081,8 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         var result = syncLog.Export();
         var (text, tone) = result.Verdict switch
         {
-            SyncLogExportVerdict.Exported => (Localiser.Text(SetupNetworkStringKeys.SyncLogWritten, Args(("path", result.Path!))), InlineNoticeTone.Positive),
-            SyncLogExportVerdict.NothingToExport => (Words["SyncLogEmpty"], InlineNoticeTone.Info),
+            SyncLogExportVerdict.Written => (Localiser.Text(SetupNetworkStringKeys.SyncLogWritten, Args(("path", result.Path!))), InlineNoticeTone.Positive),
+            SyncLogExportVerdict.NothingRecorded => (Words["SyncLogEmpty"], InlineNoticeTone.Info),
             _ => (Words["SyncLogFailed"], InlineNoticeTone.Warning),
         };
         exportLogStatus = text;
@@ -1116,8 +1116,8 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
                 Localiser.Text(SetupNetworkStringKeys.ConflictVersions, Args(("arrival", Shortened(conflict.ArrivalUid)), ("occupant", Shortened(conflict.OccupantUid)))),
                 Localiser.Text(SetupNetworkStringKeys.ConflictWhere, Args(("ordinal", conflict.DeviceOrdinal.ToString(CultureInfo.CurrentCulture)), ("seq", conflict.Seq.ToString(CultureInfo.CurrentCulture)), ("when", Rendered(conflict.DetectedAtUtc, at)))),
                 Words[masterHere ? "ConflictOptionsCanSettle" : "ConflictOptions"],
-                SettlementSubject.ProposalRecord, conflict.Uid, null, "", masterHere,
-                ActionLabel(SettlementSubject.ProposalRecord))));
+                SettlementSubject.RecordClash, conflict.Uid, null, "", masterHere,
+                ActionLabel(SettlementSubject.RecordClash))));
         }
         foreach (var incident in facts.Incidents)
         {
@@ -1125,36 +1125,36 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
                 Words[IncidentWord(incident.Reason)],
                 Localiser.Text(SetupNetworkStringKeys.IncidentWhere, Args(("ordinal", incident.PeerDeviceOrdinal.ToString(CultureInfo.CurrentCulture)), ("when", Rendered(incident.DetectedAtUtc, at)))),
                 Words[masterHere ? "IncidentOptionsCanSettle" : "IncidentOptions"],
-                SettlementSubject.PeerFault, incident.Uid, null, "", masterHere,
-                ActionLabel(SettlementSubject.PeerFault))));
+                SettlementSubject.Incident, incident.Uid, null, "", masterHere,
+                ActionLabel(SettlementSubject.Incident))));
         }
         // A shared record that has no right place: a version of it that cannot be filed, or two
         // devices' account of the same product or account.
         var accounts = new List<NetworkAttentionRow>();
         foreach (var refusal in facts.Accounts)
         {
-            if (refusal.Reason == SharedRefusalReason.MisdeliveredVersion)
+            if (refusal.Reason == SharedRefusalReason.DirectoryClash)
                 accounts.Add(new(
                     Localiser.Text(SetupNetworkStringKeys.DirectoryVersions, Args(("subject", refusal.Subject), ("here", Shortened(refusal.Held)), ("there", Shortened(refusal.Arriving)))),
                     Words["DirectoryWhere"],
                     Words["DirectoryOptions"],
                     null, Guid.Empty, null, "", false, ""));
-            else if (refusal.Reason == SharedRefusalReason.ConflictingProduct)
+            else if (refusal.Reason == SharedRefusalReason.NaturalKeyClash)
                 accounts.Add(new(
                     Localiser.Text(SetupNetworkStringKeys.ProductVersions, Args(("key", refusal.Subject), ("here", Shortened(refusal.Held)), ("there", Shortened(refusal.Arriving)))),
                     Words["ProductWhere"],
                     Words[masterHere ? "ProductOptionsCanSettle" : "ProductOptions"],
-                    SettlementSubject.ProductDocument, refusal.Arriving,
+                    SettlementSubject.ProductClash, refusal.Arriving,
                     refusal.Held == Guid.Empty ? null : refusal.Held,
                     refusal.Subject, masterHere,
-                    ActionLabel(SettlementSubject.ProductDocument)));
-            else if (refusal.Reason == SharedRefusalReason.ConflictingAccount)
+                    ActionLabel(SettlementSubject.ProductClash)));
+            else if (refusal.Reason == SharedRefusalReason.ContentMismatch)
                 accounts.Add(new(
                     Localiser.Text(SetupNetworkStringKeys.AccountVersions, Args(("username", refusal.Subject), ("here", Shortened(refusal.Held)), ("there", Shortened(refusal.Arriving)))),
                     Words["AccountWhere"],
                     Words[masterHere ? "AccountOptionsCanSettle" : "AccountOptions"],
-                    SettlementSubject.AccountCollision, refusal.Held, refusal.Arriving, refusal.Subject, masterHere,
-                    ActionLabel(SettlementSubject.AccountCollision)));
+                    SettlementSubject.AccountClash, refusal.Held, refusal.Arriving, refusal.Subject, masterHere,
+                    ActionLabel(SettlementSubject.AccountClash)));
         }
 
         // Shared records first; the conflicts and incidents come after, newest first.
@@ -1169,19 +1169,19 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
 
     private static string IncidentWord(SyncIncidentReason reason) => reason switch
     {
-        SyncIncidentReason.MalformedChunk => "IncidentChunk",
-        SyncIncidentReason.WouldNotProceed => "IncidentFrame",
-        SyncIncidentReason.UnknownKind => "IncidentUnknownKind",
-        SyncIncidentReason.NegativeStock => "IncidentNegativeStock",
-        SyncIncidentReason.CreditNegative => "IncidentCredit",
-        SyncIncidentReason.DuplicateCategory => "IncidentDuplicate",
-        SyncIncidentReason.RefundWithoutDocument => "IncidentNoDocument",
-        SyncIncidentReason.ClockCannotBeTrusted => "IncidentClock",
-        SyncIncidentReason.DuplicateDeviceIdentity => "IncidentDuplicateIdentity",
-        SyncIncidentReason.TwoMasters => "IncidentTwoMasters",
-        SyncIncidentReason.ForeignMaster => "IncidentForeignMaster",
+        SyncIncidentReason.ChunkMalformed => "IncidentChunk",
+        SyncIncidentReason.FrameUnreadable => "IncidentFrame",
+        SyncIncidentReason.UnknownEntityKind => "IncidentUnknownKind",
+        SyncIncidentReason.NegativeStockAfterMerge => "IncidentNegativeStock",
+        SyncIncidentReason.CreditLimitExceededAfterMerge => "IncidentCredit",
+        SyncIncidentReason.DuplicateCoordinate => "IncidentDuplicate",
+        SyncIncidentReason.CoordinateWithoutDocument => "IncidentNoDocument",
+        SyncIncidentReason.ImplausibleRemoteStamp => "IncidentClock",
+        SyncIncidentReason.DuplicateIdentity => "IncidentDuplicateIdentity",
+        SyncIncidentReason.TwoMasterPcs => "IncidentTwoMasters",
+        SyncIncidentReason.ForeignMasterClaim => "IncidentForeignMaster",
         SyncIncidentReason.DuplicateDocument => "IncidentDuplicateDocument",
-        SyncIncidentReason.SellerLinkUnderived => "IncidentSellerLink",
+        SyncIncidentReason.SellerLinkConflict => "IncidentSellerLink",
         SyncIncidentReason.LotClash => "IncidentLotClash",
         _ => "IncidentOther",
     };
@@ -1230,8 +1230,8 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         // one is dated by its last claim.
         return presence switch
         {
-            DevicePresence.Reachable => Localiser.Text(SetupNetworkStringKeys.HistoryBehindReachable, Args(("count", count))),
-            DevicePresence.Unreachable => Localiser.Text(SetupNetworkStringKeys.HistoryBehindUnreachable, Args(("count", count), ("at", seen))),
+            DevicePresence.OnTheNetwork => Localiser.Text(SetupNetworkStringKeys.HistoryBehindReachable, Args(("count", count))),
+            DevicePresence.NotHeard => Localiser.Text(SetupNetworkStringKeys.HistoryBehindUnreachable, Args(("count", count), ("at", seen))),
             _ => Localiser.Text(SetupNetworkStringKeys.HistoryBehindAsOf, Args(("count", count), ("at", seen))),
         };
     }
@@ -1257,7 +1257,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
             : readPictures ? pictures?.Read() : facts?.Pictures;
         return new NetworkFacts(thisTill.Name(), branch, standing, streams.Read(), registerNames(),
             firewall.Read(), pending.Read().TotalCount,
-            branch.Discovery is DiscoveryStartVerdict.Waiting ? networkName() : null,
+            branch.Discovery is DiscoveryStartVerdict.Started ? networkName() : null,
             conflicts.Unresolved(AttentionShown + 1).ToArray(),
             incidents.Unacknowledged(AttentionShown + 1).ToArray(),
             sharedConflicts.Unresolved().ToArray(),
@@ -1334,10 +1334,10 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
 
         // The name prompt only appears while the network is actually running and no name is saved;
         // a name typed but not yet saved does not count.
-        nameAsk = branch.Discovery == DiscoveryStartVerdict.Waiting && string.IsNullOrWhiteSpace(savedName)
+        nameAsk = branch.Discovery == DiscoveryStartVerdict.Started && string.IsNullOrWhiteSpace(savedName)
             ? Words["NameAsk"] : string.Empty;
 
-        firewallBlocked = reachability.Verdict is FirewallReachabilityVerdict.BlockedInbound or FirewallReachabilityVerdict.NotReachable;
+        firewallBlocked = reachability.Verdict is FirewallReachabilityVerdict.BlockedByRule or FirewallReachabilityVerdict.RulesMissing;
         BuildChecks(branch, reachability, at);
         ReadSyncFacts(branch, told, at);
         ReadSplitBrain();
@@ -1382,13 +1382,13 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         string text = held.Length > 0 ? held : Words["VersionUnknown"];
         if (!masterHere || device.IsThisDevice) return (text, string.Empty, false);
 
-        // Any standing but Same or Older, such as a newer or unparseable version, gets no note and
+        // Any standing but Same or Behind, such as a newer or unparseable version, gets no note and
         // is not flagged.
         switch (PeerVersions.Judge(held, running))
         {
             case PeerVersionStanding.Same:
                 return (text, Words["VersionSame"], false);
-            case PeerVersionStanding.Older:
+            case PeerVersionStanding.Behind:
                 return (text, string.Empty, true);
             default:
                 return (text, string.Empty, false);
@@ -1404,18 +1404,18 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
             // On this one the state of the network itself is what decides.
             return discovery switch
             {
-                DiscoveryStartVerdict.Waiting => (Words["PresOn"], StatusTone.Positive),
-                DiscoveryStartVerdict.NotRunning => (Words["PresNoNetwork"], StatusTone.Warn),
-                DiscoveryStartVerdict.Refused => (Words["PresBlocked"], StatusTone.Danger),
-                _ => (Words["PresAlone"], StatusTone.Neutral),
+                DiscoveryStartVerdict.Started => (Words["PresOn"], Views.StatusTone.Positive),
+                DiscoveryStartVerdict.NoNetwork => (Words["PresNoNetwork"], Views.StatusTone.Warn),
+                DiscoveryStartVerdict.PortUnavailable => (Words["PresBlocked"], Views.StatusTone.Danger),
+                _ => (Words["PresAlone"], Views.StatusTone.Neutral),
             };
         }
         return row.Presence switch
         {
-            DevicePresence.Reachable => (Words["PresOn"], StatusTone.Positive),
+            DevicePresence.OnTheNetwork => (Words["PresOn"], Views.StatusTone.Positive),
             // Anything not heard right now is said as not heard.
-            DevicePresence.Unreachable => (Words["PresNotHeard"], StatusTone.Warn),
-            _ => (Words["PresNotHeard"], StatusTone.Warn),
+            DevicePresence.NotHeard => (Words["PresNotHeard"], Views.StatusTone.Warn),
+            _ => (Words["PresNotHeard"], Views.StatusTone.Warn),
         };
     }
 
@@ -1469,9 +1469,9 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         // ever appears beside a passed check.
         var (networkWords, networkResult) = branch.Discovery switch
         {
-            DiscoveryStartVerdict.Waiting => ("TestNetworkOk", NetworkCheckResult.Passed),
-            DiscoveryStartVerdict.NotRunning => ("TestNetworkNone", NetworkCheckResult.Failed),
-            DiscoveryStartVerdict.Refused => ("TestNetworkPort", NetworkCheckResult.Failed),
+            DiscoveryStartVerdict.Started => ("TestNetworkOk", NetworkCheckResult.Passed),
+            DiscoveryStartVerdict.NoNetwork => ("TestNetworkNone", NetworkCheckResult.Failed),
+            DiscoveryStartVerdict.PortUnavailable => ("TestNetworkPort", NetworkCheckResult.Failed),
             _ => ("TestNetworkOff", NetworkCheckResult.Unknown),
         };
         // The heading carries which check this is, and the line states what it found.
@@ -1485,8 +1485,8 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         var (fwWords, fwResult) = reachability.Verdict switch
         {
             FirewallReachabilityVerdict.Reachable => ("TestFwOk", NetworkCheckResult.Passed),
-            FirewallReachabilityVerdict.BlockedInbound or FirewallReachabilityVerdict.NotReachable => ("TestFwBlocked", NetworkCheckResult.Failed),
-            FirewallReachabilityVerdict.PolicyRestricted => ("TestFwPolicy", NetworkCheckResult.Failed),
+            FirewallReachabilityVerdict.BlockedByRule or FirewallReachabilityVerdict.RulesMissing => ("TestFwBlocked", NetworkCheckResult.Failed),
+            FirewallReachabilityVerdict.PolicyControlled => ("TestFwPolicy", NetworkCheckResult.Failed),
             _ => ("TestFwUnknown", NetworkCheckResult.Unknown),
         };
         built.Add(new(Words["TestFwTitle"], Words[fwWords], fwResult));
@@ -1513,7 +1513,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         if (branch.Discovery is null) return new(title, Words["TestClientsOff"], NetworkCheckResult.Failed);
 
         // Any client not shown as positive counts as not heard, and is named in the failure line.
-        var not = others.Where(row => row.PresenceTone != StatusTone.Positive).ToList();
+        var not = others.Where(row => row.PresenceTone != Views.StatusTone.Positive).ToList();
         if (not.Count == 0)
             return new(title, Localiser.Text(SetupNetworkStringKeys.TestClientsAll, Args(("count", others.Count.ToString(CultureInfo.CurrentCulture)))),
                        NetworkCheckResult.Passed);
@@ -1752,8 +1752,8 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
     private static string ProblemWord(ManualAddressProblem problem) => problem switch
     {
         ManualAddressProblem.Empty => "AddrEmpty",
-        ManualAddressProblem.BadPort => "AddrPort",
-        ManualAddressProblem.ThisComputer => "AddrSelf",
+        ManualAddressProblem.PortNotUsed => "AddrPort",
+        ManualAddressProblem.NotAnotherComputer => "AddrSelf",
         _ => "AddrNotAddress",
     };
 
@@ -1762,10 +1762,10 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
     /// </summary>
     private static (string Word, InlineNoticeTone Tone) VerdictWord(ManualAddressResult result) => result.Verdict switch
     {
-        ManualAddressVerdict.Invalid => (ProblemWord(result.Problem.GetValueOrDefault(ManualAddressProblem.NotAnAddress)), InlineNoticeTone.Warning),
+        ManualAddressVerdict.NotAnAddress => (ProblemWord(result.Problem.GetValueOrDefault(ManualAddressProblem.NotAnAddress)), InlineNoticeTone.Warning),
         ManualAddressVerdict.NameNotFound => ("AddrNameNotFound", InlineNoticeTone.Warning),
-        ManualAddressVerdict.OtherShop => ("AddrOtherShop", InlineNoticeTone.Warning),
-        ManualAddressVerdict.NotMaster => ("AddrNotMaster", InlineNoticeTone.Warning),
+        ManualAddressVerdict.AnotherShop => ("AddrOtherShop", InlineNoticeTone.Warning),
+        ManualAddressVerdict.NotTheMasterPc => ("AddrNotMaster", InlineNoticeTone.Warning),
         ManualAddressVerdict.CannotListen => ("AddrCannotListen", InlineNoticeTone.Warning),
         _ => ("AddrNothing", InlineNoticeTone.Warning),
     };
@@ -1795,7 +1795,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
             {
                 SplitBrainKind.DuplicateIdentity => new NetworkSplitBrainRow(Words["SplitDuplicateLead"],
                     Localiser.Text(finding.InvolvesThisComputer ? SetupNetworkStringKeys.SplitDuplicateThis : SetupNetworkStringKeys.SplitDuplicateText, args)),
-                SplitBrainKind.TwoMasters => new NetworkSplitBrainRow(Words["SplitTwoLead"],
+                SplitBrainKind.TwoMasterPcs => new NetworkSplitBrainRow(Words["SplitTwoLead"],
                     Localiser.Text(SetupNetworkStringKeys.SplitTwoText, args)),
                 _ => new NetworkSplitBrainRow(Words["SplitForeignLead"],
                     Localiser.Text(SetupNetworkStringKeys.SplitForeignText, args)),
@@ -1808,23 +1808,23 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
 
     public bool IsSettling => settling is not null;
 
-    public bool SettleAsksName => settling?.Kind == SettlementSubject.AccountCollision;
+    public bool SettleAsksName => settling?.Kind == SettlementSubject.AccountClash;
 
     public string SettleTitle => settling?.Kind switch
     {
-        SettlementSubject.ProposalRecord => Words["SettleTitleRecord"],
-        SettlementSubject.PeerFault => Words["SettleTitleIncident"],
-        SettlementSubject.AccountCollision => Words["SettleTitleAccount"],
-        SettlementSubject.ProductDocument => Words["SettleTitleProduct"],
+        SettlementSubject.RecordClash => Words["SettleTitleRecord"],
+        SettlementSubject.Incident => Words["SettleTitleIncident"],
+        SettlementSubject.AccountClash => Words["SettleTitleAccount"],
+        SettlementSubject.ProductClash => Words["SettleTitleProduct"],
         _ => string.Empty,
     };
 
     public string SettleBody => settling?.Kind switch
     {
-        SettlementSubject.ProposalRecord => Words["SettleBodyRecord"],
-        SettlementSubject.PeerFault => Words["SettleBodyIncident"],
-        SettlementSubject.AccountCollision => Localiser.Text(SetupNetworkStringKeys.SettleBodyAccount, Args(("username", settling!.Subject))),
-        SettlementSubject.ProductDocument => Words["SettleBodyProduct"],
+        SettlementSubject.RecordClash => Words["SettleBodyRecord"],
+        SettlementSubject.Incident => Words["SettleBodyIncident"],
+        SettlementSubject.AccountClash => Localiser.Text(SetupNetworkStringKeys.SettleBodyAccount, Args(("username", settling!.Subject))),
+        SettlementSubject.ProductClash => Words["SettleBodyProduct"],
         _ => string.Empty,
     };
 
@@ -1861,7 +1861,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         // incident is acknowledged at once, with no box and no token to cancel it.
         ArgumentNullException.ThrowIfNull(row);
         if (!row.CanSettle || row.Kind is null) return;
-        if (row.Kind == SettlementSubject.PeerFault)
+        if (row.Kind == SettlementSubject.Incident)
         {
             _ = SettleAsync(row, false, CancellationToken.None);
             return;
@@ -1895,7 +1895,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
     private async Task SettleAsync(NetworkAttentionRow row, bool inBox, CancellationToken cancellationToken)
     {
         if (settleBusy || row.Kind is not { } kind) return;
-        if (kind == SettlementSubject.AccountCollision && settleName.Trim().Length == 0)
+        if (kind == SettlementSubject.AccountClash && settleName.Trim().Length == 0)
         {
             SetSettleProblem(Words["SettleNameMissing"]);
             return;
@@ -1928,16 +1928,16 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
                 case SettlementVerdict.Settled:
                     // An acknowledged incident closes with an empty notice, since the row going
                     // from the list says enough; a renamed account says the old and new names.
-                    CloseSettle(kind == SettlementSubject.AccountCollision
+                    CloseSettle(kind == SettlementSubject.AccountClash
                         ? Localiser.Text(SetupNetworkStringKeys.SettleDoneRename, Args(("old", outcome.Before), ("new", outcome.After)))
-                        : kind == SettlementSubject.PeerFault ? string.Empty : Words["SettleDone"], InlineNoticeTone.Positive);
+                        : kind == SettlementSubject.Incident ? string.Empty : Words["SettleDone"], InlineNoticeTone.Positive);
                     break;
                 // A name problem keeps the box open with the problem under the field, so a new
                 // name can be tried; every other verdict closes it and reloads.
                 case SettlementVerdict.NameInvalid:
                     SetSettleProblem(Words["SettleNameInvalid"]);
                     break;
-                case SettlementVerdict.NameTaken:
+                case SettlementVerdict.NameNotAvailable:
                     SetSettleProblem(Words["SettleNameTaken"]);
                     break;
                 case SettlementVerdict.NotInConflict:
@@ -2002,11 +2002,83 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
 
     private string ActionLabel(SettlementSubject kind) => kind switch
     {
-        SettlementSubject.ProposalRecord => Words["SettleAcceptRecord"],
-        SettlementSubject.PeerFault => Words["SettleAcknowledge"],
-        SettlementSubject.ProductDocument => Words["SettleKeepProduct"],
+        SettlementSubject.RecordClash => Words["SettleAcceptRecord"],
+        SettlementSubject.Incident => Words["SettleAcknowledge"],
+        SettlementSubject.ProductClash => Words["SettleKeepProduct"],
         _ => Words["SettleRename"],
     };
+
+    /// <summary>
+    /// Saves the switch for this register at once; a refused save puts the switch back and says
+    /// so, and a saved one reloads the page so the network's state reads fresh.
+    /// </summary>
+    private async Task ApplySwitchCoreAsync(bool wanted)
+    {
+        applyingSwitch = true;
+        try
+        {
+            bool saved = await WriteRegisterSettingAsync(SettingsCatalog.BranchNetworkEnabled, SettingValue.FromFlag(wanted)).ConfigureAwait(true);
+            if (!saved)
+            {
+                workWithOthers = !wanted;
+                Notify(nameof(WorkWithOthers));
+                SetNotice(Words["SwitchRefused"], InlineNoticeTone.Warning);
+                return;
+            }
+            SetNotice(Words[wanted ? "SwitchOnDone" : "SwitchOffDone"], InlineNoticeTone.Positive);
+            Reload();
+        }
+        finally { applyingSwitch = false; }
+    }
+
+    /// <summary>
+    /// Saves the master's address for this register (empty forgets it) and reports whether the
+    /// setting took it.
+    /// </summary>
+    private async Task<bool> SaveAddressAsync(string address)
+    {
+        operations++;
+        try
+        {
+            if (!await WriteRegisterSettingAsync(SettingsCatalog.CoordinatorAddress, SettingValue.FromText(address)).ConfigureAwait(true))
+                return false;
+            savedAddress = address.Trim();
+            Notify(nameof(AddressSavedLine));
+            Notify(nameof(HasSavedAddress));
+            return true;
+        }
+        finally { operations--; }
+    }
+
+    /// <summary>
+    /// Writes one of the page's register settings; an unchanged value counts as saved, and a
+    /// register not yet known, a missing user or any refusal as not saved.
+    /// </summary>
+    private async Task<bool> WriteRegisterSettingAsync(SettingDefinition definition, SettingValue value)
+    {
+        var user = actor();
+        if (user is null || context.UidFor(SettingScope.Register) is not { } register) return false;
+        var outcome = await administration.ChangeAsync(user,
+            new SettingChange(definition.Id, SettingScope.Register, register, value)).ConfigureAwait(true);
+        return outcome.Verdict == GuardVerdict.Executed
+            && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange;
+    }
+
+    /// <summary>
+    /// The master's own line of the test: here when this computer is the master, alone while the
+    /// network is off, unknown with no proven master, else heard or silent by its presence.
+    /// </summary>
+    private NetworkCheckRow MasterCheck(BranchPresence branch)
+    {
+        string title = Words["TestMasterTitle"];
+        if (masterHere)
+            return new(title, Localiser.Text(SetupNetworkStringKeys.TestMasterHere, Args(("name", master?.Name ?? thisName))), NetworkCheckResult.Passed);
+        if (branch.Discovery is null) return new(title, Words["TestMasterAlone"], NetworkCheckResult.Unknown);
+        if (!masterKnown || master is null) return new(title, Words["TestMasterUnknown"], NetworkCheckResult.Failed);
+        return master.PresenceTone == Views.StatusTone.Positive
+            ? new(title, Localiser.Text(SetupNetworkStringKeys.TestMasterHeard, Args(("name", master.Name))), NetworkCheckResult.Passed)
+            : new(title, Localiser.Text(SetupNetworkStringKeys.TestMasterSilent, Args(("name", master.Name))), NetworkCheckResult.Failed);
+    }
 
     /// <summary>
     /// One snapshot of everything a reload reads, so that derived text only ever comes from the

@@ -76,10 +76,7 @@ CREATE TABLE register (
   time_confidence INTEGER
 );
 
-CREATE TABLE stock_location (
-  uid BLOB NOT NULL PRIMARY KEY,
-  is_active INTEGER
-);
+CREATE VIEW stock_location AS SELECT uid, is_active FROM location;
 
 CREATE TABLE device (
   uid BLOB NOT NULL PRIMARY KEY,

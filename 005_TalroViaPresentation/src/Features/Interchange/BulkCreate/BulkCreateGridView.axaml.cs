@@ -48,6 +48,69 @@ namespace TalroVia.Presentation.Features.Interchange.BulkCreate
             DataContext = viewModel;
         }
 
+        public BulkCreateGridView()
+        {
+            InitializeComponent();
+            choiceOwner = new CellPopoverOwner(this);
+            suggestionOwner = new SuggestionPopoverOwner(this);
+
+            Sheet.EditCommitted += OnEditCommitted;
+            Sheet.ChoiceRequested += OnChoiceRequested;
+            Sheet.CellActionRequested += OnCellAction;
+            Sheet.TitleToggleRequested += OnTitleToggle;
+            Sheet.TickToggled += OnTickToggled;
+            Sheet.ClearRequested += OnClearRequested;
+            Sheet.FillRequested += OnFill;
+            Sheet.RowTickChanged += OnRowTick;
+            Sheet.RowRangeTickChanged += OnRowRangeTick;
+            Sheet.AllRowsTickChanged += OnAllRowsTick;
+            Sheet.ColumnMoved += OnColumnMoved;
+            Sheet.ColumnResized += OnColumnResized;
+            Sheet.ColumnAutoFitRequested += OnColumnAutoFit;
+            Sheet.SelectionChanged += OnSelectionChanged;
+            Sheet.ActiveCellChanged += OnActiveCellChanged;
+            Sheet.PropertyChanged += OnSheetPropertyChanged;
+
+            // The suggestion list takes its keys before the sheet does.
+            AddHandler(KeyDownEvent, OnKeyDownTunnel, RoutingStrategies.Tunnel);
+            FindBox.KeyDown += OnFindKeyDown;
+            AddHandler(Button.ClickEvent, OnAnyButtonClick, RoutingStrategies.Tunnel);
+        }
+
+        protected override void OnDataContextChanged(EventArgs e)
+        {
+            base.OnDataContextChanged(e);
+            // The previous model's handlers come off before the new one's go on.
+            Detach();
+            attached = Model;
+            if (attached == null) return;
+            attached.CellRequested += OnCellRequested;
+            attached.ChoicePopover.Closed += OnChoiceClosed;
+            attached.ChoicePopover.MoveRightRequested += OnMoveRight;
+            attached.Suggestions.OpenChanged += OnSuggestionsOpenChanged;
+            Sheet.FormulaHelp = attached.FormulaHelp;
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            PopoverLayer.SchedulePrepare(PrepareSurfaces);
+            FocusSheet();
+        }
+
+        /// <summary>Focuses the rows, unless the sheet is hidden, disabled or editing a cell.</summary>
+        private void FocusRows()
+        {
+            if (Sheet.IsEffectivelyVisible && Sheet.IsEffectivelyEnabled && !Sheet.IsEditing) Sheet.Focus();
+        }
+
+        /// <summary>The model asked for a cell: select it and put the keys on the sheet.</summary>
+        private void OnCellRequested(object sender, BulkEditCellRequestedEventArgs e)
+        {
+            Sheet.SelectCell(e.Row, e.Column);
+            Sheet.Focus();
+        }
+
         /// <summary>
         /// Any click returns the keys to the sheet so grid shortcuts keep working, unless the click
         /// landed inside the find box.

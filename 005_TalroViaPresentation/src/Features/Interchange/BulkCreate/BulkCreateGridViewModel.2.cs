@@ -134,7 +134,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
             // Only the first refused cell in the verdict's list is taken, so the cursor lands
             // there even if the row has more refusals.
-            var refused = verdict.Cells.FirstOrDefault(cell => cell.Severity == BulkCreateCellSeverity.Refusal);
+            var refused = verdict.Cells.FirstOrDefault(cell => cell.Severity == BulkCreateCellSeverity.Error);
             if (refused is not null)
             {
                 this.GoTo(this.rows[index].Key, refused.ColumnId);
@@ -198,7 +198,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 var id = BulkCreateColumns.All[column].Id;
                 // An option row keeps only the cells of its parent-spec and option-spec columns;
                 // the rest come from its head, so holding them would restore stale copies.
-                if (row.Cells[column].Length > 0 && (!row.IsOption || this.RoleAt(column, false) is BulkCreateFamilyRole.ParentSpec or BulkCreateFamilyRole.OptionSpec))
+                if (row.Cells[column].Length > 0 && (!row.IsOption || RoleAt(column, false) is BulkCreateFamilyRole.StartingValue or BulkCreateFamilyRole.OptionOwn))
                 {
                     cells[id] = row.Cells[column];
                 }
@@ -230,10 +230,10 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 row.FamilyKey == 0 ? null : row.FamilyKey,
                 row.FamilyKey == 0 ? null : row.IsHead,
                 row.IsOption ? row.Coordinates.Select(each => new BulkCreateDraftCoordinate(each.Attribute, each.Value)).ToList() : null,
-                this.EffectiveNearChoice(row) switch
+                EffectiveNearChoice(row) switch
                 {
-                    BulkCreateNearChoice.UseExisting => "same",
-                    BulkCreateNearChoice.StillDifferent => "different",
+                    BulkCreateNearChoice.SameProduct => "same",
+                    BulkCreateNearChoice.DifferentProduct => "different",
                     _ => null,
                 }));
         }
@@ -386,8 +386,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             {
                 row.NearChoice = stored.NearChoice switch
                 {
-                    "same" => BulkCreateNearChoice.UseExisting,
-                    "different" => BulkCreateNearChoice.StillDifferent,
+                    "same" => BulkCreateNearChoice.SameProduct,
+                    "different" => BulkCreateNearChoice.DifferentProduct,
                     _ => BulkCreateNearChoice.None,
                 };
                 row.NearChoiceName = row.NearChoice == BulkCreateNearChoice.None ? string.Empty : NameFold(row);
@@ -466,7 +466,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         // the rows the commit made
         var made = outcome.Rows
-            .Where(row => row.Result is BulkCreateRowResult.Created or BulkCreateRowResult.ImportedReturnedPrice)
+            .Where(row => row.Result is BulkCreateRowResult.Made or BulkCreateRowResult.MadeWithSomethingMissing)
             .Select(row => row.RowKey)
             .ToHashSet();
         var refusals = new Dictionary<int, BulkCreateRowVerdict>();
@@ -482,14 +482,14 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             {
                 // Problems of a whole row are pinned to its name cell so that they show as
                 // refusals and NextRefusal can reach them.
-                cells.Add(new BulkCreateCellVerdict("name", key, BulkCreateCellSeverity.Refusal, string.Empty, Array.Empty<string>()));
+                cells.Add(new BulkCreateCellVerdict("name", key, BulkCreateCellSeverity.Error, string.Empty, Array.Empty<string>()));
             }
 
             // A row not made that has no problems at all is given no verdict, so it stays in the
             // grid without a mark.
             if (cells.Count > 0)
             {
-                refusals[row.RowKey] = new BulkCreateRowVerdict(row.RowKey, BulkCreateRowClass.Refused, cells);
+                refusals[row.RowKey] = new BulkCreateRowVerdict(row.RowKey, BulkCreateRowClass.NeedsAttention, cells);
             }
         }
 

@@ -77,7 +77,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             // Only the first Left-severity cell becomes the row's entry; other problems on the
             // same row are not listed.
             var first = verdict.Cells.FirstOrDefault(cell =>
-                cell.Severity == BulkCreateCellSeverity.Left);
+                cell.Severity == BulkCreateCellSeverity.Error);
             if (first is null)
             {
                 continue;
@@ -799,7 +799,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         slots = shown.ToArray();
         // A leading reference column freezes along with the chosen count.
         var kindOffset = shown.Count > 0
-            && specs[shown[0]].Kind == BulkCreateCellKind.Reference ? 1 : 0;
+            && specs[shown[0]].Kind == BulkCreateCellKind.Code ? 1 : 0;
         frozenColumns = Math.Min(requestedFrozen + kindOffset, slots.Length);
         sheetColumns = shown.Select(ColumnOf).ToList();
     }

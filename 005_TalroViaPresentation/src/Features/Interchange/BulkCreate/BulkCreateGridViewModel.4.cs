@@ -34,15 +34,15 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             width,
             definition.Kind switch
             {
-                BulkCreateCellKind.Amount or BulkCreateCellKind.Number or BulkCreateCellKind.Integer or BulkCreateCellKind.Pack => SheetAlign.End,
-                BulkCreateCellKind.Flag => SheetAlign.Center,
+                BulkCreateCellKind.Amount or BulkCreateCellKind.Quantity or BulkCreateCellKind.WholeNumber => SheetAlign.End,
+                BulkCreateCellKind.Tick => SheetAlign.Center,
                 _ => SheetAlign.Start,
             },
             definition.Kind == BulkCreateCellKind.Options ? SheetEditor.Action : definition.Derived ? SheetEditor.None : IsListColumn(definition.Id) ? SheetEditor.Choice : definition.Kind switch
             {
                 BulkCreateCellKind.Amount => SheetEditor.Amount,
-                BulkCreateCellKind.Number or BulkCreateCellKind.Integer or BulkCreateCellKind.Pack => SheetEditor.Number,
-                BulkCreateCellKind.Flag => SheetEditor.Tick,
+                BulkCreateCellKind.Quantity or BulkCreateCellKind.WholeNumber => SheetEditor.Number,
+                BulkCreateCellKind.Tick => SheetEditor.Tick,
                 _ => SheetEditor.Text,
             },
             definition.Derived && definition.Kind != BulkCreateCellKind.Options,
@@ -474,6 +474,14 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         return WordsCell(definition, text, flags, suffix);
     }
 
+    /// <summary>The columns an opening stock is stated in, and the one a bought quantity is.</summary>
+    private static readonly string[] OpeningEntryIds = [BulkCreateIds.OpeningStock, BulkCreateIds.BoxStock, BulkCreateIds.CartonStock, BulkCreateColumns.StripStock];
+    private static readonly string[] BoughtEntryIds = [BulkCreateIds.Bought];
+
+    /// <summary>The carton level's and the strip level's columns, each of which shuts the other level.</summary>
+    private static readonly string[] CartonLadderIds = [BulkCreateColumns.CartonSize, BulkCreateColumns.CartonPrice, BulkCreateColumns.CartonBarcode, BulkCreateColumns.CartonStock];
+    private static readonly string[] StripLadderIds = [BulkCreateColumns.StripSize, BulkCreateColumns.StripPrice, BulkCreateColumns.StripBarcode, BulkCreateColumns.StripStock];
+
     /// <summary>Whether this empty cell is shut because the other kind of quantity, opening or bought, is already filled in on the row.</summary>
     private bool LockedByStockChoice(BulkCreateRow data, BulkCreateColumn definition, int place)
     {
@@ -499,7 +507,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
     private bool HoldsQuantity(string text)
     {
-        string normal = BulkCreateCellText.Normalise(BulkCreateCellKind.Number, text, currency);
+        string normal = BulkCreateCellText.Normalise(BulkCreateCellKind.Quantity, text, currency);
         // Text that does not parse as a number still counts as a quantity, while zero or less does
         // not, so a 0 leaves the other kind of quantity open.
         return normal.Length > 0 && (!decimal.TryParse(normal, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal amount) || amount > 0m);
@@ -515,10 +523,10 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         }
         switch (verdict.Severity)
         {
-            case BulkCreateCellSeverity.Refused:
+            case BulkCreateCellSeverity.Error:
                 flags |= SheetCellFlags.Refused;
                 break;
-            case BulkCreateCellSeverity.Advisory:
+            case BulkCreateCellSeverity.Warning:
                 flags |= SheetCellFlags.Advisory;
                 break;
             // Any severity other than refused or advisory marks the cell with the word for new in
@@ -532,7 +540,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// <summary>A column with a fixed set of words, shown as the words rather than the code they are kept as.</summary>
     private SheetCell WordsCell(BulkCreateColumn definition, string text, SheetCellFlags flags, string? suffix)
     {
-        if (definition.Kind == BulkCreateCellKind.Flag)
+        if (definition.Kind == BulkCreateCellKind.Tick)
         {
             // A tick column shows no text, only the tick state.
             return new SheetCell(string.Empty, IsOn(definition, text) ? flags | SheetCellFlags.TickOn : flags);

@@ -68,7 +68,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     {
         // The cell is normalised first, so the parse below only ever sees the plain invariant form
         // with a point for decimals. A sign is not allowed, so a negative entry gives no amount.
-        var text = BulkCreateCellText.Normalise(BulkCreateCellKind.Money, cell, currency);
+        var text = BulkCreateCellText.Normalise(BulkCreateCellKind.Amount, cell, currency);
         if (text.Length == 0 || !decimal.TryParse(
                 text, System.Globalization.NumberStyles.AllowDecimalPoint,
                 System.Globalization.CultureInfo.InvariantCulture, out var amount))
@@ -150,6 +150,43 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         BeginStep();
         WriteRange(target, amountOf);
         EndStep();
+    }
+
+    /// <summary>
+    /// What a commit writes into each cell of its target: the text as typed, or, for a formula, the
+    /// figure it works out to from the row's own named columns, written only into columns that take
+    /// a formula. False when the formula does not read or names a column no shown column answers to,
+    /// so nothing is written.
+    /// </summary>
+    private bool TryWorkOutAmounts(SheetRange target, string text, out Func<int, int, string?> amountOf)
+    {
+        if (!BulkEditFormula.IsFormula(text))
+        {
+            amountOf = (_, _) => text;
+            return true;
+        }
+
+        if (BulkEditFormula.Check(text, name => ReferenceSpec(name) >= 0).Fault is not null)
+        {
+            amountOf = (_, _) => null;
+            return false;
+        }
+
+        var profile = formatter.Profile;
+        amountOf = (row, column) =>
+        {
+            // A row whose named figures do not read is left as it is.
+            if (column < 0 || column >= slots.Length || !TakesFormula(slots[column]) || RowAt(row) is not { } data)
+            {
+                return null;
+            }
+
+            var filled = BulkEditFormula.Fill(text, name => SourceFigure(data, ReferenceSpec(name)), profile.DecimalSeparator);
+            return filled is not null && AmountExpression.TryEvaluate(filled, profile, false, TalroVia.Core.Formatting.FormatProfile.MaximumDisplayDecimals, out var value)
+                ? value.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                : null;
+        };
+        return true;
     }
 
     /// <summary>
@@ -727,6 +764,38 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         AfterUndoOrRedo(rowsChanged: step.Structure is not null);
     }
 
+    /// <summary>Takes a family restructure back: the rows it added leave, the rows it removed
+    /// return after the head, and the head gets its former family and spec again.</summary>
+    private void RevertStructure(StructureChange change)
+    {
+        rows.RemoveAll(each => change.Added.Contains(each));
+        rows.InsertRange(rows.IndexOf(change.Head) + 1, change.Removed);
+        change.Head.IsHead = change.WasHead;
+        change.Head.FamilyKey = change.OldFamilyKey;
+        if (change.OldSpec is { } spec)
+        {
+            familySpecs[change.OldFamilyKey] = spec;
+        }
+
+        RebuildFamilies();
+    }
+
+    /// <summary>Makes a family restructure again after it was undone.</summary>
+    private void ReapplyStructure(StructureChange change)
+    {
+        rows.RemoveAll(each => change.Removed.Contains(each));
+        rows.InsertRange(rows.IndexOf(change.Head) + 1, change.Added);
+        var familyKey = change.Added.Count > 0 ? change.Added[0].FamilyKey : 0;
+        change.Head.IsHead = familyKey != 0;
+        change.Head.FamilyKey = familyKey;
+        if (familyKey != 0 && change.NewSpec is { } spec)
+        {
+            familySpecs[familyKey] = spec;
+        }
+
+        RebuildFamilies();
+    }
+
     private void Apply(EditStep step, bool useAfter)
     {
         foreach (var ((key, place), (before, after)) in step.Cells)
@@ -1006,10 +1075,10 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             return column.Id == "price" && text.Length > 0;
         }
 
-        // Emptying a Little-part cell marks it as cleared on purpose, and a BigCost part with text
+        // Emptying a pack price marks it as cleared on purpose, and a pack stock count with text
         // marks it as typed. Every write by hand drops the filled mark.
-        var cleared = column.Part == BulkCreatePackPart.Little && text.Length == 0;
-        var typed = column.Part == BulkCreatePackPart.BigCost && text.Length > 0;
+        var cleared = column.Part == BulkCreatePackPart.Price && text.Length == 0;
+        var typed = column.Part == BulkCreatePackPart.Stock && text.Length > 0;
         Put(row, place, text, filled: false, cleared: cleared, typed: typed);
         return true;
     }

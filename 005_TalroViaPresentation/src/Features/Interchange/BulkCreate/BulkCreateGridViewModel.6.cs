@@ -80,7 +80,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         // A filled price with no figure to offer is emptied and hidden, so a stale derived price
         // does not outlive the piece price or the size it came from. The write never ticks, so the
         // fill does not count as an operator change.
-        Put(row, target, derived ?? string.Empty, shown: derived is not null, tick: false, clear: false);
+        Put(row, target, derived ?? string.Empty, filled: derived is not null, typed: false, cleared: false);
     }
 
     /// <summary>
@@ -134,10 +134,10 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         // quantity, and the opening quantity ranks above the sizes. So when the operator keys box
         // stock and also changes a size in one edit, the box count leads.
         BulkCreateStockEdit? keyed =
-            editedPlaces.Contains(box) ? BulkCreateStockEdit.Box
-            : editedPlaces.Contains(carton) ? BulkCreateStockEdit.Carton
-            : editedPlaces.Contains(strip) ? BulkCreateStockEdit.Strip
-            : editedPlaces.Contains(opening) ? BulkCreateStockEdit.Opening
+            editedPlaces.Contains(box) ? BulkCreateStockEdit.BoxCount
+            : editedPlaces.Contains(carton) ? BulkCreateStockEdit.CartonCount
+            : editedPlaces.Contains(strip) ? BulkCreateStockEdit.StripCount
+            : editedPlaces.Contains(opening) ? BulkCreateStockEdit.OpeningStock
             : editedPlaces.Contains(boxSize) ? BulkCreateStockEdit.BoxSize
             : editedPlaces.Contains(cartonSize) ? BulkCreateStockEdit.CartonSize
             : editedPlaces.Contains(stripSize) ? BulkCreateStockEdit.StripSize
@@ -151,12 +151,12 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         // No result means the chain cannot be settled from these cells. Every count then stays as
         // it was.
         if (recalculated is null) return;
-        if (recalculated.OpeningStock is { } openingText) Put(row, opening, openingText, shown: false, tick: false, clear: false);
+        if (recalculated.OpeningStock is { } openingText) Put(row, opening, openingText, filled: false, typed: false, cleared: false);
         // A count the operator typed is cleared when it is overwritten with a derived figure. The
         // clear is passed only when the cell's typed bit is set.
-        if (recalculated.BoxCount is { } boxText) Put(row, box, boxText, shown: false, tick: false, clear: (row.Typed & (1L << box)) != 0);
-        if (recalculated.CartonCount is { } cartonText) Put(row, carton, cartonText, shown: false, tick: false, clear: (row.Typed & (1L << carton)) != 0);
-        if (recalculated.StripCount is { } stripText) Put(row, strip, stripText, shown: false, tick: false, clear: (row.Typed & (1L << strip)) != 0);
+        if (recalculated.BoxCount is { } boxText) Put(row, box, boxText, filled: false, typed: false, cleared: (row.Typed & (1L << box)) != 0);
+        if (recalculated.CartonCount is { } cartonText) Put(row, carton, cartonText, filled: false, typed: false, cleared: (row.Typed & (1L << carton)) != 0);
+        if (recalculated.StripCount is { } stripText) Put(row, strip, stripText, filled: false, typed: false, cleared: (row.Typed & (1L << strip)) != 0);
     }
 
     /// <summary>The shown column of a variant column's code.</summary>
@@ -318,6 +318,16 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     }
 
     /// <summary>
+    /// Each column id's fixed place in <see cref="BulkCreateColumns.All"/>, the index a row's cells are kept at.
+    /// </summary>
+    internal static readonly IReadOnlyDictionary<string, int> PlaceOf = BulkCreateColumns.All
+        .Select((column, place) => (column.Id, place)).ToDictionary(each => each.Id, each => each.place, StringComparer.Ordinal);
+
+    /// <summary>The remembered roles of every place, on a head row and on an option row.</summary>
+    private static readonly BulkCreateFamilyRole?[] HeadRoles = new BulkCreateFamilyRole?[BulkCreateColumns.All.Count];
+    private static readonly BulkCreateFamilyRole?[] OptionRoles = new BulkCreateFamilyRole?[BulkCreateColumns.All.Count];
+
+    /// <summary>
     /// The family role of a column, remembered per place and per kind of row.
     /// </summary>
     private static BulkCreateFamilyRole RoleAt(int place, bool isHead)
@@ -353,10 +363,10 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         if (!(row.IsOption && HeadOf(row) is { } head)) return row.Cells[place];
         switch (RoleAt(place, isHead: false))
         {
-            case BulkCreateFamilyRole.Own: return head.Cells[place];
+            case BulkCreateFamilyRole.FamilyOwn: return head.Cells[place];
             // An empty option cell falls back to the head, so an option overrides only where it
             // wrote something.
-            case BulkCreateFamilyRole.Inherited: return row.Cells[place].Length > 0 ? row.Cells[place] : head.Cells[place];
+            case BulkCreateFamilyRole.StartingValue: return row.Cells[place].Length > 0 ? row.Cells[place] : head.Cells[place];
             default: return row.Cells[place];
         }
     }
@@ -387,9 +397,9 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         if (column.Derived) return false;
         switch (RoleAt(place, data.IsHead))
         {
-            case BulkCreateFamilyRole.Own: return data.IsHead;
-            case BulkCreateFamilyRole.Inherited: return true;
-            case BulkCreateFamilyRole.OwnStockOnOption:
+            case BulkCreateFamilyRole.FamilyOwn: return data.IsHead;
+            case BulkCreateFamilyRole.StartingValue: return true;
+            case BulkCreateFamilyRole.OptionOwn:
                 // On an option, the opening and bought quantities are locked when the family is
                 // serial-captured or not stocked. The option's other own stock cells stay open.
                 return !data.IsHead && !((column.Id == "opening_qty" || column.Id == "bought_qty") && (IsFamilySerial(data) || IsFamilyNotStocked(data)));
@@ -486,7 +496,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         return new BulkCreateFamilySpec(specAttributes,
             valuesByFolded.ToDictionary(pair => pair.Key, pair => (IReadOnlyList<string>)pair.Value, StringComparer.Ordinal),
-            Array.Empty<string>(), dimension: true, sku: false);
+            Array.Empty<string>(), GiveBarcodes: true, Folded: false);
     }
 
     /// <summary>
@@ -587,7 +597,13 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// <summary>
     /// Whether the column is one the family owns as a whole, so an option shows the head's value.
     /// </summary>
-    private static bool IsFamilyOwnColumn(string columnId) => PlaceOf.TryGetValue(columnId, out int place) && RoleAt(place, false) == BulkCreateFamilyRole.Own;
+    private static bool IsFamilyOwnColumn(string columnId) => PlaceOf.TryGetValue(columnId, out int place) && RoleAt(place, false) == BulkCreateFamilyRole.FamilyOwn;
+
+    /// <summary>The last check's verdict on one cell of a row, or null when it said nothing there.</summary>
+    private BulkCreateCellVerdict? FindVerdict(int rowKey, string columnId)
+        => verdicts.TryGetValue(rowKey, out BulkCreateRowVerdict? verdict)
+            ? verdict.Cells.FirstOrDefault(cell => cell.ColumnId == columnId)
+            : null;
 
     private BulkCreateCellVerdict? FindVerdictFor(BulkCreateRow data, string columnId)
     {
@@ -643,7 +659,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             {
                 ["count"] = formatter.Count(count),
             });
-            return new SheetCell(text, SheetCellFlags.EditableLink | (IsFamilyHeldBack(data) ? SheetCellFlags.Refused : SheetCellFlags.None), null);
+            return new SheetCell(text, SheetCellFlags.Chip | (IsFamilyHeldBack(data) ? SheetCellFlags.Refused : SheetCellFlags.None), null);
         }
         // On a plain row, the add chip appears only once the row has a non-blank name.
         return data.Cells[PlaceOf["name"]].Trim().Length > 0 ? new SheetCell(localiser.Text(BulkCreateOptionsStringKeys.ChipAdd), SheetCellFlags.HoverChip, null) : new SheetCell(string.Empty, SheetCellFlags.None, null);

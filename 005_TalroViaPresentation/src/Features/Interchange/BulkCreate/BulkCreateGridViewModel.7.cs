@@ -36,18 +36,18 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         // A family without a spec counts as unfolded.
         bool folded = familySpecs.TryGetValue(data.FamilyKey, out BulkCreateFamilySpec? family) && family.Folded;
-        switch (RoleAt(place, headRow: true))
+        switch (RoleAt(place, isHead: true))
         {
-            case BulkCreateFamilyRole.Excluded:
+            case BulkCreateFamilyRole.Locked:
                 return new SheetCell(string.Empty, SheetCellFlags.Locked | SheetCellFlags.Muted);
-            case BulkCreateFamilyRole.Stock:
+            case BulkCreateFamilyRole.OptionOwn:
                 bool starting = definition.Id is "opening_qty" or "bought_qty";
                 // Serial families show no stock total: their options carry no typed opening or
                 // bought quantity.
                 return starting && !IsFamilySerial(data)
                     ? new SheetCell(StockTotalText(data, definition.Id), SheetCellFlags.Locked)
                     : new SheetCell(localiser.Text(BulkEditGridStringKeys.GridEmpty), SheetCellFlags.Locked | SheetCellFlags.Muted);
-            case BulkCreateFamilyRole.Option:
+            case BulkCreateFamilyRole.StartingValue:
                 if (folded)
                 {
                     return FoldedStartingCell(data, definition, place);
@@ -75,14 +75,15 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         string? ruleTone = null;
         // The role decides first; only cells with no family role reach the per-column rules after
         // the switch.
-        switch (RoleAt(place, headRow: false))
+        switch (RoleAt(place, isHead: false))
         {
-            case BulkCreateFamilyRole.Structural:
+            case BulkCreateFamilyRole.FamilyOwn:
                 // Every option of one family carries the same value: the cells run down the column.
-                return WordsCell(definition, head.Cells[place], flags | SheetCellFlags.Locked);
-            case BulkCreateFamilyRole.Excluded:
+                return WordsCell(definition, head.Cells[place], flags | SheetCellFlags.Locked, null);
+            case BulkCreateFamilyRole.Locked:
                 return new SheetCell(string.Empty, SheetCellFlags.Locked | SheetCellFlags.Muted);
-            case BulkCreateFamilyRole.Option:
+            case BulkCreateFamilyRole.StartingValue:
+            case BulkCreateFamilyRole.OptionOwn:
                 ApplyVerdictFlags(data, definition, ref flags, ref ruleTone);
                 // A family that turned stock off locks its stock-needing option columns even when
                 // a value was typed.
@@ -199,7 +200,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         ApplyVerdictFlags(head, definition, ref flags, ref ruleTone);
 
         List<BulkCreateRow> options = OptionsOfHead(head);
-        if (definition.Kind == BulkCreateCellKind.Money)
+        if (definition.Kind == BulkCreateCellKind.Amount)
         {
             // Money ranges.
             Money? low = null;
@@ -305,7 +306,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// </summary>
     private decimal StockOf(BulkCreateRow option, string columnId) => decimal.TryParse(
         BulkCreateCellText.Normalise(
-            BulkCreateCellKind.Decimal,
+            BulkCreateCellKind.Quantity,
             option.Cells[PlaceOf[columnId]],
             currency),
         System.Globalization.NumberStyles.AllowDecimalPoint,
@@ -342,8 +343,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 }
 
                 // A structural cell on an option row takes what is typed on the family row.
-                return definition.Kind is not BulkCreateCellKind.Check
-                        && RoleAt(place, headRow: false) is BulkCreateFamilyRole.Structural
+                return definition.Kind is not BulkCreateCellKind.Tick
+                        && RoleAt(place, isHead: false) is BulkCreateFamilyRole.FamilyOwn
                     ? (localiser.Text(
                         BulkCreateOptionsStringKeys.BarFamilyLocked,
                         new Dictionary<string, string>(StringComparer.Ordinal) { ["family"] = head.Cells[PlaceOf["name"]] }),
@@ -359,8 +360,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 return StockEntryRule(data, definition, place);
             }
 
-            if (definition.Kind is not BulkCreateCellKind.Check
-                && RoleAt(place, headRow: true) is BulkCreateFamilyRole.Option)
+            if (definition.Kind is not BulkCreateCellKind.Tick
+                && RoleAt(place, isHead: true) is BulkCreateFamilyRole.StartingValue)
             {
                 // The options' column above is where the value belongs now; saying so on the untouched
                 // row is what stops the client typing "Purple" on it and being surprised at the save.
@@ -578,8 +579,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             bool changed = option.Cells[place].Length > 0;
             if (changed)
             {
-                BulkCreateFamilyRole role = RoleAt(place, headRow: false);
-                changed = role is BulkCreateFamilyRole.Option or BulkCreateFamilyRole.Stock;
+                BulkCreateFamilyRole role = RoleAt(place, isHead: false);
+                changed = role is BulkCreateFamilyRole.StartingValue or BulkCreateFamilyRole.OptionOwn;
             }
 
             if (changed)

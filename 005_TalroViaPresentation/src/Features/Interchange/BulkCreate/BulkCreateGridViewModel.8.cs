@@ -142,6 +142,12 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         SaveDraft();
     }
 
+    /// <summary>The options of a head that carry an error of their own, which hold the family back.</summary>
+    private List<BulkCreateRow> HeldBackOptions(int headRowKey)
+        => rows.FirstOrDefault(each => each.Key == headRowKey && each.IsHead) is { } head
+            ? OptionsOfHead(head).Where(option => HasOwnError(option.Key)).ToList()
+            : new List<BulkCreateRow>();
+
     public int CountHeldBackOptions(int headRowKey)
     {
         return HeldBackOptions(headRowKey).Count;
@@ -279,7 +285,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
                 var folded = familySpecs.TryGetValue(row.FamilyKey, out var family) && family.Folded;
                 rowsShown.Add(i);
-                rowKinds.Add(folded ? SheetRowKind.FamilyFolded : SheetRowKind.FamilyHead);
+                rowKinds.Add(folded ? SheetRowKind.FamilyHeadCollapsed : SheetRowKind.FamilyHead);
                 if (folded)
                 {
                     continue;
@@ -366,7 +372,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     private bool TakesFormula(int spec)
     {
         var column = specs[spec];
-        return column is not null && column.Kind == Application.Interchange.BulkCreate.BulkCreateCellKind.Numeric && !column.Derived;
+        return column is not null && column.Kind == Application.Interchange.BulkCreate.BulkCreateCellKind.Quantity && !column.Derived;
     }
 
     /// <summary>Whether a formula may name the column: a numeric column that is
@@ -374,7 +380,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     private bool CanBeReferenced(int spec)
     {
         var column = specs[spec];
-        return column is not null && ((!column.Derived && column.Kind == Application.Interchange.BulkCreate.BulkCreateCellKind.Numeric) ||
+        return column is not null && ((!column.Derived && column.Kind == Application.Interchange.BulkCreate.BulkCreateCellKind.Quantity) ||
                                       column.Part == Application.Interchange.BulkCreate.BulkCreatePackPart.Size);
     }
 
@@ -435,7 +441,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 : null;
         }
 
-        return decimal.TryParse(BulkCreateCellText.Normalise(Application.Interchange.BulkCreate.BulkCreateCellKind.Numeric, text, currency),
+        return decimal.TryParse(BulkCreateCellText.Normalise(Application.Interchange.BulkCreate.BulkCreateCellKind.Quantity, text, currency),
                    System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var direct) && direct > 0
             ? direct
             : null;
@@ -455,7 +461,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         }
 
         var list = string.Join(", ", names);
-        return fault.Kind == FormulaFaultKind.UnknownName
+        return fault.Kind == FormulaFaultKind.UnknownColumn
             ? localiser.Text(BulkEditGridStringKeys.FormulaUnknownColumn, new Dictionary<string, string>(StringComparer.Ordinal)
                 { ["name"] = fault.Name, ["names"] = list })
             : localiser.Text(BulkEditGridStringKeys.FormulaUnreadable, new Dictionary<string, string>(StringComparer.Ordinal)
@@ -482,13 +488,13 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         var spans = new List<SheetFormulaSpan>(check.Spans.Count);
         foreach (var span in check.Spans)
         {
-            if (span.Kind == FormulaSpanKind.OpenName && span.Start == open)
+            if (span.Kind == FormulaSpanKind.Broken && span.Start == open)
             {
                 continue;
             }
 
             spans.Add(new SheetFormulaSpan(span.Start, span.Length,
-                span.Kind == FormulaSpanKind.Name ? SheetFormulaTone.Understood : SheetFormulaTone.Doubtful));
+                span.Kind == FormulaSpanKind.Resolved ? SheetFormulaTone.Reference : SheetFormulaTone.Error));
         }
 
         string? hint = null;
@@ -536,12 +542,12 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
     public void ChooseSameProduct()
     {
-        ChooseNear(Application.Interchange.BulkCreate.BulkCreateNearChoice.Merge);
+        ChooseNear(Application.Interchange.BulkCreate.BulkCreateNearChoice.SameProduct);
     }
 
     public void ChooseDifferentProduct()
     {
-        ChooseNear(Application.Interchange.BulkCreate.BulkCreateNearChoice.BesideIt);
+        ChooseNear(Application.Interchange.BulkCreate.BulkCreateNearChoice.DifferentProduct);
     }
 
     /// <summary>Records the answer to a near match on the active row's name,
@@ -625,7 +631,16 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             return Application.Interchange.BulkCreate.BulkCreateNearChoice.None;
         }
 
-        return row.NearChoice;
+        return row.NearChoice ?? Application.Interchange.BulkCreate.BulkCreateNearChoice.None;
+    }
+
+    /// <summary>The names, barcodes and codes the sheet's other filled rows already hold, so a
+    ///  suggestion never offers an item the sheet is making anyway.</summary>
+    private BulkCreateTakenItems ItemsHeldExcept(int rowKey)
+    {
+        var others = rows.Where(each => each.Key != rowKey && !each.IsBlank).ToList();
+        List<string> Texts(string id) => others.Select(each => each.Cells[PlaceOf[id]]).Where(text => text.Length > 0).ToList();
+        return new BulkCreateTakenItems(Texts("name"), Texts("barcode"), Texts("sku"));
     }
 
     private string NearWarningText(Application.Interchange.BulkCreate.BulkCreateCellVerdict verdict)
@@ -689,6 +704,53 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         suggestPending?.Cancel();
         suggestPending = null;
         suggestions?.Dismiss();
+    }
+
+    /// <summary>Takes the suggestion at a place in the open list into its row as one undoable
+    ///  step: a product the shop already has gives the row its name and answers the near question
+    ///  "same product"; a library suggestion gives the name and the columns it fills. The sheet's
+    ///  edit is ended first, so committing the typed text cannot overwrite the chosen words.</summary>
+    public void AcceptSuggestion(int index, Action endEdit)
+    {
+        ArgumentNullException.ThrowIfNull(endEdit);
+        var list = Suggestions;
+        var at = IndexOfKey(list.RowKey);
+        var edits = new List<(int Row, int Place, string Text)>();
+        var existing = list.TryTakeExisting(index, out var product) ? product : null;
+        if (at < 0)
+        {
+            CancelSuggestions();
+            return;
+        }
+
+        if (existing is not null)
+        {
+            edits.Add((at, SpecOf("name"), existing.Name));
+        }
+        else if (list.TryTake(index, out var picked) && picked is not null)
+        {
+            edits.Add((at, SpecOf("name"), picked.Name));
+            foreach (var (id, text) in picked.Fill)
+            {
+                if (id != "name" && SpecOf(id) is var spec and >= 0 && text.Length > 0)
+                {
+                    edits.Add((at, spec, text));
+                }
+            }
+        }
+        else
+        {
+            return;
+        }
+
+        endEdit();
+        CancelSuggestions();
+        ApplyCellTexts(edits);
+        if (existing is not null)
+        {
+            rows[at].NearChoice = Application.Interchange.BulkCreate.BulkCreateNearChoice.SameProduct;
+            rows[at].NearChoiceName = NameFold(rows[at]);
+        }
     }
 
     /// <summary>

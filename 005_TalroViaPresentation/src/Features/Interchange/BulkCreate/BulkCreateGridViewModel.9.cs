@@ -137,7 +137,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
                 BulkCreateColumn column = qxn.specs[i];
                 // The column being changed is left out, as are derived columns, so a re-price can
                 // never take itself or a computed value as its source.
-                if (column.Kind == ColumnKind.Money && !column.Derived && i != excludingSpec)
+                if (column.Kind == ColumnKind.Amount && !column.Derived && i != excludingSpec)
                 {
                     sources.Add(new BulkEditChangeOption(i, qxn.ColumnTitle(column.Id)));
                 }
@@ -164,8 +164,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             string text = qxn.EffectiveText(qxn.rows[row], qxn.placeOfSpec[spec]);
             return column.Kind switch
             {
-                ColumnKind.Money => BulkEditValue.OfMoney(qxn.MoneyOf(text)),
-                ColumnKind.Toggle => BulkEditValue.OfFlag(qxn.IsOn(column, text)),
+                ColumnKind.Amount => BulkEditValue.OfMoney(qxn.MoneyOf(text)),
+                ColumnKind.Tick => BulkEditValue.OfFlag(qxn.IsOn(column, text)),
                 _ => BulkEditValue.OfText(text),
             };
         }
@@ -175,10 +175,10 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             var data = qxn.rows[row];
             var values = EffectiveOf(data);
             var rates = qxn.RatesOf(data);
-            // The row facts are neutral: an empty name, a standard product type and every flag
+            // The row facts are neutral: an empty name, a stocked product type and every flag
             // off. Only the pack list comes from this row, so money that depends on packs still
             // sees the row's box, carton and strip sizes.
-            var facts = new BulkEditRowFacts(string.Empty, 0, ProductType.Standard, false, false, false, false, false, false, null, PacksOf(data), 1, false, false);
+            var facts = new BulkEditRowFacts(string.Empty, 0, ProductType.Stocked, false, false, false, false, false, false, null, PacksOf(data), 1, false, false);
             var key = KeyOfColumn(qxn.specs[spec].Id);
             var editRow = new BulkEditRow(Guid.Empty, null, 0,
                 data.Cells[BulkCreateGridViewModel.PlaceOf["name"]], null,
@@ -187,7 +187,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             // Every catalogue list is empty. The rate callback ignores its arguments and always
             // answers with this row's own rates.
             var lookups = new BulkEditLookups([], [], [], [], [], [], [], [], [], new Dictionary<string, Guid>(), new Dictionary<Guid, IReadOnlyList<TaxRate>>(),
-                (_, _) => rates, RecordedIds: null);
+                (_, _) => rates);
 
             // The money is worked out on a throwaway edit row built from the grid's effective
             // values, so nothing here writes to the sheet.
@@ -298,9 +298,9 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
             return column.Kind switch
             {
-                ColumnKind.Money => BulkEditChangeKind.Money,
-                ColumnKind.Toggle => BulkEditChangeKind.Flag,
-                ColumnKind.Integer or ColumnKind.Decimal or ColumnKind.Calculation => BulkEditChangeKind.Quantity,
+                ColumnKind.Amount => BulkEditChangeKind.Money,
+                ColumnKind.Tick => BulkEditChangeKind.Flag,
+                ColumnKind.WholeNumber or ColumnKind.Quantity or ColumnKind.Percent => BulkEditChangeKind.Quantity,
                 _ => BulkEditChangeKind.Text,
             };
         }
@@ -316,7 +316,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         private static BulkEditColumnKey KeyOfColumn(string id) => id switch
         {
-            "price" => new BulkEditColumnKey(BulkEditColumn.Price),
+            "price" => new BulkEditColumnKey(BulkEditColumn.SalePrice),
             "cost" => new BulkEditColumnKey(BulkEditColumn.Cost),
             _ when id == BulkCreateGridViewModel.MinPriceId => new BulkEditColumnKey(BulkEditColumn.MinPrice),
             _ when id == BulkCreateGridViewModel.MrpId => new BulkEditColumnKey(BulkEditColumn.Mrp),
@@ -341,7 +341,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             // matching how money entries are left out when a cell does not parse.
             if (qxn.IsOn(taxIn, qxn.EffectiveText(data, BulkCreateGridViewModel.PlaceOf["price_tax_inclusive"])))
             {
-                values[new BulkEditColumnKey(BulkEditColumn.PriceTaxInclusive)] = BulkEditValue.OfFlag(true);
+                values[new BulkEditColumnKey(BulkEditColumn.PriceIncludesTax)] = BulkEditValue.OfFlag(true);
             }
 
             return values;
@@ -368,7 +368,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
 
         private void AddPack(List<BulkEditPackFact> packs, BulkCreateRow data, string unit, string sizeId, string priceId)
         {
-            string text = BulkCreateCellText.Normalise(ColumnKind.Integer, qxn.SizeInPieces(data, sizeId), qxn.currency);
+            string text = BulkCreateCellText.Normalise(ColumnKind.WholeNumber, qxn.SizeInPieces(data, sizeId), qxn.currency);
             // NumberStyles.None rejects signs, spaces and group separators. A size that is empty,
             // zero or unparsable adds no pack. For example, "12" gives a pack of 12, while "0"
             // gives none.
@@ -417,7 +417,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         /// A null text writes an empty cell.
         /// </summary>
         public void ChooseValue(int row, int sheetColumn, BulkEditValue value) =>
-            qxq.CommitText(row, sheetColumn, value.Text ?? string.Empty);
+            qxq.CommitText(row, sheetColumn, value.Text ?? string.Empty, null);
 
         public void ChooseReason(int row, MovementReason reason)
         {

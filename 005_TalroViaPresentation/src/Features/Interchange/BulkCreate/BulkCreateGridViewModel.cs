@@ -217,7 +217,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// drafts' OWN keys, so the verdicts the check answers with line up with
     /// the rows they came off. Namespace-qualified because
     /// <see cref="DeviceType.Phone"/> and the CORE's
-    /// <see cref="BulkCreateFamilyRole.Phone"/> share one name (11_code-standards.md §14).</summary>
+    /// family roles share one name (11_code-standards.md §14).</summary>
     /// <remarks>The family's GUARD VALUE is its FamilyKey, once whatever spread
     /// it is in matches it — a BRAND NEW family's is 0 until it has been
     /// saved, and the usual mistake is for a shop's second save to repeat the
@@ -285,7 +285,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// OWN column to hand to the CORE, against the family's roleat THIS place
     /// (05_bulk-entry.md, "Families inside the same sheet"): an attribute's
     /// relation role is the slot's on-office behaviour — a
-    /// <see cref="BulkCreateFamilyRole.ShopOnly"/> slot's words are provenance,
+    /// <see cref="BulkCreateFamilyRole.Locked"/> slot's words are provenance,
     /// not building instructions, and ride the shop pass instead.</summary>
     private static bool IsHandedOver(BulkCreateRow row, int place)
     {
@@ -296,12 +296,12 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         }
 
         var role = RoleAt(place, row.IsHead);
-        // A head row hands over only Guaranteed and Offered roles. An option row hands over only
-        // Offered and Phone roles. Any other role, such as ShopOnly, is withheld from the entry's
+        // A head row hands over its family-own, starting-value and item-key roles. An option row hands over
+        // only its starting-value and option-own roles. Any other role, such as Locked, is withheld from the entry's
         // cells.
         return row.IsHead
-            ? role is BulkCreateFamilyRole.Guaranteed or BulkCreateFamilyRole.Offered
-            : role is BulkCreateFamilyRole.Offered or BulkCreateFamilyRole.Phone;
+            ? role is BulkCreateFamilyRole.FamilyOwn or BulkCreateFamilyRole.StartingValue or BulkCreateFamilyRole.ItemKey
+            : role is BulkCreateFamilyRole.StartingValue or BulkCreateFamilyRole.OptionOwn;
     }
 
     /// <summary>A filled row's family facts for the CORE, or null for a plain
@@ -531,7 +531,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     /// cells on one row give a count of one.
     /// </summary>
     private int CountRefusals() => verdicts.Values.Count(row => row.Cells.Any(
-        cell => cell.Severity is BulkCreateCellSeverity.Refusal));
+        cell => cell.Severity is BulkCreateCellSeverity.Error));
 
     /// <summary>Drops a verdict whose row has turned blank since the last check
     /// — a row keeps its overlay until the check catches up (§6.2's
@@ -634,8 +634,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         {
             var tone = problem.Severity switch
             {
-                BulkCreateCellSeverity.Refusal => BulkCreateRuleTone.Refused,
-                BulkCreateCellSeverity.Approval => BulkCreateRuleTone.Advisory,
+                BulkCreateCellSeverity.Error => BulkCreateRuleTone.Refused,
+                BulkCreateCellSeverity.Warning => BulkCreateRuleTone.Advisory,
                 _ => BulkCreateRuleTone.Info,
             };
             return (ProblemText(problem), tone);

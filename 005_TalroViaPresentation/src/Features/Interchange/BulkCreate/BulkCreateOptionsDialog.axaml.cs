@@ -88,7 +88,9 @@ public sealed class BulkCreateOptionsRequestedEventArgs : EventArgs
 {
     /// <summary>
     /// Index of a visible grid row, not a row key, so the handler must map it to the family that
-    /// owns that row. No constructor sets it here, so it always reads as zero.
+    /// owns that row.
     /// </summary>
     public int VisibleRow { get; }
+
+    public BulkCreateOptionsRequestedEventArgs(int visibleRow) => VisibleRow = visibleRow;
 }

@@ -71,6 +71,9 @@ public sealed partial class BulkCreatePageView : UserControl
 	/// </summary>
 	private SupplierEditorPanel? supplierPanel;
 
+	/// <summary>Builds the markup; the model is given by the other constructor.</summary>
+	public BulkCreatePageView() => InitializeComponent();
+
 	/// <summary>
 	/// Binds the page to its model: focus and commit requests go to the grid, the options view is
 	/// added to its host, and the purchase views are built when the model asks for them.

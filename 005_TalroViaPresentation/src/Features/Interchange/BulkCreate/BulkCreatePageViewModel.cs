@@ -123,14 +123,13 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         List<SalesCommand> bindings =
         [
             SalesCommand.BulkEditMenus,
-            SalesCommand.ImportFillSelectionAcross,
             SalesCommand.BulkEditCopy,
             SalesCommand.BulkEditPaste,
             SalesCommand.BulkEditUndo,
             SalesCommand.BulkEditRedo,
             SalesCommand.BulkEditChangeSelected,
             SalesCommand.BulkEditNextRefusal,
-            SalesCommand.ImportCheckNow,
+            SalesCommand.PageSave,
             SalesCommand.PageFind,
             SalesCommand.BulkEditFillDown,
         ];
@@ -483,9 +482,9 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         try
         {
             using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, shownLifetime.Token, lifetime.Token);
-            // refresh: true has the check read the shop again, so the review reflects what now
+            // refreshShop: true has the check read the shop again, so the review reflects what now
             // exists.
-            BulkCreateCheckCall call = await Grid.CheckNowAsync(refresh: true, linked.Token).ConfigureAwait(true);
+            BulkCreateCheckCall call = await Grid.CheckNowAsync(refreshShop: true, linked.Token).ConfigureAwait(true);
             // A refused guard sets the notice and goes back to the sheet, with no partial review
             // left up.
             if (call.Verdict != GuardVerdict.Executed)
@@ -650,7 +649,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
 
         if (IsReview)
         {
-            if (PageKeys.Matches(SalesCommand.ImportCheckNow, key, modifiers))
+            if (PageKeys.Matches(SalesCommand.PageSave, key, modifiers))
             {
                 if (CanCreate)
                 {
@@ -676,7 +675,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         }
 
         var editing = editorText != null;
-        if (PageKeys.Matches(SalesCommand.ImportCheckNow, key, modifiers))
+        if (PageKeys.Matches(SalesCommand.PageSave, key, modifiers))
         {
             _ = ReviewAsync(lifetime.Token);
             // When a cell is being edited the editor is asked to close, so its text is committed
@@ -723,7 +722,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             return BulkEditKeyResult.NotHandled;
         }
 
-        if (PageKeys.Matches(SalesCommand.ImportFillSelectionAcross, key, modifiers))
+        if (PageKeys.Matches(SalesCommand.BulkEditFillDown, key, modifiers))
         {
             Grid.FillDown();
         }
@@ -782,7 +781,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
     protected override void Resolve()
     {
         MenusKey = PageKeys.Label(SalesCommand.BulkEditMenus);
-        ReviewKey = PageKeys.Label(SalesCommand.ImportCheckNow);
+        ReviewKey = PageKeys.Label(SalesCommand.PageSave);
         BackKey = localiser.Text(BulkEditGridStringKeys.KeysEsc);
         Grid.KeyHints = string.Empty;
         Grid.FindKeyHint = PageKeys.Label(SalesCommand.PageFind);
@@ -994,9 +993,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             title, text,
             confirm,
             cancel ?? localiser.Text(BulkCreateStringKeys.KeepEditing),
-            Details: null,
-            Note: null,
-            Destructive: destructive),
+            IsDestructive: destructive),
             () =>
             {
                 CloseQuestion(answer, true);
@@ -1120,7 +1117,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
     private void OnColumnsPanelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // An empty name means everything changed, so it is treated like an IsOpen change.
-        if (e.PropertyName is nameof(BulkCreateColumnsPanelViewModel.IsOpen) or "")
+        if (e.PropertyName is nameof(BulkEditColumnsPanelModel.IsOpen) or "")
         {
             NotifyDialogs();
         }
@@ -1128,7 +1125,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
 
     private void OnChangeDialogChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(BulkCreateChangeContentViewModel.IsOpen) or "")
+        if (e.PropertyName is nameof(BulkEditChangeModel.IsOpen) or "")
         {
             NotifyDialogs();
         }
@@ -1252,14 +1249,14 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             .ToHashSet();
         // Only rows outside option families are counted as needing a fix when options are present,
         // so a blocked option is counted once, under its family, not again here.
-        int optionFixes = check.Rows.Count(each => each.Class == BulkCreateRowClass.Problem && !optionRows.Contains(each.RowKey));
-        int optionHolds = check.Rows.Count(each => each.Class == BulkCreateRowClass.Waiting && !optionRows.Contains(each.RowKey));
+        int optionFixes = check.Rows.Count(each => each.Class == BulkCreateRowClass.NeedsAttention && !optionRows.Contains(each.RowKey));
+        int optionHolds = check.Rows.Count(each => each.Class == BulkCreateRowClass.Duplicate && !optionRows.Contains(each.RowKey));
         var lines = new List<BulkCreateLine>();
         // A refusal, or a sheet with nothing ready, needing attention or duplicated, is shown as a
         // single warning line and no more.
         if (check.Refusal != ImportRefusal.None || check.Ready + check.NeedsAttention + check.Duplicates == 0)
         {
-            lines.Add(new(localiser.Text(BulkCreateStringKeys.ReviewNothing), Warning: true));
+            lines.Add(new(localiser.Text(BulkCreateStringKeys.ReviewNothing), IsWarning: true));
         }
         else
         {
@@ -1273,18 +1270,18 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                 lines.Add(new(localiser.Text(BulkCreateStringKeys.ReviewNearLimited, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["count"] = formatter.Count(5000),
-                }), Warning: false));
+                }), IsWarning: false));
             }
             foreach (BulkCreateNewName attribute in check.NewCategories)
             {
                 int products = ProductsUsing(attribute, check, entries);
                 lines.Add(new(localiser.Plural(BulkCreateStringKeys.ReviewNewCategory, products,
-                    new(StringComparer.Ordinal) { ["name"] = attribute.Name, ["count"] = formatter.Count(products) }), Warning: false));
+                    new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = attribute.Name, ["count"] = formatter.Count(products) }), IsWarning: false));
             }
             foreach (BulkCreateNewName attribute in check.NewBrands)
             {
                 lines.Add(new(localiser.Plural(BulkCreateStringKeys.ReviewNewBrand, attribute.Rows,
-                    new(StringComparer.Ordinal) { ["name"] = attribute.Name, ["count"] = formatter.Count(attribute.Rows) }), Warning: false));
+                    new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = attribute.Name, ["count"] = formatter.Count(attribute.Rows) }), IsWarning: false));
             }
             lines.AddRange(NewValueLines(check.NewValues, review: true));
             if (check.OpeningStockRows > 0)
@@ -1296,19 +1293,19 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                 {
                     ["count"] = formatter.Count(check.OpeningStockRows),
                     ["value"] = amount,
-                }), Warning: false));
+                }), IsWarning: false));
             }
             AddBoughtReviewLine(lines, check);
             if (check.PackLevels > 0)
             {
-                lines.Add(new(Counted(BulkCreateStringKeys.ReviewPacks, check.PackLevels), Warning: false));
+                lines.Add(new(Counted(BulkCreateStringKeys.ReviewPacks, check.PackLevels), IsWarning: false));
             }
             if (check.BarcodesToIssue > 0)
             {
                 lines.Add(new(localiser.Text(BulkCreateOptionsStringKeys.ReviewBarcodes, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["count"] = formatter.Count(check.BarcodesToIssue),
-                }), Warning: false));
+                }), IsWarning: false));
             }
         }
 
@@ -1322,7 +1319,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         int stillOut = check.NeedsAttention + check.Duplicates;
         if (stillOut > ListCap)
         {
-            ReviewLines.Add(new(Counted(BulkCreateStringKeys.ReviewLeftOutMore, stillOut - ListCap), Warning: false));
+            ReviewLines.Add(new(Counted(BulkCreateStringKeys.ReviewLeftOutMore, stillOut - ListCap), IsWarning: false));
         }
 
         Notify(nameof(CanCreate));
@@ -1346,7 +1343,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
     {
         if (count > 0)
         {
-            lines.Add(new(Counted(key, count), Warning: true));
+            lines.Add(new(Counted(key, count), IsWarning: true));
         }
     }
 
@@ -1540,7 +1537,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
     private void OnProgress(ProductImportProgress progress)
     {
         // Only creation-phase reports with a positive total move the bar; others would reset it.
-        if (progress.Phase == ProductImportPhase.Creating && progress.Total > 0)
+        if (progress.Phase == ProductImportPhase.WritingProducts && progress.Total > 0)
         {
             createdDone = progress.Done;
             createdTotal = progress.Total;
@@ -1587,7 +1584,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
 
         switch (outcome.Verdict)
         {
-            case BulkCreateVerdict.NotMain:
+            case BulkCreateVerdict.NotMainComputer:
                 SetNotice(localiser.Text(BulkCreateStringKeys.NotMain));
                 SetStep(BulkCreateStep.Sheet);
                 return;
@@ -1597,7 +1594,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                 services.Notifier.Warning(localiser.Text(BulkCreateStringKeys.AlreadyRunning));
                 SetStep(BulkCreateStep.Sheet);
                 return;
-            case BulkCreateVerdict.AwaitingApproval:
+            case BulkCreateVerdict.OpeningStockNeedsApproval:
                 services.Notifier.Warning(localiser.Text(BulkCreateStringKeys.StockNeedsApproval));
                 SetStep(BulkCreateStep.Sheet);
                 return;
@@ -1605,9 +1602,9 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                 services.Notifier.Warning(localiser.Text(BulkCreateStringKeys.RefusedPlan));
                 SetStep(BulkCreateStep.Sheet);
                 return;
-            case BulkCreateVerdict.PurchaseFailed:
+            case BulkCreateVerdict.PurchaseRefused:
                 // A shortfall is put to the cashier first; anything else is refused on the purchase card.
-                if (outcome.Purchase is { Verdict: BulkCreatePurchaseVerdict.ExceedsAvailable } purchase && await GuideAfterShortfallAsync(purchase, lifetime.Token).ConfigureAwait(true))
+                if (outcome.Purchase is { Verdict: BulkCreatePurchaseVerdict.AccountHoldsLess } purchase && await GuideAfterShortfallAsync(purchase, lifetime.Token).ConfigureAwait(true))
                 {
                     return;
                 }
@@ -1619,7 +1616,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         // Outcomes are applied to the sheet before the nothing-created check, so even that case
         // marks the rows.
         Grid.ApplyOutcome(outcome);
-        if (outcome.Verdict == BulkCreateVerdict.NothingCreated)
+        if (outcome.Verdict == BulkCreateVerdict.NothingToCreate)
         {
             // A sheet with nothing to it, or one the shop read a second ago with nothing left to
             // make. The sheet is asked about again rather than cleared, in case that was a mistake.
@@ -1680,16 +1677,16 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             : outcome.Rows;
         // Made products are counted over all rows, options included, and Missing counts as made,
         // so the made figure is created plus missing.
-        int products = outcome.Rows.Count(row => row.Result == BulkCreateRowResult.Created);
-        int missing = outcome.Rows.Count(row => row.Result == BulkCreateRowResult.Missing);
+        int products = outcome.Rows.Count(row => row.Result == BulkCreateRowResult.Made);
+        int missing = outcome.Rows.Count(row => row.Result == BulkCreateRowResult.MadeWithSomethingMissing);
         // Head rows are kept out of the left-out, failed and not-reached counts; a head that was
         // cut is counted once, as a family in familyCut.
-        int leftOut = rows.Count(row => row.Result == BulkCreateRowResult.Conflict && !headKeys.Contains(row.RowKey));
+        int leftOut = rows.Count(row => row.Result == BulkCreateRowResult.LeftOut && !headKeys.Contains(row.RowKey));
         int duplicates = rows.Count(row => row.Result == BulkCreateRowResult.Duplicate);
         int failed = rows.Count(row => row.Result == BulkCreateRowResult.Failed && !headKeys.Contains(row.RowKey));
         int notReached = rows.Count(row => row.Result == BulkCreateRowResult.NotReached && !headKeys.Contains(row.RowKey));
         int familyCut = optionRun
-            ? outcome.Rows.Count(row => headKeys.Contains(row.RowKey) && row.Result is BulkCreateRowResult.Conflict or BulkCreateRowResult.Failed or BulkCreateRowResult.NotReached)
+            ? outcome.Rows.Count(row => headKeys.Contains(row.RowKey) && row.Result is BulkCreateRowResult.LeftOut or BulkCreateRowResult.Failed or BulkCreateRowResult.NotReached)
             : 0;
         resultMade = products + missing;
         resultRecord = outcome.Record?.Uid;
@@ -1707,7 +1704,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                     ["products"] = formatter.Count(cells),
                     ["options"] = formatter.Count(outcome.OptionsMade),
                 })
-                : Counted(BulkCreateStringKeys.ResultMade, resultMade), Warning: false),
+                : Counted(BulkCreateStringKeys.ResultMade, resultMade), IsWarning: false),
         };
         if (outcome.OptionsMade > 0)
         {
@@ -1724,24 +1721,24 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             lines.Add(new(localiser.Text(BulkCreateOptionsStringKeys.ResultBarcodes, new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["count"] = formatter.Count(outcome.BarcodesIssued),
-            }), Warning: false));
+            }), IsWarning: false));
         }
         if (outcome.NewCategories > 0)
         {
-            lines.Add(new(Counted(BulkCreateStringKeys.ResultNewCategories, outcome.NewCategories), Warning: false));
+            lines.Add(new(Counted(BulkCreateStringKeys.ResultNewCategories, outcome.NewCategories), IsWarning: false));
         }
         if (outcome.NewBrands > 0)
         {
-            lines.Add(new(Counted(BulkCreateStringKeys.ResultNewBrands, outcome.NewBrands), Warning: false));
+            lines.Add(new(Counted(BulkCreateStringKeys.ResultNewBrands, outcome.NewBrands), IsWarning: false));
         }
         lines.AddRange(NewValueLines(outcome.NewValuesMade, review: false));
         if (outcome.PackLevelsMade > 0)
         {
-            lines.Add(new(Counted(BulkCreateStringKeys.ResultPacks, outcome.PackLevelsMade), Warning: false));
+            lines.Add(new(Counted(BulkCreateStringKeys.ResultPacks, outcome.PackLevelsMade), IsWarning: false));
         }
         if (outcome.OpeningStockRows > 0)
         {
-            lines.Add(new(Counted(BulkCreateStringKeys.ResultStock, outcome.OpeningStockRows), Warning: false));
+            lines.Add(new(Counted(BulkCreateStringKeys.ResultStock, outcome.OpeningStockRows), IsWarning: false));
         }
 
         // The head and tail are kept apart so that the purchase lines can be put between them
@@ -1755,12 +1752,12 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             tail.Add(new(localiser.Text(BulkCreateStringKeys.ResultRecord, new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["number"] = record.Number,
-            }), Warning: false));
+            }), IsWarning: false));
         }
         // Whatever did not go in stays on the sheet to be fixed and sent again.
         if (leftOut + duplicates + failed + notReached + familyCut > 0)
         {
-            tail.Add(new(localiser.Text(BulkCreateStringKeys.ResultStays), Warning: false));
+            tail.Add(new(localiser.Text(BulkCreateStringKeys.ResultStays), IsWarning: false));
         }
 
         resultTail = tail;
@@ -1778,7 +1775,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
     private void AddMadeFamilyLines(List<BulkCreateLine> lines, BulkCreateOutcome outcome, HashSet<int> optionKeys)
     {
         Dictionary<int, int> byFamily = [];
-        foreach (BulkCreateRowOutcome row in outcome.Rows.Where(each => optionKeys.Contains(each.RowKey) && each.Result is BulkCreateRowResult.Created or BulkCreateRowResult.Missing))
+        foreach (BulkCreateRowOutcome row in outcome.Rows.Where(each => optionKeys.Contains(each.RowKey) && each.Result is BulkCreateRowResult.Made or BulkCreateRowResult.MadeWithSomethingMissing))
         {
             if (runEntries.TryGetValue(row.RowKey, out BulkCreateEntry? entry) && entry.Family is { } family)
             {
@@ -1797,7 +1794,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             {
                 ["product"] = name,
                 ["count"] = formatter.Count(count),
-            }), Warning: false));
+            }), IsWarning: false));
         }
     }
 
@@ -1853,7 +1850,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             string text = review
                 ? localiser.Text(BulkCreateOptionsStringKeys.ReviewNewValues, detail) + LabelCount + Counted(BulkCreateOptionsStringKeys.ReviewNewValuesOptions, attribute.Sum(each => each.Options))
                 : localiser.Text(BulkCreateOptionsStringKeys.ResultNewValues, detail);
-            yield return new(text, Warning: false);
+            yield return new(text, IsWarning: false);
         }
     }
 
@@ -1944,7 +1941,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                 continue;
             }
 
-            if (verdict.Class == BulkCreateRowClass.Waiting)
+            if (verdict.Class == BulkCreateRowClass.Duplicate)
             {
                 // An option's own hold is listed under its product, not again here.
                 continue;
@@ -2071,7 +2068,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         {
             ["count"] = formatter.Count(check.BoughtRows),
             ["value"] = amount,
-        }), Warning: false));
+        }), IsWarning: false));
     }
 
     // The terms the bill is sent on. A choice the cashier already made after a shortfall is applied
@@ -2237,14 +2234,14 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         }
 
         // An empty bill on a run that made nothing has nothing to say.
-        if (purchase.Verdict == BulkCreatePurchaseVerdict.Empty && purchase.Unbilled.Count == 0 && purchase.Lines.Count == 0 && resultMade == 0)
+        if (purchase.Verdict == BulkCreatePurchaseVerdict.NoLines && purchase.Unbilled.Count == 0 && purchase.Lines.Count == 0 && resultMade == 0)
         {
             return lines;
         }
 
         if (purchase.Recorded)
         {
-            lines.Add(new(purchase.Verdict == BulkCreatePurchaseVerdict.AlreadyExists
+            lines.Add(new(purchase.Verdict == BulkCreatePurchaseVerdict.AlreadyRecorded
                 ? localiser.Text(BulkCreateBoughtStringKeys.ResultAlready, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["number"] = purchase.BillNumber,
@@ -2254,34 +2251,34 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                     ["number"] = purchase.BillNumber,
                     ["total"] = formatter.Amount(purchase.Total ?? Money.Zero(Grid.Currency)),
                     ["count"] = formatter.Count(purchase.Lines.Count),
-                }), Warning: false));
+                }), IsWarning: false));
             if (purchase.Outstanding is { } owed && owed.ScaledUnits > 0)
             {
                 lines.Add(new(localiser.Text(BulkCreateBoughtStringKeys.ResultOwed, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["owed"] = formatter.Amount(owed),
                     ["supplier"] = runSupplierName,
-                }), Warning: false));
+                }), IsWarning: false));
             }
 
             if (purchase.PaymentDeferred)
             {
-                lines.Add(new(DeferredText(purchase), Warning: true));
+                lines.Add(new(DeferredText(purchase), IsWarning: true));
             }
         }
         else
         {
             // A reused key is reported as a bill that cannot be retried, not as one that was
             // simply not recorded.
-            lines.Add(new(localiser.Text(purchase.Verdict == BulkCreatePurchaseVerdict.KeyReused
+            lines.Add(new(localiser.Text(purchase.Verdict == BulkCreatePurchaseVerdict.KeyUsedByAnotherPurchase
                 ? BulkCreateBoughtStringKeys.ResultCannotRetry
                 : BulkCreateBoughtStringKeys.ResultNotRecorded,
-                new Dictionary<string, string>(StringComparer.Ordinal) { ["reason"] = PurchaseReason(purchase) }), Warning: true));
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["reason"] = PurchaseReason(purchase) }), IsWarning: true));
         }
 
         if (purchase.Unbilled.Count > 0)
         {
-            lines.Add(new(Counted(BulkCreateBoughtStringKeys.ResultUnbilled, purchase.Unbilled.Count), Warning: true));
+            lines.Add(new(Counted(BulkCreateBoughtStringKeys.ResultUnbilled, purchase.Unbilled.Count), IsWarning: true));
         }
 
         return lines;
@@ -2318,15 +2315,15 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             BulkCreatePurchaseVerdict.NotPermitted => localiser.Text(purchase.RefusedPermission == Permissions.CashOut.Name
                 ? QuickPurchaseStringKeys.VDrawer
                 : BulkCreateBoughtStringKeys.VNotPermitted),
-            BulkCreatePurchaseVerdict.Settlement => localiser.Text(BulkCreateBoughtStringKeys.VTerms),
-            BulkCreatePurchaseVerdict.UnknownAccount => localiser.Text(QuickPurchaseStringKeys.VUnknownSupplier),
-            BulkCreatePurchaseVerdict.PaymentInvalid => localiser.Text(QuickPurchaseStringKeys.VPaidExceeds),
+            BulkCreatePurchaseVerdict.TermsMissing => localiser.Text(BulkCreateBoughtStringKeys.VTerms),
+            BulkCreatePurchaseVerdict.SupplierUnknown => localiser.Text(QuickPurchaseStringKeys.VUnknownSupplier),
+            BulkCreatePurchaseVerdict.PaidExceedsTotal => localiser.Text(QuickPurchaseStringKeys.VPaidExceeds),
             BulkCreatePurchaseVerdict.NoLocation => localiser.Text(BulkCreateBoughtStringKeys.VNoLocation),
-            BulkCreatePurchaseVerdict.Empty => localiser.Text(BulkCreateBoughtStringKeys.VNoLines),
-            BulkCreatePurchaseVerdict.KeyReused => localiser.Text(BulkCreateBoughtStringKeys.VKeyUsed),
-            BulkCreatePurchaseVerdict.Guard => localiser.Text(BulkCreateStringKeys.NotMain),
-            BulkCreatePurchaseVerdict.PostingFailed => localiser.Text(BulkCreateBoughtStringKeys.VFailed),
-            BulkCreatePurchaseVerdict.ExceedsAvailable => purchase.FromTill
+            BulkCreatePurchaseVerdict.NoLines => localiser.Text(BulkCreateBoughtStringKeys.VNoLines),
+            BulkCreatePurchaseVerdict.KeyUsedByAnotherPurchase => localiser.Text(BulkCreateBoughtStringKeys.VKeyUsed),
+            BulkCreatePurchaseVerdict.NotMainComputer => localiser.Text(BulkCreateStringKeys.NotMain),
+            BulkCreatePurchaseVerdict.Failed => localiser.Text(BulkCreateBoughtStringKeys.VFailed),
+            BulkCreatePurchaseVerdict.AccountHoldsLess => purchase.FromTill
                 ? localiser.Text(BulkCreateBoughtStringKeys.VExceedsDrawer, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["available"] = formatter.Amount(purchase.Available ?? Money.Zero(Grid.Currency)),
@@ -2352,16 +2349,15 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
 
         return purchase.BillVerdict switch
         {
-            PurchaseVerdict.UnknownSupplier or PurchaseVerdict.UnknownAccount => localiser.Text(QuickPurchaseStringKeys.VUnknownSupplier),
-            PurchaseVerdict.UnknownAllocationCategory => localiser.Text(BulkCreateBoughtStringKeys.VOther),
-            PurchaseVerdict.InsufficientStock => localiser.Text(BulkCreateBoughtStringKeys.VInsufficient),
-            PurchaseVerdict.ExceedsAvailable => localiser.Text(BulkCreateBoughtStringKeys.VExceedsDrawer, new Dictionary<string, string>(StringComparer.Ordinal)
+            PurchaseVerdict.UnknownSupplier or PurchaseVerdict.SupplierRequired => localiser.Text(QuickPurchaseStringKeys.VUnknownSupplier),
+            PurchaseVerdict.InsufficientFunds => localiser.Text(BulkCreateBoughtStringKeys.VInsufficient),
+            PurchaseVerdict.ExceedsDrawer => localiser.Text(BulkCreateBoughtStringKeys.VExceedsDrawer, new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["available"] = formatter.Amount(purchase.Available ?? Money.Zero(Grid.Currency)),
             }),
             PurchaseVerdict.PaidExceedsTotal => localiser.Text(QuickPurchaseStringKeys.VPaidExceeds),
-            PurchaseVerdict.DocumentNumbererMissing or PurchaseVerdict.NoBillSeries or PurchaseVerdict.NoLedger => localiser.Text(BulkCreateBoughtStringKeys.VNoSeries),
-            PurchaseVerdict.NoDrawerSession => localiser.Text(QuickPurchaseStringKeys.VDrawer),
+            PurchaseVerdict.NoNumberingSeries or PurchaseVerdict.NoReceiptSeries or PurchaseVerdict.NoPaymentSeries => localiser.Text(BulkCreateBoughtStringKeys.VNoSeries),
+            PurchaseVerdict.DrawerNotPermitted => localiser.Text(QuickPurchaseStringKeys.VDrawer),
             _ => localiser.Text(BulkCreateBoughtStringKeys.VOther),
         };
     }
@@ -2439,7 +2435,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
 
                 // Money may have left the balances meanwhile; a shortfall is put to the cashier
                 // before asking again.
-                while (outcome.Verdict == BulkCreatePurchaseVerdict.ExceedsAvailable && services.FundsGuidance is { } guidance && outcome.NeededNow is { } needed)
+                while (outcome.Verdict == BulkCreatePurchaseVerdict.AccountHoldsLess && services.FundsGuidance is { } guidance && outcome.NeededNow is { } needed)
                 {
                     FundsAnswer answer = await guidance.AskAsync(new FundsShortfall(runAccountName, services.MayViewBalances?.Invoke() == true ? outcome.Available : null, needed, runSupplierName, terms.AccountUid, outcome.FromTill), linked.Token).ConfigureAwait(true);
                     // The default answer is taken as no answer, and another account can only be
@@ -2508,7 +2504,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             pendingTerms = null;
             Purchase.EndRetry();
             Purchase.Settle();
-            services.Notifier.Info(outcome.Verdict != BulkCreatePurchaseVerdict.AlreadyExists
+            services.Notifier.Info(outcome.Verdict != BulkCreatePurchaseVerdict.AlreadyRecorded
                 ? localiser.Text(BulkCreateBoughtStringKeys.RetryDone, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["number"] = outcome.BillNumber,

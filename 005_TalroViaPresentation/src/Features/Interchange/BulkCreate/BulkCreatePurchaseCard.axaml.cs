@@ -15,6 +15,9 @@ public sealed partial class BulkCreatePurchaseCard : UserControl
         InitializeComponent();
     }
 
+    /// <summary>Puts the keyboard in the supplier picker, which hands it to its text box.</summary>
+    public void FocusSupplier() => SupplierPicker.Focus();
+
     /// <summary>
     /// Raised by the supplier picker's action entry; the picker's current search text goes along so
     /// the new supplier can start from it.

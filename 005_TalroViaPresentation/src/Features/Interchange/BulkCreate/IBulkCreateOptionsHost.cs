@@ -11,4 +11,10 @@ public interface IBulkCreateOptionsHost
 {
     /// <summary>Applies the options change to the family whose head row has this key.</summary>
     BulkCreateOptionsApplyResult Apply(int headRowKey, BulkCreateOptionsChange change);
+
+    /// <summary>Raised when the options of a row's family are asked for.</summary>
+    event EventHandler<BulkCreateOptionsRequestedEventArgs>? OptionsRequested;
+
+    /// <summary>Asks for the options of the active row's family.</summary>
+    void RequestOptions();
 }

@@ -69,22 +69,22 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 		this.MoneyOperations =
 		[
 			Option(BulkMoneyOperation.SetTo, BulkEditGridStringKeys.ChangeOpSetTo),
-			Option(BulkMoneyOperation.IncreaseByPercent, BulkEditGridStringKeys.ChangeOpIncreasePercent),
-			Option(BulkMoneyOperation.DecreaseByPercent, BulkEditGridStringKeys.ChangeOpDecreasePercent),
-			Option(BulkMoneyOperation.IncreaseByAmount, BulkEditGridStringKeys.ChangeOpIncreaseAmount),
-			Option(BulkMoneyOperation.DecreaseByAmount, BulkEditGridStringKeys.ChangeOpDecreaseAmount),
-			Option(BulkMoneyOperation.IncreaseByMarkupOverCost, BulkEditGridStringKeys.ChangeOpMarkup),
-			Option(BulkMoneyOperation.DecreaseByMarkupOverCost, BulkEditGridStringKeys.ChangeOpMrpLess),
-			Option(BulkMoneyOperation.CopyFromColumn, BulkEditGridStringKeys.ChangeOpCopy),
-			Option(BulkMoneyOperation.SuggestFromPackSize, BulkEditGridStringKeys.ChangeOpSuggestPack)
+			Option(BulkMoneyOperation.IncreasePercent, BulkEditGridStringKeys.ChangeOpIncreasePercent),
+			Option(BulkMoneyOperation.DecreasePercent, BulkEditGridStringKeys.ChangeOpDecreasePercent),
+			Option(BulkMoneyOperation.IncreaseAmount, BulkEditGridStringKeys.ChangeOpIncreaseAmount),
+			Option(BulkMoneyOperation.DecreaseAmount, BulkEditGridStringKeys.ChangeOpDecreaseAmount),
+			Option(BulkMoneyOperation.MarkupOnCost, BulkEditGridStringKeys.ChangeOpMarkup),
+			Option(BulkMoneyOperation.MrpLessPercent, BulkEditGridStringKeys.ChangeOpMrpLess),
+			Option(BulkMoneyOperation.CopyColumn, BulkEditGridStringKeys.ChangeOpCopy),
+			Option(BulkMoneyOperation.SuggestFromPiecePrice, BulkEditGridStringKeys.ChangeOpSuggestPack)
 		];
 		this.generalTextOperations =
 		[
 			Option(BulkTextOperation.SetTo, BulkEditGridStringKeys.ChangeOpSetTo),
 			Option(BulkTextOperation.FindAndReplace, BulkEditGridStringKeys.ChangeOpFindReplace),
-			Option(BulkTextOperation.AddAtStart, BulkEditGridStringKeys.ChangeOpAddStart),
-			Option(BulkTextOperation.AddAtEnd, BulkEditGridStringKeys.ChangeOpAddEnd),
-			Option(BulkTextOperation.TitleCase, BulkEditGridStringKeys.ChangeOpCapitals)
+			Option(BulkTextOperation.AddToStart, BulkEditGridStringKeys.ChangeOpAddStart),
+			Option(BulkTextOperation.AddToEnd, BulkEditGridStringKeys.ChangeOpAddEnd),
+			Option(BulkTextOperation.CapitalLetters, BulkEditGridStringKeys.ChangeOpCapitals)
 		];
 		this.barcodeTextOperations =
 		[
@@ -160,12 +160,12 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 				return false;
 			}
 			var operation = MoneyOperationId;
-			return operation is not (BulkMoneyOperation.CopyFromColumn or BulkMoneyOperation.SuggestFromPackSize);
+			return operation is not (BulkMoneyOperation.CopyColumn or BulkMoneyOperation.SuggestFromPiecePrice);
 		}
 	}
 
 	/// <summary>Copy from another column shows the source picker.</summary>
-	public bool ShowsCopySource => IsMoney && MoneyOperationId == BulkMoneyOperation.CopyFromColumn;
+	public bool ShowsCopySource => IsMoney && MoneyOperationId == BulkMoneyOperation.CopyColumn;
 
 	/// <summary>When a price would rise above the MRP there is a stand.</summary>
 	public bool ShowsMrpChoice => IsMoney && primarySpec >= 0 && holdsToMrp;
@@ -175,7 +175,7 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 	/// The free-text box is hidden for find and replace, title case and barcode assignment, which
 	/// use other inputs or none.
 	/// </summary>
-	public bool ShowsText => IsText && TextOperationId is not BulkTextOperation.FindAndReplace and not BulkTextOperation.TitleCase and not BulkTextOperation.AssignBarcodes;
+	public bool ShowsText => IsText && TextOperationId is not BulkTextOperation.FindAndReplace and not BulkTextOperation.CapitalLetters and not BulkTextOperation.AssignBarcodes;
 	public string Title => title;
 	public string Intro => intro;
 	public string Summary => summary;
@@ -509,17 +509,17 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 			var operand = 0m;
 			// Copying and suggesting take no amount; every other money operation needs a readable
 			// number, and without one the plan is empty, so CanApply turns false.
-			if (operation is not BulkMoneyOperation.CopyFromColumn and not BulkMoneyOperation.SuggestFromPackSize
+			if (operation is not BulkMoneyOperation.CopyColumn and not BulkMoneyOperation.SuggestFromPiecePrice
 				&& !TryNumber(operandText, out operand))
 			{
 				return new ChangePlan([], [], 0, 0);
 			}
 
-			var source = operation == BulkMoneyOperation.CopyFromColumn ? copyFrom?.Id : null;
+			var source = operation == BulkMoneyOperation.CopyColumn ? copyFrom?.Id : null;
 			var sourceKey = source is null ? null : (BulkEditColumnKey?)grid.KeyOf(source.Value);
 			// Copying with no source column picked, for example when no other money column exists,
 			// also plans nothing.
-			if (operation == BulkMoneyOperation.CopyFromColumn && sourceKey is null)
+			if (operation == BulkMoneyOperation.CopyColumn && sourceKey is null)
 			{
 				return new ChangePlan([], [], 0, 0);
 			}
@@ -530,7 +530,7 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 				sourceKey,
 				(BulkPriceRounding)(rounding?.Id ?? (int)BulkPriceRounding.None),
 				(RoundOffDirection)(direction?.Id ?? (int)RoundOffDirection.Nearest),
-				holdAtMrp ? MrpOverflow.Hold : MrpOverflow.Release);
+				holdAtMrp ? MrpOverflow.HoldAtMrp : MrpOverflow.LeaveUnchanged);
 		}
 
 		BulkTextRequest? text = null;
@@ -770,18 +770,18 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 				BulkEditValueKind.Money => BulkEditChangeKind.Money,
 				BulkEditValueKind.Text => BulkEditChangeKind.Text,
 				BulkEditValueKind.Flag => BulkEditChangeKind.Flag,
-				BulkEditValueKind.Integer or BulkEditValueKind.Decimal => BulkEditChangeKind.Quantity,
+				BulkEditValueKind.Quantity or BulkEditValueKind.Percent => BulkEditChangeKind.Quantity,
 				_ => BulkEditChangeKind.Choice
 			};
 
-			// These overrides run after the kind mapping and win over it: option codes and option
-			// barcodes are always edited as text, and stock quantity always as a quantity.
-			if (column.Key.Column is BulkEditColumn.OptionCode or BulkEditColumn.OptionBarcode)
+			// These overrides run after the kind mapping and win over it: codes and barcodes are
+			// always edited as text, and stock quantity always as a quantity.
+			if (column.Key.Column is BulkEditColumn.Sku or BulkEditColumn.Barcode)
 			{
 				kind = BulkEditChangeKind.Text;
 			}
 
-			if (column.Key.Column == BulkEditColumn.StockQuantity)
+			if (column.Key.Column == BulkEditColumn.OnHand)
 			{
 				kind = BulkEditChangeKind.Quantity;
 			}
@@ -790,7 +790,7 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 			var isBarcode = column.Key.Column == BulkEditColumn.Barcode;
 			// Only these three price columns offer the MRP choice; every other money column hides
 			// it.
-			var holdsToMrp = column.Key.Column is BulkEditColumn.RetailPrice or BulkEditColumn.MrpPrice or BulkEditColumn.WholesalePrice;
+			var holdsToMrp = column.Key.Column is BulkEditColumn.SalePrice or BulkEditColumn.Mrp or BulkEditColumn.GroupPrice;
 			return new ChangeColumnFacts(title, kind, isBarcode, holdsToMrp);
 		}
 

@@ -497,7 +497,7 @@ public sealed class BulkEditChoiceModel : INotifyPropertyChanged
                     string? note = fits
                         ? null
                         : this.owner.Localiser.Text(MovementReasons.DirectionOf(reason)
-                            == MovementDirection.Out
+                            == MovementDirection.Decrease
                             ? BulkEditGridStringKeys.ChoiceReasonOnlyLowers
                             : BulkEditGridStringKeys.ChoiceReasonOnlyAdds);
                     content.Items.Add(new BulkEditChoiceItem(
@@ -515,7 +515,7 @@ public sealed class BulkEditChoiceModel : INotifyPropertyChanged
             switch (spec.Key.Column)
             {
                 case BulkEditColumn.DosageForm:
-                case BulkEditColumn.StorageCondition:
+                case BulkEditColumn.StorageConditions:
                 {
                     IReadOnlyList<string> entries = spec.Key.Column
                         == BulkEditColumn.DosageForm
@@ -532,7 +532,7 @@ public sealed class BulkEditChoiceModel : INotifyPropertyChanged
                     content.Suggestions = string.Join(" · ", entries.Take(6));
                     break;
                 }
-                case BulkEditColumn.State:
+                case BulkEditColumn.Status:
                     // A searchable two-entry list rather than a switch.
                     content.Items.Add(new BulkEditChoiceItem(
                         this.owner.Localiser.Text(BulkEditGridStringKeys.GridStatusActive),
@@ -566,8 +566,7 @@ public sealed class BulkEditChoiceModel : INotifyPropertyChanged
                     content.KeepTypedNote = this.owner.CategoryTypedNote;
                     break;
                 case BulkEditColumn.Brand:
-                case BulkEditColumn.Supplier:
-                case BulkEditColumn.Manufacturer:
+                case BulkEditColumn.PreferredSupplier:
                     // The first entry clears the reference, so these columns can always be
                     // emptied.
                     content.Items.Add(new BulkEditChoiceItem(

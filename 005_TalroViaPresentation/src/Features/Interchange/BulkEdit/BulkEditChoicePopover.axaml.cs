@@ -19,6 +19,21 @@ public sealed partial class BulkEditChoicePopover : UserControl
     /// </summary>
     private BulkEditChoiceModel? Model => DataContext as BulkEditChoiceModel;
 
+    public BulkEditChoicePopover()
+    {
+        InitializeComponent();
+        // Tunnelled, so the arrows and Enter steer the list while the filter box has the keyboard.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(TappedEvent, OnTapped);
+    }
+
+    /// <summary>Puts the keyboard in the popover's filter box, its text selected.</summary>
+    public void FocusFilter()
+    {
+        Filter.Focus();
+        Filter.SelectAll();
+    }
+
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         var m = Model;

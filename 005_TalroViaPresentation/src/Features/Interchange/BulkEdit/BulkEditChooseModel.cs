@@ -230,9 +230,9 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
         {
             new BulkEditImportKindChoice(Array.Empty<ImportRecordKind>(),
                 T(BulkEditImportStringKeys.KindAll)),
-            new BulkEditImportKindChoice(new[] { ImportRecordKind.File },
+            new BulkEditImportKindChoice(new[] { ImportRecordKind.ImportFile },
                 T(BulkEditImportStringKeys.KindFiles)),
-            new BulkEditImportKindChoice(new[] { ImportRecordKind.List, ImportRecordKind.DocumentImport },
+            new BulkEditImportKindChoice(new[] { ImportRecordKind.AddFromLibrary, ImportRecordKind.AddAll },
                 T(BulkEditImportStringKeys.KindLibrary)),
         };
         // The choices are rebuilt with fresh words, so the previous choice is found again by its
@@ -290,7 +290,7 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
     /// </remarks>
     private static bool Offered(BulkEditDocumentKind kind) => kind switch
     {
-        BulkEditDocumentKind.Import => false,
+        BulkEditDocumentKind.ImportRecord => false,
         BulkEditDocumentKind.Transfer => EditionFeatures.Has(Feature.StockTransfers),
         BulkEditDocumentKind.Promotion => EditionFeatures.Has(Feature.Promotions),
         BulkEditDocumentKind.PriceList => EditionFeatures.Has(Feature.Pricing),
@@ -315,9 +315,9 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
         BulkEditWorklist.Incomplete => BulkEditPageStringKeys.ChooseWorklistIncomplete,
         BulkEditWorklist.NoBarcode => BulkEditPageStringKeys.ChooseWorklistNoBarcode,
         BulkEditWorklist.NoCategory => BulkEditPageStringKeys.ChooseWorklistNoCategory,
-        BulkEditWorklist.NotSold => BulkEditPageStringKeys.ChooseWorklistNotSold,
-        BulkEditWorklist.Low => BulkEditPageStringKeys.ChooseWorklistLow,
-        BulkEditWorklist.Out => BulkEditPageStringKeys.ChooseWorklistOut,
+        BulkEditWorklist.NotSoldIn90Days => BulkEditPageStringKeys.ChooseWorklistNotSold,
+        BulkEditWorklist.LowStock => BulkEditPageStringKeys.ChooseWorklistLow,
+        BulkEditWorklist.OutOfStock => BulkEditPageStringKeys.ChooseWorklistOut,
         BulkEditWorklist.Reorder => BulkEditPageStringKeys.ChooseWorklistReorder,
         _ => BulkEditPageStringKeys.ChooseWorklistExpiring,
     };
@@ -744,7 +744,7 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
     public Task PickAsync(BulkEditPickRow row)
     {
         ArgumentNullException.ThrowIfNull(row);
-        var source = new BulkEditSource(BulkEditSourceKind.Product, row.Uid);
+        var source = new BulkEditSource(BulkEditSourceKind.Products, row.Uid);
         return AddAsync(source, localiser.Text(BulkEditPageStringKeys.ChooseSourceSupplier,
             Args(("name", row.Title))));
     }
@@ -783,7 +783,7 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
             await AddAsync(
                 new BulkEditSource(BulkEditSourceKind.Document,
                     Uid: row.Choice.Uid,
-                    DocumentKind: BulkEditDocumentKind.Import),
+                    DocumentKind: BulkEditDocumentKind.ImportRecord),
                 localiser.Text(BulkEditImportStringKeys.Source,
                     Args(("number", row.Number))))
                 .ConfigureAwait(true);
@@ -856,7 +856,7 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
         // Only an import document with an id is looked up in the library; every other source is
         // named from its kind alone.
         if (source.Kind == BulkEditSourceKind.Document
-            && source.DocumentKind == BulkEditDocumentKind.Import
+            && source.DocumentKind == BulkEditDocumentKind.ImportRecord
             && source.Uid is { } id)
         {
             return await ImportTitleAsync(id).ConfigureAwait(true);
@@ -1117,7 +1117,7 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
         {
             var detail = localiser.Text(BulkEditImportStringKeys.Row,
                 Args(("date", formatter.DateOf(choice.At))));
-            var row = new BulkEditDocumentRow(choice, BulkEditDocumentKind.Import, detail,
+            var row = new BulkEditDocumentRow(choice, BulkEditDocumentKind.ImportRecord, detail,
                 localiser.Text(BulkEditPageStringKeys.ChooseDocTick,
                     Args(("document", choice.Number))));
             row.Ticked += OnImportTicked;

@@ -1,3 +1,4 @@
+using TalroVia.Application.Interchange.BulkEdit;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Localisation;
 
@@ -64,6 +65,52 @@ public static class BulkEditColumnSets
         Everything => BulkEditGridStringKeys.ColumnsSetEverything,
         FinishNew => BulkEditGridStringKeys.ColumnsSetFinishNew,
         _ => BulkEditGridStringKeys.ColumnsSetPricesAndStock,
+    };
+
+    /// <summary>The columns of the shipped set <paramref name="id"/>, in set order; null for
+    /// <see cref="Everything"/>, which shows every column. Each pack size brings its own pack
+    /// price behind it, so the pack sets list sizes and stock only.</summary>
+    public static IReadOnlyList<BulkEditColumn>? Columns(string id) => id switch
+    {
+        PricesOnly =>
+        [
+            BulkEditColumn.Sku, BulkEditColumn.Cost, BulkEditColumn.MinPrice, BulkEditColumn.SalePrice,
+            BulkEditColumn.Mrp, BulkEditColumn.Markup, BulkEditColumn.Profit, BulkEditColumn.TaxGroup,
+            BulkEditColumn.PriceIncludesTax,
+        ],
+        Packs =>
+        [
+            BulkEditColumn.Sku, BulkEditColumn.Unit, BulkEditColumn.SalePrice, BulkEditColumn.PackSize,
+            BulkEditColumn.OnHand, BulkEditColumn.PackStock,
+        ],
+        StockAndReorder =>
+        [
+            BulkEditColumn.Sku, BulkEditColumn.Unit, BulkEditColumn.OnHand, BulkEditColumn.WarnAt,
+            BulkEditColumn.ReorderAt, BulkEditColumn.ReorderQuantity, BulkEditColumn.PreferredSupplier,
+        ],
+        Suppliers =>
+        [
+            BulkEditColumn.Sku, BulkEditColumn.PreferredSupplier, BulkEditColumn.SupplierCode,
+            BulkEditColumn.AgreedCost, BulkEditColumn.Cost,
+        ],
+        Medicine =>
+        [
+            BulkEditColumn.Sku, BulkEditColumn.Medicine, BulkEditColumn.GenericName, BulkEditColumn.SaltComposition,
+            BulkEditColumn.Strength, BulkEditColumn.DosageForm, BulkEditColumn.StorageConditions,
+            BulkEditColumn.BatchTracked, BulkEditColumn.ExpiryTracked,
+        ],
+        Everything => null,
+        FinishNew =>
+        [
+            BulkEditColumn.Sku, BulkEditColumn.Barcode, BulkEditColumn.Category, BulkEditColumn.Unit,
+            BulkEditColumn.Cost, BulkEditColumn.SalePrice, BulkEditColumn.Mrp, BulkEditColumn.TaxGroup,
+            BulkEditColumn.OnHand, BulkEditColumn.PackSize,
+        ],
+        _ =>
+        [
+            BulkEditColumn.Sku, BulkEditColumn.Category, BulkEditColumn.Cost, BulkEditColumn.SalePrice,
+            BulkEditColumn.Profit, BulkEditColumn.OnHand, BulkEditColumn.StockValue,
+        ],
     };
 
     /// <summary>The shipped set ids in picker order, Sheet.md's four finds first and

@@ -90,6 +90,24 @@ public sealed partial class BulkEditColumnSetStore
         }
     }
 
+    /// <summary>Removes the saved set of that name (names match ignoring case) and saves;
+    /// false when there is no such set.</summary>
+    public bool Delete(string name)
+    {
+        ArgumentNullException.ThrowIfNull(name);
+        lock (gate)
+        {
+            current ??= ReadFile();
+            var kept = current.Sets
+                .Where(set => !string.Equals(set.Name, name, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            if (kept.Count == current.Sets.Count)
+                return false;
+            Keep(current with { Sets = kept });
+            return true;
+        }
+    }
+
     /// <summary>
     /// This returns the tail of the write chain as it stands now. Saves made after this call are
     /// not awaited.
@@ -123,6 +141,35 @@ public sealed partial class BulkEditColumnSetStore
         var column = separator < 0 ? id : id[..separator];
         return column.Length > 0 && column.All(char.IsAsciiDigit) &&
                (separator < 0 || separator < id.Length - 1);
+    }
+
+    /// <summary>
+    /// The preferences on disk: this view's own file, else its legacy source, else the defaults.
+    /// Sets that belong to the other editor view are kept aside, so they are written back untouched.
+    /// </summary>
+    private BulkEditColumnPreferences ReadFile()
+    {
+        var file = File.Exists(path) ? path
+            : legacyPath is not null && File.Exists(legacyPath) ? legacyPath : null;
+        if (file is null)
+            return BulkEditColumnPreferences.Default;
+        BulkEditColumnPreferences read;
+        try
+        {
+            read = ParseFile(file);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
+        {
+            log.Write(LogLevel.Warning, "bulk_edit", "columns_file_not_read", Text("exception", error.GetType().Name));
+            return BulkEditColumnPreferences.Default;
+        }
+        var own = new List<BulkEditSavedColumnSet>();
+        var other = new List<BulkEditSavedColumnSet>();
+        foreach (var set in read.Sets)
+            (IsBulkEditSet(set) == ownsNumericIdsOnly ? own : other).Add(set);
+        // The legacy file's other sets stay in that file; only this view's own file carries them.
+        hiddenSets = file == path ? other : [];
+        return read with { Sets = own };
     }
 
     private static BulkEditColumnPreferences ParseFile(string file)

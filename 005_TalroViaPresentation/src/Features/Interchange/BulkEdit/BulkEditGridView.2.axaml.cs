@@ -283,8 +283,8 @@ public sealed partial class BulkEditGridView : UserControl
             return;
         }
 
-        // Without a Lot column there is no cell to anchor to, and nothing is shown.
-        if (viewModel.TryGetColumn(BulkEditColumn.Lot, out var column))
+        // Without an On hand column (where lots are counted) there is no cell to anchor to, and nothing is shown.
+        if (viewModel.TryGetColumn(BulkEditColumn.OnHand, out var column))
         {
             Show(lotOwner, () => new BulkEditLotPopover(), viewModel.LotPopover, viewModel.LotPopover.VisibleRow, column, 560);
         }

@@ -43,10 +43,10 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             }
         }
         packSpecs = Enumerable.Range(0, specs.Length)
-            .Where(index => specs[index].Key.Column == BulkEditColumn.UnitsPerPack).ToArray();
+            .Where(index => specs[index].Key.Column == BulkEditColumn.PackPrice).ToArray();
         packSizeSpecs = Enumerable.Range(0, specs.Length)
-            .Where(index => specs[index].Key.Column == BulkEditColumn.UnitsPerLooseSize).ToArray();
-        profitSpec = Array.FindIndex(specs, spec => spec.Key.Column == BulkEditColumn.SaleProfit);
+            .Where(index => specs[index].Key.Column == BulkEditColumn.PackSize).ToArray();
+        profitSpec = Array.FindIndex(specs, spec => spec.Key.Column == BulkEditColumn.Profit);
         for (var r = 0; r < rows.Length; r++)
         {
             rowIndex[rows[r].ProductUid] = r;
@@ -160,7 +160,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
                 var cell = cells[r * specCount + c];
                 if (cell is { IsRefused: true })
                 {
-                    pending.Add(new BulkEditRefusal(rows[r].ProductUid, specs[c].Key, cell.Verdict.Reason ?? BulkEditRefusalReason.NotUnderstood, null, null, null));
+                    pending.Add(new BulkEditRefusal(rows[r].ProductUid, specs[c].Key, cell.Verdict.Reason ?? BulkEditRefusalReason.NotEditable, null, null, null));
                 }
             }
             if (stock[r] is { } entries)
@@ -170,7 +170,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
                     if (entry.Verdict.Kind == BulkEditVerdictKind.Refused)
                     {
                         pending.Add(new BulkEditRefusal(rows[r].ProductUid,
-                            onHandSpec < 0 ? (BulkEditColumnKey?)null : specs[onHandSpec].Key, entry.Verdict.Reason ?? BulkEditRefusalReason.NotUnderstood, null, null, entry.Reason));
+                            onHandSpec < 0 ? (BulkEditColumnKey?)null : specs[onHandSpec].Key, entry.Verdict.Reason ?? BulkEditRefusalReason.NotEditable, null, null, entry.Reason));
                     }
                 }
             }
@@ -208,7 +208,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
                 RefreshEffective(r, c);
             }
         }
-        FinishStep(step, r);
+        FinishStep(step, [r]);
     }
 
     /// <summary>
@@ -236,7 +236,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         {
             return;
         }
-        FinishStep(step, r);
+        FinishStep(step, [r]);
     }
 
     /// <summary>Moves the cursor to a product and, where one is named, a column — showing it when it is hidden.</summary>
@@ -608,7 +608,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         BulkEditValueKind.Reference => BulkEditValue.OfReference(null),
         BulkEditValueKind.Code => BulkEditValue.OfCode(null),
         BulkEditValueKind.Flag => new() { Kind = BulkEditValueKind.Flag },
-        BulkEditValueKind.Date => new() { Kind = BulkEditValueKind.Date },
+        BulkEditValueKind.State => new() { Kind = BulkEditValueKind.State },
         _ => BulkEditValue.OfPercent(null)
     };
 
@@ -632,7 +632,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     private MovementReason ReasonForNewChange(Quantity delta)
     {
         var preset = StockReason;
-        return stockReasonPicked || !delta.IsNegative || MovementReasons.DirectionOf(preset) != MovementDirection.Resulting
+        return stockReasonPicked || !delta.IsNegative || MovementReasons.DirectionOf(preset) != MovementDirection.Increase
             ? preset
             : DefaultStockReason(@set!.Lookups.AdjustmentReasons, newProducts: false);
     }

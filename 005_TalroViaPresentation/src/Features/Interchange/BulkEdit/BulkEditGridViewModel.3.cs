@@ -269,7 +269,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
                 for (int c = range.Left; c <= range.Right; c++)
                     // The on-hand total and a pack count are not cleared.
                     if (SpecOfColumn(c) is var s && s >= 0 && s != onHandSpec
-                        && specs[s].Key.Column != BulkEditColumn.PackStockCount)
+                        && specs[s].Key.Column != BulkEditColumn.PackStock)
                         edits.Add(new BulkEditCellEdit(i, s,
                             specs[s].Kind == BulkEditValueKind.Flag ? BulkEditValue.OfFlag(false)
                             : EmptyOf(specs[s]), null, default, false));
@@ -358,7 +358,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         if (s == onHandSpec)
             return TotalOnHand(r) is { } q ? BulkEditValue.OfQuantity(q) : null;
         var key = specs[s].Key;
-        if (key.Column == BulkEditColumn.PackStockCount)
+        if (key.Column == BulkEditColumn.PackStock)
             return PackIndexOf(r, s) < 0 || PackStateOf(r) is null
                 ? null : BulkEditPackStock.ValueOfCount(PackCountOf(r, s));
         if (s == profitSpec)
@@ -424,7 +424,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             }
             // A pack's number of packs is its own door too: no pack columns to land into
             // (§16.35.9).
-            if (cell.Spec >= 0 && specs[cell.Spec].Key.Column == BulkEditColumn.PackStockCount)
+            if (cell.Spec >= 0 && specs[cell.Spec].Key.Column == BulkEditColumn.PackStock)
             {
                 ApplyPackStockEdit(cell, outcome, boxes, box, moi);
                 continue;
@@ -466,7 +466,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             // A cell touched twice in one batch keeps its first before-state and only its latest
             // after-state, so one undo returns it to where the batch began.
             if (box.TryGetValue(k, out var d))
-                d.After = after;
+                d = d with { After = after };
             else
                 d = new BulkEditCellDelta(r, s, before, after);
             box[k] = d;

@@ -147,7 +147,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         // counts from being applied twice.
         if (ReferenceEquals(old, next)) return;
         cells[i] = next;
-        if (specs[s].Key.Column == BulkEditColumn.CategoryColumn) categoryVersion++;
+        if (specs[s].Key.Column == BulkEditColumn.Category) categoryVersion++;
         // The old state's refusal is taken off before the new one's is added, so replacing a
         // refused cell with a refused cell leaves the count as it was.
         if (old is not null && old.IsRefused) refusalCount--;
@@ -256,10 +256,10 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         // The SKU-clash rule needs the sheet's own new-SKU set, which only
         // exists here; the remaining rules live in BulkEditRules.Check.
         if (key.Column == BulkEditColumn.Sku && skuClashes.Contains(rows[r].ProductUid))
-            return BulkEditVerdict.Refused(BulkEditRefusalReason.SkuInUse);
+            return BulkEditVerdict.Refused(BulkEditRefusalReason.SkuTaken);
         BulkEditVerdict verdict = BulkEditRules.Check(
             rows[r], EffectiveOf(r), key, value, set!.Lookups);
-        if (key.Column == BulkEditColumn.Archived && verdict.Kind != BulkEditVerdictKind.Refused)
+        if (key.Column == BulkEditColumn.Status && verdict.Kind != BulkEditVerdictKind.Refused)
         {
             // The variant rule needs to know whether the parent is being
             // archived in this same pass.
@@ -269,7 +269,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         }
         // The KIND FENCE — provisional only: a row already refused for another
         // reason keeps that verdict.
-        if (key.Column is BulkEditColumn.Stock && verdict.Kind != BulkEditVerdictKind.Refused)
+        if (key.Column is BulkEditColumn.OnHand && verdict.Kind != BulkEditVerdictKind.Refused)
         {
             BulkEditVerdict kind = BulkEditKindRules.Check(
                 rows[r].Facts.Type,
@@ -281,7 +281,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         // SKU DEPARTURES: a SKU in use is not refused when its owner is giving
         // it up in this pass.
         if (key.Column == BulkEditColumn.Sku && verdict.Kind == BulkEditVerdictKind.Refused
-            && verdict.Reason == BulkEditRefusalReason.SkuInUse && SkuIsBeingVacated(value.Text))
+            && verdict.Reason == BulkEditRefusalReason.SkuTaken && SkuIsBeingVacated(value.Text))
             return BulkEditVerdict.Ok;
         return verdict;
     }

@@ -24,13 +24,13 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         yield return ColumnTitle(spec);
         switch (spec.Key.Column)
         {
-            case BulkEditColumn.SellingPrice:
+            case BulkEditColumn.SalePrice:
                 yield return localiser.Text(BulkEditGridStringKeys.FormulaAliasSellingPrice);
                 break;
-            case BulkEditColumn.MinimumPrice:
+            case BulkEditColumn.MinPrice:
                 yield return localiser.Text(BulkEditGridStringKeys.FormulaAliasMinimumPrice);
                 break;
-            case BulkEditColumn.CostPrice:
+            case BulkEditColumn.Cost:
                 yield return localiser.Text(BulkEditGridStringKeys.FormulaAliasCostPrice);
                 break;
         }
@@ -129,15 +129,15 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             // An unknown-reference span that starts at the open brace under the caret is the
             // reference still being typed. It is skipped, so the name is not marked as a fault
             // before the manager has finished typing it.
-            if (span.Kind == FormulaSpanKind.UnknownReference && span.Start == openAt) { continue; }
+            if (span.Kind == FormulaSpanKind.Unknown && span.Start == openAt) { continue; }
             spans.Add(new SheetFormulaSpan(span.Start, span.Length,
-                span.Kind == FormulaSpanKind.Reference ? SheetFormulaTone.Reference : SheetFormulaTone.Fault));
+                span.Kind == FormulaSpanKind.Resolved ? SheetFormulaTone.Reference : SheetFormulaTone.Error));
         }
         string? problem = null;
         // While a reference is open, a Malformed fault comes from the missing closing brace, so no
         // message is shown for it. An unknown-column fault is still reported, because the other
         // references can already be judged.
-        if (check.Fault is { } fault && (openAt < 0 || fault.Kind != FormulaFaultKind.Malformed))
+        if (check.Fault is { } fault && (openAt < 0 || fault.Kind != FormulaFaultKind.Unreadable))
         {
             problem = ProblemText(new FormulaProblem(
                 fault.Kind == FormulaFaultKind.UnknownColumn ? FormulaProblemKind.UnknownColumn : FormulaProblemKind.Unreadable,
@@ -213,7 +213,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
 
     /// <summary>Whether the opened business carried its Packaging columns.</summary>
     internal bool HasPackColumns =>
-        specs.Any(spec => spec.Group == BulkEditColumnGroup.Packaging);
+        specs.Any(spec => spec.Group == BulkEditColumnGroup.Packs);
 
     /// <summary>The id of the column set now on screen — nothing already staged is moved between sets.</summary>
     internal string CurrentColumnSet => currentSet;
@@ -296,7 +296,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             // The finish set is offered only where offersNoPrice holds. Elsewhere it is refused
             // like a set that does not exist.
             if (!offersNoPrice) { return null; }
-            return SpecsWithPacks(BulkEditColumnSets.Columns("finish_new"), mostPacks: 6);
+            return SpecsWithPacks(BulkEditColumnSets.Columns("finish_new")!, mostPacks: 6);
         }
         if (BulkEditColumnSets.Shipped.Contains(id, StringComparer.Ordinal))
         {
@@ -304,7 +304,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             if (id == "packs")
             {
                 // The Packing set shows every pack the family has, with no limit.
-                return SpecsWithPacks(BulkEditColumnSets.Columns(id), mostPacks: int.MaxValue);
+                return SpecsWithPacks(BulkEditColumnSets.Columns(id)!, mostPacks: int.MaxValue);
             }
             // Prices & stock follows the opening business's own columns where the shell knows it.
             if (id == "prices_and_stock"
@@ -402,10 +402,8 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             for (var index = 0; index < specCount; index++)
             {
                 if (specs[index].Key.Column != column) { continue; }
-                // Only pack sizes and pack barcodes count toward mostPacks. Each kind is counted
-                // separately, because packs is reset for every column in the set, so a limit of 6
-                // shows up to six sizes and six barcodes.
-                if ((column is BulkEditColumn.PackSize or BulkEditColumn.PackBarcode) && ++packs > mostPacks) { continue; }
+                // Only pack sizes count toward mostPacks, so a limit of 6 shows up to six sizes.
+                if (column == BulkEditColumn.PackSize && ++packs > mostPacks) { continue; }
                 result.Add(index);
                 // The price column follows its size only where this family has a price spec for
                 // that pack. A size with no price spec stands alone.
@@ -426,16 +424,16 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         if (offersNoPrice)
         {
             choices.Add(new BulkEditColumnSetChoice(
-                "finish_new", localiser.Text(BulkEditColumnSets.TitleOf("finish_new")), builtIn: true));
+                "finish_new", localiser.Text(BulkEditColumnSets.TitleOf("finish_new")), Shipped: true));
         }
         foreach (var id in BulkEditColumnSets.Shipped)
         {
             if (!IsOffered(id)) { continue; }
-            choices.Add(new BulkEditColumnSetChoice(id, localiser.Text(BulkEditColumnSets.TitleOf(id)), builtIn: true));
+            choices.Add(new BulkEditColumnSetChoice(id, localiser.Text(BulkEditColumnSets.TitleOf(id)), Shipped: true));
         }
         // Saved sets use their own name as both id and title, so a saved set named like a shipped
         // id is matched to the shipped set first.
-        foreach (var saved in columnSets.Read().Sets) { choices.Add(new BulkEditColumnSetChoice(saved.Name, saved.Name, builtIn: false)); }
+        foreach (var saved in columnSets.Read().Sets) { choices.Add(new BulkEditColumnSetChoice(saved.Name, saved.Name, Shipped: false)); }
         ColumnSetChoices = choices;
     }
 
@@ -487,13 +485,12 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         var width = widths.TryGetValue(spec.Key, out var chosen) ? chosen : DefaultWidth(spec);
 
         return new SheetColumn(
-            title: ColumnTitle(spec),
-            group: GroupTitle(spec.Group),
-            width: width,
-            align: AlignOf(spec),
-            editor: editor,
-            readOnly: editor == SheetEditor.None,
-            missingMarker: false);
+            Header: ColumnTitle(spec),
+            Group: GroupTitle(spec.Group),
+            Width: width,
+            Align: AlignOf(spec),
+            Editor: editor,
+            HeaderLocked: editor == SheetEditor.None);
     }
 
     /// <summary>
@@ -502,18 +499,20 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     /// </summary>
     private SheetColumn ReasonColumn()
     {
-        // The reason column stores its width under a key with an empty qualifier, so it can be
-        // kept like any other column's width.
-        double width = widths.TryGetValue(new BulkEditColumnKey(BulkEditColumn.StockReason, Guid.Empty), out var chosen) ? chosen : 160;
+        // The reason column stores its width under a key no column spec uses (On hand with an
+        // empty qualifier), so it can be kept like any other column's width.
+        double width = widths.TryGetValue(ReasonWidthKey, out var chosen) ? chosen : 160;
         return new SheetColumn(
-            title: localiser.Text(BulkEditGridStringKeys.GridColumnStockReason),
-            group: GroupTitle(BulkEditColumnGroup.Inventory),
-            width: width,
-            align: SheetAlign.Start,
-            editor: SheetEditor.Choice,
-            readOnly: false,
-            missingMarker: false);
+            Header: localiser.Text(BulkEditGridStringKeys.GridColumnStockReason),
+            Group: GroupTitle(BulkEditColumnGroup.Stock),
+            Width: width,
+            Align: SheetAlign.Start,
+            Editor: SheetEditor.Choice,
+            HeaderLocked: false);
     }
+
+    /// <summary>The width key of the reason column, which has no spec of its own.</summary>
+    private static readonly BulkEditColumnKey ReasonWidthKey = new(BulkEditColumn.OnHand, Guid.Empty);
 
     private static SheetEditor EditorOf(BulkEditColumnSpec spec)
     {
@@ -526,22 +525,11 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             return SheetEditor.None;
         }
 
-        // The selling method is a numeric field, edited as a number whatever its value kind is.
-        if (spec.Key.Column == BulkEditColumn.SellingMethod)
-        {
-            return SheetEditor.Number;
-        }
-
-        if (spec.Key.Column is BulkEditColumn.PiecesPerStock or BulkEditColumn.PharmacyCode)
-        {
-            return SheetEditor.Choice;
-        }
-
         return spec.Kind switch
         {
             BulkEditValueKind.Text        => SheetEditor.Text,
             BulkEditValueKind.Money       => SheetEditor.Amount,
-            BulkEditValueKind.Decimal     => SheetEditor.Number,
+            BulkEditValueKind.Percent     => SheetEditor.Number,
             BulkEditValueKind.Quantity    => SheetEditor.Number,
             BulkEditValueKind.Flag        => SheetEditor.Tick,
             _                             => SheetEditor.Choice,
@@ -550,12 +538,10 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
 
     private static SheetAlign AlignOf(BulkEditColumnSpec spec)
     {
-        // The selling method's field is right-aligned — it is edited as a number.
-        if (spec.Key.Column == BulkEditColumn.SellingMethod) { return SheetAlign.End; }
         return spec.Kind switch
         {
             BulkEditValueKind.Money    => SheetAlign.End,
-            BulkEditValueKind.Decimal  => SheetAlign.End,
+            BulkEditValueKind.Percent  => SheetAlign.End,
             BulkEditValueKind.Quantity => SheetAlign.End,
             BulkEditValueKind.Flag     => SheetAlign.Center,
             _                          => SheetAlign.Start,
@@ -565,22 +551,16 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     private static double DefaultWidth(BulkEditColumnSpec spec) => spec.Key.Column switch
     {
         BulkEditColumn.Category        => 140,
-        BulkEditColumn.RoomName        => 160,
-        BulkEditColumn.SellingMethod   => 110,
-        BulkEditColumn.SupplierFullName => 205,
-        BulkEditColumn.Description     or BulkEditColumn.Notes => 170,
-        BulkEditColumn.SecondaryName   => 90,
-        BulkEditColumn.InvoicedLineRef => 100,
-        BulkEditColumn.InventoryMethod => 120,
-        BulkEditColumn.Sku             or BulkEditColumn.BarcodeOrISBN or BulkEditColumn.ErpCode or BulkEditColumn.PharmacyCode => 200,
-        BulkEditColumn.WarrantyPeriod  or BulkEditColumn.UsageAfterSale or BulkEditColumn.CustomerReturn => 130,
-        // The two unit-conversion fields: a number each.
-        BulkEditColumn.ConversionFactor
-            or BulkEditColumn.MotorcycleCbuBaseCost => 110,
+        BulkEditColumn.ShelfLocation   => 160,
+        BulkEditColumn.PreferredSupplier => 205,
+        BulkEditColumn.Description     => 170,
+        BulkEditColumn.ReceiptName     => 90,
+        BulkEditColumn.Kind            => 120,
+        BulkEditColumn.Sku             or BulkEditColumn.Barcode or BulkEditColumn.SupplierCode => 200,
         _ => spec.Kind switch
         {
             BulkEditValueKind.Money    => 110,
-            BulkEditValueKind.Decimal  => 115,
+            BulkEditValueKind.Percent  => 115,
             BulkEditValueKind.Quantity => 95,
             BulkEditValueKind.Flag     => 110,
             _                          => 150,

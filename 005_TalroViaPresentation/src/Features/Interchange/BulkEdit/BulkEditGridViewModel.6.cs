@@ -175,7 +175,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         return text.Kind switch {
             BulkEditCategoryTextKind.New => wordNewCategory,
             BulkEditCategoryTextKind.Refused => RuleText(
-                text.Reason ?? BulkEditRefusalReason.CategoryInvalid, null, null),
+                text.Reason ?? BulkEditRefusalReason.UnknownReference, null, null),
             _ => null
         };
     }
@@ -318,7 +318,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     SheetCell PackStockCell(int r, int s, SheetCellFlags flags) {
         // A held edit always wins, even a refused one, so the user sees what they typed.
         if (cells![r * specCount + s] is { Raw: { } raw } state) {
-            return new SheetCell(raw, flags | SheetCellFlags.Pending
+            return new SheetCell(raw, flags | SheetCellFlags.Changed
                 | (state.IsRefused ? SheetCellFlags.Refused : 0));
         }
         // List rows, sizes this row lacks and rows without a known on-hand total show a muted
@@ -350,7 +350,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
                     flags | SheetCellFlags.Strong | SheetCellFlags.ToneNegative)
                 : new SheetCell(formatter.AmountPlain(profit), profit.ScaledUnits == 0
                     ? flags | SheetCellFlags.Strong
-                    : flags | SheetCellFlags.Strong | SheetCellFlags.ToneProfit)
+                    : flags | SheetCellFlags.Strong | SheetCellFlags.TonePositive)
             : new SheetCell(wordEmpty, flags | SheetCellFlags.Muted);
 
     // A typed pack count: the row's stock total is restated with this
@@ -383,7 +383,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         if (asked is not { } count || count < 0) {
             SetPackStockRefusal(r, s, new BulkEditCellState {
                 Raw = BulkEditText(edit.Value),
-                Verdict = BulkEditVerdict.Refused(asked is null ? BulkEditRefusalReason.ValueInvalid : BulkEditRefusalReason.ValueOutOfRange)
+                Verdict = BulkEditVerdict.Refused(asked is null ? BulkEditRefusalReason.NotANumber : BulkEditRefusalReason.Negative)
             }, cellDeltas, touched);
             outcome.Refused++;
             return;

@@ -73,7 +73,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         + this.formatter.QuantityPlain(magnitude);
 
     SheetCellFlags style = flags | SheetCellFlags.Muted
-        | (change < 0 ? SheetCellFlags.Negative : SheetCellFlags.Positive);
+        | (change < 0 ? SheetCellFlags.ToneNegative : SheetCellFlags.TonePositive);
     // One refused entry marks the whole cell refused, even when the others pass.
     if (entries.Exists(entry => entry.Verdict.Kind == BulkEditVerdictKind.Refused))
       style |= SheetCellFlags.Refused;
@@ -96,7 +96,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     SheetCell cell = this.CellAt(visibleRow, column);
     int spec = this.slots[column];
     // A switch copies as the words Yes or No, not as its drawn tick.
-    if (spec >= 0 && this.specs[spec].Kind == BulkEditValueKind.Toggle)
+    if (spec >= 0 && this.specs[spec].Kind == BulkEditValueKind.Flag)
       return (cell.Flags & SheetCellFlags.TickOn) != 0 ? this.wordYes : this.wordNo;
     // The muted placeholder for an empty cell is display only; copied, it becomes an empty string.
     return cell.Text == this.wordEmpty ? string.Empty : cell.Text;
@@ -176,13 +176,6 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     }
     else if (this.cells[(r * this.specCount) + spec] is { } cell)
       pending = cell.Verdict;
-    else if (this.specs[spec].Key.Column == BulkEditColumn.MovementReason
-        && this.stock[r] is { Count: > 0 } moves)
-    {
-      BulkEditStockEntry shown = RefusedOrFirst(moves);
-      pending = shown.Verdict;
-      pendingReason = shown.Reason;
-    }
 
     // An Ok verdict never shows a rule here, and neither does a non-Ok verdict that carries no
     // reason; both fall through to the missing-value and lock checks below.
@@ -215,7 +208,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     if (rows[r].Locks.TryGetValue(specs[spec].Key, out BulkEditLockReason reason)
         && reason != BulkEditLockReason.None)
       // The medicine column locked by the device names the device nature itself.
-      return (this.specs[spec].Key.Column == BulkEditColumn.IsMedicine && reason == BulkEditLockReason.DeviceOwned
+      return (this.specs[spec].Key.Column == BulkEditColumn.Medicine && reason == BulkEditLockReason.DeviceTracked
           ? this.localiser.Text(BulkEditGridStringKeys.LockKindDevice) : this.LockText(reason),
           BulkEditRuleTone.Lock);
 
@@ -253,12 +246,12 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
           }), BulkEditRuleTone.Info);
     }
 
-    // A derived pair: typing a value keeps what was typed.
-    if (specs[spec].Key.Column is BulkEditColumn.UnitCost or BulkEditColumn.UnitCostMode)
+    // A derived pair: a typed markup is written as the price it implies.
+    if (specs[spec].Key.Column == BulkEditColumn.Markup)
       return (this.localiser.Text(BulkEditGridStringKeys.GridBarKeepTyped), BulkEditRuleTone.Info);
 
     BulkEditColumn column = specs[spec].Key.Column;
-    if (column == BulkEditColumn.ApplyToMedicine)
+    if (column == BulkEditColumn.Medicine)
       return (this.localiser.Text(BulkEditGridStringKeys.GridBarMedicine), BulkEditRuleTone.Info);
 
     return (string.Empty, BulkEditRuleTone.None);
@@ -278,26 +271,26 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     };
     return this.localiser.Text(reason switch
     {
-      BulkEditRefusalReason.PriceAboveCeiling => BulkEditGridStringKeys.RuleAboveMrp,
-      BulkEditRefusalReason.PriceBelowFloor => BulkEditGridStringKeys.RuleBelowMinimum,
+      BulkEditRefusalReason.AboveMrp => BulkEditGridStringKeys.RuleAboveMrp,
+      BulkEditRefusalReason.BelowMinimum => BulkEditGridStringKeys.RuleBelowMinimum,
       BulkEditRefusalReason.SkuTaken => BulkEditGridStringKeys.RuleSkuTaken,
       BulkEditRefusalReason.BarcodeTaken => BulkEditGridStringKeys.RuleBarcodeTaken,
       BulkEditRefusalReason.BarcodeInvalid => BulkEditGridStringKeys.RuleBarcodeInvalid,
       BulkEditRefusalReason.BarcodeCheckDigit => BulkEditGridStringKeys.RuleBarcodeCheckDigit,
       BulkEditRefusalReason.TaxPercentInvalid => BulkEditGridStringKeys.RuleTaxPercentInvalid,
       BulkEditRefusalReason.UnitLockedByStock => BulkEditGridStringKeys.RuleUnitLocked,
-      BulkEditRefusalReason.PacksBlock => BulkEditGridStringKeys.RulePacksBlock,
-      BulkEditRefusalReason.StockBlocked => BulkEditGridStringKeys.RuleKindLockedByStock,
-      BulkEditRefusalReason.StockHolds => BulkEditGridStringKeys.RuleKindHoldsStockChange,
-      BulkEditRefusalReason.StockOwnedByDevice => BulkEditGridStringKeys.RuleKindLockedByDevice,
-      BulkEditRefusalReason.StockRequiresTracking => BulkEditGridStringKeys.RuleKindStillTracked,
-      BulkEditRefusalReason.VariantNotArchivableAlone => BulkEditGridStringKeys.RuleVariantArchivedAlone,
+      BulkEditRefusalReason.PacksBlockChange => BulkEditGridStringKeys.RulePacksBlock,
+      BulkEditRefusalReason.KindLockedByStock => BulkEditGridStringKeys.RuleKindLockedByStock,
+      BulkEditRefusalReason.KindHoldsStockChange => BulkEditGridStringKeys.RuleKindHoldsStockChange,
+      BulkEditRefusalReason.KindLockedByDevice => BulkEditGridStringKeys.RuleKindLockedByDevice,
+      BulkEditRefusalReason.KindStillTracked => BulkEditGridStringKeys.RuleKindStillTracked,
+      BulkEditRefusalReason.VariantArchivedAlone => BulkEditGridStringKeys.RuleVariantArchivedAlone,
       BulkEditRefusalReason.VariantNameComposed => BulkEditGridStringKeys.RuleVariantNameComposed,
-      BulkEditRefusalReason.MedicineUntickBlocked => ProductsPageStringKeys.MedicineUntickRefused,
-      BulkEditRefusalReason.MedicineSerialBlocked => BulkEditGridStringKeys.RuleMedicineAndSerial,
-      BulkEditRefusalReason.TrackingLocked => BulkEditGridStringKeys.RuleTrackingLocked,
+      BulkEditRefusalReason.MedicineDetailsPresent => ProductsPageStringKeys.MedicineUntickRefused,
+      BulkEditRefusalReason.MedicineAndSerialExclusive => BulkEditGridStringKeys.RuleMedicineAndSerial,
+      BulkEditRefusalReason.TrackingFlagLocked => BulkEditGridStringKeys.RuleTrackingLocked,
       BulkEditRefusalReason.UnknownReference => BulkEditGridStringKeys.RuleUnknownReference,
-      BulkEditRefusalReason.Mandatory => BulkEditGridStringKeys.RuleMandatory,
+      BulkEditRefusalReason.MandatoryEmpty => BulkEditGridStringKeys.RuleMandatory,
       BulkEditRefusalReason.Negative => BulkEditGridStringKeys.RuleNegative,
       BulkEditRefusalReason.NotPermitted => BulkEditGridStringKeys.RuleNotPermitted,
       BulkEditRefusalReason.NewCategoryNameTaken => BulkEditGridStringKeys.RuleNewCategoryNameTaken,
@@ -308,26 +301,26 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
       BulkEditRefusalReason.NotANumber => BulkEditGridStringKeys.RuleNotANumber,
       BulkEditRefusalReason.PriceBelowCost => BulkEditGridStringKeys.RulePriceBelowCost,
       BulkEditRefusalReason.ArchivedWithStock => BulkEditGridStringKeys.RuleArchivedWithStock,
-      BulkEditRefusalReason.ZeroPriceArchived => BulkEditGridStringKeys.RuleZeroPrice,
+      BulkEditRefusalReason.ZeroPrice => BulkEditGridStringKeys.RuleZeroPrice,
       BulkEditRefusalReason.PackPriceZero => BulkEditGridStringKeys.RulePackPriceZero,
       BulkEditRefusalReason.PackInUse => BulkEditGridStringKeys.RulePackInUse,
       BulkEditRefusalReason.PackSizeOutOfRange => BulkEditGridStringKeys.RulePackSizeOutOfRange,
       BulkEditRefusalReason.PackSizeAlreadyHeld => BulkEditGridStringKeys.RulePackSizeAlreadyHeld,
       // A carton never held without its box, nor a box without its strip.
-      BulkEditRefusalReason.CartonWithoutBox => BulkEditGridStringKeys.RuleCartonNotInBoxes,
-      BulkEditRefusalReason.BoxWithoutStrip => BulkEditGridStringKeys.RuleBoxNotInStrips,
+      BulkEditRefusalReason.CartonNotInBoxes => BulkEditGridStringKeys.RuleCartonNotInBoxes,
+      BulkEditRefusalReason.BoxNotInStrips => BulkEditGridStringKeys.RuleBoxNotInStrips,
       BulkEditRefusalReason.PackStockTooLarge => BulkEditGridStringKeys.RulePackStockTooLarge,
       // A cost formula naming its own column is the loop; named so, instead of "can't save".
       BulkEditRefusalReason.FormulaNamesItself => BulkEditGridStringKeys.RuleFormulaNamesItself,
       // The reason's direction against the change's sign.
-      BulkEditRefusalReason.ReasonDirectionMismatch
-          => stockReason is { } given && MovementReasons.DirectionOf(given) == MovementDirection.Out
+      BulkEditRefusalReason.StockReasonContradictsCount
+          => stockReason is { } given && MovementReasons.DirectionOf(given) == MovementDirection.Decrease
               ? BulkEditGridStringKeys.RuleReasonLowersCountAdds
               : BulkEditGridStringKeys.RuleReasonAddsCountLowers,
-      BulkEditRefusalReason.VariableTooLong => BulkEditGridStringKeys.RuleTooLong,
+      BulkEditRefusalReason.ValueTooLong => BulkEditGridStringKeys.RuleTooLong,
 
       // The live count moved since it was loaded.
-      BulkEditRefusalReason.StockChanged => BulkEditGridStringKeys.RuleStockMoved,
+      BulkEditRefusalReason.Conflict => BulkEditGridStringKeys.RuleStockMoved,
       _ => BulkEditGridStringKeys.RuleGeneric,
     }, args);
   }
@@ -336,17 +329,17 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
   internal string LockText(BulkEditLockReason reason) => this.localiser.Text(reason switch
   {
     BulkEditLockReason.NoPermission => BulkEditGridStringKeys.LockNoPermission,
-    BulkEditLockReason.FamilyLinked => BulkEditGridStringKeys.LockFamilySum,
-    BulkEditLockReason.PerOption => BulkEditGridStringKeys.LockEachOption,
-    BulkEditLockReason.StockLines => BulkEditGridStringKeys.LockStockMoved,
-    BulkEditLockReason.Packs => BulkEditGridStringKeys.LockPacks,
-    BulkEditLockReason.DeviceOwned => BulkEditGridStringKeys.LockDevice,
-    BulkEditLockReason.NotForStockedRows => BulkEditGridStringKeys.LockNotStocked,
-    BulkEditLockReason.DerivedColumn => BulkEditGridStringKeys.LockDerived,
-    BulkEditLockReason.PackUnknown => BulkEditGridStringKeys.LockNoSuchPack,
+    BulkEditLockReason.FamilySumOfOptions => BulkEditGridStringKeys.LockFamilySum,
+    BulkEditLockReason.SetOnEachOption => BulkEditGridStringKeys.LockEachOption,
+    BulkEditLockReason.StockHasMoved => BulkEditGridStringKeys.LockStockMoved,
+    BulkEditLockReason.PackLevelsExist => BulkEditGridStringKeys.LockPacks,
+    BulkEditLockReason.DeviceTracked => BulkEditGridStringKeys.LockDevice,
+    BulkEditLockReason.NotStocked => BulkEditGridStringKeys.LockNotStocked,
+    BulkEditLockReason.Derived => BulkEditGridStringKeys.LockDerived,
+    BulkEditLockReason.NoSuchPack => BulkEditGridStringKeys.LockNoSuchPack,
     BulkEditLockReason.PackInUse => BulkEditGridStringKeys.LockPackInUse,
-    BulkEditLockReason.NotByCount => BulkEditGridStringKeys.LockTrackedByLot,
-    BulkEditLockReason.VariantActiveSibling => BulkEditGridStringKeys.LockVariantName,
+    BulkEditLockReason.TrackedByLot => BulkEditGridStringKeys.LockTrackedByLot,
+    BulkEditLockReason.VariantNameComposed => BulkEditGridStringKeys.LockVariantName,
     _ => BulkEditGridStringKeys.LockClient,
   });
   /// <summary>Notifies every property of the cell bar and the footer.</summary>

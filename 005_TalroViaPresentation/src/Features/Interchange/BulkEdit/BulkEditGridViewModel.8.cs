@@ -30,7 +30,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         if (string.IsNullOrWhiteSpace(text))
             return new BulkEditCellEdit(r, s, BulkEditValue.OfReference(null), null, null);
         if (!BulkEditTaxRate.TryRead(text, out var rate))
-            return new BulkEditCellEdit(r, s, null, text, BulkEditRefusalReason.TaxRateInvalid);
+            return new BulkEditCellEdit(r, s, null, text, BulkEditRefusalReason.TaxPercentInvalid);
         // A rate no group carries still yields a reference, a provisional group, so the edit is
         // accepted; ProvisionalTaxRates later lists such rates.
         return new BulkEditCellEdit(r, s, BulkEditValue.OfReference(taxRates?.FindGroup(rate)
@@ -43,7 +43,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         // The set removes rates repeated across rows, and sorting afterwards gives a stable
         // ascending order.
         var rates = new HashSet<decimal>();
-        int s = SpecOf(BulkEditColumn.Tax);
+        int s = SpecOf(BulkEditColumn.TaxGroup);
         if (s < 0) return [];
         for (int r = 0; r < rows.Length; r++)
         {
@@ -62,7 +62,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         // Cost must be strictly positive because it is the divisor; a zero or negative cost gives
         // no markup. Example: cost 80, price 100 gives (100 - 80) / 80 * 100 = 25.0.
         if (effective.TryGetValue(new(BulkEditColumn.Cost), out var cost) && cost.Money is { IsZero: false, IsNegative: false }
-          && effective.TryGetValue(new(BulkEditColumn.SellingPrice), out var price) && price.Money is { } sell)
+          && effective.TryGetValue(new(BulkEditColumn.SalePrice), out var price) && price.Money is { } sell)
             return BulkEditValue.OfPercent(decimal.Round((sell.ToDecimal() - cost.Money.Value.ToDecimal()) / cost.Money.Value.ToDecimal() * 100m, 1));
         return null;
     }
@@ -70,7 +70,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     /// <summary>Whether a markup cannot move this line's price: there is no price or no cost column, or the price is locked (SAL-178 S2).</summary>
     private bool MarkupIsBlocked(int r)
     {
-        int priceS = SpecOf(BulkEditColumn.SellingPrice), costS = SpecOf(BulkEditColumn.Cost);
+        int priceS = SpecOf(BulkEditColumn.SalePrice), costS = SpecOf(BulkEditColumn.Cost);
         return priceS < 0 || costS < 0 || IsLocked(r, priceS);
     }
 
@@ -80,11 +80,11 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     /// </summary>
     private List<BulkEditCellEdit> PriceEditsForMarkup(List<BulkEditCellEdit> requested)
     {
-        int markup = SpecOf(BulkEditColumn.MarkupPercent);
+        int markup = SpecOf(BulkEditColumn.Markup);
         // Without a markup column or any markup edit, the batch is returned as the same list, not
         // a copy.
         if (markup < 0 || !requested.Exists(edit => edit.Spec == markup)) return requested;
-        int price = SpecOf(BulkEditColumn.SellingPrice);
+        int price = SpecOf(BulkEditColumn.SalePrice);
         var edits = new List<BulkEditCellEdit>(requested.Count);
         foreach (var edit in requested)
         {
@@ -101,18 +101,18 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             {
                 // A markup the line already computes shifts nothing
                 if (ComputedMarkup(edit.Row) is { Percent: { } computed } && computed == percent) continue;
-                var written = BulkEditOperations.ApplyMoney(rows[edit.Row], EffectiveOf(edit.Row), new(BulkEditColumn.SellingPrice),
-                    new(BulkMoneyOperation.MarkupPercent, percent, null, BulkPriceRounding.None, RoundOffDirection.Nearest, MrpOverflow.Skip), set!.Lookups, currency);
+                var written = BulkEditOperations.ApplyMoney(rows[edit.Row], EffectiveOf(edit.Row), new(BulkEditColumn.SalePrice),
+                    new(BulkMoneyOperation.MarkupOnCost, percent, null, BulkPriceRounding.None, RoundOffDirection.Nearest, MrpOverflow.LeaveUnchanged), set!.Lookups, currency);
                 if (!written.Skipped && written.Value is { } sell)
                 {
                     // A price the operation leaves as it was refuses the markup
-                    if (written.LeftUnchanged) edits.Add(new(edit.Row, markup, null, PercentWords(percent), BulkEditRefusalReason.PriceSpecUnchanged));
+                    if (written.LeftUnchanged) edits.Add(new(edit.Row, markup, null, PercentWords(percent), BulkEditRefusalReason.AboveMrp));
                     else edits.Add(new(edit.Row, price, BulkEditValue.OfMoney(sell)));
                     continue;
                 }
                 // Reached when the money operation skips the line or yields no value, so the user
                 // sees why the typed markup had no effect.
-                edits.Add(new(edit.Row, markup, null, PercentWords(percent), BulkEditRefusalReason.MarkupNotUsed));
+                edits.Add(new(edit.Row, markup, null, PercentWords(percent), BulkEditRefusalReason.MandatoryEmpty));
             }
         }
         return edits;
@@ -302,7 +302,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     static readonly Guid CartonQualifier = BulkEditPackPriceKey.QualifierOf("carton");
     static readonly Guid BoxQualifier = BulkEditPackPriceKey.QualifierOf("box");
     static readonly Guid StripQualifier = BulkEditPackPriceKey.QualifierOf("strip");
-    static readonly ProductType[] KindTypes = [ProductType.Inventory, ProductType.Service, ProductType.Combo];
+    static readonly ProductType[] KindTypes = [ProductType.Stocked, ProductType.Service, ProductType.NonStocked];
 
     bool HasReferenceSpec(string name) => ReferenceSpec(name) >= 0;
 

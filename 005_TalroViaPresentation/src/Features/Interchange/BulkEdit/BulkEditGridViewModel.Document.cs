@@ -115,7 +115,7 @@ public sealed partial class BulkEditGridViewModel
             if (!(PassesShow(r) && direct) && passing.Count == 0) continue;
             var isFolded = folded.Contains(r);
             rows.Add(r);
-            kinds.Add(isFolded ? SheetRowKind.ContainerFolded : SheetRowKind.ContainerOpen);
+            kinds.Add(isFolded ? SheetRowKind.FamilyHeadCollapsed : SheetRowKind.FamilyHead);
             // A folded container is listed alone, and its passing members are not added to the
             // layout.
             if (isFolded) continue;
@@ -125,8 +125,8 @@ public sealed partial class BulkEditGridViewModel
                 // Only the final passing member is marked as last, so the tree drawing closes on
                 // the last shown variant, not the last one in the family.
                 kinds.Add(i == passing.Count - 1
-                    ? SheetRowKind.VariantLast
-                    : SheetRowKind.Variant);
+                    ? SheetRowKind.FamilyOptionLast
+                    : SheetRowKind.FamilyOption);
             }
         }
 
@@ -244,11 +244,11 @@ public sealed partial class BulkEditGridViewModel
         // On hand and pack stock come before the edited-cell lookup because they are drawn from
         // the stock entries rather than from cells.
         if (s == onHandSpec) return OnHandCell(r, flags);
-        if (column == BulkEditColumn.PackOnHand) return PackStockCell(r, s, flags);
+        if (column == BulkEditColumn.PackStock) return PackStockCell(r, s, flags);
 
         // Profit is computed from the item on display, which for a variant is the variant
         // itself, so a child shows its own profit rather than the family's.
-        if (column == BulkEditColumn.ProfitFromMargin) return ProfitCell(r, flags);
+        if (column == BulkEditColumn.Profit) return ProfitCell(r, flags);
 
         // Cells are stored flat, row-major, with specCount columns per row; for example row 2,
         // spec 3 with 10 specs is index 23.
@@ -311,7 +311,7 @@ public sealed partial class BulkEditGridViewModel
                 return rows[r].Facts.IsIncomplete && ValueOfCell(r, s)?.Reference is null
                     ? Need.Category
                     : Need.None;
-            case BulkEditColumn.TaxStatus:
+            case BulkEditColumn.TaxGroup:
                 return TaxGapIsCertain(r, s) ? Need.Tax : Need.None;
         }
 
@@ -353,7 +353,7 @@ public sealed partial class BulkEditGridViewModel
         if (unpriced && (ColumnOfSpec(salePriceSpec) < 0 || IsLocked(r, salePriceSpec))) return true;
         if (!rows[r].Facts.IsIncomplete) return false;
         var hasCat = specIndex.TryGetValue(new(BulkEditColumn.Category, null), out var cat);
-        var hasTax = specIndex.TryGetValue(new(BulkEditColumn.TaxStatus, null), out var tax);
+        var hasTax = specIndex.TryGetValue(new(BulkEditColumn.TaxGroup, null), out var tax);
         var catGap = hasCat && ValueOfCell(r, cat)?.Reference is null;
         var taxGap = hasTax && TaxGapIsCertain(r, tax);
         if ((catGap && (ColumnOfSpec(cat) < 0 || IsLocked(r, cat))) ||
@@ -384,7 +384,7 @@ public sealed partial class BulkEditGridViewModel
         SheetCellFlags flags)
     {
         // Carton and box sizes are composed with their unit when they can be.
-        if ((spec.Key.Column == BulkEditColumn.PackCapacity
+        if ((spec.Key.Column == BulkEditColumn.PackSize
                 && spec.Key.Qualifier is { } packUid
                 && (packUid == CartonQualifier || packUid == BoxQualifier))
             )
@@ -440,7 +440,7 @@ public sealed partial class BulkEditGridViewModel
                 return new SheetCell(wordEmpty, flags | SheetCellFlags.Muted);
             case BulkEditValueKind.Code:
                 return new SheetCell(
-                    spec.Key.Column == BulkEditColumn.ProductType
+                    spec.Key.Column == BulkEditColumn.Kind
                         ? KindWord(value.Code)
                         : value.Code!,
                     flags);
@@ -458,7 +458,7 @@ public sealed partial class BulkEditGridViewModel
     {
         // A tax group first tries the rate text derived from its uid, and only then the group
         // titles.
-        if (column == BulkEditColumn.TaxStatus && TaxRateText(uid) is { } derived) return derived;
+        if (column == BulkEditColumn.TaxGroup && TaxRateText(uid) is { } derived) return derived;
         foreach (var choice in ChoicesOf(column))
             if (choice.Uid == uid) return choice.Title;
         return null;
@@ -473,9 +473,9 @@ public sealed partial class BulkEditGridViewModel
         {
             BulkEditColumn.Category => set.Lookups.Categories,
             BulkEditColumn.Brand => set.Lookups.Brands,
-            BulkEditColumn.TaxStatus => set.Lookups.TaxGroups,
-            BulkEditColumn.Supplier => set.Lookups.Suppliers,
-            BulkEditColumn.SaleUnit => set.Lookups.Units,
+            BulkEditColumn.TaxGroup => set.Lookups.TaxGroups,
+            BulkEditColumn.PreferredSupplier => set.Lookups.Suppliers,
+            BulkEditColumn.Unit => set.Lookups.Units,
             _ => []
         };
 

@@ -255,9 +255,9 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         // When the active column lies outside the selection's column range, the leftmost selected
         // column decides which kind of value the dialog asks about.
         var primary = SpecOfColumn(activeColumn >= r.Left && activeColumn <= r.Right ? activeColumn : r.Left);
-        // The on-hand column is refused as the primary target unless its kind is Choice, so a
+        // The on-hand column is refused as the primary target unless its kind is Code, so a
         // plain stock count cannot lead a multi-column change.
-        if (primary < 0 || primary == onHandSpec && specs[primary].Kind != BulkEditValueKind.Choice) return false;
+        if (primary < 0 || primary == onHandSpec && specs[primary].Kind != BulkEditValueKind.Code) return false;
         var family = specs[primary].Kind;
         var seen = new HashSet<(int, int)>();
         // The visible.Length check stops a selection that reaches past the last shown row, for
@@ -460,7 +460,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     IReadOnlyList<ColumnChooserEntry> IColumnChooserHost.ChooserColumns =>
         [.. specs.Select(spec => new ColumnChooserEntry(
             spec.Key, ColumnTitle(spec), (int)spec.Group, GroupTitle(spec.Group),
-            spec.Key.Column == BulkEditColumn.Title))];
+            spec.Key.Column == BulkEditColumn.Name))];
 
     IReadOnlyList<int> IColumnChooserHost.ShownSpecs => ShownSpecs;
     string IColumnChooserHost.CurrentColumnSet => CurrentColumnSet;

@@ -363,7 +363,7 @@ public sealed partial class BulkEditHistoryModel : INotifyPropertyChanged
             // The operator is asked only when every refusal is about a product changed since. A
             // mix of reasons goes straight to the warning from Say.
             if (call.Outcome is { Saved: false } firstOutcome &&
-                firstOutcome.Refusals.All(each => each.Reason == BulkEditRefusalReason.ChangedSince))
+                firstOutcome.Refusals.All(each => each.Reason == BulkEditRefusalReason.Conflict))
             {
                 // One product can be refused more than once, so products are counted after
                 // Distinct. The count in the question is products, not refusals.
@@ -405,7 +405,7 @@ public sealed partial class BulkEditHistoryModel : INotifyPropertyChanged
             // The Count check is needed because All is true on an empty list. Without it, a
             // refusal that lists no reasons would be taken for a below-zero one.
             if (call.Outcome is { Saved: false } secondOutcome && secondOutcome.Refusals.Count > 0 &&
-                secondOutcome.Refusals.All(each => each.Reason == BulkEditRefusalReason.BelowZero))
+                secondOutcome.Refusals.All(each => each.Reason == BulkEditRefusalReason.UndoWouldTakeStockBelowZero))
             {
                 if (!await ask(
                         localiser.Text(BulkEditPageStringKeys.HistoryQuestionTitle),
@@ -551,7 +551,7 @@ public sealed partial class BulkEditHistoryModel : INotifyPropertyChanged
         ResourceKey key;
         switch (reason)
         {
-            case BulkEditRefusalReason.OutsideThePromise:
+            case BulkEditRefusalReason.TooLateToUndo:
                 key = BulkEditPageStringKeys.HistoryTooLateToast;
                 break;
 
@@ -559,11 +559,11 @@ public sealed partial class BulkEditHistoryModel : INotifyPropertyChanged
                 key = BulkEditPageStringKeys.HistoryAlreadyUndone;
                 break;
 
-            case BulkEditRefusalReason.FixedSales:
+            case BulkEditRefusalReason.ApprovalNeeded:
                 key = BulkEditPageStringKeys.HistoryNeedsManager;
                 break;
 
-            case BulkEditRefusalReason.NotAllowed:
+            case BulkEditRefusalReason.NotPermitted:
                 key = BulkEditPageStringKeys.HistoryNotAllowed;
                 break;
 

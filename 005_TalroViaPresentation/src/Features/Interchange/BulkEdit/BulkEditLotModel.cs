@@ -370,7 +370,7 @@ public sealed class BulkEditLotModel : INotifyPropertyChanged
             var words = choosable
                 ? string.Empty
                 : grid.Localiser.Text(
-                    MovementReasons.DirectionOf(choice.Value) == MovementDirection.Outbound
+                    MovementReasons.DirectionOf(choice.Value) == MovementDirection.Decrease
                         ? BulkEditGridStringKeys.ChoiceReasonOnlyLowers
                         : BulkEditGridStringKeys.ChoiceReasonOnlyAdds);
             choice.Set(choosable, words);

@@ -80,11 +80,11 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
             SalesCommand.BulkEditPaste,
             SalesCommand.BulkEditUndo,
             SalesCommand.BulkEditRedo,
-            SalesCommand.OpenLine,
+            SalesCommand.BulkEditChangeSelected,
             SalesCommand.BulkEditNextRefusal,
             SalesCommand.PageSave,
             SalesCommand.PageFind,
-            SalesCommand.Open);
+            SalesCommand.PageSaveAndAdd);
         this.Choose = new BulkEditChooseModel(localiser, formatter, services);
         this.Review = new BulkEditReviewModel(localiser, formatter, grid, services);
         this.History = new BulkEditHistoryModel(localiser, formatter, grid, services, this.AskAsync);
@@ -772,7 +772,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
             return BulkEditKeyResult.Handled;
         }
 
-        if (this.PageKeys.Matches(SalesCommand.Open, key, modifiers) && this.Choose.CanOpen)
+        if (this.PageKeys.Matches(SalesCommand.PageSaveAndAdd, key, modifiers) && this.Choose.CanOpen)
         {
             _ = this.OpenAsync(this.lifetime.Token);
             return BulkEditKeyResult.Handled;
@@ -826,7 +826,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
             return editing ? BulkEditKeyResult.HandledCloseEditor : BulkEditKeyResult.Handled;
         }
 
-        if (this.PageKeys.Matches(SalesCommand.Open, key, modifiers))
+        if (this.PageKeys.Matches(SalesCommand.PageSaveAndAdd, key, modifiers))
         {
             // Open with a text box focused but no cell editor belongs to that box, such as the
             // find box.
@@ -866,7 +866,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         {
             this.Grid.Redo();
         }
-        else if (this.PageKeys.Matches(SalesCommand.OpenLine, key, modifiers))
+        else if (this.PageKeys.Matches(SalesCommand.BulkEditChangeSelected, key, modifiers))
         {
             this.Grid.OpenChangeSelected();
         }
@@ -919,11 +919,11 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         // The Grid bar names only the find and change keys.
         this.Grid.KeyHints = string.Empty;
         this.Grid.FindKeyHint = this.PageKeys.Label(SalesCommand.PageFind);
-        this.Grid.ChangeKeyHint = this.PageKeys.Label(SalesCommand.OpenLine);
+        this.Grid.ChangeKeyHint = this.PageKeys.Label(SalesCommand.BulkEditChangeSelected);
 
         // The source screen names its Open key, and the menus words are built here so the
         // view never joins text.
-        this.Choose.OpenKeyHint = this.PageKeys.Label(SalesCommand.Open);
+        this.Choose.OpenKeyHint = this.PageKeys.Label(SalesCommand.PageSaveAndAdd);
         this.Choose.MenusNote = this.localiser.Text(BulkEditPageStringKeys.ChooseMenusNote);
         this.Choose.MenusKeyNote = this.localiser.Text(BulkEditPageStringKeys.ChooseMenusKey, new Dictionary<string, string>(StringComparer.Ordinal) { ["key"] = this.MenusKey });
 
@@ -1709,9 +1709,9 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
             // save then stops with a warning and never sends a provisional handle.
             SalesTaxGroupResult result = this.services.TaxRates is { } taxRates
                 ? await taxRates.EnsureGroupAsync(rate, cancellationToken).ConfigureAwait(true)
-                : new(SalesTaxGroupVerdict.FailedTaxState);
+                : new(SalesTaxGroupVerdict.Unavailable);
 
-            if (result.Verdict is SalesTaxGroupVerdict.Available or SalesTaxGroupVerdict.Created
+            if (result.Verdict is SalesTaxGroupVerdict.Found or SalesTaxGroupVerdict.Created
                 && result.GroupUid is { } found)
             {
                 // The map is keyed by each rate's provisional handle. Below, a TaxGroup change
@@ -1779,8 +1779,8 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
 
     /// <summary>True when the save was refused and every refusal only asks for approval.</summary>
     private static bool IsApprovalNeeded(BulkEditCall call) => call.Outcome is { Saved: false, Refusals: { Count: > 0 } refusals }
-                                                               && refusals.Any(each => each.Reason == BulkEditRefusalReason.PermissionRequired)
-                                                               && refusals.All(each => each.Reason == BulkEditRefusalReason.PermissionRequired);
+                                                               && refusals.Any(each => each.Reason == BulkEditRefusalReason.ApprovalNeeded)
+                                                               && refusals.All(each => each.Reason == BulkEditRefusalReason.ApprovalNeeded);
 
     private async Task HandleSaveAsync(BulkEditCall call, CancellationToken cancellationToken)
     {
@@ -1808,15 +1808,15 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         }
 
         // A stale refusal sends the shop through review again.
-        bool recount = outcome.Refusals.Any(each => each.Reason == BulkEditRefusalReason.Stale);
+        bool recount = outcome.Refusals.Any(each => each.Reason == BulkEditRefusalReason.Conflict);
 
         // Stale refusals are listed only for stock changes on the products they belong to.
         HashSet<Guid> lotProducts = new(this.Grid.PendingStock().Where(change => change.Reason == StockAdjustmentReason.ClearanceForEventStock).Select(change => change.ProductUid));
         // The server refusals are added before the review is rebuilt or re-entered, so the
         // refreshed screen lists them.
         this.Review.AddServerRefusals(outcome.Refusals.Where(each =>
-            each.Reason != BulkEditRefusalReason.Stale
-            || (each.Key?.Column == BulkEditColumn.Stock && lotProducts.Contains(each.ProductUid))));
+            each.Reason != BulkEditRefusalReason.Conflict
+            || (each.Key?.Column == BulkEditColumn.OnHand && lotProducts.Contains(each.ProductUid))));
         if (recount)
         {
             this.services.Notifier.Warning(this.localiser.Text(BulkEditPageStringKeys.ReviewStale));

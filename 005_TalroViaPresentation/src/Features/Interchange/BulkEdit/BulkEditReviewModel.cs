@@ -395,12 +395,12 @@ public sealed class BulkEditReviewModel : INotifyPropertyChanged
     }
 
     /// <summary>The filter a column belongs to — prices and quantities are what people look for.</summary>
-    private static BulkEditReviewFilter FilterOf(BulkEditColumn column) => column switch
+    private static BulkEditReviewFilter FilterOf(BulkEditColumn column) => BulkEditColumns.GroupOf(column) switch
     {
-        >= BulkEditColumn.PriceExclusive and <= BulkEditColumn.PriceIncludingTax
-            or >= BulkEditColumn.Margin and <= BulkEditColumn.MinimumPrice
-            or BulkEditColumn.TaxRate => BulkEditReviewFilter.Prices,
-        >= BulkEditColumn.OnHand and <= BulkEditColumn.ExpiryDate => BulkEditReviewFilter.Stock,
+        BulkEditColumnGroup.Prices or BulkEditColumnGroup.PriceLists => BulkEditReviewFilter.Prices,
+        BulkEditColumnGroup.Stock => BulkEditReviewFilter.Stock,
+        _ when column == BulkEditColumn.PackPrice => BulkEditReviewFilter.Prices,
+        _ when column == BulkEditColumn.PackStock => BulkEditReviewFilter.Stock,
         _ => BulkEditReviewFilter.Other,
     };
 

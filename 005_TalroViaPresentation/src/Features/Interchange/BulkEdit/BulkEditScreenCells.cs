@@ -9,6 +9,12 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 [EditionFeature(Feature.BulkEdit)]
 public sealed class BulkEditCellRequestedEventArgs : EventArgs
 {
+    public BulkEditCellRequestedEventArgs(int row, int column)
+    {
+        Row = row;
+        Column = column;
+    }
+
     public int Row { get; }
 
     public int Column { get; }

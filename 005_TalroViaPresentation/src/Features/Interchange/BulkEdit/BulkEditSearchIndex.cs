@@ -19,7 +19,7 @@ internal sealed class BulkEditSearchIndex
     {
         haystack = new string[rows.Length];
         nameWords = new string[rows.Length][];
-        var codeKey = new BulkEditColumnKey(BulkEditColumn.Text, null);
+        var codeKey = new BulkEditColumnKey(BulkEditColumn.Sku, null);
         var descKey = new BulkEditColumnKey(BulkEditColumn.Description, null);
         for (int r = 0; r < rows.Length; r++)
         {

@@ -153,7 +153,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
         ArgumentNullException.ThrowIfNull(services);
         this.services = services;
         PageKeys = new PageKeys(services.Localiser, "catalogue-library",
-            [SalesCommand.PageFind, SalesCommand.ProductAdd, SalesCommand.PageSave, SalesCommand.LibraryScan]);
+            [SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PageSave, SalesCommand.LibraryScan]);
         SourceChoices = [];
         CategoryChoices = [];
         BrandChoices = [];
@@ -183,7 +183,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
         words = CatalogueLibraryPageStringKeys.Table.ToDictionary(entry => entry.Item1, entry => localiser.Text(entry.Item2), StringComparer.Ordinal);
         TableChrome = TableChromeText.From(localiser, services.Formatter);
         FindKey = PageKeys.Label(SalesCommand.PageFind);
-        NewKey = PageKeys.Label(SalesCommand.ProductAdd);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
         SaveKey = PageKeys.Label(SalesCommand.PageSave);
         ScanKey = PageKeys.Label(SalesCommand.LibraryScan);
         // The currency affix goes into both price headings, so they change with the shop's
@@ -777,7 +777,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
         }
         // An empty library offers only the add-catalogue key; everything past here needs a ready
         // page.
-        if (ShowsEmpty && !IsAnyDialogOpen && PageKeys.Matches(SalesCommand.ProductAdd, key, modifiers))
+        if (ShowsEmpty && !IsAnyDialogOpen && PageKeys.Matches(SalesCommand.PageNew, key, modifiers))
         {
             AddCatalogue();
             return true;
@@ -806,7 +806,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             FocusScanRequested?.Invoke(this, EventArgs.Empty);
             return true;
         }
-        if (PageKeys.Matches(SalesCommand.ProductAdd, key, modifiers))
+        if (PageKeys.Matches(SalesCommand.PageNew, key, modifiers))
         {
             AddCatalogue();
             return true;
