@@ -42,7 +42,7 @@ public sealed partial class ApplicationHost : IDisposable
         // Further targets must be active ESC/POS printers whose profile is not a three-inch slip
         // width; the default printer is excluded by uid, so it is never listed twice and always
         // comes first.
-        targets.AddRange(console.Where(printer => printer.Uid != usual.Uid && printer.IsActive && PrintTargetKinds.IsEscPos(printer.Target) && printer.Profile.Language == PrinterLanguage.EscPos && printer.Profile.Width != PaperWidth.SlipThreeInch));
+        targets.AddRange(console.Where(printer => printer.Uid != usual.Uid && printer.IsActive && PrintTargetKinds.IsEscPos(printer.Target) && printer.Profile.Language == PrinterLanguage.EscPos && printer.Profile.Width != PaperWidth.Mm80));
         return targets;
     }
     private IReceiptSpooler ReceiptSpoolerFor(PrinterConfiguration printer)
@@ -215,7 +215,7 @@ public sealed partial class ApplicationHost : IDisposable
         stack.Children.Add(button);
         return new NoticePage
         {
-            Tone = NoticeTone.Operating,
+            Tone = NoticeTone.Brand,
             Glyph = FluentIcons.Common.Symbol.Options,
             Heading = InterfaceLanguages.Text(CurrencyStringKeys.RestartHeading),
             Body = InterfaceLanguages.Text(
@@ -256,11 +256,11 @@ public sealed partial class ApplicationHost : IDisposable
         var shell = ComposeShell();
         // Each navigation callback is passed as null when the shell cannot reach its destination,
         // so the tab offers no link the operator could not follow.
-        var model = new CustomerHistoryViewModel(InterfaceLanguages, FormatterNow(), OpenCustomerHistory, Permissions, keys, () => BusinessCalendar().DayOf(Clock.Effective), () => WeekStartDay(), shell.CanNavigateTo(NavigationDestination.Receipts) ? (customerUid, from, to) => RouteToCustomerPage(CustomerIntent.Statement(customerUid, from, to)) : null);
-        model.UseTab(new CustomerHistorySalesTab(InterfaceLanguages, FormatterNow(), Permissions, Notifier, CustomerSales, SaleDetails, shell.CanNavigateTo(NavigationDestination.SalesList) ? RouteToSale : null));
-        model.UseTab(new CustomerHistoryReturnsTab(InterfaceLanguages, FormatterNow(), Permissions, Notifier, CustomerReturns, ReturnDetails, shell.CanNavigateTo(NavigationDestination.ReturnsList) ? RouteToReturn : null));
+        var model = new CustomerHistoryViewModel(InterfaceLanguages, FormatterNow(), OpenCustomerHistory, Permissions, keys, () => BusinessCalendar().DayOf(Clock.Effective), () => FirstDayOfWeek1(), shell.CanNavigateTo(NavigationDestination.CustomerStatements) ? (customerUid, from, to) => RouteToCustomerPage(CustomerIntent.Statement(customerUid, from, to)) : null);
+        model.UseTab(new CustomerHistorySalesTab(InterfaceLanguages, FormatterNow(), Permissions, Notifier, CustomerSales, SaleDetails, shell.CanNavigateTo(NavigationDestination.SalesHistory) ? RouteToSale : null));
+        model.UseTab(new CustomerHistoryReturnsTab(InterfaceLanguages, FormatterNow(), Permissions, Notifier, CustomerReturns, ReturnDetails, shell.CanNavigateTo(NavigationDestination.Returns) ? RouteToReturn : null));
         AttachBoughtFromTab(model, shell.CanNavigateTo(NavigationDestination.PurchasesBills) ? uid => RouteToPurchasesPage(PurchasesIntent.Bill(uid)) : null);
-        AttachDevicesTab(model, shell.CanNavigateTo(NavigationDestination.StockSerials) ? uid => RouteToStockPage(StockIntent.Serial(uid)) : null);
+        AttachDevicesTab(model, shell.CanNavigateTo(NavigationDestination.ProductsDevices) ? uid => RouteToStockPage(StockIntent.Serial(uid)) : null);
         return model;
     }
 
@@ -276,7 +276,7 @@ public sealed partial class ApplicationHost : IDisposable
         // § 138.11, 139.9b The pay action routes to the settlement page addressed at this party, and only where
         // this operator may reach it — the guard opens nothing they could then not act on.
         var shell = ComposeShell();
-        model.UseCustomerSeller(new CustomerSellerViewModel(InterfaceLanguages, FormatterNow(), PartyLinks.CustomerSellers, Permissions, Permissions, Notifier, shell.CanNavigateTo(NavigationDestination.PurchasesPay) ? supplierUid => RouteToPurchasesPage(PurchasesIntent.Pay(supplierUid)) : null));
+        model.UseCustomerSeller(new CustomerSellerViewModel(InterfaceLanguages, FormatterNow(), PartyLinks.CustomerSellers, Permissions, Permissions, Notifier, shell.CanNavigateTo(NavigationDestination.PurchasesPayments) ? supplierUid => RouteToPurchasesPage(PurchasesIntent.Pay(supplierUid)) : null));
         AttachCredit(model);
         AttachCustomerGroups(model);
         // The history builder is handed over only when allowed, so the list never offers history
@@ -287,13 +287,13 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         // A pending customer intent opens, edits or shows the history of the customer it names.
-        var intent = TakeCustomerIntent(NavigationDestination.Customers);
+        var intent = TakeCustomerIntent(NavigationDestination.CustomerList);
         if (intent is not null)
         {
             // Opening is started without awaiting it; the view is returned while the customer
             // loads.
-            if (intent.Kind == CustomerIntentKind.Open) { model.OpenCustomerAsync(intent.Uid); }
-            else if (intent.Kind == CustomerIntentKind.Edit) { model.BeginEdit(intent.Uid); }
+            if (intent.Kind == CustomerIntentKind.OpenAccount) { model.OpenCustomerAsync(intent.Uid); }
+            else if (intent.Kind == CustomerIntentKind.OpenDetails) { model.BeginEdit(intent.Uid); }
             else if (intent.Kind == CustomerIntentKind.OpenHistory) { model.OpenHistoryFor(intent.Uid); }
         }
 

@@ -54,9 +54,8 @@ public sealed partial class ApplicationHost : IDisposable
             {
                 // The message names the launch switches that give a clean shop for the incoming
                 // type when this in-place clean start cannot.
-                return FormattableString.Invariant(
-                    $"Clean start skipped: {refusal}. The '{outgoingId}' starter content stays; run the "
-                    + $"launch script with -Reset -Confirm for a clean '{incomingId}' shop.");
+                return FormattableString.Invariant($"Clean start skipped: {refusal}. The '{outgoingId}' starter content stays; run the ")
+                    + FormattableString.Invariant($"launch script with -Reset -Confirm for a clean '{incomingId}' shop.");
             }
 
             // The label design preset codes are gathered apart from the plan and then set on a
@@ -98,10 +97,9 @@ public sealed partial class ApplicationHost : IDisposable
                 ? "nothing of the type's seeded rows"
                 : string.Join(", ", removed.Counts.Select(entry =>
                     FormattableString.Invariant($"{entry.Key} {entry.Value}")));
-            return FormattableString.Invariant(
-                $"Clean start from '{outgoingId}': removed {done}; ways to pay switched off "
-                + $"{paymentsOut.MethodsEnabled}{(paymentsOut.StoreCreditEnabled ? ", store credit" : string.Empty)}"
-                + $"{(paymentsOut.Refused ? " (one refused)" : string.Empty)}.");
+            return FormattableString.Invariant($"Clean start from '{outgoingId}': removed {done}; ways to pay switched off ")
+                + FormattableString.Invariant($"{paymentsOut.MethodsEnabled}{(paymentsOut.StoreCreditEnabled ? ", store credit" : string.Empty)}")
+                + FormattableString.Invariant($"{(paymentsOut.Refused ? " (one refused)" : string.Empty)}.");
         }
         catch (OperationCanceledException)
         {
@@ -121,7 +119,7 @@ public sealed partial class ApplicationHost : IDisposable
     // Developer seeding: a named sample catalogue.
     private void RunDevSampleCatalogue(string name, CancellationToken cancellationToken, ref Task<DevSeedOutcome> run)
     {
-        run = SeedDevSampleCatalogueCoreAsync(name, cancellationToken);
+        run = SeedDevCatalogueAsync(name, cancellationToken);
     }
 
     // Developer publish of earlier variant splits.
@@ -159,9 +157,8 @@ public sealed partial class ApplicationHost : IDisposable
         // A preset found by code or name is still refused unless it is one of the listed presets.
         if (preset is null || !presets.IsListed(preset))
         {
-            return new DevSeedOutcome(DevSeedVerdict.UnknownValue, FormattableString.Invariant(
-                $"'{country}' is not a listed country; the codes are "
-                + $"{string.Join(", ", presets.Listed.Select(each => each.Code))}."));
+            return new DevSeedOutcome(DevSeedVerdict.UnknownValue, FormattableString.Invariant($"'{country}' is not a listed country; the codes are ")
+                + FormattableString.Invariant($"{string.Join(", ", presets.Listed.Select(each => each.Code))}."));
         }
 
         var profile = BusinessProfiles.Read();
@@ -199,7 +196,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The currency change is acknowledged up front because no one is there to confirm it. The
         // currency comes from the plan, which can keep the old one once the shop has traded.
         var guarded = await ChangeBusinessCountry.InvokeAsync(actor,
-            new BusinessCountryChange(preset.Code, plan.ResultingCurrency, CurrencyChangeAcknowledged: true),
+            new BusinessCountryChange(preset.Code, plan.ResultingCurrency, ConsequenceAccepted: true),
             cancellationToken).ConfigureAwait(false);
         // The guard verdict is checked before Result is read.
         if (guarded.Verdict != GuardVerdict.Executed)
@@ -210,10 +207,9 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Result is present here only because the guard verdict was Completed.
         var outcome = guarded.Result!;
-        return outcome.Verdict == BusinessCountryVerdict.Changed
-            ? new DevSeedOutcome(DevSeedVerdict.Applied, FormattableString.Invariant(
-                $"Country set to {preset.Name} ({preset.Code}); the shop trades in {plan.ResultingCurrency}"
-                + $"{(plan.CurrencyKept ? " (kept: it has traded)" : string.Empty)}."))
+        return outcome.Verdict == BusinessCountryVerdict.Applied
+            ? new DevSeedOutcome(DevSeedVerdict.Applied, FormattableString.Invariant($"Country set to {preset.Name} ({preset.Code}); the shop trades in {plan.ResultingCurrency}")
+                + FormattableString.Invariant($"{(plan.CurrencyKept ? " (kept: it has traded)" : string.Empty)}."))
             : new DevSeedOutcome(DevSeedVerdict.Refused, FormattableString.Invariant(
                 $"The country was not applied ({outcome.Verdict})."));
     }
@@ -235,9 +231,8 @@ public sealed partial class ApplicationHost : IDisposable
         // Unspecified is what an unknown code parses to, so it is refused and never applied.
         if (type is BusinessType.Unspecified)
         {
-            return new DevSeedOutcome(DevSeedVerdict.UnknownValue, FormattableString.Invariant(
-                $"'{code}' is not a business type code; the codes are "
-                + $"{string.Join(", ", BusinessTypes.Choosable.Select(BusinessTypes.CodeOf))}."));
+            return new DevSeedOutcome(DevSeedVerdict.UnknownValue, FormattableString.Invariant($"'{code}' is not a business type code; the codes are ")
+                + FormattableString.Invariant($"{string.Join(", ", BusinessTypes.Choosable.Select(BusinessTypes.CodeOf))}."));
         }
 
         var profile = BusinessProfiles.Read();
@@ -303,9 +298,8 @@ public sealed partial class ApplicationHost : IDisposable
             // others wrote.
             verdict = (!preset.Permitted || !added.Permitted || !catalogued.Permitted) ? DevSeedVerdict.Refused
                 : anyWrite ? DevSeedVerdict.Applied : DevSeedVerdict.AlreadyApplied;
-            detail = FormattableString.Invariant(
-                $"Business type '{BusinessTypes.CodeOf(type)}' was already stored; settings written {preset.Written}, attributes added {added.Seeded.Count}, "
-                + $"values added {added.ValuesSeeded}, categories added {catalogued.CategoriesAdded.Count}, brands added {catalogued.BrandsAdded.Count}.");
+            detail = FormattableString.Invariant($"Business type '{BusinessTypes.CodeOf(type)}' was already stored; settings written {preset.Written}, attributes added {added.Seeded.Count}, ")
+                + FormattableString.Invariant($"values added {added.ValuesSeeded}, categories added {catalogued.CategoriesAdded.Count}, brands added {catalogued.BrandsAdded.Count}.");
         }
 
         // The device's own shelf label designs for the type.
@@ -398,10 +392,10 @@ public sealed partial class ApplicationHost : IDisposable
         var standing = LicenceGate.Current;
         daysLeft = standing.Kind switch
         {
-            LicenceStandingKind.Trial => standing.TrialEnds is { } ends
+            LicenceStandingKind.TrialRunning => standing.TrialEnds is { } ends
                 ? Math.Max(1, (int)Math.Ceiling((ends - EntitlementTime.Effective).TotalDays))
                 : 1,
-            LicenceStandingKind.Expired => 0,
+            LicenceStandingKind.TrialEnded => 0,
             _ => null
         };
     }

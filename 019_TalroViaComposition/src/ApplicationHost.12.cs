@@ -68,7 +68,7 @@ public sealed partial class ApplicationHost : IDisposable
                 "run_failed",
                 LogField.Text("error", failure.GetType().Name));
 
-            // A failed run replaces whatever earlier findings were stored with one NotChecked
+            // A failed run replaces whatever earlier findings were stored with one PhaseFailed
             // entry, so readers never see a stale clean result.
             Volatile.Write(
                 ref backgroundIntegrityFindings,
@@ -104,12 +104,12 @@ public sealed partial class ApplicationHost : IDisposable
         // the old set or the complete new one, never a partial list.
         Volatile.Write(ref backgroundIntegrityFindings, findings);
 
-        // Incomplete findings are left out here and summarised by the single count line below, so
+        // Phase-failed findings are left out here and summarised by the single count line below, so
         // a run with many of them writes one log line instead of one per finding.
-        foreach (var finding in findings.Where(item => item.Kind != IntegrityFindingKind.Incomplete))
+        foreach (var finding in findings.Where(item => item.Kind != IntegrityFindingKind.PhaseFailed))
         {
             Diagnostics.Write(
-                finding.Kind == IntegrityFindingKind.Corrupt
+                finding.Kind == IntegrityFindingKind.DatastoreCorrupt
                     ? LogLevel.Error
                     : LogLevel.Warning,
                 IntegrityLogArea,
@@ -121,20 +121,20 @@ public sealed partial class ApplicationHost : IDisposable
 
         // The summary uses the Background phase, not each finding's own phase, because it stands
         // for all of them together.
-        var incomplete = findings.Count(item => item.Kind == IntegrityFindingKind.Incomplete);
+        var incomplete = findings.Count(item => item.Kind == IntegrityFindingKind.PhaseFailed);
         if (incomplete > 0)
         {
             Diagnostics.Write(
                 LogLevel.Warning,
                 IntegrityLogArea,
                 "finding",
-                LogField.Text("phase", RecoveryPhase.Background.ToString()),
-                LogField.Text("kind", IntegrityFindingKind.Incomplete.ToString()),
+                LogField.Text("phase", RecoveryPhaseBand.Background.ToString()),
+                LogField.Text("kind", IntegrityFindingKind.PhaseFailed.ToString()),
                 LogField.Number("count", incomplete));
         }
 
-        // The total counts every kind, including Incomplete and NotChecked; any finding at all
-        // raises the line to a warning. For example, 3 findings with 1 NotChecked logs findings=3,
+        // The total counts every kind, including PhaseFailed; any finding at all
+        // raises the line to a warning. For example, 3 findings with 1 PhaseFailed logs findings=3,
         // not_checked=1 at Warning.
         Diagnostics.Write(
             findings.Count == 0 ? LogLevel.Info : LogLevel.Warning,
@@ -143,22 +143,25 @@ public sealed partial class ApplicationHost : IDisposable
             LogField.Number("findings", findings.Count),
             LogField.Number(
                 "not_checked",
-                findings.Count(item => item.Kind == IntegrityFindingKind.NotChecked)));
+                findings.Count(item => item.Kind == IntegrityFindingKind.PhaseFailed)));
         return findings;
     }
+
+    /// <summary>The log area of the background integrity checks.</summary>
+    private const string IntegrityLogArea = "recovery.integrity";
 
     /// <summary>
     /// Находка о прогоне, оборвавшемся сбоем: ничего из охваченного им не проверено.
     /// </summary>
     private static IntegrityFinding UnfinishedRun(Exception failure)
     {
-        // FaultBoundary marks a run cut short by an exception rather than any real check phase.
-        const RecoveryPhase phase = RecoveryPhase.FaultBoundary;
+        // A run cut short by an exception is recorded against the last background phase.
+        const RecoveryPhase phase = RecoveryPhase.CheckIntegrity;
         var detail = FormattableString.Invariant(
             $"The background checks did not complete, so nothing they cover has been verified: {failure.GetType().Name}.");
-        // NotChecked, not Incomplete, so this finding is logged individually and counted in
-        // not_checked by the next run's summary.
-        return new IntegrityFinding(phase, IntegrityFindingKind.NotChecked, detail);
+        // PhaseFailed, as BackgroundIntegrity marks a phase that did not complete, so it is counted
+        // in the run's not_checked summary.
+        return new IntegrityFinding(phase, IntegrityFindingKind.PhaseFailed, detail);
     }
 
     private void ReadLanClientLicence(ref LanClientLicence client)
@@ -189,12 +192,12 @@ public sealed partial class ApplicationHost : IDisposable
             claims?.SupportWhatsApp,
             claims?.BusinessName,
             judgement.IsValid && claims is not null
-                ? LicenceStanding.LocksFromLicence(claims)
+                ? TalroVia.Application.Licensing.LicenceStanding.LocksFromLicence(claims)
                 : null,
             claims?.Kind == LicenceKind.Subscription
                 ? claims.SubscriptionExpiry
                 : null,
-            judgement.Token is not null && judgement.Verdict != MasterLicenceVerdict.WrongBusiness
+            judgement.Token is not null && judgement.Verdict != MasterLicenceVerdict.OtherShop
                 ? judgement.Token
                 : null);
     }
@@ -207,8 +210,8 @@ public sealed partial class ApplicationHost : IDisposable
         {
             check = async () =>
             {
-                var peers = await BranchPeersOrTypedAddressAsync(CancellationToken.None, true).ConfigureAwait(false);
-                return await CheckMasterPcLicenceAmongAsync(peers, CancellationToken.None).ConfigureAwait(false);
+                var peers = await ListenForBranchAsync(true, CancellationToken.None).ConfigureAwait(false);
+                return await MasterLicenceHeldAsync(peers, CancellationToken.None).ConfigureAwait(false);
             };
         }
     }
@@ -235,11 +238,11 @@ public sealed partial class ApplicationHost : IDisposable
             BaseCurrency,
             document,
             new LibraryPickingServices(
-                ReceivesByProducing: () =>
+                Offered: () =>
                     Permissions.Has(TalroVia.Application.Security.Permissions.ProductCreate)
                     && WriteOwnership.Read().ThisTerminalOriginates,
                 ResolveUnit: ResolveLibraryUnit,
-                BuildOf: async (request, token) =>
+                Make: async (request, token) =>
                 {
                     // Each build starts a fresh action as the current user, so the guarded
                     // operation records who created the product.
@@ -249,8 +252,20 @@ public sealed partial class ApplicationHost : IDisposable
                     return new LibraryCall<MakeLibraryProductOutcome>(
                         guarded.Verdict, guarded.Result);
                 },
-                BecameUndone: Library.Refresh,
-                PacksOfBatch: ReadLibraryPacksAsync));
+                Refresh: Library.Refresh,
+                ReadPacks: ReadLibraryPacksAsync));
+    }
+
+    /// <summary>A unit code as this shop names it; null when the shop has no such unit.</summary>
+    private ResolvedLibraryUnit? ResolveLibraryUnit(string code)
+    {
+        if (Units.Find(code) is not { } definition)
+        {
+            return null;
+        }
+
+        var own = definition.ToUnit(Units.Find);
+        return new ResolvedLibraryUnit(own.BaseUnit, own, definition.Abbreviation.Length > 0 ? definition.Abbreviation : definition.Code, definition.Name);
     }
 
     internal ILibraryPicking? LibraryPickingFor(LibraryDocument document)
@@ -272,7 +287,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The returns setting link is null when the shell cannot reach Customer Returns, so the
         // accounts page hides it.
         openSetting = ComposeShell()
-                .CanNavigateTo(NavigationDestination.CustomerReturns)
+                .CanNavigateTo(NavigationDestination.SetupReturns)
             ? OpenReturnsSetting
             : null;
     }
@@ -311,12 +326,12 @@ public sealed partial class ApplicationHost : IDisposable
     {
         return new NoReceiptDependencies(
             Policy: new SettingsNoReceiptPolicySource(
-                Settings, new SettingScopeContext(BranchUid, RegisterUid), BaseCurrency),
+                Settings, new SettingScopeContext(BranchUid, RegisterUid, null), BaseCurrency),
             Pricing: new ScratchCartNoReceiptPricing(
                 ProductEntry, NewScratchCart, CustomerForPricing),
             Facts: new SqliteNoReceiptFacts(writer, BaseCurrency),
             Batches: BatchRecords,
-            Customers: customerUid =>
+            Customer: customerUid =>
             {
                 var customer = Customers.Find(customerUid);
                 return customer is null
@@ -324,10 +339,10 @@ public sealed partial class ApplicationHost : IDisposable
                     : new NoReceiptCustomer(
                         customer.Name, customer.PrimaryPhone?.Typed ?? string.Empty);
             },
-            Checks: approverChecks,
-            Refunds: StoreCreditRefundMethod,
+            Approvals: approverChecks,
+            StoreCredit: StoreCreditRefundMethod,
             ExchangeCreditName: ExchangeCreditName,
-            Operations: Operations,
+            Journal: Operations,
             DeviceOrdinal: DeviceOrdinal);
     }
 
@@ -361,12 +376,12 @@ public sealed partial class ApplicationHost : IDisposable
         var probe2 = new NoReceiptDeviceProbe(
             Serials.CheckCodes,
             serialStore,
-            ProductNameOf: productUid => Products.Find(productUid)?.Name ?? string.Empty);
+            productName: productUid => Products.Find(productUid)?.Name ?? string.Empty);
         probe = probe2.FindAsync;
     }
 
     private SettingsNoReceiptPolicySource NoReceiptPolicies()
-        => new(Settings, new SettingScopeContext(BranchUid, RegisterUid), BaseCurrency);
+        => new(Settings, new SettingScopeContext(BranchUid, RegisterUid, null), BaseCurrency);
 
     private void OpenNoReceiptFlow(
         SalesViewModel screen, SalesCart cart, CartLineEditors editors)
@@ -404,12 +419,12 @@ public sealed partial class ApplicationHost : IDisposable
             Quote = QuoteNoReceiptItemAsync,
             Lots = NoReceiptLotsAsync,
             PickCustomer = chosen => OpenCounterCustomerPicker(screen, chosen),
-            OpenSale = saleUid => flowOf().ContinueOnSale(saleUid),
+            OpenSale = saleUid => flowOf().OpenSale(saleUid),
             OpenBuyback = EditionFeatures.Has(Feature.AcceptSellerInventory)
                 ? () =>
                 {
                     screen.CloseReturnFlow(false);
-                    NavigateFromSales(screen, NavigationDestination.SellerInventory);
+                    NavigateFromSales(screen, NavigationDestination.ProductsDevices);
                 }
                 : null,
             UnitShortName = code => Units.Find(code)?.Abbreviation ?? string.Empty,
@@ -429,9 +444,9 @@ public sealed partial class ApplicationHost : IDisposable
             // ConfigureAwait(true) keeps the continuation on the calling context, since the answer
             // goes back to the screen.
             device = await deviceProbe(wanted, actor, CancellationToken.None).ConfigureAwait(true);
-            // A device already returned ends the search at once with no product hits, so it cannot
-            // be returned twice.
-            if (device is { Kind: NoReceiptDeviceKind.Returned })
+            // A device traced to a sale here ends the search at once with no product hits, so it is
+            // returned through that sale.
+            if (device is { Kind: NoReceiptDeviceKind.SoldHere })
             {
                 return new NoReceiptSearchAnswer([], device);
             }
@@ -444,48 +459,11 @@ public sealed partial class ApplicationHost : IDisposable
             }
         }
 
-        var answer = await SearchNoReceiptProductsAsync(actor, wanted).ConfigureAwait(true);
+        var answer = await SearchNoReceiptAsync(actor, wanted).ConfigureAwait(true);
         // The device finding is shown only when no product matched; otherwise product hits win.
         return answer.Hits.Count == 0 && device is not null
             ? new NoReceiptSearchAnswer([], device)
             : answer;
-    }
-
-    private Task<NoReceiptSearchAnswer> SearchNoReceiptProductsAsync(
-        UserActor actor, string wanted)
-    {
-        return Task.Run(() =>
-        {
-            // Marked as a long operation because catalogue search runs off the UI thread and may
-            // take a while.
-            ApplicationLongOperations.Mark();
-            var catalogSearch = new CatalogSearch(
-                ProductEntry.SearchableProducts(actor), Products);
-            var barcodeHit = !string.IsNullOrWhiteSpace(wanted)
-                ? catalogSearch.ByBarcode(wanted).FirstOrDefault()
-                : null;
-
-            // Найденный штрих-код разбирается в ту же позицию, которую кассир
-            // выбрал бы в Продажах при той же схеме единицы измерения.
-            var token = actor.Decide(TalroVia.Application.Security.Permissions.SalesAccess).Guard()?.Guard()
-                ?? actor.Decide(TalroVia.Application.Security.Permissions.WholesaleAccess);
-            // With neither sales nor wholesale access, typed search returns nothing, though a
-            // barcode hit is still offered.
-            var typed = token is null ? [] : catalogSearch.Search(
-                token, wanted, 20,
-                new CatalogSearchRequest(Scopes.CatalogueVisibility()));
-
-            var typedUids = new HashSet<Guid>(typed.Select(item => item.Product.Uid));
-            // A barcode hit not already among the typed results goes first and the rest are cut to
-            // 19, so the list stays at 20. A duplicate is not added twice.
-            if (barcodeHit is not null && !typedUids.Contains(barcodeHit.Product.Uid))
-            {
-                typed = [barcodeHit, .. typed.Take(19)];
-            }
-
-            var hits = typed.Select(Shell.CatalogResultItems.Of).ToList();
-            return new NoReceiptSearchAnswer(hits, null);
-        });
     }
 
     private async Task<NoReceiptQuoteAnswer> QuoteNoReceiptItemAsync(
@@ -496,7 +474,7 @@ public sealed partial class ApplicationHost : IDisposable
             .Quote(hit.ProductUid, hit.PackLevelUid, customerUid))
             .ConfigureAwait(true);
         return new NoReceiptQuoteAnswer(
-            quote.Verdict == LinePricingVerdict.Priceable, quote.TodaysUnitPrice);
+            quote.Verdict == LinePricingVerdict.Priced, quote.TodaysUnitPrice);
     }
 
     private Task<IReadOnlyList<NoReceiptLot>> NoReceiptLotsAsync(Guid productUid)

@@ -67,12 +67,12 @@ public sealed partial class ApplicationHost : IDisposable
         Func<Money, RefundMode, Guid, RefundPlanResult> legs = (total, mode, target) => RefundPlan.For(
             total, owed, mode, NoReceiptNoPayments, NoReceiptNothingRefundedBefore, cash,
             Ids, target, storeCredit);
-        // Both modes are offered only when a store-credit method exists and the policy allows
+        // Store credit is the default only when a store-credit method exists and the policy allows
         // store credit; money back also needs the no-receipt policy to allow cash.
         return new(legs,
             [new(cash.Uid, cash.Name, FluentIcons.Common.Symbol.Money, true, 0, false)],
             storeCredit?.Name ?? string.Empty, true, request.CustomerName, string.Empty,
-            storeCredit is not null && refunds.AllowStoreCredit ? RefundMode.Both : RefundMode.Cash,
+            storeCredit is not null && refunds.AllowStoreCredit ? RefundMode.StoreCredit : RefundMode.Cash,
             Guid.Empty, policy.AllowsCash && refunds.AllowMoneyBack, refunds.AllowStoreCredit,
             request.CustomerPhone.Length > 0, refunds.DefaultExpiry.Kind,
             BusinessCalendar().DayOf(Clock.Effective));
@@ -93,16 +93,16 @@ public sealed partial class ApplicationHost : IDisposable
         var parts = new List<string>();
         // Each reason that applies adds one sentence; they are joined with spaces in this fixed
         // order, and no reasons give an empty text.
-        if (facts.Reasons.HasFlag(NoReceiptApprovalReasons.RequiresStockOnHandChange))
+        if (facts.Reasons.HasFlag(NoReceiptApprovalReasons.NoPermission))
             parts.Add(InterfaceLanguages.Text(NoReceiptStringKeys.WhyCashier));
-        if (facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverPerReturnLimit))
+        if (facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverReturnLimit))
             parts.Add(InterfaceLanguages.Text(NoReceiptStringKeys.WhyReturnLimit, new Dictionary<string, string>
                 { ["limit"] = formatter.AmountPlain(facts.PerReturnLimit) }));
-        if (facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverPerDayLimit))
+        if (facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverDayLimit))
             parts.Add(InterfaceLanguages.Text(NoReceiptStringKeys.WhyDayLimit,
                 new Dictionary<string, string> { ["name"] = DisplayNameOf(actor.UserUid) }));
         // Every over-sold product gets its own sentence with the lookback window in days.
-        if (facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverSoldByRetailPack))
+        if (facts.Reasons.HasFlag(NoReceiptApprovalReasons.MoreThanSold))
             foreach (var overSold in facts.OverSold)
                 parts.Add(InterfaceLanguages.Text(NoReceiptStringKeys.WhyMoreThanSold, new Dictionary<string, string>
                 {
@@ -136,7 +136,7 @@ public sealed partial class ApplicationHost : IDisposable
             new(InterfaceLanguages.Text(NoReceiptStringKeys.FactValue), formatter.AmountPlain(facts.Total), false),
             new(InterfaceLanguages.Text(NoReceiptStringKeys.FactReturnLimit),
                 formatter.AmountPlain(facts.PerReturnLimit),
-                facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverPerReturnLimit)),
+                facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverReturnLimit)),
             new(InterfaceLanguages.Text(NoReceiptStringKeys.FactDaySoFar, new Dictionary<string, string>
                 { ["name"] = asked }),
                 InterfaceLanguages.Plural(NoReceiptStringKeys.FactDaySoFarValue, facts.DayReturnsBefore,
@@ -147,7 +147,7 @@ public sealed partial class ApplicationHost : IDisposable
                     }), false),
             new(InterfaceLanguages.Text(NoReceiptStringKeys.FactDayWithThis),
                 formatter.AmountPlain(facts.DayTotalBefore + facts.Total),
-                facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverPerDayLimit)),
+                facts.Reasons.HasFlag(NoReceiptApprovalReasons.OverDayLimit)),
             new(InterfaceLanguages.Text(NoReceiptStringKeys.FactDayLimit),
                 formatter.AmountPlain(facts.PerDayLimit), false),
         };
@@ -181,8 +181,8 @@ public sealed partial class ApplicationHost : IDisposable
         // shown either.
         if (ask is null)
             return null;
-        return await PlanNoReceiptExchangeAsync(screen, flow, Permissions.BeginActionAs(), ask,
-            cart.Totals.Total).ConfigureAwait(true);
+        return await PlanTotalSwapAsync(screen, Permissions.BeginActionAs(), flow, cart.Totals.Total, ask)
+            .ConfigureAwait(true);
     }
 
     public INotifier Notifier => notifier ??= UiNotifier.OnDispatcher(alert => ComposeShell().PostNotice(alert));
@@ -207,7 +207,7 @@ public sealed partial class ApplicationHost : IDisposable
             FormatterNow(),
             () => Permissions.UserUid is null ? null : Permissions.BeginActionAs(),
             () => BusinessCalendar().DayOf(Clock.Effective),
-            () => BusinessCalendar().Location.StartOfWeek,
+            FirstDayOfWeek1,
             () => saleHistoryWindow?.EarliestBusinessDay(),
             () => Clock.Effective,
             instant => BusinessCalendar().TimeZone.ToBusinessLocal(instant),
@@ -224,9 +224,9 @@ public sealed partial class ApplicationHost : IDisposable
             // A failed navigation drops the drill at once.
             // A drill aimed at returns opens the return appraisal; every other
             // one opens sales.
-            var destination = drill.Target == OrdersDrillTarget.Return
-                ? NavigationDestination.OrdersReturns
-                : NavigationDestination.Orders;
+            var destination = drill.Target == OrdersDrillTarget.Returns
+                ? NavigationDestination.Returns
+                : NavigationDestination.SalesHistory;
             if (!ComposeShell().NavigateTo(destination))
                 pendingOrdersDrill = null;
         };
@@ -273,7 +273,7 @@ public sealed partial class ApplicationHost : IDisposable
         // unnamed.
         var uncounted = new SqliteBranchDirectory(writer).Read()
             .Where(device => !device.IsThisDevice
-                && device.SyncState is DeviceSyncState.NeverSynced or DeviceSyncState.Stale)
+                && device.SyncState is DeviceSyncState.NeverSynced or DeviceSyncState.Behind)
             .Select(device => new TalroVia.Application.Sales.UncountedRegister(device.RegisterUid,
                 (device.RegisterUid is { } id ? Registers.Find(id)?.Name : null) is { Length: > 0 } name
                     ? name
@@ -324,6 +324,46 @@ public sealed partial class ApplicationHost : IDisposable
         return page;
     }
 
+    /// <summary>Composes the screen for a destination afresh: the pages composed on their own first, then
+    /// each page group's composers, which fill the screen only for their own destinations; a destination
+    /// no composer answers gets the unavailable screen.</summary>
+    private Control ComposeDestinationFresh(NavigationDestination destination, ReportIntent intent)
+    {
+        Control? screen = destination switch
+        {
+            NavigationDestination.Sales => CurrentSalesScreen(),
+            NavigationDestination.Profile => ComposeProfileScreen(),
+            NavigationDestination.Help => ComposeHelpScreen(),
+            NavigationDestination.SalesHistory => ComposeSalesHistory(),
+            NavigationDestination.Returns => ComposeReturnHistory(),
+            NavigationDestination.OrdersDashboard => ComposeOrdersDashboard(),
+            NavigationDestination.CustomerList => ComposeCustomerList(),
+            NavigationDestination.StockOnHand => ComposeStockOnHandScreen(intent),
+            _ => null,
+        };
+        ComposeProductsGroupScreen(destination, ref screen);
+        ComposePurchasesGroupScreen(destination, ref screen);
+        ComposeCustomerGroupsScreen(destination, ref screen);
+        ComposeCustomerCreditScreens(destination, ref screen);
+        ComposeCustomerStatementsScreen(destination, ref screen);
+        ComposeStockCountsScreen(destination, ref screen);
+        ComposeStockTransfersScreen(destination, ref screen);
+        ComposeStockBatchesScreen(destination, ref screen);
+        ComposeMoneyAccountsPage(destination, intent, ref screen);
+        ComposeMoneyExpensesPage(destination, intent, ref screen);
+        ComposeMoneyTransfersPage(destination, intent, ref screen);
+        ComposeMoneyOwedPage(destination, intent, ref screen);
+        ComposeMoneyStatementsPage(destination, intent, ref screen);
+        ComposeMoneyStoreCreditsPage(destination, intent, ref screen);
+        ComposeReportScreen(destination, intent, ref screen);
+        ComposeStaffMembersPage(destination, intent, ref screen);
+        ComposeStaffRolesPage(destination, intent, ref screen);
+        ComposeStaffAttendancePage(destination, intent, ref screen);
+        ComposeStaffPayPage(destination, intent, ref screen);
+        ComposeSetupPage(destination, ref screen);
+        return screen ?? ComposeUnavailableScreen(destination);
+    }
+
     /// <summary>Who a kept page belongs to: the signed-in user with current
     /// permissions, the language, the navigation and the page generation.
     /// None while nobody is signed in or the permissions are stale.</summary>
@@ -347,12 +387,12 @@ public sealed partial class ApplicationHost : IDisposable
             || pendingProductsIntent?.Target == destination
             || pendingPurchasesIntent?.Target == destination
             || pendingStockIntent?.Target == destination
-            || (pendingSaleUid is not null && destination == NavigationDestination.Orders)
+            || (pendingSaleUid is not null && destination == NavigationDestination.SalesHistory)
             || (pendingProductUid is not null && destination == NavigationDestination.Products)
-            || (pendingReturnUid is not null && destination == NavigationDestination.OrdersReturns)
-            || (pendingOrdersDrill is { } drill && destination == (drill.Target == OrdersDrillTarget.Return
-                ? NavigationDestination.OrdersReturns
-                : NavigationDestination.Orders));
+            || (pendingReturnUid is not null && destination == NavigationDestination.Returns)
+            || (pendingOrdersDrill is { } drill && destination == (drill.Target == OrdersDrillTarget.Returns
+                ? NavigationDestination.Returns
+                : NavigationDestination.SalesHistory));
         // A setup arrival only counts for destinations that take it when composed; for others it
         // does not block reuse.
         pending |= (setupNavigation?.HasArrivalFor(destination) ?? false)

@@ -47,10 +47,10 @@ public sealed partial class ApplicationHost : IDisposable
 			pending = pending || (pendingBarcodeLabelsIntent is not null && destination == pendingBarcodeLabelsIntent.Page);
 
 		private void HasPendingBulkEditIntentFor(NavigationDestination destination, ref bool pending) =>
-			pending = pending || (pendingBulkEditIntent is not null && destination == NavigationDestination.BulkEdit);
+			pending = pending || (pendingBulkEditIntent is not null && destination == NavigationDestination.ProductsBulkEdit);
 
 		private void HasPendingPayslipFor(NavigationDestination destination, ref bool pending) =>
-			pending = pending || (pendingPayslip != null && destination == NavigationDestination.PaySlips);
+			pending = pending || (pendingPayslip != null && destination == NavigationDestination.StaffPay);
 
 		// Every registration the host owns for a destination, carried with its page
 		// so regenerating the page recreates them. Adding a host-owned registration
@@ -58,7 +58,7 @@ public sealed partial class ApplicationHost : IDisposable
 		private PageRegistrations RegistrationsOf(NavigationDestination destination) =>
 			new(
 				StockApprovals: stockApprovals,
-				Cash: destination == NavigationDestination.CashReconciliation ? cashScreen : null
+				Cash: destination == NavigationDestination.CashManagement ? cashScreen : null
 			);
 
 		private void Reactivate(KeptPage kept)
@@ -66,7 +66,7 @@ public sealed partial class ApplicationHost : IDisposable
 			stockApprovals = kept.Registrations.StockApprovals;
 			// The cash screen registration is restored only for the cash reconciliation page.
 			// Other pages carry null for it.
-			if (kept.Destination == NavigationDestination.CashReconciliation) cashScreen = kept.Registrations.Cash;
+			if (kept.Destination == NavigationDestination.CashManagement) cashScreen = kept.Registrations.Cash;
 			ReactivateReportPage(kept.Destination, kept.Page);
 		}
 
@@ -96,8 +96,6 @@ public sealed partial class ApplicationHost : IDisposable
 
 		private void OnSettingChangedForPages(object? sender, SettingChangedEventArgs e)
 		{
-			// Shop-scoped changes leave pages, formats and menus untouched.
-			if (e.Scope == SettingScope.Shop) return;
 			// The national ID preset must follow the new country before pages are rebuilt, so the
 			// new pages read the updated preset.
 			if (string.Equals(e.Definition.Id, SettingsCatalog.BusinessCountry.Id, StringComparison.Ordinal))
@@ -119,7 +117,7 @@ public sealed partial class ApplicationHost : IDisposable
 
 		private IReadOnlySet<NavigationDestination> PagesHiddenFromMenu()
 		{
-			var context = new SettingScopeContext(BranchUid, RegisterUid);
+			var context = new SettingScopeContext(BranchUid, RegisterUid, null);
 			return HiddenPages.Resolve(
 				Settings.Effective(SettingsCatalog.NavigationHiddenPages, context).Value,
 				Settings.Effective(SettingsCatalog.ReturnsAllowStoreCredit, context).Value);
@@ -138,12 +136,12 @@ public sealed partial class ApplicationHost : IDisposable
 			// Nothing happens until both the formatter and the sales screen exist.
 			if (salesFormatter is not { } follow || salesScreen is not { } screen) return;
 			follow.Follow(FormatterNow());
-			screen.RefreshFormats();
+			screen.RefreshFromCart();
 		}
 
 		private void UseShopNationalId()
 		{
-			var context = new SettingScopeContext(BranchUid, RegisterUid);
+			var context = new SettingScopeContext(BranchUid, RegisterUid, null);
 			var country = Settings.Effective(SettingsCatalog.BusinessCountry, context).Value;
 			ShopNationalId.Use(CountryPresets.Shipped.Find(country));
 		}
@@ -260,17 +258,17 @@ public sealed partial class ApplicationHost : IDisposable
 
 		private void ProductsDashboardRankingRoute(ref Func<ReportRange, bool>? route) => route = range =>
 			RouteToReportsPage(ReportsIntent.Report(
-				NavigationDestination.ProductsBestRanked,
+				NavigationDestination.ReportsSales,
 				"rpt-sal-004",
 				new ReportsFilterPrefill(range.From, range.To)));
 
 		private void ComposeProductsDashboardScreen(NavigationDestination destination, ref Control screen)
 		{
-			if (destination != NavigationDestination.Dashboard) return;
+			if (destination != NavigationDestination.ProductsDashboard) return;
 			Func<ReportRange, bool>? reportRoute = null;
 			ProductsDashboardRankingRoute(ref reportRoute);
 			var dashboard = new ProductsDashboardViewModel(ProductsDashboardRead, InterfaceLanguages, FormatterNow(),
-				() => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null, () => BusinessCalendar().DayOf(Clock.Effective), WeekStart, () => saleHistoryWindow?.EarliestBusinessDay(), () => Clock.Effective,
+				() => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null, () => saleHistoryWindow?.EarliestBusinessDay(), () => BusinessCalendar().DayOf(Clock.Effective), FirstDayOfWeek1, () => Clock.Effective,
 				new ProductsDashboardLinks(
 					RouteToProductsPage, target => ComposeShell().CanNavigateTo(target), target => ComposeShell().NavigateTo(target),
 					ReadDashboardCoverage, reportRoute));
@@ -293,7 +291,7 @@ public sealed partial class ApplicationHost : IDisposable
 			PictureRenderer, Inventory, Locations, Suppliers, BranchUid,
 			() => SellableLocationOrNone(), CurrentBusinessType,
 			WriteOwnership, Notifier, PackLevels);
-		productsModel.AttachCountry(() => Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid)).Value);
+		productsModel.AttachCountry(() => Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid, null)).Value);
 		AttachVariantGrid(productsModel);
 		AttachProductSupplierTab(productsModel);
 		ProductLeave.Attach(productsModel);
@@ -306,12 +304,12 @@ public sealed partial class ApplicationHost : IDisposable
 		{
 			var resolution = TaxResolver.Resolve(taxGroup, category, Clock.Effective.ToUnixTimeSeconds());
 			return resolution.Rates is { Count: > 0 }
-				? TaxInclusivePrice.DecomposeComponents(gross, resolution.Rates.ToArray()).Components
+				? TalroVia.Core.Monetary.TaxInclusivePrice.DecomposeComponents(gross, resolution.Rates.ToArray()).Totals
 				: null;
 			});
 		productsModel.AttachHistory(new ProductHistoryViewModel(
 			InterfaceLanguages, FormatterNow(), ProductHistory, StockPages.Movements, actors,
-			() => BusinessCalendar().DayOf(Clock.Effective), WeekStart,
+			() => BusinessCalendar().DayOf(Clock.Effective), FirstDayOfWeek1,
 			new StockPageLinks(
 				RouteToStockPage,
 				target => ComposeShell().CanNavigateTo(target),
@@ -339,9 +337,52 @@ public sealed partial class ApplicationHost : IDisposable
 		screen = productsPage;
 		}
 
+		/// <summary>The Serial Numbers page's list read (built in ConstructStockPageSerials).</summary>
+		public TalroVia.Application.Inventory.ViewSerialListOperation SerialList { get; private set; } = null!;
+
+		/// <summary>The per-unit card's read.</summary>
+		public TalroVia.Application.Inventory.ViewDeviceOperation DeviceViewer { get; private set; } = null!;
+
+		/// <summary>The Check Device worksheet.</summary>
+		public TalroVia.Application.Inventory.CheckDeviceOperation DeviceCheck { get; private set; } = null!;
+
+		/// <summary>Moves a unit to another variant.</summary>
+		public TalroVia.Application.Inventory.ChangeDeviceVariantOperation DeviceVariant { get; private set; } = null!;
+
+		/// <summary>Corrects a unit's cost.</summary>
+		public TalroVia.Application.Inventory.CorrectDeviceCostOperation DeviceCost { get; private set; } = null!;
+
+		/// <summary>Records what a unit is installed on.</summary>
+		public TalroVia.Application.Inventory.SetDeviceInstalledOnOperation DeviceInstalledOn { get; private set; } = null!;
+
+		/// <summary>The walk-in device buying flow, offered only where the edition retails devices.</summary>
+		private void ComposeDeviceBuying(ref TalroVia.Presentation.DeviceCapture.IDeviceBuying? buying)
+		{
+			if (!TalroVia.Core.Editions.EditionFeatures.Has(TalroVia.Core.Editions.Feature.DeviceRetail)) return;
+			buying = new DeviceBuying(this);
+		}
+
+		/// <summary>A unit's Print label route, present only when the labels page can be navigated to.</summary>
+		private void DeviceLabelsRoute(ref Func<Guid, bool>? route)
+		{
+			// The route stays null when the shell cannot reach Barcode labels, so the unit offers no
+			// Print label.
+			if (!ComposeShell().CanNavigateTo(NavigationDestination.ProductsBarcodeLabels)) return;
+			route = serialUid => RouteToBarcodeLabels(BarcodeLabelsIntent.Devices([serialUid]));
+		}
+
+		/// <summary>Attaches the device list's Print labels command, present only when the labels page can be navigated to.</summary>
+		private void AttachDeviceListLabels(SerialNumbersPageViewModel page)
+		{
+			if (!ComposeShell().CanNavigateTo(NavigationDestination.ProductsBarcodeLabels)) return;
+			page.AttachPrintLabels(
+				() => InterfaceLanguages.Text(BarcodeLabelsWrapUpStringKeys.ListPrintLabels),
+				serialUids => RouteToBarcodeLabels(BarcodeLabelsIntent.Devices(serialUids)));
+		}
+
 		private void ComposeProductsCategoriesScreen(NavigationDestination destination, ref Control screen)
 		{
-			if (destination != NavigationDestination.ProductCategories) return;
+			if (destination != NavigationDestination.ProductsCategories) return;
 		// Drains any leftover handoff, so it cannot fire against a page that
 		// arrives much later.
 		TakeProductsIntent(destination);
@@ -350,7 +391,7 @@ public sealed partial class ApplicationHost : IDisposable
 
 		private void ComposeProductsVariantsScreen(NavigationDestination destination, ref Control screen)
 		{
-			if (destination != NavigationDestination.ProductVariants) return;
+			if (destination != NavigationDestination.ProductsVariants) return;
 		var variantsPage = new VariantsPageViewModel(
 			CatalogueOps, VariantAttributes, VariantAttributeValues,
 			() => "{PARENT}-{CODES}",
@@ -360,7 +401,7 @@ public sealed partial class ApplicationHost : IDisposable
 
 		private void ComposeProductsDevicesScreen(NavigationDestination destination, ref Control screen)
 		{
-			if (destination != NavigationDestination.ProductDevices) return;
+			if (destination != NavigationDestination.ProductsDevices) return;
 		var deviceFormatter = FormatterNow();
 		var sources = new SerialPageSources(this);
 		var serialUnit = new SerialUnitViewModel(InterfaceLanguages, deviceFormatter,
@@ -378,7 +419,7 @@ public sealed partial class ApplicationHost : IDisposable
 		serialUnit.AttachProductRoute(ComposeShell().CanNavigateTo(NavigationDestination.Products)
 			? (productUid => RouteToProductsPage(ProductsIntent.Product(productUid))) : null);
 		serialUnit.Completion.Saved += (_, _) => ComposeShell().RequestAlertsRefresh();
-		string Country() => Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid)).Value;
+		string Country() => Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid, null)).Value;
 		var deviceConflictSource = new TalroVia.Persistence.Inventory.SqliteDeviceConflictSource(writer, BaseCurrency);
 		var deviceConflict = new DeviceConflictViewModel(InterfaceLanguages, deviceFormatter, deviceConflictSource,
 			Permissions, Country);
@@ -401,13 +442,13 @@ public sealed partial class ApplicationHost : IDisposable
 		var devicesIntent = TakeStockIntent(destination);
 		// Adding serials needs at least one product ID. An empty list falls through to the default
 		// load.
-		if (devicesIntent is { Kind: StockIntentKind.AddSerialsToProduct }
+		if (devicesIntent is { Kind: StockIntentKind.AddSerials }
 			&& devicesIntent.ProductUids is { Count: > 0 })
 		{
 			devicesPage.BeginAdd(devicesIntent.ProductUids);
 			return;
 		}
-		if (devicesIntent is { Kind: StockIntentKind.OpenSerialDevice } && devicesIntent.SerialUid is { } deviceUid)
+		if (devicesIntent is { Kind: StockIntentKind.ShowSerial } && devicesIntent.SerialUid is { } deviceUid)
 		{
 			devicesPage.OpenDeviceAsync(deviceUid);
 			return;

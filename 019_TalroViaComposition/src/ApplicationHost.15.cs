@@ -25,10 +25,10 @@ public sealed partial class ApplicationHost : IDisposable
         if (destination != NavigationDestination.ProductsPriceLists) return;
         var priceListLinks = new PriceListLinks(
             RouteToCustomerPage,
-            () => ComposeShell().NavigateTo(NavigationDestination.Adjustments),
+            () => ComposeShell().NavigateTo(NavigationDestination.CustomerGroups),
             RouteToProductsPage,
-            () => ComposeShell().CanNavigateTo(NavigationDestination.Adjustments),
-            () => ComposeShell().CanNavigateTo(NavigationDestination.ZonedPricing));
+            () => ComposeShell().CanNavigateTo(NavigationDestination.CustomerGroups),
+            () => ComposeShell().CanNavigateTo(NavigationDestination.ProductsProducts));
         // The actor factory yields null when no user is signed in, so the page must cope with
         // acting without an actor instead of assuming one.
         var page = new PriceListsPageViewModel(GroupPrices, new PriceListSources(this),
@@ -38,8 +38,51 @@ public sealed partial class ApplicationHost : IDisposable
         screen = new PriceListsPageView(page);
         // The pending intent is taken only after the view exists; OpenGroupAsync is not awaited,
         // so the screen shows at once and the group opens when loaded.
-        if (TakeProductsIntent(destination) is { Kind: ProductsIntentKind.OpenGroup, GroupUid: { } group } intent)
+        if (TakeProductsIntent(destination) is { Kind: ProductsIntentKind.ShowGroupPrices, GroupUid: { } group } intent)
             _ = page.OpenGroupAsync(group, intent.ProductUid);
+    }
+
+    /// <summary>Times picture reductions for the import's estimate with the host's picture renderer; none when no
+    /// renderer is set, so the import offers no estimate.</summary>
+    private TalroVia.Application.Interchange.Products.ImportPictureTimer? NewPictureTimer()
+    {
+        if (PictureRenderer is not { } renderer) return null;
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+        return new TalroVia.Application.Interchange.Products.ImportPictureTimer(
+            path =>
+            {
+                // A file that cannot be read is reported as null, which the timer leaves out.
+                try { return File.ReadAllBytes(path); }
+                catch (Exception failure) when (failure is IOException or UnauthorizedAccessException) { return null!; }
+            },
+            bytes => renderer.Reduce(bytes) is not null,
+            Environment.ProcessorCount,
+            () => watch.Elapsed);
+    }
+
+    /// <summary>Asks a second person to approve a bulk edit's stock changes: a loss approval when any change's reason
+    /// always needs a second person, otherwise an adjustment approval, for the largest value one reason's adjustment
+    /// carries (the save values and checks each reason's adjustment the same way).</summary>
+    private async Task<Guid?> AskBulkEditApproverAsync(SaveBulkEditRequest request, IReadOnlyDictionary<string, string> promptValues,
+        CancellationToken cancellationToken)
+    {
+        var actor = Permissions.BeginActionAs();
+        var loss = request.StockChanges.Any(change => TalroVia.Domain.Inventory.AdjustmentReasons.AlwaysNeedsSecondPerson(change.Reason));
+        var value = request.StockChanges
+            .GroupBy(change => change.Reason)
+            .Select(group => TalroVia.Application.Inventory.AdjustmentValuation.ValueScaledUnits(StockedProducts, StockPositions,
+                new TalroVia.Domain.Inventory.NewAdjustment(request.LocationUid, group.Key, request.StockNote ?? string.Empty,
+                    [.. group.Select(change => new TalroVia.Domain.Inventory.AdjustmentLineRequest(change.ProductUid, change.Delta, change.BatchUid, null, false))],
+                    null, null, null),
+                BaseCurrency))
+            .DefaultIfEmpty(0)
+            .Max();
+        var approval = (loss
+            ? TalroVia.Application.Inventory.StockApprovalRequests.LossOrTheft(actor, value, BaseCurrency, request.SourceSummary)
+            : TalroVia.Application.Inventory.StockApprovalRequests.Adjustment(actor, value, BaseCurrency, request.SourceSummary))
+            with { PromptValues = promptValues };
+        var decision = await approvals.RequestAsync(actor, approval, cancellationToken).ConfigureAwait(true);
+        return decision.MayProceed ? decision.ApproverUid ?? actor.UserUid : null;
     }
 
     private void ComposeProductsPrintScreen(NavigationDestination destination, ref Control? screen)

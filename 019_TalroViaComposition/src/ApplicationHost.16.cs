@@ -9,6 +9,7 @@ using TalroVia.Domain.Sales;
 using TalroVia.Persistence.Inventory;
 using TalroVia.Persistence.Stores;
 using TalroVia.Presentation.Features.Interchange;
+using TalroVia.Presentation.Features.Interchange.BulkEdit;
 using TalroVia.Presentation.Features.Interchange.Library;
 using TalroVia.Presentation.Features.Labels;
 using TalroVia.Presentation.Localisation;
@@ -32,19 +33,19 @@ public sealed partial class ApplicationHost : IDisposable
         // its role predicates: writes follow product.create / product.edit and
         // import follows product.import.
         var bus = new CatalogueLibraryPageViewModel(new LibraryPageServices(
-            localiser: InterfaceLanguages, formatter: FormatterNow(),
-            currency: BaseCurrency, notifier: Notifier,
-            thisTerminalOwnsWrite: () => WriteOwnership.Read().ThisTerminalOriginates,
-            canAdd: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductCreate),
-            canDelete: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductEdit),
-            canImport: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductImport) && ComposeShell().CanNavigateTo(NavigationDestination.ProductsCatalogueLibraryImport),
-            canSeeFactsAndHistory: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductImport),
+            Localiser: InterfaceLanguages, Formatter: FormatterNow(),
+            Currency: BaseCurrency, Notifier: Notifier,
+            IsMainComputer: () => WriteOwnership.Read().ThisTerminalOriginates,
+            CanCreateProducts: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductCreate),
+            CanDeleteItems: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductEdit),
+            CanOpenImport: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductImport) && ComposeShell().CanNavigateTo(NavigationDestination.ProductsImport),
+            CanSeePriceChanges: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductImport),
             // Bulk edit shows only with the edit permission and when the bulk
             // edit page can be opened.
-            canBulkEdit: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductEdit) && CanOpenBulkEdit(),
-            read: ReadLibrarySourcesAsync,
-            search: SearchLibraryPageAsync,
-            loadLatest: async (request, token) =>
+            CanEditInBulk: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductEdit) && CanOpenBulkEdit(),
+            Sources: ReadLibrarySourcesAsync,
+            Search: SearchLibraryPageAsync,
+            SelectMatches: async (request, token) =>
             {
                 // The listing runs as the signed-in actor.
                 var listed = await Task.Run(
@@ -54,9 +55,9 @@ public sealed partial class ApplicationHost : IDisposable
                 // for the library services.
                 return new LibraryCall<IReadOnlyList<LibraryItem>>(listed.Verdict, listed.Result);
             },
-            facts: ReadLibraryFactsAsync,
-            statement: ReadLibraryPriceChangesAsync,
-            add: async (request, token) =>
+            ReadFacts: ReadLibraryFactsAsync,
+            PriceChanges: ReadLibraryPriceChangesAsync,
+            AddAll: async (request, token) =>
             {
                 // Unlike the listing, adding and removing run on the calling context rather than
                 // through Task.Run.
@@ -64,20 +65,20 @@ public sealed partial class ApplicationHost : IDisposable
                     Permissions.BeginActionAs(), request, token);
                 return new LibraryCall<AddFromLibraryOutcome>(added.Verdict, added.Result);
             },
-            remove: async (request, token) =>
+            DeleteItems: async (request, token) =>
             {
                 var outcome = await ((GuardedOperation<DeleteLibraryItemsRequest, DeleteLibraryItemsOutcome>)DeleteLibraryItems).InvokeAsync(
                     Permissions.BeginActionAs(), request, token);
                 return new LibraryCall<DeleteLibraryItemsOutcome>(outcome.Verdict, outcome.Result);
             },
-            importRecordLines: token => Task.Run(
+            ShopProductCount: token => Task.Run(
                 () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductCreate) ? libraryStore!.ShopProductCount() : 0,
                 token),
-            showCatalogueNotice: Library.Refresh,
-            openCatalogueImport: () => ComposeShell().NavigateTo(NavigationDestination.ProductsCatalogueLibraryImport),
-            showProductsOfImportRecord: recordUid => ShowProductsOfImportRecord(recordUid),
+            RefreshLibrary: Library.Refresh,
+            OpenImport: () => ComposeShell().NavigateTo(NavigationDestination.ProductsImport),
+            ShowProductsOfRecord: recordUid => ShowProductsOfImportRecord(recordUid),
             // Edit in bulk: the action proposes the import record to the Bulk Edit page.
-            editInBulk: recordUid => RouteToBulkEdit(BulkEditIntent.Document(
+            OpenBulkEdit: recordUid => RouteToBulkEdit(BulkEditIntent.Document(
                 BulkEditDocumentKind.ImportRecord, recordUid)))
         {
             // The scan sound is set on the view model after construction rather than passed
@@ -85,6 +86,53 @@ public sealed partial class ApplicationHost : IDisposable
             Sound = ScanSounds,
         });
         screen = new CatalogueLibraryPageView(bus);
+    }
+
+    /// <summary>Adds the bulk create screen: the grid over the shop's checks, the library suggestions, the options panel and the
+    /// purchase that can follow a run, for a signed-in user.</summary>
+    private void ComposeProductsBulkCreateScreen(NavigationDestination destination, ref Control? screen)
+    {
+        if (destination != NavigationDestination.ProductsBulkCreate || Permissions.UserUid is null) return;
+        var drafts = new TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreateDraftStore(
+            BulkEditUserFolder is { } folder ? System.IO.Path.Combine(folder, "bulk-create-draft.json") : null, Diagnostics);
+        bulkEditColumnSets ??= new TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditColumnSetStore(
+            BulkEditUserFolder is { } columnsFolder ? System.IO.Path.Combine(columnsFolder, "bulk-edit-columns.json") : null,
+            Diagnostics);
+        var columnSets = bulkEditColumnSets;
+        var grid = new TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreateGridViewModel(
+            InterfaceLanguages, FormatterNow(), BaseCurrency, columnSets, drafts, CheckBulkCreateAsync, Notifier);
+        var purchaseSources = new QuickPurchaseSources(this, BuysFromCustomers);
+        var page = new TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreatePageViewModel(
+            new TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreatePageServices(
+                BulkCreateAccessNow,
+                CheckBulkCreateAsync,
+                CommitBulkCreateAsync,
+                PieceUnitName,
+                ToggleMenuOverlay,
+                DraftLeave,
+                Notifier,
+                NewImportRecordActions(),
+                () => columnSets.PrepareAsync(),
+                CategoryTaxPercents,
+                ReadBulkCreateChoices,
+                SuggestBulkCreateAsync,
+                ReadBulkCreateOptionVocabulary(),
+                CreateBulkCreateOptionsPanel(),
+                BuildBulkCreateOptionsView(),
+                () => BulkCreatePurchaseListsOf(purchaseSources),
+                () => Ids.NewId(),
+                RetryBulkCreatePurchaseAsync,
+                new Presentation.Suppliers.SupplierEditorViewModel(
+                    Procurement.Administration, null, InterfaceLanguages, FormatterNow(), BaseCurrency,
+                    () => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null,
+                    () => Clock.Effective, Notifier, WriteOwnership),
+                CanCreateSuppliers,
+                FundsGuidance,
+                CanViewFinance),
+            grid, drafts, InterfaceLanguages, FormatterNow());
+        screen = new TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreatePageView(page);
+        // Loading is started and not awaited, so the page shows at once and fills in as data arrives.
+        _ = page.LoadAsync();
     }
 
     /// <summary>Adds the barcode label printing screen.</summary>
@@ -209,7 +257,7 @@ public sealed partial class ApplicationHost : IDisposable
             lots, units,
             // The business-zone date of this host's clock, the expiry reference.
             () => BusinessCalendar().DayOf(Clock.Effective),
-            CommandUnitDescription,
+            BusinessCountryOf,
             audit, BranchUid, RegisterUid);
     }
 
@@ -242,7 +290,7 @@ public sealed partial class ApplicationHost : IDisposable
                 new ProductGroupPriceLine(Guid.Empty,
                     InterfaceLanguages.Text(ProductsPageStringKeys.GroupRetailName),
                     retail.Price,
-                    ProductGroupPriceReason.RetailPrice,
+                    ProductGroupPriceReason.Retail,
                     null),
             }.Concat(CustomerGroups.List()
                 .Where(group => !group.IsArchived)
@@ -259,15 +307,28 @@ public sealed partial class ApplicationHost : IDisposable
                             ? ProductGroupPriceReason.HeldAtMinimum
                             : price.Source switch
                             {
-                                GroupPriceSource.DiscountedFromRetail => ProductGroupPriceReason.FromRetailPrice,
-                                GroupPriceSource.DerivedFrom => ProductGroupPriceReason.FromDiscount,
-                                _ => ProductGroupPriceReason.RetailPrice,
+                                GroupPriceSource.SetForGroup => ProductGroupPriceReason.SetForGroup,
+                                GroupPriceSource.GroupPercentage => ProductGroupPriceReason.GroupPercentage,
+                                _ => ProductGroupPriceReason.Retail,
                             },
                         group.DiscountScaledPercentage == 0 ? null
                             : (decimal)group.DiscountScaledPercentage / 1_000000m);
                 }))
                 .ToList();
         });
+
+    /// <summary>The units a supplier's agreed cost can be stated in for a product: its own unit, then each bought pack level,
+    /// each with the base units one of it holds; none for an unknown product or unit.</summary>
+    private IReadOnlyList<CostUnitChoice> CostUnitsOf(Guid productUid)
+    {
+        if (Products.Find(productUid) is not { } product || Units.Find(product.UnitCode) is not { } definition) return [];
+        var unit = definition.ToUnit(Units.Find);
+        var choices = new List<CostUnitChoice> { new(definition.Name.Length > 0 ? definition.Name : definition.Code, unit.FactorToBase, null) };
+        foreach (var pack in PackLevels.ForProduct(productUid).Where(level => level.IsBought))
+            if (TalroVia.Domain.Catalog.PackLevel.TryGetRootFactor(pack.Factor, unit, out var root))
+                choices.Add(new(Units.Find(pack.UnitCode)?.Name is { Length: > 0 } name ? name : pack.UnitCode, root, pack.Uid));
+        return choices;
+    }
 
     /// <summary>Attaches the page's supplier-links tab and the supplier editor its linked-set actions complete their drafts in.</summary>
     private void AttachProductSupplierTab(ProductsViewModel page)
@@ -287,7 +348,7 @@ public sealed partial class ApplicationHost : IDisposable
             money: null,
             localiser: InterfaceLanguages,
             formatter: FormatterNow(),
-            baseCurrency: BaseCurrency,
+            currency: BaseCurrency,
             actor: () => Permissions.UserUid is { } userUid
                 ? Permissions.BeginActionAs() : null,
             now: () => Clock.Effective,
@@ -327,42 +388,37 @@ public sealed partial class ApplicationHost : IDisposable
         list.AttachTidy(new ProductTidyServices(PreviewTidyAsync, ApplyTidyAsync, Notifier));
     }
 
+    /// <summary>The longest edge, in pixels, a product list row's picture is drawn at.</summary>
+    private const int ListPictureEdge = 96;
+
+    /// <summary>A product's stored picture: the bytes held on its row, else the picture its hash names; null when it has none.</summary>
+    private byte[]? PictureOf(TalroVia.Domain.Catalog.Product product)
+        => product.Image is { Length: > 0 } inline ? inline
+            : string.IsNullOrEmpty(product.ImageHash) ? null
+            : ProductImageStore.Find(product.ImageHash)?.Bytes;
+
     /// <summary>Draws the resolved pictures into bitmaps for the list view, one bitmap per distinct stored picture however many products share it.</summary>
     private Dictionary<Guid, Bitmap> PicturesDrawn(IReadOnlyList<Guid> uids)
     {
         var drawn = new Dictionary<Guid, Bitmap>();
         // Nothing to draw for an empty request, so the product store is not queried at all.
         if (uids.Count == 0) return drawn;
-        // Copied into a mutable dictionary because products without a picture are filled in below
-        // under their own uid.
-        var held = new Dictionary<Guid, byte[]>(Products.PicturesFor(uids));
-        // A product without a picture of its own draws its origin's.
-        var topUps = uids
-            .Where(uid => !held.ContainsKey(uid))
-            .Distinct()
-            .ToArray();
-        if (topUps.Length > 0)
+        var products = Products.FindMany(uids.Distinct().ToArray());
+        var held = new Dictionary<Guid, byte[]>();
+        foreach (var product in products)
+            if (PictureOf(product) is { } own) held[product.Uid] = own;
+        // A variant without a picture of its own draws its parent's.
+        var parents = products
+            .Where(product => !held.ContainsKey(product.Uid) && product.ParentUid is not null)
+            .ToDictionary(product => product.Uid, product => product.ParentUid!.Value);
+        if (parents.Count > 0)
         {
-            // Only products that have an origin and no picture size of their own inherit; a
-            // product with its own picture size keeps its gap rather than showing the origin's
-            // picture.
-            var origins = Products.FindMany(topUps)
-                .Where(p => p.Origin is not null && p.PictureSize is null)
-                .ToDictionary(p => p.Uid, p => p.Origin!.Value);
-            if (origins.Count > 0)
-            {
-                // Origins whose pictures are already held from the first read are not fetched
-                // again; an empty set skips the second store call.
-                var were = origins.Values.Distinct().Where(origin => !held.ContainsKey(origin)).ToArray();
-                var were_pictures = were.Length == 0
-                    ? new Dictionary<Guid, byte[]>()
-                    : new Dictionary<Guid, byte[]>(Products.PicturesFor(were));
-                // An origin with no picture in either read leaves the product absent, so the list
-                // shows no picture for it.
-                foreach (var (uid, origin) in origins)
-                    if (held.TryGetValue(origin, out var picture) || were_pictures.TryGetValue(origin, out picture))
-                        held[uid] = picture;
-            }
+            var parentPictures = new Dictionary<Guid, byte[]>();
+            foreach (var parent in Products.FindMany(parents.Values.Distinct().ToArray()))
+                if (PictureOf(parent) is { } picture) parentPictures[parent.Uid] = picture;
+            // A parent with no picture leaves the variant absent, so the list shows no picture for it.
+            foreach (var (uid, parent) in parents)
+                if (parentPictures.TryGetValue(parent, out var picture)) held[uid] = picture;
         }
         // One bitmap per distinct stored picture: several products can share one picture instance, so they share one decoded bitmap.
         var drawnByPicture = new Dictionary<byte[], Bitmap?>(ReferenceEqualityComparer.Instance);
@@ -412,11 +468,11 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>Creates the gateway with the host's clock seconds, the network state, the tax settings permission check, the sales tax group creation and the start of sales tax charging.</summary>
     private ProductTaxRates CreateProductTaxRates()
         => new ProductTaxRates(
-            nowSeconds: () => Clock.Effective.ToUnixTimeSeconds(),
-            networkState: IsNetworkPermitted,
-            governed: () => Permissions.UserUid is not null && Permissions.BeginAction().Has(TalroVia.Application.Security.Permissions.SettingsTax),
-            ensureCreated: (percent, cancellationToken) => Task.Run(
+            effectiveNow: () => Clock.Effective.ToUnixTimeSeconds(),
+            shopDeclaredRegistered: IsTaxRegistered,
+            canManageTax: () => Permissions.UserUid is not null && Permissions.BeginAction().Has(TalroVia.Application.Security.Permissions.SettingsTax),
+            ensure: (percent, cancellationToken) => Task.Run(
                 () => EnsureSalesTaxGroup.InvokeAsync(Permissions.BeginActionAs(), percent, cancellationToken),
                 cancellationToken),
-            connectAndProbe: StartChargingSalesTaxAsync);
+            startCharging: StartChargingSalesTaxAsync);
 }

@@ -63,8 +63,6 @@ using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Receipts;
 using TalroVia.Presentation.Views;
 using TalroVia.Sync;
-using Transport = TalroVia.Core.Network.TransportTarget;
-using Shift = TalroVia.Domain.Sales.Shift;
 
 namespace TalroVia.Composition;
 
@@ -73,20 +71,20 @@ public sealed partial class ApplicationHost : IDisposable
     private Task<bool> StartChargingSalesTaxAsync(CancellationToken cancellationToken)
         => Task.Run(async () =>
         {
-            // The setting is changed at business scope with an empty scope id and an explicit
-            // business-wide confirmation, so it applies to every branch.
+            // The setting is changed at business scope with an empty scope id and its consequence
+            // accepted, so it applies to every branch.
             var outcome = await ChangeTaxSetting
                 .InvokeAsync(Permissions.BeginActionAs(),
                     new SettingChange(
                         SettingsCatalog.TaxRegistrationStatus.Id, SettingScope.Business, Guid.Empty,
                         SettingValue.FromText("registered"),
-                        ConfirmedBusinessWide: true),
+                        ConsequenceAccepted: true),
                     cancellationToken)
                 .ConfigureAwait(false);
-            // Both Changed and Unchanged count as success, so a business that is already
+            // Both Applied and NoChange count as success, so a business that is already
             // registered reports true. A denied guard reports false.
             return outcome.Verdict == GuardVerdict.Executed &&
-                   outcome.Result.Verdict is SettingChangeVerdict.Changed or SettingChangeVerdict.Unchanged;
+                   outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange;
         }, cancellationToken);
 
     private void ComposePromotionLookup(ref IPromotionLookup lookup)
@@ -110,7 +108,7 @@ public sealed partial class ApplicationHost : IDisposable
     private void PromotionLabelsRoute(ref Func<Guid, bool> route)
     {
         // When the shell can't open the labels page, the route is left as the caller set it.
-        if (!ComposeShell().CanNavigateTo(NavigationDestination.BarcodeLabels))
+        if (!ComposeShell().CanNavigateTo(NavigationDestination.ProductsBarcodeLabels))
             return;
 
         route = promotionUid => RouteToBarcodeLabels(BarcodeLabelsIntent.Promotion(promotionUid));
@@ -143,7 +141,7 @@ public sealed partial class ApplicationHost : IDisposable
         // branch and register.
         var phone = profile?.Phone ?? string.Empty;
         var taxNumber = Settings.Effective(SettingsCatalog.BusinessTaxRegistrationNumber,
-            new SettingScopeContext(BranchUid, RegisterUid)).Value;
+            new SettingScopeContext(BranchUid, RegisterUid, null)).Value;
         return new PurchaseDocumentBusiness(printedName, place, phone, taxNumber);
     }
 
@@ -176,8 +174,8 @@ public sealed partial class ApplicationHost : IDisposable
                 .Where(static level => level.IsBought && !level.IsArchived)
                 .Select(level => new ReceiptPackLevel(
                     level,
-                    PurchaseUnitNamesOf(level.UnitCode)?.Abbreviation ?? level.UnitCode,
-                    PurchaseUnitNamesOf(level.UnitCode)?.Name ?? level.UnitCode))
+                    PackUnitNamesOf(level.UnitCode)?.Abbreviation ?? level.UnitCode,
+                    PackUnitNamesOf(level.UnitCode)?.Name ?? level.UnitCode))
                 .ToArray();
             // A product with no usable pack level is left out of the result entirely rather than
             // given an empty set.
@@ -190,9 +188,9 @@ public sealed partial class ApplicationHost : IDisposable
             if (StockedProducts.Find(productUid) is { } product)
                 packsByProduct[productUid] = new ReceiptPackSet(
                     packs,
-                    PurchaseUnitNamesOf(product.BaseUnit.Code),
-                    PurchaseUnitNamesOf((product.ProductUnit ?? product.BaseUnit).Code),
-                    new PackUnitNameSource(PurchaseUnitNamesOf));
+                    PackUnitNamesOf(product.BaseUnit.Code),
+                    PackUnitNamesOf((product.ProductUnit ?? product.BaseUnit).Code),
+                    new PackUnitNameSource(PackUnitNamesOf));
         }
         return packsByProduct;
     }
@@ -252,7 +250,7 @@ public sealed partial class ApplicationHost : IDisposable
             var extended = await Task.Run(
                     () => GtinFormLookup.InvokeAsync(actor, barcode, cancellationToken), cancellationToken)
                 .ConfigureAwait(true);
-            if (extended.Verdict == GuardVerdict.Executed && extended.Result.Outcome == GtinFormOutcome.Added)
+            if (extended.Verdict == GuardVerdict.Executed && extended.Result.Outcome == GtinFormOutcome.One)
                 found = extended.Result.Barcode;
         }
         // A barcode that resolves to a product but to no pack level gives null, the same as a
@@ -261,9 +259,9 @@ public sealed partial class ApplicationHost : IDisposable
             return null;
 
         return new ReceiptPackScan(
-            found.Product.Uid,
-            found.Product.Name,
-            found.Product.Sku,
+            found.Product.Value.Uid,
+            found.Product.Value.Name,
+            found.Product.Value.Sku,
             found.Pack.UnitCode,
             found.Pack.IsArchived,
             found.Pack.IsBought);
@@ -279,7 +277,7 @@ public sealed partial class ApplicationHost : IDisposable
             // Guarded like every other screen read.
             var outcome = await ReorderList.InvokeAsync(
                 Permissions.BeginActionAs(),
-                new ReorderListRequest { Filter = ReorderListFilter.BelowMinimum, SupplierUid = supplierUid },
+                new ReorderListRequest { Filter = ReorderListFilter.NeedsReorder, SupplierUid = supplierUid },
                 cancellationToken);
             // A denied read or an empty result yields an empty list rather than an error, so the
             // order screen just adds nothing.
@@ -291,7 +289,7 @@ public sealed partial class ApplicationHost : IDisposable
             // are converted to base units before they leave.
             return [.. outcome.Result.Rows
                 .Where(row => row.SupplierUid == supplierUid
-                              && row.Condition != StockCondition.Outage
+                              && row.Condition != StockCondition.OutOfStock
                               && !row.SuggestedQuantity.IsZero)
                 .Select(row => new LowStockSuggestion(
                     row.ProductUid, row.Name, row.Sku, row.SuggestedQuantity.ToBase()))];
@@ -307,8 +305,7 @@ public sealed partial class ApplicationHost : IDisposable
                 () => ProductSearch.InvokeAsync(
                     actor,
                     new ProductSearchRequest(
-                        term, false, 8, ProductSearchMode.Immediate,
-                        IncludeSupplierOriginIsbn: false),
+                        term, false, 8, ProductSearchMode.Everything),
                     cancellationToken),
                 cancellationToken)
             .ConfigureAwait(true);
@@ -327,7 +324,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         var scaled = Settings.Effective(
             SettingsCatalog.PurchaseOrderApprovalThresholdScaledUnits,
-            new SettingScopeContext(BranchUid, RegisterUid)).Value;
+            new SettingScopeContext(BranchUid, RegisterUid, null)).Value;
         // The setting holds scaled units; it is converted in the base currency.
         return Money.FromScaledUnits(scaled, BaseCurrency);
     }
@@ -398,7 +395,7 @@ public sealed partial class ApplicationHost : IDisposable
             instant => BusinessCalendar().DayOf(instant),
             target => ComposeShell().CanNavigateTo(target),
             BaseCurrency,
-            hiddenSupplierUids: PartyLinks.CustomerSellers.HiddenSupplierUids);
+            customerSellers: PartyLinks.CustomerSellers.HiddenSupplierUids);
     }
 
     /// <summary>The suppliers page: the supplier editor, its money slice and its party link.</summary>
@@ -414,11 +411,11 @@ public sealed partial class ApplicationHost : IDisposable
             new SuppliersPageSources(this),
             money,
             InterfaceLanguages, FormatterNow(), BaseCurrency, Notifier,
-            currentDayActor: () => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null,
-            routeToSupplierWhere: RouteToPurchasesPage,
-            canNavigateTo: target => ComposeShell().CanNavigateTo(target),
-            todayNow: BusinessDayNow,
-            nowFor: () => Clock.Effective,
+            actor: () => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null,
+            route: RouteToPurchasesPage,
+            canOpen: target => ComposeShell().CanNavigateTo(target),
+            today: BusinessDayNow,
+            now: () => Clock.Effective,
             writeOwnership: WriteOwnership,
             draftLeave: DraftLeave);
         viewModel.Editor.UsePartyLink(new PartyLinkViewModel(
@@ -427,9 +424,9 @@ public sealed partial class ApplicationHost : IDisposable
             customerUid => RouteToCustomerPage(CustomerIntent.Account(customerUid))));
 
         var intent = TakePurchasesIntent(NavigationDestination.Suppliers);
-        // The supplier is opened only when the intent carries both the OpenSupplier kind and a
+        // The supplier is opened only when the intent carries both the ShowSupplier kind and a
         // supplier uid.
-        if (intent is { Kind: PurchasesIntentKind.OpenSupplier, SupplierUid: { } supplierUid })
+        if (intent is { Kind: PurchasesIntentKind.ShowSupplier, SupplierUid: { } supplierUid })
             viewModel.OpenOnLoad(supplierUid);
 
         return new SuppliersPageView(viewModel);
@@ -438,7 +435,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>The business country in effect for this branch and register.</summary>
     private string BusinessCountryOf()
         => Settings.Effective(SettingsCatalog.BusinessCountry,
-            new SettingScopeContext(BranchUid, RegisterUid)).Value;
+            new SettingScopeContext(BranchUid, RegisterUid, null)).Value;
 
     // With lot and expiry tracking in the edition, the owner's setting decides whether a
     // receipt requires them.
@@ -449,7 +446,7 @@ public sealed partial class ApplicationHost : IDisposable
         if (!EditionFeatures.Has(Feature.LotAndExpiryTracking)) return false;
         return Settings.Effective(
             SettingsCatalog.ReceiveRequiresLotAndExpiry,
-            new SettingScopeContext(BranchUid, RegisterUid)).Value;
+            new SettingScopeContext(BranchUid, RegisterUid, null)).Value;
     }
 
     public PurchasingOperations Purchasing { get; private set; }

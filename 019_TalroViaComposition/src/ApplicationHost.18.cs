@@ -36,11 +36,11 @@ public sealed partial class ApplicationHost : IDisposable
         Func<TimeConfidence> confidence,
         IPurchasedDevices purchasedDevices)
     {
-        // Starts with the no-op links; ComposeGoodsReceiptBillLinks may swap in another before any
-        // service captures the value.
-        IGoodsReceiptBillLinks bills = NoGoodsReceiptBillLinks.Instance;
+        // Starts with the shared SQLite links; ComposeGoodsReceiptBillLinks may swap in another
+        // before any service captures the value.
+        IGoodsReceiptBillLinks bills = SqliteGoodsReceiptBillLinks.Instance;
         ComposeGoodsReceiptBillLinks(ref bills);
-        var priceScope = new SettingScopeContext(BranchUid, RegisterUid);
+        var priceScope = new SettingScopeContext(BranchUid, RegisterUid, null);
 
         var orderWriter = new PurchaseOrderService(
             writer,
@@ -93,8 +93,8 @@ public sealed partial class ApplicationHost : IDisposable
             StockPositions,
             StockedProducts,
             approverChecks,
-            () => Money.MinorPerMajor * ReadOrderDefaults().MinorPrecision,
-            () => ReadOrderDefaults().MinorPrecision,
+            PurchaseOrderApprovalThreshold,
+            () => OverReceiptTolerance(priceScope),
             audit,
             BaseCurrency,
             BranchUid,
@@ -126,7 +126,7 @@ public sealed partial class ApplicationHost : IDisposable
     private PurchasePriceSettings ReadPurchasePriceSettings()
     {
         // Both purchase paths read on the same branch and register scope as the price boxes.
-        var scope = new SettingScopeContext(BranchUid, RegisterUid);
+        var scope = new SettingScopeContext(BranchUid, RegisterUid, null);
         return new PurchasePriceSettings(
             Settings.Effective(SettingsCatalog.PurchaseShowPriceBoxes, scope).Value,
             SettingsCatalog.PurchasePriceRoundStepValue(
@@ -178,16 +178,16 @@ public sealed partial class ApplicationHost : IDisposable
             };
         }
 
-        // City Centre draws 24 dots narrower than the roll; for example a 576-dot roll gives 552
+        // Boxed draws 24 dots narrower than the roll; for example a 576-dot roll gives 552
         // rendered dots.
-        var renderedDots = design.Style == ReceiptStyle.CityCentre
+        var renderedDots = design.Style == ReceiptStyle.Boxed
             ? dots - 24
             : dots;
-        var alignment = design.FooterCentred || design.Style == ReceiptStyle.CityCentre
+        var alignment = design.FooterCentred || design.Style == ReceiptStyle.Boxed
             ? ReceiptAlignment.Centre : ReceiptAlignment.Left;
         var style = design.Style;
         // Only these three styles print the Urdu shop name and Urdu footer lines.
-        var buyingStyle = style is ReceiptStyle.Harbour or ReceiptStyle.CityCentre or ReceiptStyle.Metro;
+        var buyingStyle = style is ReceiptStyle.Compact or ReceiptStyle.Boxed or ReceiptStyle.Standard;
         var urduShopName = buyingStyle && design.NameUrduOn && design.NameUrdu.Length > 0
             ? ReceiptTextRaster.UrduName(design.NameUrdu, renderedDots, ReceiptAlignment.Centre)
             : null;
@@ -202,13 +202,13 @@ public sealed partial class ApplicationHost : IDisposable
                 if (marketing is not null) urduFooter.Add(marketing);
             }
         }
-        var nameDots = design.Style == ReceiptStyle.CityCentre
+        var nameDots = design.Style == ReceiptStyle.Boxed
             ? dots - 24
             : dots;
         // A name image is made only where the style offers a name font and a non-classic font is
         // chosen; otherwise Name stays null.
         var shopName = design.ShowName && ReceiptFonts.OffersNameFont(design.Style)
-            && design.NameFont != ReceiptNameFont.Classic
+            && design.NameFont != ReceiptNameFont.Printer
             ? ReceiptTextRaster.ShopName(businessName, design.NameFont, design.NameLarge, design.NameBold, nameDots)
             : null;
         // Only styles that offer a text font get their saved painter.
@@ -324,12 +324,12 @@ public sealed partial class ApplicationHost : IDisposable
             // once.
             if (!seen.TryGetValue(goodUid, out var barcodes))
             {
-                seen[goodUid] = barcodes = Barcodes.ListFor(goodUid);
+                seen[goodUid] = barcodes = Barcodes.ForProduct(goodUid);
             }
 
-            // Only the first assignment matching the requested machine or human kind is used; an
-            // empty value counts as none.
-            var option = barcodes?.FirstOrDefault(b => b.ForMachine == forMachine);
+            // Only the first assignment matching the requested machine (Code 128) or human kind is
+            // used; an empty value counts as none.
+            var option = barcodes?.FirstOrDefault(b => (b.Symbology == BarcodeSymbology.Code128) == forMachine);
             return option is null || option.Value.Length == 0 ? null : option.Value;
         };
     }
@@ -345,7 +345,7 @@ public sealed partial class ApplicationHost : IDisposable
             {
                 sold[line] = new SoldWarranty(
                     [new WarrantyCopy(WarrantyCoverKind.Brand, "Brand warranty", sample.Lines[line].WarrantyMonths!.Value,
-                        WarrantyUnit.Months, WarrantyStartRule.PurchaseDate, sample.BusinessDay, null)],
+                        WarrantyUnit.Month, WarrantyStartRule.FromSale, sample.BusinessDay, null)],
                     "");
             }
         }
@@ -382,7 +382,7 @@ public sealed partial class ApplicationHost : IDisposable
                     [
                         new DeviceCode(imei, DeviceCodeKind.Imei),
                         new DeviceCode("356938035643874", DeviceCodeKind.Imei),
-                        new DeviceCode("R58X30LWQAE", DeviceCodeKind.Serial)
+                        new DeviceCode("R58X30LWQAE", DeviceCodeKind.SerialNumber)
                     ]);
             }
         }
@@ -420,13 +420,13 @@ public sealed partial class ApplicationHost : IDisposable
             new("356938035643520", DeviceCodeKind.Imei),
             new("356938035643538", DeviceCodeKind.Imei)
         };
-        var facts = UnitFactsCopy.Take(DeviceCondition.GoodRepair, 87, default, tradeInNote,
+        var facts = UnitFactsCopy.Take(DeviceCondition.Used, 87, default, tradeInNote,
             new DeviceFacts { CarrierLocked = false, PtaApproved = true }, country, matched);
         // The payment list is edited in place: the cash leg shrinks by the trade-in amount and the
         // trade-in tender goes first, so the payment total stays the same.
         payments[cashLeg] = payments[cashLeg] with { Amount = payments[cashLeg].Amount - take };
         payments.Insert(0, new(TradeInTender.MethodUid.ToString(), "trade_in", take, false, false));
-        tradeIns.Add(new FinalisedTradeIn(tradeInName, DeviceCodeKind.Imei, matched[0].Code, DeviceCondition.GoodRepair, take,
+        tradeIns.Add(new FinalisedTradeIn(tradeInName, DeviceCodeKind.Imei, matched[0].Code, DeviceCondition.Used, take,
             FinalisedTradeIn.FactsForPaper(facts)));
     }
 
@@ -537,9 +537,9 @@ public sealed partial class ApplicationHost : IDisposable
             target,
             recoveryConnectivity ?? Connectivity,
             new AvaloniaExternalLauncher(MainWindow),
-            backToSignIn: () => show(ComposeSignInOrLockedOut(show, administratorUid)),
-            authorised: authorisation => OpenNewPassword(show, target, authorisation),
-            notice: notice));
+            cancelled: () => show(ComposeSignInOrLockedOut(show, administratorUid)),
+            proven: authorisation => OpenNewPassword(show, target, authorisation),
+            startNotice: notice));
         show(view);
     }
 

@@ -53,32 +53,32 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     private async Task<ReturnCorrectionStart> BeginReturnCorrectionAsync(UserActor actor, Guid returnUid, string reason, CancellationToken cancellationToken)
     {
-        if (Returns.CorrectReturn is not { } correct) return new ReturnCorrectionStart(ReturnCorrectionStartKind.Unreachable);
+        if (Returns.CorrectReturn is not { } correct) return new ReturnCorrectionStart(ReturnCorrectionStartKind.Failed);
         CurrentSalesScreen();
-        if (salesCart is not { } cart || salesScreen is not { } screen || salesLineEditors is not { } editors) return new ReturnCorrectionStart(ReturnCorrectionStartKind.Unreachable);
+        if (salesCart is not { } cart || salesScreen is not { } screen || salesLineEditors is not { } editors) return new ReturnCorrectionStart(ReturnCorrectionStartKind.Failed);
         // A correction reuses the live cart and return flow, so it is refused while either holds
         // work. That way an unfinished sale or return is never overwritten.
-        if (!cart.IsEmpty || screen.ReturnFlow is not null) return new ReturnCorrectionStart(ReturnCorrectionStartKind.CounterBusy);
+        if (!cart.IsEmpty || screen.ReturnFlow is not null) return new ReturnCorrectionStart(ReturnCorrectionStartKind.CartNotEmpty);
         var opened = await correct.InvokeAsync(actor, new ReturnCorrectionRequest(returnUid, reason), cancellationToken).ConfigureAwait(true);
         // The guard's verdict is checked first. The correction's own verdict is only read once the
         // guard has allowed the call, and it is passed back so the page can explain the refusal.
-        if (opened.Verdict != GuardVerdict.Executed) return new ReturnCorrectionStart(ReturnCorrectionStartKind.NotAvailable);
-        if (opened.Result.Verdict != ReturnCorrectionVerdict.Allowed || opened.Result.Original is not { } original) return new ReturnCorrectionStart(ReturnCorrectionStartKind.StartRefused, opened.Result.Verdict);
+        if (opened.Verdict != GuardVerdict.Executed) return new ReturnCorrectionStart(ReturnCorrectionStartKind.Denied);
+        if (opened.Result.Verdict != ReturnCorrectionVerdict.Ready || opened.Result.Original is not { } original) return new ReturnCorrectionStart(ReturnCorrectionStartKind.Declined, opened.Result.Verdict);
         // A correction starts with no cart item names, because the cart was just confirmed empty.
         var flow = NewReturnFlow(screen, cart, editors, []);
         flow.BeginCorrection(original.Uid, original.BusinessNumber, reason);
         screen.OpenReturnFlow(flow);
-        await OpenReturnFlowSaleAsync(flow, original.SaleUid).ConfigureAwait(true);
+        await ReturnCorrectLast(original.SaleUid, flow).ConfigureAwait(true);
         // The correction only proceeds if loading the original sale left the flow at its select
         // step. Any other state means the lines could not be loaded, so the flow is closed again
         // and the counter is left as it was.
         if (!flow.IsSelectStep)
         {
             screen.CloseReturnFlow(true);
-            return new ReturnCorrectionStart(ReturnCorrectionStartKind.Unreachable);
+            return new ReturnCorrectionStart(ReturnCorrectionStartKind.Failed);
         }
-        ComposeShell().NavigateTo(NavigationDestination.Returns);
-        return new ReturnCorrectionStart(ReturnCorrectionStartKind.Started);
+        ComposeShell().NavigateTo(NavigationDestination.Sales);
+        return new ReturnCorrectionStart(ReturnCorrectionStartKind.Opened);
     }
 
     public ReturnListQuery ReturnList { get; }
@@ -99,18 +99,17 @@ public sealed partial class ApplicationHost : IDisposable
             // else collapses to null.
             var detail = (await ReturnDetails.InvokeAsync(actor, uid, token).ConfigureAwait(true)) is { Verdict: GuardVerdict.Executed, Result: { } row }
                 ? row : null;
-            if (detail is null) return new SaleInvoiceOutcome(SaleInvoiceKind.NotAvailable, null, "", 0);
+            if (detail is null) return new SaleInvoiceOutcome(SaleInvoiceKind.Refused, null, "", 0);
             var copy = await Reprinting.TakeDocumentCopyAsync(actor, HistoryReturnReceipt(detail), token).ConfigureAwait(true);
-            // A missing or refused record, or an unavailable copy, both read as NotAvailable. A
-            // copy held only on another device reads as Elsewhere.
-            if (copy.Verdict == ReprintVerdict.Unavailable) return new SaleInvoiceOutcome(SaleInvoiceKind.NotAvailable, null, "", 0);
-            if (copy.Verdict == ReprintVerdict.ElsewhereOnly) return new SaleInvoiceOutcome(SaleInvoiceKind.Elsewhere, null, "", 0);
-            if (copy.Document is not { } document || copy.Marker is not { } invoiceMarker) return new SaleInvoiceOutcome(SaleInvoiceKind.DocumentUnavailable, null, "", 0);
+            // A refused copy reads as Refused, one past the allowed copies as NeedsApproval.
+            if (copy.Verdict == ReprintVerdict.PermissionDenied) return new SaleInvoiceOutcome(SaleInvoiceKind.Refused, null, "", 0);
+            if (copy.Verdict == ReprintVerdict.ExcessAuthorisationRequired) return new SaleInvoiceOutcome(SaleInvoiceKind.NeedsApproval, null, "", 0);
+            if (copy.Document is not { } document || copy.Marker is not { } invoiceMarker) return new SaleInvoiceOutcome(SaleInvoiceKind.Failed, null, "", 0);
             // The invoice footer joins the copy marker's banner and attribution. The file name is
             // then the invoice title plus the return's business number.
             var invoice = ComposeInvoice(new SettingScopeContext(BranchUid, RegisterUid, null), document, invoiceMarker.BannerText + "  ·  " + invoiceMarker.AttributionText);
             var rendered = PdfInvoiceRenderer.Render(invoice);
-            return new SaleInvoiceOutcome(SaleInvoiceKind.Written, rendered.Payload, invoice.Title + " " + document.BusinessNumber + ".pdf", copy.CopyNumber);
+            return new SaleInvoiceOutcome(SaleInvoiceKind.Produced, rendered.Payload, invoice.Title + " " + document.BusinessNumber + ".pdf", copy.CopyNumber);
         });
     }
 
@@ -122,7 +121,7 @@ public sealed partial class ApplicationHost : IDisposable
     private ReturnsHistoryView ComposeReturnHistory()
     {
         var lookups = new ReturnHistoryLookups(
-            term => [.. Customers.List(term, includeInactive: true, limit: 20).Where(customer => !customer.IsWalkIn).Select(customer => new PickerOption(customer.Uid, customer.Name, customer.PrimaryPhone?.Typed ?? string.Empty))],
+            term => [.. Customers.List(term, includeArchived: true, limit: 20).Where(customer => !customer.IsWalkIn).Select(customer => new PickerOption(customer.Uid, customer.Name, customer.PrimaryPhone?.Typed ?? string.Empty))],
             ReturnHistoryNamesNow);
         var view = new ReturnsHistoryViewModel(ReturnList, ReturnDetails, InterfaceLanguages, FormatterNow(),
             () => Permissions.UserUid is { } actorUid ? Permissions.BeginActionAs() : null,
@@ -133,9 +132,8 @@ public sealed partial class ApplicationHost : IDisposable
         view.AttachReprint(async (actor, uid, token) =>
         {
             var outcome = await Reprinting.RePrintAsync(actor, uid, token).ConfigureAwait(true);
-            // A null result means the reprint was unavailable. Any other verdict reports the
-            // copies printed.
-            return outcome.Verdict == ReprintVerdict.Unavailable ? null : outcome.PrintedCopies;
+            // A null result means no copy was reprinted. A reprint reports the copies printed.
+            return outcome.Verdict != ReprintVerdict.Reprinted ? null : outcome.PrintedCopies;
         });
         view.AttachCorrect((actor, uid, reason, token) => BeginReturnCorrectionAsync(actor, uid, reason, token));
         view.AttachVoid((actor, uid, reason, token) => VoidReturnFromHistoryAsync(actor, uid, reason, token));
@@ -143,7 +141,7 @@ public sealed partial class ApplicationHost : IDisposable
         AttachReturnHistoryInvoice(view);
         // A drill range is only applied when the page is not limited. A limited view keeps its own
         // range, and the drill is consumed either way.
-        if (TakeOrdersDrill(OrdersDrillTarget.ReturnsHistory) is { } drill && !view.IsLimited) view.Duration.SelectRange(drill.Range);
+        if (TakeOrdersDrill(OrdersDrillTarget.Returns) is { } drill && !view.IsLimited) view.Duration.SelectRange(drill.Range);
         // Opening the deep-linked return is fire-and-forget, so the view is returned without
         // waiting for the detail to load.
         if (TakePendingReturn() is { } returnUid) _ = view.OpenAsync(returnUid);
@@ -169,18 +167,18 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // When the void command is not available, the kind carries the meaning. The verdict is
         // just a placeholder the page does not read for this kind.
-        if (Returns.VoidReturn is not { } operation) return new ReturnVoidResult(ReturnVoidKind.CommandUnavailable, ReturnVoidVerdict.PersonNotFound);
+        if (Returns.VoidReturn is not { } operation) return new ReturnVoidResult(ReturnVoidKind.Failed);
         // The operation runs off the UI thread.
         return await Task.Run(async () =>
         {
             var outcome = await operation.InvokeAsync(actor, new ReturnVoidRequest(returnUid, reason), cancellationToken);
             // A guard refusal is reported as Unavailable. Refusal details are only carried for the
             // command's own refusal.
-            if (outcome.Verdict != GuardVerdict.Executed) return new ReturnVoidResult(ReturnVoidKind.Unavailable, ReturnVoidVerdict.PersonNotFound);
+            if (outcome.Verdict != GuardVerdict.Executed) return new ReturnVoidResult(ReturnVoidKind.Denied);
             var result = outcome.Result;
             return result.Verdict == ReturnVoidVerdict.Voided
                 ? new ReturnVoidResult(ReturnVoidKind.Voided, result.Verdict)
-                : new ReturnVoidResult(ReturnVoidKind.Refused, result.Verdict, result.Detail, result.Available);
+                : new ReturnVoidResult(ReturnVoidKind.Declined, result.Verdict, result.Detail, result.Available);
         }, cancellationToken).ConfigureAwait(true);
     }
 
@@ -196,10 +194,17 @@ public sealed partial class ApplicationHost : IDisposable
         // it during navigation. It is cleared again on refusal, so a later, unrelated visit does
         // not open it.
         pendingReturnUid = returnUid;
-        if (ComposeShell().NavigateTo(NavigationDestination.ReturnsHistory)) return true;
+        if (ComposeShell().NavigateTo(NavigationDestination.Returns)) return true;
         pendingReturnUid = null;
         return false;
     }
+
+    /// <summary>The names a kept return receipt is re-rendered with: the staff, and the location, register and branch names.</summary>
+    private ReturnHistoryNames ReturnHistoryNamesNow() => new(
+        [.. Users.List().Select(user => new PickerOption(user.Uid, DisplayNameOf(user.Uid), string.Empty))],
+        LocationName,
+        RegisterName,
+        branchUid => Branches.Find(branchUid)?.Name ?? string.Empty);
 
     /// <summary>
     /// This is a take-once read: the first caller gets the return and every later call gets null
@@ -232,25 +237,18 @@ public sealed partial class ApplicationHost : IDisposable
         ReturnFlowViewModel? flow = null;
         var actions = new ReturnFlowActions
         {
-            Search = (mode, term) => SearchReturnFlowAsync(flow!, mode, term),
-            Open = uid => OpenReturnFlowSaleAsync(flow!, uid),
-            Refund = request => TakeReturnRefundAsync(screen, flow!, request),
+            Search = (mode, term) => FindReturnSalesAsync(flow!, term, mode),
+            Open = uid => ReturnCorrectLast(uid, flow!),
+            Refund = request => CommitReturnAsync(request, flow!, screen),
             SettleDifference = () => SettleExchangeDifferenceAsync(screen, flow!, cart, editors),
             SettleExchange = request => CommitExchangeRefundAsync(screen, flow!, cart, request),
-            UnitShortName = key => BaseUnit.FromStorageKey(key).ShortName,
-            PickCreditCustomer = pick => screen.RequestCustomerAsync(uid =>
-            {
-                if (uid is null) return null;
-                var customer = Customers.Find(uid.Value);
-                if (customer is null) return null;
-                return new CounterCustomerViewModel(customer, BaseCurrency,
-                    Availability is { } availability ? CustomerBonusAvailability.Compose(customer, availability) : null);
-            }).ContinueWith(task => pick(task.Result), TaskScheduler.FromCurrentSynchronizationContext()),
+            UnitShortName = UnitAbbreviationFor,
+            PickCreditCustomer = pick => OpenCounterCustomerPicker(screen, pick),
             ShopCountry = () => localisation.AvailableCountries.FirstOrDefault(country => !country.IsSynthetic)?.DisplayName ?? "",
             NoReceiptItems = NoReceiptItemActions(screen, () => flow),
-            NoReceiptOffered = () => RefundPolicySource.Effective().NoReceiptRefund.AllowRefundWithoutReceipt,
-            NoReceiptReview = (request, overridden) => ReviewNoReceiptRefundAsync(screen, flow!, request, overridden),
-            NoReceiptConfirm = request => ConfirmNoReceiptRefundAsync(screen, flow!, request),
+            NoReceiptOffered = CanOfferNoReceipt,
+            NoReceiptReview = (request, exchange) => ReviewNoReceiptReturnAsync(request, flow!, exchange, screen),
+            NoReceiptConfirm = request => ConfirmNoReceiptReturnAsync(screen, flow!, cart, request),
         };
         flow = new ReturnFlowViewModel(InterfaceLanguages, FormatterNow(), actions, cartItemNames,
             ReturnReasons(), BaseCurrency, screen.ScanInput) { CreditCustomerKeystroke = screen.CustomerKeystroke };
@@ -258,7 +256,7 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     private IReadOnlyList<SaleReturnReason> ReturnReasons() =>
-        SaleReturnReasons.Parse(Settings.Effective(SettingsCatalog.SaleReturnReasons, new SettingScopeContext(BranchUid, RegisterUid, null)).Value);
+        TalroVia.Domain.Sales.SaleReturnReasons.Parse(SaleReturnReasons());
 
     private async Task ShowSalesAsync(ReturnFlowViewModel flow, UserActor actor, SaleSearch request, string term)
     {
@@ -272,6 +270,41 @@ public sealed partial class ApplicationHost : IDisposable
         }
         // A null match list is shown as empty rather than skipped, so earlier results are cleared.
         flow.ShowMatches(result.Matches ?? [], result.NarrowedToOwn, term);
+    }
+
+    /// <summary>
+    /// Commits an exchange whose new lines cost no more than the return's credit: the exchange is planned with
+    /// the refund the flow chose, a sale past its return window is authorised first, and the plan is then
+    /// settled like any other exchange. A refusal is reported on the flow.
+    /// </summary>
+    private async Task CommitExchangeRefundAsync(SalesViewModel screen, ReturnFlowViewModel flow, SalesCart cart, ReturnRefundRequest request)
+    {
+        var actor = Permissions.BeginActionAs();
+        var exchange = new NewExchange(request.SaleUid, request.Lines, request.Reason, cart.Totals.Total, null, request.Mode)
+        {
+            RefundMethodUid = request.MethodUid,
+            StoreCreditExpiry = request.Expiry,
+            StoreCreditCustomerUid = request.CreditCustomerUid,
+            WindowApprovedBy = flow.WindowApprover,
+        };
+        var planned = await Returns.PlanExchange.InvokeAsync(actor, exchange, CancellationToken.None).ConfigureAwait(true);
+        if (planned.Verdict == GuardVerdict.Executed
+            && planned.Result.Verdict == ReturnVerdict.NeedsWindowApproval
+            && planned.Result.Window is { } window
+            && await AcquireReturnWindowApprovalAsync(actor, screen, flow, window).ConfigureAwait(true) is { } approver)
+        {
+            planned = await Returns.PlanExchange
+                .InvokeAsync(actor, exchange with { WindowApprovedBy = approver }, CancellationToken.None).ConfigureAwait(true);
+        }
+
+        if (planned.Verdict != GuardVerdict.Executed || planned.Result.Verdict != ReturnVerdict.Recorded || planned.Result.Plan is not { } plan)
+        {
+            flow.ReportRefusal(planned.Verdict, planned.Result.Verdict, planned.Result.RemainingOnLine, planned.Result.DrawerHolds);
+            screen.Refresh();
+            return;
+        }
+
+        await HandleExchange(flow, cart, screen, actor, plan).ConfigureAwait(true);
     }
 
     private async Task SettleExchangeDifferenceAsync(SalesViewModel screen, ReturnFlowViewModel flow, SalesCart cart, CartLineEditors editors)
@@ -297,6 +330,6 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         }
         // Positive total due: the ordinary tender takes the new money.
-        await OpenTenderAsync(screen, cart, editors, default).ConfigureAwait(true);
+        await OpenPaymentAsync(screen, cart, editors, Guid.Empty).ConfigureAwait(true);
     }
 }

@@ -12,7 +12,7 @@ namespace TalroVia.Composition;
 public sealed partial class ApplicationHost : IDisposable
 {
     /// <summary>Builds the first-run portal and returns it for the window to show.</summary>
-    public (AccessPageHostViewModel Model, AccessPageHostView View) ComposeAccessPages(
+    public (TalroVia.Presentation.Access.AccessPageHostViewModel Model, TalroVia.Presentation.Access.AccessPageHostView View) ComposeAccessPages(
         TalroVia.Application.Onboarding.Access.IAccessCloudClient cloud,
         TalroVia.Application.Onboarding.Access.IIdentifyRequestFactory requests,
         Action? connectToMasterPc = null,
@@ -38,29 +38,27 @@ public sealed partial class ApplicationHost : IDisposable
             new TalroVia.Presentation.Access.SignUpPageProvider(InterfaceLanguages, signIn, Connectivity, launcher, clipboard, region,
                 FormatterNow(), TimeProvider.System, spare),
         ];
-        // Sign-up is already the first provider, so onboarding is built with includeSignUp false
-        // to avoid a second sign-up page.
         providers.Add(new TalroVia.Presentation.Access.Onboarding.OnboardingPageProvider(InterfaceLanguages, TalroVia.Core.Localisation.CountryPresets.Shipped,
             region, FormatterNow(), () => Clock.Effective, new TalroVia.Application.Onboarding.Access.AccessCredentials(UserAdministration),
-            Ids, includeSignUp: false,
+            Ids, licenceHeldByThisComputer: false,
             support: new TalroVia.Application.Onboarding.Access.SupportContact("+15550100100", "+15550100100"),
             launcher, clipboard));
         AddTrialUsedPage(providers, signIn, launcher);
         // Caller-supplied providers go last, after the built-in sign-up, onboarding and trial-used
         // pages.
         providers.AddRange(pageProviders ?? []);
-        var model = new AccessPageHostViewModel(AccessSetup, providers);
+        var model = new TalroVia.Presentation.Access.AccessPageHostViewModel(AccessSetup, providers);
         model.Session.Announced += (_, text) => Notifier.Info(text);
         // The connectivity status is set once now and then on each change; the change handler
         // posts to the UI thread because the event may be raised elsewhere.
-        ComposeShell().Status[0].Update(TalroVia.Presentation.Status.StatusState.Connectivity,
+        ComposeShell().Status[0].Update(Connectivity.IsOnline ? TalroVia.Presentation.Status.StatusState.Ok : TalroVia.Presentation.Status.StatusState.Degraded,
             Connectivity.IsOnline ? TalroVia.Presentation.Localisation.StringKeys.ConnectivityOnline : TalroVia.Presentation.Localisation.StringKeys.ConnectivityOffline);
         Connectivity.Changed += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-            ComposeShell().Status[0].Update(TalroVia.Presentation.Status.StatusState.Connectivity,
+            ComposeShell().Status[0].Update(Connectivity.IsOnline ? TalroVia.Presentation.Status.StatusState.Ok : TalroVia.Presentation.Status.StatusState.Degraded,
                 Connectivity.IsOnline ? TalroVia.Presentation.Localisation.StringKeys.ConnectivityOnline : TalroVia.Presentation.Localisation.StringKeys.ConnectivityOffline));
         // Start is called only after all providers and the announcement handler are in place.
         model.Start();
-        return (model, new AccessPageHostView(model));
+        return (model, new TalroVia.Presentation.Access.AccessPageHostView(model));
     }
 
     private void OfferMasterPcCorner(Action? connect, ref TalroVia.Presentation.Access.CornerAction? corner)
@@ -195,10 +193,10 @@ public sealed partial class ApplicationHost : IDisposable
         {
             // Only the office server posts settlements; every other branch role gives up here
             // after taking the flag, which the finally block releases.
-            if (await BranchRole.CurrentAsync().ConfigureAwait(false) != TalroVia.Application.Network.BranchRole.OfficeServer) return;
+            if (await BranchRole.CurrentAsync().ConfigureAwait(false) != TalroVia.Application.Network.BranchRole.Coordinator) return;
             var run = await new TalroVia.Application.Finance.CardSettlementRunner(Accounts, CardSettlements, NewCardSettlementPoster(),
                 Ids, () => BusinessCalendar().DayOf(Clock.Effective), BranchUid, SystemIdentity.SystemActorUid, BaseCurrency)
-                .RunAsync().ConfigureAwait(false);
+                .RunAsync(CancellationToken.None).ConfigureAwait(false);
             // A sweep that prepared and posted nothing writes no log line, so idle intervals leave
             // the diagnostics quiet.
             if (run.Prepared > 0 || run.Posted > 0)
@@ -265,6 +263,24 @@ public sealed partial class ApplicationHost : IDisposable
                 new TalroVia.Adapters.Cloud.CloudTelemetryHttpClient(deviceHttp, cloudBase), Ids, clock, SystemIdentity.AppVersion);
     }
 
+    /// <summary>The cloud access client; null until <see cref="ComposeCloudAccess"/> has run.</summary>
+    public TalroVia.Application.Onboarding.Access.IAccessCloudClient? AccessCloud { get; private set; }
+
+    /// <summary>Builds the identify request this computer sends with a Google sign-in.</summary>
+    public TalroVia.Application.Onboarding.Access.IIdentifyRequestFactory? AccessIdentifyRequests { get; private set; }
+
+    /// <summary>This computer's device facts, as registration sends them.</summary>
+    public TalroVia.Application.Onboarding.Access.IAccessDeviceFacts? AccessDeviceFacts { get; private set; }
+
+    /// <summary>Publishes the cloud client and this computer's access device for the access pages and registration.</summary>
+    private void ComposeAccessCloud(TalroVia.Application.Onboarding.Access.IAccessCloudClient cloud,
+        TalroVia.Application.Onboarding.Access.IIdentifyRequestFactory requests, TalroVia.Application.Onboarding.Access.IAccessDeviceFacts device)
+    {
+        AccessCloud = cloud;
+        AccessIdentifyRequests = requests;
+        AccessDeviceFacts = device;
+    }
+
     // ---- DataPurge and DataAudit ----
 
     /// <summary>The one reading seam.</summary>
@@ -306,7 +322,7 @@ public sealed partial class ApplicationHost : IDisposable
     private void ConstructBackup(TalroVia.Core.Capabilities.IIdGenerator ids, TalroVia.Core.Capabilities.IMonotonicTime monotonic,
         TalroVia.Application.Settings.SettingScopeContext scope, TalroVia.Persistence.Location.DataLocation location)
     {
-        BackupHistory = new TalroVia.Persistence.Backup.SqliteBackupHistoryStore(writer, DeviceOrdinal);
+        BackupHistory = new TalroVia.Persistence.Stores.SqliteBackupHistoryStore(writer, DeviceOrdinal);
         Backups = new TalroVia.Application.Backup.RecordedBackupVerification(BackupHistory);
         // A live session also knows where the practice copy lives, so that copy can be archived and guarded
         // on restore; a training session has no separate practice copy.
@@ -315,16 +331,16 @@ public sealed partial class ApplicationHost : IDisposable
         // below also checks isLiveSession, so the empty path is never probed.
         var practiceDatastorePath = isLiveSession ? Path.Combine(TalroVia.Persistence.Training.TrainingMode.FolderFor(location.Folder), "talrovia.db") : string.Empty;
         var practiceSource = isLiveSession
-            ? new TalroVia.Application.Backup.PracticeBackupSource(static () => TalroVia.Persistence.Training.TrainingMode.IsActive,
+            ? new TalroVia.Application.Backup.PracticeBackupSource(() => TalroVia.Persistence.Training.TrainingMode.IsRequested(location.Folder),
                 () => File.Exists(practiceDatastorePath),
                 new TalroVia.Persistence.Backup.DatastoreArchiver(practiceDatastorePath, monotonic, TalroVia.Persistence.Migrations.P0Migrations.All().Max(m => m.Version)))
             : null;
         TakeBackup = new TalroVia.Application.Backup.TakeBackupOperation(BackupHistory,
             new TalroVia.Persistence.Backup.DatastoreArchiver(location.DatastorePath, monotonic, TalroVia.Persistence.Migrations.P0Migrations.All().Max(m => m.Version)),
-            ids, clock, () => scope.BackupFolder,
+            ids, clock, () => location.BackupFolder,
             audit, BranchUid, RegisterUid, practiceSource);
-        ChangeBackupFolder = new TalroVia.Application.Backup.ChangeBackupFolderOperation(() => scope.BackupFolder,
-            () => ScopedSettings.FactoryDefaultText(BranchUid, TalroVia.Application.Backup.BackupFolderSettings.Definition), scope.Write,
+        ChangeBackupFolder = new TalroVia.Application.Backup.ChangeBackupFolderOperation(() => location.BackupFolder,
+            () => location.Folder, location.UseBackupFolder,
             audit, BranchUid, RegisterUid);
         BackupSchedule = new TalroVia.Application.Backup.ScheduledBackup(BackupHistory, TakeBackup, clock, SystemIdentity.SystemActorUid);
         RestoreDatastore = new TalroVia.Application.Backup.RestoreFromBackupOperation(

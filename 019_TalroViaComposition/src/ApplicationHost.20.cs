@@ -72,14 +72,16 @@ public sealed partial class ApplicationHost : IDisposable
         screen.OpenReturnCompletion(
             new SaleCompletionResult(
                 new SaleFinalisationResult(
-                    SaleFinalisationVerdict.StockMoved,
+                    SaleFinalisationVerdict.Completed,
                     document.Uid,
                     document.BusinessNumber,
                     calendar.DayOf(document.OccurredAtUtc),
                     -1,
                     Money.Zero(currency))
                 { IssuedAt = issuedAt },
-                receipt),
+                receipt,
+                null,
+                true),
             cash,
             facts);
     }
@@ -138,7 +140,7 @@ public sealed partial class ApplicationHost : IDisposable
         var totals = TalroVia.Core.Documents.DocumentTotals.FromStored(
             document.Goods - discounts, discounts, document.Tax,
             Money.Zero(currency), Money.Zero(currency), document.Total,
-            Money.Zero(currency));
+            Money.Zero(currency), default, currency.DecimalPlaces);
         var stored = new FinalisedDocumentReceipt(
             document.Uid,
             TalroVia.Core.Numbering.NumberedDocumentType.SalesReturn,
@@ -152,13 +154,14 @@ public sealed partial class ApplicationHost : IDisposable
                     line.UnitPrice,
                     line.Gross,
                     "", "", "", "", null, null, line.InPack, null, "", null, "", null, null,
-                    null, null, null, null, null))
+                    null, null, null, null))
                 .ToArray(),
             settlement.Select(row => new FinalisedReceiptPayment(
                     row.MethodUid.ToString(),
                     row.MethodName,
                     row.Amount,
-                    Change: row.MethodClass == TalroVia.Domain.Payments.PaymentBehaviourClass.Change))
+                    false,
+                    false))
                 .ToArray())
         {
             CustomerDisplayName =
@@ -273,7 +276,7 @@ public sealed partial class ApplicationHost : IDisposable
             var remaining = CustomerLedger.BalanceOf(customer, TalroVia.Domain.Customers.PartyKind.Customer);
             // Only a balance owed to the customer is warned about; a debit or settled balance
             // stays silent.
-            if (remaining.Direction != TalroVia.Domain.Customers.BalanceDirection.Credit) return;
+            if (remaining.Direction != TalroVia.Domain.Customers.BalanceDirection.ShopOwes) return;
             Notifier.Warning(localiser.Text(SalesHistoryStringKeys.VoidLeftCredit,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
@@ -292,39 +295,39 @@ public sealed partial class ApplicationHost : IDisposable
     private void AttachSaleHistoryInvoice(SalesHistoryViewModel model) => model.AttachInvoice(async (actor, saleUid, token) =>
     {
         var copy = await Reprinting.TakeCopyAsync(actor, saleUid, token).ConfigureAwait(true);
-        // No copy taken means the invoice is deferred rather than refused.
-        if (copy is not { } taken) return new SaleInvoiceOutcome(SaleInvoiceKind.Deferred);
-        if (taken.Verdict == ReprintVerdict.Denied) return new SaleInvoiceOutcome(SaleInvoiceKind.Denied);
-        if (taken.Verdict == ReprintVerdict.OutOfRange) return new SaleInvoiceOutcome(SaleInvoiceKind.OutOfRange);
-        // Any verdict other than Proceeded, or a copy missing its document or marker, is treated
-        // as deferred.
-        if (taken.Verdict != ReprintVerdict.Proceeded || taken.Document is not { } document || taken.Marker is not { } marker)
-            return new SaleInvoiceOutcome(SaleInvoiceKind.Deferred);
+        // No copy taken means the invoice failed rather than was refused.
+        if (copy is not { } taken) return new SaleInvoiceOutcome(SaleInvoiceKind.Failed);
+        if (taken.Verdict == ReprintVerdict.PermissionDenied) return new SaleInvoiceOutcome(SaleInvoiceKind.Refused);
+        if (taken.Verdict == ReprintVerdict.ExcessAuthorisationRequired) return new SaleInvoiceOutcome(SaleInvoiceKind.NeedsApproval);
+        // Any verdict other than Reprinted, or a copy missing its document or marker, is treated
+        // as failed.
+        if (taken.Verdict != ReprintVerdict.Reprinted || taken.Document is not { } document || taken.Marker is not { } marker)
+            return new SaleInvoiceOutcome(SaleInvoiceKind.Failed);
         var invoice = ComposeInvoice(
             new SettingScopeContext(BranchUid, RegisterUid, null), document,
             marker.BannerText + "  ·  " + marker.AttributionText, null, null, null);
         return new SaleInvoiceOutcome(
-            SaleInvoiceKind.Rendered, PdfInvoiceRenderer.Render(invoice).Payload,
+            SaleInvoiceKind.Produced, PdfInvoiceRenderer.Render(invoice).Payload,
             invoice.Title + " " + document.BusinessNumber + ".pdf", taken.CopyNumber);
     });
 
     private SalesHistoryView ComposeSalesHistory()
     {
         var lookups = new SalesHistoryLookups(
-            BuildSalespersonOptions, ResolveCustomerNames, SaleHistoryStaff, SaleHistoryLocations,
-            LocationDisplayNameOf);
+            SearchCustomerOptions, FindProductOptionsAsync, SaleHistoryStaff, SaleHistoryLocations,
+            RegisterName);
         var screen = new SalesHistoryViewModel(
-            SaleList, SaleDetails, InterfaceLanguages, FormatterNow(), BaseCurrency, HistoryActor,
-            HistoryToday,
-            HistoryWeekStart,
-            HistoryFirstBusinessDay, lookups);
-        screen.AttachReprint(ReprintFromHistoryAsync);
+            SaleList, SaleDetails, InterfaceLanguages, FormatterNow(), BaseCurrency, SaleHistoryActor,
+            SaleHistoryToday,
+            SaleHistoryFirstDayOfWeek,
+            EarliestSaleHistoryDay, lookups);
+        screen.AttachReprint(ReprintSaleAsync);
         screen.AttachCorrect(BeginSaleCorrectionAsync);
-        screen.AttachVoid(VoidSaleFromHistoryAsync);
+        screen.AttachVoid(RunSaleVoidAsync);
         AttachSaleHistoryInvoice(screen);
         AttachSaleHistoryExport(screen);
         // An orders drill-down preselects its range and, when asked, ranks by total — largest first.
-        var drill = TakeOrdersDrill(OrdersDrillTarget.Sales);
+        var drill = TakeOrdersDrill(OrdersDrillTarget.SalesHistory);
         if (drill is not null)
         {
             screen.Duration.SelectRange(drill.Range);
@@ -354,6 +357,11 @@ public sealed partial class ApplicationHost : IDisposable
         // A null task becomes a completed one so callers can always await the result.
         return work ?? Task.CompletedTask;
     }
+
+    /// <summary>The cart's salesperson's credit on the shop's commission terms; none while crediting is off or no one is chosen.</summary>
+    private void ResolveSalespersonCredit(SalesCart cart, ref SalespersonCredit? credit)
+        => credit = TalroVia.Application.SalespersonCommission.CommissionTerms.Resolve(
+            cart.SalespersonUid, CreditsSalespeople(), CommissionShopTermsNow(), Users.Find);
 
     /// <summary>The salesperson credited with the cart's sale, if any.</summary>
     private SalespersonCredit? SalespersonCreditOf(SalesCart cart)

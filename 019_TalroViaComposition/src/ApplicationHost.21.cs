@@ -47,7 +47,6 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Records whose screen is kept, so a rebuild for someone else can release it.
         salesKeptFor = u;
-        PageHost.SetKeep(screen, true);
         return screen;
     }
 
@@ -69,8 +68,6 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // Cleared even when there is no screen to unpin, so the next keep starts fresh.
         salesKeptFor = null;
-        if (salesView is not null)
-            PageHost.SetKeep(salesView, false);
     }
 
     /// <summary>
@@ -313,20 +310,20 @@ public sealed partial class ApplicationHost : IDisposable
             InterfaceLanguages,
             SetupNavigation,
             FormatterNow(),
-            () => BackupHistory(),
-            () => TakeBackup(),
-            () => RestoreDatastore(),
-            path => ReadRestorePreview(path),
+            BackupHistory!,
+            TakeBackup,
+            RestoreDatastore,
+            path => ReadRestorePreview(path) ?? RestorePreviewInfo.Refused(RestoreRefusal.Unreadable),
             () => Permissions.UserUid.HasValue ? Permissions.BeginActionAs() : null,
             () => BackupFolder, () => ProbeBackupFolder(), () => DatastoreRestore.CountSales(DatastorePath),
-            changeFolder: path => ChangeBackupFolder(path),
-            previewPurge: days => PreviewHistoryPurge(days),
-            purgeHistory: days => PurgeHistory(days),
-            businessDayNow: BusinessDayNow,
-            permissionShown: key => Permissions.Has(key),
-            afterHistoryPurge: () => AfterHistoryPurge(),
+            changeFolder: ChangeBackupFolder,
+            previewPurge: PreviewHistoryPurge,
+            purgeHistory: PurgeHistory,
+            today: BusinessDayNow,
+            holds: key => Permissions.Has(key),
+            afterPurge: () => AfterHistoryPurge(),
             notifier: Notifier,
-            startOverPanel: ComposeStartOverPanel(restartAfterBackup: false));
+            startOver: ComposeStartOverPanel());
         // Loading is started and not awaited, so the page shows at once and fills in as data
         // arrives.
         _ = model.LoadAsync();
@@ -335,7 +332,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     private static void AddBackupSetupSearch(SettingsSearchCatalogue catalogue) =>
         catalogue.AddPage(
-            NavigationDestination.BackupSettings,
+            NavigationDestination.SetupBackup,
             BackupSettingsViewModel.TabSpecs,
             BackupSettingsViewModel.Specs);
 
@@ -355,27 +352,15 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     private void OpenChecklistRowFromSetupPage(SetupChecklistRow row)
     {
-        // Only the page-setup and review rows mark progress. The other fixed rows just navigate,
-        // and leave the checklist as it was.
+        // Only the review rows mark progress. The other fixed rows just navigate, and leave the
+        // checklist as it was.
         switch (row)
         {
-            case SetupChecklistRow.PaymentTerms:
-                ComposeShell().NavigateTo(NavigationDestination.PaymentTerms);
-                return;
-            case SetupChecklistRow.PageSetup:
-                // The row is recorded as done only when navigation succeeded.
-                if (ComposeShell().NavigateTo(NavigationDestination.PageSetup))
-                {
-                    SetupChecklistNow.Record(row);
-                    ComposeShell().RefreshSetupBadge();
-                }
-
-                return;
             case SetupChecklistRow.Backup:
-                ComposeShell().NavigateTo(NavigationDestination.Backup);
+                ComposeShell().NavigateTo(NavigationDestination.SetupBackup);
                 return;
             case SetupChecklistRow.Staff:
-                ComposeShell().NavigateTo(NavigationDestination.Users);
+                ComposeShell().NavigateTo(NavigationDestination.StaffMembers);
                 return;
             default:
                 // Rows with no review page, or whose navigation fails, leave the checklist and
@@ -389,6 +374,19 @@ public sealed partial class ApplicationHost : IDisposable
 
                 return;
         }
+    }
+
+    /// <summary>The Google account this copy was signed up with; empty when none is stored.</summary>
+    private string LicensedEmail() => AccessSetupStore.Read().State.GoogleEmail ?? string.Empty;
+
+    /// <summary>Redraws the shell's session banner with the business, register and user names as they now stand.</summary>
+    private void RefreshAllTerminalBanners()
+    {
+        if (shell is not { } current || Permissions.UserUid is not { } userUid) return;
+        var terminalName = Branches.Find(BranchUid)?.Name ?? BusinessNameOf(BusinessProfiles.Read());
+        var registerName = RegisterUid is { } registerUid ? Registers.Find(registerUid)?.Name ?? string.Empty : string.Empty;
+        var userName = DisplayNameOf(userUid);
+        Dispatcher.UIThread.Post(() => current.ApplySession(terminalName, registerName, userName));
     }
 
     private void ComposeSetupBusinessPage(ref Control? screen)
@@ -408,7 +406,7 @@ public sealed partial class ApplicationHost : IDisposable
             shopActor,
             BranchUid,
             LicensedBusinessName,
-            ReadLicenseDetails,
+            LicensedEmail,
             () => EditionFeatures.Has(Feature.Multibranch),
             NewBusinessTypeCatalogueApplier());
         // Profile edits change what the terminal banners show, so all of them are redrawn.
@@ -432,8 +430,8 @@ public sealed partial class ApplicationHost : IDisposable
         BusinessProfileSetupPageViewModel model = new(
             InterfaceLanguages, SetupNavigation, shop, formats, businessFacts, roundingSettings,
             countrySetting,
-            showBusinessTypeField: BusinessProfileShowsType,
-            showLogoPreview: BusinessProfileShowsLogo,
+            showsType: BusinessProfileShowsType,
+            showsLogo: BusinessProfileShowsLogo,
             new PagesInMenuViewModel(InterfaceLanguages, Settings, SettingsAdministration,
                 () => Permissions.BeginActionAs(), scope));
         // Only the terminal that originates writes edits these details; any other one shows a notice.
@@ -580,7 +578,7 @@ public sealed partial class ApplicationHost : IDisposable
                 SetupNavigation,
                 Path.GetDirectoryName(DatastorePath) ?? DatastorePath,
                 new AvaloniaClipboardWriter(() => MainWindow()),
-                ComposeStartOverPanel(restartAfterBackup: true));
+                ComposeStartOverPanel());
             // StartOver may be null. Its load is then skipped.
             _ = notBackedUpModel.StartOver?.LoadAsync(false);
             screen = new NotBackedUpPage(notBackedUpModel);

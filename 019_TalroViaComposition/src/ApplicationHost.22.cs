@@ -98,15 +98,6 @@ public sealed partial class ApplicationHost : IDisposable
                 break;
             case TalroVia.Presentation.Navigation.NavigationDestination.SetupNetwork:
                 this.ComposeSetupNetworkPage(ref screen);
-                // When the setup network page is not composed, the network status screen is used
-                // in its place.
-                if (screen is null)
-                {
-                    this.ComposeNetworkScreen(
-                        TalroVia.Presentation.Navigation.NavigationDestination.NetworkStatus,
-                        ref screen);
-                }
-
                 break;
             case TalroVia.Presentation.Navigation.NavigationDestination.SetupAlerts:
                 this.ComposeSetupAlertsPage(ref screen);
@@ -125,124 +116,41 @@ public sealed partial class ApplicationHost : IDisposable
         screen ??= SetupPlaceholderPage.Create(this.InterfaceLanguages);
     }
 
-    /// <summary>Adds the label printer's tab to the Hardware page's <see cref="HardwarePageViewModel"/>.</summary>
-    private void AttachSetupLabelPrinterTab(
-        TalroVia.Presentation.Setup.HardwarePageViewModel page,
-        TalroVia.Presentation.Setup.HardwarePageView view,
-        System.Func<TalroVia.Application.Security.UserActor> actor)
+    /// <summary>The set-up checklist page: this user's rows, each opening its page; a row recorded or looked at refreshes the
+    /// set-up badge.</summary>
+    private void ComposeSetupChecklistPage(ref Avalonia.Controls.Control screen)
     {
-        // The tab is built inside a load step, not now. The delegate it returns is handed back to
-        // the page as the tab's refresh.
-        page.AddLoadStep(() =>
-        {
-            var tab = new TalroVia.Presentation.Setup.LabelPrinterTabViewModel(
-                this.Settings,
-                actor,
-                () => page.SelectedAssignedPrinter,
-                page.WriteTestDataAsync,
-                this.InterfaceLanguages,
-                this.Notifier);
-
-            // The paper-width bindings are taken with the null-forgiving operator. The view's
-            // three paper-width selectors must have their PaperWidth set before this step runs.
-            tab.BindPaperDefaults(
-                view.ReceiptPaperWidth.PaperWidth!,
-                view.LabelPaperWidth.PaperWidth!,
-                view.InvoicePaperWidth.PaperWidth!);
-            view.LabelPrinter.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItem))
-                {
-                    tab.OnSelectedLabelPrinterChanged();
-                }
-            };
-            view.InvoicePrinter.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItem))
-                {
-                    tab.OnSelectedInvoicePrinterChanged();
-                }
-            };
-            tab.PropertyChanged += (_, e) =>
-            {
-                switch (e.PropertyName)
-                {
-                    case nameof(TalroVia.Presentation.Setup.LabelPrinterTabViewModel.UsePrinterDefaults):
-                        page.SeedLabelPrinterForcedChrome();
-                        break;
-                    case nameof(TalroVia.Presentation.Setup.LabelPrinterTabViewModel.IsBusinessPrinterSelected):
-                        page.SyncChromeForTab(HardwarePageView.LabelPrinterTab);
-                        break;
-                    case nameof(TalroVia.Presentation.Setup.LabelPrinterTabViewModel.IsDirty):
-                        page.SyncLabelPrinterEnabled();
-                        break;
-                }
-            };
-
-            view.LabelPrinterInner.DataContext = tab;
-            // After wiring the label printer tab this syncs the customer-display tab's chrome, not
-            // the label printer's own.
-            page.SyncChromeForTab(HardwarePageView.CustomerDisplayTab);
-            return tab.Refresh;
-        });
+        var checklist = new TalroVia.Presentation.Setup.SetupChecklistViewModel(
+            this.InterfaceLanguages,
+            this.SetupChecklistForThisUser,
+            this.OpenChecklistRowFromSetupPage,
+            row => this.SetupChecklistNow.Record(row),
+            () => this.ComposeShell().RefreshSetupBadge(),
+            isClientComputer: !this.WriteOwnership.Read().ThisTerminalOriginates);
+        screen = new TalroVia.Presentation.Setup.SetupChecklistPage(
+            new TalroVia.Presentation.Setup.SetupChecklistPageViewModel(this.InterfaceLanguages, this.SetupNavigation, checklist));
     }
 
-    /// <summary>Adds the customer display's tab to the Hardware page.</summary>
-    private void AttachSetupCustomerDisplayTab(
-        TalroVia.Presentation.Setup.HardwarePageViewModel page,
-        TalroVia.Presentation.Setup.HardwarePageView view,
-        System.Func<TalroVia.Application.Security.UserActor> actor,
-        TalroVia.Application.Settings.SettingScopeContext context)
+    /// <summary>The alerts set-up page over the governed settings, with the alert evaluation, the audience of each alert and
+    /// the edition's features.</summary>
+    private void ComposeSetupAlertsPage(ref Avalonia.Controls.Control screen)
     {
-        // Resolved and checked before the load step is queued, so a missing resolver fails here at
-        // composition rather than later on page load.
-        var language = this.customerDisplayLanguage
-            ?? throw new InvalidOperationException(
-                "The customer display's language resolver is built at construction.");
-        page.AddLoadStep(() =>
-        {
-            var tab = new TalroVia.Presentation.Setup.CustomerDisplayTabViewModel(
+        var scope = new TalroVia.Application.Settings.SettingScopeContext(this.BranchUid, this.RegisterUid, this.Permissions.UserUid);
+        var page = new TalroVia.Presentation.Setup.AlertsPageViewModel(
+            this.InterfaceLanguages,
+            new TalroVia.Presentation.Setup.AlertsPageServices(
                 this.Settings,
-                context,
-                () => page.SelectedAssignedPrinter,
-                this.CustomerDisplayPeerAddress,
-                this.InterfaceLanguages,
-                this.Notifier,
-                this.InputRecovery);
-
-            // The promotion spec is registered on every run of this load step.
-            this.InputRecovery.Register(InputRecoverySpecs.CustomerDisplayPromotion(
-                page.IsCustomerDisplayBeingConfigured,
-                page.StateTargetsThisDevice,
-                page.UnBlock,
-                page.RestorePendingRegisterValue,
-                this.InterfaceLanguages));
-            view.CustomerDisplay.PropertyChanged += (_, e) =>
-            {
-                switch (e.PropertyName)
-                {
-                    case nameof(TalroVia.Presentation.Setup.CustomerDisplayTabViewModel.UseHospitalityMode):
-                        page.SeedCustomerDisplayForcedChrome();
-                        break;
-                    case nameof(TalroVia.Presentation.Setup.CustomerDisplayTabViewModel.Language):
-                        tab.RetranslateStatusIfIdle();
-                        page.SeedCustomerDisplayForcedChrome();
-                        page.SyncChromeForTab(HardwarePageView.CustomerDisplayTab);
-                        break;
-                    case nameof(TalroVia.Presentation.Setup.CustomerDisplayTabViewModel.IsBusinessPrinterSelected):
-                        page.SyncChromeForTab(HardwarePageView.CustomerDisplayTab);
-                        break;
-                }
-            };
-
-            view.CustomerDisplayInner.DataContext = tab;
-            // The first synced tab depends on the workstation: the customer display when it may
-            // receive, otherwise messages.
-            page.SyncChromeForTab(this.WorkStationMayReceive
-                ? HardwarePageView.CustomerDisplayTab
-                : HardwarePageView.MessagesTab);
-            return tab.Refresh;
-        });
+                this.SettingsAdministration,
+                () => this.Permissions.BeginActionAs(),
+                scope,
+                this.FormatterNow(),
+                this.EvaluateAlertsForSetupAsync,
+                key => this.Permissions.Has(key),
+                this.AlertAudience(),
+                target => this.ComposeShell().CanNavigateTo(target),
+                feature => feature is not { } named || TalroVia.Core.Editions.EditionFeatures.Has(named)),
+            this.SetupNavigation);
+        screen = new TalroVia.Presentation.Setup.AlertsPageView(page);
     }
 
     /// <summary>Wires the settings search box into the shell header's setup-search slot. The index is taken fresh through
@@ -279,32 +187,8 @@ public sealed partial class ApplicationHost : IDisposable
         };
     }
 
-    /// <summary>Where a label-printer test sheet waits when the operator has not picked a folder. Under Documents.</summary>
-    private static string DefaultSheetFolder() => System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments),
-        "TalroVia",
-        "Labels");
-
     /// <summary>The folder the "Bulk editing" card remembers for the user.</summary>
     public string BulkEditUserFolder { get; set; }
-
-    /// <summary>Where printed test sheets are kept, so "Open folder" names the folder the sheet is in. Defaults to
-    /// <see cref="DefaultSheetFolder"/>; set to the folder the operator picked.</summary>
-    public string LabelSheetFolder
-    {
-        // Without a spooler the getter falls back to the default folder, and the setter checks the
-        // value but has nowhere to store it.
-        get => this.sheetSpooler?.SheetFolder ?? DefaultSheetFolder();
-        set
-        {
-            // Null, empty or whitespace names are rejected even when no spooler exists.
-            System.ArgumentException.ThrowIfNullOrWhiteSpace(value);
-            if (this.sheetSpooler is not null)
-            {
-                this.sheetSpooler.SheetFolder = value;
-            }
-        }
-    }
 
     /// <summary>Takes the pre-sign-in startup facts: the store's seal, the access-setup record, the wizard's saved progress and,
     /// where the route leads to sign-in, the sign-in screen's display values.</summary>
@@ -333,7 +217,7 @@ public sealed partial class ApplicationHost : IDisposable
                 signInNext = LegacyOnboardingRouting.Decide(
                     progress,
                     allUsers,
-                    documentedBusiness).Route == LegacyOnboardingRoute.SignIn;
+                    documentedBusiness).Route == LegacyOnboardingRoute.Grandfathered;
             }
 
             // Lockout facts are captured before the snapshot is built. If anything in the try
@@ -362,7 +246,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// candidates.</summary>
     private SignInStartupFacts ReadSignInStartupFacts()
     {
-        var businessName = this.BusinessNameOf(this.BusinessProfiles.Read());
+        var businessName = BusinessNameOf(this.BusinessProfiles.Read());
         // When the branch cannot be found or has no name, the business name stands in for it.
         var branchName = this.Branches.Find(this.BranchUid)?.Name ?? businessName;
         var registerUid = this.RegisterUid;
@@ -399,7 +283,7 @@ public sealed partial class ApplicationHost : IDisposable
         sources.Add(new PictureImportChipSource(
             this.PictureImport,
             this.InterfaceLanguages,
-            () => shell.NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.Data)));
+            () => shell.NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.SetupImportExport)));
         // The strip handler is subscribed once per host, even if the chips are composed again.
         // Later calls only add the new source.
         if (!this.pictureStripWatched)
@@ -417,7 +301,8 @@ public sealed partial class ApplicationHost : IDisposable
             this.CustomerDisplayStandingNow,
             () => this.SetupNavigation.NavigateTo(
                 TalroVia.Presentation.Navigation.NavigationDestination.SetupHardware,
-                "display"),
+                "display",
+                null),
             () => shell.CanNavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.SetupHardware)));
     }
 
@@ -432,11 +317,11 @@ public sealed partial class ApplicationHost : IDisposable
         [
             new DelegateChipSource(
                 DatabaseChipKey,
-                triggersBackgroundProbe: true,
+                CanActivate: true,
                 this.ReadDatabaseChip,
                 this.ActivateDatabaseChipAsync),
 
-            new DelegateChipSource(ClockChipKey, triggersBackgroundProbe: false, this.ReadClockChip),
+            new DelegateChipSource(ClockChipKey, CanActivate: false, this.ReadClockChip, null),
             new BooksCheckChipSource(this, shell),
             new DataIntegrityChipSource(this, shell),
             this.ComposeUpdateChip(shell),
@@ -523,6 +408,12 @@ public sealed partial class ApplicationHost : IDisposable
         return this.InterfaceLanguages.Text(StatusChipStringKeys.DatabaseBlocksPayment);
     }
 
+    /// <summary>The status strip key of the database chip.</summary>
+    private const string DatabaseChipKey = "database";
+
+    /// <summary>The status strip key of the clock chip.</summary>
+    private const string ClockChipKey = "clock";
+
     /// <summary>The database chip's reading: a red chip for a store fault, an amber or red one for low disk space, hidden
     /// otherwise.</summary>
     private StatusChipReading ReadDatabaseChip()
@@ -531,8 +422,8 @@ public sealed partial class ApplicationHost : IDisposable
         var disk = this.LatestDiskSpace;
 
         // A faulted head is cleared only by a successful write probe, and only while the disk is not fully blocked.
-        if (fault is not (StoreFault.None or StoreFault.Faulted)
-            && disk.Level != DiskSpaceLevel.FullyBlocked
+        if (fault is not (StoreFault.None or StoreFault.Busy)
+            && disk.Level != DiskSpaceLevel.Exhausted
             && this.writer.ProbeWriteAsync(default).GetAwaiter().GetResult())
         {
             this.writer.Health.Clear();
@@ -540,13 +431,13 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         // A fully blocked disk names the space failure.
-        if (fault is StoreFault.None or StoreFault.Faulted && disk.Level == DiskSpaceLevel.FullyBlocked)
+        if (fault is StoreFault.None or StoreFault.Busy && disk.Level == DiskSpaceLevel.Exhausted)
         {
             fault = StoreFault.DiskFull;
         }
 
-        // Faulted has no case of its own and falls through to the disk-space check; a plain
-        // Faulted head with enough space shows as hidden or as the low-space chip.
+        // Busy has no case of its own and falls through to the disk-space check; a plain
+        // Busy head with enough space shows as hidden or as the low-space chip.
         switch (fault)
         {
             case StoreFault.DiskFull:
@@ -561,15 +452,15 @@ public sealed partial class ApplicationHost : IDisposable
                 return DatabaseFault(
                     StatusChipStringKeys.DatabaseReadOnly,
                     StatusChipStringKeys.DatabaseReadOnlyTip);
-            case StoreFault.IntegrityFailed:
+            case StoreFault.Corrupt:
                 return DatabaseFault(
                     StatusChipStringKeys.DatabaseCorrupt,
                     StatusChipStringKeys.DatabaseCorruptTip);
         }
 
-        // Only reached with no named fault. SeverelyLow gives a red chip and Low an amber one;
-        // FullyBlocked was already turned into DiskFull above.
-        if (disk.Level is DiskSpaceLevel.Low or DiskSpaceLevel.SeverelyLow)
+        // Only reached with no named fault. AtFloor gives a red chip and Warning an amber one;
+        // Exhausted was already turned into DiskFull above.
+        if (disk.Level is DiskSpaceLevel.Warning or DiskSpaceLevel.AtFloor)
         {
             var text = this.InterfaceLanguages.Text(StatusChipStringKeys.DatabaseLowSpace);
             var tip = this.InterfaceLanguages.Text(
@@ -580,21 +471,21 @@ public sealed partial class ApplicationHost : IDisposable
                 });
 
             return new StatusChipReading(
-                IsVisible: true,
-                Symbol.SaveAs,
+                Visible: true,
+                Symbol.HardDrive,
                 text,
                 tip,
-                disk.Level == DiskSpaceLevel.SeverelyLow ? StatusChipTone.Danger : StatusChipTone.Warning);
+                disk.Level == DiskSpaceLevel.AtFloor ? StatusChipTone.Problem : StatusChipTone.Warning);
         }
 
         return StatusChipReading.Hidden;
 
         StatusChipReading DatabaseFault(ResourceKey textKey, ResourceKey tipKey) => new(
-            IsVisible: true,
+            Visible: true,
             Symbol.DatabaseWarning,
             this.InterfaceLanguages.Text(textKey),
             this.InterfaceLanguages.Text(tipKey),
-            StatusChipTone.Danger);
+            StatusChipTone.Problem);
     }
 
     /// <summary>Explicit activation for the red database chip: probes a write and re-reads the disk; when both are fine the
@@ -608,7 +499,7 @@ public sealed partial class ApplicationHost : IDisposable
         // is stored, so the next chip read and PaymentBlockedReason see it too.
         var disk = this.DiskSpace.Read();
         this.LatestDiskSpace = disk;
-        var spaceOk = disk.Level != DiskSpaceLevel.FullyBlocked;
+        var spaceOk = disk.Level != DiskSpaceLevel.Exhausted;
 
         // The head is cleared only when both checks pass. A good write on a fully blocked disk
         // still reports failure and leaves the fault in place.
@@ -636,7 +527,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         return new StatusChipReading(
-            IsVisible: true,
+            Visible: true,
             Symbol.CalendarClock,
             this.InterfaceLanguages.Text(StatusChipStringKeys.ClockWrong),
             this.InterfaceLanguages.Text(StatusChipStringKeys.ClockWrongTip),

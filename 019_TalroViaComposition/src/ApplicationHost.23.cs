@@ -49,12 +49,9 @@ using TalroVia.Presentation.Receipts;
 using TalroVia.Presentation.Sales;
 using TalroVia.Presentation.Status;
 using TalroVia.Presentation.ViewModels;
-using UpdateInfo = TalroVia.Application.Updates.UpdateManifest;
 using TalroVia.Reporting;
 using TalroVia.Sync;
 using TalroVia.Core.Documents;
-using PC = TalroVia.Persistence.Administration.PreferenceCodes;
-using FC = TalroVia.Persistence.Administration.FinanceJournalPreferenceCodes;
 using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Payments;
 namespace TalroVia.Composition;
@@ -73,7 +70,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             var (receipt, buyer) = SampleInvoice(scope);
             var document = ComposeInvoice(scope, receipt,
-                InterfaceLanguages.Text(SetupInvoiceStringKeys.SampleBand), metrics, showLogo, buyer: buyer);
+                InterfaceLanguages.Text(SetupInvoiceStringKeys.SampleBand), metrics, showLogo, sampleBuyer: buyer);
             return completionDocuments.OpenSampleInvoiceAsync(document);
         }
         catch (Exception error) when (error is not OutOfMemoryException)
@@ -94,15 +91,15 @@ public sealed partial class ApplicationHost : IDisposable
         var (lines, taxInfo) = mobile
             ? (new[]
             {
-                Line(ReceiptDesignPrintingKeys.SampleItemPhone, 1m, 54999m, piece, "MOB-SAM-A15-128",
+                Line(ReceiptDesignPrintingKeys.SampleItemPhone, 1, 54999m, piece, "MOB-SAM-A15-128",
                     "356938035643791", 12),
-                Line(ReceiptDesignPrintingKeys.SampleItemProtector, 1m, 800m, piece, "ACC-GLS-A15"),
+                Line(ReceiptDesignPrintingKeys.SampleItemProtector, 1, 800m, piece, "ACC-GLS-A15"),
             }, new[] { Tax(54999m), Tax(800m) })
             : (new[]
         {
-            Line(ReceiptDesignPrintingKeys.SampleItemMilk, 6m, 235m, piece, "MILK-MP-1L"),
-            Line(ReceiptDesignPrintingKeys.SampleItemTea, 10m, 616m, piece, "TEA-TPL-475"),
-            Line(ReceiptDesignPrintingKeys.SampleItemRice, 25m, 285m, kilogram, "RICE-BSM-SK"),
+            Line(ReceiptDesignPrintingKeys.SampleItemMilk, 6, 235m, piece, "MILK-MP-1L"),
+            Line(ReceiptDesignPrintingKeys.SampleItemTea, 10, 616m, piece, "TEA-TPL-475"),
+            Line(ReceiptDesignPrintingKeys.SampleItemRice, 25, 285m, kilogram, "RICE-BSM-SK"),
         }, new[]
         {
             Tax(1410m, 18m, 1194.90m, 215.10m),
@@ -159,6 +156,17 @@ public sealed partial class ApplicationHost : IDisposable
             : new InvoiceBuyer("0321 5550147",
                 InterfaceLanguages.Text(SetupInvoiceStringKeys.SampleAddress), "7712045-6");
         return (receipt, buyer);
+
+        FinalisedReceiptLine Line(ResourceKey name, int quantity, decimal price, Unit unit, string sku,
+            string serial = "", int? warranty = null)
+            => SampleReceiptLine(name, quantity, price, unit, sku, currency, serial, warranty);
+
+        // A line given only its gross amount carries no tax facts.
+        (Money, IReadOnlyList<SaleLineTaxFact>) Tax(decimal gross, decimal rate = 0m, decimal taxable = 0m,
+            decimal tax = 0m)
+            => rate == 0m
+                ? (SampleMoney(gross, currency), Array.Empty<SaleLineTaxFact>())
+                : SampleTaxedAmount(gross, rate, taxable, tax, currency);
     }
 
     /// <summary>
@@ -175,37 +183,29 @@ public sealed partial class ApplicationHost : IDisposable
         // local and the cadence check decides.
         var datastoreDirectory = Path.GetDirectoryName(this.DatastorePath);
         var acrossNetwork = datastoreDirectory is not null && DataLocation.IsNetworkLocation(datastoreDirectory);
-        AlertBackupObservation observation;
+        bool handled = false;
         try
         {
             // A backup is taken only when the datastore's folder is a network location, or when
-            // the time since the last completed backup has reached the cadence chosen for today's
-            // date. Otherwise the observation stays at its default and nothing runs.
-            if (acrossNetwork || InternalClock.NowOffset() - await BackupSchedule.LatestCompletedAsync(cancellationToken)
-                >= BackupSchedule.ChoosePeriod(InternalClock.NowOffset().Date).Cadence)
-                observation = await TakeBackup.RunAsync(actor, cancellationToken) is { Succeeded: true } run
-                    ? new AlertBackupObservation(AlertBackupStatus.Taken, null,
-                        TargetOnSystemDrive: run.SpaceWarning is not null, RetentionNotCleared: run.VictimRemovalFailed)
-                    : new AlertBackupObservation(AlertBackupStatus.Inaccessible);
-            else
-                observation = default;
+            // the schedule says one is due. Otherwise nothing runs and the alert stays unhandled.
+            if (acrossNetwork || BackupSchedule.IsDue())
+            {
+                var outcome = await TakeBackup.InvokeAsync(actor, new BackupRequest(BackupTrigger.Manual), cancellationToken)
+                    .ConfigureAwait(true);
+                handled = outcome.Verdict == GuardVerdict.Executed
+                    && outcome.Result?.Outcome is BackupOutcome.Verified or BackupOutcome.Unchecked;
+            }
         }
         catch (Exception error) when (error is not OperationCanceledException and not OutOfMemoryException)
         {
-            // Any failure other than cancellation or out-of-memory is reported to the Day View as
-            // Inaccessible rather than thrown. Cancellation still propagates, so the alert cache
-            // is then left untouched.
-            observation = new AlertBackupObservation(AlertBackupStatus.Inaccessible);
+            // Any failure other than cancellation or out-of-memory leaves the alert unhandled
+            // rather than thrown. Cancellation still propagates, so the alerts are then left untouched.
+            handled = false;
         }
 
-        // First throws if the Day View is not among the visible alerting pages. The observation is
-        // always applied to the Day View's alert cache, never to the page that raised the alert.
-        var alerts = (AlertWorkPresentation)VisibleAlertingPages(true).First(page => ReferenceEquals(page.Route, Route.DayView));
-        alerts.AlertsInformation = PendingBackupAlerts.ApplyBackupObservation(alerts.AlertsInformation, observation);
-        alerts.RequestAlertsRefresh();
-        // Both Taken and Aborted count as handled for the caller. Inaccessible and the default,
-        // not-due observation do not.
-        return observation.Status is AlertBackupStatus.Taken or AlertBackupStatus.Aborted;
+        // The Day View's alerts are read again, so the backup alert reflects what was taken.
+        this.ComposeShell().RequestAlertsRefresh();
+        return handled;
     }
 
     public TakeBackupOperation TakeBackup { get; private set; }
@@ -226,7 +226,7 @@ public sealed partial class ApplicationHost : IDisposable
         this.ComposeShell().RequestAlertsRefresh();
         // The pruned journal's ledger entries left with it (Ram 15A S-046a): one mandatory sweep brings the verdict
         // back in line.
-        _ = Task.Run(() => this.booksCheck.Run(BooksCheckTrigger.AfterPurge));
+        _ = Task.Run(() => this.booksCheck.Run(BooksCheckTrigger.OnDemand));
     }
 
     /// <summary>
@@ -239,7 +239,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The guard is checked before anything is decoded. An artifact it refuses never reaches
         // Preview or the snapshot verifier.
         if (new PracticeArtifactGuard(() => Permissions.UserUid is not null, () => Location.BackupFolder).Refuses(artifactPath))
-            return RestorePreviewInfo.Refused(RestoreRefusal.SameLocationAsLive);
+            return RestorePreviewInfo.Refused(RestoreRefusal.PracticeData);
         var preview = DatastoreRestore.Preview(this.DatastorePath, artifactPath);
         if (!preview.Readable)
             return RestorePreviewInfo.Refused(RestoreRefusal.Unreadable);
@@ -250,13 +250,13 @@ public sealed partial class ApplicationHost : IDisposable
         // version it holds, but an encrypted snapshot announces it before anyone decrypts — read from the one seat
         // the snapshot verifier reads, without unlocking.
         var verification = SnapshotVerification.Verify(artifactPath, latestSchema);
-        // Refusal precedence: a verified snapshot is accepted. An unverified one is NewerThanApp
-        // only when its announced schema exceeds the newest known one, and Invalid otherwise. The
+        // Refusal precedence: a verified snapshot is accepted. An unverified one is NewerVersion
+        // only when its announced schema exceeds the newest known one, and NotVerified otherwise. The
         // sales and product counts are passed through in every case.
         return new RestorePreviewInfo(
             verification.Verified ? RestoreRefusal.None
-            : verification.SchemaVersion > latestSchema ? RestoreRefusal.NewerThanApp
-            : RestoreRefusal.Invalid,
+            : verification.SchemaVersion > latestSchema ? RestoreRefusal.NewerVersion
+            : RestoreRefusal.NotVerified,
             preview.ArtifactSales,
             preview.ArtifactProducts, preview.LiveSales, preview.LiveProducts, preview.ArtifactTakenOn);
     }
@@ -361,7 +361,7 @@ public sealed partial class ApplicationHost : IDisposable
         // and Receive Money agree on what is owed.
         var customer = new CustomerAccountViewModel(InterfaceLanguages, FormatterNow(), Khata, Customers, CustomerGroups,
             Permissions, Permissions, BaseCurrency, () => Clock.Effective, RouteToCustomerPage, Notifier,
-            CustomerCredit.Limits, () => Settings.Effective(SettingsCatalog.CustomerPortalWhatsAppWeekStart).Value);
+            CustomerCredit.Limits);
         // The receive and credit-limit panels are built fresh for each composed account view, with
         // the refund attached after them. A payment method activated since the last view is
         // therefore offered.
@@ -377,13 +377,13 @@ public sealed partial class ApplicationHost : IDisposable
 
     /// <summary>One seat for Receive Money — built per call so a method activated in Settings since opening the form is offered now.</summary>
     internal ReceiveMoneyViewModel CreateReceiveMoney()
-        => new(InterfaceLanguages, formatter: this.FormatterNow(), store: Khata, customers: Customers, actor: Permissions,
-            permissions: Permissions, methods: this.ReceiveMethods, spooler: this.ReceiptSpooler, printerName: () => PrintedBusinessNameOf(BusinessProfiles.Read()), currency: this.BaseCurrency);
+        => new(InterfaceLanguages, formatter: this.FormatterNow(), khata: Khata, customers: Customers, actors: Permissions,
+            permissions: Permissions, methods: this.ReceiveMethods, spooler: this.ReceiptSpooler, shopName: () => PrintedBusinessNameOf(BusinessProfiles.Read()), currency: this.BaseCurrency);
 
     /// <summary>A fresh Credit-limit form (its target is set when a page opens it).</summary>
     internal CreditLimitViewModel CreateCreditLimit()
-        => new(this.InterfaceLanguages, formatter: this.FormatterNow(), administration: this.CustomerCredit, groups: this.CustomerGroups,
-            actor: this.Permissions, permissions: this.Permissions, currency: this.BaseCurrency, writeOwnership: this.WriteOwnership);
+        => new(this.InterfaceLanguages, formatter: this.FormatterNow(), credit: this.CustomerCredit, groups: this.CustomerGroups,
+            actors: this.Permissions, permissions: this.Permissions, currency: this.BaseCurrency, writeOwnership: this.WriteOwnership);
     /// The live receive-money methods: visible, active built-ins with a behaviour (today Cash and Card).
     IReadOnlyList<ReceiveMoneyMethod> ReceiveMethods()
         => [.. PaymentMethods.List().Where(method => method is { IsSelectable: true, BehaviourClass: PaymentBehaviourClass.Cash or PaymentBehaviourClass.Card })

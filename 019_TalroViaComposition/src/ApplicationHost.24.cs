@@ -59,14 +59,11 @@ public sealed partial class ApplicationHost : IDisposable
 {
     private global::TalroVia.Presentation.Views.CustomerStatementsView ComposeCustomerStatements()
     {
-        var export = new RecordStatementExportOperation(Audit, BranchUid, () =>
-            Profiles.Binding.Read()?.TenantId);
+        var export = new RecordStatementExportOperation(Audit, BranchUid, () => RegisterUid);
         var sources = new CustomerStatementSources(
-            () => Actor.SolePermitted(),
-            async (actor, query, ct) => await Guarded.RunAsync(global::TalroVia.Application.Security.Permissions.CustomerViewBalance,
-                () => Khata.Statements.OpenAsync(query, actor, ct), ct),
-            async (_, request, ct) => await Guarded.RunAsync(global::TalroVia.Application.Security.Permissions.CustomerViewBalance,
-                () => export.RunAsync(request, ct), ct),
+            () => Permissions.BeginActionAs(),
+            (actor, query, ct) => Khata.View.InvokeAsync(actor, query, ct),
+            (actor, request, ct) => export.InvokeAsync(actor, request, ct),
             FindStatementCustomers,
             uid =>
             {
@@ -84,14 +81,13 @@ public sealed partial class ApplicationHost : IDisposable
             BaseCurrency,
             new StatementOutput(Scheduler, () => MainWindow()),
             Notifier,
-            () => BusinessCalendar().EffectiveWeekStart().ToDayOfWeek());
+            WeekStartsOn);
         var viewModel = new CustomerStatementsViewModel((ILocaliser)InterfaceLanguages, FormatterNow(), sources);
         // History is offered only when the shell can navigate there and the feature is available,
         // so the link never leads to a closed destination.
-        if (ComposeShell().CanNavigateTo(NavigationDestination.CustomerHistory) && CanOfferCustomerHistory())
+        if (ComposeShell().CanNavigateTo(NavigationDestination.CustomerList) && CanOfferCustomerHistory())
         {
-            viewModel.AttachHistory(uid => ComposeShell().Navigate(NavigationDestination.CustomerHistory,
-                new CustomerIntent(uid, CustomerIntentKind.ShowHistory)));
+            viewModel.AttachHistory(uid => RouteToCustomerPage(CustomerIntent.History(uid)));
         }
         var intent = TakeCustomerIntent(NavigationDestination.CustomerStatements);
         // Only an open-statement intent is honoured here; other kinds of intent are taken and
@@ -130,7 +126,7 @@ public sealed partial class ApplicationHost : IDisposable
         var leading = new List<StatementCustomer>();
         // OrderBy is a stable sort, so within each group the biggest-balance and search orders are
         // kept.
-        leading.AddRange(found.OrderBy(customer => customer.Balance is { } balance && balance.Direction != BalanceDirection.Settled ? 0 : 1));
+        leading.AddRange(found.OrderBy(customer => customer.Balance is { } balance && balance.Direction != TalroVia.Domain.Customers.BalanceDirection.Settled ? 0 : 1));
         return leading;
     }
 
@@ -287,12 +283,11 @@ public sealed partial class ApplicationHost : IDisposable
         {
             customerDisplay = new CustomerDisplayCoordinator(
                 customerDisplayCart,
-                () => ((ILocaliser)InterfaceLanguages).Text(CustomerDisplayStringKeys.Items),
-                () => ((ILocaliser)InterfaceLanguages).Text(SettingsStringKeys.CustomerDisplayTotal),
-                customerUid => Customers.Find(customerUid)?.Name ?? string.Empty,
+                () => PrintedBusinessNameOf(BusinessProfiles.Read()),
+                () => Settings.Effective(SettingsCatalog.CustomerDisplayIdleMessage, scope).Value,
+                customerUid => Customers.Find(customerUid)?.PrimaryPhone?.Typed ?? string.Empty,
                 Scheduler,
-                () => customerDisplayProfile.Type == global::TalroVia.Application.Settings.BusinessType.MobileShop
-                && Settings.Effective(SettingsCatalog.TradeInEnabled, ref scope).Value);
+                () => Settings.Effective(SettingsCatalog.ReceiptDesignMrpSavings, scope).Value);
             customerDisplay.SetOnSalesScreen(customerDisplayOnSales);
             RefreshCustomerDisplayProfile();
         }
@@ -396,12 +391,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     private static string MonitorModelOf(Screen screen)
     {
-        var handle = screen.TryGetPlatformHandle();
-        if (handle is null)
-        {
-            return string.Empty;
-        }
-        return MonitorNames.Of(handle.Handle, handle.HandleDescriptor);
+        return screen.DisplayName ?? string.Empty;
     }
 
     private static Screen? ChooseOtherScreen(Screen? sales, IReadOnlyList<Screen> screens, string monitorId, int legacyIndex)
@@ -457,7 +447,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         try
         {
-            var invoice = model.HasInvoice;
+            var invoice = model.IsSale;
             // Keyed on the model showing an invoice, or on null when idle. Repeated calls in the
             // same state do no work, and a new model after close starts unmatched because closing
             // clears the marker.
@@ -466,13 +456,13 @@ public sealed partial class ApplicationHost : IDisposable
                 return;
             }
             customerDisplayLogoShown = invoice ? model : null;
-            var chosen = InterfaceLanguages.Current.Code;
+            var chosen = InterfaceLanguages.Language.Value;
             var logo = invoice ? await Task.Run(() => CustomerDisplayLogoBytes(chosen)).ConfigureAwait(true) : ReadOnlyMemory<byte>.Empty;
             // The window may have been closed or rebuilt while the bytes were read off the UI
             // thread. Only the model still in place receives them.
             if (ReferenceEquals(model, customerDisplayModel))
             {
-                model.Publish(logo);
+                model.SetLogo(logo);
             }
         }
         catch (Exception exception)

@@ -64,7 +64,7 @@ public sealed partial class ApplicationHost : IDisposable
          InterfaceLanguages.Text(SetupDisplayStringKeys.SampleSaleNumber));
       string shop = PrintedBusinessNameOf(customerDisplayProfile.Identity);
       // The preview walks these frames in this order, one per timer tick, and then closes itself.
-      var steps = new[] { CustomerDisplayFrameKind.Idle, CustomerDisplayFrameKind.Live, CustomerDisplayFrameKind.Tendered, CustomerDisplayFrameKind.SaleFinished };
+      var steps = new[] { CustomerDisplayFrameKind.Idle, CustomerDisplayFrameKind.Cart, CustomerDisplayFrameKind.Tender, CustomerDisplayFrameKind.Completed };
       FixedCustomerDisplayFrameSource source = new(FrameFor(steps[0]));
       var model = new CustomerDisplayViewModel(source, options, FormatterNow, language, ProductImages);
       var window = new CustomerDisplayWindow(model);
@@ -78,7 +78,7 @@ public sealed partial class ApplicationHost : IDisposable
         // window. With four frames, the window closes four intervals after it opens.
         if (++step < steps.Length)
          {
-            source.Publish(FrameFor(steps[step]));
+            source.Show(FrameFor(steps[step]));
             return;
          }
          timer.Stop();
@@ -87,28 +87,7 @@ public sealed partial class ApplicationHost : IDisposable
       timer.Start();
 
       CustomerDisplayFrame FrameFor(CustomerDisplayFrameKind kind)
-      {
-         // Used both as formatted money and as a plain decimal with two places, so one figure
-         // appears in two layouts on the same row.
-         const int demoCash = 92167;
-         return kind switch
-         {
-            CustomerDisplayFrameKind.Idle => CustomerDisplayFrame.Idle(idleMessage, shop),
-            CustomerDisplayFrameKind.Live => CustomerDisplayFrame.Live([new CustomerDisplayLine(words.Products[0], 2, 1000), new CustomerDisplayLine(words.Products[1], 1, 450)],
-            [new CustomerDisplayTotalRow(Language.StatementTotal, 2450)],
-            [new CustomerDisplayTotalRow(words.Customer, 500), new CustomerDisplayTotalRow(Language.StatementBalance, 1950)], ReceiptCurrency),
-            CustomerDisplayFrameKind.Tendered => CustomerDisplayFrame.Live(Array.Empty<CustomerDisplayLine>(),
-            [new CustomerDisplayTotalRow(Language.StatementTotal, 2450), new CustomerDisplayTotalRow(Language.CheckoutTendered, 3000)],
-            [new CustomerDisplayTotalRow(Language.CheckoutChange, 550)], ReceiptCurrency),
-            CustomerDisplayFrameKind.SaleFinished => CustomerDisplayFrame.SaleFinished(
-            [new CustomerDisplayTotalRow(Language.StatementTotal, 2450),
-               new CustomerDisplayTotalRow($"{words.Cash} · {FormatterNow().Money(demoCash, ReceiptCurrency)}",
-                  new ValueFormatter(FormatterNow(), Language.Digits).Decimal(demoCash, 2)),
-               new CustomerDisplayTotalRow(Language.CheckoutChange, 550)],
-            ReceiptCurrency, "00123", thankYou),
-            _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null),
-         };
-      }
+         => CustomerDisplaySampleSale.Build(kind, BaseCurrency, shop, idleMessage, words, Clock.Effective);
    }
 
    /// <summary>
@@ -266,7 +245,7 @@ public sealed partial class ApplicationHost : IDisposable
    /// </summary>
    CustomerDisplayStanding CustomerDisplayStandingNow()
    {
-      var scope = new SettingScopeContext(BranchUid, RegisterUid);
+      var scope = new SettingScopeContext(BranchUid, RegisterUid, null);
       bool panel = Settings.Effective(SettingsCatalog.CustomerDisplayEnabled, scope).Value;
       bool greeter = Settings.Effective(SettingsCatalog.CustomerDisplayCharacterEnabled, scope).Value;
       if (!panel && !greeter)
@@ -390,15 +369,15 @@ public sealed partial class ApplicationHost : IDisposable
       Money? owedByYou = null;
       Money? stock = null;
       var customers = await Khata.Receivables.InvokeAsync(actor, PartyKind.Customer, cancellationToken);
-      if (customers.Verdict == GuardVerdict.Certified)
+      if (customers.Verdict == GuardVerdict.Executed)
          owedToYou = customers.Result;
       var suppliers = await Procurement.Ageing.InvokeAsync(actor, AgeingQuery.AsOf(Clock.Effective, ImportFilterPage), cancellationToken);
       // A truncated ageing list gives only a partial total, so the figure owed to suppliers is
       // left null.
-      if (suppliers.Verdict == GuardVerdict.Certified && !suppliers.Result.Truncated)
+      if (suppliers.Verdict == GuardVerdict.Executed && !suppliers.Result.Truncated)
          owedByYou = suppliers.Result.Total;
       var shopValue = await Inventory.ShopValue.InvokeAsync(actor, true, cancellationToken);
-      if (shopValue.Verdict == GuardVerdict.Certified)
+      if (shopValue.Verdict == GuardVerdict.Executed)
          stock = shopValue.Result;
       return new(owedToYou, owedByYou, stock);
    }

@@ -43,6 +43,7 @@ using TalroVia.Persistence.Sync;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Features.Interchange.Library;
 using TalroVia.Presentation.Features.Interchange;
+using TalroVia.Presentation.Features.Interchange.BulkEdit;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Reporting;
 using TalroVia.Sync;
@@ -99,7 +100,7 @@ namespace TalroVia.Composition
         }
 
         private bool CanOpenBulkEdit() =>
-            ComposeShell().CanNavigateTo(NavigationDestination.BulkEdit);
+            ComposeShell().CanNavigateTo(NavigationDestination.ProductsBulkEdit);
 
         internal bool RouteToBulkEdit(BulkEditIntent intent)
         {
@@ -113,19 +114,19 @@ namespace TalroVia.Composition
             // When bulk edit is already the selected destination, NavigateTo would not rebuild the
             // screen. The screen is therefore composed and shown directly, so the new intent is
             // read.
-            if (shell.Selected?.Destination == NavigationDestination.BulkEdit && showScreen is { } screens)
+            if (shell.Selected?.Destination == NavigationDestination.ProductsBulkEdit && showScreen is { } screens)
             {
                 // The shell's guard is checked by hand here, because this path goes around
                 // NavigateTo.
-                if (shell.NavigationGuard is { } guard && !guard(NavigationDestination.BulkEdit))
+                if (shell.NavigationGuard is { } guard && !guard(NavigationDestination.ProductsBulkEdit))
                 {
                     pendingBulkEditIntent = null;
                     return false;
                 }
-                screens(ComposeDestination(NavigationDestination.BulkEdit));
+                screens(ComposeDestination(NavigationDestination.ProductsBulkEdit));
                 return true;
             }
-            if (shell.NavigateTo(NavigationDestination.BulkEdit))
+            if (shell.NavigateTo(NavigationDestination.ProductsBulkEdit))
             {
                 return true;
             }
@@ -140,7 +141,7 @@ namespace TalroVia.Composition
         internal BulkEditIntent? TakeBulkEditIntent(NavigationDestination destination)
         {
             BulkEditIntent? intent = pendingBulkEditIntent;
-            if (intent is null || destination != NavigationDestination.BulkEdit)
+            if (intent is null || destination != NavigationDestination.ProductsBulkEdit)
             {
                 return null;
             }
@@ -288,9 +289,9 @@ namespace TalroVia.Composition
                 return import;
             }
             // A refused import stays refused even after lots were written. Any other verdict
-            // becomes Seeded.
+            // becomes Applied.
             return new DevSeedOutcome(
-                import.Verdict == DevSeedVerdict.Refused ? DevSeedVerdict.Refused : DevSeedVerdict.Seeded,
+                import.Verdict == DevSeedVerdict.Refused ? DevSeedVerdict.Refused : DevSeedVerdict.Applied,
                 string.Create(CultureInfo.InvariantCulture, $"{import.Detail} Dated lots: created {lots.BatchesCreated} consignments, stocked {lots.LinesStocked}."));
         }
 
@@ -319,18 +320,8 @@ namespace TalroVia.Composition
             // The permission-bound operation is built once per exporter and reused for every
             // export it runs.
             ExportTableOperation operation = ExportTable(permission);
-            return async (format, data, saveFile, shared, cancellationToken) =>
-            {
-                GuardedOutcome<TableExport> guarded = await operation
-                    .InvokeAsync(Permissions.BeginActionAs(), CatalogueTableMapping.ExportRequest(data, format), cancellationToken)
-                    .ConfigureAwait(false);
-                // A non-null reason means the guard did not perform the export. Only when the
-                // reason is null is Result read and delivered.
-                string? reason = TableExportTranslator.RefusalReason(guarded.Verdict, guarded.Mismatch, guarded.DeferredFor, InterfaceLanguages);
-                return reason is not null
-                    ? RecordExportOutcome.Refused(reason)
-                    : await ExportDelivery.DeliverAsync(guarded.Result!, data.CatalogueFileName, saveFile, shared, cancellationToken).ConfigureAwait(false);
-            };
+            return (format, data, saveFile, acceptUnrepresentable, cancellationToken) =>
+                ExportRecordsAsync(operation, format, data, saveFile, acceptUnrepresentable, cancellationToken);
         }
 
         public IExportSource ExportSource { get; private set; } = null!;

@@ -19,7 +19,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         this.SuggestBulkCreateFromLibrary = new SuggestBulkCreateFromLibraryOperation(
             new BulkCreateLibrarySuggester(this.Library, this.libraryStore, bulkCreateMatch),
-            this.CurrentImportEditionView,
+            CurrentImportEditionView,
             this.audit,
             this.BranchUid,
             () => this.RegisterUid,
@@ -31,7 +31,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         this.CheckBulkCreate = new CheckBulkCreateOperation(
             this.bulkCreateShop,
-            this.CurrentImportEditionView,
+            CurrentImportEditionView,
             this.BaseCurrency,
             this.audit,
             this.BranchUid,
@@ -49,7 +49,7 @@ public sealed partial class ApplicationHost : IDisposable
             return product is not null && (product.IsMedicine || product.CarriesMedicineDetails);
         }, () => this.SellableLocationOrNone() ?? System.Guid.Empty, this.BaseCurrency, new TalroVia.Application.Security.BranchRoleSource(token => this.BranchRole.CurrentAsync(token)), this.supplierPaymentService);
 
-        this.CreateProductsInBulk = new CreateProductsInBulkOperation(this.importSnapshots, executor, this.CurrentImportEditionView, this.importCommit, this.bulkCreateShop, this.BaseCurrency, this.audit, this.BranchUid, () => this.RegisterUid, this.Library, resolveTaxGroup, new TalroVia.Application.Security.BranchRoleSource(token => this.BranchRole.CurrentAsync(token)), this.EnsureSalesTaxGroup, this.BulkCreatePurchase, () => this.Catalog.NewProductsStartAsMedicine());
+        this.CreateProductsInBulk = new CreateProductsInBulkOperation(this.importSnapshots, executor, CurrentImportEditionView, this.importCommit, this.bulkCreateShop, this.BaseCurrency, this.audit, this.BranchUid, () => this.RegisterUid, this.Library, resolveTaxGroup, new TalroVia.Application.Security.BranchRoleSource(token => this.BranchRole.CurrentAsync(token)), this.EnsureSalesTaxGroup, this.BulkCreatePurchase, () => this.Catalog.NewProductsStartAsMedicine());
     }
 
     /// <summary>
@@ -149,12 +149,12 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // Returning null rather than a no-op action lets the caller tell that no route exists and
         // keep its button disabled.
-        if (!this.ComposeShell().CanNavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.BulkCreate))
+        if (!this.ComposeShell().CanNavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.ProductsBulkCreate))
             return null;
 
         // The shell is composed again at invocation time rather than captured, so the action uses
         // whatever shell is current then.
-        return () => this.ComposeShell().NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.BulkCreate);
+        return () => this.ComposeShell().NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.ProductsBulkCreate);
     }
 
     /// <summary>

@@ -33,6 +33,8 @@ using TalroVia.Presentation.Catalog;
 using TalroVia.Presentation.Features.Labels;
 using TalroVia.Presentation.Features.Promotions;
 using TalroVia.Presentation.Features.Interchange;
+using TalroVia.Presentation.Receipts;
+using TalroVia.Presentation.Features.Interchange.BulkEdit;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.ViewModels;
@@ -109,7 +111,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // The route stays null when the shell cannot reach Barcode labels, and callers test for
         // null to decide whether Print is offered.
-        if (!ComposeShell().CanNavigateTo(NavigationDestination.BarcodeLabels))
+        if (!ComposeShell().CanNavigateTo(NavigationDestination.ProductsBarcodeLabels))
         {
             return;
         }
@@ -130,7 +132,7 @@ public sealed partial class ApplicationHost : IDisposable
         // cannot open here.
         Func<Guid, bool>? correction = CanOpenBulkEdit()
             ? recordUid => RouteToBulkEdit(BulkEditIntent.Document(
-                BulkEditDocumentKind.ErrorsFile, recordUid))
+                BulkEditDocumentKind.ImportRecord, recordUid))
             : null;
         // The label filter exists only when the label route exists, so a null labels means Print
         // is offered nowhere on the surface.
@@ -246,12 +248,12 @@ public sealed partial class ApplicationHost : IDisposable
             Products, Variants, Units, BaseCurrency, Barcodes, PackLevels,
             ReorderLevels, StockMovementHistory, familyWriter);
         SqliteProductPictureBatchWriter pictureWriter = new(
-            writer, ProductPictures, Products,
+            writer, ProductPictures, (SqliteProductStore)Products,
             WithinAudit(Ids), Clock, clockConfidence, DeviceOrdinal, BranchUid);
         // Taken from this writer, so the flag reflects the same store the import writes to.
         PictureOtherComputers = pictureWriter.OtherComputersRegistered;
         PictureImport = new ProductPictureImportService(pictureWriter, () => PictureRenderer,
-            new DiskPictureFileProbe(), () => RegisterUid, WriteOwnership: () => WriteOwnership.Read().ThisTerminalOriginates);
+            new DiskPictureFileProbe(), () => RegisterUid, originatesHere: () => WriteOwnership.Read().ThisTerminalOriginates);
         ImportProducts = new ImportProductsOperation(
             importSnapshots, executor, CurrentImportEditionView, audit,
             BranchUid, () => RegisterUid, PictureImport,
@@ -369,8 +371,8 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>The template's audit event: the class and a row count of zero.</summary>
     private AuditEvent TemplateAuditEvent(UserActor actor) => new()
     {
-        Action = AuditAction.Exported,
-        EntityType = AuditEntityType.ImportRun,
+        Action = AuditAction.DataExported,
+        EntityType = AuditEntityType.ImportRecord,
         EntityUid = Guid.Empty,
         ActorUid = actor.UserUid,
         BranchUid = BranchUid,
@@ -378,6 +380,9 @@ public sealed partial class ApplicationHost : IDisposable
         AfterValue = AuditValue.FromText(FormattableString.Invariant(
             $"class={DataClass.Products} rows=0 template=True")),
     };
+
+    /// <summary>The products read per page of an import record, the same cap the record's own reads use.</summary>
+    private const int ImportFilterPage = 200;
 
     private async Task<ProductImportFilter?> ReadImportFilterAsync(
         Guid recordUid, CancellationToken cancellationToken)
@@ -446,6 +451,11 @@ public sealed partial class ApplicationHost : IDisposable
             new List<ProductTidyDecision>(decisions));
     }
 
+    /// <summary>One preview decision in the page's terms; the two sets of enums share their numbers.</summary>
+    private static ProductTidyDecision MapTidyDecision(MoveToLibraryDecision decision) =>
+        new(decision.ProductUid, (ProductTidyAction)decision.Action, (ProductTidyWhy)decision.Why,
+            (ProductTidyUse)decision.Uses);
+
     /// <summary>
     /// The block-move (step 165); see <see cref="MoveToLibrary"/>. A result of
     /// zeros, not applied, where the action cannot run here.
@@ -471,7 +481,7 @@ public sealed partial class ApplicationHost : IDisposable
     private InterchangeHistory NewInterchangeHistory() =>
         // A fresh reader per request over the datastore file.
         new(new InterchangeHistoryReader(() => DatastoreReader.Open(
-            Location.DatastorePath, DatastoreRole.Admin, Monotonic)));
+            Location.DatastorePath, DatastoreRole.UiReader, Monotonic)));
 
     /// <summary>
     /// The per-class export (step 184): an unavailable permission refuses before any
@@ -488,7 +498,7 @@ public sealed partial class ApplicationHost : IDisposable
         // no file.
         if (!Permissions.Has(permission))
         {
-            return new RecordExportOutcome(RecordExportKind.Unavailable, 0, 0);
+            return new RecordExportOutcome(RecordExportKind.Refused, 0, 0);
         }
         IReadOnlyList<string> columns = DataClasses.ColumnsOf(dataClass);
         IReadOnlyList<IReadOnlyList<string>> rows = ExportSource.Read(dataClass);
@@ -497,11 +507,8 @@ public sealed partial class ApplicationHost : IDisposable
             new RecordExportData(
                 dataClass switch { DataClass.Products => InterfaceLanguages.Text(InterchangeStringKeys.ClassProducts), DataClass.Customers => InterfaceLanguages.Text(InterchangeStringKeys.ClassCustomers), _ => InterfaceLanguages.Text(InterchangeStringKeys.ClassSuppliers) },
                 string.Empty,
-                new List<RecordExportColumn>(columns.Select(header =>
-                    new RecordExportColumn(header, RecordExportColumnKind.Other))),
-                new List<IReadOnlyList<RecordExportCell>>(rows.Select(cells =>
-                    (IReadOnlyList<RecordExportCell>)new List<RecordExportCell>(cells.Select(cell =>
-                        new RecordExportCell(cell, false, false)))))),
+                new List<RecordExportColumn>(columns.Select(header => RecordColumn(dataClass, header))),
+                new List<IReadOnlyList<RecordExportCell>>(rows.Select(cells => RecordRow(dataClass, columns, cells)))),
             save,
             acceptUnrepresentable,
             cancellationToken).ConfigureAwait(true);
@@ -541,6 +548,55 @@ public sealed partial class ApplicationHost : IDisposable
         // at once and fills in afterwards.
         viewModel.LoadAsync(intent);
     }
+
+    /// <summary>
+    /// What the Printing tab works through: this shop's label composer, designs, sources, printer and
+    /// the signed-in user, each read when the tab asks.
+    /// </summary>
+    private BarcodeLabelsPrintServices NewBarcodeLabelsPrintServices() => new()
+    {
+        Localiser = InterfaceLanguages,
+        Formatter = FormatterNow(),
+        NewComposer = NewDesignedLabelComposer,
+        NewFactory = chosenDesign => NewLabelRunRequestFactory(chosenDesign),
+        Sender = LabelRunSender,
+        Actor = () => Permissions.BeginActionAs(),
+        NewRunUid = () => Ids.NewId(),
+        RollDotsPerInch = LabelDotsPerInch,
+        Printer = BarcodeLabelsPrinter,
+        FindProducts = FindLabelRunProductsAsync,
+        Picking = ProductPicking,
+        FindBarcode = text => FindLabelRunBarcode(text)!,
+        FindProduct = uid => Products.Find(uid),
+        FindBatch = uid => BatchRecords.Find(uid),
+        BatchesOf = OpenStockLotChoices,
+        GoodsReceived = ReceiptSearchSource,
+        Counts = CountSearchSource,
+        LinesOfGoodsReceived = LabelRunLinesOfGoodsReceived,
+        LinesOfCount = LabelRunLinesOfCount,
+        LinesOfPromotion = uid => LabelRunLinesOfPromotion(uid)!,
+        LinesOfDevices = LabelRunLinesOfDevices,
+        DevicesOf = uid => LabelRunDevicesOf(uid)!,
+        LinesOfProducts = LabelRunLinesOfProductsWithDevices,
+        Categories = ProductCategoryChoices,
+        Suppliers = ProductSupplierChoices,
+        LinesOfCategory = LabelRunLinesOfCategory,
+        LinesOfSupplier = LabelRunLinesOfSupplier,
+        Notifier = Notifier,
+        ReadStockSource = NewLabelStockSource,
+        BusinessDay = () => BusinessCalendar().DayOf(Clock.Effective),
+    };
+
+    /// <summary>
+    /// A label request factory over the current designs: <paramref name="chosenDesign"/> is the design
+    /// the person picked, or null for each product's assigned one.
+    /// </summary>
+    private LabelRunRequestFactory NewLabelRunRequestFactory(Guid? chosenDesign = null) => new(
+        NewLabelSubjectBuilder(),
+        new LabelDesignResolver(LabelDesigns, LabelCustomStocks, LabelDesignAssignments, LabelTemplates,
+            LabelTemplateAssignments).Snapshot(chosenDesign),
+        uid => Products.Find(uid),
+        uid => BatchRecords.Find(uid));
 
     /// <summary>
     /// The Barcode labels page's Designs tab, for a signed-in user who may manage

@@ -26,8 +26,7 @@ namespace TalroVia.Composition;
 public sealed partial class ApplicationHost : IDisposable
 {
     /// <summary>
-    /// Each designer write goes through InvokeLabelWrite for the signed-in user's rights. Create
-    /// and save pass a null uid, so the operation treats the item as given.
+    /// Each designer write goes through InvokeLabelWrite for the signed-in user's rights.
     /// </summary>
     private DesignsServices NewDesignsServices() => new(
         InterfaceLanguages,
@@ -37,12 +36,10 @@ public sealed partial class ApplicationHost : IDisposable
         ReadLabelPreviewSamples,
         () => NewDesignedLabelComposer(),
         design => InvokeLabelWrite<LabelDesign, LabelDesignOutcome>(
-            (actor, created, token) => ChangeLabelDesign.InvokeAsync(
-                actor, new LabelDesignRequest(created, LabelDesignChange.Create, LabelDesignUid: null), token),
+            (actor, created, token) => ChangeLabelDesign.InvokeAsync(actor, created, token),
             design),
         stock => InvokeLabelWrite<StoredLabelStock, LabelStockOutcome>(
-            (actor, created, token) => ChangeLabelStock.InvokeAsync(
-                actor, new LabelStockRequest(created, LabelStockChange.Save, StockUid: null), token),
+            (actor, created, token) => ChangeLabelStock.InvokeAsync(actor, created, token),
             stock),
         request => InvokeLabelWrite<LabelDesignAssignmentRequest, LabelDesignOutcome>(
             (actor, request, token) => AssignLabelDesign.InvokeAsync(actor, request, token),
@@ -52,6 +49,30 @@ public sealed partial class ApplicationHost : IDisposable
                 actor, new LabelTemplateRequest(each, LabelDotsPerInch()), token),
             template),
         DesignsServices.RealDelay);
+
+    /// <summary>
+    /// A label subject builder over this shop's catalogue and profile, read now. Brand and category
+    /// names are looked up once per builder; a variant's label carries its family's name.
+    /// </summary>
+    private LabelSubjectBuilder NewLabelSubjectBuilder()
+    {
+        var brands = new Dictionary<Guid, string>();
+        var categories = new Dictionary<Guid, string>();
+        var profile = BusinessProfiles.Read();
+        var logo = profile?.Logo;
+        return new LabelSubjectBuilder(
+            uid => BrandName(brands, uid),
+            uid => CategoryName(categories, uid),
+            PrimaryBarcode,
+            uid => Variants?.CoordinatesOf(uid) ?? [],
+            uid => Variants?.FindAttribute(uid),
+            uid => Variants?.FindValue(uid),
+            PrintedBusinessNameOf(profile),
+            profile?.Phone ?? string.Empty,
+            dots => LabelLogo(logo, dots),
+            LabelLevelsOf,
+            parentNameOf: ProductName);
+    }
 
     private DesignsSnapshot ReadDesignsSnapshot()
     {
@@ -68,18 +89,19 @@ public sealed partial class ApplicationHost : IDisposable
             Categories.List().Where(category => !category.IsArchived)
                 .Select(category => new LabelCategoryChoice(
                     category.Uid, category.Name, Categories.CountProductsIn(category.Uid))));
-        var snapshot = new DesignsSnapshot(designs, templates, stock, assignments, categoryTemplates, categories);
-        snapshot.SizeAttributes = [.. Variants.Attributes(includeArchived: true).Select(attribute =>
-            new LabelSizeAttributeChoice(attribute.Uid, attribute.Name, attribute.Code,
-                attribute.State == ProductState.Retired))];
-        return snapshot;
+        return new DesignsSnapshot(designs, templates, stock, assignments, categoryTemplates, categories)
+        {
+            SizeAttributes = [.. Variants.Attributes(includeArchived: true).Select(attribute =>
+                new LabelSizeAttributeChoice(attribute.Uid, attribute.Name, attribute.Code,
+                    attribute.State == ProductState.Archived))],
+        };
     }
 
     /// <summary>The label DPI and the name of the station's active label printer, the default one first.</summary>
     private LabelDeviceFacts ReadLabelDeviceFacts() => new(
         LabelDotsPerInch(),
         Printers.ForDevice(DeviceOrdinal)
-            .Where(each => each.IsActive && each.Profile.Width == PaperWidth.Label50mm)
+            .Where(each => each.IsActive && each.Profile.Width == PaperWidth.LabelRoll)
             .OrderByDescending(each => each.IsDefault)
             .FirstOrDefault()?.Name ?? string.Empty,
         false);
@@ -101,7 +123,7 @@ public sealed partial class ApplicationHost : IDisposable
         var eligible = products
             .Where(static product => product is not null &&
                 product.State == ProductState.Active &&
-                product.Type == ProductType.Goods)
+                product.Type == ProductType.Stocked)
             .OrderBy(static product => product.Name, StringComparer.CurrentCultureIgnoreCase)
             .Select(product => new LabelPreviewProduct(
                 product.Uid,
@@ -129,7 +151,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             var denied = new GuardedOutcome<TResult>(
                 GuardVerdict.PermissionDenied, default,
-                TalroVia.Application.Security.Permissions.LabelTemplateManage, PermissionLimit.NotHeld, requiredRank: 0);
+                TalroVia.Application.Security.Permissions.LabelTemplateManage, PermissionLimit.NotHeld, 0);
             return Task.FromResult(denied);
         }
 
@@ -189,7 +211,7 @@ public sealed partial class ApplicationHost : IDisposable
         // This takes the first matching printer in the store's order and ignores IsDefault, unlike
         // ReadLabelDeviceFacts. The two can name different printers.
         var printer = Printers.ForDevice(DeviceOrdinal).FirstOrDefault(
-            static printer => printer.IsActive && printer.Profile.Width == PaperWidth.Label50mm);
+            static printer => printer.IsActive && printer.Profile.Width == PaperWidth.LabelRoll);
         if (printer is null)
             return BarcodeLabelsPrinterFacts.None;
 
@@ -219,7 +241,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
         else
         {
-            var variants = Products.VariantsOf(product.Uid);
+            var variants = Products.VariantsOf(product.Uid, false);
             if (variants is { Count: > 0 })
                 categories.AddRange(Products.FindMany(variants.Select(each => each.Uid).ToList()));
             else
@@ -270,7 +292,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // A held unit with a serial number: the one on the receipt, or one at the location not awaiting its price.
         return SerialRecords.List(new SerialQuery(product.Uid))
-            .Where(unit => unit.State == SerialState.Held && unit.SerialNo.Length > 0 &&
+            .Where(unit => unit.State == SerialState.InStock && unit.SerialNo.Length > 0 &&
                 (receiptUid is not null
                     ? unit.ReceiptUid == receiptUid
                     : unit.LocationUid == location &&

@@ -95,9 +95,9 @@ public sealed partial class ApplicationHost : IDisposable
             screen.Confirm.Close();
             // The bill is shown only when holding succeeds. A failed hold leaves the basket in
             // place with no bill shown.
-            if (await HoldCurrentBasketAsync(screen, cart, name, linesOnly: false).ConfigureAwait(true))
+            if (await ParkCartAsync(cart, screen, name, false).ConfigureAwait(true))
             {
-                ShowUnpaidBill(screen, bill, customer, outstanding: true, held: true);
+                ShowUnpaidBill(screen, bill, customer, heldSale: true, printNow: false);
             }
         };
     }
@@ -109,15 +109,9 @@ public sealed partial class ApplicationHost : IDisposable
 
     private void ConstructLicenceMemory(DataLocation location)
     {
-        var useMemory = string.Equals(
-            Environment.GetEnvironmentVariable(LicenceMemoryStoreVariable),
-            "memory",
-            StringComparison.OrdinalIgnoreCase);
-        // Setting the variable to "memory", in any letter case, keeps the platform copy in process
-        // memory and out of the computer's store.
-        ILicenceMemoryPlatformStore platformStore = useMemory
-            ? new InMemoryLicenceMemoryPlatformStore()
-            : LicenceMemoryPlatformStores.ForThisComputer();
+        // The platform copy always lives in the computer's store: no setting or variable moves it into
+        // process memory, where a restart would forget it.
+        ILicenceMemoryPlatformStore platformStore = LicenceMemoryPlatformStores.ForThisComputer();
         var memory = new LicenceMemory(new[]
         {
             (ILicenceMemoryCopy)
@@ -145,7 +139,7 @@ public sealed partial class ApplicationHost : IDisposable
             pendingMemoryRejections.Enqueue(rejection);
             if (licenceStartReached)
             {
-                _ = Scheduler.Run(token => DrainMemoryRejectionsAsync());
+                _ = Scheduler.Run(token => DrainLicenceMemoryRejectionsAsync());
             }
         };
         // Copies are loaded before the evidence reader is built, because the evidence reader asks
@@ -198,19 +192,108 @@ public sealed partial class ApplicationHost : IDisposable
                 // A failure of this write is silent: it is a record, not a claim that should stop anything.
                 try
                 {
-                    await audit.RecordAsync(new AuditEvent(Guid.NewGuid(),
-                        AuditActionNames.LicenceLockoutStarted, "licence", null,
-                        BranchUid, RegisterUid,
-                        SignedInBusinessUser.Current,
-                        "Licence lockout started",
-                        $$"""{"at":{{JsonSerializer.Serialize(Clock.Effective)}},"reason":"{{reason}}"}"""),
-                        token).ConfigureAwait(false);
+                    await audit.WriteAsync(new AuditEvent
+                    {
+                        Action = AuditAction.LicenceLockedOutStart,
+                        EntityType = AuditEntityType.Licence,
+                        ActorUid = Permissions.UserUid ?? SystemIdentity.SystemActorUid,
+                        AfterValue = AuditValue.FromText(
+                            $$"""{"at":{{JsonSerializer.Serialize(Clock.Effective)}},"reason":"{{reason}}"}"""),
+                        Reason = "Licence lockout started",
+                        BranchUid = BranchUid,
+                        RegisterUid = RegisterUid,
+                    }, token).ConfigureAwait(false);
                 }
                 catch (Exception error) when (error is not OutOfMemoryException)
                 {
                     // Never propagated: a recording that failed must not be what stops a product whose whole point is to stop.
                 }
             });
+        }
+    }
+
+    /// <summary>The log area of the licence lockout.</summary>
+    private const string LockoutLogArea = "licence.lockout";
+
+    /// <summary>
+    /// The lock screen's facts from the current standing and the licence memory alone; nothing is
+    /// read from the datastore, so this can run on the UI thread.
+    /// </summary>
+    private LicenceLockedOutFacts FactsFromWhatIsInMemory()
+    {
+        var standing = LicenceGate.Current;
+        var view = licenceMemory?.GetView();
+        return new LicenceLockedOutFacts(
+            standing.BusinessName ?? LicenceState.Token?.Claims.BusinessName ?? string.Empty,
+            view?.BusinessUid,
+            view?.TrialEnd ?? standing.TrialEnds,
+            standing.LocksOutFrom,
+            ReasonOf(view),
+            standing.SupportWhatsApp ?? string.Empty,
+            standing.MasterPcName,
+            // A LAN client takes its licence from its master PC, so only a computer that holds its
+            // own licence is offered activation by telephone.
+            !standing.IsLanClient && Launch.DeviceUid is not null);
+    }
+
+    /// <summary>
+    /// The lock screen's facts, completed from the datastore: the shop's printed name and place and
+    /// its sealed business. On a LAN client the master PC is named and no telephone activation is
+    /// offered. Reads the datastore, so it is run off the UI thread.
+    /// </summary>
+    private LicenceLockedOutFacts ReadLockoutFacts(bool onClient)
+    {
+        var facts = FactsFromWhatIsInMemory();
+        var profile = BusinessProfiles.Read();
+        return facts with
+        {
+            ShopName = facts.ShopName.Length > 0 ? facts.ShopName : PrintedBusinessNameOf(profile),
+            ShopUid = facts.ShopUid ?? DatastoreSeal.Read()?.BusinessId,
+            MasterPcName = onClient ? facts.MasterPcName ?? string.Empty : null,
+            CanActivateByPhone = !onClient && facts.CanActivateByPhone,
+            LocationLine = PlaceOf(profile),
+        };
+    }
+
+    /// <summary>
+    /// Lands the lockout: the facts are read off the UI thread, then the lock screen takes the window
+    /// and holds navigation. <paramref name="how"/> names how it landed, for the log. One landing at a
+    /// time; a lockout already holding the window is left as it is.
+    /// </summary>
+    private async Task LandLockoutAsync(string how)
+    {
+        if (lockoutLanding || navigationHeldByLockout || showScreen is not { } show)
+        {
+            return;
+        }
+
+        lockoutLanding = true;
+        try
+        {
+            var onClient = LockoutRunsOnClient;
+            var facts = lockoutFacts ?? await Task.Run(() => ReadLockoutFacts(onClient)).ConfigureAwait(true);
+            lockoutFacts = facts;
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                if (disposed || navigationHeldByLockout)
+                {
+                    return;
+                }
+
+                lockoutDeferred = false;
+                Control? lockScreen = null;
+                RefuseLockedOut(show, ref lockScreen);
+                if (lockScreen is not null)
+                {
+                    show(lockScreen);
+                    Diagnostics.Write(TalroVia.Core.Diagnostics.LogLevel.Information, LockoutLogArea, "lockout_landed",
+                        TalroVia.Core.Diagnostics.LogField.Text("how", how));
+                }
+            });
+        }
+        finally
+        {
+            lockoutLanding = false;
         }
     }
 
@@ -235,7 +318,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // The refused flag is set before landing begins, so the caller can stop the session.
         refused = true;
-        LandLockoutAsync("landed-immediately");
+        _ = LandLockoutAsync("landed-immediately");
     }
 
     /// <remarks>
@@ -306,7 +389,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The reason records how the lockout landed. A sale still open after the hold gives
         // "landed-after-idle-hold". A lockout deferred earlier whose sale has since ended gives
         // "landed-after-sale". Anything else gives "landed-immediately".
-        LandLockoutAsync(inSale
+        _ = LandLockoutAsync(inSale
             ? "landed-after-idle-hold"
             : lockoutDeferred ? "landed-after-sale" : "landed-immediately");
     }
@@ -336,7 +419,7 @@ public sealed partial class ApplicationHost : IDisposable
         // drain for.
         if (!pendingMemoryRejections.IsEmpty)
         {
-            _ = Scheduler.Run(token => DrainMemoryRejectionsAsync());
+            _ = Scheduler.Run(token => DrainLicenceMemoryRejectionsAsync());
         }
         licenceMemory?.Flush();
     }
@@ -347,7 +430,8 @@ public sealed partial class ApplicationHost : IDisposable
     /// </remarks>
     private void JudgeLicenceAtSignIn()
     {
-        licenceShownDestination = NavigationDestination.Login;
+        // The login screen is no navigation destination.
+        licenceShownDestination = null;
         JudgeLicence(LicenceBoundary.SignIn);
     }
 
@@ -356,7 +440,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// </remarks>
     private void LicenceAccepted()
     {
-        JudgeLicence(LicenceBoundary.Acceptance);
+        JudgeLicence(LicenceBoundary.LicenceCheck);
     }
 
     /// <remarks>
@@ -364,8 +448,8 @@ public sealed partial class ApplicationHost : IDisposable
     /// </remarks>
     private void RefuseLockedDestination(NavigationDestination destination, ref bool refused)
     {
-        // The login and relicence screens are never refused.
-        if (destination is NavigationDestination.Login or NavigationDestination.Relicence)
+        // The licence screen, where the product is relicensed, is never refused.
+        if (destination is NavigationDestination.SetupLicence)
         {
             licenceShownDestination = destination;
             return;
@@ -375,7 +459,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             // Before any judgement has run, the first navigation triggers one and uses its locked
             // verdict.
-            refused = JudgeLicence(LicenceBoundary.Operation).IsLocked;
+            refused = JudgeLicence(LicenceBoundary.BlockedAction).IsLocked;
         }
         else
         {
@@ -393,9 +477,9 @@ public sealed partial class ApplicationHost : IDisposable
         {
             AnnounceLockedDestination();
         }
-        // A refused destination is recorded as the relicence screen, because that is what is shown
+        // A refused destination is recorded as the licence screen, because that is what is shown
         // in its place.
-        licenceShownDestination = refused ? NavigationDestination.Relicence : destination;
+        licenceShownDestination = refused ? NavigationDestination.SetupLicence : destination;
     }
 
     /// <remarks>
@@ -428,7 +512,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// </remarks>
     private void GuardSalesScreen(SalesViewModel screen)
     {
-        screen.LockedActionGuard = _ => JudgeLicence(LicenceBoundary.Operation).IsLocked;
+        screen.LockedActionGuard = _ => JudgeLicence(LicenceBoundary.BlockedAction).IsLocked;
     }
 
     /// <remarks>
@@ -456,12 +540,12 @@ public sealed partial class ApplicationHost : IDisposable
         // which ends in the not-verified refusal.
         var verification = shopPrefix.Length == 0
             ? new TalroVia.Application.Printing.ReceiptQrVerification(
-                TalroVia.Application.Printing.ReceiptQrVerdict.NotOfficial, null)
+                TalroVia.Application.Printing.ReceiptQrVerdict.Malformed, null)
             : TalroVia.Application.Printing.StoreCreditVoucherCode.Verify(
                 scanned, shopPrefix, ReceiptQrKeys.All());
         // A code signed for another shop gets its own message, checked before the general
         // not-verified case.
-        if (verification.Verdict == TalroVia.Application.Printing.ReceiptQrVerdict.WrongShop)
+        if (verification.Verdict == TalroVia.Application.Printing.ReceiptQrVerdict.OtherBusiness)
         {
             outcome = Refuse(StoreCreditStringKeys.VoucherScanOtherShop);
             return;
@@ -488,22 +572,17 @@ public sealed partial class ApplicationHost : IDisposable
 
         if (!voucher.IsSpendableAt(Clock.Effective))
         {
-            // When the voucher is not spendable, expiry is reported ahead of cancellation. If
-            // neither applies, the voucher is treated as fully spent.
-            outcome = Refuse(voucher.Expired
-                ? StoreCreditStringKeys.VoucherScanExpired
-                : voucher.Cancelled
-                    ? StoreCreditStringKeys.VoucherScanCancelled
-                    : StoreCreditStringKeys.VoucherScanSpent);
+            // A voucher that is not spendable, spent or past its expiry, is refused as spent.
+            outcome = Refuse(StoreCreditStringKeys.VoucherScanSpent);
             return;
         }
 
         outcome = new VoucherScanOutcome(
-            Accepted: true,
+            Applied: true,
             Message: string.Empty,
             IssueUid: voucher.IssueUid,
-            DocumentNumber: voucher.DocumentNumber,
-            Left: voucher.Left)
+            Number: voucher.DocumentNumber,
+            Remaining: voucher.Left)
         {
             Issued = voucher.Issued,
             // The last spendable day is the one holding the final instant before expiry.
@@ -545,7 +624,7 @@ public sealed partial class ApplicationHost : IDisposable
             return;   // A LAN client's standing comes from its hub.
         }
 
-        if (CheckInService is not null)
+        if (checkInService is not null)
         {
             // The first automatic check-in waits until the interface has started.
             licenceCheckTimer = new System.Threading.Timer(
@@ -577,7 +656,7 @@ public sealed partial class ApplicationHost : IDisposable
         var build = BuildEdition;
         aside = new FileLicenceTokenStore(keyringFolder, "licence.aside.token");
         // The edition is captured once, so every claim is judged against the same build edition.
-        fits = claims => EditionLicence.Judge(claims, build) == EditionFit.Compatible;
+        fits = claims => EditionLicence.Judge(claims, build) == EditionFit.Fits;
     }
 
     private void ConstructDashboardLayouts()

@@ -17,7 +17,10 @@ using TalroVia.Persistence.Payments;
 using TalroVia.Persistence.Procurement;
 using TalroVia.Persistence.Sales;
 using TalroVia.Persistence.Security;
+using TalroVia.Persistence.Stores;
 using TalroVia.Persistence.Sync;
+using DevicePepper = TalroVia.Core.Security.DevicePepper;
+using ReplicatedCredential = TalroVia.Application.Network.ReplicatedCredential;
 
 namespace TalroVia.Composition;
 
@@ -87,7 +90,7 @@ public sealed partial class ApplicationHost : IDisposable
         System.Threading.CancellationToken cancellationToken)
     {
         // A head answers 0, meaning nothing to do, which is kept apart from the -1 below.
-        if (role == TalroVia.Application.Network.BranchRole.Head)
+        if (role == TalroVia.Application.Network.BranchRole.Coordinator)
         {
             return 0;
         }
@@ -110,52 +113,21 @@ public sealed partial class ApplicationHost : IDisposable
         System.Guid branch,
         System.Threading.CancellationToken cancellationToken)
     {
-        // A failed dial returns 0 rather than -1; only an empty target list yields -1 here.
-        var opened = await ConnectToPeerAsync(address, null, cancellationToken).ConfigureAwait(false);
-        if (opened is null)
+        // A failed dial returns 0 rather than -1; only an empty target list yields -1 here. The peer
+        // answering must be the device asked for.
+        var connection = await ConnectToPeerAsync(address, deviceUid, cancellationToken).ConfigureAwait(false);
+        if (connection is null)
         {
             return 0;
         }
 
-        var peer = opened.Peer;
-        PeerConnection? connection = opened;
-        // The scope disposes the connection on every exit path, including a throw from the pull.
-        await using var _ = new AsyncDisposalScope(DisposeConnectionAsync).WithConnection(connection);
-        return await ReplicationPull.ApplyCredentialsFromPeerAsync(
-            connection,
-            peer.DeviceId,
-            deviceUid,
-            branch,
-            async set =>
-            {
-                // The barrier is consulted only when a set arrived. While a repair says reconcile
-                // only, null is returned and nothing reaches the ring or the table.
-                if (set is not null && await RepairBarrier.ReconcileOnlyAsync(this, cancellationToken).ConfigureAwait(false))
-                {
-                    return null;
-                }
+        TalroVia.Application.Network.BranchCredentialSet? set;
+        await using (connection.ConfigureAwait(false))
+        {
+            set = await ReplicationExchange.FetchCredentialsAsync(connection, branch, cancellationToken).ConfigureAwait(false);
+        }
 
-                // The whole apply — peppers into the ring and rows into the table — runs on the
-                // writer, serialised with every domain write.
-                return await writer.Submit(connection =>
-                {
-                    // The applier is built inside the writer callback so it uses that callback's
-                    // connection and no other.
-                    var applier = new CredentialSetApplier(connection, new TalroVia.Persistence.Network.SqliteBranchCredentialStore(connection), clock);
-                    return applier.ApplyAsync(
-                        set,
-                        pepper => CredentialPeppers.Add(pepper, deviceUid),
-                        // Only a set that contained the head's signing pepper moves this till onto
-                        // head-signed authority; any other leaves the mode as it was.
-                        () => TalroVia.Persistence.Network.HeadSignerRegistration.Contains(connection, deviceUid, set?.Peppers),
-                        // Verified against this till's own anchor for the branch, not against the
-                        // announcing peer's claim about itself.
-                        new TalroVia.Persistence.Network.CredentialAuthorityVerifier(
-                            producerUid => TalroVia.Persistence.Security.BranchAuthorityClaimVerifier.Anchored(
-                                new TalroVia.Persistence.Network.BranchAuthorityStore(connection).ReadCurrent(branch)?.Certificate)),
-                        cancellationToken);
-                }, cancellationToken).ConfigureAwait(false);
-            }).ConfigureAwait(false);
+        return set is null ? 0 : await ApplyBranchCredentialsAsync(set, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -167,72 +139,59 @@ public sealed partial class ApplicationHost : IDisposable
     {
         ArgumentNullException.ThrowIfNull(set);
 
-        // A set from another authority is not applied while a repair is unresolved; the next pull
-        // after the repair carries an equal or dominating set.
-        var barrierUid = set.AuthorityUid;
-        // An empty authority uid skips the barrier entirely. The current authority is read only
-        // when the uid is non-empty, and the barrier only when the authorities differ.
-        if (barrierUid != Guid.Empty
-            && barrierUid != (await CurrentAuthorityAsync(cancellationToken).ConfigureAwait(false)).AuthorityUid
-            && await RepairBarrier.ReconcileOnlyAsync(this, cancellationToken).ConfigureAwait(false))
+        // A set for any branch but this device's own is rejected whole, before anything is kept.
+        if (set.BranchUid != await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false))
         {
-            return 0;
+            return -1;
         }
 
-        // Verified and authorised before either copy is touched, so an unverifiable or
-        // out-of-scope set never lands half-applied.
-        var failures = new List<TalroVia.Application.Network.ReplicationRefusal>();
-        // No producer is expected and the scope is not head-only, so admission rests on the set's
-        // own verification.
-        var admitted = await ReplicationSetEntry.AdmitAsync(
-            set,
-            expectedProducerUid: null,
-            headScoped: false,
-            this,
-            cancellationToken).ConfigureAwait(false);
-
-        int count = admitted.Count;
-        // Nothing admitted means nothing is written and no refusal is reported.
-        if (count == 0)
+        // The peppers first, so no credential lands before the pepper that verifies it: each one
+        // the set carries, other than this device's own, is kept beside those already kept.
+        if (receivedPeppers is { } kept)
         {
-            return 0;
-        }
-
-        // Each admitted item is applied in its own writer submission, so items written before a
-        // refused one stay written.
-        foreach (var item in admitted)
-        {
-            // The lambda captures this per-item local.
-            var adding = item;
-            int written = await writer.Submit(
-                connection =>
-                {
-                    var applier = new CredentialSetApplier(connection, new TalroVia.Persistence.Network.SqliteBranchCredentialStore(connection), clock);
-                    var result = applier.Apply(adding);
-                    // A refused apply becomes -1 so the loop below can tell it from a count of
-                    // zero rows.
-                    return result.Refused ? -1 : result.CredentialCount;
-                },
-                cancellationToken).ConfigureAwait(false);
-
-            if (written < 0)
+            var peppers = new List<DevicePepper>(kept.Read());
+            foreach (var pepper in set.Peppers)
             {
-                // A stale authority is reported against its producer; any other refusal is
-                // reported as an invalid batch against the item's authority.
-                failures.Add(adding.StaleAuthority is { } stale
-                    ? new TalroVia.Application.Network.ReplicationRefusal(
-                        TalroVia.Application.Network.ReplicationRefusalReason.StaleAuthority, null, stale.ProducerUid)
-                    : new TalroVia.Application.Network.ReplicationRefusal(
-                        TalroVia.Application.Network.ReplicationRefusalReason.InvalidBatch, 0, adding.AuthorityUid));
+                if (!CredentialPeppers.Own.IsNamedBy(pepper.Identifier)
+                    && !peppers.Any(held => held.IsNamedBy(pepper.Identifier)))
+                {
+                    peppers.Add(pepper);
+                }
             }
+
+            kept.Keep(peppers);
         }
 
-        var result = ReplicationSetEntry.Report(failures, this, @set.UpstreamAccepts, set.Producer);
-        // A result that is not Rejected returns the admitted count, not the number of rows
-        // actually written, even when some items were refused.
-        return result.Outcome == TalroVia.Sync.ReplicationPushOutcome.Rejected
-            ? -1
-            : count;
+        // Then each credential newer than the one held here. One whose pepper the set does not
+        // carry could never be verified on this device, so it is left out.
+        int admitted = 0;
+        foreach (var incoming in set.Credentials)
+        {
+            if (!set.Peppers.Any(pepper => pepper.IsNamedBy(incoming.PepperId)))
+            {
+                continue;
+            }
+
+            var stored = Credentials.Find(incoming.UserUid, incoming.Method);
+            if (stored is not null && stored.Version >= incoming.Version)
+            {
+                continue;
+            }
+
+            Credentials.Save(new TalroVia.Application.Security.StoredCredential
+            {
+                UserUid = incoming.UserUid,
+                Method = incoming.Method,
+                Verifier = incoming.Verifier,
+                MustChange = incoming.MustChange,
+                ExpiresAtEffectiveUtc = incoming.ExpiresAtEffectiveUtc,
+                Version = incoming.Version,
+                PepperId = incoming.PepperId,
+            });
+            admitted++;
+        }
+
+        return admitted;
     }
 
     public TalroVia.Application.Network.RevokeDeviceOperation RevokeDevice { get; private set; }
@@ -272,6 +231,9 @@ public sealed partial class ApplicationHost : IDisposable
 
     public BranchChannelRefusal BranchChannelRefusalReason { get; private set; }
 
+    /// <summary>The log area of the upstream sequence grants.</summary>
+    private const string SequenceGrantLogArea = "sync.sequence_grant";
+
     /// <summary>
     /// On a head, settles what is owed upstream to no particular peer. A failure is logged and
     /// never thrown; only cancellation propagates.
@@ -281,13 +243,13 @@ public sealed partial class ApplicationHost : IDisposable
         try
         {
             // Only a head discharges; every other role, including none, returns quietly.
-            if (await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) != Application.Network.BranchRole.Head)
+            if (await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) != Application.Network.BranchRole.Coordinator)
             {
                 return;
             }
 
             // Null peer with 0 acknowledged settles what is owed to no particular device.
-            await SettleUpstreamAsync(TalroVia.Application.Network.BranchRole.Head, peer: null, 0L, cancellationToken).ConfigureAwait(false);
+            await SettleUpstreamAsync(TalroVia.Application.Network.BranchRole.Coordinator, peer: null, 0L, cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
         {
@@ -356,7 +318,7 @@ public sealed partial class ApplicationHost : IDisposable
         // an earlier branch's set.
         issuesForThisBranch = await IssuesForBranchAsync(branch, cancellationToken).ConfigureAwait(false);
 
-        var channel = new BranchChannel(branchAuthority, new TalroVia.Persistence.Keyring.DeviceKeyPairStore(Location.KeyringFolder, DeviceKeyring), Scheduler, clock, Diagnostics);
+        var channel = new BranchChannel(writer, new TalroVia.Persistence.Keyring.DeviceKeyPairStore(Location.KeyringFolder, DeviceKeyring), Scheduler, clock, Diagnostics);
         // The field is set before StartAsync so disposal can reach a channel that is still
         // starting.
         branchChannel = channel;
@@ -390,117 +352,57 @@ public sealed partial class ApplicationHost : IDisposable
     /// Removes a till: revokes it so it can never sync again, and — only if the caller asked — releases
     /// the work it still holds.
     ///
-    /// Returns <see cref="TalroVia.Application.Network.TillRemovalVerdict.StillHoldsWork"/> — and
+    /// Returns <see cref="TalroVia.Application.Network.TillRemovalVerdict.RefusedStillHolding"/> — and
     /// changes nothing — when the till still has unsynced sales. Losing those would be silent data
     /// loss, so the operator must see them and choose explicitly to discard.
     /// </summary>
     public async System.Threading.Tasks.Task<TalroVia.Application.Network.TillRemovalOutcome> RemoveTillAsync(System.Guid deviceUid, string reason, bool evenIfItStillHoldsWork = false, System.Threading.CancellationToken cancellationToken = default)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
-        var store = new TalroVia.Persistence.Device.SqliteDevicePairingStore(writer, clock);
-
-        var device = await store.ReadAsync(deviceUid, cancellationToken).ConfigureAwait(false);
+        var device = await writer.Submit(connection => new DeviceRegistry(connection).Read(deviceUid), cancellationToken)
+            .ConfigureAwait(false);
         if (device is null)
         {
             // Named, not collapsed: "that device is unknown" must not read as "removed".
-            return TalroVia.Application.Network.TillRemovalOutcome.UnknownDevice;
+            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.NotFound, string.Empty);
+        }
+
+        if (device.IsSelf)
+        {
+            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.RefusedThisComputer, device.Name);
         }
 
         // The removal is stamped with the acting user; without one it is refused rather than
         // applied locally as if it went through.
         if (Permissions.UserUid is null)
         {
-            return TalroVia.Application.Network.TillRemovalOutcome.NotAuthenticated;
+            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.NotAllowed, device.Name);
         }
 
-        // What it still holds: what it sold that the branch has not yet acknowledged. Seeing that here —
-        // before the operator chooses yes or no — is what makes the question honest.
-        var stillHeld = await HeldWorkOfAsync(writer, device, cancellationToken).ConfigureAwait(false);
-        // A null stillHeld means nothing is outstanding. Otherwise the removal goes ahead only
-        // with the explicit flag.
-        if (stillHeld != null && !evenIfItStillHoldsWork)
+        // What it still holds: what it recorded that the branch has not yet received, and the
+        // baskets it holds. Seeing that here — before the operator chooses yes or no — is what
+        // makes the question honest.
+        var held = await AssessTillAsync(deviceUid, cancellationToken).ConfigureAwait(false);
+        if (held.IsHolding && !evenIfItStillHoldsWork)
         {
-            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.StillHoldsWork, stillHeld);
+            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.RefusedStillHolding, device.Name, held);
         }
 
-        // Revocation needs the scheduler, so without one the removal fails before anything is
-        // written.
-        if (Scheduler is null)
+        var outcome = await RevokeDevice.InvokeAsync(Permissions.BeginActionAs(),
+            new TalroVia.Application.Network.RevokeDeviceRequest(deviceUid, reason), cancellationToken).ConfigureAwait(false);
+        if (outcome.Verdict != GuardVerdict.Executed)
         {
-            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.Failed, stillHeld);
+            return new TalroVia.Application.Network.TillRemovalOutcome(TalroVia.Application.Network.TillRemovalVerdict.NotAllowed, device.Name, held);
         }
 
-        // Committed sessions are opened before the request is built, so the unsynced rows below
-        // are read from a settled writer.
-        await OpenCommittedSessionsOnQuiescentWriterAsync(writer, cancellationToken).ConfigureAwait(false);
-
-        // One timestamp and one batch identifier serve the request, the contention closure and the
-        // commit, so all three refer to the same batch.
-        var at = clock.Effective;
-        var identifier = TalroVia.Domain.Catalog.BatchIdentifier.New();
-        // Every unsynced still-held sale goes with the request, so those rows reconcile in the same
-        // batch and the removal stays atomic.
-        var unsynced = device.Ordinal >= 1
-            ? DeviceResolution.StreamUnsyncedSales(identifier, device.Ordinal)
-            : Array.Empty<TalroVia.Application.Sync.SharedRow>();
-
-        var guarded = TalroVia.Application.Security.PermissionGuard.For(TalroVia.Application.Actions.Action.RemovePairedTill);
-        var operation = new RevokeDeviceOperation(
-            async request =>
-            {
-                var receipt = await guarded.AuthorizeAsync(request.Acting, cancellationToken).ConfigureAwait(false);
-                return receipt is null
-                    ? null
-                    : (ISecuredRequest)new RevokeDeviceRequest(
-                        device,
-                        request.Reason,
-                        at,
-                        identifier,
-                        receipt.Stamp,
-                        unsynced,
-                        BranchPossessed: !new TalroVia.Persistence.Network.BranchHandoffJournal(writer, Location.KeyringFolder.Path).HasActiveIntent(),
-                        DeviceRemoved: true);
-            },
-            request => new RevokeDevice(writer, clock, Scheduler, Diagnostics).Revoke(request, BranchState.Available),
-            request =>
-            {
-                // This delegate is synchronous, so the async stores are waited on in place.
-                var written = new SqliteRevokeDeviceStore(writer).RevokeAsync(request, cancellationToken).GetAwaiter().GetResult();
-                // Now that the row exists, close the grants that contended with it.
-                var contended = DeviceResolution.CloseRebootedContenders(
-                    identifier,
-                    written.PreviousGrant,
-                    written.Holder,
-                    request.Now,
-                    (TalroVia.Application.Sync.StreamIdentity subject) =>
-                        new SqliteSequenceGrantStore(writer).IssuedTo(subject, cancellationToken).GetAwaiter().GetResult());
-                // A second revoke runs only when contenders were found, and its result replaces
-                // the first so the diagnostics below see the final grant.
-                if (contended.Count > 0)
-                {
-                    written = new SqliteRevokeDeviceStore(writer).RevokeAsync(request, contended, cancellationToken).GetAwaiter().GetResult();
-                }
-
-                if (Diagnostics != null)
-                {
-                    DeviceResolution.RecordGrantReclamations(Diagnostics, written.PreviousGrant);
-                    DeviceResolution.RecordContentionClosures(Diagnostics, contended);
-                }
-
-                return written;
-            },
-            request => BranchRecovery.CommitAsync(writer, clock, request.BatchIdentifier, cancellationToken));
-
-        // This request holds only device and reason; the first delegate builds the full secured
-        // request after authorisation.
-        var result = await operation.InvokeAsync(Permissions.BeginActionAs(), new RevokeDeviceRequest(device, reason), cancellationToken).ConfigureAwait(false);
-        var (removed, _, failure, _) = result;
-        return new TalroVia.Application.Network.TillRemovalOutcome(
-            removed
-                ? TalroVia.Application.Network.TillRemovalVerdict.Removed
-                : TalroVia.Application.Network.TillRemovalVerdict.Failed,
-            stillHeld,
-            failure);
+        return new TalroVia.Application.Network.TillRemovalOutcome(outcome.Result.Verdict switch
+        {
+            TalroVia.Application.Network.DeviceRevocationVerdict.Revoked => TalroVia.Application.Network.TillRemovalVerdict.Removed,
+            TalroVia.Application.Network.DeviceRevocationVerdict.AlreadyRevoked => TalroVia.Application.Network.TillRemovalVerdict.AlreadyRemoved,
+            TalroVia.Application.Network.DeviceRevocationVerdict.UnknownDevice => TalroVia.Application.Network.TillRemovalVerdict.NotFound,
+            TalroVia.Application.Network.DeviceRevocationVerdict.RefusedSelf => TalroVia.Application.Network.TillRemovalVerdict.RefusedThisComputer,
+            _ => TalroVia.Application.Network.TillRemovalVerdict.Failed,
+        }, device.Name, held);
     }
 
     public async System.Threading.Tasks.Task<TalroVia.Application.Network.FirewallRepairOutcome> RepairFirewallAsync(System.Threading.CancellationToken cancellationToken = default)
@@ -510,14 +412,14 @@ public sealed partial class ApplicationHost : IDisposable
         var unknown = TalroVia.Application.Network.FirewallReachability.Evaluate((TalroVia.Application.Network.FirewallInspection?)null, Environment.ProcessPath);
         if (!Permissions.UserUid.HasValue)
         {
-            return new TalroVia.Application.Network.FirewallRepairOutcome(TalroVia.Application.Network.FirewallRepairVerdict.NotPermitted, unknown);
+            return new TalroVia.Application.Network.FirewallRepairOutcome(TalroVia.Application.Network.FirewallRepairVerdict.NotAllowed, unknown);
         }
 
         var outcome = await RepairFirewall.InvokeAsync(Permissions.BeginActionAs(), new TalroVia.Application.Network.FirewallRepairRequest(), cancellationToken).ConfigureAwait(false);
-        // Anything other than an allowed guard with a result is reported as NotPermitted.
+        // Anything other than an allowed guard with a result is reported as NotAllowed.
         return outcome.Verdict == GuardVerdict.Executed && outcome.Result is not null
             ? outcome.Result
-            : new TalroVia.Application.Network.FirewallRepairOutcome(TalroVia.Application.Network.FirewallRepairVerdict.NotPermitted, unknown);
+            : new TalroVia.Application.Network.FirewallRepairOutcome(TalroVia.Application.Network.FirewallRepairVerdict.NotAllowed, unknown);
     }
 
     public System.Threading.Tasks.Task<TalroVia.Persistence.Device.DeviceRecord?> ReadSelfDeviceAsync(System.Threading.CancellationToken cancellationToken = default)
@@ -546,29 +448,16 @@ public sealed partial class ApplicationHost : IDisposable
         return joinBranch.JoinAsync(peer, typedCode, cancellationToken);
     }
 
-    private async System.Threading.Tasks.Task ServePairingAsync(TalroVia.Adapters.Lan.PeerConnection connection, System.Threading.CancellationToken cancellationToken)
-    {
-        var device = await writer
-            .Submit(connection => new DeviceRegistry(connection).ReadSelf(), cancellationToken)
-            .ConfigureAwait(false);
-        // A device without a nickname announces the fixed product name.
-        var name = device?.Nickname ?? "TalroVia";
-        var store = new PairingStore(writer, clock);
-        var pairing = new SelfPairing(store, connection, () => Guid.NewGuid().ToString("N"), name, this.pairing.Dispenses);
-        pairing.SetUnconfirmedReceiveSink((segments, pairs) => writer.Submit(connection =>
-            segments.Count == 0 || new PullApplier(
-                new IdentifierIndex(ScopeOf(connection, TableScope.EntitySignatures)),
-                TableScope.CaptureIndices(ScopeOf(connection, TableScope.StoragePairs)),
-                TableScope.Entity,
-                BatchSignature.PublicKey(TableScope.Entity)).Notify(connection, segments, pairs)));
-
-        // A revoked device must not be able to join as well as sync.
-        await pairing.RunResponderAsync(isDeviceRevoked: IsDeviceRevoked, cancellationToken).ConfigureAwait(false);
-    }
+    /// <summary>
+    /// Serves one connection the branch channel accepted. Pairing is one of the exchanges the branch
+    /// serves, so the connection goes to the one dispatcher every exchange runs through.
+    /// </summary>
+    private System.Threading.Tasks.Task ServePairingAsync(TalroVia.Adapters.Lan.PeerConnection connection, System.Threading.CancellationToken cancellationToken)
+        => ServeBranchPeerAsync(connection, cancellationToken);
 
     private async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ReplicationTarget>> ReplicationTargetsAsync(System.Threading.CancellationToken cancellationToken)
     {
-        var heard = await BranchPeersOrTypedAddressAsync(cancellationToken, true).ConfigureAwait(false);
+        var heard = await ListenForBranchAsync(true, cancellationToken).ConfigureAwait(false);
         return await ReplicationTargetsAmongAsync(heard, cancellationToken).ConfigureAwait(false);
     }
 
@@ -579,22 +468,13 @@ public sealed partial class ApplicationHost : IDisposable
         System.Collections.Generic.IReadOnlyList<Application.Network.DiscoveredPeer> heard,
         System.Threading.CancellationToken cancellationToken = default)
     {
-        // On a till this is branch-scoped: discovery also
-        // sees other branches' heads on the LAN, and nothing but the name keeps them apart here.
-        var text = await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false);
-        // With no role, the branch stays Guid.Empty and no configuration is read.
-        var branch = text is Application.Network.BranchRole.Head or Application.Network.BranchRole.Till
-            ? await writer.Submit(connection => new SqliteBranchConfiguration(connection).Read().BranchUid, cancellationToken).ConfigureAwait(false)
-            : Guid.Empty;
-
-        var targets = ReplicationTopology.TargetsFor(
-            text ?? TalroVia.Application.Network.BranchRole.Head,
-            branch,
-            heard,
-            writer,
-            cancellationToken).ToList();
-        // A head must not list itself, since discovery also hears its own responder.
-        ReplicationSelection.ExcludeSelfForHead(targets, text, peer => SelfMatchesResponder(peer));
+        // Branch-scoped: discovery also sees other branches' heads on the LAN. A coordinator pulls
+        // from every teammate; a till only from the coordinator it proved, and never from itself,
+        // since discovery also hears its own responder.
+        var role = await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false);
+        var branch = await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false);
+        var self = await ReadSelfDeviceAsync(cancellationToken).ConfigureAwait(false);
+        var targets = ReplicationTargets.In(branch, role, self?.Uid ?? Launch.DeviceUid ?? Guid.Empty, provenCoordinator, heard);
 
         ReportTargets(branch, heard.Count, targets.Count);
 
@@ -639,7 +519,7 @@ public sealed partial class ApplicationHost : IDisposable
         var peer = registry.Read(asker.DeviceUid);
         // An unknown, unpaired or ordinal-mismatched asker changes nothing and only learns this
         // device's stream.
-        if (peer is null || peer.AuthState != DeviceAuthState.Paired || peer.Ordinal != request.Self.DeviceOrdinal)
+        if (peer is null || peer.AuthState != DeviceAuthState.Authorised || peer.Ordinal != request.Self.DeviceOrdinal)
         {
             return own;
         }
@@ -670,7 +550,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         new SqliteUpstreamSettlement(connection).Settle(
-            TalroVia.Application.Network.BranchRole.Head,
+            TalroVia.Application.Network.BranchRole.Coordinator,
             new TalroVia.Application.Sync.ExpectedPeer(peer.Ordinal, request.Self.InstallEpoch),
             acknowledgedThrough,
             now);
@@ -738,22 +618,38 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     /// <summary>
-    /// Opens a connection to the peer at <paramref name="address"/>; null when the dial fails.
+    /// Opens a connection over the branch channel to the peer at <paramref name="address"/>; null when
+    /// the channel is not open, the address cannot be parsed or the dial fails. When
+    /// <paramref name="expectedDevice"/> is given, the device the channel authenticated must be that
+    /// one, or the connection is closed and null returned.
     /// </summary>
     private async System.Threading.Tasks.Task<PeerConnection?> ConnectToPeerAsync(
         string address,
-        System.Guid? provenCoordinator,
+        System.Guid? expectedDevice,
         CancellationToken cancellationToken)
     {
-        var outcome = await lan.ConnectAsync(
-            new PeerAddress(address, BranchChannelPort),
-            PeerCredentialProof.ClaimProof,
-            tlsValidator: null,
-            new CoordinatorAuthority(k => TalroVia.Persistence.Security.DeviceClaimVerifier.OwnedBy(this.provenCoordinator.GetValueOrDefault(), k)),
-            tlsPins: lan.Discovery.Pins(this.provenCoordinator),
-            cancellationToken: cancellationToken).ConfigureAwait(false);
-        // Every outcome other than Connected becomes null, so callers see one failure shape.
-        return outcome is ConnectOutcome.Connected connected ? connected.Connection : null;
+        if (branchChannel is not { } channel
+            || !TalroVia.Application.Network.NetworkAddress.TryParse(address, out TalroVia.Application.Network.NetworkEndpoint? parsed)
+            || parsed is not { } endpoint)
+        {
+            return null;
+        }
+
+        var branch = await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false);
+        var outcome = await channel.ConnectAsync(endpoint, branch, IsDeviceRevoked, cancellationToken).ConfigureAwait(false);
+        // Every outcome without a connection becomes null, so callers see one failure shape.
+        if (outcome?.Connection is not { } connection)
+        {
+            return null;
+        }
+
+        if (expectedDevice is { } expected && connection.Peer?.DeviceUid != expected)
+        {
+            await connection.DisposeAsync().ConfigureAwait(false);
+            return null;
+        }
+
+        return connection;
     }
 
     private async System.Threading.Tasks.Task<TalroVia.Sync.SharedReconcileOutcome> ReconcileSharedDatasetAsync(
@@ -761,14 +657,7 @@ public sealed partial class ApplicationHost : IDisposable
         System.Collections.Generic.IReadOnlyCollection<TalroVia.Application.Sync.SharedEntityKind> only,
         System.Threading.CancellationToken cancellationToken)
     {
-        // A head does not run a repair reconcile against its peers.
-        if (reason == TalroVia.Sync.SharedReconcileReason.Repair && await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) == Application.Network.BranchRole.Head)
-        {
-            // Zero counts and no refusal mean the head's repair is simply not run.
-            return new TalroVia.Sync.SharedReconcileOutcome(reason, 0, 0, 0, [], TalroVia.Sync.ReplicationRefusalReason.None);
-        }
-
-        var targets = await BranchPeersOrTypedAddressAsync(cancellationToken, true).ConfigureAwait(false);
+        var targets = await ListenForBranchAsync(true, cancellationToken).ConfigureAwait(false);
         return await ReconcileSharedDatasetAmongAsync(targets, reason, only, cancellationToken, null).ConfigureAwait(false);
     }
 }

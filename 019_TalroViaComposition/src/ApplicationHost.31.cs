@@ -37,6 +37,40 @@ namespace TalroVia.Composition
             return invoice;
         }
 
+        /// <summary>Open this register's own series for <paramref name="type"/> the way the
+        /// shop's shipped series are seeded, prefixed with the register's code (T2-, …) so two
+        /// registers never issue the same number. True when the register has the series, already or
+        /// now.</summary>
+        private async Task<bool> EnsureClientSeriesAsync(TalroVia.Core.Numbering.NumberedDocumentType type, Guid branch,
+            Guid register, CancellationToken cancellationToken)
+        {
+            if (!TalroVia.Application.Numbering.DocumentTypeFeature.IsInBuild(type)) return false;
+            if (NumberingSeries.FindByBinding(type, branch, register) is not null) return true;
+            var code = Registers.Find(register)?.Code is { Length: > 0 } own ? own : "T" + DeviceOrdinal;
+            var series = new TalroVia.Application.Numbering.SaveNumberingSeries(
+                SeriesUid: Guid.Empty,
+                DocumentType: type,
+                BranchUid: branch,
+                RegisterUid: register,
+                Prefix: type == TalroVia.Core.Numbering.NumberedDocumentType.Invoice ? code + "-" : code + "-" + type + "-",
+                Suffix: string.Empty,
+                PaddedWidth: TalroVia.Application.Numbering.DocumentSeriesSeeder.ShippedWidth,
+                StartingNumber: 1,
+                Increment: 1,
+                ResetPeriod: TalroVia.Core.Numbering.NumberingResetPeriod.Monthly,
+                IsActive: true);
+            // Seeding acts as the system, holding only the numbering-settings permission.
+            var actor = new TalroVia.Application.Security.UserActor(SystemIdentity.SystemActorUid,
+                TalroVia.Application.Security.EffectivePermissionSet.Of([
+                    new KeyValuePair<TalroVia.Application.Security.PermissionKey, TalroVia.Application.Security.PermissionLimit>(
+                        TalroVia.Application.Security.Permissions.SettingsNumbering,
+                        TalroVia.Application.Security.PermissionLimit.Unbounded)]));
+            var outcome = await NumberingAdministration.Save.InvokeAsync(actor, series, cancellationToken).ConfigureAwait(false);
+            return outcome.Verdict == TalroVia.Application.Security.GuardVerdict.Executed
+                && outcome.Result is not null
+                && outcome.Result.Verdict == TalroVia.Application.Numbering.NumberingChangeVerdict.Applied;
+        }
+
         /// <summary>This branch's directory, the branch and up to 64 of its
         /// locations, for the identity a master serves. Null when the branch
         /// is unknown here.</summary>
@@ -44,7 +78,7 @@ namespace TalroVia.Composition
         {
             var branch = Branches.Find(branchUid);
             if (branch is null) return null;
-            var locations = new List<Location>();
+            var locations = new List<TalroVia.Application.Settings.Location>();
             // Ordered by uid before taking 64, so the same locations are chosen on every read when
             // there are more than 64.
             locations.AddRange(Locations.ListOf(branchUid).OrderBy(location => location.Uid).Take(64));
@@ -81,7 +115,7 @@ namespace TalroVia.Composition
             };
             return new NoticePage
             {
-                Tone = NoticeTone.Manager,
+                Tone = NoticeTone.Caution,
                 Glyph = FluentIcons.Common.Symbol.Important,
                 Heading = InterfaceLanguages.Text(MasterPcStringKeys.RestartHeading),
                 Body = InterfaceLanguages.Text(MasterPcStringKeys.RestartBody),
@@ -93,10 +127,10 @@ namespace TalroVia.Composition
         internal Task<ManualAddressResult> ProbeMasterAddressAsync(string text, Guid? expectedBranch, CancellationToken cancellationToken)
         {
             var discovery = peerDiscovery;
-            // With no discovery running, a probe answers NoAddress straight away instead of
+            // With no discovery running, a probe answers NothingAnswered straight away instead of
             // failing.
             return discovery is null
-                ? Task.FromResult(new ManualAddressResult(ManualAddressVerdict.NoAddress, string.Empty, null, null, null))
+                ? Task.FromResult(new ManualAddressResult(ManualAddressVerdict.NothingAnswered, string.Empty, null, null, null))
                 : discovery.ProbeAsync(text, expectedBranch, cancellationToken);
         }
 
@@ -192,8 +226,8 @@ namespace TalroVia.Composition
             // A datastore already sealed to another business stops the join before the licence is
             // kept or any data is brought over.
             if (DatastoreSeal.Seal(settlement.Relay.BusinessUid,
-                    DatastoreSealSource.AcceptedMasterLicence, Clock.Effective)
-                == DatastoreSealVerdict.Mismatch)
+                    DatastoreSealSource.MasterPc, Clock.Effective)
+                == DatastoreSealVerdict.SealedToAnotherBusiness)
             {
                 return false;
             }
@@ -233,12 +267,70 @@ namespace TalroVia.Composition
         {
             // Only a non-master client that holds a master's licence refreshes, and only from the
             // first target.
-            if (role == TalroVia.Application.Network.BranchRole.Master || targets.Count == 0 || !IsMasterPcClient)
+            if (role == TalroVia.Application.Network.BranchRole.Coordinator || targets.Count == 0 || !IsMasterPcClient)
             {
                 return false;
             }
             var current = targets[0];
             return await RefreshMasterIdentityFromAsync(current.Address, current.DeviceUid, branch, cancellationToken).ConfigureAwait(false);
+        }
+
+        /// <summary>Bring the shop's data over from the master just settled with: this branch and
+        /// its locations from the master's directory, with a register and invoice series of this
+        /// PC's own, then the master's identity, the shared dataset and the staff credentials.</summary>
+        private async Task<bool> BringShopDataAsync(MasterPcFound master, CancellationToken cancellationToken)
+        {
+            var address = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{master.Peer.Address}:{master.Peer.Port}");
+            var connection = await ConnectToPeerAsync(address, master.Peer.DeviceUid, cancellationToken).ConfigureAwait(false);
+            if (connection is null) return false;
+            MasterIdentity? identity;
+            await using (connection.ConfigureAwait(false))
+            {
+                identity = await ReplicationExchange.FetchMasterIdentityAsync(connection, master.Peer.BranchUid, cancellationToken)
+                    .ConfigureAwait(false);
+            }
+            if (identity?.Directory is not { } directory
+                || !await ProvisionAsLanClientAsync(directory, cancellationToken).ConfigureAwait(false))
+            {
+                return false;
+            }
+            return await AdoptMasterHeardDuringProbeAsync(master, cancellationToken).ConfigureAwait(false);
+        }
+
+        /// <summary>Sweeps skipped after a version report the coordinator acknowledged.</summary>
+        private const int VersionReportRefreshSweeps = 10;
+
+        /// <summary>Sweeps skipped after a version report that did not get through.</summary>
+        private const int VersionReportRetrySweeps = 2;
+
+        /// <summary>Fetch the master's identity for <paramref name="branch"/> from the PC at
+        /// <paramref name="address"/> and apply it. False when the PC cannot be reached or serves
+        /// no identity for the branch. The binding held from the join is kept.</summary>
+        private async Task<bool> RefreshMasterIdentityFromAsync(string address, Guid deviceUid, Guid branch, CancellationToken cancellationToken)
+        {
+            var connection = await ConnectToPeerAsync(address, deviceUid, cancellationToken).ConfigureAwait(false);
+            if (connection is null) return false;
+            await using (connection.ConfigureAwait(false))
+            {
+                var identity = await ReplicationExchange.FetchMasterIdentityAsync(connection, branch, cancellationToken)
+                    .ConfigureAwait(false);
+                if (identity is null || identity.BranchUid != branch) return false;
+                ApplyMasterIdentity(identity, deviceUid, null);
+                return true;
+            }
+        }
+
+        /// <summary>Report this PC's build to the coordinator at <paramref name="address"/>. True when
+        /// the coordinator acknowledged it.</summary>
+        private async Task<bool> ReportVersionFromAsync(string address, Guid deviceUid, CancellationToken cancellationToken)
+        {
+            var connection = await ConnectToPeerAsync(address, deviceUid, cancellationToken).ConfigureAwait(false);
+            if (connection is null) return false;
+            await using (connection.ConfigureAwait(false))
+            {
+                return await ReplicationExchange.ReportVersionAsync(connection, SystemIdentity.AppVersion, cancellationToken)
+                    .ConfigureAwait(false);
+            }
         }
 
         private void ApplyMasterIdentity(MasterIdentity identity, Guid deviceUid, byte[] binding)
@@ -287,14 +379,14 @@ namespace TalroVia.Composition
             if (peer.BranchUid != branch) return false;
             var outcome = await writer.Submit(connection => new DeviceRegistry(connection)
                 .RecordPeerVersion(peer.DeviceUid, branch, version), cancellationToken).ConfigureAwait(false);
-            return outcome != PeerVersionOutcome.Refused;
+            return outcome != PeerVersionOutcome.NotAdmitted;
         }
 
         /// <summary>Report this PC's build to the branch's coordinator, then
         /// skip a number of sweeps. A master has no one to report to.</summary>
         private async Task<bool> ReportVersionAmongAsync(BranchRole role, IReadOnlyList<ReplicationTarget> targets, CancellationToken cancellationToken)
         {
-            if (role == TalroVia.Application.Network.BranchRole.Master || targets.Count == 0) return false;
+            if (role == TalroVia.Application.Network.BranchRole.Coordinator || targets.Count == 0) return false;
             var coordinator = targets[0];
             // A different coordinator (a take-over) gets the report at once;
             // the backoff belongs to the PC the op already reached.
@@ -323,7 +415,7 @@ namespace TalroVia.Composition
             {
                 SettlementSubject.RecordClash => new SettleRecordClashOperation(conflictSettlement, audit, BranchUid, () => RegisterUid),
                 SettlementSubject.Incident => new AcknowledgeIncidentOperation(conflictSettlement, audit, BranchUid, () => RegisterUid),
-                SettlementSubject.ProductNameClash => new KeepLocalProductOperation(conflictSettlement, audit, BranchUid, () => RegisterUid),
+                SettlementSubject.ProductClash => new KeepLocalProductOperation(conflictSettlement, audit, BranchUid, () => RegisterUid),
                 _ => new RenameClashingAccountOperation(conflictSettlement, audit, BranchUid, () => RegisterUid),
             };
 
@@ -353,7 +445,7 @@ namespace TalroVia.Composition
                 return false;
             }
             var now = clock.SystemUtc;
-            var thisSigns = role == TalroVia.Application.Network.BranchRole.Master;
+            var thisSigns = role == TalroVia.Application.Network.BranchRole.Coordinator;
 
             // The device the proof already names goes first, when it is heard.
             var claims = new List<MasterClaimResult>();
@@ -364,13 +456,13 @@ namespace TalroVia.Composition
                 var known = heard.FirstOrDefault(peer => peer.Advertisement.DeviceUid == proved);
                 if (known is not null)
                 {
-                    claims.Add(new MasterClaimResult(known, CoordinatorClaimVerdict.Cousin));
+                    claims.Add(new MasterClaimResult(known, CoordinatorClaimVerdict.Proved));
                 }
             }
             // Every other master heard for this branch, each proved on its
             // own, bounded so a pass cannot turn into many sequential probes.
             var others = discovery.MasterPcs(now)
-                .Where(found => found.Beacon.BranchUid == branch && found.Peer.Advertisement.DeviceUid != selfUid)
+                .Where(found => found.MasterPc.BranchUid == branch && found.Peer.Advertisement.DeviceUid != selfUid)
                 .Where(found => proof.DeviceUid is not { } paired || found.Peer.Advertisement.DeviceUid != paired)
                 .Select(found => found.Peer)
                 .Take(3);
@@ -379,7 +471,7 @@ namespace TalroVia.Composition
                 // Checked between probes, so a cancelled pass stops before the next probe and
                 // before the ledger is replaced.
                 cancellationToken.ThrowIfCancellationRequested();
-                claims.Add(new MasterClaimResult(claimant, await ProveCoordinatorAsync(claimant, cancellationToken).ConfigureAwait(false)));
+                claims.Add(new MasterClaimResult(claimant, await ClaimCoordinatorAsync(claimant, cancellationToken).ConfigureAwait(false)));
             }
 
             var findings = SplitBrainAssessment.Assess(discovery.Clashes(now), claims, thisSigns);
@@ -388,7 +480,7 @@ namespace TalroVia.Composition
             // next pass.
             splitBrainLedger.Replace(findings);
             await RecordSplitBrainAsync(findings, cancellationToken).ConfigureAwait(false);
-            return findings.Any(finding => finding.Kind == SplitBrainKind.ClaimedBranchesActive);
+            return findings.Any(finding => finding.Kind == SplitBrainKind.TwoMasterPcs);
         }
     }
 }

@@ -39,7 +39,7 @@ public sealed partial class ApplicationHost : IDisposable
             Permissions,
             DataFreshness,
             () => BusinessCalendar().DayOf(Clock.Effective),
-            () => CurrentWeekday(),
+            () => FirstDayOfWeek(),
             () => Clock.Effective,
             new ReportNavigation(this),
             new ReportFiles(),

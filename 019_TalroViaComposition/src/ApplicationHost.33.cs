@@ -158,27 +158,27 @@ public sealed partial class ApplicationHost : IDisposable
         var filter = new Application.Reporting.ReportFilter(
             range, null, null, null, null, person, null, null, null);
         var salesOutcome = await reports.InvokeAsync(
-            actor, Application.Reporting.EmployeeReportRequest.For(Application.Reporting.EmployeeReport.Sales, filter),
+            actor, Application.Reporting.EmployeeReportRequest.For(Application.Reporting.EmployeeReport.SalesByStaff, filter),
             cancellationToken).ConfigureAwait(false);
         if (salesOutcome is not { Verdict: Application.Security.GuardVerdict.Executed, Result: { } sales })
         {
             return null;
         }
 
-        if (sales is not { Verdict: Application.Reporting.EmployeeReportVerdict.Found })
+        if (sales is not { Verdict: Application.Reporting.EmployeeReportVerdict.Reported })
         {
             return null;
         }
 
         var refundOutcome = await reports.InvokeAsync(
-            actor, Application.Reporting.EmployeeReportRequest.For(Application.Reporting.EmployeeReport.VoidsAndRefunds, filter),
+            actor, Application.Reporting.EmployeeReportRequest.For(Application.Reporting.EmployeeReport.Voids, filter),
             cancellationToken).ConfigureAwait(false);
         if (refundOutcome is not { Verdict: Application.Security.GuardVerdict.Executed, Result: { } voids })
         {
             return null;
         }
 
-        if (voids is not { Verdict: Application.Reporting.EmployeeReportVerdict.Found })
+        if (voids is not { Verdict: Application.Reporting.EmployeeReportVerdict.Reported })
         {
             return null;
         }

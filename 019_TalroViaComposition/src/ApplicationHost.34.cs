@@ -53,7 +53,7 @@ public sealed partial class ApplicationHost : IDisposable
                 // Any guard refusal or non-Ok read also gives null; only an allowed, Ok result
                 // with a register value goes on.
                 if (read.Verdict is not GuardVerdict.Executed ||
-                    read.Result is not { Verdict: PayReadVerdict.Ok, Value: { } payRegister })
+                    read.Result is not { Verdict: PayReadVerdict.Read, Value: { } payRegister })
                 {
                     return null;
                 }
@@ -130,32 +130,31 @@ public sealed partial class ApplicationHost : IDisposable
         ICommissionOverviewReader reader = new SqliteCommissionOverviewReader(
             writer,
             BaseCurrency,
-            settingsHoldPeriodDays: CommissionHoldDays);
-        var pay = StaffPay;
+            CommissionHoldDays);
         BranchRoleSource branchRoles = new(token => BranchRole.CurrentAsync(token));
         CommissionPageServices services = new(
             new ViewCommissionOperation(
                 reader,
                 Users,
-                canSeeEmployee: viewer => pay.CanSeeRegister(viewer),
-                businessToday: () => BusinessCalendar().DayOf(Clock.Effective),
-                baseCurrency: BaseCurrency,
+                isOnPay: person => StaffPay.Services.Profiles.StandingBases(person).Count > 0,
+                today: () => BusinessCalendar().DayOf(Clock.Effective),
+                currency: BaseCurrency,
                 Audit,
                 BranchUid,
-                register: () => RegisterUid,
+                registerUid: () => RegisterUid,
                 branchRoles),
             new ViewCommissionEntriesOperation(
                 reader,
                 Users,
                 Audit,
                 BranchUid,
-                register: () => RegisterUid,
+                registerUid: () => RegisterUid,
                 branchRoles),
             Permissions,
             InterfaceLanguages,
             FormatterNow(),
-            businessToday: () => BusinessCalendar().DayOf(Clock.Effective),
-            businessWeekStart: () => BusinessCalendar().Calendar.WeekStart);
+            Today: () => BusinessCalendar().DayOf(Clock.Effective),
+            FirstDayOfWeek: () => FirstDayOfWeek());
         surface = new CommissionPageViewModel(services);
     }
 
@@ -186,23 +185,22 @@ public sealed partial class ApplicationHost : IDisposable
             InterfaceLanguages,
             FormatterNow(),
             BaseCurrency,
-            BusinessToday: () => BusinessCalendar().DayOf(Clock.Effective),
-            ActorUid: () => Permissions.UserUid!.Value,
-            BusinessWeekStart: () => BusinessCalendar().Calendar.WeekStart,
+            Today: () => BusinessCalendar().DayOf(Clock.Effective),
+            NewKey: Ids.NewId,
+            FirstDayOfWeek: () => FirstDayOfWeek(),
             FinalPay: documents.FinalPay,
             OpeningState: documents.OpeningState)
         {
             Notifier = Notifier,
-            CommissionSurface = this.ComposeCommissionSurfaceOnce()
+            CommissionSurface = this.ComposeCommissionSurfaceOnce(),
+            // Sharing stays null when no share operation exists, so the page can hide the action.
+            Sharing = documents.SharePayslip is { } sharePayslip
+                ? new(
+                    sharePayslip,
+                    (phone, message) => PayslipWhatsApp.OpenAsync(() => MainWindow(), phone, message),
+                    () => PrintedBusinessNameOf(BusinessProfiles.Read()))
+                : null,
         };
-        SharePayslipOperation? sharePayslip = documents.SharePayslip;
-        // Sharing stays null when no share operation exists, so the page can hide the action.
-        services.Sharing = sharePayslip is null
-            ? null
-            : new(
-                sharePayslip,
-                (phone, message) => PayslipWhatsApp.OpenAsync(this.MainWindow, phone, message),
-                CashOut.AuthorisationFooter);
         return services;
     }
 
@@ -217,8 +215,8 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>The reach for opening one payslip in the staff register.</summary>
     public PayslipRoute StaffPayslipRoute =>
         new(
-            canOpen: () => ComposeShell().CanNavigateTo(NavigationDestination.StaffPay),
-            route: uid => RouteToPayslip(uid));
+            CanOpen: () => ComposeShell().CanNavigateTo(NavigationDestination.StaffPay),
+            Open: uid => RouteToPayslip(uid));
 
     /// <summary>Opens the staff register on one named payslip. Returns whether the open happened;
     /// when the shell does not open the register, the pending route is cleared.</summary>
@@ -266,8 +264,8 @@ public sealed partial class ApplicationHost : IDisposable
             InterfaceLanguages,
             FormatterNow(),
             BaseCurrency,
-            BusinessToday: () => BusinessCalendar().DayOf(Clock.Effective),
-            NewUid: () => Ids.NewId())
+            Today: () => BusinessCalendar().DayOf(Clock.Effective),
+            NewKey: () => Ids.NewId())
         {
             PayslipRoute = StaffPayslipRoute,
         };
@@ -298,9 +296,9 @@ public sealed partial class ApplicationHost : IDisposable
             FormatterNow(),
             CountAccuracy,
             locationName: uid => Locations.Find(uid)?.Name ?? string.Empty,
-            userName: uid => Users.Find(uid)?.DisplayName ?? string.Empty,
-            currentActor: () => Permissions.UserUid is { } uid ? Permissions.BeginActionAs() : null,
-            businessToday: () => BusinessCalendar().DayOf(Clock.Effective));
+            counterName: uid => Users.Find(uid)?.DisplayName ?? string.Empty,
+            actor: () => Permissions.UserUid is { } uid ? Permissions.BeginActionAs() : null,
+            today: () => BusinessCalendar().DayOf(Clock.Effective));
 
     /// <summary>
     /// Reader and operation are built on first access and reused; the register uid is captured at
@@ -365,7 +363,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     private void OpenReturnsSetting()
     {
-        this.ComposeShell().NavigateTo(NavigationDestination.ReturnSettings);
+        this.ComposeShell().NavigateTo(NavigationDestination.SetupReturns);
     }
 
     private async Task<StoreCreditOwedFigures?> ReadStoreCreditOwedFiguresAsync(
@@ -389,7 +387,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     // The product's mark, the same at every station. Memoised: one read per launch; the guard
     // keeps the print path unconditional.
-    private static InvoiceLogo? BrarivanLogo()
+    private InvoiceLogo? BrarivanLogo()
     {
         // The flag, not the logo, marks the read as done, so a missing or undecodable asset is
         // also read only once and stays null.
@@ -424,24 +422,24 @@ public sealed partial class ApplicationHost : IDisposable
         // lookup.
         if (!StoreCreditVoucherCode.Looks(scanned))
         {
-            return new VoucherScan(VoucherScanKind.NotAVoucher, string.Empty);
+            return new VoucherScan(VoucherScanKind.NotAScan, string.Empty);
         }
 
         string reference = ReceiptReferenceOf(PrintedBusinessNameOf(this.BusinessProfiles.Read()));
         // With no business reference there is nothing to check the store against, so the scan is
         // treated as invalid rather than verified against an empty reference.
         ReceiptQrVerification check = reference.Length == 0
-            ? new(ReceiptQrVerdict.Invalid, null)
+            ? new(ReceiptQrVerdict.Malformed, null)
             : StoreCreditVoucherCode.Verify(scanned, reference, ReceiptQrKeys.All());
         // Only a verified code with a payload yields a voucher number; a store mismatch is
         // reported apart so the till can say the voucher belongs elsewhere, and every other
         // verdict is unverified.
         VoucherScan scan = check.Verdict switch
         {
-            ReceiptQrVerdict.StoreMismatch => new(VoucherScanKind.OtherBusiness, VoucherNumber: string.Empty),
+            ReceiptQrVerdict.OtherBusiness => new(VoucherScanKind.OtherShop, Number: string.Empty),
             ReceiptQrVerdict.Verified when check.Payload is { } payload =>
-                new(VoucherScanKind.Verified, payload.BusinessNumber),
-            _ => new VoucherScan(VoucherScanKind.Unverified, VoucherNumber: string.Empty),
+                new(VoucherScanKind.ThisShop, payload.BusinessNumber),
+            _ => new VoucherScan(VoucherScanKind.NotVerified, Number: string.Empty),
         };
         return scan;
     }
@@ -545,10 +543,10 @@ public sealed partial class ApplicationHost : IDisposable
             .ProduceAsync(CompletionDestination.Receipt, receipt)
             .ConfigureAwait(true);
 
-        // Any outcome other than printed or no printer is reported as a print failure.
+        // Any outcome other than done or no printer is reported as a print failure.
         return outcome.Outcome switch
         {
-            CompletionDocumentOutcome.Printed => ((ILocaliser)this.InterfaceLanguages).Text(
+            CompletionDocumentOutcome.Done => ((ILocaliser)this.InterfaceLanguages).Text(
                 StoreCreditVouchersStringKeys.Printed,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {

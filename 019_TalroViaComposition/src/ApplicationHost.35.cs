@@ -112,7 +112,7 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     /// <summary>The transfer store.</summary>
-    public ITransferStore? Transfers { get; private set; }
+    public TalroVia.Application.Inventory.ITransferStore? Transfers { get; private set; }
 
     /// <summary>This register's transfer writer.</summary>
     public StockTransferService? TransferWriter { get; private set; }
@@ -192,17 +192,17 @@ public sealed partial class ApplicationHost : IDisposable
     {
         try
         {
-            // A missing spooler and a spooler that returns no ticket both end up as Failed; only
-            // exceptions are reported as SpoolerFailure.
+            // A missing spooler, a spooler that returns no ticket and a spooler that throws all
+            // end up as Failed.
             PrintTicket? ticket = spoolingSaleReceipts?.PrintUnpaidBill(
                 bill, bill.CashierDisplayName ?? string.Empty, bill.IssuedAt ?? Clock.Effective);
             return ticket is null
                 ? new UnpaidBillPrintResult(UnpaidBillPrintOutcome.Failed)
-                : new UnpaidBillPrintResult(UnpaidBillPrintOutcome.Queued, ticket.Value.TargetName);
+                : new UnpaidBillPrintResult(UnpaidBillPrintOutcome.Printed, ticket.Value.TargetName);
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException)
         {
-            return new UnpaidBillPrintResult(UnpaidBillPrintOutcome.SpoolerFailure);
+            return new UnpaidBillPrintResult(UnpaidBillPrintOutcome.Failed);
         }
     }
 
@@ -218,9 +218,9 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         }
 
-        // When printing is not asked for up front, the view starts from Unavailable and can still
+        // When printing is not asked for up front, the view starts from NotPrintedYet and can still
         // print through the callback passed below.
-        UnpaidBillPrintResult printed = printNow ? QueueUnpaidBill(bill) : new(UnpaidBillPrintOutcome.Unavailable);
+        UnpaidBillPrintResult printed = printNow ? QueueUnpaidBill(bill) : new(UnpaidBillPrintOutcome.NotPrintedYet);
         bool invoicePrinter = completionDocuments.InvoicePrinterName() is not null;
         string band = receipts.UnpaidBand();
         UnpaidBillSummary summary = new(
@@ -263,6 +263,11 @@ public sealed partial class ApplicationHost : IDisposable
             : primary;
         return phone ?? string.Empty;
     }
+
+    /// <summary>
+    /// The one word the publish-earlier-variant-splits switch must be given before anything is published.
+    /// </summary>
+    private const string PublishEarlierVariantSplitsConfirmation = "publish";
 
     /// <summary>
     /// Publishes the earlier variant splits that have no document, once the confirmation word is given.
@@ -346,40 +351,38 @@ public sealed partial class ApplicationHost : IDisposable
     private static readonly TimeSpan CardSettlementEvery = TimeSpan.FromMinutes(30);
 
     /// <summary>
-    /// The sales commands whose work leaves the page and runs through the guards, papered over
-    /// with the busy indicator.
+    /// The sales commands whose work leaves the page and runs through the host (Route), papered
+    /// over with the busy indicator. The page raises a command to the host only when it is here.
     /// </summary>
     public static IReadOnlySet<SalesCommand> RoutedSalesCommands { get; } = new HashSet<SalesCommand>
     {
-        SalesCommand.FinaliseSale,
+        SalesCommand.OpenPayment,
+        SalesCommand.IncreaseQuantity,
+        SalesCommand.DecreaseQuantity,
+        SalesCommand.ChangePrice,
+        SalesCommand.ChangeQuantity,
+        SalesCommand.OtherItem,
+        SalesCommand.FindProduct,
+        SalesCommand.ApplyDiscount,
+        SalesCommand.ApplyInvoiceDiscount,
+        SalesCommand.DeleteSelectedLine,
+        SalesCommand.ReprintLastReceipt,
+        SalesCommand.PrintUnpaidBill,
+        SalesCommand.ToggleNavigation,
+        SalesCommand.LockTerminal,
+        SalesCommand.OpenCashDrawer,
+        SalesCommand.SelectCustomer,
+        SalesCommand.ClearSale,
         SalesCommand.HoldSale,
-        SalesCommand.SaveQuote,
-        SalesCommand.OpenSale,
-        SalesCommand.SaveOrder,
-        SalesCommand.AboutSale,
-        SalesCommand.CompleteExchange,
-        SalesCommand.ChangeExchange,
-        SalesCommand.CancelExchange,
-        SalesCommand.Return,
-        SalesCommand.ReissueMissing,
-        SalesCommand.ReprintDocument,
-        SalesCommand.SharePayment,
-        SalesCommand.SaveDispatchNote,
-        SalesCommand.TransferToCredit,
-        SalesCommand.AmendCustomer,
-        SalesCommand.SearchHistory,
-        SalesCommand.CheckVoucher,
-        SalesCommand.RedeemVoucher,
-        SalesCommand.IssueVoucher,
-        SalesCommand.ShareVoucher,
-        SalesCommand.UnpaidBill,
-        SalesCommand.SetCardTerminal,
-        SalesCommand.RefundCard,
-        SalesCommand.CancelCardPayment,
-        SalesCommand.CommitPinToken,
-        SalesCommand.SubmitCardPayment,
-        SalesCommand.ChargeCard,
-        SalesCommand.VoidCardCharge,
+        SalesCommand.ChooseSalesperson,
+        SalesCommand.ResumeHeldSale,
+        SalesCommand.StartReturn,
+        SalesCommand.ReturnWithoutReceipt,
+        SalesCommand.OpenDashboard,
+        SalesCommand.OpenCustomers,
+        SalesCommand.OpenInventory,
+        SalesCommand.OpenReports,
+        SalesCommand.OpenSettings,
     };
 
     private static readonly TimeSpan InactivityTick = TimeSpan.FromSeconds(5);
@@ -433,7 +436,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>Updates the connectivity indicator on the UI thread.</summary>
     private void OnConnectivityChanged(object? sender, EventArgs e) =>
         Dispatcher.UIThread.Post(() => ComposeShell().Status[0].Update(
-            StatusState.Neutral,
+            StatusState.Unknown,
             Connectivity.IsOnline ? StringKeys.ConnectivityOnline : StringKeys.ConnectivityOffline,
             null));
 

@@ -83,7 +83,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // The setting resolves through Branch, then Register; a null RegisterUid is passed as it
         // stands.
-        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid));
+        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid, null));
         // The setting holds the day as a number and the cast maps it straight onto DayOfWeek,
         // where 0 is Sunday and 1 is Monday. So a stored 1 gives Monday. The cast does not check
         // the range, so a value outside 0 to 6 passes through unchanged.
@@ -214,7 +214,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // The value is the raw country code string as the setting holds it. It is not validated
         // here.
-        var vatCountry = Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid));
+        var vatCountry = Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid, null));
         return vatCountry.Value;
     }
 
@@ -226,7 +226,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // This resolves with the same scope as the other country reads, so every screen sees one
         // country for the same Branch and Register.
-        var vatCountry = Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid));
+        var vatCountry = Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid, null));
         return vatCountry.Value;
     }
 
@@ -272,7 +272,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // The reasons are returned as the stored text, unparsed. The cash reason reads below parse
         // theirs into a list.
-        var reasons = Settings.Effective(SettingsCatalog.SaleReturnReasons, new SettingScopeContext(BranchUid, RegisterUid));
+        var reasons = Settings.Effective(SettingsCatalog.SaleReturnReasons, new SettingScopeContext(BranchUid, RegisterUid, null));
         return reasons.Value;
     }
 
@@ -287,7 +287,7 @@ public sealed partial class ApplicationHost : IDisposable
     private bool SessionBlindCount()
     {
         // The setting is typed as bool, so no conversion is needed.
-        var blindCount = Settings.Effective(SettingsCatalog.SessionBlindCount, new SettingScopeContext(BranchUid, RegisterUid));
+        var blindCount = Settings.Effective(SettingsCatalog.SessionBlindCount, new SettingScopeContext(BranchUid, RegisterUid, null));
         return blindCount.Value;
     }
 
@@ -296,7 +296,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // The stored text is parsed on every call, so an edit to the setting is seen without a
         // restart.
-        var reasons = Settings.Effective(SettingsCatalog.CashInReasons, new SettingScopeContext(BranchUid, RegisterUid));
+        var reasons = Settings.Effective(SettingsCatalog.CashInReasons, new SettingScopeContext(BranchUid, RegisterUid, null));
         // The parsing rules, including how empty text is handled, belong to CashReasons.Parse.
         return CashReasons.Parse(reasons.Value);
     }
@@ -306,7 +306,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // This is the same scope and parsing as the cash-in reasons, applied to a separate
         // setting.
-        var reasons = Settings.Effective(SettingsCatalog.CashOutReasons, new SettingScopeContext(BranchUid, RegisterUid));
+        var reasons = Settings.Effective(SettingsCatalog.CashOutReasons, new SettingScopeContext(BranchUid, RegisterUid, null));
         return CashReasons.Parse(reasons.Value);
     }
 
@@ -322,7 +322,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // This is the same conversion as the other week-start reads; all of them must agree, or
         // screens will start weeks on different days.
-        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid));
+        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid, null));
         return (DayOfWeek)(int)weekStart.Value;
     }
 
@@ -344,7 +344,7 @@ public sealed partial class ApplicationHost : IDisposable
     private DayOfWeek BusinessWeekFirstDayByLocale()
     {
         // This uses the same scope and cast as every other week-start read.
-        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid));
+        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid, null));
         return (DayOfWeek)(int)weekStart.Value;
     }
 
@@ -385,7 +385,7 @@ public sealed partial class ApplicationHost : IDisposable
     private DayOfWeek FirstDayOfWeekSetting()
     {
         // The same number-to-DayOfWeek mapping applies, with 0 meaning Sunday.
-        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid));
+        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid, null));
         return (DayOfWeek)(int)weekStart.Value;
     }
 
@@ -401,7 +401,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // The inventory month picker uses the same week-start resolution as the cash and dashboard
         // screens.
-        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid));
+        var weekStart = Settings.Effective(SettingsCatalog.FirstDayOfWeek, new SettingScopeContext(BranchUid, RegisterUid, null));
         return (DayOfWeek)(int)weekStart.Value;
     }
 
@@ -428,7 +428,7 @@ public sealed partial class ApplicationHost : IDisposable
         // the reports and sale-return reads.
         var vatCode = Settings.Effective(
                 SettingsCatalog.BusinessCountry,
-                new SettingScopeContext(BranchUid, RegisterUid))
+                new SettingScopeContext(BranchUid, RegisterUid, null))
             .Value;
         return vatCode;
     }
@@ -467,7 +467,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The dashboard line charts group their weeks from this same setting.
         var weekStart = Settings.Effective(
             SettingsCatalog.FirstDayOfWeek,
-            new SettingScopeContext(BranchUid, RegisterUid));
+            new SettingScopeContext(BranchUid, RegisterUid, null));
         // A stored 0 gives Sunday and a stored 6 gives Saturday.
         return (DayOfWeek)(int)weekStart.Value;
     }
@@ -499,7 +499,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // The reports render reads its country from the same BusinessCountry setting as the tax
         // lines, so both always agree for one scope.
-        var vatCountry = Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid));
+        var vatCountry = Settings.Effective(SettingsCatalog.BusinessCountry, new SettingScopeContext(BranchUid, RegisterUid, null));
         return vatCountry.Value;
     }
 
@@ -510,10 +510,10 @@ public sealed partial class ApplicationHost : IDisposable
     private DateTimeOffset SaveInstantEffective() => Clock.Effective;
 
     /// <summary>The shell's navigation register: the catalog's home page becomes the displayed presentation.</summary>
-    private bool ShellNavigatedTo() => ComposeShell().NavigateTo(NavigationDestination.Catalog);
+    private bool ShellNavigatedTo() => ComposeShell().NavigateTo(NavigationDestination.ProductsProducts);
 
     /// <summary>Whether the shell admits the catalog's home page.</summary>
-    private bool RevealFromInteriorShellCanNavigateTo() => ComposeShell().CanNavigateTo(NavigationDestination.Catalog);
+    private bool RevealFromInteriorShellCanNavigateTo() => ComposeShell().CanNavigateTo(NavigationDestination.ProductsProducts);
 
     /// <summary>Whether the shell admits the inventory page.</summary>
     private bool ShellAdmitsInventory() => ComposeShell().CanNavigateTo(NavigationDestination.Inventory);
@@ -524,6 +524,9 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>The catalogue read behind the assumption picker: the category tree without deleted categories.</summary>
     private Task<GuardedOutcome<CategoryTree>> FullTreeRead(UserActor actor, CancellationToken token)
         => CatalogueOps.CategoryTree.InvokeAsync(actor, false, token);
+
+    /// <summary>How many brands the hub's Brand move target reads in one slice: the most a brand page holds.</summary>
+    private const int PictureMoveSlice = BrandListRequest.MaximumPageSize;
 
     /// <summary>Brand bucket list read for the hub's Brand move target.</summary>
     private Task<GuardedOutcome<BrandPage>> CatalogBrandPageRead(UserActor actor, CancellationToken token)

@@ -1,4 +1,5 @@
 using TalroVia.Application.Interchange.BulkEdit;
+using TalroVia.Presentation.Features.Interchange.BulkEdit;
 using TalroVia.Application.Interchange.Library;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Network;
@@ -45,7 +46,7 @@ public sealed partial class ApplicationHost : IDisposable
         // Both the permission and the shell's own navigation rule must allow it, so an import
         // screen that the shell refuses stays closed even for a user holding the import
         // permission.
-        return Permissions.Has(SecurityPermissions.ProductImport) && ComposeShell().CanNavigateTo(NavigationDestination.ProductImport);
+        return Permissions.Has(SecurityPermissions.ProductImport) && ComposeShell().CanNavigateTo(NavigationDestination.ProductsImport);
     }
 
     private bool CanImportProducts()
@@ -93,7 +94,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     private void OpenProductImport()
     {
-        ComposeShell().NavigateTo(NavigationDestination.ProductImport);
+        ComposeShell().NavigateTo(NavigationDestination.ProductsImport);
     }
 
     private void ShowImportRecordProducts(Guid recordUid)
@@ -407,7 +408,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     private void OpenPrinterSettings()
     {
-        ComposeShell().NavigateTo(NavigationDestination.Printers);
+        ComposeShell().NavigateTo(NavigationDestination.SetupHardware);
     }
 
     private IReadOnlyList<PaymentMethod> ListPaymentMethods()

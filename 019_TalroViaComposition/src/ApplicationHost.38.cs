@@ -64,13 +64,6 @@ namespace TalroVia.Composition;
 
 public sealed partial class ApplicationHost : IDisposable
 {
-    private (Money Tax, IReadOnlyList<SaleLineTaxFact> Taxes) TaxOnReceipt(decimal gross)
-    {
-        // Receipt tax gives a single total with no per-line tax breakdown, so the list of line
-        // facts is always empty.
-        return (ReceiptTax(gross), Array.Empty<SaleLineTaxFact>());
-    }
-
     /// <summary>
     /// Document edits are refused for the whole training session.
     /// </summary>
@@ -80,15 +73,15 @@ public sealed partial class ApplicationHost : IDisposable
 
     private DayOfWeek WeekStartsOn()
     {
-        var context = new SettingScopeContext(BranchUid, RegisterUid);
+        var context = new SettingScopeContext(BranchUid, RegisterUid, null);
         // The stored setting is cast straight to DayOfWeek, where 0 is Sunday and 6 is Saturday.
         // The branch and register scope picks the effective value.
         return (DayOfWeek)Settings.Effective(SettingsCatalog.FirstDayOfWeek, context).Value;
     }
 
-    private void GoToDashboard() => ComposeShell().NavigateTo(NavigationDestination.Dashboard);
+    private void GoToDashboard() => ComposeShell().NavigateTo(NavigationDestination.ReportsDashboard);
 
-    private bool CanReturnToDashboard() => ComposeShell().CanNavigateTo(NavigationDestination.Dashboard);
+    private bool CanReturnToDashboard() => ComposeShell().CanNavigateTo(NavigationDestination.ReportsDashboard);
 
     private Guid CountScope()
     {
@@ -134,8 +127,8 @@ public sealed partial class ApplicationHost : IDisposable
         var lots = new List<Batch> { };
         // Lots with no expiry date sort after every dated lot, so the soonest-expiring lot comes
         // first; ties on expiry order by batch number using ordinal comparison, which keeps the
-        // order independent of culture. Empty lots are left out by the query.
-        lots.AddRange(BatchRecords.List(new BatchQuery(uid, IncludeEmpty: false)).OrderBy(batch => batch.ExpiresOn ?? DateOnly.MaxValue)
+        // order independent of culture. Archived lots are left out by the query.
+        lots.AddRange(BatchRecords.List(new BatchQuery(uid)).OrderBy(batch => batch.ExpiresOn ?? DateOnly.MaxValue)
             .ThenBy(batch => batch.BatchNo, StringComparer.Ordinal));
         IReadOnlyList<Batch> result = lots;
         return result;
@@ -171,7 +164,7 @@ public sealed partial class ApplicationHost : IDisposable
         return result;
     }
 
-    private bool OpenBarcodeLabelsByDocuments() => ComposeShell().NavigateTo(NavigationDestination.BarcodeLabels);
+    private bool OpenBarcodeLabelsByDocuments() => ComposeShell().NavigateTo(NavigationDestination.ProductsBarcodeLabels);
 
     private bool OpenBarcodeLabelDesign(Guid uid) =>
         RouteToBarcodeLabels(BarcodeLabelsIntent.EditDesign(uid));
@@ -191,7 +184,22 @@ public sealed partial class ApplicationHost : IDisposable
     /// Value is read.
     /// </summary>
     private LabelRunSourceLine GoodsReceiptCountedLine(StockCountLine line) =>
-        new(line.ProductUid, LabelCopies(line.ProductUid, line.Counted!.Value));
+        new(line.ProductUid, LabelCopies(line.ProductUid, line.Counted!.Value.ToDecimal()));
+
+    /// <summary>
+    /// The most suppliers or documents a label-run source list offers.
+    /// </summary>
+    private const int LabelSourceChoices = 500;
+
+    /// <summary>
+    /// One label per whole unit of a line's quantity. A product sold by weight or measure (a base
+    /// unit with decimals), a part quantity or none still gets the one label the run starts from.
+    /// </summary>
+    private int LabelCopies(Guid productUid, decimal quantity) =>
+        quantity >= 1m && quantity == decimal.Truncate(quantity)
+            && StockedProducts.Find(productUid)?.BaseUnit.DecimalPlaces is null or 0
+            ? (int)Math.Min(quantity, int.MaxValue)
+            : BarcodeLabelsPrintRow.MinimumCopies;
 
     private Task RunReplicationcycleAsync(CancellationToken token) => replicationSchedule.RunAsync(token);
 
@@ -200,22 +208,22 @@ public sealed partial class ApplicationHost : IDisposable
     /// and no chunk rejection.
     /// </summary>
     internal static ReplicationPullOutcome UnreachableReplicationPullOutcome() =>
-        new(ReplicationPullVerdict.Unreachable, 0, 0, Array.Empty<OplogCoordinate>(), ReplicationRefusal.None, ChunkRejection.None);
+        new(ReplicationPullVerdict.Unreachable, 0, 0, Array.Empty<OplogCoordinate>(), default, ChunkRejection.None);
 
     private Guid? TokenId() => LicenceState.Token?.Claims.TokenId;
 
-    private LicenceStanding LicenceStanding() => JudgeLicence(LicenceBoundary.LocalTime);
+    private LicenceStanding LicenceStanding() => JudgeLicence(LicenceBoundary.LicenceCheck);
 
     private Guid Branch() => BranchUid;
 
     /// <summary>
-    /// Backups count as write-protected only when the licence standing, judged at local time, is
-    /// exactly WriteProtected.
+    /// Backups count as write-protected only when the licence standing, judged at a licence
+    /// check, is locked.
     /// </summary>
     private bool BackupIsWriteProtected() =>
-        JudgeLicence(LicenceBoundary.LocalTime).Kind == LicenceStandingKind.WriteProtected;
+        JudgeLicence(LicenceBoundary.LicenceCheck).IsLocked;
 
-    private LicenceStanding CurrentLicenceStanding() => JudgeLicence(LicenceBoundary.LocalTime);
+    private LicenceStanding CurrentLicenceStanding() => JudgeLicence(LicenceBoundary.LicenceCheck);
 
     private DateTimeOffset EffectiveTimeNow() => EntitlementTime.Effective;
 
@@ -232,7 +240,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     private DayOfWeek FirstDayOfWeek()
     {
-        var context = new SettingScopeContext(BranchUid, RegisterUid);
+        var context = new SettingScopeContext(BranchUid, RegisterUid, null);
         return (DayOfWeek)Settings.Effective(SettingsCatalog.FirstDayOfWeek, context).Value;
     }
 
@@ -272,10 +280,10 @@ public sealed partial class ApplicationHost : IDisposable
             // same context that called FinishAsync, which is normally the UI thread.
             var outcome = await inner.FinishAsync(stageFinished, cancellationToken)
                 .ConfigureAwait(true);
-            // The hand-off fires only for a fresh start or a completed finish. Every other result
+            // The hand-off fires only for a finish, with or without its registration pending. Every other result
             // is returned unchanged and no shop is passed on.
-            if (outcome.Result is AccessFinishingResult.FreshStart
-                or AccessFinishingResult.Completed)
+            if (outcome.Result is AccessFinishingResult.Finished
+                or AccessFinishingResult.FinishedRegistrationPending)
             {
                 finished(outcome.Shop);
             }

@@ -23,7 +23,7 @@ public sealed partial class ApplicationHost : IDisposable
 {
     /// <summary>Integrity as a status chip — the one read the whole shell agrees on. Clean registers
     /// nothing; the chip appears on the first problem and clears when a later scan is clean. Pressing
-    /// it goes to <see cref="NavigationDestination.Backup"/>, which is where resetting the flag
+    /// it goes to <see cref="NavigationDestination.SetupBackup"/>, which is where resetting the flag
     /// lives (F-07) — the same door <c>RestoreAdvice</c> checks, so the two cannot disagree.</summary>
     private sealed partial class DataIntegrityChipSource : IStatusChipSource
     {
@@ -31,9 +31,9 @@ public sealed partial class ApplicationHost : IDisposable
         /// per chip (ADR 0062).</summary>
         private static readonly IntegrityFindingKind[] Severity =
         [
-            IntegrityFindingKind.DatabaseCorrupt,
-            IntegrityFindingKind.RejectedAuditChain,
-            IntegrityFindingKind.StockDisagrees,
+            IntegrityFindingKind.DatastoreCorrupt,
+            IntegrityFindingKind.AuditChainBroken,
+            IntegrityFindingKind.StockPositionDrifted,
         ];
 
         public StatusChipReading Read()
@@ -42,18 +42,18 @@ public sealed partial class ApplicationHost : IDisposable
             if (Worst() is not { } kind) return StatusChipReading.Hidden;
 
             // Corruption shows to anyone; the other kinds only to someone who may act on them.
-            if (kind != IntegrityFindingKind.DatabaseCorrupt && !MayActOnIntegrity()) return StatusChipReading.Hidden;
+            if (kind != IntegrityFindingKind.DatastoreCorrupt && !MayActOnIntegrity()) return StatusChipReading.Hidden;
 
             // The localiser is read per call, so a language switch shows on the next Read.
-            var language = baa.InterfaceLanguages;
+            var language = host.InterfaceLanguages;
             return kind switch
             {
-                IntegrityFindingKind.DatabaseCorrupt => new(true, Symbol.Notebook,
+                IntegrityFindingKind.DatastoreCorrupt => new(true, Symbol.Notebook,
                     language.Text(StatusChipStringKeys.DatabaseCorrupt),
-                    language.Text(StatusChipStringKeys.DatabaseCorruptTip), StatusChipTone.Attention),
-                IntegrityFindingKind.RejectedAuditChain => Warning(language,
+                    language.Text(StatusChipStringKeys.DatabaseCorruptTip), StatusChipTone.Problem),
+                IntegrityFindingKind.AuditChainBroken => Warning(language,
                     DataIntegrityStringKeys.ChipAudit, DataIntegrityStringKeys.ChipAuditTip),
-                IntegrityFindingKind.StockDisagrees => Warning(language,
+                IntegrityFindingKind.StockPositionDrifted => Warning(language,
                     DataIntegrityStringKeys.ChipStock, DataIntegrityStringKeys.ChipStockTip),
                 _ => Warning(language, DataIntegrityStringKeys.ChipUnchecked, DataIntegrityStringKeys.ChipUncheckedTip),
             };
@@ -67,11 +67,11 @@ public sealed partial class ApplicationHost : IDisposable
             var reading = Read();
             // Worst() is read again here, apart from the Read() above; only corruption tries
             // navigation, and a refused navigation falls through to the notice.
-            if (Worst() is IntegrityFindingKind.DatabaseCorrupt
-                && bab.NavigateTo(NavigationDestination.Backup)) return Task.CompletedTask;
+            if (Worst() is IntegrityFindingKind.DatastoreCorrupt
+                && shell.NavigateTo(NavigationDestination.SetupBackup)) return Task.CompletedTask;
             // A hidden reading posts nothing, so pressing a chip whose finding cleared or whose
             // actor lost the permission stays silent.
-            if (reading.Visible) bab.PostNotice(new(reading.Tooltip, StatusAlertSeverity.Warning));
+            if (reading.Visible) shell.PostNotice(new(reading.Tooltip, StatusAlertSeverity.Warning));
             return Task.CompletedTask;
         }
 
@@ -84,27 +84,27 @@ public sealed partial class ApplicationHost : IDisposable
         /// <summary>Acting on a finding needs the audit view or backup management. A reading shown to an
         /// actor who may do neither would point at a door that closes straight back in its face.</summary>
         private bool MayActOnIntegrity() =>
-            baa.Permissions.UserUid is not null
-            && (baa.Permissions.Has(global::TalroVia.Application.Security.Permissions.AuditView)
-                || baa.Permissions.Has(global::TalroVia.Application.Security.Permissions.BackupManage));
+            host.Permissions.UserUid is not null
+            && (host.Permissions.Has(global::TalroVia.Application.Security.Permissions.AuditView)
+                || host.Permissions.Has(global::TalroVia.Application.Security.Permissions.BackupManage));
 
         /// <summary>
-        /// Returns null for no findings, one of the three routed kinds, or Unavailable for rows of
+        /// Returns null for no findings, one of the three routed kinds, or PhaseFailed for rows of
         /// any other kind.
         /// </summary>
         private IntegrityFindingKind? Worst()
         {
-            var latest = baa.BackgroundIntegrityFindings;
+            var latest = host.BackgroundIntegrityFindings;
             // Null and empty both mean a clean scan, so the chip hides instead of showing the
-            // Unavailable fallback.
+            // PhaseFailed fallback.
             if (latest is not { Count: > 0 }) return null;
             // Severity is scanned in order, so when one tick holds several kinds the first listed
-            // wins: a tick with both a stock row and a corrupt row reports DatabaseCorrupt.
+            // wins: a tick with both a stock row and a corrupt row reports DatastoreCorrupt.
             foreach (var kind in Severity)
                 if (latest.Any(finding => finding.Kind == kind)) return kind;
             // A tick with rows that name a kind other than the three routed above must still
             // register.
-            return IntegrityFindingKind.Unavailable;
+            return IntegrityFindingKind.PhaseFailed;
         }
     }
 
@@ -173,7 +173,7 @@ public sealed partial class ApplicationHost : IDisposable
         /// (Procedure 18 §3.3, S10).</summary>
         public IReadOnlyList<ReceiptPlaceChoice> Places() =>
             [.. host.Locations.ListOf(host.BranchUid)
-                .Where(location => location.IsActive && !location.IsArchived && location.Kind != LocationKind.SalesFloor)
+                .Where(location => location.IsActive && !location.IsArchived && (global::TalroVia.Domain.Inventory.LocationKind)location.Kind != global::TalroVia.Domain.Inventory.LocationKind.ShopFloor)
                 .OrderBy(location => location.Name, StringComparer.CurrentCultureIgnoreCase)
                 .Select(location => new ReceiptPlaceChoice(location.Uid, location.Name))];
 
@@ -190,7 +190,7 @@ public sealed partial class ApplicationHost : IDisposable
                 product?.Name ?? string.Empty,
                 product?.Sku ?? string.Empty,
                 stocked.BaseUnit,
-                stocked.Type == ProductType.Virtual,
+                stocked.Type == ProductType.Stocked,
                 stocked.ExpiryTracked,
                 stocked.BatchTracked,
                 stocked.SerialTracked,
@@ -225,7 +225,7 @@ public sealed partial class ApplicationHost : IDisposable
             var outcome = await host.Catalog.Edit.InvokeAsync(actor, product with { CostPrice = cost }, cancellationToken);
             // Both gates must pass: the guard let the call through and the catalogue reported
             // Saved; a refused guard or any other edit verdict gives false.
-            return outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved;
+            return outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied;
         }
     }
 

@@ -59,23 +59,23 @@ public sealed partial class ApplicationHost : IDisposable
         var services = new MoneyAccountsServices(
             ViewMoneyAccounts, ViewAccountStatement, SaveAccount, ArchiveAccount, SetUsedAtCounter,
             ConfigurePaymentMethod,
-            PaymentMethods: () => PaymentMethods.List(),
+            Methods: () => PaymentMethods.List(),
             AccountNumberOf: (actor, uid) => actor.Permissions.Has(TalroVia.Application.Security.Permissions.FinanceAccountManage)
                 ? (Accounts.Find(uid)?.AccountNumber ?? string.Empty)
                 : string.Empty,
-            SystemKeysOf: () => Accounts.ListOf(BranchUid, true)
+            SystemKeys: () => Accounts.ListOf(BranchUid, true)
                 .ToDictionary(account => account.Uid, account => account.SystemKey),
-            Permissions: Permissions,
-            Ownership: WriteOwnership,
-            InterfaceLanguages: InterfaceLanguages,
-            FormatterFor: FormatterNow(),
-            LocalToday: () =>
+            Actors: Permissions,
+            WriteOwnership: WriteOwnership,
+            Localiser: InterfaceLanguages,
+            Formatter: FormatterNow(),
+            Today: () =>
                 BusinessCalendar().DayOf(Clock.Effective),
-            InstantNow: () =>
+            Now: () =>
                 Clock.Effective,
-            DayOfInstant: instant => BusinessCalendar().DayOf(instant),
-            CanNavigateTo: target => ComposeShell().CanNavigateTo(target),
-            NavigateTo: target => ComposeShell().NavigateTo(target));
+            DayOf: instant => BusinessCalendar().DayOf(instant),
+            CanOpen: target => ComposeShell().CanNavigateTo(target),
+            Open: target => ComposeShell().NavigateTo(target));
         // These store-credit hooks start as null and stay null unless
         // ProvideStoreCreditToAccountsPage sets them, so the page must treat a missing liability
         // line or setting action as "feature absent".
@@ -110,7 +110,7 @@ public sealed partial class ApplicationHost : IDisposable
         // Loading starts before the view is built and is not awaited, so the view binds to a model
         // whose data may still be arriving.
         page.LoadAsync();
-        screen = new MoneyAccountsPageView { DataContext = page };
+        screen = new MoneyAccountsPage { DataContext = page };
     }
     /// <summary>
     /// Same guard as the other money pages: no matching destination or no signed-in user means
@@ -130,12 +130,12 @@ public sealed partial class ApplicationHost : IDisposable
             new ViewExpenseFormOperation(ExpenseCategories, MoneyAccounts, Audit, BranchUid, RegisterUid),
             RecordExpense,
             new VoidExpenseOperation(Expenses, Audit, BaseCurrency, BranchUid, RegisterUid),
-            InterfaceLanguages: InterfaceLanguages,
-            FormatterFor: FormatterNow(),
-            Permissions: Permissions, Elevation: Permissions, Ownership: WriteOwnership,
-            NewId: () => Ids.NewId(),
-            LocalToday: () => BusinessCalendar().DayOf(Clock.Effective),
-            BaseCurrency: BaseCurrency)
+            Localiser: InterfaceLanguages,
+            Formatter: FormatterNow(),
+            Actors: Permissions, Permissions: Permissions, WriteOwnership: WriteOwnership,
+            NewKey: () => Ids.NewId(),
+            Today: () => BusinessCalendar().DayOf(Clock.Effective),
+            Currency: BaseCurrency)
         {
             StaffWages = staffWages,
             Notifier = Notifier,
@@ -147,6 +147,23 @@ public sealed partial class ApplicationHost : IDisposable
         page.LoadAsync();
         screen = new ExpensesPageView { DataContext = page };
     }
+    /// <summary>
+    /// The Expenses list's wages layer: the shipped Salaries &amp; wages category, the standing payslips
+    /// of a period, and the way to Pay salaries.
+    /// </summary>
+    private void ProvideExpenseWages(ref ExpenseWages? wages)
+    {
+        var salaries = TalroVia.Domain.Finance.ShippedExpenseCategories.UidOf("salaries");
+        wages = new ExpenseWages(
+            category => category == salaries,
+            (from, to, token) => ReadExpensePayslipsAsync(from, to, token)!,
+            () => ComposeShell().NavigateTo(NavigationDestination.StaffPay),
+            () => ComposeShell().CanNavigateTo(NavigationDestination.StaffPay))
+        {
+            PayslipRoute = StaffPayslipRoute,
+        };
+    }
+
     /// <summary>
     /// Builds the transfers page with a single transfer store shared by the view, move and void
     /// operations, so all three read and write the same instance.
@@ -165,11 +182,11 @@ public sealed partial class ApplicationHost : IDisposable
             new VoidTransferOperation(Accounts, transferStore, Ids, Audit, BranchUid, RegisterUid,
                 new BranchRoleSource((CancellationToken token) => BranchRole.CurrentAsync(token))),
             ViewMoneyAccounts, ViewAccountStatement,
-            actorSource: Permissions, elevation: Permissions, ownership: WriteOwnership,
-            ids: Ids, interfaceLanguages: InterfaceLanguages,
-            formatterFor: FormatterNow(),
-            instantNow: () => Clock.Effective,
-            localToday: () => BusinessCalendar().DayOf(Clock.Effective), baseCurrency: BaseCurrency)
+            Actors: Permissions, Permissions: Permissions, WriteOwnership: WriteOwnership,
+            Ids: Ids, Localiser: InterfaceLanguages,
+            Formatter: FormatterNow(),
+            Now: () => Clock.Effective,
+            Today: () => BusinessCalendar().DayOf(Clock.Effective), Currency: BaseCurrency)
         {
             // Optional collaborators are set after construction; PolicyNow is read afresh on each
             // call rather than captured once, so a changed below-zero policy applies without
@@ -201,8 +218,8 @@ public sealed partial class ApplicationHost : IDisposable
             Procurement.Pay,
             new OwedPageSources(this),
             Permissions, Permissions, WriteOwnership,
-            InterfaceLanguages: InterfaceLanguages,
-            FormatterFor: FormatterNow(), ReceivingCurrency: BaseCurrency)
+            Localiser: InterfaceLanguages,
+            Formatter: FormatterNow(), Currency: BaseCurrency)
         {
             Notifier = Notifier,
             DraftLeave = DraftLeave,
@@ -231,17 +248,17 @@ public sealed partial class ApplicationHost : IDisposable
         ProvideStatementSurfaces(ref statementSurfaces);
         var page = new MoneyStatementsPageViewModel(new MoneyStatementsServices(
             Statements, ViewMoneyAccounts, ViewAccountStatement,
-            InterfaceLanguages: InterfaceLanguages,
-            FormatterFor: FormatterNow(),
-            ActorFor: () => Permissions.UserUid is { } uid ? Permissions.BeginActionAs() : null,
-            LocalToday: () =>
+            localiser: InterfaceLanguages,
+            formatter: FormatterNow(),
+            actor: () => Permissions.UserUid is { } uid ? Permissions.BeginActionAs() : null,
+            today: () =>
                 BusinessCalendar().DayOf(Clock.Effective),
-            LocalWeekday: LocalWeekdayNow,
-            DayOfInstant: (instant) =>
+            firstDayOfWeek: FirstDayOfWeek,
+            dayOf: (instant) =>
                 BusinessCalendar().DayOf(instant),
-            ReadTies: ReadStatementTiesAsync,
-            BaseCurrency: BaseCurrency,
-            StoreCreditFigures: statementStoreCredit)
+            readTies: ReadStatementTiesAsync,
+            currency: BaseCurrency,
+            storeCreditOwed: statementStoreCredit)
         {
             // The line surfaces and the books check are init-only extras, set apart from the
             // required services.
@@ -265,33 +282,33 @@ public sealed partial class ApplicationHost : IDisposable
             new ViewStoreCreditVouchersOperation(creditVouchers, Clock, Audit, BranchUid, RegisterUid),
             new EditStoreCreditVoucherOperation(creditVouchers, Clock, BaseCurrency, Audit, BranchUid, RegisterUid),
             new RevokeStoreCreditVoucherOperation(creditVouchers, Clock, Audit, BranchUid, RegisterUid),
-            ScanForVoucher: ScanVoucherCode,
+            Scan: ScanVoucherCode,
             HolderOf: HolderOfVoucher,
-            LoadHolders: VoucherHolders,
-            PayloadOf: VoucherQrPayload,
-            RenderQr: payload => ReceiptQrRaster.Render(payload, 1000, 4),
-            InterfaceLanguages: InterfaceLanguages,
-            FormatterFor: FormatterNow(),
-            Actor: Permissions,
+            Holders: VoucherHolders,
+            QrPayloadOf: VoucherQrPayload,
+            QrPicture: payload => ReceiptQrRaster.Render(payload, 1000, 4),
+            Localiser: InterfaceLanguages,
+            Formatter: FormatterNow(),
+            Actors: Permissions,
             Permissions: Permissions,
-            DisplayNameOf: DisplayNameOf,
-            InstantNow: () => Clock.Effective,
-            LocalToday: () =>
+            NameOf: DisplayNameOf,
+            Now: () => Clock.Effective,
+            Today: () =>
                 BusinessCalendar().DayOf(Clock.Effective),
-            TermWindow: (first, last) =>
+            Bounds: (first, last) =>
             {
-                // TermWindow turns an inclusive first..last day range into a UTC half-open
-                // interval [start, end). InclusiveLastDay reverses this by stepping back one tick,
+                // Bounds turns an inclusive first..last day range into a UTC half-open
+                // interval [start, end). LastDayOf reverses this by stepping back one tick,
                 // so an exclusive end at midnight maps to the day before. For example, an end of
-                // day 11 at 00:00 gives day 10. LastMomentOf returns the exclusive end of that
+                // day 11 at 00:00 gives day 10. EndsAfter returns the exclusive end of that
                 // day, which is consistent with the half-open form.
                 var range = BusinessCalendar().Bounds(first, last);
                 return (range.StartUtc, range.EndUtcExclusive);
             },
-            InclusiveLastDay: (instant) =>
+            LastDayOf: (instant) =>
                 BusinessCalendar().DayOf(instant.AddTicks(-1)),
-            LastMomentOf: (lastDay) => BusinessCalendar().Bounds(lastDay).EndUtcExclusive,
-            BaseCurrency: BaseCurrency)
+            EndsAfter: (lastDay) => BusinessCalendar().Bounds(lastDay).EndUtcExclusive,
+            Currency: BaseCurrency)
         {
             // The cancellation token supplied by the page is discarded; print and share run
             // without it.
@@ -351,14 +368,14 @@ public sealed partial class ApplicationHost : IDisposable
         var customerGroupsModel = new CustomerGroupsViewModel(
             ViewCustomerGroups, ViewGroupMembers, CustomerAdmin.SaveGroup, ViewGroupCandidates,
             AddCustomersToGroup, InterfaceLanguages, FormatterNow(), Notifier,
-            Permissions: () => Permissions.UserUid is { } actorUid ? Permissions.BeginActionAs() : null,
-            RouteIntent: RouteToCustomerPage,
-            Ownership: WriteOwnership,
-            DraftLeave: DraftLeave);
-        // Only an EditGroup intent opens a group directly; any other intent kind, or none at all,
+            actor: () => Permissions.UserUid is { } actorUid ? Permissions.BeginActionAs() : null,
+            route: RouteToCustomerPage,
+            writeOwnership: WriteOwnership,
+            draftLeave: DraftLeave);
+        // Only an OpenGroup intent opens a group directly; any other intent kind, or none at all,
         // leaves the default view.
         var customerGroupsIntent = TakeCustomerIntent(NavigationDestination.CustomerGroups);
-        if (customerGroupsIntent is { Kind: CustomerIntentKind.EditGroup })
+        if (customerGroupsIntent is { Kind: CustomerIntentKind.OpenGroup })
             customerGroupsModel.StartOn(customerGroupsIntent.Uid);
         screen = new CustomerGroupsView(customerGroupsModel);
     }
@@ -371,24 +388,29 @@ public sealed partial class ApplicationHost : IDisposable
         if (destination != NavigationDestination.CustomerCredit) return;
         var customerCreditModel = new CreditPageViewModel(InterfaceLanguages, FormatterNow(),
             ReceivablesAgeing, Permissions,
-            LocalToday: () =>
+            today: () =>
                 BusinessCalendar().DayOf(Clock.Effective),
-            LocalOffsetMinutes: () =>
+            utcOffsetMinutes: () =>
                 (int)BusinessCalendar().TimeZone.ToBusinessLocal(Clock.Effective).Offset.TotalMinutes,
-            ReceiveMoney: CreateReceiveMoney(),
-            CreditLimit: CreateCreditLimit(),
-            RouteIntent: RouteToCustomerPage,
-            HandOffWhatsApp: async (phone, message) => await WhatsAppHandOff.OpenAsync(() => MainWindow(), phone, message),
-            StoreName: () => PrintedBusinessNameOf(BusinessProfiles.Read()),
-            Ownership: WriteOwnership,
-            Notifier: Notifier,
-            DraftLeave: DraftLeave,
-            RefundMoney: CreateRefundMoney());
+            receive: CreateReceiveMoney(),
+            limit: CreateCreditLimit(),
+            route: RouteToCustomerPage,
+            openWhatsApp: TryOpenWhatsAppAsync,
+            shopName: () => PrintedBusinessNameOf(BusinessProfiles.Read()),
+            writeOwnership: WriteOwnership,
+            notifier: Notifier,
+            draftLeave: DraftLeave,
+            refund: CreateRefundMoney());
         // Export is gated by the customer-export permission and attached before loading begins.
         customerCreditModel.AttachExport(TableExporter(TalroVia.Application.Security.Permissions.CustomerExport));
         customerCreditModel.LoadAsync();
         screen = new CreditPageView { DataContext = customerCreditModel };
     }
+    /// <summary>One seat for Refund Money, built per call like Receive Money, over the same live methods.</summary>
+    private RefundMoneyViewModel CreateRefundMoney()
+        => new(InterfaceLanguages, FormatterNow(), Khata, Customers, Permissions, Permissions, ReceiveMethods,
+            () => Ids.NewId(), BaseCurrency);
+
     private void ComposeCustomerStatementsScreen(NavigationDestination destination, ref Control screen)
     {
         if (destination != NavigationDestination.CustomerStatements) return;
@@ -406,7 +428,7 @@ public sealed partial class ApplicationHost : IDisposable
             new StockCountsPageServices
             {
                 Open = OpenStockCount,
-                Apply = ApplyStockCountAsync,
+                Apply = ApplyCountAsync,
                 Finish = FinishCounting,
                 MarkReviewed = MarkCountReviewed,
                 Recount = Recount,

@@ -31,18 +31,18 @@ public sealed partial class ApplicationHost : IDisposable
     {
         public async Task ActivateAsync(CancellationToken cancellationToken)
         {
-            ILocaliser language = baf.InterfaceLanguages;
+            ILocaliser language = host.InterfaceLanguages;
             // The check runs off the UI thread. The continuation is captured so that the notice
             // and navigation calls below run back on the UI context.
             BooksIntegrityReport? report = await Task.Run(
-                    () => baf.booksCheck.Run(BooksCheckTrigger.DataCheckPass), cancellationToken)
+                    () => host.booksCheck.Run(BooksCheckTrigger.OnDemand), cancellationToken)
                 .ConfigureAwait(true);
-            ValueFormatter formatter = baf.FormatterNow();
+            ValueFormatter formatter = host.FormatterNow();
             // A null report means the check produced no verdict, which is told apart from a clean
             // book or a wrong one.
             if (report is null)
             {
-                bag.PostNotice(new(language.Text(BooksCheckStringKeys.ChipUncheckedTip), StatusAlertSeverity.Warning));
+                shell.PostNotice(new(language.Text(BooksCheckStringKeys.ChipUncheckedTip), StatusAlertSeverity.Warning));
                 return;
             }
 
@@ -54,16 +54,16 @@ public sealed partial class ApplicationHost : IDisposable
                     {
                         ["documents"] = formatter.Count(report.Examined.Documents),
                     });
-                IReadOnlyList<string> notes = BooksCheckSentences.Notes(report, language, formatter, baf.BaseCurrency);
-                bag.PostNotice(new(notes.Count == 0 ? summary : summary + " " + string.Join(" ", notes), StatusAlertSeverity.Information));
+                IReadOnlyList<string> notes = BooksCheckSentences.Notes(report, language, formatter, host.BaseCurrency);
+                shell.PostNotice(new(notes.Count == 0 ? summary : summary + " " + string.Join(" ", notes), StatusAlertSeverity.Information));
                 return;
             }
 
             // When the panel cannot be shown, the notice carries the summary instead.
-            if (!bag.NavigateTo(NavigationDestination.BooksCheckPanel))
+            if (!shell.NavigateTo(NavigationDestination.MoneyStatements))
             {
-                bag.PostNotice(new(
-                        BooksCheckSentences.Summary(report, language, formatter, baf.BaseCurrency),
+                shell.PostNotice(new(
+                        BooksCheckSentences.Summary(report, language, formatter, host.BaseCurrency),
                         StatusAlertSeverity.Warning));
             }
         }
@@ -99,12 +99,12 @@ public sealed partial class ApplicationHost : IDisposable
 
         public UpdateCheckStatus Migrations()
         {
-            // Migrations count as passed only when some verdict in the Migrate phase proceeded. A
-            // launch with no such verdict reads as Skipped.
+            // Migrations count as passed only when some verdict in the ApplyMigrations phase proceeded. A
+            // launch with no such verdict reads as NotChecked.
             bool ran = host.Launch.Verdicts.Any(verdict =>
-                verdict.Phase == LaunchPhase.Migrate
+                verdict.Phase == LaunchPhase.ApplyMigrations
                     && verdict.Proceeded);
-            return ran ? UpdateCheckStatus.Passed : UpdateCheckStatus.Skipped;
+            return ran ? UpdateCheckStatus.Passed : UpdateCheckStatus.NotChecked;
         }
 
         public UpdateCheckStatus Books()
@@ -113,22 +113,22 @@ public sealed partial class ApplicationHost : IDisposable
             // is not reported as Passed.
             if (host.booksCheck.LastFailure is not null)
             {
-                return UpdateCheckStatus.Skipped;
+                return UpdateCheckStatus.NotChecked;
             }
 
             BooksIntegrityReport? latest = host.booksCheck.Latest;
             return latest is null
-                ? UpdateCheckStatus.NotCheckedYet
-                : latest.IsClean ? UpdateCheckStatus.Passed : UpdateCheckStatus.Warning;
+                ? UpdateCheckStatus.NotChecked
+                : latest.IsClean ? UpdateCheckStatus.Passed : UpdateCheckStatus.Problem;
         }
 
         /// <summary>
-        /// A blank path and a path whose file no longer exists both read as Skipped. Only the
+        /// A blank path and a path whose file no longer exists both read as NotChecked. Only the
         /// file's presence is checked, not its contents.
         /// </summary>
         public UpdateCheckStatus Backup(string? backupPath)
             => string.IsNullOrWhiteSpace(backupPath) || !File.Exists(backupPath)
-                ? UpdateCheckStatus.Skipped
+                ? UpdateCheckStatus.NotChecked
                 : UpdateCheckStatus.Passed;
 
         public async Task<UpdateCheckStatus> DataFileAsync(CancellationToken cancellationToken)
@@ -136,9 +136,9 @@ public sealed partial class ApplicationHost : IDisposable
             DatastoreIntegrityResult result = await Task.Run(
                 () => DatastoreIntegrityCheck.Check(host.Location.DatastorePath), cancellationToken)
                 .ConfigureAwait(false);
-            // A check that did not run reads as Skipped rather than Warning, so an unreadable
+            // A check that did not run reads as NotChecked rather than Problem, so an unreadable
             // datastore does not count as a failure here.
-            return !result.Ran ? UpdateCheckStatus.Skipped : result.Sound ? UpdateCheckStatus.Passed : UpdateCheckStatus.Warning;
+            return !result.Ran ? UpdateCheckStatus.NotChecked : result.Sound ? UpdateCheckStatus.Passed : UpdateCheckStatus.Problem;
         }
     }
 
@@ -206,7 +206,7 @@ public sealed partial class ApplicationHost : IDisposable
                     Glyph: Symbol.Warning,
                     Text: language.Text(StatusChipStringKeys.BackupFailed),
                     Tooltip: language.Text(StatusChipStringKeys.BackupFailedTip),
-                    Tone: StatusChipTone.Blocked);
+                    Tone: StatusChipTone.Problem);
             }
 
             TimeSpan overdueBy;
@@ -224,10 +224,10 @@ public sealed partial class ApplicationHost : IDisposable
 
                 return new(
                     Visible: true,
-                    Glyph: Symbol.Backup,
+                    Glyph: Symbol.Save,
                     Text: language.Text(StatusChipStringKeys.BackupNever),
                     Tooltip: language.Text(StatusChipStringKeys.BackupNeverTip),
-                    Tone: age >= RedAfter ? StatusChipTone.Blocked : StatusChipTone.Attention);
+                    Tone: age >= RedAfter ? StatusChipTone.Problem : StatusChipTone.Warning);
             }
 
             // StartedAtUtc is read as Unix seconds here; the failure check above compares the raw
@@ -243,24 +243,24 @@ public sealed partial class ApplicationHost : IDisposable
             int days = (int)Math.Max(1, Math.Floor(overdueBy.TotalDays));
             return new(
                 Visible: true,
-                Glyph: Symbol.Backup,
+                Glyph: Symbol.Save,
                 Text: language.Text(StatusChipStringKeys.BackupOverdue),
                 Tooltip: language.Text(StatusChipStringKeys.BackupOverdueTip,
                     new Dictionary<string, string>(StringComparer.Ordinal)
                     {
                         ["days"] = days.ToString(CultureInfo.CurrentCulture),
                     }),
-                Tone: overdueBy >= RedAfter ? StatusChipTone.Blocked : StatusChipTone.Attention);
+                Tone: overdueBy >= RedAfter ? StatusChipTone.Problem : StatusChipTone.Warning);
         }
 
         public async Task ActivateAsync(CancellationToken cancellationToken)
         {
             ILocaliser language = host.InterfaceLanguages;
             // With nobody signed in, the backup is not attempted and the operator is sent to sign
-            // in.
+            // in (the lock screen).
             if (host.Permissions.UserUid is null)
             {
-                shell.NavigateTo(NavigationDestination.SignIn);
+                shell.RequestLock();
                 return;
             }
 
@@ -268,9 +268,9 @@ public sealed partial class ApplicationHost : IDisposable
             GuardedOutcome<BackupRecord> outcome = await host.TakeBackup.InvokeAsync(
                 host.Permissions.BeginActionAs(), new BackupRequest(BackupTrigger.Manual),
                 cancellationToken).ConfigureAwait(true);
-            // RequiresTicket is checked before the general refusal so that it gets the back-office
+            // LicenceLocked is checked before the general refusal so that it gets the back-office
             // lock message instead of the plain "not permitted" one.
-            if (outcome.Verdict == GuardVerdict.RequiresTicket)
+            if (outcome.Verdict == GuardVerdict.LicenceLocked)
             {
                 shell.PostNotice(new(language.Text(AccessStringKeys.LockedBackOffice), StatusAlertSeverity.Danger));
                 return;
@@ -328,10 +328,10 @@ public sealed partial class ApplicationHost : IDisposable
 
         public IReadOnlyList<OwedPayAccount> PayAccounts()
         {
-            // Clearing and inactive accounts are excluded. Cash accounts come first, and the rest
+            // Inactive accounts are excluded. Cash accounts come first, and the rest
             // follow by name using the current culture, ignoring case.
             return [.. host.Accounts.ListOf(host.BranchUid, false)
-                .Where(account => account.Kind != AccountKind.Clearing && account.IsActive)
+                .Where(account => account.IsActive)
                 .OrderBy(account => account.Kind == AccountKind.Cash ? 0 : 1).ThenBy(account => account.Name, StringComparer.CurrentCultureIgnoreCase)
                 .Select(account => new OwedPayAccount(
                     account.Uid, account.Name, account.BankName.Length > 0 && !string.Equals(account.BankName, account.Name, StringComparison.OrdinalIgnoreCase) ? account.BankName : string.Empty,
@@ -350,8 +350,8 @@ public sealed partial class ApplicationHost : IDisposable
         {
             AccountKind.Cash => AccountKindIcon.Cash,
             AccountKind.Bank => AccountKindIcon.Bank,
-            AccountKind.Clearing => AccountKindIcon.Clearing,
-            AccountKind.Customer => AccountKindIcon.Customer,
+            AccountKind.Card or AccountKind.CreditCard or AccountKind.CardTerminal => AccountKindIcon.Card,
+            AccountKind.Wallet or AccountKind.MobileWallet => AccountKindIcon.Wallet,
             _ => AccountKindIcon.Other,
         };
 

@@ -26,17 +26,17 @@ public sealed partial class ApplicationHost : IDisposable
     {
         public PeerDocuments(BranchChannel channel, NetworkEndpoint endpoint, Guid branch, Func<Guid, bool> revoked)
         {
-            bbb = channel;
-            bbc = endpoint;
-            bbd = branch;
-            bbe = revoked;
+            this.channel = channel;
+            this.endpoint = endpoint;
+            this.peerUid = branch;
+            this.isCurrent = revoked;
         }
 
         public async System.Threading.Tasks.Task<DocumentChunk?> FetchAsync(DocumentRequest request, CancellationToken cancellationToken)
         {
             // A null outcome and an outcome without a connection are treated the same way: nothing
             // is fetched. The revoked predicate is passed through to the channel as it stands.
-            ChannelOutcome? outcome = await bbb.ConnectAsync(bbc, bbd, bbe, cancellationToken).ConfigureAwait(false);
+            ChannelOutcome? outcome = await channel.ConnectAsync(endpoint, peerUid, isCurrent, cancellationToken).ConfigureAwait(false);
             PeerConnection? connection = outcome?.Connection;
             if (connection is null)
             {
@@ -120,7 +120,7 @@ public sealed partial class ApplicationHost : IDisposable
                         new Dictionary<string, string>(StringComparer.Ordinal)
                         { ["count"] = between.ToString(System.Globalization.CultureInfo.CurrentCulture) }),
                     language.Text(StatusChipStringKeys.SyncReviewTip),
-                    StatusChipTone.Red);
+                    StatusChipTone.Problem);
             }
 
             // Coordinator Standing is read once here and the rest of the row is read
@@ -142,7 +142,7 @@ public sealed partial class ApplicationHost : IDisposable
             // dialog.
             if (lastWasReview)
             {
-                host.SetupNavigation.NavigateTo(NavigationDestination.SetupTillsAndNetworkingSync, "sync");
+                host.SetupNavigation.NavigateTo(NavigationDestination.SetupNetwork, "sync", null);
                 return;
             }
 
@@ -191,12 +191,12 @@ public sealed partial class ApplicationHost : IDisposable
             bool anyClientReachable = presence.Devices.Any(row =>
                 !row.Device.IsThisDevice
                 && row.Device.Authorisation == DeviceAuthorisation.Authorised
-                && row.Presence == DevicePresence.Connected);
+                && row.Presence == DevicePresence.OnTheNetwork);
             if (!anyClientReachable)
             {
                 return new StatusChipReading(
                     true,
-                    FluentIcons.Common.Symbol.NetworkAdapter,
+                    FluentIcons.Common.Symbol.Laptop,
                     language.Text(StatusChipStringKeys.SyncNoClients),
                     language.Text(StatusChipStringKeys.SyncNoClientsTip),
                     StatusChipTone.Neutral);
@@ -220,7 +220,7 @@ public sealed partial class ApplicationHost : IDisposable
                         StatusChipStringKeys.SyncReceiving,
                         Count(quietCarryOver)),
                     language.Text(StatusChipStringKeys.SyncReceivingTip),
-                    StatusChipTone.Blue);
+                    StatusChipTone.Working);
             }
 
             return Synced(language, null);
@@ -293,20 +293,20 @@ public sealed partial class ApplicationHost : IDisposable
             // minutes, and red at 30 minutes or more. For example, work first seen at 10:00 turns
             // amber at 10:05 and red at 10:30.
             StatusChipTone tone = waited >= RedAfter
-                ? StatusChipTone.Red
+                ? StatusChipTone.Problem
                 : waited >= AmberAfter
-                    ? StatusChipTone.Amber
+                    ? StatusChipTone.Warning
                     : StatusChipTone.Neutral;
 
             if (neverHeard || possiblyUnreachable)
             {
                 // A missing Master is at least amber; red only when work has been
                 // waiting long enough for the delay colour to say so.
-                StatusChipTone editional = tone == StatusChipTone.Red ? StatusChipTone.Red : StatusChipTone.Amber;
+                StatusChipTone editional = tone == StatusChipTone.Problem ? StatusChipTone.Problem : StatusChipTone.Warning;
 
                 return new StatusChipReading(
                     true,
-                    FluentIcons.Common.Symbol.NetworkAdapter,
+                    FluentIcons.Common.Symbol.Laptop,
                     language.Text(StatusChipStringKeys.SyncNoMaster),
                     waiting == 0
                         ? language.Text(StatusChipStringKeys.SyncNoMasterTip)
@@ -348,7 +348,7 @@ public sealed partial class ApplicationHost : IDisposable
                         ["time"] = heard.ToLocalTime().ToString("t", System.Globalization.CultureInfo.CurrentCulture),
                     })
                     : language.Text(StatusChipStringKeys.SyncSyncedTip),
-                StatusChipTone.Green);
+                StatusChipTone.Good);
         }
 
         /// <summary>

@@ -31,12 +31,12 @@ public sealed partial class ApplicationHost : IDisposable
         {
             // Flattens each variant value into one row carrying its attribute's uid and name, so a
             // promotion can show "attribute: value" without a second lookup.
-            return [.. bbj.Variants.Attributes(false).SelectMany(attribute => bbj.Variants.Values(attribute.Uid, false)
+            return [.. host.Variants.Attributes(false).SelectMany(attribute => host.Variants.Values(attribute.Uid, false)
                 .Select(value => new PromotionVariantValue(value.Uid, attribute.Uid, attribute.Name, value.Name)))];
         }
         public bool SellsDevices()
         {
-            return bbj.PromotionProductFinder.AnyDevices();
+            return host.PromotionProductFinder.AnyDevices();
         }
     }
     [EditionFeature(Core.Editions.Feature.ProductPromotions)]    private sealed class PromotionSignal : Application.Features.Promotions.IPromotionChangeSignal
@@ -93,7 +93,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
         public IReadOnlyList<PayAccount> Accounts()
         {
-            return [.. host.Accounts.ListOf(host.BranchUid)
+            return [.. host.Accounts.ListOf(host.BranchUid, false)
                 .Select(account => new PayAccount(account.Uid, account.Name, account.Code, account.Kind == Domain.Finance.AccountKind.Cash))];
         }
         public Money Balance(PayAccount account)
@@ -142,7 +142,7 @@ public sealed partial class ApplicationHost : IDisposable
             string? abbreviation = host.Units.Find(stocked.BaseUnit.Code)?.Abbreviation;
             // Missing catalogue entries fall back to empty name and SKU and a tax-exclusive price;
             // an empty unit abbreviation is passed on as null.
-            return new ReceiptProductFacts(productUid, product?.Name ?? string.Empty, product?.Sku ?? string.Empty, stocked.BaseUnit, stocked.Type == ProductType.Variant, stocked.ExpiryTracked,
+            return new ReceiptProductFacts(productUid, product?.Name ?? string.Empty, product?.Sku ?? string.Empty, stocked.BaseUnit, stocked.Type == ProductType.Stocked, stocked.ExpiryTracked,
             stocked.BatchTracked, stocked.SerialTracked, stocked.DefaultPurchaseCost, stocked.ProductUnit, null, string.IsNullOrEmpty(abbreviation) ? null : abbreviation,
             stocked.DeviceType, stocked.HasVariants, product?.RetailPrice, product?.Mrp, product?.PriceIsTaxInclusive ?? false, host.TaxRatesFor(product?.TaxGroupUid, product?.CategoryUid));
         }
@@ -160,7 +160,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
         public IReadOnlyList<PayAccount> Accounts()
         {
-            return [.. host.Accounts.ListOf(host.BranchUid)
+            return [.. host.Accounts.ListOf(host.BranchUid, false)
                 .Select(account => new PayAccount(account.Uid, account.Name, account.Code, account.Kind == Domain.Finance.AccountKind.Cash))];
         }
         public Money Balance(PayAccount account)
@@ -192,7 +192,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
         public IReadOnlyList<string> Reasons()
         {
-            return CashReasons.Parse(host.Settings.Effective(SettingsCatalog.PurchaseReturnReasons, new SettingScopeContext(host.BranchUid, host.RegisterUid)).Value);
+            return CashReasons.Parse(host.Settings.Effective(SettingsCatalog.PurchaseReturnReasons, new SettingScopeContext(host.BranchUid, host.RegisterUid, null)).Value);
         }
         public Money SupplierNet(Guid supplierUid)
         {
@@ -202,10 +202,10 @@ public sealed partial class ApplicationHost : IDisposable
             {
                 // A receivable balance is returned positive and a payable one negative, so a shop
                 // owing a supplier 1,200 gets -1,200 here.
-                case Domain.Customers.BalanceDirection.Receivable:
+                case Domain.Customers.BalanceDirection.CustomerOwes:
                     e = c.Amount;
                     break;
-                case Domain.Customers.BalanceDirection.Payable:
+                case Domain.Customers.BalanceDirection.ShopOwes:
                     e = -c.Amount;
                     break;
                 // Any other direction counts as settled and yields zero in the balance's own
@@ -264,7 +264,7 @@ public sealed partial class ApplicationHost : IDisposable
         public ReceiptContent BusinessContent { get { return ReceiptContents.FromBusinessType(BusinessTypes.Parse(Profile?.Sector)); } }
         private BusinessType BusinessType { get { return BusinessTypes.Parse(Profile?.Sector); } }
         public bool ShowsDrugLicence { get { return BusinessTypes.ShowsPharmacyFields(BusinessType); } }
-        public (string DrugLicenceNumber, string PharmacistName) DrugLicence
+        public (string NoteKey, string Number) DrugLicence
         {
             get
             {
@@ -290,7 +290,7 @@ public sealed partial class ApplicationHost : IDisposable
         /// Composing once ahead of time fills the caches so the first real preview is quicker.
         /// </summary>
         public void Warm(ReceiptDesign design, PaperWidth width) { Compose(design, width); }
-        public (string TaxRegistrationNumber, string SalesTaxNumber) TaxNumbers
+        public (string First, string Second) TaxNumbers
         {
             get
             {
@@ -308,7 +308,7 @@ public sealed partial class ApplicationHost : IDisposable
         /// Settings are read at branch and register scope, so a register-level value overrides the
         /// branch one when present.
         /// </summary>
-        private SettingScopeContext Scope { get { return new SettingScopeContext(host.BranchUid, host.RegisterUid); } }
+        private SettingScopeContext Scope { get { return new SettingScopeContext(host.BranchUid, host.RegisterUid, null); } }
         /// <summary>
         /// Saved designs are read against the current business content, so a change of sector can
         /// change which design is returned.

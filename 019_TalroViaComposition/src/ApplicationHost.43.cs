@@ -78,7 +78,7 @@ public sealed partial class ApplicationHost : IDisposable
             Guid? principal = host.Permissions.UserUid;
             if (principal is null)
             {
-                return new ReceiptTest(ReceiptTestKind.NotAllowed, printer.Name, null);
+                return new ReceiptTest(ReceiptTestKind.Refused, printer.Name, null);
             }
 
             FinalisedDocumentReceipt sale = SampleFor(design.Content);
@@ -88,8 +88,8 @@ public sealed partial class ApplicationHost : IDisposable
             DocumentLanguages languages = host.documentLanguages.Resolve();
             ReceiptElement[] marking =
             [
-                new ReceiptText(languages.Primary.Text(ReceiptDesignPrintingKeys.TestMarking), ReceiptAlignment.Center, ReceiptEmphasis.Bold),
-                new ReceiptRule('=', ReceiptRuleKind.Full),
+                new ReceiptText(languages.Primary.Text(ReceiptDesignPrintingKeys.TestMarking), ReceiptAlignment.Centre, ReceiptEmphasis.Bold),
+                new ReceiptRule('=', ReceiptRuleKind.Line),
                 .. document.Elements,
             ];
             // The test copy carries the same settings as the composed document.
@@ -109,11 +109,11 @@ public sealed partial class ApplicationHost : IDisposable
             GuardedOutcome<PrintOutcome> outcome =
                 await host.TestPrint.InvokeAsync(host.Permissions.BeginActionAs(), new TestPrintRequest(printer, testDocument), cancellationToken)
                     .ConfigureAwait(true);
-            // Any verdict other than Allowed maps to not allowed, and the print result is dropped.
+            // Any verdict other than Executed maps to refused, and the print result is dropped.
             return outcome.Verdict switch
             {
                 GuardVerdict.Executed => new ReceiptTest(ReceiptTestKind.Printed, printer.Name, outcome.Result),
-                _ => new ReceiptTest(ReceiptTestKind.NotAllowed, printer.Name, null),
+                _ => new ReceiptTest(ReceiptTestKind.Refused, printer.Name, null),
             };
         }
 

@@ -32,26 +32,26 @@ public sealed partial class ApplicationHost : IDisposable
             var language = host.documentLanguages.Resolve().Primary;
             var currency = host.BaseCurrency;
 
-            var piece = Unit.CreateBase("piece");
-            var kilogram = Unit.CreateBase("kg");
+            var piece = Unit.CreateBase("piece", 0);
+            var kilogram = Unit.CreateBase("kg", 3);
 
             (FinalisedReceiptLine[] lines, (Money line, IReadOnlyList<SaleLineTaxFact> tax)[] taxByRate, decimal paid) sample =
                 content switch
                 {
                     // The clothier's bill, each article with its SKU.
-                    ReceiptContent.Thermal =>
+                    ReceiptContent.Clothing =>
                     (
                         [
                             Line(ReceiptDesignPrintingKeys.SampleItemKurta, 1, 3200m, piece, sku: "KRT-CTN-BL-M", mrp: 3500m),
                             Line(ReceiptDesignPrintingKeys.SampleItemDupatta, 1, 1100m, piece, sku: "DPT-LWN-TL"),
                         ],
                         [
-                            Taxed(3200m, 18m, 2711.86m, 488.14m),
-                            Taxed(1100m, 18m, 932.20m, 167.80m),
+                            host.SampleTaxedAmount(3200m, 18m, 2711.86m, 488.14m, currency),
+                            host.SampleTaxedAmount(1100m, 18m, 932.20m, 167.80m, currency),
                         ], 5000m),
 
                     // The chemist's sheet, every line with its batch.
-                    ReceiptContent.A5 =>
+                    ReceiptContent.Pharmacy =>
                     (
                         [
                             Line(ReceiptDesignPrintingKeys.SampleItemTablets, 2, 36m, piece, batch: "B-24117"),
@@ -59,13 +59,13 @@ public sealed partial class ApplicationHost : IDisposable
                             Line(ReceiptDesignPrintingKeys.SampleItemSachet, 3, 35m, piece, batch: "B-24052"),
                         ],
                         [
-                            Untaxed(72m),
-                            Untaxed(612m),
-                            Untaxed(105m),
+                            (Money(72m), Array.Empty<SaleLineTaxFact>()),
+                            (Money(612m), Array.Empty<SaleLineTaxFact>()),
+                            (Money(105m), Array.Empty<SaleLineTaxFact>()),
                         ], 1000m),
 
                     // Phones and what was bought with them.
-                    ReceiptContent.A6 =>
+                    ReceiptContent.Mobile =>
                     (
                         [
                             Line(ReceiptDesignPrintingKeys.SampleItemPhone, 1, 54999m, piece, imei: "356938035643791",
@@ -73,8 +73,8 @@ public sealed partial class ApplicationHost : IDisposable
                             Line(ReceiptDesignPrintingKeys.SampleItemProtector, 1, 800m, piece),
                         ],
                         [
-                            Untaxed(54999m),
-                            Untaxed(800m),
+                            (Money(54999m), Array.Empty<SaleLineTaxFact>()),
+                            (Money(800m), Array.Empty<SaleLineTaxFact>()),
                         ], 60000m),
 
                     // The grocer's bill, where one unit is a weight.
@@ -86,9 +86,9 @@ public sealed partial class ApplicationHost : IDisposable
                             Line(ReceiptDesignPrintingKeys.SampleItemRice, 2, 285m, kilogram),
                         ],
                         [
-                            Taxed(470m, 18m, 398.30m, 71.70m),
-                            Taxed(616m, 18m, 522.03m, 93.97m),
-                            Untaxed(570m),
+                            host.SampleTaxedAmount(470m, 18m, 398.30m, 71.70m, currency),
+                            host.SampleTaxedAmount(616m, 18m, 522.03m, 93.97m, currency),
+                            (Money(570m), Array.Empty<SaleLineTaxFact>()),
                         ], 2000m),
                 };
 
@@ -111,8 +111,8 @@ public sealed partial class ApplicationHost : IDisposable
             // and change are set separately below.
             var payments = new List<FinalisedReceiptPayment>(1)
             {
-                new("cash", language.Text(ReceiptDesignPrintingKeys.SampleItemPayment), totals.Total, IsReturn: false,
-                    Voided: false),
+                new("cash", language.Text(ReceiptDesignPrintingKeys.SampleItemPayment), totals.Total, OpensDrawer: true,
+                    IsGiftVoucher: false),
             };
 
             // Trade-ins depend on the business country and on the lines, so this list can be
@@ -135,26 +135,22 @@ public sealed partial class ApplicationHost : IDisposable
                 language.Text(ReceiptDesignPrintingKeys.SampleItemNumber),
                 DateOnly.FromDateTime(now.LocalDateTime),
                 totals,
-                [.. sample.lines.Select(Numbered)],
+                [.. sample.lines],
                 payments)
             {
                 TradeIns = tradeIns,
                 IssuedAt = now,
+                // The cashier name is printed only while a user is signed in. Otherwise it stays
+                // unset.
+                CashierDisplayName = host.Permissions.UserUid is { } cashier ? host.DisplayNameOf(cashier) : null,
+                AmountTendered = paid,
+                ChangeDue = paid - due,
+                // The tax breakdown appears only if at least one line carries tax facts. The
+                // all-untaxed chemist and phone baskets get null and print no breakdown.
+                TaxByRate = taxByRate.Any(line => line.tax.Count > 0)
+                    ? TaxByRateBreakdown.Group(taxByRate, tax)
+                    : null,
             };
-
-            // The cashier name is printed only while a user is signed in. Otherwise it stays
-            // unset.
-            if (host.Permissions.UserUid is { } cashier)
-            {
-                sale.CashierDisplayName = host.DisplayNameOf(cashier);
-            }
-            sale.AmountTendered = paid;
-            sale.ChangeDue = paid - due;
-            // The tax breakdown appears only if at least one line carries tax facts. The
-            // all-untaxed chemist and phone baskets get null and print no breakdown.
-            sale.TaxByRate = taxByRate.Any(line => line.tax.Count > 0)
-                ? TaxByRateBreakdown.Group(taxByRate, tax)
-                : null;
             return sale;
 
             Money Money(decimal amount) => TalroVia.Core.Monetary.Money.FromDecimal(amount, currency);

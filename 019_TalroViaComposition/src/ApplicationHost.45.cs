@@ -17,6 +17,11 @@ namespace TalroVia.Composition;
 public sealed partial class ApplicationHost : IDisposable
 {
     /// <summary>
+    /// The most rows a searched filter or picker asks for at once.
+    /// </summary>
+    private const int ReportSearchLimit = 50;
+
+    /// <summary>
     /// The report-picker sources: the live master data for the small dimensions, plus searches
     /// for products, customers and suppliers.
     /// </summary>
@@ -32,12 +37,12 @@ public sealed partial class ApplicationHost : IDisposable
         /// </summary>
         public IReadOnlyList<ReportFilterOption> Choices(ReportDimensions dimension) => dimension switch
         {
-            ReportDimensions.Till => _host.Registers.ListOf(_host.BranchUid)
+            ReportDimensions.Register => _host.Registers.ListOf(_host.BranchUid)
                 .Select(till => Option(till.Uid, till.Name)).ToList(),
             ReportDimensions.Location => _host.Locations.ListOf(_host.BranchUid)
                 .Where(place => !place.IsArchived)
                 .Select(place => Option(place.Uid, place.Name)).ToList(),
-            ReportDimensions.Staff => _host.SaleHistoryStaff()
+            ReportDimensions.Cashier => _host.SaleHistoryStaff()
                 .Select(person => Option(person.Uid, person.Name)).ToList(),
             ReportDimensions.Category => _host.Categories.List()
                 .Where(category => !category.IsArchived)

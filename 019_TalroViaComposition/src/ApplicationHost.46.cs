@@ -28,35 +28,34 @@ public sealed partial class ApplicationHost : IDisposable
             ArgumentNullException.ThrowIfNull(code);
             // Mixed parse: a label box field styled for this identifier carries dashes, and the
             // desk lookup has to see it bare either way.
-            DeviceCodeParse parsed = DeviceCodes.ParseMixed(code, acceptComposed: false);
+            DeviceCodeParse parsed = DeviceCodes.ParseMixed(code);
             // No parse, a rejected parse, or a parse that carries no identifier at all: nothing to
             // ask about.
             if (parsed.Codes.Count == 0 || !parsed.IsClean) return null;
             // The actor is taken on the calling thread, before the work moves to the pool.
-            UserActor actor = bci.BeginActionAs();
+            UserActor actor = actors.BeginActionAs();
             // The check runs on the pool so the UI thread stays free. ConfigureAwait(true) brings
             // the result back to the caller's context.
             GuardedOutcome<IReadOnlyList<DeviceCodeVerdict>> outcome = await Task.Run(
-                () => bch.InvokeAsync(actor, parsed.Codes, cancellationToken), cancellationToken).ConfigureAwait(true);
+                () => check.InvokeAsync(actor, parsed.Codes, cancellationToken), cancellationToken).ConfigureAwait(true);
             // A refused or failed check counts as not found, not as an error.
             if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is null) return null;
             // First unit, found or taken.
             DeviceCodeVerdict? verdict = outcome.Result.FirstOrDefault(
-                v => v.Device is not null && v.Kind is DeviceCodeVerdictKind.ExistingInStock or DeviceCodeVerdictKind.ExistingSold);
+                v => v.Device is not null && v.Kind is DeviceCodeVerdictKind.Held or DeviceCodeVerdictKind.Left);
             // The verdict is non-null whenever a device was found, so the verdict! below holds.
             Serial? device = verdict?.Device;
             if (device is null) return null;
             return new KnownDevice(
-                verdict!.Kind == DeviceCodeVerdictKind.ExistingInStock ? KnownDeviceKind.OnShelf : KnownDeviceKind.SoldBefore,
+                verdict!.Kind == DeviceCodeVerdictKind.Held ? KnownDeviceKind.OnShelf : KnownDeviceKind.SoldBefore,
                 device.ProductUid,
                 EntryOf(device));
         }
 
-        // The unit as the capture sheet re-keys it; a missing or returned condition is offered
-        // as seller-approved.
+        // The unit as the capture sheet re-keys it; a missing condition is offered as used.
         private static DeviceUnitEntry EntryOf(Serial device) => new(
             device.Codes,
-            device.Condition is null or DeviceCondition.Returned ? DeviceCondition.SellerApproved : device.Condition,
+            device.Condition ?? DeviceCondition.Used,
             device.SellingPrice,
             device.MinPrice,
             device.BatteryHealthPercent,
@@ -68,7 +67,7 @@ public sealed partial class ApplicationHost : IDisposable
                 PtaApproved = device.Facts.PtaApproved,
                 LocksCleared = device.Facts.LocksCleared,
             },
-            existingUid: device.Uid);
+            ReadmitSerialUid: device.Uid);
     }
 
     [EditionFeature(Feature.DeviceTracking)]
@@ -89,7 +88,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             // Clean or nothing: a label box field styled for this identifier carries dashes, and
             // the lookup has to see the serial bare.
-            DeviceCodeParse parsed = DeviceCodes.ParseMixed(code, acceptComposed: false);
+            DeviceCodeParse parsed = DeviceCodes.ParseMixed(code);
             if (parsed.Codes.Count == 0 || !parsed.IsClean) return null;
             GuardedOutcome<IReadOnlyList<DeviceCodeVerdict>> outcome = await Task.Run(
                 () => check.InvokeAsync(actor, parsed.Codes, cancellationToken), cancellationToken).ConfigureAwait(true);
@@ -97,18 +96,18 @@ public sealed partial class ApplicationHost : IDisposable
             // Only a sold unit that still points at its sale line can be traced to a sale; a sold
             // verdict without a line falls through to the not-found test.
             DeviceCodeVerdict? taken = outcome.Result.FirstOrDefault(
-                v => v.Kind == DeviceCodeVerdictKind.ExistingSold && v.Device is { State: SerialState.Sold, SoldSaleLineUid: not null });
+                v => v.Kind == DeviceCodeVerdictKind.Left && v.Device is { State: SerialState.Sold, SoldSaleLineUid: not null });
             if (taken?.Device is { SoldSaleLineUid: { } line })
             {
                 SerialSaleFacts facts = await Task.Run(() => sales.FactsFor(line), cancellationToken).ConfigureAwait(true);
                 // When the sale facts cannot be read, this goes on to the new-code test, and an
                 // empty reply ends as null below.
                 if (facts is not null) return new NoReceiptDeviceFinding(
-                    NoReceiptDeviceKind.Sold, code, productName(taken.Device.ProductUid), facts.SaleUid, facts.BusinessNumber, facts.CustomerName);
+                    NoReceiptDeviceKind.SoldHere, code, productName(taken.Device.ProductUid), facts.SaleUid, facts.BusinessNumber, facts.CustomerName);
             }
             // An unknown readable unit: every code it carries is new.
             if (outcome.Result.Count > 0 && outcome.Result.All(v => v.IsNew))
-                return new NoReceiptDeviceFinding(NoReceiptDeviceKind.NotFound, code, string.Empty, Guid.Empty, string.Empty, string.Empty);
+                return new NoReceiptDeviceFinding(NoReceiptDeviceKind.Unknown, code, string.Empty, Guid.Empty, string.Empty, string.Empty);
             // A mix of known and new codes, or a known unit that is not traceable as sold, is
             // neither a traced sale nor an unknown unit.
             return null;
@@ -191,7 +190,7 @@ public sealed partial class ApplicationHost : IDisposable
                 // only once per instance.
                 if (!libraryAsked)
                 {
-                    library = host.LibraryPickingFor(LibraryDocument.Serial);
+                    library = host.LibraryPickingFor(LibraryDocument.Devices);
                     libraryAsked = true;
                 }
                 return library;
@@ -233,11 +232,11 @@ public sealed partial class ApplicationHost : IDisposable
                 main.DeviceType,
                 main.RetailPrice,
                 variants,
-                SelectedUid: chosen.ParentUid is null ? null : chosen.Uid,
-                FamilyMinPrice: main.MinSellingPrice,
-                FamilyCostPrice: seesCost ? main.CostPrice : (Money?)null,
-                FamilyWarrantyCovers: main.WarrantyCovers ?? Array.Empty<WarrantyCover>(),
-                FamilyPriceCeiling: host.DevicePriceCeilingFor(main));
+                PickedVariantUid: chosen.ParentUid is null ? null : chosen.Uid,
+                MinPrice: main.MinSellingPrice,
+                Cost: seesCost ? main.CostPrice : (Money?)null,
+                Covers: main.WarrantyCovers ?? Array.Empty<WarrantyCover>(),
+                Ceiling: host.DevicePriceCeilingFor(main));
         }
 
         /// <summary>Variant name without the family name that might lead it</summary>
@@ -325,7 +324,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         public Task<IReadOnlyList<TradeInProduct>> VariantsOfAsync(Guid parentUid, CancellationToken cancellationToken)
             => Task.Run<IReadOnlyList<TradeInProduct>>(() => host.Products
-                .VariantsOf(parentUid)
+                .VariantsOf(parentUid, false)
                 .Where(variant => TradeInDeviceTypes.IsTradeInType(variant.DeviceType))
                 .Select(variant => new TradeInProduct(variant.Uid, variant.Name,
                     host.DeviceVariantChoices.ChoicesFor(parentUid).FirstOrDefault(choice => choice.ProductUid == variant.Uid)?.Label ?? string.Empty,

@@ -27,19 +27,19 @@ public sealed partial class ApplicationHost : IDisposable
         {
             ArgumentNullException.ThrowIfNull(name);
 
-            // A name of only whitespace is refused as Invalid before any catalogue or permission
+            // A name of only whitespace is refused as NameRequired before any catalogue or permission
             // work is done. The trimmed name is what gets stored and returned.
             if (name.Trim().Length == 0)
             {
-                return new TradeInProductCreation(null, TradeInProductRefusal.Invalid);
+                return new TradeInProductCreation(null, TradeInProductRefusal.NameRequired);
             }
 
-            IReadOnlyList<CounterUnitChoice> units = new CounterCatalogEntry(bco.Permissions, bco.Catalog,
-                bco.Units, bco.ProductSearch).Units;
+            IReadOnlyList<CounterUnitChoice> units = new CounterCatalogEntry(host.Permissions, host.Catalog,
+                host.Units, host.ProductSearch).Units;
 
             if (units.Count == 0)
             {
-                return new TradeInProductCreation(null, TradeInProductRefusal.Duplicate);
+                return new TradeInProductCreation(null, TradeInProductRefusal.NoUnit);
             }
 
             string unitCode = units.FirstOrDefault(
@@ -49,16 +49,16 @@ public sealed partial class ApplicationHost : IDisposable
 
             // The acting user is captured when the call is made. The guarded call enforces
             // permission and licence, so this method does not check them itself.
-            GuardedOutcome<CatalogEditOutcome> outcome = await bco.Catalog.CreateForTradeIn
-                .InvokeAsync(bco.Permissions.BeginActionAs(),
-                    new NewTradeInProduct(name.Trim(), type, unitCode, bco.BaseCurrency, brandUid),
+            GuardedOutcome<CatalogEditOutcome> outcome = await host.Catalog.CreateForTradeIn
+                .InvokeAsync(host.Permissions.BeginActionAs(),
+                    new NewTradeInProduct(name.Trim(), type, unitCode, host.BaseCurrency, brandUid),
                     cancellationToken).ConfigureAwait(true);
 
             // The licence stock block has its own refusal. Every other non-allowed verdict, such
             // as a missing permission, becomes a plain failure.
-            if (outcome.Verdict == GuardVerdict.StockBlocked)
+            if (outcome.Verdict == GuardVerdict.LicenceLocked)
             {
-                return new TradeInProductCreation(null, TradeInProductRefusal.Licence);
+                return new TradeInProductCreation(null, TradeInProductRefusal.Denied);
             }
 
             if (outcome.Verdict != GuardVerdict.Executed)
@@ -68,11 +68,10 @@ public sealed partial class ApplicationHost : IDisposable
 
             return outcome.Result.Verdict switch
             {
-                CatalogEditVerdict.Created =>
+                CatalogEditVerdict.Applied =>
                     new TradeInProductCreation(new TradeInProduct(outcome.Result.ProductUid, name.Trim(), string.Empty, type, false),
                         TradeInProductRefusal.None),
-                CatalogEditVerdict.Invalid => new TradeInProductCreation(null, TradeInProductRefusal.Invalid),
-                CatalogEditVerdict.Duplicate => new TradeInProductCreation(null, TradeInProductRefusal.Duplicate),
+                CatalogEditVerdict.MandatoryFieldMissing => new TradeInProductCreation(null, TradeInProductRefusal.NameRequired),
                 _ => new TradeInProductCreation(null, TradeInProductRefusal.Failed),
             };
         }
@@ -80,15 +79,15 @@ public sealed partial class ApplicationHost : IDisposable
         /// <summary>
         ///     The catalogue library's picking source, built lazily on first use.
         /// </summary>
-        private ILibraryPicking Library => library ??= bco.LibraryPickingFor(LibraryDocument.PostPurchase);
+        private ILibraryPicking Library => library ??= host.LibraryPickingFor(LibraryDocument.Purchase);
 
         /// <summary>
         ///     The library is offered only away from a client till, and only while the acting user
         ///     may take trade-ins.
         /// </summary>
         private bool OffersLibrary =>
-            !bco.tradeInOnClientTill
-            && bco.Permissions.BeginActionAs().Permissions.Has(SecurityPermissions.SaleTradeIn);
+            !host.tradeInOnClientTill
+            && host.Permissions.BeginActionAs().Permissions.Has(SecurityPermissions.SaleTradeIn);
 
         public async Task<TradeInLibrarySuggestions> SearchLibraryAsync(string text, int limit,
             CancellationToken cancellationToken)
@@ -135,7 +134,7 @@ public sealed partial class ApplicationHost : IDisposable
             // after OffersLibrary so the lazy build never runs for a user who may not use it.
             if (!OffersLibrary || Library is not { } source)
             {
-                return new TradeInProductCreation(null, TradeInProductRefusal.Licence);
+                return new TradeInProductCreation(null, TradeInProductRefusal.Denied);
             }
 
             LibraryPick? pick = source.Find(itemUid);
@@ -181,13 +180,13 @@ public sealed partial class ApplicationHost : IDisposable
                 // The whole family is one trade-in device; its type falls back to the first
                 // variant's when the parent carries none.
                 Guid parent = made.ParentProductUid ?? productUid;
-                Product? familyProduct = bco.Products.Find(parent);
+                Product? familyProduct = host.Products.Find(parent);
                 product = familyProduct is null
                     ? null
                     : new TradeInProduct(parent, familyProduct.Name, string.Empty,
                         familyProduct.DeviceType != DeviceType.None
                             ? familyProduct.DeviceType
-                            : bco.Products.VariantsOf(parent, false) is { Count: > 0 } variants
+                            : host.Products.VariantsOf(parent, false) is { Count: > 0 } variants
                                 ? variants[0].DeviceType
                                 : DeviceType.None, true);
             }
@@ -204,7 +203,7 @@ public sealed partial class ApplicationHost : IDisposable
             // Only a device type that trade-in offers is accepted.
             return TradeInDeviceTypes.IsTradeInType(product.Type)
                 ? new TradeInProductCreation(product, TradeInProductRefusal.None)
-                : new TradeInProductCreation(null, TradeInProductRefusal.TypeNotOffered);
+                : new TradeInProductCreation(null, TradeInProductRefusal.NotATradeInDevice);
         }
     }
 
@@ -277,40 +276,44 @@ public sealed partial class ApplicationHost : IDisposable
         public async Task<TradeInCustomerCreation> CreateAsync(string name, string phone,
             CancellationToken cancellationToken)
         {
-            ModalCustomerForm form = new(CustomerEditMode.Create);
-            form.NameField.Text = name.Trim();
-            form.PhoneField.Text = phone.Trim();
-
             // The permission check comes before the guarded create, so a user without create
-            // rights gets a licence refusal without a round trip.
+            // rights is refused without a round trip.
             if (!CanCreate)
             {
-                return new TradeInCustomerCreation(
-                    TradeInCustomerRefusal.Licence, string.Empty, Guid.Empty);
+                return new TradeInCustomerCreation(null, TradeInCustomerRefusal.Denied, string.Empty);
             }
 
-            GuardedOutcome<CustomerOutcome> outcome = await host.Customers.Create.InvokeAsync(
-                host.Permissions.BeginActionAs(), form.ToInput(), cancellationToken).ConfigureAwait(true);
+            GuardedOutcome<CustomerOutcome> outcome = await host.CustomerAdmin.Create.InvokeAsync(
+                host.Permissions.BeginActionAs(),
+                new CustomerEdit { Name = name.Trim(), Phone = phone.Trim() },
+                cancellationToken).ConfigureAwait(true);
 
             if (outcome.Verdict != GuardVerdict.Executed)
             {
-                return new TradeInCustomerCreation(
-                    TradeInCustomerRefusal.Failed, string.Empty, Guid.Empty);
+                return new TradeInCustomerCreation(null,
+                    outcome.Verdict == GuardVerdict.PermissionDenied ? TradeInCustomerRefusal.Denied : TradeInCustomerRefusal.Failed,
+                    string.Empty);
             }
 
             CustomerOutcome result = outcome.Result;
-            Guid uid = result.CustomerUid;
-            string saved = result.SavedName;
 
-            // Only a saved verdict with a real uid counts as created. The saved name is still
-            // returned on refusal so the screen can show which entry clashed.
-            return result.Verdict == CustomerVerdict.Saved && uid != Guid.Empty
-                ? new TradeInCustomerCreation(TradeInCustomerRefusal.None, saved, uid)
-                : new TradeInCustomerCreation(
-                    result.Verdict == CustomerVerdict.DuplicateCnic
-                        ? TradeInCustomerRefusal.DuplicateCnic
-                        : TradeInCustomerRefusal.Failed,
-                    saved, Guid.Empty);
+            // Only an applied verdict with a real, readable customer counts as created. A clash
+            // names the customer already held so the screen can show which entry clashed.
+            if (result.Verdict == CustomerVerdict.Applied && result.Uid != Guid.Empty
+                && host.Customers.Find(result.Uid) is { } created)
+            {
+                return new TradeInCustomerCreation(Seller(created), TradeInCustomerRefusal.None, string.Empty);
+            }
+
+            return new TradeInCustomerCreation(
+                null,
+                result.Verdict switch
+                {
+                    CustomerVerdict.DuplicatePhone => TradeInCustomerRefusal.PhoneTaken,
+                    CustomerVerdict.NameOrPhoneRequired => TradeInCustomerRefusal.Incomplete,
+                    _ => TradeInCustomerRefusal.Failed,
+                },
+                result.Candidates.Count > 0 ? result.Candidates[0].Existing.Name : string.Empty);
         }
 
         private static TradeInSeller Seller(Customer customer) => new(

@@ -39,7 +39,6 @@ using TalroVia.Presentation.Features.StaffPay;
 using TalroVia.Presentation.TradeIn;
 using FluentIcons.Common;
 using Symbol = FluentIcons.Common.Symbol;
-using SalesPaymentMethod = TalroVia.Domain.Sales.PaymentMethod;
 
 namespace TalroVia.Composition;
 
@@ -110,8 +109,8 @@ public sealed partial class ApplicationHost : IDisposable
             AccountKind.Cash => AccountKindIcon.Cash,
             AccountKind.Bank => AccountKindIcon.Bank,
             AccountKind.Wallet => AccountKindIcon.Wallet,
-            AccountKind.CreditCard => AccountKindIcon.CreditCard,
-            _ => AccountKindIcon.Generic,
+            AccountKind.CreditCard => AccountKindIcon.Card,
+            _ => AccountKindIcon.Other,
         };
     }
 
@@ -119,28 +118,28 @@ public sealed partial class ApplicationHost : IDisposable
     {
         var detail = await ReturnDetails.InvokeAsync(actor, uid, token).ConfigureAwait(true);
         // A null result is treated like a refusal, so an executed lookup that found nothing still
-        // reports Forbidden rather than NotFound.
+        // reports Refused.
         if (detail.Verdict is not GuardVerdict.Executed || detail.Result is null)
         {
-            return new SaleReprintOutcome(SaleReprintKind.Forbidden, 0, "");
+            return new SaleReprintOutcome(SaleReprintKind.Refused, 0, "");
         }
 
         // The history entry is reprinted from the loaded return detail, so the receipt is built
         // from that detail rather than fetched again by uid.
         var handoff = await Reprinting.ReprintDocumentAsync(actor, HistoryReturnReceipt(detail.Result), token).ConfigureAwait(true);
         // A missing printer is checked before the verdict and wins over it, so the caller sees
-        // NoPrinter even when the verdict would be Forbidden or NotFound.
+        // NoPrinter even when the verdict would be a refusal.
         if (handoff.NoPrinter)
         {
             return new SaleReprintOutcome(SaleReprintKind.NoPrinter, 0, "");
         }
-        // The queued outcome counts only when the job was actually enqueued; a Queued verdict
+        // The queued outcome counts only when the job was actually enqueued; a Reprinted verdict
         // without it reports Failed, and only this case carries the copy number and target name.
         return handoff.Verdict switch
         {
-            ReprintVerdict.Forbidden => new SaleReprintOutcome(SaleReprintKind.Forbidden, 0, ""),
-            ReprintVerdict.NotFound => new SaleReprintOutcome(SaleReprintKind.NotFound, 0, ""),
-            ReprintVerdict.Queued when handoff.Enqueued => new SaleReprintOutcome(SaleReprintKind.Queued, handoff.CopyNumber, handoff.TargetName),
+            ReprintVerdict.PermissionDenied => new SaleReprintOutcome(SaleReprintKind.Refused, 0, ""),
+            ReprintVerdict.ExcessAuthorisationRequired => new SaleReprintOutcome(SaleReprintKind.NeedsApproval, 0, ""),
+            ReprintVerdict.Reprinted when handoff.Enqueued => new SaleReprintOutcome(SaleReprintKind.Sent, handoff.CopyNumber, handoff.TargetName),
             _ => new SaleReprintOutcome(SaleReprintKind.Failed, 0, ""),
         };
     }
@@ -160,9 +159,9 @@ public sealed partial class ApplicationHost : IDisposable
         }
         return result.Value.Verdict switch
         {
-            ReprintVerdict.Forbidden => new SaleReprintOutcome(SaleReprintKind.Forbidden, 0, ""),
-            ReprintVerdict.NotFound => new SaleReprintOutcome(SaleReprintKind.NotFound, 0, ""),
-            ReprintVerdict.Queued when result.Value.Enqueued => new SaleReprintOutcome(SaleReprintKind.Queued, result.Value.CopyNumber, result.Value.TargetName),
+            ReprintVerdict.PermissionDenied => new SaleReprintOutcome(SaleReprintKind.Refused, 0, ""),
+            ReprintVerdict.ExcessAuthorisationRequired => new SaleReprintOutcome(SaleReprintKind.NeedsApproval, 0, ""),
+            ReprintVerdict.Reprinted when result.Value.Enqueued => new SaleReprintOutcome(SaleReprintKind.Sent, result.Value.CopyNumber, result.Value.TargetName),
             _ => new SaleReprintOutcome(SaleReprintKind.Failed, 0, ""),
         };
     }

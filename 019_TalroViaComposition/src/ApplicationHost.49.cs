@@ -88,7 +88,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         internal bool IsAccountMethod(PaymentMethod method) => method.BehaviourClass == PaymentBehaviourClass.Account;
 
-        internal bool IsTenderCommand(SalesCommandButtonViewModel button) => button.Command == SalesCommand.Tender;
+        internal bool IsTenderCommand(SalesCommandButtonViewModel button) => button.Command == SalesCommand.OpenPayment;
 
         internal bool IsDefaultActivePrinter(PrinterConfiguration printer) => printer.IsDefault && printer.IsActive;
 
@@ -118,9 +118,9 @@ public sealed partial class ApplicationHost : IDisposable
 
         internal string BranchName(Branch branch) => branch.Name;
 
-        internal Guid LocationUid(Location location) => location.Uid;
+        internal Guid LocationUid(TalroVia.Application.Settings.Location location) => location.Uid;
 
-        internal string LocationName(Location location) => location.Name;
+        internal string LocationName(TalroVia.Application.Settings.Location location) => location.Name;
 
         internal Guid RegisterUid(Register register) => register.Uid;
 
@@ -269,7 +269,7 @@ public sealed partial class ApplicationHost : IDisposable
         internal TimeSpan ElapsedSinceStart() => Stopwatch.GetElapsedTime(0L);
 
         internal ProductTidyDecision ToTidyDecision(MoveToLibraryDecision each) =>
-            new ProductTidyDecision(each.ProductUid, each.Action, each.Why, each.Uses);
+            new ProductTidyDecision(each.ProductUid, (ProductTidyAction)each.Action, (ProductTidyWhy)each.Why, (ProductTidyUse)each.Uses);
 
         internal bool IsLiveCategory(Category category) => !category.IsArchived;
 
@@ -294,15 +294,13 @@ public sealed partial class ApplicationHost : IDisposable
         /// </summary>
         internal LabelRunProductMatch ToLabelRunMatch(ProductPick pick)
         {
-            LabelRunProductMatch match = new LabelRunProductMatch(pick.Uid, pick.Name, false, Guid.Empty);
             IReadOnlyList<Guid> variantUids = null;
             if (pick.HasVariants && pick.Variants is { } variants)
             {
                 variantUids = [.. variants.Select(VariantUid)];
             }
 
-            match.VariantUids = variantUids;
-            return match;
+            return new LabelRunProductMatch(pick.Uid, pick.Name, false, Guid.Empty) { VariantUids = variantUids };
         }
 
         internal Guid VariantUid(ParentVariant variant) => variant.Uid;
@@ -322,11 +320,11 @@ public sealed partial class ApplicationHost : IDisposable
         /// </summary>
         internal Guid FamilyUid((DevCatalogueDevice, Product) each) => each.Item2.ParentUid ?? each.Item2.Uid;
 
-        internal bool IsRejectedSerial(SerialLineResult line) => line.Verdict != SerialLineVerdict.Accepted;
+        internal bool IsRejectedSerial(SerialLineResult line) => line.Verdict != SerialLineVerdict.Ok;
 
         internal string DescribeSerial(SerialLineResult line) => $"{line.Verdict} {line.Code}";
 
-        internal bool IsChangedDevice(DevCatalogueDevice each) => each.Fate != DevDeviceFate.Unchanged;
+        internal bool IsChangedDevice(DevCatalogueDevice each) => each.Fate != DevDeviceFate.InStock;
 
         internal bool IsSaleEntry(StockLedgerEntry entry) => entry.Reason == MovementReason.Sale;
 
@@ -337,7 +335,7 @@ public sealed partial class ApplicationHost : IDisposable
         internal bool IsInboundEntry(StockLedgerEntry entry) =>
             entry.QuantityDelta.ToDecimal() > 0m
             && entry.Reason != MovementReason.TransferIn
-            && entry.Reason != MovementReason.Return;
+            && entry.Reason != MovementReason.SaleReturn;
 
         /// <summary>
         /// The kind is worked out from the raw code, and that kind is then used both to
@@ -446,7 +444,7 @@ public sealed partial class ApplicationHost : IDisposable
         /// </summary>
         internal async Task<CreditApproval?> ApproveCreditAsync(Money requested, CreditVerdict verdict, string reason, CancellationToken cancellation)
         {
-            return granted = await host.AuthoriseCreditAsync(screen, actor, cart.CustomerUid, requested, verdict, reason, cancellation);
+            return granted = await host.AcquireCreditApprovalAsync(cart.CustomerUid, requested, verdict, screen, actor, reason, cancellation);
         }
 
         internal Task RemoveInvoiceDiscountAsync() =>
@@ -457,7 +455,7 @@ public sealed partial class ApplicationHost : IDisposable
         /// no tender model.
         /// </summary>
         internal Task ReopenTenderAsync() =>
-            host.OpenTenderAsync(screen, cart, editors, tenderModel?.SelectedMethodUid ?? Guid.Empty);
+            host.OpenPaymentAsync(screen, cart, editors, tenderModel?.SelectedMethodUid ?? Guid.Empty);
     }
 
     private sealed class LanguageScope

@@ -48,37 +48,37 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         var transfers = new TransferPageOperations(
-            list: ViewTransfers.InvokeAsync,
-            create: CreateTransfer.InvokeAsync,
-            amend: AmendTransfer.InvokeAsync,
-            cancel: CancelTransfer.InvokeAsync,
-            approveRequest: ApproveTransfer.InvokeAsync,
-            dispatch: DispatchTransferAsync,
-            dispatchPrepared: DispatchTransferAsync,
-            receive: ReceiveTransfer.InvokeAsync);
+            List: ViewTransfers.InvokeAsync,
+            Create: CreateTransfer.InvokeAsync,
+            Amend: AmendTransfer.InvokeAsync,
+            Cancel: CancelTransfer.InvokeAsync,
+            Approve: ApproveTransfer.InvokeAsync,
+            SendNow: ApproveAndDispatchAsync,
+            Dispatch: ApproveAndDispatchAsync,
+            Receive: ReceiveTransfer.InvokeAsync);
         var reads = new TransferPageReads(
-            locations: () => Locations.ListOf(BranchUid),
-            productName: ProductNames,
-            products: StockedProducts,
-            batches: BatchRecords,
-            batchesAt: BatchesAtPlace,
-            approvalPreview: PreviewTransferApproval,
-            nameOf: DisplayNameOf,
-            businessDate: () => BusinessCalendar().DayOf(Clock.Effective),
-            businessDayOf: instant => BusinessCalendar().DayOf(instant),
-            packStock: PackStock,
-            picking: ProductPicking,
-            serials: SerialRecords,
-            onHandAt: OnHandAtPlace);
+            Places: () => Locations.ListOf(BranchUid),
+            Names: ProductNames,
+            Products: StockedProducts,
+            Batches: BatchRecords,
+            BatchesAt: BatchesAtPlace,
+            Preview: PreviewTransferApproval,
+            NameOf: DisplayNameOf,
+            Today: () => BusinessCalendar().DayOf(Clock.Effective),
+            DayOf: instant => BusinessCalendar().DayOf(instant),
+            PackStock: PackStock,
+            Picking: ProductPicking,
+            Serials: SerialRecords,
+            OnHandAt: OnHandAtPlace);
         var notePdf = new TransferNotePdf(
             InterfaceLanguages,
             FormatterNow(),
             BatchRecords,
             placeName: uid => Locations.Find(uid)?.Name ?? string.Empty,
-            businessName: () => PrintedBusinessNameOf(BusinessProfiles.Read()),
-            businessNameLatin: () => false,
+            shopName: () => PrintedBusinessNameOf(BusinessProfiles.Read()),
+            showsValue: () => Permissions.Has(TalroVia.Application.Security.Permissions.ProductViewCost),
             currency: BaseCurrency,
-            serialNo: serialUid => SerialRecords.Find(serialUid)?.SerialNo ?? string.Empty);
+            serialNoOf: serialUid => SerialRecords.Find(serialUid)?.SerialNo ?? string.Empty);
         var context = new TransferPageContext(
             InterfaceLanguages,
             FormatterNow(),
@@ -115,7 +115,7 @@ public sealed partial class ApplicationHost : IDisposable
             () => BusinessCalendar().DayOf(Clock.Effective),
             DisplayNameOf,
             RouteToStockPage,
-            () => ComposeShell().NavigateTo(NavigationDestination.Markdowns),
+            () => ComposeShell().NavigateTo(NavigationDestination.ProductsPromotions),
             TakeStockIntent(destination),
             ExpirySettingsPanel(),
             () => WriteOwnership.Read().ThisTerminalOriginates,
@@ -131,35 +131,10 @@ public sealed partial class ApplicationHost : IDisposable
         HostCompletionDocuments documents,
         TalroVia.Application.Settings.SettingScopeContext scope)
     {
-        documents.UseInvoices(
-            (receipt, _) =>
-            {
-                // Composition and business profile are read per receipt, so settings changes apply
-                // to the next invoice without recomposing.
-                var composition = ReceiptCompositionNow(scope);
-                var profile = BusinessProfiles.Read();
-
-                return InvoiceDocumentComposer.Compose(
-                    receipt,
-                    composition.Languages.Primary,
-                    composition.Formats,
-                    composition.BusinessName,
-                    profile?.Address,
-                    profile?.Phone,
-                    profile?.Email,
-                    profile?.Branding?.TermsAndConditions,
-                    composition.Barcode,
-                    composition.Composed,
-                    composition.OutputContext,
-                    MediumHardwareCatalogue.Current(),
-                    composition.RasteriseAt is null
-                        ? null
-                        : DocumentLocaleRasteriser.ForHost(
-                            composition.Languages.Primary,
-                            composition.Direction,
-                            composition.RasteriseAt(receipt)));
-            });
-        documents.UseInvoiceFolder(() => Printing.Reports.ReportsFolder);
+        // The invoice is composed per receipt, so settings changes apply to the next invoice
+        // without recomposing.
+        documents.UseInvoices((receipt, band) => ComposeInvoice(scope, receipt, band));
+        documents.UseInvoiceFolder(() => Settings.Effective(SettingsCatalog.InvoiceSaveFolder, scope).Value);
     }
 
     private void UseStoreCreditVoucher(
@@ -199,6 +174,55 @@ public sealed partial class ApplicationHost : IDisposable
     {
         store = new SqliteStoreCreditStore(writer, BaseCurrency, clock);
     }
+
+    /// <summary>Whether this edition takes trade-ins at all.</summary>
+    private static bool HasTradeInEdition => TalroVia.Core.Editions.EditionFeatures.Has(TalroVia.Core.Editions.Feature.TradeIn);
+
+    /// <summary>Whether the shop buys devices from its customers (the Buy from customers setting).</summary>
+    private bool BuysFromCustomers =>
+        Settings.Effective(SettingsCatalog.BuyFromCustomers, new SettingScopeContext(BranchUid, RegisterUid, null)).Value;
+
+    /// <summary>The trade-in limit as the settings read now, so a changed limit applies to the next trade-in.</summary>
+    private TradeInLimit TradeInLimitNow() =>
+        TradeInLimit.Over(Settings, new SettingScopeContext(BranchUid, RegisterUid, null), BaseCurrency);
+
+    /// <summary>The trade-in tender's name on the payment, in the interface language.</summary>
+    private string TradeInTenderName() =>
+        InterfaceLanguages.Text(TalroVia.Presentation.Localisation.PaymentStringKeys.MethodTradeIn);
+
+    /// <summary>Asks a manager to approve a trade-in over the limit; the prompt closes whatever the answer.</summary>
+    private async Task<ApprovalOutcome> AuthoriseTradeInAsync(
+        SalesViewModel screen, UserActor actor, TradeInApprovalDetails details, CancellationToken cancellationToken)
+    {
+        var formatter = FormatterNow();
+        var outcome = await approvals.RequestAsync(
+            actor, TradeInApprovals.For(details, money => SalesText.Amount(formatter, money)), cancellationToken)
+            .ConfigureAwait(true);
+        screen.CloseApproval();
+        return outcome;
+    }
+
+    /// <summary>The sale finaliser's trade-in writer: the bought device, its bill and the seller's payment.</summary>
+    private ISaleTradeIns BuildTradeInBuyer(IIdGenerator ids, IClock clock, Func<TimeConfidence> confidence) =>
+        new SaleTradeIns(writer, NumberingSeries, supplierPaymentService, ids, clock, confidence, BusinessCalendar(),
+            BaseCurrency, BranchUid, DeviceOrdinal, WithinAudit(ids));
+
+    /// <summary>
+    /// Voids a sale's trade-ins through the supplier payment and purchase bill services. The cast
+    /// requires PurchaseBillVoids to be the SQLite service the constructor builds.
+    /// </summary>
+    private ISaleTradeInVoids BuildTradeInVoider() =>
+        new TradeInVoids(writer, supplierPaymentService, (TalroVia.Persistence.Procurement.PurchaseBillVoidService)PurchaseBillVoids);
+
+    /// <summary>
+    /// A fresh device capture panel. The panel judges each device's price against the ceiling its
+    /// host gives for that device, so no panel-wide ceiling is passed.
+    /// </summary>
+    private DeviceCapturePanelViewModel NewDeviceCapturePanel() =>
+        new(InterfaceLanguages, FormatterNow(), Serials.CheckCodes, null!, Permissions, Permissions, null,
+            BusinessCountryOf, BaseCurrency,
+            uid => Products.Find(uid)?.WarrantyCovers ?? Array.Empty<TalroVia.Domain.Catalog.WarrantyCover>(),
+            () => BusinessCalendar().DayOf(Clock.Effective));
 
     private void UseTradeIns(
         IIdGenerator ids,
@@ -263,7 +287,7 @@ public sealed partial class ApplicationHost : IDisposable
         var modal = new TalroVia.Presentation.ViewModels.TradeInModalViewModel(
             InterfaceLanguages,
             services,
-            NewDeviceCapturePanel(trailingPhoto: true));
+            NewDeviceCapturePanel());
         // The modal is set on the screen before the scan panel is built around the same modal and
         // services.
         screen.TradeInModal = modal;
@@ -391,9 +415,9 @@ public sealed partial class ApplicationHost : IDisposable
             RegisterUid,
             branchRole,
             BarcodeSequence,
-            taxRatesFor: TaxRatesFor,
-            newProductsStartAsMedicine: () => Catalog.NewProductsStartAsMedicine(),
-            newProductsAllowPriceChange: () => Catalog.NewProductsAllowPriceChange());
+            taxRatesOf: TaxRatesFor,
+            medicineByDefault: () => Catalog.NewProductsStartAsMedicine(),
+            priceChangeByDefault: () => Catalog.NewProductsAllowPriceChange());
         businessTypeVocabulary = new BusinessTypeVocabularyApplier(
             Variants,
             VariantAttributes,
@@ -432,10 +456,10 @@ public sealed partial class ApplicationHost : IDisposable
             Variants,
             Inventory,
             new CounterStockReader(
-                counterUnits: Units,
+                units: Units,
                 positions: StockPositions,
                 levels: ReorderLevels,
-                location: SellableLocationOrNone),
+                sellFromLocation: SellableLocationOrNone),
             Adjustments,
             Permissions,
             Permissions,
@@ -481,9 +505,7 @@ public sealed partial class ApplicationHost : IDisposable
             InterfaceLanguages,
             () => WriteOwnership.Read().ThisTerminalOriginates && Permissions.UserUid.HasValue
                 ? Permissions.BeginActionAs().Permissions.Has(TalroVia.Application.Security.Permissions.ProductEdit)
-                : false,
-            markReplicationDirty: null,
-            availableTypesWhenDisabled: true));
+                : false));
     }
 
     private void ComposeAlerts()
@@ -578,12 +600,22 @@ public sealed partial class ApplicationHost : IDisposable
         alertsBusinessDay = day;
     }
 
+    /// <summary>The serial administration ComposeUnits builds: registering, checking and updating devices.</summary>
+    public SerialAdministration Serials { get; private set; } = null!;
+
+    /// <summary>The device unit writer ComposeUnits builds.</summary>
+    public IDeviceUnitWriter DeviceUnits { get; private set; } = null!;
+
+    /// <summary>The MRP ceiling of a product's devices, or none when the product is unknown or carries no MRP.</summary>
+    private DevicePriceCeiling? DevicePriceCeilingOf(Guid productUid) =>
+        Products.Find(productUid) is { } product ? DevicePriceCeilingFor(product) : null;
+
     private void AttachCounterSerials()
     {
-        ProductEntry.UseSerials(Serials, SerialLookupCulture);
+        ProductEntry.UseSerials(Serials, BusinessCountryOf);
         ProductEntry.UseDeviceTail(new FindDevicesByTailOperation(
             new SqliteDeviceTailSource(writer, BaseCurrency),
-            SerialLookupCulture,
+            BusinessCountryOf,
             audit,
             BranchUid,
             RegisterUid));
@@ -616,7 +648,7 @@ public sealed partial class ApplicationHost : IDisposable
             RegisterUid,
             DeviceUnits,
             branchRole,
-            SerialsBusinessCountry,
+            BusinessCountryOf,
             DeviceWarrantyJudge(),
             DevicePriceCeilingOf);
         devices = new PurchasedDeviceIntake(new DeviceIntakePlanner(

@@ -32,7 +32,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The search is capped at twenty hits, so a broad term never lists more than twenty
         // candidates.
         var outcome = await ProductSearch.InvokeAsync(actor,
-            new ProductSearchRequest(wanted, false, 20, ProductSearchMode.Lookup, true, default, ProductSearchScope.All,
+            new ProductSearchRequest(wanted, false, 20, ProductSearchMode.Everything, true, default, ProductSearchScope.All,
                 null, false, false, null, null),
             CancellationToken.None).ConfigureAwait(false);
         var hits = new List<NoReceiptHit>();

@@ -133,7 +133,7 @@ public sealed partial class ApplicationHost : IDisposable
             .OrderBy(role => role.Uid != ShippedRoles.AdministratorUid)
             .ThenBy(role => role.Name, StringComparer.CurrentCultureIgnoreCase)
             .Select(role => new StaffRole(role.Uid, role.Name)));
-        return new Batch<StaffRole>(roles);
+        return roles;
     }
 
     /// <summary>A staff member's name as staff pay shows it, empty for an unknown user.</summary>
@@ -164,8 +164,8 @@ public sealed partial class ApplicationHost : IDisposable
         columns.AddRange(data.Columns.Select((column, index) => ExportColumn(data, column, index)));
         var rows = new List<IReadOnlyList<TableExportCell>>();
         rows.AddRange(data.Rows.Select(ExportRow));
-        TableExport table = new TableExport(data.Title, data.Filters, new Batch<TableExportColumn>(columns),
-            new Batch<IReadOnlyList<TableExportCell>>(rows), this.BaseCurrency.DecimalPlaces,
+        TableExport table = new TableExport(data.Title, data.Filters, columns,
+            rows, this.BaseCurrency.DecimalPlaces,
             TableChromeText.PageFooter(this.InterfaceLanguages));
         GuardedOutcome<TableExportOutcome> outcome = await operation.InvokeAsync(this.Permissions.BeginActionAs(),
                 new TableExportRequest(table, format, save, acceptUnrepresentable), token)
@@ -174,36 +174,36 @@ public sealed partial class ApplicationHost : IDisposable
         // not read at all.
         if (outcome.Verdict != GuardVerdict.Executed)
         {
-            return new RecordExportOutcome(RecordExportKind.Denied, 0, 0);
+            return new RecordExportOutcome(RecordExportKind.Refused, 0, 0);
         }
         // Only a written table reports its row count and only an unrepresentable one reports the
         // character count; every other verdict carries zeros, and an unknown verdict counts as a
         // failure.
         return outcome.Result.Verdict switch
         {
-            TableExportVerdict.Written => new RecordExportOutcome(RecordExportKind.Saved, outcome.Result.Rows, 0),
+            TableExportVerdict.Done => new RecordExportOutcome(RecordExportKind.Done, outcome.Result.Rows, 0),
             TableExportVerdict.Unrepresentable => new RecordExportOutcome(RecordExportKind.Unrepresentable, 0,
                 outcome.Result.UnrepresentableCharacters),
             TableExportVerdict.Cancelled => new RecordExportOutcome(RecordExportKind.Cancelled, 0, 0),
-            _ => new RecordExportOutcome(RecordExportKind.Failed, 0, 0)
+            _ => new RecordExportOutcome(RecordExportKind.FileFailed, 0, 0)
         };
     }
 
     /// <summary>A column's kind: money, figures a spreadsheet can total, or text.</summary>
     private static TableExportColumn ExportColumn(RecordExportData data, RecordExportColumn column, int index)
     {
-        TableCellKind kind;
+        TalroVia.Application.Interchange.TableCellKind kind;
         if (column.IsMoney)
         {
-            kind = TableCellKind.Money;
+            kind = TalroVia.Application.Interchange.TableCellKind.Money;
         }
         else if (data.Rows.Count > 0 && data.Rows[0][index].Number.HasValue)
         {
-            kind = TableCellKind.Number;
+            kind = TalroVia.Application.Interchange.TableCellKind.Count;
         }
         else
         {
-            kind = TableCellKind.Text;
+            kind = TalroVia.Application.Interchange.TableCellKind.Text;
         }
         return new TableExportColumn(column.Header, kind, 0);
     }
@@ -214,7 +214,7 @@ public sealed partial class ApplicationHost : IDisposable
         cells.AddRange(row.Select(cell => cell.Number is decimal value
             ? TableExportCell.Numeric(cell.Display, value)
             : TableExportCell.Text(cell.Display)));
-        return new Batch<TableExportCell>(cells);
+        return cells;
     }
 
     /// <summary>Whether an exported column of the data class holds money.</summary>
@@ -235,7 +235,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         var cells = new List<RecordExportCell>();
         cells.AddRange(row.Select((cell, index) => RecordCell(dataClass, columns, cell, index)));
-        return new Batch<RecordExportCell>(cells);
+        return cells;
     }
 
     /// <summary>A cell, carrying its figure when it sits in a money column and reads as an invariant decimal.</summary>
@@ -270,7 +270,7 @@ public sealed partial class ApplicationHost : IDisposable
             lines.AddRange(group.Select(change =>
                 new AdjustmentLineRequest(change.ProductUid, change.Delta, change.BatchUid, null, false)));
             var adjustment = new NewAdjustment(request.LocationUid, group.Key, request.StockNote ?? string.Empty,
-                new Batch<AdjustmentLineRequest>(lines), null, null, null);
+                lines, null, null, null);
             // Each reason is valued as its own adjustment and only the largest is kept; two
             // reasons worth 30 and 50 give 50, not 80.
             value = Math.Max(value, AdjustmentValuation.ValueScaledUnits(this.StockedProducts, this.StockPositions,
@@ -350,7 +350,7 @@ public sealed partial class ApplicationHost : IDisposable
         values.AddRange(this.Barcodes.ForProduct(uid)
             .Where(assigned => !assigned.PackUid.HasValue)
             .Select(assigned => assigned.Value));
-        return new Batch<string>(values);
+        return values;
     }
 
     private static UnitDefinition? UnitOf(Dictionary<string, UnitDefinition> units, string code)

@@ -50,7 +50,7 @@ public sealed partial class ApplicationHost : IDisposable
         var applied = request;
         if (outcome.Verdict == GuardVerdict.ApprovalRequired)
         {
-            var (escalated, approvedBy) = await EscalateDiscountAsync(screen, editors, actor, line, request, extension);
+            var (escalated, approvedBy) = await PermittedCartEdit(actor, screen, request, extension, line, editors);
             outcome = escalated;
             // The approver is carried into every later re-run, so a below-minimum retry does not
             // ask for discount approval a second time.
@@ -60,7 +60,7 @@ public sealed partial class ApplicationHost : IDisposable
         Guid? belowMinimumApprover = null;
         BelowMinimumNotice? heldAtMinimum = null;
         if (outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Outcome == CartOperationOutcome.BelowMinimum
+            && outcome.Result.Outcome == CartOperationOutcome.RefusedBelowMinimumPrice
             && outcome.Result.BelowMinimum is { } notice)
         {
             // A below-minimum result is only acted on once the discount itself is allowed; the
@@ -111,12 +111,12 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         var result = outcome.Result;
-        if (result.Outcome == CartOperationOutcome.DiscountProhibited)
+        if (result.Outcome == CartOperationOutcome.RefusedDiscountProhibited)
         {
             screen.SayDiscountProhibited(line.ProductName);
             return;
         }
-        if (result.Outcome == CartOperationOutcome.DiscountTooLarge)
+        if (result.Outcome == CartOperationOutcome.RefusedDiscountExceedsLine)
         {
             // A discount larger than the line reopens the prompt and feeds the next entry back
             // through this method, so the cashier can retry without losing the line.
@@ -134,7 +134,7 @@ public sealed partial class ApplicationHost : IDisposable
             screen.SayBillDiscountBlocksChange();
             return;
         }
-        if (result.Outcome == CartOperationOutcome.BelowMinimum)
+        if (result.Outcome == CartOperationOutcome.RefusedBelowMinimumPrice)
         {
             screen.SayBelowMinimumRefused(line.ProductName);
             return;
@@ -234,7 +234,7 @@ public sealed partial class ApplicationHost : IDisposable
         var shortfall = SalesText.Amount(formatter, notice.Shortfall);
         var localiser = (ILocaliser)InterfaceLanguages;
         var request = new ApprovalRequest(
-            ApprovableOperation.BelowMinimumPrice,
+            ApprovableOperation.SellBelowMinimum,
             requesterPermission,
             SecurityPermissions.ApproveBelowMinimumPrice,
             0L,
@@ -265,7 +265,7 @@ public sealed partial class ApplicationHost : IDisposable
         screen.CloseApproval();
         // Checked before MayProceed, so choosing to sell at the minimum is never treated as
         // authorising the lower price.
-        if (outcome.Verdict == ApprovalVerdict.SellAtMinimum)
+        if (outcome.Verdict == ApprovalVerdict.AlternativeChosen)
         {
             return new BelowMinimumDecision(BelowMinimumChoice.AtMinimum, null);
         }

@@ -72,7 +72,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>The gate for a refund paid in cash: a manager's approval or no cash moves.</summary>
     /// <remarks>The second person recorded against the refund is the approver, or the clerk when the outcome names no
     /// approver.</remarks>
-    private async Task<Guid?> AcquireRefundApprovalAsync(Money cash, string reason, UserActor actor, SalesViewModel screen)
+    private async Task<Guid?> AuthoriseRefundAsync(SalesViewModel screen, UserActor actor, string reason, Money cash)
     {
         ApprovalRequest prompt = new(
             ApprovableOperation.Refund,
@@ -105,7 +105,7 @@ public sealed partial class ApplicationHost : IDisposable
         Guid customerUid, Money requested, CreditVerdict verdict, SalesViewModel screen, UserActor actor, string reason, CancellationToken cancellationToken)
     {
         ApprovalRequest prompt = new(
-            ApprovableOperation.Credit,
+            ApprovableOperation.CreditLimitOverride,
             TalroVia.Application.Security.Permissions.SalesCredit,
             PermissionKey.For("approve.credit_limit"),
             requested.ScaledUnits,
@@ -135,10 +135,10 @@ public sealed partial class ApplicationHost : IDisposable
 
     /// <summary>The gate for a return without a receipt: an approver who holds <c>approve.return_no_invoice</c> must
     /// agree. Returns the approver's identity, or <c>null</c> on a refusal.</summary>
-    private async Task<Guid?> AcquireNoReceiptApprovalAsync(UserActor actor, SalesViewModel screen, NoReceiptRequest request, NoReceiptApprovalFacts facts)
+    private async Task<Guid?> AskNoReceiptApproverAsync(SalesViewModel screen, UserActor actor, NoReceiptRequest request, NoReceiptApprovalFacts facts)
     {
         ApprovalRequest prompt = new(
-            ApprovableOperation.NoReceiptSaleReturn,
+            ApprovableOperation.ReturnWithoutReceipt,
             TalroVia.Application.Security.Permissions.SalesReturn,
             TalroVia.Application.Security.Permissions.ApproveReturnNoInvoice,
             0L,
@@ -160,7 +160,7 @@ public sealed partial class ApplicationHost : IDisposable
     private async Task<Guid?> AcquireReturnWindowApprovalAsync(UserActor actor, SalesViewModel screen, ReturnFlowViewModel flow, ReturnWindowFacts facts)
     {
         ApprovalRequest prompt = new(
-            ApprovableOperation.ReturnOverWindow,
+            ApprovableOperation.ReturnAfterWindow,
             TalroVia.Application.Security.Permissions.SalesReturn,
             TalroVia.Application.Security.Permissions.SalesReturnOverWindow,
             0L,

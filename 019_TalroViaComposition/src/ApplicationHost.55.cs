@@ -13,7 +13,7 @@ using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Payments;
 using TalroVia.Domain.Sales;
-using TalroVia.Domain.Security; using TalroVia.Domain.Security.Departure;
+using TalroVia.Domain.Security;
 using TalroVia.Persistence.Licensing;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Purchases;
@@ -37,7 +37,7 @@ public sealed partial class ApplicationHost : IDisposable
             flow.ShowNotice(InterfaceLanguages.Text(SalesReturnStringKeys.NotPermitted), error: true);
             return;
         }
-        if (payment.Result.Outcome != PaymentOpenOutcome.Started || payment.Result.Session is null)
+        if (payment.Result.Outcome != PaymentOpenOutcome.Opened || payment.Result.Session is null)
         {
             flow.ShowNotice(InterfaceLanguages.Text(PaymentStringKeys.Refusal(payment.Result.Outcome),
                 new Dictionary<string, string>(StringComparer.Ordinal) { ["discrepancy"] = SalesText.Amount(FormatterNow(), payment.Result.Discrepancy) }), error: true);
@@ -88,24 +88,24 @@ public sealed partial class ApplicationHost : IDisposable
         // The manager prompt opens only when both the correction and its inner return ask for
         // approval. A correction that needs approval in any other form falls through to the
         // refusal report further down.
-        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == ReturnCorrectionVerdict.ManagerApprovalRequired && outcome.Result.Return.Verdict == ReturnVerdict.ApprovalRequired)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == ReturnCorrectionVerdict.ReturnRefused && outcome.Result.Return.Verdict == ReturnVerdict.RefundNeedsApproval)
         {
             var approver = await AuthoriseRefundAsync(screen, actor, replacement.Reason, outcome.Result.Return.RefundCash).ConfigureAwait(true);
             // If approval is declined, the refusal is reported with the first attempt's verdict,
             // the amount remaining on the line and the drawer holds, and no second call is made.
             if (approver is not { } approved) { flow.ReportRefusal(outcome.Verdict, outcome.Result.Return.Verdict, outcome.Result.Return.RemainingOnLine, outcome.Result.Return.DrawerHolds); return; }
-            // The same request object is sent again with only the replacement changed, so the
+            // The same request is sent again with only the replacement changed, so the
             // corrected return's uid and reason stay as first given.
-            request.Replacement = replacement with { ApprovedBy = approved };
+            request = request with { Replacement = replacement with { ApprovedBy = approved } };
             outcome = await correct.InvokeAsync(actor, request, CancellationToken.None).ConfigureAwait(true);
         }
         // When the guard stops the call, the return details are unknown, so the refusal is built
         // from neutral values, with zero in the base currency.
-        if (outcome.Verdict != GuardVerdict.Executed) { flow.ReportRefusal(outcome.Verdict, ReturnVerdict.Authorized, default, Money.Zero(BaseCurrency)); return; }
+        if (outcome.Verdict != GuardVerdict.Executed) { flow.ReportRefusal(outcome.Verdict, default, default, Money.Zero(BaseCurrency)); return; }
         if (outcome.Result.Verdict == ReturnCorrectionVerdict.Corrected && outcome.Result.Return.Document is { } document) { ShowReturnCompletion(screen, document, string.Empty, ""); return; }
         // Reached when the second attempt still asks for approval, or when the inner return had
         // some other verdict. The manager is not asked again.
-        if (outcome.Result.Verdict == ReturnCorrectionVerdict.ManagerApprovalRequired) { flow.ReportRefusal(outcome.Verdict, outcome.Result.Return.Verdict, outcome.Result.Return.RemainingOnLine, outcome.Result.Return.DrawerHolds); return; }
+        if (outcome.Result.Verdict == ReturnCorrectionVerdict.ReturnRefused && outcome.Result.Return.Verdict == ReturnVerdict.RefundNeedsApproval) { flow.ReportRefusal(outcome.Verdict, outcome.Result.Return.Verdict, outcome.Result.Return.RemainingOnLine, outcome.Result.Return.DrawerHolds); return; }
         // Any verdict not listed here, including success with no document, shows the generic
         // failure text.
         flow.ShowNotice(InterfaceLanguages.Text(outcome.Result.Verdict switch

@@ -27,13 +27,13 @@ public sealed partial class ApplicationHost : IDisposable
         UserActor actor = Permissions.BeginActionAs();
         if (ask.IsExchange)
         {
-            ExchangeReturn? plan = await PlanNoReceiptExchangeAsync(
-                screen, flow, actor, ask, cart.Totals.Total).ConfigureAwait(true);
+            ExchangeReturn? plan = await PlanTotalSwapAsync(
+                screen, actor, flow, cart.Totals.Total, ask).ConfigureAwait(true);
             // A null plan means the exchange was not planned, so nothing is committed and the
             // method ends.
             if (plan is not null)
             {
-                await CommitPlannedExchangeAsync(screen, flow, cart, actor, plan)
+                await HandleExchange(flow, cart, screen, actor, plan)
                     .ConfigureAwait(true);
             }
             return;
@@ -47,7 +47,7 @@ public sealed partial class ApplicationHost : IDisposable
         // turn, first a no-receipt approver and then a refund authorisation, and each gate is only
         // reached when the previous call is allowed.
         if (outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Verdict == ReturnVerdict.NoReceiptApprovalRequired
+            && outcome.Result.Verdict == ReturnVerdict.NoReceiptNeedsApproval
             && outcome.Result.NoReceipt is { } facts)
         {
             Guid? approver = await AskNoReceiptApproverAsync(screen, actor, ask.Request, facts)
@@ -70,7 +70,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         if (outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Verdict == ReturnVerdict.RefundAuthorisationRequired)
+            && outcome.Result.Verdict == ReturnVerdict.RefundNeedsApproval)
         {
             Guid? authoriser = await AuthoriseRefundAsync(screen, actor,
                 FirstReasonOf(ask.Request), outcome.Result.RefundCash).ConfigureAwait(true);
@@ -90,10 +90,10 @@ public sealed partial class ApplicationHost : IDisposable
                 .InvokeAsync(actor, request, CancellationToken.None).ConfigureAwait(true);
         }
 
-        // Any verdict other than Completed, or a completed result without a document, ends here as
+        // Any verdict other than Recorded, or a completed result without a document, ends here as
         // a refusal, including a retry that is refused again.
         if (outcome.Verdict != GuardVerdict.Executed
-            || outcome.Result.Verdict != ReturnVerdict.Completed
+            || outcome.Result.Verdict != ReturnVerdict.Recorded
             || outcome.Result.Document is not { } document)
         {
             flow.ReportNoReceiptRefusal(outcome.Verdict, outcome.Result.Verdict,
@@ -146,7 +146,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // When the guard refuses, the result is not read and the discard is reported as refused.
         screen.ReportDiscard(outcome.Verdict != GuardVerdict.Executed
-            ? HeldOrderVerdict.Refused
+            ? HeldOrderVerdict.Unknown
             : outcome.Result.Verdict);
         // Without a register, the held count is taken for the NoRegister key.
         screen.RefreshHeldCount(

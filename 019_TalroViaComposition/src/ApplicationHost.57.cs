@@ -26,16 +26,16 @@ public sealed partial class ApplicationHost : IDisposable
             await Audit.WriteAsync(new AuditEvent
             {
                 Action = AuditAction.LicenceMemoryRejected,
-                EntityType = AuditEntityType.LicenceVerification,
+                EntityType = AuditEntityType.Licence,
                 EntityUid = licenceMemory?.GetView().BusinessUid,
                 ActorUid = SystemIdentity.SystemActorUid,
                 Reason = rejection.CopyName
                     + ": "
                     + rejection.Reason switch
                     {
-                        LicenceMemoryRejectionReason.SignatureFailed => "tag-failed",
+                        LicenceMemoryRejectionReason.TagFailed => "tag-failed",
                         LicenceMemoryRejectionReason.PinMismatch => "pin-mismatch",
-                        LicenceMemoryRejectionReason.ForeignServerToken => "foreign-token",
+                        LicenceMemoryRejectionReason.ForeignToken => "foreign-token",
                         _ => "unverified-token",
                     },
                 BranchUid = BranchUid,
@@ -54,7 +54,7 @@ public sealed partial class ApplicationHost : IDisposable
         // A transfer that is unknown here or already awaiting approval goes straight to the
         // prepared dispatch with no approver and no rule, so this path never asks for approval
         // itself.
-        if (preferredTransfer is null || preferredTransfer.Status == TransferStatus.PendingApproval)
+        if (preferredTransfer is null || preferredTransfer.Status == TransferStatus.Requested)
         {
             return await DispatchPreparedTransfer.InvokeAsync(
                 actor,
@@ -65,7 +65,9 @@ public sealed partial class ApplicationHost : IDisposable
         // to the value that decides whether approval is needed.
         var value = TransferValuation.ValueScaledUnits(
             StockedProducts, StockPositions, preferredTransfer.SourceLocationUid,
-            request.Lines.Select(line => (line.ProductUid, line.Quantity))
+            request.Lines.Select(line => (
+                    ProductUid: preferredTransfer.Lines.FirstOrDefault(each => each.Uid == line.LineUid)?.ProductUid ?? Guid.Empty,
+                    Quantity: line.Dispatched))
                 .Where(pair => pair.ProductUid != Guid.Empty),
             BaseCurrency);
         // The empty collection is passed as the first argument; the decision rests on the source,
@@ -90,8 +92,8 @@ public sealed partial class ApplicationHost : IDisposable
             actor,
             new ApprovalRequest(
                 ApprovableOperation.TransferDispatch,
-                Permissions.InventoryTransferCreate,
-                Permissions.ApproveStockTransfer,
+                TalroVia.Application.Security.Permissions.InventoryTransferCreate,
+                TalroVia.Application.Security.Permissions.ApproveStockTransfer,
                 value,
                 null,
                 Money.FromScaledUnits(value, BaseCurrency),
@@ -115,8 +117,8 @@ public sealed partial class ApplicationHost : IDisposable
         {
             return new GuardedOutcome<TransferOutcome>(
                 GuardVerdict.ApprovalRequired,
-                new TransferOutcome(TransferVerdict.ApprovalRequired),
-                Permissions.InventoryTransferCreate,
+                new TransferOutcome(TransferVerdict.RefusedApprovalRequired),
+                TalroVia.Application.Security.Permissions.InventoryTransferCreate,
                 PermissionLimit.NotHeld,
                 value);
         }
@@ -160,8 +162,8 @@ public sealed partial class ApplicationHost : IDisposable
             actor,
             new ApprovalRequest(
                 ApprovableOperation.TransferDispatch,
-                Permissions.InventoryTransferCreate,
-                Permissions.ApproveStockTransfer,
+                TalroVia.Application.Security.Permissions.InventoryTransferCreate,
+                TalroVia.Application.Security.Permissions.ApproveStockTransfer,
                 value,
                 null,
                 Money.FromScaledUnits(value, BaseCurrency),
@@ -182,8 +184,8 @@ public sealed partial class ApplicationHost : IDisposable
         {
             return new GuardedOutcome<TransferOutcome>(
                 GuardVerdict.ApprovalRequired,
-                new TransferOutcome(TransferVerdict.ApprovalRequired),
-                Permissions.InventoryTransferCreate,
+                new TransferOutcome(TransferVerdict.RefusedApprovalRequired),
+                TalroVia.Application.Security.Permissions.InventoryTransferCreate,
                 PermissionLimit.NotHeld,
                 value);
         }

@@ -33,7 +33,7 @@ public sealed partial class ApplicationHost : IDisposable
         string noun = SalesText.Amount(FormatterNow(), @extension);
 
         ApprovalRequest ask = new(
-            ApprovableOperation.SalesChangeLineDiscount,
+            ApprovableOperation.LineDiscount,
             TalroVia.Application.Security.Permissions.SalesDiscountLine,
             PermissionKey.For("approve.discount"),
             request.PercentageScaledUnits,
@@ -57,7 +57,7 @@ public sealed partial class ApplicationHost : IDisposable
         if (!outcome.MayProceed)
         {
             GuardedOutcome<CartOperationResult> refused = new(
-                GuardVerdict.RefusedRecorded,
+                GuardVerdict.ApprovalRequired,
                 default,
                 TalroVia.Application.Security.Permissions.SalesDiscountLine,
                 PermissionLimit.NotHeld,
@@ -72,7 +72,7 @@ public sealed partial class ApplicationHost : IDisposable
         // ApprovedBy is always set once approval passes.
         Guid approver = outcome.ApproverUid ?? actor.UserUid;
 
-        request.ApprovedBy = approver;
+        request = request with { ApprovedBy = approver };
 
         GuardedOutcome<CartOperationResult> result = await editors.Discount.InvokeAsync(actor, request);
 
@@ -92,7 +92,7 @@ public sealed partial class ApplicationHost : IDisposable
         CartLineEditors editors)
     {
         ApprovalRequest ask = new(
-            ApprovableOperation.SalesChangeInvoiceDiscount,
+            ApprovableOperation.InvoiceDiscount,
             TalroVia.Application.Security.Permissions.SalesDiscountInvoice,
             PermissionKey.For("approve.discount"),
             request.PercentageScaledUnits,
@@ -113,7 +113,7 @@ public sealed partial class ApplicationHost : IDisposable
         if (!outcome.MayProceed)
         {
             GuardedOutcome<CartOperationResult> refused = new(
-                GuardVerdict.RefusedRecorded,
+                GuardVerdict.ApprovalRequired,
                 default,
                 TalroVia.Application.Security.Permissions.SalesDiscountInvoice,
                 PermissionLimit.NotHeld,
@@ -123,7 +123,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         // As with line discounts, the acting user stands in when the outcome names no approver.
-        request.ApprovedBy = outcome.ApproverUid ?? actor.UserUid;
+        request = request with { ApprovedBy = outcome.ApproverUid ?? actor.UserUid };
 
         GuardedOutcome<CartOperationResult> result = await editors.InvoiceDiscount.InvokeAsync(actor, request);
 
@@ -164,7 +164,7 @@ public sealed partial class ApplicationHost : IDisposable
         // Negative-stock approval carries no percentage or amount; the prompt values alone
         // describe the request.
         ApprovalRequest ask = new(
-            ApprovableOperation.SalesFractionOfStock,
+            ApprovableOperation.NegativeStockSale,
             TalroVia.Application.Security.Permissions.SalesCreate,
             PermissionKey.For("approve.negative_stock"),
             0L,
@@ -238,7 +238,6 @@ public sealed partial class ApplicationHost : IDisposable
         List<LabelRunProductMatch> matches = new();
         matches.AddRange(picks.Picks.Select(pick =>
         {
-            LabelRunProductMatch match = new(pick.Uid, pick.Name);
             List<Guid>? variantUids = null;
 
             // A pick whose variant list is absent or that has no variants keeps VariantUids null
@@ -249,8 +248,8 @@ public sealed partial class ApplicationHost : IDisposable
                 variantUids.AddRange(variants.Select(variant => variant.Uid));
             }
 
-            match.VariantUids = variantUids;
-            return match;
+            // A name pick is never an exact barcode match.
+            return new LabelRunProductMatch(pick.Uid, pick.Name, false) { VariantUids = variantUids };
         }));
 
         return matches;
@@ -289,7 +288,7 @@ public sealed partial class ApplicationHost : IDisposable
         // Both the guard and the store must succeed; a guard pass whose hold was not made leaves
         // the cart as it was.
         if (outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Verdict == HeldOrderVerdict.Held)
+            && outcome.Result.Verdict == HeldOrderVerdict.Applied)
         {
             cart.Clear();
             screen.ResetCustomerAfterHold();
@@ -299,6 +298,6 @@ public sealed partial class ApplicationHost : IDisposable
         // its NoRegister value.
         screen.RefreshHeldCount(HeldOrderStore.Count(RegisterUid ?? SqliteCartStateStore.NoRegister));
         return outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Verdict == HeldOrderVerdict.Held;
+            && outcome.Result.Verdict == HeldOrderVerdict.Applied;
     }
 }

@@ -55,10 +55,6 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using FluentIcons.Common;
-using ReceiptLayout = TalroVia.Printing.Receipts.ReceiptLayout;
-using PrintCustomer = TalroVia.Printing.Receipts.ReceiptCustomer;
-using PrintLine = TalroVia.Printing.Receipts.ReceiptLine;
-using PrintStore = TalroVia.Printing.Receipts.ReceiptStore;
 using TalroVia.Application.Licensing;
 
 namespace TalroVia.Composition;
@@ -78,7 +74,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             // A failed read is reported with the guard's own verdict. A voided sale is reported
             // below as accepted but refused with SaleVoided.
-            flow.ReportRefusal(found.Verdict, ReturnVerdict.NotFound, default(Quantity), Money.Zero(BaseCurrency));
+            flow.ReportRefusal(found.Verdict, ReturnVerdict.UnknownSale, default(Quantity), Money.Zero(BaseCurrency));
             return;
         }
 
@@ -161,22 +157,22 @@ public sealed partial class ApplicationHost : IDisposable
                 originalMethods.Contains(method.Uid)));
         }
 
-        var defaultMode = RefundMode.SplitAccount;
+        var defaultMode = RefundMode.Cash;
         var defaultMethodUid = Guid.Empty;
         // Only the first entry of paidWith decides the default. An external first payment selects
-        // refund to original methods on that method. Otherwise the default is a split to the
-        // account with no method.
+        // refund to the original method on that method. Otherwise the default settles the
+        // account first and pays the rest in cash, with no method.
         var paid = paidWith.FirstOrDefault();
         if (paid.Method.Class == PaymentBehaviourClass.External)
         {
-            defaultMode = RefundMode.OriginalMethods;
+            defaultMode = RefundMode.OriginalMethod;
             defaultMethodUid = paid.Method.Uid;
         }
         // Payment method names are shown once each, in ordinal order of first appearance. Empty
         // names are dropped.
         var methodNames = string.Join(", ", document.Payments.Select(payment => payment.MethodName).Where(name => name.Length > 0).Distinct(StringComparer.Ordinal));
         var parties = new ReturnRefundOptions(
-            (mode, method, resolver) => ComputeRefundPlan(owed, mode, method, resolver),
+            (total, mode, target) => PlanRefund(total, mode, target, owed, paidWith, alreadyRefunded, cash, storeCredit, offered),
             methods,
             storeCredit?.Name ?? string.Empty,
             document.Summary.CustomerUid != Guid.Empty,
@@ -247,10 +243,10 @@ public sealed partial class ApplicationHost : IDisposable
                 return;
             }
 
-            // Resolving the bytes runs off the UI thread. ConfigureAwait(true) brings the
+            // The setting keeps the logo as base-64 text; decoding it runs off the UI thread. ConfigureAwait(true) brings the
             // continuation back, so SetLogo and the cache fields are touched on the original
             // context.
-            ReadOnlyMemory<byte> bytes = await Task.Run(() => CustomerDisplaySlideLogo.ResolveEffectiveBytes(Settings)).ConfigureAwait(true);
+            ReadOnlyMemory<byte> bytes = await Task.Run(() => (ReadOnlyMemory<byte>)Convert.FromBase64String(chosen)).ConfigureAwait(true);
             model.SetLogo(bytes);
             // The cache fields are recorded only after SetLogo succeeds. A failed load leaves them
             // unchanged, so the next call retries.

@@ -166,13 +166,13 @@ public sealed partial class ApplicationHost : IDisposable
     private void ConstructCustomerDisplay(EmbeddedCatalogSource catalogSource, SettingScopeContext scope)
     {
         customerDisplayLanguage = new CustomerDisplayLanguageResolver(catalogSource,
-            () => InterfaceLanguageName(scope), MissingResourcePolicy.ReportAndMark,
+            () => Settings.Effective(SettingsCatalog.CustomerDisplayLanguage, scope).Value, MissingResourcePolicy.ReportAndMark,
             interfaceLanguage.MissingStrings);
         // Only setting changes that affect the customer display trigger a re-apply. Profile writes
         // re-apply unconditionally, and only when the profile store is the SQLite one.
         Settings.SettingChanged += (_, args) =>
         {
-            if (CustomerDisplayAffected(args.ChangedKeys))
+            if (SettingsCatalog.CustomerDisplayTabSettingIds.Contains(args.Definition.Id))
             {
                 ApplyCustomerDisplay();
             }
@@ -251,112 +251,31 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         }
         // Disposal closes the Payment screen, so a detached coordinator would otherwise
-        // hold the last tender or proposal frame past host shut-down. Generations stamp
-        // each publish and asynchronous completion; epochs order only the asynchronous
-        // publishes of that tender, starting above the detached sentinel.
+        // hold the last tender frame past host shut-down. The generation stamps each
+        // attach, so a replaced tender stops publishing.
         var mine = ++customerDisplayTenderGeneration;
-        var epoch = 0;
-        var publishQueued = false;
         CustomerDisplayTender? lastPublished = null;
         CustomerDisplayTradeIns? lastTradeIns = null;
-        // The take-in count is read live from the open trade-in modal and is 0 while the modal is
-        // closed. It is replaced on every attach, so it always reads the current screen.
-        customerDisplayTradeInCount = () =>
-            screen.TradeInModal is { IsOpen: true } modal ? modal.Items.Count : 0;
+        // The take-in count is read live from the trade-ins already applied to this payment. It is
+        // replaced on every attach, so it always reads the current payment.
+        customerDisplayTradeInCount = () => session.TradeIns.Count;
         WatchTradeInModal(screen.TradeInModal, coordinator);
         void Publish()
         {
-            var frame = BuildTenderFrame(session, payment);
-            var tradeIns = BuildTradeInFrame(screen.TradeInModal);
-            // Trade-in rows announce through trade-in assertiveness only after the
-            // accepted-in proposal has bound the catalogue class; ordinary basket changes
-            // remain on the default screen-reader status lane.
-            if (frame is { AnnouncementLane: CustomerDisplayAnnouncementLane.TradeInProposal }
-                && !ReferenceEquals(tradeIns, lastTradeIns))
+            if (mine != customerDisplayTenderGeneration || customerDisplay is null)
             {
-                frame = frame with { AnnouncementLane = CustomerDisplayAnnouncementLane.Status };
+                return;
             }
-            // The exchange order's own entry is the same tender as the order it belongs
-            // to, so an unchanged frame never queues an acknowledgement animation or
-            // raises a second accessibility signal for an order already told to the guest.
-            // A trade-in prepared with no payment owed is still a frame, so it is
-            // withheld by the take-in reading rather than by the tender being null.
-            if (ReferenceEquals(frame, lastPublished) && ReferenceEquals(tradeIns, lastTradeIns))
+            var frame = CustomerDisplayProjector.ProjectTender(session, PaymentMethodNaming.NameOf);
+            var tradeIns = CustomerDisplayProjector.ProjectTradeIns(session.TradeIns);
+            // An unchanged frame is not published again, so the guest is not told twice.
+            if (Equals(frame, lastPublished) && Equals(tradeIns, lastTradeIns))
             {
                 return;
             }
             lastPublished = frame;
             lastTradeIns = tradeIns;
-            var epochForThisFrame = ++epoch;
-            // A customer-selected preset changes only its value. A committed exchange still
-            // marks its values committed. A newly announced proposal owns the assertive status
-            // lane; its Accept/Close controls are already local and locked for that frame.
-            customerDisplay.SetTender(
-                frame is null ? null
-                    : frame.AnnouncementLane == CustomerDisplayAnnouncementLane.TradeInProposal
-                        ? frame with { FactChanged = false }
-                        : frame with { FactChanged = frame.ExchangeOrder is not null },
-                tradeIns);
-            // Trade-in proposal and committed order are distinct documents with their
-            // own catalogue classes; commit decides the class, never this publish.
-            customerDisplayTradeInProposal = frame?.ExchangeOrder is { } order
-                            && customerDisplayWindow?.IsVisible == true
-                ? customerDisplay.DisplayTradeInProposal(order)
-                : null;
-            // No frame: clear the translation cache before waiting, leaving an exact
-            // empty fetch available again if retail returns to this tender. A frame
-            // starts the immutable-resource wait below against that same current basket.
-            if (frame is null)
-            {
-                customerDisplay.ClearTender();
-            }
-            // At most one resource pass is queued per dispatcher turn. Later publishes in the same
-            // turn still update the display synchronously above, but they reuse the queued pass.
-            if (frame is null || publishQueued)
-            {
-                return;
-            }
-            publishQueued = true;
-            var owningSession = session.SessionUid;
-            Dispatcher.UIThread.Post(async () =>
-            {
-                publishQueued = false;
-                // The flag is cleared first so that a later change can queue another pass. The
-                // posted work is dropped when a newer tender has attached since, when no payment
-                // host is live, or when the display has been disposed.
-                if (mine != customerDisplayTenderGeneration || paymentHost is not CustomerDisplayPaymentHost live
-                    || customerDisplay is not { } display)
-                {
-                    return;
-                }
-                // Own the result before awaiting: only the newest publish may fetch
-                // language-specific resources, and a stale completion must not briefly
-                // replace a fallback shown underneath while waiting for translations.
-                var observed = ++customerDisplayTenderEpoch;
-                // Its result is still awaited because translated immutable label/error
-                // assets cannot precede activation. It merely cannot resume on the UI
-                // synchronisation context that liveness and publish ordering depend on.
-                await display.EnsureTenderResourcesAsync().ConfigureAwait(false);
-                // The same liveness checks are repeated after the await, because the display or
-                // the tender may have changed while resources loaded. A completion that another
-                // publish has overtaken also stops here.
-                if (mine != customerDisplayTenderGeneration || paymentHost is not CustomerDisplayPaymentHost current
-                    || customerDisplay is null || observed != customerDisplayTenderEpoch)
-                {
-                    return;
-                }
-                // This rebuilds the frame now that resources are loaded. If the frame and
-                // trade-ins are the same references already published, it returns at the unchanged
-                // check and queues nothing.
-                Publish();
-                // Only the completion belonging to the newest frame records the published cart. An
-                // older completion that reaches here still republishes, but leaves the marker to
-                // the newer frame.
-                if (epochForThisFrame == epoch)
-                {
-                    customerDisplayTenderPublished = current.Context.Cart.Uid;
-                }
-            });
+            coordinator.SetTender(frame, tradeIns);
         }
         payment.PropertyChanged += (_, args) =>
         {
@@ -410,7 +329,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     private void HoldRefusedForTradeIn(SalesViewModel screen, ref bool refused)
     {
-        if (screen.Payment is not { HasTradeIn: true })
+        if (screen.Payment is not { Session.HasTradeIn: true })
         {
             return;
         }
@@ -453,7 +372,7 @@ public sealed partial class ApplicationHost : IDisposable
             await HeldOrders.Discard.InvokeAsync(Permissions.BeginActionAs(),
                 new DiscardHeldOrder(held.Uid, string.Empty), CancellationToken.None).ConfigureAwait(true);
         }
-        screen.ReportDiscard(HeldOrderVerdict.Discarded);
+        screen.ReportDiscard(HeldOrderVerdict.Applied);
         // The count is re-read from the store rather than set to zero, so a discard that did not
         // remove a basket still shows.
         screen.RefreshHeldCount(HeldOrderStore.Count(registerUid));
@@ -473,11 +392,11 @@ public sealed partial class ApplicationHost : IDisposable
             return null;
         }
         var reference = ReceiptReferenceOf(PrintedBusinessNameOf(BusinessProfiles.Read()));
-        // Without a printed business name there is nothing to check the signature against. The
-        // code is then reported as unverifiable rather than invalid.
+        // Without a printed business name there is nothing to check the seal against. The
+        // code is then reported as a seal that does not match rather than as malformed.
         if (reference.Length == 0)
         {
-            return new ReceiptQrVerification(ReceiptQrVerdict.Unverifiable, null);
+            return new ReceiptQrVerification(ReceiptQrVerdict.MacFailed, null);
         }
         return ReceiptQrCodec.Verify(scanned, reference, ReceiptQrKeys.All(), "SP1");
     }
@@ -515,7 +434,7 @@ public sealed partial class ApplicationHost : IDisposable
             BusinessCalendar,
             CashRefundMethod,
             RefundMethods,
-            CurrentOperatorName,
+            SaleReturnReasons,
             QuarantineLocationUid,
             Ids,
             Clock,

@@ -46,12 +46,12 @@ public sealed partial class ApplicationHost : IDisposable
         // A guarded open that is not allowed returns without a message here.
         if (opened.Verdict != GuardVerdict.Executed) return;
         var outcome = opened.Result;
-        if (outcome.Outcome != PaymentOpenOutcome.Ready)
+        if (outcome.Outcome != PaymentOpenOutcome.Opened)
         {
             screen.ShowPaymentRefusal(opened.Result);
             return;
         }
-        // A Ready outcome carries a session.
+        // An Opened outcome carries a session.
         var session = outcome.Session!;
         Func<PaymentViewModel, Task>? afterTenderScreenCreated = null;
         // This may set a hook that runs once the payment screen exists, before the screen is
@@ -63,44 +63,47 @@ public sealed partial class ApplicationHost : IDisposable
             session.ApplyCredit(ExchangeCredit.MethodUid, ExchangeCreditName(),
                 PaymentBehaviourClass.Voucher, 2100, exchange.AppliedToSale);
         var confirmation = new SaleConfirmation(Checkout);
+        // The scope carries this payment's state: the completion callback reads its credit grant
+        // and exchange when it runs, so an approval granted on the screen reaches the sale.
+        var scope = new TenderScope
+        {
+            host = this,
+            confirmation = confirmation,
+            cart = cart,
+            actor = actor,
+            granted = granted,
+            exchange = exchange!,
+            session = session,
+            screen = screen,
+            editors = editors,
+        };
         var payment = new PaymentViewModel(
             InterfaceLanguages,
             FormatterNow(),
             session,
             cart.CustomerDisplayName,
             SalesText.Chord(InterfaceLanguages, screen.ChordFor(SalesCommand.ConfirmPayment)),
-            (request, ct) => CompleteMixedTenderAsync(
-                ComposeTender(confirmation, cart, session, request),
-                session, cart, editors, exchange, granted, cancellation: ct),
-            () => { confirmation.CancelOutstanding(); Payments.CancelOpen(session); },
+            scope.ConfirmSaleAsync,
+            scope.AbandonTender,
             new CreditSaleContext(
                 cart.CustomerUid,
-                actor.Permissions.Has(Permissions.SalesCredit),
+                actor.Permissions.Has(TalroVia.Application.Security.Permissions.SalesCredit),
                 session.AvailableMethods.Any(method =>
                     method.BehaviourClass == PaymentBehaviourClass.Credit))
             {
-                Evaluate = cart.CustomerUid == Guid.Empty
-                    ? null
-                    : total => EvaluateCredit(cart.CustomerUid, total),
+                Evaluate = cart.CustomerUid == Guid.Empty ? null : scope.EvaluateCredit,
                 ApproveCredit = cart.CustomerUid == Guid.Empty
                     ? null
-                    : async (total, verdict, prompt, ct) =>
-                    {
-                        // The payment screen's completion callback reads this captured variable
-                        // when it runs, so a credit approval granted here reaches the sale's
-                        // completion.
-                        granted = await ApproveOperatorCreditAsync(
-                            actor,
-                            cart.CustomerUid,
-                            total,
-                            verdict,
-                            prompt,
-                            cancellation: ct);
-                        return granted;
-                    },
+                    : (total, verdict, prompt, ct) => scope.ApproveCreditAsync(total, verdict, prompt ?? string.Empty, ct),
             },
             cart.DiscountSplit().Item2,
-            () => SelectTenderCustomerAsync(screen, cart, tenderModel))
+            // The picker attaches the customer to this sale; the sales screen then replaces the
+            // tender when the customer changed.
+            () =>
+            {
+                OpenCounterCustomerPicker(screen);
+                return Task.CompletedTask;
+            })
         {
             ConfirmChordText = SalesText.Chord(InterfaceLanguages, screen.ChordFor(SalesCommand.FinishSale)),
             VoucherLookup = GivesStoreCredit() ? ScanTenderVoucher : null,
@@ -108,13 +111,15 @@ public sealed partial class ApplicationHost : IDisposable
             CustomerKeystroke = screen.CustomerKeystroke,
             CustomerNote = screen.CustomerNote,
             IsCustomerCreditBlocked = screen.IsCustomerCreditBlocked,
-            CustomerChanged = () => BeginRebindOnlineTenderCustomerAsync(screen, cart),
+            // A different customer before any tender is taken opens a fresh tender for them.
+            CustomerChanged = () => OpenPaymentAsync(screen, cart, editors, preferredMethodUid),
         };
         if (afterTenderScreenCreated is not null)
             await afterTenderScreenCreated(payment);
         // The customer-select callback captures this variable and sees null until this point, so
         // it only gets the screen after the trade-in hook has run.
         tenderModel = payment;
+        scope.tenderModel = payment;
         AttachCustomerDisplayToPayment(payment, session, screen);
         screen.OpenPayment(payment);
     }
@@ -156,7 +161,7 @@ public sealed partial class ApplicationHost : IDisposable
             request.Reason,
             cart.Totals.Total,
             null,
-            RefundMode.Exchange)
+            RefundMode.Cash)
         {
             WindowApprovedBy = flow.WindowApprover,
         };
@@ -165,10 +170,10 @@ public sealed partial class ApplicationHost : IDisposable
         // Only an out-of-window result that carries its window asks for an approver. Every other
         // refusal goes straight to the check below.
         if (planned.Verdict == GuardVerdict.Executed
-            && planned.Result.Verdict == ReturnVerdict.OutsideWindow
+            && planned.Result.Verdict == ReturnVerdict.NeedsWindowApproval
             && planned.Result.Window is { } window)
         {
-            var approver = await AuthoriseReturnWindowAsync(screen, flow, actor, window).ConfigureAwait(true);
+            var approver = await AcquireReturnWindowApprovalAsync(actor, screen, flow, window).ConfigureAwait(true);
             // If no approver is given, the first plan's refusal is reported.
             if (approver is null)
             {
@@ -188,7 +193,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
         // This check covers both the first plan and the replan.
         if (planned.Verdict != GuardVerdict.Executed
-            || planned.Result.Verdict != ReturnVerdict.Accepted
+            || planned.Result.Verdict != ReturnVerdict.Recorded
             || planned.Result.Plan is null)
         {
             flow.ReportRefusal(

@@ -40,7 +40,7 @@ public sealed partial class ApplicationHost : IDisposable
                 CancellationToken.None).ConfigureAwait(true);
 
         if (planned.Verdict == GuardVerdict.Executed
-            && planned.Result.Verdict == ReturnVerdict.MissingNoReceiptApproval
+            && planned.Result.Verdict == ReturnVerdict.NoReceiptNeedsApproval
             && planned.Result.NoReceipt is { } facts)
         {
             Guid? approved = await AskNoReceiptApproverAsync(screen, actor, ask.Request, facts).ConfigureAwait(true);
@@ -68,7 +68,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         if (planned.Verdict == GuardVerdict.Executed
-            && planned.Result.Verdict == ReturnVerdict.RefundLimitExceeded)
+            && planned.Result.Verdict == ReturnVerdict.RefundNeedsApproval)
         {
             Guid? authorised = await AuthoriseRefundAsync(
                 screen, actor,
@@ -95,7 +95,7 @@ public sealed partial class ApplicationHost : IDisposable
         // A Blocked guard, any verdict but Fulfilled, or a missing plan all end here, including a
         // verdict still unresolved after both approval steps.
         if (planned.Verdict != GuardVerdict.Executed
-            || planned.Result.Verdict != ReturnVerdict.Fulfilled
+            || planned.Result.Verdict != ReturnVerdict.Recorded
             || planned.Result.Plan is null)
         {
             flow.ReportNoReceiptRefusal(
@@ -113,20 +113,20 @@ public sealed partial class ApplicationHost : IDisposable
     /// Connects once to the peer's advertised address and runs the coordinator
     /// claim over that connection with a fresh random challenge bound to the
     /// peer's branch and this device. Returns the claim's verdict; an address
-    /// that cannot be parsed or a connection that cannot be opened is Malformed.
+    /// that cannot be parsed or a connection that cannot be opened is Unavailable.
     /// </summary>
     private async Task<CoordinatorClaimVerdict> ClaimCoordinatorAsync(
         DiscoveredPeer peer,
         CancellationToken cancellationToken)
     {
         BranchChannel? channel = branchChannel;
-        // A missing branch channel is reported as Malformed, the same verdict as an address that
+        // A missing branch channel is reported as Unavailable, the same verdict as an address that
         // cannot be parsed.
         if (channel is null
             || !NetworkAddress.TryParse(peer.Address, out NetworkEndpoint? endpoint)
             || endpoint is null)
         {
-            return CoordinatorClaimVerdict.Malformed;
+            return CoordinatorClaimVerdict.Unavailable;
         }
 
         Guid peerBranch = peer.Advertisement.BranchUid;
@@ -136,7 +136,7 @@ public sealed partial class ApplicationHost : IDisposable
         PeerConnection? connection = opened?.Connection;
         if (connection is null)
         {
-            return CoordinatorClaimVerdict.Malformed;
+            return CoordinatorClaimVerdict.Unavailable;
         }
 
         // The connection is disposed when the claim finishes or throws, so every claim is made

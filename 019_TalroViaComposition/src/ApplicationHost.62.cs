@@ -43,7 +43,7 @@ public sealed partial class ApplicationHost : IDisposable
         CoordinatorProof proof = role == TalroVia.Application.Network.BranchRole.Coordinator
             ? CoordinatorProof.None
             : await CoordinatorSearch.FindAsync(
-                heard, branchUid, deviceUid, this.ProveCoordinatorAsync, cancellationToken).ConfigureAwait(false);
+                heard, branchUid, deviceUid, this.ClaimCoordinatorAsync, cancellationToken).ConfigureAwait(false);
 
         // When this device is not the coordinator and the authority assessment returns true, the
         // proven coordinator is dropped. The asked and forgery counts are kept for reporting, so
@@ -92,7 +92,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         // These lists are filled by the restore callback while the resume runs, and are acted on
-        // only after a Resumed verdict.
+        // only after an Applied verdict.
         List<string> movedCodes = [];
         List<object> lotNotices = [];
         List<CartLineInput> lotChoices = [];
@@ -103,20 +103,35 @@ public sealed partial class ApplicationHost : IDisposable
 
         // Devices and lots are restored only when the guard allowed the action and the resume
         // succeeded; other outcomes leave them untouched.
-        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == HeldOrderVerdict.Resumed)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == HeldOrderVerdict.Applied)
         {
             this.RestoreMovedDevices(movedCodes);
             this.ResumeRestoredLots(lotNotices, lotChoices);
             screen.ShowCounterPrompts();
         }
 
-        // A guard refusal is reported as Refused, whatever verdict the result carries.
+        // A guard refusal is reported as an unknown order, whatever verdict the result carries.
         screen.ReportResume(
-            outcome.Verdict == GuardVerdict.Executed ? outcome.Result.Verdict : HeldOrderVerdict.Refused,
+            outcome.Verdict == GuardVerdict.Executed ? outcome.Result.Verdict : HeldOrderVerdict.Unknown,
             outcome.Result.Summary);
         // The held-order count is refreshed on every path past the empty-cart check, including
         // failures.
         screen.RefreshHeldCount(this.HeldOrderStore.Count(this.RegisterUid ?? SqliteCartStateStore.NoRegister));
+    }
+
+    /// <summary>
+    /// Restores a held basket into the cart the way a saved basket is restored at start: lines of
+    /// devices moved elsewhere are set aside and named, and lots are reviewed for the cashier.
+    /// </summary>
+    private bool RestoreHeldCart(SalesCart cart, CartStateProjection projection, List<string> movedCodes,
+        List<object> lotNotices, List<CartLineInput> lotChoices)
+    {
+        CartStateProjection restoring = projection;
+        SetAsideMovedDevices(ref restoring, movedCodes);
+        restoring = ProductEntry.WithPictures(restoring);
+        ReviewRestoredLots(ref restoring, lotNotices, lotChoices);
+        cart.RestoreFrom(restoring);
+        return true;
     }
 
     /// <summary>
@@ -134,13 +149,13 @@ public sealed partial class ApplicationHost : IDisposable
         UserActor actor = this.Permissions.BeginActionAs();
         GuardedOutcome<NoReceiptReviewOutcome> outcome = await this.Returns.ReviewWithoutReceipt.InvokeAsync(
             actor,
-            NoReceiptAsk(request, null, RefundMode.Undecided, null),
+            NoReceiptAsk(request, null, RefundMode.OriginalMethod, null),
             CancellationToken.None).ConfigureAwait(true);
 
-        // Only Accepted and NeedsApproval continue; every other verdict, or a refused guard, ends
+        // Only Recorded and NoReceiptNeedsApproval continue; every other verdict, or a refused guard, ends
         // the flow with a zero refund in the base currency.
         if (outcome.Verdict != GuardVerdict.Executed
-            || outcome.Result.Verdict is not (ReturnVerdict.Accepted or ReturnVerdict.NeedsApproval))
+            || outcome.Result.Verdict is not (ReturnVerdict.Recorded or ReturnVerdict.NoReceiptNeedsApproval))
         {
             flow.ReportNoReceiptRefusal(
                 outcome.Verdict,
@@ -153,7 +168,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         ReturnRefundOptions options = this.NoReceiptRefundOptions(request);
-        if (outcome.Result.Facts is { } facts && outcome.Result.Verdict == ReturnVerdict.NeedsApproval)
+        if (outcome.Result.Facts is { } facts && outcome.Result.Verdict == ReturnVerdict.NoReceiptNeedsApproval)
         {
             flow.NoReceipt?.SetWarning(this.NoReceiptWhy(actor, facts));
         }
@@ -181,7 +196,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         Guid? approver = null;
         string approverName = string.Empty;
-        if (outcome.Result.Verdict == ReturnVerdict.NeedsApproval && outcome.Result.Facts is { } approvalFacts)
+        if (outcome.Result.Verdict == ReturnVerdict.NoReceiptNeedsApproval && outcome.Result.Facts is { } approvalFacts)
         {
             approver = await this.AskNoReceiptApproverAsync(screen, actor, request, approvalFacts).ConfigureAwait(true);
             // A dismissed approver prompt is reported as an allowed review still needing approval,
@@ -190,7 +205,7 @@ public sealed partial class ApplicationHost : IDisposable
             {
                 flow.ReportNoReceiptRefusal(
                     GuardVerdict.Executed,
-                    ReturnVerdict.NeedsApproval,
+                    ReturnVerdict.NoReceiptNeedsApproval,
                     -1,
                     default,
                     default,

@@ -51,7 +51,7 @@ public sealed partial class ApplicationHost : IDisposable
                 ResourceKey refusal = scanned.Verdict switch
                 {
                     ReceiptQrVerdict.OtherBusiness => SalesReturnStringKeys.ScanOtherBusiness,
-                    ReceiptQrVerdict.NotVerified => SalesReturnStringKeys.ScanNotVerified,
+                    ReceiptQrVerdict.MacFailed => SalesReturnStringKeys.ScanNotVerified,
                     _ => SalesReturnStringKeys.ScanMalformed,
                 };
                 flow.ReportSearchRefusal(refusal);
@@ -71,9 +71,9 @@ public sealed partial class ApplicationHost : IDisposable
 
         var fields = mode switch
         {
-            ReturnFindMode.Receipt => SaleTextFields.ReceiptNumber | SaleTextFields.ExternalReference,
-            ReturnFindMode.Customer => SaleTextFields.CustomerName | SaleTextFields.CustomerContact,
-            _ => SaleTextFields.All,
+            ReturnFindMode.Code => SaleTextFields.Number,
+            ReturnFindMode.Title => SaleTextFields.Customer,
+            _ => SaleTextFields.Number | SaleTextFields.Customer | SaleTextFields.Product | SaleTextFields.Sku,
         };
 
         var outcome = await ((GuardedOperation<SaleSearch, SaleSearchResult>)SaleSearch).InvokeAsync(
@@ -83,14 +83,14 @@ public sealed partial class ApplicationHost : IDisposable
         var outsideHistoryWindow = outcome.Result.OutsideHistoryWindow;
 
         var firstMatches = outcome.Result.Matches;
-        if ((firstMatches == null || firstMatches.Count == 0) && mode == ReturnFindMode.Receipt)
+        if ((firstMatches == null || firstMatches.Count == 0) && mode == ReturnFindMode.Code)
         {
             // In receipt mode an empty receipt-number search is retried against customer name and
             // contact, because a customer mode search is not reached later when the mode is
             // Receipt.
             outcome = await ((GuardedOperation<SaleSearch, SaleSearchResult>)SaleSearch).InvokeAsync(
                 actor,
-                new SaleSearch("", null, null, null, null, null, null, null, 10, query, SaleTextFields.CustomerName | SaleTextFields.CustomerContact, 0, SaleSortColumn.Date, true, null, null, null, null),
+                new SaleSearch("", null, null, null, null, null, null, null, 10, query, SaleTextFields.Customer, 0, SaleSortColumn.Date, true, null, null, null, null),
                 CancellationToken.None).ConfigureAwait(true);
             // Either pass reporting sales beyond the history window is enough to explain an empty
             // result at the end, so the flag is OR-ed rather than overwritten.
@@ -104,9 +104,9 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         }
 
-        if (mode == ReturnFindMode.Date)
+        if (mode == ReturnFindMode.Everything)
         {
-            // A date is only tried after the text search in Date mode found nothing, so text that
+            // A date is only tried after the text search in Everything mode found nothing, so text that
             // merely looks like a date can still match a receipt.
             var days = ReturnSearchDay.Parse(query);
             if (days.HasValue)
@@ -121,7 +121,7 @@ public sealed partial class ApplicationHost : IDisposable
             }
         }
 
-        if (mode != ReturnFindMode.Receipt)
+        if (mode != ReturnFindMode.Code)
         {
             // Only the first customer found is used, so a term matching several customers shows
             // one customer's sales.
@@ -137,11 +137,11 @@ public sealed partial class ApplicationHost : IDisposable
             }
         }
 
-        if (mode != ReturnFindMode.Customer)
+        if (mode != ReturnFindMode.Title)
         {
             var products = await ((GuardedOperation<ProductSearchRequest, ProductSearchResult>)ProductSearch).InvokeAsync(
                 actor,
-                new ProductSearchRequest(query, false, 1, ProductSearchMode.Exact, false, default(CustomerGroupDiscount), ProductSearchScope.All, null, false, false, null, null),
+                new ProductSearchRequest(query, false, 1, ProductSearchMode.Barcode, false, default(CustomerGroupDiscount), ProductSearchScope.All, null, false, false, null, null),
                 CancellationToken.None).ConfigureAwait(true);
 
             // When the code can be read as more than one GTIN form, no product is picked, since
@@ -166,7 +166,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // A doubled scan is only tried after every other lookup fails, and it reuses the field set
         // chosen for the mode, so a receipt mode retry still searches receipt fields only.
-        if (mode != ReturnFindMode.Customer && RepeatedScanCode.TryCollapse(query, out var collapsed))
+        if (mode != ReturnFindMode.Title && RepeatedScanCode.TryCollapse(query, out var collapsed))
         {
             var collapsedOutcome = await ((GuardedOperation<SaleSearch, SaleSearchResult>)SaleSearch).InvokeAsync(
                 actor,

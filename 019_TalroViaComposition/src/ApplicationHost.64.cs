@@ -32,7 +32,7 @@ public sealed partial class ApplicationHost : IDisposable
         var calendar = BusinessCalendar();
         var day = calendar.DayOf(Clock.Effective);
 
-        var actor = DevSeedActor(Permissions.InventoryView, Permissions.InventoryBatchManage, Permissions.InventoryAdjust);
+        var actor = DevSeedActor(TalroVia.Application.Security.Permissions.InventoryView, TalroVia.Application.Security.Permissions.InventoryBatchManage, TalroVia.Application.Security.Permissions.InventoryAdjust);
 
         var created = 0;
         var stocked = 0;
@@ -148,10 +148,10 @@ public sealed partial class ApplicationHost : IDisposable
         // SKU, so a re-run is recognised as a replay and stocks nothing again.
         var adjusted = await Adjustments.InvokeAsync(actor, new NewAdjustment(
             location,
-            MovementReason.Adjustment,
+            MovementReason.StockCorrection,
             System.FormattableString.Invariant($"Developer sample catalogue '{catalogue}': dated lots"),
             stockedLines,
-            ApplicationUid: LotsKeyOf(catalogue, sku)), cancellationToken)
+            ClientKey: LotsKeyOf(catalogue, sku)), cancellationToken)
             .ConfigureAwait(false);
 
         if (adjusted.Verdict != GuardVerdict.Executed)

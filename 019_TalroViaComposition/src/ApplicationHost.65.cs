@@ -41,24 +41,24 @@ public sealed partial class ApplicationHost : IDisposable
         {
             DevSeedOutcome already = new(DevSeedVerdict.AlreadyApplied, FormattableString.Invariant(
                 $"The '{name}' catalogue is already in the shop (found {catalogue.SentinelSku}); nothing was written."));
-            DevLotsPass alreadyLots = await SeedDevCatalogueLotsAsync(name, cancellationToken).ConfigureAwait(false);
+            DevLotsPass alreadyLots = await EnsureDevLotsAsync(name, cancellationToken).ConfigureAwait(false);
             return await WithDevicesAsync(WithLots(already, alreadyLots), name, cancellationToken).ConfigureAwait(false);
         }
 
         // The seeding identity gets only the permissions the import and its opening stock need.
         UserActor actor = DevSeedActor(
         [
-            Permissions.ProductImport,
-            Permissions.ProductCreate,
-            Permissions.ProductEdit,
-            Permissions.ProductViewCost,
-            Permissions.InventoryAdjust,
-            Permissions.InventoryReplenishmentManage,
+            TalroVia.Application.Security.Permissions.ProductImport,
+            TalroVia.Application.Security.Permissions.ProductCreate,
+            TalroVia.Application.Security.Permissions.ProductEdit,
+            TalroVia.Application.Security.Permissions.ProductViewCost,
+            TalroVia.Application.Security.Permissions.InventoryAdjust,
+            TalroVia.Application.Security.Permissions.InventoryReplenishmentManage,
         ]);
-        // SkipExisting leaves any product already present untouched and counts it among the
-        // duplicates.
+        // Only valid rows are imported: a product already present is left untouched and counted
+        // among the duplicates.
         GuardedOutcome<ProductImportOutcome> guarded = await ImportProducts.InvokeAsync(actor,
-            new ProductImportRequest(catalogue.SheetRows, ProductImportMode.SkipExisting, true, false, null, null),
+            new ProductImportRequest(catalogue.SheetRows, ProductImportMode.ValidRowsOnly, true, false, null, null),
             cancellationToken).ConfigureAwait(false);
         if (guarded.Verdict != GuardVerdict.Executed)
             return new DevSeedOutcome(DevSeedVerdict.Refused, FormattableString.Invariant(
@@ -67,8 +67,8 @@ public sealed partial class ApplicationHost : IDisposable
         ProductImportOutcome? outcome = guarded.Result;
         if (outcome is null)
             return new DevSeedOutcome(DevSeedVerdict.Refused, "The import returned no outcome.");
-        // Anything other than an Imported verdict carrying a result counts as a refusal.
-        if (outcome.Verdict != ProductImportVerdict.Imported || outcome.Result is not { } result)
+        // Anything other than a Done verdict carrying a result counts as a refusal.
+        if (outcome.Verdict != ProductImportVerdict.Done || outcome.Result is not { } result)
             return new DevSeedOutcome(DevSeedVerdict.Refused, DescribeRefusal(outcome));
 
         string counts = string.Create(CultureInfo.InvariantCulture,
@@ -81,7 +81,7 @@ public sealed partial class ApplicationHost : IDisposable
         if (result.Failures.Count != 0)
             return imported;
 
-        DevLotsPass lots = await SeedDevCatalogueLotsAsync(name, cancellationToken).ConfigureAwait(false);
+        DevLotsPass lots = await EnsureDevLotsAsync(name, cancellationToken).ConfigureAwait(false);
         DevSeedOutcome withLots = WithLots(imported, lots);
         // A refused lots pass stops here, so devices are never seeded without their lots.
         if (withLots.Verdict == DevSeedVerdict.Refused)
@@ -125,7 +125,7 @@ public sealed partial class ApplicationHost : IDisposable
         // exactly one.
         SaleDraftLine[] lines = [new SaleDraftLine(line, cart.Lines[0], false)];
 
-        UserActor actor = DevSeedActor([Permissions.SalesCreate]);
+        UserActor actor = DevSeedActor([TalroVia.Application.Security.Permissions.SalesCreate]);
         GuardedOutcome<PaymentOpenResult> opened = await PaymentOpen.InvokeAsync(actor,
             new OpenPaymentRequest(cart.Totals, null), cancellationToken).ConfigureAwait(false);
         // Both a refused guard and an allowed call that opened no session end the sale before any
@@ -154,7 +154,7 @@ public sealed partial class ApplicationHost : IDisposable
             CustomerUid = buyer?.Uid ?? Guid.Empty,
             CustomerName = buyer?.Name ?? string.Empty,
         }, SystemIdentity.SystemActorUid, cancellationToken).ConfigureAwait(false);
-        return finalised.Verdict == SaleFinalisationVerdict.Finalised
+        return finalised.Verdict == SaleFinalisationVerdict.Completed
             ? (true, string.Empty)
             : (false, FormattableString.Invariant($"the sale of {unit.SerialNo} ended as {finalised.Verdict}"));
     }

@@ -50,6 +50,7 @@ using TalroVia.Persistence.Startup;
 using TalroVia.Persistence.Stores;
 using TalroVia.Persistence.Sync;
 using TalroVia.Presentation.Catalog;
+using TalroVia.Persistence;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -145,7 +146,7 @@ public sealed partial class ApplicationHost : IDisposable
     public bool AlwaysPrintsReceipts =>
         PrintPolicyDecision.Parse(Settings.Effective(
             SettingsCatalog.PrintPolicy,
-            new SettingScopeContext(BranchUid, RegisterUid)).Value) == PrintPolicy.Always;
+            new SettingScopeContext(BranchUid, RegisterUid, null)).Value) == PrintPolicy.Always;
 
     public SavePaymentMethodOperation ConfigurePaymentMethod { get; }
 
@@ -339,9 +340,9 @@ public sealed partial class ApplicationHost : IDisposable
 
         // The books check runs first and its result is held, so the order stays books, khata,
         // stock even though the tuple lists khata first.
-        var books = booksCheck.Run(BooksCheckTrigger.RestoreApplied);
-        return (KhataIntegrity.Run(KhataCheckTrigger.RestoreApplied),
-            StockIntegrity.Run(IntegrityCheckTrigger.RestoreApplied), books);
+        var books = booksCheck.Run(BooksCheckTrigger.AfterRestore);
+        return (KhataIntegrity.Run(KhataCheckTrigger.AfterRestore),
+            StockIntegrity.Run(IntegrityCheckTrigger.AfterRestore), books);
     }
 
     private void RunLaunchIntegrity()
@@ -354,7 +355,7 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         }
 
-        booksCheck.Run(BooksCheckTrigger.Launch);
+        booksCheck.Run(BooksCheckTrigger.Scheduled);
     }
     public SettingsAdministration SettingsAdministration { get; }
     public BusinessConfiguration BusinessConfiguration { get; }
@@ -385,7 +386,7 @@ public sealed partial class ApplicationHost : IDisposable
         ILog? log = null,
         ILicenceVerificationKeyResolver? licenceKeys = null)
     {
-        ArgumentNullException.ThrowIfNull(clock, ClockChipKey);
+        ArgumentNullException.ThrowIfNull(clock);
         ArgumentNullException.ThrowIfNull(monotonic);
         ArgumentNullException.ThrowIfNull(ids);
         ArgumentNullException.ThrowIfNull(scheduler);
@@ -454,7 +455,7 @@ public sealed partial class ApplicationHost : IDisposable
         // state.
         if (Launch.DeviceUid is not { } deviceUid)
         {
-            LicenceState = LicenceLifecycleResult.Refused(LicenceLifecycleFailure.DeviceMismatch);
+            LicenceState = LicenceLifecycleResult.Refused(LicenceLifecycleFailure.WrongDevice);
             return LicenceState;
         }
         var result = Licence.AcceptTransport(transport, new LicenceValidationContext(

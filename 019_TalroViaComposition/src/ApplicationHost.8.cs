@@ -34,11 +34,11 @@ public sealed partial class ApplicationHost : IDisposable
         // Anything the guard did not complete ends here, with nothing recorded or said.
         if (outcome.Verdict != GuardVerdict.Executed) return;
         var result = outcome.Result;
-        if (result.Outcome == CartOperationOutcome.NeedsOversellApproval)
-            result = await EscalateQuantityStepAsync(screen, editors, actor, line, delta, result);
+        if (result.Outcome == CartOperationOutcome.RefusedNeedsApproval)
+            result = await PermittedLineEdit(actor, screen, line, delta, result, editors);
         switch (result.Outcome)
         {
-            case CartOperationOutcome.Changed:
+            case CartOperationOutcome.Applied:
                 // The entry records the requested quantity, before plus delta. For example, 3
                 // stepped by -1 undoes back to 3 and redoes to 2.
                 screen.RecordUndoable(new ChangeQuantityUndoEntry(cart, line.Id, before, before + delta));
@@ -51,17 +51,17 @@ public sealed partial class ApplicationHost : IDisposable
                 screen.RecordUndoable(new RemoveLineUndoEntry(cart, line, index));
                 SayBillDiscountDroppedIfAny(screen, result);
                 break;
-            case CartOperationOutcome.InsufficientStock:
+            case CartOperationOutcome.RefusedNegativeStock:
                 screen.SayStockRefusal(line.ProductName, result.AvailableQuantity,
                     result.RequiredQuantity, result.AvailableBreakdown);
                 break;
-            case CartOperationOutcome.CannotReduceDeviceQuantity:
+            case CartOperationOutcome.RefusedDeviceIsOne:
                 screen.SayDeviceIsOne(line.ProductName);
                 break;
             // Both bill-discount outcomes mean the standing invoice discount would no longer fit
             // the changed bill.
-            case CartOperationOutcome.InvoiceDiscountExceedsBill:
-            case CartOperationOutcome.NothingToDiscount:
+            case CartOperationOutcome.RefusedDiscountExceedsBill:
+            case CartOperationOutcome.RefusedNothingDiscountable:
                 screen.SayBillDiscountBlocksChange();
                 break;
         }
@@ -142,7 +142,7 @@ public sealed partial class ApplicationHost : IDisposable
         Guid? belowMinimumApprover = null;
         BelowMinimumNotice? soldAtMinimum = null;
         if (outcome.Verdict == GuardVerdict.Executed &&
-            outcome.Result.Outcome == CartOperationOutcome.BelowMinimumNotAllowed &&
+            outcome.Result.Outcome == CartOperationOutcome.RefusedBelowMinimumPrice &&
             outcome.Result.BelowMinimum is { } minimumNotice)
         {
             var decision = await AskBelowMinimumAsync(screen, actor, line, minimumNotice,
@@ -166,13 +166,13 @@ public sealed partial class ApplicationHost : IDisposable
                 // Still below the minimum with a line discount standing: lift the
                 // discount, record it as undoable, and apply the minimum again.
                 if (outcome.Verdict == GuardVerdict.Executed &&
-                    outcome.Result.Outcome == CartOperationOutcome.BelowMinimumNotAllowed &&
+                    outcome.Result.Outcome == CartOperationOutcome.RefusedBelowMinimumPrice &&
                     cart.Find(line.Id) is { } discounted && !discounted.Discount.IsNone)
                 {
                     var lift = await editors.Discount.InvokeAsync(actor,
-                        new LineDiscountRequest(line.Id, ManualDiscount.None));
+                        new LineDiscountRequest(line.Id, ManualDiscount.None, 0));
                     if (lift.Verdict == GuardVerdict.Executed &&
-                        lift.Result.Outcome == CartOperationOutcome.Changed)
+                        lift.Result.Outcome == CartOperationOutcome.Applied)
                     {
                         // The entry restores both the lifted discount and the approver that stood
                         // with it.
@@ -200,7 +200,7 @@ public sealed partial class ApplicationHost : IDisposable
         if (outcome.Verdict != GuardVerdict.Executed) return;
         switch (outcome.Result.Outcome)
         {
-            case CartOperationOutcome.Changed:
+            case CartOperationOutcome.Applied:
                 screen.RecordUndoable(new ChangePriceUndoEntry(
                     cart, line.Id, line.UnitPrice, price, approverBefore,
                     cart.Find(line.Id)?.BelowMinimumApproverUid ?? belowMinimumApprover));
@@ -209,15 +209,15 @@ public sealed partial class ApplicationHost : IDisposable
                 else
                     SayFloorHoldsIfAny(screen, outcome.Result);
                 break;
-            case CartOperationOutcome.BelowMinimumNotAllowed:
+            case CartOperationOutcome.RefusedBelowMinimumPrice:
                 screen.SayBelowMinimumRefused(line.ProductName);
                 break;
-            case CartOperationOutcome.PriceChangeNotAllowed:
+            case CartOperationOutcome.RefusedPriceChangeNotAllowed:
                 screen.SayPriceChangeNotAllowed(line.ProductName);
                 break;
             // The refusal is said only when the result carries the MRP; without it, this outcome
             // falls to the default.
-            case CartOperationOutcome.AboveMrpRefused
+            case CartOperationOutcome.RefusedAboveMrp
                 when outcome.Result.Mrp is { } mrp:
                 screen.SayAboveMrp(line.ProductName, mrp.Mrp);
                 break;
@@ -333,7 +333,7 @@ public sealed partial class ApplicationHost : IDisposable
         var outcome = await editors.InvoiceDiscount.InvokeAsync(actor, request);
         var offeredEscalation = false;
         if (outcome.Verdict == GuardVerdict.ApprovalRequired)
-            (outcome, offeredEscalation) = await EscalateInvoiceDiscountAsync(screen, editors, actor, request, bill);
+            (outcome, offeredEscalation) = await PermittedBillDiscount(actor, screen, request, bill, editors);
         screen.CloseDiscountPrompt();
         if (outcome.Verdict != GuardVerdict.Executed)
         {
@@ -343,20 +343,20 @@ public sealed partial class ApplicationHost : IDisposable
                 screen.SayDiscountApprovalNotApplied();
             return;
         }
-        if (outcome.Result.Outcome is CartOperationOutcome.InvoiceDiscountExceedsBill
-            or CartOperationOutcome.NothingToDiscount)
+        if (outcome.Result.Outcome is CartOperationOutcome.RefusedDiscountExceedsBill
+            or CartOperationOutcome.RefusedNothingDiscountable)
         {
             // The prompt made no change: it reopens on the same bill with the
             // reason said.
             screen.OpenInvoiceDiscountPrompt(SalesText.Amount(FormatterNow(), bill),
                 retyped => ApplyInvoiceDiscountAsync(screen, cart, editors, retyped));
-            if (outcome.Result.Outcome == CartOperationOutcome.NothingToDiscount)
+            if (outcome.Result.Outcome == CartOperationOutcome.RefusedNothingDiscountable)
                 screen.ShowNothingToDiscount();
             else
                 screen.ShowInvoiceDiscountTooLarge();
             return;
         }
-        if (outcome.Result.Outcome == CartOperationOutcome.Changed)
+        if (outcome.Result.Outcome == CartOperationOutcome.Applied)
         {
             // The entry can restore the invoice discount that stood before, including none.
             screen.RecordUndoable(new ApplyInvoiceDiscountUndoEntry(cart, beforeState, discount));
@@ -364,7 +364,7 @@ public sealed partial class ApplicationHost : IDisposable
             // After the discount took, an open tender is opened again on its
             // selected method.
             if (screen.Payment is { } tender)
-                await OpenTenderAsync(screen, cart, editors, tender.SelectedMethodUid);
+                await OpenPaymentAsync(screen, cart, editors, tender.SelectedMethodUid);
         }
     }
 

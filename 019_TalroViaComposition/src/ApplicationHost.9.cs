@@ -287,8 +287,8 @@ public sealed partial class ApplicationHost : IDisposable
         var policy = ApprovalPolicies.For(operation, false);
         var setting = operation switch
         {
-            ApprovableOperation.SessionClose => SettingsCatalog.SessionCloseApproval,
-            ApprovableOperation.SessionVarianceSettlement => SettingsCatalog.SessionVarianceApproval,
+            ApprovableOperation.RegisterClose => SettingsCatalog.SessionCloseApproval,
+            ApprovableOperation.CashVariance => SettingsCatalog.SessionVarianceApproval,
             ApprovableOperation.SessionReopen => SettingsCatalog.SessionReopenApproval,
             _ => null,
         };
@@ -315,6 +315,9 @@ public sealed partial class ApplicationHost : IDisposable
             BusinessTimeZone.TryResolve(zone, out var resolved) ? resolved : BusinessTimeZone.Resolve("Asia/Karachi"),
             TimeOnly.MinValue.AddMinutes(minutes));
     }
+
+    /// <summary>The folder under the data folder that PDF receipts and fallback prints are written to.</summary>
+    private const string ReceiptFolderName = "receipts";
 
     private IReceiptPrinter? ResolvePrinter(PrintJob job)
     {
@@ -343,11 +346,11 @@ public sealed partial class ApplicationHost : IDisposable
     private IReceiptPrinter? BuildPrinter(PrinterConfiguration printer) => printer.Target switch
     {
         PrintTargetKind.EscPosNetwork => NetworkPrinter(printer),
-        PrintTargetKind.Usb when UsbPrinterAddress.TryParse(printer.Endpoint, out var usb) =>
+        PrintTargetKind.EscPosUsb when UsbPrinterAddress.TryParse(printer.Endpoint, out var usb) =>
             new UsbDirectReceiptPrinter(printer.Name, usb, printer.Profile, UsbPrinters, WindowsUsbPrinterEnumerator.Open),
-        PrintTargetKind.WindowsQueue when WindowsPrinters is { } spooler && printer.Endpoint.Length > 0 =>
+        PrintTargetKind.EscPosWindowsQueue when WindowsPrinters is { } spooler && printer.Endpoint.Length > 0 =>
             new WindowsQueueReceiptPrinter(printer.Name, printer.Endpoint, printer.Profile, spooler),
-        PrintTargetKind.Bluetooth when BluetoothPrinterAddress.TryParse(printer.Endpoint, out var bluetooth) =>
+        PrintTargetKind.EscPosBluetooth when BluetoothPrinterAddress.TryParse(printer.Endpoint, out var bluetooth) =>
             new BluetoothReceiptPrinter(printer.Name, bluetooth, printer.Profile, BluetoothPrinters, WindowsBluetoothDirectory.ConnectAsync),
         _ => null,
     };
@@ -369,8 +372,8 @@ public sealed partial class ApplicationHost : IDisposable
         // and the same port belongs to the attached device matched to the configured address.
         return printer.Target switch
         {
-            PrintTargetKind.WindowsQueue => string.Equals(printer.Endpoint, queueName, StringComparison.OrdinalIgnoreCase),
-            PrintTargetKind.Usb when UsbPrinterAddress.TryParse(printer.Endpoint, out var printerAddress) =>
+            PrintTargetKind.EscPosWindowsQueue => string.Equals(printer.Endpoint, queueName, StringComparison.OrdinalIgnoreCase),
+            PrintTargetKind.EscPosUsb when UsbPrinterAddress.TryParse(printer.Endpoint, out var printerAddress) =>
                 WindowsPrinters?.Queues().FirstOrDefault(queue => string.Equals(queue.Name, queueName, StringComparison.OrdinalIgnoreCase)) is { } queue
                     && queue.PortName.StartsWith("USB", StringComparison.OrdinalIgnoreCase)
                     && UsbPrinterResolver.Resolve(printerAddress, UsbPrinters.Attached(), device => device.Address) is { Resolution: UsbPrinterResolution.Found, Device: { } device }
@@ -398,9 +401,9 @@ public sealed partial class ApplicationHost : IDisposable
     private ValueFormatter FormatterFor(SettingScopeContext scope)
     {
         var profile = FormatProfileResolver.Resolve(Settings, scope);
-        // This also sets the shared static profile used by ValidatedTextBox, so each time a
-        // formatter is resolved, that profile is updated too.
-        ValidatedTextBox.ShopProfile = profile;
+        // This also sets the shop profile ValidatedTextBox reads, inherited from the main window, so
+        // each time a formatter is resolved, that profile is updated too.
+        if (MainWindow() is { } window) ValidatedTextBox.SetShopProfile(window, profile);
         return FormatterFor(profile, scope);
     }
 
@@ -448,7 +451,7 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     private PrinterConfiguration? LabelPrinter() => Printers.ForDevice(DeviceOrdinal)
-        .FirstOrDefault(printer => printer.IsActive && printer.Profile.Width == PaperWidth.Label);
+        .FirstOrDefault(printer => printer.IsActive && printer.Profile.Width == PaperWidth.LabelRoll);
 
     /// What the seam prints on.
     private ReceiptComposition ReceiptCompositionNow(SettingScopeContext scope, PaperWidth? onRoll = null)
@@ -457,7 +460,7 @@ public sealed partial class ApplicationHost : IDisposable
         var printedName = PrintedBusinessNameOf(business);
         // The paper width comes from an explicit roll first, then the default printer's width, and
         // otherwise 58 mm.
-        var width = onRoll ?? DefaultPrinter()?.Profile.Width ?? PaperWidth.Standard58;
+        var width = onRoll ?? DefaultPrinter()?.Profile.Width ?? PaperWidth.Mm58;
         var design = ReceiptDesignNow(scope, business);
         var styling = ReceiptStylingFor(scope, design, width, printedName, BusinessTypes.Parse(business?.Sector));
         var businessName = printedName;

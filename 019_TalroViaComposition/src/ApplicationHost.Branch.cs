@@ -276,19 +276,19 @@ public sealed partial class ApplicationHost
             ProductPictures,
             256,
             searchTermsChanged: searchTermsChanged,
-            onPromotions: PromotionsArrivedFromMaster,
-            onCommerceChanged: NotifyPermissionsChanged,
+            promotionsArrived: PromotionsArrivedFromMaster,
+            usersArrived: NotifyPermissionsChanged,
             scheduler: Scheduler,
-            onPaletteArrived: () => productImages?.NotePicturesArrived());
+            picturesArrived: () => productImages?.NotePicturesArrived());
         productPictureFetch = ComposeProductPictureFetch();
         sharedReconcile = new SharedReconcileTrigger(
             ReconcileSharedDatasetAsync,
             clock,
             TimeSpan.FromHours(20),
-            refusal => refusal.Reason is Application.Sync.SharedRefusalReason.Stopped &&
-                       conflictSettlement.IsSettled(Application.Sync.SettlementSubject.SharedDataset, refusal.Arriving),
-            onReconciled: productPictureFetch.Poke,
-            diagnostics: Diagnostics);
+            refusal => refusal.Reason is Application.Sync.SharedRefusalReason.NaturalKeyClash &&
+                       conflictSettlement.IsSettled(Application.Sync.SettlementSubject.ProductClash, refusal.Arriving),
+            afterReachedPeer: productPictureFetch.Poke,
+            log: Diagnostics);
     }
 
     /// <summary>
@@ -343,7 +343,7 @@ public sealed partial class ApplicationHost
             afterDocuments: async (_, token) =>
             {
                 // Clients do not announce landed documents; only the master emits the nudge.
-                if (await BranchRole.CurrentAsync(token).ConfigureAwait(false) == Application.Network.BranchRole.Master)
+                if (await BranchRole.CurrentAsync(token).ConfigureAwait(false) == Application.Network.BranchRole.Coordinator)
                 {
                     nudgeEmitter.DocumentLanded();
                 }
@@ -484,6 +484,46 @@ public sealed partial class ApplicationHost
     }
 
     /// <summary>
+    /// The network setup page: the branch's computers, pairing, the sync state, conflicts and
+    /// incidents, over the same branch services the background sync uses.
+    /// </summary>
+    private void ComposeSetupNetworkPage(ref Control screen)
+    {
+        var incidents = new SqliteSyncIncidentReview(writer);
+        var page = new TalroVia.Presentation.Features.Lan.NetworkSetupPageViewModel(
+            InterfaceLanguages,
+            SetupNavigation,
+            new BranchPresenceReader(new SqliteBranchDirectory(writer), peerDiscovery, BranchNetworkVerdict, clock),
+            WriteOwnership,
+            ProvenCoordinator,
+            new ThisTillIdentity(writer, RefreshBranchAdvertisementAsync),
+            new HostPairingOffers(this),
+            new HostTillRemoval(this),
+            new SqliteBranchStreams(writer),
+            PendingWork,
+            new FirewallReachabilityQuery(new WindowsFirewallInspector(), () => Environment.ProcessPath),
+            new HostFirewallRepair(this),
+            RegisterNamesOfThisBranch,
+            Settings,
+            SettingsAdministration,
+            new Application.Settings.SettingScopeContext(BranchUid, RegisterUid, Permissions.UserUid),
+            () => Permissions.BeginActionAs(),
+            () => clock.Effective,
+            new HostBranchSyncing(this),
+            new HostSyncLogExport(incidents, Location.LogFolder, clock),
+            new SqliteConflictReview(writer),
+            sharedReconcile,
+            incidents,
+            () => ThisComputerNetwork.Describe() ?? string.Empty,
+            new HostManualAddressProbe(this),
+            SplitBrain,
+            SettlementOperation,
+            () => SystemIdentity.AppVersion,
+            productPictureFetch);
+        screen = new TalroVia.Presentation.Features.Lan.NetworkSetupPageView { DataContext = page };
+    }
+
+    /// <summary>
     /// Builds an in-window location editor.
     /// </summary>
     private void ComposeLocationSettings(Func<UserActor> actor, ref Func<Control> build)
@@ -502,7 +542,7 @@ public sealed partial class ApplicationHost
     {
         // Batch traces read audit history through this separate reader, which is disposed on
         // teardown.
-        auditReader = DatastoreReader.Open(location.DatastorePath, DatastoreRole.AuditReader, monotonic);
+        auditReader = DatastoreReader.Open(location.DatastorePath, DatastoreRole.BackgroundReader, monotonic);
         BatchTraces = new SqliteBatchTraceStore(writer, new AuditQueryStore(auditReader));
         FindConsignments = new FindConsignmentsOperation(BatchTraces, audit, BranchUid, RegisterUid);
         TraceBatch = new TraceBatchOperation(BatchTraces, audit, BranchUid, RegisterUid);

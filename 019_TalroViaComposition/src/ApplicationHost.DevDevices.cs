@@ -46,16 +46,16 @@ public sealed partial class ApplicationHost : IDisposable
             registerUid: RegisterUid)).Value;
 
         var actor = DevSeedActor(
-            Permissions.InventoryView,
-            Permissions.InventorySerialManage,
-            Permissions.InventoryAdjust,
-            Permissions.ProductViewCost,
-            Permissions.SalesCreate,
-            Permissions.PurchaseBillCreate,
-            Permissions.CustomerCreate,
-            Permissions.CustomerView,
-            Permissions.CustomerEdit,
-            Permissions.SupplierCreate);
+            TalroVia.Application.Security.Permissions.InventoryView,
+            TalroVia.Application.Security.Permissions.InventorySerialManage,
+            TalroVia.Application.Security.Permissions.InventoryAdjust,
+            TalroVia.Application.Security.Permissions.ProductViewCost,
+            TalroVia.Application.Security.Permissions.SalesCreate,
+            TalroVia.Application.Security.Permissions.PurchaseBillCreate,
+            TalroVia.Application.Security.Permissions.CustomerCreate,
+            TalroVia.Application.Security.Permissions.CustomerView,
+            TalroVia.Application.Security.Permissions.CustomerEdit,
+            TalroVia.Application.Security.Permissions.SupplierCreate);
 
         var taken = 0;
         var batches = new List<(DevCatalogueDevice Device, Domain.Catalog.Product Product)>();
@@ -98,7 +98,7 @@ public sealed partial class ApplicationHost : IDisposable
                         rows,
                         null,
                         null,
-                        MovementReason.Purchase,
+                        MovementReason.PurchaseReceipt,
                         $"Developer sample catalogue '{name}': devices"),
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -110,7 +110,7 @@ public sealed partial class ApplicationHost : IDisposable
                 var refusedLines = outcome.Result is null
                     ? "no outcome"
                     : string.Join(", ", outcome.Result.Lines
-                        .Where(line => line.Verdict != SerialLineVerdict.Accepted)
+                        .Where(line => line.Verdict != SerialLineVerdict.Ok)
                         .Take(4)
                         .Select(line => $"{line.Verdict} {line.Code}"));
 
@@ -181,8 +181,8 @@ public sealed partial class ApplicationHost : IDisposable
             // bought-back device that is 2, the first receipt plus the buy-back. A device that was
             // received and not yet bought back has 1.
             var arrivals = ledger.Count(entry => entry.QuantityDelta.ToDecimal() > 0m
-                                                 && entry.Reason != MovementReason.Transfer
-                                                 && entry.Reason != MovementReason.Adjustment);
+                                                 && entry.Reason is not (MovementReason.TransferIn or MovementReason.TransferOut)
+                                                 && entry.Reason != MovementReason.StockCorrection);
             var expectedSales = device.Fate == DevDeviceFate.BoughtBackAndResold ? 2 : 1;
             // Every fate except a plain sale involves the customer who later sells the device
             // back. Written-off devices never reach this point.

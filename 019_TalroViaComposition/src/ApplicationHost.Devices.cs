@@ -29,15 +29,15 @@ public sealed partial class ApplicationHost
     /// <summary>What one devices pass wrote (received, sold, bought back, written off), what it skipped and why it failed.</summary>
     private readonly partial record struct DevDevicesPass
     {
-        public int Sold { get; init; }
+        public int Sold { get; init; } = Sold;
 
-        public int BoughtBack { get; init; }
+        public int BoughtBack { get; init; } = BoughtBack;
 
-        public int WrittenOff { get; init; }
+        public int WrittenOff { get; init; } = WrittenOff;
 
-        public string Skipped { get; init; }
+        public string Skipped { get; init; } = Skipped;
 
-        public string Failure { get; init; }
+        public string Failure { get; init; } = Failure ?? string.Empty;
 
         /// <summary>A pass that wrote nothing.</summary>
         internal static DevDevicesPass None => new(0, 0, 0, 0, string.Empty, string.Empty);
@@ -122,7 +122,7 @@ public sealed partial class ApplicationHost
             {
                 Today = host.BusinessDayNow(),
                 SupplierUid = supplierUid,
-                Statuses = [PurchaseOrderStatus.Pending, PurchaseOrderStatus.PartiallyRecorded],
+                Statuses = [PurchaseOrderStatus.Sent, PurchaseOrderStatus.PartReceived],
                 Limit = OrderBound,
             }, cancellationToken).ConfigureAwait(false);
             // A refused listing or one with no result gives an empty list, the same as a supplier
@@ -175,7 +175,7 @@ public sealed partial class ApplicationHost
                 // The first unknown product refuses the whole screen, before any row is judged, so
                 // later lines are never looked at.
                 if (host.StockedProducts.Find(line.ProductUid) is not { } product)
-                    return Task.FromResult<PurchaseOutcome?>(PurchaseOutcome.Refused(PurchaseVerdict.ProductUnknown, host.BaseCurrency));
+                    return Task.FromResult<PurchaseOutcome?>(PurchaseOutcome.Refused(PurchaseVerdict.UnknownProduct, host.BaseCurrency));
                 stocked[line.ProductUid] = product;
                 foreach (var (unit, each) in line.Devices.Select((unit, each) => (unit, each)))
                 {
@@ -195,14 +195,14 @@ public sealed partial class ApplicationHost
             if (pass.IsGood) return Task.FromResult<PurchaseOutcome?>(null);
             // Findings ride on a refusal that asks for confirmation, so the caller must confirm
             // before saving.
-            var ask = PurchaseOutcome.Refused(PurchaseVerdict.AskConfirmation, host.BaseCurrency);
+            var ask = PurchaseOutcome.Refused(PurchaseVerdict.DevicesRefused, host.BaseCurrency);
             // Each result is matched back to its row by position, so the planner must return one
             // result per row in row order; origin was filled in the same order as rows.
-            ask.DeviceFindings = pass.Results
+            ask = ask with { DeviceFindings = pass.Results
                 .Select((each, position) => (Result: each, At: origin[position]))
-                .Where(each => each.Result.Verdict != ApplicationInventory.SerialLineVerdict.Good)
+                .Where(each => each.Result.Verdict != ApplicationInventory.SerialLineVerdict.Ok)
                 .Select(each => new DeviceFinding(
-                    each.At.Line, each.At.Unit, (int)each.Result.Verdict, each.Result.Code, each.Result.ConflictUid, each.Result.OtherConflictUid)).ToList();
+                    each.At.Line, each.At.Unit, (int)each.Result.Verdict, each.Result.Code, each.Result.ConflictUid, each.Result.OtherConflictUid)).ToList() };
             return Task.FromResult<PurchaseOutcome?>(ask);
         }
 
@@ -223,7 +223,7 @@ public sealed partial class ApplicationHost
                 // is in the outcome.
                 if (host.StockedProducts.Find(line.ProductUid) is not { } product)
                     return new DeviceBuyResult(ApplicationSecurity.GuardVerdict.Executed,
-                        PurchaseOutcome.Refused(PurchaseVerdict.ProductUnknown, host.BaseCurrency));
+                        PurchaseOutcome.Refused(PurchaseVerdict.UnknownProduct, host.BaseCurrency));
                 // The quantity is the number of device units on the line, in the product's base
                 // unit, so three devices make a quantity of 3.
                 lines.Add(new PurchaseLine(
@@ -237,7 +237,7 @@ public sealed partial class ApplicationHost
             var request = new ApplicationProcurement.RecordPurchase(
                 buy.SupplierUid, buy.LocationUid, buy.SupplierBillNumber, string.Empty, lines, noValue,
                 buy.AmountPaid, buy.AccountUid, null, buy.Note, buy.ClientKey, buy.PaymentMethodName, buy.PaidFromCashDrawer,
-                DeviceUnits: units, OrderUid: buy.OrderUid, LineOrderUids: counts, AllowOverdraft: buy.AllowOverdraft);
+                Devices: units, OrderUid: buy.OrderUid, OrderLineUids: counts, AllowOverdraft: buy.AllowOverdraft);
             var outcome = await host.Procurement.Record.InvokeAsync(actor, request, cancellationToken).ConfigureAwait(false);
             return new DeviceBuyResult(outcome.Verdict, outcome.Result);
         }
@@ -248,4 +248,11 @@ public sealed partial class ApplicationHost
     private sealed partial class KnownDeviceLookup(
         ApplicationInventory.CheckDeviceCodesOperation check,
         ApplicationSecurity.IActorSource actors) : IKnownDeviceLookup;
+
+    /// <summary>
+    /// The planner that screens the devices of a purchase before it is saved: the same checks a
+    /// purchase's own device intake runs, over the serial records.
+    /// </summary>
+    private ApplicationInventory.DeviceIntakePlanner? PurchaseDevicePlanner(TalroVia.Core.Capabilities.IIdGenerator ids) =>
+        new(SerialRecords, ids, BusinessCountryOf, DeviceWarrantyJudge(), DevicePriceCeilingOf);
 }

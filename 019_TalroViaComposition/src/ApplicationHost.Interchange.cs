@@ -15,8 +15,8 @@ public sealed partial class ApplicationHost
     {
         // Each call starts a fresh action as the signed-in user, so the permission check runs
         // against whoever is signed in now.
-        var outcome = await uc.CheckBulkCreate
-            .InvokeAsync(uc.Permissions.BeginActionAs(), request, token);
+        var outcome = await CheckBulkCreate
+            .InvokeAsync(Permissions.BeginActionAs(), request, token);
 
         // The guard verdict is passed through with the result, so the caller can tell a refusal
         // from an empty result.
@@ -27,8 +27,8 @@ public sealed partial class ApplicationHost
         BulkCreateSuggestRequest request,
         CancellationToken token)
     {
-        var outcome = await uc.SuggestBulkCreateFromLibrary
-            .InvokeAsync(uc.Permissions.BeginActionAs(), request, token);
+        var outcome = await SuggestBulkCreateFromLibrary
+            .InvokeAsync(Permissions.BeginActionAs(), request, token);
 
         return new BulkCreateSuggestCall(outcome.Verdict, outcome.Result);
     }
@@ -37,8 +37,8 @@ public sealed partial class ApplicationHost
         BulkCreateRequest request,
         CancellationToken token)
     {
-        var outcome = await uc.CreateProductsInBulk
-            .InvokeAsync(uc.Permissions.BeginActionAs(), request, token);
+        var outcome = await CreateProductsInBulk
+            .InvokeAsync(Permissions.BeginActionAs(), request, token);
 
         return new BulkCreateRunCall(outcome.Verdict, outcome.Result);
     }

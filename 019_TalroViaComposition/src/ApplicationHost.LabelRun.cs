@@ -47,7 +47,7 @@ public sealed partial class ApplicationHost
         var packLevels = this.PackLevels.ForProducts(productUids);
         // With no pack levels the barcode read is skipped and the map stays empty.
         if (packLevels.Count == 0) return levels;
-        var barcodesByProduct = this.Barcodes.ForProducts(packLevels.Keys);
+        var barcodesByProduct = packLevels.Keys.ToDictionary(uid => uid, uid => this.Barcodes.ForProduct(uid));
         foreach (var (uid, productLevels) in packLevels)
         {
             // A product with levels but no barcodes still gets its levels, each built over an
@@ -87,7 +87,7 @@ public sealed partial class ApplicationHost
             .Take(recent)
             .Select(row => new LabelRunSourceDocument(
                 row.ReceiptUid,
-                LabelRunSourceDocumentKind.GoodsReceipt,
+                LabelRunSourceDocumentKind.Receipt,
                 row.DocumentNumber,
                 row.SupplierName,
                 row.ReceivedAtUtc,
@@ -106,14 +106,14 @@ public sealed partial class ApplicationHost
         // dropped; the bound here is PictureMoveSlice.
         var counts = this.StockCounts.List(System.Math.Clamp(recent * 4, 1, PictureMoveSlice));
         documents.AddRange(counts
-            .Where(count => count.Status == TalroVia.Domain.Inventory.StockCountStatus.Closed)
+            .Where(count => count.Status == TalroVia.Domain.Inventory.StockCountStatus.Applied)
             .Take(recent)
             .Select(count => new LabelRunSourceDocument(
                 count.Uid,
                 LabelRunSourceDocumentKind.StockCount,
-                count.Number,
-                count.LocationName,
-                count.AppliedAtUtc ?? count.VerifiedAtUtc ?? count.CreatedAtUtc,
+                count.DocumentNumber,
+                count.Name,
+                new DateTimeOffset(count.BusinessDay.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero),
                 count.Sheet.Count)));
         return [.. documents];
     }
@@ -133,7 +133,7 @@ public sealed partial class ApplicationHost
         // Lines whose copies come to zero or less are dropped; a line with no batch carries
         // Guid.Empty.
         lines.AddRange(receipt.Lines
-            .Select(line => new LabelRunSourceLine(line.ProductUid, this.LabelCopies(line.ProductUid, line.Quantity), line.BatchUid ?? System.Guid.Empty))
+            .Select(line => new LabelRunSourceLine(line.ProductUid, this.LabelCopies(line.ProductUid, line.Quantity.ToDecimal()), line.BatchUid ?? System.Guid.Empty))
             .Where(line => line.Copies > 0));
         return this.LabelWithDeviceUnits(lines, receiptUid);
     }
@@ -154,8 +154,8 @@ public sealed partial class ApplicationHost
         // Sheet lines with no product are skipped, and an uncounted line reads as zero and so is
         // dropped.
         lines.AddRange(count.Sheet
-            .Where(line => line.ProductUid is not null)
-            .Select(line => new LabelRunSourceLine(line.ProductUid!.Value, this.LabelCopies(line.ProductUid!.Value, line.Counted ?? 0m)))
+            .Where(line => line.ProductUid != System.Guid.Empty)
+            .Select(line => new LabelRunSourceLine(line.ProductUid, this.LabelCopies(line.ProductUid, line.Counted?.ToDecimal() ?? 0m)))
             .Where(line => line.Copies > 0));
         return this.LabelWithDeviceUnits(lines);
     }

@@ -18,7 +18,7 @@ public sealed partial class ApplicationHost
         // Only active printers with label-width paper count, and the lowest resolution wins so
         // that no printer gets a label with more detail than it can show; with none, 203 is used.
         return this.Printers.ForDevice(this.DeviceOrdinal)
-            .Where(printer => printer.IsActive && printer.Profile.Width == PaperWidth.Label)
+            .Where(printer => printer.IsActive && printer.Profile.Width == PaperWidth.LabelRoll)
             .Select(printer => printer.Profile.DotsPerInch)
             .DefaultIfEmpty(203)
             .Min();

@@ -71,19 +71,19 @@ public sealed partial class ApplicationHost
             SqliteSyncIncidentLog log = new(connection, Ids);
             foreach (SplitBrainFinding finding in fresh)
             {
-                // Every kind other than NotIdentifying and Abandoned is recorded as
-                // DeviceEmbedding.
+                // Every kind other than DuplicateIdentity and TwoMasterPcs is recorded as
+                // ForeignMasterClaim.
                 SyncIncidentReason reason = finding.Kind switch
                 {
-                    SplitBrainKind.NotIdentifying => SyncIncidentReason.DeviceNotIdentifying,
-                    SplitBrainKind.Abandoned => SyncIncidentReason.DeviceAbandoned,
-                    _ => SyncIncidentReason.DeviceEmbedding
+                    SplitBrainKind.DuplicateIdentity => SyncIncidentReason.DuplicateIdentity,
+                    SplitBrainKind.TwoMasterPcs => SyncIncidentReason.TwoMasterPcs,
+                    _ => SyncIncidentReason.ForeignMasterClaim
                 };
                 // An ordinal below 1 is raised to 1, so the incident number is always at least 1.
                 int number = Math.Max(1, finding.Ordinal);
                 if (!log.AlreadyRecorded(reason, number, finding.DeviceUid))
                     log.Record(new SyncIncident(
-                        SyncIncidentKind.ApplyFailure, reason, number, finding.DeviceUid, detected));
+                        SyncIncidentKind.ImpossibleStateDisclosed, reason, number, finding.DeviceUid, detected));
             }
 
             // The returned count is what the writer's Submit yields; the incidents themselves are
@@ -137,11 +137,11 @@ public sealed partial class ApplicationHost
                 // ConfigureAwait(true) resumes on the caller's context, so JudgeLicence can apply
                 // to the shell directly when called from the UI thread.
                 bool? confirmed = await check().ConfigureAwait(true);
-                JudgeLicence(LicenceBoundary.Confirmation);
+                JudgeLicence(LicenceBoundary.LicenceCheck);
                 return confirmed switch
                 {
-                    true => LicenceCheckOutcome.Renewed,
-                    false => LicenceCheckOutcome.Locked,
+                    true => LicenceCheckOutcome.Activated,
+                    false => LicenceCheckOutcome.NotYet,
                     null => LicenceCheckOutcome.Unreachable
                 };
             };
@@ -207,7 +207,7 @@ public sealed partial class ApplicationHost
 
         // With no device uid there is nothing persisted to load, so the load is refused.
         if (Launch.DeviceUid is not { } device)
-            return LicenceLifecycleResult.Refused(LicenceLifecycleFailure.NoDeviceUid);
+            return LicenceLifecycleResult.Refused(LicenceLifecycleFailure.MissingLocalLicence);
         return Licence.LoadPersisted(device, Clock.Effective);
     }
 
@@ -233,7 +233,7 @@ public sealed partial class ApplicationHost
         {
             // The judgement runs off the UI thread and touches no shell. The result is posted back
             // to the UI thread for adoption.
-            standing = LicenceGate.Judge(LicenceBoundary.NewSale);
+            standing = LicenceGate.Judge(LicenceBoundary.BlockedAction);
         }
         catch (Exception failure)
         {
@@ -266,18 +266,18 @@ public sealed partial class ApplicationHost
 
         // The gate's current standing is what gets applied; the background standing only serves to
         // check that it is not stale.
-        bool restrict = current.RestrictsAt(LicenceBoundary.NewSale, composed.IsSalesOnly);
+        bool restrict = current.RestrictsAt(LicenceBoundary.BlockedAction, composed.IsSalesOnly);
         ApplyLicenceToShell(composed, current, restrict);
-        // Sales and MyBusiness are already reachable under a sales-only restriction, so the screen
+        // Sales and the licence page are already reachable under a sales-only restriction, so the screen
         // stays where it is.
-        if (!restrict || licenceShownDestination is NavigationDestination.Sales or NavigationDestination.MyBusiness)
+        if (!restrict || licenceShownDestination is NavigationDestination.Sales or NavigationDestination.SetupLicence)
             return;
         // A surface that draws no shell keeps its own chrome (WNFIN4).
         if (!Permissions.UserUid.HasValue || composed.IsChromeless || showScreen is null)
             return;
-        // A locked register sells already; the business screen then frames the remedy above it.
-        showScreen(ComposeDestination(NavigationDestination.MyBusiness));
-        // The cue is sounded only after the screen has been switched to MyBusiness.
+        // A locked register sells already; the licence page then frames the remedy above it.
+        showScreen(ComposeDestination(NavigationDestination.SetupLicence));
+        // The cue is sounded only after the screen has been switched to the licence page.
         AnnounceLockedDestination();
     }
 
@@ -286,8 +286,8 @@ public sealed partial class ApplicationHost
     /// </summary>
     private void AnnounceLockedDestination()
     {
-        ScanSounds.Report(ProductEntryOutcome.NoSaleInProgress);
-        ComposeShell().RaiseAlert(LockedActionText.Alert(InterfaceLanguages, LockedAction.OpenLockedArea));
+        ScanSounds.Report(ProductEntryOutcome.Unavailable);
+        ComposeShell().RaiseAlert(LockedActionText.Alert(InterfaceLanguages, LockedAction.BackOffice));
     }
 
     /// <summary>
@@ -301,15 +301,15 @@ public sealed partial class ApplicationHost
         if (licenceJudgedOnce)
         {
             LicenceStanding standing = LicenceGate.Current;
-            bool blockedNow = standing is { Kind: LicenceStandingKind.Lapsed or LicenceStandingKind.WriteOnly };
-            // Lapsed or WriteOnly with its lock still in the future means the action is allowed
+            bool blockedNow = standing is { Kind: LicenceStandingKind.ConfirmComputer };
+            // A computer awaiting confirmation with its lock still in the future means the action is allowed
             // without judging again.
             if (blockedNow && !standing.LocksAt(EntitlementTime.Effective))
                 return false;
         }
 
         // Every other case pays for a full judgement, which also pushes the result to the shell.
-        return JudgeLicence(LicenceBoundary.NewSale).IsLocked;
+        return JudgeLicence(LicenceBoundary.BlockedAction).IsLocked;
     }
 
     /// <summary>
@@ -362,7 +362,7 @@ public sealed partial class ApplicationHost
         // it.
         byte[]? my = new DeviceKeyPairStore(Location.KeyringFolder, DeviceKeyring).LoadOrCreatePublicKey();
         if (my is null)
-            return LicenceLifecycleResult.Refused(LicenceLifecycleFailure.NoDeviceUid);
+            return LicenceLifecycleResult.Refused(LicenceLifecycleFailure.MissingLocalLicence);
         return AcceptLicenceTransport(token, DeviceIdentity.BindingFromSpki(my));
     }
 
@@ -411,14 +411,13 @@ public sealed partial class ApplicationHost
     }
 
     /// <summary>
-    /// The status item's mark follows the standing: one for a pending confirmation, one where the
-    /// product is not installed, and the caution triangle otherwise.
+    /// The status item's mark follows the standing: a lock for a pending computer confirmation,
+    /// and the caution triangle otherwise.
     /// </summary>
     private static Symbol LicenceItemGlyph(LicenceStanding standing) => standing.Kind switch
     {
-        LicenceStandingKind.AwaitingConfirmation => Symbol.LockChevronDown,
-        LicenceStandingKind.NotInstalled => Symbol.SewingMachineOff24Regular,
-        _ => Symbol.Warning24Regular
+        LicenceStandingKind.ConfirmComputer or LicenceStandingKind.ConfirmComputerLapsed => Symbol.LockClosed,
+        _ => Symbol.Warning
     };
 
     /// <summary>
@@ -437,12 +436,12 @@ public sealed partial class ApplicationHost
             standing.BusinessName ?? BusinessNameOf(BusinessProfiles.Read()),
             // The current licence token's business wins over the datastore seal (ONBOARD.26).
             LicenceState.Token?.Claims.BusinessId ?? DatastoreSeal.Read()?.BusinessId,
-            OpenSupportChatAsync,
+            TryOpenWhatsAppAsync,
             new AvaloniaClipboardWriter(() => MainWindow()),
             LicenceCheckForThisComputer(),
             // A LAN client has no telephone route of its own.
             standing.IsLanClient ? null : ComposeActivateByPhone(),
-            () => JudgeLicence(LicenceBoundary.Confirmation).Kind == LicenceStandingKind.WriteOnly,
+            () => JudgeLicence(LicenceBoundary.LicenceCheck).Kind == LicenceStandingKind.Active,
             BuildEdition);
 
         ShowInShell(new ActivateLicenceSurface(activate), activate);
@@ -534,7 +533,7 @@ public sealed partial class ApplicationHost
                 new PlatformSoftFingerprintSource(PlatformReadings.ForThisComputer()), CheckInStore,
                 AcceptCheckInToken,
                 // Asked after each wire action rather than passed as a flag (ONBOARD.26).
-                () => JudgeLicence(LicenceBoundary.Confirmation),
+                () => JudgeLicence(LicenceBoundary.LicenceCheck),
                 edition,
                 // The user this session is acting as, or the system actor (ADR-024).
                 Permissions.UserUid ?? SystemIdentity.SystemActorUid,

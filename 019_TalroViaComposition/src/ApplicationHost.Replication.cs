@@ -37,7 +37,7 @@ public sealed partial class ApplicationHost
 			// Reached false rather than throwing, so callers can tell "nobody to talk to" from a
 			// failed reconcile.
 			return new SharedReconcileOutcome(reason, 0, 0, 0,
-				Array.Empty<SharedRefusal>(), ReplicationRefusalReason.SameBranch) { Reached = false };
+				Array.Empty<SharedRefusal>(), ReplicationRefusalReason.None) { Reached = false };
 		}
 		// Only the first target is reconciled with; the order ReplicationTargetsAmongAsync returns
 		// decides which peer acts as coordinator.
@@ -115,12 +115,39 @@ public sealed partial class ApplicationHost
 		return chunk;
 	}
 
+	/// <summary>
+	/// One pull of one replication target over the branch channel, with that peer's documents to
+	/// fetch behind it. A peer that cannot be reached, or answers as another device, is Unreachable.
+	/// </summary>
+	private async Task<ReplicationPullOutcome> PullFromPeerAsync(
+		string address, int ordinal, long epoch, Guid deviceUid, CancellationToken cancellationToken)
+	{
+		var connection = await ConnectToPeerAsync(address, deviceUid == Guid.Empty ? null : deviceUid, cancellationToken)
+			.ConfigureAwait(false);
+		if (connection is null)
+		{
+			return new ReplicationPullOutcome(ReplicationPullVerdict.Unreachable, 0, 0, [], default, ChunkRejection.None);
+		}
+
+		await using (connection.ConfigureAwait(false))
+		{
+			IDocumentFetch? documents = branchChannel is { } channel
+				&& NetworkAddress.TryParse(address, out NetworkEndpoint? parsed) && parsed is { } endpoint
+					? new PeerDocuments(channel, endpoint, await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false), IsDeviceRevoked)
+					: null;
+			return await replication.PullAsync(connection, ordinal, epoch, documents, cancellationToken).ConfigureAwait(false);
+		}
+	}
+
+	/// <summary>The diagnostics area of the branch credentials a LAN client carries.</summary>
+	private const string BranchCredentialLogArea = "sync.branch_credentials";
+
 	private void Disclose(DatastoreConnection connection, ReplicationRequest request, OplogHole hole)
 	{
 		var log = new SqliteSyncIncidentLog(connection, Ids);
 		// Only one incident is kept per stream and document for a truncation, however often peers
 		// hit the same hole.
-		if (log.AlreadyRecorded(SyncIncidentReason.TruncatedAtHole, request.DeviceOrdinal, hole.EntityUid))
+		if (log.AlreadyRecorded(SyncIncidentReason.CoordinateWithoutDocument, request.DeviceOrdinal, hole.EntityUid))
 		{
 			return;
 		}
@@ -212,19 +239,15 @@ public sealed partial class ApplicationHost
 	{
 		// Servers never fetch revocations and report 0; a client with no reachable target reports
 		// -1, so -1 means "not refreshed" and 0 means "nothing to apply".
-		if (role == TalroVia.Application.Network.BranchRole.Server || targets.Count == 0)
+		if (role == TalroVia.Application.Network.BranchRole.Coordinator || targets.Count == 0)
 		{
-			return role == TalroVia.Application.Network.BranchRole.Server ? 0 : -1;
+			return role == TalroVia.Application.Network.BranchRole.Coordinator ? 0 : -1;
 		}
 
 		var target = targets[0];
-		PeerConnection connection;
-		try
-		{
-			connection = await ConnectToPeerAsync(target.Address, target.DeviceUid, cancellationToken)
-				.ConfigureAwait(false);
-		}
-		catch (InvalidOperationException)
+		// A peer that cannot be reached, or that answers as another device, is reported like no target.
+		if (await ConnectToPeerAsync(target.Address, target.DeviceUid, cancellationToken)
+				.ConfigureAwait(false) is not { } connection)
 		{
 			return -1;
 		}
@@ -274,7 +297,7 @@ public sealed partial class ApplicationHost
 	internal async Task<PeerConnection?> ConnectToCoordinatorAsync(CancellationToken cancellationToken)
 	{
 		ObjectDisposedException.ThrowIf(disposed, this);
-		var heard = await BranchPeersOrTypedAddressAsync(cancellationToken, false).ConfigureAwait(false);
+		var heard = await ListenForBranchAsync(false, cancellationToken).ConfigureAwait(false);
 		var targets = await ReplicationTargetsAmongAsync(heard, cancellationToken).ConfigureAwait(false);
 		if (targets.Count == 0)
 		{
@@ -372,7 +395,7 @@ public sealed partial class ApplicationHost
 	private ProductPictureFetcher ComposeProductPictureFetch(TimeSpan? pace = null)
 		=> new ProductPictureFetcher(
 			async token => await BranchRole.CurrentAsync(token).ConfigureAwait(false)
-				!= TalroVia.Application.Network.BranchRole.Server,
+				!= TalroVia.Application.Network.BranchRole.Coordinator,
 			() =>
 			{
 				var (referenced, present) = writer.Read(
@@ -394,10 +417,10 @@ public sealed partial class ApplicationHost
 		var fetchPeers = pictureFetchPeers;
 		var heard = fetchPeers is not null
 			? await fetchPeers(cancellationToken).ConfigureAwait(false)
-			: await BranchPeersOrTypedAddressAsync(cancellationToken, true).ConfigureAwait(false);
+			: await ListenForBranchAsync(true, cancellationToken).ConfigureAwait(false);
 		return await ReconcileSharedDatasetAmongAsync(
 			heard,
-			SharedReconcileReason.PictureFetch,
+			SharedReconcileReason.ProductPictures,
 			[SharedEntityKind.ProductImage],
 			cancellationToken,
 			afterPage).ConfigureAwait(false);

@@ -30,6 +30,8 @@ public sealed partial class ApplicationHost
             [ReportFormat.Csv] = new CsvReportWriter(),
             [ReportFormat.Pdf] = new PdfReportWriter(),
         };
+        ExportReportOperation Export(ReportFamily family) =>
+            new(family, writers, this.audit, this.BranchUid, () => this.RegisterUid);
 
         // Every family's export rides the same checked document through its format's writer.
         ReportExports = new Dictionary<ReportFamily, ExportReportOperation>
@@ -39,7 +41,7 @@ public sealed partial class ApplicationHost
             [ReportFamily.Sales] = Export(ReportFamily.Sales),
             [ReportFamily.Inventory] = Export(ReportFamily.Inventory),
             [ReportFamily.Financial] = Export(ReportFamily.Financial),
-            [ReportFamily.Payables] = Export(ReportFamily.Payables),
+            [ReportFamily.Supplier] = Export(ReportFamily.Supplier),
         };
 
         // The ageing buckets come from one boundary string parsed on each call. Supplier and
@@ -69,7 +71,7 @@ public sealed partial class ApplicationHost
 
         // The week start is read through a delegate on each sales query, so a changed setting
         // applies to the next run without recomposing.
-        DayOfWeek weekStartsOn() => this.weekStarts.Starts();
+        DayOfWeek weekStartsOn() => this.WeekStartsOn();
         var salesStore = new SqliteSalesReportSuiteStore(
             this.writer,
             this.clock,
@@ -120,9 +122,9 @@ public sealed partial class ApplicationHost
                                          customerStore,
                                          this.audit,
                                          this.clock,
-                                         () => this.saleBasicSettings.CreditBreach(),
+                                         () => this.CustomerCredit.BusinessDefaultPolicy,
                                          this.BranchUid,
-                                         () => this.StartRegister?.Uid,
+                                         () => this.RegisterUid,
                                          this.BaseCurrency)),
             new SalesReportRunner(
                 new ViewSalesByGroupOperation(salesStore, this.audit, this.BranchUid, this.RegisterUid),
@@ -139,40 +141,40 @@ public sealed partial class ApplicationHost
                     inventoryStore,
                     this.audit,
                     this.BranchUid,
-                    () => this.StartRegister?.Uid),
+                    () => this.RegisterUid),
                 new ViewStockFlowOperation(
                     inventoryStore,
                     this.audit,
                     this.BranchUid,
-                    () => this.StartRegister?.Uid),
+                    () => this.RegisterUid),
                 new ViewStockValuationOperation(
                     inventoryStore,
                     this.audit,
                     this.BranchUid,
-                    () => this.StartRegister?.Uid),
+                    () => this.RegisterUid),
                 new ViewStockLevelsOperation(
                     inventoryStore,
                     this.audit,
                     this.BranchUid,
-                    () => this.StartRegister?.Uid),
+                    () => this.RegisterUid),
                 new ViewExpiringStockOperation(
                     inventoryStore,
                     this.audit,
                     this.BranchUid,
-                    () => this.StartRegister?.Uid),
+                    () => this.RegisterUid),
                 new ViewProductMovementReportOperation(
                     this.StockLedger,
                     this.StockedProducts,
                     this.audit,
                     this.BranchUid,
-                    () => this.StartRegister?.Uid),
+                    () => this.RegisterUid),
                 new ViewNegativeStockReportOperation(
                     new SqliteNegativePositionQuery(this.writer),
                     this.StockLedger,
                     this.StockedProducts,
                     this.audit,
                     this.BranchUid,
-                    () => this.StartRegister?.Uid),
+                    () => this.RegisterUid),
                 this.Products,
                 this.Locations),
             new FinancialReportRunner(
@@ -244,7 +246,7 @@ public sealed partial class ApplicationHost
 
     /// <summary>Opens the reader the staff page's audit queries run on.</summary>
     private void ConstructStaffReportReader(DataLocation location, IMonotonicTime monotonic) =>
-        this.staffReportReader = DatastoreReader.Open(location.DatastorePath, DatastoreRole.ReadOnly, monotonic);
+        this.staffReportReader = DatastoreReader.Open(location.DatastorePath, DatastoreRole.BackgroundReader, monotonic);
 
     /// <summary>
     /// This is null-tolerant, so disposing works whether or not the reader was ever opened.
@@ -257,14 +259,12 @@ public sealed partial class ApplicationHost
     /// </summary>
     private void ComposeReportScreen(NavigationDestination destination, ReportIntent intent, ref Control? screen)
     {
-        // The dashboard is built fresh on every visit to ReportsHome. Nothing is cached between
+        // The dashboard is built fresh on every visit to Reports. Nothing is cached between
         // visits.
-        if (destination == NavigationDestination.ReportsHome)
+        if (destination == NavigationDestination.Reports)
         {
             // The refresh is not awaited, so the first paint never waits on it.
             var dashboard = new DashboardViewModel(
-                this.InterfaceLanguages,
-                this.FormatterNow(),
                 this.Dashboard,
                 this.DashboardLayouts,
                 () => new(this.BranchUid, this.RegisterUid, this.Permissions.UserUid),
@@ -277,20 +277,22 @@ public sealed partial class ApplicationHost
                 this.BranchUid,
                 () => this.Permissions.UserUid is null ? null : this.Permissions.BeginActionAs(),
                 this.BusinessDayNow,
-                this.WeekStarts,
+                this.WeekStartsOn,
                 () => this.Clock.Effective,
+                this.InterfaceLanguages,
+                this.FormatterNow(),
                 this.BaseCurrency,
                 this.OpenFromAlert);
             // Any fault from this task is not observed here, so the view model has to surface its
             // own errors.
             _ = dashboard.RefreshAsync();
             screen = new DashboardView(dashboard);
-            // Returning early skips the family composer, so ReportsHome never reaches it.
+            // Returning early skips the family composer, so Reports never reaches it.
             return;
         }
 
         // A drill into the sale list hands its filter over to the sales report as a prefill.
-        if (destination == NavigationDestination.ReportsSales && intent.Target == ReportTarget.SaleList)
+        if (destination == NavigationDestination.ReportsSales && intent.Target == ReportTarget.SalesHistory)
         {
             // An empty range turns into null bounds rather than a zero-width range. The sales
             // report then opens without a date limit.

@@ -44,7 +44,7 @@ public sealed partial class ApplicationHost : IDisposable
         foreach (LedgerAccount account in ChartOfAccounts.All) {
             // Only ledger accounts in the Money section are offered; the option value is the code
             // in invariant digits, which MoneyAccountNameOf parses back.
-            if (account.Section == StatementSection.Money) {
+            if (account.Section == StatementSection.CashAndBank) {
                 choices.Add(new ReportFilterOption(
                     account.Code.ToString(CultureInfo.InvariantCulture), MoneyAccountText(account)));
             }
@@ -163,7 +163,7 @@ public sealed partial class ApplicationHost : IDisposable
                 Notifier,
                 () => Permissions.BeginActionAs(),
                 BusinessDayNow,
-                () => BusinessCalendar().FirstDayOfWeek,
+                WeekStartsOn,
                 () => clock.Effective,
                 (from, to) => BusinessCalendar().Bounds(from, to),
                 SetAlertStripHidden),
@@ -418,7 +418,27 @@ public sealed partial class ApplicationHost : IDisposable
 
     /// <summary>The dev seed's import pass merged with its catalogue devices pass.</summary>
     async Task<DevSeedOutcome> SeedAndMergeDevicesAsync(DevSeedOutcome import, string name, CancellationToken cancellationToken) {
-        var devices = await SeedDevCatalogueDevicesAsync(name, cancellationToken).ConfigureAwait(false);
+        var devices = await DevDevicesPassAsync(name, cancellationToken).ConfigureAwait(false);
         return WithDevices(import, devices);
+    }
+
+    /// <summary>
+    /// As the lots pass: a devices failure turns the outcome into Refused, a skip only adds a
+    /// note, and with nothing written the import is returned as it is.
+    /// </summary>
+    static DevSeedOutcome WithDevices(DevSeedOutcome import, DevDevicesPass devices) {
+        if (devices.Failure is { Length: > 0 } failure) {
+            return new DevSeedOutcome(DevSeedVerdict.Refused,
+                FormattableString.Invariant($"{import.Detail} The catalogue devices stopped: {failure}."));
+        }
+        if (devices.Skipped.Length > 0) {
+            return import with { Detail = FormattableString.Invariant($"{import.Detail} Note: {devices.Skipped}.") };
+        }
+        if (devices.Received + devices.Sold + devices.BoughtBack + devices.WrittenOff == 0) {
+            return import;
+        }
+        return new DevSeedOutcome(
+            import.Verdict == DevSeedVerdict.Refused ? DevSeedVerdict.Refused : DevSeedVerdict.Applied,
+            FormattableString.Invariant($"{import.Detail} Catalogue devices: received {devices.Received}, sold {devices.Sold}, bought back {devices.BoughtBack}, written off {devices.WrittenOff}."));
     }
 }

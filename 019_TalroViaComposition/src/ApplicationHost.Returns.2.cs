@@ -39,7 +39,7 @@ public sealed partial class ApplicationHost : IDisposable
         // retries below.
         if (flow.IsCorrection)
         {
-            await CommitReturnCorrectionAsync(screen, flow, actor, command).ConfigureAwait(true);
+            await HandleCorrectionAsync(flow, screen, actor, command).ConfigureAwait(true);
             return;
         }
 
@@ -54,10 +54,10 @@ public sealed partial class ApplicationHost : IDisposable
         // Only an allowed guard with a known window asks for window approval; without a window the
         // sale falls through to refusal.
         if (outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Verdict == ReturnVerdict.OutsideWindow
+            && outcome.Result.Verdict == ReturnVerdict.NeedsWindowApproval
             && outcome.Result.Window is { } window)
         {
-            Guid? windowApprover = await AuthoriseReturnWindowAsync(screen, flow, actor, window).ConfigureAwait(true);
+            Guid? windowApprover = await AcquireReturnWindowApprovalAsync(actor, screen, flow, window).ConfigureAwait(true);
             if (windowApprover is not { } windowApproverUid)
             {
                 Refuse();
@@ -65,7 +65,7 @@ public sealed partial class ApplicationHost : IDisposable
             }
             // The same command is reused, so the approver is kept on the retry and any later
             // refund retry.
-            command.WindowApprovedBy = windowApproverUid;
+            command = command with { WindowApprovedBy = windowApproverUid };
             outcome = await Returns.Take.InvokeAsync(actor, command, CancellationToken.None).ConfigureAwait(true);
         }
 
@@ -81,13 +81,13 @@ public sealed partial class ApplicationHost : IDisposable
                 return;
             }
             // The window approver set earlier stays on the command alongside this one.
-            command.ApprovedBy = refundApproverUid;
+            command = command with { ApprovedBy = refundApproverUid };
             outcome = await Returns.Take.InvokeAsync(actor, command, CancellationToken.None).ConfigureAwait(true);
         }
 
         // Accepted without a document is refused rather than shown as complete.
         if (outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Verdict == ReturnVerdict.Accepted
+            && outcome.Result.Verdict == ReturnVerdict.Recorded
             && outcome.Result.Document is { } document)
         {
             ShowReturnCompletion(screen, document, string.Empty, "");

@@ -10,12 +10,12 @@ public sealed partial class ApplicationHost
 {
     private Task SearchReturnFlow(ReturnFlowViewModel flow, ReturnFindMode mode, string term)
     {
-        return SearchReturnFlowAsync(flow, mode, term);
+        return FindReturnSalesAsync(flow, term, mode);
     }
 
     private Task OpenReturnFlowSale(ReturnFlowViewModel flow, Guid saleUid)
     {
-        return OpenReturnFlowSaleAsync(flow, saleUid);
+        return ReturnCorrectLast(saleUid, flow);
     }
 
     private Task TakeReturnRefund(
@@ -23,7 +23,7 @@ public sealed partial class ApplicationHost
         ReturnFlowViewModel flow,
         ReturnRefundRequest request)
     {
-        return TakeReturnRefundAsync(screen, flow, request);
+        return CommitReturnAsync(request, flow, screen);
     }
 
     private Task SettleExchangeDifference(
@@ -83,7 +83,7 @@ public sealed partial class ApplicationHost
         NoReceiptRequest request,
         bool exchange)
     {
-        return ReviewNoReceiptAsync(screen, flow, request, exchange);
+        return ReviewNoReceiptReturnAsync(request, flow, exchange, screen);
     }
 
     private Task ConfirmNoReceipt(
@@ -92,7 +92,7 @@ public sealed partial class ApplicationHost
         SalesCart cart,
         NoReceiptConfirmRequest ask)
     {
-        return ConfirmNoReceiptAsync(screen, flow, cart, ask);
+        return ConfirmNoReceiptReturnAsync(screen, flow, cart, ask);
     }
 
     private RefundPlanResult PlanRefund(
@@ -136,7 +136,7 @@ public sealed partial class ApplicationHost
         if (outcome.Verdict != GuardVerdict.Executed)
         {
             // A permission refusal carries no void verdict, customer or detail, only the kind.
-            return new SaleVoidResult(SaleVoidKind.NotPermitted, default, string.Empty, null, string.Empty);
+            return new SaleVoidResult(SaleVoidKind.Denied, default, string.Empty, null, string.Empty);
         }
 
         var result = outcome.Result;
@@ -144,7 +144,7 @@ public sealed partial class ApplicationHost
         // reason can be shown.
         if (result.Verdict != VoidVerdict.Voided)
         {
-            return new SaleVoidResult(SaleVoidKind.Refused, result.Verdict, string.Empty, null, result.Detail);
+            return new SaleVoidResult(SaleVoidKind.Declined, result.Verdict, string.Empty, null, result.Detail);
         }
 
         // The sale is only looked up again when the void left customer credit, and an unknown sale

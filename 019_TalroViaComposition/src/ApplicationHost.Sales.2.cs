@@ -32,10 +32,9 @@ public sealed partial class ApplicationHost
             seen[productUid] = codes;
         }
 
-        // Equality binds tighter than comparison here, so this matches a pack code when inPack is
-        // true and any other kind when false. If nothing matches, the first code is used, and no
-        // codes gives null.
-        var match = codes.FirstOrDefault(item => item.Kind == BarcodeKind.Pack == inPack)
+        // A code bound to a pack matches when inPack is true and any other code when false. If
+        // nothing matches, the first code is used, and no codes gives null.
+        var match = codes.FirstOrDefault(item => (item.PackUid is not null) == inPack)
                     ?? (codes.Count > 0 ? codes[0] : null);
         return match?.Value;
     }

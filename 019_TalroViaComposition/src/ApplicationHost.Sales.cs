@@ -52,7 +52,7 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         }
 
-        if (outcome.Result.Outcome is CartOperationOutcome.Removed)
+        if (outcome.Result.Outcome is CartOperationOutcome.LineRemoved)
         {
             // Only a removal that went through is undoable; a removal can also drop the bill
             // discount, which the cashier is told about.
@@ -94,7 +94,7 @@ public sealed partial class ApplicationHost : IDisposable
             {
                 Dispatcher.UIThread.Post(() =>
                 {
-                    if (screen.EvaluateAutoLock(0L, Lock.IsLocked) == InactivityVerdict.LockDue)
+                    if (screen.EvaluateAutoLock(0L, Lock.IsLocked) == InactivityVerdict.Lock)
                     {
                         LockTerminalAsync();
                     }
@@ -183,7 +183,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         // The hold can leave lines behind when it is refused; only an emptied cart proves the
         // basket was set aside.
-        await HoldCurrentBasketAsync(screen, cart, note: string.Empty, resuming: true);
+        await ParkCartAsync(cart, screen, string.Empty, systemInitiated: true);
         if (cart.IsEmpty)
         {
             // An emptied cart must not keep a half-taken payment open for the next person.
@@ -230,7 +230,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         if (showScreen is { } showPage)
         {
-            showPage(ComposeSignInOrLockedOut(showPage, priorUser: null));
+            showPage(ComposeSignInOrLockedOut(showPage, preselect: null));
         }
 
         return true;
@@ -309,10 +309,10 @@ public sealed partial class ApplicationHost : IDisposable
         // The reprint reuses the completion screen with an issued verdict built from the stored
         // receipt; a change of zero in the receipt's currency means a reprint never shows change
         // due, and -1 stands in the field a real finalisation fills.
-        var issued = new SaleFinalisationResult(SaleFinalisationVerdict.Issued, receipt.DocumentUid, receipt.BusinessNumber,
+        var issued = new SaleFinalisationResult(SaleFinalisationVerdict.Completed, receipt.DocumentUid, receipt.BusinessNumber,
             receipt.BusinessDay, -1, Money.Zero(receipt.Totals.Total.Currency)) { IssuedAt = receipt.IssuedAt.GetValueOrDefault() };
         screen.OpenReprintCompletion(
-            new SaleCompletionResult(issued, receipt, null, Spooled: false),
+            new SaleCompletionResult(issued, receipt, null, CartCleared: false),
             new ReprintCompletionDocuments(
                 completionDocuments, Reprinting,
                 () => Permissions.BeginActionAs()));
@@ -362,9 +362,9 @@ public sealed partial class ApplicationHost : IDisposable
         // exactly.
         ManualDiscount before = cart.InvoiceDiscount;
         GuardedOutcome<CartOperationResult> outcome = await editors.InvoiceDiscount.InvokeAsync(
-            Permissions.BeginActionAs(), new InvoiceDiscountRequest(ManualDiscount.None));
+            Permissions.BeginActionAs(), new InvoiceDiscountRequest(ManualDiscount.None, 0));
         // A denied guard, or an edit that changed nothing, records no undo step.
-        if (outcome.Verdict is not GuardVerdict.Executed || outcome.Result.Outcome is not CartOperationOutcome.Changed)
+        if (outcome.Verdict is not GuardVerdict.Executed || outcome.Result.Outcome is not CartOperationOutcome.Applied)
         {
             return;
         }
@@ -374,7 +374,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             // The payment view is reopened on the same method so its amounts reflect the new
             // total.
-            await OpenTenderAsync(screen, cart, editors, payment.SelectedMethodUid);
+            await OpenPaymentAsync(screen, cart, editors, payment.SelectedMethodUid);
         }
     }
 
@@ -503,7 +503,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             // Archived or inactive locations are passed over, so a retired damaged location never
             // takes quarantined stock.
-            if (location.IsActive && !location.IsArchived && location.Kind is LocationKind.Damaged or LocationKind.Quarantine)
+            if (location.IsActive && !location.IsArchived && location.Kind is (int)TalroVia.Domain.Inventory.LocationKind.Damaged or (int)TalroVia.Domain.Inventory.LocationKind.Quarantine)
             {
                 return location.Uid;
             }
@@ -517,7 +517,7 @@ public sealed partial class ApplicationHost : IDisposable
             BranchUid = BranchUid,
             Name = InterfaceLanguages.Text(SettingsStringKeys.LocationKindDamaged),
             Code = "DAMAGED",
-            Kind = LocationKind.Damaged,
+            Kind = (int)TalroVia.Domain.Inventory.LocationKind.Damaged,
             IsSellableFrom = false,
             IsActive = true,
         };

@@ -39,16 +39,16 @@ public sealed partial class ApplicationHost : IDisposable
             SetTrainingMode,
             ResumeTraining,
             ClearTrainingData,
-            beginActorCommand: () => Permissions.UserUid is null ? null : Permissions.BeginActionAs(),
-            read: () =>
+            actor: () => Permissions.UserUid is null ? null : Permissions.BeginActionAs(),
+            practiceCopy: () =>
             {
                 // Read each time the settings ask, so resume state follows the live training
                 // folder.
-                var copyState = TrainingMode.CopyStateFor(trainingLiveFolder);
+                var copyState = TrainingMode.CopyStateFor(IsTrainingSession ? TrainingMode.LiveFolderOf(Location.Folder) : Location.Folder);
                 return (copyState.CanResume, copyState.LastWrittenUtc);
             },
-            converged: () => TrainingSeriesConverged,
-            inTrainingSession: IsTrainingSession));
+            seriesConverged: () => TrainingSeriesConverged,
+            isTrainingSession: IsTrainingSession));
 
     /// <summary>
     /// What is put up when an entry turns on destinations this business has left out: say so
@@ -259,9 +259,9 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     private Control ComposeSignedInLanding()
     {
-        // Sales-only mode is always asked for here; a Sales answer still falls through to another
-        // screen when the user may not enter sales.
-        var destination = NavigationGenerator.LandingScreen(Permissions, salesOnlyMode: true);
+        // Whether this computer is the main one decides which screens the landing may pick; a Sales
+        // answer still falls through to another screen when the user may not enter sales.
+        var destination = NavigationGenerator.LandingScreen(Permissions, onMainComputer: WriteOwnership.Read().ThisTerminalOriginates);
         if (destination is NavigationDestination.Sales)
         {
             var till = CurrentSalesScreen();
@@ -312,9 +312,9 @@ public sealed partial class ApplicationHost : IDisposable
             RememberStockAdvisor(new StockOnHandCartAdvisor(StockOnHand)),
             default(RoundingMode),
             roundOff.Policy,
-            () => NegativeStockPolicyIn(scope));
+            NegativeStockPolicyNow);
         cart.UsePackLevels(new StoreCartPackCatalogue(Products, Units, PackLevels));
-        ProductEntry.SearchGroup = () => CustomerGroupForSearch(cart);
+        ProductEntry.SearchGroup = () => cart.CustomerGroup;
 
         // Compared by reference after the cart is restored: a different failure object means
         // RestoreCart hit a durability failure during this composition, and the screen reports it
@@ -360,9 +360,9 @@ public sealed partial class ApplicationHost : IDisposable
             approvals,
             CounterCustomerEntry(cart),
             new CounterCatalogEntry(Permissions, Catalog, Units, ProductSearch),
-            () => CounterQuickPicks(scope),
+            () => TalroVia.Domain.Inventory.ExpiryOverrideReasons.Parse(Settings.Effective<string>(SettingsCatalog.ExpiryOverrideReasons, ref scope).Value),
             SearchRebuild,
-            text => SellingUnitFor(cart, text),
+            SellingUnitOf,
             scanInput,
             Diagnostics);
         // The undo recorder is wired after the screen exists, since it is the screen's method;
@@ -375,24 +375,31 @@ public sealed partial class ApplicationHost : IDisposable
                 InterfaceLanguages,
                 salesFormatter,
                 ProductDetails,
-                () => ProductDetailsActor(scope),
+                () => Permissions.UserUid.HasValue ? Permissions.BeginActionAs() : null,
                 PicturesDrawn)
             {
                 ShowsStock = false,
             },
-            () => FindFiltersFor(scope),
+            () => searchCatalogueHost.FindFilters.Values,
             searchCatalogueHost);
         screen.ConfigureOtherItem(new OtherItemEntry(
             CustomItems,
             new CounterCatalogEntry(Permissions, Catalog, Units, ProductSearch),
             Permissions,
             OtherItemsAreOffered,
-            new BranchRoleSource(SalesBranchRoles)));
+            new BranchRoleSource(token => BranchRole.CurrentAsync(token))));
 
         // One token is shared by the cart-change handler, both discount operations and the
         // editors, tying approval grants to this cart.
         var cartToken = ApprovalGrants.NewCartToken();
-        cart.Changed += (_, _) => OnSalesCartChanged(screen, cartToken);
+        // A finalised or emptied cart drops the approvals granted to it.
+        cart.Changed += (_, _) =>
+        {
+            if (cart.IsFinalised || cart.Lines.Count == 0)
+            {
+                approvalGrants.DropCart(cartToken);
+            }
+        };
         var lineEditors = new CartLineEditors(
             new AdjustCartQuantityOperation(cart, Audit, BranchUid, RegisterUid),
             new RemoveCartLineOperation(cart, Audit, BranchUid, RegisterUid),
@@ -404,11 +411,11 @@ public sealed partial class ApplicationHost : IDisposable
         // them.
         screen.CommandRequested += (_, request) => Route(screen, cart, lineEditors, request);
         screen.CompletionDocuments = completionDocuments;
-        screen.CanReachDestination = destination => CanReachFromSales(screen, destination);
-        screen.OpenDeviceRoute = uid => OpenDeviceFromSales(screen, uid);
-        screen.OpenDistributeRoute = uid => OpenDistributeFromSales(screen, uid);
-        screen.OpenProductRoute = uid => OpenProductFromSales(screen, uid);
-        screen.ToastRaised += (_, toast) => ShowSalesToast(screen, toast);
+        screen.CanReachDestination = destination => ComposeShell().CanNavigateTo(destination);
+        screen.OpenDeviceRoute = serialUid => RouteToStockPage(StockIntent.Serial(serialUid));
+        screen.OpenDistributeRoute = productUid => RouteToProductsPage(ProductsIntent.DistributeStock(productUid));
+        screen.OpenProductRoute = productUid => RouteToProductsPage(ProductsIntent.Product(productUid));
+        screen.ToastRaised += (_, toast) => ForwardSalesStatus(toast);
         GuardSalesScreen(screen);
         StartInactivityWatch(screen);
 
@@ -439,16 +446,16 @@ public sealed partial class ApplicationHost : IDisposable
         {
             schedules.Add(telemetrySchedule);
             CloudTelemetry!.TryQueueApplicationStarted();
-            // Malformed, bad-signature and tampered licences all report as invalid; any other
-            // failure except awaiting activation reports as rejected.
+            // Malformed, bad-signature and corrupted licences all report as invalid; any other
+            // failure except a missing licence (awaiting activation) reports as rejected.
             CloudTelemetry.TryQueueLicenceState(LicenceState.Accepted
                 ? "persisted"
                 : LicenceState.Failure switch
                 {
-                    LicenceLifecycleFailure.Malformed
-                        or LicenceLifecycleFailure.SignatureInvalid
-                        or LicenceLifecycleFailure.Tampered => "invalid",
-                    LicenceLifecycleFailure.AwaitingActivation => "awaiting_activation",
+                    LicenceLifecycleFailure.MalformedToken
+                        or LicenceLifecycleFailure.InvalidSignature
+                        or LicenceLifecycleFailure.CorruptedLocalLicence => "invalid",
+                    LicenceLifecycleFailure.MissingLocalLicence => "awaiting_activation",
                     _ => "rejected",
                 });
         }
@@ -473,9 +480,9 @@ public sealed partial class ApplicationHost : IDisposable
     {
         switch (request.Command)
         {
-            case SalesCommand.Tender:
+            case SalesCommand.OpenPayment:
                 request.Handled = true;
-                request.Work = OpenTenderAsync(screen, cart, lineEditors, request.PaymentMethodUid);
+                request.Work = OpenPaymentAsync(screen, cart, lineEditors, request.PaymentMethodUid);
                 return;
             case SalesCommand.IncreaseQuantity:
                 request.Handled = true;
@@ -485,7 +492,7 @@ public sealed partial class ApplicationHost : IDisposable
                 request.Handled = true;
                 request.Work = AdjustSelectedLineAsync(screen, cart, lineEditors, decimal.MinusOne);
                 return;
-            case SalesCommand.OverridePrice:
+            case SalesCommand.ChangePrice:
                 request.Handled = true;
                 OpenPricePrompt(screen, cart, lineEditors);
                 return;
@@ -502,15 +509,15 @@ public sealed partial class ApplicationHost : IDisposable
                 // declines, the request is left unhandled.
                 request.Handled = screen.RequestFindProduct();
                 return;
-            case SalesCommand.DiscountLine:
+            case SalesCommand.ApplyDiscount:
                 request.Handled = true;
                 OpenDiscountPrompt(screen, cart, lineEditors);
                 return;
-            case SalesCommand.DiscountInvoice:
+            case SalesCommand.ApplyInvoiceDiscount:
                 request.Handled = true;
                 OpenInvoiceDiscountPrompt(screen, cart, lineEditors);
                 return;
-            case SalesCommand.RemoveLine:
+            case SalesCommand.DeleteSelectedLine:
             {
                 request.Handled = true;
                 var line = SelectedLine(cart);
@@ -529,7 +536,7 @@ public sealed partial class ApplicationHost : IDisposable
                 }, null);
                 return;
             }
-            case SalesCommand.ReprintLast:
+            case SalesCommand.ReprintLastReceipt:
                 request.Handled = true;
                 request.Work = ReprintLastAsync(screen);
                 return;
@@ -545,17 +552,17 @@ public sealed partial class ApplicationHost : IDisposable
                 request.Handled = true;
                 request.Work = LockTerminalAsync();
                 return;
-            case SalesCommand.OpenDrawer:
+            case SalesCommand.OpenCashDrawer:
                 request.Handled = true;
                 screen.OpenDrawerPrompt(reason => OpenDrawerAsync(screen, reason));
                 return;
-            case SalesCommand.ChooseCustomer:
+            case SalesCommand.SelectCustomer:
             {
                 request.Handled = true;
                 var payment = screen.Payment;
                 // The customer is left alone once an open payment says it may not be changed; with
                 // no payment open the picker always opens.
-                if (payment is not null && !payment.CanChangeCustomer)
+                if (payment is not null && !payment.CustomerSelectable)
                 {
                     return;
                 }
@@ -563,16 +570,16 @@ public sealed partial class ApplicationHost : IDisposable
                 OpenCounterCustomerPicker(screen, null);
                 return;
             }
-            case SalesCommand.ClearCart:
+            case SalesCommand.ClearSale:
                 request.Handled = true;
-                GuardedActions(screen).Perform(GuardedSalesAction.ClearCart, screen.ItemCountText, () =>
+                GuardedActions(screen).Perform(GuardedSalesAction.ClearEntireSale, screen.ItemCountText, () =>
                 {
                     screen.ClearCartConfirmed();
                     screen.Confirm.Close();
                     return Task.CompletedTask;
                 });
                 return;
-            case SalesCommand.HoldBasket:
+            case SalesCommand.HoldSale:
             {
                 request.Handled = true;
                 if (HoldRefusedForTradeIn(screen))
@@ -584,19 +591,19 @@ public sealed partial class ApplicationHost : IDisposable
                 // prompt and unpaid-bill offer are only for a cart with items.
                 if (cart.IsEmpty)
                 {
-                    request.Work = HoldCurrentBasketAsync(screen, cart, string.Empty, false);
+                    request.Work = ParkCartAsync(cart, screen, string.Empty, false);
                     return;
                 }
 
                 Func<Task>? offerUnpaidBill = null;
                 OfferUnpaidBillOnHold(screen, cart, ref offerUnpaidBill);
-                screen.Confirm.Ask(ConfirmableAction.HoldBasket, screen.ItemCountText, async () =>
+                screen.Confirm.Ask(ConfirmableAction.HoldSale, screen.ItemCountText, async () =>
                 {
                     // The hold name is read before Close, while the prompt is still open; a
                     // missing prompt holds under an empty name.
                     var holdName = screen.Confirm.Prompt?.Name ?? string.Empty;
                     screen.Confirm.Close();
-                    await HoldCurrentBasketAsync(screen, cart, holdName, false).ConfigureAwait(true);
+                    await ParkCartAsync(cart, screen, holdName, false).ConfigureAwait(true);
                 }, offerUnpaidBill);
                 // The suggested name is one past the current held count, for example a third
                 // basket when two are already held.
@@ -613,17 +620,17 @@ public sealed partial class ApplicationHost : IDisposable
 
                 screen.OpenSalespersonChooser();
                 return;
-            case SalesCommand.RecallBasket:
+            case SalesCommand.ResumeHeldSale:
                 request.Handled = true;
                 screen.OpenHeldOrders(
                     () => HeldOrderStore.List(RegisterUid ?? SqliteCartStateStore.NoRegister, int.MaxValue),
-                    uid => ResumeBasketAsync(screen, cart, uid),
-                    (uid, reason) => DiscardBasketAsync(screen, uid, reason),
+                    uid => ResumeHeldOrderAsync(cart, screen, uid),
+                    (uid, reason) => DiscardHeldOrderAsync(screen, uid, reason),
                     () =>
                     {
                         if (!screen.IsHeldListEmpty)
                         {
-                            screen.Confirm.Ask(ConfirmableAction.ClearHeldBaskets, screen.RecallCountText, async () =>
+                            screen.Confirm.Ask(ConfirmableAction.ClearAllHeldOrders, screen.RecallCountText, async () =>
                             {
                                 screen.Confirm.Close();
                                 await ClearAllHeldBasketsAsync(screen).ConfigureAwait(true);
@@ -633,29 +640,21 @@ public sealed partial class ApplicationHost : IDisposable
                         return Task.CompletedTask;
                     });
                 return;
-            case SalesCommand.Return:
+            case SalesCommand.StartReturn:
                 request.Handled = true;
                 OpenReturnFlow(screen, cart, lineEditors);
                 // A return that opens with no pending work reports an already completed task, so
                 // request.Work is never null here.
                 request.Work = screen.ReturnFlow?.PendingWork ?? Task.CompletedTask;
                 return;
-            case SalesCommand.NoReceiptReturn:
+            case SalesCommand.ReturnWithoutReceipt:
                 request.Handled = true;
                 OpenNoReceiptFlow(screen, cart, lineEditors);
                 request.Work = screen.ReturnFlow?.PendingWork ?? Task.CompletedTask;
                 return;
-            case SalesCommand.OpenTransactions:
+            case SalesCommand.OpenDashboard:
                 request.Handled = true;
-                NavigateFromSales(screen, NavigationDestination.Transactions);
-                return;
-            case SalesCommand.OpenCashManagement:
-                request.Handled = true;
-                NavigateFromSales(screen, NavigationDestination.CashManagement);
-                return;
-            case SalesCommand.OpenProducts:
-                request.Handled = true;
-                NavigateFromSales(screen, NavigationDestination.Products);
+                NavigateFromSales(screen, NavigationDestination.Orders);
                 return;
             case SalesCommand.OpenCustomers:
                 request.Handled = true;
@@ -673,6 +672,34 @@ public sealed partial class ApplicationHost : IDisposable
                 request.Handled = true;
                 NavigateFromSales(screen, NavigationDestination.Settings);
                 return;
+        }
+    }
+
+    /// <summary>The unit a cart line is sold in, by its code; null for a code the catalogue does not hold.</summary>
+    private SellingUnit? SellingUnitOf(string code) => Units.Find(code) is { } unit
+        ? new SellingUnit(unit.Class, unit.Abbreviation) { Name = unit.Name }
+        : null;
+
+    /// <summary>Shows on the sales screen the print queue's last drain failure and the newest failed print, on the
+    /// UI thread.</summary>
+    private void ShowPrintFailures(SalesViewModel screen)
+    {
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Post(() => ShowPrintFailures(screen));
+            return;
+        }
+
+        if (PrintFailures.LastDrainFailure is { } fault)
+        {
+            screen.ShowPrintQueueFault(fault.Reason);
+        }
+
+        var recent = PrintFailures.Recent();
+        if (recent.Count > 0)
+        {
+            var newest = recent[^1];
+            screen.ShowPrintFailure(newest.BusinessNumber, newest.Reason);
         }
     }
 

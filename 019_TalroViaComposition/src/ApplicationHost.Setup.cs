@@ -49,16 +49,16 @@ public sealed partial class ApplicationHost
             FormatterNow(),
             SetupNavigation,
             Permissions,
-            actor: () => Permissions.UserUid is null ? null : Permissions.BeginActionAs(),
-            importer: ImportData,
-            exporter: ExportData,
-            pdf: ExportListAsync,
-            history: actor => history.Recent(actor, 100),
-            productLabel: productUid => DisplayNameOf(productUid),
-            backupFolder: () => BackupFolder,
-            now: () => Clock.Effective,
-            canOpenImportFromExport: () => ComposeShell().CanNavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.SetupProductsImport),
-            openImport: () => ComposeShell().NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.SetupProductsImport)));
+            Actor: () => Permissions.BeginActionAs(),
+            Import: ImportData,
+            Export: ExportData,
+            ExportTable: ExportListAsync,
+            History: actor => history.Recent(actor, 100),
+            NameOf: productUid => DisplayNameOf(productUid),
+            Folder: () => BackupFolder,
+            Now: () => Clock.Effective,
+            CanOpenProductImport: () => ComposeShell().CanNavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.ProductsImport),
+            OpenProductImport: () => ComposeShell().NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.ProductsImport)));
 
         // LoadAsync is not awaited. The screen is assigned straight away and the page fills in as
         // loading completes.
@@ -75,7 +75,7 @@ public sealed partial class ApplicationHost
         }
 
         var launcher = new AvaloniaExternalLauncher(() => MainWindow());
-        // These locals are captured by the lambdas passed to the view model. loadDetails fills
+        // These locals are captured by the lambdas passed to the view model. readStores fills
         // them in, and the getters return null until it has done so.
         string? account = null;
         DateTimeOffset? lastCheck = null;
@@ -83,21 +83,21 @@ public sealed partial class ApplicationHost
         string? deviceCode = null;
         string? computerCode = null;
         // The licence facts get a getter rather than a value for the computer name, so they see
-        // the name once loadDetails sets it.
+        // the name once readStores sets it.
         var model = new LicencePageViewModel(
             InterfaceLanguages,
             SetupNavigation,
             ComposeLicenceFacts(() => computerName),
-            current: () => LicenceGate.Current,
+            standing: () => LicenceGate.Current,
             now: () => EntitlementTime.Effective,
-            fmt: FormatterNow,
-            signedInAccount: () => account,
+            formatter: FormatterNow,
+            ownerAccount: () => account ?? string.Empty,
             lastCheck: () => lastCheck,
-            tokenIssued: () => LicenceState.Token?.Claims.IssuedAt,
-            onActivate: () => OpenActivateLicence(LicenceGate.Current),
+            issuedOn: () => LicenceState.Token?.Claims.IssuedAt,
+            activate: () => OpenActivateLicence(LicenceGate.Current),
             openLink: launcher.LaunchAsync,
-            openSupportChat: OpenSupportChatAsync,
-            loadDetails: async () =>
+            openChat: TryOpenWhatsAppAsync,
+            readStores: async () =>
             {
                 // ConfigureAwait(false) lets the rest of this delegate run off the UI thread; the
                 // fields it sets are only read back through the getter lambdas below, so the view
@@ -119,8 +119,8 @@ public sealed partial class ApplicationHost
                     computerCode = ComputerIdentityCode.ForHardware(business, signals.Platform, signals.HardwareId);
                 }
             },
-            ownDeviceCode: () => deviceCode,
-            ownComputerCode: () => computerCode);
+            deviceCode: () => deviceCode,
+            computerCode: () => computerCode);
 
         model.LoadAsync();
         screen = new SettingsPageHost { DataContext = model, Content = new LicencePageView(model) };
@@ -139,7 +139,7 @@ public sealed partial class ApplicationHost
             new ReceiptDesignContext(this),
             SettingsAdministration,
             actor: () => Permissions.UserUid is null ? null : Permissions.BeginActionAs(),
-            returnTo: SetupNavigation);
+            navigator: SetupNavigation);
 
         model.LoadAsync();
         screen = new ReceiptDesignPageView(model);
@@ -176,10 +176,10 @@ public sealed partial class ApplicationHost
             folder: HostCompletionDocuments.ShippedInvoiceFolder());
 
         // The page can still be opened on a computer that does not originate writes, but the view
-        // model gets the notice to show there. isMaster is a delegate, so ownership is read again
+        // model gets the notice to show there. originates is a delegate, so ownership is read again
         // each time instead of once at build time.
         model.RequireMasterPc(
-            isMaster: () => WriteOwnership.Read().ThisTerminalOriginates,
+            originates: () => WriteOwnership.Read().ThisTerminalOriginates,
             notice: new SetupClientNotice(
                 FluentIcons.Common.Symbol.Settings,
                 InterfaceLanguages.Text(SetupNavStringKeys.MenuInvoiceDesign),
@@ -202,22 +202,30 @@ public sealed partial class ApplicationHost
 
         var scope = new SettingScopeContext(BranchUid, RegisterUid, UserUid: null);
 
-        // Passing null overrides makes the sample use the stored metrics and logo choice, unlike
-        // the design page, which passes the chosen values explicitly.
+        // The sample uses the stored metrics and logo choice, unlike the design page, which passes
+        // the chosen values explicitly.
         var model = new A4InvoicePageViewModel(
             InterfaceLanguages,
             Settings,
             SettingsAdministration,
             scope,
-            actor: () => Permissions.UserUid is null ? null : Permissions.BeginActionAs(),
+            actor: () => Permissions.BeginActionAs(),
             hasLogo: () => BusinessProfiles.Read()?.Logo is { Length: > 0 },
-            preview: () => DrawSampleInvoice(scope, metricsOverride: null, showLogoOverride: null),
-            openSample: () => OpenSampleInvoiceAsync(scope, metricsOverride: null, showLogoOverride: null),
+            preview: () =>
+            {
+                var (design, showLogo) = StoredInvoiceDesign(scope);
+                return DrawSampleInvoice(scope, design, showLogo);
+            },
+            openSample: () =>
+            {
+                var (design, showLogo) = StoredInvoiceDesign(scope);
+                return OpenSampleInvoiceAsync(scope, design, showLogo);
+            },
             returnTo: SetupNavigation,
             folder: HostCompletionDocuments.ShippedInvoiceFolder());
 
         model.RequireMasterPc(
-            isMaster: () => WriteOwnership.Read().ThisTerminalOriginates,
+            originates: () => WriteOwnership.Read().ThisTerminalOriginates,
             notice: new SetupClientNotice(
                 FluentIcons.Common.Symbol.Settings,
                 InterfaceLanguages.Text(SetupInvoiceBasicStringKeys.RowLabel),
@@ -227,7 +235,17 @@ public sealed partial class ApplicationHost
         screen = new InvoicePageView(
             model,
             new A4InvoiceDesignSection(model),
-            compare: null);
+            compareView: null);
+    }
+
+    /// <summary>The stored invoice layout and logo switch at <paramref name="scope"/>: the standard metrics and a shown
+    /// logo where the edition has no layout picker.</summary>
+    private (InvoiceMetrics Design, bool ShowLogo) StoredInvoiceDesign(SettingScopeContext scope)
+    {
+        var design = InvoiceMetrics.Standard;
+        var showLogo = true;
+        ReadInvoiceDesign(scope, ref design, ref showLogo);
+        return (design, showLogo);
     }
 
     /// <summary>Compose Appearance (3a2.8) for this computer.</summary>
@@ -242,13 +260,10 @@ public sealed partial class ApplicationHost
         // applies to this machine only, and a restart is offered for it to take effect.
         var model = new AppearancePageViewModel(
             InterfaceLanguages,
-            theme: () => UiTheme.Load(App.ThemeFile),
+            readTheme: () => UiTheme.Load(App.ThemeFile),
             saveTheme: theme => UiTheme.Save(App.ThemeFile, theme),
             restart: App.RequestRestart,
-            returnTo: SetupNavigation,
-            // Only where entries exist to edit; an unsupported host will not see it.
-            loginAtStartup: WindowsStartupEntry.IsSupported ? WindowsStartupEntry.IsEnabled : null,
-            setLoginAtStartup: WindowsStartupEntry.IsSupported ? WindowsStartupEntry.Set : null);
+            navigator: SetupNavigation);
 
         model.LoadAsync();
         screen = new AppearancePageView(model);
@@ -306,8 +321,8 @@ public sealed partial class ApplicationHost
 
         var model = new IntegrationsPageViewModel(
             InterfaceLanguages,
-            offersPraCard: OffersPraCard,
-            returnTo: SetupNavigation);
+            readOffersPra: OffersPraCard,
+            navigator: SetupNavigation);
 
         model.LoadAsync();
         screen = new SettingsPageHost { DataContext = model, Content = new IntegrationsPageView(model) };
@@ -393,15 +408,15 @@ public sealed partial class ApplicationHost
         // Read once so the tabs and the specs agree on whether the business type is shown.
         var showType = BusinessProfileShowsType;
         catalogue.AddPage(
-            NavigationDestination.SetupBusinessProfile,
+            NavigationDestination.SetupBusiness,
             BusinessProfileSpecs.Tabs(showType),
             BusinessProfileSpecs.For(
                 showType,
-                showLogo: BusinessProfileShowsLogo,
-                askForsaleTax: BusinessFacts.AsksForSalesTax(country),
-                showLanguage: EmbeddedCatalogs.AvailableLanguages().Count > 1,
-                useMenus: BusinessTypes.ShowsPharmacyFields(CurrentBusinessType()),
-                showMoreBusinessTypes: showType && HiddenPages.Offered().Count > 0));
+                showsLogo: BusinessProfileShowsLogo,
+                showsSalesTax: BusinessFacts.AsksForSalesTax(country),
+                showsDocumentLanguage: EmbeddedCatalogs.AvailableLanguages().Count > 1,
+                showsDrugLicence: BusinessTypes.ShowsPharmacyFields(CurrentBusinessType()),
+                showsPages: showType && HiddenPages.Offered().Count > 0));
     }
 
     private void AddSetupPointOfSaleSearch(SettingsSearchCatalogue catalogue)
@@ -448,7 +463,7 @@ public sealed partial class ApplicationHost
         if (!EditionFeatures.Has(Feature.SettingsBackup))
         {
             catalogue.AddPage(
-                NavigationDestination.SetupNotBackedUp,
+                NavigationDestination.SetupBackup,
                 tabs: [],
                 NotBackedUpPageViewModel.Specs);
         }
@@ -460,19 +475,19 @@ public sealed partial class ApplicationHost
 
     private void AddProductsImportSearch(SettingsSearchCatalogue catalogue) =>
         catalogue.AddPage(
-            NavigationDestination.SetupProductsImport, tabs: [], ProductsImportPageViewModel.Specs);
+            NavigationDestination.ProductsImport, tabs: [], ProductsImportPageViewModel.Specs);
 
     private void AddBarcodeLabelsSearch(SettingsSearchCatalogue catalogue)
     {
         // Printing and designing labels are separate destinations, so each one gets its own search
         // entry.
         catalogue.AddPage(
-            NavigationDestination.SetupBarcodeLabelsPrint,
+            NavigationDestination.ProductsBarcodeLabels,
             tabs: [],
             BarcodeLabelsSearch.PrintSpecs);
 
         catalogue.AddPage(
-            NavigationDestination.SetupBarcodeLabelDesign,
+            NavigationDestination.ProductsBarcodeDesigns,
             tabs: [],
             BarcodeLabelsSearch.DesignSpecs);
     }

@@ -39,7 +39,7 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         var operation = Returns.Correct;
         if (operation is null)
         {
-            return new(SaleCorrectionStartKind.Unavailable);
+            return new(SaleCorrectionStartKind.Failed);
         }
 
         // A consultation cannot become a correction, and a live cart cannot make a second invoice.
@@ -48,50 +48,40 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         var screen = salesScreen;
         if (cart is null || screen is null)
         {
-            return new(SaleCorrectionStartKind.Unavailable);
+            return new(SaleCorrectionStartKind.Failed);
         }
 
         // An open return flow counts as busy even when the cart holds no lines.
         if (!cart.IsEmpty || screen.ReturnFlow is not null)
         {
-            return new(SaleCorrectionStartKind.RefusedCartNotEmpty);
+            return new(SaleCorrectionStartKind.CartNotEmpty);
         }
 
         var outcome = await operation.InvokeAsync(actor, new(saleUid, reason), cancellationToken).ConfigureAwait(true);
         if (outcome.Verdict != GuardVerdict.Executed)
         {
-            return new(SaleCorrectionStartKind.RefusedDenied);
+            return new(SaleCorrectionStartKind.Denied);
         }
 
-        if (outcome.Result.Verdict != SaleCorrectionVerdict.Prepared || outcome.Result.Reopening is null)
+        if (outcome.Result.Verdict != SaleCorrectionVerdict.Ready || outcome.Result.Reopening is null)
         {
-            return new(SaleCorrectionStartKind.RefusedNotCorrectable, outcome.Result.Verdict);
+            return new(SaleCorrectionStartKind.Declined, outcome.Result.Verdict);
         }
 
         var reopening = outcome.Result.Reopening;
-        // The line copy runs off the UI thread. ConfigureAwait(true) brings the cart and screen
-        // work back to the captured context.
-        var lines = await Task.Run(() =>
-        {
-            var result = new List<CartLineInput>(reopening.Lines.Count);
-            foreach (var line in reopening.Lines)
-            {
-                result.Add(new CartLineInput(line.ProductUid, line.Quantity, line.UnitPrice, line.UnitCost, line.LocalDiscount));
-            }
-
-            return (IReadOnlyList<CartLineInput>)result;
-        }, cancellationToken).ConfigureAwait(true);
+        // The reopening already carries the voided bill's lines as cart lines.
+        var lines = reopening.Lines;
 
         try
         {
-            // The flat discount and order type are not carried over from the sale, so only the
-            // stored invoice discount shapes the restored totals.
+            // The order type is not carried over from the sale, so only the stored invoice
+            // discount shapes the restored totals; the last restored line is selected.
             cart.RestoreFromProjection(
                 lines,
                 reopening.CustomerName,
-                flatDiscount: 0m,
-                invoiceDiscount: reopening.InvoiceDiscount,
-                foodServiceOrderType: null,
+                selectedLineIndex: lines.Count - 1,
+                restoredInvoiceDiscount: reopening.InvoiceDiscount,
+                orderType: null,
                 customerUid: reopening.CustomerUid,
                 customerGroup: reopening.CustomerGroup,
                 salespersonUid: reopening.SalespersonUid);
@@ -99,7 +89,7 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or OverflowException)
         {
             // A product withdrawn since the sale or a stale unit row cannot be corrected right now.
-            return new(SaleCorrectionStartKind.RefusedNotCorrectable, SaleCorrectionVerdict.LineWithdrawn);
+            return new(SaleCorrectionStartKind.Declined, SaleCorrectionVerdict.NotReopenable);
         }
 
         // Reopening is reproduction, not recalculation. If today's prices would produce a different total, stop before a cashier
@@ -107,7 +97,7 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         if (cart.Totals.Total != reopening.OriginalTotal)
         {
             cart.Clear();
-            return new(SaleCorrectionStartKind.RefusedNotCorrectable, SaleCorrectionVerdict.LineWithdrawn);
+            return new(SaleCorrectionStartKind.Declined, SaleCorrectionVerdict.NotReopenable);
         }
 
         // The reopening is recorded before the cart is watched and the screen is marked, so the
@@ -138,7 +128,7 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         }
 
         // A device that is already the coordinator speaks for itself on every scan.
-        if (await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) == BranchRole.Coordinator)
+        if (await BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false) == TalroVia.Application.Network.BranchRole.Coordinator)
         {
             return peers;
         }
@@ -175,6 +165,10 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         return BranchPeers();
     }
 
+    /// <summary>A master heard in <paramref name="branch"/>: its beacon and its advertisement both name that branch.</summary>
+    private static Func<(DiscoveredPeer Peer, MasterPcBeacon MasterPc), bool> GoodMaster(Guid branch) =>
+        heard => heard.MasterPc.BranchUid == branch && heard.Peer.Advertisement.BranchUid == branch;
+
     public async Task<bool> AdoptMasterHeardDuringProbeAsync(MasterPcFound master, CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(disposed, this);
@@ -189,10 +183,10 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         var peer = new DiscoveredPeer(
             new PeerAdvertisement(master.Peer.BranchUid, master.Peer.DeviceUid, master.Peer.Ordinal, master.InstallEpoch, master.Peer.Port, master.Peer.Name),
             address,
-            PeerSource.Manual);
+            PeerSource.ManualAddress);
         // The master is passed as a single manually sourced peer, built from the probe's
         // advertisement and install epoch.
-        var reconcile = await ReconcileSharedDatasetAmongAsync([peer], SharedReconcileReason.MasterChanged, cancellationToken).ConfigureAwait(false);
+        var reconcile = await ReconcileSharedDatasetAmongAsync([peer], SharedReconcileReason.Join, cancellationToken).ConfigureAwait(false);
         var credentials = await RefreshCredentialsFromAsync(address, master.Peer.DeviceUid, master.Peer.BranchUid, cancellationToken).ConfigureAwait(false);
         // Adoption counts only when the identity refresh succeeded, reconciliation was not refused
         // and applied at least one change, and the credential refresh returned zero or more. A
@@ -205,7 +199,7 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
     {
         ArgumentNullException.ThrowIfNull(heard);
 
-        // Null means "unknown": no licence is held, no matching good shop server was heard, or the
+        // Null means "unknown": no licence is held, no peer matching its master was heard, or the
         // identity refresh failed.
         var held = MasterLicences.Read().Held;
         if (held is null)
@@ -213,10 +207,8 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
             return null;
         }
 
-        // Only a good shop server whose branch and device both match the held licence is used.
-        var live = heard.FirstOrDefault(peer => peer.Verdict is MasterPcValidity.Good
-            && peer.Advertisement.IsShopServer
-            && peer.Advertisement.BranchUid == held.MasterBranchUid
+        // Only a heard peer whose branch and device both match the held licence's master is used.
+        var live = heard.FirstOrDefault(peer => peer.Advertisement.BranchUid == held.MasterBranchUid
             && peer.Advertisement.DeviceUid == held.MasterDeviceUid);
         if (live is null)
         {

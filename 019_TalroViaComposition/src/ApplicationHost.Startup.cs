@@ -3,6 +3,7 @@ using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Onboarding.Access;
 using TalroVia.Application.Customers;
 using TalroVia.Application.Payments;
 using TalroVia.Application.Reporting;
@@ -83,7 +84,7 @@ public sealed partial class ApplicationHost
         // When the stored normaliser version differs, the reindex runs in the background and
         // Prepare does not wait for it. The flag goes into the result, so the caller knows search
         // may be incomplete for now.
-        bool rebuildStarted = searchIndex.Verdict == SearchIndexVerdict.RebuildRequired;
+        bool rebuildStarted = searchIndex.Verdict == SearchIndexVerdict.ReindexRequired;
         if (rebuildStarted)
         {
             // The progress tracker is started before the run is scheduled, so it already shows a
@@ -155,7 +156,7 @@ public sealed partial class ApplicationHost
                 .ConfigureAwait(false);
             // Only products that both pass the guard and are saved are counted; refused or
             // rejected items are skipped without stopping the loop.
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 created++;
             }
@@ -230,7 +231,7 @@ public sealed partial class ApplicationHost
             Reason = string.Empty,
             BranchUid = BranchUid,
             RegisterUid = null,
-            OnlineState = AuditOnlineState.NotApplicable,
+            OnlineState = AuditOnlineState.Unknown,
         });
     }
 
@@ -355,6 +356,88 @@ public sealed partial class ApplicationHost
         return ComposeAccessStartup(show, facts);
     }
 
+    /// <summary>
+    /// The first screen after the refusals: the access setup while this installation has not been
+    /// through it, otherwise the sign-in screen. An installation with no access setup row yet is
+    /// routed by what it already holds, so one with users or a finished wizard goes to sign-in.
+    /// </summary>
+    private Control ComposeAccessStartup(Action<Control> show, StartupFacts? facts)
+    {
+        StoredAccessSetup? access = facts is not null ? facts.Access : AccessSetupStore.Read();
+        if (access is { IsComplete: true })
+        {
+            return ComposeSignInScreenFor(show, null, facts?.SignIn);
+        }
+        if (access is null)
+        {
+            LegacyOnboardingDecision decision = LegacyOnboardingRouting.Decide(
+                facts is not null ? facts.Onboarding : OnboardingState.Read(),
+                facts is not null ? facts.Users : Users.List(),
+                facts is not null ? facts.Profile : BusinessProfiles.Read());
+            if (decision.Route == LegacyOnboardingRoute.Grandfathered)
+            {
+                if (decision.MarkWizardComplete)
+                {
+                    EnsureWizardCompletionRecorded(facts);
+                }
+                return ComposeSignInScreenFor(show, null, facts?.SignIn);
+            }
+        }
+        return ComposeAccessFlowScreen(show);
+    }
+
+    /// <summary>
+    /// The shell's shut-down: a signed-in session is ended first, holding its basket, and a refused
+    /// hold keeps the program running; then the desktop lifetime closes.
+    /// </summary>
+    private async Task ShutDownAsync()
+    {
+        ObjectDisposedException.ThrowIf(disposed, this);
+        if (Permissions.UserUid is not null && !await EndSessionAsync().ConfigureAwait(true))
+        {
+            Notifier.Danger(InterfaceLanguages.Text(SessionStringKeys.SignOutRefusedHold));
+            return;
+        }
+        if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime)
+        {
+            lifetime.Shutdown();
+        }
+    }
+
+    /// <summary>
+    /// Adds a customer from the counter's quick-add row and hands back its counter row; a refusal
+    /// is told to the screen and gives null.
+    /// </summary>
+    private async Task<CounterCustomerViewModel?> QuickAddCustomerAsync(SalesViewModel screen, string name, string phone,
+        Guid? groupUid)
+    {
+        GuardedOutcome<CustomerOutcome> guarded = await CustomerAdmin.Create.InvokeAsync(
+            Permissions.BeginActionAs(),
+            new CustomerEdit { Name = name.Trim(), Phone = phone.Trim(), GroupUid = groupUid },
+            CancellationToken.None).ConfigureAwait(true);
+        if (guarded.Verdict != GuardVerdict.Executed)
+        {
+            screen.ReportCustomerQuickAddRefusal(InterfaceLanguages.Text(
+                guarded.Verdict == GuardVerdict.LicenceLocked
+                    ? AccessStringKeys.LockedBackOffice
+                    : QuickPurchaseStringKeys.NcVDenied));
+            return null;
+        }
+        CustomerOutcome outcome = guarded.Result;
+        if (outcome.Verdict != CustomerVerdict.Applied)
+        {
+            screen.ReportCustomerQuickAddRefusal(outcome.Verdict switch
+            {
+                CustomerVerdict.NameOrPhoneRequired => InterfaceLanguages.Text(CustomersStringKeys.RefusedNameOrPhone),
+                CustomerVerdict.DuplicatePhone => DuplicatePhoneSentence(outcome.Candidates),
+                _ => InterfaceLanguages.Text(QuickPurchaseStringKeys.NcVFailed),
+            });
+            return null;
+        }
+        IReadOnlyDictionary<Guid, CustomerGroup> groups = CustomerGroups.List().ToDictionary(group => group.Uid);
+        return Customers.Find(outcome.Uid) is { } created ? CounterRow(created, groups, ShowsBalancesAtCounter()) : null;
+    }
+
     /// <summary>Up to three named customers matching the term, as counter rows.</summary>
     private IReadOnlyList<CounterCustomerViewModel> FindCountertopCustomers(string term, int limit)
     {
@@ -385,10 +468,11 @@ public sealed partial class ApplicationHost
             LedgerBalance balance = CustomerLedger.BalanceOf(customer.Uid, PartyKind.Customer);
             // A settled balance, or any other direction, leaves the balance text empty and the
             // kind set to None.
-            if (balance.Direction is BalanceDirection.Owes or BalanceDirection.InCredit)
+            if (balance.Direction is TalroVia.Domain.Customers.BalanceDirection.CustomerOwes
+                or TalroVia.Domain.Customers.BalanceDirection.ShopOwes)
             {
-                bool owes = balance.Direction == BalanceDirection.Owes;
-                balanceKind = owes ? CounterBalanceKind.Owes : CounterBalanceKind.Credit;
+                bool owes = balance.Direction == TalroVia.Domain.Customers.BalanceDirection.CustomerOwes;
+                balanceKind = owes ? CounterBalanceKind.Owed : CounterBalanceKind.Credit;
                 // What the customer owes is shown negated, so an amount owed of 12.50 appears as
                 // -12.50 and a credit of 5 appears as 5.
                 balanceText = FormatterNow().Amount(owes ? -balance.Amount : balance.Amount);
@@ -456,7 +540,7 @@ public sealed partial class ApplicationHost
             intent = ReportIntent.NotClickable;
         }
         OnDestinationForCustomerDisplay(destination);
-        if (destination != NavigationDestination.Cash)
+        if (destination != NavigationDestination.CashManagement)
         {
             // The cash screen is kept only while Cash is the destination; stock approvals are
             // dropped on every navigation.
@@ -508,7 +592,7 @@ public sealed partial class ApplicationHost
         {
             help.ShowAbout();
         }
-        return new HelpView(help);
+        return new HelpView { DataContext = help };
     }
 
     private static Window? MainWindow() =>

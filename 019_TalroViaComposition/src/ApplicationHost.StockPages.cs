@@ -32,15 +32,15 @@ public sealed partial class ApplicationHost
     {
         var branch = Locations.ListOf(BranchUid);
         // The settling location is the branch location with the lowest Uid, picked before any
-        // filtering. If that location is inactive, archived or a vehicle, it is not offered, and
+        // filtering. If that location is inactive, archived or in transit, it is not offered, and
         // the list simply starts with the first remaining name.
         var settling = branch.OrderBy(location => location.Uid).FirstOrDefault()?.Uid;
 
         List<AdjustmentLocationChoice> choices = [];
-        // Only active, unarchived, non-vehicle locations are offered. Sorting on `Uid != settling`
+        // Only active, unarchived locations that are not in transit are offered. Sorting on `Uid != settling`
         // puts false before true, so the settling location comes first and the rest follow by
         // name, ignoring case in the current culture.
-        choices.AddRange(branch.Where(location => location.IsActive && !location.IsArchived && location.Kind != LocationKind.Vehicle)
+        choices.AddRange(branch.Where(location => location.IsActive && !location.IsArchived && location.Kind != (int)LocationKind.InTransit)
             .OrderBy(location => location.Uid != settling)
             .ThenBy(location => location.Name, StringComparer.CurrentCultureIgnoreCase)
             .Select(location => new AdjustmentLocationChoice(location.Uid, location.Name)));
@@ -71,14 +71,14 @@ public sealed partial class ApplicationHost
         AttachStockOnHandExport(model);
         // The product is opened and the chip chosen before loading starts, so the first load
         // already reflects them.
-        if (intent is { Kind: StockIntentKind.Product, ProductUid: { } openedUid }) model.OpenProduct(openedUid);
+        if (intent is { Kind: StockIntentKind.ShowProduct, ProductUid: { } openedUid }) model.OpenProduct(openedUid);
         // Only the three known alert ids pick a chip. Any other id, including a missing one,
         // leaves the default list.
         StockListChip? chip = alert.AlertId switch
         {
-            "low_stock" => StockListChip.LowStock,
-            "out_of_stock" => StockListChip.OutOfStock,
-            "negative_stock" => StockListChip.Negative,
+            "low_stock" => StockListChip.Low,
+            "out_of_stock" => StockListChip.Out,
+            "negative_stock" => StockListChip.BelowZero,
             _ => null,
         };
         if (chip is { } shown) model.ShowChip(shown);
@@ -145,21 +145,27 @@ public sealed partial class ApplicationHost
             () => BusinessCalendar().DayOf(Clock.Effective),
             audit, BranchUid, RegisterUid, searchCatalogueHost);
 
+    /// <summary>One serial unit's history card (FEAT-SER-015).</summary>
+    public ViewSerialUnitHistoryOperation SerialUnitHistory { get; private set; } = null!;
+
+    /// <summary>Moves a device to or from its supplier (FEAT-SER-030).</summary>
+    public DeviceSupplierMoveOperation DeviceSupplier { get; private set; } = null!;
+
     /// <summary>The Serial Numbers page, the per-unit card, the Check Device worksheet and the device operations (FEAT-SER-012/015/016/030).</summary>
     private void ConstructStockPageSerials(BranchRoleSource branchRole)
     {
         var serialListSource = new SqliteSerialListSource(writer, BaseCurrency);
         var units = new SqliteSerialStore(writer, Clock, BaseCurrency);
         SerialList = new ViewSerialListOperation(serialListSource, audit, BranchUid, RegisterUid, searchCatalogueHost,
-            SerialChoicePath);
+            BusinessCountryOf);
         SerialUnitHistory = new ViewSerialUnitHistoryOperation(
             units,
             serialListSource,
             units,
             StockLedger, StockNames, audit, BranchUid, RegisterUid);
-        // One delegate is shared by the check, installed-on and viewer operations, so they all
-        // export devices in the same format.
-        Func<string> serialDeviceFormat = DeviceExportFormat;
+        // One country delegate is shared by the check, installed-on and viewer operations, so they
+        // all read devices under the same country's rules.
+        Func<string> serialDeviceFormat = BusinessCountryOf;
         DeviceCheck = new CheckDeviceOperation(units, StockedProducts, DeviceUnits, audit, BranchUid, RegisterUid,
             serialDeviceFormat, branchRole, DeviceWarrantyJudge());
         DeviceInstalledOn = new SetDeviceInstalledOnOperation(units, units, StockedProducts, DeviceUnits, audit,
@@ -282,8 +288,8 @@ public sealed partial class ApplicationHost
         screen.UseFormatter(formatter);
         // The shell is resolved at each call, so the check and the move use whichever shell is
         // current.
-        screen.UseBackupsLink(() => ComposeShell().CanNavigateTo(NavigationDestination.Backups),
-            () => ComposeShell().NavigateTo(NavigationDestination.Backups));
+        screen.UseBackupsLink(() => ComposeShell().CanNavigateTo(NavigationDestination.SetupBackup),
+            () => ComposeShell().NavigateTo(NavigationDestination.SetupBackup));
         return screen;
     }
 

@@ -12,15 +12,15 @@ public sealed partial class ApplicationHost
     /// hands the answer (online or offline) straight back to the card.</summary>
     private async Task<LicenceCheckOutcome> CheckLicenceNowAsync()
     {
-        // With no check-in service there is no server to ask, so the card is told it is offline
+        // With no check-in service there is no server to ask, so the card is told it is unreachable
         // and nothing is re-armed.
         DeviceCheckInService? service = CheckInService;
         if (service is null)
         {
-            return LicenceCheckOutcome.Offline;
+            return LicenceCheckOutcome.Unreachable;
         }
         DeviceCheckInOutcome outcome =
-            await service.CheckInAsync(CheckInReason.Manual).ConfigureAwait(true);
+            await service.CheckInAsync(CheckInReason.CheckNow).ConfigureAwait(true);
         // Re-arming before returning keeps the scheduled check-in counted from this manual check
         // rather than from the previous one.
         Rearm(outcome.NextDelay);
@@ -38,13 +38,13 @@ public sealed partial class ApplicationHost
         if (Launch.DeviceUid is not { } deviceUid)
         {
             new SqliteLicenceBindingStore(writer).RecordManaged(Clock.Effective);
-            return IssuedLicenceVerdict.DeviceMismatch;
+            return IssuedLicenceVerdict.Refused;
         }
         byte[]? publicKey = new DeviceKeyPairStore(Location.KeyringFolder, DeviceKeyring).LoadOrCreatePublicKey();
         if (publicKey is null)
         {
             new SqliteLicenceBindingStore(writer).RecordManaged(Clock.Effective);
-            return IssuedLicenceVerdict.DeviceMismatch;
+            return IssuedLicenceVerdict.Refused;
         }
         byte[] binding = DeviceIdentity.BindingFromSpki(publicKey);
         // The business is compared only when the token decodes; a token that cannot be inspected
@@ -53,7 +53,7 @@ public sealed partial class ApplicationHost
                 new LicenceValidationContext(deviceUid, binding, Clock.Effective)).Token is { } decoded
             && decoded.Claims.BusinessId != businessId)
         {
-            return IssuedLicenceVerdict.BusinessMismatch;
+            return IssuedLicenceVerdict.ForAnotherBusiness;
         }
         if (AcceptLicenceTransport(token.Token, binding).Accepted)
         {
@@ -61,7 +61,7 @@ public sealed partial class ApplicationHost
         }
         // A refused token records the binding as managed before answering the mismatch.
         new SqliteLicenceBindingStore(writer).RecordManaged(Clock.Effective);
-        return IssuedLicenceVerdict.DeviceMismatch;
+        return IssuedLicenceVerdict.Refused;
     }
 
     /// <summary>
@@ -100,8 +100,8 @@ public sealed partial class ApplicationHost
         {
             // Sealing can still lose a race with another business after the trial was accepted,
             // and then the registration is refused.
-            if (DatastoreSeal.Seal(created.BusinessId, DatastoreSealSource.TrailingLicenceToken, Clock.Effective)
-                == DatastoreSealVerdict.AnotherBusinessAlreadyKnown)
+            if (DatastoreSeal.Seal(created.BusinessId, DatastoreSealSource.TelephoneSetup, Clock.Effective)
+                == DatastoreSealVerdict.SealedToAnotherBusiness)
             {
                 return false;
             }

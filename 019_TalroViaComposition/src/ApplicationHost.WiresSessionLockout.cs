@@ -65,7 +65,7 @@ public sealed partial class ApplicationHost
             try
             {
                 // Judging is run off the UI thread so a slow licence read does not freeze input.
-                judged = LicenceGate.Judge(LicenceBoundary.Session);
+                judged = LicenceGate.Judge(LicenceBoundary.LicenceCheck);
             }
             catch (Exception e)
             {
@@ -115,10 +115,10 @@ public sealed partial class ApplicationHost
     {
         var viewModel = new LicenceLockedOutViewModel(
             InterfaceLanguages, FormatterNow(), facts,
-            OpenSupportChatAsync,
+            TryOpenWhatsAppAsync,
             LicenceCheckForThisComputer(),
             facts.CanActivateByPhone ? BuildTelephoneActivation() : null,
-            () => JudgeLicence(LicenceBoundary.Unlock).Kind == LicenceStandingKind.Licensed);
+            () => JudgeLicence(LicenceBoundary.LicenceCheck).Kind == LicenceStandingKind.Active);
         viewModel.Unlocked += (_, _) => ReleaseLockout(show);
         return new LicenceLockedOutView(viewModel);
     }
@@ -134,7 +134,7 @@ public sealed partial class ApplicationHost
         // Fewer than 20 starts after the end, or the grace period past the trial end on the
         // entitlement clock, means ended; otherwise the trial is still ending.
         return view.StartsAfterEnd < 20
-            || EntitlementTime.Effective >= trialEnd + LicenceStanding.TrialLockoutGrace
+            || EntitlementTime.Effective >= trialEnd + TalroVia.Application.Licensing.LicenceStanding.TrialLockoutGrace
                 ? LicenceLockedOutReason.TrialEnded
                 : LicenceLockedOutReason.TrialEnding;
     }
@@ -359,17 +359,18 @@ public sealed partial class ApplicationHost
         {
             return null;
         }
-        return new(productUid, product.Name, stocked.Value.BaseUnit);
+        // No levels are known here, so the dialog opens with none set yet.
+        return new(productUid, product.Name, stocked.Value.BaseUnit, OnHand: null, Levels: null!);
     }
 
     private void ConstructExpiryAlertSources(List<TalroVia.Application.Alerts.IAlertSource> sources)
     {
         sources.Add(new TalroVia.Application.Inventory.ExpiryAlertSource(
             TalroVia.Application.Alerts.AlertCatalog.ExpiringProducts, ExpiryList,
-            TalroVia.Application.Inventory.ExpiryListFilter.Expiring));
+            TalroVia.Application.Inventory.ExpiryListFilter.NearExpiry));
         sources.Add(new TalroVia.Application.Inventory.ExpiryAlertSource(
             TalroVia.Application.Alerts.AlertCatalog.ExpiredProducts, ExpiryList,
-            TalroVia.Application.Inventory.ExpiryListFilter.AlreadyExpired));
+            TalroVia.Application.Inventory.ExpiryListFilter.Expired));
     }
 
     private void ConstructCreditAlertSources(List<TalroVia.Application.Alerts.IAlertSource> sources)
@@ -403,10 +404,6 @@ public sealed partial class ApplicationHost
     internal bool OpenFromAlert(TalroVia.Application.Reporting.ReportIntent intent)
     {
         // These alerts open their own pages and never go through the shell's navigation.
-        if (string.Equals(intent.AlertId, TalroVia.Application.Alerts.AlertCatalog.StalledPendingWork.Id, StringComparison.Ordinal))
-        {
-            return SetupNavigation.NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.Hospitality, "waiting", null);
-        }
         if (string.Equals(intent.AlertId, TalroVia.Application.Alerts.AlertCatalog.DevicesToComplete.Id, StringComparison.Ordinal))
         {
             return RouteToStockPage(TalroVia.Presentation.Navigation.StockIntent.IncompleteDevices());
@@ -414,7 +411,7 @@ public sealed partial class ApplicationHost
         if (string.Equals(intent.AlertId, TalroVia.Application.Alerts.AlertCatalog.ImportedProductsNeverStocked.Id, StringComparison.Ordinal))
         {
             return RouteToProductsPage(
-                TalroVia.Presentation.Navigation.ProductsIntent.Worklist(TalroVia.Presentation.Navigation.ProductListChip.Imported));
+                TalroVia.Presentation.Navigation.ProductsIntent.Worklist(TalroVia.Presentation.Navigation.ProductListChip.NeverStocked));
         }
         if (string.Equals(intent.AlertId, TalroVia.Application.Alerts.AlertCatalog.SupplierPaymentsDue.Id, StringComparison.Ordinal))
         {
@@ -425,7 +422,7 @@ public sealed partial class ApplicationHost
         bool navigated = ComposeShell().RequestNavigation(intent);
         if (navigated && string.Equals(intent.AlertId, TalroVia.Application.Alerts.AlertCatalog.HeldOrderStale.Id, StringComparison.Ordinal))
         {
-            Dispatcher.UIThread.Post(() => salesScreen?.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenHeldSales));
+            Dispatcher.UIThread.Post(() => salesScreen?.RequestCommand(TalroVia.Application.Sales.SalesCommand.ResumeHeldSale));
         }
         return navigated;
     }
@@ -449,7 +446,7 @@ public sealed partial class ApplicationHost
             return false;
         }
         SettingKey key = new(
-            TalroVia.Application.Settings.SettingsCatalog.AlertStripHidden.Id, SettingScope.Person, user);
+            TalroVia.Application.Settings.SettingsCatalog.AlertStripHidden.Id, SettingScope.User, user);
         TalroVia.Application.Settings.SettingValue? stored = Settings.StoredAt(key);
         // A stored value that is not text is treated as no choice, and the new choice is built
         // from nothing.

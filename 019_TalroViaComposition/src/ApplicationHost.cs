@@ -25,7 +25,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         var session = new FinishingSession(
             ReadyFactsNow,
-            administrator => EnterAfterSetup(administrator, NavigationDestination.Sale, show),
+            administrator => EnterAfterSetup(administrator, NavigationDestination.Sales, show),
             administrator => EnterAfterSetup(administrator, NavigationDestination.Products, show),
             (row, administrator) => OpenChecklistRow(row, administrator, show),
             row => SetupChecklistNow.Record(row));
@@ -92,7 +92,7 @@ public sealed partial class ApplicationHost : IDisposable
         // session is applied and the shell opens.
         Audit.WriteAsync(new AuditEvent
         {
-            Action = AuditAction.SignIn,
+            Action = AuditAction.Login,
             EntityType = AuditEntityType.User,
             EntityUid = administratorUid,
             ActorUid = administratorUid,
@@ -100,7 +100,7 @@ public sealed partial class ApplicationHost : IDisposable
             Reason = "access-setup-completed",
             BranchUid = BranchUid,
             RegisterUid = RegisterUid,
-            OnlineState = AuditOnlineState.NotApplicable,
+            OnlineState = AuditOnlineState.Unknown,
         }, CancellationToken.None).GetAwaiter().GetResult();
         // Falls back to the business name when the branch record is missing.
         var branchName = Branches.Find(BranchUid)?.Name ?? BusinessNameOf(BusinessProfiles.Read());
@@ -108,11 +108,11 @@ public sealed partial class ApplicationHost : IDisposable
         ApplySignedInSession(administratorUid, false, branchName, registerName, show);
         // Sale needs no navigation after the session is applied; any other destination returns
         // whatever NavigateTo reports.
-        return destination == NavigationDestination.Sale || ComposeShell().NavigateTo(destination);
+        return destination == NavigationDestination.Sales || ComposeShell().NavigateTo(destination);
     }
 
     private SetupChecklist SetupChecklistNow => new(Products, Users, Printers, DeviceOrdinal, OnboardingState,
-        EditionFeatures.Has(Feature.Loyalty), ChecklistBuildHas,
+        EditionFeatures.Has(Feature.StaffAdmin), ChecklistBuildHas,
         () => BackupHistory.LastVerified() is not null,
         () => !BackupFolderChoice.IsOnSystemDrive(BackupFolder));
 
@@ -122,38 +122,46 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     private static bool ChecklistBuildHas(SetupChecklistRow row) => row switch
     {
-        SetupChecklistRow.Loyalty => EditionFeatures.Has(Feature.Loyalty),
-        SetupChecklistRow.CloudAccount => EditionFeatures.Has(Feature.CloudServices),
-        SetupChecklistRow.CloudSync => EditionFeatures.Has(Feature.CloudServices),
-        SetupChecklistRow.Customers => EditionFeatures.Has(Feature.Customers),
-        SetupChecklistRow.Labels => EditionFeatures.Has(Feature.Labels),
-        SetupChecklistRow.Layaways => EditionFeatures.Has(Feature.Layaways),
-        SetupChecklistRow.CloudBackup => EditionFeatures.Has(Feature.CloudBackup),
-        SetupChecklistRow.FiscalRegister => EditionFeatures.Has(Feature.FiscalRegisters),
+        SetupChecklistRow.StaffPermissions or SetupChecklistRow.Approvals => EditionFeatures.Has(Feature.StaffAdmin),
+        SetupChecklistRow.Backup or SetupChecklistRow.BackupLocation => EditionFeatures.Has(Feature.Backup),
+        SetupChecklistRow.PointOfSaleRules or SetupChecklistRow.Returns or SetupChecklistRow.DayStart => EditionFeatures.Has(Feature.PosSettings),
+        SetupChecklistRow.CreditSales => EditionFeatures.Has(Feature.Credit),
+        SetupChecklistRow.ReceiptDesign => EditionFeatures.Has(Feature.ReceiptSettings),
+        SetupChecklistRow.Numbering => EditionFeatures.Has(Feature.Numbering),
+        SetupChecklistRow.LowStock => EditionFeatures.Has(Feature.Reorder),
+        SetupChecklistRow.Devices => EditionFeatures.Has(Feature.Serials),
+        SetupChecklistRow.SecondComputer => EditionFeatures.Has(Feature.Lan),
+        SetupChecklistRow.PriceLists => EditionFeatures.Has(Feature.PriceLists),
+        SetupChecklistRow.CustomerGroups => EditionFeatures.Has(Feature.CustomerGroups),
+        SetupChecklistRow.AttendanceAndPay => EditionFeatures.Has(Feature.StaffPay),
         _ => true,
     };
 
     private static NavigationDestination? ReviewDestinationOf(SetupChecklistRow row) => row switch
     {
-        SetupChecklistRow.BusinessProfile => NavigationDestination.BusinessProfile,
-        SetupChecklistRow.Loyalty => NavigationDestination.Loyalty,
-        SetupChecklistRow.Taxes => NavigationDestination.Taxes,
-        SetupChecklistRow.CloudAccount => NavigationDestination.Cloud,
-        SetupChecklistRow.CloudSync => NavigationDestination.Cloud,
-        SetupChecklistRow.PaymentMethods => NavigationDestination.PaymentMethods,
-        SetupChecklistRow.CardPayments => NavigationDestination.PaymentMethods,
-        SetupChecklistRow.TaxIdentity => NavigationDestination.Taxes,
-        SetupChecklistRow.FiscalRegister => NavigationDestination.Taxes,
-        SetupChecklistRow.BackupVerified => NavigationDestination.Backup,
-        SetupChecklistRow.CloudBackup => NavigationDestination.Backup,
-        SetupChecklistRow.ReceiptPrinter => NavigationDestination.Printers,
-        SetupChecklistRow.Branches => NavigationDestination.Branches,
-        SetupChecklistRow.ReceiptDesign => NavigationDestination.ReceiptDesigns,
-        SetupChecklistRow.Customers => NavigationDestination.Customers,
-        SetupChecklistRow.Numbering => NavigationDestination.Numbering,
-        SetupChecklistRow.InterfaceLanguage => NavigationDestination.DeviceSettings,
-        SetupChecklistRow.Labels => NavigationDestination.Labels,
-        SetupChecklistRow.Layaways => NavigationDestination.Layaways,
+        SetupChecklistRow.Products => NavigationDestination.Products,
+        SetupChecklistRow.Printer => NavigationDestination.SetupHardware,
+        SetupChecklistRow.PaymentMethods => NavigationDestination.SetupPointOfSale,
+        SetupChecklistRow.Staff => NavigationDestination.StaffMembers,
+        SetupChecklistRow.Returns => NavigationDestination.SetupReturns,
+        SetupChecklistRow.StaffPermissions => NavigationDestination.StaffRoles,
+        SetupChecklistRow.Approvals => NavigationDestination.StaffRoles,
+        SetupChecklistRow.Backup => NavigationDestination.SetupBackup,
+        SetupChecklistRow.BackupLocation => NavigationDestination.SetupBackup,
+        SetupChecklistRow.TaxNumbers => NavigationDestination.SetupBusiness,
+        SetupChecklistRow.PointOfSaleRules => NavigationDestination.SetupPointOfSale,
+        SetupChecklistRow.CreditSales => NavigationDestination.CustomerCredit,
+        SetupChecklistRow.OpeningBalances => NavigationDestination.MoneyAccounts,
+        SetupChecklistRow.DayStart => NavigationDestination.SetupPointOfSale,
+        SetupChecklistRow.ReceiptDesign => NavigationDestination.SetupReceiptDesign,
+        SetupChecklistRow.Numbering => NavigationDestination.SetupNumbering,
+        SetupChecklistRow.LowStock => NavigationDestination.StockReorder,
+        SetupChecklistRow.Alerts => NavigationDestination.SetupAlerts,
+        SetupChecklistRow.Devices => NavigationDestination.SetupHardware,
+        SetupChecklistRow.SecondComputer => NavigationDestination.SetupNetwork,
+        SetupChecklistRow.PriceLists => NavigationDestination.ProductsPriceLists,
+        SetupChecklistRow.CustomerGroups => NavigationDestination.CustomerGroups,
+        SetupChecklistRow.AttendanceAndPay => NavigationDestination.StaffPay,
         _ => null,
     };
 
@@ -166,8 +174,8 @@ public sealed partial class ApplicationHost : IDisposable
             reachable.Contains(NavigationDestination.Settings),
             WriteOwnership.Read().ThisTerminalOriginates,
             reachable.Contains(NavigationDestination.Products),
-            reachable.Contains(NavigationDestination.Users),
-            reachable.Contains(NavigationDestination.Printers),
+            reachable.Contains(NavigationDestination.StaffMembers),
+            reachable.Contains(NavigationDestination.MoneyAccounts),
             Enum.GetValues<SetupChecklistRow>()
                 .Where(row => ReviewDestinationOf(row) is { } destination && reachable.Contains(destination))
                 .ToHashSet());
@@ -181,19 +189,19 @@ public sealed partial class ApplicationHost : IDisposable
 
     private void OpenChecklistRow(SetupChecklistRow row, Guid? administrator, Action<Control> show)
     {
-        // Only these four rows open a screen from here; any other row throws, so a new row that
-        // can be opened this way has to be added.
+        // Only the four first-run rows open a screen from here; any other row throws, so a new row
+        // that can be opened this way has to be added.
         var destination = row switch
         {
             SetupChecklistRow.Products => NavigationDestination.Products,
-            SetupChecklistRow.DeviceSetup => NavigationDestination.DeviceSettings,
-            SetupChecklistRow.Printers => NavigationDestination.Printers,
-            SetupChecklistRow.Users => NavigationDestination.Users,
+            SetupChecklistRow.Printer => NavigationDestination.SetupHardware,
+            SetupChecklistRow.PaymentMethods => NavigationDestination.SetupPointOfSale,
+            SetupChecklistRow.Staff => NavigationDestination.StaffMembers,
             _ => throw new ArgumentOutOfRangeException(nameof(row), row, "A checklist row with no destination."),
         };
-        // Only the Printers row is recorded, and only once entry actually succeeds; a refused
+        // Only the Printer row is recorded, and only once entry actually succeeds; a refused
         // entry records nothing.
-        if (EnterAfterSetup(administrator, destination, show) && row == SetupChecklistRow.Printers)
+        if (EnterAfterSetup(administrator, destination, show) && row == SetupChecklistRow.Printer)
             SetupChecklistNow.Record(row);
     }
 
@@ -246,10 +254,10 @@ public sealed partial class ApplicationHost : IDisposable
     private void OfferTelephoneSetup(FinishingSession session)
     {
         // Phone setup stays available while the setup ticket's phone window is open, or while a
-        // provisional phone grant is live.
+        // phone trial grant is live.
         session.TelephoneSetupOpen = () =>
             TelephoneSetupWindow.IsOpen(AccessSetup.Current.Ticket, Clock.Effective)
-            || TelephoneStore.ReadLive() is { Kind: TelephoneGrantKind.Provisional };
+            || TelephoneStore.ReadLive() is { Kind: TelephoneGrantKind.Trial };
         session.SetUpByPhone = SetUpByTelephone;
     }
 
@@ -283,4 +291,53 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     public IConnectivityMonitor Connectivity => connectivity ??= new NetworkChangeConnectivityMonitor();
+
+    /// <summary>
+    /// The finishing step of the access flow: the shop is made (seeded, sealed, registered), and the administrator
+    /// it names is handed to the first sign-in after setup.
+    /// </summary>
+    private IAccessFinishing AccessFinishing => new HandOffFinishing(NewAccessFinishingService(),
+        shop => firstAdministratorHandOff = shop.AdministratorUid);
+
+    /// <summary>The finishing service over this computer's cloud access, setup record, seal and first-run seeding.</summary>
+    private AccessFinishingService NewAccessFinishingService() => new(
+        AccessCloud!, AccessDeviceFacts!, AccessSetupStore, DatastoreSeal, FirstRunSeeder,
+        TalroVia.Core.Localisation.CountryPresets.Shipped, new TalroVia.Persistence.Device.PlatformSystemRegion(),
+        AccountLink, IssuedLicence, new CompletionHooks(RunFirstRunCompletionHooks), OnboardingState, Audit, Clock,
+        new AccessFinishingOptions(EditionFeatures.Has(Feature.Licence), BuildEditionOrBasic, BranchUid));
+
+    /// <summary>
+    /// The telephone setup page the finishing step opens: once a trial is granted by phone the shop is finished
+    /// without the cloud's answer (its seal pending), and the finished shop goes back to the finishing page.
+    /// </summary>
+    private object SetUpByTelephone(TelephoneSetupRequest request)
+    {
+        var (_, view) = ComposeTelephoneSetup(
+            () => AccessSetupStore.Read()?.State,
+            () => Launch.DeviceUid,
+            new TelephoneSetupCompletion(async (_, token) =>
+            {
+                var outcome = await NewAccessFinishingService()
+                    .FinishPendingAsync(DatastoreSealSource.TelephoneSetup, null, token).ConfigureAwait(true);
+                if (outcome.Result is not (AccessFinishingResult.Finished or AccessFinishingResult.FinishedRegistrationPending)
+                    || outcome.Shop is not { } shop)
+                {
+                    return false;
+                }
+
+                firstAdministratorHandOff = shop.AdministratorUid;
+                request.Finished(shop);
+                return true;
+            }),
+            text => Notifier.Info(text),
+            request.Back);
+        return view;
+    }
+
+    /// <summary>The full-window notice that this data folder belongs to another business than the licence names.</summary>
+    private ForeignDataNoticeView ComposeForeignDataNotice() => new(new ForeignDataNoticeViewModel(
+        InterfaceLanguages,
+        new AvaloniaExternalLauncher(() => MainWindow()),
+        new AvaloniaClipboardWriter(() => MainWindow()),
+        text => Notifier.Info(text)));
 }

@@ -91,7 +91,7 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
     public async Task<bool> ConfirmAsync(ApprovalRequest request,
         CancellationToken cancellationToken = default) =>
         await ConfirmWithAlternativeAsync(request, cancellationToken).ConfigureAwait(false)
-            == ApprovalConfirmation.Approved;
+            == ApprovalConfirmation.Authorised;
 
     public Task<ApprovalConfirmation> ConfirmWithAlternativeAsync(ApprovalRequest request,
         CancellationToken cancellationToken = default)
@@ -99,14 +99,14 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
         var answer = new TaskCompletionSource<ApprovalConfirmation>(
             TaskCreationOptions.RunContinuationsAsynchronously);
         var registration = cancellationToken.Register(() =>
-            answer.TrySetResult(ApprovalConfirmation.Decline));
+            answer.TrySetResult(ApprovalConfirmation.Stopped));
         answer.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         Marshal(() =>
         {
             var surface = Surface();
             if (surface is null)
             {
-                answer.TrySetResult(ApprovalConfirmation.Decline);
+                answer.TrySetResult(ApprovalConfirmation.Stopped);
                 return;
             }
             // The credential callback is ignored here; only continue, alternative or dismissal
@@ -115,11 +115,11 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
                 () =>
                 {
                     surface.CloseApproval();
-                    answer.TrySetResult(ApprovalConfirmation.Decline);
+                    answer.TrySetResult(ApprovalConfirmation.Stopped);
                 },
                 surface.Reassurance,
-                continueCommand: () => answer.TrySetResult(ApprovalConfirmation.Approved),
-                alternativeCommand: () => answer.TrySetResult(ApprovalConfirmation.Alternative));
+                proceed: () => answer.TrySetResult(ApprovalConfirmation.Authorised),
+                sellAtMinimum: () => answer.TrySetResult(ApprovalConfirmation.SellAtMinimum));
             surface.OpenApproval(prompt);
         });
         return answer.Task;

@@ -27,13 +27,13 @@ public sealed class BooksCatchUpCheck : ICatchUpCheck
     public string Name => "books";
 
     /// <summary>
-    /// Runs the books check as a day-end run and returns its total findings; a run that produced no result counts as <c>0</c>.
+    /// Runs the books check as an after-catch-up run and returns its total findings; a run that produced no result counts as <c>0</c>.
     /// </summary>
     public int Run()
     {
-        // The day-end trigger is fixed here, so every catch-up run is recorded as a day-end run by
+        // The trigger is fixed here, so every catch-up run is recorded as an after-catch-up run by
         // the same engine the Books window uses.
-        BooksCheckRun result = books.Run(BooksCheckTrigger.DayEnd);
+        BooksIntegrityReport? result = books.Run(BooksCheckTrigger.AfterSyncCatchUp);
         // A null run is reported as zero findings, which the caller cannot tell apart from a clean
         // run.
         return result?.TotalFindings ?? 0;

@@ -108,7 +108,7 @@ internal sealed class BranchJoin : IBranchJoining
         // connection is made.
         if (self is null)
         {
-            return new MasterJoin(Refuse(BranchJoinVerdict.PairingAbsent));
+            return new MasterJoin(Refuse(BranchJoinVerdict.ThisMachineCannotPair));
         }
 
         // The rename half of a join: a name that is still what the accepting
@@ -133,14 +133,14 @@ internal sealed class BranchJoin : IBranchJoining
         // No certificate or authorities are supplied and nothing counts as revoked, because before
         // pairing this branch holds no grant to present or check against; the peer is pinned by
         // its branch uid alone.
-        var options = new PeerChannelOptions(peer.BranchUid, Certificate: null, Authorities: null, IsRevoked: static _ => false);
+        var options = new PeerChannelOptions(peer.BranchUid, ownCertificate: null!, authority: null!, isRevoked: static _ => false);
         var opened = await MtlsChannel
             .ConnectAsync(peer.Address, peer.Port, options, clock, log, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
 
         if (opened.Connection is null)
         {
-            return new MasterJoin(Refuse(BranchJoinVerdict.ConnectionFailed));
+            return new MasterJoin(Refuse(BranchJoinVerdict.Unreachable));
         }
 
         await using (opened.Connection.ConfigureAwait(false))
@@ -154,7 +154,7 @@ internal sealed class BranchJoin : IBranchJoining
                     self,
                     opened.Connection.RemoteCertificateHash,
                     out claim,
-                    withLicence: masterLicence is not null)
+                    requestsMasterLicence: masterLicence is not null)
                 || claim is null)
             {
                 // Nothing to exchange and nothing to adopt. PublicKey reads
@@ -163,11 +163,11 @@ internal sealed class BranchJoin : IBranchJoining
                 // An invalid claim with a key on the device means the typed code was wrong; with
                 // no key there was never a pairing to offer.
                 return new MasterJoin(Refuse(key is not null && key.Length > 0
-                    ? BranchJoinVerdict.InvalidCode
-                    : BranchJoinVerdict.PairingAbsent));
+                    ? BranchJoinVerdict.CodeMalformed
+                    : BranchJoinVerdict.ThisMachineCannotPair));
             }
 
-            stage?.Invoke(MasterPcConnectStage.Accepted);
+            stage?.Invoke(MasterPcConnectStage.CheckingCode);
 
             var (verdict, grant) = await PairingExchange
                 .RequestAsync(opened.Connection, claim, cancellationToken)
@@ -175,13 +175,13 @@ internal sealed class BranchJoin : IBranchJoining
 
             // A missing grant is treated as a rejection even when the verdict says accepted, since
             // there is nothing to adopt.
-            if (verdict != PairingVerdict.Accepted || grant is null)
+            if (verdict != PairingVerdict.Granted || grant is null)
             {
                 return new MasterJoin(new BranchJoinOutcome(
-                    BranchJoinVerdict.PeerRejected,
-                    Verdict: verdict,
-                    AdoptedOrdinal: 0,
-                    AgreementDiverged: false));
+                    BranchJoinVerdict.Refused,
+                    Refusal: verdict,
+                    Ordinal: 0,
+                    SecretsDiverged: false));
             }
 
             // The shop behind the master, judged off the connection that
@@ -191,30 +191,30 @@ internal sealed class BranchJoin : IBranchJoining
             byte[]? shopBinding = null;
             if (masterLicence is not null)
             {
-                stage?.Invoke(MasterPcConnectStage.ReadingLicence);
+                stage?.Invoke(MasterPcConnectStage.CheckingLicence);
                 // The binding is taken from the certificate of the connection that carried the
                 // relay, so the licence is judged against the peer actually spoken to rather than
                 // anything the relay claims.
                 shopBinding = MasterLicenceCheck.BindingOfCertificate(
-                    opened.Connection.RemoteCertificate);
+                    opened.Connection.RemoteCertificate?.RawData);
                 judgement = masterLicence(grant.MasterLicence, shopBinding);
                 // Returning here, before AdoptAsync, means a master whose licence fails leaves no
                 // identity, epoch or peer row behind.
                 if (!judgement.IsValid)
                 {
                     return new MasterJoin(new BranchJoinOutcome(
-                        BranchJoinVerdict.PeerRejected,
-                        Verdict: PairingVerdict.MasterNotEntitled,
-                        AdoptedOrdinal: 0,
-                        AgreementDiverged: false),
+                        BranchJoinVerdict.Refused,
+                        Refusal: PairingVerdict.RefusedMasterUnlicensed,
+                        Ordinal: 0,
+                        SecretsDiverged: false),
                         judgement,
                         grant.MasterLicence,
                         shopBinding);
                 }
 
-                // Adopted is only reported on the licence path; a plain join never raises the
+                // Preparing is only reported on the licence path; a plain join never raises the
                 // licence stages.
-                stage?.Invoke(MasterPcConnectStage.Adopted);
+                stage?.Invoke(MasterPcConnectStage.Preparing);
             }
 
             var joined = await AdoptAsync(grant, peer, cancellationToken).ConfigureAwait(false);
@@ -271,7 +271,7 @@ internal sealed class BranchJoin : IBranchJoining
 
         return new BranchJoinOutcome(
             BranchJoinVerdict.Joined,
-            PairingVerdict.Accepted,
+            PairingVerdict.Granted,
             accepted.Ordinal,
             accepted.Diverged);
     }
@@ -329,5 +329,5 @@ internal sealed class BranchJoin : IBranchJoining
     }
 
     private static BranchJoinOutcome Refuse(BranchJoinVerdict verdict)
-        => new(verdict, Verdict: PairingVerdict.NotOfferingPairing, AdoptedOrdinal: 0, AgreementDiverged: false);
+        => new(verdict, Refusal: PairingVerdict.RefusedNotOffered, Ordinal: 0, SecretsDiverged: false);
 }

@@ -62,7 +62,7 @@ public sealed class BranchReplication
         // only moves further down in AbsorbAsync, so a pull that was refused or rejected asks
         // again from the same sequence next time.
         var cursor = await writer.Submit(connection => new SqliteSyncCursorStore(connection)
-            .Read(peerOrdinal, peerEpoch, SyncDirection.Pull), cancellationToken).ConfigureAwait(false);
+            .Read(peerOrdinal, peerEpoch, SyncDirection.Inbound), cancellationToken).ConfigureAwait(false);
 
         var reply = await ReplicationExchange.RequestAsync(
             connection, new ReplicationRequest(peerOrdinal, peerEpoch, cursor.Seq), cancellationToken).ConfigureAwait(false);
@@ -113,14 +113,14 @@ public sealed class BranchReplication
 
             // The chunk's own device ordinal is passed as the peer, not the relay. Incidents and
             // log lines then name the stream's source device.
-            outcomes.Add(await AbsorbAsync(new ReplicationReply(chunk, ReplicationRefusal.None), documents, chunk.DeviceOrdinal, cancellationToken).ConfigureAwait(false));
+            outcomes.Add(await AbsorbAsync(new ReplicationReply(chunk, default), documents, chunk.DeviceOrdinal, cancellationToken).ConfigureAwait(false));
         }
 
         // The relay's claims are recorded once, after every stream has been walked.
         await RecordClaimsAsync(answer, relayOrdinal, ownOrdinal, ownEpoch, cancellationToken).ConfigureAwait(false);
         // The verdict is the worst across the absorbed streams. The held-through value is what the
         // relay reports holding for this node's own stream.
-        return new StreamSetPullOutcome(Worst(outcomes), outcomes, ReplicationRefusal.None, answer.HeldThroughFor(ownOrdinal, ownEpoch));
+        return new StreamSetPullOutcome(Worst(outcomes), outcomes, default, answer.HeldThroughFor(ownOrdinal, ownEpoch));
     }
 
     private Task RecordClaimsAsync(StreamSetChunk answer, int relayOrdinal, int ownOrdinal, long ownEpoch, CancellationToken cancellationToken)
@@ -172,8 +172,8 @@ public sealed class BranchReplication
         // was.
         if (reply.Chunk is not { } chunk)
         {
-            // Only a declined reply is recorded as an incident; any other refusal is only logged.
-            var incident = reply.Refusal == ReplicationRefusal.Declined
+            // Only an unreadable reply is recorded as an incident; any other refusal is only logged.
+            var incident = reply.Refusal == ReplicationRefusal.Unreadable
                 ? await RecordAsync(
                     (reporter, at) => reporter.UnreadableFrame(peerOrdinal, at), cancellationToken).ConfigureAwait(false)
                 : (Guid?)null;
@@ -207,7 +207,7 @@ public sealed class BranchReplication
         // operations arrived. In that case the whole chunk is treated as a rejection rather than
         // as an empty success.
         if (rejection == ChunkRejection.None && result.Bodyless > 0 && result.Applied == 0 && result.AlreadyHeld == 0 && result.Deferred == 0)
-            rejection = ChunkRejection.BodylessOperations;
+            rejection = ChunkRejection.DocumentUnavailable;
 
         // A rejection returns before the cursor advance, so the rejected range is requested again
         // on the next pull.
@@ -222,7 +222,7 @@ public sealed class BranchReplication
                 LogField.Identifier("incident", refusal));
 
             return new ReplicationPullOutcome(
-                ReplicationPullVerdict.Rejected, 0, 0, Array.Empty<OplogCoordinate>(), ReplicationRefusal.None, rejection, refusal,
+                ReplicationPullVerdict.Rejected, 0, 0, Array.Empty<OplogCoordinate>(), default, rejection, refusal,
                 result.Bodyless > 0);
         }
 
@@ -230,7 +230,7 @@ public sealed class BranchReplication
         // produces an incident. An up-to-date result neither records conflicts nor moves the
         // cursor.
         if (chunk.IsEmpty)
-            return new ReplicationPullOutcome(ReplicationPullVerdict.UpToDate, 0, 0, Array.Empty<OplogCoordinate>());
+            return new ReplicationPullOutcome(ReplicationPullVerdict.UpToDate, 0, 0, Array.Empty<OplogCoordinate>(), default, ChunkRejection.None);
 
         // One incident per contested coordinate; the first stays the outcome's named handle.
         Guid? incidentId = null;
@@ -250,7 +250,7 @@ public sealed class BranchReplication
         // The cursor advances to the applier's Through coordinate, which may fall short of the
         // chunk's end when operations were deferred.
         await writer.Submit(c =>
-            new SqliteSyncCursorStore(c).Advance(result.Through, SyncDirection.Pull, ToMicroseconds(clock.Effective)), cancellationToken).ConfigureAwait(false);
+            new SqliteSyncCursorStore(c).Advance(result.Through, SyncDirection.Inbound, ToMicroseconds(clock.Effective)), cancellationToken).ConfigureAwait(false);
 
         // A clamped stamp is recorded as an incident for the operator.
         Guid? clampIncident = null;
@@ -318,7 +318,7 @@ public sealed class BranchReplication
             result.Applied,
             result.AlreadyHeld,
             result.Conflicts,
-            ReplicationRefusal.None,
+            default,
             ChunkRejection.None,
             incidentId ?? clampIncident,
             result.Bodyless > 0);
@@ -362,7 +362,7 @@ public sealed class BranchReplication
                 // reached, later streams are left out, including this node's own stream, whose
                 // position would then remain at seq 0.
                 if (pulled.Count >= ReplicationWire.MaximumStreams) break;
-                var cursor = cursors.Read(stream.DeviceOrdinal, stream.InstallEpoch, SyncDirection.Pull);
+                var cursor = cursors.Read(stream.DeviceOrdinal, stream.InstallEpoch, SyncDirection.Inbound);
                 pulled.Add(new StreamPosition(stream.DeviceOrdinal, stream.InstallEpoch, cursor.Seq));
             }
         }

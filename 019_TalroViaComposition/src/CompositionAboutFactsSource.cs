@@ -111,7 +111,7 @@ public sealed class CompositionAboutFactsSource : IAboutFactsSource
         {
             // Never materialise the key: MAC-ing a fixed message under a fixed context
             // is the way to show anything about the secret.
-            if (keyring.Protection is DeviceKeyProtection.Unsealed)
+            if (keyring.Protection is DeviceKeyProtection.None)
             {
                 // An unsealed keyring carries no identifier at all, which the tab draws
                 // as "not available".

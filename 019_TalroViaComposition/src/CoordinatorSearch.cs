@@ -95,7 +95,7 @@ public static class CoordinatorSearch
             {
                 forgeries++;
             }
-            else if (verdict == CoordinatorClaimVerdict.Yes)
+            else if (verdict == CoordinatorClaimVerdict.Proved)
             {
                 // Asked includes the device that said yes; for example a forgery then a yes gives
                 // Asked 2, Forgeries 1.

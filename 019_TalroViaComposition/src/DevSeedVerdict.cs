@@ -14,4 +14,5 @@ public enum DevSeedVerdict
     NotInThisEdition = 7,
     Refused = 8,
     Failed = 9,
+    AppliedWithFailures = 10,
 }

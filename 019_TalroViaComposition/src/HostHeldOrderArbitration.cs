@@ -30,7 +30,7 @@ internal sealed partial class HostHeldOrderArbitration : IHeldOrderArbiter
         // The role is read per claim, so a node promoted or demoted while running routes its next
         // claim correctly.
         BranchRole role = await host.BranchRole.CurrentAsync(cancellationToken).ConfigureAwait(false);
-        if (role == BranchRole.Master)
+        if (role == BranchRole.Coordinator)
         {
             // The Master answers from its own registry.
             var local = new HeldOrderClaimService(host.ClaimRegistry, AlwaysReachable.Instance);
@@ -70,5 +70,8 @@ internal sealed partial class HostHeldOrderArbitration : IHeldOrderArbiter
         private readonly ApplicationHost host;
 
         public ProvenCoordinator(ApplicationHost host) { this.host = host; }
+
+        /// <summary>Reachable once a coordinator has proved itself to this till.</summary>
+        public bool IsReachable => host.ProvenCoordinatorUid is not null;
     }
 }

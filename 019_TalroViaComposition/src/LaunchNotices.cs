@@ -235,7 +235,7 @@ public static class LaunchNotices
     private static LaunchNoticeLine? DiskLine(DiskSpaceReading? reading) => reading?.Level switch
     {
         DiskSpaceLevel.Exhausted => new(StringKeys.LaunchDiskExhausted),
-        DiskSpaceLevel.AtCeaseFloor => new(StringKeys.LaunchDiskAtFloor),
+        DiskSpaceLevel.AtFloor => new(StringKeys.LaunchDiskAtFloor),
         DiskSpaceLevel.Warning => new(StringKeys.LaunchDiskWarning),
         _ => null,
     };
@@ -248,17 +248,17 @@ public static class LaunchNotices
     /// </summary>
     private static ResourceKey KeyFor(LaunchRefusal refusal) => refusal switch
     {
-        LaunchRefusal.RemotePath => StringKeys.LaunchRefusalNetworkPath,
-        LaunchRefusal.MappedDriveSubstitution => StringKeys.LaunchRefusalMappedDrive,
-        LaunchRefusal.CloudSynchronised => StringKeys.LaunchRefusalCloudSynced,
-        LaunchRefusal.FolderNotClean => StringKeys.LaunchRefusalFolderUnusable,
-        LaunchRefusal.Unopenable => StringKeys.LaunchRefusalUnopenable,
-        LaunchRefusal.Corrupt => StringKeys.LaunchRefusalCorrupt,
-        LaunchRefusal.DurabilityCheckRefused => StringKeys.LaunchRefusalDurability,
-        LaunchRefusal.MigrationRefused => StringKeys.LaunchRefusalMigration,
-        LaunchRefusal.RecoveryRefused => StringKeys.LaunchRefusalRecovery,
-        LaunchRefusal.InUse => StringKeys.LaunchRefusalInUse,
-        LaunchRefusal.RefusedNewerVersion => StringKeys.LaunchRefusalNewerVersion,
+        LaunchRefusal.DataLocationIsNetworkPath => StringKeys.LaunchRefusalNetworkPath,
+        LaunchRefusal.DataLocationIsMappedDrive => StringKeys.LaunchRefusalMappedDrive,
+        LaunchRefusal.DataLocationIsCloudSynced => StringKeys.LaunchRefusalCloudSynced,
+        LaunchRefusal.DataLocationUnusable => StringKeys.LaunchRefusalFolderUnusable,
+        LaunchRefusal.DatastoreUnopenable => StringKeys.LaunchRefusalUnopenable,
+        LaunchRefusal.DatastoreCorrupt => StringKeys.LaunchRefusalCorrupt,
+        LaunchRefusal.DurabilityNotInForce => StringKeys.LaunchRefusalDurability,
+        LaunchRefusal.MigrationFailed => StringKeys.LaunchRefusalMigration,
+        LaunchRefusal.RecoveryFailed => StringKeys.LaunchRefusalRecovery,
+        LaunchRefusal.DatastoreInUse => StringKeys.LaunchRefusalInUse,
+        LaunchRefusal.DatastoreFromNewerVersion => StringKeys.LaunchRefusalNewerVersion,
         LaunchRefusal.FactoryResetIncomplete => FactoryResetLaunchStringKeys.IncompleteBody,
         LaunchRefusal.Unclassified => StringKeys.LaunchRefusalUnclassified,
         _ => throw new ArgumentOutOfRangeException(
@@ -311,12 +311,12 @@ public static class LaunchNotices
     /// </summary>
     private static ResourceKey KeyFor(LaunchOffer offer) => offer switch
     {
-        LaunchOffer.ChooseFolder => StringKeys.LaunchOfferChooseFolder,
-        LaunchOffer.OpenFolderInFiles => StringKeys.LaunchOfferRepairOrExport,
+        LaunchOffer.ChooseAnotherDataFolder => StringKeys.LaunchOfferChooseFolder,
+        LaunchOffer.RepairOrExport => StringKeys.LaunchOfferRepairOrExport,
         LaunchOffer.Retry => StringKeys.LaunchOfferRetry,
         LaunchOffer.FreeDiskSpace => StringKeys.LaunchOfferFreeDiskSpace,
         LaunchOffer.ContactSupport => StringKeys.LaunchOfferContactSupport,
-        LaunchOffer.ReinstallOrRestore => StringKeys.LaunchOfferReinstallOrRestore,
+        LaunchOffer.ReinstallOrRestoreBackup => StringKeys.LaunchOfferReinstallOrRestore,
         _ => throw new ArgumentOutOfRangeException(
             nameof(offer),
             offer,
@@ -339,7 +339,7 @@ public static class LaunchNotices
     /// </summary>
     private static LaunchNoticeLine Line(InstallationConcern concern) => concern switch
     {
-        InstallationConcern.LanPerUser => new(StringKeys.LaunchInstallNoLanPerUser),
+        InstallationConcern.LanUnavailablePerUser => new(StringKeys.LaunchInstallNoLanPerUser),
         InstallationConcern.FirewallBlockedByPolicy => new(StringKeys.LaunchInstallFirewallBlockedByPolicy),
         InstallationConcern.FirewallFailed => new(StringKeys.LaunchInstallFirewallFailed),
         InstallationConcern.WriteCacheNotHonoured => new(StringKeys.LaunchInstallWriteCacheNotHonoured),

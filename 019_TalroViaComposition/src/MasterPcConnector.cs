@@ -88,7 +88,7 @@ internal sealed class MasterPcConnector : IMasterPcConnector
                 heard.Peer.Advertisement.Name,
                 heard.Peer.Address,
                 heard.Peer.Advertisement.ChannelPort),
-            heard.Beacon.ShopName,
+            heard.MasterPc.ShopName,
             heard.Peer.Advertisement.InstallEpoch)));
         // A fresh list each call, so callers can hold it while discovery keeps updating.
         return found;
@@ -97,10 +97,10 @@ internal sealed class MasterPcConnector : IMasterPcConnector
     /// <inheritdoc/>
     public Task<ManualAddressResult> FindAtAddressAsync(string address, CancellationToken cancellationToken = default)
     {
-        // Without a listener the answer cannot be read, so the probe reports no pairing.
+        // Without a listener the answer cannot be read, so the probe reports that nothing listens.
         UdpPeerDiscovery? discovery = listening;
         return discovery is null
-            ? Task.FromResult(new ManualAddressResult(ManualAddressVerdict.NotPaired, string.Empty, null, null, null))
+            ? Task.FromResult(new ManualAddressResult(ManualAddressVerdict.CannotListen, string.Empty, null, null, null))
             : discovery.ProbeAsync(address, expectedBranch: null, cancellationToken);
     }
 
@@ -118,7 +118,7 @@ internal sealed class MasterPcConnector : IMasterPcConnector
         // network traffic.
         if (!PairingCode.TryParse(typedCode.AsSpan(), out string? canonical) || canonical is null)
         {
-            return new MasterPcConnectOutcome(MasterPcConnectResult.BadCode, null);
+            return new MasterPcConnectOutcome(MasterPcConnectResult.CodeMalformed, null);
         }
 
         // A port below 1 cannot be connected to, so the peer is reported unreachable without
@@ -139,11 +139,11 @@ internal sealed class MasterPcConnector : IMasterPcConnector
         // This Master's licence is checked BEFORE any of its answer is trusted — before settlement, before a card is shown.
         if (joined.Licence is { IsValid: false } rejected)
         {
-            return new MasterPcConnectOutcome(MasterPcConnectResult.LicenceRejected, rejected.Verdict);
+            return new MasterPcConnectOutcome(MasterPcConnectResult.NotValidLicence, rejected.Verdict);
         }
 
         // Any unproved join is mapped to a user-facing result and nothing is settled.
-        if (joined.Join.Verdict != BranchJoinVerdict.Proved)
+        if (joined.Join.Verdict != BranchJoinVerdict.Joined)
         {
             return new MasterPcConnectOutcome(Map(joined.Join), null);
         }
@@ -152,7 +152,7 @@ internal sealed class MasterPcConnector : IMasterPcConnector
         // join reported as incomplete, not connected.
         bool swallowed = await settle(new MasterPcSettlement(master, joined.Relay, joined.MasterBinding), cancellationToken).ConfigureAwait(false);
         return new MasterPcConnectOutcome(
-            swallowed ? MasterPcConnectResult.Connected : MasterPcConnectResult.SettlementIncomplete,
+            swallowed ? MasterPcConnectResult.Connected : MasterPcConnectResult.PreparingIncomplete,
             null);
     }
 
@@ -170,22 +170,23 @@ internal sealed class MasterPcConnector : IMasterPcConnector
     }
 
     /// <summary>
-    /// Several join verdicts collapse into one result; for example WrongBranch and unknown verdicts
+    /// Several join verdicts collapse into one result; for example Failed and unknown verdicts
     /// both read as Unreachable.
     /// </summary>
     private static MasterPcConnectResult Map(BranchJoinOutcome outcome) => outcome.Verdict switch
     {
-        BranchJoinVerdict.WrongBranch => MasterPcConnectResult.Unreachable,
-        BranchJoinVerdict.WrongKey => MasterPcConnectResult.InvitationGone,
-        BranchJoinVerdict.StaleSigner => MasterPcConnectResult.BadCode,
+        BranchJoinVerdict.Unreachable => MasterPcConnectResult.Unreachable,
+        BranchJoinVerdict.ThisMachineCannotPair => MasterPcConnectResult.CannotPair,
+        BranchJoinVerdict.CodeMalformed => MasterPcConnectResult.CodeMalformed,
         BranchJoinVerdict.Refused => outcome.Refusal switch
         {
-            PairingVerdict.ShopFull => MasterPcConnectResult.BranchFull,
-            PairingVerdict.AdditionalComputersRequireLicence => MasterPcConnectResult.FullWithoutLicence,
-            PairingVerdict.DeviceReplaced => MasterPcConnectResult.DeviceAlreadyListed,
-            PairingVerdict.AlreadyBranded => MasterPcConnectResult.AlreadyPaired,
-            PairingVerdict.DuplicateInstall => MasterPcConnectResult.LicenceRejected,
-            _ => MasterPcConnectResult.Refused,
+            PairingVerdict.RefusedCodeWrong => MasterPcConnectResult.CodeWrong,
+            PairingVerdict.RefusedExpired => MasterPcConnectResult.CodeExpired,
+            PairingVerdict.RefusedTooManyAttempts => MasterPcConnectResult.TooManyTries,
+            PairingVerdict.RefusedNotOffered => MasterPcConnectResult.NoCodeShown,
+            PairingVerdict.RefusedAlreadyPaired => MasterPcConnectResult.AlreadyPaired,
+            PairingVerdict.RefusedMasterUnlicensed => MasterPcConnectResult.NotValidLicence,
+            _ => MasterPcConnectResult.CannotPair,
         },
         _ => MasterPcConnectResult.Unreachable,
     };

@@ -32,7 +32,7 @@ public static class NewerDataRefusal
         // Only a refusal for a newer data schema gets this screen, and it needs a located data
         // folder to read the pending record and backup from; every other refusal falls through to
         // the caller.
-        if (launch.Refusal?.Refusal != LaunchRefusal.NewerDataSchema || launch.Location is null)
+        if (launch.Refusal?.Refusal != TalroVia.Persistence.Startup.LaunchRefusal.DatastoreFromNewerVersion || launch.Location is null)
         {
             return null;
         }
@@ -67,7 +67,7 @@ public static class NewerDataRefusal
         ArgumentException.ThrowIfNullOrWhiteSpace(dataFolder);
         ArgumentException.ThrowIfNullOrWhiteSpace(runningVersion);
 
-        var pending = PendingUpdate.Read(dataFolder);
+        var pending = new FileUpdateNoteStore(dataFolder).Read();
         NewerDataBackup? backup = null;
         // Only a file name this binary writes is trusted from the pending record, so the record
         // cannot point the screen at an arbitrary file.
@@ -117,7 +117,7 @@ public static class NewerDataRefusal
                 file.Length,
                 BeforeUpdateBackup.TryReadTakenUtc(file.Name, out var taken) ? taken : null,
                 verdict.Verified,
-                newer: !verdict.Verified && verdict.SchemaVersion > expectedSchemaVersion);
+                IsNewer: !verdict.Verified && verdict.SchemaVersion > expectedSchemaVersion);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {
@@ -142,7 +142,7 @@ public static class NewerDataRefusal
 
         const string what = "newer_data_screen";
         var artifact = Path.GetFileName(artifactPath);
-        var pending = PendingUpdate.Read(dataFolder);
+        var pending = new FileUpdateNoteStore(dataFolder).Read();
         var origin = new RestoreOrigin(
             what,
             artifact,
@@ -155,14 +155,14 @@ public static class NewerDataRefusal
         // attempt leaves it for another try.
         if (verdict == RestoreVerdict.Staged)
         {
-            PendingUpdate.Consume(dataFolder);
+            new FileUpdateNoteStore(dataFolder).Consume();
         }
 
         return verdict switch
         {
             RestoreVerdict.Staged => NewerDataRestoreOutcome.Staged,
-            RestoreVerdict.Newer => NewerDataRestoreOutcome.Newer,
-            RestoreVerdict.NotACheckedBackup or RestoreVerdict.TooLarge => NewerDataRestoreOutcome.Rejected,
+            RestoreVerdict.RefusedNewerVersion => NewerDataRestoreOutcome.NewerVersion,
+            RestoreVerdict.RefusedUnreadable or RestoreVerdict.RefusedNotVerified => NewerDataRestoreOutcome.NotChecked,
             _ => NewerDataRestoreOutcome.Failed,
         };
     }

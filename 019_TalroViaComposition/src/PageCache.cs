@@ -47,8 +47,7 @@ internal sealed class PageCache
             return false;
         }
 
-        // Moved to the end directly, not through RemoveAt, so the keep flag stays on for a page
-        // still in use.
+        // Moved to the end, so the page in use becomes the most recent.
         this.entries.RemoveAt(index);
         this.entries.Add(entry);
         kept = entry;
@@ -58,7 +57,6 @@ internal sealed class PageCache
     /// <summary>
     /// Files <paramref name="page"/> as the newest entry. A different page already filed for the same
     /// destination is removed first, and growing past capacity removes the least recently used entry.
-    /// Filing turns the host's <i>keep</i> flag on.
     /// </summary>
     internal void Put(KeptPage page)
     {
@@ -67,8 +65,7 @@ internal sealed class PageCache
         var index = IndexOf(page.Destination);
         if (index is not -1)
         {
-            // Refiling the same page only refreshes its recency; going through RemoveAt would
-            // clear the flag that is set again just below.
+            // Refiling the same page only refreshes its recency.
             if (ReferenceEquals(this.entries[index].Page, page.Page))
             {
                 this.entries.RemoveAt(index);
@@ -80,9 +77,7 @@ internal sealed class PageCache
             }
         }
 
-        // Set before adding, so the page's keep flag is on while the cache holds it; the loop may
-        // then evict older entries, never this newest one.
-        PageHost.SetKeep(page.Page, true);
+        // The loop below may evict older entries, never this newest one.
         this.entries.Add(page);
 
         // Capacity is 8; a ninth entry evicts index 0, the least recently used.
@@ -107,7 +102,7 @@ internal sealed class PageCache
     /// </summary>
     internal void Prune(PageOwner? now)
     {
-        // Removal rather than filtering in place, so a page leaves its host and clears its keep flag.
+        // Walks backwards so removal does not shift the entries still to visit.
         for (var index = this.entries.Count - 1; index >= 0; index--)
         {
             // A null owner matches nothing, so every entry is removed.
@@ -120,7 +115,7 @@ internal sealed class PageCache
         }
     }
 
-    /// <summary>Drops everything, clearing each page's keep flag exactly as eviction does.</summary>
+    /// <summary>Drops everything, exactly as eviction does.</summary>
     internal void Clear()
     {
         // Walks backwards so removal does not shift the entries still to visit.
@@ -131,25 +126,19 @@ internal sealed class PageCache
     }
 
     /// <summary>
-    /// Empties the cache <i>without</i> clearing any page's keep flag and hands the pages to the caller,
-    /// which decides their fate.
+    /// Empties the cache and hands the pages to the caller, which decides their fate.
     /// </summary>
     internal IReadOnlyList<Control> Detach()
     {
         var pages = this.entries.Select(static entry => entry.Page).ToArray();
-        // Cleared directly rather than through RemoveAt, so keep flags stay as they are for the
-        // caller to handle.
         this.entries.Clear();
         return pages;
     }
 
-    /// <summary>Removes the entry at <paramref name="index"/>, dropping its host's keep flag with it.</summary>
+    /// <summary>Removes the entry at <paramref name="index"/>.</summary>
     private void RemoveAt(int index)
     {
-        var page = this.entries[index].Page;
         this.entries.RemoveAt(index);
-        // Cleared after leaving the list, so a page never sits in the cache with its flag off.
-        PageHost.SetKeep(page, false);
     }
 
     /// <summary>The entry for <paramref name="destination"/>, or -1.</summary>

@@ -21,7 +21,7 @@ public sealed class PageCachePolicy
     /// <summary>
     /// The destinations named as candidates for caching.
     /// </summary>
-    public static readonly FrozenSet<NavigationDestination> Allowlist = FrozenSet.ToFrozenSet([ NavigationDestination.ReportStock, NavigationDestination.BusinessProductOps, NavigationDestination.BusinessPurchasing, NavigationDestination.BusinessCashbox, NavigationDestination.OpsServices, NavigationDestination.OpsRoomMap, NavigationDestination.ReportWorkshop, NavigationDestination.ReportDailySummary]);
+    public static readonly FrozenSet<NavigationDestination> Allowlist = FrozenSet.ToFrozenSet([ NavigationDestination.ReportsStock, NavigationDestination.ProductsDashboard, NavigationDestination.PurchasesOrders, NavigationDestination.CashManagement]);
 
     /// <summary>
     /// The destinations never held in a cache, whatever a policy allows.
@@ -31,7 +31,7 @@ public sealed class PageCachePolicy
     /// <summary>
     /// The destinations that take the arrival of a completed setup when they are composed.
     /// </summary>
-    public static readonly FrozenSet<NavigationDestination> TakesSetupArrivalWhenComposed = FrozenSet.ToFrozenSet(new[] { NavigationDestination.BusinessProductOps });
+    public static readonly FrozenSet<NavigationDestination> TakesSetupArrivalWhenComposed = FrozenSet.ToFrozenSet(new[] { NavigationDestination.ProductsImport, NavigationDestination.ProductsBarcodeLabels, NavigationDestination.ProductsBarcodeDesigns });
 
     /// <summary>
     /// Holds what the policy allows; the never-kept set is applied on top in IsCacheable, so no
@@ -39,7 +39,15 @@ public sealed class PageCachePolicy
     /// </summary>
     private readonly FrozenSet<NavigationDestination> allowed;
 
-    private static NavigationDestination[] SetupPagesNotKept() => [ NavigationDestination.Setup ];
+    private static NavigationDestination[] SetupPagesNotKept() =>
+    [
+        NavigationDestination.Settings, NavigationDestination.SetupBusiness, NavigationDestination.SetupPointOfSale,
+        NavigationDestination.SetupReturns, NavigationDestination.SetupNumbering, NavigationDestination.SetupHardware,
+        NavigationDestination.SetupBackup, NavigationDestination.SetupImportExport, NavigationDestination.SetupLicence,
+        NavigationDestination.SetupMore, NavigationDestination.SetupReceiptDesign, NavigationDestination.SetupInvoiceDesign,
+        NavigationDestination.SetupIntegrations, NavigationDestination.SetupChecklist, NavigationDestination.SetupNetwork,
+        NavigationDestination.SetupAlerts, NavigationDestination.SetupAppearance,
+    ];
 
     private PageCachePolicy(FrozenSet<NavigationDestination> allowed) => this.allowed = allowed;
 

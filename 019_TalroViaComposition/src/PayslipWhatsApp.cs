@@ -41,7 +41,7 @@ internal static class PayslipWhatsApp
     }
 
     /// <summary>
-    /// Opens the hand-off for one payslip: no number when the phone cannot
+    /// Opens the hand-off for one payslip: a bad number when the phone cannot
     /// be read as international, otherwise whether the hand-off opened.
     /// </summary>
     internal static async Task<PayslipOpenResult> OpenAsync(
@@ -49,15 +49,15 @@ internal static class PayslipWhatsApp
     {
         ArgumentNullException.ThrowIfNull(topLevel);
         ArgumentNullException.ThrowIfNull(message);
-        // A null phone is read as empty and so reported as NoNumber, not thrown.
+        // A null phone is read as empty and so reported as BadNumber, not thrown.
         if (!TryInternational(phone ?? string.Empty, out string international))
         {
-            return PayslipOpenResult.NoNumber;
+            return PayslipOpenResult.BadNumber;
         }
         // ConfigureAwait(true) returns to the caller's context, as the UI callers of this method
         // expect.
         bool opened = await WhatsAppHandOff.OpenAsync(topLevel, international, message)
             .ConfigureAwait(true);
-        return opened ? PayslipOpenResult.Opened : PayslipOpenResult.Failed;
+        return opened ? PayslipOpenResult.Opened : PayslipOpenResult.NotOpened;
     }
 }

@@ -67,10 +67,9 @@ internal sealed class ProductFamilyWriterAdapter : IProductFamilyWriter
 
             return outcome.Verdict switch
             {
-                CatalogEditVerdict.FamilyNeedsMoreThanOne => Failed(ProductFamilyWriteVerdict.FamilySingle, "import.write.family-refused"),
-                CatalogEditVerdict.SkuTaken => Failed(ProductFamilyWriteVerdict.IdentifierTaken, "import.write.sku-taken", line),
-                CatalogEditVerdict.BarcodeTaken => Failed(ProductFamilyWriteVerdict.IdentifierTaken, "import.write.barcode-taken", line),
-                CatalogEditVerdict.MedicineAndSerial => Failed(ProductFamilyWriteVerdict.Refused, "import.cell.medicine-and-serial", line),
+                CatalogEditVerdict.SkuTaken => Failed(ProductFamilyWriteVerdict.Refused, "import.write.sku-taken", line),
+                CatalogEditVerdict.BarcodeTaken => Failed(ProductFamilyWriteVerdict.Refused, "import.write.barcode-taken", line),
+                CatalogEditVerdict.MedicineAndSerialExclusive => Failed(ProductFamilyWriteVerdict.Refused, "import.cell.medicine-and-serial", line),
                 _ => Failed(ProductFamilyWriteVerdict.Refused, "import.write.product-refused", line),
             };
         }
@@ -83,7 +82,7 @@ internal sealed class ProductFamilyWriterAdapter : IProductFamilyWriter
             optionUids[family.Options[i].Line] = outcome.OptionUids[i];
         }
 
-        return new ProductFamilyWriteResult(ProductFamilyWriteVerdict.Applied, outcome.MainUid, optionUids, outcome.BarcodesIssued, null, null);
+        return new ProductFamilyWriteResult(ProductFamilyWriteVerdict.Written, outcome.MainUid, optionUids, outcome.BarcodesIssued, null, null);
     }
 
     private static ProductFamilyWriteResult Failed(ProductFamilyWriteVerdict verdict, string key, int? line = null)

@@ -75,7 +75,7 @@ public sealed partial class ProductImportExecutor(
         IProgress<ProductImportProgress>? progress,
         CancellationToken cancellationToken)
         => ExecuteWithOptionsAsync(
-            actor, selection, snapshot, progress, new ProductImportExecutionOptions(), cancellationToken);
+            actor, selection, snapshot, progress, new ProductImportExecutionOptions(DeferOpeningStock: false), cancellationToken);
 
     /// <summary>Writes the batch with the given options.</summary>
     public async Task<ProductImportExecution> ExecuteWithOptionsAsync(
@@ -122,16 +122,16 @@ public sealed partial class ProductImportExecutor(
         NewTaxonomy taxonomy = run.Selection.Taxonomy;
         int total = taxonomy.Total;
         var done = 0;
-        run.Report(ProductImportPhase.Taxonomy, 0, total);
+        run.Report(ProductImportPhase.CreatingTaxonomy, 0, total);
         foreach (NewCategory category in taxonomy.NewCategories)
         {
             await CreateCategoryAsync(run, category).ConfigureAwait(false);
-            run.Report(ProductImportPhase.Taxonomy, ++done, total);
+            run.Report(ProductImportPhase.CreatingTaxonomy, ++done, total);
         }
         foreach (NewBrand brand in taxonomy.NewBrands)
         {
             await CreateBrandAsync(run, brand).ConfigureAwait(false);
-            run.Report(ProductImportPhase.Taxonomy, ++done, total);
+            run.Report(ProductImportPhase.CreatingTaxonomy, ++done, total);
         }
         // The vocabulary read is skipped when nothing attribute-related is new, which spares a
         // store read on batches without variants.
@@ -142,12 +142,12 @@ public sealed partial class ProductImportExecutor(
         foreach (NewAttribute attribute in taxonomy.NewAttributes)
         {
             await CreateAttributeAsync(run, vocabulary, attribute).ConfigureAwait(false);
-            run.Report(ProductImportPhase.Taxonomy, ++done, total);
+            run.Report(ProductImportPhase.CreatingTaxonomy, ++done, total);
         }
         foreach (NewAttributeValue value in taxonomy.NewAttributeValues)
         {
             await CreateValueAsync(run, value).ConfigureAwait(false);
-            run.Report(ProductImportPhase.Taxonomy, ++done, total);
+            run.Report(ProductImportPhase.CreatingTaxonomy, ++done, total);
         }
     }
 
@@ -246,7 +246,7 @@ public sealed partial class ProductImportExecutor(
         // A suggested label the operation rejects is dropped and the value saved once more with an
         // empty label, so a bad label alone never loses the value.
         if (outcome.Verdict == GuardVerdict.Executed
-            && outcome.Result.Verdict == CatalogEditVerdict.ValueLabelInvalid)
+            && outcome.Result.Verdict == CatalogEditVerdict.LabelCodeInvalid)
             outcome = await saveValue.InvokeAsync(
                 run.Actor,
                 row with { LabelCode = string.Empty },
@@ -266,7 +266,7 @@ public sealed partial class ProductImportExecutor(
     {
         IReadOnlyList<ImportWriteUnit> work = run.Selection.WriteUnits;
         int total = work.Count;
-        run.Report(ProductImportPhase.Products, 0, total);
+        run.Report(ProductImportPhase.WritingProducts, 0, total);
         // Read once per run rather than per row.
         run.MedicineByDefault = catalog.NewProductsStartAsMedicine();
         run.PriceChangeByDefault = catalog.NewProductsAllowPriceChange();
@@ -302,7 +302,7 @@ public sealed partial class ProductImportExecutor(
                 if (failure is not null) run.Failures.Add(failure);
             }
             run.Attempted += made.Count;
-            run.Report(ProductImportPhase.Products, run.Attempted, total);
+            run.Report(ProductImportPhase.WritingProducts, run.Attempted, total);
             // The sink is optional; without it uids are never collected.
             if (run.Options.OnProductsWritten is null) continue;
             foreach (ImportWriteUnit each in made)
@@ -442,15 +442,15 @@ public sealed partial class ProductImportExecutor(
                 issue ? run.TypedSkus : null,
                 issue ? run.TypedBarcodes : null),
             CancellationToken.None).ConfigureAwait(false);
-        if (result.Verdict != ProductFamilyWriteVerdict.Applied)
+        if (result.Verdict != ProductFamilyWriteVerdict.Written)
         {
             List<ImportWriteUnit> all = new[] { head }.Concat(options).ToList();
             string known = result.ProblemKey ?? "import.write.family-refused";
             // When the writer names a problem line, that member gets the writer's key and the
-            // others the generic family refusal; a data failure gives every member the writer's
+            // others the generic family refusal; a conflict gives every member the writer's
             // key.
             return all.Select(member => FailedAt(member.Line,
-                    result.Verdict != ProductFamilyWriteVerdict.DataFailure && result.ProblemLine
+                    result.Verdict != ProductFamilyWriteVerdict.Conflict && result.ProblemLine
                         is { } problemLine && problemLine != member.Line
                         ? "import.write.family-refused" : known, false))
                 .ToList();
@@ -675,7 +675,7 @@ public sealed partial class ProductImportExecutor(
             && created.Verdict == GuardVerdict.Executed; attempt++)
         {
             CatalogEditOutcome outcome = created.Result;
-            if (issueSku && outcome.Verdict == CatalogEditVerdict.SkuInUse)
+            if (issueSku && outcome.Verdict == CatalogEditVerdict.SkuTaken)
             {
                 string? aside = CodesOf(run).TryNewSku();
                 if (aside is null) break;
@@ -684,7 +684,7 @@ public sealed partial class ProductImportExecutor(
                     run.Actor, product, CancellationToken.None).ConfigureAwait(false);
                 continue;
             }
-            if (issueBarcode && outcome.Verdict == CatalogEditVerdict.BarcodeInUse)
+            if (issueBarcode && outcome.Verdict == CatalogEditVerdict.BarcodeTaken)
             {
                 string? aside = MadeBarcode(run);
                 if (aside is null) break;
@@ -727,7 +727,7 @@ public sealed partial class ProductImportExecutor(
             CategoryUid = categoryUid,
             BrandUid = brandUid,
             TaxGroupUid = unit.TaxGroupUid,
-            Type = row.Type ?? ProductType.Standard,
+            Type = row.Type ?? ProductType.Stocked,
             Tags = row.Tags,
             IsWeighed = row.IsWeighed ?? false,
             IsLooseSaleAllowed = row.IsLooseSaleAllowed ?? false,
@@ -741,13 +741,13 @@ public sealed partial class ProductImportExecutor(
             ExpiryTracked = row.ExpiryTracked ?? false,
             ExpiryReturnDays = row.ExpiryReturnDays,
             ExpiryDiscountDays = row.ExpiryDiscountDays,
-            OnExpiry = row.OnExpiry ?? ExpiryAction.Alert,
-            SerialCaptureMode = row.SerialCapture ?? SerialCaptureMode.None,
+            OnExpiry = row.OnExpiry ?? ExpiryAction.WarnAndAllow,
+            SerialCaptureMode = row.SerialCapture ?? SerialCaptureMode.Off,
             DeviceType = row.DeviceType.GetValueOrDefault(),
             Description = row.Description,
             ReceiptName = row.ReceiptName,
             WarrantyCovers = WarrantyCover.FromLegacyMonths(
-                row.WarrantyMonths, (row.SerialCapture ?? SerialCaptureMode.None) != SerialCaptureMode.None),
+                row.WarrantyMonths, (row.SerialCapture ?? SerialCaptureMode.Off) != SerialCaptureMode.Off),
             WarrantyTerms = row.WarrantyTerms,
             GenericName = row.GenericName,
             SaltComposition = row.SaltComposition,
@@ -755,7 +755,7 @@ public sealed partial class ProductImportExecutor(
             DosageForm = row.DosageForm,
             ShelfLocation = row.ShelfLocation,
             StorageConditions = row.StorageConditions,
-            IsMedicine = row.Medicine ?? ((row.SerialCapture ?? SerialCaptureMode.None) == SerialCaptureMode.None && run.MedicineByDefault),
+            IsMedicine = row.Medicine ?? ((row.SerialCapture ?? SerialCaptureMode.Off) == SerialCaptureMode.Off && run.MedicineByDefault),
             IsIncomplete = unit.IsIncomplete,
         };
     }
@@ -793,7 +793,7 @@ public sealed partial class ProductImportExecutor(
         // The row's code is tried only if no product holds it in any GTIN form; after that only
         // minted codes.
         string? code = row.Barcode.Length > 0
-            && GtinFormMatch.FindHolder(barcodes, row.Barcode) is null
+            && GtinFormMatch.FindHolder(barcodes, row.Barcode, ownProduct: null) is null
             ? row.Barcode
             : null;
         for (var attempt = 0; attempt < MadeCodeAttempts; attempt++)
@@ -807,7 +807,7 @@ public sealed partial class ProductImportExecutor(
             // Only a barcode-in-use clash is retried with a new code; success or any other outcome
             // ends the loop, unreported.
             if (outcome.Verdict != GuardVerdict.Executed
-                || outcome.Result.Verdict != CatalogEditVerdict.BarcodeInUse) return;
+                || outcome.Result.Verdict != CatalogEditVerdict.BarcodeTaken) return;
             code = null;
         }
     }
@@ -948,7 +948,7 @@ public sealed partial class ProductImportExecutor(
             WarrantyCovers = row.WarrantyMonths is > 0
                 ? WarrantyCover.FromLegacyMonths(
                     row.WarrantyMonths,
-                    (row.SerialCapture ?? copy.SerialCaptureMode) != SerialCaptureMode.None)
+                    (row.SerialCapture ?? copy.SerialCaptureMode) != SerialCaptureMode.Off)
                 : copy.WarrantyCovers,
             WarrantyTerms = Pick(row.WarrantyTerms, copy.WarrantyTerms),
             GenericName = Pick(row.GenericName, copy.GenericName),
@@ -1049,7 +1049,7 @@ public sealed partial class ProductImportExecutor(
         {
             // A code already held by any product, in any GTIN form, is skipped silently, so
             // running a completion twice assigns nothing new.
-            if (GtinFormMatch.FindHolder(barcodes, code) is not null) continue;
+            if (GtinFormMatch.FindHolder(barcodes, code, ownProduct: null) is not null) continue;
             string? key = KeyOfBarcode(await catalog.AssignBarcode.InvokeAsync(
                 run.Actor,
                 new AssignBarcodeRequest(completion.ProductUid, code, 1, null),
@@ -1072,7 +1072,7 @@ public sealed partial class ProductImportExecutor(
                     // An existing level's prices are never changed; only a missing barcode is
                     // added.
                     if (pack.Barcode.Length > 0
-                        && GtinFormMatch.FindHolder(barcodes, pack.Barcode) is null)
+                        && GtinFormMatch.FindHolder(barcodes, pack.Barcode, ownProduct: null) is null)
                     {
                         ImportWriteFailure? assigned = await AssignPackBarcodeAsync(
                             run, completion.Line, completion.ProductUid, present.Uid,
@@ -1089,14 +1089,14 @@ public sealed partial class ProductImportExecutor(
                 wrote = true;
             }
         }
-        // Opening stock is written here only for a standard product without consignment or
+        // Opening stock is written here only for a stocked product without consignment or
         // serial tracking.
-        bool canUseSingleUnitOperations = product.Type == ProductType.Standard
+        bool canUseSingleUnitOperations = product.Type == ProductType.Stocked
             && !product.TracksConsignments
             && !product.SerialTracked;
         // Levels are set only when none exist yet at the default location, so existing levels are
         // never overwritten.
-        if (completion.HasReorder && product.Type == ProductType.Standard
+        if (completion.HasReorder && product.Type == ProductType.Stocked
             && run.Snapshot.DefaultLocationUid != Guid.Empty)
         {
             Unit model = UnitModel(run, product.UnitCode);
@@ -1181,6 +1181,15 @@ public sealed partial class ProductImportExecutor(
 
     private Money MoneyOf(decimal value) => Money.FromDecimal(value, currency);
 
+    /// <summary>Whether the row names any reorder level.</summary>
+    private static bool NeedsReorder(ProductImportRow row)
+        => row.ReorderMinimum is not null || row.ReorderPoint is not null || row.ReorderQuantity is not null;
+
+    /// <summary>The quantity unit of a product written in <paramref name="unitCode"/>, at the decimal places the
+    /// shop's unit of that code carries (whole units for a code the snapshot does not hold).</summary>
+    private static Unit UnitModel(Run run, string unitCode)
+        => Unit.CreateBase(unitCode, run.Snapshot.FindUnit(unitCode)?.DecimalPlaces ?? 0);
+
     private Money? MoneyOrNull(decimal? value) => value is { } number ? MoneyOf(number) : null;
 
     // --------------------------------------------------- project state ---
@@ -1200,7 +1209,7 @@ public sealed partial class ProductImportExecutor(
     private static ImportWriteFailure FailedAt(int line, string key, bool partly)
         => new(line, key, partly);
 
-    private static string RefusalKey(GuardVerdict verdict) => verdict == GuardVerdict.NeedsAck
+    private static string RefusalKey(GuardVerdict verdict) => verdict == GuardVerdict.ApprovalRequired
         ? "import.write.approval-needed" : "import.write.refused";
 
     /// <summary>
@@ -1208,9 +1217,9 @@ public sealed partial class ProductImportExecutor(
     /// </summary>
     private static string KeyOf(CatalogEditVerdict verdict) => verdict switch
     {
-        CatalogEditVerdict.SkuInUse => "import.write.sku-taken",
-        CatalogEditVerdict.BarcodeInUse => "import.write.barcode-taken",
-        CatalogEditVerdict.MedicineAndSerial => "import.cell.medicine-and-serial",
+        CatalogEditVerdict.SkuTaken => "import.write.sku-taken",
+        CatalogEditVerdict.BarcodeTaken => "import.write.barcode-taken",
+        CatalogEditVerdict.MedicineAndSerialExclusive => "import.cell.medicine-and-serial",
         _ => "import.write.product-refused",
     };
 
@@ -1219,7 +1228,7 @@ public sealed partial class ProductImportExecutor(
     private static string? KeyOfBarcode(GuardedOutcome<CatalogEditOutcome> outcome)
         => outcome.Verdict != GuardVerdict.Executed
             ? RefusalKey(outcome.Verdict)
-            : outcome.Result.Verdict is CatalogEditVerdict.Applied or CatalogEditVerdict.BarcodeAlreadyAssigned
+            : outcome.Result.Verdict is CatalogEditVerdict.Applied or CatalogEditVerdict.NoChange
                 ? null : KeyOf(outcome.Result.Verdict);
 
     /// <summary>One product write's result: on success the product's uid and the unit its pack and

@@ -208,23 +208,23 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
 
     /// <summary>
     /// How far along the catalogue's pictures are, read now. The window holds a portal client in
-    /// <see cref="ProductPictureState.Waiting"/> until something has been fetched – a screen that
+    /// <see cref="ProductPictureState.Arriving"/> until something has been fetched – a screen that
     /// shows products while bytes arrive is the state a waiting desk learns to recognise – and
-    /// <see cref="ProductPictureState.Incomplete"/> once a fetch that reached the Master moved
+    /// <see cref="ProductPictureState.NotOnMainComputer"/> once a fetch that reached the Master moved
     /// nothing and is holding off.
     /// </summary>
     public ProductPictureProgress Read()
     {
         var counted = this.count();
-        // Idle when nothing is counted, Complete when none is missing, Incomplete only while the
-        // back-off holds for this exact missing count, otherwise Waiting.
+        // NoPictures when nothing is counted, AllHeld when none is missing, NotOnMainComputer only while the
+        // back-off holds for this exact missing count, otherwise Arriving.
         var state = counted.Total == 0
-            ? ProductPictureState.Idle
+            ? ProductPictureState.NoPictures
             : counted.Missing == 0
-                ? ProductPictureState.Complete
+                ? ProductPictureState.AllHeld
                 : this.IsBackedOff(counted.Missing)
-                    ? ProductPictureState.Incomplete
-                    : ProductPictureState.Waiting;
+                    ? ProductPictureState.NotOnMainComputer
+                    : ProductPictureState.Arriving;
         return new ProductPictureProgress(state, counted.Total, counted.Held);
     }
 

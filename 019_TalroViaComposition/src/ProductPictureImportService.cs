@@ -101,9 +101,9 @@ public sealed partial class ProductPictureImportService : IProductPictureImporte
         ArgumentNullException.ThrowIfNull(actor);
         ArgumentNullException.ThrowIfNull(items);
         if (!actor.Permissions.Has(Permissions.ProductEdit))
-            return new ImportPictureLaunch(0, Started: false, Forbidden: true, AlreadyRunning: false);
+            return new ImportPictureLaunch(0, Started: false, IgnoredForPermission: true, AlreadyRunning: false);
         if (originatesHere is not null && !originatesHere())
-            return new ImportPictureLaunch(0, Started: false, Forbidden: false, AlreadyRunning: false, NotHere: true);
+            return new ImportPictureLaunch(0, Started: false, IgnoredForPermission: false, AlreadyRunning: false, IgnoredOnClient: true);
         if (items.Count == 0) return ImportPictureLaunch.NoPictures;
 
         Run run;
@@ -111,7 +111,7 @@ public sealed partial class ProductPictureImportService : IProductPictureImporte
         {
             // Only one run at a time; a finished run may be replaced without calling Clear first.
             if (current is { IsOver: false })
-                return new ImportPictureLaunch(0, Started: false, Forbidden: false, AlreadyRunning: true);
+                return new ImportPictureLaunch(0, Started: false, IgnoredForPermission: false, AlreadyRunning: true);
             // The renderer is made once for each run and shared by all of its shrink workers.
             run = new Run(items, actor.UserUid, WorkersFor(logicalProcessors), renderer());
             current = run;
@@ -143,7 +143,7 @@ public sealed partial class ProductPictureImportService : IProductPictureImporte
         // for the count set just above.
         saver.Start();
 
-        return new ImportPictureLaunch(items.Count, Started: true, Forbidden: false, AlreadyRunning: false);
+        return new ImportPictureLaunch(items.Count, Started: true, IgnoredForPermission: false, AlreadyRunning: false);
     }
 
     public void PauseRun()
@@ -224,7 +224,7 @@ public sealed partial class ProductPictureImportService : IProductPictureImporte
                 {
                     // An unexpected failure while preparing costs this line, not the worker.
                     Faults.Report(ex, nameof(ProductPictureImportService) + '.' + nameof(Prepare));
-                    prepared = Prepared.Failed(item, ImportPictureProblem.NotUsable);
+                    prepared = Prepared.Failed(item, ImportPictureProblem.CannotBeRead);
                 }
                 // Blocks while the queue is full; after the queue is completed the picture is
                 // dropped without blocking.
@@ -232,6 +232,35 @@ public sealed partial class ProductPictureImportService : IProductPictureImporte
             }
         }
         finally { run.ShrinkerDone(); }
+    }
+
+    /// <summary>
+    /// One line made ready by a shrink worker: a line that already carries a problem keeps it; the file is
+    /// judged, read and reduced for storage, and a picture that cannot be reduced is a line not added.
+    /// </summary>
+    private Prepared Prepare(Run run, ImportPictureItem item)
+    {
+        if (item.Problem != ImportPictureProblem.None || item.FullPath is not { Length: > 0 } path)
+            return Prepared.Failed(item, item.Problem == ImportPictureProblem.None ? ImportPictureProblem.NotInFolder : item.Problem);
+        var problem = ImportPictureRules.Judge(path, probe.Probe(path));
+        if (problem != ImportPictureProblem.None) return Prepared.Failed(item, problem);
+        byte[] file;
+        try
+        {
+            file = File.ReadAllBytes(path);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return Prepared.Failed(item, ImportPictureProblem.CannotBeRead);
+        }
+        if (ProductPicture.IsOverPixelCap(file)) return Prepared.Failed(item, ImportPictureProblem.TooManyPixels);
+        // The renderer shrinks to the stored size; a picture it cannot decode or fit comes back null.
+        if (run.Renderer.Reduce(file) is not { } reduced
+            || TalroVia.Application.Catalog.ProductImageIdentity.MediaTypeOf(reduced.Bytes) is not { } mediaType)
+            return Prepared.Failed(item, ImportPictureProblem.CannotBeRead);
+        var image = new TalroVia.Application.Catalog.StoredProductImage(
+            TalroVia.Application.Catalog.ProductImageIdentity.Compute(reduced.Bytes), mediaType, reduced.Bytes);
+        return Prepared.Ready(item, new PreparedProductPicture(item.Line, item.ProductUid, image));
     }
 
     // ---- the writer: save each product's changes with its picture ---------------------
@@ -361,15 +390,15 @@ public sealed partial class ProductPictureImportService : IProductPictureImporte
             {
                 switch (outcomes[i])
                 {
-                    case PictureAttach.Added:
+                    case PictureAttach.Attached:
                         added++;
                         if (batch[i].Item.ToExistingProduct) intoExisting++;
                         break;
                     case PictureAttach.KeptOwn:
                         kept++;
                         break;
-                    case PictureAttach.LineRefused:
-                        run.NotAdded.Add(Row(batch[i].Item, ImportPictureProblem.Refused));
+                    case PictureAttach.ProductMissing:
+                        run.NotAdded.Add(Row(batch[i].Item, ImportPictureProblem.ProductRemoved));
                         problemsCame = true;
                         break;
                     default:

@@ -46,7 +46,7 @@ internal sealed class ProductTaxRates : IProductTaxRates
 
     /// <inheritdoc />
     public bool ChargesTax => shopDeclaredRegistered()
-        || snapshot.Groups.Any(group => group.IsAdoptable && group.Treatment != TaxTreatment.ExemptComposition);
+        || snapshot.Groups.Any(group => group.IsAdoptable && group.Treatment == TaxTreatment.Standard);
 
     /// <inheritdoc />
     public bool CanManageTax => canManageTax();
@@ -139,14 +139,14 @@ internal sealed class ProductTaxRates : IProductTaxRates
         // An existing plain group is adopted without the tax permission; only creation is gated.
         if (FindGroup(percent) is { } createCapable)
         {
-            return new SalesTaxGroupResult(SalesTaxGroupVerdict.Adopted, createCapable);
+            return new SalesTaxGroupResult(SalesTaxGroupVerdict.Found, createCapable);
         }
 
         // Checked here before calling ensure; the guard's Forbidden verdict is still mapped below,
         // since the permission can change between the two checks.
         if (!CanManageTax)
         {
-            return new SalesTaxGroupResult(SalesTaxGroupVerdict.NeedsTaxPermission, null);
+            return new SalesTaxGroupResult(SalesTaxGroupVerdict.NotPermitted, null);
         }
 
         GuardedOutcome<EnsureSalesTaxGroupOutcome> outcome = await ensure(percent, cancellationToken).ConfigureAwait(false);
@@ -154,13 +154,13 @@ internal sealed class ProductTaxRates : IProductTaxRates
         {
             GuardVerdict.Executed => outcome.Result.Verdict switch
             {
-                EnsureSalesTaxGroupVerdict.Adopted => new SalesTaxGroupResult(SalesTaxGroupVerdict.Adopted, outcome.Result.GroupUid),
+                EnsureSalesTaxGroupVerdict.Found => new SalesTaxGroupResult(SalesTaxGroupVerdict.Found, outcome.Result.GroupUid),
                 EnsureSalesTaxGroupVerdict.Created => new SalesTaxGroupResult(SalesTaxGroupVerdict.Created, outcome.Result.GroupUid),
                 EnsureSalesTaxGroupVerdict.Invalid => new SalesTaxGroupResult(SalesTaxGroupVerdict.Invalid, null),
-                _ => new SalesTaxGroupResult(SalesTaxGroupVerdict.Failed, null),
+                _ => new SalesTaxGroupResult(SalesTaxGroupVerdict.Unavailable, null),
             },
-            GuardVerdict.PermissionDenied => new SalesTaxGroupResult(SalesTaxGroupVerdict.NeedsTaxPermission, null),
-            _ => new SalesTaxGroupResult(SalesTaxGroupVerdict.Failed, null),
+            GuardVerdict.PermissionDenied => new SalesTaxGroupResult(SalesTaxGroupVerdict.NotPermitted, null),
+            _ => new SalesTaxGroupResult(SalesTaxGroupVerdict.Unavailable, null),
         };
     }
 

@@ -34,6 +34,6 @@ internal sealed class PurchaseUnitNameCache
         snapshot = units.ToDictionary(
             unit => unit.Code,
             unit => new PackUnitNames(unit.Abbreviation, unit.Name,
-                unit.Class == UnitClass.Count),
+                unit.Class == UnitClass.Countable),
             StringComparer.Ordinal);
 }

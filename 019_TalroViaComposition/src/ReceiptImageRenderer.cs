@@ -27,7 +27,7 @@ internal static class ReceiptImageRenderer
 
     private const int JpegQuality = 90;
 
-    private static readonly FontFamily Family = ReceiptTypefaces.Of(ReceiptTextFont.Monospace);
+    private static readonly FontFamily Family = ReceiptTypefaces.Of(ReceiptTextFont.JetBrainsMono)!;
 
     /// <summary>Every line, top to bottom, at <paramref name="columns"/> characters a row.</summary>
     public static byte[] RenderJpeg(IReadOnlyList<LaidOutLine> lines, int columns)
@@ -147,9 +147,9 @@ internal static class ReceiptImageRenderer
     /// <summary>How many rows a line occupies.</summary>
     private static int RowMultiple(LaidOutLine line) => line.Scale > 1 ? Math.Min(line.Scale, 3) : IsDouble(line.Emphasis) ? 2 : 1;
 
-    private static bool IsDouble(ReceiptEmphasis emphasis) => emphasis is ReceiptEmphasis.Double or ReceiptEmphasis.BoldDouble;
+    private static bool IsDouble(ReceiptEmphasis emphasis) => emphasis is ReceiptEmphasis.DoubleHeight or ReceiptEmphasis.BoldDoubleHeight;
 
-    private static bool IsBold(ReceiptEmphasis emphasis) => emphasis is ReceiptEmphasis.Bold or ReceiptEmphasis.BoldDouble;
+    private static bool IsBold(ReceiptEmphasis emphasis) => emphasis is ReceiptEmphasis.Bold or ReceiptEmphasis.BoldDoubleHeight;
 
     /// <summary>
     /// Clamped at 0, so a line wider than the paper starts at the margin and overflows to the
@@ -157,7 +157,7 @@ internal static class ReceiptImageRenderer
     /// </summary>
     private static double Across(ReceiptAlignment alignment, double paper, double width) => alignment switch
     {
-        ReceiptAlignment.Center => Math.Max(0, (paper - width) / 2),
+        ReceiptAlignment.Centre => Math.Max(0, (paper - width) / 2),
         ReceiptAlignment.Right => Math.Max(0, paper - width),
         _ => 0,
     };

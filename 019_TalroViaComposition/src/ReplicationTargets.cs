@@ -62,7 +62,7 @@ public static class ReplicationTargets
             .Where(peer =>
             {
                 // Outside the elected role only the designated coordinator qualifies; with none designated, nothing does.
-                if (role is not BranchRole.ElectedCoordinator)
+                if (role is not BranchRole.Coordinator)
                 {
                     // Outside the elected role, a null coordinator rejects every peer, so the
                     // result is empty. A designated coordinator that belongs to another branch, or

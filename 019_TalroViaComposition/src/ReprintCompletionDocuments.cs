@@ -10,7 +10,7 @@ namespace TalroVia.Composition;
 
 /// <summary>
 /// The copy documents for reprints: the receipt copy goes through the reprint spooler, the
-/// A5 invoice copy goes to the invoice printer, and shares carry the copy's marker as their
+/// invoice copy goes to the invoice printer, and shares carry the copy's marker as their
 /// annotation. Any destination this does not produce answers
 /// <see cref="CompletionDocumentOutcome.Failed"/>.
 /// </summary>
@@ -49,7 +49,7 @@ internal sealed class ReprintCompletionDocuments : ICompletionDocuments
             var printer = inner.ReprintTargetFor(printerUid);
             if (printer is null)
             {
-                return new CompletionDocumentResult(CompletionDocumentOutcome.NoPrinter);
+                return new CompletionDocumentResult(CompletionDocumentOutcome.NoPrinter, string.Empty);
             }
 
             var outcome = await reprints.ReprintSaleAsync(actor(), receipt.DocumentUid, printer)
@@ -58,12 +58,12 @@ internal sealed class ReprintCompletionDocuments : ICompletionDocuments
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return new CompletionDocumentResult(CompletionDocumentOutcome.Failed);
+            return new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty);
         }
     }
 
     /// <summary>
-    /// Produced needs both an Allowed verdict and an enqueued job; a refused verdict or a job that
+    /// Done needs both a Reprinted verdict and an enqueued job; a refused verdict or a job that
     /// was not queued reads as Failed. A null handoff is Failed, while a handoff flagged NoPrinter
     /// reports NoPrinter.
     /// </summary>
@@ -71,13 +71,13 @@ internal sealed class ReprintCompletionDocuments : ICompletionDocuments
     {
         if (outcome is { NoPrinter: false } handoff)
         {
-            return handoff.Verdict == ReprintVerdict.Allowed && handoff.Enqueued
-                ? new CompletionDocumentResult(CompletionDocumentOutcome.Produced, handoff.TargetName)
-                : new CompletionDocumentResult(CompletionDocumentOutcome.Failed);
+            return handoff.Verdict == ReprintVerdict.Reprinted && handoff.Enqueued
+                ? new CompletionDocumentResult(CompletionDocumentOutcome.Done, handoff.TargetName)
+                : new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty);
         }
 
         return new CompletionDocumentResult(
-            outcome is null ? CompletionDocumentOutcome.Failed : CompletionDocumentOutcome.NoPrinter);
+            outcome is null ? CompletionDocumentOutcome.Failed : CompletionDocumentOutcome.NoPrinter, string.Empty);
     }
 
     public string? InvoicePrinterName() => inner.InvoicePrinterName();
@@ -91,32 +91,32 @@ internal sealed class ReprintCompletionDocuments : ICompletionDocuments
         {
             switch (destination)
             {
-                case CompletionDestination.ReprintOnward:
+                case CompletionDestination.Receipt:
                     // A null printer hands target choice to the spooler.
                     return ReceiptResult(await reprints.ReprintSaleAsync(actor(), receipt.DocumentUid, null)
                         .ConfigureAwait(true));
-                case CompletionDestination.ReprintA5:
-                    // The printer is checked before a copy is taken, so a missing A5 printer does
+                case CompletionDestination.Invoice:
+                    // The printer is checked before a copy is taken, so a missing invoice printer does
                     // not consume a reprint copy.
                     if (inner.InvoicePrinterName() is null)
                     {
-                        return new CompletionDocumentResult(CompletionDocumentOutcome.NoPrinter);
+                        return new CompletionDocumentResult(CompletionDocumentOutcome.NoPrinter, string.Empty);
                     }
 
                     // A refused copy or one without a marker becomes Failed before anything
                     // reaches the printer.
                     var copy = await CopyAsync(receipt).ConfigureAwait(true);
                     return copy is null
-                        ? new CompletionDocumentResult(CompletionDocumentOutcome.Failed)
+                        ? new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty)
                         : await inner.PrintInvoiceAsync(copy.Value.Document, copy.Value.Annotation).ConfigureAwait(true);
-                // Destinations other than the two reprint ones are not produced here.
+                // The WhatsApp destinations go through ShareAsync, not here.
                 default:
-                    return new CompletionDocumentResult(CompletionDocumentOutcome.Failed);
+                    return new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty);
             }
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return new CompletionDocumentResult(CompletionDocumentOutcome.Failed);
+            return new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty);
         }
     }
 
@@ -129,12 +129,12 @@ internal sealed class ReprintCompletionDocuments : ICompletionDocuments
             // carries its marker.
             var copy = await CopyAsync(receipt).ConfigureAwait(true);
             return copy is null
-                ? new CompletionDocumentResult(CompletionDocumentOutcome.Failed)
+                ? new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty)
                 : await inner.ShareAsync(copy.Value.Document, jpg, phone, message, copy.Value.Annotation).ConfigureAwait(true);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return new CompletionDocumentResult(CompletionDocumentOutcome.Failed);
+            return new CompletionDocumentResult(CompletionDocumentOutcome.Failed, string.Empty);
         }
     }
 
@@ -147,7 +147,7 @@ internal sealed class ReprintCompletionDocuments : ICompletionDocuments
         var copy = await reprints.TakeCopyAsync(actor(), receipt.DocumentUid).ConfigureAwait(true);
         // A copy with no document of its own falls back to the receipt passed in. The annotation
         // joins banner and attribution, for example "COPY" and "by Ana" give "COPY  ·  by Ana".
-        return copy is { Verdict: ReprintVerdict.Allowed, Marker: { } marker }
+        return copy is { Verdict: ReprintVerdict.Reprinted, Marker: { } marker }
             ? (copy.Value.Document ?? receipt, marker.BannerText + "  ·  " + marker.AttributionText)
             : null;
     }

@@ -29,7 +29,7 @@ public sealed class SettingsPriceListSetups : IPriceListSetups
             return Array.Empty<PriceListSetup>();
         }
         SettingValue? stored = settings.StoredAt(
-            new SettingKey(SettingsCatalog.PriceListPrintSetups.Id, SettingScope.PerUser, subject));
+            new SettingKey(SettingsCatalog.PriceListPrintSetups.Id, SettingScope.User, subject));
         // A stored value of any other kind reads as no setups instead of failing.
         if (stored is not { } value || value.Kind != SettingValueKind.Text)
         {

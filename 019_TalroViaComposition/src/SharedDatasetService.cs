@@ -243,9 +243,9 @@ public sealed class SharedDatasetService : ISharedDatasetServer, ISharedDatasetL
         }
         finally
         {
-            // Search terms that arrived must reach every search.
+            // Products that arrived carry search terms that must reach every search.
             if (searchTermsChanged is not null
-                && rows.Any(r => r.Kind == SharedEntityKind.ProductTerm))
+                && rows.Any(r => r.Kind == SharedEntityKind.Product))
                 searchTermsChanged.Raise();
 
             if (promotionsArrived is not null

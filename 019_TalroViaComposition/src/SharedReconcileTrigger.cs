@@ -22,7 +22,7 @@ public sealed class SharedReconcileTrigger : ISharedDatasetConflicts
 
     /// <summary>The directory-only scope of the dependency pass.</summary>
     private static readonly SharedEntityKind[] DirectoryKinds =
-        [SharedEntityKind.Directory];
+        [SharedEntityKind.MoneyDirectory];
 
     /// <summary>
     /// Called with a null scope for a full pass, or with a kind list to limit the pass to those
@@ -89,7 +89,7 @@ public sealed class SharedReconcileTrigger : ISharedDatasetConflicts
         // Directory refusals come only from directoryRefused, so one left in Last after a later
         // scoped pass cannot appear twice.
         IReadOnlyList<SharedRefusal> broad = Last?.Refused is { } heard
-            ? [.. heard.Where(each => each.Kind != SharedEntityKind.Directory)]
+            ? [.. heard.Where(each => each.Kind != SharedEntityKind.MoneyDirectory)]
             : Array.Empty<SharedRefusal>();
         IReadOnlyList<SharedRefusal> all1 = [.. broad, .. directoryRefused];
         // A null isDecided returns the list as is; otherwise the filter runs on every call, so a
@@ -131,14 +131,14 @@ public sealed class SharedReconcileTrigger : ISharedDatasetConflicts
     private async Task<SharedReconcileOutcome?> DueAfterSweepAsync(
         bool documentsRemainDependent, CancellationToken cancellationToken)
     {
-        // Before joining, every sweep is due as FirstJoin; after joining, a pass is due once
+        // Before joining, every sweep is due as Join; after joining, a pass is due once
         // clock.Effective minus lastAt reaches interval, e.g. interval 15 min and last at 10:00
         // gives due from 10:15.
         SharedReconcileReason? due = joined
             ? lastAt is { } last && clock.Effective - last >= interval
-                ? SharedReconcileReason.FifteenMinutes
+                ? SharedReconcileReason.Nightly
                 : null
-            : SharedReconcileReason.FirstJoin;
+            : SharedReconcileReason.Join;
         if (due is { } reason)
         {
             return await ReconcileAsync(reason, cancellationToken).ConfigureAwait(false);
@@ -153,7 +153,7 @@ public sealed class SharedReconcileTrigger : ISharedDatasetConflicts
             // s.
             lastDependencyAt = clock.Effective;
             return await ReconcileAsync(
-                SharedReconcileReason.PeerDependencyRetry,
+                SharedReconcileReason.DependencyMissing,
                 only: DirectoryKinds,
                 cancellationToken).ConfigureAwait(false);
         }
@@ -177,7 +177,7 @@ public sealed class SharedReconcileTrigger : ISharedDatasetConflicts
             if (outcome.Refusal == ReplicationRefusalReason.None)
             {
                 directoryRefused = outcome.Refused.Where(
-                    each => each.Kind == SharedEntityKind.Directory).ToList();
+                    each => each.Kind == SharedEntityKind.MoneyDirectory).ToList();
             }
             Passes++;
             return outcome;
@@ -189,7 +189,7 @@ public sealed class SharedReconcileTrigger : ISharedDatasetConflicts
             joined = true;
             lastAt = clock.Effective;
             directoryRefused = outcome.Refused
-                .Where(each => each.Kind == SharedEntityKind.Directory).ToList();
+                .Where(each => each.Kind == SharedEntityKind.MoneyDirectory).ToList();
         }
         // Last is set even for a refused pass, so Unresolved reflects the latest attempt.
         Last = outcome;

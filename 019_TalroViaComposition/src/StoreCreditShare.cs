@@ -79,7 +79,7 @@ public static class StoreCreditShare
         ArgumentNullException.ThrowIfNull(localiser);
         ArgumentNullException.ThrowIfNull(phone);
 
-        if (result.Outcome != CompletionDocumentOutcome.Completed)
+        if (result.Outcome != CompletionDocumentOutcome.Done)
         {
             return localiser.Text(StoreCreditVouchersStringKeys.ShareFailed);
         }

@@ -27,6 +27,18 @@ public sealed class SystemClock : IClock
     /// <inheritdoc />
     public DateTimeOffset SystemUtc => DateTimeOffset.UtcNow;
 
+    /// <summary>The high-water mark the effective time is anchored to.</summary>
+    public HighWaterMark Mark
+    {
+        get
+        {
+            lock (gate) return mark;
+        }
+    }
+
+    /// <summary>The earliest instant this build accepts.</summary>
+    public DateTimeOffset PlausibilityFloor => floor;
+
     /// <inheritdoc />
     public MonotonicReading Monotonic => monotonic.Read();
 

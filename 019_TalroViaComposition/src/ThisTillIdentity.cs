@@ -38,7 +38,7 @@ internal sealed class ThisTillIdentity : IThisTill
         // Ordinal comparison, so a change in case alone counts as a rename.
         if (string.Equals(wanted, Name(), StringComparison.Ordinal))
         {
-            return TillNameVerdict.NoChange;
+            return TillNameVerdict.Unchanged;
         }
         writer.Submit(connection =>
         {
@@ -47,6 +47,6 @@ internal sealed class ThisTillIdentity : IThisTill
         // Called only after the write has completed, so peers learn the stored name; the returned
         // task is not awaited.
         readvertise();
-        return TillNameVerdict.Updated;
+        return TillNameVerdict.Applied;
     }
 }

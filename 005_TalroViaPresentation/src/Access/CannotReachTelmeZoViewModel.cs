@@ -213,8 +213,8 @@ public sealed class CannotReachTelmeZoViewModel : LocalisedViewModel, IAccessPag
 
     private void MoveOn(AccessSignInAttempt attempt)
     {
-        // A notice is left for the next page only when the verdict is not Arrived.
-        if (attempt.Verdict != SignInVerdict.Arrived)
+        // A notice is left for the next page only when the verdict is not None (a failure).
+        if (attempt.Verdict != SignInVerdict.None)
             navigator.Session.LeaveNotice(new SignInNotice(attempt.Verdict, attempt.Code));
         Move(attempt.Event);
     }

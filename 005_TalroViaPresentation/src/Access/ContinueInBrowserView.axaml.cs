@@ -18,6 +18,14 @@ public sealed partial class ContinueInBrowserView : UserControl
     /// </summary>
     private ContinueInBrowserViewModel Model => (ContinueInBrowserViewModel)DataContext!;
 
+    public ContinueInBrowserView(ContinueInBrowserViewModel viewModel)
+    {
+        ArgumentNullException.ThrowIfNull(viewModel);
+        DataContext = viewModel;
+        InitializeComponent();
+        Loaded += OnLoaded;
+    }
+
     private void OnPreviewKeyDown(object? sender, KeyEventArgs e)
     {
         // Only a bare Escape cancels; marking it handled keeps the key from reaching other

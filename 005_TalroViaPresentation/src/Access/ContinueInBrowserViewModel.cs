@@ -84,6 +84,9 @@ public sealed class ContinueInBrowserViewModel : LocalisedViewModel, IAccessPage
     /// <summary>Starts listening; the answer arrives through the navigator.</summary>
     public void Begin() => Running = RunAsync();
 
+    /// <summary>Tells the session the page is showing, so its heading is read out once it has loaded.</summary>
+    public void ReportShown() => navigator.Session.Announce(Heading);
+
     /// <summary>Leaves once the flow finds an answer; safe to await directly.</summary>
     public async Task RunAsync()
     {
@@ -112,7 +115,7 @@ public sealed class ContinueInBrowserViewModel : LocalisedViewModel, IAccessPage
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             attempt = new AccessSignInAttempt(
-                new AccessFlowEvent.SignInAbandoned(), SignInVerdict.UnexpectedFailure, exception.GetType().Name);
+                new AccessFlowEvent.SignInAbandoned(), SignInVerdict.TokenFailed, exception.GetType().Name);
         }
 
         Finish(attempt);

@@ -21,6 +21,16 @@ public sealed partial class SignInWithGoogleView : UserControl
     }
 
     private SignInWithGoogleViewModel Model => (SignInWithGoogleViewModel)DataContext!;
+
+    /// <summary>Focus lands on Continue once signed in, else on the Google button while it can be pressed.</summary>
+    private void FocusPrimary()
+    {
+        Control? primary = Model.IsSignedIn ? ContinueButton : GoogleButton;
+        if (primary is { IsEffectivelyEnabled: true, IsEffectivelyVisible: true })
+        {
+            primary.Focus();
+        }
+    }
     private void OnSignIn(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Model.SignIn();
     private void OnContinue(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Model.Continue();
     private void OnUseDifferentAccount(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Model.UseDifferentAccount();

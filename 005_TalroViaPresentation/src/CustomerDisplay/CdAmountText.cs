@@ -45,6 +45,42 @@ public sealed partial class CdAmountText : TextBlock
         set => SetValue(AmountProperty, value);
     }
 
+    /// <summary>
+    /// Lays the amount out as runs: the digits at the control's own size and the mark at
+    /// <see cref="MarkRatio"/> of it, ahead of the digits or after them past a thin space. The
+    /// same figure, placement and size leave the runs as they are.
+    /// </summary>
+    private void Rebuild()
+    {
+        var amount = Amount ?? CustomerDisplayMoney.Empty;
+        var trailing = amount.Mark.Length > 0 && !amount.MarkBefore;
+        (string Figure, bool TrailingMark, double FontSize) shape = (amount.Mark + "\u0000" + amount.Digits, trailing, FontSize);
+        if (_digits is not null && _shape == shape)
+        {
+            return;
+        }
+
+        _shape = shape;
+        _digits = new Run(amount.Digits);
+        var runs = new InlineCollection();
+        if (amount.Mark.Length == 0)
+        {
+            runs.Add(_digits);
+        }
+        else if (trailing)
+        {
+            runs.Add(_digits);
+            runs.Add(new Run(Thin + amount.Mark) { FontSize = FontSize * MarkRatio });
+        }
+        else
+        {
+            runs.Add(new Run(amount.Mark) { FontSize = FontSize * MarkRatio });
+            runs.Add(_digits);
+        }
+
+        Inlines = runs;
+    }
+
     /// <summary>Re-targets the inherited type so the theme's TextBlock selectors still match.</summary>
     protected override Type StyleKeyOverride => typeof(TextBlock);
 }

@@ -37,13 +37,13 @@ public sealed record CdLayoutSchematic(
             Accent: Rects((2, 2, 40, 28), (5, 7, 12, 12), (20, 8, 18, 3), (45, 22, 17, 8)),
             Strip: FootStrip
         ),
-        CustomerDisplayLayout.Idle => new(
+        CustomerDisplayLayout.Tiles => new(
             Cards: Tiles(),
             Lines: string.Empty,
             Accent: Rects((43, 2, 19, 7), (43, 22, 19, 8), (32, 16, 8.6, 12.4)),
             Strip: FootStrip
         ),
-        CustomerDisplayLayout.Dense => new(
+        CustomerDisplayLayout.Spotlight => new(
             Cards: Rects((2, 2, 29, 28)),
             Lines: Rects(
                 (5, 6, 23, 1.6), (5, 11, 23, 1.6),
@@ -51,7 +51,7 @@ public sealed record CdLayoutSchematic(
             Accent: Rects((5, 25, 23, 2.6), (33, 2, 29, 17), (36, 8, 16, 3), (33, 22, 29, 8)),
             Strip: FootStrip
         ),
-        _ /* Classic */ => new(
+        _ /* List */ => new(
             Cards: Rects((2, 2, 38, 28), (43, 2, 19, 9)),
             Lines: Rects(
                 (5, 6, 32, 1.6), (5, 10, 32, 1.6),
@@ -71,7 +71,7 @@ public sealed record CdLayoutSchematic(
     {
         var tiles = new List<(double X, double Y, double W, double H)>();
         // Column-major order gives seven tiles. For example, col 2, row 1 starts at (22, 16). The
-        // skipped cell at (32, 16) is the one Idle fills with its accent block.
+        // skipped cell at (32, 16) is the one Tiles fills with its accent block.
         for (var col = 0; col < 4; col++)
         for (var row = 0; row < 2; row++)
             // The bottom-right cell stays free.

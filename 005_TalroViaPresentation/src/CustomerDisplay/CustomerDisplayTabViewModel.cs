@@ -343,6 +343,47 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
     /// A fresh copy of the current listing on each read, so callers see the screens as they were
     /// after the last reload.
     /// </summary>
+    /// <summary>
+    /// Where the customer screen goes when no saved pick stands: the first listed screen that is
+    /// not the sales screen, the only screen when there is just one, or none.
+    /// </summary>
+    private static string DefaultMonitorId(IReadOnlyList<CustomerDisplayMonitor> listed, string sales) =>
+        listed.FirstOrDefault(monitor => !string.Equals(monitor.Id, sales, StringComparison.Ordinal))?.Id
+            ?? (listed.Count == 1 ? listed[0].Id : string.Empty);
+
+    /// <summary>
+    /// The display as this page has it now, unsaved edits included, resolved by the same rules the
+    /// saved settings are read by, so the preview and the test screen show what Save would keep.
+    /// </summary>
+    private CustomerDisplayOptions CurrentOptions() => new()
+    {
+        Layout = CustomerDisplayLayouts.Resolve(_layout.Current, _businessType()),
+        Dark = string.Equals(_theme.Current, "dark", StringComparison.Ordinal),
+        DiscountsOnLines = !string.Equals(_discounts.Current, "total", StringComparison.Ordinal),
+        Tax = _tax.Current switch
+        {
+            "line" => CustomerDisplayTaxMode.Line,
+            "off" => CustomerDisplayTaxMode.Off,
+            _ => CustomerDisplayTaxMode.Total,
+        },
+        ShowUnitPrice = _unit.Current,
+        ShowSavings = _savings.Current,
+        ShowItemCount = _count.Current,
+        ShowCustomer = _customer.Current,
+        ScalePercent = CustomerDisplayScales.Resolve(_scale.Current),
+        ShowLogo = _showLogo.Current,
+        LogoSizePercent = CustomerDisplayLogoSizes.Resolve(_logoSize.Current),
+        ShowShopName = _showShopName.Current,
+        ShopName = _shopName.Current,
+        ShopNameSizePercent = CustomerDisplayTextSizes.Resolve(_nameSize.Current),
+        ShopNameUrdu = _nameUrdu.Current,
+        ShopNameUrduSizePercent = CustomerDisplayTextSizes.Resolve(_nameUrduSize.Current),
+        ShopNameUrduOnly = _urduOnly.Current,
+        IdleSizePercent = CustomerDisplayTextSizes.Resolve(_idleSize.Current),
+        IdleMessageUrdu = _idleUrdu.Current,
+        IdleUrduSizePercent = CustomerDisplayTextSizes.Resolve(_idleUrduSize.Current),
+    };
+
     private IReadOnlyList<CustomerDisplayMonitor> Listed =>
         [.. Monitors.Select(choice => choice.Monitor)];
 
@@ -527,10 +568,8 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
                 layout,
                 _words[name],
                 _words[suits],
-                suggested == layout,
-                suggestion,
-                _words["Selected"],
-                () => ChooseLayout(TokenOf(layout))));
+                suggested == layout ? suggestion : string.Empty,
+                _ => ChooseLayout(TokenOf(layout))));
     }
 
     /// <summary>Puts the current pick on a fresh set of cards, so just LOOKING at the page never
@@ -685,10 +724,10 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
             // become dirty on its own and is counted separately in EditCount.
             var (discountLines, tax, unitPrice, savings, itemCount, customer) = CustomerDisplayPresets.Of(preset);
             _discounts.Current = discountLines ? "line" : "total";
-            // Any tax mode other than ItemLines and Off is stored as "total".
+            // Any tax mode other than Line and Off is stored as "total".
             _tax.Current = tax switch
             {
-                CustomerDisplayTaxMode.ItemLines => "line",
+                CustomerDisplayTaxMode.Line => "line",
                 CustomerDisplayTaxMode.Off => "off",
                 _ => "total",
             };
@@ -708,7 +747,7 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
         // does — so the four radio buttons can never disagree with the six columns under them.
         _preset.Current = CustomerDisplayPresets.Match(
             _discounts.Current != "total",
-            _tax.Current switch { "line" => CustomerDisplayTaxMode.ItemLines, "off" => CustomerDisplayTaxMode.Off, _ => CustomerDisplayTaxMode.ItemRows },
+            _tax.Current switch { "line" => CustomerDisplayTaxMode.Line, "off" => CustomerDisplayTaxMode.Off, _ => CustomerDisplayTaxMode.Total },
             _unit.Current,
             _savings.Current,
             _count.Current,
@@ -1058,14 +1097,14 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
     // ===== Preview state ========================================================================
 
     public bool IsPreviewIdle { get => _previewState == CustomerDisplayFrameKind.Idle; set => PickState(value, CustomerDisplayFrameKind.Idle); }
-    public bool IsPreviewItem { get => _previewState == CustomerDisplayFrameKind.Listening; set => PickState(value, CustomerDisplayFrameKind.Listening); }
+    public bool IsPreviewItem { get => _previewState == CustomerDisplayFrameKind.Cart; set => PickState(value, CustomerDisplayFrameKind.Cart); }
     public bool IsPreviewTender { get => _previewState == CustomerDisplayFrameKind.Tender; set => PickState(value, CustomerDisplayFrameKind.Tender); }
-    public bool IsPreviewDone { get => _previewState == CustomerDisplayFrameKind.ThankYou; set => PickState(value, CustomerDisplayFrameKind.ThankYou); }
+    public bool IsPreviewDone { get => _previewState == CustomerDisplayFrameKind.Completed; set => PickState(value, CustomerDisplayFrameKind.Completed); }
 
     /// <summary>
-    /// The preview opens on the Listening frame.
+    /// The preview opens on the Cart frame.
     /// </summary>
-    private CustomerDisplayFrameKind _previewState = CustomerDisplayFrameKind.Listening;
+    private CustomerDisplayFrameKind _previewState = CustomerDisplayFrameKind.Cart;
 
     private void PickState(bool chosen, CustomerDisplayFrameKind state)
     {
@@ -1154,54 +1193,50 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
 
     public async Task<SettingsSaveResult> SaveAsync(CancellationToken cancellationToken)
     {
-        // Snapshot first: a row whose editor is still open keeps Current while it is skipped here, and
-        // committing it would make IsDirty read "changed" once the editor closed — the bar's count is
-        // exactly this list's length, so the one-row-one-count identity holds only if a skip is not a commit.
+        // Snapshot first, so the rows written are exactly the ones the bar counted.
         var dirty = _slots.Where(slot => slot.IsDirty).ToList();
-        var saved = 0;
-        var error = 0;
+        var who = _actor();
+        var applied = 0;
+        var refused = 0;
+        var onlyPermission = true;
+        var licenceLocked = false;
 
         // The rows are written one at a time, in _slots order, and each awaits its own change, so
         // a failure part-way through still leaves earlier rows committed.
         foreach (var slot in dirty)
         {
-            // A row whose editor is open is skipped without being committed, so it stays dirty and
-            // is counted again on the next Save.
-            if (_administration.IsEditorOpenFor(slot.Definition.Id))
+            // Each row is written at the narrowest scope its setting is kept at, for this page's
+            // scope context; a scope with no identity here refuses the row.
+            var scope = slot.Definition.NarrowestScope;
+            if (who is null || _context.UidFor(scope) is not { } scopeUid)
             {
+                refused++;
+                onlyPermission &= who is null;
                 continue;
             }
 
-            var outcome = await GuardedSettings.ChangeOne(
-                _actor(), _context,
-                (actor, context) => _settings.ChangeSettingAsync(actor, context, slot.Definition, slot.CurrentValue, cancellationToken),
-                cancellationToken);
-
-            // One kind of outcome, one word — applied / unchanged / unknown WRITE — shared with the
-            // transactional paths, which would otherwise report this page's idle steps as failures.
-            if (!GuardedSettings.ApplyRowOutcome(slot.Commit, outcome))
+            var outcome = await _administration.ChangeAsync(who,
+                new SettingChange(slot.Definition.Id, scope, scopeUid, slot.CurrentValue), cancellationToken).ConfigureAwait(true);
+            // An unchanged value counts as written, so saving what is already stored is no refusal.
+            if (outcome.Verdict == GuardVerdict.Executed
+                && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
             {
-                error++;
+                // Only a written row commits, so Saved catches up with Current only for rows that
+                // were written.
+                slot.Commit();
+                applied++;
                 continue;
             }
 
-            // Reached only when ApplyRowOutcome accepted the outcome, and that is the path that
-            // calls slot.Commit, so Saved catches up with Current only for rows that were written.
-            saved++;
+            refused++;
+            onlyPermission &= outcome.Verdict == GuardVerdict.PermissionDenied;
+            licenceLocked |= outcome.Verdict == GuardVerdict.LicenceLocked;
         }
 
-        // Both counts, so a partial save says what happened instead of reading as a total failure or
-        // a clean success. A skip is none of the three: nothing was attempted, and the slot stays
-        // dirty so Save will take it once its editor closes.
-        return saved == 0 && error == 0
-            ? new SettingsSaveResult(false, _localiser.Text(StringKeys.ChangesNone))
-            : new SettingsSaveResult(
-                error == 0,
-                error == 0
-                    ? _localiser.Plural(StringKeys.ChangesSaved, saved)
-                    : _localiser.Plural(StringKeys.ChangesPartlySaved, saved)
-                    + " "
-                    + _localiser.Plural(StringKeys.ChangesError, error));
+        Changed();
+        // Both counts, so a partial save says what happened instead of reading as a total failure
+        // or a clean success.
+        return new SettingsSaveResult(applied, refused, refused > 0 && onlyPermission, licenceLocked);
     }
 
     public void OnTabSelected(string tabKey)

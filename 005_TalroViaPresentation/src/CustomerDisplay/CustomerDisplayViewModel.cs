@@ -647,9 +647,9 @@ public sealed partial class CustomerDisplayViewModel : INotifyPropertyChanged, I
         IsIdle = frame.Kind == CustomerDisplayFrameKind.Idle || frame.Totals is null;
         // A frame with no totals counts as idle whatever its kind, so the sale panels never see a
         // frame without totals. That is what lets later code use Totals!.
-        IsItem = !IsIdle && frame.Kind == CustomerDisplayFrameKind.Item;
+        IsItem = !IsIdle && frame.Kind == CustomerDisplayFrameKind.Cart;
         IsTender = !IsIdle && frame.Kind == CustomerDisplayFrameKind.Tender;
-        IsDone = !IsIdle && frame.Kind == CustomerDisplayFrameKind.Done;
+        IsDone = !IsIdle && frame.Kind == CustomerDisplayFrameKind.Completed;
         // The four layouts apply only while a sale is in progress; the finished screen has its own
         // panel.
         ShowList = !IsIdle && !IsDone && options.Layout == CustomerDisplayLayout.List;
@@ -727,12 +727,11 @@ public sealed partial class CustomerDisplayViewModel : INotifyPropertyChanged, I
         // Only the large tier has room for some parts, such as the itemized tax column.
         var roomy = metrics.Tier == CustomerDisplayTier.Large;
 
-        // Itemized tax falls back to hidden below the large tier, and "included" is hidden when
-        // the frame's prices do not include tax.
+        // Tax on each line falls back to none below the large tier, where there is no room for
+        // its column.
         var tax = options.Tax switch
         {
-            CustomerDisplayTaxMode.Itemized when !roomy => CustomerDisplayTaxMode.Hidden,
-            CustomerDisplayTaxMode.Included when !frame.TaxIncluded => CustomerDisplayTaxMode.Hidden,
+            CustomerDisplayTaxMode.Line when !roomy => CustomerDisplayTaxMode.Off,
             var mode => mode
         };
 
@@ -781,10 +780,10 @@ public sealed partial class CustomerDisplayViewModel : INotifyPropertyChanged, I
         ColQuantityWidth = Math.Round(metrics.Caption * (options.ShowUnitPrice ? 9.8 : 8.6));
         // The discount column shows when discounts go on lines, or when savings are shown and some
         // line is below its MRP.
-        ColDiscountWidth = options.DiscountsOnLines || (options.ShowSavings && frame.Lines.Any(l => l.MrpDiscount?.IsPositive == true))
+        ColDiscountWidth = options.DiscountsOnLines || (options.ShowSavings && frame.Lines.Any(l => l.MrpSaving?.ScaledUnits > 0))
             ? Math.Round(metrics.Caption * 4.8)
             : 0;
-        ColTaxWidth = tax == CustomerDisplayTaxMode.Itemized ? Math.Round(metrics.Caption * 5.0) : 0;
+        ColTaxWidth = tax == CustomerDisplayTaxMode.Line ? Math.Round(metrics.Caption * 5.0) : 0;
         ColAmountWidth = Math.Round(metrics.Body * 4.9);
 
         // Only the item step picks out a newest line; on the tender step none is singled out.
@@ -849,9 +848,8 @@ public sealed partial class CustomerDisplayViewModel : INotifyPropertyChanged, I
             // Negated so the amount below MRP reads as a reduction, like the discount above it.
             side.Add(new CustomerDisplayFigure(localiser.Text(CustomerDisplayStringKeys.BelowMrp), formatter.AmountPlain(-below), true));
         }
-        // When "included" tax mode is in force the tax is shown elsewhere, so the ladder leaves it
-        // out.
-        if (tax != CustomerDisplayTaxMode.Included && frame.Tax is { } tax_figure)
+        // With tax display off the ladder leaves the tax out.
+        if (tax != CustomerDisplayTaxMode.Off && frame.Tax is { } tax_figure)
         {
             side.Add(new CustomerDisplayFigure(
                 localiser.Text(frame.TaxIncluded ? CustomerDisplayStringKeys.TaxIncluded : StringKeys.SalesTotalsTax),
@@ -1051,7 +1049,7 @@ public sealed partial class CustomerDisplayViewModel : INotifyPropertyChanged, I
             }
             if (device.BatteryHealthPercent is { } percent)
             {
-                facts.Add(new CustomerDisplayFact(words.Label(DeviceFactKey.Battery), formatter.Percent(percent / 100m)));
+                facts.Add(new CustomerDisplayFact(words.Label(DeviceFactKey.BatteryHealth), formatter.Percent(percent / 100m)));
             }
             if (device.CarrierLocked is { } locked)
             {
@@ -1181,6 +1179,66 @@ public sealed partial class CustomerDisplayViewModel : INotifyPropertyChanged, I
     /// The amount and the currency sign are kept apart, so the view can size the number and put the
     /// sign on the side the formatter uses.
     /// </summary>
+    /// <summary>
+    /// One line as a row: its place, name and quantity; its discount when discounts go on lines
+    /// (bare for the column, captioned for the newest-item card); its tax when tax goes on lines;
+    /// what the customer pays for it; and its picture or initials tile.
+    /// </summary>
+    private static CustomerDisplayRow RowOf(CustomerDisplayLine line, int index, bool isNewest, CustomerDisplayOptions options,
+        CustomerDisplayTaxMode tax, ILocaliser localiser, IValueFormatter formatter)
+    {
+        var discount = options.DiscountsOnLines && line.Discount is { ScaledUnits: > 0 } off ? formatter.AmountPlain(off) : string.Empty;
+        // The caption carries the discount's share of the line before it, when that is known.
+        var basis = line.Discount is { ScaledUnits: > 0 } cut && line.AmountBeforeDiscount is { ScaledUnits: > 0 } before
+            ? formatter.Percent((decimal)cut.ScaledUnits / before.ScaledUnits)
+            : string.Empty;
+        return new CustomerDisplayRow
+        {
+            Index = index,
+            Number = (index + 1).ToString(CultureInfo.CurrentCulture),
+            Name = line.ProductName,
+            ListQuantity = ListQuantityOf(line, options, localiser, formatter),
+            DetailQuantity = QuantityLine(line, options, localiser, formatter, alwaysShowUnitPrice: false),
+            Discount = discount,
+            DiscountLabelled = discount.Length == 0
+                ? string.Empty
+                : localiser.Text(CustomerDisplayStringKeys.DiscountLine, Args(("percent", basis), ("amount", discount))) + " " + discount,
+            Tax = tax == CustomerDisplayTaxMode.Line && line.Tax is { } lineTax ? formatter.AmountPlain(lineTax) : string.Empty,
+            Amount = formatter.AmountPlain(ShownAmount(line, options)),
+            IsNewest = isNewest,
+            Initials = line.Initials.Length > 0 ? line.Initials : InitialsOf(line.ProductName),
+            TileColour = line.TileColour,
+            ImageHash = line.ImageHash ?? string.Empty,
+        };
+    }
+
+    /// <summary>
+    /// Puts one trade-in device into its panel slot: the heading, the device's name and variant,
+    /// its kind and condition in the admitted words, the masked IMEI when one was captured, its
+    /// picture or initials, and the sizes this step and layout draw it at.
+    /// </summary>
+    private void Fill(CdTradeInSlot slot, CustomerDisplayTradeInDevice device, string imeiLast4, ILocaliser localiser,
+        string heading, double pictureSize, double nameSize, double variantSize, double chipSize, double headingSize)
+    {
+        var words = new DeviceFactsFormatter(localiser, _formatter());
+        slot.Heading = heading;
+        slot.Name = device.Name;
+        slot.Variant = device.Variant;
+        slot.KindText = words.TypeName(device.Type);
+        slot.ConditionText = device.Condition is { } condition && Enum.IsDefined(condition) ? words.ConditionName(condition) : string.Empty;
+        // Only the last four digits are ever shown, behind a dot mask.
+        slot.ImeiText = imeiLast4.Length > 0 ? $"{localiser.Text(CustomerDisplayStringKeys.TradeInImei)} •••• {imeiLast4}" : string.Empty;
+        slot.Initials = InitialsOf(device.ShortName.Length > 0 ? device.ShortName : device.Name);
+        slot.TileColour = device.TileColour;
+        slot.ImageHash = device.ImageHash;
+        slot.PictureSize = pictureSize;
+        slot.NameSize = nameSize;
+        slot.VariantSize = variantSize;
+        slot.ChipSize = chipSize;
+        slot.HeadingSize = headingSize;
+        slot.IsShown = true;
+    }
+
     private static CustomerDisplayMoney Digits(Money amount, IValueFormatter formatter, MoneyAffix affix)
         => new(formatter.AmountPlain(amount), affix.Text ?? string.Empty, affix.Before);
 

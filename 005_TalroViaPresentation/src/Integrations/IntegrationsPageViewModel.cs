@@ -16,15 +16,15 @@ public sealed class IntegrationsPageViewModel : SettingsPageViewModel
 {
     private static readonly SettingSpec FbrSpec = new(
         "integrations.fbr", SetupIntegrationsStringKeys.FbrLabel,
-        Intro: SetupIntegrationsStringKeys.FbrLine, HelpBody: null,
+        Explanation: SetupIntegrationsStringKeys.FbrLine,
         Synonyms: SetupIntegrationsStringKeys.FbrSynonyms,
-        RequiredPermission: Permissions.IntegrationManage, RequiredFeature: Feature.Integrations);
+        Permission: Permissions.IntegrationManage, Feature: Feature.Integrations);
 
     private static readonly SettingSpec PraSpec = new(
         "integrations.pra", SetupIntegrationsStringKeys.PraLabel,
-        Intro: SetupIntegrationsStringKeys.PraLine, HelpBody: null,
+        Explanation: SetupIntegrationsStringKeys.PraLine,
         Synonyms: SetupIntegrationsStringKeys.PraSynonyms,
-        RequiredPermission: Permissions.IntegrationManage, RequiredFeature: Feature.Integrations);
+        Permission: Permissions.IntegrationManage, Feature: Feature.Integrations);
 
     private readonly Func<bool> readOffersPra;
 

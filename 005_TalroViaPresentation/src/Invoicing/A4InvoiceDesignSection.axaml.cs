@@ -37,7 +37,7 @@ public sealed partial class A4InvoiceDesignSection : UserControl
 [EditionFeature(Feature.LaserA4Invoice)]
 public sealed class A4InvoicePageViewModel : InvoicePageViewModel
 {
-    /// <param name="navigator">May be null for a host without the Setup navigation.</param>
+    /// <param name="returnTo">May be null for a host without the Setup navigation.</param>
     /// <param name="openSample">Opens the sample document; invoked on demand.</param>
     public A4InvoicePageViewModel(
         TalroVia.Presentation.Localisation.ILocaliser localiser,
@@ -46,20 +46,20 @@ public sealed class A4InvoicePageViewModel : InvoicePageViewModel
         TalroVia.Application.Settings.SettingScopeContext context,
         Func<TalroVia.Application.Security.UserActor> actor,
         Func<bool> hasLogo,
-        Func<InvoicePreview> draw,
+        Func<InvoicePreview> preview,
         Func<Task<TalroVia.Presentation.Sales.CompletionDocumentResult>> openSample,
-        SetupNavigator? navigator = null,
-        string defaultFolder = "")
+        SetupNavigator? returnTo = null,
+        string folder = "")
             : base(
                   localiser,
                   TalroVia.Presentation.Localisation.SetupInvoiceBasicStringKeys.RowLabel,
                   settings, administration, context, actor,
                   hasLogo,
                   // The design has no logo or size choice, so both flags are ignored.
-                  (_, _) => (draw ?? throw new ArgumentNullException(nameof(draw)))(),
+                  (_, _) => (preview ?? throw new ArgumentNullException(nameof(preview)))(),
                   (_, _) => (openSample ?? throw new ArgumentNullException(nameof(openSample)))(),
-                  navigator,
-                  defaultFolder)
+                  returnTo,
+                  folder)
     {
         // Non-empty texts arrive only in Resolve; these placeholders keep the properties non-null
         // before it runs.

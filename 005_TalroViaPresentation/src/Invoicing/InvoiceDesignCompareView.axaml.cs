@@ -40,8 +40,8 @@ public sealed partial class InvoiceDesignCompareView : UserControl
     private void OnBack(object? sender, RoutedEventArgs e) => Model?.ToggleCompare();
 
     private void OnChooseStandard(object? sender, RoutedEventArgs e) =>
-        Model?.ChooseFromCompare(usesCompact: false);
+        Model?.ChooseFromCompare(compact: false);
 
     private void OnChooseCompact(object? sender, RoutedEventArgs e) =>
-        Model?.ChooseFromCompare(usesCompact: true);
+        Model?.ChooseFromCompare(compact: true);
 }

@@ -55,17 +55,34 @@ public sealed class InvoiceDesignPageViewModel : InvoicePageViewModel
     private int compareGeneration;
     private byte[]? compareStandard, compareCompact;
 
-    /// <param name="rows">The design chooser and the logo toggle, in display order.</param>
-    public InvoiceDesignPageViewModel(IReadOnlyList<SettingRowViewModel> rows)
+    /// <summary>
+    /// The design page: the saved design and logo choice are read from the settings in force for
+    /// this scope, and the design chooser and the logo toggle become the page's rows.
+    /// </summary>
+    /// <param name="preview">Draws the preview for a design (compact or not) and a logo choice.</param>
+    /// <param name="returnTo">May be null for a host without the Setup navigation.</param>
+    /// <param name="folder">Where invoices are saved when no folder is set.</param>
+    public InvoiceDesignPageViewModel(
+        ILocaliser localiser,
+        ISettingsService settings,
+        SettingsAdministration administration,
+        SettingScopeContext context,
+        Func<UserActor?> actor,
+        Func<bool> hasLogo,
+        Func<bool, bool, InvoicePreview?> preview,
+        Func<bool, bool, Task<TalroVia.Presentation.Sales.CompletionDocumentResult>> openSample,
+        SetupNavigator? returnTo = null,
+        string folder = "")
+        : base(localiser, SetupNavStringKeys.MenuInvoiceDesign, settings, administration, context, actor,
+            hasLogo, preview, openSample, returnTo, folder)
     {
-        // The rows must arrive with the design chooser first and the logo toggle second; fewer
-        // than two throws.
-        DesignRow = rows[0];
-        LogoRow = rows[1];
         Designs = [];
-        design = SettingsCatalog.InvoiceDesign.Default;
-        showLogo = SettingsCatalog.InvoiceShowLogo.Default;
-        Resolve();
+        savedDesign = design = settings.Effective(SettingsCatalog.InvoiceDesign, in context).Value;
+        savedShowLogo = showLogo = settings.Effective(SettingsCatalog.InvoiceShowLogo, in context).Value;
+        DesignRow = RegisterSetting(DesignSpec, DesignDirty, DesignNotDefault, ResetDesign);
+        LogoRow = RegisterSetting(LogoSpec, LogoDirty, LogoNotDefault, ResetLogo);
+        // Runs last, after the rows and choices exist, since it calls the overridden Resolve.
+        Initialise();
     }
 
     /// <summary>The row of the design chooser.</summary>

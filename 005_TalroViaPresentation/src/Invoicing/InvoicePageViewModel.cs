@@ -26,7 +26,7 @@ public abstract partial class InvoicePageViewModel : SettingsPageViewModel
     protected static readonly SettingSpec FolderSpec = new(SettingsCatalog.InvoiceSaveFolder.Id,
         SetupInvoiceStringKeys.FolderLabel,
         SetupInvoiceStringKeys.FolderExplanation, null,
-        SetupInvoiceStringKeys.FolderSynonyms, RequiredPermission: PermissionKey.For("settings.receipt"),
+        SetupInvoiceStringKeys.FolderSynonyms, PermissionKey.For("settings.receipt"),
         Feature.GstInvoicing, false);
 
     private readonly SettingsAdministration administration;
@@ -42,9 +42,59 @@ public abstract partial class InvoicePageViewModel : SettingsPageViewModel
     private string folder;
     private InvoicePreview? preview;
     private bool opening;
+    private string sampleStatus = string.Empty;
     private InlineNoticeTone sampleTone;
     private bool lastWasPermission;
     private bool lastWasLocked;
+
+    /// <summary>
+    /// The shared half of both invoice pages: the folder row and the saved folder, read from the
+    /// settings in force for this scope, the step numbers, and the host's drawing and sample hooks.
+    /// The page itself calls Initialise once its own rows and choices are in place.
+    /// </summary>
+    /// <param name="title">The page's own name.</param>
+    /// <param name="draw">Draws the preview for a design (compact or not) and a logo choice.</param>
+    /// <param name="openSample">Opens a sample invoice for a design and a logo choice.</param>
+    /// <param name="defaultFolder">Where invoices are saved when no folder is set.</param>
+    protected InvoicePageViewModel(
+        ILocaliser localiser,
+        ResourceKey title,
+        ISettingsService settings,
+        SettingsAdministration administration,
+        SettingScopeContext context,
+        Func<UserActor?> actor,
+        Func<bool> hasLogo,
+        Func<bool, bool, InvoicePreview?> draw,
+        Func<bool, bool, Task<CompletionDocumentResult>> openSample,
+        SetupNavigator? navigator = null,
+        string defaultFolder = "")
+        : base(localiser, TalroVia.Presentation.Navigation.NavigationDestination.SetupInvoiceDesign, title, navigator)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        ArgumentNullException.ThrowIfNull(administration);
+        ArgumentNullException.ThrowIfNull(actor);
+        ArgumentNullException.ThrowIfNull(hasLogo);
+        ArgumentNullException.ThrowIfNull(draw);
+        ArgumentNullException.ThrowIfNull(openSample);
+        Settings = settings;
+        Context = context;
+        this.administration = administration;
+        this.actor = actor;
+        this.hasLogo = hasLogo;
+        this.draw = draw;
+        this.openSample = openSample;
+        spellsTotal = settings.Effective(SettingsCatalog.DocumentAmountInWords, in context).Value;
+        savedFolder = folder = settings.Effective(SettingsCatalog.InvoiceSaveFolder, in context).Value.Trim();
+        DefaultFolderText = defaultFolder ?? string.Empty;
+        // The logo is the invoice's first part; the parts list numbers the rest from 2.
+        LogoNumber = 1.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        StepDesign = 1.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        StepPrints = 2.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        StepFolder = 3.ToString(System.Globalization.CultureInfo.CurrentCulture);
+        Parts = [];
+        FolderRow = RegisterSetting(FolderSpec, IsFolderEdited, HasFolder, ClearFolder);
+        RefreshWhenShown(ReloadAsync);
+    }
 
     /// <summary>The current A4/A5 value, read when the picture or the sample is drawn.</summary>
     protected abstract bool CompactNow { get; }
@@ -463,7 +513,7 @@ public abstract partial class InvoicePageViewModel : SettingsPageViewModel
         CancellationToken cancellationToken)
     {
         var outcome = await administration.ChangeAsync(who,
-            new SettingChange(id, SettingScope.Tenant, Guid.Empty, value, false), cancellationToken);
+            new SettingChange(id, SettingScope.Business, Guid.Empty, value, false), cancellationToken);
         // A write counts as applied when the guard allows it and the value was stored or already
         // equal, so saving an unchanged value is not a refusal.
         var applied = outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is

@@ -21,7 +21,17 @@ public partial class ActivateLicenceSurface : ModalSurface
     /// </summary>
     public ActivateLicenceSurface()
     {
-        InitializeComponent(withComponentResources: true);
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// The dialog over its model; a dismiss request (Escape, the scrim) goes to the model as well.
+    /// </summary>
+    public ActivateLicenceSurface(ActivateLicenceViewModel model) : this()
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        DataContext = model;
+        AddHandler(ModalHost.DismissRequestedEvent, OnDismissRequested);
     }
 
     /// <summary>

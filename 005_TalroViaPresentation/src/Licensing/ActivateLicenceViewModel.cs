@@ -140,7 +140,7 @@ public sealed partial class ActivateLicenceViewModel : LocalisedViewModel
 
     public string EnterKey => localiser.Text(StringKeys.SalesKeyEnter);
 
-    public bool IsOffline => answer is LicenceCheckOutcome.Offline;
+    public bool IsOffline => answer is LicenceCheckOutcome.Unreachable;
 
     public bool IsServerError => answer is LicenceCheckOutcome.ServerError;
 
@@ -260,7 +260,7 @@ public sealed partial class ActivateLicenceViewModel : LocalisedViewModel
     }
 
     private static bool FoundTheComputerOffline(LicenceCheckOutcome outcome) =>
-        outcome is LicenceCheckOutcome.Offline;
+        outcome is LicenceCheckOutcome.Unreachable;
 
     /// <summary>Closes the window.</summary>
     public void Close()
@@ -353,12 +353,12 @@ public sealed partial class ActivateLicenceViewModel : LocalisedViewModel
         Title = localiser.Text(AccessStringKeys.ActivateTitle);
         Status = StatusLine();
         LockWarning = LockWarningLine();
-        // A LAN client takes precedence over a machine mismatch when choosing the explanatory
-        // line.
+        // A LAN client takes precedence over a licence held for another computer when choosing
+        // the explanatory line.
         Line = localiser.Text(
             standing.IsLanClient
                 ? MasterPcStringKeys.ActivateClientLine
-                : standing.Kind is LicenceStandingKind.MachineMismatch
+                : standing.Failure is LicenceLifecycleFailure.WrongDevice
                     ? AccessStringKeys.ActivateLineChange
                     : AccessStringKeys.ActivateLine);
         WhatsAppLabel = localiser.Text(AccessStringKeys.MessageOnWhatsApp);
@@ -382,11 +382,11 @@ public sealed partial class ActivateLicenceViewModel : LocalisedViewModel
                 : answer switch
                 {
                     LicenceCheckOutcome.Activated => localiser.Text(AccessStringKeys.ActivateActivated),
-                    LicenceCheckOutcome.Unchanged => localiser.Text(
+                    LicenceCheckOutcome.NotYet => localiser.Text(
                         standing.IsLanClient
                             ? MasterPcStringKeys.CheckAgainNotYet
                             : AccessStringKeys.ActivateNotYet),
-                    LicenceCheckOutcome.Offline => localiser.Text(
+                    LicenceCheckOutcome.Unreachable => localiser.Text(
                         standing.IsLanClient
                             ? MasterPcStringKeys.CheckAgainUnreachable
                             : AccessStringKeys.ActivateUnreachable),
@@ -399,6 +399,38 @@ public sealed partial class ActivateLicenceViewModel : LocalisedViewModel
     /// The lock warning: the screen has already locked, or the date it locks for a standing of a
     /// kind that carries one.
     /// </summary>
+    /// <summary>
+    /// The status the window opens with, in the dialog's words for the toolbar's states: the days
+    /// a running trial has left (or that it ends today), an ended trial, a licence for an edition
+    /// above or below this build, an update required, and inactive for everything else.
+    /// </summary>
+    private string StatusLine()
+    {
+        switch (standing.Kind)
+        {
+            case LicenceStandingKind.TrialRunning when standing.TrialEnds is { } ends:
+                var days = (int)Math.Ceiling((ends - now).TotalDays);
+                if (days <= 0) return localiser.Text(AccessStringKeys.ActivateEnded);
+                return days == 1 && ends.Date == now.Date
+                    ? localiser.Text(AccessStringKeys.ActivateEndsToday)
+                    : localiser.Plural(AccessStringKeys.ActivateDaysLeft, days, new Dictionary<string, string>(StringComparer.Ordinal)
+                    {
+                        ["count"] = days.ToString(System.Globalization.CultureInfo.CurrentCulture),
+                    });
+            case LicenceStandingKind.TrialEnded:
+            case LicenceStandingKind.TrialLockedOut:
+                return localiser.Text(AccessStringKeys.ActivateEnded);
+            case LicenceStandingKind.WrongEdition when standing.LicensedEdition is { } licensed && build is { } running:
+                return localiser.Text(licensed > running ? AccessStringKeys.ActivateEditionHigher : AccessStringKeys.ActivateEditionLower);
+            case LicenceStandingKind.WrongEdition:
+                return localiser.Text(AccessStringKeys.ActivateWrongEdition);
+            case LicenceStandingKind.UpdateRequired:
+                return localiser.Text(AccessStringKeys.ActivateUpdateRequired);
+            default:
+                return localiser.Text(AccessStringKeys.ActivateInactive);
+        }
+    }
+
     private string LockWarningLine()
     {
         // An existing lockout is reported whatever the standing kind.
@@ -407,9 +439,9 @@ public sealed partial class ActivateLicenceViewModel : LocalisedViewModel
             return localiser.Text(LicenceLockoutStringKeys.ActivateWarningAfterSale);
         }
 
-        // A lock date is shown only for lapsed or lifetime standings that carry one; any other
-        // kind gets no warning.
-        if (standing is not { Kind: LicenceStandingKind.Lapsed or LicenceStandingKind.Lifetime }
+        // A lock date is shown only for an ended trial or a licence in force that carries one; any
+        // other kind gets no warning.
+        if (standing is not { Kind: LicenceStandingKind.TrialEnded or LicenceStandingKind.Active }
             || standing.LocksOutFrom is not { } happensAt)
         {
             return string.Empty;

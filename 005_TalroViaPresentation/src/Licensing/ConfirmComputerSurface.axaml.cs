@@ -42,55 +42,10 @@ public partial class ConfirmComputerSurface : ModalSurface
 
     private async void OnSignIn(object? sender, RoutedEventArgs e)
     {
-        // Without a model there is nothing to activate, so the click is ignored.
+        // Without a model there is nothing to confirm, so the click is ignored. The model disables
+        // the button and shows its waiting line for as long as the sign-in runs.
         if (Model is null) return;
-
-        var button = this.FindControl<GoogleSignInButton>("GoogleButton");
-
-        // Progress and state callbacks are marshalled with Dispatcher.UIThread.Post because the
-        // button may only be touched on the UI thread; Post queues without blocking the activation
-        // work.
-        await Model.SignInAndActivateAsync(
-            progress: p => Dispatcher.UIThread.Post(() =>
-            {
-                // Progress is applied only while the spark is active, so a late progress event
-                // after Completed, an error or Cancelled cannot revive the bar.
-                if (button is not null && button.IsBindingSparkActive)
-                {
-                    button.BindingProgressPercent = p.Percent;
-                    System.Diagnostics.Debug.WriteLine($"PROGRESS EVENT: Id={button.ProgressId}, State={p.State}, Percent={p.Percent}%");
-                }
-            }),
-            state: s => Dispatcher.UIThread.Post(() =>
-            {
-                System.Diagnostics.Debug.WriteLine($"STATE EVENT: State={s}, Id={button?.ProgressId}, Percent={button?.BindingProgressPercent}%");
-                if (button is not null)
-                {
-                    switch (s)
-                    {
-                        case ActivationState.RequestSent:
-                        case ActivationState.ResponseReceived:
-                            // We are in waiting/processing phase. Start spark looping at 0% to show it's pending.
-                            button.BindingProgressPercent = 0;
-                            button.ShowBindingSpark();
-                            break;
-                        
-                        case ActivationState.Completed:
-                            button.StopBindingSpark();
-                            break;
-                        
-                        case ActivationState.RetryableError:
-                        case ActivationState.TerminalError:
-                        case ActivationState.Cancelled:
-                        // Any state not listed, including ones added later, hides the spark and
-                        // restores the button.
-                        default:
-                            // Failed/Cancelled. Remove spark and restore button.
-                            button.HideBindingSpark();
-                            break;
-                    }
-                }
-            })).ConfigureAwait(false);
+        await Model.ConfirmAsync().ConfigureAwait(true);
     }
 
     private void OnClose(object? sender, RoutedEventArgs e)

@@ -155,14 +155,14 @@ public sealed class ConfirmComputerViewModel : LocalisedViewModel
 
             switch (this.answer?.Outcome)
             {
-                case ComputerConfirmationOutcome.Refused:
-                case ComputerConfirmationOutcome.NoLicenseLinked:
+                case ComputerConfirmationOutcome.DifferentAccount:
+                case ComputerConfirmationOutcome.NoLinkStored:
                 case ComputerConfirmationOutcome.SignInFailed:
-                case ComputerConfirmationOutcome.Unreachable:
-                case ComputerConfirmationOutcome.Unreadable:
+                case ComputerConfirmationOutcome.NoReply:
+                case ComputerConfirmationOutcome.NotConfirmed:
                     return true;
 
-                // Decided, Cancelled and no answer at all are not errors; Cancelled is the
+                // Confirmed, Cancelled and no answer at all are not errors; Cancelled is the
                 // shopkeeper's own choice.
                 default:
                     return false;
@@ -232,7 +232,7 @@ public sealed class ConfirmComputerViewModel : LocalisedViewModel
             this.answer = result;
             Refresh();
 
-            if (result.Outcome == ComputerConfirmationOutcome.Decided)
+            if (result.Outcome == ComputerConfirmationOutcome.Confirmed)
             {
                 // The announcement comes before the close so it is raised while the screen still
                 // exists to speak it.
@@ -285,14 +285,14 @@ public sealed class ConfirmComputerViewModel : LocalisedViewModel
             ? this.localiser.Text(LicenceStringKeys.ConfirmWaiting)
             : this.answer?.Outcome switch
             {
-                ComputerConfirmationOutcome.Decided => this.localiser.Text(LicenceStringKeys.ConfirmConfirmed),
-                ComputerConfirmationOutcome.Refused => this.localiser.Text(LicenceStringKeys.ConfirmDifferentAccount),
-                ComputerConfirmationOutcome.NoLicenseLinked => this.localiser.Text(LicenceStringKeys.ConfirmNoLink),
-                ComputerConfirmationOutcome.SignInFailed => this.answer.SignInFailure == SignInVerdict.Unreachable
+                ComputerConfirmationOutcome.Confirmed => this.localiser.Text(LicenceStringKeys.ConfirmConfirmed),
+                ComputerConfirmationOutcome.DifferentAccount => this.localiser.Text(LicenceStringKeys.ConfirmDifferentAccount),
+                ComputerConfirmationOutcome.NoLinkStored => this.localiser.Text(LicenceStringKeys.ConfirmNoLink),
+                ComputerConfirmationOutcome.SignInFailed => this.answer.SignInFailure == SignInVerdict.NotConfigured
                     ? this.localiser.Text(LicenceStringKeys.ConfirmUnavailable)
                     : this.localiser.Text(LicenceStringKeys.ConfirmSignInFailed),
-                ComputerConfirmationOutcome.Unreachable => this.localiser.Text(LicenceStringKeys.ConfirmUnreachable),
-                ComputerConfirmationOutcome.Unreadable => this.localiser.Text(LicenceStringKeys.ConfirmRefused),
+                ComputerConfirmationOutcome.NoReply => this.localiser.Text(LicenceStringKeys.ConfirmUnreachable),
+                ComputerConfirmationOutcome.NotConfirmed => this.localiser.Text(LicenceStringKeys.ConfirmRefused),
                 _ => this.confirm == null
                     ? this.localiser.Text(LicenceStringKeys.ConfirmUnavailable)
                     : string.Empty,

@@ -16,6 +16,13 @@ public partial class LicencePageView : UserControl
         InitializeComponent();
     }
 
+    /// <summary>The page over its view model, as the Setup host builds it.</summary>
+    public LicencePageView(LicencePageViewModel viewModel) : this()
+    {
+        ArgumentNullException.ThrowIfNull(viewModel);
+        DataContext = viewModel;
+    }
+
     private async void OnCheckNow(object? sender, RoutedEventArgs e)
     {
         // The DataContext may not be set yet or may hold another type, in which case the click

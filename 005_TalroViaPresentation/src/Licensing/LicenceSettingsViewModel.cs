@@ -223,9 +223,9 @@ public sealed class LicenceSettingsViewModel : LocalisedViewModel
             : answer switch
             {
                 LicenceCheckOutcome.Activated => localiser.Text(AccessStringKeys.ActivateActivated),
-                LicenceCheckOutcome.NoLicence => localiser.Text(AccessStringKeys.ActivateNotYet),
+                LicenceCheckOutcome.NotYet => localiser.Text(AccessStringKeys.ActivateNotYet),
                 LicenceCheckOutcome.Unreachable => localiser.Text(AccessStringKeys.ActivateUnreachable),
-                LicenceCheckOutcome.Failed => localiser.Text(AccessStringKeys.ActivateServerError),
+                LicenceCheckOutcome.ServerError => localiser.Text(AccessStringKeys.ActivateServerError),
                 _ => string.Empty,
             };
     }
@@ -236,39 +236,39 @@ public sealed class LicenceSettingsViewModel : LocalisedViewModel
     /// </summary>
     private string LicenceLine(LicenceStanding current, IValueFormatter format)
     {
-        // Cases are tried from the top. A Grace standing with both dates takes the locks-on
+        // Cases are tried from the top. A TrialEnded standing with both dates takes the locks-on
         // wording before the one-date case; a standing whose guard fails falls through to the
         // inactive line.
         switch (current.Kind)
         {
-            case LicenceStandingKind.None:
+            case LicenceStandingKind.NotManaged:
                 return localiser.Text(LicenceStringKeys.StateNone);
 
             case LicenceStandingKind.TrialRunning when current.TrialEnds is { } ends:
                 return localiser.Text(LicenceStringKeys.StateTrial, Values("date", format.DateOf(ends)));
 
-            case LicenceStandingKind.Grace when current.TrialEnds is { } grace && current.LocksOutFrom is { } locks:
+            case LicenceStandingKind.TrialEnded when current.TrialEnds is { } grace && current.LocksOutFrom is { } locks:
                 return localiser.Text(
                     LicenceLockoutStringKeys.StateEndedLocksOn,
                     Values("ended", format.DateOf(grace), "locked", format.DateOf(locks)));
 
-            case LicenceStandingKind.Grace when current.TrialEnds is { } endedLate:
+            case LicenceStandingKind.TrialEnded when current.TrialEnds is { } endedLate:
                 return localiser.Text(LicenceStringKeys.StateTrialEnded, Values("date", format.DateOf(endedLate)));
 
-            case LicenceStandingKind.LockedOut when current.TrialEnds is { } lockedEnded:
+            case LicenceStandingKind.TrialLockedOut when current.TrialEnds is { } lockedEnded:
                 return localiser.Text(LicenceLockoutStringKeys.StateLockedOut, Values("ended", format.DateOf(lockedEnded)));
 
-            // LockedOut without a trial end date still gets its own wording instead of the
+            // TrialLockedOut without a trial end date still gets its own wording instead of the
             // inactive line.
-            case LicenceStandingKind.LockedOut:
+            case LicenceStandingKind.TrialLockedOut:
                 return localiser.Text(LicenceLockoutStringKeys.StateLockedOutNoDate);
 
-            case LicenceStandingKind.Paid when current.LicensedEdition is { } paid:
+            case LicenceStandingKind.Active when current.LicensedEdition is { } paid:
                 return localiser.Text(LicenceStringKeys.StatePaid, Values("edition", EditionText.Name(localiser, paid)));
 
             // A paid licence that names no edition is shown as the edition this build runs.
-            case LicenceStandingKind.Paid when build is { } running:
-                // A Paid standing with no edition and no known build reads as inactive.
+            case LicenceStandingKind.Active when build is { } running:
+                // An Active standing with no edition and no known build reads as inactive.
                 return localiser.Text(LicenceStringKeys.StatePaid, Values("edition", EditionText.Name(localiser, running)));
 
             case LicenceStandingKind.WrongEdition when current.LicensedEdition is { } wrong:

@@ -26,17 +26,17 @@ public static class LicenceStatusItem
 
         (TrialStanding state, DateTimeOffset at) = standing.Kind switch
         {
-            LicenceStandingKind.TrialRunning => (TrialStanding.OnDefault, standing.TrialEnds ?? now),
+            LicenceStandingKind.TrialRunning => (TrialStanding.Running, standing.TrialEnds ?? now),
 
-            LicenceStandingKind.Grace => standing.LocksOutFrom is { } locksOutFrom
+            LicenceStandingKind.TrialEnded => standing.LocksOutFrom is { } locksOutFrom
                 ? (TrialStanding.EndedLocksSoon, locksOutFrom)
                 : (TrialStanding.Ended, now),
 
-            LicenceStandingKind.Expired => standing.LocksOutFrom is { } expiredLocksOutFrom
+            LicenceStandingKind.Inactive => standing.LocksOutFrom is { } expiredLocksOutFrom
                 ? (TrialStanding.EndedLocksSoon, expiredLocksOutFrom)
                 : (TrialStanding.LicenceInactive, now),
 
-            LicenceStandingKind.LockedOut => (TrialStanding.LocksAfterSale, now),
+            LicenceStandingKind.TrialLockedOut => (TrialStanding.LocksAfterSale, now),
 
             LicenceStandingKind.UpdateRequired => (TrialStanding.UpdateRequired, now),
 
@@ -48,7 +48,7 @@ public static class LicenceStatusItem
 
         // Kinds with no date of their own count against now, so the target and now are the same
         // moment there. A confirmation whose deadline has already passed reads as inactive, as
-        // Expired without a lockout date does.
+        // Inactive without a lockout date does.
         return AccessFlowText.TrialItem(localiser, formatter, state, now, at);
     }
 }

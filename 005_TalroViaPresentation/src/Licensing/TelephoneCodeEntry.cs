@@ -26,7 +26,7 @@ public sealed class TelephoneCodeEntry : LocalisedViewModel
 
         // The response is not reset when the field loses focus, so a half-keyed code survives a
         // click on "copy code".
-        Response = new InputField(new ActivationCodeRule(), localiser, resetOnLossOfFocus: false);
+        Response = new InputField(new ActivationCodeRule(), localiser);
         Challenge = ResponseLabel = ResponsePlaceholder = SubmitLabel = BackLabel = CopyCodeLabel = string.Empty;
 
         Resolve();
@@ -71,7 +71,7 @@ public sealed class TelephoneCodeEntry : LocalisedViewModel
 
         // A fresh challenge replaces the shown code and clears the response first; last is set
         // after that, so the "burned" message follows and is not wiped by Show.
-        if (answer.Kind == TelephoneAnswerKind.FreshChallenge)
+        if (answer.Kind == TelephoneAnswerKind.Burned)
         {
             Show(answer.Challenge);
         }
@@ -79,7 +79,7 @@ public sealed class TelephoneCodeEntry : LocalisedViewModel
         last = answer;
         ShowMessage();
 
-        return answer.Kind == TelephoneAnswerKind.Activated;
+        return answer.Kind == TelephoneAnswerKind.Accepted;
     }
 
     /// <summary>A reason the caller hears from outside — unreachable, a fault, time past.</summary>
@@ -101,14 +101,14 @@ public sealed class TelephoneCodeEntry : LocalisedViewModel
     {
         string? message = last?.Kind switch
         {
-            TelephoneAnswerKind.Mismatch => localiser.Text(TelephoneStringKeys.CheckGroup(last.Group)),
+            TelephoneAnswerKind.WrongGroup => localiser.Text(TelephoneStringKeys.CheckGroup(last.Group)),
             TelephoneAnswerKind.Wrong => localiser.Text(TelephoneStringKeys.Wrong),
             TelephoneAnswerKind.Incomplete => localiser.Text(TelephoneStringKeys.Incomplete),
-            TelephoneAnswerKind.FreshChallenge => localiser.Text(TelephoneStringKeys.Burned),
+            TelephoneAnswerKind.Burned => localiser.Text(TelephoneStringKeys.Burned),
             _ => null,
         };
 
-        // A refusal message wins; otherwise only Activated clears the message, and with no answer
+        // A refusal message wins; otherwise only Accepted clears the message, and with no answer
         // the field is left as it is.
         if (message is not null)
         {
@@ -116,7 +116,7 @@ public sealed class TelephoneCodeEntry : LocalisedViewModel
             return;
         }
 
-        if (last?.Kind == TelephoneAnswerKind.Activated)
+        if (last?.Kind == TelephoneAnswerKind.Accepted)
         {
             Response.ClearMessage();
         }

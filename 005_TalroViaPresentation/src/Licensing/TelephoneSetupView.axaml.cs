@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -19,6 +20,16 @@ public sealed partial class TelephoneSetupView : UserControl
     /// handler runs.
     /// </summary>
     private TelephoneSetupViewModel Model => (TelephoneSetupViewModel)DataContext!;
+
+    public TelephoneSetupView(TelephoneSetupViewModel model)
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        InitializeComponent();
+        DataContext = model;
+    }
+
+    // XAML-preview constructor.
+    public TelephoneSetupView() => InitializeComponent();
 
     private void OnKeyDown(object sender, KeyEventArgs e)
     {

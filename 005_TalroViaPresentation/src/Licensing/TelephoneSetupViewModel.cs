@@ -54,7 +54,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
     this.back = back ?? throw new ArgumentNullException(nameof(back));
 
     Entry = new TelephoneCodeEntry(localiser, TelephoneStringKeys.SubmitSetup);
-    Number = TelmeZoSupport.Grouped(TelmeZoSupport.Number);
+    Number = TelmeZoSupport.Grouped(TelmeZoSupport.WhatsAppE164);
     // Placeholders so the properties are never null before Resolve fills them in the current
     // language.
     Heading = Line = WhatsAppLabel = CopyLabel = Status = string.Empty;
@@ -87,7 +87,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
   /// Whether the screen can go on: a challenge is shown and awaits its
   /// answer, or the trial is registered.
   /// </summary>
-  public bool CanActivate => !finishing && ((availability == TelephoneSetupAvailability.Challenge && Entry.HasChallenge)
+  public bool CanActivate => !finishing && ((availability == TelephoneSetupAvailability.Offered && Entry.HasChallenge)
                                             || availability == TelephoneSetupAvailability.AlreadyRegistered);
 
   public bool IsFinishing => finishing;
@@ -97,7 +97,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
     TelephoneSetupOffer offer = setup.Begin();
     availability = offer.Availability;
 
-    if (offer is { Availability: TelephoneSetupAvailability.Challenge, Challenge: { } challenge })
+    if (offer is { Availability: TelephoneSetupAvailability.Offered, Challenge: { } challenge })
       Entry.Show(challenge);
 
     Refresh();
@@ -132,7 +132,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
     // answer is not applied.
     if (result.WindowClosed)
     {
-      availability = TelephoneSetupAvailability.ChallengeUnavailable;
+      availability = TelephoneSetupAvailability.WindowClosed;
       Refresh();
 
       return;
@@ -147,7 +147,7 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
   }
 
   public Task<bool> OpenWhatsAppAsync() => SignUpSupport.OpenChatAsync(launcher,
-    TelmeZoSupport.Number,
+    TelmeZoSupport.WhatsAppE164,
     localiser.Text(TelephoneStringKeys.SetupMessage, new Dictionary<string, string>(StringComparer.Ordinal)
     {
       ["code"] = DocumentNumberText.Isolate(ValueFormat.GroupedCode(Entry.Challenge))
@@ -186,9 +186,9 @@ public sealed class TelephoneSetupViewModel : LocalisedViewModel
       ? localiser.Text(TelephoneStringKeys.SetupFinishing)
       : availability switch
       {
-        TelephoneSetupAvailability.ChallengeUnavailable => localiser.Text(TelephoneStringKeys.SetupClosed),
-        TelephoneSetupAvailability.ChallengeTemporarilyUnavailable
-        or TelephoneSetupAvailability.ChallengeCareRequired => localiser.Text(TelephoneStringKeys.SetupUnavailable),
+        TelephoneSetupAvailability.WindowClosed => localiser.Text(TelephoneStringKeys.SetupClosed),
+        TelephoneSetupAvailability.NoDevice
+        or TelephoneSetupAvailability.AlreadyStarted => localiser.Text(TelephoneStringKeys.SetupUnavailable),
         _ => string.Empty
       };
 

@@ -21,7 +21,6 @@ public static class StatementSources
       SourceType.PurchaseReturn => StatementStringKeys.SourcePurchaseReturn,
       SourceType.Expense => StatementStringKeys.SourceExpense,
       SourceType.StockAdjustment => StatementStringKeys.SourceStockAdjustment,
-      SourceType.Refund => StatementStringKeys.SourceSale,
       SourceType.ReturnVoid => StatementStringKeys.SourceReturnVoid,
       SourceType.OwnerCapital => StatementStringKeys.SourceOwnerCapital,
       SourceType.OwnerDrawings => StatementStringKeys.SourceOwnerDrawings,

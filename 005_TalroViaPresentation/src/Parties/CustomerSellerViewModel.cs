@@ -73,7 +73,7 @@ public sealed class CustomerSellerViewModel : LocalisedViewModel
     /// <summary>Money moves to the SUPPLIER account, and only when you owe them.</summary>
     public bool CanPay =>
         pay is not null
-        && view?.Owed is { Direction: TalroVia.Domain.Customers.BalanceDirection.Payable, Amount.ScaledUnits: > 0 }
+        && view?.Owed is { Direction: TalroVia.Domain.Customers.BalanceDirection.ShopOwes, Amount.ScaledUnits: > 0 }
         && permissions.Has(Permissions.PurchasePay);
 
     public bool CanMakeSupplier => Exists && permissions.Has(Permissions.SupplierCreate);
@@ -164,7 +164,7 @@ public sealed class CustomerSellerViewModel : LocalisedViewModel
             // message and everything else reads as missing permission.
             if (outcome.Verdict != GuardVerdict.Executed)
             {
-                notifier.Warning(Localiser.Text(outcome.Verdict == GuardVerdict.Locked
+                notifier.Warning(Localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
                     ? AccessStringKeys.LockedBackOffice
                     : CustomerSellerStringKeys.RefusedPermission));
                 return false;
@@ -230,7 +230,7 @@ public sealed class CustomerSellerViewModel : LocalisedViewModel
         }
 
         return Localiser.Text(
-            balance.Direction == TalroVia.Domain.Customers.BalanceDirection.Payable
+            balance.Direction == TalroVia.Domain.Customers.BalanceDirection.ShopOwes
                 ? CustomerSellerStringKeys.OweThem
                 : CustomerSellerStringKeys.TheyOweYou,
             new Dictionary<string, string>(StringComparer.Ordinal) { ["amount"] = Formatter.Amount(balance.Amount) });

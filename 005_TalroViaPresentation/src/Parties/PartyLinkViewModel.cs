@@ -412,9 +412,9 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
         {
             return Localiser.Text(PartyLinkStringKeys.BalanceSettled);
         }
-        // Receivable maps to the we-owe wording and anything else to they-owe, and this mapping
+        // CustomerOwes maps to the we-owe wording and anything else to they-owe, and this mapping
         // decides which way the sentence reads.
-        var key = balance.Direction == BalanceDirection.Receivable
+        var key = balance.Direction == BalanceDirection.CustomerOwes
             ? PartyLinkStringKeys.BalanceWeOwe
             : PartyLinkStringKeys.BalanceTheyOwe;
         return Localiser.Text(key,
@@ -457,6 +457,32 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
         {
             // A newer keystroke set this search aside: nothing of it was shown to be taken back.
         }
+    }
+
+    /// <summary>
+    /// Whether a link or unlink write went through; a refusal is said once, in its own words,
+    /// before the caller gives up: a guard's (locked back office, or no permission) or the
+    /// write's own reason.
+    /// </summary>
+    private bool Said(GuardedOutcome<PartyLinkOutcome> outcome)
+    {
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            notifier.Warning(Localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
+                ? AccessStringKeys.LockedBackOffice
+                : PartyLinkStringKeys.RefusedPermission));
+            return false;
+        }
+        if (outcome.Result.Applied) { return true; }
+        notifier.Warning(Localiser.Text(outcome.Result.Verdict switch
+        {
+            PartyLinkVerdict.CustomerAlreadyLinked => PartyLinkStringKeys.RefusedCustomerLinked,
+            PartyLinkVerdict.SupplierAlreadyLinked => PartyLinkStringKeys.RefusedSupplierLinked,
+            PartyLinkVerdict.WalkInCannotBeLinked => PartyLinkStringKeys.RefusedWalkIn,
+            PartyLinkVerdict.NotLinked => PartyLinkStringKeys.RefusedNotLinked,
+            _ => PartyLinkStringKeys.RefusedUnknown,
+        }));
+        return false;
     }
 
     private void CancelPending()

@@ -3,6 +3,7 @@ namespace TalroVia.Presentation.Purchases;
 using System.Collections.ObjectModel;
 using System.Linq;
 using TalroVia.Application.Procurement;
+using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Input;
@@ -86,7 +87,12 @@ public sealed partial class GoodsReceivedPageViewModel(
     private bool canCreateSupplier;
 
     /// <summary>The page's keys.</summary>
-    public PageKeys PageKeys { get; } = pageKeys ?? Keys();
+    public PageKeys PageKeys { get; } = pageKeys ?? Keys(localiser);
+
+    /// <summary>The page's own keys: scan, find, new and save.</summary>
+    internal static PageKeys Keys(ILocaliser localiser) => new(
+        localiser, "goods-received",
+        SalesCommand.ReceiveScan, SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PageSave);
 
     /// <summary>Whether this is the receipts list.</summary>
     public bool IsList => mode == GoodsReceivedMode.List;
@@ -185,7 +191,8 @@ public sealed partial class GoodsReceivedPageViewModel(
     public bool ShowsPlaceFilter => PlaceFilters.Count > 2;
 
     /// <summary>The date span narrowing the receipts.</summary>
-    public DurationPickerViewModel Duration { get; } = new(localiser, DateOnly.MinValue);
+    public DurationPickerViewModel Duration { get; } = PurchaseDateFilter.Create(localiser, formatter, services.Today,
+        services.FirstDayOfWeek ?? (() => System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek));
 
     private DateOnly? FromDate => Duration.IsAnyDate ? null : Duration.Selection.Range.From;
 
@@ -252,6 +259,9 @@ public sealed partial class GoodsReceivedPageViewModel(
 
     /// <summary>Which window the posted receipt stands in.</summary>
     public string DocumentNumber => document?.DocumentNumber ?? string.Empty;
+
+    /// <summary>Whether any line of the open receipt carries an expiry, so its expiry column shows.</summary>
+    public bool DocumentHasExpiry => services.ExpiryInBuild && document?.Lines.Any(line => line.ExpiresOn is not null) == true;
 
     /// <summary>The posted-or-voided word over it.</summary>
     public string DocumentStatus => document?.Voided is null ? Localiser.Text(GoodsReceivedStringKeys.StatusPosted) : Localiser.Text(GoodsReceivedStringKeys.StatusVoided);

@@ -139,10 +139,10 @@ public static class PurchasePriceMath
     /// <param name="roundStep">The round-off step in force.</param>
     public static decimal StepSize(int roundStep) => roundStep switch
     {
-        // Core has no quarter step, so the quarter is written as its size.
-        1 => 0.25m,
-        10 => RoundOffSteps.Size(RoundOffStep.One),
-        _ => RoundOffSteps.Size(RoundOffStep.Half),
+        // The setting's values name whole-unit multiples (SettingsCatalog.PurchasePriceRoundStep*).
+        1 => RoundOffSteps.Size(RoundOffStep.One),
+        10 => RoundOffSteps.Size(RoundOffStep.Ten),
+        _ => RoundOffSteps.Size(RoundOffStep.Five),
     };
 
     /// <summary>The mark-up an amount stands over its cost by, or nothing when the cost is nothing.</summary>

@@ -80,6 +80,18 @@ public static class LibraryLines
     /// <param name="first">One set.</param>
     /// <param name="second">The other set.</param>
     /// <returns>True if every unit holds the same amount in both.</returns>
+    /// <summary>The pick with each pack named in <paramref name="sizes"/> at that size in the product's own unit.</summary>
+    public static LibraryPick WithSizes(LibraryPick item, IReadOnlyDictionary<string, long> sizes)
+    {
+        ArgumentNullException.ThrowIfNull(item);
+        ArgumentNullException.ThrowIfNull(sizes);
+        var byCode = new Dictionary<string, long>(sizes, StringComparer.OrdinalIgnoreCase);
+        return item with
+        {
+            Packs = [.. item.Packs.Select(pack => byCode.TryGetValue(pack.UnitCode, out var factor) ? pack with { Factor = factor } : pack)],
+        };
+    }
+
     public static bool SameSizes(IReadOnlyDictionary<string, long> first, IReadOnlyDictionary<string, long> second)
     {
         // Null and empty count as equal: two nulls, or a null and an empty set, both give true.
@@ -214,7 +226,7 @@ public static class LibraryLines
         var firsts = new Dictionary<System.Guid, LibraryMade>();
         foreach (var answer in answers)
         {
-            if (!answer.Succeeded && !firsts.TryGetValue(answer.ItemUid, out _))
+            if (answer.ProductUid is null && !firsts.TryGetValue(answer.ItemUid, out _))
             {
                 firsts[answer.ItemUid] = answer;
             }
@@ -241,7 +253,7 @@ public static class LibraryLines
             }
 
             // The last success for the item wins when it was made more than once.
-            var answer = answers.LastOrDefault(candidate => candidate.Succeeded && candidate.ItemUid == item.ItemUid);
+            var answer = answers.LastOrDefault(candidate => candidate.ProductUid is not null && candidate.ItemUid == item.ItemUid);
             if (answer is null)
             {
                 continue;

@@ -165,6 +165,23 @@ public sealed class LibraryPackPricesBlock
         }
     }
 
+    /// <summary>Takes corrected pack sizes: each pack row counts, suggests and caps at its new size.</summary>
+    public void SetSizes(IReadOnlyDictionary<string, long> sizes)
+    {
+        ArgumentNullException.ThrowIfNull(sizes);
+        var byCode = new Dictionary<string, long>(sizes, StringComparer.OrdinalIgnoreCase);
+        item = item with
+        {
+            Packs = [.. item.Packs.Select(pack => byCode.TryGetValue(pack.UnitCode, out var factor) ? pack with { Factor = factor } : pack)],
+        };
+        foreach (var row in Rows)
+        {
+            if (byCode.TryGetValue(row.UnitCode, out var factor)) row.Factor = factor;
+        }
+
+        Refresh();
+    }
+
     public IReadOnlyDictionary<string, decimal>? ToMap()
     {
         var currency = formatter.Profile.Currency;

@@ -5,10 +5,12 @@ namespace TalroVia.Presentation.Purchases;
 public sealed partial class LibraryPackSizesView : UserControl
 {
     /// <summary>
-    /// Code-behind holds no logic; the panel binds to a LibraryPackSizesEditor set as DataContext.
+    /// Code-behind holds no logic; the panel binds to the line's <see cref="LibraryPackSizes"/> set as DataContext.
     /// </summary>
     public LibraryPackSizesView()
     {
         InitializeComponent();
     }
+
+    private void OnReset(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => (DataContext as LibraryPackSizes)?.Reset();
 }

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.Purchases;
 
 /// <summary>
-/// Quantity is 0 and so the default; values run from 0 to 4 in declaration order.
+/// Quantity is 0 and so the default; values run from 0 to 5 in declaration order.
 /// </summary>
 public enum LineBox
 {
@@ -13,5 +13,8 @@ public enum LineBox
 
     Price = 3,
 
-    Mrp = 4
+    Mrp = 4,
+
+    /// <summary>No box: nothing is missing that a box could take.</summary>
+    Omitted = 5,
 }

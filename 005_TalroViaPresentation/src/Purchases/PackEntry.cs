@@ -179,6 +179,31 @@ public static class PackEntry
         }
     }
 
+    /// <summary>
+    /// What one of <paramref name="choice"/> costs by default, from the first source that knows: the
+    /// order's cost for that very pack, the order's cost per base unit, the supplier's agreed cost, the
+    /// last cost paid per base unit, the pack level's own cost, and last the product's recorded cost
+    /// per own unit. Null when none of them is known.
+    /// </summary>
+    public static Money? DefaultCost(
+        PackChoice choice,
+        Money? packCost,
+        Money? orderCostPerBase,
+        Money? lastCostPerBase,
+        Money? productCost,
+        long ownFactor,
+        AgreedCost? agreed)
+    {
+        ArgumentNullException.ThrowIfNull(choice);
+        long factor = choice.RootFactor < 1 ? 1 : choice.RootFactor;
+        if (packCost is { } pack) return pack;
+        if (orderCostPerBase is { } ordered) return ordered.Multiply(factor);
+        if (agreed is not null) return agreed.CostFor(factor);
+        if (lastCostPerBase is { } last) return last.Multiply(factor);
+        if (!choice.IsOwn && choice.LevelCost is { } level) return level;
+        return PerBase(productCost, ownFactor) is { } perBase ? perBase.Multiply(factor) : null;
+    }
+
     /// <summary>A unit cost restated per base unit, for showing beside the pack's own figure.</summary>
     public static Money? PerBase(Money? costPerOwnUnit, long ownFactor)
     {

@@ -180,6 +180,13 @@ public sealed class ReceiptLinePrices
 
     /// <summary>Whether the host should be asked for the stock's lots, and the answer handed to
     /// <see cref="SetLotsInStock"/>. Asked once, and not on a library line.</summary>
+    /// <summary>Whether the line carries a price edit for the save: editable boxes, not the
+    /// library's, and a price or MRP typed.</summary>
+    public bool HasChanges => PricesEditable && !libraryLine && (typedPrice != null || typedMrp != null);
+
+    /// <summary>Whether the save must read the lots in stock first: the typed MRP goes on them too.</summary>
+    public bool NeedsLotsBeforeSave => HasChanges && ShowsLotTick && lotTick;
+
     public bool WantsLotsInStock =>
         !lotsAsked && !libraryLine && lots == null && context.BatchesInBuild
         && (facts.TracksLot || facts.TracksExpiry) && PricesEditable && context.CanManageLots;

@@ -95,11 +95,9 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
         // Expiry turned off for the document drops the expiry column entirely, and the lot with it.
         ShowsExpiry = expiryInBuild && product.TracksExpiry;
         ShowsLot = expiryInBuild && product.TracksLot;
-        Quantity = new InputField(InputRules.Quantity(formatter.Profile, product.BaseUnit, false), localiser,
-            labelled: true);
-        Cost = new InputField(InputRules.Money(formatter.Profile, allowNegative: false, notZero: true), localiser,
-            labelled: showsCost);
-        Lot = new InputField(InputRules.For(Core.Input.InputKind.ReceiptReference), localiser, labelled: false);
+        Quantity = new InputField(InputRules.Quantity(formatter.Profile, product.BaseUnit, false), localiser);
+        Cost = new InputField(InputRules.Money(formatter.Profile, allowNegative: false, allowZero: false), localiser);
+        Lot = new InputField(InputRules.For(Core.Input.InputKind.ReceiptReference), localiser);
         ExpiryRule = InputRules.Date(formatter.Profile);
         Quantity.Text = formatter.Editable(initialQuantity);
         if (showsCost)
@@ -257,6 +255,10 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
             Raise(nameof(ExpiryDate));
         }
     }
+
+    /// <summary>Whether a lot or an expiry has been given on the line, which makes it one lot's own line.</summary>
+    public bool HasLotOrExpiryTyped
+        => (ShowsLot && Lot.Text.Trim().Length > 0) || (ShowsExpiry && expiryDate is not null);
 
     /// <summary>The date rule for the row's box.</summary>
     public IInputRule ExpiryRule { get; }
@@ -425,11 +427,11 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
             return null;
 
         return new GoodsReceiptLine(Product.ProductUid, quantity, cost, order?.OrderLineUid,
-            ExpiryDate: ShowsExpiry ? expiryDate : null,
-            Lot: ShowsLot ? Lot.Text.Trim() : string.Empty,
+            ExpiresOn: ShowsExpiry ? expiryDate : null,
+            BatchNo: ShowsLot ? Lot.Text.Trim() : string.Empty,
             // the row keeps the figure it was counted in, so the ledger can print it beside the received box count.
-            PackTotal: PackTotal, PackUnitCode: selected.UnitCode, PackFactor: selected.RootFactor,
-            PackCount: selected.IsOwn ? null : TypedCount);
+            LineTotalAsWritten: PackTotal, PackUnitCode: selected.UnitCode, PackFactor: selected.RootFactor,
+            PackQuantity: selected.IsOwn ? null : TypedCount);
     }
 
     /// <summary>What the line is worth — its total — or null while that can't be read or cost is hidden.</summary>
@@ -441,13 +443,13 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
         if (TypedQuantity is not { } quantity || quantity.ScaledUnits <= 0 || EffectiveCost is not { } cost)
             return null;
 
-        // The line's Cost field is zero in the effective cost's currency; the per-unit cost
+        // The line's discount is zero in the effective cost's currency; the per-unit cost
         // travels in the third argument.
-        return new PurchaseLine(Product.ProductUid, quantity, cost, Cost: Money.Zero(cost.Currency),
-            ExpiryDate: ShowsExpiry ? expiryDate : null,
-            Lot: ShowsLot ? Lot.Text.Trim() : string.Empty,
-            LinePrice: PackTotal, UnitCode: selected.UnitCode, UnitFactor: selected.RootFactor,
-            Count: selected.IsOwn ? null : TypedCount);
+        return new PurchaseLine(Product.ProductUid, quantity, cost, Discount: Money.Zero(cost.Currency),
+            ExpiresOn: ShowsExpiry ? expiryDate : null,
+            BatchNo: ShowsLot ? Lot.Text.Trim() : string.Empty,
+            LineTotalAsWritten: PackTotal, PackUnitCode: selected.UnitCode, PackFactor: selected.RootFactor,
+            PackQuantity: selected.IsOwn ? null : TypedCount);
     }
 
     /// <summary>Fills the line from a dropped product, counted in the unit the package comes as; called by the screen when a product is dropped onto it.</summary>
@@ -608,9 +610,26 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
         var cost = showsCost ? IsInPack ? TypedEntryCost : CostPerOwnUnit() : null;
         return new LibraryMakeLine(libraryPick.ItemUid, prices.TypedPrice?.ToDecimal(), prices.TypedMrp?.ToDecimal(),
             cost is { ScaledUnits: > 0 } priced ? priced.ToDecimal() : null,
-            RetailPriceConfirmed: allowNoPrice || !libraryNeedsPrice,
-            UnitCode: IsInPack ? selected.UnitCode ?? "" : "",
-            PackSizes: packPrices?.ToMap(), Sizes: packSizes?.ToMap());
+            AllowNoPrice: allowNoPrice || !libraryNeedsPrice,
+            PackUnit: IsInPack ? selected.UnitCode ?? "" : "",
+            PackPrices: packPrices?.ToMap(), PackSizes: packSizes?.ToMap());
+    }
+
+    /// <summary>A library line whose retail price is still wanted: none typed while one is required.</summary>
+    public bool PriceUnknown => libraryPick is not null && libraryNeedsPrice && prices.TypedPrice is null;
+
+    /// <summary>
+    /// Turns a library line into the product made for it: folded into the pack the line is
+    /// counted in where the new product has that pack, otherwise linked by its id.
+    /// </summary>
+    public void Rebuild(Func<ReceiptProductFacts?> readMade)
+    {
+        ArgumentNullException.ThrowIfNull(readMade);
+        if (libraryPick is null || readMade() is not { } made) return;
+        if (!BecomeProductInPack(made))
+        {
+            BecomeProduct(made.ProductUid);
+        }
     }
 
     /// <summary>Folds a new product into a library line, keeping the pack the line is counted in. False when there is no such pack to fold into.</summary>
@@ -631,7 +650,7 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
         selected = choice;
         Product = made;
         Quantity.Rule = InputRules.Quantity(formatter.Profile, choice.EntryUnit, false);
-        prices.BecomeProduct(made, folding: true);
+        prices.BecomeProduct(made);
         Recompute();
         RaisePack();
         Raise(nameof(PackChoices));
@@ -849,7 +868,7 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
             // from that window from failing.
             if (libraryNeedsPrice && prices is not null && prices.PriceBox.Text.Trim().Length == 0 && problem.Length == 0)
                 problem = localiser.Text(CatalogueLibraryBuyingStringKeys.LineNeedsPrice, new Dictionary<string, string>(StringComparer.Ordinal)
-                    { ["name"] = libraryName, ["document"] = localiser.Text(LibraryDocumentWords.Key(libraryDocument)) });
+                    { ["name"] = libraryName, ["document"] = localiser.Text(LibraryDocumentWords.Key(libraryDocument ?? LibraryDocument.Receipt)) });
 
             // a pack size that cannot be read disables receiving too.
             if (packSizes is { IsValid: false } && problem.Length == 0)
@@ -861,7 +880,7 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
                 packPrices.Refresh();
                 if (libraryNeedsPrice && problem.Length == 0 && packPrices.HasMissing)
                     problem = localiser.Text(CatalogueLibraryBuyingStringKeys.PackPricesNeeded, new Dictionary<string, string>(StringComparer.Ordinal)
-                        { ["name"] = libraryName, ["packs"] = packPrices.MissingNames, ["document"] = localiser.Text(LibraryDocumentWords.Key(libraryDocument)) });
+                        { ["name"] = libraryName, ["packs"] = packPrices.MissingNames, ["document"] = localiser.Text(LibraryDocumentWords.Key(libraryDocument ?? LibraryDocument.Receipt)) });
                 else if (problem.Length == 0 && packPrices.FirstProblem is { Length: > 0 } packProblem)
                     problem = packProblem;
             }

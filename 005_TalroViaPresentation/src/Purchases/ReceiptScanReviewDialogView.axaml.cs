@@ -86,7 +86,7 @@ public sealed class SummaryTiles : TemplatedControl
     public SummaryTiles()
     {
         // The grid catches the tile's own press and raises one event of its own.
-        AddHandler(StatTile.InvokedEvent, OnStatTileInvoked);
+        AddHandler(Button.ClickEvent, OnStatTileInvoked);
     }
 
     private void OnStatTileInvoked(object? sender, RoutedEventArgs e)

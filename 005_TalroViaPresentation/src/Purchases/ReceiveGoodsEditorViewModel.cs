@@ -85,6 +85,52 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
     // passes never race to fill the same box.
     private Task lotReads = Task.CompletedTask;
 
+    /// <summary>
+    /// A fresh delivery for the signed-in user: costs shown and asked about only to someone who may
+    /// see and set them, the bill step offered only where bills are kept and may be entered.
+    /// </summary>
+    public ReceiveGoodsEditorViewModel(
+        ILocaliser localiser,
+        IValueFormatter formatter,
+        GoodsReceivedServices services,
+        INotifier notifier,
+        Func<SavedReceipt, Task> saved,
+        SupplierQuickAdd? supplierQuickAdd = null)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(notifier);
+        ArgumentNullException.ThrowIfNull(saved);
+        Localiser = localiser;
+        this.formatter = formatter;
+        this.services = services;
+        this.notifier = notifier;
+        this.saved = saved;
+        this.supplierQuickAdd = supplierQuickAdd;
+        keys = GoodsReceivedPageViewModel.Keys(localiser);
+        var permissions = services.Actors.BeginActionAs().Permissions;
+        showsCost = permissions.Has(Permissions.ProductViewCost);
+        canSetCost = showsCost && permissions.Has(Permissions.ProductEdit);
+        canEnterBill = services.BillsExist && permissions.Has(Permissions.PurchaseBillCreate);
+        canOpenDevices = services.CanOpen(NavigationDestination.ProductsDevices);
+        prices = services.Prices ?? throw new ArgumentException("The receipt needs the purchase prices.", nameof(services));
+        priceContext = new PurchasePriceContext(
+            services.PriceSettings,
+            permissions.Has(Permissions.ProductEdit),
+            permissions.Has(Permissions.InventorySerialManage),
+            services.ExpiryInBuild);
+        entryPacks = new EntryPackState(ReadEntryPackChoices, NotifyEntryPacks);
+        EmptyLines = new EmptyLinesNotice(localiser, formatter);
+        Resolve();
+    }
+
+    /// <summary>Whether the delivery is taken in against an order.</summary>
+    public bool HasOrder => selectedOrder?.OrderUid is not null;
+
+    /// <summary>An order names its supplier, so the supplier cannot be changed under it.</summary>
+    public bool SupplierIsLocked => HasOrder;
+
     /// <summary>A tool the screen gives the user: select the scan box. Never a validation error.</summary>
     public event EventHandler? ScanFocusRequested;
 
@@ -897,7 +943,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                     text,
                     false,
                     ChoiceLimit + 1,
-                    ProductSearchMode.Purchasing,
+                    ProductSearchMode.Everything,
                     false,
                     default,
                     ProductSearchScope.All,
@@ -974,6 +1020,101 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
         ref Task<bool>? running)
         => running = AddEveryVariantAsync(parent, enteredQuantity, enteredCost, cancellationToken);
 
+    /// <summary>
+    /// A main product with variants becomes one line for each active variant not already here,
+    /// each starting with a blank quantity for the cashier to fill.
+    /// </summary>
+    private async Task<bool> AddEveryVariantAsync(
+        ReceiptProductFacts parent,
+        string? enteredQuantity,
+        string? enteredCost,
+        CancellationToken cancellationToken)
+    {
+        // A quantity typed beside a main product has no one line to go to.
+        if (!string.IsNullOrEmpty(enteredQuantity))
+        {
+            SetScanNotice(Localiser.Text(VariantFanOutStringKeys.QuantityBeside));
+            return false;
+        }
+
+        var set = await MainProductFanOut.ReadAsync(services.ParentVariants, parent.ProductUid, cancellationToken);
+        var active = set?.Active ?? Array.Empty<ParentVariant>();
+        var name = set?.ParentName is { Length: > 0 } read ? read : parent.Name;
+        var there = new HashSet<Guid>(Lines.Select(static line => line.Product.ProductUid));
+        var fresh = active.Where(variant => !there.Contains(variant.Uid)).ToArray();
+        var reasons = new List<string>();
+        var candidates = new List<ReceiptProductFacts>();
+        foreach (var variant in fresh)
+        {
+            var facts = services.Sources.ProductFacts(variant.Uid);
+            if (facts is null || !facts.IsStocked)
+            {
+                reasons.Add(GoodsReceivedText.Say(Localiser, GoodsReceivedStringKeys.LineNotStocked, ("product", variant.Name)));
+            }
+            else if (facts.IsSerialTracked && services.DeviceCapture is null)
+            {
+                reasons.Add(GoodsReceivedText.Say(Localiser, VariantFanOutStringKeys.DeviceHere, ("product", variant.Name)));
+            }
+            else if (selectedOrder?.OrderUid is not null)
+            {
+                reasons.Add(GoodsReceivedText.Say(Localiser, VariantFanOutStringKeys.NotOnOrder, ("product", variant.Name)));
+            }
+            else
+            {
+                candidates.Add(facts);
+            }
+        }
+
+        IReadOnlyDictionary<Guid, PurchaseLineFacts> supplierFacts = candidates.Count == 0
+            ? new Dictionary<Guid, PurchaseLineFacts>()
+            : await SupplierFactsManyAsync([.. candidates.Select(static facts => facts.ProductUid)], cancellationToken);
+        IReadOnlyList<ReceiptProductFacts> packed = candidates.Count == 0 ? candidates : await WithPacksAsync(candidates, cancellationToken);
+        ReceiptLineViewModel? first = null;
+        foreach (var facts in packed)
+        {
+            supplierFacts.TryGetValue(facts.ProductUid, out var known);
+            var line = NewLine(facts, null, known?.LastCost, Quantity.FromDecimal(decimal.Zero, facts.BaseUnit), known);
+            line.Quantity.Text = string.Empty;
+            if (showsCost && !string.IsNullOrEmpty(enteredCost))
+            {
+                line.Cost.Text = enteredCost;
+            }
+
+            // This marks the line as one that RemoveEmptyLines may take away.
+            line.MarkCameWithMainProduct();
+            Lines.Add(line);
+            first ??= line;
+        }
+
+        var outcome = new FanOutOutcome(name, active.Count, packed.Count, active.Count - fresh.Length, set?.ArchivedCount ?? 0, reasons);
+        var sentence = MainProductFanOut.Sentence(Localiser, formatter, outcome, VariantFanOutStringKeys.DocumentDelivery);
+        if (packed.Count > 0)
+        {
+            refusal = string.Empty;
+            AfterLinesChanged();
+        }
+
+        if (MainProductFanOut.WasClean(outcome))
+        {
+            notifier.Info(sentence);
+        }
+        else
+        {
+            SetScanNotice(sentence);
+        }
+
+        if (first is not null)
+        {
+            LineFocusRequested?.Invoke(this, first);
+        }
+        else
+        {
+            ScanFocusRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        return packed.Count > 0;
+    }
+
     // Every option of a library family becomes a line of its own.
     private void FanOutLibraryFamily(
         LibraryPick head,
@@ -1016,7 +1157,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 // them until the cashier fills them or removes them.
                 var line = NewLine(facts, null, null, Quantity.FromDecimal(decimal.Zero, facts.BaseUnit));
                 line.Quantity.Text = string.Empty;
-                line.MarkLibrary(option);
+                line.MarkLibrary(option, LibraryDocument.Receipt, false);
                 if (showsCost && !string.IsNullOrEmpty(enteredCost))
                 {
                     line.Cost.Text = enteredCost;
@@ -1131,7 +1272,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
 
         if (facts is null)
         {
-            SetScanNotice(GoodsReceivedText.Save(Localiser, GoodsReceiptVerdict.Refused, string.Empty));
+            SetScanNotice(GoodsReceivedText.Save(Localiser, GoodsReceiptVerdict.UnknownProduct, string.Empty));
             return false;
         }
 
@@ -1312,7 +1453,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
         }
 
         var fresh = NewLine(facts, null, null, Quantity.FromDecimal(decimal.One, facts.BaseUnit));
-        fresh.MarkLibrary(item);
+        fresh.MarkLibrary(item, LibraryDocument.Receipt, false);
         if (entryChoice is not null)
         {
             // The picked pack, before the typed quantity and cost below are read against it.
@@ -1377,7 +1518,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 library,
                 Localiser,
                 [.. this.Lines],
-                snapshotOnly: false,
+                allowNoPrice: false,
                 MadeProductFacts,
                 cancellationToken);
             RaiseSummary();
@@ -1543,14 +1684,12 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 ScanFocusRequested?.Invoke(this, EventArgs.Empty);
                 return Task.CompletedTask;
             },
-            confirmDiscard: false,
-            prefill: prefill,
-            duplicateElsewhere: others,
-            includesPackQuantity: true,
-            ceilings: DeviceCaptureCeilings.Of(line.Product),
-            editRows: true,
-            providedCosts: heldCosts,
-            firstIsMoney: true));
+            FromCustomer: false,
+            Prefill: prefill,
+            OtherLines: others,
+            PriceCeiling: DeviceCaptureCeilings.Of(line.Product),
+            AsksRowCosts: true,
+            CurrentCosts: heldCosts));
         opened = true;
     }
 
@@ -1716,15 +1855,15 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             quantity,
             showsCost,
             expiryInBuild: services.ExpiryInBuild,
-            tolerance: services.Tolerance(),
-            onDifferences: () =>
+            tolerancePercent: services.Tolerance(),
+            changed: () =>
             {
                 EmptyLines.Hide();
                 refusal = string.Empty;
                 RaiseSummary();
             },
             supplierFacts: supplierFacts,
-            askDevices: services.DeviceCapture is not null,
+            takesDevices: services.DeviceCapture is not null,
             priceContext: priceContext);
 
     private async Task<PurchaseLineFacts?> SupplierFactsAsync(Guid productUid, CancellationToken cancellationToken)
@@ -1773,7 +1912,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                     // choice is made.
                     Statuses =
                     [
-                        PurchaseOrderStatus.Confirmed, PurchaseOrderStatus.Partial,
+                        PurchaseOrderStatus.Sent, PurchaseOrderStatus.PartReceived,
                     ],
                     Limit = 50,
                 },
@@ -1921,14 +2060,14 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 open.Ordered,
                 open.Received,
                 open.UnitCost,
-                open.Pack,
+                open.Pack ?? WrittenPack.None,
                 open.LineTotal), null, facts.IsSerialTracked
                     ? Quantity.Zero(open.StillToCome.Unit) : open.StillToCome);
             // Four cartons is four cartons, said in the pack the order was written in.
-            if (open.Pack.IsPack
-                && TalroVia.Domain.Procurement.PackedLines.TryExpress(open.StillToCome.ScaledUnits, open.Pack.Factor, out var packs))
+            if (open.Pack is { IsPack: true } written
+                && TalroVia.Domain.Procurement.PackedLines.TryExpress(open.StillToCome.ScaledUnits, written.Factor, out var packs))
             {
-                var choice = PackEntry.FindChoice(line.PackChoices, open.Pack.UnitCode, open.Pack.Factor);
+                var choice = PackEntry.FindChoice(line.PackChoices, written.UnitCode, written.Factor);
                 if (choice is not null && !choice.IsOwn)
                 {
                     line.SetPack(choice, packs);
@@ -2321,6 +2460,16 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
         }
     }
 
+    /// <summary>The average-cost preview per own unit: each cost on file is for one base unit.</summary>
+    private static AverageCostPreview? InOwnUnit(AverageCostPreview? preview, long ownFactor)
+        => preview is not { } shown
+            ? null
+            : shown with
+            {
+                Before = shown.Before?.Multiply(ownFactor, RoundingMode.ToNearestEven),
+                After = shown.After?.Multiply(ownFactor, RoundingMode.ToNearestEven),
+            };
+
     private static Quantity QuantityInOwnUnit(Quantity baseQuantity, Unit? ownUnit, long ownFactor)
         => ownFactor <= 1 || ownUnit is null
             ? baseQuantity
@@ -2415,7 +2564,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 supplier,
                 selectedOrder?.OrderUid,
                 place.Uid,
-                ReceivedAt: null,
+                ReceivedAtUtc: null,
                 deliveryNote.Trim(),
                 string.Empty,
                 built,
@@ -2429,7 +2578,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             }
 
             var outcome = received.Result;
-            if (!outcome.Applied && outcome.Verdict == GoodsReceiptVerdict.LotExpiryNeeded)
+            if (!outcome.Applied && outcome.Verdict == GoodsReceiptVerdict.LotOrExpiryRequired)
             {
                 // Nothing of the delivery has been written, so the cashier corrects the rows
                 // the service named and presses Save again. The first named row is also the

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Receipts;
 
 [EditionFeature(Feature.LabelPrinting)]
-public enum LabelRunSourceDocumentKind { Completed, Parked, Receipt }
+public enum LabelRunSourceDocumentKind { Completed, Parked, Receipt, StockCount }
 
 [EditionFeature(Feature.LabelPrinting)]
 public sealed record LabelRunSourceDocument(

@@ -354,6 +354,59 @@ public sealed partial class DesignedLabelComposer
 			request.SkuAsBarcode || levelLine || weighedLine ? null : SkuFixFor(input, result));
 	}
 
+	/// <summary>
+	/// The code an explanation reports: the one the recipe used, but only when its template
+	/// actually carries an element of that kind.
+	/// </summary>
+	private static LabelCodeUsed? Facts(LabelCodeUsed? code, LabelTemplate? template,
+		System.Func<LabelElement, bool> carries)
+		=> code is not null && template is not null && template.Elements.Any(carries) ? code : null;
+
+	/// <summary>
+	/// The SKU offered in place of a barcode that found no room: the line is solved again with
+	/// the SKU as its barcode, and the answer says whether that fits and what it needs.
+	/// </summary>
+	private LabelSkuFix? SkuFixFor(LabelRecipeInput input, LabelRecipeResult result)
+	{
+		if (result.Unsuitable is not { Reason: LabelUnsuitableReason.NoBarcodeFits } unsuitable
+			|| input.Choices.BarcodeValue == LabelCodeValue.Sku
+			|| !input.Values.Text.TryGetValue(LabelFieldKind.Sku, out var sku) || sku.Length == 0)
+			return null;
+
+		var retried = solver(input with { Choices = input.Choices with { BarcodeValue = LabelCodeValue.Sku } });
+		return retried.IsOffered && retried.Barcode is { } used
+			? new LabelSkuFix(sku, true, used.WidthMicrometres, unsuitable.AvailableMicrometres)
+			: new LabelSkuFix(sku, false,
+				retried.Unsuitable?.RequiredMicrometres ?? unsuitable.RequiredMicrometres,
+				retried.Unsuitable?.AvailableMicrometres ?? unsuitable.AvailableMicrometres);
+	}
+
+	/// <summary>
+	/// One line's drawing plan at <paramref name="dpi"/>: the recipe's template, or an older
+	/// line's own template, filled with the line's values and the business logo at the size its
+	/// logo element takes (each size fetched once per run, in <paramref name="logos"/>).
+	/// </summary>
+	private LabelPlan PlanOf(DesignedLabelRequest request, Solved solved, int dpi,
+		Dictionary<int, MonochromeBitmap> logos)
+	{
+		var template = solved.Result?.Template ?? request.Design.Template!;
+		var values = solved.Result is null
+			? LabelFieldResolver.Resolve(request.Subject, localiser, formatter)
+			: solved.Values;
+		var logoElement = template.Elements.FirstOrDefault(element => element.Field == LabelFieldKind.BusinessLogo);
+		if (logoElement is not null)
+		{
+			int dots = LabelCanvas.Dots(logoElement.HeightMicrometres, dpi);
+			if (!logos.TryGetValue(dots, out var logo) && logoAtDots(dots) is { } fetched)
+			{
+				logo = fetched;
+				logos[dots] = logo;
+			}
+			values = values with { Logo = logo ?? values.Logo };
+		}
+		return LabelCanvas.Compose(template, values, dpi, qr);
+	}
+
 	/// <summary>Draws one line's tag.</summary>
 	private MonochromeBitmap Draw(DesignedLabelRequest request, Solved solved, int dpi,
 		Dictionary<int, MonochromeBitmap> logos)
@@ -538,9 +591,9 @@ public sealed partial class DesignedLabelComposer
 		return
 		[
 			new LabelPlainOption(LabelPageOrientation.Upright, chosen.UprightCount, uw, uh,
-				Chosen: chosen.Orientation == LabelPageOrientation.Upright),
+				IsBest: chosen.Orientation == LabelPageOrientation.Upright),
 			new LabelPlainOption(LabelPageOrientation.Turned, chosen.TurnedCount, tw, th,
-				Chosen: chosen.Orientation == LabelPageOrientation.Turned),
+				IsBest: chosen.Orientation == LabelPageOrientation.Turned),
 		];
 
 		(int Width, int Height) Fits(int width, int height) => (

@@ -83,7 +83,7 @@ internal static class DeviceOnPaper
                 // A negative or out-of-range index yields null instead of throwing, as does a
                 // snapshot line with no copy.
                 return lineIndex >= 0 && lineIndex < document.Lines.Count
-                        ? document.Lines[lineIndex].UnitFacts : null;
+                        ? document.Lines[lineIndex].Facts : null;
         }
 
         /// <summary>The copy's paper codes, or what was stored where there is none.</summary>

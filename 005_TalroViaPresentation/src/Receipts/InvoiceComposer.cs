@@ -212,7 +212,7 @@ public static class InvoiceComposer
                 }));
             }
             // The price-saving note is printed only when both the MRP and the saving are known.
-            if (showMrpSavings && line.Mrp is { } mrp && line.MrpSaving is { } saving)
+            if (showMrpSavings && line.UnitMrp is { } mrp && line.MrpSaving is { } saving)
             {
                 details.Add(localiser.Text(ReceiptDesignPrintingKeys.MrpSaving, new Dictionary<string, string>(StringComparer.Ordinal)
                 {

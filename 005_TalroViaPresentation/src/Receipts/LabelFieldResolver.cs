@@ -5,6 +5,7 @@ using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
 using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Sales;
 using TalroVia.Presentation.Localisation;
 
@@ -221,6 +222,23 @@ public static partial class LabelFieldResolver
         {
             Put(text, LabelFieldKind.BestBefore, localiser.Text(LabelStringKeys.WeighedBestBefore, new Dictionary<string, string> { ["date"] = formatter.BusinessDate(bestBefore) }));
         }
+    }
+
+    /// <summary>
+    /// A device line's own codes and facts: its IMEIs, its serial number and what the seller
+    /// recorded about it.
+    /// </summary>
+    private static void PutDevice(Dictionary<LabelFieldKind, string> text, LabelSubject subject, ILocaliser localiser, IValueFormatter formatter)
+    {
+        if (subject.Device is not { } device)
+        {
+            return;
+        }
+
+        var codes = device.Facts.Codes;
+        Put(text, LabelFieldKind.DeviceImei, DeviceCodes.Join(codes.Where(code => code.Kind == DeviceCodeKind.Imei)));
+        Put(text, LabelFieldKind.DeviceSerial, DeviceCodes.Join(codes.Where(code => code.Kind == DeviceCodeKind.SerialNumber)));
+        Put(text, LabelFieldKind.DeviceFacts, new DeviceFactsFormatter(localiser, formatter).PaperFacts(device.Facts));
     }
 
     /// <summary>

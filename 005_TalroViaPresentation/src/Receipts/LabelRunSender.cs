@@ -47,7 +47,7 @@ public sealed class LabelRunSender
         // so callers can tell "nothing to print" apart from a refusal.
         if (run.Document is null || run.Labels <= 0)
         {
-            return new LabelRunSent(LabelRunVerdict.RefusedNothingToPrint, 0, string.Empty);
+            return new LabelRunSent(LabelRunVerdict.RefusedNothingToPrint, 0, string.Empty, null);
         }
 
         var guarded = await print.InvokeAsync(actor, new LabelRun(run.Document, run.Labels), cancellationToken).ConfigureAwait(true);
@@ -84,6 +84,6 @@ public sealed class LabelRunSender
         var guarded = await print.InvokeAsync(actor, new LabelRun(testSheet, 1), cancellationToken).ConfigureAwait(true);
         return guarded.Verdict is not GuardVerdict.Executed
             ? null
-            : new LabelRunSent(guarded.Result.Verdict, guarded.Result.Labels, guarded.Result.TargetName, FileName: guarded.Result.FileName);
+            : new LabelRunSent(guarded.Result.Verdict, guarded.Result.Labels, guarded.Result.TargetName, null, guarded.Result.FileName);
     }
 }

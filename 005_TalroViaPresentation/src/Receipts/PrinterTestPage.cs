@@ -24,11 +24,11 @@ public static class PrinterTestPage
         ArgumentNullException.ThrowIfNull(localiser);
         ArgumentNullException.ThrowIfNull(printerName);
 
-        // The test page belongs to no business, hence the empty business id; it is built from the
+        // The test page belongs to no document, hence the empty document id; it is built from the
         // same receipt elements as a sale so it travels the same print path.
         return new ReceiptDocument(
-            business: Guid.Empty,
-            number: CodeValue,
+            documentUid: Guid.Empty,
+            businessNumber: CodeValue,
             elements:
             [
                 new ReceiptText(localiser.Text(HardwareStringKeys.TestTitle), ReceiptAlignment.Centre, ReceiptEmphasis.BoldDoubleHeight),

@@ -12,6 +12,24 @@ public static class ReceiptBoxPainter
     // A flare past the centre so perpendicular lines meet with no bare corner between them.
     private const double Overlap = 0.5;
 
+    /// <summary>
+    /// Strokes every box-drawing character of <paramref name="text"/>, one column a character,
+    /// from (<paramref name="x"/>, <paramref name="y"/>); other characters are left to the text.
+    /// </summary>
+    public static void Draw(DrawingContext context, string text, double x, double y, double columnWidth,
+        double rowHeight, double thickness, IBrush brush)
+    {
+        ArgumentNullException.ThrowIfNull(context);
+        ArgumentNullException.ThrowIfNull(text);
+        for (var index = 0; index < text.Length; index++)
+        {
+            if (BoxDrawing.TryGet(text[index], out var cell))
+            {
+                Cell(context, cell, x + index * columnWidth, y, columnWidth, rowHeight, thickness, brush);
+            }
+        }
+    }
+
     /// <summary>Each arm runs from the cell edge to just past the centre, by half the widest crossing stroke.</summary>
     private static void Cell(DrawingContext context, BoxCell cell, double x, double y, double width, double height, double thickness, IBrush brush)
     {

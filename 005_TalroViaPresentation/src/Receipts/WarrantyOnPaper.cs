@@ -2,6 +2,7 @@ using TalroVia.Application.Printing;
 using TalroVia.Core.Formatting;
 using TalroVia.Domain.Catalog;
 using TalroVia.Presentation.Localisation;
+using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Receipts;
 

@@ -69,10 +69,10 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     }
 
     private void OnDrawerConfirmed(object? sender, RoutedEventArgs e) =>
-        Screen?.ConfirmDrawerAsync();
+        Screen?.ConfirmDrawerPromptAsync();
 
     private void OnDrawerCancelled(object? sender, RoutedEventArgs e) =>
-        Screen?.CancelDrawerPrompt();
+        Screen?.Escape();
 
     private void OnPriceCancelRowPressed(object? sender, PointerPressedEventArgs e)
     {
@@ -110,19 +110,19 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     {
         Screen?.SalespersonModal?.Dismiss();
         // Focus goes back to product entry whichever way the salesperson modal closes.
-        Screen?.RequestEntryFocus();
+        FocusEntry();
     }
 
     private void OnSalespersonRemoved(object? sender, RoutedEventArgs e)
     {
         Screen?.SalespersonModal?.Remove();
-        Screen?.RequestEntryFocus();
+        FocusEntry();
     }
 
     private void OnSalespersonChosen(object? sender, RoutedEventArgs e)
     {
         Screen?.SalespersonModal?.Enter();
-        Screen?.RequestEntryFocus();
+        FocusEntry();
     }
 
     /// <summary>"Other item"'s carriage-advance rule: Enter moves from the
@@ -189,11 +189,11 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         if (sender is Control { DataContext: SalesCommandButtonViewModel command } &&
             Screen is {} screen)
         {
-            // The button's chord goes through the same Handle the keyboard uses, so a click and
-            // its shortcut cannot diverge.
-            screen.Handle(command.Chord);
+            // The button runs the same command its shortcut names, so a click and its shortcut
+            // cannot diverge.
+            screen.RequestCommand(command.Command);
             // Focus returns to product entry after each toolbar command.
-            screen.RequestEntryFocus();
+            FocusEntry();
         }
     }
 
@@ -202,7 +202,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     /// uses to add a customer.
     /// </summary>
     private void OnCustomerRegionClicked(object? sender, RoutedEventArgs e) =>
-        Screen?.RequestCommand(SalesCommand.AddCustomer);
+        Screen?.RequestCommand(SalesCommand.SelectCustomer);
 
     private ProductSearchField? SearchField =>
         this.FindControl<ProductSearchField>("ProductSearch");
@@ -210,7 +210,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     /// <summary>
     /// Lands the operator in the product search field.
     /// </summary>
-    private void FocusEntry() => SearchField?.FocusEntry();
+    private void FocusEntry() => SearchField?.Entry.FocusInput();
 
     private ModalHost? ModalSurfaces => this.FindControl<ModalHost>("SalesModalHost");
 
@@ -238,9 +238,9 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         {
             trade.Dismiss();
         }
-        else if (screen.Payment is { IsShortfallPromptOpen: true } shortfall)
+        else if (screen.Payment is { IsShortfallOpen: true } shortfall)
         {
-            shortfall.CloseShortfallPrompt();
+            shortfall.CloseShortfall();
         }
         else if (screen.Completion is { IsSharePromptOpen: true } share)
         {
@@ -249,7 +249,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         else if (!screen.IsApprovalOpen && screen.SalespersonModal is { IsOpen: true } person)
         {
             person.Dismiss();
-            screen.RequestEntryFocus();
+            FocusEntry();
         }
         else if (!VariantFilterCleared(screen))
         {
@@ -285,7 +285,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     }
 
     private void OnShortfallBack(object? sender, RoutedEventArgs e) =>
-        Screen?.Payment?.CloseShortfallPrompt();
+        Screen?.Payment?.CloseShortfall();
 
     private void OnShortfallContinue(object? sender, RoutedEventArgs e) =>
         Screen?.Payment?.PerformShortfallChoice();
@@ -349,11 +349,11 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
                 break;
             case "ChooseSalesperson":
                 screen.SalespersonModal?.Enter();
-                screen.RequestEntryFocus();
+                FocusEntry();
                 break;
             case "RemoveSalesperson":
                 screen.SalespersonModal?.Remove();
-                screen.RequestEntryFocus();
+                FocusEntry();
                 break;
             case "MoveConfirmSelection":
                 screen.Confirm.Prompt?.MoveSelection(1);
@@ -407,13 +407,13 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
                 }
                 break;
             case "MoveHeldUp":
-                screen.MoveHeldSelection(-1);
+                MoveHeldSelection(-1);
                 break;
             case "MoveHeldDown":
-                screen.MoveHeldSelection(1);
+                MoveHeldSelection(1);
                 break;
             case "ChooseHeld":
-                screen.ChooseSelectedHeld();
+                ChooseSelectedHeld(screen);
                 break;
             case "ClearAllHeld":
                 screen.AskToClearAllHeldBaskets();
@@ -427,15 +427,13 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             case "TradeInDown":
                 screen.TradeInModal?.Move(1);
                 break;
+            // More actions opens the shortcut guide, which steps through its groups; it has no
+            // entry of its own to run, so no key claims a run here.
             case "MoveMoreActionUp":
-                screen.MoveMoreActionSelection(-1);
+                screen.Guide.SelectPreviousGroup();
                 break;
             case "MoveMoreActionDown":
-                screen.MoveMoreActionSelection(1);
-                break;
-            case "RunMoreAction":
-                screen.RunSelectedMoreAction();
-                screen.RequestEntryFocus();
+                screen.Guide.SelectNextGroup();
                 break;
             case "MoveReturnReasonUp":
                 screen.ReturnFlow?.MoveReasonOption(-1);
@@ -457,6 +455,23 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         // nothing.
         e.Handled = true;
     }
+
+    /// <summary>Moves the held-basket highlight by <paramref name="delta"/>, staying within the list.</summary>
+    private void MoveHeldSelection(int delta)
+    {
+        if (HeldItems.ItemCount == 0) return;
+        HeldItems.SelectedIndex = Math.Clamp(HeldItems.SelectedIndex + delta, 0, HeldItems.ItemCount - 1);
+        HeldItems.ScrollIntoView(HeldItems.SelectedIndex);
+    }
+
+    /// <summary>Resumes the highlighted held basket, when one is highlighted.</summary>
+    private static void ChooseSelectedHeld(SalesViewModel screen, HeldBasketViewModel? chosen)
+    {
+        if (chosen is { } basket) screen.ResumeHeldBasket(basket.Uid);
+    }
+
+    private void ChooseSelectedHeld(SalesViewModel screen) =>
+        ChooseSelectedHeld(screen, HeldItems.SelectedItem as HeldBasketViewModel?);
 
     /// <summary>
     /// Carries keyboard focus to the control a capture calls for, the
@@ -715,7 +730,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     /// <summary>Requests from inside the step run the same commands as
     /// from the cart.</summary>
     private void OnStepCustomerRequested(object? sender, RoutedEventArgs e) =>
-        Screen?.RequestCommand(SalesCommand.AddCustomer);
+        Screen?.RequestCommand(SalesCommand.SelectCustomer);
 
     private void OnStepBackRequested(object? sender, RoutedEventArgs e) =>
         Screen?.Escape();
@@ -728,9 +743,9 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     {
         if (Screen is { } screen)
         {
-            // Goes through the chord bound to OpenDiscount, so a step's discount request follows
-            // whatever that chord does.
-            screen.Handle(screen.ChordFor(SalesCommand.OpenDiscount));
+            // Goes through the discount command, so a step's discount request does whatever the
+            // discount key does.
+            screen.RequestCommand(SalesCommand.ApplyDiscount);
         }
     }
 

@@ -145,6 +145,36 @@ public sealed class SpoolingSaleReceipts : ISaleReceiptHandoff
         return EnqueueCopies(Compose(document, terminal), terminal.Copies, false, printerSpooler);
     }
 
+    /// <summary>Whether the terminal has a receipt printer; with no probe configured one is assumed.</summary>
+    public bool HasReceiptPrinter => hasReceiptPrinter?.Invoke() ?? true;
+
+    /// <summary>The marker a reprinted copy carries, worded in the terminal's receipt language.</summary>
+    public ReceiptMarker CopyMarker(ReceiptMarkerKind kind, int copyNumber, DateTimeOffset at)
+    {
+        var primary = composition().Languages.Primary;
+        var banner = primary.Text(kind switch
+        {
+            ReceiptMarkerKind.Void => PrintingStringKeys.MarkerVoid,
+            ReceiptMarkerKind.VoidDuplicate => PrintingStringKeys.MarkerVoidDuplicate,
+            _ => PrintingStringKeys.MarkerDuplicate,
+        });
+        var attribution = primary.Text(PrintingStringKeys.MarkerAttribution, new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["copy"] = copyNumber.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            ["at"] = at.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture),
+        });
+        return new ReceiptMarker(kind, banner, attribution, copyNumber);
+    }
+
+    /// <summary>Prints one marked copy of the document, on the given printer or the terminal's own; a copy never opens the drawer.</summary>
+    public PrintTicket PrintCopy(FinalisedDocumentReceipt document, ReceiptMarker marker, IReceiptSpooler? printerSpooler = null, PaperWidth? roll = null)
+    {
+        ArgumentNullException.ThrowIfNull(document);
+        ArgumentNullException.ThrowIfNull(marker);
+        var terminal = roll is { } width && compositionOn is not null ? compositionOn(width) : composition();
+        return (printerSpooler ?? spooler).Enqueue(Compose(document, terminal, marker), false);
+    }
+
     /// <summary>Enqueues the receipt once (opening the drawer if asked) and then the further
     /// copies, capped at 99 in all.</summary>
     private static PrintTicket EnqueueCopies(ReceiptDocument receipt, int copies, bool openDrawer, IReceiptSpooler queue)
@@ -158,14 +188,14 @@ public sealed class SpoolingSaleReceipts : ISaleReceiptHandoff
         return first;
     }
 
-    private ReceiptDocument Compose(FinalisedDocumentReceipt document, ReceiptComposition terminal) =>
+    private ReceiptDocument Compose(FinalisedDocumentReceipt document, ReceiptComposition terminal, ReceiptMarker? marker = null) =>
         ReceiptComposer.Compose(
             terminal.Languages.Primary,
             document,
             terminal.BusinessName,
             terminal.Formats,
             Qr(document, terminal),
-            null,
+            marker,
             terminal.Logo,
             terminal.ShowsBatch,
             terminal.SpellsTotal,

@@ -52,24 +52,25 @@ public static class AlertsPageGlyphs
 public sealed record AlertKind (
 	AlertDefinition Definition
 	, SettingDefinition<bool> Enabled
-	, SettingDefinition<long> Threshold
+	, SettingDefinition<long>? Threshold
 	, AlertCardKind Card
 	, ResourceKey Label
 	, ResourceKey Hint
-	, ResourceKey? Prefix
-	, ResourceKey? Unit
-	, ResourceKey? CountKey
-	, ResourceKey OpenText
-	, string OpenTab
-	, bool ThisComputer
-	, Feature? Feature
-	, ResourceKey? ConfirmTitle
-	, ResourceKey? ConfirmStill
-	, string SiblingId)
+	, ResourceKey? Prefix = null
+	, ResourceKey? Unit = null
+	, ResourceKey? CountKey = null
+	, ResourceKey OpenText = default
+	, string? OpenTab = null
+	, bool ThisComputer = false
+	, Feature? Feature = null
+	, ResourceKey? ConfirmTitle = null
+	, ResourceKey? ConfirmStill = null
+	, string? SiblingId = null
+	, bool OpensSales = false)
 {
 	/// <summary>
-	/// Notable only when the enabled setting's consequence is at least Enforced, so this relies on
-	/// the SettingConsequence members being declared in increasing order of effect.
+	/// Notable only when the enabled setting's consequence is at least Notable, so this relies on
+	/// the ConsequenceClass members being declared in increasing order of effect.
 	/// </summary>
-	public bool IsNotable => Enabled.Consequence >= SettingConsequence.Enforced;
+	public bool IsNotable => Enabled.Consequence >= ConsequenceClass.Notable;
 }

@@ -107,7 +107,7 @@ public sealed class AlertRowViewModel : LocalisedViewModel
          NumberField.PropertyChanged += (_, _) => page.Reevaluate();
       }
 
-      openDestination = ReportRoutes.DestinationOf(kind.Definition.Target);
+      openDestination = kind.OpensSales ? NavigationDestination.Sales : ReportRoutes.DestinationOf(kind.Definition.Target);
       openCommand = new SetupPartCommand(() => page.Navigator?.NavigateTo(openDestination, kind.OpenTab, null), null);
       alsoCommand = new SetupPartCommand(() => page.Navigator?.NavigateTo(NavigationDestination.StockReorder, null, null), null);
       resetCommand = new SetupPartCommand(Reset, null);

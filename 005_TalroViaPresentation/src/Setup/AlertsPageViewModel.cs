@@ -28,100 +28,100 @@ public sealed partial class AlertsPageViewModel : SettingsPageViewModel
         new AlertKind(AlertCatalog.LowStock,
             SettingsCatalog.AlertLowStockEnabled, null, AlertCardKind.Stock,
             SetupAlertsStringKeys.LowStockLabel, SetupAlertsStringKeys.LowStockHint,
-            CountLabel: SetupAlertsStringKeys.CountProducts,
-            OpenLabel: SetupAlertsStringKeys.OpenStock, Feature: Feature.StockManagement),
+            CountKey: SetupAlertsStringKeys.CountProducts,
+            OpenText: SetupAlertsStringKeys.OpenStock, Feature: Feature.StockManagement),
         new AlertKind(AlertCatalog.OutOfStock,
             SettingsCatalog.AlertOutOfStockEnabled, null, AlertCardKind.Stock,
             SetupAlertsStringKeys.OutOfStockLabel, SetupAlertsStringKeys.OutOfStockHint,
-            CountLabel: SetupAlertsStringKeys.CountProducts,
-            OpenLabel: SetupAlertsStringKeys.OpenStock, Feature: Feature.StockManagement),
+            CountKey: SetupAlertsStringKeys.CountProducts,
+            OpenText: SetupAlertsStringKeys.OpenStock, Feature: Feature.StockManagement),
         new AlertKind(AlertCatalog.NegativeStock,
             SettingsCatalog.AlertNegativeStockEnabled, null, AlertCardKind.Stock,
             SetupAlertsStringKeys.NegativeStockLabel, SetupAlertsStringKeys.NegativeStockHint,
-            CountLabel: SetupAlertsStringKeys.CountProducts,
-            OpenLabel: SetupAlertsStringKeys.OpenStock,
+            CountKey: SetupAlertsStringKeys.CountProducts,
+            OpenText: SetupAlertsStringKeys.OpenStock,
             ConfirmTitle: SetupAlertsStringKeys.ConfirmTitleNegativeStock,
             ConfirmStill: SetupAlertsStringKeys.ConfirmStillNegativeStock),
         new AlertKind(AlertCatalog.ExpiringProducts,
             SettingsCatalog.AlertExpiringProductsEnabled, null, AlertCardKind.Stock,
             SetupAlertsStringKeys.ExpiringProductsLabel, SetupAlertsStringKeys.ExpiringProductsHint,
-            CountLabel: SetupAlertsStringKeys.CountConsignments,
-            OpenLabel: SetupAlertsStringKeys.OpenBatches, Feature: Feature.BatchAndExpiry),
+            CountKey: SetupAlertsStringKeys.CountConsignments,
+            OpenText: SetupAlertsStringKeys.OpenBatches, Feature: Feature.BatchAndExpiry),
         new AlertKind(AlertCatalog.ExpiredProducts,
             SettingsCatalog.AlertExpiredProductsEnabled, null, AlertCardKind.Stock,
             SetupAlertsStringKeys.ExpiredProductsLabel, SetupAlertsStringKeys.ExpiredProductsHint,
-            CountLabel: SetupAlertsStringKeys.CountConsignments,
-            OpenLabel: SetupAlertsStringKeys.OpenBatches, Feature: Feature.BatchAndExpiry),
+            CountKey: SetupAlertsStringKeys.CountConsignments,
+            OpenText: SetupAlertsStringKeys.OpenBatches, Feature: Feature.BatchAndExpiry),
         new AlertKind(AlertCatalog.DevicesToComplete,
             SettingsCatalog.AlertDevicesToCompleteEnabled, null, AlertCardKind.Stock,
             SetupAlertsStringKeys.DevicesToCompleteLabel, SetupAlertsStringKeys.DevicesToCompleteHint,
-            CountLabel: SetupAlertsStringKeys.CountToDo,
-            OpenLabel: SetupAlertsStringKeys.OpenDevices, Feature: Feature.Devices),
+            CountKey: SetupAlertsStringKeys.CountToDo,
+            OpenText: SetupAlertsStringKeys.OpenDevices, Feature: Feature.Devices),
         new AlertKind(AlertCatalog.ImportedProductsNeverStocked,
             SettingsCatalog.AlertImportedNeverStockedEnabled, null, AlertCardKind.Stock,
             SetupAlertsStringKeys.ImportedNeverStockedLabel, SetupAlertsStringKeys.ImportedNeverStockedHint,
-            CountLabel: SetupAlertsStringKeys.CountToDo,
-            OpenLabel: SetupAlertsStringKeys.OpenStock, Feature: Feature.ProductImport),
+            CountKey: SetupAlertsStringKeys.CountToDo,
+            OpenText: SetupAlertsStringKeys.OpenStock, Feature: Feature.ProductImport),
 
         new AlertKind(AlertCatalog.SupplierPaymentsDue,
             SettingsCatalog.AlertSupplierPaymentsDueEnabled, SettingsCatalog.AlertSupplierPaymentsDueThreshold, AlertCardKind.Money,
             SetupAlertsStringKeys.SupplierPaymentsLabel, SetupAlertsStringKeys.SupplierPaymentsHint,
-            ThresholdLead: SetupAlertsStringKeys.ThresholdAhead, ThresholdUnit: SetupAlertsStringKeys.UnitDays,
-            CountLabel: SetupAlertsStringKeys.CountBills,
-            OpenLabel: SetupAlertsStringKeys.OpenBills, Feature: Feature.Payment),
+            Prefix: SetupAlertsStringKeys.ThresholdAhead, Unit: SetupAlertsStringKeys.UnitDays,
+            CountKey: SetupAlertsStringKeys.CountBills,
+            OpenText: SetupAlertsStringKeys.OpenBills, Feature: Feature.Payment),
         new AlertKind(AlertCatalog.CustomersOverdue,
             SettingsCatalog.AlertCustomersOverdueEnabled, null, AlertCardKind.Money,
             SetupAlertsStringKeys.CustomersOverdueLabel, SetupAlertsStringKeys.CustomersOverdueHint,
-            CountLabel: SetupAlertsStringKeys.CountCustomers,
-            OpenLabel: SetupAlertsStringKeys.OpenCredit, Feature: Feature.CustomerCredit),
+            CountKey: SetupAlertsStringKeys.CountCustomers,
+            OpenText: SetupAlertsStringKeys.OpenCredit, Feature: Feature.CustomerCredit),
         new AlertKind(AlertCatalog.AccountBelowZero,
             SettingsCatalog.AlertAccountBelowZeroEnabled, null, AlertCardKind.Counter,
             SetupAlertsStringKeys.AccountBelowZeroLabel, SetupAlertsStringKeys.AccountBelowZeroHint,
-            CountLabel: SetupAlertsStringKeys.CountAccounts,
-            OpenLabel: SetupAlertsStringKeys.OpenAccounts),
+            CountKey: SetupAlertsStringKeys.CountAccounts,
+            OpenText: SetupAlertsStringKeys.OpenAccounts),
         new AlertKind(AlertCatalog.ReturnsWithoutReceipt,
             SettingsCatalog.AlertReturnsWithoutReceiptEnabled, null, AlertCardKind.Money,
             SetupAlertsStringKeys.ReturnsWithoutReceiptLabel, SetupAlertsStringKeys.ReturnsWithoutReceiptHint,
-            CountLabel: SetupAlertsStringKeys.CountReturns,
-            OpenLabel: SetupAlertsStringKeys.OpenReturns),
+            CountKey: SetupAlertsStringKeys.CountReturns,
+            OpenText: SetupAlertsStringKeys.OpenReturns),
 
         new AlertKind(AlertCatalog.StaleBackup,
             SettingsCatalog.AlertStaleBackupEnabled, SettingsCatalog.AlertStaleBackupThreshold, AlertCardKind.Backup,
             SetupAlertsStringKeys.StaleBackupLabel, SetupAlertsStringKeys.StaleBackupHint,
-            ThresholdLead: SetupAlertsStringKeys.ThresholdAfter, ThresholdUnit: SetupAlertsStringKeys.UnitDays,
-            OpenLabel: SetupAlertsStringKeys.OpenBackup, Feature: Feature.LocalBackup,
+            Prefix: SetupAlertsStringKeys.ThresholdAfter, Unit: SetupAlertsStringKeys.UnitDays,
+            OpenText: SetupAlertsStringKeys.OpenBackup, Feature: Feature.LocalBackup,
             ConfirmTitle: SetupAlertsStringKeys.ConfirmTitleStaleBackup,
             ConfirmStill: SetupAlertsStringKeys.ConfirmStillBackup,
             SiblingId: AlertCatalog.FailedBackup.Id),
         new AlertKind(AlertCatalog.BackupNotSetUp,
             SettingsCatalog.AlertBackupNotSetUpEnabled, null, AlertCardKind.Backup,
             SetupAlertsStringKeys.BackupNotSetUpLabel, SetupAlertsStringKeys.BackupNotSetUpHint,
-            OpenLabel: SetupAlertsStringKeys.OpenBackup, Feature: Feature.LocalBackup,
+            OpenText: SetupAlertsStringKeys.OpenBackup, Feature: Feature.LocalBackup,
             ConfirmTitle: SetupAlertsStringKeys.ConfirmTitleBackupNotSetUp,
             ConfirmStill: SetupAlertsStringKeys.ConfirmStillBackup,
             SiblingId: AlertCatalog.StaleBackup.Id),
         new AlertKind(AlertCatalog.FailedBackup,
             SettingsCatalog.AlertFailedBackupEnabled, null, AlertCardKind.Backup,
             SetupAlertsStringKeys.FailedBackupLabel, SetupAlertsStringKeys.FailedBackupHint,
-            OpenLabel: SetupAlertsStringKeys.OpenBackup, Feature: Feature.LocalBackup,
+            OpenText: SetupAlertsStringKeys.OpenBackup, Feature: Feature.LocalBackup,
             ConfirmTitle: SetupAlertsStringKeys.ConfirmTitleFailedBackup,
             ConfirmStill: SetupAlertsStringKeys.ConfirmStillBackup,
             SiblingId: AlertCatalog.StaleBackup.Id),
         new AlertKind(AlertCatalog.StalledPendingWork,
             SettingsCatalog.AlertStalledPendingWorkEnabled, SettingsCatalog.AlertStalledPendingWorkThreshold, AlertCardKind.Backup,
             SetupAlertsStringKeys.StalledWorkLabel, SetupAlertsStringKeys.StalledWorkHint,
-            ThresholdLead: SetupAlertsStringKeys.ThresholdAfter, ThresholdUnit: SetupAlertsStringKeys.UnitHours,
-            CountLabel: SetupAlertsStringKeys.CountItems,
-            OpenLabel: SetupAlertsStringKeys.OpenPending, OpensBucket: "waiting", OpensSales: true,
+            Prefix: SetupAlertsStringKeys.ThresholdAfter, Unit: SetupAlertsStringKeys.UnitHours,
+            CountKey: SetupAlertsStringKeys.CountItems,
+            OpenText: SetupAlertsStringKeys.OpenPending, OpenTab: "waiting", OpensSales: true,
             Feature: Feature.PendingWorkRetry,
             ConfirmTitle: SetupAlertsStringKeys.ConfirmTitleStalledWork,
             ConfirmStill: SetupAlertsStringKeys.ConfirmStillStalledWork),
         new AlertKind(AlertCatalog.HeldOrderStale,
             SettingsCatalog.AlertHeldOrderStaleEnabled, SettingsCatalog.AlertHeldOrderStaleThreshold, AlertCardKind.Money,
             SetupAlertsStringKeys.HeldOrdersLabel, SetupAlertsStringKeys.HeldOrdersHint,
-            ThresholdLead: SetupAlertsStringKeys.ThresholdAfter, ThresholdUnit: SetupAlertsStringKeys.UnitHours,
-            CountLabel: SetupAlertsStringKeys.CountHeld,
-            OpenLabel: SetupAlertsStringKeys.OpenSales, OpensSales: true),
+            Prefix: SetupAlertsStringKeys.ThresholdAfter, Unit: SetupAlertsStringKeys.UnitHours,
+            CountKey: SetupAlertsStringKeys.CountHeld,
+            OpenText: SetupAlertsStringKeys.OpenSales, OpensSales: true),
     ];
 
     /// <summary>"Days to remember what someone has seen" — a catalogue setting with no alert of its own, shown once, under the alerts it applies to.</summary>
@@ -172,7 +172,7 @@ public sealed partial class AlertsPageViewModel : SettingsPageViewModel
         this.navigator = navigator;
         keepCommand = new SetupPartCommand(KeepItOn);
         turnOffCommand = new SetupPartCommand(TurnItOff);
-        openRolesCommand = new SetupPartCommand(() => navigator?.NavigateTo(NavigationDestination.StaffRoles));
+        openRolesCommand = new SetupPartCommand(() => navigator?.NavigateTo(NavigationDestination.StaffRoles, null, null));
 
         bool hasAlertCentre = services.InBuild(Feature.StaffAlert);
         // Rows appear only while the alert centre is in the build, and then only those whose own
@@ -225,7 +225,7 @@ public sealed partial class AlertsPageViewModel : SettingsPageViewModel
 
             if (inCard.Length != 0 || centre)
             {
-                cards.Add(new AlertCardViewModel(localiser, card, inCard, centre));
+                cards.Add(new AlertCardViewModel(localiser, card, inCard, centre, null));
             }
         }
 
@@ -375,6 +375,25 @@ public sealed partial class AlertsPageViewModel : SettingsPageViewModel
     /// <summary>Starts a fresh count of what each alert lists.</summary>
     public void StartCounting() => Counting = RefreshCountsAsync();
 
+    /// <summary>
+    /// Counts what each alert lists now, by the alert's id; without an evaluator there are no
+    /// counts and the page shows none.
+    /// </summary>
+    private async Task RefreshCountsAsync()
+    {
+        if (services.Evaluate is not { } evaluate)
+        {
+            return;
+        }
+
+        AlertEvaluation? evaluation = await evaluate(CancellationToken.None);
+        counts = evaluation is { } found
+            ? found.Rows.GroupBy(alert => alert.Definition.Id, StringComparer.Ordinal)
+                .ToDictionary(group => group.Key, group => group.Sum(alert => alert.Count), StringComparer.Ordinal)
+            : null;
+        Refresh();
+    }
+
     /// <summary>Writes every changed switch and number; a number that fails its check counts as refused.</summary>
     protected override async Task<SettingsSaveResult> SaveCoreAsync(CancellationToken cancellationToken)
     {
@@ -395,7 +414,7 @@ public sealed partial class AlertsPageViewModel : SettingsPageViewModel
         {
             GuardedOutcome<SettingChangeOutcome> outcome = await services.Administration.ChangeAsync(
                 who,
-                new SettingChange(definition.Id, SettingScope.Global, Guid.Empty, value, SaveInSync: true),
+                new SettingChange(definition.Id, SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true),
                 cancellationToken);
 
             // An unchanged result counts as applied as well, so a value that already matched is

@@ -1,7 +1,9 @@
 using System.Globalization;
 
+using TalroVia.Application.Input;
 using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
+using TalroVia.Core.Input;
 using TalroVia.Core.Localisation;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.ViewModels;
@@ -44,11 +46,76 @@ public sealed partial class BusinessFacts
     private readonly Func<UserActor?> actor;
     private readonly SettingScopeContext context;
 
+    private readonly Func<bool> everyBranchSetHere;
+    private readonly Dictionary<string, string> baseline = new(StringComparer.Ordinal);
+    private readonly HashSet<string> accepted = new(StringComparer.Ordinal);
+
     private bool chargesSalesTax;
     private bool mayChangeTax;
+    private string timeZone = string.Empty;
+    private string dayStart = string.Empty;
+
+    /// <summary>
+    /// The facts as stored for the business's country: its tax number with the country's own rule
+    /// and label, the sales-tax number where the country asks for it, the drug licence worded by
+    /// the country's authority, and the business day's time zone and start.
+    /// </summary>
+    /// <param name="everyBranchSetHere">True when these facts hold for every branch, so they are
+    /// stored for the business; false stores a branch-level fact for this branch alone.</param>
+    public BusinessFacts(
+        ILocaliser localiser,
+        SettingsService settings,
+        SettingsAdministration administration,
+        Func<UserActor?> actor,
+        SettingScopeContext context,
+        CountryPresets presets,
+        Func<bool>? everyBranchSetHere = null)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(settings);
+        ArgumentNullException.ThrowIfNull(administration);
+        ArgumentNullException.ThrowIfNull(actor);
+        ArgumentNullException.ThrowIfNull(presets);
+        this.localiser = localiser;
+        this.settings = settings;
+        this.administration = administration;
+        this.actor = actor;
+        this.context = context;
+        this.everyBranchSetHere = everyBranchSetHere ?? (() => true);
+
+        var country = settings.Effective(SettingsCatalog.BusinessCountry, context).Value;
+        var preset = presets.Find(country);
+        TaxLabel = preset?.TaxRegistration?.Label;
+        TaxNumber = new InputField(preset?.TaxRegistration is { } tax ? new TaxRegistrationRule(tax) : InputRules.For(InputKind.TaxNumber), localiser);
+        ShowsSalesTax = AsksForSalesTax(country);
+        SalesTaxNumber = new InputField(InputRules.For(InputKind.Strn), localiser);
+        LicenceWording = DrugLicencePreset.For(country);
+        DrugLicenceNumber = new InputField(InputRules.For(InputKind.Code), localiser);
+        PharmacistName = new InputField(InputRules.For(InputKind.PersonName), localiser);
+        PharmacistRegistrationNumber = new InputField(InputRules.For(InputKind.Code), localiser);
+        ZoneChoices = preset?.TimeZones ?? [];
+        MoneyText = preset is null
+            ? string.Empty
+            : CountryPreview.For(preset, DateOnly.FromDateTime(DateTime.Today)) is var money
+                ? $"{money.CurrencyName} ({money.CurrencyCode}) · {money.PriceSample}"
+                : string.Empty;
+        TimeZone = new ChoiceField(() => timeZone, value => Choose("business.timezone", ref timeZone, value));
+        DayStart = new DayStartField(() => dayStart, value => Choose("business.day_boundary_minutes", ref dayStart, value),
+            () => preset?.TwelveHourClock ?? false);
+        foreach (var field in new[] { TaxNumber, SalesTaxNumber, DrugLicenceNumber, PharmacistName, PharmacistRegistrationNumber })
+        {
+            field.PropertyChanged += (_, change) =>
+            {
+                if (change.PropertyName == nameof(InputField.Text)) Edited?.Invoke(this, EventArgs.Empty);
+            };
+        }
+
+        mayChangeTax = MayChangeTaxNow();
+        Reload(resetTypedFacts: true);
+    }
 
     public InputField TaxNumber { get; }
-    public string TaxLabel { get; }
+    public string? TaxLabel { get; }
     public InputField SalesTaxNumber { get; }
     public bool ShowsSalesTax { get; }
     public DrugLicencePreset LicenceWording { get; }
@@ -219,19 +286,19 @@ public sealed partial class BusinessFacts
         {
             try
             {
-                var guarded = await settings.SetAsync(definition, context, who, value, consequenceAccepted: consequenceAccepted, consultation: null, cancellationToken: cancellationToken).ConfigureAwait(true);
-                // A refusal for the signed-in actor counts towards a login that no longer holds.
-                if (guarded.Verdict == SettingChangeVerdict.PeerMayNot) denied++;
-                // Stored even though the licence profile is locked; the caller learns of the lock
-                // through the flag.
-                if (guarded.Result is { ProfileLibraryLocked: true })
+                var (scope, scopeUid) = TargetOf(definition);
+                var guarded = await administration.ChangeAsync(who,
+                    new SettingChange(definition.Id, scope, scopeUid, value, consequenceAccepted), cancellationToken).ConfigureAwait(true);
+                if (guarded.Verdict != GuardVerdict.Executed)
                 {
-                    applied++;
-                    // The fact is kept for the caller that asked about it.
-                    licenceLocked = true;
-                    accepted.Add(definition.Id);
+                    refused++;
+                    // A refusal for the signed-in actor counts towards a login that no longer holds;
+                    // a licence lock is reported through its flag.
+                    if (guarded.Verdict == GuardVerdict.PermissionDenied) denied++;
+                    if (guarded.Verdict == GuardVerdict.LicenceLocked) licenceLocked = true;
+                    RefusalNote = localiser.Text(SettingsStringKeys.RefusedOther);
                 }
-                else if (guarded.Result is not null)
+                else if (guarded.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
                 {
                     applied++;
                     accepted.Add(definition.Id);
@@ -241,8 +308,8 @@ public sealed partial class BusinessFacts
                     refused++;
                     // A confirmation request is asked again with the stored value as the one to
                     // restore, not counted as a plain refusal note.
-                    if (guarded.Verdict == SettingChangeVerdict.ConfirmationRequired) AskRequested?.Invoke(this, new BusinessFactAsk(definition.Id, Was(definition.Id)));
-                    else RefusalNote = RefusalSentence(guarded.Verdict);
+                    if (guarded.Result.Verdict == SettingChangeVerdict.ConfirmationRequired) AskRequested?.Invoke(this, new BusinessFactAsk(definition.Id, Was(definition.Id)));
+                    else RefusalNote = RefusalSentence(guarded.Result.Verdict);
                 }
             }
             catch (Exception failure) when (failure is not OperationCanceledException)
@@ -253,6 +320,56 @@ public sealed partial class BusinessFacts
             }
         }
     }
+
+    /// <summary>
+    /// Reads the stored facts as the new baseline and puts the choices back to it. With
+    /// <paramref name="resetTypedFacts"/> the typed boxes take the stored text too, except a box
+    /// still showing a refusal, which keeps what was typed so it can be corrected.
+    /// </summary>
+    private void Reload(bool resetTypedFacts)
+    {
+        baseline.Clear();
+        baseline["business.tax_registration_number"] = settings.Effective(SettingsCatalog.BusinessTaxRegistrationNumber, context).Value;
+        baseline["business.sales_tax_number"] = settings.Effective(SettingsCatalog.BusinessSalesTaxNumber, context).Value;
+        baseline["business.drug_licence_number"] = settings.Effective(SettingsCatalog.BusinessDrugLicenceNumber, context).Value;
+        baseline["business.pharmacist_name"] = settings.Effective(SettingsCatalog.BusinessPharmacistName, context).Value;
+        baseline["business.pharmacist_registration_number"] = settings.Effective(SettingsCatalog.BusinessPharmacistRegistrationNumber, context).Value;
+        baseline["business.timezone"] = settings.Effective(SettingsCatalog.BusinessTimeZoneId, context).Value;
+        baseline["business.day_boundary_minutes"] = settings.Effective(SettingsCatalog.BusinessDayBoundaryMinutes, context).Value.ToString(CultureInfo.InvariantCulture);
+        baseline[TaxStatusId] = settings.Effective(SettingsCatalog.TaxRegistrationStatus, context).Value;
+
+        timeZone = Was("business.timezone");
+        dayStart = Was("business.day_boundary_minutes");
+        chargesSalesTax = string.Equals(Was(TaxStatusId), "registered", StringComparison.Ordinal);
+        accepted.Clear();
+        if (resetTypedFacts)
+        {
+            Put(TaxNumber, "business.tax_registration_number");
+            Put(SalesTaxNumber, "business.sales_tax_number");
+            Put(DrugLicenceNumber, "business.drug_licence_number");
+            Put(PharmacistName, "business.pharmacist_name");
+            Put(PharmacistRegistrationNumber, "business.pharmacist_registration_number");
+        }
+
+        FillChoices();
+        TimeZone.Reselect();
+        DayStart.Reselect();
+
+        void Put(InputField field, string id)
+        {
+            if (field.HasMessage) return;
+            field.Text = Was(id);
+        }
+    }
+
+    /// <summary>
+    /// Where a fact is stored: for the whole business, or for this branch when the facts are not
+    /// shared by every branch and the setting may be held per branch.
+    /// </summary>
+    private (SettingScope Scope, Guid ScopeUid) TargetOf(SettingDefinition definition) =>
+        !everyBranchSetHere() && definition.NarrowestScope >= SettingScope.Branch
+            ? (SettingScope.Branch, context.BranchUid)
+            : (SettingScope.Business, Guid.Empty);
 
     /// <summary>The refusal in words a cashier or a pharmacist can act on.</summary>
     private string RefusalSentence(SettingChangeVerdict verdict) => localiser.Text(verdict switch

@@ -100,12 +100,12 @@ public sealed class BusinessLogoDialogViewModel : LocalisedViewModel
         if (shop.LogoPreview is { } image)
             Picker.Show(
                 original: shop.LogoOriginal,
-                preview: image,
-                captionWide: shop.LogoCaptionWide,
-                previewNarrow: shop.LogoPreviewNarrow,
-                captionNarrow: shop.LogoCaptionNarrow,
-                name: shop.LogoFileName,
-                detail: shop.LogoFileDetail);
+                printPreview: image,
+                printCaption: shop.LogoCaptionWide,
+                narrowPreview: shop.LogoPreviewNarrow,
+                narrowCaption: shop.LogoCaptionNarrow,
+                fileName: shop.LogoFileName,
+                fileDetail: shop.LogoFileDetail);
         else Picker.Clear();
     }
     protected override void Resolve()

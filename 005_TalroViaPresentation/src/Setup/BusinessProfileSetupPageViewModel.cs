@@ -91,8 +91,8 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
         DeclareTabs([.. BusinessProfileSpecs.Tabs(showsType)]);
 
         foreach (var spec in BusinessProfileSpecs.For(
-            showsType, showsLogo, facts.ShowsSalesTax, formats.HasDocumentLanguageChoice, hasTimeZone: true,
-            hasPagesInMenu: PagesInMenu is not null))
+            showsType, showsLogo, facts.ShowsSalesTax, formats.HasDocumentLanguageChoice,
+            showsPages: PagesInMenu is not null))
         {
             Register(spec);
         }
@@ -123,7 +123,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
 
     /// <summary>Reads the shop's saved profile and refreshes what depends on it.</summary>
     public Task LoadAsync(CancellationToken cancellationToken = default) =>
-        this.LoadPageAwaitingAsync<ShopReading>(Shop.ReadAsync, reading =>
+        this.LoadPageAwaitingAsync<ShopReading>(() => Shop.ReadAsync(cancellationToken), reading =>
         {
             // The profile is applied before the dependent parts refresh, because pages, keys, the
             // pharmacy flag and the tax permission all read the newly loaded type.
@@ -466,7 +466,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
         // treated as the business day boundary.
         var definition = ask.SettingId switch
         {
-            "business.timezone" => SettingsCatalog.BusinessTimeZoneId,
+            "business.timezone" => (SettingDefinition)SettingsCatalog.BusinessTimeZoneId,
             "tax.registration_status" => SettingsCatalog.TaxRegistrationStatus,
             _ => SettingsCatalog.BusinessDayBoundaryMinutes,
         };
@@ -483,7 +483,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
             Localiser.Text(SetupBusinessStringKeys.AskKeep),
             Localiser.Text(SetupBusinessStringKeys.AskAcknowledge, Named("name", settingName)),
             null,
-            definition.Consequence == ConsequenceClass.RestartRequired);
+            definition.Consequence == ConsequenceClass.Irreversible);
         var inner = new ConsequenceDialogViewModel(
             Localiser,
             content,
@@ -621,7 +621,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
     {
         // Only edits to the text re-evaluate, so other property changes on the fields do not set
         // off a pending-state check.
-        if (string.Equals(property, nameof(FieldModel.Text), System.StringComparison.Ordinal))
+        if (string.Equals(property, nameof(InputField.Text), System.StringComparison.Ordinal))
         {
             Reevaluate();
         }
@@ -699,7 +699,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
 
         if (Shop.IsProfileDirty || Shop.IsLogoEdited)
         {
-            if (await Shop.SaveAsync(cancellationToken).ConfigureAwait(true) == BusinessConfigVerdict.Saved)
+            if (await Shop.SaveAsync(cancellationToken).ConfigureAwait(true) == BusinessConfigVerdict.Applied)
             {
                 applied++;
             }
@@ -712,7 +712,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
         // The branch code is its own save.
         if (Shop.IsBranchCodeEdited)
         {
-            if (await Shop.SaveBranchAsync(cancellationToken).ConfigureAwait(true) == BusinessConfigVerdict.Saved)
+            if (await Shop.SaveBranchAsync(cancellationToken).ConfigureAwait(true) == BusinessConfigVerdict.Applied)
             {
                 applied++;
             }

@@ -112,7 +112,7 @@ public static class BusinessProfileSpecs
             SetupBusinessStringKeys.TaxChargesHint,
             TabKey: TabShop,
             Synonyms: SetupBusinessStringKeys.TaxChargesSynonyms,
-            requiredPermission: Permissions.SettingsTax),
+            Permission: Permissions.SettingsTax),
         .. showsDrugLicence
             ? new[]
             {

@@ -119,6 +119,28 @@ public static partial class BusinessTypeChangeText
         }
     }
 
+    /// <summary>
+    /// Each default that moves is one item: medicine fields under the form lead, expiry and serials
+    /// under the new-products lead, label designs under the labels lead.
+    /// </summary>
+    private static void AddDifferences(ILocaliser localiser, BusinessTypeChangeSummary summary, List<DoDontItem> items)
+    {
+        foreach (var difference in summary.Differences)
+        {
+            var (key, lead) = difference.Kind switch
+            {
+                BusinessTypeDifferenceKind.MedicineFieldsShown => (SetupBusinessStringKeys.DiffMedicineShown, SetupBusinessStringKeys.DiffLeadForm),
+                BusinessTypeDifferenceKind.MedicineFieldsHidden => (SetupBusinessStringKeys.DiffMedicineHidden, SetupBusinessStringKeys.DiffLeadForm),
+                BusinessTypeDifferenceKind.NewProductsTrackExpiry => (SetupBusinessStringKeys.DiffExpiryOn, SetupBusinessStringKeys.DiffLeadNew),
+                BusinessTypeDifferenceKind.NewProductsStopTrackingExpiry => (SetupBusinessStringKeys.DiffExpiryOff, SetupBusinessStringKeys.DiffLeadNew),
+                BusinessTypeDifferenceKind.NewProductsTrackSerials => (SetupBusinessStringKeys.DiffSerialsOn, SetupBusinessStringKeys.DiffLeadNew),
+                BusinessTypeDifferenceKind.NewProductsStopTrackingSerials => (SetupBusinessStringKeys.DiffSerialsOff, SetupBusinessStringKeys.DiffLeadNew),
+                _ => (SetupBusinessStringKeys.DiffLabels, SetupBusinessStringKeys.DiffLeadLabels),
+            };
+            items.Add(new DoDontItem(localiser.Text(key), localiser.Text(lead)));
+        }
+    }
+
     private static void AddAdded(ILocaliser localiser, BusinessTypeChangeSummary summary, List<DoDontItem> items)
     {
         var lead = localiser.Text(SetupBusinessStringKeys.DiffLeadAdded);

@@ -63,6 +63,9 @@ public sealed partial class BusinessTypeChooserViewModel : LocalisedViewModel
             continueCommand.Raise();
         }
     }
+    /// <summary>Continue needs a chosen type.</summary>
+    public bool CanContinue => Selected is not null;
+
     public string Title { get; private set; }
     public string Prompt { get; private set; }
     public string ContinueText { get; private set; }

@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -17,6 +18,28 @@ public sealed partial class HardwarePageView : UserControl, Navigation.IPageView
     private bool reading;
 
     private HardwarePageViewModel? Model => DataContext as HardwarePageViewModel;
+
+    public HardwarePageView(HardwarePageViewModel model)
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        InitializeComponent();
+        quiet = new DispatcherTimer { Interval = QuietFor };
+        // A scanner that sends no Enter ends its scan by falling quiet.
+        quiet.Tick += (_, _) => EndTry(false);
+        PrinterList.ItemTemplate = new FuncDataTemplate<ViewModels.ConfiguredPrinterViewModel>((_, _) => BuildPrinterRow());
+        // Tunnelled, so the try box's keys are timed before the box takes them.
+        TryBox.AddHandler(KeyDownEvent, OnTryKeyDown, RoutingStrategies.Tunnel);
+        // The wizard's last step finishing saves the printer it built.
+        model.Wizard.Finished += OnSaveWizardPrinter;
+        DataContext = model;
+    }
+
+    // XAML-preview constructor.
+    public HardwarePageView()
+    {
+        InitializeComponent();
+        quiet = new DispatcherTimer { Interval = QuietFor };
+    }
 
     public void SetCustomerDisplayTab(Control content)
     {
@@ -86,7 +109,63 @@ public sealed partial class HardwarePageView : UserControl, Navigation.IPageView
 
     private void OnDismissDialog(object sender, RoutedEventArgs e) => Model?.CancelRemove();
 
+    // Printer rows: the row's Tag carries the printer's Id.
+    private void OnMakeDefault(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { Tag: Guid uid })
+            RunTracked(model => model.MakeDefaultAsync(uid));
+    }
+
+    private void OnEditPrinter(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { Tag: Guid uid })
+            Model?.OpenPrinter(uid);
+    }
+
     private static readonly TimeSpan QuietFor = TimeSpan.FromMilliseconds(500);
+
+    // The try box: a scan is timed from its first key to its last, and ends on Enter or when the
+    // keys fall quiet.
+    private void OnTryKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter)
+        {
+            e.Handled = true;
+            EndTry(true);
+            return;
+        }
+
+        var now = System.Diagnostics.Stopwatch.GetTimestamp();
+        if (!reading)
+        {
+            reading = true;
+            firstKey = now;
+        }
+
+        lastKey = now;
+        quiet.Stop();
+        quiet.Start();
+    }
+
+    private void EndTry(bool endedByEnter)
+    {
+        quiet.Stop();
+        if (!reading)
+            return;
+        reading = false;
+        var text = TryBox.Text ?? string.Empty;
+        TryBox.Text = string.Empty;
+        Model?.RecordScan(text, System.Diagnostics.Stopwatch.GetElapsedTime(firstKey, lastKey), endedByEnter);
+    }
+
+    private void OnClearTry(object? sender, RoutedEventArgs e) => Model?.ClearTry();
+
+    // Found printers: the row's Tag carries the printer's key.
+    private void OnChoosePrinter(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { Tag: string key })
+            Model?.ChoosePrinter(key);
+    }
 
     private void OnKeyDownBubbled(object sender, KeyEventArgs e)
     {
@@ -125,8 +204,8 @@ public sealed partial class HardwarePageView : UserControl, Navigation.IPageView
         var row = new Views.DeviceRow { Margin = new Thickness(0, 4, 0, 4) };
         row.Bind(Views.DeviceRow.NameTextProperty, new Binding("Name"));
         row.Bind(Views.DeviceRow.DetailProperty, new Binding("Detail"));
-        row.Bind(Views.DeviceRow.StatusTextProperty, new Binding("StatusText"));
-        row.Bind(Views.DeviceRow.StatusToneProperty, new Binding("StatusTone"));
+        row.Bind(Views.DeviceRow.StatusTextProperty, new Binding("State"));
+        row.Bind(Views.DeviceRow.StatusToneProperty, new Binding("Tone"));
 
         var actions = new StackPanel
         {
@@ -141,7 +220,7 @@ public sealed partial class HardwarePageView : UserControl, Navigation.IPageView
             Tone = Views.StatusTone.Info,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        defaultPill.Bind(Views.StatusPill.TextProperty, new Binding("DefaultBadge"));
+        defaultPill.Bind(Views.StatusPill.TextProperty, new Binding("Marker"));
         defaultPill.Bind(IsVisibleProperty, new Binding("IsDefault"));
         actions.Children.Add(defaultPill);
 
@@ -162,24 +241,24 @@ public sealed partial class HardwarePageView : UserControl, Navigation.IPageView
             return button;
         }
 
-        var makeDefault = ActionButton("MakeDefaultLabel");
+        var makeDefault = ActionButton("MakeDefaultWord");
         // The "!" prefix negates the bound value, so this button shows only on printers that are
         // not already the default.
         makeDefault.Bind(IsVisibleProperty, new Binding("!IsDefault"));
         // Tag carries the printer Id so the shared click handler can tell which row was clicked.
-        makeDefault.Bind(TagProperty, new Binding("Id"));
+        makeDefault.Bind(TagProperty, new Binding("Uid"));
         makeDefault.Click += OnMakeDefault;
         actions.Children.Add(makeDefault);
 
-        var openDrawer = ActionButton("OpenDrawerLabel");
+        var openDrawer = ActionButton("OpenDrawerWord");
         openDrawer.Bind(IsVisibleProperty, new Binding("CanOpenDrawer"));
         // The drawer button carries no Tag and reuses the header handler, so it runs the same
         // OpenDrawerAsync as the header button.
         openDrawer.Click += OnOpenDrawer;
         actions.Children.Add(openDrawer);
 
-        var edit = ActionButton("EditLabel");
-        edit.Bind(TagProperty, new Binding("Id"));
+        var edit = ActionButton("EditWord");
+        edit.Bind(TagProperty, new Binding("Uid"));
         edit.Click += OnEditPrinter;
         actions.Children.Add(edit);
 

@@ -317,7 +317,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
                 name,
                 behaviourOpens,
                 Word(behaviourOpens ? "DrawerWayOpens" : "DrawerWayStays"),
-                behaviourOpens ? StatusTone.Success : StatusTone.Neutral,
+                behaviourOpens ? TalroVia.Presentation.Views.StatusTone.Positive : TalroVia.Presentation.Views.StatusTone.Neutral,
                 behaviourStays ? Word("DrawerWayCashNote") : string.Empty));
         }
         // The collection is rebuilt only when the rows differ by DrawerWayRow equality, so an
@@ -477,7 +477,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
             HardwareRoute.Bluetooth => [.. hardware.Found.Where(
                 found => found.Route == DetectedPrinterRoute.Bluetooth)],
             HardwareRoute.Windows => [.. hardware.Found.Where(
-                found => found.Route == DetectedPrinterRoute.Windows)
+                found => found.Route == DetectedPrinterRoute.WindowsQueue)
                 .Concat(hardware.OtherWindows)],
             _ => [],
         };
@@ -654,7 +654,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
     /// endpoint. On the other routes it is ready once a printer is picked.
     /// </summary>
     private bool StepFindReady() => route == HardwareRoute.Network
-        ? ConfigurePrinterOperation.NormaliseEndpoint(PrintTargetKind.Network, hardware.Endpoint) is not null
+        ? ConfigurePrinterOperation.NormaliseEndpoint(PrintTargetKind.EscPosNetwork, hardware.Endpoint) is not null
         : chosenKey is not null;
 
     private void OnStepChanged(object? sender, EventArgs e)
@@ -1189,10 +1189,10 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
             else
             {
                 refused++;
-                // A licence lock shows up as NotPermitted together with the lock flag, so it has
-                // to be taken out here. Otherwise it would be reported as an ordinary permission
-                // refusal.
-                onlyPermission &= verdict == PrinterConfigurationVerdict.NotPermitted
+                // A guard refusal (permission or licence lock) comes back as None, the lock with its
+                // flag, so the lock has to be taken out here. Otherwise it would be reported as an
+                // ordinary permission refusal.
+                onlyPermission &= verdict == PrinterConfigurationVerdict.None
                     && !hardware.SaveRefusedByLicenceLock;
                 licenceLocked |= hardware.SaveRefusedByLicenceLock;
             }
@@ -1571,8 +1571,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
                 SetupHardwareStringKeys.PrintingSynonyms, Permissions.SettingsHardware),
             new(SettingsCatalog.DrawerOpensOnSale.Id, SetupHardwareStringKeys.DrawerOnSaleLabel,
                 SetupHardwareStringKeys.DrawerOnSaleHint, devices,
-                SetupHardwareStringKeys.DrawerOnSaleSynonyms, Permissions.SettingsHardware,
-                forBeginner: false),
+                SetupHardwareStringKeys.DrawerOnSaleSynonyms, Permissions.SettingsHardware),
             new(SettingsCatalog.ScanPrefixStrip.Id, SetupHardwareStringKeys.PrefixLabel,
                 SetupHardwareStringKeys.PrefixHint, ScannerTab,
                 null, Permissions.SettingsManage),
@@ -1584,8 +1583,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
                 null, Permissions.SettingsManage),
             new("hardware.printers", SetupHardwareStringKeys.PrintersSearchLabel,
                 SetupHardwareStringKeys.PrintersSearchHint, DevicesTab,
-                SetupHardwareStringKeys.PrintersSearchSynonyms, Permissions.SettingsHardware,
-                forBeginner: false),
+                SetupHardwareStringKeys.PrintersSearchSynonyms, Permissions.SettingsHardware),
         ];
         if (rules)
         {
@@ -1738,6 +1736,19 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
         ResourceKey? synonyms = null) => new(
             definition.Id, label, hint, DisplayTab, synonyms,
             Permissions.SettingsHardware,
-            Feature: Feature.CustomerDisplay,
-            forBeginner: true);
+            Feature: Feature.CustomerDisplay);
+
+    /// <summary>
+    /// Where a setting is stored: this register's, this branch's or the signed-in person's own
+    /// setting under that scope; anything else, or a narrower one that cannot be placed, for the
+    /// whole business.
+    /// </summary>
+    private (SettingScope Scope, Guid ScopeUid) TargetOf(SettingDefinition definition) => definition.NarrowestScope switch
+    {
+        SettingScope.Register when context.RegisterUid is { } register => (SettingScope.Register, register),
+        SettingScope.Branch => (SettingScope.Branch, context.BranchUid),
+        SettingScope.User when context.UserUid is { } user => (SettingScope.User, user),
+        _ => (SettingScope.Business, Guid.Empty),
+    };
+
 }

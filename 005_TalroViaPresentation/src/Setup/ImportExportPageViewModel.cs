@@ -235,7 +235,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
     protected override Task<SettingsSaveResult> SaveCoreAsync(CancellationToken cancellationToken)
     {
         // Nothing is saved, so this always reports every setting as applied.
-        return Task.FromResult(SettingsSaveResult.AllApplied());
+        return Task.FromResult(SettingsSaveResult.AllApplied(0));
     }
 
     protected override void DiscardCore()

@@ -146,6 +146,9 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
     /// <summary>The list the landing picked — the Products or Customers or Suppliers tile — or null while none is picked.</summary>
     public DataClass? Class => this.dataClass;
 
+    /// <summary>Whether a list is picked, so the pick's strip shows.</summary>
+    public bool HasClass => this.dataClass is not null;
+
     /// <summary>Points the flow at a list; picking the list already chosen changes nothing.</summary>
     public void Use(DataClass? chosen)
     {
@@ -859,7 +862,7 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
             var number = this.services.Formatter.Count(row.LineNumber);
             switch (row.Verdict)
             {
-                case RowVerdict.Problem:
+                case RowVerdict.Error:
                     problems++;
                     // At most ListCap (100) rows are listed, but every problem is counted. For 130
                     // problems, 100 are listed and ProblemsMore reports 30 more.
@@ -869,7 +872,7 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
                     }
 
                     break;
-                case RowVerdict.Skip:
+                case RowVerdict.Duplicate:
                     skipped++;
                     if (this.SkippedRows.Count < ImportFlowViewModel.ListCap)
                     {
@@ -877,7 +880,7 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
                     }
 
                     break;
-                case RowVerdict.Import:
+                case RowVerdict.Valid:
                     // Takes SampleRows - 1 (5) data rows, so with the header row added once, the
                     // sample table never exceeds SampleRows (6) lines. The bound check skips a
                     // line number past the end of the remapped text instead of throwing.
@@ -1007,6 +1010,59 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
         this.Notify(nameof(this.HasSkippedMore));
         this.Notify(nameof(this.PreviewHeadline));
         this.Notify(nameof(this.SampleCaption));
+    }
+
+    /// <summary>
+    /// The done screen for a finished run: a full import reads as success with its counts, one
+    /// that left rows out as partial with those rows listed, and a refused run as danger.
+    /// </summary>
+    private void ShowOutcome(DataClass chosen, GuardedOutcome<InterchangeOutcome> imported)
+    {
+        this.OutcomeProblems.Clear();
+        this.hasOutcome = true;
+        if (imported.Verdict != GuardVerdict.Executed || imported.Result.Verdict != InterchangeVerdict.Done)
+        {
+            this.outcomeTone = ResultTone.Danger;
+            this.outcomeHeadline = this.Localiser.Text(SetupImportStringKeys.DonePartialHeadline);
+            this.outcomeMessage = imported.Verdict == GuardVerdict.PermissionDenied
+                ? this.Localiser.Text(SetupImportStringKeys.FailNotPermitted)
+                : this.Localiser.Text(SetupImportStringKeys.CheckRefused);
+            this.outcomeTiles = System.Array.Empty<ResultTile>();
+            this.NotifyWizard();
+            this.NotifyOutcome();
+            return;
+        }
+
+        var outcome = imported.Result;
+        var formatter = this.services.Formatter;
+        var partial = outcome.Failed > 0;
+        this.outcomeTone = partial ? ResultTone.Warning : ResultTone.Success;
+        this.outcomeHeadline = partial
+            ? this.Localiser.Text(SetupImportStringKeys.DonePartialHeadline)
+            : this.Localiser.Plural(chosen switch
+            {
+                DataClass.Products => SetupImportStringKeys.DoneHeadlineProducts,
+                DataClass.Customers => SetupImportStringKeys.DoneHeadlineCustomers,
+                _ => SetupImportStringKeys.DoneHeadlineSuppliers,
+            }, outcome.Created, ImportFlowViewModel.Args(("count", formatter.Count(outcome.Created))));
+        this.outcomeMessage = this.Localiser.Text(
+            partial ? SetupImportStringKeys.DonePartialMessage
+                : outcome.Created > 0 ? SetupImportStringKeys.DoneMessage : SetupImportStringKeys.DoneMessageNone,
+            ImportFlowViewModel.Args(("list", ImportFlowViewModel.ListNameOf(this.Localiser, chosen))));
+        this.outcomeTiles =
+        [
+            new ResultTile(this.Localiser.Text(SetupImportStringKeys.DoneAdded), formatter.Count(outcome.Created), null, StatTone.Positive),
+            new ResultTile(this.Localiser.Text(SetupImportStringKeys.DoneAlreadyHere), formatter.Count(outcome.Skipped)),
+            new ResultTile(this.Localiser.Text(SetupImportStringKeys.DoneNotAdded), formatter.Count(outcome.Failed), null,
+                partial ? StatTone.Warning : StatTone.Neutral),
+        ];
+        foreach (var row in outcome.Rows.Where(row => row.Verdict == RowVerdict.Error).Take(ImportFlowViewModel.ListCap))
+        {
+            this.OutcomeProblems.Add(this.ProblemOf(row, formatter.Count(row.LineNumber)));
+        }
+
+        this.NotifyWizard();
+        this.NotifyOutcome();
     }
 
     private void NotifyOutcome()

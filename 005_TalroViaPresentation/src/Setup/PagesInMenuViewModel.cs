@@ -109,22 +109,22 @@ public sealed partial class PagesInMenuViewModel
             assembled,
             new SettingChange(
                 SettingsCatalog.NavigationHiddenPages.Id,
-                SettingScope.Organization,
+                SettingScope.Business,
                 Guid.Empty,
                 SettingValue.FromText(text),
                 true),
             cancellationToken);
 
-        // Any guard verdict other than Allowed counts as one failure; only RestartDismissed and
-        // Lacked set their flags.
+        // Any guard verdict other than Executed counts as one failure; an approval left unanswered
+        // reads as a declined restart and a refused permission as lacked.
         if (outcome.Verdict is not GuardVerdict.Executed)
         {
-            return (0, 1, outcome.Verdict is GuardVerdict.RestartDismissed, outcome.Verdict is GuardVerdict.Lacked);
+            return (0, 1, outcome.Verdict is GuardVerdict.ApprovalRequired, outcome.Verdict is GuardVerdict.PermissionDenied);
         }
 
-        // Only Applied or Queued updates savedHidden, so after a rejected change the page stays
+        // Only Applied or NoChange updates savedHidden, so after a rejected change the page stays
         // pending against the old value.
-        if (outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.Queued)
+        if (outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
         {
             savedHidden = BusinessTypePages.Parse(text);
             return (1, 0, false, false);
@@ -132,6 +132,21 @@ public sealed partial class PagesInMenuViewModel
 
         return (0, 1, false, false);
     }
+
+    /// <summary>Reads the hidden pages from the store and puts every check back to it.</summary>
+    public void Reload()
+    {
+        savedHidden = BusinessTypePages.Parse(settings.Effective(SettingsCatalog.NavigationHiddenPages, scope).Value);
+        PutSaved();
+    }
+
+    /// <summary>One row for an offered page, shown in the menu until the saved set hides it.</summary>
+    private PageInMenuChoice NewChoice(string code, NavigationDestination destination) => new(
+        code,
+        localiser.Text(NavigationGenerator.LabelFor(destination)),
+        string.Empty,
+        isShown: true,
+        OnChoiceEdited);
 
     private void PutSaved()
     {

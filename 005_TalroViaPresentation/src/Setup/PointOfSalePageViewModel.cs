@@ -34,14 +34,14 @@ public sealed class PointOfSalePageViewModel : SettingsPageViewModel
     private readonly SetupPartCommand openRolesCommand;
 
     private static readonly string StockAllowedToken = NegativeStock.TokenOf(NegativeStockPolicy.Allowed);
-    private static readonly string StockApprovalToken = NegativeStock.TokenOf(NegativeStockPolicy.Approval);
+    private static readonly string StockApprovalToken = NegativeStock.TokenOf(NegativeStockPolicy.AllowedWithApproval);
     private static readonly string StockBlockedToken = NegativeStock.TokenOf(NegativeStockPolicy.Blocked);
     private static readonly string BelowZeroAskToken = BelowZeroGuard.TokenOf(BelowZeroPolicy.Ask);
     private static readonly string BelowZeroAllowToken = BelowZeroGuard.TokenOf(BelowZeroPolicy.Allow);
     private static readonly string BelowZeroRefuseToken = BelowZeroGuard.TokenOf(BelowZeroPolicy.Refuse);
-    private static readonly string BreachBlockToken = CreditCheck.TokenOf(CreditBreachPolicy.Blocked);
-    private static readonly string BreachApprovalToken = CreditCheck.TokenOf(CreditBreachPolicy.Approval);
-    private static readonly string BreachWarnToken = CreditCheck.TokenOf(CreditBreachPolicy.Warn);
+    private static readonly string BreachBlockToken = CreditCheck.TokenOf(CreditBreachPolicy.Block);
+    private static readonly string BreachApprovalToken = CreditCheck.TokenOf(CreditBreachPolicy.RequireApproval);
+    private static readonly string BreachWarnToken = CreditCheck.TokenOf(CreditBreachPolicy.WarnOnly);
 
     private readonly Dictionary<string, IHostedSettingsScreen> hostedScreens = new(StringComparer.Ordinal);
     private readonly HashSet<string> staleHosted = new(StringComparer.Ordinal);
@@ -118,7 +118,7 @@ public sealed class PointOfSalePageViewModel : SettingsPageViewModel
         this.formatter = formatter;
         this.navigator = navigator;
         openRolesCommand = new SetupPartCommand(
-            () => this.navigator?.NavigateTo(NavigationDestination.StaffRoles),
+            () => this.navigator?.NavigateTo(NavigationDestination.StaffRoles, null, null),
             () => this.navigator is not null && (actor()?.Permissions.Has(Permissions.RoleManage) ?? false));
 
         repeat = new FlagItem(SettingsCatalog.RepeatScanIncrements, settings.Effective(SettingsCatalog.RepeatScanIncrements, scope).Value);
@@ -635,7 +635,7 @@ public sealed class PointOfSalePageViewModel : SettingsPageViewModel
 
             GuardedOutcome<SettingChangeOutcome> outcome = await administration.ChangeAsync(
                 who,
-                new SettingChange(change.Definition.Id, change.Scope, change.ScopeUid, change.Value, Confirmed: true),
+                new SettingChange(change.Definition.Id, change.Scope, change.ScopeUid, change.Value, ConsequenceAccepted: true),
                 cancellationToken);
 
             if (outcome.Verdict != GuardVerdict.Executed)
@@ -646,7 +646,7 @@ public sealed class PointOfSalePageViewModel : SettingsPageViewModel
                     permissionRefusals++;
                 }
 
-                licenceLocked |= outcome.Verdict == GuardVerdict.EditionLocked;
+                licenceLocked |= outcome.Verdict == GuardVerdict.LicenceLocked;
                 continue;
             }
 
@@ -919,19 +919,19 @@ public sealed class PointOfSalePageViewModel : SettingsPageViewModel
     {
         // A person's setting falls through to the register or default scope when nobody is signed
         // in.
-        if (definition.NarrowestScope == SettingScope.Person && person != Guid.Empty)
+        if (definition.NarrowestScope == SettingScope.User && person != Guid.Empty)
         {
-            return (SettingScope.Person, person);
+            return (SettingScope.User, person);
         }
 
-        // A register's setting with no register on hand is stored at the terminal scope, as is
+        // A register's setting with no register on hand is stored for the whole business, as is
         // anything narrower that cannot be placed.
         if (definition.NarrowestScope == SettingScope.Register && registerUid is { } register)
         {
             return (SettingScope.Register, register);
         }
 
-        return (SettingScope.Terminal, Guid.Empty);
+        return (SettingScope.Business, Guid.Empty);
     }
 
     private bool IsDefaultLimitDirty() =>
@@ -980,8 +980,7 @@ public sealed class PointOfSalePageViewModel : SettingsPageViewModel
             Localiser.Text(SetupPosStringKeys.BelowZeroNote),
             Localiser.Text(SetupPosStringKeys.BelowZeroConfirm),
             Localiser.Text(SetupPosStringKeys.BelowZeroCancel),
-            CautionKey: null,
-            AriaLabel: null),
+            null),
         Localiser.Text(SetupPosStringKeys.BelowZeroIntro),
         [
             new DoDontItem(Localiser.Text(SetupPosStringKeys.BelowZeroCount)),
@@ -996,8 +995,7 @@ public sealed class PointOfSalePageViewModel : SettingsPageViewModel
             string.Empty,
             Localiser.Text(SetupPosStringKeys.ApplyConfirm),
             Localiser.Text(SetupPosStringKeys.ApplyCancel),
-            CautionKey: null,
-            AriaLabel: null);
+            null);
 
         return AskAsync(
             content,

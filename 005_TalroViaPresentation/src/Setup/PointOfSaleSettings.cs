@@ -149,21 +149,21 @@ public static class PointOfSaleSettings
     public static SettingSpec Beep { get; } = new(
         SettingsCatalog.ScanSound.Id, SetupPosStringKeys.BeepLabel,
         SetupPosStringKeys.BeepHint, SellingTab,
-        Synonyms: null, Feature: Feature.PointOfSale, Default: true);
+        Synonyms: null, Feature: Feature.PointOfSale);
 
     /// <summary>Scanner Enter does Tender — <see cref="SellingTab">Selling</see>; default-on, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.TenderPrefilled"/>.</summary>
     public static SettingSpec Tender { get; } = new(
         SettingsCatalog.TenderPrefilled.Id, SetupPosStringKeys.TenderLabel,
         SetupPosStringKeys.TenderHint, SellingTab,
-        Synonyms: null, Feature: Feature.PointOfSale, Default: true);
+        Synonyms: null, Feature: Feature.PointOfSale);
 
     /// <summary>Ask quantity on add — <see cref="SellingTab">Selling</see>; default-on, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.AskQuantityOnAdd"/>.</summary>
     public static SettingSpec AskQuantity { get; } = new(
         SettingsCatalog.AskQuantityOnAdd.Id, SetupPosStringKeys.AskQuantityLabel,
         SetupPosStringKeys.AskQuantityHint, SellingTab,
-        Synonyms: SetupPosStringKeys.AskQuantitySynonyms, Feature: Feature.PointOfSale, Default: true);
+        Synonyms: SetupPosStringKeys.AskQuantitySynonyms, Feature: Feature.PointOfSale);
 
     /// <summary>Hold name required — <see cref="HeldTab">Held bills</see>, backed by
     /// <see cref="TalroVia.Application.Settings.SettingsCatalog.HoldNameRequired"/>.</summary>

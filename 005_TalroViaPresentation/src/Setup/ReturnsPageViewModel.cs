@@ -293,7 +293,8 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
     }
 
     /// <summary>(Re)loads the current policy and list; also the store-change refresh hook.</summary>
-    public Task LoadAsync(CancellationToken cancellationToken = default) => LoadPageAsync(cancellationToken);
+    public Task LoadAsync(CancellationToken cancellationToken = default) =>
+        LoadPageAsync(() => 0, _ => { Reload(); DiscardCore(); }, cancellationToken);
 
     protected override async Task<SettingsSaveResult> SaveCoreAsync(CancellationToken cancellationToken)
     {
@@ -327,7 +328,7 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
                 new StoreCreditExpiry(expiryKind));
             var outcome = await saveRefundPolicy.InvokeAsync(subject, policy, cancellationToken);
             if (outcome.Verdict == GuardVerdict.Executed
-                && outcome.Result.Verdict is RefundPolicyVerdict.Saved or RefundPolicyVerdict.Unchanged)
+                && outcome.Result.Verdict is RefundPolicyVerdict.Applied or RefundPolicyVerdict.NoChange)
                 applied += edits;
             else
             {
@@ -352,7 +353,7 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
             {
                 var outcome = await administration.ChangeAsync(subject,
                     new SettingChange(SettingsCatalog.SaleReturnReasons.Id,
-                        SettingScope.Administration, Guid.Empty, SettingValue.FromText(Serialise())),
+                        SettingScope.Business, Guid.Empty, SettingValue.FromText(Serialise())),
                     cancellationToken);
                 if (outcome.Verdict == GuardVerdict.Executed
                     && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
@@ -383,7 +384,7 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
             {
                 var outcome = await administration.ChangeAsync(subject,
                     new SettingChange(SettingsCatalog.PurchaseReturnReasons.Id,
-                        SettingScope.Administration, Guid.Empty,
+                        SettingScope.Business, Guid.Empty,
                         SettingValue.FromText(SerialiseSupplier())),
                     cancellationToken);
                 if (outcome.Verdict == GuardVerdict.Executed
@@ -435,7 +436,7 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
         if (!TryReadWindow(out var typed) || WindowField.Blocks)
             return (0, 1, false, false);
         var outcome = await administration.ChangeAsync(who, new SettingChange(
-            SettingsCatalog.ReturnsWindowDays.Id, SettingScope.Administration, Guid.Empty,
+            SettingsCatalog.ReturnsWindowDays.Id, SettingScope.Business, Guid.Empty,
             SettingValue.FromNumber(typed)), cancellationToken);
         if (outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
@@ -514,7 +515,7 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
         async Task Save(SettingDefinition definition, SettingValue value, Action commit)
         {
             var outcome = await administration.ChangeAsync(who, new SettingChange(definition.Id,
-                SettingScope.Administration, Guid.Empty, value), cancellationToken);
+                SettingScope.Business, Guid.Empty, value), cancellationToken);
             if (outcome.Verdict == GuardVerdict.Executed
                 && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange)
             {
@@ -696,7 +697,7 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
     public InputField NoReceiptLimitReturnField { get; private set; } = null!;
     public InputField NoReceiptLimitDayField { get; private set; } = null!;
     public InputField NoReceiptLookbackField { get; private set; } = null!;
-    public MoneyAffix NoReceiptMoneyAffix { get; private set; } = null!;
+    public MoneyAffix NoReceiptMoneyAffix { get; private set; }
 
     public IReadOnlyList<SettingOptionViewModel> NoReceiptModeOptions => noReceiptModeOptions;
 
@@ -1082,6 +1083,56 @@ public sealed partial class ReturnsPageViewModel : SettingsPageViewModel
         // that name from then on.
         goes[name] = kind;
         Reevaluate();
+    }
+
+    /// <summary>Reads what is saved: the policy, both reason lists, the no-receipt block and the window.</summary>
+    private void Reload()
+    {
+        ReadPolicy();
+        savedReasons = Normalise(settings.Effective(SettingsCatalog.SaleReturnReasons, context).Value);
+        LoadReasons(savedReasons);
+        savedSupplierReasons = NormaliseSupplier(settings.Effective(SettingsCatalog.PurchaseReturnReasons, context).Value);
+        SupplierReasons.SetValues(CashReasons.Parse(savedSupplierReasons));
+        SyncSupplierRows();
+        modeSaved = settings.Effective(SettingsCatalog.ReturnsNoReceiptMode, context).Value;
+        modeCurrent = modeSaved;
+        limitReturnSaved = settings.Effective(SettingsCatalog.ReturnsNoReceiptLimitPerReturn, context).Value;
+        limitDaySaved = settings.Effective(SettingsCatalog.ReturnsNoReceiptLimitPerDay, context).Value;
+        soldCheckSaved = settings.Effective(SettingsCatalog.ReturnsNoReceiptSoldCheck, context).Value;
+        soldCheckCurrent = soldCheckSaved;
+        lookbackSaved = settings.Effective(SettingsCatalog.ReturnsNoReceiptLookbackDays, context).Value;
+        windowSaved = settings.Effective(SettingsCatalog.ReturnsWindowDays, context).Value;
+    }
+
+    /// <summary>The no-receipt block's boxes: the two limits in the shop's money and the lookback in days.</summary>
+    private void ConstructNoReceipt()
+    {
+        NoReceiptMoneyAffix = MoneyAffix.From(formatter);
+        NoReceiptLimitReturnField = new InputField(InputRules.Money(formatter.Profile), Localiser, true)
+        {
+            Text = MoneyText(limitReturnSaved),
+        };
+        NoReceiptLimitDayField = new InputField(InputRules.Money(formatter.Profile), Localiser, true)
+        {
+            Text = MoneyText(limitDaySaved),
+        };
+        NoReceiptLookbackField = new InputField(InputRules.WholeNumber(formatter.Profile, 1, 3650), Localiser, true)
+        {
+            Text = lookbackSaved.ToString(CultureInfo.InvariantCulture),
+        };
+        NoReceiptLimitReturnField.PropertyChanged += (_, _) => Reevaluate();
+        NoReceiptLimitDayField.PropertyChanged += (_, _) => Reevaluate();
+        NoReceiptLookbackField.PropertyChanged += (_, _) => Reevaluate();
+    }
+
+    /// <summary>The return window's box, in whole days from 0 to 365.</summary>
+    private void ConstructWindow()
+    {
+        WindowField = new InputField(InputRules.WholeNumber(formatter.Profile, 0, 365), Localiser, true)
+        {
+            Text = windowSaved.ToString(CultureInfo.InvariantCulture),
+        };
+        WindowField.PropertyChanged += (_, _) => Reevaluate();
     }
 
     private void ReadPolicy()

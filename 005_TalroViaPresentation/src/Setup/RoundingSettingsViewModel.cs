@@ -234,7 +234,7 @@ public sealed partial class RoundingSettingsViewModel
         {
             var outcome = await administration.ChangeAsync(
                 who,
-                new SettingChange(change.Definition.Id, SettingScope.System, Guid.Empty, change.Value, AcknowledgeChange: true),
+                new SettingChange(change.Definition.Id, SettingScope.Business, Guid.Empty, change.Value, ConsequenceAccepted: true),
                 cancellationToken);
 
             // Guard refusals are counted before any result is read; Result is read only once the
@@ -273,6 +273,61 @@ public sealed partial class RoundingSettingsViewModel
         // result refusals does not read as a permission problem. Example: 2 refused, 2 denied
         // gives true; 2 refused, 1 denied gives false.
         return (applied, refused, refused > 0 && permissionRefusals == refused, licenceLocked);
+    }
+
+    /// <summary>Reads the saved round-off (on or off, its step, its direction) and puts the choices back to it.</summary>
+    public void Reload()
+    {
+        RebuildSteps();
+        savedEnabled = settings.Effective(SettingsCatalog.RoundOffEnabled, scope).Value;
+        savedStep = settings.Effective(SettingsCatalog.DocumentRoundOffStep, scope).Value;
+        SettleStepChoice();
+        stepCurrent = stepSavedToken;
+        directionSaved = settings.Effective(SettingsCatalog.DocumentRoundOffDirection, scope).Value;
+        directionCurrent = directionSaved;
+    }
+
+    /// <summary>
+    /// What a save writes: "none" turns round-off off; any other step writes the step and turns
+    /// round-off on when it was off; the direction is written only while a step is chosen.
+    /// </summary>
+    private List<PendingChange> Changes()
+    {
+        var changes = new List<PendingChange>();
+        if (IsStepPending)
+        {
+            var chosen = stepCurrent;
+            if (chosen == NoneToken)
+            {
+                changes.Add(new PendingChange(SettingsCatalog.RoundOffEnabled, SettingValue.FromFlag(false), null,
+                    () => { savedEnabled = false; SettleStepChoice(); }));
+            }
+            else
+            {
+                changes.Add(new PendingChange(SettingsCatalog.DocumentRoundOffStep, SettingValue.FromText(chosen),
+                    SetupBusinessStringKeys.RoundApplyOn, () => { savedStep = chosen; SettleStepChoice(); }));
+                if (!savedEnabled)
+                {
+                    changes.Add(new PendingChange(SettingsCatalog.RoundOffEnabled, SettingValue.FromFlag(true),
+                        SetupBusinessStringKeys.RoundApplyOn, () => { savedEnabled = true; SettleStepChoice(); }));
+                }
+            }
+        }
+
+        if (IsDirectionPending && ShowsDirection)
+        {
+            var direction = directionCurrent;
+            ResourceKey? line = direction switch
+            {
+                ChangeRoundingSettings.DirectionDownToken => SetupBusinessStringKeys.RoundApplyDown,
+                ChangeRoundingSettings.DirectionUpToken => SetupBusinessStringKeys.RoundApplyUp,
+                _ => null,
+            };
+            changes.Add(new PendingChange(SettingsCatalog.DocumentRoundOffDirection, SettingValue.FromText(direction),
+                line, () => directionSaved = direction));
+        }
+
+        return changes;
     }
 
     private void RebuildSteps()

@@ -71,12 +71,12 @@ public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeybo
         keysWithSave = new PageKeys(
             localiser,
             "setup",
-            SalesCommand.ShowPayment,
-            SalesCommand.NewLine);
+            SalesCommand.SetupSearch,
+            SalesCommand.PageSave);
         keysWithoutSave = new PageKeys(
             localiser,
             "setup",
-            SalesCommand.ShowPayment);
+            SalesCommand.SetupSearch);
         Destination = destination;
         titleKey = title;
         this.navigator = navigator;
@@ -156,6 +156,9 @@ public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeybo
 
     /// <summary>"Save or cancel before leaving".</summary>
     public string LeaveBlockedText { get; private set; }
+
+    /// <summary>A leave is held back because the page has unsaved rows.</summary>
+    public bool IsLeaveBlocked => heldLeave is not null;
 
     /// <summary>The leave dialog's title.</summary>
     public string LeaveTitle { get; private set; } = string.Empty;
@@ -626,7 +629,7 @@ public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeybo
     public bool HasClientNotice => clientNotice is not null;
 
     /// <summary>The obstacle's mark.</summary>
-    public Symbol ClientGlyph => clientNotice?.Glyph ?? Icons.Globe;
+    public Symbol ClientGlyph => clientNotice?.Glyph ?? Symbol.Globe;
 
     /// <summary>The obstacle's name.</summary>
     public string ClientHeading => clientNotice?.Heading ?? string.Empty;
@@ -1064,7 +1067,7 @@ public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeybo
         EscapeKey = Localiser.Text(SetupStringKeys.FrameKeyEscape);
         // Read from the keys set with Save even on a page without Save; SaveKey hides the label
         // there.
-        saveKeyLabel = keysWithSave.Label(SalesCommand.NewLine);
+        saveKeyLabel = keysWithSave.Label(SalesCommand.PageSave);
         UnsavedText = Localiser.Text(SetupStringKeys.FrameUnsaved);
         UnsavedNote = Localiser.Text(SetupStringKeys.FrameUnsavedNote);
         LeaveBlockedText = Localiser.Text(SetupStringKeys.FrameLeaveBlocked);

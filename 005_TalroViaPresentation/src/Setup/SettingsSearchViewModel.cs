@@ -44,7 +44,7 @@ public sealed class SettingsSearchViewModel : LocalisedViewModel
         this.navigator = navigator;
         // Only the focus-search command is registered here, so KeyHint always reads the label of
         // that one command.
-        PageKeys = new PageKeys(localiser, "setup", new[] { SalesCommand.FocusSearch });
+        PageKeys = new PageKeys(localiser, "setup", new[] { SalesCommand.SetupSearch });
         // A keyboard change can rebind the focus-search key, so the labels are refreshed to keep
         // the on-screen hint in step.
         localiser.Keyboard.Changed += (_, _) =>
@@ -157,7 +157,7 @@ public sealed class SettingsSearchViewModel : LocalisedViewModel
     public string Placeholder { get; private set; }
 
     /// <summary>Gets the key that opens the box — shown as a hint on the screen itself (section 5.16.28).</summary>
-    public string KeyHint => PageKeys.Label(SalesCommand.FocusSearch);
+    public string KeyHint => PageKeys.Label(SalesCommand.SetupSearch);
 
     /// <summary>Gets the box's key labels.</summary>
     public PageKeys PageKeys { get; }

@@ -1,3 +1,4 @@
+using TalroVia.Application.Onboarding.Access;
 using Avalonia.Controls;
 
 namespace TalroVia.Presentation.Setup;
@@ -27,18 +28,18 @@ public sealed partial class SetupChecklistPage : UserControl
 
     private void OnAnswerRow(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        // Tag carries the row Key; rows without a string tag are ignored.
-        if (sender is Button { Tag: string key } && Checklist is { } checklist)
+        // Tag carries the row; buttons without one are ignored.
+        if (sender is Button { Tag: SetupChecklistRow row } && Checklist is { } checklist)
         {
-            checklist.Answer(key);
+            checklist.Answer(row);
         }
     }
 
     private void OnOpenRow(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        if (sender is Button { Tag: string key })
+        if (sender is Button { Tag: SetupChecklistRow row })
         {
-            (DataContext as SetupChecklistPageViewModel)?.OpenRow(key);
+            Checklist?.Open(row);
         }
     }
 }

@@ -52,7 +52,7 @@ public sealed record SetupChecklistReviewWords(
             SetupChecklistStringKeys.ActionReturns,
             SetupChecklistStringKeys.DoneReturns),
 
-        [SetupChecklistRow.Permissions] = new(Symbol.ShieldKeyhole,
+        [SetupChecklistRow.StaffPermissions] = new(Symbol.ShieldKeyhole,
             SetupChecklistStringKeys.LabelPermissions,
             SetupChecklistStringKeys.WhyPermissions,
             SetupChecklistStringKeys.OpensPermissions,
@@ -73,7 +73,7 @@ public sealed record SetupChecklistReviewWords(
             SetupChecklistStringKeys.ActionBackup,
             SetupChecklistStringKeys.DoneBackup),
 
-        [SetupChecklistRow.BackupLocation] = new(Symbol.Exports,
+        [SetupChecklistRow.BackupLocation] = new(Symbol.ArrowExport,
             SetupChecklistStringKeys.LabelBackupLocation,
             SetupChecklistStringKeys.WhyBackupLocation,
             SetupChecklistStringKeys.OpensBackupLocation,
@@ -87,21 +87,21 @@ public sealed record SetupChecklistReviewWords(
             SetupChecklistStringKeys.ActionTaxNumbers,
             SetupChecklistStringKeys.DoneTaxNumbers),
 
-        [SetupChecklistRow.PosRules] = new(Symbol.Lock,
+        [SetupChecklistRow.PointOfSaleRules] = new(Symbol.LockClosed,
             SetupChecklistStringKeys.LabelPosRules,
             SetupChecklistStringKeys.WhyPosRules,
             SetupChecklistStringKeys.OpensPosRules,
             SetupChecklistStringKeys.ActionPosRules,
             SetupChecklistStringKeys.DonePosRules),
 
-        [SetupChecklistRow.Credit] = new(Symbol.PersonMoney,
+        [SetupChecklistRow.CreditSales] = new(Symbol.PersonMoney,
             SetupChecklistStringKeys.LabelCredit,
             SetupChecklistStringKeys.WhyCredit,
             SetupChecklistStringKeys.OpensCredit,
             SetupChecklistStringKeys.ActionCredit,
             SetupChecklistStringKeys.DoneCredit),
 
-        [SetupChecklistRow.Opening] = new(Symbol.CalendarClock,
+        [SetupChecklistRow.OpeningBalances] = new(Symbol.CalendarClock,
             SetupChecklistStringKeys.LabelOpening,
             SetupChecklistStringKeys.WhyOpening,
             SetupChecklistStringKeys.OpensOpening,
@@ -131,7 +131,7 @@ public sealed record SetupChecklistReviewWords(
             SetupChecklistStringKeys.ActionNumbering,
             SetupChecklistStringKeys.DoneNumbering),
 
-        [SetupChecklistRow.LowStock] = new(Symbol.ShoppingBagWarning,
+        [SetupChecklistRow.LowStock] = new(Symbol.ShoppingBagDismiss,
             SetupChecklistStringKeys.LabelLowStock,
             SetupChecklistStringKeys.WhyLowStock,
             SetupChecklistStringKeys.OpensLowStock,
@@ -145,7 +145,7 @@ public sealed record SetupChecklistReviewWords(
             SetupChecklistStringKeys.ActionAlerts,
             SetupChecklistStringKeys.DoneAlerts),
 
-        [SetupChecklistRow.Devices] = new(Symbol.DeviceMobileCheckmark,
+        [SetupChecklistRow.Devices] = new(Symbol.PhoneCheckmark,
             SetupChecklistStringKeys.LabelDevices,
             SetupChecklistStringKeys.WhyDevices,
             SetupChecklistStringKeys.OpensDevices,
@@ -177,7 +177,7 @@ public sealed record SetupChecklistReviewWords(
             SetupChecklistStringKeys.ActionCustomerGroups,
             SetupChecklistStringKeys.DoneCustomerGroups),
 
-        [SetupChecklistRow.AttendancePay] = new(Symbol.Money,
+        [SetupChecklistRow.AttendanceAndPay] = new(Symbol.Money,
             SetupChecklistStringKeys.LabelAttendancePay,
             SetupChecklistStringKeys.WhyAttendancePay,
             SetupChecklistStringKeys.OpensAttendancePay,

@@ -192,6 +192,44 @@ public sealed partial class SetupChecklistViewModel : LocalisedViewModel
     public void Open(SetupChecklistRow row) => open(row);
 
     /// <summary>
+    /// One item in words: its label, why, what Open opens and the done line from the review words;
+    /// the first-run rows (products, printer, payment methods, staff) carry their Ready-page names.
+    /// </summary>
+    private SetupChecklistLine LineOf(SetupChecklistItem item)
+    {
+        string state = localiser.Text(item.Done ? AccessFinishingStringKeys.ReadyChecklistDone : AccessFinishingStringKeys.ReadyChecklistToDo);
+        if (SetupChecklistReviewWords.For(item.Row) is not { } words)
+        {
+            ResourceKey label = item.Row switch
+            {
+                SetupChecklistRow.Printer => AccessFinishingStringKeys.ReadyChecklistPrinter,
+                SetupChecklistRow.PaymentMethods => AccessFinishingStringKeys.ReadyChecklistPaymentMethods,
+                SetupChecklistRow.Staff => AccessFinishingStringKeys.ReadyChecklistStaff,
+                _ => AccessFinishingStringKeys.ReadyNextProducts,
+            };
+            return new SetupChecklistLine(item.Row, localiser.Text(label), state, item.Done, string.Empty, false)
+            {
+                ActionLabel = DoneOpenLabel,
+            };
+        }
+
+        return new SetupChecklistLine(
+            item.Row,
+            localiser.Text(words.Label),
+            state,
+            item.Done,
+            words.Choice is { } choice ? localiser.Text(choice) : string.Empty,
+            words.Choice is not null && !item.Done)
+        {
+            Glyph = words.Glyph,
+            Why = localiser.Text(words.Why),
+            Opens = localiser.Text(words.Opens),
+            ActionLabel = localiser.Text(words.Action),
+            DoneLine = localiser.Text(item.ByAnswer && words.DoneChoice is { } answered ? answered : words.Done),
+        };
+    }
+
+    /// <summary>
     /// Takes an answer to a decision, then reloads. False is passed up unchanged - a click
     /// where there is nothing to answer leaves every counter as it was.
     /// </summary>

@@ -53,7 +53,7 @@ public sealed class StartOverPanelViewModel : LocalisedViewModel
     private IReadOnlyList<StartOverLine> confirmLines = [];
 
     /// <summary>Checks the operator's own password while the confirmation is open.</summary>
-    public IInputRule PasswordRule { get; } = InputRules.Password(CredentialPolicy.Default, allowEmpty: false);
+    public IInputRule PasswordRule { get; } = InputRules.Password(CredentialPolicy.Default, settingNew: false);
 
     /// <summary>
     /// Opens the walkthrough. <paramref name="actor"/> is read when the count starts and when the
@@ -311,13 +311,13 @@ public sealed class StartOverPanelViewModel : LocalisedViewModel
     /// <summary>The expectation list shown while the app is closing.</summary>
     public IReadOnlyList<StartOverStep> RestartSteps =>
     [
-        new StartOverStep(Localiser.Text(SetupStartOverStringKeys.StepPassword), string.Empty, complete: true),
+        new StartOverStep(Localiser.Text(SetupStartOverStringKeys.StepPassword), string.Empty, Done: true),
         new StartOverStep(Localiser.Text(SetupStartOverStringKeys.StepServer),
-            Localiser.Text(SetupStartOverStringKeys.StepServerText), complete: true),
+            Localiser.Text(SetupStartOverStringKeys.StepServerText), Done: true),
         new StartOverStep(Localiser.Text(SetupStartOverStringKeys.StepSaved),
-            Localiser.Text(SetupStartOverStringKeys.StepSavedText), complete: true),
+            Localiser.Text(SetupStartOverStringKeys.StepSavedText), Done: true),
         new StartOverStep(Localiser.Text(SetupStartOverStringKeys.StepClears),
-            Localiser.Text(SetupStartOverStringKeys.StepClearsText), complete: false),
+            Localiser.Text(SetupStartOverStringKeys.StepClearsText), Done: false),
     ];
 
     /// <summary>The operator's own password, entered in the confirmation.</summary>
@@ -366,7 +366,7 @@ public sealed class StartOverPanelViewModel : LocalisedViewModel
                 // Dropping the survey on a guard refusal hides the facts and keeps CanStart false,
                 // since CanStart needs a count.
                 counted = null;
-                refusal = outcome.Verdict == GuardVerdict.Locked
+                refusal = outcome.Verdict == GuardVerdict.LicenceLocked
                     ? StartOverRefusal.Locked
                     : StartOverRefusal.NotAllowed;
                 return;
@@ -433,17 +433,17 @@ public sealed class StartOverPanelViewModel : LocalisedViewModel
         ConsequenceDialogViewModel? opened = null;
         opened = new ConsequenceDialogViewModel(Localiser,
             new ConsequenceDialogContent(
-                title:  Localiser.Text(SetupStartOverStringKeys.ConfirmTitle),
-                note:   note,
-                command: Localiser.Text(SetupStartOverStringKeys.ConfirmButton),
-                cancel: null,
-                danger: null,
-                mustType: "RESET",
-                confirmRequiresPassword: true,
-                credentialAvailable: () => password.Length > 0,
-                credentialMissing: Localiser.Text(SetupStartOverStringKeys.NeedsPassword)),
-            execute: () => RunAsync(opened!),
-            cancel:  CancelDialog);
+                Title: Localiser.Text(SetupStartOverStringKeys.ConfirmTitle),
+                Consequence: note,
+                ConfirmLabel: Localiser.Text(SetupStartOverStringKeys.ConfirmButton),
+                CancelLabel: null,
+                AcknowledgeText: null,
+                ConfirmationWord: "RESET",
+                IsDestructive: true,
+                ExtraGate: () => password.Length > 0,
+                ExtraGateReason: Localiser.Text(SetupStartOverStringKeys.NeedsPassword)),
+            confirm: () => RunAsync(opened!),
+            cancel: CancelDialog);
         // Lines are built on opening, so the trial days read then are the ones the operator
         // confirms against.
         confirmLines = BuildConfirmLines();
@@ -548,7 +548,7 @@ public sealed class StartOverPanelViewModel : LocalisedViewModel
             // A guard refusal at confirm time drops the count too, so Start cannot be offered
             // again on stale numbers.
             counted = null;
-            refusal = outcome.Verdict == GuardVerdict.Locked
+            refusal = outcome.Verdict == GuardVerdict.LicenceLocked
                 ? StartOverRefusal.Locked
                 : StartOverRefusal.NotAllowed;
             NotifyState();

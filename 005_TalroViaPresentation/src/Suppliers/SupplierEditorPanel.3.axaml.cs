@@ -57,7 +57,7 @@ public sealed partial class SupplierEditorPanel : UserControl
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        if (model is { IsOpen: true } && model.PageKeys.Matches(SalesCommand.DialogSave, e))
+        if (model is { IsOpen: true } && model.PageKeys.Matches(SalesCommand.PageSave, e))
         {
             // Handled, so the key doesn't also reach the focused field.
             e.Handled = true;

@@ -121,7 +121,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
 
         OpeningAmountField = new InputField(InputRules.Money(formatter.Profile), localiser);
 
-        PageKeys = new PageKeys(localiser, null, SalesCommand.PageToggled);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageSave);
         LeaveQuestion = new DraftLeaveQuestion(localiser, Close);
 
         Resolve();
@@ -134,7 +134,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
     /// false while the card is closed.
     /// </summary>
     public bool IsDirty => isOpen && !string.Equals(Signature(), baseline, StringComparison.Ordinal);
-    public string KeySave => PageKeys.Label(SalesCommand.PageToggled);
+    public string KeySave => PageKeys.Label(SalesCommand.PageSave);
 
     public InputField NameField { get; }
     public InputField PhoneField { get; }
@@ -253,6 +253,23 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
         PartyLink = card;
         Notify(nameof(PartyLink));
         Notify(nameof(HasPartyLink));
+    }
+
+    /// <summary>
+    /// Opens the card for a new supplier, its name seeded from the text that was being searched
+    /// when there is one. Only a new supplier may record an opening balance, and only where the
+    /// money slice is there to post it.
+    /// </summary>
+    public void BeginNew(string? name = null)
+    {
+        editing = null;
+        PartyLink?.Hide();
+        Reset();
+        NameField.Text = name ?? string.Empty;
+        OfferTerms(0);
+        selectedOpening = OpeningChoices.FirstOrDefault(choice => choice.Key == OpeningNone);
+        offersOpening = money is not null;
+        Open();
     }
 
     public void BeginEdit(TalroVia.Domain.Procurement.Supplier stored)
@@ -414,7 +431,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
                         CodeField.Refuse(localiser.Text(SuppliersPageStringKeys.ErrorCodeTaken));
                         CodeField.RequestFocus();
                         break;
-                    case SupplierVerdict.FailedUnknown:
+                    case SupplierVerdict.UnknownSupplier:
                         notifier.Warning(localiser.Text(SuppliersPageStringKeys.ErrorUnknown));
                         break;
                     default:
@@ -507,7 +524,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
         // Choosing "owe" posts the amount as a credit to the supplier; "owed" posts it as a debit.
         var credit = SelectedOpening?.Key == OpeningOwe;
         var result = await money!.PostOpeningBalanceAsync(
-            who, uid, Money.FromScaledUnits(scaledUnits, currency), credit, now()).ConfigureAwait(true);
+            who, uid, Money.FromScaledUnits(scaledUnits, currency), credit, now(), CancellationToken.None).ConfigureAwait(true);
         if (result == SupplierOpeningResult.Applied) return;
 
         var reason = result switch
@@ -614,7 +631,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
         Offers.Clear();
         foreach (var match in matches)
         {
-            var reason = localiser.Text(match.Reason == SupplierDuplicateReason.Phone
+            var reason = localiser.Text(match.Reason == SupplierDuplicateReason.SamePhone
                 ? SuppliersPageStringKeys.DuplicatePhone : SuppliersPageStringKeys.DuplicateName);
             if (match.IsArchived) reason += " " + localiser.Text(SuppliersPageStringKeys.DuplicateArchived);
             var replacements = new Dictionary<string, string> { ["name"] = match.Name };
@@ -632,9 +649,9 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
     // caller deciding its own words for it.
     private string RefusedText(GuardVerdict verdict) => verdict switch
     {
-        GuardVerdict.CoordinatorUnreachable
+        GuardVerdict.NotCoordinator
             => CoordinatorSentence.For(standing, localiser),
-        GuardVerdict.BackOfficeLocked
+        GuardVerdict.LicenceLocked
             => localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => localiser.Text(SuppliersPageStringKeys.ErrorPermission),
     };

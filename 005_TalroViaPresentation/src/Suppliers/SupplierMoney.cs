@@ -143,7 +143,7 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 
 		foreach (var (supplier, balance) in balances)
 		{
-			if (balance.Direction == BalanceDirection.YouOwe)
+			if (balance.Direction == BalanceDirection.ShopOwes)
 			{
 				owes += balance.Amount;
 				owedTo++;
@@ -160,7 +160,7 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 				}
 				owedBy[supplier] = new SupplierOwedCell(format.AmountPlain(balance.Amount), late, true);
 			}
-			else if (balance.Direction == BalanceDirection.TheyOwe)
+			else if (balance.Direction == BalanceDirection.CustomerOwes)
 			{
 				owedBy[supplier] = new SupplierOwedCell(
 					this.localiser.Text(SuppliersPageStringKeys.BalanceTheyOwe,
@@ -255,18 +255,18 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 		var paymentRows = await Task.Run(() => procurement.Payments.RecentFor(supplierUid, SupplierMoney.PaymentsShown), cancellationToken).ConfigureAwait(false);
 		var names = new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = supplierName };
 		// A balance the supplier owes the shop is shown as a holding sentence with the amount but
-		// marked Clear, so only YouOwe reads as owed on the page.
+		// marked Clear, so only ShopOwes reads as owed on the page.
 		var (sentence, owedLine, direction) = balance.Direction switch
 		{
-			BalanceDirection.TheyOwe => (this.localiser.Text(SuppliersPageStringKeys.SentenceHolding,
+			BalanceDirection.CustomerOwes => (this.localiser.Text(SuppliersPageStringKeys.SentenceHolding,
 				new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = supplierName, ["amount"] = format.Amount(balance.Amount) }),
 				string.Empty, Views.BalanceDirection.Clear),
-			BalanceDirection.YouOwe => (this.localiser.Text(SuppliersPageStringKeys.SentenceOwe, names), format.AmountPlain(balance.Amount), Views.BalanceDirection.YouOwe),
+			BalanceDirection.ShopOwes => (this.localiser.Text(SuppliersPageStringKeys.SentenceOwe, names), format.AmountPlain(balance.Amount), Views.BalanceDirection.YouOwe),
 			_ => (this.localiser.Text(SuppliersPageStringKeys.SentenceSettled, names), string.Empty, Views.BalanceDirection.Clear),
 		};
 
 		return new SupplierMoneyPage(sentence, owedLine, direction,
-			balance.Direction == BalanceDirection.YouOwe ? Caption(open, balance.Amount, asOf, format) : string.Empty,
+			balance.Direction == BalanceDirection.ShopOwes ? Caption(open, balance.Amount, asOf, format) : string.Empty,
 			BillsTab(open, balance, asOf, format), PaymentsTab(paymentRows, format));
 	}
 
@@ -343,8 +343,8 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 
 		return outcome.Verdict switch
 		{
-			GuardVerdict.Executed => outcome.Result.Verdict == SupplierVerdict.Ok ? SupplierOpeningResult.Applied : SupplierOpeningResult.Conflict,
-			GuardVerdict.Invalid => SupplierOpeningResult.Locked,
+			GuardVerdict.Executed => outcome.Result.Verdict == SupplierVerdict.Applied ? SupplierOpeningResult.Applied : SupplierOpeningResult.AlreadySet,
+			GuardVerdict.LicenceLocked => SupplierOpeningResult.Locked,
 			GuardVerdict.PermissionDenied => SupplierOpeningResult.NotPermitted,
 			_ => SupplierOpeningResult.Failed,
 		};
@@ -357,9 +357,9 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 	{
 		var open = new List<ListedBill>();
 
-		// Only Posted and PartiallyPaid are queried, each bounded by BillBound, so up to 10000
+		// Only Unpaid and PartiallyPaid are queried, each bounded by BillBound, so up to 10000
 		// bills in all. Statuses are read one at a time and the first denial stops the loop.
-		foreach (var status in new[] { BillStatus.Posted, BillStatus.PartiallyPaid })
+		foreach (var status in new[] { BillStatus.Unpaid, BillStatus.PartiallyPaid })
 		{
 			var query = (supplierUid is { } supplier ? BillQuery.Of(supplier, SupplierMoney.BillBound) : BillQuery.All(SupplierMoney.BillBound)).With(status);
 			var outcome = await Task.Run(
@@ -489,7 +489,7 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 		var note = this.localiser.Text(SuppliersPageStringKeys.BillsNote);
 		// When the supplier owes the shop or the balance is settled, owes is zero, so the "other"
 		// note never appears.
-		var owes = balance.Direction == BalanceDirection.YouOwe ? balance.Amount : Money.Zero(this.currency);
+		var owes = balance.Direction == BalanceDirection.ShopOwes ? balance.Amount : Money.Zero(this.currency);
 
 		// Example: owes 1000, listed bills owe 800 -> the note adds 200 owed outside the listed
 		// bills, such as an opening balance or bills past the query bound.
@@ -574,8 +574,8 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 
 		return balance.Direction switch
 		{
-			BalanceDirection.TheyOwe => new SupplierTableCell(this.localiser.Text(SuppliersPageStringKeys.BalanceTheyOwe, amount), string.Empty, SupplierCellTone.Strong, SupplierCellTone.Muted),
-			BalanceDirection.YouOwe => new SupplierTableCell(this.localiser.Text(SuppliersPageStringKeys.BalanceYouOwe, amount), string.Empty, SupplierCellTone.Owed, SupplierCellTone.Muted),
+			BalanceDirection.CustomerOwes => new SupplierTableCell(this.localiser.Text(SuppliersPageStringKeys.BalanceTheyOwe, amount), string.Empty, SupplierCellTone.Strong, SupplierCellTone.Muted),
+			BalanceDirection.ShopOwes => new SupplierTableCell(this.localiser.Text(SuppliersPageStringKeys.BalanceYouOwe, amount), string.Empty, SupplierCellTone.Owed, SupplierCellTone.Muted),
 			_ => new SupplierTableCell(this.localiser.Text(SuppliersPageStringKeys.BalanceClear), string.Empty, SupplierCellTone.Muted, SupplierCellTone.Muted),
 		};
 	}
@@ -584,18 +584,18 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 	private string EntryName(LedgerEntryType type) => this.localiser.Text(type switch
 	{
 		LedgerEntryType.OpeningBalance => SuppliersPageStringKeys.EntryOpening,
-		LedgerEntryType.Bill => SuppliersPageStringKeys.EntryBill,
-		LedgerEntryType.Payment => SuppliersPageStringKeys.EntryPayment,
+		LedgerEntryType.CreditSale => SuppliersPageStringKeys.EntryBill,
+		LedgerEntryType.PaymentReceived => SuppliersPageStringKeys.EntryPayment,
 		LedgerEntryType.CreditNote or LedgerEntryType.Return => SuppliersPageStringKeys.EntryReturn,
-		LedgerEntryType.Correction => SuppliersPageStringKeys.EntryCorrection,
+		LedgerEntryType.ManualAdjustment => SuppliersPageStringKeys.EntryCorrection,
 		_ => SuppliersPageStringKeys.EntryOther,
 	});
 
 	/// <summary>Where a ledger entry's document opens, if anywhere.</summary>
 	private static NavigationDestination? Opens(LedgerEntryType type) => type switch
 	{
-		LedgerEntryType.Bill => NavigationDestination.PurchasesBills,
-		LedgerEntryType.Payment => NavigationDestination.PurchasesPayments,
+		LedgerEntryType.CreditSale => NavigationDestination.PurchasesBills,
+		LedgerEntryType.PaymentReceived => NavigationDestination.PurchasesPayments,
 		LedgerEntryType.Return => NavigationDestination.PurchasesReturns,
 		_ => null,
 	};

@@ -143,7 +143,7 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
 
         // Find is honoured only while the find bar is shown, so the shortcut cannot focus a hidden
         // box.
-        if (model.PageKeys.Matches(SalesCommand.FindById, e) && model.ShowsFindBar)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model.ShowsFindBar)
         {
             e.Handled = true;
             FindBar.FocusSearch();
@@ -152,7 +152,7 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
 
         // New is blocked while a supplier is open, so the shortcut acts only from the list even
         // when adding is permitted.
-        if (model.PageKeys.Matches(SalesCommand.NewDocument, e) && model.CanAdd && !model.IsSupplierOpen)
+        if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model.CanAdd && !model.IsSupplierOpen)
         {
             e.Handled = true;
             model.BeginNew();
@@ -189,4 +189,16 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
     /// <summary>Returns focus to the find input when the model asks for it.</summary>
     private void OnFindFocusRequested(object? sender, EventArgs e)
         => Dispatcher.UIThread.Post(() => FindBar.FocusSearch(), DispatcherPriority.Loaded);
+
+    /// <summary>
+    /// A supplier was opened: once it is laid out, focus goes to its selected tab (the first when
+    /// none is), so the keyboard lands inside the supplier rather than back on the list.
+    /// </summary>
+    private void OnSupplierShown(object? sender, EventArgs e)
+        => Dispatcher.UIThread.Post(() =>
+        {
+            var tabs = SupplierHost.GetVisualDescendants().OfType<TabControl>().FirstOrDefault();
+            if (tabs is null) return;
+            (tabs.ContainerFromIndex(Math.Max(0, tabs.SelectedIndex)) ?? (Control)tabs).Focus();
+        }, DispatcherPriority.Loaded);
 }

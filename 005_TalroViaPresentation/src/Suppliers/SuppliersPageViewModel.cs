@@ -127,7 +127,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
         this.writeOwnership = writeOwnership;
         this.draftLeave = draftLeave;
 
-        PageKeys = new PageKeys(localiser, returns: null, SalesCommand.FocusSearch, SalesCommand.Disputes, SalesCommand.Escape);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind, SalesCommand.PageNew);
 
         Editor = new SupplierEditorViewModel(administration, money, localiser, formatter, currency,
             actor, now, notifier, writeOwnership);
@@ -290,7 +290,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
             if (who is null)
             {
                 AdoptStanding(await standingRead.ConfigureAwait(true));
-                Refuse(GuardVerdict.Unauthenticated);
+                Refuse(GuardVerdict.PermissionDenied);
                 return;
             }
 
@@ -493,8 +493,8 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
         Words = SuppliersPageStringKeys.Labels.ToDictionary(pair => pair.Key, pair => localiser.Text(pair.Value));
         TableChrome = TableChromeText.From(localiser, formatter);
         KeyEscape = localiser.Text(StringKeys.SalesKeyEscape);
-        KeyNew    = PageKeys.Label(SalesCommand.Disputes);
-        KeyFind   = PageKeys.Label(SalesCommand.FocusSearch);
+        KeyNew    = PageKeys.Label(SalesCommand.PageNew);
+        KeyFind   = PageKeys.Label(SalesCommand.PageFind);
 
         // The null check is needed because the base constructor may call Resolve before Editor is
         // assigned.
@@ -674,7 +674,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
         chips = [];
         showsOwed = false;
         // A step-up lock gets its own wording. Every other refusal shares the generic one.
-        refusal = verdict == GuardVerdict.LockedStepUp
+        refusal = verdict == GuardVerdict.LicenceLocked
             ? localiser.Text(AccessStringKeys.LockedBackOffice)
             : localiser.Text(SuppliersPageStringKeys.Refused);
         NotifyState();
@@ -712,8 +712,8 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
 
     private string RefusedText(GuardVerdict verdict, ResourceKey otherwise) => verdict switch
     {
-        GuardVerdict.Degraded => CoordinatorSentence.For(standing, localiser),
-        GuardVerdict.LockedStepUp => localiser.Text(AccessStringKeys.LockedBackOffice),
+        GuardVerdict.NotCoordinator => CoordinatorSentence.For(standing, localiser),
+        GuardVerdict.LicenceLocked => localiser.Text(AccessStringKeys.LockedBackOffice),
         _ => localiser.Text(otherwise)
     };
 
@@ -730,6 +730,9 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
     public event EventHandler? SupplierShown;
 
     public bool IsSupplierOpen => current is not null;
+
+    /// <summary>True while the open supplier is archived: nothing new is ordered from or received for it.</summary>
+    public bool IsSupplierArchived => current?.Status == SupplierStatus.Archived;
     public Guid? CurrentSupplierUid => current?.Uid;
 
     public string SupplierTitle => current?.DisplayName ?? string.Empty;
@@ -852,11 +855,11 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
 
             // Money is read only where this terminal may see it.
             SupplierMoneyPage? page = money is not null && money.CanSee(who)
-                ? await money.ReadPageAsync(who, supplierUid, supplier.DisplayName).ConfigureAwait(true)
+                ? await money.ReadPageAsync(who, supplierUid, supplier.DisplayName, CancellationToken.None).ConfigureAwait(true)
                 : null;
 
-            var receipts = await sources.ReceiptsAsync(who, supplierUid).ConfigureAwait(true);
-            var products = await sources.ProductsAsync(who, supplierUid).ConfigureAwait(true);
+            var receipts = await sources.ReceiptsAsync(who, supplierUid, CancellationToken.None).ConfigureAwait(true);
+            var products = await sources.ProductsAsync(who, supplierUid, CancellationToken.None).ConfigureAwait(true);
 
             // The number is checked again after the three awaits above, because a newer open or
             // BackToList may have started while they ran.
@@ -1013,7 +1016,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
         // The current number is captured, not bumped, so this read does not cancel a supplier read
         // already under way. Leaving or switching the supplier still drops it.
         var mine = supplierGeneration;
-        var table = await money.ReadAccountAsync(who, supplier.Uid).ConfigureAwait(true);
+        var table = await money.ReadAccountAsync(who, supplier.Uid, CancellationToken.None).ConfigureAwait(true);
         if (disposed || mine != supplierGeneration) return;
 
         // A null reading is shown as the account-refused message in the tab, and the tab is not
@@ -1225,7 +1228,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
                     ["before"] = formatter.AmountPlain(before)
                 }),
             SupplierCellTone.Strong,
-            rose ? SupplierCellTone.Warn : SupplierCellTone.Ok);
+            rose ? SupplierCellTone.Late : SupplierCellTone.Plain);
     }
 
     /// <summary>

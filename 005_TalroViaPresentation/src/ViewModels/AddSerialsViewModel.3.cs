@@ -352,21 +352,15 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
             return null;
         }
 
+        // Serial products come over without a price of their own; each unit is priced as it is
+        // listed.
         IReadOnlyList<LibraryMade> made = await library.MakeAsync(items.Select(pick =>
-            new LibraryMakeLine(
-                pick.Name,
-                pick.Sku,
-                pick.BaseUnit,
-                new Money(pick.ListPrice.Amount, pick.ListPrice.Currency),
-                CatalogMakeOptions.Save,
-                pick.Vat,
-                pick.CondensedName,
-                Reference: pick.Reference)).ToList()).ConfigureAwait(true);
+            new LibraryMakeLine(pick.ItemUid, pick.PriceHint, pick.MrpHint, null, AllowNoPrice: true)).ToList()).ConfigureAwait(true);
         // The first successful item gives the product to pick; when none succeed, the first
         // failure text is shown, else the generic refusal.
-        if (made.FirstOrDefault(each => each.Succeeded)?.ProductUid is not { } productUid)
+        if (made.FirstOrDefault(each => each.ProductUid is not null)?.ProductUid is not { } productUid)
         {
-            refusal = made.FirstOrDefault(each => each.FailureText is not null)?.FailureText
+            refusal = made.FirstOrDefault(each => each.FailureText.Length > 0)?.FailureText
                 ?? Localiser.Text(SerialPageStringKeys.RefusedNotSerialTracked);
             Notify(nameof(Refusal));
             Notify(nameof(HasRefusal));
@@ -375,7 +369,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
 
         // The made product is picked with the first item's name, SKU and
         // base unit.
-        return new ProductPick(productUid, items[0].Name, string.Empty, [], items[0].Sku, items[0].BaseUnit.Code);
+        return new ProductPick(productUid, items[0].Name, string.Empty, [], items[0].Sku, items[0].BaseUnit.Code, null, null, null, false, default);
     }
 
     private static PickerOption? OptionOf(SerialProductFamily family, Guid variantUid) =>
@@ -538,19 +532,19 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         {
             // A bulk paste edits a group's facts at once, unit by unit:
             // re-read every touched row.
-            foreach (DeviceRowViewModel row in edited.Rows)
+            foreach (DeviceRowViewModel touched in edited.Rows)
             {
-                if (row.State == DeviceRowState.Refused)
+                if (touched.State == DeviceRowState.Refused)
                 {
-                    ClearRefusal(row);
+                    ClearRefusal(touched);
                 }
-                else if (row.State == DeviceRowState.Ready)
+                else if (touched.State == DeviceRowState.Ready)
                 {
-                    SetReady(row);
+                    SetReady(touched);
                 }
 
-                Reconsider(row);
-                row.NotifyColumns();
+                Reconsider(touched);
+                touched.NotifyColumns();
             }
         }
 
@@ -559,7 +553,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
 
     private void OnWorkTyped(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(DeviceFieldViewModel.Text))
+        if (e.PropertyName == nameof(InputField.Text))
         {
             NotifyWork();
         }

@@ -58,7 +58,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
 
         if (SecondIsMissing(row))
         {
-            string key = group.SecondKind == DeviceCodeKind.MacAddress
+            ResourceKey key = group.SecondKind == DeviceCodeKind.MacAddress
                 ? AddDevicesStringKeys.StatusNeedsMac
                 : AddDevicesStringKeys.StatusNeedsImei;
             return Localiser.Text(key);
@@ -88,7 +88,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         // can make it ready.
         if (complete && row.State == DeviceRowState.Incomplete)
         {
-            row.SetState(DeviceRowState.Unchecked);
+            row.SetState(DeviceRowState.Unchecked, string.Empty, StatusTone.Neutral);
             return;
         }
         // A line still being checked is left alone even if now incomplete; the check's answer or
@@ -362,31 +362,9 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
 
         void Take(InputField field, DeviceGroupViewModel group, DeviceRowViewModel? row = null)
         {
-            bool owned = false;
-            // A field is taken only if it is the first blocking field with its tag in the group's
-            // focus order, or, when the group has no visible one, in the row's focus order; so a
-            // shared value is checked and named once, not once per copy.
-            int wanted = group.FirstVisibleFor(field);
-            foreach (InputField candidate in group.FocusOrder
-                .Where(candidate => candidate.Blocks && ReferenceEquals(candidate.Tag, field.Tag)))
-            {
-                owned = ReferenceEquals(candidate, field);
-                break;
-            }
-            if (wanted >= 0 && !owned)
-            {
-                return;
-            }
-            if (wanted < 0 && row is not null)
-            {
-                foreach (InputField candidate in row.FocusOrder
-                    .Where(candidate => candidate.Blocks && ReferenceEquals(candidate.Tag, field.Tag)))
-                {
-                    owned = ReferenceEquals(candidate, field);
-                    break;
-                }
-            }
-            if (wanted < 0 && !owned)
+            // Each box is checked and named once, however many times a group and its rows offer
+            // it; the callers above pass only the boxes that are on screen.
+            if (owners.ContainsKey(field))
             {
                 return;
             }
@@ -441,9 +419,9 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
                 // The cover is looked up by rule first, then by kind among the group's covers;
                 // with neither, the refusal is worded without a latest end date.
                 WarrantyCover? cover = DeviceWarranty.CoverFor(group.CoversNow, badKind)
-                    ?? group.CoversNow.FirstOrDefault(entry => entry.Kind == badKind);
-                CoverEndBox? box = row.CoverEnds.FirstOrDefault(box => box.CoverName == badKind);
-                box?.Error = DeviceWarrantyWords.Refusal(
+                    ?? group.CoversNow.FirstOrDefault(entry => entry.Name == badKind);
+                CoverEndBox? endBox = row.CoverEnds.FirstOrDefault(each => each.CoverName == badKind);
+                endBox?.Error = DeviceWarrantyWords.Refusal(
                     Localiser,
                     Formatter,
                     problem,
@@ -484,8 +462,8 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
                 continue;
             }
 
-            CoverEndBox? box = row.CoverStarts.FirstOrDefault(box => box.CoverName == badKind);
-            box?.Error = DeviceWarrantyWords.Refusal(Localiser, Formatter, problem, null, badKind);
+            CoverEndBox? startBox = row.CoverStarts.FirstOrDefault(each => each.CoverName == badKind);
+            startBox?.Error = DeviceWarrantyWords.Refusal(Localiser, Formatter, problem, null, badKind, null);
             ok = false;
             firstBad ??= row;
         }
@@ -553,7 +531,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
             item.Row.State == DeviceRowState.Unchecked))
         {
             Row.SetState(DeviceRowState.Unchecked, Localiser.Text(
-                AddDevicesStringKeys.StatusChecking));
+                AddDevicesStringKeys.StatusChecking), StatusTone.Neutral);
         }
 
         GuardedOutcome<IReadOnlyList<DeviceCodeVerdict>> outcome;
@@ -618,7 +596,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
             {
                 if (row.State == DeviceRowState.Unchecked && row.StatusText.Length > 0)
                 {
-                    row.SetState(DeviceRowState.Unchecked);
+                    row.SetState(DeviceRowState.Unchecked, string.Empty, StatusTone.Neutral);
                 }
                 continue;
             }
@@ -644,7 +622,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         {
             if (row.State == DeviceRowState.Unchecked)
             {
-                row.SetState(DeviceRowState.Unchecked);
+                row.SetState(DeviceRowState.Unchecked, string.Empty, StatusTone.Neutral);
             }
         }
     }

@@ -54,7 +54,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
     /// <summary>File the given rows as one purchase bill: one line per product and cost,
     /// the payment confirmed first when money changes hands, and a shortfall of funds
     /// put to the operator before the bill is refused.</summary>
-    private async Task<SerialIntakeOutcome?> buyRowsAsync(List<DeviceRowViewModel> rows, int document, CancellationToken cancellationToken)
+    private async Task<SerialIntakeOutcome?> PostBoughtAsync(List<DeviceRowViewModel> rows, int document, CancellationToken cancellationToken)
     {
         var bill = Buying;
         var seam = buying;
@@ -70,7 +70,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         var counted = new Dictionary<Guid, int>();
         // The shared counter lets the chosen order hand successive rows of one product to its
         // lines in turn rather than all to the same line.
-        Guid? orderLineFor(Guid product) => order?.LineFor(product, counted);
+        Guid? orderLineFor(Guid product) => order is null ? null : OrderLineFor(order, product, counted);
 
         foreach (var row in rows)
         {
@@ -127,7 +127,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         if (bill.IsCustomerSeller)
         {
             var judged = lines.Select(line => new DeviceBuyLine(line.Product, line.Cost, line.Devices, line.OrderLine)).ToArray();
-            PurchaseOutcome? refused = await Task.Run(() => seam.CheckSellerAsync(bill, actor, location, judged, cancellationToken), cancellationToken).ConfigureAwait(true);
+            PurchaseOutcome? refused = await Task.Run(() => seam.JudgeDevicesAsync(judged, location, true, cancellationToken), cancellationToken).ConfigureAwait(true);
             if (refused is { } outcome)
             {
                 SayBoughtRefusal(outcome, bill, lines);

@@ -555,7 +555,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         section.Unfold();
         var group = NewGroup(section, null);
         section.Groups.Add(group);
-        RequestFocus(group, null, DeviceFocusBox.Scan, edge: true);
+        RequestFocus(group, null, DeviceFocusBox.Scan, bringIntoView: true);
         return group;
     }
 
@@ -593,7 +593,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         // first was removed. Removing index 0 of three gives Clamp(-1, 0, 1) = 0; removing index 2
         // of three gives Clamp(1, 0, 1) = 1.
         RequestFocus(section.Groups[Math.Clamp(previous - 1, 0, section.Groups.Count - 1)],
-            null, DeviceFocusBox.Scan, edge: false);
+            null, DeviceFocusBox.Scan, bringIntoView: false);
     }
 
     /// <summary>
@@ -740,7 +740,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
             var neighbour = Sections[Math.Clamp(index, 0, Sections.Count - 1)];
             var first = neighbour.Groups.FirstOrDefault();
             if (first is not null)
-                RequestFocus(first, null, DeviceFocusBox.Scan, edge: true);
+                RequestFocus(first, null, DeviceFocusBox.Scan, bringIntoView: true);
         }
     }
 }

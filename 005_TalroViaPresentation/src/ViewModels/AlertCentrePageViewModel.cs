@@ -454,6 +454,50 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
     }
 
     /// <summary>
+    /// A summary tile's click: shows only that severity's cards, or every card again when that severity is
+    /// already the filter. An unknown tile key does nothing.
+    /// </summary>
+    public void ToggleSeverity(string key)
+    {
+        DomainAlertSeverity? chosen = key switch
+        {
+            KeySerious => DomainAlertSeverity.Critical,
+            KeyWarning => DomainAlertSeverity.Warning,
+            KeyInformation => DomainAlertSeverity.Information,
+            _ => null,
+        };
+        if (chosen is null) return;
+        severityFilter = severityFilter == chosen ? null : chosen;
+        Render();
+    }
+
+    /// <summary>
+    /// An action-required card's "hide from strip" tick: keeps the choice for that alert, says so, and reads
+    /// the alerts again; a choice that could not be kept is said as such and the card stays as it was.
+    /// </summary>
+    public async Task SetStripHiddenAsync(AlertCardViewModel card, bool hidden)
+    {
+        ArgumentNullException.ThrowIfNull(card);
+        bool saved;
+        try
+        {
+            saved = await Task.Run(() => services.SetStripHidden(card.AlertId, hidden)).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            saved = false;
+        }
+        if (!saved)
+        {
+            services.Notifier.Warning(Localiser.Text(AlertCentreStringKeys.StripSaveFailed));
+            Render();
+            return;
+        }
+        services.Notifier.Info(Localiser.Text(hidden ? AlertCentreStringKeys.StripHiddenToast : AlertCentreStringKeys.StripShownToast));
+        await ReloadAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>
     /// Clears the severity filter the person set by clicking a tile.
     /// </summary>
     public void ClearSeverityFilter()

@@ -559,6 +559,9 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
     /// <summary>True when the note shows in place of the facts.</summary>
     public bool HasInsideNote => this.InsideNote.Length > 0;
 
+    /// <summary>True when the facts show, the note no longer standing in for them.</summary>
+    public bool HasInside => !this.HasInsideNote;
+
     /// <summary>True when the preview carries counts.</summary>
     public bool HasInsideCounts
         => this.previewInfo is { HasCounts: true };
@@ -655,6 +658,48 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
             // state after the attempt.
             this.Refresh();
         }
+    }
+
+    /// <summary>
+    /// Moves the backups to the folder the operator picked, through the change-folder operation, and says what
+    /// came of it under the folder controls; the folder shown is the one in force afterwards.
+    /// </summary>
+    public async Task ChangeFolderAsync(string path, CancellationToken cancellationToken = default)
+    {
+        if (this.changeFolder is not { } change || this.actor() is not { } by)
+        {
+            return;
+        }
+        GuardedOutcome<ChangeBackupFolderOutcome> result;
+        try
+        {
+            result = await Task.Run(() => change.InvokeAsync(by, new ChangeBackupFolderRequest(path ?? string.Empty), cancellationToken),
+                cancellationToken).ConfigureAwait(true);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException and not OperationCanceledException)
+        {
+            this.SayAboutFolder(this.Localiser.Text(SetupBackupStringKeys.FolderNotUsable), InlineNoticeTone.Danger);
+            return;
+        }
+        if (result.Verdict != GuardVerdict.Executed)
+        {
+            this.SayAboutFolder(this.Localiser.Text(SettingsStringKeys.BackupNotPermitted), InlineNoticeTone.Danger);
+            return;
+        }
+        var outcome = result.Result;
+        this.FolderPath = outcome.Folder.Length > 0 ? outcome.Folder : this.folder();
+        this.Notify(nameof(this.FolderPath));
+        this.Notify(nameof(this.DialogFolder));
+        (ResourceKey said, InlineNoticeTone tone) = outcome.Verdict switch
+        {
+            ChangeBackupFolderVerdict.Changed => (SetupBackupStringKeys.FolderChanged, InlineNoticeTone.Positive),
+            ChangeBackupFolderVerdict.Same => (SetupBackupStringKeys.FolderSame, InlineNoticeTone.Info),
+            ChangeBackupFolderVerdict.InsideData => (SetupBackupStringKeys.FolderInsideData, InlineNoticeTone.Warning),
+            ChangeBackupFolderVerdict.NotWritable => (SetupBackupStringKeys.FolderNotWritable, InlineNoticeTone.Danger),
+            ChangeBackupFolderVerdict.NotSaved => (SetupBackupStringKeys.FolderNotSaved, InlineNoticeTone.Danger),
+            _ => (SetupBackupStringKeys.FolderNotUsable, InlineNoticeTone.Danger),
+        };
+        this.SayAboutFolder(this.Localiser.Text(said), tone);
     }
 
     /// <summary>Shows a notice under the folder controls in the given tone.</summary>

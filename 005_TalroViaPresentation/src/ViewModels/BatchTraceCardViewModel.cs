@@ -258,6 +258,13 @@ public sealed class BatchTraceCardViewModel : LocalisedViewModel, IReportCard
             : Consignments.Count > 0;
     }
 
+    /// <summary>Follows the consignment the shopkeeper picked from the list the search found.</summary>
+    public Task<bool> TraceConsignmentAsync(ConsignmentChoiceViewModel choice, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(choice);
+        return TraceAsync(choice.BatchUid, cancellationToken);
+    }
+
     /// <summary>
     /// Follows one batch, wherever it is and whatever was done to it, and renders the first page of each
     /// part of the trace. Called by the panel for the batch the shopkeeper chose, and after a search that

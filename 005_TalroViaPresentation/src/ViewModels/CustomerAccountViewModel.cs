@@ -83,6 +83,44 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
 
     public IValueFormatter Formatter { get; }
 
+    public CustomerAccountViewModel(
+        ILocaliser localiser,
+        IValueFormatter formatter,
+        KhataService khata,
+        ICustomerStore customers,
+        ICustomerGroupStore? groups,
+        IActorSource actors,
+        TalroVia.Application.Security.IPermissionSet permissions,
+        Currency currency,
+        Func<DateTimeOffset> now,
+        Func<CustomerIntent, bool> route,
+        INotifier? notifier,
+        CreditLimitResolver? limits)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(khata);
+        ArgumentNullException.ThrowIfNull(customers);
+        ArgumentNullException.ThrowIfNull(actors);
+        ArgumentNullException.ThrowIfNull(permissions);
+        ArgumentNullException.ThrowIfNull(now);
+        ArgumentNullException.ThrowIfNull(route);
+        Localiser = localiser;
+        Formatter = formatter;
+        this.khata = khata;
+        this.customers = customers;
+        this.groups = groups;
+        this.actors = actors;
+        this.permissions = permissions;
+        this.currency = currency;
+        this.now = now;
+        this.route = route;
+        this.notifier = notifier;
+        this.limits = limits;
+        // Words are resolved once here, so the page reads in the operator's language before its first open.
+        Resolve();
+    }
+
     public bool IsOpen { get; private set; }
 
     public Guid CustomerUid { get; private set; }
@@ -570,6 +608,58 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         CorrectPurpose = CorrectPurposes.Count > 0 ? CorrectPurposes[0] : null;
         IsCorrectOpen = true;
         RaiseDialog();
+    }
+
+    /// <summary>
+    /// Posts the correction the overlay describes — the amount, which way it moves what is owed, why, and the
+    /// note — to the customer's ledger, then reads the account again. A refusal stays on the overlay.
+    /// </summary>
+    public async Task<KhataVerdict?> CorrectAsync(CancellationToken cancellationToken = default)
+    {
+        if (!IsCorrectOpen || posting) return null;
+        if (!InputForm.Check(CorrectAmountField, CorrectNoteField)) return null;
+        if (!CorrectAmountField.TryGetMoney(currency, out var amount) || amount.ScaledUnits <= 0)
+        {
+            CorrectAmountField.Refuse(Localiser.Text(CustomersStringKeys.RefusedAmountRequired));
+            Notify(string.Empty);
+            return KhataVerdict.AmountRequired;
+        }
+
+        posting = true;
+        try
+        {
+            var adjustment = new LedgerAdjustment(CustomerUid, amount, (CorrectDirection?.Value ?? 1) == 1,
+                CorrectNoteField.Text.Trim(), (KhataAdjustmentPurpose)(CorrectPurpose?.Value ?? 0));
+            var outcome = await khata.Adjust.InvokeAsync(actors.BeginActionAs(), adjustment, cancellationToken).ConfigureAwait(true);
+            if (outcome.Verdict is not GuardVerdict.Executed)
+            {
+                DialogError = Localiser.Text(CustomersStringKeys.RefusedNotPermitted);
+                Notify(string.Empty);
+                return null;
+            }
+            var verdict = outcome.Result.Verdict;
+            if (verdict is not KhataVerdict.Applied)
+            {
+                if (verdict is KhataVerdict.ReasonRequired)
+                    CorrectNoteField.Refuse(Localiser.Text(CustomersStringKeys.RefusedReasonRequired));
+                else if (verdict is KhataVerdict.AmountRequired)
+                    CorrectAmountField.Refuse(Localiser.Text(CustomersStringKeys.RefusedAmountRequired));
+                else
+                    DialogError = Localiser.Text(CustomersStringKeys.RefusedNotPermitted);
+                Notify(string.Empty);
+                return verdict;
+            }
+
+            CloseDialog();
+            notifier?.Info(Localiser.Text(CustomerPageStringKeys.Corrected));
+            await ReadAsync(cancellationToken).ConfigureAwait(true);
+            Changed?.Invoke(this, CustomerUid);
+            return verdict;
+        }
+        finally
+        {
+            posting = false;
+        }
     }
 
     // ── Drawers ──────────────────────────────────────────────────────────

@@ -63,6 +63,26 @@ public sealed class CustomerStatementsViewModel : LocalisedViewModel, IKeyboardS
     private string statementMessage = string.Empty;
     private StatementMessageTone statementMessageTone;
 
+    public CustomerStatementsViewModel(ILocaliser localiser, IValueFormatter formatter, CustomerStatementSources sources)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(sources);
+        this.localiser = localiser;
+        this.formatter = formatter;
+        this.sources = sources;
+        // The page answers no page chord of its own: Enter shows the statement through the focused button.
+        PageKeys = PageKeys.None;
+        CustomerOptions = [];
+        // The period picker counts days on the shop's business calendar, the same day the statement is read for.
+        Duration = new DurationPickerViewModel(localiser, formatter, Today, sources.FirstDayOfWeek ?? (() => System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek), null,
+            [ReportPreset.ThisMonth, ReportPreset.PreviousMonth, ReportPreset.Last30Days, ReportPreset.ThisYear],
+            ReportPreset.ThisMonth, null, null, null);
+        Duration.Applied += OnDurationApplied;
+        tableChrome = TableChromeText.From(localiser, formatter);
+        Resolve();
+    }
+
     public event EventHandler? Changed;
 
     public StatementStage Stage => stage;

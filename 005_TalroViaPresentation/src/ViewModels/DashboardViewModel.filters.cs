@@ -613,6 +613,27 @@ public sealed partial class DashboardViewModel
         RenderProvenance(day);
     }
 
+    /// <summary>
+    /// Says where the day's figures came from and how sure they are: a branch still seeding, then tills not yet
+    /// heard from, then this terminal alone; a derived clock is named after it. Nothing before the day's summary.
+    /// </summary>
+    private void RenderProvenance(SalesSummary? day)
+    {
+        Provenance = null;
+        if (day is not null && measuredFreshness is { } freshness)
+        {
+            ResourceKey? state = freshness.Seeding.IsSeeding ? DashboardStringKeys.FreshnessSeeding
+                : freshness.MayBeIncomplete ? DashboardStringKeys.FreshnessIncomplete
+                : freshness.TerminalsKnown <= 1 ? DashboardStringKeys.FreshnessThisTerminal
+                : null;
+            var parts = new List<string>(2);
+            if (state is { } known) parts.Add(Localiser.Text(known));
+            if (freshness.AsOfIsDerivedClock) parts.Add(Localiser.Text(DashboardStringKeys.ProvenanceDerivedClock));
+            if (parts.Count > 0) Provenance = Localiser.Text(DashboardStringKeys.Provenance) + ": " + string.Join(" · ", parts);
+        }
+        Notify(nameof(Provenance));
+    }
+
     /// <summary>The period cards: loading placeholders, a failed card, the no-match notice, or the two real figures.</summary>
     private void AddPeriodCards(SalesSummary? day)
     {

@@ -1189,6 +1189,38 @@ public sealed partial class DeviceFactsEditorViewModel : LocalisedViewModel
     private static int? Whole(InputField field) =>
         field.Text.Trim().Length == 0 || !field.TryGetNumber(out var number) ? null : (int)number;
 
+    /// <summary>Whether the boxed cost differs from the cost <paramref name="device"/> records, compared as scaled units.</summary>
+    private bool CostDiffers(DevicePassport device) => MoneySnapshot(CostField) != CostOf(device);
+
+    /// <summary>
+    /// Everything the boxes and ticks hold, as one text to compare with the baseline. A pending variant move and a
+    /// pending cost correction (with its reason) are part of it only when asked for, so a baseline taken after
+    /// they were carried out does not count them again.
+    /// </summary>
+    private string Snapshot(bool withVariantMove, bool withCostCorrection)
+    {
+        var parts = new List<string>
+        {
+            selectedCondition?.Value.ToString() ?? string.Empty,
+            MoneySnapshot(PriceField),
+            MoneySnapshot(MinPriceField),
+            NumberSnapshot(BatteryField),
+            NumberSnapshot(CyclesField),
+            NoteField.Text.Trim(),
+            Pta.IsTicked.ToString(),
+            Carrier.IsTicked.ToString(),
+            Locks.IsTicked.ToString(),
+        };
+        parts.AddRange(CoverEnds.Select(box => box.CoverName + "=" + box.Text.Trim()));
+        if (withVariantMove && VariantChanged) parts.Add(selectedVariant?.ProductUid.ToString() ?? string.Empty);
+        if (withCostCorrection && CostChanged)
+        {
+            parts.Add(MoneySnapshot(CostField));
+            parts.Add(CostReasonField.Text.Trim());
+        }
+        return string.Join("\u001f", parts);
+    }
+
     /// <summary>Reads a money box for the snapshot, free of refusals, so an unsaveable form always compares as changed and stays savable.</summary>
     private string MoneySnapshot(InputField field) =>
         field.Text.Trim().Length == 0 ? string.Empty : field.TryGetMoney(Formatter.Profile.Currency, out var money) ? money.ScaledUnits.ToString(System.Globalization.CultureInfo.InvariantCulture) : "?" + field.Text;

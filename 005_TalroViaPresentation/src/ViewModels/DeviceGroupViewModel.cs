@@ -51,6 +51,64 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
 
     public const double StatusWidth = 156;
 
+    /// <summary>
+    /// A group for one product family: its variants to choose between (<paramref name="preselected"/> chosen
+    /// first), whether cost is shown and PTA approval asked, and the day new warranty dates count from. The group
+    /// price, minimum and cost start from the chosen variant's own figures, else the family's.
+    /// </summary>
+    public DeviceGroupViewModel(ILocaliser localiser, IValueFormatter formatter, SerialProductFamily family,
+        IReadOnlyList<PickerOption> variantOptions, bool showsCost, bool asksPta, PickerOption? preselected,
+        Func<DateOnly> today)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(family);
+        ArgumentNullException.ThrowIfNull(today);
+        this.localiser = localiser;
+        this.formatter = formatter;
+        this.today = today;
+        Family = family;
+        VariantOptions = variantOptions ?? [];
+        ShowsCost = showsCost;
+        this.asksPta = asksPta;
+        variantPrices = family.Variants.ToDictionary(variant => variant.ProductUid, variant => variant.SellingPrice);
+        variantMinPrices = family.Variants.ToDictionary(variant => variant.ProductUid, variant => variant.MinPrice);
+        variantCosts = family.Variants.ToDictionary(variant => variant.ProductUid, variant => variant.Cost);
+        productMinPrice = family.MinPrice;
+        productCost = family.Cost;
+        defaultPriceFromProduct = family.SellingPrice is { } price ? formatter.Editable(price) : string.Empty;
+        defaultPrice = defaultMinPrice = defaultCost = string.Empty;
+        asked = startable = [];
+        warrantyParts = [];
+        Affix = MoneyAffix.From(formatter);
+        // Every condition a device can be in, in the order the picker offers them; new and sealed first.
+        Conditions = [.. new[] { DeviceCondition.NewSealed, DeviceCondition.NewOpenBox, DeviceCondition.Used, DeviceCondition.Refurbished }
+            .Select(condition => new DeviceConditionChoice(condition, localiser.Text(condition switch
+            {
+                DeviceCondition.NewSealed => DeviceStringKeys.ConditionNewSealed,
+                DeviceCondition.NewOpenBox => DeviceStringKeys.ConditionNewOpenBox,
+                DeviceCondition.Used => DeviceStringKeys.ConditionUsed,
+                _ => DeviceStringKeys.ConditionRefurbished,
+            })))];
+        selectedCondition = Conditions[0];
+        Rows = new ObservableCollection<DeviceRowViewModel>();
+        selectedVariant = preselected
+            ?? (family.PickedVariantUid is { } picked ? VariantOptions.FirstOrDefault(option => option.Key is Guid uid && uid == picked) : null);
+        spec = DeviceTypes.For(TypeOf(selectedVariant));
+        ScanField = new InputField(SerialRule(), localiser);
+        PriceField = new InputField(InputRules.Money(formatter.Profile), localiser);
+        MinPriceField = new InputField(InputRules.Money(formatter.Profile), localiser);
+        CostField = new InputField(InputRules.Money(formatter.Profile), localiser);
+        // The group price is judged against the ceiling, its floor against the group price.
+        PriceField.Judgement = () => PriceJudgement(PriceField);
+        MinPriceField.Judgement = () => MinPriceJudgement(MinPriceField, PriceField);
+        ApplyVariantPrice();
+        ApplyNewDeviceDefaults();
+        PriceField.PropertyChanged += OnGroupPriceChanged;
+        RebuildWarranty();
+        Words = new DeviceGroupWords(localiser, formatter, this);
+    }
+
     public event PropertyChangedEventHandler? PropertyChanged;
 
     internal event EventHandler<DeviceRowChangedEventArgs>? RowChanged;

@@ -88,6 +88,15 @@ public sealed class DeviceRowViewModel : INotifyPropertyChanged
         }
     }
 
+    /// <summary>The row's own box a focus request names: its serial or second code; none for the scan box, which
+    /// belongs to the group.</summary>
+    public InputField? BoxFor(DeviceFocusBox box) => box switch
+    {
+        DeviceFocusBox.Serial => SerialField,
+        DeviceFocusBox.Second => SecondField,
+        _ => null,
+    };
+
     public InputField SerialField { get; }
     public InputField SecondField { get; }
     public InputField BatteryField { get; }

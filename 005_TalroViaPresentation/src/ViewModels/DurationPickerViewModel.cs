@@ -445,6 +445,33 @@ public sealed partial class DurationPickerViewModel : LocalisedViewModel
         NotifyAll();
     }
 
+    /// <summary>
+    /// Commits the draft — the days typed or clicked, named by the preset they make up — and tells the page
+    /// through <see cref="Applied"/>. False while the draft cannot be applied, or while an apply is under way.
+    /// </summary>
+    public bool Apply()
+    {
+        if (applying || !CanApply || draftTo is not { } to) return false;
+        applying = true;
+        try
+        {
+            todayValue = today();
+            firstDay = firstDayOfWeek();
+            selection = new DurationSelection(PresetFor(draftFrom, to), new ReportRange(draftFrom, to));
+            anyDate = false;
+            RenderFace();
+            BeginDraftFromSelection();
+            Render();
+            NotifyAll();
+            Applied?.Invoke(this, selection);
+        }
+        finally
+        {
+            applying = false;
+        }
+        return true;
+    }
+
     /// <summary>Commits an explicit range, for places that pick a range directly.</summary>
     public void SelectRange(ReportRange range)
     {

@@ -291,7 +291,7 @@ public sealed partial class CountLineViewModel : INotifyPropertyChanged
     /// turned into base units. Empty boxes count nothing; a box whose text does not read as a count fails the
     /// whole read; no box typed at all reads as no quantity.
     /// </summary>
-    private bool TryReadBoxes(out Quantity? counted)
+    internal bool TryReadBoxes(out Quantity? counted)
     {
         counted = null;
         if (setup is null) return false;

@@ -584,6 +584,18 @@ public sealed class LocationSettingsViewModel : LocalisedViewModel, IHostedSetti
         }
     }
 
+    /// <summary>
+    /// Says that a location action could not be carried out because something failed underneath (the store, the
+    /// disk), rather than because a rule refused it; the page keeps what it shows.
+    /// </summary>
+    public void NoteActionFailure(Exception exception)
+    {
+        ArgumentNullException.ThrowIfNull(exception);
+        Status = Localiser.Text(SetupStringKeys.FrameLoadFailed);
+        nameRefused = false;
+        NotifyAfterRefresh();
+    }
+
     private void NotifyAfterRefresh()
     {
         Notify(nameof(HasSingleNotice));

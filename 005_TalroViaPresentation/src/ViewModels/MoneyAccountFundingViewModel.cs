@@ -345,6 +345,56 @@ public sealed partial class MoneyAccountFundingViewModel : LocalisedViewModel
         ReasonText = isOpen ? ReasonFor(parsed, amount) : string.Empty;
     }
 
+    /// <summary>
+    /// Records the movement as typed — the amount, the day (today when none), the note — under this attempt's one
+    /// request key, so a second press cannot move the money twice. A refusal stays on the row; a recorded movement
+    /// is said and the row closes.
+    /// </summary>
+    public async Task SubmitAsync(CancellationToken cancellationToken = default)
+    {
+        if (!CanSubmit || !TryReadAmount(out Money amount)) return;
+        busy = true;
+        refusal = string.Empty;
+        Refresh();
+        try
+        {
+            var request = new FundAccount(requestKey, account.Uid, direction, amount, day, note.Trim());
+            var outcome = await Task.Run(() => operation.InvokeAsync(actors.BeginActionAs(), request, cancellationToken), cancellationToken)
+                .ConfigureAwait(true);
+            if (outcome.Verdict != GuardVerdict.Executed)
+            {
+                refusal = localiser.Text(outcome.Verdict switch
+                {
+                    GuardVerdict.NotCoordinator => MoneyFundingStringKeys.RefusedMainComputer,
+                    GuardVerdict.LicenceLocked => AccessStringKeys.LockedBackOffice,
+                    _ => MoneyFundingStringKeys.RefusedPermission,
+                });
+                return;
+            }
+            var result = outcome.Result;
+            if (result.Verdict != AccountFundingVerdict.Applied)
+            {
+                refusal = SentenceFor(result) is { Length: > 0 } sentence ? sentence : localiser.Text(MoneyFundingStringKeys.RefusedFailed);
+                return;
+            }
+            recorded = true;
+            notifier?.Info(localiser.Text(IsPutIn ? MoneyFundingStringKeys.DoneIn : MoneyFundingStringKeys.DoneOut,
+                new Dictionary<string, string>(StringComparer.Ordinal)
+                {
+                    ["amount"] = formatter.Amount(amount),
+                    ["account"] = account.Name,
+                }));
+            if (result.BalanceAfter.IsNegative) notifier?.Warning(localiser.Text(MoneyFundingStringKeys.BelowZero,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["account"] = account.Name }));
+        }
+        finally
+        {
+            busy = false;
+            if (recorded) Close();
+            else Refresh();
+        }
+    }
+
     /// <summary>Reads the typed amount in the location's number format.</summary>
     private bool TryReadAmount(out Money amount) => formatter.TryParseAmount(amountText, out amount);
 

@@ -501,6 +501,49 @@ public sealed class NoReceiptItemsViewModel : LocalisedViewModel
             : formatter.QuantityPlain(entry.Quantity);
         Refresh();
     }
+    /// <summary>
+    /// Takes the figure typed for the focused line: a quantity above zero in the line's unit, or a refund price
+    /// no higher than what the item may be refunded at. A figure that does not read, or breaks the rule, stays
+    /// in the box with the reason; false until one is taken.
+    /// </summary>
+    public bool ApplyEdit()
+    {
+        if (editing == EditKind.None || focused < 0 || focused >= entries.Count) return false;
+        Entry entry = entries[focused];
+        string typed = editText.Trim();
+        if (editing == EditKind.Quantity)
+        {
+            if (EditRule is not NumericRule rule || !rule.TryRead(typed, out decimal count) || count <= 0m)
+            {
+                editError = localiser.Text(NoReceiptStringKeys.EditQuantityCaption);
+                Refresh();
+                return false;
+            }
+            entry.Quantity = Quantity.FromDecimal(count, entry.Quantity.Unit);
+        }
+        else
+        {
+            if (!formatter.TryParseAmount(typed, out Money price) || price.ScaledUnits <= 0)
+            {
+                editError = localiser.Text(NoReceiptStringKeys.EditPriceCaption);
+                Refresh();
+                return false;
+            }
+            if (price > entry.Cap)
+            {
+                editError = localiser.Text(NoReceiptStringKeys.ErrorPriceAbove);
+                Refresh();
+                return false;
+            }
+            entry.UnitPrice = price;
+        }
+        editing = EditKind.None;
+        editText = string.Empty;
+        editError = string.Empty;
+        Refresh();
+        return true;
+    }
+
     public bool CancelEdit()
     {
         if (editing == EditKind.None) return false;

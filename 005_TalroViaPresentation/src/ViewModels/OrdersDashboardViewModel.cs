@@ -48,6 +48,61 @@ public sealed partial class OrdersDashboardViewModel
     private DashboardCoverage lastCoverage = null!;
     private bool registersRead;
 
+    public OrdersDashboardViewModel(
+        OrdersDashboardQuery query,
+        ILocaliser localiser,
+        IValueFormatter formatter,
+        Func<UserActor?> actor,
+        Func<DateOnly> today,
+        Func<DayOfWeek> firstDayOfWeek,
+        Func<DateOnly?> earliest,
+        Func<DateTimeOffset> now,
+        Func<DateTimeOffset, DateTimeOffset> toLocal,
+        Currency currency,
+        OrdersDashboardLookups lookups)
+    {
+        ArgumentNullException.ThrowIfNull(query);
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(actor);
+        ArgumentNullException.ThrowIfNull(today);
+        ArgumentNullException.ThrowIfNull(firstDayOfWeek);
+        ArgumentNullException.ThrowIfNull(earliest);
+        ArgumentNullException.ThrowIfNull(now);
+        ArgumentNullException.ThrowIfNull(toLocal);
+        ArgumentNullException.ThrowIfNull(lookups);
+        this.query = query;
+        this.localiser = localiser;
+        this.formatter = formatter;
+        this.actor = actor;
+        this.today = today;
+        this.firstDayOfWeek = firstDayOfWeek;
+        this.earliest = earliest;
+        this.now = now;
+        this.toLocal = toLocal;
+        this.currency = currency;
+        this.lookups = lookups;
+
+        // Refresh (F5) is the page's one chord.
+        PageKeys = new PageKeys(localiser, "orders-dashboard", SalesCommand.PageRefresh);
+        Duration = new DurationPickerViewModel(localiser, formatter, today, firstDayOfWeek, earliest(),
+            [ReportPreset.Today, ReportPreset.Yesterday, ReportPreset.ThisWeek, ReportPreset.Last7Days, ReportPreset.ThisMonth,
+             ReportPreset.Last30Days],
+            ReportPreset.Today, null, null, null);
+        Duration.Applied += OnDurationApplied;
+        appliedRange = Duration.Selection.Range;
+
+        // The words first: the register list's first row and the empty texts read them.
+        Resolve();
+        RegisterChoices = [new RegisterChoice(null, Words!["all_registers"])];
+        register = RegisterChoices[0];
+        Refusal = string.Empty;
+        Notice = string.Empty;
+        ScopeNotice = string.Empty;
+        ComparisonNotice = string.Empty;
+        ProvenanceText = string.Empty;
+    }
+
     public PageKeys PageKeys { get; }
 
     public IReadOnlyDictionary<string, string> Words { get; private set; }

@@ -17,7 +17,7 @@ namespace TalroVia.Presentation.ViewModels;
 /// tenders, quick tenders, vouchers, and the confirmation that hands the settled payment to the
 /// sale's completion. Every figure comes from the open <see cref="PaymentSession"/>.
 /// </summary>
-public sealed class PaymentViewModel : LocalisedViewModel
+public sealed partial class PaymentViewModel : LocalisedViewModel
 {
     private readonly Func<PaymentComposition, CancellationToken, Task<SaleConfirmationOutcome>> complete;
     private readonly Action cancel;
@@ -106,6 +106,18 @@ public sealed class PaymentViewModel : LocalisedViewModel
     /// <summary>The voucher number typed or scanned.</summary>
     public string VoucherCode { get; set; } = string.Empty;
 
+    /// <summary>The voucher box's caption, placeholder and the hint under it.</summary>
+    public string VoucherCaption { get; private set; } = string.Empty;
+    public string VoucherPlaceholder { get; private set; } = string.Empty;
+    public string VoucherHint { get; private set; } = string.Empty;
+
+    /// <summary>What became of the last voucher scanned: added, covering what is due, or why it was refused.</summary>
+    public string VoucherStatus { get; private set; } = string.Empty;
+    public bool HasVoucherStatus => VoucherStatus.Length > 0;
+
+    /// <summary>Whether the last voucher scanned was refused.</summary>
+    public bool IsVoucherStatusProblem { get; private set; }
+
     public ObservableCollection<PaymentMethodOption> Methods { get; } = new();
     public IReadOnlyList<QuickTenderOption> QuickTenders { get; private set; } = Array.Empty<QuickTenderOption>();
     public IReadOnlyList<string> QuickTenderTexts { get; private set; } = Array.Empty<string>();
@@ -117,11 +129,17 @@ public sealed class PaymentViewModel : LocalisedViewModel
     /// <summary>The trade-ins taken against this payment.</summary>
     public IReadOnlyList<TradeInEntry> AppliedTradeIns => Session.TradeIns;
 
-    /// <summary>The customer the trade-ins are bought from.</summary>
-    public Guid TradeInCustomerUid => Credit?.CustomerUid ?? Guid.Empty;
+    /// <summary>The trade-in tender the host offered when the payment opened; null while none is offered.</summary>
+    private TradeInTenderContext? tradeInTender;
+
+    /// <summary>The customer the trade-ins are bought from: the sale's customer as the tender was offered, else the
+    /// credit customer.</summary>
+    public Guid TradeInCustomerUid => tradeInTender is { HasCustomer: true } tender
+        ? tender.CustomerUid
+        : Credit?.CustomerUid ?? Guid.Empty;
 
     /// <summary>The trade-in customer's name as shown.</summary>
-    public string TradeInCustomerName => CustomerName;
+    public string TradeInCustomerName => tradeInTender is { HasCustomer: true } tender ? tender.CustomerName : CustomerName;
 
     /// <summary>The trade-in slot the host fills, if trade-ins are taken.</summary>
     public ITradeInPanel? TradeInPanel { get; private set; }
@@ -269,6 +287,8 @@ public sealed class PaymentViewModel : LocalisedViewModel
         if (!outcome.Applied || voucherUses.Any(use => use.IssueUid == outcome.IssueUid))
         {
             Refusal = outcome.Applied ? Localiser.Text(PaymentStringKeys.VoucherAlready) : outcome.Message;
+            VoucherStatus = Refusal;
+            IsVoucherStatusProblem = true;
             VoucherRefused?.Invoke(this, EventArgs.Empty);
             Refresh();
             return;
@@ -282,9 +302,23 @@ public sealed class PaymentViewModel : LocalisedViewModel
         current = Session.Current;
         VoucherCode = string.Empty;
         Refusal = string.Empty;
+        VoucherStatus = Localiser.Text(Session.Outstanding.ScaledUnits > 0 ? PaymentStringKeys.VoucherAddedStatus : PaymentStringKeys.VoucherCovered);
+        IsVoucherStatusProblem = false;
         RebuildMethods();
         ResetAmount();
         Refresh();
+    }
+
+    /// <summary>
+    /// Offers the trade-in tender: the host's scan panel goes on the screen, and the sale's customer (when there is
+    /// one) is who the trade-ins are bought from.
+    /// </summary>
+    public void UseTradeIn(TradeInTenderContext context)
+    {
+        tradeInTender = context;
+        AttachTradeInPanel(context.Panel);
+        Notify(nameof(TradeInCustomerUid));
+        Notify(nameof(TradeInCustomerName));
     }
 
     /// <summary>Lets the host put its trade-in slot on the screen.</summary>
@@ -366,8 +400,29 @@ public sealed class PaymentViewModel : LocalisedViewModel
         var owes = current.Verdict == TenderVerdict.Underpaid && current.RemainingDue.ScaledUnits > 0;
         if (!owes || (!always && Session.Method.BehaviourClass == PaymentBehaviourClass.Credit)) return false;
         IsShortfallOpen = true;
+        // The question opens on its first answer, typing the amount again.
+        IsShortfallSplitHighlighted = false;
         Refresh();
         return true;
+    }
+
+    /// <summary>Which of the shortfall's two answers Up/Down has on: "split" when true, "type again" when false.</summary>
+    public bool IsShortfallSplitHighlighted { get; private set; }
+
+    /// <summary>Moves the highlight to the shortfall's other answer.</summary>
+    public void MoveShortfallSelection()
+    {
+        if (!IsShortfallOpen) return;
+        IsShortfallSplitHighlighted = !IsShortfallSplitHighlighted;
+        Notify(nameof(IsShortfallSplitHighlighted));
+    }
+
+    /// <summary>Enter on the shortfall question: the highlighted answer.</summary>
+    public void PerformShortfallChoice()
+    {
+        if (!IsShortfallOpen) return;
+        if (IsShortfallSplitHighlighted) SplitShortfall();
+        else CloseShortfall();
     }
 
     /// <summary>The shortfall's "split": keeps what was taken and opens a tender for the rest.</summary>
@@ -510,6 +565,9 @@ public sealed class PaymentViewModel : LocalisedViewModel
         ConfirmLabel = Localiser.Text(PaymentStringKeys.ActionConfirm);
         CancelLabel = Localiser.Text(PaymentStringKeys.ActionCancel);
         AddTenderLabel = Localiser.Text(PaymentStringKeys.ActionAddTender);
+        VoucherCaption = Localiser.Text(PaymentStringKeys.VoucherLabel);
+        VoucherPlaceholder = Localiser.Text(PaymentStringKeys.VoucherPlaceholder);
+        VoucherHint = Localiser.Text(PaymentStringKeys.VoucherHint);
 
         TotalText = Formatter.Amount(current.TotalPayable);
         TenderedText = Formatter.Amount(current.Tendered);

@@ -829,17 +829,19 @@ public sealed class ProductDetailsPanelViewModel : LocalisedViewModel
         LotColumnQuantity = plural.Length == 0 ? plural : char.ToUpperInvariant(plural[0]) + plural[1..];
         // These counts carry no unit because the quantity header already names it.
         LotsNote = Localiser.Text(ProductDetailsStringKeys.LotsNote, new Dictionary<string, string>(StringComparer.Ordinal) { ["sellable"] = Quantity(read.LotsSellable, string.Empty), ["on_hand"] = Quantity(read.LotsOnHand, string.Empty) });
-        // Status 3 shows a dash for sellable, while both 3 and 4 show as frozen. ExpiryDisplay 2
-        // shows Danger, 1 shows Warn, and anything else shows Info.
+        // An expired lot is frozen and reads as danger; one in its return or discount window warns;
+        // any other lot is held.
         Lots.ReplaceAll(read.Lots.Select(lot => new DetailLotRow(
-            lot.Number,
+            lot.LotNumber is { Length: > 0 } number ? number : dash,
             lot.ExpiresOn is { } expires ? Formatter.BusinessDate(expires) : dash,
-            Quantity(lot.Remaining, string.Empty),
-            lot.Status is 3 ? dash : Quantity(lot.Sellable, string.Empty),
-            lot.ExpiryDisplay switch { 2 => StatusTone.Danger, 1 => StatusTone.Warn, _ => StatusTone.Info },
-            Localiser.Text(lot.Status is 3 or 4 ? ProductDetailsStringKeys.LotFrozen : ProductDetailsStringKeys.LotHeld),
-            lot.Status is 3 or 4 ? StatusTone.Warn : StatusTone.Positive,
-            lot.IsArchived)));
+            Localiser.Text(lot.Status is ExpiryStatus.Expired ? ProductDetailsStringKeys.LotFrozen : ProductDetailsStringKeys.LotHeld),
+            lot.Status switch
+            {
+                ExpiryStatus.Expired => StatusTone.Danger,
+                ExpiryStatus.InReturnWindow or ExpiryStatus.InDiscountWindow => StatusTone.Warn,
+                _ => StatusTone.Info,
+            },
+            Quantity(lot.Quantity, string.Empty))));
         LotsMoreText = read.LotCount > read.Lots.Count ? Localiser.Text(ProductDetailsStringKeys.LotsMore, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = Formatter.Count(read.LotCount - read.Lots.Count) }) : string.Empty;
     }
 

@@ -251,6 +251,23 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
     public string ColumnPrice { get; private set; } = string.Empty;
     public string ColumnOnHand { get; private set; } = string.Empty;
     public string ColumnStatus { get; private set; } = string.Empty;
+
+    /// <summary>
+    /// The list's columns in order; the last-activity column stays the eighth, which the view shows only while
+    /// <see cref="ShowsLastActivity"/> is on. Sortable columns name the raw Sort member that <see cref="SortBy"/> reads.
+    /// </summary>
+    public static IReadOnlyList<ChromeColumn> Columns { get; } =
+    [
+        new(nameof(ColumnCreated), nameof(ProductListRowViewModel.Created), 110, Views.TableCellKind.Date, nameof(ProductListRowViewModel.CreatedSort)),
+        new(nameof(ColumnProduct), nameof(ProductListRowViewModel.Name), 0, Views.TableCellKind.Text, nameof(ProductListRowViewModel.Name)),
+        new(nameof(ColumnCategory), nameof(ProductListRowViewModel.Category), 160),
+        new(nameof(ColumnUnit), nameof(ProductListRowViewModel.Unit), 80),
+        new(nameof(ColumnPrice), nameof(ProductListRowViewModel.Price), 110, Views.TableCellKind.Tabular, nameof(ProductListRowViewModel.PriceSort)),
+        new(nameof(ColumnOnHand), nameof(ProductListRowViewModel.OnHand), 110, Views.TableCellKind.Tabular, nameof(ProductListRowViewModel.OnHandSort)),
+        new(nameof(ColumnStatusShown), nameof(ProductListRowViewModel.Status), 140),
+        new(nameof(ColumnLastActivity), nameof(ProductListRowViewModel.LastActivity), 140),
+    ];
+
     public string ExportSaveAnywayLabel { get; private set; } = string.Empty;
     public string ExportCancelLabel { get; private set; } = string.Empty;
     public TableChromeText TableChrome { get; private set; } = null!;
@@ -932,7 +949,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
 
         // The find asks only for products in stock, and it reads at most SearchLimit hits before
         // the list narrows further.
-        GuardedOutcome<ProductSearchResult> found = await Task.Run(() => ((GuardedOperation<ProductSearchRequest, ProductSearchResult>)search).InvokeAsync(who, new ProductSearchRequest(Term: term, InStockOnly: true, Limit: SearchLimit), cancellationToken), cancellationToken).ConfigureAwait(true);
+        GuardedOutcome<ProductSearchResult> found = await Task.Run(() => ((GuardedOperation<ProductSearchRequest, ProductSearchResult>)search).InvokeAsync(who, new ProductSearchRequest(term, Limit: SearchLimit, Scope: ProductSearchScope.StockTracked), cancellationToken), cancellationToken).ConfigureAwait(true);
         // Another search began while this find was reading, so its hits would be ranked for a term
         // no longer in the box.
         if (mine != searchVersion)
@@ -1896,6 +1913,14 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
     /// The arms are checked in order, so an archived product reads as archived even when it is
     /// incomplete or out of stock.
     /// </summary>
+    /// <summary>The status a tidy-up decision gives the row — to be moved or archived — or null where it leaves the
+    /// product alone or there is none.</summary>
+    private (string Text, StatusTone Tone)? TidyStatusOf(Guid productUid) =>
+        tidyReasons.TryGetValue(productUid, out var decision) && decision.Action != ProductTidyAction.LeaveAlone
+            ? (Localiser.Text(decision.Action == ProductTidyAction.Move ? ProductsTidyStringKeys.MovePlain : ProductsTidyStringKeys.ArchivePlain),
+                StatusTone.Warn)
+            : null;
+
     private (string Text, StatusTone Tone) StatusOf(ProductListRow row) => row switch
     {
         { State: ProductState.Archived } => (Localiser.Text(ProductsPageStringKeys.StatusArchived), StatusTone.Neutral),

@@ -55,8 +55,9 @@ public sealed partial class ProductsDashboardViewModel : LocalisedViewModel, IKe
         PageKeys = keys ?? PageKeys.Empty;
         Leaders = [];
         Attention = [];
-        Duration = new DurationPickerViewModel(localiser, Prefix + "period",
-            earliest, today, firstDayOfWeek);
+        Duration = new DurationPickerViewModel(localiser, formatter, today, firstDayOfWeek, earliest(),
+            [ReportPreset.ThisWeek, ReportPreset.ThisMonth, ReportPreset.PreviousMonth, ReportPreset.Last30Days, ReportPreset.ThisYear],
+            ReportPreset.Last30Days, null, null, null);
         Duration.Applied += OnDurationApplied;
         Resolve();
     }
@@ -93,6 +94,12 @@ public sealed partial class ProductsDashboardViewModel : LocalisedViewModel, IKe
     /// <summary>The unit the formatted amount carries, apart from it, for markup that marks them apart.</summary>
     public string TiedUpAffix { get; private set; } = string.Empty;
     public StatTone TiedUpTone { get; private set; }
+
+    /// <summary>False when the result carries no stock value — a viewer who may not see cost.</summary>
+    public bool ShowsTiedUp => last?.TiedUp is not null;
+
+    /// <summary>Whether the viewer may see profit, which is worked out from cost: only when the cost figure came back.</summary>
+    public bool ShowProfit => ShowsTiedUp;
 
     /// <summary>Number of tile columns shown along the row.</summary>
     public int TileColumns => 2 + (ShowsSold ? 1 : 0) + (ShowsTiedUp ? 1 : 0);

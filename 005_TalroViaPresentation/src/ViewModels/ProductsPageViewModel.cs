@@ -149,7 +149,7 @@ public sealed class ProductsPageViewModel : LocalisedViewModel, IKeyboardScreen,
     public async Task RefreshAsync()
     {
         await Page.LoadAsync();
-        await List.RefreshAsync();
+        await List.LoadAsync();
     }
 
     private void OpenDeferred()
@@ -164,7 +164,7 @@ public sealed class ProductsPageViewModel : LocalisedViewModel, IKeyboardScreen,
         {
             Page.BeginEdit(uid);
             if (intent.OpensDistribution)
-                Page.OpenDistributeStockFor(uid);
+                Page.OpenDistributeStock();
             // History is only selected when the tab exists; index 6 depends on the order of the
             // tabs.
             if (intent.ShowsHistory && Page.ShowsHistoryTab)

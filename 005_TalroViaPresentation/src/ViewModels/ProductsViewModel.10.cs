@@ -525,7 +525,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         }
 
         ReconcilePackUnitOptions();
-        ReconcilePackChoices(progress: false);
+        ReconcilePackChoices(seedUntouched: false);
         foreach (PackRowSnapshot snapshot in keep)
         {
             if (!uids.TryGetValue(snapshot.RowId, out Guid ownerUid))
@@ -560,7 +560,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         soldAsKey = uids.TryGetValue(keep[0].SoldAsKey, out Guid soldOwner) ? soldOwner : keep[0].SoldAsKey;
         boughtAsKey = uids.TryGetValue(keep[0].BoughtAsKey, out Guid boughtOwner) ? boughtOwner : keep[0].BoughtAsKey;
         ReconcilePackUnitOptions();
-        ReconcilePackChoices(progress: false);
+        ReconcilePackChoices(seedUntouched: false);
         RecomputePacks();
         foreach (PackRowViewModel row in PackRows)
         {

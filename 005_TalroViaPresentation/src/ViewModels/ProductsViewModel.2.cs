@@ -206,14 +206,14 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     private Dictionary<Guid, (string Barcode, int ExtraCount)> OwnBarcodesUnder(Guid parent)
     {
         Dictionary<Guid, (string, int)> counts = [];
-        IReadOnlyList<Product> own = products.VariantsOf(parent);
+        IReadOnlyList<Product> own = products.VariantsOf(parent, false);
         if (own.Count == 0)
         {
             return counts;
         }
 
-        // One lookup for all variants instead of one per row.
-        IReadOnlyDictionary<Guid, IReadOnlyList<BarcodeAssignment>> held = barcodes.ForProducts(own.Select(each => each.Uid));
+        // The variants' codes, read per variant off the UI thread.
+        IReadOnlyDictionary<Guid, IReadOnlyList<BarcodeAssignment>> held = own.ToDictionary(each => each.Uid, each => barcodes.ForProduct(each.Uid));
         foreach (Product option in own)
         {
             if (!held.TryGetValue(option.Uid, out IReadOnlyList<BarcodeAssignment> every))
@@ -442,8 +442,8 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     /// </summary>
     private IReadOnlyList<Guid> OptionsWithoutBarcode(Guid parent)
     {
-        IReadOnlyList<Product> all = products.VariantsOf(parent);
-        IReadOnlyDictionary<Guid, IReadOnlyList<BarcodeAssignment>> held = barcodes.ForProducts(all.Select(each => each.Uid));
+        IReadOnlyList<Product> all = products.VariantsOf(parent, false);
+        IReadOnlyDictionary<Guid, IReadOnlyList<BarcodeAssignment>> held = all.ToDictionary(each => each.Uid, each => barcodes.ForProduct(each.Uid));
         // A variant whose codes are all pack barcodes counts as having none of its own.
         return [.. all.Where(each => !held.TryGetValue(each.Uid, out IReadOnlyList<BarcodeAssignment> codes) || codes.All(code => code.PackUid.HasValue)).Select(each => each.Uid)];
     }

@@ -102,7 +102,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
 
     private static bool BarcodeWasAssigned(GuardedOutcome<CatalogEditOutcome> outcome) =>
         outcome.Verdict == GuardVerdict.Executed
-        && outcome.Result.Verdict is CatalogEditVerdict.BarcodeAssigned or CatalogEditVerdict.Reassigned;
+        && outcome.Result.Verdict is CatalogEditVerdict.Applied;
 
     // Already held on this form: staged, or saved on the product being edited.
     private bool HoldsBarcode(string value) =>
@@ -198,10 +198,10 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             return;
         }
 
-        expiryTracked = businessType().TracksExpiryByDefault();
+        expiryTracked = BusinessTypes.TracksExpiryByDefault(businessType());
         // Batch tracking follows expiry tracking in the business-type defaults.
         batchTracked = expiryTracked;
-        var (returnDays, discountDays) = businessType().ExpiryWindowsFor();
+        var (returnDays, discountDays) = BusinessTypes.ExpiryWindowsFor(businessType());
         ExpiryReturnDays = Days(returnDays);
         ExpiryDiscountDays = Days(discountDays);
         OnExpiry = ExpiryActions.Count > 0 ? ExpiryActions[0] : default;

@@ -814,6 +814,9 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             "products",
             SalesCommand.PageSave,
             SalesCommand.VariantsFillDown);
+        // The warranty covers report every edit to the form; expiry-based covers are offered only
+        // where the edition has expiry, and per-device covers only on serial-tracked products.
+        warrantyCovers = new WarrantyCoversEditor(localiser, NotifyEdited, () => EditionFeatures.Has(Feature.Expiry), () => SerialTracked);
         // The tags editor and Resolve run last, after every store, collection and delegate above
         // has been assigned, so anything they read is already in place.
         TagsEditor = CreateTagsEditor();

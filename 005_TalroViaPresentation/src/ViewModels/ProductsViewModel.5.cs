@@ -394,7 +394,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         }
 
         ReconcilePackUnitOptions();
-        ReconcilePackChoices(seedDefaults: true);
+        ReconcilePackChoices(seedUntouched: true);
         RecomputePacks();
 
         // Lock reads start only when live rows exist; a product whose packs are all archived gets
@@ -487,7 +487,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         row.SeedSwitches(true, true);
         PackRows.Add(row);
         ReconcilePackUnitOptions();
-        ReconcilePackChoices(seedDefaults: false);
+        ReconcilePackChoices(seedUntouched: false);
         row.SeedHolds(string.Empty, row.HoldsChoices.FirstOrDefault());
 
         // Keeps the archived list closed when there is nothing archived to show.
@@ -551,7 +551,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         }
 
         ReconcilePackUnitOptions();
-        ReconcilePackChoices(seedDefaults: true);
+        ReconcilePackChoices(seedUntouched: true);
         NotifyEdited();
         NotifyPackCard();
     }
@@ -567,7 +567,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         row.IsMarkedArchived = false;
         row.NotifyMarks();
         ReconcilePackUnitOptions();
-        ReconcilePackChoices(seedDefaults: true);
+        ReconcilePackChoices(seedUntouched: true);
         NotifyEdited();
         NotifyPackCard();
     }
@@ -586,7 +586,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         row.NotifyMarks();
         PackRows.Add(row);
         ReconcilePackUnitOptions();
-        ReconcilePackChoices(seedDefaults: true);
+        ReconcilePackChoices(seedUntouched: true);
         NotifyEdited();
         NotifyPackCard();
     }
@@ -614,7 +614,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         }
 
         ReconcilePackUnitOptions();
-        ReconcilePackChoices(seedDefaults: true);
+        ReconcilePackChoices(seedUntouched: true);
         NotifyEdited();
         NotifyPackCard();
     }
@@ -655,7 +655,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         try
         {
             ReconcilePackUnitOptions();
-            ReconcilePackChoices(seedDefaults: false);
+            ReconcilePackChoices(seedUntouched: false);
             RecomputePacks();
         }
         finally

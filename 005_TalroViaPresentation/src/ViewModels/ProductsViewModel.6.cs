@@ -244,7 +244,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
                 .ToList();
             // The pack's current unit, once dropped from the list, is added back at the end so the
             // picker still shows the selection.
-            if (row.UnitCode.Length > 0 && options.All(option => !Equals(option.Value, row.UnitCode)))
+            if (row.UnitCode.Length > 0 && options.All(option => !Equals(option.Key, row.UnitCode)))
             {
                 UnitDefinition? definition = DefinitionOf(row.UnitCode);
                 string label = definition?.Abbreviation is { Length: > 0 } abbreviation
@@ -256,7 +256,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             }
             // The options are replaced only when the joined codes differ, so the picker is not
             // rebuilt on every recompute.
-            string key = string.Join('|', options.Select(option => option.Value));
+            string key = string.Join('|', options.Select(option => option.Key));
             if (!string.Equals(key, row.UnitOptionsKey, StringComparison.Ordinal))
             {
                 row.UnitOptionsKey = key;
@@ -265,7 +265,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             }
             PickerOption? selected = row.UnitCode.Length == 0
                 ? null
-                : row.UnitOptions.FirstOrDefault(option => Equals(option.Value, row.UnitCode));
+                : row.UnitOptions.FirstOrDefault(option => Equals(option.Key, row.UnitCode));
             if (!Equals(row.UnitOption, selected))
             {
                 row.SeedUnit(row.UnitCode, selected);
@@ -562,7 +562,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         {
             PackRowViewModel row = active[index];
             PackRowIssue unitIssue = PackRowIssue.None;
-            PackRowIssue holdsIssue = row.Issue;
+            PackRowIssue holdsIssue = row.Issue ?? PackRowIssue.None;
             PackRowIssue priceIssue = PackRowIssue.None;
             PackRowIssue barcodeIssue = PackRowIssue.None;
             row.ConflictWith = null;
@@ -593,7 +593,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
                 PackRowViewModel? clash = active.Take(index).FirstOrDefault(other => other.Factor == factor);
                 if (clash is not null)
                 {
-                    holdsIssue = row.IsRestoring ? PackRowIssue.RestoreFactorDuplicate : PackRowIssue.FactorDuplicate;
+                    holdsIssue = row.IsRestoring ? PackRowIssue.RestoreBlocked : PackRowIssue.FactorDuplicate;
                     row.ConflictWith = clash;
                 }
             }
@@ -627,7 +627,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             }
             if (row.BarcodeError.Length > 0)
             {
-                barcodeIssue = row.BarcodeHolderUid.HasValue ? PackRowIssue.BarcodeTaken : PackRowIssue.BarcodeRefused;
+                barcodeIssue = row.BarcodeHolderUid.HasValue ? PackRowIssue.BarcodeTaken : PackRowIssue.Refused;
             }
             row.UnitIssue = unitIssue;
             row.HoldsIssue = holdsIssue;

@@ -207,7 +207,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         BasePackPrice = TypedMoney(Price) is { } price ? Formatter.Amount(price) : Localiser.Text(ProductsPageStringKeys.NoPrice);
         // The base barcode prefers a saved chip that belongs to the base unit rather than to a
         // pack. If there is none, it falls back to the first staged barcode, and then to empty.
-        BasePackBarcode = BarcodeRows.FirstOrDefault(chip => !chip.IsPending && !chip.IsPackBarcode)?.Value
+        BasePackBarcode = BarcodeRows.Where(chip => !chip.IsPending && !chip.IsPackBarcode).Select(chip => chip.Value).FirstOrDefault()
                           ?? stagedBarcodes.FirstOrDefault() ?? string.Empty;
         var archivedCount = ArchivedPackRows.Count;
         ArchivedPacksLine = archivedCount == 0 ? string.Empty
@@ -277,7 +277,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             // Reconciling is skipped when there are no pack rows, live or archived, since there is
             // nothing to match.
             ReconcilePackUnitOptions();
-            ReconcilePackChoices(breakdownChanged: false);
+            ReconcilePackChoices(seedUntouched: false);
         }
         RecomputePacks();
         ResolvePackWords();

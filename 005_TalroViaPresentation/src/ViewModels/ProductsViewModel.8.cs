@@ -98,7 +98,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             cancellationToken);
         // Barcodes are assigned only after an allowed edit that actually changed the product; a
         // refused, not-found or unchanged edit is returned as-is and staged codes are kept.
-        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result.Verdict != CatalogEditVerdict.Changed || stagedBarcodes.Count == 0)
+        if (outcome.Verdict != GuardVerdict.Executed || outcome.Result.Verdict != CatalogEditVerdict.Applied || stagedBarcodes.Count == 0)
         {
             return outcome;
         }

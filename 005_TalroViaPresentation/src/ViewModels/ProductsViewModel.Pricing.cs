@@ -559,7 +559,7 @@ public sealed partial class ProductsViewModel
 		{
 			var (pack, count, packPrice) = largest;
 			var unit = BaseUnitSingular;
-			var packName = UnitWords(pack.UnitCode, plural: true);
+			var packName = UnitWords(pack.UnitCode, one: false);
 			taxLiveTitle = Localiser.Text(ProductsPageStringKeys.PricingTaxLivePackTitle, PricingArgs(("unit", unit), ("pack", packName)));
 
 			var lines = new List<PricingLiveRow>();
@@ -574,9 +574,9 @@ public sealed partial class ProductsViewModel
 			var components = ProductPricingMath.Included(price, percent);
 			taxLiveRows = new List<PricingLiveRow>
 			{
-				new(Localiser.Text(ProductsPageStringKeys.PricingCustomerPays), Formatter.Amount(components.Gross), IsPrimary: true, RuleAbove: false),
-				new(Localiser.Text(ProductsPageStringKeys.PricingOfWhichTax, PricingArgs(("rate", rate))), Formatter.Amount(components.Tax), IsPrimary: false, RuleAbove: false),
-				new(Localiser.Text(ProductsPageStringKeys.PricingPriceWithoutTax), Formatter.Amount(components.Net), IsPrimary: false, RuleAbove: false),
+				new(Localiser.Text(ProductsPageStringKeys.PricingCustomerPays), Formatter.Amount(components.Gross), IsStrong: true, HasRuleAbove: false),
+				new(Localiser.Text(ProductsPageStringKeys.PricingOfWhichTax, PricingArgs(("rate", rate))), Formatter.Amount(components.Tax), IsStrong: false, HasRuleAbove: false),
+				new(Localiser.Text(ProductsPageStringKeys.PricingPriceWithoutTax), Formatter.Amount(components.Net), IsStrong: false, HasRuleAbove: false),
 			};
 			return;
 		}
@@ -584,9 +584,9 @@ public sealed partial class ProductsViewModel
 		var (tax, customerPays) = ProductPricingMath.AddedOnTop(price, percent);
 		taxLiveRows = new List<PricingLiveRow>
 		{
-			new(Localiser.Text(ProductsPageStringKeys.PricingPriceRow), Formatter.Amount(price), IsPrimary: false, RuleAbove: false),
-			new(Localiser.Text(ProductsPageStringKeys.PricingTaxOnTop, PricingArgs(("rate", rate))), Formatter.Amount(tax), IsPrimary: false, RuleAbove: false),
-			new(Localiser.Text(ProductsPageStringKeys.PricingCustomerPays), Formatter.Amount(customerPays), IsPrimary: true, RuleAbove: true),
+			new(Localiser.Text(ProductsPageStringKeys.PricingPriceRow), Formatter.Amount(price), IsStrong: false, HasRuleAbove: false),
+			new(Localiser.Text(ProductsPageStringKeys.PricingTaxOnTop, PricingArgs(("rate", rate))), Formatter.Amount(tax), IsStrong: false, HasRuleAbove: false),
+			new(Localiser.Text(ProductsPageStringKeys.PricingCustomerPays), Formatter.Amount(customerPays), IsStrong: true, HasRuleAbove: true),
 		};
 	}
 
@@ -595,14 +595,14 @@ public sealed partial class ProductsViewModel
 		if (priceIncludesTax)
 		{
 			var components = ProductPricingMath.Included(price, percent);
-			lines.Add(new(headline, Formatter.Amount(components.Gross), IsPrimary: true, ruleAbove));
-			lines.Add(new(Localiser.Text(ProductsPageStringKeys.PricingOfWhichTax, PricingArgs(("rate", rate))), Formatter.Amount(components.Tax), IsPrimary: false, RuleAbove: false));
+			lines.Add(new(headline, Formatter.Amount(components.Gross), IsStrong: true, ruleAbove));
+			lines.Add(new(Localiser.Text(ProductsPageStringKeys.PricingOfWhichTax, PricingArgs(("rate", rate))), Formatter.Amount(components.Tax), IsStrong: false, HasRuleAbove: false));
 		}
 		else
 		{
 			var (tax, customerPays) = ProductPricingMath.AddedOnTop(price, percent);
-			lines.Add(new(headline, Formatter.Amount(customerPays), IsPrimary: true, ruleAbove));
-			lines.Add(new(Localiser.Text(ProductsPageStringKeys.PricingTaxOnTop, PricingArgs(("rate", rate))), Formatter.Amount(tax), IsPrimary: false, RuleAbove: false));
+			lines.Add(new(headline, Formatter.Amount(customerPays), IsStrong: true, ruleAbove));
+			lines.Add(new(Localiser.Text(ProductsPageStringKeys.PricingTaxOnTop, PricingArgs(("rate", rate))), Formatter.Amount(tax), IsStrong: false, HasRuleAbove: false));
 		}
 	}
 

@@ -38,7 +38,7 @@ public sealed partial class ProductsViewModel
     {
         if (editing is not { } parent || !ShowsVariants)
         {
-            return CatalogEditVerdict.Refused;
+            return GuardRefused;
         }
 
         return await GenerateVariantsForAsync(parent, cancellationToken);
@@ -100,7 +100,7 @@ public sealed partial class ProductsViewModel
         if (outcome.Verdict != GuardVerdict.Executed)
         {
             Refresh();
-            return CatalogEditVerdict.Refused;
+            return GuardRefused;
         }
 
         var describe = DescribeOutcome(outcome.Result);
@@ -177,7 +177,7 @@ public sealed partial class ProductsViewModel
 
                 // The distribute prompt is offered only when stock could be handed over; after the
                 // adjust warning it is shown without asking again.
-                RefreshDistributeBannerAsync(parent, ask: !outcome.Result.StockLeftForWantOfAdjust);
+                RefreshDistributeBannerAsync(parent, openWhenLeft: !outcome.Result.StockLeftForWantOfAdjust);
             }
         }
 
@@ -196,7 +196,7 @@ public sealed partial class ProductsViewModel
                 ["count"] = outcome.CollidingSkus.Count.ToString(System.Globalization.CultureInfo.InvariantCulture),
             }),
 
-        CatalogEditVerdict.StockMoved
+        _ when outcome.StockLeftForWantOfAdjust
             => Localiser.Text(VariantsTabStringKeys.StockNotDistributed),
 
         _ => outcome.Created == 0
@@ -250,7 +250,7 @@ public sealed partial class ProductsViewModel
             await VariantGrid.SaveConfirmedAsync(cancellationToken);
             // A save that passed the guard can still refuse single rows; any refused row marks the
             // tab failed, but the steps that follow still run.
-            if (VariantGrid.LastVerdict != GuardVerdict.Executed || VariantGrid.LastResult.RefusedRows.Count > 0)
+            if (VariantGrid.LastVerdict != GuardVerdict.Executed || VariantGrid.LastResult.Refusals.Count > 0)
             {
                 notifier.Warning(VariantGrid.Status);
                 stagedVariantsFailed = true;
@@ -315,7 +315,7 @@ public sealed partial class ProductsViewModel
         if (productUid != Guid.Empty && !editingIsVariant)
         {
             RefreshVariantBarcodeCountAsync(productUid);
-            RefreshDistributeBannerAsync(productUid, ask: false);
+            RefreshDistributeBannerAsync(productUid, openWhenLeft: false);
         }
     }
 
@@ -604,12 +604,12 @@ public sealed partial class ProductsViewModel
             var made = await VariantValueMaker.MakeValueAsync(
                 actor, saveValue, saved.Uid, token.Name, token.LabelCode, values.Count, codes, cancellationToken)
                 .ConfigureAwait(false);
-            if (made.Value is null)
+            if (made.Made is null)
             {
                 missed.Add(token.Name);
-                // A value that fails is named as missed; only a failure flagged StopWork ends the
-                // loop, leaving the rest unsaved and unnamed.
-                if (made.StopWork)
+                // A value that fails is named as missed; only a refused one ends the loop, leaving
+                // the rest unsaved and unnamed.
+                if (made.Refused)
                 {
                     break;
                 }
@@ -617,8 +617,8 @@ public sealed partial class ProductsViewModel
                 continue;
             }
 
-            codes.Add(made.Value.Code);
-            values.Add(made.Value);
+            codes.Add(made.Made.Code);
+            values.Add(made.Made);
         }
 
         return new VariantMade(saved, values, missed, Refused: false);
@@ -717,11 +717,11 @@ public sealed partial class ProductsViewModel
             // A holder that is the product being edited is not a conflict, only a duplicate; with
             // nothing being edited, Guid.Empty is compared, so any holder counts as another
             // product.
-            if (holder.Value.Uid != (editing ?? Guid.Empty))
+            if (holder.Value.ProductUid != (editing ?? Guid.Empty))
             {
                 barcodeError = Localiser.Text(ProductsStringKeys.RefusedBarcodeTaken, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
-                    ["product"] = holder.Value.Name,
+                    ["product"] = holder.Value.ProductName,
                 });
                 // The guard let the check through; the refusal is the catalog's own, recorded as
                 // BarcodeTaken with the holder's uid and name so the page reports it like a
@@ -731,8 +731,8 @@ public sealed partial class ProductsViewModel
                 lastOutcome = new CatalogEditOutcome(
                     CatalogEditVerdict.BarcodeTaken,
                     editing ?? Guid.Empty,
-                    holder.Value.Uid,
-                    holder.Value.Name,
+                    holder.Value.ProductUid,
+                    holder.Value.ProductName,
                     default,
                     default,
                     string.Empty);

@@ -165,7 +165,7 @@ public sealed partial class ProductsViewModel
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["figures"] = string.Join(PackSeparator, stranded),
-                    ["unit"] = ReorderWords().Plural(target.Level?.UnitCode ?? unit.Code),
+                    ["unit"] = ReorderWords().Words(target.Level?.UnitCode ?? unit.Code, singular: false),
                 });
             NotifyReorderUnit();
             return;
@@ -227,7 +227,7 @@ public sealed partial class ProductsViewModel
                 ProductsStringKeys.ReorderPacksHint,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
-                    ["unit"] = ReorderWords().Plural(unit.BaseUnit.Code),
+                    ["unit"] = ReorderWords().Words(unit.BaseUnit.Code, singular: false),
                     ["values"] = string.Join(PackSeparator, parts),
                 });
     }

@@ -226,8 +226,8 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     private Func<Guid?, Guid?, Money, TaxComponents?>? splitPrice;
 
     private Func<Guid, IReadOnlyList<ProductGroupPriceLine>>? groupPrices;
-    private Func<Guid, UserActor, CancellationToken, Task<ProductStockSlice>>? batchSlice;
-    private Func<Guid, UserActor, CancellationToken, Task<ProductStockSlice>>? serialSlice;
+    private Func<Guid, UserActor, CancellationToken, Task<ProductStockSlice?>>? batchSlice;
+    private Func<Guid, UserActor, CancellationToken, Task<ProductStockSlice?>>? serialSlice;
 
     private bool openedIncomplete;
     private bool openedIsParent;
@@ -274,7 +274,11 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         SuppliersTab = tab;
         // A product not found names as empty text rather than failing.
         tab.UseProductNames(productUid => products.Find(productUid)?.Name ?? string.Empty);
-        tab.DirtyChanged += (_, _) => NotifyEdited();
+        tab.DirtyChanged += (_, _) =>
+        {
+            NotifyEdited();
+            RaiseSuppliersChanged();
+        };
     }
 
     public SupplierEditorViewModel? SupplierEditor { get; private set; }
@@ -469,6 +473,10 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         }
     }
 
+    /// <summary>Whether the chosen location holds saved levels for the product being edited, so there is
+    /// something for <see cref="ResetLevelsAsync"/> to clear.</summary>
+    public bool CanResetLevels => editing is not null && levelsAsRead is not null;
+
     /// <summary>Asks for confirmation, then clears all three boxes and their
     /// warning tick and saves what that produces.</summary>
     public Task ResetLevelsAsync(CancellationToken cancellationToken = default)
@@ -551,10 +559,10 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             StockLocations.Add(new CategoryChoiceViewModel(partner.Uid, partner.Name));
         }
         // When the wanted location is gone the first location is chosen; with no locations at all
-        // StockLocation ends up null despite its type.
+        // StockLocation is the empty choice, whose Uid is null.
         StockLocation = StockLocations.FirstOrDefault(
             choice => choice.Uid == location,
-            StockLocations.FirstOrDefault() ?? default!);
+            StockLocations.FirstOrDefault());
     }
 
     private void FillLevels()

@@ -527,6 +527,33 @@ public sealed partial class ProfileViewModel : LocalisedViewModel, IPageLifecycl
     }
 
     /// <summary>
+    /// Carries the last read of the person onto the page: their name, username and the methods they sign in with,
+    /// which credential cards show, and the stored PIN-as-default setting. Nothing read leaves the page blank.
+    /// </summary>
+    private void ReconcilePerson()
+    {
+        User? person = read?.Person;
+        bool hasPassword = read?.HasPassword == true;
+        hasPin = read?.HasPin == true;
+        PersonName = person is null ? string.Empty
+            : person.DisplayName.Length > 0 ? person.DisplayName
+            : person.FullName.Length > 0 ? person.FullName : person.Username.Display;
+        PersonUsername = person?.Username.Display ?? string.Empty;
+        var methods = new List<string>(2);
+        if (hasPassword) methods.Add(PasswordHeading);
+        if (hasPin) methods.Add(PinHeading);
+        PersonSignsInWith = string.Join(", ", methods);
+        // Someone with no credential of their own cannot change one here; the owner sets it for them.
+        MayChangeOwnCredentials = person is not null && (hasPassword || hasPin);
+        ShowsCredentialsNote = person is not null && !MayChangeOwnCredentials;
+        CredentialsNote = ShowsCredentialsNote ? Localiser.Text(ProfileStringKeys.AskOwner) : string.Empty;
+        // The PIN-as-default choice means something only beside a password to fall back on.
+        ShowsPinDefault = person is not null && hasPassword;
+        // The stored value is taken unless a save of the toggle is still on its way.
+        if (person is not null && pinDefaultSave is null) pinAsDefault = person.PinAsDefault;
+    }
+
+    /// <summary>
     /// A refusal's localised reason; falls back to the generic line for an
     /// outcome this card has no specific words for.
     /// </summary>

@@ -4,6 +4,7 @@ using TalroVia.Application.Procurement;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
+using TalroVia.Domain.Procurement;
 using TalroVia.Presentation.Catalog;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Purchases;
@@ -187,6 +188,8 @@ public sealed class EnterBillLineViewModel : INotifyPropertyChanged
     private readonly WrittenPack pack;
     private bool differs;
     private readonly string packUnit = string.Empty;
+    /// <summary>Set when the bill price is typed per pack rather than per unit.</summary>
+    private readonly bool perPack;
     private string difference = string.Empty;
     private string problem = string.Empty;
 
@@ -217,6 +220,7 @@ public sealed class EnterBillLineViewModel : INotifyPropertyChanged
             && PackEntry.CostEachWritten(localiser, formatter, pack, source.Receipt.ReceiptLineTotal, names) is { } costEach)
         {
             packUnit = PackEntry.CostUnitWritten(localiser, pack, names) ?? string.Empty;
+            perPack = true;
             ReceiptPrice = costEach;
             // Count is taken as present here because IsPack was checked in the same condition.
             Price.Text = formatter.Editable(source.BillLineTotal.Divide(pack.Count!.Value));
@@ -266,6 +270,41 @@ public sealed class EnterBillLineViewModel : INotifyPropertyChanged
             Notify(nameof(Difference));
             Notify(nameof(Differs));
         }
+    }
+
+    /// <summary>
+    /// The typed price as the bill's price for this line: a per-pack price becomes the line total (price times
+    /// packs) with the unit cost that total implies; a per-unit price goes as it is. False when the text is not
+    /// a non-negative amount.
+    /// </summary>
+    internal bool TryPrice(Currency currency, out BillLinePrice price)
+    {
+        price = default;
+        if (!Price.TryGetMoney(currency, out Money typed) || typed.IsNegative)
+            return false;
+        if (perPack)
+        {
+            Money total = typed.Multiply(pack.Count!.Value);
+            price = new BillLinePrice(Source.ReceiptLineUid, WrittenLineTotals.DerivedUnitCost(total, Source.Quantity), total);
+        }
+        else
+        {
+            price = new BillLinePrice(Source.ReceiptLineUid, typed);
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// This line priced at <paramref name="price"/> by the ledger's rule: a written total wins, an unchanged unit
+    /// cost keeps the receipt's total, any other unit cost is multiplied through the base quantity.
+    /// </summary>
+    internal PricedBillLine PricedAt(BillLinePrice price)
+    {
+        Money total = price.LineTotal
+            ?? (price.UnitPrice == Source.ReceiptUnitCost
+                ? Source.ReceiptLineTotal
+                : price.UnitPrice.Multiply(Source.Quantity.ToBase().ToDecimal()));
+        return new PricedBillLine(Source, price.UnitPrice, total);
     }
 
     internal void ShowProblem(bool refused)

@@ -1002,6 +1002,40 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
         return (input, result, phones);
     }
 
+    /// <summary>
+    /// The share dialog's second press: hands the composed paper and its message to the chosen number, records
+    /// the order as shared, and says how it went; the order on screen is read again.
+    /// </summary>
+    public async Task ConfirmShareAsync(CancellationToken cancellationToken = default)
+    {
+        if (dialog != PurchaseOrdersDialog.Share || pendingPdf is not { } pdf || isWorking) return;
+        var orderUid = pendingOrder;
+        var phone = sharePhone.Trim();
+        var message = pendingMessage;
+        dialog = PurchaseOrdersDialog.None;
+        pendingPdf = null;
+        isWorking = true;
+        try
+        {
+            var sent = await services.Files.ShareAsync(pdf, phone, message, cancellationToken);
+            if (!sent.Saved)
+            {
+                Refuse(Localiser.Text(PurchaseOrdersStringKeys.FileFailed));
+                return;
+            }
+            // The order counts as shared once its paper is on its way, whether or not the app opened.
+            await services.Purchasing.Share.InvokeAsync(services.Actors.BeginActionAs(), new PurchaseOrderReference(orderUid), cancellationToken);
+            Say(Localiser.Text(sent.AppOpened ? PurchaseOrdersStringKeys.SharedDone : PurchaseOrdersStringKeys.SharedNotOpened,
+                FileValues(sent)));
+            await ReloadOrderAsync(orderUid, cancellationToken);
+        }
+        finally
+        {
+            isWorking = false;
+            Refresh();
+        }
+    }
+
     async Task ReloadOrderAsync(Guid orderUid, CancellationToken cancellationToken)
     {
         var answer = await services.Purchasing.Order.InvokeAsync(

@@ -93,7 +93,7 @@ public sealed partial class ReturnLineRowViewModel : IProductLineRow, INotifyPro
             ? PackEntry.ChoicesOf(source.Returnable.Unit, source.OwnUnit,
                 new ReceiptPackSet([], names(source.Returnable.Unit.Code), source.OwnUnit is null ? null : names(source.OwnUnit.Code), names),
                 pack)
-            : PackEntry.ChoicesOf(source.Returnable.Unit, source.OwnUnit);
+            : PackEntry.ChoicesOf(source.Returnable.Unit, source.OwnUnit, ReceiptPackSet.None);
         choices = ch;
         // With more than one choice the last one is taken as the starting entry unit; a single
         // choice is the counted unit itself.
@@ -329,8 +329,15 @@ public sealed partial class ReturnLineRowViewModel : IProductLineRow, INotifyPro
             quantity = baseQuantity;
             return true;
         }
-        quantity = Quantity.Zero(Source.Returnable.Unit);
+        quantity = TalroVia.Core.Quantities.Quantity.Zero(Source.Returnable.Unit);
         return false;
+    }
+
+    /// <summary>What is typed for this line, in the unit it is entered in; false while blank or unreadable.</summary>
+    internal bool TryRead(out Quantity quantity)
+    {
+        quantity = TalroVia.Core.Quantities.Quantity.Zero(selected.EntryUnit);
+        return this.Quantity.Text.Trim().Length > 0 && this.Quantity.TryGetQuantity(selected.EntryUnit, out quantity);
     }
 
     /// <summary>A quantity worded by <see cref="PackEntry.Written"/> in the pack the stock came in,

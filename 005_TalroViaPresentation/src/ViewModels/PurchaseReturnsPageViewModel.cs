@@ -402,9 +402,9 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 			_ = LoadListAsync();
 		};
 
-		// beginSale is null because this page has no sale shortcut; only Find, New and Save are
+		// The screen is null because this page has no sale shortcut; only Find, New and Save are
 		// bound.
-		PageKeys = new PageKeys(localiser, beginSale: null, PurchasesCommands.Find, PurchasesCommands.NewReturns, PurchasesCommands.Save);
+		PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PageSave);
 		// Resolve must run last: it reads PageKeys, Affix and Duration, which are all set above.
 		Resolve();
 	}
@@ -646,13 +646,19 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		var version = ++listVersion;
 		// Blank search and the "All" choices become nulls, so the query filters only on what the
 		// cashier actually chose.
-		var query = new PurchaseReturnQuery(
-			Search: searchText.Trim().Length == 0 ? null : searchText.Trim(),
-			SupplierUid: selectedSupplierFilter?.Key,
-			Reason: selectedReasonFilter is { Reason.Length: > 0 } reason ? reason.Reason : null,
-			FromDate: FromDate,
-			ToDate: ToDate,
-			Page: new PageRequest(pageIndex, PageSize));
+		// The month tile counts from the first of this month, whatever the list is narrowed to.
+		var now = today();
+		var query = new PurchaseReturnQuery
+		{
+			MonthFrom = new DateOnly(now.Year, now.Month, 1),
+			Search = searchText.Trim(),
+			SupplierUid = selectedSupplierFilter?.Key,
+			Reason = selectedReasonFilter is { Reason.Length: > 0 } reason ? reason.Reason : string.Empty,
+			From = FromDate,
+			To = ToDate,
+			Offset = pageIndex * PageSize,
+			Limit = PageSize,
+		};
 
 		// The override rule (POS-042).
 		var actor = actors.BeginActionAs();
@@ -680,7 +686,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		refusal = string.Empty;
 		// The asked-for page lies past the end, for example after rows were removed elsewhere. The
 		// code moves to the last page and asks once more.
-		if (last.Page.Number > PageCount)
+		if (pageIndex > 0 && pageIndex >= PageCount)
 		{
 			pageIndex = PageCount - 1;
 			await LoadListAsync(cancellationToken).ConfigureAwait(true);
@@ -768,9 +774,9 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		SearchPlaceholder = Localiser.Text(PurchaseReturnsStringKeys.Search);
 		SearchName = Localiser.Text(PurchaseReturnsStringKeys.SearchName);
 		SearchClearLabel = Localiser.Text(PurchaseReturnsStringKeys.SearchClear);
-		FindKey = PageKeys.Label(PurchasesCommands.Find);
+		FindKey = PageKeys.Label(SalesCommand.PageFind);
 		NewLabel = Localiser.Text(PurchaseReturnsStringKeys.New);
-		NewKey = PageKeys.Label(PurchasesCommands.NewReturns);
+		NewKey = PageKeys.Label(SalesCommand.PageNew);
 		SupplierFilterLabel = Localiser.Text(PurchaseReturnsStringKeys.FilterSupplier);
 		ReasonFilterLabel = Localiser.Text(PurchaseReturnsStringKeys.FilterReason);
 		DateFilterLabel = Localiser.Text(PurchaseReturnsStringKeys.FilterDate);
@@ -806,7 +812,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 			() =>
 			{
 				sources.RefreshUnitNames();
-				return (Suppliers: sources.Suppliers(includeBalances: true), Reasons: sources.Reasons(), UserName: sources.UserName());
+				return (Suppliers: sources.Suppliers(includeArchived: true), Reasons: sources.Reasons(), UserName: sources.UserName());
 			},
 			cancellationToken).ConfigureAwait(true);
 		var (suppliers, reasons, userName) = sourcesLoaded;
@@ -1096,7 +1102,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 
 		if (document is not { } value)
 		{
-			DocumentPaging.Replace([], hasMore: false);
+			DocumentPaging.Replace([]);
 			return;
 		}
 
@@ -1133,7 +1139,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		}
 
 		// hasMore is true, so the lines sit behind Load More.
-		DocumentPaging.Replace(lines, hasMore: true);
+		DocumentPaging.Replace(lines);
 
 		// Totals outside the paged collection: pieces are summed only when every line shares one unit.
 		var totalPieces = SameUnitTotal(value.Lines);
@@ -1429,8 +1435,8 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		// placeholder.
 		if (SupplierChoices.All(choice => choice.Key != supplier))
 		{
-			var found = sources.Suppliers(includeBalances: true).FirstOrDefault(candidate => candidate.Uid == supplier);
-			if (found is not null)
+			var found = sources.Suppliers(includeArchived: true).FirstOrDefault(candidate => candidate.Uid == supplier);
+			if (found.Uid == supplier)
 			{
 				SupplierChoices.Add(new PurchaseReturnChoice(found.Uid, found.Name));
 			}
@@ -1611,7 +1617,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		PurchaseReturnVerdict.NoLines => PurchaseReturnsStringKeys.NeedLines,
 		PurchaseReturnVerdict.ReasonRequired => PurchaseReturnsStringKeys.NeedReason,
 		PurchaseReturnVerdict.NoNumberingSeries => PurchaseReturnsStringKeys.RefusedNoSeries,
-		PurchaseReturnVerdict.UnknownBill or PurchaseReturnVerdict.SupplierGone => PurchaseReturnsStringKeys.BillGone,
+		PurchaseReturnVerdict.UnknownBill => PurchaseReturnsStringKeys.BillGone,
 		_ => PurchaseReturnsStringKeys.RefusedOther,
 	};
 
@@ -1663,7 +1669,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 			// Index 0 is the empty placeholder, with a null key. ReconcileEditorChoices later
 			// gives it its localised label.
 			SupplierChoices.Add(new PurchaseReturnChoice(null, string.Empty));
-			foreach (var supplier in sources.Suppliers(includeBalances: false))
+			foreach (var supplier in sources.Suppliers(includeArchived: false))
 			{
 				SupplierChoices.Add(new PurchaseReturnChoice(supplier.Uid, supplier.Name));
 			}
@@ -1861,7 +1867,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 		CapNote = Localiser.Text(PurchaseReturnsStringKeys.CapNote);
 		SentenceEmpty = Localiser.Text(PurchaseReturnsStringKeys.SentenceEmpty);
 		SaveLabel = Localiser.Text(PurchaseReturnsStringKeys.Save);
-		SaveKey = PageKeys.Label(PurchasesCommands.Save);
+		SaveKey = PageKeys.Label(SalesCommand.PageSave);
 		CancelLabel = Localiser.Text(PurchaseReturnsStringKeys.Cancel);
 		EscapeKey = Localiser.Text(PurchaseReturnsStringKeys.KeyEscape);
 		ReconcileEditorChoices();

@@ -111,8 +111,8 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         // line's pack choices include them from the start.
         if ((await Task.Run(() => services.Sources.Packs(new[] { productUid }), cancellationToken)).TryGetValue(productUid, out ReceiptPackSet? packSet))
             facts = facts with { Packs = packSet };
-        var line = new ReceiptLineViewModel(Localiser, formatter, facts, defaultSupplierUid: null, last, Quantity.FromDecimal(1m, facts.BaseUnit),
-            showsCost, services.ExpiryInBuild, 0L, OnLineChanged, supplierFacts, canCaptureDevices: services.DeviceCapture is not null,
+        var line = new ReceiptLineViewModel(Localiser, formatter, facts, order: null, last, Quantity.FromDecimal(1m, facts.BaseUnit),
+            showsCost, services.ExpiryInBuild, 0L, OnLineChanged, supplierFacts, takesDevices: services.DeviceCapture is not null,
             priceContext);
         if (isNew)
             line.MarkBadge(Words["badge_new"]);
@@ -146,7 +146,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         Variants.Opened += (_, _) => RaiseDialogs();
         Variants.Closed += (_, _) => AfterDialog();
         // The task is kept in Choosing so the page can tell a variant add is still running.
-        Variants.Chosen += (_, uids) => Choosing = AddChosenVariantsAsync(uids);
+        Variants.Chosen += (_, uids) => Choosing = ApplyFamilyChoiceAsync(uids);
     }
 
     private void FanOutFamily(ReceiptProductFacts facts, Guid productUid, bool isNew, CancellationToken cancellationToken, ref Task? running)
@@ -239,8 +239,8 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
     private ReceiptLineViewModel NewLibraryLine(LibraryPick item, Quantity quantity)
     {
         ReceiptProductFacts facts = LibraryLines.FactsOf(item);
-        var line = new ReceiptLineViewModel(Localiser, formatter, facts, defaultSupplierUid: null, lastCost: null, quantity,
-            showsCost, services.ExpiryInBuild, 0L, OnLineChanged, supplierFacts: null, canCaptureDevices: services.DeviceCapture is not null,
+        var line = new ReceiptLineViewModel(Localiser, formatter, facts, order: null, lastCost: null, quantity,
+            showsCost, services.ExpiryInBuild, 0L, OnLineChanged, supplierFacts: null, takesDevices: services.DeviceCapture is not null,
             priceContext);
         line.MarkLibrary(item, LibraryDocument.Purchase, false);
         line.EnableLibraryPackPrices();
@@ -326,13 +326,13 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         begin.Begin(new DeviceCaptureHost(
             ProductUid: line.Product.ProductUid,
             ProductName: line.ProductName,
-            DeviceType: line.Product.DeviceType,
-            CostLabel: costLabel,
-            FilterLabel: cost is Money costText ? formatter.Editable(costText) : null,
+            Type: line.Product.DeviceType,
+            CostSentence: costLabel ?? string.Empty,
+            CostFigure: cost is Money costText ? formatter.Editable(costText) : string.Empty,
             Shape: resume ? DeviceCaptureShape.Resume : DeviceCaptureShape.Capture,
-            Units: readUnit,
-            MaxRows: null,
-            OnOutcome: result =>
+            Current: readUnit,
+            Ordered: null,
+            Confirmed: result =>
             {
                 // The outcome may land on a different line of the family than the one opened, so
                 // focus follows the line it returns.
@@ -341,14 +341,13 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
                 FocusAfterAdd(target);
                 return Task.CompletedTask;
             },
-            OpenTypedSerial: ChosenSeller is { IsCustomer: true },
+            FromCustomer: ChosenSeller is { IsCustomer: true },
             Prefill: prefill,
-            KnownRead: elsewhere,
-            PriceAtFinish: true,
-            Ceilings: DeviceCaptureCeilings.Of(line.Product),
-            OpenWithWorkingField: true,
-            Costs: heldCosts,
-            AllowsErrorReports: true));
+            OtherLines: elsewhere,
+            AsksRowPrices: true,
+            PriceCeiling: DeviceCaptureCeilings.Of(line.Product),
+            AsksRowCosts: resume,
+            CurrentCosts: heldCosts));
         opened = true;
     }
 
@@ -480,7 +479,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         if (canCreateProduct && LooksLikeBarcode(text))
         {
             // A barcode nothing knows starts a new product under that barcode.
-            Product.Begin(barcode: text, "", null);
+            Product.Begin(text, "", null);
             Notify(string.Empty);
             return;
         }
@@ -488,7 +487,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         // on it; the text is then reported as unmatched.
         if (canCreateProduct && createByName && !IsAnyDialogOpen)
         {
-            Product.Begin(barcode: string.Empty, text, null);
+            Product.Begin(string.Empty, text, null);
             Notify(string.Empty);
             return;
         }

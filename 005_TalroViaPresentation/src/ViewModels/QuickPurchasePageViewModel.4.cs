@@ -112,14 +112,16 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         try
         {
             GuardedOutcome<SupplierPayable> credit = await Task.Run(
-                () => payable.InvokeAsync(actor, new SupplierPayableQuestion(supplier), cancellationToken), cancellationToken).ConfigureAwait(true);
+                () => payable.InvokeAsync(actor, new SupplierPayableQuery(supplier, DateTimeOffset.UtcNow), cancellationToken), cancellationToken).ConfigureAwait(true);
             if (credit.Verdict != GuardVerdict.Executed || credit.Result?.Credit is not { ScaledUnits: > 0 } held) return SayCreditNotApplied(name);
             // The credit applied is the smaller of the held credit and the bill total; with 300
             // held against a 250 bill, 250 is applied and 50 stays held.
             Money apply = held < wanted ? held : wanted;
 
             GuardedOutcome<SupplierPaymentOutcome> outcome = await Task.Run(
-                () => pay.InvokeAsync(actor, new PaySupplierCreditRequest(SusuaNote.Of(supplier, Localiser), apply, billUid),
+                () => pay.InvokeAsync(actor, new PaySupplier(supplier, Money.Zero(apply.Currency), string.Empty, null, false,
+                    string.Empty, null, PaymentAllocationChoice.Exactly([new PaymentAllocation(billUid, apply)]), null,
+                    Guid.NewGuid(), Credit: apply),
                     cancellationToken), cancellationToken).ConfigureAwait(true);
             return outcome.Verdict == GuardVerdict.Executed && outcome.Result is { Applied: true }
                 ? Say(QuickPurchaseStringKeys.DoneCredit, ("credit", formatter.Amount(apply)), ("supplier", name))
@@ -300,8 +302,17 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         // the generation check.
         Task standingRead = supplierQuickAdd.RefreshAsync(cancellationToken);
         (IReadOnlyList<QuickSupplier> found, IReadOnlyList<PayMethod> ways, IReadOnlyList<PayAccount> places,
-            IReadOnlyList<(Guid Account, Money Held)> held, bool mayChangePrices) = await Task.Run(() =>      // OFF the UI thread.
-                (services.Sources.Suppliers(), services.Sources.Methods(), services.Sources.Accounts(), readsBalances ? services.Sources.Balances() : [], services.Operation.MayChangePrices()), cancellationToken).ConfigureAwait(true);
+            IReadOnlyList<(Guid Account, Money Held)> held) = await Task.Run(() =>      // OFF the UI thread.
+            {
+                IReadOnlyList<PayAccount> accounts = services.Sources.Accounts();
+                IReadOnlyList<(Guid Account, Money Held)> balances = readsBalances
+                    ? [.. accounts.Select(account => (account.Uid, services.Sources.Balance(account)))]
+                    : [];
+                return (services.Sources.Suppliers(), services.Sources.Methods(), accounts, balances);
+            }, cancellationToken).ConfigureAwait(true);
+        // Without a price carry-forward this computer changes no prices.
+        bool mayChangePrices = services.Prices is { } prices
+            && await prices.ThisComputerMayChangePricesAsync(cancellationToken).ConfigureAwait(true);
         await standingRead.ConfigureAwait(true);
         if (mine != loadGeneration) return;
         FillSuppliers(found);
@@ -322,7 +333,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         BuildOptions();
         Notify(nameof(HasMethods)); Notify(nameof(SelectedMethod));
 
-        BusinessType businessType = await Task.Run(() => services.Operation.ReadBusinessType(), cancellationToken).ConfigureAwait(true);
+        BusinessType businessType = await Task.Run(() => services.Sources.ShopBusinessType(), cancellationToken).ConfigureAwait(true);
         // The business type arrives after a second await, so the generation is checked again
         // before it is applied.
         if (mine == loadGeneration) Product.ShopBusinessType = businessType;

@@ -18,7 +18,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 	/// shows one refusal and applies nothing.
 	/// </summary>
 	/// <param name="cancellationToken">Cancels the save</param>
-	private async Task SaveAsync(CancellationToken cancellationToken)
+	public async Task SaveAsync(CancellationToken cancellationToken = default)
 	{
 		// Re-entry guard: a save already running, a finished bill or an open dialog makes this
 		// call do nothing.
@@ -94,7 +94,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 				null,
 				null,
 				false);
-			GuardedOutcome<PurchaseOutcome> outcome = await Task.Run(() => services.Purchases.RecordAsync(actor, request, cancellationToken), cancellationToken).ConfigureAwait(true);
+			GuardedOutcome<PurchaseOutcome> outcome = await Task.Run(() => services.Record.InvokeAsync(actor, request, cancellationToken), cancellationToken).ConfigureAwait(true);
 
 			// a short account may be answered by another account, a later payment, or paying anyway
 			while (outcome.Verdict == GuardVerdict.Executed
@@ -147,7 +147,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 
 				// The local copy fixes which request the background call records.
 				RecordPurchase again = request;
-				outcome = await Task.Run(() => services.Purchases.RecordAsync(actor, again, cancellationToken), cancellationToken).ConfigureAwait(true);
+				outcome = await Task.Run(() => services.Record.InvokeAsync(actor, again, cancellationToken), cancellationToken).ConfigureAwait(true);
 			}
 
 			if (outcome.Verdict != GuardVerdict.Executed)

@@ -267,7 +267,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
             var packChoice = PackEntry.StartingChoice(line.PackChoices);
             if (!packChoice.IsOwn)
             {
-                line.SetPack(packChoice);
+                line.SetPack(packChoice, 0m);
             }
             // Device lines keep their quantity and never take focus; only ordinary lines are
             // cleared for typing.
@@ -407,8 +407,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
     /// Built on first use and kept after that. The scope labels stay null because purchase picking
     /// offers no archived, cache or succession scopes.
     /// </summary>
-    public ProductPickerWords ProductWords => productWords ??= new ProductPickerWords(Localiser, formatter,
-        archivedScopeLabel: null, cacheScopeLabel: null, successionScopeLabel: null, purchasePicking: true);
+    public ProductPickerWords ProductWords => productWords ??= new ProductPickerWords(Localiser, formatter);
 
     public ILocaliser Localiser { get; }
 

@@ -5,7 +5,7 @@ namespace TalroVia.Presentation.ViewModels;
 /// A number that happens to look like a date — <c>145.00</c> — must never be taken for one, so
 /// the column says what it is rather than inviting the writer to guess from the text.
 /// </summary>
-public sealed record RecordExportColumn(string Header, bool IsMoney);
+public sealed record RecordExportColumn(string Header, bool IsMoney = false);
 
 /// <summary>
 /// What the manager sees in one cell, and the underlying value where it is a number. Keeping the

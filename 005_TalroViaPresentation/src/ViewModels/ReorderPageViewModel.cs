@@ -999,6 +999,54 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
     public bool OpenPurchaseOrders() =>
         CanOpenPurchaseOrders && (routeToPurchases?.Invoke(PurchasesIntent.Page(NavigationDestination.PurchasesOrders)) ?? false);
 
+    /// <summary>
+    /// «Create orders»: one draft purchase order per supplier for the ticked rows (every row shown when none is
+    /// ticked), each at its suggested quantity, then the result card: the drafts opened and the rows left out with
+    /// why. The list is read again afterwards.
+    /// </summary>
+    public async Task CreateOrdersAsync(CancellationToken cancellationToken = default)
+    {
+        if (!CanCreateOrders || orders is not { } create || last is not { } page) return;
+        var rows = page.Rows.Where(row => selected.Count == 0 || selected.Contains(row.ProductUid))
+            .Where(row => row.SuggestedQuantity.ScaledUnits > 0)
+            .Select(row => new ReorderOrderLine(row.ProductUid, row.SuggestedQuantity))
+            .ToList();
+        ClearOrdersResult();
+        if (rows.Count == 0)
+        {
+            Say(Localiser.Text(ReorderOrdersStringKeys.Nothing), problem: true);
+            Refresh();
+            return;
+        }
+        var outcome = await create.InvokeAsync(actors.BeginActionAs(),
+            new CreateOrdersFromReorder(Guid.NewGuid(), page.LocationUid, today(), rows), cancellationToken).ConfigureAwait(true);
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            Say(Localiser.Text(ReorderOrdersStringKeys.NotPermitted), problem: true);
+            Refresh();
+            return;
+        }
+        var result = outcome.Result;
+        var names = page.Rows.ToDictionary(row => row.ProductUid, row => row.Name);
+        ordersDrafts = [.. result.Drafts.Select(draft => Localiser.Text(ReorderOrdersStringKeys.DraftLine,
+            new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["number"] = draft.DocumentNumber,
+                ["total"] = Formatter.Amount(draft.Total),
+            }))];
+        ordersNotPlaced = [.. result.Unplaced.Select(unplaced => Localiser.Text(ReorderOrdersStringKeys.NotPlacedLine,
+            new Dictionary<string, string>(StringComparer.Ordinal)
+            {
+                ["product"] = names.GetValueOrDefault(unplaced.ProductUid, string.Empty),
+                ["reason"] = Localiser.Text(ReasonOf(unplaced.Reason)),
+            }))];
+        ordersNotPlacedHeading = ordersNotPlaced.Count > 0 ? Localiser.Text(ReorderOrdersStringKeys.NotPlacedHeading) : string.Empty;
+        ordersDone = result.Drafts.Count > 0 ? Localiser.Text(ReorderOrdersStringKeys.Done) : string.Empty;
+        selected.Clear();
+        await LoadAsync(cancellationToken).ConfigureAwait(true);
+        Refresh();
+    }
+
     /// <summary>«Dismiss» — the order result goes away.</summary>
     public void DismissOrdersResult()
     {

@@ -234,6 +234,21 @@ public sealed class ReportHostFilters
         Set(ReportDimensions.Cashier, prefill.EmployeeUid, sources);
     }
 
+    /// <summary>The chosen filters as the report's filter over <paramref name="range"/>, named by its preset.</summary>
+    public ReportFilter ToFilter(ReportRange range, ReportPreset? preset) =>
+        new(range, preset, null, Uid(ReportDimensions.Location), Uid(ReportDimensions.Register), Uid(ReportDimensions.Cashier),
+            Uid(ReportDimensions.Customer), Uid(ReportDimensions.Product), Uid(ReportDimensions.Category))
+        {
+            CustomerGroupUid = Uid(ReportDimensions.CustomerGroup),
+            SupplierUid = Uid(ReportDimensions.Supplier),
+            BrandUid = Uid(ReportDimensions.Brand),
+            PaymentMethodUid = Uid(ReportDimensions.PaymentMethod),
+            TagUid = Uid(ReportDimensions.Tag),
+            SaleType = Value(ReportDimensions.SaleType) is { } type
+                && int.TryParse(type, NumberStyles.Integer, CultureInfo.InvariantCulture, out var kind)
+                    ? (SaleTypeFilter)kind : null,
+        };
+
     private static Dictionary<string, string> Args(params (string Name, string Value)[] pairs) =>
         pairs.ToDictionary(pair => pair.Name, pair => pair.Value, StringComparer.Ordinal);
 

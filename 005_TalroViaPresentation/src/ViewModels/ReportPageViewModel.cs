@@ -98,7 +98,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
         // period already listed is not added twice.
         if (!presets.Contains(period)) presets.Insert(presets.Count - 1, period);
         Period = new DurationPickerViewModel(services.Localiser, services.Formatter, services.Today,
-            services.FirstDayOfWeek, availablePresets: presets, initialPreset: period);
+            services.FirstDayOfWeek, null, presets, period, null, null, null);
         // Applying a period always loads, even before the tab was first opened; LoadCoreAsync then
         // marks the tab opened.
         Period.Applied += (_, _) => _ = LoadAsync();
@@ -583,6 +583,36 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
         }, token);
     }
 
+    /// The run this tab asks for: the filter, at most <paramref name="rowLimit"/> rows, the chosen subject and
+    /// variant, and — with compare on — the period of the same length just before the filter's.
+    private ReportRunRequest Request(ReportFilter filter, int rowLimit) => new(filter, rowLimit)
+    {
+        CompareWith = compareOn && !filter.Range.IsEmpty
+            ? new ReportRange(filter.Range.From.AddDays(-filter.Range.Days), filter.Range.From.AddDays(-1))
+            : null,
+        Subject = filters.SubjectValue,
+        Variant = selectedVariant?.Key,
+    };
+
+    /// Saves the sheet as the chosen file, read again whole when the screen's copy was cut at its
+    /// row limit, and with or without the filter lines; the notifier says how it went.
+    private async Task ExportAsync(ReportExportRequest choice)
+    {
+        if (sheet is not { } shown || !services.Exports.TryGetValue(Family, out var export)) return;
+        var actor = services.Actor();
+        if (actor is null) { SayExport(services.Localiser.Text(ReportsHostStringKeys.ExportRefused), ExportTone.Warning); return; }
+        var made = shown;
+        if (IsBounded)
+        {
+            var whole = await RunAsync(actor, Request(shownFilter, ExportRowLimit), CancellationToken.None).ConfigureAwait(true);
+            if (whole.Verdict == ReportRunVerdict.Produced && whole.Sheet is { } all) made = all;
+        }
+        if (!choice.PrintFilters) made = made with { Filters = [] };
+        var folder = services.Files.Folder();
+        var outcome = await export.InvokeAsync(actor, new ReportFileRequest(made, choice.Format, folder), CancellationToken.None).ConfigureAwait(true);
+        Say(outcome, folder);
+    }
+
     /// Off the UI thread: runs the report with the tab's cancellation token.
     private Task<ReportRun> RunAsync(UserActor actor, ReportRunRequest request, CancellationToken token)
     {
@@ -685,7 +715,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
         // Rows can open only drill targets that navigation reports it can open; the totals row is
         // never clickable.
         var rows = produced.Body.Select(row => ReportRowView.From(row, width,
-            services.Navigation.CanOpen, emphasise: false)).ToList();
+            services.Navigation.CanOpen, isTotals: false)).ToList();
         IReadOnlyList<ReportRowView> shown = rows;
         // New sheets always start newest first on page one, whatever order the previous sheet was
         // in.
@@ -697,7 +727,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
         Rows = PageOfRows();
         ForgetExportedFile();
         // Built at the sheet's full width so its cells line up under the body's columns.
-        TotalsRow = produced.Totals is { } totals ? ReportRowView.From(totals, width, _ => false, emphasise: true) : null;
+        TotalsRow = produced.Totals is { } totals ? ReportRowView.From(totals, width, _ => false, isTotals: true) : null;
         Notices = produced.Warnings;
         // “Showing the first N of M rows” only when more rows were found than shown.
         BoundedText = produced.RowsFound is { } total && total > produced.Body.Count

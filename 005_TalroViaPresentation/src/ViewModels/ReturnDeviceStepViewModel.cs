@@ -230,6 +230,33 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
+    /// <summary>
+    /// What follows the code: the facts the unit was sold with (or the plain sentence when none were recorded), and
+    /// whether today is still inside the warranty it was sold with. Nothing while the code does not match.
+    /// </summary>
+    private void ResolveThen()
+    {
+        if (state == ReturnDeviceCodeState.Mismatch)
+        {
+            ThenLead = ThenRest = ThenCover = string.Empty;
+        }
+        else
+        {
+            var lines = facts.Lines(soldFacts);
+            ThenLead = localiser.Text(lines.Count > 0 ? ReturnDeviceStringKeys.ThenLead : ReturnDeviceStringKeys.ThenNone);
+            ThenRest = string.Join(", ", lines);
+            ThenCover = soldWarranty?.LatestEnd is { } end
+                ? localiser.Text(today() <= end ? ReturnDeviceStringKeys.InCover : ReturnDeviceStringKeys.OutOfCover)
+                : string.Empty;
+        }
+        Notify(nameof(ThenLead));
+        Notify(nameof(ThenRest));
+        Notify(nameof(ThenCover));
+        Notify(nameof(HasThenCover));
+        Notify(nameof(ThenLeadRun));
+        Notify(nameof(ThenCoverRun));
+    }
+
     protected override void Resolve()
     {
         LabelText = localiser.Text(ReturnDeviceStringKeys.Label);

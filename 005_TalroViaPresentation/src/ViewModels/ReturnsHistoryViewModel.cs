@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Reflection;
 using TalroVia.Application.Interchange;
+using TalroVia.Application.Reporting;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Core.Formatting;
@@ -37,7 +38,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
     private readonly ReturnDetailQuery details;
     private readonly Func<UserActor?> actor;
     private readonly ReturnHistoryLookups lookups;
-    private ReturnHistoryNames names = new([], [], []);
+    private ReturnHistoryNames names = ReturnHistoryNames.None;
     private Task? namesRead;
     private readonly ILocaliser localiser;
     private readonly IValueFormatter formatter;
@@ -96,10 +97,9 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
     private Func<UserActor, Guid, CancellationToken, Task<SaleInvoiceOutcome>>? invoice;
     private Func<TableExportFormat, RecordExportData, Func<byte[], CancellationToken, Task<bool>>, bool, CancellationToken, Task<RecordExportOutcome>>? export;
 
-    public ReturnsHistoryViewModel(ReturnListQuery list, ReturnDetailQuery details, Func<UserActor?> actor,
-        ReturnHistoryLookups lookups,
-        ILocaliser localiser, IValueFormatter formatter, Func<DateOnly> today,
-        Func<DateOnly?>? earliestSaleDate = null)
+    public ReturnsHistoryViewModel(ReturnListQuery list, ReturnDetailQuery details,
+        ILocaliser localiser, IValueFormatter formatter, Func<UserActor?> actor, Func<DateOnly> today,
+        Func<DayOfWeek> firstDayOfWeek, Func<DateOnly?>? earliestSaleDate, ReturnHistoryLookups lookups)
     {
         this.list = list;
         this.details = details;
@@ -110,9 +110,11 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
         this.today = today;
         // With no earliest-date source, the limited window has an open start.
         this.earliest = earliestSaleDate ?? (() => null);
-        PageKeys = new PageKeys();
-        PageKeys.Bind(Modifiers.Ctrl, "P", () => _ = ReprintAsync());
-        Duration = new DurationPickerViewModel(today, () => null);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind, SalesCommand.PagePrint);
+        Duration = new DurationPickerViewModel(localiser, formatter, today, firstDayOfWeek, this.earliest(),
+            [ReportPreset.Today, ReportPreset.Yesterday, ReportPreset.ThisWeek, ReportPreset.LastWeek,
+                ReportPreset.ThisMonth, ReportPreset.PreviousMonth, ReportPreset.Last30Days, ReportPreset.ThisYear],
+            ReportPreset.Today, null, null, null);
         Duration.Applied += OnDurationApplied;
         Resolve();
         CustomerOptions = [];
@@ -124,14 +126,6 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
     public IReadOnlyDictionary<string, string> Words { get; private set; } = null!;
 
     public TableChromeText TableChrome { get; private set; } = null!;
-
-    public KeyboardActions Keyboard => new(
-        Search: () => _ = LoadAsync(),
-        Reset: ClearAll,
-        PreviousResult: PreviousRow,
-        NextResult: NextRow,
-        Page: KeyboardActions.TurnPage(() => PageIndex, value => PageIndex = value, () => PageCount - 1),
-        Cancel: CancelRead);
 
     public PageKeys PageKeys { get; }
 
@@ -268,6 +262,12 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
     /// Words must already be filled by Resolve before this is read.
     /// </summary>
     public string WindowNotice => IsLimited ? Words["window"] : string.Empty;
+
+    /// <summary>
+    /// Whether the list reads the whole kept window — the picker set to any date — so it runs from the earliest
+    /// sale still kept up to today.
+    /// </summary>
+    public bool IsLimited => Duration.IsAnyDate;
 
     public bool IsBusy { get; private set; }
 
@@ -1025,11 +1025,11 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
             // so 1,234 rows take three requests: 500, 500 and 234.
             for (int offset = 0; ; offset += 500)
             {
-                GuardedOutcome<ReturnListResult> outcome = await Task.Run(
+                GuardedOutcome<ReturnListResult> listed = await Task.Run(
                     () => list.InvokeAsync(who, search with { Limit = 500, Offset = offset }, CancellationToken.None)).ConfigureAwait(true);
-                if (outcome.Verdict != GuardVerdict.Executed || outcome.Result is not ReturnListResult result)
+                if (listed.Verdict != GuardVerdict.Executed || listed.Result is not ReturnListResult result)
                 {
-                    ExportMessage = localiser.Text(outcome.Verdict == GuardVerdict.LicenceLocked
+                    ExportMessage = localiser.Text(listed.Verdict == GuardVerdict.LicenceLocked
                         ? TalroVia.Presentation.Localisation.AccessStringKeys.LockedBackOffice
                         : SalesHistoryStringKeys.ExportRefused);
                     return;
@@ -1259,8 +1259,8 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
         UserUid: null,
         Reason: string.Empty,
         Outcome: null,
-        From: IsLimited ? earliest() : Duration.Selection.Range.From,
-        To: IsLimited ? today() : Duration.Selection.Range.To,
+        FromBusinessDay: IsLimited ? earliest() : Duration.Selection.Range.From,
+        ToBusinessDay: IsLimited ? today() : Duration.Selection.Range.To,
         SortByValue: sortColumn == nameof(ReturnRowViewModel.Value),
         Descending: sortDirection == ListSortDirection.Descending,
         CustomerUids: UidsOf(customers),

@@ -8,6 +8,7 @@ using TalroVia.Application.Reporting;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Core.Formatting;
+using TalroVia.Core.Input;
 using TalroVia.Core.Monetary;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
@@ -104,49 +105,40 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
     public SalesHistoryViewModel(
         SaleListQuery list,
         SaleDetailQuery details,
-        Func<UserActor?> actor,
-        SalesHistoryLookups lookups,
         ILocaliser localiser,
-        IValueFormatter formatter)
-        : base(localiser)
+        IValueFormatter formatter,
+        Currency currency,
+        Func<UserActor?> actor,
+        Func<DateOnly> today,
+        Func<DayOfWeek> firstDayOfWeek,
+        Func<DateOnly?> firstBusinessDay,
+        SalesHistoryLookups lookups)
     {
         ArgumentNullException.ThrowIfNull(list);
         ArgumentNullException.ThrowIfNull(details);
         ArgumentNullException.ThrowIfNull(actor);
         ArgumentNullException.ThrowIfNull(lookups);
         ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(today);
+        ArgumentNullException.ThrowIfNull(firstDayOfWeek);
+        ArgumentNullException.ThrowIfNull(firstBusinessDay);
         this.list = list;
         this.details = details;
         this.actor = actor;
         this.lookups = lookups;
         Localiser = localiser;
         Formatter = formatter;
-        currency = list.Currency;
-        Duration = new DurationPickerViewModel(localiser, formatter)
-        {
-            MinimumFrom = new DateOnly(2000, 1, 1),
-            MaximumTo = formatter.Timezone.Today()
-        };
+        this.currency = currency;
+        // The period runs from the shop's first business day (or any day before one is known) up
+        // to today, never into the future.
+        Duration = new DurationPickerViewModel(localiser, formatter, today, firstDayOfWeek, firstBusinessDay(),
+            [ReportPreset.Today, ReportPreset.Yesterday, ReportPreset.ThisWeek, ReportPreset.LastWeek,
+                ReportPreset.ThisMonth, ReportPreset.PreviousMonth, ReportPreset.Last30Days, ReportPreset.ThisYear],
+            ReportPreset.Today, null, null, null);
         Duration.Applied += OnDurationApplied;
-        TotalFrom = new InputField(currency)
-        {
-            Kind = FieldInputKind.Amount,
-            Required = false,
-            ValidateWhenEmpty = false,
-            Placeholder = AmountPlaceholder,
-            MinimumText = AmountPlaceholder,
-            Alignment = HorizontalAlignment.Right
-        };
-        TotalTo = new InputField(currency)
-        {
-            Kind = FieldInputKind.Amount,
-            Required = false,
-            ValidateWhenEmpty = false,
-            Placeholder = AmountPlaceholder,
-            MinimumText = AmountPlaceholder,
-            AccessibleName = AmountToName,
-            Alignment = HorizontalAlignment.Right
-        };
+        // Both total boxes are optional amounts in the shop's money; an empty box is no bound.
+        TotalFrom = new InputField(NumericRule.Money(formatter.Profile), localiser);
+        TotalTo = new InputField(NumericRule.Money(formatter.Profile), localiser);
         TotalFrom.PropertyChanged += OnTotalChanged;
         TotalTo.PropertyChanged += OnTotalChanged;
         Rows = new BatchCollection<SaleRowViewModel>();
@@ -154,8 +146,8 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
         ProductOptions = new ObservableCollection<PickerOption>();
         StaffOptions = new ObservableCollection<PickerOption>();
         BranchOptions = new ObservableCollection<PickerOption>();
-        ResolveStrings();
-        // Set only after ResolveStrings fills the choices; Resolve keeps the chosen comparison
+        Resolve();
+        // Set only after Resolve fills the choices; Resolve keeps the chosen comparison
         // when the language changes.
         totalOperator = TotalOperators[0];
     }
@@ -898,26 +890,22 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
         ReportRange range = Duration.Selection.Range;
         (long? minimum, long? maximum) = TotalBounds();
         return new SaleSearch(
-            Text: string.Empty,
-            Customer: null,
-            From: range.From,
-            To: range.To,
-            MinimumTotal: minimum,
-            MaximumTotal: maximum,
-            Register: null,
-            Location: null,
-            PageSize: limit,
-            InvoiceReference: invoiceQuery.Trim(),
-            InvoiceFilter: invoiceQuery.Trim().Length > 0
+            FromBusinessDay: range.From,
+            ToBusinessDay: range.To,
+            MinimumTotalScaledUnits: minimum,
+            MaximumTotalScaledUnits: maximum,
+            Limit: limit,
+            Text: invoiceQuery.Trim(),
+            TextFields: invoiceQuery.Trim().Length > 0
                 ? SaleTextFields.Number
                 : SaleTextFields.None,
             Offset: offset,
-            Column: SortOf(sortColumn),
+            SortBy: SortOf(sortColumn),
             Descending: sortDirection == ListSortDirection.Descending,
-            BranchUid: branch?.Key is Guid sourceBranch ? sourceBranch : null,
+            LocationUid: branch?.Key is Guid sourceBranch ? sourceBranch : null,
             CustomerUids: UidsOf(customers),
             ProductUids: UidsOf(products),
-            ServedByUids: UidsOf(servedBy));
+            UserUids: UidsOf(servedBy));
     }
 
     /// <summary>
@@ -1275,7 +1263,7 @@ public sealed partial class SalesHistoryViewModel : LocalisedViewModel, IPageLif
         {
             return;
         }
-        _ = KeptPageRefresh.RunAsync(RefreshAsync);
+        _ = KeptPageRefresh.RunAsync(() => LoadAsync());
     }
 
     /// <summary>Nothing to do on leaving.</summary>

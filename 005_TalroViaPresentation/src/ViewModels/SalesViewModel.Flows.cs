@@ -419,6 +419,40 @@ public sealed partial class SalesViewModel
 
     // ---- Quantity and discount prompts ----
 
+    /// <summary>
+    /// Enter in the measured quantity prompt: hands the quantity typed (or worked out from the amount) to the
+    /// pending entry, as the prompt's own confirm does. A quantity that does not read, or is not above zero, is
+    /// refused on the prompt.
+    /// </summary>
+    public void SubmitQuantity()
+    {
+        if (QuantityPrompt is not { } prompt) return;
+        if (!decimal.TryParse(quantityEntry.Trim(), System.Globalization.NumberStyles.AllowDecimalPoint,
+                System.Globalization.CultureInfo.InvariantCulture, out var quantity))
+        {
+            SetQuantityRefusal(Localiser.Text(SalesEntryStringKeys.LineQuantityUnreadable));
+            return;
+        }
+        if (quantity <= 0m)
+        {
+            SetQuantityRefusal(Localiser.Text(SalesEntryStringKeys.QuantityZero));
+            return;
+        }
+        NoteActivity();
+        var outcome = entry.AddWithQuantity(decimal.Round(quantity, prompt.Unit.DecimalPlaces, MidpointRounding.ToZero));
+        lastEntryFeedback = entry.LastSubmission;
+        var refused = RecordRefusedRow(lastEntryFeedback);
+        ClearRefusedRowsAnswered(outcome);
+        SayPackRefusal();
+        if (outcome == ProductEntryOutcome.Added || refused) entryText = string.Empty;
+        SyncCounterPrompts();
+        previewedText = entryText;
+        ReportEntry(outcome);
+        Refresh();
+        RequestEntryFocus();
+        BeginNegativeStockApprovalIfRefused();
+    }
+
     private void SetQuantityRefusal(string text)
     {
         quantityRefusal = text ?? string.Empty;

@@ -26,8 +26,8 @@ public sealed partial class SalesViewModel
     /// <summary>How many baskets are held.</summary>
     public int HeldCount => heldCount;
 
-    /// <summary>Whether the sale counter may route to <see cref="CompletionDestination"/>.</summary>
-    public Func<CompletionDestination, bool>? CanReachDestination { get; set; }
+    /// <summary>Whether the sale counter may route to a page.</summary>
+    public Func<TalroVia.Presentation.Navigation.NavigationDestination, bool>? CanReachDestination { get; set; }
 
     /// <summary>Opens stock distribution for a product from a cart line.</summary>
     public Func<Guid, bool>? OpenDistributeRoute { get; set; }

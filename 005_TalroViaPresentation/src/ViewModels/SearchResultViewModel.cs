@@ -620,7 +620,7 @@ public string ShowAllLinkText { get; private set; } = string.Empty;
                 new Dictionary<string, string>
                 {
                     ["price"] = SalesText.Amount(this.Formatter, Money.FromDecimal(perUnit, retail.Currency)),
-                    ["unit"] = this.packWords.Words(pack.OwnUnitCode, singular: true),
+                    ["unit"] = this.packWords.Words(pack.OwnUnitCode, one: true),
                 });
         }
     }

@@ -878,6 +878,47 @@ public sealed partial class SerialNumbersPageViewModel : LocalisedViewModel, IKe
         Notify(nameof(SelectedChip));
     }
 
+    /// <summary>
+    /// One device as the list draws it: its product and variant, its main code (with a mark when it has more), its
+    /// condition, lock, battery and approval facts, where it stands and is, when it came in, its price and — to a
+    /// viewer who may see it — its cost. A print route gives the row a tick mark.
+    /// </summary>
+    private SerialRowViewModel RowOf(SerialListRow row)
+    {
+        var (stateWord, tone) = row.State switch
+        {
+            SerialState.InStock => (Localiser.Text(SerialPageStringKeys.StateInStock), StatusTone.Positive),
+            SerialState.Sold => (Localiser.Text(SerialPageStringKeys.StateSold), StatusTone.Neutral),
+            SerialState.ToCheck or SerialState.InRepair => (Localiser.Text(SerialPageStringKeys.StateToCheck), StatusTone.Warn),
+            SerialState.WithSupplier => (Localiser.Text(DeviceScreenStringKeys.ChipWithSupplier), StatusTone.Info),
+            SerialState.ReturnedToSupplier => (Localiser.Text(DeviceScreenStringKeys.ChipReturnedToSupplier), StatusTone.Neutral),
+            _ => (Localiser.Text(SerialPageStringKeys.StateWrittenOff), StatusTone.Neutral),
+        };
+        var cost = row.Cost ?? row.ReceivedCost;
+        return new SerialRowViewModel(
+            row,
+            row.ParentProductName.Length > 0 ? row.ParentProductName : row.ProductName,
+            row.VariantLabel,
+            row.SerialNo,
+            row.OtherCodes.Count > 0 ? Localiser.Text(DeviceScreenStringKeys.CodeMoreImeis) : string.Empty,
+            row.Condition is { } condition ? facts.ConditionName(condition) : string.Empty,
+            row.Facts.CarrierLocked == true ? Localiser.Text(DeviceScreenStringKeys.ShortCarrierLocked) : string.Empty,
+            row.BatteryHealthPercent is { } battery ? Formatter.Count(battery) + "%" : string.Empty,
+            facts.Answer(row.Facts.PtaApproved),
+            row.Facts.PtaApproved == false,
+            stateWord,
+            tone,
+            row.LocationName ?? string.Empty,
+            Formatter.DateAndTime(row.ReceivedAt),
+            row.SellingPrice is { } price ? Formatter.Amount(price) : Localiser.Text(SerialPageStringKeys.PriceFromProduct),
+            row.SellingPrice is not null,
+            ShowsCost && cost is { } paid ? Formatter.Amount(paid) : string.Empty,
+            CreatedBy: row.CreatedBy,
+            Mark: printLabels is null ? null
+                : new ProductRowMark(row.SerialUid, true, selectedProducts.ContainsKey(row.SerialUid), Tick),
+            ProductChip: row.ProductIsIncomplete ? Localiser.Text(IncompleteDeviceStringKeys.Chip) : string.Empty);
+    }
+
     private void ReconcileRows()
     {
         if (last is null) { Rows.Clear(); return; }

@@ -264,11 +264,8 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 				var line = Reuse(before, id);
 				line.IsHeading = false;
 				line.Command = entry.Command;
-				// A command that has no shipped key is shown as Unwired rather than as a Command
-				// row.
-				line.Kind = ShippedChords.ContainsKey(entry.Command) || entry.Kind is not ShortcutEditKind.Command
-					? entry.Kind
-					: ShortcutEditKind.Unwired;
+				// A command that has no shipped key is still a Command row; it draws with no key.
+				line.Kind = entry.Kind;
 				line.NameSource = entry.Name;
 				line.PlaceSource = entry.Place;
 				line.Method = entry.Method;
@@ -820,17 +817,17 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 		// With no key parts, a single empty chip stands in, so the row never draws blank.
 		if (parts.Count is 0)
 		{
-			return [new ShortcutEditCap(Localiser.Text(KeyboardStringKeys.EditNoKey), IsLast: false, IsNew: false, IsBad: false, IsEmpty: true, IsDim: false)];
+			return [new ShortcutEditCap(Localiser.Text(KeyboardStringKeys.EditNoKey), IsKey: false, IsNew: false, IsBad: false, IsOff: true, IsDim: false)];
 		}
 
 		var caps = new List<ShortcutEditCap>();
 
 		caps.AddRange(parts.Select((part, at) => new ShortcutEditCap(
 			part,
-			IsLast: at == parts.Count - 1,
+			IsKey: true,
 			IsNew: tone is Tone.New,
 			IsBad: tone is Tone.Bad,
-			IsEmpty: false,
+			IsOff: false,
 			IsDim: tone is Tone.Dim)));
 
 		return caps;
@@ -976,8 +973,8 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 				break;
 
 			case ShortcutEditKind.Fixed:
-				row.Caps = Kept(row.Caps, CapsFor(row.FixedChord, Tone.Dim));
-				row.KeyText = SalesText.Chord(Localiser, row.FixedChord);
+				row.Caps = Kept(row.Caps, CapsFor(row.FixedChord ?? ShortcutChord.None, Tone.Dim));
+				row.KeyText = SalesText.Chord(Localiser, row.FixedChord ?? ShortcutChord.None);
 				break;
 
 			default:
@@ -1119,10 +1116,10 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 						["other"] = other,
 						["old"] = SalesText.Chord(Localiser, card.OldChord),
 					}),
-					other: other,
-					caps: CapsFor(card.OldChord, Tone.Plain),
-					isSelected: selected,
-					index: at),
+					AfterName: other,
+					AfterKeys: CapsFor(card.OldChord, Tone.Plain),
+					IsSelected: selected,
+					Index: at),
 
 				ShortcutEditorViewModel.ClashKind.TurnOff => new ShortcutClashOption(
 					Localiser.Text(KeyboardStringKeys.ClashOff, new Dictionary<string, string>
@@ -1132,10 +1129,10 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 						["other"] = other,
 					}),
 					Localiser.Text(KeyboardStringKeys.ClashOffSub, new Dictionary<string, string> { ["other"] = other }),
-					other: other,
-					caps: CapsFor(ShortcutChord.None, Tone.Plain),
-					isSelected: selected,
-					index: at),
+					AfterName: other,
+					AfterKeys: CapsFor(ShortcutChord.None, Tone.Plain),
+					IsSelected: selected,
+					Index: at),
 
 				ShortcutEditorViewModel.ClashKind.TakeFromMethod => new ShortcutClashOption(
 					Localiser.Text(KeyboardStringKeys.ClashOffMethod, new Dictionary<string, string>
@@ -1145,10 +1142,10 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 						["other"] = other,
 					}),
 					Localiser.Text(KeyboardStringKeys.ClashOffMethodSub, new Dictionary<string, string> { ["other"] = other }),
-					other: other,
-					caps: CapsFor(ShortcutChord.None, Tone.Plain),
-					isSelected: selected,
-					index: at),
+					AfterName: other,
+					AfterKeys: CapsFor(ShortcutChord.None, Tone.Plain),
+					IsSelected: selected,
+					Index: at),
 
 				_ => new ShortcutClashOption(
 					Localiser.Text(KeyboardStringKeys.ClashOther),

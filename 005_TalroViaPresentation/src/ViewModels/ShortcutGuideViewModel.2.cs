@@ -377,15 +377,15 @@ public sealed class ShortcutGuideViewModel : LocalisedViewModel
     {
         // A tender row carries the method and is placed at the counter.
         if (entry.Method is { } method)
-            return new ShortcutEditEntry(SalesCommand.None, () => entry.Name, () => Localiser.Text(KeyboardStringKeys.PlaceCounter), ShortcutEditKind.TenderMethod, Method: method);
+            return new ShortcutEditEntry(SalesCommand.None, () => entry.Name, () => Localiser.Text(KeyboardStringKeys.PlaceCounter), ShortcutEditKind.Method, Method: method);
 
         // Two kinds share the no-command shape and a place, and must not collapse into one row.
         // A custom entry has a single key by contract, so its chord is already bound; offering
         // Change on it would let someone add a second key they never asked for.
         if (entry.Command == SalesCommand.None || entry.Command == SalesCommand.ShortcutGuide)
-            return new ShortcutEditEntry(entry.Command, () => entry.Name, () => Localiser.Text(KeyboardStringKeys.PlaceEverywhere), ShortcutEditKind.CustomBound, Chord: entry.Chord);
+            return new ShortcutEditEntry(entry.Command, () => entry.Name, () => Localiser.Text(KeyboardStringKeys.PlaceEverywhere), ShortcutEditKind.Fixed, FixedChord: entry.Chord);
 
-        return new ShortcutEditEntry(entry.Command, () => entry.Name, () => ShortcutPlaceText.OfCommand(Localiser, entry.Command), ShortcutEditKind.Catalogue);
+        return new ShortcutEditEntry(entry.Command, () => entry.Name, () => ShortcutPlaceText.OfCommand(Localiser, entry.Command), ShortcutEditKind.Command);
     }
 
     /// <summary>
@@ -428,7 +428,7 @@ public sealed class ShortcutGuideViewModel : LocalisedViewModel
             // page owns Enter.
             foreach (ShortcutBinding binding in bindings)
             {
-                if (binding.Scope is not (ShortcutScope.Counter or ShortcutScope.CounterOtherwisePage or ShortcutScope.CounterPendingPage))
+                if (binding.Scope is not (ShortcutScope.Counter or ShortcutScope.Everywhere))
                     continue;
 
                 // Fixed only because the router runs them while nobody is signed in. Everything
@@ -475,7 +475,7 @@ public sealed class ShortcutGuideViewModel : LocalisedViewModel
             }
 
             foreach (ShortcutBinding binding in bindings)
-                if (binding.Scope is ShortcutScope.CounterOtherwisePage or ShortcutScope.CounterPendingPage)
+                if (binding.Scope is ShortcutScope.Everywhere)
                     if (binding.RequiredPermission is not { } needed || permissions.Has(needed))
                         entries.Add((binding.Group, new ShortcutGuideEntryViewModel(Localiser, binding)));
         }
@@ -483,7 +483,7 @@ public sealed class ShortcutGuideViewModel : LocalisedViewModel
         // Escape is added only when there is already something to list; a role that can use no
         // keys gets the empty message rather than a table holding just Escape.
         if (entries.Count > 0)
-            entries.Add((SalesCommandGroup.General, new ShortcutGuideEntryViewModel(Localiser, SalesCommand.None,
+            entries.Add((SalesCommandGroup.Anywhere, new ShortcutGuideEntryViewModel(Localiser, SalesCommand.None,
                 loc => loc.Text(KeyboardStringKeys.FixedEscape),
                 ShortcutChord.Of(ShortcutKey.Escape), null)));
 

@@ -3,6 +3,7 @@ using TalroVia.Application.Payments;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Presentation.Localisation;
+using TalroVia.Presentation.Sales;
 using TalroVia.Presentation.Setup;
 using FluentIcons.Common;
 
@@ -199,13 +200,12 @@ public sealed class ShortcutSettingsViewModel : LocalisedViewModel, IHostedSetti
         // outcome.
         edits++;
 
-        // Only a clash maps to Invalid; every other non-saved outcome is reported as a write
-        // failure.
+        // A clash is reported as conflicting; every other non-saved outcome as unusable.
         return await Editor.SaveAsync(cancellationToken) switch
         {
             ShortcutEditOutcome.Saved => ShortcutProfileVerdict.Applied,
-            ShortcutEditOutcome.Conflicts => ShortcutProfileVerdict.Unusable,
-            _ => ShortcutProfileVerdict.Write,
+            ShortcutEditOutcome.Conflicts => ShortcutProfileVerdict.Conflicts,
+            _ => ShortcutProfileVerdict.Unusable,
         };
     }
 
@@ -321,18 +321,18 @@ public sealed class ShortcutSettingsViewModel : LocalisedViewModel, IHostedSetti
             {
                 return new ShortcutEditEntry(
                     command,
-                    () => ConsoleCommands.NameOf(Localiser, command),
+                    () => Localiser.Text(SalesText.KeyFor(command)),
                     () => binding.Screen is null ? ShortcutPlaceText.Of(Localiser, binding) : string.Empty,
-                    ShortcutEditKind.Single,
+                    ShortcutEditKind.Command,
                     null,
                     default);
             }
 
             return new ShortcutEditEntry(
                 command,
-                () => ConsoleCommands.NameOf(Localiser, command),
+                () => Localiser.Text(SalesText.KeyFor(command)),
                 () => binding.Screen is null ? ShortcutPlaceText.Of(Localiser, binding) : string.Empty,
-                ShortcutEditKind.Clear,
+                ShortcutEditKind.Fixed,
                 null,
                 map.ChordFor(command));
         }
@@ -344,36 +344,36 @@ public sealed class ShortcutSettingsViewModel : LocalisedViewModel, IHostedSetti
             .Select(Entry)
             .ToList();
 
-        Section("g1", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupMove), Symbol.ScanObject, Entries(binding => binding.Group == SalesCommandGroup.Day));
+        Section("g1", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupMove), Symbol.ScanObject, Entries(binding => binding.Group == SalesCommandGroup.Selling));
 
         // The tender rows: the shipped tender bindings, then one row per tender method the keyboard lists.
-        var method = Entries(binding => binding.Group == SalesCommandGroup.Tender);
+        var method = Entries(binding => binding.Group == SalesCommandGroup.Payment);
 
         foreach (var shown in map.Tender)
         {
             method.Add(new ShortcutEditEntry(
                 SalesCommand.None,
                 () => TenderName(shown),
-                () => Localiser.Text(ConsoleKeyboardKeys.ShortcutOnThisScreen),
-                ShortcutEditKind.Tender,
+                () => Localiser.Text(KeyboardStringKeys.PlaceCounter),
+                ShortcutEditKind.Method,
                 shown,
                 default));
         }
 
         Section("g2", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupTender), Symbol.Money, method);
-        Section("g3", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupNumbers), Symbol.NumberSymbol, Entries(binding => binding.Group == SalesCommandGroup.Quantity));
-        Section("g4", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupPage), Symbol.Add, Entries(binding => binding.Group == SalesCommandGroup.PageActions));
+        Section("g3", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupNumbers), Symbol.NumberSymbol, Entries(binding => binding.Group == SalesCommandGroup.CashManagement));
+        Section("g4", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupPage), Symbol.Add, Entries(binding => binding.Group == SalesCommandGroup.Navigation));
 
         // The line rows close with the scan's cancel, a fixed key on Delete.
-        var cancel = Entries(binding => binding.Group == SalesCommandGroup.Line);
+        var cancel = Entries(binding => binding.Group == SalesCommandGroup.Anywhere);
         // This row has no command and shows a fixed Delete chord; it is not one of the shipped
         // bindings.
-        cancel.Add(new ShortcutEditEntry(SalesCommand.None, () => ConsoleCommands.NameOf(Localiser, SalesCommand.ProductSearch), () => Localiser.Text(SettingsStringKeys.ShortcutsCancelScanPlace), ShortcutEditKind.Clear, default, ShortcutChord.Of(ShortcutKey.Delete)));
+        cancel.Add(new ShortcutEditEntry(SalesCommand.None, () => Localiser.Text(SalesText.KeyFor(SalesCommand.ProductSearch)), () => Localiser.Text(SettingsStringKeys.ShortcutsCancelScanPlace), ShortcutEditKind.Fixed, default, ShortcutChord.Of(ShortcutKey.Delete)));
         Section("g6", () => Localiser.Text(SettingsStringKeys.ShortcutsGroupLine), Symbol.NumberSymbol, cancel);
 
-        Section("page-every", () => Localiser.Text(KeyboardStringKeys.EditAllPages), Symbol.Attach, Entries(binding => binding.Group == SalesCommandGroup.Open && binding.Screen is null));
+        Section("page-every", () => Localiser.Text(KeyboardStringKeys.EditAllPages), Symbol.Attach, Entries(binding => binding.Group == SalesCommandGroup.Page && binding.Screen is null));
 
-        Section("page-own", () => Localiser.Text(KeyboardStringKeys.EditPageOwn), Symbol.Attach, Entries(binding => binding.Group == SalesCommandGroup.Open && binding.Screen is not null));
+        Section("page-own", () => Localiser.Text(KeyboardStringKeys.EditPageOwn), Symbol.Attach, Entries(binding => binding.Group == SalesCommandGroup.Page && binding.Screen is not null));
 
         return sections;
     }

@@ -591,7 +591,7 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
             var outcome = StaffMemberOutcome.Settle(await services.Administration.Create.InvokeAsync(services.Actors.BeginActionAs(), new NewStaffMember
             {
                 FullName = newName, Phone = newPhone, JobTitle = newJob, Note = newNote, JoinedOn = newJoined,
-            }).ConfigureAwait(true));
+            }).ConfigureAwait(true), null);
             if (!outcome.Applied)
             {
                 newError = outcome.Verdict switch
@@ -975,6 +975,10 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
         var page = Filtered().Skip(pageIndex * PageSize).Take(PageSize).Select(RowOf).ToList();
         Rows.ReplaceAll(page);
     }
+
+    /// <summary>A person's name from the list last read, so a person's page can name whoever it mentions; empty when
+    /// they are not on it.</summary>
+    private string NameOf(Guid uid) => loaded?.Rows.FirstOrDefault(row => row.Uid == uid)?.Name ?? string.Empty;
 
     private StaffMemberRowViewModel RowOf(StaffRow row)
     {

@@ -656,6 +656,38 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         }
     }
 
+    /// <summary>
+    /// Saves the approval-limits grid: every changed role's permissions with the edited ceilings, one edit per
+    /// role. A value that does not read stops the save before anything is written; a refusal part-way says which
+    /// role and leaves the roles already saved as they are. The page reads the roles again afterwards.
+    /// </summary>
+    public async Task SaveLimitsAsync(CancellationToken cancellationToken = default)
+    {
+        if (Limits is not { } limits || !CanSaveLimits) return;
+        ClearMessages();
+        var changes = limits.Changes(uid => services.Roles.Find(uid), out PermissionLimitKind? invalid);
+        if (changes is null)
+        {
+            SetRefusal(words.T(invalid == PermissionLimitKind.Discount ? StaffRolesStringKeys.InvalidPercent : StaffRolesStringKeys.InvalidMoney));
+            return;
+        }
+        var saved = new List<string>();
+        foreach (var (role, permissions) in changes)
+        {
+            var outcome = await services.Administration.EditPermissions
+                .InvokeAsync(services.Actors.BeginActionAs(), new EditRolePermissions(role.Uid, permissions), cancellationToken);
+            if (outcome.Verdict != GuardVerdict.Executed || outcome.Result.Verdict != RoleEditVerdict.Applied)
+            {
+                await LoadAsync(cancellationToken);
+                SetRefusal(RefusalOf(outcome));
+                return;
+            }
+            saved.Add(role.Name);
+        }
+        await LoadAsync(cancellationToken);
+        if (saved.Count > 0) SetNotice(words.T(StaffRolesStringKeys.LimitsSaved, ("name", string.Join(", ", saved))));
+    }
+
     public void BeginArchive()
     {
         if (Role is not { } role || !ShowsArchive) return;

@@ -660,6 +660,16 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         Location = LocationChoices.FirstOrDefault(choice => choice.Uid == kept) ?? LocationChoices.FirstOrDefault();
     }
 
+    /// <summary>The status's word on the index and the sheet's badge; a draft still reads as being counted.</summary>
+    private string StatusNameOf(StockCountStatus status) => Localiser.Text(status switch
+    {
+        StockCountStatus.Draft or StockCountStatus.InProgress => StockCountStringKeys.StatusCounting,
+        StockCountStatus.Counted => StockCountStringKeys.StatusCounted,
+        StockCountStatus.Reviewed => StockCountStringKeys.StatusReviewed,
+        StockCountStatus.Applied => StockCountStringKeys.StatusApplied,
+        _ => StockCountStringKeys.StatusCancelled,
+    });
+
     private static StatusTone ToneOf(StockCountStatus status) => status switch
     {
         StockCountStatus.InProgress or StockCountStatus.Counted => StatusTone.Info,
@@ -1078,6 +1088,88 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         SelectAsync(uid);
     }
 
+    /// <summary>
+    /// Starts the count the new-count sheet describes — its location, name, scope and whether zero stock is listed —
+    /// and opens it for counting. A refusal stays on the sheet; a scope that needs a subject asks for one first.
+    /// </summary>
+    public async Task OpenAsync(CancellationToken cancellationToken = default)
+    {
+        if (!isNewOpen || !CanCreate)
+        {
+            return;
+        }
+        if (Location is not { } place)
+        {
+            NewRefusal = Localiser.Text(StockCountStringKeys.LocationLabel);
+            Refresh();
+            return;
+        }
+        var kind = (CountScopeKind)(scopeKind?.Key ?? (int)CountScopeKind.Location);
+        CountScope scope;
+        if (kind is CountScopeKind.Category or CountScopeKind.Brand or CountScopeKind.Supplier)
+        {
+            // These scopes count the products of one or more chosen subjects.
+            if (selectedSubjects.Count == 0)
+            {
+                SubjectMessage = Localiser.Text(StockCountStringKeys.ChooseSubject);
+                Refresh();
+                return;
+            }
+            var subjects = selectedSubjects.Select(option => option.Key).OfType<Guid>().ToArray();
+            scope = new CountScope(kind, subjects.FirstOrDefault(), subjects);
+        }
+        else
+        {
+            scope = new CountScope(kind);
+        }
+        var actor = services.Actor.Invoke();
+        if (actor is null)
+        {
+            return;
+        }
+        var outcome = await services.Open.InvokeAsync(actor,
+            new NewStockCount(place.Uid, Name.Trim(), Array.Empty<Guid>(), false, scope, IncludeZeroStock), cancellationToken).ConfigureAwait(true);
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            NewRefusal = GuardSentence(outcome.Verdict);
+            Refresh();
+            return;
+        }
+        if (!outcome.Result.Applied)
+        {
+            NewRefusal = CountSentence(outcome.Result);
+            Refresh();
+            return;
+        }
+        isNewOpen = false;
+        NewRefusal = string.Empty;
+        await LoadAsync(cancellationToken).ConfigureAwait(true);
+        await SelectAsync(outcome.Result.CountUid).ConfigureAwait(true);
+        Say(Localiser.Text(StockCountStringKeys.Opened));
+    }
+
+    /// <summary>Marks a counted sheet as reviewed and reads it again; a refusal is said and the sheet stays as it is.</summary>
+    private async Task MarkReviewedAsync(Guid countUid)
+    {
+        var actor = services.Actor.Invoke();
+        if (actor is null)
+        {
+            return;
+        }
+        var outcome = await services.MarkReviewed.InvokeAsync(actor, CountTransition.Of(countUid), CancellationToken.None).ConfigureAwait(true);
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            Refuse(GuardSentence(outcome.Verdict));
+            return;
+        }
+        if (!outcome.Result.Applied)
+        {
+            Refuse(CountSentence(outcome.Result));
+            return;
+        }
+        await SelectAsync(countUid).ConfigureAwait(true);
+    }
+
     /// <summary>Opens a sheet in the mode its status calls for.</summary>
     public Task SelectAsync(Guid uid)
     {
@@ -1192,6 +1284,33 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
                 Refuse(ScanSentence(result));
                 return false;
         }
+    }
+
+    /// <summary>
+    /// Counts the scan the batch chooser was opened for against the chosen batch, with the code, quantity and mode
+    /// in force when it was scanned; false while there is nothing to record.
+    /// </summary>
+    public bool RecordBatch()
+    {
+        if (!IsBatchOpen || SelectedBatch is not { } choice || sheet is not { AcceptsReadings: true } current)
+        {
+            return false;
+        }
+        var result = pendingCode.Length > 0
+            ? services.Scanner.Submit(current.Uid, pendingCode, pendingAccumulates, pendingQuantity, choice.BatchUid)
+            : services.Scanner.SubmitProduct(current.Uid, pendingProduct, pendingAccumulates, pendingQuantity, choice.BatchUid);
+        IsBatchOpen = false;
+        FocusScan = true;
+        if (result.Verdict != CountScanVerdict.Recorded)
+        {
+            Refuse(ScanSentence(result));
+            return false;
+        }
+        ScanQuantity = string.Empty;
+        justCounted = (result.ProductUid, choice.BatchUid);
+        SayPackScan(result);
+        AfterRecord(current.Uid);
+        return true;
     }
 
     public void CancelBatch()
@@ -1740,6 +1859,68 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         row.DifferenceSign = SignedQuantityCell.SignOf(difference.ToDecimal());
     }
 
+    /// <summary>
+    /// One line of the counting table: what is counted so far (or the not-counted word), the expected figure unless
+    /// counting blind, and the entry box in the product's base unit; packagings are named beside the figures.
+    /// </summary>
+    private CountLineViewModel CountingRow(StockCount current, Guid productUid, Guid? batchUid, string productName,
+        Quantity? counted, string expected, string notCounted, string entryName, StockCountLine line)
+    {
+        var unit = services.Stocked.Find(productUid)?.BaseUnit ?? line.Expected.Unit;
+        var row = new CountLineViewModel(productUid, batchUid, productName, DetailOf(current, line),
+            counted is { } found ? CountedWords(productUid, found) : notCounted, string.Empty)
+        {
+            Expected = expected,
+            ExpectedPacks = expected.Length == 0 ? string.Empty : Labels.SecondaryOf(productUid, line.Expected),
+            CountedPacks = counted is { } each ? Labels.SecondaryOf(productUid, each) : string.Empty,
+            EntryName = entryName,
+            EntryPlaceholder = unit.Code,
+            EntryRule = CountRuleFor(unit),
+            IsJustCounted = justCounted is { } last && last.Item1 == productUid && last.Item2 == batchUid,
+            JustCounted = justCounted is { } recent && recent.Item1 == productUid && recent.Item2 == batchUid
+                ? Localiser.Text(StockCountStringKeys.JustCounted) : string.Empty,
+        };
+        row.Edited += (_, _) =>
+        {
+            unrecorded.Add(row);
+            Notify(nameof(IsDirty));
+        };
+        return row;
+    }
+
+    /// <summary>
+    /// Reads a typed count of <paramref name="productUid"/> in its base unit (the sheet's unit where the product is
+    /// not found); false while the text is not a count.
+    /// </summary>
+    private bool TryReadQuantity(string text, StockCount current, out Quantity? quantity, Guid productUid)
+    {
+        quantity = null;
+        var unit = services.Stocked.Find(productUid)?.BaseUnit
+            ?? current.Sheet.FirstOrDefault(line => line.ProductUid == productUid)?.Expected.Unit;
+        if (!CountRuleFor(unit).TryRead(text.Trim(), out var value) || value < 0m)
+        {
+            return false;
+        }
+        quantity = Quantity.FromDecimal(value, unit ?? Unit.CreateBase("pc", 0));
+        return true;
+    }
+
+    /// <summary>Reads a typed number of <paramref name="pack"/> packs of the product, as its base quantity.</summary>
+    private bool TryReadPacks(string text, PackLevel pack, Guid productUid, StockCount current, out Quantity? quantity)
+    {
+        quantity = null;
+        var productUnit = packs.Products.TryGetValue(productUid, out var levels) ? levels.ProductUnit
+            : services.Stocked.Find(productUid)?.BaseUnit
+            ?? current.Sheet.FirstOrDefault(line => line.ProductUid == productUid)?.Expected.Unit;
+        if (productUnit is null
+            || !NumericRule.WholeNumber(Formatter.Profile, minimum: 0).TryRead(text.Trim(), out var count) || count < 0m)
+        {
+            return false;
+        }
+        quantity = Quantity.FromDecimal(count, pack.AsUnit(productUnit)).ToBase();
+        return true;
+    }
+
     /// <summary>A line's counted quantity as the operator reads it beside its difference; in packs when it is given in one.</summary>
     private string CountedWords(Guid productUid, Quantity counted)
         => packs.Products.ContainsKey(productUid) && packWords is { } words
@@ -1787,11 +1968,11 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
 
     /// <summary>The typed-number rule for a count: by the product's base unit when it is known, whole numbers otherwise.</summary>
     private NumericRule CountRuleFor(Unit? unit) => unit is not null
-        ? NumericRule.Quantity(Formatter.Profile, unit, allowNegative: false, allowEmpty: true)
-        : NumericRule.WholeNumber(Formatter.Profile, allowEmpty: false);
+        ? NumericRule.Quantity(Formatter.Profile, unit, allowNegative: false, allowZero: true)
+        : NumericRule.WholeNumber(Formatter.Profile, minimum: 0);
 
     /// <summary>Always present, so the view's steer is quiet until an unknown product makes the by-unit check matter; the format itself is the same either way.</summary>
-    public IInputRule ScanQuantityRule => scanQuantityRule ??= NumericRule.Quantity(Formatter.Profile, Unit.CreateBase("pc", 3), allowNegative: false, allowEmpty: true);
+    public IInputRule ScanQuantityRule => scanQuantityRule ??= NumericRule.Quantity(Formatter.Profile, Unit.CreateBase("pc", 3), allowNegative: false, allowZero: true);
 
     private string DetailOf(StockCount current, StockCountLine? line)
     {
@@ -1982,7 +2163,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     {
         StockCountVerdict.NoDifferences => Localiser.Text(StockCountStringKeys.NoDifferences),
         StockCountVerdict.NotOpen => Localiser.Text(StockCountStringKeys.NotOpen),
-        StockCountVerdict.CorrectionNotMarked => Localiser.Text(StockCountStringKeys.ApproverNotEntitled),
+        StockCountVerdict.ApproverNotEntitled => Localiser.Text(StockCountStringKeys.ApproverNotEntitled),
         StockCountVerdict.RefusedByAdjustment => Localiser.Text(StockCountStringKeys.RefusedByAdjustment, Named(("reason", AdjustmentSentence(outcome.Inner, outcome.Subject)))),
         StockCountVerdict.NothingInScope => Localiser.Text(StockCountStringKeys.NothingInScope),
         StockCountVerdict.NoNumberingSeries => Localiser.Text(StockCountStringKeys.NoSeries),
@@ -1997,7 +2178,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         AdjustmentVerdict.RefusedBatchShort => Localiser.Text(StockCountStringKeys.InnerBatchShort),
         AdjustmentVerdict.RefusedBatchRequired or AdjustmentVerdict.RefusedUnknownBatch
             => Localiser.Text(StockCountStringKeys.InnerBatch),
-        AdjustmentVerdict.RefusedSerialRequired or AdjustmentVerdict.UnknownSerial or AdjustmentVerdict.RefusedSerialNotInStockHere
+        AdjustmentVerdict.RefusedSerialRequired or AdjustmentVerdict.RefusedSerialNotInStockHere
             => Localiser.Text(StockCountStringKeys.InnerSerial, Named(("product", subject))),
         AdjustmentVerdict.RefusedUnknownDocument => Localiser.Text(StockCountStringKeys.InnerMoved),
         AdjustmentVerdict.RefusedUnknownProduct => Localiser.Text(StockCountStringKeys.InnerUnknownProduct),
@@ -2031,8 +2212,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
             CountImportVerdict.AlreadyImported => Localiser.Text(StockCountStringKeys.ImportRepeated),
             CountImportVerdict.UnknownCode => Localiser.Text(StockCountStringKeys.ImportUnknownCode, values),
             CountImportVerdict.OutOfScope => Localiser.Text(StockCountStringKeys.ImportOutOfScope, values),
-            CountImportVerdict.UnreadableQuantity or CountImportVerdict.BadUnit => Localiser.Text(StockCountStringKeys.ImportBadQuantity, values),
-            CountImportVerdict.MissingCode or CountImportVerdict.NoHeader or CountImportVerdict.ForeignColumn => Localiser.Text(StockCountStringKeys.ImportBadRow, values),
+            CountImportVerdict.UnreadableQuantity => Localiser.Text(StockCountStringKeys.ImportBadQuantity, values),
+            CountImportVerdict.MissingCode or CountImportVerdict.NoHeader => Localiser.Text(StockCountStringKeys.ImportBadRow, values),
             CountImportVerdict.NotOpen => Localiser.Text(StockCountStringKeys.NotOpen),
             _ => Localiser.Text(StockCountStringKeys.ImportUnreadable),
         };

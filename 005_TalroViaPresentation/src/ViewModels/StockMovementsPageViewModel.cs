@@ -62,8 +62,8 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
         string productName,
         string sku,
         TrackingKind tracking,
-        PackStockReader? packStock = null)
-        : base(localiser, formatter)
+        PackStockReader? packStock = null,
+        Guid? startLocation = null)
     {
         this.movements = movements;
         this.actor = actor;
@@ -72,7 +72,8 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
         this.packStock = packStock;
         Localiser = localiser;
         Formatter = formatter;
-        packLabels = PackStockLabels.None;
+        packLabels = PackStockLabels.Plain(formatter);
+        locationUid = startLocation;
         Duration = BindDuration(duration);
         ProductUid = productUid;
         ProductName = productName;
@@ -87,6 +88,18 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
         // Fills the labels and the filter choices before any load. With no result yet, the terms
         // and rows stay empty.
         Resolve();
+    }
+
+    /// <summary>Takes the period picker and reads the history again from its first page whenever a period is applied.</summary>
+    private DurationPickerViewModel BindDuration(DurationPickerViewModel duration)
+    {
+        ArgumentNullException.ThrowIfNull(duration);
+        duration.Applied += (_, _) =>
+        {
+            pageIndex = 0;
+            _ = LoadAsync();
+        };
+        return duration;
     }
 
     /// <summary>Resolves display text.</summary>

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Inventory;
+using TalroVia.Application.Reporting;
 using TalroVia.Application.Interchange;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
@@ -332,6 +333,9 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
     /// Reads the list page, the below-zero report (only when that chip is active) and the pack view
     /// for one load. Excluded is null whenever the below-zero chip is not the one asked for.
     /// </summary>
+    /// <summary>The most below-zero positions one read asks for (the operation's own cap).</summary>
+    private const int BelowZeroLimit = 50;
+
     private async Task<(GuardedOutcome<StockListPage> Page, GuardedOutcome<BelowZeroView>? Excluded, PackStockView View)>
         ReadAsync(UserActor who, StockListRequest request, bool wantsBelowZero,
             CancellationToken cancellationToken)
@@ -339,7 +343,6 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         // The listing read is started here but not awaited until the return, so it runs alongside
         // the below-zero and pack reads instead of one after another.
         var listing = list.InvokeAsync(who, request, cancellationToken).ConfigureAwait(true);
-        var pack = packStock?.InvokeAsync(who, cancellationToken);
         GuardedOutcome<BelowZeroView>? excluded = null;
         if (wantsBelowZero)
         {
@@ -347,13 +350,17 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
             // location filter is applied afterwards in ReconcileBelow, against the rows returned
             // here.
             excluded = await belowZero
-                .InvokeAsync(who, new BelowZeroRequest { Filter = new BelowZeroFilter { LocationUid = null, Search = request.Search } }, cancellationToken)
+                .InvokeAsync(who, BelowZeroLimit, cancellationToken)
                 .ConfigureAwait(true);
         }
 
-        // With no pack reader supplied, rows get the empty pack view and show no secondary pack
-        // quantity.
-        return (await listing, excluded, pack is null ? PackStockView.Empty : await pack.ConfigureAwait(true));
+        // The packs are read for the products the page lists. With no pack reader supplied, or no
+        // page, rows get the empty pack view and show no secondary pack quantity.
+        var page = await listing;
+        var view = packStock is { } reader && page.Result is { } listed
+            ? await Task.Run(() => reader.Read(listed.Rows.Select(row => row.ProductUid)), cancellationToken).ConfigureAwait(true)
+            : PackStockView.None;
+        return (page, excluded, view);
     }
 
     public async Task LoadAsync(CancellationToken cancellationToken = default)
@@ -718,7 +725,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
                     ["out"] = Formatter.Count(tiles.Out),
                 }),
                 tiles.Low + tiles.Out == 0 ? StatTone.Muted : StatTone.Warn,
-                Target: Reachable(NavigationDestination.StockReorder)));
+                string.Empty, false, Target: Reachable(NavigationDestination.StockReorder)));
             // The expiring tile replaces below zero only when the read shows expiry and carries a
             // count; a null count falls back to below zero.
             Tiles.Add(page.ShowsExpiry && tiles.Expiring is { } expiring
@@ -739,7 +746,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
 
     private StockTileViewModel Plain(ResourceKey label, int count, string description, StatTone tone,
         NavigationDestination? target = null) =>
-        new(Localiser.Text(label), Formatter.Count(count), description, tone, Target: target);
+        new(Localiser.Text(label), Formatter.Count(count), description, tone, string.Empty, false, Target: target);
 
     /// <summary>The tile's drill-down, dropped when this shape cannot reach it — INV-PERM-006 hides, never disables.</summary>
     private NavigationDestination? Reachable(NavigationDestination destination) =>
@@ -1020,10 +1027,13 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
                 .. page.Locations.Select(each => ((Guid?)each.Uid, each.Name))]
             : Array.Empty<(Guid? Uid, string Name)>();
 
+        var period = new DurationPickerViewModel(Localiser, Formatter, today, firstDayOfWeek, null,
+            [ReportPreset.Today, ReportPreset.ThisWeek, ReportPreset.ThisMonth, ReportPreset.PreviousMonth, ReportPreset.Last30Days, ReportPreset.ThisYear],
+            ReportPreset.ThisMonth, null, null, null);
         movementsPage = new StockMovementsPageViewModel(
-            Localiser, Formatter, movements, actor, today, firstDayOfWeek, links,
-            productUid, name, sku, tracking, choices,
-            choices.Count > 0 ? location : null, packStock);
+            movements, actor, links, choices, Localiser, Formatter, period,
+            productUid, name, sku, tracking, packStock,
+            choices.Count > 0 ? location : null);
         // The page's back request closes it, which brings the list surface back.
         movementsPage.BackRequested += (_, _) => CloseMovements();
         NotifySurface();

@@ -128,8 +128,8 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
 
         Panel = panel;
         ValueField = new InputField(
-            InputRules.Money(services.Formatter().Profile), localiser, skipBlank: true);
-        CnicField = new InputField(InputRules.For(Core.Input.InputKind.NationalId), localiser, skipBlank: true);
+            InputRules.Money(services.Formatter().Profile), localiser);
+        CnicField = new InputField(InputRules.For(Core.Input.InputKind.NationalId), localiser);
         NewCustomer = new TradeInNewCustomerViewModel(localiser, services.Sellers);
         NewProduct = new TradeInNewProductViewModel(localiser, services.Catalogue);
 
@@ -499,7 +499,7 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
                         CarrierLocked = comingBack.Facts.CarrierLocked,
                         PtaApproved = comingBack.Facts.PtaApproved
                     },
-                    Uid: comingBack.Uid);
+                    ReadmitSerialUid: comingBack.Uid);
         // The panel opens with no product and a phone type; SetProduct reopens it for the chosen
         // product's type, carrying over what was typed.
         BeginPanel(current, DeviceType.Phone, Guid.Empty, string.Empty);
@@ -548,6 +548,59 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
         Notify(string.Empty);
 
         closing?.TradeInFormClosed();
+    }
+
+    /// <summary>
+    /// Reads what the form opens on: the product of the line being edited or of the unit coming back (fixed for a
+    /// unit coming back), the seller's name where the sale did not give it, the sellers to choose from, and the
+    /// seller's CNIC on file. A newer opening, or a close, drops the answers.
+    /// </summary>
+    private async Task LoadAsync(int mine, PaymentViewModel payment, Serial comingBack, Guid sellerUid, TradeInEntry edited)
+    {
+        var sellerMine = sellerVersion;
+        var productUid = edited?.ProductUid ?? comingBack?.ProductUid;
+        TradeInProduct found = null;
+        TradeInSeller named = null;
+        try
+        {
+            if (productUid is { } uid && uid != Guid.Empty)
+            {
+                found = await services.Catalogue.FindAsync(uid, CancellationToken.None).ConfigureAwait(true);
+            }
+            if (sellerUid != Guid.Empty && seller.Name.Length == 0)
+            {
+                named = await services.Sellers.FindAsync(sellerUid, CancellationToken.None).ConfigureAwait(true);
+            }
+        }
+        catch (InvalidOperationException)
+        {
+            // A product or seller that cannot be read leaves the form to be filled by hand.
+        }
+
+        if (mine != version || !isOpen || !ReferenceEquals(this.payment, payment))
+        {
+            return;
+        }
+
+        if (found is not null)
+        {
+            SetProduct(found, fixedProduct: comingBack is not null);
+        }
+        if (named is not null && sellerMine == sellerVersion)
+        {
+            seller = named;
+        }
+        loadingSale = false;
+        Notify(string.Empty);
+
+        await LoadSellersAsync(mine).ConfigureAwait(true);
+        if (sellerUid == Guid.Empty)
+        {
+            cnicLoading = false;
+            Notify(string.Empty);
+            return;
+        }
+        await LoadCnicAsync(mine, sellerMine, seller).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -742,9 +795,8 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
                 each.Phone,
                 localiser.Text(TradeInStringKeys.ChipCustomer),
                 localiser.Text(each.HasCnic ? TradeInStringKeys.ChipCnic : TradeInStringKeys.ChipNoCnic),
-                highlighted: !each.HasCnic,
-                isAdd: false,
-                cnic: string.Empty));
+                secondChipIsWarning: !each.HasCnic,
+                isAdd: false));
         }
 
         // The add row is last and shows only for a typed name, which becomes the new customer's
@@ -790,24 +842,19 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
                 .Select(code => code.Code)
                 .ToArray();
 
+        // The unit comes from the customer; the form's own Accept takes what the panel holds.
         Panel.Begin(new DeviceCaptureHost(
-            ItemUid: productUid,
-            ItemName: productName,
-            DeviceType: type,
-            CurrentEntry: null,
-            TaxRegime: null,
+            ProductUid: productUid,
+            ProductName: productName,
+            Type: type,
+            CostSentence: string.Empty,
+            CostFigure: string.Empty,
             Shape: DeviceCaptureShape.Form,
-            Units: current is null ? [] : [current],
-            LineNo: null,
-            Save: _ => Task.CompletedTask,
-            RequiresCondition: true,
-            Heading: null,
-            Held: held,
-            CoversPtaAndOwnership: false,
-            Ceiling: null,
-            OemReadingFailed: false,
-            MarginPerUnit: null,
-            AlreadyTakenLast: false));
+            Current: current is null ? [] : [current],
+            Ordered: null,
+            Confirmed: _ => Task.CompletedTask,
+            FromCustomer: true,
+            OtherLines: held));
     }
 
     /// <summary>

@@ -1,3 +1,5 @@
+using TalroVia.Core.Input;
+using TalroVia.Application.Input;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -33,6 +35,20 @@ public sealed class TradeInScanViewModel : LocalisedViewModel, ITradeInPanel
     private Task scanning = Task.CompletedTask;
 
     /// <inheritdoc />
+    public TradeInScanViewModel(ILocaliser localiser, TradeInServices services, TradeInModalViewModel modal)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(modal);
+        this.localiser = localiser;
+        this.services = services;
+        this.modal = modal;
+        // The box takes one device code (IMEI or serial), judged on Enter.
+        ScanField = new InputField(InputRules.For(InputKind.DeviceCode), localiser);
+        ScanField.PropertyChanged += OnScanFieldChanged;
+        Resolve();
+    }
+
     public event EventHandler? FocusRequested;
 
     /// <summary>The scanner-wedge box.</summary>

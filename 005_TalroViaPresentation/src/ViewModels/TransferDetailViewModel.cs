@@ -256,13 +256,15 @@ public sealed class TransferDetailViewModel : LocalisedViewModel
             Notify(nameof(VoidNeedsReason));
         }
 
-        if (outcome.Verdict != GuardVerdict.Executed)
-        {
-            // A Failed verdict gets one generic refusal; any other non-passing verdict is worded
-            // from the outcome the guard returned.
-            refusal = outcome.Verdict == GuardVerdict.PermissionDenied
+        // A guard refusal is worded from the guard's verdict, a refused void from the service's.
+        string? refused = outcome.Verdict != GuardVerdict.Executed
+            ? outcome.Verdict == GuardVerdict.PermissionDenied
                 ? services.Localiser.Text(MoneyTransferStringKeys.RefusedNotVoid)
-                : VoidRefusalText(outcome.Outcome);
+                : TransferRefusals.For(outcome.Verdict, services.Localiser)
+            : outcome.Result is { } done ? TransferRefusals.For(done.Verdict, services.Localiser) : null;
+        if (refused is not null)
+        {
+            refusal = refused;
             Notify(nameof(HasRefusal));
             Refresh();
             return false;

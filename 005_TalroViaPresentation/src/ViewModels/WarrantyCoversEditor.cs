@@ -563,8 +563,8 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
 
         ruleChoices = new WarrantyChoice[]
         {
-            new((int)WarrantyCoverRule.FromSale, localiser.Text(WarrantyStringKeys.RuleFromSale)),
-            new((int)WarrantyCoverRule.FromEachItem, localiser.Text(WarrantyStringKeys.RuleFromDate)),
+            new((int)WarrantyStartRule.FromSale, localiser.Text(WarrantyStringKeys.RuleFromSale)),
+            new((int)WarrantyStartRule.FromDate, localiser.Text(WarrantyStringKeys.RuleFromDate)),
         };
 
         forChoices = new WarrantyChoice[]
@@ -582,7 +582,7 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
             // box and the words after it mean does not change with the language.
             row.Rebind(
                 ChoiceOf(unitChoices, row.Unit?.Value ?? (int)WarrantyUnit.Month),
-                ChoiceOf(ruleChoices, row.Rule?.Value ?? (int)WarrantyCoverRule.FromSale),
+                ChoiceOf(ruleChoices, row.Rule?.Value ?? (int)WarrantyStartRule.FromSale),
                 ChoiceOf(forChoices, row.For?.Value ?? (int)WarrantyCoverFor.EveryDevice));
             Name(row);
             row.AnnounceWords();
@@ -633,6 +633,25 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
     /// </summary>
     private static WarrantyChoice ChoiceOf(WarrantyChoice[] choices, int value) =>
         choices.FirstOrDefault(choice => choice.Value == value) ?? choices[0];
+
+    /// <summary>
+    /// The row as a cover: a name, a whole length from one up to what its unit allows, and its unit, start rule and
+    /// devices; false while any of them does not read.
+    /// </summary>
+    private static bool TryRead(WarrantyCoverRow row, out WarrantyCover cover)
+    {
+        cover = null!;
+        var name = row.Name.Trim();
+        if (name.Length == 0 || row.Unit is not { } unit || !TryLength(row, out var length)) return false;
+        var unitKind = (WarrantyUnit)unit.Value;
+        if (length < 1 || length > WarrantyCover.MaxLength(unitKind)) return false;
+        cover = new WarrantyCover(row.Kind, name, length, unitKind,
+            (WarrantyStartRule)(row.Rule?.Value ?? (int)WarrantyStartRule.FromSale))
+        {
+            For = (WarrantyCoverFor)(row.For?.Value ?? (int)WarrantyCoverFor.EveryDevice),
+        };
+        return true;
+    }
 
     private static bool TryLength(WarrantyCoverRow row, out int length) =>
         int.TryParse(row.LengthText.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out length);

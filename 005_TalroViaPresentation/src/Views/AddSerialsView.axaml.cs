@@ -33,7 +33,57 @@ public sealed partial class AddSerialsView : UserControl
     private long payOpenedAt;
     private bool payWasOpen;
 
+    public AddSerialsView()
+    {
+        InitializeComponent();
+        // Tunnelling sees the page's keys before the focused box, so the confirm guard and the paste check run first.
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+        DataContextChanged += (_, _) => Watch();
+    }
+
     private AddSerialsViewModel? Model => DataContext as AddSerialsViewModel;
+
+    /// <summary>The payment was declined: the confirm closed, so the keyboard goes back to the page's post button.</summary>
+    private void OnPaymentDeclined(object? sender, EventArgs e) =>
+        Dispatcher.UIThread.Post(() => PageScroller.Focus(), DispatcherPriority.Loaded);
+
+    /// <summary>The new-customer sheet opened: its name box takes the keyboard once it is laid out.</summary>
+    private void OnCustomerOpened(object? sender, EventArgs e) =>
+        Dispatcher.UIThread.Post(() =>
+            this.GetVisualDescendants().OfType<ValidatedTextBox>()
+                .FirstOrDefault(box => box.IsEffectivelyVisible && Model?.Buying is { } buying && ReferenceEquals(box.Field, buying.Customer.NameField))
+                ?.Focus(),
+            DispatcherPriority.Loaded);
+
+    /// <summary>
+    /// Shows a parked field: its section's view scrolls into the page (centred when asked) and the field — or, for a
+    /// collapsed group, the section — takes the keyboard.
+    /// </summary>
+    private void Reveal(DeviceSectionRevealedEventArgs e)
+    {
+        var section = this.GetVisualDescendants().OfType<DeviceProductSectionView>()
+            .FirstOrDefault(view => ReferenceEquals(view.DataContext, e.Section));
+        if (section is null)
+        {
+            return;
+        }
+
+        Control target = section;
+        if (e.Field is { } field
+            && section.GetVisualDescendants().OfType<ValidatedTextBox>().FirstOrDefault(box => ReferenceEquals(box.Field, field)) is { } box)
+        {
+            target = box;
+        }
+
+        target.BringIntoView();
+        if (e.BringIntoView && PageScroller.Content is Visual content && target.TranslatePoint(default, content) is { } top)
+        {
+            var centred = top.Y - (PageScroller.Viewport.Height - target.Bounds.Height) / 2;
+            PageScroller.Offset = new Vector(PageScroller.Offset.X, Math.Max(0, centred));
+        }
+
+        target.Focus();
+    }
 
     /// <summary>Whether a confirm opened at <paramref name="openedAt"/> is still in its
     /// keypress-lands-here window, measured on the stopwatch clock.</summary>

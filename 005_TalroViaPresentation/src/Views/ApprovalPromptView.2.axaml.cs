@@ -221,7 +221,7 @@ public sealed partial class ApprovalPromptView : UserControl
     {
         foreach (var ancestor in this.GetVisualAncestors())
         {
-            if (ancestor is ApprovalLayer or Border { Name: "ApprovalOverlay" })
+            if (ancestor is ContentControl { Name: "ApprovalHost" } or Border { Name: "ApprovalOverlay" })
                 return (Control)ancestor;
         }
 

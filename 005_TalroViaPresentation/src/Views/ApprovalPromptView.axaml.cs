@@ -474,6 +474,47 @@ public sealed partial class ApprovalPromptView : UserControl
         return text;
     }
 
+    /// <summary>One fact of the request: its label at the start, its value at the end, the value bold when highlighted.</summary>
+    private static Control CreateFactRow(ApprovalFact fact)
+    {
+        var label = CreateText("Label", "BrarivanFontBody", null, "TextMutedBrush");
+        label.TextWrapping = TextWrapping.Wrap;
+        var value = CreateText("Value", "BrarivanFontBody", null, "TextPrimaryBrush");
+        value.TextWrapping = TextWrapping.Wrap;
+        value.TextAlignment = TextAlignment.Right;
+        value.FontWeight = fact.IsHighlighted ? FontWeight.Bold : FontWeight.Normal;
+        Grid.SetColumn(value, 1);
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("*,Auto"),
+            ColumnSpacing = 12,
+            Margin = new Thickness(14, 8, 14, 8),
+        };
+        grid.Children.Add(label);
+        grid.Children.Add(value);
+        return grid;
+    }
+
+    /// <summary>The approvers stack one under another.</summary>
+    private static Panel CreateApproverPanel() => new StackPanel { Spacing = 2 };
+
+    /// <summary>One person who can approve: their initials, name and role.</summary>
+    private static Control CreateApproverRow(SignInUserRow row)
+    {
+        var avatar = new PersonAvatar { PersonName = row.DisplayName, VerticalAlignment = VerticalAlignment.Center };
+        var name = CreateText("DisplayName", "BrarivanFontBody", null, "TextPrimaryBrush");
+        name.FontWeight = FontWeight.SemiBold;
+        var role = CreateText("Role", "BrarivanFontCaption", null, "TextMutedBrush");
+        var words = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
+        words.Children.Add(name);
+        words.Children.Add(role);
+        Grid.SetColumn(words, 1);
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 10, Margin = new Thickness(8, 6, 8, 6) };
+        grid.Children.Add(avatar);
+        grid.Children.Add(words);
+        return grid;
+    }
+
     private static void BindPath(AvaloniaObject target, AvaloniaProperty property, string path, BindingMode mode = BindingMode.Default)
     {
         target.Bind(property, new Binding(path) { Mode = mode });

@@ -59,6 +59,37 @@ public sealed partial class BatchesPageView : UserControl
 
     private void OnLayoutChanged(object? sender, EventArgs e) => ApplyColumns();
 
+    /// <summary>
+    /// Opening a trace starts its page at the top; leaving it puts the keyboard back in the list's search.
+    /// Only the edge of IsTracing acts, so repeated notices while a trace is open move nothing.
+    /// </summary>
+    private void OnModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is not (nameof(BatchesPageViewModel.IsTracing) or null or "") || Model is not { } model)
+        {
+            return;
+        }
+
+        var tracing = model.IsTracing;
+        if (tracing == wasTracing)
+        {
+            return;
+        }
+
+        wasTracing = tracing;
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            if (tracing)
+            {
+                TraceScroll.Scroller.Offset = default;
+            }
+            else
+            {
+                Search.FocusInput();
+            }
+        }, Avalonia.Threading.DispatcherPriority.Loaded);
+    }
+
     private void ApplyColumns()
     {
         var model = Model;

@@ -17,7 +17,7 @@ public sealed partial class CartLineDeviceView : UserControl
 {
     /// <summary>
     /// InitializeComponent loads the compiled XAML; its bindings are checked against
-    /// CartLineDevicesViewModel, so that type must supply the DataContext.
+    /// CartLineDeviceViewModel, so that type must supply the DataContext.
     /// </summary>
     public CartLineDeviceView() => InitializeComponent();
 }

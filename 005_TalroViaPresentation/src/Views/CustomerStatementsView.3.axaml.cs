@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FluentIcons.Avalonia;
+using TalroVia.Presentation.ViewModels;
 using FluentIcons.Common;
 using Avalonia.Platform.Storage;
 using TalroVia.Core.Editions;
@@ -18,24 +19,28 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class CustomerStatementsView : UserControl, IPageViewLifecycle
 {
-    public CustomerStatementsView()
+    public CustomerStatementsView(CustomerStatementsViewModel model)
     {
+        ArgumentNullException.ThrowIfNull(model);
+        this.model = model;
+        DataContext = model;
         InitializeComponent();
-
-        var model = Model();
+        KeyDown += OnKeyDown;
 
         // Async commands are started and discarded with no cancellation token; any exception they
         // raise is not observed here.
-        BuildStatementButton().Click += (_, _) =>
+        ShowButton.Click += (_, _) =>
             _ = model.ShowStatementAsync(default);
-        ShareButton().Click += (_, _) =>
+        ShareButton.Click += (_, _) =>
             _ = model.ShareAsync(default);
-        HistoryButton().Click += (_, _) =>
+        HistoryButton.Click += (_, _) =>
             model.SeeHistory();
-        SeeAllRatesButton().Click += (_, _) =>
+        OfferButton.Click += (_, _) =>
             _ = model.ShowOfferedPeriodAsync(default);
+        PdfButton.Click += (_, _) =>
+            _ = SavePdfAsync();
 
-        SheetGrid().SortRequested += (_, e) =>
+        LinesTable.SortRequested += (_, e) =>
         {
             model.SortRows(e.Direction);
             // Marking the event handled stops the grid's own sort, so row order comes only from

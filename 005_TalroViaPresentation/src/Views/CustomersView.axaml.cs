@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -52,13 +53,14 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
     /// </summary>
     private CustomerHistoryView? historyView;
 
-    public CustomersView()
+    public CustomersView(CustomersViewModel model)
     {
+        ArgumentNullException.ThrowIfNull(model);
         InitializeComponent();
-        // The view model is resolved before any handler or section is wired, because
+        // The view model is set before any handler or section is wired, because
         // AddCreditSections and AddGroupSections read its Account, GroupPicker and
         // ChangeGroupDialog.
-        model = PageViewModelSlot.Resolve<CustomersViewModel>(this);
+        this.model = model;
         DataContext = model;
 
         // The table, the visual tree and the model are subscribed here, once per page instance;
@@ -79,38 +81,11 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
 
     /// <inheritdoc/>
     /// <remarks>
-    /// Surfaces so the operator lands on the register <b>or</b> the form it
-    /// opened: a fresh search arms its refresh under the still-sheltered drawer,
-    /// so no notice can announce the result behind the dialog.
+    /// Nothing is replayed on a return: this version's account, history and register hold no
+    /// notice back while the page is hidden (the first showing loads and focuses in OnAttached).
     /// </remarks>
     public void OnPageShown(bool firstTime)
     {
-        // The first showing is skipped because OnAttached already loads and focuses; only a return
-        // to the page needs a pending notice replayed.
-        if (firstTime)
-        {
-            return;
-        }
-
-        // Posted at background priority so the replay runs after the page is laid out again; the
-        // pending notice is sent to whichever of account, history or register is on top, in that
-        // order.
-        Dispatcher.UIThread.Post(() =>
-        {
-            if (model.IsAccountOpen)
-            {
-                model.Account!.AnnounceIfPending();
-            }
-            else if (model.IsHistoryOpen)
-            {
-                historyView?.AnnounceIfPending();
-            }
-            else
-            {
-                ResultsTable.AnnounceIfPending();
-            }
-        },
-        DispatcherPriority.Background);
     }
 
     /// <inheritdoc/>
@@ -274,7 +249,7 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
     {
         // Open for edit: persist from anywhere on the form (Escape is the
         // cancel, by the layer).
-        if (model.PageKeys.Matches(SalesCommand.OpenPayment, e) && model.IsFormShowing)
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.IsFormShowing)
         {
             // Save is checked before the dialog guard, so the checkout key still saves while a
             // dialog is open over the form.
@@ -295,7 +270,7 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
         // Ctrl+N arms a new customer from the register list (the form opens with
         // the name field capturing composition keys, the merchandise page's
         // discipline) , the second path Esc returns from.
-        if (model.PageKeys.Matches(SalesCommand.ClearInput, e) && model.IsListOpen)
+        if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model.IsListOpen)
         {
             model.BeginCreate();
             e.Handled = true;
@@ -304,7 +279,7 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
 
         // Over the register, the open one's account and over the history, the
         // idle watcher's: the name filter.
-        if (model.PageKeys.Matches(SalesCommand.SearchScanInput, e) && model.IsListOpen)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e) && model.IsListOpen)
         {
             SearchBox.FocusInput();
             e.Handled = true;
@@ -313,7 +288,7 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
 
         // The same key as the register's search falls through to here only when the list is not
         // open, so it reaches the history's search instead.
-        if (model.PageKeys.Matches(SalesCommand.SearchScanInput, e)
+        if (model.PageKeys.Matches(SalesCommand.PageFind, e)
             && model.IsHistoryOpen && historyView is not null)
         {
             historyView.FocusSearch();
@@ -321,7 +296,7 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.FocusInput, e) && model.IsHistoryOpen
+        if (model.PageKeys.Matches(SalesCommand.PageRefresh, e) && model.IsHistoryOpen
             && historyView is not null)
         {
             historyView.Refresh();

@@ -89,6 +89,21 @@ public sealed partial class DeterminateProgressBar : TemplatedControl
         FitPageWait();
     }
 
+    /// <summary>
+    /// A page wait takes most of the visible page: 0.7 of the scroller's viewport height, never less than 360.
+    /// Any other bar, or one with no scroller to measure, sizes itself.
+    /// </summary>
+    private void FitPageWait()
+    {
+        if (!IsPageWait || scroller is null)
+        {
+            ClearValue(MinHeightProperty);
+            return;
+        }
+
+        MinHeight = Math.Max(PageWaitFloor, scroller.Viewport.Height * PageWaitShare);
+    }
+
     // Viewport is the only scroller value the fit depends on.
     private void OnScrollerPropertyChanged(object? sender, AvaloniaPropertyChangedEventArgs e)
     {

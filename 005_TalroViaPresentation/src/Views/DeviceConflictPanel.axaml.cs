@@ -66,9 +66,9 @@ public sealed partial class DeviceConflictPanel : UserControl
 
                 // The first focusable element with a focus adorner in stack order, which here is
                 // the remove row.
-                var existing = FormPanel.FindFirstInStackOrder<InputElement>(
+                var existing = FormPanel.FindFirstInStackOrder<Control>(
                     Form,
-                    element => element.CanFocus && element.FocusAdorner is not null);
+                    element => element.Focusable && element.IsEffectivelyEnabled && element.IsEffectivelyVisible && element.FocusAdorner is not null);
                 existing?.Focus();
             },
             DispatcherPriority.Loaded);

@@ -132,7 +132,7 @@ public sealed partial class DeviceGroupView : UserControl
             // Falls back to the given field when no row is passed or the row has no box for the
             // request.
             var target = row?.BoxFor(box) ?? field;
-            target.FocusEdit?.Invoke();
+            target.RequestFocus();
         }, DispatcherPriority.Loaded);
     }
 

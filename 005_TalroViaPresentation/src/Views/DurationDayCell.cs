@@ -22,6 +22,34 @@ public sealed class DurationMonthView : TemplatedControl
     private const string DaysPart = "PART_Days";
     private readonly List<DurationDayCell> cells = new(42);
 
+    public DurationMonthView()
+    {
+        // The month's title, the weekday names, then six weeks of seven days in PART_Days.
+        Template = new Avalonia.Controls.Templates.FuncControlTemplate<DurationMonthView>((owner, scope) =>
+        {
+            var title = new TextBlock { FontWeight = Avalonia.Media.FontWeight.SemiBold, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center };
+            title.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding("Title"));
+            var weekdays = new ItemsControl
+            {
+                ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => new UniformGrid { Columns = 7 }),
+                ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<string>((_, _) =>
+                {
+                    var day = new TextBlock { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center };
+                    day.Classes.Add("hint");
+                    day.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding());
+                    return day;
+                }),
+            };
+            weekdays.Bind(ItemsControl.ItemsSourceProperty, new Avalonia.Data.Binding("Weekdays"));
+            var days = new UniformGrid { Name = DaysPart, Columns = 7, Rows = 6 };
+            scope.Register(DaysPart, days);
+            return new StackPanel { Spacing = 6, Children = { title, weekdays, days } };
+        });
+        DataContextChanged += (_, _) => Rebind();
+    }
+
+    protected override System.Type StyleKeyOverride => typeof(DurationMonthView);
+
     public IReadOnlyList<DurationDayCell> Cells => cells;
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -91,6 +92,6 @@ public static partial class FocusTrap
             next = (index + (forward ? 1 : -1) + stops.Count) % stops.Count;
         }
 
-        stops[next].Focus(NavigationMethod.Tab, e: KeyModifiers.None);
+        stops[next].Focus(NavigationMethod.Tab);
     }
 }

@@ -33,7 +33,7 @@ public sealed partial class ImportStepsView : UserControl
 
         var options = new FilePickerOpenOptions
         {
-            Title = model.Words.LandingChoose,
+            Title = model.Words.ChooseFile,
             AllowMultiple = false,
             FileTypeFilter =
             [

@@ -1,6 +1,8 @@
+using System.Linq;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 
 namespace TalroVia.Presentation.Views;
 
@@ -60,4 +62,10 @@ public sealed partial class LabelAndControl : Avalonia.Controls.Panel
 
         return MinLabelWidth + Spacing + control.DesiredSize.Width <= width;
     }
+
+    /// <summary>Whether the control is, or holds, a segmented toggle (a <see cref="SegmentedPanel"/> or a list styled "segmented").</summary>
+    private static bool HoldsSegmentedToggle(Control control) =>
+        IsSegmented(control) || control.GetLogicalDescendants().OfType<Control>().Any(IsSegmented);
+
+    private static bool IsSegmented(Control control) => control is SegmentedPanel || control.Classes.Contains("segmented");
 }

@@ -581,7 +581,7 @@ public sealed partial class LineChart : TemplatedControl
             // The current series swatch is drawn 2.5 wide and the others 2. A row whose brush is
             // null gets no swatch, but its text still draws.
             if (measure is not null)
-                context.DrawLine(new Pen(measure, row.Kind == ChartSeriesKind.Current ? 2.5 : 2, dashed ? new DashStyle([2.5, 2.5], 0) : null), new Point(boxX + padding, rule), new Point(boxX + padding + swatchSize, rule));
+                context.DrawLine(new Pen(measure, row.Kind == ChartSeriesKind.Period ? 2.5 : 2, dashed ? new DashStyle([2.5, 2.5], 0) : null), new Point(boxX + padding, rule), new Point(boxX + padding + swatchSize, rule));
 
             context.DrawText(labels[index], new Point(boxX + padding + swatchSize + swatchGap, top + (rowHeight - labels[index].Height) / 2));
             // Values are right-aligned against the inner padding, so columns line up across rows
@@ -621,6 +621,31 @@ public sealed partial class LineChart : TemplatedControl
 
     private FormattedText Format(string text, IBrush? brush, double size, FontWeight weight) =>
         new(text, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight, new Typeface(FontFamily, FontStyle.Normal, weight), size, brush ?? Foreground);
+
+    /// <summary>
+    /// Draws a text with the given point as its anchor: the right-middle, centre-bottom or left-bottom of the text.
+    /// A positive width cuts a longer text with an ellipsis; zero leaves it whole.
+    /// </summary>
+    private void Text(DrawingContext context, string text, IBrush? brush, double size, FontWeight weight, Point at, Anchor anchor, double maxWidth)
+    {
+        if (string.IsNullOrEmpty(text))
+            return;
+        var formatted = Format(text, brush, size, weight);
+        if (maxWidth > 0)
+        {
+            formatted.MaxTextWidth = maxWidth;
+            formatted.MaxLineCount = 1;
+            formatted.Trimming = TextTrimming.CharacterEllipsis;
+        }
+
+        var origin = anchor switch
+        {
+            Anchor.RightMiddle => new Point(at.X - formatted.Width, at.Y - formatted.Height / 2),
+            Anchor.CentreBottom => new Point(at.X - formatted.Width / 2, at.Y - formatted.Height),
+            _ => new Point(at.X, at.Y - formatted.Height),
+        };
+        context.DrawText(formatted, origin);
+    }
 
     private enum Anchor { RightMiddle, CentreBottom, LeftBottom }
 }

@@ -44,6 +44,12 @@ public sealed partial class LocationSettingsView : UserControl
             await viewModel.SaveAsync().ConfigureAwait(true);
     }
 
+    private void OnEdit(object? sender, RoutedEventArgs e)
+    {
+        // Each row's Edit button carries the location's uid in Tag.
+        if (sender is Button { Tag: Guid id } && DataContext is LocationSettingsViewModel viewModel) viewModel.BeginEdit(id);
+    }
+
     private async void OnArchive(object? sender, RoutedEventArgs e)
         => await ArchiveAsync(sender, true).ConfigureAwait(true);
 
@@ -54,7 +60,7 @@ public sealed partial class LocationSettingsView : UserControl
     {
         // Each row's button carries the location id in Tag; a click from anything else, or a
         // non-integer Tag, is ignored.
-        if (sender is not Button { Tag: int id } || DataContext is not LocationSettingsViewModel viewModel) return;
+        if (sender is not Button { Tag: Guid id } || DataContext is not LocationSettingsViewModel viewModel) return;
         try
         {
             await viewModel.ArchiveAsync(id, archive).ConfigureAwait(true);

@@ -1,3 +1,4 @@
+using System.Linq;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
@@ -176,6 +177,34 @@ public partial class ModalHost : ContentControl
         {
             FocusFirstInput(surface);
         }
+    }
+
+    /// <summary>
+    /// Gives the keyboard back to the control that had it before the first surface opened, when it is still in the
+    /// tree and can take focus; the opener is forgotten either way.
+    /// </summary>
+    private void RestoreFocusToOpener()
+    {
+        var opener = openedFrom;
+        openedFrom = null;
+        // A surface opened again before this posted call ran keeps the focus it has.
+        if (TopmostSurface is null && opener is { IsEffectivelyVisible: true, IsEffectivelyEnabled: true, Focusable: true })
+        {
+            opener.Focus();
+        }
+    }
+
+    /// <summary>
+    /// Focuses the first input of a surface: its first visible, enabled text box, else its first focusable control.
+    /// </summary>
+    private static void FocusFirstInput(ModalSurface surface)
+    {
+        var candidates = surface.GetVisualDescendants()
+            .OfType<InputElement>()
+            .Where(element => element.Focusable && element.IsEffectivelyVisible && element.IsEffectivelyEnabled)
+            .ToList();
+        var target = candidates.FirstOrDefault(element => element is TextBox) ?? candidates.FirstOrDefault();
+        target?.Focus();
     }
 
     private void OnHostKeyDown(KeyEventArgs e)

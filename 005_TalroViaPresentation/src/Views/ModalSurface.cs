@@ -190,7 +190,12 @@ public class ModalSurface : HeaderedContentControl
 	public AvaloniaList<ModalShortcut> Shortcuts => _shortcuts;
 
 	/// <inheritdoc cref="IsTopmostProperty"/>
-	public bool IsTopmost => _isTopmost;
+	public bool IsTopmost
+	{
+		get => _isTopmost;
+		// Only the hosting ModalHost decides which surface is on top.
+		internal set => SetAndRaise(IsTopmostProperty, ref _isTopmost, value);
+	}
 
 	/// <summary>
 	/// Whether this surface's content is in the tree and interactive — either open, or held

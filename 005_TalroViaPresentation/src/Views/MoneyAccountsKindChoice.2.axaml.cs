@@ -12,8 +12,8 @@ using Avalonia.Controls;
 public sealed partial class MoneyAccountsKindChoice : UserControl
 {
     /// <summary>
-    /// Loads the XAML, whose compiled bindings expect the inherited DataContext to be an
-    /// ItemsPageViewModel.
+    /// Loads the XAML, whose bindings resolve against the inherited DataContext (written for an
+    /// ItemsPageViewModel).
     /// </summary>
     public MoneyAccountsKindChoice() => InitializeComponent();
 }

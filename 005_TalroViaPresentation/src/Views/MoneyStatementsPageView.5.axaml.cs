@@ -13,7 +13,7 @@ namespace TalroVia.Presentation.Views;
 
 public sealed partial class MoneyStatementsPageView : UserControl
 {
-    public MoneyStatementsPageView() => AvaloniaXamlLoader.Load(this);
+    public MoneyStatementsPageView() => InitializeComponent();
 
     public static readonly IDataTemplate DangerNoticeTemplate = new FuncDataTemplate<object>((_, _) =>
     {

@@ -229,6 +229,42 @@ public sealed partial class MovementsTable : Border
     }
 
     /// <summary>
+    /// The Document cell: the document's number, as a link that raises <see cref="DocumentActivated"/> when the row's
+    /// document can be opened, else as plain text.
+    /// </summary>
+    private Control DocumentCell(MovementRow? row)
+    {
+        var text = row?.Document ?? string.Empty;
+        if (row is not { DocumentLinked: true } || text.Length == 0)
+        {
+            var plain = new TextBlock
+            {
+                Text = text,
+                VerticalAlignment = VerticalAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                TextWrapping = TextWrapping.NoWrap,
+            };
+            plain.Classes.Add("sellytable-text");
+            return plain;
+        }
+
+        var link = new Button
+        {
+            Content = text,
+            VerticalAlignment = VerticalAlignment.Center,
+            HorizontalAlignment = HorizontalAlignment.Left,
+        };
+        link.Classes.Add("link");
+        link.Click += (_, e) =>
+        {
+            // Handled so the click opens the document without also invoking the row.
+            e.Handled = true;
+            DocumentActivated?.Invoke(this, row);
+        };
+        return link;
+    }
+
+    /// <summary>
     /// The What cell: the words, the kind's word, and — for a reversal or
     /// a void — the state's own word.
     /// </summary>

@@ -1,3 +1,5 @@
+using Avalonia.VisualTree;
+using System.Linq;
 using System;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -43,6 +45,40 @@ public sealed partial class NoReceiptItemsView : UserControl
         }
     }
 
+    /// <summary>
+    /// An edit opening puts the keyboard in the edit box with its text selected; an edit closing gives it back to the
+    /// scan field. Only the edges act.
+    /// </summary>
+    void OnItemsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is not (nameof(NoReceiptItemsViewModel.IsEditing) or null or "") || Items is not { } items)
+        {
+            return;
+        }
+
+        var editing = items.IsEditing;
+        if (editing == wasEditing)
+        {
+            return;
+        }
+
+        wasEditing = editing;
+        if (!editing)
+        {
+            FocusScan();
+            return;
+        }
+
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (this.GetVisualDescendants().OfType<TextBox>().FirstOrDefault(box => box.Name == "NoReceiptEditBox" && box.IsEffectivelyVisible) is { } box)
+            {
+                box.Focus();
+                box.SelectAll();
+            }
+        }, DispatcherPriority.Loaded);
+    }
+
     void OnLookupUnresolved(object? sender, System.EventArgs e) =>
         ScanSound.ReportIfScanned(this, ProductEntryOutcome.AwaitingInput);
 
@@ -52,7 +88,7 @@ public sealed partial class NoReceiptItemsView : UserControl
         // thread.
         Dispatcher.UIThread.Post(() =>
         {
-            NoReceiptScanBox.FocusForEntry();
+            this.FindControl<ScanField>("NoReceiptScanBox")?.FocusInput();
         }, DispatcherPriority.Input);
     }
 

@@ -16,6 +16,16 @@ namespace TalroVia.Presentation.Views;
 public sealed partial class OrdersDashboardView : UserControl
 {
     private readonly OrdersDashboardViewModel model;
+
+    /// <summary>Builds the dashboard over its model; the model loads once the view is attached.</summary>
+    public OrdersDashboardView(OrdersDashboardViewModel model)
+    {
+        this.model = model;
+        DataContext = model;
+        InitializeComponent();
+        AttachedToVisualTree += OnAttached;
+        KeyDown += OnKeyDown;
+    }
     private bool attached;
 
     private void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)

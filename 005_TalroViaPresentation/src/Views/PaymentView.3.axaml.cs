@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views
 {

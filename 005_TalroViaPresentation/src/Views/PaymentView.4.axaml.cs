@@ -1,3 +1,5 @@
+using TalroVia.Presentation.ViewModels;
+using Avalonia.Interactivity;
 namespace TalroVia.Presentation.Views;
 
 using Avalonia;
@@ -125,14 +127,14 @@ public sealed partial class PaymentView : UserControl
         removeButton.Bind(AutomationProperties.NameProperty, new Binding("RemoveHint"));
         grid.Children.Add(removeButton);
 
-        var referenceLabelRun = new Run();
-        referenceLabelRun.Bind(Run.TextProperty, new Binding("ReferenceLabel"));
+        var referenceLabelRun = new Avalonia.Controls.Documents.Run();
+        referenceLabelRun.Bind(Avalonia.Controls.Documents.Run.TextProperty, new Binding("ReferenceLabel"));
 
         var referenceValueRun = new Run
         {
             FontWeight = FontWeight.SemiBold,
         };
-        referenceValueRun.Bind(Run.TextProperty, new Binding("Reference"));
+        referenceValueRun.Bind(Avalonia.Controls.Documents.Run.TextProperty, new Binding("Reference"));
         BindResource(referenceValueRun, TextElement.FontFamilyProperty, "BrarivanMonoFont");
         BindResource(referenceValueRun, TextElement.ForegroundProperty, "BrarivanText1Brush");
 
@@ -145,7 +147,7 @@ public sealed partial class PaymentView : UserControl
             Inlines = new InlineCollection
             {
                 referenceLabelRun,
-                new Run(" "),
+                new Avalonia.Controls.Documents.Run(" "),
                 referenceValueRun,
             },
         };
@@ -182,5 +184,23 @@ public sealed partial class PaymentView : UserControl
         // Binds to the resource observable rather than reading the value once, so a theme or
         // resource change after the row is built still updates the property.
         target.Bind(property, target.GetResourceObservable(key));
+    }
+
+    /// <summary>A tender row's edit button: the row's line number (its Tag) opens that trade-in for editing.</summary>
+    private void OnEditTender(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { Tag: int lineNo })
+        {
+            Run(model => model.EditTradeInAsync(lineNo));
+        }
+    }
+
+    /// <summary>A tender row's remove button takes that settled line off the payment.</summary>
+    private void OnRemoveTender(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { Tag: int lineNo } && DataContext is PaymentViewModel model)
+        {
+            model.RemoveTender(lineNo);
+        }
     }
 }

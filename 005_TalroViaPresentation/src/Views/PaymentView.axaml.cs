@@ -285,6 +285,50 @@ public sealed partial class PaymentView : UserControl
 
     private void OnLoaded(object? sender, RoutedEventArgs e) => FocusAmount();
 
+    /// <summary>Puts the keyboard in the amount box, its text selected so typing replaces it.</summary>
+    private void FocusAmount()
+    {
+        if (!AmountBox.IsEffectivelyVisible)
+            return;
+        AmountBox.Focus();
+        AmountBox.SelectAll();
+    }
+
+    /// <summary>
+    /// The payment's keys: Enter feeds a trade-in scan when that slot is showing, applies a typed amount to the
+    /// selected method, and with nothing typed takes the payment; Escape goes back to the cart.
+    /// </summary>
+    private void OnRootKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Handled || Tender is not { } model || model.IsShortfallOpen)
+            return;
+
+        if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None)
+        {
+            e.Handled = true;
+            StepSurface.RequestBack();
+            return;
+        }
+
+        if (e.Key != Key.Enter || e.KeyModifiers != KeyModifiers.None || e.Source is Button)
+            return;
+
+        e.Handled = true;
+        if (ShowsTradeInScan)
+            ScanTradeIn();
+        else if (!string.IsNullOrWhiteSpace(AmountBox.Text))
+            ApplyEntered();
+        else
+            TakePayment();
+    }
+
+    /// <summary>Adds the typed amount as a further tender of the selected method.</summary>
+    private void OnAddTender(object? sender, RoutedEventArgs e)
+    {
+        Tender?.AddTender();
+        FocusAmount();
+    }
+
     /// <summary>The total's Pay button still commits straight through, focus or no focus.</summary>
     private void OnTakePayment(object? sender, RoutedEventArgs e) => TakePayment();
 

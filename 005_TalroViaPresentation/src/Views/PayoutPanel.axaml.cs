@@ -30,6 +30,13 @@ public sealed partial class PayoutPanel : Border
         return PayoutChoiceList.Focus();
     }
 
+    /// <summary>Hands a typed payout reference, named by its box's tag, to the payment screen.</summary>
+    private void OnReferenceChanged(object? sender, TextChangedEventArgs e)
+    {
+        if (sender is TextBox { Tag: string code } box && DataContext is ViewModels.PaymentViewModel payment)
+            payment.CapturePayoutReference(code, box.Text ?? string.Empty);
+    }
+
     /// <summary>
     /// Styles and the control theme are looked up by this key, so the panel picks up Border's
     /// styling instead of none.

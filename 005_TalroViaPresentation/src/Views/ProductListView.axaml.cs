@@ -209,7 +209,7 @@ public sealed partial class ProductListView : UserControl
         ProductsPageView.Observe(model.ExportAsync(
             format,
             (bytes, token) => SaveAsync(model, format, bytes, token),
-            overrideBlocks: true));
+            acceptUnrepresentable: true));
     }
 
     private void OnExportCancel(object? sender, RoutedEventArgs e) => Model?.CancelExport();

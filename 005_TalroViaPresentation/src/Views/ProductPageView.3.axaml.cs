@@ -376,4 +376,12 @@ public sealed partial class ProductPageView : UserControl
                 AncestorType = typeof(ItemsControl),
             },
         };
+
+    /// <summary>A pack a unit can be bought or sold as, by its name.</summary>
+    private static Control BuildPackChoiceItem()
+    {
+        var text = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        text.Bind(TextBlock.TextProperty, new Binding("Name"));
+        return text;
+    }
 }

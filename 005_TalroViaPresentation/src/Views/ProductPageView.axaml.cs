@@ -120,7 +120,7 @@ public sealed partial class ProductPageView : UserControl
         var verdict = await model.SaveAsync(addAnother);
         // Focus moves only on a failed save that produced at least one error line, going to the
         // first field listed.
-        if (verdict == TalroVia.Application.Catalog.CatalogEditVerdict.Saved ||
+        if (verdict is TalroVia.Application.Catalog.CatalogEditVerdict.Applied or TalroVia.Application.Catalog.CatalogEditVerdict.NoChange ||
             !model.HasErrorSummary || model.ErrorSummary.Count == 0)
         {
             return;

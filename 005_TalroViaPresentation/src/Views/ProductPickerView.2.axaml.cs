@@ -140,6 +140,7 @@ public partial class ProductPickerView : UserControl
             ItemTemplate = CreateResultItemTemplate(),
         };
         nameScope.Register("PickerResults", results);
+        PickerResults = results;
         results.Bind(ItemsControl.ItemsSourceProperty, new Binding("Results"));
         results.Bind(Visual.IsVisibleProperty, new Binding("HasResults"));
         root.Children.Add(results);
@@ -172,7 +173,7 @@ public partial class ProductPickerView : UserControl
         };
         nameScope.Register("PickerPackHint", packHint);
         packHint.Bind(TextBlock.TextProperty, new Binding("PackHintText"));
-        packHint.Bind(Visual.IsVisibleProperty, new Binding("ShowPackHint"));
+        packHint.Bind(Visual.IsVisibleProperty, new Binding("HasPackHint"));
         packHint.Bind(TextBlock.FontSizeProperty, Res("BrarivanFontMicro"));
         packHint.Bind(TextBlock.ForegroundProperty, Res("BrarivanText2Brush"));
         hints.Children.Add(packHint);
@@ -180,7 +181,7 @@ public partial class ProductPickerView : UserControl
         var footer = new Border { Name = "PickerFooter" };
         footer.Classes.Add("picker-footer");
         nameScope.Register("PickerFooter", footer);
-        footer.Bind(Visual.IsVisibleProperty, new Binding("ShowFooter"));
+        footer.Bind(Visual.IsVisibleProperty, new Binding("HasLegend"));
         root.Children.Add(footer);
 
         var footerGrid = new Grid
@@ -199,7 +200,7 @@ public partial class ProductPickerView : UserControl
         Grid.SetColumn(seeAll, 0);
         seeAll.Classes.Add("link");
         seeAll.Click += OnSeeAllClicked;
-        seeAll.Bind(Visual.IsVisibleProperty, new Binding("CanSeeAll"));
+        seeAll.Bind(Visual.IsVisibleProperty, new Binding("HasSeeAll"));
         footerGrid.Children.Add(seeAll);
 
         var seeAllContent = new StackPanel
@@ -220,9 +221,9 @@ public partial class ProductPickerView : UserControl
 
         var seeAllKeycap = new Border();
         seeAllKeycap.Classes.Add("keycap");
-        seeAllKeycap.Bind(Visual.IsVisibleProperty, new Binding("HasSeeAllShortcut"));
+        seeAllKeycap.Bind(Visual.IsVisibleProperty, new Binding("HasSeeAllKey"));
         var seeAllKey = new TextBlock();
-        seeAllKey.Bind(TextBlock.TextProperty, new Binding("SeeAllShortcut"));
+        seeAllKey.Bind(TextBlock.TextProperty, new Binding("SeeAllKey"));
         seeAllKeycap.Child = seeAllKey;
         seeAllContent.Children.Add(seeAllKeycap);
 
@@ -250,7 +251,7 @@ public partial class ProductPickerView : UserControl
         keyHints.Children.Add(pickKeycap);
 
         var pickHint = new TextBlock();
-        pickHint.Bind(TextBlock.TextProperty, new Binding("PickHintText"));
+        pickHint.Bind(TextBlock.TextProperty, new Binding("HintSelectText"));
         pickHint.Bind(TextBlock.FontSizeProperty, Res("BrarivanFontCaption"));
         pickHint.Bind(TextBlock.ForegroundProperty, Res("BrarivanText3Brush"));
         keyHints.Children.Add(pickHint);

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using TalroVia.Application.Sales;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Sales;
 
@@ -332,4 +333,65 @@ public partial class ProductSearchField : UserControl
             suppressEntryObservation = false;
         }
     }
+
+    /// <summary>Empties typed text; false when there was none, so Escape can go on to close the search.</summary>
+    private static bool ClearTypedText(IProductSearchSurface bound)
+    {
+        if (string.IsNullOrEmpty(bound.EntryText))
+        {
+            return false;
+        }
+
+        bound.EntryText = string.Empty;
+        return true;
+    }
+
+    /// <summary>
+    /// When the surface has emptied its entry (a line was added, the sale was cleared) the box empties too; the flag
+    /// keeps that write from being read back as the cashier's typing.
+    /// </summary>
+    private void EmptyBoxIfSurfaceIsEmpty()
+    {
+        if (surface is null || !string.IsNullOrEmpty(surface.EntryText) || string.IsNullOrEmpty(EntryField.Text))
+        {
+            return;
+        }
+
+        emptyingToMatchSurface = true;
+        try
+        {
+            EntryField.Text = string.Empty;
+        }
+        finally
+        {
+            emptyingToMatchSurface = false;
+        }
+    }
+
+    /// <summary>Drops a scanner's prefix and suffix characters from the entry before it is submitted.</summary>
+    private static void StripScanAffixes(IProductSearchSurface bound) => bound.StripScanAffixes();
+
+    /// <summary>A code that found nothing stays in the box, selected, so the next scan or keystroke replaces it.</summary>
+    private void SelectFailedCode(ProductEntryOutcome outcome)
+    {
+        if (outcome is ProductEntryOutcome.Unresolved or ProductEntryOutcome.Unavailable)
+        {
+            EntryField.SelectAll();
+        }
+    }
+
+    /// <summary>Empties the entry and keeps the keyboard in it.</summary>
+    private void ClearEntry()
+    {
+        StopEntryTimer();
+        if (surface is not null)
+        {
+            surface.EntryText = string.Empty;
+        }
+
+        discriminator?.Reset();
+        FocusEntry();
+    }
+
+    private void FocusEntry() => EntryField.FocusInput();
 }

@@ -30,6 +30,27 @@ public sealed partial class ProductSuppliersTab : UserControl
     /// </summary>
     private void OnAdd(object? sender, RoutedEventArgs e) => Tab?.AddChosen();
 
+    /// <summary>Opens or closes the clicked row's agreed-cost history.</summary>
+    private async void OnHistory(object? sender, RoutedEventArgs e)
+    {
+        if (Tab is { } tab && (sender as Control)?.DataContext is ProductSupplierRowViewModel row)
+            await tab.ToggleHistoryAsync(row);
+    }
+
+    /// <summary>Takes the clicked row off the list.</summary>
+    private void OnRemove(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is ProductSupplierRowViewModel row)
+            Tab?.Remove(row);
+    }
+
+    /// <summary>Adds a delivered-but-not-listed supplier with one tap.</summary>
+    private void OnAddMissing(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is DeliveredSupplierItem item)
+            Tab?.AddMissing(item);
+    }
+
     // The picker's "New supplier" hands its query over; the host creates a supplier and assigns
     // it. The handler is always subscribed—the tab's edition decides when it exists.
     private void OnNewSupplier(object? sender, System.EventArgs e)

@@ -35,17 +35,17 @@ public sealed partial class ProductsPageView : UserControl
             return;
         }
 
-        var viewport = this.FindAncestorOfType<PageViewport>();
+        var viewport = this.FindAncestorOfType<ScrollViewer>();
         if (viewport is not null)
         {
             if (model.IsPageOpen)
             {
                 listOffset = viewport.Offset;
-                viewport.ScrollToOrigin();
+                viewport.ScrollToHome();
                 // The immediate scroll runs before the page is laid out; this second one repeats
                 // it after layout, when the new content's extent is known.
                 Dispatcher.UIThread.Post(
-                    viewport.ScrollToOrigin,
+                    viewport.ScrollToHome,
                     DispatcherPriority.Loaded);
             }
             else

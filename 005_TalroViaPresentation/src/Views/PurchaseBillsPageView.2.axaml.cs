@@ -1,3 +1,5 @@
+using Avalonia.VisualTree;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -30,10 +32,10 @@ public sealed partial class PurchaseBillsPageView : UserControl
 
         // Each focus call is posted so it runs after the current load pass. Mode and the flags are
         // read after Attach.
-        if (model.Mode == BillsMode.Entering && model.CanFindTheBill)
+        if (model.Mode == PurchaseBillsSurface.Enter && model.CanFindTheBill)
             Dispatcher.UIThread.Post(() => TheirNumberBox.Focus());
-        else if (model.Mode is BillsMode.Bill or BillsMode.Void)
-            Dispatcher.UIThread.Post(() => WaitingHeader.BackLink?.Focus());
+        else if (model.Mode is PurchaseBillsSurface.Bill)
+            Dispatcher.UIThread.Post(() => FocusBack(WaitingHeader));
         else if (model.CanGoBack)
             Dispatcher.UIThread.Post(() => ToPayBar.FocusSearch());
         else
@@ -44,7 +46,11 @@ public sealed partial class PurchaseBillsPageView : UserControl
                 if (model.CanPay)
                     PayButton.Focus();
                 else
-                    BillHeader.BackLink?.Focus();
+                    FocusBack(BillHeader);
             });
     }
+
+    /// <summary>Puts the keyboard on a document header's back link (its template's PART_Back).</summary>
+    private static void FocusBack(DocumentHeader header) =>
+        header.GetVisualDescendants().OfType<Control>().FirstOrDefault(part => part.Name == "PART_Back")?.Focus();
 }

@@ -27,7 +27,35 @@ public sealed partial class PurchaseBillsPageView : UserControl
     private bool toPayWasOpen;
     private bool billWasOpen;
 
+    public PurchaseBillsPageView()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) => Watch();
+        // Bubbling: an Escape a control inside has not used steps the page back.
+        KeyDown += OnKeyDownBubbled;
+    }
+
     private PurchaseBillsPageViewModel? Model => DataContext as PurchaseBillsPageViewModel;
+
+    /// <summary>Follows the bound model's surfaces, so each surface's own element takes the focus on entry.</summary>
+    private void Watch()
+    {
+        if (ReferenceEquals(watched, Model))
+        {
+            return;
+        }
+
+        if (watched is not null)
+        {
+            watched.PropertyChanged -= OnModelChanged;
+        }
+
+        watched = Model;
+        if (watched is not null)
+        {
+            watched.PropertyChanged += OnModelChanged;
+        }
+    }
 
     /// <summary>
     /// Every task started by a handler goes through here rather than being dropped, along with this

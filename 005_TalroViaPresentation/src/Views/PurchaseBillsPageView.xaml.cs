@@ -72,7 +72,7 @@ public sealed partial class PurchaseBillsPageView : UserControl
         button.Click += OnEnterTheirBill;
         // Resolves against the enclosing BrarivanTable's DataContext rather than the row item, so the
         // label and visibility come from the page, not from each bill.
-        button.Bind(ContentControl.ContentProperty, FromTable("DataContext.Texts.EnterTheirBill"));
+        button.Bind(ContentControl.ContentProperty, FromTable("DataContext.Labels.EnterTheirBill"));
         button.Bind(Visual.IsVisibleProperty, FromTable("DataContext.CanEnterTheirBill"));
         return button;
     }

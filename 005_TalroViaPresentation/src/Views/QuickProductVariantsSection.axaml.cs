@@ -22,9 +22,9 @@ public sealed partial class QuickProductVariantsSection : UserControl
         vm.OpenVariants();
         // Watches the view model's refresh task so its failure is observed rather than lost.
         ViewTasks.Observe(vm.RefreshingValueMaker);
-        // Posted at Loaded priority so the body's visibility is set from HasVariants after the
+        // Posted at Loaded priority so the body's visibility is set from ShowsVariantsBody after the
         // layout pass that follows OpenVariants, not before the bindings update.
-        Dispatcher.UIThread.Post(() => QuickVariantsBody.IsVisible = vm.HasVariants,
+        Dispatcher.UIThread.Post(() => QuickVariantsBody.IsVisible = vm.ShowsVariantsBody,
             DispatcherPriority.Loaded);
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Collections.Specialized;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -104,5 +106,37 @@ public sealed partial class ReorderLevelsGrid : UserControl
         if (next < 0 || next >= vm.Rows.Count) return;
         e.Handled = true;
         FocusRow(vm.Rows[next], backwards ? -1 : 0, FocusAttempts);
+    }
+
+    /// <summary>The tab stops of one row, in tab order: its enabled, visible, focusable text boxes.</summary>
+    private static List<Control> StopsOf(Control container) =>
+        [.. container.GetVisualDescendants()
+            .OfType<TextBox>()
+            .Where(box => box.Focusable && box.IsTabStop && box.IsEffectivelyVisible && box.IsEffectivelyEnabled)
+            .OrderBy(box => box.TabIndex)];
+
+    /// <summary>
+    /// Scrolls a row into view and focuses one of its boxes: <paramref name="box"/> counts from the first, and a
+    /// negative value counts back from the last. A row whose container is not realised yet is tried again after the
+    /// next layout, at most <paramref name="attempts"/> times.
+    /// </summary>
+    private void FocusRow(ReorderLevelsRowViewModel row, int box, int attempts)
+    {
+        var index = Levels?.Rows.IndexOf(row) ?? -1;
+        if (index < 0)
+            return;
+        LevelsRows.ScrollIntoView(index);
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (LevelsRows.ContainerFromIndex(index) is { } container && StopsOf(container) is { Count: > 0 } stops)
+            {
+                var at = box < 0 ? stops.Count + box : box;
+                stops[Math.Clamp(at, 0, stops.Count - 1)].Focus(NavigationMethod.Tab);
+            }
+            else if (attempts > 0)
+            {
+                FocusRow(row, box, attempts - 1);
+            }
+        }, DispatcherPriority.Loaded);
     }
 }

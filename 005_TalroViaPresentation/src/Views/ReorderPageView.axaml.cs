@@ -137,7 +137,7 @@ public sealed partial class ReorderPageView : UserControl
         // it inside the lambda would see the cleared value.
         var format = model.PendingExportFormat; // read before the save starts, so the save's success can clear it
         Observe(model.ExportAsync(format, (bytes, token) => SaveAsync(model, format, bytes, token),
-            skipWarning: true));
+            acceptUnrepresentable: true));
     }
 
     private void OnExportCancel(object? sender, RoutedEventArgs e) => Model?.CancelExport();

@@ -10,6 +10,8 @@ using TalroVia.Presentation.Sales;
 using TalroVia.Presentation.ViewModels;
 using System;
 using System.ComponentModel;
+using System.Linq;
+using Avalonia.VisualTree;
 
 namespace TalroVia.Presentation.Views;
 
@@ -71,8 +73,8 @@ private void KeepHighlightInView()
                 return;
             }
 
-            if (this.FindControl<ListSelectionBar>("LineSelectionBar") is not { } selection
-                || selection.SelectedRow() is not { } row)
+            // The highlighted line's row is the container of the focused line in the line list.
+            if (this.FindControl<ItemsControl>("LineList")?.ContainerFromIndex(flow.FocusedLineIndex) is not { } row)
             {
                 return;
             }
@@ -82,7 +84,7 @@ private void KeepHighlightInView()
             // jump to the top.
             if (lineScroller is not null && row.Bounds.Height > 0)
             {
-                KeepVisible(lineScroller, this, row.Bounds);
+                KeepVisible(lineScroller, row);
             }
 
             // The match list is scrolled only when it is visible and its content is taller than
@@ -91,7 +93,7 @@ private void KeepHighlightInView()
                 && matches.IsVisible
                 && matches.Extent.Height > matches.Viewport.Height)
             {
-                KeepVisible(matches, this, row.Bounds);
+                KeepVisible(matches, row);
             }
         }, DispatcherPriority.Background);
     }
@@ -134,18 +136,11 @@ private void KeepHighlightInView()
 
         Dispatcher.UIThread.Post(() =>
         {
-            switch (Flow?.Step)
+            // The method choice and the confirm share the settle step; the host closes the flow
+            // itself once the return is done.
+            if (Flow?.Step == ReturnFlowStep.Settle)
             {
-                case ReturnFlowStep.ChooseMethod:
-                    FocusAmount();
-                    break;
-                // Reaching Done closes the flow instead of focusing anything.
-                case ReturnFlowStep.Done:
-                    Flow.CloseRequested?.Invoke();
-                    break;
-                case ReturnFlowStep.Confirm:
-                    this.FindControl<Button>("ConfirmButton")?.Focus();
-                    break;
+                this.FindControl<Button>("ConfirmButton")?.Focus();
             }
         }, DispatcherPriority.Input);
     }
@@ -285,4 +280,48 @@ private void KeepHighlightInView()
 
     private void OnAttachedToTree(object? sender, VisualTreeAttachmentEventArgs e) =>
         FocusStep();
+
+    /// <summary>Scrolls the least distance that brings the row fully into the scroller's viewport.</summary>
+    private static void KeepVisible(ScrollViewer scroller, Control row)
+    {
+        if (scroller.Content is not Visual content || row.TranslatePoint(default, content) is not { } top)
+        {
+            return;
+        }
+
+        var offset = scroller.Offset.Y;
+        var bottom = top.Y + row.Bounds.Height;
+        if (top.Y < offset)
+        {
+            offset = top.Y;
+        }
+        else if (bottom > offset + scroller.Viewport.Height)
+        {
+            offset = bottom - scroller.Viewport.Height;
+        }
+
+        scroller.Offset = new Vector(scroller.Offset.X, Math.Max(0, offset));
+    }
+
+    /// <summary>
+    /// Focuses the device-code box of a returning line once its row is built; a box not there yet is looked for again
+    /// on the next layout pass, at most <paramref name="attempts"/> more times.
+    /// </summary>
+    private void FocusDeviceCode(Guid lineUid, int attempts)
+    {
+        Dispatcher.UIThread.Post(() =>
+        {
+            var box = this.GetVisualDescendants().OfType<DeviceCodeBox>().FirstOrDefault(candidate =>
+                candidate.Tag is Guid tagged ? tagged == lineUid
+                    : candidate.DataContext is ReturnLineChoiceViewModel line && line.Uid == lineUid);
+            if (box is not null)
+            {
+                box.Focus();
+            }
+            else if (attempts > 0)
+            {
+                FocusDeviceCode(lineUid, attempts - 1);
+            }
+        }, DispatcherPriority.Loaded);
+    }
 }

@@ -35,42 +35,11 @@ public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
     public static IDataTemplate TextTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildWrappedText(4));
 
-    public Task OnActivatedAsync()
-    {
-        // Until DataContext is a ReturnsHistoryViewModel, activation is a no-op that returns an
-        // already completed task.
-        return DataContext is ReturnsHistoryViewModel viewModel
-            ? viewModel.OnActivatedAsync()
-            : Task.CompletedTask;
-    }
+    /// <summary>Each showing tells the view model, which reloads the returns whenever the page opens.</summary>
+    public void OnPageShown(bool firstTime) => model.OnShown(firstTime);
 
-    public Task OnDeactivatedAsync()
-    {
-        return DataContext is ReturnsHistoryViewModel viewModel
-            ? viewModel.OnDeactivatedAsync()
-            : Task.CompletedTask;
-    }
-
-    /// <summary>Each showing activates the view model, so returns reload whenever the page opens.</summary>
-    public void OnPageShown(bool firstTime) => SerialNumbersPageView.Observe(OnActivatedAsync());
-
-    /// <summary>Hiding the page deactivates the view model.</summary>
-    public void OnPageHidden() => SerialNumbersPageView.Observe(OnDeactivatedAsync());
-
-    private void OnFiltersKeyDown(object? sender, KeyEventArgs args)
-    {
-        // KeyDown is attached to the filter grid, so Enter from any filter control inside it
-        // bubbles to this handler. All other keys pass through untouched.
-        if (args.Key != Key.Enter || DataContext is not ReturnsHistoryViewModel viewModel)
-        {
-            return;
-        }
-
-        // Marking Enter handled stops it from bubbling to parent controls. The refresh task is
-        // discarded, so this handler returns without waiting for it.
-        args.Handled = true;
-        _ = viewModel.RefreshDocumentsAsync();
-    }
+    /// <summary>Hiding the page tells the view model, which stops its reads.</summary>
+    public void OnPageHidden() => model.OnHidden();
 
     private static Control BuildDetailLines()
     {

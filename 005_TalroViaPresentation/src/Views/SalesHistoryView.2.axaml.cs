@@ -39,14 +39,14 @@ public sealed partial class SalesHistoryView : UserControl
         page.Content = root;
 
         var back = new BackLink();
-        back.Bind(BackLink.TextProperty, Bound("Detail.BackText"));
+        back.Bind(BackLink.TextProperty, Bound("Detail.BackLabel"));
         back.AddHandler(BackLink.ClickEvent, new EventHandler<RoutedEventArgs>(OnBack));
         root.Children.Add(back);
 
         // Header card: number and status, with the identity strip under a hairline.
         var number = new TextBlock { FontWeight = FontWeight.Bold };
         Grid.SetColumn(number, 0);
-        number.Bind(TextBlock.TextProperty, Bound("Detail.Number"));
+        number.Bind(TextBlock.TextProperty, Bound("Detail.Receipt"));
         number.Classes.Add("tabular");
         // The font size follows the theme resource, so a change of theme or scale also resizes the
         // number.
@@ -65,7 +65,7 @@ public sealed partial class SalesHistoryView : UserControl
         };
 
         var identity = new IdentityStrip();
-        identity.Bind(ItemsControl.ItemsSourceProperty, Bound("Detail.Identity"));
+        identity.Bind(ItemsControl.ItemsSourceProperty, Bound("Detail.Cells"));
 
         // Only a top border is drawn, which gives the hairline between the header row and the
         // identity strip.
@@ -85,10 +85,10 @@ public sealed partial class SalesHistoryView : UserControl
         var lines = new BrarivanTable();
         lines.Bind(BrarivanTable.ItemsSourceProperty, Bound("Detail.Lines"));
         lines.Bind(BrarivanTable.ChromeProperty, Bound("TableChrome"));
-        lines.Columns.Add(Column("Detail.ItemHeader", TableCellKind.Text, new GridLength(320), "Item"));
-        lines.Columns.Add(Column("Detail.QuantityHeader", TableCellKind.Quantity, new GridLength(70), "Quantity"));
-        lines.Columns.Add(Column("Detail.UnitPriceHeader", TableCellKind.Money, new GridLength(110), "UnitPrice"));
-        lines.Columns.Add(Column("Detail.AmountHeader", TableCellKind.Money, new GridLength(1, GridUnitType.Star), "Amount"));
+        lines.Columns.Add(Column("Detail.LineItemHeader", TableCellKind.Text, new GridLength(320), "Item"));
+        lines.Columns.Add(Column("Detail.LineQuantityHeader", TableCellKind.Quantity, new GridLength(70), "Quantity"));
+        lines.Columns.Add(Column("Detail.LineUnitPriceHeader", TableCellKind.Money, new GridLength(110), "UnitPrice"));
+        lines.Columns.Add(Column("Detail.LineAmountHeader", TableCellKind.Money, new GridLength(1, GridUnitType.Star), "Amount"));
 
         var summary = new DocumentSummary();
         summary.Bind(DocumentSummary.RowsProperty, Bound("Detail.SummaryRows"));
@@ -104,12 +104,12 @@ public sealed partial class SalesHistoryView : UserControl
             ItemTemplate = new FuncDataTemplate<SalePaymentViewModel>((_, _) => BuildPaymentRow()),
         };
         payments.Bind(ItemsControl.ItemsSourceProperty, Bound("Detail.Payments"));
-        var paymentsSection = new StackPanel { Spacing = 8, Children = { Caption("Detail.PaymentsCaption"), payments } };
+        var paymentsSection = new StackPanel { Spacing = 8, Children = { Caption("Detail.PaymentHeading"), payments } };
 
         var noticeText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        noticeText.Bind(TextBlock.TextProperty, Bound("Notice"));
+        noticeText.Bind(TextBlock.TextProperty, Bound("ReceiptMessage"));
         // The notice sits in the documents section and is hidden whenever HasNotice is false.
-        var notice = ShownWhen(new Border { Child = noticeText }, "HasNotice");
+        var notice = ShownWhen(new Border { Child = noticeText }, "HasReceiptMessage");
         notice.Classes.Add("notice");
 
         var documentsSection = new StackPanel
@@ -117,11 +117,11 @@ public sealed partial class SalesHistoryView : UserControl
             Spacing = 8,
             Children =
             {
-                Caption("Detail.DocumentsCaption"),
-                Hint("Detail.DocumentsHint"),
+                Caption("Detail.ReceiptHeading"),
+                Hint("Detail.ReceiptNote"),
                 notice,
                 ShownWhen(ActionButton(OnReprint, ReprintSymbol, "Detail.ReprintLabel"), "CanReprint"),
-                ShownWhen(ActionButton(OnInvoice, InvoiceSymbol, "Detail.InvoiceLabel"), "CanInvoice"),
+                ShownWhen(ActionButton(OnInvoice, InvoiceSymbol, "Detail.InvoiceLabel"), "CanOpenInvoice"),
             },
         };
 
@@ -130,10 +130,10 @@ public sealed partial class SalesHistoryView : UserControl
             Spacing = 8,
             Children =
             {
-                Prompt("Detail.CorrectionPrompt"),
-                ReasonBox("CorrectionReasonBox", "CorrectionReason", "Detail.CorrectionPrompt"),
-                ComposerButton("primary", OnCorrectConfirm, "Detail.ConfirmCorrectionLabel"),
-                ComposerButton("secondary", OnCorrectCancel, "Detail.CancelLabel"),
+                Prompt("Detail.CorrectReasonLabel"),
+                ReasonBox("CorrectionReasonBox", "CorrectionReason", "Detail.CorrectReasonLabel"),
+                ComposerButton("primary", OnCorrectConfirm, "Detail.CorrectConfirmLabel"),
+                ComposerButton("secondary", OnCorrectCancel, "Detail.CorrectCancelLabel"),
             },
         }, "IsCorrecting");
 
@@ -143,23 +143,23 @@ public sealed partial class SalesHistoryView : UserControl
             Children =
             {
                 ShownWhen(ActionButton(OnCorrect, CorrectSymbol, "Detail.CorrectLabel"), "!IsCorrecting"),
-                ShownWhen(Hint("Detail.CorrectHint"), "!IsCorrecting"),
+                ShownWhen(Hint("Detail.CorrectNote"), "!IsCorrecting"),
                 correctionComposer,
             },
         }, "CanCorrect");
 
         // Sits outside the correction section, so the note can show even when CanCorrect is false.
-        var correctionNote = ShownWhen(Hint("Detail.CorrectionNote"), "Detail.HasCorrectionNote");
+        var correctionNote = ShownWhen(Hint("Detail.TradeInCorrectNote"), "Detail.ShowsTradeInNote");
 
         var voidComposer = ShownWhen(new StackPanel
         {
             Spacing = 8,
             Children =
             {
-                Prompt("Detail.VoidPrompt"),
-                ReasonBox("VoidReasonBox", "VoidReason", "Detail.VoidPrompt"),
-                ComposerButton("primary", OnVoidConfirm, "Detail.ConfirmVoidLabel"),
-                ComposerButton("secondary", OnVoidCancel, "Detail.CancelVoidLabel"),
+                Prompt("Detail.VoidReasonLabel"),
+                ReasonBox("VoidReasonBox", "VoidReason", "Detail.VoidReasonLabel"),
+                ComposerButton("primary", OnVoidConfirm, "Detail.VoidConfirmLabel"),
+                ComposerButton("secondary", OnVoidCancel, "Detail.VoidCancelLabel"),
             },
         }, "IsVoiding");
 
@@ -169,7 +169,7 @@ public sealed partial class SalesHistoryView : UserControl
             Children =
             {
                 ShownWhen(ActionButton(OnVoid, VoidSymbol, "Detail.VoidLabel"), "!IsVoiding"),
-                ShownWhen(Hint("Detail.VoidHint"), "!IsVoiding"),
+                ShownWhen(Hint("Detail.VoidNote"), "!IsVoiding"),
                 voidComposer,
             },
         }, "CanVoid");
@@ -177,7 +177,7 @@ public sealed partial class SalesHistoryView : UserControl
         var noteIcon = Icon(NoteSymbol);
         Grid.SetColumn(noteIcon, 0);
         noteIcon.VerticalAlignment = VerticalAlignment.Top;
-        var noteText = Hint("Detail.QuietNote");
+        var noteText = Hint("Detail.ImmutableNote");
         Grid.SetColumn(noteText, 1);
         var quietNote = new Border
         {
@@ -247,7 +247,7 @@ public sealed partial class SalesHistoryView : UserControl
     private static BrarivanTableColumn Column(string headerPath, TableCellKind kind, GridLength width, string valuePath)
     {
         // The value binding is evaluated against each row item, while the header binding below is
-        // evaluated against the table's own context, so "Item" and "Detail.ItemHeader" resolve
+        // evaluated against the table's own context, so "Item" and "Detail.LineItemHeader" resolve
         // against different objects.
         var column = new BrarivanTableColumn { Kind = kind, Width = width, Binding = new ReflectionBinding(valuePath) };
         column.Bind(BrarivanTableColumn.HeaderProperty, Bound(headerPath));

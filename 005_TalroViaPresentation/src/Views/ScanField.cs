@@ -159,6 +159,48 @@ namespace TalroVia.Presentation.Views
             }
         }
 
+        private TextBox? box;
+        private Button? switchMode;
+
+        /// <summary>Moves focus to the box inside the field, applying the template first when it has not been yet.</summary>
+        public void FocusInput()
+        {
+            if (box is null)
+            {
+                ApplyTemplate();
+            }
+
+            box?.Focus();
+        }
+
+        /// <summary>Selects everything in the box, so the next scan or keystroke replaces it.</summary>
+        public void SelectAll()
+        {
+            if (box is null)
+            {
+                ApplyTemplate();
+            }
+
+            box?.SelectAll();
+        }
+
+        protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+        {
+            base.OnApplyTemplate(e);
+            // The old switch loses the handler first, so a re-applied template leaves none on a discarded part.
+            if (switchMode is not null)
+            {
+                switchMode.Click -= OnSwitchModeClicked;
+            }
+
+            box = e.NameScope.Find<TextBox>(BoxPart);
+            switchMode = e.NameScope.Find<Button>(SwitchPart);
+            if (switchMode is not null)
+            {
+                switchMode.Click += OnSwitchModeClicked;
+            }
+        }
+
         /// <summary>
         /// Marks the click handled so the switch's own Click does not bubble further; hosts see
         /// only the SwitchModeRequested event raised from this field.

@@ -29,6 +29,13 @@ public sealed partial class SerialNumbersPageView : UserControl
     /// <summary>The Designer's own column widths, kept to restore when columns return after a list-only layout.</summary>
     private readonly Dictionary<BrarivanTableColumn, double> openingWidths = new();
 
+    public SerialNumbersPageView()
+    {
+        InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+        Search.PropertyChanged += OnSearchTextChanged;
+    }
+
     private SerialNumbersPageViewModel? Model => DataContext as SerialNumbersPageViewModel;
 
     private void Attach()

@@ -17,6 +17,11 @@ public sealed record SheetSuggestions(int Start, int End, IReadOnlyList<string> 
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetEditCommittedEventArgs : EventArgs
 {
+    public SheetEditCommittedEventArgs(int row, int column, string text, SheetRange? range, bool untouched)
+    {
+        Row = row; Column = column; Text = text; Range = range; Untouched = untouched;
+    }
+
     public int Row { get; }
     public int Column { get; }
     public string Text { get; }
@@ -37,6 +42,11 @@ public sealed class SheetEditCommittedEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetChoiceRequestedEventArgs : EventArgs
 {
+    public SheetChoiceRequestedEventArgs(int row, int column, Rect anchor, string typedText)
+    {
+        Row = row; Column = column; Anchor = anchor; TypedText = typedText;
+    }
+
     public int Row { get; }
     public int Column { get; }
     /// <summary>
@@ -51,6 +61,11 @@ public sealed class SheetChoiceRequestedEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetTickToggledEventArgs : EventArgs
 {
+    public SheetTickToggledEventArgs(int row, int column)
+    {
+        Row = row; Column = column;
+    }
+
     public int Row { get; }
     public int Column { get; }
 }
@@ -59,6 +74,11 @@ public sealed class SheetTickToggledEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetCellActionEventArgs : EventArgs
 {
+    public SheetCellActionEventArgs(int row, int column, Rect anchor)
+    {
+        Row = row; Column = column; Anchor = anchor;
+    }
+
     public int Row { get; }
     public int Column { get; }
     /// <summary>The cell's box in window coordinates.</summary>
@@ -69,6 +89,8 @@ public sealed class SheetCellActionEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetClearRequestedEventArgs : EventArgs
 {
+    public SheetClearRequestedEventArgs(SheetRange range) => Range = range;
+
     public SheetRange Range { get; }
 }
 
@@ -79,6 +101,11 @@ public sealed class SheetClearRequestedEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetFillEventArgs : EventArgs
 {
+    public SheetFillEventArgs(SheetRange source, SheetRange target)
+    {
+        Source = source; Target = target;
+    }
+
     /// <summary>
     /// The rectangle filled from, in the range-values convention; Target is the whole rectangle
     /// after the fill, so it includes Source.
@@ -92,6 +119,8 @@ public sealed class SheetFillEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetTitleToggleEventArgs : EventArgs
 {
+    public SheetTitleToggleEventArgs(int row) => Row = row;
+
     public int Row { get; }
 }
 
@@ -103,6 +132,11 @@ public sealed class SheetTitleToggleEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetRowTickEventArgs : EventArgs
 {
+    public SheetRowTickEventArgs(int row, bool ticked)
+    {
+        Row = row; Ticked = ticked;
+    }
+
     public int Row { get; }
     /// <summary>
     /// On a block this value cascades through the row's tick validators; the event fires even when
@@ -119,6 +153,11 @@ public sealed class SheetRowTickEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetRowRangeTickEventArgs : EventArgs
 {
+    public SheetRowRangeTickEventArgs(int firstRow, int lastRow, bool ticked)
+    {
+        FirstRow = firstRow; LastRow = lastRow; Ticked = ticked;
+    }
+
     /// <summary>
     /// The range is inclusive at both ends, and the host fans each row out onto its own row tick.
     /// </summary>
@@ -136,6 +175,8 @@ public sealed class SheetRowRangeTickEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetAllRowsTickEventArgs : EventArgs
 {
+    public SheetAllRowsTickEventArgs(bool ticked) => Ticked = ticked;
+
     public bool Ticked { get; }
 }
 
@@ -146,6 +187,11 @@ public sealed class SheetAllRowsTickEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetColumnMovedEventArgs : EventArgs
 {
+    public SheetColumnMovedEventArgs(int from, int to)
+    {
+        From = from; To = to;
+    }
+
     /// <summary>
     /// Editor-visible indexes where 0 is the datum column; the zero-width begin column never
     /// reports, and a drop inside it resolves to 0.
@@ -163,6 +209,11 @@ public sealed class SheetColumnMovedEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetColumnResizedEventArgs : EventArgs
 {
+    public SheetColumnResizedEventArgs(int column, double width)
+    {
+        Column = column; Width = width;
+    }
+
     public int Column { get; }
     /// <summary>
     /// The settled pixel width, raised once on release and never during the drag, and never by the
@@ -177,6 +228,8 @@ public sealed class SheetColumnResizedEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetColumnAutoFitEventArgs : EventArgs
 {
+    public SheetColumnAutoFitEventArgs(int column) => Column = column;
+
     /// <summary>
     /// Carries no width; the fitted width arrives in a separate column-resized event.
     /// </summary>
@@ -188,6 +241,11 @@ public sealed class SheetColumnAutoFitEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetEditStartingEventArgs : EventArgs
 {
+    public SheetEditStartingEventArgs(int row, int column)
+    {
+        Row = row; Column = column;
+    }
+
     public int Row { get; }
     public int Column { get; }
     /// <summary>
@@ -202,6 +260,11 @@ public sealed class SheetEditStartingEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetActiveCellEventArgs : EventArgs
 {
+    public SheetActiveCellEventArgs(int row, int column)
+    {
+        Row = row; Column = column;
+    }
+
     /// <summary>
     /// Editor-visible, with 0 as the datum column; (0, 0) is the banner and means no cell is
     /// active.
@@ -215,6 +278,8 @@ public sealed class SheetActiveCellEventArgs : EventArgs
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetSelectionEventArgs : EventArgs
 {
+    public SheetSelectionEventArgs(SheetRange range) => Range = range;
+
     /// <summary>
     /// Raised on every change, whether explicit or recomputed, so handlers may see the same range
     /// more than once.

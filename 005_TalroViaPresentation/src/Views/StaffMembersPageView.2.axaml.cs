@@ -224,8 +224,8 @@ public sealed partial class StaffMembersPageView : UserControl
     private void OnChoosePin(object? sender, RoutedEventArgs e)
         => Model?.Person?.BeginHandOver(
             Model.Person.IsGivingAccess
-                ? StaffHandOverMode.CreatePin
-                : StaffHandOverMode.ChangePin);
+                ? StaffHandOverMode.GiveAccess
+                : StaffHandOverMode.Reset);
     private void OnResetPin(object? sender, RoutedEventArgs e)
         => Model?.Person?.BeginHandOver(StaffHandOverMode.Reset);
     private void OnUnlockAndReset(object? sender, RoutedEventArgs e)

@@ -19,6 +19,8 @@ public sealed partial class StaffStatementTabView : UserControl
     internal Avalonia.Controls.TextBlock EarnedNumber;
     internal Avalonia.Controls.TextBlock EarnedCaption;
     internal Avalonia.Controls.TextBlock HeldWarning;
+    internal Avalonia.Controls.Button AdvanceButton;
+    internal Avalonia.Controls.Button PayButton;
     internal TitledCard StatementLoans;
     internal Avalonia.Controls.ItemsControl StatementLoanRows;
     internal BrarivanTable StatementTable;

@@ -1,3 +1,5 @@
+using Avalonia.VisualTree;
+using System.Linq;
 using System.ComponentModel;
 using System.Text;
 using Avalonia.Automation;
@@ -30,6 +32,43 @@ public sealed partial class StockCountsPageView : UserControl
 
     private void OnStart(object? sender, RoutedEventArgs e) => Run(model => model.OpenAsync());
     private void OnAccuracy(object? sender, RoutedEventArgs e) => Model?.OpenAccuracy();
+
+    private void OnNew(object? sender, RoutedEventArgs e)
+    {
+        Model?.BeginNew();
+        Dispatcher.UIThread.Post(FocusCountName, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>Puts the keyboard in the find box, its text selected, ready for the next scan.</summary>
+    private void FocusFindField()
+    {
+        FindField.Focus();
+        FindField.SelectAll();
+    }
+
+    /// <summary>
+    /// Tab leaves a line for the next one (Shift+Tab for the one before), keeping what was typed without a notice;
+    /// at either end of the page the key is left to the usual focus order.
+    /// </summary>
+    private void MoveToNextLine(Control box, CountLineViewModel line, StockCountsPageViewModel model, bool backwards, KeyEventArgs e)
+    {
+        var lines = model.PageLines;
+        var next = lines.IndexOf(line) + (backwards ? -1 : 1);
+        if (next < 0 || next >= lines.Count)
+        {
+            return;
+        }
+
+        model.RecordQuietly(line);
+        var target = LinesList.GetVisualDescendants().OfType<TextBox>()
+            .FirstOrDefault(candidate => ReferenceEquals(candidate.DataContext, lines[next]));
+        if (target is not null)
+        {
+            e.Handled = true;
+            target.Focus(NavigationMethod.Tab);
+            target.SelectAll();
+        }
+    }
 
     private void OnSortRequested(object? sender, BrarivanTableSortRequestedEventArgs e)
     {
@@ -119,7 +158,7 @@ public sealed partial class StockCountsPageView : UserControl
         var sheet = await model.ExportAsync().ConfigureAwait(true);
         // The save picker opens only when the model reports a ready sheet; any other verdict ends
         // the export with no file written.
-        if (sheet.Verdict != CountExportVerdict.Ready) return;
+        if (sheet.Verdict != CountExportVerdict.Exported) return;
         var file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             SuggestedFileName = model.SheetFileName,

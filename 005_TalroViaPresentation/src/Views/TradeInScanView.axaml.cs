@@ -39,5 +39,5 @@ public sealed partial class TradeInScanView : UserControl
     /// attached.
     /// </summary>
     private void OnFocusRequested(object? sender, System.EventArgs e) =>
-        Dispatcher.UIThread.Post(() => TradeInScanBox.FocusScanField(), DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(() => TradeInScanBox.FocusInput(), DispatcherPriority.Loaded);
 }

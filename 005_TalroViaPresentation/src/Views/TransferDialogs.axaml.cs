@@ -15,6 +15,8 @@ namespace TalroVia.Presentation.Views;
 [EditionFeature(Feature.CancelTransfer)]
 public sealed partial class TransferDialogs : UserControl
 {
+    public TransferDialogs() => InitializeComponent();
+
     /// <summary>The document the step-1 reason field and the step-2 page are bound to.</summary>
     private TransferDocumentViewModel? Model => DataContext as TransferDocumentViewModel;
 

@@ -132,7 +132,7 @@ public sealed partial class TransferDocumentView : UserControl
         ViewTasks.Observe(
             model.SaveNoteAsync((bytes, token) =>
                 RecordFiles.SaveProducedAsync(
-                    owner, Application.Interchange.TableExportFormat.Open,
+                    owner, Application.Interchange.TableExportFormat.Pdf,
                     model.NoteFileStem(), model.NoteFormatName,
                     _ => Task.FromResult(bytes), token)),
             "/_/src/Presentation/Features/Transfers/TransferDocumentView.axaml.cs");
@@ -154,6 +154,11 @@ public sealed partial class TransferDocumentView : UserControl
 
     private void OnComplete(object sender, RoutedEventArgs e) =>
         Run(model => model.CompleteAsync());
+
+    private void OnBeginReceive(object sender, RoutedEventArgs e) => Model?.BeginReceive();
+
+    private void OnReceive(object sender, RoutedEventArgs e) =>
+        Run(model => model.ReceiveAsync());
 
     private void OnAddLine(object sender, RoutedEventArgs e) => Model?.AddLine();
 

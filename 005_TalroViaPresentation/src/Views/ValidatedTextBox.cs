@@ -499,6 +499,13 @@ namespace TalroVia.Presentation.Views
             if (!string.IsNullOrEmpty(pasted)) PasteText(pasted);
         }
 
+        /// <summary>Puts the keyboard in the box with the caret after what it holds.</summary>
+        public void FocusInput()
+        {
+            Focus();
+            CaretIndex = Text?.Length ?? 0;
+        }
+
         public void PasteText(string pasted)
         {
             ArgumentNullException.ThrowIfNull(pasted);

@@ -80,6 +80,26 @@ public sealed partial class VariantAttributeDialog : UserControl
     }
 
     /// <summary>
+    /// Enter in the Values box turns the typed word into a value, or with nothing typed creates the attribute;
+    /// Escape cancels the dialog.
+    /// </summary>
+    private void OnNewAttributeValueKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.KeyModifiers != KeyModifiers.None || Model is not { } model) return;
+        if (e.Key == Key.Enter)
+        {
+            e.Handled = true;
+            if (model.NewAttributeTyped.Trim().Length > 0) model.CommitNewAttributeToken();
+            else ProductsPageView.Observe(model.CreateVariantAttributeAsync());
+        }
+        else if (e.Key == Key.Escape)
+        {
+            e.Handled = true;
+            model.CancelNewVariantAttribute();
+        }
+    }
+
+    /// <summary>
     /// Focuses the named control once the freshly visible dialog has been laid out — focusing
     /// an invisible/unmeasured control quietly does nothing.
     /// </summary>

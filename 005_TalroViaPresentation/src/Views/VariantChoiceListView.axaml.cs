@@ -40,6 +40,9 @@ public sealed partial class VariantChoiceListView : UserControl
         InitializeComponent();
     }
 
+    /// <summary>Puts the keyboard in the filter box, so typing narrows the variants at once.</summary>
+    public void FocusFilter() => VariantFilterBox.Focus();
+
     public event EventHandler<RoutedEventArgs> ChoiceActivated
     {
         add => AddHandler(ChoiceActivatedEvent, value);

@@ -13,6 +13,9 @@ public sealed partial class VoucherEntry : StackPanel
     /// Loads the XAML; visibility follows ShowVoucherEntry.
     /// </summary>
     public VoucherEntry() => InitializeComponent();
+
+    /// <summary>Puts the keyboard in the voucher code box.</summary>
+    public void FocusBox() => VoucherBox.Focus();
 }
 
 /// <summary>The settle pane's voucher state line: a wrapping caption that binds the checkout

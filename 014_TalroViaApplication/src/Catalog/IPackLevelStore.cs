@@ -16,4 +16,7 @@ public interface IPackLevelStore
 
     /// <summary>Writes the levels together, adding new ones and overwriting those already stored.</summary>
     void Save(IReadOnlyList<PackLevel> levels);
+
+    /// <summary>True when a document line (sale, return, receipt, order, bill, a held or kept basket) holds the product in this pack.</summary>
+    bool IsUsedByDocument(Guid productUid, string unitCode, long rootFactor);
 }

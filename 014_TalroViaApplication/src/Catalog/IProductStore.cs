@@ -37,4 +37,7 @@ public interface IProductStore
 
     /// <summary>Saves several existing products together.</summary>
     void UpdateMany(IReadOnlyList<Product> products);
+
+    /// <summary>Rebuilds every product's search terms, reporting how many are done; returns how many were rebuilt.</summary>
+    int ReindexSearchTerms(IProgress<SearchReindexProgress> progress, CancellationToken cancellationToken);
 }

@@ -132,6 +132,81 @@ public sealed class DeviceRegistry
                 BindUid(statement, 2, branchUid);
             });
 
+    /// <summary>
+    /// The other device whose row holds register <paramref name="registerUid"/>, the lowest ordinal
+    /// first, or <c>null</c> when no other device holds it.
+    /// </summary>
+    public DeviceRecord? ReadRegisterHolder(Guid registerUid) =>
+        One("SELECT " + Columns + " FROM device WHERE register_uid = ?1 AND is_self = 0 ORDER BY ordinal LIMIT 1;",
+            statement => BindUid(statement, 1, registerUid));
+
+    /// <summary>Records register <paramref name="registerUid"/> as the one this machine holds.</summary>
+    public void ClaimRegisterForSelf(Guid registerUid) =>
+        Execute("UPDATE device SET register_uid = ?1 WHERE is_self = 1;",
+            statement => BindUid(statement, 1, registerUid));
+
+    /// <summary>
+    /// Records the build an authorised peer of <paramref name="branchUid"/> reports in its row's
+    /// <c>app_version</c>.
+    /// </summary>
+    /// <returns>
+    /// <see cref="PeerVersionOutcome.NotAdmitted"/> when no authorised peer of that branch has the
+    /// uid, <see cref="PeerVersionOutcome.Unchanged"/> when the row already holds the version, else
+    /// <see cref="PeerVersionOutcome.Changed"/>.
+    /// </returns>
+    public PeerVersionOutcome RecordPeerVersion(Guid peerDeviceUid, Guid branchUid, string version)
+    {
+        ArgumentNullException.ThrowIfNull(version);
+        var peer = One("SELECT " + Columns + " FROM device WHERE uid = ?1 AND branch_uid = ?2 AND auth_state = ?3 AND is_self = 0;",
+            statement =>
+            {
+                BindUid(statement, 1, peerDeviceUid);
+                BindUid(statement, 2, branchUid);
+                raw.sqlite3_bind_int(statement, 3, (int)DeviceAuthState.Authorised);
+            });
+        if (peer is null)
+        {
+            return PeerVersionOutcome.NotAdmitted;
+        }
+
+        Execute("UPDATE device SET app_version = ?2 WHERE uid = ?1 AND app_version IS NOT ?2;",
+            statement =>
+            {
+                BindUid(statement, 1, peerDeviceUid);
+                raw.sqlite3_bind_text(statement, 2, version);
+            });
+        return raw.sqlite3_changes(connection.Handle) == 0 ? PeerVersionOutcome.Unchanged : PeerVersionOutcome.Changed;
+    }
+
+    /// <summary>
+    /// Notes that the peer <paramref name="deviceUid"/> answered at <paramref name="atUtcMicros"/>
+    /// (microseconds since the Unix epoch) in its row's <c>last_seen_at_utc</c>.
+    /// </summary>
+    /// <returns>True when the peer was heard from for the first time (it had no last-seen stamp).</returns>
+    public bool RecordPeerSeen(Guid deviceUid, long atUtcMicros)
+    {
+        var first = SqliteCall.PrepareForRead(connection.Handle,
+            "SELECT 1 FROM device WHERE uid = ?1 AND is_self = 0 AND last_seen_at_utc IS NULL;");
+        bool firstTime;
+        try
+        {
+            BindUid(first, 1, deviceUid);
+            firstTime = SqliteCall.Step(first, connection.Handle);
+        }
+        finally
+        {
+            raw.sqlite3_finalize(first);
+        }
+
+        Execute("UPDATE device SET last_seen_at_utc = ?2 WHERE uid = ?1 AND is_self = 0 AND (last_seen_at_utc IS NULL OR last_seen_at_utc < ?2);",
+            statement =>
+            {
+                BindUid(statement, 1, deviceUid);
+                raw.sqlite3_bind_int64(statement, 2, atUtcMicros);
+            });
+        return firstTime;
+    }
+
     private int NextOrdinal()
     {
         var next = SqliteCall.ScalarInteger(connection.Handle, "SELECT COALESCE(max(ordinal), 0) + 1 FROM device;");

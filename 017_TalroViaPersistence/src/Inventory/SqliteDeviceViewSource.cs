@@ -90,7 +90,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
         // on every way out, the early null included. That lets a test hold the count steady
         // however long the history grows.
         var counter = new Counter();
-        var unit = this.serials.FindWithin(connection, request.SerialUid);
+        var unit = SqliteSerialStore.FindWithin(connection, request.SerialUid, this.currency);
         counter.Statements++;
         if (unit is null)
         {
@@ -109,7 +109,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
 
         var kinds = new List<DeviceEntryKind> { };
         kinds.AddRange(items.Select(static item => item.Kind));
-        var rounds = DeviceRoundRules.Assign(new Folder<DeviceEntryKind>(kinds));
+        var rounds = DeviceRoundRules.Assign(kinds);
         // The round of the last item in key order is taken as the total. This depends on Assign
         // numbering rounds upward along the sorted timeline. An empty history gives zero rounds,
         // an empty page and a total of zero.
@@ -145,7 +145,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
             connection,
             counter,
             unit.Uid,
-            new Folder<Item>(page),
+            page,
             latestSale,
             unit.Facts.ImeiChecked?.ByUid);
 
@@ -160,13 +160,13 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
             var kindsOf = entries.Select(item => item.Kind).ToArray();
             var timeline = entries.Select(item => this.BuildEntry(item, details, includeCost)).ToArray();
             var outcome = DeviceRoundRules.OutcomeOf(kindsOf);
-            // The first restock out, but the last sale and the last restock back, so a round with
+            // The first coming in, but the last sale and the last coming back, so a round with
             // repeats shows its opening move and its final sale and return.
-            var restockOut = timeline.FirstOrDefault(entry => entry.Kind == DeviceEntryKind.RestockOut);
+            var restockOut = timeline.FirstOrDefault(entry => entry.Kind == DeviceEntryKind.CameIn);
             var sale = timeline.LastOrDefault(entry => entry.Kind == DeviceEntryKind.Sold);
-            var restockBack = timeline.LastOrDefault(entry => entry.Kind == DeviceEntryKind.RestockBack);
+            var restockBack = timeline.LastOrDefault(entry => entry.Kind == DeviceEntryKind.CameBack);
             // An open round has no departure, even if it holds an entry that would count as one.
-            var departure = outcome == DeviceRoundOutcome.Open
+            var departure = outcome == DeviceRoundOutcome.InShop
                 ? null
                 : timeline.LastOrDefault(entry => DeviceRoundRules.IsDeparture(entry.Kind));
             // Profit shows only for a sold round, only when cost may be shown, and only when the
@@ -178,7 +178,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
             // The round's entries are shown newest first, the reverse of the order they were cut
             // in.
             folder.AddRange(Enumerable.Reverse(timeline));
-            shown.Add(new DeviceRound(round, outcome, restockOut, sale, restockBack, departure, profit, new Folder<DeviceTimelineEntry>(folder)));
+            shown.Add(new DeviceRound(round, outcome, restockOut, sale, restockBack, departure, profit, folder));
         }
 
         var passport = BuildPassport(connection, counter, unit, product, details, latestSale, includeCost);
@@ -224,7 +224,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
             number = line.Number;
             // A sale whose copy holds no covers reports no source at all, not the product's
             // covers.
-            from = frozen.Count > 0 ? DeviceCoversSource.Received : DeviceCoversSource.None;
+            from = frozen.Count > 0 ? DeviceCoversSource.SaleLine : DeviceCoversSource.None;
         }
         else
         {
@@ -232,8 +232,8 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
             var offered = new List<WarrantyCopy> { };
             // Covers offered by the product have not started, so they carry no start and no end.
             offered.AddRange(covers.Select(static cover => new WarrantyCopy(cover.Kind, cover.Name, cover.Length, cover.Unit, cover.StartRule, null, null)));
-            frozen = new Folder<WarrantyCopy>(offered);
-            from = frozen.Count > 0 ? DeviceCoversSource.CurrentProduct : DeviceCoversSource.None;
+            frozen = offered;
+            from = frozen.Count > 0 ? DeviceCoversSource.Product : DeviceCoversSource.None;
         }
         counter.Statements++;
         // The passport only needs to know whether any trade-in names the unit, so one row is
@@ -288,7 +288,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
     {
         // Gaps are only worked out for a unit still in stock. A sold or departed unit reports
         // none.
-        if (unit.State is not (SerialState.Available or SerialState.Reserved))
+        if (unit.State is not (SerialState.InStock or SerialState.ToCheck))
         {
             return DeviceGaps.None;
         }
@@ -426,13 +426,13 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
                 locations.Add(row.Location);
                 switch (row.Source)
                 {
-                    case StockSourceType.CustomerSale:
+                    case StockSourceType.Sale:
                         sales.Add(row.SourceUid);
                         break;
-                    case StockSourceType.CustomerReturn:
+                    case StockSourceType.SaleReturn:
                         returns.Add(row.SourceUid);
                         break;
-                    case StockSourceType.GoodsReceipt:
+                    case StockSourceType.PurchaseReceipt:
                         receipts.Add(row.SourceUid);
                         break;
                     case StockSourceType.PurchaseReturn:
@@ -444,7 +444,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
                     case StockSourceType.Transfer:
                         transfers.Add(row.SourceUid);
                         break;
-                    case StockSourceType.StockCount:
+                    case StockSourceType.Count:
                         counts.Add(row.SourceUid);
                         break;
                     default:
@@ -462,7 +462,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
 
                 // Product and supplier identifiers are pulled out of an event's facts only for the
                 // kinds that carry them, and BuildEventEntry reads the same keys.
-                if (evt.Kind == DeviceEventKind.Adjusted)
+                if (evt.Kind == DeviceEventKind.VariantChanged)
                 {
                     if (DeviceEventFacts.ReadProduct(evt.FactsJson, "before") is { } before)
                     {
@@ -474,7 +474,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
                         products.Add(after);
                     }
                 }
-                else if (evt.Kind is DeviceEventKind.Received or DeviceEventKind.ReturnedToSupplier)
+                else if (evt.Kind is DeviceEventKind.SentToSupplier or DeviceEventKind.BackFromSupplier)
                 {
                     if (DeviceEventFacts.ReadSupplier(evt.FactsJson) is { } party)
                     {
@@ -638,7 +638,7 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
         // with no document kind, number or party.
         switch (row.Source)
         {
-            case StockSourceType.CustomerSale when details.Sales.TryGetValue(row.SourceUid, out var sale):
+            case StockSourceType.Sale when details.Sales.TryGetValue(row.SourceUid, out var sale):
                 documentKind = DeviceDocumentKind.Sale;
                 number = sale.Number;
                 (partyUid, partyKind, partyName) = CustomerOf(sale.CustomerUid, sale.CustomerName);
@@ -647,13 +647,13 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
                 price = sale.NetE4 is { } soldFor ? Money.FromScaledUnits(soldFor, this.currency) : null;
                 facts = ReadSaleFacts(sale.UnitFactsJson);
                 break;
-            case StockSourceType.CustomerReturn when details.Returns.TryGetValue(row.SourceUid, out var back):
-                documentKind = DeviceDocumentKind.Return;
+            case StockSourceType.SaleReturn when details.Returns.TryGetValue(row.SourceUid, out var back):
+                documentKind = DeviceDocumentKind.SaleReturn;
                 number = back.Number;
                 (partyUid, partyKind, partyName) = CustomerOf(back.CustomerUid, back.CustomerName);
                 price = back.NetE4 is { } value ? Money.FromScaledUnits(value, this.currency) : null;
                 break;
-            case StockSourceType.GoodsReceipt when details.Receipts.TryGetValue(row.SourceUid, out var receipt):
+            case StockSourceType.PurchaseReceipt when details.Receipts.TryGetValue(row.SourceUid, out var receipt):
                 documentKind = receipt.Kind;
                 number = receipt.Number;
                 partyUid = receipt.SupplierUid;
@@ -679,8 +679,8 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
                 documentKind = DeviceDocumentKind.Transfer;
                 number = transfer.Number;
                 break;
-            case StockSourceType.StockCount when details.Counts.TryGetValue(row.SourceUid, out var count):
-                documentKind = DeviceDocumentKind.StockCount;
+            case StockSourceType.Count when details.Counts.TryGetValue(row.SourceUid, out var count):
+                documentKind = DeviceDocumentKind.Count;
                 number = count.Number;
                 break;
         }
@@ -716,15 +716,15 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
     {
         var after = DeviceEventFacts.ReadAfter(evt.FactsJson);
         var before = DeviceEventFacts.ReadBefore(evt.FactsJson);
-        // Only received and returned-to-supplier events name a supplier, which matches the keys
+        // Only sent-to-supplier and back-from-supplier events name a supplier, which matches the keys
         // gathered in ReadDetails.
-        Guid? partyUid = kind is DeviceEntryKind.Received or DeviceEntryKind.SupplierReturned
+        Guid? partyUid = kind is DeviceEntryKind.SentToSupplier or DeviceEntryKind.BackFromSupplier
             ? DeviceEventFacts.ReadSupplier(evt.FactsJson)
             : null;
-        var from = kind == DeviceEntryKind.Adjusted
+        var from = kind == DeviceEntryKind.VariantChanged
             ? DeviceEventFacts.ReadProduct(evt.FactsJson, "before")
             : null;
-        var to = kind == DeviceEntryKind.Adjusted
+        var to = kind == DeviceEntryKind.VariantChanged
             ? DeviceEventFacts.ReadProduct(evt.FactsJson, "after")
             : null;
         details.Adjustments.TryGetValue(evt.DocumentUid ?? Guid.Empty, out var adjustment);

@@ -15,7 +15,7 @@ namespace TalroVia.Persistence.Inventory;
 /// them inside their own transaction: where a unit stands, which product it is, whether a
 /// sale took it, and its codes as the listing query joins them.
 /// </summary>
-public sealed class SqliteSerialStore : ISerialStore, IUnitRows
+public sealed class SqliteSerialStore : ISerialStore, ISerialSaleLookup, IUnitRows
 {
     /// <summary>The separator the listing query joins a unit's codes with (U+001F).</summary>
     private const char UnitSeparator = '\u001f';
@@ -42,6 +42,29 @@ public sealed class SqliteSerialStore : ISerialStore, IUnitRows
 
     /// <inheritdoc />
     public Serial? Find(Guid uid) => writer.Read(connection => FindWithin(connection, uid, currency));
+
+    /// <summary>
+    /// The sale <paramref name="saleLineUid"/> belongs to: its number, business day, the customer
+    /// named on it and the warranty the line promised; <c>null</c> when the line's sale can't be read.
+    /// </summary>
+    public SerialSaleFacts? FactsFor(Guid saleLineUid) => writer.Read(connection => CatalogRead.One(
+        connection,
+        "SELECT s.uid, s.business_number, s.business_day, s.customer_name, sale_line.warranty_json, sale_line.warranty_months, " +
+        SaleLineInstallation.Columns + "\n" +
+        "FROM sale_line JOIN sale s ON s.uid = sale_line.sale_uid\n" +
+        "WHERE sale_line.uid = ?1;",
+        statement => SecurityRowStamp.BindUid(statement, 1, saleLineUid),
+        statement =>
+        {
+            var customer = raw.sqlite3_column_text(statement, 3).utf8_to_string();
+            var warranty = SaleLineInstallation.Read(statement, 4, 5, 6, out _);
+            return new SerialSaleFacts(
+                Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
+                raw.sqlite3_column_text(statement, 1).utf8_to_string() ?? string.Empty,
+                DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 2)),
+                string.IsNullOrWhiteSpace(customer) ? null : customer,
+                warranty.Covers.Count > 0 ? warranty : null);
+        }));
 
     /// <inheritdoc />
     public Serial? FindByCode(string code)

@@ -79,6 +79,15 @@ public sealed class StockLedgerWriter
     /// <summary>The instant the writer's clock reads now.</summary>
     public DateTimeOffset Effective => clock.Effective;
 
+    /// <summary>The datastore the movements are written to, for a caller's reads beside them.</summary>
+    internal DatastoreWriter Writer => writer;
+
+    /// <summary>The products the movements are sized and valued by.</summary>
+    internal IStockedProductQuery Products => products;
+
+    /// <summary>The calendar the movements' business days are read from.</summary>
+    internal BusinessDayCalendar Calendar => calendar;
+
     /// <summary>One clock reading, with the business day it falls on, for a write to be authored at.</summary>
     public StockMovementInstant TakeInstant()
     {

@@ -29,6 +29,13 @@ public sealed class BranchAuthorityKeyStore
     }
 
     /// <summary>The authority's private key, or <c>null</c> when this machine holds none or it cannot be read.</summary>
+    /// <summary>Keeps <paramref name="key"/> as this computer's branch authority key, sealed like every keyring file.</summary>
+    public void Save(ECDsa key)
+    {
+        ArgumentNullException.ThrowIfNull(key);
+        KeyringFile.Write(path, Purpose, key.ExportPkcs8PrivateKey(), keyring);
+    }
+
     public ECDsa? Load()
     {
         var (probe, body) = KeyringFile.Read(path, Purpose, keyring);

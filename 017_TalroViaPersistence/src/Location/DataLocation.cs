@@ -44,6 +44,17 @@ public sealed record DataLocation(string Folder)
         }
     }
 
+    /// <summary>
+    /// Names <paramref name="folder"/> as the backup folder: written to <c>backup-folder.txt</c>, so
+    /// the next read of <see cref="BackupFolder"/> returns it.
+    /// </summary>
+    public void UseBackupFolder(string folder)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(folder);
+        Directory.CreateDirectory(Folder);
+        File.WriteAllText(Path.Combine(Folder, "backup-folder.txt"), Path.GetFullPath(folder));
+    }
+
     /// <summary>The log folder.</summary>
     public string LogFolder => Path.Combine(Folder, "logs");
 

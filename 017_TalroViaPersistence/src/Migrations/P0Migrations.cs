@@ -208,7 +208,10 @@ public static class P0Migrations
             new Migration(521, "clear_stale_device_incomplete", MigrationClassification.Light, Read("0521_clear_stale_device_incomplete.sql")),
             new Migration(522, "basket_line_below_minimum_authorisation", MigrationClassification.Light, Read("0522_basket_line_below_minimum_authorisation.sql")),
             new Migration(523, "payslip_not_marked_days", MigrationClassification.Light, Read("0523_payslip_not_marked_days.sql")),
-            new Migration(524, "basket_line_discount_choice", MigrationClassification.Light, Read("0524_basket_line_discount_choice.sql"))
+            new Migration(524, "basket_line_discount_choice", MigrationClassification.Light, Read("0524_basket_line_discount_choice.sql")),
+            new Migration(525, "sales_side_stores", MigrationClassification.Light, Read("0525_sales_side_stores.sql")),
+            new Migration(527, "staff_and_label_stores", MigrationClassification.Light, Read("0527_staff_and_label_stores.sql")),
+            new Migration(528, "staff_pay_document_store", MigrationClassification.Light, Read("0528_staff_pay_document_store.sql"))
         ];
 
     /// <summary>

@@ -10,6 +10,7 @@ using TalroVia.Core.Idempotency;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Numbering;
 using TalroVia.Core.Quantities;
+using TalroVia.Core.Sync;
 using TalroVia.Core.Time;
 using TalroVia.Domain.Procurement;
 using TalroVia.Persistence.Audit;
@@ -17,7 +18,6 @@ using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
 using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Inventory;
-using TalroVia.Persistence.Journaling;
 using TalroVia.Persistence.Stores;
 
 namespace TalroVia.Persistence.Procurement;
@@ -139,20 +139,34 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
             return refused;
         }
 
-        BillPricing pricing = BillPricing.Of(request, found);
-        PurchaseTotals totals = pricing.Totals(request.TaxMode);
+        BillPricing pricing = BillAgainstReceiptsPricing.Price(BillableReceipts.LinesOf(named, found), request.Prices, currency, out BillPricingFault fault);
+        if (fault != BillPricingFault.None)
+        {
+            return EnterBillOutcome.Refused(BillableReceipts.VerdictOf(fault), currency);
+        }
+
         Money zero = Money.Zero(currency);
+        // A bill against receipts carries no discount, charges or tax of its own: its total is its priced lines.
+        PurchaseTotals totals = new(pricing.BillTotal, zero, zero, zero, pricing.BillTotal);
         // The payment amount is rebuilt in this service's currency from its scaled units, so the
         // outstanding figure below subtracts like with like.
-        Money paid = request.InitialPayment is null
+        Money paid = request.AmountPaid is not { ScaledUnits: > 0 } amountPaid
             ? Money.Zero(currency)
-            : Money.FromScaledUnits(request.InitialPayment.Amount.ToScaledUnits(), currency);
+            : Money.FromScaledUnits(amountPaid.ScaledUnits, currency);
+        if (paid > totals.Total)
+        {
+            return EnterBillOutcome.Refused(EnterBillVerdict.PaidExceedsTotal, currency);
+        }
+
         // A matching supplier bill number is reported in the outcome only; it does not stop the
         // entry.
-        string duplicateOf = suppliers.DuplicateBillNumber(request.SupplierUid, request.SupplierBillNumber) ?? string.Empty;
-        NumberingSeriesDefinition definition = series.Find(NumberedDocumentType.SupplierBill)
-            ?? throw new InvalidOperationException("No number for a supplier bill.");
-        NumberingSeries numbers = definition.ToSeries();
+        string duplicateOf = suppliers.EarlierBillWith(request.SupplierUid, request.SupplierBillNumber ?? string.Empty);
+        NumberingSeriesDefinition? definition = NumberingSeriesResolver.Resolve(series, NumberedDocumentType.PurchaseBill, branchUid, registerUid: null);
+        if (definition is null || !definition.TryBuild(out NumberingSeries numbers, out _))
+        {
+            return EnterBillOutcome.Refused(EnterBillVerdict.NoNumberingSeries, currency);
+        }
+
         // The bill takes the location of the first named receipt. Refusal has already passed, so
         // found is not empty here.
         Guid locationUid = found[0].LocationUid;
@@ -160,14 +174,23 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
         // and the 7th give the 7th.
         DateTimeOffset received = found.Max(receipt => receipt.ReceivedAtUtc);
         // The due time is set to the moment of entry, in Unix seconds.
-        long dueAtUtc = clock.UtcNow.ToUnixTimeSeconds();
-        SupplierPaymentService.PaymentAtSave? payment = request.InitialPayment is null
+        long dueAtUtc = clock.Effective.ToUnixTimeSeconds();
+        SupplierPaymentService.PaymentAtSave? payment = paid.ScaledUnits == 0
             ? null
-            : payments.AtSave(request, actorUid);
-        LedgerJournal billJournal = payments.BillJournal(request.SupplierUid, totals);
-        // The operation is opened before the transaction and keyed by the client key and
-        // fingerprint; Complete inside the transaction closes it with the bill.
-        OpenOperation operation = journal.Begin(new OperationIntent(request.ClientKey, OperationKind.SupplierBill, WorkingDeviceContext.IdFor(deviceOrdinal), RequestFingerprint: request.Fingerprint));
+            : payments.AtSave(request.SupplierUid, paid, request.PaymentMethodName, request.AccountUid, request.PaidFromCashDrawer, request.AllowOverdraft, null);
+        if (payment?.Refused is { } paymentRefused)
+        {
+            return EnterBillOutcome.Refused(PaymentVerdict(paymentRefused), currency) with
+            {
+                AvailableInDrawer = request.PaidFromCashDrawer ? payment.Available : null,
+                AvailableInAccount = request.PaidFromCashDrawer ? null : payment.Available,
+            };
+        }
+
+        LedgerJournal billJournal = PurchasePostings.BillAgainstReceipts(pricing.ReceiptsValue, totals.Total);
+        // The operation is opened before the transaction; Complete inside the transaction closes it
+        // with the bill.
+        OpenOperation operation = journal.Open(deviceOrdinal, OplogEntityKind.PurchaseBill, clock.Effective);
 
         // Every id is drawn before the transaction, one per receipt link, priced line and posting.
         // This keeps the write callback free of id-count logic, and the lists line up by index
@@ -184,7 +207,9 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
         string paymentNumber = string.Empty;
         try
         {
-        await stock.WriteAsync(
+        await stock.AppendAsync(
+            new StockMovementContext(actorUid, null),
+            [],
             (connection, instant) =>
             {
                 // Re-reads the receipt headers under the write transaction, so a receipt voided,
@@ -222,8 +247,8 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
                         actorUid,
                         received,
                         DueAtUtc: dueAtUtc,
-                        ((OperationRecord)operation).Key.Value,
-                        BillStockSource.GoodsReceipt,
+                        operation.Key.Value,
+                        BillStockSource.Receipts,
                         BillDate: request.BillDate,
                         ClientKey: request.ClientKey),
                     instant,
@@ -285,11 +310,17 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
                     Outcome(), instant.Timestamps);
                 return rows;
             },
-            cancellationToken).ConfigureAwait(false);
+            cancellationToken: cancellationToken).ConfigureAwait(false);
         }
         catch (BillRefusal refusal)
         {
+            journal.Abandon(operation, clock.Effective);
             return refusal.Outcome;
+        }
+        catch
+        {
+            journal.Abandon(operation, clock.Effective);
+            throw;
         }
 
         return Outcome();
@@ -297,13 +328,22 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
         // Outstanding is total minus the initial payment, and is not clamped. For example, a total
         // of 100.00 with 30.00 paid gives 70.00.
         EnterBillOutcome Outcome()
-            => new(EnterBillVerdict.Entered, billUid, documentNumber, totals.Total, pricing.ReceiptsValue, pricing.Difference,
+            => new(EnterBillVerdict.Applied, billUid, documentNumber, totals.Total, pricing.ReceiptsValue, pricing.Difference,
                 totals.Total - paid,
-                DuplicateOf: duplicateOf, NotFound: "",
+                DuplicateOfDocumentNumber: duplicateOf,
                 PaymentUid: payment?.PaymentUid ?? Guid.Empty,
                 PaymentNumber: paymentNumber,
-                OverdrawnUnapplied: payment?.OverdrawnFrom);
+                OverdrawnFrom: payment?.OverdrawnFrom);
     }
+
+    /// <summary>A payment refused at the bill's save, as the bill's own refusal.</summary>
+    private static EnterBillVerdict PaymentVerdict(SupplierPaymentVerdict verdict) => verdict switch
+    {
+        SupplierPaymentVerdict.NoNumberingSeries => EnterBillVerdict.NoPaymentSeries,
+        SupplierPaymentVerdict.ExceedsDrawer => EnterBillVerdict.ExceedsDrawer,
+        SupplierPaymentVerdict.DrawerNotPermitted => EnterBillVerdict.DrawerNotPermitted,
+        _ => EnterBillVerdict.InsufficientFunds,
+    };
 
     private EnterBillOutcome? Replay(Guid clientKey)
     {
@@ -328,26 +368,25 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
                     WHERE b.client_key = ?1 AND b.stock_moved_by = {1};
                     """,
                     "(COALESCE((\n  SELECT sum(CASE WHEN p.reverses_uid IS NULL THEN a.amount_e4 ELSE -a.amount_e4 END)\n  FROM supplier_payment_allocation a\n  JOIN supplier_payment p ON p.uid = a.payment_uid\n  WHERE a.bill_uid = b.uid\n), 0) + COALESCE((SELECT sum(r.total_e4) FROM purchase_return r WHERE r.bill_uid = b.uid), 0))",
-                    (int)BillStockSource.GoodsReceipt)),
-                statement => SecurityRowStamp.BindUid(statement, 1, clientKey),
+                    (int)BillStockSource.Receipts)),
+                statement => SQLitePCL.raw.sqlite3_bind_text(statement, 1, clientKey.ToString("N")),
                 row =>
                 {
                     Money total = Money.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(row, 2), currency);
                     Money receipts = Money.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(row, 3), currency);
                     Money accrued = Money.FromScaledUnits(SQLitePCL.raw.sqlite3_column_int64(row, 4), currency);
                     found = new EnterBillOutcome(
-                        EnterBillVerdict.Entered,
+                        EnterBillVerdict.Applied,
                         ProcurementRead.Uid(row, 0),
                         ProcurementRead.Text(row, 1),
                         total,
                         receipts,
                         total - receipts,
                         accrued >= total ? Money.Zero(currency) : total - accrued,
-                        DuplicateOf: string.Empty,
-                        NotFound: "",
+                        DuplicateOfDocumentNumber: string.Empty,
                         PaymentUid: ProcurementRead.Uid(row, 5),
                         PaymentNumber: ProcurementRead.Text(row, 6),
-                        DuplicatePayment: true);
+                        Replayed: true);
                 });
             return found;
         });

@@ -131,7 +131,7 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
                 return GoodsReceiptOutcome.Refused(GoodsReceiptVerdict.UnknownProduct, currency, index);
             }
 
-            if (Refusal(line, product, request.DevicesOf(index)) is { } refused)
+            if (Refusal(line, product, request.DevicesOf(index), requireLotAndExpiry()) is { } refused)
             {
                 return GoodsReceiptOutcome.Refused(refused, currency, index);
             }
@@ -168,38 +168,14 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
             cargo = prepared.Cargo;
         }
 
-        // Each line's lot: one the product already holds under that number, or a new one.
-        var lots = new List<(Guid? Uid, Batch? Fresh)>(request.Lines.Count);
-        for (var index = 0; index < request.Lines.Count; index++)
+        // Each line's lot and its stock-in movement.
+        var plan = new DeliveryStock(batches, ids).PlanReceipt(
+            request.Lines, stocked, request.SupplierUid, request.LocationUid, receiptUid, lotTracking, out var lotRefused);
+        if (plan is null)
         {
-            var line = request.Lines[index];
-            var number = (line.BatchNo ?? string.Empty).Trim();
-            if (number.Length == 0 || !(lotTracking || stocked[index].TracksConsignments))
-            {
-                lots.Add((null, null));
-                continue;
-            }
-
-            if (batches.FindByNumber(line.ProductUid, number) is { } existing)
-            {
-                if (line.ExpiresOn is { } expires && existing.ExpiresOn is { } held && expires != held)
-                {
-                    return GoodsReceiptOutcome.Refused(GoodsReceiptVerdict.LotExpiryDiffers, currency, index);
-                }
-
-                lots.Add((existing.Uid, null));
-                continue;
-            }
-
-            var fresh = new Batch(ids.NewId(), line.ProductUid, number, null, line.ExpiresOn, UnitCostOf(line),
-                null, request.SupplierUid, receiptUid, BatchState.Active);
-            lots.Add((fresh.Uid, fresh));
+            return GoodsReceiptOutcome.Refused(GoodsReceiptVerdict.LotExpiryDiffers, currency, lotRefused);
         }
 
-        var plan = new DeliveryPlan([.. request.Lines.Select((line, index) => new StockMovementRequest(
-            line.ProductUid, request.LocationUid, line.Quantity.ToBase(), MovementDirection.Increase,
-            MovementReason.PurchaseReceipt, StockSourceType.PurchaseReceipt, receiptUid,
-            UnitCost: UnitCostOf(line), BatchUid: lots[index].Uid))]);
         var movements = cargo is { IsEmpty: false }
             ? cargo.Movements(plan, receiptUid, request.LocationUid, stocked)
             : plan.MovementsFor(receiptUid);
@@ -237,14 +213,8 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
                     var allocation = new NumberingAllocator(new SqliteNumberingCounterStore(connection, deviceOrdinal))
                         .Allocate(numbering, instant.OccurredAtUtc, calendar);
                     documentNumber = allocation.DocumentNumber;
-                    rows.Add(ReceiptRow(receiptUid, allocation, definition.Uid, request, total, actorUid, instant, operation.Key.Value));
-                    foreach (var (_, fresh) in lots)
-                    {
-                        if (fresh is not null)
-                        {
-                            rows.Add(LotRow(fresh, instant.OccurredAtUtc.ToUnixTimeSeconds()));
-                        }
-                    }
+                    rows.Add(ReceiptRow(receiptUid, allocation, definition.Uid, request, total, actorUid, instant, operation.Key.Value, branchUid, deviceOrdinal));
+                    rows.AddRange(plan.ConsignmentRows(instant.OccurredAtUtc.ToUnixTimeSeconds()));
 
                     if (cargo is not null)
                     {
@@ -253,7 +223,7 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
 
                     for (var index = 0; index < request.Lines.Count; index++)
                     {
-                        rows.Add(LineRow(lineUids[index], receiptUid, index + 1, request.Lines[index], lots[index].Uid));
+                        rows.Add(LineRow(lineUids[index], receiptUid, index + 1, request.Lines[index], plan.BatchUids[index]));
                     }
 
                     if (cargo is not null)
@@ -414,8 +384,15 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
                 raw.sqlite3_bind_int(statement, 3, (int)SerialState.InStock);
             }) > 0;
 
+    /// <summary>
+    /// Whether any stock among <paramref name="received"/> has left where it was put, judged per document
+    /// that received it.
+    /// </summary>
+    internal static bool StockHasMoved(DatastoreConnection connection, IReadOnlyList<StockLedgerEntry> received) =>
+        received.Select(entry => entry.SourceUid).Distinct().Any(source => StockHasMoved(connection, source));
+
     // A line's refusal on its own facts, before anything is read or written.
-    private GoodsReceiptVerdict? Refusal(GoodsReceiptLine line, StockedProduct product, IReadOnlyList<DeviceUnitEntry>? units)
+    internal static GoodsReceiptVerdict? Refusal(GoodsReceiptLine line, StockedProduct product, IReadOnlyList<DeviceUnitEntry>? units, bool requireLotAndExpiry)
     {
         if (product.Type != ProductType.Stocked)
         {
@@ -459,7 +436,7 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
             return GoodsReceiptVerdict.DevicesNotPermitted;
         }
 
-        if (product.TracksConsignments && requireLotAndExpiry()
+        if (product.TracksConsignments && requireLotAndExpiry
             && (string.IsNullOrWhiteSpace(line.BatchNo) || (product.ExpiryTracked && line.ExpiresOn is null)))
         {
             return GoodsReceiptVerdict.LotOrExpiryRequired;
@@ -468,18 +445,9 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
         return null;
     }
 
-    // The cost of one base unit of a line: its total over its base quantity.
-    private Money UnitCostOf(GoodsReceiptLine line)
-    {
-        var baseQuantity = line.Quantity.ToBase().ScaledUnits;
-        return baseQuantity <= 0
-            ? line.UnitCost
-            : Money.FromScaledUnits((long)((Int128)line.LineTotal.ScaledUnits * 1_000_000 / baseQuantity), currency);
-    }
-
     // Whether the receipt fits the order it names: same supplier, still open, its lines on the
     // order, and no line received beyond the tolerance.
-    private static ReceiptRefusal? AgainstOrder(OrderSnapshot order, ReceiveGoods request, long tolerancePercent)
+    internal static ReceiptRefusal? AgainstOrder(OrderSnapshot order, ReceiveGoods request, long tolerancePercent)
     {
         if (order.SupplierUid != request.SupplierUid)
         {
@@ -517,7 +485,7 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
     }
 
     // Received in full once every order line has what it ordered; otherwise part received.
-    private static PurchaseOrderStatus StatusAfter(OrderSnapshot order, IReadOnlyList<GoodsReceiptLine> lines)
+    internal static PurchaseOrderStatus StatusAfter(OrderSnapshot order, IReadOnlyList<GoodsReceiptLine> lines)
     {
         var full = order.Lines.All(ordered =>
             ordered.ReceivedE6 + lines.Where(line => line.OrderLineUid == ordered.LineUid)
@@ -531,7 +499,7 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
             statement => SecurityRowStamp.BindUid(statement, 1, receiptUid),
             statement => raw.sqlite3_column_int64(statement, 0));
 
-    private static FinalisationRow OrderStatusRow(Guid orderUid, PurchaseOrderStatus status) =>
+    internal static FinalisationRow OrderStatusRow(Guid orderUid, PurchaseOrderStatus status) =>
         new("UPDATE purchase_order SET status = ?2 WHERE uid = ?1;", statement =>
         {
             SecurityRowStamp.BindUid(statement, 1, orderUid);
@@ -580,9 +548,9 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
         new SqliteOperationStore(connection).RecordResolution(operation.Complete(documentUid, occurredAt));
     }
 
-    private FinalisationRow ReceiptRow(
+    internal static FinalisationRow ReceiptRow(
         Guid receiptUid, NumberAllocation allocation, Guid seriesUid, ReceiveGoods request, Money total, Guid actorUid,
-        StockMovementInstant instant, Guid operationUid) =>
+        StockMovementInstant instant, Guid operationUid, Guid branchUid, int deviceOrdinal) =>
         new(
             """
             INSERT INTO goods_receipt (
@@ -614,16 +582,17 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
                 raw.sqlite3_bind_text(statement, 11, request.Note ?? string.Empty);
                 raw.sqlite3_bind_int64(statement, 12, total.ScaledUnits);
                 SecurityRowStamp.BindUid(statement, 13, actorUid);
-                raw.sqlite3_bind_int64(statement, 14, SecurityRowStamp.ToMicroseconds(instant.OccurredAtUtc));
+                // The receipt's own times are kept in seconds, as its reads take them.
+                raw.sqlite3_bind_int64(statement, 14, instant.OccurredAtUtc.ToUnixTimeSeconds());
                 raw.sqlite3_bind_int(statement, 15, instant.BusinessDay.DayNumber);
-                raw.sqlite3_bind_int64(statement, 16, SecurityRowStamp.ToMicroseconds(request.ReceivedAtUtc ?? instant.OccurredAtUtc));
+                raw.sqlite3_bind_int64(statement, 16, (request.ReceivedAtUtc ?? instant.OccurredAtUtc).ToUnixTimeSeconds());
                 raw.sqlite3_bind_int64(statement, 17, SecurityRowStamp.ToMicroseconds(instant.Timestamps.SystemClockUtc));
                 raw.sqlite3_bind_int(statement, 18, (int)instant.Timestamps.Confidence);
                 raw.sqlite3_bind_int(statement, 19, deviceOrdinal);
                 SecurityRowStamp.BindUid(statement, 20, operationUid);
             });
 
-    private static FinalisationRow LineRow(Guid lineUid, Guid receiptUid, int lineNo, GoodsReceiptLine line, Guid? batchUid) =>
+    internal static FinalisationRow LineRow(Guid lineUid, Guid receiptUid, int lineNo, GoodsReceiptLine line, Guid? batchUid) =>
         new(
             """
             INSERT INTO goods_receipt_line (
@@ -655,43 +624,6 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
                 PackedLineColumns.Bind(statement, 12, line.PackUnitCode ?? string.Empty, line.PackFactor, line.PackQuantity);
             });
 
-    private static FinalisationRow LotRow(Batch lot, long createdAtSeconds) =>
-        new(
-            """
-            INSERT INTO batch (
-              uid, product_uid, batch_no, manufactured_on, expires_on, received_cost_e4, mrp_e4, supplier_uid,
-              receipt_uid, state, created_at_utc)
-            VALUES (?1, ?2, ?3, NULL, ?4, ?5, NULL, ?6, ?7, ?8, ?9);
-            """,
-            statement =>
-            {
-                SecurityRowStamp.BindUid(statement, 1, lot.Uid);
-                SecurityRowStamp.BindUid(statement, 2, lot.ProductUid);
-                raw.sqlite3_bind_text(statement, 3, lot.BatchNo);
-                if (lot.ExpiresOn is { } expires)
-                {
-                    raw.sqlite3_bind_int(statement, 4, expires.DayNumber);
-                }
-                else
-                {
-                    raw.sqlite3_bind_null(statement, 4);
-                }
-
-                if (lot.ReceivedCost is { } cost)
-                {
-                    raw.sqlite3_bind_int64(statement, 5, cost.ScaledUnits);
-                }
-                else
-                {
-                    raw.sqlite3_bind_null(statement, 5);
-                }
-
-                CatalogRead.BindNullableUid(statement, 6, lot.SupplierUid);
-                CatalogRead.BindNullableUid(statement, 7, lot.ReceiptUid);
-                raw.sqlite3_bind_int(statement, 8, (int)lot.State);
-                raw.sqlite3_bind_int64(statement, 9, createdAtSeconds);
-            });
-
     private FinalisationRow VoidRow(
         Guid voidUid, ReceiptFacts receipt, string reason, Guid actorUid, StockMovementInstant instant, Guid operationUid) =>
         new(
@@ -711,7 +643,7 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
                 raw.sqlite3_bind_text(statement, 6, reason);
                 raw.sqlite3_bind_int64(statement, 7, receipt.Total.ScaledUnits);
                 SecurityRowStamp.BindUid(statement, 8, actorUid);
-                raw.sqlite3_bind_int64(statement, 9, SecurityRowStamp.ToMicroseconds(instant.OccurredAtUtc));
+                raw.sqlite3_bind_int64(statement, 9, instant.OccurredAtUtc.ToUnixTimeSeconds());
                 raw.sqlite3_bind_int(statement, 10, instant.BusinessDay.DayNumber);
                 raw.sqlite3_bind_int64(statement, 11, SecurityRowStamp.ToMicroseconds(instant.Timestamps.SystemClockUtc));
                 raw.sqlite3_bind_int(statement, 12, (int)instant.Timestamps.Confidence);
@@ -720,7 +652,7 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
             });
 
     /// <summary>A receipt or void refused inside its write; nothing it built lands.</summary>
-    private sealed class ReceiptRefusal(
+    internal sealed class ReceiptRefusal(
         GoodsReceiptVerdict verdict, int? line, GoodsReceiptVoidVerdict? voidVerdict = null) : Exception
     {
         public GoodsReceiptVerdict Verdict { get; } = verdict;

@@ -4,13 +4,12 @@ using TalroVia.Application.Numbering;
 using TalroVia.Application.Procurement;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
-using TalroVia.Core.Contracts;
 using TalroVia.Core.Devices;
 using TalroVia.Core.Idempotency;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Numbering;
 using TalroVia.Core.Quantities;
-using TalroVia.Core.Results;
+using TalroVia.Core.Sync;
 using TalroVia.Core.Time;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Procurement;
@@ -44,6 +43,8 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
     private readonly Func<string> country;
     private readonly Func<long> overReceiptTolerancePercent;
     private readonly InTransactionAudit? withinAudit;
+    private readonly IStockedProductQuery products;
+    private readonly Func<bool> requireLotAndExpiry;
 
     public PurchaseBillService(TalroVia.Persistence.Inventory.StockLedgerWriter stock, INumberingSeriesStore series, ISupplierStore suppliers,
         IStockedProductQuery products, IBatchStore batches, IFinancialAccountStore accounts, OperationJournal journal, OplogWriter oplog,
@@ -66,7 +67,9 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
         this.stock = stock;
         this.series = series;
         this.suppliers = suppliers;
-        delivery = new(products, batches, ids, requireLotAndExpiry);
+        delivery = new(batches, ids);
+        this.products = products;
+        this.requireLotAndExpiry = requireLotAndExpiry ?? (static () => false);
         this.journal = journal;
         this.oplog = oplog;
         this.clock = clock;
@@ -91,9 +94,15 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
         RecordPurchase request,
         CancellationToken cancellationToken = default)
     {
-        if (await suppliers.FindAsync(request.SupplierUid, cancellationToken).ConfigureAwait(false) is not { } supplier || !supplier.IsActive)
+        ArgumentNullException.ThrowIfNull(request);
+        if (suppliers.Find(request.SupplierUid) is not { Status: SupplierStatus.Active } supplier)
         {
-            return PurchaseOutcome.Refused(PurchaseVerdict.SupplierUnknown, currency);
+            return PurchaseOutcome.Refused(PurchaseVerdict.UnknownSupplier, currency);
+        }
+
+        if (request.Lines.Count == 0)
+        {
+            return PurchaseOutcome.Refused(PurchaseVerdict.NoLines, currency);
         }
 
         // Quantities are converted to the base unit when specified. A negative line total is
@@ -110,64 +119,73 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
             line.PackFactor,
             line.PackQuantity))];
 
-        // Costing returns null when the device lines cannot be accepted. Prepare is then run on
-        // the same inputs only to learn the reason for refusal, and a Prepared verdict at that
-        // point is treated as impossible.
-        IDeviceCargo? cargo = RateStation.Costing([.. receiptLines.Select((line, index) => new DeviceLineInput(line.ProductUid, line.Quantity, line.LineTotal, request.DevicesOf(index)))]);
-        if (cargo is null)
+        // Refusals about the shape of the lines come first, before the order is checked.
+        List<StockedProduct> stocked = new(receiptLines.Count);
+        for (int index = 0; index < receiptLines.Count; index++)
         {
-            PreparedDevices result = devices.Prepare([.. receiptLines.Select((line, index) => new DeviceLineInput(line.ProductUid, line.Quantity, line.LineTotal, request.DevicesOf(index)))]);
-            return result.Verdict == PreparedDevicesVerdict.Prepared ? throw new InvalidOperationException("Failed lines carry no devices.") : DeviceRefusal(result);
-        }
+            if (products.Find(receiptLines[index].ProductUid) is not { } product)
+            {
+                return PurchaseOutcome.Refused(PurchaseVerdict.UnknownProduct, currency, refusedLine: index);
+            }
 
-        // Refusals about the shape of the lines come first, before the actor's authority and the
-        // order are checked.
-        if (GoodsReceiptService.Refusal(request.Lines, cargo.DescribesQuantity) is { } refusal)
-        {
-            return PurchaseOutcome.Refused(refusal, currency);
-        }
+            if (GoodsReceiptService.Refusal(receiptLines[index], product, request.DevicesOf(index), requireLotAndExpiry()) is { } refusal)
+            {
+                return PurchaseOutcome.Refused(Verdict(refusal), currency, refusedLine: index);
+            }
 
-        GoodsReceiptVerdict verdict = GoodsReceiptService.Authorise(actorUid, receiptLines);
-        if (verdict is not GoodsReceiptVerdict.Recorded)
-        {
-            return PurchaseOutcome.Refused(OrderVerdict(verdict), currency);
+            stocked.Add(product);
         }
-
-        ReceiveGoods receipt = new(request.SupplierUid, request.LocationUid, request.DeliveryReference, request.ReceivedAtUtc, receiptLines, request.Devices, request.Note);
 
         // Both numbering series must resolve before anything is written, so a missing series
         // leaves no partial documents.
         if (!TryResolve(NumberedDocumentType.GoodsReceipt, out NumberingSeriesDefinition receiptSeries, out NumberingSeries receiptNumbers))
         {
-            return PurchaseOutcome.Refused(PurchaseVerdict.NumberingSeriesUnresolved, currency);
+            return PurchaseOutcome.Refused(PurchaseVerdict.NoReceiptSeries, currency);
         }
 
         if (!TryResolve(NumberedDocumentType.PurchaseBill, out NumberingSeriesDefinition billSeries, out NumberingSeries billNumbers))
         {
-            return PurchaseOutcome.Refused(PurchaseVerdict.NumberingSeriesUnresolved, currency);
+            return PurchaseOutcome.Refused(PurchaseVerdict.NoNumberingSeries, currency);
         }
 
-        PurchaseTotals totals = GoodsReceiptService.Value(receiptLines);
-        Money receiptValue = totals.Total;
+        Money subtotal = receiptLines.Aggregate(Money.Zero(currency), (sum, line) => sum + line.LineTotal);
+        Money discount = request.BillDiscount;
+        if (discount.IsNegative || discount > subtotal)
+        {
+            return PurchaseOutcome.Refused(PurchaseVerdict.DoesNotReconcile, currency);
+        }
+
+        PurchaseTotals totals = new(subtotal, discount, Money.Zero(currency), Money.Zero(currency), subtotal - discount);
+        Money receiptValue = subtotal;
 
         // The payment, when one was made at the counter, is recorded against this same bill in this same commit, so an interruption
         // leaves either both or neither.
         SupplierPaymentService.PaymentAtSave? payment = null;
         Money paid = Money.Zero(currency);
-        if (request.Payment is not null)
+        if (request.AmountPaid.ScaledUnits > 0)
         {
+            if (request.AmountPaid > totals.Total)
+            {
+                return PurchaseOutcome.Refused(PurchaseVerdict.PaidExceedsTotal, currency);
+            }
+
             if (payments is null)
             {
                 // A counter payment can be taken only when a payment service was supplied.
-                return PurchaseOutcome.Refused(PurchaseVerdict.SupplierUnknown, currency);
+                return PurchaseOutcome.Refused(PurchaseVerdict.NoPaymentSeries, currency);
             }
 
             // The payment is prepared against the bill total before the transaction, so a refused
             // payment stops the whole purchase.
-            payment = payments.Prepare(totals.Total, request.Payment);
+            payment = payments.AtSave(request.SupplierUid, request.AmountPaid, request.PaymentMethodName, request.AccountUid,
+                request.PaidFromCashDrawer, request.AllowOverdraft, null);
             if (payment.Refused is { } refusedAs)
             {
-                return PurchaseOutcome.Refused(refusedAs, currency);
+                return PurchaseOutcome.Refused(PaymentVerdict(refusedAs), currency) with
+                {
+                    AvailableInDrawer = request.PaidFromCashDrawer ? payment.Available : null,
+                    AvailableInAccount = request.PaidFromCashDrawer ? null : payment.Available,
+                };
             }
 
             paid = payment.Allocated;
@@ -176,34 +194,45 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
         // The replay lookup runs only after every up-front check and the payment preparation, so a
         // request sent again with the same client key gets back the bill stored the first time
         // instead of a second bill.
-        if (Replay(request.ClientKey) is { } replayed)
+        if (request.ClientKey is { } clientKey && clientKey != Guid.Empty && Replay(clientKey) is { } replayed)
         {
             return replayed;
         }
 
-        OperationKey key = OperationKey.ForClient(request.ClientKey);
-        // Every path that returns after this point without applying must complete the operation,
-        // as the two refusal handlers do.
-        OpenOperation operation = journal.Begin(key, OperationFingerprint.Of(request.ClientKey));
+        Guid receiptUid = ids.NewId();
 
-        try
+        // Device admission runs before the transaction: a line's devices are checked and costed
+        // here, and a refusal names what was wrong with them.
+        IDeviceCargo? cargo = null;
+        if (request.HasDevices)
         {
-            // Device and lot admission runs before the transaction. The known violation codes map
-            // to their own verdicts, and any other code is reported as an unknown product.
-            await delivery.AdmitAsync(cargo, new DeliveryLotTtl([.. receiptLines.Select(line => line.ExpiresOn)]), request.AuditSequence, cancellationToken).ConfigureAwait(false);
-        }
-        catch (DomainException refused)
-        {
-            journal.Complete(operation);
-            return PurchaseOutcome.Refused(refused.Violation.Code switch
+            PreparedDevices prepared = devices.Prepare(
+                [.. receiptLines.Select((line, index) => new DeviceLineInput(line.ProductUid, line.Quantity, line.LineTotal, request.DevicesOf(index) ?? []))],
+                stocked, request.LocationUid, request.SupplierUid, receiptUid, country.Invoke());
+            if (prepared.Fault != DeviceFault.None)
             {
-                "devices.duplicate" => PurchaseVerdict.DuplicateDevice,
-                "devices.gs1TtlExpired" => PurchaseVerdict.LotOutsideGs1Ttl,
-                _ => PurchaseVerdict.UnknownProduct,
-            }, currency);
+                return DeviceRefusal(prepared);
+            }
+
+            cargo = prepared.Cargo;
         }
 
-        DeliveryPlan plan = delivery.PlanReceipt([.. receiptLines.Select(line => new DeliveryLine(line.ProductUid, line.Quantity, line.UnitCost, line.ExpiresOn, line.BatchNo, line.LineTotalAsWritten))], deviceOrdinal, country.Invoke());
+        ReceiveGoods receipt = new(Guid.Empty, request.SupplierUid, request.OrderUid, request.LocationUid, request.ReceivedAtUtc,
+            request.DeliveryReference, request.Note, receiptLines, request.Devices);
+
+        DeliveryPlan? plan = delivery.PlanReceipt(receiptLines, stocked, request.SupplierUid, request.LocationUid, receiptUid, false, out int? lotRefused);
+        if (plan is null)
+        {
+            return PurchaseOutcome.Refused(PurchaseVerdict.LotExpiryDiffers, currency, refusedLine: lotRefused);
+        }
+
+        IReadOnlyList<StockMovementRequest> movements = cargo is { IsEmpty: false }
+            ? cargo.Movements(plan, receiptUid, request.LocationUid, stocked)
+            : plan.MovementsFor(receiptUid);
+
+        // Every path that returns after this point without applying must abandon the operation,
+        // as the refusal handlers do.
+        OpenOperation operation = journal.Open(deviceOrdinal, OplogEntityKind.PurchaseBill, stock.Effective);
 
         // All uids are drawn once, outside the callback, so every row built inside it refers to
         // the same values and the outcome can report them afterwards.
@@ -211,20 +240,19 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
         string receiptNumber = string.Empty;
         string billNumber = string.Empty;
         string? duplicateOf = null;
-        Guid receiptUid = ids.NewId();
         string? paymentNumber = null;
         Guid linkUid = ids.NewId();
         List<Guid> receiptLineUids = [.. receiptLines.Select(_ => ids.NewId())];
         List<Guid> billLineUids = [.. receiptLines.Select(_ => ids.NewId())];
         Guid payableUid = ids.NewId();
-        LedgerJournal billJournal = AccountingCatalogue.CompanyFor(currency).Purchase(totals.Total);
+        LedgerJournal billJournal = PurchasePostings.Bill(totals.Total, Money.Zero(currency), default);
         List<Guid> postingUids = [.. billJournal.Postings.Select(_ => ids.NewId())];
 
         try
         {
             // The callback's rows are written in one transaction. Throwing from inside it, as
             // OrderRefusal does, unwinds everything including the allocated numbers.
-            await stock.ApplyAsync(request.AuditSequence, clock, calendar, (connection, instant) =>
+            await stock.AppendAsync(new StockMovementContext(actorUid, null), movements, (connection, instant) =>
             {
                 NumberingAllocator allocator = new(new SqliteNumberingCounterStore(connection, deviceOrdinal));
                 // The receipt number is allocated before the bill number, both from counters read
@@ -249,12 +277,13 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
                     // The order is read and checked inside the transaction, so the
                     // quantity-against-order test sees the same state that the status change is
                     // written against.
-                    OrderSnapshot order = OrderSnapshot.Read(connection, orderUid);
+                    OrderSnapshot order = OrderSnapshot.Read(connection, orderUid)
+                        ?? throw new OrderRefusal(PurchaseVerdict.UnknownOrder);
                     // The over-receipt tolerance is read at this moment, so a change made between
                     // requests takes effect on the next one.
                     if (GoodsReceiptService.AgainstOrder(order, receipt, overReceiptTolerancePercent()) is { } refused)
                     {
-                        throw new OrderRefusal(OrderVerdict(refused.Verdict));
+                        throw new OrderRefusal(Verdict(refused.Verdict));
                     }
 
                     PurchaseOrderStatus next = GoodsReceiptService.StatusAfter(order, receiptLines);
@@ -269,14 +298,18 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
                 // The capacity of two rows per line plus eight fixed rows is only a starting size.
                 List<FinalisationRow> writes = new(receiptLines.Count * 2 + 8)
                 {
-                    GoodsReceiptService.ReceiptRow(receiptUid, receiptAllocation, receiptSeries.Uid, receipt, receiptValue, actorUid, occurredAt, instant, branchUid, deviceOrdinal, true, operation.Key.Value),
+                    GoodsReceiptService.ReceiptRow(receiptUid, receiptAllocation, receiptSeries.Uid, receipt, receiptValue, actorUid, instant, operation.Key.Value, branchUid, deviceOrdinal),
                 };
                 if (statusRow is not null)
                 {
                     writes.Add(statusRow);
                 }
-                writes.AddRange(plan.ConsignmentRows(receiptUid, instant));
-                writes.AddRange(cargo.UnitRows(connection, instant.Timestamps.OccurredAtUtc.ToUnixTimeSeconds()));
+                writes.AddRange(plan.ConsignmentRows(instant.Timestamps.OccurredAtUtc.ToUnixTimeSeconds()));
+                if (cargo is not null)
+                {
+                    writes.AddRange(cargo.UnitRows(connection, instant.Timestamps.OccurredAtUtc.ToUnixTimeSeconds()));
+                }
+
                 for (int index = 0; index < receiptLines.Count; index++)
                 {
                     // Line positions are 1-based, and plan.BatchUids is indexed in the same order
@@ -285,7 +318,11 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
                 }
                 // Link rows use the receipt line uids drawn before the transaction, so devices
                 // attach to the right lines.
-                writes.AddRange(cargo.LinkRows(receiptLineUids));
+                if (cargo is not null)
+                {
+                    writes.AddRange(cargo.LinkRows(receiptLineUids));
+                }
+
 
                 // The bill is written with nothing paid. Any counter payment is written as its own
                 // rows below and is counted through allocations.
@@ -305,7 +342,7 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
                     occurredAt,
                     dueAt,
                     operation.Key.Value,
-                    BillStockSource.GoodsReceipt,
+                    BillStockSource.Bill,
                     calendar.DayOf(occurredAt),
                     request.ClientKey), instant, branchUid, deviceOrdinal));
                 writes.Add(PurchaseBillRows.Link(linkUid, billUid, receiptUid));
@@ -328,7 +365,7 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
                         line.PackUnitCode,
                         line.PackFactor,
                         line.PackQuantity,
-                        cargo.SingleUnitOf(index)));
+                        cargo?.SingleUnitOf(index)));
                 }
                 // The payable carries the full total. The outstanding amount is derived from
                 // payments and returns, not stored on it.
@@ -360,16 +397,26 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
                     paymentNumber,
                     true,
                     OverdrawnFrom: payment?.OverdrawnFrom,
-                    IntakenDevices: cargo.Intaked()), instant.Timestamps);
+                    Devices: cargo?.Intaked()), instant.Timestamps);
                 return writes;
-            }, cancellationToken).ConfigureAwait(false);
+            }, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
         catch (OrderRefusal refused)
         {
-            // After an order refusal the transaction has unwound, but the operation is still
-            // completed here.
-            journal.Complete(operation);
+            // After an order refusal the transaction has unwound, and the operation is abandoned
+            // here.
+            journal.Abandon(operation, stock.Effective);
             return PurchaseOutcome.Refused(refused.Verdict, currency);
+        }
+        catch (Exception failure) when (devices.IsRace(failure))
+        {
+            journal.Abandon(operation, stock.Effective);
+            return PurchaseOutcome.Refused(PurchaseVerdict.DevicesNotAvailable, currency);
+        }
+        catch
+        {
+            journal.Abandon(operation, stock.Effective);
+            throw;
         }
 
         return new PurchaseOutcome(
@@ -385,7 +432,7 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
             paymentNumber,
             true,
             OverdrawnFrom: payment?.OverdrawnFrom,
-            IntakenDevices: cargo.Intaked());
+            Devices: cargo?.Intaked());
     }
 
     /// <summary>
@@ -426,7 +473,7 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
             FROM purchase_bill b
             WHERE b.client_key = ?1;
             """),
-            statement => SecurityRowStamp.BindUid(statement, 1, clientKey),
+            statement => raw.sqlite3_bind_text(statement, 1, clientKey.ToString("N")),
             row =>
             {
                 // Amounts are stored as integers scaled by 10^4, so a stored 1234500 reads back as
@@ -456,15 +503,23 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
     }
 
     /// <summary>
-    /// Verdicts without a purchase counterpart fall back to SupplierUnknown.
+    /// A receipt verdict as the purchase's own: the same name where the purchase has one; a
+    /// quantity or cost the line cannot carry reads as an invalid line total.
     /// </summary>
-    private static PurchaseVerdict OrderVerdict(GoodsReceiptVerdict verdict) => verdict switch
+    private static PurchaseVerdict Verdict(GoodsReceiptVerdict verdict) =>
+        Enum.TryParse(verdict.ToString(), out PurchaseVerdict same) ? same : verdict switch
+        {
+            GoodsReceiptVerdict.DevicesAreBoughtOnAddDevices => PurchaseVerdict.DevicesNotPermitted,
+            _ => PurchaseVerdict.LineTotalInvalid,
+        };
+
+    /// <summary>A payment refused at the bill's save, as the purchase's own refusal.</summary>
+    private static PurchaseVerdict PaymentVerdict(SupplierPaymentVerdict verdict) => verdict switch
     {
-        GoodsReceiptVerdict.UnknownOrder => PurchaseVerdict.UnknownOrder,
-        GoodsReceiptVerdict.OrderClosed => PurchaseVerdict.OrderClosed,
-        GoodsReceiptVerdict.ExceedsOrder => PurchaseVerdict.ExceedsOrder,
-        GoodsReceiptVerdict.ProductNotOrdered => PurchaseVerdict.ProductNotOrdered,
-        _ => PurchaseVerdict.SupplierUnknown,
+        SupplierPaymentVerdict.NoNumberingSeries => PurchaseVerdict.NoPaymentSeries,
+        SupplierPaymentVerdict.ExceedsDrawer => PurchaseVerdict.ExceedsDrawer,
+        SupplierPaymentVerdict.DrawerNotPermitted or SupplierPaymentVerdict.NoOpenSession => PurchaseVerdict.DrawerNotPermitted,
+        _ => PurchaseVerdict.InsufficientFunds,
     };
 
     /// <summary>
@@ -472,9 +527,9 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
     /// </summary>
     private PurchaseOutcome DeviceRefusal(PreparedDevices result) => result.Fault switch
     {
-        DeviceFault.LineNeedsDevices => PurchaseOutcome.Refused(PurchaseVerdict.DeviceIdentificationRequired, currency),
-        DeviceFault.CountDiffers => PurchaseOutcome.Refused(PurchaseVerdict.DeviceCountDiffers, currency),
-        DeviceFault.CostNegative => PurchaseOutcome.Refused(PurchaseVerdict.DeviceCostNegative, currency),
+        DeviceFault.LineNeedsDevices => PurchaseOutcome.Refused(PurchaseVerdict.LineIsSerialTracked, currency, refusedLine: result.Line),
+        DeviceFault.CountDiffers => PurchaseOutcome.Refused(PurchaseVerdict.DeviceCountDiffers, currency, refusedLine: result.Line),
+        DeviceFault.CostNegative => PurchaseOutcome.Refused(PurchaseVerdict.LineTotalInvalid, currency, refusedLine: result.Line),
         DeviceFault.NotAvailable => PurchaseOutcome.Refused(PurchaseVerdict.DevicesNotAvailable, currency),
         _ => PurchaseOutcome.Refused(PurchaseVerdict.DevicesRefused, currency) with { DeviceFindings = result.Findings },
     };
@@ -486,7 +541,7 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
     private bool TryResolve(NumberedDocumentType type, out NumberingSeriesDefinition definition, out NumberingSeries resolved)
     {
         resolved = null!;
-        definition = NumberingSeriesResolver.Resolve(series, type, branchUid)!;
+        definition = NumberingSeriesResolver.Resolve(series, type, branchUid, registerUid: null)!;
         return definition is not null && definition.TryBuild(out resolved, out _);
     }
 }

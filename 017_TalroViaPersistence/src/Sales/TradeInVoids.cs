@@ -45,9 +45,10 @@ public sealed class TradeInVoids : ISaleTradeInVoids
         this.bills = bills;
     }
 
-    async Task<ITradeInVoidPlan?> ISaleTradeInVoids.PrepareAsync(
+    /// <summary>A sale without trade-ins gets an empty plan, so the void adds nothing for it.</summary>
+    async Task<ITradeInVoidPlan> ISaleTradeInVoids.PrepareAsync(
         Guid saleUid, string reason, CancellationToken cancellationToken) =>
-        await this.PrepareAsync(saleUid, reason, cancellationToken).ConfigureAwait(false);
+        await this.PrepareAsync(saleUid, reason, cancellationToken).ConfigureAwait(false) ?? new TradeInVoidPlan([], []);
 
     /// <summary>
     /// Reads each step outside any transaction, so everything checked here is checked again when
@@ -106,7 +107,7 @@ public sealed class TradeInVoids : ISaleTradeInVoids
                 // whole plan refuses before any reversal is prepared, naming that device.
                 if (writer.Read(c => GoodsReceiptService.StockHasMoved(c, bill.Received)))
                 {
-                    throw new SaleRuleRefusedException(SaleRule.TradeInDeviceAlreadySold)
+                    throw new SaleRuleRefusedException(SaleRule.TradeInDeviceGone)
                     {
                         Subject = trade.Device
                     };
@@ -122,7 +123,7 @@ public sealed class TradeInVoids : ISaleTradeInVoids
                     // afterwards, and a device restored to how it read means nothing
                     // when it had been carried elsewhere since. Only a row from an
                     // older build can read this way, and only there.
-                    throw new SaleRuleRefusedException(SaleRule.TradeInDeviceHasOwnHistory)
+                    throw new SaleRuleRefusedException(SaleRule.TradeInDeviceUnknown)
                     {
                         Subject = trade.Device
                     };
@@ -191,7 +192,7 @@ public sealed class TradeInVoids : ISaleTradeInVoids
             if (trade.Bill is { } received
                 && GoodsReceiptService.StockHasMoved(connection, received.Received))
             {
-                throw new SaleRuleRefusedException(SaleRule.TradeInDeviceAlreadySold)
+                throw new SaleRuleRefusedException(SaleRule.TradeInDeviceGone)
                 {
                     Subject = trade.Trade.Device
                 };

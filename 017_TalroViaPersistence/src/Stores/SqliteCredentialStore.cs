@@ -22,7 +22,7 @@ namespace TalroVia.Persistence.Stores;
 [EditionFeature(Feature.Products)]
 public sealed class SqliteCredentialStore : ICredentialStore
 {
-    private const string Columns =
+    internal const string Columns =
         "user_uid, method, verifier, must_change, expires_at_utc, version, pepper_id, set_at_utc";
 
     private readonly DatastoreWriter writer;
@@ -182,7 +182,7 @@ public sealed class SqliteCredentialStore : ICredentialStore
         }).GetAwaiter().GetResult();
     }
 
-    private static StoredCredential? ReadRow(sqlite3_stmt statement)
+    internal static StoredCredential? ReadRow(sqlite3_stmt statement)
     {
         if (!CredentialVerifierText.TryDecode(sqlite3_column_text(statement, 2).utf8_to_string(), out var verifier) || verifier is null)
         {

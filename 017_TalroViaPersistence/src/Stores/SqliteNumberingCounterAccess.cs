@@ -1,3 +1,4 @@
+using TalroVia.Application.Numbering;
 using TalroVia.Core.Numbering;
 using TalroVia.Persistence.Engine;
 
@@ -5,9 +6,10 @@ namespace TalroVia.Persistence.Stores;
 
 /// <summary>
 /// Gives application code numbering-counter access without handing it a live SQLite
-/// connection.
+/// connection. It also answers the numbering screens' read of a series' saved counter
+/// (<see cref="INumberingCounterQuery"/>): null where none is saved yet.
 /// </summary>
-public sealed class SqliteNumberingCounterAccess : INumberingCounterStore
+public sealed class SqliteNumberingCounterAccess : INumberingCounterStore, INumberingCounterQuery
 {
     private readonly DatastoreWriter _writer;
     private readonly int _deviceOrdinal;

@@ -40,6 +40,10 @@ public sealed class SqlitePackLevelStore : IPackLevelStore
         statement => ReadRow(statement, currency)));
 
     /// <inheritdoc />
+    public bool IsUsedByDocument(Guid productUid, string unitCode, long rootFactor) =>
+        writer.Read(connection => PackUsage.IsUsedOn(connection, productUid, unitCode, rootFactor));
+
+    /// <inheritdoc />
     public IReadOnlyList<PackLevel> ForProduct(Guid productUid, bool includeArchived = false) =>
         writer.Read(connection => includeArchived ? AllOn(connection, productUid) : ActiveOn(connection, productUid));
 

@@ -50,45 +50,52 @@ public sealed class SqlitePaymentMethodStore : IPaymentMethodStore
         var timestamps = stamp.Take();
         writer.Submit(connection =>
         {
-            SecurityRowStamp.Execute(connection, FormattableString.Invariant($"""
-                INSERT INTO payment_method ({Columns}, device_ordinal, occurred_at_utc, sys_clock_utc, boot_session_id, mono_ticks, time_confidence)
-                VALUES ({string.Join(", ", Enumerable.Range(1, 25).Select(index => FormattableString.Invariant($"?{index}")))})
-                ON CONFLICT(uid) DO UPDATE SET code = excluded.code, name_key = excluded.name_key, custom_name = excluded.custom_name,
-                  behaviour_class = excluded.behaviour_class, opens_drawer = excluded.opens_drawer, permits_change = excluded.permits_change,
-                  permits_over_tender = excluded.permits_over_tender, requires_reference = excluded.requires_reference,
-                  account_code = excluded.account_code, account_uid = excluded.account_uid, account_name = excluded.account_name,
-                  requires_approval = excluded.requires_approval, surcharge_rule = excluded.surcharge_rule,
-                  display_order = excluded.display_order, shortcut_token = excluded.shortcut_token, is_enabled = excluded.is_enabled,
-                  is_archived = excluded.is_archived, reference_fields = excluded.reference_fields,
-                  device_ordinal = excluded.device_ordinal, occurred_at_utc = excluded.occurred_at_utc, sys_clock_utc = excluded.sys_clock_utc,
-                  boot_session_id = excluded.boot_session_id, mono_ticks = excluded.mono_ticks, time_confidence = excluded.time_confidence;
-                """),
-                statement =>
-                {
-                    SecurityRowStamp.BindUid(statement, 1, method.Uid);
-                    sqlite3_bind_text(statement, 2, method.Code ?? string.Empty);
-                    sqlite3_bind_text(statement, 3, method.NameKey ?? string.Empty);
-                    sqlite3_bind_text(statement, 4, method.CustomName ?? string.Empty);
-                    sqlite3_bind_int(statement, 5, (int)method.BehaviourClass);
-                    sqlite3_bind_int(statement, 6, method.Behaviour.OpensDrawer ? 1 : 0);
-                    sqlite3_bind_int(statement, 7, method.Behaviour.PermitsChange ? 1 : 0);
-                    sqlite3_bind_int(statement, 8, method.Behaviour.PermitsOverTender ? 1 : 0);
-                    sqlite3_bind_int(statement, 9, method.Behaviour.RequiresReference ? 1 : 0);
-                    sqlite3_bind_int(statement, 10, method.AccountCode);
-                    CatalogRead.BindNullableUid(statement, 11, method.AccountUid);
-                    sqlite3_bind_text(statement, 12, method.AccountName ?? string.Empty);
-                    sqlite3_bind_int(statement, 13, method.RequiresApproval ? 1 : 0);
-                    sqlite3_bind_text(statement, 14, method.SurchargeRule ?? PaymentMethod.NoSurcharge);
-                    sqlite3_bind_int(statement, 15, method.DisplayOrder);
-                    sqlite3_bind_text(statement, 16, method.ShortcutToken ?? string.Empty);
-                    sqlite3_bind_int(statement, 17, method.IsEnabled ? 1 : 0);
-                    sqlite3_bind_int(statement, 18, method.IsArchived ? 1 : 0);
-                    sqlite3_bind_text(statement, 19, JsonSerializer.Serialize(
-                        method.ReferenceFields.Select(field => new StoredField(field.Code, field.LabelKey, field.IsRequired, field.Order)).ToList()));
-                    stamp.BindDeviceAndTime(statement, 20, timestamps);
-                });
+            SaveOn(connection, method, stamp, timestamps);
             return 0;
         }).GetAwaiter().GetResult();
+    }
+
+    /// <summary>Writes the method, inserted or replaced by its uid, on a connection whose transaction the caller owns.</summary>
+    internal static void SaveOn(DatastoreConnection connection, PaymentMethod method, SecurityRowStamp stamp, DocumentTimestamps timestamps)
+    {
+        ArgumentNullException.ThrowIfNull(method);
+        SecurityRowStamp.Execute(connection, FormattableString.Invariant($"""
+            INSERT INTO payment_method ({Columns}, device_ordinal, occurred_at_utc, sys_clock_utc, boot_session_id, mono_ticks, time_confidence)
+            VALUES ({string.Join(", ", Enumerable.Range(1, 25).Select(index => FormattableString.Invariant($"?{index}")))})
+            ON CONFLICT(uid) DO UPDATE SET code = excluded.code, name_key = excluded.name_key, custom_name = excluded.custom_name,
+              behaviour_class = excluded.behaviour_class, opens_drawer = excluded.opens_drawer, permits_change = excluded.permits_change,
+              permits_over_tender = excluded.permits_over_tender, requires_reference = excluded.requires_reference,
+              account_code = excluded.account_code, account_uid = excluded.account_uid, account_name = excluded.account_name,
+              requires_approval = excluded.requires_approval, surcharge_rule = excluded.surcharge_rule,
+              display_order = excluded.display_order, shortcut_token = excluded.shortcut_token, is_enabled = excluded.is_enabled,
+              is_archived = excluded.is_archived, reference_fields = excluded.reference_fields,
+              device_ordinal = excluded.device_ordinal, occurred_at_utc = excluded.occurred_at_utc, sys_clock_utc = excluded.sys_clock_utc,
+              boot_session_id = excluded.boot_session_id, mono_ticks = excluded.mono_ticks, time_confidence = excluded.time_confidence;
+            """),
+            statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, method.Uid);
+                sqlite3_bind_text(statement, 2, method.Code ?? string.Empty);
+                sqlite3_bind_text(statement, 3, method.NameKey ?? string.Empty);
+                sqlite3_bind_text(statement, 4, method.CustomName ?? string.Empty);
+                sqlite3_bind_int(statement, 5, (int)method.BehaviourClass);
+                sqlite3_bind_int(statement, 6, method.Behaviour.OpensDrawer ? 1 : 0);
+                sqlite3_bind_int(statement, 7, method.Behaviour.PermitsChange ? 1 : 0);
+                sqlite3_bind_int(statement, 8, method.Behaviour.PermitsOverTender ? 1 : 0);
+                sqlite3_bind_int(statement, 9, method.Behaviour.RequiresReference ? 1 : 0);
+                sqlite3_bind_int(statement, 10, method.AccountCode);
+                CatalogRead.BindNullableUid(statement, 11, method.AccountUid);
+                sqlite3_bind_text(statement, 12, method.AccountName ?? string.Empty);
+                sqlite3_bind_int(statement, 13, method.RequiresApproval ? 1 : 0);
+                sqlite3_bind_text(statement, 14, method.SurchargeRule ?? PaymentMethod.NoSurcharge);
+                sqlite3_bind_int(statement, 15, method.DisplayOrder);
+                sqlite3_bind_text(statement, 16, method.ShortcutToken ?? string.Empty);
+                sqlite3_bind_int(statement, 17, method.IsEnabled ? 1 : 0);
+                sqlite3_bind_int(statement, 18, method.IsArchived ? 1 : 0);
+                sqlite3_bind_text(statement, 19, JsonSerializer.Serialize(
+                    method.ReferenceFields.Select(field => new StoredField(field.Code, field.LabelKey, field.IsRequired, field.Order)).ToList()));
+                stamp.BindDeviceAndTime(statement, 20, timestamps);
+            });
     }
 
     private static PaymentMethod ReadRow(sqlite3_stmt statement)

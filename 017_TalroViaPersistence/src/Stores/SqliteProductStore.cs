@@ -62,6 +62,9 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
     /// <summary>One product read on the caller's connection, so it sees the caller's open transaction.</summary>
     internal Product? FindOn(DatastoreConnection connection, Guid productUid) => ReadOn(connection, productUid, currency);
 
+    /// <summary>The stamp this store's rows carry, for a writer that lands product rows with others in one transaction.</summary>
+    internal SecurityRowStamp Stamp => stamp;
+
     /// <inheritdoc />
     public IReadOnlyList<Product> FindMany(IReadOnlyCollection<Guid> productUids)
     {
@@ -309,6 +312,24 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
         ArgumentNullException.ThrowIfNull(connection);
         return Select(connection, FormattableString.Invariant($"SELECT {SelectColumns} FROM product WHERE uid = ?1;"),
             statement => SecurityRowStamp.BindUid(statement, 1, productUid), currency).FirstOrDefault();
+    }
+
+    /// <inheritdoc />
+    public int ReindexSearchTerms(IProgress<SearchReindexProgress> progress, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(progress);
+        var uids = writer.Read(connection => CatalogRead.Many(connection, "SELECT uid FROM product ORDER BY uid;", _ => { },
+            statement => Uuid7Storage.FromBytes(sqlite3_column_blob(statement, 0))));
+        progress.Report(new SearchReindexProgress(0, uids.Count));
+        for (int done = 0; done < uids.Count; done++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            Guid uid = uids[done];
+            Write(connection => ReplaceTermsFor(connection, uid, currency));
+            progress.Report(new SearchReindexProgress(done + 1, uids.Count));
+        }
+
+        return uids.Count;
     }
 
     private void Write(Action<DatastoreConnection> work) => writer.Submit(connection =>

@@ -230,6 +230,29 @@ public sealed class SqliteVariantStore : IVariantStore
         State = (ProductState)sqlite3_column_int(statement, 7),
     };
 
+    /// <summary>
+    /// Replaces one variant's coordinates (its value on each attribute) in
+    /// <c>variant_attribute_value</c>, on the caller's connection.
+    /// </summary>
+    public static void WriteCoordinates(DatastoreConnection connection, Guid productUid, IReadOnlyList<VariantCoordinate> coordinates)
+    {
+        ArgumentNullException.ThrowIfNull(connection);
+        ArgumentNullException.ThrowIfNull(coordinates);
+        SecurityRowStamp.Execute(connection, "DELETE FROM variant_attribute_value WHERE product_uid = ?1;",
+            statement => SecurityRowStamp.BindUid(statement, 1, productUid));
+        foreach (var coordinate in coordinates)
+        {
+            SecurityRowStamp.Execute(connection,
+                "INSERT INTO variant_attribute_value (product_uid, attribute_uid, value_uid) VALUES (?1, ?2, ?3);",
+                statement =>
+                {
+                    SecurityRowStamp.BindUid(statement, 1, productUid);
+                    SecurityRowStamp.BindUid(statement, 2, coordinate.AttributeUid);
+                    SecurityRowStamp.BindUid(statement, 3, coordinate.ValueUid);
+                });
+        }
+    }
+
     private static string Text(sqlite3_stmt statement, int index) =>
         sqlite3_column_type(statement, index) == SQLITE_NULL ? string.Empty : sqlite3_column_text(statement, index).utf8_to_string();
 }

@@ -15,26 +15,6 @@ namespace TalroVia.Application.Tests.Persistence;
 
 public sealed class LaunchTests
 {
-    internal static LaunchOptions OptionsFor(string folder)
-    {
-        TestClock clock = new();
-        return new LaunchOptions
-        {
-            LocationGuard = DataLocationGuard.ForThisMachine(),
-            ConfiguredDataFolder = folder,
-            Migrations = P0Migrations.All(),
-            Clock = clock,
-            Monotonic = clock,
-            Ids = new Uuid7Generator(clock, clock),
-            AnchorEffectiveTime = _ => { },
-            PlausibilityFloor = new DateTimeOffset(2025, 1, 1, 0, 0, 0, TimeSpan.Zero),
-            DeviceMaterial = _ => DeviceMaterial.None,
-            AppVersion = "1.0.0",
-            SystemActorUid = Guid.Parse("00000000-0000-7000-8000-000000000001"),
-            SystemBranchUid = Guid.Parse("00000000-0000-7000-8000-000000000002"),
-        };
-    }
-
     private static readonly Guid Owner = Guid.Parse("00000000-0000-7000-8000-000000000009");
 
     private static SqliteCustomerStore CustomersOf(LaunchResult launch)
@@ -53,14 +33,14 @@ public sealed class LaunchTests
         string folder = Path.Combine(Path.GetTempPath(), "talrovia-launch-" + Guid.NewGuid().ToString("N"));
         try
         {
-            using (LaunchResult first = await new LaunchSequence(OptionsFor(folder)).RunAsync())
+            using (LaunchResult first = await new LaunchSequence(TestLaunch.OptionsFor(folder)).RunAsync())
             {
                 Assert.True(first.Started, string.Join("; ", first.Verdicts.Select(verdict => verdict.ToString())));
                 Assert.Equal(P0Migrations.All().Count, first.AppliedMigrations.Count);
                 Assert.True(File.Exists(first.Location!.DatastorePath));
             }
 
-            using LaunchResult second = await new LaunchSequence(OptionsFor(folder)).RunAsync();
+            using LaunchResult second = await new LaunchSequence(TestLaunch.OptionsFor(folder)).RunAsync();
             Assert.True(second.Started, string.Join("; ", second.Verdicts.Select(verdict => verdict.ToString())));
             Assert.Empty(second.AppliedMigrations);
         }
@@ -76,7 +56,7 @@ public sealed class LaunchTests
         string folder = Path.Combine(Path.GetTempPath(), "talrovia-store-" + Guid.NewGuid().ToString("N"));
         try
         {
-            using LaunchResult launch = await new LaunchSequence(OptionsFor(folder)).RunAsync();
+            using LaunchResult launch = await new LaunchSequence(TestLaunch.OptionsFor(folder)).RunAsync();
             Assert.True(launch.Started);
             TestClock clock = new();
             SqliteCustomerStore customers = new(launch.Writer!, Currency.Pkr, new Uuid7Generator(clock, clock), clock,
@@ -110,7 +90,7 @@ public sealed class LaunchTests
         Customer later = CustomerNamed("C-0002", "Added After Backup");
         try
         {
-            using (LaunchResult launch = await new LaunchSequence(OptionsFor(folder)).RunAsync())
+            using (LaunchResult launch = await new LaunchSequence(TestLaunch.OptionsFor(folder)).RunAsync())
             {
                 SqliteCustomerStore customers = CustomersOf(launch);
                 customers.Save(kept);
@@ -125,7 +105,7 @@ public sealed class LaunchTests
                 Assert.Equal(RestoreStagingVerdict.Staged, staged);
             }
 
-            using LaunchResult restored = await new LaunchSequence(OptionsFor(folder)).RunAsync();
+            using LaunchResult restored = await new LaunchSequence(TestLaunch.OptionsFor(folder)).RunAsync();
             Assert.True(restored.Started);
             Assert.NotNull(restored.RestoreApplied);
             SqliteCustomerStore after = CustomersOf(restored);
@@ -145,7 +125,7 @@ public sealed class LaunchTests
         string folder = Path.Combine(Path.GetTempPath(), "talrovia-product-" + Guid.NewGuid().ToString("N"));
         try
         {
-            using LaunchResult launch = await new LaunchSequence(OptionsFor(folder)).RunAsync();
+            using LaunchResult launch = await new LaunchSequence(TestLaunch.OptionsFor(folder)).RunAsync();
             SqliteProductStore products = new(launch.Writer!, Currency.Pkr, new TestClock(), () => TimeConfidence.Trusted, launch.DeviceOrdinal);
             Product saved = Product.Create(Guid.NewGuid(), "Basmati Rice 1kg", Money.FromDecimal(450m, Currency.Pkr), "EA")! with { Sku = "RICE-1KG" };
             products.Add(saved);

@@ -30,7 +30,7 @@ public sealed class SaleFinalisationTests
         string folder = Path.Combine(Path.GetTempPath(), "talrovia-sale-" + Guid.NewGuid().ToString("N"));
         try
         {
-            using LaunchResult launch = await new LaunchSequence(LaunchTests.OptionsFor(folder)).RunAsync();
+            using LaunchResult launch = await new LaunchSequence(TestLaunch.OptionsFor(folder)).RunAsync();
             TestClock clock = new();
             Uuid7Generator ids = new(clock, clock);
             Func<TimeConfidence> trusted = () => TimeConfidence.Trusted;

@@ -30,7 +30,7 @@ public sealed class StoreRoundTripTests
         string folder = Path.Combine(Path.GetTempPath(), "talrovia-" + name + "-" + Guid.NewGuid().ToString("N"));
         try
         {
-            using LaunchResult launch = await new LaunchSequence(LaunchTests.OptionsFor(folder)).RunAsync();
+            using LaunchResult launch = await new LaunchSequence(TestLaunch.OptionsFor(folder)).RunAsync();
             Assert.True(launch.Started);
             await work(launch);
         }

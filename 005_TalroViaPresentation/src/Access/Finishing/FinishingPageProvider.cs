@@ -51,17 +51,17 @@ public sealed class FinishingPageProvider(
     /// then hit the out-of-range throw.
     /// </summary>
     public bool CanBuild(AccessPage page) =>
-        page is AccessPage.Finishing or AccessPage.AwaitingActivation or AccessPage.OnThisDevice;
+        page is AccessPage.FinishingSetup or AccessPage.SettingUpThisComputer or AccessPage.Ready;
 
     public AccessPageContent Create(AccessPageContext context)
     {
         ArgumentNullException.ThrowIfNull(context);
-        // Finishing and awaiting activation share one view model and view, and differ only by the
+        // Finishing set-up and setting up this computer share one view model and view, and differ only by the
         // flag passed last.
         switch (context.State.Page)
         {
-            case AccessPage.Finishing:
-            case AccessPage.AwaitingActivation:
+            case AccessPage.FinishingSetup:
+            case AccessPage.SettingUpThisComputer:
             {
                 // The formatter factory is called per page, so each model gets its own formatter
                 // instance from the factory.
@@ -76,16 +76,16 @@ public sealed class FinishingPageProvider(
                     launcher,
                     clipboard,
                     licensed,
-                    context.State.Page is AccessPage.AwaitingActivation
+                    context.State.Page is AccessPage.SettingUpThisComputer
                 );
                 // The view is built lazily, but it closes over this same model, so the content and
                 // its view always share state.
                 return new AccessPageContent(context.State.Page, model, () => new FinishingPageView(model));
             }
-            case AccessPage.OnThisDevice:
+            case AccessPage.Ready:
             {
                 var model = new ReadyPageViewModel(localiser, formatter(), session, licensed, hasBackup);
-                return new AccessPageContent(AccessPage.OnThisDevice, model, () => new ReadyPageView(model));
+                return new AccessPageContent(AccessPage.Ready, model, () => new ReadyPageView(model));
             }
             default:
                 // Reached only if Create is called for a page that CanBuild rejects.

@@ -2,7 +2,10 @@
 // DESIGN: wireframes/active-access-finishing.md
 // DESIGN: wireframes/active-access-awaiting-activation.md
 using System.ComponentModel;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 
@@ -46,6 +49,26 @@ public sealed partial class FinishingPageView : UserControl
             // so focus lands on controls that exist.
             Dispatcher.UIThread.Post(FocusFace, DispatcherPriority.Loaded);
         }
+    }
+
+    /// <summary>
+    /// Puts focus on the first control that takes it in the face now showing, so a keyboard user
+    /// lands on what the page now asks for.
+    /// </summary>
+    private void FocusFace()
+    {
+        Control? face = Model.Mode switch
+        {
+            FinishingPageMode.Unreachable or FinishingPageMode.Refused => TroubleFace,
+            FinishingPageMode.ForeignData => ForeignFace,
+            FinishingPageMode.Telephone => TelephoneFace,
+            FinishingPageMode.ConfirmIdentity => ConfirmFace,
+            FinishingPageMode.OnHold => OnHoldFace,
+            _ => WorkingFace,
+        };
+        face?.GetVisualDescendants().OfType<InputElement>()
+            .FirstOrDefault(element => element.Focusable && element.IsEffectivelyVisible && element.IsEffectivelyEnabled)
+            ?.Focus();
     }
 
     /// <summary>

@@ -48,6 +48,56 @@ public sealed class FinishingPageViewModel
     private FinishingPageMode mode;
     private ResourceKey refusal;
 
+    /// <summary>
+    /// A page for one finishing call: a new account's (sign-up) or, with
+    /// <paramref name="returning"/>, a known signer's shop on this computer. The first stage runs
+    /// from the start; nothing is sent until <see cref="Begin"/>.
+    /// </summary>
+    public FinishingPageViewModel(
+        ILocaliser localiser,
+        IAccessPageNavigator navigator,
+        IAccessFinishing finishing,
+        FinishingSession session,
+        IValueFormatter formatter,
+        TimeProvider time,
+        RetrySchedule schedule,
+        IExternalLauncher launcher,
+        IClipboardWriter clipboard,
+        bool licensed,
+        bool returning)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(navigator);
+        ArgumentNullException.ThrowIfNull(finishing);
+        ArgumentNullException.ThrowIfNull(session);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(time);
+        ArgumentNullException.ThrowIfNull(schedule);
+        ArgumentNullException.ThrowIfNull(launcher);
+        ArgumentNullException.ThrowIfNull(clipboard);
+        this.localiser = localiser;
+        this.navigator = navigator;
+        this.finishing = finishing;
+        this.session = session;
+        this.formatter = formatter;
+        this.time = time;
+        this.schedule = schedule;
+        this.launcher = launcher;
+        this.clipboard = clipboard;
+        this.licensed = licensed;
+        this.returning = returning;
+        // A signer whose account already holds a business continues it; anyone else starts a trial.
+        startsTrial = !returning || navigator.State.KnownBusiness is null;
+        stages = new ChecklistState[licensed ? 3 : 2];
+        stages[0] = ChecklistState.Running;
+        post = new UiPost();
+        setUpByPhone = session.SetUpByPhone;
+        Foreign = new ForeignDataNoticeViewModel(localiser, launcher, clipboard, navigator.Session.Announce);
+        mode = FinishingPageMode.Working;
+        refusal = AccessFinishingStringKeys.RefusedOther;
+        Resolve();
+    }
+
     public IReadOnlyList<string> Steps { get; private set; } =
         Array.Empty<string>();
 
@@ -303,9 +353,9 @@ public sealed class FinishingPageViewModel
     /// </summary>
     private static ResourceKey RefusalFor(AccessCallFailureKind kind) => kind switch
     {
-        AccessCallFailureKind.ClockMismatch
+        AccessCallFailureKind.ClockSkew
             => AccessFinishingStringKeys.RefusedClock,
-        AccessCallFailureKind.AccountLost
+        AccessCallFailureKind.DeviceRevoked
             => AccessFinishingStringKeys.RefusedRevoked,
         AccessCallFailureKind.UpdateRequired
             => AccessFinishingStringKeys.RefusedUpdate,
@@ -314,7 +364,7 @@ public sealed class FinishingPageViewModel
 
     private static bool Locks(CloudLicenceStanding? standing) =>
         standing?.Standing is
-            CloudStanding.Suspended or CloudStanding.ReadOnlyExpired;
+            CloudStanding.Blocked or CloudStanding.TrialEnded;
 
     private async Task AttemptAsync()
     {
@@ -364,7 +414,7 @@ public sealed class FinishingPageViewModel
                     session.StartSelling.Invoke(outcome.Shop?.AdministratorUid);
                 break;
 
-            case AccessFinishingResult.Waiting:
+            case AccessFinishingResult.FinishedRegistrationPending:
                 // The account exists and the shop is live; the seed data is
                 // still arriving in the background.
                 session.Finished = outcome.Shop;
@@ -377,13 +427,13 @@ public sealed class FinishingPageViewModel
 
             // The page is left on the decision screen and moved stays false, so that screen can
             // still drive the flow.
-            case AccessFinishingResult.NeedsDecision:
+            case AccessFinishingResult.SealedToAnotherBusiness:
                 // Another installation already uses this number. The screen
                 // that knows how this applies to sign-up stays open.
                 Show(FinishingPageMode.ForeignData);
                 break;
 
-            case AccessFinishingResult.Failed
+            case AccessFinishingResult.CallFailed
                     when outcome.Failure is { } failure:
                 AfterFailure(failure);
                 break;
@@ -399,7 +449,7 @@ public sealed class FinishingPageViewModel
     private void AfterFailure(AccessCallFailure failure)
     {
         if (failure.Kind is AccessCallFailureKind.Unreachable
-            or AccessCallFailureKind.Throttled)
+            or AccessCallFailureKind.RateLimited)
         {
             // Throttling counts as a failure the same way as being unreachable, so both move
             // towards the telephone escalation threshold.
@@ -416,22 +466,21 @@ public sealed class FinishingPageViewModel
             return;
         }
 
-        if (failure.Kind == AccessCallFailureKind.OnHold)
+        if (failure.Kind == AccessCallFailureKind.NotActivated)
         {
             // The account is on hold; nothing here tries again.
             Show(FinishingPageMode.OnHold);
             return;
         }
 
-        // The refusal is left in the session only when the page to return to needs it: a missing
-        // location, or a missing signer record whose field was not recorded at sign-in.
+        // The refusal is left in the session only when the page to return to needs it: a rejected
+        // field that was not recorded at sign-in.
         if (Moves(failure))
         {
             // A problem a person could fix: the flow finds the page that owns
             // the rejected field.
-            if (failure.Kind == AccessCallFailureKind.LocationMissing
-                || (failure.Kind == AccessCallFailureKind.SignerRecordMissing
-                    && !AccessFlowNavigator.IsRecordedAtSignIn(failure.Field)))
+            if (failure.Kind == AccessCallFailureKind.FieldRejected
+                && !AccessFlowNavigator.IsRecordedAtSignIn(failure.Field))
                 navigator.Session.LeaveRefusal(failure);
             Move(new AccessFlowEvent.CallFailed(failure));
             return;
@@ -447,14 +496,14 @@ public sealed class FinishingPageViewModel
     /// </summary>
     private bool Moves(AccessCallFailure failure) => failure.Kind switch
     {
-        AccessCallFailureKind.ValidationRefused
-            or AccessCallFailureKind.LocationMissing
-            or AccessCallFailureKind.Conflict
-            or AccessCallFailureKind.Unauthorised
-            or AccessCallFailureKind.Forbidden
-            or AccessCallFailureKind.NotFound => true,
-        AccessCallFailureKind.PaymentRefused => licensed,
-        AccessCallFailureKind.SignerRecordMissing
+        AccessCallFailureKind.TicketExpired
+            or AccessCallFailureKind.TicketRequired
+            or AccessCallFailureKind.TicketDeviceMismatch
+            or AccessCallFailureKind.BusinessExists
+            or AccessCallFailureKind.NoBusinessForAccount
+            or AccessCallFailureKind.UsernameTaken => true,
+        AccessCallFailureKind.TrialUsedOnThisComputer => licensed,
+        AccessCallFailureKind.FieldRejected
             => AccessFlowNavigator.PageOwning(failure.Field,
                 !returning) is not null
             || AccessFlowNavigator.IsRecordedAtSignIn(failure.Field),
@@ -465,18 +514,18 @@ public sealed class FinishingPageViewModel
     {
         switch (stage)
         {
-            case AccessFinishingStage.Sent:
+            case AccessFinishingStage.AccountAnswered:
                 stages[0] = ChecklistState.Done;
                 stages[1] = ChecklistState.Running;
                 break;
-            // The trial step applies only when a middle stage exists. In a two-stage list, Sent
+            // The licence step applies only when a middle stage exists. In a two-stage list, the answer
             // has already marked the final stage as running.
-            case AccessFinishingStage.Trial when stages.Length == 3:
+            case AccessFinishingStage.LicenceSettled when stages.Length == 3:
                 stages[1] = ChecklistState.Done;
                 stages[2] = ChecklistState.Running;
                 break;
-            case AccessFinishingStage.Created:
-                // Created marks every stage done, even if an earlier callback was missed.
+            case AccessFinishingStage.Prepared:
+                // Prepared marks every stage done, even if an earlier callback was missed.
                 Array.Fill(stages, ChecklistState.Done);
                 break;
         }

@@ -105,7 +105,7 @@ public sealed class ReadyPageViewModel : LocalisedViewModel
         if (step is null) return;
         // Adding products is not a checklist row the checklist opens; it goes through the same
         // session call as the page's own button.
-        if (step.Row == SetupChecklistRow.AddFirstProducts) { AddProductsFirst(); return; }
+        if (step.Row == SetupChecklistRow.Products) { AddProductsFirst(); return; }
         OpenChecklistRow(step.Row);
     }
 
@@ -135,7 +135,7 @@ public sealed class ReadyPageViewModel : LocalisedViewModel
         Heading = localiser.Text(AccessFinishingStringKeys.ReadyHeading);
         // The trial line shows only when licensed and the cloud standing is trialing with an end
         // time; any other case leaves it empty, which hides it.
-        string trialEnds = licensed && session.Finished?.Standing is { Standing: CloudStanding.Trialing,
+        string trialEnds = licensed && session.Finished?.Standing is { Standing: CloudStanding.Trial,
             TrialEndsAtUtc: { } endsAt }
             ? localiser.Text(AccessFinishingStringKeys.ReadyTrial,
                 new Dictionary<string, string>(StringComparer.Ordinal)
@@ -183,7 +183,7 @@ public sealed class ReadyPageViewModel : LocalisedViewModel
 
     private ReadyNextStep StepOf(SetupChecklistRow row) => row switch
     {
-        SetupChecklistRow.AddFirstProducts => new ReadyNextStep(row, Symbol.Apps,
+        SetupChecklistRow.Products => new ReadyNextStep(row, Symbol.Apps,
             localiser.Text(AccessFinishingStringKeys.ReadyNextProducts),
             localiser.Text(AccessFinishingStringKeys.ReadyNextProductsLine)),
         SetupChecklistRow.Printer => new ReadyNextStep(row, Symbol.Print,

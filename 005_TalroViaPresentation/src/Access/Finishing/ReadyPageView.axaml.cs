@@ -7,6 +7,13 @@ namespace TalroVia.Presentation.Access.Finishing;
 
 public sealed partial class ReadyPageView : Avalonia.Controls.UserControl
 {
+    public ReadyPageView(ReadyPageViewModel viewModel)
+    {
+        ArgumentNullException.ThrowIfNull(viewModel);
+        DataContext = viewModel;
+        InitializeComponent();
+    }
+
     private ReadyPageViewModel Model => (ReadyPageViewModel)DataContext!;
 
     private void OnStartSelling(object? sender, RoutedEventArgs e) => Model.StartSelling();
@@ -22,10 +29,10 @@ public sealed partial class ReadyPageView : Avalonia.Controls.UserControl
 
     private void OnStepsTapped(object? sender, TappedEventArgs e)
     {
-        // Only taps landing inside a ChoiceRow open the step, so taps on list padding or gaps do
+        // Only taps landing inside a step's row open the step, so taps on list padding or gaps do
         // nothing.
         if (e.Source is Avalonia.Visual visual &&
-            visual.FindAncestorOfType<ChoiceRow>(true) is not null)
+            visual.FindAncestorOfType<Avalonia.Controls.ListBoxItem>(true) is not null)
             Model.OpenSelected();
     }
 }

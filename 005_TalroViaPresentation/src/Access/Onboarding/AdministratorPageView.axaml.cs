@@ -6,6 +6,13 @@ namespace TalroVia.Presentation.Access.Onboarding
 {
     public sealed partial class AdministratorPageView : UserControl
     {
+        public AdministratorPageView(AdministratorPageViewModel viewModel)
+        {
+            ArgumentNullException.ThrowIfNull(viewModel);
+            this.DataContext = viewModel;
+            this.InitializeComponent();
+        }
+
         /// <summary>
         /// Every button handler conceals both password boxes before acting, so a revealed password
         /// is hidden before the page changes.

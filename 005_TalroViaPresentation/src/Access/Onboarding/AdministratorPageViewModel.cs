@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using TalroVia.Application.Input;
 using TalroVia.Application.Onboarding.Access;
 using TalroVia.Application.Security;
 using TalroVia.Core.Input;
@@ -35,6 +36,39 @@ namespace TalroVia.Presentation.Access.Onboarding
         /// <summary>
         /// A returning administrator is outside the numbered steps, so 0 hides the step line.
         /// </summary>
+        /// <summary>
+        /// The administrator form for the page the flow is on: the first administrator of a new
+        /// business, or (on the returning page) this computer's administrator with its name. A
+        /// password and PIN already prepared in this flow are kept, so the fields may stay empty.
+        /// </summary>
+        public AdministratorPageViewModel(IAccessSetupFlow flow, ILocaliser localiser)
+            : base(flow, localiser)
+        {
+            AccessSetupState state = flow.Current;
+            _returning = state.Page == AccessPage.AdministratorReturning;
+            _credentialsKept = state.PasswordHash is not null && state.PinHash is not null && state.IdempotencyKey is not null;
+            _administratorName = state.KnownBusiness?.AdministratorDisplayName
+                ?? state.Profile?.OwnerName
+                ?? string.Empty;
+            _pinAsDefault = state.PinAsDefault;
+
+            this.Username = new InputField(InputRules.For(InputKind.Username), localiser, isRequired: true)
+            {
+                Text = state.AdministratorUsername ?? state.KnownBusiness?.AdministratorUsername ?? string.Empty,
+            };
+            this.Password = new InputField(InputRules.Password(CredentialPolicy.Default, settingNew: true), localiser, isRequired: !_credentialsKept);
+            this.ConfirmPassword = new InputField(InputRules.Password(CredentialPolicy.Default, settingNew: true), localiser, isRequired: !_credentialsKept);
+            this.ConfirmPassword.Confirms = this.Password;
+            this.Pin = new InputField(InputRules.Pin(CredentialPolicy.Default, settingNew: true), localiser, isRequired: !_credentialsKept);
+            this.ConfirmPin = new InputField(InputRules.Pin(CredentialPolicy.Default, settingNew: true), localiser, isRequired: !_credentialsKept);
+            this.ConfirmPin.Confirms = this.Pin;
+            this.ComputerName = new InputField(AccessComputerName.Rule, localiser, isRequired: _returning)
+            {
+                Text = state.ComputerName ?? string.Empty,
+            };
+            this.Resolve();
+        }
+
         public override int CurrentStep => _returning ? 0 : 5;
 
         /// <summary>
@@ -346,15 +380,15 @@ namespace TalroVia.Presentation.Access.Onboarding
         private void ShowRefusal(AccessAdministratorOutcome outcome)
         {
             UserAdministrationVerdict verdict = outcome.Verdict;
-            // A key conflict is treated like a taken username: only the username field is refused,
-            // and the typed password stays.
-            if (verdict is UserAdministrationVerdict.KeyConflict or UserAdministrationVerdict.UsernameTaken)
+            // A taken or unusable username refuses only the username field, and the typed password
+            // stays.
+            if (verdict is UserAdministrationVerdict.UsernameInvalid or UserAdministrationVerdict.UsernameTaken)
             {
                 this.ShowUsernameRefused();
                 return;
             }
 
-            if (verdict is UserAdministrationVerdict.Refused && outcome.CredentialVerdict == CredentialVerdict.PasswordTooWeak)
+            if (verdict is UserAdministrationVerdict.CredentialRejected && outcome.CredentialVerdict == CredentialVerdict.PasswordTooWeak)
             {
                 this.Password.Refuse(InputMessages.Text(
                     this.Localiser,

@@ -33,10 +33,10 @@ public sealed class BusinessProfilePageViewModel : AccessPageViewModel
         BusinessName = new InputField(InputRules.For(InputKind.BusinessName), localiser);
         OwnerName = new InputField(InputRules.For(InputKind.OwnerName), localiser);
         City = new InputField(InputRules.For(InputKind.City), localiser);
-        Address = new InputField(InputRules.For(InputKind.Address), localiser, requiredByOwner: false);
+        Address = new InputField(InputRules.For(InputKind.Address), localiser, isRequired: false);
         // Computer name is restored from the flow state on its own, even when no profile was
         // saved.
-        ComputerName = new InputField(AccessComputerName.Rule, localiser, requiredByOwner: false)
+        ComputerName = new InputField(AccessComputerName.Rule, localiser, isRequired: false)
         {
             Text = state.ComputerName ?? string.Empty,
         };
@@ -48,7 +48,7 @@ public sealed class BusinessProfilePageViewModel : AccessPageViewModel
         var taxPreset = _country.TaxRegistration;
         if (taxPreset is not null)
         {
-            Tax = new InputField(new TaxRegistrationRule(taxPreset), localiser, requiredByOwner: false)
+            Tax = new InputField(new TaxRegistrationRule(taxPreset), localiser, isRequired: false)
             {
                 MessageOverride = verdict => verdict.Problem != InputProblem.Format
                     ? null

@@ -25,14 +25,14 @@ public static class BusinessTypePresetText
     [
         (NegativeStockPolicy.Allowed, AccessOnboardingStringKeys.TypePresetStockAllowed),
         (NegativeStockPolicy.Blocked, AccessOnboardingStringKeys.TypePresetStockBlocked),
-        (NegativeStockPolicy.NeedsApproval, AccessOnboardingStringKeys.TypePresetStockApproval),
+        (NegativeStockPolicy.AllowedWithApproval, AccessOnboardingStringKeys.TypePresetStockApproval),
     ];
 
     /// <summary>The sentence the line prints in — chosen by its content, never positionally.</summary>
     public static ResourceKey KeyFor(PresetLine line)
     {
         // Vocabulary rows: the same UX-UNC-049 sentence, punctuated to the count of what it names.
-        if (line.Kind == PresetLineKind.CatalogRows)
+        if (line.Kind == PresetLineKind.Vocabulary)
             return NamesOf(line).Length <= NamedInFull
                 ? AccessOnboardingStringKeys.TypePresetVocabulary
                 : AccessOnboardingStringKeys.TypePresetVocabularyMany;
@@ -90,7 +90,7 @@ public static class BusinessTypePresetText
             return [("days", line.Value)];
 
         // Setting lines other than the returns window fill no placeholders.
-        if (line.Kind != PresetLineKind.CatalogRows) return [];
+        if (line.Kind != PresetLineKind.Vocabulary) return [];
 
         // Example: "Rice, Dal, Oil, Sugar, Salt" splits into 5 names, which is more than 3, so
         // this returns count "5" and names "Rice, Dal, Oil".

@@ -318,6 +318,50 @@ public sealed partial class CountryPageViewModel : AccessPageViewModel
     }
 
     /// <summary>
+    /// Rebuilds the preview of the chosen country's money, dates and rounding, and its zones: the
+    /// remembered zone when the country still offers it, else the country's primary zone.
+    /// </summary>
+    private void RebuildPreview()
+    {
+        if (_selected is null || _presets.Find(_selected.Code) is not { } country)
+        {
+            _previewItems = Array.Empty<KeyValueItem>();
+            _zones = Array.Empty<TimeZoneChoice>();
+            _zone = null;
+            NotifyPreview();
+            return;
+        }
+
+        var now = _now();
+        var preview = CountryPreview.For(country, DateOnly.FromDateTime(now.DateTime));
+        var items = new List<KeyValueItem>
+        {
+            new(Text(AccessOnboardingStringKeys.CountryCurrency), $"{preview.CurrencyName} ({preview.CurrencyCode})"),
+            new(Text(AccessOnboardingStringKeys.CountryPriceSample), preview.PriceSample),
+            new(Text(AccessOnboardingStringKeys.CountryLargeSample), preview.LargeAmountSample),
+            new(Text(AccessOnboardingStringKeys.CountryDateSample), preview.DateSample),
+        };
+        if (preview.CashRoundingSample is { } rounding)
+        {
+            items.Add(new(Text(AccessOnboardingStringKeys.CountryRounding),
+                Text(AccessOnboardingStringKeys.CountryRoundingValue, ("step", rounding))));
+        }
+
+        _zones = TimeZoneChoices.For(country, now);
+        var wanted = _preferredZone ?? country.PrimaryTimeZone;
+        _zone = _zones.FirstOrDefault(zone => zone.IanaId == wanted || zone.Members.Contains(wanted))
+            ?? _zones.FirstOrDefault();
+        if (_zones.Count == 1 && _zone is { } single)
+        {
+            items.Add(new(Text(AccessOnboardingStringKeys.CountryZone),
+                Text(AccessOnboardingStringKeys.CountryZoneSingle, ("zone", single.Name), ("offset", single.OffsetText))));
+        }
+
+        _previewItems = items;
+        NotifyPreview();
+    }
+
+    /// <summary>
     /// Every property that depends on the chosen country or its zones is raised together, so the
     /// view never shows a preview for one country and zones for another.
     /// </summary>

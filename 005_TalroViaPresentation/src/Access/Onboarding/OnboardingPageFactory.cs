@@ -61,7 +61,7 @@ public sealed class OnboardingPageFactory
     /// </summary>
     public static bool Handles(AccessPage page)
         => page is AccessPage.BusinessType or AccessPage.Country or AccessPage.BusinessProfile
-            or AccessPage.Administrator or AccessPage.AdministratorRestore or AccessPage.WelcomeBack;
+            or AccessPage.Administrator or AccessPage.AdministratorReturning or AccessPage.WelcomeBack;
 
     /// <summary>
     /// The page the flow is on now, built against it. Null on a page this
@@ -85,7 +85,7 @@ public sealed class OnboardingPageFactory
             AccessPage.BusinessProfile => Build(
                 new BusinessProfilePageViewModel(_flow, _localiser, _presets),
                 viewModel => new BusinessProfilePageView { DataContext = viewModel }),
-            AccessPage.Administrator or AccessPage.AdministratorRestore => Build(
+            AccessPage.Administrator or AccessPage.AdministratorReturning => Build(
                 new AdministratorPageViewModel(_flow, _localiser),
                 viewModel => new AdministratorPageView(viewModel)),
             AccessPage.WelcomeBack => Build(

@@ -157,20 +157,20 @@ public sealed class OnboardingPageProvider : IAccessPageProvider
 
                 break;
 
-            // Only refusals of the Refused kind show on the other pages; other failures are not
+            // Only rejected-field refusals show on the other pages; other failures are not
             // shown on a field.
             case BusinessProfilePageViewModel profile
-                when refusal is { Kind: AccessCallFailureKind.Refused }:
+                when refusal is { Kind: AccessCallFailureKind.FieldRejected }:
                 profile.ShowServerRefusal(refusal.Field);
                 break;
 
             case BusinessTypePageViewModel businessType
-                when refusal is { Kind: AccessCallFailureKind.Refused }:
+                when refusal is { Kind: AccessCallFailureKind.FieldRejected }:
                 businessType.ShowServerRefusal();
                 break;
 
             case CountryPageViewModel country
-                when refusal is { Kind: AccessCallFailureKind.Refused }:
+                when refusal is { Kind: AccessCallFailureKind.FieldRejected }:
                 country.ShowServerRefusal();
                 break;
         }
@@ -209,12 +209,12 @@ internal sealed class HostedAccessFlow : IAccessSetupFlow
 
         // On any other page nothing is sent, and the password and PIN buffers are wiped before
         // returning so they do not stay in memory.
-        if (Current.Page is not (AccessPage.Administrator or AccessPage.AdministratorRestore))
+        if (Current.Page is not (AccessPage.Administrator or AccessPage.AdministratorReturning))
         {
             AccessCredentials.Zero(password);
             AccessCredentials.Zero(pin);
 
-            return new AccessAdministratorOutcome(Application.Security.UserAdministrationVerdict.NotAvailable);
+            return new AccessAdministratorOutcome(Application.Security.UserAdministrationVerdict.TransitionNotAvailable, null, null);
         }
 
         var credentials = _credentials.Prepare(password, pin);
@@ -223,11 +223,11 @@ internal sealed class HostedAccessFlow : IAccessSetupFlow
         // the page and nothing is sent.
         if (credentials.PasswordHash is not { } passwordHash || credentials.PinHash is not { } pinHash)
         {
-            return new AccessAdministratorOutcome(credentials.Verdict, credentials.CredentialVerdict);
+            return new AccessAdministratorOutcome(credentials.Verdict, credentials.CredentialVerdict, null);
         }
 
         var step = _navigator.Apply(new AccessFlowEvent.AdministratorEntered(username, passwordHash, pinHash, pinAsDefault, _ids.NewId(), computerName));
 
-        return new AccessAdministratorOutcome(Application.Security.UserAdministrationVerdict.Created, Next: step);
+        return new AccessAdministratorOutcome(Application.Security.UserAdministrationVerdict.Accepted, null, step);
     }
 }

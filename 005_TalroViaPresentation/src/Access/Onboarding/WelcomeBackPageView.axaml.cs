@@ -8,6 +8,13 @@ namespace TalroVia.Presentation.Access.Onboarding;
 
 public sealed partial class WelcomeBackPageView : UserControl
 {
+    public WelcomeBackPageView(WelcomeBackPageViewModel viewModel)
+    {
+        ArgumentNullException.ThrowIfNull(viewModel);
+        DataContext = viewModel;
+        InitializeComponent();
+    }
+
     private void OnChoicesPreviewKeyDown(object? sender, KeyEventArgs e)
     {
         // Only a plain Enter presses the primary action; with modifiers the key goes on, and it is

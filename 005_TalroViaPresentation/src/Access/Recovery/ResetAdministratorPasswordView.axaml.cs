@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -18,6 +20,33 @@ public sealed partial class ResetAdministratorPasswordView : UserControl
     /// throws on cast.
     /// </summary>
     private ResetAdministratorPasswordViewModel Model => (ResetAdministratorPasswordViewModel)DataContext!;
+
+    public ResetAdministratorPasswordView(ResetAdministratorPasswordViewModel viewModel)
+    {
+        ArgumentNullException.ThrowIfNull(viewModel);
+        DataContext = viewModel;
+        InitializeComponent();
+        // Focus starts on the sign-in button and is kept on a control whenever the page redraws,
+        // so Escape and Enter always have somewhere to land.
+        viewModel.PropertyChanged += KeepFocusOnCancel;
+        Loaded += (_, _) => Dispatcher.UIThread.Post(KeepFocusOnAControl, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>
+    /// Sign-in while it can be pressed, else Cancel, unless focus is already on an enabled control
+    /// inside the page.
+    /// </summary>
+    private void KeepFocusOnAControl()
+    {
+        if (TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is Control { IsEffectivelyEnabled: true, IsEffectivelyVisible: true } focused
+            && this.IsVisualAncestorOf(focused))
+        {
+            return;
+        }
+
+        Control? target = GoogleButton is { IsEffectivelyEnabled: true, IsEffectivelyVisible: true } ? GoogleButton : CancelButton;
+        target?.Focus();
+    }
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {

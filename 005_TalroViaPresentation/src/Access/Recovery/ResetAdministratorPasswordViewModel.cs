@@ -8,6 +8,7 @@ using TalroVia.Core.Support;
 using TalroVia.Presentation.Help;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Access.Recovery
 {
@@ -139,6 +140,14 @@ namespace TalroVia.Presentation.Access.Recovery
         public bool DetailsOpen => this.detailsOpen;
 
         /// <summary>
+        /// The page's tone: danger once a proof was refused, caution while recovery cannot start
+        /// (offline, unavailable or no account on record), otherwise the brand's.
+        /// </summary>
+        public NoticeTone Tone => this.refusal is not null
+            ? NoticeTone.Danger
+            : this.ShowsOfflineLine || this.ShowsUnavailableLine || !this.HasAccount ? NoticeTone.Caution : NoticeTone.Brand;
+
+        /// <summary>
         /// Support is offered whenever a refusal is shown, the machine is offline, recovery is
         /// unavailable or no Google account is recorded; the browser note shows only when none of
         /// these apply.
@@ -222,7 +231,7 @@ namespace TalroVia.Presentation.Access.Recovery
                     GoogleRecoveryProofVerdict.Failed,
                     null,
                     this.target.MaskedGoogleEmail,
-                    SignInVerdict.Failed,
+                    SignInVerdict.TokenFailed,
                     exception.GetType().Name);
             }
 
@@ -253,17 +262,44 @@ namespace TalroVia.Presentation.Access.Recovery
                     this.Leave();
                     this.cancelled();
                     return;
-                case GoogleRecoveryProofVerdict.Abandoned:
-                    // An abandoned sign-in returns to the plain screen without a refusal or
-                    // support prompt, so the owner can simply try again.
-                    this.refusal = null;
-                    break;
                 default:
                     this.refusal = proof;
                     break;
             }
 
             this.Refresh();
+        }
+
+        protected override void Resolve()
+        {
+            this.Heading = this.localiser.Text(PasswordRecoveryStringKeys.P12Heading);
+            this.Body = this.localiser.Text(PasswordRecoveryStringKeys.P12Body);
+            this.Note = this.localiser.Text(PasswordRecoveryStringKeys.P12Reassurance);
+            this.GoogleName = this.target.MaskedGoogleEmail ?? this.localiser.Text(PasswordRecoveryStringKeys.P12NoAccount);
+            this.CancelLabel = this.localiser.Text(PasswordRecoveryStringKeys.P12Cancel);
+            this.CancelKey = this.localiser.Text(SignInStringKeys.KeyEscape);
+            this.BrowserNote = this.localiser.Text(this.waiting
+                ? PasswordRecoveryStringKeys.P12Waiting
+                : PasswordRecoveryStringKeys.P12BrowserNote);
+            this.OfflineLine = this.localiser.Text(PasswordRecoveryStringKeys.P12Offline);
+            this.UnavailableLine = this.localiser.Text(PasswordRecoveryStringKeys.P12Unavailable);
+            this.OwnerLostQuestion = this.localiser.Text(PasswordRecoveryStringKeys.P12OwnerLost);
+            this.WhatsAppLabel = this.localiser.Text(PasswordRecoveryStringKeys.P12WhatsApp);
+            this.DetailsLabel = this.localiser.Text(SignUpStringKeys.NoticeDetails);
+            this.DetailsText = this.refusal?.Code ?? string.Empty;
+            // A proof that names a different account or no stored link has its own line; any
+            // other refusal shows the plain heading's body again with the support offer.
+            this.Refusal = this.refusal?.Verdict switch
+            {
+                null => null,
+                GoogleRecoveryProofVerdict.DifferentAccount => this.localiser.Text(PasswordRecoveryStringKeys.P12Different),
+                GoogleRecoveryProofVerdict.NoLinkStored => this.localiser.Text(PasswordRecoveryStringKeys.P12NoAccount),
+                _ => this.localiser.Text(PasswordRecoveryStringKeys.P12Unavailable),
+            };
+            this.NoticeText = this.startNotice == PasswordRecoveryNotice.OfferExpired
+                ? this.localiser.Text(PasswordRecoveryStringKeys.P12Expired)
+                : null;
+            this.NoticeAction = null;
         }
 
         private void Leave()
@@ -295,7 +331,7 @@ namespace TalroVia.Presentation.Access.Recovery
                 this.Notify(nameof(ShowsOfflineLine));
                 this.Notify(nameof(ShowsSupport));
                 this.Notify(nameof(ShowsBrowserNote));
-                this.Notify("Tone");
+                this.Notify(nameof(Tone));
             });
         }
     }

@@ -21,6 +21,13 @@ public sealed partial class ChangeGroupPanel : UserControl
     private readonly ChangeGroupViewModel model;
     private bool focused;
 
+    public ChangeGroupPanel(ChangeGroupViewModel model)
+    {
+        this.model = model;
+        DataContext = model;
+        InitializeComponent();
+    }
+
     private void OnCancel(object? sender, RoutedEventArgs e) => model.Cancel();
 
     /// <summary>

@@ -28,6 +28,12 @@ public sealed partial class GroupChangedEventArgs : EventArgs
 
     /// <summary>The price board the customer's now on.</summary>
     public Guid? GroupUid { get; }
+
+    public GroupChangedEventArgs(Guid customerUid, Guid? groupUid)
+    {
+        CustomerUid = customerUid;
+        GroupUid = groupUid;
+    }
 }
 
 /// <summary>
@@ -344,7 +350,7 @@ public sealed class ChangeGroupViewModel : LocalisedViewModel
             switch (outcome.Verdict)
             {
                 case GuardVerdict.Executed
-                    when outcome.Result is { Verdict: CustomerVerdict.Succeeded }:
+                    when outcome.Result is { Verdict: CustomerVerdict.Applied }:
                     notifier.Info(choice.GroupUid is null
                         ? localiser.Text(
                             CustomerGroupsStringKeys.ChangeToastNone,
@@ -362,25 +368,25 @@ public sealed class ChangeGroupViewModel : LocalisedViewModel
                     Changed?.Invoke(this, new GroupChangedEventArgs(who.CustomerUid, choice.GroupUid));
                     return true;
 
-                // Unchanged closes the sheet but reports false, since nothing was written.
+                // NoChange closes the sheet but reports false, since nothing was written.
                 case GuardVerdict.Executed
-                    when outcome.Result is { Verdict: CustomerVerdict.Unchanged }:
+                    when outcome.Result is { Verdict: CustomerVerdict.NoChange }:
                     // Already on that board; the sheet closes.
                     Close();
                     return false;
 
                 case GuardVerdict.Executed
-                    when outcome.Result is { Verdict: CustomerVerdict.PriceGroupNotOfferable }:
+                    when outcome.Result is { Verdict: CustomerVerdict.GroupUnavailable }:
                     banner = localiser.Text(CustomerGroupsStringKeys.ChangeErrorGroup);
                     return false;
 
                 case GuardVerdict.Executed
-                    when outcome.Result is { Verdict: CustomerVerdict.UnknownCustomer }:
+                    when outcome.Result is { Verdict: CustomerVerdict.Unknown }:
                     banner = localiser.Text(CustomerGroupsStringKeys.ChangeErrorCustomer);
                     return false;
 
                 case GuardVerdict.Executed
-                    when outcome.Result is { Verdict: CustomerVerdict.CoordinatorStandingRequired }:
+                    when outcome.Result is { Verdict: CustomerVerdict.CreditLimitNeedsPermission }:
                     banner = localiser.Text(CustomerGroupsStringKeys.ErrorCreditPermission);
                     return false;
 
@@ -503,7 +509,7 @@ public sealed class ChangeGroupViewModel : LocalisedViewModel
 
         // The balance appears only when the customer owes it; a balance in the other direction
         // uses the shorter notice.
-        if (who.Balance is { Direction: BalanceDirection.Owed } balance)
+        if (who.Balance is { Direction: BalanceDirection.CustomerOwes } balance)
         {
             return localiser.Text(CustomerGroupsStringKeys.ChangeNotice,
                 Args(("name", who.Name), ("discount", discount), ("balance", formatter.Amount(balance.Amount))));

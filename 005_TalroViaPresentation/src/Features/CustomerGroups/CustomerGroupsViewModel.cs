@@ -196,12 +196,12 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         CreateLeaveQuestion();
         // The page keys reuse the sales commands for find, new and save. Their labels become
         // KeyFind, KeyNew and KeySave.
-        PageKeys = new(localiser, actions: [SalesCommand.PageFind, SalesCommand.NewSale, SalesCommand.PageSave]);
+        PageKeys = new(localiser, null, SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PageSave);
         this.actor = actor;
         this.route = route;
         this.writeOwnership = writeOwnership;
 
-        NameField = new InputField(InputRules.For(InputKind.PersonName), localiser, required: true);
+        NameField = new InputField(InputRules.For(InputKind.PersonName), localiser, isRequired: true);
         NameUrduField = new InputField(InputRules.For(InputKind.PersonName), localiser);
         DiscountField = new InputField(InputRules.Percent(formatter.Profile), localiser);
         CreditLimitField = new InputField(InputRules.Money(formatter.Profile, false, true, null, null, true, null), localiser);
@@ -350,6 +350,9 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
     public int PageCount => Math.Max(1, (TotalRows + PageSize - 1) / PageSize);
 
     public bool IsListOpen => openGroupUid is null;
+
+    /// <summary>True while a group is open, whether or not its members have been read yet.</summary>
+    public bool IsGroupOpen => openGroupUid is not null;
 
     public bool HasGroup => membersPage?.Group is not null;
 
@@ -708,7 +711,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             }
             switch (result.Verdict)
             {
-                case CustomerVerdict.Done:
+                case CustomerVerdict.Applied:
                     ResetAddCustomers();
                     NotifyState();
                     notifier.Info(localiser.Plural(CustomerGroupsStringKeys.AddToast, result.Moved,
@@ -719,7 +722,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
                     }
                     await RefreshAfterChangeAsync().ConfigureAwait(true);
                     return true;
-                case CustomerVerdict.NothingToDo:
+                case CustomerVerdict.NoChange:
                     // Every ticked name was unusable: drop them from
                     // the selection and read the list again.
                     foreach (var skipped in result.Skipped)
@@ -729,16 +732,16 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
                     addBanner = localiser.Text(CustomerGroupsStringKeys.AddErrorNothing, Args(("group", destination.Name)));
                     _ = LoadCandidatesAsync(append: false);
                     return false;
-                case CustomerVerdict.UnknownGroup:
+                case CustomerVerdict.GroupUnavailable:
                     addBanner = localiser.Text(CustomerGroupsStringKeys.AddErrorGroup);
                     return false;
-                case CustomerVerdict.EmptySelection:
+                case CustomerVerdict.SelectionEmpty:
                     addBanner = localiser.Text(CustomerGroupsStringKeys.AddErrorEmpty);
                     return false;
-                case CustomerVerdict.CreditCeilingPermissionRequired:
+                case CustomerVerdict.CreditLimitNeedsPermission:
                     addBanner = localiser.Text(CustomerGroupsStringKeys.ErrorCreditPermission);
                     return false;
-                case CustomerVerdict.TooManyCustomers:
+                case CustomerVerdict.SelectionTooLarge:
                     addBanner = AddCapText;
                     return false;
                 default:
@@ -994,7 +997,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         KeyEscape = localiser.Text(StringKeys.SalesKeyEscape);
         KeyEnter = localiser.Text(StringKeys.SalesKeyEnter);
         KeySave = PageKeys.Label(SalesCommand.PageSave);
-        KeyNew = PageKeys.Label(SalesCommand.NewSale);
+        KeyNew = PageKeys.Label(SalesCommand.PageNew);
         KeyFind = PageKeys.Label(SalesCommand.PageFind);
         Rebuild();
         RebuildMembers();
@@ -1484,12 +1487,12 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             {
                 return false;
             }
-            // Done and NothingToDo both close the editor; only Done
+            // Applied and NoChange both close the editor; only Applied
             // says "Saved".
             if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
-                outcome.Result.Verdict is CustomerVerdict.Done or CustomerVerdict.NothingToDo)
+                outcome.Result.Verdict is CustomerVerdict.Applied or CustomerVerdict.NoChange)
             {
-                var added = outcome.Result.Verdict == CustomerVerdict.Done;
+                var added = outcome.Result.Verdict == CustomerVerdict.Applied;
                 isEditorOpen = false;
                 if (added)
                 {
@@ -1580,7 +1583,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             // Customers were added since the question opened, so the
             // dialog is shown again as a refusal.
             if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
-                outcome.Result.Verdict == CustomerVerdict.GroupHasActiveCustomers)
+                outcome.Result.Verdict == CustomerVerdict.GroupHasCustomers)
             {
                 var later = await Task.Run(() => viewMembers.InvokeAsync(
                     who,
@@ -1592,7 +1595,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             }
 
             if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
-                outcome.Result.Verdict is CustomerVerdict.Done or CustomerVerdict.NothingToDo)
+                outcome.Result.Verdict is CustomerVerdict.Applied or CustomerVerdict.NoChange)
             {
                 notifier.Info(localiser.Text(CustomerGroupsStringKeys.ArchivedToast, Args(("name", group.Name))));
                 // The archived group is closed before the list reloads, because its member pane
@@ -1673,7 +1676,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
                 return;
             }
             if (outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
-                outcome.Result.Verdict is CustomerVerdict.Done or CustomerVerdict.NothingToDo)
+                outcome.Result.Verdict is CustomerVerdict.Applied or CustomerVerdict.NoChange)
             {
                 notifier.Info(localiser.Text(CustomerGroupsStringKeys.RestoredToast, Args(("name", group.Name))));
                 await LoadAsync().ConfigureAwait(true);
@@ -1681,7 +1684,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
             }
 
             notifier.Warning(outcome.Verdict == global::TalroVia.Application.Security.GuardVerdict.Executed &&
-                             outcome.Result.Verdict == CustomerVerdict.DuplicateName
+                             outcome.Result.Verdict == CustomerVerdict.DuplicateCode
                 ? localiser.Text(CustomerGroupsStringKeys.ErrorDuplicate, Args(("name", group.Name)))
                 : RefusedText(outcome.Verdict, CustomerGroupsStringKeys.ActionFailed));
         }
@@ -1726,19 +1729,19 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         }
         switch (outcome.Result.Verdict)
         {
-            case CustomerVerdict.DuplicateName:
+            case CustomerVerdict.DuplicateCode:
                 NameField.Refuse(localiser.Text(CustomerGroupsStringKeys.ErrorDuplicate, Args(("name", name))));
                 break;
-            case CustomerVerdict.InvalidDiscount:
+            case CustomerVerdict.DiscountOutOfRange:
                 DiscountField.Refuse(localiser.Text(CustomerGroupsStringKeys.ErrorDiscount));
                 break;
-            case CustomerVerdict.InvalidCreditLimit:
+            case CustomerVerdict.CreditLimitOutOfRange:
                 CreditLimitField.Refuse(localiser.Text(CustomerGroupsStringKeys.ErrorCreditLimit));
                 break;
-            case CustomerVerdict.CreditCeilingPermissionRequired:
+            case CustomerVerdict.CreditLimitNeedsPermission:
                 editorBanner = localiser.Text(CustomerGroupsStringKeys.ErrorCreditPermission);
                 break;
-            case CustomerVerdict.NotFound:
+            case CustomerVerdict.Unknown:
                 editorBanner = localiser.Text(CustomerGroupsStringKeys.ErrorUnknown);
                 break;
             default:
@@ -1793,7 +1796,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
                     localiser.Text(CustomerGroupsStringKeys.Archived),
                     localiser.Text(CustomerGroupsStringKeys.Restore)))
                 .ToList(),
-            preserveCurrent: !resetGroupsPage);
+            keepPage: !resetGroupsPage);
         // The reset flag is single-use. It is cleared after one replace, so later rebuilds
         // preserve the page.
         resetGroupsPage = false;
@@ -1862,10 +1865,10 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         ? (null, string.Empty)
         : balance.Direction switch
         {
-            TalroVia.Domain.Customers.BalanceDirection.CustomerOwesYou => (TalroVia.Presentation.Views.BalanceDirection.OwesYou,
+            TalroVia.Domain.Customers.BalanceDirection.CustomerOwes => (TalroVia.Presentation.Views.BalanceDirection.OwesYou,
                 localiser.Text(CustomerGroupsStringKeys.BalanceOwesYou,
                     Args(("amount", formatter.AmountPlain(balance.Amount))))),
-            TalroVia.Domain.Customers.BalanceDirection.YouOweCustomer => (TalroVia.Presentation.Views.BalanceDirection.YouOwe,
+            TalroVia.Domain.Customers.BalanceDirection.ShopOwes => (TalroVia.Presentation.Views.BalanceDirection.YouOwe,
                 localiser.Text(CustomerGroupsStringKeys.BalanceYouOwe,
                     Args(("amount", formatter.AmountPlain(balance.Amount))))),
             _ => (TalroVia.Presentation.Views.BalanceDirection.Clear, localiser.Text(CustomerGroupsStringKeys.BalanceClear)),
@@ -1897,6 +1900,30 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
     private Dictionary<string, string> CountArg(int count) => Args(("count", formatter.Count(count)));
 
     private static Dictionary<string, string> Args(params (string Key, string Value)[] values) => values.ToDictionary(value => value.Key, value => value.Value);
+
+    /// <summary>
+    /// The editor's title, subtitle and notice for the group being edited or a new one. The notice
+    /// names the typed name and discount, so it follows them as they are typed; with no discount
+    /// typed it says there is none.
+    /// </summary>
+    private void RebuildEditorText()
+    {
+        var typed = NameField.Text.Trim();
+        var name = typed.Length > 0 ? typed : localiser.Text(CustomerGroupsStringKeys.EditorUnnamed);
+        EditorTitle = editing is { } group
+            ? localiser.Text(CustomerGroupsStringKeys.EditorEditTitle, Args(("name", group.Name)))
+            : localiser.Text(CustomerGroupsStringKeys.EditorNewTitle);
+        EditorSubtitle = editing is null ? localiser.Text(CustomerGroupsStringKeys.EditorNewSubtitle) : string.Empty;
+        // The field holds a percentage such as 12.5, which the formatter takes as the fraction 0.125.
+        if (!DiscountField.TryGetNumber(out var percent) || percent <= 0)
+            EditorNotice = localiser.Text(CustomerGroupsStringKeys.EditorNoticeEmpty, Args(("name", name)));
+        else if (editing is null)
+            EditorNotice = localiser.Text(CustomerGroupsStringKeys.EditorNoticeNew,
+                Args(("name", name), ("percent", formatter.Percent(percent / 100m))));
+        else
+            EditorNotice = localiser.Plural(CustomerGroupsStringKeys.EditorNoticeExisting, TotalRows,
+                Args(("name", name), ("percent", formatter.Percent(percent / 100m)), ("count", formatter.Count(TotalRows))));
+    }
 
     /// <summary>An edited name or discount refreshes the editor's
     /// notice.</summary>

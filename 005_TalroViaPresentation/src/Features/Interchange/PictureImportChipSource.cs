@@ -57,12 +57,12 @@ public sealed class PictureImportChipSource(IProductPictureImportMonitor monitor
         bool paused = snapshot.Status == PictureImportStatus.Paused;
 
         return new StatusChipReading(
-            IsVisible: true,
-            Icon: Symbol.Image,
+            Visible: true,
+            Glyph: Symbol.Image,
             Text: localiser.Text(paused ? ProductPicturesImportStringKeys.ChipPaused : ProductPicturesImportStringKeys.ChipText, arguments),
-            ToolTip: localiser.Text(ProductPicturesImportStringKeys.ChipTip, arguments),
-            Tone: paused ? StatusChipTone.Interactive : StatusChipTone.Warning,
-            IsSpinning: snapshot.Status == PictureImportStatus.Working);
+            Tooltip: localiser.Text(ProductPicturesImportStringKeys.ChipTip, arguments),
+            Tone: paused ? StatusChipTone.Neutral : StatusChipTone.Warning,
+            Spinning: snapshot.Status == PictureImportStatus.Running);
     }
 
     public Task ActivateAsync(CancellationToken cancellationToken)

@@ -28,7 +28,7 @@ public sealed partial class PictureResultExtras : UserControl
         {
             // The save is handed to ImportStepsView.Observe and not awaited, so the click handler
             // returns at once and the save's outcome is left to Observe.
-            _ = ImportStepsView.Observe(viewModel.SaveListAsync());
+            ImportStepsView.Observe(viewModel.SaveListAsync());
         }
     }
 }

@@ -98,7 +98,7 @@ public sealed class PictureRunViewModel : LocalisedViewModel
 
     public bool IsFinal
     {
-        get { return run.Status is PictureImportStatus.Completed or PictureImportStatus.Stopped; }
+        get { return run.Status is PictureImportStatus.Finished or PictureImportStatus.Stopped; }
     }
 
     /// <summary>

@@ -19,8 +19,21 @@ namespace TalroVia.Presentation.Features.Interchange;
 
 public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 {
+    /// <summary>What a check hands its off-thread pass for the pictures: the assessor, the attach, free-room, time
+    /// and other-computer probes, each absent when the page has none.</summary>
+    private sealed record CheckInputs(
+        Func<ImportSelection, bool, ImportPictureAssessment>? assessPictures,
+        Func<System.Threading.CancellationToken, Task<bool>>? attachOf,
+        Func<long?>? roomOf,
+        ImportPictureTimer? pictureTimer,
+        Func<bool>? othersOf);
+
     private sealed partial class amc
     {
+        /// <summary>The check's picture inputs and the plan it judges.</summary>
+        internal CheckInputs oin = null!;
+        internal ImportPlan planned = null!;
+
         internal async Task<(CheckData, long?, TimeSpan?, bool, bool)> CheckAsync()
         {
             // When there is no picture assessment, "here" is true without asking, so the attach

@@ -18,7 +18,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
     // ---------------------------------------------------------------- writing the catalogue
     private async Task RunCheckAsync()
     {
-        Actor? who = services.Actor();
+        UserActor? who = services.Actor();
         if (who is null || sheet is null)
         {
             return;
@@ -30,7 +30,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         int generation = ++checkGeneration;
         checkState = CheckState.Running;
         checkMessage = string.Empty;
-        phase = ProductImportPhase.Checking;
+        phase = ProductImportPhase.Planning;
         Progress.Report(0, 0);
         NotifyCheck();
         NotifyWizard();
@@ -39,17 +39,17 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         // edits made while the check runs off-thread do not change what this run reads.
         bool create = createNewTaxonomy;
         RequestInput input = CaptureRequest();
-        PictureAssessment assess = PictureAssessment();
-        Func<IEnumerable<string>, Task<Dictionary<string, byte[]>>> roomOf = services.PictureRoomBytes;
-        // These start empty and are filled only from what BuildCheck returns; they are written to
+        Func<ImportSelection, bool, ImportPictureAssessment>? assess = PictureAssessment();
+        Func<long?>? roomOf = services.PictureRoomBytes;
+        // These start empty and are filled only from what the check returns; they are written to
         // the fields only if this run is still the latest.
         long? freeBytes = null;
         TimeSpan? pictureTimeFound = null;
         bool othersFound = false;
         bool clientFound = false;
-        Func<DateTimeOffset?> pictureTimer = services.PictureTimer;
-        Func<Task<bool>> othersOf = services.PictureOtherComputers;
-        Func<PictureAvailability, Task<bool>> attachOf = services.PicturesAttachHere;
+        ImportPictureTimer? pictureTimer = services.PictureTimer;
+        Func<bool>? othersOf = services.PictureOtherComputers;
+        Func<CancellationToken, Task<bool>>? attachOf = services.PicturesAttachHere;
         IProgress<ProductImportProgress> progress = new Progress<ProductImportProgress>(OnProgress);
 
         CheckData? data = null;
@@ -59,16 +59,16 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         {
             // ConfigureAwait(true) brings the rest back to the page's thread, which the fields and
             // the bound collections below need.
-            GuardedOutcome<ProductImportOutcome> outcome = await Task.Run(() => svc.CheckAsync(Request(input, who, create, progress), who)).ConfigureAwait(true);
+            GuardedOutcome<ProductImportOutcome> outcome = await Task.Run(() => services.Import(who, BuildRequest(input, ProductImportMode.AllOrNothing, create, preview: true, progress), CancellationToken.None)).ConfigureAwait(true);
             if (outcome.Verdict != GuardVerdict.Executed)
             {
                 message = VerdictMessage(outcome.Verdict);
             }
-            else if (outcome.Result is { Verdict: ProductImportVerdict.Planned, Plan: { Refusal: ImportRefusal.None } planned })
+            else if (outcome.Result is { Verdict: ProductImportVerdict.PreviewReady, Plan: { Refusal: ImportRefusal.None } planned })
             {
                 routingFound = outcome.Result.Routing;
                 (CheckData Data, long? Free, TimeSpan? Timed, bool Others, bool Client) result =
-                    await Task.Run(() => BuildCheck(planned, pictureFolder, assess, roomOf, freeBytes, pictureTimeFound, othersFound, clientFound, pictureTimer, othersOf, attachOf)).ConfigureAwait(true);
+                    await Task.Run(() => new amc { oin = new CheckInputs(assess, attachOf, roomOf, pictureTimer, othersOf), planned = planned }.CheckAsync()).ConfigureAwait(true);
                 data = result.Data;
                 freeBytes = result.Free;
                 pictureTimeFound = result.Timed;
@@ -134,8 +134,8 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
     private string RefusalMessage(ImportPlan? refused) => refused?.Refusal switch
     {
         ImportRefusal.NothingChosen => Text(ProductsImportV2StringKeys.RefusedNothingChosen),
-        ImportRefusal.WrongColumns => Localiser.Text(ProductsImportV2StringKeys.RefusedColumns, Args(("columns", string.Join(", ", refused!.RefusalColumns)))),
-        ImportRefusal.CreateRefused => Text(ProductsImportV2StringKeys.RefusedCreate),
+        ImportRefusal.MissingRequiredColumn => Localiser.Text(ProductsImportV2StringKeys.RefusedColumns, Args(("columns", string.Join(", ", refused!.RefusalColumns)))),
+        ImportRefusal.CannotCreateProducts => Text(ProductsImportV2StringKeys.RefusedCreate),
         ImportRefusal.NoRows => Text(ProductsImportV2StringKeys.RefusedNoRows),
         _ => Text(SetupImportStringKeys.CheckRefused),
     };
@@ -268,13 +268,13 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             // Attribute names come from both new attributes and attributes that only gain new
             // values, matched without regard to case, so each shows once; one that is not new is
             // shown bare, with no row count.
-            foreach (string attribute in taxonomy.NewAttributes.Select(each => each.Name).Concat(taxonomy.NewAttributeValues.Select(each => each.AttributeName)).Distinct(StringComparer.OrdinalIgnoreCase).ToList())
+            foreach (string attribute in taxonomy.NewAttributes.Select(each => each.Name).Concat(taxonomy.NewAttributeValues.Select(each => each.Attribute)).Distinct(StringComparer.OrdinalIgnoreCase).ToList())
             {
                 NewAttribute? made = taxonomy.NewAttributes.FirstOrDefault(each => each.Name.Equals(attribute, StringComparison.OrdinalIgnoreCase));
                 TaxonomyLines.Add(made is null
                     ? new TaxonomyLine(attribute, string.Empty, false, false)
                     : Item(Localiser.Text(ProductsImportV2StringKeys.CreatedNewAttribute, Args(("attribute", attribute))), made.RowCount, false));
-                foreach (NewAttributeValue value in taxonomy.NewAttributeValues.Where(each => each.AttributeName.Equals(attribute, StringComparison.OrdinalIgnoreCase)))
+                foreach (NewAttributeValue value in taxonomy.NewAttributeValues.Where(each => each.Attribute.Equals(attribute, StringComparison.OrdinalIgnoreCase)))
                 {
                     TaxonomyLines.Add(Item(value.Value, value.RowCount, true));
                 }

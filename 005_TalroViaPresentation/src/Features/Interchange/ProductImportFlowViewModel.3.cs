@@ -127,7 +127,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
     public BatchCollection<PickRow> CategoryRows { get; } = new();
     public BatchCollection<PickRow> BrandRows { get; } = new();
 
-    private ProductImportPhase phase = ProductImportPhase.Entering;
+    private ProductImportPhase phase = ProductImportPhase.LoadingShop;
     private string fileName = string.Empty;
     private string fileRefusal = string.Empty;
     private List<TabularSheet> readable = [];
@@ -137,7 +137,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
     private List<string> outcomeParts = [];
     private string outcomeHeadline = string.Empty;
     private string outcomeMessage = string.Empty;
-    private ProductImportMode lastMode = ProductImportMode.AddNew;
+    private ProductImportMode lastMode = ProductImportMode.AllOrNothing;
 
     public ProductImportFlowViewModel(ProductImportFlowServices services, ResourceKey leaveKey, ResourceKey leaveNameKey)
     {
@@ -374,7 +374,28 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
                 return;
             }
 
-            await SaveAndSayAsync(TableExportFormat.Excel, Text(ProductsImportV2StringKeys.FileNameWorkbook), bytes, ProductsImportV2StringKeys.TemplateSaved, ProductsImportV2StringKeys.TemplateFailed, cancellationToken).ConfigureAwait(true);
+            await SaveAndSayAsync(TableExportFormat.Xlsx, Text(ProductsImportV2StringKeys.FileNameWorkbook), bytes, ProductsImportV2StringKeys.TemplateSaved, ProductsImportV2StringKeys.TemplateFailed, cancellationToken).ConfigureAwait(true);
+        }
+        finally
+        {
+            calls--;
+        }
+    }
+
+    /// <summary>Saves the CSV template: the same columns as the workbook, as one plain text file.</summary>
+    public async Task DownloadCsvTemplateAsync(CancellationToken cancellationToken = default)
+    {
+        if (!CanDownloadTemplate)
+        {
+            services.Notifier.Warning(Text(ProductsImportV2StringKeys.TemplateRefused));
+            return;
+        }
+
+        calls++;
+        try
+        {
+            byte[] bytes = await Task.Run(() => System.Text.Encoding.UTF8.GetBytes(services.BuildCsvTemplate()), cancellationToken).ConfigureAwait(true);
+            await SaveAndSayAsync(TableExportFormat.Csv, Text(ProductsImportV2StringKeys.FileNameCsv), bytes, ProductsImportV2StringKeys.TemplateSaved, ProductsImportV2StringKeys.TemplateFailed, cancellationToken).ConfigureAwait(true);
         }
         finally
         {
@@ -407,7 +428,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 
         try
         {
-            return await files.SaveAsync(format, stem, bytes, cancellationToken).ConfigureAwait(true) ? SaveResult.Saved : SaveResult.NotSaved;
+            return await files.SaveAsync(format, stem, bytes, cancellationToken).ConfigureAwait(true) ? SaveResult.Saved : SaveResult.Dismissed;
         }
         catch (IOException)
         {
@@ -436,19 +457,19 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         }
 
         NotifyWizard();
-        // Products, names and the check are each read once, while still Untouched. Later visits
+        // Products, names and the check are each read once, while still not run. Later visits
         // reuse the result.
-        if (key == ProductsStep && productsRead == StepRead.Untouched)
+        if (key == ProductsStep && productsRead == StepRead.NotRun)
         {
             await ReadProductsAsync().ConfigureAwait(true);
         }
 
-        if (key == NamesStep && namesRead == StepRead.Untouched)
+        if (key == NamesStep && namesRead == StepRead.NotRun)
         {
             await ReadNamesAsync().ConfigureAwait(true);
         }
 
-        if (key == CheckStep && checkState == CheckState.Untouched)
+        if (key == CheckStep && checkState == CheckState.NotRun)
         {
             await RunCheckAsync().ConfigureAwait(true);
         }

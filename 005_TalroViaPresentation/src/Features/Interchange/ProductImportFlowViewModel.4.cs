@@ -36,12 +36,12 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         if (data is null) { RenderConfirm(); return; }
 
         ImportPlan plan = data.Plan;
-        ImportSelection selectionTwo = data.Selections[ProductImportMode.AllValid];
-        ImportSelection selectionThree = data.Selections[ProductImportMode.AllValidAndFixable];
-        ImportSelection selectionFour = data.Selections[ProductImportMode.WorkingData];
-        bool modeTwoFits = PicturesFit(ProductImportMode.AllValid);
-        bool modeThreeFits = PicturesFit(ProductImportMode.AllValidAndFixable);
-        bool modeFourFits = PicturesFit(ProductImportMode.WorkingData);
+        ImportSelection selectionTwo = data.Selections[ProductImportMode.AllOrNothing];
+        ImportSelection selectionThree = data.Selections[ProductImportMode.ValidRowsOnly];
+        ImportSelection selectionFour = data.Selections[ProductImportMode.FixWithDefaults];
+        bool modeTwoFits = PicturesFit(ProductImportMode.AllOrNothing);
+        bool modeThreeFits = PicturesFit(ProductImportMode.ValidRowsOnly);
+        bool modeFourFits = PicturesFit(ProductImportMode.FixWithDefaults);
 
         // The Library can carry an import whose mode is otherwise empty, so the two counts join rather than
         // either one standing alone.
@@ -58,24 +58,24 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         // When All valid is off while its pictures fit, the line names at least one left-out row.
         // For example, a selection with zero left-out rows still reads as one, so the sentence
         // never says nothing was left out.
-        ModeChoices.Add(new ModeChoice(ProductImportMode.AllValid,
+        ModeChoices.Add(new ModeChoice(ProductImportMode.AllOrNothing,
             Text(ProductsImportV2StringKeys.ModeAllTitle),
             modeOneWrites ? Text(ProductsImportV2StringKeys.ModeAllLine)
-            : !modeTwoFits ? NoRoomLine(ProductImportMode.AllValid)
+            : !modeTwoFits ? NoRoomLine(ProductImportMode.AllOrNothing)
             : Counted(ProductsImportV2StringKeys.ModeAllOff,
                 Math.Max(selectionTwo.LeftOutRowCount, 1)),
             modeOneWrites));
         // Lack of picture room outranks the on/off wording, so the operator sees why the mode is
         // blocked before anything else.
-        ModeChoices.Add(new ModeChoice(ProductImportMode.AllValidAndFixable,
+        ModeChoices.Add(new ModeChoice(ProductImportMode.ValidRowsOnly,
             Text(ProductsImportV2StringKeys.ModeValidTitle),
-            !modeThreeFits ? NoRoomLine(ProductImportMode.AllValidAndFixable)
+            !modeThreeFits ? NoRoomLine(ProductImportMode.ValidRowsOnly)
             : Text(modeTwoWrites ? ProductsImportV2StringKeys.ModeValidLine
                                  : ProductsImportV2StringKeys.ModeValidOff),
             modeTwoWrites));
-        ModeChoices.Add(new ModeChoice(ProductImportMode.WorkingData,
+        ModeChoices.Add(new ModeChoice(ProductImportMode.FixWithDefaults,
             Text(ProductsImportV2StringKeys.ModeFixTitle),
-            !modeFourFits ? NoRoomLine(ProductImportMode.WorkingData)
+            !modeFourFits ? NoRoomLine(ProductImportMode.FixWithDefaults)
             : Text(modeThreeWrites ? ProductsImportV2StringKeys.ModeFixLine : ProductsImportV2StringKeys.ModeFixOff),
             modeThreeWrites));
 
@@ -147,7 +147,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             }
             // Defaulted products are mentioned only for the working-data mode; the other modes
             // leave that line out even when the count is above zero.
-            if (choice.Mode == ProductImportMode.WorkingData && selection.DefaultedProductCount > 0)
+            if (choice.Mode == ProductImportMode.FixWithDefaults && selection.DefaultedProductCount > 0)
             {
                 ConfirmLines.Add(Counted(ProductsImportV2StringKeys.ConfirmDefaulted,
                     selection.DefaultedProductCount));
@@ -184,9 +184,9 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
     /// <summary>Where the run is, said on the running screen, by phase.</summary>
     public string RunningLabel => phase switch
     {
-        ProductImportPhase.LoadingFiles => Text(ProductsImportV2StringKeys.RunningLoading),
+        ProductImportPhase.LoadingShop => Text(ProductsImportV2StringKeys.RunningLoading),
         ProductImportPhase.Planning => Text(ProductsImportV2StringKeys.RunningPlanning),
-        ProductImportPhase.OrganisingTaxonomy => Text(ProductsImportV2StringKeys.RunningTaxonomy),
+        ProductImportPhase.CreatingTaxonomy => Text(ProductsImportV2StringKeys.RunningTaxonomy),
         _ => Text(ProductsImportV2StringKeys.RunningWriting)
     };
 
@@ -244,7 +244,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 
         isRunning = true;
         isCancelling = false;
-        phase = ProductImportPhase.LoadingFiles;
+        phase = ProductImportPhase.LoadingShop;
         // Progress is reset before the first report so the bar never shows the previous run.
         Progress.Report(0, 0);
 
@@ -275,7 +275,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             {
                 // ConfigureAwait(true) brings the rest of the method back to the UI thread, where
                 // the bound properties and collections are changed.
-                outcome = await Task.Run(() => services.Import(who, BuildRequest(input, mode, create, reportPictures: false,
+                outcome = await Task.Run(() => services.Import(who, BuildRequest(input, mode, create, preview: false,
                     progress), token)).ConfigureAwait(true);
             }
             catch (OperationCanceledException)
@@ -409,7 +409,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         {
             byte[] file = await Task.Run(() => services.BuildSubstitutions(selection), cancellationToken)
                 .ConfigureAwait(true);
-            await SaveAndSayAsync(TableExportFormat.Excel, Text(ProductsImportV2StringKeys.FileNameSubstitutions),
+            await SaveAndSayAsync(TableExportFormat.Xlsx, Text(ProductsImportV2StringKeys.FileNameSubstitutions),
                 file, ProductsImportV2StringKeys.FileSaved, ProductsImportV2StringKeys.FileSaveFailed, cancellationToken)
                 .ConfigureAwait(true);
         }
@@ -453,7 +453,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
                 : Text(ProductsImportV2StringKeys.StoppedNone);
             FillFigures(done);
         }
-        else if (places is { Verdict: ProductImportVerdict.Written, Result: { } done })
+        else if (places is { Verdict: ProductImportVerdict.Done, Result: { } done })
         {
             // Any left-out, defaulted or failed row turns a successful write into a warning;
             // duplicates alone do not.
@@ -478,10 +478,10 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             OutcomeTiles = Array.Empty<ResultTile>();
             outcomeMessage = places?.Verdict switch
             {
-                ProductImportVerdict.Changed => Text(ProductsImportV2StringKeys.DoneChanged),
-                ProductImportVerdict.Nothing => Text(ProductsImportV2StringKeys.DoneNothing),
-                ProductImportVerdict.RouteChanged => Text(CatalogueLibraryStringKeys.ImportNeedsApproval),
-                ProductImportVerdict.Refused => RefusalMessage(places.Plan),
+                ProductImportVerdict.RefusedRowsNotReady => Text(ProductsImportV2StringKeys.DoneChanged),
+                ProductImportVerdict.NothingToImport => Text(ProductsImportV2StringKeys.DoneNothing),
+                ProductImportVerdict.OpeningStockNeedsApproval => Text(CatalogueLibraryStringKeys.ImportNeedsApproval),
+                ProductImportVerdict.RefusedFile => RefusalMessage(places.Plan),
                 _ => outcome.Verdict switch
                 {
                     GuardVerdict.PermissionDenied => Text(SetupImportStringKeys.FailNotPermitted),
@@ -491,7 +491,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             };
             // Check again is offered unless the route awaits approval, the operator lacks permission, or the
             // work is locked.
-            outcomeNeedsCheck = places?.Verdict != ProductImportVerdict.RouteChanged
+            outcomeNeedsCheck = places?.Verdict != ProductImportVerdict.OpeningStockNeedsApproval
                 && outcome.Verdict is not GuardVerdict.PermissionDenied and not GuardVerdict.LicenceLocked;
         }
 

@@ -48,7 +48,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 		var view = services.EditionView;
 		var map = ProductImportMapping.Map(header, view);
 		automaticMap = map;
-		var notImported = new ColumnTarget(null, Text(SetupImportStringKeys.MatchNotImported), string.Empty);
+		var notImported = new ColumnTarget(null, Text(SetupImportStringKeys.MatchNotImported), string.Empty, string.Empty);
 		// Required columns come first and the rest are grouped, which fixes the order of the
 		// choices every row offers after the not-imported entry.
 		var columns = ProductImportColumns.For(view)
@@ -195,7 +195,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 		foreach (var column in ProductImportColumns.All.Where(each => each.Required))
 		{
 			var found = map.IndexOf(column) >= 0;
-			required.Add(new RequiredColumnLine(column.Name, ColumnLabel(column.Name), Text(found ? ProductsImportV2StringKeys.MatchFound : ProductsImportV2StringKeys.MatchNotFound), found ? StatusTone.Positive : StatusTone.Caution));
+			required.Add(new RequiredColumnLine(column.Name, ColumnLabel(column.Name), Text(found ? ProductsImportV2StringKeys.MatchFound : ProductsImportV2StringKeys.MatchNotFound), found ? StatusTone.Positive : StatusTone.Warn));
 		}
 		RequiredRows = required;
 		// These notes come from the automatic reading of the file's own names, not from the

@@ -79,7 +79,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
     /// Complete mode's assessment is the one the check panel reports, whichever mode is selected.
     /// </summary>
     private ImportPictureAssessment? WidestPictures =>
-        checkData?.Pictures?.TryGetValue(ProductImportMode.Complete, out var widest) == true ? widest : null;
+        checkData?.Pictures?.TryGetValue(ProductImportMode.FixWithDefaults, out var widest) == true ? widest : null;
 
     /// <summary>
     /// The check panel appears only when there are pictures and they are not ignored for
@@ -210,6 +210,9 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         }
     }
 
+    /// <summary>Whether the room bar has a share to show.</summary>
+    public bool HasPictureRoomShare => PictureRoomShare > 0;
+
     public IReadOnlyList<string> PictureRoomNotes
     {
         get
@@ -254,10 +257,10 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 
     private static TimeSpan? TimePictures(CheckData data, ImportPictureTimer? timer)
     {
-        // Without a timer, a Complete assessment, or permission to attach, there is no time to
+        // Without a timer, a fix-with-defaults assessment, or permission to attach, there is no time to
         // estimate and the caller shows the generic time line.
         if (timer is null
-            || data.Pictures?.TryGetValue(ProductImportMode.Complete, out var pictures) != true
+            || data.Pictures?.TryGetValue(ProductImportMode.FixWithDefaults, out var pictures) != true
             || pictures.IgnoredForPermission)
         {
             return null;
@@ -279,7 +282,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             if (assessments is null) return null;
             // A selected mode with its own assessment decides; otherwise, among modes whose
             // selection has at least one product, the one storing the fewest pictures is taken,
-            // and the Complete assessment is the fallback.
+            // and the fix-with-defaults assessment, the widest, is the fallback.
             if (selectedChoice is not null && assessments.TryGetValue(selectedChoice.Mode, out var judged))
                 return judged;
             ImportPictureAssessment? widestWithWork = null;
@@ -376,7 +379,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         try
         {
             var snapshot = pictures.Snapshot;
-            var saving = snapshot.Status == PictureImportStatus.Saving;
+            var saving = snapshot.Status == PictureImportStatus.Running;
             var failedLines = outcomeResult is { } done
                 ? done.Failures.Where(failure => !failure.PartlyCreated).Select(failure => failure.Line).ToHashSet()
                 : new HashSet<int>();
@@ -393,7 +396,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
                 if (failedLines.Contains(unit.Line)) continue;
                 var picture = unit.Product.Picture;
                 // Order matters: a blank picture cell reads as none before any problem lookup, a
-                // recorded problem wins over success, and while the run is still saving an
+                // recorded problem wins over success, and while the run is still running an
                 // unproblematic row is reported as unknown rather than added.
                 var why = picture.Length == 0 ? ProductPicturesImportStringKeys.OutcomeNone.Value
                     : problemByLine.TryGetValue(unit.Line, out var problem)
@@ -409,7 +412,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             // context because it reports back to the screen.
             var bytes = await Task.Run(() => services.BuildProblemRows(table), cancellationToken)
                 .ConfigureAwait(true);
-            await SaveAndSayAsync(TableExportFormat.Tsv, Text(ProductPicturesImportStringKeys.DoneDownloadFileName),
+            await SaveAndSayAsync(TableExportFormat.Csv, Text(ProductPicturesImportStringKeys.DoneDownloadFileName),
                 bytes, ProductsImportV2StringKeys.FileSaved, ProductsImportV2StringKeys.FileSaveFailed, cancellationToken)
                 .ConfigureAwait(true);
         }

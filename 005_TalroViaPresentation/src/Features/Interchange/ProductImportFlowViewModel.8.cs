@@ -166,9 +166,9 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             // over the plan.
             var selections = new Dictionary<ProductImportMode, ImportSelection>
             {
-                [ProductImportMode.Standard] = plan.Select(ProductImportMode.Standard, createNew),
-                [ProductImportMode.Variations] = plan.Select(ProductImportMode.Variations, createNew),
-                [ProductImportMode.Modifiers] = plan.Select(ProductImportMode.Modifiers, createNew),
+                [ProductImportMode.AllOrNothing] = plan.Select(ProductImportMode.AllOrNothing, createNew),
+                [ProductImportMode.ValidRowsOnly] = plan.Select(ProductImportMode.ValidRowsOnly, createNew),
+                [ProductImportMode.FixWithDefaults] = plan.Select(ProductImportMode.FixWithDefaults, createNew),
             };
             var problems = new List<ProblemEntry>();
             var warningTotals = new Dictionary<string, int>(StringComparer.Ordinal);

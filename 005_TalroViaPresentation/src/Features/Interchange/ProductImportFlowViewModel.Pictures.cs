@@ -24,7 +24,7 @@ public sealed partial class ProductImportFlowViewModel
             }
 
             // No picture-list selection counts as zero products, not as a missing summary.
-            int lines = data.Selections.TryGetValue(ProductImportMode.PictureList, out ImportSelection selection)
+            int lines = data.Selections.TryGetValue(ProductImportMode.FixWithDefaults, out ImportSelection selection)
                 ? selection.ProductCount : 0;
 
             return Localiser.Text(ProductPicturesImportStringKeys.CheckSummary, Args(

@@ -344,11 +344,11 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         var parts = new List<string>();
         // Two reasons share each line: a clash within the file and a clash with an existing
         // product are reported as one "same name" count. The same holds for variants below.
-        AddPart(parts, ProductsImportV2StringKeys.CheckDupSameName, Of(reasons, DuplicateReason.SameNameInBook) + Of(reasons, DuplicateReason.ProductSameNameExists));
-        AddPart(parts, ProductsImportV2StringKeys.CheckDupSameSku, Of(reasons, DuplicateReason.SameSkuExists));
-        AddPart(parts, ProductsImportV2StringKeys.CheckDupSameBarcode, Of(reasons, DuplicateReason.SameBarcodeExists));
-        AddPart(parts, ProductsImportV2StringKeys.CheckDupParentHere, Of(reasons, DuplicateReason.ParentHere));
-        AddPart(parts, ProductsImportV2StringKeys.CheckDupSameVariant, Of(reasons, DuplicateReason.SameVariantInBook) + Of(reasons, DuplicateReason.VariantSameOptionsExist));
+        AddPart(parts, ProductsImportV2StringKeys.CheckDupSameName, Of(reasons, DuplicateReason.NameInFile) + Of(reasons, DuplicateReason.NameInShop));
+        AddPart(parts, ProductsImportV2StringKeys.CheckDupSameSku, Of(reasons, DuplicateReason.SkuInShop));
+        AddPart(parts, ProductsImportV2StringKeys.CheckDupSameBarcode, Of(reasons, DuplicateReason.BarcodeInShop));
+        AddPart(parts, ProductsImportV2StringKeys.CheckDupParentHere, Of(reasons, DuplicateReason.ParentAlreadyHere));
+        AddPart(parts, ProductsImportV2StringKeys.CheckDupSameVariant, Of(reasons, DuplicateReason.VariantInFile) + Of(reasons, DuplicateReason.VariantInShop));
         // Reasons with a zero count add no part; if every count is zero the result is empty and
         // the breakdown is hidden.
         return string.Join(" · ", parts);
@@ -440,9 +440,9 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
         get
         {
             if (!HasCheckResult || checkData is not { } check) return false;
-            // Problem rows are always taken from the Library mode's selection, whatever mode is
+            // Problem rows are always taken from the fix-with-defaults selection, whatever mode is
             // chosen. A missing selection disables the download.
-            var selection = check.Selections[ProductImportMode.Library];
+            var selection = check.Selections[ProductImportMode.FixWithDefaults];
             return selection != null && (selection.LeftOut.Count > 0 || selection.DefaultedProductCount > 0);
         }
     }
@@ -450,7 +450,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
     public Task DownloadProblemRowsAsync(CancellationToken cancellationToken = default)
     {
         if (checkData is not { } check) return Task.CompletedTask;
-        const ProductImportMode mode = ProductImportMode.Library;
+        const ProductImportMode mode = ProductImportMode.FixWithDefaults;
         return SaveProblemRowsAsync(check.Plan, mode, check.Selections[mode], cancellationToken);
     }
 

@@ -91,19 +91,19 @@ public sealed class ProductsImportPageViewModel : LocalisedViewModel, IPageLifec
             ProductsImportStringKeys.SearchImport,
             ProductsImportStringKeys.SearchImportText,
             Permission: DataClasses.ImportPermissionOf(DataClass.Products),
-            Edition: Feature.FullCatalog),
+            Feature: Feature.FullCatalog),
         new(
             "import.template",
             ProductsImportStringKeys.SearchTemplate,
             ProductsImportStringKeys.SearchTemplateText,
             Permission: DataClasses.ExportPermissionOf(DataClass.Products),
-            Edition: Feature.FullCatalog),
+            Feature: Feature.FullCatalog),
         new(
             "import.recent",
             ProductsImportStringKeys.SearchRecent,
             ProductsImportStringKeys.SearchRecentText,
             Permission: Permissions.AuditView,
-            Edition: Feature.FullCatalog),
+            Feature: Feature.FullCatalog),
     ];
 
     /// <summary>
@@ -374,7 +374,7 @@ public sealed class ProductsImportPageViewModel : LocalisedViewModel, IPageLifec
             recentShown =
             [
                 .. entries
-                    .Where(each => each.Kind == InterchangeEventKind.DataImported && each.Class == DataClass.Products)
+                    .Where(each => each.Kind == InterchangeEventKind.Import && each.Class == DataClass.Products)
                     .OrderByDescending(each => each.At)
                     .Take(RecentShown)
                     .Select(entry => new RecentImportRow(

@@ -26,6 +26,14 @@ public sealed partial class BarcodeLabelsPrintTabView : UserControl
         InitializeComponent();
     }
 
+    /// <summary>The tab over its model, as the page composes it.</summary>
+    public BarcodeLabelsPrintTabView(BarcodeLabelsPrintTabViewModel model)
+        : this()
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        DataContext = model;
+    }
+
     private BarcodeLabelsPrintTabViewModel? Model => DataContext as BarcodeLabelsPrintTabViewModel;
 
     /// <summary>Adds a picked product (or variant) to the table.</summary>

@@ -23,38 +23,39 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
 {
     private static readonly LabelShownField[] ProductFields =
     [
-        LabelShownField.Name, LabelShownField.SecondName, LabelShownField.BrandName,
-        LabelShownField.CategoryName, LabelShownField.VariationValue,
+        LabelShownField.Name, LabelShownField.GenericName, LabelShownField.Brand,
+        LabelShownField.Category, LabelShownField.Variant, LabelShownField.Size,
     ];
 
     private static readonly LabelShownField[] PriceFields =
     [
-        LabelShownField.Price, LabelShownField.PriceIncludingTax, LabelShownField.Tax,
+        LabelShownField.Price, LabelShownField.Mrp, LabelShownField.PromoPrice,
+        LabelShownField.PromoOff, LabelShownField.PromoUntil,
     ];
 
     private static readonly LabelShownField[] StockFields =
     [
-        LabelShownField.StockOnHand, LabelShownField.Committed, LabelShownField.OnOrder,
-        LabelShownField.AvailableToSell, LabelShownField.ReorderPoint,
-        LabelShownField.TargetStock, LabelShownField.DefaultOrderQuantity,
+        LabelShownField.Batch, LabelShownField.Expiry, LabelShownField.Manufactured,
     ];
 
     private static readonly LabelShownField[] ShopFields =
-    [LabelShownField.Shop, LabelShownField.ShopPhone, LabelShownField.ThisShopOnly];
+    [LabelShownField.ShopName, LabelShownField.ShopPhone, LabelShownField.Logo];
 
     private static readonly LabelShownField[] OtherFields =
     [
-        LabelShownField.Sku, LabelShownField.Barcode, LabelShownField.SearchCode,
-        LabelShownField.Cost, LabelShownField.UnitOfMeasure, LabelShownField.Notes,
+        LabelShownField.Sku, LabelShownField.Unit, LabelShownField.Warranty,
     ];
 
     private static readonly LabelShownField[] DeviceFields =
     [
-        LabelShownField.DateAndTime, LabelShownField.Date, LabelShownField.Time,
-        LabelShownField.Cashier, LabelShownField.ThisTerminal,
+        LabelShownField.Imei, LabelShownField.Serial, LabelShownField.DeviceFacts,
     ];
 
-    private static readonly LabelShownField[] WeighedFields = [LabelShownField.PricePerKilogram];
+    private static readonly LabelShownField[] WeighedFields =
+    [
+        LabelShownField.NetWeight, LabelShownField.PricePerKg, LabelShownField.PackedOn,
+        LabelShownField.BestBefore,
+    ];
 
     private readonly DesignsServices services;
     private readonly DesignsWords words;
@@ -68,7 +69,7 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
 
     private bool qrOn;
     private string name = string.Empty;
-    private LabelFormat format = LabelFormat.Side;
+    private LabelFormat format = LabelFormat.Classic;
     private LabelStock stock = LabelStocks.Rolls[0];
     private LabelTextSize textSize = LabelTextSize.Medium;
     private LabelCodeValue barcodeValue = LabelCodeValue.Barcode;
@@ -155,13 +156,13 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
     public ObservableCollection<SizeFromChoice> SizeFromChoices { get; }
 
     /// <summary>Whether this format has a size pick to make.</summary>
-    public bool ShowsSizeFrom => Info.Offers(LabelShownField.SizeAttribute);
+    public bool ShowsSizeFrom => Info.Offers(LabelShownField.Size);
 
     /// <summary>The sizes the size picture's own plate is set in.</summary>
     public ObservableCollection<DesignChoice> SizeTextSizes { get; }
 
     /// <summary>Whether this format has a plate size to pick.</summary>
-    public bool ShowsSizeCodeSize => format == LabelFormat.SizeTags;
+    public bool ShowsSizeCodeSize => format == LabelFormat.SizeCode;
 
     /// <summary>
     /// The size plate's own size. A label's picture shows it once at a time,
@@ -775,8 +776,8 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
             qrValue,
             qrText,
             line.Trim(),
-            info.Offers(LabelShownField.SizeAttribute) ? sizeAttributeUid : null,
-            format == LabelFormat.SizeTags ? sizeTextSize : LabelTextSize.Large,
+            info.Offers(LabelShownField.Size) ? sizeAttributeUid : null,
+            format == LabelFormat.SizeCode ? sizeTextSize : LabelTextSize.Large,
             info.Offers(LabelShownField.Name) ? nameMode : LabelNameMode.FullName);
     }
 
@@ -1196,8 +1197,8 @@ public sealed class DesignEditorViewModel : LocalisedViewModel
             }
 
             // The run's own verdict on each field left out, said plainly.
-            var leftOut = result.LeftOut.Where(each => each.Reason != LabelLeftOutReason.DrawnNearby).ToArray();
-            var drawnElsewhere = result.LeftOut.Where(each => each.Reason == LabelLeftOutReason.DrawnNearby).ToArray();
+            var leftOut = result.LeftOut.Where(each => each.Reason != LabelLeftOutReason.NoValue).ToArray();
+            var drawnElsewhere = result.LeftOut.Where(each => each.Reason == LabelLeftOutReason.NoValue).ToArray();
 
             for (var i = 0; i < leftOut.Length; i++)
             {

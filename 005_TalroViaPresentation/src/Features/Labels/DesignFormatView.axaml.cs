@@ -8,6 +8,9 @@ public sealed partial class DesignFormatView : UserControl
 {
     public DesignFormatView() => InitializeComponent();
     private DesignsPageViewModel? Model => DataContext as DesignsPageViewModel;
+
+    /// <summary>Focus lands on the chosen format, else the first one.</summary>
+    public void FocusDefault() => DesignsFocus.Items(Formats);
     /// <summary>
     /// Clicking the paper size steps the wizard back to the paper choice; does nothing while
     /// DataContext isn't a DesignsPageViewModel.

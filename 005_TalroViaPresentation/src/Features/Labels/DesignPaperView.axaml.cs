@@ -17,6 +17,15 @@ public sealed partial class DesignPaperView : UserControl
 
     private DesignsPageViewModel? Model => DataContext as DesignsPageViewModel;
 
+    /// <summary>Focus lands on the chosen roll, else the first roll, else the first sheet.</summary>
+    public void FocusDefault()
+    {
+        if (!DesignsFocus.Items(Rolls))
+        {
+            DesignsFocus.Items(Sheets);
+        }
+    }
+
     private void OnAddSize(object? sender, RoutedEventArgs e)
     {
         // The returned task is not awaited, so the handler returns at once.

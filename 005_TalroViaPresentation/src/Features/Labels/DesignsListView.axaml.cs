@@ -11,10 +11,21 @@ namespace TalroVia.Presentation.Features.Labels;
 [EditionFeature(Feature.LabelDesigner)]
 public sealed partial class DesignsListView : UserControl
 {
+    public DesignsListView() => InitializeComponent();
+
     /// <summary>
     /// Null until a DesignsPageViewModel is set as DataContext; every handler then does nothing.
     /// </summary>
     private DesignsPageViewModel? Model => DataContext as DesignsPageViewModel;
+
+    /// <summary>Focus lands on the selected card, else the first, else the New button.</summary>
+    public void FocusDefault()
+    {
+        if (!DesignsFocus.Items(Cards))
+        {
+            NewButton.Focus(NavigationMethod.Unspecified);
+        }
+    }
 
     private void OnNewDesign(object? sender, RoutedEventArgs e) => Model?.BeginNewDesignAsync();
 

@@ -723,6 +723,41 @@ public sealed partial class DesignsPageViewModel : LocalisedViewModel
 
     public IReadOnlyList<DesignCardViewModel> AllCards => allCards;
 
+    /// <summary>
+    /// One card per active design on a paper this machine knows, then one per older template
+    /// still in use, each naming the categories it is the label for; then the size chips and the
+    /// list under the chosen chip.
+    /// </summary>
+    private void BuildCards()
+    {
+        allCards.Clear();
+        var categories = snapshot.Categories.ToDictionary(each => each.Uid, each => each.Name);
+        IReadOnlyList<string> UsedFor(IReadOnlyDictionary<Guid, Guid> assignments, Guid uid) =>
+            [.. assignments.Where(pair => pair.Value == uid && categories.ContainsKey(pair.Key))
+                .Select(pair => categories[pair.Key])];
+
+        foreach (var design in snapshot.Designs.Where(each => each.IsActive))
+        {
+            var stock = LabelStocks.Find(design.StockCode)
+                ?? snapshot.CustomStocks.FirstOrDefault(each => each.Stock.Code == design.StockCode)?.Stock;
+            // A design on a paper that is gone cannot be drawn or printed, so it has no card.
+            if (stock is null)
+            {
+                continue;
+            }
+
+            allCards.Add(new DesignCardViewModel(words, design, stock, design.IsDefault, UsedFor(snapshot.DesignAssignments, design.Uid)));
+        }
+
+        foreach (var template in snapshot.OlderTemplates.Where(each => each.IsActive))
+        {
+            allCards.Add(new DesignCardViewModel(words, template, template.IsDefault, UsedFor(snapshot.TemplateAssignments, template.Uid)));
+        }
+
+        BuildFilters();
+        ApplyFilter();
+    }
+
     private void BuildFilters()
     {
         string keepKey = selectedFilter?.Key ?? AllSizesKey;

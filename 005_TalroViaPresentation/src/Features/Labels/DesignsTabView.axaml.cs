@@ -36,6 +36,18 @@ public sealed partial class DesignsTabView : UserControl
         AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(FocusFace, DispatcherPriority.Loaded);
     }
 
+    /// <summary>The tab over its page model, as the page composes it.</summary>
+    public DesignsTabView(DesignsPageViewModel model)
+        : this()
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        this.model = model;
+        DataContext = model;
+        model.PropertyChanged += OnModelChanged;
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        AddHandler(KeyDownEvent, OnKeyDownBubbled, Avalonia.Interactivity.RoutingStrategies.Bubble);
+    }
+
     private TalroVia.Presentation.Keyboard.PageKeys Keys
         => model.Words.Keys;
 
@@ -124,6 +136,105 @@ public sealed partial class DesignsTabView : UserControl
     private void OnQuestionConfirm(object? sender, RoutedEventArgs e) => _ = model.Confirm?.ConfirmAsync();
     private void OnRenameCancel(object? sender, RoutedEventArgs e) => model.CloseDialog();
     private void OnRenameSave(object? sender, RoutedEventArgs e) => model.RenameAsync();
+
+    /// <summary>A new face takes focus once it is up; an opening dialog takes it on its first field.</summary>
+    private void OnModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (model.Mode != shownMode)
+        {
+            shownMode = model.Mode;
+            Dispatcher.UIThread.Post(FocusFace, DispatcherPriority.Loaded);
+        }
+
+        if (e.PropertyName is null or "" or nameof(DesignsPageViewModel.Dialog))
+        {
+            Dispatcher.UIThread.Post(FocusDialog, DispatcherPriority.Loaded);
+        }
+    }
+
+    /// <summary>Focus for an open dialog: the rename box, or the question's safe answer.</summary>
+    private void FocusDialog()
+    {
+        if (model.IsRenameOpen)
+        {
+            RenameBox.Focus(NavigationMethod.Unspecified);
+            RenameBox.SelectAll();
+        }
+        else if (model.IsConfirmOpen)
+        {
+            QuestionCancel.Focus(NavigationMethod.Unspecified);
+        }
+    }
+
+    /// <summary>The open dialog's keys: Escape closes it the safe way, Enter saves it.</summary>
+    private void OnDialogKeyDown(KeyEventArgs e, bool bare)
+    {
+        if (!bare)
+        {
+            return;
+        }
+
+        if (e.Key == Key.Escape)
+        {
+            e.Handled = true;
+            if (model.IsConfirmOpen)
+            {
+                model.Confirm?.Cancel();
+            }
+            else
+            {
+                model.CloseDialog();
+            }
+        }
+        else if (e.Key == Key.Enter && !model.IsConfirmOpen)
+        {
+            e.Handled = true;
+            if (model.IsRenameOpen)
+            {
+                _ = model.RenameAsync();
+            }
+            else if (model.IsAddSizeOpen)
+            {
+                _ = model.AddSize?.SaveAsync();
+            }
+            else if (model.IsCategoriesOpen && model.Categories is { CanSave: true } categories)
+            {
+                _ = categories.SaveAsync();
+            }
+        }
+    }
+
+    /// <summary>The list's keys: a new design, and edit, duplicate or rename the selected card.</summary>
+    private void OnListKeyDown(KeyEventArgs e, bool bare)
+    {
+        if (Keys.Matches(SalesCommand.PageNew, e))
+        {
+            e.Handled = true;
+            _ = model.BeginNewDesignAsync();
+            return;
+        }
+
+        if (model.SelectedCard is not { } card)
+        {
+            return;
+        }
+
+        if (Keys.Matches(SalesCommand.LabelsDuplicate, e))
+        {
+            e.Handled = true;
+            _ = model.DuplicateAsync(card);
+        }
+        else if (Keys.Matches(SalesCommand.LabelsRename, e))
+        {
+            e.Handled = true;
+            model.BeginRename(card);
+        }
+        else if (bare && e.Key == Key.Enter && card.CanEdit)
+        {
+            e.Handled = true;
+            _ = model.EditAsync(card);
+        }
+    }
 
     /// <summary>Focus lands on the default field of the face that is up.</summary>
     private void FocusFace()

@@ -100,7 +100,7 @@ public sealed class FormatStepViewModel : LocalisedViewModel
 
     /// <summary>
     /// Entry: a fresh tile for every format, then drawing. The
-    /// preselected offered format is chosen, else The075, else the
+    /// preselected offered format is chosen, else Classic, else the
     /// first offered one.
     /// </summary>
     public async Task BeginAsync(
@@ -127,7 +127,7 @@ public sealed class FormatStepViewModel : LocalisedViewModel
         // If no tile is offered, first is null and the setter ignores it, leaving nothing chosen
         // and Next disabled.
         var first = wanted
-            ?? Tiles.FirstOrDefault(tile => tile.Format == LabelFormat.The075 && tile.IsOffered)
+            ?? Tiles.FirstOrDefault(tile => tile.Format == LabelFormat.Classic && tile.IsOffered)
             ?? Tiles.FirstOrDefault(tile => tile.IsOffered);
         // Bind-free initial choice: set the field, then announce.
         selected = null;

@@ -131,7 +131,7 @@ public sealed class FormatTileViewModel : LocalisedViewModel
             // Fields the user did not choose are not reported as left out; only material the shape
             // could not hold counts.
             var material = result.LeftOut
-                .Where(each => each.Reason != LabelLeftOutReason.NotChosen)
+                .Where(each => each.Reason != LabelLeftOutReason.NoValue)
                 .ToArray();
             if (material.Length > 0)
             {

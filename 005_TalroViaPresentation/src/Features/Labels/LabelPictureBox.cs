@@ -209,5 +209,5 @@ public sealed class LabelPictureBox : Control
     }
 
     private IBrush Brush(string key, IBrush fallback) =>
-        TryFindResource(key, ActualThemeVariant, out var found) && found is IBrush brush ? brush : fallback;
+        this.TryFindResource(key, ActualThemeVariant, out var found) && found is IBrush brush ? brush : fallback;
 }

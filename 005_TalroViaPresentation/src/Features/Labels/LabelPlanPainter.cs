@@ -88,7 +88,7 @@ public static partial class LabelPlanPainter
     /// which the plan owns, so the cache's lifetime is the plan's: it cannot hand one plan another
     /// plan's geometry, and it lets go of the geometry the moment the plan does.
     /// </summary>
-    private static readonly ConditionalWeakTable<LabelDrawing, Geometry> Shapes = [];
+    private static readonly ConditionalWeakTable<TalroVia.Application.Printing.LabelDrawing, Geometry> Shapes = [];
 
     /// <summary>
     /// Draws the plan into <paramref name="target"/>, which is mapped onto the label's own logical
@@ -151,7 +151,7 @@ public static partial class LabelPlanPainter
             _ => Matrix.Identity,
         };
 
-    private static void DrawBars(DrawingContext context, LabelDrawing drawing)
+    private static void DrawBars(DrawingContext context, TalroVia.Application.Printing.LabelDrawing drawing)
     {
         // Nothing is drawn for an empty module list or a module under one dot, and no geometry is
         // cached for it.
@@ -162,7 +162,7 @@ public static partial class LabelPlanPainter
         context.DrawGeometry(Brushes.Black, null, Shapes.GetValue(drawing, BarsOf));
     }
 
-    private static Geometry BarsOf(LabelDrawing drawing)
+    private static Geometry BarsOf(TalroVia.Application.Printing.LabelDrawing drawing)
     {
         var modules = drawing.Modules!;
         var totalWidth = modules.Count * drawing.ModuleDots;
@@ -202,7 +202,7 @@ public static partial class LabelPlanPainter
         return path;
     }
 
-    private static void DrawQr(DrawingContext context, LabelDrawing drawing)
+    private static void DrawQr(DrawingContext context, TalroVia.Application.Printing.LabelDrawing drawing)
     {
         if (drawing.Qr is not { } qr || drawing.ModuleDots < 1)
             return;
@@ -211,7 +211,7 @@ public static partial class LabelPlanPainter
     }
 
     /// <summary>The code's modules as one path, plus its quiet zone — see <see cref="BarsOf"/>.</summary>
-    private static Geometry QrOf(LabelDrawing drawing)
+    private static Geometry QrOf(TalroVia.Application.Printing.LabelDrawing drawing)
     {
         var qr = drawing.Qr!;
         var moduleDots = drawing.ModuleDots;
@@ -295,7 +295,7 @@ public static partial class LabelPlanPainter
     }
 
     /// <summary>A line struck through the text's ink.</summary>
-    private static void DrawStrike(DrawingContext context, LabelDrawing drawing, FormattedText formatted,
+    private static void DrawStrike(DrawingContext context, TalroVia.Application.Printing.LabelDrawing drawing, FormattedText formatted,
         bool wraps, int inkWidth, int resolution, int dotsPerInch)
     {
         var width = Math.Min(inkWidth, (int)Math.Ceiling(formatted.Width));

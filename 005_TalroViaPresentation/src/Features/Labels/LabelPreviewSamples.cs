@@ -89,7 +89,7 @@ public static class LabelPreviewSamples {
         // batch. It is made three months ago and expires in two years, so it never appears
         // expired.
         var batch = new Batch(Guid.Empty, Guid.Empty, localiser.Text(words.Batch), businessDay.AddMonths(-3), businessDay.AddYears(2),
-            null, Money.FromDecimal(words.Mrp, currency));
+            null, Money.FromDecimal(words.Mrp, currency), null, null, BatchState.Active);
 
         LinePromotion? promotion = kind != Kind.Promotion ? null : LinePromotion.OfPercentage(
             Guid.Empty, localiser.Text(words.Name), 200000, businessDay.AddDays(10));
@@ -97,11 +97,11 @@ public static class LabelPreviewSamples {
         // The first IMEI is also the device code, so in the barcode choice it is the value printed
         // as the device barcode. The device also lists a second IMEI and a serial number.
         var device = kind != Kind.Device ? null : new LabelDevice(Guid.Empty, SampleImei, new UnitFactsCopy(
-            DeviceCondition.New, null, null, string.Empty, false, true, [
+            DeviceCondition.NewSealed, null, null, string.Empty, false, true, [
                 new DeviceCode(SampleImei, DeviceCodeKind.Imei),
                 new DeviceCode("356938035643874", DeviceCodeKind.Imei),
                 new DeviceCode("R58X30LWQAE", DeviceCodeKind.SerialNumber)
-            ]));
+            ]), product.RetailPrice);
 
         // Only weighed samples are planned. The scale barcode template follows the currency's
         // decimal places, so the price digits embedded in the barcode match how the shop's money
@@ -119,7 +119,7 @@ public static class LabelPreviewSamples {
         // barcode actually chosen. Taking the builder's value would describe a different code for
         // weighed and device samples.
         var subject = builder.Build(product, batch, localiser.Text(words.Category), null, promotion, device,
-            defaultMode: LabelNameMode.FullName) with {
+            nameMode: LabelNameMode.FullName) with {
             Barcode = barcode,
             Symbology = BarcodeGenerator.Classify(barcode),
             Weighed = weighed,

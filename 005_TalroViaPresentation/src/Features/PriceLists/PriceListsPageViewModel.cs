@@ -493,7 +493,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
             }
 
             // Offset is pageIndex times PageSize: page index 2 skips the first 50 rows.
-            var query = new GroupPriceQuery(group.GroupUid, searched, selectedSource?.Filter ?? GroupPriceFilter.Any,
+            var query = new GroupPriceQuery(group.GroupUid, searched, selectedSource?.Filter ?? GroupPriceFilter.All,
                 PageSize, pageIndex * PageSize,
                 // One ancestor filter, not a parent check per rung: narrowing to a category has to
                 // reach every category under it.
@@ -662,24 +662,24 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
                 }
 
                 switch (done.Verdict) {
-                    case GroupPriceVerdict.Allowed:
+                    case GroupPriceVerdict.Applied:
                         saved += done.Changed;
                         break;
-                    case GroupPriceVerdict.Unchanged:
+                    case GroupPriceVerdict.NoChange:
                         break;
-                    case GroupPriceVerdict.PricesRefused:
+                    case GroupPriceVerdict.Refused:
                         // Refused rows are marked on the pending edits and the visible rows, and
                         // the whole save stops; no set is removed from pending, so the user can
                         // correct and save again.
                         ShowRefusals(done.Refusals);
                         return Stop(localiser.Plural(PriceListsStringKeys.BarRefused, done.Refusals.Count, CountArg(done.Refusals.Count)));
-                    case GroupPriceVerdict.GroupNotFound:
+                    case GroupPriceVerdict.GroupUnavailable:
                         return Stop(localiser.Text(PriceListsStringKeys.GroupGone));
                     default:
                         return Stop(localiser.Text(PriceListsStringKeys.BarTooMany));
                 }
 
-                // Sets leave the bar only after the batch came back Allowed or Unchanged.
+                // Sets leave the bar only after the batch came back Applied or NoChange.
                 foreach (PendingEdit edit in sets) {
                     pending.Remove(edit.ProductUid);
                 }
@@ -693,7 +693,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
                 // A failed clear is counted and the loop carries on; it stays pending so the next
                 // save tries it again.
                 if (outcome is { Verdict: GuardVerdict.Executed, Result: { } result }
-                    && result.Verdict is GroupPriceVerdict.Allowed or GroupPriceVerdict.Unchanged) {
+                    && result.Verdict is GroupPriceVerdict.Applied or GroupPriceVerdict.NoChange) {
                     done = result;
                     saved += done.Changed;
                     pending.Remove(edit.ProductUid);
@@ -800,7 +800,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
         };
         TableChrome = TableChromeText.From(localiser, formatter);
         SourceChoices = new[] {
-            new PriceListSourceChoice(GroupPriceFilter.Any, localiser.Text(PriceListsStringKeys.SourceAny)),
+            new PriceListSourceChoice(GroupPriceFilter.All, localiser.Text(PriceListsStringKeys.SourceAny)),
             new PriceListSourceChoice(GroupPriceFilter.SetPrice, localiser.Text(PriceListsStringKeys.SourceSet)),
             new PriceListSourceChoice(GroupPriceFilter.HeldAtMinimum, localiser.Text(PriceListsStringKeys.SourceHeld)),
         };
@@ -811,7 +811,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
         try {
             // Picks the rebuilt choice matching the old filter, falling back to Any when none was
             // chosen, so a culture switch keeps the filter rather than losing it.
-            selectedSource = SourceChoices.First(choice => choice.Filter == (selectedSource?.Filter ?? GroupPriceFilter.Any));
+            selectedSource = SourceChoices.First(choice => choice.Filter == (selectedSource?.Filter ?? GroupPriceFilter.All));
             RebuildCategoryOptions();
             BrandOptions.Clear();
             foreach (PriceListBrand brand in brands.OrderBy(each => each.Name, StringComparer.CurrentCultureIgnoreCase)) {
@@ -1032,6 +1032,26 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
         barNotice = string.Empty;
         barNoticeBlocks = false;
         NotifyBar();
+    }
+
+    /// <summary>
+    /// Judges every pending edit again: a row on this page through its own cell, which feeds the
+    /// pending map back through OnRowChanged; an edit on another page from what it holds, where an
+    /// unreadable set, a set under its minimum or a server refusal still standing blocks.
+    /// </summary>
+    private void JudgeAll() {
+        foreach (PriceListProductRow row in Rows.Where(static row => row.IsPending).ToArray()) {
+            row.Judge();
+            OnRowChanged(row);
+        }
+
+        var shown = Rows.Select(static row => row.ProductUid).ToHashSet();
+        foreach (PendingEdit edit in pending.Values.Where(edit => !shown.Contains(edit.ProductUid)).ToArray()) {
+            bool blocks = edit.Refusal is not null
+                || (edit.Change == PriceChange.Set
+                    && (edit.Unreadable || edit.Price is not { } price || (edit.Floor is { } floor && price < floor)));
+            pending[edit.ProductUid] = edit with { Blocks = blocks };
+        }
     }
 
     /// <summary>Turn the server's per-row refusals into the same messages the client refuses on.</summary>

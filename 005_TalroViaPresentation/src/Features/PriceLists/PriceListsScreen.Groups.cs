@@ -66,13 +66,13 @@ public sealed class PriceListProductRow : INotifyPropertyChanged
       Cell                    = new EditableMoneyCell(
          formatter,
          localiser,
-         minimumRefusal: floor => localiser.Text(
+         belowFloor: floor => localiser.Text(
             PriceListsStringKeys.MinimumRefusal,
             new Dictionary<string, string>(StringComparer.Ordinal)
             {
                ["amount"] = formatter.AmountPlain(floor),
             }),
-         maximumRefusal: AboveMrp);
+         aboveCeiling: AboveMrp);
       // The cell starts at the standing price, with the product's minimum as its floor. Its edited
       // state is measured against this point.
       Cell.Reset(source.Price, source.Minimum);
@@ -157,14 +157,14 @@ public sealed class PriceListProductRow : INotifyPropertyChanged
          // percentage, or retail when there is no percentage.
          var effective = Pending switch
          {
-            PriceChange.Set   => GroupPriceSource.Set,
+            PriceChange.Set   => GroupPriceSource.SetForGroup,
             PriceChange.Clear => PercentageSource,
             _                 => Source.Source,
          };
          return effective switch
          {
-            GroupPriceSource.Set        => localiser.Text(PriceListsStringKeys.WhereSet),
-            GroupPriceSource.Percentage => localiser.Text(
+            GroupPriceSource.SetForGroup        => localiser.Text(PriceListsStringKeys.WhereSet),
+            GroupPriceSource.GroupPercentage => localiser.Text(
                PriceListsStringKeys.WherePercentage,
                new Dictionary<string, string>(StringComparer.Ordinal)
                {
@@ -208,7 +208,7 @@ public sealed class PriceListProductRow : INotifyPropertyChanged
    /// </summary>
    private GroupPriceSource PercentageSource =>
       groupScaledPercentage != 0 && Source.Source != GroupPriceSource.Retail
-         ? GroupPriceSource.Percentage : GroupPriceSource.Retail;
+         ? GroupPriceSource.GroupPercentage : GroupPriceSource.Retail;
 
    /// <summary>The refusal for a typed price above the product's MRP at save,
    /// or nothing while it stays within it or the product has none.</summary>
@@ -279,8 +279,7 @@ public sealed class PriceListProductRow : INotifyPropertyChanged
             ["amount"] = refusal.Ceiling is { } ceiling
                ? formatter.AmountPlain(ceiling) : localiser.Text(PriceListsStringKeys.Nothing),
          }),
-      GroupPriceRefusalReason.ParentNotPriced => localiser.Text(PriceListsStringKeys.RefusalParent),
-      GroupPriceRefusalReason.Deleted       => localiser.Text(PriceListsStringKeys.RefusalGone),
+      GroupPriceRefusalReason.VariantParent   => localiser.Text(PriceListsStringKeys.RefusalParent),
       _                                  => localiser.Text(PriceListsStringKeys.RefusalInvalid),
    };
 

@@ -247,10 +247,10 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
     public string SubcategoriesLabel { get; private set; } = "";
     public string CategoriesName { get; private set; } = "";
     public IListSelection CategorySelection => categorySelection ??= new ListSelection(
-        computeCount: () => Categories.Count(row => row.IsChecked),
-        tickPage: null,
-        tickAll: () => ViewTasks.Observe(TickAllAsync()),
-        tickNone: () => ViewTasks.Observe(TickNoneAsync())
+        count: () => Categories.Count(row => row.IsChecked),
+        canSelect: null,
+        selectAll: () => ViewTasks.Observe(TickAllAsync()),
+        deselect: () => ViewTasks.Observe(TickNoneAsync())
     );
 
 
@@ -522,7 +522,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
         {
             var found = await picking.SearchAsync(
                 text,
-                new ProductPickScope(ProductSearchScope.FullCatalogue, true, false, 50, null, false),
+                new ProductPickScope(ProductSearchScope.All, true, false, 50, null, false),
                 cancellationToken
             ).ConfigureAwait(true);
 
@@ -990,10 +990,10 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
 
         switch (guarded.Result.Verdict)
         {
-            case PriceListVerdict.GroupNotFound:
-            case PriceListVerdict.PurchaseCurrencyMismatch:
+            case PriceListVerdict.GroupUnavailable:
+            case PriceListVerdict.WrongList:
                 outcome = null;
-                refusal = Localiser.Text(guarded.Result.Verdict == PriceListVerdict.GroupNotFound
+                refusal = Localiser.Text(guarded.Result.Verdict == PriceListVerdict.GroupUnavailable
                     ? PrintPriceListsStringKeys.GroupUnavailable
                     : PrintPriceListsStringKeys.NotPermitted);
                 Refresh();
@@ -1084,11 +1084,11 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
                 notice = SavedSentence(file, opened);
                 break;
 
-            case PriceListVerdict.FileRefused:
+            case PriceListVerdict.RefusedFile:
                 refusal = Localiser.Text(PrintPriceListsStringKeys.RefusedFile);
                 break;
 
-            case PriceListVerdict.SourceUnavailable:
+            case PriceListVerdict.Unsupported:
                 ShowUnsupported(guarded.Result);
                 break;
 
@@ -1096,7 +1096,7 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
                 refusal = Localiser.Text(PrintPriceListsStringKeys.RefusedNothing);
                 break;
 
-            case PriceListVerdict.GroupNotFound:
+            case PriceListVerdict.GroupUnavailable:
                 refusal = Localiser.Text(PrintPriceListsStringKeys.GroupUnavailable);
                 break;
 
@@ -1765,6 +1765,9 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
     /// <summary>What the choose list's filter holds.</summary>
     private string chooseSearch = "";
     private IReadOnlyList<PriceListEntry> chooseFiltered = [];
+
+    /// <summary>Whether the product is among those the last read's query matched.</summary>
+    private bool IsMatching(Guid productUid) => outcome?.Matching.Any(entry => entry.ProductUid == productUid) ?? false;
 
     private void SetDialog(PriceListDialog next)
     {

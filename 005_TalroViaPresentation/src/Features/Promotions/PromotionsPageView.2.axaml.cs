@@ -118,7 +118,7 @@ public sealed partial class PromotionsPageView : UserControl
         // The advance gesture only applies in the flow, with no dialog open and no earlier handler
         // having consumed it.
         if (e.Handled || model.IsAnyDialogOpen || model.IsList || model.IsDetail) return;
-        if (!model.PageKeys.Matches(SalesCommand.PromotionAdvance, e)) return;
+        if (!model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e)) return;
 
         e.Handled = true;
         AdvanceOrActivate();
@@ -155,7 +155,7 @@ public sealed partial class PromotionsPageView : UserControl
         if (model.IsDetail)
         {
             // The labels gesture prints the promotion's labels; Escape backs out.
-            if (model.PageKeys.Matches(SalesCommand.ProductLabelsOpenPlanning, e)
+            if (model.PageKeys.Matches(SalesCommand.PagePrint, e)
                 && model.CanPrintLabels)
             {
                 e.Handled = true;
@@ -178,7 +178,7 @@ public sealed partial class PromotionsPageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.PromotionAdvance, e))
+        if (model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e))
         {
             e.Handled = true;
             AdvanceOrActivate();
@@ -187,7 +187,7 @@ public sealed partial class PromotionsPageView : UserControl
 
         // Saving a draft by key only works on Review. Otherwise the key falls through to the
         // Escape check.
-        if (model.PageKeys.Matches(SalesCommand.PromotionSaveDraft, e)
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e)
             && model.ShowReview && model.CanSaveDraft)
         {
             e.Handled = true;

@@ -102,7 +102,7 @@ public sealed partial class PromotionsPageViewModel
             SalesCommand.PageFind,
             SalesCommand.PageNew,
             SalesCommand.PageSave,
-            SalesCommand.PromotionsNext,
+            SalesCommand.PageSaveAndAdd,
             SalesCommand.PagePrint
         ]);
         Wizard = new WizardHostViewModel(localiser,
@@ -323,7 +323,7 @@ public sealed partial class PromotionsPageViewModel
             ["key_find"] = PageKeys.Label(SalesCommand.PageFind),
             ["key_new"] = PageKeys.Label(SalesCommand.PageNew),
             ["key_save"] = PageKeys.Label(SalesCommand.PageSave),
-            ["key_next"] = PageKeys.Label(SalesCommand.PromotionsNext),
+            ["key_next"] = PageKeys.Label(SalesCommand.PageSaveAndAdd),
             ["key_print"] = PageKeys.Label(SalesCommand.PagePrint)
         };
 
@@ -441,11 +441,11 @@ public sealed partial class PromotionsPageViewModel
     /// <summary>True while a draft, or an activated campaign that has not ended, can be edited.</summary>
     public bool CanEdit => CanWrite && detail is { } campaign && !isSaving
         && (campaign.Promotion.State == PromotionState.Draft
-            || (campaign.Promotion.State == PromotionState.Activated && campaign.Promotion.EndsOn >= today));
+            || (campaign.Promotion.State == PromotionState.Active && campaign.Promotion.EndsOn >= today));
 
     /// <summary>True while an activated campaign that has not ended can be stopped.</summary>
     public bool CanStop => CanWrite && detail is { } campaign && !isSaving
-        && campaign.Promotion.State == PromotionState.Activated && campaign.Promotion.EndsOn >= today;
+        && campaign.Promotion.State == PromotionState.Active && campaign.Promotion.EndsOn >= today;
 
     /// <summary>True while this terminal may write and a campaign is shown to copy.</summary>
     public bool CanDuplicate => CanWrite && detail is not null;
@@ -496,7 +496,7 @@ public sealed partial class PromotionsPageViewModel
                     var window = new PromotionWindow(campaign.Promotion.StartsOn, campaign.Promotion.EndsOn,
                         campaign.Promotion.Uid, campaign.Promotion.DeviceConditions);
                     var read = await promotions.ReadProducts.InvokeAsync(who,
-                        new PromotionFinderAsk(PromotionFinderAskKind.Named, null, window, campaign.ProductUids, string.Empty),
+                        new PromotionFinderAsk(PromotionFinderAskKind.Describe, null, window, campaign.ProductUids, string.Empty),
                         cancellationToken).ConfigureAwait(false);
                     // A refused product read still opens the page, with no product lines.
                     products = read.Result ?? [];
@@ -620,7 +620,7 @@ public sealed partial class PromotionsPageViewModel
                 case SavePromotionVerdict.Applied:
                     notifier.Info(localiser.Text(PromotionsStringKeys.ToastStopped, Args(("name", name))));
                     break;
-                case SavePromotionVerdict.Unchanged:
+                case SavePromotionVerdict.NoChange:
                     notifier.Info(localiser.Text(PromotionsStringKeys.ToastNoChange));
                     break;
                 default:
@@ -779,7 +779,7 @@ public sealed partial class PromotionsPageViewModel
     }
 
     public bool IsPercentKind => flowKind == PromotionKind.Percentage;
-    public bool IsAmountKind => flowKind == PromotionKind.AmountOffEachUnit;
+    public bool IsAmountKind => flowKind == PromotionKind.Amount;
 
     public string ValueLabel => localiser.Text(IsPercentKind
         ? PromotionsStringKeys.FieldValuePercent : PromotionsStringKeys.FieldValueAmount);
@@ -947,7 +947,7 @@ public sealed partial class PromotionsPageViewModel
             editingState = promotion.State;
             // The value is locked only for a campaign that is activated and has sold. A draft with
             // sales data is still editable.
-            valueLocked = campaign.Sales.HasSales && promotion.State == PromotionState.Activated;
+            valueLocked = campaign.Sales.HasSales && promotion.State == PromotionState.Active;
             nameText = promotion.Name;
             descriptionText = promotion.Description;
             flowKind = promotion.Kind;
@@ -1024,6 +1024,33 @@ public sealed partial class PromotionsPageViewModel
     /// <summary>A scaled percentage as the operator types one — <c>25.5</c>, with no sign and no scale exposed.</summary>
     private string EditablePercent(long scaledPercentage) => formatter.Number(scaledPercentage / 10_000m, 4);
 
+    /// <summary>
+    /// Reads the typed value as the flow's kind of discount: a percentage, scaled so that 1% is
+    /// 10,000, within the rules' range; or a positive amount per unit no larger than the rules
+    /// allow. False, with zero and no amount, while the text is neither.
+    /// </summary>
+    private bool TryDiscount(out long percentage, out Money? amount)
+    {
+        percentage = 0;
+        amount = null;
+        var text = valueText.Trim();
+        if (text.Length == 0) return false;
+        if (flowKind == PromotionKind.Percentage)
+        {
+            if (!NumericInput.TryParse(text, formatter.Profile, out var typed)) return false;
+            var scaled = typed * 10_000m;
+            // A figure finer than the scale can hold is refused rather than rounded.
+            if (decimal.Round(scaled) != scaled
+                || scaled < PromotionRules.MinScaledPercentage || scaled > PromotionRules.MaxScaledPercentage) return false;
+            percentage = (long)scaled;
+            return true;
+        }
+        if (!formatter.TryParseAmount(text, out var money)
+            || money.ScaledUnits <= 0 || money.ScaledUnits > PromotionRules.MaxScaledAmount) return false;
+        amount = money;
+        return true;
+    }
+
     /// <summary>Why the discount step cannot be left, or empty when it can.</summary>
     private string DetailsReason()
     {
@@ -1080,7 +1107,7 @@ public sealed partial class PromotionsPageViewModel
         [
             new PromotionKindChoice(PromotionKind.Percentage,
                 localiser.Text(PromotionsStringKeys.KindPercent)),
-            new PromotionKindChoice(PromotionKind.AmountOffEachUnit,
+            new PromotionKindChoice(PromotionKind.Amount,
                 localiser.Text(PromotionsStringKeys.KindAmount,
                     Args(("currency", MoneyAffix.From(formatter).Text))))
         ];
@@ -1124,7 +1151,7 @@ public sealed partial class PromotionsPageViewModel
     /// <summary>True for a new campaign or a draft; an activated one is only saved as it stands.</summary>
     public bool CanSaveDraft => editingState is null or PromotionState.Draft;
 
-    public string ActivateLabel => localiser.Text(editingState == PromotionState.Activated
+    public string ActivateLabel => localiser.Text(editingState == PromotionState.Active
         ? PromotionsStringKeys.SaveChanges : PromotionsStringKeys.Activate);
 
     /// <summary>
@@ -1192,7 +1219,7 @@ public sealed partial class PromotionsPageViewModel
     }
 
     public Task SaveDraftAsync(CancellationToken cancellationToken = default) =>
-        SaveAsync(PromotionSaveIntent.Draft, cancellationToken);
+        SaveAsync(PromotionSaveIntent.SaveDraft, cancellationToken);
 
     public Task ActivateAsync(CancellationToken cancellationToken = default) =>
         SaveAsync(PromotionSaveIntent.Activate, cancellationToken);
@@ -1261,7 +1288,7 @@ public sealed partial class PromotionsPageViewModel
                 notifier.Info(AppliedText(intent, name));
                 await AfterSavedAsync(result.PromotionUid, cancellationToken).ConfigureAwait(true);
                 break;
-            case SavePromotionVerdict.Unchanged:
+            case SavePromotionVerdict.NoChange:
                 notifier.Info(localiser.Text(PromotionsStringKeys.ToastNoChange));
                 // A save that changed nothing may return no uid. The campaign being edited is
                 // reopened instead, and the list is shown only when neither exists.
@@ -1279,11 +1306,11 @@ public sealed partial class PromotionsPageViewModel
 
     private string AppliedText(PromotionSaveIntent intent, string name)
     {
-        if (intent == PromotionSaveIntent.Draft)
+        if (intent == PromotionSaveIntent.SaveDraft)
             return localiser.Text(PromotionsStringKeys.ToastDraft, Args(("name", name)));
         // Activating a draft or new campaign names its dates. Saving an already activated one is
         // reported as a change.
-        if (editingState != PromotionState.Activated)
+        if (editingState != PromotionState.Active)
             return localiser.Text(PromotionsStringKeys.ToastActivated,
                 Args(("name", name),
                      ("from", formatter.BusinessDate(startsOn ?? today)),
@@ -1316,17 +1343,17 @@ public sealed partial class PromotionsPageViewModel
 
     private string VerdictText(SavePromotionVerdict verdict) => verdict switch
     {
-        SavePromotionVerdict.NameMissing or SavePromotionVerdict.NameTooLong =>
+        SavePromotionVerdict.NameRequired or SavePromotionVerdict.NameTooLong =>
             localiser.Text(PromotionsStringKeys.VerdictName, Args(("max", formatter.Count(80)))),
-        SavePromotionVerdict.DiscountOutOfRange => localiser.Text(PromotionsStringKeys.VerdictDiscount),
+        SavePromotionVerdict.DiscountInvalid => localiser.Text(PromotionsStringKeys.VerdictDiscount),
         SavePromotionVerdict.DatesInvalid => localiser.Text(PromotionsStringKeys.VerdictDates),
         SavePromotionVerdict.NoProducts => localiser.Text(PromotionsStringKeys.VerdictNoProducts),
         SavePromotionVerdict.TooManyProducts =>
             localiser.Text(PromotionsStringKeys.TooManyToast, Args(("max", formatter.Count(5000)))),
         SavePromotionVerdict.NotFound => localiser.Text(PromotionsStringKeys.VerdictNotFound),
-        SavePromotionVerdict.Stopped => localiser.Text(PromotionsStringKeys.VerdictStopped),
-        SavePromotionVerdict.NotDraft => localiser.Text(PromotionsStringKeys.VerdictNotDraft),
-        SavePromotionVerdict.Ended => localiser.Text(PromotionsStringKeys.VerdictEnded),
+        SavePromotionVerdict.PromotionStopped => localiser.Text(PromotionsStringKeys.VerdictStopped),
+        SavePromotionVerdict.NotADraft => localiser.Text(PromotionsStringKeys.VerdictNotDraft),
+        SavePromotionVerdict.EndedAlready => localiser.Text(PromotionsStringKeys.VerdictEnded),
         SavePromotionVerdict.ValueLocked => localiser.Text(PromotionsStringKeys.VerdictLocked),
         SavePromotionVerdict.CannotStop => localiser.Text(PromotionsStringKeys.VerdictCannotStop),
         _ => localiser.Text(PromotionsStringKeys.Failed)
@@ -2003,14 +2030,14 @@ public sealed partial class PromotionsPageViewModel
     private async Task ReadAndAddAllAsync()
     {
         if (actor() is not { } who) return;
-        // Everything the finder's filters match is read, not just the shown page; the read is a
-        // Query kind, not a page.
+        // Everything the finder's filters match is read, not just the shown page; the read is an
+        // All kind, not a page.
         var query = QueryFor(0);
         SetBusy(true);
         try
         {
             var answer = await Task.Run(() => promotions.ReadProducts.InvokeAsync(who,
-                new PromotionFinderAsk(PromotionFinderAskKind.Query, query, query.Window, null, string.Empty),
+                new PromotionFinderAsk(PromotionFinderAskKind.All, query, query.Window, null, string.Empty),
                 default)).ConfigureAwait(true);
             if (disposed) return;
             if (answer.Verdict != GuardVerdict.Executed || answer.Result is not { } rows)
@@ -2340,7 +2367,7 @@ public sealed partial class PromotionsPageViewModel
         try
         {
             var answer = await Task.Run(() => promotions.ReadProducts.InvokeAsync(who,
-                new PromotionFinderAsk(PromotionFinderAskKind.Named, null, window, uids, string.Empty), cancellationToken),
+                new PromotionFinderAsk(PromotionFinderAskKind.Describe, null, window, uids, string.Empty), cancellationToken),
                 cancellationToken).ConfigureAwait(true);
             // A refused read keeps what is held; only a granted read may drop products.
             if (disposed || answer.Verdict != GuardVerdict.Executed || answer.Result is not { } rows) return;

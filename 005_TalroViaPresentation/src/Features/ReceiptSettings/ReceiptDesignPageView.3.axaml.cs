@@ -54,6 +54,15 @@ public sealed partial class ReceiptDesignPageView : UserControl
         return panel;
     }
 
+    /// <summary>One font in the dropdown: its name, drawn in the face it stands for.</summary>
+    private static Control BuildFontChoiceItem()
+    {
+        var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.FontFamilyProperty, new Binding("Face"));
+        return name;
+    }
+
     private static IDataTemplate BuildFontChoiceTemplate()
     {
         return new FuncDataTemplate<ReceiptFontChoice>((_, _) => BuildFontChoiceItem());

@@ -877,7 +877,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
                             {
                                 ["reason"] = this.Localiser.Text(PrintFailureText.Reason(result.Outcome?.Reason ?? default)),
                             }),
-                        result.Outcome is { Succeeded: true } ? InlineNoticeTone.Positive : InlineNoticeTone.Critical);
+                        result.Outcome is { Succeeded: true } ? InlineNoticeTone.Positive : InlineNoticeTone.Danger);
                     break;
             }
         }
@@ -984,7 +984,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
                     cancellationToken);
                 // A change the store reports as already in place counts as applied, not refused.
                 var ok = outcome.Verdict is GuardVerdict.Executed
-                    && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.Unchanged;
+                    && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange;
                 if (ok)
                 {
                     applied++;
@@ -994,8 +994,8 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
                     refused++;
                     // This stays true only if every refusal so far was for permission; a single
                     // refusal of another kind makes the result a general refusal.
-                    onlyPermission &= outcome.Verdict is GuardVerdict.RefusedByPermission;
-                    licenceLocked |= outcome.Verdict is GuardVerdict.RefusedByLicence;
+                    onlyPermission &= outcome.Verdict is GuardVerdict.PermissionDenied;
+                    licenceLocked |= outcome.Verdict is GuardVerdict.LicenceLocked;
                 }
             }
         }
@@ -1204,6 +1204,27 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     private ReceiptDesign WithFooterEntries(ReceiptDesign design) =>
         this.WithFooterEntries(design, this.FooterEntries);
 
+    /// <summary>The design with these footer lines in it, each line at its own size.</summary>
+    private ReceiptDesign WithFooterEntries(ReceiptDesign design, IReadOnlyList<ReceiptTextEntryViewModel> entries) =>
+        design with
+        {
+            FooterMessages = entries.Select(entry => entry.Text).ToArray(),
+            FooterSizes = entries.Select(entry => entry.Size).ToArray(),
+        };
+
+    /// <summary>
+    /// After a footer or Urdu line was added, removed or typed: the Urdu lines go into the draft
+    /// (the footer lines are already there), the add buttons are re-read, and the rows, notes and
+    /// paper are drawn again.
+    /// </summary>
+    private void AfterFooterChange()
+    {
+        this.draft = this.draft with { FooterUrdu = this.UrduEntries.Select(entry => entry.Text).ToArray() };
+        this.Notify(nameof(this.CanAddFooter));
+        this.Notify(nameof(this.CanAddUrdu));
+        this.Rebuild();
+    }
+
     private ReceiptTextEntryViewModel NewUrduEntry(string text) =>
         new(text, FooterNarrow, (_, _) => this.words["UrduLabel"], this.OnUrduTyped, null, 1);
 
@@ -1402,7 +1423,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     private string FontName(ReceiptNameFont font) => this.words[font switch
     {
         ReceiptNameFont.Poppins => "FontPoppins",
-        ReceiptNameFont.MerriweatherSans => "FontMerriweather",
+        ReceiptNameFont.Merriweather => "FontMerriweather",
         ReceiptNameFont.Lora => "FontLora",
         ReceiptNameFont.SourceSerif => "FontSourceSerif",
         ReceiptNameFont.Montserrat => "FontMontserrat",
@@ -1726,7 +1747,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         var codeSummary = this.draft.CodeKind != ReceiptCodeKind.Qr || place != ReceiptCodePlace.End
             ? string.Join(" · ", [
                 this.words[this.draft.CodeKind == ReceiptCodeKind.Barcode ? "CodeKindBarcode" : "CodeKindQr"],
-                this.words[place == ReceiptCodePlace.Number ? "CodePlaceNumber" : "CodePlaceEnd"],
+                this.words[place == ReceiptCodePlace.WithNumber ? "CodePlaceNumber" : "CodePlaceEnd"],
             ])
             : this.words[this.draft.Style == ReceiptStyle.Compact ? "SumCodeSmall" : "SumCode"];
         Row(this.CodeRow, this.words["SecCode"], codeSummary, true, this.draft.ShowCode);
@@ -1830,10 +1851,10 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     {
         foreach (var line in preview.Lines)
         {
-            // Bold draws heavy only, Tall draws heavy and tall, and ExtraTall draws tall without
-            // the heavy weight.
-            var bold = line.Emphasis is ReceiptEmphasis.Bold or ReceiptEmphasis.Tall;
-            var tall = line.Emphasis is ReceiptEmphasis.Tall or ReceiptEmphasis.ExtraTall;
+            // Bold draws heavy only, BoldDoubleHeight draws heavy and tall, and DoubleHeight draws
+            // tall without the heavy weight.
+            var bold = line.Emphasis is ReceiptEmphasis.Bold or ReceiptEmphasis.BoldDoubleHeight;
+            var tall = line.Emphasis is ReceiptEmphasis.BoldDoubleHeight or ReceiptEmphasis.DoubleHeight;
             var side = line.Alignment switch
             {
                 ReceiptAlignment.Left => HorizontalAlignment.Left,

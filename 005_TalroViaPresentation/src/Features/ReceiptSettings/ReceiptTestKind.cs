@@ -11,4 +11,7 @@ public enum ReceiptTestKind
 
     /// <summary>Refused.</summary>
     Refused,
+
+    /// <summary>Printed.</summary>
+    Printed,
 }

@@ -34,6 +34,22 @@ public sealed class CommissionPageViewModel : LocalisedViewModel, IPayPageSurfac
     private int generation;
     private bool disposed;
 
+    /// <summary>The page over <paramref name="services"/>: this month's commission until the range is moved.</summary>
+    public CommissionPageViewModel(CommissionPageServices services)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        this.services = services;
+        Duration = new DurationPickerViewModel(services.Localiser, services.Formatter, services.Today, services.FirstDayOfWeek, null,
+            [ReportPreset.Today, ReportPreset.ThisWeek, ReportPreset.LastWeek, ReportPreset.ThisMonth,
+                ReportPreset.PreviousMonth, ReportPreset.Last30Days, ReportPreset.ThisYear],
+            ReportPreset.ThisMonth, null, null, null);
+        // Applying a range rereads whichever view is up.
+        Duration.Applied += OnDurationChanged;
+        Rows = new BatchCollection<CommissionPersonRowViewModel>();
+        EntryRows = new BatchCollection<CommissionEntryRowViewModel>();
+        Resolve();
+    }
+
     public DurationPickerViewModel Duration { get; }
 
     public BatchCollection<CommissionPersonRowViewModel> Rows { get; }
@@ -467,10 +483,10 @@ public sealed class CommissionPageViewModel : LocalisedViewModel, IPayPageSurfac
     /// </summary>
     private static ResourceKey KindKey(CommissionEntryKind kind) => kind switch
     {
-        CommissionEntryKind.Sale => CommissionViewStringKeys.KindSale,
-        CommissionEntryKind.Return => CommissionViewStringKeys.KindReturn,
-        CommissionEntryKind.Void => CommissionViewStringKeys.KindVoid,
-        CommissionEntryKind.Restored => CommissionViewStringKeys.KindRestored,
+        CommissionEntryKind.Earned => CommissionViewStringKeys.KindSale,
+        CommissionEntryKind.ReversedByReturn => CommissionViewStringKeys.KindReturn,
+        CommissionEntryKind.ReversedByVoid => CommissionViewStringKeys.KindVoid,
+        CommissionEntryKind.RestoredByCorrection => CommissionViewStringKeys.KindRestored,
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null)
     };
 

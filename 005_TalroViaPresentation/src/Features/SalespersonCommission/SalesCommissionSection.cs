@@ -4,6 +4,7 @@ using Avalonia.Layout;
 using FluentIcons.Common;
 using FluentIcons.Avalonia;
 using System.Globalization;
+using TalroVia.Application.Input;
 using TalroVia.Application.Settings;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
@@ -34,32 +35,32 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
 
     public static SettingSpec CommissionSpec { get; } = new(SettingsCatalog.SalespersonCommission.Id,
         SalespersonCommissionStringKeys.SetupSwitchLabel, SalespersonCommissionStringKeys.SetupSwitchHint, "selling",
-        SalespersonCommissionStringKeys.SetupSwitchSynonyms, feature: Feature.SalespersonCommission);
+        SalespersonCommissionStringKeys.SetupSwitchSynonyms, Feature: Feature.SalespersonCommission);
 
     public static SettingSpec RateSpec { get; } = new(SettingsCatalog.CommissionDefaultRate.Id,
         SalespersonCommissionStringKeys.SetupRateLabel, SalespersonCommissionStringKeys.SetupRateHint, "selling",
-        SalespersonCommissionStringKeys.SetupRateSynonyms, feature: Feature.SalespersonCommission);
+        SalespersonCommissionStringKeys.SetupRateSynonyms, Feature: Feature.SalespersonCommission);
 
     // This one has named answers, so it is shown as a choice field.
     public static SettingSpec HoldSpec { get; } = new(SettingsCatalog.CommissionHoldDays.Id,
         SalespersonCommissionStringKeys.SetupHoldLabel, SalespersonCommissionStringKeys.SetupHoldHint, "selling",
-        SalespersonCommissionStringKeys.SetupHoldSynonyms, feature: Feature.SalespersonCommission);
+        SalespersonCommissionStringKeys.SetupHoldSynonyms, Feature: Feature.SalespersonCommission);
 
     public static SettingSpec BasisSpec { get; } = new(SettingsCatalog.CommissionDefaultBasis.Id,
         SalespersonCommissionStringKeys.SetupBasisLabel, SalespersonCommissionStringKeys.SetupBasisHint, "selling",
-        SalespersonCommissionStringKeys.SetupBasisSynonyms, feature: Feature.SalespersonCommission);
+        SalespersonCommissionStringKeys.SetupBasisSynonyms, Feature: Feature.SalespersonCommission);
 
     public static SettingSpec FlatSpec { get; } = new(SettingsCatalog.CommissionDefaultFlat.Id,
         SalespersonCommissionStringKeys.SetupFlatLabel, SalespersonCommissionStringKeys.SetupFlatHint, "selling",
-        SalespersonCommissionStringKeys.SetupFlatSynonyms, feature: Feature.SalespersonCommission);
+        SalespersonCommissionStringKeys.SetupFlatSynonyms, Feature: Feature.SalespersonCommission);
 
     public static SettingSpec DeductRateSpec { get; } = new(SettingsCatalog.CommissionDeductRateOnReturn.Id,
         SalespersonCommissionStringKeys.SetupDeductRateLabel, SalespersonCommissionStringKeys.SetupDeductRateHint, "selling",
-        SalespersonCommissionStringKeys.SetupDeductRateSynonyms, feature: Feature.SalespersonCommission);
+        SalespersonCommissionStringKeys.SetupDeductRateSynonyms, Feature: Feature.SalespersonCommission);
 
     public static SettingSpec DeductFlatSpec { get; } = new(SettingsCatalog.CommissionDeductFlatOnReturn.Id,
         SalespersonCommissionStringKeys.SetupDeductFlatLabel, SalespersonCommissionStringKeys.SetupDeductFlatHint, "selling",
-        SalespersonCommissionStringKeys.SetupDeductFlatSynonyms, feature: Feature.SalespersonCommission);
+        SalespersonCommissionStringKeys.SetupDeductFlatSynonyms, Feature: Feature.SalespersonCommission);
 
     /// <summary>
     /// This order is the order in which the specs are handed to the host through Specs.
@@ -131,12 +132,12 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
     {
 
         // The rate and flat boxes show their saved value the way a user types it.
-        RateField = new InputField(formatter.WholeNumberDigits) { Text = RateText(rateSavedBp) };
+        RateField = new InputField(InputRules.Percent(formatter.Profile), localiser) { Text = RateText(rateSavedBp) };
         // Both boxes read saved values that are still zero here, so RateText and FlatText return
         // empty text without touching the formatter field. That field is only assigned below, so
         // this order holds only while the saved values start at zero.
-        FlatField = new InputField(MoneyDigits.Integer(formatter.Profile.Currency)) { Text = FlatText(flatSavedE4) };
-        FlatAffix = new MoneyAffix(formatter);
+        FlatField = new InputField(InputRules.Money(formatter.Profile), localiser) { Text = FlatText(flatSavedE4) };
+        FlatAffix = MoneyAffix.From(formatter);
         this.localiser = localiser;
         this.formatter = formatter;
         // Any property change on either box, including its text or message, makes the host re-run
@@ -162,7 +163,7 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
         SyncBasisChoices();
 
 
-        View = new GroupCardView(true);
+        View = new SalesCommissionSettingsCard { DataContext = this };
         HoldChoice = new ChoiceField(
             () => holdCurrentDays.ToString(CultureInfo.InvariantCulture),
             value =>
@@ -184,6 +185,25 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
 
 
     /// <summary>
+    /// Starts the section from the settings in force for this register: the saved values are read
+    /// once here, so the boxes and choices open on them and nothing reads as changed.
+    /// </summary>
+    public SalesCommissionSection(ILocaliser localiser, SettingsService settings, SettingScopeContext context, IValueFormatter formatter)
+        : this(localiser, formatter)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        switchSaved = settings.Effective(SettingsCatalog.SalespersonCommission, in context).Value;
+        rateSavedBp = settings.Effective(SettingsCatalog.CommissionDefaultRate, in context).Value;
+        basisSaved = settings.Effective(SettingsCatalog.CommissionDefaultBasis, in context).Value;
+        flatSavedE4 = settings.Effective(SettingsCatalog.CommissionDefaultFlat, in context).Value;
+        deductRateSaved = settings.Effective(SettingsCatalog.CommissionDeductRateOnReturn, in context).Value;
+        deductFlatSaved = settings.Effective(SettingsCatalog.CommissionDeductFlatOnReturn, in context).Value;
+        holdSavedDays = settings.Effective(SettingsCatalog.CommissionHoldDays, in context).Value;
+        // Discard copies every saved value into the current one and redraws the boxes and choices.
+        Discard();
+    }
+
+    /// <summary>
     /// Registers every row with the host: whether it differs from its saved value, whether
     /// it differs from the shipped default, and how to return it to that default.
     /// </summary>
@@ -195,8 +215,8 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
         CommissionRow = host.Register(
             CommissionSpec,
             isDirty: () => switchCurrent != switchSaved,
-            differsFromDefault: () => switchCurrent != SettingsCatalog.SalespersonCommission.ShippedDefault.AsFlag(),
-            apply: () =>
+            differsFromShipped: () => switchCurrent != SettingsCatalog.SalespersonCommission.ShippedDefault.AsFlag(),
+            reset: () =>
             {
                 // Resetting the switch also changes which detail rows show, so the visibility
                 // properties are raised here too.
@@ -209,8 +229,8 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
         BasisRow = host.Register(
             BasisSpec,
             isDirty: () => basisCurrent != basisSaved,
-            differsFromDefault: () => basisCurrent != SettingsCatalog.CommissionDefaultBasis.ShippedDefault.AsNumber(),
-            apply: () =>
+            differsFromShipped: () => basisCurrent != SettingsCatalog.CommissionDefaultBasis.ShippedDefault.AsNumber(),
+            reset: () =>
             {
                 basisCurrent = SettingsCatalog.CommissionDefaultBasis.ShippedDefault.AsNumber();
                 // Reselect makes the choice show the new basis after it is set directly, without
@@ -223,9 +243,9 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
         RateRow = host.Register(
             RateSpec,
             isDirty: IsRateDirty,
-            differsFromDefault: () => !TryReadRate(out var basisPoints)
+            differsFromShipped: () => !TryReadRate(out var basisPoints)
                 || basisPoints != SettingsCatalog.CommissionDefaultRate.ShippedDefault.AsNumber(),
-            apply: () =>
+            reset: () =>
             {
                 // The rate is reset through the box text, so the reset value goes through the same
                 // read, dirty and collect path as a typed one.
@@ -235,9 +255,9 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
         FlatRow = host.Register(
             FlatSpec,
             isDirty: IsFlatDirty,
-            differsFromDefault: () => !TryReadFlat(out var flatE4)
+            differsFromShipped: () => !TryReadFlat(out var flatE4)
                 || flatE4 != SettingsCatalog.CommissionDefaultFlat.ShippedDefault.AsNumber(),
-            apply: () =>
+            reset: () =>
             {
                 FlatField.Text = FlatText(SettingsCatalog.CommissionDefaultFlat.ShippedDefault.AsNumber());
                 FlatField.ClearMessage();
@@ -246,8 +266,8 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
         DeductRateRow = host.Register(
             DeductRateSpec,
             isDirty: () => deductRateCurrent != deductRateSaved,
-            differsFromDefault: () => deductRateCurrent != SettingsCatalog.CommissionDeductRateOnReturn.ShippedDefault.AsFlag(),
-            apply: () =>
+            differsFromShipped: () => deductRateCurrent != SettingsCatalog.CommissionDeductRateOnReturn.ShippedDefault.AsFlag(),
+            reset: () =>
             {
                 deductRateCurrent = SettingsCatalog.CommissionDeductRateOnReturn.ShippedDefault.AsFlag();
                 Notify(nameof(DeductRateOnReturn));
@@ -255,8 +275,8 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
         DeductFlatRow = host.Register(
             DeductFlatSpec,
             isDirty: () => deductFlatCurrent != deductFlatSaved,
-            differsFromDefault: () => deductFlatCurrent != SettingsCatalog.CommissionDeductFlatOnReturn.ShippedDefault.AsFlag(),
-            apply: () =>
+            differsFromShipped: () => deductFlatCurrent != SettingsCatalog.CommissionDeductFlatOnReturn.ShippedDefault.AsFlag(),
+            reset: () =>
             {
                 deductFlatCurrent = SettingsCatalog.CommissionDeductFlatOnReturn.ShippedDefault.AsFlag();
                 Notify(nameof(DeductFlatOnReturn));
@@ -265,8 +285,8 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
         HoldRow = host.Register(
             HoldSpec,
             isDirty: () => holdCurrentDays != holdSavedDays,
-            differsFromDefault: () => holdCurrentDays != SettingsCatalog.CommissionHoldDays.ShippedDefault.AsNumber(),
-            apply: () =>
+            differsFromShipped: () => holdCurrentDays != SettingsCatalog.CommissionHoldDays.ShippedDefault.AsNumber(),
+            reset: () =>
             {
                 holdCurrentDays = SettingsCatalog.CommissionHoldDays.ShippedDefault.AsNumber();
                 HoldChoice.Reselect();
@@ -541,6 +561,6 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
     /// "no commission", the same as the box left empty).
     /// </summary>
     private string RateText(long basisPoints) => basisPoints > 0
-        ? formatter.Number(basisPoints / BasisPointsPerPercent, decimalPlaces: 2)
+        ? formatter.Number(basisPoints / BasisPointsPerPercent, maximumDecimals: 2)
         : string.Empty;
 }

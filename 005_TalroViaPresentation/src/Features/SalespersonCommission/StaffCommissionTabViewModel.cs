@@ -366,7 +366,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
 
                 // The mark is written first; if the rate write is then refused, the mark already
                 // stands saved.
-                changed |= SalespersonOutcome.Settle(marked, staffUid).Verdict == SalespersonVerdict.Changed;
+                changed |= SalespersonOutcome.Settle(marked, staffUid).Verdict == SalespersonVerdict.Accepted;
             }
 
             if (rateChanged)
@@ -402,7 +402,7 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
                     return;
                 }
 
-                changed |= SalespersonOutcome.Settle(written, staffUid).Verdict == SalespersonVerdict.Changed;
+                changed |= SalespersonOutcome.Settle(written, staffUid).Verdict == SalespersonVerdict.Accepted;
             }
 
             // Re-read after a save so the baseline matches what was stored and the tab is no
@@ -602,13 +602,13 @@ public sealed class StaffCommissionTabViewModel : LocalisedViewModel, IStaffPers
         var localiser = services.Localiser;
         return localiser.Text(outcome.Verdict switch
         {
-            SalespersonVerdict.InvalidRate => SalespersonCommissionStringKeys.RateInvalid,
-            SalespersonVerdict.InvalidFlatAmount => SalespersonCommissionStringKeys.StaffAmountInvalid,
-            SalespersonVerdict.ConflictingMethods => SalespersonCommissionStringKeys.StaffBoth,
-            SalespersonVerdict.RefusedByCoordinator => SalespersonCommissionStringKeys.StaffRefusedCoordinator,
-            SalespersonVerdict.Locked => SalespersonCommissionStringKeys.StaffRefusedLocked,
+            SalespersonVerdict.RateOutOfRange => SalespersonCommissionStringKeys.RateInvalid,
+            SalespersonVerdict.AmountOutOfRange => SalespersonCommissionStringKeys.StaffAmountInvalid,
+            SalespersonVerdict.RateAndAmount => SalespersonCommissionStringKeys.StaffBoth,
+            SalespersonVerdict.NotCoordinator => SalespersonCommissionStringKeys.StaffRefusedCoordinator,
+            SalespersonVerdict.LicenceLocked => SalespersonCommissionStringKeys.StaffRefusedLocked,
             SalespersonVerdict.Archived => SalespersonCommissionStringKeys.StaffRefusedArchived,
-            SalespersonVerdict.Unknown => SalespersonCommissionStringKeys.StaffRefusedUnknown,
+            SalespersonVerdict.UnknownPerson => SalespersonCommissionStringKeys.StaffRefusedUnknown,
             _ => SalespersonCommissionStringKeys.StaffRefusedPermission,
         });
     }

@@ -241,7 +241,7 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
             var carried = canSeePay ? services.Localiser.Text(StaffAttendanceStringKeys.PaidCarriedMoney)
                                     : services.Localiser.Text(StaffAttendanceStringKeys.PaidCarriedNoMoney);
 
-            var correction = canSeePay && effect is { Kind: DayPayEffectKind.PaidCorrection } ? CorrectionSentence(effect) : string.Empty;
+            var correction = canSeePay && effect is { Kind: DayPayEffectKind.Correction } ? CorrectionSentence(effect) : string.Empty;
 
             // The correction sentence is added only with pay permission and when the effect is a
             // paid correction.
@@ -702,7 +702,7 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
 
     private string FreeSentence(DayPayEffect read)
     {
-        if (read.Kind == DayPayEffectKind.Nothing)
+        if (read.Kind == DayPayEffectKind.NotPaid)
         {
             return string.Empty;
         }
@@ -710,7 +710,7 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
         var first = AttendanceWording.FirstName(name);
         var basis = BasisWord(read.Basis);
 
-        if (read.Kind == DayPayEffectKind.FreeOvertime)
+        if (read.Kind == DayPayEffectKind.Overtime)
         {
             // Hours are shown to two decimals: 90 minutes is 1.5.
             var hours = wording.Text(StaffAttendanceStringKeys.DurationHours, ("hours", services.Formatter.Number((decimal)read.Minutes / 60, 2)));
@@ -783,7 +783,7 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
             AttendanceDayKind.Present => StatusTone.Positive,
             AttendanceDayKind.HalfDay => StatusTone.Warn,
             AttendanceDayKind.Absent => StatusTone.Danger,
-            AttendanceDayKind.Leave => StatusTone.Info,
+            AttendanceDayKind.PaidLeave => StatusTone.Info,
             _ => StatusTone.Neutral,
         };
     }

@@ -120,4 +120,31 @@ public sealed partial class AttendancePairEditor : AttendanceRowBase
         pair = new DayPair(cameIn, left);
         return true;
     }
+
+    /// <summary>
+    /// One box as a minute of the day: the picked time when there is one, else the typed text
+    /// read by the page's time rule; a blank box is a null minute, text that is not a time fails.
+    /// </summary>
+    private static bool TryMinute(string text, TimeOnly? value, AttendanceWording wording, out int? minute)
+    {
+        minute = null;
+        if (value is { } picked)
+        {
+            minute = picked.Hour * 60 + picked.Minute;
+            return true;
+        }
+
+        if ((text ?? string.Empty).Trim().Length == 0)
+        {
+            return true;
+        }
+
+        if (!wording.TimeRule.TryRead(text!, out var typed))
+        {
+            return false;
+        }
+
+        minute = typed.Hour * 60 + typed.Minute;
+        return true;
+    }
 }

@@ -101,12 +101,10 @@ public sealed partial class AttendancePaySettingsViewModel : LocalisedViewModel,
         DateRule = InputRules.Date(services.Formatter.Profile);
         StandardField = new TalroVia.Presentation.ViewModels.InputField(
             NumericRule.Quantity(services.Formatter.Profile, HoursUnit),
-            services.Localiser,
-            scannable: true);
+            services.Localiser);
         HalfDayField = new TalroVia.Presentation.ViewModels.InputField(
             NumericRule.Quantity(services.Formatter.Profile, HoursUnit),
-            services.Localiser,
-            scannable: true);
+            services.Localiser);
         StandardField.PropertyChanged += OnHoursChanged;
         HalfDayField.PropertyChanged += OnHoursChanged;
 
@@ -135,6 +133,9 @@ public sealed partial class AttendancePaySettingsViewModel : LocalisedViewModel,
     /// not.
     /// </summary>
     bool IDraftSource.IsDirty => IsDirty || IsAddDraft;
+
+    /// <summary>Whether the open add question holds a typed name or a chosen day.</summary>
+    private bool IsAddDraft => isAddOpen && (addName.Trim().Length > 0 || addFirst is not null || addLast is not null);
 
     /// <summary>Asks before leaving when the draft holds something worth a question.</summary>
     public void AskToLeave(Action proceed) => LeaveQuestion.Ask(proceed);

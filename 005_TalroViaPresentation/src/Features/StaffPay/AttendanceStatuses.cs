@@ -39,7 +39,7 @@ public static class AttendanceStatuses
         AttendanceDayKind.Present => DayStatusChoice.Present,
         AttendanceDayKind.HalfDay => DayStatusChoice.HalfDay,
         AttendanceDayKind.Absent => DayStatusChoice.Absent,
-        AttendanceDayKind.Leave => DayStatusChoice.Leave,
+        AttendanceDayKind.PaidLeave => DayStatusChoice.Leave,
         _ => null,
     };
 
@@ -54,7 +54,7 @@ public static class AttendanceStatuses
         AttendanceDayKind.Present => DayMarkKind.Present,
         AttendanceDayKind.HalfDay => DayMarkKind.HalfDay,
         AttendanceDayKind.Absent => DayMarkKind.Absent,
-        AttendanceDayKind.Leave => DayMarkKind.Leave,
+        AttendanceDayKind.PaidLeave => DayMarkKind.Leave,
         AttendanceDayKind.WeekOff => DayMarkKind.WeekOff,
         AttendanceDayKind.Holiday => DayMarkKind.Holiday,
         AttendanceDayKind.NotMarked => earnsNothingWhenUnmarked

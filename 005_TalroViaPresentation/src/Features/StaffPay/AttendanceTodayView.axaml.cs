@@ -38,13 +38,13 @@ public sealed partial class AttendanceTodayView : UserControl
     {
         // The row comes from the clicked button's DataContext, so the button must sit inside a row
         // template; any other sender is ignored.
-        if ((sender as Control)?.DataContext is AttendanceTodayRowViewModel row) row.Clock(clockIn: true);
+        if ((sender as Control)?.DataContext is AttendanceTodayRowViewModel row) row.Clock(cameIn: true);
     }
 
     /// <summary>The row's “Leave” button: clocks that one colleague out.</summary>
     private void OnLeft(object? sender, RoutedEventArgs e)
     {
-        if ((sender as Control)?.DataContext is AttendanceTodayRowViewModel row) row.Clock(clockIn: false);
+        if ((sender as Control)?.DataContext is AttendanceTodayRowViewModel row) row.Clock(cameIn: false);
     }
 
     /// <summary>Enter in a time box commits its text; focus stays put.</summary>

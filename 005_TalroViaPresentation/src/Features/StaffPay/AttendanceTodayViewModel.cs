@@ -651,6 +651,30 @@ public sealed partial class AttendanceTodayViewModel : LocalisedViewModel, IDisp
             OnClockedAt);
     }
 
+    /// <summary>
+    /// One row's face for now: the job and shift under the name, the status chosen, the times in
+    /// and out, and which clock button the row offers.
+    /// </summary>
+    private AttendanceTodayFace FaceOf(AttendanceTodayRow row, TodayRead read, string note, DateOnly now)
+    {
+        var day = row.Day;
+        var sub = row.ShiftStart is not { } shift
+            ? row.JobTitle
+            : row.JobTitle.Length > 0
+                ? wording.Text(StaffAttendanceStringKeys.SubShift, ("job", row.JobTitle), ("time", wording.TimeRule.Format(shift)))
+                : wording.Text(StaffAttendanceStringKeys.SubShiftOnly, ("time", wording.TimeRule.Format(shift)));
+        // Today's row is marked and clocked while the person is in service; another day waits
+        // for the edit-past permission.
+        var canMark = day.Kind != AttendanceDayKind.NotInService && (day.Day == now || read.CanEditPast);
+        var inText = day.FirstInMinute is { } first ? wording.Time(first) : string.Empty;
+        var late = row.LateMinutes is { } minutes && minutes > 0
+            ? wording.Text(StaffAttendanceStringKeys.Late, ("minutes", wording.Duration(minutes)))
+            : string.Empty;
+        var outText = !row.IsIn && day.LastOutMinute is { } last ? wording.Time(last) : string.Empty;
+        return new AttendanceTodayFace(sub, AttendanceStatuses.ChoiceOf(day.Kind), canMark, inText, late,
+            canMark && !row.IsIn, outText, canMark && row.IsIn, note);
+    }
+
     private void FacesOf(TodayRead read, DateOnly now)
     {
         foreach (var row in read.Today.Rows)
@@ -777,7 +801,7 @@ public sealed partial class AttendanceTodayViewModel : LocalisedViewModel, IDisp
         // Half day counts as in, beside present.
         var here = today.Rows.Where(row => row.Day.Kind is AttendanceDayKind.Present or AttendanceDayKind.HalfDay).ToList();
         var absent = today.Rows.Where(row => row.Day.Kind == AttendanceDayKind.Absent).ToList();
-        var unmarked = today.Rows.Where(row => row.Day.Kind == AttendanceDayKind.Unmarked).ToList();
+        var unmarked = today.Rows.Where(row => row.Day.Kind == AttendanceDayKind.NotMarked).ToList();
 
         Tiles =
         [
@@ -825,7 +849,7 @@ public sealed partial class AttendanceTodayViewModel : LocalisedViewModel, IDisp
         RunAsync(row, actor => services.ClockNow.InvokeAsync(
             actor,
             new RecordPunchNow(row.StaffUid,
-                cameIn ? PunchKind.ClockIn : PunchKind.ClockOut, services.NewKey())));
+                cameIn ? PunchKind.In : PunchKind.Out, services.NewKey())));
     }
 
     /// <summary>
@@ -877,11 +901,11 @@ public sealed partial class AttendanceTodayViewModel : LocalisedViewModel, IDisp
                     var openPair = pairs.FindLastIndex(pair => pair.InMinute is not null && pair.OutMinute is null);
                     if (openPair < 0)
                     {
-                        problem = wording.Refusal(StaffPayVerdict.AlreadyAbsent);
+                        problem = wording.Refusal(StaffPayVerdict.InvalidStatus);
                     }
                     else if (minute <= pairs[openPair].InMinute!.Value)
                     {
-                        problem = wording.Refusal(StaffPayVerdict.InnerOrder);
+                        problem = wording.Refusal(StaffPayVerdict.InvalidTimes);
                     }
                     else
                     {

@@ -46,7 +46,7 @@ public sealed class AttendanceWording
         // MarkEveryoneKey look up. A command missing here would have no label entry in this table.
         Keys = new PageKeys(
             services.Localiser, "attendance",
-            SalesCommand.PageSave, SalesCommand.SelfAttendanceBoth);
+            SalesCommand.PageSave, SalesCommand.AttendanceMarkEveryone);
     }
 
     /// <summary>The screen's own key table.</summary>
@@ -72,11 +72,11 @@ public sealed class AttendanceWording
     public string SaveKey => Keys.Label(SalesCommand.PageSave);
 
     /// <summary>The "mark them all" command's key label.</summary>
-    public string MarkEveryoneKey => Keys.Label(SalesCommand.SelfAttendanceBoth);
+    public string MarkEveryoneKey => Keys.Label(SalesCommand.AttendanceMarkEveryone);
 
     /// <summary>Every word the page draws, indexed by its contract name.</summary>
     public IReadOnlyDictionary<string, string> Words() =>
-        Labels.ToDictionary(pair => pair.Key, pair => services.Localiser.Text(pair.Value));
+        StaffAttendanceStringKeys.Labels.ToDictionary(pair => pair.Key, pair => services.Localiser.Text(pair.Value));
 
     /// <summary>One word of the page, its own arguments named.</summary>
     public string Text(ResourceKey key, params (string Name, string Value)[] arguments) =>
@@ -167,7 +167,7 @@ public sealed class AttendanceWording
         AttendanceDayKind.Present => Status(DayStatus.Present),
         AttendanceDayKind.HalfDay => Status(DayStatus.HalfDay),
         AttendanceDayKind.Absent => Status(DayStatus.Absent),
-        AttendanceDayKind.Leave => Status(DayStatus.Leave),
+        AttendanceDayKind.PaidLeave => Status(DayStatus.Leave),
         AttendanceDayKind.WeekOff => services.Localiser.Text(NameWeekOff),
         AttendanceDayKind.Holiday => services.Localiser.Text(NameHoliday),
         _ => services.Localiser.Text(StatusNotMarked),
@@ -187,9 +187,7 @@ public sealed class AttendanceWording
 
     /// <summary>The added-employee and withdraw flows' own word; <c>null</c> where there is none to give.</summary>
     public string Refusal(StaffPayVerdict verdict) =>
-        verdict is not (StaffPayVerdict.CheckUnavailable
-            or StaffPayVerdict.NotCoordinator
-            or StaffPayVerdict.NotExpected)
+        verdict is not StaffPayVerdict.NotCoordinator
         && StaffPayVerdictText.KeyOf(verdict) is { } key
             ? services.Localiser.Text(key)
             : null;

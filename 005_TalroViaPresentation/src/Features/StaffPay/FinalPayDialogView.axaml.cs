@@ -15,6 +15,10 @@ public sealed partial class FinalPayDialogView : UserControl
     /// </summary>
     private FinalPayDialogViewModel? Model => DataContext as FinalPayDialogViewModel;
 
+    /// <summary>Puts focus on the safe choice once the dialog is laid out, so Enter never confirms by accident.</summary>
+    public void FocusSafeChoice() =>
+        Avalonia.Threading.Dispatcher.UIThread.Post(() => FinalSafe.Focus(), Avalonia.Threading.DispatcherPriority.Loaded);
+
     private void OnSafe(object? sender, RoutedEventArgs e) => Model?.Cancel();
     /// <summary>
     /// The save is handed to Observe rather than awaited, keeping the handler void.

@@ -250,6 +250,9 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
     /// </summary>
     public bool ShowsReason => ShowsLeftover && writesOff && CanWriteOff;
 
+    /// <summary>Whether the leaver is owed money that leaving pays out.</summary>
+    private bool NeedsPaying => AmountToPay.ScaledUnits > 0;
+
     /// <summary>Whether the user may pay out wages at all.</summary>
     private bool CanPay => Services.Permissions.Has(Permissions.PayPay);
 
@@ -285,7 +288,7 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
     /// </summary>
     public bool CanSave => ShowsForm && !IsBusy && !ShowsHeld && estimate is not null
                            && estimate.Refusal is null
-                               or PayVerdict.NothingWorked or PayVerdict.NothingToPay
+                               or PayVerdict.RangeEmpty or PayVerdict.NothingOwed
                            && lastDayMessage.Length == 0
                            && !ShortOfFunds
                            && (!NeedsPaying || CanPay)
@@ -373,7 +376,7 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
             var choice = (After.Advance.ScaledUnits > 0 || After.Loan.ScaledUnits > 0)
                 && writesOff && CanWriteOff
                     ? FinalPayChoice.WriteOff
-                    : FinalPayChoice.Pay;
+                    : FinalPayChoice.LeaveOwed;
             var request = new FinalPay(staffUid, day, requestKey)
             {
                 AccountUid = paid.ScaledUnits > 0 ? SelectedAccount?.Uid : null,
@@ -381,7 +384,7 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
                 LoanChoice = choice,
                 WriteOffReason = choice == FinalPayChoice.WriteOff ? reason.Trim() : string.Empty
             };
-            var outcome = await Task.Run(() => Services.Settle(actor, request)).ConfigureAwait(true);
+            var outcome = await Task.Run(() => Services.FinalPay.InvokeAsync(actor, request, CancellationToken.None)).ConfigureAwait(true);
             // The call-level refusal is checked first; only when there is none is the result's
             // verdict worded.
             if ((Wording.Refusal(outcome) ?? Wording.Refusal(outcome.Result.Verdict)) is { } answer)
@@ -399,7 +402,7 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
                 day, CancellationToken.None).ConfigureAwait(true);
             switch (archived.Verdict)
             {
-                case StaffMemberVerdict.Applied or StaffMemberVerdict.Unchanged or StaffMemberVerdict.AlreadyArchived:
+                case StaffMemberVerdict.Accepted or StaffMemberVerdict.NoChange or StaffMemberVerdict.Archived:
                     Host.Notice(paid.ScaledUnits > 0
                         ? Wording.Text(StaffStatementStringKeys.FinalDone,
                             ("name", name), ("amount", Wording.Money(paid)))
@@ -555,7 +558,7 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
 
         // "Nothing worked" on the last date is not blocking here: there may simply be nothing to
         // owe, and the sentence says so rather than refusing the whole thing.
-        if (read.Refusal is { } refusal and not (PayVerdict.NothingToPay or PayVerdict.NothingWorked))
+        if (read.Refusal is { } refusal and not (PayVerdict.NothingOwed or PayVerdict.RangeEmpty))
         {
             lastDayMessage = Wording.Refusal(refusal) ?? string.Empty;
         }
@@ -588,7 +591,7 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
         WorkingTitle = Wording.Text(StaffStatementStringKeys.WorkingTitleFinal);
         WorkingRange = estimate?.From is { } from ? Wording.Range(from, estimate.To) : string.Empty;
         WorkingRows = estimate is { } read && HasPayslip
-            ? workingRows.Estimate(read, read.Settlement!, first, Words)
+            ? workingRows.Estimate(read, read.Settlement!, first, Words, [], null, false)
             : [];
 
         NeedsPayText = Wording.Text(StaffStatementStringKeys.FinalNeedsPay, ("name", first));
@@ -688,21 +691,21 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
     /// </summary>
     private string ArchiveRefusal(StaffMemberVerdict verdict) => verdict switch
     {
-        StaffMemberVerdict.LastOwner =>
+        StaffMemberVerdict.LastActiveAdministrator =>
             Wording.Text(StaffMembersStringKeys.RefusedLastOwner, ("name", name)),
-        StaffMemberVerdict.SelfAction =>
+        StaffMemberVerdict.OwnRecord =>
             Wording.Text(StaffMembersStringKeys.RefusedOwn),
         StaffMemberVerdict.NotCoordinator =>
             Wording.Text(PayVerdictStringKeys.NotCoordinator),
-        StaffMemberVerdict.BackOffice =>
+        StaffMemberVerdict.LicenceLocked =>
             Wording.Text(AccessStringKeys.LockedBackOffice),
-        StaffMemberVerdict.OwedPay =>
+        StaffMemberVerdict.StillOwedPay =>
             Wording.Text(StaffMembersStringKeys.RefusedOwedPay, ("name", name)),
-        StaffMemberVerdict.EarnedUnpaid =>
+        StaffMemberVerdict.StillEarnedNotPaid =>
             Wording.Text(StaffMembersStringKeys.RefusedEarnedUnpaid, ("name", name)),
-        StaffMemberVerdict.HoldsDebt =>
+        StaffMemberVerdict.StillHoldsAdvanceOrLoan =>
             Wording.Text(StaffMembersStringKeys.RefusedHoldsDebt, ("name", name)),
-        StaffMemberVerdict.AccessChanged =>
+        StaffMemberVerdict.PermissionDenied =>
             Wording.Text(StaffMembersStringKeys.RefusedPermission),
         _ => Wording.Text(StaffMembersStringKeys.RefusedFailed)
     };

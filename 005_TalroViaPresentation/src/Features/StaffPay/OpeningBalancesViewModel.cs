@@ -129,7 +129,7 @@ public sealed class OpeningBalancesViewModel : PayFormViewModel
             // The read runs off the UI thread and resumes on it, since the rows built below feed
             // bound collections.
             var read = await Task.Run(() => Services.OpeningState.InvokeAsync(actor, new OpeningStateRequest(), cancellationToken), cancellationToken).ConfigureAwait(true);
-            if (read.Result is { Verdict: PayReadVerdict.Found, Value: { } state })
+            if (read.Result is { Verdict: PayReadVerdict.Read, Value: { } state })
             {
                 entered = state.Entered;
             }
@@ -239,7 +239,7 @@ public sealed class OpeningBalancesViewModel : PayFormViewModel
                 sentence ??= Wording.Refusal(outcome.Result.Verdict) ?? string.Empty;
                 // A worker who already carries an opening event is closed like a saved row, but it
                 // is not counted in the saved total that drives the notice.
-                if (outcome.Result.Verdict == PayVerdict.AlreadyEntered)
+                if (outcome.Result.Verdict == PayVerdict.OpeningAlreadyEntered)
                 {
                     // Already carried — done and closed, never edited.
                     row.MarkDone(sentence);

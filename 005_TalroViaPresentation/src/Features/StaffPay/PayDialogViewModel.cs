@@ -89,6 +89,11 @@ public sealed partial class PayDialogViewModel : PayFormViewModel, IDisposable
 
     public Guid StaffUid => staffUid;
 
+    /// <summary>Reads one day of this person's attendance, the day a held pay waits on.</summary>
+    private Task<GuardedOutcome<StaffPayView<AttendanceDayDetail>>> ReadDayAsync(
+        UserActor actor, DateOnly day, CancellationToken cancellationToken)
+        => Services.ReadDay.InvokeAsync(actor, new AttendanceDayRequest(staffUid, day), cancellationToken);
+
     public bool ShowsForm => IsOpen && loaded;
 
     public bool IsLoading => IsOpen && !loaded && loadFailure.Length == 0;
@@ -621,7 +626,7 @@ public sealed partial class PayDialogViewModel : PayFormViewModel, IDisposable
         if (!leftValue.HasValue && leftText.Trim().Length > 0)
         {
             var typed = default(TimeOnly);
-            if (Wording.TimeRule.TryRead(leftText, ref typed))
+            if (Wording.TimeRule.TryRead(leftText, out typed))
             {
                 LeftValue = typed;
             }
@@ -883,7 +888,7 @@ public sealed partial class PayDialogViewModel : PayFormViewModel, IDisposable
             PaySettlement? made = null;
             // Resolved with no typed amounts, so the offered amount uses the default recovery,
             // instalment and payment.
-            var refused = PaySettlements.Resolve(then.Net, then.Balances, then.Loans, null, null, null, ref made);
+            var refused = PaySettlements.Resolve(then.Net, then.Balances, then.Loans, null, null, null, out made);
             if (!refused.HasValue && made is not null)
             {
                 insteadAmount = made.PaidNow;
@@ -1006,13 +1011,13 @@ public sealed partial class PayDialogViewModel : PayFormViewModel, IDisposable
             typed ? recover : null,
             typed ? instalment : null,
             null,
-            ref working);
+            out working);
         if (workingRefusal is { } workingVerdict)
         {
             SetSentence(Wording.Text(StaffPayStringKeys.SentRefused), Wording.Refusal(workingVerdict) ?? string.Empty, InlineNoticeTone.Danger);
             // After a refusal the working settlement is rebuilt from defaults so the rows still
             // show; settlement stays null, so CanSave is false.
-            PaySettlements.Resolve(read.Net, read.Balances, read.Loans, null, null, null, ref working);
+            PaySettlements.Resolve(read.Net, read.Balances, read.Loans, null, null, null, out working);
             rows = BuildRows(read);
             NotifyFields();
             return;
@@ -1047,7 +1052,7 @@ public sealed partial class PayDialogViewModel : PayFormViewModel, IDisposable
             return;
         }
 
-        var refusal = PaySettlements.Resolve(read.Net, read.Balances, read.Loans, recover, instalment, payNow, ref settlement);
+        var refusal = PaySettlements.Resolve(read.Net, read.Balances, read.Loans, recover, instalment, payNow, out settlement);
         if (refusal is { } verdict)
         {
             SetSentence(Wording.Text(StaffPayStringKeys.SentRefused), Wording.Refusal(verdict) ?? string.Empty, InlineNoticeTone.Danger);

@@ -30,7 +30,7 @@ public static class PayExample
         {
             // Weekly days off are never counted as absent, so absences skip them; e.g. 3 absent
             // days from a Saturday with Sunday off land on Saturday, Monday and Tuesday.
-            if (weeklyOff.Contains(day.DayOfWeek)) facts.Add(new DayFact(day, WeeklyOff: true));
+            if (weeklyOff.Contains(day.DayOfWeek)) facts.Add(new DayFact(day, IsWeekOff: true));
             else if (absentDays > 0) { absentDays--; facts.Add(new DayFact(day, DayStatus.Absent)); }
             else facts.Add(new DayFact(day, DayStatus.Present));
         }

@@ -106,6 +106,23 @@ public abstract class PayFormViewModel : LocalisedViewModel
 
     protected virtual void ResolveForm() { }
 
+    /// <summary>
+    /// Reads a typed amount in the business's money: never negative, and zero only where
+    /// <paramref name="allowZero"/> lets it be.
+    /// </summary>
+    protected bool TryAmount(string text, out Money amount, bool allowZero)
+    {
+        if (Services.Formatter.TryParseAmount(text ?? string.Empty, out var read)
+            && !read.IsNegative && (allowZero || !read.IsZero))
+        {
+            amount = read;
+            return true;
+        }
+
+        amount = Money.Zero(Services.Formatter.Profile.Currency);
+        return false;
+    }
+
     public virtual void Cancel()
     {
         // A sheet that is saving cannot be closed, so a running save always finishes into an open

@@ -2,6 +2,7 @@ namespace TalroVia.Presentation.Features.StaffPay;
 
 using System;
 using TalroVia.Core.Editions;
+using TalroVia.Application.StaffPay;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance.StaffPay;
 
@@ -43,4 +44,32 @@ public sealed record PayLineFacts(
     public string ChangedBy { get; init; } = string.Empty;
 
     public DateOnly? ChangedOn { get; init; }
+
+    /// <summary>The facts of a line worked out for an estimate or a correction; a line split over a month is monthly.</summary>
+    public static PayLineFacts Of(PayLine line)
+    {
+        ArgumentNullException.ThrowIfNull(line);
+        return new PayLineFacts(line.Kind, string.Empty, string.Empty, line.From, line.To, line.Amount, line.Days,
+            line.Minutes, line.WorkingDays, line.PeriodWorkingDays, line.PeriodStart, line.Salary, line.Rate,
+            line.Divisor, line.Split is not null, line.Multiplier, line.WasStatus, line.NowStatus)
+        {
+            Commission = line.CommissionWorking,
+            NotMarkedDays = line.NotMarkedDays,
+            NotMarkedValue = line.NotMarkedValue,
+        };
+    }
+
+    /// <summary>The facts of a line as a payslip stored it, with its own label and note.</summary>
+    public static PayLineFacts Of(PayslipLineRecord line)
+    {
+        ArgumentNullException.ThrowIfNull(line);
+        return new PayLineFacts(line.Kind, line.Label, line.Note, line.From, line.To, line.Amount, line.Days,
+            line.Minutes, line.WorkingDays, line.PeriodWorkingDays, line.PeriodStart, line.Salary, line.Rate,
+            line.Divisor, line.Split is not null, line.Multiplier, line.WasStatus, line.NowStatus)
+        {
+            Commission = line.Commission,
+            NotMarkedDays = line.NotMarkedDays,
+            NotMarkedValue = line.NotMarkedValue,
+        };
+    }
 }

@@ -85,7 +85,7 @@ public sealed class GiveAdvanceViewModel : PayGiveViewModel
             ("total", Wording.Money(person.Balances.Advance + amount.Value)));
         // The total is the existing advance balance plus this amount, e.g. 50 already owed plus 20
         // given reads 70.
-        SetAccountSentence(SelectedAccount, amount.Value, sentence, allowZero: false);
+        SetAccountSentence(SelectedAccount, amount.Value, sentence);
     }
 
     protected override Task<GuardedOutcome<PayOutcome>> WriteAsync(
@@ -223,7 +223,7 @@ public sealed class GiveLoanViewModel : PayGiveViewModel
             : Wording.Plural(StaffPayStringKeys.LoanSentText, pays,
                 ("instalment", Wording.Money(instalment)));
 
-        SetAccountSentence(SelectedAccount, amount.Value, sentence, allowZero: false);
+        SetAccountSentence(SelectedAccount, amount.Value, sentence);
     }
 
     protected override Task<GuardedOutcome<PayOutcome>> WriteAsync(

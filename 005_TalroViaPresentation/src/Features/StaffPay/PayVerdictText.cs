@@ -15,11 +15,11 @@ namespace TalroVia.Presentation.Features.StaffPay;
 [EditionFeature(Edition.StaffPay)]
 public static class PayVerdictText
 {
-    /// <summary>The owner-visible key a payment verdict takes; the null case is "Recorded" or "Unchanged".</summary>
+    /// <summary>The owner-visible key a payment verdict takes; the null case is "Applied" or "Replayed".</summary>
     public static ResourceKey? KeyOf(CommandVerdict verdict) => verdict switch
     {
-        CommandVerdict.Recorded => null,
-        CommandVerdict.Unchanged => null,
+        CommandVerdict.Applied => null,
+        CommandVerdict.Replayed => null,
         CommandVerdict.NotCoordinator => ReadKeys.NotCoordinator,
         CommandVerdict.UnknownPerson => ReadKeys.UnknownPerson,
         CommandVerdict.OwnPay => ReadKeys.OwnPay,
@@ -53,10 +53,10 @@ public static class PayVerdictText
         _ => throw new ArgumentOutOfRangeException(nameof(verdict), verdict, null),
     };
 
-    /// <summary>The owner-visible key a reading verdict takes; the null case is "Recorded".</summary>
+    /// <summary>The owner-visible key a reading verdict takes; the null case is "Read".</summary>
     public static ResourceKey? KeyOf(ReadVerdict verdict) => verdict switch
     {
-        ReadVerdict.Recorded => null,
+        ReadVerdict.Read => null,
         ReadVerdict.NotCoordinator => ReadKeys.NotCoordinator,
         ReadVerdict.UnknownPerson => ReadKeys.UnknownPerson,
         ReadVerdict.UnknownDocument => ReadKeys.UnknownDocument,

@@ -44,7 +44,7 @@ public sealed class PayWording
         // conventions the page shows amounts and days in.
         TimeRule = new TimeRule(services.Formatter.Profile);
         DateRule = Date(services.Formatter.Profile);
-        Keys = new PageKeys(services.Localiser, null, SalesCommand.Confirm, SalesCommand.PageFind);
+        Keys = new PageKeys(services.Localiser, null, SalesCommand.PageSave, SalesCommand.PageFind);
     }
 
     /// <summary>The page's key verbs and their wording words.</summary>
@@ -63,7 +63,7 @@ public sealed class PayWording
     public string EscapeKey => services.Localiser.Text(StringKeys.SalesKeyEscape);
 
     /// <summary>The displayed name of the save phase key; spoken during the reading too.</summary>
-    public string SaveKey => Keys.Label(SalesCommand.Confirm);
+    public string SaveKey => Keys.Label(SalesCommand.PageSave);
 
     /// <summary>The displayed name of the find key.</summary>
     public string FindKey => Keys.Label(SalesCommand.PageFind);
@@ -234,7 +234,7 @@ public sealed class PayWording
 
     /// <summary>The owner-visible message a round-two recording's verdict shows, or null when it was recorded.</summary>
     public string? Refusal(StaffPayVerdict verdict) =>
-        verdict is StaffPayVerdict.Recorded or StaffPayVerdict.LoanRecovery or StaffPayVerdict.DayAmendment
+        verdict is StaffPayVerdict.Applied or StaffPayVerdict.Replayed
             ? null
             : StaffPayVerdictText.KeyOf(verdict) is { } key ? services.Localiser.Text(key) : null;
 

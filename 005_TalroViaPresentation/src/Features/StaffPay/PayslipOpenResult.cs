@@ -11,4 +11,7 @@ public enum PayslipOpenResult
 
     /// <summary>BadNumber.</summary>
     BadNumber,
+
+    /// <summary>NotOpened.</summary>
+    NotOpened,
 }

@@ -321,8 +321,8 @@ public sealed class PayslipPageViewModel : LocalisedViewModel {
 		var payslip = read.Payslip;
 		var facts = new List<IdentityCell> {
 			new(Words["slip_f_person"], payslip.StaffName),
-			new(Words["slip_f_period"], wording.Range(payslip.From, payslip.To), grow: true),
-			new(Words["slip_f_made"], services.Formatter.DateAndTime(payslip.MadeAt), grow: true),
+			new(Words["slip_f_period"], wording.Range(payslip.From, payslip.To)),
+			new(Words["slip_f_made"], services.Formatter.DateAndTime(payslip.MadeAt)),
 			new(Words["slip_f_by"], payslip.MadeByName),
 		};
 		if (read.Basis is { } basis) {
@@ -330,7 +330,7 @@ public sealed class PayslipPageViewModel : LocalisedViewModel {
 		}
 		if (read.Payment is { } payment) {
 			facts.Add(new IdentityCell(Words["slip_f_paid_from"], payment.AccountName));
-			facts.Add(new IdentityCell(Words["slip_f_payment"], payment.DocumentNumber, grow: true));
+			facts.Add(new IdentityCell(Words["slip_f_payment"], payment.DocumentNumber));
 		}
 		facts.Add(new IdentityCell(Words["slip_f_owed_after"],
 			read.BalancesAfter.Pay.IsZero ? Words["slip_f_nothing"] : wording.Balance(read.BalancesAfter, payslip.StaffName).Text));
@@ -357,12 +357,12 @@ public sealed class PayslipPageViewModel : LocalisedViewModel {
 		// Row order is fixed: attendance days, the earned subtotal, custom lines, petty and
 		// repayment lines, advance and loan deductions, and the payment last.
 		foreach (var line in read.Lines.Where(line => line.Origin
-			is PayslipLineOrigin.Attended or PayslipLineOrigin.NoRecord)) {
+			is PayslipLineOrigin.Calculated or PayslipLineOrigin.Correction)) {
 			// The day the user marks shows who changed it and when, from the pay record's own log.
 			var facts = PayLineFacts.Of(line);
 			// Only days without a record carry who changed them, taken from DayChangers by the
 			// line's start day; days with no entry there show no changer.
-			if (line.Origin is PayslipLineOrigin.NoRecord && read.DayChangers.TryGetValue(line.From, out var changed)) {
+			if (line.Origin is PayslipLineOrigin.Correction && read.DayChangers.TryGetValue(line.From, out var changed)) {
 				facts = facts with { ChangedBy = changed.ByName, ChangedOn = changed.On };
 			}
 			rows.AddRange(workingRows.Rows(facts));
@@ -370,10 +370,10 @@ public sealed class PayslipPageViewModel : LocalisedViewModel {
 		rows.Add(workingRows.Row(Words["line_earned"], wording.Range(payslip.From, payslip.To),
 			payslip.Earned + payslip.Corrections, WorkingRowKind.Subtotal));
 
-		foreach (var line in read.Lines.Where(line => line.Origin is PayslipLineOrigin.Custom)) {
+		foreach (var line in read.Lines.Where(line => line.Origin is PayslipLineOrigin.Addition)) {
 			rows.Add(workingRows.Row(PayLineFacts.Of(line)));
 		}
-		foreach (var line in read.Lines.Where(line => line.Origin is PayslipLineOrigin.Petty or PayslipLineOrigin.Repayment)) {
+		foreach (var line in read.Lines.Where(line => line.Origin is PayslipLineOrigin.Deduction or PayslipLineOrigin.Commission)) {
 			rows.Add(workingRows.Row(PayLineFacts.Of(line)));
 		}
 		if (payslip.Recovered.ScaledUnits > 0) {

@@ -32,19 +32,19 @@ public static class PayslipShareMessage
         var lines = new List<string>();
         // Lines go in a fixed order: settled and deducted lines, then the earned total, then owed
         // lines, then allowances and comps, then recoveries.
-        foreach (var line in detail.Lines.Where(static each => each.Origin is PayslipLineOrigin.Settled or PayslipLineOrigin.Deducted))
+        foreach (var line in detail.Lines.Where(static each => each.Origin is PayslipLineOrigin.Calculated or PayslipLineOrigin.Correction))
         {
             lines.Add(Line(wording, rows.Row(PayLineFacts.Of(line)).Label, line.Amount));
         }
 
         // The earned line folds corrections in, so earned 1,000 with corrections −40 prints 960.
         lines.Add(Line(wording, words["line_earned"], slip.Earned + slip.Corrections));
-        foreach (var line in detail.Lines.Where(static each => each.Origin == PayslipLineOrigin.Owed))
+        foreach (var line in detail.Lines.Where(static each => each.Origin == PayslipLineOrigin.Addition))
         {
             lines.Add(Line(wording, rows.Row(PayLineFacts.Of(line)).Label, line.Amount));
         }
 
-        foreach (var line in detail.Lines.Where(static each => each.Origin is PayslipLineOrigin.Allowance or PayslipLineOrigin.Comped))
+        foreach (var line in detail.Lines.Where(static each => each.Origin is PayslipLineOrigin.Deduction or PayslipLineOrigin.Commission))
         {
             lines.Add(Line(wording, rows.Row(PayLineFacts.Of(line)).Label, line.Amount));
         }

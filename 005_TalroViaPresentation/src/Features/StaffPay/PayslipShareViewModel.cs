@@ -194,7 +194,7 @@ public sealed class PayslipShareViewModel : LocalisedViewModel
 
             switch (attempt.Result.Verdict)
             {
-                case PayslipShareVerdict.Prepared:
+                case PayslipShareVerdict.Shared:
                     if (attempt.Result.Data is { } data)
                     {
                         var message = PayslipShareMessage.Build(this.wording, sharing.ShopName(), data.Detail);
@@ -231,7 +231,7 @@ public sealed class PayslipShareViewModel : LocalisedViewModel
                     break;
                 // The same verdict either opens the question or, on a retry, marks the field, so
                 // the user is never asked twice in two dialogs.
-                case PayslipShareVerdict.NumberRequired:
+                case PayslipShareVerdict.NoNumber:
                     if (this.isOpen)
                     {
                         this.NumberField.Refuse(this.wording.Text(PayslipShareStringKeys.NumberRequired));

@@ -36,7 +36,7 @@ public sealed class PersonCell : Border
 		// The texts take the remaining width, letting the trimming ellipsis act once the name
 		// outgrows the cell.
 		StaffPayTable.SetColumnRatio(texts, 1);
-		Child = new StaffPayTable(5, AvatarSide, texts);
+		Child = new StaffPayTable(5, AvatarSide, avatar, texts);
 	}
 
 	/// <summary>The person the cell names.</summary>

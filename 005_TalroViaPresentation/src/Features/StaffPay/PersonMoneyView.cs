@@ -73,12 +73,12 @@ public sealed partial class PersonMoneyView : UserControl
     private void OnWriteOffAdvance(object? sender, RoutedEventArgs e)
     {
         // Both write-offs share one flow, and only the kind tells advance from loan.
-        Model?.BeginWriteOff(WriteOffKind.WriteOffAdvance);
+        Model?.BeginWriteOff(WriteOffKind.Advance);
     }
 
     private void OnWriteOffLoan(object? sender, RoutedEventArgs e)
     {
-        Model?.BeginWriteOff(WriteOffKind.WriteOffLoan);
+        Model?.BeginWriteOff(WriteOffKind.Loan);
     }
 
     private void OnGo(object? sender, RoutedEventArgs e)

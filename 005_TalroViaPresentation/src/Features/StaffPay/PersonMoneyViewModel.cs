@@ -54,7 +54,7 @@ public sealed class PersonMoneyViewModel : PayFormViewModel
     public string Subtitle => person is null ? string.Empty : Wording.Basis(person.Basis);
 
     /// <summary>What the shop owes them or they owe the shop, in words.</summary>
-    public string BalanceText => person is null ? string.Empty : Wording.Balance(person.Balances, person.Name).Label;
+    public string BalanceText => person is null ? string.Empty : Wording.Balance(person.Balances, person.Name).Text;
 
     /// <summary>Which way the person's own wage balance reads - owing, owed, or clear.</summary>
     public BalanceDirection BalanceDirection => person is null ? BalanceDirection.Clear : Wording.Balance(person.Balances, person.Name).Direction;
@@ -372,7 +372,7 @@ public sealed class PersonMoneyViewModel : PayFormViewModel
             return;
         }
 
-        if ((kind == WriteOffKind.Advance && !ShowsWriteOffAdvance) || (kind == WriteOffKind.LoanPrincipal && !ShowsLoanActions))
+        if ((kind == WriteOffKind.Advance && !ShowsWriteOffAdvance) || (kind == WriteOffKind.Loan && !ShowsLoanActions))
         {
             return;
         }
@@ -604,7 +604,7 @@ public sealed class PersonMoneyViewModel : PayFormViewModel
                 // Example: loan 1,000.00, repay 400.00, leaves 600.00.
                 if (amount > row.Balances.Loan)
                 {
-                    amountMessage = Wording.Refusal(PayVerdict.OverLoan) ?? string.Empty;
+                    amountMessage = Wording.Refusal(PayVerdict.ExceedsOutstanding) ?? string.Empty;
                     ok = false;
                 }
                 else
@@ -629,7 +629,7 @@ public sealed class PersonMoneyViewModel : PayFormViewModel
                 // long as it is within the limit.
                 if (amount > limit)
                 {
-                    amountMessage = Wording.Refusal(PayVerdict.LoanInstalmentOverLoan) ?? string.Empty;
+                    amountMessage = Wording.Refusal(PayVerdict.InstalmentTooLarge) ?? string.Empty;
                     ok = false;
                 }
                 else
@@ -646,7 +646,7 @@ public sealed class PersonMoneyViewModel : PayFormViewModel
                 Money available = writeOffKind == WriteOffKind.Advance ? row.Balances.Advance : row.Balances.Loan;
                 if (amount > available)
                 {
-                    amountMessage = Wording.Refusal(PayVerdict.OverLoan) ?? string.Empty;
+                    amountMessage = Wording.Refusal(PayVerdict.ExceedsOutstanding) ?? string.Empty;
                     ok = false;
                 }
                 else

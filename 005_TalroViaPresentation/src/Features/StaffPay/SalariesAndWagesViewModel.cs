@@ -277,7 +277,7 @@ public sealed partial class SalariesAndWagesViewModel : LocalisedViewModel, IDis
         // that did not complete, falls to the general refused wording. A settled read clears the
         // failure, so HasFailure is false.
         failure = read is null
-            ? (settled.Verdict == GuardVerdict.Executed && settled.Result is { Verdict: PayReadVerdict.RefusedByPolicy }
+            ? (settled.Verdict == GuardVerdict.Executed && settled.Result is { Verdict: PayReadVerdict.NotCoordinator }
                 ? services.Localiser.Text(StaffMoneyStringKeys.SalariesClient)
                 : services.Localiser.Text(StaffMoneyStringKeys.SalariesRefused))
             : string.Empty;
@@ -404,16 +404,16 @@ public sealed partial class SalariesAndWagesViewModel : LocalisedViewModel, IDis
 
         // Salary rows open the accounts screen and every other kind opens the sales screen. This
         // target is also what CanOpen is asked about.
-        NavigationDestination target = row.Kind == WageRowKind.Salary
-            ? NavigationDestination.AccountantAccounts
-            : NavigationDestination.AccountantSales;
+        NavigationDestination target = row.Kind == WageRowKind.Payslip
+            ? NavigationDestination.MoneyAccounts
+            : NavigationDestination.SalesHistory;
 
         (string what, string detail) = row.Kind switch
         {
             WageRowKind.Payslip => (
                 localiser.Text(StaffMoneyStringKeys.SalariesRowPayslip, values),
                 row.From is { } from && row.To is { } to ? StaffMoneyWording.Period(localiser, format, from, to) : string.Empty),
-            WageRowKind.Void => (
+            WageRowKind.PayslipVoid => (
                 localiser.Text(StaffMoneyStringKeys.SalariesRowVoid, values),
                 row.From is { } vFrom && row.To is { } vTo ? StaffMoneyWording.Period(localiser, format, vFrom, vTo) : string.Empty),
             _ => (
@@ -433,8 +433,8 @@ public sealed partial class SalariesAndWagesViewModel : LocalisedViewModel, IDis
             Document: row.DocumentNumber,
             By: row.ByName,
             Amount: format.AmountPlain(row.Amount),
-            IsFlagged: row.Kind == WageRowKind.Salary,
-            Flag: row.Kind == WageRowKind.Salary ? localiser.Text(StaffMoneyStringKeys.SalariesFlag) : string.Empty,
+            IsFlagged: row.Kind == WageRowKind.Payslip,
+            Flag: row.Kind == WageRowKind.Payslip ? localiser.Text(StaffMoneyStringKeys.SalariesFlag) : string.Empty,
             IsNegative: row.Amount.IsNegative,
             Target: target,
             DocumentOpens: (services.CanOpen?.Invoke(target) ?? false) && row.DocumentNumber.Length > 0,

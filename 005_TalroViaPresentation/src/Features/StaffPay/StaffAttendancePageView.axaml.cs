@@ -183,7 +183,7 @@ public sealed partial class StaffAttendancePageView : UserControl
 
         // The charge shortcut saves only while a dialog is open, and the hold-ticket shortcut
         // starts the bulk mark only while none is. The same key never does both.
-        if (model.PageKeys.Matches(SalesCommand.Charge, e) && model.IsAnyDialogOpen)
+        if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.IsAnyDialogOpen)
         {
             e.Handled = true;
             // Commit comes before SaveAsync so that text typed into a box that still has focus is
@@ -193,7 +193,7 @@ public sealed partial class StaffAttendancePageView : UserControl
             return;
         }
 
-        if (model.PageKeys.Matches(SalesCommand.HoldTicket, e) && !model.IsAnyDialogOpen)
+        if (model.PageKeys.Matches(SalesCommand.AttendanceMarkEveryone, e) && !model.IsAnyDialogOpen)
         {
             e.Handled = true;
             model.BeginMarkEveryone();

@@ -325,7 +325,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         : string.Empty;
 
     public string CurrentBasisText =>
-        BasisChoices.FirstOrDefault(each => each.Kind == (setup?.Current?.Kind ?? PayBasisKind.None))?.Name ?? string.Empty;
+        BasisChoices.FirstOrDefault(each => each.Kind == (setup?.Current?.Kind ?? PayBasisKind.None))?.Label ?? string.Empty;
 
     public bool ShowsCurrentAmount => setup?.Current is { Kind: not PayBasisKind.None };
 
@@ -433,7 +433,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
         this.services = services;
         timeRule = new TimeRule(services.Formatter.Profile);
-        keys = new PageKeys(services.Localiser, null, [SalesCommand.StaffPayKeyToggle]);
+        keys = new PageKeys(services.Localiser, null, [SalesCommand.PageSave]);
         DateRule = InputRules.Date(services.Formatter.Profile);
         AmountField = new InputField(InputRules.Money(services.Formatter.Profile), services.Localiser);
         StandardField = new InputField(NumericRule.Quantity(services.Formatter.Profile, HoursUnit), services.Localiser);
@@ -574,7 +574,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
         CardHow = localiser.Text(StaffMemberPayStringKeys.CardHow, new Dictionary<string, string> { ["name"] = FirstName() });
         ChangeTitle = localiser.Text(StaffMemberPayStringKeys.ChangeTitle, new Dictionary<string, string> { ["name"] = FirstName() });
         EscapeKey = localiser.Text(StringKeys.SalesKeyEscape);
-        SaveKey = keys.Label(SalesCommand.StaffPayKeyToggle);
+        SaveKey = keys.Label(SalesCommand.PageSave);
         SayDraft();
         if (setup is not null)
         {

@@ -150,7 +150,7 @@ public sealed partial class StaffPayPageView : UserControl
         if (model.Slip.IsVoidOpen && !voidWasOpen)
         {
             Dispatcher.UIThread.Post(
-                () => VoidChoices.List?.Focus(),
+                () => VoidChoices.Focus(),
                 DispatcherPriority.Loaded);
         }
 
@@ -250,7 +250,7 @@ public sealed partial class StaffPayPageView : UserControl
         // This does nothing while another dialog is open, so dialogs never stack.
         if (Model is { IsAnyDialogOpen: false } model)
         {
-            model.OpenAdvance();
+            model.OpenAdvance(null);
         }
     }
 

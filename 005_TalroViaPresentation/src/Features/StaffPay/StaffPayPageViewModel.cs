@@ -442,7 +442,7 @@ public sealed class StaffPayPageViewModel : LocalisedViewModel, IKeyboardScreen,
 			return;
 		}
 		ClearMessages();
-		_ = Loan.OpenAsync();
+		_ = Loan.OpenAsync(null);
 	}
 
 	/// <summary>Set opening balances.</summary>
@@ -881,7 +881,7 @@ public sealed class StaffPayPageViewModel : LocalisedViewModel, IKeyboardScreen,
 
 	private SummaryTileItem Tile(string key, string label, Money amount, string description,
 		StatTone tone) => new(key, label, StaffPayMoneyText.Plain(services.Formatter, amount),
-		description, tone, Affix.Text, Affix.Before, affixOnce: false);
+		description, tone, Affix.Text, Affix.Before);
 
 	private void BuildFlag()
 	{

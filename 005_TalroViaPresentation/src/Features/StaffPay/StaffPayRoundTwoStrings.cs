@@ -153,22 +153,22 @@ public static class StaffPayVerdictText
     /// </summary>
     public static ResourceKey? KeyOf(Application.StaffPay.StaffPayVerdict verdict) => verdict switch
     {
-        Application.StaffPay.StaffPayVerdict.Done or Application.StaffPay.StaffPayVerdict.RequestWrite => null,
+        Application.StaffPay.StaffPayVerdict.Applied or Application.StaffPay.StaffPayVerdict.Replayed => null,
         Application.StaffPay.StaffPayVerdict.NoChange => StaffPayVerdictStringKeys.NoChange,
         Application.StaffPay.StaffPayVerdict.NotCoordinator => StaffPayVerdictStringKeys.NotCoordinator,
         Application.StaffPay.StaffPayVerdict.UnknownPerson => StaffPayVerdictStringKeys.UnknownPerson,
         Application.StaffPay.StaffPayVerdict.BeforeJoining => StaffPayVerdictStringKeys.BeforeJoining,
         Application.StaffPay.StaffPayVerdict.AfterLeaving => StaffPayVerdictStringKeys.AfterLeaving,
-        Application.StaffPay.StaffPayVerdict.FutureNotPresent => StaffPayVerdictStringKeys.FutureNotPresent,
+        Application.StaffPay.StaffPayVerdict.FutureDayNotPresent => StaffPayVerdictStringKeys.FutureNotPresent,
         Application.StaffPay.StaffPayVerdict.OwnPastDay => StaffPayVerdictStringKeys.OwnPastDay,
-        Application.StaffPay.StaffPayVerdict.PastNeedsPermission => StaffPayVerdictStringKeys.PastNeedsPermission,
+        Application.StaffPay.StaffPayVerdict.PastDayNeedsPermission => StaffPayVerdictStringKeys.PastNeedsPermission,
         Application.StaffPay.StaffPayVerdict.InvalidTimes => StaffPayVerdictStringKeys.InvalidTimes,
         Application.StaffPay.StaffPayVerdict.AlreadyIn => StaffPayVerdictStringKeys.AlreadyIn,
         Application.StaffPay.StaffPayVerdict.NotIn => StaffPayVerdictStringKeys.NotIn,
         Application.StaffPay.StaffPayVerdict.NoteTooLong => StaffPayVerdictStringKeys.NoteTooLong,
         Application.StaffPay.StaffPayVerdict.OwnPay => StaffPayVerdictStringKeys.OwnPay,
         Application.StaffPay.StaffPayVerdict.InvalidPay => StaffPayVerdictStringKeys.InvalidPay,
-        Application.StaffPay.StaffPayVerdict.DatedInsidePaidRange => StaffPayVerdictStringKeys.DatedInsidePaidRange,
+        Application.StaffPay.StaffPayVerdict.DatedInsideAPaidRange => StaffPayVerdictStringKeys.DatedInsidePaidRange,
         Application.StaffPay.StaffPayVerdict.InvalidProfile => StaffPayVerdictStringKeys.InvalidProfile,
         Application.StaffPay.StaffPayVerdict.InvalidRules => StaffPayVerdictStringKeys.InvalidRules,
         Application.StaffPay.StaffPayVerdict.InvalidHoliday => StaffPayVerdictStringKeys.InvalidHoliday,
@@ -184,7 +184,7 @@ public static class StaffPayVerdictText
     /// </summary>
     public static ResourceKey? KeyOf(Application.StaffPay.StaffPayReadVerdict verdict) => verdict switch
     {
-        Application.StaffPay.StaffPayReadVerdict.Ok => null,
+        Application.StaffPay.StaffPayReadVerdict.Read => null,
         Application.StaffPay.StaffPayReadVerdict.NotCoordinator => StaffPayVerdictStringKeys.NotCoordinator,
         Application.StaffPay.StaffPayReadVerdict.UnknownPerson => StaffPayVerdictStringKeys.UnknownPerson,
         _ => throw new ArgumentOutOfRangeException(nameof(verdict), verdict, null),

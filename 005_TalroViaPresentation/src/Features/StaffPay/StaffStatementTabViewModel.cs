@@ -281,14 +281,14 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
         var setup = await services.PaySetup.InvokeAsync(who, staffUid).ConfigureAwait(false);
         // Any guard refusal, non-Done verdict, missing value or missing current basis makes the
         // whole read fail. The card is never composed from part of the data.
-        if (setup.Verdict != GuardVerdict.Executed || setup.Result is not { Verdict: StaffPayReadVerdict.Done } sv
+        if (setup.Verdict != GuardVerdict.Executed || setup.Result is not { Verdict: StaffPayReadVerdict.Read } sv
             || sv.Value is null || sv.Value.Current is null)
         {
             return null;
         }
 
         var statement = await services.Statement.InvokeAsync(who, staffUid).ConfigureAwait(false);
-        if (statement.Verdict != GuardVerdict.Executed || statement.Result is not { Verdict: PayReadVerdict.Done } rv
+        if (statement.Verdict != GuardVerdict.Executed || statement.Result is not { Verdict: PayReadVerdict.Read } rv
             || rv.Value is null)
         {
             return null;
@@ -296,7 +296,7 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
 
         var estimate = await services.Estimate.InvokeAsync(who, new PayEstimateRequest(staffUid, today))
             .ConfigureAwait(false);
-        if (estimate.Verdict != GuardVerdict.Executed || estimate.Result is not { Verdict: PayReadVerdict.Done } ev
+        if (estimate.Verdict != GuardVerdict.Executed || estimate.Result is not { Verdict: PayReadVerdict.Read } ev
             || ev.Value is null)
         {
             return null;
@@ -307,7 +307,7 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
         var register = await services.Register
             .InvokeAsync(who, new PayRegisterQuery(staffUid, new DateOnly(2000, 1, 1), today, 1000))
             .ConfigureAwait(false);
-        if (register.Verdict != GuardVerdict.Executed || register.Result is not { Verdict: PayReadVerdict.Done } rgv
+        if (register.Verdict != GuardVerdict.Executed || register.Result is not { Verdict: PayReadVerdict.Read } rgv
             || rgv.Value is null)
         {
             return null;
@@ -440,7 +440,7 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
             rows.Add(new StatementLineRowViewModel(wording.ShortDate(clear.EffectiveFrom),
                 wording.Text(StaffStatementStringKeys.LineStarted), string.Empty, string.Empty,
                 string.Empty, false, wording.Text(StaffStatementStringKeys.AfterClear),
-                BalanceDirection.None, string.Empty, false, Guid.Empty, false, DateTimeOffset.MinValue));
+                BalanceDirection.Clear, string.Empty, false, Guid.Empty, false, DateTimeOffset.MinValue));
         }
 
         // These lookups throw on a duplicate Uid in the register. They are looked up by the line's
@@ -461,7 +461,7 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
             rows.Add(new StatementLineRowViewModel(wording.Text(StaffStatementStringKeys.LineTodayWhen),
                 wording.Text(StaffStatementStringKeys.LineToday, ("range", wording.Range(earnWindow, shown.Estimate.To))),
                 string.Empty, wording.Plain(earnedSince), string.Empty, false,
-                wording.Text(StaffStatementStringKeys.LineWillBeOwed), BalanceDirection.None, string.Empty, true,
+                wording.Text(StaffStatementStringKeys.LineWillBeOwed), BalanceDirection.Clear, string.Empty, true,
                 Guid.Empty, false, DateTimeOffset.MaxValue));
         }
 
@@ -488,19 +488,19 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
         var window = payslips.TryGetValue(line.DocumentUid, out var payslip)
             ? wording.Range(payslip.From, payslip.To) : string.Empty;
         // Only a payslip line opens a payslip.
-        var payUid = line.DocumentType == OperationalDocumentType.Payslip ? line.DocumentUid : Guid.Empty;
+        var payUid = line.DocumentType == (int)TalroVia.Core.Numbering.NumberedDocumentType.Payslip ? line.DocumentUid : Guid.Empty;
         string did;
         string paid = string.Empty, owed = string.Empty;
         var note = false;
         switch (line.Entry)
         {
-            case PayEntryType.Made:
+            case PayEntryType.Payslip:
                 did = wording.Text(StaffStatementStringKeys.LinePayslip, ("range", window));
                 // A made payslip that leaves the owed balance where it was shows its amount
                 // negated.
                 owed = line.OwedDelta.ScaledUnits == 0 ? wording.Plain(-line.Amount) : wording.Plain(line.Amount);
                 break;
-            case PayEntryType.Voided:
+            case PayEntryType.PayslipVoided:
                 did = wording.Text(StaffStatementStringKeys.LinePayslipVoided, ("range", window));
                 paid = wording.Plain(line.Amount);
                 break;
@@ -509,11 +509,11 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
                 paid = wording.Plain(line.Amount);
                 note = true;
                 break;
-            case PayEntryType.Recovery:
+            case PayEntryType.AdvanceRecovered:
                 did = wording.Text(StaffStatementStringKeys.LineRecovered);
                 paid = wording.Plain(line.Amount);
                 break;
-            case PayEntryType.LoanRecovery:
+            case PayEntryType.LoanInstalment:
                 did = wording.Text(StaffStatementStringKeys.LineInstalment);
                 paid = wording.Plain(line.Amount);
                 break;
@@ -535,15 +535,15 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
                 did = wording.Text(StaffStatementStringKeys.LineRepaid);
                 paid = wording.Plain(line.Amount);
                 break;
-            case PayEntryType.WriteOffAdvance:
+            case PayEntryType.AdvanceWrittenOff:
                 did = wording.Text(StaffStatementStringKeys.LineWrittenOffAdvance);
                 paid = wording.Plain(line.Amount);
                 break;
-            case PayEntryType.WriteOffLoan:
+            case PayEntryType.LoanWrittenOff:
                 did = wording.Text(StaffStatementStringKeys.LineWrittenOffLoan);
                 paid = wording.Plain(line.Amount);
                 break;
-            case PayEntryType.OpeningBalance:
+            case PayEntryType.OpeningBalances:
                 did = wording.Text(StaffStatementStringKeys.LineOpening);
                 // A positive opening delta is shown as owed. Otherwise the opening amount is shown
                 // as paid, so exactly one column is filled.
@@ -727,7 +727,7 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
     {
         var who = services.Actor();
         return who is null
-            ? Task.FromResult(new StaffMemberOutcome(StaffMemberVerdict.ReasonNeeded, uid))
+            ? Task.FromResult(new StaffMemberOutcome(StaffMemberVerdict.PermissionDenied, uid))
             : services.Archive(who, uid, why, lastDay, token);
     }
 

@@ -256,12 +256,12 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
                     reason.Name,
                     read.Name)
                 .ConfigureAwait(true);
-            // A product that no longer exists is treated as done and left silent, like a
+            // A product with nothing left to take out is treated as done and left silent, like a
             // successful write-off. Any verdict not listed falls back to a general refusal.
             Message = result.Verdict switch
             {
-                AdjustMainStockOutVerdict.Adjusted => string.Empty,
-                AdjustMainStockOutVerdict.ParentGone => string.Empty,
+                AdjustMainStockOutVerdict.Posted => string.Empty,
+                AdjustMainStockOutVerdict.NothingLeft => string.Empty,
                 AdjustMainStockOutVerdict.NotPermitted => Localiser.Text(
                     DistributeStockStringKeys.AdjustNotPermitted),
                 AdjustMainStockOutVerdict.ApprovalCancelled => Localiser.Text(
@@ -270,7 +270,7 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
                     DistributeStockStringKeys.ApprovalRefused),
                 _ => Localiser.Text(DistributeStockStringKeys.AdjustRefused)
             };
-            // Documents may be reported even when the verdict is not Adjusted, so the notice
+            // Documents may be reported even when the verdict is not Posted, so the notice
             // depends on the list and not on the verdict.
             if (result.Documents.Count > 0)
             {
@@ -281,15 +281,15 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
 
             // The adjust key is renewed only after a successful write-off. Any other verdict keeps
             // the same key, so a retry of the same attempt reuses it.
-            if (result.Verdict == AdjustMainStockOutVerdict.Adjusted)
+            if (result.Verdict == AdjustMainStockOutVerdict.Posted)
             {
                 adjustKey = Guid.NewGuid();
             }
 
             await ReloadAsync().ConfigureAwait(true);
             StockChanged?.Invoke(this, EventArgs.Empty);
-            // Success here means the write-off happened or the product is gone.
-            return result.Verdict is AdjustMainStockOutVerdict.Adjusted or AdjustMainStockOutVerdict.ParentGone;
+            // Success here means the write-off happened or there was nothing left.
+            return result.Verdict is AdjustMainStockOutVerdict.Posted or AdjustMainStockOutVerdict.NothingLeft;
         }
         finally
         {
@@ -648,17 +648,16 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
     /// </summary>
     private static ResourceKey SentenceFor(VariantStockDistributionVerdict verdict) => verdict switch
     {
-        VariantStockDistributionVerdict.LineAboveHeld => DistributeStockStringKeys.TooMuch,
-        VariantStockDistributionVerdict.UnitNotHere => DistributeStockStringKeys.UnitCannotHold,
-        VariantStockDistributionVerdict.VariantNotFound => DistributeStockStringKeys.VariantGone,
-        VariantStockDistributionVerdict.LotOrDateChanged or
+        VariantStockDistributionVerdict.MoreThanHeld => DistributeStockStringKeys.TooMuch,
+        VariantStockDistributionVerdict.TargetNotADevice => DistributeStockStringKeys.UnitCannotHold,
+        VariantStockDistributionVerdict.VariantNotUnderProduct => DistributeStockStringKeys.VariantGone,
+        VariantStockDistributionVerdict.LotClash or
         VariantStockDistributionVerdict.LotNotFound => DistributeStockStringKeys.LotProblem,
-        VariantStockDistributionVerdict.UnitHasMoved or
-        VariantStockDistributionVerdict.UnitNotFound => DistributeStockStringKeys.UnitProblem,
+        VariantStockDistributionVerdict.UnitNotHeld => DistributeStockStringKeys.UnitProblem,
         VariantStockDistributionVerdict.UnitCostUnknown => DistributeStockStringKeys.UnitCostUnknown,
-        VariantStockDistributionVerdict.TrackingMissing => DistributeStockStringKeys.NoSeries,
-        VariantStockDistributionVerdict.ProductChanged => DistributeStockStringKeys.StockMoved,
-        VariantStockDistributionVerdict.NothingTyped => DistributeStockStringKeys.NothingTyped,
+        VariantStockDistributionVerdict.NoNumberingSeries => DistributeStockStringKeys.NoSeries,
+        VariantStockDistributionVerdict.StockMoved => DistributeStockStringKeys.StockMoved,
+        VariantStockDistributionVerdict.NothingToMove => DistributeStockStringKeys.NothingTyped,
         _ => DistributeStockStringKeys.Refused
     };
 }

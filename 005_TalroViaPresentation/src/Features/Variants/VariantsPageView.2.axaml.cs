@@ -125,7 +125,7 @@ public sealed partial class VariantsPageView : UserControl
             e.Handled = true;
             model.CancelEditValue();
         }
-        else if (model.PageKeys.Matches(Application.Sales.SalesCommand.NewLine, e))
+        else if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageNew, e))
         {
             e.Handled = true;
             if (model.IsUnitsMode)

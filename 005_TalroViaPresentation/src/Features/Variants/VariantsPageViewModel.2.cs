@@ -298,10 +298,10 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             var outcome = await Task.Run(() => catalogue.SaveUnit.InvokeAsync(who, request)).ConfigureAwait(true);
             if (disposed) return false;
             if (outcome.Verdict == GuardVerdict.Executed &&
-                outcome.Result.Verdict is UnitVerdict.Saved or UnitVerdict.SavedLocalOnly)
+                outcome.Result.Verdict is UnitVerdict.Applied or UnitVerdict.NoChange)
             {
-                // A save that stayed local is still a success but gets no toast.
-                if (outcome.Result.Verdict == UnitVerdict.Saved)
+                // A save that changed nothing is still a success but gets no toast.
+                if (outcome.Result.Verdict == UnitVerdict.Applied)
                     notifier.Info(localiser.Text(VariantsPageStringKeys.ToastUnitSaved, Args(("name", name))));
                 // Save-and-another applies only to a new unit; an edit always closes.
                 var another = addAnother && editingUnit is null;
@@ -346,7 +346,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => catalogue.ArchiveUnit.InvokeAsync(who, (unit.Unit.Uid, archive))).ConfigureAwait(true);
             if (disposed) return false;
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is UnitVerdict.Saved or UnitVerdict.SavedLocalOnly)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is UnitVerdict.Applied or UnitVerdict.NoChange)
             {
                 notifier.Info(localiser.Text(archive ? VariantsPageStringKeys.ToastUnitArchived : VariantsPageStringKeys.ToastUnitRestored, Args(("name", unit.Unit.Name))));
                 isSaving = false;
@@ -421,13 +421,13 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         if (outcome.Verdict != GuardVerdict.Executed) { unitBanner = RefusedText(outcome.Verdict); return; }
         switch (outcome.Result.Verdict)
         {
-            case UnitVerdict.NeedsName:
+            case UnitVerdict.NameRequired:
                 UnitNameField.Refuse(localiser.Text(VariantsPageStringKeys.ErrorUnitName));
                 return;
             case UnitVerdict.CodeInvalid:
                 UnitCodeField.Refuse(localiser.Text(VariantsPageStringKeys.ErrorUnitCodeInvalid));
                 return;
-            case UnitVerdict.CodeTaken:
+            case UnitVerdict.DuplicateCode:
                 UnitCodeField.Refuse(localiser.Text(VariantsPageStringKeys.ErrorUnitCodeTaken, Args(("code", outcome.Result.Code))));
                 return;
             case UnitVerdict.ClassInvalid:
@@ -435,22 +435,22 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 // places.
                 UnitDecimalsField.Refuse(localiser.Text(VariantsPageStringKeys.ErrorDecimals));
                 return;
-            case UnitVerdict.LockedInUse:
+            case UnitVerdict.InUseLocked:
                 unitBanner = localiser.Plural(VariantsPageStringKeys.ErrorInUseLocked, outcome.Result.ProductCount, CountArg(outcome.Result.ProductCount));
                 return;
-            case UnitVerdict.LockedShipped:
+            case UnitVerdict.ShippedLocked:
                 unitBanner = localiser.Text(VariantsPageStringKeys.ErrorShippedLocked);
                 return;
-            case UnitVerdict.LockedByCode:
+            case UnitVerdict.CodeLocked:
                 unitBanner = localiser.Text(VariantsPageStringKeys.ErrorCodeLocked);
                 return;
-            case UnitVerdict.ArchiveBlocked:
+            case UnitVerdict.ArchiveBlockedInUse:
                 unitBanner = localiser.Plural(VariantsPageStringKeys.ErrorArchiveBlocked, outcome.Result.ProductCount, CountArg(outcome.Result.ProductCount));
                 return;
-            case UnitVerdict.DefaultArchived:
+            case UnitVerdict.DefaultUnit:
                 unitBanner = localiser.Text(VariantsPageStringKeys.ErrorDefaultUnit);
                 return;
-            case UnitVerdict.UnknownUnit:
+            case UnitVerdict.Unknown:
                 unitBanner = localiser.Text(VariantsPageStringKeys.ErrorUnitUnknown);
                 return;
             default:
@@ -673,6 +673,27 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
     /// </summary>
     private int CountOf(UnitClass kind)
         => unitSummaries.Count(each => each.Unit.Class == kind);
+
+    /// <summary>
+    /// The panel's class choices in the current language, with the class the panel's unit is set
+    /// to chosen; set on the field under reconcilingClass, so a rebuild never re-chooses.
+    /// </summary>
+    private void ReconcileClassChoices()
+    {
+        reconcilingClass = true;
+        try
+        {
+            ClassChoices.Clear();
+            foreach (var kind in new[] { UnitClass.Countable, UnitClass.Measurable, UnitClass.TimeBased })
+                ClassChoices.Add(new ChipOption(KeyOf(kind), ClassText(kind), string.Empty, StatTone.Neutral));
+            selectedClassChoice = ClassChoices.First(Ticked);
+        }
+        finally
+        {
+            reconcilingClass = false;
+        }
+        Notify(nameof(SelectedClassChoice));
+    }
 
     /// <summary>
     /// Whether a class chip is the class the panel's unit is set to.

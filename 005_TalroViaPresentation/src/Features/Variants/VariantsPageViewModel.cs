@@ -185,7 +185,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             SalesCommand.PageFind,
             SalesCommand.PageNew,
             SalesCommand.PageSave,
-            SalesCommand.PageSubmit,
+            SalesCommand.PageSaveAndAdd,
         });
         // Fills the words once at construction; later calls come from the base class when the
         // language changes.
@@ -231,6 +231,9 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
     /// The short label code of the value being edited.
     /// </summary>
     public InputField EditValueLabelCodeField { get; }
+
+    /// <summary>True while an existing value is filled into the fields for correcting.</summary>
+    public bool IsEditingValue => editingValueUid is not null;
 
     /// <summary>True unless the value being edited is already in use, which keeps its code.</summary>
     public bool CanEditValueCode => !IsEditingValue || !editingValueUsed;
@@ -516,7 +519,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         KeySave = PageKeys.Label(SalesCommand.PageSave);
         KeyNew = PageKeys.Label(SalesCommand.PageNew);
         KeyFind = PageKeys.Label(SalesCommand.PageFind);
-        KeySubmit = PageKeys.Label(SalesCommand.PageSubmit);
+        KeySubmit = PageKeys.Label(SalesCommand.PageSaveAndAdd);
         // The modes go first, so the words rebuilt after them see the right mode; then the
         // attributes and units are redone in the new language.
         ReconcileModes();
@@ -588,7 +591,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             if (disposed) return false;
             // A save counts only when both the guard and the catalogue allow it; anything else
             // goes to the refusal text.
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 isAttributeDialogOpen = false;
                 // The new attribute opens after the read, because the rebuild keeps whichever Uid
@@ -630,7 +633,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await WriteAttributeAsync(who, starter.Name, starter.Code).ConfigureAwait(true);
             if (disposed) return;
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 selectedAttributeUid = outcome.Result.ProductUid;
                 notifier.Info(localiser.Text(VariantsPageStringKeys.ToastAttributeAdded, Args(("name", starter.Name))));
@@ -714,9 +717,9 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 })).ConfigureAwait(true);
                 labelAttempt++;
                 // A label code already used by another value is retried with the next alternative.
-            } while (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.LabelCodeUsed && labelAttempt <= 9);
+            } while (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.LabelCodeTaken && labelAttempt <= 9);
             if (disposed) return false;
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 notifier.Info(localiser.Text(VariantsPageStringKeys.ToastValueAdded, Args(("name", name), ("attribute", open.Attribute.Name))));
                 ClearValueEntry();
@@ -726,7 +729,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 return true;
             }
             if (outcome.Verdict == GuardVerdict.Executed &&
-                outcome.Result.Verdict is CatalogEditVerdict.LabelCodeUsed or CatalogEditVerdict.LabelCodeInvalid)
+                outcome.Result.Verdict is CatalogEditVerdict.LabelCodeTaken or CatalogEditVerdict.LabelCodeInvalid)
             {
                 // The message names the label code the alternatives came from, not the last one
                 // tried.
@@ -734,7 +737,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 return false;
             }
             if (outcome.Verdict == GuardVerdict.Executed &&
-                outcome.Result.Verdict == CatalogEditVerdict.CodeTaken)
+                outcome.Result.Verdict == CatalogEditVerdict.SkuTaken)
             {
                 var taken = code;
                 // The same message goes on the code field and in the banner, since the banner is
@@ -830,7 +833,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => saveValue.InvokeAsync(who, request)).ConfigureAwait(true);
             if (disposed) return false;
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 notifier.Info(localiser.Text(VariantsPageStringKeys.ToastValueSaved, Args(("name", name))));
                 ClearValueEntry();
@@ -839,7 +842,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 ValueAdded?.Invoke(this, System.EventArgs.Empty);
                 return true;
             }
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.CodeTaken)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.SkuTaken)
             {
                 var taken = code;
                 NewValueCodeField.Refuse(CodeTakenText(taken, outcome.Result.ProductUid));
@@ -847,7 +850,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
                 return false;
             }
             // Here the label refusal also goes on the label code field, which only the edit shows.
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is CatalogEditVerdict.LabelCodeUsed or CatalogEditVerdict.LabelCodeInvalid)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict is CatalogEditVerdict.LabelCodeTaken or CatalogEditVerdict.LabelCodeInvalid)
             {
                 var refusal = LabelCodeRefusalText(outcome.Result, labelCode);
                 EditValueLabelCodeField.Refuse(refusal);
@@ -856,7 +859,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             }
             // The catalogue can still refuse a code change on a value that came into use after
             // this page last read it.
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.InUse)
             {
                 valueBanner = localiser.Text(VariantsPageStringKeys.ErrorValueInUseCode, Args(("name", summary.Value.Name)));
                 return false;
@@ -893,7 +896,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => saveValue.InvokeAsync(who, request)).ConfigureAwait(true);
             if (disposed) return;
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 notifier.Info(ArchivedToast(summary, archive));
                 isSaving = false;
@@ -902,7 +905,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             }
             // A value in use cannot be archived; the count in the message comes from this page's
             // last read.
-            notifier.Warning(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse
+            notifier.Warning(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.InUse
                 ? localiser.Plural(VariantsPageStringKeys.ErrorValueInUse, summary.VariantCount, Args(("name", summary.Value.Name), ("count", formatter.Count(summary.VariantCount))))
                 : WriteRefusalText(outcome, summary.Value.Code));
         }
@@ -932,7 +935,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         {
             var outcome = await Task.Run(() => saveAttribute.InvokeAsync(who, request)).ConfigureAwait(true);
             if (disposed) return;
-            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Saved)
+            if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
             {
                 notifier.Info(localiser.Text(archive ? VariantsPageStringKeys.ToastArchived : VariantsPageStringKeys.ToastRestored, Args(("name", open.Attribute.Name))));
                 isSaving = false;
@@ -941,7 +944,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
             }
             // The catalogue reports an attribute whose values are in use with the same
             // value-in-use verdict.
-            notifier.Warning(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.ValueInUse
+            notifier.Warning(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.InUse
                 ? localiser.Text(VariantsPageStringKeys.ErrorAttributeInUse, Args(("name", open.Attribute.Name)))
                 : WriteRefusalText(outcome, open.Attribute.Code));
         }
@@ -1027,7 +1030,7 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
     /// <summary>Puts a refused save's answer on the code field when the code is taken, otherwise on the box.</summary>
     private void ShowAttributeRefusal(GuardedOutcome<CatalogEditOutcome> outcome, string code)
     {
-        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.CodeTaken)
+        if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.SkuTaken)
             AttributeCodeField.Refuse(CodeTakenText(code, outcome.Result.ProductUid));
         else dialogBanner = WriteRefusalText(outcome, code);
     }
@@ -1037,9 +1040,9 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         if (outcome.Verdict != GuardVerdict.Executed) return RefusedText(outcome.Verdict);
         return outcome.Result.Verdict switch
         {
-            CatalogEditVerdict.NeedsBothKeys => localiser.Text(VariantsPageStringKeys.ErrorNeedsBoth),
-            CatalogEditVerdict.CodeTaken => CodeTakenText(code, outcome.Result.ProductUid),
-            CatalogEditVerdict.LabelCodeUsed or CatalogEditVerdict.LabelCodeInvalid
+            CatalogEditVerdict.MandatoryFieldMissing => localiser.Text(VariantsPageStringKeys.ErrorNeedsBoth),
+            CatalogEditVerdict.SkuTaken => CodeTakenText(code, outcome.Result.ProductUid),
+            CatalogEditVerdict.LabelCodeTaken or CatalogEditVerdict.LabelCodeInvalid
                 => LabelCodeRefusalText(outcome.Result, code),
             _ => localiser.Text(VariantsPageStringKeys.ActionFailed),
         };

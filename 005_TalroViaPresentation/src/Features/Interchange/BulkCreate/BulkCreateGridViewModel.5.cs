@@ -153,16 +153,23 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
     }
 
     /// <summary>
-    /// What a commit writes into each cell of its target: the text as typed, or, for a formula, the
-    /// figure it works out to from the row's own named columns, written only into columns that take
-    /// a formula. False when the formula does not read or names a column no shown column answers to,
-    /// so nothing is written.
+    /// What a commit writes into each cell of its target: the text as typed, a sum such as "120+8%"
+    /// worked out in a figure column, or, for a formula, the figure it works out to from the row's
+    /// own named columns, written only into columns that take a formula. False when the formula does
+    /// not read or names a column no shown column answers to, so nothing is written.
     /// </summary>
     private bool TryWorkOutAmounts(SheetRange target, string text, out Func<int, int, string?> amountOf)
     {
+        var profile = formatter.Profile;
         if (!BulkEditFormula.IsFormula(text))
         {
-            amountOf = (_, _) => text;
+            // A sum that does not work out is written as typed, so the check can say what is wrong with it.
+            amountOf = (_, column) => column >= 0 && column < slots.Length
+                && specs[slots[column]].Kind is BulkCreateCellKind.Amount or BulkCreateCellKind.Quantity or BulkCreateCellKind.WholeNumber
+                && AmountExpression.IsExpression(text.Trim())
+                && AmountExpression.TryEvaluate(text, profile, false, TalroVia.Core.Formatting.FormatProfile.MaximumDisplayDecimals, out var sum)
+                    ? sum.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                    : text;
             return true;
         }
 
@@ -172,7 +179,6 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
             return false;
         }
 
-        var profile = formatter.Profile;
         amountOf = (row, column) =>
         {
             // A row whose named figures do not read is left as it is.

@@ -397,7 +397,8 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         if (column.Derived) return false;
         switch (RoleAt(place, data.IsHead))
         {
-            case BulkCreateFamilyRole.FamilyOwn: return data.IsHead;
+            case BulkCreateFamilyRole.FamilyOwn:
+            case BulkCreateFamilyRole.ItemKey: return data.IsHead;
             case BulkCreateFamilyRole.StartingValue: return true;
             case BulkCreateFamilyRole.OptionOwn:
                 // On an option, the opening and bought quantities are locked when the family is

@@ -1920,6 +1920,11 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         return from > 0 ? from : category.Rows;
     }
 
+    // The column a Go to link lands on for a row: its first error in the check, or the name.
+    private static string ColumnOf(BulkCreateCheck check, int rowKey)
+        => check.Rows.FirstOrDefault(each => each.RowKey == rowKey)?.Cells
+            .FirstOrDefault(cell => cell.Severity == BulkCreateCellSeverity.Error)?.ColumnId ?? "name";
+
     // {R} Each family with the remaining rows going to be one option under that product.
     private void BuildFamilyReview(BulkCreateCheck check, Dictionary<int, BulkCreateEntry> entries)
     {
@@ -2153,7 +2158,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         // The balance is handed to the guidance only to those allowed to see it; otherwise it goes
         // as null.
         Money? available = services.MayViewBalances?.Invoke() == true ? shortfall.Available : null;
-        FundsAnswer answer = await guidance.AskAsync(new FundsShortfall(runAccountName, available, needed, runSupplierName, runAccountUid, shortfall.FromTill), cancellationToken).ConfigureAwait(true);
+        FundsAnswer answer = await guidance.AskAsync(new FundsShortfall(runAccountName, available, needed, runSupplierName, runAccountUid, shortfall.FromTill, FundsOffer.OtherAccount | FundsOffer.PayLater | FundsOffer.PayAnyway), cancellationToken).ConfigureAwait(true);
         switch (answer)
         {
             case FundsAnswer.PayLater:
@@ -2437,7 +2442,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
                 // before asking again.
                 while (outcome.Verdict == BulkCreatePurchaseVerdict.AccountHoldsLess && services.FundsGuidance is { } guidance && outcome.NeededNow is { } needed)
                 {
-                    FundsAnswer answer = await guidance.AskAsync(new FundsShortfall(runAccountName, services.MayViewBalances?.Invoke() == true ? outcome.Available : null, needed, runSupplierName, terms.AccountUid, outcome.FromTill), linked.Token).ConfigureAwait(true);
+                    FundsAnswer answer = await guidance.AskAsync(new FundsShortfall(runAccountName, services.MayViewBalances?.Invoke() == true ? outcome.Available : null, needed, runSupplierName, terms.AccountUid, outcome.FromTill, FundsOffer.OtherAccount | FundsOffer.PayLater | FundsOffer.PayAnyway), linked.Token).ConfigureAwait(true);
                     // The default answer is taken as no answer, and another account can only be
                     // chosen on the purchase card, so both stop the loop and leave the shortfall
                     // outcome to be applied.

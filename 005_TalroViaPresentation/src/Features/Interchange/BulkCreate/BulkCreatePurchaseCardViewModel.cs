@@ -183,6 +183,32 @@ public sealed partial class BulkCreatePurchaseCardViewModel : LocalisedViewModel
 
     private string paidText = string.Empty;
 
+    /// <summary>Reads the paid box in the business's number format: blank is nothing paid; a negative or unreadable
+    /// amount does not read.</summary>
+    private bool TryReadPaid(out Money paid)
+    {
+        if (paidText.Trim().Length == 0)
+        {
+            paid = Money.Zero(currency);
+            return true;
+        }
+
+        return NumericInput.TryParseAmount(paidText, formatter.Profile, currency, out paid) && !paid.IsNegative;
+    }
+
+    /// <summary>Whether two paid texts say the same amount — "500" and "500.00", or both blank.</summary>
+    private bool SameAmount(string first, string second)
+    {
+        if (string.Equals(first.Trim(), second.Trim(), StringComparison.Ordinal))
+        {
+            return true;
+        }
+
+        return NumericInput.TryParseAmount(first, formatter.Profile, currency, out var one)
+            && NumericInput.TryParseAmount(second, formatter.Profile, currency, out var other)
+            && one == other;
+    }
+
     /// <summary>What is paid now, as typed.</summary>
     public string PaidText
     {

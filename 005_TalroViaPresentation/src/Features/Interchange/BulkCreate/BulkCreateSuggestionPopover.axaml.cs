@@ -22,7 +22,7 @@ public sealed partial class BulkCreateSuggestionPopover : UserControl
     {
         // Only presses whose source carries a visible row as its DataContext count, so clicks on
         // the headers, footer or hidden rows are ignored.
-        if (e.Source is StyledElement { DataContext: BulkCreateSuggestionRow { IsVisible: true } row }
+        if (e.Source is Avalonia.StyledElement { DataContext: BulkCreateSuggestionRow { IsVisible: true } row }
             && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
         {
             // Marks the press handled so ancestors don't also react to it.

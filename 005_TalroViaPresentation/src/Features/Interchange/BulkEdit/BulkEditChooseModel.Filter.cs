@@ -80,6 +80,20 @@ public sealed partial class BulkEditChooseModel
             FilterTitle(exclude: true));
     }
 
+    /// <summary>The filter the pickers hold now: the chosen categories, brands, stock states
+    /// and option values, and whether archived products count.</summary>
+    private BulkEditFilter CurrentFilter() => new()
+    {
+        CategoryUids = CategoryFilter.ChosenKeys.OfType<Guid>().ToList(),
+        BrandUids = BrandFilter.ChosenKeys.OfType<Guid>().ToList(),
+        Stocks = StockFilter.ChosenKeys.OfType<ProductStockFilter>().ToList(),
+        OptionValues = attributeFilters
+            .Where(picker => picker.AttributeUid is not null && picker.ChosenKeys.Count > 0)
+            .ToDictionary(picker => picker.AttributeUid!.Value,
+                picker => (IReadOnlyList<Guid>)picker.ChosenKeys.OfType<Guid>().ToList()),
+        IncludeArchived = filterArchived,
+    };
+
     private void WireFilter()
     {
         CategoryFilter.Changed += OnFilterPickerChanged;

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Catalog.Search;
+using TalroVia.Application.Interchange;
 using TalroVia.Application.Interchange.BulkEdit;
 using TalroVia.Application.Interchange.BulkCreate;
 using TalroVia.Application.Interchange.Library;
@@ -98,6 +99,15 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
         // Resolve selects the row whose start matches the current selection, which starts as
         // Filter, so this only restates that Filter is the first card on a new model.
         Starts[0].IsSelected = true;
+    }
+
+    /// <summary>A resolved source floored to the bound members; unbounded, it stands as resolved.</summary>
+    private BulkEditSourceResult Restrict(BulkEditSourceResult result)
+    {
+        var only = lockedMembers;
+        return only is null
+            ? result
+            : result with { ProductUids = result.ProductUids.Where(only.Contains).ToList() };
     }
 
     /// <summary>Whether this model is bounded to a member set.</summary>

@@ -34,9 +34,29 @@ public sealed partial class BulkEditColumnsPanel : UserControl
     private void OnBeginSaveSet(object? sender, RoutedEventArgs e) => Model?.BeginSaveSet();
     private void OnConfirmSaveSet(object? sender, RoutedEventArgs e) => Model?.ConfirmSaveSet();
     private void OnReset(object? sender, RoutedEventArgs e) => Model?.Reset();
+
+    /// <summary>A set chip: the sender's Tag holds the set's id.</summary>
+    private void OnChooseSet(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.Tag is string id)
+            Model?.ChooseSet(id);
+    }
+
+    private void OnDeleteSet(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.Tag is string id)
+            Model?.DeleteSet(id);
+    }
     /// <summary>
-    /// The sender's Tag holds the column Key; -1 moves the column earlier, 1 later.
+    /// The sender's row names the column; -1 moves the column earlier, 1 later.
     /// </summary>
     private void OnMoveEarlier(object? sender, RoutedEventArgs e) => Move(sender, -1);
     private void OnMoveLater(object? sender, RoutedEventArgs e) => Move(sender, 1);
+
+    /// <summary>Moves the column of the row the button stands in.</summary>
+    private void Move(object? sender, int delta)
+    {
+        if ((sender as Control)?.DataContext is BulkEditColumnItem item)
+            Model?.Move(item.Spec, delta);
+    }
 }

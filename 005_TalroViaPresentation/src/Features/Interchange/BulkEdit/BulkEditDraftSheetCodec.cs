@@ -48,6 +48,29 @@ public sealed record BulkEditDraftValue(
             value.State is { } s ? (int)s : null,
             value.Percent);
     }
+
+    /// <summary>
+    /// The value a saved draft holds, rebuilt from its primitives: money in its currency and
+    /// quantity in its unit, each only where the draft kept its scaled units.
+    /// </summary>
+    public BulkEditValue ToValue() => new()
+    {
+        Kind = (BulkEditValueKind)Kind,
+        Text = Text,
+        Money = MoneyScaled is { } scaled && Currency is { } code
+            ? TalroVia.Core.Monetary.Money.FromScaledUnits(scaled,
+                TalroVia.Core.Monetary.Currency.Create(code, CurrencyDecimals ?? 2))
+            : null,
+        Quantity = QuantityScaled is { } units && Unit is { } unit
+            ? TalroVia.Core.Quantities.Quantity.FromScaledUnits(units,
+                TalroVia.Core.Quantities.Unit.CreateBase(unit, UnitDecimals ?? 0))
+            : null,
+        Reference = Reference,
+        Code = Code,
+        Flag = Flag,
+        State = State is { } state ? (ProductState)state : null,
+        Percent = Percent,
+    };
 }
 
 /// <summary>

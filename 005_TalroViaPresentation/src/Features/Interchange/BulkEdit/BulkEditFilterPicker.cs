@@ -156,7 +156,7 @@ public sealed class BulkEditFilterPicker : INotifyPropertyChanged
                 entry.Key,
                 entry.Title,
                 string.Empty,
-                watermarkText: formatter.Count(count(entry.Key)));
+                Trailing: formatter.Count(count(entry.Key)));
         }
 
         return built;
@@ -206,7 +206,7 @@ public sealed class BulkEditFilterPicker : INotifyPropertyChanged
 
         // No counting here: the offered list appears uncounted and the counts arrive
         // afterwards through Apply.
-        counted = [.. offered.Select(entry => new PickerOption(entry.Key, entry.Title, string.Empty, watermarkText: string.Empty))];
+        counted = [.. offered.Select(entry => new PickerOption(entry.Key, entry.Title, string.Empty, Trailing: string.Empty))];
         // Chosen keys that are no longer offered are dropped silently. Changed is not raised, so
         // listeners are not told the constraint narrowed.
         chosen = chosen.Where(positions.ContainsKey).ToList();

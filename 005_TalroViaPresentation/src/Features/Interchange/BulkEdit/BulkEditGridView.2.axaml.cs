@@ -271,7 +271,7 @@ public sealed partial class BulkEditGridView : UserControl
         // A null or empty property name means every property changed, so it is handled like an
         // IsOpen change.
         if (Model is not { } viewModel
-            || (e.PropertyName != nameof(BulkEditLotPopoverViewModel.IsOpen)
+            || (e.PropertyName != nameof(BulkEditLotModel.IsOpen)
                 && !string.IsNullOrEmpty(e.PropertyName)))
         {
             return;
@@ -322,7 +322,9 @@ public sealed partial class BulkEditGridView : UserControl
         CellAnchor.UpdateLayout();
         // A cell 120 wide with a 300 minimum gives 300. A cell 420 wide gives 420.
         surface.Width = Math.Max(minimumWidth, bounds.Width);
-        return layer.Show(owner, CellAnchor, surface, PopoverAlignment.Start);
+        // Only the choice popover takes the keyboard; neither blocks presses outside it.
+        return layer.Show(owner, CellAnchor, surface, PopoverAlignment.Start,
+            takesFocus: ReferenceEquals(owner, choiceOwner), modal: false, interactive: false);
     }
 
     private void FocusChoice() => choiceSurface?.FocusFilter();

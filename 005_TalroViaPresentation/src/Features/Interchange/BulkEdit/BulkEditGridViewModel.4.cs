@@ -269,7 +269,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         }
         // The KIND FENCE — provisional only: a row already refused for another
         // reason keeps that verdict.
-        if (key.Column is BulkEditColumn.OnHand && verdict.Kind != BulkEditVerdictKind.Refused)
+        if (key.Column is BulkEditColumn.Kind && verdict.Kind != BulkEditVerdictKind.Refused)
         {
             BulkEditVerdict kind = BulkEditKindRules.Check(
                 rows[r].Facts.Type,
@@ -363,7 +363,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         foreach (int r in skuRows)
             values.Add((rows[r].ProductUid, cells[r * specCount + skuSpec]?.After?.Text ?? ""));
         HashSet<Guid> clashed = new();
-        foreach (Guid product in BulkEditRules.SkuClashesInSet(values).Select(clash => clash.Product))
+        foreach (Guid product in BulkEditRules.SkuClashesInSet(values).Select(clash => clash.ProductUid))
             clashed.Add(product);
         // Both directions: the last clash member may stop being one, and a row
         // may become one.

@@ -613,6 +613,47 @@ public sealed partial class BulkEditHistoryModel : INotifyPropertyChanged
         : value.Quantity is { IsSpecified: true } quantity ? formatter.QuantityPlain(quantity)
         : value.Text ?? value.Code ?? value.Flag?.ToString() ?? string.Empty;
 
+    /// <summary>
+    ///     One change's row, its words decided against a single instant: a change past its
+    ///     promise or already undone offers no Undo.
+    /// </summary>
+    private BulkEditHistoryRow RowOf(BulkEditSummary summary, DateTimeOffset now)
+    {
+        bool tooLate = summary.UndoUntil <= now;
+        bool undone = summary.UndoneAt is not null;
+        var row = new BulkEditHistoryRow(summary)
+        {
+            Heading = localiser.Text(
+                BulkEditPageStringKeys.HistoryCounts,
+                new Dictionary<string, string>(StringComparer.Ordinal)
+                {
+                    ["changes"] = formatter.Count(summary.ChangeCount),
+                    ["products"] = formatter.Count(summary.ProductCount),
+                }),
+            When = WhenText(summary.MadeAt, now),
+            Line = LineOf(summary),
+            Until = localiser.Text(
+                BulkEditPageStringKeys.HistoryUntil,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["until"] = UntilText(summary.UndoUntil, now) }),
+            UndoneText = undone
+                ? localiser.Text(
+                    BulkEditPageStringKeys.HistoryUndone,
+                    new Dictionary<string, string>(StringComparer.Ordinal)
+                    {
+                        ["who"] = summary.UndoneBy ?? string.Empty,
+                        ["when"] = WhenText(summary.UndoneAt!.Value, now),
+                    })
+                : string.Empty,
+            IsUndoText = summary.Undoes is not null ? localiser.Text(BulkEditPageStringKeys.HistoryIsUndo) : string.Empty,
+            SeeText = localiser.Text(BulkEditPageStringKeys.HistorySee),
+            UndoText = localiser.Text(BulkEditPageStringKeys.HistoryUndo),
+            TooLateText = tooLate && !undone ? localiser.Text(BulkEditPageStringKeys.HistoryTooLate) : string.Empty,
+            IsTooLate = tooLate,
+            CanUndo = !tooLate && !undone,
+        };
+        return row;
+    }
+
     private string LineOf(BulkEditSummary summary)
     {
         string whoWhere = localiser.Text(

@@ -12,7 +12,12 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 [EditionFeature(Feature.BulkEdit)]
 public sealed partial class BulkEditLotPopover : UserControl
 {
-    public BulkEditLotPopover() => InitializeComponent();
+    public BulkEditLotPopover()
+    {
+        InitializeComponent();
+        // Escape and Enter answer wherever the keyboard is inside the popover.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+    }
 
     private BulkEditLotModel? Model => DataContext as BulkEditLotModel;
 

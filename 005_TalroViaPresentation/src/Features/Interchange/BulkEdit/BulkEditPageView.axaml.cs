@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
 using Avalonia.Data;
 using Avalonia.Media;
 using TalroVia.Core.Editions;
@@ -16,6 +18,51 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit;
 [EditionFeature(TalroVia.Core.Editions.Feature.InterchangeBulkEdit)]
 public sealed partial class BulkEditPageView : UserControl
 {
+    public BulkEditPageView()
+    {
+        InitializeComponent();
+        // The start cards are built in code, each wired to this view's OnStartClicked.
+        StartList.ItemTemplate = new FuncDataTemplate<BulkEditStartRow>((_, _) => TemplateFactory.BuildStartRowButton(this));
+    }
+
+    public BulkEditPageView(BulkEditPageViewModel viewModel)
+        : this()
+    {
+        ArgumentNullException.ThrowIfNull(viewModel);
+        DataContext = viewModel;
+    }
+
+    private BulkEditPageViewModel? Model => DataContext as BulkEditPageViewModel;
+
+    /// <summary>A start card picks where the products come from.</summary>
+    private void OnStartClicked(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is BulkEditStartRow row)
+            Model?.Choose.Select(row.Start);
+    }
+
+    private void OnOpen(object? sender, RoutedEventArgs e) => _ = Model?.OpenAsync();
+
+    private void OnOpenDraft(object? sender, RoutedEventArgs e) => _ = Model?.OpenDraftAsync();
+
+    private void OnDiscardDraft(object? sender, RoutedEventArgs e) => Model?.DiscardDraft();
+
+    private void OnChangeSource(object? sender, RoutedEventArgs e) => Model?.ChangeSource();
+
+    private void OnBack(object? sender, RoutedEventArgs e) => Model?.BackToGrid();
+
+    private void OnDiscard(object? sender, RoutedEventArgs e) => _ = Model?.DiscardAsync();
+
+    private void OnReview(object? sender, RoutedEventArgs e) => _ = Model?.ReviewAsync();
+
+    private void OnSave(object? sender, RoutedEventArgs e) => _ = Model?.SaveAsync();
+
+    private void OnSettleFirst(object? sender, RoutedEventArgs e) =>
+        ((sender as Control)?.DataContext as BulkEditSettleItem)?.Choose1();
+
+    private void OnSettleSecond(object? sender, RoutedEventArgs e) =>
+        ((sender as Control)?.DataContext as BulkEditSettleItem)?.Choose2();
+
     private static class TemplateFactory
     {
         /// <summary>
@@ -57,7 +104,7 @@ public sealed partial class BulkEditPageView : UserControl
             button.Content = content;
 
             var label = new TextBlock();
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Title"));
             label.FontWeight = FontWeight.SemiBold;
             label.TextWrapping = TextWrapping.Wrap;
             content.Children.Add(label);

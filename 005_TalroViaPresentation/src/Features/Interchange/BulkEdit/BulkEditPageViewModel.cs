@@ -470,7 +470,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
                 () =>
                 {
                     token.ThrowIfCancellationRequested();
-                    return this.services.Query.Load(uids);
+                    return this.services.Query.Load(uids, null);
                 },
                 token).ConfigureAwait(true);
             // The token is checked again after the read, because Task.Run may finish its work
@@ -1272,6 +1272,32 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         this.Notify(nameof(this.LeaveLead));
     }
 
+    /// <summary>
+    /// The products a locked intent names, each once and in the order its sources give them,
+    /// resolved off the UI thread, with the title the locked set goes by.
+    /// </summary>
+    private async Task<(IReadOnlyList<Guid> List, string Title)> ResolveLockedAsync(
+        BulkEditIntent lockedIntent, CancellationToken cancellationToken)
+    {
+        IReadOnlyList<Guid> list = await Task.Run(
+            () =>
+            {
+                List<Guid> products = [];
+                HashSet<Guid> seen = [];
+                foreach (BulkEditSource source in lockedIntent.Sources)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    foreach (Guid uid in this.services.Sources.Resolve(source, false).ProductUids)
+                        if (seen.Add(uid))
+                            products.Add(uid);
+                }
+
+                return (IReadOnlyList<Guid>)products;
+            },
+            cancellationToken).ConfigureAwait(true);
+        return (list, this.localiser.Text(BulkEditScopeStringKeys.LibraryTitle));
+    }
+
     private async Task OpenLockedAsync(BulkEditIntent lockedIntent, CancellationToken cancellationToken)
     {
         this.SetOpening(true);
@@ -1398,7 +1424,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         BulkEditSet set = await Task.Run(() =>
         {
             token.ThrowIfCancellationRequested();
-            return this.services.Query.Load(list.ProductUids);
+            return this.services.Query.Load(list.ProductUids, null);
         }, token).ConfigureAwait(true);
         token.ThrowIfCancellationRequested();
         this.Grid.Load(set, list.Title);
@@ -1709,7 +1735,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
             // save then stops with a warning and never sends a provisional handle.
             SalesTaxGroupResult result = this.services.TaxRates is { } taxRates
                 ? await taxRates.EnsureGroupAsync(rate, cancellationToken).ConfigureAwait(true)
-                : new(SalesTaxGroupVerdict.Unavailable);
+                : new(SalesTaxGroupVerdict.Unavailable, null);
 
             if (result.Verdict is SalesTaxGroupVerdict.Found or SalesTaxGroupVerdict.Created
                 && result.GroupUid is { } found)
@@ -1811,7 +1837,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
         bool recount = outcome.Refusals.Any(each => each.Reason == BulkEditRefusalReason.Conflict);
 
         // Stale refusals are listed only for stock changes on the products they belong to.
-        HashSet<Guid> lotProducts = new(this.Grid.PendingStock().Where(change => change.Reason == StockAdjustmentReason.ClearanceForEventStock).Select(change => change.ProductUid));
+        HashSet<Guid> lotProducts = new(this.Grid.PendingStock().Where(change => change.BatchUid != null).Select(change => change.ProductUid));
         // The server refusals are added before the review is rebuilt or re-entered, so the
         // refreshed screen lists them.
         this.Review.AddServerRefusals(outcome.Refusals.Where(each =>

@@ -162,6 +162,91 @@ public sealed partial class BulkEditPasteModel : INotifyPropertyChanged
         return true;
     }
 
+    /// <summary>Reruns the preview: the rows the paste finds, what each mapped column makes of
+    /// them, and the counts, words and Apply state that follow.</summary>
+    internal void Recompute()
+    {
+        var preview = new List<(string Code, string Product, string? Note, List<BulkEditPastePreviewCell> Cells)>();
+        int cellCount = 0, productCount = 0, left = 0;
+        if (byCode)
+        {
+            var found = new HashSet<int>();
+            foreach (var row in block)
+            {
+                string code = row.Count > 0 ? row[0].Trim() : string.Empty;
+                var previewCells = new List<BulkEditPastePreviewCell>();
+                if (!TryRow(row, out int r, out string? note))
+                {
+                    left++;
+                }
+                else
+                {
+                    found.Add(r);
+                    foreach (var column in Columns)
+                    {
+                        int spec = column.Selected.Spec;
+                        // A skipped column, or a short line that does not reach it, changes nothing.
+                        if (spec == -1 || column.Index >= row.Count)
+                        {
+                            previewCells.Add(new BulkEditPastePreviewCell(string.Empty, string.Empty, false, true));
+                            continue;
+                        }
+                        cellCount++;
+                        previewCells.Add(PreviewCell(r, spec, row[column.Index]));
+                    }
+                }
+                if (preview.Count < PreviewRows)
+                    preview.Add((code, r >= 0 ? grid.NameOf(r) : string.Empty, note, previewCells));
+            }
+            productCount = found.Count;
+        }
+        else
+        {
+            // Here: the block lands from the selection's corner, row by row, as the grid plans it.
+            var (edits, rowsLeft) = grid.PlanPasteHere(block);
+            left = rowsLeft;
+            cellCount = edits.Count;
+            var byRow = edits.GroupBy(edit => edit.Row).ToList();
+            productCount = byRow.Count;
+            foreach (var group in byRow.Take(PreviewRows))
+            {
+                var previewCells = group.Select(edit => PreviewCell(edit.Row, edit.Spec, edit.Raw ?? string.Empty)).ToList();
+                preview.Add((string.Empty, grid.NameOf(group.Key), null, previewCells));
+            }
+        }
+
+        ShowPreview(preview);
+        cells = cellCount;
+        products = productCount;
+        leftOut = left;
+        canApply = cellCount > 0;
+        var counts = new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["cells"] = grid.Formatter.Count(cellCount),
+            ["products"] = grid.Formatter.Count(productCount),
+            ["count"] = grid.Formatter.Count(left),
+        };
+        title = grid.Localiser.Text(BulkEditGridStringKeys.PasteTitle);
+        lead = grid.Localiser.Text(byCode ? BulkEditGridStringKeys.PasteByCodeDetail : BulkEditGridStringKeys.PasteHereDetail);
+        summary = cellCount == 0 ? grid.Localiser.Text(BulkEditGridStringKeys.PasteNothing)
+            : grid.Localiser.Text(left > 0 ? BulkEditGridStringKeys.PasteSummarySkipped : BulkEditGridStringKeys.PasteSummary, counts);
+        applyText = grid.Localiser.Text(BulkEditGridStringKeys.PasteApply, counts);
+        foreach (var name in new[] { nameof(Title), nameof(Lead), nameof(Summary), nameof(ApplyText), nameof(CanApply),
+                     nameof(CellCount), nameof(ProductCount), nameof(LeftOutCount) })
+            Raise(name);
+    }
+
+    /// <summary>One preview cell: the value now, and what the pasted text makes of it.</summary>
+    private BulkEditPastePreviewCell PreviewCell(int r, int spec, string text)
+    {
+        string now = grid.LoadedText(r, spec);
+        if (spec == -2)
+            return new BulkEditPastePreviewCell(now, grid.PreviewReason(r, text, out bool reasonRefused), reasonRefused, false);
+        var edit = grid.ParsePasteEdit(r, spec, text);
+        string after = edit.Error is null && edit.Value is not null ? grid.PreviewText(r, spec, edit.Value) : text;
+        return new BulkEditPastePreviewCell(now, after, edit.Error is not null, false);
+    }
+
     /// <summary>Shows the sample, keeping the preview rows alive across rerenders.</summary>
     private void ShowPreview(List<(string Code, string Product, string? Note, List<BulkEditPastePreviewCell> Cells)> preview)
     {

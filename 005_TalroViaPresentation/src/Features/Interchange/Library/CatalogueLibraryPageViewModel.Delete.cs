@@ -138,7 +138,7 @@ public sealed partial class CatalogueLibraryPageViewModel
             var outcome = delivered.Result;
             switch (outcome.Verdict)
             {
-                case DeleteLibraryVerdict.Nothing:
+                case DeleteLibraryVerdict.NothingDeleted:
                     // Nothing deleted still clears the ticks and reloads, since what was ticked
                     // may be gone already.
                     isDeleteOpen = false;
@@ -147,7 +147,7 @@ public sealed partial class CatalogueLibraryPageViewModel
                     ClearSelection();
                     await RefreshAfterChangeAsync(linked.Token).ConfigureAwait(true);
                     break;
-                case DeleteLibraryVerdict.ClientComputer:
+                case DeleteLibraryVerdict.NotMainComputer:
                     isDeleteOpen = false;
                     deleteKey = null;
                     // The page becomes a client page, and the selection is left as it is.

@@ -56,7 +56,7 @@ public sealed partial class CatalogueLibraryPageViewModel
             {
                 return string.Empty;
             }
-            var checking = addProgress.Phase == AddLibraryPhase.Checking;
+            var checking = addProgress.Phase == AddLibraryPhase.Preparing;
             return services.Localiser.Text(checking ? CatalogueLibraryPageStringKeys.BarChecked : CatalogueLibraryPageStringKeys.BarCreated,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
@@ -125,7 +125,7 @@ public sealed partial class CatalogueLibraryPageViewModel
         // finishes the same attempt rather than adding twice.
         var attempt = attemptKey ??= Guid.NewGuid();
         var request = new AddAllFromLibraryRequest(
-            BuildRequest(0, 1, LibraryInShopFilter.OnlyNotInShop),
+            BuildRequest(0, 1, LibraryInShopFilter.NotInShop),
             attempt, batch, null, null);
         // Cleared once the add ran, so a later press is a new attempt.
         if (await RunAddAsync(request, batch.Length, cancellationToken).ConfigureAwait(true))
@@ -201,7 +201,7 @@ public sealed partial class CatalogueLibraryPageViewModel
 
             switch (outcome.Verdict)
             {
-                case AddFromLibraryVerdict.ClientComputer:
+                case AddFromLibraryVerdict.NotMainComputer:
                     SetState(LibraryPageState.ClientComputer);
                     return true;
                 case AddFromLibraryVerdict.Stopped:
@@ -216,12 +216,12 @@ public sealed partial class CatalogueLibraryPageViewModel
                             ["count"] = services.Formatter.Count(outcome.Limit + outcome.PastLimit),
                         }));
                     return true;
-                case AddFromLibraryVerdict.Failed:
+                case AddFromLibraryVerdict.NothingAdded:
                     // A failure after a stop is reported as a stop.
                     services.Notifier.Danger(addStopped ? Words["result_stopped_none"] : Words["result_nothing_added"]);
                     return true;
-                case AddFromLibraryVerdict.Denied:
-                case AddFromLibraryVerdict.Locked:
+                case AddFromLibraryVerdict.Refused:
+                case AddFromLibraryVerdict.NeedsApproval:
                     services.Notifier.Info(outcome.Skipped > 0
                         ? services.Localiser.Text(CatalogueLibraryPageStringKeys.ResultNothingMade, new Dictionary<string, string>(StringComparer.Ordinal) { ["skipped"] = services.Formatter.Count(outcome.Skipped) })
                         : Words["result_refused"]);
@@ -273,6 +273,12 @@ public sealed partial class CatalogueLibraryPageViewModel
     public string ResultText => resultText;
 
     public bool ShowsResult => resultText.Length > 0;
+
+    /// <summary>Whether the last add left a record whose products can be shown.</summary>
+    public bool CanShowProducts => resultRecord is not null;
+
+    /// <summary>Whether the last add's products can be opened in bulk edit.</summary>
+    public bool CanEditResultInBulk => resultCanEdit && resultRecord is not null && services.CanEditInBulk();
 
     public void ShowProducts()
     {

@@ -15,11 +15,11 @@ public sealed partial class CatalogueLibraryPageViewModel
 
     /// <summary>The table's tick-all control (ADR-0352).</summary>
     public ITableSelection RowSelection => rowSelection ??= new TableSelection(
-        selected: () => selectedProducts,
-        settled: () => IsReady && !selecting && !IsAddRunning && !IsAnyDialogOpen,
+        count: () => selectedProducts,
+        canSelect: () => IsReady && !selecting && !IsAddRunning && !IsAnyDialogOpen,
         selectPage: () => KeptPageRefresh.RunAsync(() => SelectThisPageAsync(lifetime.Token)),
         selectAll: () => KeptPageRefresh.RunAsync(() => SelectAllMatchesAsync(lifetime.Token)),
-        clear: ClearSelection);
+        deselect: ClearSelection);
 
     public int SelectedCount => selectedProducts;
 
@@ -334,7 +334,7 @@ public sealed partial class CatalogueLibraryPageViewModel
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, cancellationToken);
             // Select all ticks only what is not in the shop; the one row only carries the filters.
-            var request = BuildRequest(0, 1, LibraryInShopFilter.OnlyNotInShop);
+            var request = BuildRequest(0, 1, LibraryInShopFilter.NotInShop);
             var delivered = await Task.Run(() => services.SelectMatches(request, linked.Token), linked.Token).ConfigureAwait(true);
 
             if (delivered.Verdict != GuardVerdict.Executed || delivered.Result is null)

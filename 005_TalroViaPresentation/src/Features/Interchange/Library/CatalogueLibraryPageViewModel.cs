@@ -420,8 +420,8 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
     /// </summary>
     private LibraryInShopFilter InShopFilter => chipKey switch
     {
-        "not" => LibraryInShopFilter.OnlyNotInShop,
-        "in" => LibraryInShopFilter.OnlyInShop,
+        "not" => LibraryInShopFilter.NotInShop,
+        "in" => LibraryInShopFilter.InShop,
         _ => LibraryInShopFilter.All,
     };
 
@@ -564,12 +564,10 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
     private LibrarySearchRequest BuildRequest(int skip, int take,
         LibraryInShopFilter? filter = null) => new(
             Query: searchText.Trim(),
-            ItemSourceUid: selectedSource?.Uid,
+            SourceUid: selectedSource?.Uid,
             Category: string.Empty,
             Brand: string.Empty,
             InShop: filter ?? InShopFilter,
-            // The code columns are not asked.
-            IncludeCode: false,
             Skip: skip,
             Take: take,
             Categories: chosenCategories,
@@ -1224,7 +1222,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
 
         addLeavesTicked = false;
         var request = new AddAllFromLibraryRequest(
-            BuildRequest(0, 200, LibraryInShopFilter.OnlyNotInShop), key, null, null, null);
+            BuildRequest(0, 200, LibraryInShopFilter.NotInShop), key, null, null, null);
         return RunAddAllAsync(request, limit, cancellationToken);
     }
 
@@ -1380,11 +1378,10 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
             // A scan searches every source and every chip, and only the first match is read.
             var request = new LibrarySearchRequest(
                 Query: code,
-                ItemSourceUid: null,
+                SourceUid: null,
                 Category: string.Empty,
                 Brand: string.Empty,
                 InShop: LibraryInShopFilter.All,
-                IncludeCode: false,
                 Skip: 0,
                 Take: 1,
                 Categories: null,
@@ -1397,7 +1394,7 @@ public sealed partial class CatalogueLibraryPageViewModel : LocalisedViewModel, 
                 || string.Equals(found.Item.Sku, code, StringComparison.OrdinalIgnoreCase) || found.Item.IsFamily))
             {
                 // Heard, and not taken: the same sound a box that cannot take a barcode makes (ADR-0379).
-                services.Sound?.ReportIfScanned(ProductEntryOutcome.NotFound);
+                services.Sound?.ReportIfScanned(ProductEntryOutcome.Unresolved);
                 services.Notifier.Warning(services.Localiser.Text(CatalogueLibraryPageStringKeys.ScanNotFound, new Dictionary<string, string>(StringComparer.Ordinal) { ["code"] = code }));
                 return;
             }

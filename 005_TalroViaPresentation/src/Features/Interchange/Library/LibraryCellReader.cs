@@ -48,7 +48,7 @@ public static class LibraryCellReader
 			var code = Cell(cellRow, unitColumn).Trim();
 			if (code.Length is 0) continue;
 			// A factor that is not a whole number of at least 1 drops the row, so every returned
-			// pack has UnitsPerPack of 1 or more.
+			// pack has a Factor of 1 or more.
 			if (!int.TryParse(Cell(cellRow, factorColumn).Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var unitsPerPack) || unitsPerPack < 1) continue;
 			// Unit codes compare case-insensitively and the first row wins, so a later "BOX" after
 			// "box" adds nothing.
@@ -56,10 +56,10 @@ public static class LibraryCellReader
 
 			packs.Add(new LibraryPackFacts(
 				Code: code,
-				UnitsPerPack: unitsPerPack,
-				Price: priceColumn >= 0 ? Money(Cell(cellRow, priceColumn)) : null,
-				Bought: !IsNo(Cell(cellRow, boughtColumn)),
-				DefaultForReceipt: IsYes(Cell(cellRow, defaultBuyColumn))));
+				Factor: unitsPerPack,
+				PriceHint: priceColumn >= 0 ? Money(Cell(cellRow, priceColumn)) : null,
+				IsBought: !IsNo(Cell(cellRow, boughtColumn)),
+				IsDefaultBuy: IsYes(Cell(cellRow, defaultBuyColumn))));
 		}
 
 		return packs;
@@ -108,7 +108,7 @@ public static class LibraryCellReader
 		// not refuse (§8.5) — inactive, an unreferenced variant — the Builder's
 		// own eligibility rule; a disabled button is a pending fix, never a
 		// way to smuggle a refused deletion into the editor buffer (§8.5.4).
-		var deletable = !inShop && !option.Discontinued && option.State is LibraryItemState.OutOfStock;
+		var deletable = !inShop && !option.Discontinued && option.State is LibraryItemState.InLibrary;
 
 		return new LibraryOptionFacts(option.Uid, name, cue, option.PriceHint, option.MrpHint, deletable);
 	}

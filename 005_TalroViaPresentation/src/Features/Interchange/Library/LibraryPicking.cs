@@ -5,9 +5,11 @@ using TalroVia.Application.Catalog;
 using TalroVia.Application.Interchange.Library;
 using TalroVia.Application.Licensing;
 using TalroVia.Application.Security;
+using TalroVia.Core.Devices;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
+using TalroVia.Core.Quantities;
 using TalroVia.Presentation.Localisation;
 
 /// <summary>
@@ -68,15 +70,9 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 			LibrarySearchResult found = library.Search(
 				new LibrarySearchRequest(
 					query,
-					publisherUid: null,
-					genreCodePrefix: "",
-					typeCodePrefix: "",
-					inShop: LibraryInShopFilter.NotInShop,
-					missingImageOnly: false,
-					offset: 0,
-					limit: cap,
-					variationValues: null,
-					tags: null
+					InShop: LibraryInShopFilter.NotInShop,
+					Skip: 0,
+					Take: cap
 				)
 			);
 
@@ -104,11 +100,11 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 			return new LibraryPickResult(
 				picks,
 				found.Total,
-				Header: localiser.Text(CatalogueLibraryBuyingStringKeys.Header),
-				Panel: Counted(shown, total),
-				Status: Counted(picks.Length, total),
-				Footer: localiser.Text(CatalogueLibraryBuyingStringKeys.More, Arguments(("total", total))),
-				HintLine: localiser.Text(LibraryDocumentWords.FooterKey(document))
+				HeaderText: localiser.Text(CatalogueLibraryBuyingStringKeys.Header),
+				CountText: Counted(shown, total),
+				ExpandedCountText: Counted(picks.Length, total),
+				MoreText: localiser.Text(CatalogueLibraryBuyingStringKeys.More, Arguments(("total", total))),
+				FooterText: localiser.Text(LibraryDocumentWords.FooterKey(document))
 			);
 		}, cancellationToken);
 	}
@@ -146,7 +142,7 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 			// Unlike the other lookups this one does not check the offer state or a blank code
 			// first.
 			cancellationToken.ThrowIfCancellationRequested();
-			LibraryCodeHit[] hits = library.FindAllByCode(code);
+			IReadOnlyList<LibraryCodeHit> hits = library.FindAllByCode(code);
 
 			// What is already in the shop is never offered a second time.
 			LibraryItem[] items = hits.Select(hit => hit.Item).Where(item => !item.Discontinued && !library.IsInShop(item)).ToArray();
@@ -171,14 +167,10 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 			if (picks.Length == 1) {
 				LibraryPick only = picks[0];
 				string line = only.Options.Count == 0 ? only.Name : localiser.Text(CatalogueLibraryBuyingStringKeys.Pick, Arguments(("name", only.Name), ("options", Formatter.Count(only.Options.Count))));
-				return new LibraryPickResult(picks, 1, header, line, Status: Capital(line), Footer: footnote);
+				return new LibraryPickResult(picks, 1, header, line, ExpandedCountText: Capital(line), MoreText: string.Empty, FooterText: footnote);
 			}
 
-			IEnumerable<string> shown = picks.Take(3).Select(pick => pick.Options.Count == 0
-					? pick.Name
-					: localiser.Text(CatalogueLibraryBuyingStringKeys.Pick, Arguments(("name", pick.Name), ("options", Formatter.Count(pick.Options.Count)))));
-
-			return new LibraryPickResult(picks, picks.Length, header, Lines: shown, Panel: Counted(Math.Min(3, picks.Length), total), Status: Counted(picks.Length, total), Footer: footnote);
+			return new LibraryPickResult(picks, picks.Length, header, CountText: Counted(Math.Min(3, picks.Length), total), ExpandedCountText: Counted(picks.Length, total), MoreText: string.Empty, FooterText: footnote);
 
 		}, cancellationToken);
 	}
@@ -237,7 +229,7 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 
 			IReadOnlyDictionary<string, decimal> packPrices = head.PackPrices;
 			IReadOnlyDictionary<string, long> packSizes = head.PackSizes;
-			var request = new MakeLibraryProductRequest(headItem, selling, mrp, cost, discount: null, replaceMrp, packUnit, options, packPrices, packSizes);
+			var request = new MakeLibraryProductRequest(headItem, selling, mrp, cost, MinimumPrice: null, replaceMrp, packUnit, options, packPrices, packSizes);
 			LibraryCall<MakeLibraryProductOutcome> call = await services.Make(request, cancellationToken).ConfigureAwait(false);
 
 			// Every line in the group gets its answer from the same call, so one failed call fails
@@ -266,7 +258,7 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 		}
 
 		switch (outcome.Verdict) {
-			case MakeLibraryProductVerdict.Added or MakeLibraryProductVerdict.AlreadyAdded: {
+			case MakeLibraryProductVerdict.Made or MakeLibraryProductVerdict.AlreadyInShop: {
 				// The product may be the new head, not the book the line asked for.
 				Guid? soldItem = outcome.Products?.FirstOrDefault(each => each.ItemUid == line.ItemUid)?.ProductUid ?? outcome.ProductUid;
 				Guid? bookHead = null;
@@ -280,25 +272,25 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 					bookHead = head;
 				}
 
-				// An Added or AlreadyAdded verdict with no product uid at all is still reported as
+				// A Made or AlreadyInShop verdict with no product uid at all is still reported as
 				// a failure.
 				return soldItem is { } made
 					? new LibraryMade(line.ItemUid, made, string.Empty, bookHead)
-					: new LibraryMade(line.ItemUid, default, Failure(line.ItemUid, AddLibraryReason.UnknownFailure), default);
+					: new LibraryMade(line.ItemUid, default, Failure(line.ItemUid, AddLibraryReason.NotWritten), default);
 			}
 
-			case MakeLibraryProductVerdict.NotMain:
+			case MakeLibraryProductVerdict.NotMainComputer:
 				return new LibraryMade(line.ItemUid, default, localiser.Text(CatalogueLibraryBuyingStringKeys.FailureNotMain), default);
 
 			default:
-				return new LibraryMade(line.ItemUid, default, Failure(line.ItemUid, outcome.Reason ?? AddLibraryReason.UnknownFailure), default);
+				return new LibraryMade(line.ItemUid, default, Failure(line.ItemUid, outcome.Reason ?? AddLibraryReason.NotWritten), default);
 		}
 	}
 
 	private string Failure(Guid itemUid, AddLibraryReason? reason) =>
 		localiser.Text(CatalogueLibraryBuyingStringKeys.FailureLine, Arguments(
 			("name", library.Find(itemUid) is { } item ? NameOf(item) : string.Empty),
-			("reason", localiser.Text(CatalogueLibraryWords.ReasonOf(reason ?? AddLibraryReason.UnknownFailure)))
+			("reason", localiser.Text(CatalogueLibraryWords.ReasonOf(reason ?? AddLibraryReason.NotWritten)))
 		));
 
 	/// <summary>
@@ -386,7 +378,7 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 
 	private string NoteOf(LibraryItem item, string priceText, string version) {
 		string name = NameOf(item);
-		string note = document == LibraryDocument.PurchaseOrder ? localiser.Text(CatalogueLibraryBuyingStringKeys.NoteOrder, Arguments(("name", name))) : localiser.Text(CatalogueLibraryBuyingStringKeys.NotePriced, Arguments(("document", localiser.Text(LibraryDocumentWords.Key(document))), ("name", name)));
+		string note = document == LibraryDocument.Order ? localiser.Text(CatalogueLibraryBuyingStringKeys.NoteOrder, Arguments(("name", name))) : localiser.Text(CatalogueLibraryBuyingStringKeys.NotePriced, Arguments(("document", localiser.Text(LibraryDocumentWords.Key(document))), ("name", name)));
 
 		if (priceText.Length == 0)
 			return note;
@@ -421,7 +413,50 @@ public sealed partial class LibraryPicking : ILibraryPicking {
 
 	private static Dictionary<string, string> Arguments(params (string Key, string Value)[] pairs) => pairs.ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.Ordinal);
 
-	private bool IsOfferable(LibraryItem option) => !option.Discontinued && option.State != LibraryItemState.Withdrawn && !library.IsInShop(option);
+	private bool IsOfferable(LibraryItem option) => !option.Discontinued && option.State != LibraryItemState.MovedBack && !library.IsInShop(option);
 
 	private LibraryPick OptionPickOf(LibraryItem option) => PickOf(option, isHead: false, EmptyPacks);
+
+	/// <summary>
+	/// One library item as a pick: its units as the shop resolves them (the item's own unit code as a whole-number
+	/// base unit when the shop names no such unit), its packs, the note a priced line carries and, for a family
+	/// head, the options still offerable.
+	/// </summary>
+	private LibraryPick PickOf(LibraryItem item, bool isHead, IReadOnlyDictionary<Guid, IReadOnlyList<LibraryPackFacts>> packsOf) {
+		ResolvedLibraryUnit? unit = services.ResolveUnit(OwnUnitCodeOf(item));
+		Unit own = unit?.Own ?? Unit.CreateBase(OwnUnitCodeOf(item), 0);
+		string version = item.PriceHintVersion ?? string.Empty;
+		string priceText = PriceText(item.PriceHint);
+		LibraryPackPick[] packs = packsOf.TryGetValue(item.Uid, out IReadOnlyList<LibraryPackFacts>? facts) ? PackPicksOf(item, facts, version) : [];
+		IReadOnlyList<LibraryPick> options = isHead && item.IsFamily
+			? [.. library.OptionsOf(item.Uid).Where(IsOfferable).Select(OptionPickOf)]
+			: [];
+		string detail = string.Join(" · ", new[] { item.Category, item.Brand }.Where(each => !string.IsNullOrWhiteSpace(each)));
+
+		return new LibraryPick(
+			item.Uid,
+			NameOf(item),
+			item.Sku ?? string.Empty,
+			unit?.Base ?? own,
+			own,
+			unit?.Abbreviation ?? OwnUnitCodeOf(item),
+			item.BatchTracked,
+			item.ExpiryTracked,
+			item.SerialTracked,
+			DeviceType.None,
+			item.PriceHint,
+			item.MrpHint,
+			detail,
+			localiser.Text(CatalogueLibraryBuyingStringKeys.Mark),
+			priceText,
+			localiser.Text(CatalogueLibraryBuyingStringKeys.NotYet),
+			NoteOf(item, priceText, version),
+			[.. packs.Select(pack => pack.Name)],
+			options,
+			isHead ? null : item.ParentUid) {
+			Packs = packs,
+			BaseUnitName = unit?.Name ?? string.Empty,
+			OwnUnitName = unit?.Name ?? string.Empty,
+		};
+	}
 }

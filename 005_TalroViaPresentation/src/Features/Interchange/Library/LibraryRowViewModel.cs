@@ -483,7 +483,7 @@ public sealed class LibraryRowViewModel : INotifyPropertyChanged
         HighlightField.Brand => FindProductStringKeys.LabelBrand,
         HighlightField.Category => FindProductStringKeys.LabelCategory,
         HighlightField.GenericName => FindProductStringKeys.LabelGenericName,
-        HighlightField.Salt => FindProductStringKeys.LabelSalt,
+        HighlightField.SaltComposition => FindProductStringKeys.LabelSalt,
         HighlightField.Tag => FindProductStringKeys.LabelTag,
         HighlightField.Barcode => FindProductStringKeys.LabelBarcode,
         _ => FindProductStringKeys.LabelCloseMatch,

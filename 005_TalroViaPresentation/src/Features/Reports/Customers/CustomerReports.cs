@@ -1,3 +1,4 @@
+using Avalonia;
 using System.Globalization;
 using System.Threading;
 
@@ -21,7 +22,7 @@ public static class CustomerReports
 
     /// <summary>The family definition. The balance-history report sets its own column widths.</summary>
     public static ReportFamilyDefinition Definition { get; } = new(
-        ReportFamily.Customers,
+        ReportFamily.Customer,
         [
             ReportTabDefinition.Report(ReportId.For("RPT-CUS-001"), null),
             ReportTabDefinition.Report(ReportId.For("RPT-CUS-009"), null),

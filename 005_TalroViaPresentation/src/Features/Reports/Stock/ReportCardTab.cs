@@ -22,12 +22,46 @@ public sealed class ReportCardTab : IReportTabContent, IDisposable
 
     private CancellationTokenSource? reading;
 
+    /// <summary>
+    /// Hosts <paramref name="card"/> drawn by <paramref name="view"/>; with <paramref name="withPeriod"/> a
+    /// duration picker sits above the card and applying a period reads the card again.
+    /// </summary>
+    public ReportCardTab(IReportCard card, Control view, bool withPeriod, ReportTabContext context)
+    {
+        ArgumentNullException.ThrowIfNull(card);
+        ArgumentNullException.ThrowIfNull(view);
+        ArgumentNullException.ThrowIfNull(context);
+        this.card = card;
+        this.context = context;
+
+        if (!withPeriod)
+        {
+            View = view;
+            return;
+        }
+
+        var services = context.Services;
+        period = new DurationPickerViewModel(services.Localiser, services.Formatter, services.Today,
+            services.FirstDayOfWeek, null,
+            [ReportPreset.Today, ReportPreset.ThisWeek, ReportPreset.ThisMonth, ReportPreset.PreviousMonth, ReportPreset.Last30Days, ReportPreset.ThisYear],
+            ReportPreset.ThisMonth, null, null, null);
+        period.Applied += OnPeriodChanged;
+        var picker = new Views.DurationPicker { ViewModel = period, Margin = new Avalonia.Thickness(0, 0, 0, 12) };
+        DockPanel.SetDock(picker, Dock.Top);
+        View = new DockPanel { Children = { picker, view } };
+    }
+
     public Control View { get; }
 
     public void Opened() => Read();
 
     public void Dispose()
     {
+        if (period is not null)
+        {
+            period.Applied -= OnPeriodChanged;
+        }
+
         reading?.Cancel();
         reading?.Dispose();
         reading = null;

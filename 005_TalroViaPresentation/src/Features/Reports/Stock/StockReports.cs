@@ -35,7 +35,7 @@ public static class StockReports
         {
             Period = ReportPreset.ThisMonth,
             PeriodFixed = true,
-            BarFirst = [ReportDimensions.Item, ReportDimensions.Location],
+            BarFirst = [ReportDimensions.Product, ReportDimensions.Location],
         };
         // Both variants copy the shared item options and change only the column widths, so the
         // fixed month period and the item-and-location bar lead stay the same for every tab built
@@ -48,7 +48,7 @@ public static class StockReports
         // The 6 given here counts from zero, so it points at the seventh tab, RPT-INV-006, with
         // the three bespoke tabs after it at 7 to 9.
         return new ReportFamilyDefinition(
-            ReportFamily.Stock,
+            ReportFamily.Inventory,
             [
                 ReportTabDefinition.Report(ReportId.For("RPT-INV-001"), wide),
                 ReportTabDefinition.Report(ReportId.For("RPT-INV-002"), new ReportTabOptions

@@ -130,4 +130,32 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         card.Classes.Add("option-card");
         return card;
     }
+
+    /// <summary>The value chips wrap onto as many lines as the card's width needs.</summary>
+    private static Panel? BuildValueChipsPanel() => new WrapPanel();
+
+    /// <summary>
+    /// One value chip: a toggle whose check is the value's tick, showing the value's name, the
+    /// new mark for a value this screen made, and the sticker code as its tip.
+    /// </summary>
+    private static Control BuildValueChip(OptionValueChip chip)
+    {
+        var name = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        name[!TextBlock.TextProperty] = new Binding(nameof(OptionValueChip.Name));
+        var mark = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        mark.Classes.Add("hint");
+        mark[!TextBlock.TextProperty] = new Binding(nameof(OptionValueChip.NewText));
+        mark[!Visual.IsVisibleProperty] = new Binding(nameof(OptionValueChip.HasNewMark));
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        content.Children.Add(name);
+        content.Children.Add(mark);
+
+        var toggle = new Avalonia.Controls.Primitives.ToggleButton { Content = content, DataContext = chip };
+        toggle.Classes.Add("value-chip");
+        // Two-way, so a click ticks the value and a tick set by the model shows on the chip.
+        toggle[!Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty] = new Binding(nameof(OptionValueChip.IsTicked)) { Mode = BindingMode.TwoWay };
+        toggle[!ToolTip.TipProperty] = new Binding(nameof(OptionValueChip.Code));
+        toggle[!AutomationProperties.NameProperty] = new Binding(nameof(OptionValueChip.Name));
+        return toggle;
+    }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -15,6 +16,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
     private const double PreparedHeight = 700;
 
     private BulkCreateOptionsPanelModel? watched;
+    private bool wasAsking;
 
     private BulkCreateOptionsPanelModel? Model => DataContext as BulkCreateOptionsPanelModel;
 
@@ -36,6 +38,21 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
             watched.PropertyChanged += OnModelChanged;
             watched.Prepared += OnPrepared;
         }
+    }
+
+    /// <summary>
+    /// Moves focus with the removal question: onto its Keep answer when it is asked, and back to
+    /// the panel once it is answered. Only whole-object notifications and IsOpen can change it.
+    /// </summary>
+    private void OnModelChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (Model is not { } model
+            || e.PropertyName is not (null or "" or nameof(BulkCreateOptionsPanelModel.IsOpen))
+            || model.IsAsking == wasAsking)
+            return;
+        wasAsking = model.IsAsking;
+        var target = this.FindControl<Control>(wasAsking ? "KeepButton" : "Root");
+        Dispatcher.UIThread.Post(() => target?.Focus(), DispatcherPriority.Loaded);
     }
 
     /// <summary>

@@ -435,7 +435,7 @@ public sealed class BulkCreateOptionsPanelModel : LocalisedViewModel, IBulkCreat
 
                 // Ticking is done after the card is inserted, so a card that was hidden comes back
                 // carrying the value.
-                card.Tick(coordinate.Value, isNew: false);
+                card.Tick(coordinate.Value, createWhenMissing: false);
                 card.RebuildVisible();
             }
 
@@ -587,7 +587,7 @@ public sealed class BulkCreateOptionsPanelModel : LocalisedViewModel, IBulkCreat
                 {
                     foreach (var value in named)
                     {
-                        card.Tick(value, isNew: true);
+                        card.Tick(value, createWhenMissing: true);
                     }
                 }
             }
@@ -602,7 +602,7 @@ public sealed class BulkCreateOptionsPanelModel : LocalisedViewModel, IBulkCreat
             foreach (var coordinate in option.Coordinates)
             {
                 var card = cards.FirstOrDefault(each => string.Equals(each.Name, coordinate.Attribute, StringComparison.OrdinalIgnoreCase));
-                card?.Tick(coordinate.Value, isNew: true);
+                card?.Tick(coordinate.Value, createWhenMissing: true);
             }
         }
     }

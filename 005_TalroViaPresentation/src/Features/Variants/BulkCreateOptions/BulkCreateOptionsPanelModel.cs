@@ -196,7 +196,7 @@ public sealed class OptionCardModel : System.ComponentModel.INotifyPropertyChang
         if (exists is null)
         {
             // The suggested code avoids every code already taken in this column.
-            var code = ImportValueCodes.SuggestFor(typed, "VAL", excluding: takenCodes);
+            var code = ImportValueCodes.SuggestFor(typed, "VAL", taken: takenCodes);
             exists = new OptionValueChip(typed, code, isNew: true, owner.NewMark, OnTicked);
             values.Add(exists);
         }
@@ -257,7 +257,7 @@ public sealed class OptionCardModel : System.ComponentModel.INotifyPropertyChang
             string.Equals(each.Name.Trim(), valueName.Trim(), StringComparison.OrdinalIgnoreCase));
         if (chip is null && createWhenMissing)
         {
-            var code = ImportValueCodes.SuggestFor(valueName, "VAL", excluding: takenCodes);
+            var code = ImportValueCodes.SuggestFor(valueName, "VAL", taken: takenCodes);
             // This path trims the value name but not the text handed to the code suggestion,
             // unlike CommitValue.
             chip = new OptionValueChip(valueName.Trim(), code, isNew: true, owner.NewMark, OnTicked);

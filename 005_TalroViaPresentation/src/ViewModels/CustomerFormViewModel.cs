@@ -1,0 +1,245 @@
+namespace TalroVia.Presentation.ViewModels;
+
+using System;
+
+using TalroVia.Application.Customers;
+using TalroVia.Application.Input;
+using TalroVia.Core.Editions;
+using TalroVia.Core.Input;
+using TalroVia.Domain.Customers;
+using TalroVia.Presentation.Localisation;
+
+/// <summary>
+/// The customers page's drawer: a new customer or the one being edited, its name and phone always, the
+/// code, second name, CNIC, NTN, email, address and note behind "more details", and the duplicate notice a
+/// save can leave.
+/// </summary>
+[EditionFeature(Feature.Customers)]
+public sealed class CustomerFormViewModel : LocalisedViewModel
+{
+    private readonly ILocaliser localiser;
+    private DrawerMode drawerMode = DrawerMode.Closed;
+    private bool showsMoreDetails;
+    private string duplicateText = string.Empty;
+    private string refusal = string.Empty;
+
+    public CustomerFormViewModel(ILocaliser localiser)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        this.localiser = localiser;
+        NameField = new InputField(InputRules.For(InputKind.PersonName), localiser);
+        PhoneField = new InputField(InputRules.For(InputKind.Phone), localiser);
+        // Typing in either field marks the drawer as holding work; Fill clears the mark after it writes them.
+        NameField.PropertyChanged += OnFieldChanged;
+        PhoneField.PropertyChanged += OnFieldChanged;
+        Resolve();
+    }
+
+    /// <summary>The customer being edited; empty for a new one.</summary>
+    public Guid Uid { get; private set; }
+
+    public bool IsNew => Uid == Guid.Empty;
+
+    /// <summary>The record as it was read, so fields the drawer does not show are saved unchanged.</summary>
+    public Customer? Original { get; private set; }
+
+    public DrawerMode DrawerMode
+    {
+        get => drawerMode;
+        private set { if (drawerMode != value) { drawerMode = value; Notify(); } }
+    }
+
+    public InputField NameField { get; }
+    public InputField PhoneField { get; }
+
+    public string Code { get; set; } = string.Empty;
+    public string NameUrdu { get; set; } = string.Empty;
+    public string SecondPhone { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public string Cnic { get; set; } = string.Empty;
+    public string Ntn { get; set; } = string.Empty;
+    public string AddressLine { get; set; } = string.Empty;
+    public string Area { get; set; } = string.Empty;
+    public string City { get; set; } = string.Empty;
+    public string Landmark { get; set; } = string.Empty;
+    public string Note { get; set; } = string.Empty;
+    public Guid? GroupUid { get; set; }
+
+    public bool ShowsMoreDetails
+    {
+        get => showsMoreDetails;
+        set { if (showsMoreDetails != value) { showsMoreDetails = value; Notify(); } }
+    }
+
+    /// <summary>The customers a save found sharing a number or code with this one; empty when none.</summary>
+    public string DuplicateText => duplicateText;
+    public bool HasDuplicate => duplicateText.Length > 0;
+
+    /// <summary>The customer the duplicate notice names first.</summary>
+    public Guid? DuplicateUid { get; private set; }
+
+    /// <summary>Why the last save was refused.</summary>
+    public string Refusal => refusal;
+
+    public string Title { get; private set; } = string.Empty;
+    public string Subtitle { get; private set; } = string.Empty;
+    public string MoreDetailsLabel { get; private set; } = string.Empty;
+    public string GenerateCodeLabel { get; private set; } = string.Empty;
+    public string RevealLabel { get; private set; } = string.Empty;
+    public string SeeHistoryLabel { get; private set; } = string.Empty;
+    public string OpenDuplicateLabel { get; private set; } = string.Empty;
+    public string SaveAnywayLabel { get; private set; } = string.Empty;
+    public string ArchiveLabel { get; private set; } = string.Empty;
+    public string CloseLabel { get; private set; } = string.Empty;
+    public string SaveLabel { get; private set; } = string.Empty;
+
+    /// <summary>Whether anything was typed since the drawer opened.</summary>
+    public bool IsDirty { get; private set; }
+
+    /// <summary>Opens the drawer on a new customer.</summary>
+    public void BeginNew()
+    {
+        Fill(null);
+        DrawerMode = DrawerMode.FullyRevealed;
+    }
+
+    /// <summary>Opens the drawer on a read customer.</summary>
+    public void BeginEdit(Customer customer)
+    {
+        ArgumentNullException.ThrowIfNull(customer);
+        Fill(customer);
+        DrawerMode = DrawerMode.FullyRevealed;
+    }
+
+    public void Close()
+    {
+        DrawerMode = DrawerMode.Closed;
+        IsDirty = false;
+    }
+
+    private void OnFieldChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(InputField.Text))
+            IsDirty = true;
+    }
+
+    /// <summary>What the drawer holds, as the save operations take it.</summary>
+    public CustomerEdit ToEdit() => new()
+    {
+        Uid = Uid,
+        Code = Code.Trim(),
+        Name = NameField.Text.Trim(),
+        NameUrdu = NameUrdu.Trim(),
+        Phone = PhoneField.Text.Trim(),
+        SecondPhone = SecondPhone.Trim(),
+        Email = Email.Trim(),
+        Cnic = Cnic.Trim(),
+        Ntn = Ntn.Trim(),
+        AddressLine = AddressLine.Trim(),
+        Area = Area.Trim(),
+        City = City.Trim(),
+        Landmark = Landmark.Trim(),
+        GroupUid = GroupUid,
+        Note = Note.Trim(),
+        IsCreditBlocked = Original?.IsCreditBlocked ?? false,
+    };
+
+    /// <summary>After a save: the saved uid, and the duplicates it was warned about.</summary>
+    internal void Saved(Guid uid, System.Collections.Generic.IReadOnlyList<DuplicateCandidate> duplicates)
+    {
+        Uid = uid;
+        IsDirty = false;
+        SetRefusal(string.Empty);
+        ShowDuplicates(duplicates);
+        Resolve();
+        Notify(nameof(IsNew));
+        Notify(nameof(Title));
+        Notify(nameof(Subtitle));
+    }
+
+    internal void ShowDuplicates(System.Collections.Generic.IReadOnlyList<DuplicateCandidate> duplicates)
+    {
+        DuplicateUid = duplicates.Count > 0 ? duplicates[0].Existing.Uid : null;
+        duplicateText = duplicates.Count == 0
+            ? string.Empty
+            : localiser.Text(CustomerPageStringKeys.DuplicateLead) + " " + string.Join(", ",
+                System.Linq.Enumerable.Select(duplicates, candidate => candidate.Existing.Name));
+        Notify(nameof(DuplicateText));
+        Notify(nameof(HasDuplicate));
+        Notify(nameof(DuplicateUid));
+    }
+
+    internal void ClearDuplicates() => ShowDuplicates([]);
+
+    internal void SetRefusal(string text)
+    {
+        refusal = text;
+        Notify(nameof(Refusal));
+    }
+
+    /// <summary>Fills the personal details a reveal read.</summary>
+    internal void Reveal(PersonalDataReveal data)
+    {
+        if (!data.Found)
+            return;
+        if (data.Phones.Count > 0)
+            PhoneField.Text = data.Phones[0].Typed;
+        SecondPhone = data.Phones.Count > 1 ? data.Phones[1].Typed : SecondPhone;
+        Email = data.Email;
+        Cnic = data.Cnic;
+        Ntn = data.Ntn;
+        if (data.Addresses.Count > 0)
+        {
+            var address = data.Addresses[0];
+            AddressLine = address.Line;
+            Area = address.Area;
+            City = address.City;
+            Landmark = address.Landmark;
+        }
+        ShowsMoreDetails = true;
+        Notify(string.Empty);
+    }
+
+    private void Fill(Customer? customer)
+    {
+        Original = customer;
+        Uid = customer?.Uid ?? Guid.Empty;
+        NameField.Text = customer?.Name ?? string.Empty;
+        PhoneField.Text = customer?.PrimaryPhone?.Typed ?? string.Empty;
+        Code = customer?.Code ?? string.Empty;
+        NameUrdu = customer?.NameUrdu ?? string.Empty;
+        SecondPhone = customer?.Phones.Count > 1 ? customer.Phones[1].Typed : string.Empty;
+        Email = customer?.Email ?? string.Empty;
+        Cnic = customer?.Cnic ?? string.Empty;
+        Ntn = customer?.Ntn ?? string.Empty;
+        CustomerAddress? address = customer?.Addresses.Count > 0 ? customer.Addresses[0] : null;
+        AddressLine = address?.Line ?? string.Empty;
+        Area = address?.Area ?? string.Empty;
+        City = address?.City ?? string.Empty;
+        Landmark = address?.Landmark ?? string.Empty;
+        Note = customer?.Note ?? string.Empty;
+        GroupUid = customer?.GroupUid;
+        ShowsMoreDetails = false;
+        IsDirty = false;
+        refusal = string.Empty;
+        duplicateText = string.Empty;
+        DuplicateUid = null;
+        Resolve();
+        Notify(string.Empty);
+    }
+
+    protected override void Resolve()
+    {
+        Title = localiser.Text(IsNew ? CustomersStringKeys.AddHeading : CustomersStringKeys.EditHeading);
+        Subtitle = localiser.Text(IsNew ? CustomerPageStringKeys.DrawerNewSubtitle : CustomerPageStringKeys.DrawerEditSubtitle);
+        MoreDetailsLabel = localiser.Text(CustomersStringKeys.RevealBusinessDetails);
+        GenerateCodeLabel = localiser.Text(CustomersStringKeys.CodeLabel);
+        RevealLabel = localiser.Text(CustomersStringKeys.RevealAddress);
+        SeeHistoryLabel = localiser.Text(CustomerHistoryStringKeys.SeeHistory);
+        OpenDuplicateLabel = localiser.Text(CustomerPageStringKeys.DuplicateOpen);
+        SaveAnywayLabel = localiser.Text(CustomerPageStringKeys.Close);
+        ArchiveLabel = localiser.Text(Original?.IsArchived == true ? CustomerPageStringKeys.RestoreCustomer : CustomerPageStringKeys.ArchiveCustomer);
+        CloseLabel = localiser.Text(CustomerPageStringKeys.Cancel);
+        SaveLabel = localiser.Text(CustomerPageStringKeys.Save);
+    }
+}

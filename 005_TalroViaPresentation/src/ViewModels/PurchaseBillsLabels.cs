@@ -1,0 +1,25 @@
+namespace TalroVia.Presentation.ViewModels;
+
+using TalroVia.Core.Editions;
+using TalroVia.Presentation.Localisation;
+
+/// <summary>
+/// The purchase bills page's fixed words, read through the localiser on every get so a language change
+/// shows at the next read.
+/// </summary>
+[EditionFeature(Feature.Procurement)]
+public sealed class PurchaseBillsLabels(ILocaliser localiser)
+{
+    /// <summary>A match choice's button: add this receipt to the bill.</summary>
+    public string AddReceipt => localiser.Text(PurchaseBillsStringKeys.MatchAdd);
+
+    /// <summary>A waiting receipt's button: enter the supplier's bill for it.</summary>
+    public string EnterTheirBill => localiser.Text(PurchaseBillsStringKeys.WaitingEnter);
+
+    public string MatchAnother => localiser.Text(PurchaseBillsStringKeys.MatchAnother);
+    public string Save => localiser.Text(PurchaseBillsStringKeys.EnterSave);
+    public string Cancel => localiser.Text(PurchaseBillsStringKeys.EnterCancel);
+    public string Pay => localiser.Text(PurchaseBillsStringKeys.DocPay);
+    public string Return => localiser.Text(PurchaseBillsStringKeys.DocReturn);
+    public string Void => localiser.Text(PurchaseBillsStringKeys.DocVoid);
+}
