@@ -347,6 +347,44 @@ public sealed partial class ApplicationHost : IDisposable
         ComposePurchasesQuickScreen(destination, ref screen);
     }
 
+    // Each Purchases section is composed as its pending page (PurchasesStringKeys.Pending*), which
+    // routes the manager to the suppliers page, until the section's own page is composed here.
+    private void ComposePurchasesOrdersScreen(NavigationDestination destination, ref Control screen)
+    {
+        if (destination == NavigationDestination.PurchasesOrders)
+            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingOrders);
+    }
+
+    private void ComposePurchasesReceiptsScreen(NavigationDestination destination, ref Control screen)
+    {
+        if (destination == NavigationDestination.PurchasesReceipts)
+            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingReceipts);
+    }
+
+    private void ComposePurchasesBillsScreen(NavigationDestination destination, ref Control screen)
+    {
+        if (destination == NavigationDestination.PurchasesBills)
+            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingBills);
+    }
+
+    private void ComposePurchasesReturnsScreen(NavigationDestination destination, ref Control screen)
+    {
+        if (destination == NavigationDestination.PurchasesReturns)
+            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingReturns);
+    }
+
+    private void ComposePurchasesPaymentsScreen(NavigationDestination destination, ref Control screen)
+    {
+        if (destination == NavigationDestination.PurchasesPayments)
+            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingPayments);
+    }
+
+    private void ComposePurchasesQuickScreen(NavigationDestination destination, ref Control screen)
+    {
+        if (destination == NavigationDestination.PurchasesQuick)
+            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingQuick);
+    }
+
     private PurchasesPagePendingView ComposePurchasesPagePending(
         NavigationDestination page,
         ResourceKey where)

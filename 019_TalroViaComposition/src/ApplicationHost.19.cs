@@ -129,12 +129,8 @@ public sealed partial class ApplicationHost : IDisposable
             FirstDayOfWeek,
             () => saleHistoryWindow?.EarliestBusinessDay(),
             lookups);
-        view.AttachReprint(async (actor, uid, token) =>
-        {
-            var outcome = await Reprinting.RePrintAsync(actor, uid, token).ConfigureAwait(true);
-            // A null result means no copy was reprinted. A reprint reports the copies printed.
-            return outcome.Verdict != ReprintVerdict.Reprinted ? null : outcome.PrintedCopies;
-        });
+        // A return's receipt is reprinted from its loaded record (ApplicationHost.48.cs).
+        view.AttachReprint(ReprintHistorySaleAsync);
         view.AttachCorrect((actor, uid, reason, token) => BeginReturnCorrectionAsync(actor, uid, reason, token));
         view.AttachVoid((actor, uid, reason, token) => VoidReturnFromHistoryAsync(actor, uid, reason, token));
         AttachReturnHistoryExport(view);
@@ -244,7 +240,7 @@ public sealed partial class ApplicationHost : IDisposable
             SettleExchange = request => CommitExchangeRefundAsync(screen, flow!, cart, request),
             UnitShortName = UnitAbbreviationFor,
             PickCreditCustomer = pick => OpenCounterCustomerPicker(screen, pick),
-            ShopCountry = () => localisation.AvailableCountries.FirstOrDefault(country => !country.IsSynthetic)?.DisplayName ?? "",
+            ShopCountry = () => TalroVia.Core.Localisation.CountryPresets.Shipped.Find(BusinessCountryOf())?.Name ?? string.Empty,
             NoReceiptItems = NoReceiptItemActions(screen, () => flow),
             NoReceiptOffered = CanOfferNoReceipt,
             NoReceiptReview = (request, exchange) => ReviewNoReceiptReturnAsync(request, flow!, exchange, screen),

@@ -116,6 +116,57 @@ public sealed partial class ApplicationHost : IDisposable
         screen ??= SetupPlaceholderPage.Create(this.InterfaceLanguages);
     }
 
+    /// <summary>The Hardware set-up page: this computer's printers (survey, configure, test, archive, the print queue and the
+    /// cash drawer) and the page's hardware settings.</summary>
+    private void ComposeSetupHardwarePage(ref Avalonia.Controls.Control screen)
+    {
+        var scope = new TalroVia.Application.Settings.SettingScopeContext(this.BranchUid, this.RegisterUid, this.Permissions.UserUid);
+        var hardware = new TalroVia.Presentation.ViewModels.HardwareSettingsViewModel(
+            this.InterfaceLanguages,
+            this.Printers,
+            this.ConfigurePrinter,
+            this.TestPrint,
+            this.SurveyPrintersAsync,
+            () => this.Permissions.UserUid is not null ? this.Permissions.BeginActionAs() : null,
+            token => this.DrainPrintQueueAsync(token),
+            this.OpenNoSaleDrawerAsync,
+            OpenBluetoothSettings,
+            this.DeviceOrdinal,
+            new TalroVia.Application.Printing.ArchivePrinterOperation(this.Printers, this.DeviceOrdinal, this.Audit, this.BranchUid, this.RegisterUid));
+        var page = new TalroVia.Presentation.Setup.HardwarePageViewModel(
+            this.InterfaceLanguages,
+            this.SetupNavigation,
+            hardware,
+            this.Settings,
+            this.SettingsAdministration,
+            scope,
+            () => this.Permissions.BeginActionAs(),
+            this.FormatterNow(),
+            this.BaseCurrency,
+            key => this.Permissions.Has(key),
+            () => this.ComposeShell().NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.MoneyAccounts),
+            () => this.PaymentMethods.List());
+        screen = new TalroVia.Presentation.Setup.HardwarePageView(page);
+        // Loading is started and not awaited, so the page shows at once and fills in as data arrives.
+        _ = page.LoadAsync();
+    }
+
+    /// <summary>Opens the system's Bluetooth settings where the system has such a page (Windows); elsewhere reports that it
+    /// could not.</summary>
+    private static bool OpenBluetoothSettings()
+    {
+        if (!System.OperatingSystem.IsWindows()) return false;
+        try
+        {
+            using var settings = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ms-settings:bluetooth") { UseShellExecute = true });
+            return true;
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            return false;
+        }
+    }
+
     /// <summary>The set-up checklist page: this user's rows, each opening its page; a row recorded or looked at refreshes the
     /// set-up badge.</summary>
     private void ComposeSetupChecklistPage(ref Avalonia.Controls.Control screen)

@@ -210,35 +210,6 @@ namespace TalroVia.Composition
         }
 
         /// <summary>
-        /// Returns the import outcome unchanged when no device seeding task was produced. Otherwise
-        /// it returns the merged outcome from that task.
-        /// </summary>
-        private async Task<DevSeedOutcome> WithDevicesAsync(
-            DevSeedOutcome import,
-            string name,
-            CancellationToken cancellationToken)
-        {
-            Task<DevSeedOutcome>? seeded = null;
-            SeedDevices(import, name, cancellationToken, ref seeded);
-            return seeded is null
-                ? import
-                : await seeded.ConfigureAwait(false);
-        }
-
-        /// <summary>
-        /// The task is handed back through the ref parameter, so the caller can tell from null that
-        /// nothing was started.
-        /// </summary>
-        private void SeedDevices(
-            DevSeedOutcome import,
-            string name,
-            CancellationToken cancellationToken,
-            ref Task<DevSeedOutcome>? seeded)
-        {
-            seeded = SeedAndMergeDevicesAsync(import, name, cancellationToken);
-        }
-
-        /// <summary>
         /// Builds an invariant-culture message, so the text does not change with the UI locale. It
         /// lists at most the first five rows that have issues. Each issue appears as
         /// "column:problemKey", for example "line 12 price:negative,sku:missing". With no plan,

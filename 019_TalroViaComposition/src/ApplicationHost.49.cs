@@ -314,17 +314,9 @@ public sealed partial class ApplicationHost : IDisposable
 
         internal bool IsBoughtLevel(PackLevel each) => each.IsBought;
 
-        /// <summary>
-        /// Variants are grouped under their parent; a product with no parent stands as its own
-        /// family.
-        /// </summary>
-        internal Guid FamilyUid((DevCatalogueDevice, Product) each) => each.Item2.ParentUid ?? each.Item2.Uid;
-
         internal bool IsRejectedSerial(SerialLineResult line) => line.Verdict != SerialLineVerdict.Ok;
 
         internal string DescribeSerial(SerialLineResult line) => $"{line.Verdict} {line.Code}";
-
-        internal bool IsChangedDevice(DevCatalogueDevice each) => each.Fate != DevDeviceFate.InStock;
 
         internal bool IsSaleEntry(StockLedgerEntry entry) => entry.Reason == MovementReason.Sale;
 

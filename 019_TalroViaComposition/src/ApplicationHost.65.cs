@@ -20,8 +20,8 @@ public sealed partial class ApplicationHost : IDisposable
 {
     /// <summary>
     /// Imports one of the named sample catalogues into the onboarded shop, then
-    /// seeds its lots and devices. A catalogue whose sentinel product is already
-    /// present is not imported again; its lots and devices are still seeded.
+    /// seeds its lots. A catalogue whose sentinel product is already
+    /// present is not imported again; its lots are still seeded.
     /// </summary>
     private async Task<DevSeedOutcome> SeedDevCatalogueAsync(string name, CancellationToken cancellationToken)
     {
@@ -35,14 +35,14 @@ public sealed partial class ApplicationHost : IDisposable
             return new DevSeedOutcome(DevSeedVerdict.NotOnboarded,
                 "No shop is onboarded in this data folder, so there is nowhere to import products to.");
 
-        // The sentinel SKU marks a catalogue as already imported. Lots and devices are still
+        // The sentinel SKU marks a catalogue as already imported. Lots are still
         // seeded on this path, so a rerun can complete seeding an earlier run left unfinished.
         if (Products.FindBySku(catalogue.SentinelSku) is not null)
         {
             DevSeedOutcome already = new(DevSeedVerdict.AlreadyApplied, FormattableString.Invariant(
                 $"The '{name}' catalogue is already in the shop (found {catalogue.SentinelSku}); nothing was written."));
             DevLotsPass alreadyLots = await EnsureDevLotsAsync(name, cancellationToken).ConfigureAwait(false);
-            return await WithDevicesAsync(WithLots(already, alreadyLots), name, cancellationToken).ConfigureAwait(false);
+            return WithLots(already, alreadyLots);
         }
 
         // The seeding identity gets only the permissions the import and its opening stock need.
@@ -76,17 +76,14 @@ public sealed partial class ApplicationHost : IDisposable
         DevSeedOutcome imported = new(
             result.Failures.Count == 0 ? DevSeedVerdict.Applied : DevSeedVerdict.AppliedWithFailures,
             FormattableString.Invariant($"The '{name}' catalogue: {counts}."));
-        // When any row failed, lots and devices are not seeded, so they are never attached to a
+        // When any row failed, lots are not seeded, so they are never attached to a
         // partially imported catalogue.
         if (result.Failures.Count != 0)
             return imported;
 
         DevLotsPass lots = await EnsureDevLotsAsync(name, cancellationToken).ConfigureAwait(false);
         DevSeedOutcome withLots = WithLots(imported, lots);
-        // A refused lots pass stops here, so devices are never seeded without their lots.
-        if (withLots.Verdict == DevSeedVerdict.Refused)
-            return withLots;
-        return await WithDevicesAsync(withLots, name, cancellationToken).ConfigureAwait(false);
+        return withLots;
     }
 
     /// <summary>

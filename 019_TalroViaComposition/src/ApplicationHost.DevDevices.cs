@@ -292,4 +292,71 @@ public sealed partial class ApplicationHost : IDisposable
 
         return new DevDevicesPass(taken, sold, boughtBack, writtenOff, refused, string.Empty);
     }
+
+    // Moved here from .Reports.cs, .26.cs and .49.cs: the rest of the devices pass, out of the build with it.
+    /// <summary>The dev seed's import pass merged with its catalogue devices pass.</summary>
+    async Task<DevSeedOutcome> SeedAndMergeDevicesAsync(DevSeedOutcome import, string name, CancellationToken cancellationToken) {
+        var devices = await DevDevicesPassAsync(name, cancellationToken).ConfigureAwait(false);
+        return WithDevices(import, devices);
+    }
+
+    /// <summary>
+    /// As the lots pass: a devices failure turns the outcome into Refused, a skip only adds a
+    /// note, and with nothing written the import is returned as it is.
+    /// </summary>
+    static DevSeedOutcome WithDevices(DevSeedOutcome import, DevDevicesPass devices) {
+        if (devices.Failure is { Length: > 0 } failure) {
+            return new DevSeedOutcome(DevSeedVerdict.Refused,
+                FormattableString.Invariant($"{import.Detail} The catalogue devices stopped: {failure}."));
+        }
+        if (devices.Skipped.Length > 0) {
+            return import with { Detail = FormattableString.Invariant($"{import.Detail} Note: {devices.Skipped}.") };
+        }
+        if (devices.Received + devices.Sold + devices.BoughtBack + devices.WrittenOff == 0) {
+            return import;
+        }
+        return new DevSeedOutcome(
+            import.Verdict == DevSeedVerdict.Refused ? DevSeedVerdict.Refused : DevSeedVerdict.Applied,
+            FormattableString.Invariant($"{import.Detail} Catalogue devices: received {devices.Received}, sold {devices.Sold}, bought back {devices.BoughtBack}, written off {devices.WrittenOff}."));
+    }
+
+        /// <summary>
+        /// Returns the import outcome unchanged when no device seeding task was produced. Otherwise
+        /// it returns the merged outcome from that task.
+        /// </summary>
+        private async Task<DevSeedOutcome> WithDevicesAsync(
+            DevSeedOutcome import,
+            string name,
+            CancellationToken cancellationToken)
+        {
+            Task<DevSeedOutcome>? seeded = null;
+            SeedDevices(import, name, cancellationToken, ref seeded);
+            return seeded is null
+                ? import
+                : await seeded.ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// The task is handed back through the ref parameter, so the caller can tell from null that
+        /// nothing was started.
+        /// </summary>
+        private void SeedDevices(
+            DevSeedOutcome import,
+            string name,
+            CancellationToken cancellationToken,
+            ref Task<DevSeedOutcome>? seeded)
+        {
+            seeded = SeedAndMergeDevicesAsync(import, name, cancellationToken);
+        }
+
+
+        /// <summary>
+        /// Variants are grouped under their parent; a product with no parent stands as its own
+        /// family.
+        /// </summary>
+        internal Guid FamilyUid((DevCatalogueDevice, Product) each) => each.Item2.ParentUid ?? each.Item2.Uid;
+
+
+        internal bool IsChangedDevice(DevCatalogueDevice each) => each.Fate != DevDeviceFate.InStock;
+
 }

@@ -415,30 +415,4 @@ public sealed partial class ApplicationHost : IDisposable
     public ViewCustomerDevicesOperation CustomerDevices =>
         customerDevices ??= new ViewCustomerDevicesOperation(
             new SqliteCustomerDeviceReads(writer, BaseCurrency), Audit, BranchUid, () => RegisterUid);
-
-    /// <summary>The dev seed's import pass merged with its catalogue devices pass.</summary>
-    async Task<DevSeedOutcome> SeedAndMergeDevicesAsync(DevSeedOutcome import, string name, CancellationToken cancellationToken) {
-        var devices = await DevDevicesPassAsync(name, cancellationToken).ConfigureAwait(false);
-        return WithDevices(import, devices);
-    }
-
-    /// <summary>
-    /// As the lots pass: a devices failure turns the outcome into Refused, a skip only adds a
-    /// note, and with nothing written the import is returned as it is.
-    /// </summary>
-    static DevSeedOutcome WithDevices(DevSeedOutcome import, DevDevicesPass devices) {
-        if (devices.Failure is { Length: > 0 } failure) {
-            return new DevSeedOutcome(DevSeedVerdict.Refused,
-                FormattableString.Invariant($"{import.Detail} The catalogue devices stopped: {failure}."));
-        }
-        if (devices.Skipped.Length > 0) {
-            return import with { Detail = FormattableString.Invariant($"{import.Detail} Note: {devices.Skipped}.") };
-        }
-        if (devices.Received + devices.Sold + devices.BoughtBack + devices.WrittenOff == 0) {
-            return import;
-        }
-        return new DevSeedOutcome(
-            import.Verdict == DevSeedVerdict.Refused ? DevSeedVerdict.Refused : DevSeedVerdict.Applied,
-            FormattableString.Invariant($"{import.Detail} Catalogue devices: received {devices.Received}, sold {devices.Sold}, bought back {devices.BoughtBack}, written off {devices.WrittenOff}."));
-    }
 }

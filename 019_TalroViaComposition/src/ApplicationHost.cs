@@ -243,6 +243,19 @@ public sealed partial class ApplicationHost : IDisposable
             CancellationToken.None));
     }
 
+    private IIssuedLicenceAcceptor? issuedLicence;
+
+    /// <summary>The acceptor of a licence the cloud issues with a setup or onboarding answer, composed on first use.</summary>
+    private IIssuedLicenceAcceptor IssuedLicence
+    {
+        get
+        {
+            if (issuedLicence is null)
+                ComposeIssuedLicenceAcceptor(ref issuedLicence!);
+            return issuedLicence;
+        }
+    }
+
     private void ComposeIssuedLicenceAcceptor(ref IIssuedLicenceAcceptor acceptor)
     {
         acceptor = new IssuedLicenceAcceptor(

@@ -11,7 +11,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.Views;
 
 [EditionFeature(Feature.ReportCore)]
-public sealed class ReportEmptyState : UserControl
+public sealed partial class ReportEmptyState : UserControl
 {
     public static readonly StyledProperty<Symbol> GlyphProperty =
         AvaloniaProperty.Register<ReportEmptyState, Symbol>(nameof(Glyph), Symbol.ChartMultiple);
@@ -33,12 +33,6 @@ public sealed class ReportEmptyState : UserControl
 
     public static readonly RoutedEvent<RoutedEventArgs> SecondaryRequestedEvent =
         RoutedEvent.Register<ReportEmptyState, RoutedEventArgs>(nameof(SecondaryRequested), RoutingStrategies.Bubble);
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    internal UserControl Root;
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    internal EmptyStateCard Card;
 
     public ReportEmptyState() => InitializeComponent();
 
@@ -91,14 +85,4 @@ public sealed class ReportEmptyState : UserControl
 
     private void OnSecondary(object? sender, RoutedEventArgs e) =>
         RaiseEvent(new RoutedEventArgs(SecondaryRequestedEvent));
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.1.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml) AvaloniaXamlLoader.Load(this);
-        var nameScope = this.FindNameScope();
-        Root = nameScope?.Find<UserControl>("Root")!;
-        Card = nameScope?.Find<EmptyStateCard>("Card")!;
-    }
 }

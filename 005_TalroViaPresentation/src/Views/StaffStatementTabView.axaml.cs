@@ -13,42 +13,7 @@ namespace TalroVia.Presentation.Views;
 [EditionFeature(Feature.HumanResources)]
 public sealed partial class StaffStatementTabView : UserControl
 {
-    internal InlineNotice StatementFailure;
-    internal BalanceText BalanceWords;
-    internal Avalonia.Controls.TextBlock LoanLine;
-    internal Avalonia.Controls.TextBlock EarnedNumber;
-    internal Avalonia.Controls.TextBlock EarnedCaption;
-    internal Avalonia.Controls.TextBlock HeldWarning;
-    internal Avalonia.Controls.Button AdvanceButton;
-    internal Avalonia.Controls.Button PayButton;
-    internal TitledCard StatementLoans;
-    internal Avalonia.Controls.ItemsControl StatementLoanRows;
-    internal BrarivanTable StatementTable;
-    internal Avalonia.Controls.TextBlock StatementNote;
-
     public StaffStatementTabView() => InitializeComponent();
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        var nameScope = this.FindNameScope();
-        StatementFailure = nameScope?.Find<InlineNotice>("StatementFailure");
-        BalanceWords = nameScope?.Find<BalanceText>("BalanceWords");
-        LoanLine = nameScope?.Find<Avalonia.Controls.TextBlock>("LoanLine");
-        EarnedNumber = nameScope?.Find<Avalonia.Controls.TextBlock>("EarnedNumber");
-        EarnedCaption = nameScope?.Find<Avalonia.Controls.TextBlock>("EarnedCaption");
-        HeldWarning = nameScope?.Find<Avalonia.Controls.TextBlock>("HeldWarning");
-        AdvanceButton = nameScope?.Find<Avalonia.Controls.Button>("AdvanceButton");
-        PayButton = nameScope?.Find<Avalonia.Controls.Button>("PayButton");
-        StatementLoans = nameScope?.Find<TitledCard>("StatementLoans");
-        StatementLoanRows = nameScope?.Find<Avalonia.Controls.ItemsControl>("StatementLoanRows");
-        StatementTable = nameScope?.Find<BrarivanTable>("StatementTable");
-        StatementNote = nameScope?.Find<Avalonia.Controls.TextBlock>("StatementNote");
-    }
 
     protected override void OnAttachedToVisualTree(Avalonia.VisualTreeAttachmentEventArgs e)
     {

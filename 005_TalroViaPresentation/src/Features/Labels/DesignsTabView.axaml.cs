@@ -28,12 +28,6 @@ public sealed partial class DesignsTabView : UserControl
     {
         InitializeComponent();
         model = null!;
-        // Detaching drops the model subscription so a view that has left the tree no longer reacts
-        // to model changes.
-        DetachedFromVisualTree += (_, _) => model.PropertyChanged -= OnModelChanged;
-        // Focus is posted at Loaded priority so the faces are laid out before one of them takes
-        // focus.
-        AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(FocusFace, DispatcherPriority.Loaded);
     }
 
     /// <summary>The tab over its page model, as the page composes it.</summary>
@@ -44,6 +38,12 @@ public sealed partial class DesignsTabView : UserControl
         this.model = model;
         DataContext = model;
         model.PropertyChanged += OnModelChanged;
+        // Detaching drops the model subscription so a view that has left the tree no longer reacts
+        // to model changes.
+        DetachedFromVisualTree += (_, _) => model.PropertyChanged -= OnModelChanged;
+        // Focus is posted at Loaded priority so the faces are laid out before one of them takes
+        // focus.
+        AttachedToVisualTree += (_, _) => Dispatcher.UIThread.Post(FocusFace, DispatcherPriority.Loaded);
         AddHandler(KeyDownEvent, OnPreviewKeyDown, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddHandler(KeyDownEvent, OnKeyDownBubbled, Avalonia.Interactivity.RoutingStrategies.Bubble);
     }
