@@ -347,8 +347,8 @@ public sealed partial class ApplicationHost : IDisposable
         ComposePurchasesQuickScreen(destination, ref screen);
     }
 
-    // Each Purchases section is composed as its pending page (PurchasesStringKeys.Pending*), which
-    // routes the manager to the suppliers page, until the section's own page is composed here.
+    // A Purchases section whose page is not composed here yet shows its pending page
+    // (PurchasesStringKeys.Pending*), which routes the manager to the suppliers page.
     private void ComposePurchasesOrdersScreen(NavigationDestination destination, ref Control screen)
     {
         if (destination == NavigationDestination.PurchasesOrders)
@@ -361,10 +361,19 @@ public sealed partial class ApplicationHost : IDisposable
             screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingReceipts);
     }
 
+    /// <summary>The purchase-bills page over the billing operations; a pending intent opens once the page attaches.</summary>
     private void ComposePurchasesBillsScreen(NavigationDestination destination, ref Control screen)
     {
-        if (destination == NavigationDestination.PurchasesBills)
-            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingBills);
+        if (destination != NavigationDestination.PurchasesBills)
+            return;
+        var model = new PurchaseBillsPageViewModel(new PurchaseBillsServices(
+                Billing, Purchasing.Receipts, Purchasing.Receipt, Procurement.VoidBill, new PurchaseBillsPageSources(this),
+                InterfaceLanguages, FormatterNow(), Permissions, Permissions, () => Clock.Effective, BusinessDayNow,
+                Ids.NewId, BaseCurrency, WeekStartsOn),
+            RouteToPurchasesPage);
+        if (TakePurchasesIntent(destination) is { } intent)
+            _ = model.OpenAsync(intent);
+        screen = new PurchaseBillsPageView { DataContext = model };
     }
 
     private void ComposePurchasesReturnsScreen(NavigationDestination destination, ref Control screen)

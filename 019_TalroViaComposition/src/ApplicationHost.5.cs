@@ -202,11 +202,6 @@ public sealed partial class ApplicationHost : IDisposable
         return outcome;
     }
 
-    /// <summary>The sale finaliser's trade-in writer: the bought device, its bill and the seller's payment.</summary>
-    private ISaleTradeIns BuildTradeInBuyer(IIdGenerator ids, IClock clock, Func<TimeConfidence> confidence) =>
-        new SaleTradeIns(writer, NumberingSeries, supplierPaymentService, ids, clock, confidence, BusinessCalendar(),
-            BaseCurrency, BranchUid, DeviceOrdinal, WithinAudit(ids));
-
     /// <summary>
     /// Voids a sale's trade-ins through the supplier payment and purchase bill services. The cast
     /// requires PurchaseBillVoids to be the SQLite service the constructor builds.
@@ -223,17 +218,6 @@ public sealed partial class ApplicationHost : IDisposable
             BusinessCountryOf, BaseCurrency,
             uid => Products.Find(uid)?.WarrantyCovers ?? Array.Empty<TalroVia.Domain.Catalog.WarrantyCover>(),
             () => BusinessCalendar().DayOf(Clock.Effective));
-
-    private void UseTradeIns(
-        IIdGenerator ids,
-        IClock clock,
-        Func<TimeConfidence> confidence,
-        ref Func<ISaleTradeIns> buyer)
-    {
-        // The generator is copied into a local so the lambda captures that local.
-        var allocator = ids;
-        buyer = () => BuildTradeInBuyer(allocator, clock, confidence);
-    }
 
     private void UseTradeInVoids(ref Func<ISaleTradeInVoids> voids)
     {

@@ -840,14 +840,13 @@ public sealed partial class ApplicationHost
         ConstructBranchAuthority(ids, confidence);
         ConstructBranchJoin(ids, confidence, location);
         ConstructBranchSignals(monotonic, confidence);
-        Func<ISaleTradeIns> tradeIns = null!;
-        UseTradeIns(ids, clock, confidence, ref tradeIns);
+        // No trade-in writer (ApplicationHost.TradeInBuyer.cs, out of the build: SaleTradeIns is written nowhere), so
+        // the finaliser refuses a sale carrying trade-ins as RefusedTradeInUnavailable.
         var finalisation = new SaleFinalisationService(writer, NumberingSeries, StockMovementWriter, ids, clock, confidence,
             BusinessCalendar(), terminal, oplog, counterActivity,
             () => new ReturnDocumentService(StockMovementWriter, Ids, terminal, BranchUid, RegisterUid ?? Guid.Empty, oplog,
                 Operations),
-            new VoidDocumentService(StockMovementWriter, StockLedger, Ids, terminal, Operations, oplog, TradeInVoidsFactory()),
-            tradeIns: tradeIns);
+            new VoidDocumentService(StockMovementWriter, StockLedger, Ids, terminal, Operations, oplog, TradeInVoidsFactory()));
         // The pieces expect the emitter in front of the finalisation: a sale that wrote documents
         // nudges the branch's other computers.
         SaleFinalisation = new NudgingSaleFinalisation(finalisation, nudgeEmitter);
@@ -884,8 +883,9 @@ public sealed partial class ApplicationHost
         ConstructSalesReports();
         ConstructDashboardLayouts();
         ConstructDashboard();
-        ConstructReportRegistry();
+        // The Staff reports' audit reader is opened before the registry, whose staff runner reads it.
         ConstructStaffReportReader(location, monotonic);
+        ConstructReportRegistry();
         ConstructCustomerDisplay(catalogSource, new SettingScopeContext(BranchUid, RegisterUid, null));
         ConstructUpdateFlow();
         ComposeAlerts();

@@ -221,7 +221,7 @@ public sealed partial class ApplicationHost
             audit, BranchUid, RegisterUid, branchRole);
     }
 
-    /// <summary>The stock pages' shared sources and queries, then each page's components.</summary>
+    /// <summary>The stock pages' shared sources and queries.</summary>
     private void ConstructStockPages(BranchRoleSource branchRole)
     {
         // The name directory and list source must be assigned before the page constructors below,
@@ -234,12 +234,8 @@ public sealed partial class ApplicationHost
             () => BusinessCalendar().DayOf(Clock.Effective),
             EditionFeatures.Has(Feature.ExpiryTracking), EditionFeatures.Has(Feature.SerialTracking),
             audit, BranchUid, RegisterUid, searchCatalogueHost);
-        // Expiry, serials, reorder and variant distribution each depend only on the shared sources
-        // above, so their order relative to one another does not matter.
-        ConstructStockPageExpiry();
-        ConstructStockPageSerials(branchRole);
-        ConstructStockPageReorder(branchRole);
-        ConstructVariantDistribution(branchRole);
+        // Expiry, serials, reorder and variant distribution are composed by the constructor after
+        // the product suppliers and purchasing they read (ApplicationHost.Construction.cs).
     }
 
     /// <summary>Travels to the stock page the intent targets, holding the intent for that page until it is composed.</summary>

@@ -1,4 +1,5 @@
 using TalroVia.Application.Sync;
+using TalroVia.Core.Sync;
 
 namespace TalroVia.Sync;
 
@@ -42,6 +43,46 @@ public sealed class StreamSetPlanner
     }
 
     /// <summary>The position held for the stream named by ordinal and epoch, or zero when none is held.</summary>
+    /// <summary>
+    /// Plans one chunk per stream this device holds, the asker's own stream aside, each starting
+    /// after the sequence the request says the asker already holds of it. At most the planner's
+    /// maximum of streams is served; the rest are counted as unserved.
+    /// </summary>
+    public StreamSetPlan Plan(StreamSetRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ChunkPlanner chunks = new(source, budget);
+        List<StreamAnswer> answers = [];
+        int unserved = 0;
+        foreach (StreamPosition held in source.Streams())
+        {
+            // The asker's own stream is never sent back to it; an impossible position names no stream.
+            if (!held.IsPossible || (held.DeviceOrdinal == own.DeviceOrdinal && held.InstallEpoch == own.InstallEpoch))
+            {
+                continue;
+            }
+
+            if (answers.Count >= maximumStreams)
+            {
+                unserved++;
+                continue;
+            }
+
+            long after = HeldThrough(request.Streams, held.DeviceOrdinal, held.InstallEpoch);
+            ReplicationChunk chunk = chunks.Plan(held.DeviceOrdinal, held.InstallEpoch,
+                new OplogCoordinate(held.DeviceOrdinal, held.InstallEpoch, after));
+            // The origin's word about its head is the highest claim it made itself, else none.
+            long claimed = claims.About(new StreamIdentity(held.DeviceOrdinal, held.InstallEpoch))
+                .Where(claim => claim.IsOriginsOwn)
+                .Select(claim => claim.ClaimedLatestSeq)
+                .DefaultIfEmpty(0)
+                .Max();
+            answers.Add(new StreamAnswer(chunk, held.AfterSeq, claimed));
+        }
+
+        return new StreamSetPlan(answers, unserved);
+    }
+
     private static long HeldThrough(IReadOnlyList<StreamPosition> holdings, int ordinal, long epoch)
     {
         // The first holding matching both ordinal and epoch wins; a same ordinal under another

@@ -78,6 +78,46 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
     IReadOnlyList<AlertHistoryRow> historyRows;
 
     /// <summary>Keyboard keys for this page.</summary>
+    public AlertCentrePageViewModel(
+        AlertCentreServices services,
+        Func<ReportIntent, bool> openAlert,
+        Func<NavigationDestination, bool> canNavigate,
+        Func<NavigationDestination, bool> navigate,
+        Action alertsChanged,
+        Func<CancellationToken, Task<bool>>? backUpNow)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(openAlert);
+        ArgumentNullException.ThrowIfNull(canNavigate);
+        ArgumentNullException.ThrowIfNull(navigate);
+        ArgumentNullException.ThrowIfNull(alertsChanged);
+        this.services = services;
+        this.openAlert = openAlert;
+        this.canNavigate = canNavigate;
+        this.navigate = navigate;
+        this.alertsChanged = alertsChanged;
+        this.backUpNow = backUpNow;
+        checkedAgain = new Dictionary<string, DateTimeOffset>(StringComparer.Ordinal);
+        historyNames = [];
+        historyKind = KeyAll;
+        historySearch = string.Empty;
+        historyRows = Array.Empty<AlertHistoryRow>();
+        SeriousCards = [];
+        WarningCards = [];
+        InformationCards = [];
+        SeenRows = [];
+        HistoryRowViews = new BatchCollection<AlertHistoryRowViewModel>();
+        Tabs = [];
+        HistoryKinds = [];
+        PageKeys = new PageKeys(services.Localiser, null, [SalesCommand.PageFind]);
+        // The history period starts on any date; a commit narrows it and reads the history again.
+        Duration = new DurationPickerViewModel(services.Localiser, services.Formatter, services.Today, services.FirstDayOfWeek, null,
+            [ReportPreset.Today, ReportPreset.Last7Days, ReportPreset.Last30Days, ReportPreset.ThisMonth, ReportPreset.PreviousMonth],
+            ReportPreset.Last30Days, null, null, null, startsOnAnyDate: true);
+        Duration.Applied += OnDurationCommitted;
+        Resolve();
+    }
+
     public PageKeys PageKeys { get; }
 
     /// <summary>The label of the search key, for the status bar.</summary>

@@ -42,5 +42,5 @@ public sealed class StaffPayReportCatalog : IReportFamilyCatalog
     /// </summary>
     private static ReportDefinition Row(ReportId id, string name, string description, Type operation, PermissionKey also) =>
         new(id, ReportFamily.Employee, ReportDefinition.PermissionFor(ReportFamily.Employee), ReportDefinition.ExportPermissionFor(ReportFamily.Employee),
-            name, description, ReportDimensions.None, operation) { AlsoRequires = also };
+            name, description, ReportDimensions.None, operation, DeclaresNoDrill: true) { AlsoRequires = also };
 }
