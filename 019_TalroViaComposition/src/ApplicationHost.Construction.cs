@@ -412,6 +412,7 @@ public sealed partial class ApplicationHost
         effectiveTime = new EffectiveTimeRecorder(clock, marks, launch.ClockAtStart?.Mark ?? marks.Read());
         schedules = [];
         pages = new PageCache();
+        PageCaching = PageCachePolicy.Production;
         liveReportPages = [];
         restoredLotNotices = [];
         restoredLotChoices = [];

@@ -122,7 +122,7 @@ public sealed class CategoriesPageViewModel : LocalisedViewModel, IDisposable
         this.writeOwnership = writeOwnership;
         BrandNameField = new InputField(InputRules.For(InputKind.Name), localiser, true, null);
         PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind, SalesCommand.PageNew,
-            SalesCommand.PageSave, SalesCommand.PageSaveAndAdd, SalesCommand.CancelDialogue);
+            SalesCommand.PageSave, SalesCommand.PageSaveAndAdd);
         Resolve();
     }
 
@@ -185,7 +185,7 @@ public sealed class CategoriesPageViewModel : LocalisedViewModel, IDisposable
     public bool CanSaveAnotherBrand => IsNewBrand;
     public string SaveShortcut => PageKeys.Label(SalesCommand.PageSave);
     public string SaveAnotherShortcut => PageKeys.Label(SalesCommand.PageSaveAndAdd);
-    public string CancelShortcut => PageKeys.Label(SalesCommand.CancelDialogue);
+    public string CancelShortcut => TalroVia.Presentation.Sales.SalesText.Chord(localiser, ShortcutChord.Of(ShortcutKey.Escape));
     public string MoveConfirmText { get; private set; } = string.Empty;
 
     /// <summary>The editor panels' words.</summary>

@@ -145,7 +145,7 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         }
         // Each page instance gets its own draft key at build time.
         clientKey = ids.NewId();
-        PageKeys = new PageKeys(localiser, null, new[] { SalesCommand.PageSave, SalesCommand.DeviceCheck });
+        PageKeys = new PageKeys(localiser, "devices", new[] { SalesCommand.PageSave, SalesCommand.DeviceCheck });
         // The localised texts are resolved once here, before the first bind.
         Resolve();
     }

@@ -162,7 +162,7 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         }
 
         Affix = MoneyAffix.From(formatter);
-        PageKeys = new PageKeys(localiser, null, [SalesCommand.FindProduct]);
+        PageKeys = new PageKeys(localiser, null, [SalesCommand.PageFind]);
         Resolve();
     }
 
@@ -885,7 +885,7 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         SearchPlaceholder = Localiser.Text(BatchesStringKeys.Search);
         SearchName = Localiser.Text(BatchesStringKeys.SearchName);
         SearchClearLabel = Localiser.Text(BatchesStringKeys.SearchClear);
-        FindKey = PageKeys.Label(SalesCommand.FindProduct);
+        FindKey = PageKeys.Label(SalesCommand.PageFind);
         EscapeKey = Localiser.Text(BatchesStringKeys.KeyEscape);
         ChipsName = Localiser.Text(BatchesStringKeys.Chips);
         ViewsName = Localiser.Text(BatchesStringKeys.Views);

@@ -1,6 +1,9 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using TalroVia.Application.Customers;
+using TalroVia.Application.Input;
+using TalroVia.Application.Reporting;
+using TalroVia.Core.Input;
 using TalroVia.Application.Network;
 using TalroVia.Application.Security;
 using TalroVia.Core.Editions;
@@ -117,6 +120,17 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         this.route = route;
         this.notifier = notifier;
         this.limits = limits;
+        Lines = [];
+        TablePageSize = LinesPageSize;
+        CorrectDirections = [];
+        CorrectPurposes = [];
+        VoidReasonField = new InputField(InputRules.For(InputKind.FreeText), localiser, isRequired: true);
+        CorrectAmountField = new InputField(InputRules.Money(formatter.Profile), localiser, isRequired: true);
+        CorrectNoteField = new InputField(InputRules.For(InputKind.FreeText), localiser, isRequired: true);
+        // The statement period starts on any date, so an opened account shows whole until a range is chosen.
+        Duration = new DurationPickerViewModel(localiser, formatter, () => DateOnly.FromDateTime(now().Date), () => DayOfWeek.Monday, null,
+            [ReportPreset.Today, ReportPreset.Last7Days, ReportPreset.Last30Days, ReportPreset.ThisMonth, ReportPreset.PreviousMonth],
+            ReportPreset.Last30Days, null, null, null, startsOnAnyDate: true);
         // Words are resolved once here, so the page reads in the operator's language before its first open.
         Resolve();
     }

@@ -900,7 +900,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         EscapeKey = localiser.Text(StringKeys.SalesKeyEscape);
         EnterKey = localiser.Text(StringKeys.SalesKeyEnter);
         SaveKey = PageKeys.Label(SalesCommand.PageSave);
-        NewKey = PageKeys.Label(SalesCommand.NewSale);
+        NewKey = PageKeys.Label(SalesCommand.PageNew);
         FindKey = PageKeys.Label(SalesCommand.PageFind);
         Rebuild();
     }

@@ -31,8 +31,9 @@ public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
         ReturnsHistoryViewModel model,
         Func<Guid, Task<SalesHistoryView?>>? openSale = null)
     {
-        InitializeComponent();
+        // The layout wires the model's methods, so the model is kept before it is built.
         this.model = model;
+        InitializeComponent();
         AttachedToVisualTree += (_, _) =>
         {
             // Loading and initial focus run on the first attach only, even if the view is attached
