@@ -1,0 +1,84 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using TalroVia.Application.Security;
+using TalroVia.Composition;
+using TalroVia.Core.Diagnostics;
+using TalroVia.Core.Identity;
+using TalroVia.Domain.Security;
+using TalroVia.Persistence.Device;
+using TalroVia.Persistence.Location;
+using TalroVia.Persistence.Migrations;
+using TalroVia.Persistence.Startup;
+using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.ViewModels;
+
+namespace TalroVia.Presentation.Tests;
+
+/// <summary>Signed in as the shop's administrator, every destination the menu offers opens its page.</summary>
+public sealed class NavigationTests
+{
+    [AvaloniaFact]
+    public async Task Every_destination_the_menu_offers_an_administrator_opens_its_page()
+    {
+        var (folder, launch, bound) = await StartTests.LaunchAsync();
+        try
+        {
+            using ApplicationHost host = bound;
+            host.Prepare();
+            Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
+            Guid owner = Guid.NewGuid();
+            host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
+            host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
+            host.Permissions.SignIn(owner);
+
+            List<Control> shown = [];
+            host.ComposeStartupScreen(shown.Add);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            Window window = new() { Width = 1280, Height = 800 };
+            window.Show();
+            List<string> failures = [];
+            int opened = 0;
+            foreach (NavigationDestination destination in Enum.GetValues<NavigationDestination>())
+            {
+                if (!shell.CanNavigateTo(destination))
+                {
+                    continue;
+                }
+
+                // The shell ignores a move to the screen already selected: step away first.
+                if (shell.Selected?.Destination == destination)
+                {
+                    shell.NavigateTo(shell.Navigation.First(item => item.Destination != destination && !NavigationGenerator.IsGroupHead(item.Destination)).Destination);
+                }
+
+                shown.Clear();
+                try
+                {
+                    shell.NavigateTo(destination);
+                    Control page = Assert.Single(shown);
+                    window.Content = page;
+                    window.UpdateLayout();
+                    opened++;
+                }
+                catch (Exception fault)
+                {
+                    failures.Add(destination + ": " + fault.GetType().Name + ": " + fault.Message);
+                }
+            }
+
+            window.Close();
+            // Pages that load in the background finish before the host is disposed.
+            await Task.Delay(500);
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
+            Assert.True(opened > 10, "pages opened: " + opened);
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}
