@@ -337,6 +337,7 @@ public sealed partial class ApplicationHost : IDisposable
             NavigationDestination.SalesHistory => ComposeSalesHistory(),
             NavigationDestination.Returns => ComposeReturnHistory(),
             NavigationDestination.OrdersDashboard => ComposeOrdersDashboard(),
+            NavigationDestination.CashManagement => ComposeCashManagement(),
             NavigationDestination.CustomerList => ComposeCustomerList(),
             NavigationDestination.StockOnHand => ComposeStockOnHandScreen(intent),
             _ => null,
@@ -349,6 +350,8 @@ public sealed partial class ApplicationHost : IDisposable
         ComposeStockCountsScreen(destination, ref screen);
         ComposeStockTransfersScreen(destination, ref screen);
         ComposeStockBatchesScreen(destination, ref screen);
+        ComposeStockAdjustmentsScreen(destination, ref screen);
+        ComposeStockReorderScreen(destination, ref screen);
         ComposeMoneyAccountsPage(destination, intent, ref screen);
         ComposeMoneyExpensesPage(destination, intent, ref screen);
         ComposeMoneyTransfersPage(destination, intent, ref screen);
@@ -388,7 +391,7 @@ public sealed partial class ApplicationHost : IDisposable
             || pendingPurchasesIntent?.Target == destination
             || pendingStockIntent?.Target == destination
             || (pendingSaleUid is not null && destination == NavigationDestination.SalesHistory)
-            || (pendingProductUid is not null && destination == NavigationDestination.Products)
+            || (pendingProductUid is not null && destination == NavigationDestination.ProductsProducts)
             || (pendingReturnUid is not null && destination == NavigationDestination.Returns)
             || (pendingOrdersDrill is { } drill && destination == (drill.Target == OrdersDrillTarget.Returns
                 ? NavigationDestination.Returns

@@ -277,10 +277,10 @@ public sealed partial class ApplicationHost : IDisposable
 
 		private void ComposeProductsProductsScreen(NavigationDestination destination, ref Control screen)
 		{
-			if (destination != NavigationDestination.Products) return;
+			if (destination != NavigationDestination.ProductsProducts) return;
 		// The intent is taken before the page is built, so it is used only once. A pending product
 		// is opened only when no intent was supplied.
-		var productsIntent = TakeProductsIntent(NavigationDestination.Products);
+		var productsIntent = TakeProductsIntent(NavigationDestination.ProductsProducts);
 
 		Func<UserActor?> actors = () => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null;
 		var productsModel = new ProductsViewModel(

@@ -333,9 +333,9 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // Customers is composed as the suppliers page too. The remaining composers are each called
         // in turn and left to decide whether the destination is theirs.
-        if (destination is NavigationDestination.Suppliers or NavigationDestination.Customers)
+        if (destination is NavigationDestination.Suppliers or NavigationDestination.Customers or NavigationDestination.PurchasesSuppliers)
         {
-            screen = ComposePurchasesSuppliers();
+            screen = ComposePurchasesSuppliers(destination);
             return;
         }
 
@@ -347,18 +347,52 @@ public sealed partial class ApplicationHost : IDisposable
         ComposePurchasesQuickScreen(destination, ref screen);
     }
 
-    // A Purchases section whose page is not composed here yet shows its pending page
-    // (PurchasesStringKeys.Pending*), which routes the manager to the suppliers page.
+    /// <summary>The purchase-orders page: its services, the stock pages' approvals and a supplier panel of its own.</summary>
     private void ComposePurchasesOrdersScreen(NavigationDestination destination, ref Control screen)
     {
-        if (destination == NavigationDestination.PurchasesOrders)
-            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingOrders);
+        if (destination != NavigationDestination.PurchasesOrders)
+            return;
+        Func<Guid, CancellationToken, Task<IReadOnlyList<LowStockSuggestion>>> addLow = null;
+        ComposePurchaseOrdersAddLow(ref addLow);
+        var formatter = FormatterNow();
+        var model = new PurchaseOrdersPageViewModel(new PurchaseOrderPageServices(
+                Purchasing, Permissions, Permissions, approvals, Suppliers, StockedProducts, FindPurchaseProductsAsync,
+                PurchaseDocumentPdf, PurchaseDocumentOutput, PurchaseDocumentBusinessNow, PurchaseOrderLocations,
+                SellableLocationUid, BusinessDayNow, () => Clock.Effective, PurchaseOrderApprovalThreshold, Ids.NewId,
+                BaseCurrency, RouteToPurchasesPage, target => ComposeShell().CanNavigateTo(target), addLow,
+                ComposeShell().CanNavigateTo(NavigationDestination.PurchasesBills), PurchasePacks, ScanPurchasePackAsync,
+                PurchaseUnitNames(), RefreshPurchaseUnitNames, WeekStartsOn, ProductPicking, ParentVariants,
+                LibraryPickingFor(LibraryDocument.Order)),
+            InterfaceLanguages, formatter, Notifier, UseStockApprovals(new PageApprovals()),
+            NewPurchaseSupplierPanel(),
+            TakePurchasesIntent(destination), DraftLeave);
+        AttachPurchaseOrderBulkEdit(model.BulkEdit);
+        _ = model.LoadAsync();
+        screen = new PurchaseOrdersPageView { DataContext = model };
     }
 
+    /// <summary>A supplier quick-add panel of a purchase page's own.</summary>
+    private SupplierEditorViewModel NewPurchaseSupplierPanel() => new(
+        Procurement.Administration, null, InterfaceLanguages, FormatterNow(), BaseCurrency,
+        () => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null, () => Clock.Effective, Notifier, WriteOwnership);
+
+    /// <summary>The receive-goods page over the receiving operations and the host's receiving sources.</summary>
     private void ComposePurchasesReceiptsScreen(NavigationDestination destination, ref Control screen)
     {
-        if (destination == NavigationDestination.PurchasesReceipts)
-            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingReceipts);
+        if (destination != NavigationDestination.PurchasesReceipts)
+            return;
+        var model = new GoodsReceivedPageViewModel(new GoodsReceivedServices(
+                Purchasing, ProductSearch, new GoodsReceivedSources(this), Permissions, RouteToPurchasesPage, RouteToStockPage,
+                target => ComposeShell().CanNavigateTo(target), Ids.NewId, BusinessDayNow, () => Clock.Effective,
+                () => Permissions.UserUid is { } userUid ? DisplayNameOf(userUid) : string.Empty,
+                () => OverReceiptTolerance(new SettingScopeContext(BranchUid, RegisterUid, null)), BaseCurrency,
+                ComposeShell().CanNavigateTo(NavigationDestination.PurchasesBills),
+                EditionFeatures.Has(Feature.LotAndExpiryTracking), WeekStartsOn, ProductPicking, null, ParentVariants,
+                PurchasePrices, ReadPurchasePriceSettings, LibraryPickingFor(LibraryDocument.Receipt)),
+            InterfaceLanguages, FormatterNow(), Notifier, NewPurchaseSupplierPanel(), TakePurchasesIntent(destination), DraftLeave);
+        AttachGoodsReceivedBulkEdit(model.BulkEdit);
+        _ = model.LoadAsync();
+        screen = new GoodsReceivedPageView { DataContext = model };
     }
 
     /// <summary>The purchase-bills page over the billing operations; a pending intent opens once the page attaches.</summary>
@@ -376,22 +410,72 @@ public sealed partial class ApplicationHost : IDisposable
         screen = new PurchaseBillsPageView { DataContext = model };
     }
 
+    /// <summary>The purchase-returns page over the return reads and the return recorder.</summary>
     private void ComposePurchasesReturnsScreen(NavigationDestination destination, ref Control screen)
     {
-        if (destination == NavigationDestination.PurchasesReturns)
-            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingReturns);
+        if (destination != NavigationDestination.PurchasesReturns)
+            return;
+        var model = new PurchaseReturnsPageViewModel(InterfaceLanguages, FormatterNow(),
+            new PurchaseReturnReadOperations(new SqlitePurchaseReturnReads(writer, StockedProducts, BaseCurrency, BranchUid),
+                PurchaseReturnable, audit, BranchUid, RegisterUid),
+            Procurement.Return, Permissions, Permissions, new PurchaseReturnsPageSources(this), PurchaseDocumentPdf,
+            PurchaseDocumentOutput, PurchaseDocumentBusinessNow, Notifier, RouteToPurchasesPage,
+            target => ComposeShell().CanNavigateTo(target), BusinessDayNow, () => Clock.Effective, BaseCurrency,
+            WriteOwnership, DraftLeave, WeekStartsOn, Ids.NewId);
+        AttachPurchaseReturnBulkEdit(model.BulkEdit);
+        if (TakePurchasesIntent(destination) is { } intent)
+            model.Take(intent);
+        _ = model.LoadAsync();
+        screen = new PurchaseReturnsPageView { DataContext = model };
     }
 
+    /// <summary>The supplier-payments page over the payment register, the payer and the voider.</summary>
     private void ComposePurchasesPaymentsScreen(NavigationDestination destination, ref Control screen)
     {
-        if (destination == NavigationDestination.PurchasesPayments)
-            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingPayments);
+        if (destination != NavigationDestination.PurchasesPayments)
+            return;
+        var register = new SqliteSupplierPaymentRegister(writer, BaseCurrency);
+        var model = new SupplierPaymentsPageViewModel(new SupplierPaymentsServices(
+                new ViewSupplierPaymentsOperation(register, PurchaseBillBalances, audit, BaseCurrency, BranchUid, RegisterUid),
+                new ViewSupplierPaymentOperation(register, audit, BranchUid, RegisterUid),
+                new ViewSupplierPayableOperation(PurchaseBillBalances, audit, BaseCurrency, BranchUid, RegisterUid, CustomerLedger),
+                Procurement.Pay, Procurement.VoidPayment, new SupplierPaymentsPageSources(this), PurchaseDocumentPdf,
+                PurchaseDocumentOutput, InterfaceLanguages, FormatterNow(), Permissions, Permissions, () => Clock.Effective,
+                BusinessDayNow, BaseCurrency, Notifier, WeekStartsOn, Ids.NewId, FundsGuidance),
+            RouteToPurchasesPage, target => ComposeShell().CanNavigateTo(target));
+        var intent = TakePurchasesIntent(destination);
+        // The intent opens over the loaded list.
+        _ = LoadThenTakeAsync();
+        async Task LoadThenTakeAsync()
+        {
+            await model.LoadAsync();
+            await model.TakeAsync(intent);
+        }
+        screen = new SupplierPaymentsPageView { DataContext = model };
     }
 
+    /// <summary>The quick-purchase page: a cash or credit buy that brings its stock in at once.</summary>
     private void ComposePurchasesQuickScreen(NavigationDestination destination, ref Control screen)
     {
-        if (destination == NavigationDestination.PurchasesQuick)
-            screen = ComposePurchasesPagePending(destination, PurchasesStringKeys.PendingQuick);
+        if (destination != NavigationDestination.PurchasesQuick)
+            return;
+        TalroVia.Presentation.DeviceCapture.IKnownDeviceLookup? knownDevices = null;
+        ComposeKnownDeviceLookup(BuysFromCustomers, ref knownDevices);
+        var formatter = FormatterNow();
+        var model = new QuickPurchasePageViewModel(new QuickPurchaseServices(
+                Procurement.Record, Billing.QuickPreview, ProductSearch, Purchasing,
+                new CounterCatalogEntry(Permissions, Catalog, Units, ProductSearch), new QuickPurchaseSources(this, BuysFromCustomers),
+                Permissions, RouteToPurchasesPage, target => ComposeShell().CanNavigateTo(target), Ids.NewId, SellableLocationUid,
+                BaseCurrency, PartyLinks.BecomeSupplier, ProductPicking, Procurement.Pay,
+                new ViewSupplierPayableOperation(PurchaseBillBalances, audit, BaseCurrency, BranchUid, RegisterUid, CustomerLedger),
+                CustomerAdmin.Create, null, knownDevices, ParentVariants, EditionFeatures.Has(Feature.LotAndExpiryTracking),
+                PurchasePrices, ReadPurchasePriceSettings, LibraryPickingFor(LibraryDocument.Purchase), null, FundsGuidance),
+            InterfaceLanguages, formatter, Notifier,
+            NewPurchaseSupplierPanel(),
+            DraftLeave);
+        AttachQuickProductVariants(model);
+        _ = model.LoadAsync();
+        screen = new QuickPurchasePageView(model);
     }
 
     private PurchasesPagePendingView ComposePurchasesPagePending(
@@ -446,7 +530,7 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     /// <summary>The suppliers page: the supplier editor, its money slice and its party link.</summary>
-    private SuppliersPageView ComposePurchasesSuppliers()
+    private SuppliersPageView ComposePurchasesSuppliers(NavigationDestination destination)
     {
         // The money slice is filled through the ref composer so it can be replaced where that
         // composer is defined.
@@ -470,7 +554,7 @@ public sealed partial class ApplicationHost : IDisposable
             PartyLinks, Permissions, Permissions, Notifier,
             customerUid => RouteToCustomerPage(CustomerIntent.Account(customerUid))));
 
-        var intent = TakePurchasesIntent(NavigationDestination.Suppliers);
+        var intent = TakePurchasesIntent(destination);
         // The supplier is opened only when the intent carries both the ShowSupplier kind and a
         // supplier uid.
         if (intent is { Kind: PurchasesIntentKind.ShowSupplier, SupplierUid: { } supplierUid })

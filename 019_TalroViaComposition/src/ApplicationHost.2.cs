@@ -254,6 +254,13 @@ public sealed partial class ApplicationHost : IDisposable
             SystemIdentity.AppVersion, BuildEditionOrBasic);
         ComposeAccessCloud(new TalroVia.Adapters.Cloud.AccessCloudHttpClient(cloudHttpClient, deviceHttp, cloudBase, () => clock.SystemUtc, log),
             accessDevice, accessDevice);
+        // Google sign-in for the access pages, composed only where a client secret is configured.
+        ComposeGoogleSignIn(clock);
+        // The licence check-in rides the same client: scheduled once the interface has started, and asked by "check now".
+        checkInService = new TalroVia.Application.Licensing.DeviceCheckInService(AccessCloud, CheckInStore,
+            new TalroVia.Persistence.Device.PlatformSoftFingerprintSource(readings), TokenId, AcceptCheckInToken, LicenceStanding, clock,
+            SystemIdentity.AppVersion, BuildEditionOrBasic, TelephoneStore, audit, SystemIdentity.SystemActorUid, Branch,
+            new TalroVia.Persistence.Device.PlatformMachineSignalSource(readings).Read);
         // Telemetry is composed only when the device has a UID, an endpoint override is in effect
         // and a public key can be loaded or created; otherwise CloudTelemetry is left unset.
         if (deviceUid is not null && TalroVia.Adapters.Cloud.CloudEndpoint.Override(cloudOverride) is not null

@@ -146,7 +146,13 @@ public sealed partial class ApplicationHost : IDisposable
             key => this.Permissions.Has(key),
             () => this.ComposeShell().NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.MoneyAccounts),
             () => this.PaymentMethods.List());
-        screen = new TalroVia.Presentation.Setup.HardwarePageView(page);
+        var view = new TalroVia.Presentation.Setup.HardwarePageView(page);
+        // The customer display and label printer tabs stand only where the edition declares them.
+        if (TalroVia.Core.Editions.EditionFeatures.Has(TalroVia.Core.Editions.Feature.CustomerDisplay))
+            this.AttachSetupCustomerDisplayTab(page, view, scope);
+        if (TalroVia.Core.Editions.EditionFeatures.Has(TalroVia.Core.Editions.Feature.LabelPrinting))
+            this.AttachSetupLabelPrinterTab(page, view);
+        screen = view;
         // Loading is started and not awaited, so the page shows at once and fills in as data arrives.
         _ = page.LoadAsync();
     }

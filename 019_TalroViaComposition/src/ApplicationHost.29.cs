@@ -210,8 +210,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // This takes the first matching printer in the store's order and ignores IsDefault, unlike
         // ReadLabelDeviceFacts. The two can name different printers.
-        var printer = Printers.ForDevice(DeviceOrdinal).FirstOrDefault(
-            static printer => printer.IsActive && printer.Profile.Width == PaperWidth.LabelRoll);
+        var printer = LabelPrinter();
         if (printer is null)
             return BarcodeLabelsPrinterFacts.None;
 

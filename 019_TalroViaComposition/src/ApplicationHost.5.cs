@@ -115,7 +115,7 @@ public sealed partial class ApplicationHost : IDisposable
             () => BusinessCalendar().DayOf(Clock.Effective),
             DisplayNameOf,
             RouteToStockPage,
-            () => ComposeShell().NavigateTo(NavigationDestination.ProductsPromotions),
+            () => ComposeShell().NavigateTo(NavigationDestination.ProductsProducts),
             TakeStockIntent(destination),
             ExpirySettingsPanel(),
             () => WriteOwnership.Read().ThisTerminalOriginates,

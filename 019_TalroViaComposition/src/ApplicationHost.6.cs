@@ -52,6 +52,7 @@ using TalroVia.Persistence.Sales;
 using TalroVia.Persistence.Security;
 using TalroVia.Persistence.Startup;
 using TalroVia.Adapters.Hardware;
+using TalroVia.Adapters.Hardware.Queue;
 using TalroVia.Application.Customers;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.Sales;
@@ -106,9 +107,10 @@ public sealed partial class ApplicationHost : IDisposable
             branchRole);
     }
 
-    private void ConstructLabelPrinting()
+    private void ConstructLabelPrinting(IIdGenerator ids)
     {
-        PrintLabels = new PrintLabelsOperation(ReceiptSpooler, audit, BranchUid, RegisterUid);
+        // Labels spool to the label printer the barcode labels page names, not to the till's receipt printer.
+        PrintLabels = new PrintLabelsOperation(new ReceiptSpooler(PrintJobs, ids, LabelPrinter), audit, BranchUid, RegisterUid);
     }
 
     private void ConstructLabelDesigns(IIdGenerator ids, Func<TimeConfidence> confidence,

@@ -463,7 +463,7 @@ public sealed partial class ApplicationHost
         // Languages.
         var catalogSource = new EmbeddedCatalogSource();
         interfaceLanguage = new InterfaceLanguage(catalogSource, new SettingsInterfaceLanguageStore(Settings),
-            MissingResourcePolicy.ReportAndMark, new MissingStringLog(), BusinessLanguage);
+            MissingResourcePolicy.ReportAndMark, new MissingStringLog(), BusinessLanguage) { Keyboard = keyboard };
         InterfaceLanguages = interfaceLanguage;
         documentLanguages = new DocumentLanguageResolver(catalogSource,
             () => Settings.Effective(SettingsCatalog.DocumentLanguage, new SettingScopeContext(BranchUid, RegisterUid, null)).Value,
@@ -472,7 +472,8 @@ public sealed partial class ApplicationHost
         ApplyBusinessLanguage();
 
         // People: users, roles, credentials, the session.
-        Credentials = new SqliteCredentialStore(writer, clock, confidence, deviceOrdinal);
+        Credentials = new SqliteCredentialStore(writer, clock, confidence, deviceOrdinal,
+            () => BranchRole.CurrentAsync().GetAwaiter().GetResult() == TalroVia.Application.Network.BranchRole.Coordinator);
         UsernameReservations = new SqliteUsernameReservationStore(writer, clock, confidence, deviceOrdinal);
         var authFailures = new SqliteAuthFailureStore(writer, deviceOrdinal);
         AuthFailures = launch.DeviceUid is { } deviceUid
@@ -834,20 +835,30 @@ public sealed partial class ApplicationHost
             await CurrentBranchUidAsync(token).ConfigureAwait(false), DeviceOrdinal, launch.DeviceInstallEpoch ?? 0, BaseCurrency,
             SystemIdentity.SystemActorUid, SystemIdentity.AppVersion, clockConfidence())));
         scanInput = new ScanInputSettings();
-        Updates = new NetSparkleUpdateCheck(TrustedUpdateKeys(SystemIdentity.UpdateTrust) ?? UpdateSigningKeys.Production(),
-            SystemIdentity.AppVersion, Path.Combine(location.Folder, UpdateFolderName), new UpdateChannel(BuildEditionOrBasic), log);
+        var updateFeed = UpdateFeedOverride.Read();
+        Updates = new NetSparkleUpdateCheck(updateFeed?.Keys ?? TrustedUpdateKeys(SystemIdentity.UpdateTrust) ?? UpdateSigningKeys.Production(),
+            SystemIdentity.AppVersion, Path.Combine(location.Folder, UpdateFolderName), new UpdateChannel(BuildEditionOrBasic), log, updateFeed?.AppcastUrl);
 
         // The groups the pieces compose, each after the members it reads.
         ConstructBranchAuthority(ids, confidence);
         ConstructBranchJoin(ids, confidence, location);
         ConstructBranchSignals(monotonic, confidence);
-        // No trade-in writer (ApplicationHost.TradeInBuyer.cs, out of the build: SaleTradeIns is written nowhere), so
-        // the finaliser refuses a sale carrying trade-ins as RefusedTradeInUnavailable.
+        // The trade-in buyer writes a sale's trade-ins into stock inside the sale's own transaction.
+        Func<ISaleTradeIns> tradeInBuyer = null!;
+        UseTradeIns(ids, clock, confidence, ref tradeInBuyer);
+        var finalisationScope = new SettingScopeContext(BranchUid, RegisterUid, null);
         var finalisation = new SaleFinalisationService(writer, NumberingSeries, StockMovementWriter, ids, clock, confidence,
             BusinessCalendar(), terminal, oplog, counterActivity,
             () => new ReturnDocumentService(StockMovementWriter, Ids, terminal, BranchUid, RegisterUid ?? Guid.Empty, oplog,
                 Operations),
-            new VoidDocumentService(StockMovementWriter, StockLedger, Ids, terminal, Operations, oplog, TradeInVoidsFactory()));
+            new VoidDocumentService(StockMovementWriter, StockLedger, Ids, terminal, Operations, oplog, TradeInVoidsFactory()),
+            new FinalisationRules(NegativeStockPolicyNow,
+                customerUid => Customers.Find(customerUid) is { } customer
+                    ? new FinalisationCreditRule(CustomerCredit.Limits.EffectiveTerms(customer), CustomerCredit.BusinessDefaultPolicy)
+                    : null,
+                BusinessCountryOf, () => (int)Settings.Effective(SettingsCatalog.ReturnsWindowDays, finalisationScope).Value,
+                ProductAvailability),
+            tradeInBuyer);
         // The pieces expect the emitter in front of the finalisation: a sale that wrote documents
         // nudges the branch's other computers.
         SaleFinalisation = new NudgingSaleFinalisation(finalisation, nudgeEmitter);
@@ -866,7 +877,7 @@ public sealed partial class ApplicationHost
         ConstructCatalogueOperations(ids, branchRole);
         ConstructVariantGrid(branchRole);
         ConstructLabels(ids, confidence, branchRole);
-        ConstructLabelPrinting();
+        ConstructLabelPrinting(ids);
         ConstructLabelDesigns(ids, confidence, branchRole);
         ConstructCountAccuracy(ledger);
         ConstructBatchTrace(location, monotonic);
@@ -879,7 +890,6 @@ public sealed partial class ApplicationHost
         ConstructStockPageSerials(branchRole);
         ConstructStockPageExpiry();
         ConstructVariantDistribution(branchRole);
-        ConstructProductsImportRuns();
         ConstructInterchange();
         ConstructSalesReports();
         ConstructDashboardLayouts();

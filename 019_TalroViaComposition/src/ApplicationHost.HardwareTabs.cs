@@ -46,127 +46,59 @@ using TalroVia.Sync;
 
 namespace TalroVia.Composition;
 
-// Another version's Hardware-page tab wiring (moved from ApplicationHost.22.cs): nothing calls it, and it needs Hardware page
-// members this Presentation does not have (HardwarePageView.SetLabelPrinterTab/SetCustomerDisplayTab take their place).
+// The Hardware page's customer display and label printer tabs: each tab's view model is added to the page as a section
+// (its own edits, save and discard) and its view is handed to the page's host for the tab.
 public sealed partial class ApplicationHost
 {
-    /// <summary>Adds the label printer's tab to the Hardware page's <see cref="HardwarePageViewModel"/>.</summary>
+    /// <summary>Adds the label printer's tab to the Hardware page: the printer label runs go to, its language and resolution,
+    /// and a test label.</summary>
     private void AttachSetupLabelPrinterTab(
         TalroVia.Presentation.Setup.HardwarePageViewModel page,
-        TalroVia.Presentation.Setup.HardwarePageView view,
-        System.Func<TalroVia.Application.Security.UserActor> actor)
+        TalroVia.Presentation.Setup.HardwarePageView view)
     {
-        // The tab is built inside a load step, not now. The delegate it returns is handed back to
-        // the page as the tab's refresh.
-        page.AddLoadStep(() =>
-        {
-            var tab = new TalroVia.Presentation.Setup.LabelPrinterTabViewModel(
-                this.Settings,
-                actor,
-                () => page.SelectedAssignedPrinter,
-                page.WriteTestDataAsync,
-                this.InterfaceLanguages,
-                this.Notifier);
-
-            // The paper-width bindings are taken with the null-forgiving operator. The view's
-            // three paper-width selectors must have their PaperWidth set before this step runs.
-            tab.BindPaperDefaults(
-                view.ReceiptPaperWidth.PaperWidth!,
-                view.LabelPaperWidth.PaperWidth!,
-                view.InvoicePaperWidth.PaperWidth!);
-            view.LabelPrinter.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItem))
-                {
-                    tab.OnSelectedLabelPrinterChanged();
-                }
-            };
-            view.InvoicePrinter.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName == nameof(Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItem))
-                {
-                    tab.OnSelectedInvoicePrinterChanged();
-                }
-            };
-            tab.PropertyChanged += (_, e) =>
-            {
-                switch (e.PropertyName)
-                {
-                    case nameof(TalroVia.Presentation.Setup.LabelPrinterTabViewModel.UsePrinterDefaults):
-                        page.SeedLabelPrinterForcedChrome();
-                        break;
-                    case nameof(TalroVia.Presentation.Setup.LabelPrinterTabViewModel.IsBusinessPrinterSelected):
-                        page.SyncChromeForTab(HardwarePageView.LabelPrinterTab);
-                        break;
-                    case nameof(TalroVia.Presentation.Setup.LabelPrinterTabViewModel.IsDirty):
-                        page.SyncLabelPrinterEnabled();
-                        break;
-                }
-            };
-
-            view.LabelPrinterInner.DataContext = tab;
-            // After wiring the label printer tab this syncs the customer-display tab's chrome, not
-            // the label printer's own.
-            page.SyncChromeForTab(HardwarePageView.CustomerDisplayTab);
-            return tab.Refresh;
-        });
+        var tab = new LabelPrinterTabViewModel(
+            this.InterfaceLanguages,
+            this.Printers,
+            this.DeviceOrdinal,
+            this.ConfigurePrinter,
+            this.TestPrint,
+            () => this.Permissions.UserUid is not null ? this.Permissions.BeginActionAs() : null,
+            key => this.Permissions.Has(key),
+            (dotsPerInch, token) => this.ComposeLabelTestLabelAsync(dotsPerInch, token)!,
+            () => page.SelectTab(HardwarePageViewModel.DevicesTab));
+        page.AddSection(tab);
+        view.SetLabelPrinterTab(new TalroVia.Presentation.Views.LabelPrinterTabView(tab));
     }
 
     /// <summary>Adds the customer display's tab to the Hardware page.</summary>
     private void AttachSetupCustomerDisplayTab(
         TalroVia.Presentation.Setup.HardwarePageViewModel page,
         TalroVia.Presentation.Setup.HardwarePageView view,
-        System.Func<TalroVia.Application.Security.UserActor> actor,
         TalroVia.Application.Settings.SettingScopeContext context)
     {
-        // Resolved and checked before the load step is queued, so a missing resolver fails here at
+        // Resolved and checked before the tab is built, so a missing resolver fails here at
         // composition rather than later on page load.
         var language = this.customerDisplayLanguage
             ?? throw new InvalidOperationException(
                 "The customer display's language resolver is built at construction.");
-        page.AddLoadStep(() =>
-        {
-            var tab = new TalroVia.Presentation.Setup.CustomerDisplayTabViewModel(
-                this.Settings,
-                context,
-                () => page.SelectedAssignedPrinter,
-                this.CustomerDisplayPeerAddress,
-                this.InterfaceLanguages,
-                this.Notifier,
-                this.InputRecovery);
-
-            // The promotion spec is registered on every run of this load step.
-            this.InputRecovery.Register(InputRecoverySpecs.CustomerDisplayPromotion(
-                page.IsCustomerDisplayBeingConfigured,
-                page.StateTargetsThisDevice,
-                page.UnBlock,
-                page.RestorePendingRegisterValue,
-                this.InterfaceLanguages));
-            view.CustomerDisplay.PropertyChanged += (_, e) =>
-            {
-                switch (e.PropertyName)
-                {
-                    case nameof(TalroVia.Presentation.Setup.CustomerDisplayTabViewModel.UseHospitalityMode):
-                        page.SeedCustomerDisplayForcedChrome();
-                        break;
-                    case nameof(TalroVia.Presentation.Setup.CustomerDisplayTabViewModel.Language):
-                        tab.RetranslateStatusIfIdle();
-                        page.SeedCustomerDisplayForcedChrome();
-                        page.SyncChromeForTab(HardwarePageView.CustomerDisplayTab);
-                        break;
-                    case nameof(TalroVia.Presentation.Setup.CustomerDisplayTabViewModel.IsBusinessPrinterSelected):
-                        page.SyncChromeForTab(HardwarePageView.CustomerDisplayTab);
-                        break;
-                }
-            };
-
-            view.CustomerDisplayInner.DataContext = tab;
-            // The first synced tab depends on the workstation: the customer display when it may
-            // receive, otherwise messages.
-            page.SyncChromeForTab(this.WorkStationMayReceive
-                ? HardwarePageView.CustomerDisplayTab
-                : HardwarePageView.MessagesTab);
-            return tab.Refresh;
-        });
+        var tab = new TalroVia.Presentation.CustomerDisplay.CustomerDisplayTabViewModel(
+            this.InterfaceLanguages,
+            this.Settings,
+            this.SettingsAdministration,
+            context,
+            () => this.Permissions.BeginActionAs(),
+            () => BusinessTypes.Parse(this.BusinessProfiles.Read()?.Sector),
+            this.ListCustomerDisplayMonitors,
+            this.ShowCustomerDisplayTest,
+            () => this.PrintedBusinessNameOf(this.BusinessProfiles.Read()),
+            this.FormatterNow,
+            this.BaseCurrency,
+            language,
+            page.RegisterSectionSetting,
+            () => this.Permissions.Has(TalroVia.Application.Security.Permissions.SettingsHardware),
+            () => this.Clock.Effective,
+            this.CustomerDisplayLogoBytes(this.InterfaceLanguages.Language.Value));
+        page.AddSection(tab);
+        view.SetCustomerDisplayTab(new TalroVia.Presentation.CustomerDisplay.CustomerDisplayTabView(tab));
     }
 }

@@ -41,7 +41,7 @@ public sealed partial class ApplicationHost
             [ReportFamily.Sales] = Export(ReportFamily.Sales),
             [ReportFamily.Inventory] = Export(ReportFamily.Inventory),
             [ReportFamily.Financial] = Export(ReportFamily.Financial),
-            [ReportFamily.Supplier] = Export(ReportFamily.Supplier),
+            [ReportFamily.Employee] = Export(ReportFamily.Employee),
         };
 
         // The ageing buckets come from one boundary string parsed on each call. Supplier and
@@ -259,9 +259,9 @@ public sealed partial class ApplicationHost
     /// </summary>
     private void ComposeReportScreen(NavigationDestination destination, ReportIntent intent, ref Control? screen)
     {
-        // The dashboard is built fresh on every visit to Reports. Nothing is cached between
-        // visits.
-        if (destination == NavigationDestination.Reports)
+        // The dashboard is built fresh on every visit to the reports dashboard. Nothing is cached
+        // between visits.
+        if (destination == NavigationDestination.ReportsDashboard)
         {
             // The refresh is not awaited, so the first paint never waits on it.
             var dashboard = new DashboardViewModel(
@@ -287,7 +287,7 @@ public sealed partial class ApplicationHost
             // own errors.
             _ = dashboard.RefreshAsync();
             screen = new DashboardView(dashboard);
-            // Returning early skips the family composer, so Reports never reaches it.
+            // Returning early skips the family composer, so the dashboard never reaches it.
             return;
         }
 

@@ -88,6 +88,45 @@ public sealed partial class ApplicationHost
         return new StockOnHandView(model);
     }
 
+    /// <summary>The Adjustments page (FEAT-INV-020): the list, the correction editor, a document and its void; an
+    /// inventory intent opens a prefilled correction or a document.</summary>
+    private void ComposeStockAdjustmentsScreen(NavigationDestination destination, ref Avalonia.Controls.Control? screen)
+    {
+        if (destination != NavigationDestination.StockAdjustments) return;
+        var services = new AdjustmentPageServices(StockPages.Adjustments, AdjustmentDocument, AdjustmentLines,
+            CreateAdjustment(), VoidAdjustment, ProductSearch, approvals, Permissions, AdjustmentLocations, RouteToStockPage,
+            () => Ids.NewId(), () => BusinessCalendar().DayOf(Clock.Effective), BaseCurrency,
+            EditionFeatures.Has(Feature.LotTracking), EditionFeatures.Has(Feature.SerialNumberTracking),
+            PackStock, ProductPicking, AdjustmentFirstDayOfWeek, ParentVariants, ValueAdjustment,
+            LibraryPickingFor(LibraryDocument.Adjustment));
+        var page = new AdjustmentsPageViewModel(InterfaceLanguages, FormatterNow(), services,
+            UseStockApprovals(new PageApprovals()), TakeStockIntent(destination), Notifier, DraftLeave);
+        AttachStockAdjustmentBulkEdit(page.BulkEdit);
+        _ = page.LoadAsync();
+        screen = new AdjustmentsPageView { DataContext = page };
+    }
+
+    /// <summary>The Re-order List (FEAT-INV-061..065): the products below their levels, the levels panel and
+    /// Create orders, which drafts purchase orders.</summary>
+    private void ComposeStockReorderScreen(NavigationDestination destination, ref Avalonia.Controls.Control? screen)
+    {
+        if (destination != NavigationDestination.StockReorder) return;
+        RefreshScanInput();
+        var formatter = FormatterNow();
+        var levels = new ReorderLevelsViewModel(InterfaceLanguages, formatter, BulkLevels, StockPages.List, Permissions,
+            WriteOwnership, scanInput);
+        // No page raises a set-levels intent for a product off the list, so the resolver finds none.
+        var page = new ReorderPageViewModel(InterfaceLanguages, formatter, ReorderList, levels, Permissions, Permissions,
+            RouteToStockPage, () => BusinessCalendar().DayOf(Clock.Effective), _ => null, WriteOwnership, PackStock,
+            Notifier, DraftLeave);
+        page.AttachOrders(CreateOrdersFromReorder, RouteToPurchasesPage, target => ComposeShell().CanNavigateTo(target),
+            () => Ids.NewId());
+        page.AttachExport(TableExporter(ReorderPageViewModel.ExportPermission));
+        page.Take(TakeStockIntent(destination));
+        _ = page.LoadAsync();
+        screen = new ReorderPageView { DataContext = page };
+    }
+
     /// <summary>Travels to the sale history with the given sale pending to open.</summary>
     internal bool RouteToSale(Guid saleUid)
     {
@@ -106,7 +145,7 @@ public sealed partial class ApplicationHost
         // An empty id navigates without a pending product, so the page opens with nothing
         // selected. As with sales, the value is cleared when navigation fails.
         pendingProductUid = productUid != Guid.Empty ? productUid : null;
-        if (ComposeShell().NavigateTo(NavigationDestination.Products)) return true;
+        if (ComposeShell().NavigateTo(NavigationDestination.ProductsProducts)) return true;
         pendingProductUid = null;
         return false;
     }

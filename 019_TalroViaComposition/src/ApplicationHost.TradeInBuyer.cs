@@ -1,3 +1,4 @@
+using TalroVia.Core.Capabilities;
 using TalroVia.Core.Time;
 using TalroVia.Persistence.Finalisation;
 
@@ -8,7 +9,7 @@ public sealed partial class ApplicationHost
     /// <summary>The sale finaliser's trade-in writer: the bought device, its bill and the seller's payment.</summary>
     private ISaleTradeIns BuildTradeInBuyer(IIdGenerator ids, IClock clock, Func<TimeConfidence> confidence) =>
         new SaleTradeIns(writer, NumberingSeries, supplierPaymentService, ids, clock, confidence, BusinessCalendar(),
-            BaseCurrency, BranchUid, DeviceOrdinal, WithinAudit(ids));
+            BaseCurrency, BranchUid, DeviceOrdinal, StockedProducts, oplog);
 
     private void UseTradeIns(
         IIdGenerator ids,

@@ -200,6 +200,7 @@ public static class Program
         host = ApplicationHost.Bind(
             clock, monotonic, ids, scheduler, launch, new LaunchAlertSink(), log: diagnostics ?? (ILog)NullLog.Instance);
         host.Reads.Observer = uiThread;
+        host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
         ShowSearchRebuildOnSplash(host);
         host.Prepare();
         // Blocks the worker thread until the factory-reset audit finishes; it never throws, so the

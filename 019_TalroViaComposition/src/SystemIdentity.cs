@@ -10,8 +10,12 @@ namespace TalroVia.Composition;
 /// </summary>
 public static class SystemIdentity
 {
-    /// <summary>The build's version, as written into audit rows, telemetry and the about page.</summary>
-    public const string AppVersion = "0.1.0-dev";
+    /// <summary>
+    /// The build's version, as written into audit rows, telemetry and the about page: the one the
+    /// build stamps (<c>-p:Version=1.2.0</c>), 0.1.0-dev when it stamps none.
+    /// </summary>
+    public static readonly string AppVersion = System.Reflection.CustomAttributeExtensions
+        .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(typeof(SystemIdentity).Assembly)?.InformationalVersion ?? "0.1.0-dev";
 
     /// <summary>The build's edition by name, as <c>ProductEditions.Parse</c> reads it.</summary>
     public const string Edition = "Basic";

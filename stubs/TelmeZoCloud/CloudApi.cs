@@ -13,15 +13,20 @@ namespace TelmeZoCloud;
 /// <c>onboarding/identify</c> (unsigned), <c>onboarding/businesses</c>, <c>onboarding/devices</c>,
 /// <c>devices/self/check-in</c>, <c>devices/self/edition-notice</c>, <c>devices/self/events</c> and
 /// <c>devices/self/analytics/batches</c> (all signed by the device). Bodies are read and written with the
-/// client's own <see cref="ContractJson.Options"/>. No licence is ever issued: every standing is
+/// client's own <see cref="ContractJson.Options"/>. An identify call's Google ID token is checked by
+/// <paramref name="google"/> (without one, sign-in is answered as not available), and answered with an onboarding
+/// ticket bound to the calling device. No licence is ever issued: every standing is
 /// <see cref="LicenceStandingKind.Registered"/> and every licence slot is empty.
 /// </summary>
-public sealed class CloudApi(CloudRecords records)
+public sealed class CloudApi(CloudRecords records, GoogleIdentity? google = null)
 {
     private static readonly SupportContact Support = new(string.Empty, string.Empty);
 
     /// <summary>How long a device is told to wait before its next check-in.</summary>
     public const int NextCheckInSeconds = 6 * 60 * 60;
+
+    /// <summary>How long an onboarding ticket is honoured after the identify call that issued it.</summary>
+    public static readonly TimeSpan TicketLifetime = TimeSpan.FromHours(1);
 
     /// <summary>Answers one request.</summary>
     public async Task HandleAsync(HttpContext context)
@@ -59,16 +64,46 @@ public sealed class CloudApi(CloudRecords records)
         }
     }
 
-    /// <summary>Google sign-in is not available here, so no identity can be proven and no ticket is issued.</summary>
-    private static (int, object) Identify(byte[] body)
+    /// <summary>
+    /// Who a signed-in Google account is: a known account (one whose ticket registered a business) with its
+    /// business, or a new one. Either way a ticket bound to the calling device is issued.
+    /// </summary>
+    private (int, object) Identify(byte[] body)
     {
-        _ = Parse<OnboardingIdentifyRequest>(body);
-        return (0, new Refusal(503, "auth.sign_in_unavailable"));
+        var wire = Parse<OnboardingIdentifyRequest>(body);
+        if (google is null)
+        {
+            return (0, new Refusal(503, "auth.sign_in_unavailable"));
+        }
+        var (account, refused) = google.Check(wire.IdToken);
+        if (account is null)
+        {
+            return (0, refused!);
+        }
+
+        return records.Change<(int, object)>(state =>
+        {
+            var ticket = new CloudRecords.StoredTicket
+            {
+                Value = WireText.Base64Url(RandomNumberGenerator.GetBytes(32)),
+                ExpiresAt = Text(DateTimeOffset.UtcNow + TicketLifetime),
+                DeviceBinding = wire.Device.DeviceId,
+                AccountSubject = account.Subject,
+                AccountEmail = account.Email,
+            };
+            state.Tickets.Add(ticket);
+            var business = state.Businesses.FirstOrDefault(candidate => candidate.AccountSubject == account.Subject);
+            var known = business is null ? null : new OnboardingKnownBusiness(business.Id, business.Profile.Name,
+                business.Administrator, Standing(business), Record(business));
+            return (200, new OnboardingIdentifyResponse(1, known is null ? OnboardingRoute.NewBusiness : OnboardingRoute.KnownBusiness,
+                new BoundOnboardingTicket(ticket.Value, ticket.ExpiresAt, ticket.DeviceBinding),
+                new OnboardingAccount(account.Email, account.Name), known, Support));
+        });
     }
 
     /// <summary>
-    /// Registers a business and its first computer. Only a ticketless registration can succeed: tickets come
-    /// from a sign-in, which this server cannot do.
+    /// Registers a business and its first computer, for the account of the ticket it carries; an unlicensed
+    /// build's ticketless registration (its ticket expired on the way) registers a business with no account.
     /// </summary>
     private (int, object) CreateBusiness(HttpRequest request, byte[] body)
     {
@@ -77,7 +112,8 @@ public sealed class CloudApi(CloudRecords records)
         {
             return (0, refused);
         }
-        if (Ticketed(request) is { } ticketRefusal)
+        var (ticket, ticketRefusal) = Ticketed(request, wire.Device.DeviceId);
+        if (ticketRefusal is not null)
         {
             return (0, ticketRefusal);
         }
@@ -96,7 +132,8 @@ public sealed class CloudApi(CloudRecords records)
 
         return records.Change<(int, object)>(state =>
         {
-            if (state.Devices.Any(device => device.DeviceId == wire.Device.DeviceId))
+            if (state.Devices.Any(device => device.DeviceId == wire.Device.DeviceId)
+                || (ticket is not null && state.Businesses.Any(candidate => candidate.AccountSubject == ticket.AccountSubject)))
             {
                 return (0, new Refusal(409, "licence.business_exists"));
             }
@@ -110,6 +147,8 @@ public sealed class CloudApi(CloudRecords records)
                 Administrator = wire.Administrator,
                 OnboardedAt = Now(),
                 Edition = wire.Edition,
+                AccountSubject = ticket?.AccountSubject,
+                AccountEmail = ticket?.AccountEmail,
             };
             state.Businesses.Add(business);
             var device = Register(state, business.Id, wire.Device);
@@ -120,7 +159,7 @@ public sealed class CloudApi(CloudRecords records)
 
     /// <summary>
     /// Adds a computer to a business. A computer already on a business's list is answered as already active;
-    /// any other needs a sign-in ticket, which this server never issues.
+    /// any other joins the business of the account whose ticket it carries.
     /// </summary>
     private (int, object) AddDevice(HttpRequest request, byte[] body)
     {
@@ -133,7 +172,8 @@ public sealed class CloudApi(CloudRecords records)
         var device = records.Read(state => state.Devices.FirstOrDefault(candidate => candidate.DeviceId == wire.Device.DeviceId));
         if (device is null)
         {
-            return (0, Ticketed(request) ?? new Refusal(401, "auth.ticket_required"));
+            var (ticket, ticketRefusal) = Ticketed(request, wire.Device.DeviceId);
+            return ticket is null ? (0, ticketRefusal ?? new Refusal(401, "auth.ticket_required")) : Join(ticket, wire.Device);
         }
         if (!string.Equals(device.PublicKey, wire.Device.PublicKey, StringComparison.Ordinal))
         {
@@ -144,6 +184,19 @@ public sealed class CloudApi(CloudRecords records)
         return (200, new OnboardingDeviceResponse(1, business.Id, device.DeviceId, device.Ordinal, OnboardingDeviceOutcome.AlreadyActive,
             Standing(business), null, Support, Record(business)));
     }
+
+    /// <summary>Registers a computer with the business of the ticket's account.</summary>
+    private (int, object) Join(CloudRecords.StoredTicket ticket, OnboardingDeviceRegistration wire)
+        => records.Change<(int, object)>(state =>
+        {
+            if (state.Businesses.FirstOrDefault(candidate => candidate.AccountSubject == ticket.AccountSubject) is not { } business)
+            {
+                return (0, new Refusal(404, "licence.no_business_for_account"));
+            }
+            var device = Register(state, business.Id, wire);
+            return (201, new OnboardingDeviceResponse(1, business.Id, device.DeviceId, device.Ordinal, OnboardingDeviceOutcome.Joined,
+                Standing(business), null, Support, Record(business)));
+        });
 
     /// <summary>A registered computer's check-in: recorded, and answered with its standing, never with a licence.</summary>
     private (int, object) CheckIn(HttpRequest request, byte[] body)
@@ -233,9 +286,25 @@ public sealed class CloudApi(CloudRecords records)
             ? new Refusal(401, "auth.ticket_device_mismatch")
             : DeviceSignature.Check(request, body, device.PublicKey, records);
 
-    /// <summary>No ticket was ever issued here, so a presented one is always expired.</summary>
-    private static Refusal? Ticketed(HttpRequest request)
-        => request.Headers.ContainsKey("X-Onboarding-Ticket") ? new Refusal(401, "auth.ticket_expired") : null;
+    /// <summary>
+    /// The ticket a call carries, or why it was refused: one this server never issued, or whose hour is over, is
+    /// expired; one issued to another device is a mismatch. A call without one has neither.
+    /// </summary>
+    private (CloudRecords.StoredTicket? Ticket, Refusal? Refusal) Ticketed(HttpRequest request, string deviceId)
+    {
+        if (request.Headers["X-Onboarding-Ticket"].FirstOrDefault() is not { } value)
+        {
+            return (null, null);
+        }
+        var ticket = records.Read(state => state.Tickets.FirstOrDefault(candidate => candidate.Value == value));
+        if (ticket is null || DateTimeOffset.Parse(ticket.ExpiresAt, CultureInfo.InvariantCulture) <= DateTimeOffset.UtcNow)
+        {
+            return (null, new Refusal(401, "auth.ticket_expired"));
+        }
+        return string.Equals(ticket.DeviceBinding, deviceId, StringComparison.OrdinalIgnoreCase)
+            ? (ticket, null)
+            : (null, new Refusal(401, "auth.ticket_device_mismatch"));
+    }
 
     /// <summary>
     /// The registered computer a signed call comes from, or why it was refused: not registered, or not
@@ -284,7 +353,9 @@ public sealed class CloudApi(CloudRecords records)
     private static T Parse<T>(byte[] body)
         => JsonSerializer.Deserialize<T>(body, ContractJson.Options) ?? throw new JsonException("An empty body.");
 
-    private static string Now() => DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+    private static string Now() => Text(DateTimeOffset.UtcNow);
+
+    private static string Text(DateTimeOffset instant) => instant.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
 
     private static Task Write(HttpContext context, Refusal refusal) => Write(context, 0, refusal);
 

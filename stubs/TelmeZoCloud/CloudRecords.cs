@@ -1,4 +1,5 @@
-// Stand-in for the TelmeZo cloud: the records it keeps (businesses, devices, idempotent answers, device reports).
+// Stand-in for the TelmeZo cloud: the records it keeps (businesses, devices, onboarding tickets, idempotent answers,
+// device reports).
 using System.Text.Json;
 using TelmeZo.Contracts;
 
@@ -77,6 +78,8 @@ public sealed class CloudRecords
 
         public List<StoredDevice> Devices { get; set; } = [];
 
+        public List<StoredTicket> Tickets { get; set; } = [];
+
         public List<StoredAnswer> Answers { get; set; } = [];
 
         public List<StoredReport> Reports { get; set; } = [];
@@ -98,6 +101,25 @@ public sealed class CloudRecords
         public string OnboardedAt { get; set; } = string.Empty;
 
         public ProductEdition? Edition { get; set; }
+
+        /// <summary>The Google account whose ticket registered the business; null for a ticketless registration.</summary>
+        public string? AccountSubject { get; set; }
+
+        public string? AccountEmail { get; set; }
+    }
+
+    /// <summary>An onboarding ticket an identify call issued: the account it proves, bound to one device.</summary>
+    public sealed class StoredTicket
+    {
+        public string Value { get; set; } = string.Empty;
+
+        public string ExpiresAt { get; set; } = string.Empty;
+
+        public string DeviceBinding { get; set; } = string.Empty;
+
+        public string AccountSubject { get; set; } = string.Empty;
+
+        public string AccountEmail { get; set; } = string.Empty;
     }
 
     /// <summary>One computer of a business, with the public key its signed calls are checked against.</summary>

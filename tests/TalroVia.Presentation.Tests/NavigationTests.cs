@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using TalroVia.Application.Security;
 using TalroVia.Composition;
@@ -12,10 +13,11 @@ using TalroVia.Persistence.Migrations;
 using TalroVia.Persistence.Startup;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Tests;
 
-/// <summary>Signed in as the shop's administrator, every destination the menu offers opens its page.</summary>
+/// <summary>Signed in as the shop's administrator, every destination the menu offers opens its own page, not the unavailable one.</summary>
 public sealed class NavigationTests
 {
     [AvaloniaFact]
@@ -25,6 +27,7 @@ public sealed class NavigationTests
         try
         {
             using ApplicationHost host = bound;
+            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
             host.Prepare();
             Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
             Guid owner = Guid.NewGuid();
@@ -60,6 +63,13 @@ public sealed class NavigationTests
                     Control page = Assert.Single(shown);
                     window.Content = page;
                     window.UpdateLayout();
+                    // A destination the menu offers has its page composed, never the unavailable page in its place.
+                    if (page is UnavailableScreenView || page.GetLogicalDescendants().OfType<UnavailableScreenView>().Any())
+                    {
+                        failures.Add(destination + ": shows the unavailable page");
+                        continue;
+                    }
+
                     opened++;
                 }
                 catch (Exception fault)

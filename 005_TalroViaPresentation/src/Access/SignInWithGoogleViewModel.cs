@@ -145,7 +145,7 @@ public sealed class SignInWithGoogleViewModel : LocalisedViewModel, IDisposable
                 ["email"] = navigator.State.GoogleEmail ?? string.Empty,
             })
             : localiser.Text(SignUpStringKeys.P1Lede);
-        SignInLabel = localiser.Text(SignUpStringKeys.StepGoogle);
+        SignInLabel = localiser.Text(AccessStringKeys.SignInWithGoogle);
         ContinueLabel = localiser.Text(SignUpStringKeys.P1Continue);
         ContinueShortcut = localiser.Text(SignInStringKeys.KeyEnter);
         DifferentAccountLabel = localiser.Text(SignUpStringKeys.P1DifferentAccount);

@@ -112,6 +112,8 @@ public static class SetupNetworkStringKeys
     public static readonly ResourceKey SwitchOnDone = ResourceKey.For("setup.network.switch.on_done");
     public static readonly ResourceKey SwitchOffDone = ResourceKey.For("setup.network.switch.off_done");
     public static readonly ResourceKey SwitchRefused = ResourceKey.For("setup.network.switch.refused");
+    public static readonly ResourceKey SwitchConfirmTitle = ResourceKey.For("setup.network.switch.confirm_title");
+    public static readonly ResourceKey SwitchConfirmNote = ResourceKey.For("setup.network.switch.confirm_note");
 
     public static readonly ResourceKey FactsTitle = ResourceKey.For("setup.network.facts.title");
     public static readonly ResourceKey FactKeepSelling = ResourceKey.For("setup.network.facts.keep_selling");

@@ -588,14 +588,14 @@ public static partial class NavigationGenerator
 
         (NavigationDestination.Reports,
         [
-            NavigationDestination.ReportsAlerts,
             NavigationDestination.ReportsDashboard,
             NavigationDestination.ReportsSales,
             NavigationDestination.ReportsStock,
             NavigationDestination.ReportsCustomers,
             NavigationDestination.ReportsSuppliers,
             NavigationDestination.ReportsFinancial,
-            NavigationDestination.ReportsStaff
+            NavigationDestination.ReportsStaff,
+            NavigationDestination.ReportsAlerts
         ]),
 
         (NavigationDestination.Staff,

@@ -47,8 +47,8 @@ public sealed class ProductLeaveGuard
         }
         // Only leaving the Products page is asked about; staying on it is not leaving.
         if (products is not { } page
-            || currentDestination() != NavigationDestination.Products
-            || destination == NavigationDestination.Products)
+            || currentDestination() != NavigationDestination.ProductsProducts
+            || destination == NavigationDestination.ProductsProducts)
         {
             return true;
         }

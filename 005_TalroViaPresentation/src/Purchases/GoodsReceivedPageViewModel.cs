@@ -34,6 +34,24 @@ public sealed partial class GoodsReceivedPageViewModel(
     PageKeys pageKeys = null,
     DraftLeaveGuard draftLeave = null) : LocalisedViewModel, IKeyboardScreen, IPageLifecycle, IDraftSource
     {
+    /// <summary>The page with its supplier quick-add panel, its period and its dialogs watched.</summary>
+    public GoodsReceivedPageViewModel(
+        GoodsReceivedServices services,
+        ILocaliser localiser,
+        IValueFormatter formatter,
+        INotifier notifier,
+        SupplierEditorViewModel supplierPanel,
+        PurchasesIntent intent = null,
+        DraftLeaveGuard draftLeave = null)
+        : this(services, localiser, formatter, notifier, intent, null, draftLeave)
+    {
+        AttachSupplierPanel(supplierPanel);
+        if (supplierPanel is not null) supplierPanel.PropertyChanged += OnSupplierChanged;
+        Duration.Applied += OnDurationChanged;
+        LeaveQuestion.PropertyChanged += OnPopupChanged;
+        Resolve();
+    }
+
     public const int PageSize = 15;
 
     private const string ChipAllKey = "all";
@@ -327,7 +345,7 @@ public sealed partial class GoodsReceivedPageViewModel(
         && services.CanOpen(NavigationDestination.PurchasesBills);
 
     /// <summary>The route out to the bulk editor for this receipt's lines.</summary>
-    public DocumentBulkEditLink BulkEdit { get; }
+    public DocumentBulkEditLink BulkEdit { get; } = new();
 
     /// <summary>The caption of the bulk editing action.</summary>
     public string EditInBulkLabel => BulkEdit.Label;

@@ -449,7 +449,7 @@ public static class ReceiptComposer
 
         elements.Add(new ReceiptBlank());
         var alignment = design.FooterCentred ? ReceiptAlignment.Centre : ReceiptAlignment.Left;
-        var messages = design.FooterMessages.Where(message => message.Trim().Length > 0).ToList();
+        var messages = (design.FooterMessages ?? []).Where(message => message.Trim().Length > 0).ToList();
         if (messages.Count > 0)
         {
             elements.AddRange(messages.Select(message => new ReceiptText(message.Trim(), alignment)));

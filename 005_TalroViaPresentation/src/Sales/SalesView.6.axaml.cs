@@ -77,9 +77,9 @@ namespace TalroVia.Presentation.Sales
             };
             row.Classes.Add("choice-row");
             row.BindClass("selected", new Binding("IsSelected"), null);
-            // The phone number travels on Tag, so the pointer handler can read it from the row
+            // The row's index travels on Tag, so the pointer handler can read it from the row
             // without reaching into the DataContext.
-            row.Bind(Control.TagProperty, new Binding("Phone"));
+            row.Bind(Control.TagProperty, new Binding("Index"));
             // Registering for Direct and Bubble lets presses on the arrow, label or detail still
             // reach this handler after they bubble up from the child.
             row.AddHandler(InputElement.PointerPressedEvent, OnSharePhoneSelected, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -108,7 +108,7 @@ namespace TalroVia.Presentation.Sales
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(label, 1);
-            label.Bind(TextBlock.TextProperty, new Binding("Label"));
+            label.Bind(TextBlock.TextProperty, new Binding("Phone"));
             label.Bind(TextBlock.FontSizeProperty, label.GetResourceObservable("BrarivanFontBodyLarge"));
             grid.Children.Add(label);
 
@@ -118,7 +118,7 @@ namespace TalroVia.Presentation.Sales
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             Grid.SetColumn(detail, 2);
-            detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+            detail.Bind(TextBlock.TextProperty, new Binding("CustomerName"));
             detail.Bind(TextBlock.FontSizeProperty, detail.GetResourceObservable("BrarivanFontCaption"));
             detail.Bind(TextBlock.ForegroundProperty, detail.GetResourceObservable("BrarivanText3Brush"));
             grid.Children.Add(detail);

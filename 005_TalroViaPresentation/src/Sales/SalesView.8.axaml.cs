@@ -309,6 +309,19 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         if (Screen?.Completion is {} completion) Observe(completion.PerformShareAsync());
     }
 
+    private void OnConfirmChosen(object? sender, RoutedEventArgs e)
+    {
+        if (Screen?.Confirm.Prompt is {} prompt) Observe(prompt.ConfirmAsync());
+    }
+
+    private void OnConfirmPrintChosen(object? sender, RoutedEventArgs e)
+    {
+        if (Screen?.Confirm.Prompt is {} prompt) Observe(prompt.ConfirmAndPrintAsync());
+    }
+
+    private void OnConfirmCancelled(object? sender, RoutedEventArgs e) =>
+        Screen?.Confirm.Prompt?.Cancel();
+
     private void OnModalKeyObserved(object? sender, RoutedEventArgs e) => Screen?.NoteActivity();
 
     private void OnModalActionRequested(object? sender, ModalActionEventArgs e)

@@ -32,6 +32,14 @@ public sealed partial class BusinessProfileSetupPageView : UserControl
 
     private void OnOpenTypeChange(object? sender, RoutedEventArgs e) => Model?.OpenTypeChange();
 
+    private void OnSave(object? sender, RoutedEventArgs e)
+    {
+        if (Model is { } model)
+            ViewTasks.Observe(model.SaveAsync());
+    }
+
+    private void OnCancel(object? sender, RoutedEventArgs e) => Model?.Cancel();
+
     private void OnLogoReadFailed(object? sender, RoutedEventArgs e)
     {
         // Logo read failures are raised from inside the logo dialog, so the sender's DataContext

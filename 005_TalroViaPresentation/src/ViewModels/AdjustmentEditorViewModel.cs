@@ -105,6 +105,12 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
     public string ReasonLabel { get; private set; } = string.Empty;
     public string NoteLabel { get; private set; } = string.Empty;
     public string NoteHint { get; private set; } = string.Empty;
+    public string LinesHeading { get; private set; } = string.Empty;
+    public string OnHandLabel { get; private set; } = string.Empty;
+    public string ChangeLabel { get; private set; } = string.Empty;
+    public string AfterLabel { get; private set; } = string.Empty;
+    public string RemoveLabel { get; private set; } = string.Empty;
+    public string PostLabel { get; private set; } = string.Empty;
 
     /// <summary>Why the last post was refused, or empty.</summary>
     public string Refusal => refusal;
@@ -228,6 +234,12 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
         ReasonLabel = Localiser.Text(AdjustmentsStringKeys.ReasonLabel);
         NoteLabel = Localiser.Text(AdjustmentsStringKeys.NoteLabel);
         NoteHint = Localiser.Text(AdjustmentsStringKeys.NoteHint);
+        LinesHeading = Localiser.Text(AdjustmentsStringKeys.LinesHeading);
+        OnHandLabel = Localiser.Text(AdjustmentsStringKeys.LineOnHand);
+        ChangeLabel = Localiser.Text(AdjustmentsStringKeys.LineChange);
+        AfterLabel = Localiser.Text(AdjustmentsStringKeys.LineAfter);
+        RemoveLabel = Localiser.Text(AdjustmentsStringKeys.LineRemove);
+        PostLabel = Localiser.Text(AdjustmentsStringKeys.Post);
         var chosen = reason?.Reason;
         Reasons.Clear();
         foreach (var each in AdjustmentReasons.Selectable)

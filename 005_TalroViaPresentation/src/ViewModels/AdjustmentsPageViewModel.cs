@@ -43,6 +43,36 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
     private readonly DraftLeaveGuard? draftLeave;
     private IDisposable? leaveRegistration;
 
+    /// <param name="intent">An inventory intent the page arrived with: a correction to open prefilled, or a
+    /// document to show.</param>
+    public AdjustmentsPageViewModel(ILocaliser localiser, IValueFormatter formatter, AdjustmentPageServices services,
+        PageApprovals approvals, StockIntent? intent = null, INotifier? notifier = null, DraftLeaveGuard? draftLeave = null)
+    {
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(approvals);
+        Localiser = localiser;
+        Formatter = formatter;
+        this.services = services;
+        Approvals = approvals;
+        this.intent = intent;
+        this.notifier = notifier ?? NullNotifier.Instance;
+        this.draftLeave = draftLeave;
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageNew);
+        // Leaving from a route drops the unsaved correction before the route goes on.
+        LeaveQuestion = new DraftLeaveQuestion(localiser, DiscardDraft);
+        LeaveQuestion.PropertyChanged += OnLeaveQuestionChanged;
+        // The list covers any date; a new period reads it again from the first page.
+        Duration = new DurationPickerViewModel(localiser, formatter, services.Today,
+            services.FirstDayOfWeek ?? (() => System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek), null,
+            [ReportPreset.Today, ReportPreset.Last7Days, ReportPreset.Last30Days, ReportPreset.ThisMonth, ReportPreset.PreviousMonth],
+            ReportPreset.Last30Days, null, null, null, startsOnAnyDate: true);
+        Duration.Applied += OnDurationChanged;
+        BulkEdit = new DocumentBulkEditLink();
+        Resolve();
+    }
+
     public PageKeys PageKeys { get; }
     public string RequiredText => Localiser.Text(CommonStringKeys.Required);
     public ILocaliser Localiser { get; }

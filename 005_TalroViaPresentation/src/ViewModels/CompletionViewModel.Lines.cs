@@ -21,6 +21,11 @@ public sealed partial class CompletionViewModel
 
     public bool HasPaymentSummary => PaymentSummaryText.Length > 0;
 
+    public bool HasSaleNumber => SaleNumberText.Length > 0;
+
+    /// <summary>Nothing was taken for the sale: it stands on the customer's account.</summary>
+    public bool IsOnCredit => _completion.Receipt is { Payments.Count: 0, Outstanding.ScaledUnits: > 0 };
+
     /// <summary>Empty leaves the time row out.</summary>
     public string TimeText { get; private set; }
 

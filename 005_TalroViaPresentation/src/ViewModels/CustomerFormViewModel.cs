@@ -65,6 +65,9 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
     public string Note { get; set; } = string.Empty;
     public Guid? GroupUid { get; set; }
 
+    /// <summary>The customer may not buy on credit; kept with the rest of the record on save.</summary>
+    public bool IsCreditBlocked { get; set; }
+
     public bool ShowsMoreDetails
     {
         get => showsMoreDetails;
@@ -92,6 +95,7 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
     public string ArchiveLabel { get; private set; } = string.Empty;
     public string CloseLabel { get; private set; } = string.Empty;
     public string SaveLabel { get; private set; } = string.Empty;
+    public string CreditBlockedLabel { get; private set; } = string.Empty;
 
     /// <summary>Whether anything was typed since the drawer opened.</summary>
     public bool IsDirty { get; private set; }
@@ -141,7 +145,7 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         Landmark = Landmark.Trim(),
         GroupUid = GroupUid,
         Note = Note.Trim(),
-        IsCreditBlocked = Original?.IsCreditBlocked ?? false,
+        IsCreditBlocked = IsCreditBlocked,
     };
 
     /// <summary>After a save: the saved uid, and the duplicates it was warned about.</summary>
@@ -219,6 +223,7 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         Landmark = address?.Landmark ?? string.Empty;
         Note = customer?.Note ?? string.Empty;
         GroupUid = customer?.GroupUid;
+        IsCreditBlocked = customer?.IsCreditBlocked ?? false;
         ShowsMoreDetails = false;
         IsDirty = false;
         refusal = string.Empty;
@@ -241,5 +246,6 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         ArchiveLabel = localiser.Text(Original?.IsArchived == true ? CustomerPageStringKeys.RestoreCustomer : CustomerPageStringKeys.ArchiveCustomer);
         CloseLabel = localiser.Text(CustomerPageStringKeys.Cancel);
         SaveLabel = localiser.Text(CustomerPageStringKeys.Save);
+        CreditBlockedLabel = localiser.Text(CustomersStringKeys.CreditBlockedLabel);
     }
 }

@@ -13,6 +13,7 @@ using TalroVia.Core.Editions;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Finance;
+using TalroVia.Domain.Payments;
 using TalroVia.Presentation.Keyboard;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Views;
@@ -128,6 +129,19 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
     public bool ShowsStoreCredit => services.StoreCreditLiabilityLine is not null;
     public string StoreCreditLine => services.StoreCreditLiabilityLine?.Invoke() ?? string.Empty;
     public bool ShowsOtherWays => ShowsStoreCredit;
+
+    /// <summary>The customer-credit way of paying, when the shop has one; its switch shows whether the counter
+    /// offers it.</summary>
+    private PaymentMethod? CreditMethod =>
+        services.Methods().FirstOrDefault(method => method.BehaviourClass == PaymentBehaviourClass.Credit && !method.IsArchived);
+
+    public bool ShowsCredit => CreditMethod is not null;
+    public bool CreditIsOn => CreditMethod?.IsEnabled == true;
+
+    /// <summary>The switch only shows the state here; nothing on this page changes it.</summary>
+    public bool CanChangeCredit => false;
+
+    public string CreditState => Strings[CreditIsOn ? "notice_credit_on" : "notice_credit_off"];
 
     // ----- adding an account ------------------------------------------------------------------------
 

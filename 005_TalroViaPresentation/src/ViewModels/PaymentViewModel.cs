@@ -385,6 +385,13 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     /// <summary>Whether the short-payment question is open.</summary>
     public bool IsShortfallOpen { get; private set; }
 
+    /// <summary>The short-payment question's words, from the catalog.</summary>
+    public string ShortfallTitle => Localiser.Text(PaymentStringKeys.ShortfallTitle);
+    public string ShortfallRetryLabel => Localiser.Text(PaymentStringKeys.ShortfallRetryLabel);
+    public string ShortfallSplitLabel => Localiser.Text(PaymentStringKeys.ShortfallSplitLabel);
+    public string ShortfallBackLabel => Localiser.Text(PaymentStringKeys.ShortfallBackLabel);
+    public string ShortfallContinueLabel => Localiser.Text(PaymentStringKeys.ShortfallContinueLabel);
+
     /// <summary>
     /// Asks what to do when the typed amount leaves part of the bill owed on a method that does
     /// not carry a balance. True when the question opened, so the confirm waits for the answer.

@@ -213,6 +213,7 @@ public sealed partial class ProductsViewModel
         GeneralTabLabel = Localiser.Text(ProductsPageStringKeys.TabGeneral);
         PricingTabLabel = Localiser.Text(ProductsPageStringKeys.TabPricing);
         VariantsTabLabel = Localiser.Text(ProductsPageStringKeys.TabVariants);
+        VariantWords = new VariantTabWords(Localiser);
         StockTrackingTabLabel = Localiser.Text(ProductsPageStringKeys.TabStockTracking);
         WarrantyTabLabel = Localiser.Text(ProductsPageStringKeys.TabWarranty);
         HistoryTabLabel = Localiser.Text(ProductsPageStringKeys.TabHistory);

@@ -22,4 +22,14 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
     public string Pay => localiser.Text(PurchaseBillsStringKeys.DocPay);
     public string Return => localiser.Text(PurchaseBillsStringKeys.DocReturn);
     public string Void => localiser.Text(PurchaseBillsStringKeys.DocVoid);
+    public string Filters => localiser.Text(PurchaseBillsStringKeys.FiltersButton);
+    public string ClearFilters => localiser.Text(PurchaseBillsStringKeys.FilterClear);
+    public string ToPay => localiser.Text(PurchaseBillsStringKeys.ToPayButton);
+    public string Enter => localiser.Text(PurchaseBillsStringKeys.EnterButton);
+    public string Waiting => localiser.Text(PurchaseBillsStringKeys.WaitingLink);
+    public string OpenEarlier => localiser.Text(PurchaseBillsStringKeys.DuplicateOpen);
+    public string BackToBills => localiser.Text(PurchaseBillsStringKeys.BackBills);
+    public string VoidTitle => localiser.Text(PurchaseBillsStringKeys.VoidTitle);
+    public string VoidQuestion => localiser.Text(PurchaseBillsStringKeys.VoidQuestion);
+    public string VoidKeep => localiser.Text(PurchaseBillsStringKeys.VoidKeep);
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using TalroVia.Application.Input;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.PurchaseDocuments;
 using TalroVia.Application.Sales;
@@ -59,6 +60,53 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
 
     PurchaseOrdersPageMode mode;
     PurchaseOrdersDialog dialog;
+
+    public PurchaseOrdersPageViewModel(
+        PurchaseOrderPageServices services,
+        ILocaliser localiser,
+        IValueFormatter formatter,
+        INotifier notifier,
+        PageApprovals approvals,
+        SupplierEditorViewModel? supplierPanel = null,
+        PurchasesIntent? intent = null,
+        DraftLeaveGuard? draftLeave = null)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(notifier);
+        ArgumentNullException.ThrowIfNull(approvals);
+        this.services = services;
+        this.notifier = notifier;
+        this.intent = intent;
+        this.draftLeave = draftLeave;
+        Localiser = localiser;
+        Formatter = formatter;
+        Approvals = approvals;
+        DateRule = InputRules.Date(formatter.Profile);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PageSave);
+        LeaveQuestion = new DraftLeaveQuestion(localiser, DropDraft);
+        LeaveQuestion.PropertyChanged += (_, _) => Refresh();
+        Rows = new BatchCollection<PurchaseOrderListRowViewModel>();
+        Chips = [];
+        SupplierFilters = [];
+        Locations = [];
+        LocationFilters = [];
+        Duration = PurchaseDateFilter.Create(localiser, formatter, services.Today, services.FirstDayOfWeek ?? (() => DayOfWeek.Monday));
+        // A new period is a new set of rows, read from the first page.
+        Duration.Applied += (_, _) =>
+        {
+            pageIndex = 0;
+            _ = LoadListAsync();
+        };
+        MinimumTotal = new InputField(InputRules.Money(formatter.Profile), localiser);
+        MaximumTotal = new InputField(InputRules.Money(formatter.Profile), localiser);
+        EmptyGlyph = FluentIcons.Common.Symbol.Clipboard;
+        DetailPaging = new PagedRows<PurchaseOrderDetailLineViewModel>();
+        BulkEdit = new DocumentBulkEditLink();
+        AttachSupplierPanel(supplierPanel);
+        Resolve();
+    }
 
     /// <summary>What the shop holds — chips, filters, search, page.</summary>
     public ILocaliser Localiser { get; }

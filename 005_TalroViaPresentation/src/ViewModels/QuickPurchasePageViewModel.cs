@@ -1,5 +1,7 @@
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Procurement;
+using TalroVia.Application.Sales;
+using TalroVia.Application.Security;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Input;
 using TalroVia.Core.Monetary;
@@ -88,6 +90,79 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
     private IListChoiceDialog? whichOne;
     private IInputRule? paidRule;
     private FormatProfile paidRuleProfile;
+
+    public QuickPurchasePageViewModel(
+        QuickPurchaseServices services,
+        ILocaliser localiser,
+        IValueFormatter formatter,
+        INotifier notifier,
+        SupplierEditorViewModel supplier,
+        DraftLeaveGuard? draftLeave = null,
+        int previewPause = DefaultPreviewPauseMilliseconds)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
+        ArgumentNullException.ThrowIfNull(notifier);
+        ArgumentNullException.ThrowIfNull(supplier);
+        this.services = services;
+        this.previewPause = previewPause;
+        this.formatter = formatter;
+        this.notifier = notifier;
+        this.draftLeave = draftLeave!;
+        Localiser = localiser;
+        // What this seat may do is read once, from the person the page opened for.
+        var can = services.Actors.BeginActionAs().Permissions;
+        showsCost = can.Has(Permissions.ProductViewCost);
+        canSeeBalance = can.Has(Permissions.SupplierViewBalance);
+        canApplyCredit = services.PayCredit is not null && services.Payable is not null && can.Has(Permissions.PurchasePay);
+        canSeeAccountBalance = can.Has(Permissions.FinanceView);
+        canAddCustomer = services.NewCustomer is not null && can.Has(Permissions.CustomerCreate);
+        canKeepCnic = services.BecomeSupplier is not null;
+        canCreateProduct = can.Has(Permissions.ProductCreate);
+        canOpenBill = services.CanOpen(NavigationDestination.PurchasesBills);
+        canOpenReceipt = services.CanOpen(NavigationDestination.PurchasesReceipts);
+        prices = services.Prices!;
+        priceContext = new PurchasePriceContext(services.PriceSettings!, can.Has(Permissions.ProductEdit),
+            can.Has(Permissions.InventoryBatchManage), services.ExpiryInBuild);
+        suppliers = [];
+        allAccounts = [];
+        accountBalances = [];
+        documents = [];
+        stepEnding = new StepEndingOnLeave();
+        lotReads = Task.CompletedTask;
+        Words = new Dictionary<string, string>(StringComparer.Ordinal);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageSave);
+        ProductScope = ProductPickScope.Any;
+        Affix = MoneyAffix.From(formatter);
+        Lines = [];
+        SupplierOptions = [];
+        ScanModes = [];
+        ScanChoices = [];
+        Methods = [];
+        Accounts = [];
+        Options = [];
+        EmptyLines = new EmptyLinesNotice(localiser, formatter);
+        LeaveQuestion = new DraftLeaveQuestion(localiser, EndPurchase);
+        LeaveQuestion.PropertyChanged += OnDialogPropertyChanged;
+        Supplier = supplier;
+        supplierQuickAdd = new SupplierQuickAdd(supplier, () => can.Has(Permissions.SupplierCreate), localiser);
+        Supplier.Created += OnSupplierCreated;
+        Supplier.ExistingChosen += OnSupplierSelected;
+        Supplier.Closed += OnCreateClosed;
+        Supplier.PropertyChanged += OnDialogPropertyChanged;
+        Product = new QuickProductDialogViewModel(localiser, formatter, services.Catalogue);
+        Product.Created += OnProductCreated;
+        Product.Closed += OnProductDialogClosed;
+        Product.PropertyChanged += OnDialogPropertyChanged;
+        Customer = new QuickCustomerDialogViewModel(localiser, services.Actors, services.NewCustomer);
+        Customer.Created += OnCustomerCreated;
+        Customer.Closed += OnCustomerDialogClosed;
+        Customer.PropertyChanged += OnDialogPropertyChanged;
+        ConstructVariants(localiser, formatter);
+        Reset(false, false);
+        Resolve();
+    }
 
     public QuickVariantChoiceViewModel Variants { get; private set; }
 

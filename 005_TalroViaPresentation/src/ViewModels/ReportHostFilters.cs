@@ -63,7 +63,7 @@ public sealed class ReportHostFilters
         // BarFirst dimensions come first and Distinct drops their second appearance from the fixed
         // order, so a dimension named in both keeps its BarFirst position. Any dimension outside
         // both lists gets no control.
-        foreach (var dimension in options.BarFirst.Concat(Order).Distinct())
+        foreach (var dimension in (options.BarFirst ?? []).Concat(Order).Distinct())
         {
             // None never gets a bar control: it marks the subject entry.
             if (!definition.Narrows(dimension) || dimension is ReportDimensions.None)

@@ -706,7 +706,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
         // A width the tab's options set for a column wins; otherwise the kind's default.
         Columns = produced.Headings.Select((column, index) =>
             new ReportColumnView(column.Heading, ReportColumnView.TableKindOf(column.Kind),
-                options.ColumnWidths.TryGetValue(index, out double human) ? human : WidthOf(column.Kind, index))
+                options.ColumnWidths?.TryGetValue(index, out double human) == true ? human : WidthOf(column.Kind, index))
             {
                 // Any row may carry the series, not just the first one.
                 IsTrend = produced.Body.Any(row => index < row.Values.Count && row.Values[index].Series is { Count: > 0 }),

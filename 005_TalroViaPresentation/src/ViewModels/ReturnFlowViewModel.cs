@@ -59,6 +59,7 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
     private SaleHistoryDocument? sale;
     private IReadOnlyDictionary<Guid, long> remaining = new Dictionary<Guid, long>();
     private readonly Dictionary<Guid, Choice> chosen = [];
+    private readonly Dictionary<Guid, ReturnDeviceStepViewModel> devices = [];
     private int focusedLine;
     private ReturnRefundOptions? refundOptions;
     private bool settlementIsExchange;
@@ -190,6 +191,14 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
 
     public string Heading { get; private set; } = string.Empty;
     public string SaleReference { get; private set; } = string.Empty;
+
+    /// <summary>The bar's and the steps' button words.</summary>
+    public string BackToCartLabel => localiser.Text(ReturnFlowStringKeys.BackToCart);
+    public string NoReceiptLabel => localiser.Text(NoReceiptStringKeys.CommandName);
+    public string ContinueLabel => localiser.Text(HasCartItems ? ReturnFlowStringKeys.ContinueExchange : ReturnFlowStringKeys.ContinueRefund);
+    public string ConfirmLabel => localiser.Text(IsSettlingExchange ? ReturnFlowStringKeys.ConfirmExchange : ReturnFlowStringKeys.ConfirmRefund);
+    public string CreditCustomerLabel => localiser.Text(ReturnFlowStringKeys.CreditCustomerLabel);
+    public string ReasonCancelLabel => localiser.Text(ReturnFlowStringKeys.ReasonPickerCancel);
     public string SaleSummaryText { get; private set; } = string.Empty;
 
     /// <summary>The sale's lines with what is chosen of each.</summary>
@@ -453,6 +462,7 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
         remaining = returnable ?? new Dictionary<Guid, long>();
         refundOptions = options;
         chosen.Clear();
+        devices.Clear();
         focusedLine = 0;
         selectedMethod = -1;
         step = ReturnFlowStep.SelectLines;
@@ -1134,9 +1144,32 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
                 formatter.Amount(units > 0 ? ShareOf(line, units) : Money.Zero(line.Gross.Currency)),
                 units > 0,
                 units < left,
-                reason));
+                reason,
+                units > 0 ? DeviceOf(line) : null));
         }
         Lines = rows;
+    }
+
+    /// <summary>
+    /// A returning serial line's device check: the code brought back is confirmed against the one sold. One per line,
+    /// kept while the sale is shown, so a code typed in stays through the line's other changes.
+    /// </summary>
+    private ReturnDeviceStepViewModel? DeviceOf(SaleHistoryLine line)
+    {
+        if (line.SerialNo.Length == 0 || sale is null)
+        {
+            return null;
+        }
+
+        if (!devices.TryGetValue(line.Uid, out var device))
+        {
+            device = new ReturnDeviceStepViewModel(line, sale.Summary.BusinessDay, localiser, formatter,
+                () => DateOnly.FromDateTime(DateTime.Now), actions.ShopCountry ?? (() => string.Empty),
+                code => ScanInput.Affixes.Apply(new ScanEvent(code, ScanSource.Scanner, TimeSpan.Zero)).Text, _ => { });
+            devices[line.Uid] = device;
+        }
+
+        return device;
     }
 
     private int MethodCount() => refundOptions is null ? 0 : refundOptions.Methods.Count + (HasStoreCredit() ? 1 : 0);

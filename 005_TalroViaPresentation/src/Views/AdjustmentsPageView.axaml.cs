@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
+using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views
 {
@@ -27,5 +29,43 @@ namespace TalroVia.Presentation.Views
             if (this.FindControl<Border>("PART_EntriesMode") is { } se)
                 se.PointerPressed += (_, _) => SetMode(false);
         }
+
+        private AdjustmentsPageViewModel? Model => DataContext as AdjustmentsPageViewModel;
+
+        private void OnNew(object? sender, RoutedEventArgs e) => Model?.BeginNew();
+
+        private void OnRowInvoked(object? sender, BrarivanTableItemInvokedEventArgs e)
+        {
+            if (e.Item is AdjustmentListRowViewModel row && Model is { } model)
+                ViewTasks.Observe(model.OpenDocumentAsync(row.Uid));
+        }
+
+        private void OnProductPicked(object? sender, ProductPickedEventArgs e)
+        {
+            if (Model?.Editor is { } editor)
+                ViewTasks.Observe(editor.AddProductAsync(e.Pick.Uid));
+        }
+
+        private void OnRemoveLine(object? sender, RoutedEventArgs e)
+        {
+            if ((sender as Control)?.DataContext is AdjustmentLineViewModel line)
+                Model?.Editor?.Remove(line);
+        }
+
+        private void OnPost(object? sender, RoutedEventArgs e)
+        {
+            if (Model?.Editor is { } editor)
+                ViewTasks.Observe(editor.PostAsync());
+        }
+
+        private void OnLeaveEditor(object? sender, RoutedEventArgs e) => ViewTasks.Observe(Model?.LeaveEditorAsync() ?? System.Threading.Tasks.Task.CompletedTask);
+
+        private void OnBack(object? sender, RoutedEventArgs e) => ViewTasks.Observe(Model?.BackToListAsync() ?? System.Threading.Tasks.Task.CompletedTask);
+
+        private void OnVoid(object? sender, RoutedEventArgs e) => Model?.BeginVoid();
+
+        private void OnVoidContinue(object? sender, RoutedEventArgs e) => Model?.ContinueVoid();
+
+        private void OnVoidCancel(object? sender, RoutedEventArgs e) => Model?.CancelVoid();
     }
 }

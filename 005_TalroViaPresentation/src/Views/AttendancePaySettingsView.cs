@@ -52,8 +52,9 @@ public sealed class AttendancePaySettingsView : UserControl
 
         var leave = new ConsequenceDialog();
         leave.Bind(DataContextProperty, new Binding("LeaveQuestion.Dialog"));
-        leave.Bind(ConsequenceDialog.IsOpenProperty, new Binding("LeaveQuestion.IsOpen"));
-        leave.Bind(IsVisibleProperty, new Binding("LeaveQuestion.IsOpen"));
+        // Read from the page's model: the dialog's own DataContext is the question's dialog.
+        leave.Bind(ConsequenceDialog.IsOpenProperty, new Binding("DataContext.LeaveQuestion.IsOpen") { Source = this });
+        leave.Bind(IsVisibleProperty, new Binding("DataContext.LeaveQuestion.IsOpen") { Source = this });
 
         var root = new Grid();
         root.Children.Add(new ScrollViewer { Content = page });

@@ -46,6 +46,13 @@ public sealed partial class FindProductWindowView : UserControl
 
         card = this.FindControl<Border>("Card")!;
         searchBox = this.FindControl<TextBox>("SearchBox");
+        OptionGroupItems.ItemTemplate = FilterFieldTemplate;
+        DeviceGroupItems.ItemTemplate = FilterFieldTemplate;
+        OptionGroupItems.ItemsPanel = PrimaryFiltersPanelTemplate;
+        DeviceGroupItems.ItemsPanel = SecondaryFiltersPanelTemplate;
+        LooksInLeftItems.ItemTemplate = TipTemplate;
+        LooksInRightItems.ItemTemplate = TipTemplate;
+        SuggestionItems.ItemTemplate = SuggestionTemplate;
 
         // Tunnel routing reaches the finder before the focused text box or picker, which would
         // otherwise take the arrows and Enter for themselves.

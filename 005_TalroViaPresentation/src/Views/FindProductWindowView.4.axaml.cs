@@ -19,19 +19,19 @@ public sealed partial class FindProductWindowView : UserControl
     private static readonly IDataTemplate FilterFieldTemplate = new FuncDataTemplate<object>((_, _) =>
     {
         var field = new FilterField();
-        field.Bind(FilterField.LabelProperty, new Binding("Label"));
+        field.Bind(FilterField.LabelProperty, new Binding("Heading"));
 
         var picker = new MultiPickerBox();
         field.Content = picker;
         picker.Bind(MultiPickerBox.OptionsProperty, new Binding("Options"));
         // TwoWay so picks made in the box are written back to the item's SelectedOptions.
-        picker.Bind(MultiPickerBox.SelectedOptionsProperty, new Binding("SelectedOptions") { Mode = BindingMode.TwoWay });
+        picker.Bind(MultiPickerBox.SelectedOptionsProperty, new Binding("Selected") { Mode = BindingMode.TwoWay });
         picker.Bind(MultiPickerBox.PlaceholderProperty, new Binding("Placeholder"));
         picker.Bind(MultiPickerBox.SearchPlaceholderProperty, new Binding("SearchPlaceholder"));
-        picker.Bind(MultiPickerBox.NoResultsTextProperty, new Binding("NoResultsText"));
+        picker.Bind(MultiPickerBox.NoResultsTextProperty, new Binding("NoResults"));
         picker.Bind(MultiPickerBox.ClearLabelProperty, new Binding("ClearLabel"));
         // The box name reuses the visible label.
-        picker.Bind(MultiPickerBox.BoxNameProperty, new Binding("Label"));
+        picker.Bind(MultiPickerBox.BoxNameProperty, new Binding("Heading"));
         return field;
     });
 
@@ -75,9 +75,9 @@ public sealed partial class FindProductWindowView : UserControl
     {
         var button = new Button();
         button.Classes.Add("secondary");
-        // The click handler gets the row's Value back from Tag, since the button itself carries no
+        // The click handler gets the row's Query back from Tag, since the button itself carries no
         // other link to the chosen suggestion.
-        button.Bind(TagProperty, new Binding("Value"));
+        button.Bind(TagProperty, new Binding("Query"));
         button.Click += OnSuggestionChosen;
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.Margin = new Thickness(0, 4, 0, 4);
@@ -93,23 +93,23 @@ public sealed partial class FindProductWindowView : UserControl
         grid.Children.Add(label);
 
         var prefix = new TextBlock();
-        prefix.Bind(TextBlock.TextProperty, new Binding("Prefix"));
+        prefix.Bind(TextBlock.TextProperty, new Binding("Before"));
         label.Children.Add(prefix);
 
         var match = new TextBlock();
-        match.Bind(TextBlock.TextProperty, new Binding("Match"));
+        match.Bind(TextBlock.TextProperty, new Binding("Corrected"));
         match.FontWeight = FontWeight.Bold;
         label.Children.Add(match);
 
         var suffix = new TextBlock();
-        suffix.Bind(TextBlock.TextProperty, new Binding("Suffix"));
+        suffix.Bind(TextBlock.TextProperty, new Binding("After"));
         label.Children.Add(suffix);
 
         var count = new TextBlock();
         Grid.SetColumn(count, 1);
         count.Classes.Add("hint");
         count.Classes.Add("num");
-        count.Bind(TextBlock.TextProperty, new Binding("Count"));
+        count.Bind(TextBlock.TextProperty, new Binding("CountText"));
         grid.Children.Add(count);
 
         return button;

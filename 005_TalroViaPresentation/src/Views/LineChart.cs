@@ -361,6 +361,16 @@ public sealed partial class LineChart : TemplatedControl
         return nearest;
     }
 
+    protected override void OnPointerMoved(PointerEventArgs e)
+    {
+        base.OnPointerMoved(e);
+        // The pointer rests on the finding nearest it across the plot, read in the data's own x.
+        var plot = PlotArea(Bounds.Size);
+        var x = XMin + (e.GetPosition(this).X - plot.Left) / Math.Max(1, plot.Width) * (XMax - XMin);
+        var nearest = Snaps is { } snaps ? Nearest([.. snaps.Select(snap => snap.X)], x) : -1;
+        Rest(nearest < 0 ? null : nearest);
+    }
+
     protected override void OnGotFocus(FocusChangedEventArgs e)
     {
         base.OnGotFocus(e);

@@ -2,6 +2,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -53,6 +54,17 @@ public partial class ModalHost : ContentControl
     {
         // Any add, remove or replace rewires handlers and re-picks the topmost surface.
         surfaces.CollectionChanged += (_, _) => AttachSurfaces();
+        // The surfaces stack over the host's own content, each drawn only while it is presented.
+        Template = new Avalonia.Controls.Templates.FuncControlTemplate<ModalHost>((host, _) => new Panel
+        {
+            Children =
+            {
+                new ContentPresenter { Name = "PART_ContentPresenter", [!ContentPresenter.ContentProperty] = host[!ContentProperty] },
+                new ItemsControl { ItemsSource = host.Surfaces, ItemsPanel = new Avalonia.Controls.Templates.FuncTemplate<Panel?>(() => new Panel()) },
+            },
+        });
+        // Tunnelling, so an open surface's shortcuts and Escape are seen before the control that has the keyboard.
+        AddHandler(KeyDownEvent, (_, e) => OnHostKeyDown(e), RoutingStrategies.Tunnel);
     }
 
     public AvaloniaList<ModalSurface> Surfaces => surfaces;

@@ -3,6 +3,7 @@ using System.Windows.Input;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -230,6 +231,71 @@ public class ModalSurface : HeaderedContentControl
 		presence = new ModalPresence(
 			presented => IsPresented = presented,
 			shown => Avalonia.Controls.PseudoClassesExtensions.Set(PseudoClasses, ":shown", shown));
+		Template = new Avalonia.Controls.Templates.FuncControlTemplate<ModalSurface>(Build);
+	}
+
+	/// <summary>
+	/// The scrim over the page and, centred on it, the card: the header (title, subtitle, accessory and ✕), the body and
+	/// the footer (its leading slot, hint and main content). Only a presented surface is drawn.
+	/// </summary>
+	private static Control Build(ModalSurface owner, INameScope scope)
+	{
+		static T Bound<T>(T control, AvaloniaProperty target, AvaloniaProperty source) where T : Control
+		{
+			control.Bind(target, new Avalonia.Data.TemplateBinding(source));
+			return control;
+		}
+
+		var close = new Button { Content = "✕", Focusable = false, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top };
+		close.Classes.Add("icon");
+		close.Classes.Add("compact");
+		close.Click += owner.OnCloseClicked;
+		Bound(close, IsVisibleProperty, ShowCloseProperty);
+		Bound(close, ToolTip.TipProperty, CloseLabelProperty);
+		Bound(close, Avalonia.Automation.AutomationProperties.NameProperty, CloseLabelProperty);
+
+		var title = Bound(new TextBlock { FontWeight = Avalonia.Media.FontWeight.Bold, TextWrapping = Avalonia.Media.TextWrapping.Wrap }, TextBlock.TextProperty, TitleProperty);
+		var subtitle = Bound(new TextBlock(), TextBlock.TextProperty, SubtitleProperty);
+		subtitle.Classes.Add("muted");
+		var header = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"), ColumnSpacing = 12, Margin = new Thickness(24, 16, 24, 0) };
+		header.Children.Add(new StackPanel { Spacing = 2, Children = { title, subtitle } });
+		var accessory = Bound(new ContentPresenter(), ContentPresenter.ContentProperty, HeaderAccessoryProperty);
+		Grid.SetColumn(accessory, 1);
+		Grid.SetColumn(close, 2);
+		header.Children.Add(accessory);
+		header.Children.Add(close);
+		Bound(header, IsVisibleProperty, HasChromeProperty);
+
+		var body = Bound(new ContentPresenter { Name = "PART_ContentPresenter" }, ContentPresenter.ContentProperty, ContentProperty);
+		Bound(body, ContentPresenter.PaddingProperty, BodyPaddingProperty);
+
+		var leading = Bound(new ContentPresenter(), ContentPresenter.ContentProperty, FooterLeadingProperty);
+		var hint = Bound(new ContentPresenter { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }, ContentPresenter.ContentProperty, FooterHintProperty);
+		var main = Bound(new ContentPresenter(), ContentPresenter.ContentProperty, FooterProperty);
+		Grid.SetColumn(hint, 1);
+		Grid.SetColumn(main, 2);
+		var footer = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12, Margin = new Thickness(24, 0, 24, 16), Children = { leading, hint, main } };
+		Bound(footer, IsVisibleProperty, HasFooterProperty);
+
+		var card = new Border
+		{
+			BorderThickness = new Thickness(1),
+			HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
+			VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
+			Child = new DockPanel { Children = { header, footer, body } },
+		};
+		DockPanel.SetDock(header, Dock.Top);
+		DockPanel.SetDock(footer, Dock.Bottom);
+		Bound(card, WidthProperty, SurfaceWidthProperty);
+		card.Bind(Border.BackgroundProperty, card.GetResourceObservable("SurfaceCardBrush"));
+		card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("BorderStrongBrush"));
+		card.Bind(Border.CornerRadiusProperty, card.GetResourceObservable("BrarivanRadiusPanel"));
+		Bound(card, Avalonia.Automation.AutomationProperties.NameProperty, AccessibleNameProperty);
+
+		// The scrim takes the pointer so nothing behind an open surface can be clicked.
+		var scrim = new Panel { Background = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromArgb(0x66, 0, 0, 0)), Children = { card } };
+		Bound(scrim, IsVisibleProperty, IsPresentedProperty);
+		return scrim;
 	}
 
 	protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)

@@ -23,7 +23,7 @@ public sealed partial class NoReceiptItemsView : UserControl
 
     /// <summary>
     /// Builds a fresh tree for each row. The bindings resolve against the row's item, so that item
-    /// must expose Title, Detail, IsSelected, IsExpired and Lot.
+    /// must expose Title, Detail, IsSelected, IsExpired and Index.
     /// </summary>
     private Control BuildLot()
     {
@@ -31,9 +31,9 @@ public sealed partial class NoReceiptItemsView : UserControl
         lot.Classes.Add("nr-lot");
         lot.BindClass("selected", new Binding("IsSelected"), null);
         lot.BindClass("expired", new Binding("IsExpired"), null);
-        // The lot rides in Tag so the press handler can read which lot this card stands for from
+        // The lot's place in the list rides in Tag so the press handler can read which lot this card stands for from
         // the sender.
-        lot.Bind(Control.TagProperty, new Binding("Lot"));
+        lot.Bind(Control.TagProperty, new Binding("Index"));
         // Direct and Bubble together let a press on the card itself or on either text block inside
         // it reach the handler.
         lot.AddHandler(InputElement.PointerPressedEvent, OnLotPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);

@@ -26,6 +26,7 @@ public sealed partial class NoReceiptItemsView : UserControl
     public NoReceiptItemsView()
     {
         InitializeComponent();
+        LotItems.ItemTemplate = LotTemplate;
         DataContextChanged += OnDataContextChanged;
         searchTimer = new DispatcherTimer { Interval = SearchDelay };
         searchTimer.Tick += OnSearchTimer;

@@ -1,5 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using Avalonia.Media;
 using FluentIcons.Common;
 
 namespace TalroVia.Presentation.Views;
@@ -42,7 +48,45 @@ public sealed class NoticePage : ContentControl
     /// Every notice page marks itself full-window as soon as it is constructed, before any caller
     /// sets a property.
     /// </summary>
-    public NoticePage() => FullWindowStep.SetIsFullWindow(this, true);
+    public NoticePage()
+    {
+        FullWindowStep.SetIsFullWindow(this, true);
+        Template = Layout;
+    }
+
+    protected override Type StyleKeyOverride => typeof(NoticePage);
+
+    /// <summary>The glyph, the spinner while waiting, the three lines, the content and the footer, centred.</summary>
+    private static readonly FuncControlTemplate<NoticePage> Layout = new((owner, scope) =>
+    {
+        var glyph = new FluentIcons.Avalonia.SymbolIcon { FontSize = 40, HorizontalAlignment = HorizontalAlignment.Center };
+        glyph.Bind(FluentIcons.Avalonia.SymbolIcon.SymbolProperty, new TemplateBinding(GlyphProperty));
+        var spinner = new ProgressBar { IsIndeterminate = true, Width = 160, HorizontalAlignment = HorizontalAlignment.Center };
+        spinner.Bind(IsVisibleProperty, new TemplateBinding(IsWaitingProperty));
+        TextBlock Line(StyledProperty<string?> property, double size, FontWeight weight)
+        {
+            var line = new TextBlock { FontSize = size, FontWeight = weight, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
+            line.Bind(TextBlock.TextProperty, new TemplateBinding(property));
+            line.Bind(IsVisibleProperty, new TemplateBinding(property) { Converter = StringConverters.IsNotNullOrEmpty });
+            return line;
+        }
+
+        var body = new ContentPresenter { Name = "PART_ContentPresenter", HorizontalAlignment = HorizontalAlignment.Center };
+        body.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentProperty));
+        body.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentTemplateProperty));
+        scope.Register(body.Name, body);
+        var footer = new ContentPresenter { HorizontalAlignment = HorizontalAlignment.Center };
+        footer.Bind(ContentPresenter.ContentProperty, new TemplateBinding(FooterProperty));
+        return new StackPanel
+        {
+            Spacing = 16,
+            MaxWidth = 560,
+            Margin = new Thickness(32, 48),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            Children = { glyph, spinner, Line(HeadingProperty, 24, FontWeight.SemiBold), Line(BodyProperty, 15, FontWeight.Normal),
+                Line(NoteProperty, 13, FontWeight.Normal), body, footer },
+        };
+    });
 
     /// <summary>
     /// Tone defaults to Brand, so a page given no tone still colours its glyph.

@@ -68,14 +68,14 @@ public sealed partial class OrdersDashboardView : UserControl
         Grid.SetRow(toolbar, 0);
 
         var durationPicker = new DurationPicker();
-        durationPicker.Bind(DurationPicker.ViewModelProperty, new Binding("DurationPicker"));
+        durationPicker.Bind(DurationPicker.ViewModelProperty, new Binding("Duration"));
         toolbar.Children.Add(durationPicker);
 
         var registerFilter = new Grid { MinWidth = 172 };
         Grid.SetColumn(registerFilter, 1);
         // The register filter takes no space when it is hidden, so with one register the picker
         // stands alone on the left.
-        registerFilter.Bind(IsVisibleProperty, new Binding("HasMultipleRegisters"));
+        registerFilter.Bind(IsVisibleProperty, new Binding("ShowRegisterPicker"));
 
         // The 38 left padding keeps the selected text clear of the icon drawn over the box's left
         // edge, which sits at a 12 margin.
@@ -87,12 +87,12 @@ public sealed partial class OrdersDashboardView : UserControl
         };
         nameScope.Register("RegisterBox", RegisterBox);
         RegisterBox.Classes.Add("filter");
-        RegisterBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Registers"));
+        RegisterBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("RegisterChoices"));
         // Lets staff type to filter the register list. The selection still flows two-way through
         // SelectedRegister.
         ComboBoxSearch.SetDynamic(RegisterBox, true);
-        RegisterBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedRegister") { Mode = BindingMode.TwoWay });
-        RegisterBox.Bind(AutomationProperties.NameProperty, new Binding("Strings.RegisterFilter"));
+        RegisterBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Register") { Mode = BindingMode.TwoWay });
+        RegisterBox.Bind(AutomationProperties.NameProperty, new Binding("Words[register]"));
         registerFilter.Children.Add(RegisterBox);
 
         // Added after the box so it draws on top. It ignores hit testing so clicks on it still
@@ -118,7 +118,7 @@ public sealed partial class OrdersDashboardView : UserControl
         provenance.Bind(ProvenanceNote.TextProperty, new Binding("ProvenanceText"));
         provenance.Bind(ProvenanceNote.ToneProperty, new Binding("ProvenanceTone"));
         // Provenance only describes loaded data, so it hides together with the tiles and chart.
-        provenance.Bind(IsVisibleProperty, new Binding("HasData"));
+        provenance.Bind(IsVisibleProperty, new Binding("ShowFigures"));
         toolbar.Children.Add(provenance);
 
         return toolbar;
@@ -129,14 +129,14 @@ public sealed partial class OrdersDashboardView : UserControl
         var notices = new StackPanel { Spacing = 8 };
         Grid.SetRow(notices, 1);
 
-        notices.Children.Add(BuildNotice("InfoMessage"));
-        notices.Children.Add(BuildNotice("HintMessage"));
+        notices.Children.Add(BuildNotice("ScopeNotice"));
+        notices.Children.Add(BuildNotice("ComparisonNotice"));
 
         var warning = new Border();
         warning.Classes.Add("warning-notice");
         // IsNotNullOrEmpty hides the warning for both null and "" messages. The retry button lives
         // inside it and so shows only while there is an error.
-        warning.Bind(IsVisibleProperty, new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+        warning.Bind(IsVisibleProperty, new Binding("Notice") { Converter = StringConverters.IsNotNullOrEmpty });
 
         var warningGrid = new Grid
         {
@@ -149,7 +149,7 @@ public sealed partial class OrdersDashboardView : UserControl
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center
         };
-        warningText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        warningText.Bind(TextBlock.TextProperty, new Binding("Notice"));
         warningGrid.Children.Add(warningText);
 
         RetryButton = new Button { Name = "RetryButton" };
@@ -157,7 +157,7 @@ public sealed partial class OrdersDashboardView : UserControl
         Grid.SetColumn(RetryButton, 1);
         RetryButton.Classes.Add("secondary");
         RetryButton.Classes.Add("compact");
-        RetryButton.Bind(ContentControl.ContentProperty, new Binding("Strings.Retry"));
+        RetryButton.Bind(ContentControl.ContentProperty, new Binding("Words[retry]"));
         warningGrid.Children.Add(RetryButton);
 
         warning.Child = warningGrid;
@@ -168,7 +168,7 @@ public sealed partial class OrdersDashboardView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 12
         };
-        loading.Bind(IsVisibleProperty, new Binding("IsLoading"));
+        loading.Bind(IsVisibleProperty, new Binding("ShowLoading"));
 
         // The loader is decorative, so it ignores hit testing and input falls through to the
         // panel.
@@ -181,17 +181,17 @@ public sealed partial class OrdersDashboardView : UserControl
         });
 
         var loadingText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        loadingText.Bind(TextBlock.TextProperty, new Binding("Strings.Loading"));
+        loadingText.Bind(TextBlock.TextProperty, new Binding("Words[loading]"));
         loading.Children.Add(loadingText);
 
         CancelReadButton = new Button { Name = "CancelReadButton" };
         nameScope.Register("CancelReadButton", CancelReadButton);
         CancelReadButton.Classes.Add("secondary");
         CancelReadButton.Classes.Add("compact");
-        CancelReadButton.Bind(ContentControl.ContentProperty, new Binding("Strings.Cancel"));
+        CancelReadButton.Bind(ContentControl.ContentProperty, new Binding("Words[cancel]"));
         // This has its own visibility flag, but it sits inside the loading panel, so it needs both
         // IsLoading and CanCancel to appear.
-        CancelReadButton.Bind(IsVisibleProperty, new Binding("CanCancel"));
+        CancelReadButton.Bind(IsVisibleProperty, new Binding("CanCancelRead"));
         loading.Children.Add(CancelReadButton);
 
         notices.Children.Add(loading);
@@ -223,30 +223,30 @@ public sealed partial class OrdersDashboardView : UserControl
             ColumnSpacing = 12
         };
         Grid.SetRow(tiles, 2);
-        tiles.Bind(IsVisibleProperty, new Binding("HasData"));
+        tiles.Bind(IsVisibleProperty, new Binding("ShowFigures"));
 
-        SalesTile = CreateTile(nameScope, "SalesTile", "Strings.SalesLabel", "SalesText", "SalesTone");
-        SalesTile.Bind(StatTile.AffixProperty, new Binding("Currency.Symbol"));
-        SalesTile.Bind(StatTile.AffixBeforeProperty, new Binding("Currency.SymbolBefore"));
-        SalesTile.Bind(AutomationProperties.NameProperty, new Binding("TileHelpText"));
+        SalesTile = CreateTile(nameScope, "SalesTile", "Words[sales]", "SalesText", "SalesTone");
+        SalesTile.Bind(StatTile.AffixProperty, new Binding("Mark.Text"));
+        SalesTile.Bind(StatTile.AffixBeforeProperty, new Binding("Mark.Before"));
+        SalesTile.Bind(AutomationProperties.NameProperty, new Binding("OpenSalesName"));
         tiles.Children.Add(SalesTile);
 
-        CountTile = CreateTile(nameScope, "CountTile", "Strings.OrdersLabel", "OrderCountText", "OrderCountTone");
-        CountTile.Bind(AutomationProperties.NameProperty, new Binding("TileHelpText"));
+        CountTile = CreateTile(nameScope, "CountTile", "Words[count]", "CountText", "CountTone");
+        CountTile.Bind(AutomationProperties.NameProperty, new Binding("OpenSalesName"));
         tiles.Children.Add(CountTile);
 
-        AverageTile = CreateTile(nameScope, "AverageTile", "Strings.AverageLabel", "AverageText", "AverageTone");
+        AverageTile = CreateTile(nameScope, "AverageTile", "Words[average]", "AverageText", "AverageTone");
         // The average takes its affix from AverageAffix rather than the currency symbol, but the
         // symbol's before/after placement still comes from Currency.SymbolBefore.
         AverageTile.Bind(StatTile.AffixProperty, new Binding("AverageAffix"));
-        AverageTile.Bind(StatTile.AffixBeforeProperty, new Binding("Currency.SymbolBefore"));
-        AverageTile.Bind(AutomationProperties.NameProperty, new Binding("AverageHelpText"));
+        AverageTile.Bind(StatTile.AffixBeforeProperty, new Binding("Mark.Before"));
+        AverageTile.Bind(AutomationProperties.NameProperty, new Binding("OpenAverageName"));
         tiles.Children.Add(AverageTile);
 
-        ReturnsTile = CreateTile(nameScope, "ReturnsTile", "Strings.ReturnsLabel", "ReturnsText", "ReturnsTone");
-        ReturnsTile.Bind(StatTile.AffixProperty, new Binding("Currency.Symbol"));
-        ReturnsTile.Bind(StatTile.AffixBeforeProperty, new Binding("Currency.SymbolBefore"));
-        ReturnsTile.Bind(AutomationProperties.NameProperty, new Binding("ReturnsHelpText"));
+        ReturnsTile = CreateTile(nameScope, "ReturnsTile", "Words[returns]", "ReturnsText", "ReturnsTone");
+        ReturnsTile.Bind(StatTile.AffixProperty, new Binding("Mark.Text"));
+        ReturnsTile.Bind(StatTile.AffixBeforeProperty, new Binding("Mark.Before"));
+        ReturnsTile.Bind(AutomationProperties.NameProperty, new Binding("OpenReturnsName"));
         tiles.Children.Add(ReturnsTile);
 
         return tiles;
@@ -273,7 +273,7 @@ public sealed partial class OrdersDashboardView : UserControl
             ColumnSpacing = 12
         };
         Grid.SetRow(chartRow, 3);
-        chartRow.Bind(IsVisibleProperty, new Binding("HasData"));
+        chartRow.Bind(IsVisibleProperty, new Binding("ShowFigures"));
 
         chartRow.Children.Add(BuildChartCard(nameScope));
         chartRow.Children.Add(BuildPaymentsCard());
@@ -313,11 +313,11 @@ public sealed partial class OrdersDashboardView : UserControl
             Spacing = 16
         };
         Grid.SetColumn(legend, 1);
-        legend.Children.Add(BuildLegendEntry(new LineSwatch(), "SeriesLegend", null));
+        legend.Children.Add(BuildLegendEntry(new LineSwatch(), "LegendCurrent", null));
         // The dashed swatch matches the comparison line, and the returns swatch matches the
         // returns line.
-        legend.Children.Add(BuildLegendEntry(new LineSwatch { IsDashed = true }, "ComparisonLegend", "HasComparison"));
-        legend.Children.Add(BuildLegendEntry(new LineSwatch { IsReturns = true }, "ReturnsLegend", "HasReturns"));
+        legend.Children.Add(BuildLegendEntry(new LineSwatch { IsDashed = true }, "LegendComparison", "HasComparison"));
+        legend.Children.Add(BuildLegendEntry(new LineSwatch { IsReturns = true }, "LegendReturns", "HasReturns"));
         header.Children.Add(legend);
 
         body.Children.Add(header);
@@ -327,22 +327,22 @@ public sealed partial class OrdersDashboardView : UserControl
         Chart = new LineChart { Name = "Chart", MinHeight = 220 };
         nameScope.Register("Chart", Chart);
         Grid.SetRow(Chart, 1);
-        Chart.Bind(LineChart.SeriesProperty, new Binding("ChartSeries"));
-        Chart.Bind(LineChart.ComparisonProperty, new Binding("ChartComparison"));
-        Chart.Bind(LineChart.ReturnsProperty, new Binding("ChartReturns"));
-        Chart.Bind(LineChart.XMinProperty, new Binding("ChartXMin"));
-        Chart.Bind(LineChart.XMaxProperty, new Binding("ChartXMax"));
-        Chart.Bind(LineChart.YMaxProperty, new Binding("ChartYMax"));
-        Chart.Bind(LineChart.YMinProperty, new Binding("ChartYMin"));
-        Chart.Bind(LineChart.XTicksProperty, new Binding("ChartXTicks"));
-        Chart.Bind(LineChart.YTicksProperty, new Binding("ChartYTicks"));
-        Chart.Bind(LineChart.SnapsProperty, new Binding("ChartSnaps"));
-        Chart.Bind(LineChart.EndIsOpenProperty, new Binding("ChartEndIsOpen"));
-        Chart.Bind(LineChart.EndLabelProperty, new Binding("ChartEndLabel"));
-        Chart.Bind(LineChart.ShowEndGuideProperty, new Binding("ChartShowEndGuide"));
-        Chart.Bind(LineChart.NowXProperty, new Binding("ChartNowX"));
-        Chart.Bind(LineChart.NowLabelProperty, new Binding("ChartNowLabel"));
-        Chart.Bind(LineChart.EmptyTextProperty, new Binding("ChartEmptyText"));
+        Chart.Bind(LineChart.SeriesProperty, new Binding("Series"));
+        Chart.Bind(LineChart.ComparisonProperty, new Binding("ComparisonSeries"));
+        Chart.Bind(LineChart.ReturnsProperty, new Binding("ReturnSeries"));
+        Chart.Bind(LineChart.XMinProperty, new Binding("XMin"));
+        Chart.Bind(LineChart.XMaxProperty, new Binding("XMax"));
+        Chart.Bind(LineChart.YMaxProperty, new Binding("YMax"));
+        Chart.Bind(LineChart.YMinProperty, new Binding("YMin"));
+        Chart.Bind(LineChart.XTicksProperty, new Binding("XTicks"));
+        Chart.Bind(LineChart.YTicksProperty, new Binding("YTicks"));
+        Chart.Bind(LineChart.SnapsProperty, new Binding("Snaps"));
+        Chart.Bind(LineChart.EndIsOpenProperty, new Binding("EndIsOpen"));
+        Chart.Bind(LineChart.EndLabelProperty, new Binding("EndLabel"));
+        Chart.Bind(LineChart.ShowEndGuideProperty, new Binding("ShowEndGuide"));
+        Chart.Bind(LineChart.NowXProperty, new Binding("NowX"));
+        Chart.Bind(LineChart.NowLabelProperty, new Binding("NowLabel"));
+        Chart.Bind(LineChart.EmptyTextProperty, new Binding("ChartEmpty"));
         Chart.Bind(LineChart.SummaryProperty, new Binding("ChartSummary"));
         // The screen-reader name reuses the summary text, so the chart is described in words as
         // well as drawn.
@@ -400,12 +400,12 @@ public sealed partial class OrdersDashboardView : UserControl
         var heading = new StackPanel { Margin = new Thickness(0, 0, 20, 0) };
 
         var title = new TextBlock { FontWeight = FontWeight.Bold };
-        title.Bind(TextBlock.TextProperty, new Binding("Strings.PaymentsTitle"));
+        title.Bind(TextBlock.TextProperty, new Binding("Words[paid_title]"));
         BindResource(title, TextBlock.FontSizeProperty, "BrarivanFontBody");
         heading.Children.Add(title);
 
         var subtitle = new TextBlock { TextWrapping = TextWrapping.NoWrap };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("PaymentsSubtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("PaymentCaption"));
         subtitle.Classes.Add("hint");
         heading.Children.Add(subtitle);
 
@@ -426,7 +426,7 @@ public sealed partial class OrdersDashboardView : UserControl
             ItemsPanel = new FuncTemplate<Panel>(BuildPaymentSharesPanel),
             ItemTemplate = new FuncDataTemplate<PaymentShareRow>((_, _) => BuildPaymentShareItem())
         };
-        paymentShares.Bind(ItemsControl.ItemsSourceProperty, new Binding("PaymentShares"));
+        paymentShares.Bind(ItemsControl.ItemsSourceProperty, new Binding("Payments"));
         scroller.Content = paymentShares;
 
         body.Children.Add(scroller);
@@ -450,7 +450,7 @@ public sealed partial class OrdersDashboardView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        emptyText.Bind(TextBlock.TextProperty, new Binding("PaymentsEmptyText"));
+        emptyText.Bind(TextBlock.TextProperty, new Binding("PaymentEmpty"));
         emptyText.Classes.Add("hint");
         empty.Child = emptyText;
 
@@ -472,7 +472,7 @@ public sealed partial class OrdersDashboardView : UserControl
         };
 
         var footnote = new TextBlock();
-        footnote.Bind(TextBlock.TextProperty, new Binding("PaymentsFootnote"));
+        footnote.Bind(TextBlock.TextProperty, new Binding("PaymentCount"));
         footnote.Classes.Add("hint");
         footerGrid.Children.Add(footnote);
 
@@ -484,7 +484,7 @@ public sealed partial class OrdersDashboardView : UserControl
         Grid.SetColumn(total, 1);
 
         var totalLabel = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        totalLabel.Bind(TextBlock.TextProperty, new Binding("Strings.Total"));
+        totalLabel.Bind(TextBlock.TextProperty, new Binding("Words[total]"));
         totalLabel.Classes.Add("hint");
         total.Children.Add(totalLabel);
 
@@ -493,7 +493,7 @@ public sealed partial class OrdersDashboardView : UserControl
             FontWeight = FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        totalValue.Bind(TextBlock.TextProperty, new Binding("PaymentsTotalText"));
+        totalValue.Bind(TextBlock.TextProperty, new Binding("PaymentTotal"));
         totalValue.Classes.Add("tabular");
         total.Children.Add(totalValue);
 
@@ -514,10 +514,10 @@ public sealed partial class OrdersDashboardView : UserControl
         Grid.SetRow(emptyState, 2);
         Grid.SetRowSpan(emptyState, 2);
         emptyState.Classes.Add("card");
-        emptyState.Bind(IsVisibleProperty, new Binding("HasEmptyState"));
+        emptyState.Bind(IsVisibleProperty, new Binding("IsRefused"));
 
         var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        text.Bind(TextBlock.TextProperty, new Binding("EmptyStateText"));
+        text.Bind(TextBlock.TextProperty, new Binding("Refusal"));
         emptyState.Child = text;
 
         return emptyState;

@@ -24,7 +24,15 @@ public sealed partial class OrdersDashboardView : UserControl
         DataContext = model;
         InitializeComponent();
         AttachedToVisualTree += OnAttached;
+        DetachedFromVisualTree += OnDetached;
         KeyDown += OnKeyDown;
+        SalesTile.Click += OnSalesDrill;
+        CountTile.Click += OnCountDrill;
+        AverageTile.Click += OnAverageDrill;
+        ReturnsTile.Click += OnReturnsDrill;
+        RetryButton.Click += OnRefresh;
+        CancelReadButton.Click += OnCancel;
+        Chart.PointerReleased += OnPointReleased;
     }
     private bool attached;
 

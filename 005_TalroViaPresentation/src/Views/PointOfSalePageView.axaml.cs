@@ -83,4 +83,12 @@ public sealed partial class PointOfSalePageView : UserControl
     /// <summary>Dismisses the pending confirmation.</summary>
     private void OnDismiss(object? sender, RoutedEventArgs e)
         => (DataContext as PointOfSalePageViewModel)?.DismissConfirm();
+
+    private void OnSave(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is PointOfSalePageViewModel model)
+            ViewTasks.Observe(model.SaveAsync());
+    }
+
+    private void OnCancel(object? sender, RoutedEventArgs e) => (DataContext as PointOfSalePageViewModel)?.Cancel();
 }

@@ -36,6 +36,13 @@ public partial class ProductSearchField : UserControl
     // checked against the surface, not against the previous value of this.
     private bool emptyingToMatchSurface;
 
+    public ProductSearchField()
+    {
+        InitializeComponent();
+        // Tunnelling, so Enter and the arrows reach the field before its box moves the caret.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+    }
+
     public bool Compact
     {
         get => GetValue(CompactProperty);
@@ -256,6 +263,27 @@ public partial class ProductSearchField : UserControl
         // A new discriminator per surface picks up that surface's keystroke gap and starts with no
         // run in progress.
         discriminator = new ScanDiscriminator(surface.Timing.ScanKeystrokeGapMs);
+    }
+
+    /// <summary>
+    /// Each change the cashier or a scanner makes is judged: typing previews after the search pause, a scan submits once its
+    /// keystrokes stop. The field's own writes and an emptied box start nothing.
+    /// </summary>
+    private void OnEntryTextChanged(object? sender, TextChangedEventArgs e)
+    {
+        if (suppressEntryObservation || surface is null || discriminator is null)
+        {
+            return;
+        }
+
+        pendingIntent = emptyingToMatchSurface ? EntryIntent.Idle : discriminator.Observe(EntryField.Text ?? string.Empty, keystrokes.ElapsedMilliseconds);
+        if (pendingIntent == EntryIntent.Idle)
+        {
+            entryTimer?.Stop();
+            return;
+        }
+
+        RestartEntryTimer(pendingIntent == EntryIntent.Scan ? surface.Timing.ScanKeystrokeGapMs * 2 : surface.Timing.SearchDebounceMs);
     }
 
     private void OnFocusEntryRequested(object? sender, System.EventArgs e) =>

@@ -30,6 +30,8 @@ public sealed partial class PurchaseBillsPageView : UserControl
     public PurchaseBillsPageView()
     {
         InitializeComponent();
+        // Every line column the markup holds, in its order; SyncColumns shows the ones that apply.
+        allLineColumns = [.. LinesTable.Columns];
         DataContextChanged += (_, _) => Watch();
         // Bubbling: an Escape a control inside has not used steps the page back.
         KeyDown += OnKeyDownBubbled;

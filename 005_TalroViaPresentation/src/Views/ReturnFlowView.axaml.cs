@@ -21,6 +21,38 @@ public sealed partial class ReturnFlowView : UserControl
     private readonly DispatcherTimer searchTimer;
     private ReturnFlowStep lastStep;
     private bool lastPickerOpen;
+    private ReturnFlowViewModel? watched;
+
+    public ReturnFlowView()
+    {
+        InitializeComponent();
+        searchTimer = new DispatcherTimer { Interval = SearchDelay };
+        searchTimer.Tick += OnSearchTimer;
+        AttachedToVisualTree += OnAttachedToTree;
+        // The old flow is unhooked before the new one is hooked, so a replaced flow no longer moves focus here.
+        DataContextChanged += (_, _) =>
+        {
+            if (watched is not null)
+            {
+                watched.PropertyChanged -= OnFlowChanged;
+            }
+
+            watched = Flow;
+            if (watched is not null)
+            {
+                watched.PropertyChanged += OnFlowChanged;
+            }
+        };
+    }
+
+    /// <summary>A reason row runs the same choice the keys make, at its place in the list.</summary>
+    private void OnReasonChosen(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: ReturnReasonOptionViewModel option } && Flow is { } flow)
+        {
+            flow.ChooseReasonAt(flow.ReasonOptions.ToList().IndexOf(option));
+        }
+    }
 
     private void OnFlowChanged(object? sender, PropertyChangedEventArgs e)
     {

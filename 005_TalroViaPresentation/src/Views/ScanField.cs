@@ -1,6 +1,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml.Templates;
@@ -69,6 +70,11 @@ namespace TalroVia.Presentation.Views
         /// <summary>True when no mode glyph is set, so the plain search icon shows.</summary>
         public static readonly DirectProperty<ScanField, bool> ShowSearchIconProperty =
             AvaloniaProperty.RegisterDirect<ScanField, bool>(nameof(ShowSearchIcon), o => o.ShowSearchIcon);
+
+        public ScanField()
+        {
+            Template = new Avalonia.Controls.Templates.FuncControlTemplate<ScanField>(Build);
+        }
 
         public event EventHandler<RoutedEventArgs>? SwitchModeRequested
         {
@@ -199,6 +205,35 @@ namespace TalroVia.Presentation.Views
             {
                 switchMode.Click += OnSwitchModeClicked;
             }
+        }
+
+        // The mode glyph (or the search icon) leads, the switch trails, and the inner box fills the rest.
+        private static Control Build(ScanField owner, INameScope scope)
+        {
+            var icon = new FluentIcons.Avalonia.SymbolIcon { Symbol = FluentIcons.Common.Symbol.Search, Margin = new Thickness(8, 0, 4, 0) };
+            icon.Bind(IsVisibleProperty, new Avalonia.Data.TemplateBinding(ShowSearchIconProperty));
+            var glyph = new ContentPresenter { Margin = new Thickness(8, 0, 4, 0) };
+            glyph.Bind(ContentPresenter.ContentProperty, new Avalonia.Data.TemplateBinding(ModeGlyphProperty));
+
+            var switchMode = new Button { Name = SwitchPart, Focusable = false };
+            switchMode.Bind(ContentControl.ContentProperty, new Avalonia.Data.TemplateBinding(SwitchModeLabelProperty));
+            switchMode.Bind(IsVisibleProperty, new Avalonia.Data.TemplateBinding(ShowModeSwitchProperty));
+            switchMode.Bind(ToolTip.TipProperty, new Avalonia.Data.TemplateBinding(SwitchModeKeyProperty));
+            scope.Register(SwitchPart, switchMode);
+
+            var box = new ValidatedTextBox { Name = BoxPart };
+            box.Bind(TextBox.TextProperty, new Avalonia.Data.TemplateBinding(TextProperty) { Mode = Avalonia.Data.BindingMode.TwoWay });
+            box.Bind(TextBox.WatermarkProperty, new Avalonia.Data.TemplateBinding(PlaceholderTextProperty));
+            box.Bind(ValidatedTextBox.RuleProperty, new Avalonia.Data.TemplateBinding(RuleProperty));
+            box.Bind(ValidatedTextBox.KindProperty, new Avalonia.Data.TemplateBinding(KindProperty));
+            box.Bind(ValidatedTextBox.FieldProperty, new Avalonia.Data.TemplateBinding(FieldProperty));
+            box.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Avalonia.Data.TemplateBinding(BoxNameProperty));
+            scope.Register(BoxPart, box);
+
+            DockPanel.SetDock(icon, Dock.Left);
+            DockPanel.SetDock(glyph, Dock.Left);
+            DockPanel.SetDock(switchMode, Dock.Right);
+            return new DockPanel { LastChildFill = true, Children = { icon, glyph, switchMode, box } };
         }
 
         /// <summary>

@@ -476,6 +476,8 @@ namespace TalroVia.Presentation.Views
         {
             PseudoClasses.Set(":invalid", field.HasMessage && field.Blocks);
             PseudoClasses.Set(":advisory", field.HasMessage && field.IsAdvisory);
+            // The theme's error line under the box says the field's message.
+            DataValidationErrors.SetErrors(this, field.HasMessage ? new object[] { field.Message! } : null);
         }
 
         private void ApplyMaxLength()

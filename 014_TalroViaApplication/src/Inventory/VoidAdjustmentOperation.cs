@@ -109,8 +109,9 @@ public sealed class VoidAdjustmentOperation : GuardedOperation<VoidAdjustment, A
             return new AdjustmentVoidOutcome(AdjustmentVoidVerdict.IsItselfAVoid);
         }
 
-        // The reason must be the void-of-source reason or one the adjustment reasons permit.
-        if (request.Reason != MovementReason.VoidReversal && !AdjustmentReasons.Permits(request.Reason))
+        // The reason must be a reversal reason (the void-of-source reason or the correction the page offers first)
+        // or one the adjustment reasons permit.
+        if (!MovementReasons.RequiresCorrectedEntry(request.Reason) && !AdjustmentReasons.Permits(request.Reason))
         {
             return new AdjustmentVoidOutcome(AdjustmentVoidVerdict.RefusedReason);
         }

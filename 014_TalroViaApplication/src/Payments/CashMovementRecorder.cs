@@ -112,7 +112,7 @@ internal sealed class CashMovementRecorder(
         // movement, and so is a missing approver.
         var movement = new CashMovement(
             ids.NewId(), branchUid, registerUid() ?? Guid.Empty, session, request.Direction,
-            request.Amount, request.Reason.Trim(), request.Note.Trim(), actor.UserUid,
+            request.Amount, request.Reason.Trim(), request.Note?.Trim() ?? string.Empty, actor.UserUid,
             request.ApprovedBy ?? Guid.Empty, request.Reverses, clock.Effective);
 
         // The ledger posting is appended together with the movement, attributed to the current

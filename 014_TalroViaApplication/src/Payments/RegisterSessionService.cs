@@ -165,8 +165,7 @@ public sealed class OpenRegisterSessionOperation : GuardedOperation<OpenRegister
         {
             return new RegisterSessionOutcome(RegisterSessionVerdict.AlreadyOpen, null, Guid.Empty);
         }
-        // Every session opens with a zero float in the branch currency. The opening cash amount is
-        // never taken from the request.
+        // The session opens on the float counted into the drawer, with the words spoken for it.
         sessions.Open(new RegisterSession
         {
             Uid = ids.NewId(),
@@ -174,14 +173,16 @@ public sealed class OpenRegisterSessionOperation : GuardedOperation<OpenRegister
             RegisterUid = registerUid,
             OpenedByUid = actor.UserUid,
             OpenedAtUtc = clock.Effective,
-            OpeningFloat = Money.Zero(currency),
+            OpeningFloat = request.CountedFloat,
+            OpeningReason = request.Reason,
+            OpeningNote = request.Note,
             // The last closed session's counted close; zero at a register's first session.
             PreviousClose = sessions.LatestFor(registerUid)?.Counted ?? Money.Zero(currency),
         });
         // The audit entry has no entity id because the new session's id is not kept after it is
         // created. The approver is passed through from the request without being checked here.
         await AuditAsync(actor, AuditAction.RegisterOpened, AuditEntityType.RegisterSession, null,
-            AuditValue.FromText("session.open"), AuditValue.FromText($"float {Money.Zero(currency).ScaledUnits}"),
+            AuditValue.FromText("session.open"), AuditValue.FromText($"float {request.CountedFloat.ScaledUnits}"),
             cancellationToken, request.ApprovedByUid).ConfigureAwait(false);
         return new RegisterSessionOutcome(RegisterSessionVerdict.Applied, null, Guid.Empty);
     }

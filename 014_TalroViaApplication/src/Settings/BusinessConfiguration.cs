@@ -78,7 +78,7 @@ public interface IBranchStore
 /// <summary>Stores the business's own profile</summary>
 public interface IBusinessProfileStore
 {
-    BusinessProfile Read();
+    BusinessProfile? Read();
 
     void Write(BusinessProfile profile);
 }

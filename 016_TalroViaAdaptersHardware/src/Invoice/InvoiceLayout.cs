@@ -290,7 +290,7 @@ public static class InvoiceLayout
             }
 
             y += (double)metrics.TotalsEndGap;
-            if (document.AmountInWords.Length > 0)
+            if (document.AmountInWords is { Length: > 0 })
             {
                 Paragraph(document.AmountInWordsLabel, document.AmountInWords);
             }

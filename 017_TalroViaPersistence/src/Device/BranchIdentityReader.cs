@@ -4,8 +4,8 @@ namespace TalroVia.Persistence.Device;
 
 /// <summary>
 /// The branch this machine belongs to, read from its own device row: the branch it adopted when
-/// it founded or joined one. The placeholder branch the launch registers an unjoined machine
-/// under is no branch at all.
+/// it founded or joined one. A founded shop keeps the branch the launch registered it under (its
+/// records and its device row carry that uid), and a joined one the master's.
 /// </summary>
 internal static class BranchIdentityReader
 {
@@ -15,7 +15,6 @@ internal static class BranchIdentityReader
         ArgumentNullException.ThrowIfNull(connection);
         return new DeviceRegistry(connection).ReadSelf()?.BranchUid is { } branch
             && branch != Guid.Empty
-            && branch != launchBranchUid
                 ? branch
                 : null;
     }

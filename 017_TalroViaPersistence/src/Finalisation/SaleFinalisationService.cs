@@ -397,10 +397,10 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         // With no rules, negative stock blocks the sale and the country is empty.
         var stockPolicy = rules?.NegativeStock() ?? NegativeStockPolicy.Blocked;
         var country = rules?.Country() ?? string.Empty;
-        // A credit rule is looked up only for a named customer who tenders store credit.
+        // A credit rule is looked up only for a named customer who takes credit on account.
         FinalisationCreditRule? creditRule = rules is not null && draft.CustomerUid != Guid.Empty
             && draft.Payment.Lines.Any(tender =>
-                tender.MethodClass == PaymentBehaviourClass.StoreCredit)
+                tender.MethodClass == PaymentBehaviourClass.CreditOnAccount)
                 ? rules.CreditFor(draft.CustomerUid)
                 : null;
         // One clock reading stamps every row of the sale, the return and the void alike.

@@ -162,7 +162,7 @@ public sealed class SqliteAdjustmentHistory : IAdjustmentHistory
             InventoryRead.Uid(statement, 2),
             (MovementReason)SQLitePCL.raw.sqlite3_column_int(statement, 3),
             SQLitePCL.raw.sqlite3_column_text(statement, 4).utf8_to_string(),
-            DateTimeOffset.FromUnixTimeSeconds(SQLitePCL.raw.sqlite3_column_int64(statement, 5)),
+            SecurityRowStamp.FromMicroseconds(SQLitePCL.raw.sqlite3_column_int64(statement, 5)),
             SQLitePCL.raw.sqlite3_column_int(statement, 7),
             InventoryRead.OptionalUid(statement, 6),
             InventoryRead.OptionalUid(statement, 8));

@@ -125,12 +125,12 @@ public sealed class SqliteAdjustmentListSource(DatastoreWriter writer, Currency 
             var reversal = InventoryRead.OptionalUid(statement, 12);
             var approverUid = InventoryRead.OptionalUid(statement, 13);
             // The cost effect column holds scaled units (the _e4 suffix), which are passed to
-            // FromScaledUnits as read. The occurred time is in Unix seconds and business_day is a
+            // FromScaledUnits as read. The occurred time is in Unix microseconds and business_day is a
             // DateOnly day number.
             return new AdjustmentListRow(
                 InventoryRead.Uid(statement, 0),
                 SqliteStockNameDirectory.Text(statement, 1),
-                DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(statement, 2)),
+                SecurityRowStamp.FromMicroseconds(raw.sqlite3_column_int64(statement, 2)),
                 DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 3)),
                 InventoryRead.Uid(statement, 4),
                 (MovementReason)raw.sqlite3_column_int(statement, 5),

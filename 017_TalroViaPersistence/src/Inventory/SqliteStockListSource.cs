@@ -72,7 +72,7 @@ WHERE p.type = 1
         IReadOnlyList<StockCategoryFacts> categories = CatalogRead.Many(connection, "SELECT uid, parent_uid, name FROM category;", null, statement => new StockCategoryFacts(InventoryRead.Uid(statement, 0), InventoryRead.OptionalUid(statement, 1), Text(statement, 2)!));
         // An empty probe skips the query and yields no matches rather than searching for an empty
         // value.
-        IReadOnlyList<Guid> barcodes = scope.BarcodeProbe.Length > 0 ? CatalogRead.Many(connection, "SELECT product_uid FROM product_barcode WHERE value = ?1;", statement => raw.sqlite3_bind_text(statement, 1, scope.BarcodeProbe), statement => InventoryRead.Uid(statement, 0)) : [];
+        IReadOnlyList<Guid> barcodes = scope.BarcodeProbe is { Length: > 0 } probe ? CatalogRead.Many(connection, "SELECT product_uid FROM product_barcode WHERE value = ?1;", statement => raw.sqlite3_bind_text(statement, 1, probe), statement => InventoryRead.Uid(statement, 0)) : [];
         return new StockListRaw(products, positions, levels, consignments, locations, categories, barcodes);
     }
 

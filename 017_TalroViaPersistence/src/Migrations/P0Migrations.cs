@@ -211,7 +211,8 @@ public static class P0Migrations
             new Migration(524, "basket_line_discount_choice", MigrationClassification.Light, Read("0524_basket_line_discount_choice.sql")),
             new Migration(525, "sales_side_stores", MigrationClassification.Light, Read("0525_sales_side_stores.sql")),
             new Migration(527, "staff_and_label_stores", MigrationClassification.Light, Read("0527_staff_and_label_stores.sql")),
-            new Migration(528, "staff_pay_document_store", MigrationClassification.Light, Read("0528_staff_pay_document_store.sql"))
+            new Migration(528, "staff_pay_document_store", MigrationClassification.Light, Read("0528_staff_pay_document_store.sql")),
+            new Migration(529, "basket_line_columns", MigrationClassification.Light, Read("0529_basket_line_columns.sql"))
         ];
 
     /// <summary>

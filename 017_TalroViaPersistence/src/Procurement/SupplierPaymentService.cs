@@ -2,6 +2,7 @@ using SQLitePCL;
 using TalroVia.Application.Finance;
 using TalroVia.Application.Numbering;
 using TalroVia.Application.Procurement;
+using TalroVia.Application.Sales;
 using TalroVia.Application.Sync;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
@@ -358,6 +359,33 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
     internal PaymentReversalAtVoid? PrepareReversalForTradeIn(Guid paymentUid, string reason) =>
         PrepareReversal(paymentUid, reason, out _);
 
+    /// <summary>
+    /// The payment a trade-in makes to its seller out of what the sale took for the device: from the trade-in
+    /// clearing account, against the trade-in's bill, written inside the sale's transaction.
+    /// </summary>
+    internal IReadOnlyList<FinalisationRow> TradeInSettlementRows(
+        DatastoreConnection connection, StockMovementInstant instant, Guid actorUid, Guid supplierUid, Guid billUid, Money amount,
+        Guid paymentUid, NumberingSeriesDefinition definition, NumberingSeries numbering)
+    {
+        var allocation = Allocate(numbering, connection, instant.Timestamps);
+        var ledgerEntryUid = ids.NewId();
+        var journal = PurchasePostings.TradeInSettlement(amount);
+        Queue(connection, paymentUid, OperationKey.None, instant.OccurredAtUtc);
+        var rows = new List<FinalisationRow>
+        {
+            PaymentRow(new PaymentRecord(paymentUid, allocation.DocumentNumber, definition.Uid, allocation.Number, supplierUid, amount,
+                amount, TradeInTender.Code, null, string.Empty, null, null, ledgerEntryUid, null, null, actorUid, null, null, null,
+                false), instant.Timestamps, instant.BusinessDay),
+            AllocationRow(ids.NewId(), paymentUid, billUid, amount),
+            PartyLedgerRow(ledgerEntryUid, supplierUid, LedgerEntryType.PaymentReceived, paymentUid, allocation.DocumentNumber, amount,
+                Money.Zero(currency), actorUid, instant.Timestamps),
+        };
+        rows.AddRange(LedgerRows.For(journal, [.. journal.Lines.Select(_ => ids.NewId())], NumberedDocumentType.SupplierPayment,
+            paymentUid, branchUid, deviceOrdinal, instant.OccurredAtUtc, instant.BusinessDay, instant.Timestamps.SystemClockUtc,
+            instant.Timestamps.Monotonic, instant.Timestamps.Confidence));
+        return rows;
+    }
+
     private PaymentReversalAtVoid? PrepareReversal(Guid paymentUid, string reason, out SupplierPaymentVerdict verdict)
     {
         if (!TryNumbering(out var definition, out var numbering))
@@ -419,7 +447,7 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
         new NumberingAllocator(new SqliteNumberingCounterStore(connection, deviceOrdinal))
             .Allocate(numbering, timestamps.OccurredAtUtc, calendar);
 
-    private bool TryNumbering(out NumberingSeriesDefinition definition, out NumberingSeries numbering)
+    internal bool TryNumbering(out NumberingSeriesDefinition definition, out NumberingSeries numbering)
     {
         numbering = null!;
         definition = NumberingSeriesResolver.Resolve(series, NumberedDocumentType.SupplierPayment, branchUid, registerUid)!;

@@ -31,7 +31,11 @@ public sealed class SqlitePayCommission : IPayCommissionSource, IPayCommissionSe
     }
 
     public IReadOnlyList<PayCommissionEntry> Unsettled(Guid staffUid, DateOnly through)
-        => writer.Read(connection => Unsettled(connection, staffUid, through));
+    {
+        // The hold period is read before the read starts: its setting reads the store itself.
+        var hold = Math.Max(0, holdDays());
+        return writer.Read(connection => Unsettled(connection, staffUid, through, hold));
+    }
 
     /// <summary>
     /// This overload takes the caller's connection so the payable set can be read in the same
@@ -41,14 +45,23 @@ public sealed class SqlitePayCommission : IPayCommissionSource, IPayCommissionSe
     public IReadOnlyList<PayCommissionEntry> Unsettled(DatastoreConnection connection, Guid staffUid, DateOnly through)
     {
         ArgumentNullException.ThrowIfNull(connection);
-        var split = CommissionMaturity.Split(connection, staffUid, through, Math.Max(0, holdDays()));
+        return Unsettled(connection, staffUid, through, Math.Max(0, holdDays()));
+    }
+
+    private IReadOnlyList<PayCommissionEntry> Unsettled(DatastoreConnection connection, Guid staffUid, DateOnly through, int hold)
+    {
+        var split = CommissionMaturity.Split(connection, staffUid, through, hold);
         var entries = new List<PayCommissionEntry>();
         entries.AddRange(split.Payable.Select(entry => new PayCommissionEntry(entry.Uid, entry.Kind, Money.FromScaledUnits(entry.AmountE4, currency), entry.Day)));
         return entries;
     }
 
     public IReadOnlyList<PayCommissionOwed> OwedToLeavers(DateOnly through)
-        => writer.Read(connection =>
+    {
+        // Read once, before the read starts, so every leaver in this pass uses the same hold
+        // period (its setting reads the store itself).
+        var holdDays = Math.Max(0, this.holdDays());
+        return writer.Read(connection =>
         {
             // Only staff with a final-pay record and at least one entry on or before through
             // without a live settlement are picked. A settlement on a voided payslip does not
@@ -67,8 +80,6 @@ public sealed class SqlitePayCommission : IPayCommissionSource, IPayCommissionSe
                 statement => SQLitePCL.raw.sqlite3_bind_int(statement, 1, through.DayNumber),
                 statement => Uuid7Storage.FromBytes(SQLitePCL.raw.sqlite3_column_blob(statement, 0)));
             var owed = new List<PayCommissionOwed>();
-            // Read once so every leaver in this pass uses the same hold period.
-            var holdDays = Math.Max(0, this.holdDays());
             foreach (var uid in staff)
             {
                 var split = CommissionMaturity.Split(connection, uid, through, holdDays);
@@ -80,6 +91,7 @@ public sealed class SqlitePayCommission : IPayCommissionSource, IPayCommissionSe
             }
             return owed;
         });
+    }
 
     public void Settle(DatastoreConnection connection, Guid payslipUid, Guid staffUid,
         IReadOnlyList<PayCommissionEntry> entries, IReadOnlyList<Guid> uids, StaffPayRowStamp evidence)

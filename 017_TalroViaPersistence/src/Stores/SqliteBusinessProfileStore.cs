@@ -8,8 +8,8 @@ namespace TalroVia.Persistence.Stores;
 
 /// <summary>
 /// The business profile: the single <c>business_profile</c> row (<c>id = 0</c>) the receipt,
-/// the invoice and the customer display print from. A datastore that has none reads as an empty
-/// profile.
+/// the invoice and the customer display print from. A datastore that has none reads as null
+/// (no profile yet).
 /// </summary>
 public sealed class SqliteBusinessProfileStore : IBusinessProfileStore
 {
@@ -32,7 +32,7 @@ public sealed class SqliteBusinessProfileStore : IBusinessProfileStore
     public event EventHandler? Written;
 
     /// <inheritdoc />
-    public BusinessProfile Read() =>
+    public BusinessProfile? Read() =>
         writer.Read(connection => CatalogRead.One(
             connection,
             "SELECT " + Columns + " FROM business_profile WHERE id = 0;",
@@ -54,7 +54,7 @@ public sealed class SqliteBusinessProfileStore : IBusinessProfileStore
                     ? null
                     : raw.sqlite3_column_blob(statement, 11).ToArray(),
                 LogoMediaType = NullableText(statement, 12),
-            })) ?? new BusinessProfile();
+            }));
 
     /// <inheritdoc />
     public void Write(BusinessProfile profile)

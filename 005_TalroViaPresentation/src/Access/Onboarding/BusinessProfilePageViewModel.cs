@@ -30,9 +30,9 @@ public sealed class BusinessProfilePageViewModel : AccessPageViewModel
             ?? presets.Find("PK")
             ?? throw new InvalidOperationException("The country preset table has no Pakistan row.");
 
-        BusinessName = new InputField(InputRules.For(InputKind.BusinessName), localiser);
-        OwnerName = new InputField(InputRules.For(InputKind.OwnerName), localiser);
-        City = new InputField(InputRules.For(InputKind.City), localiser);
+        BusinessName = new InputField(InputRules.For(InputKind.BusinessName), localiser, isRequired: true);
+        OwnerName = new InputField(InputRules.For(InputKind.OwnerName), localiser, isRequired: true);
+        City = new InputField(InputRules.For(InputKind.City), localiser, isRequired: true);
         Address = new InputField(InputRules.For(InputKind.Address), localiser, isRequired: false);
         // Computer name is restored from the flow state on its own, even when no profile was
         // saved.
@@ -40,7 +40,7 @@ public sealed class BusinessProfilePageViewModel : AccessPageViewModel
         {
             Text = state.ComputerName ?? string.Empty,
         };
-        Mobile = new InputField(InputRules.Mobile(_country.Mobile), localiser)
+        Mobile = new InputField(InputRules.Mobile(_country.Mobile), localiser, isRequired: true)
         {
             MessageOverride = verdict => verdict.Problem != InputProblem.MobilePattern ? null : MobileRefusal(),
         };

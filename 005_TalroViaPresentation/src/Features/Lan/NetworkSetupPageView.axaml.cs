@@ -109,6 +109,10 @@ public sealed partial class NetworkSetupPageView : UserControl, IPageViewLifecyc
         {
             model.CloseAdd();
         }
+        else if (model.SwitchDialog is not null)
+        {
+            model.CancelSwitch(!model.WorkWithOthers);
+        }
         else
         {
             model.CancelRemove();

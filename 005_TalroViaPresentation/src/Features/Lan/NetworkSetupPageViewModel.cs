@@ -93,6 +93,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
     private bool making;
     private DateTimeOffset? addExpiresAt;
     private ConsequenceDialogViewModel? removeDialog;
+    private ConsequenceDialogViewModel? switchDialog;
     private bool firewallBlocked;
     private bool testing;
     private int attentionOverflow;
@@ -463,8 +464,12 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
             if (workWithOthers == value || applyingSwitch) return;
             workWithOthers = value;
             Notify(nameof(WorkWithOthers));
-            // The action is the page's single save for this switch.
-            _ = ApplySwitchAsync(value);
+            // The setting is Notable: the switch is saved only once its confirmation is accepted.
+            switchDialog = new ConsequenceDialogViewModel(Localiser,
+                new ConsequenceDialogContent(Words["SwitchConfirmTitle"], Words["SwitchConfirmNote"], Words["SwitchLabel"]),
+                () => { CancelSwitch(null); return ApplySwitchAsync(value); },
+                () => CancelSwitch(!value));
+            NotifyRemove();
         }
     }
 
@@ -603,7 +608,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
 
     public bool IsAddOpen => addOpen;
 
-    public bool IsDialogOpenNow => addOpen || removeDialog is not null;
+    public bool IsDialogOpenNow => addOpen || removeDialog is not null || switchDialog is not null;
 
     public bool IsMakingCode => making;
 
@@ -706,6 +711,23 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
     public ConsequenceDialogViewModel? RemoveDialog => removeDialog;
 
     public bool IsRemoveOpen => removeDialog is not null;
+
+    /// <summary>The switch's confirmation, open while a change of the switch waits for it.</summary>
+    public ConsequenceDialogViewModel? SwitchDialog => switchDialog;
+
+    public bool IsSwitchOpen => switchDialog is not null;
+
+    /// <summary>Puts the switch's confirmation away; a declined change puts the switch back.</summary>
+    public void CancelSwitch(bool? restore)
+    {
+        switchDialog = null;
+        if (restore is { } back)
+        {
+            workWithOthers = back;
+            Notify(nameof(WorkWithOthers));
+        }
+        NotifyRemove();
+    }
 
     /// <summary>
     /// Mandatory before removing a till. The request is refused while this is empty, with the
@@ -845,6 +867,8 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         Notify(nameof(IsDialogOpenNow));
         Notify(nameof(RemoveDialog));
         Notify(nameof(IsRemoveOpen));
+        Notify(nameof(SwitchDialog));
+        Notify(nameof(IsSwitchOpen));
     }
 
     private void NotifyRemoveReason()
@@ -2017,7 +2041,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         applyingSwitch = true;
         try
         {
-            bool saved = await WriteRegisterSettingAsync(SettingsCatalog.BranchNetworkEnabled, SettingValue.FromFlag(wanted)).ConfigureAwait(true);
+            bool saved = await WriteRegisterSettingAsync(SettingsCatalog.BranchNetworkEnabled, SettingValue.FromFlag(wanted), accepted: true).ConfigureAwait(true);
             if (!saved)
             {
                 workWithOthers = !wanted;
@@ -2054,12 +2078,12 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
     /// Writes one of the page's register settings; an unchanged value counts as saved, and a
     /// register not yet known, a missing user or any refusal as not saved.
     /// </summary>
-    private async Task<bool> WriteRegisterSettingAsync(SettingDefinition definition, SettingValue value)
+    private async Task<bool> WriteRegisterSettingAsync(SettingDefinition definition, SettingValue value, bool accepted = false)
     {
         var user = actor();
         if (user is null || context.UidFor(SettingScope.Register) is not { } register) return false;
         var outcome = await administration.ChangeAsync(user,
-            new SettingChange(definition.Id, SettingScope.Register, register, value)).ConfigureAwait(true);
+            new SettingChange(definition.Id, SettingScope.Register, register, value, accepted)).ConfigureAwait(true);
         return outcome.Verdict == GuardVerdict.Executed
             && outcome.Result.Verdict is SettingChangeVerdict.Applied or SettingChangeVerdict.NoChange;
     }

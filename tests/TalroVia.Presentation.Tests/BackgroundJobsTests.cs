@@ -1,0 +1,181 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Security;
+using TalroVia.Adapters.Updates;
+using TalroVia.Application.Network;
+using TalroVia.Application.Security;
+using TalroVia.Application.Settings;
+using TalroVia.Application.Updates;
+using TalroVia.Composition;
+using TalroVia.Core.Diagnostics;
+using TalroVia.Core.Editions;
+using TalroVia.Core.Identity;
+using TalroVia.Domain.Security;
+using TalroVia.Persistence.Device;
+using TalroVia.Persistence.Keyring;
+using TalroVia.Persistence.Location;
+using TalroVia.Persistence.Migrations;
+using TalroVia.Persistence.Startup;
+using TalroVia.Presentation.Features.Lan;
+using TalroVia.Presentation.Navigation;
+
+namespace TalroVia.Presentation.Tests;
+
+/// <summary>The background jobs: the LAN switch and pairing between two computers, and the update check's development lever.</summary>
+public sealed class BackgroundJobsTests
+{
+    /// <summary>The program's launch, with the device key the program itself makes, so the computer can pair.</summary>
+    private static async Task<(string Folder, LaunchResult Launch, ApplicationHost Host)> LaunchWithDeviceKeyAsync()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "talrovia-lan-" + Guid.NewGuid().ToString("N"));
+        SystemMonotonicTime monotonic = new();
+        SystemClock clock = new(monotonic, SystemIdentity.PlausibilityFloor);
+        Uuid7Generator ids = new(clock, new SystemRandom());
+        LaunchResult launch = await new LaunchSequence(new LaunchOptions
+        {
+            LocationGuard = DataLocationGuard.ForThisMachine(),
+            ConfiguredDataFolder = folder,
+            Migrations = P0Migrations.All(),
+            Clock = clock,
+            Monotonic = monotonic,
+            Ids = ids,
+            AnchorEffectiveTime = clock.Anchor,
+            PlausibilityFloor = SystemIdentity.PlausibilityFloor,
+            DeviceMaterial = location => new DeviceMaterial(
+                new DeviceKeyPairStore(location.KeyringFolder, new DpapiDeviceKeyring(location.KeyringFolder)).LoadOrCreatePublicKey(),
+                SoftFingerprint.Compute(new EnvironmentMachineFacts())),
+            AppVersion = SystemIdentity.AppVersion,
+            SystemActorUid = SystemIdentity.SystemActorUid,
+            SystemBranchUid = SystemIdentity.UnconfiguredBranchUid,
+        }).RunAsync();
+        Assert.True(launch.Started);
+        ApplicationHost host = ApplicationHost.Bind(clock, monotonic, ids, new BackgroundScheduler(monotonic), launch, new LaunchAlertSink(), log: NullLog.Instance);
+        host.Prepare();
+        return (folder, launch, host);
+    }
+
+    private static async Task<bool> WaitAsync(Func<Task<bool>> done)
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (await done()) return true;
+            await Task.Delay(100);
+        }
+        return false;
+    }
+
+    [AvaloniaFact]
+    public async Task The_LAN_switch_is_saved_with_its_confirmation_and_the_founded_shop_offers_a_pairing_a_second_computer_joins()
+    {
+        var (masterFolder, masterLaunch, master) = await LaunchWithDeviceKeyAsync();
+        var (tillFolder, tillLaunch, till) = await LaunchWithDeviceKeyAsync();
+        try
+        {
+            Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
+            Guid owner = Guid.NewGuid();
+            master.Users.Add(new User { Uid = owner, Username = name, BranchUid = master.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
+            master.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
+            master.Permissions.SignIn(owner);
+            master.Registers.Add(new TalroVia.Application.Settings.Register { Uid = Guid.NewGuid(), BranchUid = master.BranchUid, Name = "Till 1" });
+            using TcpListener probe = new(IPAddress.Loopback, 0);
+            probe.Start();
+            master.BranchChannelPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            List<Control> shown = [];
+            master.ComposeStartupScreen(shown.Add);
+            var shell = master.ComposeShell();
+            shell.ApplyPermissions(master.Permissions);
+            shell.NavigateTo(NavigationDestination.SetupNetwork);
+            Window window = new() { Width = 1280, Height = 800, Content = shown[^1] };
+            window.Show();
+            window.UpdateLayout();
+            NetworkSetupPageViewModel page = shown[^1].GetSelfAndLogicalDescendants()
+                .OfType<Control>().Select(control => control.DataContext).OfType<NetworkSetupPageViewModel>().First();
+
+            // The switch asks first (the setting is Notable); declining puts it back and saves nothing.
+            page.WorkWithOthers = true;
+            Assert.True(page.IsSwitchOpen);
+            page.SwitchDialog!.CancelCommand.Execute(null);
+            Assert.False(page.WorkWithOthers);
+            page.WorkWithOthers = true;
+            page.SwitchDialog!.ConfirmCommand.Execute(null);
+            var scope = new SettingScopeContext(master.BranchUid, master.RegisterUid, null);
+            Assert.True(await WaitAsync(() => Task.FromResult(master.Settings.Effective(SettingsCatalog.BranchNetworkEnabled, ref scope).Value)), page.Notice);
+
+            // The founded shop's branch is the one its records carry: the channel listens and a pairing is offered.
+            PairingOffer? offer = null;
+            Assert.True(await WaitAsync(async () => master.BranchChannelStatus is not null && (offer = await master.OfferPairingAsync()) is not null));
+            Guid branch = await master.BranchIdentity.CurrentAsync() ?? Guid.Empty;
+            Assert.Equal(SystemIdentity.UnconfiguredBranchUid, branch);
+
+            BranchJoinOutcome joined = await till.JoinBranchAsync(
+                new UnpairedPeer(Guid.Empty, branch, 1, "Master", "127.0.0.1", master.BranchChannelPort), offer!.Code);
+            Assert.Equal(BranchJoinVerdict.Joined, joined.Verdict);
+            Assert.True(joined.Ordinal > 1);
+            Assert.Equal(branch, await till.BranchIdentity.CurrentAsync());
+            window.Close();
+        }
+        finally
+        {
+            master.Dispose();
+            till.Dispose();
+            masterLaunch.Dispose();
+            tillLaunch.Dispose();
+            Directory.Delete(masterFolder, recursive: true);
+            Directory.Delete(tillFolder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task The_update_lever_points_a_development_build_at_a_signed_appcast_and_a_production_build_ignores_it()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "talrovia-feed-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            Ed25519PrivateKeyParameters key = new(new SecureRandom());
+            string appcast = Path.Combine(folder, "appcast.xml");
+            string xml = """
+                <rss version="2.0" xmlns:sparkle="http://www.andymatuschak.org/xml-namespaces/sparkle">
+                  <channel><item><enclosure url="https://dl.vendor.example/basic/stable/TalroVia-1.3.0-setup.exe" length="10"
+                      sparkle:version="1.3.0" sparkle:signature="c2lnbmF0dXJl" /></item></channel>
+                </rss>
+                """;
+            Ed25519Signer signer = new();
+            signer.Init(true, key);
+            byte[] payload = Encoding.UTF8.GetBytes(xml);
+            signer.BlockUpdate(payload, 0, payload.Length);
+            await File.WriteAllTextAsync(appcast, xml);
+            await File.WriteAllTextAsync(appcast + NetSparkleUpdateCheck.SignatureFileExtension, Convert.ToBase64String(signer.GenerateSignature()));
+            Dictionary<string, string> environment = new()
+            {
+                ["BRARIVAN_UPDATE_APPCAST_URL"] = appcast,
+                ["BRARIVAN_UPDATE_PUBLIC_KEY"] = Convert.ToBase64String(key.GeneratePublicKey().GetEncoded()),
+            };
+
+            Assert.Null(UpdateFeedOverride.Read("Production", environment.GetValueOrDefault));
+            var feed = UpdateFeedOverride.Read("Development", environment.GetValueOrDefault)!.Value;
+            NetSparkleUpdateCheck check = new(feed.Keys, "1.2.0", Path.Combine(folder, "staging"), new UpdateChannel(ProductEdition.Basic),
+                appcastUrl: feed.AppcastUrl);
+            UpdateCheckReport report = await check.CheckAsync();
+            Assert.Equal(UpdateCheckVerdict.UpdateAvailable, report.Verdict);
+            Assert.Equal("1.3.0", report.Offer!.Version);
+
+            await File.WriteAllTextAsync(appcast, xml.Replace("1.3.0", "9.9.0"));
+            Assert.Equal(UpdateCheckVerdict.Untrusted, (await check.CheckAsync()).Verdict);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}

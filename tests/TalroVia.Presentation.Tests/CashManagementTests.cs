@@ -1,0 +1,65 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using TalroVia.Application.Payments;
+using TalroVia.Domain.Payments;
+using TalroVia.Application.Security;
+using TalroVia.Application.Settings;
+using TalroVia.Composition;
+using TalroVia.Core.Monetary;
+using TalroVia.Domain.Security;
+using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
+
+namespace TalroVia.Presentation.Tests;
+
+/// <summary>The till as the shell opens it: a session opened with a float, cash in and out, a count that closes it.</summary>
+public sealed class CashManagementTests
+{
+    [AvaloniaFact]
+    public async Task A_register_session_opens_with_a_float_takes_cash_in_and_out_and_closes_on_a_count_with_its_difference()
+    {
+        var (folder, launch, bound) = await StartTests.LaunchAsync();
+        try
+        {
+            using ApplicationHost host = bound;
+            host.Prepare();
+            Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
+            Guid owner = Guid.NewGuid();
+            host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
+            host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
+            host.Permissions.SignIn(owner);
+            host.Registers.Add(new Register { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Till 1" });
+
+            List<Control> shown = [];
+            host.ComposeStartupScreen(shown.Add);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            shown.Clear();
+            shell.NavigateTo(NavigationDestination.CashManagement);
+            CashManagementViewModel till = (CashManagementViewModel)Assert.IsType<CashManagementView>(Assert.Single(shown)).DataContext!;
+
+            till.FloatAmount = "1000";
+            Assert.Equal(RegisterSessionVerdict.Applied, await till.OpenAsync());
+            till.MovementAmount = "500";
+            till.MovementReason = till.InReasons[0];
+            Assert.Equal(CashMovementVerdict.Recorded, await till.PayInAsync());
+            till.MovementAmount = "200";
+            till.MovementReason = till.OutReasons[0];
+            Assert.Equal(CashMovementVerdict.Recorded, await till.PayOutAsync());
+            till.CountAmount = "1250";
+            till.Reason = "Fifty short at the count";
+            Assert.True(till.HasVariance);
+
+            Assert.Equal(RegisterSessionVerdict.Applied, await till.CloseAsync());
+            RegisterSession closed = host.RegisterSessions.LatestFor(host.RegisterUid!.Value);
+            Assert.Equal(Money.FromDecimal(1300m, host.BaseCurrency), closed.Expected);
+            Assert.Equal(Money.FromDecimal(-50m, host.BaseCurrency), closed.Variance);
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}

@@ -1,0 +1,45 @@
+using Avalonia.Headless.XUnit;
+using TalroVia.Application.Onboarding;
+using TalroVia.Application.Onboarding.Access;
+using TalroVia.Application.Security;
+using TalroVia.Composition;
+using TalroVia.Core.Localisation;
+using TalroVia.Domain.Security;
+
+namespace TalroVia.Presentation.Tests;
+
+/// <summary>The first run's finishing step on a fresh folder: the seeder the host composes, then the administrator signs in.</summary>
+public sealed class FirstRunTests
+{
+    [AvaloniaFact]
+    public async Task The_first_run_seeds_a_fresh_folder_and_its_administrator_signs_in()
+    {
+        var (folder, launch, bound) = await StartTests.LaunchAsync();
+        try
+        {
+            using ApplicationHost host = bound;
+            host.Prepare();
+            CountryPreset country = CountryPresets.Shipped.Listed[0];
+            PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
+            Assert.Equal(UserAdministrationVerdict.Accepted, prepared.Verdict);
+
+            FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
+                new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
+                country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
+                new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
+            Assert.True(seeded.Seeded, seeded.Verdict + " at " + seeded.StoppedAt + " (" + seeded.Detail + ")");
+            Assert.Equal("Corner Shop", host.BusinessProfiles.Read()?.TradingName);
+
+            Assert.Equal(AuthenticationVerdict.InvalidCredentials,
+                (await host.Authentication.AuthenticateWithPasswordAsync("owner", "wrong-horse-1".AsMemory())).Verdict);
+            Assert.Equal(AuthenticationVerdict.Authenticated,
+                (await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory())).Verdict);
+            Assert.Equal(AuthenticationVerdict.Authenticated, (await host.Authentication.SwitchUserWithPinAsync("2468".AsMemory())).Verdict);
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}

@@ -1,0 +1,136 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using TalroVia.Application.Catalog;
+using TalroVia.Application.Procurement;
+using TalroVia.Application.Security;
+using TalroVia.Composition;
+using TalroVia.Application.Onboarding;
+using TalroVia.Application.Onboarding.Access;
+using TalroVia.Core.Localisation;
+using TalroVia.Core.Monetary;
+using TalroVia.Persistence.Startup;
+using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.Suppliers;
+using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
+
+namespace TalroVia.Presentation.Tests;
+
+/// <summary>The Purchases pages as the host composes them, signed in as the administrator, over a fresh shop.</summary>
+public sealed class PurchasesTests
+{
+    private sealed record Shop(string Folder, LaunchResult Launch, ApplicationHost Host, ShellViewModel Shell, List<Control> Shown, Window Window) : IDisposable
+    {
+        public T Open<T>(NavigationDestination destination) where T : Control
+        {
+            Shown.Clear();
+            Assert.True(Shell.NavigateTo(destination), destination.ToString());
+            Window.Content = Assert.Single(Shown);
+            Window.UpdateLayout();
+            return Assert.IsType<T>(Shown[0]);
+        }
+
+        public async Task<Guid> AddSupplierAsync(string name)
+        {
+            var saved = await Host.Procurement.Administration.Save.InvokeAsync(Host.Permissions.BeginActionAs(),
+                new SaveSupplier(Guid.Empty, string.Empty, name, null, null, null, "03001234567", null, null, null, null, null, 0, 0, null));
+            Assert.Equal(GuardVerdict.Executed, saved.Verdict);
+            return saved.Result.SupplierUid;
+        }
+
+        public async Task<Guid> AddProductAsync(string name, string barcode)
+        {
+            var created = await Host.Catalog.Create.InvokeAsync(Host.Permissions.BeginActionAs(),
+                new NewProduct { Name = name, Price = Money.FromDecimal(100m, Host.BaseCurrency), UnitCode = "piece", Barcode = barcode });
+            return created.Result.ProductUid;
+        }
+
+        public void Dispose()
+        {
+            Window.Close();
+            Dispatcher.UIThread.RunJobs();
+            Host.Dispose();
+            Launch.Dispose();
+            Directory.Delete(Folder, recursive: true);
+        }
+    }
+
+    private static async Task<Shop> OpenShopAsync()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
+        host.Prepare();
+        // The shop the first run sets up, with its administrator signed in.
+        CountryPreset country = CountryPresets.Shipped.Listed[0];
+        PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
+        FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
+            new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
+            country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
+            new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
+        Assert.True(seeded.Seeded, seeded.Verdict + " (" + seeded.Detail + ")");
+        AuthenticationOutcome signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
+        host.Permissions.SignIn(signedIn.UserUid!.Value);
+        List<Control> shown = [];
+        host.ComposeStartupScreen(shown.Add);
+        ShellViewModel shell = host.ComposeShell();
+        shell.ApplyPermissions(host.Permissions);
+        Window window = new() { Width = 1400, Height = 900 };
+        window.Show();
+        return new Shop(folder, launch, host, shell, shown, window);
+    }
+
+    private static async Task Until(Func<bool> done, Func<string>? why = null)
+    {
+        for (int wait = 0; wait < 100 && !done(); wait++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.True(done(), why?.Invoke());
+    }
+
+    [AvaloniaFact]
+    public async Task The_suppliers_entry_of_the_purchases_menu_opens_the_suppliers_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddSupplierAsync("Karachi Traders");
+
+        var page = shop.Open<SuppliersPageView>(NavigationDestination.PurchasesSuppliers);
+        Assert.IsType<SuppliersPageViewModel>(page.DataContext);
+    }
+
+    [AvaloniaFact]
+    public async Task An_order_with_no_lines_is_refused_and_one_for_two_products_is_saved()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Lahore Foods");
+        Guid rice = await shop.AddProductAsync("Basmati Rice 5kg", "8964000123457");
+        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
+
+        var page = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
+        var model = Assert.IsType<PurchaseOrdersPageViewModel>(page.DataContext);
+        await Until(() => model.SupplierFilters.Count > 1);
+
+        model.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(model.Editor);
+        await Until(() => editor.SelectedSupplier is not null);
+        Assert.Null(await editor.SaveDraftAsync());
+        await Until(() => shop.Shell.Toasts.Entries.Any(toast => toast.Text == "Add at least one product to the order before saving it."));
+
+        await editor.AddFoundAsync(new PurchaseFoundProduct(rice, "Basmati Rice 5kg", string.Empty));
+        await editor.AddFoundAsync(new PurchaseFoundProduct(oil, "Cooking Oil 1L", string.Empty));
+        Assert.Equal(2, editor.Lines.Count);
+        foreach (PurchaseOrderLineViewModel line in editor.Lines.Cast<PurchaseOrderLineViewModel>())
+        {
+            line.Quantity.Text = "12";
+            line.Cost.Text = "250";
+        }
+
+        var saved = await editor.SaveDraftAsync();
+        Assert.True(saved is not null, string.Join("|", shop.Shell.Toasts.Entries.Select(t => t.Text)) + "|" + editor.OrderDateMessage + "|" + string.Join("|", editor.Lines.Cast<PurchaseOrderLineViewModel>().Select(l => l.Problem)));
+        await model.BackToListAsync();
+        await Until(() => model.Rows.Count == 1, () => model.ListRefusal);
+    }
+}

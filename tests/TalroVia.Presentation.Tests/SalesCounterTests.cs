@@ -1,0 +1,143 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TalroVia.Application.Catalog;
+using TalroVia.Application.Sales;
+using TalroVia.Application.Security;
+using TalroVia.Composition;
+using TalroVia.Core.Identity;
+using TalroVia.Core.Monetary;
+using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Security;
+using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.Sales;
+using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
+
+namespace TalroVia.Presentation.Tests;
+
+/// <summary>The sales counter as the host composes it, signed in as the administrator, over a fresh shop with one product.</summary>
+public sealed class SalesCounterTests
+{
+    private const string Barcode = "8964000123457";
+
+    private static async Task<(SalesView View, SalesViewModel Screen, Window Window, Action Close)> OpenCounterAsync()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
+        Guid owner = Guid.NewGuid();
+        host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
+        host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
+        host.Permissions.SignIn(owner);
+        await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
+        List<Control> shown = [];
+        host.ComposeStartupScreen(shown.Add);
+        ShellViewModel shell = host.ComposeShell();
+        shell.ApplyPermissions(host.Permissions);
+        Window window = new() { Width = 1400, Height = 900 };
+        window.Show();
+        // The shell ignores a move to the screen already selected: step away first.
+        shell.NavigateTo(NavigationDestination.Customers);
+        shown.Clear();
+        Assert.True(shell.NavigateTo(NavigationDestination.Sales));
+        SalesView view = Assert.IsType<SalesView>(Assert.Single(shown));
+        window.Content = view;
+        window.UpdateLayout();
+        view.OnPageShown(true);
+        Dispatcher.UIThread.RunJobs();
+        return (view, Assert.IsType<SalesViewModel>(view.DataContext), window, () =>
+        {
+            window.Close();
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        });
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int wait = 0; wait < 100 && !done(); wait++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.True(done());
+    }
+
+    /// <summary>Types <paramref name="code"/> into the counter's product entry and presses Enter, as a cashier or scanner does.</summary>
+    private static void Enter(SalesView view, Window window, string code)
+    {
+        TextBox box = view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+            .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box");
+        box.Focus();
+        window.KeyTextInput(code);
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task A_barcode_typed_into_the_product_entry_and_Enter_adds_the_line()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await Until(() => screen.Lines.Count == 1);
+            Assert.Equal("Blue Widget", screen.Lines[0].Name);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Holding_a_cart_asks_on_the_confirm_card_and_parks_the_sale_once_confirmed()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.HoldSale);
+            await Until(() => screen.Confirm.IsOpen);
+            window.UpdateLayout();
+            Button confirm = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "ConfirmCardButton");
+            Assert.True(confirm.IsEffectivelyVisible);
+            confirm.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => !screen.Confirm.IsOpen && screen.Lines.Count == 0);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Return_opens_the_return_flow_in_place_of_the_cart()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await Until(() => screen.IsReturnFlowOpen);
+            window.UpdateLayout();
+            ReturnFlowView flow = view.GetVisualDescendants().OfType<ReturnFlowView>().Single();
+            Assert.True(flow.IsEffectivelyVisible);
+            Assert.False(view.FindControl<Control>("CartLayer")!.IsVisible);
+            Assert.True(flow.GetVisualDescendants().OfType<ScanField>().Single(each => each.Name == "ReturnSearchBox").IsEffectivelyVisible);
+        }
+        finally
+        {
+            close();
+        }
+    }
+}
