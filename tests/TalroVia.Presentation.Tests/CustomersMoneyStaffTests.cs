@@ -99,6 +99,12 @@ public sealed class CustomersMoneyStaffTests
         credit.Receive.AmountText = "400";
         Assert.Equal(CustomerPaymentVerdict.Recorded, await credit.Receive.ReceiveAsync());
 
+        // The whole account runs from the opening balance to what is owed now.
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        await customers.OpenAsync(Assert.Single(customers.Rows, candidate => candidate.Uid == uid));
+        Assert.Contains("1,000", customers.Account!.Lines[^1].Balance);
+        Assert.Contains("600", customers.Account.Lines[0].Balance);
+
         var statements = (CustomerStatementsViewModel)shop.Open(NavigationDestination.CustomerStatements).DataContext!;
         DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
         await statements.OpenAsync(uid, new ReportRange(today.AddDays(-(today.Day - 1)).AddMonths(-1), today));

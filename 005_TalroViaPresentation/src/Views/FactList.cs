@@ -7,4 +7,5 @@ namespace TalroVia.Presentation.Views;
 /// </summary>
 public sealed class FactList : ItemsControl
 {
+    protected override System.Type StyleKeyOverride => typeof(ItemsControl);
 }

@@ -158,8 +158,11 @@ public sealed class ViewKhataOperation : GuardedOperation<KhataQuery, Khata>
         // before the other lines can add to it.
         var (entries, truncated) = ledger.Read(request, PartyKind.Customer);
         // The net of everything before the window's start is the starting point, so the first
-        // row's running balance matches the account rather than starting at zero.
-        var before = ledger.NetBefore(request.PartyUid, request.From, PartyKind.Customer);
+        // row's running balance matches the account rather than starting at zero; a window from
+        // the account's first entry has nothing before it.
+        var before = request.From is null
+            ? Money.Zero(currency)
+            : ledger.NetBefore(request.PartyUid, request.From, PartyKind.Customer);
 
         // The other lines, when a reader is wired; a cut in either list marks the result truncated.
         IReadOnlyList<KhataMemo> others = Array.Empty<KhataMemo>();

@@ -13,7 +13,7 @@ namespace TalroVia.Application.Numbering;
 /// </summary>
 public sealed class DocumentSeriesSeeder
 {
-    /// <summary>Prefix of the sales-invoice series the shipped app gets on its own.</summary>
+    /// <summary>Prefix of the stock-adjustment series the shipped app gets on its own.</summary>
     public const string ShippedPrefix = "ADJ-";
 
     /// <summary>Prefix of the sales-return series the shipped app gets on its own.</summary>
@@ -102,7 +102,7 @@ public sealed class DocumentSeriesSeeder
 
         // Each type goes through its own check and save, so a series that already exists or a type
         // outside the build only adds false, and a later type is still seeded.
-        seeded |= await SeedOneAsync(systemActorUid, NumberedDocumentType.Invoice, ShippedPrefix, cancellationToken, ShippedWidth)
+        seeded |= await SeedOneAsync(systemActorUid, NumberedDocumentType.StockAdjustment, ShippedPrefix, cancellationToken, ShippedWidth)
             .ConfigureAwait(false);
         seeded |= await SeedOneAsync(systemActorUid, NumberedDocumentType.Return, ShippedReturnPrefix, cancellationToken, ShippedWidth)
             .ConfigureAwait(false);
@@ -163,7 +163,7 @@ public sealed class DocumentSeriesSeeder
 
         // An empty Uid asks the save operation for a new series. The default starts at 1, steps by
         // 1, resets monthly, has no suffix and is active, so with a width of 6 the
-        // first invoice would be numbered from ADJ- and 1 padded to six digits.
+        // first stock adjustment would be numbered from ADJ- and 1 padded to six digits.
         var defaults = new SaveNumberingSeries(
             SeriesUid: Guid.Empty,
             DocumentType: type,

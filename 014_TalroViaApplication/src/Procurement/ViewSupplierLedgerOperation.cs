@@ -59,8 +59,11 @@ public sealed class ViewSupplierLedgerOperation : GuardedOperation<KhataQuery, S
         // still starts from the true opening, so its balances stay correct up to the cap.
         var (movements, truncated) = ledger.Read(request, PartyKind.Supplier);
         // The opening is the signed net of everything before the window, e.g. an opening of 500
-        // followed by movements of -200 and +50 gives running balances of 300 and 350.
-        var opening = ledger.NetBefore(request.PartyUid, request.From, PartyKind.Supplier);
+        // followed by movements of -200 and +50 gives running balances of 300 and 350; a window from
+        // the account's first entry has nothing before it.
+        var opening = request.From is null
+            ? Money.Zero(currency)
+            : ledger.NetBefore(request.PartyUid, request.From, PartyKind.Supplier);
         var book = new List<KhataLine>(movements.Count);
         var net = opening;
         foreach (var entry in movements)
