@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.Security;
@@ -122,6 +123,10 @@ public sealed class PurchasesTests
         await editor.AddFoundAsync(new PurchaseFoundProduct(rice, "Basmati Rice 5kg", string.Empty));
         await editor.AddFoundAsync(new PurchaseFoundProduct(oil, "Cooking Oil 1L", string.Empty));
         Assert.Equal(2, editor.Lines.Count);
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        // The line grid's template draws each line with its quantity box.
+        Assert.Equal(2, page.GetVisualDescendants().OfType<TextBox>().Count(box => box.Classes.Contains("line-quantity")));
         foreach (PurchaseOrderLineViewModel line in editor.Lines.Cast<PurchaseOrderLineViewModel>())
         {
             line.Quantity.Text = "12";

@@ -122,6 +122,23 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task The_return_shortcut_pressed_in_the_product_entry_opens_the_return_flow()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+                .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyPress(Key.R, RawInputModifiers.Control, PhysicalKey.R, null);
+            await Until(() => screen.IsReturnFlowOpen);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Return_opens_the_return_flow_in_place_of_the_cart()
     {
         var (view, screen, window, close) = await OpenCounterAsync();

@@ -558,6 +558,23 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         }
     }
 
+    /// <summary>Runs the counter command a pressed chord resolves to for the acting user, or opens payment on the method
+    /// whose tender chord it is; false when it is neither, so the key goes on to the focused control.</summary>
+    public bool RunShortcut(ShortcutChord chord)
+    {
+        var acting = actors.BeginActionAs();
+        var command = router.Resolve(chord, acting);
+        if (command != SalesCommand.None)
+        {
+            Execute(command, acting);
+            return true;
+        }
+
+        if (router.ResolveTenderMethod(chord, acting) is not { } method) return false;
+        Raise(SalesCommand.OpenPayment, method);
+        return true;
+    }
+
     /// <summary>Fire a routed command from a view — the exchange toolbar's verbs ride this.</summary>
     public void RequestCommand(SalesCommand command) => Raise(command, Guid.Empty);
 

@@ -10,6 +10,8 @@ namespace TalroVia.Presentation.Views;
 [EditionFeature(Feature.CreditLimits)]
 public sealed partial class CreditLimitPanel : UserControl
 {
+    public CreditLimitPanel() => InitializeComponent();
+
     private void OnPanelKeyDown(object? sender, KeyEventArgs e)
     {
         // Keys are ignored unless the panel is open.

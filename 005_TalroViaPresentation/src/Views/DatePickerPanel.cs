@@ -40,6 +40,15 @@ public sealed partial class DatePickerPanel : TemplatedControl
 
     public DateCalendarModel Model { get; } = new();
 
+    public DatePickerPanel()
+    {
+        // Day cells and the today button pick through their clicks; the keys move the cursor.
+        AddHandler(DurationDayCell.ClickEvent, OnDayClick);
+        AddHandler(Button.ClickEvent, OnDayClick);
+        AddHandler(KeyDownEvent, OnKeyDown);
+        ActualThemeVariantChanged += OnThemeVariantChanged;
+    }
+
     public string? TodayLabel
     {
         get => GetValue(TodayLabelProperty);
@@ -173,6 +182,11 @@ public sealed partial class DatePickerPanel : TemplatedControl
         if (e.Source is DurationDayCell { Cell: { } cell })
         {
             Pick(cell.Date);
+            e.Handled = true;
+        }
+        else if (e.Source is Button { Name: TodayPart } && Model.IsSelectable(Model.Today))
+        {
+            Pick(Model.Today);
             e.Handled = true;
         }
     }

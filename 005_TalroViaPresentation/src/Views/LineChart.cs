@@ -383,6 +383,36 @@ public sealed partial class LineChart : TemplatedControl
 
     #region drawing
 
+    public override void Render(DrawingContext context)
+    {
+        base.Render(context);
+        var plot = PlotArea(Bounds.Size);
+        DrawAxes(context, plot);
+        Point[] Points(IReadOnlyList<ChartPoint>? points) => [.. (points ?? []).Select(point => Project(point, plot, XMin, XMax, YMax, YMin))];
+        var period = Points(Series);
+        // With no period to draw, the empty note says why.
+        if (period.Length == 0)
+        {
+            if (EmptyText is { Length: > 0 } words) DrawNote(context, words, plot);
+            return;
+        }
+
+        // The comparison dashed beneath, then the area, the returns and the period's own line on top.
+        if (Points(Comparison) is { Length: > 0 } comparison && ComparisonBrush is { } comparisonBrush)
+            context.DrawGeometry(null, new Pen(comparisonBrush, 2, new DashStyle([2.5, 2.5], 0)), ChartCurve.Geometry(comparison));
+        DrawArea(context, period, plot);
+        if (Points(Returns) is { Length: > 0 } returns && ReturnsBrush is { } returnsBrush)
+            context.DrawGeometry(null, new Pen(returnsBrush, 2), ChartCurve.Geometry(returns));
+        if (LineBrush is { } line)
+            context.DrawGeometry(null, new Pen(line, 2.5), ChartCurve.Geometry(period));
+        DrawEnd(context, period[^1], plot);
+        if (NowX is { } nowX) DrawNow(context, nowX, plot);
+        if (snapIndex is { } index && Snaps is { } snaps && index < snaps.Count) DrawCrosshair(context, snaps[index], plot);
+        // The focus ring shows only when the keyboard brought focus here.
+        if (keyboardFocus && IsFocused && FocusBrush is { } focus)
+            context.DrawRectangle(null, new Pen(focus, 2), new RoundedRect(new Rect(Bounds.Size).Deflate(1), 6));
+    }
+
     // Gridlines at the y ticks with their labels left of the plot, and the x tick labels along the bottom.
     private void DrawAxes(DrawingContext context, Rect plot)
     {

@@ -105,6 +105,17 @@ public sealed class ProductPickerPanel : TemplatedControl
         });
     }
 
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        base.OnApplyTemplate(e);
+        // Taps on a row pick it; the list is found by its part name.
+        if (e.NameScope.Find<ListBox>(ListPart) is { } list)
+        {
+            list.Tapped += OnListTapped;
+            list.PointerEntered += OnListPointerEntered;
+        }
+    }
+
     private void OnListPointerEntered(object? sender, PointerEventArgs e)
     {
         // Clearing the last point means the next pointer move over the list is treated as new

@@ -49,6 +49,15 @@ public sealed class ReadOnlyRow : TemplatedControl
         set => SetValue(LinkLabelProperty, value);
     }
 
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        base.OnApplyTemplate(e);
+        if (e.NameScope.Find<Button>("PART_Link") is { } link)
+        {
+            link.Click += OnLink;
+        }
+    }
+
     /// <summary>
     /// Raises only the bubbling event; opening the target is left to whoever handles it.
     /// </summary>

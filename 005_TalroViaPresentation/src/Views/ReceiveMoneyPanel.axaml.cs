@@ -10,6 +10,8 @@ using TalroVia.Presentation.ViewModels;
 [EditionFeature(Feature.CreditLedger)]
 public sealed partial class ReceiveMoneyPanel : UserControl
 {
+    public ReceiveMoneyPanel() => InitializeComponent();
+
     /// <summary>
     /// Runs only when the DataContext is a ReceiveMoneyViewModel; otherwise the click does nothing.
     /// The submit button's IsEnabled follows CanReceive.

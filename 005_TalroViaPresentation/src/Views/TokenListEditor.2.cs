@@ -249,8 +249,11 @@ public sealed partial class TokenListEditor : TemplatedControl
     {
         // False when no template has been applied, the template has no entry part, or the entry is
         // disabled.
-        return entry is { IsEffectivelyEnabled: true } box &&
-               box.Focus();
+        // The entry is a templated box that takes no focus itself; its inner text box does.
+        if (entry is not { IsEffectivelyEnabled: true } box)
+            return false;
+        box.FocusField();
+        return box.IsKeyboardFocusWithin;
     }
 
     protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
