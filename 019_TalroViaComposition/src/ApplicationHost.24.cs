@@ -95,6 +95,8 @@ public sealed partial class ApplicationHost : IDisposable
         if (intent is not null && intent.Kind == CustomerIntentKind.OpenStatement)
         {
             viewModel.RequestOpen(intent.Uid, intent.From, intent.To);
+            // Started without awaiting, like the customer list below: the statement opens while the view is bound.
+            viewModel.StartAsync();
         }
         viewModel.LoadAsync();
         return new global::TalroVia.Presentation.Views.CustomerStatementsView(viewModel);

@@ -458,7 +458,7 @@ public sealed partial class ApplicationHost : IDisposable
     private async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<ReplicationTarget>> ReplicationTargetsAsync(System.Threading.CancellationToken cancellationToken)
     {
         var heard = await ListenForBranchAsync(true, cancellationToken).ConfigureAwait(false);
-        return await ReplicationTargetsAmongAsync(heard, cancellationToken).ConfigureAwait(false);
+        return await AuthorityTargetsAsync(heard, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

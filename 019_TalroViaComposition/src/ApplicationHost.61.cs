@@ -123,7 +123,7 @@ public sealed partial class ApplicationHost : IDisposable
         // A missing branch channel is reported as Unavailable, the same verdict as an address that
         // cannot be parsed.
         if (channel is null
-            || !NetworkAddress.TryParse(peer.Address, out NetworkEndpoint? endpoint)
+            || !NetworkAddress.TryParse(ReplicationTargets.DialAddress(peer), out NetworkEndpoint? endpoint)
             || endpoint is null)
         {
             return CoordinatorClaimVerdict.Unavailable;

@@ -402,8 +402,12 @@ public sealed partial class ApplicationHost : IDisposable
     {
         var profile = FormatProfileResolver.Resolve(Settings, scope);
         // This also sets the shop profile ValidatedTextBox reads, inherited from the main window, so
-        // each time a formatter is resolved, that profile is updated too.
-        if (MainWindow() is { } window) ValidatedTextBox.SetShopProfile(window, profile);
+        // each time a formatter is resolved, that profile is updated too (on the UI thread, which owns the window).
+        if (MainWindow() is { } window)
+        {
+            if (Dispatcher.UIThread.CheckAccess()) ValidatedTextBox.SetShopProfile(window, profile);
+            else Dispatcher.UIThread.Post(() => ValidatedTextBox.SetShopProfile(window, profile));
+        }
         return FormatterFor(profile, scope);
     }
 

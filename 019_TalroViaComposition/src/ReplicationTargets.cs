@@ -77,13 +77,19 @@ public static class ReplicationTargets
                 return true;
             })
             .Select(peer => new ReplicationTarget(
-                peer.Advertisement.Ordinal, peer.Advertisement.InstallEpoch, peer.Address, peer.Advertisement.DeviceUid)));
+                peer.Advertisement.Ordinal, peer.Advertisement.InstallEpoch, DialAddress(peer), peer.Advertisement.DeviceUid)));
 
         // The filters run in a fixed order: branch, then self, then role. Because every clause is
         // a plain equality test, reordering them would not change the result. The list comes back
         // in the order it was heard, and an empty input gives an empty list rather than null.
         return targets.AsReadOnly();
     }
+
+    /// <summary>Where a heard peer's channel is dialled: a bare host gets the channel port it advertised.</summary>
+    public static string DialAddress(DiscoveredPeer peer)
+        => peer.Address.Contains(':', StringComparison.Ordinal)
+            ? peer.Address
+            : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{peer.Address}:{peer.Advertisement.ChannelPort}");
 }
 
 /// <summary>

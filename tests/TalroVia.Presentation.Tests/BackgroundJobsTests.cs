@@ -9,7 +9,11 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using TalroVia.Adapters.Updates;
+using TalroVia.Application.Catalog;
 using TalroVia.Application.Network;
+using TalroVia.Application.Numbering;
+using TalroVia.Application.Payments;
+using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Application.Settings;
 using TalroVia.Application.Updates;
@@ -17,6 +21,10 @@ using TalroVia.Composition;
 using TalroVia.Core.Diagnostics;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Identity;
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Numbering;
+using TalroVia.Core.Quantities;
+using TalroVia.Domain.Sales;
 using TalroVia.Domain.Security;
 using TalroVia.Persistence.Device;
 using TalroVia.Persistence.Keyring;
@@ -73,18 +81,24 @@ public sealed class BackgroundJobsTests
     }
 
     [AvaloniaFact]
-    public async Task The_LAN_switch_is_saved_with_its_confirmation_and_the_founded_shop_offers_a_pairing_a_second_computer_joins()
+    public async Task The_LAN_switch_is_saved_with_its_confirmation_a_second_computer_joins_and_a_product_and_a_sale_cross()
     {
         var (masterFolder, masterLaunch, master) = await LaunchWithDeviceKeyAsync();
         var (tillFolder, tillLaunch, till) = await LaunchWithDeviceKeyAsync();
         try
         {
             Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
-            Guid owner = Guid.NewGuid();
-            master.Users.Add(new User { Uid = owner, Username = name, BranchUid = master.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
-            master.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
-            master.Permissions.SignIn(owner);
-            master.Registers.Add(new TalroVia.Application.Settings.Register { Uid = Guid.NewGuid(), BranchUid = master.BranchUid, Name = "Till 1" });
+            Guid SignInOwnerAtItsTill(ApplicationHost host)
+            {
+                Guid owner = Guid.NewGuid();
+                host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
+                host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
+                host.Permissions.SignIn(owner);
+                host.Registers.Add(new TalroVia.Application.Settings.Register { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Till" });
+                return owner;
+            }
+
+            SignInOwnerAtItsTill(master);
             using TcpListener probe = new(IPAddress.Loopback, 0);
             probe.Start();
             master.BranchChannelPort = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -118,10 +132,36 @@ public sealed class BackgroundJobsTests
             Assert.Equal(SystemIdentity.UnconfiguredBranchUid, branch);
 
             BranchJoinOutcome joined = await till.JoinBranchAsync(
-                new UnpairedPeer(Guid.Empty, branch, 1, "Master", "127.0.0.1", master.BranchChannelPort), offer!.Code);
+                new UnpairedPeer(masterLaunch.DeviceUid!.Value, branch, 1, "Master", "127.0.0.1", master.BranchChannelPort), offer!.Code);
             Assert.Equal(BranchJoinVerdict.Joined, joined.Verdict);
             Assert.True(joined.Ordinal > 1);
             Assert.Equal(branch, await till.BranchIdentity.CurrentAsync());
+
+            // The till switches its network on (its channel on the port the system gives, as the program runs it):
+            // the sweeps find each other, the master's product reaches the till and the till's sale reaches the master.
+            Guid cashier = SignInOwnerAtItsTill(till), shelf = Guid.NewGuid();
+            Assert.Equal(SettingChangeVerdict.Applied, (await till.SettingsAdministration.ChangeAsync(till.Permissions.BeginActionAs(), new SettingChange(
+                SettingsCatalog.BranchNetworkEnabled.Id, SettingScope.Register, till.RegisterUid!.Value, SettingValue.FromFlag(true), true))).Result.Verdict);
+            Guid product = (await master.Catalog.Create.InvokeAsync(master.Permissions.BeginActionAs(), new NewProduct
+                { Name = "Basmati Rice 5kg", Price = Money.FromDecimal(100m, master.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            Assert.True(await WaitAsync(async () => (await till.SyncNowAsync()).UpToDate > 0 && till.StockedProducts.Find(product) is not null));
+
+            till.Locations.Add(new TalroVia.Application.Settings.Location { Uid = shelf, BranchUid = till.BranchUid, Name = "Shop floor" });
+            till.NumberingSeries.Add(new NumberingSeriesDefinition { Uid = Guid.NewGuid(), DocumentType = NumberedDocumentType.SaleInvoice,
+                BranchUid = till.BranchUid, BranchCode = "T2", Prefix = "T2-", PaddedWidth = 6, ResetPeriod = NumberingResetPeriod.Never });
+            CartLineInput line = new() { Id = 1L, ProductUid = product, ProductName = "Basmati Rice 5kg", UnitPrice = Money.FromDecimal(100m, till.BaseCurrency),
+                Quantity = Quantity.FromDecimal(1m, till.StockedProducts.Find(product)!.Value.BaseUnit) };
+            CartCalculation cart = CartCalculator.Recalculate([line], till.BaseCurrency, default, RoundOffPolicy.None, default, default);
+            var payment = (await till.PaymentOpen.InvokeAsync(till.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            SaleFinalisationResult sale = await till.SaleFinalisation.FinaliseAsync(new SaleDraft
+            {
+                Lines = [new SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = shelf, BranchUid = till.BranchUid, RegisterUid = till.RegisterUid.Value,
+            }, cashier);
+            Assert.Equal(SaleFinalisationVerdict.Completed, sale.Verdict);
+            Assert.True(await WaitAsync(async () => (await master.SyncNowAsync()).Applied > 0));
+            Assert.Equal("T2-000001", master.SaleHistory.Receipt(sale.DocumentUid).BusinessNumber);
             window.Close();
         }
         finally

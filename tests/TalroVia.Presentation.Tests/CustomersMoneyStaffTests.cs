@@ -1,17 +1,28 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using TalroVia.Application.Catalog;
 using TalroVia.Application.Customers;
+using TalroVia.Application.Onboarding;
+using TalroVia.Application.Onboarding.Access;
+using TalroVia.Application.Sales;
 using TalroVia.Application.Reporting;
 using TalroVia.Application.Security;
 using TalroVia.Composition;
 using TalroVia.Core.Identity;
+using TalroVia.Core.Localisation;
 using TalroVia.Core.Monetary;
+using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Customers;
+using TalroVia.Domain.Payments;
 using TalroVia.Domain.Security;
 using TalroVia.Persistence.Startup;
 using TalroVia.Presentation.Features.StaffPay;
 using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.Sales;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
 
@@ -56,11 +67,16 @@ public sealed class CustomersMoneyStaffTests
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.Prepare();
-        Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
-        Guid owner = Guid.NewGuid();
-        host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
-        host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
-        host.Permissions.SignIn(owner);
+        // The shop the first run sets up, with its administrator signed in.
+        CountryPreset country = CountryPresets.Shipped.Listed[0];
+        PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
+        FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
+            new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
+            country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
+            new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
+        Assert.True(seeded.Seeded, seeded.Verdict + " (" + seeded.Detail + ")");
+        AuthenticationOutcome signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
+        host.Permissions.SignIn(signedIn.UserUid!.Value);
         host.ComposeStartupScreen(_ => { });
         ShellViewModel shell = host.ComposeShell();
         shell.ApplyPermissions(host.Permissions);
@@ -106,11 +122,89 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains("600", customers.Account.Lines[0].Balance);
 
         var statements = (CustomerStatementsViewModel)shop.Open(NavigationDestination.CustomerStatements).DataContext!;
-        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
-        await statements.OpenAsync(uid, new ReportRange(today.AddDays(-(today.Day - 1)).AddMonths(-1), today));
+        await statements.OpenAsync(uid, statements.Duration.Selection.Range);
         Assert.True(statements.HasRows);
         Assert.Contains(statements.Rows, line => line.Got.Contains("400"));
         Assert.Contains("600", statements.Figures.Last().Value);
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (int wait = 0; wait < 100 && !done(); wait++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.True(done());
+    }
+
+    [AvaloniaFact]
+    public async Task A_credit_sale_at_the_counter_is_owed_on_the_credit_page_and_the_account()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(250m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = ProductType.NonStocked });
+
+        // Credit at the counter, as the business type's payment preset switches it on at the first run.
+        PaymentMethod creditMethod = shop.Host.PaymentMethods.List().Single(method => method.BehaviourClass == PaymentBehaviourClass.Credit);
+        await shop.Host.ConfigurePaymentMethod.InvokeAsync(shop.Host.Permissions.BeginActionAs(), creditMethod with { IsEnabled = true });
+
+        var view = Assert.IsType<SalesView>(shop.Open(NavigationDestination.Sales));
+        var counter = (SalesViewModel)view.DataContext!;
+        view.OnPageShown(true);
+        view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+        shop.Window.KeyTextInput("8964000123457");
+        shop.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await Until(() => counter.Lines.Count == 1);
+        counter.RequestCommand(SalesCommand.SelectCustomer);
+        await Until(() => counter.IsCustomerPickerOpen);
+        counter.CustomerSearchTerm = "Bilal";
+        counter.ChooseCustomer(Assert.Single(counter.CustomerMatches));
+        counter.RequestCommand(SalesCommand.OpenPayment);
+        await Until(() => counter.Payment is not null);
+        PaymentViewModel payment = counter.Payment!;
+        payment.SelectMethod(Assert.Single(payment.Methods, method => method.Method.BehaviourClass == PaymentBehaviourClass.Credit).Uid);
+        payment.AmountField.Text = "250";
+        payment.ApplyEntered();
+        await payment.ConfirmAsync(CancellationToken.None);
+        Assert.False(payment.HasRefusal, payment.Refusal);
+        await Until(() => counter.IsCompletionOpen);
+        Assert.Equal(Money.FromDecimal(1250m, shop.Host.BaseCurrency), shop.Host.CustomerLedger.BalanceOf(uid, PartyKind.Customer).Amount);
+
+        // The credit page: a limit below zero is refused with its message, then a real one is kept.
+        var credit = (CreditPageViewModel)shop.Open(NavigationDestination.CustomerCredit).DataContext!;
+        await credit.LoadAsync();
+        CreditRowViewModel row = Assert.Single(credit.Rows, candidate => candidate.Uid == uid);
+        await credit.EditLimitAsync(row);
+        credit.Limit.SelectedMode = credit.Limit.Modes.Single(mode => mode.Mode == CreditLimitMode.Fixed);
+        credit.Limit.LimitText = "-500";
+        Assert.Equal(CreditTermsVerdict.LimitNegative, await credit.Limit.SaveAsync());
+        Assert.False(string.IsNullOrEmpty(credit.Limit.LimitMessage));
+        credit.Limit.LimitText = "5000";
+        Assert.Equal(CreditTermsVerdict.Applied, await credit.Limit.SaveAsync());
+        Assert.Equal((Money?)Money.FromDecimal(5000m, shop.Host.BaseCurrency), shop.Host.Customers.Find(uid)!.Credit.Limit);
+
+        // The customer's account: money received, then the full statement opens on the statements page.
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        await customers.OpenAsync(Assert.Single(customers.Rows, candidate => candidate.Uid == uid));
+        CustomerAccountViewModel account = customers.Account!;
+        await account.ReceiveMoneyAsync();
+        account.ReceiveMoneyPanel!.AmountText = "250";
+        Assert.Equal(CustomerPaymentVerdict.Recorded, await account.ReceiveMoneyPanel.ReceiveAsync());
+        await account.EditCreditLimitAsync();
+        Assert.True(account.CreditLimitPanel!.IsOpen);
+        account.CreditLimitPanel.Cancel();
+        List<Control> shown = [];
+        shop.Host.ComposeStartupScreen(shown.Add);
+        Assert.True(account.Print());
+        var statements = (CustomerStatementsViewModel)Assert.Single(shown).DataContext!;
+        await Task.Delay(2000); Dispatcher.UIThread.RunJobs();
+        var cts = (CancellationTokenSource?)typeof(CustomerStatementsViewModel).GetField("openingRequest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(statements);
+        Assert.Fail($"{statements.Stage} {statements.Error} {cts is null} {statements.IsBusy}");
+        Assert.Contains(statements.Rows, line => line.Got.Contains("250"));
+        Assert.Contains("1,000", statements.Figures.Last().Value);
     }
 
     [AvaloniaFact]

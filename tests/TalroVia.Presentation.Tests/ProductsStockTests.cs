@@ -33,12 +33,19 @@ public sealed class ProductsStockTests
             return Assert.IsType<T>(Shown[0]);
         }
 
-        public async Task<Guid> AddProductAsync(string name)
+        public async Task<Guid> AddProductAsync(string name, string barcode = "8964000123457")
         {
             var created = await Host.Catalog.Create.InvokeAsync(Host.Permissions.BeginActionAs(),
-                new NewProduct { Name = name, Price = Money.FromDecimal(100m, Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457" });
+                new NewProduct { Name = name, Price = Money.FromDecimal(100m, Host.BaseCurrency), UnitCode = "piece", Barcode = barcode });
             return created.Result.ProductUid;
         }
+
+        /// <summary>The adjustments' numbering, as Setup → Numbering keeps it.</summary>
+        public void NumberAdjustments() => Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockAdjustment, BranchUid = Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "ADJ-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
 
         public void Dispose()
         {
@@ -93,17 +100,90 @@ public sealed class ProductsStockTests
         await Until(() => model.List.Rows.Any(row => row.ProductUid == product), () => model.List.Refusal + "|" + model.List.Rows.Count);
     }
 
+    private static void Press(Control view, string label)
+    {
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<Button>().Last(button => button.IsEffectivelyVisible && Equals(button.Content, label))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task A_product_made_on_the_form_keeps_its_barcode_is_edited_and_archived()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await Until(() => model.List.IsEmptyShop);
+        // The empty shop's card shows its one action, which opens a blank form.
+        var first = view.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PART_Primary");
+        Assert.True(first.IsEffectivelyVisible);
+        first.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(model.IsPageOpen);
+        ProductsViewModel page = model.Page;
+
+        page.Price = "450";
+        Press(view, page.SaveLabel);
+        await Until(() => page.HasStatus);
+        Assert.Equal(page.Localiser.Text(TalroVia.Presentation.Localisation.ProductsStringKeys.RefusedMandatory), page.Status);
+        Assert.Null(page.ProductUid);
+
+        page.Name = "Basmati Rice 5kg";
+        // Typed in the box and saved at once, without leaving the box first.
+        page.Barcode = "8964000123457";
+        Press(view, page.SaveLabel);
+        await Until(() => page.ProductUid is not null);
+        Guid product = page.ProductUid!.Value;
+        Assert.Equal(product, shop.Host.Barcodes.Find("8964000123457")?.ProductUid);
+
+        page.Price = "475";
+        Press(view, page.SaveLabel);
+        await Until(() => shop.Host.Products.Find(product)?.RetailPrice == Money.FromDecimal(475m, shop.Host.BaseCurrency));
+
+        Press(view, page.ArchiveLabel);
+        Assert.True(page.IsArchiveOpen);
+        Press(view, page.ArchiveConfirmLabel);
+        await Until(() => shop.Host.Products.Find(product)?.State == TalroVia.Domain.Catalog.ProductState.Archived);
+        Assert.False(model.IsPageOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task A_product_opens_from_the_dashboard_a_category_and_its_stock_movements()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid rice = Guid.NewGuid();
+        shop.Host.Categories.Add(new TalroVia.Domain.Catalog.Category(rice, "Rice", string.Empty, null, string.Empty, 0, null));
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Basmati Rice 5kg", Price = Money.FromDecimal(450m, shop.Host.BaseCurrency), UnitCode = "piece", CategoryUid = rice });
+        Guid product = created.Result.ProductUid;
+
+        async Task Lands(Action open, Func<ProductsPageViewModel, bool> shows)
+        {
+            shop.Shown.Clear();
+            open();
+            var model = Assert.IsType<ProductsPageViewModel>(Assert.IsType<ProductsPageView>(shop.Shown.Last()).DataContext);
+            await Until(() => model.IsLoaded && shows(model));
+        }
+
+        var dashboard = Assert.IsType<ProductsDashboardViewModel>(shop.Open<ProductsDashboardView>(NavigationDestination.ProductsDashboard).DataContext);
+        await Lands(() => dashboard.OpenProduct(product), model => model.Page.ProductUid == product);
+
+        var categories = Assert.IsType<TalroVia.Presentation.Categories.CategoriesPageViewModel>(shop.Open<TalroVia.Presentation.Categories.CategoriesPageView>(NavigationDestination.ProductsCategories).DataContext);
+        await Until(() => categories.Categories.Any(row => row.Uid == rice));
+        await Lands(() => categories.OpenProducts(categories.Categories.First(row => row.Uid == rice)), model => model.List.Rows.Any(row => row.ProductUid == product));
+
+        var stock = Assert.IsType<StockOnHandViewModel>(shop.Open<StockOnHandView>(NavigationDestination.StockOnHand).DataContext);
+        stock.OpenProduct(product);
+        await Lands(() => stock.Movements!.OpenProduct(), model => model.Page.ProductUid == product);
+    }
+
     [AvaloniaFact]
     public async Task A_damage_adjustment_lowers_the_stock_and_its_void_restores_it()
     {
         using Shop shop = await OpenShopAsync();
         Guid product = await shop.AddProductAsync("Cooking Oil 1L");
-        // The adjustments' numbering, as Setup → Numbering keeps it.
-        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
-        {
-            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockAdjustment, BranchUid = shop.Host.BranchUid,
-            BranchCode = "MAIN", Prefix = "ADJ-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
-        });
+        shop.NumberAdjustments();
         var page = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
         await Until(() => page.ShowsTable || page.IsEmptyShop);
 
@@ -141,10 +221,14 @@ public sealed class ProductsStockTests
     {
         using Shop shop = await OpenShopAsync();
         Guid product = await shop.AddProductAsync("Sugar 1kg");
-        var page = Assert.IsType<ReorderPageViewModel>(shop.Open<ReorderPageView>(NavigationDestination.StockReorder).DataContext);
+        var view = shop.Open<ReorderPageView>(NavigationDestination.StockReorder);
+        var page = Assert.IsType<ReorderPageViewModel>(view.DataContext);
         await Until(() => page.IsNoLevels || page.HasList, () => page.Refusal);
 
         page.OpenLevels();
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        Assert.NotNull(view.GetVisualDescendants().OfType<ReorderLevelsGrid>().Single().Content);
         page.Levels.AddText = "Sugar";
         await page.Levels.SearchAsync();
         page.Levels.Add(Assert.Single(page.Levels.Found));
@@ -156,6 +240,60 @@ public sealed class ProductsStockTests
 
         await Until(() => page.Rows.Any(listed => listed.ProductUid == product));
         Assert.True(page.CanCreateOrders);
+    }
+
+    [AvaloniaFact]
+    public async Task A_batch_is_found_by_its_lot_number_and_traced()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Panadol 500mg", Price = Money.FromDecimal(30m, shop.Host.BaseCurrency), UnitCode = "piece", BatchTracked = true, ExpiryTracked = true,
+        });
+        Guid product = created.Result.ProductUid, lot = Guid.NewGuid();
+        ((IBatchWriter)shop.Host.BatchRecords).Add(new Batch(lot, product, "LOT-2207", null, DateOnly.FromDateTime(DateTime.Today.AddDays(40)), null, null, null, null, BatchState.Active));
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
+        await Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
+        line.QuantityText = "12";
+        line.ChooseBatch(lot);
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+
+        var view = shop.Open<BatchesPageView>(NavigationDestination.StockBatches);
+        var page = Assert.IsType<BatchesPageViewModel>(view.DataContext);
+        Assert.NotNull(view.Content);
+        await Until(() => page.IsReady);
+        page.SearchText = "LOT-2207";
+        await page.SearchAsync();
+        await page.TraceRowAsync(Assert.Single(page.Rows, row => row.BatchUid == lot));
+        Assert.True(page.HasTrace, page.TraceNotice);
+    }
+
+    [AvaloniaFact]
+    public async Task Labels_for_two_listed_products_go_to_the_label_printer()
+    {
+        using Shop shop = await OpenShopAsync();
+        Assert.Equal(TalroVia.Application.Security.GuardVerdict.Executed, (await shop.Host.ConfigurePrinter.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.Printing.PrinterConfigurationRequest(Guid.NewGuid(), "Shelf labels", "127.0.0.1:9101",
+                TalroVia.Application.Printing.PaperWidth.LabelRoll, null, false, false, true, TalroVia.Application.Printing.PrinterLanguage.Tspl))).Verdict);
+        await shop.AddProductAsync("Sugar 1kg", "8964000123471");
+        await shop.AddProductAsync("Tea 950g", "8964000123488");
+        var list = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).List;
+        await Until(() => list.Rows.Count == 2);
+
+        shop.Shown.Clear();
+        list.PrintLabels();
+        shop.Window.Content = shop.Shown.Last();
+        shop.Window.UpdateLayout();
+        var labels = shop.Window.GetVisualDescendants().Select(each => (each as Control)?.DataContext)
+            .OfType<TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel>().First();
+        await Until(() => labels.Rows.Count == 2 && labels.IsRoll && labels.CanPrint, () => labels.Rows.Count + " rows, roll " + labels.IsRoll);
+        await labels.PrintAsync();
+        await Until(() => shop.Host.PrintJobs.Pending().Count > 0, () => labels.Rows.Count + " rows");
+        Assert.Equal("Shelf labels", Assert.Single(shop.Host.PrintJobs.Pending()).TargetName);
     }
 
     [AvaloniaFact]

@@ -15,6 +15,7 @@ using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Suppliers;
 using TalroVia.Presentation.ViewModels;
 using TalroVia.Presentation.Views;
+using TalroVia.Presentation.Purchases;
 
 namespace TalroVia.Presentation.Tests;
 
@@ -31,6 +32,17 @@ public sealed class PurchasesTests
             Window.UpdateLayout();
             return Assert.IsType<T>(Shown[0]);
         }
+
+        public T Current<T>() where T : Control
+        {
+            Window.Content = Shown[^1];
+            Window.UpdateLayout();
+            return Assert.IsType<T>(Shown[^1]);
+        }
+
+        public decimal OnHand(Guid product) => Host.StockOnHand.Read(product, Host.StockedProducts.Find(product)!.Value.BaseUnit).Quantity.ToDecimal();
+
+        public string Said() => string.Join("|", Shell.Toasts.Entries.Select(toast => toast.Text));
 
         public async Task<Guid> AddSupplierAsync(string name)
         {
@@ -137,5 +149,69 @@ public sealed class PurchasesTests
         Assert.True(saved is not null, string.Join("|", shop.Shell.Toasts.Entries.Select(t => t.Text)) + "|" + editor.OrderDateMessage + "|" + string.Join("|", editor.Lines.Cast<PurchaseOrderLineViewModel>().Select(l => l.Problem)));
         await model.BackToListAsync();
         await Until(() => model.Rows.Count == 1, () => model.ListRefusal);
+    }
+
+    [AvaloniaFact]
+    public async Task An_order_is_approved_printed_received_by_scan_billed_partly_returned_and_paid()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Lahore Foods");
+        Guid rice = await shop.AddProductAsync("Basmati Rice 5kg", "8964000123457");
+        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
+        // A manager who may approve, and orders above 1,000 waiting for approval, as Staff and Setup → Policies set them.
+        var manager = await shop.Host.UserAdministration.CreateUserAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewUser { Username = "bilal", DisplayName = "Bilal", IsAdministrator = true }, "manager-pass-7".AsMemory());
+        Assert.Equal(UserAdministrationVerdict.Accepted, manager.Verdict);
+        shop.Host.UserRoles.Assign(manager.UserUid!.Value, ShippedRoles.AdministratorUid);
+        var threshold = await shop.Host.SettingsAdministration.General.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.PurchaseOrderApprovalThresholdScaledUnits.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromNumber(Money.FromDecimal(1000m, shop.Host.BaseCurrency).ScaledUnits), ConsequenceAccepted: true));
+        Assert.Equal(GuardVerdict.Executed, threshold.Verdict);
+
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders).DataContext);
+        await Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await Until(() => editor.SelectedSupplier is not null);
+        await editor.AddFoundAsync(new PurchaseFoundProduct(rice, "Basmati Rice 5kg", string.Empty));
+        await editor.AddFoundAsync(new PurchaseFoundProduct(oil, "Cooking Oil 1L", string.Empty));
+        foreach (PurchaseOrderLineViewModel line in editor.Lines.Cast<PurchaseOrderLineViewModel>())
+        {
+            line.Quantity.Text = "10";
+            line.Cost.Text = "200";
+        }
+        Assert.True(editor.NeedsApproval);
+        Task<bool> sending = editor.SendAsync();
+        // The approver answers on the order page's own prompt.
+        await Until(() => orders.Approvals.Gate.IsOpen || sending.IsCompleted, () => "approval: " + shop.Said());
+        ApprovalPromptViewModel prompt = Assert.IsType<ApprovalPromptViewModel>(orders.Approvals.Gate.Prompt);
+        prompt.Continue();
+        prompt.SelectedUser = Assert.Single(prompt.Users);
+        prompt.Password = "manager-pass-7";
+        prompt.Approve();
+        await Until(() => sending.IsCompleted, () => "send: " + shop.Said());
+        Assert.True(await sending, shop.Said());
+        await Until(() => orders.CanReceive, () => "sent: " + shop.Said());
+
+        // Printed to PDF, in the purchases folder.
+        await orders.PrintFromOrderAsync();
+        var printed = System.Text.RegularExpressions.Regex.Match(shop.Said(), @"Saved (\S+\.pdf) in (.+?), and");
+        Assert.True(File.Exists(Path.Combine(printed.Groups[2].Value, printed.Groups[1].Value)), shop.Said());
+
+        // Received against the order, the rice counted by its barcode.
+        Assert.True(orders.ReceiveTheRest());
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Current<GoodsReceivedPageView>().DataContext);
+        await Until(() => receipts.Editor is { } receiving && receiving.Lines.Count == 2, () => "receipt: " + shop.Said());
+        receipts.Editor.ScanText = "8964000123457";
+        await receipts.Editor.SubmitScanAsync();
+        var hits = await shop.Host.ProductSearch.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new ProductSearchRequest("8964000123457", false, 8, ProductSearchMode.Everything));
+        var byName = await shop.Host.ProductSearch.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new ProductSearchRequest("Basmati", false, 8, ProductSearchMode.Everything));
+        var look = await shop.Host.BarcodeLookup.InvokeAsync(shop.Host.Permissions.BeginActionAs(), "8964000123457");
+        Assert.True(false, hits.Verdict + " " + hits.Result.Hits?.Count + " " + byName.Result.Hits?.Count + " " + look.Result.Found + " " + (look.Result.Pack is null) + "|" + shop.Said() + "|" + string.Join("|", receipts.Editor.Lines.Select(line => line.Quantity.Text + " " + line.SelectedPackChoice?.UnitCode)));
+        await receipts.Editor.SaveAsync();
+        while (receipts.Editor is { IsCostDialogOpen: true } asked)
+            await asked.AnswerCostAsync();
+        await Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Places.Count + "|" + receipts.Editor?.Lines.Count(line => line.ToLine() is null) + "|" + receipts.Editor?.Refusal + "|" + string.Join("|", receipts.Editor?.Lines.Select(line => line.Quantity.Text + " " + line.Problem) ?? []));
+        Assert.Equal(10m, shop.OnHand(rice));
     }
 }

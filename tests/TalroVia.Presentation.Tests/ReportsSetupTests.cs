@@ -1,17 +1,22 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TalroVia.Application.Onboarding;
 using TalroVia.Application.Onboarding.Access;
 using TalroVia.Application.Printing;
+using TalroVia.Application.Reporting;
 using TalroVia.Application.Security;
 using TalroVia.Composition;
 using TalroVia.Core.Localisation;
 using TalroVia.Domain.Security;
 using TalroVia.Presentation.Features.ReceiptSettings;
 using TalroVia.Presentation.Invoicing;
+using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.Setup;
 using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.Tests;
 
@@ -28,6 +33,53 @@ public sealed class ReportsSetupTests
         await Until(() => !tab.IsLoading);
         Assert.True(tab.IsReady, tab.State + ": " + tab.BlockedText);
         Assert.NotEmpty(tab.Rows);
+        // The page's table shows those rows, under the report's name from the string catalog.
+        BrarivanTable table = shop.Page.GetVisualDescendants().OfType<BrarivanTable>().Single();
+        Assert.True(table.IsEffectivelyVisible);
+        Assert.Same(tab.Rows, table.ItemsSource);
+        Assert.Equal("Profit and loss", tab.Name);
+    }
+
+    [AvaloniaFact]
+    public async Task Every_report_the_catalog_lists_has_its_name_in_the_string_catalog()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Assert.Empty(ReportCatalog.All().Select(report => report.NameKey)
+            .Where(key => shop.Host.InterfaceLanguages.Text(ResourceKey.For(key)).StartsWith('«')));
+    }
+
+    [AvaloniaFact]
+    public async Task A_staff_report_exports_its_rows_to_PDF_and_a_spreadsheet()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsStaff).DataContext);
+        family.Select("rpt-emp-011");
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await Until(() => tab.IsReady);
+        string folder = Path.Combine(shop.Folder, "exports");
+        foreach (ReportFormat format in new[] { ReportFormat.Pdf, ReportFormat.Spreadsheet })
+        {
+            var written = await shop.Host.ReportExports[ReportFamily.Employee].InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+                new ReportFileRequest(tab.Sheet!, format, folder), CancellationToken.None);
+            Assert.Equal(GuardVerdict.Executed, written.Verdict);
+            Assert.True(File.Exists(written.Result.Path) && written.Result.Rows == tab.TotalRows, written.Result.Verdict.ToString());
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_label_tab_of_the_hardware_page_shows_the_label_printer_and_its_languages()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Assert.Equal(GuardVerdict.Executed, (await shop.Host.ConfigurePrinter.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new PrinterConfigurationRequest(
+            Guid.NewGuid(), "Shelf labels", "127.0.0.1:9101", PaperWidth.LabelRoll, null, false, false, true, PrinterLanguage.Tspl))).Verdict);
+        Control page = shop.Open(NavigationDestination.SetupHardware);
+        Assert.IsAssignableFrom<SettingsPageViewModel>(page.DataContext).SelectTab("label");
+        await Until(() => page.GetVisualDescendants().OfType<LabelPrinterTabView>().Any(view => view.IsEffectivelyVisible));
+        LabelPrinterTabView labels = page.GetVisualDescendants().OfType<LabelPrinterTabView>().Single();
+        Assert.Equal(new[] { "ZPL", "ESC/POS", "TSPL" }, labels.GetVisualDescendants().OfType<RadioButton>().Select(radio => radio.Content as string));
+        Assert.True(labels.GetVisualDescendants().OfType<RadioButton>().Last().IsChecked);
+        // The notice above says which printer labels go to.
+        Assert.Contains("Shelf labels", labels.GetVisualDescendants().OfType<InlineNotice>().First().Remainder);
     }
 
     [AvaloniaFact]
@@ -47,6 +99,9 @@ public sealed class ReportsSetupTests
         var page = Assert.IsAssignableFrom<InvoicePageViewModel>(shop.Open(NavigationDestination.SetupInvoiceDesign).DataContext);
         await Until(() => page.HasPreview || page.PreviewFailed);
         Assert.True(page.HasPreview);
+        // Each design is offered by its name, not as its record.
+        ListBox designs = shop.Page.GetVisualDescendants().OfType<ListBox>().Single(list => list.Name == "DesignTiles");
+        Assert.Contains(designs.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == Assert.IsType<InvoiceDesignPageViewModel>(page).Designs[0].Name);
     }
 
     [AvaloniaFact]
@@ -95,6 +150,11 @@ public sealed class ReportsSetupTests
         }
 
         public ApplicationHost Host { get; }
+
+        public string Folder => folder;
+
+        /// <summary>The page last opened.</summary>
+        public Control Page => shown.Last();
 
         public static async Task<Shop> OpenAsync()
         {

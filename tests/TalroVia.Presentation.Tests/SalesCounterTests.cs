@@ -6,6 +6,9 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Onboarding;
+using TalroVia.Application.Onboarding.Access;
+using TalroVia.Core.Localisation;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Composition;
@@ -29,11 +32,16 @@ public sealed class SalesCounterTests
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.Prepare();
-        Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
-        Guid owner = Guid.NewGuid();
-        host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
-        host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
-        host.Permissions.SignIn(owner);
+        // The shop the first run sets up, with its administrator signed in.
+        CountryPreset country = CountryPresets.Shipped.Listed[0];
+        PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
+        FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
+            new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
+            country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
+            new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
+        Assert.True(seeded.Seeded, seeded.Verdict + " (" + seeded.Detail + ")");
+        AuthenticationOutcome signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
+        host.Permissions.SignIn(signedIn.UserUid!.Value);
         await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
             new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
         List<Control> shown = [];
@@ -151,6 +159,38 @@ public sealed class SalesCounterTests
             Assert.True(flow.IsEffectivelyVisible);
             Assert.False(view.FindControl<Control>("CartLayer")!.IsVisible);
             Assert.True(flow.GetVisualDescendants().OfType<ScanField>().Single(each => each.Name == "ReturnSearchBox").IsEffectivelyVisible);
+        }
+        finally
+        {
+            close();
+        }
+    }
+    [AvaloniaFact]
+    public async Task A_typed_invoice_discount_is_taken_off_and_a_cash_sale_ends_on_its_completion_until_New_sale()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            await Until(() => screen.TenderBillDiscountPromptOpen);
+            screen.DiscountField.Text = "10";
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            await Until(() => !screen.TenderBillDiscountPromptOpen);
+            Assert.Contains("90", screen.DominantTotals.Single().AmountText);
+
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await Until(() => screen.Payment is not null);
+            window.UpdateLayout();
+            PaymentView payment = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            payment.ApplyEntered();
+            payment.TakePayment();
+            await Until(() => screen.IsCompletionOpen);
+            window.UpdateLayout();
+            Button next = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "NewSaleButton");
+            next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
         }
         finally
         {

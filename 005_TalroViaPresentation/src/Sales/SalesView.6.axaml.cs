@@ -28,12 +28,12 @@ namespace TalroVia.Presentation.Sales
                 Padding = new Thickness(11, 0, 11, 0)
             };
             button.Classes.Add("action");
-            // The danger-ghost class follows IsDanger from each item's DataContext, so the same
+            // The danger-ghost class follows IsDestructive from each item's DataContext, so the same
             // template serves both normal and dangerous actions.
-            button.BindClass("danger-ghost", new Binding("IsDanger"), null);
+            button.BindClass("danger-ghost", new Binding("IsDestructive"), null);
             button.Bind(InputElement.IsEnabledProperty, new Binding("IsEnabled"));
             button.AddHandler(Button.ClickEvent, OnToolbarCommand, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-            button.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
+            button.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
 
             var content = new StackPanel
             {
@@ -60,7 +60,7 @@ namespace TalroVia.Presentation.Sales
             {
                 FontWeight = FontWeight.SemiBold
             };
-            shortcut.Bind(TextBlock.TextProperty, new Binding("Shortcut"));
+            shortcut.Bind(TextBlock.TextProperty, new Binding("Keystroke"));
             shortcut.Bind(TextBlock.ForegroundProperty, shortcut.GetResourceObservable("BrarivanText3Brush"));
             keycap.Child = shortcut;
             content.Children.Add(keycap);

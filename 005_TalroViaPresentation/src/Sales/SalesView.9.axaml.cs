@@ -45,7 +45,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             HorizontalAlignment = HorizontalAlignment.Right,
         };
         heldAt.Classes.Add("record-subtitle");
-        heldAt.Bind(StampText.StampProperty, new Binding("HeldAtText"));
+        heldAt.Bind(StampText.StampProperty, new Binding("Time"));
 
         var total = new TextBlock
         {
@@ -53,7 +53,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             HorizontalAlignment = HorizontalAlignment.Right,
         };
         total.Classes.Add("record-subtitle");
-        total.Bind(TextBlock.TextProperty, new Binding("TotalText"));
+        total.Bind(TextBlock.TextProperty, new Binding("CustomerName"));
 
         var meta = new StackPanel
         {
@@ -70,12 +70,12 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         discard.Classes.Add("danger");
         // The button carries the hold's id in Tag so the shared click handler can tell which held
         // sale to discard without a reference to the row's data item.
-        discard.Bind(Control.TagProperty, new Binding("HoldId"));
+        discard.Bind(Control.TagProperty, new Binding("Uid"));
         discard.Click += OnHeldRowDiscarded;
         // The icon-only button has no text, so the same label feeds both the accessible name and
         // the tooltip.
-        discard.Bind(AutomationProperties.NameProperty, new Binding("DiscardLabel"));
-        discard.Bind(ToolTip.TipProperty, new Binding("DiscardLabel"));
+        discard.Bind(AutomationProperties.NameProperty, new Binding("DiscardOneLabel"));
+        discard.Bind(ToolTip.TipProperty, new Binding("DiscardOneLabel"));
 
         var discardIcon = new SymbolIcon { Symbol = (Symbol)105 };
         discard.Content = discardIcon;
@@ -100,7 +100,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         title.Classes.Add("record-title");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var summary = new TextBlock
         {
@@ -108,7 +108,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         summary.Classes.Add("record-subtitle");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("Items"));
         // Summary and note share the second line: exactly one is visible, chosen by HasNote, so
         // the row keeps a fixed height either way.
         summary.Bind(Visual.IsVisibleProperty, new Binding("!HasNote"));

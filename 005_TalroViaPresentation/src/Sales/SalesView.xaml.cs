@@ -93,7 +93,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             TextWrapping = TextWrapping.NoWrap,
         };
         amount.BindClass("discount", new Binding("IsDiscount"), null);
-        amount.Bind(TextBlock.TextProperty, new Binding("Amount"));
+        amount.Bind(TextBlock.TextProperty, new Binding("AmountText"));
 
         var ladder = new FitFigure
         {
@@ -123,7 +123,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             Classes = { "grand-currency" },
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom,
         };
-        currency.Bind(TextBlock.TextProperty, new Binding("Currency"));
+        currency.Bind(TextBlock.TextProperty, new Binding("CurrencyAffix"));
 
         var rendered = new TextBlock
         {
@@ -133,7 +133,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Bottom,
             TextWrapping = TextWrapping.NoWrap,
         };
-        rendered.Bind(TextBlock.TextProperty, new Binding("Rendered"));
+        rendered.Bind(TextBlock.TextProperty, new Binding("AmountPlainText"));
 
         var panel = new StackPanel
         {

@@ -21,6 +21,8 @@ using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Parties;
 using TalroVia.Presentation.Status;
 using ViewDirection = TalroVia.Presentation.Views.BalanceDirection;
+using ChipOption = TalroVia.Presentation.Views.ChipOption;
+using StatTone = TalroVia.Presentation.Views.StatTone;
 
 /// <summary>
 /// The customers page (<see cref="NavigationDestination.CustomerList"/>): the customer book (search, sort by name
@@ -50,6 +52,9 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
     private string searchText = string.Empty;
     private CustomerBookOrder order = CustomerBookOrder.Name;
     private bool descending;
+    private CustomerBookFilter filter;
+    private CustomerBookTotals? totals;
+    private CustomerBookCounts? counts;
     private string refusal = string.Empty;
     private bool loaded;
     private bool historyOpen;
@@ -178,9 +183,38 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
     public string ColumnBalance { get; private set; } = string.Empty;
     public string ColumnLastEntry { get; private set; } = string.Empty;
 
-    public string EmptyText => localiser.Text(searchText.Trim().Length > 0
-        ? CustomerPageStringKeys.EmptyTerm
-        : CustomersStringKeys.EmptyNoCustomers);
+    public string EmptyText => localiser.Text(filter != CustomerBookFilter.All
+        ? (searchText.Trim().Length > 0 ? CustomerPageStringKeys.EmptyTermChip : CustomerPageStringKeys.EmptyChip)
+        : searchText.Trim().Length > 0 ? CustomerPageStringKeys.EmptyTerm : CustomersStringKeys.EmptyNoCustomers);
+
+    // ----- the balance strip: the two sums across the top and the chips that narrow the book ------
+
+    /// <summary>The strip shows once the book was read with its owed totals and holds a customer.</summary>
+    public bool HasCustomer => totals is not null && counts is { All: > 0 };
+    public MoneyAffix Affix => MoneyAffix.From(formatter);
+    public string OutstandingLabel => localiser.Text(CustomerPageStringKeys.TileOwedToYou);
+    public string OutstandingText => totals is null ? string.Empty : formatter.AmountPlain(totals.OwedToShop);
+    public string OutstandingDescription => Counted(CustomerPageStringKeys.TileOwedToYouCount, totals?.CustomersOwing ?? 0);
+    public string YouOweLabel => localiser.Text(CustomerPageStringKeys.TileYouOwe);
+    public string YouOweText => totals is null ? string.Empty : formatter.AmountPlain(totals.ShopOwes);
+    public string YouOweDescription => Counted(CustomerPageStringKeys.TileYouOweCount, totals?.CustomersOwed ?? 0);
+    public string ViewTabsLabel => localiser.Text(CustomerPageStringKeys.ChipsName);
+
+    /// <summary>All, owe you, you owe: each with how many customers it holds.</summary>
+    public ObservableCollection<ChipOption> ViewOptions { get; } = [];
+
+    /// <summary>The chip in force; picking another reads the book through its filter.</summary>
+    public ChipOption? SelectedViewOption
+    {
+        get => ViewOptions.FirstOrDefault(option => option.Key == filter.ToString());
+        set
+        {
+            if (value is null || !Enum.TryParse(value.Key, out CustomerBookFilter chosen) || chosen == filter)
+                return;
+            filter = chosen;
+            _ = LoadAsync();
+        }
+    }
 
     // ----- IDraftSource ---------------------------------------------------------------------------
 
@@ -286,6 +320,7 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
         var search = new CustomerBookSearch
         {
             Term = searchText.Trim(),
+            Filter = filter,
             Order = order,
             Descending = descending,
             Limit = 200,
@@ -308,6 +343,7 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
                 foreach (var entry in outcome.Result.Page.Rows)
                     Rows.Add(RowOf(entry));
             }
+            ShowBalances(outcome.Verdict == GuardVerdict.Executed ? outcome.Result : null);
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested)
         {
@@ -480,6 +516,33 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
         Notify(nameof(Refusal));
         Notify(nameof(HasRefusal));
     }
+
+    /// <summary>The strip's sums and chip counts from the book just read; a refused read blanks them.</summary>
+    private void ShowBalances(CustomerBookResult? read)
+    {
+        totals = read?.Totals;
+        counts = read?.Page.Counts;
+        ChipOption[] chips =
+        [
+            new(nameof(CustomerBookFilter.All), localiser.Text(CustomerPageStringKeys.ChipAll), formatter.Count(counts?.All ?? 0)),
+            new(nameof(CustomerBookFilter.OweYou), localiser.Text(CustomerPageStringKeys.ChipOweYou), formatter.Count(counts?.OweYou ?? 0), StatTone.Warn),
+            new(nameof(CustomerBookFilter.YouOwe), localiser.Text(CustomerPageStringKeys.ChipYouOwe), formatter.Count(counts?.YouOwe ?? 0)),
+        ];
+        // Replaced in place, so the chip strip keeps its selection while the counts move.
+        for (int index = 0; index < chips.Length; index++)
+        {
+            if (index == ViewOptions.Count)
+                ViewOptions.Add(chips[index]);
+            else if (ViewOptions[index] != chips[index])
+                ViewOptions[index] = chips[index];
+        }
+        foreach (string name in (string[])[nameof(HasCustomer), nameof(OutstandingText), nameof(OutstandingDescription),
+                     nameof(YouOweText), nameof(YouOweDescription), nameof(SelectedViewOption)])
+            Notify(name);
+    }
+
+    private string Counted(ResourceKey key, int count) =>
+        localiser.Plural(key, count, new Dictionary<string, string> { ["count"] = formatter.Count(count) });
 
     private void NotifySurfaces()
     {

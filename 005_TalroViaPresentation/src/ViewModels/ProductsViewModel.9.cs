@@ -156,6 +156,14 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
             return CatalogEditVerdict.UnknownClassification;
         }
 
+        // A code still in the barcode box is staged, or one issued, before anything is written.
+        if(!await PrepareBarcodesForSaveAsync(cancellationToken).ConfigureAwait(true))
+        {
+            SelectTabOwningTheRefusal();
+            Refresh();
+            return CatalogEditVerdict.BarcodeTaken;
+        }
+
         UserActor actor = actors.BeginActionAs();
         // Captured before saving, because a successful save reopens the product and the mode is no
         // longer knowable from editing afterwards.

@@ -667,6 +667,13 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // reads the trimmed text. Any other case refreshes, so a standing refusal is shown, and
         // returns null.
         var text = field.Text.Trim();
+        // The discount entry's rule reads money or a percentage; a percentage is handed on with its sign.
+        if (!field.Check().Blocks && field.Rule is DiscountInputRule discount
+            && discount.TryRead(text, out var read, out var isPercentage))
+        {
+            return Invariant(read) + (isPercentage ? "%" : string.Empty);
+        }
+
         if (field.Check().Blocks
             || field.Rule is not NumericRule rule
             || !rule.TryRead(text, out var figure))

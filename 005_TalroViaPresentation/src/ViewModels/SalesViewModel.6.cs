@@ -120,6 +120,14 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // too.
         NoteBasketCommand(command);
 
+        // New sale from the Completion surface puts the counter back.
+        if (command == SalesCommand.NewSale && IsCompletionOpen)
+        {
+            CloseCompletion();
+
+            return;
+        }
+
         // Commands refused while a capture owns the cart only repaint.
         if (IsCaptureOpen && RefusedWhileCapturing.Contains(command))
         {

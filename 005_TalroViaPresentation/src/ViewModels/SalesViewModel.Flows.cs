@@ -532,12 +532,37 @@ public sealed partial class SalesViewModel
         if (Payment is { } previous && !ReferenceEquals(previous, payment)) ClosePayment(true);
 
         Payment = payment;
+        payment.Settled += OnPaymentSettled;
         PaymentRefusal = string.Empty;
         if (!layers.Contains(SalesOverlayKind.Payment)) layers.Open(SalesOverlayKind.Payment);
         Notify(nameof(Payment));
         Notify(nameof(IsPaymentOpen));
         Notify(nameof(PaymentRefusal));
         ApprovalSurfaceChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>A settled payment takes the payment screen down and opens the Completion surface over the sale.</summary>
+    private void OnPaymentSettled(object? sender, PaymentSettledEventArgs e)
+    {
+        if (!ReferenceEquals(sender, Payment) || e.Outcome.Completion is not { } completion) return;
+        ClosePayment(false);
+        Completion = new CompletionViewModel(Localiser, Formatter, completion, e.ChangeDue, CompletionDocuments,
+            mainKeystroke: SalesText.Chord(Localiser, ChordFor(SalesCommand.NewSale)));
+        layers.Open(SalesOverlayKind.Completion);
+        stepGate?.NoteTransition();
+        Refresh();
+        CompletionSurfaceChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Takes the Completion surface down, so the counter is ready for the next sale.</summary>
+    public void CloseCompletion()
+    {
+        if (Completion is null) return;
+        layers.Close(SalesOverlayKind.Completion);
+        Completion = null;
+        Refresh();
+        CompletionSurfaceChanged?.Invoke(this, EventArgs.Empty);
+        RequestEntryFocus();
     }
 
     /// <summary>Takes the payment screen down; <paramref name="cancel"/> also cancels its open session.</summary>
@@ -640,6 +665,18 @@ public sealed partial class SalesViewModel
         SearchResultsHint = Localiser.Text(SalesEntryStringKeys.ResultsHint);
         EscKeyLabel = Localiser.Text(StringKeys.SalesKeyEscape);
         ModalCloseLabel = EscKeyLabel;
+        PriceCancelLabel = Localiser.Text(SalesEntryStringKeys.PriceCancel);
+        LineQuantityCancelLabel = Localiser.Text(SalesEntryStringKeys.LineQuantityCancel);
+        CustomerPickerHeading = Localiser.Text(CustomersStringKeys.CounterHeading);
+        CustomerSearchLabel = Localiser.Text(CustomersStringKeys.CounterSearchLabel);
+        CustomerRemoveLabel = Localiser.Text(CustomersStringKeys.CounterRemove);
+        QuickAddCustomerLabel = Localiser.Text(CustomersStringKeys.CounterQuickAdd);
+        CustomerQuickAddNameLabel = Localiser.Text(CustomersStringKeys.CounterName);
+        CustomerQuickAddPhoneLabel = Localiser.Text(CustomersStringKeys.CounterPhone);
+        CustomerQuickAddSaveLabel = Localiser.Text(CustomersStringKeys.CounterSave);
+        CustomerQuickAddCancelLabel = Localiser.Text(CustomersStringKeys.CounterCancel);
+        CustomerQuickAddPrompt = Localiser.Text(CustomersStringKeys.CounterEitherWillDo);
+        CustomerPickerEmptyMessage = Localiser.Text(CustomersStringKeys.CounterNoMatches);
         EnterKeyLabel = Localiser.Text(StringKeys.SalesKeyEnter);
         DeleteKeyLabel = Localiser.Text(StringKeys.SalesKeyDelete);
         UpArrowLabel = Localiser.Text(StringKeys.SalesKeyUp);

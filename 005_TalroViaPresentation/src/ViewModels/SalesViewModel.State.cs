@@ -253,6 +253,7 @@ public sealed partial class SalesViewModel
 
         var outcome = layers.Escape();
         if (top == SalesOverlayKind.DiscountChoice) AnswerDiscountChoiceBestOnly();
+        if (top == SalesOverlayKind.Completion) CloseCompletion();
         ApprovalSurfaceChanged?.Invoke(this, EventArgs.Empty);
         Refresh();
         if (layers.Depth == 0) RequestEntryFocus();

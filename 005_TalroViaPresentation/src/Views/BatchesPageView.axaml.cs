@@ -19,9 +19,7 @@ public sealed partial class BatchesPageView : UserControl
 {
     private BatchesPageViewModel? attached;
 
-    /// <summary>
-    /// This field is written nowhere in this file.
-    /// </summary>
+    /// <summary>Whether the trace was open at the last notice, so only its edge acts.</summary>
     private bool wasTracing;
 
     /// <summary>
@@ -30,6 +28,12 @@ public sealed partial class BatchesPageView : UserControl
     private BrarivanTableColumn Column(string key) => (BrarivanTableColumn)Layer.FindResource(key)!;
 
     private BatchesPageViewModel? Model => DataContext as BatchesPageViewModel;
+
+    public BatchesPageView()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) => Attach();
+    }
 
     // -----------------------------------------------------------------------
     // Model wiring

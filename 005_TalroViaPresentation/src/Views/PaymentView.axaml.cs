@@ -83,6 +83,8 @@ public sealed partial class PaymentView : UserControl
         // pushes the label down, leaving the label directly after the payout panel.
         var totalIndex = CentreColumn.Children.IndexOf(AmountLabel);
         tradeInSlot = new TradeInScanSlot();
+        // The slot shows only while the trade-in method is the one being tendered.
+        tradeInSlot.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(PaymentViewModel.ShowsTradeInScan)));
         payoutPanel = new PayoutPanel();
         CentreColumn.Children.Insert(totalIndex, tradeInSlot);
         CentreColumn.Children.Insert(totalIndex + 1, payoutPanel);
@@ -325,7 +327,11 @@ public sealed partial class PaymentView : UserControl
     /// <summary>Adds the typed amount as a further tender of the selected method.</summary>
     private void OnAddTender(object? sender, RoutedEventArgs e)
     {
-        Tender?.AddTender();
+        // The typed amount is taken first; a line is kept only once it settles something.
+        if (!string.IsNullOrWhiteSpace(AmountBox.Text))
+            ApplyEntered();
+        if (Tender is { } model && !model.Session.Current.Settled.IsZero && !model.IsPayingOut)
+            model.AddTender();
         FocusAmount();
     }
 

@@ -49,10 +49,29 @@ public sealed partial class PurchaseOrdersPageView : UserControl
     {
         base.OnDataContextChanged(e);
         // Unhook the previous model first, or its changes would keep driving this view.
-        if (watched is not null) watched.PropertyChanged -= OnModelChanged;
+        if (watched is not null)
+        {
+            watched.PropertyChanged -= OnModelChanged;
+            watched.Approvals.Gate.PropertyChanged -= OnApprovalMoved;
+        }
         watched = Model;
-        if (watched is not null) watched.PropertyChanged += OnModelChanged;
+        if (watched is not null)
+        {
+            watched.PropertyChanged += OnModelChanged;
+            watched.Approvals.Gate.PropertyChanged += OnApprovalMoved;
+        }
         SyncColumns();
+    }
+
+    private ApprovalPromptView? approvalWindow;
+
+    /// <summary>The approvals gate's prompt shows over the page, as the cash screen shows its own.</summary>
+    private void OnApprovalMoved(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (Model?.Approvals.Gate.Prompt is { } prompt)
+            (approvalWindow ??= (ApprovalPromptView)(ApprovalHost.Content = ApprovalPromptView.Kept())).Show(prompt);
+        else
+            approvalWindow?.Release();
     }
 
     private static void Observe(Task running)

@@ -25,6 +25,15 @@ public sealed partial class ReorderLevelsGrid : UserControl
 
     private ReorderLevelsViewModel? Levels => DataContext as ReorderLevelsViewModel;
 
+    public ReorderLevelsGrid()
+    {
+        InitializeComponent();
+        DataContextChanged += OnContextChanged;
+        AttachedToVisualTree += (_, _) => Watch(DataContext as ReorderLevelsViewModel);
+        DetachedFromVisualTree += (_, _) => Watch(null);
+        LevelsRows.AddHandler(KeyDownEvent, OnRowsKeyDown, RoutingStrategies.Tunnel);
+    }
+
     /// <summary>
     /// Brings the first refused row's refused box into view and focuses it.
     /// </summary>

@@ -6,12 +6,12 @@ namespace TalroVia.Presentation.Features.Labels;
 [EditionFeature(Feature.BarcodeLabels)]
 public enum BarcodeLabelsOutput
 {
-    /// <summary>Sheet.</summary>
+    /// <summary>The label printer's roll: the first choice of the page's output box.</summary>
+    Roll,
+
+    /// <summary>An A4 sheet: the second choice.</summary>
     Sheet,
 
-    /// <summary>LabelPrinter.</summary>
-    LabelPrinter,
-
-    /// <summary>Roll.</summary>
-    Roll,
+    /// <summary>The roll under the name some callers use.</summary>
+    LabelPrinter = Roll,
 }
