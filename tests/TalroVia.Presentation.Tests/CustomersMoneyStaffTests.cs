@@ -29,25 +29,24 @@ using TalroVia.Presentation.Views;
 namespace TalroVia.Presentation.Tests;
 
 /// <summary>
-/// The customers, money and staff pages as the host composes them, signed in as the administrator: credit received on
-/// the credit page, the customer's statement lines, attendance marked on the Today tab and the staff pay list.
+/// The customers, money and staff pages as the host composes them, signed in as the administrator: a credit sale at the
+/// counter, credit received and limits kept on the credit page and the account, the statements, attendance marked on
+/// the Today tab and the staff pay list.
 /// </summary>
 public sealed class CustomersMoneyStaffTests
 {
-    private sealed record Shop(string Folder, LaunchResult Launch, ApplicationHost Host, ShellViewModel Shell, Window Window) : IDisposable
+    private sealed record Shop(string Folder, LaunchResult Launch, ApplicationHost Host, ShellViewModel Shell, List<Control> Shown, Window Window) : IDisposable
     {
         public Control Open(NavigationDestination destination)
         {
-            List<Control> shown = [];
-            Host.ComposeStartupScreen(shown.Add);
             if (Shell.Selected?.Destination == destination)
             {
                 Shell.NavigateTo(NavigationDestination.CustomerList == destination ? NavigationDestination.CustomerCredit : NavigationDestination.CustomerList);
             }
 
-            shown.Clear();
+            Shown.Clear();
             Shell.NavigateTo(destination);
-            Control page = Assert.Single(shown);
+            Control page = Assert.Single(Shown);
             Window.Content = page;
             Window.UpdateLayout();
             return page;
@@ -68,21 +67,14 @@ public sealed class CustomersMoneyStaffTests
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.Prepare();
         // The shop the first run sets up, with its administrator signed in.
-        CountryPreset country = CountryPresets.Shipped.Listed[0];
-        PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
-        FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
-            new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
-            country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
-            new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
-        Assert.True(seeded.Seeded, seeded.Verdict + " (" + seeded.Detail + ")");
-        AuthenticationOutcome signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
-        host.Permissions.SignIn(signedIn.UserUid!.Value);
-        host.ComposeStartupScreen(_ => { });
+        await StartTests.SeedShopAsync(host);
+        List<Control> shown = [];
+        host.ComposeStartupScreen(shown.Add);
         ShellViewModel shell = host.ComposeShell();
         shell.ApplyPermissions(host.Permissions);
         Window window = new() { Width = 1400, Height = 900 };
         window.Show();
-        return new Shop(folder, launch, host, shell, window);
+        return new Shop(folder, launch, host, shell, shown, window);
     }
 
     /// <summary>A customer who owes 1,000 through an opening balance.</summary>
@@ -151,6 +143,10 @@ public sealed class CustomersMoneyStaffTests
         PaymentMethod creditMethod = shop.Host.PaymentMethods.List().Single(method => method.BehaviourClass == PaymentBehaviourClass.Credit);
         await shop.Host.ConfigurePaymentMethod.InvokeAsync(shop.Host.Permissions.BeginActionAs(), creditMethod with { IsEnabled = true });
 
+        var money = (MoneyAccountsPageViewModel)shop.Open(NavigationDestination.MoneyAccounts).DataContext!;
+        Assert.True(money.ShowsCredit && money.CreditIsOn);
+        Assert.Equal("Credit on", money.CreditState);
+
         var view = Assert.IsType<SalesView>(shop.Open(NavigationDestination.Sales));
         var counter = (SalesViewModel)view.DataContext!;
         view.OnPageShown(true);
@@ -188,6 +184,8 @@ public sealed class CustomersMoneyStaffTests
 
         // The customer's account: money received, then the full statement opens on the statements page.
         var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        Assert.True(customers.HasCustomer);
+        Assert.Contains("1,250", customers.OutstandingText);
         await customers.OpenAsync(Assert.Single(customers.Rows, candidate => candidate.Uid == uid));
         CustomerAccountViewModel account = customers.Account!;
         await account.ReceiveMoneyAsync();
@@ -196,13 +194,10 @@ public sealed class CustomersMoneyStaffTests
         await account.EditCreditLimitAsync();
         Assert.True(account.CreditLimitPanel!.IsOpen);
         account.CreditLimitPanel.Cancel();
-        List<Control> shown = [];
-        shop.Host.ComposeStartupScreen(shown.Add);
+        shop.Shown.Clear();
         Assert.True(account.Print());
-        var statements = (CustomerStatementsViewModel)Assert.Single(shown).DataContext!;
-        await Task.Delay(2000); Dispatcher.UIThread.RunJobs();
-        var cts = (CancellationTokenSource?)typeof(CustomerStatementsViewModel).GetField("openingRequest", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(statements);
-        Assert.Fail($"{statements.Stage} {statements.Error} {cts is null} {statements.IsBusy}");
+        var statements = (CustomerStatementsViewModel)Assert.Single(shop.Shown).DataContext!;
+        await Until(() => statements.HasRows);
         Assert.Contains(statements.Rows, line => line.Got.Contains("250"));
         Assert.Contains("1,000", statements.Figures.Last().Value);
     }
@@ -224,9 +219,14 @@ public sealed class CustomersMoneyStaffTests
         await attendance.Today.RefreshAsync();
         Assert.True(Assert.Single(attendance.Today.Rows).HasIn);
 
+        // A monthly salary from the first of the month, as the staff member's pay settings keep it.
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(person.StaffUid, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
         var pay = (StaffPayPageViewModel)shop.Open(NavigationDestination.StaffPay).DataContext!;
         await pay.LoadAsync();
         Assert.False(pay.HasLoadFailure, pay.LoadFailure);
-        Assert.True(pay.ShowsContent);
+        Assert.True(pay.ShowsTable);
+        Assert.Contains(pay.Rows, row => row.Name == person.Name);
     }
 }

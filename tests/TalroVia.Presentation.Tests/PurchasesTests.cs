@@ -75,15 +75,7 @@ public sealed class PurchasesTests
         host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
         host.Prepare();
         // The shop the first run sets up, with its administrator signed in.
-        CountryPreset country = CountryPresets.Shipped.Listed[0];
-        PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
-        FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
-            new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
-            country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
-            new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
-        Assert.True(seeded.Seeded, seeded.Verdict + " (" + seeded.Detail + ")");
-        AuthenticationOutcome signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
-        host.Permissions.SignIn(signedIn.UserUid!.Value);
+        await StartTests.SeedShopAsync(host);
         List<Control> shown = [];
         host.ComposeStartupScreen(shown.Add);
         ShellViewModel shell = host.ComposeShell();
@@ -152,7 +144,7 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
-    public async Task An_order_is_approved_printed_received_by_scan_billed_partly_returned_and_paid()
+    public async Task An_order_is_approved_printed_received_by_scan_billed_and_partly_returned()
     {
         using Shop shop = await OpenShopAsync();
         Guid supplier = await shop.AddSupplierAsync("Lahore Foods");
@@ -191,6 +183,7 @@ public sealed class PurchasesTests
         prompt.Approve();
         await Until(() => sending.IsCompleted, () => "send: " + shop.Said());
         Assert.True(await sending, shop.Said());
+        Assert.False(orders.Approvals.Gate.IsOpen);
         await Until(() => orders.CanReceive, () => "sent: " + shop.Said());
 
         // Printed to PDF, in the purchases folder.
@@ -204,14 +197,34 @@ public sealed class PurchasesTests
         await Until(() => receipts.Editor is { } receiving && receiving.Lines.Count == 2, () => "receipt: " + shop.Said());
         receipts.Editor.ScanText = "8964000123457";
         await receipts.Editor.SubmitScanAsync();
-        var hits = await shop.Host.ProductSearch.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new ProductSearchRequest("8964000123457", false, 8, ProductSearchMode.Everything));
-        var byName = await shop.Host.ProductSearch.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new ProductSearchRequest("Basmati", false, 8, ProductSearchMode.Everything));
-        var look = await shop.Host.BarcodeLookup.InvokeAsync(shop.Host.Permissions.BeginActionAs(), "8964000123457");
-        Assert.True(false, hits.Verdict + " " + hits.Result.Hits?.Count + " " + byName.Result.Hits?.Count + " " + look.Result.Found + " " + (look.Result.Pack is null) + "|" + shop.Said() + "|" + string.Join("|", receipts.Editor.Lines.Select(line => line.Quantity.Text + " " + line.SelectedPackChoice?.UnitCode)));
         await receipts.Editor.SaveAsync();
         while (receipts.Editor is { IsCostDialogOpen: true } asked)
             await asked.AnswerCostAsync();
-        await Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Places.Count + "|" + receipts.Editor?.Lines.Count(line => line.ToLine() is null) + "|" + receipts.Editor?.Refusal + "|" + string.Join("|", receipts.Editor?.Lines.Select(line => line.Quantity.Text + " " + line.Problem) ?? []));
-        Assert.Equal(10m, shop.OnHand(rice));
+        await Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+        Assert.Equal(11m, shop.OnHand(rice));
+
+        // The bill raised from the receipt, and its supplier opened from it.
+        Assert.True(receipts.EnterBill());
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Current<PurchaseBillsPageView>().DataContext);
+        await Until(() => bills.IsEnter && bills.EnterLines.Count == 2, () => "enter: " + shop.Said());
+        bills.TheirNumber = "LF-7781";
+        Assert.True(await bills.SaveAsync(), bills.EnterRefusal);
+        bills.OpenSupplier();
+        var suppliers = Assert.IsType<SuppliersPageViewModel>(shop.Current<SuppliersPageView>().DataContext);
+        await Until(() => suppliers.CurrentSupplierUid == supplier, () => "supplier: " + shop.Said());
+
+        // Two bags of rice go back to the supplier.
+        Assert.True(shop.Host.ComposeShell().NavigateTo(NavigationDestination.PurchasesBills));
+        bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Current<PurchaseBillsPageView>().DataContext);
+        await Until(() => bills.Rows.Count == 1, () => "bills: " + shop.Said());
+        await bills.OpenAsync(bills.Rows[0]);
+        bills.StartReturn();
+        var returns = Assert.IsType<PurchaseReturnsPageViewModel>(shop.Current<PurchaseReturnsPageView>().DataContext);
+        await Until(() => returns.IsEditor && returns.Lines.Count == 2, () => "return: " + shop.Said());
+        returns.SelectedReason = returns.ReasonChoices[0];
+        returns.Lines.First(line => line.ProductName == "Basmati Rice 5kg").Quantity.Text = "2";
+        await Until(() => returns.CanSave, () => "return preview: " + returns.EditorRefusal);
+        Assert.True(await returns.SaveAsync(), returns.EditorRefusal + returns.ReasonMessage);
+        Assert.Equal(9m, shop.OnHand(rice));
     }
 }

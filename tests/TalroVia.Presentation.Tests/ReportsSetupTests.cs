@@ -41,6 +41,15 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task The_reports_dashboard_opens_on_today_with_its_period_choices()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var board = Assert.IsType<DashboardViewModel>(shop.Open(NavigationDestination.ReportsDashboard).DataContext);
+        Assert.Equal(ReportPreset.Today, board.Preset.Preset);
+        Assert.Contains(board.Presets, choice => choice.Preset == ReportPreset.ThisMonth);
+    }
+
+    [AvaloniaFact]
     public async Task Every_report_the_catalog_lists_has_its_name_in_the_string_catalog()
     {
         await using Shop shop = await Shop.OpenAsync();
@@ -160,16 +169,8 @@ public sealed class ReportsSetupTests
         {
             var (folder, launch, host) = await StartTests.LaunchAsync();
             host.Prepare();
-            CountryPreset country = CountryPresets.Shipped.Listed[0];
-            PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
-            FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
-                new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
-                country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
-                new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
-            Assert.True(seeded.Seeded, seeded.Verdict + " (" + seeded.Detail + ")");
-            AuthenticationOutcome signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
-            Assert.Equal(AuthenticationVerdict.Authenticated, signedIn.Verdict);
-            host.Permissions.SignIn(signedIn.UserUid!.Value);
+            // The shop the first run sets up, with its administrator signed in.
+            await StartTests.SeedShopAsync(host);
             return new Shop(folder, launch, host);
         }
 

@@ -33,15 +33,7 @@ public sealed class SalesCounterTests
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.Prepare();
         // The shop the first run sets up, with its administrator signed in.
-        CountryPreset country = CountryPresets.Shipped.Listed[0];
-        PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
-        FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
-            new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
-            country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
-            new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
-        Assert.True(seeded.Seeded, seeded.Verdict + " (" + seeded.Detail + ")");
-        AuthenticationOutcome signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
-        host.Permissions.SignIn(signedIn.UserUid!.Value);
+        await StartTests.SeedShopAsync(host);
         await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
             new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
         List<Control> shown = [];

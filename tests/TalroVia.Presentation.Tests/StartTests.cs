@@ -1,6 +1,9 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using TalroVia.Application.Onboarding;
+using TalroVia.Application.Onboarding.Access;
 using TalroVia.Application.Security;
+using TalroVia.Core.Localisation;
 using TalroVia.Composition;
 using TalroVia.Core.Diagnostics;
 using TalroVia.Core.Identity;
@@ -17,6 +20,21 @@ namespace TalroVia.Presentation.Tests;
 /// <summary>The program's launch path on a fresh folder: launch, bind the host, prepare it, compose its screens.</summary>
 public sealed class StartTests
 {
+    /// <summary>Seeds the shop the first run sets up (Corner Shop, a grocery) and signs its administrator in.</summary>
+    internal static async Task SeedShopAsync(ApplicationHost host)
+    {
+        CountryPreset country = CountryPresets.Shipped.Listed[0];
+        PreparedCredentialOutcome prepared = host.UserAdministration.PrepareFirstAdministratorCredentials("correct-horse-9", "2468");
+        FirstRunSeedOutcome seeded = await host.FirstRunSeeder.SeedAsync(new FirstRunSeed(
+            new AccessBusinessProfile("Corner Shop", "Amna Khan", "Lahore", "12 Mall Road", "+923001234567", null),
+            country, country.PrimaryTimeZone, AccessBusinessType.GroceryGeneral,
+            new FirstRunAdministrator("owner", "Amna Khan", prepared.Credentials)), () => true);
+        Assert.True(seeded.Seeded, seeded.Verdict + " (" + seeded.Detail + ")");
+        AuthenticationOutcome signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
+        Assert.Equal(AuthenticationVerdict.Authenticated, signedIn.Verdict);
+        host.Permissions.SignIn(signedIn.UserUid!.Value);
+    }
+
     internal static async Task<(string Folder, LaunchResult Launch, ApplicationHost Host)> LaunchAsync()
     {
         string folder = Path.Combine(Path.GetTempPath(), "talrovia-start-" + Guid.NewGuid().ToString("N"));

@@ -746,7 +746,6 @@ public static class StaffPayStringKeys
         ["all_col_from"] = AllColFrom,
         ["all_col_result"] = AllColResult,
         ["all_skipped"] = AllSkipped,
-        ["all_skip_held"] = AllSkipHeld,
         ["all_fix"] = AllFix,
         ["all_leaves"] = AllLeaves,
         ["all_account_name"] = AllAccountName,

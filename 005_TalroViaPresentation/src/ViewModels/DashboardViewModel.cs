@@ -144,6 +144,9 @@ public sealed partial class DashboardViewModel : LocalisedViewModel, IKeyboardSc
         Formatter = formatter;
         this.currency = currency;
         this.navigate = navigate;
+        // The words, the period choices and the empty cards are there before the first refresh.
+        layout = layouts.Read(scope());
+        Resolve();
     }
 
     /// <summary>Raised while the view body is being rebuilt so dimension pickers do not refresh.</summary>

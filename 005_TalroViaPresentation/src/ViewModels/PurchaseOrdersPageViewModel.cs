@@ -1288,6 +1288,8 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
     /// holds of it.</summary>
     private void OnEditorSent(object? sender, (Guid OrderUid, string Number) sent)
     {
+        // An approval given on the way is answered: its prompt leaves the page.
+        Approvals.Gate.Close();
         notifier.Info(Localiser.Text(PurchaseOrdersStringKeys.Sent, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["number"] = sent.Number,

@@ -192,7 +192,11 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
     public void Add(Product product)
     {
         ArgumentNullException.ThrowIfNull(product);
-        Write(connection => InsertOn(connection, product));
+        Write(connection =>
+        {
+            InsertOn(connection, product);
+            ReplaceTermsFor(connection, product.Uid, currency);
+        });
     }
 
     /// <summary>Adds the product and its first barcode in one transaction: neither lands without the other.</summary>
@@ -204,6 +208,8 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
         {
             InsertOn(connection, product);
             SqliteBarcodeStore.InsertOn(connection, barcode, stamp.DeviceOrdinal, SecurityRowStamp.ToMicroseconds(stamp.EffectiveUtc));
+            // Found by its name and barcode from the moment it is added.
+            ReplaceTermsFor(connection, product.Uid, currency);
         });
     }
 
@@ -211,7 +217,11 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
     public void Update(Product product)
     {
         ArgumentNullException.ThrowIfNull(product);
-        Write(connection => UpdateOn(connection, product));
+        Write(connection =>
+        {
+            UpdateOn(connection, product);
+            ReplaceTermsFor(connection, product.Uid, currency);
+        });
     }
 
     /// <inheritdoc />
