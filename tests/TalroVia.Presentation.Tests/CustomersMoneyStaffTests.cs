@@ -68,12 +68,7 @@ public sealed class CustomersMoneyStaffTests
         host.Prepare();
         // The shop the first run sets up, with its administrator signed in.
         await StartTests.SeedShopAsync(host);
-        List<Control> shown = [];
-        host.ComposeStartupScreen(shown.Add);
-        ShellViewModel shell = host.ComposeShell();
-        shell.ApplyPermissions(host.Permissions);
-        Window window = new() { Width = 1400, Height = 900 };
-        window.Show();
+        var (shown, shell, window) = StartTests.OpenShell(host);
         return new Shop(folder, launch, host, shell, shown, window);
     }
 
@@ -90,6 +85,25 @@ public sealed class CustomersMoneyStaffTests
             new OpeningBalanceEntry(uid, Money.FromDecimal(1000m, shop.Host.BaseCurrency), true, shop.Host.Clock.Effective.AddDays(-1), string.Empty));
         Assert.Equal(GuardVerdict.Executed, opening.Verdict);
         return uid;
+    }
+
+    /// <summary>Scans the shop's product at the counter, picks Bilal and opens payment.</summary>
+    private static async Task<(SalesView View, SalesViewModel Counter)> PayForBilalAsync(Shop shop)
+    {
+        var view = Assert.IsType<SalesView>(shop.Open(NavigationDestination.Sales));
+        var counter = (SalesViewModel)view.DataContext!;
+        view.OnPageShown(true);
+        view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+        shop.Window.KeyTextInput("8964000123457");
+        shop.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        await Until(() => counter.Lines.Count == 1);
+        counter.RequestCommand(SalesCommand.SelectCustomer);
+        await Until(() => counter.IsCustomerPickerOpen);
+        counter.CustomerSearchTerm = "Bilal";
+        counter.ChooseCustomer(Assert.Single(counter.CustomerMatches));
+        counter.RequestCommand(SalesCommand.OpenPayment);
+        await Until(() => counter.Payment is not null);
+        return (view, counter);
     }
 
     [AvaloniaFact]
@@ -147,19 +161,7 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(money.ShowsCredit && money.CreditIsOn);
         Assert.Equal("Credit on", money.CreditState);
 
-        var view = Assert.IsType<SalesView>(shop.Open(NavigationDestination.Sales));
-        var counter = (SalesViewModel)view.DataContext!;
-        view.OnPageShown(true);
-        view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
-        shop.Window.KeyTextInput("8964000123457");
-        shop.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-        await Until(() => counter.Lines.Count == 1);
-        counter.RequestCommand(SalesCommand.SelectCustomer);
-        await Until(() => counter.IsCustomerPickerOpen);
-        counter.CustomerSearchTerm = "Bilal";
-        counter.ChooseCustomer(Assert.Single(counter.CustomerMatches));
-        counter.RequestCommand(SalesCommand.OpenPayment);
-        await Until(() => counter.Payment is not null);
+        var (view, counter) = await PayForBilalAsync(shop);
         PaymentViewModel payment = counter.Payment!;
         payment.SelectMethod(Assert.Single(payment.Methods, method => method.Method.BehaviourClass == PaymentBehaviourClass.Credit).Uid);
         payment.AmountField.Text = "250";
@@ -200,6 +202,64 @@ public sealed class CustomersMoneyStaffTests
         await Until(() => statements.HasRows);
         Assert.Contains(statements.Rows, line => line.Got.Contains("250"));
         Assert.Contains("1,000", statements.Figures.Last().Value);
+    }
+
+    [AvaloniaFact]
+    public async Task A_counter_return_refunded_as_store_credit_is_listed_on_the_vouchers_page()
+    {
+        using Shop shop = await SignedInAsync();
+        // A customer who owes nothing, so the refund is not taken against the account.
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        customers.BeginCreate();
+        customers.Form.NameField.Text = "Bilal Traders";
+        Assert.True(await customers.SaveAsync());
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(250m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = ProductType.NonStocked });
+
+        // Store credit, off for a grocery shop, switched on with its box on Setup › Returns and saved.
+        Control setup = shop.Open(NavigationDestination.SetupReturns);
+        var returns = (TalroVia.Presentation.Setup.ReturnsPageViewModel)setup.DataContext!;
+        await returns.LoadAsync();
+        Assert.False(returns.AllowStoreCredit);
+        setup.GetVisualDescendants().OfType<CheckBox>().Single(box => box.Content as string == returns.PreviewCreditDetail).IsChecked = true;
+        Assert.True(returns.AllowStoreCredit);
+        Assert.True(await returns.SaveAsync());
+
+        var (view, counter) = await PayForBilalAsync(shop);
+        counter.Payment!.AmountField.Text = "250";
+        counter.Payment.ApplyEntered();
+        await counter.Payment.ConfirmAsync(CancellationToken.None);
+        await Until(() => counter.IsCompletionOpen);
+        counter.RequestCommand(SalesCommand.NewSale);
+
+        // The sale comes back at the counter, refunded as store credit.
+        counter.RequestCommand(SalesCommand.StartReturn);
+        await Until(() => counter.IsReturnFlowOpen);
+        ReturnFlowViewModel flow = counter.ReturnFlow!;
+        flow.SearchText = "Bilal";
+        flow.SearchNow();
+        await Until(() => flow.HasReceipts);
+        flow.OpenSale(flow.Receipts[0].Uid);
+        await Until(() => flow.IsSelectStep);
+        flow.ToggleLine(Assert.Single(flow.Lines).Uid);
+        flow.Continue();
+        // A line needs its reason: the picker opens on it.
+        flow.ChooseReasonAt(0);
+        flow.Continue();
+        await Until(() => flow.IsSettleStep);
+        ReturnMethodViewModel storeCredit = Assert.Single(flow.Methods, method => method.Name == "Store credit");
+        flow.ChooseMethod(storeCredit.Index);
+        flow.Confirm();
+        await Until(() => counter.IsCompletionOpen);
+
+        // The voucher is listed on the page, in its table.
+        Control page = shop.Open(NavigationDestination.MoneyStoreCredits);
+        var vouchers = (StoreCreditVouchersPageViewModel)page.DataContext!;
+        await vouchers.LoadAsync();
+        VoucherRowViewModel voucher = Assert.Single(vouchers.Rows);
+        Assert.Same(vouchers.Rows, page.GetVisualDescendants().OfType<BrarivanTable>().Single().ItemsSource);
+        Assert.Contains("250", voucher.Issued);
+        Assert.Equal("Bilal Traders", voucher.HolderName);
     }
 
     [AvaloniaFact]

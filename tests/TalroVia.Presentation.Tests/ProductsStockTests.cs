@@ -69,12 +69,7 @@ public sealed class ProductsStockTests
         host.Permissions.SignIn(owner);
         // The shop's first stock location, as its location settings would add it.
         host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Shop floor" });
-        List<Control> shown = [];
-        host.ComposeStartupScreen(shown.Add);
-        ShellViewModel shell = host.ComposeShell();
-        shell.ApplyPermissions(host.Permissions);
-        Window window = new() { Width = 1400, Height = 900 };
-        window.Show();
+        var (shown, shell, window) = StartTests.OpenShell(host);
         return new Shop(folder, launch, host, shell, shown, window);
     }
 
@@ -135,7 +130,8 @@ public sealed class ProductsStockTests
         Press(view, page.SaveLabel);
         await Until(() => page.ProductUid is not null);
         Guid product = page.ProductUid!.Value;
-        Assert.Equal(product, shop.Host.Barcodes.Find("8964000123457")?.ProductUid);
+        // The refused save's issued code went with its refusal: the product holds the typed code alone.
+        Assert.Equal("8964000123457", Assert.Single(shop.Host.Barcodes.ForProduct(product)).Value);
 
         page.Price = "475";
         Press(view, page.SaveLabel);
@@ -176,6 +172,39 @@ public sealed class ProductsStockTests
         var stock = Assert.IsType<StockOnHandViewModel>(shop.Open<StockOnHandView>(NavigationDestination.StockOnHand).DataContext);
         stock.OpenProduct(product);
         await Lands(() => stock.Movements!.OpenProduct(), model => model.Page.ProductUid == product);
+    }
+
+    [AvaloniaFact]
+    public async Task A_non_stocked_product_sold_at_the_counter_leaves_no_stock_below_zero()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Gift Wrap", Price = Money.FromDecimal(50m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457",
+            Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+        });
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        using Shop shop = new(folder, launch, host, shell, shown, window);
+        shell.NavigateTo(NavigationDestination.Customers);
+        var view = shop.Open<TalroVia.Presentation.Sales.SalesView>(NavigationDestination.Sales);
+        var counter = Assert.IsType<SalesViewModel>(view.DataContext);
+        view.OnPageShown(true);
+        view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "8964000123457");
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        await Until(() => counter.Lines.Count == 1);
+        counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+        await Until(() => counter.Payment is not null);
+        window.UpdateLayout();
+        var payment = view.GetVisualDescendants().OfType<PaymentView>().Single();
+        payment.ApplyEntered();
+        payment.TakePayment();
+        await Until(() => counter.IsCompletionOpen);
+
+        var negative = await host.AdjustmentList.NegativeStock.InvokeAsync(host.Permissions.BeginActionAs(), 50);
+        Assert.Empty(negative.Result.Positions);
     }
 
     [AvaloniaFact]
@@ -291,6 +320,10 @@ public sealed class ProductsStockTests
         var labels = shop.Window.GetVisualDescendants().Select(each => (each as Control)?.DataContext)
             .OfType<TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel>().First();
         await Until(() => labels.Rows.Count == 2 && labels.IsRoll && labels.CanPrint, () => labels.Rows.Count + " rows, roll " + labels.IsRoll);
+        // The preview draws the first label's plan, sized from the plan itself.
+        shop.Window.UpdateLayout();
+        var preview = shop.Window.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Labels.LabelPlanPicture>().Single();
+        Assert.True(labels.ShowsLabel && preview.Plan is not null && preview.Bounds.Width > 0);
         await labels.PrintAsync();
         await Until(() => shop.Host.PrintJobs.Pending().Count > 0, () => labels.Rows.Count + " rows");
         Assert.Equal("Shelf labels", Assert.Single(shop.Host.PrintJobs.Pending()).TargetName);

@@ -76,12 +76,7 @@ public sealed class PurchasesTests
         host.Prepare();
         // The shop the first run sets up, with its administrator signed in.
         await StartTests.SeedShopAsync(host);
-        List<Control> shown = [];
-        host.ComposeStartupScreen(shown.Add);
-        ShellViewModel shell = host.ComposeShell();
-        shell.ApplyPermissions(host.Permissions);
-        Window window = new() { Width = 1400, Height = 900 };
-        window.Show();
+        var (shown, shell, window) = StartTests.OpenShell(host);
         return new Shop(folder, launch, host, shell, shown, window);
     }
 
@@ -160,7 +155,8 @@ public sealed class PurchasesTests
             TalroVia.Application.Settings.SettingValue.FromNumber(Money.FromDecimal(1000m, shop.Host.BaseCurrency).ScaledUnits), ConsequenceAccepted: true));
         Assert.Equal(GuardVerdict.Executed, threshold.Verdict);
 
-        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders).DataContext);
+        var ordersPage = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(ordersPage.DataContext);
         await Until(() => orders.SupplierFilters.Count > 1);
         orders.BeginNew(supplier);
         PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
@@ -177,6 +173,13 @@ public sealed class PurchasesTests
         // The approver answers on the order page's own prompt.
         await Until(() => orders.Approvals.Gate.IsOpen || sending.IsCompleted, () => "approval: " + shop.Said());
         ApprovalPromptViewModel prompt = Assert.IsType<ApprovalPromptViewModel>(orders.Approvals.Gate.Prompt);
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        // The prompt draws what is asked and its buttons' words.
+        var words = ordersPage.GetVisualDescendants().OfType<ApprovalPromptView>().Single().GetVisualDescendants().OfType<TextBlock>()
+            .Where(text => text.IsEffectivelyVisible).Select(text => text.Text).ToList();
+        Assert.Contains("Purchase order", words);
+        Assert.Contains("Continue", words);
         prompt.Continue();
         prompt.SelectedUser = Assert.Single(prompt.Users);
         prompt.Password = "manager-pass-7";
@@ -212,6 +215,8 @@ public sealed class PurchasesTests
         bills.OpenSupplier();
         var suppliers = Assert.IsType<SuppliersPageViewModel>(shop.Current<SuppliersPageView>().DataContext);
         await Until(() => suppliers.CurrentSupplierUid == supplier, () => "supplier: " + shop.Said());
+        shop.Window.UpdateLayout();
+        Assert.Contains(shop.Window.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == "Lahore Foods");
 
         // Two bags of rice go back to the supplier.
         Assert.True(shop.Host.ComposeShell().NavigateTo(NavigationDestination.PurchasesBills));

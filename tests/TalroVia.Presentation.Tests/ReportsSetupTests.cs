@@ -72,6 +72,14 @@ public sealed class ReportsSetupTests
                 new ReportFileRequest(tab.Sheet!, format, folder), CancellationToken.None);
             Assert.Equal(GuardVerdict.Executed, written.Verdict);
             Assert.True(File.Exists(written.Result.Path) && written.Result.Rows == tab.TotalRows, written.Result.Verdict.ToString());
+            if (format == ReportFormat.Spreadsheet)
+            {
+                // The sheet holds the first row's values, not only empty cells.
+                using var book = System.IO.Compression.ZipFile.OpenRead(written.Result.Path);
+                using var sheet = new StreamReader(book.GetEntry("xl/worksheets/sheet1.xml")!.Open());
+                string xml = sheet.ReadToEnd();
+                Assert.Contains(System.Security.SecurityElement.Escape(tab.Sheet!.Body[0].Values[1].Text), xml);
+            }
         }
     }
 

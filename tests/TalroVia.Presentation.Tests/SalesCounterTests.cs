@@ -36,12 +36,7 @@ public sealed class SalesCounterTests
         await StartTests.SeedShopAsync(host);
         await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
             new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
-        List<Control> shown = [];
-        host.ComposeStartupScreen(shown.Add);
-        ShellViewModel shell = host.ComposeShell();
-        shell.ApplyPermissions(host.Permissions);
-        Window window = new() { Width = 1400, Height = 900 };
-        window.Show();
+        var (shown, shell, window) = StartTests.OpenShell(host);
         // The shell ignores a move to the screen already selected: step away first.
         shell.NavigateTo(NavigationDestination.Customers);
         shown.Clear();

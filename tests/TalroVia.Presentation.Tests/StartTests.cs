@@ -20,6 +20,18 @@ namespace TalroVia.Presentation.Tests;
 /// <summary>The program's launch path on a fresh folder: launch, bind the host, prepare it, compose its screens.</summary>
 public sealed class StartTests
 {
+    /// <summary>The shell as the host composes it for the signed-in user, in a shown window; pages land in Shown.</summary>
+    internal static (List<Control> Shown, ShellViewModel Shell, Window Window) OpenShell(ApplicationHost host)
+    {
+        List<Control> shown = [];
+        host.ComposeStartupScreen(shown.Add);
+        ShellViewModel shell = host.ComposeShell();
+        shell.ApplyPermissions(host.Permissions);
+        Window window = new() { Width = 1400, Height = 900 };
+        window.Show();
+        return (shown, shell, window);
+    }
+
     /// <summary>Seeds the shop the first run sets up (Corner Shop, a grocery) and signs its administrator in.</summary>
     internal static async Task SeedShopAsync(ApplicationHost host)
     {

@@ -18,9 +18,17 @@ public sealed partial class ApprovalPromptViewModel
     /// <summary>Whether the approver list is on screen: on the approver step.</summary>
     public bool HasApproverList => IsApproverStep;
 
+    /// <summary>The labelled facts the request carries, for the approver to read before answering.</summary>
+    public IReadOnlyList<ApprovalFact> Facts => request.Facts;
+
+    /// <summary>Whether the request carries any facts to show.</summary>
+    public bool HasFacts => Facts.Count > 0;
+
     protected override void Resolve()
     {
         Title = Localiser.Text(IsWarning ? ApprovalStringKeys.WarningTitle : ApprovalStringKeys.Title);
+        reviewStepText = Localiser.Text(ApprovalStringKeys.StepReview);
+        approverStepText = Localiser.Text(ApprovalStringKeys.StepApprover);
         ReviewHeading = Localiser.Text(IsWarning ? ApprovalStringKeys.WarningHeading : ApprovalStringKeys.ReviewHeading);
         ApprovingLabel = Localiser.Text(ApprovalStringKeys.ApprovingLabel);
         Description = Localiser.Text(DescriptionKey(request), request.PromptValues);

@@ -66,11 +66,15 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         // A random code is issued only when the product has no staged or saved code, and only when
         // writing is allowed. A failed issue doesn't block the save, so the product can still save
         // without a code.
+        issuedForSave = null;
         if (stagedBarcodes.Count == 0 && !HasSavedBarcodeRows
-            && !CanGenerateBarcode && IsWriteAllowed)
-            await AddRandomBarcodeAsync(cancellationToken).ConfigureAwait(true);
+            && !CanGenerateBarcode && IsWriteAllowed && await AddRandomBarcodeAsync(cancellationToken).ConfigureAwait(true))
+            issuedForSave = stagedBarcodes[^1];
         return true;
     }
+
+    /// <summary>The random code the last save issued, taken back when that save is refused.</summary>
+    private string? issuedForSave;
 
     /// <summary>Stops at the first refusal and keeps what is left staged so the operator can retry.</summary>
     private async Task<List<string>> AssignRemainingBarcodesAsync(UserActor actor, Guid productUid, CancellationToken cancellationToken)

@@ -259,6 +259,8 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         }
         else
         {
+            // A refused save keeps no code it issued, so the next save issues one only if still none is typed.
+            if(issuedForSave is { } issued) RemoveStagedBarcode(issued);
             SelectTabOwningTheRefusal();
         }
 

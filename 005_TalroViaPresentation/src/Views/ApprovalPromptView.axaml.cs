@@ -92,7 +92,7 @@ public sealed partial class ApprovalPromptView : UserControl
         title.VerticalAlignment = VerticalAlignment.Center;
         headerGrid.Children.Add(title);
 
-        var subtitle = CreateText("Subtitle", "BrarivanFontCaption", "BrarivanLineCaption", "TextMutedBrush");
+        var subtitle = CreateText("StepLabel", "BrarivanFontCaption", "BrarivanLineCaption", "TextMutedBrush");
         Grid.SetColumn(subtitle, 1);
         subtitle.VerticalAlignment = VerticalAlignment.Center;
         headerGrid.Children.Add(subtitle);
@@ -106,8 +106,8 @@ public sealed partial class ApprovalPromptView : UserControl
         closeButton.Classes.Add("icon");
         closeButton.Classes.Add("compact");
         closeButton.Click += OnCancel;
-        BindPath(closeButton, AutomationProperties.NameProperty, "CancelText");
-        BindPath(closeButton, ToolTip.TipProperty, "CancelText");
+        BindPath(closeButton, AutomationProperties.NameProperty, "CancelLabel");
+        BindPath(closeButton, ToolTip.TipProperty, "CancelLabel");
         var closeIcon = new SymbolIcon { Symbol = (Symbol)112 };
         BindResource(closeIcon, SymbolIcon.FontSizeProperty, "BrarivanIconControl");
         closeButton.Content = closeIcon;
@@ -133,7 +133,7 @@ public sealed partial class ApprovalPromptView : UserControl
         var actionPanel = new StackPanel { Spacing = 8 };
         reviewStep.Children.Add(actionPanel);
 
-        var actionLabel = CreateText("ActionLabel", "BrarivanFontBody", null, "TextMutedBrush");
+        var actionLabel = CreateText("ReviewHeading", "BrarivanFontBody", null, "TextMutedBrush");
         actionLabel.FontWeight = FontWeight.SemiBold;
         actionPanel.Children.Add(actionLabel);
 
@@ -142,7 +142,7 @@ public sealed partial class ApprovalPromptView : UserControl
         BindResource(actionCard, Border.CornerRadiusProperty, "BrarivanRadiusPanel");
         actionPanel.Children.Add(actionCard);
 
-        var actionSummary = CreateText("ActionSummary", "BrarivanFontTitle", null, "TextPrimaryBrush");
+        var actionSummary = CreateText("Description", "BrarivanFontTitle", null, "TextPrimaryBrush");
         actionSummary.FontWeight = FontWeight.SemiBold;
         actionSummary.TextWrapping = TextWrapping.Wrap;
         actionCard.Child = actionSummary;
@@ -169,23 +169,23 @@ public sealed partial class ApprovalPromptView : UserControl
         var questionPanel = new StackPanel { Spacing = 8 };
         reviewStep.Children.Add(questionPanel);
 
-        var question = CreateText("Question", "BrarivanFontBodyLarge", null, "TextPrimaryBrush");
-        BindPath(question, Visual.IsVisibleProperty, "HasQuestion");
+        var question = CreateText("RequestedByLine", "BrarivanFontBodyLarge", null, "TextPrimaryBrush");
+        BindPath(question, Visual.IsVisibleProperty, "HasRequestedBy");
         question.TextWrapping = TextWrapping.Wrap;
         questionPanel.Children.Add(question);
 
-        var detail = CreateText("Detail", "BrarivanFontBodyLarge", null, "TextPrimaryBrush");
-        BindPath(detail, Visual.IsVisibleProperty, "HasDetail");
+        var detail = CreateText("WhoCanApproveLine", "BrarivanFontBodyLarge", null, "TextPrimaryBrush");
+        BindPath(detail, Visual.IsVisibleProperty, "HasWhoCanApprove");
         detail.FontWeight = FontWeight.SemiBold;
         detail.TextWrapping = TextWrapping.Wrap;
         questionPanel.Children.Add(detail);
 
         var warning = new InlineNotice { Tone = InlineNoticeTone.Warning };
-        BindPath(warning, InlineNotice.TextProperty, "WarningText");
-        BindPath(warning, Visual.IsVisibleProperty, "HasWarning");
+        BindPath(warning, InlineNotice.TextProperty, "NobodyCanApproveLine");
+        BindPath(warning, Visual.IsVisibleProperty, "ShowsNobodyNotice");
         reviewStep.Children.Add(warning);
 
-        var footnote = CreateText("Footnote", null, null, "BrarivanText2Brush");
+        var footnote = CreateText("Reassurance", null, null, "BrarivanText2Brush");
         footnote.TextWrapping = TextWrapping.Wrap;
         reviewStep.Children.Add(footnote);
 
@@ -212,11 +212,11 @@ public sealed partial class ApprovalPromptView : UserControl
         var approverHeaderText = new StackPanel { Spacing = 2 };
         approverHeader.Child = approverHeaderText;
 
-        var approverStepTitle = CreateText("ApproverStepTitle", "BrarivanFontCaption", "BrarivanLineCaption", "TextMutedBrush");
+        var approverStepTitle = CreateText("ChooseWord", "BrarivanFontCaption", "BrarivanLineCaption", "TextMutedBrush");
         approverStepTitle.FontWeight = FontWeight.SemiBold;
         approverHeaderText.Children.Add(approverStepTitle);
 
-        var approverSummary = CreateText("ActionSummary", "BrarivanFontSubhead", null, "TextPrimaryBrush");
+        var approverSummary = CreateText("Description", "BrarivanFontSubhead", null, "TextPrimaryBrush");
         approverSummary.FontWeight = FontWeight.SemiBold;
         approverSummary.TextWrapping = TextWrapping.Wrap;
         approverHeaderText.Children.Add(approverSummary);
@@ -228,10 +228,10 @@ public sealed partial class ApprovalPromptView : UserControl
         var listPane = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
         Grid.SetColumn(listPane, 0);
         BindResource(listPane, Panel.BackgroundProperty, "SurfaceMutedBrush");
-        BindPath(listPane, Visual.IsVisibleProperty, "ShowApproverList");
+        BindPath(listPane, Visual.IsVisibleProperty, "IsApproverStep");
         approverBody.Children.Add(listPane);
 
-        var listTitle = CreateText("ApproverListTitle", "BrarivanFontCaption", "BrarivanLineCaption", "TextMutedBrush");
+        var listTitle = CreateText("ListHeading", "BrarivanFontCaption", "BrarivanLineCaption", "TextMutedBrush");
         Grid.SetRow(listTitle, 0);
         listTitle.Margin = new Thickness(22, 18, 22, 6);
         listTitle.FontWeight = FontWeight.SemiBold;
@@ -248,9 +248,9 @@ public sealed partial class ApprovalPromptView : UserControl
         nameScope.Register("ApproverList", ApproverList);
         ApproverList.Classes.Add("records");
         ApproverList.Classes.Add("people");
-        BindPath(ApproverList, AutomationProperties.NameProperty, "ApproverListTitle");
-        BindPath(ApproverList, ItemsControl.ItemsSourceProperty, "Approvers");
-        BindPath(ApproverList, ListBox.SelectedItemProperty, "SelectedApprover", BindingMode.TwoWay);
+        BindPath(ApproverList, AutomationProperties.NameProperty, "ListHeading");
+        BindPath(ApproverList, ItemsControl.ItemsSourceProperty, "Users");
+        BindPath(ApproverList, ListBox.SelectedItemProperty, "SelectedUser", BindingMode.TwoWay);
         listPane.Children.Add(ApproverList);
 
         var listFooter = new Border
@@ -263,17 +263,17 @@ public sealed partial class ApprovalPromptView : UserControl
         listPane.Children.Add(listFooter);
 
         var listHint = new KeyHint();
-        BindPath(listHint, KeyHint.KeyProperty, "ListKey");
-        BindPath(listHint, KeyHint.SecondKeyProperty, "ListSecondKey");
-        BindPath(listHint, KeyHint.WordProperty, "ListKeyWord");
+        BindPath(listHint, KeyHint.KeyProperty, "UpKey");
+        BindPath(listHint, KeyHint.SecondKeyProperty, "DownKey");
+        BindPath(listHint, KeyHint.WordProperty, "ChoosePrompt");
         listFooter.Child = listHint;
 
         var detailPane = new Panel();
         Grid.SetColumn(detailPane, 1);
         approverBody.Children.Add(detailPane);
 
-        var noApprover = CreateText("EmptyApproverText", "BrarivanFontBodyLarge", null, "TextMutedBrush");
-        BindPath(noApprover, Visual.IsVisibleProperty, "HasNoApprover");
+        var noApprover = CreateText("NobodyCanApproveLine", "BrarivanFontBodyLarge", null, "TextMutedBrush");
+        BindPath(noApprover, Visual.IsVisibleProperty, "HasNoApprovers");
         noApprover.HorizontalAlignment = HorizontalAlignment.Center;
         noApprover.VerticalAlignment = VerticalAlignment.Center;
         noApprover.TextAlignment = TextAlignment.Center;
@@ -287,7 +287,7 @@ public sealed partial class ApprovalPromptView : UserControl
             Spacing = 12,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindPath(passwordStep, Visual.IsVisibleProperty, "HasSelectedApprover");
+        BindPath(passwordStep, Visual.IsVisibleProperty, "ShowsCredential");
         detailPane.Children.Add(passwordStep);
 
         var approverCard = new StackPanel
@@ -296,26 +296,26 @@ public sealed partial class ApprovalPromptView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 0, 0, 6),
         };
-        BindPath(approverCard, Visual.IsVisibleProperty, "ShowSelectedApprover");
+        BindPath(approverCard, Visual.IsVisibleProperty, "HasSelection");
         passwordStep.Children.Add(approverCard);
 
         var avatar = new Border { Margin = new Thickness(0, 0, 0, 10) };
         avatar.Classes.Add("avatar-large");
         approverCard.Children.Add(avatar);
 
-        var initials = CreateText("SelectedApproverInitials", "BrarivanFontSubhead", null, "BrandAccentTextBrush");
+        var initials = CreateText("SelectedInitials", "BrarivanFontSubhead", null, "BrandAccentTextBrush");
         initials.FontWeight = FontWeight.Bold;
         initials.HorizontalAlignment = HorizontalAlignment.Center;
         initials.VerticalAlignment = VerticalAlignment.Center;
         avatar.Child = initials;
 
-        var approverName = CreateText("SelectedApproverName", "BrarivanFontSection", null, "TextPrimaryBrush");
+        var approverName = CreateText("SelectedName", "BrarivanFontSection", null, "TextPrimaryBrush");
         approverName.FontWeight = FontWeight.Bold;
         approverName.HorizontalAlignment = HorizontalAlignment.Center;
         approverName.TextAlignment = TextAlignment.Center;
         approverCard.Children.Add(approverName);
 
-        var approverRole = CreateText("SelectedApproverRole", "BrarivanFontCaption", "BrarivanLineCaption", "TextMutedBrush");
+        var approverRole = CreateText("SelectedRole", "BrarivanFontCaption", "BrarivanLineCaption", "TextMutedBrush");
         approverRole.HorizontalAlignment = HorizontalAlignment.Center;
         approverRole.TextAlignment = TextAlignment.Center;
         approverCard.Children.Add(approverRole);
@@ -325,16 +325,16 @@ public sealed partial class ApprovalPromptView : UserControl
             Width = 300,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
-        BindPath(passwordField, FormField.MessageProperty, "PasswordError");
+        BindPath(passwordField, FormField.MessageProperty, "Refusal");
         passwordStep.Children.Add(passwordField);
 
         PasswordEntry = new PasswordBox { Name = "PasswordEntry" };
         nameScope.Register("PasswordEntry", PasswordEntry);
         BindPath(PasswordEntry, PasswordBox.TextProperty, "Password", BindingMode.TwoWay);
         BindPath(PasswordEntry, PasswordBox.RuleProperty, "PasswordRule");
-        BindPath(PasswordEntry, PasswordBox.BoxNameProperty, "PasswordBoxName");
-        BindPath(PasswordEntry, PasswordBox.ShowLabelProperty, "ShowPasswordText");
-        BindPath(PasswordEntry, PasswordBox.HideLabelProperty, "HidePasswordText");
+        BindPath(PasswordEntry, PasswordBox.BoxNameProperty, "PasswordLabel");
+        BindPath(PasswordEntry, PasswordBox.ShowLabelProperty, "ShowPasswordLabel");
+        BindPath(PasswordEntry, PasswordBox.HideLabelProperty, "HidePasswordLabel");
         BindPath(PasswordEntry, PasswordBox.CapsLockTextProperty, "CapsLockText");
         passwordField.Content = PasswordEntry;
 
@@ -359,12 +359,12 @@ public sealed partial class ApprovalPromptView : UserControl
         var backButton = new Button();
         Grid.SetColumn(backButton, 0);
         backButton.Classes.Add("secondary");
-        BindPath(backButton, ContentControl.ContentProperty, "BackText");
+        BindPath(backButton, ContentControl.ContentProperty, "BackLabel");
         BindPath(backButton, Visual.IsVisibleProperty, "IsApproverStep");
         backButton.Click += OnBack;
         footerGrid.Children.Add(backButton);
 
-        var cancelButton = new Button { Content = CreateButtonContent("CancelText", "CancelKey", false) };
+        var cancelButton = new Button { Content = CreateButtonContent("CancelLabel", "EscapeKey", false) };
         Grid.SetColumn(cancelButton, 2);
         cancelButton.Classes.Add("secondary");
         cancelButton.Click += OnCancel;
@@ -374,8 +374,8 @@ public sealed partial class ApprovalPromptView : UserControl
         Grid.SetColumn(AuthoriseBelowButton, 3);
         nameScope.Register("AuthoriseBelowButton", AuthoriseBelowButton);
         AuthoriseBelowButton.Classes.Add("secondary");
-        BindPath(AuthoriseBelowButton, ContentControl.ContentProperty, "AuthoriseBelowText");
-        BindPath(AuthoriseBelowButton, Visual.IsVisibleProperty, "CanAuthoriseBelow");
+        BindPath(AuthoriseBelowButton, ContentControl.ContentProperty, "AuthoriseBelowLabel");
+        BindPath(AuthoriseBelowButton, Visual.IsVisibleProperty, "ShowsAuthoriseBelow");
         AuthoriseBelowButton.Click += OnContinue;
         footerGrid.Children.Add(AuthoriseBelowButton);
 
@@ -383,12 +383,12 @@ public sealed partial class ApprovalPromptView : UserControl
         {
             Name = "SellAtMinimumButton",
             IsDefault = true,
-            Content = CreateButtonContent("SellAtMinimumText", "ConfirmKey", true),
+            Content = CreateButtonContent("SellAtMinimumLabel", "EnterKey", true),
         };
         Grid.SetColumn(SellAtMinimumButton, 4);
         nameScope.Register("SellAtMinimumButton", SellAtMinimumButton);
         SellAtMinimumButton.Classes.Add("primary");
-        BindPath(SellAtMinimumButton, Visual.IsVisibleProperty, "CanSellAtMinimum");
+        BindPath(SellAtMinimumButton, Visual.IsVisibleProperty, "ShowsSellAtMinimum");
         SellAtMinimumButton.Click += OnSellAtMinimum;
         footerGrid.Children.Add(SellAtMinimumButton);
 
@@ -396,12 +396,12 @@ public sealed partial class ApprovalPromptView : UserControl
         {
             Name = "ContinueButton",
             IsDefault = true,
-            Content = CreateButtonContent("ContinueText", "ConfirmKey", true),
+            Content = CreateButtonContent("ContinueLabel", "EnterKey", true),
         };
         Grid.SetColumn(ContinueButton, 4);
         nameScope.Register("ContinueButton", ContinueButton);
         ContinueButton.Classes.Add("primary");
-        BindPath(ContinueButton, Visual.IsVisibleProperty, "CanContinue");
+        BindPath(ContinueButton, Visual.IsVisibleProperty, "ShowsContinue");
         ContinueButton.Click += OnContinue;
         footerGrid.Children.Add(ContinueButton);
 
@@ -409,7 +409,7 @@ public sealed partial class ApprovalPromptView : UserControl
         {
             Name = "ApproveButton",
             IsDefault = true,
-            Content = CreateButtonContent("ApproveText", "ConfirmKey", true),
+            Content = CreateButtonContent("ApproveLabel", "EnterKey", true),
         };
         Grid.SetColumn(ApproveButton, 4);
         nameScope.Register("ApproveButton", ApproveButton);

@@ -3,6 +3,7 @@ using TalroVia.Core.Capabilities;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
 using TalroVia.Core.Time;
+using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
@@ -149,7 +150,7 @@ public sealed class StockLedgerWriter
         for (var index = 0; index < prepared.Movements.Count; index++)
         {
             var (request, product) = prepared.Movements[index];
-            if (product is not { } stocked)
+            if (product is not { } stocked || stocked.Type is ProductType.NonStocked or ProductType.Service)
             {
                 continue;
             }

@@ -9,6 +9,7 @@ using TalroVia.Application.Security;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
+using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Sales;
@@ -299,7 +300,7 @@ internal static class SaleRuleChecks
         foreach (var (request, stocked) in prepared.Movements)
         {
             // Movements without a stocked position take no part in the check.
-            if (stocked is null)
+            if (stocked is null || stocked.Value.Type is ProductType.NonStocked or ProductType.Service)
             {
                 continue;
             }

@@ -131,6 +131,23 @@ public sealed class LabelPictureBox : Control
         return new Size(PaperWidth * scale + beside, PaperHeight * scale + above);
     }
 
+    public override void Render(DrawingContext context)
+    {
+        // A sheet with no positive size took no room and draws nothing.
+        if (PaperWidth <= 0 || PaperHeight <= 0)
+            return;
+
+        // The sheet sits below the room kept for its width dimension, at the scale measure chose.
+        var sheet = new Rect(0, ShowDimensions ? RoomAbove : 0, PaperWidth * scale, PaperHeight * scale);
+        context.DrawRectangle(Brushes.White, new Pen(Brush("BorderStrongBrush", Brushes.Gray)), sheet, Corner * scale, Corner * scale);
+        if (Plan is { } plan)
+            LabelPlanPainter.Draw(context, plan, sheet);
+        else
+            DrawEmptySheet(context, sheet);
+        if (ShowDimensions)
+            DrawDimensions(context, sheet);
+    }
+
     private void DrawEmptySheet(DrawingContext context, Rect sheet)
     {
         if (SafeMargin > 0)

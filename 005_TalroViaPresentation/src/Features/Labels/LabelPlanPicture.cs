@@ -117,4 +117,16 @@ public sealed class LabelPlanPicture : Control
             Math.Max(1d, dots.Width * scale),
             Math.Max(1d, dots.Height * scale));
     }
+
+    public override void Render(DrawingContext context)
+    {
+        if (Plan is not { } plan)
+            return;
+
+        // The label's paper under its ink, then the plan replayed as it prints.
+        var bounds = new Rect(Bounds.Size);
+        if (ShowPaper)
+            context.DrawRectangle(Brushes.White, new Pen(Brushes.Gray), bounds, Corner, Corner);
+        LabelPlanPainter.Draw(context, plan, bounds);
+    }
 }
