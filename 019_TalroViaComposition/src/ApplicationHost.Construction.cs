@@ -745,7 +745,10 @@ public sealed partial class ApplicationHost
         CashMovements = new SqliteCashMovementStore(writer, BaseCurrency, clock, confidence, deviceOrdinal);
         Cash = new CashMovementService(CashMovements, ExpectedCashOf, OpenSessionUid, ids, clock, audit,
             (path, content) => File.WriteAllTextAsync(path, content), BranchUid, () => RegisterUid, BaseCurrency,
-            businessDay: () => BusinessCalendar().DayOf(Clock.Effective));
+            direction => Settings.Effective(direction == TalroVia.Domain.Payments.CashDirection.In ? SettingsCatalog.CashInReasons
+                : SettingsCatalog.CashOutReasons, new SettingScopeContext(BranchUid, RegisterUid, null)).Value,
+            () => BusinessCalendar().DayOf(Clock.Effective),
+            code => new MoneyAccountResolver(Accounts, BranchUid).DefaultFor(code)?.Uid);
         HeldOrderStore = new SqliteHeldOrderStore(writer, clock, confidence, deviceOrdinal);
         HeldOrders = new HeldOrderService(HeldOrderStore, ids, clock, audit, BranchUid, RegisterUid, () => Settings.Effective(SettingsCatalog.HoldNameRequired,
                 new SettingScopeContext(BranchUid, RegisterUid, null)).Value,

@@ -47,6 +47,8 @@ public sealed class CashManagementTests
             till.MovementAmount = "200";
             till.MovementReason = till.OutReasons[0];
             Assert.Equal(CashMovementVerdict.Recorded, await till.PayOutAsync());
+            // Both movements post to the till's cash-in-hand account.
+            Assert.Equal(Money.FromDecimal(300m, host.BaseCurrency), await host.MoneyAccounts.TotalAsync(TestContext.Current.CancellationToken));
             till.CountAmount = "1250";
             till.Reason = "Fifty short at the count";
             Assert.True(till.HasVariance);
