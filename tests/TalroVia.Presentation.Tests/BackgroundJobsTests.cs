@@ -87,13 +87,9 @@ public sealed class BackgroundJobsTests
         var (tillFolder, tillLaunch, till) = await LaunchWithDeviceKeyAsync();
         try
         {
-            Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
             Guid SignInOwnerAtItsTill(ApplicationHost host)
             {
-                Guid owner = Guid.NewGuid();
-                host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
-                host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
-                host.Permissions.SignIn(owner);
+                Guid owner = StartTests.SignInOwner(host);
                 host.Registers.Add(new TalroVia.Application.Settings.Register { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Till" });
                 return owner;
             }

@@ -24,11 +24,7 @@ public sealed class CashManagementTests
         {
             using ApplicationHost host = bound;
             host.Prepare();
-            Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
-            Guid owner = Guid.NewGuid();
-            host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
-            host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
-            host.Permissions.SignIn(owner);
+            StartTests.SignInOwner(host);
             host.Registers.Add(new Register { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Till 1" });
 
             List<Control> shown = [];

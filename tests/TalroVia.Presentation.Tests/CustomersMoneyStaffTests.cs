@@ -96,13 +96,13 @@ public sealed class CustomersMoneyStaffTests
         view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
         shop.Window.KeyTextInput("8964000123457");
         shop.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-        await Until(() => counter.Lines.Count == 1);
+        await StartTests.Until(() => counter.Lines.Count == 1);
         counter.RequestCommand(SalesCommand.SelectCustomer);
-        await Until(() => counter.IsCustomerPickerOpen);
+        await StartTests.Until(() => counter.IsCustomerPickerOpen);
         counter.CustomerSearchTerm = "Bilal";
         counter.ChooseCustomer(Assert.Single(counter.CustomerMatches));
         counter.RequestCommand(SalesCommand.OpenPayment);
-        await Until(() => counter.Payment is not null);
+        await StartTests.Until(() => counter.Payment is not null);
         return (view, counter);
     }
 
@@ -134,16 +134,6 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains("600", statements.Figures.Last().Value);
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (int wait = 0; wait < 100 && !done(); wait++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-
-        Assert.True(done());
-    }
 
     [AvaloniaFact]
     public async Task A_credit_sale_at_the_counter_is_owed_on_the_credit_page_and_the_account()
@@ -168,7 +158,7 @@ public sealed class CustomersMoneyStaffTests
         payment.ApplyEntered();
         await payment.ConfirmAsync(CancellationToken.None);
         Assert.False(payment.HasRefusal, payment.Refusal);
-        await Until(() => counter.IsCompletionOpen);
+        await StartTests.Until(() => counter.IsCompletionOpen);
         Assert.Equal(Money.FromDecimal(1250m, shop.Host.BaseCurrency), shop.Host.CustomerLedger.BalanceOf(uid, PartyKind.Customer).Amount);
 
         // The credit page: a limit below zero is refused with its message, then a real one is kept.
@@ -199,7 +189,7 @@ public sealed class CustomersMoneyStaffTests
         shop.Shown.Clear();
         Assert.True(account.Print());
         var statements = (CustomerStatementsViewModel)Assert.Single(shop.Shown).DataContext!;
-        await Until(() => statements.HasRows);
+        await StartTests.Until(() => statements.HasRows);
         Assert.Contains(statements.Rows, line => line.Got.Contains("250"));
         Assert.Contains("1,000", statements.Figures.Last().Value);
     }
@@ -229,28 +219,28 @@ public sealed class CustomersMoneyStaffTests
         counter.Payment!.AmountField.Text = "250";
         counter.Payment.ApplyEntered();
         await counter.Payment.ConfirmAsync(CancellationToken.None);
-        await Until(() => counter.IsCompletionOpen);
+        await StartTests.Until(() => counter.IsCompletionOpen);
         counter.RequestCommand(SalesCommand.NewSale);
 
         // The sale comes back at the counter, refunded as store credit.
         counter.RequestCommand(SalesCommand.StartReturn);
-        await Until(() => counter.IsReturnFlowOpen);
+        await StartTests.Until(() => counter.IsReturnFlowOpen);
         ReturnFlowViewModel flow = counter.ReturnFlow!;
         flow.SearchText = "Bilal";
         flow.SearchNow();
-        await Until(() => flow.HasReceipts);
+        await StartTests.Until(() => flow.HasReceipts);
         flow.OpenSale(flow.Receipts[0].Uid);
-        await Until(() => flow.IsSelectStep);
+        await StartTests.Until(() => flow.IsSelectStep);
         flow.ToggleLine(Assert.Single(flow.Lines).Uid);
         flow.Continue();
         // A line needs its reason: the picker opens on it.
         flow.ChooseReasonAt(0);
         flow.Continue();
-        await Until(() => flow.IsSettleStep);
+        await StartTests.Until(() => flow.IsSettleStep);
         ReturnMethodViewModel storeCredit = Assert.Single(flow.Methods, method => method.Name == "Store credit");
         flow.ChooseMethod(storeCredit.Index);
         flow.Confirm();
-        await Until(() => counter.IsCompletionOpen);
+        await StartTests.Until(() => counter.IsCompletionOpen);
 
         // The voucher is listed on the page, in its table.
         Control page = shop.Open(NavigationDestination.MoneyStoreCredits);

@@ -29,11 +29,7 @@ public sealed class NavigationTests
             using ApplicationHost host = bound;
             host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
             host.Prepare();
-            Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
-            Guid owner = Guid.NewGuid();
-            host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
-            host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
-            host.Permissions.SignIn(owner);
+            StartTests.SignInOwner(host);
 
             List<Control> shown = [];
             host.ComposeStartupScreen(shown.Add);

@@ -62,27 +62,13 @@ public sealed class ProductsStockTests
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
         host.Prepare();
-        Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
-        Guid owner = Guid.NewGuid();
-        host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
-        host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
-        host.Permissions.SignIn(owner);
+        StartTests.SignInOwner(host);
         // The shop's first stock location, as its location settings would add it.
         host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Shop floor" });
         var (shown, shell, window) = StartTests.OpenShell(host);
         return new Shop(folder, launch, host, shell, shown, window);
     }
 
-    private static async Task Until(Func<bool> done, Func<string>? why = null)
-    {
-        for (int wait = 0; wait < 100 && !done(); wait++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-
-        Assert.True(done(), why?.Invoke());
-    }
 
     [AvaloniaFact]
     public async Task The_products_entry_of_the_menu_opens_the_product_list()
@@ -92,7 +78,7 @@ public sealed class ProductsStockTests
 
         var page = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
         var model = Assert.IsType<ProductsPageViewModel>(page.DataContext);
-        await Until(() => model.List.Rows.Any(row => row.ProductUid == product), () => model.List.Refusal + "|" + model.List.Rows.Count);
+        await StartTests.Until(() => model.List.Rows.Any(row => row.ProductUid == product), () => model.List.Refusal + "|" + model.List.Rows.Count);
     }
 
     private static void Press(Control view, string label)
@@ -110,7 +96,7 @@ public sealed class ProductsStockTests
         using Shop shop = await OpenShopAsync();
         var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
         var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
-        await Until(() => model.List.IsEmptyShop);
+        await StartTests.Until(() => model.List.IsEmptyShop);
         // The empty shop's card shows its one action, which opens a blank form.
         var first = view.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PART_Primary");
         Assert.True(first.IsEffectivelyVisible);
@@ -120,7 +106,7 @@ public sealed class ProductsStockTests
 
         page.Price = "450";
         Press(view, page.SaveLabel);
-        await Until(() => page.HasStatus);
+        await StartTests.Until(() => page.HasStatus);
         Assert.Equal(page.Localiser.Text(TalroVia.Presentation.Localisation.ProductsStringKeys.RefusedMandatory), page.Status);
         Assert.Null(page.ProductUid);
 
@@ -128,19 +114,19 @@ public sealed class ProductsStockTests
         // Typed in the box and saved at once, without leaving the box first.
         page.Barcode = "8964000123457";
         Press(view, page.SaveLabel);
-        await Until(() => page.ProductUid is not null);
+        await StartTests.Until(() => page.ProductUid is not null);
         Guid product = page.ProductUid!.Value;
         // The refused save's issued code went with its refusal: the product holds the typed code alone.
         Assert.Equal("8964000123457", Assert.Single(shop.Host.Barcodes.ForProduct(product)).Value);
 
         page.Price = "475";
         Press(view, page.SaveLabel);
-        await Until(() => shop.Host.Products.Find(product)?.RetailPrice == Money.FromDecimal(475m, shop.Host.BaseCurrency));
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.RetailPrice == Money.FromDecimal(475m, shop.Host.BaseCurrency));
 
         Press(view, page.ArchiveLabel);
         Assert.True(page.IsArchiveOpen);
         Press(view, page.ArchiveConfirmLabel);
-        await Until(() => shop.Host.Products.Find(product)?.State == TalroVia.Domain.Catalog.ProductState.Archived);
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.State == TalroVia.Domain.Catalog.ProductState.Archived);
         Assert.False(model.IsPageOpen);
     }
 
@@ -159,14 +145,14 @@ public sealed class ProductsStockTests
             shop.Shown.Clear();
             open();
             var model = Assert.IsType<ProductsPageViewModel>(Assert.IsType<ProductsPageView>(shop.Shown.Last()).DataContext);
-            await Until(() => model.IsLoaded && shows(model));
+            await StartTests.Until(() => model.IsLoaded && shows(model));
         }
 
         var dashboard = Assert.IsType<ProductsDashboardViewModel>(shop.Open<ProductsDashboardView>(NavigationDestination.ProductsDashboard).DataContext);
         await Lands(() => dashboard.OpenProduct(product), model => model.Page.ProductUid == product);
 
         var categories = Assert.IsType<TalroVia.Presentation.Categories.CategoriesPageViewModel>(shop.Open<TalroVia.Presentation.Categories.CategoriesPageView>(NavigationDestination.ProductsCategories).DataContext);
-        await Until(() => categories.Categories.Any(row => row.Uid == rice));
+        await StartTests.Until(() => categories.Categories.Any(row => row.Uid == rice));
         await Lands(() => categories.OpenProducts(categories.Categories.First(row => row.Uid == rice)), model => model.List.Rows.Any(row => row.ProductUid == product));
 
         var stock = Assert.IsType<StockOnHandViewModel>(shop.Open<StockOnHandView>(NavigationDestination.StockOnHand).DataContext);
@@ -194,14 +180,14 @@ public sealed class ProductsStockTests
         view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
         Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "8964000123457");
         Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
-        await Until(() => counter.Lines.Count == 1);
+        await StartTests.Until(() => counter.Lines.Count == 1);
         counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
-        await Until(() => counter.Payment is not null);
+        await StartTests.Until(() => counter.Payment is not null);
         window.UpdateLayout();
         var payment = view.GetVisualDescendants().OfType<PaymentView>().Single();
         payment.ApplyEntered();
         payment.TakePayment();
-        await Until(() => counter.IsCompletionOpen);
+        await StartTests.Until(() => counter.IsCompletionOpen);
 
         var negative = await host.AdjustmentList.NegativeStock.InvokeAsync(host.Permissions.BeginActionAs(), 50);
         Assert.Empty(negative.Result.Positions);
@@ -214,7 +200,7 @@ public sealed class ProductsStockTests
         Guid product = await shop.AddProductAsync("Cooking Oil 1L");
         shop.NumberAdjustments();
         var page = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
-        await Until(() => page.ShowsTable || page.IsEmptyShop);
+        await StartTests.Until(() => page.ShowsTable || page.IsEmptyShop);
 
         async Task<decimal> OnHandAsync()
         {
@@ -252,7 +238,7 @@ public sealed class ProductsStockTests
         Guid product = await shop.AddProductAsync("Sugar 1kg");
         var view = shop.Open<ReorderPageView>(NavigationDestination.StockReorder);
         var page = Assert.IsType<ReorderPageViewModel>(view.DataContext);
-        await Until(() => page.IsNoLevels || page.HasList, () => page.Refusal);
+        await StartTests.Until(() => page.IsNoLevels || page.HasList, () => page.Refusal);
 
         page.OpenLevels();
         Dispatcher.UIThread.RunJobs();
@@ -267,7 +253,7 @@ public sealed class ProductsStockTests
         row.ReorderQuantity = "20";
         Assert.True(await page.Levels.SaveAsync());
 
-        await Until(() => page.Rows.Any(listed => listed.ProductUid == product));
+        await StartTests.Until(() => page.Rows.Any(listed => listed.ProductUid == product));
         Assert.True(page.CanCreateOrders);
     }
 
@@ -283,7 +269,7 @@ public sealed class ProductsStockTests
         Guid product = created.Result.ProductUid, lot = Guid.NewGuid();
         ((IBatchWriter)shop.Host.BatchRecords).Add(new Batch(lot, product, "LOT-2207", null, DateOnly.FromDateTime(DateTime.Today.AddDays(40)), null, null, null, null, BatchState.Active));
         var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
-        await Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
         var editor = adjustments.BeginNew();
         editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
         var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
@@ -294,7 +280,7 @@ public sealed class ProductsStockTests
         var view = shop.Open<BatchesPageView>(NavigationDestination.StockBatches);
         var page = Assert.IsType<BatchesPageViewModel>(view.DataContext);
         Assert.NotNull(view.Content);
-        await Until(() => page.IsReady);
+        await StartTests.Until(() => page.IsReady);
         page.SearchText = "LOT-2207";
         await page.SearchAsync();
         await page.TraceRowAsync(Assert.Single(page.Rows, row => row.BatchUid == lot));
@@ -311,7 +297,7 @@ public sealed class ProductsStockTests
         await shop.AddProductAsync("Sugar 1kg", "8964000123471");
         await shop.AddProductAsync("Tea 950g", "8964000123488");
         var list = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).List;
-        await Until(() => list.Rows.Count == 2);
+        await StartTests.Until(() => list.Rows.Count == 2);
 
         shop.Shown.Clear();
         list.PrintLabels();
@@ -319,13 +305,13 @@ public sealed class ProductsStockTests
         shop.Window.UpdateLayout();
         var labels = shop.Window.GetVisualDescendants().Select(each => (each as Control)?.DataContext)
             .OfType<TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel>().First();
-        await Until(() => labels.Rows.Count == 2 && labels.IsRoll && labels.CanPrint, () => labels.Rows.Count + " rows, roll " + labels.IsRoll);
+        await StartTests.Until(() => labels.Rows.Count == 2 && labels.IsRoll && labels.CanPrint, () => labels.Rows.Count + " rows, roll " + labels.IsRoll);
         // The preview draws the first label's plan, sized from the plan itself.
         shop.Window.UpdateLayout();
         var preview = shop.Window.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Labels.LabelPlanPicture>().Single();
         Assert.True(labels.ShowsLabel && preview.Plan is not null && preview.Bounds.Width > 0);
         await labels.PrintAsync();
-        await Until(() => shop.Host.PrintJobs.Pending().Count > 0, () => labels.Rows.Count + " rows");
+        await StartTests.Until(() => shop.Host.PrintJobs.Pending().Count > 0, () => labels.Rows.Count + " rows");
         Assert.Equal("Shelf labels", Assert.Single(shop.Host.PrintJobs.Pending()).TargetName);
     }
 
@@ -340,7 +326,7 @@ public sealed class ProductsStockTests
         var page = Assert.IsType<TalroVia.Presentation.Features.PriceLists.PriceListsPageViewModel>(view.DataContext);
 
         await page.OpenGroupAsync(group);
-        await Until(() => page.Rows.Any(row => row.ProductUid == product), () => page.GridRefusal + "|" + page.Refusal + "|" + page.Notice + "|" + page.Groups.Count);
+        await StartTests.Until(() => page.Rows.Any(row => row.ProductUid == product), () => page.GridRefusal + "|" + page.Refusal + "|" + page.Notice + "|" + page.Groups.Count);
         page.Rows.First(row => row.ProductUid == product).Cell.Field.Text = "90";
         Dispatcher.UIThread.RunJobs();
         shop.Window.UpdateLayout();
@@ -350,9 +336,9 @@ public sealed class ProductsStockTests
         var save = bar.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PART_Save");
         Assert.True(save.IsEnabled);
         save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await Until(() => !page.HasPending);
+        await StartTests.Until(() => !page.HasPending);
 
         await page.OpenGroupAsync(group);
-        await Until(() => page.Rows.Any(row => row.ProductUid == product && row.Source.SetPrice == Money.FromDecimal(90m, shop.Host.BaseCurrency)));
+        await StartTests.Until(() => page.Rows.Any(row => row.ProductUid == product && row.Source.SetPrice == Money.FromDecimal(90m, shop.Host.BaseCurrency)));
     }
 }

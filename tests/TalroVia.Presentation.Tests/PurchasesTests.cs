@@ -80,16 +80,6 @@ public sealed class PurchasesTests
         return new Shop(folder, launch, host, shell, shown, window);
     }
 
-    private static async Task Until(Func<bool> done, Func<string>? why = null)
-    {
-        for (int wait = 0; wait < 100 && !done(); wait++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-
-        Assert.True(done(), why?.Invoke());
-    }
 
     [AvaloniaFact]
     public async Task The_suppliers_entry_of_the_purchases_menu_opens_the_suppliers_page()
@@ -111,13 +101,13 @@ public sealed class PurchasesTests
 
         var page = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
         var model = Assert.IsType<PurchaseOrdersPageViewModel>(page.DataContext);
-        await Until(() => model.SupplierFilters.Count > 1);
+        await StartTests.Until(() => model.SupplierFilters.Count > 1);
 
         model.BeginNew(supplier);
         PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(model.Editor);
-        await Until(() => editor.SelectedSupplier is not null);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
         Assert.Null(await editor.SaveDraftAsync());
-        await Until(() => shop.Shell.Toasts.Entries.Any(toast => toast.Text == "Add at least one product to the order before saving it."));
+        await StartTests.Until(() => shop.Shell.Toasts.Entries.Any(toast => toast.Text == "Add at least one product to the order before saving it."));
 
         await editor.AddFoundAsync(new PurchaseFoundProduct(rice, "Basmati Rice 5kg", string.Empty));
         await editor.AddFoundAsync(new PurchaseFoundProduct(oil, "Cooking Oil 1L", string.Empty));
@@ -135,7 +125,7 @@ public sealed class PurchasesTests
         var saved = await editor.SaveDraftAsync();
         Assert.True(saved is not null, string.Join("|", shop.Shell.Toasts.Entries.Select(t => t.Text)) + "|" + editor.OrderDateMessage + "|" + string.Join("|", editor.Lines.Cast<PurchaseOrderLineViewModel>().Select(l => l.Problem)));
         await model.BackToListAsync();
-        await Until(() => model.Rows.Count == 1, () => model.ListRefusal);
+        await StartTests.Until(() => model.Rows.Count == 1, () => model.ListRefusal);
     }
 
     [AvaloniaFact]
@@ -157,10 +147,10 @@ public sealed class PurchasesTests
 
         var ordersPage = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
         var orders = Assert.IsType<PurchaseOrdersPageViewModel>(ordersPage.DataContext);
-        await Until(() => orders.SupplierFilters.Count > 1);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
         orders.BeginNew(supplier);
         PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
-        await Until(() => editor.SelectedSupplier is not null);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
         await editor.AddFoundAsync(new PurchaseFoundProduct(rice, "Basmati Rice 5kg", string.Empty));
         await editor.AddFoundAsync(new PurchaseFoundProduct(oil, "Cooking Oil 1L", string.Empty));
         foreach (PurchaseOrderLineViewModel line in editor.Lines.Cast<PurchaseOrderLineViewModel>())
@@ -171,7 +161,7 @@ public sealed class PurchasesTests
         Assert.True(editor.NeedsApproval);
         Task<bool> sending = editor.SendAsync();
         // The approver answers on the order page's own prompt.
-        await Until(() => orders.Approvals.Gate.IsOpen || sending.IsCompleted, () => "approval: " + shop.Said());
+        await StartTests.Until(() => orders.Approvals.Gate.IsOpen || sending.IsCompleted, () => "approval: " + shop.Said());
         ApprovalPromptViewModel prompt = Assert.IsType<ApprovalPromptViewModel>(orders.Approvals.Gate.Prompt);
         Dispatcher.UIThread.RunJobs();
         shop.Window.UpdateLayout();
@@ -184,10 +174,10 @@ public sealed class PurchasesTests
         prompt.SelectedUser = Assert.Single(prompt.Users);
         prompt.Password = "manager-pass-7";
         prompt.Approve();
-        await Until(() => sending.IsCompleted, () => "send: " + shop.Said());
+        await StartTests.Until(() => sending.IsCompleted, () => "send: " + shop.Said());
         Assert.True(await sending, shop.Said());
         Assert.False(orders.Approvals.Gate.IsOpen);
-        await Until(() => orders.CanReceive, () => "sent: " + shop.Said());
+        await StartTests.Until(() => orders.CanReceive, () => "sent: " + shop.Said());
 
         // Printed to PDF, in the purchases folder.
         await orders.PrintFromOrderAsync();
@@ -197,38 +187,38 @@ public sealed class PurchasesTests
         // Received against the order, the rice counted by its barcode.
         Assert.True(orders.ReceiveTheRest());
         var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Current<GoodsReceivedPageView>().DataContext);
-        await Until(() => receipts.Editor is { } receiving && receiving.Lines.Count == 2, () => "receipt: " + shop.Said());
+        await StartTests.Until(() => receipts.Editor is { } receiving && receiving.Lines.Count == 2, () => "receipt: " + shop.Said());
         receipts.Editor.ScanText = "8964000123457";
         await receipts.Editor.SubmitScanAsync();
         await receipts.Editor.SaveAsync();
         while (receipts.Editor is { IsCostDialogOpen: true } asked)
             await asked.AnswerCostAsync();
-        await Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+        await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
         Assert.Equal(11m, shop.OnHand(rice));
 
         // The bill raised from the receipt, and its supplier opened from it.
         Assert.True(receipts.EnterBill());
         var bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Current<PurchaseBillsPageView>().DataContext);
-        await Until(() => bills.IsEnter && bills.EnterLines.Count == 2, () => "enter: " + shop.Said());
+        await StartTests.Until(() => bills.IsEnter && bills.EnterLines.Count == 2, () => "enter: " + shop.Said());
         bills.TheirNumber = "LF-7781";
         Assert.True(await bills.SaveAsync(), bills.EnterRefusal);
         bills.OpenSupplier();
         var suppliers = Assert.IsType<SuppliersPageViewModel>(shop.Current<SuppliersPageView>().DataContext);
-        await Until(() => suppliers.CurrentSupplierUid == supplier, () => "supplier: " + shop.Said());
+        await StartTests.Until(() => suppliers.CurrentSupplierUid == supplier, () => "supplier: " + shop.Said());
         shop.Window.UpdateLayout();
         Assert.Contains(shop.Window.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == "Lahore Foods");
 
         // Two bags of rice go back to the supplier.
         Assert.True(shop.Host.ComposeShell().NavigateTo(NavigationDestination.PurchasesBills));
         bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Current<PurchaseBillsPageView>().DataContext);
-        await Until(() => bills.Rows.Count == 1, () => "bills: " + shop.Said());
+        await StartTests.Until(() => bills.Rows.Count == 1, () => "bills: " + shop.Said());
         await bills.OpenAsync(bills.Rows[0]);
         bills.StartReturn();
         var returns = Assert.IsType<PurchaseReturnsPageViewModel>(shop.Current<PurchaseReturnsPageView>().DataContext);
-        await Until(() => returns.IsEditor && returns.Lines.Count == 2, () => "return: " + shop.Said());
+        await StartTests.Until(() => returns.IsEditor && returns.Lines.Count == 2, () => "return: " + shop.Said());
         returns.SelectedReason = returns.ReasonChoices[0];
         returns.Lines.First(line => line.ProductName == "Basmati Rice 5kg").Quantity.Text = "2";
-        await Until(() => returns.CanSave, () => "return preview: " + returns.EditorRefusal);
+        await StartTests.Until(() => returns.CanSave, () => "return preview: " + returns.EditorRefusal);
         Assert.True(await returns.SaveAsync(), returns.EditorRefusal + returns.ReasonMessage);
         Assert.Equal(9m, shop.OnHand(rice));
     }

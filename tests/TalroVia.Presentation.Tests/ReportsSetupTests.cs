@@ -30,7 +30,7 @@ public sealed class ReportsSetupTests
         await using Shop shop = await Shop.OpenAsync();
         var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsFinancial).DataContext);
         ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
-        await Until(() => !tab.IsLoading);
+        await StartTests.Until(() => !tab.IsLoading);
         Assert.True(tab.IsReady, tab.State + ": " + tab.BlockedText);
         Assert.NotEmpty(tab.Rows);
         // The page's table shows those rows, under the report's name from the string catalog.
@@ -64,7 +64,7 @@ public sealed class ReportsSetupTests
         var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsStaff).DataContext);
         family.Select("rpt-emp-011");
         ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
-        await Until(() => tab.IsReady);
+        await StartTests.Until(() => tab.IsReady);
         string folder = Path.Combine(shop.Folder, "exports");
         foreach (ReportFormat format in new[] { ReportFormat.Pdf, ReportFormat.Spreadsheet })
         {
@@ -91,7 +91,7 @@ public sealed class ReportsSetupTests
             Guid.NewGuid(), "Shelf labels", "127.0.0.1:9101", PaperWidth.LabelRoll, null, false, false, true, PrinterLanguage.Tspl))).Verdict);
         Control page = shop.Open(NavigationDestination.SetupHardware);
         Assert.IsAssignableFrom<SettingsPageViewModel>(page.DataContext).SelectTab("label");
-        await Until(() => page.GetVisualDescendants().OfType<LabelPrinterTabView>().Any(view => view.IsEffectivelyVisible));
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<LabelPrinterTabView>().Any(view => view.IsEffectivelyVisible));
         LabelPrinterTabView labels = page.GetVisualDescendants().OfType<LabelPrinterTabView>().Single();
         Assert.Equal(new[] { "ZPL", "ESC/POS", "TSPL" }, labels.GetVisualDescendants().OfType<RadioButton>().Select(radio => radio.Content as string));
         Assert.True(labels.GetVisualDescendants().OfType<RadioButton>().Last().IsChecked);
@@ -114,7 +114,7 @@ public sealed class ReportsSetupTests
     {
         await using Shop shop = await Shop.OpenAsync();
         var page = Assert.IsAssignableFrom<InvoicePageViewModel>(shop.Open(NavigationDestination.SetupInvoiceDesign).DataContext);
-        await Until(() => page.HasPreview || page.PreviewFailed);
+        await StartTests.Until(() => page.HasPreview || page.PreviewFailed);
         Assert.True(page.HasPreview);
         // Each design is offered by its name, not as its record.
         ListBox designs = shop.Page.GetVisualDescendants().OfType<ListBox>().Single(list => list.Name == "DesignTiles");
@@ -139,14 +139,6 @@ public sealed class ReportsSetupTests
         Assert.Equal("Shelf labels", sent?.TargetName);
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 100 && !done(); i++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
 
     /// <summary>A shop the first run's seeder set up on a fresh folder, its administrator signed in and the shell composed.</summary>
     private sealed class Shop : IAsyncDisposable

@@ -56,16 +56,6 @@ public sealed class SalesCounterTests
         });
     }
 
-    private static async Task Until(Func<bool> done)
-    {
-        for (int wait = 0; wait < 100 && !done(); wait++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-
-        Assert.True(done());
-    }
 
     /// <summary>Types <paramref name="code"/> into the counter's product entry and presses Enter, as a cashier or scanner does.</summary>
     private static void Enter(SalesView view, Window window, string code)
@@ -85,7 +75,7 @@ public sealed class SalesCounterTests
         try
         {
             Enter(view, window, Barcode);
-            await Until(() => screen.Lines.Count == 1);
+            await StartTests.Until(() => screen.Lines.Count == 1);
             Assert.Equal("Blue Widget", screen.Lines[0].Name);
         }
         finally
@@ -101,14 +91,14 @@ public sealed class SalesCounterTests
         try
         {
             Enter(view, window, Barcode);
-            await Until(() => screen.Lines.Count == 1);
+            await StartTests.Until(() => screen.Lines.Count == 1);
             screen.RequestCommand(SalesCommand.HoldSale);
-            await Until(() => screen.Confirm.IsOpen);
+            await StartTests.Until(() => screen.Confirm.IsOpen);
             window.UpdateLayout();
             Button confirm = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "ConfirmCardButton");
             Assert.True(confirm.IsEffectivelyVisible);
             confirm.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => !screen.Confirm.IsOpen && screen.Lines.Count == 0);
+            await StartTests.Until(() => !screen.Confirm.IsOpen && screen.Lines.Count == 0);
         }
         finally
         {
@@ -125,7 +115,7 @@ public sealed class SalesCounterTests
             view.GetVisualDescendants().OfType<ProductSearchField>().Single()
                 .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
             window.KeyPress(Key.R, RawInputModifiers.Control, PhysicalKey.R, null);
-            await Until(() => screen.IsReturnFlowOpen);
+            await StartTests.Until(() => screen.IsReturnFlowOpen);
         }
         finally
         {
@@ -140,7 +130,7 @@ public sealed class SalesCounterTests
         try
         {
             screen.RequestCommand(SalesCommand.StartReturn);
-            await Until(() => screen.IsReturnFlowOpen);
+            await StartTests.Until(() => screen.IsReturnFlowOpen);
             window.UpdateLayout();
             ReturnFlowView flow = view.GetVisualDescendants().OfType<ReturnFlowView>().Single();
             Assert.True(flow.IsEffectivelyVisible);
@@ -159,25 +149,25 @@ public sealed class SalesCounterTests
         try
         {
             Enter(view, window, Barcode);
-            await Until(() => screen.Lines.Count == 1);
+            await StartTests.Until(() => screen.Lines.Count == 1);
             screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
-            await Until(() => screen.TenderBillDiscountPromptOpen);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
             screen.DiscountField.Text = "10";
             await screen.PerformHighlightedDiscountChoiceAsync();
-            await Until(() => !screen.TenderBillDiscountPromptOpen);
+            await StartTests.Until(() => !screen.TenderBillDiscountPromptOpen);
             Assert.Contains("90", screen.DominantTotals.Single().AmountText);
 
             screen.RequestCommand(SalesCommand.OpenPayment);
-            await Until(() => screen.Payment is not null);
+            await StartTests.Until(() => screen.Payment is not null);
             window.UpdateLayout();
             PaymentView payment = view.GetVisualDescendants().OfType<PaymentView>().Single();
             payment.ApplyEntered();
             payment.TakePayment();
-            await Until(() => screen.IsCompletionOpen);
+            await StartTests.Until(() => screen.IsCompletionOpen);
             window.UpdateLayout();
             Button next = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "NewSaleButton");
             next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
+            await StartTests.Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
         }
         finally
         {

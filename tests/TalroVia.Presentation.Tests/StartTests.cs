@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using TalroVia.Application.Onboarding;
 using TalroVia.Application.Onboarding.Access;
 using TalroVia.Application.Security;
@@ -20,6 +21,29 @@ namespace TalroVia.Presentation.Tests;
 /// <summary>The program's launch path on a fresh folder: launch, bind the host, prepare it, compose its screens.</summary>
 public sealed class StartTests
 {
+    /// <summary>Adds an administrator "owner" to a shop that has none and signs them in.</summary>
+    internal static Guid SignInOwner(ApplicationHost host)
+    {
+        Assert.Equal(UsernameVerdict.Valid, Username.TryCreate("owner", out Username name));
+        Guid owner = Guid.NewGuid();
+        host.Users.Add(new User { Uid = owner, Username = name, BranchUid = host.BranchUid, IsAdministrator = true, Status = UserStatus.Active, DisplayName = "Owner" });
+        host.UserRoles.Assign(owner, ShippedRoles.AdministratorUid);
+        host.Permissions.SignIn(owner);
+        return owner;
+    }
+
+    /// <summary>Runs the UI jobs until <paramref name="done"/> holds, for up to five seconds; fails otherwise, saying <paramref name="why"/>.</summary>
+    internal static async Task Until(Func<bool> done, Func<string>? why = null)
+    {
+        for (int wait = 0; wait < 100 && !done(); wait++)
+        {
+            await Task.Delay(50);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.True(done(), why?.Invoke());
+    }
+
     /// <summary>The shell as the host composes it for the signed-in user, in a shown window; pages land in Shown.</summary>
     internal static (List<Control> Shown, ShellViewModel Shell, Window Window) OpenShell(ApplicationHost host)
     {
