@@ -1461,7 +1461,8 @@ public sealed partial class SupplierPayDialogViewModel : LocalisedViewModel
         SupplierPaymentVerdict.UnknownSupplier => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseUnknownSupplier),
         SupplierPaymentVerdict.AllocationNotOpen => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNotOpen),
         SupplierPaymentVerdict.NoNumberingSeries => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseNoSeries),
-        SupplierPaymentVerdict.InsufficientFunds => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseDrawer),
+        SupplierPaymentVerdict.InsufficientFunds or SupplierPaymentVerdict.NoOpenSession or SupplierPaymentVerdict.DrawerNotPermitted
+            => services.Localiser.Text(SupplierPaymentsStringKeys.RefuseDrawer),
         SupplierPaymentVerdict.ExceedsDrawer => services.Localiser.Text(
             SupplierPaymentsStringKeys.RefuseExceedsDrawer,
             new Dictionary<string, string>(StringComparer.Ordinal)

@@ -20,7 +20,7 @@ public sealed record SupplierPaymentTiles(Money YouOwe, int OwedSuppliers, bool 
 public sealed record SupplierPaymentsView(IReadOnlyList<SupplierPaymentRow> Rows, bool Truncated, SupplierPaymentTiles Tiles);
 
 /// <summary>Page one of the supplier-payments screen into typed facts. Read-only. Two reads, not a join: the register says what was paid and who was given it; the bill ledger says
-/// what each bill owes today – read over bills still <see cref="BillStatus.Paid"/>, with a voided bill left out as no longer payable.</summary>
+/// what each bill owes today – read over every bill, with a settled bill and a voided one (no longer payable) left out.</summary>
 [EditionFeature(Feature.ProcurementCore)]
 public sealed class ViewSupplierPaymentsOperation : GuardedOperation<SupplierPaymentsQuery, SupplierPaymentsView>
 {
@@ -84,7 +84,7 @@ public sealed class ViewSupplierPaymentsOperation : GuardedOperation<SupplierPay
     {
         // One past the bound is read so that going over it can be told apart from landing exactly
         // on it.
-        var openQuery = BillQuery.All(OpenBillBound + 1).With(BillStatus.Paid);
+        var openQuery = BillQuery.All(OpenBillBound + 1);
         var open = bills.Matching(openQuery, request.AsOfUtc);
         // This flag is the fetch count passing the bound, not whether the loop below stopped
         // early.

@@ -239,8 +239,8 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
         Guid billUid = ids.NewId();
         string receiptNumber = string.Empty;
         string billNumber = string.Empty;
-        string? duplicateOf = null;
-        string? paymentNumber = null;
+        string duplicateOf = string.Empty;
+        string paymentNumber = string.Empty;
         Guid linkUid = ids.NewId();
         List<Guid> receiptLineUids = [.. receiptLines.Select(_ => ids.NewId())];
         List<Guid> billLineUids = [.. receiptLines.Select(_ => ids.NewId())];
@@ -395,7 +395,7 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
                     receiptAllocation.DocumentNumber,
                     payment?.PaymentUid ?? Guid.Empty,
                     paymentNumber,
-                    true,
+                    false,
                     OverdrawnFrom: payment?.OverdrawnFrom,
                     Devices: cargo?.Intaked()), instant.Timestamps);
                 return writes;
@@ -430,7 +430,7 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
             receiptNumber,
             payment?.PaymentUid ?? Guid.Empty,
             paymentNumber,
-            true,
+            false,
             OverdrawnFrom: payment?.OverdrawnFrom,
             Devices: cargo?.Intaked());
     }
