@@ -86,6 +86,8 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
 
     public string Title { get; private set; } = string.Empty;
     public string Subtitle { get; private set; } = string.Empty;
+    public string NameLabel { get; private set; } = string.Empty;
+    public string PhoneLabel { get; private set; } = string.Empty;
     public string MoreDetailsLabel { get; private set; } = string.Empty;
     public string GenerateCodeLabel { get; private set; } = string.Empty;
     public string RevealLabel { get; private set; } = string.Empty;
@@ -237,6 +239,8 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
     {
         Title = localiser.Text(IsNew ? CustomersStringKeys.AddHeading : CustomersStringKeys.EditHeading);
         Subtitle = localiser.Text(IsNew ? CustomerPageStringKeys.DrawerNewSubtitle : CustomerPageStringKeys.DrawerEditSubtitle);
+        NameLabel = localiser.Text(CustomersStringKeys.NameLabel);
+        PhoneLabel = localiser.Text(CustomersStringKeys.PhoneLabel);
         MoreDetailsLabel = localiser.Text(CustomersStringKeys.RevealBusinessDetails);
         GenerateCodeLabel = localiser.Text(CustomersStringKeys.CodeLabel);
         RevealLabel = localiser.Text(CustomersStringKeys.RevealAddress);

@@ -64,6 +64,8 @@ public sealed partial class CustomersViewModel
                 if (result.Candidates.Count == 0)
                     Form.Close();
                 await LoadAsync().ConfigureAwait(true);
+                if (Account is { } account)
+                    await account.ReloadAsync().ConfigureAwait(true);
                 return true;
             case CustomerVerdict.DuplicatePhone:
                 Form.ShowDuplicates(result.Candidates);
@@ -72,6 +74,7 @@ public sealed partial class CustomersViewModel
             default:
                 Form.SetRefusal(localiser.Text(result.Verdict switch
                 {
+                    CustomerVerdict.NameOrPhoneRequired => CustomersStringKeys.RefusedNameOrPhone,
                     CustomerVerdict.CnicMalformed => CustomersStringKeys.RefusedCnic,
                     CustomerVerdict.NtnMalformed => CustomersStringKeys.RefusedNtn,
                     CustomerVerdict.DuplicateCode => CustomerPageStringKeys.DuplicateCode,

@@ -18,6 +18,19 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
 
     public string MatchAnother => localiser.Text(PurchaseBillsStringKeys.MatchAnother);
     public string Save => localiser.Text(PurchaseBillsStringKeys.EnterSave);
+    public string EnterTitle => localiser.Text(PurchaseBillsStringKeys.EnterTitle);
+    public string Supplier => localiser.Text(PurchaseBillsStringKeys.FieldSupplier);
+    public string Number => localiser.Text(PurchaseBillsStringKeys.FieldNumber);
+    public string Date => localiser.Text(PurchaseBillsStringKeys.FieldDate);
+    public string Due => localiser.Text(PurchaseBillsStringKeys.FieldDue);
+    public string Note => localiser.Text(PurchaseBillsStringKeys.FieldNote);
+    public string TotalReceipt => localiser.Text(PurchaseBillsStringKeys.TotalReceipt);
+    public string TotalBill => localiser.Text(PurchaseBillsStringKeys.TotalBill);
+    public string TotalDifference => localiser.Text(PurchaseBillsStringKeys.TotalDifference);
+    public string Total => localiser.Text(PurchaseBillsStringKeys.FactTotal);
+    public string Paid => localiser.Text(PurchaseBillsStringKeys.FactPaid);
+    public string Returned => localiser.Text(PurchaseBillsStringKeys.FactReturned);
+    public string Owed => localiser.Text(PurchaseBillsStringKeys.FactOwed);
     public string Cancel => localiser.Text(PurchaseBillsStringKeys.EnterCancel);
     public string Pay => localiser.Text(PurchaseBillsStringKeys.DocPay);
     public string Return => localiser.Text(PurchaseBillsStringKeys.DocReturn);

@@ -116,7 +116,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
         };
         Levels.Closed += (_, _) => NotifyDialog();
         Levels.PropertyChanged += (_, _) => NotifyDialog();
-        PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind);
+        PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind, SalesCommand.PageSave);
         // Words are resolved once here, so bound text is filled before the first load. Later
         // changes go through Refresh.
         Resolve();

@@ -1205,7 +1205,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         // Applied and cancelled sheets open as a record.
         Mode = sheet.Status switch
         {
-            StockCountStatus.InProgress or StockCountStatus.Counted => StockCountsMode.Counting,
+            StockCountStatus.InProgress => StockCountsMode.Counting,
             StockCountStatus.Counted or StockCountStatus.Reviewed => CanReview ? StockCountsMode.Review : StockCountsMode.Finished,
             _ => StockCountsMode.Record,
         };
@@ -1392,6 +1392,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
         {
             return StockCountVerdict.UnknownCount;
         }
+        // Readings typed but not yet stored are recorded before the count closes.
+        FlushUnrecorded();
         var actor = services.Actor.Invoke();
         if (actor is null)
         {

@@ -173,8 +173,8 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
         // The bill's received time is the latest receipt time. For example, receipts dated the 3rd
         // and the 7th give the 7th.
         DateTimeOffset received = found.Max(receipt => receipt.ReceivedAtUtc);
-        // The due time is set to the moment of entry, in Unix seconds.
-        long dueAtUtc = clock.Effective.ToUnixTimeSeconds();
+        // The due time is the moment of entry plus the supplier's payment terms, in Unix seconds.
+        long dueAtUtc = clock.Effective.AddDays(suppliers.Find(request.SupplierUid)?.PaymentTermsDays ?? 0).ToUnixTimeSeconds();
         SupplierPaymentService.PaymentAtSave? payment = paid.ScaledUnits == 0
             ? null
             : payments.AtSave(request.SupplierUid, paid, request.PaymentMethodName, request.AccountUid, request.PaidFromCashDrawer, request.AllowOverdraft, null);
