@@ -92,6 +92,46 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task The_supplier_editor_shows_its_fields_and_saves_a_new_supplier()
+    {
+        using Shop shop = await OpenShopAsync();
+        var page = shop.Open<SuppliersPageView>(NavigationDestination.PurchasesSuppliers);
+        var model = Assert.IsType<SuppliersPageViewModel>(page.DataContext);
+        model.Editor.BeginNew();
+        shop.Window.UpdateLayout();
+
+        var panel = page.GetVisualDescendants().OfType<SupplierEditorPanel>().Single();
+        var name = panel.GetVisualDescendants().OfType<ValidatedTextBox>().Single(box => box.Name == "NameBox");
+        Assert.Same(model.Editor.NameField, name.Field);
+        Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == model.Editor.Words["save"]);
+        model.Editor.NameField.Text = "Lahore Wholesale";
+        Assert.True(await model.Editor.SaveAsync());
+        Assert.Contains("Lahore Wholesale", shop.Said());
+    }
+
+    [AvaloniaFact]
+    public async Task A_purchase_on_credit_is_a_fresh_bill_and_is_owed_on_the_payments_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
+        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
+        var money = (decimal amount) => Money.FromDecimal(amount, shop.Host.BaseCurrency);
+        var bought = await shop.Host.Procurement.Record.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new RecordPurchase(
+            supplier, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, "KOM-4410", string.Empty,
+            [new TalroVia.Domain.Procurement.PurchaseLine(oil, TalroVia.Core.Quantities.Quantity.FromDecimal(10m, shop.Host.StockedProducts.Find(oil)!.Value.BaseUnit), money(425m), money(0m))],
+            money(0m), money(0m), null, null, string.Empty));
+        Assert.Equal(GuardVerdict.Executed, bought.Verdict);
+        Assert.True(bought.Result.Applied);
+        Assert.Equal(string.Empty, bought.Result.DuplicateOfDocumentNumber);
+        Assert.False(bought.Result.Replayed);
+
+        var page = shop.Open<SupplierPaymentsPageView>(NavigationDestination.PurchasesPayments);
+        var payments = Assert.IsType<SupplierPaymentsPageViewModel>(page.DataContext);
+        await StartTests.Until(() => payments.HasTiles);
+        Assert.Contains("4,250", payments.Tiles.Single(tile => tile.Key == "owe").Text);
+    }
+
+    [AvaloniaFact]
     public async Task An_order_with_no_lines_is_refused_and_one_for_two_products_is_saved()
     {
         using Shop shop = await OpenShopAsync();

@@ -81,8 +81,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
         // Discarding an open draft goes through the document itself.
         LeaveQuestion = new DraftLeaveQuestion(page.Localiser, DiscardDraft);
         LeaveQuestion.PropertyChanged += (_, _) => NotifyDialogs();
-        this.PageKeys = new PageKeys(page.Localiser, null, SalesCommand.PageFind, SalesCommand.PageNew,
-            SalesCommand.OpenPayment, SalesCommand.HoldSale, SalesCommand.PagePrint);
+        this.PageKeys = new PageKeys(page.Localiser, null, SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PagePrint);
         this.Resolve();
     }
 

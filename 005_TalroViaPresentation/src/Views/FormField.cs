@@ -84,7 +84,7 @@ public sealed class FormField : ContentControl
             }),
             Bindings =
             {
-                new TemplateBinding(MessageProperty),
+                new Binding(nameof(Message)) { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) },
                 new Binding("Field.Message") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) },
             },
         });

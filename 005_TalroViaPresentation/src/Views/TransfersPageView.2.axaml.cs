@@ -55,16 +55,16 @@ public sealed partial class TransfersPageView : UserControl
             return;
         }
 
-        // Transfer shortcuts reuse the sales key bindings: Checkout saves, Hold submits,
-        // AttachNote writes the note file.
-        if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.OpenPayment, e))
+        // Transfer shortcuts reuse the sales key bindings: Checkout saves, Hold submits (both
+        // shop-wide keys, read from the map itself), and the page's Print writes the note file.
+        if (model.PageKeys.Map.Matches(TalroVia.Application.Sales.SalesCommand.OpenPayment, TalroVia.Presentation.Sales.SalesKeyMap.Chord(e.Key, e.KeyModifiers)))
         {
             e.Handled = true;
             // A new document is saved as a draft; an existing one saves its changes. The task is
             // not awaited here.
             Observe(document.IsNew ? document.SaveDraftAsync() : document.SaveChangesAsync());
         }
-        else if (model.PageKeys.Matches(TalroVia.Application.Sales.SalesCommand.HoldSale, e))
+        else if (model.PageKeys.Map.Matches(TalroVia.Application.Sales.SalesCommand.HoldSale, TalroVia.Presentation.Sales.SalesKeyMap.Chord(e.Key, e.KeyModifiers)))
         {
             e.Handled = true;
             Observe(Submit(document));
