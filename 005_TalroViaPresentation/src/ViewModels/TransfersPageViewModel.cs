@@ -457,7 +457,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
             .ConfigureAwait(false);
         var pending = await page.Operations.List(
                 actor,
-                new TransferListRequest(TransferListScope.Pending, ReadLimit),
+                new TransferListRequest(TransferListScope.Open, ReadLimit),
                 cancellationToken)
             .ConfigureAwait(false);
         var complete = await page.Operations.List(
