@@ -81,7 +81,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
         // Discarding an open draft goes through the document itself.
         LeaveQuestion = new DraftLeaveQuestion(page.Localiser, DiscardDraft);
         LeaveQuestion.PropertyChanged += (_, _) => NotifyDialogs();
-        this.PageKeys = new PageKeys(page.Localiser, null, SalesCommand.PageFind, SalesCommand.PageNew);
+        this.PageKeys = new PageKeys(page.Localiser, null, SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PagePrint);
         this.Resolve();
     }
 
@@ -457,7 +457,7 @@ public sealed class TransfersPageViewModel : LocalisedViewModel, IKeyboardScreen
             .ConfigureAwait(false);
         var pending = await page.Operations.List(
                 actor,
-                new TransferListRequest(TransferListScope.Pending, ReadLimit),
+                new TransferListRequest(TransferListScope.Open, ReadLimit),
                 cancellationToken)
             .ConfigureAwait(false);
         var complete = await page.Operations.List(
