@@ -85,9 +85,9 @@ public sealed partial class ShellWindow : Window
     public void ShowModal(ModalSurface surface)
     {
         ArgumentNullException.ThrowIfNull(surface);
-        if (!ModalHost.Children.Contains(surface))
+        if (!ModalHost.Surfaces.Contains(surface))
         {
-            ModalHost.Children.Add(surface);
+            ModalHost.Surfaces.Add(surface);
         }
 
         surface.IsOpen = true;
@@ -98,7 +98,7 @@ public sealed partial class ShellWindow : Window
     {
         ArgumentNullException.ThrowIfNull(surface);
         surface.IsOpen = false;
-        ModalHost.Children.Remove(surface);
+        ModalHost.Surfaces.Remove(surface);
     }
 
     /// <summary>

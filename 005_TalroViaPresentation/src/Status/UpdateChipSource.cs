@@ -60,10 +60,11 @@ public sealed class UpdateChipSource : IStatusChipSource
             ["version"] = offer.Version
         };
 
+        // The chip names the offer in the ready card's own headline; update.chip words the installed copy.
         return new StatusChipReading(
             Visible: true,
             Glyph: (Symbol)739,
-            Text: localiser.Text(UpdateStringKeys.Chip, vars),
+            Text: localiser.Text(UpdateStringKeys.ReadyTitle, vars),
             Tooltip: localiser.Text(UpdateStringKeys.ChipTip, vars),
             Tone: StatusChipTone.Neutral);
     }

@@ -821,6 +821,12 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
                 ? Text(UpdateStringKeys.ReadySub, ("installed", installed), ("size", SizeText(offer.SizeInBytes)))
                 : Text(UpdateStringKeys.ReadySubNoSize, ("installed", installed));
         }
+        else if (HeroIsOk && state.LastVerdict == UpdateCheckVerdict.NotAReleaseBuild)
+        {
+            // A development build has nothing to compare with a release, so it is not called up to date.
+            HeroTitle = Localiser.Text(HelpStringKeys.UpdateNotARelease);
+            HeroText = InstalledText;
+        }
         else if (HeroIsOk)
         {
             HeroTitle = Localiser.Text(HelpStringKeys.UpdateUpToDate);
@@ -887,7 +893,9 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
 
         HasNotStartedInfo = declined;
         HasNotStartedWarning = backup;
-        HasFailure = why is not null && !declined && !backup;
+        // A check that could not reach, trust or read the feed is told as its verdict.
+        bool checkFailed = state.Phase == UpdatePhase.CheckFailed;
+        HasFailure = (why is not null && !declined && !backup) || checkFailed;
         NotStartedLead = declined ? Localiser.Text(UpdateStringKeys.DeclinedTitle)
             : backup ? Localiser.Text(UpdateStringKeys.NotStartedTitle)
             : string.Empty;
@@ -895,8 +903,9 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
             : backup && why is { } stopped ? Localiser.Text(UpdateStringKeys.NotStartedBackup) + " " + Localiser.Text(
                 stopped.Reason == UpdateDidNotStartReason.NotEnoughDiskSpace ? UpdateStringKeys.NotStartedDisk : BackupReason(stopped))
             : string.Empty;
-        FailureLead = HasFailure ? Localiser.Text(UpdateStringKeys.NotStartedTitle) : string.Empty;
-        FailureText = HasFailure ? Localiser.Text(UpdateStringKeys.NotStartedStart) : string.Empty;
+        FailureLead = checkFailed ? Localiser.Text(CheckFailure(state.LastVerdict))
+            : HasFailure ? Localiser.Text(UpdateStringKeys.NotStartedTitle) : string.Empty;
+        FailureText = HasFailure && !checkFailed && why is { } failed ? Localiser.Text(FailureReason(failed)) : string.Empty;
         // Another backup is worth taking only when the last one failed on its own; a folder or disk
         // problem is mended in the backup settings first.
         ShowsNotStartedRetry = backup && why?.Reason == UpdateDidNotStartReason.BackupFailed
@@ -904,6 +913,23 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         ShowsOpenBackupSettings = backup && !ShowsNotStartedRetry;
         NotStartedRetryCaption = Localiser.Text(UpdateStringKeys.BackupNow);
     }
+
+    /// <summary>The line for a check that ended without an answer.</summary>
+    private static ResourceKey CheckFailure(UpdateCheckVerdict? verdict) => verdict switch
+    {
+        UpdateCheckVerdict.Untrusted => HelpStringKeys.UpdateUntrusted,
+        UpdateCheckVerdict.Malformed => HelpStringKeys.UpdateMalformed,
+        _ => HelpStringKeys.UpdateUnreachable,
+    };
+
+    /// <summary>The line for an update that did not start for a reason other than its backup.</summary>
+    private static ResourceKey FailureReason(UpdateDidNotStart why) => why.Reason switch
+    {
+        UpdateDidNotStartReason.DownloadFailed => HelpStringKeys.UpdateDownloadFailed,
+        UpdateDidNotStartReason.SignatureRejected => HelpStringKeys.UpdateSignatureRejected,
+        UpdateDidNotStartReason.NotOffered => HelpStringKeys.UpdateNotOffered,
+        _ => UpdateStringKeys.NotStartedStart,
+    };
 
     /// <summary>Picks the backup line for a reason the update did not start
     /// (ARCHBOOK §12.14.1.5). One sentence per outcome, never the wording of the

@@ -280,7 +280,9 @@ public sealed class SqliteSearchCatalogueSource : ISearchCatalogueSource, IFindF
                 raw.sqlite3_bind_int(statement, 1, first.DayNumber);
                 while (SqliteCall.Step(statement, connection.Handle))
                 {
-                    var product = Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0));
+                    // A line sold off the list stores no product uid; it reads as Guid.Empty.
+                    var stored = raw.sqlite3_column_blob(statement, 0);
+                    var product = stored.Length == 0 ? Guid.Empty : Uuid7Storage.FromBytes(stored);
                     // Lines whose product uid decodes to Guid.Empty are left out of the counts.
                     if (product == Guid.Empty)
                     {
