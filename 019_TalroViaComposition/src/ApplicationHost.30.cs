@@ -299,6 +299,12 @@ public sealed partial class ApplicationHost : IDisposable
 
             BranchChannelStatus = verdict;
             BranchChannelRefusalReason = branchChannel?.Refusal ?? Composition.BranchChannelRefusal.None;
+            if (BranchChannelRefusalReason != Composition.BranchChannelRefusal.None)
+            {
+                Diagnostics.Write(Core.Diagnostics.LogLevel.Warning, MtlsChannel.LogArea, "channel_refused",
+                    [Core.Diagnostics.LogField.Text("reason", BranchChannelRefusalReason.ToString())]);
+            }
+
             return verdict;
         }
         finally
@@ -339,8 +345,9 @@ public sealed partial class ApplicationHost : IDisposable
     {
         // Offered for THIS device's own branch.
         var branch = await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false);
-        // An empty uid means the device is in no branch, so there is nothing to offer.
-        if (branch == Guid.Empty)
+        // An empty uid means the device is in no branch, so there is nothing to offer; nor is
+        // there while the branch channel a till would pair through refused to start.
+        if (branch == Guid.Empty || BranchChannelRefusalReason != Composition.BranchChannelRefusal.None)
         {
             return null;
         }

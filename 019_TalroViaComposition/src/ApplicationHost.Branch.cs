@@ -521,6 +521,7 @@ public sealed partial class ApplicationHost
             () => SystemIdentity.AppVersion,
             productPictureFetch);
         screen = new TalroVia.Presentation.Features.Lan.NetworkSetupPageView { DataContext = page };
+        _ = page.LoadAsync();
     }
 
     /// <summary>

@@ -24,6 +24,11 @@ public sealed partial class NetworkSetupPageView : UserControl, IPageViewLifecyc
     public NetworkSetupPageView()
     {
         InitializeComponent();
+        expiryTimer.Tick += (_, _) =>
+        {
+            if (Model is { IsAddOpen: true } model) model.RefreshCodeExpiry();
+            else expiryTimer.Stop();
+        };
     }
 
     private NetworkSetupPageViewModel? Model => DataContext as NetworkSetupPageViewModel;
@@ -36,7 +41,11 @@ public sealed partial class NetworkSetupPageView : UserControl, IPageViewLifecyc
 
     public void OnPageHidden() => picturesTimer.Stop();
 
-    private void OnAdd(object? sender, RoutedEventArgs e) => Run(model => model.OpenAddAsync());
+    private void OnAdd(object? sender, RoutedEventArgs e)
+    {
+        expiryTimer.Start();
+        Run(model => model.OpenAddAsync());
+    }
 
     private void OnNewCode(object? sender, RoutedEventArgs e) => Run(model => model.NewCodeAsync());
 
