@@ -16,7 +16,7 @@ public sealed record OnboardingBusinessRecordProfile(
     string Name,
     string? OwnerName,
     string City,
-    string Address,
+    string? Address,
     string PhoneE164,
     TaxRegistration? TaxRegistration,
     string? Province = null);

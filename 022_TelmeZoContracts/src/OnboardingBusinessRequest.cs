@@ -21,7 +21,7 @@ public sealed record OnboardingBusinessProfile(
     string Name,
     string OwnerName,
     string City,
-    string Address,
+    string? Address,
     string PhoneE164,
     TaxRegistration? TaxRegistration,
     string? Province = null);

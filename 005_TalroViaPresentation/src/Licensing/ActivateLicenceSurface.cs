@@ -71,6 +71,9 @@ public partial class ActivateLicenceSurface : ModalSurface
         if (Model is { } model)
         {
             await model.CheckNowAsync().ConfigureAwait(true);
+            // The button is disabled while the check runs, which takes the keyboard out of the
+            // dialog; it is handed back so Escape still reaches the dialog.
+            (sender as Control)?.Focus();
         }
     }
 
