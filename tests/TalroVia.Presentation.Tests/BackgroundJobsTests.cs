@@ -24,6 +24,7 @@ using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Numbering;
 using TalroVia.Core.Quantities;
+using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Sales;
 using TalroVia.Domain.Security;
 using TalroVia.Persistence.Device;
@@ -33,6 +34,15 @@ using TalroVia.Persistence.Migrations;
 using TalroVia.Persistence.Startup;
 using TalroVia.Presentation.Features.Lan;
 using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.Localisation;
+using TalroVia.Presentation.ViewModels;
+using TalroVia.Presentation.Views;
+using TalroVia.Persistence.Engine;
+using TalroVia.Persistence.Stores;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 
 namespace TalroVia.Presentation.Tests;
 
@@ -110,6 +120,8 @@ public sealed class BackgroundJobsTests
             window.UpdateLayout();
             NetworkSetupPageViewModel page = shown[^1].GetSelfAndLogicalDescendants()
                 .OfType<Control>().Select(control => control.DataContext).OfType<NetworkSetupPageViewModel>().First();
+            // The page reads its computers when it opens: this computer heads it as the master.
+            await StartTests.Until(() => page.Master is { IsThisComputer: true });
 
             // The switch asks first (the setting is Notable); declining puts it back and saves nothing.
             page.WorkWithOthers = true;
@@ -211,6 +223,135 @@ public sealed class BackgroundJobsTests
         }
         finally
         {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+    [AvaloniaFact]
+    public async Task A_backup_is_restored_through_the_Start_button_and_its_typed_confirmation()
+    {
+        var (folder, launch, bound) = await StartTests.LaunchAsync();
+        try
+        {
+            using ApplicationHost host = bound;
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupBackup);
+            window.Content = shown[^1];
+            window.UpdateLayout();
+            BackupSettingsViewModel backup = shown[^1].GetSelfAndLogicalDescendants().OfType<Control>()
+                .Select(control => control.DataContext).OfType<BackupSettingsViewModel>().First();
+            Assert.NotNull(await backup.TakeAsync());
+            backup.SelectedChoice = backup.Choices[0];
+            await StartTests.Until(() => backup.CanRestore);
+
+            // Start asks first: the wizard stays on its first step, its buttons in place, until the word is typed.
+            shown[^1].GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PrimaryActionButton")
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(backup.IsRestoreOpen && backup.ShowWizardActions);
+            backup.Confirm!.TypedWord = "RESTORE";
+            backup.Confirm.ConfirmCommand.Execute(null);
+            await StartTests.Until(() => backup.IsDone, () => backup.RestoreStatus);
+            Assert.True(File.Exists(Path.Combine(folder, "restore.pending")));
+            window.Close();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_development_build_checking_for_updates_says_it_is_not_a_release_build()
+    {
+        var (folder, launch, bound) = await StartTests.LaunchAsync();
+        try
+        {
+            using ApplicationHost host = bound;
+            host.Prepare();
+            StartTests.SignInOwner(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.Help);
+            HelpViewModel help = Assert.IsType<HelpViewModel>(shown[^1].DataContext);
+            await help.Update.CheckAsync();
+            Assert.Equal(host.InterfaceLanguages.Text(HelpStringKeys.UpdateNotARelease), help.Update.HeroTitle);
+            window.Close();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Escape_in_a_dialog_the_shell_shows_asks_that_dialog_to_close()
+    {
+        var (folder, launch, bound) = await StartTests.LaunchAsync();
+        try
+        {
+            using ApplicationHost host = bound;
+            host.Prepare();
+            StartTests.SignInOwner(host);
+            ShellWindow window = new(host.ComposeShell());
+            window.Show();
+            Button inside = new() { Content = "Check now" };
+            ModalSurface surface = new() { Header = "Activate", Content = inside };
+            bool dismissed = false;
+            surface.AddHandler(ModalHost.DismissRequestedEvent, (_, _) => dismissed = true);
+            window.ShowModal(surface);
+            window.UpdateLayout();
+            inside.Focus();
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Assert.True(dismissed);
+            window.Close();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Search_popularity_counts_a_sold_product_beside_an_item_sold_off_the_list()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+                { Name = "Green Tea", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Type = ProductType.NonStocked })).Result.ProductUid;
+            Unit piece = host.StockedProducts.Find(product)!.Value.BaseUnit;
+            CartLineInput[] lines =
+            [
+                new() { Id = 1L, ProductUid = product, ProductName = "Green Tea", UnitPrice = Money.FromDecimal(100m, host.BaseCurrency), Quantity = Quantity.FromDecimal(1m, piece) },
+                new() { Id = 2L, ProductUid = Guid.Empty, ProductName = "Tea cup", UnitPrice = Money.FromDecimal(50m, host.BaseCurrency), Quantity = Quantity.FromDecimal(1m, piece) },
+            ];
+            CartCalculation cart = CartCalculator.Recalculate(lines, host.BaseCurrency, default, RoundOffPolicy.None, default, default);
+            var payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            Guid shelf = Guid.NewGuid();
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = shelf, BranchUid = host.BranchUid, Name = "Shop floor" });
+            SaleFinalisationResult sale = await host.SaleFinalisation.FinaliseAsync(new SaleDraft
+            {
+                Lines = [new SaleDraftLine(lines[0], cart.Lines[0], false), new SaleDraftLine(lines[1], cart.Lines[1], false)],
+                Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = shelf, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value);
+            Assert.Equal(SaleFinalisationVerdict.Completed, sale.Verdict);
+            host.Dispose();
+
+            // The catalogue's own source over the stored sales: the product counts once, the off-list line is left out.
+            using DatastoreWriter writer = DatastoreWriter.Start(Path.Combine(folder, "talrovia.db"));
+            var popularity = new SqliteSearchCatalogueSource(writer, () => DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1)).ReadPopularity(90);
+            Assert.Equal(KeyValuePair.Create(product, 1), Assert.Single(popularity));
+        }
+        finally
+        {
+            launch.Dispose();
             Directory.Delete(folder, recursive: true);
         }
     }

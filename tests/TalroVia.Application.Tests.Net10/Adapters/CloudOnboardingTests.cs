@@ -43,8 +43,9 @@ public sealed class CloudOnboardingTests
             MachineSignalHashes signals = new(AccessPlatform.Linux, SHA256.HashData("i"u8.ToArray()), SHA256.HashData("h"u8.ToArray()), null);
             SoftFingerprint soft = new(AccessPlatform.Linux, SHA256.HashData("i"u8.ToArray()), "Debian", "cpu", 8, 16);
 
+            // The address is optional on the form; the owner left it empty.
             CreateBusinessRequest create = new(null!, Guid.NewGuid(), AccessBusinessType.Bakery, "PK",
-                new AccessBusinessProfile("Corner Bakery", "Ayesha", "Lahore", "1 Mall Road", "+923001234567", new TaxRegistration("NTN", "1234567")),
+                new AccessBusinessProfile("Corner Bakery", "Ayesha", "Lahore", null, "+923001234567", new TaxRegistration("NTN", "1234567")),
                 "admin", "Ayesha", device, soft, signals, ProductEdition.Basic, "till-1");
             AccessCallResult<BusinessCreated> created = await client.CreateBusinessAsync(create);
             Assert.True(created.Succeeded, created.Failure?.ToString());
