@@ -226,14 +226,28 @@ public sealed class BackgroundJobsTests
             Directory.Delete(folder, recursive: true);
         }
     }
-    [AvaloniaFact]
-    public async Task A_backup_is_restored_through_the_Start_button_and_its_typed_confirmation()
+
+    /// <summary>Runs <paramref name="work"/> over a prepared host on a fresh folder, and clears the folder after.</summary>
+    private static async Task OnFreshHostAsync(Func<ApplicationHost, string, Task> work)
     {
-        var (folder, launch, bound) = await StartTests.LaunchAsync();
+        var (folder, launch, host) = await StartTests.LaunchAsync();
         try
         {
-            using ApplicationHost host = bound;
             host.Prepare();
+            await work(host, folder);
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public Task A_backup_is_restored_through_the_Start_button_and_its_typed_confirmation()
+        => OnFreshHostAsync(async (host, folder) =>
+        {
             await StartTests.SeedShopAsync(host);
             var (shown, shell, window) = StartTests.OpenShell(host);
             shell.NavigateTo(NavigationDestination.SetupBackup);
@@ -254,22 +268,12 @@ public sealed class BackgroundJobsTests
             await StartTests.Until(() => backup.IsDone, () => backup.RestoreStatus);
             Assert.True(File.Exists(Path.Combine(folder, "restore.pending")));
             window.Close();
-        }
-        finally
-        {
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
+        });
 
     [AvaloniaFact]
-    public async Task A_development_build_checking_for_updates_says_it_is_not_a_release_build()
-    {
-        var (folder, launch, bound) = await StartTests.LaunchAsync();
-        try
+    public Task A_development_build_checking_for_updates_says_it_is_not_a_release_build()
+        => OnFreshHostAsync(async (host, folder) =>
         {
-            using ApplicationHost host = bound;
-            host.Prepare();
             StartTests.SignInOwner(host);
             var (shown, shell, window) = StartTests.OpenShell(host);
             shell.NavigateTo(NavigationDestination.Help);
@@ -277,22 +281,12 @@ public sealed class BackgroundJobsTests
             await help.Update.CheckAsync();
             Assert.Equal(host.InterfaceLanguages.Text(HelpStringKeys.UpdateNotARelease), help.Update.HeroTitle);
             window.Close();
-        }
-        finally
-        {
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
+        });
 
     [AvaloniaFact]
-    public async Task Escape_in_a_dialog_the_shell_shows_asks_that_dialog_to_close()
-    {
-        var (folder, launch, bound) = await StartTests.LaunchAsync();
-        try
+    public Task Escape_in_a_dialog_the_shell_shows_asks_that_dialog_to_close()
+        => OnFreshHostAsync(async (host, folder) =>
         {
-            using ApplicationHost host = bound;
-            host.Prepare();
             StartTests.SignInOwner(host);
             ShellWindow window = new(host.ComposeShell());
             window.Show();
@@ -306,21 +300,12 @@ public sealed class BackgroundJobsTests
             window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             Assert.True(dismissed);
             window.Close();
-        }
-        finally
-        {
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
+        });
 
     [AvaloniaFact]
-    public async Task Search_popularity_counts_a_sold_product_beside_an_item_sold_off_the_list()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
+    public Task Search_popularity_counts_a_sold_product_beside_an_item_sold_off_the_list()
+        => OnFreshHostAsync(async (host, folder) =>
         {
-            host.Prepare();
             await StartTests.SeedShopAsync(host);
             Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
                 { Name = "Green Tea", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Type = ProductType.NonStocked })).Result.ProductUid;
@@ -348,11 +333,5 @@ public sealed class BackgroundJobsTests
             using DatastoreWriter writer = DatastoreWriter.Start(Path.Combine(folder, "talrovia.db"));
             var popularity = new SqliteSearchCatalogueSource(writer, () => DateOnly.FromDateTime(DateTime.UtcNow).AddDays(1)).ReadPopularity(90);
             Assert.Equal(KeyValuePair.Create(product, 1), Assert.Single(popularity));
-        }
-        finally
-        {
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
+        });
 }
