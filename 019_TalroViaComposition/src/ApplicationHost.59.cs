@@ -136,7 +136,8 @@ public sealed partial class ApplicationHost : IDisposable
         };
         foreach (var method in paymentMethods)
         {
-            if (method.BehaviourClass != PaymentBehaviourClass.External)
+            // Card and bank methods settle outside the till as well, so they are external rails too.
+            if (method.BehaviourClass is not (PaymentBehaviourClass.External or PaymentBehaviourClass.BankCard or PaymentBehaviourClass.CardWithDelay))
             {
                 continue;
             }
@@ -163,7 +164,7 @@ public sealed partial class ApplicationHost : IDisposable
         // refund to the original method on that method. Otherwise the default settles the
         // account first and pays the rest in cash, with no method.
         var paid = paidWith.FirstOrDefault();
-        if (paid.Method.Class == PaymentBehaviourClass.External)
+        if (paid.Method.Class is PaymentBehaviourClass.External or PaymentBehaviourClass.BankCard or PaymentBehaviourClass.CardWithDelay)
         {
             defaultMode = RefundMode.OriginalMethod;
             defaultMethodUid = paid.Method.Uid;

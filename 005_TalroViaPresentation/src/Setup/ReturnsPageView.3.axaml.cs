@@ -32,6 +32,14 @@ public sealed partial class ReturnsPageView : UserControl
         WireEnter();
     }
 
+    private void OnSave(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is ReturnsPageViewModel model)
+            ViewTasks.Observe(model.SaveAsync());
+    }
+
+    private void OnCancel(object? sender, RoutedEventArgs e) => (DataContext as ReturnsPageViewModel)?.Cancel();
+
     private void WireEnter()
     {
         // `AddHandler` with `handledEventsToo: false` so keypresses already handled elsewhere are ignored.

@@ -460,7 +460,8 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
     public string MovementReason
     {
         get => movementReason;
-        set { movementReason = value; Notify(nameof(MovementReason)); }
+        // A reason list with nothing chosen hands back null: no reason, which the till refuses with its message.
+        set { movementReason = value ?? string.Empty; Notify(nameof(MovementReason)); }
     }
 
     public bool HasPreviousClose => PreviousCloseSentence.Length > 0;
@@ -732,7 +733,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
                 ? Localiser.Text(CashStringKeys.SessionClosed)
                 : Localiser.Text(CashStringKeys.SessionOpen, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
-                    ["opened"] = session.OpenedAtUtc.ToLocalTime().ToString("g", CultureInfo.CurrentCulture),
+                    ["opened"] = Formatter.DateAndTime(session.OpenedAtUtc),
                     ["float"] = Format(session.OpeningFloat)
                 });
 
@@ -797,7 +798,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         foreach (var movement in found.OrderByDescending(each => each.OccurredAtUtc))
         {
             Movements.Add(new CashMovementRowViewModel(movement.Uid,
-                movement.OccurredAtUtc.ToLocalTime().ToString("t", CultureInfo.CurrentCulture),
+                Formatter.TimeOf(movement.OccurredAtUtc),
                 movement.Reason,
                 movement.Direction == CashDirection.In ? Format(movement.Amount) : string.Empty,
                 movement.Direction == CashDirection.Out ? Format(movement.Amount) : string.Empty));
@@ -883,12 +884,12 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
             // Close details appear only for a closed session carrying counted, expected and
             // variance figures. Otherwise the row shows the opening alone.
             var close = earlier is { IsOpen: false, Counted: { } counted, Expected: { } expected, Variance: { } variance }
-                ? new SessionCloseViewModel(earlier.ClosedAtUtc?.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) ?? string.Empty,
+                ? new SessionCloseViewModel(earlier.ClosedAtUtc is { } closedAt ? Formatter.DateAndTime(closedAt) : string.Empty,
                     Named(CashStringKeys.SessionClosedBy, earlier.ClosedByUid ?? Guid.Empty),
                     Format(counted), Format(expected), VarianceWords(variance))
                 : null;
             Sessions.Add(new SessionHistoryRowViewModel(earlier.Uid,
-                earlier.OpenedAtUtc.ToLocalTime().ToString("g", CultureInfo.CurrentCulture),
+                Formatter.DateAndTime(earlier.OpenedAtUtc),
                 Named(CashStringKeys.SessionOpenedBy, earlier.OpenedByUid),
                 Format(earlier.OpeningFloat),
                 earlier.IsOpen ? Localiser.Text(CashStringKeys.SessionStillOpen) : string.Empty,

@@ -576,8 +576,11 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         VoucherPlaceholder = Localiser.Text(PaymentStringKeys.VoucherPlaceholder);
         VoucherHint = Localiser.Text(PaymentStringKeys.VoucherHint);
 
-        TotalText = Formatter.Amount(current.TotalPayable);
-        TenderedText = Formatter.Amount(current.Tendered);
+        // The bill's total, and what the kept tender lines and the amount on the chosen method have taken of it; a
+        // refused over-tender takes nothing.
+        TotalText = Formatter.Amount(Session.Totals.Total);
+        TenderedText = Formatter.Amount(Session.SettledSoFar
+            + (current.Verdict == TenderVerdict.OverTenderRefused ? current.Settled : current.Tendered));
         RemainingText = Formatter.Amount(current.RemainingDue);
         ChangeText = Formatter.Amount(current.ChangeGiven);
         TenderLines = Session.SettledLines

@@ -309,7 +309,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             {
                 HeldOrderVerdict.Applied => Localiser.Text(SalesEntryStringKeys.HeldSaved, new Dictionary<string, string>
                 {
-                    ["reference"] = outcome.Summary?.Reference ?? string.Empty,
+                    ["reference"] = outcome.Summary is { Name.Length: > 0 } named ? named.Name : outcome.Summary?.Reference ?? string.Empty,
                 }),
                 HeldOrderVerdict.NothingToHold => Localiser.Text(SalesEntryStringKeys.HeldNothingToHold),
                 HeldOrderVerdict.NameRequired => Localiser.Text(SalesEntryStringKeys.HeldNameRequired),
@@ -333,7 +333,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         {
             HeldOrderVerdict.Applied => Localiser.Text(SalesEntryStringKeys.HeldResumed, new Dictionary<string, string>
             {
-                ["reference"] = summary?.Reference ?? string.Empty,
+                ["reference"] = summary is { Name.Length: > 0 } named ? named.Name : summary?.Reference ?? string.Empty,
             }),
             HeldOrderVerdict.CartNotEmpty => Localiser.Text(SalesEntryStringKeys.HeldCartNotEmpty),
             HeldOrderVerdict.AlreadyClaimed => Localiser.Text(SalesEntryStringKeys.HeldAlreadyClaimed),

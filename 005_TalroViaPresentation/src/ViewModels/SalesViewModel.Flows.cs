@@ -33,7 +33,9 @@ public sealed partial class SalesViewModel
     // ---- Entry line ----
 
     /// <inheritdoc />
-    public ProductEntryOutcome Submit() => SubmitCode(entryText);
+    /// <remarks>With the results showing for what is typed, Enter adds the highlighted result.</remarks>
+    public ProductEntryOutcome Submit() =>
+        HasSearchResults && previewedText == entryText && Picker.SelectedUid is { } picked ? Pick(picked) : SubmitCode(entryText);
 
     /// <summary>Submits <paramref name="code"/> through product entry, exactly as if it had been scanned.</summary>
     private ProductEntryOutcome SubmitCode(string code)
@@ -690,7 +692,8 @@ public sealed partial class SalesViewModel
         SwitchModeKeystroke = SalesText.Chord(Localiser, ChordFor(SalesCommand.SwitchSearchMode));
         SwitchModeLabel = Localiser.Text(StringKeys.SalesCommandProductSearch);
 
-        CustomerName = cart.CustomerDisplayName;
+        // A sale with no customer named (after a hold or a finished sale) is the walk-in's.
+        CustomerName = cart.CustomerDisplayName.Length > 0 ? cart.CustomerDisplayName : Localiser.Text(StringKeys.SalesCustomerWalkin);
         ItemCountText = Localiser.Text(StringKeys.SalesCartItems, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["count"] = Formatter.Count(cart.Lines.Count),

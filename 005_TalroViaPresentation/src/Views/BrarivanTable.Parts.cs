@@ -153,6 +153,7 @@ public partial class BrarivanTable
 
             if (index < Columns.Count - 1)
                 cell.Classes.Add("divided");
+            cell.Margin = CellMargin;
             BrarivanTableRowPanel.SetColumn(cell, index);
             header.Children.Add(cell);
         }

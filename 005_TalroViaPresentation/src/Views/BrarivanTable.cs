@@ -874,6 +874,8 @@ public partial class BrarivanTable : TemplatedControl
         }
 
         cell.Classes.Add("sellytable-cell");
+        // A gap on each side, so neighbouring figures and words never run together.
+        cell.Margin = CellMargin;
 
         // Every cell but the last gets the divider class, so no divider is drawn after the last
         // column.
@@ -883,6 +885,9 @@ public partial class BrarivanTable : TemplatedControl
         BrarivanTableRowPanel.SetColumn(cell, index);
         return cell;
     }
+
+    /// <summary>The gap each cell and heading keeps from its column's edges.</summary>
+    internal static readonly Thickness CellMargin = new(6, 0);
 
     /// <summary>
     /// How the cell box lines its content up.

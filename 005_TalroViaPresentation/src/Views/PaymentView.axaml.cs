@@ -409,6 +409,14 @@ public sealed partial class PaymentView : UserControl
         e.Handled = true;
     }
 
+    private void OnQuickTenderPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (Tender is { } model && sender is Border { Tag: string text })
+            model.ApplyQuickTender(model.QuickTenderTexts.ToList().IndexOf(text) + 1);
+
+        e.Handled = true;
+    }
+
     private void OnSelectMethod(object? sender, PointerPressedEventArgs e)
     {
         if (sender is Border { Tag: Guid tag })

@@ -33,6 +33,7 @@ public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
     {
         // The layout wires the model's methods, so the model is kept before it is built.
         this.model = model;
+        DataContext = model;
         InitializeComponent();
         AttachedToVisualTree += (_, _) =>
         {

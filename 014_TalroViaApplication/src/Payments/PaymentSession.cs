@@ -821,7 +821,7 @@ public sealed partial class PaymentSession
     /// denomination, not below the balance, dropping the one equal to it.
     /// </summary>
     public IReadOnlyList<QuickTenderOption> QuickTenderOptions
-        => QuickTender.For(Totals.Total, quickTenderSteps, quickTenderDenominations);
+        => QuickTender.For(Outstanding, quickTenderSteps, quickTenderDenominations);
 
     /// <summary>
     /// What this method's enforceable fields have captured so far, field code to value (PAY-005).

@@ -1792,7 +1792,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
         {
             return new NegativeStockDecision(NegativeStockVerdict.Sufficient, have, null);
         }
-        return NegativeStock.Decide(NegativeStock.Resolve(false, null, null, negativeStockPolicy()),
+        return NegativeStock.Decide(NegativeStock.Resolve(true, null, null, negativeStockPolicy()),
             wouldTake, have.ToBase());
     }
 
@@ -1822,7 +1822,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
         {
             return new NegativeStockDecision(NegativeStockVerdict.Sufficient, have, null);
         }
-        return NegativeStock.Decide(NegativeStock.Resolve(false, null, null, negativeStockPolicy()),
+        return NegativeStock.Decide(NegativeStock.Resolve(true, null, null, negativeStockPolicy()),
             total, have.ToBase());
     }
 
