@@ -40,7 +40,11 @@ public sealed class CashManagementTests
             till.MovementAmount = "500";
             till.MovementReason = till.InReasons[0];
             Assert.Equal(CashMovementVerdict.Recorded, await till.PayInAsync());
+            // A cash out with no reason chosen (the list hands back null) is refused with its message.
             till.MovementAmount = "200";
+            till.MovementReason = null!;
+            Assert.Equal(CashMovementVerdict.ReasonRequired, await till.PayOutAsync());
+            Assert.True(till.HasStatus);
             till.MovementReason = till.OutReasons[0];
             Assert.Equal(CashMovementVerdict.Recorded, await till.PayOutAsync());
             // Both movements post to the till's cash-in-hand account.

@@ -100,6 +100,31 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task The_returns_page_saves_store_credit_and_the_no_receipt_mode_from_its_save_button()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupReturns);
+        var returns = Assert.IsType<ReturnsPageViewModel>(page.DataContext);
+        await returns.LoadAsync();
+        returns.AllowStoreCredit = true;
+        returns.SelectedNoReceiptMode = returns.NoReceiptModeOptions.Single(option => option.Token == "money_back");
+        page.UpdateLayout();
+        Button save = page.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, returns.SaveText));
+        Assert.True(save.IsEffectivelyVisible && save.IsEnabled);
+        save.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => !returns.IsDirty);
+        Assert.True(shop.Host.RefundPolicySource.Current.AllowStoreCredit);
+    }
+
+    [AvaloniaFact]
+    public async Task The_returns_history_page_is_drawn_from_its_model()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.Returns);
+        Assert.IsType<ReturnsHistoryViewModel>(page.DataContext);
+    }
+
+    [AvaloniaFact]
     public async Task The_receipt_design_previews_the_shipped_design_with_its_default_footer()
     {
         await using Shop shop = await Shop.OpenAsync();

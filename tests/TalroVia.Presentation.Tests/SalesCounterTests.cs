@@ -28,6 +28,9 @@ public sealed class SalesCounterTests
 {
     private const string Barcode = "8964000123457";
 
+    /// <summary>A stocked product with nothing on hand.</summary>
+    private const string StockedBarcode = "8964000123461";
+
     private static async Task<(SalesView View, SalesViewModel Screen, Window Window, Action Close)> OpenCounterAsync()
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
@@ -36,6 +39,8 @@ public sealed class SalesCounterTests
         await StartTests.SeedShopAsync(host);
         await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
             new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
+        await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Red Widget", Price = Money.FromDecimal(50m, host.BaseCurrency), UnitCode = "piece", Barcode = StockedBarcode });
         var (shown, shell, window) = StartTests.OpenShell(host);
         // The shell ignores a move to the screen already selected: step away first.
         shell.NavigateTo(NavigationDestination.Customers);
@@ -97,8 +102,14 @@ public sealed class SalesCounterTests
             window.UpdateLayout();
             Button confirm = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "ConfirmCardButton");
             Assert.True(confirm.IsEffectivelyVisible);
+            string told = string.Empty;
+            screen.ToastRaised += (_, toast) => told = toast.Text;
+            screen.Confirm.Prompt!.Name = "Table 4";
             confirm.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await StartTests.Until(() => !screen.Confirm.IsOpen && screen.Lines.Count == 0);
+            // The status names the sale as it was held, and the emptied cart is the walk-in's again.
+            Assert.Contains("Table 4", told);
+            Assert.Equal("Walk-in customer", screen.CustomerName);
         }
         finally
         {
@@ -168,6 +179,112 @@ public sealed class SalesCounterTests
             Button next = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "NewSaleButton");
             next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await StartTests.Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
+        }
+        finally
+        {
+            close();
+        }
+    }
+    [AvaloniaFact]
+    public async Task Typed_words_show_the_matching_products_and_Enter_adds_the_highlighted_one()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+                .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyTextInput("Blue");
+            await StartTests.Until(() => screen.HasSearchResults);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Assert.Equal("Blue Widget", screen.Lines[0].Name);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_stocked_product_with_nothing_on_hand_is_sold_when_the_shop_allows_stock_below_zero()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, StockedBarcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Assert.Equal("Red Widget", screen.Lines[0].Name);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_part_payment_keeps_the_bill_total_counts_what_was_received_and_offers_quick_tenders_for_the_rest()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            PaymentViewModel payment = screen.Payment!;
+            // A card cannot take more than is due: refused, and nothing counts as received.
+            payment.SelectMethod(payment.Methods.Single(method => method.Name == "Card").Uid);
+            payment.AmountField.Text = "200";
+            payment.ApplyEntered();
+            Assert.True(payment.HasRefusal);
+            Assert.Equal(payment.Formatter.Amount(Money.FromDecimal(0m, payment.Session.Totals.Currency)), payment.TenderedText);
+            payment.SelectMethod(payment.Methods.Single(method => method.Name == "Cash").Uid);
+            payment.AmountField.Text = "30";
+            payment.ApplyEntered();
+            payment.AddTender();
+            Assert.Contains("100.00", payment.TotalText);
+            Assert.Contains("30.00", payment.TenderedText);
+            Assert.Contains("70.00", payment.QuickTenderTexts[0]);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_card_sale_returned_offers_its_card_and_the_completion_shows_the_refund()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            screen.Payment!.SelectMethod(screen.Payment.Methods.Single(method => method.Name == "Card").Uid);
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            // The card the sale was paid with is a refund rail, chosen first.
+            Assert.Contains(flow.Methods, method => method.Name == "Card" && method.IsSelected);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            Assert.Contains("100.00", screen.Completion!.ReturnTotalText);
         }
         finally
         {

@@ -246,6 +246,8 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public void ApplyQuickTender(int position)
     {
         if (IsFrozen || busy || position < 1 || position > QuickTenders.Count) return;
+        // The box shows the chosen figure, so a later Enter or Confirm takes the same amount.
+        AmountField.Text = Formatter.Editable(QuickTenders[position - 1].Tendered);
         Take(QuickTenders[position - 1].Tendered);
     }
 

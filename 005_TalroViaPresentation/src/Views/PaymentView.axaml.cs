@@ -297,7 +297,8 @@ public sealed partial class PaymentView : UserControl
     }
 
     /// <summary>
-    /// The payment's keys: Enter feeds a trade-in scan when that slot is showing, applies a typed amount to the
+    /// The payment's keys: Enter feeds a trade-in scan when that slot is showing, spends a typed voucher on a voucher
+    /// method, applies a typed amount to the
     /// selected method, and with nothing typed takes the payment; Escape goes back to the cart.
     /// </summary>
     private void OnRootKeyDown(object? sender, KeyEventArgs e)
@@ -318,6 +319,8 @@ public sealed partial class PaymentView : UserControl
         e.Handled = true;
         if (ShowsTradeInScan)
             ScanTradeIn();
+        else if (model.IsVoucherMode && !string.IsNullOrWhiteSpace(model.VoucherCode))
+            ApplyVoucher();
         else if (!string.IsNullOrWhiteSpace(AmountBox.Text))
             ApplyEntered();
         else

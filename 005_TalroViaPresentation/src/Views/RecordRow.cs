@@ -30,6 +30,8 @@ public sealed class RecordRow : ContentControl
         Grid.SetColumn(trailing, 2);
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 12, Children = { leading, content, trailing } };
         grid.Bind(Layoutable.MarginProperty, new TemplateBinding(PaddingProperty));
+        // The row's own background, so the whole row (not only its words) answers the pointer.
+        grid.Bind(Panel.BackgroundProperty, new TemplateBinding(BackgroundProperty));
         return grid;
     });
 

@@ -181,7 +181,9 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
                    s.promotion_discount_e4, coalesce(s.customer_group_name, ''), coalesce(s.group_discount_pct_e4, 0),
                    EXISTS (SELECT 1 FROM void_record v WHERE v.sale_uid = s.uid),
                    coalesce((SELECT sum(p.tendered_e4) FROM payment p WHERE p.sale_uid = s.uid), 0),
-                   coalesce((SELECT sum(p.change_e4) FROM payment p WHERE p.sale_uid = s.uid), 0)
+                   coalesce((SELECT sum(p.change_e4) FROM payment p WHERE p.sale_uid = s.uid), 0),
+                   coalesce((SELECT coalesce(nullif(u.display_name, ''), nullif(u.full_name, ''), u.display_username)
+                             FROM app_user u WHERE u.uid = s.user_uid), '')
             FROM sale s WHERE s.uid = ?1;
             """,
             statement => SecurityRowStamp.BindUid(statement, 1, uid),
@@ -196,7 +198,8 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
                 GroupPercentage: sqlite3_column_int64(statement, 14),
                 IsVoided: sqlite3_column_int(statement, 15) != 0,
                 Tendered: Amount(statement, 16),
-                Change: Amount(statement, 17))));
+                Change: Amount(statement, 17),
+                Cashier: sqlite3_column_text(statement, 18).utf8_to_string() ?? string.Empty)));
 
         var lines = document.Lines.Select(line => new FinalisedReceiptLine(
             line.ProductName, null, line.Quantity, line.UnitPrice, line.Gross, line.BatchNo, line.Sku, line.SerialNo,
@@ -229,6 +232,7 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
             IsVoided = stored.IsVoided,
             AmountTendered = stored.Tendered,
             ChangeDue = stored.Change,
+            CashierDisplayName = stored.Cashier.Length > 0 ? stored.Cashier : null!,
         };
     }
 
