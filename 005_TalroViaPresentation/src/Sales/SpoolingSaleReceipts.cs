@@ -151,7 +151,8 @@ public sealed class SpoolingSaleReceipts : ISaleReceiptHandoff
     /// <summary>The marker a reprinted copy carries, worded in the terminal's receipt language.</summary>
     public ReceiptMarker CopyMarker(ReceiptMarkerKind kind, int copyNumber, DateTimeOffset at)
     {
-        var primary = composition().Languages.Primary;
+        var terminal = composition();
+        var primary = terminal.Languages.Primary;
         var banner = primary.Text(kind switch
         {
             ReceiptMarkerKind.Void => PrintingStringKeys.MarkerVoid,
@@ -161,7 +162,8 @@ public sealed class SpoolingSaleReceipts : ISaleReceiptHandoff
         var attribution = primary.Text(PrintingStringKeys.MarkerAttribution, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["copy"] = copyNumber.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            ["at"] = at.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture),
+            // The shop's own date and time, as the rest of the receipt shows them.
+            ["at"] = terminal.Formats.DateAndTime(at),
         });
         return new ReceiptMarker(kind, banner, attribution, copyNumber);
     }

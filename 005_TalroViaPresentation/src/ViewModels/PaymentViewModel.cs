@@ -255,6 +255,13 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public void AddTender()
     {
         if (IsFrozen || busy) return;
+        // Store credit is spent, never overdrawn: the line is refused with its message.
+        if (Session.ExceedsCeiling)
+        {
+            Refusal = Localiser.Text(PaymentStringKeys.BlockedStoreCreditCeiling);
+            Refresh();
+            return;
+        }
         current = Session.AddTender();
         RebuildMethods();
         ResetAmount();
@@ -353,7 +360,7 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         var composition = Session.Confirm();
         if (composition is null)
         {
-            Refusal = Localiser.Text(PaymentStringKeys.BlockedReferenceRequired);
+            Refusal = Localiser.Text(Session.ExceedsCeiling ? PaymentStringKeys.BlockedStoreCreditCeiling : PaymentStringKeys.BlockedReferenceRequired);
             Refresh();
             return;
         }
@@ -533,7 +540,8 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     private void Take(Money amount)
     {
         current = Session.Tender(amount);
-        Refusal = current.Verdict == TenderVerdict.OverTenderRefused ? Localiser.Text(PaymentStringKeys.BlockedOverTender) : string.Empty;
+        Refusal = current.Verdict == TenderVerdict.OverTenderRefused ? Localiser.Text(PaymentStringKeys.BlockedOverTender)
+            : Session.ExceedsCeiling ? Localiser.Text(PaymentStringKeys.BlockedStoreCreditCeiling) : string.Empty;
         Refresh();
     }
 

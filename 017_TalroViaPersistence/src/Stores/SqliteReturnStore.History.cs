@@ -381,5 +381,6 @@ public sealed partial class SqliteReturnStore
     /// NULL text reads as an empty string.
     /// </summary>
     private static string Text(sqlite3_stmt s, int column) => raw.sqlite3_column_text(s, column).utf8_to_string() ?? string.Empty;
-    private static Guid Uid(sqlite3_stmt s, int column) => Uuid7Storage.FromBytes(raw.sqlite3_column_blob(s, column));
+    /// <summary>A uid column; one the writer left empty (no customer, no approver) reads as <see cref="Guid.Empty"/>.</summary>
+    private static Guid Uid(sqlite3_stmt s, int column) => CatalogRead.NullableUid(s, column) ?? Guid.Empty;
 }
