@@ -211,7 +211,7 @@ public sealed class CustomersMoneyStaffTests
         var returns = (TalroVia.Presentation.Setup.ReturnsPageViewModel)setup.DataContext!;
         await returns.LoadAsync();
         Assert.False(returns.AllowStoreCredit);
-        setup.GetVisualDescendants().OfType<CheckBox>().Single(box => box.Content as string == returns.PreviewCreditDetail).IsChecked = true;
+        setup.GetVisualDescendants().OfType<CheckBox>().Single(box => box.Content as string == returns.StoreCreditRow!.Label).IsChecked = true;
         Assert.True(returns.AllowStoreCredit);
         Assert.True(await returns.SaveAsync());
 

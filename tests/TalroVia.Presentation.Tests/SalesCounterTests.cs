@@ -82,6 +82,10 @@ public sealed class SalesCounterTests
             Enter(view, window, Barcode);
             await StartTests.Until(() => screen.Lines.Count == 1);
             Assert.Equal("Blue Widget", screen.Lines[0].Name);
+            // A stocked product with nothing on hand goes on the sale too: the shop allows stock below zero.
+            Enter(view, window, StockedBarcode);
+            await StartTests.Until(() => screen.Lines.Count == 2);
+            Assert.Equal("Red Widget", screen.Lines[1].Name);
         }
         finally
         {
@@ -198,22 +202,6 @@ public sealed class SalesCounterTests
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => screen.Lines.Count == 1);
             Assert.Equal("Blue Widget", screen.Lines[0].Name);
-        }
-        finally
-        {
-            close();
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_stocked_product_with_nothing_on_hand_is_sold_when_the_shop_allows_stock_below_zero()
-    {
-        var (view, screen, window, close) = await OpenCounterAsync();
-        try
-        {
-            Enter(view, window, StockedBarcode);
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            Assert.Equal("Red Widget", screen.Lines[0].Name);
         }
         finally
         {
