@@ -73,6 +73,17 @@ public sealed class SalesCounterTests
         Dispatcher.UIThread.RunJobs();
     }
 
+    /// <summary>Puts the Blue Widget on the sale and opens its payment on the method named <paramref name="method"/>.</summary>
+    private static async Task<PaymentViewModel> PayForWidgetAsync(SalesView view, SalesViewModel screen, Window window, string method)
+    {
+        Enter(view, window, Barcode);
+        await StartTests.Until(() => screen.Lines.Count == 1);
+        screen.RequestCommand(SalesCommand.OpenPayment);
+        await StartTests.Until(() => screen.Payment is not null);
+        screen.Payment!.SelectMethod(screen.Payment.Methods.Single(each => each.Name == method).Uid);
+        return screen.Payment;
+    }
+
     [AvaloniaFact]
     public async Task A_barcode_typed_into_the_product_entry_and_Enter_adds_the_line()
     {
@@ -215,13 +226,8 @@ public sealed class SalesCounterTests
         var (view, screen, window, close) = await OpenCounterAsync();
         try
         {
-            Enter(view, window, Barcode);
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            screen.RequestCommand(SalesCommand.OpenPayment);
-            await StartTests.Until(() => screen.Payment is not null);
-            PaymentViewModel payment = screen.Payment!;
             // A card cannot take more than is due: refused, and nothing counts as received.
-            payment.SelectMethod(payment.Methods.Single(method => method.Name == "Card").Uid);
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Card");
             payment.AmountField.Text = "200";
             payment.ApplyEntered();
             Assert.True(payment.HasRefusal);
@@ -246,11 +252,7 @@ public sealed class SalesCounterTests
         var (view, screen, window, close) = await OpenCounterAsync();
         try
         {
-            Enter(view, window, Barcode);
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            screen.RequestCommand(SalesCommand.OpenPayment);
-            await StartTests.Until(() => screen.Payment is not null);
-            screen.Payment!.SelectMethod(screen.Payment.Methods.Single(method => method.Name == "Card").Uid);
+            await PayForWidgetAsync(view, screen, window, "Card");
             window.UpdateLayout();
             PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
             paying.ApplyEntered();
