@@ -246,6 +246,8 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public void ApplyQuickTender(int position)
     {
         if (IsFrozen || busy || position < 1 || position > QuickTenders.Count) return;
+        // The box shows the chosen figure, so a later Enter or Confirm takes the same amount.
+        AmountField.Text = Formatter.Editable(QuickTenders[position - 1].Tendered);
         Take(QuickTenders[position - 1].Tendered);
     }
 
@@ -253,6 +255,13 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public void AddTender()
     {
         if (IsFrozen || busy) return;
+        // Store credit is spent, never overdrawn: the line is refused with its message.
+        if (Session.ExceedsCeiling)
+        {
+            Refusal = Localiser.Text(PaymentStringKeys.BlockedStoreCreditCeiling);
+            Refresh();
+            return;
+        }
         current = Session.AddTender();
         RebuildMethods();
         ResetAmount();
@@ -351,7 +360,7 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         var composition = Session.Confirm();
         if (composition is null)
         {
-            Refusal = Localiser.Text(PaymentStringKeys.BlockedReferenceRequired);
+            Refusal = Localiser.Text(Session.ExceedsCeiling ? PaymentStringKeys.BlockedStoreCreditCeiling : PaymentStringKeys.BlockedReferenceRequired);
             Refresh();
             return;
         }
@@ -531,7 +540,8 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     private void Take(Money amount)
     {
         current = Session.Tender(amount);
-        Refusal = current.Verdict == TenderVerdict.OverTenderRefused ? Localiser.Text(PaymentStringKeys.BlockedOverTender) : string.Empty;
+        Refusal = current.Verdict == TenderVerdict.OverTenderRefused ? Localiser.Text(PaymentStringKeys.BlockedOverTender)
+            : Session.ExceedsCeiling ? Localiser.Text(PaymentStringKeys.BlockedStoreCreditCeiling) : string.Empty;
         Refresh();
     }
 
@@ -576,8 +586,11 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         VoucherPlaceholder = Localiser.Text(PaymentStringKeys.VoucherPlaceholder);
         VoucherHint = Localiser.Text(PaymentStringKeys.VoucherHint);
 
-        TotalText = Formatter.Amount(current.TotalPayable);
-        TenderedText = Formatter.Amount(current.Tendered);
+        // The bill's total, and what the kept tender lines and the amount on the chosen method have taken of it; a
+        // refused over-tender takes nothing.
+        TotalText = Formatter.Amount(Session.Totals.Total);
+        TenderedText = Formatter.Amount(Session.SettledSoFar
+            + (current.Verdict == TenderVerdict.OverTenderRefused ? current.Settled : current.Tendered));
         RemainingText = Formatter.Amount(current.RemainingDue);
         ChangeText = Formatter.Amount(current.ChangeGiven);
         TenderLines = Session.SettledLines
