@@ -395,6 +395,9 @@ public sealed partial class ShellWindow : Window
         }
     }
 
+    /// <summary>The session menu's sign-out item.</summary>
+    private void OnSignOut(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestSignOut();
+
     /// <summary>
     /// Activates the licence-condition chip.
     /// </summary>

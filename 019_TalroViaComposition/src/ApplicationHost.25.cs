@@ -62,7 +62,7 @@ public sealed partial class ApplicationHost : IDisposable
          InterfaceLanguages.Text(SetupDisplayStringKeys.SampleCash),
          InterfaceLanguages.Text(SetupDisplayStringKeys.SampleWallet),
          InterfaceLanguages.Text(SetupDisplayStringKeys.SampleSaleNumber));
-      string shop = PrintedBusinessNameOf(customerDisplayProfile.Identity);
+      string shop = PrintedBusinessNameOf(customerDisplayProfile?.Identity ?? BusinessProfiles.Read());
       // The preview walks these frames in this order, one per timer tick, and then closes itself.
       var steps = new[] { CustomerDisplayFrameKind.Idle, CustomerDisplayFrameKind.Cart, CustomerDisplayFrameKind.Tender, CustomerDisplayFrameKind.Completed };
       FixedCustomerDisplayFrameSource source = new(FrameFor(steps[0]));

@@ -65,7 +65,7 @@ public sealed partial class ApplicationHost
             () => this.Permissions.UserUid is not null ? this.Permissions.BeginActionAs() : null,
             key => this.Permissions.Has(key),
             (dotsPerInch, token) => this.ComposeLabelTestLabelAsync(dotsPerInch, token)!,
-            () => page.SelectTab(HardwarePageViewModel.DevicesTab));
+            page.StartAddingPrinter);
         page.AddSection(tab);
         view.SetLabelPrinterTab(new TalroVia.Presentation.Views.LabelPrinterTabView(tab));
     }

@@ -28,6 +28,15 @@ public sealed partial class AlertsPageView : UserControl
     void OnDismiss(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
         (DataContext as AlertsPageViewModel)?.DismissConfirm();
 
+    void OnSave(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (DataContext is AlertsPageViewModel model)
+            ViewTasks.Observe(model.SaveAsync());
+    }
+
+    void OnCancel(object? sender, Avalonia.Interactivity.RoutedEventArgs e) =>
+        (DataContext as AlertsPageViewModel)?.Cancel();
+
     /// <summary>
     /// Posted at Loaded priority so row borders exist and are laid out before the search. Run
     /// earlier, it could find nothing to scroll to.

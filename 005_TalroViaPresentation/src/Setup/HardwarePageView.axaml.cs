@@ -109,6 +109,10 @@ public sealed partial class HardwarePageView : UserControl, Navigation.IPageView
 
     private void OnDismissDialog(object sender, RoutedEventArgs e) => Model?.CancelRemove();
 
+    private void OnSave(object? sender, RoutedEventArgs e) => Run(model => model.SaveAsync());
+
+    private void OnCancel(object? sender, RoutedEventArgs e) => Model?.Cancel();
+
     // Printer rows: the row's Tag carries the printer's Id.
     private void OnMakeDefault(object? sender, RoutedEventArgs e)
     {

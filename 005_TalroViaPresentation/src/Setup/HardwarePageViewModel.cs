@@ -458,6 +458,10 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
 
     public bool IsStepFindNetwork => IsStepFind && route == HardwareRoute.Network;
 
+    /// <summary>A typed address the find step can't use says why Next stays grey.</summary>
+    public string AddressProblem => IsStepFindNetwork && hardware.Endpoint.Trim().Length > 0 && !StepFindReady()
+        ? Localiser.Text(HardwareStringKeys.RefusedAddress) : string.Empty;
+
     public string FindHeading => Localiser.Text(route switch
     {
         HardwareRoute.Bluetooth => SetupHardwareStringKeys.FindBluetooth,
@@ -1407,6 +1411,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
         if (flow == HardwareFlow.AddPrinter)
         {
             Wizard.Invalidate();
+            Notify(nameof(AddressProblem));
         }
         Reevaluate();
         NotifyPrinter();

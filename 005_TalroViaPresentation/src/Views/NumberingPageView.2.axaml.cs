@@ -28,8 +28,19 @@ public sealed partial class NumberingPageView : UserControl
         if (DataContext is NumberingPageViewModel vm && sender is Button b && b.Tag is Guid id)
         {
             vm.Select(id);
+            // The editor stands below the list: bring it into view once it has been laid out.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => this.FindControl<Control>("EditorCard")?.BringIntoView(),
+                Avalonia.Threading.DispatcherPriority.Loaded);
         }
     }
+
+    private void OnSave(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is NumberingPageViewModel vm)
+            ViewTasks.Observe(vm.SaveAsync());
+    }
+
+    private void OnCancel(object? sender, RoutedEventArgs e) => (DataContext as NumberingPageViewModel)?.Cancel();
 
     private void OnPiece(object? sender, RoutedEventArgs e)
     {
