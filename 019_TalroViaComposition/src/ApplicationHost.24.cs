@@ -366,6 +366,11 @@ public sealed partial class ApplicationHost : IDisposable
         // window through ShowOnScreen.
         if (customerDisplayWindow is null)
         {
+            // The profile is otherwise read off the UI thread; the window's first frame reads its type at once.
+            if (customerDisplayProfile is null)
+            {
+                ApplyCustomerDisplayProfile(BusinessProfiles.Read());
+            }
             customerDisplayModel = new CustomerDisplayViewModel(
                 coordinator,
                 () => CustomerDisplayOptions.Read(Settings, scope, customerDisplayProfile.Type),

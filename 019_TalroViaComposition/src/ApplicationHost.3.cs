@@ -46,7 +46,8 @@ public sealed partial class ApplicationHost : IDisposable
                 Directory.CreateDirectory(folder);
             }
 
-            return File.WriteAllTextAsync(path, text, System.Text.Encoding.UTF8);
+            // The text carries its own byte-order mark, so the encoding adds none.
+            return File.WriteAllTextAsync(path, text, new System.Text.UTF8Encoding(false));
         });
         ExportData = DataClasses.All.ToDictionary(
             each => each,

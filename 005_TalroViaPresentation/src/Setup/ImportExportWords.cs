@@ -44,5 +44,15 @@ public sealed class ImportExportWords(ILocaliser localiser)
     public string HistoryBy => Of(SetupImportStringKeys.HistoryColBy);
     public string HistoryEmpty => Of(SetupImportStringKeys.HistoryEmpty);
 
+    // The import steps' own headings.
+    public string FileHeading => Of(SetupImportStringKeys.FileHeading);
+    public string FileHeaderNote => Of(SetupImportStringKeys.FileHeaderNote);
+    public string FileAnother => Of(SetupImportStringKeys.FileAnother);
+    public string MatchIntro => Of(SetupImportStringKeys.MatchIntro);
+    public string CheckReady => Of(SetupImportStringKeys.CheckReady);
+    public string CheckFix => Of(SetupImportStringKeys.CheckFix);
+    public string CheckSkip => Of(SetupImportStringKeys.CheckSkip);
+    public string CheckProblemsHeading => Of(SetupImportStringKeys.CheckProblemsHeading);
+
     private string Of(ResourceKey key) => localiser.Text(key);
 }

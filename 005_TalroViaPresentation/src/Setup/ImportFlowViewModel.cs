@@ -557,7 +557,7 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
         try
         {
             var saved = await platform.SaveProducedAsync(
-                TableExportFormat.Xlsx,
+                TableExportFormat.Csv,
                 suggested,
                 async token =>
                 {

@@ -94,7 +94,11 @@ public sealed partial class ShortcutSettingsView : UserControl
     private void OnChange(object? sender, RoutedEventArgs e)
     {
         if (RowOf(sender) is { } row)
+        {
             Model?.BeginCapture(row.Command);
+            // The Change button hides while a key is awaited; the view keeps the focus, so the key reaches it.
+            Focus();
+        }
     }
 
     private void OnPutBack(object? sender, RoutedEventArgs e)
