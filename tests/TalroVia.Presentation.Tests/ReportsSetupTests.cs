@@ -2,14 +2,20 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using TalroVia.Application.Interchange;
 using TalroVia.Application.Onboarding;
 using TalroVia.Application.Onboarding.Access;
 using TalroVia.Application.Printing;
 using TalroVia.Application.Reporting;
 using TalroVia.Application.Security;
+using TalroVia.Application.Settings;
 using TalroVia.Composition;
 using TalroVia.Core.Localisation;
 using TalroVia.Domain.Security;
+using TalroVia.Presentation.CustomerDisplay;
 using TalroVia.Presentation.Features.ReceiptSettings;
 using TalroVia.Presentation.Invoicing;
 using TalroVia.Presentation.Localisation;
@@ -139,6 +145,158 @@ public sealed class ReportsSetupTests
         Assert.Equal("Shelf labels", sent?.TargetName);
     }
 
+    [AvaloniaFact]
+    public async Task The_hardware_page_save_bar_keeps_the_receipt_copies_and_the_customer_display_switch()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupHardware);
+        var model = Assert.IsType<HardwarePageViewModel>(page.DataContext);
+        model.Copies = 2;
+        model.SelectTab(HardwarePageViewModel.DisplayTab);
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<CustomerDisplayTabView>().Any(view => view.IsEffectivelyVisible));
+        Assert.IsType<CustomerDisplayTabViewModel>(page.GetVisualDescendants().OfType<CustomerDisplayTabView>().Single().DataContext).ShowScreen = true;
+        ClickSave(page, model);
+        var scope = new SettingScopeContext(shop.Host.BranchUid, shop.Host.RegisterUid, null);
+        await StartTests.Until(() => shop.Host.Settings.Effective(SettingsCatalog.CustomerDisplayEnabled, scope).Value
+            && shop.Host.Settings.Effective(SettingsCatalog.ReceiptCopies, scope).Value == 2);
+    }
+
+    [AvaloniaFact]
+    public async Task A_saved_receipt_printer_is_listed_on_the_hardware_page()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Assert.Equal(GuardVerdict.Executed, (await shop.Host.ConfigurePrinter.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new PrinterConfigurationRequest(
+            Guid.NewGuid(), "Counter", "127.0.0.1:9100", PaperWidth.Mm80, null, false, true, true))).Verdict);
+        Control page = shop.Open(NavigationDestination.SetupHardware);
+        // What the page does each time it is shown.
+        await Assert.IsType<HardwarePageViewModel>(page.DataContext).LookAgainAsync();
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<DeviceRow>()
+            .Any(row => row.IsEffectivelyVisible && row.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Counter")));
+    }
+
+    [AvaloniaFact]
+    public async Task The_alerts_page_save_bar_keeps_the_days_an_alert_stays_seen()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupAlerts);
+        var model = Assert.IsType<AlertsPageViewModel>(page.DataContext);
+        model.SeenDays.NumberField.Text = "7";
+        ClickSave(page, model);
+        await StartTests.Until(() => shop.Host.Settings.Effective(SettingsCatalog.AlertSeenDays, new SettingScopeContext(shop.Host.BranchUid, null, null)).Value == 7);
+    }
+
+    [AvaloniaFact]
+    public async Task The_numbering_editor_saves_a_new_prefix_for_sales_invoices()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupNumbering);
+        var model = Assert.IsType<NumberingPageViewModel>(page.DataContext);
+        await StartTests.Until(() => model.Groups.SelectMany(group => group.Rows).Any());
+        NumberingSeriesRowViewModel invoice = model.Groups.SelectMany(group => group.Rows).First();
+        model.Select(invoice.SeriesUid);
+        model.Editor!.Prefix = "CMG-";
+        ClickSave(page, model);
+        await StartTests.Until(() => model.Groups.SelectMany(group => group.Rows).First().NextNumber.Contains("CMG-", StringComparison.Ordinal));
+    }
+
+    [AvaloniaFact]
+    public async Task The_profile_names_the_person_and_says_why_a_mismatched_PIN_is_refused()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.Profile);
+        var profile = Assert.IsType<ProfileViewModel>(page.DataContext);
+        await profile.LoadAsync();
+        profile.NewPin = "1234";
+        profile.ConfirmPin = "4321";
+        Assert.False(await profile.SavePinAsync());
+        Dispatcher.UIThread.RunJobs();
+        string[] shown = [.. page.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text ?? string.Empty)];
+        Assert.Contains("Amna Khan", shown);
+        Assert.Contains(profile.Status, shown);
+    }
+
+    [AvaloniaFact]
+    public async Task Sign_out_in_the_session_menu_signs_the_person_out()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        ShellViewModel shell = shop.Host.ComposeShell();
+        shell.ApplySession("Corner Shop", "Till", "Amna Khan");
+        var window = new ShellWindow(shell);
+        window.Show();
+        Button session = window.GetVisualDescendants().OfType<Button>().Single(button => button.Flyout is MenuFlyout);
+        session.Flyout!.ShowAt(session);
+        Dispatcher.UIThread.RunJobs();
+        MenuItem signOut = ((MenuFlyout)session.Flyout!).Items.OfType<MenuItem>().Single();
+        Assert.Equal(shell.SignOutLabel, signOut.Header);
+        signOut.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        await StartTests.Until(() => shop.Host.Permissions.UserUid is null);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Customers_from_a_file_go_through_the_import_steps_into_the_customer_list()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupImportExport);
+        ImportFlowViewModel flow = Assert.IsType<ImportExportPageViewModel>(page.DataContext).Flow;
+        await flow.ChooseFileAsync("customers.csv", () => Task.FromResult<string?>("name,phone\nAyesha Khan,03001234567\nBilal Ahmed,03219876543\n"));
+        // The steps show the file's lines.
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<ImportStepsView>().Single().GetVisualDescendants()
+            .OfType<TextBlock>().Any(text => text.IsEffectivelyVisible && text.Text == "Ayesha Khan"));
+        flow.Wizard.Next();
+        flow.Wizard.Next();
+        await StartTests.Until(() => flow.CheckPassed);
+        flow.Wizard.Next();
+        flow.Wizard.Next();
+        await StartTests.Until(() => flow.HasOutcome);
+        Assert.Single(shop.Host.Customers.List("Bilal", false, 10));
+    }
+
+    [AvaloniaFact]
+    public async Task The_customers_template_is_CSV_with_one_byte_order_mark()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var made = await shop.Host.ExportData[DataClass.Customers].InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new ExportRequest(Path.Combine(shop.Folder, "templates"), true, DateTimeOffset.UtcNow), CancellationToken.None);
+        Assert.Equal(GuardVerdict.Executed, made.Verdict);
+        byte[] bytes = File.ReadAllBytes(made.Result.Path!);
+        Assert.Equal("name,", System.Text.Encoding.UTF8.GetString(bytes, 3, 5));
+        Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes[..3]);
+    }
+
+    [AvaloniaFact]
+    public async Task Turning_the_dark_theme_on_asks_before_restarting()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupAppearance);
+        Assert.IsType<AppearancePageViewModel>(page.DataContext).IsDark = true;
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<ConsequenceDialog>().Any(dialog => dialog.IsEffectivelyVisible));
+    }
+
+    [AvaloniaFact]
+    public async Task A_shortcut_takes_the_key_pressed_after_Change()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupPointOfSale);
+        Assert.IsAssignableFrom<SettingsPageViewModel>(page.DataContext).SelectTab("shortcuts");
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<ShortcutSettingsView>().Any(view => view.IsEffectivelyVisible));
+        ShortcutSettingsView shortcuts = page.GetVisualDescendants().OfType<ShortcutSettingsView>().Single();
+        var model = Assert.IsType<ShortcutSettingsViewModel>(shortcuts.DataContext);
+        Button change = shortcuts.GetVisualDescendants().OfType<Button>().First(button => button.IsEffectivelyVisible && Equals(button.Content, model.Rows.First(row => row.ShowsChange).ChangeLabel));
+        change.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        TopLevel.GetTopLevel(shortcuts)!.KeyPress(Key.F9, RawInputModifiers.None, PhysicalKey.F9, null);
+        await StartTests.Until(() => model.Editor.HasUnsavedEdits);
+    }
+
+    /// <summary>Presses the page's own Save button.</summary>
+    private static void ClickSave(Control page, SettingsPageViewModel model)
+    {
+        Dispatcher.UIThread.RunJobs();
+        Button save = page.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && Equals(button.Content, model.SaveText));
+        Assert.True(save.IsEnabled);
+        save.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
 
     /// <summary>A shop the first run's seeder set up on a fresh folder, its administrator signed in and the shell composed.</summary>
     private sealed class Shop : IAsyncDisposable
