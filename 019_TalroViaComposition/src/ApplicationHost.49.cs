@@ -410,6 +410,11 @@ public sealed partial class ApplicationHost : IDisposable
             // so it can judge what actually happened.
             SaleConfirmationOutcome outcome = await confirmation.ActivateAsync(draft, cart, actor, null, cancellation);
             host.ReportCreditLeftByCorrection(outcome, correction, customerName);
+            // The customer display holds the finished sale until the next sale's first item.
+            if (outcome.Completion?.Receipt is { } receipt)
+            {
+                host.customerDisplay?.SetCompleted(global::TalroVia.Application.CustomerDisplay.CustomerDisplayProjector.ProjectCompleted(receipt));
+            }
             return outcome;
         }
 
