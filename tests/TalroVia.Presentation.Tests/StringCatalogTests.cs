@@ -2,6 +2,7 @@ using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using TalroVia.Application.Settings;
 using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.Tests;
@@ -43,7 +44,6 @@ public sealed class StringCatalogTests
         string root = Root();
         foreach (string layout in Directory.EnumerateFiles(Path.Combine(root, "005_TalroViaPresentation", "src"), "*.axaml", SearchOption.AllDirectories))
             keys.UnionWith(Regex.Matches(File.ReadAllText(layout), @"\{\w+:(?:Tr|T|Loc|Localize|Localized|Translate)\s+(?:Key=)?([\w.-]+)").Select(match => match.Groups[1].Value));
-        Assert.Empty(keys.Where(key => !english.TryGet(ResourceKey.For(key), out _)).Order());
 
         // Each call whose named placeholders can be read in place, in the files each part builds; a key called in several
         // places lacks the names that each of those calls fills.
@@ -51,6 +51,12 @@ public sealed class StringCatalogTests
         foreach (string file in BuiltSources(root))
         {
             string source = File.ReadAllText(file);
+            // A setting's own label and explanation, named through its definition (the setup pages' For(...) names both).
+            foreach (Match named in Regex.Matches(source, @"(?:SettingsStringKeys\.(?<part>Label|Explanation)|\bFor)\(SettingsCatalog\.(?<name>\w+)\b"))
+            {
+                if (typeof(SettingsCatalog).GetProperty(named.Groups["name"].Value)?.GetValue(null) is SettingDefinition setting)
+                    keys.UnionWith(named.Groups["part"].Value switch { "Label" => [setting.LabelKey], "Explanation" => [setting.ExplanationKey], _ => new[] { setting.LabelKey, setting.ExplanationKey } });
+            }
             string[] types = [.. Regex.Matches(source, @"(?:\b(?:class|record|struct)\s+|using static (?:\w+\.)*)(\w+)\b").Select(match => match.Groups[1].Value)];
             foreach (Match call in Regex.Matches(source, @"\.(?<how>Text|Plural)\(\s*(?:(?:\w+\.)*(?<type>\w+)\.)?(?<member>\w+)\s*[,)]"))
             {
@@ -75,6 +81,7 @@ public sealed class StringCatalogTests
                     lacking[key] = here;
             }
         }
+        Assert.Empty(keys.Where(key => !english.TryGet(ResourceKey.For(key), out _)).Order());
         Assert.Empty(lacking.Where(each => each.Value.Count > 0).Select(each => $"{each.Key} lacks {{{string.Join("}, {", each.Value)}}}").Order());
     }
 
