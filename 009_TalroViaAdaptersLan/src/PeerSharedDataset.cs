@@ -14,9 +14,9 @@ public sealed class PeerSharedDataset : ISharedDatasetServer
     /// </summary>
     public bool LastAnswerWasUnreadable => Refusal == TalroVia.Application.Sync.ReplicationRefusal.Unreadable;
 
-    private readonly Func<CancellationToken, Task<PeerConnection>> connect;
+    private readonly Func<CancellationToken, Task<PeerConnection?>> connect;
 
-    public PeerSharedDataset(Func<CancellationToken, Task<PeerConnection>> connect) => this.connect = connect;
+    public PeerSharedDataset(Func<CancellationToken, Task<PeerConnection?>> connect) => this.connect = connect;
 
     public async Task<SharedManifestPage> ManifestAsync(SharedManifestRequest request, CancellationToken cancellationToken)
     {
@@ -24,6 +24,12 @@ public sealed class PeerSharedDataset : ISharedDatasetServer
         // A fresh connection per request, disposed when the method returns whether or not the
         // exchange threw.
         await using var connection = await connect(cancellationToken).ConfigureAwait(false);
+        // A peer that cannot be reached answers nothing, as a refusal would.
+        if (connection is null)
+        {
+            Refusal = TalroVia.Application.Sync.ReplicationRefusal.Unavailable;
+            return null;
+        }
         var reply = await ReplicationExchange.RequestSharedManifestAsync(connection, request, cancellationToken).ConfigureAwait(false);
         // Refusal reflects only the latest manifest or rows call; concurrent calls on one instance
         // overwrite each other.
@@ -35,6 +41,11 @@ public sealed class PeerSharedDataset : ISharedDatasetServer
     {
         ArgumentNullException.ThrowIfNull(request);
         await using var connection = await connect(cancellationToken).ConfigureAwait(false);
+        if (connection is null)
+        {
+            Refusal = TalroVia.Application.Sync.ReplicationRefusal.Unavailable;
+            return null;
+        }
         var reply = await ReplicationExchange.RequestSharedRowsAsync(connection, request, cancellationToken).ConfigureAwait(false);
         Refusal = reply.Refusal;
         return reply.Page;

@@ -168,7 +168,7 @@ public sealed class BackgroundJobsTests
                 LocationUid = shelf, BranchUid = till.BranchUid, RegisterUid = till.RegisterUid.Value,
             }, cashier);
             Assert.Equal(SaleFinalisationVerdict.Completed, sale.Verdict);
-            Assert.True(await WaitAsync(async () => (await master.SyncNowAsync()).Applied > 0));
+            Assert.True(await WaitAsync(async () => (await master.SyncNowAsync()).UpToDate > 0 && master.SaleHistory.Find(sale.DocumentUid) is not null));
             Assert.Equal("T2-000001", master.SaleHistory.Receipt(sale.DocumentUid).BusinessNumber);
             window.Close();
         }
@@ -243,6 +243,16 @@ public sealed class BackgroundJobsTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public Task A_shared_pass_with_a_teammate_that_cannot_be_reached_is_declined()
+        => OnFreshHostAsync(async (host, folder) =>
+        {
+            Guid branch = await host.BranchIdentity.CurrentAsync() ?? Guid.Empty;
+            DiscoveredPeer gone = new(new PeerAdvertisement(branch, Guid.NewGuid(), 2, 1, 9, "Till"), "127.0.0.1:9", PeerSource.ManualAddress);
+            var outcome = await host.ReconcileSharedDatasetAmongAsync([gone], TalroVia.Sync.SharedReconcileReason.Join);
+            Assert.Equal(TalroVia.Sync.ReplicationRefusalReason.CoordinatorDeclined, outcome.Refusal);
+        });
 
     [AvaloniaFact]
     public Task A_backup_is_restored_through_the_Start_button_and_its_typed_confirmation()
