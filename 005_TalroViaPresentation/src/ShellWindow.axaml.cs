@@ -54,6 +54,8 @@ public sealed partial class ShellWindow : Window
         LockLayer.ContentTemplate = SignInTemplate;
 
         shell.PropertyChanged += OnShellPropertyChanged;
+        // Closing the funds question any way but its own buttons backs out of it.
+        FundsSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) => { shell.Funds?.Back(); e.Handled = true; });
         shell.ScanBeep?.Attach(this);
         Opened += (_, _) => FitToScreen();
         PositionChanged += (_, _) => KeepWithinWorkArea();

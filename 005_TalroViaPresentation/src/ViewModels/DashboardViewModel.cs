@@ -141,6 +141,7 @@ public sealed partial class DashboardViewModel : LocalisedViewModel, IKeyboardSc
         // Localiser is assigned here even though the base constructor also takes it. This class
         // renders its strings through this property.
         Localiser = localiser;
+        PageKeys = new PageKeys(localiser, "dashboard", TalroVia.Application.Sales.SalesCommand.DashboardArrange);
         Formatter = formatter;
         this.currency = currency;
         this.navigate = navigate;
@@ -153,9 +154,9 @@ public sealed partial class DashboardViewModel : LocalisedViewModel, IKeyboardSc
     public bool IsRepopulating { get; private set; }
 
     /// <summary>
-    /// This page binds no keys of its own.
+    /// The page's one key: arranging the dashboard.
     /// </summary>
-    public PageKeys PageKeys { get; } = PageKeys.None;
+    public PageKeys PageKeys { get; }
 
     public string Title { get; private set; } = string.Empty;
 

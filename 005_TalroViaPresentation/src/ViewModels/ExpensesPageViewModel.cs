@@ -79,6 +79,8 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
             [
                 SalesCommand.PageFind,
                 SalesCommand.PageNew,
+                SalesCommand.PageSave,
+                SalesCommand.PageSaveAndAdd,
             ]);
         Form = new ExpenseFormViewModel(services);
         Detail = new ExpenseDetailViewModel(services);
@@ -657,7 +659,9 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
 
         SummaryTileItem spent = new(
             "spent",
-            localiser.Text(month ? ExpensesStringKeys.TileSpentLabelMonth : ExpensesStringKeys.TileSpentLabelRange),
+            month
+                ? localiser.Text(ExpensesStringKeys.TileSpentLabelMonth, new Dictionary<string, string> { ["month"] = localiser.Text(CalendarStringKeys.Month(shownFrom.Month)) })
+                : localiser.Text(ExpensesStringKeys.TileSpentLabelRange, new Dictionary<string, string> { ["from"] = formatter.BusinessDate(shownFrom), ["to"] = formatter.BusinessDate(shownTo) }),
             formatter.AmountPlain(shown.PostedTotal),
             localiser.Plural(ExpensesStringKeys.TileSpentLine, shown.PostedCount, new Dictionary<string, string> { ["count"] = formatter.Count(shown.PostedCount), ["range"] = range }),
             StatTone.Neutral,

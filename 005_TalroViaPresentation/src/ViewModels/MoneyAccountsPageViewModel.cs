@@ -41,6 +41,9 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
     private int accountsPage;
     private bool isAdding;
     private MoneyAccountRow? newSettlesInto;
+    private ChipOption? newKind;
+    private string newName = string.Empty;
+    private string addRefusal = string.Empty;
 
     public MoneyAccountsPageViewModel(MoneyAccountsServices services)
     {
@@ -154,8 +157,49 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
     public IReadOnlyList<MoneyAccountRow> SettlementAccounts =>
         [.. accounts.Where(account => account.Kind == AccountKind.Bank && account.Status == AccountStatus.Active)];
 
-    public bool ShowsSettlesInto => isAdding && SettlementAccounts.Count > 0;
-    public bool HasNoSettlementAccounts => isAdding && SettlementAccounts.Count == 0;
+    public bool ShowsSettlesInto => isAdding && NewKind == AccountKind.Card && SettlementAccounts.Count > 0;
+    public bool HasNoSettlementAccounts => isAdding && NewKind == AccountKind.Card && SettlementAccounts.Count == 0;
+
+    /// <summary>The kinds an account can be added as.</summary>
+    public IReadOnlyList<ChipOption> KindChoices { get; private set; } = [];
+
+    public bool IsKindChoiceVisible => isAdding;
+
+    /// <summary>The kind the new account is added as; a card account also names the bank it settles into.</summary>
+    public ChipOption? SelectedKindChoice
+    {
+        get => newKind;
+        set
+        {
+            if (value is null || ReferenceEquals(newKind, value))
+                return;
+            newKind = value;
+            NotifyAdding();
+        }
+    }
+
+    private AccountKind NewKind => newKind?.Key switch
+    {
+        "cash" => AccountKind.Cash,
+        "card" => AccountKind.Card,
+        "wallet" => AccountKind.Wallet,
+        _ => AccountKind.Bank,
+    };
+
+    /// <summary>The new account's name.</summary>
+    public string NewName
+    {
+        get => newName;
+        set
+        {
+            newName = value ?? string.Empty;
+            Notify();
+        }
+    }
+
+    /// <summary>Why the new account was not added, or empty.</summary>
+    public string AddRefusal => addRefusal;
+    public bool HasAddRefusal => addRefusal.Length > 0;
 
     /// <summary>The account the new one settles into; the picker sets it.</summary>
     public object? NewSettlesInto
@@ -181,6 +225,9 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
             return;
         isAdding = true;
         newSettlesInto = SettlementAccounts.Count > 0 ? SettlementAccounts[0] : null;
+        newKind = KindChoices.FirstOrDefault(choice => choice.Key == "bank");
+        newName = string.Empty;
+        addRefusal = string.Empty;
         NotifyAdding();
     }
 
@@ -188,7 +235,32 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
     {
         isAdding = false;
         newSettlesInto = null;
+        addRefusal = string.Empty;
         NotifyAdding();
+    }
+
+    /// <summary>Adds the account the form holds; a refusal stays on the form with its reason.</summary>
+    public async Task<bool> SaveAddAsync()
+    {
+        if (!isAdding)
+            return false;
+        var kind = NewKind;
+        var outcome = await services.Save.InvokeAsync(services.Actors.BeginActionAs(),
+            new SaveAccount(Guid.Empty, newName, kind, string.Empty, string.Empty,
+                SettlesIntoUid: kind == AccountKind.Card ? newSettlesInto?.Uid : null)).ConfigureAwait(true);
+        var refused = outcome.Verdict != GuardVerdict.Executed ? MoneyAccountsPageStringKeys.PermissionDenied
+            : MoneyAccountStringKeys.RefusalFor(outcome.Result.Verdict);
+        if (refused is { } key)
+        {
+            addRefusal = services.Localiser.Text(key);
+            NotifyAdding();
+            return false;
+        }
+        services.Notifier?.Info(services.Localiser.Text(MoneyAccountsPageStringKeys.NoticeAdded, Args(("name", newName.Trim()))));
+        services.PaymentMethodsChanged?.Invoke();
+        CancelAdd();
+        await LoadAsync().ConfigureAwait(true);
+        return true;
     }
 
     // ----- reading ----------------------------------------------------------------------------------
@@ -400,6 +472,15 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
             services.Localiser.Text(MoneyAccountsPageStringKeys.ChipArchived),
         ];
         selectedChip = Chips[chip];
+        string kindKey = newKind?.Key ?? string.Empty;
+        KindChoices =
+        [
+            new ChipOption("bank", services.Localiser.Text(MoneyAccountsPageStringKeys.KindBank)),
+            new ChipOption("card", services.Localiser.Text(MoneyAccountsPageStringKeys.KindCard)),
+            new ChipOption("wallet", services.Localiser.Text(MoneyAccountsPageStringKeys.KindWallet)),
+            new ChipOption("cash", services.Localiser.Text(MoneyAccountsPageStringKeys.KindCash)),
+        ];
+        newKind = KindChoices.FirstOrDefault(choice => choice.Key == kindKey);
         if (accounts.Count > 0)
             PaintAccounts();
         if (waiting.Count > 0)
@@ -409,6 +490,12 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
     private void NotifyAdding()
     {
         Notify(nameof(IsAdding));
+        Notify(nameof(IsKindChoiceVisible));
+        Notify(nameof(KindChoices));
+        Notify(nameof(SelectedKindChoice));
+        Notify(nameof(NewName));
+        Notify(nameof(AddRefusal));
+        Notify(nameof(HasAddRefusal));
         Notify(nameof(SettlementAccounts));
         Notify(nameof(ShowsSettlesInto));
         Notify(nameof(HasNoSettlementAccounts));

@@ -23,4 +23,10 @@ public sealed class MoneyAccountsStrings(ILocaliser localiser)
     public string SettlesIntoLabel => localiser.Text(MoneyAccountsPageStringKeys.FieldSettles);
     public string SettlesIntoHint => localiser.Text(MoneyAccountsPageStringKeys.SettlesHint);
     public string SettlesIntoNone => localiser.Text(MoneyAccountsPageStringKeys.SettlesNone);
+    public string Kind => localiser.Text(MoneyAccountsPageStringKeys.FieldKind);
+    public string AddTitle => localiser.Text(MoneyAccountsPageStringKeys.PanelAddTitle);
+    public string NameLabel => localiser.Text(MoneyAccountsPageStringKeys.FieldName);
+    public string NameHint => localiser.Text(MoneyAccountsPageStringKeys.NameHint);
+    public string SaveAdd => localiser.Text(MoneyAccountsPageStringKeys.SaveAdd);
+    public string Cancel => localiser.Text(MoneyAccountsPageStringKeys.Cancel);
 }

@@ -3,6 +3,7 @@ using TalroVia.Application.Reporting;
 using TalroVia.Application.Security;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Monetary;
+using TalroVia.Domain.Finance;
 using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Views;
 
@@ -184,7 +185,7 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
         if (!row.CanDrill) return;
         drilled = row;
         drillRows = [];
-        Refresh();
+        RefreshKeys();
         var outcome = await services.Statements.DrillThrough.InvokeAsync(services.Actor(),
             new DrillThroughRequest(row.AccountCode, Picker.Selection.Range), CancellationToken.None).ConfigureAwait(true);
         if (!ReferenceEquals(drilled, row)) return;
@@ -195,7 +196,7 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
                 services.Formatter.Amount(Money.FromScaledUnits(posting.Debit - posting.Credit, services.Currency)),
                 new DateTimeOffset(posting.BusinessDay.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero)))]
             : [];
-        Refresh();
+        RefreshKeys();
     }
 
     /// <summary>Shows the trial balance for the chosen period in place of the statements.</summary>
@@ -224,7 +225,7 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
         if (drilled is null) return;
         drilled = null;
         drillRows = [];
-        Refresh();
+        RefreshKeys();
     }
 
     /// <summary>Turns the postings between oldest first and newest first.</summary>
@@ -271,7 +272,7 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
     private void Render()
     {
         BuildCards();
-        Refresh();
+        RefreshKeys();
     }
 
     private void BuildCards()
@@ -350,8 +351,6 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
                     BigFigureIsLoss = net.IsNegative;
                     BigFigureCaption = Localiser.Text(net.IsNegative ? MoneyStatementsStringKeys.SumLoss : MoneyStatementsStringKeys.SumProfit);
                 }
-                ProfitCard = new MoneyStatementCard(Localiser.Text(Key == KeyProfit ? MoneyStatementsStringKeys.TabProfit
-                    : MoneyStatementsStringKeys.SoldTitle), period, rows);
                 SummaryCards = Key == KeyProfit
                     ?
                     [
@@ -359,6 +358,28 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
                         new MoneyStatementTile(Localiser.Text(MoneyStatementsStringKeys.SpentTitle), formatter.Amount(made.OperatingExpenses), StatTone.Neutral),
                     ]
                     : [];
+                if (Key == KeyProfit)
+                {
+                    ProfitCard = new MoneyStatementCard(Localiser.Text(MoneyStatementsStringKeys.TabProfit), period, rows);
+                    break;
+                }
+                // Sales and expenses: what was sold (the revenue sections) beside what was spent (the rest).
+                bool IsSold(StatementLine line) => ChartOfAccounts.Find(line.AccountCode)?.Section is
+                    StatementSection.SalesRevenue or StatementSection.SalesReturns or StatementSection.DiscountsGiven or StatementSection.OtherIncome;
+                var sold = made.Lines.Where(line => !line.IsSubtotal && IsSold(line)).Select(RowOf).Append(new MoneyStatementRow(
+                    Localiser.Text(MoneyStatementsStringKeys.SoldTitle), string.Empty, formatter.AmountPlain(made.NetRevenue + made.OtherIncome),
+                    string.Empty, string.Empty, MoneyStatementRowKind.Total)).ToList();
+                var spentLines = made.Lines.Where(line => !line.IsSubtotal && line.AccountCode != 0 && !IsSold(line)).ToList();
+                var spentTotal = spentLines.Aggregate(Money.Zero(made.NetRevenue.Currency), (sum, line) => sum + line.Amount);
+                var spent = spentLines.Select(RowOf).Append(new MoneyStatementRow(Localiser.Text(MoneyStatementsStringKeys.SpentTitle),
+                    string.Empty, formatter.AmountPlain(spentTotal), string.Empty, string.Empty, MoneyStatementRowKind.Total)).ToList();
+                ProfitCard = new MoneyStatementCard(Localiser.Text(MoneyStatementsStringKeys.SoldTitle), period, sold);
+                PositionCard = new MoneyStatementCard(Localiser.Text(MoneyStatementsStringKeys.SpentTitle), period, spent);
+                SummaryCards =
+                [
+                    new MoneyStatementTile(Localiser.Text(MoneyStatementsStringKeys.SoldTitle), formatter.Amount(made.NetRevenue + made.OtherIncome), StatTone.Neutral),
+                    new MoneyStatementTile(Localiser.Text(MoneyStatementsStringKeys.SpentTitle), formatter.Amount(spentTotal), StatTone.Neutral),
+                ];
                 break;
         }
     }
@@ -368,5 +389,31 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
         services.Formatter.AmountPlain(line.Amount), string.Empty, string.Empty,
         line.IsSubtotal ? MoneyStatementRowKind.Subtotal : MoneyStatementRowKind.Line, line.AccountCode);
 
-    private string Label(string key) => key.Length == 0 ? string.Empty : Localiser.Text(ResourceKey.For(key));
+    private string Label(string key) => key.Length == 0 ? string.Empty
+        : key.StartsWith(CashFlowSource, StringComparison.Ordinal) ? Localiser.Text(CashFlowLabel(key[CashFlowSource.Length..]))
+        : Localiser.Text(ResourceKey.For(key));
+
+    /// <summary>The prefix the cash statement names its lines by, one per kind of document the money moved on.</summary>
+    private const string CashFlowSource = "finance.cashflow.source.";
+
+    /// <summary>A cash line's words, by the kind of document (the ledger's source type) it moved on.</summary>
+    private static ResourceKey CashFlowLabel(string sourceType) => sourceType switch
+    {
+        "2" => MoneyStatementsStringKeys.CfSales,
+        "3" => MoneyStatementsStringKeys.CfRefunds,
+        "100" => MoneyStatementsStringKeys.CfRefundsUndone,
+        "4" => MoneyStatementsStringKeys.CfBills,
+        "5" => MoneyStatementsStringKeys.CfSuppliersBack,
+        "15" => MoneyStatementsStringKeys.CfCustomers,
+        "28" => MoneyStatementsStringKeys.CfCustomerRefunds,
+        "16" => MoneyStatementsStringKeys.CfSupplierPayments,
+        "17" or "93" => MoneyStatementsStringKeys.CfExpenses,
+        "25" => StatementStringKeys.AccountSalariesAndWages,
+        "21" => MoneyStatementsStringKeys.CfDrawer,
+        "91" or "92" => StatementStringKeys.AccountBankCharges,
+        "96" => MoneyStatementsStringKeys.CfOpening,
+        "101" => MoneyStatementsStringKeys.CfOwnerCapital,
+        "102" => MoneyStatementsStringKeys.CfOwnerDrawings,
+        _ => MoneyStatementsStringKeys.CfOther,
+    };
 }

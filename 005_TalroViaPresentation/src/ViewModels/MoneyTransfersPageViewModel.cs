@@ -49,7 +49,8 @@ public sealed partial class MoneyTransfersPageViewModel : LocalisedViewModel, IK
     this.PageKeys = new PageKeys(
       services.Localiser,
       null,
-      SalesCommand.PageNew);
+      SalesCommand.PageNew,
+      SalesCommand.PageSave);
     this.New = new NewTransferViewModel(services);
     this.Detail = new TransferDetailViewModel(services);
     this.New.Moved += this.OnMoved;

@@ -420,6 +420,9 @@ public sealed partial class NewTransferViewModel : LocalisedViewModel
         if (from is not null && to is not null && from.Uid == to.Uid)
             return (localiser.Text(MoneyTransferStringKeys.LiveSame), string.Empty);
         if (!amountRead || from is null) return (string.Empty, string.Empty);
+        // A zero amount moves nothing; that, not the fee, is the reason.
+        if (amount.IsZero)
+            return (localiser.Text(MoneyTransferStringKeys.RefusalNothingToMove), string.Empty);
         // LiveCheck does not look at a negative fee. Only SubmitAsync refuses that case.
         if (feeRead && fee >= amount)
             return (localiser.Text(MoneyTransferStringKeys.LiveFeeTooBig), string.Empty);

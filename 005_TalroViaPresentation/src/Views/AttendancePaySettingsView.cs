@@ -343,7 +343,12 @@ public sealed class AttendancePaySettingsView : UserControl
         row.Children.Add(Cell(name, 1));
         row.Children.Add(Cell(Hint("HowText", null), 2));
         var remove = new Button();
-        remove.Bind(ContentControl.ContentProperty, new Binding("$parent[UserControl].DataContext.Words[row_remove]"));
+        // The page's words, read from the nearest UserControl's context; a path built in code names the ancestor by its
+        // source, because a type in "$parent[…]" is resolved only in markup.
+        remove.Bind(ContentControl.ContentProperty, new Binding("DataContext.Words[row_remove]")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
+        });
         remove.Bind(AutomationNameProperty, new Binding("RemoveName"));
         remove.Bind(IsVisibleProperty, new Binding("CanRemove"));
         remove.Click += (sender, _) =>

@@ -89,7 +89,9 @@ public sealed partial class MoneyStatementsPageView : UserControl
 
         var page = new ScrollingPage();
         Grid.SetColumn(page, 0);
-        page.Bind(IsVisibleProperty, new Binding("IsProfitLoss"));
+        // The statements, the sheet of what the shop owns and the trial balance all stand on this page; only the
+        // all-time lines take its place.
+        page.Bind(IsVisibleProperty, new Binding("!IsAllTime"));
         var column = new StackPanel { Spacing = 16 };
         page.Content = column;
         root.Children.Add(page);
