@@ -56,6 +56,17 @@ public sealed partial class ShellWindow : Window
         shell.PropertyChanged += OnShellPropertyChanged;
         // Closing the funds question any way but its own buttons backs out of it.
         FundsSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) => { shell.Funds?.Back(); e.Handled = true; });
+        // The question takes the keyboard while it is open: the arrows choose, Enter continues, Escape backs out.
+        FundsSurface.PropertyChanged += (_, e) =>
+        {
+            if (e.Property == ModalSurface.IsOpenProperty && FundsSurface.IsOpen)
+                Dispatcher.UIThread.Post(() => FundsSurface.GetVisualDescendants().OfType<ListBox>().FirstOrDefault()?.Focus(),
+                    DispatcherPriority.Loaded);
+        };
+        FundsSurface.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Escape) { shell.Funds?.Back(); e.Handled = true; }
+        };
         shell.ScanBeep?.Attach(this);
         Opened += (_, _) => FitToScreen();
         PositionChanged += (_, _) => KeepWithinWorkArea();

@@ -296,6 +296,7 @@ public sealed class FundsGuidanceViewModel : LocalisedViewModel, IFundsGuidance
         // Reset on every showing, so Continue cannot stay dead from an earlier flow.
         isBusy = false;
         isOpen = true;
+        Notify(nameof(Headline));
         Notify(nameof(IsOpen));
         Notify(nameof(CanContinue));
     }
