@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using TalroVia.Application.Finance;
+using TalroVia.Application.Payments;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Core.Editions;
@@ -141,8 +142,38 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
     public bool ShowsCredit => CreditMethod is not null;
     public bool CreditIsOn => CreditMethod?.IsEnabled == true;
 
-    /// <summary>The switch only shows the state here; nothing on this page changes it.</summary>
-    public bool CanChangeCredit => false;
+    /// <summary>Whoever manages the money accounts turns the counter's credit on or off here.</summary>
+    public bool CanChangeCredit => CanAdd;
+
+    /// <summary>Turns the customer-credit way of paying on or off at the counter, and says which it now is.</summary>
+    public async Task<bool> SetCreditAsync(bool on)
+    {
+        if (CreditMethod is not { } method || !CanChangeCredit || method.IsEnabled == on)
+        {
+            NotifyCredit();
+            return false;
+        }
+        var outcome = await services.SaveMethod.InvokeAsync(services.Actors.BeginActionAs(), method with { IsEnabled = on })
+            .ConfigureAwait(true);
+        bool applied = outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == PaymentMethodSaveVerdict.Applied;
+        if (applied)
+        {
+            services.Notifier?.Info(Strings[on ? "notice_credit_on" : "notice_credit_off"]);
+            services.PaymentMethodsChanged?.Invoke();
+        }
+        else
+        {
+            services.Notifier?.Warning(services.Localiser.Text(MoneyAccountsPageStringKeys.Refused));
+        }
+        NotifyCredit();
+        return applied;
+    }
+
+    private void NotifyCredit()
+    {
+        Notify(nameof(CreditIsOn));
+        Notify(nameof(CreditState));
+    }
 
     public string CreditState => Strings[CreditIsOn ? "notice_credit_on" : "notice_credit_off"];
 

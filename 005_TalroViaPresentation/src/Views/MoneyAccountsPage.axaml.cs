@@ -36,4 +36,9 @@ public partial class MoneyAccountsPage : UserControl
     }
 
     private void OnCancelAdd(object? sender, RoutedEventArgs e) => Model?.CancelAdd();
+
+    private void OnCreditClick(object? sender, RoutedEventArgs e)
+    {
+        if (Model is { } model) ViewTasks.Observe(model.SetCreditAsync(CreditSwitch.IsChecked == true));
+    }
 }

@@ -71,8 +71,9 @@ public sealed class ReportFamilyPageView : UserControl, IPageViewLifecycle
             MaxWidth = 560,
         };
         export.Bind(DataContextProperty, new Binding("Current.ExportDialog"));
-        export.Bind(IsVisibleProperty, new Binding("IsExportOpen"));
-        export.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Binding("DialogAccessibleName"));
+        // The dialog's own context is the export's; whether it shows, and its name, are the family page's.
+        export.Bind(IsVisibleProperty, new Binding("DataContext.IsExportOpen") { Source = this });
+        export.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Binding("DataContext.DialogAccessibleName") { Source = this });
 
         var page = new DockPanel();
         page.Children.Add(top);
