@@ -41,6 +41,25 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task A_report_tab_s_Export_shows_the_export_dialog_over_its_page()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsFinancial).DataContext);
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => tab.IsReady);
+        ReportExportDialog dialog = shop.Page.GetVisualDescendants().OfType<ReportExportDialog>().Single();
+        Assert.False(dialog.IsVisible);
+        Button export = shop.Page.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "ExportButton");
+        export.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(dialog.IsVisible && family.IsExportOpen);
+        // The dialog is drawn with its formats and its save button.
+        await StartTests.Until(() => dialog.Bounds.Height > 0);
+        Assert.Same(tab.ExportDialog, dialog.DataContext);
+        Assert.Contains(dialog.GetVisualDescendants().OfType<Button>(), button => button.Name == "SaveButton" && button.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
     public async Task The_reports_dashboard_opens_on_today_with_its_period_choices()
     {
         await using Shop shop = await Shop.OpenAsync();

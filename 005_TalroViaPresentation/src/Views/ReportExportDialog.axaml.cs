@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -11,6 +12,29 @@ public sealed partial class ReportExportDialog : global::Avalonia.Controls.UserC
 {
     private IInputElement? opener;
     private ReportExportViewModel? watched;
+
+    public ReportExportDialog()
+    {
+        InitializeComponent();
+        // Each export the page asks about is a new model: the dialog follows it, remembering what had the keyboard
+        // so that leaving the dialog gives it back.
+        DataContextChanged += (_, _) =>
+        {
+            if (watched is not null)
+            {
+                watched.Confirmed -= OnConfirmed;
+                watched.CancelRequested -= OnLeft;
+            }
+
+            watched = DataContext as ReportExportViewModel;
+            if (watched is not null)
+            {
+                opener = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+                watched.Confirmed += OnConfirmed;
+                watched.CancelRequested += OnLeft;
+            }
+        };
+    }
 
     /// <summary>
     /// Confirming leaves the panel too, so focus returns the same way as on cancel.
