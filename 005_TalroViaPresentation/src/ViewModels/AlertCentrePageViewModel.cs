@@ -427,6 +427,8 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
         }
         services.Notifier.Info(Localiser.Text(doneKey));
         await ReloadAsync(cancellationToken).ConfigureAwait(true);
+        // The count on the status strip and the menu follows what was just seen or shown again.
+        alertsChanged();
     }
 
     /// <summary>

@@ -240,6 +240,8 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
         get => newName;
         set
         {
+            // A box that only reads the same name back is no typing, so the message stays.
+            if (newName == (value ?? string.Empty)) return;
             newName = value ?? string.Empty;
             // Typing again clears the name-required message at once, without waiting for the next
             // save.

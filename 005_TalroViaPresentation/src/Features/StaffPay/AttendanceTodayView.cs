@@ -83,8 +83,8 @@ public sealed partial class AttendanceTodayView : UserControl
             Margin = new Thickness(0, 16, 0, 0),
         };
         names.Register("TodayFailure", todayFailure);
-        todayFailure.Bind(InlineNotice.TextProperty, new Binding("FailureMessage"));
-        todayFailure.Bind(IsVisibleProperty, new Binding("HasFailure"));
+        todayFailure.Bind(InlineNotice.TextProperty, new Binding("LoadFailure"));
+        todayFailure.Bind(IsVisibleProperty, new Binding("HasLoadFailure"));
         root.Children.Add(todayFailure);
 
         var body = new Grid
@@ -92,7 +92,7 @@ public sealed partial class AttendanceTodayView : UserControl
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto"),
             Margin = new Thickness(0, 16, 0, 0),
         };
-        body.Bind(IsVisibleProperty, new Binding("IsReady"));
+        body.Bind(IsVisibleProperty, new Binding("ShowsContent"));
         root.Children.Add(body);
 
         // Toolbar: day navigation and bulk marking.
@@ -111,16 +111,16 @@ public sealed partial class AttendanceTodayView : UserControl
         previousDay.Classes.Add("secondary");
         previousDay.Bind(WidthProperty, new DynamicResourceExtension("BrarivanControlHeight"));
         previousDay.Click += OnPrevious;
-        previousDay.Bind(AutomationProperties.NameProperty, new Binding("Labels.PreviousDay"));
+        previousDay.Bind(AutomationProperties.NameProperty, new Binding("Words[today_previous]"));
         toolbar.Children.Add(previousDay);
 
         var dayBox = new DatePickerBox { Name = "DayBox", Width = 300 };
         names.Register("DayBox", dayBox);
         Grid.SetColumn(dayBox, 1);
-        dayBox.Bind(DatePickerBox.RuleProperty, new Binding("DayRule"));
-        dayBox.Bind(DatePickerBox.SelectedDateProperty, new Binding("Day") { Mode = BindingMode.TwoWay });
-        dayBox.Bind(DatePickerBox.AccessibleNameProperty, new Binding("Labels.Day"));
-        dayBox.Bind(DatePickerBox.CalendarLabelProperty, new Binding("Labels.Calendar"));
+        dayBox.Bind(DatePickerBox.RuleProperty, new Binding("DateRule"));
+        dayBox.Bind(DatePickerBox.SelectedDateProperty, new Binding("SelectedDate") { Mode = BindingMode.TwoWay });
+        dayBox.Bind(DatePickerBox.AccessibleNameProperty, new Binding("Words[today_date]"));
+        dayBox.Bind(DatePickerBox.CalendarLabelProperty, new Binding("Words[today_calendar]"));
         toolbar.Children.Add(dayBox);
 
         var nextDay = new Button { Name = "NextDay", Padding = new Thickness(0), Content = InlineIcon(Symbol.ChevronRight) };
@@ -129,7 +129,7 @@ public sealed partial class AttendanceTodayView : UserControl
         nextDay.Classes.Add("secondary");
         nextDay.Bind(WidthProperty, new DynamicResourceExtension("BrarivanControlHeight"));
         nextDay.Click += OnNext;
-        nextDay.Bind(AutomationProperties.NameProperty, new Binding("Labels.NextDay"));
+        nextDay.Bind(AutomationProperties.NameProperty, new Binding("Words[today_next]"));
         toolbar.Children.Add(nextDay);
 
         var goToday = new Button { Name = "GoToday" };
@@ -138,7 +138,7 @@ public sealed partial class AttendanceTodayView : UserControl
         goToday.Classes.Add("secondary");
         goToday.BindClass("chip-on", new Binding("IsToday"), null);
         goToday.Click += OnToday;
-        goToday.Bind(ContentControl.ContentProperty, new Binding("Labels.Today"));
+        goToday.Bind(ContentControl.ContentProperty, new Binding("Words[today_go_today]"));
         toolbar.Children.Add(goToday);
 
         var markEveryone = new Button { Name = "MarkEveryone" };
@@ -147,7 +147,7 @@ public sealed partial class AttendanceTodayView : UserControl
         markEveryone.Classes.Add("secondary");
         markEveryone.Bind(IsVisibleProperty, new Binding("CanMarkEveryone"));
         markEveryone.Click += OnMarkEveryone;
-        markEveryone.Bind(AutomationProperties.NameProperty, new Binding("Labels.MarkEveryone"));
+        markEveryone.Bind(AutomationProperties.NameProperty, new Binding("Words[today_mark_everyone]"));
         toolbar.Children.Add(markEveryone);
 
         var markContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -155,13 +155,13 @@ public sealed partial class AttendanceTodayView : UserControl
         markContent.Children.Add(InlineIcon(Symbol.CheckmarkCircle));
 
         var markText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        markText.Bind(TextBlock.TextProperty, new Binding("Labels.MarkEveryone"));
+        markText.Bind(TextBlock.TextProperty, new Binding("Words[today_mark_everyone]"));
         markContent.Children.Add(markText);
 
         var keycap = new Border { VerticalAlignment = VerticalAlignment.Center };
         keycap.Classes.Add("keycap");
         var keycapText = new TextBlock();
-        keycapText.Bind(TextBlock.TextProperty, new Binding("MarkEveryoneShortcut"));
+        keycapText.Bind(TextBlock.TextProperty, new Binding("MarkEveryoneKey"));
         keycap.Child = keycapText;
         markContent.Children.Add(keycap);
 
@@ -174,15 +174,15 @@ public sealed partial class AttendanceTodayView : UserControl
         };
         names.Register("MissingExits", missingExits);
         Grid.SetRow(missingExits, 1);
-        missingExits.Bind(ItemsControl.ItemsSourceProperty, new Binding("MissingExits"));
-        missingExits.Bind(IsVisibleProperty, new Binding("HasMissingExits"));
+        missingExits.Bind(ItemsControl.ItemsSourceProperty, new Binding("Strips"));
+        missingExits.Bind(IsVisibleProperty, new Binding("HasStrips"));
         body.Children.Add(missingExits);
 
         var dayTiles = new SummaryTiles { Name = "DayTiles", Margin = new Thickness(0, 0, 0, 16) };
         names.Register("DayTiles", dayTiles);
         Grid.SetRow(dayTiles, 2);
         dayTiles.Bind(SummaryTiles.TilesProperty, new Binding("Tiles"));
-        dayTiles.Bind(IsVisibleProperty, new Binding("HasTiles"));
+        dayTiles.Bind(IsVisibleProperty, new Binding("ShowsTiles"));
         body.Children.Add(dayTiles);
 
         // Attendance table.
@@ -206,11 +206,11 @@ public sealed partial class AttendanceTodayView : UserControl
             Margin = new Thickness(16, 0, 16, 0),
         };
         head.Child = headGrid;
-        headGrid.Children.Add(HeaderCell(0, "Labels.Employee"));
-        headGrid.Children.Add(HeaderCell(1, "Labels.Status"));
-        headGrid.Children.Add(HeaderCell(2, "Labels.ClockIn"));
-        headGrid.Children.Add(HeaderCell(3, "Labels.ClockOut"));
-        headGrid.Children.Add(HeaderCell(4, "Labels.Note"));
+        headGrid.Children.Add(HeaderCell(0, "Words[today_column_person]"));
+        headGrid.Children.Add(HeaderCell(1, "Words[today_column_today]"));
+        headGrid.Children.Add(HeaderCell(2, "Words[today_column_came_in]"));
+        headGrid.Children.Add(HeaderCell(3, "Words[today_column_left]"));
+        headGrid.Children.Add(HeaderCell(4, "Words[today_column_note]"));
 
         var todayRows = new ItemsControl
         {
@@ -230,7 +230,7 @@ public sealed partial class AttendanceTodayView : UserControl
             Margin = new Thickness(24),
         };
         Grid.SetRow(emptyHint, 1);
-        emptyHint.Bind(TextBlock.TextProperty, new Binding("EmptyMessage"));
+        emptyHint.Bind(TextBlock.TextProperty, new Binding("EmptyText"));
         emptyHint.Classes.Add("hint");
         emptyHint.Bind(IsVisibleProperty, new Binding("IsEmpty"));
         tableGrid.Children.Add(emptyHint);

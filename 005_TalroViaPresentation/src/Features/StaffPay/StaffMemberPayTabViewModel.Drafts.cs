@@ -46,7 +46,15 @@ public sealed partial class StaffMemberPayTabViewModel
     }
 
     /// <summary>Whether the basis draft differs from what was read.</summary>
-    private bool BasisDirty() => setup is not null && (basis?.Kind, fromDate, AmountField.Text) != basisBaseline;
+    private bool BasisDirty() => setup is not null
+        && ((basis?.Kind, fromDate) != (basisBaseline.Kind, basisBaseline.From) || !SameAmount(AmountField.Text, basisBaseline.Amount));
+
+    /// <summary>The amount box shows the figure in the shop's own grouping ("1,500" for the "1500" read), which is the
+    /// same amount and no change.</summary>
+    private bool SameAmount(string? shown, string read) =>
+        services.Formatter.TryParseAmount(shown ?? string.Empty, out var typed) && services.Formatter.TryParseAmount(read, out var stored)
+            ? typed == stored
+            : (shown ?? string.Empty) == read;
 
     /// <summary>Whether the profile draft differs from what was read.</summary>
     private bool ProfileDirty() => setup is not null && CaptureProfile() != profileBaseline;
