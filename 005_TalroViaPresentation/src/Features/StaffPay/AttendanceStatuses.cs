@@ -58,7 +58,7 @@ public static class AttendanceStatuses
         AttendanceDayKind.WeekOff => DayMarkKind.WeekOff,
         AttendanceDayKind.Holiday => DayMarkKind.Holiday,
         AttendanceDayKind.NotMarked => earnsNothingWhenUnmarked
-            ? DayMarkKind.Holiday : DayMarkKind.Absent,
+            ? DayMarkKind.NotMarkedUnpaid : DayMarkKind.NotMarkedCounts,
         _ => null,
     };
 }
