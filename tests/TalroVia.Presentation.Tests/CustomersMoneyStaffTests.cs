@@ -279,4 +279,82 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(pay.ShowsTable);
         Assert.Contains(pay.Rows, row => row.Name == person.Name);
     }
+    /// <summary>A key pressed on a page reaches that page's own handling: Ctrl+S in the expense form asks for its
+    /// amount, and the transfer form and the dashboard take a key without a refusal of the key itself.</summary>
+    [AvaloniaFact]
+    public async Task Keys_typed_in_the_expense_and_transfer_forms_and_on_the_dashboard_reach_their_pages()
+    {
+        using Shop shop = await SignedInAsync();
+        static void Press(Control page, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
+            page.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers, Source = page });
+
+        Control expensesPage = shop.Open(NavigationDestination.MoneyExpenses);
+        var expenses = (ExpensesPageViewModel)expensesPage.DataContext!;
+        await expenses.BeginRecordAsync();
+        Assert.True(expenses.Form.IsOpen);
+        Press(expensesPage, Key.D3);
+        Press(expensesPage, Key.S, KeyModifiers.Control);
+        await StartTests.Until(() => expenses.Form.AmountMessage.Length > 0);
+        Assert.Equal("Type an amount above zero.", expenses.Form.AmountMessage);
+
+        Control transfersPage = shop.Open(NavigationDestination.MoneyTransfers);
+        var transfers = (MoneyTransfersPageViewModel)transfersPage.DataContext!;
+        await transfers.BeginNewAsync();
+        Press(transfersPage, Key.D0);
+        Press(transfersPage, Key.S, KeyModifiers.Control);
+
+        Press(shop.Open(NavigationDestination.ReportsDashboard), Key.A);
+    }
+
+    /// <summary>Money, Accounts: an account is added (a blank name refused), and the counter's credit is turned on.</summary>
+    [AvaloniaFact]
+    public async Task An_account_is_added_and_credit_turned_on_from_the_accounts_page()
+    {
+        using Shop shop = await SignedInAsync();
+        var accounts = (MoneyAccountsPageViewModel)shop.Open(NavigationDestination.MoneyAccounts).DataContext!;
+        await accounts.LoadAsync();
+        accounts.BeginAdd();
+        Assert.True(accounts.IsAdding && accounts.IsKindChoiceVisible);
+        Assert.False(await accounts.SaveAddAsync());
+        Assert.True(accounts.HasAddRefusal);
+        accounts.NewName = "Meezan Bank";
+        Assert.True(await accounts.SaveAddAsync());
+        Assert.Contains(accounts.Rows, row => row.Name == "Meezan Bank" && row.KindText == "Bank");
+
+        Assert.True(accounts.CanChangeCredit && !accounts.CreditIsOn);
+        Assert.True(await accounts.SetCreditAsync(true));
+        Assert.True(accounts.CreditIsOn);
+        Assert.Contains(shop.Host.PaymentMethods.List(), method => method.BehaviourClass == PaymentBehaviourClass.Credit && method.IsEnabled);
+    }
+
+    /// <summary>An expense from an empty till asks the funds question over the shell; paid anyway, it stands on the cash
+    /// statement under its own name, and the sheet of what the shop owns keeps its page.</summary>
+    [AvaloniaFact]
+    public async Task An_expense_short_of_money_asks_over_the_shell_and_shows_on_the_cash_statement()
+    {
+        using Shop shop = await SignedInAsync();
+        var shell = new ShellWindow(shop.Shell);
+        shell.Show();
+        ModalSurface question = shell.GetVisualDescendants().OfType<ModalSurface>().Single(surface => surface.Name == "FundsSurface");
+        var expenses = (ExpensesPageViewModel)shop.Open(NavigationDestination.MoneyExpenses).DataContext!;
+        await expenses.BeginRecordAsync();
+        expenses.Form.AmountText = "350";
+        expenses.Form.SelectedCategory = expenses.Form.Categories[0];
+        Task<bool> saving = expenses.Form.SaveAsync();
+        await StartTests.Until(() => shop.Host.FundsGuidance.IsOpen && question.IsOpen);
+        shop.Host.FundsGuidance.Select(shop.Host.FundsGuidance.Choices.Single(choice => choice.Answer == FundsAnswer.PayAnyway));
+        shop.Host.FundsGuidance.Continue();
+        Assert.True(await saving);
+        shell.Close();
+
+        Control page = shop.Open(NavigationDestination.MoneyStatements);
+        var statements = (MoneyStatementsPageViewModel)page.DataContext!;
+        statements.SelectedPeriod = statements.Periods.Single(chip => chip.Key == "cash");
+        await statements.LoadAsync();
+        Assert.Contains(statements.ProfitCard!.Rows, row => row.Label == "Expenses" && row.Amount.Contains("350"));
+        statements.SelectedPeriod = statements.Periods.Single(chip => chip.Key == "own");
+        await statements.LoadAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(page.GetVisualDescendants().OfType<ChipTabs>().Single().IsEffectivelyVisible);
+    }
 }
