@@ -279,6 +279,7 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(pay.ShowsTable);
         Assert.Contains(pay.Rows, row => row.Name == person.Name);
     }
+
     /// <summary>A key pressed on a page reaches that page's own handling: Ctrl+S in the expense form asks for its
     /// amount, and the transfer form and the dashboard take a key without a refusal of the key itself.</summary>
     [AvaloniaFact]
@@ -356,5 +357,49 @@ public sealed class CustomersMoneyStaffTests
         await statements.LoadAsync();
         Dispatcher.UIThread.RunJobs();
         Assert.True(page.GetVisualDescendants().OfType<ChipTabs>().Single().IsEffectivelyVisible);
+    }
+    /// <summary>Attendance: the Today tab names its day and its columns, and the register shows days nobody marked as not
+    /// marked, not as absent.</summary>
+    [AvaloniaFact]
+    public async Task Attendance_names_its_day_and_shows_unmarked_days_as_not_marked()
+    {
+        using Shop shop = await SignedInAsync();
+        var attendance = (StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
+        await attendance.LoadAsync();
+        Dispatcher.UIThread.RunJobs();
+        AttendanceTodayView today = shop.Window.GetVisualDescendants().OfType<AttendanceTodayView>().Single();
+        Assert.False(string.IsNullOrEmpty(today.GetVisualDescendants().OfType<DatePickerBox>().Single().Text));
+        Assert.Contains(today.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == attendance.Today.Words["today_column_person"]);
+
+        await attendance.Register.LoadAsync();
+        var cells = Assert.Single(attendance.Register.People).Cells;
+        Assert.Contains(cells, cell => cell.Kind == DayMarkKind.NotMarkedCounts);
+        Assert.DoesNotContain(cells, cell => cell.Kind == DayMarkKind.Absent);
+    }
+    /// <summary>Setup, Point of sale, Pay: a holiday added there is listed with its Remove button, and the tab opens
+    /// again with it.</summary>
+    [AvaloniaFact]
+    public async Task A_holiday_added_on_the_pay_settings_is_listed_with_its_remove_button()
+    {
+        using Shop shop = await SignedInAsync();
+        for (int visit = 0; visit < 2; visit++)
+        {
+            Control page = shop.Open(NavigationDestination.SetupPointOfSale);
+            var settings = (TalroVia.Presentation.Setup.SettingsPageViewModel)page.DataContext!;
+            settings.SelectTab(Assert.Single(settings.Tabs, tab => tab.Label == "Pay").Key);
+            await StartTests.Until(() => page.GetVisualDescendants().OfType<AttendancePaySettingsView>().Any());
+            AttendancePaySettingsView view = page.GetVisualDescendants().OfType<AttendancePaySettingsView>().Single();
+            var pay = (AttendancePaySettingsViewModel)view.DataContext!;
+            await StartTests.Until(() => pay.IsLoaded);
+            if (visit == 0)
+            {
+                pay.BeginAdd();
+                pay.AddName = "Quaid-e-Azam Day";
+                pay.AddFirst = new DateOnly(2026, 12, 25);
+                await pay.SaveAddAsync();
+            }
+
+            await StartTests.Until(() => view.GetVisualDescendants().OfType<Button>().Any(button => Equals(button.Content, pay.Words["row_remove"])));
+        }
     }
 }
