@@ -402,4 +402,27 @@ public sealed class CustomersMoneyStaffTests
             await StartTests.Until(() => view.GetVisualDescendants().OfType<Button>().Any(button => Equals(button.Content, pay.Words["row_remove"])));
         }
     }
+    /// <summary>Staff, Members: the hand-over and archive dialogs stay hidden while nobody is open, and a person whose pay
+    /// basis was saved has nothing unsaved on their pay tab.</summary>
+    [AvaloniaFact]
+    public async Task A_person_with_a_saved_pay_basis_leaves_with_nothing_unsaved()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffMembers);
+        var members = (StaffMembersPageViewModel)page.DataContext!;
+        await members.LoadAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(page.GetVisualDescendants().OfType<PinBox>(), pin => pin.IsEffectivelyVisible);
+
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(owner, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Daily, Money.FromDecimal(1500m, shop.Host.BaseCurrency)));
+        Assert.True(await members.OpenPersonAsync(owner));
+        await StartTests.Until(() => members.Tabs.Any(tab => tab is StaffMemberPayTabViewModel));
+        var payTab = members.Tabs.OfType<StaffMemberPayTabViewModel>().Single();
+        members.SelectedTab = payTab;
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<TextBox>().Any(box => box.IsEffectivelyVisible && box.Text == "1,500"));
+        Assert.False(members.IsDirty);
+    }
 }
