@@ -149,7 +149,7 @@ public sealed class CustomersMoneyStaffTests
 
         var money = (MoneyAccountsPageViewModel)shop.Open(NavigationDestination.MoneyAccounts).DataContext!;
         Assert.True(money.ShowsCredit && money.CreditIsOn);
-        Assert.Equal("Credit on", money.CreditState);
+        Assert.Equal("Credit is on: the counter offers it to named customers", money.CreditState);
 
         var (view, counter) = await PayForBilalAsync(shop);
         PaymentViewModel payment = counter.Payment!;
@@ -337,16 +337,22 @@ public sealed class CustomersMoneyStaffTests
         var shell = new ShellWindow(shop.Shell);
         shell.Show();
         ModalSurface question = shell.GetVisualDescendants().OfType<ModalSurface>().Single(surface => surface.Name == "FundsSurface");
-        var expenses = (ExpensesPageViewModel)shop.Open(NavigationDestination.MoneyExpenses).DataContext!;
+        Control expensesPage = shop.Open(NavigationDestination.MoneyExpenses);
+        var expenses = (ExpensesPageViewModel)expensesPage.DataContext!;
         await expenses.BeginRecordAsync();
         expenses.Form.AmountText = "350";
         expenses.Form.SelectedCategory = expenses.Form.Categories[0];
-        Task<bool> saving = expenses.Form.SaveAsync();
+        Task<bool> saving = expenses.Form.SaveAndAddAnotherAsync();
         await StartTests.Until(() => shop.Host.FundsGuidance.IsOpen && question.IsOpen);
         shop.Host.FundsGuidance.Select(shop.Host.FundsGuidance.Choices.Single(choice => choice.Answer == FundsAnswer.PayAnyway));
         shop.Host.FundsGuidance.Continue();
         Assert.True(await saving);
         shell.Close();
+        // The next expense starts on the same account, named with what it now holds.
+        Dispatcher.UIThread.RunJobs();
+        AccountPicker from = expensesPage.GetVisualDescendants().OfType<AccountPicker>().Single();
+        Assert.Same(expenses.Form.SelectedAccount, from.SelectedItem);
+        Assert.Contains(from.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Cash in hand  ·  Rs. -350.00");
 
         Control page = shop.Open(NavigationDestination.MoneyStatements);
         var statements = (MoneyStatementsPageViewModel)page.DataContext!;
@@ -368,7 +374,13 @@ public sealed class CustomersMoneyStaffTests
         await attendance.LoadAsync();
         Dispatcher.UIThread.RunJobs();
         AttendanceTodayView today = shop.Window.GetVisualDescendants().OfType<AttendanceTodayView>().Single();
-        Assert.False(string.IsNullOrEmpty(today.GetVisualDescendants().OfType<DatePickerBox>().Single().Text));
+        DatePickerBox dayBox = today.GetVisualDescendants().OfType<DatePickerBox>().Single();
+        Assert.False(string.IsNullOrEmpty(dayBox.Text));
+        // A day picked on the calendar is the day the box then reads, and the day the tab shows.
+        DateOnly earlier = attendance.Today.Day.AddDays(-3);
+        dayBox.Pick(earlier);
+        Assert.True(((TalroVia.Core.Input.DateRule)attendance.Today.DateRule).TryRead(dayBox.Text!, out DateOnly shown) && shown == earlier, dayBox.Text);
+        Assert.Equal(earlier, attendance.Today.SelectedDate);
         Assert.Contains(today.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == attendance.Today.Words["today_column_person"]);
 
         await attendance.Register.LoadAsync();
