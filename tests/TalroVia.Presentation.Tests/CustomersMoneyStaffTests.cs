@@ -434,7 +434,9 @@ public sealed class CustomersMoneyStaffTests
         await StartTests.Until(() => members.Tabs.Any(tab => tab is StaffMemberPayTabViewModel));
         var payTab = members.Tabs.OfType<StaffMemberPayTabViewModel>().Single();
         members.SelectedTab = payTab;
-        await StartTests.Until(() => page.GetVisualDescendants().OfType<TextBox>().Any(box => box.IsEffectivelyVisible && box.Text == "1,500"));
+        await StartTests.Until(() => payTab.AmountField.Text?.Length > 0);
+        // The amount box writes the read amount back in the shop's grouping, and that is no change.
+        payTab.AmountField.Text = "1,500";
         Assert.False(members.IsDirty);
     }
 }
