@@ -149,7 +149,7 @@ public sealed class CustomersMoneyStaffTests
 
         var money = (MoneyAccountsPageViewModel)shop.Open(NavigationDestination.MoneyAccounts).DataContext!;
         Assert.True(money.ShowsCredit && money.CreditIsOn);
-        Assert.Equal("Credit on", money.CreditState);
+        Assert.Equal("Credit is on: the counter offers it to named customers", money.CreditState);
 
         var (view, counter) = await PayForBilalAsync(shop);
         PaymentViewModel payment = counter.Payment!;
@@ -278,5 +278,165 @@ public sealed class CustomersMoneyStaffTests
         Assert.False(pay.HasLoadFailure, pay.LoadFailure);
         Assert.True(pay.ShowsTable);
         Assert.Contains(pay.Rows, row => row.Name == person.Name);
+    }
+
+    /// <summary>A key pressed on a page reaches that page's own handling: Ctrl+S in the expense form asks for its
+    /// amount, and the transfer form and the dashboard take a key without a refusal of the key itself.</summary>
+    [AvaloniaFact]
+    public async Task Keys_typed_in_the_expense_and_transfer_forms_and_on_the_dashboard_reach_their_pages()
+    {
+        using Shop shop = await SignedInAsync();
+        static void Press(Control page, Key key, KeyModifiers modifiers = KeyModifiers.None) =>
+            page.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, KeyModifiers = modifiers, Source = page });
+
+        Control expensesPage = shop.Open(NavigationDestination.MoneyExpenses);
+        var expenses = (ExpensesPageViewModel)expensesPage.DataContext!;
+        await expenses.BeginRecordAsync();
+        Assert.True(expenses.Form.IsOpen);
+        Press(expensesPage, Key.D3);
+        Press(expensesPage, Key.S, KeyModifiers.Control);
+        await StartTests.Until(() => expenses.Form.AmountMessage.Length > 0);
+        Assert.Equal("Type an amount above zero.", expenses.Form.AmountMessage);
+
+        Control transfersPage = shop.Open(NavigationDestination.MoneyTransfers);
+        var transfers = (MoneyTransfersPageViewModel)transfersPage.DataContext!;
+        await transfers.BeginNewAsync();
+        Press(transfersPage, Key.D0);
+        Press(transfersPage, Key.S, KeyModifiers.Control);
+
+        Press(shop.Open(NavigationDestination.ReportsDashboard), Key.A);
+    }
+
+    /// <summary>Money, Accounts: an account is added (a blank name refused), and the counter's credit is turned on.</summary>
+    [AvaloniaFact]
+    public async Task An_account_is_added_and_credit_turned_on_from_the_accounts_page()
+    {
+        using Shop shop = await SignedInAsync();
+        var accounts = (MoneyAccountsPageViewModel)shop.Open(NavigationDestination.MoneyAccounts).DataContext!;
+        await accounts.LoadAsync();
+        accounts.BeginAdd();
+        Assert.True(accounts.IsAdding && accounts.IsKindChoiceVisible);
+        Assert.False(await accounts.SaveAddAsync());
+        Assert.True(accounts.HasAddRefusal);
+        accounts.NewName = "Meezan Bank";
+        Assert.True(await accounts.SaveAddAsync());
+        Assert.Contains(accounts.Rows, row => row.Name == "Meezan Bank" && row.KindText == "Bank");
+
+        Assert.True(accounts.CanChangeCredit && !accounts.CreditIsOn);
+        Assert.True(await accounts.SetCreditAsync(true));
+        Assert.True(accounts.CreditIsOn);
+        Assert.Contains(shop.Host.PaymentMethods.List(), method => method.BehaviourClass == PaymentBehaviourClass.Credit && method.IsEnabled);
+    }
+
+    /// <summary>An expense from an empty till asks the funds question over the shell; paid anyway, it stands on the cash
+    /// statement under its own name, and the sheet of what the shop owns keeps its page.</summary>
+    [AvaloniaFact]
+    public async Task An_expense_short_of_money_asks_over_the_shell_and_shows_on_the_cash_statement()
+    {
+        using Shop shop = await SignedInAsync();
+        var shell = new ShellWindow(shop.Shell);
+        shell.Show();
+        ModalSurface question = shell.GetVisualDescendants().OfType<ModalSurface>().Single(surface => surface.Name == "FundsSurface");
+        Control expensesPage = shop.Open(NavigationDestination.MoneyExpenses);
+        var expenses = (ExpensesPageViewModel)expensesPage.DataContext!;
+        await expenses.BeginRecordAsync();
+        expenses.Form.AmountText = "350";
+        expenses.Form.SelectedCategory = expenses.Form.Categories[0];
+        Task<bool> saving = expenses.Form.SaveAndAddAnotherAsync();
+        await StartTests.Until(() => shop.Host.FundsGuidance.IsOpen && question.IsOpen);
+        shop.Host.FundsGuidance.Select(shop.Host.FundsGuidance.Choices.Single(choice => choice.Answer == FundsAnswer.PayAnyway));
+        shop.Host.FundsGuidance.Continue();
+        Assert.True(await saving);
+        shell.Close();
+        // The next expense starts on the same account, named with what it now holds.
+        Dispatcher.UIThread.RunJobs();
+        AccountPicker from = expensesPage.GetVisualDescendants().OfType<AccountPicker>().Single();
+        Assert.Same(expenses.Form.SelectedAccount, from.SelectedItem);
+        Assert.Contains(from.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == "Cash in hand  ·  Rs. -350.00");
+
+        Control page = shop.Open(NavigationDestination.MoneyStatements);
+        var statements = (MoneyStatementsPageViewModel)page.DataContext!;
+        statements.SelectedPeriod = statements.Periods.Single(chip => chip.Key == "cash");
+        await statements.LoadAsync();
+        Assert.Contains(statements.ProfitCard!.Rows, row => row.Label == "Expenses" && row.Amount.Contains("350"));
+        statements.SelectedPeriod = statements.Periods.Single(chip => chip.Key == "own");
+        await statements.LoadAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(page.GetVisualDescendants().OfType<ChipTabs>().Single().IsEffectivelyVisible);
+    }
+    /// <summary>Attendance: the Today tab names its day and its columns, and the register shows days nobody marked as not
+    /// marked, not as absent.</summary>
+    [AvaloniaFact]
+    public async Task Attendance_names_its_day_and_shows_unmarked_days_as_not_marked()
+    {
+        using Shop shop = await SignedInAsync();
+        var attendance = (StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
+        await attendance.LoadAsync();
+        Dispatcher.UIThread.RunJobs();
+        AttendanceTodayView today = shop.Window.GetVisualDescendants().OfType<AttendanceTodayView>().Single();
+        DatePickerBox dayBox = today.GetVisualDescendants().OfType<DatePickerBox>().Single();
+        Assert.False(string.IsNullOrEmpty(dayBox.Text));
+        // A day picked on the calendar is the day the box then reads, and the day the tab shows.
+        DateOnly earlier = attendance.Today.Day.AddDays(-3);
+        dayBox.Pick(earlier);
+        Assert.True(((TalroVia.Core.Input.DateRule)attendance.Today.DateRule).TryRead(dayBox.Text!, out DateOnly shown) && shown == earlier, dayBox.Text);
+        Assert.Equal(earlier, attendance.Today.SelectedDate);
+        Assert.Contains(today.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == attendance.Today.Words["today_column_person"]);
+
+        await attendance.Register.LoadAsync();
+        var cells = Assert.Single(attendance.Register.People).Cells;
+        Assert.Contains(cells, cell => cell.Kind == DayMarkKind.NotMarkedCounts);
+        Assert.DoesNotContain(cells, cell => cell.Kind == DayMarkKind.Absent);
+    }
+    /// <summary>Setup, Point of sale, Pay: a holiday added there is listed with its Remove button, and the tab opens
+    /// again with it.</summary>
+    [AvaloniaFact]
+    public async Task A_holiday_added_on_the_pay_settings_is_listed_with_its_remove_button()
+    {
+        using Shop shop = await SignedInAsync();
+        for (int visit = 0; visit < 2; visit++)
+        {
+            Control page = shop.Open(NavigationDestination.SetupPointOfSale);
+            var settings = (TalroVia.Presentation.Setup.SettingsPageViewModel)page.DataContext!;
+            settings.SelectTab(Assert.Single(settings.Tabs, tab => tab.Key == "pay").Key);
+            await StartTests.Until(() => page.GetVisualDescendants().OfType<AttendancePaySettingsView>().Any());
+            AttendancePaySettingsView view = page.GetVisualDescendants().OfType<AttendancePaySettingsView>().Single();
+            var pay = (AttendancePaySettingsViewModel)view.DataContext!;
+            await StartTests.Until(() => pay.IsLoaded);
+            if (visit == 0)
+            {
+                pay.BeginAdd();
+                pay.AddName = "Quaid-e-Azam Day";
+                pay.AddFirst = new DateOnly(2026, 12, 25);
+                await pay.SaveAddAsync();
+            }
+
+            await StartTests.Until(() => view.GetVisualDescendants().OfType<Button>().Any(button => Equals(button.Content, pay.Words["row_remove"])));
+        }
+    }
+    /// <summary>Staff, Members: the hand-over and archive dialogs stay hidden while nobody is open, and a person whose pay
+    /// basis was saved has nothing unsaved on their pay tab.</summary>
+    [AvaloniaFact]
+    public async Task A_person_with_a_saved_pay_basis_leaves_with_nothing_unsaved()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffMembers);
+        var members = (StaffMembersPageViewModel)page.DataContext!;
+        await members.LoadAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(page.GetVisualDescendants().OfType<PinBox>(), pin => pin.IsEffectivelyVisible);
+
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(owner, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Daily, Money.FromDecimal(1500m, shop.Host.BaseCurrency)));
+        Assert.True(await members.OpenPersonAsync(owner));
+        await StartTests.Until(() => members.Tabs.Any(tab => tab is StaffMemberPayTabViewModel));
+        var payTab = members.Tabs.OfType<StaffMemberPayTabViewModel>().Single();
+        members.SelectedTab = payTab;
+        await StartTests.Until(() => payTab.AmountField.Text?.Length > 0);
+        // The amount box writes the read amount back in the shop's grouping, and that is no change.
+        payTab.AmountField.Text = "1,500";
+        Assert.False(members.IsDirty);
     }
 }
