@@ -234,8 +234,8 @@ public sealed class DashboardQuery
         // A null result counts as no rows, giving zero empty and zero low shelves.
         IReadOnlyList<(Guid ProductId, Quantity OnHand, Quantity ReorderPoint, StockCondition Condition)> rows = outcome.Result ?? [];
         return new ShelfSummary(
-            rows.Count(row => row.Condition is StockCondition.OutOfStock),
-            rows.Count(row => row.Condition is StockCondition.LowStock));
+            rows.Count(row => row.Condition is StockCondition.LowStock),
+            rows.Count(row => row.Condition is StockCondition.OutOfStock));
     }
 
     private Money? Sum(GuardedOutcome<IReadOnlyList<TalroVia.Domain.Finance.AccountPosition>> outcome)
