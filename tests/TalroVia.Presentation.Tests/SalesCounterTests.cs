@@ -31,7 +31,8 @@ public sealed class SalesCounterTests
     /// <summary>A stocked product with nothing on hand.</summary>
     private const string StockedBarcode = "8964000123461";
 
-    private static async Task<(SalesView View, SalesViewModel Screen, Window Window, Action Close)> OpenCounterAsync()
+    private static async Task<(SalesView View, SalesViewModel Screen, Window Window, Action Close)> OpenCounterAsync(
+        Func<ApplicationHost, Task>? prepare = null)
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.Prepare();
@@ -41,6 +42,7 @@ public sealed class SalesCounterTests
             new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
         await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
             new NewProduct { Name = "Red Widget", Price = Money.FromDecimal(50m, host.BaseCurrency), UnitCode = "piece", Barcode = StockedBarcode });
+        if (prepare is not null) await prepare(host);
         var (shown, shell, window) = StartTests.OpenShell(host);
         // The shell ignores a move to the screen already selected: step away first.
         shell.NavigateTo(NavigationDestination.Customers);
@@ -239,6 +241,32 @@ public sealed class SalesCounterTests
             Assert.Contains("100.00", payment.TotalText);
             Assert.Contains("30.00", payment.TenderedText);
             Assert.Contains("70.00", payment.QuickTenderTexts[0]);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task With_buying_from_customers_on_the_payment_takes_a_scanned_device_into_the_trade_in_form()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host => Assert.Equal(GuardVerdict.Executed,
+            (await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+                TalroVia.Application.Settings.SettingsCatalog.BuyFromCustomers.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+                TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true))).Verdict));
+        try
+        {
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            TradeInScanView scan = view.GetVisualDescendants().OfType<TradeInScanView>().Single();
+            Assert.True(scan.IsEffectivelyVisible);
+            scan.GetVisualDescendants().OfType<TextBox>().First().Focus();
+            window.KeyTextInput("356938035643809");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.TradeInModal is { IsOpen: true });
+            window.UpdateLayout();
+            Assert.True(view.GetVisualDescendants().OfType<TradeInModalView>().Single().IsEffectivelyVisible);
         }
         finally
         {

@@ -144,8 +144,8 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     /// <summary>The trade-in slot the host fills, if trade-ins are taken.</summary>
     public ITradeInPanel? TradeInPanel { get; private set; }
 
-    /// <summary>Whether Enter at the takings feeds the trade-in slot.</summary>
-    public bool ShowsTradeInScan => TradeInPanel is not null && SelectedMethod.BehaviourClass == PaymentBehaviourClass.TradeIn;
+    /// <summary>Whether the trade-in slot shows: the host attached its panel, so trade-ins are taken.</summary>
+    public bool ShowsTradeInScan => TradeInPanel is not null;
 
     /// <summary>The method being tendered.</summary>
     public PaymentMethod SelectedMethod

@@ -83,7 +83,7 @@ public sealed partial class PaymentView : UserControl
         // pushes the label down, leaving the label directly after the payout panel.
         var totalIndex = CentreColumn.Children.IndexOf(AmountLabel);
         tradeInSlot = new TradeInScanSlot();
-        // The slot shows only while the trade-in method is the one being tendered.
+        // The slot shows only while the host has attached a trade-in panel to the payment.
         tradeInSlot.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(PaymentViewModel.ShowsTradeInScan)));
         payoutPanel = new PayoutPanel();
         CentreColumn.Children.Insert(totalIndex, tradeInSlot);
@@ -297,7 +297,7 @@ public sealed partial class PaymentView : UserControl
     }
 
     /// <summary>
-    /// The payment's keys: Enter feeds a trade-in scan when that slot is showing, spends a typed voucher on a voucher
+    /// The payment's keys: Enter in the trade-in slot feeds its scan, spends a typed voucher on a voucher
     /// method, applies a typed amount to the
     /// selected method, and with nothing typed takes the payment; Escape goes back to the cart.
     /// </summary>
@@ -317,7 +317,7 @@ public sealed partial class PaymentView : UserControl
             return;
 
         e.Handled = true;
-        if (ShowsTradeInScan)
+        if (ShowsTradeInScan && tradeInSlot.IsKeyboardFocusWithin)
             ScanTradeIn();
         else if (model.IsVoucherMode && !string.IsNullOrWhiteSpace(model.VoucherCode))
             ApplyVoucher();
