@@ -113,6 +113,9 @@ public sealed class SaleTradeIns : ISaleTradeIns
                 return TradeInPlan.Refused(SaleFinalisationVerdict.RefusedTradeInSeller, code);
             }
 
+            // A CNIC typed on the form goes with the line where the seller's record has none.
+            if (seller.Cnic.Length == 0 && entry.SellerCnic is { Length: > 0 } typed) seller = seller with { Cnic = typed };
+
             // A device still held here, or one that is no device, cannot be bought in.
             var before = serials.FindByCodes([.. entry.Device.Codes.Select(each => each.Code)]).Values.FirstOrDefault();
             if (products.Find(entry.ProductUid) is not { SerialTracked: true } product || entry.Device.Codes.Count == 0
