@@ -168,7 +168,7 @@ public sealed class PurchasesTests
         // The prompt draws what is asked and its buttons' words.
         var words = ordersPage.GetVisualDescendants().OfType<ApprovalPromptView>().Single().GetVisualDescendants().OfType<TextBlock>()
             .Where(text => text.IsEffectivelyVisible).Select(text => text.Text).ToList();
-        Assert.Contains("Purchase order", words);
+        Assert.Contains(words, text => text!.StartsWith("Send purchase order PO-", StringComparison.Ordinal));
         Assert.Contains("Continue", words);
         prompt.Continue();
         prompt.SelectedUser = Assert.Single(prompt.Users);
