@@ -113,7 +113,7 @@ public sealed class SqliteBatchTraceStore : IBatchTraceStore
             statement => new BatchOrigin(
                 raw.sqlite3_column_text(statement, 0).utf8_to_string() ?? string.Empty,
                 raw.sqlite3_column_text(statement, 1).utf8_to_string() ?? string.Empty,
-                DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeMilliseconds(raw.sqlite3_column_int64(statement, 2) / 1000).UtcDateTime)));
+                DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(statement, 2)).UtcDateTime)));
         // If the batch row is missing, this returns an empty origin with no date instead of
         // throwing.
         return rows.Count > 0 ? rows[0] : new BatchOrigin(string.Empty, string.Empty, null);
