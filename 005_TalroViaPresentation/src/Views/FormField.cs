@@ -70,7 +70,8 @@ public sealed class FormField : ContentControl
         hint.Bind(TextBlock.TextProperty, new TemplateBinding(HintProperty));
         hint.Bind(IsVisibleProperty, new TemplateBinding(HintProperty) { Converter = StringConverters.IsNotNullOrEmpty });
 
-        // The message set on the field wins; without one the held InputField's message shows.
+        // The message set on the field wins; without one the held InputField's message shows. A field that holds no
+        // InputField reads its message as none, so the converter still gets every value and the set message shows.
         var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
         message.Classes.Add("field-message");
         message.Bind(TextBlock.TextProperty, new MultiBinding
@@ -85,7 +86,7 @@ public sealed class FormField : ContentControl
             Bindings =
             {
                 new Binding(nameof(Message)) { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) },
-                new Binding("Field.Message") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) },
+                new Binding("Field.Message") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent), FallbackValue = null },
             },
         });
         message.Bind(IsVisibleProperty, new Binding("Text") { Source = message, Converter = StringConverters.IsNotNullOrEmpty });
