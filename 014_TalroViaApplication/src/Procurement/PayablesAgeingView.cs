@@ -63,7 +63,7 @@ public sealed class ViewPayablesAgeingOperation
         // One row past the cap, so a report over the cap is flagged as truncated rather than
         // being a silent under-count.
         IReadOnlyList<ListedBill> page = bills.Matching(
-            BillQuery.All(request.Limit + 1).With(BillStatus.PartiallyPaid), request.AsOfUtc);
+            BillQuery.All(request.Limit + 1), request.AsOfUtc);
 
         // With Limit 50, a page of 51 rows sets truncated and a page of exactly 50 does not.
         bool truncated = page.Count > request.Limit;
