@@ -7,8 +7,10 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 
+using TalroVia.Application.Input;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.Security;
+using TalroVia.Core.Input;
 using TalroVia.Core.Monetary;
 using TalroVia.Presentation.Localisation;
 
@@ -66,8 +68,11 @@ public sealed partial class PurchaseBillsPageViewModel
     public DateOnly BillDate
     {
         get => billDate;
-        set { if (billDate != value) { billDate = value; Notify(); } }
+        set { if (billDate != value) { billDate = value; Notify(); if (enterReceipts.Count > 0) _ = PreviewAsync(); } }
     }
+
+    /// <summary>The bill date box's rule, in the shop's date format.</summary>
+    public IInputRule DateRule => InputRules.Date(services.Formatter.Profile);
 
     public string Note
     {

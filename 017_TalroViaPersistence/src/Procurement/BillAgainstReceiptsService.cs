@@ -173,8 +173,10 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
         // The bill's received time is the latest receipt time. For example, receipts dated the 3rd
         // and the 7th give the 7th.
         DateTimeOffset received = found.Max(receipt => receipt.ReceivedAtUtc);
-        // The due time is the moment of entry plus the supplier's payment terms, in Unix seconds.
-        long dueAtUtc = clock.Effective.AddDays(suppliers.Find(request.SupplierUid)?.PaymentTermsDays ?? 0).ToUnixTimeSeconds();
+        // The due time is the bill's date plus the supplier's payment terms, as the preview shows it, at the
+        // moment of entry's time of day, in Unix seconds.
+        int fromToday = request.BillDate.DayNumber - calendar.DayOf(clock.Effective).DayNumber;
+        long dueAtUtc = clock.Effective.AddDays(fromToday + (suppliers.Find(request.SupplierUid)?.PaymentTermsDays ?? 0)).ToUnixTimeSeconds();
         SupplierPaymentService.PaymentAtSave? payment = paid.ScaledUnits == 0
             ? null
             : payments.AtSave(request.SupplierUid, paid, request.PaymentMethodName, request.AccountUid, request.PaidFromCashDrawer, request.AllowOverdraft, null);
