@@ -136,6 +136,18 @@ public sealed class CustomersMoneyStaffTests
 
 
     [AvaloniaFact]
+    public async Task Show_with_no_customer_chosen_says_under_the_customer_box_that_one_is_needed()
+    {
+        using Shop shop = await SignedInAsync();
+        var view = shop.Open(NavigationDestination.CustomerStatements);
+        var statements = (CustomerStatementsViewModel)view.DataContext!;
+        await statements.ShowStatementAsync();
+        shop.Window.UpdateLayout();
+        Assert.NotEmpty(statements.CustomerMessage);
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == statements.CustomerMessage);
+    }
+
+    [AvaloniaFact]
     public async Task A_credit_sale_at_the_counter_is_owed_on_the_credit_page_and_the_account()
     {
         using Shop shop = await SignedInAsync();

@@ -285,6 +285,8 @@ public sealed class ProductsStockTests
         await page.SearchAsync();
         await page.TraceRowAsync(Assert.Single(page.Rows, row => row.BatchUid == lot));
         Assert.True(page.HasTrace, page.TraceNotice);
+        // Received today, not at the start of the clock.
+        Assert.Contains(shop.Host.Clock.Effective.Year.ToString(), page.ReceivedOnText);
     }
 
     [AvaloniaFact]

@@ -44,10 +44,10 @@ public sealed class PurchasesTests
 
         public string Said() => string.Join("|", Shell.Toasts.Entries.Select(toast => toast.Text));
 
-        public async Task<Guid> AddSupplierAsync(string name)
+        public async Task<Guid> AddSupplierAsync(string name, int termsDays = 0)
         {
             var saved = await Host.Procurement.Administration.Save.InvokeAsync(Host.Permissions.BeginActionAs(),
-                new SaveSupplier(Guid.Empty, string.Empty, name, null, null, null, "03001234567", null, null, null, null, null, 0, 0, null));
+                new SaveSupplier(Guid.Empty, string.Empty, name, null, null, null, "03001234567", null, null, null, null, null, termsDays, 0, null));
             Assert.Equal(GuardVerdict.Executed, saved.Verdict);
             return saved.Result.SupplierUid;
         }
@@ -57,6 +57,20 @@ public sealed class PurchasesTests
             var created = await Host.Catalog.Create.InvokeAsync(Host.Permissions.BeginActionAs(),
                 new NewProduct { Name = name, Price = Money.FromDecimal(100m, Host.BaseCurrency), UnitCode = "piece", Barcode = barcode });
             return created.Result.ProductUid;
+        }
+
+        /// <summary>Ten of <paramref name="product"/> at 425 bought from <paramref name="supplier"/> on credit.</summary>
+        public async Task BuyOnCreditAsync(Guid supplier, Guid product)
+        {
+            var money = (decimal amount) => Money.FromDecimal(amount, Host.BaseCurrency);
+            var bought = await Host.Procurement.Record.InvokeAsync(Host.Permissions.BeginActionAs(), new RecordPurchase(
+                supplier, Host.Locations.ListOf(Host.BranchUid).First().Uid, "KOM-4410", string.Empty,
+                [new TalroVia.Domain.Procurement.PurchaseLine(product, TalroVia.Core.Quantities.Quantity.FromDecimal(10m, Host.StockedProducts.Find(product)!.Value.BaseUnit), money(425m), money(0m))],
+                money(0m), money(0m), null, null, string.Empty));
+            Assert.Equal(GuardVerdict.Executed, bought.Verdict);
+            Assert.True(bought.Result.Applied);
+            Assert.Equal(string.Empty, bought.Result.DuplicateOfDocumentNumber);
+            Assert.False(bought.Result.Replayed);
         }
 
         public void Dispose()
@@ -114,21 +128,78 @@ public sealed class PurchasesTests
     {
         using Shop shop = await OpenShopAsync();
         Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
-        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
-        var money = (decimal amount) => Money.FromDecimal(amount, shop.Host.BaseCurrency);
-        var bought = await shop.Host.Procurement.Record.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new RecordPurchase(
-            supplier, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, "KOM-4410", string.Empty,
-            [new TalroVia.Domain.Procurement.PurchaseLine(oil, TalroVia.Core.Quantities.Quantity.FromDecimal(10m, shop.Host.StockedProducts.Find(oil)!.Value.BaseUnit), money(425m), money(0m))],
-            money(0m), money(0m), null, null, string.Empty));
-        Assert.Equal(GuardVerdict.Executed, bought.Verdict);
-        Assert.True(bought.Result.Applied);
-        Assert.Equal(string.Empty, bought.Result.DuplicateOfDocumentNumber);
-        Assert.False(bought.Result.Replayed);
+        await shop.BuyOnCreditAsync(supplier, await shop.AddProductAsync("Cooking Oil 1L", "8964000123464"));
 
         var page = shop.Open<SupplierPaymentsPageView>(NavigationDestination.PurchasesPayments);
         var payments = Assert.IsType<SupplierPaymentsPageViewModel>(page.DataContext);
         await StartTests.Until(() => payments.HasTiles);
         Assert.Contains("4,250", payments.Tiles.Single(tile => tile.Key == "owe").Text);
+        // The unpaid bill is aged with what is owed to suppliers.
+        var ageing = await shop.Host.Procurement.Ageing.InvokeAsync(shop.Host.Permissions.BeginActionAs(), AgeingQuery.AsOf(shop.Host.Clock.Effective, 50));
+        Assert.Equal(4250m, ageing.Result.Total.ToDecimal());
+    }
+
+    [AvaloniaFact]
+    public async Task Money_owed_pays_a_supplier_the_amount_typed_in_its_pay_panel()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
+        await shop.BuyOnCreditAsync(supplier, await shop.AddProductAsync("Cooking Oil 1L", "8964000123464"));
+        var view = shop.Open<OwedPageView>(NavigationDestination.MoneyOwed);
+        var owed = Assert.IsType<OwedPageViewModel>(view.DataContext);
+        await owed.LoadAsync();
+        owed.SelectedTab = owed.Tabs.Single(tab => tab.Key == OwedPageViewModel.SuppliersKey);
+        await owed.PayToAsync(Assert.Single(owed.SupplierRows));
+        shop.Window.UpdateLayout();
+
+        var panel = view.GetVisualDescendants().OfType<OwedPayPanel>().Single();
+        panel.GetVisualDescendants().OfType<AffixBox>().Single().Text = "400";
+        Assert.Equal("400", owed.Pay.AmountText);
+        Assert.Contains("3,850", owed.Pay.Preview);
+        Assert.Equal(owed.Pay.SelectedAccount!.Name, panel.GetVisualDescendants().OfType<AccountPicker>().Single().GetVisualDescendants().OfType<TextBlock>().First(text => text.IsEffectivelyVisible).Text);
+    }
+
+    [AvaloniaFact]
+    public async Task A_lot_tracked_product_is_received_into_the_lot_typed_on_its_line_and_billed_due_by_the_bill_date()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Dairy Lands", termsDays: 30);
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Olpers Yogurt 500g", Price = Money.FromDecimal(220m, shop.Host.BaseCurrency), UnitCode = "piece", BatchTracked = true, ExpiryTracked = true,
+        });
+        Guid yogurt = created.Result.ProductUid;
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts).DataContext);
+        var editor = await receipts.BeginNewAsync(supplier);
+        await editor.AddProductAsync(yogurt);
+        var line = Assert.Single(editor.Lines);
+        shop.Window.UpdateLayout();
+
+        // The line's lot and expiry boxes stand in the grid.
+        var grid = shop.Window.GetVisualDescendants().OfType<ProductLineGrid>().Single();
+        var lot = grid.GetVisualDescendants().OfType<TextBox>().Single(box => box.Classes.Contains("line-lot"));
+        Assert.True(lot.IsEffectivelyVisible);
+        Assert.True(grid.GetVisualDescendants().OfType<DatePickerBox>().Single(box => box.Classes.Contains("line-expiry")).IsEffectivelyVisible);
+        lot.Text = "LOT-A1";
+        line.ExpiryDate = new DateOnly(2027, 6, 30);
+        line.Quantity.Text = "24";
+        line.Cost.Text = "180";
+        await editor.SaveAsync();
+        while (receipts.Editor is { IsCostDialogOpen: true } asked)
+            await asked.AnswerCostAsync();
+        await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+        Assert.Equal(new DateOnly(2027, 6, 30), shop.Host.BatchRecords.FindByNumber(yogurt, "LOT-A1")?.ExpiresOn);
+
+        // Its bill, dated five days back, falls due 30 days from that date.
+        Assert.True(receipts.EnterBill());
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Current<PurchaseBillsPageView>().DataContext);
+        await StartTests.Until(() => bills.IsEnter && bills.EnterLines.Count == 1, () => "enter: " + shop.Said());
+        bills.BillDate = bills.BillDate.AddDays(-5);
+        await StartTests.Until(() => bills.DueOn.Contains(bills.BillDate.AddDays(30).Day.ToString()), () => bills.DueOn);
+        Assert.True(await bills.SaveAsync(), bills.EnterRefusal);
+        await bills.BackToListAsync();
+        await StartTests.Until(() => bills.Rows.Count == 1, () => "bills: " + shop.Said());
+        Assert.Contains("25", bills.Rows[0].Due);
     }
 
     [AvaloniaFact]
