@@ -94,6 +94,13 @@ public sealed class PurchasesTests
         return new Shop(folder, launch, host, shell, shown, window);
     }
 
+    /// <summary>A shop that owes Karachi Oil Mills 4,250 for oil bought on credit.</summary>
+    private static async Task<Shop> OwingShopAsync()
+    {
+        Shop shop = await OpenShopAsync();
+        await shop.BuyOnCreditAsync(await shop.AddSupplierAsync("Karachi Oil Mills"), await shop.AddProductAsync("Cooking Oil 1L", "8964000123464"));
+        return shop;
+    }
 
     [AvaloniaFact]
     public async Task The_suppliers_entry_of_the_purchases_menu_opens_the_suppliers_page()
@@ -126,9 +133,7 @@ public sealed class PurchasesTests
     [AvaloniaFact]
     public async Task A_purchase_on_credit_is_a_fresh_bill_and_is_owed_on_the_payments_page()
     {
-        using Shop shop = await OpenShopAsync();
-        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
-        await shop.BuyOnCreditAsync(supplier, await shop.AddProductAsync("Cooking Oil 1L", "8964000123464"));
+        using Shop shop = await OwingShopAsync();
 
         var page = shop.Open<SupplierPaymentsPageView>(NavigationDestination.PurchasesPayments);
         var payments = Assert.IsType<SupplierPaymentsPageViewModel>(page.DataContext);
@@ -142,9 +147,7 @@ public sealed class PurchasesTests
     [AvaloniaFact]
     public async Task Money_owed_pays_a_supplier_the_amount_typed_in_its_pay_panel()
     {
-        using Shop shop = await OpenShopAsync();
-        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
-        await shop.BuyOnCreditAsync(supplier, await shop.AddProductAsync("Cooking Oil 1L", "8964000123464"));
+        using Shop shop = await OwingShopAsync();
         var view = shop.Open<OwedPageView>(NavigationDestination.MoneyOwed);
         var owed = Assert.IsType<OwedPageViewModel>(view.DataContext);
         await owed.LoadAsync();
