@@ -545,12 +545,12 @@ public sealed partial class ApplicationHost
         Units = new SqliteUnitStore(writer, clock, confidence, deviceOrdinal);
         Categories = new SqliteCategoryStore(writer, clock, confidence, deviceOrdinal);
         Brands = new SqliteBrandStore(writer, clock, confidence, deviceOrdinal);
-        Products = new SqliteProductStore(writer, BaseCurrency, clock, confidence, deviceOrdinal);
+        searchTermsChanged = new SearchTermsChanged();
+        Products = new SqliteProductStore(writer, BaseCurrency, clock, confidence, deviceOrdinal, searchTermsChanged);
         Barcodes = new SqliteBarcodeStore(writer, clock, deviceOrdinal);
         BarcodeSequence = new SqliteBarcodeSequenceStore(writer, clock, confidence, deviceOrdinal);
         BarcodeTemplates = new SqliteBarcodeTemplateStore(writer, clock, confidence, deviceOrdinal);
         PackLevels = new SqlitePackLevelStore(writer, BaseCurrency, clock, confidence, deviceOrdinal);
-        searchTermsChanged = new SearchTermsChanged();
         SearchIndex = new SqliteSearchIndexStore(writer, clock, confidence, deviceOrdinal, searchTermsChanged);
         ProductPictures = new ProductPictureFile(Path.Combine(location.Folder, "pictures.db"));
         ProductImageStore = new SqliteProductImageStore(writer, ProductPictures);

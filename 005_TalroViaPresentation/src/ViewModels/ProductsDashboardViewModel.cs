@@ -52,7 +52,8 @@ public sealed partial class ProductsDashboardViewModel : LocalisedViewModel, IKe
         this.firstDayOfWeek = firstDayOfWeek;
         this.now = now;
         this.links = links;
-        PageKeys = keys ?? PageKeys.Empty;
+        // The view answers the refresh chord, so the page declares it unless given its own keys.
+        PageKeys = keys ?? new PageKeys(localiser, "products-dashboard", SalesCommand.PageRefresh);
         Leaders = [];
         Attention = [];
         Duration = new DurationPickerViewModel(localiser, formatter, today, firstDayOfWeek, earliest(),

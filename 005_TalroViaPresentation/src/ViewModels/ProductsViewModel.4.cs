@@ -807,12 +807,13 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         // fields share one InlineCreateField type but write to different stores.
         NewCategory = new InlineCreateField(CreateCategoryInlineAsync);
         NewBrand = new InlineCreateField(CreateBrandInlineAsync);
-        // The "products" page answers save and the variants fill-down; the shipped profile has no
-        // page key for cancel or mark-defective.
+        // The "products" page answers save, save-and-add and the variants fill-down; the shipped
+        // profile has no page key for cancel or mark-defective.
         PageKeys = new PageKeys(
             localiser,
             "products",
             SalesCommand.PageSave,
+            SalesCommand.PageSaveAndAdd,
             SalesCommand.VariantsFillDown);
         // The warranty covers report every edit to the form; expiry-based covers are offered only
         // where the edition has expiry, and per-device covers only on serial-tracked products.

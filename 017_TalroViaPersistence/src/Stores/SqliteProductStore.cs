@@ -1,4 +1,5 @@
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Catalog.Search;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Devices;
 using TalroVia.Core.Editions;
@@ -41,18 +42,22 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
     private static readonly string InsertSql = FormattableString.Invariant(
         $"INSERT INTO product ({SelectColumns}, device_ordinal, occurred_at_utc, sys_clock_utc, boot_session_id, mono_ticks, time_confidence) VALUES ({string.Join(", ", Enumerable.Range(1, Columns.Length + 6).Select(index => FormattableString.Invariant($"?{index}")))});");
 
+    // occurred_at_utc stays the insert's: the product list shows it as the product's Created time.
     private static readonly string UpdateSql = FormattableString.Invariant(
-        $"UPDATE product SET {string.Join(", ", Columns.Skip(1).Select((column, index) => FormattableString.Invariant($"{column} = ?{index + 2}")))}, device_ordinal = ?{Columns.Length + 1}, occurred_at_utc = ?{Columns.Length + 2}, sys_clock_utc = ?{Columns.Length + 3}, boot_session_id = ?{Columns.Length + 4}, mono_ticks = ?{Columns.Length + 5}, time_confidence = ?{Columns.Length + 6} WHERE uid = ?1;");
+        $"UPDATE product SET {string.Join(", ", Columns.Skip(1).Select((column, index) => FormattableString.Invariant($"{column} = ?{index + 2}")))}, device_ordinal = ?{Columns.Length + 1}, sys_clock_utc = ?{Columns.Length + 3}, boot_session_id = ?{Columns.Length + 4}, mono_ticks = ?{Columns.Length + 5}, time_confidence = ?{Columns.Length + 6} WHERE uid = ?1;");
 
     private readonly DatastoreWriter writer;
     private readonly Currency currency;
     private readonly SecurityRowStamp stamp;
+    private readonly SearchTermsChanged? searchTermsChanged;
 
-    public SqliteProductStore(DatastoreWriter writer, Currency currency, IClock clock, Func<TimeConfidence> confidence, int deviceOrdinal)
+    public SqliteProductStore(DatastoreWriter writer, Currency currency, IClock clock, Func<TimeConfidence> confidence, int deviceOrdinal,
+        SearchTermsChanged? searchTermsChanged = null)
     {
         ArgumentNullException.ThrowIfNull(writer);
         this.writer = writer;
         this.currency = currency;
+        this.searchTermsChanged = searchTermsChanged;
         stamp = new SecurityRowStamp(clock, confidence, deviceOrdinal);
     }
 
@@ -342,7 +347,15 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
         return uids.Count;
     }
 
-    private void Write(Action<DatastoreConnection> work) => writer.Submit(connection =>
+    private void Write(Action<DatastoreConnection> work)
+    {
+        // Raised once the write is committed, so the search catalogue rebuilds over the product's
+        // new name, terms and state.
+        Commit(work);
+        searchTermsChanged?.Raise();
+    }
+
+    private void Commit(Action<DatastoreConnection> work) => writer.Submit(connection =>
     {
         SqliteCall.Execute(connection.Handle, "BEGIN IMMEDIATE;");
         try
