@@ -198,10 +198,11 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
                 WarrantyCovers = warrantyCovers, WarrantyTerms = WarrantyTerms
             }, cancellationToken);
 
+        // Named before the outcome is recorded, so its announcement says the product was saved.
+        if(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied) lastAction = ProductsAction.Saved;
         Record(outcome);
         if(outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == CatalogEditVerdict.Applied)
         {
-            lastAction = ProductsAction.Saved;
             medicineReminder = MedicineReminderText();
             if(wasAdding)
             {

@@ -208,8 +208,10 @@ public sealed partial class ProductsViewModel
 
     private void OnGroupEditorChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Once its dialog closes the editor has nothing left to show over the form.
-        if (GroupEditor is { IsEditorOpen: false, IsBrandOpen: false })
+        // Once its dialog closes the editor has nothing left to show over the form; the fields it
+        // fills while its dialog opens leave it be.
+        if (e.PropertyName is nameof(CategoriesPageViewModel.IsEditorOpen) or nameof(CategoriesPageViewModel.IsBrandOpen)
+            && GroupEditor is { IsEditorOpen: false, IsBrandOpen: false })
         {
             CloseGroupEditor();
             return;

@@ -138,6 +138,8 @@ public sealed partial class ProductsViewModel
 
     private void FillPickLists()
     {
+        // The unit box lets go of its choice while its list is refilled; the product's unit stays.
+        var keepUnit = unitCode;
         Units.Clear();
         UnitChoices.Clear();
         foreach (var unit in references.Units.Where(each => !each.IsArchived))
@@ -162,6 +164,8 @@ public sealed partial class ProductsViewModel
             Brands.Add(new CategoryChoiceViewModel(each.Uid, each.Name));
         }
 
+        unitCode = keepUnit;
+        Notify(nameof(UnitCode));
         category = Categories.FirstOrDefault(choice => choice.Uid == keepCategory, Categories[0]);
         Brand = Brands.FirstOrDefault(choice => choice.Uid == keepBrand, Brands[0]);
         RebuildGroupOptions();
