@@ -75,11 +75,13 @@ public sealed class FormField : ContentControl
         message.Classes.Add("field-message");
         message.Bind(TextBlock.TextProperty, new MultiBinding
         {
-            Converter = new FuncMultiValueConverter<string?, string?>(values =>
+            // Read as objects: an InputField the field does not hold answers "unset", which a string
+            // converter would refuse for both values, hiding the message set here.
+            Converter = new FuncMultiValueConverter<object?, string?>(values =>
             {
                 foreach (var value in values)
-                    if (!string.IsNullOrEmpty(value))
-                        return value;
+                    if (value is string { Length: > 0 } text)
+                        return text;
                 return null;
             }),
             Bindings =

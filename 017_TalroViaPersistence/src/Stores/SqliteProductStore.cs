@@ -347,12 +347,22 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
         return uids.Count;
     }
 
+    /// <summary>
+    /// Rebuilds one product's search terms in the caller's transaction, for a writer that lands
+    /// product rows with others; the search catalogue is told once that transaction commits.
+    /// </summary>
+    internal void ReplaceTermsOn(DatastoreConnection connection, Guid productUid) =>
+        ReplaceTermsFor(connection, productUid, currency);
+
+    /// <summary>Tells the search catalogue that committed product rows changed its terms.</summary>
+    internal void TermsCommitted() => searchTermsChanged?.Raise();
+
     private void Write(Action<DatastoreConnection> work)
     {
         // Raised once the write is committed, so the search catalogue rebuilds over the product's
         // new name, terms and state.
         Commit(work);
-        searchTermsChanged?.Raise();
+        TermsCommitted();
     }
 
     private void Commit(Action<DatastoreConnection> work) => writer.Submit(connection =>

@@ -58,6 +58,7 @@ public sealed class SqliteVariantSetWriter
                 WriteVariant(connection, variant, timestamps);
             }
         });
+        products.TermsCommitted();
     }
 
     /// <summary>
@@ -108,6 +109,7 @@ public sealed class SqliteVariantSetWriter
                 audit.Append(connection, auditEvent, timestamps);
             }
         });
+        products.TermsCommitted();
     }
 
     private void WriteVariant(DatastoreConnection connection, GeneratedVariant variant, Core.Time.DocumentTimestamps timestamps)
@@ -123,6 +125,9 @@ public sealed class SqliteVariantSetWriter
         {
             SqliteBarcodeStore.InsertOn(connection, barcode, products.Stamp.DeviceOrdinal, SecurityRowStamp.ToMicroseconds(timestamps.OccurredAtUtc));
         }
+
+        // Found by its name, option words and barcode like any other product.
+        products.ReplaceTermsOn(connection, variant.Product.Uid);
     }
 
     private void InTransaction(Action<DatastoreConnection> work) => writer.Submit(connection =>
