@@ -905,5 +905,7 @@ public sealed partial class ApplicationHost
         ComposeAlerts();
         ComposeCloudAccess(location, launch, log);
         ComposeFactoryResetStore(location, writer);
+        // A setting that changes what pages show (hidden pages, the country) rebuilds them and the menu.
+        Settings.SettingChanged += OnSettingChangedForPages;
     }
 }

@@ -11,9 +11,9 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
         /// <summary>
         /// Scanned devices for this line, kept beside the screen rows shown for them.
         /// </summary>
-        public List<DeviceUnitEntry> Devices { get; init; }
+        public List<DeviceUnitEntry> Devices { get; init; } = Devices;
 
-        public List<DeviceRowViewModel> Rows { get; init; }
+        public List<DeviceRowViewModel> Rows { get; init; } = Rows;
     }
 
     /// <summary>
