@@ -110,7 +110,9 @@ public sealed partial class ApplicationHost : IDisposable
     private void ConstructLabelPrinting(IIdGenerator ids)
     {
         // Labels spool to the label printer the barcode labels page names, not to the till's receipt printer.
-        PrintLabels = new PrintLabelsOperation(new ReceiptSpooler(PrintJobs, ids, LabelPrinter), audit, BranchUid, RegisterUid);
+        // A sheet of labels, or labels with no label printer, becomes a PDF in the folder fallback prints go to.
+        PrintLabels = new PrintLabelsOperation(new ReceiptSpooler(PrintJobs, ids, LabelPrinter) { FallbackFolder = Path.Combine(Location.Folder, ReceiptFolderName) },
+            audit, BranchUid, RegisterUid);
     }
 
     private void ConstructLabelDesigns(IIdGenerator ids, Func<TimeConfidence> confidence,
