@@ -323,6 +323,8 @@ public sealed class SqliteBulkEditWriter : IBulkEditWriter
             return Refused(written.Refusals);
         }
 
+        // The edited products' terms were rewritten with them; the search catalogue reads them again.
+        products.TermsCommitted();
         var numbers = posted.Where(outcome => outcome.DocumentNumber.Length > 0).Select(outcome => outcome.DocumentNumber).ToList();
         var stockProducts = request.StockChanges.Select(change => change.ProductUid);
         var productCount = request.Changes.Select(change => change.ProductUid).Concat(stockProducts).Distinct().Count();

@@ -43,6 +43,37 @@ public sealed partial class BulkEditPageView : UserControl
 
     private void OnOpen(object? sender, RoutedEventArgs e) => _ = Model?.OpenAsync();
 
+    // The chosen card's own adds: each puts its products on the pile the page opens.
+    private void OnAddAllActive(object? sender, RoutedEventArgs e) => _ = Model?.Choose.AddAllActiveAsync();
+
+    private void OnAddFilter(object? sender, RoutedEventArgs e) => _ = Model?.Choose.AddFilterAsync();
+
+    private void OnAddOtherFilter(object? sender, RoutedEventArgs e) => _ = Model?.Choose.AddOtherFilterAsync();
+
+    private void OnPick(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is BulkEditPickRow row)
+            _ = Model?.Choose.PickAsync(row);
+    }
+
+    private void OnAddDocuments(object? sender, RoutedEventArgs e) => _ = Model?.Choose.AddTickedDocumentsAsync();
+
+    private void OnAddImports(object? sender, RoutedEventArgs e) => _ = Model?.Choose.AddTickedImportsAsync();
+
+    private void OnAddWorklist(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is BulkEditWorklistRow row)
+            _ = Model?.Choose.AddWorklistAsync(row);
+    }
+
+    private void OnAddCodes(object? sender, RoutedEventArgs e) => _ = Model?.Choose.AddCodesAsync();
+
+    private void OnRemoveSource(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is BulkEditChosenSource source)
+            Model?.Choose.Remove(source);
+    }
+
     private void OnOpenDraft(object? sender, RoutedEventArgs e) => _ = Model?.OpenDraftAsync();
 
     private void OnDiscardDraft(object? sender, RoutedEventArgs e) => Model?.DiscardDraft();
