@@ -24,6 +24,17 @@ public sealed partial class ProductsDashboardView : UserControl
         this.model = model;
         InitializeComponent();
         DataContext = model;
+        // The page is built in code, so its tiles, buttons and keys are wired to their handlers here.
+        ActiveTile.Click += ActiveTile_Click;
+        SoldTile.Click += SoldTile_Click;
+        NotSoldTile.Click += NotSoldTile_Click;
+        RankingButton.Click += RankingButton_Click;
+        AddProductButton.Click += AddProductButton_Click;
+        CategoriesButton.Click += CategoriesButton_Click;
+        ImportButton.Click += ImportButton_Click;
+        RetryButton.Click += RetryButton_Click;
+        CancelReadButton.Click += CancelReadButton_Click;
+        KeyDown += OnKeyDown;
         AttachedToVisualTree += OnAttached;
         // Leaving the visual tree disposes the model this view was handed.
         DetachedFromVisualTree += (_, _) => model.Dispose();

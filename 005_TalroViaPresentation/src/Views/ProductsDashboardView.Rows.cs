@@ -27,7 +27,7 @@ public sealed partial class ProductsDashboardView
         var words = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { name, tag } };
 
         var margin = Figure("Profit", "ProfitTop", 108);
-        margin.Bind(IsVisibleProperty, new Binding("DataContext.ShowMarginColumn")
+        margin.Bind(IsVisibleProperty, new Binding("DataContext.ShowsProfit")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         });

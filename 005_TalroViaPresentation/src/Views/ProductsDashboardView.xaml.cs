@@ -103,7 +103,7 @@ public sealed partial class ProductsDashboardView : UserControl
         // Column 0 is Auto-sized, so the picker's own width decides how much room the star column
         // leaves for free space.
         var picker = new DurationPicker();
-        picker.Bind(DurationPicker.ViewModelProperty, new Binding("DurationPicker"));
+        picker.Bind(DurationPicker.ViewModelProperty, new Binding("Duration"));
         header.Children.Add(picker);
 
         // Placed in column 2 and right-aligned so the note hugs the right edge while column 1
@@ -114,7 +114,7 @@ public sealed partial class ProductsDashboardView : UserControl
         provenance.Bind(ProvenanceNote.ToneProperty, new Binding("ProvenanceTone"));
         // The provenance describes loaded data, so it is hidden until HasData is true, together
         // with the tiles and boards.
-        provenance.Bind(IsVisibleProperty, new Binding("HasData"));
+        provenance.Bind(IsVisibleProperty, new Binding("ShowFigures"));
         header.Children.Add(provenance);
 
         return header;
@@ -129,7 +129,7 @@ public sealed partial class ProductsDashboardView : UserControl
         notice.Classes.Add("warning-notice");
         // The notice is shown only for a non-empty ErrorMessage, so an empty string hides it
         // exactly like null.
-        notice.Bind(IsVisibleProperty, new Binding("ErrorMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+        notice.Bind(IsVisibleProperty, new Binding("Notice") { Converter = StringConverters.IsNotNullOrEmpty });
         var noticeLayout = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -140,7 +140,7 @@ public sealed partial class ProductsDashboardView : UserControl
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        message.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        message.Bind(TextBlock.TextProperty, new Binding("Notice"));
         noticeLayout.Children.Add(message);
         // Assigned here and registered in the name scope afterwards; building the status area must
         // happen before that registration or a null would be registered.
@@ -148,7 +148,7 @@ public sealed partial class ProductsDashboardView : UserControl
         Grid.SetColumn(RetryButton, 1);
         RetryButton.Classes.Add("secondary");
         RetryButton.Classes.Add("compact");
-        RetryButton.Bind(ContentControl.ContentProperty, new Binding("Strings.Retry"));
+        RetryButton.Bind(ContentControl.ContentProperty, new Binding("Words[retry]"));
         noticeLayout.Children.Add(RetryButton);
         notice.Child = noticeLayout;
         status.Children.Add(notice);
@@ -156,7 +156,7 @@ public sealed partial class ProductsDashboardView : UserControl
         // Loading row and error notice are independent, so both can be visible at once if the view
         // model sets both.
         var loading = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-        loading.Bind(IsVisibleProperty, new Binding("IsLoading"));
+        loading.Bind(IsVisibleProperty, new Binding("ShowLoading"));
         loading.Children.Add(new BrandLoader
         {
             Width = 24,
@@ -165,15 +165,15 @@ public sealed partial class ProductsDashboardView : UserControl
             IsHitTestVisible = false,
         });
         var loadingText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        loadingText.Bind(TextBlock.TextProperty, new Binding("Strings.Loading"));
+        loadingText.Bind(TextBlock.TextProperty, new Binding("Words[loading]"));
         loading.Children.Add(loadingText);
         CancelReadButton = new Button();
         CancelReadButton.Classes.Add("secondary");
         CancelReadButton.Classes.Add("compact");
-        CancelReadButton.Bind(ContentControl.ContentProperty, new Binding("Strings.Cancel"));
+        CancelReadButton.Bind(ContentControl.ContentProperty, new Binding("Words[cancel]"));
         // The cancel button has its own visibility flag, so a load that cannot be cancelled still
         // shows the spinner and text.
-        CancelReadButton.Bind(IsVisibleProperty, new Binding("CanCancelLoad"));
+        CancelReadButton.Bind(IsVisibleProperty, new Binding("CanCancelRead"));
         loading.Children.Add(CancelReadButton);
         status.Children.Add(loading);
 
@@ -189,43 +189,43 @@ public sealed partial class ProductsDashboardView : UserControl
         var tiles = new UniformGrid { ColumnSpacing = 12 };
         Grid.SetRow(tiles, 2);
         tiles.Bind(UniformGrid.ColumnsProperty, new Binding("TileColumns"));
-        tiles.Bind(IsVisibleProperty, new Binding("HasData"));
+        tiles.Bind(IsVisibleProperty, new Binding("ShowFigures"));
 
         // Active and not-sold tiles are always interactive, while the sold tile takes its
         // interactivity from SoldIsInteractive.
         ActiveTile = new StatTile { IsInteractive = true };
-        ActiveTile.Bind(StatTile.LabelProperty, new Binding("Strings.ActiveLabel"));
+        ActiveTile.Bind(StatTile.LabelProperty, new Binding("Words[active]"));
         ActiveTile.Bind(StatTile.TextProperty, new Binding("ActiveText"));
         ActiveTile.Bind(StatTile.ToneProperty, new Binding("ActiveTone"));
-        ActiveTile.Bind(AutomationProperties.NameProperty, new Binding("ActiveAutomationName"));
+        ActiveTile.Bind(AutomationProperties.NameProperty, new Binding("ActiveName"));
         tiles.Children.Add(ActiveTile);
 
         SoldTile = new StatTile();
-        SoldTile.Bind(StatTile.IsInteractiveProperty, new Binding("SoldIsInteractive"));
+        SoldTile.Bind(StatTile.IsInteractiveProperty, new Binding("CanOpenRanking"));
         SoldTile.Bind(StatTile.LabelProperty, new Binding("SoldLabel"));
         SoldTile.Bind(StatTile.TextProperty, new Binding("SoldText"));
         SoldTile.Bind(StatTile.ToneProperty, new Binding("SoldTone"));
-        SoldTile.Bind(IsVisibleProperty, new Binding("ShowSoldTile"));
-        SoldTile.Bind(AutomationProperties.NameProperty, new Binding("SoldAutomationName"));
+        SoldTile.Bind(IsVisibleProperty, new Binding("ShowsSold"));
+        SoldTile.Bind(AutomationProperties.NameProperty, new Binding("SoldName"));
         tiles.Children.Add(SoldTile);
 
         NotSoldTile = new StatTile { IsInteractive = true };
-        NotSoldTile.Bind(StatTile.LabelProperty, new Binding("Strings.NotSoldLabel"));
+        NotSoldTile.Bind(StatTile.LabelProperty, new Binding("Words[not_sold]"));
         NotSoldTile.Bind(StatTile.TextProperty, new Binding("NotSoldText"));
         NotSoldTile.Bind(StatTile.ToneProperty, new Binding("NotSoldTone"));
-        NotSoldTile.Bind(AutomationProperties.NameProperty, new Binding("NotSoldAutomationName"));
+        NotSoldTile.Bind(AutomationProperties.NameProperty, new Binding("NotSoldName"));
         tiles.Children.Add(NotSoldTile);
 
         // The tied-up tile has no automation-name binding, unlike the other three tiles.
         TiedUpTile = new StatTile();
-        TiedUpTile.Bind(StatTile.LabelProperty, new Binding("Strings.TiedUpLabel"));
+        TiedUpTile.Bind(StatTile.LabelProperty, new Binding("Words[tied_up]"));
         TiedUpTile.Bind(StatTile.TextProperty, new Binding("TiedUpText"));
         TiedUpTile.Bind(StatTile.ToneProperty, new Binding("TiedUpTone"));
         TiedUpTile.Bind(StatTile.AffixProperty, new Binding("TiedUpAffix"));
         // Currency.SymbolBefore decides whether the affix sits before or after the figure, so a
         // symbol such as "€" can lead or trail the amount.
-        TiedUpTile.Bind(StatTile.AffixBeforeProperty, new Binding("Currency.SymbolBefore"));
-        TiedUpTile.Bind(IsVisibleProperty, new Binding("ShowTiedUpTile"));
+        TiedUpTile.Bind(StatTile.AffixBeforeProperty, new Binding("Mark.Before"));
+        TiedUpTile.Bind(IsVisibleProperty, new Binding("ShowsTiedUp"));
         tiles.Children.Add(TiedUpTile);
 
         return tiles;
@@ -241,7 +241,7 @@ public sealed partial class ProductsDashboardView : UserControl
             ColumnSpacing = 12,
         };
         Grid.SetRow(boards, 3);
-        boards.Bind(IsVisibleProperty, new Binding("HasData"));
+        boards.Bind(IsVisibleProperty, new Binding("ShowFigures"));
         // Leaderboard is added first and stays in column 0; the attention and actions cards share
         // the side column set by their bindings, so add order decides which draws on top if they
         // overlap.
@@ -255,15 +255,15 @@ public sealed partial class ProductsDashboardView : UserControl
     {
         var card = new Border { Padding = new Thickness(0) };
         card.Classes.Add("card");
-        card.Bind(IsVisibleProperty, new Binding("ShowLeaderboard"));
+        card.Bind(IsVisibleProperty, new Binding("ShowsBestSellers"));
 
         // Row 1 is shared by the table and the empty state; their opposite HasLeaders bindings
         // ensure only one of them shows.
         var layout = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
 
         var title = new StackPanel { Margin = new Thickness(20, 16, 20, 10) };
-        title.Children.Add(Heading("Strings.BestSellersTitle"));
-        var subtitle = Hint("LeaderboardSubtitle");
+        title.Children.Add(Heading("Words[best_title]"));
+        var subtitle = Hint("BestCaption");
         subtitle.TextWrapping = TextWrapping.Wrap;
         title.Children.Add(subtitle);
         layout.Children.Add(title);
@@ -279,19 +279,19 @@ public sealed partial class ProductsDashboardView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             ColumnSpacing = 12,
         };
-        headings.Children.Add(ColumnHeading("Strings.Product"));
+        headings.Children.Add(ColumnHeading("Words[column_product]"));
         var figures = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         Grid.SetColumn(figures, 1);
         // Header widths of 104, 116, 108 and 128 must match the cell widths in BuildLeaderRow, or
         // the headings drift out of line with the figures.
-        figures.Children.Add(ColumnHeading("Strings.SoldColumn", 104, TextAlignment.Right));
-        figures.Children.Add(ColumnHeading("Strings.RevenueColumn", 116, TextAlignment.Right));
-        var marginHeading = ColumnHeading("Strings.MarginColumn", 108, TextAlignment.Right);
+        figures.Children.Add(ColumnHeading("Words[column_units]", 104, TextAlignment.Right));
+        figures.Children.Add(ColumnHeading("Words[column_sales]", 116, TextAlignment.Right));
+        var marginHeading = ColumnHeading("Words[column_profit]", 108, TextAlignment.Right);
         // The margin heading hides on its own flag; leader rows have to hide their margin cell on
         // the same condition to keep columns aligned.
-        marginHeading.Bind(IsVisibleProperty, new Binding("ShowMarginColumn"));
+        marginHeading.Bind(IsVisibleProperty, new Binding("ShowsProfit"));
         figures.Children.Add(marginHeading);
-        figures.Children.Add(ColumnHeading("Strings.TrendColumn", 128));
+        figures.Children.Add(ColumnHeading("Words[column_trend]", 128));
         headings.Children.Add(figures);
         headingBand.Child = headings;
         table.Children.Add(headingBand);
@@ -300,7 +300,7 @@ public sealed partial class ProductsDashboardView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<BestSellerRow>((row, _) => BuildLeaderRow(row)),
         };
-        LeaderRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Leaderboard"));
+        LeaderRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Leaders"));
         // Horizontal scrolling is disabled so rows are measured to the card width and the star
         // product column can shrink rather than overflow.
         var scroller = new ScrollViewer
@@ -342,10 +342,10 @@ public sealed partial class ProductsDashboardView : UserControl
         BindResource(badgeIcon, SymbolIcon.ForegroundProperty, "BrarivanBrandTextBrush");
         badge.Child = badgeIcon;
         empty.Children.Add(badge);
-        var emptyTitle = Heading("EmptyLeaderboardTitle");
+        var emptyTitle = Heading("EmptyTitle");
         emptyTitle.HorizontalAlignment = HorizontalAlignment.Center;
         empty.Children.Add(emptyTitle);
-        var emptyHint = Hint("EmptyLeaderboardHint");
+        var emptyHint = Hint("EmptyBody");
         emptyHint.TextWrapping = TextWrapping.Wrap;
         emptyHint.TextAlignment = TextAlignment.Center;
         empty.Children.Add(emptyHint);
@@ -366,20 +366,20 @@ public sealed partial class ProductsDashboardView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
             ColumnSpacing = 8,
         };
-        var footnote = Hint("LeaderboardFootnote");
+        var footnote = Hint("FooterText");
         footnote.VerticalAlignment = VerticalAlignment.Center;
         footnote.TextWrapping = TextWrapping.Wrap;
         footnoteRow.Children.Add(footnote);
         RankingButton = new Button();
         Grid.SetColumn(RankingButton, 1);
         RankingButton.Classes.Add("link");
-        RankingButton.Bind(ContentControl.ContentProperty, new Binding("Strings.FullRanking"));
-        RankingButton.Bind(IsVisibleProperty, new Binding("CanOpenRanking"));
+        RankingButton.Bind(ContentControl.ContentProperty, new Binding("Words[open_ranking]"));
+        RankingButton.Bind(IsVisibleProperty, new Binding("ShowsRankingLink"));
         footnoteRow.Children.Add(RankingButton);
         footerStack.Children.Add(footnoteRow);
-        var rankingHint = Hint("Strings.RankingHint");
+        var rankingHint = Hint("Words[profit_pending]");
         rankingHint.TextWrapping = TextWrapping.Wrap;
-        rankingHint.Bind(IsVisibleProperty, new Binding("ShowRankingHint"));
+        rankingHint.Bind(IsVisibleProperty, new Binding("ShowsProfitPending"));
         footerStack.Children.Add(rankingHint);
         footer.Child = footerStack;
         layout.Children.Add(footer);
@@ -394,12 +394,12 @@ public sealed partial class ProductsDashboardView : UserControl
     /// </summary>
     private Control BuildAttention()
     {
-        var card = SideCard("HasAttention");
+        var card = SideCard("ShowsAttention");
         card.VerticalAlignment = VerticalAlignment.Stretch;
 
         var stack = new StackPanel { Spacing = 4 };
-        stack.Children.Add(Heading("Strings.AttentionTitle"));
-        stack.Children.Add(Hint("Strings.AttentionHint"));
+        stack.Children.Add(Heading("Words[attention_title]"));
+        stack.Children.Add(Hint("Words[attention_caption]"));
         AttentionRows = new ItemsControl
         {
             Margin = new Thickness(0, 6, 0, 0),
@@ -414,26 +414,26 @@ public sealed partial class ProductsDashboardView : UserControl
 
     private Control BuildActions()
     {
-        var card = SideCard("ShowActions");
+        var card = SideCard("ShowsGetStarted");
 
         var stack = new StackPanel { Spacing = 10 };
         var intro = new StackPanel();
-        intro.Children.Add(Heading("Strings.ActionsTitle"));
-        intro.Children.Add(Hint("ActionsSubtitle"));
+        intro.Children.Add(Heading("Words[start_title]"));
+        intro.Children.Add(Hint("StartCaption"));
         stack.Children.Add(intro);
 
-        AddProductButton = ActionButton("primary", Symbol.Add, "Strings.AddProduct");
+        AddProductButton = ActionButton("primary", Symbol.Add, "Words[start_add]");
         stack.Children.Add(AddProductButton);
 
-        CategoriesButton = ActionButton("secondary", Symbol.Collections, "Strings.Categories");
-        CategoriesButton.Bind(IsVisibleProperty, new Binding("ShowCategories"));
+        CategoriesButton = ActionButton("secondary", Symbol.Collections, "Words[start_categories]");
+        CategoriesButton.Bind(IsVisibleProperty, new Binding("CanSetUpCategories"));
         stack.Children.Add(CategoriesButton);
 
-        ImportButton = ActionButton("secondary", Symbol.FolderArrowUp, "Strings.Import");
-        ImportButton.Bind(IsVisibleProperty, new Binding("ShowImport"));
+        ImportButton = ActionButton("secondary", Symbol.FolderArrowUp, "Words[start_import]");
+        ImportButton.Bind(IsVisibleProperty, new Binding("CanImport"));
         stack.Children.Add(ImportButton);
 
-        var hint = Hint("Strings.ActionsHint");
+        var hint = Hint("Words[start_note]");
         hint.TextWrapping = TextWrapping.Wrap;
         stack.Children.Add(hint);
 
@@ -451,9 +451,9 @@ public sealed partial class ProductsDashboardView : UserControl
         Grid.SetRow(card, 2);
         Grid.SetRowSpan(card, 2);
         card.Classes.Add("card");
-        card.Bind(IsVisibleProperty, new Binding("ShowNotice"));
+        card.Bind(IsVisibleProperty, new Binding("IsRefused"));
         var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        text.Bind(TextBlock.TextProperty, new Binding("NoticeText"));
+        text.Bind(TextBlock.TextProperty, new Binding("Refusal"));
         card.Child = text;
         return card;
     }
@@ -465,8 +465,8 @@ public sealed partial class ProductsDashboardView : UserControl
     private static Border SideCard(string visiblePath)
     {
         var card = new Border { Padding = new Thickness(20, 16, 20, 16) };
-        card.Bind(Grid.ColumnProperty, new Binding("SideColumn"));
-        card.Bind(Grid.ColumnSpanProperty, new Binding("SideColumnSpan"));
+        card.Bind(Grid.ColumnProperty, new Binding("AttentionColumn"));
+        card.Bind(Grid.ColumnSpanProperty, new Binding("AttentionSpan"));
         card.Classes.Add("card");
         card.Bind(IsVisibleProperty, new Binding(visiblePath));
         return card;
