@@ -269,7 +269,7 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
                 e.Handled = true;
                 Observe(model.SaveBrandAsync(true));
             }
-            else if (plain && enter && !IsOnButton(e.Source))
+            else if (model.PageKeys.Matches(SalesCommand.PageSave, e) || (plain && enter && !IsOnButton(e.Source)))
             {
                 e.Handled = true;
                 Observe(model.SaveBrandAsync(false));

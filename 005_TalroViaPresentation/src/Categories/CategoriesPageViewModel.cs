@@ -732,7 +732,7 @@ public sealed class CategoriesPageViewModel : LocalisedViewModel, IDisposable
                 row.Brand.Name,
                 row.Brand.IsArchived ? string.Empty : Count(row.ProductCount),
                 Text(CategoriesPageStringKeys.OpenBrandProducts),
-                row.CategoryCount > 0 ? Count(row.CategoryCount) : Text(CategoriesPageStringKeys.NoCategory),
+                row.CategoryCount > 0 ? localiser.Plural(CategoriesPageStringKeys.SoldIn, row.CategoryCount) : Text(CategoriesPageStringKeys.NoCategory),
                 row.Brand.IsArchived,
                 row.Brand.IsArchived ? Text(CategoriesPageStringKeys.ArchivedPill) : string.Empty,
                 row.Brand.IsArchived ? Text(CategoriesPageStringKeys.Restore) : string.Empty,
