@@ -40,6 +40,19 @@ public sealed class ProductsStockTests
             return created.Result.ProductUid;
         }
 
+        /// <summary>The barcode labels page the product list's Print labels opens for its listed products.</summary>
+        public async Task<TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel> LabelsForListedAsync(int count)
+        {
+            var list = Assert.IsType<ProductsPageViewModel>(Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).List;
+            await StartTests.Until(() => list.Rows.Count == count);
+            Shown.Clear();
+            list.PrintLabels();
+            Window.Content = Shown.Last();
+            Window.UpdateLayout();
+            return Window.GetVisualDescendants().Select(each => (each as Control)?.DataContext)
+                .OfType<TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel>().First();
+        }
+
         /// <summary>The adjustments' numbering, as Setup → Numbering keeps it.</summary>
         public void NumberAdjustments() => Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
         {
@@ -158,6 +171,174 @@ public sealed class ProductsStockTests
         var stock = Assert.IsType<StockOnHandViewModel>(shop.Open<StockOnHandView>(NavigationDestination.StockOnHand).DataContext);
         stock.OpenProduct(product);
         await Lands(() => stock.Movements!.OpenProduct(), model => model.Page.ProductUid == product);
+    }
+
+    private static async Task<ProductListViewModel> SearchAsync(ProductListViewModel list, string text)
+    {
+        list.SearchText = text;
+        await list.SearchAsync();
+        return list;
+    }
+
+    [AvaloniaFact]
+    public async Task A_product_made_after_start_is_found_by_the_start_of_its_name()
+    {
+        using Shop shop = await OpenShopAsync();
+        ((TalroVia.Application.Catalog.Search.SearchCatalogueHost)shop.Host.SearchCatalogue).Start();
+        await StartTests.Until(() => shop.Host.SearchCatalogue.Current is not null);
+        Guid product = await shop.AddProductAsync("Basmati Rice 5kg");
+        await StartTests.Until(() => shop.Host.SearchCatalogue.Current is { ProductCount: > 0 });
+        var list = await SearchAsync(Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).List, "basm");
+        Assert.Contains(list.Rows, row => row.ProductUid == product);
+    }
+
+    [AvaloniaFact]
+    public async Task A_name_typed_on_the_product_form_is_saved_with_the_save_and_add_keys()
+    {
+        using Shop shop = await OpenShopAsync();
+        var model = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext);
+        await StartTests.Until(() => model.List.IsEmptyShop);
+        shop.Window.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PART_Primary").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        model.Page.Price = "120";
+        shop.Window.UpdateLayout();
+        shop.Window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Name == "ProductName").Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(shop.Window, "Tea");
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.Enter, null);
+        await StartTests.Until(() => shop.Host.Products.List(false, 100).Items.Any(product => product.Name == "Tea"));
+    }
+
+    [AvaloniaFact]
+    public async Task Variants_made_from_a_new_attribute_are_found_by_their_value()
+    {
+        using Shop shop = await OpenShopAsync();
+        ((TalroVia.Application.Catalog.Search.SearchCatalogueHost)shop.Host.SearchCatalogue).Start();
+        Guid product = await shop.AddProductAsync("Tapal Danedar Tea 950g");
+        var products = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext);
+        var page = products.Page;
+        page.BeginEdit(product);
+        await StartTests.Until(() => page.ShowsVariants && page.CanMakeVariantVocabulary);
+        page.BeginNewVariantAttribute();
+        page.NewAttributeName = "Pack";
+        foreach (string value in new[] { "Tin", "Pouch" })
+        {
+            page.NewAttributeTyped = value;
+            page.CommitNewAttributeToken();
+        }
+        Assert.True(await page.CreateVariantAttributeAsync(), page.NewAttributeProblem);
+        Assert.Equal(CatalogEditVerdict.Applied, await page.GenerateVariantsAsync());
+        await StartTests.Until(() => shop.Host.SearchCatalogue.Current is { ProductCount: > 2 });
+        var list = await SearchAsync(products.List, "pouch");
+        Assert.Contains(list.Rows, row => row.ProductUid != product);
+    }
+
+    [AvaloniaFact]
+    public async Task The_products_overview_shows_its_tiles_and_a_tile_opens_the_list()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Sugar 1kg");
+        var view = shop.Open<ProductsDashboardView>(NavigationDestination.ProductsDashboard);
+        var active = view.GetVisualDescendants().OfType<StatTile>().First();
+        await StartTests.Until(() => active.IsEffectivelyVisible && !string.IsNullOrEmpty(active.Label));
+        shop.Shown.Clear();
+        active.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.IsType<ProductsPageView>(Assert.Single(shop.Shown));
+    }
+
+    [AvaloniaFact]
+    public async Task Labels_with_no_label_printer_are_saved_as_a_file_in_the_shop_folder()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Sugar 1kg");
+        var labels = await shop.LabelsForListedAsync(1);
+        await StartTests.Until(() => labels.CanPrint);
+        await labels.PrintAsync();
+        await StartTests.Until(() => shop.Host.PrintJobs.Pending().Count > 0);
+        Assert.Equal(Path.Combine(shop.Host.Location.Folder, "receipts"), Assert.Single(shop.Host.PrintJobs.Pending()).TargetName);
+    }
+
+    [AvaloniaFact]
+    public async Task Choosing_all_active_products_opens_them_to_edit_many()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Sugar 1kg");
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageView>(NavigationDestination.ProductsBulkEdit);
+        var page = Assert.IsType<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageViewModel>(view.DataContext);
+        page.Choose.Select(TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditStart.AllActive);
+        Press(view, page.Choose.Words["add_all"]);
+        await StartTests.Until(() => page.Choose.CanOpen);
+        await page.OpenAsync();
+        await StartTests.Until(() => page.IsGrid);
+    }
+
+    [AvaloniaFact]
+    public async Task The_add_many_products_sheet_has_its_rows_to_type_in()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreatePageView>(NavigationDestination.ProductsBulkCreate);
+        await StartTests.Until(() => view.GetVisualDescendants().OfType<BrarivanSheet>().Any(sheet => sheet.Source is not null));
+    }
+
+    [AvaloniaFact]
+    public async Task A_brand_is_saved_with_the_save_key_and_says_how_many_categories_it_sells_in()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Categories.CategoriesPageView>(NavigationDestination.ProductsCategories);
+        var page = Assert.IsType<TalroVia.Presentation.Categories.CategoriesPageViewModel>(view.DataContext);
+        await StartTests.Until(() => page.CanManage);
+        page.BeginNewBrand();
+        page.BrandName = "National";
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<TalroVia.Presentation.Categories.BrandEditorPanel>().Single().GetVisualDescendants().OfType<TextBox>().First().Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.S, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.S, "s");
+        await StartTests.Until(() => shop.Host.Brands.List().Any(brand => brand.Name == "National"), () => page.IsBrandOpen + "|" + page.BrandError);
+        Guid brand = shop.Host.Brands.List().Single(each => each.Name == "National").Uid;
+        foreach (string name in new[] { "Rice", "Spices" })
+        {
+            Guid category = Guid.NewGuid();
+            shop.Host.Categories.Add(new TalroVia.Domain.Catalog.Category(category, name, string.Empty, null, string.Empty, 0, null));
+            await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+            {
+                Name = name + " pack", Price = Money.FromDecimal(100m, shop.Host.BaseCurrency), UnitCode = "piece", CategoryUid = category, BrandUid = brand,
+            });
+        }
+        await page.LoadAsync();
+        Assert.Equal("2 categories", page.Brands.Single(row => row.Uid == brand).SoldIn);
+    }
+
+    [AvaloniaFact]
+    public async Task The_price_list_preview_draws_its_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Tea 950g");
+        var view = shop.Open<TalroVia.Presentation.Features.PrintPriceLists.PrintPriceListsView>(NavigationDestination.ProductsPrint);
+        var page = Assert.IsType<TalroVia.Presentation.Features.PrintPriceLists.PrintPriceListsViewModel>(view.DataContext);
+        await StartTests.Until(() => page.Document is not null);
+        page.OnlyInStock = false;
+        await StartTests.Until(() => page.Included == 1);
+        shop.Window.UpdateLayout();
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == "Tea 950g" && block.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task Every_import_problem_has_its_fix_in_the_string_catalog()
+    {
+        using Shop shop = await OpenShopAsync();
+        Assert.Empty(TalroVia.Presentation.Localisation.ProductsImportProblemStringKeys.All
+            .Where(key => shop.Host.InterfaceLanguages.Text(TalroVia.Presentation.Localisation.ProductsImportProblemStringKeys.FixOf(key)).StartsWith('«')));
+    }
+
+    [AvaloniaFact]
+    public async Task The_menu_follows_a_changed_hidden_pages_setting()
+    {
+        using Shop shop = await OpenShopAsync();
+        foreach (string hidden in new[] { TalroVia.Application.Settings.BusinessTypePages.Devices, string.Empty })
+        {
+            var saved = await shop.Host.SettingsAdministration.General.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+                TalroVia.Application.Settings.SettingsCatalog.NavigationHiddenPages.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+                TalroVia.Application.Settings.SettingValue.FromText(hidden), ConsequenceAccepted: true));
+            Assert.Equal(GuardVerdict.Executed, saved.Verdict);
+            await StartTests.Until(() => shop.Shell.Categories.SelectMany(category => category.Children).Any(item => item.Destination == NavigationDestination.ProductsDevices) == (hidden.Length == 0));
+        }
     }
 
     [AvaloniaFact]
@@ -296,15 +477,7 @@ public sealed class ProductsStockTests
                 TalroVia.Application.Printing.PaperWidth.LabelRoll, null, false, false, true, TalroVia.Application.Printing.PrinterLanguage.Tspl))).Verdict);
         await shop.AddProductAsync("Sugar 1kg", "8964000123471");
         await shop.AddProductAsync("Tea 950g", "8964000123488");
-        var list = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).List;
-        await StartTests.Until(() => list.Rows.Count == 2);
-
-        shop.Shown.Clear();
-        list.PrintLabels();
-        shop.Window.Content = shop.Shown.Last();
-        shop.Window.UpdateLayout();
-        var labels = shop.Window.GetVisualDescendants().Select(each => (each as Control)?.DataContext)
-            .OfType<TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel>().First();
+        var labels = await shop.LabelsForListedAsync(2);
         await StartTests.Until(() => labels.Rows.Count == 2 && labels.IsRoll && labels.CanPrint, () => labels.Rows.Count + " rows, roll " + labels.IsRoll);
         // The preview draws the first label's plan, sized from the plan itself.
         shop.Window.UpdateLayout();

@@ -532,7 +532,7 @@ namespace TalroVia.Presentation.Features.Labels
 
         public string SearchClearLabel => T(BarcodeLabelsPrintStringKeys.SearchClear);
 
-        public string FindKey => PageKeys.Label(SalesCommand.FindProduct);
+        public string FindKey => PageKeys.Label(SalesCommand.PageFind);
 
         public string SetAllLabel => T(BarcodeLabelsPrintStringKeys.SetAllLabel);
 
