@@ -193,6 +193,19 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task An_edited_product_keeps_its_created_time_in_the_list()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Sugar 1kg");
+        var list = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).List;
+        await StartTests.Until(() => list.Rows.Any(row => row.ProductUid == product));
+        DateTimeOffset created = list.Rows.Single(row => row.ProductUid == product).CreatedSort;
+        shop.Host.Products.Update(shop.Host.Products.Find(product)! with { Name = "Sugar 2kg" });
+        await list.LoadAsync();
+        Assert.Equal(created, list.Rows.Single(row => row.ProductUid == product).CreatedSort);
+    }
+
+    [AvaloniaFact]
     public async Task A_name_typed_on_the_product_form_is_saved_with_the_save_and_add_keys()
     {
         using Shop shop = await OpenShopAsync();

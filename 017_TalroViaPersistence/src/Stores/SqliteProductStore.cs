@@ -42,9 +42,8 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
     private static readonly string InsertSql = FormattableString.Invariant(
         $"INSERT INTO product ({SelectColumns}, device_ordinal, occurred_at_utc, sys_clock_utc, boot_session_id, mono_ticks, time_confidence) VALUES ({string.Join(", ", Enumerable.Range(1, Columns.Length + 6).Select(index => FormattableString.Invariant($"?{index}")))});");
 
-    // occurred_at_utc stays the insert's: the product list shows it as the product's Created time.
     private static readonly string UpdateSql = FormattableString.Invariant(
-        $"UPDATE product SET {string.Join(", ", Columns.Skip(1).Select((column, index) => FormattableString.Invariant($"{column} = ?{index + 2}")))}, device_ordinal = ?{Columns.Length + 1}, sys_clock_utc = ?{Columns.Length + 3}, boot_session_id = ?{Columns.Length + 4}, mono_ticks = ?{Columns.Length + 5}, time_confidence = ?{Columns.Length + 6} WHERE uid = ?1;");
+        $"UPDATE product SET {string.Join(", ", Columns.Skip(1).Select((column, index) => FormattableString.Invariant($"{column} = ?{index + 2}")))}, device_ordinal = ?{Columns.Length + 1}, occurred_at_utc = ?{Columns.Length + 2}, sys_clock_utc = ?{Columns.Length + 3}, boot_session_id = ?{Columns.Length + 4}, mono_ticks = ?{Columns.Length + 5}, time_confidence = ?{Columns.Length + 6} WHERE uid = ?1;");
 
     private readonly DatastoreWriter writer;
     private readonly Currency currency;
@@ -267,10 +266,14 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
     internal void UpdateOn(DatastoreConnection connection, Product product)
     {
         var timestamps = stamp.Take();
+        // occurred_at_utc keeps the insert's time: the product list shows it as the product's Created time.
+        var created = CatalogRead.One(connection, "SELECT occurred_at_utc FROM product WHERE uid = ?1;",
+            statement => SecurityRowStamp.BindUid(statement, 1, product.Uid), statement => (long?)sqlite3_column_int64(statement, 0));
         SecurityRowStamp.Execute(connection, UpdateSql, statement =>
         {
             Bind(statement, product);
             stamp.BindDeviceAndTime(statement, Columns.Length + 1, timestamps);
+            if (created is { } insertedAt) sqlite3_bind_int64(statement, Columns.Length + 2, insertedAt);
         });
         if (sqlite3_changes(connection.Handle) == 0)
         {
