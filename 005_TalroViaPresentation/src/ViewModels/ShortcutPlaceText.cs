@@ -22,7 +22,7 @@ public static class ShortcutPlaceText
         // it has one, else falls back to the page phrase.
         return binding.Scope switch
         {
-            ShortcutScope.Page => localiser.Text(KeyboardStringKeys.PlaceCounter),
+            ShortcutScope.Counter => localiser.Text(KeyboardStringKeys.PlaceCounter),
             ShortcutScope.Everywhere => localiser.Text(KeyboardStringKeys.PlaceEverywhere),
             ShortcutScope.Window => localiser.Text(KeyboardStringKeys.PlaceWindow),
             _ => binding.Screen is { } screen
