@@ -39,7 +39,6 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
     public string ClearFilters => localiser.Text(PurchaseBillsStringKeys.FilterClear);
     public string ToPay => localiser.Text(PurchaseBillsStringKeys.ToPayButton);
     public string Enter => localiser.Text(PurchaseBillsStringKeys.EnterButton);
-    public string Waiting => localiser.Text(PurchaseBillsStringKeys.WaitingLink);
     public string OpenEarlier => localiser.Text(PurchaseBillsStringKeys.DuplicateOpen);
     public string BackToBills => localiser.Text(PurchaseBillsStringKeys.BackBills);
     public string VoidTitle => localiser.Text(PurchaseBillsStringKeys.VoidTitle);
