@@ -98,7 +98,7 @@ public sealed class DeviceCodeListRule : IInputRule
         return parse.Problems[0].Problem switch
         {
             DeviceCodeProblemKind.SerialTooLong => InputVerdict.Refuse(InputProblem.TooLong,
-                limit: 64),
+                length: 64),
             var problem => InputVerdict.Refuse(ProblemOf(problem)),
         };
     }
