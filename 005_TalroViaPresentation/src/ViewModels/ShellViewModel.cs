@@ -772,9 +772,10 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// <summary>
     /// The live screen's title (issue #907): the destination's own label
     /// — the same text the rail shows for it — and empty on a window with
-    /// nothing selected, so the header that binds it collapses then.
+    /// nothing selected, so the header that binds it collapses then. While
+    /// nobody is signed in the window shows the sign-in page, so its title.
     /// </summary>
-    public string ScreenTitle => _selected?.Label ?? string.Empty;
+    public string ScreenTitle => HasSessionIdentity ? _selected?.Label ?? string.Empty : Localiser.Text(SignInStringKeys.Title);
 
     /// <summary>
     /// The rail tile above the live screen (issue #907), empty when the
@@ -1057,6 +1058,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         Notify(nameof(UserName));
         Notify(nameof(UserInitials));
         Notify(nameof(HasSessionIdentity));
+        Notify(nameof(ScreenTitle));
         Notify(nameof(HasSessionActions));
         Notify(nameof(StoreAndRegister));
     }
@@ -1303,6 +1305,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         Notify(nameof(UserName));
         Notify(nameof(UserInitials));
         Notify(nameof(HasSessionIdentity));
+        Notify(nameof(ScreenTitle));
         Notify(nameof(HasSessionActions));
         Notify(nameof(StoreAndRegister));
     }
