@@ -252,12 +252,12 @@ public sealed partial class ApplicationHost : IDisposable
          return CustomerDisplayStanding.Off;
       // Missing is reported only when a cart exists for the display but its window does not.
       if (panel && customerDisplayCart is not null && Volatile.Read(in customerDisplayWindow) is null)
-         return CustomerDisplayStanding.CustomerScreenMissing;
+         return CustomerDisplayStanding.NoScreen;
       if (greeter && Volatile.Read(in customerDisplayPoleUnreachable) == 1)
-         return CustomerDisplayStanding.CustomerPoleMissing;
+         return CustomerDisplayStanding.Unreachable;
       if (panel && Volatile.Read(in customerDisplayOnMainDisplay) == 1)
-         return CustomerDisplayStanding.CustomerScreenOnMainScreen;
-      return CustomerDisplayStanding.Watching;
+         return CustomerDisplayStanding.OnMainDisplay;
+      return CustomerDisplayStanding.On;
    }
    /// <summary>
    /// The stores and operations below are built on first use and then reused for the life of the

@@ -184,6 +184,10 @@ public sealed class ReportsSetupTests
         var scope = new SettingScopeContext(shop.Host.BranchUid, shop.Host.RegisterUid, null);
         await StartTests.Until(() => shop.Host.Settings.Effective(SettingsCatalog.CustomerDisplayEnabled, scope).Value
             && shop.Host.Settings.Effective(SettingsCatalog.ReceiptCopies, scope).Value == 2);
+        // The status bar's chip reads the display as on once it is read again.
+        StatusChipViewModel chip = shop.Host.ComposeShell().Chips.Single(each => each.Key == CustomerDisplayChipSource.ChipKey);
+        await chip.ActivateAsync();
+        await StartTests.Until(() => chip.Text == "Customer screen on", () => chip.Text);
     }
 
     [AvaloniaFact]
@@ -255,6 +259,8 @@ public sealed class ReportsSetupTests
         Assert.Equal(shell.SignOutLabel, signOut.Header);
         signOut.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await StartTests.Until(() => shop.Host.Permissions.UserUid is null);
+        // Signed out, the window stands on the sign-in page, and its header says so.
+        Assert.Equal("Sign in", shell.ScreenTitle);
         window.Close();
     }
 

@@ -1,15 +1,11 @@
 namespace TalroVia.Presentation.CustomerDisplay;
 
-/// <summary>Where the customer display stands: off, on, watching for its screen, or why it cannot show.</summary>
+/// <summary>Where the customer display stands: off, on, or why it cannot show.</summary>
 public enum CustomerDisplayStanding
 {
     Off,
     On,
-    Watching,
     NoScreen,
     OnMainDisplay,
     Unreachable,
-    CustomerScreenMissing,
-    CustomerScreenOnMainScreen,
-    CustomerPoleMissing,
 }
