@@ -587,11 +587,11 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         VoucherHint = Localiser.Text(PaymentStringKeys.VoucherHint);
 
         // The bill's total, and what the kept tender lines and the amount on the chosen method have taken of it; a
-        // refused over-tender takes nothing.
+        // refused over-tender, or store credit past what the customer holds, takes nothing.
         TotalText = Formatter.Amount(Session.Totals.Total);
-        TenderedText = Formatter.Amount(Session.SettledSoFar
+        TenderedText = Formatter.Amount(Session.ExceedsCeiling ? Session.SettledSoFar : Session.SettledSoFar
             + (current.Verdict == TenderVerdict.OverTenderRefused ? current.Settled : current.Tendered));
-        RemainingText = Formatter.Amount(current.RemainingDue);
+        RemainingText = Formatter.Amount(Session.ExceedsCeiling ? Session.Outstanding : current.RemainingDue);
         ChangeText = Formatter.Amount(current.ChangeGiven);
         TenderLines = Session.SettledLines
             .Select(line => $"{line.MethodName} {Formatter.Amount(line.Amount)}")
