@@ -11,6 +11,7 @@ using TalroVia.Application.Onboarding.Access;
 using TalroVia.Core.Localisation;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
+using TalroVia.Application.Settings;
 using TalroVia.Composition;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
@@ -31,7 +32,7 @@ public sealed class SalesCounterTests
     /// <summary>A stocked product with nothing on hand.</summary>
     private const string StockedBarcode = "8964000123461";
 
-    private static async Task<(SalesView View, SalesViewModel Screen, Window Window, Action Close)> OpenCounterAsync()
+    private static async Task<(SalesView View, SalesViewModel Screen, Window Window, Action Close)> OpenCounterAsync(Func<ApplicationHost, Task>? setUp = null)
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.Prepare();
@@ -41,6 +42,7 @@ public sealed class SalesCounterTests
             new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
         await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
             new NewProduct { Name = "Red Widget", Price = Money.FromDecimal(50m, host.BaseCurrency), UnitCode = "piece", Barcode = StockedBarcode });
+        if (setUp is not null) await setUp(host);
         var (shown, shell, window) = StartTests.OpenShell(host);
         // The shell ignores a move to the screen already selected: step away first.
         shell.NavigateTo(NavigationDestination.Customers);
@@ -275,6 +277,62 @@ public sealed class SalesCounterTests
             flow.Confirm();
             await StartTests.Until(() => screen.IsCompletionOpen);
             Assert.Contains("100.00", screen.Completion!.ReturnTotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task On_the_completion_Enter_makes_the_highlighted_copy()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            CompletionViewModel completion = screen.Completion!;
+            Assert.True(completion.IsPicking);
+            // Past the step change's pause, Enter on the completion makes its highlighted copy: the WhatsApp one asks for the number.
+            await Task.Delay(600);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => completion.IsSharePromptOpen);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Without_a_receipt_the_arrows_and_Enter_in_the_item_search_add_the_highlighted_hit()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(),
+            new SettingChange(SettingsCatalog.ReturnsNoReceiptMode.Id, SettingScope.Business, Guid.Empty, SettingValue.FromText("money_back"), ConsequenceAccepted: true)));
+        try
+        {
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.IsReturnFlowOpen);
+            screen.ReturnFlow!.BeginNoReceipt();
+            NoReceiptItemsViewModel items = screen.ReturnFlow.NoReceipt!;
+            window.UpdateLayout();
+            view.GetVisualDescendants().OfType<ScanField>().Single(each => each.Name == "NoReceiptScanBox").FocusInput();
+            Dispatcher.UIThread.RunJobs();
+            window.KeyTextInput("Widget");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => items.Hits.Count == 2);
+            window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+            string picked = items.Hits.Single(hit => hit.IsSelected).Name;
+            Assert.Equal(items.Hits[1].Name, picked);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => items.Rows.Count == 1);
+            Assert.Equal(picked, items.Rows[0].Name);
         }
         finally
         {

@@ -780,5 +780,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         var view = new CompletionView(step);
         view.NewSaleRequested += OnNewSaleRequested;
         host.Content = view;
+        // The cart's entry is hidden now, so the keys go to the completion's rail.
+        Dispatcher.UIThread.Post(() => view.NewSaleButton.Focus(), DispatcherPriority.Loaded);
     }
 }

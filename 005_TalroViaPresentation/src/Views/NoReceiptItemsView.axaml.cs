@@ -27,6 +27,8 @@ public sealed partial class NoReceiptItemsView : UserControl
     {
         InitializeComponent();
         LotItems.ItemTemplate = LotTemplate;
+        // Tunnelling, as the counter's search does, so Enter and the arrows reach the search before its box.
+        NoReceiptScanBox.AddHandler(KeyDownEvent, OnScanKeyDown, RoutingStrategies.Tunnel);
         DataContextChanged += OnDataContextChanged;
         searchTimer = new DispatcherTimer { Interval = SearchDelay };
         searchTimer.Tick += OnSearchTimer;
@@ -78,6 +80,22 @@ public sealed partial class NoReceiptItemsView : UserControl
                 box.SelectAll();
             }
         }, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>Enter adds the highlighted hit (or searches what was typed since); the arrows move the highlight.</summary>
+    void OnScanKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (Items is not { } items || e.KeyModifiers is not KeyModifiers.None) return;
+        if (e.Key is Key.Enter)
+        {
+            searchTimer.Stop();
+            items.Submit();
+            e.Handled = true;
+        }
+        else if (e.Key is Key.Up or Key.Down)
+        {
+            e.Handled = items.MoveHit(e.Key is Key.Up ? -1 : 1);
+        }
     }
 
     void OnLookupUnresolved(object? sender, System.EventArgs e) =>
