@@ -192,6 +192,12 @@ public sealed class SalesCounterTests
             payment.ApplyEntered();
             payment.TakePayment();
             await StartTests.Until(() => screen.IsCompletionOpen);
+            // Past the step change's pause, Enter makes the completion's highlighted copy: the WhatsApp one asks for the number.
+            await Task.Delay(600);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Completion!.IsSharePromptOpen);
+            screen.Completion!.CloseSharePrompt();
             window.UpdateLayout();
             Button next = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "NewSaleButton");
             next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -277,32 +283,6 @@ public sealed class SalesCounterTests
             flow.Confirm();
             await StartTests.Until(() => screen.IsCompletionOpen);
             Assert.Contains("100.00", screen.Completion!.ReturnTotalText);
-        }
-        finally
-        {
-            close();
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task On_the_completion_Enter_makes_the_highlighted_copy()
-    {
-        var (view, screen, window, close) = await OpenCounterAsync();
-        try
-        {
-            await PayForWidgetAsync(view, screen, window, "Cash");
-            window.UpdateLayout();
-            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
-            paying.ApplyEntered();
-            paying.TakePayment();
-            await StartTests.Until(() => screen.IsCompletionOpen);
-            CompletionViewModel completion = screen.Completion!;
-            Assert.True(completion.IsPicking);
-            // Past the step change's pause, Enter on the completion makes its highlighted copy: the WhatsApp one asks for the number.
-            await Task.Delay(600);
-            Dispatcher.UIThread.RunJobs();
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-            await StartTests.Until(() => completion.IsSharePromptOpen);
         }
         finally
         {
