@@ -11,6 +11,7 @@ using TalroVia.Application.Onboarding.Access;
 using TalroVia.Core.Localisation;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
+using TalroVia.Application.Settings;
 using TalroVia.Composition;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
@@ -192,6 +193,12 @@ public sealed class SalesCounterTests
             payment.ApplyEntered();
             payment.TakePayment();
             await StartTests.Until(() => screen.IsCompletionOpen);
+            // Past the step change's pause, Enter makes the completion's highlighted copy: the WhatsApp one asks for the number.
+            await Task.Delay(600);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Completion!.IsSharePromptOpen);
+            screen.Completion!.CloseSharePrompt();
             window.UpdateLayout();
             Button next = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "NewSaleButton");
             next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -303,6 +310,36 @@ public sealed class SalesCounterTests
             flow.Confirm();
             await StartTests.Until(() => screen.IsCompletionOpen);
             Assert.Contains("100.00", screen.Completion!.ReturnTotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Without_a_receipt_the_arrows_and_Enter_in_the_item_search_add_the_highlighted_hit()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(),
+            new SettingChange(SettingsCatalog.ReturnsNoReceiptMode.Id, SettingScope.Business, Guid.Empty, SettingValue.FromText("money_back"), ConsequenceAccepted: true)));
+        try
+        {
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.IsReturnFlowOpen);
+            screen.ReturnFlow!.BeginNoReceipt();
+            NoReceiptItemsViewModel items = screen.ReturnFlow.NoReceipt!;
+            window.UpdateLayout();
+            view.GetVisualDescendants().OfType<ScanField>().Single(each => each.Name == "NoReceiptScanBox").FocusInput();
+            Dispatcher.UIThread.RunJobs();
+            window.KeyTextInput("Widget");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => items.Hits.Count == 2);
+            window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+            string picked = items.Hits.Single(hit => hit.IsSelected).Name;
+            Assert.Equal(items.Hits[1].Name, picked);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => items.Rows.Count == 1);
+            Assert.Equal(picked, items.Rows[0].Name);
         }
         finally
         {
