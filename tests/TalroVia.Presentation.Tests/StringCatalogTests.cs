@@ -48,6 +48,7 @@ public sealed class StringCatalogTests
         // Each call whose named placeholders can be read in place, in the files each part builds; a key called in several
         // places lacks the names that each of those calls fills.
         var lacking = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+        var misread = new SortedSet<string>(StringComparer.Ordinal);
         foreach (string file in BuiltSources(root))
         {
             string source = File.ReadAllText(file);
@@ -65,6 +66,9 @@ public sealed class StringCatalogTests
                     : types.Select(type => members.GetValueOrDefault((type, member))).FirstOrDefault(found => found is not null);
                 if (key is null || !english.TryGet(ResourceKey.For(key), out StringResource? resource))
                     continue;
+                // The localiser throws when a counted text is read with Text, or a single one with Plural.
+                if (resource.IsPlural != (call.Groups["how"].Value == "Plural"))
+                    misread.Add($"{key} read with {call.Groups["how"].Value}");
                 string arguments = WithoutInnerCalls(source[call.Index..Close(source, call.Index + call.Groups["how"].Length + 1)]);
                 // Names the call fills with one same value are alternatives: the text needs one of them.
                 var passed = Regex.Matches(arguments, @"\[\s*""(?<name>\w+)""\s*\]\s*=\s*(?<value>[^,}\r\n]+)|(?<!ToString|With|Replace|Equals|Contains|Format|Property)\(\s*""(?<name>\w+)""\s*,\s*(?<value>[^,()]*(?:\([^()]*\)[^,()]*)*)")
@@ -82,6 +86,7 @@ public sealed class StringCatalogTests
             }
         }
         Assert.Empty(keys.Where(key => !english.TryGet(ResourceKey.For(key), out _)).Order());
+        Assert.Empty(misread);
         Assert.Empty(lacking.Where(each => each.Value.Count > 0).Select(each => $"{each.Key} lacks {{{string.Join("}, {", each.Value)}}}").Order());
     }
 
