@@ -8,6 +8,8 @@ namespace TalroVia.Presentation.Views;
 [EditionFeature(Feature.Credits)]
 public sealed partial class RefundMoneyPanel : UserControl
 {
+    public RefundMoneyPanel() => InitializeComponent();
+
     /// <summary>
     /// The refund is started without awaiting, so the click handler returns at once; its task is
     /// handed to ViewTasks.Observe rather than left unobserved.

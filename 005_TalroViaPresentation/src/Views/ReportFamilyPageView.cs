@@ -75,6 +75,15 @@ public sealed class ReportFamilyPageView : UserControl, IPageViewLifecycle
         export.Bind(IsVisibleProperty, new Binding("DataContext.IsExportOpen") { Source = this });
         export.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Binding("DataContext.DialogAccessibleName") { Source = this });
 
+        var filters = new ReportFiltersPanel
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            MaxWidth = 720,
+        };
+        filters.Bind(DataContextProperty, new Binding("Current.FiltersPanel"));
+        filters.Bind(IsVisibleProperty, new Binding("DataContext.IsFiltersOpen") { Source = this });
+
         var page = new DockPanel();
         page.Children.Add(top);
         page.Children.Add(body);
@@ -82,6 +91,7 @@ public sealed class ReportFamilyPageView : UserControl, IPageViewLifecycle
         var root = new Grid();
         root.Children.Add(page);
         root.Children.Add(export);
+        root.Children.Add(filters);
         Content = root;
     }
 

@@ -9,8 +9,9 @@ namespace TalroVia.Application.Alerts;
 public interface IAlertAcknowledgementStore
 {
     /// <summary>
-    /// Records one acknowledgement; true only when a new row was written, false when the same
-    /// alert, subject, occurrence, actor and count had already been recorded.
+    /// Records one acknowledgement; true when a new row was written, or when the same alert, subject,
+    /// occurrence, actor and count was recorded before a later answer and now takes its time again;
+    /// false when it repeats the latest answer.
     /// </summary>
     bool Acknowledge(
         string alertId,

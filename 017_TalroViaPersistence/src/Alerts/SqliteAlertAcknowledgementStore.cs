@@ -38,14 +38,20 @@ public sealed class SqliteAlertAcknowledgementStore : IAlertAcknowledgementStore
         // Runs on the writer and blocks until done; returns true only when a new row was inserted.
         return writer.Submit(connection =>
         {
-            // RETURNING 1 yields a row only for a fresh insert, so a repeat of the same alert,
-            // subject, occurrence, actor and count steps to nothing and reports false.
+            // RETURNING 1 yields a row for a fresh insert, or for a repeat whose answer a later one
+            // (a "show again") has since replaced: that row takes the new time, so it is the latest
+            // again. A repeat of the latest answer steps to nothing and reports false.
             var statement = SqliteCall.PrepareForRead(
                 connection.Handle,
                 "INSERT INTO alert_acknowledgement\n" +
                 "    (alert_id, subject_uid, occurrence, actor_uid, count_seen, acknowledged_at_utc)\n" +
                 "VALUES (?1, ?2, ?3, ?4, ?5, ?6)\n" +
-                "ON CONFLICT (alert_id, subject_uid, occurrence, actor_uid, count_seen) DO NOTHING\n" +
+                "ON CONFLICT (alert_id, subject_uid, occurrence, actor_uid, count_seen) DO UPDATE\n" +
+                "SET acknowledged_at_utc = excluded.acknowledged_at_utc\n" +
+                "WHERE EXISTS (SELECT 1 FROM alert_acknowledgement later\n" +
+                "    WHERE later.alert_id = excluded.alert_id AND later.subject_uid = excluded.subject_uid\n" +
+                "      AND later.occurrence = excluded.occurrence AND later.actor_uid = excluded.actor_uid\n" +
+                "      AND later.acknowledged_at_utc > alert_acknowledgement.acknowledged_at_utc)\n" +
                 "RETURNING 1;");
 
             try

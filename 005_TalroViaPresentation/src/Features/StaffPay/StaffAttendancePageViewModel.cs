@@ -75,12 +75,12 @@ public sealed class StaffAttendancePageViewModel
             if (index == selectedTab) return;
             selectedTab = index;
             Notify();
-            // The register loads only the first time its tab is opened; after that OnShown
-            // refreshes it on return.
-            if (index == 1 && !registerLoaded)
+            // The register loads when its tab is opened, so marks made on Today since show there;
+            // OnShown refreshes it on return to the page.
+            if (index == 1)
             {
                 registerLoaded = true;
-                _ = Register.LoadAsync();
+                _ = Register.RefreshAsync();
             }
         }
     }
