@@ -42,6 +42,13 @@ public sealed partial class SupplierReportRunner : IReportRunner
             $"'{definition.Id.Value}' is not a supplier report.", nameof(definition));
 
         var filter = request.Filter;
+        // The statement is about one supplier: the filter names it, or else the subject does.
+        if (report == SupplierReport.Statement && filter.SupplierUid is null
+            && Guid.TryParse(request.Subject, out var supplier) && supplier != Guid.Empty)
+        {
+            filter = filter with { SupplierUid = supplier };
+        }
+
         var outcome = await ReadAsync(actor, report, filter, request.RowLimit > 0 ? request.RowLimit : 0, cancellationToken).ConfigureAwait(false);
         if (outcome.Verdict != GuardVerdict.Executed)
         {

@@ -83,7 +83,7 @@ public sealed class CustomerStatementTab : IReportTabContent
         {
             Title = localiser.Text(ReportsCustomersStringKeys.StatementHeading),
             Caption = localiser.Text(ReportsCustomersStringKeys.StatementHint),
-            MaxWidth = 560,
+            Width = 560,
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
             Content = new FormField { Label = caption, Content = picker },
