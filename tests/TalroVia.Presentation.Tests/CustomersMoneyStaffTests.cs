@@ -72,8 +72,8 @@ public sealed class CustomersMoneyStaffTests
         return new Shop(folder, launch, host, shell, shown, window);
     }
 
-    /// <summary>A customer who owes 1,000 through an opening balance.</summary>
-    private static async Task<Guid> CustomerOwingAsync(Shop shop)
+    /// <summary>A customer who owes 1,000 through an opening balance (or is owed it).</summary>
+    private static async Task<Guid> CustomerOwingAsync(Shop shop, bool owes = true)
     {
         var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
         customers.BeginCreate();
@@ -82,7 +82,7 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(await customers.SaveAsync());
         Guid uid = Assert.Single(customers.Rows, row => row.Name == "Bilal Traders").Uid;
         var opening = await shop.Host.Khata.SetOpeningBalance.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
-            new OpeningBalanceEntry(uid, Money.FromDecimal(1000m, shop.Host.BaseCurrency), true, shop.Host.Clock.Effective.AddDays(-1), string.Empty));
+            new OpeningBalanceEntry(uid, Money.FromDecimal(1000m, shop.Host.BaseCurrency), owes, shop.Host.Clock.Effective.AddDays(-1), string.Empty));
         Assert.Equal(GuardVerdict.Executed, opening.Verdict);
         return uid;
     }
@@ -134,6 +134,25 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains("600", statements.Figures.Last().Value);
     }
 
+
+    [AvaloniaFact]
+    public async Task Credit_a_customer_holds_is_paid_back_from_the_refund_panel()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop, owes: false);
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        await customers.OpenAsync(Assert.Single(customers.Rows, candidate => candidate.Uid == uid));
+        await customers.Account!.RefundCreditAsync();
+        Dispatcher.UIThread.RunJobs();
+        RefundMoneyViewModel refund = customers.Account.RefundMoneyPanel!;
+        RefundMoneyPanel panel = shop.Window.GetVisualDescendants().OfType<RefundMoneyPanel>().Single(view => view.IsEffectivelyVisible);
+        Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == refund.CancelLabel);
+        refund.AmountText = "400";
+        refund.SelectedMethod = refund.Methods.First(method => method.Name == "Bank transfer");
+        Dispatcher.UIThread.RunJobs();
+        panel.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "RefundSubmit").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => !refund.IsOpen && customers.Account.Lines[0].Balance.Contains("600"));
+    }
 
     [AvaloniaFact]
     public async Task A_credit_sale_at_the_counter_is_owed_on_the_credit_page_and_the_account()
@@ -263,11 +282,17 @@ public sealed class CustomersMoneyStaffTests
         AttendanceTodayRowViewModel person = Assert.Single(attendance.Today.Rows);
         Assert.True(person.ShowsCameInNow);
         Assert.False(person.HasIn);
+        attendance.SelectedTabIndex = 1;
+        await StartTests.Until(() => attendance.Register.People.Count == 1);
+        attendance.SelectedTabIndex = 0;
         person.Clock(cameIn: true);
         await Task.Delay(300);
         Dispatcher.UIThread.RunJobs();
         await attendance.Today.RefreshAsync();
         Assert.True(Assert.Single(attendance.Today.Rows).HasIn);
+        // The register, opened before, shows the day's mark when its tab is chosen again.
+        attendance.SelectedTabIndex = 1;
+        await StartTests.Until(() => attendance.Register.People[0].Cells.Single(cell => cell.Day == attendance.Today.Day).Kind == DayMarkKind.Present);
 
         // A monthly salary from the first of the month, as the staff member's pay settings keep it.
         DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);

@@ -129,6 +129,17 @@ public sealed class PurchasesTests
         var payments = Assert.IsType<SupplierPaymentsPageViewModel>(page.DataContext);
         await StartTests.Until(() => payments.HasTiles);
         Assert.Contains("4,250", payments.Tiles.Single(tile => tile.Key == "owe").Text);
+
+        // The supplier's statement, chosen as its subject, lists the bill.
+        var family = (ReportFamilyPageViewModel)shop.Open<ReportFamilyPageView>(NavigationDestination.ReportsSuppliers).DataContext!;
+        family.Select("rpt-sup-004");
+        var statement = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => statement.IsBlocked);
+        statement.FiltersPanel.Groups.SelectMany(group => group.Filters).Single(spec => spec.Key == "subject")
+            .Choose(new ReportFilterOption(supplier.ToString("D"), "Karachi Oil Mills"));
+        statement.FiltersPanel.Apply();
+        await StartTests.Until(() => statement.IsReady);
+        Assert.Contains(statement.Rows, row => row.Cells.Any(cell => cell.Contains("4,250")));
     }
 
     [AvaloniaFact]

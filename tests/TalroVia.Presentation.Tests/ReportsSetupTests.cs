@@ -5,6 +5,7 @@ using Avalonia.VisualTree;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using TalroVia.Application.Alerts;
 using TalroVia.Application.Interchange;
 using TalroVia.Application.Onboarding;
 using TalroVia.Application.Onboarding.Access;
@@ -63,6 +64,49 @@ public sealed class ReportsSetupTests
         await StartTests.Until(() => dialog.Bounds.Height > 0);
         Assert.Same(tab.ExportDialog, dialog.DataContext);
         Assert.Contains(dialog.GetVisualDescendants().OfType<Button>(), button => button.Name == "SaveButton" && button.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task More_filters_opens_the_report_filters_and_Apply_narrows_the_report()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsSales).DataContext);
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => !tab.IsLoading);
+        ReportFiltersPanel panel = shop.Page.GetVisualDescendants().OfType<ReportFiltersPanel>().Single();
+        Assert.False(panel.IsVisible);
+        shop.Page.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "MoreFiltersButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(panel.IsVisible && family.IsFiltersOpen);
+        ReportFilterSpec saleType = tab.FiltersPanel.Groups.SelectMany(group => group.Filters).Single(spec => spec.Key == "sale_type");
+        saleType.SelectedChoice = saleType.Choices[^1];
+        panel.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "ApplyButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        // The panel closes and the report runs again with the chosen sale type among its filters.
+        await StartTests.Until(() => !panel.IsVisible && tab.Chips.Count == 2 && !tab.IsLoading);
+    }
+
+    [AvaloniaFact]
+    public async Task An_alert_shown_again_is_seen_again_when_acknowledged_once_more()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        UserActor actor = shop.Host.Permissions.BeginActionAs();
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        Guid product = Guid.NewGuid();
+        async Task<int> SeenAsync(int count) =>
+            (await shop.Host.AcknowledgeAlert.InvokeAsync(actor, new AcknowledgeAlertRequest("low_stock", product, today, count))).Result.CountSeen;
+        Assert.Equal(1, await SeenAsync(1));
+        Assert.Equal(0, await SeenAsync(0));
+        Assert.Equal(1, await SeenAsync(1));
+    }
+
+    [AvaloniaFact]
+    public async Task The_customer_statement_tab_draws_its_picker_wide_enough_for_a_name()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsCustomers).DataContext);
+        family.Select(TalroVia.Presentation.Features.Reports.Customers.CustomerReports.StatementTabKey);
+        shop.Page.UpdateLayout();
+        Assert.True(shop.Page.GetVisualDescendants().OfType<PickerBox>().Single().Bounds.Width > 300);
     }
 
     [AvaloniaFact]
