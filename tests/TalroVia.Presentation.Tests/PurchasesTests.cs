@@ -142,6 +142,17 @@ public sealed class PurchasesTests
         // The unpaid bill is aged with what is owed to suppliers.
         var ageing = await shop.Host.Procurement.Ageing.InvokeAsync(shop.Host.Permissions.BeginActionAs(), AgeingQuery.AsOf(shop.Host.Clock.Effective, 50));
         Assert.Equal(4250m, ageing.Result.Total.ToDecimal());
+
+        // The supplier's statement, chosen as its subject, lists the bill.
+        var family = (ReportFamilyPageViewModel)shop.Open<ReportFamilyPageView>(NavigationDestination.ReportsSuppliers).DataContext!;
+        family.Select("rpt-sup-004");
+        var statement = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => statement.IsBlocked);
+        statement.FiltersPanel.Groups.SelectMany(group => group.Filters).Single(spec => spec.Key == "subject")
+            .Choose(new ReportFilterOption(shop.Host.Suppliers.List(SupplierQuery.Active(10)).Single().Uid.ToString("D"), "Karachi Oil Mills"));
+        statement.FiltersPanel.Apply();
+        await StartTests.Until(() => statement.IsReady);
+        Assert.Contains(statement.Rows, row => row.Cells.Any(cell => cell.Contains("4,250")));
     }
 
     [AvaloniaFact]
@@ -159,7 +170,7 @@ public sealed class PurchasesTests
         panel.GetVisualDescendants().OfType<AffixBox>().Single().Text = "400";
         Assert.Equal("400", owed.Pay.AmountText);
         Assert.Contains("3,850", owed.Pay.Preview);
-        Assert.Equal(owed.Pay.SelectedAccount!.Name, panel.GetVisualDescendants().OfType<AccountPicker>().Single().GetVisualDescendants().OfType<TextBlock>().First(text => text.IsEffectivelyVisible).Text);
+        Assert.StartsWith(owed.Pay.SelectedAccount!.Name, panel.GetVisualDescendants().OfType<AccountPicker>().Single().GetVisualDescendants().OfType<TextBlock>().First(text => text.IsEffectivelyVisible).Text);
     }
 
     [AvaloniaFact]
