@@ -5,6 +5,7 @@ using Avalonia.VisualTree;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using TalroVia.Application.Alerts;
 using TalroVia.Application.Interchange;
 using TalroVia.Application.Onboarding;
 using TalroVia.Application.Onboarding.Access;
@@ -44,6 +45,68 @@ public sealed class ReportsSetupTests
         Assert.True(table.IsEffectivelyVisible);
         Assert.Same(tab.Rows, table.ItemsSource);
         Assert.Equal("Profit and loss", tab.Name);
+    }
+
+    [AvaloniaFact]
+    public async Task A_report_tab_s_Export_shows_the_export_dialog_over_its_page()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsFinancial).DataContext);
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => tab.IsReady);
+        ReportExportDialog dialog = shop.Page.GetVisualDescendants().OfType<ReportExportDialog>().Single();
+        Assert.False(dialog.IsVisible);
+        Button export = shop.Page.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "ExportButton");
+        export.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(dialog.IsVisible && family.IsExportOpen);
+        // The dialog is drawn with its formats and its save button.
+        await StartTests.Until(() => dialog.Bounds.Height > 0);
+        Assert.Same(tab.ExportDialog, dialog.DataContext);
+        Assert.Contains(dialog.GetVisualDescendants().OfType<Button>(), button => button.Name == "SaveButton" && button.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task More_filters_opens_the_report_filters_and_Apply_narrows_the_report()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsSales).DataContext);
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => !tab.IsLoading);
+        ReportFiltersPanel panel = shop.Page.GetVisualDescendants().OfType<ReportFiltersPanel>().Single();
+        Assert.False(panel.IsVisible);
+        shop.Page.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "MoreFiltersButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(panel.IsVisible && family.IsFiltersOpen);
+        ReportFilterSpec saleType = tab.FiltersPanel.Groups.SelectMany(group => group.Filters).Single(spec => spec.Key == "sale_type");
+        saleType.SelectedChoice = saleType.Choices[^1];
+        panel.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "ApplyButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        // The panel closes and the report runs again with the chosen sale type among its filters.
+        await StartTests.Until(() => !panel.IsVisible && tab.Chips.Count == 2 && !tab.IsLoading);
+    }
+
+    [AvaloniaFact]
+    public async Task An_alert_shown_again_is_seen_again_when_acknowledged_once_more()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        UserActor actor = shop.Host.Permissions.BeginActionAs();
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        Guid product = Guid.NewGuid();
+        async Task<int> SeenAsync(int count) =>
+            (await shop.Host.AcknowledgeAlert.InvokeAsync(actor, new AcknowledgeAlertRequest("low_stock", product, today, count))).Result.CountSeen;
+        Assert.Equal(1, await SeenAsync(1));
+        Assert.Equal(0, await SeenAsync(0));
+        Assert.Equal(1, await SeenAsync(1));
+    }
+
+    [AvaloniaFact]
+    public async Task The_customer_statement_tab_draws_its_picker_wide_enough_for_a_name()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsCustomers).DataContext);
+        family.Select(TalroVia.Presentation.Features.Reports.Customers.CustomerReports.StatementTabKey);
+        shop.Page.UpdateLayout();
+        Assert.True(shop.Page.GetVisualDescendants().OfType<PickerBox>().Single().Bounds.Width > 300);
     }
 
     [AvaloniaFact]
@@ -184,6 +247,10 @@ public sealed class ReportsSetupTests
         var scope = new SettingScopeContext(shop.Host.BranchUid, shop.Host.RegisterUid, null);
         await StartTests.Until(() => shop.Host.Settings.Effective(SettingsCatalog.CustomerDisplayEnabled, scope).Value
             && shop.Host.Settings.Effective(SettingsCatalog.ReceiptCopies, scope).Value == 2);
+        // The status bar's chip reads the display as on once it is read again.
+        StatusChipViewModel chip = shop.Host.ComposeShell().Chips.Single(each => each.Key == CustomerDisplayChipSource.ChipKey);
+        await chip.ActivateAsync();
+        await StartTests.Until(() => chip.Text == "Customer screen on", () => chip.Text);
     }
 
     [AvaloniaFact]
@@ -255,6 +322,8 @@ public sealed class ReportsSetupTests
         Assert.Equal(shell.SignOutLabel, signOut.Header);
         signOut.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await StartTests.Until(() => shop.Host.Permissions.UserUid is null);
+        // Signed out, the window stands on the sign-in page, and its header says so.
+        Assert.Equal("Sign in", shell.ScreenTitle);
         window.Close();
     }
 

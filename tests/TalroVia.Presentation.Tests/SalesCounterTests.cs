@@ -11,6 +11,7 @@ using TalroVia.Application.Onboarding.Access;
 using TalroVia.Core.Localisation;
 using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
+using TalroVia.Application.Settings;
 using TalroVia.Composition;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
@@ -31,7 +32,8 @@ public sealed class SalesCounterTests
     /// <summary>A stocked product with nothing on hand.</summary>
     private const string StockedBarcode = "8964000123461";
 
-    private static async Task<(SalesView View, SalesViewModel Screen, Window Window, Action Close)> OpenCounterAsync()
+    private static async Task<(SalesView View, SalesViewModel Screen, Window Window, Action Close)> OpenCounterAsync(
+        Func<ApplicationHost, Task>? prepare = null)
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.Prepare();
@@ -41,6 +43,7 @@ public sealed class SalesCounterTests
             new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
         await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
             new NewProduct { Name = "Red Widget", Price = Money.FromDecimal(50m, host.BaseCurrency), UnitCode = "piece", Barcode = StockedBarcode });
+        if (prepare is not null) await prepare(host);
         var (shown, shell, window) = StartTests.OpenShell(host);
         // The shell ignores a move to the screen already selected: step away first.
         shell.NavigateTo(NavigationDestination.Customers);
@@ -190,6 +193,12 @@ public sealed class SalesCounterTests
             payment.ApplyEntered();
             payment.TakePayment();
             await StartTests.Until(() => screen.IsCompletionOpen);
+            // Past the step change's pause, Enter makes the completion's highlighted copy: the WhatsApp one asks for the number.
+            await Task.Delay(600);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Completion!.IsSharePromptOpen);
+            screen.Completion!.CloseSharePrompt();
             window.UpdateLayout();
             Button next = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "NewSaleButton");
             next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -247,6 +256,32 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task With_buying_from_customers_on_the_payment_takes_a_scanned_device_into_the_trade_in_form()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host => Assert.Equal(GuardVerdict.Executed,
+            (await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+                TalroVia.Application.Settings.SettingsCatalog.BuyFromCustomers.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+                TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true))).Verdict));
+        try
+        {
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            TradeInScanView scan = view.GetVisualDescendants().OfType<TradeInScanView>().Single();
+            Assert.True(scan.IsEffectivelyVisible);
+            scan.GetVisualDescendants().OfType<TextBox>().First().Focus();
+            window.KeyTextInput("356938035643809");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.TradeInModal is { IsOpen: true });
+            window.UpdateLayout();
+            Assert.True(view.GetVisualDescendants().OfType<TradeInModalView>().Single().IsEffectivelyVisible);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_card_sale_returned_offers_its_card_and_the_completion_shows_the_refund()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
@@ -275,6 +310,36 @@ public sealed class SalesCounterTests
             flow.Confirm();
             await StartTests.Until(() => screen.IsCompletionOpen);
             Assert.Contains("100.00", screen.Completion!.ReturnTotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Without_a_receipt_the_arrows_and_Enter_in_the_item_search_add_the_highlighted_hit()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(),
+            new SettingChange(SettingsCatalog.ReturnsNoReceiptMode.Id, SettingScope.Business, Guid.Empty, SettingValue.FromText("money_back"), ConsequenceAccepted: true)));
+        try
+        {
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.IsReturnFlowOpen);
+            screen.ReturnFlow!.BeginNoReceipt();
+            NoReceiptItemsViewModel items = screen.ReturnFlow.NoReceipt!;
+            window.UpdateLayout();
+            view.GetVisualDescendants().OfType<ScanField>().Single(each => each.Name == "NoReceiptScanBox").FocusInput();
+            Dispatcher.UIThread.RunJobs();
+            window.KeyTextInput("Widget");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => items.Hits.Count == 2);
+            window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+            string picked = items.Hits.Single(hit => hit.IsSelected).Name;
+            Assert.Equal(items.Hits[1].Name, picked);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => items.Rows.Count == 1);
+            Assert.Equal(picked, items.Rows[0].Name);
         }
         finally
         {

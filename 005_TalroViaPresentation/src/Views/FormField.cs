@@ -70,22 +70,25 @@ public sealed class FormField : ContentControl
         hint.Bind(TextBlock.TextProperty, new TemplateBinding(HintProperty));
         hint.Bind(IsVisibleProperty, new TemplateBinding(HintProperty) { Converter = StringConverters.IsNotNullOrEmpty });
 
-        // The message set on the field wins; without one the held InputField's message shows.
+        // The message set on the field wins; without one the held InputField's message shows. A field that holds no
+        // InputField reads its message as none, so the converter still gets every value and the set message shows.
         var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
         message.Classes.Add("field-message");
         message.Bind(TextBlock.TextProperty, new MultiBinding
         {
-            Converter = new FuncMultiValueConverter<string?, string?>(values =>
+            // Read as objects: an InputField the field does not hold answers "unset", which a string
+            // converter would refuse for both values, hiding the message set here.
+            Converter = new FuncMultiValueConverter<object?, string?>(values =>
             {
                 foreach (var value in values)
-                    if (!string.IsNullOrEmpty(value))
-                        return value;
+                    if (value is string { Length: > 0 } text)
+                        return text;
                 return null;
             }),
             Bindings =
             {
                 new Binding(nameof(Message)) { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) },
-                new Binding("Field.Message") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) },
+                new Binding("Field.Message") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent), FallbackValue = null },
             },
         });
         message.Bind(IsVisibleProperty, new Binding("Text") { Source = message, Converter = StringConverters.IsNotNullOrEmpty });

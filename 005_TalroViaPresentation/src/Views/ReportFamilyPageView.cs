@@ -71,8 +71,18 @@ public sealed class ReportFamilyPageView : UserControl, IPageViewLifecycle
             MaxWidth = 560,
         };
         export.Bind(DataContextProperty, new Binding("Current.ExportDialog"));
-        export.Bind(IsVisibleProperty, new Binding("IsExportOpen"));
-        export.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Binding("DialogAccessibleName"));
+        // The dialog's own context is the export's; whether it shows, and its name, are the family page's.
+        export.Bind(IsVisibleProperty, new Binding("DataContext.IsExportOpen") { Source = this });
+        export.Bind(Avalonia.Automation.AutomationProperties.NameProperty, new Binding("DataContext.DialogAccessibleName") { Source = this });
+
+        var filters = new ReportFiltersPanel
+        {
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            MaxWidth = 720,
+        };
+        filters.Bind(DataContextProperty, new Binding("Current.FiltersPanel"));
+        filters.Bind(IsVisibleProperty, new Binding("DataContext.IsFiltersOpen") { Source = this });
 
         var page = new DockPanel();
         page.Children.Add(top);
@@ -81,6 +91,7 @@ public sealed class ReportFamilyPageView : UserControl, IPageViewLifecycle
         var root = new Grid();
         root.Children.Add(page);
         root.Children.Add(export);
+        root.Children.Add(filters);
         Content = root;
     }
 

@@ -1,4 +1,5 @@
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Catalog.Search;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Devices;
 using TalroVia.Core.Editions;
@@ -47,12 +48,15 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
     private readonly DatastoreWriter writer;
     private readonly Currency currency;
     private readonly SecurityRowStamp stamp;
+    private readonly SearchTermsChanged? searchTermsChanged;
 
-    public SqliteProductStore(DatastoreWriter writer, Currency currency, IClock clock, Func<TimeConfidence> confidence, int deviceOrdinal)
+    public SqliteProductStore(DatastoreWriter writer, Currency currency, IClock clock, Func<TimeConfidence> confidence, int deviceOrdinal,
+        SearchTermsChanged? searchTermsChanged = null)
     {
         ArgumentNullException.ThrowIfNull(writer);
         this.writer = writer;
         this.currency = currency;
+        this.searchTermsChanged = searchTermsChanged;
         stamp = new SecurityRowStamp(clock, confidence, deviceOrdinal);
     }
 
@@ -262,10 +266,14 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
     internal void UpdateOn(DatastoreConnection connection, Product product)
     {
         var timestamps = stamp.Take();
+        // occurred_at_utc keeps the insert's time: the product list shows it as the product's Created time.
+        var created = CatalogRead.One(connection, "SELECT occurred_at_utc FROM product WHERE uid = ?1;",
+            statement => SecurityRowStamp.BindUid(statement, 1, product.Uid), statement => (long?)sqlite3_column_int64(statement, 0));
         SecurityRowStamp.Execute(connection, UpdateSql, statement =>
         {
             Bind(statement, product);
             stamp.BindDeviceAndTime(statement, Columns.Length + 1, timestamps);
+            if (created is { } insertedAt) sqlite3_bind_int64(statement, Columns.Length + 2, insertedAt);
         });
         if (sqlite3_changes(connection.Handle) == 0)
         {
@@ -342,7 +350,25 @@ public sealed class SqliteProductStore : IProductStore, IProductWithBarcodeWrite
         return uids.Count;
     }
 
-    private void Write(Action<DatastoreConnection> work) => writer.Submit(connection =>
+    /// <summary>
+    /// Rebuilds one product's search terms in the caller's transaction, for a writer that lands
+    /// product rows with others; the search catalogue is told once that transaction commits.
+    /// </summary>
+    internal void ReplaceTermsOn(DatastoreConnection connection, Guid productUid) =>
+        ReplaceTermsFor(connection, productUid, currency);
+
+    /// <summary>Tells the search catalogue that committed product rows changed its terms.</summary>
+    internal void TermsCommitted() => searchTermsChanged?.Raise();
+
+    private void Write(Action<DatastoreConnection> work)
+    {
+        // Raised once the write is committed, so the search catalogue rebuilds over the product's
+        // new name, terms and state.
+        Commit(work);
+        TermsCommitted();
+    }
+
+    private void Commit(Action<DatastoreConnection> work) => writer.Submit(connection =>
     {
         SqliteCall.Execute(connection.Handle, "BEGIN IMMEDIATE;");
         try
