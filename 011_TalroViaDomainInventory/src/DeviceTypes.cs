@@ -49,7 +49,7 @@ public static class DeviceTypes
     /// </summary>
     private static FrozenDictionary<DeviceType, DeviceTypeSpec> Build()
     {
-        // The full fact list, for the type that carries an IMEI.
+        // The full fact list, shared by the two types that carry an IMEI.
         var report = new[]
         {
             DeviceFactKey.BatteryHealth, DeviceFactKey.BatteryCycles,
@@ -71,6 +71,11 @@ public static class DeviceTypes
 
             new DeviceTypeSpec(DeviceType.Phone,
                 new[] { SerialNumber, new DeviceCodeAsk(DeviceCodeKind.Imei, 1, true) },
+                report),
+
+            // No type chosen: the IMEI may be given but is never needed.
+            new DeviceTypeSpec(DeviceType.None,
+                new[] { SerialNumber, new DeviceCodeAsk(DeviceCodeKind.Imei, 0, true) },
                 report),
 
             new DeviceTypeSpec(DeviceType.Networking,
