@@ -355,6 +355,26 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task The_business_type_tab_lists_the_pages_in_the_menu_with_a_check_each()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        using Shop shop = new(folder, launch, host, shell, shown, window);
+        var view = shop.Open<TalroVia.Presentation.Setup.BusinessProfileSetupPageView>(NavigationDestination.SetupBusiness);
+        var model = Assert.IsType<TalroVia.Presentation.Setup.BusinessProfileSetupPageViewModel>(view.DataContext);
+        model.SelectTab("type");
+        CheckBox? Devices() { window.UpdateLayout(); return view.GetVisualDescendants().OfType<CheckBox>().SingleOrDefault(box => Equals(box.Content, "Devices") && box.IsEffectivelyVisible); }
+        await StartTests.Until(() => Devices() is not null, () => model.SelectedTabKey + "|" + model.ShowsPages + "|" + string.Join(",", view.GetVisualDescendants().OfType<CheckBox>().Select(box => box.Content)));
+        // The grocery shop hides the devices page; ticking it is a change the page would save.
+        var devices = Devices()!;
+        Assert.False(devices.IsChecked);
+        devices.IsChecked = true;
+        Assert.True(model.PagesInMenu!.IsPending);
+    }
+
+    [AvaloniaFact]
     public async Task A_non_stocked_product_sold_at_the_counter_leaves_no_stock_below_zero()
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
