@@ -375,6 +375,31 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task Units_of_a_serial_product_with_no_device_type_take_a_serial_or_an_imei_in_named_boxes()
+    {
+        using Shop shop = await OpenShopAsync();
+        // As an import leaves it: serial numbers on, no device type chosen.
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "6438409001002",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        page.BeginAdd(created.Result.ProductUid);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+        var group = page.Add.AllGroups[0];
+        foreach (string code in new[] { "356938035643809", "NK105SN0001" })
+        {
+            group.ScanField.Text = code;
+            Assert.NotNull(group.PromoteScan());
+        }
+        shop.Window.UpdateLayout();
+        Assert.Equal(2, group.Rows.Count);
+        Assert.Contains(view.GetVisualDescendants().OfType<DeviceCodeBox>(), box => box.Watermark == "IMEI numbers" && box.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
     public async Task A_non_stocked_product_sold_at_the_counter_leaves_no_stock_below_zero()
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
