@@ -100,6 +100,18 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task Hiding_an_alert_from_the_bottom_bar_takes_it_off_the_menu_count_at_once()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var centre = Assert.IsType<AlertCentrePageViewModel>(shop.Open(NavigationDestination.ReportsAlerts).DataContext);
+        NavigationItemViewModel reports = shop.Host.ComposeShell().Categories.Select(category => category.Tile)
+            .Single(tile => tile.Destination == NavigationDestination.Reports);
+        await StartTests.Until(() => centre.SeriousCards.Count == 1 && reports.BadgeCount == 1);
+        await centre.SetStripHiddenAsync(centre.SeriousCards[0], hidden: true);
+        await StartTests.Until(() => reports.BadgeCount == 0);
+    }
+
+    [AvaloniaFact]
     public async Task The_customer_statement_tab_draws_its_picker_wide_enough_for_a_name()
     {
         await using Shop shop = await Shop.OpenAsync();

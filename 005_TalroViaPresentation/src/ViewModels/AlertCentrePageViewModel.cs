@@ -537,6 +537,7 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
         }
         services.Notifier.Info(Localiser.Text(hidden ? AlertCentreStringKeys.StripHiddenToast : AlertCentreStringKeys.StripShownToast));
         await ReloadAsync().ConfigureAwait(true);
+        alertsChanged();
     }
 
     /// <summary>
