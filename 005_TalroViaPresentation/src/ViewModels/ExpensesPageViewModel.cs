@@ -709,7 +709,8 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
     private void RebuildPayslips()
     {
         PayslipRows.Clear();
-        PayslipsTitle = PayslipsCaption = PayslipsTotal = PayslipsMore = WagesNotice = OpenPayText = string.Empty;
+        PayslipsTitle = PayslipsCaption = PayslipsTotal = PayslipsMore = WagesNotice = string.Empty;
+        OpenPayText = services.Localiser.Text(StaffMoneyStringKeys.ExpensesPayslipsOpen);
         if (payslips is not { Count: > 0 } read)
         {
             return;
@@ -731,7 +732,6 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
         }
         PayslipsTitle = localiser.Text(StaffMoneyStringKeys.ExpensesPayslipsTitle);
         PayslipsCaption = localiser.Text(StaffMoneyStringKeys.ExpensesPayslipsCaption);
-        OpenPayText = localiser.Text(StaffMoneyStringKeys.ExpensesPayslipsOpen);
         PayslipsTotal = localiser.Plural(StaffMoneyStringKeys.ExpensesPayslipsTotal, read.Count, new Dictionary<string, string>
         {
             ["count"] = formatter.Count(read.Count),
