@@ -391,8 +391,12 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         }
 
         // A refusal inside the operation also returns -1, so callers cannot tell it from a guard
-        // refusal.
-        return outcome.Result.Refused ? -1 : outcome.Result.Written;
+        // refusal; a written file is said in the status line.
+        if (outcome.Result.Refused)
+            return -1;
+        Status = Localiser.Text(CashStringKeys.MovementsExported);
+        Refresh();
+        return outcome.Result.Written;
     }
 
     /// <summary>The spoken sentence for a guard verdict that is neither success nor approval: tills use
