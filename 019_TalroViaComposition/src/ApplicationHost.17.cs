@@ -405,6 +405,7 @@ public sealed partial class ApplicationHost : IDisposable
                 InterfaceLanguages, FormatterNow(), Permissions, Permissions, () => Clock.Effective, BusinessDayNow,
                 Ids.NewId, BaseCurrency, WeekStartsOn),
             RouteToPurchasesPage);
+        AttachPurchaseBillBulkEdit(model.BulkEdit);
         if (TakePurchasesIntent(destination) is { } intent)
             _ = model.OpenAsync(intent);
         screen = new PurchaseBillsPageView { DataContext = model };

@@ -233,10 +233,11 @@ public partial class BrarivanTable
         steps[1].IsEnabled = PageIndex < PageCount - 1;
     }
 
-    // Opens the row under a tap: the row item is raised as ItemInvoked.
+    // Opens the row under a tap: the row item is raised as ItemInvoked. A tap on a button or tick box in a cell is
+    // that control's own and opens nothing.
     void OpenRowAt(TappedEventArgs e)
     {
-        if (e.Source is Visual source
+        if (e.Source is Visual source && source.FindAncestorOfType<Button>(includeSelf: true) is null
             && source.FindAncestorOfType<ListBoxItem>(includeSelf: true)?.DataContext is { } item)
         {
             RaiseEvent(new BrarivanTableItemInvokedEventArgs(ItemInvokedEvent, item));

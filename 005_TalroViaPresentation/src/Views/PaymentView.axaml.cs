@@ -298,8 +298,8 @@ public sealed partial class PaymentView : UserControl
 
     /// <summary>
     /// The payment's keys: Enter in the trade-in slot feeds its scan, spends a typed voucher on a voucher
-    /// method, applies a typed amount to the
-    /// selected method, and with nothing typed takes the payment; Escape goes back to the cart.
+    /// method, applies a typed amount the selected method has not taken yet, and with nothing new typed
+    /// takes the payment; Escape goes back to the cart.
     /// </summary>
     private void OnRootKeyDown(object? sender, KeyEventArgs e)
     {
@@ -321,7 +321,8 @@ public sealed partial class PaymentView : UserControl
             ScanTradeIn();
         else if (model.IsVoucherMode && !string.IsNullOrWhiteSpace(model.VoucherCode))
             ApplyVoucher();
-        else if (!string.IsNullOrWhiteSpace(AmountBox.Text))
+        else if (!string.IsNullOrWhiteSpace(AmountBox.Text)
+                 && !(model.AmountField.TryGetMoney(model.Session.Totals.Currency, out var typed) && typed == model.Displayed.Tendered))
             ApplyEntered();
         else
             TakePayment();

@@ -1,6 +1,8 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;
@@ -19,7 +21,15 @@ public sealed partial class SignInView : UserControl
         this.model = model;
         DataContext = model;
         InitializeComponent();
+        // The keyboard goes to the chosen account's PIN or password box: when shown, and whenever the model asks.
+        model.FocusRequested += (_, _) => Dispatcher.UIThread.Post(FocusCredential, DispatcherPriority.Loaded);
+        Loaded += (_, _) => FocusCredential();
     }
+
+    private void FocusCredential() => (model.IsPinMode ? PinEntry : PasswordEntry).Focus();
+
+    /// <summary>A click on a row, the chosen one included, hands the keyboard back to its box.</summary>
+    private void OnUserTapped(object? sender, TappedEventArgs e) => FocusCredential();
 
     private void OnSubmit(object? sender, RoutedEventArgs e) =>
         SerialNumbersPageView.Observe(model.IsPinMode ? model.SignInWithPinAsync() : model.SubmitAsync());
