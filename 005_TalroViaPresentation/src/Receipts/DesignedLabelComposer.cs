@@ -198,8 +198,9 @@ public sealed partial class DesignedLabelComposer
 		// label.
 		bool isSheet = a.Layout is not null;
 
+		// Each run is named with its own uid, so a run saved as a PDF never overwrites the one before.
 		var document = new ReceiptDocument(runUid,
-			localiser.Text(LabelStringKeys.RunName), elements,
+			localiser.Text(LabelStringKeys.RunName) + " " + runUid.ToString("N"), elements,
 			null, ReceiptStyle.Minimal, ReceiptNameMode.Auto)
 		{
 			IsLabelRun = !isSheet,
@@ -230,7 +231,7 @@ public sealed partial class DesignedLabelComposer
 		var pages = LabelPageRenderer.Render(layout, System.Array.Empty<MonochromeBitmap>(),
 			new LabelPageOptions(SheetDotsPerInch, false, true));
 
-		return new ReceiptDocument(runUid, localiser.Text(LabelStringKeys.RunName),
+		return new ReceiptDocument(runUid, localiser.Text(LabelStringKeys.RunName) + " " + runUid.ToString("N"),
 			pages.Select(page => (ReceiptElement)new ReceiptImage(page)).ToList(),
 			null, ReceiptStyle.Minimal, ReceiptNameMode.Auto) { IsSheetRun = true };
 	}
