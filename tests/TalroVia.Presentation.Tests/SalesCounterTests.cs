@@ -210,6 +210,36 @@ public sealed class SalesCounterTests
         }
     }
     [AvaloniaFact]
+    public async Task Escape_closes_the_WhatsApp_prompt_and_a_second_Escape_starts_the_next_sale()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            window.UpdateLayout();
+            PaymentView payment = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            payment.ApplyEntered();
+            payment.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            await Task.Delay(600);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Completion!.IsSharePromptOpen);
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Assert.True(screen.IsCompletionOpen && !screen.Completion!.IsSharePromptOpen);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await StartTests.Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
+        }
+        finally
+        {
+            close();
+        }
+    }
+    [AvaloniaFact]
     public async Task Typed_words_show_the_matching_products_and_Enter_adds_the_highlighted_one()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
