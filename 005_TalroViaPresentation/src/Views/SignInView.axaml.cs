@@ -36,7 +36,11 @@ public sealed partial class SignInView : UserControl
 
     private void OnSwitchMethod(object? sender, RoutedEventArgs e) => model.SwitchMethod();
 
-    private void OnClear(object? sender, RoutedEventArgs e) => model.Clear();
+    private void OnClear(object? sender, RoutedEventArgs e)
+    {
+        model.Clear();
+        FocusCredential();
+    }
 
     private void OnForgotPassword(object? sender, RoutedEventArgs e) => model.ForgotPassword();
 
