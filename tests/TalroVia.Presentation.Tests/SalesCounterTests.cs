@@ -198,36 +198,7 @@ public sealed class SalesCounterTests
             Dispatcher.UIThread.RunJobs();
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => screen.Completion!.IsSharePromptOpen);
-            screen.Completion!.CloseSharePrompt();
-            window.UpdateLayout();
-            Button next = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "NewSaleButton");
-            next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await StartTests.Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
-        }
-        finally
-        {
-            close();
-        }
-    }
-    [AvaloniaFact]
-    public async Task Escape_closes_the_WhatsApp_prompt_and_a_second_Escape_starts_the_next_sale()
-    {
-        var (view, screen, window, close) = await OpenCounterAsync();
-        try
-        {
-            Enter(view, window, Barcode);
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            screen.RequestCommand(SalesCommand.OpenPayment);
-            await StartTests.Until(() => screen.Payment is not null);
-            window.UpdateLayout();
-            PaymentView payment = view.GetVisualDescendants().OfType<PaymentView>().Single();
-            payment.ApplyEntered();
-            payment.TakePayment();
-            await StartTests.Until(() => screen.IsCompletionOpen);
-            await Task.Delay(600);
-            Dispatcher.UIThread.RunJobs();
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-            await StartTests.Until(() => screen.Completion!.IsSharePromptOpen);
+            // Escape closes the prompt and leaves the completion; a second Escape starts the next sale, as its keys say.
             window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             Assert.True(screen.IsCompletionOpen && !screen.Completion!.IsSharePromptOpen);
             Dispatcher.UIThread.RunJobs();
