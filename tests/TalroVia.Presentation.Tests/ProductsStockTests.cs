@@ -267,6 +267,10 @@ public sealed class ProductsStockTests
         await labels.PrintAsync();
         await StartTests.Until(() => shop.Host.PrintJobs.Pending().Count > 0);
         Assert.Equal(Path.Combine(shop.Host.Location.Folder, "receipts"), Assert.Single(shop.Host.PrintJobs.Pending()).TargetName);
+        // A second run is a file of its own name, so it does not overwrite the first.
+        await labels.PrintAsync();
+        await StartTests.Until(() => shop.Host.PrintJobs.Pending().Count == 2);
+        Assert.Equal(2, shop.Host.PrintJobs.Pending().Select(job => job.BusinessNumber).Distinct().Count());
     }
 
     [AvaloniaFact]
