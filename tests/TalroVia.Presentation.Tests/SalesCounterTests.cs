@@ -189,9 +189,10 @@ public sealed class SalesCounterTests
             screen.RequestCommand(SalesCommand.OpenPayment);
             await StartTests.Until(() => screen.Payment is not null);
             window.UpdateLayout();
-            PaymentView payment = view.GetVisualDescendants().OfType<PaymentView>().Single();
-            payment.ApplyEntered();
-            payment.TakePayment();
+            // The first Enter applies the amount in the box; the second, with nothing new typed, takes the payment.
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => screen.IsCompletionOpen);
             // Past the step change's pause, Enter makes the completion's highlighted copy: the WhatsApp one asks for the number.
             await Task.Delay(600);
