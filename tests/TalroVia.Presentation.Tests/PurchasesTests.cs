@@ -211,6 +211,8 @@ public sealed class PurchasesTests
         bills.BillDate = bills.BillDate.AddDays(-5);
         await StartTests.Until(() => bills.DueOn.Contains(bills.BillDate.AddDays(30).Day.ToString()), () => bills.DueOn);
         Assert.True(await bills.SaveAsync(), bills.EnterRefusal);
+        // The saved bill offers to edit its products in bulk, in words.
+        Assert.NotEmpty(bills.BulkEdit.Label);
         await bills.BackToListAsync();
         await StartTests.Until(() => bills.Rows.Count == 1, () => "bills: " + shop.Said());
         Assert.Contains("25", bills.Rows[0].Due);
