@@ -1,10 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using TalroVia.Application.Onboarding;
 using TalroVia.Application.Onboarding.Access;
 using TalroVia.Application.Security;
 using TalroVia.Composition;
 using TalroVia.Core.Localisation;
 using TalroVia.Domain.Security;
+using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Tests;
 
@@ -35,6 +39,15 @@ public sealed class FirstRunTests
             Assert.Equal(AuthenticationVerdict.Authenticated,
                 (await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory())).Verdict);
             Assert.Equal(AuthenticationVerdict.Authenticated, (await host.Authentication.SwitchUserWithPinAsync("2468".AsMemory())).Verdict);
+
+            // The first keys typed on the sign-in screen land in the chosen account's box.
+            Window window = new() { Content = host.ComposeSignInScreen(_ => { }) };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            window.KeyTextInput("2468");
+            var signIn = Assert.IsType<SignInViewModel>(((Control)window.Content!).DataContext);
+            Assert.Equal("2468", signIn.IsPinMode ? signIn.Pin : signIn.Password);
+            window.Close();
         }
         finally
         {
