@@ -296,25 +296,18 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
-    public async Task The_category_sheet_is_drawn_on_a_card_of_its_own()
-    {
-        using Shop shop = await OpenShopAsync();
-        var view = shop.Open<TalroVia.Presentation.Categories.CategoriesPageView>(NavigationDestination.ProductsCategories);
-        var page = Assert.IsType<TalroVia.Presentation.Categories.CategoriesPageViewModel>(view.DataContext);
-        await StartTests.Until(() => page.CanManage);
-        page.BeginNewCategory();
-        shop.Window.UpdateLayout();
-        var editor = view.GetVisualDescendants().OfType<TalroVia.Presentation.Categories.CategoryEditorPanel>().Single();
-        Assert.NotNull(Assert.IsType<Border>(editor.GetVisualParent()).Background);
-    }
-
-    [AvaloniaFact]
     public async Task A_brand_is_saved_with_the_save_key_and_says_how_many_categories_it_sells_in()
     {
         using Shop shop = await OpenShopAsync();
         var view = shop.Open<TalroVia.Presentation.Categories.CategoriesPageView>(NavigationDestination.ProductsCategories);
         var page = Assert.IsType<TalroVia.Presentation.Categories.CategoriesPageViewModel>(view.DataContext);
         await StartTests.Until(() => page.CanManage);
+        // The category sheet is drawn on a card of its own.
+        page.BeginNewCategory();
+        shop.Window.UpdateLayout();
+        var editor = view.GetVisualDescendants().OfType<TalroVia.Presentation.Categories.CategoryEditorPanel>().Single();
+        Assert.NotNull(Assert.IsType<Border>(editor.GetVisualParent()).Background);
+        page.CloseEditor();
         page.BeginNewBrand();
         page.BrandName = "National";
         shop.Window.UpdateLayout();
