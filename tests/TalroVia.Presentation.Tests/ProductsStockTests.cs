@@ -267,6 +267,10 @@ public sealed class ProductsStockTests
         await labels.PrintAsync();
         await StartTests.Until(() => shop.Host.PrintJobs.Pending().Count > 0);
         Assert.Equal(Path.Combine(shop.Host.Location.Folder, "receipts"), Assert.Single(shop.Host.PrintJobs.Pending()).TargetName);
+        // A second run is a file of its own name, so it does not overwrite the first.
+        await labels.PrintAsync();
+        await StartTests.Until(() => shop.Host.PrintJobs.Pending().Count == 2);
+        Assert.Equal(2, shop.Host.PrintJobs.Pending().Select(job => job.BusinessNumber).Distinct().Count());
     }
 
     [AvaloniaFact]
@@ -298,6 +302,12 @@ public sealed class ProductsStockTests
         var view = shop.Open<TalroVia.Presentation.Categories.CategoriesPageView>(NavigationDestination.ProductsCategories);
         var page = Assert.IsType<TalroVia.Presentation.Categories.CategoriesPageViewModel>(view.DataContext);
         await StartTests.Until(() => page.CanManage);
+        // The category sheet is drawn on a card of its own.
+        page.BeginNewCategory();
+        shop.Window.UpdateLayout();
+        var editor = view.GetVisualDescendants().OfType<TalroVia.Presentation.Categories.CategoryEditorPanel>().Single();
+        Assert.NotNull(Assert.IsType<Border>(editor.GetVisualParent()).Background);
+        page.CloseEditor();
         page.BeginNewBrand();
         page.BrandName = "National";
         shop.Window.UpdateLayout();

@@ -189,19 +189,21 @@ public sealed class SalesCounterTests
             screen.RequestCommand(SalesCommand.OpenPayment);
             await StartTests.Until(() => screen.Payment is not null);
             window.UpdateLayout();
-            PaymentView payment = view.GetVisualDescendants().OfType<PaymentView>().Single();
-            payment.ApplyEntered();
-            payment.TakePayment();
+            // The first Enter applies the amount in the box; the second, with nothing new typed, takes the payment.
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => screen.IsCompletionOpen);
             // Past the step change's pause, Enter makes the completion's highlighted copy: the WhatsApp one asks for the number.
             await Task.Delay(600);
             Dispatcher.UIThread.RunJobs();
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => screen.Completion!.IsSharePromptOpen);
-            screen.Completion!.CloseSharePrompt();
-            window.UpdateLayout();
-            Button next = view.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "NewSaleButton");
-            next.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            // Escape closes the prompt and leaves the completion; a second Escape starts the next sale, as its keys say.
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Assert.True(screen.IsCompletionOpen && !screen.Completion!.IsSharePromptOpen);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             await StartTests.Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
         }
         finally
