@@ -378,6 +378,7 @@ public sealed class OwedPayViewModel : LocalisedViewModel
                         SupplierPaymentVerdict.UnknownSupplier => MoneyOwedStringKeys.PayUnknownSupplier,
                         SupplierPaymentVerdict.DrawerNotPermitted => MoneyOwedStringKeys.PayDrawerNotPermitted,
                         SupplierPaymentVerdict.InsufficientFunds => MoneyOwedStringKeys.PayExceedsDrawer,
+                        SupplierPaymentVerdict.NoOpenSession => CashStringKeys.NoOpenSession,
                         _ => MoneyOwedStringKeys.Failed,
                     });
                 refusal = refusedReason;
