@@ -174,6 +174,23 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task Money_owed_paying_from_the_till_while_it_is_closed_says_to_open_the_till()
+    {
+        using Shop shop = await OwingShopAsync();
+        var owed = Assert.IsType<OwedPageViewModel>(shop.Open<OwedPageView>(NavigationDestination.MoneyOwed).DataContext);
+        await owed.LoadAsync();
+        owed.SelectedTab = owed.Tabs.Single(tab => tab.Key == OwedPageViewModel.SuppliersKey);
+        await owed.PayToAsync(Assert.Single(owed.SupplierRows));
+        owed.Pay.AmountText = "400";
+        Task<bool> paying = owed.Pay.PayAsync();
+        await StartTests.Until(() => shop.Host.FundsGuidance.IsOpen);
+        shop.Host.FundsGuidance.Select(shop.Host.FundsGuidance.Choices.Single(choice => choice.Answer == FundsAnswer.PayAnyway));
+        shop.Host.FundsGuidance.Continue();
+        Assert.False(await paying);
+        Assert.Equal("Open the till first.", owed.Pay.Refusal);
+    }
+
+    [AvaloniaFact]
     public async Task A_lot_tracked_product_is_received_into_the_lot_typed_on_its_line_and_billed_due_by_the_bill_date()
     {
         using Shop shop = await OpenShopAsync();

@@ -246,7 +246,7 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         RevealLabel = localiser.Text(CustomersStringKeys.RevealAddress);
         SeeHistoryLabel = localiser.Text(CustomerHistoryStringKeys.SeeHistory);
         OpenDuplicateLabel = localiser.Text(CustomerPageStringKeys.DuplicateOpen);
-        SaveAnywayLabel = localiser.Text(CustomerPageStringKeys.Close);
+        SaveAnywayLabel = localiser.Text(CustomerPageStringKeys.DuplicateSaveAnyway);
         ArchiveLabel = localiser.Text(Original?.IsArchived == true ? CustomerPageStringKeys.RestoreCustomer : CustomerPageStringKeys.ArchiveCustomer);
         CloseLabel = localiser.Text(CustomerPageStringKeys.Cancel);
         SaveLabel = localiser.Text(CustomerPageStringKeys.Save);
