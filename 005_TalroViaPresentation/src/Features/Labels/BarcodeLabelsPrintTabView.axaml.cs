@@ -78,6 +78,14 @@ public sealed partial class BarcodeLabelsPrintTabView : UserControl
         Model?.Clear();
     }
 
+    private void OnAddGoods(object? sender, RoutedEventArgs e)
+    {
+        if (Model is { } model && sender is Control { DataContext: BarcodeLabelsDocumentRow row })
+        {
+            model.AddGoodsReceived(row);
+        }
+    }
+
     private void OnRemoveRow(object? sender, RoutedEventArgs e)
     {
         if (Model is { } model && sender is Control { DataContext: BarcodeLabelsPrintRow row })
