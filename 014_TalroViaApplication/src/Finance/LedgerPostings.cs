@@ -141,6 +141,40 @@ public static class SalesPostings
     }
 
     /// <summary>
+    /// A sale, the mirror of <see cref="Return"/>: each settlement debited to the account its method posts to, the
+    /// tax credited to 2200, the discount debited to 4200 and the rest credited to sales revenue (4000), so the
+    /// journal balances on what was taken.
+    /// </summary>
+    public static LedgerJournal Sale(Money discount, Money tax, IReadOnlyList<RefundLeg> settlements)
+    {
+        ArgumentNullException.ThrowIfNull(settlements);
+        var lines = new List<LedgerPosting>(settlements.Count + 3);
+        var revenue = discount - tax;
+        foreach (var settlement in settlements)
+        {
+            if (!settlement.Amount.IsZero)
+            {
+                lines.Add(Debited(new LedgerAccountRef(settlement.AccountCode, settlement.AccountUid), settlement.Amount));
+                revenue += settlement.Amount;
+            }
+        }
+        if (!discount.IsZero)
+        {
+            lines.Add(Debited(4200, discount));
+        }
+        if (!tax.IsZero)
+        {
+            lines.Add(Credited(2200, tax));
+        }
+        if (!revenue.IsZero)
+        {
+            lines.Add(Credited(4000, revenue));
+        }
+
+        return new LedgerJournal(lines).Assert("sale");
+    }
+
+    /// <summary>
     /// The return's restock journal (S-FUN-044, DD3): goods coming back into
     /// inventory against the cost of goods sold.
     /// </summary>

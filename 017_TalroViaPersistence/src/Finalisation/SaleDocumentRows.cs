@@ -1,4 +1,5 @@
 using SQLitePCL;
+using TalroVia.Application.Finance;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Monetary;
@@ -7,6 +8,7 @@ using TalroVia.Core.Quantities;
 using TalroVia.Core.Time;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Payments;
+using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Payments;
 using TalroVia.Persistence.Stores;
 
@@ -65,6 +67,7 @@ internal static class SaleDocumentRows
 
         rows.AddRange(PaymentRows.For(context.DocumentUid, draft.Payment.Lines, context.Ids, deviceOrdinal));
         AddAccountRows(draft, context, businessNumber, rows);
+        AddLedgerRows(draft, context, rows);
         return new SaleDocumentBuild(rows, lineUids);
     }
 
@@ -285,6 +288,22 @@ internal static class SaleDocumentRows
                 raw.sqlite3_bind_text(statement, 9, string.Empty);
                 raw.sqlite3_bind_int(statement, 10, ordinal);
             });
+
+    // The sale's journal: what each tender brought into its money account, the tax and the discount, against revenue.
+    private static void AddLedgerRows(SaleDraft draft, SaleWriteContext context, List<FinalisationRow> rows)
+    {
+        var totals = draft.Totals;
+        var journal = SalesPostings.Sale(-totals.Discounts, totals.Taxes,
+            [.. draft.Payment.Lines.Select(tender => new RefundLeg(tender.AccountCode, tender.Amount, tender.AccountUid))]);
+        if (journal.Lines.Count == 0)
+        {
+            return;
+        }
+
+        rows.AddRange(LedgerRows.For(journal, [.. journal.Lines.Select(_ => context.Ids.NewId())], NumberedDocumentType.SalesInvoice,
+            context.DocumentUid, draft.BranchUid, context.Stamp.DeviceOrdinal, context.Timestamps.OccurredAtUtc, context.BusinessDay,
+            context.Timestamps.SystemClockUtc, context.Timestamps.Monotonic, context.Timestamps.Confidence));
+    }
 
     // What the customer leaves on account: the credit-class tenders, debited to the named
     // customer, with the invoice's due date.

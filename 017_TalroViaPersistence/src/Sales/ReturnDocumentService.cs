@@ -1,5 +1,6 @@
 using SQLitePCL;
 using TalroVia.Application.Customers;
+using TalroVia.Application.Finance;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
@@ -14,6 +15,7 @@ using TalroVia.Domain.Sales;
 using TalroVia.Persistence.Audit;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
+using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Inventory;
 using TalroVia.Persistence.Stores;
 
@@ -348,12 +350,43 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                 }));
         }
 
+        if (chainTo == Guid.Empty)
+        {
+            AddLedgerRows(connection, document, settlement, rows, instant);
+        }
+
         DocumentAudit.Append(
             connection, ids, terminal, timestamps, context.UserUid, context.ApproverUid, branchUid, registerUid,
             chainTo == Guid.Empty ? AuditAction.SaleReturned : AuditAction.ReturnCorrected,
             AuditEntityType.ReturnDocument, document.Uid, AuditValue.Absent, AuditValue.FromMoney(document.Total),
             document.Reason);
         return (document.Uid, number);
+    }
+
+    // The return's journal (SalesPostings.Return): each refund credited to the account its method posts to, what
+    // went back on the customer's account credited to 1200, the tax taken back, and the rest off revenue.
+    private void AddLedgerRows(DatastoreConnection connection, ReturnDocument document, IReadOnlyList<ReturnSettlement> settlement,
+        List<FinalisationRow> rows, StockMovementInstant instant)
+    {
+        var refunds = new List<RefundLeg>(settlement.Count);
+        foreach (var side in settlement)
+        {
+            var account = CatalogRead.Many(connection, "SELECT account_code, account_uid FROM payment_method WHERE uid = ?1;",
+                statement => SecurityRowStamp.BindUid(statement, 1, side.MethodUid),
+                statement => new RefundLeg(raw.sqlite3_column_int(statement, 0), side.Amount, InventoryRead.OptionalUid(statement, 1)))
+                .FirstOrDefault();
+            if (account.AccountCode != 0 && !side.Amount.IsZero)
+            {
+                refunds.Add(account);
+            }
+        }
+
+        var given = refunds.Aggregate(document.SettledToKhata, (sum, leg) => sum + leg.Amount);
+        var journal = SalesPostings.Return(given - document.Tax, Money.Zero(document.Total.Currency), document.Tax,
+            document.SettledToKhata, refunds);
+        rows.AddRange(LedgerRows.For(journal, [.. journal.Lines.Select(_ => ids.NewId())], NumberedDocumentType.SalesReturn,
+            document.Uid, branchUid, terminal.DeviceOrdinal, instant.OccurredAtUtc, instant.BusinessDay,
+            instant.Timestamps.SystemClockUtc, instant.Timestamps.Monotonic, instant.Timestamps.Confidence));
     }
 
     // A store-credit refund: the voucher the customer holds, and the entry that issues it.

@@ -117,9 +117,10 @@ public sealed class SqliteProductListSource : IProductListSource
         // Only presence is kept: a product with several barcodes appears once in the set.
         var withBarcode = CatalogRead.Many(connection, "SELECT DISTINCT product_uid FROM product_barcode;",
             null, statement => InventoryRead.Uid(statement, 0)).ToHashSet();
+        // A line sold with no product (an item typed at the counter) has no uid and marks nothing sold.
         var sold = CatalogRead.Many(connection, SoldSinceSql,
             statement => raw.sqlite3_bind_int(statement, 1, soldSince.DayNumber),
-            statement => InventoryRead.Uid(statement, 0)).ToHashSet();
+            statement => InventoryRead.OptionalUid(statement, 0)).OfType<Guid>().ToHashSet();
         var categories = CatalogRead.Many(connection,
             "SELECT uid, parent_uid, name, is_archived FROM category;", null, statement =>
             new ProductListCategory(InventoryRead.Uid(statement, 0), InventoryRead.OptionalUid(statement, 1),
