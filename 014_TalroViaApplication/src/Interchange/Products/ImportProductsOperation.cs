@@ -304,7 +304,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
             // Reports the upsert as the commit actually wrote it, rather than as it was requested.
             if (routed is not null && began?.Upsert is { } written)
                 routed = routed with { Upsert = written };
-            await AuditAsync(actor, AuditAction.ImportRecordCompleted, AuditEntityType.ImportRecord, Guid.Empty,
+            await AuditAsync(actor, AuditAction.DataImported, AuditEntityType.ImportRecord, Guid.Empty,
                 AuditValue.Absent, AuditValue.FromText(Describe(request.Mode, selection, run, recordSummary, routing.ToLibrary)),
                 CancellationToken.None).ConfigureAwait(false);
 
