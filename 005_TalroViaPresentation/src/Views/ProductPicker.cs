@@ -419,6 +419,12 @@ public sealed partial class ProductPicker : TemplatedControl, IPopoverOwner
         // Words are refreshed on every open so a layer whose localiser has changed shows current
         // text.
         model.Words = EffectiveWords();
+        // New words refresh the model, whose ShouldShow may already have opened the panel.
+        if (isOpen)
+        {
+            return;
+        }
+
         ProductPickerPanel panel = layer.Surface<ProductPickerPanel>(() => new ProductPickerPanel());
         // The panel follows the box's width but never goes outside 440 to 640; a 300-wide box gets
         // a 440-wide panel, a 900-wide one a 640-wide panel.
