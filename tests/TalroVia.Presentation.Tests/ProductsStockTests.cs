@@ -400,6 +400,38 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task The_first_text_typed_into_the_add_units_product_box_stays_while_its_list_opens()
+    {
+        using Shop shop = await OpenShopAsync();
+        ((TalroVia.Application.Catalog.Search.SearchCatalogueHost)shop.Host.SearchCatalogue).Start();
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        await StartTests.Until(() => shop.Host.SearchCatalogue.Current is { ProductCount: > 0 });
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        Assert.IsType<SerialNumbersPageViewModel>(view.DataContext).BeginAdd();
+        shop.Window.UpdateLayout();
+        var picker = view.GetVisualDescendants().OfType<ProductPicker>().First();
+        picker.Box!.Text = "Nok";
+        await StartTests.Until(() => picker.IsOpen && picker.Model.Rows.Count == 1);
+        Assert.Equal("Nok", picker.Box.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task A_product_import_is_listed_in_the_recent_imports_of_the_import_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.Host.ImportProducts.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Interchange.Products.ProductImportRequest(
+            [["name", "price"], ["Basmati Rice 5kg", "1850"], ["Shan Biryani Masala", "150"]],
+            TalroVia.Application.Interchange.Products.ProductImportMode.AllOrNothing, true, false) { FileName = "groceries.csv" }, CancellationToken.None);
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.ProductsImportView>(NavigationDestination.ProductsImport);
+        var page = Assert.IsType<TalroVia.Presentation.Features.Interchange.ProductsImportPageViewModel>(view.DataContext);
+        await StartTests.Until(() => page.RecentRows.Count == 1, () => $"{page.RecentRows.Count} recent rows");
+    }
+
+    [AvaloniaFact]
     public async Task A_non_stocked_product_sold_at_the_counter_leaves_no_stock_below_zero()
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
