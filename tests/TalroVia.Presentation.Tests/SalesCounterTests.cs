@@ -286,7 +286,8 @@ public sealed class SalesCounterTests
     [AvaloniaFact]
     public async Task A_card_sale_returned_offers_its_card_and_the_completion_shows_the_refund()
     {
-        var (view, screen, window, close) = await OpenCounterAsync();
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
         try
         {
             await PayForWidgetAsync(view, screen, window, "Card");
@@ -295,6 +296,8 @@ public sealed class SalesCounterTests
             paying.ApplyEntered();
             paying.TakePayment();
             await StartTests.Until(() => screen.IsCompletionOpen);
+            // The sale's tender reaches its money account, and the card refund takes it out again.
+            Assert.Equal(Money.FromDecimal(100m, host!.BaseCurrency), await host.MoneyAccounts.TotalAsync(TestContext.Current.CancellationToken));
             screen.RequestCommand(SalesCommand.NewSale);
             await StartTests.Until(() => !screen.IsCompletionOpen);
 
@@ -312,6 +315,7 @@ public sealed class SalesCounterTests
             flow.Confirm();
             await StartTests.Until(() => screen.IsCompletionOpen);
             Assert.Contains("100.00", screen.Completion!.ReturnTotalText);
+            Assert.True((await host.MoneyAccounts.TotalAsync(TestContext.Current.CancellationToken)).IsZero);
         }
         finally
         {
