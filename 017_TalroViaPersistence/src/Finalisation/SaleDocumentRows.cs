@@ -7,6 +7,7 @@ using TalroVia.Core.Numbering;
 using TalroVia.Core.Quantities;
 using TalroVia.Core.Time;
 using TalroVia.Domain.Customers;
+using TalroVia.Domain.Finance;
 using TalroVia.Domain.Payments;
 using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Payments;
@@ -292,9 +293,17 @@ internal static class SaleDocumentRows
     // The sale's journal: what each tender brought into its money account, the tax and the discount, against revenue.
     private static void AddLedgerRows(SaleDraft draft, SaleWriteContext context, List<FinalisationRow> rows)
     {
+        // A tender into a money account that names no account instance can't be posted (a code alone would credit
+        // every account sharing it), so such a sale is left unposted.
+        if (draft.Payment.Lines.Any(tender => MoneyAccountCodes.IsMoneyAccountCode(tender.AccountCode) && tender.AccountUid is null))
+        {
+            return;
+        }
+
         var totals = draft.Totals;
         var journal = SalesPostings.Sale(-totals.Discounts, totals.Taxes,
-            [.. draft.Payment.Lines.Select(tender => new RefundLeg(tender.AccountCode, tender.Amount, tender.AccountUid))]);
+            [.. draft.Payment.Lines.Select(tender => new RefundLeg(tender.AccountCode, tender.Amount,
+                MoneyAccountCodes.IsMoneyAccountCode(tender.AccountCode) ? tender.AccountUid : null))]);
         if (journal.Lines.Count == 0)
         {
             return;

@@ -9,6 +9,7 @@ using TalroVia.Core.Monetary;
 using TalroVia.Core.Numbering;
 using TalroVia.Core.Sync;
 using TalroVia.Domain.Customers;
+using TalroVia.Domain.Finance;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Payments;
 using TalroVia.Domain.Sales;
@@ -379,6 +380,12 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
             {
                 refunds.Add(account);
             }
+        }
+
+        // As for the sale: a refund from a money account that names no account instance leaves the return unposted.
+        if (refunds.Any(leg => MoneyAccountCodes.IsMoneyAccountCode(leg.AccountCode) != leg.AccountUid.HasValue))
+        {
+            return;
         }
 
         var given = refunds.Aggregate(document.SettledToKhata, (sum, leg) => sum + leg.Amount);
