@@ -41,6 +41,8 @@ public static class SystemIdentity
     /// <summary>The branch rows are attributed to before a branch is configured.</summary>
     public static readonly Guid UnconfiguredBranchUid = new("00000000-0000-7000-8000-000000000002");
 
-    /// <summary>The earliest instant a clock reading is accepted as plausible: the build date.</summary>
-    public static readonly DateTimeOffset PlausibilityFloor = new(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+    /// <summary>The earliest instant a clock reading is accepted as plausible: the build date, as the build stamps it.</summary>
+    public static readonly DateTimeOffset PlausibilityFloor = DateTimeOffset.Parse(System.Linq.Enumerable.Single(
+        System.Reflection.CustomAttributeExtensions.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>(typeof(SystemIdentity).Assembly),
+        attribute => attribute.Key == "BuildDate").Value!, System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -103,6 +103,7 @@ public sealed class StartTests
         var (folder, launch, bound) = await LaunchAsync();
         try
         {
+            Assert.True(launch.ClockAtStart!.Value.Clock.IsPlausible);
             using ApplicationHost host = bound;
             HostSeedResult seeded = host.Prepare();
             Assert.NotEmpty(seeded.PaymentMethods);
