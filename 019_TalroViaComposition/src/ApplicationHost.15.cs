@@ -239,6 +239,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The page's approvals are registered with stock approvals before the view is returned.
         UseStockApprovals(page.Approvals);
         screen = new BulkEditPageView(page);
+        _ = page.LoadAsync();
     }
 
 }

@@ -41,6 +41,8 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
     public string Enter => localiser.Text(PurchaseBillsStringKeys.EnterButton);
     public string OpenEarlier => localiser.Text(PurchaseBillsStringKeys.DuplicateOpen);
     public string BackToBills => localiser.Text(PurchaseBillsStringKeys.BackBills);
+    public string WaitingNote => localiser.Text(PurchaseBillsStringKeys.WaitingNote);
+    public string ToPayNote => localiser.Text(PurchaseBillsStringKeys.ToPayNote);
     public string VoidTitle => localiser.Text(PurchaseBillsStringKeys.VoidTitle);
     public string VoidQuestion => localiser.Text(PurchaseBillsStringKeys.VoidQuestion);
     public string VoidKeep => localiser.Text(PurchaseBillsStringKeys.VoidKeep);
