@@ -233,6 +233,12 @@ public sealed class PurchasesTests
         await bills.BackToListAsync();
         await StartTests.Until(() => bills.Rows.Count == 1, () => "bills: " + shop.Said());
         Assert.Contains("25", bills.Rows[0].Due);
+        // Editing it in bulk opens the sheet on the bill's product.
+        await bills.OpenAsync(bills.Rows[0]);
+        Assert.True(bills.EditInBulk());
+        var bulk = Assert.IsType<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageViewModel>(
+            shop.Current<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageView>().DataContext);
+        await StartTests.Until(() => bulk.Grid.ActiveRowTitle == "Olpers Yogurt 500g", () => "bulk: " + bulk.Grid.FooterRows);
     }
 
     [AvaloniaFact]
