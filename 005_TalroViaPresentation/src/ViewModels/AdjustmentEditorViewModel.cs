@@ -142,7 +142,7 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
         }
         var packs = services.PackStock?.Read([productUid]);
         var added = new AdjustmentLineViewModel(Localiser, Formatter, facts, services.BatchesInBuild, services.SerialsInBuild,
-            () => reason?.Reason, Touch, packs);
+            () => reason?.Reason, () => { SetRefusal(string.Empty); Touch(); }, packs);
         Lines.Add(added);
         Touch();
         return added;
