@@ -698,7 +698,10 @@ public sealed partial class SalesViewModel
         {
             ["count"] = Formatter.Count(cart.Lines.Count),
         });
-        TotalQuantityText = FormatTotalQuantity(cart.TotalQuantityScaledUnits);
+        TotalQuantityText = Localiser.Text(StringKeys.SalesCartQuantityTotal, new Dictionary<string, string>(StringComparer.Ordinal)
+        {
+            ["quantity"] = FormatTotalQuantity(cart.TotalQuantityScaledUnits),
+        });
 
         var totals = cart.Totals;
         Totals =
