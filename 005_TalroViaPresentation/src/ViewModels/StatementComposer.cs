@@ -243,8 +243,8 @@ public sealed class StatementComposer
 
         // Empty or blank parts are dropped before joining, so an entry with no document number
         // reads as its description alone, with no leading separator; both empty gives an empty
-        // string.
-        var detail = string.Join(" · ", new[] { entry.DocumentNumber.Trim(), entry.Description.Trim() }.Where(part => part.Length > 0));
+        // string. A description that repeats the number (a credit sale's) is shown once.
+        var detail = string.Join(" · ", new[] { entry.DocumentNumber.Trim(), entry.Description.Trim() }.Where(part => part.Length > 0).Distinct());
         return (localiser.Text(key), detail);
     }
 
