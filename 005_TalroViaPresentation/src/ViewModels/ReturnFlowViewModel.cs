@@ -500,6 +500,7 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
             return;
         }
         FocusLine(lineUid);
+        SetNotice(string.Empty, false);
         if (chosen.Remove(lineUid))
         {
             Refresh();
@@ -527,6 +528,7 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
             return;
         }
         FocusLine(lineUid);
+        SetNotice(string.Empty, false);
         var left = RemainingOf(lineUid);
         var current = chosen.TryGetValue(lineUid, out var choice) ? choice.Units : 0;
         var next = Math.Clamp(current + delta * OneUnit, 0, left);
