@@ -298,6 +298,10 @@ public sealed class SalesCounterTests
             await StartTests.Until(() => screen.IsCompletionOpen);
             // The sale's tender reaches its money account, and the card refund takes it out again.
             Assert.Equal(Money.FromDecimal(100m, host!.BaseCurrency), await host.MoneyAccounts.TotalAsync(TestContext.Current.CancellationToken));
+            // The card account lists the tender as a sale, not as a sale's void.
+            var card = (await host.MoneyAccounts.ListAsync(false, TestContext.Current.CancellationToken)).Single(row => !row.Balance.IsZero);
+            Assert.Equal(TalroVia.Application.Finance.AccountMovementSource.Sale,
+                Assert.Single(await host.MoneyAccounts.MovementsAsync(card.Uid, null, TestContext.Current.CancellationToken)).Source);
             screen.RequestCommand(SalesCommand.NewSale);
             await StartTests.Until(() => !screen.IsCompletionOpen);
 

@@ -309,7 +309,7 @@ internal static class SaleDocumentRows
             return;
         }
 
-        rows.AddRange(LedgerRows.For(journal, [.. journal.Lines.Select(_ => context.Ids.NewId())], NumberedDocumentType.SalesInvoice,
+        rows.AddRange(LedgerRows.Described(journal, [.. journal.Lines.Select(_ => context.Ids.NewId())], SqliteCostFoldSource.SaleSourceType,
             context.DocumentUid, draft.BranchUid, context.Stamp.DeviceOrdinal, context.Timestamps.OccurredAtUtc, context.BusinessDay,
             context.Timestamps.SystemClockUtc, context.Timestamps.Monotonic, context.Timestamps.Confidence));
     }
