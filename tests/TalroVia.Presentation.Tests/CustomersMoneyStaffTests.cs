@@ -223,6 +223,8 @@ public sealed class CustomersMoneyStaffTests
         await StartTests.Until(() => statements.HasRows);
         Assert.Contains(statements.Rows, line => line.Got.Contains("250"));
         Assert.Contains("1,000", statements.Figures.Last().Value);
+        // The credit sale names its invoice once, not as "INV-… · INV-…".
+        Assert.DoesNotContain("·", Assert.Single(statements.Rows, line => line.Gave.Contains("250")).Details);
     }
 
     [AvaloniaFact]

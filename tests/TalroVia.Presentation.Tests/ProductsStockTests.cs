@@ -496,7 +496,10 @@ public sealed class ProductsStockTests
             editor.Reason = editor.Reasons.First(choice => choice.Reason == reason);
             editor.Note = note;
             var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
+            line.QuantityText = "xyz";
+            Assert.Equal(AdjustmentPostResult.Refused, await editor.PostAsync());
             line.QuantityText = quantity;
+            Assert.False(editor.HasRefusal); // the corrected line takes the editor's refusal away
             Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
             Assert.True(page.IsDocument);
         }

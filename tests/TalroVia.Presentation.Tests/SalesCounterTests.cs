@@ -100,6 +100,7 @@ public sealed class SalesCounterTests
             Enter(view, window, StockedBarcode);
             await StartTests.Until(() => screen.Lines.Count == 2);
             Assert.Equal("Red Widget", screen.Lines[1].Name);
+            Assert.Equal("Total quantity: 2", screen.TotalQuantityText);
         }
         finally
         {
@@ -310,7 +311,10 @@ public sealed class SalesCounterTests
             ReturnFlowViewModel flow = screen.ReturnFlow!;
             flow.OpenSale(flow.Receipts[0].Uid);
             await StartTests.Until(() => flow.IsSelectStep);
+            flow.Continue();
+            Assert.True(flow.HasNotice);
             flow.ToggleLine(flow.Lines[0].Uid);
+            Assert.False(flow.HasNotice); // choosing a line clears "Choose at least one line to return."
             if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
             flow.Continue();
             await StartTests.Until(() => flow.IsSettleStep);
