@@ -100,6 +100,7 @@ public sealed class SalesCounterTests
             Enter(view, window, StockedBarcode);
             await StartTests.Until(() => screen.Lines.Count == 2);
             Assert.Equal("Red Widget", screen.Lines[1].Name);
+            Assert.Equal("Total quantity: 2", screen.TotalQuantityText);
         }
         finally
         {
@@ -298,6 +299,10 @@ public sealed class SalesCounterTests
             await StartTests.Until(() => screen.IsCompletionOpen);
             // The sale's tender reaches its money account, and the card refund takes it out again.
             Assert.Equal(Money.FromDecimal(100m, host!.BaseCurrency), await host.MoneyAccounts.TotalAsync(TestContext.Current.CancellationToken));
+            // The card account lists the tender as a sale, not as a sale's void.
+            var card = (await host.MoneyAccounts.ListAsync(false, TestContext.Current.CancellationToken)).Single(row => !row.Balance.IsZero);
+            Assert.Equal(TalroVia.Application.Finance.AccountMovementSource.Sale,
+                Assert.Single(await host.MoneyAccounts.MovementsAsync(card.Uid, null, TestContext.Current.CancellationToken)).Source);
             screen.RequestCommand(SalesCommand.NewSale);
             await StartTests.Until(() => !screen.IsCompletionOpen);
 
@@ -306,7 +311,10 @@ public sealed class SalesCounterTests
             ReturnFlowViewModel flow = screen.ReturnFlow!;
             flow.OpenSale(flow.Receipts[0].Uid);
             await StartTests.Until(() => flow.IsSelectStep);
+            flow.Continue();
+            Assert.True(flow.HasNotice);
             flow.ToggleLine(flow.Lines[0].Uid);
+            Assert.False(flow.HasNotice); // choosing a line clears "Choose at least one line to return."
             if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
             flow.Continue();
             await StartTests.Until(() => flow.IsSettleStep);
