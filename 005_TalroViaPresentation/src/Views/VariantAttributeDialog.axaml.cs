@@ -41,6 +41,10 @@ public sealed partial class VariantAttributeDialog : UserControl
     /// </summary>
     private void OnModelChanged(object? sender, PropertyChangedEventArgs e)
     {
+        // A comma turns the typed line into words while the box is still writing it, so the box
+        // takes what the model kept once that write is over.
+        if (e.PropertyName == nameof(ProductsViewModel.NewAttributeTyped) && followed is { } typing)
+            Dispatcher.UIThread.Post(() => NewAttributeValueBox.SetCurrentValue(TextBox.TextProperty, typing.NewAttributeTyped));
         if (e.PropertyName != nameof(ProductsViewModel.IsNewAttributeDialogOpen)) return;
         // Only the transition to open moves focus; closing the dialog raises the same property and
         // is ignored.
