@@ -333,6 +333,7 @@ public sealed partial class ProductsViewModel
 		VariantsStatus = VariantAttributes.Count == 0
 			? Localiser.Text(ProductsStringKeys.VariantsNoAttributes)
 			: ExistingVariantsSentence();
+		Notify(nameof(VariantsStatus));
 		SyncVariantCards();
 		SyncVariantChooser();
 		RebuildVariantCombinations();

@@ -452,6 +452,8 @@ public sealed partial class ProductsViewModel
         }
 
         VariantAttributes.Add(family);
+        VariantsStatus = ExistingVariantsSentence();
+        Notify(nameof(VariantsStatus));
 
         isMakingAttribute = false;
         newAttributeName = string.Empty;
