@@ -419,7 +419,7 @@ public sealed partial class ProductsDashboardViewModel : LocalisedViewModel, IKe
             // text when profit is on.
             var claim = sales.Profit is not null && sales.Profit.TryGetValue(leader.ProductUid, out var tally)
                 ? tally : (BestSellerProfit?)null;
-            // The variant key is appended only when it is non-empty. For example, "Shirt · XL".
+            // A variant's option words are appended only when there are some. For example, "Shirt · XL".
             var leaderName = leader.VariantKey.Length > 0 ? $"{leader.Name} · {leader.VariantKey}" : leader.Name;
             var units = formatter.Quantity(leader.Units);
             var sold = formatter.AmountPlain(leader.Sales);

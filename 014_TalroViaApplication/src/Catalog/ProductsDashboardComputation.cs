@@ -229,8 +229,9 @@ public static class ProductsDashboardComputation
 
             return new BestSeller(
                 row.ProductUid,
-                product.Name,
-                product.VariantKey,
+                // A variant is named as the product list names it: its parent, then its option words.
+                product.ParentUid is { } parentUid && products.TryGetValue(parentUid, out var parent) ? parent.Name : product.Name,
+                string.Join(' ', product.OptionWords ?? []),
                 product.IsIncomplete,
                 Quantity.FromScaledUnits(row.QuantityScaled, UnitOf(row, product)),
                 byUnits[row.ProductUid],
