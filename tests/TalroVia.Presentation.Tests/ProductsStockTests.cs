@@ -513,6 +513,30 @@ public sealed class ProductsStockTests
         Assert.Equal(10m, await OnHandAsync());
     }
     [AvaloniaFact]
+    public async Task A_count_with_one_changed_line_asks_to_apply_one_line()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Tapal Danedar Tea 95g");
+        await shop.AddProductAsync("Tapal Danedar Tea 190g", "8964000123464");
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockCount, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "CNT-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        var page = Assert.IsType<StockCountsPageViewModel>(shop.Open<StockCountsPageView>(NavigationDestination.StockCounts).DataContext);
+        page.BeginNew();
+        page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)CountScopeKind.Full);
+        page.IncludeZeroStock = true;
+        await page.OpenAsync();
+        await StartTests.Until(() => page.Lines.Count == 2, () => page.NewRefusal);
+        page.Lines[0].Entry = "6";
+        Assert.True(page.Record(page.Lines[0]));
+        Assert.Equal(StockCountVerdict.Applied, await page.FinishAsync());
+        page.BeginApply();
+        Assert.StartsWith("1 line changes,", page.ApplySentence);
+    }
+
+    [AvaloniaFact]
     public async Task A_product_given_a_reorder_level_above_its_stock_is_listed_for_reorder()
     {
         using Shop shop = await OpenShopAsync();

@@ -1494,10 +1494,10 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
             }
         }
         ApplySentence = ShowsCost
-            ? Localiser.Text(
-                StockCountStringKeys.ApplySentence,
+            ? Localiser.Plural(
+                StockCountStringKeys.ApplySentence, changed,
                 Named(("lines", Formatter.Count(changed)), ("net", Formatter.Amount(net))))
-            : Localiser.Text(StockCountStringKeys.ApplySentenceNoCost, Named(("lines", Formatter.Count(changed))));
+            : Localiser.Plural(StockCountStringKeys.ApplySentenceNoCost, changed, Named(("lines", Formatter.Count(changed))));
 
         UncountedChoices.Clear();
         // Uncounted lines that expect zero are left out. Zeroing them would change nothing.
