@@ -71,7 +71,7 @@ public readonly record struct DocumentBalance(int SourceType, Guid SourceUid, lo
     public bool Balances => Debits == Credits;
 }
 
-/// <summary>One leg of a sale return's settlement, carrying the receiving method's account code (PAY-003, ADR-0132 D21).</summary>
+/// <summary>One leg of a sale's or a sale return's settlement, carrying the method's account code (PAY-003, ADR-0132 D21).</summary>
 /// <param name="AccountCode">The chart account the method posts to, named from the settlement's snapshot.</param>
 /// <param name="Amount">The leg's share of the total.</param>
 public readonly record struct RefundLeg(int AccountCode, Money Amount, Guid? AccountUid = null);
