@@ -145,13 +145,14 @@ public sealed class StockTransferService : ITransferWriter
                 each.ProductUid, request.SourceLocationUid, inTransitLocationUid,
                 each.Quantity, transferUid, ids.NewId(), each.BatchUid);
             (issue, produce) = WithUnit(issue, produce, each.SerialUid);
-            movements.Add(issue);
-            movements.Add(produce);
-
             var position = positions.At(each.ProductUid, request.SourceLocationUid, product.BaseUnit);
             // The line is costed at the source's average unit cost when a position exists,
             // otherwise at the product's default purchase cost. That cost may itself be null.
             Money? averageCost = position.IsSpecified ? position.AverageUnitCost : null;
+            // In transit takes the stock at the line's cost, so the value that left arrives.
+            movements.Add(issue);
+            movements.Add(produce with { UnitCost = averageCost ?? product.DefaultPurchaseCostPerBaseUnit });
+
             lines.Add(new(ids.NewId(), lines.Count + 1, each.ProductUid, names.NameOf(each.ProductUid),
                 each.Quantity, averageCost ?? product.DefaultPurchaseCostPerBaseUnit, each.BatchUid,
                 each.SerialUid));
@@ -288,7 +289,8 @@ public sealed class StockTransferService : ITransferWriter
                     each.Received, transfer.Uid, ids.NewId(), original.BatchUid);
                 (issue, produce) = WithUnit(issue, produce, original.SerialUid);
                 movements.Add(issue);
-                movements.Add(produce);
+                // The destination takes the stock at the line's cost, the value that left the source.
+                movements.Add(produce with { UnitCost = original.UnitCost });
                 if (original.SerialUid is { } serialUid)
                     unitRows.Add(SqliteSerialStore.LocationRow(serialUid, transfer.DestinationLocationUid));
             }
@@ -313,11 +315,11 @@ public sealed class StockTransferService : ITransferWriter
                         inTransitLocationUid));
             }
 
-            // After a write-off the line records the full dispatched quantity as received and zero
-            // outstanding, so it reads as closed. The discrepancy reason is kept only when a
-            // shortfall was written off or remains.
+            // The line records what arrived. After a write-off nothing is outstanding, so it reads
+            // as closed and the written-off quantity shows as missing. The discrepancy reason is
+            // kept only when a shortfall was written off or remains.
             updates.Add(new ReceivedLine(original.Uid,
-                writeOff ? dispatched : cumulative,
+                cumulative,
                 writeOff || !outstanding.IsZero ? each.DiscrepancyReason : null,
                 writeOff ? Quantity.Zero(dispatched.Unit) : outstanding));
         }
@@ -645,11 +647,10 @@ public sealed class StockTransferService : ITransferWriter
                 original.ProductUid, transfer.SourceLocationUid, inTransitLocationUid,
                 each.Dispatched, transfer.Uid, ids.NewId(), each.BatchUid ?? original.BatchUid);
             (issue, produce) = WithUnit(issue, produce, original.SerialUid);
-            movements.Add(issue);
-            movements.Add(produce);
-
             var position = positions.At(original.ProductUid, transfer.SourceLocationUid, product.BaseUnit);
             Money? averageCost = position.IsSpecified ? position.AverageUnitCost : null;
+            movements.Add(issue);
+            movements.Add(produce with { UnitCost = averageCost ?? product.DefaultPurchaseCostPerBaseUnit });
             loaded.Add(new(original.Uid, each.Dispatched, each.BatchUid ?? original.BatchUid,
                 averageCost ?? product.DefaultPurchaseCostPerBaseUnit,
                 original.ProductUid, original.SerialUid));
