@@ -852,7 +852,8 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
             rows.Add(new StockOnHandRowViewModel(
                 row.ProductUid,
                 row.Name,
-                row.VariantKey,
+                // A variant's name already ends with its option values; its key is not for display.
+                string.Empty,
                 row.Sku.Length > 0 ? row.Sku : noSku,
                 tracking,
                 TrackingTextOf(tracking, Localiser),
@@ -988,9 +989,8 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         var lines = new List<IReadOnlyList<RecordExportCell>>();
         foreach (var row in rows)
         {
-            // A variant is joined to its product name with a middle dot; a product without a
-            // variant key exports its bare name.
-            var cells = new List<RecordExportCell> { new(row.VariantKey.Length > 0 ? row.Name + " · " + row.VariantKey : row.Name) };
+            // A variant's name already ends with its option values, so every row exports its name.
+            var cells = new List<RecordExportCell> { new(row.Name) };
             if (showsLocations) cells.Add(new RecordExportCell(row.LocationName));
             cells.Add(new RecordExportCell(row.CategoryName));
             // Quantity and money cells carry both the formatted text and the decimal, so a
