@@ -10,6 +10,7 @@ using TalroVia.Application.Security;
 using TalroVia.Composition;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
+using TalroVia.Core.Quantities;
 using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Security;
 using TalroVia.Persistence.Startup;
@@ -242,6 +243,11 @@ public sealed class ProductsStockTests
         await StartTests.Until(() => shop.Host.SearchCatalogue.Current is { ProductCount: > 2 });
         var list = await SearchAsync(products.List, "pouch");
         Assert.Contains(list.Rows, row => row.ProductUid != product);
+
+        // Stock on hand names a variant by its name, which ends with its option value, and shows no key under it.
+        var stock = Assert.IsType<StockOnHandViewModel>(shop.Open<StockOnHandView>(NavigationDestination.StockOnHand).DataContext);
+        await StartTests.Until(() => stock.Rows.Any(row => row.Name.EndsWith(" Pouch")));
+        Assert.All(stock.Rows, row => Assert.Equal(string.Empty, row.VariantLabel));
     }
 
     [AvaloniaFact]
@@ -526,7 +532,8 @@ public sealed class ProductsStockTests
             Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockCount, BranchUid = shop.Host.BranchUid,
             BranchCode = "MAIN", Prefix = "CNT-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
         });
-        var page = Assert.IsType<StockCountsPageViewModel>(shop.Open<StockCountsPageView>(NavigationDestination.StockCounts).DataContext);
+        var view = shop.Open<StockCountsPageView>(NavigationDestination.StockCounts);
+        var page = Assert.IsType<StockCountsPageViewModel>(view.DataContext);
         page.BeginNew();
         page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)CountScopeKind.Full);
         page.IncludeZeroStock = true;
@@ -535,8 +542,55 @@ public sealed class ProductsStockTests
         page.Lines[0].Entry = "6";
         Assert.True(page.Record(page.Lines[0]));
         Assert.Equal(StockCountVerdict.Applied, await page.FinishAsync());
+        // The review shows the counted figure beside its difference.
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == "6 piece");
         page.BeginApply();
         Assert.StartsWith("1 line changes,", page.ApplySentence);
+    }
+
+    [AvaloniaFact]
+    public async Task A_transfer_received_one_short_and_written_off_shows_it_missing_and_arrives_at_its_sent_cost()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockTransfer, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "TRF-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Kolson Macaroni 400g", Price = Money.FromDecimal(195m, shop.Host.BaseCurrency), UnitCode = "piece",
+            CostPrice = Money.FromDecimal(140m, shop.Host.BaseCurrency),
+        });
+        Guid product = created.Result.ProductUid;
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product)).QuantityText = "40";
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+        // The product's cost changes after the stock was bought; the stock keeps its own cost.
+        var priced = shop.Host.Products.Find(product)! with { CostPrice = Money.FromDecimal(150m, shop.Host.BaseCurrency) };
+        await shop.Host.Catalog.Edit.InvokeAsync(shop.Host.Permissions.BeginActionAs(), priced);
+        Guid floor = shop.Host.Locations.ListOf(shop.Host.BranchUid).Single(place => place.Name == "Shop floor").Uid, room = Guid.NewGuid();
+        shop.Host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = room, BranchUid = shop.Host.BranchUid, Name = "Back storeroom" });
+        var unit = shop.Host.StockedProducts.Find(product)!.Value.BaseUnit;
+
+        var sent = await shop.Host.DispatchTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewTransfer(floor, room, null, null, [new TransferLineRequest(product, Quantity.FromDecimal(15m, unit))]));
+        Assert.Equal(TransferVerdict.Applied, sent.Result.Verdict);
+        var line = Assert.Single(shop.Host.Transfers!.Find(sent.Result.TransferUid).Lines);
+        var received = await shop.Host.ReceiveTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TransferReceipt(sent.Result.TransferUid,
+            [new TransferReceiptLine(line.Uid, Quantity.FromDecimal(14m, unit), ShortfallDisposition.WriteOffAsLoss, "Loaded short")]));
+        Assert.Equal(TransferStatus.Received, received.Result.Status);
+
+        line = Assert.Single(shop.Host.Transfers.Find(sent.Result.TransferUid).Lines);
+        Assert.Equal(14m, line.Received!.Value.ToDecimal());
+        Assert.Equal(1m, line.Shortfall.ToDecimal());
+        Assert.Equal(14m * 140m, shop.Host.StockPositions.At(product, room, unit).TotalValue.ToDecimal());
     }
 
     [AvaloniaFact]
