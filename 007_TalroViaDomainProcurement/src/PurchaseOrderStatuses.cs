@@ -10,11 +10,11 @@ public static class PurchaseOrderStatuses
 {
     /// <summary>
     /// Whether an order in this status is still open —
-    /// <see cref="PurchaseOrderStatus.Draft"/> or
-    /// <see cref="PurchaseOrderStatus.Sent"/>.
+    /// <see cref="PurchaseOrderStatus.Draft"/>, <see cref="PurchaseOrderStatus.Sent"/> or
+    /// <see cref="PurchaseOrderStatus.PartReceived"/>.
     /// </summary>
     public static bool IsOpen(this PurchaseOrderStatus status)
-        => status is PurchaseOrderStatus.Draft or PurchaseOrderStatus.Sent;
+        => status is PurchaseOrderStatus.Draft or PurchaseOrderStatus.Sent or PurchaseOrderStatus.PartReceived;
 
     /// <summary>
     /// What an order reads as once its goods have arrived.  If every ordered
