@@ -84,10 +84,10 @@ public sealed partial class ApplicationHost : IDisposable
         }
         public IReadOnlyList<PayMethod> Methods()
         {
-            // Only unarchived cash or "other" methods are offered; cheque is kept even when not
+            // Only unarchived cash or bank methods are offered; cheque is kept even when not
             // selectable so it stays available for supplier payments.
             return [.. host.PaymentMethods.List()
-                .Where(method => !method.IsArchived && (method.BehaviourClass is PaymentBehaviourClass.Cash or PaymentBehaviourClass.Other) && (method.IsSelectable || method.Code == "cheque"))
+                .Where(method => !method.IsArchived && (method.BehaviourClass is PaymentBehaviourClass.Cash or PaymentBehaviourClass.BankPayment) && (method.IsSelectable || method.Code == "cheque"))
                 .OrderBy(method => method.DisplayOrder)
                 .Select(method => new PayMethod(host.PaymentMethodNaming.NameOf(method), method.AccountCode, method.BehaviourClass == PaymentBehaviourClass.Cash, method.Code == "cheque"))];
         }
@@ -98,11 +98,10 @@ public sealed partial class ApplicationHost : IDisposable
         }
         public Money Balance(PayAccount account)
         {
-            Domain.Finance.FinancialAccount? c = host.Accounts.Find(account.Uid);
-            // An unknown account reads as a zero balance in the base currency instead of failing.
-            if (c is null)
-                return Money.Zero(host.BaseCurrency);
-            return host.Accounts.BalanceOf(c);
+            // What a payment from the account would find there: the till's account with its drawer
+            // open holds the drawer's cash, float included. An unknown account reads as a zero
+            // balance in the base currency instead of failing.
+            return host.supplierPaymentService.HeldBy(account.Uid, account.IsCash) ?? Money.Zero(host.BaseCurrency);
         }
         public PurchaseDocumentBusiness Business() { return host.PurchaseDocumentBusinessNow(); }
         public PurchaseDocumentParty Party(Guid supplierUid)
@@ -154,7 +153,7 @@ public sealed partial class ApplicationHost : IDisposable
             // Same filter as the supplier payments page, so both screens offer the same payment
             // methods in the same order.
             return [.. host.PaymentMethods.List()
-                .Where(method => !method.IsArchived && (method.BehaviourClass is PaymentBehaviourClass.Cash or PaymentBehaviourClass.Other) && (method.IsSelectable || method.Code == "cheque"))
+                .Where(method => !method.IsArchived && (method.BehaviourClass is PaymentBehaviourClass.Cash or PaymentBehaviourClass.BankPayment) && (method.IsSelectable || method.Code == "cheque"))
                 .OrderBy(method => method.DisplayOrder)
                 .Select(method => new PayMethod(host.PaymentMethodNaming.NameOf(method), method.AccountCode, method.BehaviourClass == PaymentBehaviourClass.Cash, method.Code == "cheque"))];
         }

@@ -113,7 +113,7 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
         try
         {
             var account = SourceAccount(connection, accountUid, fromCashDrawer);
-            return (Money?)Money.FromScaledUnits(SqliteFinancialAccountStore.Net(connection, account), currency);
+            return (Money?)Held(connection, account, fromCashDrawer ? OpenSession(connection, registerUid) : null);
         }
         catch (PaymentRefusal)
         {
@@ -196,7 +196,7 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
                         throw new PaymentRefusal(SupplierPaymentVerdict.NoOpenSession);
                     }
 
-                    overdrawn = Shortfall(connection, account, request.Amount, request.AllowOverdraft);
+                    overdrawn = Shortfall(connection, account, session, request.Amount, request.AllowOverdraft);
                     var lines = request.Allocation.Automatic
                         ? OldestFirst(open, request.Amount)
                         : Exactly(open, request.Allocation.Lines, request.Amount);
@@ -327,12 +327,13 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
             return writer.Read(connection =>
             {
                 var account = SourceAccount(connection, accountUid, fromCashDrawer);
-                if (fromCashDrawer && OpenSession(connection, registerUid) is null)
+                var session = fromCashDrawer ? OpenSession(connection, registerUid) : null;
+                if (fromCashDrawer && session is null)
                 {
                     throw new PaymentRefusal(SupplierPaymentVerdict.NoOpenSession);
                 }
 
-                var overdrawn = Shortfall(connection, account, amount, allowOverdraft);
+                var overdrawn = Shortfall(connection, account, session, amount, allowOverdraft);
                 return new PaymentAtSave(this, null)
                 {
                     PaymentUid = ids.NewId(),
@@ -470,9 +471,9 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
     /// Null when the account covers the amount; its balance when it does not and an overdraft was
     /// allowed. Refuses otherwise, naming what the account holds.
     /// </summary>
-    private Money? Shortfall(DatastoreConnection connection, FinancialAccount account, Money amount, bool allowOverdraft)
+    private Money? Shortfall(DatastoreConnection connection, FinancialAccount account, Guid? session, Money amount, bool allowOverdraft)
     {
-        var balance = Money.FromScaledUnits(SqliteFinancialAccountStore.Net(connection, account), currency);
+        var balance = Held(connection, account, session);
         if (balance >= amount)
         {
             return null;
@@ -480,6 +481,12 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
 
         return allowOverdraft ? balance : throw new PaymentRefusal(SupplierPaymentVerdict.ExceedsDrawer, balance);
     }
+
+    /// <summary>What the account holds; the till's own account, paid from its open drawer, holds what the drawer does, float included.</summary>
+    private Money Held(DatastoreConnection connection, FinancialAccount account, Guid? session) =>
+        session is { } drawer && account.SystemKey == MoneyAccountKeys.Cash
+            ? SqliteSessionTotalsQuery.On(connection, drawer, currency).ExpectedCash
+            : Money.FromScaledUnits(SqliteFinancialAccountStore.Net(connection, account), currency);
 
     private static Guid? OpenSession(DatastoreConnection connection, Guid? registerUid) => registerUid is not { } register
         ? null
