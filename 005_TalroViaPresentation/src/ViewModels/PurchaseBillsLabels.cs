@@ -41,7 +41,11 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
     public string Enter => localiser.Text(PurchaseBillsStringKeys.EnterButton);
     public string OpenEarlier => localiser.Text(PurchaseBillsStringKeys.DuplicateOpen);
     public string BackToBills => localiser.Text(PurchaseBillsStringKeys.BackBills);
+    public string WaitingTitle => localiser.Text(PurchaseBillsStringKeys.WaitingTitle);
     public string WaitingNote => localiser.Text(PurchaseBillsStringKeys.WaitingNote);
+    public string WaitingEmptyHeading => localiser.Text(PurchaseBillsStringKeys.WaitingEmptyHeading);
+    public string WaitingEmptyText => localiser.Text(PurchaseBillsStringKeys.WaitingEmptyText);
+    public string ToPayPay => localiser.Text(PurchaseBillsStringKeys.ToPayPay);
     public string ToPayNote => localiser.Text(PurchaseBillsStringKeys.ToPayNote);
     public string VoidTitle => localiser.Text(PurchaseBillsStringKeys.VoidTitle);
     public string VoidQuestion => localiser.Text(PurchaseBillsStringKeys.VoidQuestion);

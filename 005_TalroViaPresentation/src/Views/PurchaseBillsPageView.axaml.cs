@@ -216,4 +216,13 @@ public sealed partial class PurchaseBillsPageView : UserControl
     private void OnReturn(object? sender, RoutedEventArgs e) => Model?.StartReturn();
     private void OnEditInBulk(object? sender, RoutedEventArgs e) => Model?.EditInBulk();
     private void OnBeginVoid(object? sender, RoutedEventArgs e) => Model?.BeginVoid();
+    private void OnConfirmVoid(object? sender, RoutedEventArgs e) { if (Model is { } model && VoidChoices.SelectedItem is string reason) Observe(model.VoidAsync(reason)); }
+    private void OnKeepBill(object? sender, RoutedEventArgs e) => Model?.CancelVoid();
+
+    // A To pay row opens the payment to its supplier, as its Pay button does.
+    private void OnToPayInvoked(object? sender, BrarivanTableItemInvokedEventArgs e)
+    {
+        if (Model is not { } model || e.Item is not BillsToPayRowViewModel row) return;
+        model.PaySupplier(row);
+    }
 }
