@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Payments;
 using TalroVia.Application.Procurement;
 using TalroVia.Application.Security;
 using TalroVia.Composition;
@@ -90,6 +91,22 @@ public sealed class PurchasesTests
         host.Prepare();
         // The shop the first run sets up, with its administrator signed in.
         await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        return new Shop(folder, launch, host, shell, shown, window);
+    }
+
+    /// <summary>The shop started again after its first run, so its till is known from the start.</summary>
+    private static async Task<Shop> StartedAgainAsync()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        host.Dispose();
+        launch.Dispose();
+        (_, launch, host) = await StartTests.LaunchAsync(folder);
+        host.Prepare();
+        var signedIn = await host.Authentication.AuthenticateWithPasswordAsync("owner", "correct-horse-9".AsMemory());
+        host.Permissions.SignIn(signedIn.UserUid!.Value);
         var (shown, shell, window) = StartTests.OpenShell(host);
         return new Shop(folder, launch, host, shell, shown, window);
     }
@@ -371,5 +388,100 @@ public sealed class PurchasesTests
         await StartTests.Until(() => returns.CanSave, () => "return preview: " + returns.EditorRefusal);
         Assert.True(await returns.SaveAsync(), returns.EditorRefusal + returns.ReasonMessage);
         Assert.Equal(9m, shop.OnHand(rice));
+    }
+
+    [AvaloniaFact]
+    public async Task A_partly_received_order_still_counts_the_money_to_come()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Lahore Foods");
+        Guid rice = await shop.AddProductAsync("Basmati Rice 5kg", "8964000123457");
+        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders).DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
+        await editor.AddFoundAsync(new PurchaseFoundProduct(rice, "Basmati Rice 5kg", string.Empty));
+        await editor.AddFoundAsync(new PurchaseFoundProduct(oil, "Cooking Oil 1L", string.Empty));
+        foreach (PurchaseOrderLineViewModel line in editor.Lines.Cast<PurchaseOrderLineViewModel>())
+        {
+            line.Quantity.Text = "20";
+            line.Cost.Text = "400";
+        }
+        Assert.True(await editor.SendAsync(), shop.Said());
+        await StartTests.Until(() => orders.CanReceive, () => "sent: " + shop.Said());
+
+        // Fifteen of the twenty bottles of oil arrive.
+        Assert.True(orders.ReceiveTheRest());
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Current<GoodsReceivedPageView>().DataContext);
+        await StartTests.Until(() => receipts.Editor is { } receiving && receiving.Lines.Count == 2, () => "receipt: " + shop.Said());
+        receipts.Editor.Lines.Single(line => line.ProductName == "Cooking Oil 1L").Quantity.Text = "15";
+        await receipts.Editor.SaveAsync();
+        while (receipts.Editor is { IsCostDialogOpen: true } asked)
+            await asked.AnswerCostAsync();
+        await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+
+        orders = Assert.IsType<PurchaseOrdersPageViewModel>(shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders).DataContext);
+        await StartTests.Until(() => orders.Tiles.Count > 0);
+        Assert.Contains("2,000", orders.Tiles.Single(tile => tile.Key == "waiting").Description);
+    }
+
+    [AvaloniaFact]
+    public async Task Paying_a_supplier_from_the_open_till_counts_its_float_and_offers_the_bank()
+    {
+        using Shop shop = await StartedAgainAsync();
+        await shop.BuyOnCreditAsync(await shop.AddSupplierAsync("Karachi Oil Mills"), await shop.AddProductAsync("Cooking Oil 1L", "8964000123464"));
+        var till = Assert.IsType<CashManagementViewModel>(shop.Open<CashManagementView>(NavigationDestination.CashManagement).DataContext);
+        till.FloatAmount = "10000";
+        Assert.Equal(RegisterSessionVerdict.Applied, await till.OpenAsync());
+
+        var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shop.Open<SupplierPaymentsPageView>(NavigationDestination.PurchasesPayments).DataContext);
+        await payments.Pay.BeginAsync(shop.Host.Suppliers.List(SupplierQuery.Active(10)).Single().Uid);
+        Assert.Contains(payments.Pay.Methods, method => !method.Method.IsCash);
+        // The first choice is cash from the till, which holds its float.
+        Assert.Contains("10,000", payments.Pay.AccountBalanceLine);
+        payments.Pay.AmountText = "4000";
+        Assert.True(await payments.Pay.SubmitAsync(), payments.Pay.Refusal);
+    }
+
+    [AvaloniaFact]
+    public async Task A_bill_is_voided_for_the_reason_picked_in_the_void_question()
+    {
+        using Shop shop = await OwingShopAsync();
+        var view = shop.Open<PurchaseBillsPageView>(NavigationDestination.PurchasesBills);
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => bills.Rows.Count == 1, () => "bills: " + shop.Said());
+        await bills.OpenAsync(bills.Rows[0]);
+        bills.BeginVoid();
+        shop.Window.UpdateLayout();
+
+        var question = view.GetVisualDescendants().OfType<ConsequenceDialog>().Single(dialog => dialog.Name == "VoidPanel");
+        var reasons = question.GetVisualDescendants().OfType<ListBox>().Single();
+        Assert.Equal(bills.VoidReasons, reasons.ItemsSource);
+        reasons.SelectedIndex = 2;
+        question.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PART_Confirm").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => !bills.CanVoid && !bills.IsVoidAsked, () => "void: " + bills.VoidRefusal);
+    }
+
+    [AvaloniaFact]
+    public async Task The_waiting_page_has_its_title_and_way_back_and_the_to_pay_rows_pay_their_supplier()
+    {
+        using Shop shop = await OwingShopAsync();
+        var view = shop.Open<PurchaseBillsPageView>(NavigationDestination.PurchasesBills);
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(view.DataContext);
+        await bills.OpenWaitingAsync();
+        shop.Window.UpdateLayout();
+        var header = view.GetVisualDescendants().OfType<DocumentHeader>().Single(header => header.Name == "WaitingHeader");
+        Assert.Equal(bills.Labels.WaitingTitle, header.Number);
+        Assert.Equal(bills.Labels.BackToBills, header.BackText);
+        Assert.Equal(bills.Labels.WaitingEmptyHeading, view.GetVisualDescendants().OfType<EmptyStateCard>().Single(card => card.Name == "WaitingEmpty").Heading);
+
+        await bills.OpenToPayAsync();
+        shop.Window.UpdateLayout();
+        var pay = view.GetVisualDescendants().OfType<Button>().Single(button => button.DataContext is BillsToPayRowViewModel && button.IsEffectivelyVisible);
+        pay.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shop.Current<SupplierPaymentsPageView>().DataContext);
+        await StartTests.Until(() => payments.Pay.IsOpen && payments.Pay.SupplierUid != Guid.Empty, () => "pay: " + shop.Said());
     }
 }

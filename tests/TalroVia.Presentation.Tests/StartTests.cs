@@ -71,9 +71,9 @@ public sealed class StartTests
         host.Permissions.SignIn(signedIn.UserUid!.Value);
     }
 
-    internal static async Task<(string Folder, LaunchResult Launch, ApplicationHost Host)> LaunchAsync()
+    internal static async Task<(string Folder, LaunchResult Launch, ApplicationHost Host)> LaunchAsync(string? folder = null)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "talrovia-start-" + Guid.NewGuid().ToString("N"));
+        folder ??= Path.Combine(Path.GetTempPath(), "talrovia-start-" + Guid.NewGuid().ToString("N"));
         SystemMonotonicTime monotonic = new();
         SystemClock clock = new(monotonic, SystemIdentity.PlausibilityFloor);
         Uuid7Generator ids = new(clock, new SystemRandom());
