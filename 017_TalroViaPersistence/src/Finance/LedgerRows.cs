@@ -1,7 +1,11 @@
 using TalroVia.Application.Finance;
+using TalroVia.Core.Capabilities;
 using TalroVia.Core.Numbering;
 using TalroVia.Core.Time;
+using TalroVia.Domain.Inventory;
+using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
+using TalroVia.Persistence.Inventory;
 using TalroVia.Persistence.Stores;
 using SQLitePCL;
 
@@ -29,6 +33,36 @@ internal static class LedgerRows
         DateTimeOffset systemClockUtc, MonotonicReading monotonic, TimeConfidence confidence) =>
         Described(journal, ledgerUids, (int)documentType, sourceUid, branchUid, deviceOrdinal,
             occurredAtUtc, businessDay, systemClockUtc, monotonic, confidence);
+
+    /// <summary>
+    /// The journal of each stock document among the recorded entries, under the document's own source type: opening
+    /// stock (or its void) into inventory against equity, any other change by the cost it moved against stock
+    /// write-offs. A document whose movements net to nothing, such as a transfer moving stock between its own places,
+    /// posts nothing.
+    /// </summary>
+    internal static List<FinalisationRow> ForStock(DatastoreConnection connection, IReadOnlyList<StockLedgerEntry> entries,
+        IIdGenerator ids, Guid branchUid, int deviceOrdinal, StockMovementInstant instant)
+    {
+        var rows = new List<FinalisationRow>();
+        foreach (var document in entries.GroupBy(entry => (entry.SourceType, entry.SourceUid)))
+        {
+            var cost = document.Skip(1).Aggregate(document.First().CostEffect, (sum, entry) => sum + entry.CostEffect);
+            var journal = document.All(entry => entry.Reason == MovementReason.OpeningStock
+                    || entry.CorrectsUid is { } corrected && CatalogRead.Count(connection,
+                        "SELECT count(*) FROM stock_ledger WHERE uid = ?1 AND reason = ?2;", statement =>
+                        {
+                            SecurityRowStamp.BindUid(statement, 1, corrected);
+                            raw.sqlite3_bind_int(statement, 2, (int)MovementReason.OpeningStock);
+                        }) > 0)
+                ? SalesPostings.Opening(1300, cost)
+                : SalesPostings.StockAdjustment(-cost);
+            rows.AddRange(Described(journal, [.. journal.Lines.Select(_ => ids.NewId())], (int)document.Key.SourceType,
+                document.Key.SourceUid, branchUid, deviceOrdinal, instant.OccurredAtUtc, instant.BusinessDay,
+                instant.Timestamps.SystemClockUtc, instant.Timestamps.Monotonic, instant.Timestamps.Confidence));
+        }
+
+        return rows;
+    }
 
     /// <summary>The rows of a journal under an explicit ledger source type, each carrying its posting's description.</summary>
     internal static IReadOnlyList<FinalisationRow> Described(

@@ -13,6 +13,7 @@ using TalroVia.Core.Time;
 using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
+using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Stores;
 
 namespace TalroVia.Persistence.Inventory;
@@ -333,7 +334,7 @@ public sealed partial class StockAdjustmentService
 
                     return rows;
                 },
-                (connection, instant, _) =>
+                (connection, instant, entries) =>
                 {
                     for (var index = 0; index < documents.Count; index++)
                     {
@@ -349,7 +350,8 @@ public sealed partial class StockAdjustmentService
                             deviceOrdinal);
                     }
 
-                    return [];
+                    // Each document's journal joins the same write as its movements.
+                    return LedgerRows.ForStock(connection, entries, ids, branchUid, deviceOrdinal, instant);
                 },
                 at: at,
                 cancellationToken: cancellationToken)

@@ -8,6 +8,7 @@ using TalroVia.Domain.Catalog;
 using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
+using TalroVia.Persistence.Finance;
 
 namespace TalroVia.Persistence.Inventory;
 
@@ -189,7 +190,7 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
 
                     return rows;
                 },
-                (connection, instant, _) =>
+                (connection, instant, entries) =>
                 {
                     foreach ((Guid location, DistributionDocument share) in perLocation)
                     {
@@ -199,7 +200,7 @@ public sealed partial class StockAdjustmentService : IAdjustmentWriter, IDeviceC
                             share.Uid, instant.Timestamps.OccurredAtUtc, this.deviceOrdinal);
                     }
 
-                    return [];
+                    return LedgerRows.ForStock(connection, entries, this.ids, this.branchUid, this.deviceOrdinal, instant);
                 },
                 cancellationToken: cancellationToken).ConfigureAwait(false);
         }

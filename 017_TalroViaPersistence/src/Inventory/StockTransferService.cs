@@ -14,6 +14,7 @@ using TalroVia.Core.Time;
 using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
+using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Stores;
 using SQLitePCL;
 
@@ -405,11 +406,12 @@ public sealed class StockTransferService : ITransferWriter
                         this.branchUid, actorUid, instant, deviceOrdinal, operation.Key.Value));
                     return rows;
                 },
-                postCommit: (connection, instant, _) =>
+                postCommit: (connection, instant, entries) =>
                 {
                     TransferReplication.Queue(connection, oplog, ids, operation, eventUid,
                         instant.Timestamps.OccurredAtUtc, deviceOrdinal);
-                    return [];
+                    // What arrived short and was written off reaches the books with the receipt.
+                    return LedgerRows.ForStock(connection, entries, ids, branchUid, deviceOrdinal, instant);
                 },
                 cancellationToken: cancellationToken).ConfigureAwait(false);
         }
