@@ -264,6 +264,14 @@ public sealed partial class StaffPayPageView : UserControl
         Model?.BeginPayEveryone();
     }
 
+    private void OnPayEveryoneSave(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    {
+        if (Model is { } model)
+        {
+            PayViewTasks.Observe(model.Everyone.SaveAsync());
+        }
+    }
+
     private void OnRegister(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         Model?.BeginRegister();

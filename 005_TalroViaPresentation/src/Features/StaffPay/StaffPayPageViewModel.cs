@@ -252,8 +252,9 @@ public sealed class StaffPayPageViewModel : LocalisedViewModel, IKeyboardScreen,
 	/// <summary>The search leaves nobody — distinct from an empty shop.</summary>
 	public bool IsNoMatch => ShowsContent && allRows.Count > 0 && Rows.Count == 0;
 
-	/// <summary>Whether Pay everyone is offered.</summary>
+	/// <summary>Whether Pay everyone is offered: someone can still be paid up to today.</summary>
 	public bool CanPayEveryone => ShowsContent && allRows.Count > 0
+		&& people.Any(person => person.CanBePaid && person.NextFrom is { } from && from <= services.Today())
 		&& services.Permissions.Has(Permissions.PayPay);
 
 	/// <summary>Whether give advance is offered.</summary>
