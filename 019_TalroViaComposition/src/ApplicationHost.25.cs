@@ -379,6 +379,8 @@ public sealed partial class ApplicationHost : IDisposable
       var shopValue = await Inventory.ShopValue.InvokeAsync(actor, true, cancellationToken);
       if (shopValue.Verdict == GuardVerdict.Executed)
          stock = shopValue.Result;
+      // The books check shown beside these figures counts the books as they are now, not as they were at launch.
+      await Task.Run(() => booksCheck.Run(BooksCheckTrigger.OnDemand), cancellationToken);
       return new(owedToYou, owedByYou, stock);
    }
 
