@@ -798,8 +798,9 @@ public sealed partial class AttendanceTodayViewModel : LocalisedViewModel, IDisp
     /// <summary>Three tiles: in now, absent, and not marked.</summary>
     private void BuildTiles(AttendanceToday today, TodayRead read)
     {
-        // Half day counts as in, beside present.
-        var here = today.Rows.Where(row => row.Day.Kind is AttendanceDayKind.Present or AttendanceDayKind.HalfDay).ToList();
+        // Half day counts as in, beside present; someone who has left since is no longer in.
+        var here = today.Rows.Where(row => row.Day.Kind is AttendanceDayKind.Present or AttendanceDayKind.HalfDay
+            && (row.IsIn || row.Day.LastOutMinute is null)).ToList();
         var absent = today.Rows.Where(row => row.Day.Kind == AttendanceDayKind.Absent).ToList();
         var unmarked = today.Rows.Where(row => row.Day.Kind == AttendanceDayKind.NotMarked).ToList();
 
