@@ -662,7 +662,8 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
             month
                 ? localiser.Text(ExpensesStringKeys.TileSpentLabelMonth, new Dictionary<string, string> { ["month"] = localiser.Text(CalendarStringKeys.Month(shownFrom.Month)) })
                 : localiser.Text(ExpensesStringKeys.TileSpentLabelRange, new Dictionary<string, string> { ["from"] = formatter.BusinessDate(shownFrom), ["to"] = formatter.BusinessDate(shownTo) }),
-            formatter.AmountPlain(shown.PostedTotal),
+            // Payslips count as expenses when they are made, so the period's pay joins what was spent.
+            formatter.AmountPlain(payslips is { } pay ? shown.PostedTotal + pay.Total : shown.PostedTotal),
             localiser.Plural(ExpensesStringKeys.TileSpentLine, shown.PostedCount, new Dictionary<string, string> { ["count"] = formatter.Count(shown.PostedCount), ["range"] = range }),
             StatTone.Neutral,
             Affix.Text,
