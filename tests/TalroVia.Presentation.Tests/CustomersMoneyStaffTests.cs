@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -307,6 +308,16 @@ public sealed class CustomersMoneyStaffTests
         // The register, opened before, shows the day's mark when its tab is chosen again.
         attendance.SelectedTabIndex = 1;
         await StartTests.Until(() => attendance.Register.People[0].Cells.Single(cell => cell.Day == attendance.Today.Day).Kind == DayMarkKind.Present);
+        // Once they have left, though marked present for the day, they are no longer in now.
+        Assert.Single(attendance.Today.Rows).Clock(cameIn: false);
+        await Task.Delay(300);
+        Dispatcher.UIThread.RunJobs();
+        await attendance.Today.RefreshAsync();
+        Assert.Single(attendance.Today.Rows).SelectedStatus = DayStatusChoice.Present;
+        await Task.Delay(300);
+        Dispatcher.UIThread.RunJobs();
+        await attendance.Today.RefreshAsync();
+        Assert.Equal("0", attendance.Today.Tiles.Single(tile => tile.Key == "in").Text);
 
         // A monthly salary from the first of the month, as the staff member's pay settings keep it.
         DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
@@ -317,6 +328,22 @@ public sealed class CustomersMoneyStaffTests
         Assert.False(pay.HasLoadFailure, pay.LoadFailure);
         Assert.True(pay.ShowsTable);
         Assert.Contains(pay.Rows, row => row.Name == person.Name);
+
+        // Pay everyone lists them with the account to pay from, makes the payslip, and is then no longer offered.
+        pay.BeginPayEveryone();
+        await StartTests.Until(() => pay.Everyone.Rows.Count == 1);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(shop.Window.GetVisualDescendants().OfType<AccountPicker>(), picker => picker.IsEffectivelyVisible);
+        pay.Everyone.Rows[0].PayNowText = "0";
+        await pay.Everyone.SaveAsync();
+        Assert.True(pay.Everyone.HasResult, pay.Everyone.Error);
+        pay.Escape();
+        await pay.LoadAsync();
+        Assert.False(pay.CanPayEveryone);
+        // The payslip counts in what the month spent, as the expenses page says.
+        var expenses = (ExpensesPageViewModel)shop.Open(NavigationDestination.MoneyExpenses).DataContext!;
+        await expenses.LoadAsync();
+        Assert.Equal(Assert.Single(expenses.PayslipRows).Amount, expenses.Tiles.Single(tile => tile.Key == "spent").Text);
     }
 
     /// <summary>A key pressed on a page reaches that page's own handling: Ctrl+S in the expense form asks for its
@@ -402,6 +429,8 @@ public sealed class CustomersMoneyStaffTests
         await statements.LoadAsync();
         Dispatcher.UIThread.RunJobs();
         Assert.True(page.GetVisualDescendants().OfType<ChipTabs>().Single().IsEffectivelyVisible);
+        // The books check beside the statement counts the expense's journal.
+        Assert.Contains(statements.PositionTies, tie => tie.Agrees && tie.Text.StartsWith("The books agree: 1 documents checked", StringComparison.Ordinal));
     }
     /// <summary>Attendance: the Today tab names its day and its columns, and the register shows days nobody marked as not
     /// marked, not as absent.</summary>
@@ -470,6 +499,15 @@ public sealed class CustomersMoneyStaffTests
         await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
             new TalroVia.Application.StaffPay.SetPayBasis(owner, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Daily, Money.FromDecimal(1500m, shop.Host.BaseCurrency)));
         Assert.True(await members.OpenPersonAsync(owner));
+        // The notice a save leaves sits above the record, not over its Back link.
+        members.Person!.Note = "Evening shift";
+        await members.SaveAsync();
+        Assert.True(members.HasNotice);
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<InlineNotice>().Any(each => each.IsEffectivelyVisible && each.Text == members.Notice));
+        Control notice = page.GetVisualDescendants().OfType<InlineNotice>().Single(each => each.IsEffectivelyVisible && each.Text == members.Notice);
+        Control back = page.GetVisualDescendants().OfType<BackLink>().Single(link => link.Name == "PersonBack");
+        Assert.False(new Rect(notice.TranslatePoint(default, page)!.Value, notice.Bounds.Size)
+            .Intersects(new Rect(back.TranslatePoint(default, page)!.Value, back.Bounds.Size)));
         await StartTests.Until(() => members.Tabs.Any(tab => tab is StaffMemberPayTabViewModel));
         var payTab = members.Tabs.OfType<StaffMemberPayTabViewModel>().Single();
         members.SelectedTab = payTab;

@@ -5,6 +5,7 @@ using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Finance;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Security;
 using TalroVia.Composition;
@@ -33,10 +34,11 @@ public sealed class ProductsStockTests
             return Assert.IsType<T>(Shown[0]);
         }
 
-        public async Task<Guid> AddProductAsync(string name, string barcode = "8964000123457")
+        public async Task<Guid> AddProductAsync(string name, string barcode = "8964000123457", decimal? cost = null)
         {
             var created = await Host.Catalog.Create.InvokeAsync(Host.Permissions.BeginActionAs(),
-                new NewProduct { Name = name, Price = Money.FromDecimal(100m, Host.BaseCurrency), UnitCode = "piece", Barcode = barcode });
+                new NewProduct { Name = name, Price = Money.FromDecimal(100m, Host.BaseCurrency), UnitCode = "piece", Barcode = barcode,
+                    CostPrice = cost is { } each ? Money.FromDecimal(each, Host.BaseCurrency) : null });
             return created.Result.ProductUid;
         }
 
@@ -478,7 +480,7 @@ public sealed class ProductsStockTests
     public async Task A_damage_adjustment_lowers_the_stock_and_its_void_restores_it()
     {
         using Shop shop = await OpenShopAsync();
-        Guid product = await shop.AddProductAsync("Cooking Oil 1L");
+        Guid product = await shop.AddProductAsync("Cooking Oil 1L", cost: 60m);
         shop.NumberAdjustments();
         var page = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
         await StartTests.Until(() => page.ShowsTable || page.IsEmptyShop);
@@ -514,6 +516,10 @@ public sealed class ProductsStockTests
         Assert.Equal(AdjustmentVoidVerdict.Applied, await page.ConfirmVoidAsync());
         Assert.True(page.HasReversedBy);
         Assert.Equal(10m, await OnHandAsync());
+        // The opening stock, the damage and its void each reached the books, so inventory agrees with the shelves.
+        var books = shop.Host.BooksCheck.Run(BooksCheckTrigger.OnDemand);
+        Assert.True(books is { IsClean: true, InventoryCompared: true }, string.Join(", ", books?.Totals.Where(each => each.Value > 0).Select(each => each.Key) ?? []));
+        Assert.Equal(3, books.Examined.Documents);
     }
     [AvaloniaFact]
     public async Task A_count_with_one_changed_line_asks_to_apply_one_line()
