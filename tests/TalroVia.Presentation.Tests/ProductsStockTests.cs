@@ -587,7 +587,7 @@ public sealed class ProductsStockTests
 
         var sent = await shop.Host.DispatchTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
             new NewTransfer(floor, room, null, null, [new TransferLineRequest(product, Quantity.FromDecimal(15m, unit))]));
-        Assert.Equal(TransferVerdict.Applied, sent.Result.Verdict);
+        Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.Applied, sent.Result.Verdict);
         var line = Assert.Single(shop.Host.Transfers!.Find(sent.Result.TransferUid).Lines);
         var received = await shop.Host.ReceiveTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TransferReceipt(sent.Result.TransferUid,
             [new TransferReceiptLine(line.Uid, Quantity.FromDecimal(14m, unit), ShortfallDisposition.WriteOffAsLoss, "Loaded short")]));
