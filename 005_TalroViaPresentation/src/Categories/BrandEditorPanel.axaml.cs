@@ -20,8 +20,8 @@ public sealed partial class BrandEditorPanel : UserControl
     /// </summary>
     private CategoriesPageViewModel? Model => DataContext as CategoriesPageViewModel;
 
-    /// <summary>Puts the cursor in the name box when the editor opens.</summary>
-    public void FocusName() => BrandNameBox.Focus();
+    /// <summary>Puts the cursor in the name box when the editor opens, once the box is laid out.</summary>
+    public void FocusName() => Avalonia.Threading.Dispatcher.UIThread.Post(() => BrandNameBox.Focus(), Avalonia.Threading.DispatcherPriority.Loaded);
 
     private void OnBrandSave(object? sender, RoutedEventArgs e)
     {

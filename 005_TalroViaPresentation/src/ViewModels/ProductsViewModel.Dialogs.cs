@@ -167,6 +167,7 @@ public sealed partial class ProductsViewModel
         }
 
         editor.BeginNewBrand();
+        editor.BrandName = typed?.Trim() ?? string.Empty;
         NotifyGroupEditor();
         return true;
     }
@@ -185,7 +186,26 @@ public sealed partial class ProductsViewModel
         editor.Dispose();
         GroupEditor = null;
         NotifyGroupEditor();
-        _ = LoadAsync();
+        _ = ChooseMadeGroupsAsync();
+    }
+
+    /// <summary>Reads the pick lists again and chooses the category and brand the editor made.</summary>
+    private async Task ChooseMadeGroupsAsync()
+    {
+        var known = references.Categories.Select(each => each.Uid).Concat(references.Brands.Select(each => each.Uid)).ToHashSet();
+        await LoadAsync().ConfigureAwait(true);
+        if (Categories.FirstOrDefault(choice => choice.Uid is { } uid && !known.Contains(uid)) is { Uid: not null } madeCategory)
+        {
+            Category = madeCategory;
+        }
+
+        if (Brands.FirstOrDefault(choice => choice.Uid is { } uid && !known.Contains(uid)) is { Uid: not null } madeBrand)
+        {
+            Brand = madeBrand;
+            Notify(nameof(Brand));
+            Notify(nameof(SelectedBrandOption));
+            NotifyEdited();
+        }
     }
 
     private async Task<CategoriesPageViewModel?> OpenGroupEditorAsync()

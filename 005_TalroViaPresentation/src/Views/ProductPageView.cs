@@ -68,9 +68,9 @@ public sealed partial class ProductPageView : UserControl
                 e.Handled = true; ProductsPageView.Observe(editor.SaveCategoryAsync()); return; }
             if (model.IsBrandEditorOpen && editor.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e)) {
                 e.Handled = true; ProductsPageView.Observe(editor.SaveBrandAsync(true)); return; }
-            // Enter on a Brand sheet saves it and closes the sheet; a focused button keeps its own Enter.
-            if (model.IsBrandEditorOpen && e.KeyModifiers == KeyModifiers.None && e.Key == Key.Enter
-                                        && !(e.Source is Visual focused && focused.FindAncestorOfType<Button>(true) is not null)) {
+            // Save or Enter on a Brand sheet saves it and closes the sheet; a focused button keeps its own Enter.
+            if (model.IsBrandEditorOpen && (editor.PageKeys.Matches(SalesCommand.PageSave, e) || e.KeyModifiers == KeyModifiers.None && e.Key == Key.Enter
+                                        && !(e.Source is Visual focused && focused.FindAncestorOfType<Button>(true) is not null))) {
                 e.Handled = true; ProductsPageView.Observe(editor.SaveBrandAsync(false)); return; }
             // Keys the sheet did not claim still return here, so Save, fill-down and archive Enter
             // never reach the form underneath.
