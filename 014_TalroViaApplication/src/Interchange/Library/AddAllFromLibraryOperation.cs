@@ -91,7 +91,7 @@ public sealed class AddAllFromLibraryOperation(
                 var options = library.OptionsOf(item.Uid).Where(option => !option.Discontinued
                     && !library.IsInShop(option)).Where(option => only is null || only.Contains(option.Uid))
                     .Select(option => new AddLibraryOption(
-                        option.Uid, 0m, option.MrpHint, null, null, null, levels))
+                        option.Uid, option.PriceHint ?? 0m, option.MrpHint, null, null, null, levels))
                     .ToArray();
 
                 // A family with nothing left to add counts as skipped, not past the cap.
@@ -133,7 +133,7 @@ public sealed class AddAllFromLibraryOperation(
                     continue;
                 }
 
-                items.Add(new AddLibraryItem(item.Uid, 0m, null, null, item.MrpHint, null, string.Empty,
+                items.Add(new AddLibraryItem(item.Uid, item.PriceHint ?? 0m, null, null, item.MrpHint, null, string.Empty,
                     null, null, levels));
                 if (!item.SerialTracked)
                 {
