@@ -122,6 +122,7 @@ public sealed partial class ProductsViewModel
         }
 
         FillPickLists();
+        SuppliersTab?.SetSuppliers(read.Suppliers);
         ReconcileStockPickers();
         Refresh();
     }
@@ -228,6 +229,7 @@ public sealed partial class ProductsViewModel
 
         FillLevels();
         isFormOpen = true;
+        SuppliersTab?.Clear();
         TakeBaseline();
         Refresh();
         RaiseOpened();
@@ -331,6 +333,11 @@ public sealed partial class ProductsViewModel
         if (History is { } productHistory)
         {
             _ = productHistory.LoadAsync(product.Uid);
+        }
+
+        if (SuppliersTab is { } suppliersTab)
+        {
+            _ = suppliersTab.LoadAsync(product.Uid);
         }
 
         RebuildLive();
