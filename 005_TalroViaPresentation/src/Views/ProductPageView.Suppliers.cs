@@ -16,6 +16,8 @@ public sealed partial class ProductPageView
 
         // The panel starts hidden and shows only once a supplier link is opened.
         var panel = new SupplierEditorPanel { IsVisible = false };
+        panel.Bind(DataContextProperty, new Avalonia.Data.Binding(nameof(ProductsViewModel.SupplierEditor)));
+        panel.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(SupplierEditorViewModel.IsOpen)) { FallbackValue = false });
         SupplierPanelSlot.Content = panel;
 
         void Follow()
