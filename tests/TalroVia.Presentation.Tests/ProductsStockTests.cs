@@ -643,4 +643,64 @@ public sealed class ProductsStockTests
         await page.OpenGroupAsync(group);
         await StartTests.Until(() => page.Rows.Any(row => row.ProductUid == product && row.Source.SetPrice == Money.FromDecimal(90m, shop.Host.BaseCurrency)));
     }
+    [AvaloniaFact]
+    public async Task A_saved_products_suppliers_tab_loads_and_saves_its_preferred_supplier()
+    {
+        using Shop shop = await OpenShopAsync();
+        var saved = await shop.Host.Procurement.Administration.Save.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.Procurement.SaveSupplier(Guid.Empty, string.Empty, "Metro Wholesale", null, null, null, "03001234567", null, null, null, null, null, 0, 0, null));
+        Guid supplier = saved.Result.SupplierUid;
+        Guid product = await shop.AddProductAsync("Tapal Danedar 950g");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => model.IsLoaded);
+        ProductsViewModel page = model.Page;
+
+        page.BeginEdit(product);
+        var tab = page.SuppliersTab!;
+        await tab.Loading;
+        Assert.False(tab.IsNew);
+        tab.SelectedSupplierOption = tab.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        tab.AddChosen();
+        Assert.Single(tab.Rows).IsPreferred = true;
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.ProductSuppliers!.Store.PreferredFor([product]).GetValueOrDefault(product) == supplier);
+    }
+
+    [AvaloniaFact]
+    public async Task A_category_and_a_brand_made_from_the_product_form_are_chosen_in_their_fields()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => model.IsLoaded);
+        ProductsViewModel page = model.Page;
+        page.BeginCreate();
+
+        Assert.True(await page.BeginNewBrandAsync("Shezan"));
+        Assert.Equal("Shezan", page.GroupEditor!.BrandName);
+        shop.Window.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.S, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.S, "s");
+        await StartTests.Until(() => page.Brand.Name == "Shezan", () => page.Brand.Name + "|" + page.IsBrandEditorOpen);
+
+        Assert.True(await page.BeginNewCategoryAsync("Beverages"));
+        await page.GroupEditor!.SaveCategoryAsync();
+        await StartTests.Until(() => page.Category.Name == "Beverages", () => page.Category.Name);
+    }
+
+    [AvaloniaFact]
+    public async Task A_product_added_back_from_the_library_keeps_its_price()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Lays Masala 70g");
+        var actor = shop.Host.Permissions.BeginActionAs();
+        var moved = await shop.Host.MoveToLibrary.InvokeAsync(actor, new TalroVia.Application.Interchange.Library.MoveToLibraryRequest([product]));
+        Assert.Equal(1, moved.Result.Moved);
+        var item = shop.Host.Library.AllItems().Single(each => each.ProductUid == product);
+
+        await shop.Host.AddAllFromLibrary.InvokeAsync(actor, new TalroVia.Application.Interchange.Library.AddAllFromLibraryRequest(
+            new TalroVia.Application.Interchange.Library.LibrarySearchRequest(), Guid.NewGuid(), [new(item.Uid)]));
+        Assert.Equal(Money.FromDecimal(100m, shop.Host.BaseCurrency), shop.Host.Products.Find(product)?.RetailPrice);
+    }
 }
