@@ -104,7 +104,8 @@ public sealed class LibraryRowViewModel : INotifyPropertyChanged
             : localiser.Text(CatalogueLibraryPageStringKeys.RowPriceNote, new Dictionary<string, string>
             {
                 // The note names the sell pack, which is the pack the price is quoted against.
-                ["pack"] = (SellPack?.Code ?? found.Item.UnitCode).ToLowerInvariant(),
+                // A catalogue without a unit column gives its products the import's default unit.
+                ["pack"] = (SellPack?.Code ?? (found.Item.UnitCode.Length > 0 ? found.Item.UnitCode : TalroVia.Application.Interchange.Products.ProductImportLimits.DefaultUnitCode)).ToLowerInvariant(),
                 ["version"] = found.Item.PriceHintVersion.Length > 0 ? found.Item.PriceHintVersion : found.Item.CatalogueVersion,
             });
         FamilyLine = found.OptionCount > 0
