@@ -410,6 +410,11 @@ public sealed partial class ApplicationHost : IDisposable
             // so it can judge what actually happened.
             SaleConfirmationOutcome outcome = await confirmation.ActivateAsync(draft, cart, actor, null, cancellation);
             host.ReportCreditLeftByCorrection(outcome, correction, customerName);
+            // A finished sale's next cart starts as walk-in, as after a hold.
+            if (outcome.Completion is { } completed)
+            {
+                screen.ResetCustomerAfterSale(completed);
+            }
             // The customer display holds the finished sale until the next sale's first item.
             if (outcome.Completion?.Receipt is { } receipt)
             {

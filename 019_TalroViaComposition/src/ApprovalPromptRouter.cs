@@ -110,7 +110,7 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
                 return;
             }
             // The credential callback is ignored here; only continue, alternative or dismissal
-            // decide the outcome.
+            // decide the outcome, and each of them closes the prompt.
             var prompt = new ApprovalPromptViewModel(localiser(), request, _ => { },
                 () =>
                 {
@@ -118,8 +118,16 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
                     answer.TrySetResult(ApprovalConfirmation.Stopped);
                 },
                 surface.Reassurance,
-                proceed: () => answer.TrySetResult(ApprovalConfirmation.Authorised),
-                sellAtMinimum: () => answer.TrySetResult(ApprovalConfirmation.SellAtMinimum));
+                proceed: () =>
+                {
+                    surface.CloseApproval();
+                    answer.TrySetResult(ApprovalConfirmation.Authorised);
+                },
+                sellAtMinimum: () =>
+                {
+                    surface.CloseApproval();
+                    answer.TrySetResult(ApprovalConfirmation.SellAtMinimum);
+                });
             surface.OpenApproval(prompt);
         });
         return answer.Task;

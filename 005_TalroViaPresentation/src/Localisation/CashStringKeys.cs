@@ -182,6 +182,7 @@ public static class CashStringKeys
     public static readonly ResourceKey PrintSales = ResourceKey.For("cash.print.sales");
     public static readonly ResourceKey PrintCash = ResourceKey.For("cash.print.cash");
     public static readonly ResourceKey PrintNonCash = ResourceKey.For("cash.print.non-cash");
+    public static readonly ResourceKey PrintRefunded = ResourceKey.For("cash.print.refunded");
     public static readonly ResourceKey PrintExpected = ResourceKey.For("cash.print.expected");
     public static readonly ResourceKey PrintCounted = ResourceKey.For("cash.print.counted");
     public static readonly ResourceKey PrintVariance = ResourceKey.For("cash.print.variance");

@@ -69,10 +69,10 @@ public sealed partial class ApprovalPromptViewModel : LocalisedViewModel
     /// <summary>Whether anyone is able to approve at all.</summary>
     public bool HasApprovers => Users.Count > 0;
 
-    /// <summary>Shown on a warning with nobody who can approve, in place of Continue.
-    /// Absent when the cashier was instead offered selling at the minimum, because one
-    /// exit is enough.</summary>
-    public bool ShowsNobodyNotice => HasNoApprovers && !OffersMinimum;
+    /// <summary>Shown on a prompt with nobody who can approve, in place of Continue.
+    /// Absent on a warning, which the cashier answers on their own authority, and when the
+    /// cashier was instead offered selling at the minimum, because one exit is enough.</summary>
+    public bool ShowsNobodyNotice => HasNoApprovers && !OffersMinimum && !IsWarning;
 
     /// <summary>Every candidate who can approve.</summary>
     public IReadOnlyList<SignInUserRow> Users { get; private set; }

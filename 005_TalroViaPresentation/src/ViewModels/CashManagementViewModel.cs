@@ -1065,6 +1065,9 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
                     ["sales"] = Localiser.Text(CashStringKeys.PrintSales),
                     ["cash"] = Localiser.Text(CashStringKeys.PrintCash),
                     ["non-cash"] = Localiser.Text(CashStringKeys.PrintNonCash),
+                    ["cash-in"] = Localiser.Text(CashStringKeys.CashInHeading),
+                    ["cash-out"] = Localiser.Text(CashStringKeys.CashOutHeading),
+                    ["refunded"] = Localiser.Text(CashStringKeys.PrintRefunded),
                     ["expected"] = Localiser.Text(CashStringKeys.PrintExpected),
                     ["counted"] = Localiser.Text(CashStringKeys.PrintCounted),
                     ["variance"] = Localiser.Text(CashStringKeys.PrintVariance)

@@ -176,7 +176,7 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
 
     public bool IsBusy => busy;
     public bool HasTenders => Session.SettledLines.Count > 0;
-    public bool CanConfirm => !IsFrozen && !busy && current.CanConfirm;
+    public bool CanConfirm => !IsFrozen && !busy && current.CanConfirm && !Session.ExceedsCeiling;
 
     /// <summary>The tender as last computed; the customer display mirrors it.</summary>
     public TenderComputation Displayed => current;
@@ -379,7 +379,10 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
                 return;
             }
 
-            Refusal = Localiser.Text(PaymentStringKeys.CompletionOutcomeFailed);
+            // A refusal reached after admission says its own reason; anything else, the generic one.
+            Refusal = outcome.Completion is { } refused
+                ? TalroVia.Presentation.Sales.SaleFinalisationText.Render(Localiser, refused.Finalisation)
+                : Localiser.Text(PaymentStringKeys.CompletionOutcomeFailed);
         }
         finally
         {

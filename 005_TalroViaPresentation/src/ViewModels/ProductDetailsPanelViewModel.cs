@@ -673,7 +673,7 @@ public sealed class ProductDetailsPanelViewModel : LocalisedViewModel
 
         FillGrid(read);
 
-        Barcodes.ReplaceAll(read.Barcodes.Select(barcode => new DetailBarcodeRow(barcode.Value, barcode.PackName.Length > 0 ? barcode.PackName : string.Join(separator, barcode.OptionWords))));
+        Barcodes.ReplaceAll(read.Barcodes.Select(barcode => new DetailBarcodeRow(barcode.Value, barcode.PackName is { Length: > 0 } pack ? pack : string.Join(separator, barcode.OptionWords))));
         // The count comes from BarcodeCount, not from the rows read, because the list holds at
         // most one page.
         HasBarcodes = read.BarcodeCount > 0;

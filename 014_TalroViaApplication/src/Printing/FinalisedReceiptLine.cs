@@ -12,7 +12,7 @@ namespace TalroVia.Application.Printing;
 /// <param name="ProductNameUrdu">The product's second-script name, null when none is printed.</param>
 /// <param name="Quantity">The quantity sold, in the unit it was sold in.</param>
 /// <param name="UnitPrice">The price of one unit.</param>
-/// <param name="LineTotal">The line's gross amount.</param>
+/// <param name="LineTotal">The line's amount before discounts and tax, so the lines add up to the Subtotal.</param>
 /// <param name="BatchNo">The batch or lot number, empty when none.</param>
 /// <param name="Sku">The product's SKU, empty when none.</param>
 /// <param name="SerialNo">The unit's serial number or first IMEI, empty when none.</param>

@@ -6,8 +6,8 @@ namespace TalroVia.Application.Printing;
 
 /// <summary>
 /// The open/close/Z-report documents (spec §4.4 `print/session-report.*`): opening float, sales,
-/// cash and non-cash takings and the expected cash, followed on a final report by the counted
-/// amount and the variance.
+/// cash and non-cash takings, cash put in, taken out and refunded, and the expected cash, followed
+/// on a final report by the counted amount and the variance.
 /// </summary>
 public static class SessionReportDocument
 {
@@ -15,6 +15,9 @@ public static class SessionReportDocument
     public const string Sales = "sales";
     public const string Cash = "cash";
     public const string NonCash = "non-cash";
+    public const string CashIn = "cash-in";
+    public const string CashOut = "cash-out";
+    public const string Refunded = "refunded";
     public const string Expected = "expected";
     public const string Counted = "counted";
     public const string Variance = "variance";
@@ -39,6 +42,9 @@ public static class SessionReportDocument
             Row(captions, Sales, totals.GrossSales),
             Row(captions, Cash, totals.CashTaken),
             Row(captions, NonCash, totals.NonCashTaken),
+            Row(captions, CashIn, totals.CashIn),
+            Row(captions, CashOut, totals.CashOut),
+            Row(captions, Refunded, totals.CashRefunded ?? Money.Zero(totals.OpeningFloat.Currency)),
             new ReceiptRule('-', ReceiptRuleKind.Line),
             Row(captions, Expected, totals.ExpectedCash, ReceiptEmphasis.Bold),
         };
@@ -56,11 +62,10 @@ public static class SessionReportDocument
     }
 
     /// <summary>
-    /// Two spaces separate caption and amount; with a missing caption the line starts with those
-    /// spaces.
+    /// The caption on the left and the amount on the right; a missing caption leaves the left
+    /// empty.
     /// </summary>
-    internal static ReceiptText Row(DocumentCaptions captions, string key, Money amount,
-        ReceiptEmphasis emphasis = ReceiptEmphasis.Normal) => new(
-        FormattableString.Invariant($"{captions.Of(key)}  {captions.Amount(amount)}"),
-        ReceiptAlignment.Left, emphasis);
+    internal static ReceiptAmountRow Row(DocumentCaptions captions, string key, Money amount,
+        ReceiptEmphasis emphasis = ReceiptEmphasis.Normal) =>
+        new(captions.Of(key), captions.Amount(amount), emphasis);
 }

@@ -202,7 +202,7 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
                 Cashier: sqlite3_column_text(statement, 18).utf8_to_string() ?? string.Empty)));
 
         var lines = document.Lines.Select(line => new FinalisedReceiptLine(
-            line.ProductName, null, line.Quantity, line.UnitPrice, line.Gross, line.BatchNo, line.Sku, line.SerialNo,
+            line.ProductName, null, line.Quantity, line.UnitPrice, line.Net, line.BatchNo, line.Sku, line.SerialNo,
             line.Imei2, line.WarrantyMonths, line.BatchUid, line.InPack,
             ProductUid: line.ProductUid,
             PromotionName: line.PromotionName,
