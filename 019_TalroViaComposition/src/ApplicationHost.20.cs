@@ -248,7 +248,9 @@ public sealed partial class ApplicationHost : IDisposable
             // correction alone.
             if (!cart.IsEmpty || correctionInProgress is null) return;
             correctionInProgress = null;
-            screen.SetCorrection((string?)null);
+            // A finished sale empties the cart off the UI thread; the screen is only touched on it.
+            if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess()) screen.SetCorrection((string?)null);
+            else Avalonia.Threading.Dispatcher.UIThread.Post(() => screen.SetCorrection((string?)null));
         };
     }
 

@@ -57,6 +57,13 @@ public sealed class CashManagementTests
             RegisterSession closed = host.RegisterSessions.LatestFor(host.RegisterUid!.Value);
             Assert.Equal(Money.FromDecimal(1300m, host.BaseCurrency), closed.Expected);
             Assert.Equal(Money.FromDecimal(-50m, host.BaseCurrency), closed.Variance);
+            // The printed Z report lists the cash put in and taken out that its Expected line counts.
+            var report = (await host.Sessions.Report.InvokeAsync(host.Permissions.BeginActionAs(), closed.Uid, TestContext.Current.CancellationToken)).Result;
+            var printed = TalroVia.Application.Printing.SessionReportDocument.SessionReport(closed.Uid, "Z", report,
+                new TalroVia.Application.Printing.DocumentCaptions("Shop", "Z", new Dictionary<string, string> { ["cash-in"] = "Cash in", ["cash-out"] = "Cash out" }, amount => amount.ToString()));
+            var rows = printed.Elements.OfType<TalroVia.Application.Printing.ReceiptAmountRow>().ToList();
+            Assert.Contains(rows, row => row.Label == "Cash in" && row.Figure == Money.FromDecimal(500m, host.BaseCurrency).ToString());
+            Assert.Contains(rows, row => row.Label == "Cash out" && row.Figure == Money.FromDecimal(200m, host.BaseCurrency).ToString());
         }
         finally
         {

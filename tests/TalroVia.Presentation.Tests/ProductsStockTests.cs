@@ -104,6 +104,18 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task The_details_panel_lists_a_barcode_that_names_no_pack()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Basmati Rice 1kg", "8961000100011");
+        ProductDetailsPanelViewModel panel = new(shop.Host.InterfaceLanguages,
+            new TalroVia.Core.Formatting.ValueFormatter(TalroVia.Core.Formatting.FormatProfile.Default, TalroVia.Core.Time.BusinessTimeZone.Resolve("UTC")),
+            shop.Host.ProductDetails, () => shop.Host.Permissions.BeginActionAs(), _ => new Dictionary<Guid, Avalonia.Media.Imaging.Bitmap>());
+        await panel.ShowAsync(product);
+        Assert.Equal("8961000100011", Assert.Single(panel.Barcodes).Value);
+    }
+
+    [AvaloniaFact]
     public async Task A_product_made_on_the_form_keeps_its_barcode_is_edited_and_archived()
     {
         using Shop shop = await OpenShopAsync();

@@ -213,6 +213,82 @@ public sealed class SalesCounterTests
         }
     }
     [AvaloniaFact]
+    public async Task With_a_managers_approval_the_owners_warning_closes_on_Continue_and_adds_the_line()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(),
+            new SettingChange(SettingsCatalog.NegativeStockPolicySetting.Id, SettingScope.Business, Guid.Empty, SettingValue.FromText("with_approval"), ConsequenceAccepted: true)));
+        try
+        {
+            Enter(view, window, StockedBarcode);
+            await StartTests.Until(() => screen.IsApprovalOpen);
+            // The owner answers on their own authority: nobody else is asked for.
+            Assert.False(screen.ApprovalPrompt!.ShowsNobodyNotice);
+            screen.ApprovalPrompt.Continue();
+            await StartTests.Until(() => !screen.IsApprovalOpen && screen.Lines.Count == 1);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task After_a_sale_to_a_named_customer_the_next_cart_is_the_walk_ins()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.CustomerQuickAddName = "Bilal Khan";
+            screen.CustomerQuickAddPhone = "03214567890";
+            await screen.CreateCustomerFromSearchAsync();
+            await StartTests.Until(() => screen.CustomerName == "Bilal Khan", () => screen.CustomerName);
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen && screen.CustomerName == "Walk-in customer", () => screen.CustomerName);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_discounted_sales_receipt_prints_lines_that_add_up_to_its_subtotal()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+            screen.DiscountField.Text = "10";
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            TalroVia.Application.Printing.FinalisedDocumentReceipt? receipt = null;
+            screen.Payment!.Settled += (_, settled) => receipt = settled.Outcome.Completion?.Receipt;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => receipt is not null);
+            Assert.Equal(receipt!.Totals.LineSubtotal, Assert.Single(receipt.Lines).LineTotal);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Typed_words_show_the_matching_products_and_Enter_adds_the_highlighted_one()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
