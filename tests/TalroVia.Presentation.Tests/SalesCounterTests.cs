@@ -289,6 +289,43 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_sale_reopened_for_correction_and_paid_again_finishes_and_ends_the_correction()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+
+            SaleCorrectionStart start = await host.BeginSaleCorrectionAsync(host.Permissions.BeginActionAs(), sale, "Wrong size", TestContext.Current.CancellationToken);
+            Assert.Equal(SaleCorrectionStartKind.Opened, start.Kind);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            window.UpdateLayout();
+            paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            // The corrected sale finishes, and its emptied cart ends the correction on the screen.
+            await StartTests.Until(() => screen.IsCompletionOpen && screen.CorrectionOf is null);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Typed_words_show_the_matching_products_and_Enter_adds_the_highlighted_one()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
