@@ -326,6 +326,27 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_credit_sale_the_finalisation_refuses_says_the_refusals_own_reason()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => host.ConfigurePaymentMethod.InvokeAsync(host.Permissions.BeginActionAs(),
+            host.PaymentMethods.List().Single(method => method.BehaviourClass == TalroVia.Domain.Payments.PaymentBehaviourClass.Credit) with { IsEnabled = true }));
+        try
+        {
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Credit");
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => payment.HasRefusal, () => payment.Refusal);
+            Assert.Equal("Choose a customer to sell on credit. A walk-in customer cannot buy on credit.", payment.Refusal);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Typed_words_show_the_matching_products_and_Enter_adds_the_highlighted_one()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
