@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using TalroVia.Application.Settings;
+using TalroVia.Domain.Finance;
 using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.Tests;
@@ -41,6 +42,8 @@ public sealed class StringCatalogTests
         }
         keys.UnionWith(ProductsImportProblemStringKeys.All.SelectMany(problem =>
             new[] { ProductsImportProblemStringKeys.MessageOf(problem).Value, ProductsImportProblemStringKeys.FixOf(problem).Value }));
+        // The statements name each ledger account by its chart's key.
+        keys.UnionWith(ChartOfAccounts.All.Select(account => account.LabelKey));
         string root = Root();
         foreach (string layout in Directory.EnumerateFiles(Path.Combine(root, "005_TalroViaPresentation", "src"), "*.axaml", SearchOption.AllDirectories))
             keys.UnionWith(Regex.Matches(File.ReadAllText(layout), @"\{\w+:(?:Tr|T|Loc|Localize|Localized|Translate)\s+(?:Key=)?([\w.-]+)").Select(match => match.Groups[1].Value));
@@ -57,6 +60,12 @@ public sealed class StringCatalogTests
             {
                 if (typeof(SettingsCatalog).GetProperty(named.Groups["name"].Value)?.GetValue(null) is SettingDefinition setting)
                     keys.UnionWith(named.Groups["part"].Value switch { "Label" => [setting.LabelKey], "Explanation" => [setting.ExplanationKey], _ => new[] { setting.LabelKey, setting.ExplanationKey } });
+            }
+            // A setting a page asks to confirm, picked by id in a switch: its label and its consequence.
+            foreach (Match asked in Regex.Matches(source, @"(?:""[\w.]+""|_)\s*=>\s*(?:\(SettingDefinition\))?SettingsCatalog\.(?<name>\w+)"))
+            {
+                if (typeof(SettingsCatalog).GetProperty(asked.Groups["name"].Value)?.GetValue(null) is SettingDefinition setting)
+                    keys.UnionWith(new[] { setting.LabelKey, setting.ConsequenceKey }.OfType<string>());
             }
             string[] types = [.. Regex.Matches(source, @"(?:\b(?:class|record|struct)\s+|using static (?:\w+\.)*)(\w+)\b").Select(match => match.Groups[1].Value)];
             foreach (Match call in Regex.Matches(source, @"\.(?<how>Text|Plural)\(\s*(?:(?:\w+\.)*(?<type>\w+)\.)?(?<member>\w+)\s*[,)]"))
