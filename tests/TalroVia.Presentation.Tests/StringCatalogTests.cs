@@ -68,7 +68,8 @@ public sealed class StringCatalogTests
                     keys.UnionWith(new[] { setting.LabelKey, setting.ConsequenceKey }.OfType<string>());
             }
             string[] types = [.. Regex.Matches(source, @"(?:\b(?:class|record|struct)\s+|using static (?:\w+\.)*)(\w+)\b").Select(match => match.Groups[1].Value)];
-            foreach (Match call in Regex.Matches(source, @"\.(?<how>Text|Plural)\(\s*(?:(?:\w+\.)*(?<type>\w+)\.)?(?<member>\w+)\s*[,)]"))
+            // A line made from a key and its values (new(SomeStringKeys.Key, …)) is read as a Text.
+            foreach (Match call in Regex.Matches(source, @"(?:\.(?<how>Text|Plural)|\b(?<how>new)(?=\(\s*\w*StringKeys\.))\(\s*(?:(?:\w+\.)*(?<type>\w+)\.)?(?<member>\w+)\s*[,)]"))
             {
                 string member = call.Groups["member"].Value;
                 string? key = call.Groups["type"].Success ? members.GetValueOrDefault((call.Groups["type"].Value, member))
@@ -78,10 +79,10 @@ public sealed class StringCatalogTests
                 // The localiser throws when a counted text is read with Text, or a single one with Plural.
                 if (resource.IsPlural != (call.Groups["how"].Value == "Plural"))
                     misread.Add($"{key} read with {call.Groups["how"].Value}");
-                string arguments = WithoutInnerCalls(source[call.Index..Close(source, call.Index + call.Groups["how"].Length + 1)]);
+                string arguments = WithoutInnerCalls(source[call.Index..Close(source, call.Groups["how"].Index + call.Groups["how"].Length)]);
                 // Names the call fills with one same value are alternatives: the text needs one of them.
                 var passed = Regex.Matches(arguments, @"\[\s*""(?<name>\w+)""\s*\]\s*=\s*(?<value>[^,}\r\n]+)|(?<!ToString|With|Replace|Equals|Contains|Format|Property)\(\s*""(?<name>\w+)""\s*,\s*(?<value>[^,()]*(?:\([^()]*\)[^,()]*)*)")
-                    .Where(match => call.Groups["how"].Value == "Text" || match.Groups["name"].Value != "count")
+                    .Where(match => call.Groups["how"].Value != "Plural" || match.Groups["name"].Value != "count")
                     .GroupBy(match => match.Groups["value"].Value.Trim(), match => match.Groups["name"].Value);
                 IReadOnlyList<string> named = NamedPlaceholders.NamesIn(resource!.IsPlural ? resource.Form(PluralCategory.Other) : resource.Text!);
                 HashSet<string> here = [.. passed.Where(same => !same.Intersect(named).Any()).Select(same => string.Join("}/{", same.Distinct()))];
