@@ -44,6 +44,9 @@ public static class ProductsImportStringKeys
     /// </summary>
     public static readonly ResourceKey RecentEmpty = ResourceKey.For("products.import.recent.empty");
     public static readonly ResourceKey RecentLoading = ResourceKey.For("products.import.recent.loading");
+    public static readonly ResourceKey RecentOrderLabel = ResourceKey.For("products.import.recent.order_label");
+    public static readonly ResourceKey RecentOrderNewest = ResourceKey.For("products.import.recent.order_newest");
+    public static readonly ResourceKey RecentOrderOldest = ResourceKey.For("products.import.recent.order_oldest");
 
     // ---- The search aliases the doors answer to ----------------------------
     public static readonly ResourceKey SearchImport = ResourceKey.For("products.import.search.import");

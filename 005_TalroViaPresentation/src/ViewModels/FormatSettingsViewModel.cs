@@ -1046,13 +1046,14 @@ public sealed partial class FormatSettingsViewModel : LocalisedViewModel
             // A sample given by the caller replaces SampleAmount. The currency is always taken
             // from the option's own profile.
             var amount = Amount(sample ?? SampleAmount, profile.Currency);
+            // The option is named by its own sample, since the enum's name is no words for the shop.
             target.Add(new FormatChoiceViewModel(
                 value.ToString(),
                 _localiser.Text(nameKey, new Dictionary<string, string>
                 {
-                    ["option"] = value.ToString()
+                    ["option"] = decorated ? ValueFormat.Amount(amount, profile) : ValueFormat.AmountPlain(amount, profile)
                 }),
-                decorated ? ValueFormat.Amount(amount, profile) : ValueFormat.AmountPlain(amount, profile)));
+                string.Empty));
         }
     }
 

@@ -46,7 +46,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
 
         // The new count is taken from the reconciled new rows, not from total, so it reflects
         // combinations already dropped as existing or left out.
-        List<string> each = [Localiser.Text(VariantsTabStringKeys.SummaryNew, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = NewVariantRows.Count.ToString(CultureInfo.InvariantCulture) })];
+        List<string> each = [Localiser.Plural(VariantsTabStringKeys.SummaryNew, NewVariantRows.Count, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = NewVariantRows.Count.ToString(CultureInfo.InvariantCulture) })];
         if (existing > 0)
         {
             each.Add(Localiser.Text(VariantsTabStringKeys.SummaryExisting, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = existing.ToString(CultureInfo.InvariantCulture) }));

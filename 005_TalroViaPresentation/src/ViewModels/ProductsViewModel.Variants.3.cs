@@ -202,12 +202,12 @@ public sealed partial class ProductsViewModel
         _ => outcome.Created == 0
             ? Localiser.Text(ProductsStringKeys.VariantsNothingNew)
             : outcome.BarcodesIssued > 0
-                ? Localiser.Text(VariantsTabStringKeys.CreatedWithBarcodes, new Dictionary<string, string>(StringComparer.Ordinal)
+                ? Localiser.Plural(VariantsTabStringKeys.CreatedWithBarcodes, outcome.Created, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["count"] = outcome.Created.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     ["issued"] = outcome.BarcodesIssued.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 })
-                : Localiser.Text(ProductsStringKeys.VariantsCreated, new Dictionary<string, string>(StringComparer.Ordinal)
+                : Localiser.Plural(ProductsStringKeys.VariantsCreated, outcome.Created, new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["count"] = outcome.Created.ToString(System.Globalization.CultureInfo.InvariantCulture),
                 }),

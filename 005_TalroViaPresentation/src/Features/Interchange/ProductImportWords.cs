@@ -46,6 +46,9 @@ public sealed class ProductImportWords(ILocaliser localiser)
     public string GoodUnitsText => Of(Localisation.ProductsImportStringKeys.GoodUnitsText);
     public string GoodStockLead => Of(Localisation.ProductsImportStringKeys.GoodStockLead);
     public string GoodStockText => Of(Localisation.ProductsImportStringKeys.GoodStockText);
+    public string RecentOrderLabel => Of(Localisation.ProductsImportStringKeys.RecentOrderLabel);
+    public string RecentOrderNewest => Of(Localisation.ProductsImportStringKeys.RecentOrderNewest);
+    public string RecentOrderOldest => Of(Localisation.ProductsImportStringKeys.RecentOrderOldest);
     public string GoodFileLead => Of(Localisation.ProductsImportV2StringKeys.GoodFileLead);
     public string GoodFileText => Of(Localisation.ProductsImportV2StringKeys.GoodFileText);
     public string FileHeading => Of(Localisation.SetupImportStringKeys.FileHeading);

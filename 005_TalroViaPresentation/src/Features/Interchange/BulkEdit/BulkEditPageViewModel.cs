@@ -147,7 +147,7 @@ public sealed partial class BulkEditPageViewModel : LocalisedViewModel, IKeyboar
 
     /// <summary>What the shop is editing, kept in each step's title so the shop always knows.</summary>
     public string SourceChip => this.locked is null
-        ? this.localiser.Text(BulkEditPageStringKeys.PageSourceChip, new Dictionary<string, string>(StringComparer.Ordinal)
+        ? this.localiser.Plural(BulkEditPageStringKeys.PageSourceChip, this.Grid.Set?.Rows.Count ?? 0, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["source"] = this.Grid.SourceSummary,
             ["count"] = this.formatter.Count(this.Grid.Set?.Rows.Count ?? 0),
