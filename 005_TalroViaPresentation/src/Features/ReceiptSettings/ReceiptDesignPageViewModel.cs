@@ -1789,13 +1789,11 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
             ["largest58"] = ReceiptTextSizes.Largest(FooterNarrow).ToString(System.Globalization.CultureInfo.InvariantCulture),
         });
         this.Notify(nameof(this.FooterSizeNote));
-        // Both counts are always computed, so the note can compare the two papers.
-        var wideLines = this.FooterLineCount(FooterWide);
-        var narrowLines = this.FooterLineCount(FooterNarrow);
+        // Both papers' characters per line are quoted, so the note can compare the two papers.
         this.FooterNote = this.Localiser.Text(SetupReceiptStringKeys.FooterNote, new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["wide"] = wideLines.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            ["narrow"] = narrowLines.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            ["wide"] = FooterWide.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            ["narrow"] = FooterNarrow.ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["max"] = 6.ToString(System.Globalization.CultureInfo.InvariantCulture),
         });
         foreach (var name in new[] { nameof(this.NameNote), nameof(this.UrduNote), nameof(this.ItemsNote), nameof(this.FooterNote) })
@@ -1803,11 +1801,6 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
             this.Notify(name);
         }
     }
-
-    /// <summary>How many lines the footer comes to on a paper of this width, line by line.</summary>
-    private int FooterLineCount(int columns) =>
-        this.FooterEntries.Sum(entry => Math.Max(1, (int)Math.Ceiling(entry.Text.Trim().Length / (double)columns)))
-            + this.UrduEntries.Count(entry => entry.Text.Trim().Length > 0) * 2;
 
     private void RebuildPaper()
     {
