@@ -1,7 +1,9 @@
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
+using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
 
 namespace TalroVia.Presentation.Invoicing;
@@ -113,6 +115,16 @@ public sealed partial class InvoicePageView : UserControl
     private void OnSave(object? sender, RoutedEventArgs e)
     {
         if (Model is { } model)
+            Observe(model.SaveAsync());
+    }
+
+    /// <summary>The Save key shown on the Save button does what the button does.</summary>
+    private void OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Handled || Model is not { } model || !model.PageKeys.Matches(SalesCommand.PageSave, e))
+            return;
+        e.Handled = true;
+        if (model.CanSave)
             Observe(model.SaveAsync());
     }
 }

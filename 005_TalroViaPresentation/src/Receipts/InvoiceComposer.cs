@@ -75,7 +75,7 @@ public static class InvoiceComposer
         // Time and cashier facts appear only when they are known.
         if (document.IssuedAt is { } issuedAt)
         {
-            facts.Add(new InvoiceField(localiser.Text(PrintingStringKeys.LabelTime), formatter.LocalTime(issuedAt)));
+            facts.Add(new InvoiceField(localiser.Text(PrintingStringKeys.LabelTime), formatter.TimeOf(issuedAt)));
         }
         if (document.CashierDisplayName is { Length: > 0 } cashier)
         {
