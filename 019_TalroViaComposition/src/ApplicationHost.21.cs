@@ -253,7 +253,8 @@ public sealed partial class ApplicationHost : IDisposable
             holds: key => Permissions.Has(key),
             afterPurge: () => AfterHistoryPurge(),
             notifier: Notifier,
-            startOver: ComposeStartOverPanel());
+            startOver: ComposeStartOverPanel(),
+            restart: TalroVia.Presentation.App.RequestRestart);
         // Loading is started and not awaited, so the page shows at once and fills in as data
         // arrives.
         _ = model.LoadAsync();

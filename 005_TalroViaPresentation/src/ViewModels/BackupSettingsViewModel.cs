@@ -141,6 +141,7 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
     private readonly PurgeHistoryOperation? purgeHistory;
     private readonly Func<DateOnly>? today;
     private readonly Action? afterPurge;
+    private readonly Action? restart;
     private readonly INotifier? notifier;
     private readonly bool offersPurge;
     private DateOnly? keepFrom;
@@ -179,7 +180,7 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
         ChangeBackupFolderOperation? changeFolder = null,
         PreviewHistoryPurgeOperation? previewPurge = null, PurgeHistoryOperation? purgeHistory = null,
         Func<DateOnly>? today = null, Func<PermissionKey, bool>? holds = null, Action? afterPurge = null,
-        INotifier? notifier = null, StartOverPanelViewModel? startOver = null)
+        INotifier? notifier = null, StartOverPanelViewModel? startOver = null, Action? restart = null)
         : base(localiser, NavigationDestination.SetupBackup, SetupStringKeys.MenuBackup, navigator)
     {
         ArgumentNullException.ThrowIfNull(formatter);
@@ -205,6 +206,7 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
         this.purgeHistory = purgeHistory;
         this.today = today;
         this.afterPurge = afterPurge;
+        this.restart = restart;
         this.notifier = notifier;
         // The clean-up tab needs both operations, a clock and the data-purge permission.
         this.offersPurge = previewPurge is not null && purgeHistory is not null && today is not null
@@ -857,6 +859,8 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
             this.Wizard.Next();
             // The list is rebuilt so the safety backup taken before restore can appear.
             this.ReloadHistory();
+            // The staged restore is applied as the program starts again, as the confirmation says.
+            this.restart?.Invoke();
         }
         else
         {
