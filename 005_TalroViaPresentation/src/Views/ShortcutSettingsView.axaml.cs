@@ -121,7 +121,12 @@ public sealed partial class ShortcutSettingsView : UserControl
             Model?.Editor.SelectClashChoice(option.Index);
     }
 
-    private void OnApplyClash(object? sender, RoutedEventArgs e) => Model?.Editor.ApplyClash();
+    private void OnApplyClash(object? sender, RoutedEventArgs e)
+    {
+        Model?.Editor.ApplyClash();
+        // Apply hides with the clash panel; after "Choose a different key" the view takes the focus back, so the key reaches it.
+        Focus();
+    }
 
     private void OnFindByKey(object? sender, RoutedEventArgs e) => Model?.Editor.BeginFindByKey();
 
