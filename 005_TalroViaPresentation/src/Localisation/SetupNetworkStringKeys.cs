@@ -108,6 +108,7 @@ public static class SetupNetworkStringKeys
     public static readonly ResourceKey NameAsk = ResourceKey.For("setup.network.name.ask");
 
     public static readonly ResourceKey SwitchLabel = ResourceKey.For("setup.network.switch.label");
+    public static readonly ResourceKey SwitchOffLabel = ResourceKey.For("setup.network.switch.off_label");
     public static readonly ResourceKey SwitchHint = ResourceKey.For("setup.network.switch.hint");
     public static readonly ResourceKey SwitchOnDone = ResourceKey.For("setup.network.switch.on_done");
     public static readonly ResourceKey SwitchOffDone = ResourceKey.For("setup.network.switch.off_done");

@@ -466,7 +466,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
             Notify(nameof(WorkWithOthers));
             // The setting is Notable: the switch is saved only once its confirmation is accepted.
             switchDialog = new ConsequenceDialogViewModel(Localiser,
-                new ConsequenceDialogContent(Words["SwitchConfirmTitle"], Words["SwitchConfirmNote"], Words["SwitchLabel"]),
+                new ConsequenceDialogContent(Words["SwitchConfirmTitle"], Words["SwitchConfirmNote"], Words[value ? "SwitchLabel" : "SwitchOffLabel"]),
                 () => { CancelSwitch(null); return ApplySwitchAsync(value); },
                 () => CancelSwitch(!value));
             NotifyRemove();
@@ -650,8 +650,8 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         making = true;
         NotifyAdd();
         // If the offer throws, making stays true and the page stays busy; only a null offer is
-        // turned into a problem line.
-        var offer = await offers.OfferAsync(cancellationToken).ConfigureAwait(true);
+        // turned into a problem line. With sharing off nothing listens for the code, so none is made.
+        var offer = workWithOthers ? await offers.OfferAsync(cancellationToken).ConfigureAwait(true) : null;
         making = false;
         if (offer is null)
         {
