@@ -49,7 +49,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         List<string> each = [Localiser.Plural(VariantsTabStringKeys.SummaryNew, NewVariantRows.Count, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = NewVariantRows.Count.ToString(CultureInfo.InvariantCulture) })];
         if (existing > 0)
         {
-            each.Add(Localiser.Text(VariantsTabStringKeys.SummaryExisting, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = existing.ToString(CultureInfo.InvariantCulture) }));
+            each.Add(Localiser.Plural(VariantsTabStringKeys.SummaryExisting, existing, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = existing.ToString(CultureInfo.InvariantCulture) }));
         }
 
         int leftOut = VariantCombinations.Count(each => each.IsExcluded);

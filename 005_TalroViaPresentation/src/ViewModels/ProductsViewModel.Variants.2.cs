@@ -342,7 +342,7 @@ public sealed partial class ProductsViewModel
 	{
 		var count = editing is { } uid ? products.VariantsOf(uid, false).Count : 0;
 
-		return count == 0 ? string.Empty : Localiser.Text(ProductsStringKeys.VariantsExisting, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = count.ToString(CultureInfo.InvariantCulture) });
+		return count == 0 ? string.Empty : Localiser.Plural(ProductsStringKeys.VariantsExisting, count, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = count.ToString(CultureInfo.InvariantCulture) });
 	}
 
 	// -- Which attributes the product has ----------------------------

@@ -478,7 +478,7 @@ public sealed partial class ProductsViewModel
         }
         else
         {
-            notifier.Info(Localiser.Text(VariantsTabStringKeys.AttributeMade,
+            notifier.Info(Localiser.Plural(VariantsTabStringKeys.AttributeMade, made.Values.Count,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["name"] = attribute.Name,
