@@ -395,6 +395,80 @@ public sealed class ReportsSetupTests
         await StartTests.Until(() => model.Editor.HasUnsavedEdits);
     }
 
+    [AvaloniaFact]
+    public async Task The_receipt_footer_note_quotes_characters_per_line_and_a_line_takes_no_more()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var page = Assert.IsType<ReceiptDesignPageViewModel>(shop.Open(NavigationDestination.SetupReceiptDesign).DataContext);
+        await page.LoadAsync();
+        Assert.Contains("each fits 48 characters on 80 mm paper, 32 on 58 mm", page.FooterNote);
+        Dispatcher.UIThread.RunJobs();
+        Assert.All(shop.Page.GetVisualDescendants().OfType<TextBox>().Where(box => box.DataContext is ReceiptTextEntryViewModel),
+            box => Assert.Equal(((ReceiptTextEntryViewModel)box.DataContext!).Limit, box.MaxLength));
+    }
+
+    [AvaloniaFact]
+    public async Task The_save_key_on_the_invoice_design_saves_the_chosen_design()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupInvoiceDesign);
+        var model = Assert.IsType<InvoiceDesignPageViewModel>(page.DataContext);
+        await StartTests.Until(() => model.HasPreview || model.PreviewFailed);
+        model.SelectedDesign = model.Designs.Single(design => design.Token == InvoiceDesignTokens.Compact);
+        Assert.True(model.CanSave);
+        page.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.S, KeyModifiers = KeyModifiers.Control });
+        await StartTests.Until(() => !model.IsDirty);
+    }
+
+    [AvaloniaFact]
+    public async Task A_shortcut_takes_the_key_pressed_after_choosing_a_different_key()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupPointOfSale);
+        Assert.IsAssignableFrom<SettingsPageViewModel>(page.DataContext).SelectTab("shortcuts");
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<ShortcutSettingsView>().Any(view => view.IsEffectivelyVisible));
+        ShortcutSettingsView shortcuts = page.GetVisualDescendants().OfType<ShortcutSettingsView>().Single();
+        var model = Assert.IsType<ShortcutSettingsViewModel>(shortcuts.DataContext);
+        var rows = model.Rows.Where(row => row.ShowsChange).Take(2).ToArray();
+        Button change = shortcuts.GetVisualDescendants().OfType<Button>().First(button => button.IsEffectivelyVisible && button.DataContext == rows[1] && Equals(button.Content, rows[1].ChangeLabel));
+        change.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        // The first row's key clashes; "Choose a different key" is the last choice.
+        TopLevel top = TopLevel.GetTopLevel(shortcuts)!;
+        top.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
+        await StartTests.Until(() => model.Editor.HasClash);
+        model.Editor.SelectClashChoice(model.Rows.First(row => row.ClashOptions.Count > 0).ClashOptions.Count - 1);
+        Func<Button?> applyButton = () => shortcuts.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.IsEffectivelyVisible
+            && button.DataContext is ShortcutEditRowViewModel { ClashOptions.Count: > 0, ApplyLabel.Length: > 0 } asking && Equals(button.Content, asking.ApplyLabel));
+        await StartTests.Until(() => applyButton() is not null);
+        Button apply = applyButton()!;
+        apply.Focus();
+        apply.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        top.KeyPress(Key.F11, RawInputModifiers.None, PhysicalKey.F11, null);
+        await StartTests.Until(() => model.Editor.HasUnsavedEdits);
+    }
+
+    [AvaloniaFact]
+    public async Task Add_a_computer_makes_no_code_while_sharing_is_off()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var model = Assert.IsType<Features.Lan.NetworkSetupPageViewModel>(shop.Open(NavigationDestination.SetupNetwork).DataContext);
+        Assert.False(model.WorkWithOthers);
+        await model.OpenAddAsync();
+        Assert.False(model.HasAddCode);
+        Assert.True(model.HasAddProblem);
+    }
+
+    [AvaloniaFact]
+    public async Task The_business_formats_name_each_choice_by_its_sample_not_its_code_name()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var model = Assert.IsType<BusinessProfileSetupPageViewModel>(shop.Open(NavigationDestination.SetupBusiness).DataContext);
+        Assert.All(model.Formats.Presentations.Concat(model.Formats.Groupings).Concat(model.Formats.NegativeForms),
+            choice => Assert.DoesNotContain(choice.Value, choice.Name, StringComparison.Ordinal));
+    }
+
     /// <summary>Presses the page's own Save button.</summary>
     private static void ClickSave(Control page, SettingsPageViewModel model)
     {
