@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using TalroVia.Application.Settings;
+using TalroVia.Domain.Finance;
 using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.Tests;
@@ -41,6 +42,8 @@ public sealed class StringCatalogTests
         }
         keys.UnionWith(ProductsImportProblemStringKeys.All.SelectMany(problem =>
             new[] { ProductsImportProblemStringKeys.MessageOf(problem).Value, ProductsImportProblemStringKeys.FixOf(problem).Value }));
+        // The statements name each ledger account by its chart's key.
+        keys.UnionWith(ChartOfAccounts.All.Select(account => account.LabelKey));
         string root = Root();
         foreach (string layout in Directory.EnumerateFiles(Path.Combine(root, "005_TalroViaPresentation", "src"), "*.axaml", SearchOption.AllDirectories))
             keys.UnionWith(Regex.Matches(File.ReadAllText(layout), @"\{\w+:(?:Tr|T|Loc|Localize|Localized|Translate)\s+(?:Key=)?([\w.-]+)").Select(match => match.Groups[1].Value));
@@ -58,8 +61,15 @@ public sealed class StringCatalogTests
                 if (typeof(SettingsCatalog).GetProperty(named.Groups["name"].Value)?.GetValue(null) is SettingDefinition setting)
                     keys.UnionWith(named.Groups["part"].Value switch { "Label" => [setting.LabelKey], "Explanation" => [setting.ExplanationKey], _ => new[] { setting.LabelKey, setting.ExplanationKey } });
             }
+            // A setting a page asks to confirm, picked by id in a switch: its label and its consequence.
+            foreach (Match asked in Regex.Matches(source, @"(?:""[\w.]+""|_)\s*=>\s*(?:\(SettingDefinition\))?SettingsCatalog\.(?<name>\w+)"))
+            {
+                if (typeof(SettingsCatalog).GetProperty(asked.Groups["name"].Value)?.GetValue(null) is SettingDefinition setting)
+                    keys.UnionWith(new[] { setting.LabelKey, setting.ConsequenceKey }.OfType<string>());
+            }
             string[] types = [.. Regex.Matches(source, @"(?:\b(?:class|record|struct)\s+|using static (?:\w+\.)*)(\w+)\b").Select(match => match.Groups[1].Value)];
-            foreach (Match call in Regex.Matches(source, @"\.(?<how>Text|Plural)\(\s*(?:(?:\w+\.)*(?<type>\w+)\.)?(?<member>\w+)\s*[,)]"))
+            // A line made from a key and its values (new(SomeStringKeys.Key, …)) is read as a Text.
+            foreach (Match call in Regex.Matches(source, @"(?:\.(?<how>Text|Plural)|\b(?<how>new)(?=\(\s*\w*StringKeys\.))\(\s*(?:(?:\w+\.)*(?<type>\w+)\.)?(?<member>\w+)\s*[,)]"))
             {
                 string member = call.Groups["member"].Value;
                 string? key = call.Groups["type"].Success ? members.GetValueOrDefault((call.Groups["type"].Value, member))
@@ -69,10 +79,10 @@ public sealed class StringCatalogTests
                 // The localiser throws when a counted text is read with Text, or a single one with Plural.
                 if (resource.IsPlural != (call.Groups["how"].Value == "Plural"))
                     misread.Add($"{key} read with {call.Groups["how"].Value}");
-                string arguments = WithoutInnerCalls(source[call.Index..Close(source, call.Index + call.Groups["how"].Length + 1)]);
+                string arguments = WithoutInnerCalls(source[call.Index..Close(source, call.Groups["how"].Index + call.Groups["how"].Length)]);
                 // Names the call fills with one same value are alternatives: the text needs one of them.
                 var passed = Regex.Matches(arguments, @"\[\s*""(?<name>\w+)""\s*\]\s*=\s*(?<value>[^,}\r\n]+)|(?<!ToString|With|Replace|Equals|Contains|Format|Property)\(\s*""(?<name>\w+)""\s*,\s*(?<value>[^,()]*(?:\([^()]*\)[^,()]*)*)")
-                    .Where(match => call.Groups["how"].Value == "Text" || match.Groups["name"].Value != "count")
+                    .Where(match => call.Groups["how"].Value != "Plural" || match.Groups["name"].Value != "count")
                     .GroupBy(match => match.Groups["value"].Value.Trim(), match => match.Groups["name"].Value);
                 IReadOnlyList<string> named = NamedPlaceholders.NamesIn(resource!.IsPlural ? resource.Form(PluralCategory.Other) : resource.Text!);
                 HashSet<string> here = [.. passed.Where(same => !same.Intersect(named).Any()).Select(same => string.Join("}/{", same.Distinct()))];
