@@ -519,9 +519,23 @@ public sealed partial class ApplicationHost
             SplitBrain,
             SettlementOperation,
             () => SystemIdentity.AppVersion,
-            productPictureFetch);
+            productPictureFetch,
+            SharingRefusedAsync);
         screen = new TalroVia.Presentation.Features.Lan.NetworkSetupPageView { DataContext = page };
         _ = page.LoadAsync();
+    }
+
+    /// <summary>
+    /// Whether the branch channel refused to start, read once the last switch-on's start has run
+    /// (a start that failed counts as run).
+    /// </summary>
+    private async Task<bool> SharingRefusedAsync()
+    {
+        if (branchNetworkSwitchedOn is { } start)
+        {
+            await Task.WhenAny(start).ConfigureAwait(false);
+        }
+        return BranchChannelRefusalReason != BranchChannelRefusal.None;
     }
 
     /// <summary>

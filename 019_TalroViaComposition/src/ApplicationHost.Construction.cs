@@ -121,6 +121,7 @@ public sealed partial class ApplicationHost
     private TalroVia.Persistence.Sync.SqliteConflictSettlement conflictSettlement;
     private TalroVia.Composition.HostCompletionDocuments completionDocuments;
     private System.Threading.Tasks.Task<TalroVia.Adapters.Lan.ChannelVerdict?>? branchChannelStarting;
+    private System.Threading.Tasks.Task<bool>? branchNetworkSwitchedOn;
     private TalroVia.Application.Security.ApprovalGrants approvalGrants;
     private int versionReportSkips;
     private TalroVia.Application.Updates.UpdateCheckHost updateCheckHost;

@@ -381,7 +381,8 @@ public sealed partial class ApplicationHost
 			_ = StopBranchNetworkAsync();
 			return;
 		}
-		_ = StartBranchNetworkAsync(default);
+		// The start is kept so the Network page can wait for it and tell a refused channel apart.
+		branchNetworkSwitchedOn = StartBranchNetworkAsync(default);
 	}
 
 	public ProductPictureFetcher ProductPictureFetch => productPictureFetch;

@@ -461,6 +461,18 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task Switching_sharing_on_without_a_device_key_says_it_was_refused()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var model = Assert.IsType<Features.Lan.NetworkSetupPageViewModel>(shop.Open(NavigationDestination.SetupNetwork).DataContext);
+        model.WorkWithOthers = true;
+        model.SwitchDialog!.ConfirmCommand.Execute(null);
+        await StartTests.Until(() => model.Notice.Length > 0);
+        Assert.True(model.WorkWithOthers);
+        Assert.Equal(model.Words["SwitchRefused"], model.Notice);
+    }
+
+    [AvaloniaFact]
     public async Task The_business_formats_name_each_choice_by_its_sample_not_its_code_name()
     {
         await using Shop shop = await Shop.OpenAsync();

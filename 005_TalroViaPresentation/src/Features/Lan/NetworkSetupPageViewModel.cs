@@ -82,6 +82,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
     private readonly IManualAddressProbe? addressProbe;
     private readonly ISplitBrainReport? splitBrain;
     private readonly Func<SettlementSubject, SettleConflictOperation>? settlers;
+    private readonly Func<Task<bool>>? sharingRefused;
 
     private PendingWorkViewModel? waiting;
     private bool ready;
@@ -165,7 +166,8 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         ISplitBrainReport? splitBrain = null,
         Func<SettlementSubject, SettleConflictOperation>? settlers = null,
         Func<string>? runningVersion = null,
-        IProductPictureProgress? pictures = null)
+        IProductPictureProgress? pictures = null,
+        Func<Task<bool>>? sharingRefused = null)
         : base(localiser, NavigationDestination.SetupNetwork, SetupNavStringKeys.MenuNetwork, navigator)
     {
         ArgumentNullException.ThrowIfNull(presence);
@@ -215,6 +217,7 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
         this.settlers = settlers;
         this.runningVersion = runningVersion;
         this.pictures = pictures;
+        this.sharingRefused = sharingRefused;
         Clients = [];
         DeclareTabs(TabSpecs.ToArray());
 
@@ -2049,7 +2052,11 @@ public sealed partial class NetworkSetupPageViewModel : SettingsPageViewModel
                 SetNotice(Words["SwitchRefused"], InlineNoticeTone.Warning);
                 return;
             }
-            SetNotice(Words[wanted ? "SwitchOnDone" : "SwitchOffDone"], InlineNoticeTone.Positive);
+            // A switch-on is said done only once the channel started; a refused one says so.
+            if (wanted && sharingRefused is not null && await sharingRefused().ConfigureAwait(true))
+                SetNotice(Words["SwitchRefused"], InlineNoticeTone.Warning);
+            else
+                SetNotice(Words[wanted ? "SwitchOnDone" : "SwitchOffDone"], InlineNoticeTone.Positive);
             Reload();
         }
         finally { applyingSwitch = false; }
