@@ -341,8 +341,9 @@ public sealed partial class ApplicationHost : IDisposable
         public Money BalanceOf(Guid accountUid)
         {
             FinancialAccount? account = host.Accounts.Find(accountUid);
-            // An unknown account reads as zero in the base currency rather than failing.
-            return account is null ? Money.Zero(host.BaseCurrency) : host.Accounts.BalanceOf(account);
+            // An unknown account reads as zero in the base currency rather than failing; the till's account
+            // with its drawer open holds what a payment from it finds there, the drawer's cash.
+            return account is null ? Money.Zero(host.BaseCurrency) : host.supplierPaymentService.HeldBy(accountUid, account.Kind == AccountKind.Cash) ?? Money.Zero(host.BaseCurrency);
         }
 
         /// <summary>The glyph an account kind reads as.</summary>

@@ -164,10 +164,8 @@ public sealed partial class ApplicationHost : IDisposable
         }
         public Money Balance(PayAccount account)
         {
-            Domain.Finance.FinancialAccount? c = host.Accounts.Find(account.Uid);
-            if (c is null)
-                return Money.Zero(host.BaseCurrency);
-            return host.Accounts.BalanceOf(c);
+            // The same reading as the supplier payments page: the till's account with its drawer open holds the drawer's cash.
+            return host.supplierPaymentService.HeldBy(account.Uid, account.IsCash) ?? Money.Zero(host.BaseCurrency);
         }
     }
     private sealed class PurchaseReturnsPageSources : IPurchaseReturnsPageSources

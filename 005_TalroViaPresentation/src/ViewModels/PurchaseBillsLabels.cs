@@ -47,6 +47,8 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
     public string WaitingEmptyText => localiser.Text(PurchaseBillsStringKeys.WaitingEmptyText);
     public string ToPayPay => localiser.Text(PurchaseBillsStringKeys.ToPayPay);
     public string ToPayNote => localiser.Text(PurchaseBillsStringKeys.ToPayNote);
+    public string ToPayEmptyHeading => localiser.Text(PurchaseBillsStringKeys.ToPayEmptyHeading);
+    public string ToPayEmptyText => localiser.Text(PurchaseBillsStringKeys.ToPayEmptyText);
     public string VoidTitle => localiser.Text(PurchaseBillsStringKeys.VoidTitle);
     public string VoidQuestion => localiser.Text(PurchaseBillsStringKeys.VoidQuestion);
     public string VoidKeep => localiser.Text(PurchaseBillsStringKeys.VoidKeep);

@@ -137,6 +137,7 @@ public sealed partial class PurchaseBillsPageViewModel
         if (bill is null || !voidAsked)
             return false;
         var billUid = bill.Row.BillUid;
+        var deliveriesStay = bill.Row.StockMovedBy == BillStockSource.Receipts;
         var outcome = await services.Void.InvokeAsync(services.Actors.BeginActionAs(),
             new VoidPurchaseBill(billUid, reason ?? string.Empty)).ConfigureAwait(true);
         if (outcome.Verdict != GuardVerdict.Executed)
@@ -161,8 +162,9 @@ public sealed partial class PurchaseBillsPageViewModel
 
         voidAsked = false;
         Notify(nameof(IsVoidAsked));
-        // A void that took its receipt with it says so; otherwise the goods were taken back out.
-        SetNotice(services.Localiser.Text(outcome.Result.VoidedReceiptUid != Guid.Empty
+        // A bill put against deliveries received before it leaves them waiting for a bill again; otherwise its goods,
+        // and a receipt saved with it, were taken back out.
+        SetNotice(services.Localiser.Text(deliveriesStay
             ? PurchaseBillsStringKeys.NoticeVoidedReceipts
             : PurchaseBillsStringKeys.NoticeVoidedGoods));
         await OpenBillAsync(billUid).ConfigureAwait(true);
