@@ -484,4 +484,71 @@ public sealed class PurchasesTests
         var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shop.Current<SupplierPaymentsPageView>().DataContext);
         await StartTests.Until(() => payments.Pay.IsOpen && payments.Pay.SupplierUid != Guid.Empty, () => "pay: " + shop.Said());
     }
+
+    [AvaloniaFact]
+    public async Task A_quick_purchase_paid_from_the_open_till_says_it_holds_its_float()
+    {
+        using Shop shop = await StartedAgainAsync();
+        var till = Assert.IsType<CashManagementViewModel>(shop.Open<CashManagementView>(NavigationDestination.CashManagement).DataContext);
+        till.FloatAmount = "10000";
+        Assert.Equal(RegisterSessionVerdict.Applied, await till.OpenAsync());
+
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick).DataContext);
+        await quick.LoadAsync();
+        Assert.True(quick.SelectedAccount!.Account.IsCash);
+        Assert.Contains("10,000", quick.AccountBalanceLine);
+    }
+
+    [AvaloniaFact]
+    public async Task Money_owed_paying_from_the_open_till_counts_its_float()
+    {
+        using Shop shop = await StartedAgainAsync();
+        await shop.BuyOnCreditAsync(await shop.AddSupplierAsync("Karachi Oil Mills"), await shop.AddProductAsync("Cooking Oil 1L", "8964000123464"));
+        var till = Assert.IsType<CashManagementViewModel>(shop.Open<CashManagementView>(NavigationDestination.CashManagement).DataContext);
+        till.FloatAmount = "10000";
+        Assert.Equal(RegisterSessionVerdict.Applied, await till.OpenAsync());
+
+        var owed = Assert.IsType<OwedPageViewModel>(shop.Open<OwedPageView>(NavigationDestination.MoneyOwed).DataContext);
+        await owed.LoadAsync();
+        owed.SelectedTab = owed.Tabs.Single(tab => tab.Key == OwedPageViewModel.SuppliersKey);
+        await owed.PayToAsync(Assert.Single(owed.SupplierRows));
+        Assert.Equal(Money.FromDecimal(10000m, shop.Host.BaseCurrency), owed.Pay.SelectedAccount!.Balance);
+        owed.Pay.AmountText = "4000";
+        Assert.True(await owed.Pay.PayAsync(), owed.Pay.Refusal);
+    }
+
+    [AvaloniaFact]
+    public async Task The_to_pay_list_with_nothing_owed_says_so()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<PurchaseBillsPageView>(NavigationDestination.PurchasesBills);
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(view.DataContext);
+        await bills.OpenToPayAsync();
+        shop.Window.UpdateLayout();
+        var empty = view.GetVisualDescendants().OfType<EmptyStateCard>().Single(card => card.Name == "ToPayEmpty");
+        Assert.True(empty.IsEffectivelyVisible);
+        Assert.Equal("Nothing to pay", empty.Heading);
+    }
+
+    [AvaloniaFact]
+    public async Task Voiding_a_bill_entered_for_a_delivery_says_the_delivery_waits_for_a_bill_again()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Lahore Foods");
+        Guid rice = await shop.AddProductAsync("Basmati Rice 5kg", "8964000123457");
+        var received = await shop.Host.Purchasing.Receive.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new ReceiveGoods(
+            Guid.NewGuid(), supplier, null, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, null, "DN-118", null,
+            [new TalroVia.Domain.Procurement.GoodsReceiptLine(rice, TalroVia.Core.Quantities.Quantity.FromDecimal(10m, shop.Host.StockedProducts.Find(rice)!.Value.BaseUnit), Money.FromDecimal(380m, shop.Host.BaseCurrency))]));
+        Assert.Equal(GuardVerdict.Executed, received.Verdict);
+
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Open<PurchaseBillsPageView>(NavigationDestination.PurchasesBills).DataContext);
+        await bills.EnterForReceiptAsync(received.Result.ReceiptUid);
+        await StartTests.Until(() => bills.IsEnter && bills.EnterLines.Count == 1, () => "enter: " + shop.Said());
+        bills.TheirNumber = "LF-118";
+        Assert.True(await bills.SaveAsync(), bills.EnterRefusal);
+        bills.BeginVoid();
+        Assert.True(await bills.VoidAsync(bills.VoidReasons[0]), bills.VoidRefusal);
+        Assert.Equal("Bill voided; its deliveries are waiting for a bill again.", bills.Notice);
+        Assert.Equal(10m, shop.OnHand(rice));
+    }
 }
