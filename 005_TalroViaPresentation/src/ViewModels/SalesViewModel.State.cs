@@ -247,6 +247,8 @@ public sealed partial class SalesViewModel
         var top = layers.Top;
         if (top == SalesOverlayKind.Approval)
         {
+            // Escape answers the prompt as its Cancel does, so the request waiting on it is not left hanging.
+            ApprovalPrompt?.Cancel();
             CloseApproval();
             return layers.Depth == 0 ? EscapeOutcome.FocusReturnedToEntry : EscapeOutcome.ClosedOneLayer;
         }
