@@ -425,11 +425,12 @@ public sealed partial class ApplicationHost : IDisposable
 
         /// <summary>
         /// Abandoning drops the payment session first and then clears the tender from the customer
-        /// display, so the display never outlives the session it shows.
+        /// display, so the display never outlives the session it shows. A session already confirmed
+        /// (a sale the finalisation refused keeps its tender) is not abandoned again.
         /// </summary>
         internal void AbandonTender()
         {
-            host.PaymentCancellation.Abandon(session);
+            if (!session.IsResolved) host.PaymentCancellation.Abandon(session);
             host.ClearCustomerDisplayTender();
         }
 
