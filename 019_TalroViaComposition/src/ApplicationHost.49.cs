@@ -425,12 +425,14 @@ public sealed partial class ApplicationHost : IDisposable
 
         /// <summary>
         /// Abandoning drops the payment session first and then clears the tender from the customer
-        /// display, so the display never outlives the session it shows. A session already confirmed
-        /// (a sale the finalisation refused keeps its tender) is not abandoned again.
+        /// display, so the display never outlives the session it shows. A sale the finalisation refused
+        /// has already confirmed its session but written nothing: its operation, still open, is
+        /// abandoned on the journal itself.
         /// </summary>
         internal void AbandonTender()
         {
-            if (!session.IsResolved) host.PaymentCancellation.Abandon(session);
+            if (session.IsResolved) host.Operations.Abandon(session.Operation, host.Clock.Effective);
+            else host.PaymentCancellation.Abandon(session);
             host.ClearCustomerDisplayTender();
         }
 

@@ -383,6 +383,8 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
             Refusal = outcome.Completion is { } refused
                 ? TalroVia.Presentation.Sales.SaleFinalisationText.Render(Localiser, refused.Finalisation)
                 : Localiser.Text(PaymentStringKeys.CompletionOutcomeFailed);
+            // Its confirmation has ended the session, so nothing more can be taken on it; Cancel leaves.
+            IsFrozen = true;
         }
         finally
         {
