@@ -233,6 +233,31 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task Escape_on_the_owners_stock_warning_answers_it_as_Cancel_and_frees_the_counter()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(),
+            new SettingChange(SettingsCatalog.NegativeStockPolicySetting.Id, SettingScope.Business, Guid.Empty, SettingValue.FromText("with_approval"), ConsequenceAccepted: true)));
+        try
+        {
+            Enter(view, window, StockedBarcode);
+            await StartTests.Until(() => screen.IsApprovalOpen);
+            // The search box keeps the keyboard under the prompt; Escape still reaches the prompt.
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await StartTests.Until(() => !screen.IsApprovalOpen);
+            Assert.Empty(screen.Lines);
+            // The scan was answered, so the next one asks again and Continue adds its line.
+            Enter(view, window, StockedBarcode);
+            await StartTests.Until(() => screen.IsApprovalOpen);
+            screen.ApprovalPrompt!.Continue();
+            await StartTests.Until(() => !screen.IsApprovalOpen && screen.Lines.Count == 1);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task After_a_sale_to_a_named_customer_the_next_cart_is_the_walk_ins()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
@@ -339,6 +364,28 @@ public sealed class SalesCounterTests
             paying.TakePayment();
             await StartTests.Until(() => payment.HasRefusal, () => payment.Refusal);
             Assert.Equal("Choose a customer to sell on credit. A walk-in customer cannot buy on credit.", payment.Refusal);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_refused_credit_sale_takes_nothing_more_and_cancelling_it_abandons_its_operation()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(opened => { host = opened; return opened.ConfigurePaymentMethod.InvokeAsync(opened.Permissions.BeginActionAs(),
+            opened.PaymentMethods.List().Single(method => method.BehaviourClass == TalroVia.Domain.Payments.PaymentBehaviourClass.Credit) with { IsEnabled = true }); });
+        try
+        {
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Credit");
+            await payment.ConfirmAsync(TestContext.Current.CancellationToken);
+            Assert.True(payment.HasRefusal);
+            // A second press on the refused payment does nothing; Cancel leaves it, and its operation is closed.
+            await payment.ConfirmAsync(TestContext.Current.CancellationToken);
+            screen.ClosePayment(true);
+            Assert.IsType<TalroVia.Core.Idempotency.AbandonedOperation>(host!.Operations.Read(payment.Session.Operation.Key));
         }
         finally
         {
