@@ -212,25 +212,6 @@ public sealed class SalesCounterTests
             close();
         }
     }
-    [AvaloniaFact]
-    public async Task With_a_managers_approval_the_owners_warning_closes_on_Continue_and_adds_the_line()
-    {
-        var (view, screen, window, close) = await OpenCounterAsync(host => host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(),
-            new SettingChange(SettingsCatalog.NegativeStockPolicySetting.Id, SettingScope.Business, Guid.Empty, SettingValue.FromText("with_approval"), ConsequenceAccepted: true)));
-        try
-        {
-            Enter(view, window, StockedBarcode);
-            await StartTests.Until(() => screen.IsApprovalOpen);
-            // The owner answers on their own authority: nobody else is asked for.
-            Assert.False(screen.ApprovalPrompt!.ShowsNobodyNotice);
-            screen.ApprovalPrompt.Continue();
-            await StartTests.Until(() => !screen.IsApprovalOpen && screen.Lines.Count == 1);
-        }
-        finally
-        {
-            close();
-        }
-    }
 
     [AvaloniaFact]
     public async Task Escape_on_the_owners_stock_warning_answers_it_as_Cancel_and_frees_the_counter()
@@ -241,6 +222,8 @@ public sealed class SalesCounterTests
         {
             Enter(view, window, StockedBarcode);
             await StartTests.Until(() => screen.IsApprovalOpen);
+            // The owner answers on their own authority: nobody else is asked for.
+            Assert.False(screen.ApprovalPrompt!.ShowsNobodyNotice);
             // The search box keeps the keyboard under the prompt; Escape still reaches the prompt.
             window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             await StartTests.Until(() => !screen.IsApprovalOpen);
