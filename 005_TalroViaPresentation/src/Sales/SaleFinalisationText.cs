@@ -71,6 +71,7 @@ public static class SaleFinalisationText
         SaleFinalisationVerdict.RefusedCorrectionConflict  => FinalisationStringKeys.RefusedCorrectionConflict,
         SaleFinalisationVerdict.RefusedSerialUnavailable   => FinalisationStringKeys.RefusedSerialUnavailable,
         SaleFinalisationVerdict.RefusedCreditLimit         => FinalisationStringKeys.RefusedCreditLimit,
+        SaleFinalisationVerdict.RefusedCreditBlocked       => CustomersStringKeys.CreditRefusedBlocked,
         SaleFinalisationVerdict.RefusedCreditNeedsCustomer => FinalisationStringKeys.RefusedCreditNeedsCustomer,
         SaleFinalisationVerdict.RefusedNegativeStock       => FinalisationStringKeys.RefusedNegativeStock,
         SaleFinalisationVerdict.RefusedReturnConflict      => FinalisationStringKeys.RefusedReturnConflict,

@@ -63,4 +63,5 @@ public enum SaleFinalisationVerdict
     RefusedPriceChangeNotAllowed = 43,
     RefusedProductUnavailable = 44,
     RefusedBelowMinimumPrice = 45,
+    RefusedCreditBlocked = 46,
 }

@@ -33,4 +33,5 @@ public enum SaleRule
     TradeInNeedsProfessional = 25,
     StoreCreditNeedsProfessional = 26,
     BelowMinimumPrice = 27,
+    CreditBlocked = 28,
 }

@@ -222,6 +222,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             SaleRule.StoreCreditShort
                 or SaleRule.StoreCreditNeedsProfessional => SaleFinalisationVerdict.RefusedStoreCreditShort,
             SaleRule.CreditLimit => SaleFinalisationVerdict.RefusedCreditLimit,
+            SaleRule.CreditBlocked => SaleFinalisationVerdict.RefusedCreditBlocked,
             SaleRule.CreditNeedsCustomer => SaleFinalisationVerdict.RefusedCreditNeedsCustomer,
             SaleRule.DeviceNeedsPrice => SaleFinalisationVerdict.RefusedDeviceNeedsPrice,
             SaleRule.SaleAlreadyVoided

@@ -273,7 +273,8 @@ internal static class SaleRuleChecks
         if (!verdict.Permits)
         {
             throw new SaleRuleRefusedException(
-                SaleRule.CreditLimit, verdict.Shortfall.ScaledUnits, -1);
+                verdict.Decision == CreditDecision.ManuallyBlocked ? SaleRule.CreditBlocked : SaleRule.CreditLimit,
+                verdict.Shortfall.ScaledUnits, -1);
         }
     }
 

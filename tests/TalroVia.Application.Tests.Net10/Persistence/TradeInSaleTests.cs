@@ -161,4 +161,26 @@ public sealed class TradeInSaleTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task Finalisation_rules_refuse_a_sale_on_account_to_a_customer_whose_credit_is_stopped_as_stopped()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "talrovia-credit-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Shop shop = await Shop.OpenAsync(folder, new CreditTerms(null, 30, null, true));
+            using LaunchResult launch = shop.Launch;
+            FinalisationRules rules = new(() => NegativeStockPolicy.Blocked,
+                _ => new FinalisationCreditRule(new CreditTerms(null, 30, null, true), CreditBreachPolicy.Block));
+
+            SaleFinalisationResult result = await shop.Finaliser(rules, null).FinaliseAsync(shop.TwoBags(total =>
+                [shop.Tender(1, Guid.NewGuid(), "On account", PaymentBehaviourClass.CreditOnAccount, total, 1100)]), shop.Cashier);
+
+            Assert.Equal(SaleFinalisationVerdict.RefusedCreditBlocked, result.Verdict);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
