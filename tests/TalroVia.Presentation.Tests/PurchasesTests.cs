@@ -486,6 +486,33 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task A_delivery_of_two_products_waiting_for_a_bill_says_one_more_came()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Ravi Traders");
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts).DataContext);
+        var editor = await receipts.BeginNewAsync(supplier);
+        await editor.AddProductAsync(await shop.AddProductAsync("Dalda Ghee 1kg", "8964000123457"));
+        await editor.AddProductAsync(await shop.AddProductAsync("Rafhan Oil 1L", "8964000123464"));
+        foreach (var line in editor.Lines)
+        {
+            line.Quantity.Text = "10";
+            line.Cost.Text = "500";
+        }
+        await editor.SaveAsync();
+        while (receipts.Editor is { IsCostDialogOpen: true } asked)
+            await asked.AnswerCostAsync();
+        await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+
+        var view = shop.Open<PurchaseBillsPageView>(NavigationDestination.PurchasesBills);
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(view.DataContext);
+        await bills.OpenWaitingAsync();
+        shop.Window.UpdateLayout();
+        var row = Assert.Single(bills.WaitingRows);
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == row.More && text.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
     public async Task A_quick_purchase_paid_from_the_open_till_says_it_holds_its_float()
     {
         using Shop shop = await StartedAgainAsync();
