@@ -740,6 +740,25 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_supplier_added_on_one_products_form_is_offered_on_the_next()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid dalda = await shop.AddProductAsync("Dalda Oil 1L");
+        Guid tapal = await shop.AddProductAsync("Tapal Danedar 950g", "8964000123464");
+        var model = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext);
+        await StartTests.Until(() => model.IsLoaded);
+        ProductsViewModel page = model.Page;
+
+        page.BeginEdit(dalda);
+        await page.SuppliersTab!.Loading;
+        await StartTests.Until(() => page.BeginNewSupplier("Metro Wholesale"));
+        Assert.True(await page.SupplierEditor!.SaveAsync());
+        page.BeginEdit(tapal);
+        await page.SuppliersTab.Loading;
+        await StartTests.Until(() => page.SuppliersTab.SupplierOptions.Any(option => option.Title == "Metro Wholesale"));
+    }
+
+    [AvaloniaFact]
     public async Task A_category_and_a_brand_made_from_the_product_form_are_chosen_in_their_fields()
     {
         using Shop shop = await OpenShopAsync();

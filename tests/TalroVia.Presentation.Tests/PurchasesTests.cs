@@ -513,9 +513,11 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
-    public async Task A_quick_purchase_paid_from_the_open_till_says_it_holds_its_float()
+    public async Task A_quick_purchase_paid_from_the_open_till_says_it_holds_its_float_and_what_is_left_after_a_save()
     {
         using Shop shop = await StartedAgainAsync();
+        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
+        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
         var till = Assert.IsType<CashManagementViewModel>(shop.Open<CashManagementView>(NavigationDestination.CashManagement).DataContext);
         till.FloatAmount = "10000";
         Assert.Equal(RegisterSessionVerdict.Applied, await till.OpenAsync());
@@ -524,6 +526,15 @@ public sealed class PurchasesTests
         await quick.LoadAsync();
         Assert.True(quick.SelectedAccount!.Account.IsCash);
         Assert.Contains("10,000", quick.AccountBalanceLine);
+
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        await quick.ChooseScanAsync(oil);
+        Assert.Single(quick.Lines).Quantity.Text = "10";
+        quick.Lines[0].Cost.Text = "445";
+        quick.PaidText = "4450";
+        await quick.SaveAsync();
+        Assert.True(quick.IsDone, quick.Refusal + "|" + shop.Said());
+        Assert.Contains("5,550", quick.AccountBalanceLine);
     }
 
     [AvaloniaFact]

@@ -294,7 +294,11 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         SupplierEditor = editor;
         editor.UseContextNote(Localiser.Text(ProductSuppliersStringKeys.NewNote));
         editor.Created += (_, created) =>
+        {
             SuppliersTab?.AddCreated(created.SupplierUid, created.Name);
+            // The pick lists are read again, so the next product's picker offers the new supplier.
+            _ = LoadAsync();
+        };
         editor.ExistingChosen += (_, uid) => SuppliersTab?.AddExisting(uid);
         editor.Opened += (_, _) => NotifyDialog();
         editor.Closed += (_, _) => NotifyDialog();

@@ -174,6 +174,8 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 				_ = Task.Run(refreshed.Refresh, CancellationToken.None);
 
 			await ShowDoneAsync(result, supplierUid, addsText, cancellationToken);
+			// The lists are read again, so the balance lines show what the accounts hold after this payment.
+			await LoadAsync(cancellationToken);
 			if (result.OverdrawnFrom.HasValue)
 				FundsNotices.WentBelowZero(notifier, Localiser, account?.Name ?? string.Empty);
 
