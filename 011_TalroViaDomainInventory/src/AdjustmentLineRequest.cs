@@ -17,4 +17,6 @@ public readonly record struct AdjustmentLineRequest(
     IReadOnlyList<Guid>? SerialUids = null,
     // Pooled write-off: set the pool to exactly 0 rather than subtracting Delta.
     // Delta still carries the magnitude. False for standard adjustments.
-    bool ZeroOut = false);
+    bool ZeroOut = false,
+    // What an increase is valued at (a count's snapshot cost); the product's cost price when null.
+    Money? UnitCost = null);

@@ -228,7 +228,7 @@ public sealed class ApplyStockCountOperation
             // Zero for every line the count settled without a change.
             if (!delta.IsZero)
             {
-                lines.Add(new AdjustmentLineRequest(line.ProductUid, delta, line.BatchUid, null, false));
+                lines.Add(new AdjustmentLineRequest(line.ProductUid, delta, line.BatchUid, null, false, line.UnitCost));
                 productOfLine.Add(line.ProductName);
             }
         }
