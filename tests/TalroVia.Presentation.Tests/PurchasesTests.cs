@@ -259,6 +259,37 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task The_cost_question_button_says_the_picked_answer_and_keeping_keeps_the_usual_cost()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Cooking Oil 1L", Price = Money.FromDecimal(520m, shop.Host.BaseCurrency), UnitCode = "piece", CostPrice = Money.FromDecimal(440m, shop.Host.BaseCurrency),
+        });
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts).DataContext);
+        var editor = await receipts.BeginNewAsync(supplier);
+        await editor.AddProductAsync(created.Result.ProductUid);
+        editor.Lines[0].Quantity.Text = "5";
+        editor.Lines[0].Cost.Text = "450";
+        await editor.SaveAsync();
+        Assert.True(editor.IsCostDialogOpen);
+        Button Answer()
+        {
+            Dispatcher.UIThread.RunJobs();
+            shop.Window.UpdateLayout();
+            return shop.Window.GetVisualDescendants().OfType<FormPanel>().Single(panel => panel.IsEffectivelyVisible)
+                .GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("primary"));
+        }
+        Assert.Equal("Yes, update it", Answer().Content);
+        editor.SelectedCostChoice = editor.CostChoices.Single(choice => choice.Key == "no");
+        Assert.Equal("No, keep it", Answer().Content);
+        Answer().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said());
+        Assert.Equal(440m, shop.Host.Products.Find(created.Result.ProductUid)!.CostPrice!.Value.ToDecimal());
+    }
+
+    [AvaloniaFact]
     public async Task An_order_with_no_lines_is_refused_and_one_for_two_products_is_saved()
     {
         using Shop shop = await OpenShopAsync();
