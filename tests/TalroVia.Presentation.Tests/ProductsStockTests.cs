@@ -569,6 +569,41 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_count_posts_a_found_piece_at_the_place_cost_it_was_confirmed_at_not_the_changed_cost_price()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockCount, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "CNT-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        Guid product = await shop.AddProductAsync("Rafhan Custard 300g", cost: 210m);
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product)).QuantityText = "10";
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+        await shop.Host.Catalog.Edit.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            shop.Host.Products.Find(product)! with { CostPrice = Money.FromDecimal(215m, shop.Host.BaseCurrency) });
+
+        var page = Assert.IsType<StockCountsPageViewModel>(shop.Open<StockCountsPageView>(NavigationDestination.StockCounts).DataContext);
+        page.BeginNew();
+        page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)CountScopeKind.Full);
+        await page.OpenAsync();
+        await StartTests.Until(() => page.Lines.Count == 1, () => page.NewRefusal);
+        page.Lines[0].Entry = "11";
+        Assert.True(page.Record(page.Lines[0]));
+        await page.FinishAsync();
+        page.BeginApply();
+        Assert.Contains("210.00", page.ApplySentence);
+        Assert.Equal(StockCountVerdict.Applied, await page.ApplyAsync());
+        Guid floor = shop.Host.Locations.ListOf(shop.Host.BranchUid).Single().Uid;
+        Assert.Equal(2310m, shop.Host.StockPositions.At(product, floor, shop.Host.StockedProducts.Find(product)!.Value.BaseUnit).TotalValue.ToDecimal());
+    }
+
+    [AvaloniaFact]
     public async Task A_transfer_received_one_short_and_written_off_shows_it_missing_and_arrives_at_its_sent_cost()
     {
         using Shop shop = await OpenShopAsync();
@@ -635,6 +670,8 @@ public sealed class ProductsStockTests
 
         await StartTests.Until(() => page.Rows.Any(listed => listed.ProductUid == product));
         Assert.True(page.CanCreateOrders);
+        // The tile counts the products listed with a level, and its words say so.
+        Assert.Equal(("1", "With a reorder level"), (page.LevelsText, page.LevelsLabel));
     }
 
     [AvaloniaFact]

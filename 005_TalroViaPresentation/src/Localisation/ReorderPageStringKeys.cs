@@ -59,10 +59,10 @@ public static class ReorderPageStringKeys
     /// <summary>"{0} product(s) that are tracked and showing zero" — the hint line.</summary>
     public static readonly ResourceKey TileOutLine = ResourceKey.For("reorder.tile.out-line");
 
-    /// <summary>"Missing a reorder level" — the unset tile's label.</summary>
+    /// <summary>"With a reorder level" — the label of the tile that counts the listed products.</summary>
     public static readonly ResourceKey TileLevels = ResourceKey.For("reorder.tile.levels");
 
-    /// <summary>"{0} product(s) with no point to reorder at" — the hint line.</summary>
+    /// <summary>"{0} product(s) with a point to reorder at" — the hint line.</summary>
     public static readonly ResourceKey TileLevelsLine = ResourceKey.For("reorder.tile.levels-line");
 
     /// <summary>"Show" — the filter chips' label.</summary>
