@@ -431,6 +431,10 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(page.GetVisualDescendants().OfType<ChipTabs>().Single().IsEffectivelyVisible);
         // The books check beside the statement counts the expense's journal.
         Assert.Contains(statements.PositionTies, tie => tie.Agrees && tie.Text.StartsWith("The books agree: 1 documents checked", StringComparison.Ordinal));
+        // Every account on the trial balance is one the statements show: no sentence says otherwise.
+        await statements.OpenTrialBalanceAsync();
+        Assert.Equal("The debits and credits agree.", statements.DemoStatusTitle);
+        Assert.Empty(statements.DemoStatusDetail);
     }
     /// <summary>Attendance: the Today tab names its day and its columns, and the register shows days nobody marked as not
     /// marked, not as absent.</summary>

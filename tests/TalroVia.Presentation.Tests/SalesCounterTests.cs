@@ -252,6 +252,13 @@ public sealed class SalesCounterTests
             screen.CustomerQuickAddPhone = "03214567890";
             await screen.CreateCustomerFromSearchAsync();
             await StartTests.Until(() => screen.CustomerName == "Bilal Khan", () => screen.CustomerName);
+            // Chosen again by a search, the side panel shows him.
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.CustomerSearchTerm = "Bilal";
+            screen.ChooseSelectedCustomer();
+            ItemsControl panel = view.FindControl<ItemsControl>("CustomerItems")!;
+            Assert.Equal("Bilal Khan", Assert.IsType<CounterCustomerViewModel>(Assert.Single(panel.Items)).Name);
             await PayForWidgetAsync(view, screen, window, "Cash");
             window.UpdateLayout();
             PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
@@ -260,6 +267,8 @@ public sealed class SalesCounterTests
             await StartTests.Until(() => screen.IsCompletionOpen);
             screen.RequestCommand(SalesCommand.NewSale);
             await StartTests.Until(() => !screen.IsCompletionOpen && screen.CustomerName == "Walk-in customer", () => screen.CustomerName);
+            // The walk-in's side panel names nobody.
+            Assert.Empty(panel.Items);
         }
         finally
         {

@@ -303,8 +303,7 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
                 Localiser.Text(MoneyStatementsStringKeys.ColAccount), Localiser.Text(MoneyStatementsStringKeys.ColDebit),
                 Localiser.Text(MoneyStatementsStringKeys.ColCredit))];
             DemoStatusTitle = Localiser.Text(balance.Balances ? MoneyStatementsStringKeys.TrialEqual : MoneyStatementsStringKeys.TrialDiffer);
-            DemoStatusDetail = balance.UnclassifiedCodes.Count > 0 ? Localiser.Text(MoneyStatementsStringKeys.WarnUnclassified)
-                : Localiser.Text(MoneyStatementsStringKeys.TrialExplain);
+            DemoStatusDetail = balance.FullyClassified ? string.Empty : Localiser.Text(MoneyStatementsStringKeys.TrialExplain);
             return;
         }
 

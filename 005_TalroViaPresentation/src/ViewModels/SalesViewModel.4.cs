@@ -170,6 +170,10 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>The matching customers, with their captions already localised.</summary>
     public ObservableCollection<CounterCustomerViewModel> CustomerMatches { get; } = new();
 
+    /// <summary>The side panel's customer: the one last chosen, while the sale is still theirs; none for the walk-in.</summary>
+    public IReadOnlyList<CounterCustomerViewModel> SaleCustomer =>
+        chosenCustomer.Uid != Guid.Empty && chosenCustomer.Uid == cart.CustomerUid ? [chosenCustomer] : [];
+
     /// <summary>The zero-based row the picker's keyboard cursor is on; Enter selects it.</summary>
     public int SelectedCustomerIndex { get; set; }
 

@@ -334,6 +334,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // The picked customer's prices apply to the cart; lines they lowered to the MRP are announced
         // and the open search re-prices.
         Guid before = cart.CustomerUid;
+        chosenCustomer = customer;
         customers?.SetCustomer(customer.Uid, customer.Name);
         SayMrpLoweredByCustomer();
         RepriceOpenSearch();

@@ -131,6 +131,7 @@ public sealed partial class SalesViewModel
     private Func<string, bool>? looksLikeAPhone;
     private Func<IReadOnlyList<PickerOption>>? customerGroupChoices;
     private Action<CounterCustomerViewModel>? customerChosenSink;
+    private CounterCustomerViewModel chosenCustomer;
     private IReadOnlyList<PickerOption> customerQuickAddGroupOptions = Array.Empty<PickerOption>();
     private PickerOption? customerQuickAddGroup;
     private string customerQuickAddName = string.Empty;
