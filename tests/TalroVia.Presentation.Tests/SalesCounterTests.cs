@@ -334,6 +334,41 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_named_customers_cash_sale_voided_pays_the_money_back_and_the_books_still_agree()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.CustomerQuickAddName = "Bilal Khan";
+            await screen.CreateCustomerFromSearchAsync();
+            await StartTests.Until(() => screen.CustomerName == "Bilal Khan", () => screen.CustomerName);
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+
+            var voided = await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), TestContext.Current.CancellationToken);
+            // The cash went back out of the drawer, so nothing is left on the customer's account, and the journal is undone with it.
+            Assert.Equal((VoidVerdict.Voided, (Money?)null), (voided.Result.Verdict, voided.Result.CustomerCredit));
+            Assert.Equal(0, host.FinancialLedger.NetOnAccount(4000));
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_credit_sale_the_finalisation_refuses_says_the_refusals_own_reason()
     {
         var (view, screen, window, close) = await OpenCounterAsync(host => host.ConfigurePaymentMethod.InvokeAsync(host.Permissions.BeginActionAs(),

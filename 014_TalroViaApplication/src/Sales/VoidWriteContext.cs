@@ -8,8 +8,8 @@ namespace TalroVia.Application.Sales;
 /// </summary>
 /// <param name="CustomerUid">The voided bill's customer; the empty uid on a walk-in.</param>
 /// <param name="KhataCredit">
-/// The most the void credits back to <paramref name="CustomerUid"/>'s khata — the sale total the bill (or a
-/// correction's re-sale) opens at; zero on a walk-in, where there is nobody to credit. The store never
-/// credits more than the voided bill actually charged to the khata.
+/// The sale total the bill (or a correction's re-sale) opens at; zero on a walk-in, where there is nobody to
+/// credit. The store credits <paramref name="CustomerUid"/>'s khata with what the voided bill actually charged
+/// to it, no more and no less, as the sale's mirrored journal takes that off receivables.
 /// </param>
 public sealed record VoidWriteContext(Guid CustomerUid, Money KhataCredit);

@@ -1,9 +1,11 @@
 using SQLitePCL;
+using TalroVia.Application.Finance;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Idempotency;
+using TalroVia.Core.Monetary;
 using TalroVia.Core.Numbering;
 using TalroVia.Core.Sync;
 using TalroVia.Domain.Customers;
@@ -11,6 +13,7 @@ using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Audit;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
+using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Inventory;
 using TalroVia.Persistence.SalespersonCommission;
 using TalroVia.Persistence.Stores;
@@ -19,9 +22,10 @@ namespace TalroVia.Persistence.Sales;
 
 /// <summary>
 /// Writes a sale's void: the <c>void_record</c>, the stock the sale gave out put back at the cost
-/// it left at, the customer's account relieved of the sale's debt, the salesperson's commission
-/// taken back, and the audit and oplog rows. A void may stand alone (<see cref="WriteAsync"/>) or
-/// ride a correction's replacement sale (<see cref="BuildRows"/>, <see cref="CorrectionLinkRow"/>).
+/// it left at, the customer's account relieved of the sale's debt, the sale's journal mirrored, the
+/// salesperson's commission taken back, and the audit and oplog rows. A void may stand alone
+/// (<see cref="WriteAsync"/>) or ride a correction's replacement sale (<see cref="BuildRows"/>,
+/// <see cref="CorrectionLinkRow"/>).
 /// </summary>
 [NoEntitlementCheck("LIC-ENT-004, PC-14")]
 public sealed class VoidDocumentService : IVoidDocumentWriter
@@ -174,7 +178,13 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
                 Optional(statement, 19, exchangeResolution.Key.Value);
             }));
 
-        if (context.CustomerUid != Guid.Empty && context.KhataCredit.ScaledUnits > 0)
+        // What the bill charged the khata is what the void takes off it; the money taken at the till
+        // goes back out the way it came, through the sale's journal mirrored below.
+        var charged = CatalogRead.Many(connection,
+            "SELECT coalesce(sum(amount_e4), 0) FROM payment WHERE sale_uid = ?1 AND method_class = 3;",
+            statement => SecurityRowStamp.BindUid(statement, 1, record.SaleUid),
+            statement => raw.sqlite3_column_int64(statement, 0))[0];
+        if (context.CustomerUid != Guid.Empty && charged > 0)
         {
             rows.Add(new(
                 """
@@ -194,11 +204,33 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
                     SecurityRowStamp.BindUid(statement, 6, record.SaleUid);
                     raw.sqlite3_bind_text(statement, 7, record.SaleNumber);
                     raw.sqlite3_bind_text(statement, 8, record.Reason);
-                    raw.sqlite3_bind_int64(statement, 9, context.KhataCredit.ScaledUnits);
+                    raw.sqlite3_bind_int64(statement, 9, charged);
                     SecurityRowStamp.BindUid(statement, 10, record.BranchUid);
                     SecurityRowStamp.BindUid(statement, 11, record.UserUid);
                     SaleDocumentRows.BindDeviceAndTime(statement, 12, terminal.DeviceOrdinal, timestamps);
                 }));
+        }
+
+        var currency = record.Total.Currency;
+        var legs = CatalogRead.Many(connection,
+            "SELECT account_code, coalesce(debit_e4, 0), coalesce(credit_e4, 0), coalesce(description, ''), account_uid FROM financial_ledger WHERE source_uid = ?1 AND source_type = ?2 ORDER BY uid;",
+            statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, record.SaleUid);
+                raw.sqlite3_bind_int(statement, 2, SqliteCostFoldSource.SaleSourceType);
+            },
+            statement => new LedgerPosting(
+                raw.sqlite3_column_int(statement, 0),
+                Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 1), currency),
+                Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 2), currency),
+                raw.sqlite3_column_text(statement, 3).utf8_to_string() ?? string.Empty,
+                CatalogRead.NullableUid(statement, 4)));
+        if (legs.Count > 0)
+        {
+            var mirrored = PurchasePostings.Reversal(new LedgerJournal(legs), "sale void");
+            rows.AddRange(LedgerRows.For(mirrored, [.. mirrored.Lines.Select(_ => ids.NewId())], NumberedDocumentType.SalesInvoice,
+                record.Uid, record.BranchUid, terminal.DeviceOrdinal, instant.OccurredAtUtc, instant.BusinessDay,
+                timestamps.SystemClockUtc, timestamps.Monotonic, timestamps.Confidence));
         }
 
         rows.AddRange(CommissionRows.ForVoid(
