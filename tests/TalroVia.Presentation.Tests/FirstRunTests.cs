@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using TalroVia.Application.Onboarding;
 using TalroVia.Application.Onboarding.Access;
@@ -8,6 +10,7 @@ using TalroVia.Application.Security;
 using TalroVia.Composition;
 using TalroVia.Core.Localisation;
 using TalroVia.Domain.Security;
+using TalroVia.Presentation.Access;
 using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Tests;
@@ -51,6 +54,32 @@ public sealed class FirstRunTests
         }
         finally
         {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Escape_on_the_browser_wait_cancels_it_as_its_Cancel_button_does()
+    {
+        Environment.SetEnvironmentVariable("CLIENT_SECRET", "standin");
+        var (folder, launch, bound) = await StartTests.LaunchAsync();
+        try
+        {
+            using ApplicationHost host = bound;
+            host.Prepare();
+            Window window = new() { Content = host.ComposeStartupScreen(_ => { }) };
+            window.Show();
+            await StartTests.Until(() => window.GetVisualDescendants().OfType<SignInWithGoogleView>().Any());
+            ((SignInWithGoogleViewModel)window.GetVisualDescendants().OfType<SignInWithGoogleView>().Single().DataContext!).SignIn();
+            await StartTests.Until(() => window.GetVisualDescendants().OfType<ContinueInBrowserView>().Any());
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await StartTests.Until(() => window.GetVisualDescendants().OfType<SignInWithGoogleView>().Any());
+            window.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("CLIENT_SECRET", null);
             launch.Dispose();
             Directory.Delete(folder, recursive: true);
         }

@@ -23,6 +23,7 @@ public sealed partial class ContinueInBrowserView : UserControl
         ArgumentNullException.ThrowIfNull(viewModel);
         DataContext = viewModel;
         InitializeComponent();
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
         Loaded += OnLoaded;
     }
 
@@ -44,9 +45,10 @@ public sealed partial class ContinueInBrowserView : UserControl
 
     /// <summary>
     /// Posted at Loaded priority so ReportShown runs after the page has finished loading, not while
-    /// the Loaded event is still being raised.
+    /// the Loaded event is still being raised. Cancel takes the keyboard, so Escape has somewhere
+    /// to land once the button that opened this page is gone.
     /// </summary>
     private void OnLoaded(object? sender, RoutedEventArgs e) =>
         Dispatcher.UIThread.Post(
-            () => Model.ReportShown(), DispatcherPriority.Loaded);
+            () => { CancelButton.Focus(); Model.ReportShown(); }, DispatcherPriority.Loaded);
 }
