@@ -408,6 +408,51 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task A_restore_asks_in_counted_words_and_its_restart_brings_no_crash_notice_and_keeps_its_backup_checked()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        TalroVia.Application.Backup.BackupRecord taken;
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Blue Widget",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(250m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457" });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupBackup);
+            window.Content = shown[^1];
+            window.UpdateLayout();
+            BackupSettingsViewModel backup = shown[^1].GetVisualDescendants().Select(control => control.DataContext).OfType<BackupSettingsViewModel>().First();
+            await backup.TakeAsync();
+            taken = host.BackupHistory!.Recent(1).Single();
+            backup.SelectedChoice = backup.Choices[0];
+            await StartTests.Until(() => backup.CanRestore);
+            shown[^1].GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PrimaryActionButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Contains("with 0 sales and 1 product.", backup.Confirm!.Consequence);
+            await backup.RestoreAsync(taken.ArtifactPath, "RESTORE");
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+        }
+
+        var (_, restored, again) = await StartTests.LaunchAsync(folder);
+        try
+        {
+            Assert.Equal(TalroVia.Persistence.Recovery.ShutdownKind.Clean, restored.PreviousShutdown);
+            Assert.Equal(TalroVia.Application.Backup.BackupOutcome.Verified, again.BackupHistory!.Recent(5).Single(record => record.Uid == taken.Uid).Outcome);
+        }
+        finally
+        {
+            again.Dispose();
+            restored.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task The_save_key_on_the_invoice_design_saves_the_chosen_design()
     {
         await using Shop shop = await Shop.OpenAsync();

@@ -769,8 +769,8 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["when"] = when,
-                    ["sales"] = this.formatter.Count(info.ArtifactSales),
-                    ["products"] = this.formatter.Count(info.ArtifactProducts),
+                    ["sales"] = this.Counted(SetupStartOverStringKeys.CountSales, info.ArtifactSales),
+                    ["products"] = this.Counted(SetupStartOverStringKeys.CountProducts, info.ArtifactProducts),
                 }),
                 this.Localiser.Text(SetupBackupStringKeys.ConfirmButton),
                 // The typed word is matched ignoring case.
@@ -1456,6 +1456,10 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
     /// </summary>
     private string When(long unixSeconds)
         => this.formatter.DateAndTime(DateTimeOffset.FromUnixTimeSeconds(unixSeconds));
+
+    /// <summary>A counted word, "1 sale" or "3 sales", its number written by the formatter.</summary>
+    private string Counted(ResourceKey key, long count) => this.Localiser.Plural(key, (int)Math.Min(int.MaxValue, count),
+        new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = this.formatter.Count(count) });
 
     /// <summary>The badge word and tone for one backup-run outcome.</summary>
     private (string Text, Views.StatusTone Tone) Pill(BackupOutcome outcome) => outcome switch

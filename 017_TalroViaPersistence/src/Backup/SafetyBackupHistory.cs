@@ -64,4 +64,30 @@ public static class SafetyBackupHistory
             }
         });
     }
+
+    /// <summary>
+    /// A backup copies its own <c>backup_record</c> row while that row is still running, so a
+    /// store put back from it holds the backup unfinished. Each such row takes the finished values
+    /// the store the restore displaced holds for it.
+    /// </summary>
+    public static void FinishFrom(DatastoreConnection connection, string displacedPath)
+    {
+        ArgumentNullException.ThrowIfNull(connection);
+        SecurityRowStamp.Execute(connection, "ATTACH DATABASE ?1 AS displaced;",
+            statement => SQLitePCL.raw.sqlite3_bind_text(statement, 1, displacedPath));
+        try
+        {
+            SqliteCall.Execute(connection.Handle, """
+                UPDATE backup_record SET (finished_at_utc, artifact_bytes, outcome, detail, control_totals, schema_version) =
+                    (SELECT d.finished_at_utc, d.artifact_bytes, d.outcome, d.detail, d.control_totals, d.schema_version
+                     FROM displaced.backup_record d WHERE d.uid = backup_record.uid)
+                WHERE finished_at_utc IS NULL
+                  AND uid IN (SELECT uid FROM displaced.backup_record WHERE finished_at_utc IS NOT NULL);
+                """);
+        }
+        finally
+        {
+            SqliteCall.Execute(connection.Handle, "DETACH DATABASE displaced;");
+        }
+    }
 }

@@ -415,9 +415,12 @@ public sealed class LaunchSequence
         Guid? person = origin!.SignedInUid;
         try
         {
-            await writer.Submit(
-                connection => SafetyBackupHistory.Record(connection, safety, person, ordinal),
-                cancellationToken).ConfigureAwait(false);
+            string displaced = Path.Combine(location!.Folder, StagedRestore.DisplacedFileName);
+            await writer.Submit(connection =>
+            {
+                SafetyBackupHistory.Record(connection, safety, person, ordinal);
+                if (File.Exists(displaced)) SafetyBackupHistory.FinishFrom(connection, displaced);
+            }, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception exception) when (exception is not OperationCanceledException and not OutOfMemoryException)
         {
@@ -609,7 +612,9 @@ public sealed class LaunchSequence
                 return (DatastoreSessionMarker.MarkOpen(connection, session, opened), prior?.OpenedAtEffectiveUtc);
             }, cancellationToken).ConfigureAwait(false);
 
-            previousShutdown = previous.Shutdown;
+            // A restored store holds the marker of the run its backup was copied from, still open;
+            // the run before this one was the one that staged the restore and closed for it.
+            previousShutdown = RestoreApplied == RestoreVerdict.Staged ? ShutdownKind.Clean : previous.Shutdown;
             interruptedSessionOpenedAtUtc = previous.InterruptedOpenedAt;
 
             var pass = new RecoveryPass(writer, options.Monotonic, options.Clock, options.Ids, actor, null);
