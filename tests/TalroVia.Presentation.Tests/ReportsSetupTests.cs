@@ -401,7 +401,8 @@ public sealed class ReportsSetupTests
         await using Shop shop = await Shop.OpenAsync();
         var page = Assert.IsType<ReceiptDesignPageViewModel>(shop.Open(NavigationDestination.SetupReceiptDesign).DataContext);
         await page.LoadAsync();
-        Assert.Contains("each fits 48 characters on 80 mm paper, 32 on 58 mm", page.FooterNote);
+        Assert.Contains("lines of up to 32 characters", page.FooterNote);
+        Assert.EndsWith("at Larger 16 on 80 mm; 58 mm paper prints Larger as Large.", page.FooterSizeNote);
         Dispatcher.UIThread.RunJobs();
         Assert.All(shop.Page.GetVisualDescendants().OfType<TextBox>().Where(box => box.DataContext is ReceiptTextEntryViewModel),
             box => Assert.Equal(((ReceiptTextEntryViewModel)box.DataContext!).Limit, box.MaxLength));

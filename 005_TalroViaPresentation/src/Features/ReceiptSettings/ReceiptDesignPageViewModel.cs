@@ -1786,7 +1786,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
             ["two80"] = ReceiptTextSizes.ColumnsAt(FooterWide, 2).ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["two58"] = ReceiptTextSizes.ColumnsAt(FooterNarrow, 2).ToString(System.Globalization.CultureInfo.InvariantCulture),
             ["three80"] = ReceiptTextSizes.ColumnsAt(FooterWide, 3).ToString(System.Globalization.CultureInfo.InvariantCulture),
-            ["largest58"] = ReceiptTextSizes.Largest(FooterNarrow).ToString(System.Globalization.CultureInfo.InvariantCulture),
+            ["largest58"] = this.SizeNames()[ReceiptTextSizes.Largest(FooterNarrow) - 1],
         });
         this.Notify(nameof(this.FooterSizeNote));
         // Both papers' characters per line are quoted, so the note can compare the two papers.
