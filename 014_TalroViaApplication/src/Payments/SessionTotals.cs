@@ -11,7 +11,7 @@ namespace TalroVia.Application.Payments;
 /// </summary>
 /// <param name="OpeningFloat">The drawer float you started the day with.</param>
 /// <param name="GrossSales">Net sales before the flat discount.</param>
-/// <param name="Discounts">The flat order discount total.</param>
+/// <param name="Discounts">The sales' discount total, negative.</param>
 /// <param name="Tax">Reported, never added: gross already contains it.</param>
 /// <param name="CashTaken">Cash received into the drawer (receipt-time
 /// tender minus change).</param>
@@ -45,14 +45,14 @@ public readonly record struct SessionTotals(
 	public Money ExpectedCash =>
 		OpeningFloat + CashTaken + CashIn - CashOut - (CashRefunded ?? Money.Zero(OpeningFloat.Currency));
 
-	/// <summary>Net sales after the discount.</summary>
-	public Money NetSales => GrossSales - Discounts;
+	/// <summary>Net sales after the discount, which is negative.</summary>
+	public Money NetSales => GrossSales + Discounts;
 
-	/// <summary>Average gross sale; zero when nothing sold.</summary>
+	/// <summary>Average net sale; zero when nothing sold.</summary>
 	public Money AverageSale =>
 		SaleCount == 0
 			? Money.Zero(GrossSales.Currency)
-			: Money.FromScaledUnits(GrossSales.ScaledUnits / SaleCount,
+			: Money.FromScaledUnits(NetSales.ScaledUnits / SaleCount,
 			                        GrossSales.Currency);
 
 	/// <summary>An all-zero totals block in the given currency, for days

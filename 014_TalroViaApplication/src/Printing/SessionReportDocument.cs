@@ -39,7 +39,7 @@ public static class SessionReportDocument
             new ReceiptRule('-', ReceiptRuleKind.Line),
 
             Row(captions, OpeningFloat, totals.OpeningFloat),
-            Row(captions, Sales, totals.GrossSales),
+            Row(captions, Sales, totals.NetSales),
             Row(captions, Cash, totals.CashTaken),
             Row(captions, NonCash, totals.NonCashTaken),
             Row(captions, CashIn, totals.CashIn),

@@ -94,7 +94,7 @@ internal static class SaleDocumentRows
         long itemDiscount = 0, invoiceDiscount = 0, groupDiscount = 0, promotionDiscount = 0;
         foreach (var line in draft.Lines)
         {
-            itemDiscount += line.Calculated.Discount.ScaledUnits;
+            itemDiscount += (line.Calculated.Discount - line.Calculated.InvoiceDiscount).ScaledUnits;
             invoiceDiscount += line.Calculated.InvoiceDiscount.ScaledUnits;
             groupDiscount += line.Calculated.GroupDiscount.ScaledUnits;
             promotionDiscount += line.Calculated.PromotionDiscount.ScaledUnits;

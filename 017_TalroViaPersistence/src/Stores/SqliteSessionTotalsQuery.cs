@@ -117,10 +117,10 @@ public sealed class SqliteSessionTotalsQuery : ISessionTotalsQuery
             statement => raw.sqlite3_column_int64(statement, 0))[0];
 
         // Every scaled integer is read in the caller's currency; the sale count is narrowed
-        // from long to int.
+        // from long to int. Gross is the total before its discounts, which are stored negative.
         return new SessionTotals(
             opening,
-            Money.FromScaledUnits(sales.Item1, currency),
+            Money.FromScaledUnits(sales.Item1 - sales.Item2, currency),
             Money.FromScaledUnits(sales.Item2, currency),
             Money.FromScaledUnits(sales.Item3, currency),
             Money.FromScaledUnits(sums.Item1, currency),
