@@ -152,7 +152,7 @@ public sealed partial class ApplicationHost : IDisposable
                     null,
                     line.Quantity,
                     line.UnitPrice,
-                    line.Gross,
+                    line.Net - line.Discount,
                     "", "", "", "", null, null, line.InPack, null, "", null, "", null, null,
                     null, null, null, null))
                 .ToArray(),

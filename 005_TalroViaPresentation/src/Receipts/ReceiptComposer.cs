@@ -418,7 +418,7 @@ public static class ReceiptComposer
             rows.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.LabelOutstanding), formats.Amount(outstanding), ReceiptEmphasis.Bold));
         }
 
-        if (document.SettledToKhata is { } settled)
+        if (document.SettledToKhata is { } settled && !settled.IsZero)
         {
             rows.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.SettledToKhata), formats.Amount(settled)));
         }
