@@ -267,28 +267,94 @@ public sealed class SalesCounterTests
         }
     }
 
+    /// <summary>Sells the Blue Widget (100.00) in cash with 10 % off the whole bill, and answers its receipt.</summary>
+    private static async Task<TalroVia.Application.Printing.FinalisedDocumentReceipt> SellWithBillDiscountAsync(SalesView view, SalesViewModel screen, Window window)
+    {
+        Enter(view, window, Barcode);
+        await StartTests.Until(() => screen.Lines.Count == 1);
+        screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+        await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+        screen.DiscountField.Text = "10";
+        await screen.PerformHighlightedDiscountChoiceAsync();
+        screen.RequestCommand(SalesCommand.OpenPayment);
+        await StartTests.Until(() => screen.Payment is not null);
+        TalroVia.Application.Printing.FinalisedDocumentReceipt? receipt = null;
+        screen.Payment!.Settled += (_, settled) => receipt = settled.Outcome.Completion?.Receipt;
+        window.UpdateLayout();
+        PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+        paying.ApplyEntered();
+        paying.TakePayment();
+        await StartTests.Until(() => receipt is not null && screen.IsCompletionOpen);
+        return receipt!;
+    }
+
     [AvaloniaFact]
     public async Task A_discounted_sales_receipt_prints_lines_that_add_up_to_its_subtotal()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
         try
         {
-            Enter(view, window, Barcode);
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
-            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
-            screen.DiscountField.Text = "10";
-            await screen.PerformHighlightedDiscountChoiceAsync();
-            screen.RequestCommand(SalesCommand.OpenPayment);
-            await StartTests.Until(() => screen.Payment is not null);
-            TalroVia.Application.Printing.FinalisedDocumentReceipt? receipt = null;
-            screen.Payment!.Settled += (_, settled) => receipt = settled.Outcome.Completion?.Receipt;
-            window.UpdateLayout();
-            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
-            paying.ApplyEntered();
-            paying.TakePayment();
-            await StartTests.Until(() => receipt is not null);
-            Assert.Equal(receipt!.Totals.LineSubtotal, Assert.Single(receipt.Lines).LineTotal);
+            var receipt = await SellWithBillDiscountAsync(view, screen, window);
+            Assert.Equal(receipt.Totals.LineSubtotal, Assert.Single(receipt.Lines).LineTotal);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_bill_discount_counts_once_in_the_tills_gross_sales_discounts_and_net_sales()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            await SellWithBillDiscountAsync(view, screen, window);
+            var totals = host.SessionTotals.Read(host.RegisterSessions.LatestFor(host.RegisterUid.Value).Uid, host.BaseCurrency);
+            Assert.Equal((100m, -10m, 90m), (totals.GrossSales.ToDecimal(), totals.Discounts.ToDecimal(), totals.NetSales.ToDecimal()));
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_return_receipt_of_a_discounted_sale_prints_lines_that_add_up_and_no_account_credit_it_did_not_give()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: async opened =>
+        {
+            host = opened;
+            // Nothing listens on this port, so what is sent to the printer stays in the print queue to be read.
+            await opened.ConfigurePrinter.InvokeAsync(opened.Permissions.BeginActionAs(), new TalroVia.Application.Printing.PrinterConfigurationRequest(
+                Guid.NewGuid(), "Counter", "127.0.0.1:9", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true));
+        });
+        try
+        {
+            await SellWithBillDiscountAsync(view, screen, window);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            await screen.Completion!.PerformAsync(CompletionDestination.Receipt, null);
+            var job = host!.PrintJobs.Pending().Single(each => each.BusinessNumber.StartsWith("RTN", StringComparison.Ordinal));
+            string printed = System.Text.Encoding.Latin1.GetString(job.Payload.Span);
+            // The line reads before the discount, as the Subtotal (100.00) under it does; the refund went to cash.
+            Assert.Matches(@"x 100\.00 +100\.00", printed);
+            Assert.DoesNotContain("Credited to account", printed);
         }
         finally
         {
