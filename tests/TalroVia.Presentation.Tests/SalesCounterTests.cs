@@ -341,6 +341,10 @@ public sealed class SalesCounterTests
             // Nothing listens on this port, so what is sent to the printer stays in the print queue to be read.
             await opened.ConfigurePrinter.InvokeAsync(opened.Permissions.BeginActionAs(), new TalroVia.Application.Printing.PrinterConfigurationRequest(
                 Guid.NewGuid(), "Counter", "127.0.0.1:9", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true));
+            // A footer line set to Large prints double size.
+            foreach (var (setting, value) in new[] { (SettingsCatalog.ReceiptDesignFooterLines.Id, "Come again"), (SettingsCatalog.ReceiptDesignFooterSizes.Id, "2") })
+                await opened.SettingsAdministration.Receipt.InvokeAsync(opened.Permissions.BeginActionAs(), new SettingChange(
+                    setting, SettingScope.Business, Guid.Empty, SettingValue.FromText(value), ConsequenceAccepted: true));
         });
         try
         {
@@ -364,6 +368,7 @@ public sealed class SalesCounterTests
             // The line reads before the discount, as the Subtotal (100.00) under it does; the refund went to cash.
             Assert.Matches(@"x 100\.00 +100\.00", printed);
             Assert.DoesNotContain("Credited to account", printed);
+            Assert.Matches("\x1D!\x11 *Come again", printed);
         }
         finally
         {

@@ -449,10 +449,10 @@ public static class ReceiptComposer
 
         elements.Add(new ReceiptBlank());
         var alignment = design.FooterCentred ? ReceiptAlignment.Centre : ReceiptAlignment.Left;
-        var messages = (design.FooterMessages ?? []).Where(message => message.Trim().Length > 0).ToList();
+        var messages = (design.FooterMessages ?? []).Select((message, index) => (message, index)).Where(entry => entry.message.Trim().Length > 0).ToList();
         if (messages.Count > 0)
         {
-            elements.AddRange(messages.Select(message => new ReceiptText(message.Trim(), alignment)));
+            elements.AddRange(messages.Select(entry => new ReceiptText(entry.message.Trim(), alignment) { Scale = design.FooterSizeAt(entry.index) }));
         }
         else
         {
