@@ -675,6 +675,28 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task Levels_saved_with_no_reorder_quantity_open_with_an_empty_box_and_save_again()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Sugar 1kg");
+        var page = Assert.IsType<ReorderPageViewModel>(shop.Open<ReorderPageView>(NavigationDestination.StockReorder).DataContext);
+        await StartTests.Until(() => page.IsNoLevels || page.HasList, () => page.Refusal);
+        foreach (var quantity in new[] { "0", "" })
+        {
+            page.OpenLevels();
+            page.Levels.AddText = "Sugar";
+            await page.Levels.SearchAsync();
+            page.Levels.Add(Assert.Single(page.Levels.Found));
+            var row = Assert.Single(page.Levels.Rows);
+            (row.Minimum, row.ReorderPoint) = ("5", "10");
+            Assert.Equal("", row.ReorderQuantity);
+            row.ReorderQuantity = quantity;
+            Assert.True(await page.Levels.SaveAsync(), page.Levels.Notice);
+            await StartTests.Until(() => page.Rows.Any(listed => listed.ProductUid == product));
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_batch_is_found_by_its_lot_number_and_traced()
     {
         using Shop shop = await OpenShopAsync();

@@ -748,6 +748,13 @@ public sealed partial class ReorderLevelsViewModel : LocalisedViewModel
     private bool Read(ReorderLevelsRowViewModel row, string text, int box, out Quantity level)
     {
         level = default;
+        // An empty box keeps the level the product already has here, as the subtitle says.
+        if (text.Trim().Length == 0 && row.Seed.Levels is { } stored)
+        {
+            level = box switch { 0 => stored.Minimum, 1 => stored.ReorderPoint, _ => stored.ReorderQuantity };
+            return true;
+        }
+
         if (row.Rule is NumericRule numeric && numeric.TryRead(text.Trim(), out decimal value))
         {
             try
