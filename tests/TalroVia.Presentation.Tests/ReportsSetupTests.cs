@@ -409,6 +409,19 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task A_Large_footer_line_shows_twice_as_tall_in_the_receipt_preview()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        foreach (var (setting, value) in new[] { (SettingsCatalog.ReceiptDesignFooterLines.Id, "Come again"), (SettingsCatalog.ReceiptDesignFooterSizes.Id, "2") })
+            await shop.Host.SettingsAdministration.Receipt.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new SettingChange(
+                setting, SettingScope.Business, Guid.Empty, SettingValue.FromText(value), ConsequenceAccepted: true));
+        await Assert.IsType<ReceiptDesignPageViewModel>(shop.Open(NavigationDestination.SetupReceiptDesign).DataContext).LoadAsync();
+        Dispatcher.UIThread.RunJobs();
+        TextBlock line = shop.Page.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text?.Trim() == "Come again");
+        Assert.Equal(2 * line.Bounds.Height, ((Control)line.GetVisualParent()!).Bounds.Height, 1);
+    }
+
+    [AvaloniaFact]
     public async Task A_restore_asks_in_counted_words_and_its_restart_brings_no_crash_notice_and_keeps_its_backup_checked()
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
