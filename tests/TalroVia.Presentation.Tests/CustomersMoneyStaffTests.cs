@@ -284,6 +284,21 @@ public sealed class CustomersMoneyStaffTests
         Assert.Same(vouchers.Rows, page.GetVisualDescendants().OfType<BrarivanTable>().Single().ItemsSource);
         Assert.Contains("250", voucher.Issued);
         Assert.Equal("Bilal Traders", voucher.HolderName);
+
+        // Spent on a sale that is then voided, the store credit goes back on the voucher and the books agree.
+        await shop.Host.Sessions.Open.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+            shop.Host.RegisterUid!.Value, Money.Zero(shop.Host.BaseCurrency), string.Empty, string.Empty), CancellationToken.None);
+        counter.RequestCommand(SalesCommand.NewSale);
+        (_, counter) = await PayForBilalAsync(shop);
+        Guid sale = Guid.Empty;
+        counter.Payment!.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+        counter.Payment.SelectMethod(Assert.Single(counter.Payment.Methods, method => method.Method.BehaviourClass == PaymentBehaviourClass.Prepaid).Uid);
+        counter.Payment.ApplyEntered();
+        await counter.Payment.ConfirmAsync(CancellationToken.None);
+        await StartTests.Until(() => sale != Guid.Empty);
+        var voided = await shop.Host.Returns.Void.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), CancellationToken.None);
+        Assert.Equal(VoidVerdict.Voided, voided.Result.Verdict);
+        Assert.True(shop.Host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
     }
 
     [AvaloniaFact]

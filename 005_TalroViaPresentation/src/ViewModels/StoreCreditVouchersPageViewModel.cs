@@ -1700,7 +1700,8 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
                 case StoreCreditDirection.Redeemed:
                     held -= entry.Amount;
                     head = localiser.Text(StoreCreditVouchersStringKeys.EntryUsed);
-                    change = "− " + format.AmountPlain(entry.Amount);
+                    // A voided sale's use comes back as a negative use, and reads as added back.
+                    change = entry.Amount.ScaledUnits < 0 ? "+ " + format.AmountPlain(-entry.Amount) : "− " + format.AmountPlain(entry.Amount);
                     break;
                 case StoreCreditDirection.Revoked:
                     held -= entry.Amount;

@@ -1,4 +1,5 @@
 using SQLitePCL;
+using TalroVia.Application.Customers;
 using TalroVia.Application.Finance;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Sales;
@@ -231,6 +232,22 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
             rows.AddRange(LedgerRows.For(mirrored, [.. mirrored.Lines.Select(_ => ids.NewId())], NumberedDocumentType.SalesInvoice,
                 record.Uid, record.BranchUid, terminal.DeviceOrdinal, instant.OccurredAtUtc, instant.BusinessDay,
                 timestamps.SystemClockUtc, timestamps.Monotonic, timestamps.Confidence));
+        }
+
+        // What the bill took off store credit vouchers goes back on them, as the mirrored journal
+        // gives it back on the store-credit account: each redemption is undone by its negative.
+        foreach (var (voucher, taken) in CatalogRead.Many(connection,
+            "SELECT applies_to_uid, amount_e4 FROM store_credit_entry WHERE document_uid = ?1 AND direction = ?2;",
+            statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, record.SaleUid);
+                raw.sqlite3_bind_int(statement, 2, (int)StoreCreditDirection.Redeemed);
+            },
+            statement => (CatalogRead.NullableUid(statement, 0) ?? Guid.Empty, raw.sqlite3_column_int64(statement, 1))))
+        {
+            rows.Add(StoreCreditRows.Entry(ids.NewId(), voucher, StoreCreditDirection.Redeemed,
+                Money.FromScaledUnits(-taken, currency), record.Uid, record.SaleNumber, record.UserUid,
+                instant.BusinessDay, terminal.DeviceOrdinal, instant.OccurredAtUtc));
         }
 
         rows.AddRange(CommissionRows.ForVoid(
