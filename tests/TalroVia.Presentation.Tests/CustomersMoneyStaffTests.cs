@@ -289,6 +289,7 @@ public sealed class CustomersMoneyStaffTests
         await shop.Host.Sessions.Open.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
             shop.Host.RegisterUid!.Value, Money.Zero(shop.Host.BaseCurrency), string.Empty, string.Empty), CancellationToken.None);
         counter.RequestCommand(SalesCommand.NewSale);
+        await StartTests.Until(() => !counter.IsCompletionOpen);
         (_, counter) = await PayForBilalAsync(shop);
         Guid sale = Guid.Empty;
         counter.Payment!.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
