@@ -88,15 +88,23 @@ public sealed class CustomersMoneyStaffTests
         return uid;
     }
 
-    /// <summary>Scans the shop's product at the counter, picks Bilal and opens payment.</summary>
-    private static async Task<(SalesView View, SalesViewModel Counter)> PayForBilalAsync(Shop shop)
+    /// <summary>Scans the shop's product at the counter (typed, or handed to the entry line), picks Bilal and opens payment.</summary>
+    private static async Task<(SalesView View, SalesViewModel Counter)> PayForBilalAsync(Shop shop, bool typed = true)
     {
         var view = Assert.IsType<SalesView>(shop.Open(NavigationDestination.Sales));
         var counter = (SalesViewModel)view.DataContext!;
         view.OnPageShown(true);
-        view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
-        shop.Window.KeyTextInput("8964000123457");
-        shop.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        if (!typed)
+        {
+            counter.EntryText = "8964000123457";
+            Assert.Equal(ProductEntryOutcome.Added, counter.Submit());
+        }
+        else
+        {
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            shop.Window.KeyTextInput("8964000123457");
+            shop.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        }
         await StartTests.Until(() => counter.Lines.Count == 1);
         counter.RequestCommand(SalesCommand.SelectCustomer);
         await StartTests.Until(() => counter.IsCustomerPickerOpen);
@@ -290,7 +298,7 @@ public sealed class CustomersMoneyStaffTests
             shop.Host.RegisterUid!.Value, Money.Zero(shop.Host.BaseCurrency), string.Empty, string.Empty), CancellationToken.None);
         counter.RequestCommand(SalesCommand.NewSale);
         await StartTests.Until(() => !counter.IsCompletionOpen);
-        (_, counter) = await PayForBilalAsync(shop);
+        (_, counter) = await PayForBilalAsync(shop, typed: false);
         Guid sale = Guid.Empty;
         counter.Payment!.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
         counter.Payment.SelectMethod(Assert.Single(counter.Payment.Methods, method => method.Method.BehaviourClass == PaymentBehaviourClass.Prepaid).Uid);
