@@ -228,11 +228,15 @@ public sealed class ProductsStockTests
         await StartTests.Until(() => model.List.IsEmptyShop);
         shop.Window.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PART_Primary").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         model.Page.Price = "120";
+        bool saved = false;
+        model.Page.Changed += (_, _) => saved = true;
         shop.Window.UpdateLayout();
         shop.Window.GetVisualDescendants().OfType<TextBox>().Single(box => box.Name == "ProductName").Focus();
         Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(shop.Window, "Tea");
         Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.Enter, null);
-        await StartTests.Until(() => shop.Host.Products.List(false, 100).Items.Any(product => product.Name == "Tea"));
+        // The whole save, with its follow-up writes, ends before the shop is closed.
+        await StartTests.Until(() => saved);
+        Assert.Contains(shop.Host.Products.List(false, 100).Items, product => product.Name == "Tea");
     }
 
     [AvaloniaFact]
@@ -794,8 +798,11 @@ public sealed class ProductsStockTests
         tab.SelectedSupplierOption = tab.SupplierOptions.Single(option => Equals(option.Key, supplier));
         tab.AddChosen();
         Assert.Single(tab.Rows).IsPreferred = true;
+        bool formSaved = false;
+        page.Changed += (_, _) => formSaved = true;
         Press(view, page.SaveLabel);
-        await StartTests.Until(() => shop.Host.ProductSuppliers!.Store.PreferredFor([product]).GetValueOrDefault(product) == supplier);
+        await StartTests.Until(() => formSaved);
+        Assert.Equal(supplier, shop.Host.ProductSuppliers!.Store.PreferredFor([product]).GetValueOrDefault(product));
     }
 
     [AvaloniaFact]
