@@ -266,6 +266,23 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task The_print_above_amount_is_typed_on_the_rules_tab_and_saved()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupHardware);
+        var model = Assert.IsType<HardwarePageViewModel>(page.DataContext);
+        model.SelectTab(HardwarePageViewModel.RulesTab);
+        model.IsPolicyAbove = true;
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        AffixBox amount = page.GetVisualDescendants().OfType<AffixBox>().Single(box => box.IsEffectivelyVisible && box.BoxName == model.ThresholdRow.Label);
+        amount.Text = "500";
+        ClickSave(page, model);
+        await StartTests.Until(() => shop.Host.Settings.Effective(SettingsCatalog.PrintPolicyThresholdScaledUnits,
+            new SettingScopeContext(shop.Host.BranchUid, shop.Host.RegisterUid, null)).Value == 5_000_000);
+    }
+
+    [AvaloniaFact]
     public async Task A_saved_receipt_printer_is_listed_on_the_hardware_page()
     {
         await using Shop shop = await Shop.OpenAsync();

@@ -919,7 +919,21 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
     public MoneyAffix Affix { get; }
 
     /// <summary>The threshold as the shop's own currency text.</summary>
-    public string ThresholdText => thresholdText;
+    public string ThresholdText
+    {
+        get => thresholdText;
+        set
+        {
+            // Text that reads as an amount sets the threshold; unreadable text is kept as typed and
+            // marked, and the threshold keeps its saved amount, so Save has no value to send.
+            thresholdText = value ?? string.Empty;
+            thresholdInvalid = !formatter.TryParseAmount(thresholdText, out Money amount);
+            threshold.Current = thresholdInvalid ? threshold.Saved : amount.ScaledUnits;
+            Notify(nameof(ThresholdText));
+            Notify(nameof(ThresholdInvalid));
+            Reevaluate();
+        }
+    }
 
     public bool ThresholdInvalid => thresholdInvalid;
 
