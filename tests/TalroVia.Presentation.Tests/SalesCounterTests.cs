@@ -414,6 +414,61 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task An_other_item_sold_with_Ctrl_I_and_returned_reads_back_in_the_sales_report_and_the_returns_detail()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+                .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyPress(Key.I, RawInputModifiers.Control, PhysicalKey.I, null);
+            await StartTests.Until(() => screen.IsOtherItemOpen);
+            screen.OtherItemNameField.Text = "Paper gift bag";
+            screen.OtherItemPriceField.Text = "90";
+            await screen.ConfirmOtherItemAsync();
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 2);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+
+            // The bag goes back; its return line is stored as the sale line was.
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines.Single(line => line.Name.StartsWith("Paper", StringComparison.OrdinalIgnoreCase)).Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+
+            // The dashboard's sales read and the return's detail both read the bag back.
+            DateOnly today = DateOnly.FromDateTime(DateTime.UtcNow);
+            var summary = host!.SalesReports.Read(TalroVia.Application.Reporting.SalesSummaryRequest.For(
+                new TalroVia.Application.Reporting.ReportRange(today.AddDays(-1), today.AddDays(1))), includeCost: true);
+            Assert.Contains(summary.Products, product => product.ProductName.StartsWith("Paper", StringComparison.OrdinalIgnoreCase));
+            var returned = (await host.ReturnList.InvokeAsync(host.Permissions.BeginActionAs(), new ReturnHistorySearch(), TestContext.Current.CancellationToken)).Result!;
+            var detail = await host.ReturnDetails.InvokeAsync(host.Permissions.BeginActionAs(), Assert.Single(returned.Page.Rows).Uid, TestContext.Current.CancellationToken);
+            Assert.StartsWith("Paper", Assert.Single(detail.Result!.Lines).Line.ProductName, StringComparison.OrdinalIgnoreCase);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_named_customers_cash_sale_voided_pays_the_money_back_and_the_books_still_agree()
     {
         ApplicationHost? host = null;

@@ -181,7 +181,7 @@ internal static class SaleDocumentRows
                 SecurityRowStamp.BindUid(statement, 1, lineUid);
                 SecurityRowStamp.BindUid(statement, 2, context.DocumentUid);
                 raw.sqlite3_bind_int(statement, 3, index + 1);
-                OptionalUid(statement, 4, input.ProductUid);
+                SecurityRowStamp.BindUid(statement, 4, input.ProductUid);
                 CatalogRead.BindNullableUid(statement, 5, input.BatchUid);
                 CatalogRead.BindNullableUid(statement, 6, input.SerialUid);
                 raw.sqlite3_bind_text(statement, 7, input.ProductName);

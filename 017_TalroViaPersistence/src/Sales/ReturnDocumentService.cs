@@ -239,7 +239,7 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                 raw.sqlite3_bind_int64(statement, 8, allocation.Number);
                 Optional(statement, 9, document.SaleUid);
                 raw.sqlite3_bind_text(statement, 10, document.SaleNumber);
-                Optional(statement, 11, document.CustomerUid);
+                SecurityRowStamp.BindUid(statement, 11, document.CustomerUid);
                 raw.sqlite3_bind_text(statement, 12, document.CustomerName);
                 raw.sqlite3_bind_text(statement, 13, document.Reason);
                 raw.sqlite3_bind_int64(statement, 14, document.Goods.ScaledUnits);
@@ -448,7 +448,7 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                 SecurityRowStamp.BindUid(statement, 2, returnUid);
                 raw.sqlite3_bind_int(statement, 3, line.LineNo);
                 Optional(statement, 4, line.SaleLineUid);
-                Optional(statement, 5, line.ProductUid);
+                SecurityRowStamp.BindUid(statement, 5, line.ProductUid);
                 raw.sqlite3_bind_text(statement, 6, line.ProductName);
                 raw.sqlite3_bind_text(statement, 7, line.Quantity.Unit.Code);
                 raw.sqlite3_bind_int(statement, 8, line.Quantity.Unit.DecimalPlaces);
@@ -460,7 +460,7 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                 raw.sqlite3_bind_int64(statement, 14, line.Gross.ScaledUnits);
                 raw.sqlite3_bind_int(statement, 15, line.Restocked ? 1 : 0);
                 raw.sqlite3_bind_int(statement, 16, (int)line.Disposition);
-                Optional(statement, 17, line.DestinationLocationUid);
+                SecurityRowStamp.BindUid(statement, 17, line.DestinationLocationUid);
                 raw.sqlite3_bind_int64(statement, 18, line.UnitFactor == 0 ? line.Quantity.Unit.FactorToBase : line.UnitFactor);
                 if (line.PriceCap is { } cap)
                 {
