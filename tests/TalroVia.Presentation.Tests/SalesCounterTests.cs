@@ -449,6 +449,47 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_cash_sale_of_a_closed_till_voided_in_the_next_is_paid_out_of_that_till_which_closes_on_its_real_count()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            var sessions = host!.Sessions;
+            var register = host.RegisterUid!.Value;
+            Money Of(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            await sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                register, Of(1000m), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            window.UpdateLayout();
+            view.GetVisualDescendants().OfType<PaymentView>().Single().ApplyEntered();
+            view.GetVisualDescendants().OfType<PaymentView>().Single().TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            await sessions.Close.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.CloseRegisterSession(
+                register, Of(1100m), string.Empty, string.Empty, null), TestContext.Current.CancellationToken);
+            var first = host.RegisterSessions.LatestFor(register).Uid;
+            await sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                register, Of(2000m), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+
+            var voided = await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), TestContext.Current.CancellationToken);
+            Assert.Equal(VoidVerdict.Voided, voided.Result.Verdict);
+            // The 100 paid back leaves the open till; the closed one keeps the sale it took.
+            Assert.Equal(Of(1900m), host.SessionTotals.Read(host.RegisterSessions.LatestFor(register).Uid, host.BaseCurrency).ExpectedCash);
+            Assert.Equal(Of(1100m), host.SessionTotals.Read(first, host.BaseCurrency).ExpectedCash);
+            await sessions.Close.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.CloseRegisterSession(
+                register, Of(1900m), string.Empty, string.Empty, null), TestContext.Current.CancellationToken);
+            Assert.Equal(Of(0m), host.RegisterSessions.LatestFor(register).Variance);
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_credit_sale_the_finalisation_refuses_says_the_refusals_own_reason()
     {
         var (view, screen, window, close) = await OpenCounterAsync(host => host.ConfigurePaymentMethod.InvokeAsync(host.Permissions.BeginActionAs(),

@@ -11,6 +11,7 @@ using TalroVia.Core.Numbering;
 using TalroVia.Core.Sync;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Inventory;
+using TalroVia.Domain.Payments;
 using TalroVia.Persistence.Audit;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
@@ -232,6 +233,37 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
             rows.AddRange(LedgerRows.For(mirrored, [.. mirrored.Lines.Select(_ => ids.NewId())], NumberedDocumentType.SalesInvoice,
                 record.Uid, record.BranchUid, terminal.DeviceOrdinal, instant.OccurredAtUtc, instant.BusinessDay,
                 timestamps.SystemClockUtc, timestamps.Monotonic, timestamps.Confidence));
+        }
+
+        // A sale of a closed session stays in that session's figures, so the cash it took is paid
+        // back out of the drawer open now, as a paid-out movement as a customer refund writes one.
+        var paidBack = CatalogRead.Many(connection,
+            "SELECT coalesce(sum(amount_e4 - change_round_off_e4), 0) FROM payment WHERE sale_uid = ?1 AND method_class = 1;",
+            statement => SecurityRowStamp.BindUid(statement, 1, record.SaleUid),
+            statement => raw.sqlite3_column_int64(statement, 0))[0];
+        if (record.WasClosedSession && paidBack > 0)
+        {
+            var movementUid = ids.NewId();
+            rows.Add(new(
+                """
+                INSERT INTO cash_movement (uid, branch_uid, register_uid, session_uid, direction, amount_e4, reason, note, user_uid,
+                  approver_uid, reverses_uid, device_ordinal, occurred_at_utc, sys_clock_utc, boot_session_id, mono_ticks, time_confidence)
+                VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8, ?9, ?10, NULL, ?11, ?12, ?13, ?14, ?15, ?16);
+                """,
+                statement =>
+                {
+                    SecurityRowStamp.BindUid(statement, 1, movementUid);
+                    SecurityRowStamp.BindUid(statement, 2, record.BranchUid);
+                    Optional(statement, 3, record.RegisterUid);
+                    SecurityRowStamp.BindUid(statement, 4, record.SessionUid);
+                    raw.sqlite3_bind_int(statement, 5, (int)CashDirection.Out);
+                    raw.sqlite3_bind_int64(statement, 6, paidBack);
+                    raw.sqlite3_bind_text(statement, 7, "sale void");
+                    raw.sqlite3_bind_text(statement, 8, record.SaleNumber);
+                    SecurityRowStamp.BindUid(statement, 9, record.UserUid);
+                    Optional(statement, 10, record.ApproverUid);
+                    SaleDocumentRows.BindDeviceAndTime(statement, 11, terminal.DeviceOrdinal, timestamps);
+                }));
         }
 
         // What the bill took off store credit vouchers goes back on them, as the mirrored journal
