@@ -141,7 +141,7 @@ public sealed partial class ApplicationHost : IDisposable
     {
         SetupChecklistRow.Products => NavigationDestination.Products,
         SetupChecklistRow.Printer => NavigationDestination.SetupHardware,
-        SetupChecklistRow.PaymentMethods => NavigationDestination.SetupPointOfSale,
+        SetupChecklistRow.PaymentMethods => NavigationDestination.MoneyAccounts,
         SetupChecklistRow.Staff => NavigationDestination.StaffMembers,
         SetupChecklistRow.Returns => NavigationDestination.SetupReturns,
         SetupChecklistRow.StaffPermissions => NavigationDestination.StaffRoles,
@@ -152,12 +152,12 @@ public sealed partial class ApplicationHost : IDisposable
         SetupChecklistRow.PointOfSaleRules => NavigationDestination.SetupPointOfSale,
         SetupChecklistRow.CreditSales => NavigationDestination.CustomerCredit,
         SetupChecklistRow.OpeningBalances => NavigationDestination.MoneyAccounts,
-        SetupChecklistRow.DayStart => NavigationDestination.SetupPointOfSale,
+        SetupChecklistRow.DayStart => NavigationDestination.SetupBusiness,
         SetupChecklistRow.ReceiptDesign => NavigationDestination.SetupReceiptDesign,
         SetupChecklistRow.Numbering => NavigationDestination.SetupNumbering,
         SetupChecklistRow.LowStock => NavigationDestination.StockReorder,
         SetupChecklistRow.Alerts => NavigationDestination.SetupAlerts,
-        SetupChecklistRow.Devices => NavigationDestination.SetupHardware,
+        SetupChecklistRow.Devices => NavigationDestination.ProductsDevices,
         SetupChecklistRow.SecondComputer => NavigationDestination.SetupNetwork,
         SetupChecklistRow.PriceLists => NavigationDestination.ProductsPriceLists,
         SetupChecklistRow.CustomerGroups => NavigationDestination.CustomerGroups,
@@ -195,7 +195,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             SetupChecklistRow.Products => NavigationDestination.Products,
             SetupChecklistRow.Printer => NavigationDestination.SetupHardware,
-            SetupChecklistRow.PaymentMethods => NavigationDestination.SetupPointOfSale,
+            SetupChecklistRow.PaymentMethods => NavigationDestination.MoneyAccounts,
             SetupChecklistRow.Staff => NavigationDestination.StaffMembers,
             _ => throw new ArgumentOutOfRangeException(nameof(row), row, "A checklist row with no destination."),
         };

@@ -540,6 +540,17 @@ public sealed class ReportsSetupTests
             choice => Assert.DoesNotContain(choice.Value, choice.Name, StringComparison.Ordinal));
     }
 
+    [AvaloniaFact]
+    public async Task The_checklist_s_payment_methods_row_opens_the_accounts_page_that_lists_them()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupChecklist);
+        Func<Button?> open = () => page.GetVisualDescendants().OfType<Button>().FirstOrDefault(button => button.IsEffectivelyVisible && Equals(button.Tag, SetupChecklistRow.PaymentMethods));
+        await StartTests.Until(() => open() is not null);
+        open()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.IsType<MoneyAccountsPageViewModel>(shop.Page.DataContext);
+    }
+
     /// <summary>Presses the page's own Save button.</summary>
     private static void ClickSave(Control page, SettingsPageViewModel model)
     {
