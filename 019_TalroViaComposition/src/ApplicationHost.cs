@@ -150,7 +150,7 @@ public sealed partial class ApplicationHost : IDisposable
         SetupChecklistRow.BackupLocation => NavigationDestination.SetupBackup,
         SetupChecklistRow.TaxNumbers => NavigationDestination.SetupBusiness,
         SetupChecklistRow.PointOfSaleRules => NavigationDestination.SetupPointOfSale,
-        SetupChecklistRow.CreditSales => NavigationDestination.CustomerCredit,
+        SetupChecklistRow.CreditSales => NavigationDestination.SetupPointOfSale,
         SetupChecklistRow.OpeningBalances => NavigationDestination.MoneyAccounts,
         SetupChecklistRow.DayStart => NavigationDestination.SetupBusiness,
         SetupChecklistRow.ReceiptDesign => NavigationDestination.SetupReceiptDesign,

@@ -558,6 +558,27 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task The_business_day_start_is_typed_on_the_formats_tab_and_saved()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        // The day start is irreversible: the settings service asks for a checked backup first.
+        await shop.Host.TakeBackup.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Backup.BackupRequest(TalroVia.Application.Backup.BackupTrigger.Manual));
+        Control page = shop.Open(NavigationDestination.SetupBusiness);
+        var model = Assert.IsType<BusinessProfileSetupPageViewModel>(page.DataContext);
+        model.SelectTab("formats");
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        TimeBox day = page.GetVisualDescendants().OfType<TimeBox>().Single(box => box.IsEffectivelyVisible && box.AccessibleName == model.RowBy["day"].Label);
+        day.Text = "2:00 AM";
+        day.Commit();
+        model.Consequence!.Dialog.IsAcknowledged = true;
+        model.Consequence.Dialog.ConfirmCommand.Execute(null);
+        ClickSave(page, model);
+        await StartTests.Until(() => shop.Host.Settings.Effective(SettingsCatalog.BusinessDayBoundaryMinutes,
+            new SettingScopeContext(shop.Host.BranchUid, shop.Host.RegisterUid, null)).Value == 120);
+    }
+
+    [AvaloniaFact]
     public async Task The_checklist_s_payment_methods_row_opens_the_accounts_page_that_lists_them()
     {
         await using Shop shop = await Shop.OpenAsync();
@@ -566,6 +587,8 @@ public sealed class ReportsSetupTests
         await StartTests.Until(() => open() is not null);
         open()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.IsType<MoneyAccountsPageViewModel>(shop.Page.DataContext);
+        page.GetVisualDescendants().OfType<Button>().First(button => button.IsEffectivelyVisible && Equals(button.Tag, SetupChecklistRow.CreditSales)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.IsType<PointOfSalePageViewModel>(shop.Page.DataContext);
     }
 
     /// <summary>Presses the page's own Save button.</summary>
