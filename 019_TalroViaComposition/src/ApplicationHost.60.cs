@@ -7,6 +7,7 @@ using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Domain.Customers;
 using TalroVia.Domain.Payments;
+using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Sales;
 using TalroVia.Presentation.ViewModels;
 
@@ -81,7 +82,9 @@ public sealed partial class ApplicationHost : IDisposable
             InterfaceLanguages,
             FormatterNow(),
             session,
-            cart.CustomerDisplayName,
+            // A walk-in after a finished sale has no name on the cart; the link then reads walk-in,
+            // as the sales screen's own customer line does.
+            cart.CustomerDisplayName.Length > 0 ? cart.CustomerDisplayName : screen.Localiser.Text(StringKeys.SalesCustomerWalkin),
             SalesText.Chord(InterfaceLanguages, screen.ChordFor(SalesCommand.ConfirmPayment)),
             scope.ConfirmSaleAsync,
             scope.AbandonTender,

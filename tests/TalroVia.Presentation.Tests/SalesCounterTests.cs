@@ -267,8 +267,13 @@ public sealed class SalesCounterTests
             await StartTests.Until(() => screen.IsCompletionOpen);
             screen.RequestCommand(SalesCommand.NewSale);
             await StartTests.Until(() => !screen.IsCompletionOpen && screen.CustomerName == "Walk-in customer", () => screen.CustomerName);
-            // The walk-in's side panel names nobody.
+            // The walk-in's side panel names nobody, and the next payment's customer link reads walk-in.
             Assert.Empty(panel.Items);
+            screen.EntryText = Barcode;
+            screen.Submit();
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            Assert.Equal("Walk-in customer", screen.Payment!.CustomerName);
         }
         finally
         {
