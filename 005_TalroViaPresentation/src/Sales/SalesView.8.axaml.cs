@@ -181,6 +181,14 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         host?.Close();
     }
 
+    private void OnCounterProductConfirmed(object? sender, RoutedEventArgs e)
+    {
+        if (Screen is {} screen) Observe(screen.ConfirmCounterProductAsync());
+    }
+
+    private void OnCounterProductCancelled(object? sender, RoutedEventArgs e) =>
+        Screen?.CancelCounterProduct();
+
     private void OnAttachPickerChosen(object? sender, Guid productUid) =>
         Screen?.AttachPicker.Select(productUid);
 

@@ -121,7 +121,7 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public ObservableCollection<PaymentMethodOption> Methods { get; } = new();
     public IReadOnlyList<QuickTenderOption> QuickTenders { get; private set; } = Array.Empty<QuickTenderOption>();
     public IReadOnlyList<string> QuickTenderTexts { get; private set; } = Array.Empty<string>();
-    public IReadOnlyList<string> TenderLines { get; private set; } = Array.Empty<string>();
+    public IReadOnlyList<PaymentTenderRow> TenderLines { get; private set; } = Array.Empty<PaymentTenderRow>();
 
     /// <summary>The vouchers spent on this payment.</summary>
     public IReadOnlyList<StoreCreditVoucherUse> VoucherUses => voucherUses;
@@ -200,7 +200,12 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public static Symbol IconFor(PaymentMethod method)
     {
         ArgumentNullException.ThrowIfNull(method);
-        return method.BehaviourClass switch
+        return IconFor(method.BehaviourClass);
+    }
+
+    private static Symbol IconFor(PaymentBehaviourClass behaviour)
+    {
+        return behaviour switch
         {
             PaymentBehaviourClass.Cash => Symbol.Money,
             PaymentBehaviourClass.BankCard or PaymentBehaviourClass.CardWithDelay => Symbol.Payment,
@@ -599,7 +604,10 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         RemainingText = Formatter.Amount(Session.ExceedsCeiling ? Session.Outstanding : current.RemainingDue);
         ChangeText = Formatter.Amount(current.ChangeGiven);
         TenderLines = Session.SettledLines
-            .Select(line => $"{line.MethodName} {Formatter.Amount(line.Amount)}")
+            .Select(line => new PaymentTenderRow(line.LineNo, IconFor(line.MethodClass), line.MethodName, Formatter.Amount(line.Amount),
+                TradeInPanel is not null && Session.IsTradeInLine(line.LineNo), !Session.IsLocked(line.LineNo),
+                Localiser.Text(PaymentStringKeys.TradeInEdit), Localiser.Text(PaymentStringKeys.ActionRemoveTender),
+                Localiser.Text(PaymentStringKeys.LabelReference), line.Reference, line.Note))
             .ToArray();
     }
 }

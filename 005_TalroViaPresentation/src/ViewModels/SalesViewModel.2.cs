@@ -913,6 +913,36 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         Settle(outcome);
     }
 
+    /// <summary>Opens the form for attaching the unresolved scan to a product the cashier finds.</summary>
+    public void OpenCounterProductAttach()
+    {
+        if (!CanAttachCodeToProduct || entry.Unresolved is not { } prompt)
+        {
+            return;
+        }
+
+        counterCode = prompt.Code;
+        counterRefusal = string.Empty;
+        CounterProductFindText = string.Empty;
+        IsCreatingCounterProduct = false;
+        OpenOverlay(SalesOverlayKind.CounterProduct);
+        Refresh();
+    }
+
+    /// <summary>The attach form's find box label.</summary>
+    public string CounterProductFindLabel { get; private set; } = string.Empty;
+
+    /// <summary>The words typed to find the product to attach the code to; the attach list follows them.</summary>
+    public string CounterProductFindText
+    {
+        get => field;
+        set
+        {
+            field = value ?? string.Empty;
+            if (counterCatalog is not null) AttachPicker.Show(counterCatalog.Find(field.Trim(), ProductPickerViewModel.MaxVisibleResults));
+        }
+    } = string.Empty;
+
     /// <summary>Closes the form without acting — the code is no nearer resolved, and the notice stays.</summary>
     public void CancelCounterProduct()
     {

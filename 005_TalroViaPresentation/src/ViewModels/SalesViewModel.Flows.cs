@@ -689,6 +689,16 @@ public sealed partial class SalesViewModel
         DrawerConfirmLabel = Localiser.Text(SalesEntryStringKeys.DrawerConfirm);
         DrawerCancelLabel = Localiser.Text(SalesEntryStringKeys.DrawerCancel);
         PriceLabel = Localiser.Text(SalesEntryStringKeys.PriceLabel);
+        CreateProductOffer = Localiser.Text(SalesEntryStringKeys.UnresolvedCreate);
+        AttachCodeOffer = Localiser.Text(SalesEntryStringKeys.UnresolvedAttach);
+        CounterProductTitle = Localiser.Text(IsCreatingCounterProduct ? SalesEntryStringKeys.CounterProductCreateTitle : SalesEntryStringKeys.CounterProductAttachTitle);
+        CounterProductCodeLabel = Localiser.Text(SalesEntryStringKeys.CounterProductCode);
+        CounterProductNameLabel = Localiser.Text(SalesEntryStringKeys.CounterProductName);
+        CounterProductPriceLabel = Localiser.Text(SalesEntryStringKeys.CounterProductPrice);
+        CounterProductUnitLabel = Localiser.Text(SalesEntryStringKeys.CounterProductUnit);
+        CounterProductFindLabel = Localiser.Text(SalesEntryStringKeys.CounterProductFind);
+        CounterProductConfirmLabel = Localiser.Text(IsCreatingCounterProduct ? SalesEntryStringKeys.CounterProductCreateConfirm : SalesEntryStringKeys.CounterProductAttachConfirm);
+        CounterProductCancelLabel = Localiser.Text(SalesEntryStringKeys.CounterProductCancel);
         SwitchModeKeystroke = SalesText.Chord(Localiser, ChordFor(SalesCommand.SwitchSearchMode));
         SwitchModeLabel = Localiser.Text(StringKeys.SalesCommandProductSearch);
 

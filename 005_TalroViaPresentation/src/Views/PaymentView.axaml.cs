@@ -68,6 +68,7 @@ public sealed partial class PaymentView : UserControl
         AddHandler(InputElement.KeyDownEvent, OnRootKeyDown, RoutingStrategies.Tunnel);
         AttachTradeInSections();
         AttachStoreCreditSections();
+        TenderList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<PaymentTenderRow>((_, _) => BuildTenderRow());
         // Loaded covers the first showing; later Show calls focus by posting instead, because
         // Loaded does not fire again while the view stays attached.
         Loaded += OnLoaded;
