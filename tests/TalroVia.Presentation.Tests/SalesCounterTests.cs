@@ -740,4 +740,88 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>The shown button that reads <paramref name="content"/>.</summary>
+    private static Button Shown(Control root, string content) =>
+        root.GetVisualDescendants().OfType<Button>().Single(each => each.IsEffectivelyVisible && Equals(each.Content, content));
+
+    [AvaloniaFact]
+    public async Task A_payment_line_taken_off_by_its_remove_button_leaves_the_other_and_the_sale_completes_with_the_right_change()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Card");
+            payment.AmountField.Text = "30";
+            payment.ApplyEntered();
+            payment.AddTender();
+            payment.SelectMethod(payment.Methods.Single(each => each.Name == "Cash").Uid);
+            payment.AmountField.Text = "50";
+            payment.ApplyEntered();
+            payment.AddTender();
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            // The second line, Cash 50, is taken off by its own remove button; Card 30 stays.
+            paying.GetVisualDescendants().OfType<Button>().Single(each => each.Tag is 2 && each.IsEffectivelyVisible)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal(["Card"], payment.Session.SettledLines.Select(line => line.MethodName));
+            Money change = default;
+            payment.Settled += (_, settled) => change = settled.ChangeDue;
+            payment.AmountField.Text = "100";
+            payment.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            Assert.Equal(30m, change.ToDecimal());
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task An_unknown_code_becomes_a_product_from_the_counters_offer_and_sells()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, "8964009990011");
+            Shown(view, "Create a product").Command!.Execute(null);
+            await StartTests.Until(() => screen.IsCounterProductOpen);
+            window.UpdateLayout();
+            screen.CounterProductNameText = "Green Tea";
+            screen.CounterProductPriceText = "450";
+            Shown(view, "Create and add").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Assert.Equal("Green Tea", screen.Lines[0].Name);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task An_unknown_code_attached_to_a_found_product_sells_as_that_product()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, "8964001122334");
+            Shown(view, "Attach to a product").Command!.Execute(null);
+            await StartTests.Until(() => screen.IsCounterProductOpen);
+            window.UpdateLayout();
+            screen.CounterProductFindText = "Blue";
+            Assert.True(screen.AttachPicker.HasResults);
+            Shown(view, "Attach").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Assert.Equal("Blue Widget", screen.Lines[0].Name);
+            Enter(view, window, "8964001122334");
+            await StartTests.Until(() => screen.TotalQuantityText == "Total quantity: 2");
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
