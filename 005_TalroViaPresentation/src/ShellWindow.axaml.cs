@@ -411,6 +411,8 @@ public sealed partial class ShellWindow : Window
     /// <summary>The session menu's sign-out item.</summary>
     private void OnSignOut(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestSignOut();
 
+    private void OnShutDown(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestShutDown();
+
     /// <summary>
     /// Activates the licence-condition chip.
     /// </summary>
