@@ -131,6 +131,8 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         Duration = new DurationPickerViewModel(localiser, formatter, () => DateOnly.FromDateTime(now().Date), () => DayOfWeek.Monday, null,
             [ReportPreset.Today, ReportPreset.Last7Days, ReportPreset.Last30Days, ReportPreset.ThisMonth, ReportPreset.PreviousMonth],
             ReportPreset.Last30Days, null, null, null, startsOnAnyDate: true);
+        // A range applied in the picker reads the account over it.
+        Duration.Applied += (_, _) => _ = ShowRangeAsync();
         // Words are resolved once here, so the page reads in the operator's language before its first open.
         Resolve();
     }

@@ -1,10 +1,12 @@
 namespace TalroVia.Presentation.ViewModels;
 
 using System;
+using System.Collections.ObjectModel;
 
 using TalroVia.Application.Customers;
 using TalroVia.Application.Input;
 using TalroVia.Core.Editions;
+using TalroVia.Core.Formatting;
 using TalroVia.Core.Input;
 using TalroVia.Domain.Customers;
 using TalroVia.Presentation.Localisation;
@@ -22,13 +24,17 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
     private bool showsMoreDetails;
     private string duplicateText = string.Empty;
     private string refusal = string.Empty;
+    private OpeningChoiceViewModel? selectedOpeningChoice;
 
-    public CustomerFormViewModel(ILocaliser localiser)
+    public CustomerFormViewModel(ILocaliser localiser, IValueFormatter formatter)
     {
         ArgumentNullException.ThrowIfNull(localiser);
+        ArgumentNullException.ThrowIfNull(formatter);
         this.localiser = localiser;
         NameField = new InputField(InputRules.For(InputKind.PersonName), localiser);
         PhoneField = new InputField(InputRules.For(InputKind.Phone), localiser);
+        OpeningAmount = new InputField(InputRules.Money(formatter.Profile), localiser);
+        Affix = MoneyAffix.From(formatter);
         // Typing in either field marks the drawer as holding work; Fill clears the mark after it writes them.
         NameField.PropertyChanged += OnFieldChanged;
         PhoneField.PropertyChanged += OnFieldChanged;
@@ -98,6 +104,34 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
     public string CloseLabel { get; private set; } = string.Empty;
     public string SaveLabel { get; private set; } = string.Empty;
     public string CreditBlockedLabel { get; private set; } = string.Empty;
+
+    /// <summary>Whether a new customer is asked for the balance owed either way before the program (the account's opening
+    /// balance); set where the account is composed.</summary>
+    internal bool OffersOpening { get; set; }
+
+    /// <summary>Nothing owed (0), they owe me (1), I owe them (2).</summary>
+    public ObservableCollection<OpeningChoiceViewModel> OpeningChoices { get; } = [];
+
+    public OpeningChoiceViewModel? SelectedOpeningChoice
+    {
+        get => selectedOpeningChoice;
+        set
+        {
+            if (value is null || selectedOpeningChoice == value)
+                return;
+            selectedOpeningChoice = value;
+            Notify();
+            Notify(nameof(IsOpeningAmountVisible));
+        }
+    }
+
+    public InputField OpeningAmount { get; }
+    public MoneyAffix Affix { get; }
+    public bool IsOpeningBalanceVisible => OffersOpening && IsNew;
+    public bool IsOpeningAmountVisible => IsOpeningBalanceVisible && selectedOpeningChoice is { Kind: > 0 };
+    public string OpeningDirectionLabel { get; private set; } = string.Empty;
+    public string OpeningDirectionHint { get; private set; } = string.Empty;
+    public string OpeningAmountLabel { get; private set; } = string.Empty;
 
     /// <summary>Whether anything was typed since the drawer opened.</summary>
     public bool IsDirty { get; private set; }
@@ -227,6 +261,9 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         GroupUid = customer?.GroupUid;
         IsCreditBlocked = customer?.IsCreditBlocked ?? false;
         ShowsMoreDetails = false;
+        OpeningAmount.Text = string.Empty;
+        OpeningAmount.ClearMessage();
+        selectedOpeningChoice = null;
         IsDirty = false;
         refusal = string.Empty;
         duplicateText = string.Empty;
@@ -251,5 +288,14 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         CloseLabel = localiser.Text(CustomerPageStringKeys.Cancel);
         SaveLabel = localiser.Text(CustomerPageStringKeys.Save);
         CreditBlockedLabel = localiser.Text(CustomersStringKeys.CreditBlockedLabel);
+        OpeningDirectionLabel = localiser.Text(CustomerPageStringKeys.OpeningQuestion);
+        OpeningDirectionHint = localiser.Text(CustomerPageStringKeys.OpeningHint);
+        OpeningAmountLabel = localiser.Text(CustomerPageStringKeys.OpeningAmount);
+        int chosen = selectedOpeningChoice?.Kind ?? 0;
+        OpeningChoices.Clear();
+        OpeningChoices.Add(new OpeningChoiceViewModel(0, localiser.Text(CustomerPageStringKeys.OpeningNothing)));
+        OpeningChoices.Add(new OpeningChoiceViewModel(1, localiser.Text(CustomerPageStringKeys.OpeningTheyOwe)));
+        OpeningChoices.Add(new OpeningChoiceViewModel(2, localiser.Text(CustomerPageStringKeys.OpeningIOwe)));
+        selectedOpeningChoice = OpeningChoices[chosen];
     }
 }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 
 using TalroVia.Application.Customers;
 using TalroVia.Application.Security;
+using TalroVia.Core.Monetary;
 using TalroVia.Presentation.Localisation;
 
 // The drawer's acts: open on a new or existing customer, save (create or edit), the duplicate notice a save
@@ -44,6 +45,15 @@ public sealed partial class CustomersViewModel
         if (!IsFormShowing)
             return false;
 
+        // An owing answer needs its amount before anything is saved.
+        Money opening = default;
+        bool owing = Form.IsOpeningAmountVisible;
+        if (owing && (Form.OpeningAmount.Check().Blocks || !Form.OpeningAmount.TryGetMoney(currency, out opening) || opening.ScaledUnits <= 0))
+        {
+            Form.OpeningAmount.Refuse(localiser.Text(CustomerPageStringKeys.OpeningAmountRequired));
+            return false;
+        }
+
         var edit = Form.ToEdit() with { GroupUid = GroupPicker is { } picker ? picker.Chosen : Form.GroupUid };
         var operation = Form.IsNew ? (GuardedOperation<CustomerEdit, CustomerOutcome>)admin.Create : admin.Edit;
         var outcome = await operation.InvokeAsync(actors.BeginActionAs(), edit).ConfigureAwait(true);
@@ -58,6 +68,13 @@ public sealed partial class CustomersViewModel
         {
             case CustomerVerdict.Applied:
             case CustomerVerdict.NoChange:
+                if (owing && khata is not null && now is not null)
+                {
+                    var set = await khata.SetOpeningBalance.InvokeAsync(actors.BeginActionAs(),
+                        new OpeningBalanceEntry(result.Uid, opening, Form.SelectedOpeningChoice?.Kind == 1, now(), string.Empty)).ConfigureAwait(true);
+                    if (set.Verdict != GuardVerdict.Executed || set.Result.Verdict != KhataVerdict.Applied)
+                        notifier.Warning(localiser.Text(CustomerPageStringKeys.OpeningRefusedLead) + " " + localiser.Text(CustomersStringKeys.OpeningHeading));
+                }
                 Form.Saved(result.Uid, result.Candidates);
                 notifier.Info(localiser.Text(CustomersStringKeys.Saved));
                 // A save with no duplicates to look at closes the drawer; one with duplicates stays open on them.

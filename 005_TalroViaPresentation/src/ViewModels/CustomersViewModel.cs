@@ -47,6 +47,8 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
     private readonly IDisposable? draftRegistration;
 
     private Func<PageKeys, CustomerHistoryViewModel>? buildHistory;
+    private KhataService? khata;
+    private Func<DateTimeOffset>? now;
     private CancellationTokenSource? reading;
     private int readVersion;
     private string searchText = string.Empty;
@@ -97,7 +99,7 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
             SalesCommand.PageFind, SalesCommand.PageNew, SalesCommand.PageSave, SalesCommand.PageRefresh);
         Confirm = new ConfirmationGate(() => localiser);
         Confirm.PropertyChanged += (_, _) => Notify(nameof(IsAnyDialogOpen));
-        Form = new CustomerFormViewModel(localiser);
+        Form = new CustomerFormViewModel(localiser, formatter);
         Form.PropertyChanged += OnFormChanged;
         // Agreeing to drop typed work closes the drawer.
         LeaveQuestion = new DraftLeaveQuestion(localiser, Form.Close);
@@ -250,6 +252,10 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
         ArgumentNullException.ThrowIfNull(account);
         ArgumentNullException.ThrowIfNull(now);
         Account = account;
+        // A new customer's opening balance is set on the account through the same khata.
+        this.khata = khata;
+        this.now = now;
+        Form.OffersOpening = true;
         account.CanSeeHistory = buildHistory is not null;
         account.EditRequested += (_, uid) => BeginEdit(uid);
         account.HistoryRequested += (_, uid) => OpenHistoryFor(uid);

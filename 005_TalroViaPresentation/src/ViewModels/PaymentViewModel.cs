@@ -126,6 +126,17 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     /// <summary>The vouchers spent on this payment.</summary>
     public IReadOnlyList<StoreCreditVoucherUse> VoucherUses => voucherUses;
 
+    /// <summary>The vouchers spent on this payment, each as its status card.</summary>
+    public IReadOnlyList<VoucherCard> VoucherCards => voucherUses.Select(use => new VoucherCard(
+        Localiser.Text(PaymentStringKeys.VoucherCardTitle),
+        Localiser.Text(PaymentStringKeys.VoucherCardValue), Formatter.Amount(use.Issued),
+        Localiser.Text(PaymentStringKeys.VoucherCardRedeemed), Formatter.Amount(use.Redeemed),
+        Localiser.Text(PaymentStringKeys.VoucherCardLeft), Formatter.Amount(use.Left),
+        Localiser.Text(PaymentStringKeys.VoucherCardExpires),
+        use.LastDay is { } day ? Formatter.BusinessDate(day) : Localiser.Text(PaymentStringKeys.VoucherCardNeverExpires))).ToList();
+
+    public bool HasVoucherCards => voucherUses.Count > 0;
+
     /// <summary>The trade-ins taken against this payment.</summary>
     public IReadOnlyList<TradeInEntry> AppliedTradeIns => Session.TradeIns;
 
