@@ -544,4 +544,95 @@ public sealed class CustomersMoneyStaffTests
         payTab.AmountField.Text = "1,500";
         Assert.False(members.IsDirty);
     }
+
+    /// <summary>Customers, a customer, See history: the box searches the open tab, whose documents show under the tab's
+    /// own name and readable column headers, over the page's own background.</summary>
+    [AvaloniaFact]
+    public async Task A_customers_history_is_searched_from_its_box_and_shows_its_sales_under_readable_headers()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(250m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = ProductType.NonStocked });
+        var (_, counter) = await PayForBilalAsync(shop);
+        counter.Payment!.AmountField.Text = "250";
+        counter.Payment.ApplyEntered();
+        await counter.Payment.ConfirmAsync(CancellationToken.None);
+        await StartTests.Until(() => counter.IsCompletionOpen);
+
+        Control page = shop.Open(NavigationDestination.CustomerList);
+        var customers = (CustomersViewModel)page.DataContext!;
+        customers.OpenHistoryFor(uid);
+        CustomerHistoryViewModel history = customers.History!;
+        await StartTests.Until(() => history.ShowsTabs && history.SoldTab!.Rows.Count == 1);
+        shop.Window.UpdateLayout();
+        CustomerHistoryView view = page.GetVisualDescendants().OfType<CustomerHistoryView>().Single();
+        Assert.NotNull(view.Background);
+        bool Shows(string text) => view.GetVisualDescendants().OfType<TextBlock>().Any(block => block.IsEffectivelyVisible && block.Text == text);
+        Assert.True(Shows(history.Tabs[0].Label));
+        Assert.True(Shows(history.SoldTab!.Words["number"]));
+        Assert.DoesNotContain(view.GetVisualDescendants().OfType<TextBlock>(), block => block.Text?.Contains(nameof(CustomerHistoryViewModel)) == true);
+
+        // Typed in the box and committed, a word no sale holds leaves none; the box cleared shows the sale again.
+        view.FocusSearch();
+        shop.Window.KeyTextInput("zzz");
+        shop.Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Assert.Equal("zzz", history.SearchText);
+        await StartTests.Until(() => history.SoldTab.Rows.Count == 0);
+        history.SearchText = string.Empty;
+        history.SearchNow();
+        await StartTests.Until(() => history.SoldTab.Rows.Count == 1);
+    }
+
+    /// <summary>Customers, a customer: the account's period picker reads only the chosen range, and Whole account reads
+    /// every line again.</summary>
+    [AvaloniaFact]
+    public async Task A_customers_account_shows_the_range_chosen_in_its_period_and_whole_account_shows_all_again()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        Control page = shop.Open(NavigationDestination.CustomerList);
+        var customers = (CustomersViewModel)page.DataContext!;
+        await customers.OpenAsync(Assert.Single(customers.Rows, candidate => candidate.Uid == uid));
+        CustomerAccountViewModel account = customers.Account!;
+        Assert.Single(account.Lines);
+        shop.Window.UpdateLayout();
+        DurationPicker picker = page.GetVisualDescendants().OfType<CustomerAccountView>().Single().GetVisualDescendants().OfType<DurationPicker>().Single();
+        Assert.Same(account.Duration, picker.ViewModel);
+
+        // The opening balance was yesterday: today's range holds no line of the account.
+        account.Duration.ChoosePreset(TalroVia.Application.Reporting.ReportPreset.Today);
+        Assert.True(account.Duration.Apply());
+        await StartTests.Until(() => account.Lines.Count == 0);
+        await account.ShowWholeAccountAsync();
+        Assert.Single(account.Lines);
+    }
+
+    /// <summary>Customers, New customer: the opening balance is asked, an owing answer without an amount is refused,
+    /// and the saved customer's account starts from it.</summary>
+    [AvaloniaFact]
+    public async Task A_new_customer_saved_with_an_opening_balance_owes_it_on_the_account()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.CustomerList);
+        var customers = (CustomersViewModel)page.DataContext!;
+        customers.BeginCreate();
+        shop.Window.UpdateLayout();
+        CustomerOpeningBalanceSection section = page.GetVisualDescendants().OfType<CustomerOpeningBalanceSection>().Single();
+        ListBox direction = section.GetVisualDescendants().OfType<ListBox>().Single();
+        Assert.True(direction.IsEffectivelyVisible);
+        customers.Form.NameField.Text = "Hina Stores";
+        customers.Form.PhoneField.Text = "0302 1234567";
+        direction.SelectedIndex = 1;
+        Assert.True(customers.Form.IsOpeningAmountVisible);
+        Assert.False(await customers.SaveAsync());
+        Assert.False(string.IsNullOrEmpty(customers.Form.OpeningAmount.Message));
+        customers.Form.OpeningAmount.Text = "750";
+        Assert.True(await customers.SaveAsync());
+
+        Guid uid = Assert.Single(customers.Rows, row => row.Name == "Hina Stores").Uid;
+        Assert.Equal(Money.FromDecimal(750m, shop.Host.BaseCurrency), shop.Host.CustomerLedger.BalanceOf(uid, PartyKind.Customer).Amount);
+        await customers.OpenAsync(Assert.Single(customers.Rows, row => row.Uid == uid));
+        Assert.Contains("750", Assert.Single(customers.Account!.Lines).Balance);
+    }
 }

@@ -306,7 +306,7 @@ public sealed class CustomerHistoryViewModel : LocalisedViewModel, IDisposable
 
     private CustomerHistoryContext ContextNow()
         => new(customerUid, name, header?.LinkedSupplierUid, FromDate, ToDate,
-            searchText.Trim(), Duration.IsAnyDate ? string.Empty : Duration.Dates);
+            searchText.Trim(), Duration.IsAnyDate ? null : Duration.Dates);
 
     private void ApplyTabs(CustomerHistoryHeader read)
     {
