@@ -462,6 +462,8 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         TalroVia.Presentation.DeviceCapture.IKnownDeviceLookup? knownDevices = null;
         ComposeKnownDeviceLookup(BuysFromCustomers, ref knownDevices);
+        TalroVia.Presentation.DeviceCapture.IDeviceCapturePanel devicePanel = null!;
+        ComposeDeviceCapturePanel(ref devicePanel);
         var formatter = FormatterNow();
         var model = new QuickPurchasePageViewModel(new QuickPurchaseServices(
                 Procurement.Record, Billing.QuickPreview, ProductSearch, Purchasing,
@@ -469,7 +471,7 @@ public sealed partial class ApplicationHost : IDisposable
                 Permissions, RouteToPurchasesPage, target => ComposeShell().CanNavigateTo(target), Ids.NewId, SellableLocationUid,
                 BaseCurrency, PartyLinks.BecomeSupplier, ProductPicking, Procurement.Pay,
                 new ViewSupplierPayableOperation(PurchaseBillBalances, audit, BaseCurrency, BranchUid, RegisterUid, CustomerLedger),
-                CustomerAdmin.Create, null, knownDevices, ParentVariants, EditionFeatures.Has(Feature.LotAndExpiryTracking),
+                CustomerAdmin.Create, devicePanel, knownDevices, ParentVariants, EditionFeatures.Has(Feature.LotAndExpiryTracking),
                 PurchasePrices, ReadPurchasePriceSettings, LibraryPickingFor(LibraryDocument.Purchase), null, FundsGuidance),
             InterfaceLanguages, formatter, Notifier,
             NewPurchaseSupplierPanel(),

@@ -159,6 +159,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         Customer.Created += OnCustomerCreated;
         Customer.Closed += OnCustomerDialogClosed;
         Customer.PropertyChanged += OnDialogPropertyChanged;
+        if (services.DeviceCapture is System.ComponentModel.INotifyPropertyChanged devices) devices.PropertyChanged += OnDialogPropertyChanged;
         ConstructVariants(localiser, formatter);
         Reset(false, false);
         Resolve();
