@@ -268,6 +268,79 @@ public sealed class ProductsStockTests
         Assert.All(stock.Rows, row => Assert.Equal(string.Empty, row.VariantLabel));
     }
 
+    /// <summary>A saved product given variants of each attribute's values, the page showing its Variants tab.</summary>
+    private static async Task<(ProductsPageView View, ProductsViewModel Page, ProductVariantsTab Tab)> VariantsTabAsync(
+        Shop shop, Guid product, params (string Name, string[] Values)[] attributes)
+    {
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var page = Assert.IsType<ProductsPageViewModel>(view.DataContext).Page;
+        page.BeginEdit(product);
+        await StartTests.Until(() => page.ShowsVariants && page.CanMakeVariantVocabulary);
+        foreach (var (name, values) in attributes)
+        {
+            page.BeginNewVariantAttribute();
+            page.NewAttributeName = name;
+            foreach (string value in values)
+            {
+                page.NewAttributeTyped = value;
+                page.CommitNewAttributeToken();
+            }
+            Assert.True(await page.CreateVariantAttributeAsync(), page.NewAttributeProblem);
+        }
+        page.IssueVariantBarcodes = false;
+        Assert.Equal(CatalogEditVerdict.Applied, await page.GenerateVariantsAsync());
+        int count = attributes.Aggregate(1, (product, attribute) => product * attribute.Values.Length);
+        await StartTests.Until(() => page.VariantGrid!.Rows.Count == count && page.VariantGridLines.Count == count);
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, page.VariantsTabLabel)).IsSelected = true;
+        view.UpdateLayout();
+        return (view, page, view.GetVisualDescendants().OfType<ProductVariantsTab>().Single());
+    }
+
+    [AvaloniaFact]
+    public async Task Saved_variants_are_listed_on_their_tab_where_one_is_given_a_barcode_and_one_has_its_stock_adjusted()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        Guid product = await shop.AddProductAsync("Khaddar Kurta");
+        var (view, page, tab) = await VariantsTabAsync(shop, product, ("Size", ["M", "L"]));
+        var rows = page.VariantGrid!.Rows;
+        await StartTests.Until(() => rows.All(row => row.ShowsGiveBarcode));
+        Assert.Contains(tab.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == "Khaddar Kurta M");
+        Guid medium = rows[0].Uid, large = rows[1].Uid;
+
+        // The second row's own button gives that variant alone a barcode at the page's save.
+        Press(tab, page.VariantWords.BarcodeGive);
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.Barcodes.ForProduct(large).Count == 1);
+        Assert.Empty(shop.Host.Barcodes.ForProduct(medium));
+
+        rows.Single(row => row.Uid == medium).Adjustment = "5";
+        Press(tab, page.SliceActionLabel);
+        await StartTests.Until(() => page.VariantGrid.Rows.Single(row => row.Uid == medium).OnHand.StartsWith("5 ", StringComparison.Ordinal), () => page.VariantGrid.Rows[0].OnHand);
+        // The rows read again after the adjustment still show the barcode given.
+        string given = shop.Host.Barcodes.ForProduct(large).Single().Value;
+        await StartTests.Until(() => page.VariantGrid.Rows.Single(row => row.Uid == large).BarcodeText == given);
+    }
+
+    [AvaloniaFact]
+    public async Task One_price_set_for_the_saved_variants_of_one_colour_is_saved_on_those_two()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Lawn Shirt");
+        var (view, page, tab) = await VariantsTabAsync(shop, product, ("Size", ["M", "L"]), ("Colour", ["White", "Black"]));
+        Assert.True(page.ShowsVariantBulkSet);
+        page.VariantFilterGroups.Single(group => group.Name == "Colour").Chips.Single(chip => chip.Name == "White").IsOn = true;
+        page.VariantBulkPrice = "2700";
+        Press(tab, page.VariantBulkApplyLabel);
+        Press(view, page.SaveLabel);
+        Money price(string name) => shop.Host.Products.VariantsOf(product, true).Single(each => each.Name == "Lawn Shirt " + name).RetailPrice!.Value;
+        await StartTests.Until(() => price("M White") == Money.FromDecimal(2700m, shop.Host.BaseCurrency));
+        Assert.Equal(Money.FromDecimal(2700m, shop.Host.BaseCurrency), price("L White"));
+        Assert.Equal(Money.FromDecimal(100m, shop.Host.BaseCurrency), price("M Black"));
+    }
+
     [AvaloniaFact]
     public async Task The_products_overview_shows_its_tiles_and_a_tile_opens_the_list()
     {

@@ -915,7 +915,7 @@ public sealed partial class ProductsViewModel
 
     /// <summary>
     /// Wires the grid's own lines into the screen: a keystroke there re-checks the barcode switch and tells the host the
-    /// product was edited, and a reload syncs the shown lines.
+    /// product was edited, and a reload syncs the shown lines and their barcodes.
     /// </summary>
     /// <param name="grid">The grid assembled beside the screen.</param>
     public void AttachVariantGrid(VariantGridViewModel grid)
@@ -929,7 +929,15 @@ public sealed partial class ProductsViewModel
             Notify(nameof(VariantsWithoutBarcodeText));
             NotifyEdited();
         };
-        grid.RowsReloaded += (_, _) => SyncVariantGridLines();
+        grid.RowsReloaded += (_, _) =>
+        {
+            SyncVariantGridLines();
+            // A reload (after an adjust or a share-out) reads the rows afresh, without their barcodes.
+            if (editing is { } parent && !editingIsVariant)
+            {
+                _ = RefreshVariantBarcodeCountAsync(parent);
+            }
+        };
     }
 
     /// <summary>

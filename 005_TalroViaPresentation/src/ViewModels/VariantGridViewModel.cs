@@ -451,6 +451,7 @@ public sealed class VariantGridViewModel : LocalisedViewModel
                 ShowsCost = ShowsCost,
                 ShowsLevels = ShowsLevels,
                 NumberKey = FigureKey,
+                Coordinates = variants.CoordinatesOf(variant.Uid),
             };
             row.Sku = row.LoadedSku = variant.Sku;
             row.Price = row.LoadedPrice = variant.RetailPrice is { } price ? formatter.Editable(price) : string.Empty;
