@@ -601,6 +601,84 @@ public sealed class ReportsSetupTests
     }
 
     /// <summary>A shop the first run's seeder set up on a fresh folder, its administrator signed in and the shell composed.</summary>
+    [AvaloniaFact]
+    public async Task The_backup_tab_shows_the_backup_folder_with_its_Change_folder_button()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        BackupSettingsView page = shop.Open(NavigationDestination.SetupBackup).GetSelfAndVisualDescendants().OfType<BackupSettingsView>().Single();
+        var backup = (BackupSettingsViewModel)page.DataContext!;
+        Assert.Equal(["backup", "restore", "history", "start_over"], backup.Tabs.Select(tab => tab.Key));
+        page.UpdateLayout();
+        Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == backup.FolderPath && text.IsEffectivelyVisible);
+        Assert.True(page.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, backup.ChangeFolderLabel)).IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task The_backup_page_s_history_tab_counts_the_records_before_a_chosen_day()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        BackupSettingsView page = shop.Open(NavigationDestination.SetupBackup).GetSelfAndVisualDescendants().OfType<BackupSettingsView>().Single();
+        var backup = (BackupSettingsViewModel)page.DataContext!;
+        backup.SelectTab(BackupSettingsViewModel.HistoryTab);
+        backup.PurgeKeepFrom = DateOnly.FromDateTime(DateTime.Now).AddDays(-1);
+        page.UpdateLayout();
+        Button count = page.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, backup.CountLabel));
+        Assert.True(count.IsEffectivelyVisible && count.IsEnabled);
+        count.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => backup.HasNothing || backup.HasCounts, () => backup.PurgeNotice);
+    }
+
+    [AvaloniaFact]
+    public async Task Count_accuracy_reads_its_report_again_when_its_period_changes()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsStock).DataContext);
+        family.Select(TalroVia.Presentation.Features.Reports.Stock.StockReports.CountAccuracyTab);
+        shop.Page.UpdateLayout();
+        CountAccuracyCardView card = shop.Page.GetVisualDescendants().OfType<CountAccuracyCardView>().Single();
+        var accuracy = (CountAccuracyCardViewModel)card.DataContext!;
+        await Task.Delay(500);
+        Dispatcher.UIThread.RunJobs();
+        int reads = 0;
+        accuracy.PropertyChanged += (_, change) => reads += string.IsNullOrEmpty(change.PropertyName) ? 1 : 0;
+        card.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = 0;
+        await StartTests.Until(() => reads > 0);
+        Assert.Equal(CountAccuracyPeriod.ThisMonth, accuracy.AccuracyPeriod.Period);
+    }
+
+    [AvaloniaFact]
+    public async Task Shut_down_in_the_session_menu_asks_the_program_to_shut_down()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        ShellViewModel shell = shop.Host.ComposeShell();
+        shell.ApplySession("Corner Shop", "Till", "Amna Khan");
+        ShellWindow window = new(shell);
+        window.Show();
+        Button initials = window.GetVisualDescendants().OfType<Button>().Single(button => button.Flyout is MenuFlyout);
+        initials.Flyout!.ShowAt(initials);
+        Dispatcher.UIThread.RunJobs();
+        bool asked = false;
+        shell.ShutDownRequested += (_, _) => asked = true;
+        ((MenuFlyout)initials.Flyout).Items.OfType<MenuItem>().Single(item => Equals(item.Header, shell.ShutDownLabel))
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(asked);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_return_reason_s_move_and_remove_buttons_are_named_for_their_reason()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupReturns);
+        var returns = (ReturnsPageViewModel)page.DataContext!;
+        returns.SelectTab("reasons");
+        page.UpdateLayout();
+        ReasonRowViewModel reason = returns.ReasonRows.First();
+        Button[] buttons = [.. page.GetVisualDescendants().OfType<Button>().Where(button => button.DataContext == reason)];
+        Assert.Equal([reason.MoveUpLabel, reason.MoveDownLabel, reason.RemoveLabel],
+            buttons.Select(button => Avalonia.Automation.AutomationProperties.GetName(button)));
+    }
+
     private sealed class Shop : IAsyncDisposable
     {
         private readonly string folder;
