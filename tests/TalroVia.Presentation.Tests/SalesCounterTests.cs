@@ -824,4 +824,33 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public void The_customer_displays_trade_in_tender_shows_the_traded_device_and_the_method_being_paid()
+    {
+        Currency rupees = Currency.Pkr;
+        var device = new TalroVia.Application.CustomerDisplay.CustomerDisplayTradeInDevice("Galaxy A15", string.Empty, "Galaxy A15",
+            TalroVia.Core.Devices.DeviceType.Phone, null, string.Empty, string.Empty);
+        var source = new TalroVia.Application.CustomerDisplay.FixedCustomerDisplayFrameSource(new TalroVia.Application.CustomerDisplay.CustomerDisplayFrame
+        {
+            Kind = TalroVia.Application.CustomerDisplay.CustomerDisplayFrameKind.Tender,
+            BusinessName = "Corner Mart",
+            Totals = TalroVia.Core.Documents.DocumentTotals.Compute(Money.FromDecimal(450m, rupees), Money.FromDecimal(0m, rupees)),
+            Tender = new TalroVia.Application.CustomerDisplay.CustomerDisplayTender(Money.FromDecimal(300m, rupees), [], "Cash", null, null),
+            TradeIns = new TalroVia.Application.CustomerDisplay.CustomerDisplayTradeIns(1, device, null, null),
+        });
+        var display = new TalroVia.Presentation.CustomerDisplay.CustomerDisplayViewModel(source,
+            () => new TalroVia.Application.CustomerDisplay.CustomerDisplayOptions { Layout = TalroVia.Application.CustomerDisplay.CustomerDisplayLayout.Spotlight },
+            () => new TalroVia.Core.Formatting.ValueFormatter(TalroVia.Core.Formatting.FormatProfile.Default, TalroVia.Core.Time.BusinessTimeZone.Resolve("UTC")),
+            new TalroVia.Presentation.CustomerDisplay.CustomerDisplayLanguageResolver(new TalroVia.Presentation.Localisation.EmbeddedCatalogSource(), () => "en"));
+        var panel = new TalroVia.Presentation.CustomerDisplay.CdTradeInTender { DataContext = display };
+        var window = new Window { Width = 1200, Height = 800, Content = panel };
+        window.Show();
+        window.UpdateLayout();
+        string[] shown = [.. panel.GetVisualDescendants().OfType<TextBlock>().Where(each => each.IsEffectivelyVisible).Select(each => each.Text ?? string.Empty)];
+        window.Close();
+        Assert.Contains("Galaxy A15", shown);
+        Assert.Contains("Cash", shown);
+        Assert.Contains("(paying now)", shown);
+    }
 }
