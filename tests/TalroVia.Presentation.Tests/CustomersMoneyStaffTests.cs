@@ -582,6 +582,10 @@ public sealed class CustomersMoneyStaffTests
         history.SearchText = string.Empty;
         history.SearchNow();
         await StartTests.Until(() => history.SoldTab.Rows.Count == 1);
+
+        // With no period and no search, a tab with nothing in it shows its own empty state.
+        history.SelectedTab = history.Tabs.Single(tab => tab.Label == history.ReturnsTab!.Title);
+        await StartTests.Until(() => history.ReturnsTab!.ShowsEmptyState);
     }
 
     /// <summary>Customers, a customer: the account's period picker reads only the chosen range, and Whole account reads
@@ -634,5 +638,75 @@ public sealed class CustomersMoneyStaffTests
         Assert.Equal(Money.FromDecimal(750m, shop.Host.BaseCurrency), shop.Host.CustomerLedger.BalanceOf(uid, PartyKind.Customer).Amount);
         await customers.OpenAsync(Assert.Single(customers.Rows, row => row.Uid == uid));
         Assert.Contains("750", Assert.Single(customers.Account!.Lines).Balance);
+    }
+
+    /// <summary>Staff: a salesperson's rate saved on their commission tab earns on two sales at the counter, and the
+    /// commission page names them with what they earned.</summary>
+    [AvaloniaFact]
+    public async Task A_rate_saved_on_the_staff_commission_tab_earns_on_two_sales_shown_on_the_commission_page()
+    {
+        using Shop shop = await SignedInAsync();
+        var on = await shop.Host.SettingsAdministration.General.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.SalespersonCommission.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+        Assert.Equal(GuardVerdict.Executed, on.Verdict);
+
+        // The owner is marked a salesperson at 5% on the commission tab's own controls.
+        Control page = shop.Open(NavigationDestination.StaffMembers);
+        var members = (StaffMembersPageViewModel)page.DataContext!;
+        await members.LoadAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        Assert.True(await members.OpenPersonAsync(owner));
+        await StartTests.Until(() => members.Tabs.Any(tab => tab is TalroVia.Presentation.Features.SalespersonCommission.StaffCommissionTabViewModel));
+        var commissionTab = members.Tabs.OfType<TalroVia.Presentation.Features.SalespersonCommission.StaffCommissionTabViewModel>().Single();
+        members.SelectedTab = commissionTab;
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        var tabView = page.GetVisualDescendants().OfType<TalroVia.Presentation.Features.SalespersonCommission.StaffCommissionTabView>().Single();
+        tabView.GetVisualDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, commissionTab.MarkLabel)).IsChecked = true;
+        Assert.True(commissionTab.IsSalesperson);
+        AffixBox rateBox = tabView.GetVisualDescendants().OfType<AffixBox>().Single(box => box.Name == "CommissionRateBox");
+        Assert.Same(commissionTab.RateField, rateBox.Field);
+        commissionTab.RateField.Text = "5";
+        await commissionTab.SaveAsync();
+        Assert.Equal(500, shop.Host.Users.Find(owner)!.CommissionRateBp);
+
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(250m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = ProductType.NonStocked });
+        for (int sale = 0; sale < 2; sale++)
+        {
+            var view = Assert.IsType<SalesView>(shop.Open(NavigationDestination.Sales));
+            var counter = (SalesViewModel)view.DataContext!;
+            view.OnPageShown(true);
+            counter.EntryText = "8964000123457";
+            Assert.Equal(ProductEntryOutcome.Added, counter.Submit());
+            await StartTests.Until(() => counter.Lines.Count == 1);
+            counter.OpenSalespersonChooser();
+            await StartTests.Until(() => counter.SalespersonModal!.IsOpen && counter.SalespersonModal.Chooser.HasRows);
+            Assert.True(counter.SalespersonModal!.Chooser.PickNumber(1));
+            counter.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => counter.Payment is not null);
+            counter.Payment!.AmountField.Text = "250";
+            counter.Payment.ApplyEntered();
+            await counter.Payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => counter.IsCompletionOpen);
+            counter.RequestCommand(SalesCommand.NewSale);
+        }
+
+        Control payPage = shop.Open(NavigationDestination.StaffPay);
+        var pay = (StaffPayPageViewModel)payPage.DataContext!;
+        await pay.LoadAsync();
+        pay.BeginCommission();
+        var commission = (TalroVia.Presentation.Features.SalespersonCommission.CommissionPageViewModel)pay.CommissionSurface!;
+        await StartTests.Until(() => commission.ShowsOverview && commission.Rows.Count == 1);
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        var commissionView = payPage.GetVisualDescendants().OfType<TalroVia.Presentation.Features.SalespersonCommission.CommissionPageView>().Single();
+        bool Shows(string text) => commissionView.GetVisualDescendants().OfType<TextBlock>().Any(block => block.IsEffectivelyVisible && block.Text == text);
+        var row = commission.Rows[0];
+        Assert.Contains("25.00", row.Earned);
+        Assert.True(Shows(row.Name));
+        Assert.True(Shows(row.Earned));
+        Assert.True(Shows(commission.ColEarned));
     }
 }
