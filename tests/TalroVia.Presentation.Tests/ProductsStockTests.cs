@@ -433,6 +433,80 @@ public sealed class ProductsStockTests
         Assert.Contains(view.GetVisualDescendants().OfType<DeviceCodeBox>(), box => box.Watermark == "IMEI numbers" && box.IsEffectivelyVisible);
     }
 
+    /// <summary>A serial-tracked Nokia with one unit taken in by the serials' own intake.</summary>
+    private static async Task<Guid> NokiaWithUnitAsync(Shop shop, string code)
+    {
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        shop.NumberAdjustments();
+        var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new SerialIntake(Guid.NewGuid(),
+            shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid,
+            [new DeviceIntakeRow(created.Result.ProductUid, [new DeviceCode(code, DeviceCodeKind.SerialNumber)])], Reason: MovementReason.OpeningStock));
+        Assert.Equal(GuardVerdict.Executed, intake.Verdict);
+        Assert.True(intake.Result!.Registered, intake.Result.Verdict + ": " + string.Join(",", intake.Result.Lines.Select(line => line.Verdict)));
+        return created.Result.ProductUid;
+    }
+
+    private static void PressNamed(Control within, string name)
+    {
+        var button = within.GetVisualDescendants().OfType<Button>()
+            .First(each => each.IsEffectivelyVisible && (Equals(each.Content, name) || Avalonia.Automation.AutomationProperties.GetName(each) == name));
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    }
+
+    [AvaloniaFact]
+    public async Task A_unit_opened_on_the_devices_page_shows_its_facts_and_history_and_its_edit_drawer_saves_a_price()
+    {
+        using Shop shop = await OpenShopAsync();
+        await NokiaWithUnitAsync(shop, "NK105SN0011");
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        await page.OpenUnitAsync("NK105SN0011");
+        shop.Window.UpdateLayout();
+        var unit = view.GetVisualDescendants().OfType<SerialUnitView>().Single();
+        await StartTests.Until(() => unit.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == "Serial number" && text.IsEffectivelyVisible),
+            () => page.Unit.IsOpen + "|" + string.Join(",", unit.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text)));
+        Assert.True(unit.GetVisualDescendants().OfType<DeviceTimelineView>().Single().IsEffectivelyVisible);
+        Assert.NotEmpty(page.Unit.Timeline.Rounds);
+
+        PressNamed(unit, page.Unit.EditText);
+        await StartTests.Until(() => page.Unit.EditDrawer.IsOpen);
+        shop.Window.UpdateLayout();
+        page.Unit.EditDrawer.Editor.SelectedCondition = page.Unit.EditDrawer.Editor.Conditions[0];
+        page.Unit.EditDrawer.Editor.PriceField.Text = "6800";
+        PressNamed(view.GetVisualDescendants().OfType<DeviceDrawerView>().Single(drawer => drawer.IsEffectivelyVisible), page.Unit.EditDrawer.SaveText);
+        await StartTests.Until(() => page.Unit.Device?.Passport.Price == Money.FromDecimal(6800m, shop.Host.BaseCurrency),
+            () => page.Unit.EditDrawer.IsOpen + "|" + page.Unit.EditDrawer.Editor.GeneralRefusal + "|" + page.Unit.EditDrawer.Editor.PriceField.Message + "|" + page.Unit.EditDrawer.Editor.ConditionMessage + "|" + page.Unit.Device?.Passport.Price);
+        Assert.False(page.Unit.EditDrawer.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task Serials_pasted_as_a_list_are_checked_and_added_and_one_already_in_stock_is_not()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid nokia = await NokiaWithUnitAsync(shop, "NK105SN0011");
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        page.BeginAdd(nokia);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<ComboBox>().Single(box => ReferenceEquals(box.ItemsSource, page.Add.Modes)).SelectedItem = page.Add.Modes[1];
+        shop.Window.UpdateLayout();
+        var group = page.Add.AllGroups[0];
+        var paste = view.GetVisualDescendants().OfType<TextBox>().Single(box => box.AcceptsReturn && box.IsEffectivelyVisible && ReferenceEquals(box.DataContext, group.Paste));
+        paste.Text = "NK105SN0021\nNK105SN0022\nNK105SN0023\nNK105SN0011";
+        var groupView = view.GetVisualDescendants().OfType<DeviceGroupView>().Single();
+        PressNamed(groupView, group.Paste!.CheckLabel);
+        await StartTests.Until(() => group.Paste.Lines.Count == 4 && group.Paste.ReadyCount == 3, () => group.Paste.Summary + "|" + string.Join(",", group.Paste.Lines.Select(line => line.Text + ":" + line.State + ":" + line.Reason)));
+        Assert.False(group.Paste.Lines.Single(line => line.Text == "NK105SN0011").IsReady);
+        shop.Window.UpdateLayout();
+        PressNamed(groupView, group.Paste.AddLabel);
+        Assert.Equal(["NK105SN0021", "NK105SN0022", "NK105SN0023"], group.Rows.Select(row => row.SerialField.Text));
+    }
+
     [AvaloniaFact]
     public async Task The_first_text_typed_into_the_add_units_product_box_stays_while_its_list_opens()
     {

@@ -620,4 +620,35 @@ public sealed class PurchasesTests
         Assert.Equal("Bill voided; its deliveries are waiting for a bill again.", bills.Notice);
         Assert.Equal(10m, shop.OnHand(rice));
     }
+
+    [AvaloniaFact]
+    public async Task Two_serials_scanned_in_the_device_panel_of_a_quick_purchase_go_onto_its_line()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Mobile Hub");
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        await quick.ChooseScanAsync(created.Result.ProductUid);
+        shop.Window.UpdateLayout();
+        var panel = Assert.IsType<DeviceCapturePanelViewModel>(quick.DeviceCapture);
+        Assert.True(quick.IsDevicesOpen);
+        var scan = view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible);
+        foreach (string code in new[] { "NK105SN0011", "NK105SN0012" })
+        {
+            panel.ScanField.Text = code;
+            scan.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(DeviceCodeBox.CommittedEvent));
+            await StartTests.Until(() => panel.Rows.Count > 0 && panel.Rows[^1].SerialField.Text == code && panel.CanPut);
+        }
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(button) == panel.PutLabel)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => !quick.IsDevicesOpen && Assert.Single(quick.Lines).Devices.Count == 2, () => panel.FooterText);
+    }
 }

@@ -55,7 +55,7 @@ public sealed partial class DeviceFactsEditorView : UserControl
 
         // General refusal notice
         GeneralRefusal = Register(names, new InlineNotice { Name = "GeneralRefusal", Tone = InlineNoticeTone.Danger });
-        BindTo(GeneralRefusal, InlineNotice.TextProperty, "GeneralRefusalText");
+        BindTo(GeneralRefusal, InlineNotice.TextProperty, "GeneralRefusal");
         BindTo(GeneralRefusal, IsVisibleProperty, "HasGeneralRefusal");
         page.Children.Add(GeneralRefusal);
 
@@ -66,7 +66,7 @@ public sealed partial class DeviceFactsEditorView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             ItemTemplate = new FuncDataTemplate<DeviceVariantChoice>((_, _) => BuildVariantChoiceItem()),
         });
-        BindTo(VariantSelect, ItemsControl.ItemsSourceProperty, "VariantChoices");
+        BindTo(VariantSelect, ItemsControl.ItemsSourceProperty, "Variants");
         ComboBoxSearch.SetDynamic(VariantSelect, true);
         BindTo(VariantSelect, SelectingItemsControl.SelectedItemProperty, "SelectedVariant", BindingMode.TwoWay);
         BindTo(VariantSelect, AutomationProperties.NameProperty, "VariantLabel");
@@ -74,7 +74,7 @@ public sealed partial class DeviceFactsEditorView : UserControl
         BindTo(variantField, FormField.LabelProperty, "VariantLabel");
         BindTo(variantField, FormField.HintProperty, "VariantHint");
         BindTo(variantField, FormField.MessageProperty, "VariantMessage");
-        BindTo(variantField, IsVisibleProperty, "ShowsVariantSelect");
+        BindTo(variantField, IsVisibleProperty, "ShowsVariant");
         page.Children.Add(variantField);
 
         // Device condition
@@ -85,12 +85,12 @@ public sealed partial class DeviceFactsEditorView : UserControl
             ItemTemplate = new FuncDataTemplate<DeviceConditionChoice>((_, _) => BuildConditionChoiceItem()),
         });
         ConditionChoices.Classes.Add("segmented");
-        BindTo(ConditionChoices, ItemsControl.ItemsSourceProperty, "ConditionChoices");
+        BindTo(ConditionChoices, ItemsControl.ItemsSourceProperty, "Conditions");
         BindTo(ConditionChoices, SelectingItemsControl.SelectedItemProperty, "SelectedCondition", BindingMode.TwoWay);
         BindTo(ConditionChoices, AutomationProperties.NameProperty, "ConditionLabel");
         FormField conditionField = new() { Content = ConditionChoices };
         BindTo(conditionField, FormField.LabelProperty, "ConditionLabel");
-        BindTo(conditionField, FormField.RequiredTextProperty, "ConditionRequiredText");
+        BindTo(conditionField, FormField.RequiredTextProperty, "RequiredText");
         BindTo(conditionField, FormField.MessageProperty, "ConditionMessage");
         page.Children.Add(conditionField);
 
@@ -124,7 +124,7 @@ public sealed partial class DeviceFactsEditorView : UserControl
         FormField costField = new() { Content = CostBox };
         BindTo(costField, FormField.LabelProperty, "CostLabel");
         BindTo(costField, FormField.HintProperty, "CostHint");
-        BindTo(costField, IsVisibleProperty, "ShowsCostReadOnly");
+        BindTo(costField, IsVisibleProperty, "ShowsFixedCost");
         prices.Children.Add(costField);
 
         // Both cost boxes use CostLabel as their accessible name, so screen readers hear the same
@@ -133,9 +133,9 @@ public sealed partial class DeviceFactsEditorView : UserControl
         BindTo(CostEditBox, AffixBox.FieldProperty, "CostField");
         FormField costEditField = new() { Content = CostEditBox };
         BindTo(costEditField, FormField.LabelProperty, "CostLabel");
-        BindTo(costEditField, FormField.HintProperty, "CostEditHint");
+        BindTo(costEditField, FormField.HintProperty, "CostCorrectHint");
         BindTo(costEditField, FormField.FieldProperty, "CostField");
-        BindTo(costEditField, IsVisibleProperty, "ShowsCostEdit");
+        BindTo(costEditField, IsVisibleProperty, "CanCorrectCost");
         prices.Children.Add(costEditField);
 
         // Cost correction reason
@@ -173,7 +173,7 @@ public sealed partial class DeviceFactsEditorView : UserControl
         });
         BatteryBox.Classes.Add("amount");
         BindTo(BatteryBox, AffixBox.FieldProperty, "BatteryField");
-        BindTo(BatteryBox, AffixBox.AffixProperty, "BatteryUnit");
+        BindTo(BatteryBox, AffixBox.AffixProperty, "PercentMark");
         BindTo(BatteryBox, AffixBox.BoxNameProperty, "BatteryLabel");
         FormField batteryField = new() { Content = BatteryBox };
         BindTo(batteryField, FormField.LabelProperty, "BatteryLabel");
@@ -200,26 +200,26 @@ public sealed partial class DeviceFactsEditorView : UserControl
         Grid ticks = new() { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 12 };
         page.Children.Add(ticks);
 
-        PtaTick = FactTick(names, "PtaTick", "IsChecked", "Title", "Hint");
+        PtaTick = FactTick(names, "PtaTick", "IsTicked", "Label", "Hint");
         // The tick's DataContext is rebound to the PtaFact object, so its own bindings made in
         // FactTick (IsChecked, Title, Hint) and the IsAvailable visibility binding below resolve
         // against that fact, not against the page's view model.
-        BindTo(PtaTick, DataContextProperty, "PtaFact");
-        BindTo(PtaTick, IsVisibleProperty, "IsAvailable");
+        BindTo(PtaTick, DataContextProperty, "Pta");
+        BindTo(PtaTick, IsVisibleProperty, "IsVisible");
         // Pta and Carrier share the two star columns of the grid; Locks sits on the page below
         // them at full width.
         Grid.SetColumn(PtaTick, 0);
         ticks.Children.Add(PtaTick);
 
-        CarrierTick = FactTick(names, "CarrierTick", "IsChecked", "Title", "Hint");
-        BindTo(CarrierTick, DataContextProperty, "CarrierFact");
-        BindTo(CarrierTick, IsVisibleProperty, "IsAvailable");
+        CarrierTick = FactTick(names, "CarrierTick", "IsTicked", "Label", "Hint");
+        BindTo(CarrierTick, DataContextProperty, "Carrier");
+        BindTo(CarrierTick, IsVisibleProperty, "IsVisible");
         Grid.SetColumn(CarrierTick, 1);
         ticks.Children.Add(CarrierTick);
 
-        LocksTick = FactTick(names, "LocksTick", "IsChecked", "Title", "Hint");
-        BindTo(LocksTick, DataContextProperty, "LocksFact");
-        BindTo(LocksTick, IsVisibleProperty, "IsAvailable");
+        LocksTick = FactTick(names, "LocksTick", "IsTicked", "Label", "Hint");
+        BindTo(LocksTick, DataContextProperty, "Locks");
+        BindTo(LocksTick, IsVisibleProperty, "IsVisible");
         page.Children.Add(LocksTick);
 
         // Price adjustment note
@@ -272,8 +272,8 @@ public sealed partial class DeviceFactsEditorView : UserControl
             Margin = new Thickness(28, 0, 0, 0),
             ItemTemplate = new FuncDataTemplate<CoverEndBox>((_, _) => BuildCoverEndItem()),
         });
-        BindTo(WarrantyEnds, ItemsControl.ItemsSourceProperty, "WarrantyEnds");
-        BindTo(WarrantyEnds, IsVisibleProperty, "ShowsWarrantyEnds");
+        BindTo(WarrantyEnds, ItemsControl.ItemsSourceProperty, "CoverEnds");
+        BindTo(WarrantyEnds, IsVisibleProperty, "ShowsEnds");
         WarrantySection.Children.Add(WarrantyEnds);
 
         TextBlock warrantyEmpty = new() { TextWrapping = TextWrapping.Wrap };
@@ -308,7 +308,7 @@ public sealed partial class DeviceFactsEditorView : UserControl
         FormField installedOnField = new() { Content = InstalledOnBox };
         BindTo(installedOnField, FormField.LabelProperty, "Label");
         BindTo(installedOnField, FormField.HintProperty, "Hint");
-        BindTo(installedOnField, FormField.MessageProperty, "Message");
+        BindTo(installedOnField, FormField.MessageProperty, "Error");
         installedOn.Children.Add(installedOnField);
 
         // The name scope is attached only after every named element is registered, then sealed
@@ -326,8 +326,8 @@ public sealed partial class DeviceFactsEditorView : UserControl
         box.Classes.Add("amount");
         // Currency paths are relative to the page's DataContext, so the symbol and its side are
         // shared by all amount boxes.
-        BindTo(box, AffixBox.AffixProperty, "Currency.Symbol");
-        BindTo(box, AffixBox.AffixBeforeProperty, "Currency.SymbolBefore");
+        BindTo(box, AffixBox.AffixProperty, "Affix.Text");
+        BindTo(box, AffixBox.AffixBeforeProperty, "Affix.Before");
         BindTo(box, AffixBox.BoxNameProperty, labelPath);
         return box;
     }
