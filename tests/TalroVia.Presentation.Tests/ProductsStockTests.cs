@@ -484,6 +484,30 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_unit_back_from_the_supplier_to_be_checked_is_checked_into_stock_from_its_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        await NokiaWithUnitAsync(shop, "NK105SN0012");
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        await page.OpenUnitAsync("NK105SN0012");
+        Guid unitUid = page.Unit.Device!.Passport.SerialUid;
+        foreach (var move in new[] { new DeviceSupplierMove(unitUid, DeviceSupplierDirection.Send), new DeviceSupplierMove(unitUid, DeviceSupplierDirection.Back, ReturnAs: SerialState.ToCheck) })
+            Assert.Equal(DeviceSupplierVerdict.Moved, (await shop.Host.DeviceSupplier.InvokeAsync(shop.Host.Permissions.BeginActionAs(), move)).Result);
+        await page.OpenUnitAsync("NK105SN0012");
+        shop.Window.UpdateLayout();
+        var unit = view.GetVisualDescendants().OfType<SerialUnitView>().Single();
+        PressNamed(unit, page.Unit.CheckText);
+        await StartTests.Until(() => page.Unit.CheckDrawer.IsOpen);
+        shop.Window.UpdateLayout();
+        var editor = page.Unit.CheckDrawer.Editor;
+        editor.SelectedCondition = editor.Conditions[0];
+        editor.PriceField.Text = "6500";
+        PressNamed(view.GetVisualDescendants().OfType<DeviceDrawerView>().Single(drawer => drawer.IsEffectivelyVisible), page.Unit.CheckDrawer.SaveText);
+        await StartTests.Until(() => page.Unit.Device?.Passport.State == SerialState.InStock, () => editor.GeneralRefusal);
+    }
+
+    [AvaloniaFact]
     public async Task Serials_pasted_as_a_list_are_checked_and_added_and_one_already_in_stock_is_not()
     {
         using Shop shop = await OpenShopAsync();

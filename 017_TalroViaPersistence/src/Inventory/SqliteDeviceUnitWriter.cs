@@ -117,7 +117,7 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
         return InTransaction(operation, stamped, connection =>
         {
             var update = SqliteSerialStore.UpdateFactsRow(after);
-            // The state guard makes this a compare-and-set: only a device still in repair becomes
+            // The state guard makes this a compare-and-set: only a device still to be checked becomes
             // available, so two concurrent checks cannot both succeed.
             SecurityRowStamp.Execute(connection, """
                 UPDATE serial SET state = ?2 WHERE uid = ?1 AND state = ?3;
@@ -125,7 +125,7 @@ public sealed class SqliteDeviceUnitWriter : IDeviceUnitWriter
             {
                 SecurityRowStamp.BindUid(statement, 1, after.Uid);
                 SQLitePCL.raw.sqlite3_bind_int(statement, 2, (int)SerialState.InStock);
-                SQLitePCL.raw.sqlite3_bind_int(statement, 3, (int)SerialState.InRepair);
+                SQLitePCL.raw.sqlite3_bind_int(statement, 3, (int)SerialState.ToCheck);
             });
             if (SQLitePCL.raw.sqlite3_changes(connection.Handle) == 0) return DeviceWriteResult.NotInExpectedState;
 
