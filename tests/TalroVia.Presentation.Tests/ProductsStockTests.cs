@@ -290,6 +290,7 @@ public sealed class ProductsStockTests
         page.IssueVariantBarcodes = false;
         Assert.Equal(CatalogEditVerdict.Applied, await page.GenerateVariantsAsync());
         int count = attributes.Aggregate(1, (product, attribute) => product * attribute.Values.Length);
+        await page.VariantGridReady;
         await StartTests.Until(() => page.VariantGrid!.Rows.Count == count && page.VariantGridLines.Count == count);
         Dispatcher.UIThread.RunJobs();
         view.UpdateLayout();
@@ -315,12 +316,14 @@ public sealed class ProductsStockTests
         Press(view, page.SaveLabel);
         await StartTests.Until(() => shop.Host.Barcodes.ForProduct(large).Count == 1);
         Assert.Empty(shop.Host.Barcodes.ForProduct(medium));
+        string given = shop.Host.Barcodes.ForProduct(large).Single().Value;
+        await page.VariantGridReady;
+        await StartTests.Until(() => page.VariantGrid.Rows.Single(row => row.Uid == large).BarcodeText == given);
 
-        rows.Single(row => row.Uid == medium).Adjustment = "5";
+        page.VariantGrid.Rows.Single(row => row.Uid == medium).Adjustment = "5";
         Press(tab, page.SliceActionLabel);
         await StartTests.Until(() => page.VariantGrid.Rows.Single(row => row.Uid == medium).OnHand.StartsWith("5 ", StringComparison.Ordinal), () => page.VariantGrid.Rows[0].OnHand);
         // The rows read again after the adjustment still show the barcode given.
-        string given = shop.Host.Barcodes.ForProduct(large).Single().Value;
         await StartTests.Until(() => page.VariantGrid.Rows.Single(row => row.Uid == large).BarcodeText == given);
     }
 

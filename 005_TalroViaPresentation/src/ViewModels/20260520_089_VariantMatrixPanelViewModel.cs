@@ -210,7 +210,7 @@ public sealed class VariantTabWords
     /// <summary>Gets the footnote saying the codes come to stay when the product is saved.</summary>
     public string BarcodeOnSave { get; }
 
-    /// <summary>Gets the barcode type's word.</summary>
+    /// <summary>Gets the prompt an empty barcode box shows.</summary>
     public string BarcodeType { get; }
 
     /// <summary>Gets the matrix's generate button's word.</summary>
