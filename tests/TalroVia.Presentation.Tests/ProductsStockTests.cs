@@ -860,4 +860,79 @@ public sealed class ProductsStockTests
             new TalroVia.Application.Interchange.Library.LibrarySearchRequest(), Guid.NewGuid(), [new(item.Uid)]));
         Assert.Equal(Money.FromDecimal(100m, shop.Host.BaseCurrency), shop.Host.Products.Find(product)?.RetailPrice);
     }
+
+    [AvaloniaFact]
+    public async Task Never_stocked_products_picked_on_the_list_are_archived_by_tidy()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid sugar = await shop.AddProductAsync("Sugar 1kg", "8964000123471");
+        Guid tea = await shop.AddProductAsync("Tea 950g", "8964000123488");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var list = Assert.IsType<ProductsPageViewModel>(view.DataContext).List;
+        await StartTests.Until(() => list.Rows.Count == 2);
+        list.SelectedChip = list.Chips.Single(chip => chip.Key == nameof(TalroVia.Application.Catalog.ProductWorklist.NeverStocked));
+        await StartTests.Until(() => list.IsNeverStockedList && list.Rows.Count == 2);
+        list.SelectPage();
+        await StartTests.Until(() => list.CanConfirmTidy, () => list.SelectedCount + " picked");
+        Press(view, list.TidyDialogName);
+        Assert.True(list.IsTidyOpen);
+        Press(view, list.TidyConfirmLabel);
+        await StartTests.Until(() => new[] { sugar, tea }.All(uid => shop.Host.Products.Find(uid)?.State == TalroVia.Domain.Catalog.ProductState.Archived));
+    }
+
+    [AvaloniaFact]
+    public async Task A_bulk_price_edit_is_listed_in_its_history_and_undone()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid sugar = await shop.AddProductAsync("Sugar 1kg", "8964000123471");
+        Guid tea = await shop.AddProductAsync("Tea 950g", "8964000123488");
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageView>(NavigationDestination.ProductsBulkEdit);
+        var page = Assert.IsType<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageViewModel>(view.DataContext);
+        page.Choose.Select(TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditStart.AllActive);
+        Press(view, page.Choose.Words["add_all"]);
+        await StartTests.Until(() => page.Choose.CanOpen);
+        await page.OpenAsync();
+        await StartTests.Until(() => page.IsGrid && page.Grid.Sheet.RowCount == 2);
+        int price = page.Grid.Sheet.Columns.Select((column, index) => (column, index)).First(each => each.column.Header == "Selling price").index;
+        page.Grid.CommitText(0, price, "120");
+        page.Grid.CommitText(1, price, "135");
+        await page.ReviewAsync();
+        await StartTests.Until(() => page.CanSave);
+        await page.SaveAsync();
+        await StartTests.Until(() => page.History.Rows.Count == 1 && page.IsHistoryShowing);
+        Assert.Equal(Money.FromDecimal(120m, shop.Host.BaseCurrency), shop.Host.Products.Find(sugar)?.RetailPrice);
+        Press(view, page.History.Words["close"]);
+        Press(view, page.Words["history_open"]);
+        await StartTests.Until(() => page.IsHistoryShowing);
+        Press(view, page.History.Words["undo"]);
+        await StartTests.Until(() => shop.Host.Products.Find(tea)?.RetailPrice == Money.FromDecimal(100m, shop.Host.BaseCurrency)
+            && shop.Host.Products.Find(sugar)?.RetailPrice == Money.FromDecimal(100m, shop.Host.BaseCurrency));
+    }
+
+    [AvaloniaFact]
+    public async Task A_test_sheet_for_pre_cut_sticker_sheets_is_sent()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Sugar 1kg");
+        var labels = await shop.LabelsForListedAsync(1);
+        await StartTests.Until(() => labels.IsSheet && labels.CanPrint);
+        labels.PaperIndex = (int)TalroVia.Presentation.Features.Labels.BarcodeLabelsPaper.PreCut;
+        await StartTests.Until(() => labels.CanTestSheet, () => labels.IsPreCut + "|" + labels.IsBusy + "|" + labels.IsSheet);
+        Press(shop.Window, labels.TestSheetLabel);
+        await StartTests.Until(() => shop.Host.PrintJobs.Pending().Count > 0, () => labels.DialogLead + "|" + labels.DialogText);
+    }
+
+    [AvaloniaFact]
+    public async Task The_columns_step_lists_every_named_column_past_the_thirtieth()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.ProductsImportView>(NavigationDestination.ProductsImport);
+        var flow = Assert.IsType<TalroVia.Presentation.Features.Interchange.ProductsImportPageViewModel>(view.DataContext).Flow;
+        string header = string.Join(",", new[] { "name", "price" }.Concat(Enumerable.Range(1, 33).Select(each => "note " + each)));
+        byte[] file = System.Text.Encoding.UTF8.GetBytes(header + "\nBasmati Rice 5kg,1850" + new string(',', 33) + "\n");
+        await flow.ChooseFileAsync("wide.csv", () => Task.FromResult(file));
+        await StartTests.Until(() => flow.Wizard.CanGoNext, () => flow.FileRefusal);
+        flow.Wizard.NextCommand.Execute(null);
+        await StartTests.Until(() => flow.ShowMatch && flow.ShownMatchRows.Count == 35, () => flow.ShownMatchRows.Count + " of " + flow.MatchRows.Count);
+    }
 }

@@ -19,6 +19,12 @@ public sealed partial class ProductImportStepsView : UserControl
     public ProductImportStepsView()
     {
         InitializeComponent();
+        DataContextChanged += (_, _) =>
+        {
+            if (watched is not null) watched.PropertyChanged -= OnModelChanged;
+            watched = Model;
+            if (watched is not null) watched.PropertyChanged += OnModelChanged;
+        };
     }
 
     /// <summary>
@@ -63,6 +69,10 @@ public sealed partial class ProductImportStepsView : UserControl
     private void OnDownloadProblemRows(object? sender, RoutedEventArgs e)
     {
         if (Model is { } flow) ImportStepsView.Observe(flow.DownloadProblemRowsAsync());
+    }
+    private void OnSavePictureList(object? sender, RoutedEventArgs e)
+    {
+        if (Model is { } flow) ImportStepsView.Observe(flow.SavePictureListAsync());
     }
     private void OnCancelImport(object? sender, RoutedEventArgs e) => Model?.CancelImport();
     private void OnOutcomePrimary(object? sender, RoutedEventArgs e) => Model?.AcceptOutcome();

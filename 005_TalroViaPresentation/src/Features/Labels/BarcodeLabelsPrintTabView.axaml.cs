@@ -162,6 +162,14 @@ public sealed partial class BarcodeLabelsPrintTabView : UserControl
         }
     }
 
+    private void OnTestSheet(object? sender, RoutedEventArgs e)
+    {
+        if (Model is { } model)
+        {
+            Observe(model.PrintTestSheetAsync());
+        }
+    }
+
     private void OnPrint(object? sender, RoutedEventArgs e)
     {
         if (Model is { } model)

@@ -465,7 +465,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     {
         BarcodeLabelsOutput.Roll => LabelRunOutput.Roll(services.RollDotsPerInch()),
 
-        _ when paper != BarcodeLabelsPaper.Laser => LabelRunOutput.Plain(cut),
+        _ when paper != BarcodeLabelsPaper.PreCut => LabelRunOutput.Plain(cut),
 
         _ => LabelRunOutput.PreCut(startLabel, NudgeMicrometres(nudgeAcross), NudgeMicrometres(nudgeDown)),
     };

@@ -88,6 +88,36 @@ public sealed partial class BulkEditPageView : UserControl
 
     private void OnSave(object? sender, RoutedEventArgs e) => _ = Model?.SaveAsync();
 
+    private void OnOpenHistory(object? sender, RoutedEventArgs e) => _ = Model?.OpenHistoryAsync();
+
+    private void OnCloseHistory(object? sender, RoutedEventArgs e) => Model?.History.Close();
+
+    private void OnDismissDialog(object? sender, RoutedEventArgs e) => Model?.DismissDialog();
+
+    private void OnLeaveDiscard(object? sender, RoutedEventArgs e) => Model?.LeaveDiscard();
+
+    private void OnLeaveKeepEditing(object? sender, RoutedEventArgs e) => Model?.LeaveKeepEditing();
+
+    private void OnLeaveKeepThem(object? sender, RoutedEventArgs e) => Model?.LeaveKeepThem();
+
+    private void OnToggleHistoryChanges(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is BulkEditHistoryRow row)
+            _ = Model?.History.ToggleChangesAsync(row);
+    }
+
+    private void OnShowMoreHistoryChanges(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is BulkEditHistoryRow row)
+            _ = Model?.History.ShowMoreChangesAsync(row);
+    }
+
+    private void OnUndoHistory(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is BulkEditHistoryRow row)
+            _ = Model?.History.UndoAsync(row);
+    }
+
     private void OnSettleFirst(object? sender, RoutedEventArgs e) =>
         ((sender as Control)?.DataContext as BulkEditSettleItem)?.Choose1();
 
