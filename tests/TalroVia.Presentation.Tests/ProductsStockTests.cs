@@ -195,6 +195,139 @@ public sealed class ProductsStockTests
         return list;
     }
 
+    /// <summary>The product page, composed by the host, with the product open on it.</summary>
+    private static async Task<(ProductsPageView View, ProductsViewModel Page)> EditAsync(Shop shop, Guid product)
+    {
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => model.IsLoaded);
+        model.Page.BeginEdit(product);
+        return (view, model.Page);
+    }
+
+    private static void ShowTab(Control view, string header)
+    {
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, header)).IsSelected = true;
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+    }
+
+    [AvaloniaFact]
+    public async Task A_pack_of_twelve_added_on_the_product_page_is_saved_archived_and_restored()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Tapal Danedar 95g");
+        var (view, page) = await EditAsync(shop, product);
+        Press(view, page.AddPackLabel);
+        var row = Assert.Single(page.PackRows);
+        row.UnitOption = row.UnitOptions.First();
+        (row.HoldsText, row.BarcodeText, row.PriceText) = ("12", "8964000555019", "1100");
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.Barcodes.Find("8964000555019")?.PackUid is not null,
+            () => $"{page.Status}|{row.SaveError}|{row.BarcodeError}|{row.UnitError}|{row.ResultText}|{shop.Host.PackLevels.ForProduct(product).Count}");
+        var level = Assert.Single(shop.Host.PackLevels.ForProduct(product));
+        Assert.Equal(Money.FromDecimal(1100m, shop.Host.BaseCurrency), level.SellPrice);
+        Assert.Equal(level.Uid, shop.Host.Barcodes.Find("8964000555019")?.PackUid);
+        page.BeginEdit(product);
+        // Reopened, the pack shows the barcode it holds.
+        Assert.Equal("8964000555019", Assert.Single(page.PackRows).BarcodeText);
+
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<Button>().Single(button => Equals(ToolTip.GetTip(button), Assert.Single(page.PackRows).RemoveLabel))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.PackLevels.ForProduct(product).Count == 0);
+        await StartTests.Until(() => page.HasArchivedPacks);
+        Press(view, page.ArchivedPacksLine);
+        Press(view, page.RestorePackLabel);
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.PackLevels.ForProduct(product).Count == 1);
+    }
+
+    [AvaloniaFact]
+    public async Task A_products_picture_stays_when_the_product_is_saved_again()
+    {
+        using Shop shop = await OpenShopAsync();
+        byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Tapal Danedar 95g", Price = Money.FromDecimal(110m, shop.Host.BaseCurrency), UnitCode = "piece", Image = png, ImageMediaType = "image/png",
+        });
+        Guid product = created.Result.ProductUid;
+        var (view, page) = await EditAsync(shop, product);
+        page.Price = "115";
+        bool saved = false;
+        page.Changed += (_, _) => saved = true;
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => saved);
+        Assert.Equal(Money.FromDecimal(115m, shop.Host.BaseCurrency), shop.Host.Products.Find(product)?.RetailPrice);
+        Assert.Equal(png, shop.Host.Products.Find(product)?.Image);
+    }
+
+    [AvaloniaFact]
+    public async Task Reset_levels_asks_and_then_clears_the_stored_levels()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Sugar 1kg");
+        var reorder = Assert.IsType<ReorderPageViewModel>(shop.Open<ReorderPageView>(NavigationDestination.StockReorder).DataContext);
+        await StartTests.Until(() => reorder.IsNoLevels || reorder.HasList, () => reorder.Refusal);
+        reorder.OpenLevels();
+        reorder.Levels.AddText = "Sugar";
+        await reorder.Levels.SearchAsync();
+        reorder.Levels.Add(Assert.Single(reorder.Levels.Found));
+        var row = Assert.Single(reorder.Levels.Rows);
+        (row.Minimum, row.ReorderPoint, row.ReorderQuantity) = ("5", "10", "24");
+        Assert.True(await reorder.Levels.SaveAsync(), reorder.Levels.Notice);
+
+        var (view, page) = await EditAsync(shop, product);
+        await StartTests.Until(() => page.CanResetLevels);
+        ShowTab(view, page.StockTabLabel);
+        Press(view, page.ResetLevelsLabel);
+        Assert.True(page.Confirm.IsOpen);
+        Press(view, page.Confirm.Prompt!.ConfirmLabel);
+        await StartTests.Until(() => !page.Confirm.IsOpen && page.ReorderPoint.Length == 0);
+        page.BeginEdit(product);
+        await StartTests.Until(() => page.ProductUid == product);
+        // The stored levels, 10 and 24 before, read back as cleared.
+        Assert.Equal(("0", "0"), (page.ReorderPoint, page.ReorderQuantity));
+    }
+
+    [AvaloniaFact]
+    public async Task A_barcode_is_generated_on_the_product_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Sugar 1kg");
+        var (view, page) = await EditAsync(shop, product);
+        int before = page.BarcodeRows.Count;
+        Press(view, page.GenerateBarcodeLabel);
+        await StartTests.Until(() => page.BarcodeRows.Count == before + 1);
+    }
+
+    [AvaloniaFact]
+    public async Task A_products_history_tab_lists_its_adjustment_and_opens_it()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Cooking Oil 1L", cost: 60m);
+        shop.NumberAdjustments();
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product)).QuantityText = "10";
+        Assert.Equal(AdjustmentPostResult.Posted, await editor.PostAsync());
+
+        var (view, page) = await EditAsync(shop, product);
+        await StartTests.Until(() => page.History!.HasRows);
+        ShowTab(view, page.HistoryTabLabel);
+        var history = view.GetVisualDescendants().OfType<ProductHistoryView>().Single();
+        shop.Shown.Clear();
+        Press(history, page.History!.Rows.Single(row => row.CanOpenDocument).Document);
+        Assert.IsType<AdjustmentsPageView>(Assert.Single(shop.Shown));
+    }
+
     [AvaloniaFact]
     public async Task A_product_made_after_start_is_found_by_the_start_of_its_name()
     {

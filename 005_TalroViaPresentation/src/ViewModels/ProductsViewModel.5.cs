@@ -360,6 +360,8 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     private void ReadPackLevels(Guid productUid)
     {
         openedLevels = packLevels?.ForProduct(productUid, true) ?? Array.Empty<PackLevel>();
+        foreach (var code in barcodes.ForProduct(productUid))
+            if (code.PackUid is { } pack) packBarcodes.TryAdd(pack, code.Value);
     }
 
     private void BuildPackRows(Guid productUid)

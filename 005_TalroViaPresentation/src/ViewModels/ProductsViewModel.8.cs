@@ -68,9 +68,9 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
                 MinSellingPrice = CanSeeCost ? typedFloor : product.MinSellingPrice,
                 Mrp = typedMrp,
                 TileColour = ChosenTileColour,
-                Image = pendingPicture,
+                Image = pendingPicture ?? (pictureWaiting ? product.Image : null),
                 ImageMediaType = pendingPicture is null
-                    ? string.Empty
+                    ? (pictureWaiting ? product.ImageMediaType : string.Empty)
                     : ProductImageIdentity.MediaTypeOf(pendingPicture) ?? "image/png",
                 ImageHash = pendingPicture is not null
                     ? ProductImageIdentity.Compute(pendingPicture)

@@ -157,7 +157,8 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         }
 
         // A code still in the barcode box is staged, or one issued, before anything is written.
-        if(!await PrepareBarcodesForSaveAsync(cancellationToken).ConfigureAwait(true))
+        if(!await PrepareBarcodesForSaveAsync(cancellationToken).ConfigureAwait(true)
+            || !await PreparePackBarcodesForSaveAsync(cancellationToken).ConfigureAwait(true))
         {
             SelectTabOwningTheRefusal();
             Refresh();

@@ -101,8 +101,13 @@ public sealed partial class ProductsViewModel
 
         PictureSummary = pictureRefused ? Localiser.Text(ProductsStringKeys.RefusedImageUnreadable) : string.Empty;
         Notify(nameof(PictureSummary));
+        Notify(nameof(Picture));
         NotifyEdited();
     }
+
+    /// <summary>The picture the product is saved with: the one chosen, else the one it holds.</summary>
+    public Avalonia.Media.Imaging.Bitmap? Picture => pendingPicture is { } chosen ? pictures.Draw(chosen)
+        : pictureWaiting && editing is { } uid && products.Find(uid)?.Image is { } held ? pictures.Draw(held) : null;
 
     /// <summary>Takes the picture off the product at the next save.</summary>
     public void RemovePicture()
@@ -112,6 +117,7 @@ public sealed partial class ProductsViewModel
         pictureRefused = false;
         PictureSummary = string.Empty;
         Notify(nameof(PictureSummary));
+        Notify(nameof(Picture));
         NotifyEdited();
     }
 

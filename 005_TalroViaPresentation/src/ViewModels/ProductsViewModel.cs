@@ -520,6 +520,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             lastVerdict = CatalogEditVerdict.Applied;
         }
 
+        Confirm.Close();
         Refresh();
         Announce();
     }
