@@ -307,7 +307,7 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
-    public async Task A_products_history_tab_lists_its_adjustment_and_opens_it()
+    public async Task A_product_opened_from_the_dashboard_shows_its_history_which_opens_its_adjustment()
     {
         using Shop shop = await OpenShopAsync();
         Guid product = await shop.AddProductAsync("Cooking Oil 1L", cost: 60m);
@@ -319,9 +319,16 @@ public sealed class ProductsStockTests
         Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product)).QuantityText = "10";
         Assert.Equal(AdjustmentPostResult.Posted, await editor.PostAsync());
 
-        var (view, page) = await EditAsync(shop, product);
-        await StartTests.Until(() => page.History!.HasRows);
-        ShowTab(view, page.HistoryTabLabel);
+        var dashboard = Assert.IsType<ProductsDashboardViewModel>(shop.Open<ProductsDashboardView>(NavigationDestination.ProductsDashboard).DataContext);
+        shop.Shown.Clear();
+        dashboard.OpenProduct(product);
+        var view = Assert.IsType<ProductsPageView>(shop.Shown.Last());
+        shop.Window.Content = view;
+        var page = Assert.IsType<ProductsPageViewModel>(view.DataContext).Page;
+        await StartTests.Until(() => page.ProductUid == product && page.History!.HasRows);
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        // Opened from the dashboard for its history, the product shows its History tab.
         var history = view.GetVisualDescendants().OfType<ProductHistoryView>().Single();
         shop.Shown.Clear();
         Press(history, page.History!.Rows.Single(row => row.CanOpenDocument).Document);

@@ -65,6 +65,11 @@ public sealed partial class ProductPageView : UserControl
         // The Background post runs after layout has settled, so it catches controls that were not
         // yet ready at Loaded.
         Dispatcher.UIThread.Post(ShowFromTheStart, DispatcherPriority.Background);
+        // A product opened for its history (ProductsIntent.ProductHistory) shows the History tab.
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (Model?.SelectedTab == (int)ProductFormTab.History) PageTabs.SelectedItem = HistoryTab;
+        }, DispatcherPriority.Loaded);
     }
 
     private void OnKeyDownBubble(object? sender, KeyEventArgs e)
