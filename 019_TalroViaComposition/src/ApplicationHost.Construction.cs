@@ -774,6 +774,10 @@ public sealed partial class ApplicationHost
             ProductAvailability);
         AttachCounterVariants(counterStock);
         AttachCounterSerials();
+        // The till's lots: which batch to sell, and the expiry and FEFO overrides a pick may need.
+        ProductEntry.UseBatches(Batches, new OverrideExpiryOperation(audit, BranchUid, RegisterUid,
+                () => Settings.Effective(SettingsCatalog.ExpiryOverrideReasonRequired, new SettingScopeContext(BranchUid, RegisterUid, null)).Value),
+            new OverrideFefoOperation(audit, BranchUid, RegisterUid), BusinessCalendar());
         ShortcutOverrides = new SqliteShortcutOverrideStore(writer, clock, confidence, deviceOrdinal);
         SaveShortcutProfile = new SaveShortcutProfileOperation(ShortcutOverrides, () => Permissions.UserUid is { } user
                 ? UserRoles.RolesOf(user).Select(role => role.Uid).ToList()

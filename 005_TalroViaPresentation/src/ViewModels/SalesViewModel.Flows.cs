@@ -259,6 +259,27 @@ public sealed partial class SalesViewModel
     /// <summary>Whether the batch choice is open.</summary>
     public bool IsBatchChoiceOpen => layers.Contains(SalesOverlayKind.BatchChoice);
 
+    public string BatchChoiceTitle => Localiser.Text(SalesEntryStringKeys.BatchTitle);
+    public string BatchCancelText => Localiser.Text(SalesEntryStringKeys.BatchCancel);
+
+    /// <summary>Why an expired batch is sold anyway; handed with the pick.</summary>
+    public string BatchOverrideReason { get; set; } = string.Empty;
+
+    /// <summary>Whether the expired-batch question stands over the batch choice: the pick waits on a reason.</summary>
+    public bool IsExpiredBatchOpen => IsBatchChoiceOpen && lastEntryFeedback.PricingRefusal == LinePricingVerdict.OverrideReasonRequired;
+
+    private SalesBatchChoiceViewModel? HighlightedBatch =>
+        SelectedBatchIndex >= 0 && SelectedBatchIndex < BatchChoices.Count ? BatchChoices[SelectedBatchIndex] : null;
+
+    public string ExpiredBatchProduct => batchChoiceProduct;
+    public string ExpiryWarningGlyph => Localiser.Text(SalesEntryStringKeys.ExpiryWarningGlyph);
+    public string ExpiryDescription => Localiser.Text(SalesEntryStringKeys.ExpiryReasonHint);
+    public string BatchCaption => HighlightedBatch?.Label ?? string.Empty;
+    public string BatchVerdict => HighlightedBatch?.DimensionLabel ?? string.Empty;
+    public string BatchOverrideReasonLabel => Localiser.Text(SalesEntryStringKeys.ExpiryReasonFieldLabel);
+    public string ExpiredRemoveLabel => Localiser.Text(SalesEntryStringKeys.ExpiryRemoveButton);
+    public string ExpiredSellAnywayLabel => Localiser.Text(SalesEntryStringKeys.ExpirySellAnyway);
+
     /// <summary>Mirrors product entry's pending batch choice into the list and its layer.</summary>
     private void SyncBatchChoices()
     {
@@ -285,7 +306,8 @@ public sealed partial class SalesViewModel
         }
 
         batchChoiceProduct = pending.Description;
-        SelectedBatchIndex = 0;
+        // The highlight stays on the batch whose pick waits on a reason; a new offer starts at the top.
+        SelectedBatchIndex = Math.Clamp(SelectedBatchIndex, 0, BatchChoices.Count - 1);
         Notify(nameof(SelectedBatchIndex));
         if (!layers.Contains(SalesOverlayKind.BatchChoice))
         {
@@ -299,6 +321,7 @@ public sealed partial class SalesViewModel
         batchChoiceProduct = string.Empty;
         BatchChoices.Clear();
         SelectedBatchIndex = 0;
+        BatchOverrideReason = string.Empty;
     }
 
     /// <summary>Takes the batch layer down when it is the top one.</summary>
@@ -326,7 +349,7 @@ public sealed partial class SalesViewModel
     /// <summary>Puts the chosen batch on the sale.</summary>
     public ProductEntryOutcome ChooseBatch(Guid batchUid)
     {
-        var outcome = entry.AddFromBatch(batchUid);
+        var outcome = entry.AddFromBatch(batchUid, BatchOverrideReason);
         lastEntryFeedback = entry.LastSubmission;
         var refused = RecordRefusedRow(lastEntryFeedback);
         ClearRefusedRowsAnswered(outcome);
@@ -382,6 +405,19 @@ public sealed partial class SalesViewModel
     /// <summary>The serial number typed or scanned into the capture.</summary>
     public string SerialDialogCode { get; set; } = string.Empty;
 
+    /// <summary>The second IMEI of a dual-SIM model, handed with the serial.</summary>
+    public string SerialSecondImeiDraft { get; set; } = string.Empty;
+
+    public bool IsSecondImeiEntryVisible => serialPrompt is { OffersSecondImei: true };
+    public string SerialDialogTitle => Localiser.Text(SalesEntryStringKeys.SerialTitle);
+    public string SerialDialogProduct => SerialSubtitle();
+    public string SerialCodeLabel => Localiser.Text(SalesEntryStringKeys.SerialLabel);
+    public string SerialCodePlaceholder => Localiser.Text(SalesEntryStringKeys.SerialPlaceholder);
+    public string SecondImeiLabel => Localiser.Text(SalesEntryStringKeys.SerialSecondImeiLabel);
+    public string SerialListHeading => Localiser.Text(SalesEntryStringKeys.SerialListHeading);
+    public string SerialListEmpty => Localiser.Text(SalesEntryStringKeys.SerialListEmpty);
+    public string SerialAddLabel => Localiser.Text(SalesEntryStringKeys.SerialAdd);
+
     /// <summary>Moves the unit highlight by <paramref name="delta"/>, clamped to the list.</summary>
     public void MoveSerialSelection(int delta)
     {
@@ -398,13 +434,14 @@ public sealed partial class SalesViewModel
             code = SerialDialogItems[SelectedSerialDialogIndex].SerialNo;
         if (code.Length == 0) return ProductEntryOutcome.Ignored;
 
-        var outcome = entry.AddSerialCode(code);
+        var outcome = entry.AddSerialCode(code, SerialSecondImeiDraft.Trim());
         lastEntryFeedback = entry.LastSubmission;
         var refused = RecordRefusedRow(lastEntryFeedback);
         ClearRefusedRowsAnswered(outcome);
         SayEntryRefusal(lastEntryFeedback);
         if (outcome == ProductEntryOutcome.Added || refused) entryText = string.Empty;
         SerialDialogCode = string.Empty;
+        SerialSecondImeiDraft = string.Empty;
         SelectedSerialDialogIndex = 0;
         SyncCounterPrompts();
         ReportEntry(outcome);

@@ -62,6 +62,9 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public string VariantFilterPlaceholder => Localiser.Text(SalesEntryStringKeys.VariantFilter);
     public string VariantNoMatchText => Localiser.Text(SalesEntryStringKeys.VariantNoMatch);
     public string VariantAddLabel => Localiser.Text(SalesEntryStringKeys.VariantAdd);
+    public string VariantChoiceTitle => Localiser.Text(SalesEntryStringKeys.VariantTitle);
+    public string VariantCancelLabel => Localiser.Text(SalesEntryStringKeys.VariantCancel);
+    public string VariantChoiceProduct => variantChoiceProduct;
 
     /// <summary>Empty the filter box.</summary>
     public bool ClearVariantFilter() => VariantList.ClearFilter();
