@@ -333,6 +333,13 @@ public sealed class ProductsStockTests
         shop.Shown.Clear();
         Press(history, page.History!.Rows.Single(row => row.CanOpenDocument).Document);
         Assert.IsType<AdjustmentsPageView>(Assert.Single(shop.Shown));
+
+        // A new product has no history, and its form leaves the History tab for the first.
+        shop.Window.Content = view;
+        page.BeginCreate();
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        Assert.Empty(view.GetVisualDescendants().OfType<ProductHistoryView>());
     }
 
     [AvaloniaFact]

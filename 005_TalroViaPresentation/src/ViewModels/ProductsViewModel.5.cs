@@ -495,6 +495,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         // Keeps the archived list closed when there is nothing archived to show.
         archivedPacksOpen = archivedPacksOpen && ArchivedPackRows.Count > 0;
         NotifyEdited();
+        NotifyPackCard();
         row.AnnounceAll();
         return row;
     }

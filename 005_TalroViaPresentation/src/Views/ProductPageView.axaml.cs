@@ -65,10 +65,12 @@ public sealed partial class ProductPageView : UserControl
         // The Background post runs after layout has settled, so it catches controls that were not
         // yet ready at Loaded.
         Dispatcher.UIThread.Post(ShowFromTheStart, DispatcherPriority.Background);
-        // A product opened for its history (ProductsIntent.ProductHistory) shows the History tab.
+        // A product opened for its history (ProductsIntent.ProductHistory) shows the History tab;
+        // a form with no history (a new product) leaves it for the first tab.
         Dispatcher.UIThread.Post(() =>
         {
             if (Model?.SelectedTab == (int)ProductFormTab.History) PageTabs.SelectedItem = HistoryTab;
+            else if (HistoryTab.IsSelected && Model?.ShowsHistoryTab != true) PageTabs.SelectedIndex = 0;
         }, DispatcherPriority.Loaded);
     }
 
