@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Inventory;
 using TalroVia.Application.Onboarding;
 using TalroVia.Application.Onboarding.Access;
 using TalroVia.Core.Localisation;
@@ -16,6 +17,7 @@ using TalroVia.Composition;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Security;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Sales;
@@ -734,6 +736,69 @@ public sealed class SalesCounterTests
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => items.Rows.Count == 1);
             Assert.Equal(picked, items.Rows[0].Name);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_batch_tracked_product_asks_which_batch_and_sells_its_expired_batch_only_with_a_reason()
+    {
+        const string butter = "8964000123485";
+        Guid expired = Guid.NewGuid(), fresh = Guid.NewGuid();
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            var created = await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+            {
+                Name = "Nurpur Butter", Price = Money.FromDecimal(480m, host.BaseCurrency), UnitCode = "piece", Barcode = butter,
+                BatchTracked = true, ExpiryTracked = true,
+            });
+            Guid product = created.Result.ProductUid;
+            DateOnly today = DateOnly.FromDateTime(DateTime.Today);
+            ((IBatchWriter)host.BatchRecords).Add(new Batch(expired, product, "NB-OLD", null, today.AddDays(-4), null, null, null, null, BatchState.Active));
+            ((IBatchWriter)host.BatchRecords).Add(new Batch(fresh, product, "NB-NEW", null, today.AddDays(60), null, null, null, null, BatchState.Active));
+            // Both batches on the shelf, as opening stock.
+            var (shown, shell, stockWindow) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockAdjustments));
+            var adjustments = Assert.IsType<AdjustmentsPageViewModel>(Assert.Single(shown).DataContext);
+            await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+            foreach (Guid lot in new[] { expired, fresh })
+            {
+                var editor = adjustments.BeginNew();
+                editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+                var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
+                line.QuantityText = "3";
+                line.ChooseBatch(lot);
+                Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+            }
+            stockWindow.Close();
+        });
+        try
+        {
+            Enter(view, window, butter);
+            await StartTests.Until(() => screen.IsBatchChoiceOpen);
+            window.UpdateLayout();
+            Assert.True(view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Batches.BatchChooserModal>().Single().IsEffectivelyVisible);
+            // The expired batch expires first, so it is highlighted first; Enter picks it and the question asks why.
+            Assert.Equal(expired, screen.BatchChoices[screen.SelectedBatchIndex].Uid);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            Dispatcher.UIThread.RunJobs();
+            await StartTests.Until(() => screen.IsExpiredBatchOpen);
+            window.UpdateLayout();
+            var question = view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Batches.ExpiredItemModal>().Single();
+            Assert.True(question.IsEffectivelyVisible);
+            Button sell = question.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "ExpiredSellAnywayButton");
+            // Without a reason it is refused: nothing is sold and the question stays.
+            sell.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(screen.IsExpiredBatchOpen);
+            Assert.DoesNotContain(screen.Lines, each => !each.IsProvisional);
+            question.GetVisualDescendants().OfType<AutoCompleteBox>().Single().Text = "Customer bakes with it today";
+            sell.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => !screen.IsBatchChoiceOpen && screen.Lines.Count == 1);
+            Assert.Equal("Nurpur Butter", screen.Lines[0].Name);
         }
         finally
         {

@@ -754,6 +754,8 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         }
 
         Refresh();
+        // A line discount given beside a promotion is asked about once the prompt is down.
+        OfferDiscountChoice();
     }
 
     /// <summary>True while a scanned code with nothing to land against is on offer to become a product.</summary>
