@@ -347,8 +347,7 @@ public sealed class ReportsSetupTests
         Button session = window.GetVisualDescendants().OfType<Button>().Single(button => button.Flyout is MenuFlyout);
         session.Flyout!.ShowAt(session);
         Dispatcher.UIThread.RunJobs();
-        MenuItem signOut = ((MenuFlyout)session.Flyout!).Items.OfType<MenuItem>().Single();
-        Assert.Equal(shell.SignOutLabel, signOut.Header);
+        MenuItem signOut = ((MenuFlyout)session.Flyout!).Items.OfType<MenuItem>().Single(item => Equals(item.Header, shell.SignOutLabel));
         signOut.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         await StartTests.Until(() => shop.Host.Permissions.UserUid is null);
         // Signed out, the window stands on the sign-in page, and its header says so.
