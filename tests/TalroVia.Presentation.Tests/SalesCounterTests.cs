@@ -805,4 +805,64 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_device_sold_at_the_till_by_its_chosen_serial_leaves_the_books_agreeing()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            opened.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = opened.BranchUid, Name = "Shop floor" });
+            var created = await opened.Catalog.Create.InvokeAsync(opened.Permissions.BeginActionAs(), new NewProduct
+            {
+                Name = "Nokia 105", Price = Money.FromDecimal(6500m, opened.BaseCurrency), UnitCode = "piece", Barcode = "6438409001002",
+                SerialCaptureMode = SerialCaptureMode.OneCode,
+            });
+            // Two units on the shelf, added on Products > Devices as opening stock.
+            var (shown, shell, unitsWindow) = StartTests.OpenShell(opened);
+            Assert.True(shell.NavigateTo(NavigationDestination.ProductsDevices));
+            var page = Assert.IsType<SerialNumbersPageViewModel>(Assert.Single(shown).DataContext);
+            page.BeginAdd(created.Result.ProductUid);
+            await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+            page.Add.SelectedReason = page.Add.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+            var group = page.Add.AllGroups[0];
+            group.CostField.Text = "5000";
+            foreach (string code in new[] { "NK105SN0001", "NK105SN0002" })
+            {
+                group.ScanField.Text = code;
+                Assert.NotNull(group.PromoteScan());
+            }
+            Assert.NotNull(await page.Add.PostAsync());
+            unitsWindow.Close();
+            Assert.True(opened.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+        });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            screen.ChooseSerialFromDialog();
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            screen.Payment!.SelectMethod(screen.Payment.Methods.Single(each => each.Name == "Cash").Uid);
+            Guid sale = Guid.Empty;
+            screen.Payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            // The unit sold leaves the units held as its stock leaves the shelf, and a void puts both back.
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+            Assert.Equal(VoidVerdict.Voided, (await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), TestContext.Current.CancellationToken)).Result.Verdict);
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

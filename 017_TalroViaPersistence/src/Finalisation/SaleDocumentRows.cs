@@ -56,6 +56,14 @@ internal static class SaleDocumentRows
                 warrantyCopies.TryGetValue(index, out var warranty) ? warranty : null,
                 unitFacts.TryGetValue(index, out var facts) ? facts : null,
                 index < mrps.Count ? mrps[index] : null));
+            // A line that names a unit marks it sold by this line, as a sale from another till does.
+            if (line.Input.SerialUid is { } unitUid)
+                rows.Add(new("UPDATE serial SET state = ?2, sold_sale_line_uid = ?3 WHERE uid = ?1;", statement =>
+                {
+                    SecurityRowStamp.BindUid(statement, 1, unitUid);
+                    raw.sqlite3_bind_int(statement, 2, (int)TalroVia.Domain.Inventory.SerialState.Sold);
+                    SecurityRowStamp.BindUid(statement, 3, lineUid);
+                }));
             var rates = line.Input.TaxComponentRates;
             for (var component = 0; component < rates.Count; component++)
             {

@@ -179,6 +179,13 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
                 SaleDocumentRows.BindDeviceAndTime(statement, 13, terminal.DeviceOrdinal, timestamps);
                 Optional(statement, 19, exchangeResolution.Key.Value);
             }));
+        // The units the sale sold go back on the shelf, as a void from another till puts them.
+        rows.Add(new("UPDATE serial SET state = ?2, sold_sale_line_uid = NULL WHERE state = ?3 AND sold_sale_line_uid IN (SELECT uid FROM sale_line WHERE sale_uid = ?1);", statement =>
+        {
+            SecurityRowStamp.BindUid(statement, 1, record.SaleUid);
+            raw.sqlite3_bind_int(statement, 2, (int)SerialState.InStock);
+            raw.sqlite3_bind_int(statement, 3, (int)SerialState.Sold);
+        }));
 
         // What the bill charged the khata is what the void takes off it; the money taken at the till
         // goes back out the way it came, through the sale's journal mirrored below.
