@@ -865,4 +865,52 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_line_discount_on_a_promoted_line_asks_which_discounts_apply_and_the_one_chosen_settles_the_line()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            var widget = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Green Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123492", Type = ProductType.NonStocked })).Result.ProductUid;
+            DateOnly today = host.Promotions.Today();
+            var saved = await host.Promotions.Save.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Features.Promotions.SavePromotionRequest(
+                null, TalroVia.Application.Features.Promotions.PromotionSaveIntent.Activate, "Widget week", string.Empty,
+                TalroVia.Domain.Sales.PromotionKind.Percentage, 100_000, null, today, today.AddDays(7), [widget]));
+            Assert.Equal((GuardVerdict.Executed, TalroVia.Application.Features.Promotions.SavePromotionVerdict.Applied), (saved.Verdict, saved.Result.Verdict));
+            // Signed in at the sign-in screen with the PIN, the till builds its list of promoted products a moment later.
+            Window signIn = new() { Content = host.ComposeSignInScreen(_ => { }) };
+            signIn.Show();
+            Dispatcher.UIThread.RunJobs();
+            signIn.KeyTextInput("2468");
+            signIn.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await Task.Delay(TalroVia.Application.Features.Promotions.PromotionCatalogue.FirstBuildDelay * 2);
+            signIn.Close();
+        });
+        try
+        {
+            Enter(view, window, "8964000123492");
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.ApplyDiscount);
+            await StartTests.Until(() => screen.CaptureKind == CartCaptureKind.LineDiscount);
+            screen.DiscountField.Text = "5";
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            await StartTests.Until(() => screen.IsDiscountChoiceOpen);
+            window.UpdateLayout();
+            var question = view.GetVisualDescendants().OfType<DiscountChoiceSurface>().Single();
+            Assert.True(question.IsEffectivelyVisible);
+            CheckBox Box(string name) => question.GetVisualDescendants().OfType<CheckBox>().Single(each => each.Name == name);
+            Assert.True(Box("DiscountChoicePromotionBox").IsEffectivelyVisible && Box("DiscountChoiceLineBox").IsEffectivelyVisible);
+            // Only the line discount is kept: the line comes to 95.00 and the question is settled.
+            Box("DiscountChoicePromotionBox").IsChecked = false;
+            Box("DiscountChoiceLineBox").IsChecked = true;
+            question.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "DiscountChoiceApplyTickedButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => !screen.IsDiscountChoiceOpen);
+            Assert.Contains("95", screen.DominantTotals.Single().AmountText);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
