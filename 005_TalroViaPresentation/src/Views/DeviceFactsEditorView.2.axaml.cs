@@ -201,8 +201,8 @@ public sealed partial class DeviceFactsEditorView : UserControl
         page.Children.Add(ticks);
 
         PtaTick = FactTick(names, "PtaTick", "IsTicked", "Label", "Hint");
-        // The tick's DataContext is rebound to the PtaFact object, so its own bindings made in
-        // FactTick (IsChecked, Title, Hint) and the IsAvailable visibility binding below resolve
+        // The tick's DataContext is rebound to the Pta fact, so its own bindings made in
+        // FactTick (IsTicked, Label, Hint) and the IsVisible visibility binding below resolve
         // against that fact, not against the page's view model.
         BindTo(PtaTick, DataContextProperty, "Pta");
         BindTo(PtaTick, IsVisibleProperty, "IsVisible");
