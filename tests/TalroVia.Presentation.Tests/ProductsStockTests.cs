@@ -971,6 +971,59 @@ public sealed class ProductsStockTests
         Assert.Equal(14m * 140m, shop.Host.StockPositions.At(product, room, unit).TotalValue.ToDecimal());
     }
 
+    /// <summary>A draft transfer from the shop floor to a back store, opened on the transfers page.</summary>
+    private static async Task<(TransfersPageView View, TransfersPageViewModel Page)> OpenDraftTransferAsync(Shop shop)
+    {
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockTransfer, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "TRF-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        Guid product = await shop.AddProductAsync("Lipton Tea 100g");
+        Guid floor = shop.Host.Locations.ListOf(shop.Host.BranchUid).Single().Uid, store = Guid.NewGuid();
+        shop.Host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = store, BranchUid = shop.Host.BranchUid, Name = "Back store" });
+        var unit = shop.Host.StockedProducts.Find(product)!.Value.BaseUnit;
+        var draft = await shop.Host.CreateTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewTransferDocument(
+            floor, store, TransferOrigin.Source, null, null, [new TransferLineRequest(product, Quantity.FromDecimal(6m, unit))]));
+        var view = shop.Open<TransfersPageView>(NavigationDestination.StockTransfers);
+        var page = Assert.IsType<TransfersPageViewModel>(view.DataContext);
+        await StartTests.Until(() => page.IsListShowing);
+        Assert.True(page.OpenTransfer(draft.Result.TransferUid));
+        shop.Window.UpdateLayout();
+        return (view, page);
+    }
+
+    [AvaloniaFact]
+    public async Task Escape_on_the_leave_question_of_a_transfer_closes_the_question_and_keeps_the_transfer_open()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (view, page) = await OpenDraftTransferAsync(shop);
+        page.AskToLeave(() => { });
+        Assert.True(page.LeaveQuestion.IsOpen);
+
+        view.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Escape, Source = view });
+
+        Assert.False(page.LeaveQuestion.IsOpen);
+        Assert.True(page.IsDocumentOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task The_close_button_of_a_transfers_cancel_reason_closes_it_and_keeps_the_transfer()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (view, page) = await OpenDraftTransferAsync(shop);
+        var document = page.Document!;
+        document.BeginCancel();
+        shop.Window.UpdateLayout();
+        Assert.True(document.IsCancelReasonOpen);
+
+        view.GetVisualDescendants().OfType<FormPanel>().Single(panel => panel.Name == "CancelReasonPanel")
+            .RaiseEvent(new RoutedEventArgs(FormPanel.DismissEvent));
+
+        Assert.False(document.IsDialogOpen);
+        Assert.True(page.IsDocumentOpen && document.CanCancel);
+    }
+
     [AvaloniaFact]
     public async Task A_product_given_a_reorder_level_above_its_stock_is_listed_for_reorder()
     {

@@ -77,7 +77,7 @@ public sealed partial class TransfersPageView : UserControl
         else if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None)
         {
             e.Handled = true;
-            document.Back();
+            if (model.IsAnyDialogOpen) model.DismissDialog(); else document.Back();
         }
     }
 
