@@ -804,6 +804,25 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task The_counter_product_forms_unit_shows_piece_on_its_first_opening()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, "8964009990028");
+            Shown(view, "Create a product").Command!.Execute(null);
+            await StartTests.Until(() => screen.IsCounterProductOpen);
+            window.UpdateLayout();
+            ComboBox unit = view.GetVisualDescendants().OfType<ComboBox>().Single(each => ReferenceEquals(each.ItemsSource, screen.CounterUnits));
+            Assert.Equal("piece", Assert.IsType<CounterUnitChoice>(unit.SelectedItem).Code);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task An_unknown_code_attached_to_a_found_product_sells_as_that_product()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
@@ -820,6 +839,35 @@ public sealed class SalesCounterTests
             Assert.Equal("Blue Widget", screen.Lines[0].Name);
             Enter(view, window, "8964001122334");
             await StartTests.Until(() => screen.TotalQuantityText == "Total quantity: 2");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_salesperson_tapped_in_the_counters_chooser_goes_on_the_sale()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new SettingChange(
+                SettingsCatalog.SalespersonCommission.Id, SettingScope.Business, Guid.Empty, SettingValue.FromFlag(true), ConsequenceAccepted: true));
+            host.Users.Update(host.Users.Find(host.Permissions.UserUid!.Value)! with { IsSalesperson = true });
+        });
+        try
+        {
+            screen.OpenSalespersonChooser();
+            await StartTests.Until(() => screen.SalespersonModal!.IsOpen && screen.SalespersonModal.Chooser.HasRows);
+            window.UpdateLayout();
+            ListBoxItem row = view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.SalespersonCommission.SalespersonPickerView>().Single()
+                .GetVisualDescendants().OfType<ListBoxItem>().Single();
+            Avalonia.Point at = Avalonia.VisualExtensions.TranslatePoint(row, new Avalonia.Point(20, 10), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(screen.SalespersonModal!.IsOpen);
+            Assert.False(screen.SalespersonModal.IsNone);
         }
         finally
         {
@@ -854,6 +902,27 @@ public sealed class SalesCounterTests
         Assert.Contains("Galaxy A15", shown);
         Assert.Contains("Cash", shown);
         Assert.Contains("(paying now)", shown);
+    }
+
+    [AvaloniaFact]
+    public void The_customer_display_sizes_its_text_to_the_window_it_is_shown_in()
+    {
+        var display = new TalroVia.Presentation.CustomerDisplay.CustomerDisplayViewModel(
+            new TalroVia.Application.CustomerDisplay.FixedCustomerDisplayFrameSource(new TalroVia.Application.CustomerDisplay.CustomerDisplayFrame
+            {
+                Kind = TalroVia.Application.CustomerDisplay.CustomerDisplayFrameKind.Idle, BusinessName = "Corner Mart",
+            }),
+            () => new TalroVia.Application.CustomerDisplay.CustomerDisplayOptions(),
+            () => new TalroVia.Core.Formatting.ValueFormatter(TalroVia.Core.Formatting.FormatProfile.Default, TalroVia.Core.Time.BusinessTimeZone.Resolve("UTC")),
+            new TalroVia.Presentation.CustomerDisplay.CustomerDisplayLanguageResolver(new TalroVia.Presentation.Localisation.EmbeddedCatalogSource(), () => "en"));
+        var view = new TalroVia.Presentation.CustomerDisplay.CustomerDisplayView(display);
+        var window = new Window { Width = 800, Height = 480, Content = view };
+        window.Show();
+        window.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+        object? body = view.FindResource("CdBody");
+        window.Close();
+        Assert.Equal(display.Metrics.Body, body);
     }
 
     [AvaloniaFact]
@@ -908,6 +977,8 @@ public sealed class SalesCounterTests
             Dispatcher.UIThread.RunJobs();
             Assert.True(screen.IsExpiredBatchOpen);
             Assert.DoesNotContain(screen.Lines, each => !each.IsProvisional);
+            // The reason box offers the shop's override reasons.
+            Assert.Contains("Sold at a markdown", question.GetVisualDescendants().OfType<AutoCompleteBox>().Single().ItemsSource!.Cast<string>());
             question.GetVisualDescendants().OfType<AutoCompleteBox>().Single().Text = "Customer bakes with it today";
             sell.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await StartTests.Until(() => !screen.IsBatchChoiceOpen && screen.Lines.Count == 1);

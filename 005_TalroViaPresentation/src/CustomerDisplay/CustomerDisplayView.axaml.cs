@@ -37,6 +37,7 @@ public sealed partial class CustomerDisplayView : UserControl
         // transform. The resource dictionary is not rebuilt, because _appliedResources already
         // equals the inputs.
         ApplyResources();
+        model.PropertyChanged += OnModelPropertyChanged;
         SizeChanged += (_, e) => model.SetViewport(e.NewSize.Width, e.NewSize.Height);
     }
 

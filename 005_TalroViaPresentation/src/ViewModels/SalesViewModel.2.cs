@@ -846,7 +846,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public IReadOnlyList<CounterUnitChoice> CounterUnits { get; private set; } = [];
 
     /// <summary>The selected unit — preselected to the first in the list and changeable.</summary>
-    public int SelectedCounterUnitIndex { get; set; }
+    public int SelectedCounterUnitIndex { get; set; } = -1;
 
     /// <summary>The reason the form's entry was refused, blank otherwise.</summary>
     public string CounterProductRefusal => counterRefusal;

@@ -265,6 +265,9 @@ public sealed partial class SalesViewModel
     /// <summary>Why an expired batch is sold anyway; handed with the pick.</summary>
     public string BatchOverrideReason { get; set; } = string.Empty;
 
+    /// <summary>The shop's override reasons, offered in the reason box.</summary>
+    public IReadOnlyList<string> BatchOverrideReasonSuggestions => expiryReasons();
+
     /// <summary>Whether the expired-batch question stands over the batch choice: the pick waits on a reason.</summary>
     public bool IsExpiredBatchOpen => IsBatchChoiceOpen && lastEntryFeedback.PricingRefusal == LinePricingVerdict.OverrideReasonRequired;
 

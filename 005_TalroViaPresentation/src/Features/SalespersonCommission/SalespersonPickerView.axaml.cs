@@ -13,6 +13,8 @@ public sealed partial class SalespersonPickerView : UserControl
 {
     private SalespersonChooserModel? followed;
 
+    public SalespersonPickerView() => InitializeComponent();
+
     private SalespersonChooserModel? Model => DataContext as SalespersonChooserModel;
 
     private void OnListTapped(object? sender, TappedEventArgs e)
