@@ -343,6 +343,70 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_saved_products_stock_tab_opens_its_adjustment_and_its_stock_on_hand()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Shan Biryani Masala 50g");
+        var (view, page) = await EditAsync(shop, product);
+        ShowTab(view, page.StockTabLabel);
+        shop.Shown.Clear();
+        Press(view, page.SliceActionLabel);
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(Assert.IsType<AdjustmentsPageView>(shop.Shown.Last()).DataContext);
+        await StartTests.Until(() => adjustments.Editor?.Lines.Any(line => line.Facts.ProductUid == product) == true);
+
+        (view, page) = await EditAsync(shop, product);
+        ShowTab(view, page.StockTabLabel);
+        shop.Shown.Clear();
+        Press(view, page.StockOnHandLink);
+        var stock = Assert.IsType<StockOnHandViewModel>(Assert.IsType<StockOnHandView>(shop.Shown.Last()).DataContext);
+        Assert.Equal(product, stock.Movements?.ProductUid);
+    }
+
+    /// <summary>A pointer click at the middle of a control, hit-tested as the window finds it.</summary>
+    private static void Click(Window window, Control control)
+    {
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        var middle = Avalonia.VisualExtensions.TranslatePoint(control, new Avalonia.Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        Avalonia.Headless.HeadlessWindowExtensions.MouseDown(window, middle, Avalonia.Input.MouseButton.Left);
+        Avalonia.Headless.HeadlessWindowExtensions.MouseUp(window, middle, Avalonia.Input.MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task How_group_prices_work_opens_over_the_price_lists_and_closes()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.PriceLists.PriceListsPageView>(NavigationDestination.ProductsPriceLists);
+        var page = Assert.IsType<TalroVia.Presentation.Features.PriceLists.PriceListsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => page.Groups.Count > 0, () => page.Refusal);
+        Click(shop.Window, view.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, page.Words["how_button"])));
+        Assert.True(page.IsHowOpen);
+        Click(shop.Window, view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && Equals(button.Content, "✕")));
+        Assert.False(page.IsHowOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task A_choose_products_pane_closed_by_its_close_button_keeps_the_products_it_had()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Tea 950g", "8964000123457");
+        await shop.AddProductAsync("Sugar 1kg", "8964000123464");
+        var view = shop.Open<TalroVia.Presentation.Features.PrintPriceLists.PrintPriceListsView>(NavigationDestination.ProductsPrint);
+        var page = Assert.IsType<TalroVia.Presentation.Features.PrintPriceLists.PrintPriceListsViewModel>(view.DataContext);
+        await StartTests.Until(() => page.Document is not null);
+        page.OnlyInStock = false;
+        await StartTests.Until(() => page.Included == 2);
+        Press(view, page.ChooseLabel);
+        await StartTests.Until(() => page.ChooseRows.Count == 2);
+        page.ChooseRows[0].IsChecked = false;
+        Press(view, "✕");
+        Assert.False(page.IsChoosing);
+        await StartTests.Until(() => page.Included == 2);
+        Assert.False(page.HasLeftOut);
+    }
+
+    [AvaloniaFact]
     public async Task A_product_made_after_start_is_found_by_the_start_of_its_name()
     {
         using Shop shop = await OpenShopAsync();

@@ -46,7 +46,7 @@ public sealed partial class PrintPriceListsView : UserControl
         }
     }
 
-    // The back tile and the bar's back button both leave the page.
+    // A pane's close button closes it without taking its draft.
     private void OnDismiss(object? sender, RoutedEventArgs e) => Model?.Dismiss();
     private void OnDismissClick(object? sender, RoutedEventArgs e) => Model?.Dismiss();
 
