@@ -387,6 +387,18 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task The_price_lists_customer_groups_button_opens_customer_groups()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.PriceLists.PriceListsPageView>(NavigationDestination.ProductsPriceLists);
+        var page = Assert.IsType<TalroVia.Presentation.Features.PriceLists.PriceListsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => page.Groups.Count > 0, () => page.Refusal);
+        shop.Shown.Clear();
+        Click(shop.Window, view.GetVisualDescendants().OfType<Button>().Single(button => Equals(ToolTip.GetTip(button), page.Words["panel_customers_title"])));
+        Assert.IsType<TalroVia.Presentation.Features.CustomerGroups.CustomerGroupsView>(Assert.Single(shop.Shown));
+    }
+
+    [AvaloniaFact]
     public async Task A_choose_products_pane_closed_by_its_close_button_keeps_the_products_it_had()
     {
         using Shop shop = await OpenShopAsync();
