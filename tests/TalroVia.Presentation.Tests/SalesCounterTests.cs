@@ -926,48 +926,12 @@ public sealed class SalesCounterTests
         var (view, screen, window, close) = await OpenCounterAsync(async opened =>
         {
             host = opened;
-            opened.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = opened.BranchUid, Name = "Shop floor" });
-            var created = await opened.Catalog.Create.InvokeAsync(opened.Permissions.BeginActionAs(), new NewProduct
-            {
-                Name = "Nokia 105", Price = Money.FromDecimal(6500m, opened.BaseCurrency), UnitCode = "piece", Barcode = "6438409001002",
-                SerialCaptureMode = SerialCaptureMode.OneCode,
-            });
-            // Two units on the shelf, added on Products > Devices as opening stock.
-            var (shown, shell, unitsWindow) = StartTests.OpenShell(opened);
-            Assert.True(shell.NavigateTo(NavigationDestination.ProductsDevices));
-            var page = Assert.IsType<SerialNumbersPageViewModel>(Assert.Single(shown).DataContext);
-            page.BeginAdd(created.Result.ProductUid);
-            await StartTests.Until(() => page.Add.AllGroups.Count == 1);
-            page.Add.SelectedReason = page.Add.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
-            var group = page.Add.AllGroups[0];
-            group.CostField.Text = "5000";
-            foreach (string code in new[] { "NK105SN0001", "NK105SN0002" })
-            {
-                group.ScanField.Text = code;
-                Assert.NotNull(group.PromoteScan());
-            }
-            Assert.NotNull(await page.Add.PostAsync());
-            unitsWindow.Close();
+            await StockTwoDevicesAsync(opened);
             Assert.True(opened.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
         });
         try
         {
-            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
-                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
-            Enter(view, window, "6438409001002");
-            await StartTests.Until(() => screen.IsSerialDialogOpen);
-            screen.ChooseSerialFromDialog();
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            screen.RequestCommand(SalesCommand.OpenPayment);
-            await StartTests.Until(() => screen.Payment is not null);
-            screen.Payment!.SelectMethod(screen.Payment.Methods.Single(each => each.Name == "Cash").Uid);
-            Guid sale = Guid.Empty;
-            screen.Payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
-            window.UpdateLayout();
-            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
-            paying.ApplyEntered();
-            paying.TakePayment();
-            await StartTests.Until(() => screen.IsCompletionOpen);
+            Guid sale = await SellDevicesAsync(host!, view, screen, window, 1);
             // The unit sold leaves the units held as its stock leaves the shelf, and a void puts both back.
             Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
             Assert.Equal(VoidVerdict.Voided, (await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), TestContext.Current.CancellationToken)).Result.Verdict);
@@ -1025,5 +989,89 @@ public sealed class SalesCounterTests
         {
             close();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Devices_returned_from_a_till_sale_leave_it_for_the_shelf_or_a_check_and_a_void_of_the_return_sells_them_again()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            await StockTwoDevicesAsync(opened);
+        });
+        try
+        {
+            Guid sale = await SellDevicesAsync(host!, view, screen, window, 2);
+            // One unit comes back for the shelf and one to be checked: each leaves its sale line, so the device stock
+            // and the units held agree, and a void of the return sells both again.
+            var lines = host.SaleHistory.Find(sale)!.Lines;
+            var taken = await host.Returns.Take.InvokeAsync(host.Permissions.BeginActionAs(), new NewReturn(sale,
+                [
+                    new ReturnedLine(lines[0].Uid, lines[0].Quantity) { PresentedSerial = lines[0].SerialNo, Reason = "Wrong item" },
+                    new ReturnedLine(lines[1].Uid, lines[1].Quantity) { PresentedSerial = lines[1].SerialNo, Reason = "Damaged or leaking" },
+                ], string.Empty, string.Empty, null), TestContext.Current.CancellationToken);
+            Assert.Equal(ReturnVerdict.Recorded, taken.Result.Verdict);
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+            Assert.Equal(ReturnVoidVerdict.Voided, (await host.Returns.VoidReturn!.InvokeAsync(host.Permissions.BeginActionAs(),
+                new ReturnVoidRequest(taken.Result.Document!.Uid, "Keyed in error"), TestContext.Current.CancellationToken)).Result.Verdict);
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>A serial-tracked phone with two units on the shelf, added on Products > Devices as opening stock.</summary>
+    private static async Task StockTwoDevicesAsync(ApplicationHost opened)
+    {
+        opened.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = opened.BranchUid, Name = "Shop floor" });
+        var created = await opened.Catalog.Create.InvokeAsync(opened.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nokia 105", Price = Money.FromDecimal(6500m, opened.BaseCurrency), UnitCode = "piece", Barcode = "6438409001002",
+            SerialCaptureMode = SerialCaptureMode.OneCode,
+        });
+        var (shown, shell, unitsWindow) = StartTests.OpenShell(opened);
+        Assert.True(shell.NavigateTo(NavigationDestination.ProductsDevices));
+        var page = Assert.IsType<SerialNumbersPageViewModel>(Assert.Single(shown).DataContext);
+        page.BeginAdd(created.Result.ProductUid);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+        page.Add.SelectedReason = page.Add.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        var group = page.Add.AllGroups[0];
+        group.CostField.Text = "5000";
+        foreach (string code in new[] { "NK105SN0001", "NK105SN0002" })
+        {
+            group.ScanField.Text = code;
+            Assert.NotNull(group.PromoteScan());
+        }
+        Assert.NotNull(await page.Add.PostAsync());
+        unitsWindow.Close();
+    }
+
+    /// <summary>Sells the first <paramref name="units"/> phones at the till, each by its chosen serial, for cash; the sale's uid.</summary>
+    private static async Task<Guid> SellDevicesAsync(ApplicationHost host, SalesView view, SalesViewModel screen, Window window, int units)
+    {
+        await host.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+            host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+        for (var unit = 1; unit <= units; unit++)
+        {
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            screen.SerialDialogCode = "NK105SN000" + unit;
+            screen.ChooseSerialFromDialog();
+            await StartTests.Until(() => screen.Lines.Count == unit);
+        }
+        screen.RequestCommand(SalesCommand.OpenPayment);
+        await StartTests.Until(() => screen.Payment is not null);
+        screen.Payment!.SelectMethod(screen.Payment.Methods.Single(each => each.Name == "Cash").Uid);
+        Guid sale = Guid.Empty;
+        screen.Payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+        window.UpdateLayout();
+        PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+        paying.ApplyEntered();
+        paying.TakePayment();
+        await StartTests.Until(() => screen.IsCompletionOpen);
+        return sale;
     }
 }

@@ -86,7 +86,7 @@ public static class ReturnedUnitState
         restocked && disposition is ReturnDisposition.Sellable
             ? SerialState.InStock
             : restocked
-                ? SerialState.ReturnedToSupplier
+                ? SerialState.ToCheck
                 : SerialState.WrittenOff;
 
     /// <summary>The serialized consequence when the authority-only and wastage axes offer no restock.</summary>

@@ -268,6 +268,14 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
         foreach (var line in document.Lines)
         {
             rows.Add(LineRow(document.Uid, line));
+            // A unit the line takes back leaves its sale line for where the return puts it, as a return from another till does.
+            rows.Add(new("UPDATE serial SET state = ?2, sold_sale_line_uid = NULL, location_uid = coalesce(?3, location_uid) WHERE sold_sale_line_uid = ?1 AND state = ?4;", statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, line.SaleLineUid);
+                raw.sqlite3_bind_int(statement, 2, (int)ReturnedUnitState.For(line.Restocked, line.Disposition));
+                Optional(statement, 3, line.DestinationLocationUid);
+                raw.sqlite3_bind_int(statement, 4, (int)SerialState.Sold);
+            }));
         }
 
         var lineNo = 0;
