@@ -1023,6 +1023,40 @@ public sealed class SalesCounterTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task A_device_returned_on_the_return_screen_with_its_serial_typed_is_taken_back()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            await StockTwoDevicesAsync(opened);
+        });
+        try
+        {
+            await SellDevicesAsync(host!, view, screen, window, 1);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            // The serial the customer hands back, typed in the line's device box, goes with the return.
+            Assert.IsType<ReturnDeviceStepViewModel>(flow.Lines[0].Device).Text = "NK105SN0001";
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen, () => flow.Notice);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
     /// <summary>A serial-tracked phone with two units on the shelf, added on Products > Devices as opening stock.</summary>
     private static async Task StockTwoDevicesAsync(ApplicationHost opened)
     {

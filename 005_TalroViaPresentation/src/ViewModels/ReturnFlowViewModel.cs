@@ -777,7 +777,10 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
             {
                 continue;
             }
-            lines.Add(new ReturnedLine(line.Uid, QuantityOf(line, choice.Units)) { Reason = choice.Reason });
+            // A device line carries the code typed in its device box, which the return checks against the unit sold.
+            var device = devices.GetValueOrDefault(line.Uid);
+            device?.Confirm();
+            lines.Add(new ReturnedLine(line.Uid, QuantityOf(line, choice.Units)) { Reason = choice.Reason, PresentedSerial = device?.PresentedCode ?? string.Empty });
             if (choice.Reason.Length > 0 && !lineReasons.Contains(choice.Reason, StringComparer.Ordinal))
             {
                 lineReasons.Add(choice.Reason);
