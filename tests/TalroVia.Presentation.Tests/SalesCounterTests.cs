@@ -1057,6 +1057,35 @@ public sealed class SalesCounterTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task A_return_taken_with_no_till_session_open_can_be_voided()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            var line = Assert.Single(host!.SaleHistory.Find(sale)!.Lines);
+            var taken = await host.Returns.Take.InvokeAsync(host.Permissions.BeginActionAs(), new NewReturn(sale,
+                [new ReturnedLine(line.Uid, line.Quantity) { Reason = "Wrong item" }], string.Empty, string.Empty, null), TestContext.Current.CancellationToken);
+            Assert.Equal(ReturnVerdict.Recorded, taken.Result.Verdict);
+            // The return names no session; its void reads that as none rather than failing on it.
+            Assert.Equal(ReturnVoidVerdict.Voided, (await host.Returns.VoidReturn!.InvokeAsync(host.Permissions.BeginActionAs(),
+                new ReturnVoidRequest(taken.Result.Document!.Uid, "Keyed in error"), TestContext.Current.CancellationToken)).Result.Verdict);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
     /// <summary>A serial-tracked phone with two units on the shelf, added on Products > Devices as opening stock.</summary>
     private static async Task StockTwoDevicesAsync(ApplicationHost opened)
     {

@@ -51,7 +51,7 @@ public sealed class SqliteReturnCorrectionSource : IReturnCorrectionSource
                 SecurityRowStamp.BindUid(statement, 1, returnUid);
             },
             statement => new StoredReturnFacts(
-                Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
+                CatalogRead.NullableUid(statement, 0) ?? Guid.Empty,
                 raw.sqlite3_column_int(statement, 1) == 1,
                 raw.sqlite3_column_int(statement, 2) == 1,
                 CatalogRead.NullableUid(statement, 3) ?? Guid.Empty)
