@@ -237,6 +237,23 @@ public sealed class CustomersMoneyStaffTests
     }
 
     [AvaloniaFact]
+    public async Task The_save_key_in_the_credit_limit_box_saves_the_limit()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        Control page = shop.Open(NavigationDestination.CustomerCredit);
+        var credit = (CreditPageViewModel)page.DataContext!;
+        await credit.LoadAsync();
+        await credit.EditLimitAsync(Assert.Single(credit.Rows, candidate => candidate.Uid == uid));
+        credit.Limit.SelectedMode = credit.Limit.Modes.Single(mode => mode.Mode == CreditLimitMode.Fixed);
+        credit.Limit.LimitText = "3000";
+        shop.Window.UpdateLayout();
+        page.GetVisualDescendants().OfType<CreditLimitPanel>().Single().GetVisualDescendants().OfType<TextBox>().First(box => box.IsEffectivelyVisible).Focus();
+        shop.Window.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
+        await StartTests.Until(() => shop.Host.Customers.Find(uid)!.Credit.Limit == Money.FromDecimal(3000m, shop.Host.BaseCurrency));
+    }
+
+    [AvaloniaFact]
     public async Task A_counter_return_refunded_as_store_credit_is_listed_on_the_vouchers_page()
     {
         using Shop shop = await SignedInAsync();
@@ -416,6 +433,23 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(await accounts.SetCreditAsync(true));
         Assert.True(accounts.CreditIsOn);
         Assert.Contains(shop.Host.PaymentMethods.List(), method => method.BehaviourClass == PaymentBehaviourClass.Credit && method.IsEnabled);
+    }
+
+    [AvaloniaFact]
+    public async Task Putting_money_into_an_account_is_called_off_by_its_close_mark()
+    {
+        using Shop shop = await SignedInAsync();
+        MoneyAccountFundingViewModel funding = shop.Host.AccountFundingModel;
+        Assert.True(await funding.BeginAsync(shop.Host.Accounts.ListOf(shop.Host.BranchUid, false).First().Uid, TalroVia.Application.Finance.AccountFundingDirection.In));
+        var shell = new ShellWindow(shop.Shell);
+        shell.Show();
+        var surface = new MoneyAccountFundingSurface { DataContext = funding };
+        shell.ShowModal(surface);
+        shell.UpdateLayout();
+        surface.GetVisualDescendants().OfType<Button>().Single(button => "✕".Equals(button.Content))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.False(funding.IsOpen);
+        shell.Close();
     }
 
     /// <summary>An expense from an empty till asks the funds question over the shell; paid anyway, it stands on the cash

@@ -148,6 +148,21 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task A_bill_row_on_an_open_supplier_s_tab_opens_that_bill()
+    {
+        using Shop shop = await OwingShopAsync();
+        var page = shop.Open<SuppliersPageView>(NavigationDestination.PurchasesSuppliers);
+        var model = Assert.IsType<SuppliersPageViewModel>(page.DataContext);
+        await model.OpenSupplierAsync(shop.Host.Suppliers.List(SupplierQuery.Active(10)).Single().Uid);
+        await StartTests.Until(() => model.Tabs.FirstOrDefault()?.Table?.Items.Count == 1);
+        shop.Window.UpdateLayout();
+        page.GetVisualDescendants().OfType<Button>().Single(button => button.DataContext is SupplierTableRow)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Current<PurchaseBillsPageView>().DataContext);
+        await StartTests.Until(() => bills.IsBill);
+    }
+
+    [AvaloniaFact]
     public async Task A_purchase_on_credit_is_a_fresh_bill_and_is_owed_on_the_payments_page()
     {
         using Shop shop = await OwingShopAsync();

@@ -86,6 +86,34 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task A_report_filter_comes_off_by_its_chip_and_Clear_all_takes_every_filter_off()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsSales).DataContext);
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => !tab.IsLoading);
+        Button Find(Func<Button, bool> which)
+        {
+            shop.Page.UpdateLayout();
+            return shop.Page.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && which(button));
+        }
+        async Task NarrowAsync()
+        {
+            tab.OpenFilters();
+            ReportFilterSpec saleType = tab.FiltersPanel.Groups.SelectMany(group => group.Filters).Single(spec => spec.Key == "sale_type");
+            saleType.SelectedChoice = saleType.Choices[^1];
+            Find(button => button.Name == "ApplyButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => tab.Chips.Count == 2 && !tab.IsLoading);
+        }
+        await NarrowAsync();
+        Find(button => "sale_type".Equals(button.Tag)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => tab.Chips.Count == 1 && !tab.IsLoading);
+        await NarrowAsync();
+        Find(button => tab.Text.ClearAll.Equals(button.Content)).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => tab.Chips.Count == 1 && !tab.IsLoading);
+    }
+
+    [AvaloniaFact]
     public async Task An_alert_shown_again_is_seen_again_when_acknowledged_once_more()
     {
         await using Shop shop = await Shop.OpenAsync();
@@ -109,6 +137,24 @@ public sealed class ReportsSetupTests
         await StartTests.Until(() => centre.SeriousCards.Count == 1 && reports.BadgeCount == 1);
         await centre.SetStripHiddenAsync(centre.SeriousCards[0], hidden: true);
         await StartTests.Until(() => reports.BadgeCount == 0);
+    }
+
+    [AvaloniaFact]
+    public async Task The_alert_history_turns_oldest_first_from_its_When_heading()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        UserActor actor = shop.Host.Permissions.BeginActionAs();
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.AcknowledgeAlert.InvokeAsync(actor, new AcknowledgeAlertRequest("low_stock", Guid.NewGuid(), today, 1));
+        await shop.Host.AcknowledgeAlert.InvokeAsync(actor, new AcknowledgeAlertRequest("low_stock", Guid.NewGuid(), today, 3));
+        var centre = Assert.IsType<AlertCentrePageViewModel>(shop.Open(NavigationDestination.ReportsAlerts).DataContext);
+        centre.SelectedTab = centre.Tabs.Single(chip => chip.Key == "history");
+        await StartTests.Until(() => centre.HistoryRowViews.Count == 2);
+        string newest = centre.HistoryRowViews[0].HowMany;
+        shop.Page.UpdateLayout();
+        shop.Page.GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("sellytable-sort") && button.IsEffectivelyVisible)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => centre.HistoryRowViews.Count == 2 && centre.HistoryRowViews[1].HowMany == newest);
     }
 
     [AvaloniaFact]

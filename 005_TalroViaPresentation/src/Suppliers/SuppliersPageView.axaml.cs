@@ -125,7 +125,10 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
     /// <summary>
     /// A supplier's record row's invoke opens that row.
     /// </summary>
-    private void OnTabRowInvoked(object? sender, SupplierRowInvokedEventArgs e) => model.OpenRow(e.Row);
+    private void OnTabRowInvoked(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is SupplierTableRow row) model.OpenRow(row);
+    }
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {

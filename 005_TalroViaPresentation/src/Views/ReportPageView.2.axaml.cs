@@ -145,9 +145,9 @@ public sealed partial class ReportPageView : UserControl
 
     private void OnExport(object? sender, RoutedEventArgs e) => Model?.OpenExport();
 
-    private void OnChipRemoved(object? sender, ReportFrameKeyEventArgs e)
+    private void OnChipRemoved(object? sender, RoutedEventArgs e)
     {
-        if (Model is { } report) Observe(report.RemoveChipAsync(e.Key));
+        if (Model is { } report && (sender as Control)?.Tag is string key) Observe(report.RemoveChipAsync(key));
     }
 
     private void OnClearAll(object? sender, RoutedEventArgs e)
