@@ -254,6 +254,25 @@ public sealed class CustomersMoneyStaffTests
     }
 
     [AvaloniaFact]
+    public async Task Escape_closes_a_customers_credit_limit_drawer_from_its_box_and_the_receive_drawer_from_the_account()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        await customers.OpenAsync(Assert.Single(customers.Rows, candidate => candidate.Uid == uid));
+        CustomerAccountViewModel account = customers.Account!;
+        await account.EditCreditLimitAsync();
+        shop.Window.UpdateLayout();
+        shop.Window.GetVisualDescendants().OfType<CreditLimitPanel>().Single().GetVisualDescendants().OfType<TextBox>().First(box => box.IsEffectivelyVisible).Focus();
+        shop.Window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(account.CreditLimitPanel!.IsOpen);
+        await account.ReceiveMoneyAsync();
+        shop.Window.GetVisualDescendants().OfType<CustomerAccountView>().Single().GetVisualDescendants().OfType<Button>().First(button => button.IsEffectivelyVisible).Focus();
+        shop.Window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(account.ReceiveMoneyPanel!.IsOpen);
+    }
+
+    [AvaloniaFact]
     public async Task A_counter_return_refunded_as_store_credit_is_listed_on_the_vouchers_page()
     {
         using Shop shop = await SignedInAsync();

@@ -263,7 +263,8 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
         if (model.IsAnyDialogOpen)
         {
             // Every shortcut below is silenced while any dialog is open, including Escape for the
-            // history and the account.
+            // history and the account; Escape closes the account's open drawer instead.
+            if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None) e.Handled = model.Account?.DismissDialog() == true;
             return;
         }
 
