@@ -731,6 +731,33 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_unit_to_be_checked_is_written_off_from_its_page_on_the_adjustment_it_opens()
+    {
+        using Shop shop = await OpenShopAsync();
+        await NokiaWithUnitAsync(shop, "NK105SN0031");
+        var devices = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
+        await devices.OpenUnitAsync("NK105SN0031");
+        Guid unitUid = devices.Unit.Device!.Passport.SerialUid;
+        foreach (var move in new[] { new DeviceSupplierMove(unitUid, DeviceSupplierDirection.Send), new DeviceSupplierMove(unitUid, DeviceSupplierDirection.Back, ReturnAs: SerialState.ToCheck) })
+            Assert.Equal(DeviceSupplierVerdict.Moved, (await shop.Host.DeviceSupplier.InvokeAsync(shop.Host.Permissions.BeginActionAs(), move)).Result);
+        await devices.OpenUnitAsync("NK105SN0031");
+        Assert.Equal(SerialState.ToCheck, devices.Unit.Device!.Passport.State);
+        shop.Shown.Clear();
+        Assert.True(devices.Unit.WriteOff());
+        shop.Window.Content = Assert.Single(shop.Shown);
+        var page = Assert.IsType<AdjustmentsPageViewModel>(shop.Shown[0].DataContext);
+        await StartTests.Until(() => page.Editor?.Lines.Count == 1, () => page.Editor?.Lines.Count.ToString() ?? "no editor");
+        var editor = page.Editor!;
+        Assert.Contains(editor.Lines[0].Units, unit => unit.IsChosen);
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.Damage);
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+
+        var again = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
+        await again.OpenUnitAsync("NK105SN0031");
+        Assert.Equal(SerialState.WrittenOff, again.Unit.Device!.Passport.State);
+    }
+
+    [AvaloniaFact]
     public async Task Serials_pasted_as_a_list_are_checked_and_added_and_one_already_in_stock_is_not()
     {
         using Shop shop = await OpenShopAsync();

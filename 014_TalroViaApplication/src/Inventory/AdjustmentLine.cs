@@ -139,13 +139,13 @@ public sealed class ViewAdjustmentLineOperation : GuardedOperation<AdjustmentLin
     }
 
     /// <summary>
-    /// The store is asked for all units, not only in-stock ones; the filter below keeps just active
-    /// units sitting at this location, ordered by serial number with ordinal comparison so the
+    /// The store is asked for all units, not only in-stock ones; the filter below keeps just units in
+    /// stock or to be checked at this location, ordered by serial number with ordinal comparison so the
     /// order does not depend on culture.
     /// </summary>
     private List<AdjustmentSerialChoice> UnitsHere(AdjustmentLineQuery request) =>
         serials.List(new SerialQuery(request.ProductUid, IncludeSold: true))
-            .Where(unit => unit.State == SerialState.InStock && unit.LocationUid == request.LocationUid)
+            .Where(unit => unit.State is (SerialState.InStock or SerialState.ToCheck) && unit.LocationUid == request.LocationUid)
             .OrderBy(unit => unit.SerialNo, StringComparer.Ordinal)
             .Select(unit => new AdjustmentSerialChoice(unit.Uid, unit.SerialNo))
             .ToList();

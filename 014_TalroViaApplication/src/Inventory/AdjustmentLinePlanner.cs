@@ -198,7 +198,7 @@ public sealed class AdjustmentLinePlanner
                     return AdjustmentVerdict.RefusedSerialNotInStockHere; // the same unit named on two lines
                 Serial? stock = serials.Find(unit);
                 if (stock is null || stock.ProductUid != line.ProductUid
-                    || stock.State is not SerialState.InStock
+                    || stock.State is not (SerialState.InStock or SerialState.ToCheck)
                     || stock.LocationUid != request.LocationUid)
                     return AdjustmentVerdict.RefusedSerialNotInStockHere;
                 // Each unit becomes its own row of minus one base unit, carrying the batch it came

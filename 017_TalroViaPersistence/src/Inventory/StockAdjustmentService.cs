@@ -242,7 +242,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
                 foreach (var serialUid in named)
                 {
                     var unit = serials.Find(serialUid);
-                    if (unit is null || unit.ProductUid != line.ProductUid || unit.State != SerialState.InStock
+                    if (unit is null || unit.ProductUid != line.ProductUid || unit.State is not (SerialState.InStock or SerialState.ToCheck)
                         || unit.LocationUid != request.LocationUid)
                     {
                         return Refuse(AdjustmentVerdict.RefusedSerialNotInStockHere, index);
@@ -344,11 +344,11 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
 
         foreach (var move in serialRows ?? [])
         {
-            // A unit leaving stock must be in stock here; a unit coming back must have left.
+            // A unit leaving stock must be in stock or to be checked here; a unit coming back must have left.
             var current = units.StateWithin(connection, move.SerialUid);
             var leaving = move.State != SerialState.InStock;
             var inPlace = current is { } now && (leaving
-                ? now.State == SerialState.InStock && now.LocationUid == locationUid
+                ? now.State is (SerialState.InStock or SerialState.ToCheck) && now.LocationUid == locationUid
                 : !SerialStateRules.IsHeld(now.State));
             if (!inPlace || ProductMovedOn(connection, move.SerialUid, lines[move.Line].ProductUid))
             {
