@@ -10,6 +10,8 @@ namespace TalroVia.Presentation.Views;
 [EditionFeature(Feature.ImeiCopyAssurance)]
 public sealed partial class DeviceInstalledOnView : UserControl
 {
+    public DeviceInstalledOnView() => InitializeComponent();
+
     private DeviceInstalledOnViewModel? Model => DataContext as DeviceInstalledOnViewModel;
 
     private void OnKeyDown(object? sender, KeyEventArgs e)
