@@ -657,12 +657,12 @@ public sealed class ProductsStockTests
     }
 
     /// <summary>A serial-tracked Nokia with one unit taken in by the serials' own intake.</summary>
-    private static async Task<Guid> NokiaWithUnitAsync(Shop shop, string code)
+    private static async Task<Guid> NokiaWithUnitAsync(Shop shop, string code, IReadOnlyList<TalroVia.Domain.Catalog.WarrantyCover>? covers = null)
     {
         var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
         {
             Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
-            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, WarrantyCovers = covers ?? [],
         });
         shop.NumberAdjustments();
         var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new SerialIntake(Guid.NewGuid(),
@@ -755,6 +755,63 @@ public sealed class ProductsStockTests
         var again = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
         await again.OpenUnitAsync("NK105SN0031");
         Assert.Equal(SerialState.WrittenOff, again.Unit.Device!.Passport.State);
+    }
+
+    [AvaloniaFact]
+    public async Task A_units_installation_date_is_typed_in_its_form_and_its_warranty_then_runs_until_a_day_named_on_its_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        await NokiaWithUnitAsync(shop, "NK105SN0041", [new TalroVia.Domain.Catalog.WarrantyCover(TalroVia.Domain.Catalog.WarrantyCoverKind.Shop,
+            "Installer cover", 12, TalroVia.Domain.Catalog.WarrantyUnit.Month, TalroVia.Domain.Catalog.WarrantyStartRule.FromDate)]);
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        await page.OpenUnitAsync("NK105SN0041");
+        shop.Window.UpdateLayout();
+        PressNamed(view.GetVisualDescendants().OfType<SerialUnitView>().Single(), page.Unit.InstalledOnText);
+        shop.Window.UpdateLayout();
+        var form = view.GetVisualDescendants().OfType<DeviceInstalledOnView>().Single(each => each.IsEffectivelyVisible);
+        Assert.Single(form.GetVisualDescendants().OfType<DatePickerBox>(), box => box.IsEffectivelyVisible);
+        page.Unit.InstalledOn!.DateBox!.Put(DateOnly.FromDateTime(DateTime.Now));
+        PressNamed(form, page.Unit.InstalledOn.SaveText);
+        await StartTests.Until(() => page.Unit.Device?.Passport.Facts.CoverStarts.ContainsKey("Installer cover") == true);
+        await StartTests.Until(() => page.Unit.Passport.Rows.Any(row => row.PlainValue.StartsWith("Installer cover until ", StringComparison.Ordinal)),
+            () => string.Join(" | ", page.Unit.Passport.Rows.Select(row => row.Label + ": " + row.PlainValue)));
+    }
+
+    [AvaloniaFact]
+    public async Task Add_warranty_on_a_quick_purchases_new_product_shows_a_warranty_row_to_fill_in()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
+        await quick.LoadAsync();
+        quick.Product.Begin(string.Empty, "Samsung A05");
+        shop.Window.UpdateLayout();
+        PressNamed(view, quick.Product.Words["np_warranty_add"]);
+        shop.Window.UpdateLayout();
+        var rows = Assert.Single(view.GetVisualDescendants().OfType<WarrantyCoversEditorView>(), editor => editor.IsEffectivelyVisible);
+        Assert.Single(quick.Product.Warranty.Rows);
+        Assert.Contains(rows.GetVisualDescendants().OfType<ComboBox>(), box => box.IsEffectivelyVisible && ReferenceEquals(box.ItemsSource, quick.Product.Warranty.RuleChoices));
+    }
+
+    [AvaloniaFact]
+    public async Task A_pasted_serial_already_in_stock_opens_its_decision_card_on_the_add_units_page()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid nokia = await NokiaWithUnitAsync(shop, "NK105SN0051");
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        page.BeginAdd(nokia);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+        var group = page.Add.AllGroups[0];
+        page.Add.SelectedMode = page.Add.Modes[1];
+        group.Paste!.Text = "NK105SN0051";
+        await group.Paste.CheckAsync();
+        await StartTests.Until(() => group.Paste.Lines.Count == 1 && group.Paste.Lines[0].NeedsDecision);
+        page.Add.DecideLine(group.Paste.Lines[0], group.Paste);
+        shop.Window.UpdateLayout();
+        Assert.True(page.Add.IsConflictOpen);
+        Assert.Contains(view.GetVisualDescendants().OfType<DeviceConflictPanel>(), panel => panel.IsEffectivelyVisible);
     }
 
     [AvaloniaFact]
