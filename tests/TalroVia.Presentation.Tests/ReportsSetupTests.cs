@@ -628,6 +628,23 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task The_backup_list_s_When_header_turns_its_caption_to_oldest_first()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        BackupSettingsView page = shop.Open(NavigationDestination.SetupBackup).GetSelfAndVisualDescendants().OfType<BackupSettingsView>().Single();
+        var backup = (BackupSettingsViewModel)page.DataContext!;
+        await backup.TakeAsync();
+        await StartTests.Until(() => backup.History.Count == 1);
+        page.UpdateLayout();
+        TextBlock caption = page.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == "Every backup made, newest first.");
+        page.GetVisualDescendants().OfType<Button>().Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == backup.ColumnWhen))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(backup.HistoryOldestFirst);
+        Assert.Equal("Every backup made, oldest first.", caption.Text);
+    }
+
+    [AvaloniaFact]
     public async Task Count_accuracy_reads_its_report_again_when_its_period_changes()
     {
         await using Shop shop = await Shop.OpenAsync();

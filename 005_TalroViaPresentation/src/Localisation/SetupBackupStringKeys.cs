@@ -63,6 +63,7 @@ public static class SetupBackupStringKeys
     public static readonly ResourceKey ScheduleSynonyms = ResourceKey.For("setup.backup.schedule.synonyms");
     public static readonly ResourceKey HistoryLabel = ResourceKey.For("setup.backup.history.label");
     public static readonly ResourceKey HistoryHint = ResourceKey.For("setup.backup.history.hint");
+    public static readonly ResourceKey HistoryHintOldest = ResourceKey.For("setup.backup.history.hint_oldest");
     public static readonly ResourceKey HistorySynonyms = ResourceKey.For("setup.backup.history.synonyms");
     public static readonly ResourceKey RestoreLabel = ResourceKey.For("setup.backup.restore.label");
     public static readonly ResourceKey RestoreHint = ResourceKey.For("setup.backup.restore.hint");

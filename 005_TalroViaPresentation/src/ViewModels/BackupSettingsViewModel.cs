@@ -280,7 +280,7 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
 
     public string HistoryHeading { get; private set; } = string.Empty;
 
-    public string HistoryCaption { get; private set; } = string.Empty;
+    public string HistoryCaption => this.Localiser.Text(this.historyNewestFirst ? SetupBackupStringKeys.HistoryHint : SetupBackupStringKeys.HistoryHintOldest);
 
     public string ColumnWhen { get; private set; } = string.Empty;
 
@@ -479,6 +479,7 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
         this.Notify(nameof(this.IsHistoryEmpty));
         this.Notify(nameof(this.HistoryNewestFirst));
         this.Notify(nameof(this.HistoryOldestFirst));
+        this.Notify(nameof(this.HistoryCaption));
     }
 
     /// <summary>True when the page was given the operation that changes the backup folder.</summary>
@@ -953,7 +954,6 @@ public sealed partial class BackupSettingsViewModel : SettingsPageViewModel
         this.WhenTitle = this.Localiser.Text(SetupBackupStringKeys.CardWhen);
         this.ScheduleValue = this.Localiser.Text(SetupBackupStringKeys.ScheduleValue);
         this.HistoryHeading = this.Localiser.Text(SetupBackupStringKeys.HistoryLabel);
-        this.HistoryCaption = this.Localiser.Text(SetupBackupStringKeys.HistoryHint);
         this.ColumnWhen = this.Localiser.Text(SetupBackupStringKeys.ColWhen);
         this.ColumnSize = this.Localiser.Text(SetupBackupStringKeys.ColSize);
         this.HistoryEmpty = this.Localiser.Text(SettingsStringKeys.BackupHistoryEmpty);
