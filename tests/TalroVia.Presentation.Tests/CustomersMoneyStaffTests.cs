@@ -545,6 +545,27 @@ public sealed class CustomersMoneyStaffTests
         Assert.False(members.IsDirty);
     }
 
+    [AvaloniaFact]
+    public async Task The_change_pay_dialog_closes_from_its_close_mark()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffMembers);
+        var members = (StaffMembersPageViewModel)page.DataContext!;
+        await members.LoadAsync();
+        Assert.True(await members.OpenPersonAsync(shop.Host.Permissions.UserUid!.Value));
+        await StartTests.Until(() => members.Tabs.Any(tab => tab is StaffMemberPayTabViewModel));
+        var payTab = members.Tabs.OfType<StaffMemberPayTabViewModel>().Single();
+        members.SelectedTab = payTab;
+        payTab.BeginChange();
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        Assert.True(members.IsHostDialogOpen);
+        ChangePayDialogView dialog = page.GetVisualDescendants().OfType<ChangePayDialogView>().Single();
+        dialog.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "✕")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(members.IsHostDialogOpen);
+    }
+
     /// <summary>Customers, a customer, See history: the box searches the open tab, whose documents show under the tab's
     /// own name and readable column headers, over the page's own background.</summary>
     [AvaloniaFact]
