@@ -484,6 +484,20 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains(cells, cell => cell.Kind == DayMarkKind.NotMarkedCounts);
         Assert.DoesNotContain(cells, cell => cell.Kind == DayMarkKind.Absent);
     }
+
+    [AvaloniaFact]
+    public async Task Mark_everyone_present_asks_with_Cancel_and_Mark_them()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffAttendance);
+        var attendance = (StaffAttendancePageViewModel)page.DataContext!;
+        await attendance.LoadAsync();
+        attendance.BeginMarkEveryone();
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        Assert.Equal(["Cancel", "Mark them"], page.GetVisualDescendants().OfType<Button>()
+            .Where(button => button.IsEffectivelyVisible && button.DataContext is AttendanceTodayViewModel && button.Content is string).Select(button => (string)button.Content!).TakeLast(2));
+    }
     /// <summary>Setup, Point of sale, Pay: a holiday added there is listed with its Remove button, and the tab opens
     /// again with it.</summary>
     [AvaloniaFact]
