@@ -343,6 +343,27 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_product_s_history_sorted_oldest_first_says_so_under_its_table()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Cooking Oil 1L", cost: 60m);
+        var dashboard = Assert.IsType<ProductsDashboardViewModel>(shop.Open<ProductsDashboardView>(NavigationDestination.ProductsDashboard).DataContext);
+        shop.Shown.Clear();
+        dashboard.OpenProduct(product);
+        var view = Assert.IsType<ProductsPageView>(shop.Shown.Last());
+        shop.Window.Content = view;
+        var page = Assert.IsType<ProductsPageViewModel>(view.DataContext).Page;
+        await StartTests.Until(() => page.ProductUid == product && page.History!.HasRows);
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        BrarivanTable table = view.GetVisualDescendants().OfType<ProductHistoryView>().Single().GetVisualDescendants().OfType<BrarivanTable>().Single();
+        table.GetVisualDescendants().OfType<Button>().First(button => button.Tag is BrarivanTableColumn { IsSortable: true })
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.EndsWith("oldest first.", page.History!.Footnote);
+    }
+
+    [AvaloniaFact]
     public async Task A_product_made_after_start_is_found_by_the_start_of_its_name()
     {
         using Shop shop = await OpenShopAsync();

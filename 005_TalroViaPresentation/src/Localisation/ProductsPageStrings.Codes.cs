@@ -268,6 +268,7 @@ public static class ProductsPageStringKeys
     public static readonly ResourceKey HistoryNone = ResourceKey.For("products.page.history.none");
     public static readonly ResourceKey HistoryEmpty = ResourceKey.For("products.page.history.empty");
     public static readonly ResourceKey HistoryFootnote = ResourceKey.For("products.page.history.footnote");
+    public static readonly ResourceKey HistoryFootnoteOldest = ResourceKey.For("products.page.history.footnote_oldest");
     public static readonly ResourceKey HistoryMore = ResourceKey.For("products.page.history.more");
     public static readonly ResourceKey HistoryNoMovementsPermission = ResourceKey.For("products.page.history.no_movements_permission");
     public static readonly ResourceKey HistoryRefused = ResourceKey.For("products.page.history.refused");

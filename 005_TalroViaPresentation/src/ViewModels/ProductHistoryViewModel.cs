@@ -150,7 +150,7 @@ public sealed class ProductHistoryViewModel : LocalisedViewModel
     public void SortByWhen(bool reverse)
     {
         oldestFirst = !reverse;
-        ShowRows();
+        Refresh();
     }
 
     /// <summary>Opens the document a line came from, where there is a page for it.</summary>
@@ -203,7 +203,7 @@ public sealed class ProductHistoryViewModel : LocalisedViewModel
             {
                 ["count"] = Formatter.Count(page.TotalRows - page.Rows.Count),
             })
-            : Localiser.Text(ProductsPageStringKeys.HistoryFootnote);
+            : Localiser.Text(oldestFirst ? ProductsPageStringKeys.HistoryFootnoteOldest : ProductsPageStringKeys.HistoryFootnote);
         ResolvePerformance();
         BuildEntries();
         ShowRows();
