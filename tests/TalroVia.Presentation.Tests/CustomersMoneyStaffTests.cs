@@ -537,6 +537,20 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains(cells, cell => cell.Kind == DayMarkKind.NotMarkedCounts);
         Assert.DoesNotContain(cells, cell => cell.Kind == DayMarkKind.Absent);
     }
+
+    [AvaloniaFact]
+    public async Task Mark_everyone_present_asks_with_Cancel_and_Mark_them()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffAttendance);
+        var attendance = (StaffAttendancePageViewModel)page.DataContext!;
+        await attendance.LoadAsync();
+        attendance.BeginMarkEveryone();
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        Assert.Equal(["Cancel", "Mark them"], page.GetVisualDescendants().OfType<Button>()
+            .Where(button => button.IsEffectivelyVisible && button.DataContext is AttendanceTodayViewModel && button.Content is string).Select(button => (string)button.Content!).TakeLast(2));
+    }
     /// <summary>Setup, Point of sale, Pay: a holiday added there is listed with its Remove button, and the tab opens
     /// again with it.</summary>
     [AvaloniaFact]
@@ -596,6 +610,27 @@ public sealed class CustomersMoneyStaffTests
         // The amount box writes the read amount back in the shop's grouping, and that is no change.
         payTab.AmountField.Text = "1,500";
         Assert.False(members.IsDirty);
+    }
+
+    [AvaloniaFact]
+    public async Task The_change_pay_dialog_closes_from_its_close_mark()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffMembers);
+        var members = (StaffMembersPageViewModel)page.DataContext!;
+        await members.LoadAsync();
+        Assert.True(await members.OpenPersonAsync(shop.Host.Permissions.UserUid!.Value));
+        await StartTests.Until(() => members.Tabs.Any(tab => tab is StaffMemberPayTabViewModel));
+        var payTab = members.Tabs.OfType<StaffMemberPayTabViewModel>().Single();
+        members.SelectedTab = payTab;
+        payTab.BeginChange();
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        Assert.True(members.IsHostDialogOpen);
+        ChangePayDialogView dialog = page.GetVisualDescendants().OfType<ChangePayDialogView>().Single();
+        dialog.GetVisualDescendants().OfType<Button>().Single(button => Equals(button.Content, "✕")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(members.IsHostDialogOpen);
     }
 
     /// <summary>Customers, a customer, See history: the box searches the open tab, whose documents show under the tab's
