@@ -754,7 +754,7 @@ public sealed class ProductsStockTests
     }
 
     /// <summary>A serial-tracked Nokia with one unit taken in by the serials' own intake.</summary>
-    private static async Task<Guid> NokiaWithUnitAsync(Shop shop, string code, IReadOnlyList<TalroVia.Domain.Catalog.WarrantyCover>? covers = null)
+    private static async Task<Guid> NokiaWithUnitAsync(Shop shop, string code, IReadOnlyList<TalroVia.Domain.Catalog.WarrantyCover>? covers = null, Guid? place = null)
     {
         var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
         {
@@ -763,7 +763,7 @@ public sealed class ProductsStockTests
         });
         shop.NumberAdjustments();
         var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new SerialIntake(Guid.NewGuid(),
-            shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid,
+            place ?? shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid,
             [new DeviceIntakeRow(created.Result.ProductUid, [new DeviceCode(code, DeviceCodeKind.SerialNumber)])], Reason: MovementReason.OpeningStock));
         Assert.Equal(GuardVerdict.Executed, intake.Verdict);
         Assert.True(intake.Result!.Registered, intake.Result.Verdict + ": " + string.Join(",", intake.Result.Lines.Select(line => line.Verdict)));
@@ -852,6 +852,27 @@ public sealed class ProductsStockTests
         var again = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
         await again.OpenUnitAsync("NK105SN0031");
         Assert.Equal(SerialState.WrittenOff, again.Unit.Device!.Passport.State);
+    }
+
+    [AvaloniaFact]
+    public async Task A_unit_to_be_checked_in_another_stock_place_opens_its_write_off_there_with_it_ticked()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid workshop = Guid.NewGuid();
+        shop.Host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = workshop, BranchUid = shop.Host.BranchUid, Name = "Workshop" });
+        await NokiaWithUnitAsync(shop, "NK105SN0032", place: workshop);
+        var devices = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
+        await devices.OpenUnitAsync("NK105SN0032");
+        Guid unitUid = devices.Unit.Device!.Passport.SerialUid;
+        foreach (var move in new[] { new DeviceSupplierMove(unitUid, DeviceSupplierDirection.Send), new DeviceSupplierMove(unitUid, DeviceSupplierDirection.Back, ReturnAs: SerialState.ToCheck) })
+            Assert.Equal(DeviceSupplierVerdict.Moved, (await shop.Host.DeviceSupplier.InvokeAsync(shop.Host.Permissions.BeginActionAs(), move)).Result);
+        await devices.OpenUnitAsync("NK105SN0032");
+        shop.Shown.Clear();
+        Assert.True(devices.Unit.WriteOff());
+        var page = Assert.IsType<AdjustmentsPageViewModel>(Assert.Single(shop.Shown).DataContext);
+        await StartTests.Until(() => page.Editor?.Lines.Count == 1, () => page.Editor?.Lines.Count.ToString() ?? "no editor");
+        Assert.Equal(workshop, page.Editor!.Location!.Uid);
+        Assert.Contains(page.Editor.Lines[0].Units, unit => unit.IsChosen && unit.Uid == unitUid);
     }
 
     [AvaloniaFact]

@@ -159,6 +159,16 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
             Reason = found;
         var products = intent.ProductUids.Count > 0 ? intent.ProductUids
             : intent.ProductUid is { } one ? [one] : [];
+        // A named unit is taken out where it sits: the editor opens at the first place whose line lists it.
+        if (intent.SerialUid is { } named && intent.ProductUid is { } held && location is { } first)
+            foreach (var place in Locations)
+            {
+                location = place;
+                if ((await AddProductAsync(held, cancellationToken).ConfigureAwait(true))?.Units.Any(unit => unit.Uid == named) == true) break;
+                Lines.Clear();
+                location = first;
+            }
+        Notify(nameof(Location));
         foreach (var productUid in products)
         {
             if (await AddProductAsync(productUid, cancellationToken).ConfigureAwait(true) is not { } line) continue;
