@@ -307,6 +307,19 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_product_ticked_on_its_stock_tab_to_track_serial_numbers_is_saved_serial_tracked()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Redmi Note 13");
+        var (view, page) = await EditAsync(shop, product);
+        await StartTests.Until(() => page.ProductUid == product);
+        ShowTab(view, page.StockTabLabel);
+        view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && Equals(box.Content, page.SerialTrackedLabel)).IsChecked = true;
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.SerialCaptureMode == TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, () => page.Status);
+    }
+
+    [AvaloniaFact]
     public async Task A_product_opened_from_the_dashboard_shows_its_history_which_opens_its_adjustment()
     {
         using Shop shop = await OpenShopAsync();
