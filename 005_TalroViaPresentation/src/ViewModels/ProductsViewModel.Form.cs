@@ -394,7 +394,7 @@ public sealed partial class ProductsViewModel
     public DeviceTypeChoiceViewModel? SelectedDeviceType
     {
         get => DeviceTypeChoices.FirstOrDefault(choice => choice.Type == deviceType);
-        set { deviceType = value?.Type ?? DeviceType.None; Notify(nameof(SelectedDeviceType)); NotifyEdited(); }
+        set { deviceType = value?.Type ?? deviceType; Notify(nameof(SelectedDeviceType)); NotifyEdited(); }
     }
 
     /// <summary>The device type written: none for a product not tracked by serial.</summary>

@@ -574,6 +574,9 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
             new((int)WarrantyCoverFor.EveryDevice, localiser.Text(WarrantyStringKeys.ForEvery)),
         };
 
+        Notify(nameof(UnitChoices));
+        Notify(nameof(RuleChoices));
+        Notify(nameof(ForChoices));
         // Rebinding keeps each row's stored number and swaps only the words. A missing pick falls
         // back to a default value.
         foreach (var row in rows)
@@ -588,9 +591,6 @@ public sealed partial class WarrantyCoversEditor : LocalisedViewModel
             row.AnnounceWords();
         }
 
-        Notify(nameof(UnitChoices));
-        Notify(nameof(RuleChoices));
-        Notify(nameof(ForChoices));
         Notify(nameof(IntroText));
         RefreshSummary();
     }

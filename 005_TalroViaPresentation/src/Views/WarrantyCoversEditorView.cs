@@ -28,8 +28,6 @@ public sealed class WarrantyCoversEditorView : UserControl
         add.Classes.Add("secondary");
         add.Bind(ContentControl.ContentProperty, new Binding("AddLabel"));
         add.Click += (_, _) => (DataContext as WarrantyCoversEditor)?.AddCover();
-        var problem = Text("ProblemSummary", "warning");
-        problem.Bind(IsVisibleProperty, new Binding("ProblemSummary") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty });
         var termsLabel = Text("TermsLabel", null);
         var terms = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 60 };
         terms.Bind(TextBox.TextProperty, new Binding("Terms") { Mode = BindingMode.TwoWay });
@@ -40,7 +38,7 @@ public sealed class WarrantyCoversEditorView : UserControl
         closing.Bind(IsVisibleProperty, new Binding("ShowsClosing"));
         var expiry = Text("ExpiryHint", "hint");
         expiry.Bind(IsVisibleProperty, new Binding("ShowsExpiryHint"));
-        Content = new StackPanel { Spacing = 8, Children = { intro, empty, rows, add, problem, termsPanel, closing, expiry } };
+        Content = new StackPanel { Spacing = 8, Children = { intro, empty, rows, add, termsPanel, closing, expiry } };
     }
 
     /// <summary>Puts the keyboard in the first cover with a problem: its name box, else its length box.</summary>
