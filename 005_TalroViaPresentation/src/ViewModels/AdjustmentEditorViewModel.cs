@@ -210,8 +210,9 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
             var written = outcome.Result;
             if (written.Verdict != AdjustmentVerdict.Applied)
             {
-                var sentence = Localiser.Text(AdjustmentsStringKeys.Denied);
-                if (written.RefusedLine >= 0 && written.RefusedLine < Lines.Count) Lines[written.RefusedLine].Refuse(sentence);
+                var refused = written.RefusedLine >= 0 && written.RefusedLine < Lines.Count ? Lines[written.RefusedLine] : null;
+                var sentence = AdjustmentsPageText.Verdict(Localiser, written.Verdict, refused?.ProductName ?? string.Empty);
+                refused?.Refuse(sentence);
                 return Refuse(sentence);
             }
             refusal = string.Empty;
