@@ -877,6 +877,24 @@ public sealed class ProductsStockTests
         Assert.True(books is { IsClean: true, InventoryCompared: true }, string.Join(", ", books?.Totals.Where(each => each.Value > 0).Select(each => each.Key) ?? []));
         Assert.Equal(3, books.Examined.Documents);
     }
+
+    [AvaloniaFact]
+    public async Task Opening_stock_of_a_batch_tracked_product_given_no_batch_is_refused_for_its_batch()
+    {
+        using Shop shop = await OpenShopAsync();
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Panadol 500mg strip", Price = Money.FromDecimal(60m, shop.Host.BaseCurrency), UnitCode = "piece", BatchTracked = true, ExpiryTracked = true,
+        });
+        shop.NumberAdjustments();
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(created.Result.ProductUid)).QuantityText = "20";
+        Assert.Equal(AdjustmentPostResult.Refused, await editor.PostAsync());
+        Assert.Equal(editor.Localiser.Text(TalroVia.Presentation.Localisation.AdjustmentsStringKeys.VerdictBatchRequired), editor.Refusal);
+    }
     [AvaloniaFact]
     public async Task A_count_with_one_changed_line_asks_to_apply_one_line()
     {
