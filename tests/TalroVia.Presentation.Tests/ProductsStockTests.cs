@@ -320,6 +320,31 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_save_refused_for_a_warranty_line_keeps_the_device_type_and_the_lines_choices()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Redmi Note 13");
+        var (view, page) = await EditAsync(shop, product);
+        await StartTests.Until(() => page.ProductUid == product);
+        ShowTab(view, page.StockTabLabel);
+        page.SerialTracked = true;
+        Press(view, page.WarrantyCovers.AddLabel);
+        view.GetVisualDescendants().OfType<ComboBox>().Single(box => box.ItemsSource == page.DeviceTypeChoices).SelectedIndex = 0;
+        var row = Assert.Single(page.WarrantyCovers.Rows);
+        row.LengthText = "12";
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => row.HasProblem);
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        // The line has no name, so the save was refused; every choice on the tab still shows what was chosen.
+        Assert.All(view.GetVisualDescendants().OfType<ComboBox>().Where(box => box.IsEffectivelyVisible), box => Assert.NotNull(box.SelectedItem));
+        row.Name = "Brand warranty";
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.WarrantyCovers.Count == 1, () => page.Status);
+        Assert.Equal(page.DeviceTypeChoices[0].Type, shop.Host.Products.Find(product)?.DeviceType);
+    }
+
+    [AvaloniaFact]
     public async Task A_product_opened_from_the_dashboard_shows_its_history_which_opens_its_adjustment()
     {
         using Shop shop = await OpenShopAsync();
