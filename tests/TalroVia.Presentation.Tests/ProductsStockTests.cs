@@ -307,6 +307,44 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_product_ticked_on_its_stock_tab_to_track_serial_numbers_is_saved_serial_tracked()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Redmi Note 13");
+        var (view, page) = await EditAsync(shop, product);
+        await StartTests.Until(() => page.ProductUid == product);
+        ShowTab(view, page.StockTabLabel);
+        view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && Equals(box.Content, page.SerialTrackedLabel)).IsChecked = true;
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.SerialCaptureMode == TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, () => page.Status);
+    }
+
+    [AvaloniaFact]
+    public async Task A_save_refused_for_a_warranty_line_keeps_the_device_type_and_the_lines_choices()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Redmi Note 13");
+        var (view, page) = await EditAsync(shop, product);
+        await StartTests.Until(() => page.ProductUid == product);
+        ShowTab(view, page.StockTabLabel);
+        page.SerialTracked = true;
+        Press(view, page.WarrantyCovers.AddLabel);
+        view.GetVisualDescendants().OfType<ComboBox>().Single(box => box.ItemsSource == page.DeviceTypeChoices).SelectedIndex = 0;
+        var row = Assert.Single(page.WarrantyCovers.Rows);
+        row.LengthText = "12";
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => row.HasProblem);
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        // The line has no name, so the save was refused; every choice on the tab still shows what was chosen.
+        Assert.All(view.GetVisualDescendants().OfType<ComboBox>().Where(box => box.IsEffectivelyVisible), box => Assert.NotNull(box.SelectedItem));
+        row.Name = "Brand warranty";
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.WarrantyCovers.Count == 1, () => page.Status);
+        Assert.Equal(page.DeviceTypeChoices[0].Type, shop.Host.Products.Find(product)?.DeviceType);
+    }
+
+    [AvaloniaFact]
     public async Task A_product_opened_from_the_dashboard_shows_its_history_which_opens_its_adjustment()
     {
         using Shop shop = await OpenShopAsync();
@@ -1065,6 +1103,24 @@ public sealed class ProductsStockTests
         var books = shop.Host.BooksCheck.Run(BooksCheckTrigger.OnDemand);
         Assert.True(books is { IsClean: true, InventoryCompared: true }, string.Join(", ", books?.Totals.Where(each => each.Value > 0).Select(each => each.Key) ?? []));
         Assert.Equal(3, books.Examined.Documents);
+    }
+
+    [AvaloniaFact]
+    public async Task Opening_stock_of_a_batch_tracked_product_given_no_batch_is_refused_for_its_batch()
+    {
+        using Shop shop = await OpenShopAsync();
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Panadol 500mg strip", Price = Money.FromDecimal(60m, shop.Host.BaseCurrency), UnitCode = "piece", BatchTracked = true, ExpiryTracked = true,
+        });
+        shop.NumberAdjustments();
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(created.Result.ProductUid)).QuantityText = "20";
+        Assert.Equal(AdjustmentPostResult.Refused, await editor.PostAsync());
+        Assert.Equal(editor.Localiser.Text(TalroVia.Presentation.Localisation.AdjustmentsStringKeys.VerdictBatchRequired), editor.Refusal);
     }
     [AvaloniaFact]
     public async Task A_count_with_one_changed_line_asks_to_apply_one_line()
