@@ -234,13 +234,13 @@ public sealed partial class SerialUnitViewModel : LocalisedViewModel
     public bool CanEdit => current?.Passport is { } d && SerialStateRules.IsHeld(d.State)
         && permissions.Has(Permissions.InventorySerialManage);
 
-    /// <summary>Whether the check command is offered — the command that clears <see cref="SerialState.ReturnedToCheck"/>.</summary>
-    /// <returns><c>false</c> without a unit open, any state but <see cref="SerialState.ReturnedToCheck"/>, and without <see cref="Permissions.InventorySerialManage"/>.</returns>
+    /// <summary>Whether the check command is offered — the command that clears <see cref="SerialState.ToCheck"/>.</summary>
+    /// <returns><c>false</c> without a unit open, any state but <see cref="SerialState.ToCheck"/>, and without <see cref="Permissions.InventorySerialManage"/>.</returns>
     public bool CanCheck => current?.Passport is { } d && d.State == SerialState.ToCheck
         && permissions.Has(Permissions.InventorySerialManage);
 
     /// <summary>Whether the write-off command is offered.</summary>
-    /// <returns><c>false</c> without a route, over no unit, any state but <see cref="SerialState.ReturnedToCheck"/>, and without <see cref="Permissions.InventoryAdjust"/>.</returns>
+    /// <returns><c>false</c> without a route, over no unit, any state but <see cref="SerialState.ToCheck"/>, and without <see cref="Permissions.InventoryAdjust"/>.</returns>
     public bool CanWriteOff => writeOffRoute is not null && current?.Passport is { } d && d.State == SerialState.ToCheck
         && permissions.Has(Permissions.InventoryAdjust);
 
