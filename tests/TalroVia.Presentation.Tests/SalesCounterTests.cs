@@ -1074,8 +1074,9 @@ public sealed class SalesCounterTests
         try
         {
             Guid sale = await SellDevicesAsync(host!, view, screen, window, 2);
+            long cash = host.FinancialLedger.NetOnAccount(1000);
             // One unit comes back for the shelf and one to be checked: each leaves its sale line, so the device stock
-            // and the units held agree, and a void of the return sells both again.
+            // and the units held agree, and a void of the return sells both again and takes its refund out of the books.
             var lines = host.SaleHistory.Find(sale)!.Lines;
             var taken = await host.Returns.Take.InvokeAsync(host.Permissions.BeginActionAs(), new NewReturn(sale,
                 [
@@ -1086,6 +1087,31 @@ public sealed class SalesCounterTests
             Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
             Assert.Equal(ReturnVoidVerdict.Voided, (await host.Returns.VoidReturn!.InvokeAsync(host.Permissions.BeginActionAs(),
                 new ReturnVoidRequest(taken.Result.Document!.Uid, "Keyed in error"), TestContext.Current.CancellationToken)).Result.Verdict);
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+            Assert.Equal((cash, 0L), (host.FinancialLedger.NetOnAccount(1000), host.FinancialLedger.NetOnAccount(4100)));
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_device_returned_as_damaged_whose_return_is_voided_goes_back_to_the_shelf_with_a_void_of_its_sale()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened => { host = opened; await StockTwoDevicesAsync(opened); });
+        try
+        {
+            Guid sale = await SellDevicesAsync(host!, view, screen, window, 1);
+            var line = Assert.Single(host.SaleHistory.Find(sale)!.Lines);
+            var taken = await host.Returns.Take.InvokeAsync(host.Permissions.BeginActionAs(), new NewReturn(sale,
+                [new ReturnedLine(line.Uid, line.Quantity) { PresentedSerial = line.SerialNo, Reason = "Damaged or leaking" }],
+                string.Empty, string.Empty, null), TestContext.Current.CancellationToken);
+            // The return's void puts the unit back where the sale took it from, so the sale's void shelves it there.
+            Assert.Equal(ReturnVoidVerdict.Voided, (await host.Returns.VoidReturn!.InvokeAsync(host.Permissions.BeginActionAs(),
+                new ReturnVoidRequest(taken.Result.Document!.Uid, "Keyed in error"), TestContext.Current.CancellationToken)).Result.Verdict);
+            Assert.Equal(VoidVerdict.Voided, (await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), TestContext.Current.CancellationToken)).Result.Verdict);
             Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
         }
         finally

@@ -7,6 +7,7 @@ using TalroVia.Core.Idempotency;
 using TalroVia.Core.Numbering;
 using TalroVia.Core.Sync;
 using TalroVia.Domain.Customers;
+using TalroVia.Domain.Finance;
 using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Audit;
 using TalroVia.Persistence.Engine;
@@ -19,21 +20,27 @@ namespace TalroVia.Persistence.Sales;
 /// <summary>
 /// Writes a return's void: the <c>return_void</c> row, the returned stock taken back out at the
 /// cost it came in at (the plan's reversal), the customer's account charged again with what the
-/// return credited to it, the store credit the return issued revoked, the serial units the return
-/// took back sold again by their sale lines, and the audit and oplog rows - all in one transaction,
+/// return credited to it, the store credit the return issued revoked, the return's journal mirrored,
+/// the serial units the return took back sold again by their sale lines at the place the sale took
+/// them from, and the audit and oplog rows - all in one transaction,
 /// after the rules are proven again inside it, so a race lost since the check refuses and writes
 /// nothing.
 /// </summary>
 [NoEntitlementCheck("LIC-ENT-004, PC-14")]
 public sealed class ReturnVoidDocumentService : IReturnVoidDocumentWriter
 {
-    private static readonly string SoldAgainSerial = FormattableString.Invariant(
+    internal static readonly string SoldAgainSerial = FormattableString.Invariant(
         $@"UPDATE serial
    SET state = {SerialState.Sold:D},
        sold_sale_line_uid = (SELECT rl.sale_line_uid
                                FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
                               WHERE rl.return_uid = ?1 AND sl.serial_uid = serial.uid
-                              LIMIT 1)
+                              LIMIT 1),
+       location_uid = coalesce((SELECT m.location_uid
+                                  FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
+                                  JOIN stock_ledger m ON m.source_uid = sl.sale_uid AND m.serial_uid = sl.serial_uid
+                                 WHERE rl.return_uid = ?1 AND sl.serial_uid = serial.uid AND m.reason = {MovementReason.Sale:D}
+                                 LIMIT 1), location_uid)
  WHERE uid IN (SELECT sl.serial_uid
                  FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
                 WHERE rl.return_uid = ?1 AND sl.serial_uid IS NOT NULL)
@@ -161,6 +168,9 @@ public sealed class ReturnVoidDocumentService : IReturnVoidDocumentWriter
                 record.Uid, number, record.UserUid, instant.BusinessDay, terminal.DeviceOrdinal, instant.OccurredAtUtc));
         }
 
+        // The return's own journal is mirrored, as a sale's void mirrors the sale's.
+        rows.AddRange(VoidDocumentService.MirroredJournal(connection, ids, terminal, (int)NumberedDocumentType.SalesReturn,
+            record.ReturnUid, LedgerSourceTypes.ReturnVoid, record.Uid, record.BranchUid, record.Total.Currency, "return void", instant));
         rows.Add(new(SoldAgainSerial, statement => SecurityRowStamp.BindUid(statement, 1, record.ReturnUid)));
     }
 

@@ -221,26 +221,8 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
         }
 
         var currency = record.Total.Currency;
-        var legs = CatalogRead.Many(connection,
-            "SELECT account_code, coalesce(debit_e4, 0), coalesce(credit_e4, 0), coalesce(description, ''), account_uid FROM financial_ledger WHERE source_uid = ?1 AND source_type = ?2 ORDER BY uid;",
-            statement =>
-            {
-                SecurityRowStamp.BindUid(statement, 1, record.SaleUid);
-                raw.sqlite3_bind_int(statement, 2, SqliteCostFoldSource.SaleSourceType);
-            },
-            statement => new LedgerPosting(
-                raw.sqlite3_column_int(statement, 0),
-                Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 1), currency),
-                Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 2), currency),
-                raw.sqlite3_column_text(statement, 3).utf8_to_string() ?? string.Empty,
-                CatalogRead.NullableUid(statement, 4)));
-        if (legs.Count > 0)
-        {
-            var mirrored = PurchasePostings.Reversal(new LedgerJournal(legs), "sale void");
-            rows.AddRange(LedgerRows.For(mirrored, [.. mirrored.Lines.Select(_ => ids.NewId())], NumberedDocumentType.SalesInvoice,
-                record.Uid, record.BranchUid, terminal.DeviceOrdinal, instant.OccurredAtUtc, instant.BusinessDay,
-                timestamps.SystemClockUtc, timestamps.Monotonic, timestamps.Confidence));
-        }
+        rows.AddRange(MirroredJournal(connection, ids, terminal, SqliteCostFoldSource.SaleSourceType, record.SaleUid,
+            (int)NumberedDocumentType.SalesInvoice, record.Uid, record.BranchUid, currency, "sale void", instant));
 
         // A sale of a closed session stays in that session's figures, so the cash it took is paid
         // back out of the drawer open now, as a paid-out movement as a customer refund writes one.
@@ -291,6 +273,38 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
 
         rows.AddRange(CommissionRows.ForVoid(
             connection, record.SaleUid, record.Uid, ids.NewId, instant, terminal.DeviceOrdinal));
+    }
+
+    /// <summary>
+    /// The journal posted under <paramref name="sourceType"/> for <paramref name="sourceUid"/>, mirrored under the
+    /// void's own source: what a void writes so the books stand as if the document had not been taken.
+    /// </summary>
+    internal static IReadOnlyList<FinalisationRow> MirroredJournal(DatastoreConnection connection, IIdGenerator ids,
+        AuditTerminal terminal, int sourceType, Guid sourceUid, int voidSourceType, Guid voidUid, Guid branchUid,
+        Currency currency, string label, StockMovementInstant instant)
+    {
+        var legs = CatalogRead.Many(connection,
+            "SELECT account_code, coalesce(debit_e4, 0), coalesce(credit_e4, 0), coalesce(description, ''), account_uid FROM financial_ledger WHERE source_uid = ?1 AND source_type = ?2 ORDER BY uid;",
+            statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, sourceUid);
+                raw.sqlite3_bind_int(statement, 2, sourceType);
+            },
+            statement => new LedgerPosting(
+                raw.sqlite3_column_int(statement, 0),
+                Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 1), currency),
+                Money.FromScaledUnits(raw.sqlite3_column_int64(statement, 2), currency),
+                raw.sqlite3_column_text(statement, 3).utf8_to_string() ?? string.Empty,
+                CatalogRead.NullableUid(statement, 4)));
+        if (legs.Count == 0)
+        {
+            return [];
+        }
+
+        var mirrored = PurchasePostings.Reversal(new LedgerJournal(legs), label);
+        return LedgerRows.Described(mirrored, [.. mirrored.Lines.Select(_ => ids.NewId())], voidSourceType,
+            voidUid, branchUid, terminal.DeviceOrdinal, instant.OccurredAtUtc, instant.BusinessDay,
+            instant.Timestamps.SystemClockUtc, instant.Timestamps.Monotonic, instant.Timestamps.Confidence);
     }
 
     /// <summary>The row that names the sale a correction's replacement sale stands in for.</summary>

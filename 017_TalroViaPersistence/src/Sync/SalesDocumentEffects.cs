@@ -397,16 +397,6 @@ internal static class SalesDocumentEffects
     // return and its void runs first, the serial ends sold again by the line the return named.
     // The WHERE excludes a serial that is sold by another line already, since a transition never
     // overwrites one that has happened (SYN-SYN-027, TEST-SYN-113).
-    private static readonly string ReturnVoidedSerial = FormattableString.Invariant(
-        $@"UPDATE serial
-   SET state = {TalroVia.Domain.Inventory.SerialState.Sold:D},
-       sold_sale_line_uid = (SELECT rl.sale_line_uid
-                               FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
-                              WHERE rl.return_uid = ?1 AND sl.serial_uid = serial.uid
-                              LIMIT 1)
- WHERE uid IN (SELECT sl.serial_uid
-                 FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
-                WHERE rl.return_uid = ?1 AND sl.serial_uid IS NOT NULL)
-   AND state IN ({TalroVia.Domain.Inventory.SerialState.InStock:D}, {TalroVia.Domain.Inventory.SerialState.ToCheck:D}, {TalroVia.Domain.Inventory.SerialState.InRepair:D})
-   AND sold_sale_line_uid IS NULL;");
+    // The same transition as the till's own void, which also puts the unit back where its sale took it from.
+    private static readonly string ReturnVoidedSerial = TalroVia.Persistence.Sales.ReturnVoidDocumentService.SoldAgainSerial;
 }
