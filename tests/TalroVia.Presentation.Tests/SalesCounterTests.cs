@@ -339,6 +339,31 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_discounted_sales_page_shows_its_summary_rows_above_the_total()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            var receipt = await SellWithBillDiscountAsync(view, screen, window);
+            var (shown, shell, pageWindow) = StartTests.OpenShell(host!);
+            Assert.True(shell.NavigateTo(NavigationDestination.SalesHistory));
+            var page = Assert.IsType<SalesHistoryView>(shown.Last());
+            await Assert.IsType<SalesHistoryViewModel>(page.DataContext).OpenAsync(receipt.DocumentUid, TestContext.Current.CancellationToken);
+            pageWindow.Content = page;
+            pageWindow.UpdateLayout();
+            var texts = page.GetVisualDescendants().OfType<DocumentSummary>().Single().GetVisualDescendants().OfType<TextBlock>().Select(text => text.Text).ToList();
+            Assert.Contains("Discount", texts);
+            Assert.Contains("10.00", texts);
+            pageWindow.Close();
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task The_return_receipt_of_a_discounted_sale_prints_lines_that_add_up_and_no_account_credit_it_did_not_give()
     {
         ApplicationHost? host = null;
@@ -1007,6 +1032,30 @@ public sealed class SalesCounterTests
             Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
             Assert.Equal(VoidVerdict.Voided, (await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), TestContext.Current.CancellationToken)).Result.Verdict);
             Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_phone_sold_by_its_serial_prints_the_serial_number_on_its_receipt()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            await StockTwoDevicesAsync(opened);
+            // Nothing listens on this port, so the printed receipt stays in the print queue to be read.
+            await opened.ConfigurePrinter.InvokeAsync(opened.Permissions.BeginActionAs(), new TalroVia.Application.Printing.PrinterConfigurationRequest(
+                Guid.NewGuid(), "Counter", "127.0.0.1:9", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true));
+        });
+        try
+        {
+            await SellDevicesAsync(host!, view, screen, window, 1);
+            await screen.Completion!.PerformAsync(CompletionDestination.Receipt, null);
+            Assert.Contains("Serial number: NK105SN0001", System.Text.Encoding.Latin1.GetString(host.PrintJobs.Pending().Last().Payload.Span));
         }
         finally
         {

@@ -89,7 +89,7 @@ public static class DeviceStringKeys
     public static readonly ResourceKey LineLocksCleared = ResourceKey.For("device.line.locks_cleared");
     public static readonly ResourceKey LineImeiChecked = ResourceKey.For("device.line.imei_checked");
 
-    /// <summary>The leader above the receipt's identifier block, which names no identifier.</summary>
+    /// <summary>The serial number line on a receipt; {number} is the unit's serial.</summary>
     public static readonly ResourceKey PaperSerialNumber = ResourceKey.For("device.paper.serial_number");
 
     public static readonly ResourceKey PaperMacAddress = ResourceKey.For("device.paper.mac_address");
