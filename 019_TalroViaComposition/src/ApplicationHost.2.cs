@@ -327,7 +327,8 @@ public sealed partial class ApplicationHost : IDisposable
     // ---- Backup ----
 
     private void ConstructBackup(TalroVia.Core.Capabilities.IIdGenerator ids, TalroVia.Core.Capabilities.IMonotonicTime monotonic,
-        TalroVia.Application.Settings.SettingScopeContext scope, TalroVia.Persistence.Location.DataLocation location)
+        TalroVia.Application.Settings.SettingScopeContext scope, TalroVia.Persistence.Location.DataLocation location,
+        TalroVia.Application.Sync.ICostFoldRunner costFoldRunner)
     {
         BackupHistory = new TalroVia.Persistence.Stores.SqliteBackupHistoryStore(writer, DeviceOrdinal);
         Backups = new TalroVia.Application.Backup.RecordedBackupVerification(BackupHistory);
@@ -361,7 +362,7 @@ public sealed partial class ApplicationHost : IDisposable
             DeviceOrdinal, BranchUid, SystemIdentity.AppVersion, BaseCurrency);
         PreviewHistoryPurge = new TalroVia.Application.Backup.PreviewHistoryPurgeOperation(HistoryPurgeStore, BackupHistory, clock, audit, BranchUid, RegisterUid);
         PurgeHistory = new TalroVia.Application.Backup.PurgeHistoryOperation(HistoryPurgeStore, BackupHistory, approverVerification,
-            clock, BusinessDayNow, audit, BranchUid, RegisterUid);
+            clock, BusinessDayNow, audit, BranchUid, RegisterUid, costFoldRunner);
     }
 
     /// <summary>Starts the scheduled backup on the host's scheduler.</summary>

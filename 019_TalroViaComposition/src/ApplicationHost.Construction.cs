@@ -804,7 +804,11 @@ public sealed partial class ApplicationHost
         // Settings administration and first run.
         BusinessConfiguration = new BusinessConfiguration(BusinessProfiles, Branches, Locations, Registers, StockPositions, ids,
             audit, BranchUid, RegisterUid, branchRole);
-        ConstructBackup(ids, monotonic, new SettingScopeContext(BranchUid, RegisterUid, null), location);
+        // One cost fold runner serves the background job and the history clean-up, which posts the pending cost first.
+        var costFoldRunner = new SqliteCostFoldRunner(writer, clock, ids, Operations, oplog, async token => new CostFoldBranchContext(
+            await CurrentBranchUidAsync(token).ConfigureAwait(false), DeviceOrdinal, launch.DeviceInstallEpoch ?? 0, BaseCurrency,
+            SystemIdentity.SystemActorUid, SystemIdentity.AppVersion, clockConfidence()));
+        ConstructBackup(ids, monotonic, new SettingScopeContext(BranchUid, RegisterUid, null), location, costFoldRunner);
         SettingsAdministration = new SettingsAdministration(Settings, Backups, BusinessHistory, audit, BranchUid, RegisterUid,
             branchRole);
         ChangeTaxSetting = new ChangeTaxSettingOperation(Settings, Backups, BusinessHistory, audit, BranchUid, RegisterUid, branchRole);
@@ -839,9 +843,7 @@ public sealed partial class ApplicationHost
         // The clock's repair path and the remaining host state.
         markCorrection = new HighWaterMarkCorrection(marks, new WriterClockCorrectionJournal(writer),
             new ClockCorrectionAuthoriser(writer, Permissions, ids, BranchUid, terminal));
-        costFold = new CostFoldSchedule(BranchRole, new SqliteCostFoldRunner(writer, clock, ids, Operations, oplog, async token => new CostFoldBranchContext(
-            await CurrentBranchUidAsync(token).ConfigureAwait(false), DeviceOrdinal, launch.DeviceInstallEpoch ?? 0, BaseCurrency,
-            SystemIdentity.SystemActorUid, SystemIdentity.AppVersion, clockConfidence())));
+        costFold = new CostFoldSchedule(BranchRole, costFoldRunner);
         scanInput = new ScanInputSettings();
         var updateFeed = UpdateFeedOverride.Read();
         Updates = new NetSparkleUpdateCheck(updateFeed?.Keys ?? TrustedUpdateKeys(SystemIdentity.UpdateTrust) ?? UpdateSigningKeys.Production(),

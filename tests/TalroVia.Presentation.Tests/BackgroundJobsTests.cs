@@ -281,6 +281,40 @@ public sealed class BackgroundJobsTests
         });
 
     [AvaloniaFact]
+    public Task A_history_clean_up_before_the_cost_job_posts_the_old_sale_s_cost_first_and_the_books_agree()
+        => OnFreshHostAsync(async (host, folder) =>
+        {
+            await StartTests.SeedShopAsync(host);
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid;
+            Guid rice = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Basmati Rice 5kg",
+                Price = Money.FromDecimal(1500m, host.BaseCurrency), CostPrice = Money.FromDecimal(1200m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            Unit piece = host.StockedProducts.Find(rice)!.Value.BaseUnit;
+            await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor,
+                TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty, [new TalroVia.Domain.Inventory.AdjustmentLineRequest(rice, Quantity.FromDecimal(3m, piece))]));
+            CartLineInput line = new() { Id = 1L, ProductUid = rice, ProductName = "Basmati Rice 5kg", UnitPrice = Money.FromDecimal(1500m, host.BaseCurrency), Quantity = Quantity.FromDecimal(1m, piece) };
+            CartCalculation cart = CartCalculator.Recalculate([line], host.BaseCurrency, default, RoundOffPolicy.None, default, default);
+            var payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            Assert.Equal(SaleFinalisationVerdict.Completed, (await host.SaleFinalisation.FinaliseAsync(new SaleDraft
+            {
+                Lines = [new SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = floor, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value)).Verdict);
+
+            // The stock and the sale are moved three days back, as if sold then and the cost job had not run since.
+            SQLitePCL.raw.sqlite3_open(Path.Combine(folder, "talrovia.db"), out SQLitePCL.sqlite3 db);
+            foreach (string table in new[] { "stock_ledger", "sale", "adjustment_document", "financial_ledger" })
+                Assert.Equal(0, SQLitePCL.raw.sqlite3_exec(db, $"UPDATE {table} SET business_day = business_day - 3, occurred_at_utc = occurred_at_utc - 259200000000;"));
+            db.Dispose();
+            await host.TakeBackup.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Backup.BackupRequest(TalroVia.Application.Backup.BackupTrigger.Manual));
+            var purge = await host.PurgeHistory.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Backup.PurgeHistoryRequest(
+                DateOnly.FromDateTime(DateTime.Now).AddDays(-1), "DELETE", "correct-horse-9".AsMemory()));
+            Assert.True(purge.Result.Purged, purge.Result.Verdict + " " + purge.Result.Detail);
+            var books = host.BooksCheck.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand);
+            Assert.True(books is { IsClean: true, InventoryCompared: true }, string.Join(", ", books?.Totals.Where(each => each.Value > 0).Select(each => each.Key) ?? []));
+        });
+
+    [AvaloniaFact]
     public Task A_development_build_checking_for_updates_says_it_is_not_a_release_build()
         => OnFreshHostAsync(async (host, folder) =>
         {

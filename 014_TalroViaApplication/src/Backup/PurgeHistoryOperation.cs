@@ -1,5 +1,6 @@
 using System.Globalization;
 using TalroVia.Application.Security;
+using TalroVia.Application.Sync;
 using TalroVia.Core.Auditing;
 using TalroVia.Core.Capabilities;
 using TalroVia.Core.Editions;
@@ -115,7 +116,8 @@ public sealed class PurgeHistoryOperation(
     Func<DateOnly> today,
     IAuditWriter audit,
     Guid branchUid,
-    Guid? registerUid)
+    Guid? registerUid,
+    ICostFoldRunner costFold)
     : GuardedOperation<PurgeHistoryRequest, PurgeHistoryOutcome>(
         audit,
         branchUid,
@@ -132,6 +134,7 @@ public sealed class PurgeHistoryOperation(
     private readonly IApproverVerification verification = verification ?? throw new ArgumentNullException(nameof(verification));
     private readonly IClock clock = clock ?? throw new ArgumentNullException(nameof(clock));
     private readonly Func<DateOnly> today = today ?? throw new ArgumentNullException(nameof(today));
+    private readonly ICostFoldRunner costFold = costFold ?? throw new ArgumentNullException(nameof(costFold));
 
     /// <inheritdoc />
     protected override PermissionKey RequiredPermission => Permissions.DataPurge;
@@ -217,6 +220,10 @@ public sealed class PurgeHistoryOperation(
         {
             return new PurgeHistoryOutcome(HistoryPurgeVerdict.RefusedTillOpen, nothing, string.Empty);
         }
+
+        // The cost not yet posted is posted first, every pending day of it: the purge removes the
+        // stock movements that cost is folded from, so it could never be posted afterwards.
+        await costFold.FoldPendingAsync(int.MaxValue, cancellationToken).ConfigureAwait(false);
 
         // The store does no checks of its own, so every refusal above has to return before this
         // call. Moving a gate after it would let the purge run past that rule.
