@@ -1106,17 +1106,9 @@ public sealed class SalesCounterTests
         try
         {
             await SellDevicesAsync(host!, view, screen, window, 1);
-            screen.RequestCommand(SalesCommand.NewSale);
-            await StartTests.Until(() => !screen.IsCompletionOpen);
-            screen.RequestCommand(SalesCommand.StartReturn);
-            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
-            ReturnFlowViewModel flow = screen.ReturnFlow!;
-            flow.OpenSale(flow.Receipts[0].Uid);
-            await StartTests.Until(() => flow.IsSelectStep);
-            flow.ToggleLine(flow.Lines[0].Uid);
-            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            var (flow, device) = await ReturnFirstLineAsync(screen);
             // The serial the customer hands back, typed in the line's device box, goes with the return.
-            Assert.IsType<ReturnDeviceStepViewModel>(flow.Lines[0].Device).Text = "NK105SN0001";
+            device.Text = "NK105SN0001";
             flow.Continue();
             await StartTests.Until(() => flow.IsSettleStep);
             flow.Confirm();
@@ -1126,6 +1118,78 @@ public sealed class SalesCounterTests
         {
             close();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task A_phone_sold_by_its_imei_is_taken_back_by_that_imei_and_not_by_another_code()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            await StockTwoDevicesAsync(opened, ["356938035643809", "490154203237518"]);
+        });
+        try
+        {
+            await SellDevicesAsync(host!, view, screen, window, 1, "356938035643809");
+            var (flow, device) = await ReturnFirstLineAsync(screen);
+            // The other phone's IMEI is refused; the IMEI the phone was sold by takes it back.
+            device.Text = "490154203237518";
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            flow.Confirm();
+            await StartTests.Until(() => flow.Notice.Contains("not the one sold", StringComparison.Ordinal));
+            device.Text = "356938035643809";
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen, () => flow.Notice);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_return_screens_device_box_says_matched_only_for_the_code_sold()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            await StockTwoDevicesAsync(opened);
+        });
+        try
+        {
+            await SellDevicesAsync(host!, view, screen, window, 1);
+            var (_, device) = await ReturnFirstLineAsync(screen);
+            Assert.Empty(device.ThenLeadRun);
+            device.Text = "NK105SN0002";
+            Assert.Empty(device.ThenLeadRun);
+            device.Confirm();
+            Assert.Empty(device.ThenLeadRun);
+            device.Text = "NK105SN0001";
+            device.Confirm();
+            Assert.StartsWith("✓ Matched", device.ThenLeadRun, StringComparison.Ordinal);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>Starts a return of the last sale on the till and ticks its first line; the flow and that line's device box.</summary>
+    private static async Task<(ReturnFlowViewModel Flow, ReturnDeviceStepViewModel Device)> ReturnFirstLineAsync(SalesViewModel screen)
+    {
+        screen.RequestCommand(SalesCommand.NewSale);
+        await StartTests.Until(() => !screen.IsCompletionOpen);
+        screen.RequestCommand(SalesCommand.StartReturn);
+        await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+        ReturnFlowViewModel flow = screen.ReturnFlow!;
+        flow.OpenSale(flow.Receipts[0].Uid);
+        await StartTests.Until(() => flow.IsSelectStep);
+        flow.ToggleLine(flow.Lines[0].Uid);
+        if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+        return (flow, Assert.IsType<ReturnDeviceStepViewModel>(flow.Lines[0].Device));
     }
 
     [AvaloniaFact]
@@ -1157,14 +1221,14 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>A serial-tracked phone with two units on the shelf, added on Products > Devices as opening stock.</summary>
-    private static async Task StockTwoDevicesAsync(ApplicationHost opened)
+    /// <summary>A serial-tracked phone with two units on the shelf, added on Products > Devices as opening stock, each with its IMEI when given.</summary>
+    private static async Task StockTwoDevicesAsync(ApplicationHost opened, string[]? imeis = null)
     {
         opened.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = opened.BranchUid, Name = "Shop floor" });
         var created = await opened.Catalog.Create.InvokeAsync(opened.Permissions.BeginActionAs(), new NewProduct
         {
             Name = "Nokia 105", Price = Money.FromDecimal(6500m, opened.BaseCurrency), UnitCode = "piece", Barcode = "6438409001002",
-            SerialCaptureMode = SerialCaptureMode.OneCode,
+            SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = imeis is null ? TalroVia.Core.Devices.DeviceType.None : TalroVia.Core.Devices.DeviceType.Phone,
         });
         var (shown, shell, unitsWindow) = StartTests.OpenShell(opened);
         Assert.True(shell.NavigateTo(NavigationDestination.ProductsDevices));
@@ -1174,26 +1238,29 @@ public sealed class SalesCounterTests
         page.Add.SelectedReason = page.Add.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
         var group = page.Add.AllGroups[0];
         group.CostField.Text = "5000";
-        foreach (string code in new[] { "NK105SN0001", "NK105SN0002" })
+        for (var unit = 0; unit < 2; unit++)
         {
-            group.ScanField.Text = code;
-            Assert.NotNull(group.PromoteScan());
+            group.ScanField.Text = "NK105SN000" + (unit + 1);
+            group.PromoteScan()!.SecondField.Text = imeis?[unit] ?? string.Empty;
         }
         Assert.NotNull(await page.Add.PostAsync());
         unitsWindow.Close();
     }
 
-    /// <summary>Sells the first <paramref name="units"/> phones at the till, each by its chosen serial, for cash; the sale's uid.</summary>
-    private static async Task<Guid> SellDevicesAsync(ApplicationHost host, SalesView view, SalesViewModel screen, Window window, int units)
+    /// <summary>Sells the first <paramref name="units"/> phones at the till, each by its chosen serial (or one phone scanned by its code), for cash; the sale's uid.</summary>
+    private static async Task<Guid> SellDevicesAsync(ApplicationHost host, SalesView view, SalesViewModel screen, Window window, int units, string scanned = "")
     {
         await host.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
             host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
         for (var unit = 1; unit <= units; unit++)
         {
-            Enter(view, window, "6438409001002");
-            await StartTests.Until(() => screen.IsSerialDialogOpen);
-            screen.SerialDialogCode = "NK105SN000" + unit;
-            screen.ChooseSerialFromDialog();
+            Enter(view, window, scanned.Length > 0 ? scanned : "6438409001002");
+            if (scanned.Length == 0)
+            {
+                await StartTests.Until(() => screen.IsSerialDialogOpen);
+                screen.SerialDialogCode = "NK105SN000" + unit;
+                screen.ChooseSerialFromDialog();
+            }
             await StartTests.Until(() => screen.Lines.Count == unit);
         }
         screen.RequestCommand(SalesCommand.OpenPayment);

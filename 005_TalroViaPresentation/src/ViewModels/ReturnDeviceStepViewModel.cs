@@ -236,7 +236,7 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
     /// </summary>
     private void ResolveThen()
     {
-        if (state == ReturnDeviceCodeState.Mismatch)
+        if (state != ReturnDeviceCodeState.Matched)
         {
             ThenLead = ThenRest = ThenCover = string.Empty;
         }

@@ -771,7 +771,8 @@ public sealed partial class ProductEntryRouter
         {
             SerialUid = unit.Uid,
             SerialNo = unit.SerialNo,
-            Imei2 = second,
+            // The line keeps the unit's serial number and its IMEI, the codes a return is checked against.
+            Imei2 = second.Length > 0 ? second : unit.OtherCodes.FirstOrDefault(each => each.Kind == DeviceCodeKind.Imei).Code ?? string.Empty,
             UnitPrice = unit.SellingPrice ?? priced.UnitPrice,
             MinimumUnitPrice = unit.MinPrice ?? priced.MinimumUnitPrice,
             Promotion = promotion,
