@@ -1027,6 +1027,16 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task An_import_of_valid_rows_only_records_the_row_it_left_out()
+    {
+        using Shop shop = await OpenShopAsync();
+        var outcome = await shop.Host.ImportProducts.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Interchange.Products.ProductImportRequest(
+            [["name", "price"], ["Dalda Ghee 1kg", "560"], ["Tapal Danedar 190g", "abc"], ["Knorr Noodles 66g", "60"]],
+            TalroVia.Application.Interchange.Products.ProductImportMode.ValidRowsOnly, true, false) { FileName = "pantry.csv" }, CancellationToken.None);
+        Assert.Equal((2, 1, 0), (outcome.Result.Record!.Added, outcome.Result.Record.Skipped, outcome.Result.Record.Failed));
+    }
+
+    [AvaloniaFact]
     public async Task A_non_stocked_product_sold_at_the_counter_leaves_no_stock_below_zero()
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
@@ -1499,17 +1509,21 @@ public sealed class ProductsStockTests
         using Shop shop = await OpenShopAsync();
         Guid sugar = await shop.AddProductAsync("Sugar 1kg", "8964000123471");
         Guid tea = await shop.AddProductAsync("Tea 950g", "8964000123488");
+        // A product edited after it was made has a use: tidy only archives it.
+        Guid rusk = await shop.AddProductAsync("Rusk 200g", "8964000123495");
+        await shop.Host.Catalog.Edit.InvokeAsync(shop.Host.Permissions.BeginActionAs(), shop.Host.Products.Find(rusk)! with { Name = "Rusk 250g" });
         var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
         var list = Assert.IsType<ProductsPageViewModel>(view.DataContext).List;
-        await StartTests.Until(() => list.Rows.Count == 2);
+        await StartTests.Until(() => list.Rows.Count == 3);
         list.SelectedChip = list.Chips.Single(chip => chip.Key == nameof(TalroVia.Application.Catalog.ProductWorklist.NeverStocked));
-        await StartTests.Until(() => list.IsNeverStockedList && list.Rows.Count == 2);
+        await StartTests.Until(() => list.IsNeverStockedList && list.Rows.Count == 3);
         list.SelectPage();
         await StartTests.Until(() => list.CanConfirmTidy, () => list.SelectedCount + " picked");
         Press(view, list.TidyDialogName);
         Assert.True(list.IsTidyOpen);
         Press(view, list.TidyConfirmLabel);
-        await StartTests.Until(() => new[] { sugar, tea }.All(uid => shop.Host.Products.Find(uid)?.State == TalroVia.Domain.Catalog.ProductState.Archived));
+        await StartTests.Until(() => new[] { sugar, tea, rusk }.All(uid => shop.Host.Products.Find(uid)?.State == TalroVia.Domain.Catalog.ProductState.Archived));
+        await StartTests.Until(() => shop.Shell.Toasts.Entries.Any(toast => toast.Text == "2 moved to the library, 1 archived."), () => string.Join("|", shop.Shell.Toasts.Entries.Select(toast => toast.Text)));
     }
 
     [AvaloniaFact]

@@ -58,7 +58,7 @@ internal static class ImportRecordFinisher
         // the same key.
         var commitment = await commit.CompleteAsync(new CompleteImportRecord(
             began.RecordUid, actor.UserUid, ownRegisterUid, snapshot.DefaultLocationUid,
-            productUids, result.Created, result.Duplicates, result.Failures.Count,
+            productUids, result.Created, result.LeftOut + result.Duplicates, result.Failures.Count,
             [.. pending.Select(each => new OpeningStockLine(each.ProductUid, each.Quantity))],
             Links: [],
             null,
