@@ -696,8 +696,10 @@ public sealed class CustomersMoneyStaffTests
         account.Duration.ChoosePreset(TalroVia.Application.Reporting.ReportPreset.Today);
         Assert.True(account.Duration.Apply());
         await StartTests.Until(() => account.Lines.Count == 0);
+        Assert.Empty(account.Footnote);
         await account.ShowWholeAccountAsync();
         Assert.Single(account.Lines);
+        Assert.Equal("Every entry on this account is shown.", account.Footnote);
     }
 
     /// <summary>Customers, New customer: the opening balance is asked, an owing answer without an amount is refused,

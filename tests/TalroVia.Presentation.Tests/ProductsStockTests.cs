@@ -792,12 +792,12 @@ public sealed class ProductsStockTests
     }
 
     /// <summary>A serial-tracked Nokia with one unit taken in by the serials' own intake.</summary>
-    private static async Task<Guid> NokiaWithUnitAsync(Shop shop, string code, IReadOnlyList<TalroVia.Domain.Catalog.WarrantyCover>? covers = null, Guid? place = null)
+    private static async Task<Guid> NokiaWithUnitAsync(Shop shop, string code, IReadOnlyList<TalroVia.Domain.Catalog.WarrantyCover>? covers = null, Guid? place = null, bool incomplete = false)
     {
         var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
         {
             Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
-            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, WarrantyCovers = covers ?? [],
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, WarrantyCovers = covers ?? [], IsIncomplete = incomplete,
         });
         shop.NumberAdjustments();
         var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new SerialIntake(Guid.NewGuid(),
@@ -869,7 +869,7 @@ public sealed class ProductsStockTests
     public async Task A_unit_to_be_checked_is_written_off_from_its_page_on_the_adjustment_it_opens()
     {
         using Shop shop = await OpenShopAsync();
-        await NokiaWithUnitAsync(shop, "NK105SN0031");
+        await NokiaWithUnitAsync(shop, "NK105SN0031", incomplete: true);
         var devices = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
         await devices.OpenUnitAsync("NK105SN0031");
         Guid unitUid = devices.Unit.Device!.Passport.SerialUid;
@@ -877,6 +877,7 @@ public sealed class ProductsStockTests
             Assert.Equal(DeviceSupplierVerdict.Moved, (await shop.Host.DeviceSupplier.InvokeAsync(shop.Host.Permissions.BeginActionAs(), move)).Result);
         await devices.OpenUnitAsync("NK105SN0031");
         Assert.Equal(SerialState.ToCheck, devices.Unit.Device!.Passport.State);
+        Assert.Equal("Its product is not complete yet: No category.", devices.Unit.Completion.ProductLine);
         shop.Shown.Clear();
         Assert.True(devices.Unit.WriteOff());
         shop.Window.Content = Assert.Single(shop.Shown);
@@ -890,6 +891,7 @@ public sealed class ProductsStockTests
         var again = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
         await again.OpenUnitAsync("NK105SN0031");
         Assert.Equal(SerialState.WrittenOff, again.Unit.Device!.Passport.State);
+        Assert.False(again.Unit.Completion.ShowsCard);
     }
 
     [AvaloniaFact]
@@ -1532,6 +1534,7 @@ public sealed class ProductsStockTests
         await StartTests.Until(() => page.CanSave);
         await page.SaveAsync();
         await StartTests.Until(() => page.History.Rows.Count == 1 && page.IsHistoryShowing);
+        Assert.StartsWith("Bulk changes of the last 24 hours.", page.History.Words["lead"]);
         Assert.Equal(Money.FromDecimal(120m, shop.Host.BaseCurrency), shop.Host.Products.Find(sugar)?.RetailPrice);
         Press(view, page.History.Words["close"]);
         Press(view, page.Words["history_open"]);

@@ -644,7 +644,7 @@ public sealed class PurchasesTests
         var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
         {
             Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
-            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, CostPrice = Money.FromDecimal(5900m, shop.Host.BaseCurrency),
         });
         var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
         var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
@@ -654,6 +654,7 @@ public sealed class PurchasesTests
         shop.Window.UpdateLayout();
         var panel = Assert.IsType<DeviceCapturePanelViewModel>(quick.DeviceCapture);
         Assert.True(quick.IsDevicesOpen);
+        Assert.Equal("Nokia 105 · Rs. 5,900.00 each", panel.Subtitle);
         var scan = view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible);
         foreach (string code in new[] { "NK105SN0011", "NK105SN0012" })
         {

@@ -832,6 +832,8 @@ public sealed class SalesCounterTests
             Shown(view, "Attach to a product").Command!.Execute(null);
             await StartTests.Until(() => screen.IsCounterProductOpen);
             window.UpdateLayout();
+            Shown(view, "Attach").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => screen.CounterProductRefusal == "Choose a product first.", () => screen.CounterProductRefusal);
             screen.CounterProductFindText = "Blue";
             Assert.True(screen.AttachPicker.HasResults);
             Shown(view, "Attach").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

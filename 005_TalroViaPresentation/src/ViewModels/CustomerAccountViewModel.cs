@@ -938,7 +938,6 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         ColumnYouGave = Localiser.Text(CustomerPageStringKeys.ColumnYouGave);
         ColumnYouGot = Localiser.Text(CustomerPageStringKeys.ColumnYouGot);
         ColumnBalance = Localiser.Text(CustomerPageStringKeys.ColumnRunning);
-        Footnote = Localiser.Text(CustomerPageStringKeys.AccountFootnote);
         RangeLabel = Localiser.Text(CustomerPageStringKeys.RangeLabel);
         PeriodLabel = Localiser.Text(CustomersStringKeys.StatementPeriodLabel);
         WholeAccountLabel = Localiser.Text(CustomersStringKeys.StatementWhole);
@@ -1178,6 +1177,7 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
                 ["count"] = Formatter.Count(AccountPageSize),
             })
             : string.Empty;
+        Footnote = HasRange || page.Truncated ? string.Empty : Localiser.Text(CustomerPageStringKeys.AccountFootnote);
         OpeningText = HasRange
             ? Localiser.Text(CustomersStringKeys.KhataOpening, new Dictionary<string, string>(StringComparer.Ordinal)
             {

@@ -359,7 +359,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
         CostTag = cameInTag;
         // This reads IsVisible, so it must follow open being set; the wording differs between a
         // gap beside the price card and a Product gap alone.
-        ProductLine = open is { Passport: { ProductIsIncomplete: true, ProductGaps: not ProductGaps.None } p }
+        ProductLine = open is { Passport: { ProductIsIncomplete: true, ProductGaps: not ProductGaps.None, State: SerialState.InStock or SerialState.ToCheck } p }
             ? Localiser.Text(
                 IsVisible ? IncompleteDeviceStringKeys.CardProductToo : IncompleteDeviceStringKeys.CardProductOnly,
                 new Dictionary<string, string>(StringComparer.Ordinal)

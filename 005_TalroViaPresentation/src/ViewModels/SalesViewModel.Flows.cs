@@ -639,7 +639,7 @@ public sealed partial class SalesViewModel
     {
         if (AttachPicker.SelectedUid is not { } productUid)
         {
-            counterRefusal = Localiser.Text(SalesEntryStringKeys.CounterProductIncomplete);
+            counterRefusal = Localiser.Text(SerialPageStringKeys.RefusedProductRequired);
             Refresh();
             return;
         }
