@@ -782,6 +782,27 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task Cash_over_the_total_kept_by_Add_payment_shows_its_change_on_the_payment_and_the_paid_screen()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            payment.AmountField.Text = "150";
+            payment.ApplyEntered();
+            payment.AddTender();
+            Assert.Contains("50.00", payment.ChangeText);
+            await payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            Assert.Contains("50.00", screen.Completion!.ChangeGivenText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task An_unknown_code_becomes_a_product_from_the_counters_offer_and_sells()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
@@ -876,6 +897,33 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task The_salesperson_chosen_with_F7_shows_beside_the_sales_customer_until_removed()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new SettingChange(
+                SettingsCatalog.SalespersonCommission.Id, SettingScope.Business, Guid.Empty, SettingValue.FromFlag(true), ConsequenceAccepted: true));
+            host.Users.Update(host.Users.Find(host.Permissions.UserUid!.Value)! with { IsSalesperson = true });
+        });
+        try
+        {
+            screen.RequestCommand(SalesCommand.ChooseSalesperson);
+            await StartTests.Until(() => screen.SalespersonModal!.IsOpen && screen.SalespersonModal.Chooser.HasRows);
+            screen.SalespersonModal!.Enter();
+            window.UpdateLayout();
+            TextBlock name = view.GetVisualDescendants().OfType<TextBlock>().Single(each => each.Name == "SalespersonName");
+            Assert.True(name.IsEffectivelyVisible);
+            Assert.Equal("Amna Khan", name.Text);
+            screen.SalespersonModal.Remove();
+            Assert.Equal("No salesperson", name.Text);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public void The_customer_displays_trade_in_tender_shows_the_traded_device_and_the_method_being_paid()
     {
         Currency rupees = Currency.Pkr;
@@ -925,41 +973,45 @@ public sealed class SalesCounterTests
         Assert.Equal(display.Metrics.Body, body);
     }
 
+    private const string Butter = "8964000123485";
+
+    /// <summary>Nurpur Butter, batch-tracked with the rule <paramref name="onExpiry"/>: three of an expired batch and three of a fresh one, as opening stock.</summary>
+    private static async Task StockButterAsync(ApplicationHost host, ExpiryAction onExpiry, Guid expired, Guid fresh)
+    {
+        var created = await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nurpur Butter", Price = Money.FromDecimal(480m, host.BaseCurrency), UnitCode = "piece", Barcode = Butter,
+            BatchTracked = true, ExpiryTracked = true, OnExpiry = onExpiry,
+        });
+        Guid product = created.Result.ProductUid;
+        DateOnly today = DateOnly.FromDateTime(DateTime.Today);
+        ((IBatchWriter)host.BatchRecords).Add(new Batch(expired, product, "NB-OLD", null, today.AddDays(-4), null, null, null, null, BatchState.Active));
+        ((IBatchWriter)host.BatchRecords).Add(new Batch(fresh, product, "NB-NEW", null, today.AddDays(60), null, null, null, null, BatchState.Active));
+        // Both batches on the shelf, as opening stock.
+        var (shown, shell, stockWindow) = StartTests.OpenShell(host);
+        Assert.True(shell.NavigateTo(NavigationDestination.StockAdjustments));
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(Assert.Single(shown).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        foreach (Guid lot in new[] { expired, fresh })
+        {
+            var editor = adjustments.BeginNew();
+            editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+            var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
+            line.QuantityText = "3";
+            line.ChooseBatch(lot);
+            Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+        }
+        stockWindow.Close();
+    }
+
     [AvaloniaFact]
     public async Task A_batch_tracked_product_asks_which_batch_and_sells_its_expired_batch_only_with_a_reason()
     {
-        const string butter = "8964000123485";
         Guid expired = Guid.NewGuid(), fresh = Guid.NewGuid();
-        var (view, screen, window, close) = await OpenCounterAsync(async host =>
-        {
-            var created = await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
-            {
-                Name = "Nurpur Butter", Price = Money.FromDecimal(480m, host.BaseCurrency), UnitCode = "piece", Barcode = butter,
-                BatchTracked = true, ExpiryTracked = true,
-            });
-            Guid product = created.Result.ProductUid;
-            DateOnly today = DateOnly.FromDateTime(DateTime.Today);
-            ((IBatchWriter)host.BatchRecords).Add(new Batch(expired, product, "NB-OLD", null, today.AddDays(-4), null, null, null, null, BatchState.Active));
-            ((IBatchWriter)host.BatchRecords).Add(new Batch(fresh, product, "NB-NEW", null, today.AddDays(60), null, null, null, null, BatchState.Active));
-            // Both batches on the shelf, as opening stock.
-            var (shown, shell, stockWindow) = StartTests.OpenShell(host);
-            Assert.True(shell.NavigateTo(NavigationDestination.StockAdjustments));
-            var adjustments = Assert.IsType<AdjustmentsPageViewModel>(Assert.Single(shown).DataContext);
-            await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
-            foreach (Guid lot in new[] { expired, fresh })
-            {
-                var editor = adjustments.BeginNew();
-                editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
-                var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
-                line.QuantityText = "3";
-                line.ChooseBatch(lot);
-                Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
-            }
-            stockWindow.Close();
-        });
+        var (view, screen, window, close) = await OpenCounterAsync(host => StockButterAsync(host, ExpiryAction.WarnAndAllow, expired, fresh));
         try
         {
-            Enter(view, window, butter);
+            Enter(view, window, Butter);
             await StartTests.Until(() => screen.IsBatchChoiceOpen);
             window.UpdateLayout();
             Assert.True(view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Batches.BatchChooserModal>().Single().IsEffectivelyVisible);
@@ -983,6 +1035,40 @@ public sealed class SalesCounterTests
             sell.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await StartTests.Until(() => !screen.IsBatchChoiceOpen && screen.Lines.Count == 1);
             Assert.Equal("Nurpur Butter", screen.Lines[0].Name);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_batch_clicked_in_the_batch_choice_is_the_one_sold_and_a_blocked_expired_batch_says_why()
+    {
+        Guid expired = Guid.NewGuid(), fresh = Guid.NewGuid();
+        var (view, screen, window, close) = await OpenCounterAsync(host => StockButterAsync(host, ExpiryAction.Block, expired, fresh));
+        try
+        {
+            string? told = null;
+            screen.ToastRaised += (_, toast) => told = toast.Text;
+            Enter(view, window, Butter);
+            await StartTests.Until(() => screen.IsBatchChoiceOpen);
+            window.UpdateLayout();
+            var chooser = view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Batches.BatchChooserModal>().Single();
+            // The fresh batch, second in the list, is clicked; the expired one, which the rule blocks, stood highlighted.
+            Avalonia.Point at = Avalonia.VisualExtensions.TranslatePoint(chooser.GetVisualDescendants().OfType<ListBoxItem>().ElementAt(1),
+                new Avalonia.Point(20, 10), window)!.Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            chooser.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "BatchChooseButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => !screen.IsBatchChoiceOpen && screen.Lines.Count == 1);
+            // The expired batch chosen by the keyboard is refused with the reason.
+            Enter(view, window, Butter);
+            await StartTests.Until(() => screen.IsBatchChoiceOpen);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("This lot has expired and cannot be sold.", told);
+            Assert.Single(screen.Lines);
         }
         finally
         {

@@ -189,6 +189,9 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public bool HasTenders => Session.SettledLines.Count > 0;
     public bool CanConfirm => !IsFrozen && !busy && current.CanConfirm && !Session.ExceedsCeiling;
 
+    /// <summary>The change the kept tender lines and the amount on the chosen method give back.</summary>
+    private Money ChangeDue => Session.SettledLines.Aggregate(current.ChangeGiven, (sum, line) => sum + line.Change);
+
     /// <summary>The tender as last computed; the customer display mirrors it.</summary>
     public TenderComputation Displayed => current;
 
@@ -384,7 +387,7 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         busy = true;
         Refusal = string.Empty;
         Refresh();
-        var change = current.ChangeGiven;
+        var change = ChangeDue;
         try
         {
             var outcome = await complete(composition, cancellationToken).ConfigureAwait(true);
@@ -613,7 +616,7 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         TenderedText = Formatter.Amount(Session.ExceedsCeiling ? Session.SettledSoFar : Session.SettledSoFar
             + (current.Verdict == TenderVerdict.OverTenderRefused ? current.Settled : current.Tendered));
         RemainingText = Formatter.Amount(Session.ExceedsCeiling ? Session.Outstanding : current.RemainingDue);
-        ChangeText = Formatter.Amount(current.ChangeGiven);
+        ChangeText = Formatter.Amount(ChangeDue);
         TenderLines = Session.SettledLines
             .Select(line => new PaymentTenderRow(line.LineNo, IconFor(line.MethodClass), line.MethodName, Formatter.Amount(line.Amount),
                 TradeInPanel is not null && Session.IsTradeInLine(line.LineNo), !Session.IsLocked(line.LineNo),

@@ -356,6 +356,7 @@ public sealed partial class SalesViewModel
         lastEntryFeedback = entry.LastSubmission;
         var refused = RecordRefusedRow(lastEntryFeedback);
         ClearRefusedRowsAnswered(outcome);
+        SayEntryRefusal(lastEntryFeedback);
         if (outcome == ProductEntryOutcome.Added || refused) entryText = string.Empty;
         SyncCounterPrompts();
         ReportEntry(outcome);
