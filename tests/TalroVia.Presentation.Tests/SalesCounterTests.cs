@@ -794,7 +794,8 @@ public sealed class SalesCounterTests
             Assert.Contains("50.00", payment.ChangeText);
             await payment.ConfirmAsync(CancellationToken.None);
             await StartTests.Until(() => screen.IsCompletionOpen);
-            Assert.Contains("50.00", screen.Completion!.ChangeGivenText);
+            window.UpdateLayout();
+            Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), each => each.Text == "50.00" && each.IsEffectivelyVisible);
         }
         finally
         {
