@@ -807,9 +807,15 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
-    public async Task Cash_over_the_total_kept_by_Add_payment_shows_its_change_on_the_payment_and_the_paid_screen()
+    public async Task Cash_over_the_total_kept_by_Add_payment_shows_its_change_on_the_payment_and_the_paid_screen_and_receipt()
     {
-        var (view, screen, window, close) = await OpenCounterAsync();
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            await opened.ConfigurePrinter.InvokeAsync(opened.Permissions.BeginActionAs(), new TalroVia.Application.Printing.PrinterConfigurationRequest(
+                Guid.NewGuid(), "Counter", "127.0.0.1:9", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true));
+        });
         try
         {
             PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
@@ -821,6 +827,8 @@ public sealed class SalesCounterTests
             await StartTests.Until(() => screen.IsCompletionOpen);
             window.UpdateLayout();
             Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), each => each.Text == "50.00" && each.IsEffectivelyVisible);
+            await screen.Completion!.PerformAsync(CompletionDestination.Receipt, null);
+            Assert.Matches(@"Change +(Rs\. )?50\.00", System.Text.Encoding.Latin1.GetString(host!.PrintJobs.Pending().Last().Payload.Span));
         }
         finally
         {

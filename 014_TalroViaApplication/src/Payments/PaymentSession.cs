@@ -1144,7 +1144,7 @@ public sealed partial class PaymentSession
         var composition = PaymentComposition.Create(Operation,
             DocumentTotals.FromStored(Totals.LineSubtotal, Totals.Discounts, Totals.Taxes, Totals.Charges,
                 Totals.RoundOff, Totals.Total, current.ChangeRoundOff, Totals.Mode, Totals.DecimalPlaces),
-            lines, current.ChangeGiven, current.ChangeRoundOff, lines.Any(line => line.OpensDrawer),
+            lines, lines.Aggregate(Money.Zero(Totals.Currency), (sum, line) => sum + line.Change), current.ChangeRoundOff, lines.Any(line => line.OpensDrawer),
             settlements);
 
         return composition;
