@@ -248,6 +248,26 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_save_with_a_pack_holding_one_is_refused_and_its_summary_line_leads_to_the_pack()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Rooh Afza 800ml");
+        var (view, page) = await EditAsync(shop, product);
+        Press(view, page.AddPackLabel);
+        var row = Assert.Single(page.PackRows);
+        row.UnitOption = row.UnitOptions.First();
+        (row.HoldsText, row.PriceText) = ("1", "550");
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => page.HasErrorSummary, () => page.Status);
+        Press(view, Assert.Single(page.ErrorSummary).Text);
+        await StartTests.Until(() => view.GetVisualDescendants().OfType<ItemsControl>().Single(each => each.Name == "ProductPackRows").IsKeyboardFocusWithin);
+        Assert.Empty(shop.Host.PackLevels.ForProduct(product));
+        row.HoldsText = "6";
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.PackLevels.ForProduct(product).Count == 1, () => page.Status);
+    }
+
+    [AvaloniaFact]
     public async Task A_products_picture_stays_when_the_product_is_saved_again()
     {
         using Shop shop = await OpenShopAsync();
@@ -289,6 +309,8 @@ public sealed class ProductsStockTests
         Assert.True(page.Confirm.IsOpen);
         Press(view, page.Confirm.Prompt!.ConfirmLabel);
         await StartTests.Until(() => !page.Confirm.IsOpen && page.ReorderPoint.Length == 0);
+        // The cleared levels are saved, so leaving the product asks nothing.
+        Assert.True(page.RequestLeave(() => { }));
         page.BeginEdit(product);
         await StartTests.Until(() => page.ProductUid == product);
         // The stored levels, 10 and 24 before, read back as cleared.
@@ -602,11 +624,14 @@ public sealed class ProductsStockTests
         await page.VariantGridReady;
         await StartTests.Until(() => page.VariantGrid.Rows.Single(row => row.Uid == large).BarcodeText == given);
 
-        page.VariantGrid.Rows.Single(row => row.Uid == medium).Adjustment = "5";
+        var typed = page.VariantGrid.Rows.Single(row => row.Uid == medium);
+        (typed.Adjustment, typed.Price, typed.BarcodeText) = ("5", "2450", "8964000777013");
         Press(tab, page.SliceActionLabel);
         await StartTests.Until(() => page.VariantGrid.Rows.Single(row => row.Uid == medium).OnHand.StartsWith("5 ", StringComparison.Ordinal), () => page.VariantGrid.Rows[0].OnHand);
-        // The rows read again after the adjustment still show the barcode given.
+        // After the adjustment the rows still show the barcode given and what was typed and not yet saved.
         await StartTests.Until(() => page.VariantGrid.Rows.Single(row => row.Uid == large).BarcodeText == given);
+        var shown = page.VariantGrid.Rows.Single(row => row.Uid == medium);
+        Assert.Equal(("2450", "8964000777013"), (shown.Price, shown.BarcodeText));
     }
 
     [AvaloniaFact]

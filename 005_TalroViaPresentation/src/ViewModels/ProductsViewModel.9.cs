@@ -19,6 +19,7 @@ using TalroVia.Domain.Licensing;
 using TalroVia.Domain.Payments;
 using TalroVia.Domain.Sales;
 using TalroVia.Domain.Security;
+using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.ViewModels;
 
@@ -40,6 +41,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
     {
         lastAction = ProductsAction.None;
         subject = Name;
+        ErrorSummary.Clear();
         // Price must be a non-negative number in invariant format. Thousands separators and
         // surrounding spaces are allowed, but a sign or exponent is not, so "-1" and "1e3" are
         // both unreadable.
@@ -116,6 +118,14 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
             SelectTabOwningTheRefusal();
             Refresh();
             return CatalogEditVerdict.WarrantyCoverInvalid;
+        }
+
+        // A pack row with an issue refuses the save, and the summary above the form leads to the pack rows.
+        if(!PacksAreSavable())
+        {
+            ErrorSummary.Add(new ProductErrorLine(Localiser.Text(ProductsPageStringKeys.PackErrorLine), "ProductPackRows"));
+            Refresh();
+            return PacksUnsavable;
         }
 
         Money price = Money.FromDecimal(amount, currency);

@@ -501,7 +501,8 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     private async Task ClearLevelsConfirmedAsync(CancellationToken cancellationToken)
     {
         // The boxes are cleared before saving, so an empty box reads as zero and the save writes
-        // zeros.
+        // zeros. A form with no other edits reads as saved again unless the levels were refused.
+        bool wasSaved = !HasUnsavedChanges;
         ReorderPoint = string.Empty;
         ReorderQuantity = string.Empty;
         LowStockQuantity = string.Empty;
@@ -519,6 +520,8 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             lastGuardVerdict = GuardVerdict.Executed;
             lastVerdict = CatalogEditVerdict.Applied;
         }
+
+        if (wasSaved && !levelsRefused) TakeBaseline();
 
         Confirm.Close();
         Refresh();

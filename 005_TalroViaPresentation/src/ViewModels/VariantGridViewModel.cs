@@ -388,10 +388,16 @@ public sealed class VariantGridViewModel : LocalisedViewModel
             return;
         }
 
-        if (parent is { } parentUid)
+        // Only the stock on hand is read again, so prices and barcodes typed and not yet saved stay in their rows.
+        var onHand = stock.Read([.. Rows.Select(row => row.Variant)]);
+        foreach (var row in Rows.Where(row => onHand.ContainsKey(row.Uid)))
         {
-            Load(parentUid);
+            row.OnHandQuantity = onHand[row.Uid].Available;
+            row.OnHand = formatter.Quantity(onHand[row.Uid].Available);
+            row.Refresh();
         }
+
+        DiscardMatrixEdits();
     }
 
     /// <summary>Empties every typed adjustment.</summary>
