@@ -124,7 +124,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         if(!PacksAreSavable())
         {
             ErrorSummary.Add(new ProductErrorLine(Localiser.Text(ProductsPageStringKeys.PackErrorLine), "ProductPackRows"));
-            Refresh();
+            Notify(nameof(HasErrorSummary));
             return PacksUnsavable;
         }
 
