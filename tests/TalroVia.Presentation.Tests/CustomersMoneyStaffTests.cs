@@ -83,7 +83,7 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(await customers.SaveAsync());
         Guid uid = Assert.Single(customers.Rows, row => row.Name == "Bilal Traders").Uid;
         var opening = await shop.Host.Khata.SetOpeningBalance.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
-            new OpeningBalanceEntry(uid, Money.FromDecimal(1000m, shop.Host.BaseCurrency), owes, shop.Host.Clock.Effective.AddDays(-1), string.Empty));
+            new OpeningBalanceEntry(uid, Money.FromDecimal(1000m, shop.Host.BaseCurrency), owes, shop.Host.Clock.Effective.AddDays(-2), string.Empty));
         Assert.Equal(GuardVerdict.Executed, opening.Verdict);
         return uid;
     }
@@ -692,7 +692,7 @@ public sealed class CustomersMoneyStaffTests
         DurationPicker picker = page.GetVisualDescendants().OfType<CustomerAccountView>().Single().GetVisualDescendants().OfType<DurationPicker>().Single();
         Assert.Same(account.Duration, picker.ViewModel);
 
-        // The opening balance was yesterday: today's range holds no line of the account.
+        // The opening balance was two days ago, before the shop's today in any time zone: today's range holds no line of the account.
         account.Duration.ChoosePreset(TalroVia.Application.Reporting.ReportPreset.Today);
         Assert.True(account.Duration.Apply());
         await StartTests.Until(() => account.Lines.Count == 0);

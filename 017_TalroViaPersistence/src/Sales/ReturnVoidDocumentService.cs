@@ -29,24 +29,6 @@ namespace TalroVia.Persistence.Sales;
 [NoEntitlementCheck("LIC-ENT-004, PC-14")]
 public sealed class ReturnVoidDocumentService : IReturnVoidDocumentWriter
 {
-    internal static readonly string SoldAgainSerial = FormattableString.Invariant(
-        $@"UPDATE serial
-   SET state = {SerialState.Sold:D},
-       sold_sale_line_uid = (SELECT rl.sale_line_uid
-                               FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
-                              WHERE rl.return_uid = ?1 AND sl.serial_uid = serial.uid
-                              LIMIT 1),
-       location_uid = coalesce((SELECT m.location_uid
-                                  FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
-                                  JOIN stock_ledger m ON m.source_uid = sl.sale_uid AND m.serial_uid = sl.serial_uid
-                                 WHERE rl.return_uid = ?1 AND sl.serial_uid = serial.uid AND m.reason = {MovementReason.Sale:D}
-                                 LIMIT 1), location_uid)
- WHERE uid IN (SELECT sl.serial_uid
-                 FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
-                WHERE rl.return_uid = ?1 AND sl.serial_uid IS NOT NULL)
-   AND state IN ({SerialState.InStock:D}, {SerialState.ToCheck:D}, {SerialState.InRepair:D})
-   AND sold_sale_line_uid IS NULL;");
-
     private readonly StockLedgerWriter stock;
     private readonly IIdGenerator ids;
     private readonly AuditTerminal terminal;
@@ -171,7 +153,7 @@ public sealed class ReturnVoidDocumentService : IReturnVoidDocumentWriter
         // The return's own journal is mirrored, as a sale's void mirrors the sale's.
         rows.AddRange(VoidDocumentService.MirroredJournal(connection, ids, terminal, (int)NumberedDocumentType.SalesReturn,
             record.ReturnUid, LedgerSourceTypes.ReturnVoid, record.Uid, record.BranchUid, record.Total.Currency, "return void", instant));
-        rows.Add(new(SoldAgainSerial, statement => SecurityRowStamp.BindUid(statement, 1, record.ReturnUid)));
+        rows.Add(new(TalroVia.Persistence.Sync.SalesDocumentEffects.ReturnVoidedSerial, statement => SecurityRowStamp.BindUid(statement, 1, record.ReturnUid)));
     }
 
     private static void Optional(sqlite3_stmt statement, int index, Guid uid) =>

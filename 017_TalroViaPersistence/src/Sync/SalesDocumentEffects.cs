@@ -397,6 +397,22 @@ internal static class SalesDocumentEffects
     // return and its void runs first, the serial ends sold again by the line the return named.
     // The WHERE excludes a serial that is sold by another line already, since a transition never
     // overwrites one that has happened (SYN-SYN-027, TEST-SYN-113).
-    // The same transition as the till's own void, which also puts the unit back where its sale took it from.
-    private static readonly string ReturnVoidedSerial = TalroVia.Persistence.Sales.ReturnVoidDocumentService.SoldAgainSerial;
+    // The unit goes back to the place its sale took it from; the till's own return void runs the same update.
+    internal static readonly string ReturnVoidedSerial = FormattableString.Invariant(
+        $@"UPDATE serial
+   SET state = {TalroVia.Domain.Inventory.SerialState.Sold:D},
+       sold_sale_line_uid = (SELECT rl.sale_line_uid
+                               FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
+                              WHERE rl.return_uid = ?1 AND sl.serial_uid = serial.uid
+                              LIMIT 1),
+       location_uid = coalesce((SELECT m.location_uid
+                                  FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
+                                  JOIN stock_ledger m ON m.source_uid = sl.sale_uid AND m.serial_uid = sl.serial_uid
+                                 WHERE rl.return_uid = ?1 AND sl.serial_uid = serial.uid AND m.reason = {TalroVia.Domain.Inventory.MovementReason.Sale:D}
+                                 LIMIT 1), location_uid)
+ WHERE uid IN (SELECT sl.serial_uid
+                 FROM return_line rl JOIN sale_line sl ON sl.uid = rl.sale_line_uid
+                WHERE rl.return_uid = ?1 AND sl.serial_uid IS NOT NULL)
+   AND state IN ({TalroVia.Domain.Inventory.SerialState.InStock:D}, {TalroVia.Domain.Inventory.SerialState.ToCheck:D}, {TalroVia.Domain.Inventory.SerialState.InRepair:D})
+   AND sold_sale_line_uid IS NULL;");
 }
