@@ -1267,32 +1267,6 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
-    public async Task A_device_returned_on_the_return_screen_with_its_serial_typed_is_taken_back()
-    {
-        ApplicationHost? host = null;
-        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
-        {
-            host = opened;
-            await StockTwoDevicesAsync(opened);
-        });
-        try
-        {
-            await SellDevicesAsync(host!, view, screen, window, 1);
-            var (flow, device) = await ReturnFirstLineAsync(screen);
-            // The serial the customer hands back, typed in the line's device box, goes with the return.
-            device.Text = "NK105SN0001";
-            flow.Continue();
-            await StartTests.Until(() => flow.IsSettleStep);
-            flow.Confirm();
-            await StartTests.Until(() => screen.IsCompletionOpen, () => flow.Notice);
-        }
-        finally
-        {
-            close();
-        }
-    }
-
-    [AvaloniaFact]
     public async Task A_phone_sold_by_its_imei_is_taken_back_by_that_imei_and_not_by_another_code()
     {
         ApplicationHost? host = null;
@@ -1305,7 +1279,7 @@ public sealed class SalesCounterTests
         {
             await SellDevicesAsync(host!, view, screen, window, 1, "356938035643809");
             var (flow, device) = await ReturnFirstLineAsync(screen);
-            // The other phone's IMEI is refused; the IMEI the phone was sold by takes it back.
+            // The other phone's IMEI, typed in the line's device box, is refused; the IMEI the phone was sold by takes it back.
             device.Text = "490154203237518";
             flow.Continue();
             await StartTests.Until(() => flow.IsSettleStep);
