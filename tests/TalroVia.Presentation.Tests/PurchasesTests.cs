@@ -559,6 +559,44 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task A_typed_serial_in_the_quick_purchase_device_panel_asks_on_cancel_and_on_escape_and_discard_adds_nothing()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Mobile Hub");
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        await quick.ChooseScanAsync(created.Result.ProductUid);
+        shop.Window.UpdateLayout();
+        var panel = Assert.IsType<DeviceCapturePanelViewModel>(quick.DeviceCapture);
+        panel.ScanField.Text = "NK105SN0031";
+        view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(DeviceCodeBox.CommittedEvent));
+        await StartTests.Until(() => panel.Rows.Count == 1);
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(button) == panel.Words["cancel"])
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        ConsequenceDialog Asked()
+        {
+            shop.Window.UpdateLayout();
+            return view.GetVisualDescendants().OfType<ConsequenceDialog>().Single(dialog => dialog.IsEffectivelyVisible);
+        }
+        Assert.Equal("Leave without saving?", Assert.IsType<ConsequenceDialogViewModel>(Asked().DataContext).Title);
+        panel.LeaveQuestion.Dialog!.Cancel();
+        Assert.True(quick.IsDevicesOpen && panel.ShowsSurface && panel.Rows.Count == 1);
+        Assert.True(quick.Cancel());
+        await Assert.IsType<ConsequenceDialogViewModel>(Asked().DataContext).ConfirmAsync();
+        Assert.False(quick.IsDevicesOpen);
+        Assert.Empty(Assert.Single(quick.Lines).Devices);
+    }
+
+    [AvaloniaFact]
     public async Task A_quick_purchase_paid_from_the_open_till_says_it_holds_its_float_and_what_is_left_after_a_save()
     {
         using Shop shop = await StartedAgainAsync();

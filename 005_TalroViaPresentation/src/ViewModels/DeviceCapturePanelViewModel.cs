@@ -89,6 +89,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
         MinPriceField.PropertyChanged += OnBatchPriceChanged;
         // Leaving with typed devices asks first; discarding closes the panel.
         LeaveQuestion = new DraftLeaveQuestion(localiser, Close);
+        LeaveQuestion.PropertyChanged += (_, _) => Notify(string.Empty);
         Resolve();
     }
 
