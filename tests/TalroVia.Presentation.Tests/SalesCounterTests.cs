@@ -859,6 +859,29 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_code_holding_a_dash_typed_key_by_key_adds_its_line_and_leaves_the_selected_line_as_it_was()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Tea", Price = Money.FromDecimal(20m, host.BaseCurrency), UnitCode = "piece", Barcode = "TEA-250", Type = ProductType.NonStocked }));
+        try
+        {
+            Enter(view, window, Barcode);
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.TotalQuantityText == "Total quantity: 2");
+            // The "-" comes as a keyboard sends it: its key press through the counter, then its text.
+            window.KeyTextInput("TEA");
+            window.KeyPress(Key.OemMinus, RawInputModifiers.None, PhysicalKey.Minus, "-");
+            Enter(view, window, "-250");
+            await StartTests.Until(() => screen.Lines.Count == 2, () => screen.TotalQuantityText);
+            Assert.Equal("Total quantity: 3", screen.TotalQuantityText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task The_counter_product_forms_unit_shows_piece_on_its_first_opening()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
