@@ -1054,6 +1054,30 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task The_import_history_says_no_stock_entered_only_of_the_import_that_entered_none()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        foreach ((string file, string[][] rows) in new[] { ("tea.csv", new[] { ["name", "price"], new[] { "Lipton Tea 95g", "380" } }),
+            ("oil.csv", [["name", "price", "opening_qty"], ["Sufi Oil 1L", "610", "12"]]) })
+            await shop.Host.ImportProducts.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Interchange.Products.ProductImportRequest(
+                rows, TalroVia.Application.Interchange.Products.ProductImportMode.AllOrNothing, true, false) { FileName = file }, CancellationToken.None);
+        var page = Assert.IsType<TalroVia.Presentation.Features.Interchange.ProductsImportPageViewModel>(
+            shop.Open<TalroVia.Presentation.Features.Interchange.ProductsImportView>(NavigationDestination.ProductsImport).DataContext);
+        page.SelectedTab = page.Tabs.Last();
+        var history = page.Records!;
+        await StartTests.Until(() => history.Rows.Count == 2);
+        foreach ((string file, string column, bool panelSaysNone) in new[] { ("tea.csv", "No stock entered", true), ("oil.csv", "ADJ-000001", false) })
+        {
+            history.Selected = history.Rows.Single(row => row.File == file);
+            shop.Window.UpdateLayout();
+            Assert.Equal(column, history.Selected.Adjustment);
+            Assert.Equal(panelSaysNone, shop.Window.GetVisualDescendants().OfType<TextBlock>().Any(text => text.IsEffectivelyVisible
+                && (text.Text + string.Concat(text.Inlines?.OfType<Avalonia.Controls.Documents.Run>().Select(run => run.Text) ?? [])).Contains("(no stock entered)")));
+        }
+    }
+
+    [AvaloniaFact]
     public async Task An_import_of_valid_rows_only_records_the_row_it_left_out()
     {
         using Shop shop = await OpenShopAsync();

@@ -409,6 +409,35 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_returns_WhatsApp_message_names_the_return_by_its_number()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            await SellWithBillDiscountAsync(view, screen, window);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            await screen.Completion!.PerformAsync(CompletionDestination.WhatsAppPdf, null);
+            Assert.Matches(@": return RTN-\d+, total ", screen.Completion.ShareMessage);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_sale_reopened_for_correction_and_paid_again_finishes_and_ends_the_correction()
     {
         ApplicationHost? host = null;

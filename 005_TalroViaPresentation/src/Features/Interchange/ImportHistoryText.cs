@@ -22,7 +22,7 @@ public sealed class ImportHistoryText
         SkippedLabel = localiser.Text(ImportHistoryStringKeys.PanelSkipped);
         FirstProductsHeading = localiser.Text(ImportHistoryStringKeys.PanelCreated);
         AdjustmentHeading = localiser.Text(ImportHistoryStringKeys.PanelLinked);
-        AdjustmentHint = localiser.Text(ImportHistoryStringKeys.PanelHint);
+        AdjustmentHint = localiser.Text(ImportHistoryStringKeys.PanelNoAdjustment);
         AdjustmentSuffix = localiser.Text(ImportHistoryStringKeys.PanelNoAdjustment);
         ProductsGone = localiser.Text(ImportHistoryStringKeys.PanelHoldsNothing);
         Footnote = localiser.Text(ImportHistoryStringKeys.Footnote);

@@ -356,7 +356,7 @@ public sealed class ImportHistoryViewModel : LocalisedViewModel
         });
         string adjustment = record.Adjustments.Count > 0
             ? string.Join(", ", record.Adjustments.Select(each => each.Number))
-            : localiser.Text(ImportHistoryStringKeys.None);
+            : localiser.Text(ImportHistoryStringKeys.NoStock);
         // A run still marked running never finished: it stopped part-way.
         bool stopped = record.State == ImportRecordState.Running;
         return new ImportHistoryRow(
