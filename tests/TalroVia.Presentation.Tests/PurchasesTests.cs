@@ -188,6 +188,25 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task A_quick_purchase_left_unpaid_to_a_supplier_already_owed_adds_its_bill_to_the_balance_after()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
+        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
+        await shop.BuyOnCreditAsync(supplier, oil);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick).DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        await quick.ChooseScanAsync(oil);
+        Assert.Single(quick.Lines).Quantity.Text = "10";
+        quick.Lines[0].Cost.Text = "445";
+        quick.PaidText = "0";
+        // Owed 4,250 now; the 4,450 left unpaid makes 8,700.
+        await StartTests.Until(() => quick.BalanceSentence.Contains("8,700"), () => quick.BalanceSentence);
+        Assert.Contains("4,250", quick.BalanceSentence);
+    }
+
+    [AvaloniaFact]
     public async Task Money_owed_pays_a_supplier_the_amount_typed_in_its_pay_panel()
     {
         using Shop shop = await OwingShopAsync();

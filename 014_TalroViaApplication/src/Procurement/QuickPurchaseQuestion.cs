@@ -65,9 +65,9 @@ public sealed class PreviewQuickPurchaseOperation : GuardedOperation<QuickPurcha
         if (request.SupplierUid != Guid.Empty && actor.Permissions.Has(Permissions.SupplierViewBalance))
         {
             now = ledger.BalanceOf(request.SupplierUid, PartyKind.Supplier);
-            // Folds the direction into one signed figure: a debit counts as negative, a credit as
-            // positive, so the new credit can be subtracted from it.
-            var owed = now.Value.Direction == BalanceDirection.CustomerOwes ? -now.Value.Amount : now.Value.Amount;
+            // Folds the direction into one signed figure: a debit counts as positive, a credit as
+            // negative, so the new credit can be subtracted from it.
+            var owed = now.Value.Direction == BalanceDirection.ShopOwes ? -now.Value.Amount : now.Value.Amount;
             after = LedgerBalance.FromNet(owed - credit);
         }
 
