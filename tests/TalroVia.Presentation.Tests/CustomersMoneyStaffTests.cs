@@ -156,6 +156,31 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == statements.CustomerMessage);
     }
 
+    /// <summary>Customers, a customer: at 23:00 UTC the shop (Karachi) is already on the next day, and the account's Today
+    /// is the shop's day, holding the payment just taken.</summary>
+    [AvaloniaFact]
+    public async Task A_customers_account_today_is_the_shops_day_while_utc_is_still_on_the_day_before()
+    {
+        using Shop shop = await SignedInAsync();
+        DateTimeOffset now = shop.Host.Clock.Effective;
+        DateTimeOffset evening = new(now.UtcDateTime.Date.AddHours(23), TimeSpan.Zero);
+        ((SystemClock)shop.Host.Clock).Anchor(TalroVia.Core.Time.HighWaterMark.Establish(evening > now.AddMinutes(1) ? evening : evening.AddDays(1), shop.Host.Clock.Monotonic));
+        Guid uid = await CustomerOwingAsync(shop);
+        var credit = (CreditPageViewModel)Assert.IsType<CreditPageView>(shop.Open(NavigationDestination.CustomerCredit)).DataContext!;
+        await credit.LoadAsync();
+        await credit.ReceiveFromAsync(Assert.Single(credit.Rows, candidate => candidate.Uid == uid));
+        credit.Receive.AmountText = "400";
+        Assert.Equal(CustomerPaymentVerdict.Recorded, await credit.Receive.ReceiveAsync());
+
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        await customers.OpenAsync(Assert.Single(customers.Rows, candidate => candidate.Uid == uid));
+        CustomerAccountViewModel account = customers.Account!;
+        account.Duration.ChoosePreset(TalroVia.Application.Reporting.ReportPreset.Today);
+        Assert.True(account.Duration.Apply());
+        await StartTests.Until(() => account.Lines.Count == 1);
+        Assert.Contains("600", account.Lines[0].Balance);
+    }
+
     [AvaloniaFact]
     public async Task Credit_a_customer_holds_is_paid_back_from_the_refund_panel()
     {

@@ -128,7 +128,7 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         CorrectAmountField = new InputField(InputRules.Money(formatter.Profile), localiser, isRequired: true);
         CorrectNoteField = new InputField(InputRules.For(InputKind.FreeText), localiser, isRequired: true);
         // The statement period starts on any date, so an opened account shows whole until a range is chosen.
-        Duration = new DurationPickerViewModel(localiser, formatter, () => DateOnly.FromDateTime(now().Date), () => DayOfWeek.Monday, null,
+        Duration = new DurationPickerViewModel(localiser, formatter, () => DateOnly.FromDateTime(formatter.TimeZone.ToBusinessLocal(now()).DateTime), () => DayOfWeek.Monday, null,
             [ReportPreset.Today, ReportPreset.Last7Days, ReportPreset.Last30Days, ReportPreset.ThisMonth, ReportPreset.PreviousMonth],
             ReportPreset.Last30Days, null, null, null, startsOnAnyDate: true);
         // A range applied in the picker reads the account over it.
