@@ -536,6 +536,47 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_cash_return_corrected_counts_its_refund_once_and_a_void_of_the_correction_puts_it_back()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            var register = host!.RegisterUid!.Value;
+            Money Of(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            await host.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                register, Of(1000m), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            window.UpdateLayout();
+            view.GetVisualDescendants().OfType<PaymentView>().Single().ApplyEntered();
+            view.GetVisualDescendants().OfType<PaymentView>().Single().TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            long cash = host.FinancialLedger.NetOnAccount(1000);
+            var line = host.SaleHistory.Find(sale)!.Lines[0];
+            NewReturn Back() => new(sale, [new ReturnedLine(line.Uid, line.Quantity) { Reason = "Wrong item" }], string.Empty, string.Empty, null);
+            var taken = await host.Returns.Take.InvokeAsync(host.Permissions.BeginActionAs(), Back(), TestContext.Current.CancellationToken);
+            var corrected = await host.Returns.CorrectReturn!.InvokeAsync(host.Permissions.BeginActionAs(),
+                new ReturnCorrectionRequest(taken.Result.Document!.Uid, "Reason keyed wrong", Back()), TestContext.Current.CancellationToken);
+            Assert.Equal(ReturnCorrectionVerdict.Corrected, corrected.Result.Verdict);
+            // The books and the till count the 100 refunded once, as if the original were voided and its replacement taken.
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+            Assert.Equal((cash - 1_000_000, 1_000_000L), (host.FinancialLedger.NetOnAccount(1000), host.FinancialLedger.NetOnAccount(4100)));
+            Assert.Equal(Of(1000m), host.SessionTotals.Read(host.RegisterSessions.LatestFor(register).Uid, host.BaseCurrency).ExpectedCash);
+            Assert.Equal(ReturnVoidVerdict.Voided, (await host.Returns.VoidReturn!.InvokeAsync(host.Permissions.BeginActionAs(),
+                new ReturnVoidRequest(corrected.Result.Return.Document!.Uid, "Keyed in error"), TestContext.Current.CancellationToken)).Result.Verdict);
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+            Assert.Equal((cash, 0L), (host.FinancialLedger.NetOnAccount(1000), host.FinancialLedger.NetOnAccount(4100)));
+            Assert.Equal(Of(1100m), host.SessionTotals.Read(host.RegisterSessions.LatestFor(register).Uid, host.BaseCurrency).ExpectedCash);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_cash_sale_of_a_closed_till_voided_in_the_next_is_paid_out_of_that_till_which_closes_on_its_real_count()
     {
         ApplicationHost? host = null;

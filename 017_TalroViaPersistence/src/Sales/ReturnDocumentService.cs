@@ -359,10 +359,14 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                 }));
         }
 
-        if (chainTo == Guid.Empty)
+        // A correction voids the original's journal, as a return void mirrors it, and posts the replacement's.
+        if (chainTo != Guid.Empty)
         {
-            AddLedgerRows(connection, document, settlement, rows, instant);
+            rows.AddRange(VoidDocumentService.MirroredJournal(connection, ids, terminal, (int)NumberedDocumentType.SalesReturn,
+                chainTo, LedgerSourceTypes.ReturnVoid, document.Uid, branchUid, document.Total.Currency, "return correction", instant));
         }
+
+        AddLedgerRows(connection, document, settlement, rows, instant);
 
         DocumentAudit.Append(
             connection, ids, terminal, timestamps, context.UserUid, context.ApproverUid, branchUid, registerUid,

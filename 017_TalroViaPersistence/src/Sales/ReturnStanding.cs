@@ -21,11 +21,13 @@ internal static class ReturnStanding
         $"(NOT {IsVoided(returnUid)} AND NOT {IsReplaced(returnUid)})";
 
     /// <summary>
-    /// The return's cash left its session's drawer and did not come back: a void
-    /// recorded in the same session puts the cash back; a void in a later session,
-    /// or a correction, leaves the earlier drawer as it was counted.
+    /// The return's cash left its session's drawer and did not come back: a void, or
+    /// a correction's replacement, recorded in the same session puts the cash back; one
+    /// in a later session leaves the earlier drawer as it was counted.
     /// </summary>
     internal static string LiveForDrawer(string returnUid) =>
         $"NOT EXISTS (SELECT 1 FROM return_void rs_d WHERE rs_d.return_uid = {returnUid} AND rs_d.session_uid IS "
-        + $"(SELECT rs_r.session_uid FROM return_document rs_r WHERE rs_r.uid = {returnUid}))";
+        + $"(SELECT rs_r.session_uid FROM return_document rs_r WHERE rs_r.uid = {returnUid}))"
+        + $" AND NOT EXISTS (SELECT 1 FROM return_correction rs_c JOIN return_document rs_n ON rs_n.uid = rs_c.replacement_return_uid"
+        + $" WHERE rs_c.replaces_return_uid = {returnUid} AND rs_n.session_uid IS (SELECT rs_r.session_uid FROM return_document rs_r WHERE rs_r.uid = {returnUid}))";
 }
