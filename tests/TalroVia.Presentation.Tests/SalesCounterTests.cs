@@ -364,7 +364,7 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
-    public async Task The_return_receipt_of_a_discounted_sale_prints_lines_that_add_up_and_no_account_credit_it_did_not_give()
+    public async Task The_return_receipt_of_a_discounted_sale_prints_lines_that_add_up_and_no_account_credit_it_did_not_give_and_its_message_names_the_return()
     {
         ApplicationHost? host = null;
         var (view, screen, window, close) = await OpenCounterAsync(prepare: async opened =>
@@ -401,34 +401,7 @@ public sealed class SalesCounterTests
             Assert.Matches(@"x 100\.00 +100\.00", printed);
             Assert.DoesNotContain("Credited to account", printed);
             Assert.Matches("\x1D!\x11 *Come again", printed);
-        }
-        finally
-        {
-            close();
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_returns_WhatsApp_message_names_the_return_by_its_number()
-    {
-        var (view, screen, window, close) = await OpenCounterAsync();
-        try
-        {
-            await SellWithBillDiscountAsync(view, screen, window);
-            screen.RequestCommand(SalesCommand.NewSale);
-            await StartTests.Until(() => !screen.IsCompletionOpen);
-            screen.RequestCommand(SalesCommand.StartReturn);
-            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
-            ReturnFlowViewModel flow = screen.ReturnFlow!;
-            flow.OpenSale(flow.Receipts[0].Uid);
-            await StartTests.Until(() => flow.IsSelectStep);
-            flow.ToggleLine(flow.Lines[0].Uid);
-            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
-            flow.Continue();
-            await StartTests.Until(() => flow.IsSettleStep);
-            flow.Confirm();
-            await StartTests.Until(() => screen.IsCompletionOpen);
-            await screen.Completion!.PerformAsync(CompletionDestination.WhatsAppPdf, null);
+            await screen.Completion.PerformAsync(CompletionDestination.WhatsAppPdf, null);
             Assert.Matches(@": return RTN-\d+, total ", screen.Completion.ShareMessage);
         }
         finally
