@@ -88,7 +88,7 @@ public sealed class ViewAccountStatementReportOperation : GuardedOperation<Finan
 
         for (int i = 0; i < lines.Count; i++)
         {
-            LedgerPostingRow line = lines[i];
+            LedgerPostingRow line = lines[^(i + 1)];
 
             Money debit = Money.FromScaledUnits(line.Debit, currency);
 
