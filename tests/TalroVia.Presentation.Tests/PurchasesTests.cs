@@ -578,7 +578,7 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
-    public async Task A_typed_serial_in_the_quick_purchase_device_panel_asks_on_cancel_and_on_escape_and_discard_adds_nothing()
+    public async Task A_typed_serial_in_the_quick_purchase_device_panel_asks_on_cancel_and_on_escape_and_discard_adds_nothing_and_the_line_link_opens_it_again()
     {
         using Shop shop = await OpenShopAsync();
         Guid supplier = await shop.AddSupplierAsync("Mobile Hub");
@@ -613,6 +613,26 @@ public sealed class PurchasesTests
         await Assert.IsType<ConsequenceDialogViewModel>(Asked().DataContext).ConfirmAsync();
         Assert.False(quick.IsDevicesOpen);
         Assert.Empty(Assert.Single(quick.Lines).Devices);
+
+        Button Link(ReceiptLineViewModel line)
+        {
+            shop.Window.UpdateLayout();
+            return view.GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("line-devices") && button.DataContext == line);
+        }
+        var device = quick.Lines[0];
+        Assert.True(Link(device).IsEffectivelyVisible);
+        Assert.Equal("Enter serial numbers", Link(device).Content);
+        Link(device).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.True(quick.IsDevicesOpen);
+        panel.ScanField.Text = "NK105SN0032";
+        view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(DeviceCodeBox.CommittedEvent));
+        await StartTests.Until(() => panel.CanPut);
+        Assert.True(await panel.PutAsync());
+        await StartTests.Until(() => device.Devices.Count == 1);
+        Assert.Equal("Add another unit", Link(device).Content);
+        await quick.ChooseScanAsync(await shop.AddProductAsync("Phone Charger 10W", "8964000123471"));
+        Assert.False(Link(quick.Lines.Single(line => line != device)).IsEffectivelyVisible);
     }
 
     [AvaloniaFact]
