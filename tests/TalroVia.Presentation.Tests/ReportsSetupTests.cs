@@ -114,6 +114,40 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task The_account_statement_of_cash_in_hand_shows_on_each_row_the_balance_after_its_own_movement()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var till = (CashManagementViewModel)shop.Open(NavigationDestination.CashManagement).DataContext!;
+        till.FloatAmount = "1000";
+        Assert.Equal(TalroVia.Application.Payments.RegisterSessionVerdict.Applied, await till.OpenAsync());
+        async Task MoveAsync(string amount, bool cashIn, bool thenADayBack = false)
+        {
+            till.MovementAmount = amount;
+            till.MovementReason = cashIn ? till.InReasons[0] : till.OutReasons[0];
+            Assert.Equal(TalroVia.Application.Payments.CashMovementVerdict.Recorded, await (cashIn ? till.PayInAsync() : till.PayOutAsync()));
+            if (!thenADayBack) return;
+            SQLitePCL.raw.sqlite3_open(Path.Combine(shop.Folder, "talrovia.db"), out SQLitePCL.sqlite3 db);
+            Assert.Equal(0, SQLitePCL.raw.sqlite3_exec(db, "UPDATE financial_ledger SET business_day = business_day - 1, occurred_at_utc = occurred_at_utc - 86400000000;"));
+            db.Dispose();
+        }
+        // 500 in two days ago (the opening), 200 out yesterday, 300 in today.
+        await MoveAsync("500", cashIn: true, thenADayBack: true);
+        await MoveAsync("200", cashIn: false, thenADayBack: true);
+        await MoveAsync("300", cashIn: true);
+        DateOnly today = shop.Host.Promotions.Today();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsFinancial).DataContext);
+        family.Select("rpt-fin-007");
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => !tab.IsLoading);
+        tab.Prefill(new ReportsFilterPrefill(today.AddDays(-1), today) { Subject = "1000" });
+        await tab.LoadAsync();
+        await StartTests.Until(() => tab.IsReady, () => tab.State + ": " + tab.BlockedText);
+        // Newest first: today's 300 in, yesterday's 200 out, the opening; the closing row ends on the last balance.
+        Assert.Equal(["Rs. 600", "Rs. 300", "Rs. 500"], tab.Rows.Select(row => row.Cells[^1]));
+        Assert.Equal("Rs. 600", tab.TotalsRow!.Cells[^1]);
+    }
+
+    [AvaloniaFact]
     public async Task An_alert_shown_again_is_seen_again_when_acknowledged_once_more()
     {
         await using Shop shop = await Shop.OpenAsync();
