@@ -456,6 +456,42 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task A_phone_goes_back_to_its_supplier_by_the_unit_ticked_on_its_line_and_its_count_is_not_typed()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Mobile Hub");
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        Guid phone = created.Result.ProductUid;
+        TalroVia.Domain.Inventory.DeviceUnitEntry Unit(string code) => new([new TalroVia.Domain.Inventory.DeviceCode(code, TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)]);
+        var bought = await shop.Host.Procurement.Record.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new RecordPurchase(
+            supplier, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, "MH-2207", string.Empty,
+            [new TalroVia.Domain.Procurement.PurchaseLine(phone, TalroVia.Core.Quantities.Quantity.FromDecimal(2m, shop.Host.StockedProducts.Find(phone)!.Value.BaseUnit),
+                Money.FromDecimal(5900m, shop.Host.BaseCurrency), Money.FromDecimal(0m, shop.Host.BaseCurrency))],
+            Money.FromDecimal(0m, shop.Host.BaseCurrency), Money.FromDecimal(0m, shop.Host.BaseCurrency), null, null, string.Empty,
+            Devices: [[Unit("NK105SN0041"), Unit("NK105SN0042")]]));
+        Assert.True(bought.Result.Applied, bought.Result.Verdict.ToString());
+
+        var view = shop.Open<PurchaseReturnsPageView>(NavigationDestination.PurchasesReturns);
+        var returns = Assert.IsType<PurchaseReturnsPageViewModel>(view.DataContext);
+        await returns.BeginNewAsync(bought.Result.BillUid);
+        await StartTests.Until(() => returns.IsEditor && returns.Lines.Count == 1, () => "return: " + returns.EditorRefusal);
+        returns.SelectedReason = returns.ReasonChoices[0];
+        shop.Window.UpdateLayout();
+        Assert.True(view.GetVisualDescendants().OfType<TextBox>().Single(box => box.Classes.Contains("line-quantity")).IsReadOnly);
+        var ticks = view.GetVisualDescendants().OfType<CheckBox>().Where(tick => tick.IsEffectivelyVisible && tick.DataContext is ReturnUnitChoice).ToList();
+        Assert.Equal(["NK105SN0041", "NK105SN0042"], ticks.Select(tick => tick.Content));
+        ticks[0].IsChecked = true;
+        await StartTests.Until(() => returns.CanSave, () => "return preview: " + returns.EditorRefusal);
+        Assert.Equal("1", returns.Lines[0].Quantity.Text);
+        Assert.True(await returns.SaveAsync(), returns.EditorRefusal);
+        Assert.Equal(1m, shop.OnHand(phone));
+    }
+
+    [AvaloniaFact]
     public async Task A_partly_received_order_still_counts_the_money_to_come()
     {
         using Shop shop = await OpenShopAsync();
