@@ -466,13 +466,12 @@ public sealed class PurchasesTests
             SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
         });
         Guid phone = created.Result.ProductUid;
+        Money Rs(decimal amount) => Money.FromDecimal(amount, shop.Host.BaseCurrency);
         TalroVia.Domain.Inventory.DeviceUnitEntry Unit(string code) => new([new TalroVia.Domain.Inventory.DeviceCode(code, TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)]);
         var bought = await shop.Host.Procurement.Record.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new RecordPurchase(
             supplier, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, "MH-2207", string.Empty,
-            [new TalroVia.Domain.Procurement.PurchaseLine(phone, TalroVia.Core.Quantities.Quantity.FromDecimal(2m, shop.Host.StockedProducts.Find(phone)!.Value.BaseUnit),
-                Money.FromDecimal(5900m, shop.Host.BaseCurrency), Money.FromDecimal(0m, shop.Host.BaseCurrency))],
-            Money.FromDecimal(0m, shop.Host.BaseCurrency), Money.FromDecimal(0m, shop.Host.BaseCurrency), null, null, string.Empty,
-            Devices: [[Unit("NK105SN0041"), Unit("NK105SN0042")]]));
+            [new TalroVia.Domain.Procurement.PurchaseLine(phone, TalroVia.Core.Quantities.Quantity.FromDecimal(2m, shop.Host.StockedProducts.Find(phone)!.Value.BaseUnit), Rs(5900m), Rs(0m))],
+            Rs(0m), Rs(0m), null, null, string.Empty, Devices: [[Unit("NK105SN0041"), Unit("NK105SN0042")]]));
         Assert.True(bought.Result.Applied, bought.Result.Verdict.ToString());
 
         var view = shop.Open<PurchaseReturnsPageView>(NavigationDestination.PurchasesReturns);
