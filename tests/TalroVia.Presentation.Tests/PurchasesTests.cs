@@ -551,6 +551,38 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task A_used_phone_bought_on_add_units_from_a_customer_with_their_cnic_address_and_tick_files_its_bill()
+    {
+        using Shop shop = await OpenShopAsync();
+        var actor = shop.Host.Permissions.BeginActionAs();
+        await shop.Host.SettingsAdministration.General.InvokeAsync(actor, new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.BuyFromCustomers.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+        await shop.Host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Bilal Ahmed", Phone = "03001112233" });
+        var phone = await shop.Host.Catalog.Create.InvokeAsync(actor, new NewProduct
+        {
+            Name = "Galaxy A15", Price = Money.FromDecimal(42000m, shop.Host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        page.BeginAdd(phone.Result.ProductUid);
+        var bill = page.Add.Buying!;
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1 && bill.SellerOptions.Any(option => option.Title == "Bilal Ahmed"));
+        page.Add.AllGroups[0].CostField.Text = "28000";
+        page.Add.AllGroups[0].ScanField.Text = "356938035643809";
+        page.Add.AllGroups[0].PromoteScan();
+        bill.SelectedSeller = bill.SellerOptions.Single(option => option.Title == "Bilal Ahmed");
+        shop.Window.UpdateLayout();
+        TextBox Box(string name) => view.GetVisualDescendants().OfType<TextBox>().Single(box => box.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(box) == name);
+        Box("CNIC number").Text = "3520212345671";
+        Box("Address").Text = "House 14, Johar Town, Lahore";
+        Box("Paid now").Text = "0";
+        view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && Equals(box.Content, "The seller owns these units")).IsChecked = true;
+        var bought = await page.Add.PostAsync();
+        Assert.True(bought is { DocumentNumber.Length: > 0 }, page.Add.Refusal + "|" + bill.CnicMessage + bill.OwnsMessage + bill.PaidMessage + bill.SellerMessage);
+    }
+
+    [AvaloniaFact]
     public async Task A_delivery_of_two_products_waiting_for_a_bill_says_one_more_came()
     {
         using Shop shop = await OpenShopAsync();
