@@ -998,6 +998,23 @@ public sealed class ProductsStockTests
     }
 
     [AvaloniaFact]
+    public async Task A_new_supplier_added_from_the_add_units_seller_picker_opens_over_the_page_and_becomes_the_seller()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid nokia = await NokiaWithUnitAsync(shop, "NK105SN0061");
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        page.BeginAdd(nokia);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1 && page.Add.Buying!.CanAddSupplier);
+        page.Add.SelectedReason = page.Add.Reasons.First(reason => reason.IsBought);
+        page.Add.Buying!.RequestAddSupplier("Zong Traders");
+        shop.Window.UpdateLayout();
+        Assert.Single(view.GetVisualDescendants().OfType<TalroVia.Presentation.Suppliers.SupplierEditorPanel>(), panel => panel.IsEffectivelyVisible);
+        Assert.True(await page.Add.Supplier!.SaveAsync());
+        await StartTests.Until(() => page.Add.Buying.SelectedSeller?.Title == "Zong Traders", () => page.Add.Buying.SelectedSeller?.Title ?? "none");
+    }
+
+    [AvaloniaFact]
     public async Task Serials_pasted_as_a_list_are_checked_and_added_and_one_already_in_stock_is_not()
     {
         using Shop shop = await OpenShopAsync();

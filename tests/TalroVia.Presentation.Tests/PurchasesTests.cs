@@ -242,6 +242,30 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task Units_bought_on_add_units_and_paid_from_the_drawer_while_the_till_is_closed_say_the_till_must_be_open()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Zong Traders");
+        var nokia = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        var page = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
+        page.BeginAdd(nokia.Result.ProductUid);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1 && page.Add.Buying!.HasMethods);
+        page.Add.SelectedReason = page.Add.Reasons.First(reason => reason.IsBought);
+        await page.Add.Buying!.ChooseSellerAsync(supplier);
+        var group = page.Add.AllGroups[0];
+        group.ScanField.Text = "NK105SN0072";
+        Assert.NotNull(group.PromoteScan());
+        group.CostField.Text = "5200";
+        page.Add.Buying.SelectedOption = page.Add.Buying.PayOptions.First(option => option.Method.IsCash);
+        await page.Add.PostAsync();
+        Assert.Contains("the till must be open", page.Add.Buying.PaidMessage);
+    }
+
+    [AvaloniaFact]
     public async Task A_lot_tracked_product_is_received_into_the_lot_typed_on_its_line_and_billed_due_by_the_bill_date()
     {
         using Shop shop = await OpenShopAsync();

@@ -316,7 +316,7 @@ public sealed partial class AddSerialsViewModel
             PurchaseVerdict.NoNumberingSeries or PurchaseVerdict.NoReceiptSeries or PurchaseVerdict.NoPaymentSeries => DeviceBuyingStringKeys.VNoSeries,
             PurchaseVerdict.PaidExceedsTotal => DeviceBuyingStringKeys.VPaidExceeds,
             PurchaseVerdict.ExceedsDrawer => DeviceBuyingStringKeys.VExceedsDrawer,
-            PurchaseVerdict.DrawerNotPermitted => DeviceBuyingStringKeys.VDrawer,
+            PurchaseVerdict.DrawerNotPermitted => QuickPurchaseStringKeys.VDrawer,
             PurchaseVerdict.InsufficientFunds => DeviceBuyingStringKeys.VInsufficient,
             PurchaseVerdict.DevicesRefused or PurchaseVerdict.DeviceCountDiffers => DeviceBuyingStringKeys.VDevices,
             PurchaseVerdict.DevicesNotPermitted or PurchaseVerdict.OrderNotPermitted => DeviceBuyingStringKeys.VPermission,
