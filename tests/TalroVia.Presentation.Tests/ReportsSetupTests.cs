@@ -148,6 +148,27 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
+    public async Task An_account_statement_over_its_row_limit_keeps_the_newest_postings_oldest_first()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var till = (CashManagementViewModel)shop.Open(NavigationDestination.CashManagement).DataContext!;
+        till.FloatAmount = "1000";
+        Assert.Equal(TalroVia.Application.Payments.RegisterSessionVerdict.Applied, await till.OpenAsync());
+        foreach (string amount in new[] { "500", "200", "300" })
+        {
+            till.MovementAmount = amount;
+            till.MovementReason = till.InReasons[0];
+            Assert.Equal(TalroVia.Application.Payments.CashMovementVerdict.Recorded, await till.PayInAsync());
+        }
+        DateOnly today = shop.Host.Promotions.Today();
+        // Two rows of three: the statement works its balances back from the closing one, so it needs the newest two.
+        var drill = await shop.Host.Statements.DrillThrough.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.Finance.DrillThroughRequest(1000, new ReportRange(today, today), Limit: 2));
+        Assert.True(drill.Result.Truncated);
+        Assert.Equal([2_000_000L, 3_000_000L], drill.Result.Postings.Select(posting => posting.Debit));
+    }
+
+    [AvaloniaFact]
     public async Task An_alert_shown_again_is_seen_again_when_acknowledged_once_more()
     {
         await using Shop shop = await Shop.OpenAsync();

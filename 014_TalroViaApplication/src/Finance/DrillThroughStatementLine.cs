@@ -7,7 +7,7 @@ namespace TalroVia.Application.Finance;
 
 /// <summary>
 /// What the drill-through shows for one statement line being opened: its postings, and whether the query
-/// hit the ceiling and stopped. The truncation flag exists so the screen can say 'showing the first N
+/// hit the ceiling and kept only the newest. The truncation flag exists so the screen can say 'showing the newest N
 /// postings' rather than presenting a partial ledger as though it were everything.
 /// </summary>
 [EditionFeature(Feature.FinancialAccounts)]

@@ -52,10 +52,13 @@ public sealed class SqliteFinancialStatementQuery(DatastoreWriter writer) : IFin
         var rows = writer.Read(connection => CatalogRead.Many(connection,
             """
             SELECT uid, account_code, debit_e4, credit_e4, source_type, source_uid, business_day
-            FROM financial_ledger
-            WHERE business_day >= ?1 AND business_day <= ?2 AND (?3 IS NULL OR branch_uid = ?3) AND account_code = ?4
-            ORDER BY business_day, occurred_at_utc, uid
-            LIMIT ?5;
+            FROM (
+                SELECT uid, account_code, debit_e4, credit_e4, source_type, source_uid, business_day, occurred_at_utc
+                FROM financial_ledger
+                WHERE business_day >= ?1 AND business_day <= ?2 AND (?3 IS NULL OR branch_uid = ?3) AND account_code = ?4
+                ORDER BY business_day DESC, occurred_at_utc DESC, uid DESC
+                LIMIT ?5)
+            ORDER BY business_day, occurred_at_utc, uid;
             """,
             statement =>
             {
@@ -71,8 +74,9 @@ public sealed class SqliteFinancialStatementQuery(DatastoreWriter writer) : IFin
                 raw.sqlite3_column_int(statement, 4),
                 Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 5)),
                 DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 6)))));
-        // One row beyond the limit is read only to say that more exist.
-        return rows.Count > take ? ([.. rows.Take(take)], true) : (rows, false);
+        // The newest rows are kept, oldest first; one row beyond the limit, the oldest, is read only
+        // to say that more exist.
+        return rows.Count > take ? ([.. rows.Skip(1)], true) : (rows, false);
     }
 
     private AccountRollup RollupBetween(int fromDay, int toDay, Guid? branchUid) =>
