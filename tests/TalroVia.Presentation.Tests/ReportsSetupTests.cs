@@ -666,9 +666,13 @@ public sealed class ReportsSetupTests
         Control page = shop.Open(NavigationDestination.SetupBusiness);
         var model = Assert.IsType<BusinessProfileSetupPageViewModel>(page.DataContext);
         model.SelectTab("formats");
-        Dispatcher.UIThread.RunJobs();
-        page.UpdateLayout();
-        TimeBox day = page.GetVisualDescendants().OfType<TimeBox>().Single(box => box.IsEffectivelyVisible && box.AccessibleName == model.RowBy["day"].Label);
+        TimeBox? Day()
+        {
+            page.UpdateLayout();
+            return page.GetVisualDescendants().OfType<TimeBox>().SingleOrDefault(box => box.IsEffectivelyVisible && box.AccessibleName == model.RowBy["day"].Label);
+        }
+        await StartTests.Until(() => Day() is not null);
+        TimeBox day = Day()!;
         day.Text = "2:00 AM";
         day.Commit();
         model.Consequence!.Dialog.IsAcknowledged = true;
