@@ -621,17 +621,24 @@ public sealed class PurchasesTests
         var phone = await shop.Host.Catalog.Create.InvokeAsync(actor, new NewProduct
         {
             Name = "Galaxy A15", Price = Money.FromDecimal(42000m, shop.Host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+            DeviceType = TalroVia.Core.Devices.DeviceType.Phone,
         });
         var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
         var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
         page.BeginAdd(phone.Result.ProductUid);
         var bill = page.Add.Buying!;
         await StartTests.Until(() => page.Add.AllGroups.Count == 1 && bill.SellerOptions.Any(option => option.Title == "Bilal Ahmed"));
-        page.Add.AllGroups[0].CostField.Text = "28000";
-        page.Add.AllGroups[0].ScanField.Text = "356938035643809";
-        page.Add.AllGroups[0].PromoteScan();
+        page.Add.AllGroups[0].ScanField.Text = "R58W12ABCDE";
+        page.Add.AllGroups[0].PromoteScan()!.SecondField.Text = "356938035643809";
         bill.SelectedSeller = bill.SellerOptions.Single(option => option.Title == "Bilal Ahmed");
         shop.Window.UpdateLayout();
+        // A used phone from a customer is taken only once its locks are ticked as cleared, both on the row.
+        view.GetVisualDescendants().OfType<ComboBox>().Single(box => box.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(box) == "Condition").SelectedIndex = 2;
+        shop.Window.UpdateLayout();
+        var row = page.Add.AllGroups[0].Rows[0];
+        row.CostField.Text = "28000";
+        Assert.Equal("Clear the device's locks first.", row.StatusText);
+        view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && box.DataContext == row).IsChecked = true;
         TextBox Box(string name) => view.GetVisualDescendants().OfType<TextBox>().Single(box => box.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(box) == name);
         Box("CNIC number").Text = "3520212345671";
         Box("Address").Text = "House 14, Johar Town, Lahore";

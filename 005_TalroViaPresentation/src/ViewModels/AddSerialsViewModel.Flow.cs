@@ -343,12 +343,13 @@ public sealed partial class AddSerialsViewModel
                 break;
         }
 
-        // Rows whose devices the store refused are marked, so the operator sees which ones.
+        // Rows whose devices the store refused are marked with their own finding, so the operator sees which ones and why.
         if (outcome.Verdict == PurchaseVerdict.DevicesRefused)
         {
-            foreach (var row in lines.SelectMany(line => line.Rows))
+            foreach (var finding in outcome.DeviceFindings ?? [])
             {
-                row.SetResult(text);
+                if (finding.Line < lines.Count && finding.Device < lines[finding.Line].Rows.Count)
+                    lines[finding.Line].Rows[finding.Device].SetResult(Localiser.Text(SerialRefusals.LineKey((SerialLineVerdict)finding.Verdict)));
             }
         }
 
