@@ -634,11 +634,14 @@ public sealed class PurchasesTests
         shop.Window.UpdateLayout();
         // A used phone from a customer is taken only once its locks are ticked as cleared, both on the row.
         view.GetVisualDescendants().OfType<ComboBox>().Single(box => box.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(box) == "Condition").SelectedIndex = 2;
-        shop.Window.UpdateLayout();
+        await page.Add.CompleteRowAsync();
         var row = page.Add.AllGroups[0].Rows[0];
         row.CostField.Text = "28000";
         Assert.Equal("Clear the device's locks first.", row.StatusText);
-        view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && box.DataContext == row).IsChecked = true;
+        var locks = view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && box.DataContext == row);
+        locks.IsChecked = true;
+        locks.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => page.Add.CanPost, () => row.StatusText);
         TextBox Box(string name) => view.GetVisualDescendants().OfType<TextBox>().Single(box => box.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(box) == name);
         Box("CNIC number").Text = "3520212345671";
         Box("Address").Text = "House 14, Johar Town, Lahore";

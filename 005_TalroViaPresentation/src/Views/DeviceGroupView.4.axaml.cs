@@ -150,6 +150,14 @@ public sealed partial class DeviceGroupView : UserControl
     }
 
     /// <summary>
+    /// A fact picked on the group or a row (the condition, the locks tick) completes the rows, as leaving a code box does.
+    /// </summary>
+    private void OnFactPicked(object? sender, RoutedEventArgs e)
+    {
+        if (Page is { } page) SerialNumbersPageView.Observe(page.CompleteRowAsync());
+    }
+
+    /// <summary>
     /// A row's status mark asks the page for a decision when the row needs one.
     /// </summary>
     private void OnStatusPressed(object? sender, PointerPressedEventArgs e)
