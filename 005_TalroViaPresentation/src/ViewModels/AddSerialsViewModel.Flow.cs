@@ -348,7 +348,6 @@ public sealed partial class AddSerialsViewModel
         {
             foreach (var finding in outcome.DeviceFindings ?? [])
             {
-                if (finding.Line >= lines.Count || finding.Device >= lines[finding.Line].Rows.Count) continue;
                 var row = lines[finding.Line].Rows[finding.Device];
                 row.SetResult(Localiser.Text(SerialRefusals.LineKey((SerialLineVerdict)finding.Verdict)));
                 row.SetState(DeviceRowState.Refused, string.Empty, StatusTone.Danger, row.Verdict);
