@@ -60,6 +60,16 @@ public sealed class PurchasesTests
             return created.Result.ProductUid;
         }
 
+        public async Task<Guid> AddSerialProductAsync(string name)
+        {
+            var created = await Host.Catalog.Create.InvokeAsync(Host.Permissions.BeginActionAs(), new NewProduct
+            {
+                Name = name, Price = Money.FromDecimal(6500m, Host.BaseCurrency), UnitCode = "piece",
+                SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+            });
+            return created.Result.ProductUid;
+        }
+
         /// <summary>Ten of <paramref name="product"/> at 425 bought from <paramref name="supplier"/> on credit.</summary>
         public async Task BuyOnCreditAsync(Guid supplier, Guid product)
         {
@@ -246,13 +256,9 @@ public sealed class PurchasesTests
     {
         using Shop shop = await OpenShopAsync();
         Guid supplier = await shop.AddSupplierAsync("Zong Traders");
-        var nokia = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
-        {
-            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
-            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
-        });
+        Guid nokia = await shop.AddSerialProductAsync("Nokia 105");
         var page = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
-        page.BeginAdd(nokia.Result.ProductUid);
+        page.BeginAdd(nokia);
         await StartTests.Until(() => page.Add.AllGroups.Count == 1 && page.Add.Buying!.HasMethods);
         page.Add.SelectedReason = page.Add.Reasons.First(reason => reason.IsBought);
         await page.Add.Buying!.ChooseSellerAsync(supplier);
@@ -484,12 +490,7 @@ public sealed class PurchasesTests
     {
         using Shop shop = await OpenShopAsync();
         Guid supplier = await shop.AddSupplierAsync("Mobile Hub");
-        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
-        {
-            Name = "Nokia 105", Price = Money.FromDecimal(6500m, shop.Host.BaseCurrency), UnitCode = "piece",
-            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
-        });
-        Guid phone = created.Result.ProductUid;
+        Guid phone = await shop.AddSerialProductAsync("Nokia 105");
         Money Rs(decimal amount) => Money.FromDecimal(amount, shop.Host.BaseCurrency);
         TalroVia.Domain.Inventory.DeviceUnitEntry Unit(string code) => new([new TalroVia.Domain.Inventory.DeviceCode(code, TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)]);
         var bought = await shop.Host.Procurement.Record.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new RecordPurchase(
