@@ -653,6 +653,27 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
+    public async Task A_new_sealed_unit_bought_from_a_supplier_on_add_units_is_stored_as_new_sealed()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Hafeez Mobiles");
+        Guid nokia = await shop.AddSerialProductAsync("Nokia 110");
+        var page = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
+        page.BeginAdd(nokia);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1 && page.Add.Buying!.HasMethods);
+        page.Add.SelectedReason = page.Add.Reasons.First(reason => reason.IsBought);
+        await page.Add.Buying!.ChooseSellerAsync(supplier);
+        var group = page.Add.AllGroups[0];
+        group.ScanField.Text = "NK110SN0318";
+        Assert.NotNull(group.PromoteScan());
+        group.CostField.Text = "6100";
+        page.Add.Buying.PaidText = "0";
+        var bought = await page.Add.PostAsync();
+        Assert.True(bought is { DocumentNumber.Length: > 0 }, page.Add.Refusal + "|" + page.Add.Buying.PaidMessage);
+        Assert.Equal(TalroVia.Domain.Inventory.DeviceCondition.NewSealed, shop.Host.SerialRecords.FindByCodes(["NK110SN0318"])["NK110SN0318"].Condition);
+    }
+
+    [AvaloniaFact]
     public async Task A_delivery_of_two_products_waiting_for_a_bill_says_one_more_came()
     {
         using Shop shop = await OpenShopAsync();

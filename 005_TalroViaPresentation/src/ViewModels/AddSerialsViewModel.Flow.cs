@@ -164,7 +164,7 @@ public sealed partial class AddSerialsViewModel
         return new DeviceIntakeRow(
             row.ProductOverride ?? group.ProductUid,
             row.CodesToSend(),
-            group.ShowsConditionFacts ? group.SelectedCondition.Value : null,
+            group.SelectedCondition.Value,
             Price(row.PriceField, currency) ?? Price(group.PriceField, currency),
             group.MinPriceOf(row, currency),
             group.CostOf(row, currency),
