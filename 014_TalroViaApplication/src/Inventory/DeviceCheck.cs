@@ -9,7 +9,7 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// One product line's unit state at receipt, with the condition and the mean to buy the unit
-/// (<c>§11.2</c>, KOD-392 / KOD-411 intake): new goods enter <c>Serial.New</c> with no condition and
+/// (<c>§11.2</c>, KOD-392 / KOD-411 intake): new goods enter <c>Serial.New</c> as new sealed, with
 /// no cost; a refurbished or demo good carries its condition and, for the mean to buy it, its cost
 /// or margin in a kind; a resold one (<paramref name="ReadmitSerialUid"/>, KOD-411) carries no
 /// condition but re-enters by a previously sold unit's account; a used one carries a condition only
