@@ -652,7 +652,7 @@ public sealed partial class ApplicationHost
         CustomerLedger = new SqlitePartyLedgerStore(writer, BaseCurrency, clock, confidence, deviceOrdinal, oplog, ids);
         partyLinkStore = new SqlitePartyLinkStore(writer, clock, confidence, deviceOrdinal);
         PartyLinks = new PartyLinkService(partyLinkStore, Customers, Suppliers, CustomerLedger, ids, audit, BranchUid,
-            RegisterUid, branchRole);
+            RegisterUid, branchRole, new SqliteCustomerSellerReads(writer));
         CustomerCredit = new CreditAdministration(Customers, CustomerLedger, Settings, CustomerGroups, audit, BranchUid,
             RegisterUid, BaseCurrency, branchRole);
         CreditInvoices = new SqliteCreditInvoiceStore(writer, clock, confidence, deviceOrdinal, ids, BranchUid);

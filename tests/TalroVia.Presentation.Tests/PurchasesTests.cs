@@ -846,4 +846,20 @@ public sealed class PurchasesTests
             .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         await StartTests.Until(() => !quick.IsDevicesOpen && Assert.Single(quick.Lines).Devices.Count == 2, () => panel.FooterText);
     }
+
+    [AvaloniaFact]
+    public async Task The_suppliers_page_leaves_a_customer_it_bought_from_out_of_its_owed_count_and_total()
+    {
+        using Shop shop = await OwingShopAsync();
+        var actor = shop.Host.Permissions.BeginActionAs();
+        var customer = await shop.Host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Bilal Ahmed", Phone = "03001112233" });
+        var seller = await shop.Host.PartyLinks.BecomeSupplier.InvokeAsync(actor,
+            new TalroVia.Application.Parties.BecomeSupplierRequest(customer.Result.Uid, "3520212345671", "House 14, Johar Town, Lahore"));
+        await shop.BuyOnCreditAsync(seller.Result.SupplierUid, await shop.AddProductAsync("Ghee 1kg", "8964000123471"));
+
+        var model = Assert.IsType<SuppliersPageViewModel>(shop.Open<SuppliersPageView>(NavigationDestination.PurchasesSuppliers).DataContext);
+        await StartTests.Until(() => model.HasTiles && model.Tiles.Any(tile => tile.Key == "suppliers-owed"));
+        Assert.Equal("1", model.Tiles.Single(tile => tile.Key == "suppliers-owed").Text);
+        Assert.Equal("4,250.00", model.Tiles.Single(tile => tile.Key == "owe").Text);
+    }
 }
