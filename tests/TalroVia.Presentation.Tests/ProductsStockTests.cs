@@ -1650,4 +1650,27 @@ public sealed class ProductsStockTests
         flow.Wizard.NextCommand.Execute(null);
         await StartTests.Until(() => flow.ShowMatch && flow.ShownMatchRows.Count == 35, () => flow.ShownMatchRows.Count + " of " + flow.MatchRows.Count);
     }
+
+    [AvaloniaFact]
+    public async Task A_used_unit_added_on_add_units_saves_the_lowest_price_typed_on_its_row()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid nokia = await NokiaWithUnitAsync(shop, "NK105SN0081");
+        var view = shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices);
+        var page = Assert.IsType<SerialNumbersPageViewModel>(view.DataContext);
+        page.BeginAdd(nokia);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+        page.Add.SelectedReason = page.Add.Reasons.First(reason => reason.Reason == MovementReason.OpeningStock);
+        var group = page.Add.AllGroups[0];
+        group.SelectedCondition = group.Conditions.Single(choice => choice.Value == DeviceCondition.Used);
+        group.ScanField.Text = "NK105SN0082";
+        var row = group.PromoteScan()!;
+        row.CostField.Text = "4000";
+        shop.Window.UpdateLayout();
+        // A used unit is priced on its row, and its lowest price is asked there in its own box.
+        view.GetVisualDescendants().OfType<TextBox>().Single(box => box.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(box) == row.MinPriceName).Text = "5500";
+        Assert.True((await page.Add.PostAsync())?.Registered, page.Add.Refusal);
+        await page.OpenUnitAsync("NK105SN0082");
+        Assert.Equal(Money.FromDecimal(5500m, shop.Host.BaseCurrency), page.Unit.Device!.Passport.MinPrice);
+    }
 }

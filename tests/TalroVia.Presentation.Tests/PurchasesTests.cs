@@ -639,7 +639,7 @@ public sealed class PurchasesTests
         var row = page.Add.AllGroups[0].Rows[0];
         row.CostField.Text = "28000";
         Assert.Equal("Clear the device's locks first.", row.StatusText);
-        var locks = view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && box.DataContext == row);
+        var locks = view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && Avalonia.Automation.AutomationProperties.GetName(box) == row.LocksNameFor);
         locks.IsChecked = true;
         locks.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         await StartTests.Until(() => page.Add.CanPost, () => row.StatusText);
