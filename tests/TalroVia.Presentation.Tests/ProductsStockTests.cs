@@ -1673,4 +1673,18 @@ public sealed class ProductsStockTests
         await page.OpenUnitAsync("NK105SN0082");
         Assert.Equal(Money.FromDecimal(5500m, shop.Host.BaseCurrency), page.Unit.Device!.Passport.MinPrice);
     }
+
+    [AvaloniaFact]
+    public async Task A_used_unit_of_a_product_with_no_warranty_asks_for_its_brand_warranty_end_by_its_name()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid nokia = await NokiaWithUnitAsync(shop, "NK105SN0091");
+        var page = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
+        page.BeginAdd(nokia);
+        await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+        var group = page.Add.AllGroups[0];
+        group.SelectedCondition = group.Conditions.Single(choice => choice.Value == DeviceCondition.Used);
+        group.ScanField.Text = "NK105SN0092";
+        Assert.StartsWith("Brand warranty", Assert.Single(group.PromoteScan()!.CoverEnds).Header);
+    }
 }
