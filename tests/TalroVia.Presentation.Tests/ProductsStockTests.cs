@@ -85,6 +85,28 @@ public sealed class ProductsStockTests
         return new Shop(folder, launch, host, shell, shown, window);
     }
 
+    [AvaloniaFact]
+    public async Task A_used_units_carried_brand_warranty_names_its_end_day_in_the_units_passport()
+    {
+        using Shop shop = await OpenShopAsync();
+        var phone = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Tecno Spark 20", Price = Money.FromDecimal(42000m, shop.Host.BaseCurrency), UnitCode = "piece",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone,
+        });
+        shop.NumberAdjustments();
+        DateOnly end = DateOnly.FromDateTime(DateTime.Now).AddMonths(7);
+        var facts = new DeviceFacts { CoverEnds = new Dictionary<string, DateOnly> { [DeviceWarranty.BrandWarrantyKey] = end } };
+        var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new SerialIntake(Guid.NewGuid(),
+            shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid,
+            [new DeviceIntakeRow(phone.Result.ProductUid, [new DeviceCode("TS20SN0001", DeviceCodeKind.SerialNumber)], DeviceCondition.Used, Facts: facts)], Reason: MovementReason.OpeningStock));
+        Assert.True(intake.Result!.Registered, intake.Result.Verdict + ": " + string.Join(",", intake.Result.Lines.Select(line => line.Verdict)));
+
+        var page = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
+        await page.OpenUnitAsync("TS20SN0001");
+        Assert.Contains(page.Unit.Passport.Rows, row => row.PlainValue.Contains(page.Unit.Formatter.BusinessDate(end), StringComparison.Ordinal));
+    }
+
 
     [AvaloniaFact]
     public async Task The_products_entry_of_the_menu_opens_the_product_list()
