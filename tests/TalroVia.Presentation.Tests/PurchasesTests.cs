@@ -252,7 +252,7 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
-    public async Task Units_bought_on_add_units_and_paid_from_the_drawer_while_the_till_is_closed_say_the_till_must_be_open()
+    public async Task Units_bought_on_add_units_and_paid_from_the_drawer_while_the_till_is_closed_say_the_till_must_be_open_and_on_credit_keep_their_condition()
     {
         using Shop shop = await OpenShopAsync();
         Guid supplier = await shop.AddSupplierAsync("Zong Traders");
@@ -269,6 +269,10 @@ public sealed class PurchasesTests
         page.Add.Buying.SelectedOption = page.Add.Buying.PayOptions.First(option => option.Method.IsCash);
         await page.Add.PostAsync();
         Assert.Contains("the till must be open", page.Add.Buying.PaidMessage);
+        // Bought on credit instead, the new sealed unit is stored with the condition picked for its group.
+        page.Add.Buying.PaidText = "0";
+        Assert.True(await page.Add.PostAsync() is { DocumentNumber.Length: > 0 }, page.Add.Refusal + "|" + page.Add.Buying.PaidMessage);
+        Assert.Equal(TalroVia.Domain.Inventory.DeviceCondition.NewSealed, shop.Host.SerialRecords.FindByCodes(["NK105SN0072"])["NK105SN0072"].Condition);
     }
 
     [AvaloniaFact]
@@ -650,27 +654,6 @@ public sealed class PurchasesTests
         view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && Equals(box.Content, "The seller owns these units")).IsChecked = true;
         var bought = await page.Add.PostAsync();
         Assert.True(bought is { DocumentNumber.Length: > 0 }, page.Add.Refusal + "|" + bill.CnicMessage + bill.OwnsMessage + bill.PaidMessage + bill.SellerMessage);
-    }
-
-    [AvaloniaFact]
-    public async Task A_new_sealed_unit_bought_from_a_supplier_on_add_units_is_stored_as_new_sealed()
-    {
-        using Shop shop = await OpenShopAsync();
-        Guid supplier = await shop.AddSupplierAsync("Hafeez Mobiles");
-        Guid nokia = await shop.AddSerialProductAsync("Nokia 110");
-        var page = Assert.IsType<SerialNumbersPageViewModel>(shop.Open<SerialNumbersPageView>(NavigationDestination.ProductsDevices).DataContext);
-        page.BeginAdd(nokia);
-        await StartTests.Until(() => page.Add.AllGroups.Count == 1 && page.Add.Buying!.HasMethods);
-        page.Add.SelectedReason = page.Add.Reasons.First(reason => reason.IsBought);
-        await page.Add.Buying!.ChooseSellerAsync(supplier);
-        var group = page.Add.AllGroups[0];
-        group.ScanField.Text = "NK110SN0318";
-        Assert.NotNull(group.PromoteScan());
-        group.CostField.Text = "6100";
-        page.Add.Buying.PaidText = "0";
-        var bought = await page.Add.PostAsync();
-        Assert.True(bought is { DocumentNumber.Length: > 0 }, page.Add.Refusal + "|" + page.Add.Buying.PaidMessage);
-        Assert.Equal(TalroVia.Domain.Inventory.DeviceCondition.NewSealed, shop.Host.SerialRecords.FindByCodes(["NK110SN0318"])["NK110SN0318"].Condition);
     }
 
     [AvaloniaFact]
