@@ -866,4 +866,54 @@ public sealed class PurchasesTests
         Assert.Equal("1", model.Tiles.Single(tile => tile.Key == "suppliers-owed").Text);
         Assert.Equal("4,250.00", model.Tiles.Single(tile => tile.Key == "owe").Text);
     }
+
+    [AvaloniaFact]
+    public async Task A_used_phone_bought_on_quick_purchase_from_a_customer_is_refused_until_its_locks_are_ticked_and_keeps_its_battery_and_note()
+    {
+        using Shop shop = await OpenShopAsync();
+        var actor = shop.Host.Permissions.BeginActionAs();
+        await shop.Host.SettingsAdministration.General.InvokeAsync(actor, new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.BuyFromCustomers.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+        await shop.Host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Imran Qureshi", Phone = "03214455667" });
+        var phone = await shop.Host.Catalog.Create.InvokeAsync(actor, new NewProduct
+        {
+            Name = "Redmi Note 13", Price = Money.FromDecimal(52000m, shop.Host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+            DeviceType = TalroVia.Core.Devices.DeviceType.Phone,
+        });
+        var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => option.Title == "Imran Qureshi");
+        await quick.ChooseScanAsync(phone.Result.ProductUid);
+        var panel = Assert.IsType<DeviceCapturePanelViewModel>(quick.DeviceCapture);
+        panel.SelectedCondition = panel.Conditions.Single(choice => choice.Value == TalroVia.Domain.Inventory.DeviceCondition.Used);
+        panel.ScanField.Text = "RN13SN4471";
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(DeviceCodeBox.CommittedEvent));
+        await StartTests.Until(() => panel.Rows.Count == 1);
+        var row = panel.Rows[0];
+        row.SecondField.Text = "352918110428577";
+        row.PriceField.Text = "41000";
+        shop.Window.UpdateLayout();
+        T Named<T>(string name) where T : Control => view.GetVisualDescendants().OfType<T>().Single(box => box.IsEffectivelyVisible && box.DataContext == row && Avalonia.Automation.AutomationProperties.GetName(box) == name);
+        Named<TextBox>("Battery health").Text = "87";
+        Named<TextBox>("Faults").Text = "Scratch on the back glass";
+        Named<CheckBox>("PTA approved").IsChecked = true;
+        await panel.JudgeAsync();
+        Assert.False(panel.CanPut);
+        Assert.Equal("Locks still to clear", panel.FooterText);
+        Named<CheckBox>("Locks").IsChecked = true;
+        await StartTests.Until(() => panel.CanPut, () => panel.FooterText);
+        Assert.True(await panel.PutAsync());
+        quick.Lines[0].Cost.Text = "38000";
+        quick.SellerCnic = "3520212345671";
+        quick.SellerOwns = true;
+        quick.PaidText = "0";
+        await quick.SaveAsync();
+        Assert.True(quick.IsDone, quick.Refusal + "|" + shop.Said());
+        var unit = shop.Host.SerialRecords.FindByCode("RN13SN4471")!;
+        Assert.Equal((87, "Scratch on the back glass", (bool?)true, (bool?)true), (unit.BatteryHealthPercent, unit.ConditionNote, unit.Facts.LocksCleared, unit.Facts.PtaApproved));
+    }
 }
