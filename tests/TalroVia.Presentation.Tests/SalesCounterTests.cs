@@ -1487,4 +1487,50 @@ public sealed class SalesCounterTests
         await StartTests.Until(() => screen.IsCompletionOpen);
         return sale;
     }
+
+    [AvaloniaFact]
+    public async Task A_sale_that_took_a_trade_in_voided_voids_the_trade_ins_bill_and_leaves_its_clearing_account_at_zero()
+    {
+        ApplicationHost? host = null;
+        Guid phone = Guid.Empty;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            await opened.SettingsAdministration.General.InvokeAsync(opened.Permissions.BeginActionAs(), new SettingChange(
+                SettingsCatalog.BuyFromCustomers.Id, SettingScope.Business, Guid.Empty, SettingValue.FromFlag(true), ConsequenceAccepted: true));
+            phone = (await opened.Catalog.Create.InvokeAsync(opened.Permissions.BeginActionAs(), new NewProduct { Name = "Used phone",
+                Price = Money.FromDecimal(0m, opened.BaseCurrency), UnitCode = "piece", SerialCaptureMode = SerialCaptureMode.OneCode })).Result.ProductUid;
+        });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.CustomerQuickAddName = "Bilal Khan";
+            await screen.CreateCustomerFromSearchAsync();
+            await StartTests.Until(() => screen.CustomerName == "Bilal Khan", () => screen.CustomerName);
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            Assert.Equal(TalroVia.Application.Payments.TradeInVerdict.Applied, payment.ApplyTradeIn(new TalroVia.Application.Payments.TradeInEntry(phone, new DeviceUnitEntry(
+                [new DeviceCode("356938035643809", DeviceCodeKind.Imei)], DeviceCondition.Used), payment.TradeInCustomerUid, "",
+                Money.FromDecimal(60m, host.BaseCurrency), null, "Used phone")));
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            Assert.Equal(VoidVerdict.Voided, (await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), TestContext.Current.CancellationToken)).Result.Verdict);
+            // The trade-in's bill and its settlement go with the sale, so nothing is left on the trade-in clearing account.
+            Assert.Equal(TalroVia.Domain.Procurement.BillStatus.Voided, Assert.Single(host.PurchaseBillBalances.Matching(
+                TalroVia.Domain.Procurement.BillQuery.All(10), DateTimeOffset.UtcNow)).Status);
+            Assert.Equal(0, host.FinancialLedger.NetOnAccount(TradeInTender.AccountCode));
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

@@ -98,7 +98,8 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
         ArgumentNullException.ThrowIfNull(context);
         var movements = new List<StockMovementRequest>(ReversalMovements(record.SaleUid));
         ITradeInVoidPlan? tradeIns = null;
-        if (tradeInVoids?.Invoke() is { } voids)
+        var voids = tradeInVoids?.Invoke();
+        if (voids is not null)
         {
             tradeIns = await voids.PrepareAsync(record.SaleUid, record.Reason, cancellationToken).ConfigureAwait(false);
             movements.AddRange(tradeIns.Movements);
@@ -115,6 +116,12 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
                     context, ids.NewId(), instant, rows, new DocumentOperation(OperationKey.None, null!));
                 if (tradeIns is not null)
                 {
+                    // The trade-ins' payouts, settlements and bills are reversed before their devices.
+                    if (voids is TradeInVoids trades && tradeIns is TradeInVoidPlan plan)
+                    {
+                        rows.AddRange(trades.Rows(plan, connection, instant, record.UserUid, record.Reason, null));
+                    }
+
                     rows.AddRange(tradeIns.UnitRows());
                 }
 
