@@ -66,4 +66,75 @@ public sealed class CustomersScreenTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>The customers page as the host composes it for the seeded shop's administrator, shown in a window.</summary>
+    private static async Task<(Views.CustomersView Page, TalroVia.Composition.ApplicationHost Host, Action Close)> CustomersPageAsync()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        shell.NavigateTo(Navigation.NavigationDestination.CustomerList);
+        var page = Assert.IsType<Views.CustomersView>(Assert.Single(shown));
+        window.Content = page;
+        window.UpdateLayout();
+        return (page, host, () => { window.Close(); host.Dispose(); launch.Dispose(); Directory.Delete(folder, recursive: true); });
+    }
+
+    private static IEnumerable<T> Shown<T>(Avalonia.Visual page) where T : Avalonia.Visual
+    {
+        Avalonia.Controls.TopLevel.GetTopLevel(page)?.UpdateLayout();
+        return Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(page).OfType<T>().Where(each => each.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task More_details_typed_in_the_drawer_are_saved_and_read_back_on_reopening()
+    {
+        var (page, _, close) = await CustomersPageAsync();
+        try
+        {
+            var customers = (CustomersViewModel)page.DataContext!;
+            Avalonia.Controls.TextBox Box(string label) => Shown<Avalonia.Controls.TextBox>(page).Single(box => Avalonia.Automation.AutomationProperties.GetName(box) == label);
+            customers.BeginCreate();
+            customers.Form.NameField.Text = "Zubair Ahmed";
+            customers.RevealMoreDetails();
+            Box("CNIC").Text = "3520288123453";
+            Box("NTN").Text = "44109872";
+            Box("Address").Text = "House 14, Street 9, Gulberg";
+            Box("Note").Text = "Collects on Fridays";
+            Assert.True(await customers.SaveAsync());
+
+            customers.BeginEdit(Assert.Single(customers.Rows, row => row.Name == "Zubair Ahmed").Uid);
+            customers.RevealMoreDetails();
+            Assert.Equal(["3520288123453", "44109872", "House 14, Street 9, Gulberg", "Collects on Fridays"],
+                new[] { "CNIC", "NTN", "Address", "Note" }.Select(label => Box(label).Text));
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_drawer_of_a_customer_we_bought_from_on_credit_shows_what_we_owe_them()
+    {
+        var (page, host, close) = await CustomersPageAsync();
+        try
+        {
+            var actor = host.Permissions.BeginActionAs();
+            var customer = await host.CustomerAdmin.Create.InvokeAsync(actor, new CustomerEdit { Name = "Tariq Mehmood", Phone = "03214445566", Cnic = "3520177665541" });
+            var seller = await host.PartyLinks.BecomeSupplier.InvokeAsync(actor, new TalroVia.Application.Parties.BecomeSupplierRequest(customer.Result.Uid));
+            await host.Procurement.OpeningBalance.InvokeAsync(actor, new TalroVia.Application.Procurement.SupplierOpeningBalance(
+                seller.Result.SupplierUid, Money.FromDecimal(18500m, host.BaseCurrency), ShopOwes: true, host.Clock.Effective.AddDays(-1)));
+
+            var customers = (CustomersViewModel)page.DataContext!;
+            customers.BeginEdit(customer.Result.Uid);
+            await StartTests.Until(() => Shown<Parties.CustomerSellerCard>(page).SelectMany(Shown<Avalonia.Controls.TextBlock>)
+                .Any(text => text.Text == "You owe them: Rs. 18,500.00"), () => "no card showing: " + customers.Seller?.OwedText);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

@@ -104,6 +104,17 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
     public string CloseLabel { get; private set; } = string.Empty;
     public string SaveLabel { get; private set; } = string.Empty;
     public string CreditBlockedLabel { get; private set; } = string.Empty;
+    public string CodeLabel { get; private set; } = string.Empty;
+    public string NameUrduLabel { get; private set; } = string.Empty;
+    public string SecondPhoneLabel { get; private set; } = string.Empty;
+    public string EmailLabel { get; private set; } = string.Empty;
+    public string CnicLabel { get; private set; } = string.Empty;
+    public string NtnLabel { get; private set; } = string.Empty;
+    public string AddressLabel { get; private set; } = string.Empty;
+    public string AreaLabel { get; private set; } = string.Empty;
+    public string CityLabel { get; private set; } = string.Empty;
+    public string LandmarkLabel { get; private set; } = string.Empty;
+    public string NoteLabel { get; private set; } = string.Empty;
 
     /// <summary>Whether a new customer is asked for the balance owed either way before the program (the account's opening
     /// balance); set where the account is composed.</summary>
@@ -279,7 +290,7 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         NameLabel = localiser.Text(CustomersStringKeys.NameLabel);
         PhoneLabel = localiser.Text(CustomersStringKeys.PhoneLabel);
         MoreDetailsLabel = localiser.Text(CustomersStringKeys.RevealBusinessDetails);
-        GenerateCodeLabel = localiser.Text(CustomersStringKeys.CodeLabel);
+        GenerateCodeLabel = localiser.Text(CustomersStringKeys.GenerateCode);
         RevealLabel = localiser.Text(CustomersStringKeys.RevealAddress);
         SeeHistoryLabel = localiser.Text(CustomerHistoryStringKeys.SeeHistory);
         OpenDuplicateLabel = localiser.Text(CustomerPageStringKeys.DuplicateOpen);
@@ -288,6 +299,17 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         CloseLabel = localiser.Text(CustomerPageStringKeys.Cancel);
         SaveLabel = localiser.Text(CustomerPageStringKeys.Save);
         CreditBlockedLabel = localiser.Text(CustomersStringKeys.CreditBlockedLabel);
+        CodeLabel = localiser.Text(CustomersStringKeys.CodeLabel);
+        NameUrduLabel = localiser.Text(CustomersStringKeys.NameUrduLabel);
+        SecondPhoneLabel = localiser.Text(CustomersStringKeys.SecondPhoneLabel);
+        EmailLabel = localiser.Text(CustomersStringKeys.EmailLabel);
+        CnicLabel = localiser.Text(CustomersStringKeys.CnicLabel);
+        NtnLabel = localiser.Text(CustomersStringKeys.NtnLabel);
+        AddressLabel = localiser.Text(CustomersStringKeys.AddressLabel);
+        AreaLabel = localiser.Text(CustomersStringKeys.AreaLabel);
+        CityLabel = localiser.Text(CustomersStringKeys.CityLabel);
+        LandmarkLabel = localiser.Text(CustomersStringKeys.LandmarkLabel);
+        NoteLabel = localiser.Text(CustomersStringKeys.NoteLabel);
         OpeningDirectionLabel = localiser.Text(CustomerPageStringKeys.OpeningQuestion);
         OpeningDirectionHint = localiser.Text(CustomerPageStringKeys.OpeningHint);
         OpeningAmountLabel = localiser.Text(CustomerPageStringKeys.OpeningAmount);
