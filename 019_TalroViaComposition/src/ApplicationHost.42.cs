@@ -78,7 +78,7 @@ public sealed partial class ApplicationHost : IDisposable
         public SupplierPaymentsPageSources(ApplicationHost host) { this.host = host; }
         public IReadOnlyList<PayableSupplier> Suppliers()
         {
-            return [.. host.Suppliers.List(SupplierQuery.Active(SupplierBound))
+            return [.. host.Suppliers.List(SupplierQuery.Active(SupplierBound).WithCustomerSellers())
                 .OrderBy(supplier => supplier.DisplayName, StringComparer.CurrentCultureIgnoreCase)
                 .Select(supplier => new PayableSupplier(supplier.Uid, supplier.DisplayName, supplier.PrimaryPhone.Typed))];
         }

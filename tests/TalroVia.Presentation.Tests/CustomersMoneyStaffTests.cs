@@ -824,4 +824,50 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(Shows(row.Earned));
         Assert.True(Shows(commission.ColEarned));
     }
+
+    /// <summary>A customer made a seller, bought from on credit: ten at 425, a bill of 4,250 owed them.</summary>
+    private static async Task<(Guid Customer, Guid Seller)> CustomerSellerOwedAsync(Shop shop)
+    {
+        var actor = shop.Host.Permissions.BeginActionAs();
+        var customer = await shop.Host.CustomerAdmin.Create.InvokeAsync(actor, new CustomerEdit { Name = "Zubair Mobiles", Phone = "03124455667" });
+        var seller = await shop.Host.PartyLinks.BecomeSupplier.InvokeAsync(actor,
+            new TalroVia.Application.Parties.BecomeSupplierRequest(customer.Result.Uid, "3520298765431", "Shop 7, Hall Road, Lahore"));
+        var product = await shop.Host.Catalog.Create.InvokeAsync(actor,
+            new NewProduct { Name = "Phone Charger", Price = Money.FromDecimal(600m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123488" });
+        var money = (decimal amount) => Money.FromDecimal(amount, shop.Host.BaseCurrency);
+        var bought = await shop.Host.Procurement.Record.InvokeAsync(actor, new TalroVia.Application.Procurement.RecordPurchase(
+            seller.Result.SupplierUid, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, "ZM-101", string.Empty,
+            [new TalroVia.Domain.Procurement.PurchaseLine(product.Result.ProductUid, TalroVia.Core.Quantities.Quantity.FromDecimal(10m, shop.Host.StockedProducts.Find(product.Result.ProductUid)!.Value.BaseUnit), money(425m), money(0m))],
+            money(0m), money(0m), null, null, string.Empty));
+        Assert.True(bought.Result.Applied);
+        return (customer.Result.Uid, seller.Result.SupplierUid);
+    }
+
+    /// <summary>Customers, a customer we bought from, See history, Bought from: the unpaid bill's total, paid and still
+    /// owed each sit in their own header's column.</summary>
+    [AvaloniaFact]
+    public async Task A_customer_sellers_bought_from_tab_puts_total_paid_and_still_owed_under_their_headers()
+    {
+        using Shop shop = await SignedInAsync();
+        var (customer, _) = await CustomerSellerOwedAsync(shop);
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        customers.OpenHistoryFor(customer);
+        CustomerHistoryViewModel history = customers.History!;
+        await StartTests.Until(() => history.ShowsTabs && history.BoughtTab is not null);
+        history.SelectedTab = history.Tabs.Single(tab => tab.Label == history.BoughtTab!.Title);
+        await StartTests.Until(() => history.BoughtTab!.Rows.Count == 1, () => string.Join(",", history.Tabs.Select(t => t.Label)) + history.BoughtTab?.Rows.Count);
+        var row = history.BoughtTab!.Rows[0];
+        Assert.Equal(("4,250.00", "0.00", "4,250.00"), (row.Total, row.Second, row.Third));
+    }
+
+    /// <summary>Purchases, Payments, Pay a supplier: the supplier search offers a customer we bought from on credit.</summary>
+    [AvaloniaFact]
+    public async Task Pay_a_supplier_offers_a_customer_we_bought_from_on_credit()
+    {
+        using Shop shop = await SignedInAsync();
+        var (_, seller) = await CustomerSellerOwedAsync(shop);
+        var payments = (SupplierPaymentsPageViewModel)shop.Open(NavigationDestination.PurchasesPayments).DataContext!;
+        await payments.BeginPayAsync();
+        Assert.Contains(payments.Pay.SupplierOptions, option => Equals(option.Key, seller));
+    }
 }

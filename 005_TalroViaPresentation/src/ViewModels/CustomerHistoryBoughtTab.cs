@@ -188,9 +188,9 @@ public sealed class CustomerHistoryBoughtTab : CustomerHistoryTab
             TagTone = statusTone,
             // The plain figures the money columns are summed from a page at a
             // time, so the foot total checks out row by row.
-            Second = total,
-            Third = Formatter.AmountPlain(bill.Paid),
-            Total = Formatter.AmountPlain(bill.Outstanding),
+            Total = total,
+            Second = Formatter.AmountPlain(bill.Paid),
+            Third = Formatter.AmountPlain(bill.Outstanding),
             OpenText = OpenWord(openBill),
             Status = state,
             StatusTone = stateTone,
