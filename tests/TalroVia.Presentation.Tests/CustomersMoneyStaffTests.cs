@@ -870,4 +870,21 @@ public sealed class CustomersMoneyStaffTests
         await payments.BeginPayAsync();
         Assert.Contains(payments.Pay.SupplierOptions, option => Equals(option.Key, seller));
     }
+
+    /// <summary>Customers, the drawer of a customer linked to a supplier: the link card reads the customer's side and
+    /// names the supplier.</summary>
+    [AvaloniaFact]
+    public async Task A_customers_drawer_names_the_supplier_it_is_linked_to()
+    {
+        using Shop shop = await SignedInAsync();
+        var actor = shop.Host.Permissions.BeginActionAs();
+        var customer = await shop.Host.CustomerAdmin.Create.InvokeAsync(actor, new CustomerEdit { Name = "Asif Traders", Phone = "03331234567" });
+        var supplier = await shop.Host.Procurement.Administration.Save.InvokeAsync(actor, new TalroVia.Application.Procurement.SaveSupplier(
+            Guid.Empty, string.Empty, "Asif Wholesale", null, null, null, "03001234567", null, null, null, null, null, 0, 0, null));
+        var linked = await shop.Host.PartyLinks.Link.InvokeAsync(actor, new TalroVia.Application.Parties.PartyLinkRequest(customer.Result.Uid, supplier.Result.SupplierUid));
+        Assert.Equal(GuardVerdict.Executed, linked.Verdict);
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        customers.BeginEdit(customer.Result.Uid);
+        await StartTests.Until(() => customers.PartyLink!.OtherName == "Asif Wholesale", () => customers.PartyLink!.Heading);
+    }
 }
