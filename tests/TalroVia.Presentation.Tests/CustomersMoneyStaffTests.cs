@@ -874,7 +874,7 @@ public sealed class CustomersMoneyStaffTests
     /// <summary>Customers, the drawer of a customer linked to a supplier: the link card reads the customer's side and
     /// names the supplier.</summary>
     [AvaloniaFact]
-    public async Task A_customers_drawer_names_the_supplier_it_is_linked_to()
+    public async Task A_customers_drawer_names_the_supplier_it_is_linked_to_and_what_we_owe_it()
     {
         using Shop shop = await SignedInAsync();
         var actor = shop.Host.Permissions.BeginActionAs();
@@ -883,8 +883,11 @@ public sealed class CustomersMoneyStaffTests
             Guid.Empty, string.Empty, "Asif Wholesale", null, null, null, "03001234567", null, null, null, null, null, 0, 0, null));
         var linked = await shop.Host.PartyLinks.Link.InvokeAsync(actor, new TalroVia.Application.Parties.PartyLinkRequest(customer.Result.Uid, supplier.Result.SupplierUid));
         Assert.Equal(GuardVerdict.Executed, linked.Verdict);
+        await shop.Host.Procurement.OpeningBalance.InvokeAsync(actor, new TalroVia.Application.Procurement.SupplierOpeningBalance(
+            supplier.Result.SupplierUid, Money.FromDecimal(2600m, shop.Host.BaseCurrency), ShopOwes: true, shop.Host.Clock.Effective.AddDays(-1)));
         var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
         customers.BeginEdit(customer.Result.Uid);
         await StartTests.Until(() => customers.PartyLink!.OtherName == "Asif Wholesale", () => customers.PartyLink!.Heading);
+        await StartTests.Until(() => customers.PartyLink!.BalanceText == "You owe them Rs. 2,600.00", () => customers.PartyLink!.BalanceText);
     }
 }

@@ -412,9 +412,8 @@ public sealed class PartyLinkViewModel : LocalisedViewModel
         {
             return Localiser.Text(PartyLinkStringKeys.BalanceSettled);
         }
-        // CustomerOwes maps to the we-owe wording and anything else to they-owe, and this mapping
-        // decides which way the sentence reads.
-        var key = balance.Direction == BalanceDirection.CustomerOwes
+        // Either ledger reads ShopOwes when the shop owes the other party, which takes the we-owe wording.
+        var key = balance.Direction == BalanceDirection.ShopOwes
             ? PartyLinkStringKeys.BalanceWeOwe
             : PartyLinkStringKeys.BalanceTheyOwe;
         return Localiser.Text(key,
