@@ -890,4 +890,15 @@ public sealed class CustomersMoneyStaffTests
         await StartTests.Until(() => customers.PartyLink!.OtherName == "Asif Wholesale", () => customers.PartyLink!.Heading);
         await StartTests.Until(() => customers.PartyLink!.BalanceText == "You owe them Rs. 2,600.00", () => customers.PartyLink!.BalanceText);
     }
+
+    /// <summary>Customers, the drawer, Make a code on a shop with no code numbering: the refusal says so.</summary>
+    [AvaloniaFact]
+    public async Task Make_a_code_with_no_numbering_set_up_says_so()
+    {
+        using Shop shop = await SignedInAsync();
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        customers.BeginCreate();
+        await customers.GenerateCodeAsync();
+        Assert.Equal("No numbering is set up for customer codes. Set it up in Settings.", customers.Form.Refusal);
+    }
 }

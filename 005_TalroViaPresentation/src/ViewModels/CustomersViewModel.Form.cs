@@ -136,7 +136,12 @@ public sealed partial class CustomersViewModel
         }
         else
         {
-            Form.SetRefusal(localiser.Text(CustomerPageStringKeys.Failed));
+            Form.SetRefusal(localiser.Text(outcome.Verdict != GuardVerdict.Executed ? CustomerPageStringKeys.Failed : outcome.Result.Verdict switch
+            {
+                CustomerCodeVerdict.NoSchemeConfigured => CustomersStringKeys.RefusedNoCodeScheme,
+                CustomerCodeVerdict.Exhausted => CustomersStringKeys.RefusedCodeExhausted,
+                _ => CustomerPageStringKeys.Failed,
+            }));
         }
     }
 
