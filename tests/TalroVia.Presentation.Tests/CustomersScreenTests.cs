@@ -137,4 +137,24 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task Typing_only_under_more_details_asks_before_leaving()
+    {
+        var (page, _, close) = await CustomersPageAsync();
+        try
+        {
+            var customers = (CustomersViewModel)page.DataContext!;
+            customers.BeginCreate();
+            customers.RevealMoreDetails();
+            Shown<Avalonia.Controls.TextBox>(page).Single(box => Avalonia.Automation.AutomationProperties.GetName(box) == "City").Text = "Multan";
+            bool left = false;
+            customers.AskToLeave(() => left = true);
+            Assert.True(customers.LeaveQuestion.IsOpen && !left);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

@@ -35,7 +35,7 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         PhoneField = new InputField(InputRules.For(InputKind.Phone), localiser);
         OpeningAmount = new InputField(InputRules.Money(formatter.Profile), localiser);
         Affix = MoneyAffix.From(formatter);
-        // Typing in either field marks the drawer as holding work; Fill clears the mark after it writes them.
+        // Typing in the name, the phone or a "more details" field marks the drawer as holding work; Fill clears the mark after it writes them.
         NameField.PropertyChanged += OnFieldChanged;
         PhoneField.PropertyChanged += OnFieldChanged;
         Resolve();
@@ -58,17 +58,17 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
     public InputField NameField { get; }
     public InputField PhoneField { get; }
 
-    public string Code { get; set; } = string.Empty;
-    public string NameUrdu { get; set; } = string.Empty;
-    public string SecondPhone { get; set; } = string.Empty;
-    public string Email { get; set; } = string.Empty;
-    public string Cnic { get; set; } = string.Empty;
-    public string Ntn { get; set; } = string.Empty;
-    public string AddressLine { get; set; } = string.Empty;
-    public string Area { get; set; } = string.Empty;
-    public string City { get; set; } = string.Empty;
-    public string Landmark { get; set; } = string.Empty;
-    public string Note { get; set; } = string.Empty;
+    public string Code { get; set => Mark(ref field, value); } = string.Empty;
+    public string NameUrdu { get; set => Mark(ref field, value); } = string.Empty;
+    public string SecondPhone { get; set => Mark(ref field, value); } = string.Empty;
+    public string Email { get; set => Mark(ref field, value); } = string.Empty;
+    public string Cnic { get; set => Mark(ref field, value); } = string.Empty;
+    public string Ntn { get; set => Mark(ref field, value); } = string.Empty;
+    public string AddressLine { get; set => Mark(ref field, value); } = string.Empty;
+    public string Area { get; set => Mark(ref field, value); } = string.Empty;
+    public string City { get; set => Mark(ref field, value); } = string.Empty;
+    public string Landmark { get; set => Mark(ref field, value); } = string.Empty;
+    public string Note { get; set => Mark(ref field, value); } = string.Empty;
     public Guid? GroupUid { get; set; }
 
     /// <summary>The customer may not buy on credit; kept with the rest of the record on save.</summary>
@@ -172,6 +172,13 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
     {
         if (e.PropertyName == nameof(InputField.Text))
             IsDirty = true;
+    }
+
+    private void Mark(ref string field, string value)
+    {
+        if (!string.Equals(field, value, StringComparison.Ordinal))
+            IsDirty = true;
+        field = value;
     }
 
     /// <summary>What the drawer holds, as the save operations take it.</summary>
