@@ -1533,4 +1533,63 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_phone_taken_in_trade_keeps_the_PTA_battery_cycles_and_faults_ticked_and_typed_on_the_trade_in_form()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(async opened =>
+        {
+            host = opened;
+            await opened.SettingsAdministration.General.InvokeAsync(opened.Permissions.BeginActionAs(), new SettingChange(
+                SettingsCatalog.BuyFromCustomers.Id, SettingScope.Business, Guid.Empty, SettingValue.FromFlag(true), ConsequenceAccepted: true));
+            await opened.Catalog.Create.InvokeAsync(opened.Permissions.BeginActionAs(), new NewProduct { Name = "Vivo Y17s", Price = Money.FromDecimal(0m, opened.BaseCurrency),
+                UnitCode = "piece", SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone });
+        });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.CustomerQuickAddName = "Sana Iqbal";
+            await screen.CreateCustomerFromSearchAsync();
+            await StartTests.Until(() => screen.CustomerName == "Sana Iqbal", () => screen.CustomerName);
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            view.GetVisualDescendants().OfType<TradeInScanView>().Single().GetVisualDescendants().OfType<TextBox>().First().Focus();
+            window.KeyTextInput("354127093318643");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.TradeInModal is { IsOpen: true });
+            var form = screen.TradeInModal!;
+            await form.Loading;
+            form.ProductQuery = "Vivo";
+            await StartTests.Until(() => form.HasProductResults);
+            form.Choose(form.ProductResults.First(row => !row.IsAdd));
+            form.CnicField.Text = "35202-7788990-3";
+            form.ValueField.Text = "60";
+            window.UpdateLayout();
+            T Named<T>(string name) where T : Control => view.GetVisualDescendants().OfType<TradeInModalView>().Single().GetVisualDescendants().OfType<T>()
+                .Single(box => box.IsEffectivelyVisible && (Avalonia.Automation.AutomationProperties.GetName(box) == name || box is CheckBox { Content: string text } && text == name));
+            Named<CheckBox>("Locks").IsChecked = true;
+            Named<CheckBox>("PTA approved").IsChecked = true;
+            Named<TextBox>("Battery health").Text = "87";
+            Named<TextBox>("Battery cycles").Text = "412";
+            Named<TextBox>("Faults").Text = "Cracked back glass";
+            await StartTests.Until(() => form.CanAccept, () => form.Reason);
+            await form.AcceptAsync();
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            var unit = host.SerialRecords.FindByCode("354127093318643")!;
+            Assert.Equal((87, 412, "Cracked back glass", (bool?)true, (bool?)false),
+                (unit.BatteryHealthPercent, unit.BatteryCycleCount, unit.ConditionNote, unit.Facts.PtaApproved, unit.Facts.CarrierLocked));
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
