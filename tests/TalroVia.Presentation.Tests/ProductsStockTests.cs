@@ -1709,4 +1709,67 @@ public sealed class ProductsStockTests
         group.ScanField.Text = "NK105SN0092";
         Assert.StartsWith("Brand warranty", Assert.Single(group.PromoteScan()!.CoverEnds).Header);
     }
+
+    /// <summary>A sale at the till holding a used Galaxy taken in trade (its own brand cover ending on <paramref name="end"/>),
+    /// reopened on the Trade in form for editing; the form once it has its product again.</summary>
+    private static async Task<(Shop Shop, TradeInModalViewModel Form)> TradeInReopenedAsync(DateOnly end)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.BuyFromCustomers.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+        await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Phone case", UnitCode = "piece",
+            Price = Money.FromDecimal(100m, host.BaseCurrency), Barcode = "8964000123457", Type = TalroVia.Domain.Catalog.ProductType.NonStocked });
+        Guid galaxy = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Galaxy A15", UnitCode = "piece",
+            Price = Money.FromDecimal(0m, host.BaseCurrency), SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+            DeviceType = TalroVia.Core.Devices.DeviceType.Phone, WarrantyCovers = [new TalroVia.Domain.Catalog.WarrantyCover(TalroVia.Domain.Catalog.WarrantyCoverKind.Brand,
+                "Samsung warranty", 12, TalroVia.Domain.Catalog.WarrantyUnit.Month, TalroVia.Domain.Catalog.WarrantyStartRule.FromSale) { For = TalroVia.Domain.Catalog.WarrantyCoverFor.NewDevices }] })).Result.ProductUid;
+        await host.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+            host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        var shop = new Shop(folder, launch, host, shell, shown, window);
+        shell.NavigateTo(NavigationDestination.Customers);
+        var view = shop.Open<TalroVia.Presentation.Sales.SalesView>(NavigationDestination.Sales);
+        view.OnPageShown(true);
+        var screen = Assert.IsType<SalesViewModel>(view.DataContext);
+        view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "8964000123457");
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        await StartTests.Until(() => screen.Lines.Count == 1);
+        screen.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+        await StartTests.Until(() => screen.Payment is not null);
+        var payment = screen.Payment!;
+        payment.SelectMethod(payment.Methods.Single(each => each.Name == "Cash").Uid);
+        var taken = new TalroVia.Application.Payments.TradeInEntry(galaxy, new DeviceUnitEntry(
+            [new DeviceCode("GA15SN0001", DeviceCodeKind.SerialNumber), new DeviceCode("356938035643809", DeviceCodeKind.Imei)], DeviceCondition.Used,
+            BatteryHealthPercent: 87, BatteryCycleCount: 412, ConditionNote: "Cracked back",
+            Facts: new DeviceFacts { PtaApproved = true, CarrierLocked = false, LocksCleared = true, CoverEnds = new Dictionary<string, DateOnly> { ["Samsung warranty"] = end } }),
+            payment.TradeInCustomerUid, "", Money.FromDecimal(60m, host.BaseCurrency), null, "Galaxy A15");
+        Assert.Equal(TalroVia.Application.Payments.TradeInVerdict.Applied, payment.ApplyTradeIn(taken));
+        var form = screen.TradeInModal!;
+        await form.OpenForEditAsync(payment, Enumerable.Range(1, 9).First(payment.Session.IsTradeInLine), taken);
+        await StartTests.Until(() => form.ShowsChosenProduct && form.Panel.FormRow is not null);
+        Dispatcher.UIThread.RunJobs();
+        return (shop, form);
+    }
+
+    [AvaloniaFact]
+    public async Task A_trade_in_reopened_for_editing_keeps_its_IMEI_once_its_product_is_back()
+    {
+        var (shop, form) = await TradeInReopenedAsync(DateOnly.FromDateTime(DateTime.Now).AddMonths(5));
+        using (shop)
+            Assert.Equal("356938035643809", form.Panel.FormRow!.SecondField.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task A_trade_in_reopened_for_editing_keeps_the_end_day_of_its_products_own_cover()
+    {
+        DateOnly end = DateOnly.FromDateTime(DateTime.Now).AddMonths(5);
+        var (shop, form) = await TradeInReopenedAsync(end);
+        using (shop)
+            await StartTests.Until(() => form.Panel.FormRow is { WarrantyLeft: true } row && row.CoverEnds.Any(box => box.SelectedDate == end),
+                () => string.Join(",", form.Panel.FormRow!.CoverEnds.Select(box => box.CoverName + "=" + box.Text)));
+    }
 }

@@ -142,10 +142,11 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
         int? Whole(InputField field) =>
             field.Text.Trim().Length > 0 && field.TryGetNumber(out var value) ? (int)value : null;
 
-        var ends = new SortedDictionary<string, DateOnly>(StringComparer.Ordinal);
+        // Days remembered for boxes not drawn yet go too, so a row read before its covers arrive keeps them.
+        var ends = new SortedDictionary<string, DateOnly>(row.PendingEnds.ToDictionary(), StringComparer.Ordinal);
         foreach (var box in row.CoverEnds)
             if (box.TryRead(out var end) && end is { } day) ends[box.CoverName] = day;
-        var starts = new SortedDictionary<string, DateOnly>(StringComparer.Ordinal);
+        var starts = new SortedDictionary<string, DateOnly>(row.PendingStarts.ToDictionary(), StringComparer.Ordinal);
         foreach (var box in row.CoverStarts)
             if (box.TryRead(out var start) && start is { } day) starts[box.CoverName] = day;
 

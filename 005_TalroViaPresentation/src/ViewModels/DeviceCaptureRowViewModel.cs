@@ -59,6 +59,9 @@ public sealed class DeviceCaptureRowViewModel : INotifyPropertyChanged
     /// <summary>The same for a start day.</summary>
     private readonly Dictionary<string, DateOnly> pendingStarts = new(StringComparer.Ordinal);
 
+    internal IReadOnlyDictionary<string, DateOnly> PendingEnds => pendingEnds;
+    internal IReadOnlyDictionary<string, DateOnly> PendingStarts => pendingStarts;
+
     internal DeviceCaptureRowViewModel(
         DeviceCapturePanelViewModel panel, InputField serial, InputField second,
         InputField battery, InputField cycles, InputField price,

@@ -500,9 +500,10 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
                         PtaApproved = comingBack.Facts.PtaApproved
                     },
                     ReadmitSerialUid: comingBack.Uid);
-        // The panel opens with no product and a phone type; SetProduct reopens it for the chosen
-        // product's type, carrying over what was typed.
-        BeginPanel(current, DeviceType.Phone, Guid.Empty, string.Empty);
+        // The panel opens with a phone type, and with no product unless an edited line names its own, whose
+        // cover boxes take the days the line carries; SetProduct reopens it for the chosen product's type,
+        // carrying over what was typed.
+        BeginPanel(current, DeviceType.Phone, edited?.ProductUid ?? Guid.Empty, string.Empty);
 
         // An empty property name tells the view that every property may have changed.
         Notify(string.Empty);

@@ -97,8 +97,6 @@ public sealed partial class TradeInModalView : UserControl
                 _ => ProductBox,
             };
             control.Focus();
-            // Only a code box reached through "codes" is readied for the next code.
-            if (target == "codes" && control is DeviceCodeBox code) code.ReadyForNextCode();
         }, Avalonia.Threading.DispatcherPriority.Loaded);
 
     /// <summary>The inline card takes the focus the moment it opens.</summary>
