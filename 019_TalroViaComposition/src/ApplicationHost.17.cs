@@ -477,6 +477,14 @@ public sealed partial class ApplicationHost : IDisposable
             NewPurchaseSupplierPanel(),
             DraftLeave);
         AttachQuickProductVariants(model);
+        // A held unit's link opens its page. The purchase's own leave question is asked first while it holds
+        // work, since a route that the draft guard holds up drops its unit and lands on the list.
+        ((DeviceCapturePanelViewModel)devicePanel).OpenDeviceRequested += (_, uid) =>
+        {
+            IDraftSource draft = model;
+            if (draft.IsDirty) draft.AskToLeave(() => RouteToStockPage(StockIntent.Serial(uid)));
+            else RouteToStockPage(StockIntent.Serial(uid));
+        };
         _ = model.LoadAsync();
         screen = new QuickPurchasePageView(model);
     }

@@ -268,10 +268,13 @@ public sealed partial class ApplicationHost : IDisposable
                 details,
                 cancellationToken),
             FormatterNow);
+        var panel = NewDeviceCapturePanel();
+        // A held unit's link opens its page; the sale, its payment and this form stay open behind it.
+        panel.OpenDeviceRequested += (_, uid) => RouteToStockPage(StockIntent.Serial(uid));
         var modal = new TalroVia.Presentation.ViewModels.TradeInModalViewModel(
             InterfaceLanguages,
             services,
-            NewDeviceCapturePanel());
+            panel);
         // The modal is set on the screen before the scan panel is built around the same modal and
         // services.
         screen.TradeInModal = modal;

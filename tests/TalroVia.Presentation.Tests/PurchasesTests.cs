@@ -916,4 +916,36 @@ public sealed class PurchasesTests
         var unit = shop.Host.SerialRecords.FindByCode("RN13SN4471")!;
         Assert.Equal((87, "Scratch on the back glass", (bool?)true, (bool?)true), (unit.BatteryHealthPercent, unit.ConditionNote, unit.Facts.LocksCleared, unit.Facts.PtaApproved));
     }
+
+    [AvaloniaFact]
+    public async Task A_unit_already_in_stock_typed_in_the_quick_purchase_device_panel_opens_its_own_page_from_its_link_after_the_leave_question()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid phone = await shop.AddSerialProductAsync("Vivo Y28");
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockAdjustment, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "ADJ-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(
+            Guid.NewGuid(), shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid,
+            [new TalroVia.Application.Inventory.DeviceIntakeRow(phone, [new TalroVia.Domain.Inventory.DeviceCode("VY28SN0071", TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)])],
+            Reason: TalroVia.Domain.Inventory.MovementReason.OpeningStock));
+        Assert.True(intake.Result!.Registered);
+
+        var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
+        await quick.LoadAsync();
+        await quick.ChooseScanAsync(phone);
+        var panel = Assert.IsType<DeviceCapturePanelViewModel>(quick.DeviceCapture);
+        panel.ScanField.Text = "VY28SN0071";
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(DeviceCodeBox.CommittedEvent));
+        await StartTests.Until(() => panel.Rows.Count == 1 && panel.Rows[0].State == DeviceCaptureRowState.Held && panel.Rows[0].HasActions);
+        panel.TakeAction(panel.Rows[0]);
+        await Assert.IsType<ConsequenceDialogViewModel>(quick.LeaveQuestion.Dialog).ConfirmAsync();
+        var devices = Assert.IsType<SerialNumbersPageViewModel>(shop.Current<SerialNumbersPageView>().DataContext);
+        await StartTests.Until(() => devices.IsUnit && devices.Unit.Title == "VY28SN0071", () => devices.Unit.Title);
+    }
 }

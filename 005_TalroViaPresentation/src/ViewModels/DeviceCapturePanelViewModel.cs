@@ -171,9 +171,9 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
     }
 
     /// <summary>
-    /// Fired when a held device's Open is pressed; carries its code. The host opens it.
+    /// Fired when a held device's Open is pressed; carries its unit's identity. The host opens it.
     /// </summary>
-    public event EventHandler<string>? OpenDeviceRequested;
+    public event EventHandler<Guid>? OpenDeviceRequested;
 
     /// <summary>Fired the moment the panel is opened.</summary>
     public event EventHandler? Opened;
@@ -682,7 +682,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
 
         if (verdict.Kind is DeviceCodeVerdictKind.Held)
         {
-            OpenDeviceRequested?.Invoke(this, verdict.Code.Code);
+            OpenDeviceRequested?.Invoke(this, device.Uid);
             return;
         }
 
