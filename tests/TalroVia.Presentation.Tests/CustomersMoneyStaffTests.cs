@@ -899,6 +899,48 @@ public sealed class CustomersMoneyStaffTests
         var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
         customers.BeginCreate();
         await customers.GenerateCodeAsync();
-        Assert.Equal("No numbering is set up for customer codes. Set it up in Settings.", customers.Form.Refusal);
+        Assert.Equal("No numbering is set up for customer codes.", customers.Form.Refusal);
+    }
+
+    /// <summary>Customers, a customer, See history, after a sale corrected with three more units: the correction's lines
+    /// read their own quantity and price, and its status names no bill, while its spoken name names the sale it fixes.</summary>
+    [AvaloniaFact]
+    public async Task A_customers_history_shows_a_lines_own_quantity_and_price_and_a_correction_names_only_the_sale_it_fixes()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(160m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = ProductType.NonStocked });
+        var (_, counter) = await PayForBilalAsync(shop, typed: false);
+        Guid sale = Guid.Empty;
+        counter.Payment!.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+        counter.Payment.AmountField.Text = "160";
+        counter.Payment.ApplyEntered();
+        await counter.Payment.ConfirmAsync(CancellationToken.None);
+        await StartTests.Until(() => counter.IsCompletionOpen && sale != Guid.Empty);
+        counter.RequestCommand(SalesCommand.NewSale);
+        await StartTests.Until(() => !counter.IsCompletionOpen);
+
+        // Corrected with three more on a line of their own, and paid again.
+        Assert.Equal(SaleCorrectionStartKind.Opened, (await shop.Host.BeginSaleCorrectionAsync(shop.Host.Permissions.BeginActionAs(), sale, "Two were taken", CancellationToken.None)).Kind);
+        counter.EntryText = "3*8964000123457";
+        Assert.Equal(ProductEntryOutcome.Added, counter.Submit());
+        counter.RequestCommand(SalesCommand.OpenPayment);
+        await StartTests.Until(() => counter.Payment is not null);
+        counter.Payment!.AmountField.Text = "640";
+        counter.Payment.ApplyEntered();
+        await counter.Payment.ConfirmAsync(CancellationToken.None);
+        await StartTests.Until(() => counter.IsCompletionOpen && counter.CorrectionOf is null);
+
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        customers.OpenHistoryFor(uid);
+        CustomerHistoryViewModel history = customers.History!;
+        await StartTests.Until(() => history.ShowsTabs && history.SoldTab!.Rows.Count == 2);
+        CustomerHistoryRow replaced = Assert.Single(history.SoldTab!.Rows, row => row.Uid == sale);
+        CustomerHistoryRow correction = Assert.Single(history.SoldTab.Rows, row => row.Uid != sale);
+        Assert.Equal("Correction", correction.Status);
+        Assert.Contains($"Correction — fixes {replaced.Number}", correction.AccessibleName);
+        await history.SoldTab.ToggleAsync(correction);
+        Assert.Equal(["1 × 160.00", "3 × 160.00"], history.SoldTab.Rows.Where(row => row.IsLine).Select(row => row.Detail));
     }
 }
