@@ -157,4 +157,20 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task The_drawers_reveal_link_reads_the_reveals_own_words()
+    {
+        var (page, host, close) = await CustomersPageAsync();
+        try
+        {
+            ((CustomersViewModel)page.DataContext!).BeginCreate();
+            string reveal = host.InterfaceLanguages.Text(CustomersStringKeys.RevealPersonalData);
+            Assert.Contains(reveal, Shown<Avalonia.Controls.Button>(page).Select(link => link.Content as string));
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

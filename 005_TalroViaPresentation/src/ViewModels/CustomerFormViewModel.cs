@@ -298,7 +298,7 @@ public sealed class CustomerFormViewModel : LocalisedViewModel
         PhoneLabel = localiser.Text(CustomersStringKeys.PhoneLabel);
         MoreDetailsLabel = localiser.Text(CustomersStringKeys.RevealBusinessDetails);
         GenerateCodeLabel = localiser.Text(CustomersStringKeys.GenerateCode);
-        RevealLabel = localiser.Text(CustomersStringKeys.RevealAddress);
+        RevealLabel = localiser.Text(CustomersStringKeys.RevealPersonalData);
         SeeHistoryLabel = localiser.Text(CustomerHistoryStringKeys.SeeHistory);
         OpenDuplicateLabel = localiser.Text(CustomerPageStringKeys.DuplicateOpen);
         SaveAnywayLabel = localiser.Text(CustomerPageStringKeys.DuplicateSaveAnyway);
