@@ -89,6 +89,17 @@ public sealed partial class ShellWindow : Window
         {
             OnMenuOverlayChanged(shell.IsMenuOverlayOpen);
         }
+        else if (e.PropertyName == nameof(ShellViewModel.SelectedCategory) && sender is ShellViewModel moved)
+        {
+            // A refused move notifies the shown page again, which the lists' bindings drop as unchanged, so the lists
+            // are put back on it here, once the click that chose the refused tile is done.
+            Dispatcher.UIThread.Post(() =>
+            {
+                RailList.SelectedItem = moved.SelectedCategory;
+                SubMenuList.SelectedItem = moved.SelectedChild;
+                FootList.SelectedItem = moved.Selected;
+            });
+        }
     }
 
     /// <summary>

@@ -87,4 +87,38 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+    /// <summary>A move the leave question holds back leaves the rail on the shown page after Keep editing, and the
+    /// refused tile chosen again asks again.</summary>
+    [AvaloniaFact]
+    public async Task After_keep_editing_the_rail_shows_the_shown_page_and_the_refused_tile_asks_again()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, _) = StartTests.OpenShell(host);
+            ShellWindow window = new(shell);
+            window.Show();
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            var customers = (CustomersViewModel)shown.Last().DataContext!;
+            customers.BeginCreate();
+            customers.Form.NameField.Text = "Bilal Ahmed";
+            ListBox rail = window.FindControl<ListBox>("RailList")!;
+            NavigationCategoryViewModel products = shell.Categories.Single(category => category.Tile.Destination == NavigationDestination.Products);
+            rail.SelectedItem = products;
+            customers.LeaveQuestion.Dialog!.Cancel();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Same(shell.SelectedCategory, rail.SelectedItem);
+            rail.SelectedItem = products;
+            Assert.True(customers.LeaveQuestion.IsOpen);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

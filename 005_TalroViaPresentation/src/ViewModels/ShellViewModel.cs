@@ -687,8 +687,8 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
             // actually open.
             if (NavigationGuard is { } allow && !allow(value.Destination))
             {
-                // Writers revert the bound caret on a refusal; the binding
-                // would otherwise leave the tile highlighted over the old screen.
+                // The shown page is notified again on a refusal; the shell window puts its
+                // lists back on it, else the refused tile stays highlighted over the old screen.
                 NotifyScreenContext();
                 Notify(nameof(Selected));
                 return;
