@@ -67,6 +67,8 @@ public sealed partial class ShellWindow : Window
         {
             if (e.Key == Key.Escape) { shell.Funds?.Back(); e.Handled = true; }
         };
+        // Closing the settings leave question any way but its own buttons keeps editing.
+        SettingsLeaveSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) => { SettingsLeave?.StayHere(); e.Handled = true; });
         shell.ScanBeep?.Attach(this);
         Opened += (_, _) => FitToScreen();
         PositionChanged += (_, _) => KeepWithinWorkArea();
@@ -100,6 +102,20 @@ public sealed partial class ShellWindow : Window
                 FootList.SelectedItem = moved.Selected;
             });
         }
+    }
+
+    /// <summary>The settings page the leave question asks for, or null while another page is shown.</summary>
+    private TalroVia.Presentation.Setup.SettingsPageViewModel? SettingsLeave =>
+        SettingsLeaveSurface.DataContext as TalroVia.Presentation.Setup.SettingsPageViewModel;
+
+    private void OnSettingsLeaveKeep(object? sender, RoutedEventArgs e) => SettingsLeave?.StayHere();
+
+    private void OnSettingsLeaveDiscard(object? sender, RoutedEventArgs e) => SettingsLeave?.DiscardAndLeave();
+
+    private void OnSettingsLeaveSave(object? sender, RoutedEventArgs e)
+    {
+        if (SettingsLeave is { } page)
+            ViewTasks.Observe(page.SaveAndLeaveAsync());
     }
 
     /// <summary>
@@ -437,7 +453,8 @@ public sealed partial class ShellWindow : Window
 
     /// <summary>
     /// Places the screen a page composed in the shell's content region. The shell stays
-    /// ignorant of what it is hosting: no page classes, no areas.
+    /// ignorant of what it is hosting: no page classes, no areas, save the leave question
+    /// every settings page shares.
     /// </summary>
     public void ShowScreen(Control screen)
     {
@@ -449,6 +466,7 @@ public sealed partial class ShellWindow : Window
         (DataContext as ShellViewModel)?.SetChromeless(FullWindowStep.GetIsFullWindow(screen));
         // The screen itself is checked before its data context.
         FollowMenuHiding(screen as IHidesMenus ?? screen.DataContext as IHidesMenus);
+        SettingsLeaveSurface.DataContext = screen.DataContext as TalroVia.Presentation.Setup.SettingsPageViewModel;
         target.Show(screen);
         // The screen is refreshed after it is placed in the host.
         RefreshScreenFor(screen);

@@ -121,4 +121,38 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Business with a typed trading name holds a move to Help from the menu and asks first, keeping the typed name.</summary>
+    [AvaloniaFact]
+    public async Task A_changed_settings_page_holds_a_menu_move_and_asks_first()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            shell.NavigateTo(NavigationDestination.SetupBusiness);
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            var business = (TalroVia.Presentation.Setup.BusinessProfileSetupPageViewModel)region.Current!.DataContext!;
+            await business.LoadAsync();
+            business.Shop.Name.Text = "Corner Shop Mobiles";
+            Assert.True(business.IsDirty);
+            shell.NavigateTo(NavigationDestination.Help);
+            Assert.True(window.FindControl<ModalSurface>("SettingsLeaveSurface")?.IsOpen == true, "Help opened over the unsaved trading name, asking nothing");
+            Assert.Same(business, region.Current!.DataContext);
+            Assert.Equal("Corner Shop Mobiles", business.Shop.Name.Text);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

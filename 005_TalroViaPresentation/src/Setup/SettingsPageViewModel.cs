@@ -20,7 +20,7 @@ namespace TalroVia.Presentation.Setup;
 /// and keeps a read from arriving after the page has moved on. ViewModels,
 /// not Views, own screens here; the view is a thin presenter.
 /// </remarks>
-public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeyboardScreen, IPageKeepGate
+public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeyboardScreen, IPageKeepGate, IPageLifecycle
 {
     private readonly PageKeys keysWithSave;
     private readonly PageKeys keysWithoutSave;
@@ -935,6 +935,10 @@ public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeybo
         ApplyPendingArrival();
         OnShown(firstTime);
     }
+
+    void IPageLifecycle.OnShown(bool firstTime) => OnShownByHost(firstTime);
+
+    void IPageLifecycle.OnHidden() => OnHiddenByHost();
 
     /// <summary>
     /// Called after the page has been shown and its arrival taken. Override this rather
