@@ -800,6 +800,19 @@ public sealed class ReportsSetupTests
             buttons.Select(button => Avalonia.Automation.AutomationProperties.GetName(button)));
     }
 
+    [AvaloniaFact]
+    public async Task A_legal_name_typed_alone_on_the_business_page_counts_as_a_change_and_is_saved()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupBusiness);
+        var model = Assert.IsType<BusinessProfileSetupPageViewModel>(page.DataContext);
+        await StartTests.Until(() => model.ShowsBody && model.Shop.Name.Text.Length > 0);
+        model.Shop.LegalName.Text = "Corner Shop (Private) Limited";
+        Assert.Equal("1 change not saved", model.UnsavedCountText);
+        ClickSave(page, model);
+        await StartTests.Until(() => shop.Host.BusinessProfiles.Read()?.LegalName == "Corner Shop (Private) Limited");
+    }
+
     private sealed class Shop : IAsyncDisposable
     {
         private readonly string folder;

@@ -537,6 +537,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
         var row = spec.Id switch
         {
             "business.shop.name" => RegisterField(spec, "name"),
+            "business.shop.legal_name" => RegisterField(spec, "legal"),
             "business.shop.phone" => RegisterField(spec, "phone"),
             "business.shop.email" => RegisterField(spec, "email"),
             "business.shop.website" => RegisterField(spec, "website"),

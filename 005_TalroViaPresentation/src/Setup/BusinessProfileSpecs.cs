@@ -23,6 +23,7 @@ public static class BusinessProfileSpecs
     /// id behind.
     /// </summary>
     public const string Name = "business.shop.name";
+    public const string LegalName = "business.shop.legal_name";
     public const string Phone = "business.shop.phone";
     public const string Email = "business.shop.email";
     public const string Website = "business.shop.website";
@@ -61,6 +62,11 @@ public static class BusinessProfileSpecs
             null,
             TabKey: TabShop,
             Synonyms: null),
+        new(
+            LegalName,
+            SettingsStringKeys.ShopLegalName,
+            null,
+            TabKey: TabShop),
         new(
             Phone,
             SettingsStringKeys.ShopPhone,
