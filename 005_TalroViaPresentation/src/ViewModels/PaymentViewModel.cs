@@ -483,11 +483,11 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     }
 
     /// <summary>Appraises the scanned or typed trade-in code through the host's trade-in slot.</summary>
-    public Task ScanTradeInAsync() => TradeInPanel?.ScanAsync() ?? Task.CompletedTask;
+    public Task ScanTradeInAsync() => IsFrozen ? Task.CompletedTask : TradeInPanel?.ScanAsync() ?? Task.CompletedTask;
 
     /// <summary>Opens trade-in line <paramref name="lineNo"/> for editing.</summary>
     public Task EditTradeInAsync(int lineNo) =>
-        TradeInPanel is { } panel && Session.TradeInOf(lineNo) is { } entry ? panel.EditAsync(lineNo, entry) : Task.CompletedTask;
+        !IsFrozen && TradeInPanel is { } panel && Session.TradeInOf(lineNo) is { } entry ? panel.EditAsync(lineNo, entry) : Task.CompletedTask;
 
     /// <summary>Changes who the trade-ins are bought from: the sale's customer.</summary>
     public Task EditTradeInCustomerAsync() => SelectCustomer?.Invoke() ?? Task.CompletedTask;
@@ -521,10 +521,11 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public Currency SaleCurrency => Session.Totals.Currency;
 
     /// <summary>Takes a trade-in against the payment.</summary>
-    public TradeInVerdict ApplyTradeIn(TradeInEntry entry) => AfterTradeIn(Session.ApplyTradeIn(entry));
+    public TradeInVerdict ApplyTradeIn(TradeInEntry entry) => IsFrozen ? TradeInVerdict.NothingDue : AfterTradeIn(Session.ApplyTradeIn(entry));
 
     /// <summary>Replaces trade-in line <paramref name="lineNo"/>.</summary>
-    public TradeInVerdict ReplaceTradeIn(int lineNo, TradeInEntry entry) => AfterTradeIn(Session.ReplaceTradeIn(lineNo, entry));
+    public TradeInVerdict ReplaceTradeIn(int lineNo, TradeInEntry entry) =>
+        IsFrozen ? TradeInVerdict.NothingDue : AfterTradeIn(Session.ReplaceTradeIn(lineNo, entry));
 
     /// <summary>The trade-in form closed: the keyboard goes back to the amount box.</summary>
     public void TradeInFormClosed() => TenderBoxReset?.Invoke(this, EventArgs.Empty);
@@ -619,7 +620,7 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         ChangeText = Formatter.Amount(ChangeDue);
         TenderLines = Session.SettledLines
             .Select(line => new PaymentTenderRow(line.LineNo, IconFor(line.MethodClass), line.MethodName, Formatter.Amount(line.Amount),
-                TradeInPanel is not null && Session.IsTradeInLine(line.LineNo), !Session.IsLocked(line.LineNo),
+                !IsFrozen && TradeInPanel is not null && Session.IsTradeInLine(line.LineNo), !Session.IsLocked(line.LineNo),
                 Localiser.Text(PaymentStringKeys.TradeInEdit), Localiser.Text(PaymentStringKeys.ActionRemoveTender),
                 Localiser.Text(PaymentStringKeys.LabelReference), line.Reference, line.Note))
             .ToArray();

@@ -135,9 +135,12 @@ public sealed class SaleTradeIns : ISaleTradeIns
                 var method = settlement.PayoutMethod;
                 payout = payments.AtSave(supplierUid, settlement.Payout, method.MethodName,
                     method.IsCash ? null : method.AccountUid, method.IsCash, allowOverdraft: true, null);
-                if (payout.Refused is not null)
+                if (payout.Refused is { } refused)
                 {
-                    return TradeInPlan.Refused(SaleFinalisationVerdict.RefusedTradeInUnavailable, code);
+                    // Cash paid out needs an open till session; the refusal names what stops the payout.
+                    return TradeInPlan.Refused(refused == SupplierPaymentVerdict.NoOpenSession
+                        ? SaleFinalisationVerdict.RefusedRegisterSessionRequired
+                        : SaleFinalisationVerdict.RefusedTradeInPayout, code);
                 }
             }
 
