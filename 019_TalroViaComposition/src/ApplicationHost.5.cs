@@ -214,7 +214,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// host gives for that device, so no panel-wide ceiling is passed.
     /// </summary>
     private DeviceCapturePanelViewModel NewDeviceCapturePanel() =>
-        new(InterfaceLanguages, FormatterNow(), Serials.CheckCodes, null!, Permissions, Permissions, null,
+        new(InterfaceLanguages, FormatterNow(), Serials.CheckCodes, null!, Permissions, Permissions, new SqliteDeviceConflictSource(writer, BaseCurrency),
             BusinessCountryOf, BaseCurrency,
             uid => Products.Find(uid)?.WarrantyCovers ?? Array.Empty<TalroVia.Domain.Catalog.WarrantyCover>(),
             () => BusinessCalendar().DayOf(Clock.Effective));

@@ -948,4 +948,29 @@ public sealed class PurchasesTests
         var devices = Assert.IsType<SerialNumbersPageViewModel>(shop.Current<SerialNumbersPageView>().DataContext);
         await StartTests.Until(() => devices.IsUnit && devices.Unit.Title == "VY28SN0071", () => devices.Unit.Title);
     }
+
+    [AvaloniaFact]
+    public async Task A_unit_already_in_stock_typed_in_the_quick_purchase_device_panel_says_where_it_is_held()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid phone = await shop.AddSerialProductAsync("Vivo Y28");
+        var place = shop.Host.Locations.ListOf(shop.Host.BranchUid).First();
+        var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(
+            Guid.NewGuid(), place.Uid,
+            [new TalroVia.Application.Inventory.DeviceIntakeRow(phone, [new TalroVia.Domain.Inventory.DeviceCode("VY28SN0072", TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)])],
+            Reason: TalroVia.Domain.Inventory.MovementReason.OpeningStock));
+        Assert.True(intake.Result!.Registered);
+
+        var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
+        await quick.LoadAsync();
+        await quick.ChooseScanAsync(phone);
+        var panel = Assert.IsType<DeviceCapturePanelViewModel>(quick.DeviceCapture);
+        panel.ScanField.Text = "VY28SN0072";
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(DeviceCodeBox.CommittedEvent));
+        await StartTests.Until(() => panel.Rows.Count == 1 && panel.Rows[0].State == DeviceCaptureRowState.Held);
+        Assert.StartsWith("In stock at " + place.Name + " since ", panel.Rows[0].Explanation);
+    }
 }
