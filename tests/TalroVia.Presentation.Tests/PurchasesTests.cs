@@ -918,7 +918,7 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
-    public async Task A_unit_already_in_stock_typed_in_the_quick_purchase_device_panel_opens_its_own_page_from_its_link_after_the_leave_question()
+    public async Task A_unit_already_in_stock_typed_in_the_quick_purchase_device_panel_says_where_it_is_held_and_its_link_opens_its_own_page_after_the_leave_question()
     {
         using Shop shop = await OpenShopAsync();
         Guid phone = await shop.AddSerialProductAsync("Vivo Y28");
@@ -927,8 +927,9 @@ public sealed class PurchasesTests
             Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockAdjustment, BranchUid = shop.Host.BranchUid,
             BranchCode = "MAIN", Prefix = "ADJ-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
         });
+        var place = shop.Host.Locations.ListOf(shop.Host.BranchUid).First();
         var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(
-            Guid.NewGuid(), shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid,
+            Guid.NewGuid(), place.Uid,
             [new TalroVia.Application.Inventory.DeviceIntakeRow(phone, [new TalroVia.Domain.Inventory.DeviceCode("VY28SN0071", TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)])],
             Reason: TalroVia.Domain.Inventory.MovementReason.OpeningStock));
         Assert.True(intake.Result!.Registered);
@@ -943,34 +944,11 @@ public sealed class PurchasesTests
         view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible)
             .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(DeviceCodeBox.CommittedEvent));
         await StartTests.Until(() => panel.Rows.Count == 1 && panel.Rows[0].State == DeviceCaptureRowState.Held && panel.Rows[0].HasActions);
+        Assert.StartsWith("In stock at " + place.Name + " since ", panel.Rows[0].Explanation);
         panel.TakeAction(panel.Rows[0]);
         await Assert.IsType<ConsequenceDialogViewModel>(quick.LeaveQuestion.Dialog).ConfirmAsync();
         var devices = Assert.IsType<SerialNumbersPageViewModel>(shop.Current<SerialNumbersPageView>().DataContext);
         await StartTests.Until(() => devices.IsUnit && devices.Unit.Title == "VY28SN0071", () => devices.Unit.Title);
     }
 
-    [AvaloniaFact]
-    public async Task A_unit_already_in_stock_typed_in_the_quick_purchase_device_panel_says_where_it_is_held()
-    {
-        using Shop shop = await OpenShopAsync();
-        Guid phone = await shop.AddSerialProductAsync("Vivo Y28");
-        var place = shop.Host.Locations.ListOf(shop.Host.BranchUid).First();
-        var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(
-            Guid.NewGuid(), place.Uid,
-            [new TalroVia.Application.Inventory.DeviceIntakeRow(phone, [new TalroVia.Domain.Inventory.DeviceCode("VY28SN0072", TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)])],
-            Reason: TalroVia.Domain.Inventory.MovementReason.OpeningStock));
-        Assert.True(intake.Result!.Registered);
-
-        var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
-        var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
-        await quick.LoadAsync();
-        await quick.ChooseScanAsync(phone);
-        var panel = Assert.IsType<DeviceCapturePanelViewModel>(quick.DeviceCapture);
-        panel.ScanField.Text = "VY28SN0072";
-        shop.Window.UpdateLayout();
-        view.GetVisualDescendants().OfType<DeviceCodeBox>().Single(box => box.Name == "ScanBox" && box.IsEffectivelyVisible)
-            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(DeviceCodeBox.CommittedEvent));
-        await StartTests.Until(() => panel.Rows.Count == 1 && panel.Rows[0].State == DeviceCaptureRowState.Held);
-        Assert.StartsWith("In stock at " + place.Name + " since ", panel.Rows[0].Explanation);
-    }
 }

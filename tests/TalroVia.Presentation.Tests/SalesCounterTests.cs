@@ -1602,52 +1602,30 @@ public sealed class SalesCounterTests
             Price = Money.FromDecimal(0m, host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = SerialCaptureMode.OneCode })).Result.ProductUid);
     }
 
-    /// <summary>The Blue Widget (100.00) sold to a named customer who trades in a phone worth 500.00, the rest paid out in cash with no till open, confirmed.</summary>
-    private static async Task<(PaymentViewModel Payment, TalroVia.Application.Payments.TradeInEntry Entry)> ConfirmCashPayoutTradeInAsync(
-        SalesView view, SalesViewModel screen, Window window, Guid phone)
-    {
-        screen.RequestCommand(SalesCommand.SelectCustomer);
-        await StartTests.Until(() => screen.IsCustomerPickerOpen);
-        screen.CustomerQuickAddName = "Bilal Khan";
-        await screen.CreateCustomerFromSearchAsync();
-        await StartTests.Until(() => screen.CustomerName == "Bilal Khan", () => screen.CustomerName);
-        PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
-        var entry = new TalroVia.Application.Payments.TradeInEntry(phone, new DeviceUnitEntry(
-            [new DeviceCode("356938035643809", DeviceCodeKind.Imei)], DeviceCondition.Used), payment.TradeInCustomerUid, "",
-            Money.FromDecimal(500m, payment.SaleCurrency), null, "Used phone");
-        Assert.Equal(TalroVia.Application.Payments.TradeInVerdict.Applied, payment.ApplyTradeIn(entry));
-        await payment.ConfirmAsync(TestContext.Current.CancellationToken);
-        return (payment, entry);
-    }
-
     [AvaloniaFact]
-    public async Task A_refused_payment_offers_no_trade_in_edit_and_a_late_one_changes_nothing_without_crashing()
+    public async Task A_trade_in_paid_out_in_cash_with_no_till_open_is_refused_for_the_till_and_the_frozen_payment_offers_no_trade_in_edit()
     {
         Guid phone = Guid.Empty;
         var (view, screen, window, close) = await OpenCounterAsync(host => BuyPhonesAsync(host, uid => phone = uid));
         try
         {
-            var (payment, entry) = await ConfirmCashPayoutTradeInAsync(view, screen, window, phone);
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.CustomerQuickAddName = "Bilal Khan";
+            await screen.CreateCustomerFromSearchAsync();
+            await StartTests.Until(() => screen.CustomerName == "Bilal Khan", () => screen.CustomerName);
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            var entry = new TalroVia.Application.Payments.TradeInEntry(phone, new DeviceUnitEntry(
+                [new DeviceCode("356938035643809", DeviceCodeKind.Imei)], DeviceCondition.Used), payment.TradeInCustomerUid, "",
+                Money.FromDecimal(500m, payment.SaleCurrency), null, "Used phone");
+            Assert.Equal(TalroVia.Application.Payments.TradeInVerdict.Applied, payment.ApplyTradeIn(entry));
+            await payment.ConfirmAsync(TestContext.Current.CancellationToken);
+
+            Assert.Equal("Open the register before completing a sale.", payment.Refusal);
             Assert.True(payment.IsFrozen);
             PaymentTenderRow line = Assert.Single(payment.TenderLines);
             Assert.NotEqual(TalroVia.Application.Payments.TradeInVerdict.Applied, payment.ReplaceTradeIn(line.Id, entry));
             Assert.False(line.CanEdit);
-        }
-        finally
-        {
-            close();
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_trade_in_paid_out_in_cash_with_no_till_open_is_refused_for_the_till()
-    {
-        Guid phone = Guid.Empty;
-        var (view, screen, window, close) = await OpenCounterAsync(host => BuyPhonesAsync(host, uid => phone = uid));
-        try
-        {
-            var (payment, _) = await ConfirmCashPayoutTradeInAsync(view, screen, window, phone);
-            Assert.Equal("Open the register before completing a sale.", payment.Refusal);
         }
         finally
         {
