@@ -520,7 +520,7 @@ public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeybo
 
         Reevaluate();
         // True only when nothing was refused and every row now reads clean, which
-        // SaveAndLeaveAsync relies on indirectly through IsLeaveBlocked.
+        // SaveAndLeaveAsync relies on to continue the leave it held.
         return !result.AnyRefused && !IsDirty;
     }
 
@@ -870,14 +870,15 @@ public abstract partial class SettingsPageViewModel : LocalisedViewModel, IKeybo
     /// </summary>
     public async Task SaveAndLeaveAsync(CancellationToken cancellationToken = default)
     {
-        // The result is not inspected: if the save left the page clean, Reevaluate has already
-        // released the leave; if anything is still blocked, the hold is dropped and the operator
-        // stays on the page.
-        await SaveAsync(cancellationToken);
+        // The hold is dropped before the save, so a question the page's own save asks is the one
+        // on top and can be answered; the leave continues only when the save left the page clean,
+        // and a declined question or a refusal stays on the page with what was typed.
+        var held = heldLeave;
+        StayHere();
 
-        if (IsLeaveBlocked)
+        if (await SaveAsync(cancellationToken) && held is not null)
         {
-            StayHere();
+            navigator?.Continue(held.Value);
         }
     }
 
