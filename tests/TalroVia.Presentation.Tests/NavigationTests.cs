@@ -155,4 +155,72 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>In Settings the shell shows the settings search; part of a setting's name lists it, choosing it opens its page,
+    /// and leaving Settings hides the box.</summary>
+    [AvaloniaFact]
+    public async Task Settings_shows_the_search_box_and_a_found_setting_opens_its_page()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            shell.NavigateTo(NavigationDestination.SetupBusiness);
+            window.UpdateLayout();
+            var box = window.GetLogicalDescendants().OfType<TalroVia.Presentation.Setup.SettingsSearchView>().SingleOrDefault();
+            Assert.True(box?.IsEffectivelyVisible == true, "Settings shows no settings search box");
+            box.FindControl<TextBox>("SearchBox")!.Text = "credit lim";
+            var search = (TalroVia.Presentation.Setup.SettingsSearchViewModel)box.DataContext!;
+            search.Open(search.Results.First(result => result.Hit.Entry.Destination == NavigationDestination.SetupPointOfSale));
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            Assert.IsType<TalroVia.Presentation.Setup.PointOfSalePageViewModel>(region.Current!.DataContext);
+            shell.NavigateTo(NavigationDestination.Help);
+            window.UpdateLayout();
+            Assert.False(box.IsEffectivelyVisible, "the settings search box stays on " + shell.Selected?.Destination);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Business's logo dialog, a Border of class "dialog" over the page's fields, draws on a background of its own.</summary>
+    [AvaloniaFact]
+    public async Task The_business_logo_dialog_draws_on_its_own_background()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            shell.NavigateTo(NavigationDestination.SetupBusiness);
+            Control page = window.FindControl<PageHost>("ContentRegion")!.Current!;
+            var business = (TalroVia.Presentation.Setup.BusinessProfileSetupPageViewModel)page.DataContext!;
+            await business.LoadAsync();
+            business.OpenLogo();
+            Border dialog = page.GetLogicalDescendants().OfType<Border>().Single(border => border.Classes.Contains("dialog") && border.IsEffectivelyVisible);
+            Assert.True(dialog.Background is not null, "the logo dialog has no background: the page's fields show through");
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
