@@ -7,8 +7,10 @@ using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Numbering;
 using TalroVia.Core.Quantities;
+using TalroVia.Domain.Inventory;
 using TalroVia.Domain.Payments;
 using TalroVia.Persistence.Engine;
+using TalroVia.Persistence.Inventory;
 using TalroVia.Persistence.Sales;
 using SQLitePCL;
 using static SQLitePCL.raw;
@@ -218,6 +220,31 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
                 Amount(statement, 2),
                 false,
                 sqlite3_column_int(statement, 3) == (int)PaymentBehaviourClass.GiftVoucher)));
+        // The devices taken in trade, with the unit each became in stock, and what was paid back for them by the payout's method.
+        var trades = writer.Read(connection => CatalogRead.Many(connection, """
+            SELECT t.serial_uid, coalesce(p.name, ''), t.value_e4, coalesce(t.payout_e4, 0), coalesce(sp.method_name, '')
+            FROM trade_in t
+            LEFT JOIN product p ON p.uid = t.product_uid
+            LEFT JOIN supplier_payment sp ON sp.uid = t.payout_payment_uid
+            WHERE t.sale_uid = ?1 ORDER BY t.position;
+            """,
+            statement => SecurityRowStamp.BindUid(statement, 1, uid),
+            statement => (Serial: CatalogRead.NullableUid(statement, 0), Product: Text(statement, 1), Value: Amount(statement, 2),
+                Payout: Amount(statement, 3), Method: Text(statement, 4)))
+            .Select(trade => (Trade: trade, Unit: trade.Serial is { } serial ? SqliteSerialStore.FindWithin(connection, serial, currency) : null))
+            .ToList());
+        var tradeIns = trades.Select(each =>
+        {
+            var (kind, code) = FinalisedTradeIn.OneCodeOf(each.Unit?.Codes ?? []);
+            return new FinalisedTradeIn(each.Trade.Product, kind, code, each.Unit?.Condition, each.Trade.Value,
+                each.Unit is not { } unit ? null : FinalisedTradeIn.FactsForPaper(new UnitFactsCopy(unit.Condition,
+                    unit.BatteryHealthPercent, unit.BatteryCycleCount, unit.ConditionNote.Trim(), unit.Facts?.CarrierLocked,
+                    unit.Facts?.PtaApproved, unit.Codes)));
+        }).ToList();
+        var payouts = (from each in trades
+                       where each.Trade.Payout.ScaledUnits > 0 && each.Trade.Method.Length > 0
+                       group each.Trade.Payout by each.Trade.Method into byMethod
+                       select new FinalisedPayout(byMethod.Key, byMethod.Aggregate(Money.Zero(currency), (sum, payout) => sum + payout))).ToList();
 
         return new FinalisedDocumentReceipt(uid, NumberedDocumentType.CashSale, document.Summary.BusinessNumber,
             document.Summary.BusinessDay, stored.Totals, lines, payments)
@@ -233,6 +260,8 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
             AmountTendered = stored.Tendered,
             ChangeDue = stored.Change,
             CashierDisplayName = stored.Cashier.Length > 0 ? stored.Cashier : null!,
+            TradeIns = tradeIns,
+            Payouts = payouts,
         };
     }
 
