@@ -2,8 +2,19 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using TalroVia.Application.Catalog;
+using TalroVia.Application.Customers;
+using TalroVia.Application.Payments;
+using TalroVia.Application.Printing;
+using TalroVia.Application.Sales;
 using TalroVia.Application.Security;
 using TalroVia.Composition;
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Quantities;
+using TalroVia.Domain.Catalog;
+using TalroVia.Domain.Inventory;
+using TalroVia.Domain.Payments;
+using TalroVia.Domain.Sales;
 using TalroVia.Domain.Security;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.ViewModels;
@@ -49,6 +60,50 @@ public sealed class OrdersDashboardTests
         }
         finally
         {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_past_trade_in_sales_stored_receipt_lists_the_device_taken_in_and_what_was_paid_back()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            Guid galaxy = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Galaxy A15", UnitCode = "piece",
+                Price = Rs(0m), SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone })).Result.ProductUid;
+            Guid charger = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "USB Charger", UnitCode = "piece",
+                Price = Rs(1200m) })).Result.ProductUid;
+            CartLineInput line = new() { Id = 1L, ProductUid = charger, ProductName = "USB Charger", UnitPrice = Rs(1200m),
+                Quantity = Quantity.FromDecimal(1m, host.StockedProducts.Find(charger)!.Value.BaseUnit) };
+            CartCalculation cart = CartCalculator.Recalculate([line], host.BaseCurrency, default, RoundOffPolicy.None, default, default);
+            PaymentSession payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            Assert.Equal(TradeInVerdict.Applied, payment.ApplyTradeIn(new TradeInEntry(galaxy, new DeviceUnitEntry([new DeviceCode("356938035643031", DeviceCodeKind.Imei)],
+                DeviceCondition.Used, BatteryHealthPercent: 87), CustomerSeeding.WalkInUid, "", Rs(16500m), null, "Galaxy A15")));
+            // The seeded shop's till is known to the host only from its next start, so the surplus is paid back other than in cash.
+            Assert.Equal(TradeInPayoutVerdict.Selected, payment.SelectPayoutMethod(payment.PayoutMethods.First(method => method.BehaviourClass != PaymentBehaviourClass.Cash)));
+            while (payment.MissingPayoutReference is { } field) payment.CapturePayoutReference(field.Code, "TX-1001");
+            SaleFinalisationResult sale = await host.SaleFinalisation.FinaliseAsync(new SaleDraft
+            {
+                Lines = [new SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm()!, CartTotals = cart.Totals, CustomerUid = CustomerSeeding.WalkInUid,
+                LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value);
+            Assert.Equal(SaleFinalisationVerdict.Completed, sale.Verdict);
+
+            // Sales history's "Open invoice" and its reprint read the sale back from the store.
+            FinalisedDocumentReceipt stored = host.SaleHistory.Receipt(sale.DocumentUid);
+            FinalisedTradeIn traded = Assert.Single(stored.TradeIns);
+            Assert.Equal(("Galaxy A15", "356938035643031", DeviceCondition.Used, Rs(16500m), 87),
+                (traded.ProductName, traded.Code, traded.Condition, traded.Value, traded.Facts?.BatteryHealthPercent));
+            Assert.Equal(Rs(15300m), Assert.Single(stored.Payouts).Amount);
+        }
+        finally
+        {
+            host.Dispose();
             launch.Dispose();
             Directory.Delete(folder, recursive: true);
         }
