@@ -1632,4 +1632,35 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task The_payments_discount_link_takes_off_a_bill_discount_and_the_sale_completes_at_the_new_total()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            // The tag beside "Add payment" asks for the discount of the whole bill.
+            view.GetVisualDescendants().OfType<PaymentView>().Single().GetVisualDescendants().OfType<Button>()
+                .Single(each => each.Content is FluentIcons.Avalonia.SymbolIcon { Symbol: FluentIcons.Common.Symbol.Tag })
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen, () => "The link opened " + screen.CaptureKind);
+            screen.DiscountField.Text = "10";
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            await StartTests.Until(() => screen.Payment is { TotalText: var total } && total.Contains("90"));
+            TalroVia.Application.Printing.FinalisedDocumentReceipt? receipt = null;
+            screen.Payment!.Settled += (_, settled) => receipt = settled.Outcome.Completion?.Receipt;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => receipt is not null && screen.IsCompletionOpen);
+            Assert.Equal(Money.FromDecimal(90m, receipt!.Totals.Total.Currency), receipt.Totals.Total);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

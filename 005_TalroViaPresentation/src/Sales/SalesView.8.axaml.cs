@@ -758,15 +758,15 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
 
     /// <summary>
     /// The discount request from inside the step resolves through the
-    /// keyboard's own chord for opening a discount.
+    /// keyboard's own chord for opening the bill discount.
     /// </summary>
     private void OnStepDiscountRequested(object? sender, RoutedEventArgs e)
     {
         if (Screen is { } screen)
         {
-            // Goes through the discount command, so a step's discount request does whatever the
-            // discount key does.
-            screen.RequestCommand(SalesCommand.ApplyDiscount);
+            // Goes through the bill discount command, so a step's discount request does whatever
+            // the bill discount key does.
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
         }
     }
 
