@@ -1663,4 +1663,27 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task The_search_boxs_mode_switch_names_its_mode_and_a_click_or_F2_names_the_next()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            var field = view.GetVisualDescendants().OfType<ProductSearchField>().Single();
+            Button modeSwitch = field.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "PART_SwitchMode");
+            Assert.Equal("Everything", modeSwitch.Content);
+            field.GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Barcode", modeSwitch.Content);
+            modeSwitch.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Name", modeSwitch.Content);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

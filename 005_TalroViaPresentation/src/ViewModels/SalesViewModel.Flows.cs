@@ -742,6 +742,8 @@ public sealed partial class SalesViewModel
         CounterProductCancelLabel = Localiser.Text(SalesEntryStringKeys.CounterProductCancel);
         SwitchModeKeystroke = SalesText.Chord(Localiser, ChordFor(SalesCommand.SwitchSearchMode));
         SwitchModeLabel = Localiser.Text(StringKeys.SalesCommandProductSearch);
+        SearchModeName = Localiser.Text(IsModeBarcode ? ProductSearchStringKeys.ModeBarcode
+            : IsModeTitle ? ProductSearchStringKeys.ModeTitle : ProductSearchStringKeys.ModeEverything);
 
         // A sale with no customer named (after a hold or a finished sale) is the walk-in's.
         CustomerName = cart.CustomerDisplayName.Length > 0 ? cart.CustomerDisplayName : Localiser.Text(StringKeys.SalesCustomerWalkin);
