@@ -1686,4 +1686,30 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_bill_discount_over_the_bill_typed_over_the_payment_is_refused_with_its_message()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            // The prompt over the payment has the keyboard, and its refusal stays said.
+            window.KeyTextInput("200");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.HasDiscountRefusal,
+                () => $"No refusal; the prompt holds '{screen.DiscountField.Text}', the payment's amount box '{view.GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "AmountBox").Text}'");
+            Assert.Equal("That discount is more than the sale total.", screen.DiscountRefusal);
+            Assert.Contains("100", screen.Payment!.TotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

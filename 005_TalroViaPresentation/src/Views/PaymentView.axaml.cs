@@ -288,10 +288,12 @@ public sealed partial class PaymentView : UserControl
 
     private void OnLoaded(object? sender, RoutedEventArgs e) => FocusAmount();
 
-    /// <summary>Puts the keyboard in the amount box, its text selected so typing replaces it.</summary>
+    /// <summary>Puts the keyboard in the amount box, its text selected so typing replaces it;
+    /// a prompt open over the payment (the bill discount) keeps the keyboard and its refusal.</summary>
     private void FocusAmount()
     {
-        if (!AmountBox.IsEffectivelyVisible)
+        if (!AmountBox.IsEffectivelyVisible || TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is Visual held
+                && Avalonia.VisualTree.VisualExtensions.FindAncestorOfType<ModalSurface>(held) is { IsOpen: true })
             return;
         AmountBox.Focus();
         AmountBox.SelectAll();
