@@ -1632,4 +1632,84 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task The_payments_discount_link_takes_off_a_bill_discount_and_the_sale_completes_at_the_new_total()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            // The tag beside "Add payment" asks for the discount of the whole bill.
+            view.GetVisualDescendants().OfType<PaymentView>().Single().GetVisualDescendants().OfType<Button>()
+                .Single(each => each.Content is FluentIcons.Avalonia.SymbolIcon { Symbol: FluentIcons.Common.Symbol.Tag })
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen, () => "The link opened " + screen.CaptureKind);
+            screen.DiscountField.Text = "10";
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            await StartTests.Until(() => screen.Payment is { TotalText: var total } && total.Contains("90"));
+            TalroVia.Application.Printing.FinalisedDocumentReceipt? receipt = null;
+            screen.Payment!.Settled += (_, settled) => receipt = settled.Outcome.Completion?.Receipt;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => receipt is not null && screen.IsCompletionOpen);
+            Assert.Equal(Money.FromDecimal(90m, receipt!.Totals.Total.Currency), receipt.Totals.Total);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_search_boxs_mode_switch_names_its_mode_and_a_click_or_F2_names_the_next()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            var field = view.GetVisualDescendants().OfType<ProductSearchField>().Single();
+            Button modeSwitch = field.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "PART_SwitchMode");
+            Assert.Equal("Everything", modeSwitch.Content);
+            field.GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Barcode", modeSwitch.Content);
+            modeSwitch.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("Name", modeSwitch.Content);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_bill_discount_over_the_bill_typed_over_the_payment_is_refused_with_its_message()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            // The prompt over the payment has the keyboard, and its refusal stays said.
+            window.KeyTextInput("200");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.HasDiscountRefusal,
+                () => $"No refusal; the prompt holds '{screen.DiscountField.Text}', the payment's amount box '{view.GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "AmountBox").Text}'");
+            Assert.Equal("That discount is more than the sale total.", screen.DiscountRefusal);
+            Assert.Contains("100", screen.Payment!.TotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
