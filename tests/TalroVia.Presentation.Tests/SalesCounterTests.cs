@@ -1634,7 +1634,7 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
-    public async Task The_payments_discount_link_takes_off_a_bill_discount_and_the_sale_completes_at_the_new_total()
+    public async Task The_payments_discount_link_refuses_a_discount_over_the_bill_then_takes_off_a_bill_discount_and_the_sale_completes_at_the_new_total()
     {
         var (view, screen, window, close) = await OpenCounterAsync();
         try
@@ -1646,6 +1646,14 @@ public sealed class SalesCounterTests
                 .Single(each => each.Content is FluentIcons.Avalonia.SymbolIcon { Symbol: FluentIcons.Common.Symbol.Tag })
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await StartTests.Until(() => screen.TenderBillDiscountPromptOpen, () => "The link opened " + screen.CaptureKind);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            // The prompt over the payment has the keyboard, and a discount over the bill is refused with its message.
+            window.KeyTextInput("200");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.HasDiscountRefusal,
+                () => $"No refusal; the prompt holds '{screen.DiscountField.Text}', the payment's amount box '{view.GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "AmountBox").Text}'");
+            Assert.Equal("That discount is more than the sale total.", screen.DiscountRefusal);
             screen.DiscountField.Text = "10";
             await screen.PerformHighlightedDiscountChoiceAsync();
             await StartTests.Until(() => screen.Payment is { TotalText: var total } && total.Contains("90"));
@@ -1680,32 +1688,6 @@ public sealed class SalesCounterTests
             modeSwitch.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Dispatcher.UIThread.RunJobs();
             Assert.Equal("Name", modeSwitch.Content);
-        }
-        finally
-        {
-            close();
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_bill_discount_over_the_bill_typed_over_the_payment_is_refused_with_its_message()
-    {
-        var (view, screen, window, close) = await OpenCounterAsync();
-        try
-        {
-            await PayForWidgetAsync(view, screen, window, "Cash");
-            window.UpdateLayout();
-            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
-            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
-            window.UpdateLayout();
-            Dispatcher.UIThread.RunJobs();
-            // The prompt over the payment has the keyboard, and its refusal stays said.
-            window.KeyTextInput("200");
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-            await StartTests.Until(() => screen.HasDiscountRefusal,
-                () => $"No refusal; the prompt holds '{screen.DiscountField.Text}', the payment's amount box '{view.GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "AmountBox").Text}'");
-            Assert.Equal("That discount is more than the sale total.", screen.DiscountRefusal);
-            Assert.Contains("100", screen.Payment!.TotalText);
         }
         finally
         {
