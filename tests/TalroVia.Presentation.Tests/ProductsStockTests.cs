@@ -176,8 +176,9 @@ public sealed class ProductsStockTests
         Press(view, page.ArchiveLabel);
         Assert.True(page.IsArchiveOpen);
         Press(view, page.ArchiveConfirmLabel);
-        await StartTests.Until(() => shop.Host.Products.Find(product)?.State == TalroVia.Domain.Catalog.ProductState.Archived);
-        Assert.False(model.IsPageOpen);
+        // The form closes once the archive's answer is back, a moment after the store holds it.
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.State == TalroVia.Domain.Catalog.ProductState.Archived && !model.IsPageOpen,
+            () => "the archived product's form stayed open");
     }
 
     [AvaloniaFact]
