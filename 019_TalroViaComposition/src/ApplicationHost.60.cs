@@ -116,6 +116,8 @@ public sealed partial class ApplicationHost : IDisposable
             IsCustomerCreditBlocked = screen.IsCustomerCreditBlocked,
             // A different customer before any tender is taken opens a fresh tender for them.
             CustomerChanged = () => OpenPaymentAsync(screen, cart, editors, preferredMethodUid),
+            // A bill discount standing on the sale can be taken off from the payment.
+            RemoveBillDiscount = cart.DiscountSplit().Item2.IsZero ? null : scope.RemoveInvoiceDiscountAsync,
         };
         if (afterTenderScreenCreated is not null)
             await afterTenderScreenCreated(payment);
