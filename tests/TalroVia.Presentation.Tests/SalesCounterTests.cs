@@ -1694,4 +1694,57 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_bill_discount_over_the_bill_is_refused_with_its_message_said_once_in_the_prompt()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+            screen.DiscountField.Text = "200";
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            await StartTests.Until(() => screen.HasDiscountRefusal);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            // The box's own error line says it; nothing else in the prompt repeats it.
+            Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(),
+                each => each.Text == "That discount is more than the sale total." && each.IsEffectivelyVisible);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_bill_discount_shows_its_cross_on_the_payment_and_the_cross_puts_the_total_back()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+            screen.DiscountField.Text = "10";
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is { TotalText: var total } && total.Contains("90"));
+            window.UpdateLayout();
+            Button cross = view.GetVisualDescendants().OfType<PaymentView>().Single().GetVisualDescendants().OfType<Button>()
+                .Single(each => each.Content is FluentIcons.Avalonia.SymbolIcon { Symbol: FluentIcons.Common.Symbol.Dismiss });
+            Assert.True(cross.IsEffectivelyVisible, "The bill discount's cross is hidden");
+            cross.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => screen.Payment is { TotalText: var back } && back.Contains("100"),
+                () => "The total reads " + screen.Payment?.TotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
