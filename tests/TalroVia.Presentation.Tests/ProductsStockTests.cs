@@ -170,8 +170,12 @@ public sealed class ProductsStockTests
         Assert.Equal("8964000123457", Assert.Single(shop.Host.Barcodes.ForProduct(product)).Value);
 
         page.Price = "475";
+        // The save reopens the product once its follow-up writes are back, a moment after the store holds the price.
+        bool saved = false;
+        page.Changed += (_, _) => saved = true;
         Press(view, page.SaveLabel);
-        await StartTests.Until(() => shop.Host.Products.Find(product)?.RetailPrice == Money.FromDecimal(475m, shop.Host.BaseCurrency));
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.RetailPrice == Money.FromDecimal(475m, shop.Host.BaseCurrency) && saved,
+            () => "the price save did not finish");
 
         Press(view, page.ArchiveLabel);
         Assert.True(page.IsArchiveOpen);
@@ -247,9 +251,12 @@ public sealed class ProductsStockTests
         var row = Assert.Single(page.PackRows);
         row.UnitOption = row.UnitOptions.First();
         (row.HoldsText, row.BarcodeText, row.PriceText) = ("12", "8964000555019", "1100");
+        // The save goes on past the pack's barcode (its default flags, then the product reopened) before it is done.
+        bool saved = false;
+        page.Changed += (_, _) => saved = true;
         Press(view, page.SaveLabel);
-        await StartTests.Until(() => shop.Host.Barcodes.Find("8964000555019")?.PackUid is not null,
-            () => $"{page.Status}|{row.SaveError}|{row.BarcodeError}|{row.UnitError}|{row.ResultText}|{shop.Host.PackLevels.ForProduct(product).Count}");
+        await StartTests.Until(() => shop.Host.Barcodes.Find("8964000555019")?.PackUid is not null && saved,
+            () => $"{saved}|{page.Status}|{row.SaveError}|{row.BarcodeError}|{row.UnitError}|{row.ResultText}|{shop.Host.PackLevels.ForProduct(product).Count}");
         var level = Assert.Single(shop.Host.PackLevels.ForProduct(product));
         Assert.Equal(Money.FromDecimal(1100m, shop.Host.BaseCurrency), level.SellPrice);
         Assert.Equal(level.Uid, shop.Host.Barcodes.Find("8964000555019")?.PackUid);
