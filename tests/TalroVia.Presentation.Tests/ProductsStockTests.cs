@@ -738,7 +738,8 @@ public sealed class ProductsStockTests
         using Shop shop = await OpenShopAsync();
         var view = shop.Open<TalroVia.Presentation.Categories.CategoriesPageView>(NavigationDestination.ProductsCategories);
         var page = Assert.IsType<TalroVia.Presentation.Categories.CategoriesPageViewModel>(view.DataContext);
-        await StartTests.Until(() => page.CanManage);
+        // The page's first read runs on past CanManage, and a save while it is busy is dropped.
+        await StartTests.Until(() => page.CanManage && !page.IsBusy, () => "the categories page was still reading");
         // The category sheet is drawn on a card of its own.
         page.BeginNewCategory();
         shop.Window.UpdateLayout();
