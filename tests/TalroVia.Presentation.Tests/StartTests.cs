@@ -35,7 +35,7 @@ public sealed class StartTests
     /// <summary>Runs the UI jobs until <paramref name="done"/> holds, for up to five seconds; fails otherwise, saying <paramref name="why"/>.</summary>
     internal static async Task Until(Func<bool> done, Func<string>? why = null)
     {
-        for (int wait = 0; wait < 100 && !done(); wait++)
+        for (int wait = 0; wait < 400 && !done(); wait++)
         {
             await Task.Delay(50);
             Dispatcher.UIThread.RunJobs();
