@@ -243,7 +243,8 @@ public sealed class SaleTradeIns : ISaleTradeIns
             if (settlementUid is { } settled)
             {
                 rows.AddRange(payments.TradeInSettlementRows(connection, instant, context.UserUid, seller.SupplierUid,
-                    item.BillUid, item.Settlement.Applied, settled, settlementSeries, settlementNumbers));
+                    item.BillUid, item.Settlement.Applied, settled, settlementSeries, settlementNumbers,
+                    draft.Payment.Lines.First(line => TradeInTender.Is(line.MethodUid)).MethodName));
             }
 
             if (payout is not null)

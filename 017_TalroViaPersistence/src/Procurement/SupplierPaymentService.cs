@@ -366,7 +366,7 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
     /// </summary>
     internal IReadOnlyList<FinalisationRow> TradeInSettlementRows(
         DatastoreConnection connection, StockMovementInstant instant, Guid actorUid, Guid supplierUid, Guid billUid, Money amount,
-        Guid paymentUid, NumberingSeriesDefinition definition, NumberingSeries numbering)
+        Guid paymentUid, NumberingSeriesDefinition definition, NumberingSeries numbering, string methodName)
     {
         var allocation = Allocate(numbering, connection, instant.Timestamps);
         var ledgerEntryUid = ids.NewId();
@@ -375,7 +375,7 @@ public sealed class SupplierPaymentService : ISupplierPaymentWriter, IWritesAudi
         var rows = new List<FinalisationRow>
         {
             PaymentRow(new PaymentRecord(paymentUid, allocation.DocumentNumber, definition.Uid, allocation.Number, supplierUid, amount,
-                amount, TradeInTender.Code, null, string.Empty, null, null, ledgerEntryUid, null, null, actorUid, null, null, null,
+                amount, methodName, null, string.Empty, null, null, ledgerEntryUid, null, null, actorUid, null, null, null,
                 false), instant.Timestamps, instant.BusinessDay),
             AllocationRow(ids.NewId(), paymentUid, billUid, amount),
             PartyLedgerRow(ledgerEntryUid, supplierUid, LedgerEntryType.PaymentReceived, paymentUid, allocation.DocumentNumber, amount,
