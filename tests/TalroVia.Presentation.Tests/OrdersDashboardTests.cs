@@ -108,4 +108,102 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_unit_in_stock_typed_on_the_trade_in_form_says_where_it_is_once()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(TalroVia.Application.Settings.SettingsCatalog.BuyFromCustomers.Id,
+                TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+            Guid galaxy = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Galaxy A15", UnitCode = "piece",
+                Price = Money.FromDecimal(0m, host.BaseCurrency), SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone })).Result.ProductUid;
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Phone case", UnitCode = "piece", Price = Money.FromDecimal(100m, host.BaseCurrency), Barcode = "8964000123457", Type = ProductType.NonStocked });
+            host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, BranchCode = "MAIN",
+                DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockAdjustment, Prefix = "ADJ-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never });
+            await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(Guid.NewGuid(), host.Locations.ListOf(host.BranchUid).First().Uid,
+                [new TalroVia.Application.Inventory.DeviceIntakeRow(galaxy, [new DeviceCode("352099001761481", DeviceCodeKind.Imei)])], Reason: MovementReason.OpeningStock));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.Customers);
+            shell.NavigateTo(NavigationDestination.Sales);
+            var view = Assert.IsType<TalroVia.Presentation.Sales.SalesView>(window.Content = shown.Last());
+            window.UpdateLayout();
+            view.OnPageShown(true);
+            var screen = (SalesViewModel)view.DataContext!;
+            IEnumerable<Avalonia.Visual> Under(Avalonia.Visual visual) => Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(visual);
+            void Type(TextBox box, string code)
+            {
+                box.Focus();
+                Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, code);
+                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+            }
+            Type(Under(Under(view).OfType<ProductSearchField>().Single()).OfType<TextBox>().Single(each => each.Name == "PART_Box"), "8964000123457");
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            window.UpdateLayout();
+            Type(Under(Under(view).OfType<TradeInScanView>().Single()).OfType<TextBox>().First(), "356938035643809");
+            await StartTests.Until(() => screen.TradeInModal is { IsOpen: true });
+            await screen.TradeInModal!.Loading;
+            var form = screen.TradeInModal.Panel;
+            form.FormRow!.SerialField.Text = "352099001761481";
+            await form.JudgeAsync();
+            window.UpdateLayout();
+            var said = Under(view).OfType<TextBlock>().Where(text => text.IsEffectivelyVisible)
+                .SelectMany(text => text.Inlines is { Count: > 0 } runs ? runs.OfType<Avalonia.Controls.Documents.Run>().Select(run => run.Text) : [text.Text]);
+            Assert.Single(said, text => text == form.FormRow.Explanation);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_trade_in_sales_payment_to_the_seller_is_listed_under_purchase_payments_by_the_trade_in_name()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            Guid galaxy = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Galaxy A15", UnitCode = "piece",
+                Price = Rs(0m), SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone })).Result.ProductUid;
+            Guid charger = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "USB Charger", UnitCode = "piece", Price = Rs(1200m) })).Result.ProductUid;
+            CartLineInput line = new() { Id = 1L, ProductUid = charger, ProductName = "USB Charger", UnitPrice = Rs(1200m),
+                Quantity = Quantity.FromDecimal(1m, host.StockedProducts.Find(charger)!.Value.BaseUnit) };
+            CartCalculation cart = CartCalculator.Recalculate([line], host.BaseCurrency, default, RoundOffPolicy.None, default, default);
+            PaymentSession payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            // The counter names the session's trade-in tender in the interface language.
+            payment.TradeInTenderName = "Trade in";
+            Assert.Equal(TradeInVerdict.Applied, payment.ApplyTradeIn(new TradeInEntry(galaxy, new DeviceUnitEntry([new DeviceCode("356938035643031", DeviceCodeKind.Imei)],
+                DeviceCondition.Used), CustomerSeeding.WalkInUid, "", Rs(1200m), null, "Galaxy A15")));
+            Assert.Equal(SaleFinalisationVerdict.Completed, (await host.SaleFinalisation.FinaliseAsync(new SaleDraft
+            {
+                Lines = [new SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm()!, CartTotals = cart.Totals, CustomerUid = CustomerSeeding.WalkInUid,
+                LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value)).Verdict);
+
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesPayments);
+            window.Content = shown.Last();
+            var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => payments.Rows.Count == 1);
+            Assert.Equal("Trade in", payments.Rows[0].Method);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
