@@ -69,6 +69,13 @@ public sealed partial class ShellWindow : Window
         };
         // Closing the settings leave question any way but its own buttons keeps editing.
         SettingsLeaveSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) => { SettingsLeave?.StayHere(); e.Handled = true; });
+        // While Settings owns the screen its search key puts the keyboard in the search box; typed into a text box it is text.
+        KeyDown += (_, e) =>
+        {
+            if (!e.Handled && shell is { HasSetupSearchSlot: true, SetupSearchSlot: TalroVia.Presentation.Setup.SettingsSearchView search }
+                && !TalroVia.Presentation.Sales.SalesKeyMap.BelongsToTextEntry(e.Key, e.KeyModifiers, e.Source is TextBox))
+                e.Handled = search.FocusOnKey(e);
+        };
         shell.ScanBeep?.Attach(this);
         Opened += (_, _) => FitToScreen();
         PositionChanged += (_, _) => KeepWithinWorkArea();

@@ -2,6 +2,7 @@ using System;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using TalroVia.Application.Sales;
 
 namespace TalroVia.Presentation.Setup;
 
@@ -45,6 +46,9 @@ public sealed partial class SettingsSearchView : UserControl
                 break;
         }
     }
+
+    /// <summary>The setup search key puts the keyboard in the box; true when it was that key.</summary>
+    public bool FocusOnKey(KeyEventArgs e) => Model is { } model && model.PageKeys.Matches(SalesCommand.SetupSearch, e) && SearchBox.Focus();
 
     private void OnClear(object? sender, RoutedEventArgs e) => Model?.Clear();
 
