@@ -920,4 +920,70 @@ public sealed class ReportsSetupTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>The shell with its pages shown in its own region, over a seeded shop; the window is
+    /// <paramref name="height"/> tall.</summary>
+    private static async Task InShellAsync(double height, Func<ApplicationHost, ShellViewModel, ShellWindow, Task> walk)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell) { MinHeight = height, Height = height };
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            await walk(host, shell, window);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public Task The_shell_header_keeps_its_height_in_Settings_with_the_search_box_in_it() => InShellAsync(800, (_, shell, window) =>
+    {
+        PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+        shell.NavigateTo(NavigationDestination.StockOnHand);
+        window.UpdateLayout();
+        double pageTop = Avalonia.VisualExtensions.TranslatePoint(region, default, window)!.Value.Y;
+        shell.NavigateTo(NavigationDestination.SetupBusiness);
+        window.UpdateLayout();
+        Assert.True(shell.HasSetupSearchSlot);
+        Assert.Equal(pageTop, Avalonia.VisualExtensions.TranslatePoint(region, default, window)!.Value.Y);
+        return Task.CompletedTask;
+    });
+
+    [AvaloniaFact]
+    public Task The_slash_key_in_Settings_puts_the_keyboard_in_the_settings_search_box() => InShellAsync(800, (_, shell, window) =>
+    {
+        shell.NavigateTo(NavigationDestination.SetupBusiness);
+        window.FindControl<ListBox>("SubMenuList")!.Focus();
+        window.KeyPress(Key.OemQuestion, RawInputModifiers.None, PhysicalKey.Slash, "/");
+        TextBox box = ((Control)shell.SetupSearchSlot!).FindControl<TextBox>("SearchBox")!;
+        Assert.Same(box, window.FocusManager!.GetFocusedElement());
+        return Task.CompletedTask;
+    });
+
+    [AvaloniaFact]
+    public Task A_setting_opened_from_the_settings_search_is_scrolled_into_view_on_its_page() => InShellAsync(400, async (_, shell, window) =>
+    {
+        shell.NavigateTo(NavigationDestination.SetupBusiness);
+        var search = (SettingsSearchViewModel)((Control)shell.SetupSearchSlot!).DataContext!;
+        search.Text = "Moving to another computer";
+        search.Open(search.Results.First(result => result.Hit.Entry.Id == "licence.moving"));
+        PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+        await Task.Delay(300);
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        SettingRow row = region.GetVisualDescendants().OfType<SettingRow>().Single(shown => shown.Row?.Id == "licence.moving");
+        double bottom = Avalonia.VisualExtensions.TranslatePoint(row, new Avalonia.Point(0, row.Bounds.Height), region)!.Value.Y;
+        Assert.InRange(bottom, 0, region.Bounds.Height);
+    });
 }
