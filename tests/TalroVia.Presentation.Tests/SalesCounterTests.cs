@@ -1654,6 +1654,11 @@ public sealed class SalesCounterTests
             await StartTests.Until(() => screen.HasDiscountRefusal,
                 () => $"No refusal; the prompt holds '{screen.DiscountField.Text}', the payment's amount box '{view.GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "AmountBox").Text}'");
             Assert.Equal("That discount is more than the sale total.", screen.DiscountRefusal);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            // The box's own error line says it; nothing else in the prompt repeats it.
+            Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(),
+                each => each.Text == "That discount is more than the sale total." && each.IsEffectivelyVisible);
             screen.DiscountField.Text = "10";
             await screen.PerformHighlightedDiscountChoiceAsync();
             await StartTests.Until(() => screen.Payment is { TotalText: var total } && total.Contains("90"));
@@ -1688,31 +1693,6 @@ public sealed class SalesCounterTests
             modeSwitch.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Dispatcher.UIThread.RunJobs();
             Assert.Equal("Name", modeSwitch.Content);
-        }
-        finally
-        {
-            close();
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_bill_discount_over_the_bill_is_refused_with_its_message_said_once_in_the_prompt()
-    {
-        var (view, screen, window, close) = await OpenCounterAsync();
-        try
-        {
-            Enter(view, window, Barcode);
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
-            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
-            screen.DiscountField.Text = "200";
-            await screen.PerformHighlightedDiscountChoiceAsync();
-            await StartTests.Until(() => screen.HasDiscountRefusal);
-            window.UpdateLayout();
-            Dispatcher.UIThread.RunJobs();
-            // The box's own error line says it; nothing else in the prompt repeats it.
-            Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(),
-                each => each.Text == "That discount is more than the sale total." && each.IsEffectivelyVisible);
         }
         finally
         {
