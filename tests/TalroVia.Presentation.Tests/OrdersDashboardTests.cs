@@ -82,6 +82,8 @@ public sealed class OrdersDashboardTests
                 Quantity = Quantity.FromDecimal(1m, host.StockedProducts.Find(charger)!.Value.BaseUnit) };
             CartCalculation cart = CartCalculator.Recalculate([line], host.BaseCurrency, default, RoundOffPolicy.None, default, default);
             PaymentSession payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            // The counter names the session's trade-in tender in the interface language.
+            payment.TradeInTenderName = "Trade in";
             Assert.Equal(TradeInVerdict.Applied, payment.ApplyTradeIn(new TradeInEntry(galaxy, new DeviceUnitEntry([new DeviceCode("356938035643031", DeviceCodeKind.Imei)],
                 DeviceCondition.Used, BatteryHealthPercent: 87), CustomerSeeding.WalkInUid, "", Rs(16500m), null, "Galaxy A15")));
             // The seeded shop's till is known to the host only from its next start, so the surplus is paid back other than in cash.
@@ -100,6 +102,14 @@ public sealed class OrdersDashboardTests
             Assert.Equal(("Galaxy A15", "356938035643031", DeviceCondition.Used, Rs(16500m), 87),
                 (traded.ProductName, traded.Code, traded.Condition, traded.Value, traded.Facts?.BatteryHealthPercent));
             Assert.Equal(Rs(15300m), Assert.Single(stored.Payouts).Amount);
+
+            // The payment to the seller for the device is listed under purchase payments by that name.
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesPayments);
+            window.Content = shown.Last();
+            var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => payments.Rows.Any(row => row.Method == "Trade in"), () => string.Join(", ", payments.Rows.Select(row => row.Method)));
+            window.Close();
         }
         finally
         {
@@ -155,48 +165,6 @@ public sealed class OrdersDashboardTests
             var said = Under(view).OfType<TextBlock>().Where(text => text.IsEffectivelyVisible)
                 .SelectMany(text => text.Inlines is { Count: > 0 } runs ? runs.OfType<Avalonia.Controls.Documents.Run>().Select(run => run.Text) : [text.Text]);
             Assert.Single(said, text => text == form.FormRow.Explanation);
-            window.Close();
-        }
-        finally
-        {
-            host.Dispose();
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_trade_in_sales_payment_to_the_seller_is_listed_under_purchase_payments_by_the_trade_in_name()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
-            Guid galaxy = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Galaxy A15", UnitCode = "piece",
-                Price = Rs(0m), SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone })).Result.ProductUid;
-            Guid charger = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "USB Charger", UnitCode = "piece", Price = Rs(1200m) })).Result.ProductUid;
-            CartLineInput line = new() { Id = 1L, ProductUid = charger, ProductName = "USB Charger", UnitPrice = Rs(1200m),
-                Quantity = Quantity.FromDecimal(1m, host.StockedProducts.Find(charger)!.Value.BaseUnit) };
-            CartCalculation cart = CartCalculator.Recalculate([line], host.BaseCurrency, default, RoundOffPolicy.None, default, default);
-            PaymentSession payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
-            // The counter names the session's trade-in tender in the interface language.
-            payment.TradeInTenderName = "Trade in";
-            Assert.Equal(TradeInVerdict.Applied, payment.ApplyTradeIn(new TradeInEntry(galaxy, new DeviceUnitEntry([new DeviceCode("356938035643031", DeviceCodeKind.Imei)],
-                DeviceCondition.Used), CustomerSeeding.WalkInUid, "", Rs(1200m), null, "Galaxy A15")));
-            Assert.Equal(SaleFinalisationVerdict.Completed, (await host.SaleFinalisation.FinaliseAsync(new SaleDraft
-            {
-                Lines = [new SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm()!, CartTotals = cart.Totals, CustomerUid = CustomerSeeding.WalkInUid,
-                LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
-            }, host.Permissions.UserUid!.Value)).Verdict);
-
-            var (shown, shell, window) = StartTests.OpenShell(host);
-            shell.NavigateTo(NavigationDestination.PurchasesPayments);
-            window.Content = shown.Last();
-            var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shown.Last().DataContext);
-            await StartTests.Until(() => payments.Rows.Count == 1);
-            Assert.Equal("Trade in", payments.Rows[0].Method);
             window.Close();
         }
         finally
