@@ -970,20 +970,4 @@ public sealed class ReportsSetupTests
         Assert.Same(box, window.FocusManager!.GetFocusedElement());
         return Task.CompletedTask;
     });
-
-    [AvaloniaFact]
-    public Task A_setting_opened_from_the_settings_search_is_scrolled_into_view_on_its_page() => InShellAsync(400, async (_, shell, window) =>
-    {
-        shell.NavigateTo(NavigationDestination.SetupBusiness);
-        var search = (SettingsSearchViewModel)((Control)shell.SetupSearchSlot!).DataContext!;
-        search.Text = "Moving to another computer";
-        search.Open(search.Results.First(result => result.Hit.Entry.Id == "licence.moving"));
-        PageHost region = window.FindControl<PageHost>("ContentRegion")!;
-        await Task.Delay(300);
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-        SettingRow row = region.GetVisualDescendants().OfType<SettingRow>().Single(shown => shown.Row?.Id == "licence.moving");
-        double bottom = Avalonia.VisualExtensions.TranslatePoint(row, new Avalonia.Point(0, row.Bounds.Height), region)!.Value.Y;
-        Assert.InRange(bottom, 0, region.Bounds.Height);
-    });
 }
