@@ -153,4 +153,27 @@ public sealed class StringCatalogTests
     }
 
     private static string Root([CallerFilePath] string here = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", ".."));
+
+    /// <summary>The settings search lists the Receipt design page's settings by their names, not as «setting.receipt.design.…» keys.</summary>
+    [Fact]
+    public async Task The_settings_search_names_the_receipt_design_settings()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var found = host.BuildSetupSearchIndex().Search("receipt", 500)
+                .Where(hit => hit.Entry.Destination == TalroVia.Presentation.Navigation.NavigationDestination.SetupReceiptDesign).ToList();
+            Assert.NotEmpty(found);
+            Assert.Empty(found.SelectMany(hit => new[] { hit.Label, hit.Entry.Explanation is { } why ? host.InterfaceLanguages.Text(why) : "" })
+                .Where(text => text.StartsWith('«')));
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
