@@ -814,42 +814,24 @@ public sealed class ReportsSetupTests
     }
 
     [AvaloniaFact]
-    public async Task Save_and_leave_puts_the_point_of_sale_question_on_top_and_Confirm_saves_and_opens_the_chosen_menu_entry()
+    public Task Save_and_leave_puts_the_point_of_sale_question_on_top_and_Confirm_saves_and_opens_the_chosen_menu_entry() => InShellAsync(800, async (host, shell, window) =>
     {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            ShellViewModel shell = host.ComposeShell();
-            shell.ApplyPermissions(host.Permissions);
-            ShellWindow window = new(shell);
-            host.ComposeStartupScreen(window.ShowScreen);
-            window.Show();
-            shell.NavigateTo(NavigationDestination.SetupPointOfSale);
-            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
-            var pos = (PointOfSalePageViewModel)region.Current!.DataContext!;
-            pos.DefaultLimitField.Text = "30000";
-            shell.NavigateTo(NavigationDestination.ReportsSales);
-            ModalSurface leave = window.FindControl<ModalSurface>("SettingsLeaveSurface")!;
-            Assert.True(leave.IsOpen);
-            Task saving = pos.SaveAndLeaveAsync();
-            await StartTests.Until(() => pos.IsConfirmOpen);
-            Assert.False(leave.IsOpen, "the leave question stayed over the page's own Save these changes?");
-            pos.Confirm!.ConfirmCommand.Execute(null);
-            await saving;
-            Assert.Equal(30_000 * (long)TalroVia.Core.Monetary.Money.ScaleFactor, host.Settings.Effective(SettingsCatalog.CreditDefaultLimitSetting,
-                new SettingScopeContext(host.BranchUid, host.RegisterUid, null)).Value);
-            Assert.IsType<ReportFamilyPageViewModel>(region.Current!.DataContext);
-            window.Close();
-            host.Dispose();
-        }
-        finally
-        {
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
+        shell.NavigateTo(NavigationDestination.SetupPointOfSale);
+        PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+        var pos = (PointOfSalePageViewModel)region.Current!.DataContext!;
+        pos.DefaultLimitField.Text = "30000";
+        shell.NavigateTo(NavigationDestination.ReportsSales);
+        ModalSurface leave = window.FindControl<ModalSurface>("SettingsLeaveSurface")!;
+        Assert.True(leave.IsOpen);
+        Task saving = pos.SaveAndLeaveAsync();
+        await StartTests.Until(() => pos.IsConfirmOpen);
+        Assert.False(leave.IsOpen, "the leave question stayed over the page's own Save these changes?");
+        pos.Confirm!.ConfirmCommand.Execute(null);
+        await saving;
+        Assert.Equal(30_000 * (long)TalroVia.Core.Monetary.Money.ScaleFactor, host.Settings.Effective(SettingsCatalog.CreditDefaultLimitSetting,
+            new SettingScopeContext(host.BranchUid, host.RegisterUid, null)).Value);
+        Assert.IsType<ReportFamilyPageViewModel>(region.Current!.DataContext);
+    });
 
     [AvaloniaFact]
     public async Task Point_of_sale_s_Save_these_changes_lists_what_changes_and_what_stays()
