@@ -363,7 +363,7 @@ public sealed partial class ApplicationHost : IDisposable
             SayFloorHoldsIfAny(screen, outcome.Result);
             // After the discount took, an open tender is opened again on its
             // selected method.
-            if (screen.Payment is { } tender)
+            if (screen is { IsPaymentOpen: true, Payment: { } tender })
                 await OpenPaymentAsync(screen, cart, editors, tender.SelectedMethodUid);
         }
     }

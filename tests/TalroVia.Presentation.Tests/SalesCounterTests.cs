@@ -1727,4 +1727,28 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_bill_discount_taken_after_going_back_from_payment_leaves_the_till_on_the_cart()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            // Escape goes back to the cart; the payment it leaves is not open.
+            screen.Escape();
+            Assert.False(screen.IsPaymentOpen);
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+            screen.DiscountField.Text = "10";
+            // What the prompt's Enter runs: the discount is taken and the till stays on the cart, as with the line discount.
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            Assert.Contains("90", screen.DominantTotals.Single().AmountText);
+            Assert.False(screen.IsPaymentOpen, "The bill discount opened the payment screen");
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
