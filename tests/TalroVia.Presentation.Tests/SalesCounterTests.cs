@@ -1727,4 +1727,39 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task An_empty_price_or_quantity_in_its_prompt_is_refused_once_on_the_boxs_own_error_line()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            foreach (var (key, open, refused) in new (Key, Func<bool>, Func<bool>)[]
+            {
+                (Key.P, () => screen.IsPricePromptOpen, () => screen.HasPriceRefusal),
+                (Key.Q, () => screen.IsLineQuantityPromptOpen, () => screen.HasLineQuantityRefusal),
+            })
+            {
+                window.KeyPress(key, RawInputModifiers.Control, key == Key.P ? PhysicalKey.P : PhysicalKey.Q, null);
+                await StartTests.Until(open, () => "Ctrl+" + key + " opened " + screen.CaptureKind);
+                window.UpdateLayout();
+                Dispatcher.UIThread.RunJobs();
+                window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+                await StartTests.Until(refused, () => "Enter on the empty box was not refused after Ctrl+" + key);
+                window.UpdateLayout();
+                Dispatcher.UIThread.RunJobs();
+                // The box's own error line says it; nothing else in the prompt repeats it.
+                Assert.Single(window.GetVisualDescendants().OfType<TextBlock>(),
+                    each => each.Text == "This is needed." && each.IsEffectivelyVisible);
+                window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+                await StartTests.Until(() => !open());
+            }
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
