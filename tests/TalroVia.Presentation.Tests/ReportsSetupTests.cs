@@ -952,4 +952,17 @@ public sealed class ReportsSetupTests
         Assert.Same(box, window.FocusManager!.GetFocusedElement());
         return Task.CompletedTask;
     });
+
+    [AvaloniaFact]
+    public Task A_setting_opened_from_the_settings_search_lights_up_on_its_page() => InShellAsync(800, async (_, shell, window) =>
+    {
+        shell.NavigateTo(NavigationDestination.SetupBusiness);
+        var search = (SettingsSearchViewModel)((Control)shell.SetupSearchSlot!).DataContext!;
+        search.Text = "Moving to another computer";
+        search.Open(search.Results.First(result => result.Hit.Entry.Id == "licence.moving"));
+        PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+        Border? Drawn(string id) => region.GetVisualDescendants().OfType<SettingRow>().FirstOrDefault(shown => shown.Row?.Id == id)?
+            .GetVisualDescendants().OfType<Border>().FirstOrDefault(border => border.Classes.Contains("setting-row"));
+        await StartTests.Until(() => Drawn("licence.moving")?.Background is not null, () => "the found row draws no highlight");
+    });
 }
