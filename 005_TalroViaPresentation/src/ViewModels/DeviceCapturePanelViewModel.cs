@@ -297,6 +297,8 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
     public string NoticeRest { get; private set; } = string.Empty;
     public InlineNoticeTone NoticeTone { get; private set; }
     public bool HasNotice => NoticeLead.Length > 0;
+    /// <summary>The form's status line, kept off when the notice already leads with the same words.</summary>
+    public bool ShowsFormStatus => FormRow is { HasStatus: true } row && row.StatusText != NoticeLead;
     public string NoticeAction { get; private set; } = string.Empty;
     public bool HasNoticeAction => NoticeAction.Length > 0;
 
@@ -1241,6 +1243,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
         foreach (var (row, _) in items)
             row.SetState(DeviceCaptureRowState.Unchecked, localiser.Text(AddDevicesStringKeys.StatusChecking),
                 StatusTone.Neutral);
+        Notify(nameof(ShowsFormStatus));
 
         // All rows' codes go in one call, in row order; the verdicts are split back by each row's
         // code count, so the order must be kept.
@@ -1532,6 +1535,7 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
         Notify(nameof(NoticeRest));
         Notify(nameof(NoticeTone));
         Notify(nameof(HasNotice));
+        Notify(nameof(ShowsFormStatus));
         Notify(nameof(NoticeAction));
         Notify(nameof(HasNoticeAction));
     }
