@@ -174,4 +174,66 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_sold_unit_taken_back_in_on_the_trade_in_form_says_coming_back_once()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(TalroVia.Application.Settings.SettingsCatalog.BuyFromCustomers.Id,
+                TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+            Guid galaxy = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Galaxy A15", UnitCode = "piece",
+                Price = Money.FromDecimal(30000m, host.BaseCurrency), SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone })).Result.ProductUid;
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Phone case", UnitCode = "piece", Price = Money.FromDecimal(100m, host.BaseCurrency), Barcode = "8964000123457", Type = ProductType.NonStocked });
+            await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(Guid.NewGuid(), host.Locations.ListOf(host.BranchUid).First().Uid,
+                [new TalroVia.Application.Inventory.DeviceIntakeRow(galaxy, [new DeviceCode("352099001761481", DeviceCodeKind.Imei)])], Reason: MovementReason.OpeningStock));
+            await host.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new OpenRegisterSession(host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.Customers);
+            shell.NavigateTo(NavigationDestination.Sales);
+            var view = Assert.IsType<TalroVia.Presentation.Sales.SalesView>(window.Content = shown.Last());
+            window.UpdateLayout();
+            view.OnPageShown(true);
+            var screen = (SalesViewModel)view.DataContext!;
+            IEnumerable<Avalonia.Visual> Under(Avalonia.Visual visual) => Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(visual);
+            async Task PayFor(string code)
+            {
+                screen.EntryText = code;
+                screen.Submit();
+                await StartTests.Until(() => screen.Lines.Count == 1);
+                screen.RequestCommand(SalesCommand.OpenPayment);
+                await StartTests.Until(() => screen.Payment is not null);
+                window.UpdateLayout();
+            }
+            // The phone is sold by its IMEI for cash; the next sale's payment is offered the same IMEI in trade.
+            await PayFor("352099001761481");
+            screen.Payment!.SelectMethod(screen.Payment.Methods.Single(each => each.Name == "Cash").Uid);
+            PaymentView paying = Under(view).OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
+            await PayFor("8964000123457");
+            var scan = (TradeInScanViewModel)Under(view).OfType<TradeInScanView>().Single().DataContext!;
+            scan.ScanField.Text = "352099001761481";
+            _ = scan.ScanAsync();
+            await StartTests.Until(() => screen.TradeInModal is { IsOpen: true, Panel.FormRow.State: DeviceCaptureRowState.ReceivedAgain });
+            var form = screen.TradeInModal!.Panel;
+            window.UpdateLayout();
+            var said = Under(view).OfType<TextBlock>().Where(text => text.IsEffectivelyVisible)
+                .SelectMany(text => text.Inlines is { Count: > 0 } runs ? runs.OfType<Avalonia.Controls.Documents.Run>().Select(run => run.Text) : [text.Text]);
+            Assert.Single(said, text => text == form.FormRow!.StatusText);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
