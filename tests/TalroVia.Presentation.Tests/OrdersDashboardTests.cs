@@ -120,63 +120,7 @@ public sealed class OrdersDashboardTests
     }
 
     [AvaloniaFact]
-    public async Task A_unit_in_stock_typed_on_the_trade_in_form_says_where_it_is_once()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(TalroVia.Application.Settings.SettingsCatalog.BuyFromCustomers.Id,
-                TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
-            Guid galaxy = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Galaxy A15", UnitCode = "piece",
-                Price = Money.FromDecimal(0m, host.BaseCurrency), SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone })).Result.ProductUid;
-            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Phone case", UnitCode = "piece", Price = Money.FromDecimal(100m, host.BaseCurrency), Barcode = "8964000123457", Type = ProductType.NonStocked });
-            host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, BranchCode = "MAIN",
-                DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockAdjustment, Prefix = "ADJ-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never });
-            await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(Guid.NewGuid(), host.Locations.ListOf(host.BranchUid).First().Uid,
-                [new TalroVia.Application.Inventory.DeviceIntakeRow(galaxy, [new DeviceCode("352099001761481", DeviceCodeKind.Imei)])], Reason: MovementReason.OpeningStock));
-            var (shown, shell, window) = StartTests.OpenShell(host);
-            shell.NavigateTo(NavigationDestination.Customers);
-            shell.NavigateTo(NavigationDestination.Sales);
-            var view = Assert.IsType<TalroVia.Presentation.Sales.SalesView>(window.Content = shown.Last());
-            window.UpdateLayout();
-            view.OnPageShown(true);
-            var screen = (SalesViewModel)view.DataContext!;
-            IEnumerable<Avalonia.Visual> Under(Avalonia.Visual visual) => Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(visual);
-            void Type(TextBox box, string code)
-            {
-                box.Focus();
-                Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, code);
-                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
-            }
-            Type(Under(Under(view).OfType<ProductSearchField>().Single()).OfType<TextBox>().Single(each => each.Name == "PART_Box"), "8964000123457");
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            screen.RequestCommand(SalesCommand.OpenPayment);
-            await StartTests.Until(() => screen.Payment is not null);
-            window.UpdateLayout();
-            Type(Under(Under(view).OfType<TradeInScanView>().Single()).OfType<TextBox>().First(), "356938035643809");
-            await StartTests.Until(() => screen.TradeInModal is { IsOpen: true });
-            await screen.TradeInModal!.Loading;
-            var form = screen.TradeInModal.Panel;
-            form.FormRow!.SerialField.Text = "352099001761481";
-            await form.JudgeAsync();
-            window.UpdateLayout();
-            var said = Under(view).OfType<TextBlock>().Where(text => text.IsEffectivelyVisible)
-                .SelectMany(text => text.Inlines is { Count: > 0 } runs ? runs.OfType<Avalonia.Controls.Documents.Run>().Select(run => run.Text) : [text.Text]);
-            Assert.Single(said, text => text == form.FormRow.Explanation);
-            window.Close();
-        }
-        finally
-        {
-            host.Dispose();
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_sold_unit_taken_back_in_on_the_trade_in_form_says_coming_back_once()
+    public async Task A_sold_unit_taken_back_in_and_a_unit_in_stock_typed_on_the_trade_in_form_are_each_said_once()
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
         try
@@ -189,7 +133,8 @@ public sealed class OrdersDashboardTests
                 Price = Money.FromDecimal(30000m, host.BaseCurrency), SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone })).Result.ProductUid;
             await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Phone case", UnitCode = "piece", Price = Money.FromDecimal(100m, host.BaseCurrency), Barcode = "8964000123457", Type = ProductType.NonStocked });
             await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(Guid.NewGuid(), host.Locations.ListOf(host.BranchUid).First().Uid,
-                [new TalroVia.Application.Inventory.DeviceIntakeRow(galaxy, [new DeviceCode("352099001761481", DeviceCodeKind.Imei)])], Reason: MovementReason.OpeningStock));
+                [new TalroVia.Application.Inventory.DeviceIntakeRow(galaxy, [new DeviceCode("352099001761481", DeviceCodeKind.Imei)]),
+                    new TalroVia.Application.Inventory.DeviceIntakeRow(galaxy, [new DeviceCode("356938035643809", DeviceCodeKind.Imei)])], Reason: MovementReason.OpeningStock));
             await host.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new OpenRegisterSession(host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty));
             var (shown, shell, window) = StartTests.OpenShell(host);
             shell.NavigateTo(NavigationDestination.Customers);
@@ -224,9 +169,14 @@ public sealed class OrdersDashboardTests
             await StartTests.Until(() => screen.TradeInModal is { IsOpen: true, Panel.FormRow.State: DeviceCaptureRowState.ReceivedAgain });
             var form = screen.TradeInModal!.Panel;
             window.UpdateLayout();
-            var said = Under(view).OfType<TextBlock>().Where(text => text.IsEffectivelyVisible)
+            IEnumerable<string?> Said() => Under(view).OfType<TextBlock>().Where(text => text.IsEffectivelyVisible)
                 .SelectMany(text => text.Inlines is { Count: > 0 } runs ? runs.OfType<Avalonia.Controls.Documents.Run>().Select(run => run.Text) : [text.Text]);
-            Assert.Single(said, text => text == form.FormRow!.StatusText);
+            Assert.Single(Said(), text => text == form.FormRow!.StatusText);
+            // The other unit, still in stock, typed in the form: where it is is said once, in the notice.
+            form.FormRow!.SerialField.Text = "356938035643809";
+            await form.JudgeAsync();
+            window.UpdateLayout();
+            Assert.Single(Said(), text => text == form.FormRow.Explanation);
             window.Close();
         }
         finally
