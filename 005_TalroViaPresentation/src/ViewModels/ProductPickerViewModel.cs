@@ -460,7 +460,7 @@ public sealed class ProductPickerViewModel : LocalisedViewModel
         PackHintText = PackHint();
         // Without a known total, the See All line uses its count-free wording.
         SeeAllText = TotalMatches is { } found
-            ? Localiser.Text(FindProductStringKeys.SeeAll, new Dictionary<string, string>(StringComparer.Ordinal)
+            ? Localiser.Plural(FindProductStringKeys.SeeAll, found, new Dictionary<string, string>(StringComparer.Ordinal)
                 { ["count"] = Formatter.Count(found) })
             : Localiser.Text(FindProductStringKeys.SeeAllUnknown);
 
