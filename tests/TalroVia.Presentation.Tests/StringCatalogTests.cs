@@ -2,6 +2,10 @@ using System.Collections;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using TalroVia.Application.Settings;
 using TalroVia.Domain.Finance;
 using TalroVia.Presentation.Localisation;
@@ -168,6 +172,69 @@ public sealed class StringCatalogTests
             Assert.NotEmpty(found);
             Assert.Empty(found.SelectMany(hit => new[] { hit.Label, hit.Entry.Explanation is { } why ? host.InterfaceLanguages.Text(why) : "" })
                 .Where(text => text.StartsWith('«')));
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>The label over the receipt design's paper width choice reads its text: the page binds Words[Width], filled from SetupReceiptStringKeys.All.</summary>
+    [AvaloniaFact]
+    public async Task The_receipt_design_labels_its_paper_width_choice()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.SetupReceiptDesign);
+            window.Content = shown[^1];
+            var page = Assert.IsType<TalroVia.Presentation.Features.ReceiptSettings.ReceiptDesignPageViewModel>(shown[^1].DataContext);
+            await page.LoadAsync();
+            window.UpdateLayout();
+            ComboBox widths = shown[^1].GetVisualDescendants().OfType<ComboBox>().Single(box => box.ItemsSource == page.Widths);
+            var above = ((Panel)widths.GetVisualParent()!).Children;
+            Assert.Equal("Paper width", Assert.IsType<TextBlock>(above[above.IndexOf(widths) - 1]).Text);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>The till's search counts a single hit in the singular on its See all line.</summary>
+    [AvaloniaFact]
+    public async Task The_till_search_counts_one_result_in_the_singular()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+                { Name = "Saffron Lassi", Price = TalroVia.Core.Monetary.Money.FromDecimal(180m, host.BaseCurrency), UnitCode = "piece" });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            // The shell ignores a move to the screen already selected: step away first.
+            shell.NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.Customers);
+            shell.NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.Sales);
+            var view = Assert.IsType<TalroVia.Presentation.Sales.SalesView>(shown[^1]);
+            window.Content = view;
+            window.UpdateLayout();
+            view.OnPageShown(true);
+            view.GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductSearchField>().Single()
+                .GetVisualDescendants().OfType<TextBox>().Single(box => box.Name == "PART_Box").Focus();
+            window.KeyTextInput("saffron");
+            var picker = Assert.IsType<TalroVia.Presentation.ViewModels.SalesViewModel>(view.DataContext).Picker;
+            await StartTests.Until(() => picker.HasSeeAll, () => picker.SeeAllText);
+            Assert.Equal("See 1 result", picker.SeeAllText);
+            window.Close();
             host.Dispose();
         }
         finally
