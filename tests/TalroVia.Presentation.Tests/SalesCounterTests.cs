@@ -188,6 +188,8 @@ public sealed class SalesCounterTests
             await screen.PerformHighlightedDiscountChoiceAsync();
             await StartTests.Until(() => !screen.TenderBillDiscountPromptOpen);
             Assert.Contains("90", screen.DominantTotals.Single().AmountText);
+            // The ladder names the bill discount as the invoice's, not as an item discount.
+            Assert.Contains("10", Assert.Single(screen.LadderTotals, row => row.Label == "Invoice discount").AmountText);
 
             screen.RequestCommand(SalesCommand.OpenPayment);
             await StartTests.Until(() => screen.Payment is not null);
@@ -1770,6 +1772,9 @@ public sealed class SalesCounterTests
                 await StartTests.Until(open, () => "Ctrl+" + key + " opened " + screen.CaptureKind);
                 window.UpdateLayout();
                 Dispatcher.UIThread.RunJobs();
+                // The price prompt's first two rows say what they set.
+                if (key == Key.P) Assert.Equal(2, window.GetVisualDescendants().OfType<TextBlock>()
+                    .Count(each => each.Text is "Set unit price" or "Set line total" && each.IsEffectivelyVisible));
                 window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
                 await StartTests.Until(refused, () => "Enter on the empty box was not refused after Ctrl+" + key);
                 window.UpdateLayout();

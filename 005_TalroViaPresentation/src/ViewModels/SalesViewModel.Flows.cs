@@ -708,6 +708,8 @@ public sealed partial class SalesViewModel
         SearchResultsHint = Localiser.Text(SalesEntryStringKeys.ResultsHint);
         EscKeyLabel = Localiser.Text(StringKeys.SalesKeyEscape);
         ModalCloseLabel = EscKeyLabel;
+        PriceSetUnitLabel = Localiser.Text(SalesEntryStringKeys.PriceSetUnit);
+        PriceSetTotalLabel = Localiser.Text(SalesEntryStringKeys.PriceSetTotal);
         PriceCancelLabel = Localiser.Text(SalesEntryStringKeys.PriceCancel);
         LineQuantityCancelLabel = Localiser.Text(SalesEntryStringKeys.LineQuantityCancel);
         CustomerPickerHeading = Localiser.Text(CustomersStringKeys.CounterHeading);
@@ -757,15 +759,16 @@ public sealed partial class SalesViewModel
         });
 
         var totals = cart.Totals;
-        Totals =
-        [
-            new TotalsRowViewModel(Localiser, Formatter, StringKeys.SalesTotalsSubtotal, totals.LineSubtotal, alwaysShown: true),
-            new TotalsRowViewModel(Localiser, Formatter, StringKeys.SalesTotalsItemDiscounts, totals.Discounts),
-            new TotalsRowViewModel(Localiser, Formatter, StringKeys.SalesTotalsTax, totals.Taxes),
-            new TotalsRowViewModel(Localiser, Formatter, StringKeys.SalesTotalsServiceCharge, totals.Charges),
-            new TotalsRowViewModel(Localiser, Formatter, StringKeys.SalesTotalsRoundOff, totals.RoundOff),
-            new TotalsRowViewModel(Localiser, Formatter, StringKeys.SalesTotalsTotal, totals.Total, alwaysShown: true, isDominant: true),
-        ];
+        var (itemDiscounts, invoiceDiscount) = cart.DiscountSplit();
+        Totals = BuildLadder(Localiser, Formatter, totals, new TotalsLadderParts
+        {
+            ItemDiscounts = itemDiscounts,
+            InvoiceDiscount = invoiceDiscount,
+            GroupDiscount = cart.GroupDiscount,
+            CustomerGroup = cart.CustomerGroup,
+            Promotions = cart.PromotionDiscount,
+            ServiceCharge = totals.Charges,
+        });
 
         ReconcileToolbar();
         ReconcileLines();
