@@ -1772,9 +1772,14 @@ public sealed class SalesCounterTests
                 await StartTests.Until(open, () => "Ctrl+" + key + " opened " + screen.CaptureKind);
                 window.UpdateLayout();
                 Dispatcher.UIThread.RunJobs();
-                // The price prompt's first two rows say what they set.
-                if (key == Key.P) Assert.Equal(2, window.GetVisualDescendants().OfType<TextBlock>()
-                    .Count(each => each.Text is "Set unit price" or "Set line total" && each.IsEffectivelyVisible));
+                // The price prompt's first two rows say what they set, and the one Enter runs is marked.
+                if (key == Key.P)
+                {
+                    var rows = window.GetVisualDescendants().OfType<TextBlock>()
+                        .Where(each => each.Text is "Set unit price" or "Set line total" && each.IsEffectivelyVisible).ToList();
+                    Assert.Equal(2, rows.Count);
+                    Assert.NotNull(Assert.IsType<Border>(rows[0].Parent).Background);
+                }
                 window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
                 await StartTests.Until(refused, () => "Enter on the empty box was not refused after Ctrl+" + key);
                 window.UpdateLayout();
