@@ -152,7 +152,18 @@ public sealed class SqliteSerialStore : ISerialStore, ISerialSaleLookup, IUnitRo
                 raw.sqlite3_column_type(statement, 9) == raw.SQLITE_NULL
                     ? null
                     : DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(statement, 9))));
-        return rows.Count == 0 ? null : rows[0];
+        if (rows.Count == 0)
+        {
+            return null;
+        }
+
+        // Bought from a customer when its supplier is a customer seller, as the sale's own check reads it.
+        return rows[0] with
+        {
+            BoughtFromCustomer = rows[0].SupplierUid is { } supplier && CatalogRead.Count(connection,
+                "SELECT COALESCE(customer_seller, 0) FROM supplier WHERE uid = ?1;",
+                statement => SecurityRowStamp.BindUid(statement, 1, supplier)) == 1,
+        };
     }
 
     /// <summary>

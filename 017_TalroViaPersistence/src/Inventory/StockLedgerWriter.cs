@@ -161,6 +161,12 @@ public sealed class StockLedgerWriter
                 valuation = ReadPosition(connection, request.ProductUid, request.LocationUid, stocked.BaseUnit);
             }
 
+            // An issue naming its unit and carrying no cost takes that unit's own cost.
+            if (request is { Direction: MovementDirection.Decrease, SerialUid: { } unit, UnitCost: null, ExactCostEffect: null })
+            {
+                request = request with { UnitCost = SqliteSerialStore.FindWithin(connection, unit, currency)?.Cost };
+            }
+
             var change = Value(valuation, request, stocked);
             running[key] = change.Result;
             var entry = new StockLedgerEntry(

@@ -1,3 +1,4 @@
+using TalroVia.Application.Finance;
 using TalroVia.Application.Inventory;
 using TalroVia.Application.Numbering;
 using TalroVia.Application.Payments;
@@ -18,6 +19,7 @@ using TalroVia.Domain.Procurement;
 using TalroVia.Persistence.Audit;
 using TalroVia.Persistence.Engine;
 using TalroVia.Persistence.Finalisation;
+using TalroVia.Persistence.Finance;
 using TalroVia.Persistence.Inventory;
 using TalroVia.Persistence.Procurement;
 using TalroVia.Persistence.Startup;
@@ -126,7 +128,8 @@ public sealed class TradeInSaleTests
 
             Assert.Equal(SaleFinalisationVerdict.Completed, result.Verdict);
             Serial taken = new SqliteSerialStore(writer, shop.Clock, Currency.Pkr).FindByCode("356938035643809")!;
-            Assert.Equal((SerialState.InStock, shop.Shelf, shop.Phone.Uid), (taken.State, taken.LocationUid, taken.ProductUid));
+            // Read as bought from a customer, so the till's entry refuses it until it has its own price.
+            Assert.Equal((SerialState.InStock, shop.Shelf, shop.Phone.Uid, true), (taken.State, taken.LocationUid, taken.ProductUid, taken.BoughtFromCustomer));
             Assert.Equal(Quantity.FromDecimal(1m, shop.Stocked.Find(shop.Phone.Uid)!.Value.BaseUnit),
                 Assert.Single(new SqliteStockLedgerStore(writer, shop.Stocked, Currency.Pkr).PositionsOf(shop.Phone.Uid)).OnHand);
             // The bill the phone came in on is settled by what the sale took for it, so the seller is owed nothing.
@@ -177,6 +180,60 @@ public sealed class TradeInSaleTests
                 [shop.Tender(1, Guid.NewGuid(), "On account", PaymentBehaviourClass.CreditOnAccount, total, 1100)]), shop.Cashier);
 
             Assert.Equal(SaleFinalisationVerdict.RefusedCreditBlocked, result.Verdict);
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task A_phone_taken_in_and_sold_again_leaves_stock_at_its_take_in_value_and_the_device_books_agree()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "talrovia-resale-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Shop shop = await Shop.OpenAsync(folder, new CreditTerms(null, 0, null, false));
+            using LaunchResult launch = shop.Launch;
+            DatastoreWriter writer = launch.Writer!;
+            Func<TimeConfidence> trusted = () => TimeConfidence.Trusted;
+            SupplierPaymentService payments = new(writer, shop.Series, new SqliteSupplierStore(writer, shop.Ids, shop.Clock, trusted, launch.DeviceOrdinal),
+                new OperationJournal(new WriterOperationStore(writer), shop.Ids), shop.Oplog(), shop.Clock, trusted, shop.Ids, shop.Calendar,
+                Currency.Pkr, launch.SystemBranchUid, null, launch.DeviceOrdinal);
+            SaleTradeIns buyer = new(writer, shop.Series, payments, shop.Ids, shop.Clock, trusted, shop.Calendar, Currency.Pkr,
+                launch.SystemBranchUid, launch.DeviceOrdinal, shop.Stocked, shop.Oplog());
+            TradeInSettlement Phone(string imei, decimal value) => new(new TradeInEntry(shop.Phone.Uid, new DeviceUnitEntry(
+                [new DeviceCode(imei, DeviceCodeKind.Imei)], DeviceCondition.Used), shop.Bilal.Uid, "", Rs(value), null, "Used phone"), Rs(value), Rs(0m), null!);
+            // Two phones taken in at 300 and 500, so the model's average (400) is not the first one's own value.
+            await shop.Finaliser(null, () => buyer).FinaliseAsync(shop.TwoBags(total =>
+                [shop.Tender(1, TradeInTender.MethodUid, "Trade-in", TradeInTender.Class, Rs(300m), TradeInTender.AccountCode),
+                 shop.Tender(2, TradeInTender.MethodUid, "Trade-in", TradeInTender.Class, Rs(500m), TradeInTender.AccountCode),
+                 shop.Tender(3, Guid.NewGuid(), "Cash", PaymentBehaviourClass.Cash, total - Rs(800m), 1000)],
+                [Phone("356938035643809", 300m), Phone("490154203237518", 500m)]), shop.Cashier);
+            SqliteSerialStore serials = new(writer, shop.Clock, Currency.Pkr);
+            Serial taken = serials.FindByCode("356938035643809")!;
+            serials.Update(taken with { SellingPrice = Rs(450m) });
+
+            SalesCart cart = new(Currency.Pkr, "Walk-in", new UnknownCartStockAdvisor());
+            cart.Add(new CartAddRequest
+            {
+                ProductUid = shop.Phone.Uid, ProductName = shop.Phone.Name, UnitPrice = Rs(450m), SerialUid = taken.Uid, SerialNo = taken.SerialNo,
+                Quantity = Quantity.FromDecimal(1m, shop.Stocked.Find(shop.Phone.Uid)!.Value.BaseUnit),
+            });
+            OpenOperation operation = new OperationJournal(new WriterOperationStore(writer), shop.Ids).Open(launch.DeviceOrdinal, OplogEntityKind.Sale, shop.Clock.Effective);
+            SaleFinalisationResult resold = await shop.Finaliser(null, () => buyer).FinaliseAsync(new SaleDraft
+            {
+                Lines = cart.DraftLines(), CartTotals = cart.Totals, LocationUid = shop.Shelf, BranchUid = launch.SystemBranchUid, CashierName = "Ayesha",
+                Payment = PaymentComposition.Create(operation, cart.Totals,
+                    [shop.Tender(1, Guid.NewGuid(), "Cash", PaymentBehaviourClass.Cash, cart.Totals.Total, 1000)], Rs(0m), Rs(0m), opensDrawer: true),
+            }, shop.Cashier);
+
+            Assert.Equal(SaleFinalisationVerdict.Completed, resold.Verdict);
+            StockLedgerEntry sold = Assert.Single(new SqliteStockLedgerStore(writer, shop.Stocked, Currency.Pkr)
+                .Read(new StockLedgerQuery(SerialUid: taken.Uid, Reason: MovementReason.Sale)));
+            Assert.Equal(Rs(300m), sold.UnitCostApplied);
+            Assert.DoesNotContain(new SqliteBooksIntegrity(writer).Run(BooksCheckTrigger.OnDemand).Findings,
+                finding => finding.Discrepancy == BooksDiscrepancy.DeviceStockDisagreesWithUnits);
         }
         finally
         {
