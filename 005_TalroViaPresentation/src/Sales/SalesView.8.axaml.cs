@@ -24,6 +24,24 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         }
     }
 
+    /// <summary>A refused line's fix: a device with no price opens its card, a product its page.</summary>
+    private void OnRefusedLineAction(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: int key } && DataContext is SalesViewModel screen)
+        {
+            screen.RunRefusedAction(key);
+        }
+    }
+
+    /// <summary>Lets a refused line go.</summary>
+    private void OnRefusedLineRemoved(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: int key } && DataContext is SalesViewModel screen)
+        {
+            screen.RemoveRefusedRow(key);
+        }
+    }
+
     private void OnCustomerQuickAddRowPressed(object? sender, PointerPressedEventArgs e)
     {
         if (DataContext is SalesViewModel screen)
