@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -16,6 +17,12 @@ public sealed partial class SettingsSearchView : UserControl
         DataContext = model;
         // Coming back to the box shows the results again while the text is still there.
         SearchBox.GotFocus += (_, _) => model.Reopen();
+        // The row the arrow keys chose is scrolled into the list's view.
+        model.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(SettingsSearchViewModel.SelectedIndex))
+                ResultsList.ContainerFromIndex(model.SelectedIndex)?.BringIntoView();
+        };
     }
 
     // XAML-preview constructor.
@@ -49,6 +56,13 @@ public sealed partial class SettingsSearchView : UserControl
 
     /// <summary>The setup search key puts the keyboard in the box; true when it was that key.</summary>
     public bool FocusOnKey(KeyEventArgs e) => Model is { } model && model.PageKeys.Matches(SalesCommand.SetupSearch, e) && SearchBox.Focus();
+
+    /// <summary>Keeps the results card to the room under the box in the window, so the list drops under the box and scrolls.</summary>
+    private void OnResultsOpened(object? sender, EventArgs e)
+    {
+        if (TopLevel.GetTopLevel(SearchBox) is { } top && SearchBox.TranslatePoint(new Point(0, SearchBox.Bounds.Height), top) is { } under)
+            ResultsCard.MaxHeight = Math.Max(0, top.ClientSize.Height - under.Y);
+    }
 
     private void OnClear(object? sender, RoutedEventArgs e) => Model?.Clear();
 
