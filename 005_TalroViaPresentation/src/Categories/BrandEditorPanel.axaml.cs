@@ -23,6 +23,9 @@ public sealed partial class BrandEditorPanel : UserControl
     /// <summary>Puts the cursor in the name box when the editor opens, once the box is laid out.</summary>
     public void FocusName() => Avalonia.Threading.Dispatcher.UIThread.Post(() => BrandNameBox.Focus(), Avalonia.Threading.DispatcherPriority.Loaded);
 
+    /// <summary>The form's × and Escape close it, as the page's Close does.</summary>
+    private void OnBrandDismiss(object? sender, RoutedEventArgs e) => Model?.CloseBrandDialog();
+
     private void OnBrandSave(object? sender, RoutedEventArgs e)
     {
         // The save task is handed to Observe instead of awaited, so the click handler stays
