@@ -45,6 +45,11 @@ public sealed partial class CustomersViewModel
         if (!IsFormShowing)
             return false;
 
+        // A name or phone the form refuses stops the save with its message; advice (a number not shaped as a
+        // Pakistani mobile) does not.
+        if (Form.NameField.Check().Blocks | Form.PhoneField.Check().Blocks)
+            return false;
+
         // An owing answer needs its amount before anything is saved.
         Money opening = default;
         bool owing = Form.IsOpeningAmountVisible;
