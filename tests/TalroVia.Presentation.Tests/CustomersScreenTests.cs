@@ -54,6 +54,10 @@ public sealed class CustomersScreenTests
 
             screen.BeginCreate();
             screen.Form.NameField.Text = "Ayesha Khan";
+            // A phone of 17 digits is refused on Save with its message; the single row read below shows it stored nothing.
+            screen.Form.PhoneField.Text = "03001234567890123";
+            Assert.False(await screen.SaveAsync());
+            Assert.Equal("Enter a phone number.", screen.Form.PhoneField.Message);
             screen.Form.PhoneField.Text = "0300 1234567";
             Assert.True(await screen.SaveAsync());
 

@@ -746,6 +746,18 @@ public sealed class ProductsStockTests
         var editor = view.GetVisualDescendants().OfType<TalroVia.Presentation.Categories.CategoryEditorPanel>().Single();
         Assert.NotNull(Assert.IsType<Border>(editor.GetVisualParent()).Background);
         page.CloseEditor();
+        // The brand form's × and Escape close it, as the page's Close does.
+        page.BeginNewBrand();
+        shop.Window.UpdateLayout();
+        var brandForm = view.GetVisualDescendants().OfType<TalroVia.Presentation.Categories.BrandEditorPanel>().Single();
+        brandForm.GetVisualDescendants().OfType<Button>().Single(button => button.Content as string == "✕").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.False(page.IsBrandOpen);
+        page.BeginNewBrand();
+        shop.Window.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+        brandForm.GetVisualDescendants().OfType<TextBox>().First().Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Escape, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Escape, null);
+        Assert.False(page.IsBrandOpen);
         page.BeginNewBrand();
         page.BrandName = "National";
         shop.Window.UpdateLayout();

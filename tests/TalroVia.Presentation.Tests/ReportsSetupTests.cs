@@ -965,4 +965,28 @@ public sealed class ReportsSetupTests
             .GetVisualDescendants().OfType<Border>().FirstOrDefault(border => border.Classes.Contains("setting-row"));
         await StartTests.Until(() => Drawn("licence.moving")?.Background is not null, () => "the found row draws no highlight");
     });
+
+    [AvaloniaFact]
+    public Task The_settings_search_list_stays_under_its_box_inside_the_window_and_marks_the_arrowed_row() => InShellAsync(600, async (_, shell, window) =>
+    {
+        shell.NavigateTo(NavigationDestination.SetupBusiness);
+        var view = (SettingsSearchView)shell.SetupSearchSlot!;
+        TextBox box = view.FindControl<TextBox>("SearchBox")!;
+        Border card = view.FindControl<Border>("ResultsCard")!;
+        Dispatcher.UIThread.RunJobs();
+        box.Focus();
+        window.KeyTextInput("receipt");
+        await StartTests.Until(() => { TopLevel.GetTopLevel(card)?.UpdateLayout(); return card.IsEffectivelyVisible && card.Bounds.Height > 0; }, () => "no results card");
+        Assert.Equal(SettingsSearchViewModel.MaximumResults, ((SettingsSearchViewModel)view.DataContext!).Results.Count);
+        // The card drops under the box and ends inside the window; the list scrolls in it.
+        int OnScreen(Avalonia.Visual visual, double y) => Avalonia.VisualExtensions.PointToScreen(visual, new Avalonia.Point(0, y)).Y;
+        Assert.Equal(OnScreen(box, box.Bounds.Height), OnScreen(card, 0));
+        Assert.True(OnScreen(card, card.Bounds.Height) <= OnScreen(window, window.ClientSize.Height));
+        ScrollViewer list = card.GetVisualDescendants().OfType<ScrollViewer>().Single();
+        Assert.True(list.Extent.Height > list.Viewport.Height);
+        // Down marks the second row.
+        window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+        ItemsControl rows = view.FindControl<ItemsControl>("ResultsList")!;
+        Assert.Equal([false, true], Enumerable.Range(0, 2).Select(row => rows.ContainerFromIndex(row)!.GetVisualDescendants().OfType<Button>().First().Classes.Contains("selected")));
+    });
 }
