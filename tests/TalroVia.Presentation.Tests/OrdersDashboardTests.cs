@@ -109,6 +109,10 @@ public sealed class OrdersDashboardTests
             window.Content = shown.Last();
             var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shown.Last().DataContext);
             await StartTests.Until(() => payments.Rows.Any(row => row.Method == "Trade in"), () => string.Join(", ", payments.Rows.Select(row => row.Method)));
+            // What the sale took is part of the bill; the payout that finishes it says so.
+            SupplierPaymentListRowViewModel taken = payments.Rows.Single(row => row.Method == "Trade in");
+            string bill = taken.Cleared.Split(' ').Single(word => word.Contains('-'));
+            Assert.Equal(("Part of " + bill, "Paid " + bill + " in full"), (taken.Cleared, payments.Rows.Single(row => row != taken && row.Cleared.Contains(bill)).Cleared));
             window.Close();
         }
         finally
@@ -162,6 +166,11 @@ public sealed class OrdersDashboardTests
             await StartTests.Until(() => screen.IsCompletionOpen);
             screen.RequestCommand(SalesCommand.NewSale);
             await StartTests.Until(() => !screen.IsCompletionOpen && screen.Lines.Count == 0);
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.CustomerQuickAddName = "Farhan Malik";
+            await screen.CreateCustomerFromSearchAsync();
+            await StartTests.Until(() => screen.CustomerName == "Farhan Malik", () => screen.CustomerName);
             await PayFor("8964000123457");
             var scan = (TradeInScanViewModel)Under(view).OfType<TradeInScanView>().Single().DataContext!;
             scan.ScanField.Text = "352099001761481";
@@ -177,6 +186,26 @@ public sealed class OrdersDashboardTests
             await form.JudgeAsync();
             window.UpdateLayout();
             Assert.Single(Said(), text => text == form.FormRow.Explanation);
+            // A new phone's number typed first, then the sold unit's IMEI taken back in: the unit keeps its own number and codes.
+            form.FormRow.SecondField.Text = string.Empty;
+            form.FormRow.SerialField.Text = "354127093318643";
+            form.FormRow.SecondField.Text = "352099001761481";
+            await form.JudgeAsync();
+            form.TakeNoticeAction();
+            var modal = screen.TradeInModal!;
+            form.FormRow.LocksCleared = true;
+            modal.CnicField.Text = "35202-7788990-3";
+            modal.ValueField.Text = "60";
+            await StartTests.Until(() => modal.CanAccept, () => modal.Reason);
+            await modal.AcceptAsync();
+            window.UpdateLayout();
+            screen.Payment!.SelectMethod(screen.Payment.Methods.Single(each => each.Name == "Cash").Uid);
+            paying = Under(view).OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen, () => screen.Payment?.Refusal ?? string.Empty);
+            var unit = host.SerialRecords.FindByCode("352099001761481")!;
+            Assert.Equal(("352099001761481", "352099001761481"), (unit.SerialNo, string.Join(", ", unit.Codes.Select(code => code.Code))));
             window.Close();
         }
         finally

@@ -688,6 +688,8 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
             return;
         }
 
+        // A customer's unit comes back with its own codes; a number typed for another phone leaves the row.
+        if (FromCustomer) FillCodes(row, device.Codes);
         // The unit's codes are remembered so the take-back holds only while one of them is still
         // typed.
         row.SetReadmit(device.Uid);
@@ -985,14 +987,10 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
             own(Rows[n]).Text = string.Empty;
     }
 
-    /// <summary>
-    /// Fills a row from an existing entry: its codes split between the serial and second boxes,
-    /// its battery, note, prices and facts, its condition where it differs from the line's, and
-    /// the unit it takes back in, if any.
-    /// </summary>
-    private void Fill(DeviceCaptureRowViewModel row, DeviceUnitEntry entry)
+    /// <summary>Puts codes in a row's boxes, split between the serial and second boxes.</summary>
+    private void FillCodes(DeviceCaptureRowViewModel row, IReadOnlyList<DeviceCode> codes)
     {
-        var ordered = entry.Codes.ToArray();
+        var ordered = codes.ToArray();
         var serials = ordered.Where(code =>
             code.Kind == DeviceCodeKind.SerialNumber || !CarriesTheSecondColumn(code)).ToArray();
         var seconds = ordered.Where(code =>
@@ -1003,6 +1001,16 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
             serials = new[] { seconds[0] };
         row.SerialField.Text = string.Join(", ", serials.Select(code => code.Code));
         row.SecondField.Text = string.Join(", ", seconds.Select(code => code.Code));
+    }
+
+    /// <summary>
+    /// Fills a row from an existing entry: its codes split between the serial and second boxes,
+    /// its battery, note, prices and facts, its condition where it differs from the line's, and
+    /// the unit it takes back in, if any.
+    /// </summary>
+    private void Fill(DeviceCaptureRowViewModel row, DeviceUnitEntry entry)
+    {
+        FillCodes(row, entry.Codes);
         row.BatteryField.Text = entry.BatteryHealthPercent is { } health
             ? formatter.Count(health) : string.Empty;
         row.CyclesField.Text = entry.BatteryCycleCount is { } cycles

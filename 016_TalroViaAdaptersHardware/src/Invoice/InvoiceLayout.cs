@@ -197,9 +197,14 @@ public static class InvoiceLayout
                 rightY += 16;
                 foreach (var payment in document.Payments)
                 {
-                    Text(Right - half, rightY, payment.Label, 9, InvoiceFont.Regular, InvoiceColour.Ink);
+                    // The label wraps in what the value beside it leaves of the half.
                     TextRight(Right, rightY, payment.Value, 9, InvoiceFont.Bold, InvoiceColour.Ink);
-                    rightY += 13;
+                    var valueWidth = payment.Value.Length == 0 ? 0 : Measure(payment.Value, 9, InvoiceFont.Bold) + 8;
+                    foreach (var line in Wrap(payment.Label, 9, InvoiceFont.Regular, half - valueWidth))
+                    {
+                        Text(Right - half, rightY, line, 9, InvoiceFont.Regular, InvoiceColour.Ink);
+                        rightY += 13;
+                    }
                 }
             }
 

@@ -51,7 +51,7 @@ public sealed class SaleTradeIns : ISaleTradeIns
     private readonly OplogWriter oplog;
 
     // What Prepare read for this sale, for the write calls of the same sale.
-    private readonly Dictionary<Guid, (Serial? Before, SellerSnapshot Seller, SupplierPaymentService.PaymentAtSave? Payout)> read = [];
+    private readonly Dictionary<Guid, (Serial? Before, SellerSnapshot Seller, SupplierPaymentService.PaymentAtSave? Payout, Guid? SettlementUid)> read = [];
     private NumberingSeries billNumbers = null!;
     private Guid billSeriesUid;
     private NumberingSeriesDefinition settlementSeries = null!;
@@ -129,6 +129,8 @@ public sealed class SaleTradeIns : ISaleTradeIns
                 statement => SecurityRowStamp.BindUid(statement, 1, seller.CustomerUid),
                 statement => (Guid?)ProcurementRead.Uid(statement, 0)));
             SupplierPaymentService.PaymentAtSave? payout = null;
+            // The settlement's uid is taken before the payout's, so the payout that finishes the bill reads as the later payment.
+            Guid? settlementUid = settlement.Applied.ScaledUnits > 0 ? ids.NewId() : null;
             var supplierUid = linked ?? CustomerSellerIdentity.SupplierUidOf(seller.CustomerUid);
             if (settlement.Payout.ScaledUnits > 0)
             {
@@ -148,7 +150,7 @@ public sealed class SaleTradeIns : ISaleTradeIns
             var serialUid = before?.Uid ?? ids.NewId();
             var item = new PlannedTradeIn(ids.NewId(), position, settlement, serialUid, billUid,
                 before is null ? null : TradeInUnitBefore.Write(before));
-            read[item.TradeInUid] = (before, seller, payout);
+            read[item.TradeInUid] = (before, seller, payout, settlementUid);
             items.Add(item);
             sellers.Add(new SellerPlan(ids.NewId(), billUid, seller.CustomerUid, supplierUid,
                 linked is null ? CustomerSellerIdentity.LinkUidOf(seller.CustomerUid) : null));
@@ -169,7 +171,7 @@ public sealed class SaleTradeIns : ISaleTradeIns
         {
             var item = trades.Items[index];
             var seller = trades.Sellers[index];
-            var (before, snapshot, _) = read[item.TradeInUid];
+            var (before, snapshot, _, _) = read[item.TradeInUid];
             var rows = new List<FinalisationRow>();
             // The customer becomes a supplier once; a link made by an earlier trade-in stands.
             if (seller.LinkUid is { } linkUid && CatalogRead.Count(connection, "SELECT count(*) FROM party_link WHERE uid = ?1;",
@@ -195,7 +197,7 @@ public sealed class SaleTradeIns : ISaleTradeIns
                 device.MinPrice, device.Facts, item.Settlement.Entry.Value, ReceivedAt: context.Timestamps.OccurredAtUtc);
             rows.AddRange(before is null
                 ? SqliteSerialStore.InsertRows(unit, context.Timestamps.OccurredAtUtc.ToUnixTimeSeconds())
-                : SqliteSerialStore.ReadmitRows(unit with { Codes = before.Codes },
+                : SqliteSerialStore.ReadmitRows(unit with { SerialNo = before.SerialNo, Codes = before.Codes },
                     [.. device.Codes.Where(code => before.Codes.All(held => held.Code != code.Code))], before.Codes.Count));
             foreach (var row in rows)
             {
@@ -215,7 +217,7 @@ public sealed class SaleTradeIns : ISaleTradeIns
         {
             var item = trades.Items[index];
             var seller = trades.Sellers[index];
-            var (_, snapshot, payout) = read[item.TradeInUid];
+            var (_, snapshot, payout, settlementUid) = read[item.TradeInUid];
             var entry = item.Settlement.Entry;
             var value = entry.Value;
             var number = allocator.Allocate(billNumbers, instant.OccurredAtUtc, calendar);
@@ -239,7 +241,6 @@ public sealed class SaleTradeIns : ISaleTradeIns
                 deviceOrdinal, instant.OccurredAtUtc.ToUnixTimeMilliseconds() * 1000);
 
             // What the sale took for the device settles the bill; the rest goes back to the seller as a payout.
-            Guid? settlementUid = item.Settlement.Applied.ScaledUnits > 0 ? ids.NewId() : null;
             if (settlementUid is { } settled)
             {
                 rows.AddRange(payments.TradeInSettlementRows(connection, instant, context.UserUid, seller.SupplierUid,

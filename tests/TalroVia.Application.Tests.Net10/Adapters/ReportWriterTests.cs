@@ -1,5 +1,7 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using TalroVia.Adapters.Hardware.Invoice;
+using TalroVia.Application.Printing;
 using TalroVia.Application.Reporting;
 using TalroVia.Reporting;
 
@@ -43,5 +45,23 @@ public sealed class ReportWriterTests
         Assert.Contains("%%EOF", text);
         Assert.Contains("(Sales by day)", text);
         Assert.Contains("(2 Mar ", text);
+    }
+
+    [Fact]
+    public void An_invoice_payment_row_keeps_its_label_off_its_value_and_its_device_line_inside_the_page()
+    {
+        InvoiceDocument invoice = new()
+        {
+            DocumentUid = Guid.NewGuid(), BusinessNumber = string.Empty, Title = "Invoice", SellerName = "Corner Mart", BillToHeading = "Bill to",
+            BillToName = "Farhan Malik", PaymentsHeading = "Payments", Columns = new InvoiceColumns("#", "Item", "Qty", "Price", "Amount"),
+            Payments = [new InvoiceField("Samsung Galaxy A15 128GB taken in toward this sale", "Rs. -19,800.00"),
+                new InvoiceField("Serial number 352099001761481 · IMEI 352099001761481 · Used · Battery health 87%", string.Empty)],
+        };
+
+        List<InvoiceTextMark> marks = [.. InvoiceLayout.Paginate(invoice)[0].Marks.OfType<InvoiceTextMark>()];
+        double End(InvoiceTextMark mark) => mark.X + InvoiceLayout.Measure(mark.Text, mark.Size, mark.Font);
+        InvoiceTextMark value = marks.Single(mark => mark.Text == "Rs. -19,800.00");
+        Assert.All(marks.Where(mark => mark.Baseline == value.Baseline && mark != value), mark => Assert.True(End(mark) < value.X, mark.Text));
+        Assert.All(marks, mark => Assert.True(End(mark) <= InvoiceLayout.PageWidth - 40, mark.Text));
     }
 }
