@@ -44,19 +44,32 @@ public static class ReceiptComposer
         var design = styling?.Design ?? ReceiptDesign.Classic;
         var elements = new List<ReceiptElement>();
 
+        // The receipt's own code keeps to the design; an authority's code prints whatever the design says.
+        var showsCode = ReceiptStyles.Offers(design.Style, ReceiptSection.Code);
+        var beside = showsCode ? ReceiptCodes.WithNumber(design) : null;
         Letterhead(elements, primary, businessName, logo, businessAddress, businessPhone, styling, design);
         elements.Add(new ReceiptRule());
-        Facts(elements, primary, formats, document, marker, styling, design);
+        Facts(elements, primary, formats, document, marker, styling, design, beside, qr);
         elements.Add(new ReceiptRule());
+        var from = elements.Count;
         Lines(elements, primary, formats, document, showsBatch || design.ShowBatch, styling, design);
+        Framed(elements, design, from);
         elements.Add(new ReceiptRule());
+        from = elements.Count;
         Totals(elements, primary, formats, document, spellsTotal, design);
+        Framed(elements, design, from);
         Payments(elements, primary, formats, document, design);
 
-        if (qr is not null)
+        if (qr is not null && (showsCode && ReceiptCodes.QrAtEnd(design) || qr.Kind != ReceiptQrKind.SelfVerifiable && beside != ReceiptCodeKind.Qr))
         {
             elements.Add(new ReceiptBlank());
             elements.Add(qr);
+        }
+
+        if (showsCode && ReceiptCodes.BarcodeAtEnd(design))
+        {
+            elements.Add(new ReceiptBlank());
+            elements.Add(new ReceiptBarcode(document.BusinessNumber, Domain.Catalog.BarcodeSymbology.Code128));
         }
 
         Footer(elements, primary, second, styling, design);
@@ -198,11 +211,14 @@ public static class ReceiptComposer
     private static void Letterhead(List<ReceiptElement> elements, ILocaliser localiser, string businessName,
         MonochromeBitmap? logo, string address, string phone, ReceiptStyling? styling, ReceiptDesign design)
     {
-        if (design.ShowLogo && logo is not null)
+        if (design.ShowLogo && logo is not null && ReceiptStyles.Offers(design.Style, ReceiptSection.Logo))
         {
             elements.Add(new ReceiptImage(logo, design.LogoAlignment));
         }
 
+        // Only Standard and Tax column size the name and print its line; Boxed and Compact print it bold on one line, Minimal plain.
+        var sized = design.Style is ReceiptStyle.Standard or ReceiptStyle.TaxColumn;
+        var from = elements.Count;
         if (design.ShowName)
         {
             // The name drawn in the shop's own face when there is one, else as the printer's text.
@@ -213,10 +229,11 @@ public static class ReceiptComposer
             else if (businessName.Trim().Length > 0)
             {
                 elements.Add(new ReceiptText(businessName.Trim(), ReceiptAlignment.Centre,
-                    design.NameLarge ? ReceiptEmphasis.BoldDoubleHeight : design.NameBold ? ReceiptEmphasis.Bold : ReceiptEmphasis.Normal));
+                    !sized ? design.Style == ReceiptStyle.Minimal ? ReceiptEmphasis.Normal : ReceiptEmphasis.Bold
+                    : design.NameLarge ? ReceiptEmphasis.BoldDoubleHeight : design.NameBold ? ReceiptEmphasis.Bold : ReceiptEmphasis.Normal));
             }
 
-            if (design.NameLine.Trim().Length > 0)
+            if (sized && design.NameLine.Trim().Length > 0)
             {
                 elements.Add(new ReceiptText(design.NameLine.Trim(), ReceiptAlignment.Centre));
             }
@@ -227,38 +244,45 @@ public static class ReceiptComposer
             elements.Add(new ReceiptImage(urdu));
         }
 
-        if (design.ShowAddress)
+        Framed(elements, design, from);
+        // Compact prints the address and phone on one line, and the tax numbers on one line.
+        var compact = design.Style == ReceiptStyle.Compact;
+        var lines = new List<string>();
+        if (design.ShowAddress && ReceiptStyles.Offers(design.Style, ReceiptSection.Address))
         {
             if (address.Trim().Length > 0)
             {
-                elements.Add(new ReceiptText(address.Trim(), ReceiptAlignment.Centre));
+                lines.Add(address.Trim());
             }
 
             if (phone.Trim().Length > 0)
             {
-                elements.Add(new ReceiptText(WithValue(localiser.Text(PrintingStringKeys.Phone, Args(("phone", phone.Trim()))), phone.Trim()), ReceiptAlignment.Centre));
+                lines.Add(WithValue(localiser.Text(PrintingStringKeys.Phone, Args(("phone", phone.Trim()))), phone.Trim()));
             }
         }
 
+        OneLineWhenCompact(elements, lines, compact);
         if (design.ShowTaxNumbers && styling is not null)
         {
             if (styling.NationalTaxNumber.Trim().Length > 0)
             {
-                elements.Add(new ReceiptText(WithValue(localiser.Text(ReceiptDesignPrintingKeys.NationalTaxNumber,
-                    Args(("number", styling.NationalTaxNumber.Trim()))), styling.NationalTaxNumber.Trim()), ReceiptAlignment.Centre));
+                lines.Add(WithValue(localiser.Text(ReceiptDesignPrintingKeys.NationalTaxNumber,
+                    Args(("number", styling.NationalTaxNumber.Trim()))), styling.NationalTaxNumber.Trim()));
             }
 
             if (styling.SalesTaxNumber.Trim().Length > 0)
             {
-                elements.Add(new ReceiptText(WithValue(localiser.Text(ReceiptDesignPrintingKeys.SalesTaxNumber,
-                    Args(("number", styling.SalesTaxNumber.Trim()))), styling.SalesTaxNumber.Trim()), ReceiptAlignment.Centre));
+                lines.Add(WithValue(localiser.Text(ReceiptDesignPrintingKeys.SalesTaxNumber,
+                    Args(("number", styling.SalesTaxNumber.Trim()))), styling.SalesTaxNumber.Trim()));
             }
 
             var registration = TaxRegistrationText(localiser, styling.TaxCountry);
             if (registration.Length > 0)
             {
-                elements.Add(new ReceiptText(registration, ReceiptAlignment.Centre));
+                lines.Add(registration);
             }
+
+            OneLineWhenCompact(elements, lines, compact);
         }
 
         if (design.ShowDrugLicence)
@@ -268,7 +292,8 @@ public static class ReceiptComposer
     }
 
     private static void Facts(List<ReceiptElement> elements, ILocaliser localiser, IValueFormatter formats,
-        FinalisedDocumentReceipt document, ReceiptMarker? marker, ReceiptStyling? styling, ReceiptDesign design)
+        FinalisedDocumentReceipt document, ReceiptMarker? marker, ReceiptStyling? styling, ReceiptDesign design,
+        ReceiptCodeKind? beside, ReceiptQr? qr)
     {
         var unpaid = document.IsUnpaidBill || marker?.Kind == ReceiptMarkerKind.UnpaidBill;
         var title = unpaid
@@ -280,8 +305,24 @@ public static class ReceiptComposer
                     : PrintingStringKeys.TitleSale;
         elements.Add(new ReceiptText(localiser.Text(title), ReceiptAlignment.Centre, ReceiptEmphasis.Bold));
 
-        elements.Add(new ReceiptAmountRow(localiser.Text(unpaid ? PrintingStringKeys.LabelBillNumber : PrintingStringKeys.LabelDocumentNumber),
-            document.BusinessNumber));
+        var label = localiser.Text(unpaid ? PrintingStringKeys.LabelBillNumber : PrintingStringKeys.LabelDocumentNumber);
+        // The code beside the number: the strip draws both; without it, the code follows the number's row.
+        ReceiptElement? code = beside == ReceiptCodeKind.Barcode ? new ReceiptBarcode(document.BusinessNumber, Domain.Catalog.BarcodeSymbology.Code128)
+            : beside == ReceiptCodeKind.Qr ? qr : null;
+        if (code is not null && styling?.CodeStrip?.Invoke(new ReceiptCodeStripRequest(label, document.BusinessNumber,
+            code is ReceiptQr square ? square.Payload : string.Empty, beside == ReceiptCodeKind.Barcode ? document.BusinessNumber : string.Empty)) is { } strip)
+        {
+            elements.Add(new ReceiptImage(strip));
+        }
+        else
+        {
+            elements.Add(new ReceiptAmountRow(label, document.BusinessNumber));
+            if (code is not null)
+            {
+                elements.Add(code);
+            }
+        }
+
         elements.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.LabelDate), formats.BusinessDate(document.BusinessDay)));
         if (document.IssuedAt is { } issued)
         {
@@ -305,10 +346,17 @@ public static class ReceiptComposer
     private static void Lines(List<ReceiptElement> elements, ILocaliser localiser, IValueFormatter formats,
         FinalisedDocumentReceipt document, bool showsBatch, ReceiptStyling? styling, ReceiptDesign design)
     {
+        // Tax column gives each line its tax; the discount column shows, in the styles that lay items in columns, once a line
+        // carries a discount. Only a header over columns names them.
+        var taxes = design.Style == ReceiptStyle.TaxColumn;
+        var discounts = design.ShowDiscountColumn && design.Style is ReceiptStyle.Standard or ReceiptStyle.TaxColumn
+            && document.Lines.Any(line => line.OwnDiscount is { IsZero: false });
         elements.Add(new ReceiptItemsHeader(localiser.Text(PrintingStringKeys.ColumnItem),
             localiser.Text(ReceiptDesignPrintingKeys.ColumnQuantity), localiser.Text(PrintingStringKeys.ColumnAmount))
         {
-            Price = localiser.Text(ReceiptDesignPrintingKeys.ColumnPrice),
+            Price = taxes || discounts ? localiser.Text(ReceiptDesignPrintingKeys.ColumnPrice) : null,
+            Tax = taxes ? localiser.Text(ReceiptDesignPrintingKeys.ColumnTax) : null,
+            Discount = discounts ? localiser.Text(ReceiptDesignPrintingKeys.ColumnDiscount) : null,
         });
 
         var options = DevicePaperOptions.Of(design);
@@ -340,10 +388,23 @@ public static class ReceiptComposer
 
             var unit = styling?.UnitName?.Invoke(line.Quantity.Unit.Code);
             var quantity = unit is { Length: > 0 } ? $"{formats.QuantityPlain(line.Quantity)} {unit}" : formats.Quantity(line.Quantity);
+            var expiry = showsBatch && line.StockBatchUid is { } batch ? styling?.BatchExpiry?.Invoke(batch) : null;
             elements.Add(new ReceiptLineItem(line.ProductName, quantity, formats.AmountPlain(line.UnitPrice),
                 formats.AmountPlain(line.LineTotal),
-                lotNumber: showsBatch && line.BatchNo.Length > 0 ? line.BatchNo : null,
-                details: details));
+                lotNumber: !showsBatch || line.BatchNo.Length == 0 ? null
+                    : expiry is { } date ? localiser.Text(ReceiptDesignPrintingKeys.LotExpiry, Args(("batch", line.BatchNo), ("date", formats.BusinessDate(date))))
+                    : line.BatchNo,
+                details: details)
+            {
+                TaxPercent = !taxes ? null : line.TaxRateScaled is { } rate ? formats.Percent(TaxRate.FromScaledRate(rate).ToFraction()) : string.Empty,
+                Discount = !discounts ? null : line.OwnDiscount is { IsZero: false } own ? formats.AmountPlain(own) : string.Empty,
+            });
+
+            // The item's own barcode, under it.
+            if (design.ShowBarcode && line.ProductUid is { } product && styling?.BarcodeOf?.Invoke(product, false) is { Length: > 0 } barcode)
+            {
+                elements.Add(new ReceiptBarcode(barcode, Domain.Catalog.BarcodeSymbology.Code128));
+            }
         }
     }
 
@@ -351,15 +412,54 @@ public static class ReceiptComposer
         FinalisedDocumentReceipt document, bool spellsTotal, ReceiptDesign design)
     {
         var totals = document.Totals;
-        elements.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.LabelSubtotal), formats.Amount(totals.LineSubtotal)));
+        // Compact counts the items beside the subtotal and puts the discount and the tax inline on one line.
+        var compact = design.Style == ReceiptStyle.Compact;
+        elements.Add(new ReceiptAmountRow(compact
+            ? $"{localiser.Text(PrintingStringKeys.LabelSubtotal)} ({document.Lines.Count} {localiser.Text(ReceiptDesignPrintingKeys.CompactItems)})"
+            : localiser.Text(PrintingStringKeys.LabelSubtotal), formats.Amount(totals.LineSubtotal)));
+        var inline = new List<string>();
         if (totals.Discounts.ScaledUnits != 0)
         {
-            elements.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.LabelDiscount), formats.Amount(totals.Discounts)));
+            if (compact)
+            {
+                inline.Add($"{localiser.Text(ReceiptDesignPrintingKeys.CompactDiscount)} {formats.Amount(totals.Discounts)}");
+            }
+            else
+            {
+                elements.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.LabelDiscount), formats.Amount(totals.Discounts)));
+            }
         }
 
         if (totals.Taxes.ScaledUnits != 0)
         {
-            elements.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.LabelTax), formats.Amount(totals.Taxes)));
+            if (compact)
+            {
+                inline.Add($"{localiser.Text(ReceiptDesignPrintingKeys.CompactTax)} {formats.Amount(totals.Taxes)}");
+            }
+            else
+            {
+                elements.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.LabelTax), formats.Amount(totals.Taxes)));
+            }
+        }
+
+        if (inline.Count > 0)
+        {
+            elements.Add(new ReceiptText(string.Join(" · ", inline)));
+        }
+
+        // Each rate's tax under the tax, where the style offers it.
+        if (design.ShowTaxByRate && ReceiptStyles.Offers(design.Style, ReceiptSection.TaxByRate) && document.TaxByRate is { Count: > 0 } rates)
+        {
+            elements.Add(new ReceiptText(localiser.Text(ReceiptDesignPrintingKeys.TaxByRate)));
+            foreach (var rate in rates)
+            {
+                elements.Add(new ReceiptText(rate.IsUntaxed
+                    ? WithValue(localiser.Text(ReceiptDesignPrintingKeys.TaxNoneRow, Args(("amount", formats.Amount(rate.Base)))), formats.Amount(rate.Base))
+                    : localiser.Text(ReceiptDesignPrintingKeys.TaxRateRow, Args(
+                        ("tax", rate.Name.Length > 0 ? rate.Name : localiser.Text(ReceiptDesignPrintingKeys.TaxDefaultName)),
+                        ("rate", formats.Number(rate.Rate.ToFraction() * 100m, 2)),
+                        ("amount", formats.Amount(rate.Tax))))));
+            }
         }
 
         if (totals.Charges.ScaledUnits != 0)
@@ -383,7 +483,7 @@ public static class ReceiptComposer
             var saved = SavedTotal(document, design.ShowMrpSavings);
             if (saved.ScaledUnits > 0)
             {
-                elements.Add(new ReceiptAmountRow(localiser.Text(PrintingStringKeys.YouSavedLabel), formats.Amount(saved)));
+                elements.Add(new ReceiptAmountRow(localiser.Text(compact ? ReceiptDesignPrintingKeys.CompactSaved : PrintingStringKeys.YouSavedLabel), formats.Amount(saved)));
             }
         }
     }
@@ -397,9 +497,16 @@ public static class ReceiptComposer
             rows.Add(figure.Length > 0 ? new ReceiptAmountRow(label, figure) : new ReceiptText(label));
         }
 
-        if (design.ShowPayments)
+        var payments = PaymentsToPrint(document);
+        // Minimal and Compact print the payments on one line.
+        if (design.ShowPayments && payments.Count > 1 && design.Style is ReceiptStyle.Minimal or ReceiptStyle.Compact)
         {
-            rows.AddRange(PaymentsToPrint(document).Select(payment => new ReceiptAmountRow(payment.DisplayName, formats.Amount(payment.Amount))));
+            rows.Add(new ReceiptAmountRow(string.Join(" · ", payments.Select(payment => payment.DisplayName)),
+                formats.Amount(payments.Skip(1).Aggregate(payments[0].Amount, (sum, payment) => sum + payment.Amount))));
+        }
+        else if (design.ShowPayments)
+        {
+            rows.AddRange(payments.Select(payment => new ReceiptAmountRow(payment.DisplayName, formats.Amount(payment.Amount))));
         }
 
         rows.AddRange(InvoicePayoutRows(document, localiser, formats).Select(row => new ReceiptAmountRow(row.Item1, row.Item2)));
@@ -442,21 +549,23 @@ public static class ReceiptComposer
     private static void Footer(List<ReceiptElement> elements, ILocaliser primary, ILocaliser? second,
         ReceiptStyling? styling, ReceiptDesign design)
     {
-        if (!design.ShowFooter)
+        if (!design.ShowFooter || !ReceiptStyles.Offers(design.Style, ReceiptSection.Footer))
         {
             return;
         }
 
         elements.Add(new ReceiptBlank());
         var alignment = design.FooterCentred ? ReceiptAlignment.Centre : ReceiptAlignment.Left;
-        var messages = (design.FooterMessages ?? []).Select((message, index) => (message, index)).Where(entry => entry.message.Trim().Length > 0).ToList();
+        // Compact prints the first footer line only.
+        var messages = (design.FooterMessages ?? []).Select((message, index) => (message, index)).Where(entry => entry.message.Trim().Length > 0)
+            .Take(design.Style == ReceiptStyle.Compact ? 1 : int.MaxValue).ToList();
         if (messages.Count > 0)
         {
             elements.AddRange(messages.Select(entry => new ReceiptText(entry.message.Trim(), alignment) { Scale = design.FooterSizeAt(entry.index) }));
         }
         else
         {
-            foreach (var key in ReceiptDesignPrintingKeys.FooterDefaults(design.Content))
+            foreach (var key in ReceiptDesignPrintingKeys.FooterDefaults(design.Content).Take(design.Style == ReceiptStyle.Compact ? 1 : int.MaxValue))
             {
                 elements.Add(new ReceiptText(primary.Text(key), alignment));
                 // A bilingual receipt says its closing words in the second language too.
@@ -470,6 +579,31 @@ public static class ReceiptComposer
         foreach (var line in styling?.UrduFooter ?? [])
         {
             elements.Add(new ReceiptImage(line));
+        }
+    }
+
+    /// <summary>The centred lines, joined on one line in Compact; the list is emptied for the next block.</summary>
+    private static void OneLineWhenCompact(List<ReceiptElement> elements, List<string> lines, bool compact)
+    {
+        if (compact && lines.Count > 0)
+        {
+            elements.Add(new ReceiptText(string.Join(" · ", lines), ReceiptAlignment.Centre));
+        }
+        else
+        {
+            elements.AddRange(lines.Select(line => new ReceiptText(line, ReceiptAlignment.Centre)));
+        }
+
+        lines.Clear();
+    }
+
+    /// <summary>Boxed draws a frame around what was added since <paramref name="from"/>.</summary>
+    private static void Framed(List<ReceiptElement> elements, ReceiptDesign design, int from)
+    {
+        if (design.Style == ReceiptStyle.Boxed && elements.Count > from)
+        {
+            elements.Insert(from, new ReceiptRule('-', ReceiptRuleKind.BoxTop));
+            elements.Add(new ReceiptRule('-', ReceiptRuleKind.BoxBottom));
         }
     }
 

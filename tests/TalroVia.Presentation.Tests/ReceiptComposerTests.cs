@@ -1,0 +1,110 @@
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using TalroVia.Adapters.Hardware.Layout;
+using TalroVia.Application.Catalog;
+using TalroVia.Application.Inventory;
+using TalroVia.Application.Printing;
+using TalroVia.Application.Settings;
+using TalroVia.Core.Documents;
+using TalroVia.Core.Monetary;
+using TalroVia.Core.Numbering;
+using TalroVia.Core.Quantities;
+using TalroVia.Domain.Inventory;
+using TalroVia.Presentation.Features.ReceiptSettings;
+using TalroVia.Presentation.Navigation;
+using TalroVia.Presentation.Sales;
+
+namespace TalroVia.Presentation.Tests;
+
+/// <summary>The receipt design's styles and switches reach the receipt the composer builds: the page's preview and a sale's receipt.</summary>
+public sealed class ReceiptComposerTests
+{
+    [AvaloniaFact]
+    public async Task Each_style_and_switch_of_the_receipt_design_changes_its_preview()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupReceiptDesign);
+            var page = Assert.IsType<ReceiptDesignPageViewModel>(shown[^1].DataContext);
+            await page.LoadAsync();
+            List<string> Paper() => [.. page.Paper.Select(line => line.Text.Trim())];
+            void Style(ReceiptStyle style) => page.SelectedStyle = page.Styles.Single(choice => choice.Value == (int)style);
+
+            Style(ReceiptStyle.Boxed);
+            Assert.Contains(Paper(), line => line.StartsWith('┌'));
+            Style(ReceiptStyle.TaxColumn);
+            Assert.Contains(Paper(), line => line.StartsWith("Item") && line.Contains("Tax"));
+            Style(ReceiptStyle.Compact);
+            Assert.Contains("12 Mall Road, Lahore · Phone: +923001234567", Paper());
+            Assert.Contains(Paper(), line => line.StartsWith("Subtotal (3 items)"));
+
+            Style(ReceiptStyle.Standard);
+            page.ShowBarcode = true;
+            Assert.Contains(Paper(), line => line.Length == 13 && line.StartsWith("89"));
+            Assert.Contains(Paper(), line => line.StartsWith("Tax 18%"));
+            // A barcode of the number beside the number, before the date; unticked, the number is printed once only.
+            page.SelectedCodeKind = page.CodeKinds.Single(choice => choice.Value == (int)ReceiptCodeKind.Barcode);
+            page.SelectedCodePlace = page.CodePlaces.Single(choice => choice.Value == (int)ReceiptCodePlace.WithNumber);
+            string number = Paper().Single(line => line.StartsWith("Receipt no.")).Split(' ')[^1];
+            Assert.True(Paper().IndexOf(number) is > 0 and var code && code < Paper().FindIndex(line => line.StartsWith("Date")));
+            page.CodeRow.IsTicked = false;
+            Assert.DoesNotContain(number, Paper());
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_sale_receipt_prints_its_line_discount_column_and_its_batch_expiry()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var created = await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+            {
+                Name = "Sunflower oil", Price = Money.FromDecimal(650m, host.BaseCurrency), UnitCode = "piece", Barcode = "8961012345683",
+                BatchTracked = true, ExpiryTracked = true,
+            });
+            Guid batch = Guid.NewGuid();
+            ((IBatchWriter)host.BatchRecords).Add(new Batch(batch, created.Result.ProductUid, "SO-2611", null, new DateOnly(2027, 6, 30), null, null, null, null, BatchState.Active));
+            foreach (var setting in new[] { SettingsCatalog.ReceiptDesignDiscountColumn.Id, SettingsCatalog.ReceiptShowsBatch.Id })
+                await host.SettingsAdministration.Receipt.InvokeAsync(host.Permissions.BeginActionAs(), new SettingChange(
+                    setting, SettingScope.Business, Guid.Empty, SettingValue.FromFlag(true), ConsequenceAccepted: true));
+
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            var piece = Unit.CreateBase("piece", 0);
+            var sale = new FinalisedDocumentReceipt(Guid.NewGuid(), NumberedDocumentType.Sale, "INV-000042", new DateOnly(2026, 12, 15),
+                DocumentTotals.Compute(Rs(1330m), Rs(0m)),
+                [
+                    new("Chana dal", null, Quantity.FromDecimal(2m, piece), Rs(340m), Rs(680m), "", "", "", "", OwnDiscount: Rs(45m)),
+                    new("Sunflower oil", null, Quantity.FromDecimal(1m, piece), Rs(650m), Rs(650m), "SO-2611", "", "", "", StockBatchUid: batch,
+                        ProductUid: created.Result.ProductUid),
+                ],
+                []);
+            ReceiptDocument receipt = Assert.IsType<SpoolingSaleReceipts>(host.SaleReceipts).Compose(sale);
+            List<string> paper = [.. ReceiptLayout.Compose(receipt, PrinterProfile.ForWidth(PaperWidth.Mm80)).Select(line => line.Text.Trim())];
+            Assert.Contains(paper, line => line.StartsWith("Item") && line.Contains("Discount"));
+            Assert.Contains(paper, line => line.StartsWith("Chana dal") && line.Contains("45.00"));
+            Assert.Contains("Batch SO-2611 · expires 30 Jun 2027", string.Join(" ", paper));
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+}
