@@ -42,8 +42,8 @@ public sealed partial class ApplicationHost : IDisposable
                     ReceiptContent.Clothing =>
                     (
                         [
-                            Line(ReceiptDesignPrintingKeys.SampleItemKurta, 1, 3200m, piece, sku: "KRT-CTN-BL-M", mrp: 3500m),
-                            Line(ReceiptDesignPrintingKeys.SampleItemDupatta, 1, 1100m, piece, sku: "DPT-LWN-TL"),
+                            Line(ReceiptDesignPrintingKeys.SampleItemKurta, 1, 3200m, piece, sku: "KRT-CTN-BL-M", mrp: 3500m, tax: 18m),
+                            Line(ReceiptDesignPrintingKeys.SampleItemDupatta, 1, 1100m, piece, sku: "DPT-LWN-TL", tax: 18m),
                         ],
                         [
                             host.SampleTaxedAmount(3200m, 18m, 2711.86m, 488.14m, currency),
@@ -81,8 +81,8 @@ public sealed partial class ApplicationHost : IDisposable
                     _ =>
                     (
                         [
-                            Line(ReceiptDesignPrintingKeys.SampleItemMilk, 2, 235m, piece),
-                            Line(ReceiptDesignPrintingKeys.SampleItemTea, 1, 616m, piece, mrp: 650m),
+                            Line(ReceiptDesignPrintingKeys.SampleItemMilk, 2, 235m, piece, tax: 18m),
+                            Line(ReceiptDesignPrintingKeys.SampleItemTea, 1, 616m, piece, mrp: 650m, tax: 18m),
                             Line(ReceiptDesignPrintingKeys.SampleItemRice, 2, 285m, kilogram),
                         ],
                         [
@@ -161,7 +161,7 @@ public sealed partial class ApplicationHost : IDisposable
             // stay null.
             FinalisedReceiptLine Line(ResourceKey name, int quantity,
                 decimal price, Unit unit, string batch = "", string sku = "", string imei = "",
-                int? warranty = null, decimal? mrp = null) =>
+                int? warranty = null, decimal? mrp = null, decimal? tax = null) =>
                 new(language.Text(name), null,
                     Quantity.FromDecimal(quantity, unit),
                     Money(price), Money(price * quantity),
@@ -169,7 +169,7 @@ public sealed partial class ApplicationHost : IDisposable
                     warranty,
                     null, false,
                     SampleProduct(language.Text(name)),
-                    "", null, "", null, null,
+                    "", tax is null ? null : TaxRate.FromPercent(tax.Value).ScaledRate, "", null, null,
                     mrp is null ? null : Money(mrp.Value),
                     mrp is null || mrp.Value <= price
                         ? null : Money((mrp.Value - price) * quantity),

@@ -238,6 +238,8 @@ public static class Program
     public static AppBuilder BuildAvaloniaApp() =>
         FontBootstrap.WithBundledFonts(AppBuilder.Configure<App>()
             .UsePlatformDetect()
+            // The receipt's own face (ReceiptTypefaces.TalroViaLine, "fonts:Inter") comes from Avalonia.Fonts.Inter.
+            .WithInterFont()
             .With(new Win32PlatformOptions { OverlayPopups = true })
             .With(new AvaloniaNativePlatformOptions { OverlayPopups = true })
             .With(new X11PlatformOptions { OverlayPopups = true }))

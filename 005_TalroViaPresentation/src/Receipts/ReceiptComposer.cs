@@ -415,7 +415,7 @@ public static class ReceiptComposer
         // Compact counts the items beside the subtotal and puts the discount and the tax inline on one line.
         var compact = design.Style == ReceiptStyle.Compact;
         elements.Add(new ReceiptAmountRow(compact
-            ? $"{localiser.Text(PrintingStringKeys.LabelSubtotal)} ({document.Lines.Count} {localiser.Text(ReceiptDesignPrintingKeys.CompactItems)})"
+            ? $"{localiser.Text(PrintingStringKeys.LabelSubtotal)} ({document.Lines.Count} {localiser.Plural(ReceiptDesignPrintingKeys.CompactItems, document.Lines.Count)})"
             : localiser.Text(PrintingStringKeys.LabelSubtotal), formats.Amount(totals.LineSubtotal)));
         var inline = new List<string>();
         if (totals.Discounts.ScaledUnits != 0)
