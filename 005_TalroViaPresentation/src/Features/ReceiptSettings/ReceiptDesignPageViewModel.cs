@@ -1761,7 +1761,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         this.NameNote = this.Localiser.Text(SetupReceiptStringKeys.NameNote, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["large"] = section.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            ["width"] = this.width == PaperWidth.Mm58 ? "58" : "80",
+            ["width"] = footerColumns.ToString(System.Globalization.CultureInfo.InvariantCulture),
         });
         this.UrduNote = this.words["UrduNote"];
 
@@ -1777,7 +1777,7 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
         this.ItemsNote = this.Localiser.Text(SetupReceiptStringKeys.ItemsNote, new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["room"] = itemsRoom.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            ["width"] = this.width == PaperWidth.Mm58 ? "58" : "80",
+            ["width"] = footerColumns.ToString(System.Globalization.CultureInfo.InvariantCulture),
         });
         // This note quotes both widths whatever paper is chosen, so it does not change when the
         // width does.
