@@ -38,6 +38,9 @@ public sealed class ReceiptComposerTests
             Assert.Contains(Paper(), line => line.StartsWith('┌'));
             Style(ReceiptStyle.TaxColumn);
             Assert.Contains(Paper(), line => line.StartsWith("Item") && line.Contains("Tax"));
+            // The sample's taxed lines carry their rate, and the note counts the line's characters, not the paper's mm.
+            Assert.Contains(Paper(), line => line.StartsWith("Fresh milk") && line.Contains("18%"));
+            Assert.Equal("Item names get 18 of the 48 characters on a line.", page.ItemsNote);
             Style(ReceiptStyle.Compact);
             Assert.Contains("12 Mall Road, Lahore · Phone: +923001234567", Paper());
             Assert.Contains(Paper(), line => line.StartsWith("Subtotal (3 items)"));
