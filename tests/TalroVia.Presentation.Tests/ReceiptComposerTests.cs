@@ -1,5 +1,7 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TalroVia.Adapters.Hardware.Layout;
 using TalroVia.Application.Catalog;
 using TalroVia.Application.Inventory;
@@ -31,6 +33,12 @@ public sealed class ReceiptComposerTests
             shell.NavigateTo(NavigationDestination.SetupReceiptDesign);
             var page = Assert.IsType<ReceiptDesignPageViewModel>(shown[^1].DataContext);
             await page.LoadAsync();
+            // The label over the paper width choice reads its text: the page binds Words[Width], filled from SetupReceiptStringKeys.All.
+            window.Content = shown[^1];
+            window.UpdateLayout();
+            ComboBox widths = shown[^1].GetVisualDescendants().OfType<ComboBox>().Single(box => box.ItemsSource == page.Widths);
+            var above = ((Panel)widths.GetVisualParent()!).Children;
+            Assert.Equal("Paper width", Assert.IsType<TextBlock>(above[above.IndexOf(widths) - 1]).Text);
             List<string> Paper() => [.. page.Paper.Select(line => line.Text.Trim())];
             void Style(ReceiptStyle style) => page.SelectedStyle = page.Styles.Single(choice => choice.Value == (int)style);
 

@@ -181,34 +181,6 @@ public sealed class StringCatalogTests
         }
     }
 
-    /// <summary>The label over the receipt design's paper width choice reads its text: the page binds Words[Width], filled from SetupReceiptStringKeys.All.</summary>
-    [AvaloniaFact]
-    public async Task The_receipt_design_labels_its_paper_width_choice()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            var (shown, shell, window) = StartTests.OpenShell(host);
-            shell.NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.SetupReceiptDesign);
-            window.Content = shown[^1];
-            var page = Assert.IsType<TalroVia.Presentation.Features.ReceiptSettings.ReceiptDesignPageViewModel>(shown[^1].DataContext);
-            await page.LoadAsync();
-            window.UpdateLayout();
-            ComboBox widths = shown[^1].GetVisualDescendants().OfType<ComboBox>().Single(box => box.ItemsSource == page.Widths);
-            var above = ((Panel)widths.GetVisualParent()!).Children;
-            Assert.Equal("Paper width", Assert.IsType<TextBlock>(above[above.IndexOf(widths) - 1]).Text);
-            window.Close();
-            host.Dispose();
-        }
-        finally
-        {
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
     /// <summary>The till's search counts a single hit in the singular on its See all line.</summary>
     [AvaloniaFact]
     public async Task The_till_search_counts_one_result_in_the_singular()

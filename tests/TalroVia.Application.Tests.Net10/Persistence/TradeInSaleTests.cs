@@ -79,6 +79,18 @@ public sealed class TradeInSaleTests
             new(Launch.Writer!, Series, Ledger, Ids, Clock, () => TimeConfidence.Trusted, Calendar,
                 new AuditTerminal(Launch.DeviceOrdinal, "1.0.0"), Oplog(), new CounterActivity(), rules: rules, tradeIns: tradeIns);
 
+        /// <summary>The trade-in buyer the host hands the finaliser, paying sellers through the supplier payments.</summary>
+        internal SaleTradeIns Buyer()
+        {
+            DatastoreWriter writer = Launch.Writer!;
+            Func<TimeConfidence> trusted = () => TimeConfidence.Trusted;
+            SupplierPaymentService payments = new(writer, Series, new SqliteSupplierStore(writer, Ids, Clock, trusted, Launch.DeviceOrdinal),
+                new OperationJournal(new WriterOperationStore(writer), Ids), Oplog(), Clock, trusted, Ids, Calendar,
+                Currency.Pkr, Launch.SystemBranchUid, null, Launch.DeviceOrdinal);
+            return new(writer, Series, payments, Ids, Clock, trusted, Calendar, Currency.Pkr,
+                Launch.SystemBranchUid, Launch.DeviceOrdinal, Stocked, Oplog());
+        }
+
         internal OplogWriter Oplog() => new(Launch.DeviceOrdinal, Launch.DeviceInstallEpoch ?? 0, new HybridLogicalClock(Clock), Ids);
 
         /// <summary>Two bags of rice for the customer, paid by the given tenders.</summary>
@@ -113,12 +125,7 @@ public sealed class TradeInSaleTests
             Shop shop = await Shop.OpenAsync(folder, new CreditTerms(null, 0, null, false));
             using LaunchResult launch = shop.Launch;
             DatastoreWriter writer = launch.Writer!;
-            Func<TimeConfidence> trusted = () => TimeConfidence.Trusted;
-            SupplierPaymentService payments = new(writer, shop.Series, new SqliteSupplierStore(writer, shop.Ids, shop.Clock, trusted, launch.DeviceOrdinal),
-                new OperationJournal(new WriterOperationStore(writer), shop.Ids), shop.Oplog(), shop.Clock, trusted, shop.Ids, shop.Calendar,
-                Currency.Pkr, launch.SystemBranchUid, null, launch.DeviceOrdinal);
-            SaleTradeIns buyer = new(writer, shop.Series, payments, shop.Ids, shop.Clock, trusted, shop.Calendar, Currency.Pkr,
-                launch.SystemBranchUid, launch.DeviceOrdinal, shop.Stocked, shop.Oplog());
+            SaleTradeIns buyer = shop.Buyer();
             TradeInSettlement phone = new(new TradeInEntry(shop.Phone.Uid, new DeviceUnitEntry([new DeviceCode("356938035643809", DeviceCodeKind.Imei)],
                 DeviceCondition.Used), shop.Bilal.Uid, "", Rs(300m), null, "Used phone"), Rs(300m), Rs(0m), null!);
 
@@ -196,12 +203,7 @@ public sealed class TradeInSaleTests
             Shop shop = await Shop.OpenAsync(folder, new CreditTerms(null, 0, null, false));
             using LaunchResult launch = shop.Launch;
             DatastoreWriter writer = launch.Writer!;
-            Func<TimeConfidence> trusted = () => TimeConfidence.Trusted;
-            SupplierPaymentService payments = new(writer, shop.Series, new SqliteSupplierStore(writer, shop.Ids, shop.Clock, trusted, launch.DeviceOrdinal),
-                new OperationJournal(new WriterOperationStore(writer), shop.Ids), shop.Oplog(), shop.Clock, trusted, shop.Ids, shop.Calendar,
-                Currency.Pkr, launch.SystemBranchUid, null, launch.DeviceOrdinal);
-            SaleTradeIns buyer = new(writer, shop.Series, payments, shop.Ids, shop.Clock, trusted, shop.Calendar, Currency.Pkr,
-                launch.SystemBranchUid, launch.DeviceOrdinal, shop.Stocked, shop.Oplog());
+            SaleTradeIns buyer = shop.Buyer();
             TradeInSettlement Phone(string imei, decimal value) => new(new TradeInEntry(shop.Phone.Uid, new DeviceUnitEntry(
                 [new DeviceCode(imei, DeviceCodeKind.Imei)], DeviceCondition.Used), shop.Bilal.Uid, "", Rs(value), null, "Used phone"), Rs(value), Rs(0m), null!);
             // Two phones taken in at 300 and 500, so the model's average (400) is not the first one's own value.
