@@ -92,7 +92,11 @@ public sealed partial class ApplicationHost : IDisposable
                         ], 2000m),
                 };
 
-            var lines = sample.lines;
+            // A taxed line prints its amount before tax (the base its rate is on), at the price on that footing, so the
+            // lines add up to the Subtotal as a sale's do.
+            var lines = sample.lines.Select((line, index) => sample.taxByRate[index].tax is [var fact]
+                ? line with { UnitPrice = FinalisedReceiptLine.PriceOf(line.UnitPrice, line.Quantity, fact.Base), LineTotal = fact.Base }
+                : line).ToArray();
             var taxByRate = sample.taxByRate;
             // The sample line amounts include tax, so this subtotal is gross. For the clothier it
             // is 3200 + 1100 = 4300.
@@ -135,7 +139,7 @@ public sealed partial class ApplicationHost : IDisposable
                 language.Text(ReceiptDesignPrintingKeys.SampleItemNumber),
                 DateOnly.FromDateTime(now.LocalDateTime),
                 totals,
-                [.. sample.lines],
+                [.. lines],
                 payments)
             {
                 TradeIns = tradeIns,

@@ -215,4 +215,51 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public Task A_taxed_sales_reprint_carries_its_receipts_rates_line_discount_and_tax_for_each_rate() => WithTaxedSaleAsync((printed, stored) =>
+    {
+        Assert.Equal(printed.Lines.Select(line => (line.TaxRateScaled, line.OwnDiscount)), stored.Lines.Select(line => (line.TaxRateScaled, line.OwnDiscount)));
+        Assert.Equal(2, stored.TaxByRate!.Count);
+        Assert.Equal(printed.TaxByRate!, stored.TaxByRate);
+    });
+
+    [AvaloniaFact]
+    public Task A_taxed_line_prints_a_price_that_times_its_quantity_is_its_amount_on_the_receipt_and_its_reprint() => WithTaxedSaleAsync((printed, stored) =>
+        Assert.All(printed.Lines.Concat(stored.Lines), line => Assert.Equal(line.LineTotal, line.UnitPrice.Multiply(line.Quantity.ToDecimal()))));
+
+    /// <summary>Sells two tax-inclusive lines at 16 % and 5 %, the first 80 off, the bill 130 off, and checks the sale's receipt and its stored reprint.</summary>
+    private static async Task WithTaxedSaleAsync(Action<FinalisedDocumentReceipt, FinalisedDocumentReceipt> check)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            async Task<CartLineInput> Line(long id, string name, decimal price, decimal quantity, decimal rate, ManualDiscount discount)
+            {
+                Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = name, UnitCode = "piece", Price = Rs(price), Type = ProductType.NonStocked })).Result.ProductUid;
+                return new() { Id = id, ProductUid = product, ProductName = name, UnitPrice = Rs(price), Quantity = Quantity.FromDecimal(quantity, host.StockedProducts.Find(product)!.Value.BaseUnit),
+                    PriceIsTaxInclusive = true, TaxComponentRates = [TaxRate.FromPercent(rate)], Discount = discount };
+            }
+            CartLineInput[] lines = [await Line(1L, "Kashmiri Chai 250g", 580m, 1m, 16m, ManualDiscount.OfAmount(Rs(80m))), await Line(2L, "Desi Ghee 1kg", 2100m, 3m, 5m, ManualDiscount.None)];
+            CartCalculation cart = CartCalculator.Recalculate(lines, host.BaseCurrency, default, RoundOffPolicy.None, ManualDiscount.OfAmount(Rs(130m)), default);
+            PaymentSession payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            SaleDraft draft = new()
+            {
+                Lines = [.. lines.Select((line, index) => new SaleDraftLine(line, cart.Lines[index], false))], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            };
+            SaleFinalisationResult sale = await host.SaleFinalisation.FinaliseAsync(draft, host.Permissions.UserUid!.Value);
+            check(SaleReceipts.For(draft, sale), host.SaleHistory.Receipt(sale.DocumentUid));
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -11,7 +11,7 @@ namespace TalroVia.Application.Printing;
 /// <param name="ProductName">The product's printed name.</param>
 /// <param name="ProductNameUrdu">The product's second-script name, null when none is printed.</param>
 /// <param name="Quantity">The quantity sold, in the unit it was sold in.</param>
-/// <param name="UnitPrice">The price of one unit.</param>
+/// <param name="UnitPrice">The price of one unit, on the footing of <paramref name="LineTotal"/> (see <see cref="PriceOf"/>).</param>
 /// <param name="LineTotal">The line's amount before discounts and tax, so the lines add up to the Subtotal.</param>
 /// <param name="BatchNo">The batch or lot number, empty when none.</param>
 /// <param name="Sku">The product's SKU, empty when none.</param>
@@ -52,4 +52,14 @@ public sealed record FinalisedReceiptLine(
     Money? UnitMrp = null,
     Money? MrpSaving = null,
     Money? ExtraSavingAmount = null,
-    Money? OwnDiscount = null);
+    Money? OwnDiscount = null)
+{
+    /// <summary>
+    /// The price one unit prints at: the shelf price where the quantity at it makes the line's amount, otherwise (a price
+    /// that includes tax) the amount per unit, so that quantity × price is the amount the line prints.
+    /// </summary>
+    public static Money PriceOf(Money unitPrice, Quantity quantity, Money lineTotal) =>
+        quantity.IsZero || unitPrice.Multiply(quantity.ToDecimal()).RoundLineTotal(RoundingMode.HalfAwayFromZero) == lineTotal
+            ? unitPrice
+            : lineTotal.Divide(quantity.ToDecimal());
+}

@@ -47,7 +47,7 @@ public static class SaleReceipts
             var unitMrp = MrpCeiling.Positive(line.Input.Mrp);
             receiptLines[index] = new FinalisedReceiptLine(
                 line.Input.ProductName, null,
-                line.Input.Quantity, line.Input.UnitPrice, line.Calculated.Net,
+                line.Input.Quantity, FinalisedReceiptLine.PriceOf(line.Input.UnitPrice, line.Input.Quantity, line.Calculated.Net), line.Calculated.Net,
                 line.Input.BatchNo, line.Input.Sku, line.Input.SerialNo, line.Input.Imei2, line.Input.WarrantyMonths, line.Input.BatchUid, line.InPack,
                 ProductUid: line.Input.ProductUid, BatchUid: "",
                 TaxRateScaled: TaxRateOf(line), PromotionName: PromotionNameOf(line),
@@ -129,7 +129,7 @@ public static class SaleReceipts
                 line.Input.ProductName,
                 null,
                 line.Input.Quantity,
-                line.Input.UnitPrice,
+                FinalisedReceiptLine.PriceOf(line.Input.UnitPrice, line.Input.Quantity, line.Calculated.Net),
                 line.Calculated.Net,
                 line.Input.BatchNo,
                 line.Input.Sku,

@@ -203,14 +203,27 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
                 Change: Amount(statement, 17),
                 Cashier: sqlite3_column_text(statement, 18).utf8_to_string() ?? string.Empty)));
 
+        // Each line's tax components as the finalisation stored them, on the base the sale's own receipt grouped them on.
+        var taxes = writer.Read(connection => CatalogRead.Many(connection, """
+            SELECT t.sale_line_uid, coalesce(t.component_name, ''), t.rate_e6, l.net_e4 + l.discount_e4, t.amount_e4
+            FROM sale_line_tax t JOIN sale_line l ON l.uid = t.sale_line_uid
+            WHERE l.sale_uid = ?1 ORDER BY l.line_no, t.ordinal;
+            """,
+            statement => SecurityRowStamp.BindUid(statement, 1, uid),
+            statement => (Line: CatalogRead.NullableUid(statement, 0) ?? Guid.Empty, Fact: new SaleLineTaxFact(Text(statement, 1),
+                TaxRate.FromScaledRate(sqlite3_column_int64(statement, 2)), Amount(statement, 3), Amount(statement, 4)))))
+            .ToLookup(each => each.Line, each => each.Fact);
         var lines = document.Lines.Select(line => new FinalisedReceiptLine(
-            line.ProductName, null, line.Quantity, line.UnitPrice, line.Net, line.BatchNo, line.Sku, line.SerialNo,
+            line.ProductName, null, line.Quantity, FinalisedReceiptLine.PriceOf(line.UnitPrice, line.Quantity, line.Net), line.Net,
+            line.BatchNo, line.Sku, line.SerialNo,
             line.Imei2, line.WarrantyMonths, line.BatchUid, line.InPack,
             ProductUid: line.ProductUid,
+            TaxRateScaled: taxes[line.Uid].Sum(fact => fact.Rate.ScaledRate),
             PromotionName: line.PromotionName,
             PromotionDiscount: line.PromotionDiscount,
             UnitMrp: line.Mrp,
-            MrpSaving: line.MrpSaving)).ToList();
+            MrpSaving: line.MrpSaving,
+            OwnDiscount: TalroVia.Domain.Sales.MrpSavings.OwnDiscount(line.Discount, line.InvoiceDiscount ?? Money.Zero(currency)))).ToList();
         var payments = writer.Read(connection => CatalogRead.Many(connection,
             "SELECT method_uid, method_name, amount_e4, method_class FROM payment WHERE sale_uid = ?1 ORDER BY line_no;",
             statement => SecurityRowStamp.BindUid(statement, 1, uid),
@@ -262,6 +275,8 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
             CashierDisplayName = stored.Cashier.Length > 0 ? stored.Cashier : null!,
             TradeIns = tradeIns,
             Payouts = payouts,
+            TaxByRate = TaxByRateBreakdown.Group(
+                document.Lines.Select(line => (line.Gross, (IReadOnlyList<SaleLineTaxFact>)[.. taxes[line.Uid]])), stored.Totals.Taxes),
         };
     }
 
