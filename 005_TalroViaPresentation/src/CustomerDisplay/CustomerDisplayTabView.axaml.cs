@@ -39,4 +39,11 @@ public sealed partial class CustomerDisplayTabView : UserControl
     /// </summary>
     private void OnLogoReadFailed(object? sender, RoutedEventArgs e) =>
         _model.LogoPicker.Refuse(_model.LogoPicker.ReadFailedText);
+
+    /// <summary>A picture read goes to the tab's own command, which stores and shows it.</summary>
+    private void OnLogoChosen(object? sender, Views.LogoChosenEventArgs e)
+    {
+        _model.LogoChosenCommand.Execute(e.File);
+        e.Handled = true;
+    }
 }

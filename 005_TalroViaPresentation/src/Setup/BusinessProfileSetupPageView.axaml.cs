@@ -49,4 +49,14 @@ public sealed partial class BusinessProfileSetupPageView : UserControl
             logo.ReadFailed();
         }
     }
+
+    private void OnLogoChosen(object? sender, Views.LogoChosenEventArgs e)
+    {
+        // Raised inside the logo dialog too: the dialog's command takes the bytes to the shop.
+        if (sender is Control { DataContext: BusinessLogoDialogViewModel logo })
+        {
+            logo.ChosenCommand.Execute(e.File);
+            e.Handled = true;
+        }
+    }
 }

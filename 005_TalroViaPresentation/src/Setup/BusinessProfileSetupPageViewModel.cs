@@ -102,7 +102,8 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
             PagesInMenu.Edited += (_, _) => Changed();
         }
 
-        shop.Edited += (_, _) => Changed();
+        // The shop is no notifier of its own: its logo's picture is announced here as it is edited.
+        shop.Edited += (_, _) => { Notify(nameof(LogoPreview)); Changed(); };
         formats.Edited += (_, _) => Changed();
         facts.Edited += (_, _) => Changed();
         rounding.Edited += (_, _) => Changed();
@@ -157,6 +158,9 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
     public bool HasCountry => Country is not null;
 
     public bool ShowsLogo => showsLogo;
+
+    /// <summary>The shop's logo as the 80 mm receipt prints it; none without a logo.</summary>
+    public Avalonia.Media.IImage? LogoPreview => Shop.LogoPreview;
 
     public bool ShowsSalesTax => Facts.ShowsSalesTax;
 
