@@ -989,4 +989,39 @@ public sealed class ReportsSetupTests
         ItemsControl rows = view.FindControl<ItemsControl>("ResultsList")!;
         Assert.Equal([false, true], Enumerable.Range(0, 2).Select(row => rows.ContainerFromIndex(row)!.GetVisualDescendants().OfType<Button>().First().Classes.Contains("selected")));
     });
+
+    /// <summary>What the picker raises once a picture's bytes are read: an 8 × 4 black PNG.</summary>
+    private static void PickLogo(ImageDropPicker picker) => picker.RaiseEvent(new LogoChosenEventArgs(ImageDropPicker.LogoChosenEvent, picker,
+        new LogoFile(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAEAQAAAACbtkNdAAAAC0lEQVQI12NggAAAAAgAAS8g3TEAAAAASUVORK5CYII="), "image/png", "mark.png")));
+
+    [AvaloniaFact]
+    public async Task A_logo_picked_on_the_business_page_shows_there_and_is_saved_with_the_page()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupBusiness);
+        var model = Assert.IsType<BusinessProfileSetupPageViewModel>(page.DataContext);
+        await StartTests.Until(() => model.ShowsBody && model.Shop.Name.Text.Length > 0);
+        model.OpenLogo();
+        Dispatcher.UIThread.RunJobs();
+        PickLogo(page.GetVisualDescendants().OfType<ImageDropPicker>().Single());
+        model.LogoDialog!.UseCommand.Execute(null);
+        page.UpdateLayout();
+        Assert.Contains(page.GetVisualDescendants().OfType<Image>(), image => image.IsEffectivelyVisible && image.Source is not null);
+        ClickSave(page, model);
+        await StartTests.Until(() => shop.Host.BusinessProfiles.Read()?.Logo is { Length: > 0 });
+    }
+
+    [AvaloniaFact]
+    public async Task A_logo_picked_on_the_customer_display_tab_is_kept_with_the_hardware_page()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupHardware);
+        var model = Assert.IsType<HardwarePageViewModel>(page.DataContext);
+        model.SelectTab(HardwarePageViewModel.DisplayTab);
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<CustomerDisplayTabView>().Any(view => view.IsEffectivelyVisible));
+        PickLogo(page.GetVisualDescendants().OfType<CustomerDisplayTabView>().Single().GetVisualDescendants().OfType<ImageDropPicker>().Single());
+        ClickSave(page, model);
+        var scope = new SettingScopeContext(shop.Host.BranchUid, shop.Host.RegisterUid, null);
+        await StartTests.Until(() => shop.Host.Settings.Effective(SettingsCatalog.CustomerDisplayLogoImage, scope).Value.Length > 0);
+    }
 }
