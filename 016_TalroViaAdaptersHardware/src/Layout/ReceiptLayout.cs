@@ -309,7 +309,17 @@ public static class ReceiptLayout
 
         private void OpenTable()
         {
-            Lines.Add(new(TableEdge('├', '┬', '┬', '┤'), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
+            // Right under the frame's top edge the columns open on that edge, leaving no empty band.
+            LaidOutLine edge = new(TableEdge('├', '┬', '┬', '┤'), ReceiptEmphasis.Normal, ReceiptAlignment.Left);
+            if (Lines.Count > 0 && Lines[^1].Text == '┌' + new string('─', width - 2) + '┐')
+            {
+                Lines[^1] = edge with { Text = TableEdge('┌', '┬', '┬', '┐') };
+            }
+            else
+            {
+                Lines.Add(edge);
+            }
+
             tableOpen = true;
         }
 
@@ -327,14 +337,19 @@ public static class ReceiptLayout
 
             if (element is ReceiptRule { Kind: ReceiptRuleKind.BoxBottom })
             {
-                CloseTable();
-                // A FrameEnd with no open frame draws nothing but is still consumed.
-                if (boxOpen)
+                // A FrameEnd with no open frame draws nothing but is still consumed; an open table's
+                // columns close on the frame's bottom edge itself.
+                if (boxOpen && tableOpen)
+                {
+                    Lines.Add(new(TableEdge('└', '┴', '┴', '┘'), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
+                }
+                else if (boxOpen)
                 {
                     Edge('└', '─', '┘');
                 }
 
                 boxOpen = false;
+                tableOpen = false;
                 return true;
             }
 
@@ -355,13 +370,23 @@ public static class ReceiptLayout
 
             if (element is ReceiptLineItem item)
             {
-                // Items with no header before them still get a table opened for them.
-                if (!tableOpen)
+                // Items with no header before them, or after an item's barcode, open the columns
+                // with their own top edge.
+                bool opens = !tableOpen;
+                if (opens)
                 {
                     OpenTable();
                 }
 
-                BoxedItem(item);
+                BoxedItem(item, opens);
+                return true;
+            }
+
+            if (element is ReceiptBarcode barcode)
+            {
+                // An item's barcode stays in its item's row, across the columns, which end above it.
+                tableOpen = false;
+                BoxedBarcode(barcode);
                 return true;
             }
 
@@ -453,9 +478,13 @@ public static class ReceiptLayout
             Row(" ┗" + new string('━', upper) + "┛", ReceiptEmphasis.Normal);
         }
 
-        private void BoxedItem(ReceiptLineItem item)
+        private void BoxedItem(ReceiptLineItem item, bool opened)
         {
-            Lines.Add(new(TableEdge('├', '┼', '┼', '┤'), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
+            if (!opened)
+            {
+                Lines.Add(new(TableEdge('├', '┼', '┼', '┤'), ReceiptEmphasis.Normal, ReceiptAlignment.Left));
+            }
+
             // Two columns less than the cell leave room for the name's leading space and a margin.
             IReadOnlyList<string> nameParts = NameLines(item, NameColumn - 2, document.NameMode);
             for (int part = 0; part < nameParts.Count; part++)
@@ -469,6 +498,38 @@ public static class ReceiptLayout
             {
                 Cell("  " + extra, string.Empty, string.Empty, ReceiptEmphasis.Normal);
             }
+        }
+
+        /// <summary>
+        /// The bars as a picture between the frame's side walls, two dots a module and 48 high as
+        /// the printer draws them, with the value under them; bars too wide for the walls are left
+        /// out, never squeezed.
+        /// </summary>
+        private void BoxedBarcode(ReceiptBarcode barcode)
+        {
+            bool[]? modules = barcode.Symbology == BarcodeSymbology.Ean13
+                ? BarcodeGenerator.IsValidEan13(barcode.Value) ? BarcodeModules.Ean13(barcode.Value) : null
+                : BarcodeModules.CanEncodeCode128(barcode.Value) ? BarcodeModules.Code128(barcode.Value) : null;
+            int dots = ReceiptRaster.DotsAcross(profile.Width);
+            if (modules is not null && (modules.Length + 20) * 2 <= dots / width * Inner)
+            {
+                int stride = (modules.Length * 2 + 7) / 8;
+                byte[] rows = new byte[stride * 48];
+                for (int x = 0; x < modules.Length * 2; x++)
+                {
+                    for (int y = 0; modules[x / 2] && y < 48; y++)
+                    {
+                        rows[(y * stride) + (x / 8)] |= (byte)(0x80 >> (x % 8));
+                    }
+                }
+
+                // Set from the left like the frame's rows; its text names the walls the picture carries,
+                // for a drawing that lays it against the text.
+                Lines.Add(new('│' + new string(' ', Inner) + '│', ReceiptEmphasis.Normal, ReceiptAlignment.Left, Image: BoxedImage.Frame(
+                    new MonochromeBitmap(modules.Length * 2, 48, rows), width, dots, ReceiptAlignment.Centre)));
+            }
+
+            Row(Centre(Printable(barcode.Value), Inner), ReceiptEmphasis.Normal);
         }
 
         private void Plain(ReceiptElement element)

@@ -33,6 +33,10 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
     /// </summary>
     private const double PixelsPerDot = 0.5;
 
+    /// <summary>The width of one column of the paper's text (the view's paper face at 12).</summary>
+    private static readonly double PaperColumn = new FormattedText("0", System.Globalization.CultureInfo.InvariantCulture,
+        FlowDirection.LeftToRight, new Typeface("Cascadia Mono,Consolas,DejaVu Sans Mono,monospace"), 12, Brushes.Black).Width;
+
     /// <summary>The wide footer's columns: the number the footer note quotes.</summary>
     private const int FooterWide = 48;
 
@@ -1858,8 +1862,9 @@ public sealed partial class ReceiptDesignPageViewModel : SettingsPageViewModel
             if (line.Image is { } image)
             {
                 // The bit map itself; the owner only lays it down where the line left off.
-                yield return new ReceiptPaperLineViewModel(
-                    string.Empty, false, false, MonochromeBitmapImage.Draw(image), image.Width * PixelsPerDot, side);
+                // A picture inside a frame spans the frame's columns, so it is drawn as wide as their text and its walls meet the frame's.
+                yield return new ReceiptPaperLineViewModel(string.Empty, false, false, MonochromeBitmapImage.Draw(image),
+                    BoxDrawing.ContainsBox(line.Text) ? line.Text.Length * PaperColumn : image.Width * PixelsPerDot, side);
                 continue;
             }
 
