@@ -23,4 +23,36 @@ public sealed class ControlLooksTests
         Assert.True(body.Bounds.Height > 0);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void A_picker_list_is_drawn_on_an_opaque_card()
+    {
+        var panel = new PickerListPanel();
+        Window window = new() { Content = panel };
+        window.Show();
+        Assert.Equal(255, Assert.IsAssignableFrom<Avalonia.Media.ISolidColorBrush>(panel.Background).Color.A);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task The_invoice_folder_note_falls_back_only_for_a_folder_that_cannot_be_used()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        Control? page = null;
+        host.ComposeStartupScreen(shown => page = shown);
+        var shell = host.ComposeShell();
+        shell.ApplyPermissions(host.Permissions);
+        shell.NavigateTo(Navigation.NavigationDestination.SetupInvoiceDesign);
+        var model = Assert.IsAssignableFrom<Invoicing.InvoicePageViewModel>(page!.DataContext);
+        model.SaveFolder = Path.Combine(folder, "Bills");
+        Assert.DoesNotContain("cannot be used", model.FolderNoteText);
+        Assert.False(Directory.Exists(model.SaveFolder));
+        model.SaveFolder = "Bills";
+        Assert.Contains("cannot be used", model.FolderNoteText);
+        host.Dispose();
+        launch.Dispose();
+        Directory.Delete(folder, recursive: true);
+    }
 }

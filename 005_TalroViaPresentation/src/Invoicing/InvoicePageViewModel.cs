@@ -455,10 +455,44 @@ public abstract partial class InvoicePageViewModel : SettingsPageViewModel
     private string FolderNoteOf()
     {
         var fallback = new Dictionary<string, string>(StringComparer.Ordinal) { ["folder"] = DefaultFolderText };
-        return Localiser.Text(SetupInvoiceStringKeys.FolderNote) + " "
+        // A folder invoices can be saved in needs no second sentence; any other falls back to the default.
+        return CanSaveIn(folder) ? Localiser.Text(SetupInvoiceStringKeys.FolderNote) : Localiser.Text(SetupInvoiceStringKeys.FolderNote) + " "
             + Localiser.Text(folder.Length == 0
                     ? SetupInvoiceStringKeys.FolderEmptyNote
                     : SetupInvoiceStringKeys.FolderFallbackNote, fallback);
+    }
+
+    /// <summary>Whether invoices are saved in <paramref name="chosen"/>, by the rule the invoice's own save
+    /// follows (HostCompletionDocuments.InvoiceFolder): a full path that is a folder or can be made one. A folder
+    /// made to find out is taken away again, so typing a path leaves no folders behind.</summary>
+    private static bool CanSaveIn(string chosen)
+    {
+        try
+        {
+            if (chosen.Length == 0 || !Path.IsPathRooted(chosen))
+            {
+                return false;
+            }
+
+            if (Directory.Exists(chosen))
+            {
+                return true;
+            }
+
+            var missing = new DirectoryInfo(chosen);
+            while (missing.Parent is { Exists: false } parent)
+            {
+                missing = parent;
+            }
+
+            Directory.CreateDirectory(chosen);
+            missing.Delete(recursive: true);
+            return true;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return false;
+        }
     }
 
     private string PreviewNoteOf(InvoicePreview? drawn) => drawn is null
