@@ -41,13 +41,13 @@ public sealed class PickerListPanel : Border
         noResults.Bind(TextBlock.TextProperty, new Binding(nameof(PickerListModel.NoResultsText)));
         noResults.Bind(IsVisibleProperty, new Binding(nameof(PickerListModel.ShowNoResults)));
 
-        var action = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
+        var action = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(12, 4) };
         action.Classes.Add("link");
         action.Bind(ContentControl.ContentProperty, new Binding(nameof(PickerListModel.ActionText)));
         action.Bind(IsVisibleProperty, new Binding(nameof(PickerListModel.HasAction)));
         action.Click += (_, _) => (DataContext as PickerListModel)?.RequestAction();
 
-        var secondAction = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
+        var secondAction = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(12, 4) };
         secondAction.Classes.Add("link");
         secondAction.Bind(ContentControl.ContentProperty, new Binding(nameof(PickerListModel.SecondActionText)));
         secondAction.Bind(IsVisibleProperty, new Binding(nameof(PickerListModel.HasSecondAction)));
