@@ -454,9 +454,14 @@ public abstract partial class InvoicePageViewModel : SettingsPageViewModel
 
     private string FolderNoteOf()
     {
-        var fallback = new Dictionary<string, string>(StringComparer.Ordinal) { ["folder"] = DefaultFolderText };
         // A folder invoices can be saved in needs no second sentence; any other falls back to the default.
-        return CanSaveIn(folder) ? Localiser.Text(SetupInvoiceStringKeys.FolderNote) : Localiser.Text(SetupInvoiceStringKeys.FolderNote) + " "
+        if (CanSaveIn(folder))
+        {
+            return Localiser.Text(SetupInvoiceStringKeys.FolderNote);
+        }
+
+        var fallback = new Dictionary<string, string>(StringComparer.Ordinal) { ["folder"] = DefaultFolderText };
+        return Localiser.Text(SetupInvoiceStringKeys.FolderNote) + " "
             + Localiser.Text(folder.Length == 0
                     ? SetupInvoiceStringKeys.FolderEmptyNote
                     : SetupInvoiceStringKeys.FolderFallbackNote, fallback);
