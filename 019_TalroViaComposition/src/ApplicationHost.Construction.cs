@@ -736,6 +736,8 @@ public sealed partial class ApplicationHost
         completionDocuments = new HostCompletionDocuments(ReceiptPrinterIfOn, spoolingSaleReceipts,
             uid => Customers.Find(uid), () => PrintedBusinessNameOf(BusinessProfiles.Read()), scheduler,
             () => MainWindow(), ReceiptPrintersIfOn, ReceiptSpoolerFor);
+        // The A4 invoice after a sale, saved in the folder Settings → Invoice design names.
+        UseInvoices(completionDocuments, new SettingScopeContext(BranchUid, RegisterUid, null));
 
         // The counter: sessions, cash, held orders, payments, the cart.
         RegisterSessions = new SqliteRegisterSessionStore(writer, BaseCurrency, clock, confidence, deviceOrdinal);

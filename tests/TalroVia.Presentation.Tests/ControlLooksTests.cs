@@ -51,6 +51,9 @@ public sealed class ControlLooksTests
         Assert.False(Directory.Exists(model.SaveFolder));
         model.SaveFolder = "Bills";
         Assert.Contains("cannot be used", model.FolderNoteText);
+        // The A4 invoice the folder is for is offered after a sale.
+        shell.NavigateTo(Navigation.NavigationDestination.Sales);
+        Assert.NotNull(Assert.IsType<ViewModels.SalesViewModel>(page.DataContext).CompletionDocuments?.InvoicePrinterName());
         host.Dispose();
         launch.Dispose();
         Directory.Delete(folder, recursive: true);
