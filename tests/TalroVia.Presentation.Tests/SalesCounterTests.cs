@@ -199,9 +199,10 @@ public sealed class SalesCounterTests
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => screen.IsCompletionOpen);
-            // Past the step change's pause, Enter makes the completion's highlighted copy: the WhatsApp one asks for the number.
+            // Past the step change's pause, ↓ passes the A4 invoice and Enter makes the highlighted copy: the WhatsApp one asks for the number.
             await Task.Delay(600);
             Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => screen.Completion!.IsSharePromptOpen);
             // Escape closes the prompt and leaves the completion; a second Escape starts the next sale, as its keys say.
