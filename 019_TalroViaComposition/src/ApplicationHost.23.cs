@@ -106,6 +106,10 @@ public sealed partial class ApplicationHost : IDisposable
             Tax(6160m, 18m, 5220.30m, 939.70m),
             Tax(7125m),
         });
+        // A taxed line prints its amount before tax at the price on that footing, so the lines add up to the Subtotal.
+        lines = [.. lines.Select((line, index) => taxInfo[index].Item2 is [var fact]
+            ? line with { UnitPrice = FinalisedReceiptLine.PriceOf(line.UnitPrice, line.Quantity, fact.Base), LineTotal = fact.Base }
+            : line)];
         // Each tax entry's first value is the gross line amount, tax included. In the retail
         // sample that is 1410 + 6160 + 7125 = 14695.
         Money netSum = taxInfo.Aggregate(Money.Zero(currency), (sum, line) => sum + line.Item1);
