@@ -995,7 +995,7 @@ public sealed class ReportsSetupTests
         new LogoFile(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAEAQAAAACbtkNdAAAAC0lEQVQI12NggAAAAAgAAS8g3TEAAAAASUVORK5CYII="), "image/png", "mark.png")));
 
     [AvaloniaFact]
-    public async Task A_logo_picked_on_the_business_page_shows_there_and_is_saved_with_the_page()
+    public async Task A_logo_picked_on_the_business_page_shows_there_and_is_saved_or_removed_with_the_page()
     {
         await using Shop shop = await Shop.OpenAsync();
         Control page = shop.Open(NavigationDestination.SetupBusiness);
@@ -1009,6 +1009,14 @@ public sealed class ReportsSetupTests
         Assert.Contains(page.GetVisualDescendants().OfType<Image>(), image => image.IsEffectivelyVisible && image.Source is not null);
         ClickSave(page, model);
         await StartTests.Until(() => shop.Host.BusinessProfiles.Read()?.Logo is { Length: > 0 });
+        // The picker's remove link takes the logo off the shop, so the page's save clears it.
+        model.OpenLogo();
+        Dispatcher.UIThread.RunJobs();
+        page.GetVisualDescendants().OfType<ImageDropPicker>().Single().GetVisualDescendants().OfType<Button>().Last(button => button.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        model.LogoDialog!.UseCommand.Execute(null);
+        ClickSave(page, model);
+        await StartTests.Until(() => shop.Host.BusinessProfiles.Read()?.Logo is not { Length: > 0 });
     }
 
     [AvaloniaFact]
