@@ -57,6 +57,12 @@ public sealed class ReceiptComposerTests
             page.ShowBarcode = true;
             Assert.Contains(Paper(), line => line.Length == 13 && line.StartsWith("89"));
             Assert.Contains(Paper(), line => line.StartsWith("Tax 18%"));
+            // Boxed keeps each item's barcode inside its row, with no empty band of two rules.
+            Style(ReceiptStyle.Boxed);
+            static bool Rule(string line) => line.Length > 0 && line.All("─┌┐└┘├┤┬┴┼".Contains);
+            Assert.Contains(Paper(), line => line.StartsWith('│') && line.Trim('│', ' ') is { Length: 13 } code && code.StartsWith("89"));
+            Assert.DoesNotContain(Paper().Zip(Paper().Skip(1)), pair => Rule(pair.First) && Rule(pair.Second));
+            Style(ReceiptStyle.Standard);
             // A barcode of the number beside the number, before the date; unticked, the number is printed once only.
             page.SelectedCodeKind = page.CodeKinds.Single(choice => choice.Value == (int)ReceiptCodeKind.Barcode);
             page.SelectedCodePlace = page.CodePlaces.Single(choice => choice.Value == (int)ReceiptCodePlace.WithNumber);
@@ -64,6 +70,13 @@ public sealed class ReceiptComposerTests
             Assert.True(Paper().IndexOf(number) is > 0 and var code && code < Paper().FindIndex(line => line.StartsWith("Date")));
             page.CodeRow.IsTicked = false;
             Assert.DoesNotContain(number, Paper());
+            // Compare shows all five papers within a 1280-wide window.
+            (window.Width, window.Height) = (1280, 800);
+            page.ToggleCompare();
+            window.UpdateLayout();
+            ItemsControl papers = shown[^1].GetVisualDescendants().OfType<ItemsControl>().Single(list => list.ItemsSource == page.ComparePapers);
+            Assert.Equal(5, papers.GetRealizedContainers().Count());
+            Assert.All(papers.GetRealizedContainers(), paper => Assert.True(Avalonia.VisualExtensions.TranslatePoint(paper, new(paper.Bounds.Width, 0), window)!.Value.X <= 1280));
             window.Close();
         }
         finally
@@ -109,64 +122,6 @@ public sealed class ReceiptComposerTests
             Assert.Contains(paper, line => line.StartsWith("Item") && line.Contains("Discount"));
             Assert.Contains(paper, line => line.StartsWith("Chana dal") && line.Contains("45.00"));
             Assert.Contains("Batch SO-2611 · expires 30 Jun 2027", string.Join(" ", paper));
-        }
-        finally
-        {
-            Dispatcher.UIThread.RunJobs();
-            host.Dispose();
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_boxed_receipt_keeps_each_items_barcode_in_its_row_with_no_empty_band()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            var (shown, shell, window) = StartTests.OpenShell(host);
-            shell.NavigateTo(NavigationDestination.SetupReceiptDesign);
-            var page = Assert.IsType<ReceiptDesignPageViewModel>(shown[^1].DataContext);
-            await page.LoadAsync();
-            page.SelectedStyle = page.Styles.Single(choice => choice.Value == (int)ReceiptStyle.Boxed);
-            page.ShowBarcode = true;
-            List<string> paper = [.. page.Paper.Select(line => line.Text.Trim())];
-            static bool Rule(string line) => line.Length > 0 && line.All("─┌┐└┘├┤┬┴┼".Contains);
-            Assert.Contains(paper, line => line.StartsWith('│') && line.Trim('│', ' ') is { Length: 13 } code && code.StartsWith("89"));
-            Assert.DoesNotContain(paper.Zip(paper.Skip(1)), pair => Rule(pair.First) && Rule(pair.Second));
-            window.Close();
-        }
-        finally
-        {
-            Dispatcher.UIThread.RunJobs();
-            host.Dispose();
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task Every_paper_of_the_receipt_design_compare_fits_a_1280_wide_window()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            var (shown, shell, window) = StartTests.OpenShell(host);
-            shell.NavigateTo(NavigationDestination.SetupReceiptDesign);
-            var page = Assert.IsType<ReceiptDesignPageViewModel>(shown[^1].DataContext);
-            await page.LoadAsync();
-            (window.Width, window.Height, window.Content) = (1280, 800, shown[^1]);
-            page.ToggleCompare();
-            window.UpdateLayout();
-            ItemsControl papers = shown[^1].GetVisualDescendants().OfType<ItemsControl>().Single(list => list.ItemsSource == page.ComparePapers);
-            Assert.Equal(5, papers.GetRealizedContainers().Count());
-            Assert.All(papers.GetRealizedContainers(), paper => Assert.True(Avalonia.VisualExtensions.TranslatePoint(paper, new(paper.Bounds.Width, 0), window)!.Value.X <= 1280));
-            window.Close();
         }
         finally
         {

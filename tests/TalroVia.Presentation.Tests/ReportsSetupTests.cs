@@ -1027,9 +1027,14 @@ public sealed class ReportsSetupTests
         var model = Assert.IsType<HardwarePageViewModel>(page.DataContext);
         model.SelectTab(HardwarePageViewModel.DisplayTab);
         await StartTests.Until(() => page.GetVisualDescendants().OfType<CustomerDisplayTabView>().Any(view => view.IsEffectivelyVisible));
-        PickLogo(page.GetVisualDescendants().OfType<CustomerDisplayTabView>().Single().GetVisualDescendants().OfType<ImageDropPicker>().Single());
+        var tab = page.GetVisualDescendants().OfType<CustomerDisplayTabView>().Single();
+        PickLogo(tab.GetVisualDescendants().OfType<ImageDropPicker>().Single());
         ClickSave(page, model);
         var scope = new SettingScopeContext(shop.Host.BranchUid, shop.Host.RegisterUid, null);
         await StartTests.Until(() => shop.Host.Settings.Effective(SettingsCatalog.CustomerDisplayLogoImage, scope).Value.Length > 0);
+        // The preview's "No sale" moment is the resting screen, which shows the logo.
+        tab.GetVisualDescendants().OfType<RadioButton>().Single(button => Equals(button.Content, "No sale")).IsChecked = true;
+        page.UpdateLayout();
+        Assert.Contains(tab.FindControl<ContentControl>("PreviewHost")!.GetVisualDescendants().OfType<Image>(), image => image.IsEffectivelyVisible && image.Source is not null);
     }
 }
