@@ -56,8 +56,8 @@ public sealed partial class ApplicationHost : IDisposable
     private void ReleaseSalesScreenUnlessKeptFor(Guid? now)
     {
         // Nothing is released when no screen is kept, or when the rebuild is for the same user. A
-        // sign-out, where now is null, releases a kept screen.
-        if (salesKeptFor is { } held && held != now)
+        // sign-out, where now is null, keeps the screen until someone else signs in.
+        if (salesKeptFor is { } held && now is { } person && held != person)
             ReleaseSalesScreen();
     }
 
@@ -66,8 +66,11 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     private void ReleaseSalesScreen()
     {
-        // Cleared even when there is no screen to unpin, so the next keep starts fresh.
+        // Cleared even when there is no screen to unpin, so the next keep starts fresh. The screen's
+        // model leaves what it listens to, and the next ask composes a fresh screen.
         salesKeptFor = null;
+        salesScreen?.Dispose();
+        salesView = null;
     }
 
     /// <summary>

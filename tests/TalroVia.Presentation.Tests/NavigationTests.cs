@@ -223,4 +223,52 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>After the owner's till, a supervisor signing in gets a till of his own without Change price; the owner signing in again finds hers.</summary>
+    [AvaloniaFact]
+    public async Task Another_person_signing_in_gets_a_till_of_their_own()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid owner = host.Permissions.UserUid!.Value;
+            var supervisor = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+                new NewUser { Username = "naveed", DisplayName = "Naveed" }, "5173".AsMemory());
+            host.UserRoles.Assign(supervisor.UserUid!.Value, ShippedRoles.SupervisorUid);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            shell.NavigateTo(NavigationDestination.Sales);
+            Control Shown() => window.FindControl<PageHost>("ContentRegion")!.Current!;
+            async Task<Control> SignInAs(Guid person, string pin)
+            {
+                Assert.True(await host.SignOutAsync());
+                var signIn = Assert.IsType<SignInViewModel>(Shown().DataContext);
+                signIn.SelectedUser = signIn.Users.Single(row => row.Uid == person);
+                signIn.Pin = pin;
+                Assert.Equal(AuthenticationVerdict.Authenticated, await signIn.SignInWithPinAsync());
+                return Shown();
+            }
+            bool ChangesPrice(Control till) => ((SalesViewModel)till.DataContext!).Toolbar.Any(button => button.Command == TalroVia.Application.Sales.SalesCommand.ChangePrice);
+            Control hers = Shown();
+            Control his = await SignInAs(supervisor.UserUid.Value, "5173");
+            Assert.NotSame(hers, his);
+            Assert.False(ChangesPrice(his));
+            Control hersAgain = await SignInAs(owner, "2468");
+            Assert.NotSame(his, hersAgain);
+            Assert.True(ChangesPrice(hersAgain));
+            Assert.Same(hersAgain, await SignInAs(owner, "2468"));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
