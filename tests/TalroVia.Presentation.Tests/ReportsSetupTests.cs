@@ -1037,4 +1037,19 @@ public sealed class ReportsSetupTests
         page.UpdateLayout();
         Assert.Contains(tab.FindControl<ContentControl>("PreviewHost")!.GetVisualDescendants().OfType<Image>(), image => image.IsEffectivelyVisible && image.Source is not null);
     }
+
+    [AvaloniaFact]
+    public async Task A_file_that_is_not_a_picture_chosen_for_the_business_logo_is_refused_in_words()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupBusiness);
+        var model = Assert.IsType<BusinessProfileSetupPageViewModel>(page.DataContext);
+        await StartTests.Until(() => model.ShowsBody);
+        model.OpenLogo();
+        Dispatcher.UIThread.RunJobs();
+        ImageDropPicker picker = page.GetVisualDescendants().OfType<ImageDropPicker>().Single();
+        picker.RaiseEvent(new RoutedEventArgs(ImageDropPicker.ReadFailedEvent, picker));
+        page.UpdateLayout();
+        Assert.Contains(picker.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == "That picture could not be read. Choose another one.");
+    }
 }
