@@ -951,4 +951,27 @@ public sealed class PurchasesTests
         await StartTests.Until(() => devices.IsUnit && devices.Unit.Title == "VY28SN0071", () => devices.Unit.Title);
     }
 
+    [AvaloniaFact]
+    public async Task An_order_saved_then_changed_and_sent_from_the_same_screen_stores_what_the_screen_shows()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Multan Spice House");
+        Guid masala = await shop.AddProductAsync("Chaat Masala 100g", "8964000123471");
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders).DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
+        await editor.AddFoundAsync(new PurchaseFoundProduct(masala, "Chaat Masala 100g", string.Empty));
+        var line = editor.Lines.Cast<PurchaseOrderLineViewModel>().Single();
+        line.Quantity.Text = "6";
+        Assert.NotNull(await editor.SaveDraftAsync());
+        line.Quantity.Text = "9";
+        line.Cost.Text = "135";
+        Assert.True(await editor.SendAsync(), shop.Said());
+
+        var stored = await shop.Host.Purchasing.Order.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new PurchaseOrderReference(editor.OrderUid!.Value));
+        var kept = Assert.Single(stored.Result!.Lines);
+        Assert.Equal((9m, (decimal?)135m), (kept.Ordered.ToDecimal(), kept.UnitCost?.ToDecimal()));
+    }
 }

@@ -76,9 +76,10 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
         var definition = NumberingSeriesResolver.Resolve(series, NumberedDocumentType.PurchaseOrder, branchUid, registerUid: null);
         var timestamps = stamp.Take();
 
-        // A repeated client key returns the stored order as it stands now, not the draft just
-        // sent, so a replay never edits and never allocates a second number.
-        var existing = Replay(draft.ClientKey);
+        // A repeated first save (a client key already stored, no order uid yet) returns the stored
+        // order as it stands now, so a replay never allocates a second number; a save naming its
+        // order updates that order.
+        var existing = draft.OrderUid is null ? Replay(draft.ClientKey) : null;
         if (existing is not null)
             return existing.Value;
 
