@@ -188,8 +188,8 @@ public static class ReceiptComposer
     }
 
     /// <summary>
-    /// What the customer saved on the document: every line's promotion, own and extra discount,
-    /// the MRP saving where it is shown, and the invoice and group discounts.
+    /// What the customer saved on the document: every line's promotion and own discount, what its
+    /// MRP saving adds beyond them where that is shown, and the invoice and group discounts.
     /// </summary>
     public static Money SavedTotal(FinalisedDocumentReceipt document, bool showMrpSavings)
     {
@@ -198,8 +198,8 @@ public static class ReceiptComposer
         long saved = 0;
         foreach (var line in document.Lines)
         {
-            saved += Size(line.PromotionDiscount) + Size(line.OwnDiscount) + Size(line.ExtraSavingAmount)
-                + (showMrpSavings ? Size(line.MrpSaving) : 0);
+            saved += Size(line.PromotionDiscount) + Size(line.OwnDiscount)
+                + (showMrpSavings ? Size(line.ExtraSavingAmount) : 0);
         }
 
         saved += Size(document.InvoiceDiscount) + Size(document.GroupDiscount);

@@ -223,9 +223,10 @@ internal static class SaleDocumentRows
                 raw.sqlite3_bind_int64(statement, 26, input.Quantity.Unit.FactorToBase);
                 OptionalText(statement, 27, unitFacts);
                 // What the customer saved against the printed maximum retail price, when one applies.
-                if (mrp is { } ceiling && ceiling > input.UnitPrice)
+                if (TalroVia.Domain.Sales.MrpSavings.LineSaving(mrp, input.Quantity,
+                    calculated.GrossBeforeInvoiceDiscount ?? calculated.Gross, draft.Totals.Mode) is { } saving)
                 {
-                    raw.sqlite3_bind_int64(statement, 28, (ceiling - input.UnitPrice).ScaledUnits);
+                    raw.sqlite3_bind_int64(statement, 28, saving.ScaledUnits);
                 }
                 else
                 {

@@ -223,6 +223,7 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
             PromotionDiscount: line.PromotionDiscount,
             UnitMrp: line.Mrp,
             MrpSaving: line.MrpSaving,
+            ExtraSavingAmount: TalroVia.Domain.Sales.MrpSavings.Extra(line.MrpSaving, line.Discount, line.InvoiceDiscount ?? Money.Zero(currency)),
             OwnDiscount: TalroVia.Domain.Sales.MrpSavings.OwnDiscount(line.Discount, line.InvoiceDiscount ?? Money.Zero(currency)))).ToList();
         var payments = writer.Read(connection => CatalogRead.Many(connection,
             "SELECT method_uid, method_name, amount_e4, method_class FROM payment WHERE sale_uid = ?1 ORDER BY line_no;",
