@@ -262,4 +262,43 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_reprint_of_three_units_sold_under_their_MRP_with_a_line_discount_prints_the_sales_saving_once()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Shezan Mango 1L", UnitCode = "piece",
+                Price = Rs(180m), Mrp = Rs(200m), Type = ProductType.NonStocked })).Result.ProductUid;
+            CartLineInput line = new() { Id = 1L, ProductUid = product, ProductName = "Shezan Mango 1L", UnitPrice = Rs(180m), Mrp = Rs(200m),
+                Quantity = Quantity.FromDecimal(3m, host.StockedProducts.Find(product)!.Value.BaseUnit), Discount = ManualDiscount.OfAmount(Rs(15m)) };
+            CartCalculation cart = CartCalculator.Recalculate([line], host.BaseCurrency, default, RoundOffPolicy.None, default, default);
+            PaymentSession payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            SaleDraft draft = new()
+            {
+                Lines = [new SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            };
+            SaleFinalisationResult sale = await host.SaleFinalisation.FinaliseAsync(draft, host.Permissions.UserUid!.Value);
+            // 3 × 200 at the MRP, 525 paid: the line and "You saved" each say 75.00, on the sale's receipt and on its reprint.
+            string Paper(FinalisedDocumentReceipt receipt) => System.Text.RegularExpressions.Regex.Replace(string.Join(" ", TalroVia.Adapters.Hardware.Layout.ReceiptLayout.Compose(
+                ((TalroVia.Presentation.Sales.SpoolingSaleReceipts)host.SaleReceipts).Compose(receipt), PrinterProfile.ForWidth(PaperWidth.Mm80)).Select(each => each.Text)), @"\s+", " ");
+            foreach (string paper in new[] { Paper(SaleReceipts.For(draft, sale)), Paper(host.SaleHistory.Receipt(sale.DocumentUid)) })
+            {
+                Assert.Contains("you save 75.00", paper);
+                Assert.Contains("You saved Rs. 75.00", paper);
+            }
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

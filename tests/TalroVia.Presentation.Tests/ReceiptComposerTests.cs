@@ -131,4 +131,31 @@ public sealed class ReceiptComposerTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task The_receipt_design_sample_says_it_saved_what_its_MRP_line_saves()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupReceiptDesign);
+            var page = Assert.IsType<ReceiptDesignPageViewModel>(shown[^1].DataContext);
+            await page.LoadAsync();
+            List<string> paper = [.. page.Paper.Select(line => line.Text.Trim())];
+            // The sample's one MRP line saves, and nothing else on it does: "You saved" is that saving, counted once.
+            string saving = paper.Single(line => line.Contains("you save")).Split(' ')[^1];
+            Assert.EndsWith(" " + saving, paper.Single(line => line.StartsWith("You saved")));
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
