@@ -738,6 +738,8 @@ public sealed partial class ApplicationHost
             () => MainWindow(), ReceiptPrintersIfOn, ReceiptSpoolerFor);
         // The A4 invoice after a sale, saved in the folder Settings → Invoice design names.
         UseInvoices(completionDocuments, new SettingScopeContext(BranchUid, RegisterUid, null));
+        // A store credit voucher's own page, for the PDF and the share of a document that carries one.
+        UseStoreCreditVoucher(completionDocuments, new SettingScopeContext(BranchUid, RegisterUid, null));
 
         // The counter: sessions, cash, held orders, payments, the cart.
         RegisterSessions = new SqliteRegisterSessionStore(writer, BaseCurrency, clock, confidence, deviceOrdinal);

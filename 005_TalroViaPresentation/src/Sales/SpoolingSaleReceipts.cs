@@ -190,8 +190,12 @@ public sealed class SpoolingSaleReceipts : ISaleReceiptHandoff
         return first;
     }
 
+    // A document that carries a store credit voucher prints the voucher as one sheet, not the document's receipt.
     private ReceiptDocument Compose(FinalisedDocumentReceipt document, ReceiptComposition terminal, ReceiptMarker? marker = null) =>
-        ReceiptComposer.Compose(
+        StoreCreditVoucherComposer.Sheet(terminal.Languages.Primary, terminal.Formats, document,
+            terminal.BusinessName, terminal.BusinessAddress, terminal.BusinessPhone) is { } voucher
+        ? new ReceiptDocument(document.DocumentUid, document.BusinessNumber, StoreCreditVoucherComposer.Elements(voucher), marker)
+        : ReceiptComposer.Compose(
             terminal.Languages.Primary,
             document,
             terminal.BusinessName,
