@@ -100,7 +100,7 @@ public sealed partial class ApplicationHost : IDisposable
         if (entry is null) return;
         // The stored expiry is an exclusive instant, so one tick earlier gives the last business
         // day the voucher is still good on; an expiry exactly at midnight prints the day before.
-        var expires = entry.ExpiresAtUtc is { } instant
+        var expires = StoreCredits.VoucherOf(entry.Uid)?.ExpiresAtUtc is { } instant
             ? (DateOnly?)BusinessCalendar().DayOf(instant.AddTicks(-1))
             : null;
         var holder = entry.CustomerUid == Guid.Empty ? null : Customers.Find(entry.CustomerUid);

@@ -438,8 +438,9 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
 
                 raw.sqlite3_bind_int64(statement, 7, StoreCreditRows.Micros(instant.OccurredAtUtc));
             }));
+        // The issuing entry keeps the voucher's own uid, so the issue found by its number (FindIssued) leads to the voucher.
         rows.Add(StoreCreditRows.Entry(
-            ids.NewId(), issueUid, StoreCreditDirection.Issued, amount, returnUid, number, context.UserUid,
+            issueUid, issueUid, StoreCreditDirection.Issued, amount, returnUid, number, context.UserUid,
             instant.BusinessDay, terminal.DeviceOrdinal, instant.OccurredAtUtc));
     }
 
