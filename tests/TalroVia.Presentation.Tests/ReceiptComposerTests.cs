@@ -41,6 +41,9 @@ public sealed class ReceiptComposerTests
             Assert.Equal("Paper width", Assert.IsType<TextBlock>(above[above.IndexOf(widths) - 1]).Text);
             List<string> Paper() => [.. page.Paper.Select(line => line.Text.Trim())];
             void Style(ReceiptStyle style) => page.SelectedStyle = page.Styles.Single(choice => choice.Value == (int)style);
+            // The sample's one MRP line saves, and nothing else on it does: "You saved" is that saving, counted once.
+            string saving = Paper().Single(line => line.Contains("you save")).Split(' ')[^1];
+            Assert.EndsWith(" " + saving, Paper().Single(line => line.StartsWith("You saved")));
 
             Style(ReceiptStyle.Boxed);
             Assert.Contains(Paper(), line => line.StartsWith('┌'));
@@ -122,33 +125,6 @@ public sealed class ReceiptComposerTests
             Assert.Contains(paper, line => line.StartsWith("Item") && line.Contains("Discount"));
             Assert.Contains(paper, line => line.StartsWith("Chana dal") && line.Contains("45.00"));
             Assert.Contains("Batch SO-2611 · expires 30 Jun 2027", string.Join(" ", paper));
-        }
-        finally
-        {
-            Dispatcher.UIThread.RunJobs();
-            host.Dispose();
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task The_receipt_design_sample_says_it_saved_what_its_MRP_line_saves()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            var (shown, shell, window) = StartTests.OpenShell(host);
-            shell.NavigateTo(NavigationDestination.SetupReceiptDesign);
-            var page = Assert.IsType<ReceiptDesignPageViewModel>(shown[^1].DataContext);
-            await page.LoadAsync();
-            List<string> paper = [.. page.Paper.Select(line => line.Text.Trim())];
-            // The sample's one MRP line saves, and nothing else on it does: "You saved" is that saving, counted once.
-            string saving = paper.Single(line => line.Contains("you save")).Split(' ')[^1];
-            Assert.EndsWith(" " + saving, paper.Single(line => line.StartsWith("You saved")));
-            window.Close();
         }
         finally
         {
