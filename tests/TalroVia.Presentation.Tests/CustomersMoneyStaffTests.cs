@@ -301,6 +301,8 @@ public sealed class CustomersMoneyStaffTests
     public async Task A_counter_return_refunded_as_store_credit_is_listed_on_the_vouchers_page()
     {
         using Shop shop = await SignedInAsync();
+        await shop.Host.ConfigurePrinter.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Printing.PrinterConfigurationRequest(
+            Guid.NewGuid(), "Counter", "127.0.0.1:9", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true));
         // A customer who owes nothing, so the refund is not taken against the account.
         var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
         customers.BeginCreate();
@@ -316,6 +318,7 @@ public sealed class CustomersMoneyStaffTests
         Assert.False(returns.AllowStoreCredit);
         setup.GetVisualDescendants().OfType<CheckBox>().Single(box => box.Content as string == returns.StoreCreditRow!.Label).IsChecked = true;
         Assert.True(returns.AllowStoreCredit);
+        returns.SelectedExpiry = returns.ExpiryChoices.Last();
         Assert.True(await returns.SaveAsync());
 
         var (view, counter) = await PayForBilalAsync(shop);
@@ -344,6 +347,12 @@ public sealed class CustomersMoneyStaffTests
         flow.ChooseMethod(storeCredit.Index);
         flow.Confirm();
         await StartTests.Until(() => counter.IsCompletionOpen);
+        // Print voucher prints the voucher, not the return receipt.
+        await counter.Completion!.PerformAsync(CompletionDestination.Receipt, null);
+        var job = shop.Host.PrintJobs.Pending().Single(each => each.BusinessNumber.StartsWith("RTN", StringComparison.Ordinal));
+        string printed = System.Text.Encoding.Latin1.GetString(job.Payload.Span);
+        Assert.Matches(@"Issued to +Bilal Traders", printed);
+        Assert.Matches(@"Valid until +\d+ \w+ \d{4}", printed);
 
         // The voucher is listed on the page, in its table.
         Control page = shop.Open(NavigationDestination.MoneyStoreCredits);
@@ -942,51 +951,5 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains($"Correction — fixes {replaced.Number}", correction.AccessibleName);
         await history.SoldTab.ToggleAsync(correction);
         Assert.Equal(["1 × 160.00", "3 × 160.00"], history.SoldTab.Rows.Where(row => row.IsLine).Select(row => row.Detail));
-    }
-
-    [AvaloniaFact]
-    public async Task A_return_given_as_store_credit_prints_its_voucher_with_the_holder_and_the_day_it_ends()
-    {
-        using Shop shop = await SignedInAsync();
-        await shop.Host.ConfigurePrinter.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Printing.PrinterConfigurationRequest(
-            Guid.NewGuid(), "Counter", "127.0.0.1:9", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true));
-        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
-        customers.BeginCreate();
-        customers.Form.NameField.Text = "Bilal Traders";
-        Assert.True(await customers.SaveAsync());
-        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
-            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(250m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = ProductType.NonStocked });
-        // Store credit on, good for a month.
-        var returns = (TalroVia.Presentation.Setup.ReturnsPageViewModel)shop.Open(NavigationDestination.SetupReturns).DataContext!;
-        await returns.LoadAsync();
-        returns.AllowStoreCredit = true;
-        returns.SelectedExpiry = returns.ExpiryChoices.Last();
-        Assert.True(await returns.SaveAsync());
-
-        var (_, counter) = await PayForBilalAsync(shop);
-        counter.Payment!.AmountField.Text = "250";
-        counter.Payment.ApplyEntered();
-        await counter.Payment.ConfirmAsync(CancellationToken.None);
-        await StartTests.Until(() => counter.IsCompletionOpen);
-        counter.RequestCommand(SalesCommand.NewSale);
-        counter.RequestCommand(SalesCommand.StartReturn);
-        await StartTests.Until(() => counter.ReturnFlow is { HasReceipts: true });
-        ReturnFlowViewModel flow = counter.ReturnFlow!;
-        flow.OpenSale(flow.Receipts[0].Uid);
-        await StartTests.Until(() => flow.IsSelectStep);
-        flow.ToggleLine(Assert.Single(flow.Lines).Uid);
-        flow.ChooseReasonAt(0);
-        flow.Continue();
-        await StartTests.Until(() => flow.IsSettleStep);
-        flow.ChooseMethod(Assert.Single(flow.Methods, method => method.Name == "Store credit").Index);
-        flow.Confirm();
-        await StartTests.Until(() => counter.IsCompletionOpen);
-
-        // Print voucher prints the voucher, not the return receipt.
-        await counter.Completion!.PerformAsync(CompletionDestination.Receipt, null);
-        var job = shop.Host.PrintJobs.Pending().Single(each => each.BusinessNumber.StartsWith("RTN", StringComparison.Ordinal));
-        string printed = System.Text.Encoding.Latin1.GetString(job.Payload.Span);
-        Assert.Matches(@"Issued to +Bilal Traders", printed);
-        Assert.Matches(@"Valid until +\d+ \w+ \d{4}", printed);
     }
 }
