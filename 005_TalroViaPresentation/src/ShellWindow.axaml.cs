@@ -8,8 +8,10 @@ using Avalonia.Controls.Templates;
 using Avalonia.Platform.Storage;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using TalroVia.Application.Sales;
 using TalroVia.Presentation.Navigation;
 using TalroVia.Presentation.Status;
 using TalroVia.Presentation.ViewModels;
@@ -76,6 +78,29 @@ public sealed partial class ShellWindow : Window
                 && !TalroVia.Presentation.Sales.SalesKeyMap.BelongsToTextEntry(e.Key, e.KeyModifiers, e.Source is TextBox))
                 e.Handled = search.FocusOnKey(e);
         };
+        // The whole window's keys from the shop's keyboard map: lock, full screen and zoom, wherever the keyboard sits.
+        KeyDown += (_, e) =>
+        {
+            var chord = TalroVia.Presentation.Sales.SalesKeyMap.Chord(e.Key, e.KeyModifiers);
+            // A `+` chord implies its shift, as on the counter.
+            if (chord.Key == ShortcutKey.Plus) chord = chord with { Modifiers = chord.Modifiers & ~ShortcutModifiers.Shift };
+            if (e.Handled || shell.Localiser.Keyboard.Find(chord, ShortcutScope.Window) is not { } binding)
+                return;
+            e.Handled = true;
+            switch (binding.Command)
+            {
+                case SalesCommand.LockTerminal: shell.RequestLock(); break;
+                case SalesCommand.ToggleFullScreen:
+                    if (WindowState == WindowState.FullScreen) WindowState = stateBeforeFullScreen;
+                    else { stateBeforeFullScreen = WindowState; WindowState = WindowState.FullScreen; }
+                    break;
+                case SalesCommand.ZoomIn: Zoom(shell, UiZoom.Step(zoom, 1)); break;
+                case SalesCommand.ZoomOut: Zoom(shell, UiZoom.Step(zoom, -1)); break;
+                case SalesCommand.ZoomReset: Zoom(shell, UiZoom.Default); break;
+                default: e.Handled = false; break;
+            }
+        };
+        ApplyZoom();
         shell.ScanBeep?.Attach(this);
         Opened += (_, _) => FitToScreen();
         PositionChanged += (_, _) => KeepWithinWorkArea();
@@ -83,6 +108,7 @@ public sealed partial class ShellWindow : Window
         {
             if (e.Property == WindowStateProperty || e.Property == ClientSizeProperty)
             {
+                FullScreenCue.IsVisible = WindowState == WindowState.FullScreen;
                 KeepWithinWorkArea();
             }
         };
@@ -91,6 +117,20 @@ public sealed partial class ShellWindow : Window
         LayoutUpdated += (_, _) => FitLockLayer();
         Closed += (_, _) => shell.PropertyChanged -= OnShellPropertyChanged;
     }
+
+    // The zoom the window shows, kept over a restart in UiZoom's file, and the state full screen goes back to.
+    private double zoom = UiZoom.Load(UiZoom.DefaultPath);
+    private WindowState stateBeforeFullScreen;
+
+    private void Zoom(ShellViewModel shell, double to)
+    {
+        zoom = to;
+        UiZoom.Save(UiZoom.DefaultPath, zoom);
+        ApplyZoom();
+        shell.ShowZoom(zoom);
+    }
+
+    private void ApplyZoom() => ZoomHost.LayoutTransform = new ScaleTransform(UiZoom.Scale(zoom), UiZoom.Scale(zoom));
 
     private void OnShellPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
@@ -443,6 +483,8 @@ public sealed partial class ShellWindow : Window
     }
 
     /// <summary>The session menu's sign-out item.</summary>
+    private void OnLock(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestLock();
+
     private void OnSignOut(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestSignOut();
 
     private void OnShutDown(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestShutDown();

@@ -548,6 +548,7 @@ public sealed partial class ApplicationHost : IDisposable
                 request.Handled = true;
                 ComposeShell().ToggleNavigation();
                 return;
+            case SalesCommand.LockOrSwitchUser:
             case SalesCommand.LockTerminal:
                 request.Handled = true;
                 request.Work = LockTerminalAsync();
