@@ -482,9 +482,10 @@ public sealed partial class ShellWindow : Window
         }
     }
 
-    /// <summary>The session menu's sign-out item.</summary>
+    /// <summary>The session menu's lock item.</summary>
     private void OnLock(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestLock();
 
+    /// <summary>The session menu's sign-out item.</summary>
     private void OnSignOut(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestSignOut();
 
     private void OnShutDown(object? sender, RoutedEventArgs e) => (DataContext as ShellViewModel)?.RequestShutDown();
