@@ -142,6 +142,9 @@ public sealed partial class ApplicationHost : IDisposable
         {
             Task<UnlockVerdict> unlocked = Lock.UnlockAsync(signedIn.UserUid);
             shell.HideLock();
+            // The till behind the lock is redrawn, and like after any surface over it closes it takes the keyboard
+            // back to its entry, so the next scan or key after the unlock reaches it.
+            salesScreen?.RefreshFromCart();
             JudgeLicenceAtSignIn();
             if (showScreen is { } showPage)
             {

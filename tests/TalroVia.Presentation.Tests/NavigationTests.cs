@@ -271,4 +271,59 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>On the owner's till with a cart line, Ctrl+L and then F12 (pressed at once after the unlock) each lock;
+    /// the PIN typed at the lock goes to the lock and gives back the same till with its cart.</summary>
+    [AvaloniaFact]
+    public async Task The_lock_key_and_F12_lock_the_till_and_the_PIN_typed_at_the_lock_gives_back_the_same_cart()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+            {
+                Name = "Blue Widget", Price = TalroVia.Core.Monetary.Money.FromDecimal(250m, host.BaseCurrency), UnitCode = "piece",
+                Barcode = "8964000123457", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+            });
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            Guid owner = host.Permissions.UserUid!.Value;
+            Assert.True(await host.SignOutAsync());
+            var signIn = (SignInViewModel)window.FindControl<PageHost>("ContentRegion")!.Current!.DataContext!;
+            signIn.SelectedUser = signIn.Users.Single(row => row.Uid == owner);
+            signIn.Pin = "2468";
+            Assert.Equal(AuthenticationVerdict.Authenticated, await signIn.SignInWithPinAsync());
+            Control till = window.FindControl<PageHost>("ContentRegion")!.Current!;
+            var counter = (SalesViewModel)till.DataContext!;
+            counter.EntryText = "8964000123457";
+            Assert.Equal(TalroVia.Application.Sales.ProductEntryOutcome.Added, counter.Submit());
+            await StartTests.Until(() => counter.Lines.Count == 1);
+            // The PIN is typed wherever the keyboard sits.
+            foreach (var (key, physical, modifiers) in new[] { (Avalonia.Input.Key.L, Avalonia.Input.PhysicalKey.L, Avalonia.Input.RawInputModifiers.Control),
+                (Avalonia.Input.Key.F12, Avalonia.Input.PhysicalKey.F12, Avalonia.Input.RawInputModifiers.None) })
+            {
+                Dispatcher.UIThread.RunJobs();
+                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, key, modifiers, physical, null);
+                await StartTests.Until(() => shell.IsLocked, () => key + " did not lock");
+                Dispatcher.UIThread.RunJobs();
+                Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "2468");
+                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+                await StartTests.Until(() => !shell.IsLocked, () => "the PIN typed after " + key + " did not unlock; the till's entry reads '" + counter.EntryText + "'");
+                Assert.Same(till, window.FindControl<PageHost>("ContentRegion")!.Current);
+                Assert.Equal("Blue Widget", Assert.Single(counter.Lines).Name);
+            }
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -21,9 +21,10 @@ public sealed partial class SignInView : UserControl
         this.model = model;
         DataContext = model;
         InitializeComponent();
-        // The keyboard goes to the chosen account's PIN or password box: when shown, and whenever the model asks.
+        // The keyboard goes to the chosen account's PIN or password box: when shown, once the screen it covers has
+        // put its own keyboard back (the till does after each of its keys), and whenever the model asks.
         model.FocusRequested += (_, _) => Dispatcher.UIThread.Post(FocusCredential, DispatcherPriority.Loaded);
-        Loaded += (_, _) => FocusCredential();
+        Loaded += (_, _) => Dispatcher.UIThread.Post(FocusCredential, DispatcherPriority.Input);
     }
 
     private void FocusCredential() => (model.IsPinMode ? PinEntry : PasswordEntry).Focus();
