@@ -1797,4 +1797,62 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task Another_person_signing_in_at_the_lock_gets_an_empty_till_while_the_lockers_cart_is_held_for_her()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid owner = host.Permissions.UserUid!.Value;
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
+            var cashier = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+                new NewUser { Username = "farhan", DisplayName = "Farhan" }, "7391".AsMemory());
+            host.UserRoles.Assign(cashier.UserUid!.Value, ShippedRoles.CashierUid);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            // The shell ignores a move to the screen already selected: step away first.
+            shell.NavigateTo(NavigationDestination.Customers);
+            shell.NavigateTo(NavigationDestination.Sales);
+            SalesView Till() => Assert.IsType<SalesView>(window.FindControl<PageHost>("ContentRegion")!.Current);
+            // The lock that the Account menu's Lock asks for; the person named signs in on the lock screen.
+            async Task<SalesViewModel> SignInAtLock(Guid person, string pin)
+            {
+                await host.LockTerminalAsync();
+                SignInViewModel lockScreen = shell.LockScreen!;
+                lockScreen.SelectedUser = lockScreen.Users.Single(row => row.Uid == person);
+                lockScreen.Pin = pin;
+                Assert.Equal(AuthenticationVerdict.Authenticated, await lockScreen.SignInWithPinAsync());
+                Assert.False(shell.IsLocked);
+                return Assert.IsType<SalesViewModel>(Till().DataContext);
+            }
+            SalesView hers = Till();
+            window.UpdateLayout();
+            Enter(hers, window, Barcode);
+            await StartTests.Until(() => ((SalesViewModel)hers.DataContext!).Lines.Count == 1);
+            SalesViewModel his = await SignInAtLock(cashier.UserUid.Value, "7391");
+            Assert.NotSame(hers.DataContext, his);
+            Assert.Empty(his.Lines);
+            // He locks and she, not the locker, signs in: her basket waits among the held sales.
+            SalesViewModel hersAgain = await SignInAtLock(owner, "2468");
+            hersAgain.RequestCommand(SalesCommand.ResumeHeldSale);
+            await StartTests.Until(() => hersAgain.HeldBaskets.Count == 1);
+            hersAgain.ResumeHeldBasket(hersAgain.HeldBaskets[0].Uid);
+            await StartTests.Until(() => hersAgain.Lines.Count == 1);
+            Assert.Equal("Blue Widget", hersAgain.Lines[0].Name);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
