@@ -783,6 +783,8 @@ public sealed partial class ApplicationHost
                 () => Settings.Effective(SettingsCatalog.ExpiryOverrideReasonRequired, new SettingScopeContext(BranchUid, RegisterUid, null)).Value),
             new OverrideFefoOperation(audit, BranchUid, RegisterUid), BusinessCalendar());
         ShortcutOverrides = new SqliteShortcutOverrideStore(writer, clock, confidence, deviceOrdinal);
+        // The shop's own keys from the start: the window answers them on every page, not only once the till is composed.
+        keyboard.Adopt(ShortcutOverlay.EffectiveFor(Guid.Empty, ShortcutOverrides.All()));
         SaveShortcutProfile = new SaveShortcutProfileOperation(ShortcutOverrides, () => Permissions.UserUid is { } user
                 ? UserRoles.RolesOf(user).Select(role => role.Uid).ToList()
                 : [], audit, BranchUid, RegisterUid,

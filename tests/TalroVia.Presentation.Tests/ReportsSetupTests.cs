@@ -1052,4 +1052,61 @@ public sealed class ReportsSetupTests
         page.UpdateLayout();
         Assert.Contains(picker.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == "That picture could not be read. Choose another one.");
     }
+
+    /// <summary>The lock key moved in Settings → Shortcuts is the window's lock key after a restart, for a storekeeper whose first page is not the till.</summary>
+    [AvaloniaFact]
+    public async Task A_lock_key_moved_in_Shortcuts_locks_after_a_restart_and_Ctrl_L_no_longer_does()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        Guid keeper;
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            keeper = (await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+                new NewUser { Username = "kamran", DisplayName = "Kamran Ali" }, "3917".AsMemory())).UserUid!.Value;
+            host.UserRoles.Assign(keeper, ShippedRoles.StorekeeperUid);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupPointOfSale);
+            window.Content = shown[^1];
+            Assert.IsAssignableFrom<SettingsPageViewModel>(shown[^1].DataContext).SelectTab("shortcuts");
+            await StartTests.Until(() => shown[^1].GetVisualDescendants().OfType<ShortcutSettingsView>().Any(view => view.IsEffectivelyVisible));
+            var shortcuts = (ShortcutSettingsViewModel)shown[^1].GetVisualDescendants().OfType<ShortcutSettingsView>().Single().DataContext!;
+            shortcuts.Rebind(TalroVia.Application.Sales.SalesCommand.LockTerminal, TalroVia.Application.Sales.ShortcutChord.Of(TalroVia.Application.Sales.ShortcutKey.F9));
+            Assert.Equal(TalroVia.Application.Sales.ShortcutProfileVerdict.Applied, await shortcuts.SaveAsync());
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+        }
+
+        var (_, relaunched, again) = await StartTests.LaunchAsync(folder);
+        try
+        {
+            again.Prepare();
+            ShellViewModel shell = again.ComposeShell();
+            ShellWindow window = new(shell);
+            again.ComposeStartupScreen(window.ShowScreen);
+            Control start = again.ComposeSignInScreen(window.ShowScreen);
+            window.ShowScreen(start);
+            window.Show();
+            var signIn = Assert.IsType<SignInViewModel>(start.DataContext);
+            signIn.SelectedUser = signIn.Users.Single(row => row.Uid == keeper);
+            signIn.Pin = "3917";
+            Assert.Equal(AuthenticationVerdict.Authenticated, await signIn.SignInWithPinAsync());
+            window.KeyPress(Key.L, RawInputModifiers.Control, PhysicalKey.L, "l");
+            Assert.False(shell.IsLocked);
+            window.KeyPress(Key.F9, RawInputModifiers.None, PhysicalKey.F9, null);
+            Assert.True(shell.IsLocked);
+            window.Close();
+            again.Dispose();
+        }
+        finally
+        {
+            relaunched.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
