@@ -69,6 +69,12 @@ public sealed partial class ShellWindow : Window
         {
             if (e.Key == Key.Escape) { shell.Funds?.Back(); e.Handled = true; }
         };
+        // Escape on the page's guide clears its search first (or steps its editor back), then closes it.
+        GuideSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) =>
+        {
+            if (shell.Guide?.HandleEscape() != true) shell.CloseGuide();
+            e.Handled = true;
+        });
         // Closing the settings leave question any way but its own buttons keeps editing.
         SettingsLeaveSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) => { SettingsLeave?.StayHere(); e.Handled = true; });
         // While Settings owns the screen its search key puts the keyboard in the search box; typed into a text box it is text.
@@ -97,6 +103,10 @@ public sealed partial class ShellWindow : Window
                 case SalesCommand.ZoomIn: Zoom(shell, UiZoom.Step(zoom, 1)); break;
                 case SalesCommand.ZoomOut: Zoom(shell, UiZoom.Step(zoom, -1)); break;
                 case SalesCommand.ZoomReset: Zoom(shell, UiZoom.Default); break;
+                // The guide over any page but the till, which answers F1 with its own: the page's keys, none when it declares none.
+                case SalesCommand.ShortcutGuide when ContentRegion.Current is { DataContext: not SalesViewModel } page:
+                    shell.OpenGuide((page.DataContext as TalroVia.Presentation.Keyboard.IKeyboardScreen)?.PageKeys.Uses ?? []);
+                    break;
                 default: e.Handled = false; break;
             }
         };

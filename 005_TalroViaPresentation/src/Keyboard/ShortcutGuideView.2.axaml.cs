@@ -13,11 +13,6 @@ namespace TalroVia.Presentation.Keyboard;
 
 public sealed partial class ShortcutGuideView : UserControl
 {
-    public ShortcutGuideView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private IDataTemplate CreateKeyCapTemplate()
     {
         return new FuncDataTemplate<ShortcutGuideKeyCap>((keyCap, _) => BuildKeyCap(keyCap));
@@ -49,19 +44,19 @@ public sealed partial class ShortcutGuideView : UserControl
         keys.Bind(ItemsControl.ItemsSourceProperty, new Binding("Keys"));
         // The key caps are separate visuals, so screen readers get one spoken label for the whole
         // combination.
-        keys.Bind(AutomationProperties.NameProperty, new Binding("KeysLabel"));
+        keys.Bind(AutomationProperties.NameProperty, new Binding("Keystroke"));
 
         var prefix = new Run();
-        prefix.Bind(Run.TextProperty, new Binding("DescriptionPrefix"));
+        prefix.Bind(Run.TextProperty, new Binding("NameBefore"));
 
         var highlight = new Run { FontWeight = FontWeight.Bold };
-        highlight.Bind(Run.TextProperty, new Binding("DescriptionHighlight"));
+        highlight.Bind(Run.TextProperty, new Binding("NameMatch"));
         // Binding to the resource observable rather than reading the brush once lets the highlight
         // follow theme or resource changes after the row is built.
         highlight.Bind(TextElement.ForegroundProperty, highlight.GetResourceObservable("BrarivanBrandTextBrush"));
 
         var suffix = new Run();
-        suffix.Bind(Run.TextProperty, new Binding("DescriptionSuffix"));
+        suffix.Bind(Run.TextProperty, new Binding("NameAfter"));
 
         var description = new TextBlock
         {
@@ -72,7 +67,7 @@ public sealed partial class ShortcutGuideView : UserControl
         Grid.SetColumn(description, 1);
         description.Bind(TextBlock.FontSizeProperty, description.GetResourceObservable("BrarivanFontBodyLarge"));
         // Gives one accessible name instead of three separate runs.
-        description.Bind(AutomationProperties.NameProperty, new Binding("Description"));
+        description.Bind(AutomationProperties.NameProperty, new Binding("Name"));
         description.Inlines!.Add(prefix);
         description.Inlines.Add(highlight);
         description.Inlines.Add(suffix);
@@ -100,5 +95,51 @@ public sealed partial class ShortcutGuideView : UserControl
         };
         border.Bind(Border.BorderBrushProperty, border.GetResourceObservable("BrarivanSurface3Brush"));
         return border;
+    }
+
+    private static ITemplate<Panel?> CreateKeyCapItemsPanel() =>
+        new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 });
+
+    /// <summary>One keycap: the chord's key in bold, a modifier plain.</summary>
+    private static Control BuildKeyCap(ShortcutGuideKeyCap keyCap)
+    {
+        var text = new TextBlock
+        {
+            Text = keyCap.Text,
+            FontWeight = keyCap.IsKey ? FontWeight.Bold : FontWeight.Normal,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        var cap = new Border
+        {
+            Padding = new Thickness(6, 2),
+            CornerRadius = new CornerRadius(4),
+            BorderThickness = new Thickness(1),
+            Child = text
+        };
+        cap.Bind(Border.BorderBrushProperty, cap.GetResourceObservable("BrarivanBorderBrush"));
+        return cap;
+    }
+
+    /// <summary>One group's block: its heading with icon and count, when shown, over its rows.</summary>
+    private Control BuildBlock(ShortcutGuideBlock block)
+    {
+        var heading = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Margin = new Thickness(0, 8, 0, 4),
+            IsVisible = block.ShowsHeading
+        };
+        heading.Children.Add(new FluentIcons.Avalonia.SymbolIcon { Symbol = block.Icon, VerticalAlignment = VerticalAlignment.Center });
+        heading.Children.Add(new TextBlock { Text = block.Heading, FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center });
+        heading.Children.Add(new TextBlock { Text = block.Count.ToString(System.Globalization.CultureInfo.CurrentCulture), Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center });
+
+        var rows = new ItemsControl
+        {
+            ItemsSource = block.Entries,
+            ItemTemplate = this.FindResource("EntryTemplate") as IDataTemplate,
+            Focusable = false
+        };
+        return new StackPanel { Children = { heading, rows } };
     }
 }

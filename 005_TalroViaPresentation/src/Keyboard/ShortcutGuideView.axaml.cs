@@ -24,8 +24,13 @@ public sealed partial class ShortcutGuideView : UserControl
 {
     public ShortcutGuideView()
     {
+        // The rows are built in code (ShortcutGuideView.2), and the layout finds their templates by key.
+        Resources["KeyCapTemplate"] = CreateKeyCapTemplate();
+        Resources["EntryTemplate"] = CreateEntryTemplate();
+        Resources["BlockTemplate"] = CreateBlockTemplate();
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
     }
 
     /// <summary>
@@ -156,9 +161,9 @@ public sealed partial class ShortcutGuideView : UserControl
             }
         }
 
-        // The select chord saves straight from the list when there is something to save.
+        // The save chord (the editor's SaveKey) saves straight from the list when there is something to save.
         if (!editor.HasClash
-            && guide.Localiser.Keyboard.Matches(SalesCommand.Select, SalesKeyMap.Chord(e.Key, e.KeyModifiers)))
+            && guide.Localiser.Keyboard.Matches(SalesCommand.PageSave, SalesKeyMap.Chord(e.Key, e.KeyModifiers)))
         {
             if (editor.CanSaveNow)
             {
@@ -219,6 +224,43 @@ public sealed partial class ShortcutGuideView : UserControl
 
         // Hand the focus back to the search box so the keys keep working after a click.
         FocusSearch();
+    }
+
+    private static ShortcutEditRowViewModel? RowOf(object? sender) =>
+        (sender as Control)?.DataContext as ShortcutEditRowViewModel;
+
+    private void OnChange(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf(sender) is { } row)
+        {
+            Guide?.Editor?.BeginCapture(row.Command);
+            // The Change button hides while a key is awaited; the view keeps the focus, so the key reaches it.
+            Focus();
+        }
+    }
+
+    private void OnPutBack(object? sender, RoutedEventArgs e)
+    {
+        if (RowOf(sender) is { } row)
+            Guide?.Editor?.PutBack(row.Command);
+    }
+
+    private void OnClashOption(object? sender, RoutedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is ShortcutClashOption option)
+            Guide?.Editor?.SelectClashChoice(option.Index);
+    }
+
+    private void OnApplyClash(object? sender, RoutedEventArgs e)
+    {
+        Guide?.Editor?.ApplyClash();
+        Focus();
+    }
+
+    private void OnSave(object? sender, RoutedEventArgs e)
+    {
+        if (Guide?.Editor is { } ed)
+            Observe(ed.SaveAsync());
     }
 
     private void OnLeaveKeep(object? sender, RoutedEventArgs e) => Guide?.Editor?.KeepEditing();

@@ -1240,6 +1240,8 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     public void ShowLock(SignInViewModel screen)
     {
         ArgumentNullException.ThrowIfNull(screen);
+        // The page's guide would stand over the lock screen; it closes as the lock comes up.
+        CloseGuide();
         LockScreen = screen;
         // Showing again while already locked replaces the screen and still raises notifications.
         NotifyLock();
