@@ -789,6 +789,8 @@ public sealed partial class ApplicationHost
                 ? UserRoles.RolesOf(user).Select(role => role.Uid).ToList()
                 : [], audit, BranchUid, RegisterUid,
             branchRole);
+        // The keyboard's own editing, so the F1 guide's "Change keys" and Settings → Shortcuts share one working copy.
+        keyboard.Editing = new ShortcutEditing(SaveShortcutProfile, ShortcutOverrides, Permissions, keyboard);
 
         // Sales and returns.
         SaleHistory = new SqliteSaleHistoryStore(writer, BaseCurrency);

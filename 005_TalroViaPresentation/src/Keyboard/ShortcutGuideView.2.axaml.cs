@@ -76,7 +76,7 @@ public sealed partial class ShortcutGuideView : UserControl
         {
             ColumnDefinitions = new ColumnDefinitions
             {
-                new ColumnDefinition(new GridLength(148, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(200, GridUnitType.Pixel)),
                 new ColumnDefinition(new GridLength(1, GridUnitType.Star))
             },
             ColumnSpacing = 12,
