@@ -243,6 +243,7 @@ public sealed partial class ShortcutGuideView : UserControl
     {
         if (RowOf(sender) is { } row)
             Guide?.Editor?.PutBack(row.Command);
+        FocusSearch();
     }
 
     private void OnClashOption(object? sender, RoutedEventArgs e)
@@ -257,15 +258,38 @@ public sealed partial class ShortcutGuideView : UserControl
         Focus();
     }
 
+    // The buttons below hide once pressed, so each hands the keyboard back to the search box, where Escape and the
+    // guide's keys reach it again.
+    private void OnChangeKeys(object? sender, RoutedEventArgs e)
+    {
+        Guide?.BeginEditing();
+        FocusSearch();
+    }
+
+    private void OnDone(object? sender, RoutedEventArgs e)
+    {
+        Guide?.EndEditing();
+        FocusSearch();
+    }
+
     private void OnSave(object? sender, RoutedEventArgs e)
     {
         if (Guide?.Editor is { } ed)
             Observe(ed.SaveAsync());
+        FocusSearch();
     }
 
-    private void OnLeaveKeep(object? sender, RoutedEventArgs e) => Guide?.Editor?.KeepEditing();
+    private void OnLeaveKeep(object? sender, RoutedEventArgs e)
+    {
+        Guide?.Editor?.KeepEditing();
+        FocusSearch();
+    }
 
-    private void OnLeaveDiscard(object? sender, RoutedEventArgs e) => Guide?.Editor?.DiscardAndLeave();
+    private void OnLeaveDiscard(object? sender, RoutedEventArgs e)
+    {
+        Guide?.Editor?.DiscardAndLeave();
+        FocusSearch();
+    }
 
     private void OnLeaveSave(object? sender, RoutedEventArgs e)
     {
@@ -273,5 +297,6 @@ public sealed partial class ShortcutGuideView : UserControl
         {
             Observe(ed.SaveAndLeaveAsync());
         }
+        FocusSearch();
     }
 }
