@@ -326,4 +326,104 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+    /// <summary>F1 shows the keyboard guide over the owner's till (with Change keys) and over Staff → Members with that page's
+    /// keys; Escape closes each and gives back the page as it was.</summary>
+    [AvaloniaFact]
+    public async Task F1_shows_the_guide_over_the_till_and_over_another_page_and_Escape_closes_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            await SignInAtTheWindowAsync(host, region);
+            var counter = (SalesViewModel)region.Current!.DataContext!;
+            void Press(Avalonia.Input.Key key, Avalonia.Input.PhysicalKey physical)
+            {
+                Dispatcher.UIThread.RunJobs();
+                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, key, Avalonia.Input.RawInputModifiers.None, physical, null);
+                Dispatcher.UIThread.RunJobs();
+            }
+            bool GuideShown(object? guide) => Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window)
+                .OfType<TalroVia.Presentation.Keyboard.ShortcutGuideView>().Any(view => view.IsEffectivelyVisible && ReferenceEquals(view.DataContext, guide));
+
+            Press(Avalonia.Input.Key.F1, Avalonia.Input.PhysicalKey.F1);
+            await StartTests.Until(() => GuideShown(counter.Guide), () => "the till's guide is not on screen");
+            Assert.True(counter.Guide.ShowsChangeKeys);
+            Press(Avalonia.Input.Key.Escape, Avalonia.Input.PhysicalKey.Escape);
+            Assert.False(counter.IsGuideOpen);
+
+            shell.NavigateTo(NavigationDestination.StaffMembers);
+            await StartTests.Until(() => region.Current?.DataContext is StaffMembersPageViewModel);
+            Control members = region.Current!;
+            Press(Avalonia.Input.Key.F1, Avalonia.Input.PhysicalKey.F1);
+            await StartTests.Until(() => GuideShown(shell.Guide), () => "F1 on Members shows no guide");
+            Assert.Contains(shell.Guide!.Groups.SelectMany(group => group.Entries), entry => entry.Command == TalroVia.Application.Sales.SalesCommand.PageNew);
+            Press(Avalonia.Input.Key.Escape, Avalonia.Input.PhysicalKey.Escape);
+            Assert.False(shell.IsGuideOpen);
+            Assert.Same(members, region.Current);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>At the lock Tab goes round the lock screen: the keyboard never reaches the header or the till behind it.</summary>
+    [AvaloniaFact]
+    public async Task Tab_at_the_lock_stays_within_the_lock_screen()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            await SignInAtTheWindowAsync(host, window.FindControl<PageHost>("ContentRegion")!);
+            Dispatcher.UIThread.RunJobs();
+            Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.L, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.L, null);
+            await StartTests.Until(() => shell.IsLocked);
+            ContentControl lockLayer = window.FindControl<ContentControl>("LockLayer")!;
+            for (int tab = 1; tab <= 10; tab++)
+            {
+                Dispatcher.UIThread.RunJobs();
+                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Tab, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Tab, null);
+                Dispatcher.UIThread.RunJobs();
+                var focused = window.FocusManager!.GetFocusedElement() as Avalonia.Visual;
+                Assert.True(focused is not null && Avalonia.VisualTree.VisualExtensions.IsVisualAncestorOf(lockLayer, focused), "Tab " + tab + " left the lock screen for " + focused);
+            }
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Signs the owner out and in again at the window's sign-in page, which then shows the till.</summary>
+    private static async Task SignInAtTheWindowAsync(ApplicationHost host, PageHost region)
+    {
+        Guid owner = host.Permissions.UserUid!.Value;
+        Assert.True(await host.SignOutAsync());
+        var signIn = (SignInViewModel)region.Current!.DataContext!;
+        signIn.SelectedUser = signIn.Users.Single(row => row.Uid == owner);
+        signIn.Pin = "2468";
+        Assert.Equal(AuthenticationVerdict.Authenticated, await signIn.SignInWithPinAsync());
+        await StartTests.Until(() => region.Current?.DataContext is SalesViewModel);
+    }
 }
