@@ -42,6 +42,7 @@ public sealed partial class StockCountsPageView : UserControl
     /// <summary>Puts the keyboard in the find box, its text selected, ready for the next scan.</summary>
     private void FocusFindField()
     {
+        if (Model is { FindsByName: true }) { FindPicker.Box?.Focus(); return; }
         FindField.Focus();
         FindField.SelectAll();
     }

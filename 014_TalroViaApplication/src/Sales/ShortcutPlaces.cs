@@ -8,8 +8,8 @@ public static class ShortcutPlaces
 	public static bool Overlap(ShortcutScope first, string? firstScreen, ShortcutScope second, string? secondScreen)
 	{
 		// A binding that is live everywhere overlaps with anything.
-		if (first is ShortcutScope.Everywhere or ShortcutScope.Everywhere
-			|| second is ShortcutScope.Everywhere or ShortcutScope.Everywhere)
+		if (first is ShortcutScope.Everywhere or ShortcutScope.Window
+			|| second is ShortcutScope.Everywhere or ShortcutScope.Window)
 		{
 			return true;
 		}

@@ -3,9 +3,11 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using TalroVia.Application.Sales;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Views;
 
@@ -24,6 +26,25 @@ public sealed partial class BarcodeLabelsPrintTabView : UserControl
     public BarcodeLabelsPrintTabView()
     {
         InitializeComponent();
+        // The tab's keys are read on the way down, so they work with the keyboard in the search box too.
+        AddHandler(KeyDownEvent, OnTabKeyDown, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>The test key prints what the tab's test button prints; the clear key empties the list.</summary>
+    private void OnTabKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (Model is not { IsAnyDialogOpen: false } model) return;
+        if (model.PageKeys.Matches(SalesCommand.LabelsClearList, e))
+        {
+            e.Handled = true;
+            model.Clear();
+        }
+        else if (model.PageKeys.Matches(SalesCommand.LabelsTestPrint, e))
+        {
+            e.Handled = true;
+            if (model.CanTest) Observe(model.TestOneAsync());
+            else if (model.CanTestSheet) Observe(model.PrintTestSheetAsync());
+        }
     }
 
     /// <summary>The tab over its model, as the page composes it.</summary>

@@ -30,6 +30,8 @@ public sealed partial class StaffAttendancePageView : UserControl
         InitializeComponent();
         // One row is built per break pair. Each row binds to its own AttendancePairEditor.
         PanelPairs.ItemTemplate = new FuncDataTemplate<AttendancePairEditor>(delegate { return BuildPairRow(); }, true);
+        // The page's keys are read on the way down, so they work with the keyboard in a box too.
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
     }
 
     private StaffAttendancePageViewModel? Model
