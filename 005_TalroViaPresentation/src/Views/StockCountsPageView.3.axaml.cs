@@ -24,7 +24,9 @@ public sealed partial class StockCountsPageView : UserControl
     public StockCountsPageView()
     {
         InitializeComponent();
-        // The page's keys are read on the way down, so they work with the keyboard in a box too.
+        // The page's keys are read on the way down, so they work with the keyboard in a box too;
+        // the page itself takes the keyboard on a click and when the box that had it goes away.
+        Focusable = true;
         AddHandler(KeyDownEvent, OnPageKeyDown, RoutingStrategies.Tunnel);
     }
 
@@ -39,6 +41,7 @@ public sealed partial class StockCountsPageView : UserControl
         Observe(handling.ContinueWith(done =>
         {
             if (done.Result == CountCommand.NewCount) Dispatcher.UIThread.Post(FocusCountName, DispatcherPriority.Loaded); else FocusScanSoon();
+            Dispatcher.UIThread.Post(() => { if (!IsKeyboardFocusWithin) Focus(); }, DispatcherPriority.Background);
         }, TaskScheduler.FromCurrentSynchronizationContext()));
     }
 }

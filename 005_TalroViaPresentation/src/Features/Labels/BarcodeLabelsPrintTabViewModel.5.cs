@@ -376,6 +376,11 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
 
     public LabelPageLayout? PageLayout => plan?.Layout;
 
+    /// <summary>The shown page of a sheet run as it prints; none on a roll.</summary>
+    public Avalonia.Media.IImage? PagePicture => pagePicture;
+
+    Avalonia.Media.IImage? pagePicture;
+
     /// <summary>
     /// Asks for a refresh, coalescing a burst into one — which is the whole difference between
     /// arrowing through a run and waiting for every press to finish painting.
@@ -590,7 +595,9 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         // Keeps the page inside the planned sheets. With zero sheets the upper bound is
         // Math.Max(0, -1) = 0, so the index becomes 0 rather than -1.
         var page = Math.Clamp(snapshot.PageIndex, 0, Math.Max(0, planned.Pages.Sheets - 1));
-        return new Computed(planned, snapshot.Requests, one, page);
+        // A sheet's preview is the page as it prints, labels and all.
+        var picture = snapshot.Output.IsSheet ? composer.RenderPage(snapshot.Requests, snapshot.Output, page) : null;
+        return new Computed(planned, snapshot.Requests, one, page, picture);
     }
 
     void Apply(Computed computed)
@@ -599,6 +606,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         planRequests = computed.Requests;
         sizeGaps = CountSizeGaps(computed.Plan, computed.Requests);
         previewPlan = computed.One;
+        pagePicture = computed.Page is { } shown ? MonochromeBitmapImage.Draw(shown) : null;
         // A page summary exists only for a laid-out, unrefused run with at least one label.
         // Otherwise the fill properties fall back to 1 and 0.
         pageSummary = computed.Plan.Layout is not null && computed.Plan.Refusal is null && computed.Plan.LabelsInRun > 0

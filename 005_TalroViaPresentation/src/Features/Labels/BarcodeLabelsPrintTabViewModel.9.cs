@@ -24,8 +24,8 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
     /// <summary>Everything a composition reads, taken whole so a section whose result depends on any of it can be skipped when none of it has moved since its last run.</summary>
     private sealed partial record Snapshot;
 
-    /// <summary>A composed run: its plan, the requests it was made from, the picture plan of one label and the page it shows.</summary>
-    private sealed record Computed(LabelRunPlan Plan, IReadOnlyList<DesignedLabelRequest> Requests, LabelPicturePlan One, int PageIndex);
+    /// <summary>A composed run: its plan, the requests it was made from, the picture plan of one label, the page it shows and that page as it prints.</summary>
+    private sealed record Computed(LabelRunPlan Plan, IReadOnlyList<DesignedLabelRequest> Requests, LabelPicturePlan One, int PageIndex, MonochromeBitmap? Page = null);
 }
 
 /// <summary>An entry in the device choice list, either a unit row or a brand header, that tells the view when one of its properties changes.</summary>

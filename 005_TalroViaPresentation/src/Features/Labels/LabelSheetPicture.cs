@@ -43,7 +43,22 @@ public sealed class LabelSheetPicture : Control
     public static readonly RoutedEvent<RoutedEventArgs> LabelChosenEvent =
         RoutedEvent.Register<LabelSheetPicture, RoutedEventArgs>(nameof(LabelChosen), RoutingStrategies.Bubble);
 
+    /// <summary>The page as it prints, drawn on the sheet under the cells.</summary>
+    public static readonly StyledProperty<IImage?> PictureProperty =
+        AvaloniaProperty.Register<LabelSheetPicture, IImage?>(nameof(Picture));
+
     private int hovered;
+
+    // A change to any of these draws the sheet again.
+    static LabelSheetPicture() => AffectsRender<LabelSheetPicture>(
+        FillFromProperty, FillCountProperty, LayoutProperty, StartLabelProperty, IsPickerProperty, PictureProperty);
+
+    /// <summary>The page as it prints, drawn on the sheet under the cells.</summary>
+    public IImage? Picture
+    {
+        get => GetValue(PictureProperty);
+        set => SetValue(PictureProperty, value);
+    }
 
     /// <summary>Raised when a cell is chosen.</summary>
     public event EventHandler<RoutedEventArgs> LabelChosen
@@ -117,10 +132,13 @@ public sealed class LabelSheetPicture : Control
             return;
         }
 
-        // One scale from the page width serves both axes, so cells keep their real proportions. A
-        // 290-wide control over a 210,000 µm page gives about 0.00138 per micrometre. A page
-        // taller than A4 runs past the measured height.
-        var scale = rect.Width / layout.PageWidthMicrometres;
+        // One scale serves both axes, so cells keep their real proportions; it is the smaller of
+        // the width's and the height's, so the whole page stays inside the frame.
+        var scale = Scale(layout);
+        if (Picture is { } picture)
+        {
+            context.DrawImage(picture, new Rect(0, 0, layout.PageWidthMicrometres * scale, layout.PageHeightMicrometres * scale));
+        }
         var blank = Brush("SurfaceMutedBrush");
         var tint = Brush("BrarivanBrandTintBrush");
         var stroke = new Pen(Brush("BorderStrongBrush"));
@@ -139,7 +157,7 @@ public sealed class LabelSheetPicture : Control
             var inFill = cell.Index >= FillFrom && cell.Index < FillFrom + FillCount;
 
             context.DrawRectangle(
-                inFill ? tint : null,
+                inFill && Picture is null ? tint : null,
                 inFill ? accent : stroke,
                 cellRect.Deflate(0.5),
                 2,
@@ -233,7 +251,7 @@ public sealed class LabelSheetPicture : Control
         }
 
         // This is the same scale as Render, so a click lands on the cell drawn under it.
-        var scale = Bounds.Width / layout.PageWidthMicrometres;
+        var scale = Scale(layout);
         foreach (var cell in layout.Cells)
         {
             // Cells are tested in layout order, and the first cell containing the point wins.
@@ -245,6 +263,11 @@ public sealed class LabelSheetPicture : Control
 
         return 0;
     }
+
+    private double Scale(LabelPageLayout layout)
+        => layout.PageHeightMicrometres > 0
+            ? Math.Min(Bounds.Width / layout.PageWidthMicrometres, Bounds.Height / layout.PageHeightMicrometres)
+            : Bounds.Width / layout.PageWidthMicrometres;
 
     private static Rect CellRect(LabelPageCell cell, double scale)
         => new(
