@@ -122,22 +122,24 @@ public sealed class LabelSheetPicture : Control
 
         // A transparent fill over the whole bounds, drawn before the sheet.
         context.DrawRectangle(Brushes.Transparent, null, rect);
-        context.DrawRectangle(Brushes.White, new Pen(Brush("BorderStrongBrush"), 1), rect);
 
         var layout = Layout;
         // With no page, or a zero width, only the blank sheet is drawn; the check also keeps the
         // scale from dividing by zero.
         if (layout is null || layout.PageWidthMicrometres <= 0)
         {
+            context.DrawRectangle(Brushes.White, new Pen(Brush("BorderStrongBrush"), 1), rect);
             return;
         }
 
         // One scale serves both axes, so cells keep their real proportions; it is the smaller of
         // the width's and the height's, so the whole page stays inside the frame.
         var scale = Scale(layout);
+        var sheet = new Rect(0, 0, layout.PageWidthMicrometres * scale, layout.PageHeightMicrometres * scale);
+        context.DrawRectangle(Brushes.White, new Pen(Brush("BorderStrongBrush"), 1), sheet);
         if (Picture is { } picture)
         {
-            context.DrawImage(picture, new Rect(0, 0, layout.PageWidthMicrometres * scale, layout.PageHeightMicrometres * scale));
+            context.DrawImage(picture, sheet);
         }
         var blank = Brush("SurfaceMutedBrush");
         var tint = Brush("BrarivanBrandTintBrush");
