@@ -621,7 +621,7 @@ public sealed class ReportsSetupTests
         apply.Focus();
         apply.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Dispatcher.UIThread.RunJobs();
-        top.KeyPress(Key.F11, RawInputModifiers.None, PhysicalKey.F11, null);
+        top.KeyPress(Key.F9, RawInputModifiers.None, PhysicalKey.F9, null);
         await StartTests.Until(() => model.Editor.HasUnsavedEdits);
     }
 
