@@ -85,6 +85,8 @@ public sealed partial class BulkCreatePageView : UserControl
 		DataContext = model;
 		model.FocusFindRequested += (_, _) => GridHost.FocusFind();
 		model.CommitEditRequested += (_, _) => GridHost.SheetControl.CommitEdit();
+		model.AttachClipboard(SetClipboardTextAsync, GetClipboardTextAsync);
+		AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
 		// The null-conditional here cannot fire, since the argument check above has already thrown
 		// on null; the options view is added only when the model supplies both a panel and a
 		// builder for it.
@@ -181,6 +183,19 @@ public sealed partial class BulkCreatePageView : UserControl
 	{
 		// The task is already running when passed in; the runner only observes how it ends.
 		KeptPageRefresh.RunAsync(() => work);
+	}
+
+	/// <summary>The page's keys go to the model first, from the page and from a cell being edited.</summary>
+	private void OnKeyDown (object? sender, KeyEventArgs e)
+	{
+		var sheet = GridHost.SheetControl;
+		var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+		// Find is answered through FocusFindRequested; closing the editor commits what it holds.
+		switch (model?.HandleKey(e.Key, e.KeyModifiers, sheet.IsEditing ? (focused as TextBox)?.Text ?? string.Empty : null, focused is TextBox))
+		{
+			case BulkEditKeyResult.HandledCloseEditor: sheet.CommitEdit(); e.Handled = true; break;
+			case BulkEditKeyResult.Handled or BulkEditKeyResult.HandledFocusFind: e.Handled = true; break;
+		}
 	}
 
 	private void OnDismissDialog (object? sender, RoutedEventArgs e) => model?.DismissDialog();

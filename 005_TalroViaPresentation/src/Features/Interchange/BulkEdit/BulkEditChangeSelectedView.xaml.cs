@@ -33,6 +33,9 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             var panel = new FormPanel();
             Content = panel;
             panel.Bind(FormPanel.TitleProperty, new Binding("Title"));
+            // The × and Escape cancel, as the Cancel button does.
+            panel.LightDismiss = true;
+            panel.Dismiss += OnCancel;
 
             // Footer: cancel, heading, apply.
             var footer = new Grid
@@ -48,7 +51,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             Grid.SetColumn(cancelButton, 0);
             cancelButton.Classes.Add("secondary");
             cancelButton.Click += OnCancel;
-            cancelButton.Content = KeycapContent("Labels.Cancel", "CancelKeyHint", false);
+            cancelButton.Content = KeycapContent("Words[cancel]", "EscKey", false);
 
             var heading = new StackPanel
             {
@@ -63,12 +66,12 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
                 FontWeight = FontWeight.SemiBold,
                 TextWrapping = TextWrapping.Wrap,
             };
-            headingText.Bind(TextBlock.TextProperty, new Binding("Heading"));
+            headingText.Bind(TextBlock.TextProperty, new Binding("Summary"));
             heading.Children.Add(headingText);
 
             var headingHint = new TextBlock { TextWrapping = TextWrapping.Wrap };
             headingHint.Classes.Add("hint");
-            headingHint.Bind(TextBlock.TextProperty, new Binding("Labels.ChangeHint"));
+            headingHint.Bind(TextBlock.TextProperty, new Binding("Words[nothing_saved]"));
             heading.Children.Add(headingHint);
 
             var applyButton = new Button { Name = "ApplyButton", IsDefault = true };
@@ -78,24 +81,24 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             applyButton.Classes.Add("primary");
             applyButton.Bind(IsEnabledProperty, new Binding("CanApply"));
             applyButton.Click += OnApply;
-            applyButton.Content = KeycapContent("ApplyText", "ApplyKeyHint", true);
+            applyButton.Content = KeycapContent("ApplyText", "EnterKey", true);
 
             // Body.
             var body = new StackPanel { Spacing = 16 };
             panel.Content = body;
 
             var summary = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("Intro"));
             body.Children.Add(summary);
 
             // Money columns.
             var moneySection = new StackPanel { Spacing = 16 };
-            moneySection.Bind(IsVisibleProperty, new Binding("IsMoneyColumn"));
+            moneySection.Bind(IsVisibleProperty, new Binding("IsMoney"));
             body.Children.Add(moneySection);
 
-            var moneyOperationField = Field("Labels.Operation", null);
+            var moneyOperationField = Field("Words[what_to_do]", null);
             moneySection.Children.Add(moneyOperationField);
-            var moneyOperationChoice = Segmented(nameScope, "MoneyOperationChoice", "MoneyOperations", "SelectedMoneyOperation", "Labels.Operation");
+            var moneyOperationChoice = Segmented(nameScope, "MoneyOperationChoice", "MoneyOperations", "MoneyOperation", "Words[what_to_do]");
             moneyOperationChoice.HorizontalAlignment = HorizontalAlignment.Left;
             moneyOperationChoice.ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal });
             moneyOperationField.Content = moneyOperationChoice;
@@ -103,12 +106,12 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             var moneyOptions = new WrapPanel { ItemSpacing = 24, LineSpacing = 16 };
             moneySection.Children.Add(moneyOptions);
 
-            var operandField = Field("Labels.Amount", "ShowsOperand");
+            var operandField = Field("Words[by]", "ShowsOperand");
             operandField.Width = 180;
             moneyOptions.Children.Add(operandField);
-            operandField.Content = EntryBox(nameScope, "OperandBox", "OperandText", "Labels.Amount");
+            operandField.Content = EntryBox(nameScope, "OperandBox", "OperandText", "Words[by]");
 
-            var copySourceField = Field("Labels.CopyFrom", "ShowsCopySource");
+            var copySourceField = Field("Words[copy_from]", "ShowsCopySource");
             copySourceField.Width = 180;
             moneyOptions.Children.Add(copySourceField);
             var copySourceList = new ComboBox
@@ -119,33 +122,33 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             };
             nameScope.Register("CopySourceList", copySourceList);
             copySourceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("CopySources"));
-            copySourceList.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedCopySource") { Mode = BindingMode.TwoWay });
-            copySourceList.Bind(AutomationProperties.NameProperty, new Binding("Labels.CopyFrom"));
+            copySourceList.Bind(ComboBox.SelectedItemProperty, new Binding("CopyFrom") { Mode = BindingMode.TwoWay });
+            copySourceList.Bind(AutomationProperties.NameProperty, new Binding("Words[copy_from]"));
             copySourceField.Content = copySourceList;
 
-            var roundingField = Field("Labels.Rounding", null);
+            var roundingField = Field("Words[round]", null);
             moneyOptions.Children.Add(roundingField);
-            roundingField.Content = Segmented(nameScope, "RoundingChoice", "RoundingOptions", "SelectedRounding", "Labels.Rounding");
+            roundingField.Content = Segmented(nameScope, "RoundingChoice", "Roundings", "Rounding", "Words[round]");
 
-            var directionField = Field("Labels.Direction", null);
+            var directionField = Field("Words[direction]", null);
             moneyOptions.Children.Add(directionField);
-            directionField.Content = Segmented(nameScope, "DirectionChoice", "Directions", "SelectedDirection", "Labels.Direction");
+            directionField.Content = Segmented(nameScope, "DirectionChoice", "Directions", "Direction", "Words[direction]");
 
-            var mrpField = Field("Labels.AboveMrp", "ShowsMrpOverflow");
+            var mrpField = Field("Words[mrp_heading]", "ShowsMrpChoice");
             moneySection.Children.Add(mrpField);
             var mrpChoices = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 24 };
             mrpField.Content = mrpChoices;
-            mrpChoices.Children.Add(MrpChoice(nameScope, "HoldChoice", "HoldAtMrp", "Labels.HoldAtMrp"));
-            mrpChoices.Children.Add(MrpChoice(nameScope, "LeaveChoice", "LeaveAboveMrp", "Labels.LeaveAboveMrp"));
+            mrpChoices.Children.Add(MrpChoice(nameScope, "HoldChoice", "HoldAtMrp", "Words[mrp_hold]"));
+            mrpChoices.Children.Add(MrpChoice(nameScope, "LeaveChoice", "LeaveAtMrp", "Words[mrp_leave]"));
 
             // Text columns.
             var textSection = new StackPanel { Spacing = 16 };
-            textSection.Bind(IsVisibleProperty, new Binding("IsTextColumn"));
+            textSection.Bind(IsVisibleProperty, new Binding("IsText"));
             body.Children.Add(textSection);
 
-            var textOperationField = Field("Labels.Operation", null);
+            var textOperationField = Field("Words[what_to_do]", null);
             textSection.Children.Add(textOperationField);
-            var textOperationChoice = Segmented(nameScope, "TextOperationChoice", "TextOperations", "SelectedTextOperation", "Labels.Operation");
+            var textOperationChoice = Segmented(nameScope, "TextOperationChoice", "TextOperations", "TextOperation", "Words[what_to_do]");
             textOperationChoice.HorizontalAlignment = HorizontalAlignment.Left;
             textOperationField.Content = textOperationChoice;
 
@@ -156,30 +159,30 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             };
             textSection.Children.Add(textInputs);
 
-            var findField = Field("Labels.Find", "IsFindReplace");
+            var findField = Field("Words[find]", "ShowsFind");
             textInputs.Children.Add(findField);
             Grid.SetColumn(findField, 0);
-            findField.Content = EntryBox(nameScope, "FindBox", "FindText", "Labels.Find");
+            findField.Content = EntryBox(nameScope, "FindBox", "FindText", "Words[find]");
 
-            var replaceField = Field("Labels.ReplaceWith", "IsFindReplace");
+            var replaceField = Field("Words[replace_with]", "ShowsFind");
             textInputs.Children.Add(replaceField);
             Grid.SetColumn(replaceField, 1);
-            replaceField.Content = EntryBox(nameScope, "ReplaceBox", "ReplaceText", "Labels.ReplaceWith");
+            replaceField.Content = EntryBox(nameScope, "ReplaceBox", "ReplaceText", "Words[replace_with]");
 
-            var addTextField = Field("Labels.TextToAdd", "IsAddText");
+            var addTextField = Field("Words[text]", "ShowsText");
             textInputs.Children.Add(addTextField);
             Grid.SetColumn(addTextField, 0);
             Grid.SetColumnSpan(addTextField, 2);
-            addTextField.Content = EntryBox(nameScope, "TextBoxToAdd", "ReplaceText", "Labels.TextToAdd");
+            addTextField.Content = EntryBox(nameScope, "TextBoxToAdd", "ReplaceText", "Words[text]");
 
             var matchOptions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 24 };
-            matchOptions.Bind(IsVisibleProperty, new Binding("IsFindReplace"));
+            matchOptions.Bind(IsVisibleProperty, new Binding("ShowsFind"));
             textSection.Children.Add(matchOptions);
-            matchOptions.Children.Add(Tick(nameScope, "WholeWordTick", "WholeWord", "Labels.WholeWord"));
-            matchOptions.Children.Add(Tick(nameScope, "MatchCaseTick", "MatchCase", "Labels.MatchCase"));
+            matchOptions.Children.Add(Tick(nameScope, "WholeWordTick", "WholeWord", "Words[whole_word]"));
+            matchOptions.Children.Add(Tick(nameScope, "MatchCaseTick", "MatchCase", "Words[match_case]"));
 
             // Choice columns.
-            var choiceField = Field("Labels.NewValue", "IsChoiceColumn");
+            var choiceField = Field("Words[value]", "IsChoice");
             body.Children.Add(choiceField);
             var choiceList = new ComboBox
             {
@@ -188,7 +191,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
                 ItemTemplate = new FuncDataTemplate<BulkEditChoiceItem>((_, _) =>
                 {
                     var text = new TextBlock();
-                    text.Bind(TextBlock.TextProperty, new Binding("Label"));
+                    text.Bind(TextBlock.TextProperty, new Binding("Title"));
                     return text;
                 }),
             };
@@ -196,20 +199,20 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             choiceList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Choices"));
             ComboBoxSearch.SetDynamic(choiceList, true);
             choiceList.Bind(ComboBox.SelectedItemProperty, new Binding("SelectedChoice") { Mode = BindingMode.TwoWay });
-            choiceList.Bind(AutomationProperties.NameProperty, new Binding("Labels.NewValue"));
+            choiceList.Bind(AutomationProperties.NameProperty, new Binding("Words[value]"));
             choiceField.Content = choiceList;
 
             // Flag columns.
-            var flagField = Field("Labels.NewValue", "IsFlagColumn");
+            var flagField = Field("Words[value]", "IsFlag");
             body.Children.Add(flagField);
-            var flagChoiceList = Segmented(nameScope, "FlagChoiceList", "FlagChoices", "SelectedFlagChoice", "Labels.NewValue");
+            var flagChoiceList = Segmented(nameScope, "FlagChoiceList", "FlagChoices", "FlagChoice", "Words[value]");
             flagChoiceList.HorizontalAlignment = HorizontalAlignment.Left;
             flagField.Content = flagChoiceList;
 
             // Plain value columns.
-            var valueField = Field("Labels.NewValue", "IsPlainValue");
+            var valueField = Field("Words[value]", "IsQuantity");
             body.Children.Add(valueField);
-            var valueBox = EntryBox(nameScope, "ValueBox", "ValueText", "Labels.NewValue");
+            var valueBox = EntryBox(nameScope, "ValueBox", "ValueText", "Words[value]");
             valueBox.MaxWidth = 240;
             valueBox.HorizontalAlignment = HorizontalAlignment.Left;
             valueField.Content = valueBox;
@@ -234,9 +237,9 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
                 Margin = new Thickness(14, 10, 14, 10),
             };
             previewStack.Children.Add(previewHeader);
-            previewHeader.Children.Add(HeaderText(0, "Labels.Item", HorizontalAlignment.Stretch));
-            previewHeader.Children.Add(HeaderText(1, "Labels.Before", HorizontalAlignment.Right));
-            previewHeader.Children.Add(HeaderText(2, "Labels.After", HorizontalAlignment.Right));
+            previewHeader.Children.Add(HeaderText(0, "Words[preview_product]", HorizontalAlignment.Stretch));
+            previewHeader.Children.Add(HeaderText(1, "Words[preview_now]", HorizontalAlignment.Right));
+            previewHeader.Children.Add(HeaderText(2, "Words[preview_after]", HorizontalAlignment.Right));
 
             var previewRows = new ItemsControl
             {
@@ -248,26 +251,27 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
                         ColumnDefinitions = new ColumnDefinitions("*,140,140,160"),
                         Margin = new Thickness(14, 6, 14, 6),
                     };
-                    row.Children.Add(RowText(0, "Name", HorizontalAlignment.Stretch));
-                    row.Children.Add(RowText(1, "Before", HorizontalAlignment.Right));
+                    row.Children.Add(RowText(0, "Product", HorizontalAlignment.Stretch));
+                    row.Children.Add(RowText(1, "Now", HorizontalAlignment.Right));
                     row.Children.Add(RowText(2, "After", HorizontalAlignment.Right));
+                    row.Children.Add(RowText(3, "Note", HorizontalAlignment.Right));
                     return row;
                 }),
             };
             nameScope.Register("PreviewRows", previewRows);
-            previewRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("PreviewRows"));
+            previewRows.Bind(ItemsControl.ItemsSourceProperty, new Binding("Preview"));
             previewStack.Children.Add(previewRows);
 
             var previewMessage = new TextBlock { Margin = new Thickness(14, 8, 14, 8) };
             previewMessage.Classes.Add("hint");
-            previewMessage.Bind(TextBlock.TextProperty, new Binding("PreviewMessage"));
-            previewMessage.Bind(IsVisibleProperty, new Binding("PreviewMessage") { Converter = StringConverters.IsNotNullOrEmpty });
+            previewMessage.Bind(TextBlock.TextProperty, new Binding("Words[preview_none]"));
+            previewMessage.Bind(IsVisibleProperty, new Binding("PreviewIsEmpty"));
             previewStack.Children.Add(previewMessage);
 
             var moreRows = new TextBlock { Margin = new Thickness(14, 8, 14, 8) };
             moreRows.Classes.Add("hint");
-            moreRows.Bind(TextBlock.TextProperty, new Binding("Labels.MoreRows"));
-            moreRows.Bind(IsVisibleProperty, new Binding("HasMoreRows"));
+            moreRows.Bind(TextBlock.TextProperty, new Binding("PreviewMore"));
+            moreRows.Bind(IsVisibleProperty, new Binding("PreviewMore") { Converter = StringConverters.IsNotNullOrEmpty });
             previewStack.Children.Add(moreRows);
 
             NameScope.SetNameScope(this, nameScope);
@@ -337,7 +341,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             new FuncDataTemplate<BulkEditChangeOption>((_, _) =>
             {
                 var text = new TextBlock();
-                text.Bind(TextBlock.TextProperty, new Binding("Label"));
+                text.Bind(TextBlock.TextProperty, new Binding("Title"));
                 return text;
             });
 

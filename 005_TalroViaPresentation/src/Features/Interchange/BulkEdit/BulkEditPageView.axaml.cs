@@ -4,6 +4,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Media;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.Views;
@@ -23,6 +24,7 @@ public sealed partial class BulkEditPageView : UserControl
         InitializeComponent();
         // The start cards are built in code, each wired to this view's OnStartClicked.
         StartList.ItemTemplate = new FuncDataTemplate<BulkEditStartRow>((_, _) => TemplateFactory.BuildStartRowButton(this));
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
     }
 
     public BulkEditPageView(BulkEditPageViewModel viewModel)
@@ -33,6 +35,19 @@ public sealed partial class BulkEditPageView : UserControl
     }
 
     private BulkEditPageViewModel? Model => DataContext as BulkEditPageViewModel;
+
+    /// <summary>The page's keys go to the model first, from the page and from a cell being edited.</summary>
+    private void OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        var sheet = GridHost.SheetControl;
+        var focused = TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
+        switch (Model?.HandleKey(e.Key, e.KeyModifiers, sheet.IsEditing ? (focused as TextBox)?.Text ?? string.Empty : null, focused is TextBox))
+        {
+            case BulkEditKeyResult.HandledCloseEditor: sheet.CommitEdit(); e.Handled = true; break;
+            case BulkEditKeyResult.HandledFocusFind: GridHost.FocusFind(); e.Handled = true; break;
+            case BulkEditKeyResult.Handled: e.Handled = true; break;
+        }
+    }
 
     /// <summary>A start card picks where the products come from.</summary>
     private void OnStartClicked(object? sender, RoutedEventArgs e)
