@@ -1793,4 +1793,81 @@ public sealed class ProductsStockTests
             await StartTests.Until(() => form.Panel.FormRow is { WarrantyLeft: true } row && row.CoverEnds.Any(box => box.SelectedDate == end),
                 () => string.Join(",", form.Panel.FormRow!.CoverEnds.Select(box => box.CoverName + "=" + box.Text)));
     }
+
+    private static void Key(Shop shop, Avalonia.Input.Key key, Avalonia.Input.RawInputModifiers modifiers, Avalonia.Input.PhysicalKey physical)
+    {
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, key, modifiers, physical, null);
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+    }
+
+    [AvaloniaFact]
+    public async Task Control_H_on_edit_many_products_opens_change_selected_in_words_which_raises_two_prices_and_escape_closes_it()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Sugar 1kg", "8964000123471");
+        await shop.AddProductAsync("Tea 950g", "8964000123488");
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageView>(NavigationDestination.ProductsBulkEdit);
+        var page = Assert.IsType<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageViewModel>(view.DataContext);
+        page.Choose.Select(TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditStart.AllActive);
+        Press(view, page.Choose.Words["add_all"]);
+        await StartTests.Until(() => page.Choose.CanOpen);
+        await page.OpenAsync();
+        await StartTests.Until(() => page.IsGrid && page.Grid.Sheet.RowCount == 2);
+        int price = page.Grid.Sheet.Columns.Select((column, index) => (column, index)).First(each => each.column.Header == "Selling price").index;
+        page.Grid.SetSelection(new SheetRange(0, price, 1, price), 0, price);
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<BrarivanSheet>().Single().Focus();
+        Key(shop, Avalonia.Input.Key.H, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.H);
+        Assert.True(page.Grid.ChangeDialog.IsOpen);
+        var dialog = view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditChangeSelectedView>().Single();
+        var words = dialog.GetVisualDescendants().OfType<TextBlock>().Where(each => each.IsEffectivelyVisible).Select(each => each.Text).ToList();
+        Assert.Contains("Increase by a percentage", words);
+        Assert.Contains("Enter", words);
+        page.Grid.ChangeDialog.OperandText = "10";
+        dialog.GetVisualDescendants().OfType<Button>().Single(each => each.Name == "ApplyButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.All(new[] { 0, 1 }, row => Assert.StartsWith("110", page.Grid.Sheet.Cell(row, price).Text));
+        Key(shop, Avalonia.Input.Key.H, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.H);
+        Assert.True(page.Grid.ChangeDialog.IsOpen);
+        Key(shop, Avalonia.Input.Key.Escape, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Escape);
+        Assert.False(page.Grid.ChangeDialog.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task Control_shift_O_on_add_many_products_opens_the_variants_panel_in_words()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreatePageView>(NavigationDestination.ProductsBulkCreate);
+        var page = view.Model;
+        await StartTests.Until(() => page.IsSheet && page.IsUsable && page.Grid.Sheet.RowCount > 0);
+        page.Grid.CommitText(0, -1, "Cotton T-Shirt", null);
+        page.Grid.SetSelection(SheetRange.Single(0, -1), 0, -1);
+        await StartTests.Until(() => page.Grid.CanOpenOptions, () => "variants " + page.Grid.OptionsAvailable);
+        view.GetVisualDescendants().OfType<BrarivanSheet>().Single().Focus();
+        Key(shop, Avalonia.Input.Key.O, Avalonia.Input.RawInputModifiers.Control | Avalonia.Input.RawInputModifiers.Shift, Avalonia.Input.PhysicalKey.O);
+        Assert.True(page.IsOptionsShowing);
+        var panel = view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Variants.BulkCreateOptions.BulkCreateOptionsPanel>().Single();
+        Assert.True(panel.IsEffectivelyVisible);
+        var words = panel.GetVisualDescendants().OfType<TextBlock>().Where(each => each.IsEffectivelyVisible).Select(each => each.Text).ToList();
+        Assert.Contains("Variants of Cotton T-Shirt", words);
+        Assert.Contains("Make up barcodes for variants without one", words);
+    }
+
+    [AvaloniaFact]
+    public async Task Shan_typed_into_an_empty_brand_cell_of_add_many_products_keeps_its_first_letter()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreatePageView>(NavigationDestination.ProductsBulkCreate);
+        var page = view.Model;
+        await StartTests.Until(() => page.IsSheet && page.IsUsable && page.Grid.Sheet.RowCount > 0);
+        int brand = page.Grid.Sheet.Columns.Select((column, index) => (column, index)).First(each => each.column.Header == "Brand").index;
+        var sheet = view.GetVisualDescendants().OfType<BrarivanSheet>().Single();
+        sheet.SelectCell(0, brand);
+        sheet.Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(shop.Window, "S");
+        Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(shop.Window, "han");
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Shan", page.Grid.ChoicePopover.Query);
+    }
 }

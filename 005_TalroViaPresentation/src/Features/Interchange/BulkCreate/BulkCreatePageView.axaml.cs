@@ -87,6 +87,7 @@ public sealed partial class BulkCreatePageView : UserControl
 		model.CommitEditRequested += (_, _) => GridHost.SheetControl.CommitEdit();
 		model.AttachClipboard(SetClipboardTextAsync, GetClipboardTextAsync);
 		AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+		AddHandler(PointerPressedEvent, OnPressedOutside, RoutingStrategies.Tunnel);
 		// The null-conditional here cannot fire, since the argument check above has already thrown
 		// on null; the options view is added only when the model supplies both a panel and a
 		// builder for it.
@@ -196,6 +197,13 @@ public sealed partial class BulkCreatePageView : UserControl
 			case BulkEditKeyResult.HandledCloseEditor: sheet.CommitEdit(); e.Handled = true; break;
 			case BulkEditKeyResult.Handled or BulkEditKeyResult.HandledFocusFind: e.Handled = true; break;
 		}
+	}
+
+	/// <summary>A press on the dimmed sheet outside the open panel closes that panel, as Escape does.</summary>
+	private void OnPressedOutside (object? sender, PointerPressedEventArgs e)
+	{
+		if (e.Source is Border { Name: "PART_Scrim" })
+			model?.DismissDialog();
 	}
 
 	private void OnDismissDialog (object? sender, RoutedEventArgs e) => model?.DismissDialog();

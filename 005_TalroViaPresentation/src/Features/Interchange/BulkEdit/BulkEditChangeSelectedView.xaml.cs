@@ -37,13 +37,13 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             panel.LightDismiss = true;
             panel.Dismiss += OnCancel;
 
-            // Footer: cancel, heading, apply.
+            // Footer: cancel, heading, apply, across the card's width so the heading wraps.
             var footer = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
                 ColumnSpacing = 16,
             };
-            panel.Footer = footer;
+            panel.FooterLeading = footer;
 
             var cancelButton = new Button { Name = "CancelButton" };
             nameScope.Register("CancelButton", cancelButton);
@@ -100,7 +100,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             moneySection.Children.Add(moneyOperationField);
             var moneyOperationChoice = Segmented(nameScope, "MoneyOperationChoice", "MoneyOperations", "MoneyOperation", "Words[what_to_do]");
             moneyOperationChoice.HorizontalAlignment = HorizontalAlignment.Left;
-            moneyOperationChoice.ItemsPanel = new FuncTemplate<Panel?>(() => new StackPanel { Orientation = Orientation.Horizontal });
+            moneyOperationChoice.ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
             moneyOperationField.Content = moneyOperationChoice;
 
             var moneyOptions = new WrapPanel { ItemSpacing = 24, LineSpacing = 16 };
@@ -327,6 +327,9 @@ namespace TalroVia.Presentation.Features.Interchange.BulkEdit
             var list = new ListBox { Name = name, ItemTemplate = OptionTemplate() };
             nameScope.Register(name, list);
             list.Classes.Add("segmented");
+            // The choices wrap onto more lines rather than run past the dialog's edge.
+            list.ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel());
+            ScrollViewer.SetHorizontalScrollBarVisibility(list, Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled);
             list.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath));
             list.Bind(ListBox.SelectedItemProperty, new Binding(selectedPath) { Mode = BindingMode.TwoWay });
             list.Bind(AutomationProperties.NameProperty, new Binding(automationPath));

@@ -27,11 +27,11 @@ public sealed partial class BulkEditChoicePopover : UserControl
         AddHandler(TappedEvent, OnTapped);
     }
 
-    /// <summary>Puts the keyboard in the popover's filter box, its text selected.</summary>
+    /// <summary>Puts the keyboard in the popover's filter box after the text typed to open it, so the next letter adds to it.</summary>
     public void FocusFilter()
     {
         Filter.Focus();
-        Filter.SelectAll();
+        Filter.CaretIndex = Filter.Text?.Length ?? 0;
     }
 
     private void OnKeyDown(object? sender, KeyEventArgs e)

@@ -41,7 +41,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         var hint = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(hint, 1);
         hint.Classes.Add("hint");
-        hint[!TextBlock.TextProperty] = new Binding("Hint");
+        hint[!TextBlock.TextProperty] = new Binding("CountText");
         header.Children.Add(hint);
 
         var removeIcon = new SymbolIcon { Symbol = Symbol.Dismiss };
@@ -53,8 +53,8 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         Grid.SetColumn(remove, 2);
         remove.Classes.Add("chip-cross");
         remove.Click += OnRemoveCard;
-        // The button shows only an icon, so screen readers get their name from RemoveLabel.
-        remove[!AutomationProperties.NameProperty] = new Binding("RemoveLabel");
+        // The button shows only an icon, so screen readers get their name from RemoveName.
+        remove[!AutomationProperties.NameProperty] = new Binding("RemoveName");
         header.Children.Add(remove);
 
         var values = new ItemsControl
@@ -62,18 +62,17 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
             ItemsPanel = new FuncTemplate<Panel?>(BuildValueChipsPanel),
             ItemTemplate = new FuncDataTemplate<OptionValueChip>((chip, _) => BuildValueChip(chip)),
         };
-        values[!ItemsControl.ItemsSourceProperty] = new Binding("Values");
+        values[!ItemsControl.ItemsSourceProperty] = new Binding("VisibleValues");
 
         var addRow = new WrapPanel();
-        // The whole row, including "more values", hides when the option cannot take values; the
-        // add button is then neither visible nor clickable, whatever CanAddValue says.
-        addRow[!Visual.IsVisibleProperty] = new Binding("CanAddValues");
+        // The whole row, including "more values", hides while a value is typed and no values are hidden.
+        addRow[!Visual.IsVisibleProperty] = new Binding("ShowsAddRow");
 
         var moreText = new TextBlock();
-        moreText[!TextBlock.TextProperty] = new Binding("MoreValuesLabel");
+        moreText[!TextBlock.TextProperty] = new Binding("MoreText");
         var more = new Button { Content = moreText };
         more.Classes.Add("add-chip");
-        more[!Visual.IsVisibleProperty] = new Binding("HasMoreValues");
+        more[!Visual.IsVisibleProperty] = new Binding("HasMore");
         more.Click += OnMoreValues;
         addRow.Children.Add(more);
 
@@ -81,7 +80,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         addIcon.Bind(FluentIcons.Avalonia.Internals.GenericIcon.FontSizeProperty,
             addIcon.GetResourceObservable("BrarivanIconInline"));
         var addText = new TextBlock();
-        addText[!TextBlock.TextProperty] = new Binding("AddValueLabel");
+        addText[!TextBlock.TextProperty] = new Binding("AddValueText");
         var addContent = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -129,6 +128,66 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         };
         card.Classes.Add("option-card");
         return card;
+    }
+
+    /// <summary>
+    /// One option row of the preview: its values, the SKU suggested for it and what happens to it,
+    /// tinted when it is added or taken away, with the cross that leaves it out.
+    /// </summary>
+    private Control BuildOptionRow(OptionRowModel row)
+    {
+        var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        name[!TextBlock.TextProperty] = new Binding(nameof(OptionRowModel.Name));
+        name.Classes.Set("struck", row.Kind == OptionRowKind.Removed);
+        var sku = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        sku.Classes.Add("hint");
+        sku[!TextBlock.TextProperty] = new Binding(nameof(OptionRowModel.Sku));
+        var action = new TextBlock();
+        action.Classes.Add("hint");
+        action[!TextBlock.TextProperty] = new Binding(nameof(OptionRowModel.Action));
+        action[!Visual.IsVisibleProperty] = new Binding(nameof(OptionRowModel.HasAction));
+        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        text.Children.Add(name);
+        text.Children.Add(sku);
+        text.Children.Add(action);
+
+        var icon = new SymbolIcon { Symbol = Symbol.Dismiss };
+        icon.Bind(FluentIcons.Avalonia.Internals.GenericIcon.FontSizeProperty, icon.GetResourceObservable("BrarivanIconInline"));
+        // A row already being taken away has nothing to leave out.
+        var leaveOut = new Button { Content = icon, Tag = row.Key, VerticalAlignment = VerticalAlignment.Center, IsVisible = row.Kind != OptionRowKind.Removed };
+        Grid.SetColumn(leaveOut, 1);
+        leaveOut.Classes.Add("chip-cross");
+        leaveOut[!AutomationProperties.NameProperty] = new Binding(nameof(OptionRowModel.LeaveOutLabel));
+        leaveOut.Click += OnLeaveOut;
+
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), ColumnSpacing = 8 };
+        grid.Children.Add(text);
+        grid.Children.Add(leaveOut);
+        var cell = new Border { Child = grid };
+        cell.Classes.Add("row-cell");
+        cell.Classes.Set("added", row.Kind == OptionRowKind.Added);
+        cell.Classes.Set("removed", row.Kind == OptionRowKind.Removed);
+        return cell;
+    }
+
+    /// <summary>One left-out option: its values and the cross that puts it back.</summary>
+    private Control BuildLeftOutChip()
+    {
+        var text = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        text[!TextBlock.TextProperty] = new Binding(nameof(OptionLeftOutChip.LeftOutValues));
+        var icon = new SymbolIcon { Symbol = Symbol.Dismiss };
+        icon.Bind(FluentIcons.Avalonia.Internals.GenericIcon.FontSizeProperty, icon.GetResourceObservable("BrarivanIconInline"));
+        var putBack = new Button { Content = icon };
+        putBack.Classes.Add("chip-cross");
+        putBack[!TagProperty] = new Binding(nameof(OptionLeftOutChip.Key));
+        putBack[!AutomationProperties.NameProperty] = new Binding(nameof(OptionLeftOutChip.PutBackLabel));
+        putBack.Click += OnPutBack;
+        var content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2 };
+        content.Children.Add(text);
+        content.Children.Add(putBack);
+        var token = new Border { Child = content };
+        token.Classes.Add("token");
+        return token;
     }
 
     /// <summary>The value chips wrap onto as many lines as the card's width needs.</summary>

@@ -244,7 +244,8 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
             },
         });
 
-        DataTemplates.Add(new DataTemplate { DataType = typeof(OptionRowModel) });
+        // One option row of the preview: its values, SKU and what happens to it, with the cross that leaves it out.
+        DataTemplates.Add(new FuncDataTemplate<OptionRowModel>((row, _) => BuildOptionRow(row)));
 
         var closeButton = new Button
         {
@@ -258,12 +259,12 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                 Spacing = 8,
                 Children =
                 {
-                    new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Strings.Close"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                    new Border { Classes = { "keycap" }, Child = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("CloseKeys") } },
+                    new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Words[close]"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
+                    new Border { Classes = { "keycap" }, Child = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("EscKey") } },
                 },
             },
         };
-        // Close and Cancel share OnClose and both show CloseKeys, so the header button and the
+        // Close and Cancel share OnClose and both show EscKey, so the header button and the
         // footer button behave and read the same.
         closeButton.Click += OnClose;
 
@@ -271,16 +272,16 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         {
             Name = "AddAnotherList",
             [Grid.ColumnProperty] = 1,
-            [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("AddAnotherOptions"),
+            [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("AddAnotherChips"),
             ItemsPanel = new FuncTemplate<Panel>(() => new WrapPanel()),
             ItemTemplate = new FuncDataTemplate<OptionAddChip>((_, _) =>
             {
-                // A new button is built for every item in AddAnotherOptions. Each one binds Label
+                // A new button is built for every item in AddAnotherChips. Each one binds Text
                 // from its own OptionAddChip item.
                 var addButton = new Button
                 {
                     Classes = { "add-chip" },
-                    Content = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Label") },
+                    Content = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Text") },
                 };
                 // Every add chip shares this one handler, so OnAddAnother has to work out from the
                 // clicked button which option was picked.
@@ -293,104 +294,16 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         {
             Name = "CardList",
             [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("Cards"),
-            ItemTemplate = new FuncDataTemplate<OptionCardModel>((_, _) => new StackPanel
-            {
-                Spacing = 14,
-                Children =
-                {
-                    new StackPanel
-                    {
-                        Children =
-                        {
-                            new TextBlock
-                            {
-                                // The heading takes its text from UnexpectedCombination, the same
-                                // property that controls whether the message below is shown.
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("UnexpectedCombination") { Mode = Avalonia.Data.BindingMode.OneWay },
-                                Classes = { "section-heading" },
-                                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                            },
-                            new TextBlock
-                            {
-                                Classes = { "hint" },
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("UnexpectedCombinationMessage") { Mode = Avalonia.Data.BindingMode.OneWay },
-                                [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("UnexpectedCombination"),
-                                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                            },
-                            new TextBlock
-                            {
-                                Classes = { "hint" },
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("LiveBarcode") { Mode = Avalonia.Data.BindingMode.OneWay },
-                                [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("HasLiveBarcode"),
-                                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                            },
-                        },
-                    },
-                    new ItemsControl
-                    {
-                        Name = "RowList",
-                        [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("RowPairs"),
-                        MaxHeight = 280,
-                        Template = new FuncControlTemplate<ItemsControl>((_, _) => new ScrollViewer
-                        {
-                            Content = new ItemsPresenter(),
-                            VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-                            HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
-                        }),
-                        ItemsPanel = new FuncTemplate<Panel>(() => new StackPanel { Spacing = 8 }),
-                        ItemTemplate = new FuncDataTemplate<OptionRowPair>((_, _) => new StackPanel
-                        {
-                            [!StackPanel.OrientationProperty] = new Avalonia.Data.Binding("Orientation"),
-                            Spacing = 12,
-                            [!StackPanel.MarginProperty] = new Avalonia.Data.Binding("Margin"),
-                            [!StackPanel.HorizontalAlignmentProperty] = new Avalonia.Data.Binding("HorizontalAlignment"),
-                            Children =
-                            {
-                                new Border
-                                {
-                                    // ANotB is trimmed with an ellipsis in this keycap rather than
-                                    // wrapped, so a long value keeps the row at one line high.
-                                    Classes = { "keycap" },
-                                    Child = new TextBlock
-                                    {
-                                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ANotB"),
-                                        [!TextBlock.FontSizeProperty] = new DynamicResourceExtension("BrarivanFontHeading"),
-                                        TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
-                                    },
-                                },
-                                new ContentControl
-                                {
-                                    [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("ARemoved"),
-                                },
-                            },
-                        }),
-                    },
-                    new TextBlock
-                    {
-                        Classes = { "hint" },
-                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("EmptyMessage") { Mode = Avalonia.Data.BindingMode.OneWay },
-                        [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("EmptyMessageVisible"),
-                        TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                    },
-                },
-            }),
+            ItemTemplate = new FuncDataTemplate<OptionCardModel>((_, _) => BuildOptionCard()),
         };
 
         var leftOutList = new ItemsControl
         {
             Name = "LeftOutList",
             [Grid.ColumnProperty] = 1,
-            [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("LeftOutValues"),
+            [!ItemsControl.ItemsSourceProperty] = new Avalonia.Data.Binding("LeftOutChips"),
             ItemsPanel = new FuncTemplate<Panel>(() => new WrapPanel()),
-            ItemTemplate = new FuncDataTemplate<OptionLeftOutChip>((_, _) => new Border
-            {
-                Classes = { "token" },
-                Child = new TextBlock
-                {
-                    VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Label"),
-                },
-            }),
+            ItemTemplate = new FuncDataTemplate<OptionLeftOutChip>((_, _) => BuildLeftOutChip()),
         };
 
         // The Keep button and the Remove/Add button only ever appear inside the removal question
@@ -401,7 +314,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
             Classes = { "secondary" },
             Content = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("KeepAnyway"),
+                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("KeepText"),
             },
         };
         // OnKeepTyped answers the removal question one way and OnLay the other. This panel shows
@@ -414,7 +327,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
             Classes = { "primary" },
             Content = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("AddInstead"),
+                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("RemoveAddText"),
             },
         };
         removeAddButton.Click += OnLay;
@@ -425,7 +338,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         {
             Name = "RemoveQuestion",
             Classes = { "warning-notice" },
-            [!Border.IsVisibleProperty] = new Avalonia.Data.Binding("HasRemovalQuestion"),
+            [!Border.IsVisibleProperty] = new Avalonia.Data.Binding("IsAsking"),
             Child = new StackPanel
             {
                 Spacing = 8,
@@ -433,13 +346,13 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                 {
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("RemovalQuestionHeadline"),
+                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("QuestionTitle"),
                         FontWeight = Avalonia.Media.FontWeight.SemiBold,
                         TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("RemovalQuestionMessage"),
+                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("QuestionBody"),
                         TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                     },
                     new StackPanel
@@ -471,28 +384,14 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled,
             }),
             ItemsPanel = new FuncTemplate<Panel>(() => new StackPanel { Spacing = 8 }),
-            ItemTemplate = new FuncDataTemplate<OptionRowPair>((_, _) => new StackPanel
+            ItemTemplate = new FuncDataTemplate<OptionRowPair>((_, _) => new Grid
             {
-                [!StackPanel.OrientationProperty] = new Avalonia.Data.Binding("Orientation"),
-                Spacing = 12,
-                [!StackPanel.MarginProperty] = new Avalonia.Data.Binding("Margin"),
-                [!StackPanel.HorizontalAlignmentProperty] = new Avalonia.Data.Binding("HorizontalAlignment"),
+                ColumnDefinitions = new("*,*"),
+                ColumnSpacing = 8,
                 Children =
                 {
-                    new Border
-                    {
-                        Classes = { "keycap" },
-                        Child = new TextBlock
-                        {
-                            [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ANotB"),
-                            [!TextBlock.FontSizeProperty] = new DynamicResourceExtension("BrarivanFontHeading"),
-                            TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
-                        },
-                    },
-                    new ContentControl
-                    {
-                        [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("ARemoved"),
-                    },
+                    new ContentControl { [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("Left") },
+                    new ContentControl { [Grid.ColumnProperty] = 1, [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("Right") },
                 },
             }),
         };
@@ -505,7 +404,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
             [Grid.ColumnProperty] = 0,
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
             [!CheckBox.IsCheckedProperty] = new Avalonia.Data.Binding("GiveBarcodes") { Mode = Avalonia.Data.BindingMode.TwoWay },
-            [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("Strings.BarcodeToggleLabel"),
+            [!ContentControl.ContentProperty] = new Avalonia.Data.Binding("Words[give_barcodes]"),
         };
 
         var cancelButton = new Button
@@ -519,29 +418,29 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                 Spacing = 8,
                 Children =
                 {
-                    new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Strings.Cancel"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                    new Border { Classes = { "keycap" }, Child = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("CloseKeys") } },
+                    new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Words[cancel]"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
+                    new Border { Classes = { "keycap" }, Child = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("EscKey") } },
                 },
             },
         };
         cancelButton.Click += OnClose;
 
-        // Confirm can only be clicked while CanSubmit is true. OnConfirm is reached only from this
+        // Confirm can only be clicked while CanConfirm is true. OnConfirm is reached only from this
         // button.
         var confirmButton = new Button
         {
             Name = "ConfirmButton",
             [Grid.ColumnProperty] = 2,
             Classes = { "primary" },
-            [!Button.IsEnabledProperty] = new Avalonia.Data.Binding("CanSubmit"),
+            [!Button.IsEnabledProperty] = new Avalonia.Data.Binding("CanConfirm"),
             Content = new StackPanel
             {
                 Orientation = Avalonia.Layout.Orientation.Horizontal,
                 Spacing = 8,
                 Children =
                 {
-                    new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("SaveLabel"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                    new Border { Classes = { "keycap", "on-brand" }, Child = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("SaveKeys") } },
+                    new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ConfirmText"), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
+                    new Border { Classes = { "keycap", "on-brand" }, Child = new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding("EnterKey") } },
                 },
             },
         };
@@ -574,13 +473,13 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                                 {
                                     [!TextBlock.FontSizeProperty] = new DynamicResourceExtension("BrarivanFontHeading"),
                                     FontWeight = Avalonia.Media.FontWeight.SemiBold,
-                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ProductLabel"),
+                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Title"),
                                     TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis,
                                 },
                                 new TextBlock
                                 {
                                     Classes = { "hint" },
-                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Summary"),
+                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Subtitle"),
                                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                 },
                             },
@@ -600,14 +499,14 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                         {
                             new Grid
                             {
-                                // The add-option chips and their description show only while
-                                // NoOptionTypes is true.
-                                [!Grid.IsVisibleProperty] = new Avalonia.Data.Binding("NoOptionTypes"),
+                                // The add-option chips and their words show only while
+                                // there is another option to add.
+                                [!Grid.IsVisibleProperty] = new Avalonia.Data.Binding("HasAddAnother"),
                                 ColumnDefinitions = new("Auto,*"),
                                 ColumnSpacing = 8,
                                 Children =
                                 {
-                                    new TextBlock { [Grid.ColumnProperty] = 0, Classes = { "hint" }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top, Margin = new(0, 7, 0, 0), [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Strings.NoOptionTypesDescription") },
+                                    new TextBlock { [Grid.ColumnProperty] = 0, Classes = { "hint" }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top, Margin = new(0, 7, 0, 0), [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Words[add_another]") },
                                     addAnotherList,
                                 },
                             },
@@ -616,8 +515,8 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                             {
                                 Classes = { "hint" },
                                 TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Strings.NoCardsHint"),
-                                [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("NoCards"),
+                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("Words[add_value_denied]"),
+                                [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("ShowsAddValueDenied"),
                             },
                             new StackPanel
                             {
@@ -626,22 +525,22 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                                 {
                                     new TextBlock
                                     {
-                                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("LeftOutHeading"),
+                                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("WillBeMadeText"),
                                         FontWeight = Avalonia.Media.FontWeight.SemiBold,
                                         TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                     },
                                     new TextBlock
                                     {
                                         Classes = { "hint" },
-                                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("LeftOutDescription"),
-                                        [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("HasLeftOutDescription"),
+                                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("BreakdownText"),
+                                        [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("ShowsBreakdown"),
                                         TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                     },
                                     new Grid
                                     {
                                         ColumnDefinitions = new("Auto,*"),
                                         ColumnSpacing = 8,
-                                        [!Grid.IsVisibleProperty] = new Avalonia.Data.Binding("HasLeftOutValues"),
+                                        [!Grid.IsVisibleProperty] = new Avalonia.Data.Binding("HasLeftOut"),
                                         Children =
                                         {
                                             new TextBlock { [Grid.ColumnProperty] = 0, Classes = { "hint" }, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top, Margin = new(0, 6, 0, 0), [!TextBlock.TextProperty] = new Avalonia.Data.Binding("LeftOutLabel") },
@@ -652,8 +551,8 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                                     {
                                         Classes = { "danger" },
                                         TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("ValidationMessage"),
-                                        [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("HasValidationMessage"),
+                                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding("LimitText"),
+                                        [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("IsOverLimit"),
                                     },
                                 },
                             },
@@ -663,7 +562,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                                 Classes = { "option-card" },
                                 Padding = new(0),
                                 ClipToBounds = true,
-                                [!Border.IsVisibleProperty] = new Avalonia.Data.Binding("IsVisible"),
+                                [!Border.IsVisibleProperty] = new Avalonia.Data.Binding("HasRows"),
                                 Child = new StackPanel
                                 {
                                     Children =
@@ -680,21 +579,21 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                                                 new TextBlock
                                                 {
                                                     Classes = { "section-heading" },
-                                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("PreviewHeading"),
+                                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("RowsHeaderText"),
                                                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                                 },
                                                 new TextBlock
                                                 {
                                                     Classes = { "hint" },
-                                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("UnexpectedCombinationMessage"),
-                                                    [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("UnexpectedCombination"),
+                                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("EditCountsText"),
+                                                    [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("IsEditing"),
                                                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                                 },
                                                 new TextBlock
                                                 {
                                                     Classes = { "hint" },
-                                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("LiveBarcode"),
-                                                    [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("HasLiveBarcode"),
+                                                    [!TextBlock.TextProperty] = new Avalonia.Data.Binding("SkuFromText"),
+                                                    [!TextBlock.IsVisibleProperty] = new Avalonia.Data.Binding("HasSkuFrom"),
                                                     TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                                                 },
                                             },
@@ -706,7 +605,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
                             new TextBlock
                             {
                                 Classes = { "hint" },
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("EmptyMessage"),
+                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding("FootnoteText"),
                                 TextWrapping = Avalonia.Media.TextWrapping.Wrap,
                             },
                         },
@@ -754,5 +653,6 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
 
         // The handlers follow whichever panel model the DataContext holds.
         DataContextChanged += (_, _) => Watch();
+        KeyDown += OnPanelKeyDown;
     }
 }

@@ -65,6 +65,20 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
             Measure(new Size(PreparedWidth, PreparedHeight));
         }, DispatcherPriority.Background);
 
+    /// <summary>Escape steps back out of the question or closes the drawer; Enter answers as the confirm button does.</summary>
+    private void OnPanelKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Handled || Model is not { } model || e.KeyModifiers != KeyModifiers.None)
+            return;
+        if (e.Key == Key.Escape)
+        {
+            model.Dismiss();
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Enter)
+            e.Handled = model.AnswerEnter();
+    }
+
     private void OnClose(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Model?.Close();
     private void OnConfirm(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Model?.Confirm();
     private void OnLay(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => Model?.Lay();
