@@ -165,7 +165,7 @@ public sealed partial class CompletionViewModel
             // Nothing taken is a sale on credit; something short of the total is part paid.
             bool owes = receipt.Outstanding is { ScaledUnits: > 0 };
             HeroLabel = _localiser.Text(!owes ? PaymentStringKeys.CompletionPaid
-                : receipt.Payments.Count == 0 ? PaymentStringKeys.CompletionOnCredit
+                : receipt.Outstanding!.Value >= totals.Total ? PaymentStringKeys.CompletionOnCredit
                 : PaymentStringKeys.CompletionPartPaid);
             HeroText = SalesText.Amount(_formatter, totals.Total);
             HeroFigureText = _formatter.AmountPlain(totals.Total);

@@ -20,6 +20,7 @@ public sealed partial class CreditLimitViewModel
         owesNow = credit.Ledger.NetBefore(customer.Uid, null, PartyKind.Customer);
         // What the limit would be if the customer inherited it, so the Inherit choice can name it.
         inheritedLimit = credit.Limits.Resolve(customer with { Credit = customer.Credit with { InheritsLimit = true } });
+        inheritedGroupName = customer.GroupUid is { } groupUid && groups.Find(groupUid) is { } group ? group.Name : string.Empty;
         mode = customer.Credit.InheritsLimit ? CreditLimitMode.Inherit
             : customer.Credit.Limit is null ? CreditLimitMode.Unlimited
             : CreditLimitMode.Fixed;

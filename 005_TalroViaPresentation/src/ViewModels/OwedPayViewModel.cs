@@ -194,7 +194,8 @@ public sealed class OwedPayViewModel : LocalisedViewModel
     /// <summary>True once opened and an input (amount, note or account) has changed — so the operator
     /// does not lose what they typed.</summary>
     public bool IsDirty => IsOpen && !busy
-        ? !(string.Equals(amountText, openedAmountText, System.StringComparison.Ordinal)
+        ? !((TryReadAmount(amountText, out var typed) && TryReadAmount(openedAmountText, out var opened)
+                ? typed == opened : string.Equals(amountText, openedAmountText, System.StringComparison.Ordinal))
             && note.Length == 0
             && selectedAccount?.Uid == openedAccountUid)
         : false;

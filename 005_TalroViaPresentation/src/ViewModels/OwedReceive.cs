@@ -235,10 +235,13 @@ public sealed partial class OwedReceiveViewModel : LocalisedViewModel
     /// <summary>
     /// Whether the view holds a draft worth protecting, for the closing confirmation:
     /// open and not mid-payment, with an amount that differs from what it was opened with, a note, or a
-    /// different receiving way.
+    /// different receiving way. The amount box writes the opening amount back in the shop's grouping, and that is no change.
     /// </summary>
     public bool IsDirty => IsOpen && !busy
-        && (!string.Equals(AmountText, openedAmountText, StringComparison.Ordinal) || Note.Length > 0 || !Equals(selectedWay, openedWay));
+        && (AmountChanged || Note.Length > 0 || !Equals(selectedWay, openedWay));
+
+    private bool AmountChanged => TryReadAmount(AmountText, out var typed) && TryReadAmount(openedAmountText, out var opened)
+        ? typed != opened : !string.Equals(AmountText, openedAmountText, StringComparison.Ordinal);
 
     /// <summary>Asks the page to set the view aside through <see cref="CloseRequested"/>; cancels straight away when nothing is subscribed.</summary>
     public void RequestClose()

@@ -74,6 +74,9 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
         // sets, so swapping these two calls leaves the change-group link out.
         AddCreditSections();
         AddGroupSections();
+        // A page composed for a customer's history (See history from a statement) had it opened
+        // before this view listened, so it is built here.
+        EnsureHistoryView();
     }
 
     /// <summary>The customer's account page, present only when the record has an account.</summary>
@@ -264,6 +267,14 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
         {
             // Every shortcut below is silenced while any dialog is open, including Escape for the
             // history and the account; Escape closes the account's open drawer instead.
+            // The change-group panel answers the two keys its buttons show.
+            if (model.ChangeGroupDialog is { IsOpen: true } change && e.KeyModifiers == KeyModifiers.None && e.Key is Key.Escape or Key.Enter)
+            {
+                if (e.Key == Key.Escape) change.Cancel();
+                else if (change.CanMove) Observe(change.ChangeAsync());
+                e.Handled = true;
+                return;
+            }
             if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None) e.Handled = model.Account?.DismissDialog() == true;
             return;
         }

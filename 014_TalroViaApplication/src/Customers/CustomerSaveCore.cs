@@ -15,9 +15,9 @@ namespace TalroVia.Application.Customers;
 /// </summary>
 internal static partial class CustomerSaveCore
 {
-    /// <summary>The terms a brand-new customer starts on: nothing owed or granted.</summary>
+    /// <summary>The terms a brand-new customer starts on: nothing owed, and the usual limit (their group's, else the shop's).</summary>
     private static CreditTerms NoCredit(Core.Monetary.Currency currency) =>
-        new(Money.Zero(currency), PeriodDays: 0, Policy: null, IsManuallyBlocked: false, InheritsLimit: false);
+        new(null, PeriodDays: 0, Policy: null, IsManuallyBlocked: false, InheritsLimit: true);
 
     /// <summary>
     /// Saves the customer. A request to edit a customer that no longer exists — deleted, or never

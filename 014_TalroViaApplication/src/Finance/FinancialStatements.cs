@@ -48,11 +48,11 @@ public static class FinancialStatements
                 Money.FromScaledUnits(m.Net, currency)));
         }
 
-        // The totals come from the rollup, not from summing the lines. This lets a caller compare
-        // them against each other and against the unclassified codes.
+        // The totals are the sums of the lines' debit and credit balances, so the Totals row adds up
+        // the rows shown; they agree exactly when the gross movements do.
         return new TrialBalance(asAt, lines,
-            Money.FromScaledUnits(rollup.TotalDebits, currency),
-            Money.FromScaledUnits(rollup.TotalCredits, currency),
+            Money.FromScaledUnits(rollup.Movements.Sum(m => Math.Max(m.Net, 0)), currency),
+            Money.FromScaledUnits(rollup.Movements.Sum(m => Math.Max(-m.Net, 0)), currency),
             rollup.UnclassifiedCodes());
     }
 

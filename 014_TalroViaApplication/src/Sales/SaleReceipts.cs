@@ -200,6 +200,9 @@ public static class SaleReceipts
             CashierDisplayName = draft.CashierName.Length > 0 ? draft.CashierName : null,
             AmountTendered = TenderedOf(draft.Payment),
             ChangeDue = draft.Payment.ChangeGiven,
+            // What the sale leaves on the customer's account: its customer-credit lines.
+            Outstanding = draft.Payment.Lines.Where(line => line.MethodClass == Domain.Payments.PaymentBehaviourClass.Credit)
+                .Aggregate(Money.Zero(draft.Totals.Total.Currency), (sum, line) => sum + line.Amount) is { ScaledUnits: > 0 } credit ? credit : null,
             // Returned goods appear only when the sale settled an exchange.
             Returned = draft.Exchange is not { } exchange ? null : ReturnedGoods.Of(exchange.Document, exchange.Settlement),
         };
