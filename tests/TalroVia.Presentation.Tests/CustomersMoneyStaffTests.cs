@@ -288,7 +288,7 @@ public sealed class CustomersMoneyStaffTests
         CustomerAccountViewModel account = customers.Account!;
         await account.EditCreditLimitAsync();
         shop.Window.UpdateLayout();
-        shop.Window.GetVisualDescendants().OfType<CreditLimitPanel>().Single().GetVisualDescendants().OfType<TextBox>().First(box => box.IsEffectivelyVisible).Focus();
+        shop.Window.GetVisualDescendants().OfType<CreditLimitPanel>().Single().GetVisualDescendants().OfType<Button>().First(button => button.IsEffectivelyVisible).Focus();
         shop.Window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.False(account.CreditLimitPanel!.IsOpen);
         await account.ReceiveMoneyAsync();
@@ -951,5 +951,125 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains($"Correction — fixes {replaced.Number}", correction.AccessibleName);
         await history.SoldTab.ToggleAsync(correction);
         Assert.Equal(["1 × 160.00", "3 × 160.00"], history.SoldTab.Rows.Where(row => row.IsLine).Select(row => row.Detail));
+    }
+
+    /// <summary>Customers, Customer statements, a customer's statement, See history: the customer's history shows.</summary>
+    [AvaloniaFact]
+    public async Task See_history_on_a_statement_shows_the_customers_history()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        var statements = (CustomerStatementsViewModel)shop.Open(NavigationDestination.CustomerStatements).DataContext!;
+        await statements.OpenAsync(uid, statements.Duration.Selection.Range);
+        shop.Shown.Clear();
+        Assert.True(statements.SeeHistory());
+        Control page = Assert.Single(shop.Shown);
+        shop.Window.Content = page;
+        shop.Window.UpdateLayout();
+        Assert.True(page.GetVisualDescendants().OfType<CustomerHistoryView>().Single().IsEffectivelyVisible);
+    }
+
+    /// <summary>Customers, a new customer in a group with a credit limit: the page and the credit-limit dialog show the
+    /// group's limit and name the group.</summary>
+    [AvaloniaFact]
+    public async Task A_new_group_member_shows_the_groups_credit_limit_on_the_page_and_in_the_dialog()
+    {
+        using Shop shop = await SignedInAsync();
+        var group = new CustomerGroup(Guid.NewGuid(), "Karachi Traders", string.Empty, null, CreditLimitScaledUnits: Money.FromDecimal(20000m, shop.Host.BaseCurrency).ScaledUnits);
+        shop.Host.CustomerGroups.Add(group);
+        var created = await shop.Host.CustomerAdmin.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new CustomerEdit { Name = "Farhan Qureshi", Phone = "03331234987", GroupUid = group.Uid });
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        await customers.OpenCustomerAsync(created.Result.Uid);
+        CustomerAccountViewModel account = customers.Account!;
+        await StartTests.Until(() => account.Facts.Count > 0);
+        Assert.Equal("20,000.00 (from the Karachi Traders group)", account.Facts[0].Value);
+        await account.EditCreditLimitAsync();
+        Assert.Contains("from the Karachi Traders group", account.CreditLimitPanel!.Sentence);
+    }
+
+    /// <summary>Money, Statements, Trial balance after money received on an account: the totals are the sums of the rows.</summary>
+    [AvaloniaFact]
+    public async Task The_trial_balance_totals_are_the_sums_of_its_rows()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        var customers = (CustomersViewModel)shop.Open(NavigationDestination.CustomerList).DataContext!;
+        await customers.OpenCustomerAsync(uid);
+        await customers.Account!.ReceiveMoneyAsync();
+        customers.Account.ReceiveMoneyPanel!.AmountText = "400";
+        Assert.Equal(CustomerPaymentVerdict.Recorded, await customers.Account.ReceiveMoneyPanel.ReceiveAsync());
+
+        var statements = (MoneyStatementsPageViewModel)shop.Open(NavigationDestination.MoneyStatements).DataContext!;
+        await statements.OpenTrialBalanceAsync();
+        var rows = statements.DemoSummaryCards.Single().Rows;
+        decimal Sum(Func<MoneyStatementRow, string> side) => rows.Where(row => row.Kind == MoneyStatementRowKind.Line).Sum(row => side(row).Length == 0 ? 0m : decimal.Parse(side(row), System.Globalization.CultureInfo.InvariantCulture));
+        MoneyStatementRow totals = rows.Single(row => row.Kind == MoneyStatementRowKind.Total);
+        Assert.Equal((Sum(row => row.Amount), Sum(row => row.Amount2)), (decimal.Parse(totals.Amount, System.Globalization.CultureInfo.InvariantCulture), decimal.Parse(totals.Amount2, System.Globalization.CultureInfo.InvariantCulture)));
+    }
+
+    /// <summary>Money, Accounts, with store credit switched on: the store credit line shows under its heading.</summary>
+    [AvaloniaFact]
+    public async Task Money_accounts_shows_the_store_credit_line_under_its_heading()
+    {
+        using Shop shop = await SignedInAsync();
+        var returns = (TalroVia.Presentation.Setup.ReturnsPageViewModel)shop.Open(NavigationDestination.SetupReturns).DataContext!;
+        await returns.LoadAsync();
+        returns.AllowStoreCredit = true;
+        Assert.True(await returns.SaveAsync());
+        Control page = shop.Open(NavigationDestination.MoneyAccounts);
+        var accounts = (MoneyAccountsPageViewModel)page.DataContext!;
+        Assert.NotEmpty(accounts.StoreCreditLine);
+        Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), block => block.IsEffectivelyVisible && block.Text == accounts.StoreCreditLine);
+    }
+
+    /// <summary>Money, Money owed, Receive: the amount box writes the owed amount back in the shop's grouping, and Cancel
+    /// then leaves nothing to save.</summary>
+    [AvaloniaFact]
+    public async Task Cancel_in_receive_on_money_owed_leaves_nothing_to_save()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        var owed = (OwedPageViewModel)shop.Open(NavigationDestination.MoneyOwed).DataContext!;
+        await owed.Receive.BeginAsync(uid, "Bilal Traders");
+        owed.Receive.AmountText = "1,000";
+        owed.Receive.RequestClose();
+        Assert.False(owed.LeaveQuestion.IsOpen);
+        Assert.False(owed.Receive.IsOpen);
+    }
+
+    /// <summary>Customers, a customer, Change group: Escape closes the panel, as its Cancel button shows.</summary>
+    [AvaloniaFact]
+    public async Task Escape_closes_the_change_group_panel()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid uid = await CustomerOwingAsync(shop);
+        Control page = shop.Open(NavigationDestination.CustomerList);
+        var customers = (CustomersViewModel)page.DataContext!;
+        await customers.OpenCustomerAsync(uid);
+        await customers.ChangeGroupDialog!.BeginAsync(uid);
+        Assert.True(customers.ChangeGroupDialog.IsOpen);
+        shop.Window.UpdateLayout();
+        page.GetVisualDescendants().OfType<TalroVia.Presentation.Features.CustomerGroups.ChangeGroupPanel>().Single().GetVisualDescendants().OfType<ListBoxItem>().First().Focus();
+        shop.Window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(customers.ChangeGroupDialog.IsOpen);
+    }
+
+    /// <summary>The counter: a sale wholly on credit is done "On credit", not "Paid".</summary>
+    [AvaloniaFact]
+    public async Task A_sale_wholly_on_credit_is_done_on_credit()
+    {
+        using Shop shop = await SignedInAsync();
+        await CustomerOwingAsync(shop);
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(250m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = ProductType.NonStocked });
+        PaymentMethod creditMethod = shop.Host.PaymentMethods.List().Single(method => method.BehaviourClass == PaymentBehaviourClass.Credit);
+        await shop.Host.ConfigurePaymentMethod.InvokeAsync(shop.Host.Permissions.BeginActionAs(), creditMethod with { IsEnabled = true });
+        var (_, counter) = await PayForBilalAsync(shop, typed: false);
+        counter.Payment!.SelectMethod(Assert.Single(counter.Payment.Methods, method => method.Method.BehaviourClass == PaymentBehaviourClass.Credit).Uid);
+        counter.Payment.AmountField.Text = "250";
+        counter.Payment.ApplyEntered();
+        await counter.Payment.ConfirmAsync(CancellationToken.None);
+        await StartTests.Until(() => counter.IsCompletionOpen);
+        Assert.Equal("On credit", counter.Completion!.HeroLabel);
     }
 }

@@ -267,11 +267,10 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
         {
             // Every shortcut below is silenced while any dialog is open, including Escape for the
             // history and the account; Escape closes the account's open drawer instead.
-            // The change-group panel answers the two keys its buttons show.
-            if (model.ChangeGroupDialog is { IsOpen: true } change && e.KeyModifiers == KeyModifiers.None && e.Key is Key.Escape or Key.Enter)
+            // Escape closes the change-group panel, as its Cancel button shows, also from outside it.
+            if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && model.ChangeGroupDialog is { IsOpen: true } change)
             {
-                if (e.Key == Key.Escape) change.Cancel();
-                else if (change.CanMove) Observe(change.ChangeAsync());
+                change.Cancel();
                 e.Handled = true;
                 return;
             }

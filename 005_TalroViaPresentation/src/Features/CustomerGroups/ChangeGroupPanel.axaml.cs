@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using TalroVia.Core.Editions;
 
@@ -26,6 +27,17 @@ public sealed partial class ChangeGroupPanel : UserControl
         this.model = model;
         DataContext = model;
         InitializeComponent();
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>Enter moves, as the Move button's key shows; Escape is the form's own dismiss.</summary>
+    private void OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter && e.KeyModifiers == KeyModifiers.None && e.Source is not Button && model.CanMove)
+        {
+            e.Handled = true;
+            _ = model.ChangeAsync();
+        }
     }
 
     private void OnCancel(object? sender, RoutedEventArgs e) => model.Cancel();
