@@ -376,7 +376,7 @@ public sealed partial class GoodsReceivedPageViewModel(
     public VoidReasonDialogViewModel VoidPrompt => voidPrompt;
 
     /// <summary>The check before leaving the fresh receipt with goods already written into it.</summary>
-    public DraftLeaveQuestion LeaveQuestion { get; } = new(localiser);
+    public DraftLeaveQuestion LeaveQuestion => field ??= new(localiser, DropDraft);
 
     /// <summary>Whether that check is open.</summary>
     public bool IsLeaveOpen => LeaveQuestion.IsOpen;

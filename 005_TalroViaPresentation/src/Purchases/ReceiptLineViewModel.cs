@@ -256,6 +256,19 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
         }
     }
 
+    /// <summary>The expiry box's text as typed: a text that is no real date leaves <see cref="ExpiryDate"/> empty, and saving refuses it.</summary>
+    public string? ExpiryText
+    {
+        get;
+        set
+        {
+            if (field == value) return;
+            field = value;
+            // Typing the date again dismisses its refusal, as typing in the other boxes does.
+            Refuse(null);
+        }
+    }
+
     /// <summary>Whether a lot or an expiry has been given on the line, which makes it one lot's own line.</summary>
     public bool HasLotOrExpiryTyped
         => (ShowsLot && Lot.Text.Trim().Length > 0) || (ShowsExpiry && expiryDate is not null);

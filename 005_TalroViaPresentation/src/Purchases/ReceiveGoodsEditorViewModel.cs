@@ -2387,9 +2387,19 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 quantityFine = false;
             }
 
+            // An expiry typed that is no real date is refused in words, not dropped.
+            if (line.ShowsExpiry && line.ExpiryDate is null && line.ExpiryText is { Length: > 0 } typedExpiry
+                && InputMessages.Text(Localiser, line.ExpiryRule.Validate(typedExpiry)) is { } notADate)
+            {
+                line.Refuse(notADate);
+                focus ??= new LineBoxFocusEventArgs(line, LineBox.Expiry);
+            }
+
             if (!quantityFine || !costFine || line.IsRefused)
             {
                 valid = false;
+                // The line grid shows a line's problem, not its boxes' messages, so a refused box says why there.
+                if (!line.IsRefused) line.Refuse(!quantityFine ? line.Quantity.Message : line.Cost.Message);
             }
 
             // The first price box refused is the one the cursor is brought to.
