@@ -68,6 +68,7 @@ public sealed partial class ShellWindow : Window
         FundsSurface.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape) { shell.Funds?.Back(); e.Handled = true; }
+            else if (e.Key == Key.Enter && e.Source is not Button && shell.Funds is { CanContinue: true } funds) { funds.Continue(); e.Handled = true; }
         };
         // Closing the settings leave question any way but its own buttons keeps editing.
         SettingsLeaveSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) => { SettingsLeave?.StayHere(); e.Handled = true; });

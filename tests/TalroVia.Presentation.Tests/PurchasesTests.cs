@@ -974,4 +974,97 @@ public sealed class PurchasesTests
         var kept = Assert.Single(stored.Result!.Lines);
         Assert.Equal((9m, (decimal?)135m), (kept.Ordered.ToDecimal(), kept.UnitCost?.ToDecimal()));
     }
+
+    [AvaloniaFact]
+    public async Task An_expired_batch_chosen_at_the_till_is_refused_in_words_and_a_good_one_sells()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Haris Dairy");
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nurpur Butter 200g", Price = Money.FromDecimal(480m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964001230012",
+            BatchTracked = true, ExpiryTracked = true, OnExpiry = TalroVia.Domain.Catalog.ExpiryAction.Block,
+        });
+        Guid butter = created.Result.ProductUid;
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts).DataContext);
+        foreach (var (lot, expires) in new[] { ("NB-OLD1", DateOnly.FromDateTime(DateTime.Today).AddDays(-3)), ("NB-NEW2", new DateOnly(2027, 6, 30)) })
+        {
+            var editor = await receipts.BeginNewAsync(supplier);
+            await editor.AddProductAsync(butter);
+            (editor.Lines[0].Lot.Text, editor.Lines[0].ExpiryDate, editor.Lines[0].Quantity.Text, editor.Lines[0].Cost.Text) = (lot, expires, "5", "400");
+            await editor.SaveAsync();
+            while (receipts.Editor is { IsCostDialogOpen: true } asked)
+                await asked.AnswerCostAsync();
+            await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+            await receipts.BackToListAsync();
+        }
+
+        shop.Shell.NavigateTo(NavigationDestination.Customers);
+        var till = Assert.IsType<SalesViewModel>(shop.Open<TalroVia.Presentation.Sales.SalesView>(NavigationDestination.Sales).DataContext);
+        var said = new List<string>();
+        till.ToastRaised += (_, toast) => said.Add(toast.Text);
+        till.EntryText = "8964001230012";
+        till.Submit();
+        await StartTests.Until(() => till.IsBatchChoiceOpen, () => "chooser: " + string.Join("|", said));
+        // The expired batch is marked in the chooser, and choosing it is refused in words.
+        var expired = till.BatchChoices.Single(choice => choice.Label == "NB-OLD1");
+        Assert.Contains("Expired on", expired.DimensionLabel);
+        till.ChooseBatch(expired.Uid);
+        Assert.Contains("This lot has expired and cannot be sold.", said);
+        var before = till.Lines.Count;
+        till.EntryText = "8964001230012";
+        till.Submit();
+        await StartTests.Until(() => till.IsBatchChoiceOpen);
+        Assert.Equal(TalroVia.Application.Sales.ProductEntryOutcome.Added, till.ChooseBatch(till.BatchChoices.Single(choice => choice.Label == "NB-NEW2").Uid));
+        Assert.Equal(before + 1, till.Lines.Count);
+    }
+
+    /// <summary>A receipt of Nurpur Butter, which tracks batches and expiry dates, with one line open in the editor.</summary>
+    private static async Task<(GoodsReceivedPageViewModel Receipts, ReceiveGoodsEditorViewModel Editor, ReceiptLineViewModel Line)> ReceivingButterAsync(Shop shop)
+    {
+        Guid supplier = await shop.AddSupplierAsync("Haris Dairy");
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nurpur Butter 200g", Price = Money.FromDecimal(480m, shop.Host.BaseCurrency), UnitCode = "piece", BatchTracked = true, ExpiryTracked = true,
+        });
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts).DataContext);
+        var editor = await receipts.BeginNewAsync(supplier);
+        await editor.AddProductAsync(created.Result.ProductUid);
+        var line = Assert.Single(editor.Lines);
+        (line.Lot.Text, line.Quantity.Text, line.Cost.Text) = ("NB-NEW2", "7", "400");
+        return (receipts, editor, line);
+    }
+
+    [AvaloniaFact]
+    public async Task Receive_goods_refuses_an_expiry_that_is_no_real_date_in_words_and_saves_nothing()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (receipts, editor, line) = await ReceivingButterAsync(shop);
+        line.ExpiryText = "31/02/2027";
+        await editor.SaveAsync();
+        Assert.True(receipts.IsEditor);
+        Assert.NotEmpty(line.Problem);
+        Assert.Null(shop.Host.BatchRecords.FindByNumber(line.Product.ProductUid, "NB-NEW2"));
+    }
+
+    [AvaloniaFact]
+    public async Task Receive_goods_refuses_letters_in_arrived_in_words()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (receipts, editor, line) = await ReceivingButterAsync(shop);
+        line.Quantity.Text = "abc";
+        await editor.SaveAsync();
+        Assert.True(receipts.IsEditor);
+        Assert.NotEmpty(line.Problem);
+    }
+
+    [AvaloniaFact]
+    public async Task Discard_changes_leaves_the_receive_goods_editor()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (receipts, _, _) = await ReceivingButterAsync(shop);
+        await receipts.LeaveEditorAsync();
+        await receipts.LeaveQuestion.Dialog!.ConfirmAsync();
+        await StartTests.Until(() => receipts.IsList && receipts.Editor is null, () => "still: " + receipts.IsEditor);
+    }
 }

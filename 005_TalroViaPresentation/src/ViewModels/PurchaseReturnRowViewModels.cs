@@ -67,6 +67,7 @@ public sealed partial class ReturnLineRowViewModel : IProductLineRow, INotifyPro
     private readonly List<LotChoice> lotChoices;
     private LotChoice selectedLot;
     private readonly List<ReturnUnitChoice> unitChoices;
+    private readonly IReadOnlyList<ReturnableLot> lots;
     private string problem = string.Empty;
 
     internal ReturnLineRowViewModel(ReturnableLine source, IValueFormatter formatter,
@@ -79,6 +80,7 @@ public sealed partial class ReturnLineRowViewModel : IProductLineRow, INotifyPro
         this.names = names;
         this.changed = changed;
         lotChoices = LotChoicesOf(source, lots, formatter, localiser);
+        this.lots = lots ?? [];
         // Starts on the batch the receipt line came from; with no match the first offered batch is
         // used, and with no batches at all the field is null despite its type, which ToLine allows
         // for.
@@ -114,11 +116,11 @@ public sealed partial class ReturnLineRowViewModel : IProductLineRow, INotifyPro
         ProductName = source.ProductName;
         // Lines that have had nothing sent back yet show only what arrived; once part has gone
         // back, both the remaining amount and what arrived are shown.
-        Detail = source.AlreadyReturned.IsZero
+        Detail = source.AlreadyReturned.IsZero && Cap.ToBase().ScaledUnits == source.Returnable.ToBase().ScaledUnits
             ? localiser.Text(PurchaseReturnsStringKeys.LineAllCanGo, new Dictionary<string, string>(StringComparer.Ordinal) { ["came"] = SaidInPack(source.Received) })
             : localiser.Text(PurchaseReturnsStringKeys.LinePartCanGo, new Dictionary<string, string>(StringComparer.Ordinal)
             {
-                ["returnable"] = SaidInPack(source.Returnable), ["came"] = SaidInPack(source.Received),
+                ["returnable"] = SaidInPack(Cap), ["came"] = SaidInPack(source.Received),
             });
         Badge = source.CanReturn ? string.Empty : localiser.Text(PurchaseReturnsStringKeys.LineNothingLeft);
         CostText = formatter.AmountPlain(source.UnitCost);
@@ -142,6 +144,10 @@ public sealed partial class ReturnLineRowViewModel : IProductLineRow, INotifyPro
 
     /// <summary>What arrived and what can go back, said in the pack the supplier sent the stock.</summary>
     public string Detail { get; }
+
+    /// <summary>What can go back: what the bill still allows, and no more than the chosen batch still holds.</summary>
+    internal Quantity Cap => lots.Where(each => each.BatchUid == selectedLot?.BatchUid).Select(each => (Quantity?)each.Remaining).FirstOrDefault() is { } held
+        && held.ToBase().ScaledUnits < Source.Returnable.ToBase().ScaledUnits ? held : Source.Returnable;
 
     /// <summary>The note shown in place of <see cref="Detail"/> when nothing can come back.</summary>
     public string Badge { get; }
@@ -372,7 +378,7 @@ public sealed partial class ReturnLineRowViewModel : IProductLineRow, INotifyPro
     {
         string next = exceeds
             ? localiser.Text(PurchaseReturnsStringKeys.LineExceeds,
-                new Dictionary<string, string>(StringComparer.Ordinal) { ["returnable"] = formatter.Quantity(Source.Returnable) })
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["returnable"] = formatter.Quantity(Cap) })
             : string.Empty;
         // Raises a change only when the message actually differs, so repeated checks do not make
         // the view redraw.

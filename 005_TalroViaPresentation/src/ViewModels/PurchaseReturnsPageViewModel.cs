@@ -1805,7 +1805,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 
 			// The cap is compared in base units, so a quantity typed in a larger pack is checked
 			// correctly.
-			var exceeds = typed && read.ToBase().ScaledUnits > line.Source.Returnable.ToBase().ScaledUnits;
+			var exceeds = typed && read.ToBase().ScaledUnits > line.Cap.ToBase().ScaledUnits;
 			line.ShowCap(exceeds);
 			ExceedsCap |= exceeds;
 

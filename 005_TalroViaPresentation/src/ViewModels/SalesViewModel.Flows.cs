@@ -297,8 +297,11 @@ public sealed partial class SalesViewModel
         foreach (var choice in pending.Choices)
         {
             var batch = choice.Batch;
+            // A batch past its date is marked as such, so it is not chosen as any other.
             var expiry = batch.ExpiresOn is { } expires
-                ? Localiser.Text(SalesEntryStringKeys.BatchExpires, new Dictionary<string, string>(StringComparer.Ordinal) { ["date"] = Formatter.BusinessDate(expires) })
+                ? choice.Status == TalroVia.Domain.Inventory.ExpiryStatus.Expired
+                    ? $"{Localiser.Text(SalesEntryStringKeys.ExpiryWarningGlyph)} {Localiser.Text(SalesEntryStringKeys.ExpiredOn)} {Formatter.BusinessDate(expires)}"
+                    : Localiser.Text(SalesEntryStringKeys.BatchExpires, new Dictionary<string, string>(StringComparer.Ordinal) { ["date"] = Formatter.BusinessDate(expires) })
                 : Localiser.Text(SalesEntryStringKeys.BatchNoExpiry);
             BatchChoices.Add(new SalesBatchChoiceViewModel(
                 batch.Uid,
