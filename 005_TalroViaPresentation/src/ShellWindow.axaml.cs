@@ -58,6 +58,7 @@ public sealed partial class ShellWindow : Window
         shell.PropertyChanged += OnShellPropertyChanged;
         // Closing the funds question any way but its own buttons backs out of it.
         FundsSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) => { shell.Funds?.Back(); e.Handled = true; });
+        FundsSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.ActionRequestedEvent, (_, e) => { if (e.Action == "FundsContinue") { shell.Funds?.Continue(); e.Handled = true; } });
         // The question takes the keyboard while it is open: the arrows choose, Enter continues, Escape backs out.
         FundsSurface.PropertyChanged += (_, e) =>
         {
@@ -68,7 +69,6 @@ public sealed partial class ShellWindow : Window
         FundsSurface.KeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape) { shell.Funds?.Back(); e.Handled = true; }
-            else if (e.Key == Key.Enter && e.Source is not Button && shell.Funds is { CanContinue: true } funds) { funds.Continue(); e.Handled = true; }
         };
         // Closing the settings leave question any way but its own buttons keeps editing.
         SettingsLeaveSurface.AddHandler(TalroVia.Presentation.Views.ModalHost.DismissRequestedEvent, (_, e) => { SettingsLeave?.StayHere(); e.Handled = true; });

@@ -69,6 +69,9 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
 
     /// <summary>The last page the worker fetched.</summary>
     private ExpiryListPage? last;
+
+    /// <summary>The columns the view was last told to lay out: batch, location, value.</summary>
+    private (bool, bool, bool) laidOut;
     private bool nothingTracked;
     private bool canAdjust;
     private bool canOpenProducts;
@@ -1197,15 +1200,16 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
     /// <summary>Everything reads at once: tiles, chips and rows speak for the current filter as a whole.</summary>
     private void Redraw()
     {
-        // Which columns show, before and after, so the layout is only remeasured when that moved.
-        var before = (ShowsBatchColumn, ShowsLocationColumn, ShowsValueColumn);
         Resolve();
         // An empty property name tells bindings that every property may have changed. This is
         // needed because Resolve rewrote dozens of labels without notifying each one.
         Notify(string.Empty);
+        // Which columns show, against the ones last laid out (the page just read has already replaced
+        // the one before it), so the layout is only remeasured when that moved.
         var after = (ShowsBatchColumn, ShowsLocationColumn, ShowsValueColumn);
-        if (before != after)
+        if (laidOut != after)
         {
+            laidOut = after;
             LayoutChanged?.Invoke(this, EventArgs.Empty);
         }
     }
