@@ -1067,4 +1067,34 @@ public sealed class PurchasesTests
         await receipts.LeaveQuestion.Dialog!.ConfirmAsync();
         await StartTests.Until(() => receipts.IsList && receipts.Editor is null, () => "still: " + receipts.IsEditor);
     }
+
+    [AvaloniaFact]
+    public async Task A_purchase_return_counts_what_its_batch_still_holds_and_refuses_more_in_words()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (receipts, editor, line) = await ReceivingButterAsync(shop);
+        line.ExpiryDate = new DateOnly(2027, 6, 30);
+        Guid butter = line.Product.ProductUid;
+        await editor.SaveAsync();
+        while (receipts.Editor is { IsCostDialogOpen: true } asked)
+            await asked.AnswerCostAsync();
+        await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+        Assert.True(receipts.EnterBill());
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Current<PurchaseBillsPageView>().DataContext);
+        await StartTests.Until(() => bills.IsEnter && bills.EnterLines.Count == 1, () => "enter: " + shop.Said());
+        Assert.True(await bills.SaveAsync(), bills.EnterRefusal);
+        // One of the seven leaves the shelf before the return.
+        var piece = shop.Host.StockedProducts.Find(butter)!.Value.BaseUnit;
+        await shop.Host.Adjustments.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(
+            shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, TalroVia.Domain.Inventory.MovementReason.Damage, "Torn pack",
+            [new TalroVia.Domain.Inventory.AdjustmentLineRequest(butter, TalroVia.Core.Quantities.Quantity.FromDecimal(-1m, piece), shop.Host.BatchRecords.FindByNumber(butter, "NB-NEW2")!.Uid)]));
+        bills.StartReturn();
+        var returns = Assert.IsType<PurchaseReturnsPageViewModel>(shop.Current<PurchaseReturnsPageView>().DataContext);
+        await StartTests.Until(() => returns.IsEditor && returns.Lines.Count == 1, () => "return: " + shop.Said());
+        var back = returns.Lines.Single();
+        Assert.StartsWith("6 of 7", back.Detail);
+        back.Quantity.Text = "7";
+        await StartTests.Until(() => back.Problem.Length > 0, () => "no words: " + returns.EditorRefusal);
+        Assert.Contains("6", back.Problem);
+    }
 }
