@@ -91,18 +91,20 @@ public sealed partial class ApplicationHost : IDisposable
         Money bill,
         CartLineEditors editors)
     {
+        // The approver is asked for the discount itself: the bill less what the discount leaves of it.
+        Money off = bill - request.Discount.RemainderOf(bill, RoundingMode.HalfUp);
         ApprovalRequest ask = new(
             ApprovableOperation.InvoiceDiscount,
             TalroVia.Application.Security.Permissions.SalesDiscountInvoice,
             PermissionKey.For("approve.discount"),
             request.PercentageScaledUnits,
             bill,
-            null,
-            SalesText.Amount(FormatterNow(), bill))
+            off,
+            SalesText.Amount(FormatterNow(), off))
         {
             PromptValues = new Dictionary<string, string>(StringComparer.Ordinal)
             {
-                ["amount"] = SalesText.Amount(FormatterNow(), bill)
+                ["amount"] = SalesText.Amount(FormatterNow(), off)
             },
             GrantScope = ApprovalGrantScope.Bill(editors.CartToken)
         };

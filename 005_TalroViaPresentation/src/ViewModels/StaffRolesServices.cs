@@ -150,7 +150,7 @@ public sealed class StaffRoleWording
 
     /// <summary>
     /// Reads a limit box back, the inverse of <see cref="LimitBoxText"/>: an empty box is no ceiling; a
-    /// discount is a percentage from 0 to 100, money back an amount, a stock change a whole count. Text
+    /// discount is a percentage from 0 to 100, money back and a stock change an amount. Text
     /// that does not read, or a negative figure, is refused.
     /// </summary>
     public bool TryReadLimit(PermissionLimitKind kind, string? text, out PermissionLimit limit)
@@ -171,18 +171,10 @@ public sealed class StaffRoleWording
                 }
 
                 return false;
-            case PermissionLimitKind.MoneyBack:
+            default:
                 if (NumericInput.TryParseAmount(text, services.Formatter.Profile, services.Currency, out Money amount) && amount.ScaledUnits >= 0)
                 {
                     limit = PermissionLimit.UpTo(amount.ScaledUnits);
-                    return true;
-                }
-
-                return false;
-            default:
-                if (NumericInput.TryParse(text, services.Formatter.Profile, out decimal count) && count >= 0m && count == decimal.Truncate(count) && count <= long.MaxValue)
-                {
-                    limit = PermissionLimit.UpTo((long)count);
                     return true;
                 }
 

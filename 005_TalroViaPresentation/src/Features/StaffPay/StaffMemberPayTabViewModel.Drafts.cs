@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using TalroVia.Core.Formatting;
 using TalroVia.Domain.Finance.StaffPay;
 using TalroVia.Presentation.Localisation;
 
@@ -59,7 +60,8 @@ public sealed partial class StaffMemberPayTabViewModel
     /// <summary>Whether the profile draft differs from what was read.</summary>
     private bool ProfileDirty() => setup is not null && CaptureProfile() != profileBaseline;
 
-    /// <summary>The shift box as a start time: blank is no shift, text that is not a time is refused.</summary>
+    /// <summary>The shift box as a start and end time ("9:00–17:00", read on a 24-hour clock unless a half says am or
+    /// pm) or a start time alone: blank is no shift, text that is not a time is refused. The start is what is kept.</summary>
     private bool TryShift(bool report, out TimeOnly? shift)
     {
         shift = null;
@@ -68,7 +70,11 @@ public sealed partial class StaffMemberPayTabViewModel
             return true;
         }
 
-        if (timeRule.TryRead(shiftText, out var start))
+        var ends = shiftText.Split(['–', '-'], 2);
+        var clock = services.Formatter.Profile with { TwelveHourClock = false };
+        if (ends.Length == 2
+                ? TimeInput.TryParse(ends[0], clock, out var start) && TimeInput.TryParse(ends[1], clock, out _)
+                : timeRule.TryRead(shiftText, out start))
         {
             shift = start;
             return true;
