@@ -14,8 +14,8 @@ namespace TalroVia.Reporting;
 /// <para>
 /// The font is Courier, whose glyphs advance by a fixed width. That single fact is what makes it possible
 /// to write this without a PDF dependency: a report column can be padded to a character count and guaranteed to
-/// line up on the page, which a proportional face cannot. Text is written under WinAnsi; a character outside
-/// ASCII is substituted per character rather than failing the export.
+/// line up on the page, which a proportional face cannot. Text is written under WinAnsi, whose upper half
+/// Courier draws ("–", "·", "é"); a character WinAnsi lacks is substituted per character rather than failing the export.
 /// </para>
 /// <para>
 /// The coverage statement follows the title on the first page, and the Telmezo signature closes every
@@ -46,21 +46,47 @@ public sealed class PdfReportWriter : IReportWriter
         ArgumentNullException.ThrowIfNull(destination);
 
         // Courier advances by 60% of the size, so the printable width at this size fits a fixed number of
-        // characters regardless of what the content contains.
+        // characters regardless of what the content contains: 523.28 / 4.8 ≈ 109.
         var usable = PageWidth - (Margin * 2);
-        var columns = Math.Max(sheet.Headings.Count, 1);
-        // Each column gets an equal share of the width in Courier advances; for example with 4
-        // headings, 523.28 / 4 / 4.8 ≈ 27 characters per column. With no headings the count is 1,
-        // so a row gets the whole width.
-        var characters = (int)(usable / columns / (BodySize * CourierAdvanceRatio));
+        var characters = Widths(sheet, (int)(usable / (BodySize * CourierAdvanceRatio)));
         var pages = Paginate(sheet, characters, progress, cancellationToken);
         var file = Assemble(pages);
         destination.Write(file, 0, file.Length);
         destination.Flush();
     }
 
+    /// <summary>
+    /// Each column is as wide as its longest text and a space, so names stay whole. When the columns are wider
+    /// than the page together, those above an equal share split what the narrower ones leave, and are cut.
+    /// </summary>
+    private static int[] Widths(ReportSheet sheet, int capacity)
+    {
+        var widths = new int[Math.Max(sheet.Headings.Count, 1)];
+        var rows = sheet.Body.Select(static row => row.Values.Select(static cell => cell.Text))
+            .Append(sheet.Headings.Select(static column => column.Heading))
+            .Append(sheet.Totals?.Values.Select(static cell => cell.Text) ?? []);
+        foreach (var row in rows)
+        {
+            var index = 0;
+            foreach (var text in row)
+            {
+                var column = Math.Min(index++, widths.Length - 1);
+                widths[column] = Math.Max(widths[column], (text?.Length ?? 0) + 1);
+            }
+        }
+
+        var fair = capacity / widths.Length;
+        if (widths.Sum() <= capacity || widths.All(width => width > fair))
+        {
+            return widths.Sum() <= capacity ? widths : [.. widths.Select(_ => fair)];
+        }
+
+        var share = Math.Max((capacity - widths.Where(width => width <= fair).Sum()) / widths.Count(width => width > fair), 2);
+        return [.. widths.Select(width => width <= fair ? width : Math.Min(width, share))];
+    }
+
     private static List<string> Paginate(
-        ReportSheet sheet, int characters,
+        ReportSheet sheet, int[] characters,
         IProgress<int>? progress, CancellationToken cancellationToken)
     {
         var pages = new List<string>();
@@ -136,18 +162,20 @@ public sealed class PdfReportWriter : IReportWriter
         return pages;
     }
 
-    private static string Row(IEnumerable<string?> cells, int characters)
+    private static string Row(IEnumerable<string?> cells, int[] widths)
     {
         var row = new StringBuilder();
+        var index = 0;
         foreach (var cell in cells)
         {
+            var characters = widths[Math.Min(index++, widths.Length - 1)];
             var text = cell ?? string.Empty;
             // Truncate rather than overflowing, so a long value cannot shear the column of every row below it.
             if (text.Length > characters - 1)
             {
                 // With room for an ellipsis the value keeps characters - 2 characters plus '…',
-                // leaving at least one padding space before the next column. The ellipsis itself
-                // is outside ASCII, so Escape turns it into '?'.
+                // leaving at least one padding space before the next column. Escape writes the
+                // ellipsis as WinAnsi's own.
                 text = characters > 2 ? text[..(characters - 2)] + '…' : text[..Math.Max(characters - 1, 0)];
             }
 
@@ -173,13 +201,19 @@ public sealed class PdfReportWriter : IReportWriter
                 continue;
             }
 
-            // Anything at or above 128, including all of WinAnsi's upper half, becomes '?', so the
-            // content stream stays pure ASCII for Encoding.ASCII.
-            result.Append(character < 128 ? character : '?');
+            // WinAnsi's upper half is written as an octal escape, so the content stream stays pure ASCII
+            // for Encoding.ASCII; a character WinAnsi lacks becomes '?'.
+            var code = character < 128 ? character : WinAnsi.IndexOf(character) is var at and >= 0 ? 128 + at : '?';
+            result.Append(code < 128 ? ((char)code).ToString() : "\\" + Convert.ToString(code, 8));
         }
 
         return result.ToString();
     }
+
+    /// <summary>WinAnsi's characters from code 128 to 255, in order; U+FFFD marks codes it leaves unused.</summary>
+    private static readonly string WinAnsi =
+        "€\uFFFD‚ƒ„…†‡ˆ‰Š‹Œ\uFFFDŽ\uFFFD\uFFFD‘’“”•–—˜™š›œ\uFFFDžŸ"
+        + new string([.. Enumerable.Range(160, 96).Select(static code => (char)code)]);
 
     /// <summary>
     /// Assembles the file with an absolute cross-reference table.

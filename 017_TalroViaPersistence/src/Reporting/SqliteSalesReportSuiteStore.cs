@@ -924,10 +924,13 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         };
     }
 
-    private GroupKey KeyOf(sqlite3_stmt statement, SalesGrouping grouping)
+    private GroupKey KeyOf(sqlite3_stmt statement, SalesGrouping grouping, int nameColumn = -1)
     {
         switch (grouping)
         {
+            // A custom line has no product, only its name: each name is a group of its own.
+            case SalesGrouping.Product when nameColumn >= 0 && Uid(statement, 0) == Guid.Empty:
+                return new GroupKey(Guid.Empty, 0, Text(statement, nameColumn));
             case SalesGrouping.Product:
             case SalesGrouping.Category:
             case SalesGrouping.Brand:
@@ -1025,7 +1028,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
             SalesReportPredicates.Bind(statement, binds);
             while (SqliteCall.Step(statement, connection.Handle))
             {
-                GroupKey id = KeyOf(statement, grouping);
+                GroupKey id = KeyOf(statement, grouping, 1);
                 int day = sqlite3_column_int(statement, 2);
                 if (!folded.TryGetValue(id, out GroupAccumulator? folding))
                 {
@@ -1089,7 +1092,9 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
     {
         SalesGrouping grouping = request.Grouping;
         bool lineGrain = SalesGroupings.GrainOf(grouping) is SalesFigureGrain.Line;
-        (string from, string key, _) = GroupSources(grouping);
+        (string from, string key, string label) = GroupSources(grouping);
+        // Custom lines of the product grouping are told apart by their name, as the figures are.
+        string name = grouping == SalesGrouping.Product ? label : "''";
 
         // Sale-grain groupings take their quantities from the lines of the same sales.
         string quantityFrom = lineGrain ? from : "FROM sale_line JOIN sale ON sale.uid = sale_line.sale_uid";
@@ -1101,12 +1106,12 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         string projection = FormattableString.Invariant($"""
             SELECT {key}, {unit}, {places},
                    coalesce(sum(sale_line.qty_e6), 0), count(*),
-                   sale_line.unit_factor, {factor}
+                   sale_line.unit_factor, {factor}, {name}
             {quantityFrom}
             """);
 
         string tail = FormattableString.Invariant($"""
-            GROUP BY {key}, {unit}, {places}, sale_line.unit_factor, {factor};
+            GROUP BY {key}, {name}, {unit}, {places}, sale_line.unit_factor, {factor};
             """);
 
         List<string> predicates = [];
@@ -1120,7 +1125,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
             SalesReportPredicates.Bind(statement, binds);
             while (SqliteCall.Step(statement, connection.Handle))
             {
-                GroupKey id = KeyOf(statement, grouping);
+                GroupKey id = KeyOf(statement, grouping, 7);
                 if (folded.TryGetValue(id, out GroupAccumulator? folding))
                 {
                     // A group sold in more than one unit shows no quantity rather than a sum of
@@ -1989,9 +1994,9 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
 
     /// <summary>
     /// Entity groupings use only the id and calendar groupings only the ordinal, with the other
-    /// part left at its default.
+    /// part left at its default; a custom line of the product grouping adds its name.
     /// </summary>
-    private readonly record struct GroupKey(Guid Uid, long Ordinal);
+    private readonly record struct GroupKey(Guid Uid, long Ordinal, string? Name = null);
 
     /// <summary>The figures of one group, keyed by the entity or calendar period the group is about
     /// rather than by its label.</summary>
