@@ -107,7 +107,7 @@ public sealed class PdfReportWriter : IReportWriter
             page.Clear();
             y = PageHeight - Margin;
             // The headings are repeated so each page is readable on its own once a report is printed and separated.
-            Line(Row(sheet.Headings.Select(static column => column.Heading), characters), HeadingSize);
+            Line(Row(sheet.Headings.Select(static column => column.Heading), characters), BodySize);
         }
 
         Line(sheet.Title, HeadingSize);
@@ -119,7 +119,8 @@ public sealed class PdfReportWriter : IReportWriter
         Line(sheet.GeneratedAtText, BodySize);
         // This skips one blank line between the generation time and the heading row.
         y -= LineHeight;
-        Line(Row(sheet.Headings.Select(static column => column.Heading), characters), HeadingSize);
+        // The heading row takes the body's size, so its columns stand over the rows' columns.
+        Line(Row(sheet.Headings.Select(static column => column.Heading), characters), BodySize);
 
         var written = 0;
         foreach (var row in sheet.Body)

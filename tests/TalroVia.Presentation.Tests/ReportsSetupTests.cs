@@ -1109,4 +1109,73 @@ public sealed class ReportsSetupTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>A stock-change limit typed on Staff → Roles → Limits is kept as the money typed.</summary>
+    [AvaloniaFact]
+    public async Task A_stock_change_limit_saved_on_the_Limits_tab_is_kept_as_the_amount_typed()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var roles = Assert.IsType<StaffRolesPageViewModel>(shop.Open(NavigationDestination.StaffRoles).DataContext);
+        await roles.LoadAsync();
+        LimitCell Keeper() => roles.Limits!.Rows.Single(row => row.Kind == PermissionLimitKind.StockChange).Cells.Single(cell => cell.Role.Uid == ShippedRoles.StorekeeperUid);
+        Keeper().Text = "2000";
+        await roles.SaveLimitsAsync();
+        Assert.Equal(TalroVia.Core.Monetary.Money.FromDecimal(2000m, shop.Host.BaseCurrency).ScaledUnits, Keeper().Held.ScaledUnits);
+    }
+
+    /// <summary>Escape, as the Cancel button's legend says, closes Staff → Pay's Give a loan and Enter opening balances dialogs.</summary>
+    [AvaloniaFact]
+    public async Task Escape_closes_the_give_a_loan_and_opening_balances_dialogs()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var attendance = (TalroVia.Presentation.Features.StaffPay.StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
+        await attendance.LoadAsync();
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.StaffPay.SetPayBasis(Assert.Single(attendance.Today.Rows).StaffUid,
+            today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, TalroVia.Core.Monetary.Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
+        Control page = shop.Open(NavigationDestination.StaffPay);
+        var pay = (TalroVia.Presentation.Features.StaffPay.StaffPayPageViewModel)page.DataContext!;
+        await pay.LoadAsync();
+        var window = (Window)TopLevel.GetTopLevel(page)!;
+        async Task EscapeIn<TView>(Action begin, Func<bool> open) where TView : Control
+        {
+            begin();
+            await StartTests.Until(open);
+            window.UpdateLayout();
+            page.GetVisualDescendants().OfType<TView>().Single().GetVisualDescendants().OfType<TextBox>().First().Focus();
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Assert.False(open());
+        }
+        await EscapeIn<TalroVia.Presentation.Features.StaffPay.GiveLoanView>(pay.BeginLoan, () => pay.Loan.IsOpen);
+        await EscapeIn<TalroVia.Presentation.Features.StaffPay.OpeningBalancesView>(pay.BeginOpening, () => pay.Opening.IsOpen);
+    }
+
+    /// <summary>A report's PDF writes the "·" of its period as WinAnsi's own, not as a question mark.</summary>
+    [AvaloniaFact]
+    public async Task A_report_PDF_writes_the_dot_of_its_period()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsStaff).DataContext);
+        family.Select("rpt-emp-011");
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => tab.IsReady);
+        Assert.Contains(tab.Sheet!.Coverage, line => line.Contains('·'));
+        var written = await shop.Host.ReportExports[ReportFamily.Employee].InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new ReportFileRequest(tab.Sheet!, ReportFormat.Pdf, Path.Combine(shop.Folder, "exports")), CancellationToken.None);
+        string pdf = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(written.Result.Path));
+        Assert.Contains("\\267", pdf);
+    }
+
+    /// <summary>In the dark look the receipt design's preview lines are drawn black on its white paper.</summary>
+    [AvaloniaFact]
+    public async Task The_receipt_preview_draws_its_lines_black_on_the_paper_in_the_dark_look()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.SetupReceiptDesign);
+        await Assert.IsType<ReceiptDesignPageViewModel>(page.DataContext).LoadAsync();
+        TopLevel.GetTopLevel(page)!.RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
+        page.UpdateLayout();
+        TextBlock line = page.GetVisualDescendants().OfType<TextBlock>().First(text => text.Classes.Contains("paper") && text.IsEffectivelyVisible);
+        Assert.Equal(Avalonia.Media.Colors.Black, Assert.IsAssignableFrom<Avalonia.Media.ISolidColorBrush>(line.Foreground).Color);
+    }
 }

@@ -617,9 +617,6 @@ public sealed class ApprovalBroker : IApprovalBroker
     /// distinguishable from a zero price.
     /// </summary>
     private static AuditValue Describe(Money? amount) =>
-        amount is { } money
-            ? AuditValue.FromText(
-                FormattableString.Invariant($"{money.ScaledUnits};{money.Currency.Code}"))
-            : AuditValue.Absent;
+        amount is { } money ? AuditValue.FromMoney(money) : AuditValue.Absent;
 
 }

@@ -1062,6 +1062,8 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         // Calendar groupings are counted from the fold itself, since several stored keys such as
         // business days collapse into one derived period.
         groupsInWholeSet = IsDerived(grouping) ? folded.Count : CountDistinctGroups(connection, request, key, from, lineGrain);
+        // The count takes every custom line as one product; each custom name is a group of its own.
+        groupsInWholeSet += Math.Max(folded.Keys.Count(each => each.Name is not null) - 1, 0);
         return folded;
     }
 
