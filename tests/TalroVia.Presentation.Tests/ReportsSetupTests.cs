@@ -1178,4 +1178,55 @@ public sealed class ReportsSetupTests
         TextBlock line = page.GetVisualDescendants().OfType<TextBlock>().First(text => text.Classes.Contains("paper") && text.IsEffectivelyVisible);
         Assert.Equal(Avalonia.Media.Colors.Black, Assert.IsAssignableFrom<Avalonia.Media.ISolidColorBrush>(line.Foreground).Color);
     }
+
+    /// <summary>Two items sold through Other item each show in Sales by product under their own names.</summary>
+    [AvaloniaFact]
+    public async Task Two_other_items_sold_show_in_Sales_by_product_each_under_its_own_name()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.Customers);
+            Assert.True(shell.NavigateTo(NavigationDestination.Sales));
+            var view = Assert.IsType<TalroVia.Presentation.Sales.SalesView>(shown[^1]);
+            window.Content = view;
+            window.UpdateLayout();
+            view.OnPageShown(true);
+            Dispatcher.UIThread.RunJobs();
+            var screen = Assert.IsType<SalesViewModel>(view.DataContext);
+            foreach (var (name, price) in new[] { ("Shan Biryani Masala 50g", "140"), ("Tapal Danedar 190g", "390") })
+            {
+                view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+                window.KeyPress(Key.I, RawInputModifiers.Control, PhysicalKey.I, null);
+                await StartTests.Until(() => screen.IsOtherItemOpen);
+                screen.OtherItemNameField.Text = name;
+                screen.OtherItemPriceField.Text = price;
+                await screen.ConfirmOtherItemAsync();
+            }
+            await StartTests.Until(() => screen.Lines.Count == 2);
+            screen.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            shell.NavigateTo(NavigationDestination.ReportsSales);
+            var family = Assert.IsType<ReportFamilyPageViewModel>(shown[^1].DataContext);
+            family.Select("rpt-sal-004");
+            ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+            await StartTests.Until(() => tab.IsReady);
+            Assert.Equal(["Shan Biryani Masala 50g", "Tapal Danedar 190g"], tab.Sheet!.Body.Select(row => row.Values[0].Text).Order());
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

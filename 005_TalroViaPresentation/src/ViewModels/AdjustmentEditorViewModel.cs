@@ -210,8 +210,23 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
         Touch();
         try
         {
-            var outcome = await services.Create.InvokeAsync(services.Actors.BeginActionAs(),
-                new NewAdjustment(place.Uid, why.Reason, note.Trim(), requests, ClientKey: clientKey), cancellationToken).ConfigureAwait(true);
+            var actor = services.Actors.BeginActionAs();
+            var attempt = new NewAdjustment(place.Uid, why.Reason, note.Trim(), requests, ClientKey: clientKey);
+            var outcome = await services.Create.InvokeAsync(actor, attempt, cancellationToken).ConfigureAwait(true);
+            // Above the signed-in limit the broker is asked once, and the same adjustment is written with the approver it named.
+            if (outcome.Verdict == GuardVerdict.ApprovalRequired)
+            {
+                var products = string.Join(", ", Lines.Select(line => line.ProductName));
+                var approval = AdjustmentReasons.AlwaysNeedsSecondPerson(why.Reason)
+                    ? StockApprovalRequests.LossOrTheft(actor, outcome.RequestedScaledUnits, services.Currency, products)
+                    : StockApprovalRequests.Adjustment(actor, outcome.RequestedScaledUnits, services.Currency, products);
+                var approved = await services.Approvals.RequestAsync(actor, approval with
+                {
+                    PromptValues = new Dictionary<string, string>(StringComparer.Ordinal) { ["products"] = products, ["reason"] = why.Name },
+                }, cancellationToken).ConfigureAwait(true);
+                if (approved.MayProceed && approved.ApproverUid is { } approver)
+                    outcome = await services.Create.InvokeAsync(actor, attempt with { ApprovedBy = approver }, cancellationToken).ConfigureAwait(true);
+            }
             if (outcome.Verdict != GuardVerdict.Executed)
             {
                 return Refuse(Localiser.Text(outcome.Verdict == GuardVerdict.NotCoordinator

@@ -32,6 +32,26 @@ namespace TalroVia.Presentation.Views
 
         private AdjustmentsPageViewModel? Model => DataContext as AdjustmentsPageViewModel;
 
+        private AdjustmentsPageViewModel? watched;
+        private ApprovalPromptView? approvalWindow;
+
+        protected override void OnDataContextChanged(System.EventArgs e)
+        {
+            base.OnDataContextChanged(e);
+            if (watched is not null) watched.Approvals.Gate.PropertyChanged -= OnApprovalMoved;
+            watched = Model;
+            if (watched is not null) watched.Approvals.Gate.PropertyChanged += OnApprovalMoved;
+        }
+
+        /// <summary>The approvals gate's prompt shows over the page, as the purchase orders page shows its own.</summary>
+        private void OnApprovalMoved(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (Model?.Approvals.Gate.Prompt is { } prompt)
+                (approvalWindow ??= (ApprovalPromptView)(this.FindControl<ContentControl>("ApprovalHost")!.Content = ApprovalPromptView.Kept())).Show(prompt);
+            else
+                approvalWindow?.Release();
+        }
+
         private void OnNew(object? sender, RoutedEventArgs e) => Model?.BeginNew();
 
         private void OnRowInvoked(object? sender, BrarivanTableItemInvokedEventArgs e)
@@ -54,8 +74,15 @@ namespace TalroVia.Presentation.Views
 
         private void OnPost(object? sender, RoutedEventArgs e)
         {
-            if (Model?.Editor is { } editor)
-                ViewTasks.Observe(editor.PostAsync());
+            if (Model is { Editor: { } editor } model)
+                ViewTasks.Observe(PostAsync(editor, model.Approvals));
+
+            // An approval asked for on the way is taken off the page once the post is done.
+            static async System.Threading.Tasks.Task PostAsync(AdjustmentEditorViewModel editor, PageApprovals approvals)
+            {
+                await editor.PostAsync();
+                approvals.CloseApproval();
+            }
         }
 
         private void OnLeaveEditor(object? sender, RoutedEventArgs e) => ViewTasks.Observe(Model?.LeaveEditorAsync() ?? System.Threading.Tasks.Task.CompletedTask);
