@@ -1229,4 +1229,25 @@ public sealed class ReportsSetupTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>A shift typed on a person's Pay tab as its hint's example, a start and an end time, is taken.</summary>
+    [AvaloniaFact]
+    public async Task A_shift_typed_as_a_start_and_end_time_is_taken_on_the_Pay_tab()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.StaffPay.SetPayBasis(owner,
+            today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Daily, TalroVia.Core.Monetary.Money.FromDecimal(1500m, shop.Host.BaseCurrency)));
+        var members = Assert.IsType<StaffMembersPageViewModel>(shop.Open(NavigationDestination.StaffMembers).DataContext);
+        await members.LoadAsync();
+        Assert.True(await members.OpenPersonAsync(owner));
+        await StartTests.Until(() => members.Tabs.Any(tab => tab is TalroVia.Presentation.Features.StaffPay.StaffMemberPayTabViewModel));
+        var payTab = members.Tabs.OfType<TalroVia.Presentation.Features.StaffPay.StaffMemberPayTabViewModel>().Single();
+        members.SelectedTab = payTab;
+        await StartTests.Until(() => payTab.AmountField.Text?.Length > 0);
+        payTab.ShiftText = "9:00–17:00";
+        await payTab.SaveAsync();
+        Assert.False(payTab.HasShiftMessage, payTab.ShiftMessage);
+    }
 }
