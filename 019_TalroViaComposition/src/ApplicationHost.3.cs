@@ -79,7 +79,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     /// <summary>
     /// Replaces the caller's perform-and-print with one that closes the prompt, holds the current
-    /// basket under the prompt's name and, once held, shows its unpaid bill.
+    /// basket under the prompt's name and, once held, prints and shows its unpaid bill.
     /// </summary>
     private void OfferUnpaidBillOnHold(
         SalesViewModel screen,
@@ -98,7 +98,7 @@ public sealed partial class ApplicationHost : IDisposable
             // place with no bill shown.
             if (await ParkCartAsync(cart, screen, name, false).ConfigureAwait(true))
             {
-                ShowUnpaidBill(screen, bill, customer, heldSale: true, printNow: false);
+                ShowUnpaidBill(screen, bill, customer, heldSale: true, printNow: true);
             }
         };
     }

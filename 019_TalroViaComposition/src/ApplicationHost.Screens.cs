@@ -673,6 +673,14 @@ public sealed partial class ApplicationHost : IDisposable
                 request.Handled = true;
                 NavigateFromSales(screen, NavigationDestination.Settings);
                 return;
+            case SalesCommand.OpenSuppliers:
+                request.Handled = true;
+                NavigateFromSales(screen, NavigationDestination.Suppliers);
+                return;
+            case SalesCommand.OpenAccounting:
+                request.Handled = true;
+                NavigateFromSales(screen, NavigationDestination.Money);
+                return;
         }
     }
 

@@ -1855,4 +1855,161 @@ public sealed class SalesCounterTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_product_sold_by_the_kilogram_asks_how_much_and_Escape_leaves_the_cart_as_it_was()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host =>
+        {
+            new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
+            return host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Basmati Rice Loose", Price = Money.FromDecimal(240m, host.BaseCurrency), UnitCode = "kilogram", Barcode = "7770001" });
+        });
+        try
+        {
+            Enter(view, window, "7770001");
+            await StartTests.Until(() => screen.CaptureKind == CartCaptureKind.Quantity);
+            window.UpdateLayout();
+            Assert.True(view.GetVisualDescendants().OfType<AffixBox>().Single(each => each.Name == "QuantityAmountBox").IsEffectivelyVisible);
+            Assert.False(screen.HasQuantityRefusal);
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(CartCaptureKind.None, screen.CaptureKind);
+            Assert.Empty(screen.Lines);
+            Enter(view, window, "7770001");
+            await StartTests.Until(() => screen.CaptureKind == CartCaptureKind.Quantity);
+            screen.QuantityEntry = "1.5";
+            Assert.Equal("360", screen.QuantityAmountEntry);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Lines.Count == 1 && screen.CaptureKind == CartCaptureKind.None);
+            Assert.Equal("Rs. 360.00", screen.Lines[0].TotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Control_End_shows_the_unpaid_bill_over_the_till_and_Escape_closes_it()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.PrintUnpaidBill);
+            await StartTests.Until(() => screen.UnpaidBill is not null);
+            window.UpdateLayout();
+            Assert.True(view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.UnpaidBill.UnpaidBillSurface>().Single().IsTopmost);
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Null(screen.UnpaidBill);
+            Assert.Single(screen.Lines);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task F4_highlights_the_first_held_sale_so_Enter_resumes_it()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.HoldSale);
+            await StartTests.Until(() => screen.Confirm.IsOpen);
+            await screen.Confirm.Prompt!.ConfirmAsync();
+            await StartTests.Until(() => screen.Lines.Count == 0);
+            screen.RequestCommand(SalesCommand.ResumeHeldSale);
+            await StartTests.Until(() => screen.IsHeldOrdersOpen);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(0, view.FindControl<ListBox>("HeldItems")!.SelectedIndex);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task After_an_unlock_the_quantity_dialog_open_over_the_till_keeps_the_keyboard()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            shell.NavigateTo(NavigationDestination.Customers);
+            shell.NavigateTo(NavigationDestination.Sales);
+            SalesView till = Assert.IsType<SalesView>(window.FindControl<PageHost>("ContentRegion")!.Current);
+            SalesViewModel screen = (SalesViewModel)till.DataContext!;
+            window.UpdateLayout();
+            Enter(till, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.ChangeQuantity);
+            await StartTests.Until(() => screen.IsLineQuantityPromptOpen);
+            await host.LockTerminalAsync();
+            SignInViewModel lockScreen = shell.LockScreen!;
+            lockScreen.Pin = "2468";
+            Assert.Equal(AuthenticationVerdict.Authenticated, await lockScreen.SignInWithPinAsync());
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(screen.IsLineQuantityPromptOpen);
+            TextBox box = till.GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "LineQuantityBox");
+            Assert.Same(box, window.FocusManager!.GetFocusedElement());
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Alt_S_and_Alt_A_on_the_till_open_the_suppliers_and_Money_pages()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            shell.NavigateTo(NavigationDestination.Customers);
+            shell.NavigateTo(NavigationDestination.Sales);
+            SalesViewModel Till() => (SalesViewModel)window.FindControl<PageHost>("ContentRegion")!.Current!.DataContext!;
+            Till().RequestCommand(SalesCommand.OpenSuppliers);
+            await StartTests.Until(() => shell.Selected?.Destination == NavigationDestination.PurchasesSuppliers);
+            shell.NavigateTo(NavigationDestination.Sales);
+            Till().RequestCommand(SalesCommand.OpenAccounting);
+            await StartTests.Until(() => $"{shell.Selected?.Destination}".StartsWith("Money", StringComparison.Ordinal));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -116,6 +116,15 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     private void OnLineQuantityCancelled(object? sender, RoutedEventArgs e) =>
         Screen?.CancelLineQuantityPrompt();
 
+    private void OnQuantitySubmitted(object? sender, RoutedEventArgs e) =>
+        Screen?.SubmitQuantity();
+
+    /// <summary>Cancel on the measured quantity question does what Escape does there.</summary>
+    private void OnQuantityCancelled(object? sender, RoutedEventArgs e)
+    {
+        if (Screen is { CaptureKind: CartCaptureKind.Quantity } screen) screen.Escape();
+    }
+
     private void OnOtherItemConfirmed(object? sender, RoutedEventArgs e)
     {
         if (Screen is {} screen) Observe(screen.ConfirmOtherItemAsync());

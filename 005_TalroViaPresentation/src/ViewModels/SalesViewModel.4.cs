@@ -399,6 +399,10 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     private void RefreshFilteredHeldBaskets()
     {
         HeldBaskets.Clear();
+        // The emptied list has no row under the cursor; saying so lets the first-row cursor set below reach the list
+        // again even when it was already at the first row.
+        SelectedHeldIndex = -1;
+        Notify(nameof(SelectedHeldIndex));
         // Surrounding spaces are ignored, and a blank query shows every held basket.
         var term = heldSearchTerm.Trim();
         var matches = term.Length == 0

@@ -509,6 +509,46 @@ public sealed partial class SalesViewModel
     /// <summary>Whether a quantity refusal is shown.</summary>
     public bool HasQuantityRefusal => quantityRefusal.Length > 0;
 
+    /// <summary>The quantity typed in the measured quantity prompt, in the product's unit; the amount follows it.</summary>
+    public string QuantityEntry
+    {
+        get => quantityEntry;
+        set
+        {
+            quantityEntry = value ?? string.Empty;
+            if (QuantityPrompt is { } prompt)
+            {
+                quantityAmountEntry = decimal.TryParse(quantityEntry.Trim(), System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var quantity)
+                    ? Formatter.Editable(MeasuredCapture.AmountFor(prompt.UnitPrice, quantity, cart.RoundingMode))
+                    : string.Empty;
+            }
+            Notify(nameof(QuantityAmountEntry));
+        }
+    }
+
+    /// <summary>The money amount typed in the measured quantity prompt; the quantity is worked out from it.</summary>
+    public string QuantityAmountEntry
+    {
+        get => quantityAmountEntry;
+        set
+        {
+            quantityAmountEntry = value ?? string.Empty;
+            RecomputeQuantityFromAmount();
+            Notify(nameof(QuantityEntry));
+        }
+    }
+
+    /// <summary>The measured quantity prompt's words.</summary>
+    public string QuantityTitle => Localiser.Text(SalesEntryStringKeys.QuantityTitle);
+
+    public string QuantityFieldLabel => Localiser.Text(SalesEntryStringKeys.QuantityField);
+
+    public string QuantityAmountLabel => Localiser.Text(SalesEntryStringKeys.QuantityAmount);
+
+    public string QuantityAddLabel => Localiser.Text(SalesEntryStringKeys.QuantityAdd);
+
+    public string QuantityCancelLabel => Localiser.Text(SalesEntryStringKeys.QuantityCancelButton);
+
     /// <summary>The discount box reads amounts or percentages as the mode says.</summary>
     private void SyncDiscountRule()
     {

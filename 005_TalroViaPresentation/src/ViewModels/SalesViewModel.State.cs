@@ -256,6 +256,16 @@ public sealed partial class SalesViewModel
 
         var outcome = layers.Escape();
         if (top == SalesOverlayKind.DiscountChoice) AnswerDiscountChoiceBestOnly();
+        // Escape on the measured quantity question drops the product waiting on it, so no bare row stays behind.
+        if (top == SalesOverlayKind.QuantityPrompt)
+        {
+            entry.DismissPendingQuantity();
+            QuantityPrompt = null;
+            lastEntryFeedback = ProductEntryFeedback.None;
+            entryText = string.Empty;
+            previewedText = string.Empty;
+        }
+        if (top == SalesOverlayKind.UnpaidBill) ReleaseUnpaidBill();
         if (top == SalesOverlayKind.Completion) CloseCompletion();
         ApprovalSurfaceChanged?.Invoke(this, EventArgs.Empty);
         Refresh();

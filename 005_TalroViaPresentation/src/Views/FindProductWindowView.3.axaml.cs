@@ -183,7 +183,14 @@ public sealed partial class FindProductWindowView : UserControl
         var model = Model;
         if (model is not { IsOpen: true })
             return;
-        // Keys with modifiers, such as Shift with an arrow, are left to the focused control.
+        // Add and keep open answers to its key in the keyboard map (Ctrl+Enter unless moved in Settings, Shortcuts).
+        if (model.Localiser.Keyboard.Matches(TalroVia.Application.Sales.SalesCommand.FindProductAddAndKeep, TalroVia.Presentation.Sales.SalesKeyMap.Chord(e.Key, e.KeyModifiers)))
+        {
+            model.Add(keepOpen: true);
+            e.Handled = true;
+            return;
+        }
+        // Other keys with modifiers, such as Shift with an arrow, are left to the focused control.
         if (e.KeyModifiers != KeyModifiers.None)
             return;
         // A drop-down's own list walks with the arrows when it is open.
