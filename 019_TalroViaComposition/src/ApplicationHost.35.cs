@@ -192,12 +192,12 @@ public sealed partial class ApplicationHost : IDisposable
     {
         try
         {
-            // A missing spooler, a spooler that returns no ticket and a spooler that throws all
-            // end up as Failed.
+            // The receipts give no ticket when no receipt printer is set up; a spooler that throws
+            // ends up as Failed.
             PrintTicket? ticket = spoolingSaleReceipts?.PrintUnpaidBill(
                 bill, bill.CashierDisplayName ?? string.Empty, bill.IssuedAt ?? Clock.Effective);
             return ticket is null
-                ? new UnpaidBillPrintResult(UnpaidBillPrintOutcome.Failed)
+                ? new UnpaidBillPrintResult(UnpaidBillPrintOutcome.NoPrinter)
                 : new UnpaidBillPrintResult(UnpaidBillPrintOutcome.Printed, ticket.Value.TargetName);
         }
         catch (Exception exception) when (exception is InvalidOperationException or IOException)
