@@ -200,9 +200,10 @@ public static class LaunchNotices
         {
             lines.Add(new(StringKeys.LaunchRecoveryCartDiscarded));
         }
-        else if (counter.CartLineCount is { } lineCount and > 0)
+        else if (counter.CartLineCount is > 0)
         {
-            lines.Add(Counted(StringKeys.LaunchRecoveryCartRestored, lineCount));
+            // The counter holds this register's one cart, whatever its number of lines.
+            lines.Add(Counted(StringKeys.LaunchRecoveryCartRestored, 1));
         }
 
         if (counter.HeldOrderCount > 0)

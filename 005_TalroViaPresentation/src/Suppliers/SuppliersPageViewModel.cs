@@ -319,7 +319,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
             var suppliers = found.Result.Items;
             // Without a find, the full list is at hand, so only its active suppliers are counted.
             // With a find before the first load, a separate unfiltered read supplies the count.
-            // With a find after a load, the earlier count is kept, so the tiles and chips do not
+            // With a find after a load, the earlier count is kept, so the tiles do not
             // shrink to the find's results.
             if (term.Length == 0)
             {
@@ -360,8 +360,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
             }
 
             tiles = overview is null ? NonMoneyTiles(shop) : overview.Tiles;
-            // The overview is known to be present here, because showsOwed was just set from it.
-            chips = showsOwed ? ChipsOf(overview!) : [];
+            chips = showsOwed ? ChipsOf() : [];
             // The chip the user had is kept by its key across reloads. When it is gone, or none
             // was chosen, the first chip (All) is taken.
             selectedChip = chips.Count > 0
@@ -570,15 +569,16 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
         ? localiser.Text(SuppliersPageStringKeys.TermsDelivery)
         : localiser.Plural(SuppliersPageStringKeys.TermsDays, days, CountArg(days));
 
-    private IReadOnlyList<ChipOption> ChipsOf(SupplierMoneyOverview overview)
+    /// <summary>Each chip counts the rows its list shows.</summary>
+    private IReadOnlyList<ChipOption> ChipsOf()
     {
-        var owing = overview.Owing;
+        var owing = allRows.Count(row => row.ShopOwes);
         return
         [
             new ChipOption(
                 ChipAllKey,
                 localiser.Text(SuppliersPageStringKeys.ChipAll),
-                formatter.Count(totalSuppliers),
+                formatter.Count(allRows.Count),
                 StatTone.Neutral),
             new ChipOption(
                 ChipOwedKey,
@@ -588,7 +588,7 @@ public sealed partial class SuppliersPageViewModel : LocalisedViewModel, IKeyboa
             new ChipOption(
                 ChipClearKey,
                 localiser.Text(SuppliersPageStringKeys.ChipClear),
-                formatter.Count(Math.Max(0, totalSuppliers - owing)),
+                formatter.Count(allRows.Count - owing),
                 StatTone.Neutral)
         ];
     }

@@ -37,6 +37,10 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
     public string Void => localiser.Text(PurchaseBillsStringKeys.DocVoid);
     public string Filters => localiser.Text(PurchaseBillsStringKeys.FiltersButton);
     public string ClearFilters => localiser.Text(PurchaseBillsStringKeys.FilterClear);
+    public string FilterSupplier => localiser.Text(PurchaseBillsStringKeys.FilterSupplier);
+    public string FilterSupplierPlaceholder => localiser.Text(PurchaseBillsStringKeys.FilterSupplierPlaceholder);
+    public string FilterDate => localiser.Text(PurchaseBillsStringKeys.FilterDate);
+    public string FilterMinimum => localiser.Text(PurchaseBillsStringKeys.FilterMinimum);
     public string ToPay => localiser.Text(PurchaseBillsStringKeys.ToPayButton);
     public string Enter => localiser.Text(PurchaseBillsStringKeys.EnterButton);
     public string OpenEarlier => localiser.Text(PurchaseBillsStringKeys.DuplicateOpen);

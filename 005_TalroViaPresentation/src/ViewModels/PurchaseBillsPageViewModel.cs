@@ -64,6 +64,14 @@ public sealed partial class PurchaseBillsPageViewModel : LocalisedViewModel
         Labels = new PurchaseBillsLabels(services.Localiser);
         Minimum = new InputField(InputRules.Money(services.Formatter.Profile), services.Localiser);
         billDate = services.Today();
+        Duration = Purchases.PurchaseDateFilter.Create(services.Localiser, services.Formatter, services.Today, services.FirstDayOfWeek ?? (() => DayOfWeek.Monday));
+        // The period picked is the bill dates listed.
+        Duration.Applied += (_, _) =>
+        {
+            From = Duration.IsAnyDate ? null : Duration.Selection.Range.From;
+            To = Duration.IsAnyDate ? null : Duration.Selection.Range.To;
+            _ = LoadListAsync();
+        };
     }
 
     /// <summary>The page's fixed words.</summary>
@@ -129,6 +137,26 @@ public sealed partial class PurchaseBillsPageViewModel : LocalisedViewModel
 
     /// <summary>One supplier's bills; null for all. Applies on the next search.</summary>
     public PurchaseBillSupplier? SupplierFilter { get; set; }
+
+    /// <summary>The supplier filter's choices, one per supplier.</summary>
+    public IReadOnlyList<Views.PickerOption> SupplierOptions => [.. Suppliers.Select(supplier => new Views.PickerOption(supplier.Uid, supplier.Name))];
+
+    /// <summary>The supplier picked in the filter row; picking one lists that supplier's bills.</summary>
+    public Views.PickerOption? SupplierChoice
+    {
+        get => SupplierFilter is { } chosen ? new Views.PickerOption(chosen.Uid, chosen.Name) : null;
+        set
+        {
+            PurchaseBillSupplier? picked = value is null ? null : Suppliers.FirstOrDefault(supplier => Equals(supplier.Uid, value.Key));
+            if (Equals(picked, SupplierFilter)) return;
+            SupplierFilter = picked;
+            Notify();
+            _ = LoadListAsync();
+        }
+    }
+
+    /// <summary>The bill dates listed.</summary>
+    public DurationPickerViewModel Duration { get; }
 
     /// <summary>One status; null for every status. Applies on the next search.</summary>
     public BillStatus? StatusFilter { get; set; }
@@ -200,6 +228,7 @@ public sealed partial class PurchaseBillsPageViewModel : LocalisedViewModel
             return;
         IsAttached = true;
         Suppliers = services.Sources.Suppliers();
+        Notify(nameof(SupplierOptions));
         var intent = pending;
         pending = null;
         Loading = intent is null ? LoadListAsync() : OpenAsync(intent);
@@ -247,9 +276,11 @@ public sealed partial class PurchaseBillsPageViewModel : LocalisedViewModel
     public Task ClearFiltersAsync()
     {
         SupplierFilter = null;
+        Notify(nameof(SupplierChoice));
         StatusFilter = null;
         From = null;
         To = null;
+        Duration.Reset();
         Minimum.Clear();
         SearchText = string.Empty;
         return LoadListAsync();

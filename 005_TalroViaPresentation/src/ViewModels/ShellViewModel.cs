@@ -840,9 +840,10 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         // This path sets the field directly. No navigation guard runs, no group head is
         // redirected, the overlay stays as it is, and NavigationRequested is not raised. A
         // destination missing from the rail keeps the old selection, yet the intent event still
-        // fires.
+        // fires. The menu follows the new selection, so the entry left can be chosen again.
         _selected = _navigation.FirstOrDefault(item => item.Destination == destination) ?? _selected;
         Notify(nameof(Selected));
+        NotifyScreenContext();
         RecomputeAlertsVisibility();
         NavigationRequestedWithIntent?.Invoke(this, new NavigationRequest(destination, intent));
         return true;

@@ -11,6 +11,15 @@ public partial class MoneyAccountFundingSurface : ModalSurface
     public MoneyAccountFundingSurface()
     {
         InitializeComponent();
+        // Enter, as the submit button's legend says, reaches the surface as a ModalHost action.
+        AddHandler(ModalHost.ActionRequestedEvent, OnActionRequested);
+    }
+
+    private void OnActionRequested(object? sender, ModalActionEventArgs e)
+    {
+        if (e.Action != "FundSubmit" || Model is not { CanSubmit: true }) return;
+        OnSubmit(sender, e);
+        e.Handled = true;
     }
 
     private MoneyAccountFundingViewModel? Model => DataContext as MoneyAccountFundingViewModel;

@@ -142,6 +142,8 @@ public sealed partial class PurchaseBillsPageView : UserControl
 
     private void OnToggleFilters(object? sender, RoutedEventArgs e) => Model?.ToggleFilters();
     private void OnClearFilters(object? sender, RoutedEventArgs e) { if (Model is { } model) Observe(model.ClearFiltersAsync()); }
+    // Enter in the "at least" box lists the bills of that total or more.
+    private void OnMinimumKey(object? sender, KeyEventArgs e) { if (e.Key == Key.Enter && Model is { } model) Observe(model.SearchAsync()); }
 
     private void OnToPay(object? sender, RoutedEventArgs e) { if (Model is { } model) Observe(model.OpenToPayAsync()); }
     private void OnWaiting(object? sender, RoutedEventArgs e) { if (Model is { } model) Observe(model.OpenWaitingAsync()); }

@@ -117,12 +117,25 @@ public sealed class SqlitePurchaseBillStore : IPurchaseBillStore, ISupplierPayme
             BillColumns, NetAllocated, NotVoided);
 
         return this.writer.Read<IReadOnlyList<BillBalance>>(connection =>
-            CatalogRead.Many(connection, sql, statement =>
+        {
+            IReadOnlyList<BillBalance> open = CatalogRead.Many(connection, sql, statement =>
             {
                 SecurityRowStamp.BindUid(statement, 1, supplierUid);
                 // Bound as a 32-bit int. The limit is an int, so it always fits.
                 raw.sqlite3_bind_int(statement, 2, bound);
-            }, this.ReadBalance));
+            }, this.ReadBalance);
+            // Each bill is named by its own date, as the bills list shows it: the day on the supplier's
+            // bill, else the day its goods were received; not the day it was entered.
+            Dictionary<Guid, DateOnly> dated = CatalogRead.Many(
+                connection,
+                "SELECT uid, COALESCE(bill_day, 0), received_at_utc FROM purchase_bill WHERE supplier_uid = ?1;",
+                statement => SecurityRowStamp.BindUid(statement, 1, supplierUid),
+                statement => (Uid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)), Day: raw.sqlite3_column_int(statement, 1) > 0
+                    ? DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 1))
+                    : DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(statement, 2)).UtcDateTime)))
+                .ToDictionary(bill => bill.Uid, bill => bill.Day);
+            return open.Select(bill => bill with { BusinessDay = dated[bill.BillUid] }).ToList();
+        });
     }
 
     /// <inheritdoc />

@@ -255,7 +255,8 @@ public sealed class SqliteSupplierPaymentRegister : ISupplierPaymentRegister
             raw.sqlite3_column_text(statement, 14).utf8_to_string(),
             raw.sqlite3_column_int(statement, 15) == 1,
             raw.sqlite3_column_int(statement, 16) == 1,
-            raw.sqlite3_column_text(statement, 17).utf8_to_string(),
+            // A payment never voided has no reason stored, so it reads as empty.
+            raw.sqlite3_column_text(statement, 17).utf8_to_string() ?? string.Empty,
             raw.sqlite3_column_text(statement, 18).utf8_to_string(),
             raw.sqlite3_column_text(statement, 19).utf8_to_string(),
             Array.Empty<SupplierPaymentBillLine>(),
