@@ -178,7 +178,8 @@ public sealed partial class ApplicationHost : IDisposable
         {
             if (SettingsCatalog.CustomerDisplayTabSettingIds.Contains(args.Definition.Id))
             {
-                ApplyCustomerDisplay();
+                // A save may announce its change off the UI thread; the customer window is made on it.
+                Avalonia.Threading.Dispatcher.UIThread.Post(ApplyCustomerDisplay);
             }
         };
         if (BusinessProfiles is SqliteBusinessProfileStore profiles)

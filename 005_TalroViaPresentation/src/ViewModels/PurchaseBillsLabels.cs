@@ -37,6 +37,11 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
     public string Void => localiser.Text(PurchaseBillsStringKeys.DocVoid);
     public string Filters => localiser.Text(PurchaseBillsStringKeys.FiltersButton);
     public string ClearFilters => localiser.Text(PurchaseBillsStringKeys.FilterClear);
+    public string FindPlaceholder => localiser.Text(PurchaseBillsStringKeys.FindPlaceholder);
+    public string FindName => localiser.Text(PurchaseBillsStringKeys.FindName);
+    public string FindClear => localiser.Text(PurchaseBillsStringKeys.FindClear);
+    public string ToPayFindPlaceholder => localiser.Text(PurchaseBillsStringKeys.ToPayFindPlaceholder);
+    public string ToPayFindName => localiser.Text(PurchaseBillsStringKeys.ToPayFindName);
     public string FilterSupplier => localiser.Text(PurchaseBillsStringKeys.FilterSupplier);
     public string FilterSupplierPlaceholder => localiser.Text(PurchaseBillsStringKeys.FilterSupplierPlaceholder);
     public string FilterDate => localiser.Text(PurchaseBillsStringKeys.FilterDate);
