@@ -301,4 +301,211 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>A seeded shop, signed in, whose supplier <paramref name="name"/> sent ten bottles of oil on credit, received <paramref name="daysAgo"/> days ago.</summary>
+    private static async Task<(string Folder, TalroVia.Persistence.Startup.LaunchResult Launch, ApplicationHost Host, Guid Supplier)> OwingShopAsync(string name, int daysAgo = 0)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+        var actor = host.Permissions.BeginActionAs();
+        Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(actor, new TalroVia.Application.Procurement.SaveSupplier(
+            Guid.Empty, string.Empty, name, null, null, null, "03214567890", null, null, null, null, null, 7, 0, null))).Result.SupplierUid;
+        Guid oil = (await host.Catalog.Create.InvokeAsync(actor, new NewProduct { Name = "Dalda Cooking Oil 1L", UnitCode = "piece", Price = Rs(560m) })).Result.ProductUid;
+        var bought = await host.Procurement.Record.InvokeAsync(actor, new TalroVia.Application.Procurement.RecordPurchase(supplier, host.Locations.ListOf(host.BranchUid).First().Uid,
+            "LEO-882", string.Empty, [new TalroVia.Domain.Procurement.PurchaseLine(oil, Quantity.FromDecimal(10m, host.StockedProducts.Find(oil)!.Value.BaseUnit), Rs(505m), Rs(0m))],
+            Rs(0m), Rs(0m), null, host.Clock.Effective.AddDays(-daysAgo), string.Empty));
+        Assert.True(bought.Result.Applied);
+        return (folder, launch, host, supplier);
+    }
+
+    /// <summary>Purchases, Payments: a payment that was never voided opens with its amount, its account and the bill it paid.</summary>
+    [AvaloniaFact]
+    public async Task A_supplier_payment_never_voided_opens_with_its_amount_account_and_bill()
+    {
+        var (folder, launch, host, supplier) = await OwingShopAsync("Lahore Edible Oils");
+        try
+        {
+            var paid = await host.Procurement.Pay.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.PaySupplier(supplier,
+                Money.FromDecimal(5050m, host.BaseCurrency), "Bank transfer", host.Accounts.ListOf(host.BranchUid, false).Single(account => account.Name == "Bank").Uid, false, "HBL-TRX-4417", null, TalroVia.Application.Procurement.PaymentAllocationChoice.OldestFirst, null, AllowOverdraft: true));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesPayments);
+            window.Content = shown.Last();
+            var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shown.Last().DataContext);
+            Assert.True(await payments.OpenPaymentAsync(paid.Result.PaymentUid));
+            Assert.Contains(payments.Detail.Facts, fact => fact.Value.Contains("5,050.00"));
+            Assert.Contains(payments.Detail.Facts, fact => fact.Value == "HBL-TRX-4417");
+            Assert.Contains(payments.Detail.Facts, fact => fact.Value == "Bank");
+            Assert.Single(payments.Detail.Bills);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Purchases, Suppliers: an archived supplier still owed is left out of the chips, as it is out of their lists.</summary>
+    [AvaloniaFact]
+    public async Task The_supplier_chips_count_what_their_lists_show_with_an_owed_supplier_archived()
+    {
+        var (folder, launch, host, owed) = await OwingShopAsync("Lahore Edible Oils");
+        try
+        {
+            var actor = host.Permissions.BeginActionAs();
+            await host.Procurement.Administration.Save.InvokeAsync(actor, new TalroVia.Application.Procurement.SaveSupplier(
+                Guid.Empty, string.Empty, "Rawalpindi Grocery Supply", null, null, null, "03005552211", null, null, null, null, null, 30, 0, null));
+            await host.Procurement.Administration.Archive.InvokeAsync(actor, (owed, true));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesSuppliers);
+            window.Content = shown.Last();
+            var suppliers = Assert.IsType<TalroVia.Presentation.Suppliers.SuppliersPageViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => suppliers.Chips.Count == 3 && suppliers.Rows.Count == 1);
+            Assert.Equal(["1", "0", "1"], suppliers.Chips.Select(chip => chip.Count));
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Purchases, Pay a supplier: a bill for goods received nine days before it was entered is named by the date the Bills list gives it.</summary>
+    [AvaloniaFact]
+    public async Task The_pay_dialog_names_a_bill_by_the_date_the_bills_list_gives_it()
+    {
+        var (folder, launch, host, supplier) = await OwingShopAsync("Lahore Edible Oils", daysAgo: 9);
+        try
+        {
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesBills);
+            window.Content = shown.Last();
+            var bills = Assert.IsType<PurchaseBillsPageViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => bills.Rows.Count == 1);
+            string dated = bills.Rows[0].Date;
+            shell.NavigateTo(NavigationDestination.PurchasesPayments);
+            var payments = Assert.IsType<SupplierPaymentsPageViewModel>(shown.Last().DataContext);
+            await payments.Pay.BeginAsync(supplier);
+            await StartTests.Until(() => payments.Pay.OpenBills.Count == 1);
+            Assert.Contains(dated, payments.Pay.OpenBills[0].Label);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Purchases, Bills, Filters: the supplier box offers the suppliers, and picking one lists only its bills.</summary>
+    [AvaloniaFact]
+    public async Task The_bills_supplier_filter_offers_the_suppliers_and_lists_the_picked_ones_bills()
+    {
+        var (folder, launch, host, _) = await OwingShopAsync("Lahore Edible Oils");
+        try
+        {
+            await host.Procurement.Administration.Save.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+                Guid.Empty, string.Empty, "Rawalpindi Grocery Supply", null, null, null, "03005552211", null, null, null, null, null, 30, 0, null));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesBills);
+            var view = Assert.IsType<PurchaseBillsPageView>(window.Content = shown.Last());
+            var bills = Assert.IsType<PurchaseBillsPageViewModel>(view.DataContext);
+            await StartTests.Until(() => bills.Rows.Count == 1);
+            bills.ToggleFilters();
+            window.UpdateLayout();
+            PickerBox box = view.FindControl<PickerBox>("SupplierFilterBox")!;
+            PickerOption rawalpindi = Assert.Single(box.Options!, option => option.Title == "Rawalpindi Grocery Supply");
+            box.SelectedOption = rawalpindi;
+            await StartTests.Until(() => bills.Rows.Count == 0 && bills.IsEmpty);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Reports, Dashboard: a card's "Open report" moves the menu onto the report, so the Dashboard entry can be chosen again.</summary>
+    [AvaloniaFact]
+    public async Task A_dashboard_cards_report_moves_the_menu_off_the_dashboard_entry()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            // One sale today, so the takings card has a report to open.
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            Guid ketchup = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "National Ketchup 800g", UnitCode = "piece",
+                Price = Rs(450m), Type = ProductType.NonStocked })).Result.ProductUid;
+            CartLineInput line = new() { Id = 1L, ProductUid = ketchup, ProductName = "National Ketchup 800g", UnitPrice = Rs(450m),
+                Quantity = Quantity.FromDecimal(2m, host.StockedProducts.Find(ketchup)!.Value.BaseUnit) };
+            CartCalculation cart = CartCalculator.Recalculate([line], host.BaseCurrency, default, RoundOffPolicy.None, default, default);
+            PaymentSession payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            await host.SaleFinalisation.FinaliseAsync(new SaleDraft
+            {
+                Lines = [new SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.ReportsDashboard);
+            var dashboard = Assert.IsType<DashboardViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => dashboard.Headline.Any(card => card.CanOpen));
+            List<string> told = [];
+            shell.PropertyChanged += (_, e) => told.Add(e.PropertyName ?? string.Empty);
+            Assert.True(dashboard.Open(dashboard.Headline.First(card => card.CanOpen).Intent));
+            Assert.NotEqual(NavigationDestination.ReportsDashboard, shell.SelectedChild?.Destination);
+            Assert.Contains(nameof(ShellViewModel.SelectedChild), told);
+            Assert.True(shell.NavigateTo(NavigationDestination.ReportsDashboard));
+            Assert.IsType<DashboardViewModel>(shown.Last().DataContext);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Settings, Hardware, Customer screen: the sale shown while adding items gives each discounted line its discount.</summary>
+    [AvaloniaFact]
+    public async Task The_customer_screen_preview_shows_the_discount_of_a_discounted_line()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupHardware);
+            Control page = shown.Last();
+            window.Content = page;
+            var hardware = Assert.IsType<TalroVia.Presentation.Setup.HardwarePageViewModel>(page.DataContext);
+            hardware.SelectTab(TalroVia.Presentation.Setup.HardwarePageViewModel.DisplayTab);
+            window.UpdateLayout();
+            await StartTests.Until(() => Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(page).OfType<TalroVia.Presentation.CustomerDisplay.CustomerDisplayTabView>().Any());
+            var tab = Assert.IsType<TalroVia.Presentation.CustomerDisplay.CustomerDisplayTabViewModel>(
+                Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(page).OfType<TalroVia.Presentation.CustomerDisplay.CustomerDisplayTabView>().Single().DataContext);
+            tab.IsPreviewItem = true;
+            await StartTests.Until(() => tab.Preview.ListRows.Any(row => row.IsLine));
+            Assert.Contains(tab.Preview.ListRows, row => row.HasDiscount);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

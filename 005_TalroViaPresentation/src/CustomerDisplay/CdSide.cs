@@ -8,7 +8,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Presentation.CustomerDisplay;
 
 /// <summary>
-/// The side column of the list, split and tiles layouts: the item just added (when the layout shows it
+/// The side column of the list, split and tiles layouts: the chosen customer, the item just added (when the layout shows it
 /// there), the ladder of figures and the total, read from the display's <see cref="CustomerDisplayViewModel"/>.
 /// </summary>
 [EditionFeature(Feature.CustomerDisplay)]
@@ -23,6 +23,11 @@ public sealed class CdSide : UserControl
         var just = new CdJustCard();
         just.Bind(IsVisibleProperty, new Binding(nameof(CustomerDisplayViewModel.ShowJustInSide)));
         just.Bind(CdJustCard.RoomyProperty, new Binding(nameof(Roomy)) { Source = this });
+
+        // The chosen customer's name, when the settings show it.
+        var customer = new TextBlock { Classes = { "cd-body2" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        customer.Bind(TextBlock.TextProperty, new Binding(nameof(CustomerDisplayViewModel.CustomerText)));
+        customer.Bind(IsVisibleProperty, new Binding(nameof(CustomerDisplayViewModel.HasCustomer)));
 
         var ladder = new ItemsControl
         {
@@ -51,7 +56,7 @@ public sealed class CdSide : UserControl
         {
             Spacing = 12,
             Margin = new Thickness(16, 0, 0, 0),
-            Children = { just, ladder, totalLabel, total },
+            Children = { customer, just, ladder, totalLabel, total },
         };
     }
 

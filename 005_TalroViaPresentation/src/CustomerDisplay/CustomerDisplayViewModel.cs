@@ -1187,10 +1187,11 @@ public sealed partial class CustomerDisplayViewModel : INotifyPropertyChanged, I
     private static CustomerDisplayRow RowOf(CustomerDisplayLine line, int index, bool isNewest, CustomerDisplayOptions options,
         CustomerDisplayTaxMode tax, ILocaliser localiser, IValueFormatter formatter)
     {
-        var discount = options.DiscountsOnLines && line.Discount is { ScaledUnits: > 0 } off ? formatter.AmountPlain(off) : string.Empty;
+        // A line's discount is carried as a negative amount (-90.00 off); the column shows its size.
+        var discount = options.DiscountsOnLines && line.Discount is { ScaledUnits: < 0 } off ? formatter.AmountPlain(-off) : string.Empty;
         // The caption carries the discount's share of the line before it, when that is known.
-        var basis = line.Discount is { ScaledUnits: > 0 } cut && line.AmountBeforeDiscount is { ScaledUnits: > 0 } before
-            ? formatter.Percent((decimal)cut.ScaledUnits / before.ScaledUnits)
+        var basis = line.Discount is { ScaledUnits: < 0 } cut && line.AmountBeforeDiscount is { ScaledUnits: > 0 } before
+            ? formatter.Percent((decimal)-cut.ScaledUnits / before.ScaledUnits)
             : string.Empty;
         return new CustomerDisplayRow
         {
