@@ -225,7 +225,25 @@ public sealed class SqliteSupplierPaymentRegister : ISupplierPaymentRegister
                         paid >= total,
                         net >= total ? Money.Zero(currency) : total - net));
             });
-        ILookup<Guid, SupplierPaymentBillLine> byPayment = lines.ToLookup(pair => pair.PaymentUid, pair => pair.Bill);
+        // BillDay is the bill's own date, as the bills list gives it: the day on the supplier's bill, else
+        // the day its goods were received; not the day it was entered.
+        Dictionary<Guid, DateOnly> dated = CatalogRead.Many(
+            connection,
+            "SELECT DISTINCT b.uid, COALESCE(b.bill_day, 0), b.received_at_utc FROM purchase_bill b\n" +
+            "JOIN supplier_payment_allocation a ON a.bill_uid = b.uid\n" +
+            "WHERE a.payment_uid IN (" + placeholders + ");",
+            statement =>
+            {
+                for (var index = 0; index < heads.Count; index++)
+                {
+                    SecurityRowStamp.BindUid(statement, index + 1, heads[index].PaymentUid);
+                }
+            },
+            statement => (Uid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)), Day: raw.sqlite3_column_int(statement, 1) > 0
+                ? DateOnly.FromDayNumber(raw.sqlite3_column_int(statement, 1))
+                : DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(statement, 2)).UtcDateTime)))
+            .ToDictionary(bill => bill.Uid, bill => bill.Day);
+        ILookup<Guid, SupplierPaymentBillLine> byPayment = lines.ToLookup(pair => pair.PaymentUid, pair => pair.Bill with { BillDay = dated[pair.Bill.BillUid] });
         var rows = new List<SupplierPaymentRow>();
         // Heads keep their query order; a head with no allocations gets an empty bill array from
         // the lookup rather than a missing entry.
