@@ -75,8 +75,8 @@ public sealed record CustomerDisplayMetrics(
         {
             CustomerDisplayTier.Large => (46d, 28d, 78d, 600d, 30d, 14d, 400d),
             CustomerDisplayTier.Medium => (40d, 20d, 64d, 450d, 24d, 12d, 250d),
-            // On a narrow screen the side column takes at most a third of it, so the lines keep room for their names.
-            _ => (32d, 12d, 50d, Math.Min(340d, Math.Round(width / 3d)), 18d, 10d, 120d),
+            // On a narrow screen the side column takes at most two fifths of it, so the lines keep room for their names.
+            _ => (32d, 12d, 50d, Math.Min(340d, Math.Round(width * 0.4)), 18d, 10d, 120d),
         };
 
         // The pre-scan browse grid: columns, tile height and the spacing between tiles.
