@@ -27,6 +27,7 @@ public sealed partial class StockCountsPageView : UserControl
         // The page's keys are read on the way down, so they work with the keyboard in a box too;
         // the page itself takes the keyboard on a click and when the box that had it goes away.
         Focusable = true;
+        Background = Avalonia.Media.Brushes.Transparent;
         AddHandler(KeyDownEvent, OnPageKeyDown, RoutingStrategies.Tunnel);
     }
 
