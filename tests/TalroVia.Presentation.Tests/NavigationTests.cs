@@ -426,4 +426,90 @@ public sealed class NavigationTests
         Assert.Equal(AuthenticationVerdict.Authenticated, await signIn.SignInWithPinAsync());
         await StartTests.Until(() => region.Current?.DataContext is SalesViewModel);
     }
+
+    /// <summary>F1 on Categories and on Money → Accounts lists the keys those pages answer, and F1 with the guide open closes it,
+    /// on a page and on the till.</summary>
+    [AvaloniaFact]
+    public async Task F1_on_categories_and_accounts_lists_their_keys_and_F1_again_closes_the_guide()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            await SignInAtTheWindowAsync(host, region);
+            var counter = (SalesViewModel)region.Current!.DataContext!;
+            void PressF1()
+            {
+                Dispatcher.UIThread.RunJobs();
+                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.F1, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.F1, null);
+                Dispatcher.UIThread.RunJobs();
+            }
+
+            PressF1();
+            await StartTests.Until(() => counter.IsGuideOpen);
+            counter.Guide.Query = "zzz";
+            PressF1();
+            Assert.False(counter.IsGuideOpen);
+            foreach (var (destination, key) in new[] { (NavigationDestination.ProductsCategories, TalroVia.Application.Sales.SalesCommand.PageSaveAndAdd), (NavigationDestination.MoneyAccounts, TalroVia.Application.Sales.SalesCommand.PageNew) })
+            {
+                shell.NavigateTo(destination);
+                await StartTests.Until(() => region.Current?.DataContext is TalroVia.Presentation.Keyboard.IKeyboardScreen { PageKeys.Uses.Count: > 0 });
+                PressF1();
+                await StartTests.Until(() => shell.IsGuideOpen, () => "F1 on " + destination + " shows no guide");
+                Assert.Contains(shell.Guide!.Groups.SelectMany(group => group.Entries), entry => entry.Command == key);
+                shell.Guide.Query = "zzz";
+                PressF1();
+                Assert.False(shell.IsGuideOpen);
+            }
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Settings → Shortcuts: a row waiting for a key has its Cancel word, a screen's row names its place in the prompt,
+    /// and a clash names the place of the command that holds the key.</summary>
+    [AvaloniaFact]
+    public async Task The_shortcuts_page_names_cancel_the_prompt_place_and_the_holders_place()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupPointOfSale);
+            window.Content = shown[^1];
+            Assert.IsAssignableFrom<TalroVia.Presentation.Setup.SettingsPageViewModel>(shown[^1].DataContext).SelectTab("shortcuts");
+            await StartTests.Until(() => Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(shown[^1]).OfType<ShortcutSettingsView>().Any(view => view.IsEffectivelyVisible));
+            var shortcuts = (ShortcutSettingsViewModel)Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(shown[^1]).OfType<ShortcutSettingsView>().Single().DataContext!;
+            shortcuts.BeginCapture(TalroVia.Application.Sales.SalesCommand.ReceiveScan);
+            ShortcutEditRowViewModel waiting = shortcuts.Rows.Single(row => row is { IsLine: true, IsCapturing: true });
+            Assert.NotEmpty(waiting.CancelLabel);
+            Assert.DoesNotContain(shortcuts.Rows, row => row.SayText.Contains("()", StringComparison.Ordinal));
+            shortcuts.CancelCapture();
+            shortcuts.BeginCapture(TalroVia.Application.Sales.SalesCommand.ToggleFullScreen);
+            shortcuts.TryCapture(TalroVia.Application.Sales.ShortcutChord.Of(TalroVia.Application.Sales.ShortcutKey.F4));
+            string counterPlace = ShortcutPlaceText.OfCommand(shortcuts.Localiser, TalroVia.Application.Sales.SalesCommand.ResumeHeldSale);
+            Assert.Contains(shortcuts.Rows, row => row.ClashTitle.Contains("(" + counterPlace + ")", StringComparison.Ordinal));
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

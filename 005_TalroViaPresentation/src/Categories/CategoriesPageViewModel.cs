@@ -26,7 +26,7 @@ namespace TalroVia.Presentation.Categories;
 /// the brand editor and the move-then-archive step. Reads and writes go through the catalogue's
 /// guarded operations; the model decides nothing the operations don't.
 /// </summary>
-public sealed class CategoriesPageViewModel : LocalisedViewModel, IDisposable
+public sealed class CategoriesPageViewModel : LocalisedViewModel, IKeyboardScreen, IDisposable
 {
     /// <summary>One choice in the parent and move-to pickers; null Uid means "no category".</summary>
     public sealed record CategoryChoice(Guid? Uid, string Name)

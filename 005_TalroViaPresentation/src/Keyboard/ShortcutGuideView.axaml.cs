@@ -65,6 +65,15 @@ public sealed partial class ShortcutGuideView : UserControl
             return;
         }
 
+        // The guide's own key closes it, as its words say; the search is dropped first, so the dismiss closes rather than clears.
+        if (g.Localiser.Keyboard.Matches(SalesCommand.ShortcutGuide, SalesKeyMap.Chord(e.Key, e.KeyModifiers)))
+        {
+            g.ClearQuery();
+            RaiseEvent(new RoutedEventArgs(ModalHost.DismissRequestedEvent, this));
+            e.Handled = true;
+            return;
+        }
+
         // A modified chord is left for the shell window to handle.
         if (e.KeyModifiers != KeyModifiers.None)
         {

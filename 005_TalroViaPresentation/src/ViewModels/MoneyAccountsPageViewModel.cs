@@ -26,7 +26,7 @@ using TalroVia.Presentation.Views;
 /// the store-credit line.
 /// </summary>
 [EditionFeature(Feature.MultipleMoneyAccounts)]
-public sealed class MoneyAccountsPageViewModel : LocalisedViewModel
+public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardScreen
 {
     /// <summary>Accounts per table page.</summary>
     public const int PageSize = 25;
