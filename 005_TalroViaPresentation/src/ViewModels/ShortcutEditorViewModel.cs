@@ -957,6 +957,7 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 		row.ChangeLabel = ChangeLabel;
 		row.PutBackLabel = PutBackLabel;
 		row.TurnOffLabel = TurnOffLabel;
+		row.CancelLabel = CancelLabel;
 		row.NoteText = owner
 			? WaitingLabel
 			: row.Kind switch
@@ -1050,7 +1051,8 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 
 			row.SayText = Localiser.Text(KeyboardStringKeys.EditCaptureNote, new Dictionary<string, string>
 			{
-				["place"] = row.PlaceText,
+				// A row under its screen's heading shows no place; the note names the command's own.
+				["place"] = row.PlaceText.Length > 0 ? row.PlaceText : ShortcutPlaceText.OfCommand(Localiser, row.Command),
 			});
 			return;
 		}
@@ -1090,7 +1092,8 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 		{
 			["key"] = key,
 			["other"] = other,
-			["place"] = row.PlaceText,
+			// The place is the holder's, where the key already works, not the edited command's.
+			["place"] = string.Join(", ", card.Commands.Select(each => ShortcutPlaceText.OfCommand(Localiser, each)).Distinct()),
 		});
 
 		row.ClashHint = Localiser.Text(KeyboardStringKeys.ClashHint);
