@@ -475,8 +475,8 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
                     SELECT sale.uid, sale.business_number, sale.business_day, sale.occurred_at_utc,
                            sale.user_uid, sale_line.product_name, sale_line.unit_name,
                            sale_line.unit_precision, sale_line.qty_e6, sale_line.unit_price_e4,
-                           sale_line.gross_e4, sale_line.discount_e4, sale_line.tax_e4,
-                           sale_line.net_e4
+                           sale_line.net_e4, sale_line.discount_e4, sale_line.tax_e4,
+                           sale_line.gross_e4
                     FROM sale_line
                     JOIN sale ON sale.uid = sale_line.sale_uid
                     """,
