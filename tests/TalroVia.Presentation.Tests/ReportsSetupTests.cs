@@ -1250,4 +1250,102 @@ public sealed class ReportsSetupTests
         await payTab.SaveAsync();
         Assert.False(payTab.HasShiftMessage, payTab.ShiftMessage);
     }
+
+    /// <summary>An other item sold at 340 with 41 off reads in Custom items as Gross 340, Discounts -41 and Net 299.</summary>
+    [AvaloniaFact]
+    public async Task Custom_items_reads_an_other_item_s_gross_before_its_discount_and_its_net_after()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.Customers);
+            Assert.True(shell.NavigateTo(NavigationDestination.Sales));
+            var view = Assert.IsType<TalroVia.Presentation.Sales.SalesView>(shown[^1]);
+            window.Content = view;
+            window.UpdateLayout();
+            view.OnPageShown(true);
+            Dispatcher.UIThread.RunJobs();
+            var screen = Assert.IsType<SalesViewModel>(view.DataContext);
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyPress(Key.I, RawInputModifiers.Control, PhysicalKey.I, null);
+            await StartTests.Until(() => screen.IsOtherItemOpen);
+            screen.OtherItemNameField.Text = "Hamper basket";
+            screen.OtherItemPriceField.Text = "340";
+            await screen.ConfirmOtherItemAsync();
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(TalroVia.Application.Sales.SalesCommand.ApplyInvoiceDiscount);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+            screen.DiscountField.Text = "41";
+            await screen.PerformHighlightedDiscountChoiceAsync();
+            screen.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            shell.NavigateTo(NavigationDestination.ReportsSales);
+            var family = Assert.IsType<ReportFamilyPageViewModel>(shown[^1].DataContext);
+            family.Select("rpt-sal-020");
+            ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+            await StartTests.Until(() => tab.IsReady);
+            var row = Assert.Single(tab.Sheet!.Body).Values;
+            Assert.Equal((340m, -41m, 299m), (row[6].Number, row[7].Number, row[9].Number));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>The export dialog counts the rows it saves as rows, and each columns choice says what it exports.</summary>
+    [AvaloniaFact]
+    public async Task The_export_dialog_counts_the_rows_it_saves_and_says_what_each_columns_choice_exports()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsFinancial).DataContext);
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => tab.IsReady);
+        tab.OpenExport();
+        ReportExportViewModel dialog = tab.ExportDialog!;
+        Assert.Equal($"Saves the {tab.Sheet!.Body.Count} rows shown. Each export is noted in the audit log.", dialog.Notice);
+        Assert.Equal("The columns as they are on screen", dialog.ColumnsHint);
+        dialog.SelectedColumns = dialog.ColumnChoices[1];
+        Assert.Equal("Every column the report has", dialog.ColumnsHint);
+    }
+
+    /// <summary>What you owe names its not-yet-due column and says its footer in words.</summary>
+    [AvaloniaFact]
+    public async Task What_you_owe_names_its_not_yet_due_column_and_its_footer_in_words()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsSuppliers).DataContext);
+        family.Select("rpt-sup-003");
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => !tab.IsLoading && tab.Sheet is not null);
+        Assert.Equal("Not yet due", tab.Sheet!.Headings[1].Heading);
+        Assert.Equal("Total of 0 suppliers", tab.Sheet.Totals!.Value.Values[0].Text);
+    }
+
+    /// <summary>The More filters badge counts the filters set: none with every filter at Any, one after one is set.</summary>
+    [AvaloniaFact]
+    public async Task More_filters_counts_only_the_filters_that_are_set()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsSales).DataContext);
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => !tab.IsLoading && tab.FilterButtons.Count > 3);
+        Assert.Equal(0, tab.MoreCount);
+        tab.OpenFilters();
+        ReportFilterSpec saleType = tab.FiltersPanel.Groups.SelectMany(group => group.Filters).Last(spec => spec.Choices.Any(choice => choice.Value.Length > 0));
+        saleType.SelectedChoice = saleType.Choices.First(choice => choice.Value.Length > 0);
+        tab.FiltersPanel.Apply();
+        await StartTests.Until(() => tab.MoreCount == 1);
+    }
 }

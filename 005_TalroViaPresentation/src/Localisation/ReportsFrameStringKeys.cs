@@ -26,7 +26,7 @@ public static class ReportsFrameStringKeys
     /// <summary>"{0} more filters" — a report's private surface found on the bar.</summary>
     public static readonly ResourceKey BarMoreFilters = ResourceKey.For("reports.frame.bar.more_filters");
 
-    /// <summary>"{0} more filters ({1})" — the name and how many private ones.</summary>
+    /// <summary>"More filters, {count} set" — the button's name when filters are set.</summary>
     public static readonly ResourceKey BarMoreFiltersNamed = ResourceKey.For("reports.frame.bar.more_filters_named");
 
     /// <summary>"Export…" — the bar's export filter.</summary>
@@ -119,16 +119,16 @@ public static class ReportsFrameStringKeys
     /// <summary>"whole" — the columns cycle's whole state word, passed to the shared toggle's name formats as {1}.</summary>
     public static readonly ResourceKey ExportColumnsAll = ResourceKey.For("reports.frame.export.columns_all");
 
-    /// <summary>"all of them" — the present state meaning every column the report shows.</summary>
+    /// <summary>"The columns as they are on screen" — the hint under Shown columns only.</summary>
     public static readonly ResourceKey ExportColumnsShownHint = ResourceKey.For("reports.frame.export.columns_shown_hint");
 
-    /// <summary>"the whole row" — the whole state's hint: the columns names move from "the columns, as shown" to "all of them" exactly where the written record does too (#661).</summary>
+    /// <summary>"Every column the report has" — the hint under All columns.</summary>
     public static readonly ResourceKey ExportColumnsAllHint = ResourceKey.For("reports.frame.export.columns_all_hint");
 
     /// <summary>"Also print the filters" — the card's settings-line switch.</summary>
     public static readonly ResourceKey ExportPrintFilters = ResourceKey.For("reports.frame.export.print_filters");
 
-    /// <summary>"Recorded in the report". — the card's written-record sentence; not accessible (display-only metadata, a testing-walk agent's footnote) until that agent's name uses it, annotation comment 22.</summary>
+    /// <summary>"Each export is noted in the audit log." — the card's note that each export is audited.</summary>
     public static readonly ResourceKey ExportRecorded = ResourceKey.For("reports.frame.export.recorded");
 
     /// <summary>"Save" — the card's save action.</summary>

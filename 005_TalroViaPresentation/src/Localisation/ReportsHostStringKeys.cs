@@ -195,10 +195,10 @@ public static class ReportsHostStringKeys
     /// <summary>"Open folder" — the export panel's file action chip. No question mark: the trailing "?" on the file action suggested unwritten behaviour (#313).</summary>
     public static readonly ResourceKey ExportOpenFolder = ResourceKey.For("reports.host.export.open_folder");
 
-    /// <summary>"Export the whole row ({0})" — the columns toggle's whole state, where {0} counts every column (#251, #699).</summary>
+    /// <summary>"Saves the whole report, not only the {count} rows shown." — the note when the screen holds only part of the report.</summary>
     public static readonly ResourceKey ExportDetailWhole = ResourceKey.For("reports.host.export.detail_whole");
 
-    /// <summary>"Export columns, present ({0})" — the columns toggle's present state, where {0} counts the columns moving with it (#251, #1306).</summary>
+    /// <summary>"Saves the {count} rows shown." — the note when every row is on screen; {count} counts the rows.</summary>
     public static readonly ResourceKey ExportDetailRows = ResourceKey.For("reports.host.export.detail_rows");
 
     /// <summary>"{0} saved." — the export panel's saved confirmation.</summary>

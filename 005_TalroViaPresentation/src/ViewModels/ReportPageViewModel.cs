@@ -796,9 +796,9 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
     {
         var buttons = filters.Buttons();
         FilterButtons = buttons;
-        // Three buttons are always shown inline and the rest count as "more": 5 buttons give 2,
-        // and 2 buttons give 0.
-        MoreCount = Math.Max(0, buttons.Count - Math.Min(3, buttons.Count));
+        // The "More filters" badge counts the filters set, whether their buttons show inline or
+        // wait behind it; with nothing set it reads nothing.
+        MoreCount = filters.ActiveCount;
         var chips = new[] { new ReportFilterChip(PeriodChipKey, ReportMadeLine.Join(Period.Name, Period.Dates), CanRemove: false) }
             .Concat(filters.Chips()).ToList();
         Chips = chips;

@@ -300,7 +300,7 @@ public sealed partial class SupplierReportRunner : IReportRunner
         };
         foreach (var band in totals.Rows)
         {
-            columns.Add(new ReportColumn(band.Label, ReportCellKind.Money));
+            columns.Add(new ReportColumn(band.ToDaysInclusive == 0 ? text.Of("reports.suppliers.column.not-yet-due") : band.Label, ReportCellKind.Money));
         }
         if (showOffBill)
         {
