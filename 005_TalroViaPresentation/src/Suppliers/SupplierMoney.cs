@@ -187,6 +187,7 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 			var late = Money.Zero(this.currency);
 			var week = Money.Zero(this.currency);
 			var weekHeaded = 0;
+			var lateHeaded = 0;
 
 			foreach (var bill in visibleOpen)
 			{
@@ -197,6 +198,7 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 				if (d.DaysOverdue(asOf) > 0)
 				{
 					late += d.Outstanding;
+					lateHeaded++;
 					continue;
 				}
 
@@ -212,12 +214,12 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 				weekHeaded++;
 			}
 
-			// The week caption names the late sum only when there is one, and the tile turns
+			// The week caption names the late sum and its bills only when there is one, and the tile turns
 			// Danger in that case.
 			var caption = late.ScaledUnits > 0
-				? this.localiser.Plural(SuppliersPageStringKeys.TileWeekLate, weekHeaded, new Dictionary<string, string>(StringComparer.Ordinal)
+				? this.localiser.Plural(SuppliersPageStringKeys.TileWeekLate, lateHeaded, new Dictionary<string, string>(StringComparer.Ordinal)
 				{
-					["count"] = format.Count(weekHeaded),
+					["count"] = format.Count(lateHeaded),
 					["late"] = format.Amount(late),
 				})
 				: this.localiser.Plural(SuppliersPageStringKeys.TileWeekBills, weekHeaded, CountArg(format, weekHeaded));
