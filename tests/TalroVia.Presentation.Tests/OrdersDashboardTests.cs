@@ -508,4 +508,78 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Reports, Sales by category: a return is taken off its category's row, so the rows add up to the footer, and no notice says sales show under other when none do.</summary>
+    [AvaloniaFact]
+    public async Task Sales_by_category_takes_a_return_off_its_categorys_row()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            async Task<CartLineInput> Line(long id, string category, string name, decimal price, decimal quantity)
+            {
+                Guid shelf = Guid.NewGuid();
+                host.Categories.Add(new Category(shelf, category, string.Empty, null, string.Empty, 0, null));
+                Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = name, UnitCode = "piece", Price = Rs(price),
+                    Type = ProductType.NonStocked, CategoryUid = shelf })).Result.ProductUid;
+                return new() { Id = id, ProductUid = product, ProductName = name, UnitPrice = Rs(price), Quantity = Quantity.FromDecimal(quantity, host.StockedProducts.Find(product)!.Value.BaseUnit) };
+            }
+            CartLineInput[] lines = [await Line(1L, "Beverages", "Lipton Yellow Label 95g", 450m, 2m), await Line(2L, "Dairy", "Nurpur Butter 200g", 380m, 1m)];
+            CartCalculation cart = CartCalculator.Recalculate(lines, host.BaseCurrency, default, RoundOffPolicy.None, default, default);
+            PaymentSession payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            SaleFinalisationResult sale = await host.SaleFinalisation.FinaliseAsync(new SaleDraft
+            {
+                Lines = [.. lines.Select((line, index) => new SaleDraftLine(line, cart.Lines[index], false))], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value);
+            var tea = host.SaleHistory.Find(sale.DocumentUid)!.Lines.Single(line => line.ProductName.StartsWith("Lipton", StringComparison.Ordinal));
+            var taken = await host.Returns.Take.InvokeAsync(host.Permissions.BeginActionAs(), new NewReturn(sale.DocumentUid,
+                [new ReturnedLine(tea.Uid, Quantity.FromDecimal(1m, tea.Quantity.Unit)) { Reason = "Wrong item" }], string.Empty, string.Empty, null), TestContext.Current.CancellationToken);
+            Assert.Equal(ReturnVerdict.Recorded, taken.Result.Verdict);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.ReportsSales);
+            var family = Assert.IsType<ReportFamilyPageViewModel>(shown[^1].DataContext);
+            family.Select("rpt-sal-005");
+            ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+            await StartTests.Until(() => tab.IsReady);
+            // 900 of tea less the 450 returned, and 380 of butter: 830 in all.
+            Assert.Equal([("Beverages", 450m), ("Dairy", 380m)], tab.Sheet!.Body.Select(row => (row.Values[0].Text, row.Values[2].Number!.Value)).Order());
+            Assert.Equal(830m, tab.Sheet.Totals!.Value.Values[2].Number);
+            Assert.DoesNotContain(tab.Sheet.Warnings, notice => notice.Contains("under other", StringComparison.Ordinal));
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Purchases, Suppliers: with one bill late and none due this week, the week tile counts the late bill.</summary>
+    [AvaloniaFact]
+    public async Task The_suppliers_week_tile_counts_the_late_bills()
+    {
+        var (folder, launch, host, _) = await OwingShopAsync("Lahore Edible Oils", daysAgo: 12);
+        try
+        {
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesSuppliers);
+            window.Content = shown.Last();
+            var suppliers = Assert.IsType<TalroVia.Presentation.Suppliers.SuppliersPageViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => suppliers.Tiles.Any(tile => tile.Key == "week"));
+            Assert.EndsWith("late, on 1 bill", suppliers.Tiles.Single(tile => tile.Key == "week").Description);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -527,9 +527,11 @@ internal static class SalesFamilySheets
         }
 
         var notices = Notices(report, total.Returns is not null, text);
-        // The split is the one recorded at sale time; a period that began before the first
-        // recorded split, or that crosses a changeover, says so.
-        if (report.SnapshotFrom is not { } snapshot || snapshot > report.Range.From)
+        // The split is the one recorded at sale time, else the product's own; a period that began
+        // before the first recorded split, or that crosses a changeover, says so where sales show
+        // under other.
+        if ((report.SnapshotFrom is not { } snapshot || snapshot > report.Range.From)
+            && report.Groups.Any(row => string.IsNullOrEmpty(row.Label)))
         {
             notices.Add(ChangeoverNotice(report, brand, text));
         }

@@ -163,12 +163,16 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
             AddQuantitiesAndCost(connection, request, folded, includeCost);
             AddReturns(connection, request, folded);
 
-            // Returned quantities, values and cost are attributed per return line, so only the
-            // product grouping carries them.
-            bool returnsAttributed = grouping == SalesGrouping.Product && SalesReportPredicates.ReturnsAttributable(request.Filter);
-            if (returnsAttributed)
+            // Returned quantities, values and cost are attributed per return line, so the line
+            // groupings carry them; a category or brand takes those of its returned products.
+            bool returnsAttributed = SalesGroupings.GrainOf(grouping) is SalesFigureGrain.Line && SalesReportPredicates.ReturnsAttributable(request.Filter);
+            if (returnsAttributed && grouping == SalesGrouping.Product)
             {
                 AddReturnedFigures(connection, request, folded, includeCost);
+            }
+            else if (returnsAttributed)
+            {
+                AddFamilyReturns(connection, request, folded, includeCost);
             }
 
             if (includeCost)
@@ -1421,6 +1425,59 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
         }
     }
 
+    /// <summary>A category's or brand's returns: each returned product's value and cost, read as
+    /// Sales by product reads them, go to the group its line was sold under.</summary>
+    private void AddFamilyReturns(
+        DatastoreConnection connection,
+        SalesGroupRequest request,
+        Dictionary<GroupKey, GroupAccumulator> folded,
+        bool includeCost)
+    {
+        List<string> predicates = [];
+        List<Action<sqlite3_stmt, int>> binds = [];
+        SalesReportPredicates.Days(predicates, binds, "return_document", request.Filter.Range);
+        SalesReportPredicates.ReturnDimensions(predicates, binds, request.Filter, lineGrain: true);
+        string family = FormattableString.Invariant($"""
+            SELECT DISTINCT return_line.product_uid, {GroupSources(request.Grouping).Key}
+            FROM return_line
+            JOIN return_document ON return_document.uid = return_line.return_uid
+            LEFT JOIN sale_line ON sale_line.uid = return_line.sale_line_uid
+            LEFT JOIN product ON product.uid = return_line.product_uid
+            """);
+        Dictionary<GroupKey, GroupAccumulator> products = [];
+        Dictionary<GroupKey, GroupKey> groupOf = [];
+        foreach ((GroupKey product, GroupKey group) in CatalogRead.Many(
+            connection,
+            SalesReportPredicates.Compose(family, predicates, ";"),
+            statement => SalesReportPredicates.Bind(statement, binds),
+            statement => (new GroupKey(Uid(statement, 0), 0), new GroupKey(Uid(statement, 1), 0))))
+        {
+            products[product] = new GroupAccumulator { Key = product };
+            groupOf[product] = group;
+        }
+
+        SalesGroupRequest byProduct = request with { Grouping = SalesGrouping.Product };
+        AddReturns(connection, byProduct, products);
+        AddReturnedFigures(connection, byProduct, products, includeCost);
+        foreach (GroupAccumulator each in folded.Values)
+        {
+            each.HasReturns = true;
+            each.HasReturnedFigures = true;
+        }
+
+        foreach (GroupAccumulator returned in products.Values)
+        {
+            if (folded.TryGetValue(groupOf[returned.Key], out GroupAccumulator? folding))
+            {
+                folding.Returns += returned.Returns;
+                folding.ReturnedTaxable += returned.ReturnedTaxable;
+                folding.ReturnedCostEffect += returned.ReturnedCostEffect;
+                folding.ReturnedCostMovements += returned.ReturnedCostMovements;
+                folding.ReturnedCostFolded += returned.ReturnedCostFolded;
+            }
+        }
+    }
+
     /// <summary>The return rows' group key: the entity for product, customer and cashier, the
     /// calendar key for the time groupings.</summary>
     private GroupKey ReturnKeyOf(sqlite3_stmt statement, SalesGrouping grouping)
@@ -1808,9 +1865,9 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
     {
         if (!IsDerived(grouping))
         {
-            // Products rank by what remains after returns; ties break by label, then by id.
+            // Line groupings rank by what remains after returns; ties break by label, then by id.
             return groups
-                .OrderByDescending(each => grouping == SalesGrouping.Product && each.HasReturns ? each.Net - each.Returns : each.Net)
+                .OrderByDescending(each => each.HasReturns && SalesGroupings.GrainOf(grouping) is SalesFigureGrain.Line ? each.Net - each.Returns : each.Net)
                 .ThenBy(each => each.Label, StringComparer.Ordinal)
                 .ThenBy(each => each.Key.Uid);
         }
