@@ -87,6 +87,8 @@ public static class StockCountStringKeys
 	// carrying the key name and follows the operator's language.
 	public static readonly ResourceKey KeyEscape = ResourceKey.For("counts.key.escape");
 	public static readonly ResourceKey KeyEnter = ResourceKey.For("counts.key.enter");
+	/// <summary>The words of the button that records the scanned code.</summary>
+	public static readonly ResourceKey Record = ResourceKey.For("counts.scan.record");
 	/// <summary>
 	/// Messages for a count that is refused when opened. Their names contain "refused", separate
 	/// from the "inner" texts below.

@@ -2245,6 +2245,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     public string CloseLabel => Text(StockCountStringKeys.Close);
     public string EscapeKey => Text(StockCountStringKeys.KeyEscape);
     public string EnterKey => Text(StockCountStringKeys.KeyEnter);
+    public string RecordLabel => Text(StockCountStringKeys.Record);
     public string ControlEnterKey => PageKeys.Label(SalesCommand.PageSaveAndAdd);
     public string ModeKey => PageKeys.Label(SalesCommand.CountToggleMode);
     public string RecountKey => PageKeys.Label(SalesCommand.CountRecount);

@@ -113,6 +113,14 @@ public sealed partial class StockCountsPageView : UserControl
 
     private void OnScanCommitted(object? sender, RoutedEventArgs e) { Model?.Scan(); FocusScanSoon(); }
 
+    /// <summary>Enter in the find field records the scan; the keyboard stays there for the next one.</summary>
+    private void OnFindKey(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || e.KeyModifiers != KeyModifiers.None) return;
+        e.Handled = true;
+        OnScanCommitted(sender, e);
+    }
+
     private void OnScanQuantityKey(object? sender, KeyEventArgs e)
     {
         // Enter in the scan quantity box sends focus to the find field instead of committing, so
