@@ -86,6 +86,14 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
                 quantityIsPositive = false;
             }
 
+            // An expiry typed that is no real date is refused in words, not dropped.
+            if (line.ShowsExpiry && line.ExpiryDate is null && line.ExpiryText is { Length: > 0 } typedExpiry
+                && InputMessages.Text(Localiser, line.ExpiryRule.Validate(typedExpiry)) is { } notADate)
+            {
+                line.Refuse(notADate);
+                firstBadBox ??= new LineBoxFocusEventArgs(line, LineBox.Expiry);
+            }
+
             if (quantityIsPositive is false || costAccepted is false || line.IsRefused)
             {
                 linesAreComplete = false;
