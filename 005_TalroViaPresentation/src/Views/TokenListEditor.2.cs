@@ -219,7 +219,7 @@ public sealed partial class TokenListEditor : TemplatedControl
         set => SetValue(HasNoneProperty, value);
     }
 
-    /// <summary>The add command; the control executes it on Enter in the entry.</summary>
+    /// <summary>The add command; the control executes it on Enter in the entry and on the add button.</summary>
     public ICommand? AddCommand
     {
         get => GetValue(AddCommandProperty);
@@ -278,6 +278,9 @@ public sealed partial class TokenListEditor : TemplatedControl
     {
         // Marking the add click handled stops it from bubbling on to OnChipButton.
         e.Handled = true;
+        // The button adds as Enter in the entry does.
+        if (AddCommand?.CanExecute(null) == true)
+            AddCommand.Execute(null);
         RaiseEvent(new RoutedEventArgs(AddRequestedEvent, this));
     }
 
@@ -302,8 +305,7 @@ public sealed partial class TokenListEditor : TemplatedControl
         // same key press.
         e.Handled = true;
 
-        // AddCommand takes no parameter, and it is executed only here: OnAdd raises the event
-        // without running the command.
+        // AddCommand takes no parameter; OnAdd runs it the same way.
         if (AddCommand?.CanExecute(null) == true)
             AddCommand.Execute(null);
 
