@@ -20,6 +20,9 @@ public sealed partial class BarcodeLabelsPageView : UserControl
         // The print layout is built outside this page and only placed here; the page never creates
         // its own.
         PrintHost.Content = print;
+        // A click on the page's own strip above the layout hands the keyboard to the layout, whose keys the page answers.
+        Background = Avalonia.Media.Brushes.Transparent;
+        PointerPressed += (_, _) => print.Focus();
 
         DataContext = viewModel;
         // A print control whose DataContext is not the print tab view model attaches null, leaving

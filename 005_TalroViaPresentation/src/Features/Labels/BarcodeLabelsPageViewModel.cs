@@ -57,8 +57,6 @@ public sealed class BarcodeLabelsPageViewModel
             [
                 SalesCommand.LabelsTestPrint,
                 SalesCommand.LabelsClearList,
-                SalesCommand.LabelsDuplicate,
-                SalesCommand.LabelsRename,
             ]);
         facts = BarcodeLabelsPrinterFacts.None;
         Resolve();

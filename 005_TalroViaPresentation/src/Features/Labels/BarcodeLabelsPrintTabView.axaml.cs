@@ -26,7 +26,10 @@ public sealed partial class BarcodeLabelsPrintTabView : UserControl
     public BarcodeLabelsPrintTabView()
     {
         InitializeComponent();
-        // The tab's keys are read on the way down, so they work with the keyboard in the search box too.
+        // The tab's keys are read on the way down, so they work with the keyboard in the search box too;
+        // the tab itself takes the keyboard on a click on its blank area.
+        Focusable = true;
+        Background = Avalonia.Media.Brushes.Transparent;
         AddHandler(KeyDownEvent, OnTabKeyDown, RoutingStrategies.Tunnel);
     }
 
