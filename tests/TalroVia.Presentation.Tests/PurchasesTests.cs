@@ -1097,4 +1097,85 @@ public sealed class PurchasesTests
         await StartTests.Until(() => back.Problem.Length > 0, () => "no words: " + returns.EditorRefusal);
         Assert.Contains("6", back.Problem);
     }
+
+    [AvaloniaFact]
+    public async Task Quick_purchase_refuses_an_expiry_that_is_no_real_date_in_words_and_saves_nothing()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Sahiwal Dairy Supply");
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Nurpur Dahi 500g", Price = Money.FromDecimal(180m, shop.Host.BaseCurrency), UnitCode = "piece", BatchTracked = true, ExpiryTracked = true,
+        });
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick).DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        await quick.ChooseScanAsync(created.Result.ProductUid);
+        var line = Assert.Single(quick.Lines);
+        (line.Lot.Text, line.Quantity.Text, line.Cost.Text, line.ExpiryText) = ("ND-1207", "8", "135", "31/04/2027");
+        quick.PaidText = "0";
+        await quick.SaveAsync();
+        Assert.False(quick.IsDone);
+        Assert.Equal("Enter a date.", line.Problem);
+        Assert.Null(shop.Host.BatchRecords.FindByNumber(created.Result.ProductUid, "ND-1207"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_code_typed_in_a_stock_count_s_find_box_is_counted_on_Return_scan_after_scan()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid rice = await shop.AddProductAsync("Lal Qilla Basmati 1kg", "8964002000014");
+        var view = shop.Open<StockCountsPageView>(NavigationDestination.StockCounts);
+        var page = Assert.IsType<StockCountsPageViewModel>(view.DataContext);
+        page.BeginNew();
+        page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)TalroVia.Application.Inventory.CountScopeKind.Full);
+        page.IncludeZeroStock = true;
+        await page.OpenAsync();
+        await StartTests.Until(() => page.IsCounting, () => page.NewRefusal);
+        shop.Window.UpdateLayout();
+        var find = view.GetVisualDescendants().OfType<TextBox>().Single(box => box.Name == "FindField");
+        find.Focus();
+        foreach (string counted in new[] { "1", "2" })
+        {
+            find.Text = "8964002000014";
+            Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.StartsWith(counted + " ", page.Lines.Single(line => line.ProductUid == rice).Counted);
+            Assert.Same(find, shop.Window.FocusManager?.GetFocusedElement());
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Expiry_settings_add_the_typed_reason_on_the_Add_reason_button()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<BatchesPageView>(NavigationDestination.StockBatches);
+        var page = Assert.IsType<BatchesPageViewModel>(view.DataContext);
+        await StartTests.Until(() => page.IsReady);
+        page.OpenExpirySettings();
+        var settings = Assert.IsType<ExpirySettingsViewModel>(page.ExpirySettings);
+        settings.Reasons.Entry.Text = "Fridge failed overnight";
+        shop.Window.UpdateLayout();
+        view.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PART_Add" && button.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains(new TokenItem("Fridge failed overnight"), settings.Reasons.Items);
+    }
+
+    [AvaloniaFact]
+    public async Task Barcode_labels_clear_the_list_on_their_key_after_a_click_on_the_page_s_blank_area()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid tea = await shop.AddProductAsync("Tapal Danedar 95g", "8964002000045");
+        var page = shop.Open<TalroVia.Presentation.Features.Labels.BarcodeLabelsPageView>(NavigationDestination.ProductsBarcodeLabels);
+        var labels = page.GetVisualDescendants().Select(each => (each as Control)?.DataContext).OfType<TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel>().First();
+        await StartTests.Until(() => labels.IsLoaded);
+        await labels.AddMatchAsync(new TalroVia.Presentation.Receipts.LabelRunProductMatch(tea, "Tapal Danedar 95g", true, Guid.Empty));
+        await StartTests.Until(() => labels.HasRows);
+        shop.Window.UpdateLayout();
+        Avalonia.Headless.HeadlessWindowExtensions.MouseDown(shop.Window, new Avalonia.Point(20, shop.Window.Bounds.Height - 20), Avalonia.Input.MouseButton.Left);
+        Avalonia.Headless.HeadlessWindowExtensions.MouseUp(shop.Window, new Avalonia.Point(20, shop.Window.Bounds.Height - 20), Avalonia.Input.MouseButton.Left);
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Delete, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.Delete, null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(labels.HasRows);
+    }
 }
