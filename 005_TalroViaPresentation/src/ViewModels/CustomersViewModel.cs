@@ -31,7 +31,7 @@ using StatTone = TalroVia.Presentation.Views.StatTone;
 /// card and the history are handed in by the composition, each only where it applies.
 /// </summary>
 [EditionFeature(Feature.Customers)]
-public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable, IDraftSource
+public sealed partial class CustomersViewModel : LocalisedViewModel, IKeyboardScreen, IDisposable, IDraftSource
 {
     private readonly ILocaliser localiser;
     private readonly IValueFormatter formatter;
@@ -60,6 +60,7 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
     private string refusal = string.Empty;
     private bool loaded;
     private bool historyOpen;
+    private bool showArchived;
     private bool disposed;
 
     public CustomersViewModel(
@@ -170,6 +171,25 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
             // A typed search narrows the book at once; a newer read drops an older one.
             if (loaded)
                 _ = LoadAsync();
+        }
+    }
+
+    public string SearchPlaceholder => localiser.Text(CustomerPageStringKeys.SearchPlaceholder);
+    public string SearchName => localiser.Text(CustomerPageStringKeys.SearchName);
+    public string SearchClearLabel => localiser.Text(CustomerPageStringKeys.SearchClear);
+    public string ShowArchivedLabel => localiser.Text(CustomersStringKeys.ShowArchivedLabel);
+
+    /// <summary>Archived customers are listed too, so their card can be opened and restored.</summary>
+    public bool ShowArchived
+    {
+        get => showArchived;
+        set
+        {
+            if (showArchived == value)
+                return;
+            showArchived = value;
+            Notify();
+            _ = LoadAsync();
         }
     }
 
@@ -327,6 +347,7 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IDisposable
         {
             Term = searchText.Trim(),
             Filter = filter,
+            IncludeArchived = showArchived,
             Order = order,
             Descending = descending,
             Limit = 200,
