@@ -51,6 +51,12 @@ public sealed partial class ShellWindow : Window
             (category, _) => new ContentControl { Content = category?.Tile, ContentTemplate = NavigationTileTemplate });
         FootList.ItemTemplate = NavigationTileTemplate;
         SubMenuList.ItemTemplate = new FuncDataTemplate<NavigationItemViewModel>((_, _) => BuildNavigationRow());
+        // The highlighted sub-menu entry pressed again is told to the page on show, which may go back to its start.
+        SubMenuList.AddHandler(PointerPressedEvent, (_, e) =>
+        {
+            if ((e.Source as Visual)?.FindAncestorOfType<ListBoxItem>(true)?.DataContext is NavigationItemViewModel item && ReferenceEquals(item, shell.Selected))
+                (ContentRegion.Current as IPageViewLifecycle)?.OnPageChosenAgain();
+        }, RoutingStrategies.Tunnel);
         StatusChips.ItemTemplate = new FuncDataTemplate<StatusChipViewModel>((_, _) => BuildStatusChipItem());
         ToastStack.ItemTemplate = new FuncDataTemplate<ToastEntry>((_, _) => BuildToastCard());
         LockLayer.ContentTemplate = SignInTemplate;

@@ -9,4 +9,7 @@ public interface IPageViewLifecycle
     void OnPageShown(bool firstTime);
 
     void OnPageHidden();
+
+    /// <summary>The page's own menu entry chosen again while the page is shown; by default nothing changes.</summary>
+    void OnPageChosenAgain() { }
 }

@@ -96,6 +96,15 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
     {
     }
 
+    /// <summary>The menu's Customer list chosen again shows the list, from a history or an account as their Back does.</summary>
+    public void OnPageChosenAgain()
+    {
+        if (model.IsAnyDialogOpen)
+            return;
+        model.CloseHistory();
+        CloseAccount();
+    }
+
     /// <summary>
     /// Balance is table-only (an actual column, present only when the caller may
     /// see it), and the four changes a customer inherits from the sibling
