@@ -316,8 +316,8 @@ public sealed class StatementComposer
     }
 
     /// <summary>
-    /// What a line that moved no balance reads as, in a statement's own words: a sale paid in cash, a
-    /// return refunded on the spot, or a purchase recorded. A voided or corrected line says so, and the
+    /// What a line that moved no balance reads as, in a statement's own words: what was paid at a sale,
+    /// a return's refund, or a purchase recorded. A voided or corrected line says so, and the
     /// details carry the document number, the line's own reason, its amount and what was paid. On screen a
     /// purchase also notes that it belongs to the supplier side.
     /// </summary>
