@@ -177,4 +177,102 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task An_archived_customer_is_shown_and_restored_back_into_the_list()
+    {
+        var (page, host, close) = await CustomersPageAsync();
+        try
+        {
+            var customers = (CustomersViewModel)page.DataContext!;
+            var created = await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(), new CustomerEdit { Name = "Naila Pervez", Phone = "03451112233" });
+            await host.CustomerAdmin.Archive.InvokeAsync(host.Permissions.BeginActionAs(), (created.Result.Uid, true));
+            Shown<Avalonia.Controls.CheckBox>(page).Single(box => box.Content as string == "Show archived").IsChecked = true;
+            await StartTests.Until(() => customers.Rows.Any(row => row.Name == "Naila Pervez" && row.IsArchived), () => "the archived customer is not listed");
+            customers.BeginEdit(created.Result.Uid);
+            await customers.ArchiveAsync();
+            customers.ShowArchived = false;
+            await StartTests.Until(() => customers.Rows.Any(row => row.Name == "Naila Pervez" && !row.IsArchived), () => "the restored customer is not back in the list");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_find_box_is_as_wide_as_the_other_pages_and_says_what_it_finds()
+    {
+        var (page, _, close) = await CustomersPageAsync();
+        try
+        {
+            var find = Shown<Views.SearchField>(page).Single();
+            Assert.Equal("Name, phone or code", find.Placeholder);
+            Assert.True(find.Bounds.Width >= 320, "the find box is " + find.Bounds.Width + " wide");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>The customers page shown in the program's own window, over the seeded shop.</summary>
+    private static async Task<(ShellWindow Window, ShellViewModel Shell, CustomersViewModel Customers, TalroVia.Composition.ApplicationHost Host, Action Close)> CustomersInWindowAsync()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        ShellViewModel shell = host.ComposeShell();
+        shell.ApplyPermissions(host.Permissions);
+        ShellWindow window = new(shell) { Width = 1400, Height = 900 };
+        host.ComposeStartupScreen(window.ShowScreen);
+        window.Show();
+        PageHost region = Avalonia.Controls.ControlExtensions.FindControl<PageHost>(window, "ContentRegion")!;
+        // Signed in at the window, as the owner does, so the side menu and the guide are there.
+        Guid owner = host.Permissions.UserUid!.Value;
+        Assert.True(await host.SignOutAsync());
+        var signIn = (SignInViewModel)region.Current!.DataContext!;
+        signIn.SelectedUser = signIn.Users.Single(row => row.Uid == owner);
+        signIn.Pin = "2468";
+        await signIn.SignInWithPinAsync();
+        shell.NavigateTo(Navigation.NavigationDestination.CustomerList);
+        window.UpdateLayout();
+        var customers = (CustomersViewModel)region.Current!.DataContext!;
+        return (window, shell, customers, host, () => { window.Close(); host.Dispose(); launch.Dispose(); Directory.Delete(folder, recursive: true); });
+    }
+
+    [AvaloniaFact]
+    public async Task F1_on_the_customer_list_lists_the_keys_it_answers()
+    {
+        var (window, shell, _, _, close) = await CustomersInWindowAsync();
+        try
+        {
+            Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.F1, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.F1, null);
+            Assert.Contains(shell.Guide!.Groups.SelectMany(group => group.Entries), entry => entry.Command == TalroVia.Application.Sales.SalesCommand.PageNew);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_side_menus_customer_list_shows_the_list_over_a_customers_history()
+    {
+        var (window, shell, customers, host, close) = await CustomersInWindowAsync();
+        try
+        {
+            var created = await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(), new CustomerEdit { Name = "Hamid Raza", Phone = "03335551234" });
+            customers.OpenHistoryFor(created.Result.Uid);
+            shell.ToggleNavigation();
+            window.UpdateLayout();
+            var entry = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<Avalonia.Controls.ListBoxItem>().Single(item => ReferenceEquals(item.DataContext, shell.Selected));
+            Avalonia.Headless.HeadlessWindowExtensions.MouseDown(window, Avalonia.VisualExtensions.TranslatePoint(entry, new Avalonia.Point(8, 8), window)!.Value, Avalonia.Input.MouseButton.Left);
+            Assert.True(customers.IsListOpen);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
