@@ -53,6 +53,7 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
     private CoordinatorStanding standing = CoordinatorStanding.Solo;
     private string searchText = string.Empty;
     private string chipKey = ChipEveryone;
+    private bool rebuildingChips;
     private string notice = string.Empty;
     private string refusal = string.Empty;
     private string failure = string.Empty;
@@ -103,8 +104,9 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
         set
         {
             // A null selection is ignored rather than clearing the filter, since some chip is
-            // always chosen.
-            if (value is null || value.Key == chipKey) return;
+            // always chosen; so is the tab row's own pick while RebuildChips refills it, which
+            // would otherwise refresh and rebuild the tabs inside that rebuild.
+            if (value is null || rebuildingChips || value.Key == chipKey) return;
             chipKey = value.Key;
             // Any filter change starts again at the first page, so an earlier page number cannot
             // point past the new, shorter list.
@@ -967,8 +969,16 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
         }
         // Left alone when equal, so a refresh does not clear the chip the user picked.
         if (Chips.SequenceEqual(desired)) return;
-        Chips.Clear();
-        foreach (var chip in desired) Chips.Add(chip);
+        rebuildingChips = true;
+        try
+        {
+            Chips.Clear();
+            foreach (var chip in desired) Chips.Add(chip);
+        }
+        finally
+        {
+            rebuildingChips = false;
+        }
     }
 
     private void RebuildRows()
