@@ -215,6 +215,7 @@ public static class SettingsStringKeys
     public static readonly ResourceKey ShopLogoUnreadable = ResourceKey.For("settings.shop.logo-unreadable");
     public static readonly ResourceKey ShopLogoSize = ResourceKey.For("settings.shop.logo-size");
     public static readonly ResourceKey ShopNameRequired = ResourceKey.For("settings.shop.name-required");
+    public static readonly ResourceKey ShopFieldsWrong = ResourceKey.For("settings.shop.fields-wrong");
     /// <summary>
     /// Kept apart from ShopNameRequired: one asks for a name, the other says where the name came
     /// from.

@@ -264,6 +264,20 @@ public sealed class ShopSettingsViewModel
     /// <summary>Writes the profile with its edits and the logo; the licensed name stays the legal name.</summary>
     public async Task<BusinessConfigVerdict> SaveAsync(CancellationToken cancellationToken = default)
     {
+        // A box the page marks wrong keeps the whole profile from being written, and the answer names that box.
+        var wrong = new[]
+        {
+            (Name, SettingsStringKeys.ShopTradingName), (LegalName, SettingsStringKeys.ShopLegalName), (Phone, SettingsStringKeys.ShopPhone),
+            (Email, SettingsStringKeys.ShopEmail), (Website, SettingsStringKeys.ShopWebsite), (Address, SettingsStringKeys.ShopAddress),
+            (City, SettingsStringKeys.ShopCity), (Province, SettingsStringKeys.ShopProvince),
+        }.Where(box => box.Item1.Commit().Blocks).Select(box => localiser.Text(box.Item2)).ToList();
+        if (wrong.Count > 0)
+        {
+            Status = localiser.Text(SettingsStringKeys.ShopFieldsWrong, new Dictionary<string, string> { ["fields"] = string.Join(", ", wrong) });
+            Edited?.Invoke(this, EventArgs.Empty);
+            return BusinessConfigVerdict.NoChange;
+        }
+
         var legal = licensedName() is { Length: > 0 } licensed ? licensed : LegalName.Text.Trim();
         var profile = saved with
         {
