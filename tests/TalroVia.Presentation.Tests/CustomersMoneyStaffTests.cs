@@ -1072,4 +1072,71 @@ public sealed class CustomersMoneyStaffTests
         await StartTests.Until(() => counter.IsCompletionOpen);
         Assert.Equal("On credit", counter.Completion!.HeroLabel);
     }
+    /// <summary>Staff, Members: after a person is added under Can sign in, the filter row shows its five tabs once.</summary>
+    [AvaloniaFact]
+    public async Task Adding_a_person_leaves_the_members_filter_row_with_five_tabs()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffMembers);
+        var members = (StaffMembersPageViewModel)page.DataContext!;
+        await members.LoadAsync();
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        ChipTabs tabs = page.GetVisualDescendants().OfType<ChipTabs>().Single();
+        tabs.SelectedIndex = 1;
+        members.BeginNew();
+        members.NewName = "Rukhsana Bibi";
+        await members.SaveNewAsync();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(5, tabs.ItemCount);
+        Assert.Equal("2", members.Chips[0].Count);
+        // The tab chosen before stays chosen.
+        Assert.Equal(1, tabs.SelectedIndex);
+    }
+
+    /// <summary>Money, Expenses: Clear search after a search shows the whole list again.</summary>
+    [AvaloniaFact]
+    public async Task Clear_search_on_the_expenses_page_shows_every_expense_again()
+    {
+        using Shop shop = await SignedInAsync();
+        var shell = new ShellWindow(shop.Shell);
+        shell.Show();
+        ModalSurface question = shell.GetVisualDescendants().OfType<ModalSurface>().Single(surface => surface.Name == "FundsSurface");
+        Control page = shop.Open(NavigationDestination.MoneyExpenses);
+        var expenses = (ExpensesPageViewModel)page.DataContext!;
+        await expenses.BeginRecordAsync();
+        expenses.Form.AmountText = "120";
+        expenses.Form.SelectedCategory = expenses.Form.Categories[0];
+        Task<bool> saving = expenses.Form.SaveAndAddAnotherAsync();
+        await StartTests.Until(() => shop.Host.FundsGuidance.IsOpen && question.IsOpen);
+        shop.Host.FundsGuidance.Select(shop.Host.FundsGuidance.Choices.Single(choice => choice.Answer == FundsAnswer.PayAnyway));
+        shop.Host.FundsGuidance.Continue();
+        Assert.True(await saving);
+        shell.Close();
+        expenses.Escape();
+        await expenses.LoadAsync();
+        Assert.Single(expenses.Rows);
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        SearchField search = page.GetVisualDescendants().OfType<SearchField>().First(field => field.IsEffectivelyVisible);
+        search.Text = "LESCO";
+        await expenses.SearchAsync();
+        Assert.Empty(expenses.Rows);
+        search.GetVisualDescendants().OfType<Button>().Single(button => button.Name == "PART_Clear").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => expenses.Rows.Count == 1);
+    }
+
+    /// <summary>Settings, Business: an email the page marks wrong is not saved, and the page says which box.</summary>
+    [AvaloniaFact]
+    public async Task A_wrong_shop_email_is_not_saved_and_the_page_names_the_box()
+    {
+        using Shop shop = await SignedInAsync();
+        var business = (TalroVia.Presentation.Setup.BusinessProfileSetupPageViewModel)shop.Open(NavigationDestination.SetupBusiness).DataContext!;
+        await business.LoadAsync();
+        business.Shop.Email.Text = "sales.cornermart.pk";
+        await business.SaveAsync();
+        Assert.Null(shop.Host.BusinessProfiles.Read()?.Email);
+        Assert.True(business.Shop.Email.Blocks);
+        Assert.Equal("Not saved: check Email and save again.", business.Shop.Status);
+    }
 }
