@@ -412,6 +412,8 @@ public sealed class ShopSettingsViewModel
         City.Text = saved.City;
         Province.Text = saved.Province;
         BranchCode.Text = branch?.Code ?? string.Empty;
+        // What is stored was judged when it was saved, so a mark left from a refused edit goes with that edit.
+        foreach (var field in new[] { Name, LegalName, Phone, Email, Website, Address, City, Province }) field.ClearMessage();
     }
 
     private void PutLogo(byte[]? bytes, string? mediaType, string? fileName)
