@@ -1870,4 +1870,51 @@ public sealed class ProductsStockTests
         Dispatcher.UIThread.RunJobs();
         Assert.Equal("Shan", page.Grid.ChoicePopover.Query);
     }
+
+    [AvaloniaFact]
+    public async Task A_label_design_saved_with_no_name_says_why_in_words()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.Labels.BarcodeDesignsPageView>(NavigationDestination.ProductsBarcodeDesigns);
+        var model = view.GetVisualDescendants().Select(each => (each as Control)?.DataContext).OfType<TalroVia.Presentation.Features.Labels.DesignsPageViewModel>().First();
+        await StartTests.Until(() => model.AllCards.Count > 0);
+        await model.EditAsync(model.AllCards[0]);
+        shop.Window.UpdateLayout();
+        var editor = view.GetVisualDescendants().OfType<TalroVia.Presentation.Features.Labels.DesignEditorView>().Single();
+        editor.GetVisualDescendants().OfType<TextBox>().Single(box => Avalonia.Automation.AutomationProperties.GetName(box) == model.Editor.NameBoxName).Text = " ";
+        Press(editor, model.Editor.SaveText);
+        shop.Window.UpdateLayout();
+        Assert.Contains(editor.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == "Enter a name.");
+    }
+
+    [AvaloniaFact]
+    public async Task Each_product_import_step_shows_its_words_once_and_the_result_its_whole_record_number()
+    {
+        using Shop shop = await OpenShopAsync();
+        string pictures = Directory.CreateDirectory(Path.Combine(shop.Folder, "pictures")).FullName;
+        File.WriteAllBytes(Path.Combine(pictures, "lassi.png"), Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.ProductsImportView>(NavigationDestination.ProductsImport);
+        var flow = Assert.IsType<TalroVia.Presentation.Features.Interchange.ProductsImportPageViewModel>(view.DataContext).Flow;
+        byte[] file = System.Text.Encoding.UTF8.GetBytes("name,price,picture\nMango Lassi 250ml,180,lassi.png\nSaunf Pack 50g,95,\n");
+        await flow.ChooseFileAsync("drinks.csv", () => Task.FromResult(file), pictures);
+        int Shown(string words)
+        {
+            shop.Window.UpdateLayout();
+            return view.GetVisualDescendants().OfType<TextBlock>().Count(text => text.IsEffectivelyVisible && text.Text == words);
+        }
+        foreach (Func<bool> ready in new Func<bool>[] { () => flow.ShowMatch, () => flow.ShowProducts, () => flow.NamesReady, () => flow.ShowCheck, () => flow.HasConfirm })
+        {
+            await StartTests.Until(() => flow.Wizard.CanGoNext, () => flow.NextDisabledReason);
+            flow.Wizard.NextCommand.Execute(null);
+            await StartTests.Until(ready, () => flow.NextDisabledReason);
+            if (flow.ShowNames)
+                Assert.Equal((0, 1), (Shown(flow.Words.NamesIntro), Shown(flow.Words.NamesNone)));
+        }
+        Assert.Equal(1, Shown("1 picture"));
+        flow.Wizard.NextCommand.Execute(null);
+        await StartTests.Until(() => flow.HasPictureResult, () => flow.OutcomeMessage);
+        Assert.Equal((1, 1), (Shown("Done"), Shown("Import another file")));
+        var number = view.GetVisualDescendants().OfType<TextBlock>().Single(text => text.IsEffectivelyVisible && text.Text == "IMP-0001");
+        Assert.True(Avalonia.VisualExtensions.TranslatePoint(number, new Avalonia.Point(number.Bounds.Width, 0), view)!.Value.X <= view.Bounds.Width - 8);
+    }
 }
