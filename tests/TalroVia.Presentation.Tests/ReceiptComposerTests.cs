@@ -134,4 +134,38 @@ public sealed class ReceiptComposerTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task You_saved_on_a_sale_receipt_counts_each_promotion_once()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            var piece = Unit.CreateBase("piece", 0);
+            // Each line's own discount, as the sale's receipt gets it, already holds its promotion.
+            var sale = new FinalisedDocumentReceipt(Guid.NewGuid(), NumberedDocumentType.Sale, "INV-000077", new DateOnly(2026, 12, 16),
+                DocumentTotals.Compute(Rs(516m), Rs(0m)),
+                [
+                    new("Mango Lassi 250ml", null, Quantity.FromDecimal(2m, piece), Rs(180m), Rs(306m), "", "", "", "",
+                        PromotionName: "Lassi Week", PromotionDiscount: Rs(-54m), OwnDiscount: Rs(54m)),
+                    new("Mint Chutney 200g", null, Quantity.FromDecimal(1m, piece), Rs(240m), Rs(210m), "", "", "", "",
+                        PromotionName: "Chutney Rs 30 off", PromotionDiscount: Rs(-30m), OwnDiscount: Rs(30m)),
+                ],
+                [])
+            { PromotionDiscount = Rs(-84m) };
+            ReceiptDocument receipt = Assert.IsType<SpoolingSaleReceipts>(host.SaleReceipts).Compose(sale);
+            List<string> paper = [.. ReceiptLayout.Compose(receipt, PrinterProfile.ForWidth(PaperWidth.Mm80)).Select(line => line.Text.Trim())];
+            Assert.EndsWith(" 84.00", paper.Single(line => line.StartsWith("You saved")));
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

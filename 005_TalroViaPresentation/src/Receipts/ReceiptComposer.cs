@@ -188,8 +188,8 @@ public static class ReceiptComposer
     }
 
     /// <summary>
-    /// What the customer saved on the document: every line's promotion and own discount, what its
-    /// MRP saving adds beyond them where that is shown, and the invoice and group discounts.
+    /// What the customer saved on the document: every line's own discount (which holds its promotion
+    /// and group discount), what its MRP saving adds beyond it where that is shown, and the invoice discount.
     /// </summary>
     public static Money SavedTotal(FinalisedDocumentReceipt document, bool showMrpSavings)
     {
@@ -198,11 +198,11 @@ public static class ReceiptComposer
         long saved = 0;
         foreach (var line in document.Lines)
         {
-            saved += Size(line.PromotionDiscount) + Size(line.OwnDiscount)
+            saved += Size(line.OwnDiscount)
                 + (showMrpSavings ? Size(line.ExtraSavingAmount) : 0);
         }
 
-        saved += Size(document.InvoiceDiscount) + Size(document.GroupDiscount);
+        saved += Size(document.InvoiceDiscount);
         return Money.FromScaledUnits(saved, currency);
 
         static long Size(Money? amount) => amount is { } money ? Math.Abs(money.ScaledUnits) : 0;
