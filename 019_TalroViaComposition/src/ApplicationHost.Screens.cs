@@ -267,6 +267,10 @@ public sealed partial class ApplicationHost : IDisposable
             var till = CurrentSalesScreen();
             if (till is not null)
             {
+                // The till lands without passing ComposeDestination, so the approval surfaces of the
+                // pages left behind are dropped here, as that does, and approvals open on the till.
+                cashScreen = null;
+                stockApprovals = null;
                 return till;
             }
         }

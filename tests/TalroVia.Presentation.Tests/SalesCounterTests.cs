@@ -2012,4 +2012,36 @@ public sealed class SalesCounterTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_voided_sale_chosen_for_a_return_is_refused_in_words_that_it_was_voided()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Cash");
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            window.UpdateLayout();
+            PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new SaleVoid(sale, "Wrong item", null), TestContext.Current.CancellationToken);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.IsReturnFlowOpen);
+            screen.ReturnFlow!.OpenSale(sale);
+            await screen.ReturnFlow.PendingWork;
+            Assert.Equal("This sale was voided, so it cannot be returned.", screen.ReturnFlow.Notice);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

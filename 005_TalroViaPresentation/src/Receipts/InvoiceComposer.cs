@@ -171,7 +171,7 @@ public static class InvoiceComposer
             AmountInWordsLabel = localiser.Text(InvoiceStringKeys.AmountInWords),
             AmountInWords = spellsTotal ? formatter.AmountInWords(document.Totals.Total) : null,
             Notices = Notices(localiser, document),
-            BarcodeValue = document.IsUnpaidBill ? null : document.BusinessNumber,
+            BarcodeValue = document.IsUnpaidBill ? string.Empty : document.BusinessNumber,
             Footer = localiser.Text(InvoiceStringKeys.Footer),
             PageCaption = localiser.Text(InvoiceStringKeys.Page),
         };

@@ -326,6 +326,7 @@ public sealed partial class ApprovalPromptView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         BindPath(passwordField, FormField.MessageProperty, "Refusal");
+        BindPath(passwordField, FormField.LabelProperty, "PasswordLabel");
         passwordStep.Children.Add(passwordField);
 
         PasswordEntry = new PasswordBox { Name = "PasswordEntry" };

@@ -223,6 +223,11 @@ public sealed partial class FindProductWindowView : UserControl
             case Key.Left when inSearch && model.CloseFamily():
                 e.Handled = true;
                 break;
+            case Key.Escape:
+                // Escape closes the finder, as its Close button does.
+                model.CloseWindow();
+                e.Handled = true;
+                break;
             case Key.Enter when inTextBox && !inPicker:
                 // A picker commits its own choice; a text box acts on the suggestion.
                 model.Enter();
