@@ -2044,4 +2044,121 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_supervisor_signing_in_after_a_stock_page_was_opened_is_asked_for_a_discounts_approval_on_the_till()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
+            var supervisor = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+                new NewUser { Username = "farhan", DisplayName = "Farhan" }, "7391".AsMemory());
+            host.UserRoles.Assign(supervisor.UserUid!.Value, ShippedRoles.SupervisorUid);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            // The owner leaves Stock adjustments open and locks; the supervisor signs in at the lock and lands on the till.
+            Assert.True(shell.NavigateTo(NavigationDestination.StockAdjustments));
+            await host.LockTerminalAsync();
+            SignInViewModel lockScreen = shell.LockScreen!;
+            lockScreen.SelectedUser = lockScreen.Users.Single(row => row.Uid == supervisor.UserUid.Value);
+            lockScreen.Pin = "7391";
+            Assert.Equal(AuthenticationVerdict.Authenticated, await lockScreen.SignInWithPinAsync());
+            SalesView till = Assert.IsType<SalesView>(window.FindControl<PageHost>("ContentRegion")!.Current);
+            SalesViewModel screen = (SalesViewModel)till.DataContext!;
+            window.UpdateLayout();
+            Enter(till, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
+            // Rs. 30 off Rs. 100 is over the supervisor's limit: the approval is asked on the till in front.
+            screen.DiscountField.Text = "30";
+            Task discounting = screen.PerformHighlightedDiscountChoiceAsync();
+            await StartTests.Until(() => screen.IsApprovalOpen);
+            screen.ApprovalPrompt!.Cancel();
+            await discounting;
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Escape_closes_Find_product_with_a_search_typed()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            screen.RequestCommand(SalesCommand.FindProduct);
+            await StartTests.Until(() => screen.IsFindProductOpen);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            window.KeyTextInput("Blue");
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await StartTests.Until(() => !screen.IsFindProductOpen);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_unpaid_bills_invoice_is_sent_as_a_file()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.PrintUnpaidBill);
+            await StartTests.Until(() => screen.UnpaidBill is not null);
+            screen.UnpaidBill!.NumberText = "+923001112233";
+            await screen.UnpaidBill.SendAsync(UnpaidBillDocument.Invoice);
+            Assert.True(screen.UnpaidBill.HasActed, string.Join(" ", screen.UnpaidBill.Outcomes.Select(line => line.Text)));
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task After_a_click_on_Print_the_bill_Escape_still_closes_the_unpaid_bill()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.PrintUnpaidBill);
+            await StartTests.Until(() => screen.UnpaidBill is not null);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            Button print = view.GetVisualDescendants().OfType<Button>()
+                .Single(each => each.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == screen.UnpaidBill!.PrintAgainLabel));
+            Avalonia.Point middle = Avalonia.VisualExtensions.TranslatePoint(print, new Avalonia.Point(print.Bounds.Width / 2, print.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(middle, MouseButton.Left);
+            window.MouseUp(middle, MouseButton.Left);
+            // With no printer the print is refused and the button stays greyed; the bill's keys still answer.
+            await StartTests.Until(() => screen.UnpaidBill!.Outcomes.Count == 1);
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Null(screen.UnpaidBill);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
