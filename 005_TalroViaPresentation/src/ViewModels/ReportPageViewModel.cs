@@ -142,7 +142,8 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
     /// <summary>The family of the report this tab shows.</summary>
     public ReportFamily Family => Definition.Family;
 
-    public string Name => services.Localiser.Text(ResourceKey.For(Definition.NameKey));
+    // The sheet's own title wins once made, so a variant such as Sales by brand is named as it is.
+    public string Name => sheet?.Title is { Length: > 0 } title ? title : services.Localiser.Text(ResourceKey.For(Definition.NameKey));
 
     /// <summary>The tab's flyout words.</summary>
     public ReportFrameText Text { get; }

@@ -502,15 +502,18 @@ internal static class SalesFamilySheets
             return cells;
         }
 
-        var rest = brand ? "reports.sales.row.all-other-brands" : "reports.sales.row.all-other-categories";
+        // A product with none reads "No brand"/"No category"; the store keys other items apart.
+        var rest = brand ? "products.form.brand-none" : "products.form.category-none";
         var rows = new List<ReportRow>();
         foreach (var row in report.Groups)
         {
-            rows.Add(new ReportRow(Cells(RestLabel(row, rest, text), row)));
+            rows.Add(new ReportRow(Cells(row.KeyUid == Sales.OtherItems.ReportKey ? text.Of("reports.sales.row.other-item-lines") : RestLabel(row, rest, text), row)));
         }
 
+        // The count names brands or categories, so the other items' group is not one of them.
+        var named = report.GroupsInWholeSet - (report.Groups.Any(row => row.KeyUid == Sales.OtherItems.ReportKey) ? 1 : 0);
         var totals = Cells(
-            Counted(text, brand ? "reports.sales.total.brands" : "reports.sales.total.categories", report.GroupsInWholeSet),
+            Counted(text, brand ? "reports.sales.total.brands" : "reports.sales.total.categories", named),
             total);
 
         var tiles = HeadlineTiles(total, text);
@@ -531,6 +534,7 @@ internal static class SalesFamilySheets
         // before the first recorded split, or that crosses a changeover, says so where sales show
         // under other.
         if ((report.SnapshotFrom is not { } snapshot || snapshot > report.Range.From)
+            && report.GroupedFromTodaysCatalogue
             && report.Groups.Any(row => string.IsNullOrEmpty(row.Label)))
         {
             notices.Add(ChangeoverNotice(report, brand, text));
@@ -540,6 +544,7 @@ internal static class SalesFamilySheets
         {
             Totals = new ReportRow(totals),
             Tiles = tiles,
+            Title = text.Of(brand ? "reports.sales.variant.brand" : definition.NameKey),
         };
     }
 

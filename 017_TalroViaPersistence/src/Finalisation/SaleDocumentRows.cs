@@ -179,10 +179,15 @@ internal static class SaleDocumentRows
               device_ordinal, invoice_discount_e4, serial_no, imei2, unit_factor, unit_facts_json,
               mrp_saving_e4, batch_no, warranty_months, warranty_json, group_discount_e4,
               group_price_source, promotion_uid, promotion_discount_e4, promotion_name, promotion_kind,
-              promotion_value_e4, promotion_ends_day, mrp_e4)
+              promotion_value_e4, promotion_ends_day, mrp_e4,
+              category_uid, category_name, brand_uid, brand_name)
             VALUES (?1, ?2, ?3, ?4, ?5, ?6, ?7, ?8, ?9, ?10, ?11, ?12, ?13, ?14, ?15, ?16, ?17, ?18, ?19,
               ?20, ?21, ?22, ?23, ?24, ?25, ?26, ?27, ?28, ?29, ?30, ?31, ?32, ?33, ?34, ?35, ?36, ?37,
-              ?38, ?39, ?40);
+              ?38, ?39, ?40,
+              (SELECT category_uid FROM product WHERE uid = ?4),
+              (SELECT coalesce(c.name, '') FROM product p LEFT JOIN category c ON c.uid = p.category_uid WHERE p.uid = ?4),
+              (SELECT brand_uid FROM product WHERE uid = ?4),
+              (SELECT coalesce(b.name, '') FROM product p LEFT JOIN brand b ON b.uid = p.brand_uid WHERE p.uid = ?4));
             """,
             statement =>
             {
