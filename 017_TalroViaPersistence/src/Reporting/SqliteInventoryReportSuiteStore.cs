@@ -624,9 +624,10 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
                     // pricedCost.
                     if (includeRetail && row.ScaledRetailPrice is { } price and > 0)
                     {
-                        // The retail value is the unit price times the quantity in base units. For
-                        // example, a price of 2.50 on 4 units gives 10.00.
-                        retail = Money.FromScaledUnits(price, currency).Multiply(quantity.ToDecimal());
+                        // The retail value is the unit price times the quantity in the product's own
+                        // unit: the base quantity over the unit's factor. For example, a price of 2.50
+                        // on 4 units gives 10.00, and 290.00 a dozen on 24 pieces gives 580.00.
+                        retail = Money.FromScaledUnits(price, currency).Multiply(quantity.ToDecimal() / row.FactorToBase);
                         retailValue += retail.Value;
                     }
                     else if (includeRetail)
@@ -792,7 +793,8 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
                    {(includeRetail ? "p.retail_price_e4" : "NULL")},
                    coalesce(sum(own.qty_delta_e6), 0),
                    {(includeCost ? "coalesce(sum(own.cost_effect_e4), 0)" : "0")},
-                   p.category_uid, coalesce(c.name, ''), coalesce(cp.name, '')
+                   p.category_uid, coalesce(c.name, ''), coalesce(cp.name, ''),
+                   u.factor_to_base
             FROM stock_ledger own
             JOIN product p ON p.uid = own.product_uid
             JOIN location l ON l.uid = own.location_uid
@@ -819,7 +821,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
             $"""
                 GROUP BY own.product_uid, own.location_uid, p.uid, p.name, l.uid, l.name,
                          bu.code, bu.decimal_places, p.retail_price_e4,
-                         p.category_uid, c.name, cp.name
+                         p.category_uid, c.name, cp.name, u.factor_to_base
                 HAVING coalesce(sum(own.qty_delta_e6), 0) <> 0
                 ORDER BY p.name, l.name, p.uid, l.uid
                 LIMIT ?{ceilingIndex};
@@ -850,7 +852,8 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
                         ? InventoryRead.Uid(statement, 9)
                         : null,
                     sqlite3_column_text(statement, 10).utf8_to_string() ?? string.Empty,
-                    sqlite3_column_text(statement, 11).utf8_to_string() ?? string.Empty);
+                    sqlite3_column_text(statement, 11).utf8_to_string() ?? string.Empty,
+                    sqlite3_column_int64(statement, 12));
             });
     }
 
@@ -1630,7 +1633,8 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
         long ScaledCost,
         Guid? CategoryUid,
         string CategoryName,
-        string ParentCategoryName);
+        string ParentCategoryName,
+        long FactorToBase);
 
     /// <summary>One category's running totals while the valuation rows are folded.</summary>
     private sealed class CategoryFold(string name, string parentName, Currency currency)
