@@ -1348,4 +1348,97 @@ public sealed class ReportsSetupTests
         tab.FiltersPanel.Apply();
         await StartTests.Until(() => tab.MoreCount == 1);
     }
+
+
+    /// <summary>Sells milk (Dairy, brand Nestle) at 290, rusk with no category or brand at 120 and an other item at 50,
+    /// then opens Sales by category.</summary>
+    private static async Task<ReportPageViewModel> SoldByCategoryAsync(Shop shop)
+    {
+        var host = shop.Host;
+        TalroVia.Core.Monetary.Money Rs(decimal amount) => TalroVia.Core.Monetary.Money.FromDecimal(amount, host.BaseCurrency);
+        Guid dairy = Guid.NewGuid(), nestle = Guid.NewGuid();
+        host.Categories.Add(new TalroVia.Domain.Catalog.Category(dairy, "Dairy", string.Empty, null, string.Empty, 0, null));
+        host.Brands.Add(new TalroVia.Domain.Catalog.Brand(nestle, "Nestle", string.Empty));
+        async Task<TalroVia.Domain.Sales.CartLineInput> Line(long id, string name, decimal price, Guid? category, Guid? brand)
+        {
+            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = name, UnitCode = "piece",
+                Price = Rs(price), Type = TalroVia.Domain.Catalog.ProductType.NonStocked, CategoryUid = category, BrandUid = brand })).Result.ProductUid;
+            return new() { Id = id, ProductUid = product, ProductName = name, UnitPrice = Rs(price), Quantity = TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(product)!.Value.BaseUnit) };
+        }
+        TalroVia.Domain.Sales.CartLineInput milk = await Line(1L, "Milk Pack", 290m, dairy, nestle), rusk = await Line(2L, "Rusk", 120m, null, null);
+        TalroVia.Domain.Sales.CartLineInput[] lines = [milk, rusk, rusk with { Id = 3L, ProductUid = Guid.Empty, ProductName = "Gift bag", UnitPrice = Rs(50m) }];
+        var cart = TalroVia.Domain.Sales.CartCalculator.Recalculate(lines, host.BaseCurrency, default, TalroVia.Core.Monetary.RoundOffPolicy.None, default, default);
+        var payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+        payment.Tender(payment.Totals.Total);
+        var sale = await host.SaleFinalisation.FinaliseAsync(new TalroVia.Application.Sales.SaleDraft
+        {
+            Lines = [.. lines.Select((line, index) => new TalroVia.Application.Sales.SaleDraftLine(line, cart.Lines[index], false))], Payment = payment.Confirm(string.Empty, Guid.Empty)!,
+            CartTotals = cart.Totals, LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+        }, host.Permissions.UserUid!.Value);
+        Assert.Equal(TalroVia.Application.Sales.SaleFinalisationVerdict.Completed, sale.Verdict);
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsSales).DataContext);
+        family.Select("rpt-sal-005");
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => tab.IsReady);
+        return tab;
+    }
+
+    /// <summary>Sales by category with the Category filter set to Dairy shows only the Dairy sale.</summary>
+    [AvaloniaFact]
+    public async Task The_category_filter_shows_that_category_s_sales()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        ReportPageViewModel tab = await SoldByCategoryAsync(shop);
+        tab.OpenFilters();
+        ReportFilterSpec category = tab.FiltersPanel.Groups.SelectMany(group => group.Filters).Single(spec => spec.Key == "category");
+        category.SelectedChoice = category.Choices.Single(choice => choice.Text == "Dairy");
+        tab.FiltersPanel.Apply();
+        await StartTests.Until(() => tab.IsReady && tab.Sheet!.Body.Count == 1, () => tab.State + " " + tab.Sheet?.Body.Count);
+        Assert.Equal(("Dairy", 290m), (tab.Sheet!.Body[0].Values[0].Text, tab.Sheet.Body[0].Values[2].Number));
+    }
+
+    /// <summary>Sales by brand names each row for what it holds, counts only real brands, and is titled Sales by brand.</summary>
+    [AvaloniaFact]
+    public async Task Sales_by_brand_names_its_rows_counts_its_brands_and_is_titled_by_brand()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        ReportPageViewModel tab = await SoldByCategoryAsync(shop);
+        tab.SelectedVariant = tab.VariantChips[1];
+        await StartTests.Until(() => tab.IsReady && tab.Sheet!.Title == "Sales by brand", () => tab.Sheet?.Title ?? "");
+        Assert.Equal(["Nestle", "No brand", "Other items"], tab.Sheet!.Body.Select(row => row.Values[0].Text));
+        Assert.Equal("Brands: 1", tab.Sheet.Totals!.Value.Values[0].Text);
+        Assert.StartsWith("Sales by brand", tab.Name);
+    }
+
+    /// <summary>A report page shows when its figures were made.</summary>
+    [AvaloniaFact]
+    public async Task A_report_page_says_when_its_figures_were_made()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Control page = shop.Open(NavigationDestination.ReportsFinancial);
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(Assert.IsType<ReportFamilyPageViewModel>(page.DataContext).Current);
+        await StartTests.Until(() => tab.IsReady && tab.MadeText.Length > 0);
+        page.UpdateLayout();
+        Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == tab.MadeText && text.Text.StartsWith("Figures made at"));
+    }
+
+
+    /// <summary>Stock value prices 24 eggs held in pieces at the dozen's price: two dozen at 360 are 720.</summary>
+    [AvaloniaFact]
+    public async Task Stock_value_at_selling_price_prices_pieces_held_by_the_dozen_s_price()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        var host = shop.Host;
+        Guid eggs = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Farm Eggs",
+            Price = TalroVia.Core.Monetary.Money.FromDecimal(360m, host.BaseCurrency), UnitCode = "dozen" })).Result.ProductUid;
+        await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(host.Locations.ListOf(host.BranchUid).First().Uid,
+            TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+            [new TalroVia.Domain.Inventory.AdjustmentLineRequest(eggs, TalroVia.Core.Quantities.Quantity.FromDecimal(24m, host.StockedProducts.Find(eggs)!.Value.BaseUnit))]));
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsStock).DataContext);
+        family.Select("rpt-inv-003");
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => tab.IsReady);
+        int retail = tab.Sheet!.Headings.Select(column => column.Heading).ToList().IndexOf("Value at selling price");
+        Assert.Equal(720m, tab.Sheet.Totals!.Value.Values[retail].Number);
+    }
 }
