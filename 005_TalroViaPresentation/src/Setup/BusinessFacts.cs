@@ -201,10 +201,12 @@ public sealed partial class BusinessFacts
         }
     }
 
-    public void Discard()
+    public void Discard(bool leaving = false)
     {
-        // Typed facts keep what was entered; only the baseline and choices are reread.
-        Reload(resetTypedFacts: false);
+        // Typed facts keep what was entered; only the baseline and choices are reread. A leave
+        // whose edits are discarded takes the stored text back too, so the page can be left.
+        if (leaving) foreach (var field in new[] { TaxNumber, SalesTaxNumber, DrugLicenceNumber, PharmacistName, PharmacistRegistrationNumber }) field.ClearMessage();
+        Reload(resetTypedFacts: leaving);
         Edited?.Invoke(this, EventArgs.Empty);
     }
 

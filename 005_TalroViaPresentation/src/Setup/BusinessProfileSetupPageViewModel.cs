@@ -785,7 +785,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
         Shop.Discard();
         Formats.DiscardPending();
         Rounding.Discard();
-        Facts.Discard();
+        Facts.Discard(leaving: IsLeaveBlocked);
         PagesInMenu?.Discard();
         SyncChoices();
         Notify(string.Empty);
