@@ -61,6 +61,8 @@ public sealed partial class PromotionsPageView : UserControl
     private void OnFinderCommitted(object sender, RoutedEventArgs e)
         => PromotionsPageViewModel.Observe(model.CommitFinderAsync());
 
+    private void OnClearStock(object sender, RoutedEventArgs e) => model.SelectedStock = null;
+
     private void OnRemoveProduct(object? sender, RoutedEventArgs e)
     {
         // The product id comes from the button's Tag. Marking the event handled keeps the click
