@@ -240,7 +240,13 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
         // page shortcuts never fire behind a dialog.
         if (model.IsEditorOpen)
         {
-            if (model.PageKeys.Matches(SalesCommand.PageSave, e))
+            // The page's save-and-add key saves and opens the next new category, as in the brand editor.
+            if (model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e))
+            {
+                e.Handled = true;
+                Observe(model.SaveCategoryAsync(another: true));
+            }
+            else if (model.PageKeys.Matches(SalesCommand.PageSave, e))
             {
                 e.Handled = true;
                 Observe(model.SaveCategoryAsync());

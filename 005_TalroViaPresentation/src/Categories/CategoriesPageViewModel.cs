@@ -339,7 +339,8 @@ public sealed class CategoriesPageViewModel : LocalisedViewModel, IKeyboardScree
         }
     }
 
-    public async Task SaveCategoryAsync()
+    /// <summary>Saves the category; <paramref name="another"/> opens the editor again, empty, for the next one.</summary>
+    public async Task SaveCategoryAsync(bool another = false)
     {
         if (!IsEditorOpen || IsBusy || actor() is not { } who)
         {
@@ -381,7 +382,8 @@ public sealed class CategoriesPageViewModel : LocalisedViewModel, IKeyboardScree
                 IsEditorOpen = false;
                 notifier.Info(Text(CategoriesPageStringKeys.SavedCategory, name));
                 await LoadAsync().ConfigureAwait(true);
-                FindFocusRequested?.Invoke(this, EventArgs.Empty);
+                if (another) BeginNewCategory();
+                else FindFocusRequested?.Invoke(this, EventArgs.Empty);
                 break;
             default:
                 EditorError = GroupError(done.Result.Verdict);

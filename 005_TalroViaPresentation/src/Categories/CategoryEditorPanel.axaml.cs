@@ -15,8 +15,8 @@ public sealed partial class CategoryEditorPanel : UserControl
    /// </summary>
    private CategoriesPageViewModel? Model => DataContext as CategoriesPageViewModel;
 
-   /// <summary>Puts the cursor in the name box when the editor opens.</summary>
-   public void FocusName() => NameBox.Focus();
+   /// <summary>Puts the cursor in the name box when the editor opens; posted, so the box is shown first.</summary>
+   public void FocusName() => Avalonia.Threading.Dispatcher.UIThread.Post(() => NameBox.Focus(), Avalonia.Threading.DispatcherPriority.Loaded);
 
    private void OnEditorCloseRequested(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
       => Model?.CloseEditor();

@@ -62,6 +62,9 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
         // ChangeGroupDialog.
         this.model = model;
         DataContext = model;
+        // The page takes the keyboard on a click on its blank area, so its keys answer there too.
+        Focusable = true;
+        Background = Brushes.Transparent;
 
         // The table, the visual tree and the model are subscribed here, once per page instance;
         // only the model subscription is undone on detach.
@@ -259,8 +262,7 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
     /// </remarks>
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
-        // Open for edit: persist from anywhere on the form (Escape is the
-        // cancel, by the layer).
+        // Open for edit: persist from anywhere on the form.
         if (model.PageKeys.Matches(SalesCommand.PageSave, e) && model.IsFormShowing)
         {
             // Save is checked before the dialog guard, so the checkout key still saves while a
@@ -284,6 +286,14 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
                 return;
             }
             if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None) e.Handled = model.Account?.DismissDialog() == true;
+            return;
+        }
+
+        // Escape is the form's cancel: it closes the drawer, asking first when something is typed.
+        if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && model.IsFormShowing)
+        {
+            model.RequestCloseForm();
+            e.Handled = true;
             return;
         }
 
@@ -358,6 +368,18 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
             EnsureHistoryView();
         }
 
+        // Back on the list from an account or a history, the keyboard returns to the row that
+        // opened it, or to the find box, so the page's keys answer again.
+        if (e.PropertyName is nameof(CustomersViewModel.IsListOpen) && model.IsListOpen)
+        {
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (opener is null || !ResultsTable.FocusItem(opener)) SearchBox.FocusInput();
+                opener = null;
+            },
+            DispatcherPriority.Background);
+        }
+
         if (e.PropertyName is "" or nameof(CustomersViewModel.IsFormShowing))
         {
             // Posted so the name field is focused after the drawer has finished changing mode; it
@@ -367,6 +389,11 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
                 if (model.Form.DrawerMode is DrawerMode.FullyRevealed)
                 {
                     CustomerName.FocusInput();
+                }
+                // A closed drawer hands the keyboard back to the find box, so the page's keys answer.
+                else if (!model.IsFormShowing && !IsKeyboardFocusWithin)
+                {
+                    SearchBox.FocusInput();
                 }
             },
             DispatcherPriority.Background);

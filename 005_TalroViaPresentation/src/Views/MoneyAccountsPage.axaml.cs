@@ -14,6 +14,10 @@ public partial class MoneyAccountsPage : UserControl
     public MoneyAccountsPage()
     {
         InitializeComponent();
+        // The page takes the keyboard when shown and on a click on its blank area, so its key answers.
+        Focusable = true;
+        Background = Avalonia.Media.Brushes.Transparent;
+        AttachedToVisualTree += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => { if (!IsKeyboardFocusWithin) Focus(); }, Avalonia.Threading.DispatcherPriority.Background);
         AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
     }
 
@@ -26,16 +30,27 @@ public partial class MoneyAccountsPage : UserControl
         {
             e.Handled = true;
             model.BeginAdd();
-            NewNameBox.Focus();
+            // Posted, so the name box is shown before it takes the keyboard.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => NewNameBox.Focus(), Avalonia.Threading.DispatcherPriority.Loaded);
         }
     }
 
     private void OnSaveAdd(object? sender, RoutedEventArgs e)
     {
-        if (Model is { } model) ViewTasks.Observe(model.SaveAddAsync());
+        if (Model is { } model) ViewTasks.Observe(AddAsync(model));
     }
 
-    private void OnCancelAdd(object? sender, RoutedEventArgs e) => Model?.CancelAdd();
+    // The form's buttons go with the form, so the page takes the keyboard back when it closes.
+    private async System.Threading.Tasks.Task AddAsync(MoneyAccountsPageViewModel model)
+    {
+        if (await model.SaveAddAsync()) Focus();
+    }
+
+    private void OnCancelAdd(object? sender, RoutedEventArgs e)
+    {
+        Model?.CancelAdd();
+        Focus();
+    }
 
     private void OnCreditClick(object? sender, RoutedEventArgs e)
     {
