@@ -275,4 +275,140 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    private static void Press(Avalonia.Controls.Window window, Avalonia.Input.Key key, Avalonia.Input.PhysicalKey physical, bool control = true)
+    {
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, key, control ? Avalonia.Input.RawInputModifiers.Control : Avalonia.Input.RawInputModifiers.None, physical, null);
+    }
+
+    private static Avalonia.Controls.Control ShownPage(ShellViewModel shell, Avalonia.Controls.Window window, Navigation.NavigationDestination destination)
+    {
+        shell.NavigateTo(destination);
+        window.UpdateLayout();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return Avalonia.Controls.ControlExtensions.FindControl<PageHost>(window, "ContentRegion")!.Current!;
+    }
+
+    [AvaloniaFact]
+    public async Task After_a_blank_click_ctrl_n_opens_the_drawer_and_escape_closes_it_while_empty()
+    {
+        var (window, _, customers, _, close) = await CustomersInWindowAsync();
+        try
+        {
+            Avalonia.Headless.HeadlessWindowExtensions.MouseDown(window, new Avalonia.Point(700, window.Bounds.Height - 60), Avalonia.Input.MouseButton.Left);
+            Avalonia.Headless.HeadlessWindowExtensions.MouseUp(window, new Avalonia.Point(700, window.Bounds.Height - 60), Avalonia.Input.MouseButton.Left);
+            Press(window, Avalonia.Input.Key.N, Avalonia.Input.PhysicalKey.N);
+            Assert.True(customers.IsFormShowing, "Ctrl+N after a blank click opened no drawer");
+            Press(window, Avalonia.Input.Key.Escape, Avalonia.Input.PhysicalKey.Escape, control: false);
+            Assert.False(customers.IsFormShowing, "Escape left the empty drawer open");
+            Press(window, Avalonia.Input.Key.N, Avalonia.Input.PhysicalKey.N);
+            Assert.True(customers.IsFormShowing, "Ctrl+N after the drawer closed opened nothing");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Back_from_a_customers_account_ctrl_n_opens_the_drawer()
+    {
+        var (window, _, customers, host, close) = await CustomersInWindowAsync();
+        try
+        {
+            await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(), new CustomerEdit { Name = "Imran Baig", Phone = "03217654321" });
+            await customers.LoadAsync();
+            await customers.OpenAsync(customers.Rows.Single(row => row.Name == "Imran Baig"));
+            window.UpdateLayout();
+            customers.Account!.Close();
+            window.UpdateLayout();
+            Press(window, Avalonia.Input.Key.N, Avalonia.Input.PhysicalKey.N);
+            Assert.True(customers.IsFormShowing, "Ctrl+N back from the account opened no drawer");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Money_accounts_answers_ctrl_n_as_soon_as_it_is_shown()
+    {
+        var (window, shell, _, _, close) = await CustomersInWindowAsync();
+        try
+        {
+            var accounts = (MoneyAccountsPageViewModel)ShownPage(shell, window, Navigation.NavigationDestination.MoneyAccounts).DataContext!;
+            Press(window, Avalonia.Input.Key.N, Avalonia.Input.PhysicalKey.N);
+            Assert.True(accounts.IsAdding, "Ctrl+N on the shown accounts page opened no form");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Ctrl_enter_in_new_category_saves_it_and_opens_the_next()
+    {
+        var (window, shell, _, _, close) = await CustomersInWindowAsync();
+        try
+        {
+            var categories = (Categories.CategoriesPageViewModel)ShownPage(shell, window, Navigation.NavigationDestination.ProductsCategories).DataContext!;
+            categories.BeginNewCategory();
+            categories.EditName = "Tea and coffee";
+            Press(window, Avalonia.Input.Key.Enter, Avalonia.Input.PhysicalKey.Enter);
+            await StartTests.Until(() => categories.Categories.Any(row => row.Name == "Tea and coffee") && categories.IsEditorOpen && categories.EditName.Length == 0,
+                () => "editor open " + categories.IsEditorOpen + " with '" + categories.EditName + "'");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Discard_changes_after_a_typed_ntn_leaves_the_business_page()
+    {
+        var (window, shell, _, _, close) = await CustomersInWindowAsync();
+        try
+        {
+            var business = (Setup.BusinessProfileSetupPageViewModel)ShownPage(shell, window, Navigation.NavigationDestination.SetupBusiness).DataContext!;
+            await business.LoadAsync();
+            business.Facts.TaxNumber.Text = "4172635-9";
+            Assert.IsType<Setup.BusinessProfileSetupPageViewModel>(ShownPage(shell, window, Navigation.NavigationDestination.SetupPointOfSale).DataContext);
+            business.DiscardAndLeave();
+            Assert.IsType<Setup.PointOfSalePageViewModel>(ShownPage(shell, window, Navigation.NavigationDestination.SetupPointOfSale).DataContext);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_promotion_finds_a_product_with_no_stock_by_name_through_its_stock_choice()
+    {
+        var (window, shell, _, host, close) = await CustomersInWindowAsync();
+        try
+        {
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+                { Name = "Shan Biryani Masala 50g", Price = Money.FromDecimal(165m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000777771" });
+            var page = ShownPage(shell, window, Navigation.NavigationDestination.ProductsPromotions);
+            var promotions = (Features.Promotions.PromotionsPageViewModel)page.DataContext!;
+            await promotions.LoadAsync();
+            promotions.StartNew();
+            promotions.NameText = "Masala Week";
+            promotions.ValueText = "15";
+            Assert.True(promotions.Wizard.Next());
+            var stock = Shown<Avalonia.Controls.ComboBox>(page).Single(box => Avalonia.Automation.AutomationProperties.GetName(box) == "Stock");
+            stock.SelectedItem = promotions.StockOptions.Single(option => Equals(option.Key, TalroVia.Application.Features.Promotions.PromotionStockFilter.OutOfStock));
+            promotions.FinderText = "Shan";
+            await StartTests.Until(() => promotions.FoundRows.Any(row => row.Name == "Shan Biryani Masala 50g"), () => promotions.FoundEmpty);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
