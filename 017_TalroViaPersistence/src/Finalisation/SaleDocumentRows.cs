@@ -168,7 +168,6 @@ internal static class SaleDocumentRows
     {
         var input = line.Input;
         var calculated = line.Calculated;
-        var baseUnit = productUnit?.BaseUnit ?? input.Quantity.Unit.BaseUnit;
         var promotion = input.Promotion;
         return new(
             """
@@ -194,9 +193,9 @@ internal static class SaleDocumentRows
                 CatalogRead.BindNullableUid(statement, 6, input.SerialUid);
                 raw.sqlite3_bind_text(statement, 7, input.ProductName);
                 raw.sqlite3_bind_text(statement, 8, input.Sku);
-                raw.sqlite3_bind_text(statement, 9, baseUnit.Code);
-                raw.sqlite3_bind_int(statement, 10, baseUnit.DecimalPlaces);
-                raw.sqlite3_bind_int64(statement, 11, input.Quantity.ToBase().ScaledUnits);
+                raw.sqlite3_bind_text(statement, 9, input.Quantity.Unit.Code);
+                raw.sqlite3_bind_int(statement, 10, input.Quantity.Unit.DecimalPlaces);
+                raw.sqlite3_bind_int64(statement, 11, input.Quantity.ScaledUnits);
                 raw.sqlite3_bind_int64(statement, 12, input.Quantity.ScaledUnits);
                 raw.sqlite3_bind_text(statement, 13, input.Quantity.Unit.Code);
                 raw.sqlite3_bind_int64(statement, 14, input.UnitPrice.ScaledUnits);
