@@ -116,7 +116,8 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                 MovementReason.SaleReturn,
                 StockSourceType.SaleReturn,
                 document.Uid,
-                UnitCost: goods.UnitCost,
+                // The restock's cost is per unit of its own quantity; the ledger takes it per base unit.
+                UnitCost: goods.UnitCost.Divide(goods.Quantity.Unit.FactorToBase, RoundingMode.HalfUp),
                 BatchUid: goods.BatchUid,
                 SerialUid: goods.SerialUid));
         }
