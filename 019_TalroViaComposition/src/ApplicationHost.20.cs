@@ -151,7 +151,7 @@ public sealed partial class ApplicationHost : IDisposable
                     line.ProductName,
                     null,
                     line.Quantity,
-                    line.UnitPrice,
+                    FinalisedReceiptLine.PriceOf(line.UnitPrice, line.Quantity, line.Net - line.Discount),
                     line.Net - line.Discount,
                     "", "", "", "", null, null, line.InPack, null, "", null, "", null, null,
                     null, null, null, null))

@@ -1296,7 +1296,15 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
             new PackCandidate(
                 Search.PackSearchWords.ForUnit(baseDefinition.Code, baseDefinition.Name,
                     baseDefinition.NameUrdu, baseDefinition.Abbreviation),
-                hit with { Pack = new PackRow(null, product.UnitCode, 1L, product.UnitCode) })
+                hit with
+                {
+                    Pack = new PackRow(null, product.UnitCode, 1L, product.UnitCode),
+                    // The root row counts its stock in the product's own unit (whole units, as the packs do).
+                    AvailableStock = inStock && baseUnit.FactorToBase > 1L
+                        ? Quantity.FromDecimal(decimal.Round(Math.Max(0m, stockRow.Available.ToBase().ToDecimal()) / baseUnit.FactorToBase,
+                            baseUnit.DecimalPlaces, MidpointRounding.ToZero), baseUnit)
+                        : hit.AvailableStock,
+                })
         ];
 
         var position = 0;
