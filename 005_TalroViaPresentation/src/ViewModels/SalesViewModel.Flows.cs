@@ -535,7 +535,11 @@ public sealed partial class SalesViewModel
         get => quantityAmountEntry;
         set
         {
-            quantityAmountEntry = value ?? string.Empty;
+            // The box groups an amount as it shows it ("1,050"); the amount is read without the grouping,
+            // and the box echoing back the amount just written leaves the typed quantity as it stands.
+            var text = (value ?? string.Empty).Replace(Formatter.Profile.GroupSeparator.ToString(), string.Empty, StringComparison.Ordinal);
+            if (string.Equals(text, quantityAmountEntry, StringComparison.Ordinal)) return;
+            quantityAmountEntry = text;
             RecomputeQuantityFromAmount();
             Notify(nameof(QuantityEntry));
         }
