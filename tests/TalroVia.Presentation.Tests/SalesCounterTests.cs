@@ -2161,4 +2161,191 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Makes a product of <paramref name="unit"/> with one pack of <paramref name="factor"/> of it, and posts <paramref name="opening"/> base units as opening stock.</summary>
+    private static async Task StockPackedAsync(ApplicationHost host, string name, string unit, decimal price, string pack, long factor, decimal packPrice, string opening)
+    {
+        new UnitSeeder(host.Units).Seed();
+        var created = await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = name, Price = Money.FromDecimal(price, host.BaseCurrency), UnitCode = unit, CostPrice = Money.FromDecimal(70m, host.BaseCurrency),
+        });
+        Guid product = created.Result.ProductUid;
+        host.PackLevels.Save([new PackLevel(Guid.NewGuid(), product, pack, factor, Money.FromDecimal(packPrice, host.BaseCurrency), null, true, true, false, false, false, 1)]);
+        var (shown, shell, stockWindow) = StartTests.OpenShell(host);
+        Assert.True(shell.NavigateTo(NavigationDestination.StockAdjustments));
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(Assert.Single(shown).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product)).QuantityText = opening;
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+        stockWindow.Close();
+    }
+
+    /// <summary>Types <paramref name="words"/> into the till's search and returns the row of the pack named <paramref name="pack"/>.</summary>
+    private static async Task<SearchResultViewModel> SearchRowAsync(SalesView view, SalesViewModel screen, Window window, string words, string pack)
+    {
+        view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+            .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+        window.KeyTextInput(words);
+        await StartTests.Until(() => screen.Picker.Results.Any(row => row.PackLabel == pack));
+        return screen.Picker.Results.First(row => row.PackLabel == pack);
+    }
+
+    /// <summary>Sells one box of 12 razors at the till and opens the return of that sale.</summary>
+    private static async Task<ReturnFlowViewModel> SellABoxAndOpenItsReturnAsync(SalesView view, SalesViewModel screen, Window window)
+    {
+        var box = await SearchRowAsync(view, screen, window, "Razor", "BOX");
+        window.UpdateLayout();
+        view.GetVisualDescendants().OfType<Button>().Single(each => each.Tag is Guid key && key == box.RowKey)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => screen.Lines.Count == 1);
+        return await PayByCardAndOpenItsReturnAsync(view, screen, window);
+    }
+
+    /// <summary>Pays the cart by card and opens the return of that sale.</summary>
+    private static async Task<ReturnFlowViewModel> PayByCardAndOpenItsReturnAsync(SalesView view, SalesViewModel screen, Window window)
+    {
+        screen.RequestCommand(SalesCommand.OpenPayment);
+        await StartTests.Until(() => screen.Payment is not null);
+        screen.Payment!.SelectMethod(screen.Payment.Methods.Single(each => each.Name == "Card").Uid);
+        window.UpdateLayout();
+        PaymentView paying = view.GetVisualDescendants().OfType<PaymentView>().Single();
+        paying.ApplyEntered();
+        paying.TakePayment();
+        await StartTests.Until(() => screen.IsCompletionOpen);
+        screen.RequestCommand(SalesCommand.NewSale);
+        await StartTests.Until(() => !screen.IsCompletionOpen);
+        screen.RequestCommand(SalesCommand.StartReturn);
+        await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+        ReturnFlowViewModel flow = screen.ReturnFlow!;
+        flow.OpenSale(flow.Receipts[0].Uid);
+        await StartTests.Until(() => flow.IsSelectStep);
+        return flow;
+    }
+
+    [AvaloniaFact]
+    public async Task A_box_sold_at_the_till_is_offered_back_as_one_box()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => StockPackedAsync(host, "Treet Razor", "piece", 90m, "box", 12, 1020m, "144"));
+        try
+        {
+            ReturnFlowViewModel flow = await SellABoxAndOpenItsReturnAsync(view, screen, window);
+            Assert.Equal("1 box left to return", flow.Lines[0].Detail);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_box_returned_from_a_till_sale_comes_back_at_the_boxs_cost()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(opened =>
+        {
+            host = opened;
+            return StockPackedAsync(opened, "Treet Razor", "piece", 90m, "box", 12, 1020m, "144");
+        });
+        try
+        {
+            ReturnFlowViewModel flow = await SellABoxAndOpenItsReturnAsync(view, screen, window);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(4); // changed mind: back on the shelf
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            // 144 pieces at 70 again: the box left at 12 × 70 and came back at the same.
+            Assert.Equal(Money.FromDecimal(10_080m, host!.BaseCurrency), host.StockPositions.ShopStockValue());
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_tills_search_counts_a_dozen_products_stock_in_dozens()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => StockPackedAsync(host, "Farm Eggs", "dozen", 360m, "carton", 10, 3300m, "360"));
+        try
+        {
+            Assert.Equal("30 in stock", (await SearchRowAsync(view, screen, window, "Eggs", "DOZEN")).StockText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_weight_worth_a_thousand_rupees_or_more_keeps_its_quantity_and_an_amount_typed_with_a_comma_is_read()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host =>
+        {
+            new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
+            return host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Sella Rice Loose", Price = Money.FromDecimal(420m, host.BaseCurrency), UnitCode = "kilogram", Barcode = "7770002" });
+        });
+        try
+        {
+            Enter(view, window, "7770002");
+            await StartTests.Until(() => screen.CaptureKind == CartCaptureKind.Quantity);
+            screen.QuantityAmountEntry = "1,260";
+            Assert.Equal("3.000", screen.QuantityEntry);
+            screen.QuantityEntry = "2.5";
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("2.5", screen.QuantityEntry);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Lines.Count == 1 && screen.CaptureKind == CartCaptureKind.None);
+            Assert.Equal("Rs. 1,050.00", screen.Lines[0].TotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_return_receipt_of_a_price_with_tax_in_it_prints_the_price_its_amount_is_made_of()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: async opened =>
+        {
+            host = opened;
+            await opened.ConfigurePrinter.InvokeAsync(opened.Permissions.BeginActionAs(), new TalroVia.Application.Printing.PrinterConfigurationRequest(
+                Guid.NewGuid(), "Counter", "127.0.0.1:9", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true));
+            await opened.ChangeTaxSetting.InvokeAsync(opened.Permissions.BeginActionAs(), new SettingChange(
+                SettingsCatalog.TaxRegistrationStatus.Id, SettingScope.Business, Guid.Empty, SettingValue.FromText("registered"), ConsequenceAccepted: true));
+            var group = await opened.EnsureSalesTaxGroup.InvokeAsync(opened.Permissions.BeginActionAs(), 18m);
+            await opened.Catalog.Create.InvokeAsync(opened.Permissions.BeginActionAs(), new NewProduct
+            {
+                Name = "Anex Kettle", Price = Money.FromDecimal(4500m, opened.BaseCurrency), UnitCode = "piece", Barcode = "7770003",
+                PriceIsTaxInclusive = true, TaxGroupUid = group.Result.GroupUid,
+            });
+        });
+        try
+        {
+            Enter(view, window, "7770003");
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            ReturnFlowViewModel flow = await PayByCardAndOpenItsReturnAsync(view, screen, window);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            await screen.Completion!.PerformAsync(CompletionDestination.Receipt, null);
+            var job = host!.PrintJobs.Pending().Single(each => each.BusinessNumber.StartsWith("RTN", StringComparison.Ordinal));
+            Assert.Matches(@"x 3,813\.56 +3,813\.56", System.Text.Encoding.Latin1.GetString(job.Payload.Span));
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
