@@ -55,6 +55,9 @@ public sealed partial class ApplicationHost : IDisposable
                 screen.SayStockRefusal(line.ProductName, result.AvailableQuantity,
                     result.RequiredQuantity, result.AvailableBreakdown);
                 break;
+            case CartOperationOutcome.RefusedBatchShort:
+                screen.SayStockRefusal(line.ProductName, result.AvailableQuantity, result.RequiredQuantity, batch: line.BatchNo);
+                break;
             case CartOperationOutcome.RefusedDeviceIsOne:
                 screen.SayDeviceIsOne(line.ProductName);
                 break;

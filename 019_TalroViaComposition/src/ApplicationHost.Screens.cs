@@ -313,7 +313,7 @@ public sealed partial class ApplicationHost : IDisposable
         var cart = new SalesCart(
             BaseCurrency,
             ((ILocaliser)InterfaceLanguages).Text(StringKeys.SalesCustomerWalkin),
-            RememberStockAdvisor(new StockOnHandCartAdvisor(StockOnHand)),
+            RememberStockAdvisor(new StockOnHandCartAdvisor(StockOnHand, BatchPositions, SellableLocationOrNone)),
             default(RoundingMode),
             roundOff.Policy,
             NegativeStockPolicyNow);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using TalroVia.Application.Catalog;
+using TalroVia.Application.Inventory;
 using TalroVia.Application.Sales;
 using TalroVia.Core.Quantities;
 
@@ -15,12 +16,20 @@ namespace TalroVia.Composition;
 public sealed class StockOnHandCartAdvisor : ICartStockAdvisor
 {
     private readonly IStockOnHandQuery stock;
+    private readonly IBatchPositionQuery? lots;
+    private readonly Func<Guid?>? sellFrom;
     private readonly Dictionary<(Guid ProductUid, Unit Unit), Quantity?> known = new();
 
-    public StockOnHandCartAdvisor(IStockOnHandQuery stock)
+    public StockOnHandCartAdvisor(IStockOnHandQuery stock, IBatchPositionQuery? lots = null, Func<Guid?>? sellFrom = null)
     {
         this.stock = stock ?? throw new ArgumentNullException(nameof(stock));
+        this.lots = lots;
+        this.sellFrom = sellFrom;
     }
+
+    /// <summary>What the batch holds at the place the till sells from, read afresh each time.</summary>
+    public Quantity? AvailableInLot(Guid batchUid, Unit unit)
+        => lots is not null && sellFrom?.Invoke() is { } place ? lots.At(batchUid, place, unit.BaseUnit) : null;
 
     public Quantity? Available(Guid productUid, Unit unit)
     {

@@ -1917,4 +1917,103 @@ public sealed class ProductsStockTests
         var number = view.GetVisualDescendants().OfType<TextBlock>().Single(text => text.IsEffectivelyVisible && text.Text == "IMP-0001");
         Assert.True(Avalonia.VisualExtensions.TranslatePoint(number, new Avalonia.Point(number.Bounds.Width, 0), view)!.Value.X <= view.Bounds.Width - 8);
     }
+
+    /// <summary>Haleeb Cheese Slices, which tracks batches and expiry dates.</summary>
+    private static async Task<Guid> AddCheeseAsync(Shop shop) => (await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+    {
+        Name = "Haleeb Cheese Slices 200g", Price = Money.FromDecimal(640m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000222336", BatchTracked = true, ExpiryTracked = true,
+    })).Result.ProductUid;
+
+    [AvaloniaFact]
+    public async Task A_delivery_of_a_batch_tracked_product_with_no_batch_number_is_refused_on_its_line()
+    {
+        using Shop shop = await OpenShopAsync();
+        var supplier = await shop.Host.Procurement.Administration.Save.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+            Guid.Empty, string.Empty, "Lahore Dairy Traders", null, null, null, "04235551234", null, null, null, null, null, 0, 0, null));
+        Guid cheese = await AddCheeseAsync(shop);
+        var receipts = Assert.IsType<TalroVia.Presentation.Purchases.GoodsReceivedPageViewModel>(
+            shop.Open<TalroVia.Presentation.Purchases.GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts).DataContext);
+        var editor = await receipts.BeginNewAsync(supplier.Result.SupplierUid);
+        await editor.AddProductAsync(cheese);
+        (editor.Lines[0].ExpiryDate, editor.Lines[0].Quantity.Text, editor.Lines[0].Cost.Text) = (new DateOnly(2027, 3, 15), "10", "470");
+        await editor.SaveAsync();
+        while (receipts.Editor is { IsCostDialogOpen: true } asked)
+            await asked.AnswerCostAsync();
+        await StartTests.Until(() => editor.Lines[0].Problem.Length > 0);
+        Assert.Equal("Enter the batch of Haleeb Cheese Slices 200g.", editor.Lines[0].Problem);
+        Assert.False(receipts.IsDocument);
+    }
+
+    [AvaloniaFact]
+    public async Task A_till_line_raised_past_what_its_batch_holds_is_refused_in_words()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        Guid cheese = await AddCheeseAsync(shop), lot = Guid.NewGuid();
+        ((IBatchWriter)shop.Host.BatchRecords).Add(new Batch(lot, cheese, "HC-101", null, new DateOnly(2027, 3, 15), null, null, null, null, BatchState.Active));
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(cheese));
+        line.QuantityText = "1";
+        line.ChooseBatch(lot);
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+
+        shop.Shell.NavigateTo(NavigationDestination.Customers);
+        var till = Assert.IsType<SalesViewModel>(shop.Open<TalroVia.Presentation.Sales.SalesView>(NavigationDestination.Sales).DataContext);
+        var said = new List<string>();
+        till.ToastRaised += (_, toast) => said.Add(toast.Text);
+        till.EntryText = "8964000222336";
+        till.Submit();
+        await StartTests.Until(() => till.IsBatchChoiceOpen);
+        till.ChooseBatch(lot);
+        await StartTests.Until(() => till.Lines.Count == 1);
+        till.RequestCommand(TalroVia.Application.Sales.SalesCommand.IncreaseQuantity);
+        await StartTests.Until(() => said.Count > 0, () => "nothing said; quantity " + till.Lines[0].QuantityText);
+        Assert.Equal("Batch HC-101 of Haleeb Cheese Slices 200g holds only 1 piece, and this line needs 2 piece. Sell the rest on a line from another batch.", said[^1]);
+    }
+
+    [AvaloniaFact]
+    public async Task An_unknown_serial_typed_at_the_till_is_refused_in_words_and_stays_in_its_box()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        var kettle = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Anex Electric Kettle AG-4041", Price = Money.FromDecimal(4500m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8961000200017",
+            SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode,
+        });
+        var intake = await shop.Host.Serials.Register.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new SerialIntake(Guid.NewGuid(),
+            shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid,
+            [new DeviceIntakeRow(kettle.Result.ProductUid, [new DeviceCode("AX4041-0001", DeviceCodeKind.SerialNumber)], DeviceCondition.NewSealed)], Reason: MovementReason.OpeningStock));
+        Assert.True(intake.Result!.Registered, intake.Result.Verdict.ToString());
+
+        shop.Shell.NavigateTo(NavigationDestination.Customers);
+        var till = Assert.IsType<SalesViewModel>(shop.Open<TalroVia.Presentation.Sales.SalesView>(NavigationDestination.Sales).DataContext);
+        var said = new List<string>();
+        till.ToastRaised += (_, toast) => said.Add(toast.Text);
+        till.EntryText = "8961000200017";
+        till.Submit();
+        await StartTests.Until(() => till.IsSerialDialogOpen);
+        till.SerialDialogCode = "AX4041-9999";
+        till.ChooseSerialFromDialog();
+        Assert.Equal(("This serial number is not registered.", "AX4041-9999", true), (said.LastOrDefault(), till.SerialDialogCode, till.IsSerialDialogOpen));
+    }
+
+    [AvaloniaFact]
+    public async Task A_variant_price_that_is_not_a_number_names_its_row_and_keeps_what_was_typed()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Tang Drink Sachet");
+        var (view, page, _) = await VariantsTabAsync(shop, product, ("Flavour", ["Orange", "Mango"]));
+        var mango = page.VariantGrid!.Rows.Single(row => row.Name.EndsWith("Mango"));
+        (mango.Price, mango.Cost) = ("6a5", "48");
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Shell.Toasts.Entries.Any(toast => toast.Text.StartsWith(mango.Name + ": Type the price")),
+            () => string.Join("|", shop.Shell.Toasts.Entries.Select(toast => toast.Text)));
+        await page.VariantGridReady;
+        var shown = page.VariantGrid.Rows.Single(row => row.Uid == mango.Uid);
+        Assert.Equal(("6a5", "48"), (shown.Price, shown.Cost));
+    }
 }

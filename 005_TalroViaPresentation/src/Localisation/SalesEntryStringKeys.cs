@@ -67,6 +67,8 @@ public static class SalesEntryStringKeys
         ResourceKey.For("sales.stock_refused.short");
     public static readonly ResourceKey StockRefusedUnknown =
         ResourceKey.For("sales.stock_refused.unknown");
+    public static readonly ResourceKey StockRefusedBatch =
+        ResourceKey.For("sales.stock_refused.batch");
 
     // -------------------------------------------------------------------------
     // The price capture: the price of a product set by the cashier as it is

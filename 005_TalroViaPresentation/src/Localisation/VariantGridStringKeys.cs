@@ -47,6 +47,9 @@ public static class VariantGridStringKeys
     /// <summary>"{Saved} of {Total} saved ({Failed} did not)" - the message a save leaves after part of it landed and part did not (S-293).</summary>
     public static readonly ResourceKey PartlySaved = ResourceKey.For("products.variants.grid.partly-saved");
 
+    /// <summary>A row's box that does not read as a figure: the row is named with the box's own refusal, and nothing is saved.</summary>
+    public static readonly ResourceKey Unreadable = ResourceKey.For("products.variants.grid.unreadable");
+
     /// <summary>"The matrix needs a product first" - the matrix dialog's own empty state when there is no product yet to describe variants for (S-293).</summary>
     public static readonly ResourceKey MatrixNoProduct = ResourceKey.For("products.variants.matrix.no-product");
 

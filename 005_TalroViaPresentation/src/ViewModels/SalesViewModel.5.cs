@@ -618,13 +618,19 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     }
 
     /// <summary>Say the stock refusal: in pack words when the levels are known, otherwise with plain figures.</summary>
-    public void SayStockRefusal(string product, Quantity? available, Quantity? required, PackBreakdownResult? levels = null)
+    public void SayStockRefusal(string product, Quantity? available, Quantity? required, PackBreakdownResult? levels = null, string? batch = null)
     {
         ArgumentNullException.ThrowIfNull(product);
         string text;
         // Pack wording needs the levels and both quantities; without levels the plain figures are
-        // used.
-        if (levels is not null && required is { } wanted && available is { } inStock)
+        // used. A line short in its chosen batch names that batch.
+        if (!string.IsNullOrEmpty(batch) && available is { } inBatch && required is { } taken)
+        {
+            text = Localiser.Text(
+                SalesEntryStringKeys.StockRefusedBatch,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["product"] = product, ["batch"] = batch, ["available"] = QuantityOrEmpty(inBatch), ["need"] = QuantityOrEmpty(taken) });
+        }
+        else if (levels is not null && required is { } wanted && available is { } inStock)
         {
             text = PackWords.Refusal(wanted, inStock, levels);
         }

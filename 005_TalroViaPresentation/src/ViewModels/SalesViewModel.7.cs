@@ -432,6 +432,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             LinePricingVerdict.QuantityNotOnLabel => SalesRefusedRowStringKeys.ToastLabelQuantity,
             LinePricingVerdict.PrecisionRefused => SalesRefusedRowStringKeys.ToastQuantity,
             LinePricingVerdict.NoSellableVariant => SalesRefusedRowStringKeys.ToastNoVariant,
+            LinePricingVerdict.SerialNotRegistered => SalesEntryStringKeys.SerialNotRegistered,
 
             _ => null as ResourceKey?,
         };

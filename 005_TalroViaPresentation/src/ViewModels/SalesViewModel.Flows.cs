@@ -447,13 +447,17 @@ public sealed partial class SalesViewModel
         ClearRefusedRowsAnswered(outcome);
         SayEntryRefusal(lastEntryFeedback);
         if (outcome == ProductEntryOutcome.Added || refused) entryText = string.Empty;
-        SerialDialogCode = string.Empty;
-        SerialSecondImeiDraft = string.Empty;
+        // An unknown code keeps the capture open with what was typed, so the cashier can correct it there.
+        if (lastEntryFeedback.PricingRefusal != LinePricingVerdict.SerialNotRegistered)
+        {
+            SerialDialogCode = string.Empty;
+            SerialSecondImeiDraft = string.Empty;
+        }
         SelectedSerialDialogIndex = 0;
         SyncCounterPrompts();
         ReportEntry(outcome);
         Refresh();
-        RequestEntryFocus();
+        if (!IsSerialDialogOpen) RequestEntryFocus();
         return outcome;
     }
 

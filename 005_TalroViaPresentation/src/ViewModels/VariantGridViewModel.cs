@@ -46,6 +46,7 @@ public sealed class VariantGridViewModel : LocalisedViewModel
     private VariantTabWords? words;
     private Guid? parent;
     private bool showing;
+    private (Guid Parent, VariantGridRowViewModel[] Rows)? kept;
 
     public VariantGridViewModel(
         ILocaliser localiser,
@@ -296,8 +297,17 @@ public sealed class VariantGridViewModel : LocalisedViewModel
         {
             if (!TryEdit(row, out var edit))
             {
-                Status = localiser.Text(VariantGridStringKeys.PartlySaved);
+                // Nothing is saved: the row and the box that does not read are named, and the typed rows
+                // outlive the reload that follows.
+                var currency = formatter.Profile.Currency;
+                var problem = !TryMoney(row.Price, currency, out _) ? ProductsStringKeys.RefusedPriceUnreadable
+                    : !TryMoney(row.Cost, currency, out _) ? ProductsStringKeys.RefusedCostUnreadable
+                    : !TryMoney(row.MinPrice, currency, out _) ? ProductsStringKeys.RefusedMinPriceUnreadable
+                    : ProductsStringKeys.RefusedLevelUnreadable;
+                Status = localiser.Text(VariantGridStringKeys.Unreadable, new Dictionary<string, string>(StringComparer.Ordinal)
+                    { ["name"] = row.Name, ["problem"] = localiser.Text(problem) });
                 Notify(nameof(Status));
+                kept = (parentUid, [.. Rows.Where(typed => typed.HasChanged)]);
                 LastVerdict = GuardVerdict.Executed;
                 LastResult = new VariantGridOutcome(0, 0, [], [new VariantGridRefusal(row.Uid, row.Name, VariantGridRefusalReason.UnknownProduct)]);
                 return;
@@ -332,6 +342,7 @@ public sealed class VariantGridViewModel : LocalisedViewModel
         Notify(nameof(Status));
         // Saved rows take their new figures as loaded; refused ones keep what was typed.
         var refused = outcome.Result.Refusals.Select(refusal => refusal.ProductUid).ToHashSet();
+        kept = (parentUid, [.. Rows.Where(row => refused.Contains(row.Uid))]);
         foreach (var row in Rows.Where(row => row.HasChanged && !refused.Contains(row.Uid)))
         {
             row.LoadedPrice = row.Price;
@@ -447,6 +458,8 @@ public sealed class VariantGridViewModel : LocalisedViewModel
     {
         parent = parentUid;
         staged.Clear();
+        var typed = kept is { } refusedBefore && refusedBefore.Parent == parentUid ? refusedBefore.Rows : [];
+        kept = null;
         Rows.Clear();
         // Filling a row is not an edit, so the rows' change callbacks stay quiet while they load.
         showing = true;
@@ -478,6 +491,12 @@ public sealed class VariantGridViewModel : LocalisedViewModel
             }
 
             row.LoadedLevelCells = row.LevelCells;
+            if (typed.FirstOrDefault(each => each.Uid == variant.Uid) is { } refusedRow)
+            {
+                (row.Price, row.Cost, row.MinPrice, row.Sku) = (refusedRow.Price, refusedRow.Cost, refusedRow.MinPrice, refusedRow.Sku);
+                (row.Minimum, row.ReorderPoint, row.ReorderQuantity) = (refusedRow.Minimum, refusedRow.ReorderPoint, refusedRow.ReorderQuantity);
+            }
+
             if (words is not null)
             {
                 row.SetWords(words);

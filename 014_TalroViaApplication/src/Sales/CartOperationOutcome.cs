@@ -54,4 +54,10 @@ public enum CartOperationOutcome
     /// The requested price is under the product's minimum price for the chosen packing.
     /// </summary>
     RefusedBelowMinimumPrice = 21,
+
+    /// <summary>
+    /// The quantity is more than the line's chosen batch holds: a line draws on its one batch, and a batch
+    /// never goes below zero, whatever the stock policy.
+    /// </summary>
+    RefusedBatchShort = 22,
 }

@@ -18,4 +18,7 @@ public interface ICartStockAdvisor
     /// which reads exactly like not knowing.
     /// </summary>
     Quantity? Available(Guid productUid, Unit unit);
+
+    /// <summary>What one batch holds where the till sells from, in the unit's base unit; null when not known.</summary>
+    Quantity? AvailableInLot(Guid batchUid, Unit unit) => null;
 }

@@ -236,6 +236,11 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
         // Merge with an existing line only when asked and only when the immutable slice agrees.
         var mergeIndex = merge ? FindMergeTarget(candidateInput) : -1;
 
+        if (request.AffectsStock && LotShort(request.BatchUid, request.Quantity, -1) is { } lotShort)
+        {
+            return new CartOperationResult(CartOperationOutcome.RefusedBatchShort, 0, 0, lotShort.Held, lotShort.Wanted);
+        }
+
         NegativeStockDecision decision;
         try
         {
@@ -464,6 +469,11 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
         if (before.SerialUid is not null && !CartLineInput.IsOneDevicePiece(requested))
         {
             return new CartOperationResult(CartOperationOutcome.RefusedDeviceIsOne, lineId, unit.DecimalPlaces, null, null);
+        }
+
+        if (LotShort(before.BatchUid, requested, index) is { } lotShort)
+        {
+            return new CartOperationResult(CartOperationOutcome.RefusedBatchShort, lineId, unit.DecimalPlaces, lotShort.Held, lotShort.Wanted);
         }
 
         // A line with no catalogue product has no stock figure, so it is never judged short.
@@ -1768,13 +1778,30 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
             or CartOperationOutcome.RefusedQuantityRange
             or CartOperationOutcome.RefusedDeviceIsOne => CartEntryVerdict.RefusedQuantity,
         CartOperationOutcome.RefusedNotCalculable => CartEntryVerdict.RefusedNotCalculable,
-        CartOperationOutcome.RefusedNegativeStock => CartEntryVerdict.RefusedNegativeStock,
+        CartOperationOutcome.RefusedNegativeStock or CartOperationOutcome.RefusedBatchShort => CartEntryVerdict.RefusedNegativeStock,
         CartOperationOutcome.RefusedNeedsApproval => CartEntryVerdict.RefusedNeedsApproval,
         CartOperationOutcome.RefusedSerialInCart => CartEntryVerdict.RefusedSerialInCart,
         _ => throw new ArgumentOutOfRangeException(nameof(outcome), outcome,
             "An add returned an outcome the entry contract cannot name. Adding a member to CartEntryVerdict is the fix; " +
             "mapping it onto Unavailable would tell a cashier with an open cart that there is no cart."),
     };
+
+    /// <summary>
+    /// What the chosen batch holds and what the cart would take of it, when that is more: a line draws on its one
+    /// batch and a batch never goes below zero (INV-BAT-006), whatever the stock policy. The line at
+    /// <paramref name="replacing"/> is counted at <paramref name="quantity"/>.
+    /// </summary>
+    private (Quantity Held, Quantity Wanted)? LotShort(Guid? batchUid, Quantity quantity, int replacing)
+    {
+        if (batchUid is not { } lot || stock.AvailableInLot(lot, quantity.Unit) is not { } held)
+        {
+            return null;
+        }
+
+        var wanted = quantity.ToBase().ScaledUnits + inputs.Where((line, at) => at != replacing && line.BatchUid == lot)
+            .Sum(line => line.Quantity.ToBase().ScaledUnits);
+        return wanted > held.ScaledUnits ? (held, Quantity.FromScaledUnits(wanted, held.Unit)) : null;
+    }
 
     /// <summary>The stock verdict for an add, judged on everything of the product the cart would then hold.</summary>
     private NegativeStockDecision DecideNegativeStock(CartAddRequest request, Quantity? available)

@@ -144,6 +144,7 @@ public sealed class StockLedgerWriter
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentNullException.ThrowIfNull(prepared);
         var running = new Dictionary<(Guid Product, Guid Location), StockValuation>();
+        var lots = new Dictionary<(Guid Lot, Guid Location), long>();
         var rows = new List<FinalisationRow>();
         var entries = new List<StockLedgerEntry>();
         var indexes = new List<int>();
@@ -186,6 +187,16 @@ public sealed class StockLedgerWriter
             }));
             if (entry.BatchUid is { } lot)
             {
+                // A batch never goes below zero (INV-BAT-006): a take beyond what the lot holds at its place
+                // aborts the whole write, as the CHECK on batch_position did.
+                var inLot = (lots.TryGetValue((lot, entry.LocationUid), out var held) ? held : ReadLot(connection, lot, entry.LocationUid))
+                    + entry.QuantityDelta.ScaledUnits;
+                if (inLot < 0 && entry.QuantityDelta.ScaledUnits < 0)
+                {
+                    throw new InvalidOperationException("A stock movement would take a batch below zero.");
+                }
+
+                lots[(lot, entry.LocationUid)] = inLot;
                 rows.Add(new FinalisationRow(BatchPositionSql, statement =>
                 {
                     SecurityRowStamp.BindUid(statement, 1, lot);
@@ -312,6 +323,19 @@ public sealed class StockLedgerWriter
         return rows.Count == 0
             ? StockValuation.Empty(baseUnit, currency)
             : StockValuation.FromStored(rows[0].Item1, rows[0].Item2, baseUnit, currency);
+    }
+
+    private static long ReadLot(DatastoreConnection connection, Guid lotUid, Guid locationUid)
+    {
+        var rows = CatalogRead.Many(connection,
+            "SELECT qty_e6 FROM batch_position WHERE batch_uid = ?1 AND location_uid = ?2;",
+            statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, lotUid);
+                SecurityRowStamp.BindUid(statement, 2, locationUid);
+            },
+            statement => raw.sqlite3_column_int64(statement, 0));
+        return rows.Count == 0 ? 0 : rows[0];
     }
 
     private FinalisationRow LedgerRow(StockLedgerEntry entry, StockMovementInstant instant)

@@ -133,7 +133,9 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
 
             if (Refusal(line, product, request.DevicesOf(index), requireLotAndExpiry()) is { } refused)
             {
-                return GoodsReceiptOutcome.Refused(refused, currency, index);
+                return refused == GoodsReceiptVerdict.LotOrExpiryRequired
+                    ? GoodsReceiptOutcome.RefusedForTracking(currency, [Finding(index, line, product, requireLotAndExpiry())])
+                    : GoodsReceiptOutcome.Refused(refused, currency, index);
             }
 
             carriesDevices |= request.DevicesOf(index) is not null;
@@ -436,14 +438,22 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
             return GoodsReceiptVerdict.DevicesNotPermitted;
         }
 
-        if (product.TracksConsignments && requireLotAndExpiry
+        // A batch-tracked product never holds stock in no batch (a batch of it needs a number, and its
+        // sale names one), so its line needs a number whatever the owner's setting says.
+        if ((product.TracksConsignments && requireLotAndExpiry
             && (string.IsNullOrWhiteSpace(line.BatchNo) || (product.ExpiryTracked && line.ExpiresOn is null)))
+            || (product.BatchTracked && string.IsNullOrWhiteSpace(line.BatchNo)))
         {
             return GoodsReceiptVerdict.LotOrExpiryRequired;
         }
 
         return null;
     }
+
+    // The finding that names what a line refused over its lot or expiry lacks.
+    internal static LotExpiryFinding Finding(int index, GoodsReceiptLine line, StockedProduct product, bool requireLotAndExpiry)
+        => new(index, string.IsNullOrWhiteSpace(line.BatchNo),
+            requireLotAndExpiry && product.ExpiryTracked && line.ExpiresOn is null);
 
     // Whether the receipt fits the order it names: same supplier, still open, its lines on the
     // order, and no line received beyond the tolerance.

@@ -130,7 +130,8 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
 
             if (GoodsReceiptService.Refusal(receiptLines[index], product, request.DevicesOf(index), requireLotAndExpiry()) is { } refusal)
             {
-                return PurchaseOutcome.Refused(Verdict(refusal), currency, refusedLine: index);
+                return PurchaseOutcome.Refused(Verdict(refusal), currency, refusal == GoodsReceiptVerdict.LotOrExpiryRequired
+                    ? [GoodsReceiptService.Finding(index, receiptLines[index], product, requireLotAndExpiry())] : null, index);
             }
 
             stocked.Add(product);
