@@ -160,10 +160,10 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
         if(group.Refusal != TaxRefusal.None)
         {
             lastGuardVerdict = GuardVerdict.Executed;
-            lastVerdict = CatalogEditVerdict.UnknownClassification;
+            lastVerdict = TaxUnreadable;
             SelectTabOwningTheRefusal();
             Refresh();
-            return CatalogEditVerdict.UnknownClassification;
+            return TaxUnreadable;
         }
 
         // A code still in the barcode box is staged, or one issued, before anything is written.

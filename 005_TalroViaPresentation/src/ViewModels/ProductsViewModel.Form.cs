@@ -35,6 +35,7 @@ public sealed partial class ProductsViewModel
     private const CatalogEditVerdict LevelUnreadable = (CatalogEditVerdict)1006;
     private const CatalogEditVerdict ExpiryUnreadable = (CatalogEditVerdict)1007;
     private const CatalogEditVerdict PacksUnsavable = (CatalogEditVerdict)1008;
+    private const CatalogEditVerdict TaxUnreadable = (CatalogEditVerdict)1009;
 
     /// <summary>The guard refused the write: no permission, not the main computer, or licence locked.</summary>
     private const CatalogEditVerdict GuardRefused = (CatalogEditVerdict)1000;

@@ -469,8 +469,14 @@ public sealed partial class ProductsViewModel
         return refusal;
     }
 
-    private static ResourceKey RefusalKey(CatalogEditVerdict verdict) => verdict switch
+    private ResourceKey RefusalKey(CatalogEditVerdict verdict) => verdict switch
     {
+        TaxUnreadable => taxRefusal switch
+        {
+            TaxRefusal.NotPermitted => ProductsPageStringKeys.PricingTaxNotPermitted,
+            TaxRefusal.Unavailable => ProductsPageStringKeys.PricingTaxUnavailable,
+            _ => ProductsPageStringKeys.PricingTaxInvalid,
+        },
         PriceUnreadable => ProductsStringKeys.RefusedPriceUnreadable,
         CostUnreadable => ProductsStringKeys.RefusedCostUnreadable,
         MarkupUnreadable => ProductsStringKeys.RefusedMarkupUnreadable,
@@ -505,7 +511,7 @@ public sealed partial class ProductsViewModel
         {
             PriceUnreadable or CostUnreadable or MarkupUnreadable or MinPriceUnreadable or MrpUnreadable
                 or CatalogEditVerdict.PriceNegative or CatalogEditVerdict.PriceBelowMinimum or CatalogEditVerdict.PriceAboveMrp
-                or CatalogEditVerdict.CostNotPermitted or CatalogEditVerdict.UnknownClassification => ProductFormTab.Pricing,
+                or CatalogEditVerdict.CostNotPermitted or CatalogEditVerdict.UnknownClassification or TaxUnreadable => ProductFormTab.Pricing,
             LevelUnreadable or ExpiryUnreadable or CatalogEditVerdict.TrackingFlagLocked => ProductFormTab.StockAndTracking,
             CatalogEditVerdict.WarrantyCoverInvalid => ProductFormTab.Warranty,
             _ => ProductFormTab.General,
