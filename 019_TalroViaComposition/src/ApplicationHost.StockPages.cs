@@ -443,7 +443,8 @@ public sealed partial class ApplicationHost
                 profile?.Website ?? string.Empty, drawLogo
                     ? InvoiceImageRenderer.DecodeLogo(profile?.Logo ?? ReadOnlyMemory<byte>.Empty)
                     : null,
-                business.Styling?.DrugLicence, business.Styling?.TaxCountry),
+                business.Styling?.DrugLicence, business.Styling?.TaxCountry,
+                business.Styling?.NationalTaxNumber ?? string.Empty, business.Styling?.SalesTaxNumber ?? string.Empty),
             genericBuyer, spelledBand.Length > 0 ? spelledBand : null,
             business.ShowsBatch, business.SpellsTotal,
             id => document.DocumentUid == Guid.Empty

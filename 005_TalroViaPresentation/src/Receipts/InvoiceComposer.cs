@@ -56,6 +56,14 @@ public static class InvoiceComposer
         var taxRegistration = showTaxNumbers
             ? ReceiptComposer.TaxRegistrationText(localiser, seller.TaxCountry)
             : string.Empty;
+        if (showTaxNumbers && seller.NationalTaxNumber.Trim().Length > 0)
+        {
+            sellerDetails.Add(Fill(localiser, ReceiptDesignPrintingKeys.NationalTaxNumber, "number", seller.NationalTaxNumber.Trim()));
+        }
+        if (showTaxNumbers && seller.SalesTaxNumber.Trim().Length > 0)
+        {
+            sellerDetails.Add(Fill(localiser, ReceiptDesignPrintingKeys.SalesTaxNumber, "number", seller.SalesTaxNumber.Trim()));
+        }
         if (taxRegistration.Length > 0)
         {
             sellerDetails.Add(taxRegistration);

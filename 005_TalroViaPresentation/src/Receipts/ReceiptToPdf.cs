@@ -5,7 +5,7 @@ namespace TalroVia.Presentation.Receipts;
 
 /// <summary>
 /// The seller column of an invoice: the outlet's name, contact details and
-/// logo, with an optional drug licence and the tax country it is assessed under.
+/// logo, with an optional drug licence, the tax country it is assessed under and the Pakistan NTN and STRN.
 /// </summary>
 [EditionFeature(Feature.Invoicing)]
 public sealed record InvoiceSeller(
@@ -17,7 +17,9 @@ public sealed record InvoiceSeller(
     string Website,
     InvoiceLogo Logo,
     ReceiptDrugLicence? DrugLicence = null,
-    ReceiptTaxCountry? TaxCountry = null)
+    ReceiptTaxCountry? TaxCountry = null,
+    string NationalTaxNumber = "",
+    string SalesTaxNumber = "")
 {
 }
 
