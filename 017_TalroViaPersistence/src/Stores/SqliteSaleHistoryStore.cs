@@ -228,12 +228,17 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
         var payments = writer.Read(connection => CatalogRead.Many(connection,
             "SELECT method_uid, method_name, amount_e4, method_class FROM payment WHERE sale_uid = ?1 ORDER BY line_no;",
             statement => SecurityRowStamp.BindUid(statement, 1, uid),
-            statement => new FinalisedReceiptPayment(
+            statement => (Paid: new FinalisedReceiptPayment(
                 (CatalogRead.NullableUid(statement, 0) ?? Guid.Empty).ToString(),
                 sqlite3_column_text(statement, 1).utf8_to_string() ?? string.Empty,
                 Amount(statement, 2),
                 false,
-                sqlite3_column_int(statement, 3) == (int)PaymentBehaviourClass.GiftVoucher)));
+                sqlite3_column_int(statement, 3) == (int)PaymentBehaviourClass.GiftVoucher),
+                IsCredit: sqlite3_column_int(statement, 3) == (int)PaymentBehaviourClass.Credit)));
+        // As the sale's own receipt put it (SaleReceipts): tendered only when it differs from what was settled, and
+        // the customer-credit lines as what is outstanding.
+        var settled = payments.Aggregate(Money.Zero(currency), (sum, each) => sum + each.Paid.Amount);
+        var outstanding = payments.Where(each => each.IsCredit).Aggregate(Money.Zero(currency), (sum, each) => sum + each.Paid.Amount);
         // The devices taken in trade, with the unit each became in stock, and what was paid back for them by the payout's method.
         var trades = writer.Read(connection => CatalogRead.Many(connection, """
             SELECT t.serial_uid, coalesce(p.name, ''), t.value_e4, coalesce(t.payout_e4, 0), coalesce(sp.method_name, '')
@@ -261,7 +266,7 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
                        select new FinalisedPayout(byMethod.Key, byMethod.Aggregate(Money.Zero(currency), (sum, payout) => sum + payout))).ToList();
 
         return new FinalisedDocumentReceipt(uid, NumberedDocumentType.CashSale, document.Summary.BusinessNumber,
-            document.Summary.BusinessDay, stored.Totals, lines, payments)
+            document.Summary.BusinessDay, stored.Totals, lines, payments.Select(each => each.Paid).ToList())
         {
             CustomerDisplayName = document.Summary.CustomerName.Length > 0 ? document.Summary.CustomerName : null!,
             IssuedAt = document.Summary.OccurredAtUtc,
@@ -271,7 +276,8 @@ public sealed class SqliteSaleHistoryStore : ISaleHistoryStore
             GroupName = stored.GroupName,
             GroupDiscountScaledPercentage = stored.GroupPercentage,
             IsVoided = stored.IsVoided,
-            AmountTendered = stored.Tendered,
+            AmountTendered = stored.Tendered == settled ? null : stored.Tendered,
+            Outstanding = outstanding.ScaledUnits > 0 ? outstanding : null,
             ChangeDue = stored.Change,
             CashierDisplayName = stored.Cashier.Length > 0 ? stored.Cashier : null!,
             TradeIns = tradeIns,
