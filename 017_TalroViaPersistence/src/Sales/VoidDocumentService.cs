@@ -231,13 +231,16 @@ public sealed class VoidDocumentService : IVoidDocumentWriter
         rows.AddRange(MirroredJournal(connection, ids, terminal, SqliteCostFoldSource.SaleSourceType, record.SaleUid,
             (int)NumberedDocumentType.SalesInvoice, record.Uid, record.BranchUid, currency, "sale void", instant));
 
-        // A sale of a closed session stays in that session's figures, so the cash it took is paid
-        // back out of the drawer open now, as a paid-out movement as a customer refund writes one.
+        // A sale of a closed session stays in that session's figures, and a sale taken with no session is in none, so
+        // the cash it took is paid back out of the drawer open now, as a paid-out movement as a customer refund writes one.
         var paidBack = CatalogRead.Many(connection,
             "SELECT coalesce(sum(amount_e4 - change_round_off_e4), 0) FROM payment WHERE sale_uid = ?1 AND method_class = 1;",
             statement => SecurityRowStamp.BindUid(statement, 1, record.SaleUid),
             statement => raw.sqlite3_column_int64(statement, 0))[0];
-        if (record.WasClosedSession && paidBack > 0)
+        var hadNoSession = CatalogRead.Many(connection, "SELECT session_uid IS NULL FROM sale WHERE uid = ?1;",
+            statement => SecurityRowStamp.BindUid(statement, 1, record.SaleUid),
+            statement => raw.sqlite3_column_int(statement, 0) != 0).FirstOrDefault();
+        if ((record.WasClosedSession || hadNoSession) && paidBack > 0)
         {
             var movementUid = ids.NewId();
             rows.Add(new(
