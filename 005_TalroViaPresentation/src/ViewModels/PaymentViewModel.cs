@@ -199,8 +199,42 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public string TenderedText { get; private set; } = string.Empty;
     public string RemainingText { get; private set; } = string.Empty;
     public string ChangeText { get; private set; } = string.Empty;
-    public string Refusal { get; private set; } = string.Empty;
+    /// <summary>Why the last step was refused, else why Confirm is off while something is still due.</summary>
+    public string Refusal { get => field.Length > 0 ? field : ConfirmBlocked; private set; } = string.Empty;
     public bool HasRefusal => Refusal.Length > 0;
+
+    // Only once something is taken: the amount the screen opens with is taken by Enter.
+    private string ConfirmBlocked => IsFrozen || busy || IsPayingOut || CanConfirm || current.RemainingDue.ScaledUnits <= 0
+        || (current.Tendered.IsZero && Session.SettledLines.Count == 0) ? string.Empty
+        : Localiser.Text(Credit is { HasCreditMethod: false } credit && credit.CustomerUid != Guid.Empty
+            ? PaymentStringKeys.BlockedNoCreditMethod : PaymentStringKeys.BlockedUnderpaid);
+
+    /// <summary>The chosen method's reference boxes, in their order; the payment is confirmed only once the required ones are filled.</summary>
+    public IReadOnlyList<PaymentReferenceFieldViewModel> ReferenceFields
+    {
+        get
+        {
+            if (Session.IsPayingOut) return [];
+            IReadOnlyDictionary<string, string> captured = Session.CapturedReference;
+            string optional = Localiser.Text(PaymentStringKeys.ReferenceOptional);
+            return [.. Session.Method.ReferenceFields.OrderBy(each => each.Order).Select(each =>
+                new PaymentReferenceFieldViewModel(each.Code, PaymentStringKeys.ReferenceLabel(each) is { } key ? Localiser.Text(key) : each.Code,
+                    captured.TryGetValue(each.Code, out string? value) ? value : string.Empty, each.IsRequired, optional))];
+        }
+    }
+
+    public bool HasReferenceFields => ReferenceFields.Count > 0;
+
+    /// <summary>Hands a typed reference to the session; the refusal asking for it goes.</summary>
+    public void CaptureReference(string code, string text)
+    {
+        // A box filled from what was captured already changes nothing.
+        if (IsFrozen || busy || (Session.CapturedReference.TryGetValue(code, out string? had) ? had : string.Empty) == (text ?? string.Empty)) return;
+        Session.CaptureReference(code, text ?? string.Empty);
+        Refusal = string.Empty;
+        Notify(nameof(Refusal));
+        Notify(nameof(HasRefusal));
+    }
 
     public string TotalLabel { get; private set; } = string.Empty;
     public string TenderedLabel { get; private set; } = string.Empty;

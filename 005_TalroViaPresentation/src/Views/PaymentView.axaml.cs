@@ -342,6 +342,13 @@ public sealed partial class PaymentView : UserControl
         FocusAmount();
     }
 
+    /// <summary>Hands a typed payment reference, named by its box's tag, to the payment screen.</summary>
+    private void OnReferenceChanged(object? sender, TextChangedEventArgs e)
+    {
+        if (sender is TextBox { Tag: string code } box && Tender is { } model)
+            model.CaptureReference(code, box.Text ?? string.Empty);
+    }
+
     /// <summary>The total's Pay button still commits straight through, focus or no focus.</summary>
     private void OnTakePayment(object? sender, RoutedEventArgs e) => TakePayment();
 
