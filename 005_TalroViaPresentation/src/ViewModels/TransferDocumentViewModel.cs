@@ -919,9 +919,9 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
             lines.Add(new TransferReceiptLine(line.LineUid, arrived, Disposition, string.Empty));
         }
         string recorded = RecordedReason();
-        // A reason is demanded only when something is short and it is written off. Leaving a
-        // shortfall on the road may go with no reason.
-        if (anyShort && writeOff && recorded.Length == 0)
+        // A reason is demanded whenever something is short, whether it is written off or left on
+        // the road, as the receive operation refuses a shortfall with no reason.
+        if (anyShort && recorded.Length == 0)
         {
             Refuse(page.Localiser.Text(TransferStrings.RefusedNoDiscrepancyReason));
             return TransferVerdict.RefusedNoDiscrepancyReason;
