@@ -636,7 +636,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     /// <summary>The table's paging and chrome words.</summary>
     public TableChromeText TableChrome { get; private set; }
 
-    /// <summary>The reason chosen for a written-off shortfall.</summary>
+    /// <summary>The reason chosen for a shortfall.</summary>
     public TransferReasonViewModel? Reason
     {
         get => reason;
@@ -890,7 +890,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    ///   Stores what arrived on each line. A shortfall written off must carry a reason.
+    ///   Stores what arrived on each line. A shortfall, written off or left open, must carry a reason.
     /// </summary>
     public async Task<TransferVerdict?> ReceiveAsync(CancellationToken cancellationToken = default)
     {
