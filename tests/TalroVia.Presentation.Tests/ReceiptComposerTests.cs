@@ -168,4 +168,226 @@ public sealed class ReceiptComposerTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>The counter with a 120 rupee box of masala on the sale to Rukhsana Stores, its payment open.</summary>
+    private static async Task<(TalroVia.Composition.ApplicationHost Host, TalroVia.Presentation.ViewModels.SalesViewModel Screen, Action Close)> PayingRukhsanaAsync(bool credit)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Shan Biryani Masala 50g",
+            Price = Money.FromDecimal(120m, host.BaseCurrency), UnitCode = "piece", Barcode = "2965309865157", Type = TalroVia.Domain.Catalog.ProductType.NonStocked });
+        if (credit)
+            await host.ConfigurePaymentMethod.InvokeAsync(host.Permissions.BeginActionAs(), host.PaymentMethods.List()
+                .Single(method => method.BehaviourClass == TalroVia.Domain.Payments.PaymentBehaviourClass.Credit) with { IsEnabled = true });
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        shell.NavigateTo(NavigationDestination.Customers);
+        shell.NavigateTo(NavigationDestination.Sales);
+        var view = Assert.IsType<TalroVia.Presentation.Sales.SalesView>(shown[^1]);
+        window.Content = view;
+        window.UpdateLayout();
+        view.OnPageShown(true);
+        var screen = Assert.IsType<TalroVia.Presentation.ViewModels.SalesViewModel>(view.DataContext);
+        view.GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductSearchField>().Single().GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "2965309865157");
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        await StartTests.Until(() => screen.Lines.Count == 1);
+        screen.RequestCommand(TalroVia.Application.Sales.SalesCommand.SelectCustomer);
+        await StartTests.Until(() => screen.IsCustomerPickerOpen);
+        screen.CustomerQuickAddName = "Rukhsana Stores";
+        await screen.CreateCustomerFromSearchAsync();
+        await StartTests.Until(() => screen.CustomerName == "Rukhsana Stores");
+        screen.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+        await StartTests.Until(() => screen.Payment is not null);
+        return (host, screen, () =>
+        {
+            window.Close();
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        });
+    }
+
+    [AvaloniaFact]
+    public async Task A_credit_sales_reprint_shows_what_is_outstanding_and_no_amount_paid()
+    {
+        var (host, screen, close) = await PayingRukhsanaAsync(credit: true);
+        try
+        {
+            var payment = screen.Payment!;
+            payment.SelectMethod(payment.Methods.Single(each => each.Name == "Credit").Uid);
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            payment.ApplyEntered();
+            await payment.ConfirmAsync(TestContext.Current.CancellationToken);
+            await StartTests.Until(() => sale != Guid.Empty, () => payment.Refusal);
+            FinalisedDocumentReceipt reprint = host.SaleHistory.Receipt(sale);
+            Assert.Equal((null, (Money?)Money.FromDecimal(120m, host.BaseCurrency)), (reprint.AmountTendered, reprint.Outstanding));
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_cash_sale_taken_with_the_till_closed_and_voided_in_an_open_session_pays_its_cash_out_of_that_session()
+    {
+        var (host, screen, close) = await PayingRukhsanaAsync(credit: false);
+        try
+        {
+            var payment = screen.Payment!;
+            Guid sale = Guid.Empty;
+            payment.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            payment.ApplyEntered();
+            await payment.ConfirmAsync(TestContext.Current.CancellationToken);
+            await StartTests.Until(() => sale != Guid.Empty, () => payment.Refusal);
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            await host.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Rs(1500m), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Sales.SaleVoid(sale, "Wanted 3 boxes only", null), TestContext.Current.CancellationToken);
+            Guid session = host.RegisterSessions.OpenFor(host.RegisterUid!.Value).Uid;
+            var report = (await host.Sessions.Report.InvokeAsync(host.Permissions.BeginActionAs(), session, TestContext.Current.CancellationToken)).Result;
+            Assert.Equal(Rs(1380m), report.Totals.ExpectedCash);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_payment_screen_says_why_it_cannot_confirm_and_a_bank_transfer_offers_its_reference_boxes()
+    {
+        var (_, screen, close) = await PayingRukhsanaAsync(credit: false);
+        try
+        {
+            var payment = screen.Payment!;
+            payment.AmountField.Text = "50";
+            payment.ApplyEntered();
+            Assert.False(payment.CanConfirm);
+            Assert.Equal("No credit payment method is set up.", payment.Refusal);
+            payment.SelectMethod(payment.Methods.Single(each => each.Name == "Bank transfer").Uid);
+            Assert.True(payment.HasReferenceFields);
+            foreach (var field in payment.ReferenceFields)
+                payment.CaptureReference(field.Code, "MZN7781204");
+            Assert.Null(payment.Session.MissingReference);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_tax_rate_that_cannot_be_read_is_refused_in_the_tax_boxs_own_words()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.ProductsProducts);
+            var model = Assert.IsType<TalroVia.Presentation.ViewModels.ProductsPageViewModel>(shown[^1].DataContext);
+            await StartTests.Until(() => model.IsLoaded);
+            model.Page.BeginCreate();
+            (model.Page.Name, model.Page.Price, model.Page.TaxRate) = ("Shan Biryani Masala 50g", "120", "250");
+            await model.Page.SaveAsync();
+            Assert.Equal("That tax rate is not valid.", model.Page.Status);
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_short_transfer_left_open_asks_why_and_is_saved_partly_received()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Shan Biryani Masala 50g",
+                Price = Money.FromDecimal(120m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.StockAdjustments);
+            var adjustments = Assert.IsType<TalroVia.Presentation.ViewModels.AdjustmentsPageViewModel>(shown[^1].DataContext);
+            await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+            var editor = adjustments.BeginNew();
+            editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+            Assert.IsType<TalroVia.Presentation.ViewModels.AdjustmentLineViewModel>(await editor.AddProductAsync(product)).QuantityText = "24";
+            Assert.Equal(TalroVia.Presentation.ViewModels.AdjustmentPostResult.Posted, await editor.PostAsync());
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid, godown = Guid.NewGuid();
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = godown, BranchUid = host.BranchUid, Name = "Godown Gulberg" });
+            var sent = await host.DispatchTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new NewTransfer(floor, godown, null, null,
+                [new TransferLineRequest(product, Quantity.FromDecimal(8m, host.StockedProducts.Find(product)!.Value.BaseUnit))]));
+            shell.NavigateTo(NavigationDestination.StockTransfers);
+            var page = Assert.IsType<TalroVia.Presentation.ViewModels.TransfersPageViewModel>(shown[^1].DataContext);
+            window.Content = shown[^1];
+            await StartTests.Until(() => page.IsListShowing);
+            Assert.True(page.OpenTransfer(sent.Result.TransferUid));
+            var document = page.Document!;
+            document.BeginReceive();
+            document.Lines[0].ArrivedText = "6";
+            document.DispositionIndex = 0;
+            window.UpdateLayout();
+            // Leaving the two missing boxes on the road asks why, as the receive operation requires.
+            Assert.True(shown[^1].GetVisualDescendants().OfType<ComboBox>().Single(box => box.ItemsSource == document.Reasons).IsEffectivelyVisible);
+            document.Reason = document.Reasons[0];
+            Assert.Equal(TransferVerdict.Applied, await document.ReceiveAsync());
+            Assert.Equal(TransferStatus.PartiallyReceived, host.Transfers!.Find(sent.Result.TransferUid)!.Status);
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_A4_invoice_prints_the_shops_NTN_and_STRN_as_the_receipt_does()
+    {
+        var (host, screen, close) = await PayingRukhsanaAsync(credit: false);
+        string saved = Directory.CreateTempSubdirectory("talrovia-invoices-").FullName;
+        try
+        {
+            foreach (var (id, text) in new[] { (SettingsCatalog.BusinessTaxRegistrationNumber.Id, "4412987-3"),
+                (SettingsCatalog.BusinessSalesTaxNumber.Id, "1700345678901"), (SettingsCatalog.InvoiceSaveFolder.Id, saved) })
+                Assert.Equal(SettingChangeVerdict.Applied, (await host.SettingsAdministration.ChangeAsync(host.Permissions.BeginActionAs(), new SettingChange(
+                    id, SettingScope.Business, Guid.Empty, SettingValue.FromText(text), ConsequenceAccepted: true))).Result.Verdict);
+            screen.Payment!.ApplyEntered();
+            await screen.Payment.ConfirmAsync(TestContext.Current.CancellationToken);
+            await StartTests.Until(() => screen.Completion is not null);
+            await screen.Completion!.PerformAsync(CompletionDestination.Invoice, null);
+            // The page's text is drawn from its Flate streams.
+            byte[] pdf = File.ReadAllBytes(Directory.GetFiles(saved, "*.pdf").Single());
+            string file = System.Text.Encoding.Latin1.GetString(pdf), words = string.Empty;
+            for (int at = file.IndexOf(">>\nstream\n", StringComparison.Ordinal); at >= 0; at = file.IndexOf(">>\nstream\n", at + 1, StringComparison.Ordinal))
+            {
+                int start = at + 10, end = file.IndexOf("\nendstream", start, StringComparison.Ordinal);
+                using var inflate = new System.IO.Compression.ZLibStream(new MemoryStream(pdf, start, end - start), System.IO.Compression.CompressionMode.Decompress);
+                using var reader = new StreamReader(inflate, System.Text.Encoding.Latin1);
+                try { words += reader.ReadToEnd(); } catch (InvalidDataException) { }
+            }
+            Assert.Contains("(NTN: 4412987-3)", words);
+            Assert.Contains("(STRN: 1700345678901)", words);
+        }
+        finally
+        {
+            close();
+            if (Directory.Exists(saved)) Directory.Delete(saved, recursive: true);
+        }
+    }
 }
