@@ -636,7 +636,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     /// <summary>The table's paging and chrome words.</summary>
     public TableChromeText TableChrome { get; private set; }
 
-    /// <summary>The reason chosen for a written-off shortfall.</summary>
+    /// <summary>The reason chosen for a shortfall.</summary>
     public TransferReasonViewModel? Reason
     {
         get => reason;
@@ -890,7 +890,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    ///   Stores what arrived on each line. A shortfall written off must carry a reason.
+    ///   Stores what arrived on each line. A shortfall, written off or left open, must carry a reason.
     /// </summary>
     public async Task<TransferVerdict?> ReceiveAsync(CancellationToken cancellationToken = default)
     {
@@ -919,9 +919,9 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
             lines.Add(new TransferReceiptLine(line.LineUid, arrived, Disposition, string.Empty));
         }
         string recorded = RecordedReason();
-        // A reason is demanded only when something is short and it is written off. Leaving a
-        // shortfall on the road may go with no reason.
-        if (anyShort && writeOff && recorded.Length == 0)
+        // A reason is demanded whenever something is short, whether it is written off or left on
+        // the road, as the receive operation refuses a shortfall with no reason.
+        if (anyShort && recorded.Length == 0)
         {
             Refuse(page.Localiser.Text(TransferStrings.RefusedNoDiscrepancyReason));
             return TransferVerdict.RefusedNoDiscrepancyReason;
