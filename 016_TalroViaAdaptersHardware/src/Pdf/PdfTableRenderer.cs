@@ -24,10 +24,21 @@ public sealed class PdfTableRenderer : ITableExportRenderer
     public TableExportRendering Render(TableExport table)
     {
         ArgumentNullException.ThrowIfNull(table);
-        var columns = Math.Max(1, table.Columns.Count);
-        var columnWidth = (PageWidth - (2 * Margin)) / columns;
+        // Each column is as wide as its widest heading or value. A table too wide for a portrait
+        // page turns the page, and one too wide for that cuts only its widest columns, to one cap.
+        double[] widths = [.. table.Columns.Select((heading, column) => 6 + table.Rows.Select(row => column < row.Count ? Width(row[column].Display, InvoiceFont.Regular) : 0)
+            .Append(Width(heading.Header, InvoiceFont.Bold)).Max())];
+        var (pageWidth, pageHeight) = widths.Sum() > PageWidth - (2 * Margin) ? (PageHeight, PageWidth) : (PageWidth, PageHeight);
+        var cap = pageWidth - (2 * Margin);
+        while (widths.Sum(width => Math.Min(width, cap)) > pageWidth - (2 * Margin))
+        {
+            cap--;
+        }
+
+        var spare = (pageWidth - (2 * Margin) - widths.Sum(width => Math.Min(width, cap))) / Math.Max(1, widths.Length);
+        widths = [.. widths.Select(width => Math.Min(width, cap) + spare)];
         var bodyTop = Margin + 44;
-        var rowsPerPage = Math.Max(1, (int)((PageHeight - bodyTop - Margin - RowHeight - 16) / RowHeight));
+        var rowsPerPage = Math.Max(1, (int)((pageHeight - bodyTop - Margin - RowHeight - 16) / RowHeight));
         var pageCount = Math.Max(1, (table.Rows.Count + rowsPerPage - 1) / rowsPerPage);
 
         var pages = new List<InvoicePage>(pageCount);
@@ -40,16 +51,16 @@ public sealed class PdfTableRenderer : ITableExportRenderer
                 marks.Add(new InvoiceTextMark(Margin, y, table.Title, 14, InvoiceFont.Bold, InvoiceColour.Ink));
                 if (table.FilterSummary.Length > 0)
                 {
-                    marks.Add(new InvoiceTextMark(Margin, y + 16, Fit(table.FilterSummary, PageWidth - (2 * Margin), 9, InvoiceFont.Regular),
+                    marks.Add(new InvoiceTextMark(Margin, y + 16, Fit(table.FilterSummary, pageWidth - (2 * Margin), 9, InvoiceFont.Regular),
                         9, InvoiceFont.Regular, InvoiceColour.Muted));
                 }
             }
 
             y = bodyTop;
-            marks.Add(new InvoiceBoxMark(Margin, y, PageWidth - (2 * Margin), RowHeight, InvoiceColour.Panel));
+            marks.Add(new InvoiceBoxMark(Margin, y, pageWidth - (2 * Margin), RowHeight, InvoiceColour.Panel));
             for (var column = 0; column < table.Columns.Count; column++)
             {
-                marks.Add(Cell(table.Columns[column].Header, column, columnWidth, y, InvoiceFont.Bold, RightAligned(table.Columns[column].Kind)));
+                marks.Add(Cell(table.Columns[column].Header, widths, column, y, InvoiceFont.Bold, RightAligned(table.Columns[column].Kind)));
             }
 
             foreach (var row in table.Rows.Skip(page * rowsPerPage).Take(rowsPerPage))
@@ -57,19 +68,19 @@ public sealed class PdfTableRenderer : ITableExportRenderer
                 y += RowHeight;
                 for (var column = 0; column < row.Count && column < table.Columns.Count; column++)
                 {
-                    marks.Add(Cell(row[column].Display, column, columnWidth, y, InvoiceFont.Regular, RightAligned(table.Columns[column].Kind)));
+                    marks.Add(Cell(row[column].Display, widths, column, y, InvoiceFont.Regular, RightAligned(table.Columns[column].Kind)));
                 }
 
-                marks.Add(new InvoiceBoxMark(Margin, y + RowHeight - 0.5, PageWidth - (2 * Margin), 0.5, InvoiceColour.Hairline));
+                marks.Add(new InvoiceBoxMark(Margin, y + RowHeight - 0.5, pageWidth - (2 * Margin), 0.5, InvoiceColour.Hairline));
             }
 
             if (table.PageFooter is { } footer)
             {
-                marks.Add(new InvoiceTextMark(Margin, PageHeight - (Margin / 2), footer(page + 1, pageCount), TextSize,
+                marks.Add(new InvoiceTextMark(Margin, pageHeight - (Margin / 2), footer(page + 1, pageCount), TextSize,
                     InvoiceFont.Regular, InvoiceColour.Muted));
             }
 
-            pages.Add(new InvoicePage(PageWidth, PageHeight, marks));
+            pages.Add(new InvoicePage(pageWidth, pageHeight, marks));
         }
 
         RenderedDocument rendered = PdfInvoiceRenderer.Render(pages);
@@ -78,12 +89,14 @@ public sealed class PdfTableRenderer : ITableExportRenderer
 
     private static bool RightAligned(TableCellKind kind) => kind is TableCellKind.Money or TableCellKind.Count;
 
-    private static InvoiceTextMark Cell(string text, int column, double columnWidth, double top, InvoiceFont font, bool right)
+    private static double Width(string text, InvoiceFont font) => HelveticaMetrics.Width(text, font) * TextSize / 1000.0;
+
+    private static InvoiceTextMark Cell(string text, double[] widths, int column, double top, InvoiceFont font, bool right)
     {
         // Each cell keeps a small inset on both sides of its column.
-        var room = columnWidth - 6;
+        var room = widths[column] - 6;
         var fitted = Fit(text, room, TextSize, font);
-        var x = Margin + (column * columnWidth) + 3;
+        var x = Margin + widths.Take(column).Sum() + 3;
         if (right)
         {
             x += room - (HelveticaMetrics.Width(fitted, font) * TextSize / 1000.0);

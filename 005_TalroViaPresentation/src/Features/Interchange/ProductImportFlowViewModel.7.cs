@@ -412,7 +412,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             // context because it reports back to the screen.
             var bytes = await Task.Run(() => services.BuildProblemRows(table), cancellationToken)
                 .ConfigureAwait(true);
-            await SaveAndSayAsync(TableExportFormat.Csv, Text(ProductPicturesImportStringKeys.DoneDownloadFileName),
+            await SaveAndSayAsync(TableExportFormat.Xlsx, Text(ProductPicturesImportStringKeys.DoneDownloadFileName),
                 bytes, ProductsImportV2StringKeys.FileSaved, ProductsImportV2StringKeys.FileSaveFailed, cancellationToken)
                 .ConfigureAwait(true);
         }

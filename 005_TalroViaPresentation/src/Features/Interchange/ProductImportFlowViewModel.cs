@@ -464,7 +464,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
             // The report is built off the UI thread. Cancelling before it starts skips the build,
             // and the cancellation surfaces as an exception.
             var bytes = await Task.Run(() => services.BuildProblemRows(ProblemRowsReport.Build(forPlan, mode, selection)), cancellationToken).ConfigureAwait(true);
-            await SaveAndSayAsync(TableExportFormat.Csv, Text(ProductsImportV2StringKeys.FileNameProblemRows),
+            await SaveAndSayAsync(TableExportFormat.Xlsx, Text(ProductsImportV2StringKeys.FileNameProblemRows),
                 bytes, ProductsImportV2StringKeys.FileSaved, ProductsImportV2StringKeys.FileSaveFailed, cancellationToken).ConfigureAwait(true);
         }
         finally { calls--; }
