@@ -94,6 +94,7 @@ public sealed partial class ApplicationHost : IDisposable
             PayslipRoute = payslipRoute,
             StoreCreditLiabilityLine = storeCreditLiabilityLine,
             OpenStoreCreditSetting = openStoreCreditSetting,
+            StoreCreditIsOn = () => RefundPolicySource.Current.AllowStoreCredit,
             PaymentMethodsChanged = AdoptPaymentMethodsAtTheCounter,
             Notifier = Notifier,
             DraftLeave = DraftLeave,

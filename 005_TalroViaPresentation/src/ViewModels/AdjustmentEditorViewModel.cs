@@ -188,7 +188,7 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
 
     /// <summary>
     /// Writes the correction: every line must read, a reason must be chosen. The document's number goes to the
-    /// page; a refusal stays on the editor, naming the line it concerns where there is one.
+    /// page; a refusal stays on the line it concerns where there is one, else on the editor.
     /// </summary>
     public async Task<AdjustmentPostResult> PostAsync(CancellationToken cancellationToken = default)
     {
@@ -200,8 +200,7 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
         {
             if (!line.TryBuild(out var request, out var sentence))
             {
-                line.Refuse(sentence);
-                return Refuse(sentence);
+                return Refuse(sentence, line);
             }
             requests.Add(request);
         }
@@ -237,8 +236,7 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
             {
                 var refused = written.RefusedLine >= 0 && written.RefusedLine < Lines.Count ? Lines[written.RefusedLine] : null;
                 var sentence = AdjustmentsPageText.Verdict(Localiser, written.Verdict, refused?.ProductName ?? string.Empty);
-                refused?.Refuse(sentence);
-                return Refuse(sentence);
+                return Refuse(sentence, refused);
             }
             refusal = string.Empty;
             edited = false;
@@ -274,9 +272,11 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
             ?? (Reasons.Count > 0 ? Reasons[0] : null);
     }
 
-    private AdjustmentPostResult Refuse(string sentence)
+    private AdjustmentPostResult Refuse(string sentence, AdjustmentLineViewModel? line = null)
     {
-        SetRefusal(sentence);
+        // A line's refusal shows on that line only; any other shows on the editor.
+        line?.Refuse(sentence);
+        SetRefusal(line is null ? sentence : string.Empty);
         notifier.Warning(sentence);
         return AdjustmentPostResult.Refused;
     }

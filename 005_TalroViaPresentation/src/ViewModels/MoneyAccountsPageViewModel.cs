@@ -132,6 +132,11 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
     /// <summary>Whether store credit is kept on this shop's books, with its liability line.</summary>
     public bool ShowsStoreCredit => services.StoreCreditLiabilityLine is not null;
     public string StoreCreditLine => services.StoreCreditLiabilityLine?.Invoke() ?? string.Empty;
+    public string StoreCreditState => Strings[services.StoreCreditIsOn?.Invoke() == true ? "other_store_on" : "other_store_off"];
+    public bool ShowsStoreCreditLink => services.OpenStoreCreditSetting is not null;
+
+    /// <summary>Opens the returns setting where store credit is turned on or off.</summary>
+    public void OpenStoreCredit() => services.OpenStoreCreditSetting?.Invoke();
     public bool ShowsOtherWays => ShowsStoreCredit;
 
     /// <summary>The customer-credit way of paying, when the shop has one; its switch shows whether the counter

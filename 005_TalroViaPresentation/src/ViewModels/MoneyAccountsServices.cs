@@ -53,6 +53,9 @@ public sealed record MoneyAccountsServices(
     /// <summary>Opens Settings on its Store Credit section; null where unwired.</summary>
     public Action? OpenStoreCreditSetting { get; init; }
 
+    /// <summary>Whether returns may be paid in store credit now; null where unwired.</summary>
+    public Func<bool>? StoreCreditIsOn { get; init; }
+
     /// <summary>Fires after a payment method was saved, so anything listing payment methods
     /// can refetch. Null in tests that compose the screen directly.</summary>
     public Action? PaymentMethodsChanged { get; init; }

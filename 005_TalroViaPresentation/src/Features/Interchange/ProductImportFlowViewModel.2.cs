@@ -298,7 +298,7 @@ public sealed partial class ProductImportFlowViewModel : LocalisedViewModel
 
         return new ProblemLine(
             LineText(entry.Line),
-            issue.Column,
+            ColumnLabel(issue.Column),
             issue.Typed.Length > 0 ? issue.Typed : Text(ProductsImportV2StringKeys.TypedEmpty),
             reason,
             Text(ProductsImportProblemStringKeys.FixOf(issue.ProblemKey)),
