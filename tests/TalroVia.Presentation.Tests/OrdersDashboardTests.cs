@@ -582,4 +582,183 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Settings, Import and export: a supplier file's NTN and STRN each land in their own box.</summary>
+    [AvaloniaFact]
+    public async Task A_supplier_file_puts_its_NTN_and_STRN_in_their_own_boxes()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupImportExport);
+            var page = Assert.IsType<TalroVia.Presentation.Setup.ImportExportPageViewModel>(shown.Last().DataContext);
+            page.SelectedTile = page.ImportTiles.Single(tile => tile.Class == TalroVia.Application.Interchange.DataClass.Suppliers);
+            await page.Flow.ChooseFileAsync("suppliers.csv", () => Task.FromResult<string?>("name,ntn,strn\nSialkot Wholesale Mart,4455667-1,32-77-8765-432-10\n"));
+            page.Flow.Wizard.Next();
+            page.Flow.Wizard.Next();
+            await StartTests.Until(() => page.Flow.CheckPassed);
+            page.Flow.Wizard.Next();
+            page.Flow.Wizard.Next();
+            await StartTests.Until(() => page.Flow.HasOutcome);
+            var supplier = host.Suppliers.List(TalroVia.Application.Procurement.SupplierQuery.Active(10)).Single();
+            Assert.Equal(("44556671", "3277876543210"), (supplier.Ntn, supplier.Strn));
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    private sealed class SavedFiles : TalroVia.Presentation.Setup.IImportExportFiles
+    {
+        public List<TalroVia.Application.Interchange.TableExportFormat> Formats { get; } = [];
+
+        public Task<bool> SaveAsync(TalroVia.Application.Interchange.TableExportFormat format, string suggestedStem, byte[] bytes, CancellationToken cancellationToken)
+        {
+            Formats.Add(format);
+            return Task.FromResult(true);
+        }
+    }
+
+    private static async Task ProductImportAsync(Func<Control, TalroVia.Presentation.Features.Interchange.ProductImportFlowViewModel, Task> use)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.ProductsImport);
+            window.Content = shown.Last();
+            await use(shown.Last(), Assert.IsType<TalroVia.Presentation.Features.Interchange.ProductsImportPageViewModel>(shown.Last().DataContext).Flow);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Products, Import: a file that is not a spreadsheet is refused in words on the step that shows it.</summary>
+    [AvaloniaFact]
+    public Task A_file_that_is_not_a_spreadsheet_is_refused_in_words() => ProductImportAsync(async (view, flow) =>
+    {
+        await flow.ChooseFileAsync("stock.xlsx", () => Task.FromResult(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }));
+        await StartTests.Until(() => flow.IsFileRefused);
+        view.UpdateLayout();
+        Assert.Single(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(view).OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == flow.FileRefusal);
+    });
+
+    /// <summary>Products, Import: the check names a column and an empty cell in words, and its problem rows are saved as the workbook they are.</summary>
+    [AvaloniaFact]
+    public Task The_check_names_columns_in_words_and_saves_its_problem_rows_as_a_workbook() => ProductImportAsync(async (view, flow) =>
+    {
+        var files = new SavedFiles();
+        flow.AttachFiles(files);
+        await flow.ChooseFileAsync("tea.csv", () => Task.FromResult(System.Text.Encoding.UTF8.GetBytes("name,price\nTapal Danedar 475g,690\n,150\nPeek Freans Sooper,abc\n")));
+        foreach (Func<bool> ready in new Func<bool>[] { () => flow.ShowMatch, () => flow.ShowProducts, () => flow.NamesReady, () => flow.ShowCheck })
+        {
+            await StartTests.Until(() => flow.Wizard.CanGoNext, () => flow.NextDisabledReason);
+            flow.Wizard.NextCommand.Execute(null);
+            await StartTests.Until(ready, () => flow.NextDisabledReason);
+        }
+        await StartTests.Until(() => flow.Problems.TotalRows == 2);
+        Assert.Equal([("Name", "Empty"), ("Selling price", "abc")], flow.Problems.Page.Select(line => (line.Column, line.Typed)).Order());
+        await flow.DownloadProblemRowsAsync();
+        Assert.Equal([TalroVia.Application.Interchange.TableExportFormat.Xlsx], files.Formats);
+    });
+
+    /// <summary>Exports: a PDF table gives each column the room its values need, so a supplier's email and tax numbers show whole.</summary>
+    [AvaloniaFact]
+    public async Task A_PDF_table_shows_a_suppliers_values_whole()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var pdf = host.TableExportRenderers.Single(renderer => renderer.Format == TalroVia.Application.Interchange.TableExportFormat.Pdf);
+            string[] values = ["Quetta Dry Fruit House", "", "Quetta Dry Fruit House", "Gul Khan", "081-2834455", "sales@quettadryfruit.com.pk", "Shop 12 Liaquat Bazaar", "Quetta", "99887765", "1700998877655"];
+            var table = new TalroVia.Application.Interchange.TableExport("Suppliers", string.Empty,
+                [.. "name,name_urdu,company,contact,phone,email,address,city,ntn,strn".Split(',').Select(header => new TalroVia.Application.Interchange.TableExportColumn(header, default))],
+                [[.. values.Select(TalroVia.Application.Interchange.TableExportCell.Text)]], 2);
+            byte[] bytes = pdf.Render(table).Bytes;
+            int start = bytes.AsSpan().IndexOf("stream\n"u8) + 7, end = bytes.AsSpan().LastIndexOf("\nendstream"u8);
+            using var page = new System.IO.Compression.ZLibStream(new MemoryStream(bytes[start..end]), System.IO.Compression.CompressionMode.Decompress);
+            string text = new StreamReader(page, System.Text.Encoding.Latin1).ReadToEnd();
+            Assert.All(values.Where(value => value.Length > 0), value => Assert.Contains("(" + value + ")", text));
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Inventory, Stock adjustments: a line that can't be read is refused on that line only, not again on the editor under the last line.</summary>
+    [AvaloniaFact]
+    public async Task A_refused_adjustment_line_says_so_on_its_own_line_only()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            async Task<Guid> Product(string name) => (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = name, UnitCode = "piece", Price = Money.FromDecimal(95m, host.BaseCurrency) })).Result.ProductUid;
+            Guid tea = await Product("Tapal Danedar 475g"), masala = await Product("National Karahi Masala");
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.StockAdjustments);
+            var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+            var editor = adjustments.BeginNew();
+            var first = (await editor.AddProductAsync(tea))!;
+            first.QuantityText = "six";
+            (await editor.AddProductAsync(masala))!.QuantityText = "4";
+            Assert.Equal(AdjustmentPostResult.Refused, await editor.PostAsync());
+            Assert.Contains("Tapal Danedar 475g", first.Refusal);
+            Assert.False(editor.HasRefusal, editor.Refusal);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Money, Accounts: under the Store credit heading its line, whether it is on and the way to its setting show.</summary>
+    [AvaloniaFact]
+    public async Task Store_credit_on_the_accounts_page_says_what_it_is_and_whether_it_is_on()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.MoneyAccounts);
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var words = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(shown.Last()).OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text).ToList();
+            Assert.Contains("Customers may pay with store credit from returns.", words);
+            Assert.Contains(host.RefundPolicySource.Current.AllowStoreCredit ? "Store credit is on" : "Store credit is off", words);
+            Assert.Contains("Open the returns settings", words);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
