@@ -761,4 +761,68 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Inventory, Stock counts: a code no product has is refused once, not twice.</summary>
+    [AvaloniaFact]
+    public async Task A_code_no_product_has_is_refused_once_on_a_stock_count()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Shan Biryani Masala", UnitCode = "piece", Price = Money.FromDecimal(180m, host.BaseCurrency) });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.StockCounts);
+            window.Content = shown.Last();
+            var page = Assert.IsType<StockCountsPageViewModel>(shown.Last().DataContext);
+            page.BeginNew();
+            page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)TalroVia.Application.Inventory.CountScopeKind.Full);
+            page.IncludeZeroStock = true;
+            await page.OpenAsync();
+            await StartTests.Until(() => page.Lines.Count == 1, () => page.NewRefusal);
+            page.ScanText = "7770001234";
+            page.Scan();
+            Assert.True(page.HasRefusal);
+            window.UpdateLayout();
+            Assert.Single(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == page.Refusal);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Purchases, New supplier: a landline's advice shows once under the phone box, not again in black.</summary>
+    [AvaloniaFact]
+    public async Task A_new_suppliers_phone_advice_shows_once()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesSuppliers);
+            window.Content = shown.Last();
+            var suppliers = Assert.IsType<TalroVia.Presentation.Suppliers.SuppliersPageViewModel>(shown.Last().DataContext);
+            suppliers.BeginNew();
+            suppliers.Editor.PhoneField.Text = "04235551234";
+            suppliers.Editor.PhoneField.Commit();
+            Assert.True(suppliers.Editor.PhoneField.HasMessage);
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            Assert.Single(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == suppliers.Editor.PhoneField.Message);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
