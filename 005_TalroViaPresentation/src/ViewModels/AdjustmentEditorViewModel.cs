@@ -188,7 +188,8 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
 
     /// <summary>
     /// Writes the correction: every line must read, a reason must be chosen. The document's number goes to the
-    /// page; a refusal stays on the line it concerns where there is one, else on the editor.
+    /// page; a line that can't be read is refused on that line only, any other refusal stays on the editor, naming the
+    /// line it concerns where there is one.
     /// </summary>
     public async Task<AdjustmentPostResult> PostAsync(CancellationToken cancellationToken = default)
     {
@@ -236,7 +237,8 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
             {
                 var refused = written.RefusedLine >= 0 && written.RefusedLine < Lines.Count ? Lines[written.RefusedLine] : null;
                 var sentence = AdjustmentsPageText.Verdict(Localiser, written.Verdict, refused?.ProductName ?? string.Empty);
-                return Refuse(sentence, refused);
+                refused?.Refuse(sentence);
+                return Refuse(sentence);
             }
             refusal = string.Empty;
             edited = false;
@@ -274,7 +276,7 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
 
     private AdjustmentPostResult Refuse(string sentence, AdjustmentLineViewModel? line = null)
     {
-        // A line's refusal shows on that line only; any other shows on the editor.
+        // A line given here shows the refusal on that line only; any other shows on the editor.
         line?.Refuse(sentence);
         SetRefusal(line is null ? sentence : string.Empty);
         notifier.Warning(sentence);
