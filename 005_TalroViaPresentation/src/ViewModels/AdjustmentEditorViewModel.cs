@@ -188,7 +188,8 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
 
     /// <summary>
     /// Writes the correction: every line must read, a reason must be chosen. The document's number goes to the
-    /// page; a refusal stays on the editor, naming the line it concerns where there is one.
+    /// page; a line that can't be read is refused on that line only, any other refusal stays on the editor, naming the
+    /// line it concerns where there is one.
     /// </summary>
     public async Task<AdjustmentPostResult> PostAsync(CancellationToken cancellationToken = default)
     {
@@ -200,8 +201,7 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
         {
             if (!line.TryBuild(out var request, out var sentence))
             {
-                line.Refuse(sentence);
-                return Refuse(sentence);
+                return Refuse(sentence, line);
             }
             requests.Add(request);
         }
@@ -274,9 +274,11 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
             ?? (Reasons.Count > 0 ? Reasons[0] : null);
     }
 
-    private AdjustmentPostResult Refuse(string sentence)
+    private AdjustmentPostResult Refuse(string sentence, AdjustmentLineViewModel? line = null)
     {
-        SetRefusal(sentence);
+        // A line given here shows the refusal on that line only; any other shows on the editor.
+        line?.Refuse(sentence);
+        SetRefusal(line is null ? sentence : string.Empty);
         notifier.Warning(sentence);
         return AdjustmentPostResult.Refused;
     }
