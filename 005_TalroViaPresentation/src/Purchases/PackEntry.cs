@@ -42,10 +42,13 @@ public static class PackEntry
         // A product with no unit of its own is worked in its base unit, so every pack factor is
         // taken from that.
         Unit root = productUnit ?? baseUnit;
+        // The own choice counts in that root unit too (a kilogram, a dozen), so what is typed beside
+        // its name is read in it and only turned into base units when the row is posted (FUP-001).
+        var ownNames = root.FactorToBase > 1 ? packs?.ProductNames : packs?.BaseNames;
         List<PackChoice> choices =
         [
-            new(null, packs?.BaseNames?.Abbreviation ?? baseUnit.Code,
-                packs?.BaseNames?.Name ?? baseUnit.Code, 1, 1, baseUnit,
+            new(null, ownNames?.Abbreviation ?? root.Code,
+                ownNames?.Name ?? root.Code, 1, OwnFactor(root), root,
                 null, false, false)
         ];
 
@@ -125,16 +128,23 @@ public static class PackEntry
     /// </summary>
     /// <remarks>
     /// Null when it does not fit, so the caller can say so rather than throwing the screen away. An own
-    /// unit posts exactly as counted, whatever unit that is.
+    /// unit counted in the base unit posts exactly as counted.
     /// </remarks>
     public static Quantity? ToBase(Quantity count, PackChoice choice)
     {
         ArgumentNullException.ThrowIfNull(choice);
-        // The own unit is not converted, so a count typed in it posts in that unit unchanged.
-        if (choice.IsOwn) return count;
         // Only overflow is caught; any other failure from the conversion still reaches the caller.
         try { return count.ToBase(); }
         catch (OverflowException) { return null; }
+    }
+
+    /// <summary>A quantity restated in the choice's entry unit, for writing into its box: 50,000 g is 50 kg.</summary>
+    public static Quantity InEntryUnit(Quantity quantity, PackChoice choice)
+    {
+        ArgumentNullException.ThrowIfNull(choice);
+        return quantity.IsSpecified && choice.RootFactor > 1 && !quantity.Unit.Equals(choice.EntryUnit)
+            ? Quantity.FromScaledUnits(quantity.ToBase().ScaledUnits / choice.RootFactor, choice.EntryUnit)
+            : quantity;
     }
 
     /// <summary>The derived unit cost of a whole row, exact and rounded once.</summary>
@@ -197,12 +207,19 @@ public static class PackEntry
         ArgumentNullException.ThrowIfNull(choice);
         long factor = choice.RootFactor < 1 ? 1 : choice.RootFactor;
         if (packCost is { } pack) return pack;
-        if (orderCostPerBase is { } ordered) return ordered.Multiply(factor);
+        if (orderCostPerBase is { } ordered) return Gathered(ordered, factor);
         if (agreed is not null) return agreed.CostFor(factor);
-        if (lastCostPerBase is { } last) return last.Multiply(factor);
+        if (lastCostPerBase is { } last) return Gathered(last, factor);
         if (!choice.IsOwn && choice.LevelCost is { } level) return level;
-        return PerBase(productCost, ownFactor) is { } perBase ? perBase.Multiply(factor) : null;
+        // The own unit's cost is the product's recorded one as it stands, not spread and gathered again.
+        if (factor == ownFactor) return productCost;
+        return PerBase(productCost, ownFactor) is { } perBase ? Gathered(perBase, factor) : null;
     }
+
+    /// <summary>A cost per base unit gathered up to one of <paramref name="factor"/> base units, at the currency's
+    /// places so the box can take it back: 25.8333 a piece is 310.00 a dozen, not 309.9996.</summary>
+    public static Money Gathered(Money perBase, long factor)
+        => factor > 1 ? perBase.Multiply(factor).RoundLineTotal(RoundingMode.HalfUp) ?? perBase.Multiply(factor) : perBase;
 
     /// <summary>A unit cost restated per base unit, for showing beside the pack's own figure.</summary>
     public static Money? PerBase(Money? costPerOwnUnit, long ownFactor)

@@ -95,19 +95,15 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
         // Expiry turned off for the document drops the expiry column entirely, and the lot with it.
         ShowsExpiry = expiryInBuild && product.TracksExpiry;
         ShowsLot = expiryInBuild && product.TracksLot;
-        Quantity = new InputField(InputRules.Quantity(formatter.Profile, product.BaseUnit, false), localiser);
+        Quantity = new InputField(InputRules.Quantity(formatter.Profile, selected.EntryUnit, false), localiser);
         Cost = new InputField(InputRules.Money(formatter.Profile, allowNegative: false, allowZero: false), localiser);
         Lot = new InputField(InputRules.For(Core.Input.InputKind.ReceiptReference), localiser);
         ExpiryRule = InputRules.Date(formatter.Profile);
-        Quantity.Text = formatter.Editable(initialQuantity);
-        if (showsCost)
-        {
-            // The seed order is the order's cost, then the supplier's agreed per-base-unit price,
-            // then the last purchase's cost, then the product's recorded cost spread over its own
-            // unit; the first non-null wins.
-            Money? seed = order?.OrderCost ?? supplierFacts?.Agreed?.PerBaseUnit ?? lastCost ?? KnownDefaultCostPerBase;
-            if (seed is { } value) Cost.Text = formatter.Editable(value);
-        }
+        Quantity.Text = formatter.Editable(PackEntry.InEntryUnit(initialQuantity, selected));
+        // The seed order is the order's cost, then the supplier's agreed price, then the last
+        // purchase's cost, then the product's recorded cost, each for one of the unit counted in;
+        // the first non-null wins.
+        Cost.Text = DefaultCostText(selected);
         // The seeded text is remembered so a later unit change can tell a prompted cost from one
         // the cashier typed; when cost is hidden both stay empty.
         defaultCostText = Cost.Text;
@@ -175,7 +171,7 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
 
     /// <summary>The unit the quantity is counted in, with its inflection following the count.</summary>
     public string Unit => UnitPlural.For(
-            HasPacks ? selected.Abbreviation : (Product.BaseUnitShort is { Length: > 0 } baseShort ? baseShort : Product.BaseUnit.Code),
+            HasPacks || selected.RootFactor > 1 ? selected.Abbreviation : (Product.BaseUnitShort is { Length: > 0 } baseShort ? baseShort : Product.BaseUnit.Code),
             TypedCount ?? 1);
 
     /// <summary>Whether the stock can be taken in a pack as well as in the unit it is kept in — the unit box then becomes a choice.</summary>
@@ -348,16 +344,16 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
     /// The cost the summary derives from the quantity, or null when the figures can't be read yet. Always the cost of
     /// one <em>unit</em> — when the line is counted in a pack, the pack's price spread over the units it holds.
     /// </summary>
-    public Money? EffectiveCost => showsCost ? selected.IsOwn ? TypedEntryCost : PackTotal is { } paid && TypedQuantity is { ScaledUnits: > 0 } boxes ? PackEntry.DerivedCost(paid, boxes) : null : order?.OrderCost ?? supplierFacts?.Agreed?.PerBaseUnit ?? lastCost ?? KnownDefaultCostPerBase;
+    public Money? EffectiveCost => showsCost ? selected.RootFactor == 1 ? TypedEntryCost : PackTotal is { } paid && TypedQuantity is { ScaledUnits: > 0 } boxes ? PackEntry.DerivedCost(paid, boxes) : null : order?.OrderCost ?? supplierFacts?.Agreed?.PerBaseUnit ?? lastCost ?? KnownDefaultCostPerBase;
 
     // what the cost box was read as, in the unit the line is counted in.
     private Money? TypedEntryCost => showsCost && Cost.TryGetMoney(formatter.Profile.Currency, out var money) ? money : null;
 
     /// <summary>
     /// What was paid for the packs entered: the cost typed for one pack times the packs counted. Null while the cost or
-    /// the count is not validly typed, or for a line that is not counted in packs.
+    /// the count is not validly typed, or for a line counted in the base unit itself.
     /// </summary>
-    public Money? PackTotal => selected.IsOwn || TypedEntryCost is not { } each || TypedCount is not { } count
+    public Money? PackTotal => selected.RootFactor == 1 || TypedEntryCost is not { } each || TypedCount is not { } count
         ? null
         : each.Multiply(count);
 
@@ -443,7 +439,7 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
             ExpiresOn: ShowsExpiry ? expiryDate : null,
             BatchNo: ShowsLot ? Lot.Text.Trim() : string.Empty,
             // the row keeps the figure it was counted in, so the ledger can print it beside the received box count.
-            LineTotalAsWritten: PackTotal, PackUnitCode: selected.UnitCode, PackFactor: selected.RootFactor,
+            LineTotalAsWritten: PackTotal, PackUnitCode: selected.UnitCode, PackFactor: selected.IsOwn ? 1 : selected.RootFactor,
             PackQuantity: selected.IsOwn ? null : TypedCount);
     }
 
@@ -461,7 +457,7 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
         return new PurchaseLine(Product.ProductUid, quantity, cost, Discount: Money.Zero(cost.Currency),
             ExpiresOn: ShowsExpiry ? expiryDate : null,
             BatchNo: ShowsLot ? Lot.Text.Trim() : string.Empty,
-            LineTotalAsWritten: PackTotal, PackUnitCode: selected.UnitCode, PackFactor: selected.RootFactor,
+            LineTotalAsWritten: PackTotal, PackUnitCode: selected.UnitCode, PackFactor: selected.IsOwn ? 1 : selected.RootFactor,
             PackQuantity: selected.IsOwn ? null : TypedCount);
     }
 
@@ -792,14 +788,17 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
             ? formatter.Editable(value) : string.Empty;
 
     /// <summary>
-    /// What the order's <see cref="ReceiptOrderBasis"/> charged for its recorded pack, spread over it — null when the
-    /// order carries no pack or <paramref name="choice"/> is not that same pack.
+    /// What the order's <see cref="ReceiptOrderBasis"/> charged for its recorded pack, spread over it, or for one of the
+    /// product's own unit on a line ordered in it — null when the order carries no pack or <paramref name="choice"/> is
+    /// not that same pack.
     /// </summary>
     private Money? OrderPackCostFor(PackChoice choice) =>
         order is { Pack: { IsPack: true, Count: { } count } basis, LineTotal: { } paid }
             && string.Equals(basis.UnitCode, choice.UnitCode, StringComparison.Ordinal) && basis.Factor == choice.RootFactor
                 ? paid.Divide(count)
-                : (Money?)null;
+                : choice is { IsOwn: true, RootFactor: > 1 } && order is { Pack.IsPack: false, LineTotal: { } total }
+                    ? PackEntry.CostPerOwnUnit(total, order.Ordered, choice.RootFactor)
+                    : (Money?)null;
 
     private void RaisePack()
     {
@@ -1002,8 +1001,8 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
         if (showsCost is not true) return;
 
         // What the line was last taken in at, and what the one in front of the cashier is being taken in at — priced the same way, so a carton against a carton.
-        var previous = selected.IsOwn ? ReferenceCost : OrderPackCostFor(selected) ?? (ReferenceCost is { } per ? per.Multiply(selected.RootFactor) : null);
-        var current = selected.IsOwn ? EffectiveCost : TypedEntryCost;
+        var previous = selected.RootFactor == 1 ? ReferenceCost : OrderPackCostFor(selected) ?? (ReferenceCost is { } per ? per.Multiply(selected.RootFactor) : null);
+        var current = selected.RootFactor == 1 ? EffectiveCost : TypedEntryCost;
         // A zero or negative reference, no current rate, or an equal rate leaves the note blank.
         if (previous is not { ScaledUnits: > 0 } reference || current is not { } rate || rate == reference)
             return;

@@ -1357,7 +1357,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             facts = withPacks;
         }
 
-        var fresh = NewLine(facts, null, lastCost, Quantity.FromDecimal(decimal.One, facts.BaseUnit), supplierFacts);
+        var fresh = NewLine(facts, null, lastCost, Quantity.FromDecimal(decimal.One, facts.ProductUnit ?? facts.BaseUnit), supplierFacts);
         // Once a quantity or cost is typed, the line starts in the product's first choice, not the
         // configured starting pack. Figures typed in the box are then never read against a pack
         // the cashier did not pick.
@@ -1452,7 +1452,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             return Task.FromResult(false);
         }
 
-        var fresh = NewLine(facts, null, null, Quantity.FromDecimal(decimal.One, facts.BaseUnit));
+        var fresh = NewLine(facts, null, null, Quantity.FromDecimal(decimal.One, facts.ProductUnit ?? facts.BaseUnit));
         fresh.MarkLibrary(item, LibraryDocument.Receipt, false);
         if (entryChoice is not null)
         {

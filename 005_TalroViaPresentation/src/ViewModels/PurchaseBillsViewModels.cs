@@ -225,6 +225,19 @@ public sealed class EnterBillLineViewModel : INotifyPropertyChanged
             // Count is taken as present here because IsPack was checked in the same condition.
             Price.Text = formatter.Editable(source.BillLineTotal.Divide(pack.Count!.Value));
         }
+        // A line counted in the product's own unit (a kilogram of 1,000 g, a dozen) is priced per that unit as it
+        // was received, so no cost per gram beyond the currency's places has to be typed.
+        else if (!pack.IsPack && source.Receipt.OwnUnit is { FactorToBase: > 1 } own
+            && source.Receipt.Quantity.ToBase().ToDecimal() / own.FactorToBase is var owned
+            && decimal.Round(owned, own.DecimalPlaces) == owned && owned > 0)
+        {
+            pack = new WrittenPack(own.Code, own.FactorToBase, owned, own);
+            packUnit = PackEntry.CostUnit(localiser, names?.Invoke(own.Code)?.Name ?? own.Code);
+            perPack = true;
+            QuantityText = formatter.Quantity(TalroVia.Core.Quantities.Quantity.FromDecimal(owned, own));
+            ReceiptPrice = formatter.AmountPlain(source.Receipt.ReceiptLineTotal.Divide(owned, RoundingMode.HalfUp)) + " " + packUnit;
+            Price.Text = formatter.Editable(source.BillLineTotal.Divide(owned, RoundingMode.HalfUp));
+        }
 
         // This fills Difference and Differs from the starting prices, so the row opens already
         // showing any gap.

@@ -1501,7 +1501,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
         // A requisition starts its lines with no cost; otherwise the supplier's suggested cost
         // wins over the product's default.
         var cost = !demandMode
-            ? fact?.SuggestedCost ?? product.DefaultPurchaseCost
+            ? fact?.SuggestedCost ?? PackEntry.PerBase(product.DefaultPurchaseCost, PackEntry.OwnFactor(product.ProductUnit))
             : null;
 
         // The product's packs, read on a worker thread before the line is created,
@@ -1811,7 +1811,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
             sets.TryGetValue(variant.Uid, out var packSet);
             var line = new PurchaseOrderLineViewModel(Localiser, Formatter, services.Currency, variant.Uid,
                 variant.Name, variant.Sku, product.BaseUnit, null,
-                demandMode ? null : fact?.SuggestedCost ?? product.DefaultPurchaseCost,
+                demandMode ? null : fact?.SuggestedCost ?? PackEntry.PerBase(product.DefaultPurchaseCost, PackEntry.OwnFactor(product.ProductUnit)),
                 showsCost, fact, OnLineChanged, packSet, product.ProductUnit,
                 productCost: product.DefaultPurchaseCost);
             var first = PackEntry.StartingChoice(line.PackChoices);

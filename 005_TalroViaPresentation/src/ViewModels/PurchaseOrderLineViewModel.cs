@@ -77,14 +77,19 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         {
             Text = written.IsPack && !selected.IsOwn
                 ? formatter.Editable(Core.Quantities.Quantity.FromDecimal(written.Count!.Value, selected.EntryUnit))
-                : quantity is { } q ? formatter.Editable(q) : string.Empty
+                : quantity is { } q ? formatter.Editable(PackEntry.InEntryUnit(q, selected)) : string.Empty
         };
         // A pack row's cost box shows the written total split over the written count, so a total
-        // of 24.00 saved for 4 packs comes back as 6.00 per pack. Otherwise the cost the line
+        // of 24.00 saved for 4 packs comes back as 6.00 per pack. A row counted in the product's own
+        // unit (a kilogram of 1,000 g) shows what one of it costs. Otherwise the cost the line
         // arrived with is shown as it stands.
         Money? pressed = written.IsPack && !selected.IsOwn && writtenTotal is { } total
             ? total.Divide(written.Count!.Value)
-            : cost;
+            : selected is { IsOwn: true, RootFactor: > 1 } && cost is { } each
+                ? writtenTotal is { } paid && quantity is { } ordered
+                    ? PackEntry.CostPerOwnUnit(paid, ordered, selected.RootFactor)
+                    : PackEntry.Gathered(each, selected.RootFactor)
+                : cost;
         Cost = new InputField(
             InputRules.Money(formatter.Profile, allowNegative: false, maximum: null),
             localiser)
@@ -170,9 +175,9 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         // one.
         if (showsCost && Cost.TryGetMoney(currency, out var money) && money.ScaledUnits > 0L)
         {
-            // A pack cost is passed on as keyed; a base-unit cost is first scaled by the product's
-            // own factor.
-            if (!selected.IsOwn)
+            // A pack cost, or one keyed per the product's own unit, is passed on as keyed; a base-unit
+            // cost is first scaled by the product's own factor.
+            if (!selected.IsOwn || selected.RootFactor > 1)
             {
                 cost = money.ToDecimal();
             }
@@ -215,7 +220,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
 
     /// <summary>The unit beside the quantity — the pack's own name when the row is typed in packs, the base unit otherwise.</summary>
     public string Unit =>
-        Domain.Catalog.UnitPlural.For(HasPacks ? selected.Abbreviation : BaseUnit.Code,
+        Domain.Catalog.UnitPlural.For(HasPacks || selected.RootFactor > 1 ? selected.Abbreviation : BaseUnit.Code,
             TypedCount ?? 1m);
 
     /// <summary>Whether the product has a pack larger than its base unit (ADR-0060), so offering them is worth a control.</summary>
@@ -270,7 +275,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
 
     /// <summary>
     /// Reads the row as an order line: a positive count in the unit being typed, posted in base units; the cost
-    /// keyed (per pack on a pack row, whose total is kept as written), none when the box is blank, or the quoted
+    /// keyed (per pack on a pack row, or per own unit on a kilogram or dozen row, whose total is kept as written), none when the box is blank, or the quoted
     /// cost while costs are hidden. False while the count or a keyed cost does not read.
     /// </summary>
     public bool TryRead(out TalroVia.Domain.Procurement.PurchaseOrderLine line)
@@ -294,7 +299,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
                     return false;
                 }
 
-                if (selected.IsOwn)
+                if (selected.RootFactor == 1)
                 {
                     unitCost = keyed;
                 }

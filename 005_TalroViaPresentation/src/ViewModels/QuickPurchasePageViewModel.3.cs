@@ -111,7 +111,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         // line's pack choices include them from the start.
         if ((await Task.Run(() => services.Sources.Packs(new[] { productUid }), cancellationToken)).TryGetValue(productUid, out ReceiptPackSet? packSet))
             facts = facts with { Packs = packSet };
-        var line = new ReceiptLineViewModel(Localiser, formatter, facts, order: null, last, Quantity.FromDecimal(1m, facts.BaseUnit),
+        var line = new ReceiptLineViewModel(Localiser, formatter, facts, order: null, last, Quantity.FromDecimal(1m, facts.ProductUnit ?? facts.BaseUnit),
             showsCost, services.ExpiryInBuild, 0L, OnLineChanged, supplierFacts, takesDevices: services.DeviceCapture is not null,
             priceContext);
         if (isNew)
@@ -186,7 +186,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
             return;
         }
 
-        ReceiptLineViewModel line = NewLibraryLine(item, Quantity.FromDecimal(1m, LibraryLines.FactsOf(item).BaseUnit));
+        ReceiptLineViewModel line = NewLibraryLine(item, Quantity.FromDecimal(1m, item.OwnUnit ?? item.BaseUnit));
         PackChoice? pack = LibraryLines.StartingPack(line.PackChoices, item);
         // Null leaves the line at its base unit.
         if (pack is not null)

@@ -114,7 +114,7 @@ public sealed class BillAgainstReceiptsService : IBillAgainstReceiptsWriter, IBi
                     line.PackUnitCode,
                     line.PackFactor,
                     line.PackQuantity,
-                    PackedLines.IsOwnUnit(line.PackUnitCode) ? null : products.Find(line.ProductUid)?.ProductUnit)),
+                    products.Find(line.ProductUid)?.ProductUnit)),
         ])));
         return result;
     }

@@ -66,7 +66,7 @@ internal sealed class DeliveryStock
         return new DeliveryPlan([.. lines.Select((line, index) => new StockMovementRequest(
             line.ProductUid, locationUid, line.Quantity.ToBase(), MovementDirection.Increase,
             MovementReason.PurchaseReceipt, StockSourceType.PurchaseReceipt, receiptUid,
-            UnitCost: UnitCostOf(line), BatchUid: lots[index]))])
+            UnitCost: UnitCostOf(line), BatchUid: lots[index], ExactCostEffect: line.LineTotal))])
         {
             BatchUids = lots,
             Fresh = fresh,
