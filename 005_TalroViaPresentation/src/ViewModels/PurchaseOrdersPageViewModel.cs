@@ -994,6 +994,20 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
         finally { isWorking = false; }
     }
 
+    /// <summary>An order line as the paper says it: in the pack it was written in, else in the product's own unit (a
+    /// kilogram, a dozen), with the cost of one of that, so the quantity times the cost gives the amount.</summary>
+    PurchaseDocumentLine PaperLine(PurchaseOrderLineView line)
+    {
+        var unit = line.Pack is { IsPack: true } pack
+            ? TalroVia.Core.Quantities.Unit.CreateDerived(pack.UnitCode, 0, line.Ordered.Unit.BaseUnit, pack.Factor)
+            : services.Products.Find(line.ProductUid)?.ProductUnit is { FactorToBase: > 1 } own
+                && line.Ordered.ToBase().ScaledUnits % own.FactorToBase == 0 ? own : null;
+        if (unit is null) return new PurchaseDocumentLine(line.ProductName, line.Ordered, line.UnitCost, line.LineTotal);
+        var counted = TalroVia.Core.Quantities.Quantity.FromScaledUnits(line.Ordered.ToBase().ScaledUnits / unit.FactorToBase, unit);
+        return new PurchaseDocumentLine(line.ProductName, counted,
+            line.LineTotal is { } total && !counted.IsZero ? total.Divide(counted.ToDecimal(), TalroVia.Core.Monetary.RoundingMode.HalfUp) : line.UnitCost, line.LineTotal);
+    }
+
     /// <summary>Reads the order and composes its paper, with the supplier's numbers — or says why not.</summary>
     async Task<(PurchaseOrderPdfInput Input, PurchasePdfResult Result, IReadOnlyList<string> Phones)?> PdfOfAsync(
         Guid orderUid, CancellationToken cancellationToken)
@@ -1021,7 +1035,7 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
             Date = order.OrderDate,
             ExpectedOn = order.ExpectedDate,
             Supplier = new PurchaseDocumentParty(order.SupplierName, supplier?.PrimaryPhone.Typed ?? string.Empty, supplier?.Address ?? string.Empty),
-            Lines = [.. order.Lines.Select(line => new PurchaseDocumentLine(line.ProductName, line.Ordered, line.UnitCost, line.LineTotal))],
+            Lines = [.. order.Lines.Select(PaperLine)],
             Subtotal = order.Total,
             Total = order.Total,
             UnpricedLines = order.UnpricedLines,
