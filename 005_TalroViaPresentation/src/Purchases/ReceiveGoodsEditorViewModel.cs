@@ -2406,6 +2406,8 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             if (line.Prices.Check() is { } refusedBox)
             {
                 valid = false;
+                // The save says why, where the cursor alone would only land in the box.
+                if (focus is null) notifier.Warning(line.ProductName + ": " + (refusedBox is LineBox.Price ? line.PriceBox : line.MrpBox).Message);
                 focus ??= new LineBoxFocusEventArgs(line, refusedBox);
             }
         }
