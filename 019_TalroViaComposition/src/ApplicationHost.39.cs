@@ -169,12 +169,12 @@ public sealed partial class ApplicationHost : IDisposable
             return choices;
         }
 
-        /// <summary>Active, unarchived places of this branch that goods can arrive at (not in transit), by name,
-        /// as a purchase order offers them (Procedure 18 §3.3, S10).</summary>
+        /// <summary>Active, unarchived places of this branch that goods can arrive at (not in transit), the places the
+        /// shop sells from first and then by name, as a purchase order offers them (Procedure 18 §3.3, S10).</summary>
         public IReadOnlyList<ReceiptPlaceChoice> Places() =>
             [.. host.Locations.ListOf(host.BranchUid)
                 .Where(location => location.IsActive && !location.IsArchived && (global::TalroVia.Domain.Inventory.LocationKind)location.Kind != global::TalroVia.Domain.Inventory.LocationKind.InTransit)
-                .OrderBy(location => location.Name, StringComparer.CurrentCultureIgnoreCase)
+                .OrderBy(location => !location.IsSellableFrom).ThenBy(location => location.Name, StringComparer.CurrentCultureIgnoreCase)
                 .Select(location => new ReceiptPlaceChoice(location.Uid, location.Name))];
 
         public ReceiptProductFacts? ProductFacts(Guid productUid)

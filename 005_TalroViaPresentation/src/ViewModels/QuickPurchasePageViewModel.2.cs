@@ -378,8 +378,9 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
         }
     }
 
-    /// <summary>Whether the purchase asks about the seller of its devices: it carries a device line.</summary>
-    public bool AsksSellerDevices => HasDeviceLines;
+    /// <summary>Whether the purchase asks about the seller of its devices: it carries a device line bought back from a
+    /// customer. A supplier who sells new stock owns nothing to declare.</summary>
+    public bool AsksSellerDevices => HasDeviceLines && ChosenSeller is { IsCustomer: true };
 
     /// <summary>Reads the paid box in the business's number format: blank is nothing paid; a negative or unreadable
     /// amount does not read.</summary>
