@@ -1178,4 +1178,98 @@ public sealed class PurchasesTests
         Dispatcher.UIThread.RunJobs();
         Assert.False(labels.HasRows);
     }
+
+    /// <summary>Sella Rice sold by the kilogram, 50 of it ordered at 375 a kilogram and sent.</summary>
+    private static async Task<(PurchaseOrdersPageViewModel Orders, PurchaseOrderEditorViewModel Editor, Guid Rice)> OrderingFiftyKilogramsAsync(Shop shop)
+    {
+        Guid supplier = await shop.AddSupplierAsync("Sheikhupura Grain Traders");
+        new UnitSeeder(shop.Host.Units).Seed([TalroVia.Domain.Catalog.ShippedUnits.ByCode("gram")!, TalroVia.Domain.Catalog.ShippedUnits.ByCode("kilogram")!]);
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Sella Rice Loose", Price = Money.FromDecimal(440m, shop.Host.BaseCurrency), UnitCode = "kilogram" });
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders).DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
+        await editor.AddFoundAsync(new PurchaseFoundProduct(created.Result.ProductUid, "Sella Rice Loose", string.Empty));
+        var line = editor.Lines.Cast<PurchaseOrderLineViewModel>().Single();
+        (line.Quantity.Text, line.Cost.Text) = ("50", "375");
+        Assert.True(await editor.SendAsync(), shop.Said());
+        await StartTests.Until(() => orders.CanReceive, () => "sent: " + shop.Said());
+        return (orders, editor, created.Result.ProductUid);
+    }
+
+    [AvaloniaFact]
+    public async Task Fifty_typed_beside_kilogram_is_ordered_received_and_billed_as_fifty_kilograms_at_the_typed_cost()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (orders, editor, rice) = await OrderingFiftyKilogramsAsync(shop);
+        var stored = await shop.Host.Purchasing.Order.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new PurchaseOrderReference(editor.OrderUid!.Value));
+        var kept = Assert.Single(stored.Result!.Lines);
+        Assert.Equal((50_000m, (decimal?)0.375m), (kept.Ordered.ToDecimal(), kept.UnitCost?.ToDecimal()));
+
+        Assert.True(orders.ReceiveTheRest());
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Current<GoodsReceivedPageView>().DataContext);
+        await StartTests.Until(() => receipts.Editor is { Lines.Count: 1 }, () => "receipt: " + shop.Said());
+        Assert.Equal(("50", "375"), (receipts.Editor!.Lines[0].Quantity.Text, receipts.Editor.Lines[0].Cost.Text));
+        await receipts.Editor.SaveAsync();
+        await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+        Assert.Equal(50_000m, shop.OnHand(rice));
+
+        Assert.True(receipts.EnterBill());
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Current<PurchaseBillsPageView>().DataContext);
+        await StartTests.Until(() => bills.IsEnter && bills.EnterLines.Count == 1, () => "enter: " + shop.Said());
+        Assert.Equal("375", bills.EnterLines[0].Price.Text);
+        bills.TheirNumber = "SGT-7781";
+        Assert.True(await bills.SaveAsync(), bills.EnterRefusal);
+    }
+
+    [AvaloniaFact]
+    public async Task The_order_paper_counts_a_kilogram_line_in_kilograms()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (orders, _, _) = await OrderingFiftyKilogramsAsync(shop);
+        await orders.ShareFromOrderAsync();
+        Assert.Contains("Sella Rice Loose × 50", orders.ShareMessage);
+        Assert.DoesNotContain("50,000", orders.ShareMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task Receive_goods_refuses_a_price_above_the_MRP_in_words()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (receipts, editor, line) = await ReceivingButterAsync(shop);
+        line.MrpBox.Text = "400";
+        await editor.SaveAsync();
+        Assert.True(receipts.IsEditor);
+        Assert.Contains("Nurpur Butter 200g: The price cannot be above the MRP", shop.Said());
+    }
+
+    [AvaloniaFact]
+    public async Task A_quick_purchase_of_serial_goods_from_a_supplier_asks_no_seller_declaration()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Mobile Hub");
+        Guid phone = await shop.AddSerialProductAsync("Nokia 105");
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick).DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        await quick.ChooseScanAsync(phone);
+        Assert.True(quick.HasDeviceLines);
+        Assert.False(quick.AsksSellerDevices);
+    }
+
+    [AvaloniaFact]
+    public async Task Receive_goods_starts_on_a_place_the_shop_sells_from_when_a_damaged_place_sorts_first()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Haris Dairy");
+        var made = await shop.Host.BusinessConfiguration.CreateLocation.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.NewLocation
+            { BranchUid = shop.Host.BranchUid, Name = "Damaged", Kind = (int)TalroVia.Domain.Inventory.LocationKind.Damaged, IsSellableFrom = false });
+        Assert.Equal(GuardVerdict.Executed, made.Verdict);
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts).DataContext);
+        var editor = await receipts.BeginNewAsync(supplier);
+        Assert.Equal(2, editor.Places.Count);
+        Assert.NotEqual("Damaged", editor.SelectedPlace!.Name);
+    }
 }
