@@ -371,6 +371,7 @@ public sealed partial class ApplicationHost : IDisposable
         SalesCommand.ToggleNavigation,
         SalesCommand.LockTerminal,
         SalesCommand.OpenCashDrawer,
+        SalesCommand.OpenCashManagement,
         SalesCommand.SelectCustomer,
         SalesCommand.ClearSale,
         SalesCommand.HoldSale,

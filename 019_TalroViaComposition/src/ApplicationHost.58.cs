@@ -30,7 +30,9 @@ public sealed partial class ApplicationHost : IDisposable
         TalroVia.Domain.Sales.CartLineInput line,
         CartLineEditors editors)
     {
-        string noun = SalesText.Amount(FormatterNow(), @extension);
+        // The approver is asked for the discount itself, as on the whole bill: the line less what the discount leaves of it.
+        Money off = @extension - request.Discount.RemainderOf(@extension, RoundingMode.HalfUp);
+        string noun = SalesText.Amount(FormatterNow(), off);
 
         ApprovalRequest ask = new(
             ApprovableOperation.LineDiscount,
@@ -38,7 +40,7 @@ public sealed partial class ApplicationHost : IDisposable
             PermissionKey.For("approve.discount"),
             request.PercentageScaledUnits,
             @extension,
-            null,
+            off,
             line.ProductName)
         {
             PromptValues = new Dictionary<string, string>(StringComparer.Ordinal)

@@ -661,6 +661,10 @@ public sealed partial class ApplicationHost : IDisposable
                 request.Handled = true;
                 NavigateFromSales(screen, NavigationDestination.Orders);
                 return;
+            case SalesCommand.OpenCashManagement:
+                request.Handled = true;
+                NavigateFromSales(screen, NavigationDestination.CashManagement);
+                return;
             case SalesCommand.OpenCustomers:
                 request.Handled = true;
                 NavigateFromSales(screen, NavigationDestination.Customers);

@@ -512,4 +512,105 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>A person with the shipped Cashier role: Ctrl+R, which her rights refuse, is said in words, and Ctrl+Alt+C opens
+    /// the Cash page from the till though Money is not in her menu.</summary>
+    [AvaloniaFact]
+    public async Task A_cashier_hears_a_refused_key_and_opens_the_cash_page_from_the_till()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (window, shell, region, counter) = await CashierAtTheWindowAsync(host);
+            List<string> said = [];
+            counter.ToastRaised += (_, toast) => said.Add(toast.Text);
+            PressAt(window, Avalonia.Input.Key.R, Avalonia.Input.PhysicalKey.R, Avalonia.Input.RawInputModifiers.Control);
+            Assert.Contains(said, text => text.StartsWith("Start return", StringComparison.Ordinal) && text.Contains("not allowed", StringComparison.Ordinal));
+            Assert.DoesNotContain(shell.Categories, category => category.Tile.Destination == NavigationDestination.Money);
+            PressAt(window, Avalonia.Input.Key.C, Avalonia.Input.PhysicalKey.C, Avalonia.Input.RawInputModifiers.Control | Avalonia.Input.RawInputModifiers.Alt);
+            await StartTests.Until(() => region.Current?.DataContext is CashManagementViewModel, () => "Ctrl+Alt+C did not open the Cash page");
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A cashier's 12 % off a Rs. 240 line asks for Rs. 28.80, not the line, and Enter in the approver's password approves it.</summary>
+    [AvaloniaFact]
+    public async Task A_line_discount_approval_names_the_discount_and_Enter_approves_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (window, _, _, counter) = await CashierAtTheWindowAsync(host, addProduct: true);
+            counter.EntryText = "8964000333039";
+            counter.Submit();
+            await StartTests.Until(() => counter.Lines.Count == 1);
+            PressAt(window, Avalonia.Input.Key.D, Avalonia.Input.PhysicalKey.D, Avalonia.Input.RawInputModifiers.Control);
+            counter.MoveDiscountModeSelection();
+            counter.DiscountText = "12";
+            Task confirm = counter.PerformHighlightedDiscountChoiceAsync();
+            await StartTests.Until(() => counter.ApprovalPrompt is not null);
+            ApprovalPromptViewModel prompt = counter.ApprovalPrompt!;
+            Assert.Contains("28.80", prompt.Description, StringComparison.Ordinal);
+            prompt.Continue();
+            await StartTests.Until(() => prompt.IsApproverStep);
+            prompt.Password = "correct-horse-9";
+            Dispatcher.UIThread.RunJobs();
+            Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<TextBox>().Single(box => box.IsEffectivelyVisible && ReferenceEquals(box.DataContext, prompt)).Focus();
+            PressAt(window, Avalonia.Input.Key.Enter, Avalonia.Input.PhysicalKey.Enter, Avalonia.Input.RawInputModifiers.None);
+            await StartTests.Until(() => confirm.IsCompleted, () => "Enter did not approve");
+            Assert.Contains("211.20", counter.Lines.Single().TotalText, StringComparison.Ordinal);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Seeds the shop (with a Rs. 240 product when asked), adds a person with the shipped Cashier role and PIN 5391,
+    /// and signs her in at the window's sign-in page, which then shows her till.</summary>
+    private static async Task<(ShellWindow Window, ShellViewModel Shell, PageHost Region, SalesViewModel Counter)> CashierAtTheWindowAsync(ApplicationHost host, bool addProduct = false)
+    {
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        if (addProduct)
+        {
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+            {
+                Name = "National Chaat Masala", Price = TalroVia.Core.Monetary.Money.FromDecimal(240m, host.BaseCurrency), UnitCode = "piece",
+                Barcode = "8964000333039", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+            });
+        }
+        var cashier = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+            new NewUser { Username = "rabia", DisplayName = "Rabia Khalid" }, "5391".AsMemory());
+        host.UserRoles.Assign(cashier.UserUid!.Value, ShippedRoles.CashierUid);
+        ShellViewModel shell = host.ComposeShell();
+        shell.ApplyPermissions(host.Permissions);
+        ShellWindow window = new(shell);
+        host.ComposeStartupScreen(window.ShowScreen);
+        window.Show();
+        PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+        Assert.True(await host.SignOutAsync());
+        var signIn = (SignInViewModel)region.Current!.DataContext!;
+        signIn.SelectedUser = signIn.Users.Single(row => row.Uid == cashier.UserUid);
+        signIn.Pin = "5391";
+        Assert.Equal(AuthenticationVerdict.Authenticated, await signIn.SignInWithPinAsync());
+        await StartTests.Until(() => region.Current?.DataContext is SalesViewModel);
+        return (window, shell, region, (SalesViewModel)region.Current!.DataContext!);
+    }
+
+    private static void PressAt(Window window, Avalonia.Input.Key key, Avalonia.Input.PhysicalKey physical, Avalonia.Input.RawInputModifiers modifiers)
+    {
+        Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, key, modifiers, physical, null);
+        Dispatcher.UIThread.RunJobs();
+    }
 }

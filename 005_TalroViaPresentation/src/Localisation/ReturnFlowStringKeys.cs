@@ -450,6 +450,9 @@ public static class ReturnFlowStringKeys
     /// </summary>
     public static readonly ResourceKey ReturnReceipt = ResourceKey.For("sales.return_flow.done.return_receipt");
 
+    /// <summary>The done view's number chip: the return's own number.</summary>
+    public static readonly ResourceKey ReturnNumber = ResourceKey.For("sales.return_flow.done.return_number");
+
     /// <summary>
     /// This is a receipt line's quantity-times-price reading. Its placeholders are filled by the
     /// caller.

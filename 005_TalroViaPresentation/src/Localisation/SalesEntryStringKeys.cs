@@ -307,6 +307,8 @@ public static class SalesEntryStringKeys
         ResourceKey.For("sales.held.name-required");
     public static readonly ResourceKey HeldNotPermitted =
         ResourceKey.For("sales.held.not-permitted");
+    public static readonly ResourceKey KeyNotPermitted =
+        ResourceKey.For("sales.key.not-permitted");
     public static readonly ResourceKey HeldResumed =
         ResourceKey.For("sales.held.resumed");
     public static readonly ResourceKey HeldCartNotEmpty =

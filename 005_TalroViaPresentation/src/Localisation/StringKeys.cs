@@ -953,6 +953,7 @@ public static class StringKeys
     /// <summary>Sale entry — the regions, the words the totals panel prints, the modes, the
     /// confirmation, and the chord guide.</summary>
     public static readonly ResourceKey SalesCommandOpenCashDrawer = ResourceKey.For("sales.command.open_cash_drawer");
+    public static readonly ResourceKey SalesCommandOpenCashManagement = ResourceKey.For("sales.command.open_cash_management");
 
     /// <summary>Sale entry — the regions, the words the totals panel prints, the modes, the
     /// confirmation, and the chord guide.</summary>

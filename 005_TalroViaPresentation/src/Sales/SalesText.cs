@@ -49,6 +49,7 @@ public static class SalesText
         SalesCommand.PrintUnpaidBill => StringKeys.SalesCommandPrintUnpaidBill,
         SalesCommand.SendUnpaidBillJpg => StringKeys.SalesCommandSendUnpaidBillJpg,
         SalesCommand.OpenCashDrawer => StringKeys.SalesCommandOpenCashDrawer,
+        SalesCommand.OpenCashManagement => StringKeys.SalesCommandOpenCashManagement,
         SalesCommand.OpenDashboard => StringKeys.SalesCommandOpenDashboard,
         SalesCommand.OpenReports => StringKeys.SalesCommandOpenReports,
         SalesCommand.OpenInventory => StringKeys.SalesCommandOpenInventory,

@@ -24,6 +24,10 @@ public sealed partial class CompletionViewModel
                 })
             : string.Empty;
 
+        // The chip names the return's own number as a return's, not a sale's.
+        if (_completion.Receipt is { } receipt)
+            SaleNumberText = _localiser.Text(ReturnFlowStringKeys.ReturnNumber) + " " + DocumentNumberText.Isolate(receipt.BusinessNumber);
+
         ReturnHeading = _localiser.Text(ReturnFlowStringKeys.ReturnReceipt);
         ReturnTaxLabel = _localiser.Text(ReturnFlowStringKeys.TaxReversed);
         // Tax and lines are negated so the reversed amounts show as minus figures against the

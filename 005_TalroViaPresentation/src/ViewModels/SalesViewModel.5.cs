@@ -571,6 +571,15 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             return true;
         }
 
+        // A key the person's rights refuse says so in words; the router has recorded the refusal, and no approval is offered.
+        if (router.Bindings.FirstOrDefault(each => each.Chord == chord && each.Scope is ShortcutScope.Counter or ShortcutScope.Everywhere)
+            is { RequiredPermission: { } needed } refused && !acting.Permissions.Has(needed))
+        {
+            RaiseToast(SalesToastKind.LockedAction, Localiser.Text(SalesEntryStringKeys.KeyNotPermitted,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["command"] = Localiser.Text(SalesText.KeyFor(refused.Command)) }), StatusAlertSeverity.Warning);
+            return true;
+        }
+
         if (router.ResolveTenderMethod(chord, acting) is not { } method) return false;
         Raise(SalesCommand.OpenPayment, method);
         return true;

@@ -224,7 +224,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         var was = _selected?.Destination;
         // The foot is not rebuilt here; it stays as the last ApplyPermissions built it.
         _categories = Build(Localiser, _permissionsNow, main, PagesHiddenFromMenu?.Invoke());
-        _navigation = Flatten(_categories, _foot);
+        _navigation = Flatten(_categories, _foot, Localiser, _permissionsNow, main);
         // A selection whose destination vanished from the rebuilt rail becomes null rather than
         // pointing at a discarded item. Matching is by destination because the item objects are
         // new.
@@ -1019,7 +1019,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         HideMenuOverlay();
         _categories = Build(Localiser, permissions, main, PagesHiddenFromMenu?.Invoke());
         _foot = BuildFoot(Localiser, permissions, main);
-        _navigation = Flatten(_categories, _foot);
+        _navigation = Flatten(_categories, _foot, Localiser, permissions, main);
         _landing = global::TalroVia.Presentation.Navigation.NavigationGenerator.LandingScreen(permissions, main);
         // This uses Landing, not _landing, so a shell restricted to Sales lands on Sales.
         _selected = _navigation.FirstOrDefault(item => item.Destination == Landing);
@@ -1405,7 +1405,10 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
 
     private static IReadOnlyList<NavigationItemViewModel> Flatten(
         IReadOnlyList<NavigationCategoryViewModel> categories,
-        IReadOnlyList<NavigationItemViewModel> foot)
+        IReadOnlyList<NavigationItemViewModel> foot,
+        ILocaliser localiser,
+        IPermissionSet permissions,
+        bool onMainComputer)
     {
         var flat = new List<NavigationItemViewModel>();
         // The flat order is each tile, its visible children, then its hidden ones, followed by the
@@ -1414,6 +1417,12 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         flat.AddRange(categories.SelectMany(category =>
             new[] { category.Tile }.Concat(category.Children).Concat(category.HiddenChildren)));
         flat.AddRange(foot);
+        // A deferred page (Cash) stays reachable, by the till's key, for a person who may see it but not the
+        // heading it sits under (Money needs the finance right); no menu shows it then.
+        flat.AddRange(global::TalroVia.Presentation.Navigation.NavigationGenerator.Generate(permissions, onMainComputer)
+            .Where(entry => global::TalroVia.Presentation.Navigation.NavigationGenerator.IsDeferred(entry.Destination)
+                && flat.All(item => item.Destination != entry.Destination))
+            .Select(entry => new NavigationItemViewModel(localiser, entry)).ToArray());
         return flat;
     }
 

@@ -99,6 +99,9 @@ public enum SalesCommand
     /// <summary>Send that same unpaid bill as an image (D3-7, §19.7, §23.4).</summary>
     SendUnpaidBillJpg = 211,
 
+    /// <summary>Open the Cash page: open the till with a float, print an X report, close with a count.</summary>
+    OpenCashManagement = 301,
+
     /// <summary>A drawer pulse only — deliberately never a cash-movement recording (§25).</summary>
     OpenCashDrawer = 303,
     CloseDay = 304,

@@ -182,6 +182,7 @@ public static class ShortcutProfile
         [
             Bind(SalesCommand.ApplyInvoiceDiscount, ShortcutChord.CtrlShift(ShortcutKey.D), SalesCommandGroup.Payment, Permissions.SalesDiscountInvoice),
             Bind(SalesCommand.OpenCashDrawer, ShortcutChord.Ctrl(ShortcutKey.O), SalesCommandGroup.CashManagement, Named("cash.open_drawer")),
+            Bind(SalesCommand.OpenCashManagement, ShortcutChord.CtrlAlt(ShortcutKey.C), SalesCommandGroup.CashManagement, Permissions.CashView),
             Bind(SalesCommand.OpenDashboard, ShortcutChord.CtrlAlt(ShortcutKey.D), SalesCommandGroup.Navigation, Permissions.DashboardView),
             Bind(SalesCommand.OpenReports, ShortcutChord.Alt(ShortcutKey.R), SalesCommandGroup.Navigation, Permissions.ReportViewSales),
             Bind(SalesCommand.OpenInventory, ShortcutChord.Alt(ShortcutKey.I), SalesCommandGroup.Navigation, Permissions.InventoryView),
