@@ -575,6 +575,34 @@ public sealed class NavigationTests
         }
     }
 
+    /// <summary>Staff → a person → Activity names who did each thing: "by" and the owner's name, not "by" alone.</summary>
+    [AvaloniaFact]
+    public async Task A_persons_activity_names_who_did_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var cashier = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+                new NewUser { Username = "rabia", DisplayName = "Rabia Khalid" }, "5391".AsMemory());
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.StaffMembers);
+            var members = Assert.IsType<StaffMembersPageViewModel>(shown[^1].DataContext);
+            Assert.True(await members.OpenPersonAsync(cashier.UserUid!.Value));
+            await StartTests.Until(() => members.Person!.Activity.Count > 0, () => "no activity rows");
+            Assert.Contains(members.Person!.Activity, row => row.Detail.EndsWith("by Amna Khan", StringComparison.Ordinal));
+            Assert.DoesNotContain(members.Person.Activity, row => row.Detail.EndsWith(" by", StringComparison.Ordinal));
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>Seeds the shop (with a Rs. 240 product when asked), adds a person with the shipped Cashier role and PIN 5391,
     /// and signs her in at the window's sign-in page, which then shows her till.</summary>
     private static async Task<(ShellWindow Window, ShellViewModel Shell, PageHost Region, SalesViewModel Counter)> CashierAtTheWindowAsync(ApplicationHost host, bool addProduct = false)
