@@ -603,6 +603,63 @@ public sealed class NavigationTests
         }
     }
 
+    /// <summary>After a cash sale and its return on the owner's till, the return's result names its number as a return's.</summary>
+    [AvaloniaFact]
+    public async Task A_returns_result_names_the_return_number()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+            {
+                Name = "Shan Biryani Masala", Price = TalroVia.Core.Monetary.Money.FromDecimal(180m, host.BaseCurrency), UnitCode = "piece",
+                Barcode = "8964000111017", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+            });
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            await SignInAtTheWindowAsync(host, region);
+            var counter = (SalesViewModel)region.Current!.DataContext!;
+            counter.EntryText = "8964000111017";
+            counter.Submit();
+            await StartTests.Until(() => counter.Lines.Count == 1);
+            counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => counter.Payment is not null);
+            window.UpdateLayout();
+            PaymentView paying = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<PaymentView>().Single();
+            paying.ApplyEntered();
+            paying.TakePayment();
+            await StartTests.Until(() => counter.IsCompletionOpen);
+            Assert.StartsWith("Sale no.", counter.Completion!.SaleNumberText, StringComparison.Ordinal);
+            counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.NewSale);
+            await StartTests.Until(() => !counter.IsCompletionOpen);
+            counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.StartReturn);
+            await StartTests.Until(() => counter.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = counter.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => flow.IsSettleStep);
+            flow.Confirm();
+            await StartTests.Until(() => counter.IsCompletionOpen);
+            Assert.Matches(@"^Return no\. .*RTN-\d+", counter.Completion!.SaleNumberText);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>Seeds the shop (with a Rs. 240 product when asked), adds a person with the shipped Cashier role and PIN 5391,
     /// and signs her in at the window's sign-in page, which then shows her till.</summary>
     private static async Task<(ShellWindow Window, ShellViewModel Shell, PageHost Region, SalesViewModel Counter)> CashierAtTheWindowAsync(ApplicationHost host, bool addProduct = false)
