@@ -43,7 +43,15 @@ public sealed class ReportFiltersViewModel : INotifyPropertyChanged
     public ReportFrameText Text => text;
 
     /// <summary>The report's own translated name, the sheet's title.</summary>
-    public string ReportName { get; }
+    public string ReportName
+    {
+        get;
+        set
+        {
+            field = value;
+            Notify(nameof(Subtitle));
+        }
+    }
 
     public IReadOnlyList<ReportFilterGroup> Groups { get; private set; } = [];
 

@@ -648,6 +648,7 @@ public sealed partial class ReportPageViewModel : LocalisedViewModel
             // A success that carries no sheet falls through to the default "not projected" block.
             case ReportRunVerdict.Produced when run.Sheet is { } sheet:
                 this.sheet = sheet;
+                FiltersPanel.ReportName = Name;
                 RenderSheet(sheet);
                 SetState(sheet.IsEmpty ? ReportPageState.Empty : ReportPageState.Ready);
                 break;
