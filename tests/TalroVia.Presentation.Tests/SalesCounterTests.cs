@@ -2348,4 +2348,25 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task Opening_stock_of_a_kilogram_product_is_valued_at_its_cost_per_kilogram()
+    {
+        ApplicationHost? host = null;
+        var (_, _, _, close) = await OpenCounterAsync(opened =>
+        {
+            host = opened;
+            return StockPackedAsync(opened, "Basmati Rice Loose", "kilogram", 420m, "carton", 25, 10_000m, "50000");
+        });
+        try
+        {
+            // 50,000 g at Rs 70 a kilogram.
+            Assert.Equal(Money.FromDecimal(3_500m, host!.BaseCurrency), host.StockPositions.ShopStockValue());
+        }
+        finally
+        {
+            close();
+        }
+    }
+
 }

@@ -262,7 +262,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
             movements.Add(new StockMovementRequest(
                 line.ProductUid, request.LocationUid, magnitude, direction, request.Reason,
                 StockSourceType.Adjustment, documentUid,
-                FallbackUnitCost: direction == MovementDirection.Increase ? line.UnitCost ?? product.DefaultPurchaseCost : null,
+                FallbackUnitCost: direction == MovementDirection.Increase ? line.UnitCost ?? product.DefaultPurchaseCostPerBaseUnit : null,
                 BatchUid: line.BatchUid));
             lines.Add(new DocumentLine(ids.NewId(), lines.Count + 1, index, line.ProductUid, delta, line.BatchUid, null));
         }
@@ -468,7 +468,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
             return Money.FromScaledUnits((long)((Int128)value * 1_000_000 / quantity), currency);
         }
 
-        return product.DefaultPurchaseCost;
+        return product.DefaultPurchaseCostPerBaseUnit;
     }
 
     // Ledger legs of variant changes recorded before variant changes had documents of their own.

@@ -284,7 +284,7 @@ public sealed class StockLedgerWriter
                     ? (fallback, CostBasis.Fallback)
                     : valuation.AverageUnitCost is { } average
                         ? (average, CostBasis.WeightedAverage)
-                        : (product.DefaultPurchaseCost ?? Money.Zero(currency),
+                        : (product.DefaultPurchaseCostPerBaseUnit ?? Money.Zero(currency),
                             product.DefaultPurchaseCost is null ? CostBasis.Uncosted : CostBasis.Fallback);
             return valuation.Receive(quantity, unitCost) with { Basis = basis };
         }
@@ -300,7 +300,7 @@ public sealed class StockLedgerWriter
             return valuation.IssueAtTotalCost(quantity, unitOwn.Multiply(quantity.ToDecimal()), default, CostBasis.SpecificUnit);
         }
 
-        return valuation.Issue(quantity, request.FallbackUnitCost ?? request.UnitCost ?? product.DefaultPurchaseCost);
+        return valuation.Issue(quantity, request.FallbackUnitCost ?? request.UnitCost ?? product.DefaultPurchaseCostPerBaseUnit);
     }
 
     private static Money UnitCostOf(StockValuationChange change)
