@@ -2369,4 +2369,22 @@ public sealed class SalesCounterTests
         }
     }
 
+    [AvaloniaFact]
+    public async Task Down_to_a_box_row_of_the_tills_search_and_Enter_adds_one_box()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => StockPackedAsync(host, "Treet Razor", "piece", 90m, "box", 12, 1020m, "144"));
+        try
+        {
+            var box = await SearchRowAsync(view, screen, window, "Razor", "BOX");
+            for (var i = 0; i < 5 && screen.Picker.SelectedRowKey != box.RowKey; i++)
+                window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Assert.Equal("Rs. 1,020.00", screen.Lines[0].TotalText);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

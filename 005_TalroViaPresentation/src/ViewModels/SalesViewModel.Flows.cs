@@ -35,7 +35,7 @@ public sealed partial class SalesViewModel
     /// <inheritdoc />
     /// <remarks>With the results showing for what is typed, Enter adds the highlighted result.</remarks>
     public ProductEntryOutcome Submit() =>
-        HasSearchResults && previewedText == entryText && Picker.SelectedUid is { } picked ? Pick(picked) : SubmitCode(entryText);
+        HasSearchResults && previewedText == entryText && Picker.SelectedRowKey is { } picked ? Pick(picked) : SubmitCode(entryText);
 
     /// <summary>Submits <paramref name="code"/> through product entry, exactly as if it had been scanned.</summary>
     private ProductEntryOutcome SubmitCode(string code)
