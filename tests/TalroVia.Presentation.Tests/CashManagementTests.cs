@@ -71,4 +71,51 @@ public sealed class CashManagementTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_delivery_of_an_expiry_only_product_with_no_batch_number_is_held_in_a_lot_with_its_expiry_that_the_till_sells()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var supplier = await host.Procurement.Administration.Save.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+            Guid.Empty, string.Empty, "Punjab Dairies", null, null, null, "03004445566", null, null, null, null, null, 0, 0, null));
+        Guid butter = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "Nurpur Butter 200g", Price = Money.FromDecimal(450m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000444558", ExpiryTracked = true,
+        })).Result.ProductUid;
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shown.Clear();
+            shell.NavigateTo(NavigationDestination.PurchasesReceipts);
+            window.Content = shown.Last();
+            var receipts = Assert.IsType<TalroVia.Presentation.Purchases.GoodsReceivedPageViewModel>(shown.Last().DataContext);
+            var editor = await receipts.BeginNewAsync(supplier.Result.SupplierUid);
+            await editor.AddProductAsync(butter);
+            (editor.Lines[0].ExpiryDate, editor.Lines[0].Quantity.Text, editor.Lines[0].Cost.Text) = (new DateOnly(2027, 2, 20), "12", "380");
+            await editor.SaveAsync();
+            while (receipts.Editor is { IsCostDialogOpen: true } asked)
+                await asked.AnswerCostAsync();
+            await StartTests.Until(() => receipts.IsDocument, () => receipts.Editor?.Refusal + "|" + editor.Lines[0].Problem);
+            var lots = (TalroVia.Application.Inventory.IBatchStore)host.BatchRecords;
+            Assert.Single(lots.List(new(butter)));
+            Assert.Equal(new DateOnly(2027, 2, 20), lots.List(new(butter))[0].ExpiresOn);
+
+            shown.Clear();
+            shell.NavigateTo(NavigationDestination.Sales);
+            window.Content = shown.Last();
+            var till = Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+            till.EntryText = "8964000444558";
+            till.Submit();
+            await StartTests.Until(() => till.Lines.Count == 1);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -25,8 +25,8 @@ internal sealed class DeliveryStock
 
     /// <summary>
     /// The delivery's plan, or null with <paramref name="refusedLine"/> set when a line names a lot the
-    /// product holds under another expiry. A line is put in a lot only when it names one and lots are
-    /// tracked, for the business or for its product.
+    /// product holds under another expiry. A line is put in a lot when it names one and lots are
+    /// tracked, for the business or for its product, or when its product tracks expiry.
     /// </summary>
     internal DeliveryPlan? PlanReceipt(
         IReadOnlyList<GoodsReceiptLine> lines, IReadOnlyList<StockedProduct> stocked, Guid supplierUid, Guid locationUid,
@@ -39,13 +39,19 @@ internal sealed class DeliveryStock
         {
             var line = lines[index];
             var number = (line.BatchNo ?? string.Empty).Trim();
-            if (number.Length == 0 || !(lotTracking || stocked[index].TracksConsignments))
+            // An expiry-tracked product's stock is held in lots too (its sale names one): a line with no
+            // number goes into the product's unnumbered lot of the same expiry.
+            var byExpiry = number.Length == 0 && stocked[index].ExpiryTracked;
+            if (!byExpiry && (number.Length == 0 || !(lotTracking || stocked[index].TracksConsignments)))
             {
                 lots.Add(null);
                 continue;
             }
 
-            if (batches.FindByNumber(line.ProductUid, number) is { } existing)
+            if ((byExpiry
+                    ? batches.List(new BatchQuery(line.ProductUid)).Concat(fresh).FirstOrDefault(lot =>
+                        lot.ProductUid == line.ProductUid && lot.BatchNo.Length == 0 && lot.ExpiresOn == line.ExpiresOn)
+                    : batches.FindByNumber(line.ProductUid, number)) is { } existing)
             {
                 if (line.ExpiresOn is { } expires && existing.ExpiresOn is { } held && expires != held)
                 {
