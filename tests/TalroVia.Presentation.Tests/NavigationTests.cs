@@ -698,4 +698,37 @@ public sealed class NavigationTests
         Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, key, modifiers, physical, null);
         Dispatcher.UIThread.RunJobs();
     }
+
+    /// <summary>A cashier's line discount over her limit goes through the till's prompt on Enter alone: the prompt takes the keyboard from the discount box.</summary>
+    [AvaloniaFact]
+    public async Task Enter_goes_through_each_step_of_the_tills_approval_prompt()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (window, _, _, counter) = await CashierAtTheWindowAsync(host, addProduct: true);
+            counter.EntryText = "8964000333039";
+            counter.Submit();
+            await StartTests.Until(() => counter.Lines.Count == 1);
+            PressAt(window, Avalonia.Input.Key.D, Avalonia.Input.PhysicalKey.D, Avalonia.Input.RawInputModifiers.Control);
+            counter.MoveDiscountModeSelection();
+            counter.DiscountText = "12";
+            PressAt(window, Avalonia.Input.Key.Enter, Avalonia.Input.PhysicalKey.Enter, Avalonia.Input.RawInputModifiers.None);
+            await StartTests.Until(() => counter.ApprovalPrompt is not null);
+            ApprovalPromptViewModel prompt = counter.ApprovalPrompt!;
+            PressAt(window, Avalonia.Input.Key.Enter, Avalonia.Input.PhysicalKey.Enter, Avalonia.Input.RawInputModifiers.None);
+            await StartTests.Until(() => prompt.IsApproverStep, () => "Enter did not continue");
+            Dispatcher.UIThread.RunJobs();
+            Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "correct-horse-9");
+            PressAt(window, Avalonia.Input.Key.Enter, Avalonia.Input.PhysicalKey.Enter, Avalonia.Input.RawInputModifiers.None);
+            await StartTests.Until(() => counter.Lines.Single().TotalText.Contains("211.20", StringComparison.Ordinal), () => "Enter did not approve");
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
