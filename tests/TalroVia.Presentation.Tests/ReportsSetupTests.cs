@@ -1008,7 +1008,7 @@ public sealed class ReportsSetupTests
         page.UpdateLayout();
         Assert.Contains(page.GetVisualDescendants().OfType<Image>(), image => image.IsEffectivelyVisible && image.Source is not null);
         ClickSave(page, model);
-        await StartTests.Until(() => shop.Host.BusinessProfiles.Read()?.Logo is { Length: > 0 });
+        await StartTests.Until(() => shop.Host.BusinessProfiles.Read()?.Logo is { Length: > 0 } && !model.IsBusy && !model.IsDirty);
         // The picker's remove link takes the logo off the shop, so the page's save clears it.
         model.OpenLogo();
         Dispatcher.UIThread.RunJobs();
