@@ -227,6 +227,8 @@ public sealed partial class PurchaseBillsPageViewModel : LocalisedViewModel
         if (IsAttached)
             return;
         IsAttached = true;
+        // The pack names a bill line is written in are read here too, not only by Goods received.
+        services.Sources.RefreshUnitNames();
         Suppliers = services.Sources.Suppliers();
         Notify(nameof(SupplierOptions));
         var intent = pending;
