@@ -1272,4 +1272,38 @@ public sealed class PurchasesTests
         Assert.Equal(2, editor.Places.Count);
         Assert.NotEqual("Damaged", editor.SelectedPlace!.Name);
     }
+
+    [AvaloniaFact]
+    public async Task A_bill_entered_first_thing_names_the_boxes_a_delivery_came_in()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Hafiz Razor Traders");
+        Guid razor = await shop.AddProductAsync("Treet Razor", "8964000123488");
+        new UnitSeeder(shop.Host.Units).Seed([TalroVia.Domain.Catalog.ShippedUnits.ByCode("box")!]);
+        var received = await shop.Host.Purchasing.Receive.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new ReceiveGoods(
+            Guid.NewGuid(), supplier, null, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, null, "DN-212", null,
+            [new TalroVia.Domain.Procurement.GoodsReceiptLine(razor, TalroVia.Core.Quantities.Quantity.FromDecimal(24m, shop.Host.StockedProducts.Find(razor)!.Value.BaseUnit),
+                Money.FromDecimal(70m, shop.Host.BaseCurrency), PackUnitCode: "box", PackFactor: 12, PackQuantity: 2m)]));
+        Assert.Equal(GuardVerdict.Executed, received.Verdict);
+
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(shop.Open<PurchaseBillsPageView>(NavigationDestination.PurchasesBills).DataContext);
+        await StartTests.Until(() => bills.IsAttached);
+        await bills.EnterForReceiptAsync(received.Result.ReceiptUid);
+        await StartTests.Until(() => bills.IsEnter && bills.EnterLines.Count == 1, () => "enter: " + shop.Said());
+        Assert.StartsWith("2 Box", bills.EnterLines[0].QuantityText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_new_order_says_once_that_its_supplier_is_paid_on_delivery()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Okara Pulses Traders");
+        var view = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(view.DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        await StartTests.Until(() => orders.Editor?.SelectedSupplier is not null);
+        shop.Window.UpdateLayout();
+        Assert.Single(view.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == "Pays on delivery" && block.IsEffectivelyVisible);
+    }
 }
