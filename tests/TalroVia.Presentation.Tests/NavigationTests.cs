@@ -731,4 +731,100 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Sends four packs of tea from the shop's first place to a back storeroom and opens the sent transfer on the transfers page.</summary>
+    private static async Task OnASentTransferAsync(Func<Window, TransferDocumentViewModel, Task> body)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid, room = Guid.NewGuid();
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = room, BranchUid = host.BranchUid, Name = "Back storeroom" });
+            Guid tea = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Tapal Danedar 190g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(440m, host.BaseCurrency), CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(400m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            var piece = host.StockedProducts.Find(tea)!.Value.BaseUnit;
+            await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock,
+                string.Empty, [new TalroVia.Domain.Inventory.AdjustmentLineRequest(tea, TalroVia.Core.Quantities.Quantity.FromDecimal(10m, piece))]));
+            var sent = await host.DispatchTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewTransfer(floor, room, null, null,
+                [new TalroVia.Domain.Inventory.TransferLineRequest(tea, TalroVia.Core.Quantities.Quantity.FromDecimal(4m, piece))]));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockTransfers));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (TransfersPageViewModel)((Control)window.Content).DataContext!;
+            await StartTests.Until(() => page.IsListShowing);
+            Assert.True(page.OpenTransfer(sent.Result.TransferUid));
+            window.UpdateLayout();
+            await body(window, page.Document!);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A sent transfer shows its places in its facts, not as empty place boxes marked as needed.</summary>
+    [AvaloniaFact]
+    public Task A_sent_transfer_shows_no_empty_place_boxes() => OnASentTransferAsync((window, document) =>
+    {
+        Assert.Contains(document.Facts, fact => fact.Value == "Back storeroom");
+        Assert.DoesNotContain(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<ComboBox>(), box => box.Name is "From" or "To" && box.IsEffectivelyVisible);
+        return Task.CompletedTask;
+    });
+
+    /// <summary>A short receipt refused for want of a reason keeps the write-off the user chose.</summary>
+    [AvaloniaFact]
+    public Task A_refused_short_transfer_receipt_keeps_its_write_off_choice() => OnASentTransferAsync(async (window, document) =>
+    {
+        document.BeginReceive();
+        document.Lines[0].ArrivedText = "3";
+        window.UpdateLayout();
+        document.DispositionIndex = 1;
+        Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.RefusedNoDiscrepancyReason, await document.ReceiveAsync());
+        window.UpdateLayout();
+        Assert.True(document.WriteOff);
+    });
+
+    /// <summary>The promotion's product finder shows its brand choice, and a brand picked there narrows the finder to that brand's products.</summary>
+    [AvaloniaFact]
+    public async Task A_brand_picked_in_a_promotions_finder_narrows_it_to_that_brand()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid nestle = Guid.NewGuid();
+            host.Brands.Add(new TalroVia.Domain.Catalog.Brand(nestle, "Nestle", string.Empty));
+            foreach (var (name, brand) in new[] { ("Milkpak 1L", (Guid?)nestle), ("Olpers 1L", null) })
+                await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+                    { Name = name, Price = TalroVia.Core.Monetary.Money.FromDecimal(290m, host.BaseCurrency), UnitCode = "piece", BrandUid = brand });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.ProductsPromotions));
+            window.Content = shown.Last();
+            var promotions = (Features.Promotions.PromotionsPageViewModel)((Control)window.Content).DataContext!;
+            await promotions.LoadAsync();
+            promotions.StartNew();
+            promotions.NameText = "Milk Week";
+            promotions.ValueText = "10";
+            Assert.True(promotions.Wizard.Next());
+            promotions.SelectedStock = null;
+            window.UpdateLayout();
+            var brands = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<MultiPickerBox>().Single(box => box.BoxName == "Brand" && box.IsEffectivelyVisible);
+            brands.SelectedOptions = [brands.Options.Single(option => option.Title == "Nestle")];
+            await StartTests.Until(() => promotions.FoundRows.Select(row => row.Name).SequenceEqual(["Milkpak 1L"]), () => string.Join(", ", promotions.FoundRows.Select(row => row.Name)));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -1165,9 +1165,13 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         ProductPlaceholder = page.Text(TransferStrings.ProductPlaceholder, ("place", source));
         ProductNoMatch = page.Text(TransferStrings.ProductNoMatch, ("place", source));
         TableChrome = TableChromeText.From(l, page.Formatter);
+        // The choice is captured before the list is cleared, because a list bound to it drops its
+        // selection with the old items.
+        bool chosenWriteOff = writeOff;
         Dispositions.Clear();
         Dispositions.Add(new TransferDispositionViewModel(LeaveTitle, LeaveLine));
         Dispositions.Add(new TransferDispositionViewModel(WriteOffTitle, WriteOffLine));
+        writeOff = chosenWriteOff;
         // The reason is captured before the list is cleared, because the old item is no longer in
         // the new list.
         TransferReasonViewModel? chosen = reason;
