@@ -589,6 +589,8 @@ public sealed class NavigationTests
             var (shown, shell, window) = StartTests.OpenShell(host);
             shell.NavigateTo(NavigationDestination.StaffMembers);
             var members = Assert.IsType<StaffMembersPageViewModel>(shown[^1].DataContext);
+            // A person is opened from the list, which names the people an event mentions.
+            await StartTests.Until(() => members.TotalRows > 1, () => "the staff list was still reading");
             Assert.True(await members.OpenPersonAsync(cashier.UserUid!.Value));
             await StartTests.Until(() => members.Person!.Activity.Count > 0, () => "no activity rows");
             Assert.Contains(members.Person!.Activity, row => row.Detail.EndsWith("by Amna Khan", StringComparison.Ordinal));
