@@ -1139,4 +1139,40 @@ public sealed class CustomersMoneyStaffTests
         Assert.True(business.Shop.Email.Blocks);
         Assert.Equal("Not saved: check Email and save again.", business.Shop.Status);
     }
+
+    /// <summary>Saves a supplier by its name or phone alone and gives back its uid.</summary>
+    private static async Task<Guid> SupplierAsync(Shop shop, string name, string phone) =>
+        (await shop.Host.Procurement.Administration.Save.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+            Guid.Empty, string.Empty, name, null, null, null, phone, null, null, null, null, null, 0, 0, null))).Result.SupplierUid;
+
+    /// <summary>The lines of the suppliers file Settings, Import and export writes.</summary>
+    private static async Task<string[]> SuppliersFileAsync(Shop shop)
+    {
+        var made = await shop.Host.ExportData[TalroVia.Application.Interchange.DataClass.Suppliers].InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.Interchange.ExportRequest(Path.Combine(shop.Folder, "exports"), false, DateTimeOffset.UtcNow), CancellationToken.None);
+        return File.ReadAllLines(made.Result.Path!);
+    }
+
+    /// <summary>Settings, Export, Suppliers: an archived supplier is left out, since the file would bring it back active.</summary>
+    [AvaloniaFact]
+    public async Task An_archived_supplier_is_left_out_of_the_suppliers_file()
+    {
+        using Shop shop = await SignedInAsync();
+        await SupplierAsync(shop, "Margalla Foods", "03337654321");
+        Guid ravi = await SupplierAsync(shop, "Ravi Grain House", "03004567123");
+        await shop.Host.Procurement.Administration.Archive.InvokeAsync(shop.Host.Permissions.BeginActionAs(), (ravi, true));
+        string[] lines = await SuppliersFileAsync(shop);
+        Assert.Contains(lines, line => line.StartsWith("Margalla Foods,", StringComparison.Ordinal));
+        Assert.DoesNotContain(lines, line => line.Contains("Ravi Grain House", StringComparison.Ordinal));
+    }
+
+    /// <summary>Settings, Export, Suppliers: a supplier saved with a phone alone goes out named by its phone, so the
+    /// shop's own file imports again.</summary>
+    [AvaloniaFact]
+    public async Task A_supplier_saved_with_a_phone_alone_is_exported_under_its_phone()
+    {
+        using Shop shop = await SignedInAsync();
+        await SupplierAsync(shop, string.Empty, "0321 5556677");
+        Assert.Equal("0321 5556677,,,,0321 5556677,,,,,", (await SuppliersFileAsync(shop))[1]);
+    }
 }
