@@ -390,4 +390,32 @@ public sealed class ReceiptComposerTests
             if (Directory.Exists(saved)) Directory.Delete(saved, recursive: true);
         }
     }
+
+    /// <summary>Exports: a supplier's address too long for its column wraps onto more lines of its row instead of being cut.</summary>
+    [AvaloniaFact]
+    public async Task A_PDF_table_wraps_a_long_supplier_address_instead_of_cutting_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var pdf = host.TableExportRenderers.Single(renderer => renderer.Format == TalroVia.Application.Interchange.TableExportFormat.Pdf);
+            string[] values = ["Sialkot Wholesale Mart", "", "Sialkot Wholesale Mart Pvt Ltd", "Imran Baig", "03001234567", "orders@sialkotwholesale.com.pk",
+                "Plot 45-B, Small Industrial Estate, Sialkot-Wazirabad Road, near Allama Iqbal Chowk, Sialkot Cantonment", "Sialkot", "4455667-1", "3277876543210"];
+            var table = new TalroVia.Application.Interchange.TableExport("Suppliers", string.Empty,
+                [.. "name,name_urdu,company,contact,phone,email,address,city,ntn,strn".Split(',').Select(header => new TalroVia.Application.Interchange.TableExportColumn(header, default))],
+                [[.. values.Select(TalroVia.Application.Interchange.TableExportCell.Text)]], 2);
+            byte[] bytes = pdf.Render(table).Bytes;
+            int start = bytes.AsSpan().IndexOf("stream\n"u8) + 7, end = bytes.AsSpan().LastIndexOf("\nendstream"u8);
+            using var page = new System.IO.Compression.ZLibStream(new MemoryStream(bytes[start..end]), System.IO.Compression.CompressionMode.Decompress);
+            string text = new StreamReader(page, System.Text.Encoding.Latin1).ReadToEnd();
+            Assert.DoesNotContain("...", text);
+            Assert.Contains("Cantonment)", text);
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

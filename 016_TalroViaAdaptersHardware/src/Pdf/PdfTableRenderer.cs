@@ -6,7 +6,8 @@ namespace TalroVia.Adapters.Hardware.Pdf;
 
 /// <summary>
 /// Renders an exported table as A4 PDF pages with the invoice writer: the title and filter summary
-/// on the first page, the column headings repeated on every page, and each cell cut to its column.
+/// on the first page, the column headings repeated on every page, and a value wider than its column
+/// wrapped between words onto more lines of its row.
 /// Money and count columns are right-aligned. Text the standard faces cannot draw is counted.
 /// </summary>
 public sealed class PdfTableRenderer : ITableExportRenderer
@@ -25,7 +26,7 @@ public sealed class PdfTableRenderer : ITableExportRenderer
     {
         ArgumentNullException.ThrowIfNull(table);
         // Each column is as wide as its widest heading or value. A table too wide for a portrait
-        // page turns the page, and one too wide for that cuts only its widest columns, to one cap.
+        // page turns the page, and one too wide for that narrows only its widest columns, to one cap.
         double[] widths = [.. table.Columns.Select((heading, column) => 6 + table.Rows.Select(row => column < row.Count ? Width(row[column].Display, InvoiceFont.Regular) : 0)
             .Append(Width(heading.Header, InvoiceFont.Bold)).Max())];
         var (pageWidth, pageHeight) = widths.Sum() > PageWidth - (2 * Margin) ? (PageHeight, PageWidth) : (PageWidth, PageHeight);
@@ -39,7 +40,16 @@ public sealed class PdfTableRenderer : ITableExportRenderer
         widths = [.. widths.Select(width => Math.Min(width, cap) + spare)];
         var bodyTop = Margin + 44;
         var rowsPerPage = Math.Max(1, (int)((pageHeight - bodyTop - Margin - RowHeight - 16) / RowHeight));
-        var pageCount = Math.Max(1, (table.Rows.Count + rowsPerPage - 1) / rowsPerPage);
+        // A page takes whole rows while their lines fit it.
+        var lines = table.Rows.Select(row => row.Take(widths.Length).Select((cell, column) => Wrap(cell.Display, widths[column] - 6, InvoiceFont.Regular).Count).DefaultIfEmpty(1).Max()).ToList();
+        var paged = new List<List<int>> { new() };
+        for (int row = 0, used = 0; row < lines.Count; used += lines[row++])
+        {
+            if (paged[^1].Count > 0 && used + lines[row] > rowsPerPage) { paged.Add([]); used = 0; }
+            paged[^1].Add(row);
+        }
+
+        var pageCount = paged.Count;
 
         var pages = new List<InvoicePage>(pageCount);
         for (var page = 0; page < pageCount; page++)
@@ -63,14 +73,17 @@ public sealed class PdfTableRenderer : ITableExportRenderer
                 marks.Add(Cell(table.Columns[column].Header, widths, column, y, InvoiceFont.Bold, RightAligned(table.Columns[column].Kind)));
             }
 
-            foreach (var row in table.Rows.Skip(page * rowsPerPage).Take(rowsPerPage))
+            foreach (var index in paged[page])
             {
+                var row = table.Rows[index];
                 y += RowHeight;
                 for (var column = 0; column < row.Count && column < table.Columns.Count; column++)
                 {
-                    marks.Add(Cell(row[column].Display, widths, column, y, InvoiceFont.Regular, RightAligned(table.Columns[column].Kind)));
+                    var wrapped = Wrap(row[column].Display, widths[column] - 6, InvoiceFont.Regular);
+                    marks.AddRange(wrapped.Select((line, at) => Cell(line, widths, column, y + (at * RowHeight), InvoiceFont.Regular, RightAligned(table.Columns[column].Kind))));
                 }
 
+                y += (lines[index] - 1) * RowHeight;
                 marks.Add(new InvoiceBoxMark(Margin, y + RowHeight - 0.5, pageWidth - (2 * Margin), 0.5, InvoiceColour.Hairline));
             }
 
@@ -103,6 +116,19 @@ public sealed class PdfTableRenderer : ITableExportRenderer
         }
 
         return new InvoiceTextMark(x, top + RowHeight - 4, fitted, TextSize, font, InvoiceColour.Ink);
+    }
+
+    /// <summary>The text in lines no wider than the room, broken between words; a word wider than the room is cut.</summary>
+    private static List<string> Wrap(string text, double room, InvoiceFont font)
+    {
+        var lines = new List<string> { string.Empty };
+        foreach (var word in text.Split(' '))
+        {
+            var joined = lines[^1].Length == 0 ? word : lines[^1] + " " + word;
+            if (lines[^1].Length == 0 || Width(joined, font) <= room) { lines[^1] = joined; } else { lines.Add(word); }
+        }
+
+        return [.. lines.Select(line => Fit(line, room, TextSize, font))];
     }
 
     /// <summary>The text, cut and marked with "..." when it is wider than the room at this size.</summary>
