@@ -718,10 +718,11 @@ public sealed partial class ApplicationHost
         ConfigurePrinter = new ConfigurePrinterOperation(Printers, ids, deviceOrdinal, audit, BranchUid, RegisterUid,
             () => Settings.Effective(SettingsCatalog.ReceiptPrinterShared, new SettingScopeContext(BranchUid, RegisterUid, null)).Value);
         TestPrint = new TestPrintOperation(new PrinterTester(BuildPrinter), audit, BranchUid, RegisterUid);
+        // With no printer a document becomes a PDF in the receipts folder, as each printer's own spooler does.
+        var receiptSpooler = new ReceiptSpooler(PrintJobs, ids, ReceiptPrinterIfOn) { FallbackFolder = Path.Combine(Location.Folder, ReceiptFolderName) };
         ReceiptSpooler = IsTrainingSession
-            ? new TrainingReceiptSpooler(new ReceiptSpooler(PrintJobs, ids, ReceiptPrinterIfOn),
-                () => InterfaceLanguages.Text(TrainingStringKeys.ReceiptBand))
-            : new ReceiptSpooler(PrintJobs, ids, ReceiptPrinterIfOn);
+            ? new TrainingReceiptSpooler(receiptSpooler, () => InterfaceLanguages.Text(TrainingStringKeys.ReceiptBand))
+            : receiptSpooler;
         var reprintFreeCopies = (int)Settings.Effective(SettingsCatalog.ReprintFreeCopies,
             new SettingScopeContext(BranchUid, RegisterUid, null)).Value;
         ReprintService = new ReprintService(

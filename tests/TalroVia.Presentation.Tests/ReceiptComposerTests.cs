@@ -418,4 +418,33 @@ public sealed class ReceiptComposerTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Printing: an X report printed with no printer set up is saved as a PDF in the receipts folder, so it leaves the queue and holds back no later print.</summary>
+    [AvaloniaFact]
+    public async Task An_x_report_printed_with_no_printer_is_saved_and_leaves_the_print_queue()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.CashManagement);
+            var till = Assert.IsType<TalroVia.Presentation.ViewModels.CashManagementViewModel>(shown[^1].DataContext);
+            till.FloatAmount = "2000";
+            Assert.Equal(TalroVia.Application.Payments.RegisterSessionVerdict.Applied, await till.OpenAsync());
+            till.PrintReport();
+            await host.DrainPrintQueueAsync(TestContext.Current.CancellationToken);
+            Assert.Empty(host.PrintJobs.Pending());
+            Assert.True(File.Exists(Path.Combine(host.Location.Folder, "receipts", "X report (till so far).pdf")));
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
