@@ -390,4 +390,61 @@ public sealed class ReceiptComposerTests
             if (Directory.Exists(saved)) Directory.Delete(saved, recursive: true);
         }
     }
+
+    /// <summary>Exports: a supplier's address too long for its column wraps onto more lines of its row instead of being cut.</summary>
+    [AvaloniaFact]
+    public async Task A_PDF_table_wraps_a_long_supplier_address_instead_of_cutting_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var pdf = host.TableExportRenderers.Single(renderer => renderer.Format == TalroVia.Application.Interchange.TableExportFormat.Pdf);
+            string[] values = ["Sialkot Wholesale Mart", "", "Sialkot Wholesale Mart Pvt Ltd", "Imran Baig", "03001234567", "orders@sialkotwholesale.com.pk",
+                "Plot 45-B, Small Industrial Estate, Sialkot-Wazirabad Road, near Allama Iqbal Chowk, Sialkot Cantonment", "Sialkot", "4455667-1", "3277876543210"];
+            var table = new TalroVia.Application.Interchange.TableExport("Suppliers", string.Empty,
+                [.. "name,name_urdu,company,contact,phone,email,address,city,ntn,strn".Split(',').Select(header => new TalroVia.Application.Interchange.TableExportColumn(header, default))],
+                [[.. values.Select(TalroVia.Application.Interchange.TableExportCell.Text)]], 2);
+            byte[] bytes = pdf.Render(table).Bytes;
+            int start = bytes.AsSpan().IndexOf("stream\n"u8) + 7, end = bytes.AsSpan().LastIndexOf("\nendstream"u8);
+            using var page = new System.IO.Compression.ZLibStream(new MemoryStream(bytes[start..end]), System.IO.Compression.CompressionMode.Decompress);
+            string text = new StreamReader(page, System.Text.Encoding.Latin1).ReadToEnd();
+            Assert.DoesNotContain("...", text);
+            Assert.Contains("Cantonment)", text);
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Printing: an X report printed with no printer set up is saved as a PDF in the receipts folder, so it leaves the queue and holds back no later print.</summary>
+    [AvaloniaFact]
+    public async Task An_x_report_printed_with_no_printer_is_saved_and_leaves_the_print_queue()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.CashManagement);
+            var till = Assert.IsType<TalroVia.Presentation.ViewModels.CashManagementViewModel>(shown[^1].DataContext);
+            till.FloatAmount = "2000";
+            Assert.Equal(TalroVia.Application.Payments.RegisterSessionVerdict.Applied, await till.OpenAsync());
+            till.PrintReport();
+            await host.DrainPrintQueueAsync(TestContext.Current.CancellationToken);
+            Assert.Empty(host.PrintJobs.Pending());
+            Assert.True(File.Exists(Path.Combine(host.Location.Folder, "receipts", "X report (till so far).pdf")));
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
