@@ -99,6 +99,8 @@ public sealed partial class ProductsViewModel
             ApplyCategoryExpiryDefaults(value.Uid);
             CategoryChosen(previous, value.Uid);
             Notify(nameof(Category));
+            Notify(nameof(ExpiryTracked));
+            Notify(nameof(BatchTracked));
             Notify(nameof(SelectedCategoryOption));
             NotifyEdited();
         }
@@ -348,8 +350,6 @@ public sealed partial class ProductsViewModel
         {
             if (expiryTracked == value) return;
             expiryTracked = value;
-            // Expiry is tracked per batch, so ticking expiry ticks batches too.
-            if (value) batchTracked = true;
             Notify(nameof(ExpiryTracked));
             Notify(nameof(BatchTracked));
             NotifyEdited();
@@ -363,7 +363,6 @@ public sealed partial class ProductsViewModel
         {
             if (batchTracked == value) return;
             batchTracked = value;
-            if (!value) expiryTracked = false;
             Notify(nameof(ExpiryTracked));
             Notify(nameof(BatchTracked));
             NotifyEdited();
