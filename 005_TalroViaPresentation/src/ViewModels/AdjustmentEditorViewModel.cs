@@ -109,6 +109,8 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
     public string OnHandLabel { get; private set; } = string.Empty;
     public string ChangeLabel { get; private set; } = string.Empty;
     public string AfterLabel { get; private set; } = string.Empty;
+    public string CostEachLabel { get; private set; } = string.Empty;
+    public string ValueLabel { get; private set; } = string.Empty;
     public string RemoveLabel { get; private set; } = string.Empty;
     public string PostLabel { get; private set; } = string.Empty;
 
@@ -264,6 +266,8 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
         OnHandLabel = Localiser.Text(AdjustmentsStringKeys.LineOnHand);
         ChangeLabel = Localiser.Text(AdjustmentsStringKeys.LineChange);
         AfterLabel = Localiser.Text(AdjustmentsStringKeys.LineAfter);
+        CostEachLabel = Localiser.Text(AdjustmentsStringKeys.LineCostEach);
+        ValueLabel = Localiser.Text(AdjustmentsStringKeys.LineValue);
         RemoveLabel = Localiser.Text(AdjustmentsStringKeys.LineRemove);
         PostLabel = Localiser.Text(AdjustmentsStringKeys.Post);
         var chosen = reason?.Reason;
