@@ -355,11 +355,15 @@ public sealed partial class SalesViewModel
     /// <summary>Puts the chosen batch on the sale.</summary>
     public ProductEntryOutcome ChooseBatch(Guid batchUid)
     {
+        var batchNo = BatchChoices.FirstOrDefault(choice => choice.Uid == batchUid)?.Label;
         var outcome = entry.AddFromBatch(batchUid, BatchOverrideReason);
         lastEntryFeedback = entry.LastSubmission;
         var refused = RecordRefusedRow(lastEntryFeedback);
         ClearRefusedRowsAnswered(outcome);
         SayEntryRefusal(lastEntryFeedback);
+        // A line past what its chosen batch holds is said with that batch's number.
+        if (lastEntryFeedback.CartRefusal == CartEntryVerdict.RefusedNegativeStock)
+            SayStockRefusal(lastEntryFeedback.RefusedProductName, lastEntryFeedback.AvailableQuantity, lastEntryFeedback.RequiredQuantity, batch: batchNo);
         if (outcome == ProductEntryOutcome.Added || refused) entryText = string.Empty;
         SyncCounterPrompts();
         ReportEntry(outcome);
