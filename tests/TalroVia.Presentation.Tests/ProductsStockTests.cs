@@ -2016,4 +2016,102 @@ public sealed class ProductsStockTests
         var shown = page.VariantGrid.Rows.Single(row => row.Uid == mango.Uid);
         Assert.Equal(("6a5", "48"), (shown.Price, shown.Cost));
     }
+
+    private static CheckBox TrackingBox(Control view, string label) =>
+        view.GetVisualDescendants().OfType<CheckBox>().Single(box => box.IsEffectivelyVisible && Equals(box.Content, label));
+
+    [AvaloniaFact]
+    public async Task Track_expiry_dates_ticked_alone_saves_a_product_that_tracks_expiry_only()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Nurpur Cream 200ml");
+        var (view, page) = await EditAsync(shop, product);
+        await StartTests.Until(() => page.ProductUid == product);
+        ShowTab(view, page.StockTabLabel);
+        TrackingBox(view, page.ExpiryTrackedLabel).IsChecked = true;
+        Assert.False(TrackingBox(view, page.BatchTrackedLabel).IsChecked);
+        Press(view, page.SaveLabel);
+        await StartTests.Until(() => shop.Host.Products.Find(product)?.ExpiryTracked == true, () => page.Status);
+        Assert.False(shop.Host.Products.Find(product)!.BatchTracked);
+    }
+
+    [AvaloniaFact]
+    public async Task A_category_that_tracks_expiry_ticks_track_expiry_dates_on_a_new_products_stock_tab()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.Host.CatalogGroups.SaveCategory.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new CategoryEdit(
+            Guid.Empty, "Fresh Dairy", string.Empty, null, string.Empty, 0, new TalroVia.Domain.Catalog.CategoryExpiryDefaults(ExpiryTracked: true)));
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => model.IsLoaded);
+        model.Page.BeginCreate();
+        ShowTab(view, model.Page.StockTabLabel);
+        model.Page.Category = model.Page.Categories.Single(choice => choice.Name == "Fresh Dairy");
+        view.UpdateLayout();
+        Assert.Equal((true, false), (TrackingBox(view, model.Page.ExpiryTrackedLabel).IsChecked, TrackingBox(view, model.Page.BatchTrackedLabel).IsChecked));
+    }
+
+    [AvaloniaFact]
+    public async Task Receive_goods_asks_for_the_batch_and_expiry_date_once()
+    {
+        using Shop shop = await OpenShopAsync();
+        var supplier = await shop.Host.Procurement.Administration.Save.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+            Guid.Empty, string.Empty, "Okara Milk Distributors", null, null, null, "04235551234", null, null, null, null, null, 0, 0, null));
+        Guid cheese = await AddCheeseAsync(shop);
+        var view = shop.Open<TalroVia.Presentation.Purchases.GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts);
+        var editor = await Assert.IsType<TalroVia.Presentation.Purchases.GoodsReceivedPageViewModel>(view.DataContext).BeginNewAsync(supplier.Result.SupplierUid);
+        await editor.AddProductAsync(cheese);
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        Assert.Single(view.GetVisualDescendants().OfType<TextBlock>(),
+            text => text.IsEffectivelyVisible && text.Text?.Contains("Enter the batch and expiry date for products that track them.") == true);
+    }
+
+    [AvaloniaFact]
+    public async Task An_adjustment_line_shows_its_cost_each_and_its_value()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Shan Kheer Mix", cost: 110m);
+        var view = shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments);
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
+        line.QuantityText = "4";
+        Dispatcher.UIThread.RunJobs();
+        view.UpdateLayout();
+        var shown = view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text).ToList();
+        Assert.Contains("110.00", shown);
+        Assert.Contains(shown, text => text == line.ValueText && text.EndsWith("440.00"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_scanned_line_past_what_its_chosen_batch_holds_is_refused_with_the_batch_named()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        Guid cheese = await AddCheeseAsync(shop), lot = Guid.NewGuid();
+        ((IBatchWriter)shop.Host.BatchRecords).Add(new Batch(lot, cheese, "HC-101", null, new DateOnly(2027, 3, 15), null, null, null, null, BatchState.Active));
+        var editor = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext).BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(cheese));
+        line.QuantityText = "1";
+        line.ChooseBatch(lot);
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+
+        shop.Shell.NavigateTo(NavigationDestination.Customers);
+        var till = Assert.IsType<SalesViewModel>(shop.Open<TalroVia.Presentation.Sales.SalesView>(NavigationDestination.Sales).DataContext);
+        var said = new List<string>();
+        till.ToastRaised += (_, toast) => said.Add(toast.Text);
+        foreach (int scan in new[] { 1, 2 })
+        {
+            till.EntryText = "8964000222336";
+            till.Submit();
+            await StartTests.Until(() => till.IsBatchChoiceOpen);
+            till.ChooseBatch(lot);
+        }
+        Assert.Equal(1, till.Lines.Count);
+        Assert.Equal("Batch HC-101 of Haleeb Cheese Slices 200g holds only 1 piece, and this line needs 2 piece. Sell the rest on a line from another batch.", said.LastOrDefault());
+    }
 }
