@@ -2387,4 +2387,29 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task The_row_the_arrow_keys_chose_in_the_tills_search_is_drawn_highlighted()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+                .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyTextInput("Widget");
+            await StartTests.Until(() => screen.Picker.Results.Count == 2);
+            window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            var rows = view.GetVisualDescendants().OfType<Button>().Where(each => each.Classes.Contains("picker-row")).ToList();
+            Button chosen = rows.Single(each => each.Classes.Contains("selected"));
+            Assert.True(chosen.TryFindResource("BrarivanBrandTintBrush", chosen.ActualThemeVariant, out var tint));
+            Assert.Same(tint, chosen.GetVisualDescendants().OfType<Avalonia.Controls.Presenters.ContentPresenter>().First().Background);
+            Assert.NotSame(tint, rows.Single(each => each != chosen).GetVisualDescendants().OfType<Avalonia.Controls.Presenters.ContentPresenter>().First().Background);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
