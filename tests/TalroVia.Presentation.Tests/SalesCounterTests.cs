@@ -2412,4 +2412,28 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_scanned_kilogram_product_waiting_on_its_weight_says_no_products_match_only_for_a_code_that_matched_nothing()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host =>
+        {
+            new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
+            return host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Basmati Rice Loose", Price = Money.FromDecimal(240m, host.BaseCurrency), UnitCode = "kilogram", Barcode = "7770001" });
+        });
+        try
+        {
+            Enter(view, window, "7770001");
+            await StartTests.Until(() => screen.CaptureKind == CartCaptureKind.Quantity);
+            Assert.False(screen.HasBrowseNoMatchHint);
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Enter(view, window, "Qwerty");
+            await StartTests.Until(() => screen.HasBrowseNoMatchHint);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

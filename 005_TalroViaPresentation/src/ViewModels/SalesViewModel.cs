@@ -498,9 +498,10 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public string BrowseNoMatchHint { get; private set; }
     /// <summary>
     /// Shown only once the current text has been searched and found nothing; text still waiting for
-    /// a preview shows no hint.
+    /// a preview shows no hint, nor does text whose product was found and waits on a prompt or was refused for want of a lot.
     /// </summary>
-    public bool HasBrowseNoMatchHint => EntryText.Length > 0 && !HasSearchResults && string.Equals(previewedText, entryText, StringComparison.Ordinal);
+    public bool HasBrowseNoMatchHint => EntryText.Length > 0 && !HasSearchResults && string.Equals(previewedText, entryText, StringComparison.Ordinal)
+        && lastEntryFeedback is { Outcome: not ProductEntryOutcome.AwaitingInput, PricingRefusal: null };
 
     bool IsSearchRebuilding => searchRebuild is { IsRunning: true };
 
