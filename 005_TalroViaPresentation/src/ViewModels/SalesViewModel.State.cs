@@ -240,6 +240,9 @@ public sealed partial class SalesViewModel
         Notify(nameof(ApprovalPrompt));
         Notify(nameof(IsApprovalOpen));
         ApprovalSurfaceChanged?.Invoke(this, EventArgs.Empty);
+        // The capture beneath (a discount box) is not the top layer while the prompt stands, so it is not drawn under it;
+        // told after the view has moved the keyboard into the prompt.
+        Notify(nameof(CaptureKind));
     }
 
     /// <summary>Closes the top overlay; with none open, hands the keyboard back to the entry line.</summary>
