@@ -2387,4 +2387,100 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task The_row_the_arrow_keys_chose_in_the_tills_search_is_drawn_highlighted()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+                .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyTextInput("Widget");
+            await StartTests.Until(() => screen.Picker.Results.Count == 2);
+            window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            var rows = view.GetVisualDescendants().OfType<Button>().Where(each => each.Classes.Contains("picker-row")).ToList();
+            Button chosen = rows.Single(each => each.Classes.Contains("selected"));
+            Assert.True(chosen.TryFindResource("BrarivanBrandTintBrush", chosen.ActualThemeVariant, out var tint));
+            Assert.Same(tint, chosen.GetVisualDescendants().OfType<Avalonia.Controls.Presenters.ContentPresenter>().First().Background);
+            Assert.NotSame(tint, rows.Single(each => each != chosen).GetVisualDescendants().OfType<Avalonia.Controls.Presenters.ContentPresenter>().First().Background);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_scanned_kilogram_product_waiting_on_its_weight_says_no_products_match_only_for_a_code_that_matched_nothing()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host =>
+        {
+            new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
+            return host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Basmati Rice Loose", Price = Money.FromDecimal(240m, host.BaseCurrency), UnitCode = "kilogram", Barcode = "7770001" });
+        });
+        try
+        {
+            Enter(view, window, "7770001");
+            await StartTests.Until(() => screen.CaptureKind == CartCaptureKind.Quantity);
+            Assert.False(screen.HasBrowseNoMatchHint);
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Enter(view, window, "Qwerty");
+            await StartTests.Until(() => screen.HasBrowseNoMatchHint);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_discount_box_is_not_drawn_under_the_approval_it_asks_for()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
+            var supervisor = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+                new NewUser { Username = "farhan", DisplayName = "Farhan" }, "7391".AsMemory());
+            host.UserRoles.Assign(supervisor.UserUid!.Value, ShippedRoles.SupervisorUid);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            await host.LockTerminalAsync();
+            shell.LockScreen!.SelectedUser = shell.LockScreen.Users.Single(row => row.Uid == supervisor.UserUid.Value);
+            shell.LockScreen.Pin = "7391";
+            Assert.Equal(AuthenticationVerdict.Authenticated, await shell.LockScreen.SignInWithPinAsync());
+            SalesView till = Assert.IsType<SalesView>(window.FindControl<PageHost>("ContentRegion")!.Current);
+            SalesViewModel screen = (SalesViewModel)till.DataContext!;
+            window.UpdateLayout();
+            Enter(till, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
+            ModalHost boxes = till.GetVisualDescendants().OfType<ModalHost>().Single();
+            await StartTests.Until(() => boxes.IsAnySurfaceOpen);
+            // Rs. 30 off Rs. 100 is over the supervisor's limit.
+            screen.DiscountField.Text = "30";
+            Task discounting = screen.PerformHighlightedDiscountChoiceAsync();
+            await StartTests.Until(() => screen.IsApprovalOpen);
+            Assert.False(boxes.IsAnySurfaceOpen);
+            screen.ApprovalPrompt!.Cancel();
+            await discounting;
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
