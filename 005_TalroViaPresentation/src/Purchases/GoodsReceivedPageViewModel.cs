@@ -1075,7 +1075,7 @@ public sealed partial class GoodsReceivedPageViewModel(
         string expires = line.ExpiresOn is { } day ? formatter.BusinessDate(day) : string.Empty;
         string quantity = PackEntry.Written(Localiser, formatter, line.Pack, line.Quantity, new TalroVia.Presentation.Catalog.PackUnitNameSource(services.Sources.UnitNames));
         string price = showsCost
-            ? PackEntry.CostEachWritten(Localiser, formatter, line.Pack, line.LineTotal, new TalroVia.Presentation.Catalog.PackUnitNameSource(services.Sources.UnitNames)) ?? formatter.AmountPlain(line.UnitCost)
+            ? PackEntry.CostEachWritten(Localiser, formatter, line.Pack, line.LineTotal, new TalroVia.Presentation.Catalog.PackUnitNameSource(services.Sources.UnitNames), line.Quantity) ?? formatter.AmountPlain(line.UnitCost)
             : string.Empty;
         return new ReceiptDocumentLineViewModel(
             line.ProductName,

@@ -147,6 +147,10 @@ public static class PackEntry
             : quantity;
     }
 
+    /// <summary>A base quantity restated in the product's own unit: 40,000 g is 40 kg.</summary>
+    public static Quantity InOwnUnit(Quantity baseQuantity, Unit ownUnit)
+        => Quantity.FromScaledUnits(baseQuantity.ToBase().ScaledUnits / ownUnit.FactorToBase, ownUnit);
+
     /// <summary>The derived unit cost of a whole row, exact and rounded once.</summary>
     public static Money DerivedCost(Money total, Quantity baseQuantity)
     {
@@ -357,13 +361,16 @@ public static class PackEntry
     }
 
     /// <summary>What an edit screen sees while a receipt stands posted: the pack beside what it meant.</summary>
-    /// <remarks>Falls back to the plain base quantity when the row has no pack or the pack has no name.</remarks>
+    /// <remarks>A row with no pack reads in the product's own unit (40 kilogram) when it carries one; falls back
+    /// to the plain base quantity when the row has no pack or the pack has no name.</remarks>
     public static string Written(ILocaliser localiser, IValueFormatter formatter, WrittenPack pack,
         Quantity baseQuantity, PackUnitNameSource? names)
     {
         ArgumentNullException.ThrowIfNull(localiser);
         ArgumentNullException.ThrowIfNull(formatter);
 
+        if (!pack.IsPack && pack.OwnUnit is { FactorToBase: > 1 } ownUnit)
+            return formatter.Quantity(InOwnUnit(baseQuantity, ownUnit));
         // Without a pack or a name for its unit, only the base quantity can be stated.
         if (!pack.IsPack || names?.Invoke(pack.UnitCode) is not { } packNames)
             return formatter.Quantity(baseQuantity);
@@ -382,14 +389,18 @@ public static class PackEntry
 
     /// <summary>
     /// What each pack cost on a posted receipt: the row total over the pack count, followed by the pack's
-    /// cost unit. Null when the row has no pack, no positive count, or no name for the pack.
+    /// cost unit; a row with no pack, counted in the product's own unit, by what one of that cost (275.00 Cost per
+    /// kilogram). Null when the row has no pack, no positive count, or no name for the pack.
     /// </summary>
     public static string? CostEachWritten(ILocaliser localiser, IValueFormatter formatter, WrittenPack pack,
-        Money lineTotal, PackUnitNameSource? names)
+        Money lineTotal, PackUnitNameSource? names, Quantity baseQuantity = default)
     {
         ArgumentNullException.ThrowIfNull(localiser);
         ArgumentNullException.ThrowIfNull(formatter);
 
+        if (!pack.IsPack && pack.OwnUnit is { FactorToBase: > 1 } own
+            && CostPerOwnUnit(lineTotal, baseQuantity, own.FactorToBase) is { } each)
+            return formatter.AmountPlain(each) + " " + CostUnit(localiser, names?.Invoke(own.Code)?.Name ?? own.Code);
         // A zero or negative count returns null here, before the division below runs.
         if (!pack.IsPack || pack.Count is not { } count || count <= 0) return null;
         string? unit = CostUnitWritten(localiser, pack, names);

@@ -123,7 +123,7 @@ public sealed class BillDocumentLineViewModel
         // Cost each is worked from the line total with the discount added back, so the per-pack
         // figure is the price before discount. When no pack text can be written it falls back to
         // the plain unit cost.
-        CostEach = PackEntry.CostEachWritten(localiser, formatter, source.Pack, source.LineTotal + source.Discount, names)
+        CostEach = PackEntry.CostEachWritten(localiser, formatter, source.Pack, source.LineTotal + source.Discount, names, source.Quantity)
                    ?? formatter.AmountPlain(source.UnitCost);
         Total = formatter.AmountPlain(source.LineTotal);
 

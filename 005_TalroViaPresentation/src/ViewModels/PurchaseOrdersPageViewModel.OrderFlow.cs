@@ -52,16 +52,18 @@ public sealed partial class PurchaseOrdersPageViewModel
         var arrived = line.Received.IsZero
             ? Localiser.Text(PurchaseOrdersStringKeys.NothingYet)
             : string.Empty;
-        var ordered = line.Pack is { IsPack: true } pack
+        // A line counted in the product's own unit (a kilogram) reads in it in every column, as it was typed.
+        var own = line.Pack is { IsPack: false, OwnUnit: { FactorToBase: > 1 } ownUnit } ? ownUnit : null;
+        var ordered = line.Pack is { } pack && (pack.IsPack || own is not null)
             ? PackEntry.Written(Localiser, Formatter, pack, line.Ordered, services.UnitNames)
             : Formatter.QuantityPlain(line.Ordered);
-        var received = Formatter.QuantityPlain(line.Received);
-        var toCome = Formatter.QuantityPlain(line.StillToCome);
+        var received = Formatter.QuantityPlain(own is null ? line.Received : PackEntry.InOwnUnit(line.Received, own));
+        var toCome = Formatter.QuantityPlain(own is null ? line.StillToCome : PackEntry.InOwnUnit(line.StillToCome, own));
         // Cost stays blank without permission to see cost, and reads "to confirm" while either the
         // unit cost or the line total is missing.
         var cost = !ShowsCost ? string.Empty
             : line.UnitCost is { } cents && line.LineTotal is { } total
-                ? PackEntry.CostEachWritten(Localiser, Formatter, line.Pack ?? WrittenPack.None, total, services.UnitNames) ?? Formatter.AmountPlain(cents)
+                ? PackEntry.CostEachWritten(Localiser, Formatter, line.Pack ?? WrittenPack.None, total, services.UnitNames, line.Ordered) ?? Formatter.AmountPlain(cents)
                 : Localiser.Text(PurchaseOrdersStringKeys.CostToConfirm);
 
         return new PurchaseOrderDetailLineViewModel(line.ProductName, arrived, ordered, received, toCome, cost);

@@ -214,14 +214,17 @@ internal static class PackedLineColumns
 
     /// <summary>
     /// What a saved purchase line holds: None for a line in the product's own
-    /// unit or without a count, otherwise its pack unit, factor and count.
+    /// unit (carrying that unit when it is a kilogram or a dozen, so the line reads in it) or
+    /// without a count, otherwise its pack unit, factor and count.
     /// </summary>
     internal static Application.Procurement.WrittenPack Written(string unitCode, long factor, decimal? count,
         Application.Inventory.StockedProduct? product)
     {
+        if (Domain.Procurement.PackedLines.IsOwnUnit(unitCode))
+            return Application.Procurement.WrittenPack.None with { OwnUnit = product?.ProductUnit is { FactorToBase: > 1 } own ? own : null };
         // A pack unit with no count also carries back None, so the count is what makes a
         // WrittenPack.
-        if (Domain.Procurement.PackedLines.IsOwnUnit(unitCode) || count is null)
+        if (count is null)
             return Application.Procurement.WrittenPack.None;
 
         // The product unit is null when no product was supplied.

@@ -243,11 +243,9 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
 
         IReadOnlyList<GoodsReceiptLineView> lines = rawLines.Select(line =>
         {
-            // The parent product is looked up only for lines written in a unit other than the
-            // product's own, since it is needed only to show the packed unit.
-            StockedProduct? parent = PackedLines.IsOwnUnit(line.UnitCode)
-                ? null
-                : products.Find(line.ProductUid);
+            // The parent product names the packed unit, or the product's own unit (a kilogram) a
+            // line without a pack reads in.
+            StockedProduct? parent = products.Find(line.ProductUid);
             return new GoodsReceiptLineView(
                 line.LineUid,
                 line.LineNo,

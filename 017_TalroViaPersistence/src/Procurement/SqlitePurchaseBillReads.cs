@@ -420,8 +420,7 @@ public sealed class SqlitePurchaseBillReads : IPurchaseBillReads
                 Money.FromScaledUnits(line.LineTotalE4, currency),
                 line.ReceiptUnitCostE4 is { } cost ? Money.FromScaledUnits(cost, currency) : null,
                 line.ReceiptLineTotalE4 is { } total ? Money.FromScaledUnits(total, currency) : null,
-                PackedLineColumns.Written(line.UnitCode, line.UnitFactor, line.UnitCount,
-                    PackedLines.IsOwnUnit(line.UnitCode) ? null : products.Find(line.ProductUid))))
+                PackedLineColumns.Written(line.UnitCode, line.UnitFactor, line.UnitCount, products.Find(line.ProductUid))))
             .ToList();
 
         return new PurchaseBillDetail(bill, extra.DocumentUid, extra.DocumentNumber, found.receipts, written, found.payments, extra.Voiding, extra.Reversal, extra.Reason, found.devices);

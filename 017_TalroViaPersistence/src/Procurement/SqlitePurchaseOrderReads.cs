@@ -302,8 +302,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
                 Quantity.FromScaledUnits(line.OrderedE6, unit), Quantity.FromScaledUnits(line.ReceivedE6, unit),
                 Quantity.FromScaledUnits(outstanding, unit), unitCost,
                 line.CostUnknown ? null : Money.FromScaledUnits(line.LineTotalE4, currency),
-                PackedLineColumns.Written(line.UnitCode, line.UnitFactor, line.UnitCount,
-                    PackedLines.IsOwnUnit(line.UnitCode) ? null : products.Find(line.ProductUid))));
+                PackedLineColumns.Written(line.UnitCode, line.UnitFactor, line.UnitCount, products.Find(line.ProductUid))));
         }
 
         Money received = Money.Zero(currency);
