@@ -447,4 +447,42 @@ public sealed class ReceiptComposerTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Products: the product form has a minimum price box; the price typed in it is saved on the product.</summary>
+    [AvaloniaFact]
+    public async Task The_minimum_price_typed_in_the_product_form_is_kept_on_the_product()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Saffron Tea 250g", Price = Money.FromDecimal(500m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            shell.NavigateTo(NavigationDestination.ProductsProducts);
+            var model = Assert.IsType<TalroVia.Presentation.ViewModels.ProductsPageViewModel>(shown[^1].DataContext);
+            await StartTests.Until(() => model.IsLoaded);
+            model.Page.BeginEdit(product);
+            window.Content = shown[^1];
+            await StartTests.Until(() => model.Page.ProductUid == product);
+            window.UpdateLayout();
+            var form = shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductPageView>().Single();
+            // The box's watermark reads the same words, so the label is the one standing in the form's panel.
+            var label = form.GetVisualDescendants().OfType<TextBlock>().Single(block => block.Text == model.Page.MinPriceLabelShown && block.GetVisualParent() is StackPanel);
+            var around = ((Panel)label.GetVisualParent()!).Children;
+            Assert.IsType<TextBox>(around[around.IndexOf(label) + 1]).Text = "450";
+            await model.Page.SaveAsync();
+            await StartTests.Until(() => host.Products.Find(product)?.MinSellingPrice == Money.FromDecimal(450m, host.BaseCurrency), () => model.Page.Status);
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
