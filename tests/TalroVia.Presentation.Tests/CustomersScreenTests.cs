@@ -411,4 +411,100 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_sent_transfer_lists_its_reference_and_note_in_its_facts_alone()
+    {
+        var (window, shell, _, host, close) = await CustomersInWindowAsync();
+        try
+        {
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid, godown = Guid.NewGuid();
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = godown, BranchUid = host.BranchUid, Name = "Gulberg Godown" });
+            Guid rice = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Basmati Rice 5kg",
+                Price = Money.FromDecimal(2450m, host.BaseCurrency), CostPrice = Money.FromDecimal(2100m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            var piece = host.StockedProducts.Find(rice)!.Value.BaseUnit;
+            await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock,
+                string.Empty, [new TalroVia.Domain.Inventory.AdjustmentLineRequest(rice, TalroVia.Core.Quantities.Quantity.FromDecimal(40m, piece))]));
+            var sent = await host.DispatchTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewTransfer(floor, godown, "GGD-restock-16", "Rice for the godown",
+                [new TalroVia.Domain.Inventory.TransferLineRequest(rice, TalroVia.Core.Quantities.Quantity.FromDecimal(12m, piece))]));
+            var page = ShownPage(shell, window, Navigation.NavigationDestination.StockTransfers);
+            var transfers = (TransfersPageViewModel)page.DataContext!;
+            await StartTests.Until(() => transfers.IsListShowing);
+            Assert.True(transfers.OpenTransfer(sent.Result.TransferUid));
+            Assert.Contains(transfers.Document!.Facts, fact => fact.Value == "GGD-restock-16");
+            Assert.DoesNotContain(Shown<Avalonia.Controls.TextBox>(page), box => box.Name is "Reference" or "Note");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>The promotions page at its product finder, over the seeded shop with a Nestle brand.</summary>
+    private static async Task<(Avalonia.Controls.Control Page, Features.Promotions.PromotionsPageViewModel Promotions, Action Close)> PromotionFinderAsync()
+    {
+        var (window, shell, _, host, close) = await CustomersInWindowAsync();
+        host.Brands.Add(new TalroVia.Domain.Catalog.Brand(Guid.NewGuid(), "Nestle", string.Empty));
+        var page = ShownPage(shell, window, Navigation.NavigationDestination.ProductsPromotions);
+        var promotions = (Features.Promotions.PromotionsPageViewModel)page.DataContext!;
+        await promotions.LoadAsync();
+        promotions.StartNew();
+        promotions.NameText = "Winter grocery week";
+        promotions.ValueText = "10";
+        Assert.True(promotions.Wizard.Next());
+        window.UpdateLayout();
+        return (page, promotions, close);
+    }
+
+    [AvaloniaFact]
+    public async Task The_promotion_finders_stock_heading_names_the_place_chosen()
+    {
+        var (page, promotions, close) = await PromotionFinderAsync();
+        try
+        {
+            promotions.SelectedLocation = promotions.LocationOptions[0];
+            Assert.Contains(promotions.LocationOptions[0].Title, promotions.StockColumnHeading);
+            Assert.Contains(promotions.StockColumnHeading, Shown<Avalonia.Controls.TextBlock>(page).Select(text => text.Text));
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_brand_chosen_in_the_multi_picker_shows_its_tick_while_the_list_is_open()
+    {
+        var (page, _, close) = await PromotionFinderAsync();
+        try
+        {
+            var brands = Shown<Views.MultiPickerBox>(page).Single(box => box.BoxName == "Brand");
+            brands.Open();
+            var nestle = brands.Model.Rows.Single(row => row.Title == "Nestle");
+            brands.Model.Toggle(nestle);
+            Assert.True(nestle.IsChosen, "the chosen brand's row shows no tick");
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_supplier_files_preview_keeps_to_its_first_six_columns_as_the_product_import_does()
+    {
+        var (window, shell, _, _, close) = await CustomersInWindowAsync();
+        try
+        {
+            var page = (Setup.ImportExportPageViewModel)ShownPage(shell, window, Navigation.NavigationDestination.SetupImportExport).DataContext!;
+            page.SelectedTile = page.ImportTiles.Single(tile => tile.Class == TalroVia.Application.Interchange.DataClass.Suppliers);
+            await page.Flow.ChooseFileAsync("suppliers.csv", () => Task.FromResult<string?>("name,name_urdu,company,contact,phone,email,address,city,ntn,strn\n"
+                + "Karachi Grain Distributors,,KGD (Pvt) Ltd,Arshad Qureshi,03001234567,orders@kgd.example.pk,\"Plot 14-B, Korangi\",Karachi,1234567-8,3277876123456\n"));
+            Assert.Equal([6, 6], page.Flow.FileRows.Select(row => row.Cells.Count));
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

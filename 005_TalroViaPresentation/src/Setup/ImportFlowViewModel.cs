@@ -484,11 +484,11 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
                 else
                 {
                     this.fileRows = rows;
-                    // Only the first six lines are kept for preview. Index 0 is flagged as the
+                    // Only the first six lines, of six columns, are kept for preview. Index 0 is flagged as the
                     // header. fileRows keeps every line for the check.
                     for (var index = 0; index < Math.Min(rows.Count, ImportFlowViewModel.SampleRows); index++)
                     {
-                        this.FileRows.Add(new ImportPreviewRow([.. rows[index]], index == 0));
+                        this.FileRows.Add(new ImportPreviewRow([.. rows[index].Take(ImportFlowViewModel.SampleColumns)], index == 0));
                     }
                 }
             }

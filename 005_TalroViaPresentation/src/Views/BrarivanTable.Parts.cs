@@ -136,7 +136,7 @@ public partial class BrarivanTable
             var column = Columns[index];
             var title = new TextBlock
             {
-                Text = column.Header,
+                [!TextBlock.TextProperty] = column[!BrarivanTableColumn.HeaderProperty],
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 HorizontalAlignment = BrarivanTableCellLayout.AlignmentOf(column.Kind),
