@@ -469,12 +469,61 @@ public sealed class ReceiptComposerTests
             await StartTests.Until(() => model.Page.ProductUid == product);
             window.UpdateLayout();
             var form = shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductPageView>().Single();
+            // The minimum price box stands on the Pricing tab.
+            form.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, model.Page.PricingTabLabel)).IsSelected = true;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
             // The box's watermark reads the same words, so the label is the one standing in the form's panel.
-            var label = form.GetVisualDescendants().OfType<TextBlock>().Single(block => block.Text == model.Page.MinPriceLabelShown && block.GetVisualParent() is StackPanel);
+            var label = form.GetVisualDescendants().OfType<TextBlock>().Single(block => block.Text == model.Page.PricingMinPriceLabel && block.GetVisualParent() is StackPanel);
             var around = ((Panel)label.GetVisualParent()!).Children;
             Assert.IsType<TextBox>(around[around.IndexOf(label) + 1]).Text = "450";
             await model.Page.SaveAsync();
             await StartTests.Until(() => host.Products.Find(product)?.MinSellingPrice == Money.FromDecimal(450m, host.BaseCurrency), () => model.Page.Status);
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Products: on the product form's Pricing tab a typed cost works out the markup and shows what the price earns.</summary>
+    [AvaloniaFact]
+    public async Task The_pricing_tab_works_out_the_markup_and_the_earning_from_the_cost_typed_in_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Kashmiri Chai 200g", Price = Money.FromDecimal(500m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            shell.NavigateTo(NavigationDestination.ProductsProducts);
+            var model = Assert.IsType<TalroVia.Presentation.ViewModels.ProductsPageViewModel>(shown[^1].DataContext);
+            await StartTests.Until(() => model.IsLoaded);
+            model.Page.BeginEdit(product);
+            window.Content = shown[^1];
+            await StartTests.Until(() => model.Page.ProductUid == product);
+            window.UpdateLayout();
+            var form = shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductPageView>().Single();
+            form.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, model.Page.PricingTabLabel)).IsSelected = true;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            var label = form.GetVisualDescendants().OfType<TextBlock>().Single(block => block.Text == model.Page.PricingCostLabel && block.GetVisualParent() is StackPanel);
+            var around = ((Panel)label.GetVisualParent()!).Children;
+            Assert.IsType<TextBox>(around[around.IndexOf(label) + 1]).Text = "400";
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            var seen = form.GetVisualDescendants().OfType<TextBlock>().Where(block => block.IsEffectivelyVisible).Select(block => block.Text).ToList();
+            Assert.Equal("25", model.Page.Markup);
+            Assert.Contains(model.Page.WorkedOutTag, seen);
+            Assert.Contains(model.Page.EarnRows[^1].Label, seen);
+            Assert.Contains(model.Page.EarnRows[^1].Value, seen);
             window.Close();
         }
         finally
