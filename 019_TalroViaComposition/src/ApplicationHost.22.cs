@@ -132,7 +132,8 @@ public sealed partial class ApplicationHost : IDisposable
             this.OpenNoSaleDrawerAsync,
             OpenBluetoothSettings,
             this.DeviceOrdinal,
-            new TalroVia.Application.Printing.ArchivePrinterOperation(this.Printers, this.DeviceOrdinal, this.Audit, this.BranchUid, this.RegisterUid));
+            new TalroVia.Application.Printing.ArchivePrinterOperation(this.Printers, this.DeviceOrdinal, this.Audit, this.BranchUid, this.RegisterUid),
+            this.PendingJobCount);
         var page = new TalroVia.Presentation.Setup.HardwarePageViewModel(
             this.InterfaceLanguages,
             this.SetupNavigation,
