@@ -2483,4 +2483,106 @@ public sealed class SalesCounterTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Sells a Blue Widget for cash in the program's own window, whose one receipt printer nobody answers, so the
+    /// sale's receipt stays waiting in the print queue. Gives back the printer's uid.</summary>
+    private static async Task<(Guid Printer, ShellViewModel Shell, ShellWindow Window, SalesViewModel Screen)> SellOnAnUnansweredPrinterAsync(ApplicationHost host)
+    {
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
+        Guid printer = Guid.NewGuid();
+        await host.ConfigurePrinter.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Printing.PrinterConfigurationRequest(
+            printer, "Counter", "127.0.0.1:9", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true));
+        ShellViewModel shell = host.ComposeShell();
+        shell.ApplyPermissions(host.Permissions);
+        ShellWindow window = new(shell);
+        host.ComposeStartupScreen(window.ShowScreen);
+        window.Show();
+        shell.NavigateTo(NavigationDestination.Customers);
+        shell.NavigateTo(NavigationDestination.Sales);
+        SalesView till = Assert.IsType<SalesView>(window.FindControl<PageHost>("ContentRegion")!.Current);
+        SalesViewModel screen = (SalesViewModel)till.DataContext!;
+        window.UpdateLayout();
+        await PayForWidgetAsync(till, screen, window, "Cash");
+        window.UpdateLayout();
+        PaymentView paying = till.GetVisualDescendants().OfType<PaymentView>().Single();
+        paying.ApplyEntered();
+        paying.TakePayment();
+        await StartTests.Until(() => screen.IsCompletionOpen);
+        return (printer, shell, window, screen);
+    }
+
+    /// <summary>The finished sale's receipt row says the receipt is waiting to print, not printed, while it only sits in the queue.</summary>
+    [AvaloniaFact]
+    public async Task A_sales_receipt_only_queued_for_its_printer_reads_waiting_to_print_on_the_finished_sale()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (_, _, window, screen) = await SellOnAnUnansweredPrinterAsync(host);
+            Assert.Equal("Waiting to print", screen.Completion!.Destinations.Single(row => row.Destination == CompletionDestination.Receipt).Detail);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Settings, Hardware: the remove dialog of a printer a sale's receipt still waits on says so.</summary>
+    [AvaloniaFact]
+    public async Task Removing_a_printer_a_sales_receipt_still_waits_on_says_so_in_the_dialog()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (printer, shell, window, _) = await SellOnAnUnansweredPrinterAsync(host);
+            shell.NavigateTo(NavigationDestination.SetupHardware);
+            var hardware = Assert.IsType<TalroVia.Presentation.Setup.HardwarePageViewModel>(window.FindControl<PageHost>("ContentRegion")!.Current!.DataContext);
+            await StartTests.Until(() => hardware.Hardware.Configured.Count == 1);
+            hardware.OpenPrinter(printer);
+            hardware.RequestRemove();
+            Assert.Matches(@"\b1 receipts? (is|are) still waiting to print on it\.", hardware.RemoveDialog!.Consequence);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Settings, Export, Customers: a customer saved with a phone alone goes out named by its phone, so the
+    /// shop's own file imports again.</summary>
+    [AvaloniaFact]
+    public async Task A_customer_saved_with_a_phone_alone_is_exported_under_its_phone()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            var customers = Assert.IsType<CustomersViewModel>(shown.Last().DataContext);
+            customers.BeginCreate();
+            customers.Form.PhoneField.Text = "0345 1122334";
+            Assert.True(await customers.SaveAsync());
+            var made = await host.ExportData[TalroVia.Application.Interchange.DataClass.Customers].InvokeAsync(host.Permissions.BeginActionAs(),
+                new TalroVia.Application.Interchange.ExportRequest(Path.Combine(folder, "exports"), false, DateTimeOffset.UtcNow), CancellationToken.None);
+            Assert.Contains("0345 1122334,,0345 1122334,,,,", File.ReadAllLines(made.Result.Path!));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
