@@ -227,9 +227,6 @@ public sealed partial class CompletionViewModel
                 => _localiser.Text(NoReceiptStringKeys.CreditNoteMuted),
             CompletionDestination.Invoice or CompletionDestination.Receipt when !available
                 => _localiser.Text(PaymentStringKeys.CompletionNoPrinter),
-            // A receipt out of this screen is only queued for its printer, so it says it is waiting to print.
-            CompletionDestination.Receipt when alreadyOut
-                => _localiser.Text(PrintingStringKeys.Queued),
             CompletionDestination.Invoice or CompletionDestination.Receipt when alreadyOut
                 => _localiser.Text(PaymentStringKeys.CompletionPrinted),
             CompletionDestination.Invoice
@@ -246,7 +243,7 @@ public sealed partial class CompletionViewModel
         // A row for a named printer describes that printer instead.
         if (receiptPrinter is CompletionReceiptPrinter chosen)
         {
-            detail = alreadyOut ? _localiser.Text(PrintingStringKeys.Queued) : PrinterDetail(chosen);
+            detail = alreadyOut ? _localiser.Text(PaymentStringKeys.CompletionPrinted) : PrinterDetail(chosen);
         }
 
         // The format of each WhatsApp copy.

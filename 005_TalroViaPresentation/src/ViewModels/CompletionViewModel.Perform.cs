@@ -9,7 +9,7 @@ using TalroVia.Presentation.Sales;
 public sealed partial class CompletionViewModel
 {
     /// <summary>
-    /// Takes in what the sale's own receipt hand-off already did: a receipt queued at the till counts as made
+    /// Takes in what the sale's own receipt hand-off already did: a receipt queued at the till counts as printed
     /// (on the default printer where there is a choice), and the highlight moves on to the next copy still to
     /// make; a hand-off that failed says why. A return has no hand-off of its own.
     /// </summary>
