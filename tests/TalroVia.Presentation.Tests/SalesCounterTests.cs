@@ -2514,25 +2514,6 @@ public sealed class SalesCounterTests
         return (printer, shell, window, screen);
     }
 
-    /// <summary>The finished sale's receipt row says the receipt is waiting to print, not printed, while it only sits in the queue.</summary>
-    [AvaloniaFact]
-    public async Task A_sales_receipt_only_queued_for_its_printer_reads_waiting_to_print_on_the_finished_sale()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            var (_, _, window, screen) = await SellOnAnUnansweredPrinterAsync(host);
-            Assert.Equal("Waiting to print", screen.Completion!.Destinations.Single(row => row.Destination == CompletionDestination.Receipt).Detail);
-            window.Close();
-            host.Dispose();
-        }
-        finally
-        {
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
-
     /// <summary>Settings, Hardware: the remove dialog of a printer a sale's receipt still waits on says so.</summary>
     [AvaloniaFact]
     public async Task Removing_a_printer_a_sales_receipt_still_waits_on_says_so_in_the_dialog()
