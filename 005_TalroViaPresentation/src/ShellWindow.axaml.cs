@@ -120,6 +120,8 @@ public sealed partial class ShellWindow : Window
         ApplyZoom();
         shell.ScanBeep?.Attach(this);
         Opened += (_, _) => FitToScreen();
+        // The pickers' popovers (the multi-choice picker's footer, the date picker's captions) take their words from the layer.
+        Opened += (_, _) => { if (PopoverLayer.For(this) is { } layer) layer.Localiser = shell.Localiser; };
         PositionChanged += (_, _) => KeepWithinWorkArea();
         PropertyChanged += (_, e) =>
         {
