@@ -446,7 +446,7 @@ public sealed partial class CustomersViewModel : LocalisedViewModel, IKeyboardSc
         string last = entry.LastEntryAtUtc is { } at ? formatter.DateAndTime(at) : string.Empty;
         string detail = entry.Code.Length > 0 && entry.Phone.Length > 0 ? entry.Code + " · " + entry.Phone
             : entry.Code.Length > 0 ? entry.Code : entry.Phone;
-        return new CustomerRowViewModel(entry.Uid, entry.Name, detail, entry.IsWalkIn, entry.IsArchived, balance, direction, last);
+        return new CustomerRowViewModel(entry.Uid, entry.Name.Length > 0 ? entry.Name : localiser.Text(CustomerPageStringKeys.RowNoName), detail, entry.IsWalkIn, entry.IsArchived, balance, direction, last);
     }
 
     // ----- history --------------------------------------------------------------------------------
