@@ -814,7 +814,7 @@ public sealed partial class HardwarePageViewModel : SettingsPageViewModel
         string note = Localiser.Text(SetupHardwareStringKeys.RemoveNote);
         if (waiting > 0)
         {
-            note += " " + Localiser.Text(SetupHardwareStringKeys.RemoveWaiting,
+            note += " " + Localiser.Plural(SetupHardwareStringKeys.RemoveWaiting, waiting,
                 new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["count"] = waiting.ToString(System.Globalization.CultureInfo.CurrentCulture),
