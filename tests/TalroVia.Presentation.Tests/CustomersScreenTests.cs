@@ -507,4 +507,38 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    [AvaloniaFact]
+    public async Task A_customer_saved_with_only_a_phone_is_listed_as_no_name()
+    {
+        var (page, host, close) = await CustomersPageAsync();
+        try
+        {
+            var customers = (CustomersViewModel)page.DataContext!;
+            await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(), new CustomerEdit { Phone = "03001234567" });
+            await customers.LoadAsync();
+            Assert.Equal("No name", customers.Rows.Single(row => !row.IsWalkIn).Name);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task The_multi_pickers_footer_says_how_many_are_chosen_in_words()
+    {
+        var (page, _, close) = await PromotionFinderAsync();
+        try
+        {
+            var brands = Shown<Views.MultiPickerBox>(page).Single(box => box.BoxName == "Brand");
+            brands.Open();
+            brands.Model.Toggle(brands.Model.Rows.Single(row => row.Title == "Nestle"));
+            Assert.Equal("1 chosen", brands.Model.SelectedText);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
