@@ -537,7 +537,10 @@ public sealed class ProductsStockTests
         await StartTests.Until(() => shop.Host.SearchCatalogue.Current is not null);
         Guid product = await shop.AddProductAsync("Basmati Rice 5kg");
         await StartTests.Until(() => shop.Host.SearchCatalogue.Current is { ProductCount: > 0 });
-        var list = await SearchAsync(Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).List, "basm");
+        var page = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext);
+        // The search is typed once the page's own first read is in, as a person would.
+        await StartTests.Until(() => page.IsLoaded);
+        var list = await SearchAsync(page.List, "basm");
         Assert.Contains(list.Rows, row => row.ProductUid == product);
     }
 
