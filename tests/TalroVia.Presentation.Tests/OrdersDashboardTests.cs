@@ -862,4 +862,42 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Purchases, Goods received: a kilogram delivery's summary, sentence and saved page read in kilograms, not grams.</summary>
+    [AvaloniaFact]
+    public async Task A_kilogram_delivery_reads_in_kilograms_in_its_summary_and_sentences()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
+            var actor = host.Permissions.BeginActionAs();
+            Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(actor, new TalroVia.Application.Procurement.SaveSupplier(
+                Guid.Empty, string.Empty, "Rawal Flour Mills", null, null, null, "03012345678", null, null, null, null, null, 7, 0, null))).Result.SupplierUid;
+            Guid atta = (await host.Catalog.Create.InvokeAsync(actor, new NewProduct { Name = "Chakki Atta Loose", UnitCode = "kilogram", Price = Money.FromDecimal(320m, host.BaseCurrency) })).Result.ProductUid;
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.PurchasesReceipts);
+            window.Content = shown.Last();
+            var receipts = Assert.IsType<TalroVia.Presentation.Purchases.GoodsReceivedPageViewModel>(shown.Last().DataContext);
+            var editor = await receipts.BeginNewAsync(supplier);
+            await editor.AddProductAsync(atta);
+            (editor.Lines[0].Quantity.Text, editor.Lines[0].Cost.Text) = ("40", "275");
+            Assert.Equal("40", editor.PiecesText);
+            Assert.StartsWith("Adds 40 kg to stock", editor.Sentence);
+            await editor.SaveAsync();
+            while (receipts.Editor is { IsCostDialogOpen: true } asked)
+                await asked.AnswerCostAsync();
+            await StartTests.Until(() => receipts.IsDocument, () => receipts.Editor?.Refusal + "|" + editor.Lines[0].Problem);
+            Assert.Equal(("1 line(s), 40 kg", "40 kg went into stock."), (receipts.DocumentLinesCaption, receipts.FooterNote));
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

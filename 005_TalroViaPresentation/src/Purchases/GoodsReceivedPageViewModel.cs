@@ -1155,6 +1155,7 @@ public sealed partial class GoodsReceivedPageViewModel(
         if (detail.Lines.Any(line => !line.Quantity.Unit.Equals(unit))) return string.Empty;
         Quantity total = Quantity.Zero(unit);
         foreach (GoodsReceiptLineView line in detail.Lines) total += line.Quantity;
+        total = PackEntry.InOwnUnit(total, detail.Lines.Select(static line => line.Pack.IsPack ? null : line.Pack.OwnUnit));
         return TalroVia.Presentation.Catalog.QuantityInSentence.Say(Localiser, formatter, total, new TalroVia.Presentation.Catalog.PackUnitNameSource(services.Sources.UnitNames));
     }
 

@@ -151,6 +151,11 @@ public static class PackEntry
     public static Quantity InOwnUnit(Quantity baseQuantity, Unit ownUnit)
         => Quantity.FromScaledUnits(baseQuantity.ToBase().ScaledUnits / ownUnit.FactorToBase, ownUnit);
 
+    /// <summary>A base total restated in the one own unit every line is counted in (40 kilogram); as it was when
+    /// a line is in a pack (null) or in another unit.</summary>
+    public static Quantity InOwnUnit(Quantity baseTotal, IEnumerable<Unit?> ownUnits)
+        => ownUnits.Distinct().ToList() is [{ FactorToBase: > 1 } own] ? InOwnUnit(baseTotal, own) : baseTotal;
+
     /// <summary>The derived unit cost of a whole row, exact and rounded once.</summary>
     public static Money DerivedCost(Money total, Quantity baseQuantity)
     {

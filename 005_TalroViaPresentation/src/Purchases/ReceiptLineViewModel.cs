@@ -841,11 +841,13 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
 
         if (order is { } basis)
         {
+            // An order line in the product's own unit (a kilogram) reads in it, as the order page reads it.
+            Unit?[] own = [basis.Pack.IsPack ? null : basis.Pack.OwnUnit];
             detail = basis.AlreadyReceived.IsZero
-                ? GoodsReceivedText.Say(localiser, GoodsReceivedStringKeys.LineOrdered, ("ordered", formatter.QuantityPlain(basis.Ordered)))
+                ? GoodsReceivedText.Say(localiser, GoodsReceivedStringKeys.LineOrdered, ("ordered", formatter.QuantityPlain(PackEntry.InOwnUnit(basis.Ordered, own))))
                 : GoodsReceivedText.Say(localiser, GoodsReceivedStringKeys.LineOrderedIn,
-                    ("ordered", formatter.QuantityPlain(basis.Ordered)),
-                    ("received", formatter.QuantityPlain(basis.AlreadyReceived)));
+                    ("ordered", formatter.QuantityPlain(PackEntry.InOwnUnit(basis.Ordered, own))),
+                    ("received", formatter.QuantityPlain(PackEntry.InOwnUnit(basis.AlreadyReceived, own))));
 
             if (typed is { } quantity && quantity.ScaledUnits > 0)
                 QuantityAgainst(basis, quantity);

@@ -478,7 +478,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 Localiser,
                 GoodsReceivedStringKeys.StaysOne,
                 ("order", orderNumber),
-                ("quantity", formatter.QuantityPlain(line.Order!.StillToCome - quantity)),
+                ("quantity", formatter.QuantityPlain(PackEntry.InOwnUnit(line.Order!.StillToCome - quantity, [line.Order.Pack.IsPack ? null : line.Order.Pack.OwnUnit]))),
                 ("product", line.ProductName));
         }
     }
@@ -2232,7 +2232,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
             }
         }
 
-        return total;
+        return PackEntry.InOwnUnit(total, Lines.Select(static line => line.SelectedPackChoice is { IsOwn: true } own ? own.EntryUnit : null));
     }
 
     private Money? TotalWorth()

@@ -1348,7 +1348,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
         {
             count += line.Quantity;
         }
-        return Formatter.QuantityPlain(count);
+        return Formatter.QuantityPlain(PackEntry.InOwnUnit(count, Lines.OfType<PurchaseOrderLineViewModel>().Select(static line => line.SelectedPackChoice is { IsOwn: true } own ? own.EntryUnit : null)));
     }
 
     private PurchaseOrderDraft? BuildDraft()

@@ -590,7 +590,7 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
             }
         }
 
-        return total;
+        return PackEntry.InOwnUnit(total, Lines.Select(static line => line.SelectedPackChoice is { IsOwn: true } own ? own.EntryUnit : null));
     }
 
     /// <summary>
