@@ -380,8 +380,9 @@ public sealed class ProductsStockTests
         await StartTests.Until(() => page.ProductUid == product);
         ShowTab(view, page.StockTabLabel);
         page.SerialTracked = true;
-        Press(view, page.WarrantyCovers.AddLabel);
         view.GetVisualDescendants().OfType<ComboBox>().Single(box => box.ItemsSource == page.DeviceTypeChoices).SelectedIndex = 0;
+        ShowTab(view, page.WarrantyTabLabel);
+        Press(view, page.WarrantyCovers.AddLabel);
         var row = Assert.Single(page.WarrantyCovers.Rows);
         row.LengthText = "12";
         Press(view, page.SaveLabel);

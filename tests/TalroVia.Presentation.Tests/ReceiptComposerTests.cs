@@ -534,4 +534,65 @@ public sealed class ReceiptComposerTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Products: the product form's tabs follow ProductFormTab: a clicked tab tells the model, and the model's tab (Warranty, index 5) is the one shown.</summary>
+    [AvaloniaFact]
+    public async Task The_product_form_tabs_and_the_model_tab_follow_each_other() => await OnProductForm((model, form) =>
+    {
+        form.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, model.Page.PricingTabLabel)).IsSelected = true;
+        Assert.Equal((int)TalroVia.Presentation.ViewModels.ProductFormTab.Pricing, model.Page.SelectedTab);
+        model.Page.SelectedTab = (int)TalroVia.Presentation.ViewModels.ProductFormTab.Warranty;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(model.Page.WarrantyTabLabel, form.GetVisualDescendants().OfType<TabControl>().First().SelectedItem is TabItem { Header: var header } ? header : null);
+    });
+
+    /// <summary>Products: the Pricing tab of a saved product shows the group prices card with its Edit price lists link.</summary>
+    [AvaloniaFact]
+    public async Task The_pricing_tab_shows_the_group_prices_with_the_price_lists_link() => await OnProductForm((model, form) =>
+    {
+        model.Page.SelectedTab = (int)TalroVia.Presentation.ViewModels.ProductFormTab.Pricing;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(form.GetVisualDescendants().OfType<Button>(), button => Equals(button.Content, model.Page.GroupPricesLink) && button.IsEffectivelyVisible);
+        Assert.Contains(form.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == model.Page.GroupPricesTitle && block.IsEffectivelyVisible);
+    });
+
+    /// <summary>Products: the Pricing tab's tax rows say the rate with its % sign, and the MRP line gives its share to one decimal.</summary>
+    [AvaloniaFact]
+    public async Task The_pricing_tab_says_the_tax_rate_and_the_mrp_share_as_percentages() => await OnProductForm((model, form) =>
+    {
+        model.Page.TaxRate = "17";
+        model.Page.Mrp = "520";
+        Assert.Contains(model.Page.TaxLiveRows, row => row.Label.EndsWith("(17%)", StringComparison.Ordinal));
+        Assert.Contains("(3.8%)", model.Page.MrpDiscountNotice, StringComparison.Ordinal);
+    });
+
+    private static async Task OnProductForm(Action<TalroVia.Presentation.ViewModels.ProductsPageViewModel, TalroVia.Presentation.Views.ProductPageView> walk)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Saffron Tea 250g", Price = Money.FromDecimal(500m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            shell.NavigateTo(NavigationDestination.ProductsProducts);
+            var model = Assert.IsType<TalroVia.Presentation.ViewModels.ProductsPageViewModel>(shown[^1].DataContext);
+            await StartTests.Until(() => model.IsLoaded);
+            model.Page.BeginEdit(product);
+            window.Content = shown[^1];
+            await StartTests.Until(() => model.Page.ProductUid == product);
+            window.UpdateLayout();
+            walk(model, shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductPageView>().Single());
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -220,7 +220,7 @@ public sealed partial class ProductsViewModel
 
             OpenTaxForNewProduct();
             SyncTagsEditor();
-            tab = ProductFormTab.General;
+            SelectedTab = (int)ProductFormTab.General;
         }
         finally
         {
@@ -306,7 +306,7 @@ public sealed partial class ProductsViewModel
             OpenTaxForExistingProduct(product.TaxGroupUid);
             packGroupLines = groupPrices?.Invoke(product.Uid) is { } lines ? [.. lines] : new List<ProductGroupPriceLine>();
             SyncTagsEditor();
-            tab = ProductFormTab.General;
+            SelectedTab = (int)ProductFormTab.General;
         }
         finally
         {

@@ -39,6 +39,7 @@ public sealed partial class ProductsViewModel
 		workedOut = WorkedOut.None;
 		taxRefusal = TaxRefusal.None;
 		mrpSaveError = string.Empty;
+		NotifyWorkedOut();
 	}
 
 	// Pack rows move the per-count minimum straight away; the stored cost and its check wait for Save.

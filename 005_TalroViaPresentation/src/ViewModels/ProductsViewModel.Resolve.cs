@@ -57,7 +57,7 @@ public sealed partial class ProductsViewModel
             ? Localiser.Text(ProductsPageStringKeys.PricingMrpDiscountNotice, PricingArgs(
                 ("mrp", Formatter.Amount(ceiling)),
                 ("amount", Formatter.Amount(ceiling - typed)),
-                ("percent", Formatter.Percent((ceiling - typed).ToDecimal() / ceiling.ToDecimal()))))
+                ("percent", Formatter.Percent(decimal.Round((ceiling - typed).ToDecimal() / ceiling.ToDecimal() * 100m, 1) / 100m))))
             : string.Empty;
 
     public bool ShowsMrpDiscountNotice => MrpDiscountNotice.Length > 0;

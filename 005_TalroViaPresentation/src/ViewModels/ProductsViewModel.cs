@@ -323,7 +323,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         if (!await suppliersTab.SaveAsync(actor, productUid, cancellationToken)
             .ConfigureAwait(true))
         {
-            tab = ProductFormTab.Suppliers;
+            SelectedTab = (int)ProductFormTab.Suppliers;
         }
     }
 
