@@ -450,123 +450,75 @@ public sealed class ReceiptComposerTests
 
     /// <summary>Products: the product form has a minimum price box; the price typed in it is saved on the product.</summary>
     [AvaloniaFact]
-    public async Task The_minimum_price_typed_in_the_product_form_is_kept_on_the_product()
+    public async Task The_minimum_price_typed_in_the_product_form_is_kept_on_the_product() => await OnProductForm(async (host, model, form) =>
     {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            var (shown, shell, window) = StartTests.OpenShell(host);
-            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
-                new NewProduct { Name = "Saffron Tea 250g", Price = Money.FromDecimal(500m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
-            shell.NavigateTo(NavigationDestination.ProductsProducts);
-            var model = Assert.IsType<TalroVia.Presentation.ViewModels.ProductsPageViewModel>(shown[^1].DataContext);
-            await StartTests.Until(() => model.IsLoaded);
-            model.Page.BeginEdit(product);
-            window.Content = shown[^1];
-            await StartTests.Until(() => model.Page.ProductUid == product);
-            window.UpdateLayout();
-            var form = shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductPageView>().Single();
-            // The minimum price box stands on the Pricing tab.
-            form.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, model.Page.PricingTabLabel)).IsSelected = true;
-            Dispatcher.UIThread.RunJobs();
-            window.UpdateLayout();
-            // The box's watermark reads the same words, so the label is the one standing in the form's panel.
-            var label = form.GetVisualDescendants().OfType<TextBlock>().Single(block => block.Text == model.Page.PricingMinPriceLabel && block.GetVisualParent() is StackPanel);
-            var around = ((Panel)label.GetVisualParent()!).Children;
-            Assert.IsType<TextBox>(around[around.IndexOf(label) + 1]).Text = "450";
-            await model.Page.SaveAsync();
-            await StartTests.Until(() => host.Products.Find(product)?.MinSellingPrice == Money.FromDecimal(450m, host.BaseCurrency), () => model.Page.Status);
-            window.Close();
-        }
-        finally
-        {
-            Dispatcher.UIThread.RunJobs();
-            host.Dispose();
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
-    }
+        // The minimum price box stands on the Pricing tab; its watermark reads the same words, so the label is the one standing in the form's panel.
+        PricingBox(model, form, model.Page.PricingMinPriceLabel).Text = "450";
+        await model.Page.SaveAsync();
+        await StartTests.Until(() => host.Products.Find(model.Page.ProductUid!.Value)?.MinSellingPrice == Money.FromDecimal(450m, host.BaseCurrency), () => model.Page.Status);
+    });
 
     /// <summary>Products: on the product form's Pricing tab a typed cost works out the markup and shows what the price earns.</summary>
     [AvaloniaFact]
-    public async Task The_pricing_tab_works_out_the_markup_and_the_earning_from_the_cost_typed_in_it()
+    public async Task The_pricing_tab_works_out_the_markup_and_the_earning_from_the_cost_typed_in_it() => await OnProductForm((_, model, form) =>
     {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            var (shown, shell, window) = StartTests.OpenShell(host);
-            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
-                new NewProduct { Name = "Kashmiri Chai 200g", Price = Money.FromDecimal(500m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
-            shell.NavigateTo(NavigationDestination.ProductsProducts);
-            var model = Assert.IsType<TalroVia.Presentation.ViewModels.ProductsPageViewModel>(shown[^1].DataContext);
-            await StartTests.Until(() => model.IsLoaded);
-            model.Page.BeginEdit(product);
-            window.Content = shown[^1];
-            await StartTests.Until(() => model.Page.ProductUid == product);
-            window.UpdateLayout();
-            var form = shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductPageView>().Single();
-            form.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, model.Page.PricingTabLabel)).IsSelected = true;
-            Dispatcher.UIThread.RunJobs();
-            window.UpdateLayout();
-            var label = form.GetVisualDescendants().OfType<TextBlock>().Single(block => block.Text == model.Page.PricingCostLabel && block.GetVisualParent() is StackPanel);
-            var around = ((Panel)label.GetVisualParent()!).Children;
-            Assert.IsType<TextBox>(around[around.IndexOf(label) + 1]).Text = "400";
-            Dispatcher.UIThread.RunJobs();
-            window.UpdateLayout();
-            var seen = form.GetVisualDescendants().OfType<TextBlock>().Where(block => block.IsEffectivelyVisible).Select(block => block.Text).ToList();
-            Assert.Equal("25", model.Page.Markup);
-            Assert.Contains(model.Page.WorkedOutTag, seen);
-            Assert.Contains(model.Page.EarnRows[^1].Label, seen);
-            Assert.Contains(model.Page.EarnRows[^1].Value, seen);
-            window.Close();
-        }
-        finally
-        {
-            Dispatcher.UIThread.RunJobs();
-            host.Dispose();
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
-        }
+        PricingBox(model, form, model.Page.PricingCostLabel).Text = "400";
+        Dispatcher.UIThread.RunJobs();
+        form.UpdateLayout();
+        var seen = form.GetVisualDescendants().OfType<TextBlock>().Where(block => block.IsEffectivelyVisible).Select(block => block.Text).ToList();
+        Assert.Equal("25", model.Page.Markup);
+        Assert.Contains(model.Page.WorkedOutTag, seen);
+        Assert.Contains(model.Page.EarnRows[^1].Label, seen);
+        Assert.Contains(model.Page.EarnRows[^1].Value, seen);
+        return Task.CompletedTask;
+    });
+
+    /// <summary>The box under a label on the form's Pricing tab, once that tab is shown.</summary>
+    private static TextBox PricingBox(TalroVia.Presentation.ViewModels.ProductsPageViewModel model, TalroVia.Presentation.Views.ProductPageView form, string label)
+    {
+        form.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, model.Page.PricingTabLabel)).IsSelected = true;
+        Dispatcher.UIThread.RunJobs();
+        form.UpdateLayout();
+        var named = form.GetVisualDescendants().OfType<TextBlock>().Single(block => block.Text == label && block.GetVisualParent() is StackPanel);
+        var around = ((Panel)named.GetVisualParent()!).Children;
+        return Assert.IsType<TextBox>(around[around.IndexOf(named) + 1]);
     }
 
     /// <summary>Products: the product form's tabs follow ProductFormTab: a clicked tab tells the model, and the model's tab (Warranty, index 5) is the one shown.</summary>
     [AvaloniaFact]
-    public async Task The_product_form_tabs_and_the_model_tab_follow_each_other() => await OnProductForm((model, form) =>
+    public async Task The_product_form_tabs_and_the_model_tab_follow_each_other() => await OnProductForm((_, model, form) =>
     {
         form.GetVisualDescendants().OfType<TabItem>().Single(tab => Equals(tab.Header, model.Page.PricingTabLabel)).IsSelected = true;
         Assert.Equal((int)TalroVia.Presentation.ViewModels.ProductFormTab.Pricing, model.Page.SelectedTab);
         model.Page.SelectedTab = (int)TalroVia.Presentation.ViewModels.ProductFormTab.Warranty;
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(model.Page.WarrantyTabLabel, form.GetVisualDescendants().OfType<TabControl>().First().SelectedItem is TabItem { Header: var header } ? header : null);
+        return Task.CompletedTask;
     });
 
     /// <summary>Products: the Pricing tab of a saved product shows the group prices card with its Edit price lists link.</summary>
     [AvaloniaFact]
-    public async Task The_pricing_tab_shows_the_group_prices_with_the_price_lists_link() => await OnProductForm((model, form) =>
+    public async Task The_pricing_tab_shows_the_group_prices_with_the_price_lists_link() => await OnProductForm((_, model, form) =>
     {
         model.Page.SelectedTab = (int)TalroVia.Presentation.ViewModels.ProductFormTab.Pricing;
         Dispatcher.UIThread.RunJobs();
         Assert.Contains(form.GetVisualDescendants().OfType<Button>(), button => Equals(button.Content, model.Page.GroupPricesLink) && button.IsEffectivelyVisible);
         Assert.Contains(form.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == model.Page.GroupPricesTitle && block.IsEffectivelyVisible);
+        return Task.CompletedTask;
     });
 
     /// <summary>Products: the Pricing tab's tax rows say the rate with its % sign, and the MRP line gives its share to one decimal.</summary>
     [AvaloniaFact]
-    public async Task The_pricing_tab_says_the_tax_rate_and_the_mrp_share_as_percentages() => await OnProductForm((model, form) =>
+    public async Task The_pricing_tab_says_the_tax_rate_and_the_mrp_share_as_percentages() => await OnProductForm((_, model, form) =>
     {
         model.Page.TaxRate = "17";
         model.Page.Mrp = "520";
         Assert.Contains(model.Page.TaxLiveRows, row => row.Label.EndsWith("(17%)", StringComparison.Ordinal));
         Assert.Contains("(3.8%)", model.Page.MrpDiscountNotice, StringComparison.Ordinal);
+        return Task.CompletedTask;
     });
 
-    private static async Task OnProductForm(Action<TalroVia.Presentation.ViewModels.ProductsPageViewModel, TalroVia.Presentation.Views.ProductPageView> walk)
+    private static async Task OnProductForm(Func<TalroVia.Composition.ApplicationHost, TalroVia.Presentation.ViewModels.ProductsPageViewModel, TalroVia.Presentation.Views.ProductPageView, Task> walk)
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
         try
@@ -584,7 +536,7 @@ public sealed class ReceiptComposerTests
             window.Content = shown[^1];
             await StartTests.Until(() => model.Page.ProductUid == product);
             window.UpdateLayout();
-            walk(model, shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductPageView>().Single());
+            await walk(host, model, shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.ProductPageView>().Single());
             window.Close();
         }
         finally
