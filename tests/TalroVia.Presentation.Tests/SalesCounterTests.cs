@@ -2077,10 +2077,13 @@ public sealed class SalesCounterTests
             await StartTests.Until(() => screen.Lines.Count == 1);
             screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
             await StartTests.Until(() => screen.TenderBillDiscountPromptOpen);
-            // Rs. 30 off Rs. 100 is over the supervisor's limit: the approval is asked on the till in front.
+            ModalHost boxes = till.GetVisualDescendants().OfType<ModalHost>().Single();
+            await StartTests.Until(() => boxes.IsAnySurfaceOpen);
+            // Rs. 30 off Rs. 100 is over the supervisor's limit: the approval is asked on the till in front, and the discount box is not drawn under it.
             screen.DiscountField.Text = "30";
             Task discounting = screen.PerformHighlightedDiscountChoiceAsync();
             await StartTests.Until(() => screen.IsApprovalOpen);
+            Assert.False(boxes.IsAnySurfaceOpen);
             screen.ApprovalPrompt!.Cancel();
             await discounting;
             window.Close();
@@ -2434,53 +2437,6 @@ public sealed class SalesCounterTests
         finally
         {
             close();
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task The_discount_box_is_not_drawn_under_the_approval_it_asks_for()
-    {
-        var (folder, launch, host) = await StartTests.LaunchAsync();
-        try
-        {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
-                new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(100m, host.BaseCurrency), UnitCode = "piece", Barcode = Barcode, Type = ProductType.NonStocked });
-            var supervisor = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
-                new NewUser { Username = "farhan", DisplayName = "Farhan" }, "7391".AsMemory());
-            host.UserRoles.Assign(supervisor.UserUid!.Value, ShippedRoles.SupervisorUid);
-            ShellViewModel shell = host.ComposeShell();
-            shell.ApplyPermissions(host.Permissions);
-            ShellWindow window = new(shell);
-            host.ComposeStartupScreen(window.ShowScreen);
-            window.Show();
-            await host.LockTerminalAsync();
-            shell.LockScreen!.SelectedUser = shell.LockScreen.Users.Single(row => row.Uid == supervisor.UserUid.Value);
-            shell.LockScreen.Pin = "7391";
-            Assert.Equal(AuthenticationVerdict.Authenticated, await shell.LockScreen.SignInWithPinAsync());
-            SalesView till = Assert.IsType<SalesView>(window.FindControl<PageHost>("ContentRegion")!.Current);
-            SalesViewModel screen = (SalesViewModel)till.DataContext!;
-            window.UpdateLayout();
-            Enter(till, window, Barcode);
-            await StartTests.Until(() => screen.Lines.Count == 1);
-            screen.RequestCommand(SalesCommand.ApplyInvoiceDiscount);
-            ModalHost boxes = till.GetVisualDescendants().OfType<ModalHost>().Single();
-            await StartTests.Until(() => boxes.IsAnySurfaceOpen);
-            // Rs. 30 off Rs. 100 is over the supervisor's limit.
-            screen.DiscountField.Text = "30";
-            Task discounting = screen.PerformHighlightedDiscountChoiceAsync();
-            await StartTests.Until(() => screen.IsApprovalOpen);
-            Assert.False(boxes.IsAnySurfaceOpen);
-            screen.ApprovalPrompt!.Cancel();
-            await discounting;
-            window.Close();
-            host.Dispose();
-        }
-        finally
-        {
-            launch.Dispose();
-            Directory.Delete(folder, recursive: true);
         }
     }
 
