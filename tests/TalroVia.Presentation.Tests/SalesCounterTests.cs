@@ -1872,6 +1872,8 @@ public sealed class SalesCounterTests
             window.UpdateLayout();
             Assert.True(view.GetVisualDescendants().OfType<AffixBox>().Single(each => each.Name == "QuantityAmountBox").IsEffectivelyVisible);
             Assert.False(screen.HasQuantityRefusal);
+            // The code was found, so "No products match." stays off behind the prompt; a name that matches nothing still says it.
+            Assert.False(screen.HasBrowseNoMatchHint);
             window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
             Dispatcher.UIThread.RunJobs();
             Assert.Equal(CartCaptureKind.None, screen.CaptureKind);
@@ -1883,6 +1885,8 @@ public sealed class SalesCounterTests
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
             await StartTests.Until(() => screen.Lines.Count == 1 && screen.CaptureKind == CartCaptureKind.None);
             Assert.Equal("Rs. 360.00", screen.Lines[0].TotalText);
+            Enter(view, window, "Qwerty");
+            await StartTests.Until(() => screen.HasBrowseNoMatchHint);
         }
         finally
         {
@@ -2409,30 +2413,6 @@ public sealed class SalesCounterTests
             Assert.True(chosen.TryFindResource("BrarivanBrandTintBrush", chosen.ActualThemeVariant, out var tint));
             Assert.Same(tint, chosen.GetVisualDescendants().OfType<Avalonia.Controls.Presenters.ContentPresenter>().First().Background);
             Assert.NotSame(tint, rows.Single(each => each != chosen).GetVisualDescendants().OfType<Avalonia.Controls.Presenters.ContentPresenter>().First().Background);
-        }
-        finally
-        {
-            close();
-        }
-    }
-
-    [AvaloniaFact]
-    public async Task A_scanned_kilogram_product_waiting_on_its_weight_says_no_products_match_only_for_a_code_that_matched_nothing()
-    {
-        var (view, screen, window, close) = await OpenCounterAsync(host =>
-        {
-            new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
-            return host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
-                new NewProduct { Name = "Basmati Rice Loose", Price = Money.FromDecimal(240m, host.BaseCurrency), UnitCode = "kilogram", Barcode = "7770001" });
-        });
-        try
-        {
-            Enter(view, window, "7770001");
-            await StartTests.Until(() => screen.CaptureKind == CartCaptureKind.Quantity);
-            Assert.False(screen.HasBrowseNoMatchHint);
-            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
-            Enter(view, window, "Qwerty");
-            await StartTests.Until(() => screen.HasBrowseNoMatchHint);
         }
         finally
         {
