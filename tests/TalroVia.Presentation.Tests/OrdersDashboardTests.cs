@@ -826,6 +826,18 @@ public sealed class OrdersDashboardTests
         }
     }
 
+    /// <summary>A seeded shop with the supplier Rawal Flour Mills and the product Chakki Atta Loose, sold by the kilogram.</summary>
+    private static async Task<(Guid Supplier, Guid Atta)> AttaByTheKilogramAsync(ApplicationHost host)
+    {
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
+        var actor = host.Permissions.BeginActionAs();
+        Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(actor, new TalroVia.Application.Procurement.SaveSupplier(
+            Guid.Empty, string.Empty, "Rawal Flour Mills", null, null, null, "03012345678", null, null, null, null, null, 7, 0, null))).Result.SupplierUid;
+        return (supplier, (await host.Catalog.Create.InvokeAsync(actor, new NewProduct { Name = "Chakki Atta Loose", UnitCode = "kilogram", Price = Money.FromDecimal(320m, host.BaseCurrency) })).Result.ProductUid);
+    }
+
     /// <summary>Purchases, Bills: a saved bill reads a kilogram line in kilograms at its cost per kilogram, not in grams at a rounded cost per gram.</summary>
     [AvaloniaFact]
     public async Task A_saved_bill_reads_a_kilogram_line_in_kilograms_at_its_cost_per_kilogram()
@@ -833,13 +845,8 @@ public sealed class OrdersDashboardTests
         var (folder, launch, host) = await StartTests.LaunchAsync();
         try
         {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
+            var (supplier, atta) = await AttaByTheKilogramAsync(host);
             var actor = host.Permissions.BeginActionAs();
-            Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(actor, new TalroVia.Application.Procurement.SaveSupplier(
-                Guid.Empty, string.Empty, "Rawal Flour Mills", null, null, null, "03012345678", null, null, null, null, null, 7, 0, null))).Result.SupplierUid;
-            Guid atta = (await host.Catalog.Create.InvokeAsync(actor, new NewProduct { Name = "Chakki Atta Loose", UnitCode = "kilogram", Price = Money.FromDecimal(320m, host.BaseCurrency) })).Result.ProductUid;
             var bought = await host.Procurement.Record.InvokeAsync(actor, new TalroVia.Application.Procurement.RecordPurchase(supplier, host.Locations.ListOf(host.BranchUid).First().Uid,
                 "RFM-7781", string.Empty, [new TalroVia.Domain.Procurement.PurchaseLine(atta, Quantity.FromDecimal(40_000m, host.StockedProducts.Find(atta)!.Value.BaseUnit),
                     Money.FromDecimal(0.275m, host.BaseCurrency), Money.FromDecimal(0m, host.BaseCurrency))],
@@ -870,13 +877,7 @@ public sealed class OrdersDashboardTests
         var (folder, launch, host) = await StartTests.LaunchAsync();
         try
         {
-            host.Prepare();
-            await StartTests.SeedShopAsync(host);
-            new UnitSeeder(host.Units).Seed([ShippedUnits.ByCode("gram")!, ShippedUnits.ByCode("kilogram")!]);
-            var actor = host.Permissions.BeginActionAs();
-            Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(actor, new TalroVia.Application.Procurement.SaveSupplier(
-                Guid.Empty, string.Empty, "Rawal Flour Mills", null, null, null, "03012345678", null, null, null, null, null, 7, 0, null))).Result.SupplierUid;
-            Guid atta = (await host.Catalog.Create.InvokeAsync(actor, new NewProduct { Name = "Chakki Atta Loose", UnitCode = "kilogram", Price = Money.FromDecimal(320m, host.BaseCurrency) })).Result.ProductUid;
+            var (supplier, atta) = await AttaByTheKilogramAsync(host);
             var (shown, shell, window) = StartTests.OpenShell(host);
             shell.NavigateTo(NavigationDestination.PurchasesReceipts);
             window.Content = shown.Last();
