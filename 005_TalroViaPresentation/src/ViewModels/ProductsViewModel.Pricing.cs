@@ -242,6 +242,11 @@ public sealed partial class ProductsViewModel
 	// The number the two selectors divide the price by.
 	private Money? PricingBase() => TypedMoney(Price);
 
+	// Markup and cost count on the price without its tax when the price holds it.
+	private Money? MarkupBase() => PricingBase() is { } price && MarkupIsOnNet() && ProductPricingMath.TryReadPercent(taxRate, out var percent)
+		? ProductPricingMath.Included(price, percent).Net
+		: PricingBase();
+
 	private void PricingBoxEdited(PricingBox box)
 	{
 		// Writes made by the derivation itself, or while the product loads, must not start another
@@ -300,7 +305,7 @@ public sealed partial class ProductsViewModel
 	{
 		// A blank, unreadable, zero or negative cost derives nothing and leaves the markup box as
 		// it is.
-		if (PricingBase() is not { } basePrice || TypedMoney(cost.Trim()) is not { } costPrice || costPrice.ToDecimal() <= 0m)
+		if (MarkupBase() is not { } basePrice || TypedMoney(cost.Trim()) is not { } costPrice || costPrice.ToDecimal() <= 0m)
 		{
 			return;
 		}
@@ -333,7 +338,7 @@ public sealed partial class ProductsViewModel
 
 		// An unreadable or negative markup, or one the math cannot turn into a cost, leaves the
 		// cost box untouched.
-		if (PricingBase() is not { } basePrice || !TryReadAmount(markup, out var markupPercentage) || ProductPricingMath.CostOf(basePrice, markupPercentage, currency) is not { } costPrice)
+		if (MarkupBase() is not { } basePrice || !TryReadAmount(markup, out var markupPercentage) || ProductPricingMath.CostOf(basePrice, markupPercentage, currency) is not { } costPrice)
 		{
 			return;
 		}
