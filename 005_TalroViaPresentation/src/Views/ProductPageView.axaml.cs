@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -30,6 +31,7 @@ public sealed partial class ProductPageView : UserControl
         // The three section builders run after InitializeComponent, since they fill slots and the
         // dialog host that the markup creates.
         InitializeComponent();
+        BarcodeRowList.ItemTemplate = new FuncDataTemplate<BarcodeChipViewModel>((_, _) => BuildBarcodeRow());
         // Tunnelling, so the save keys and Enter in the barcode boxes are seen whichever field has focus.
         AddHandler(KeyDownEvent, OnKeyDownTunnel, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddVariantSections();

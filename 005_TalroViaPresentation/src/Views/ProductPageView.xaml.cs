@@ -34,7 +34,7 @@ public sealed partial class ProductPageView : UserControl
 
         var code = new TextBlock();
         Grid.SetColumn(code, 1);
-        code.Bind(TextBlock.TextProperty, new Binding("Code"));
+        code.Bind(TextBlock.TextProperty, new Binding("Value"));
         code.FontWeight = FontWeight.SemiBold;
         code.VerticalAlignment = VerticalAlignment.Center;
         // Barcodes read left to right even when the page flows right to left.
@@ -44,8 +44,8 @@ public sealed partial class ProductPageView : UserControl
 
         var hint = new TextBlock();
         Grid.SetColumn(hint, 2);
-        hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
-        hint.Bind(IsVisibleProperty, new Binding("HasHint"));
+        hint.Bind(TextBlock.TextProperty, new Binding("MultiplierText"));
+        hint.Bind(IsVisibleProperty, new Binding("ShowsMultiplier"));
         hint.Classes.Add("hint");
         hint.VerticalAlignment = VerticalAlignment.Center;
         grid.Children.Add(hint);
@@ -57,12 +57,9 @@ public sealed partial class ProductPageView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(pills, 3);
-        // Each pill hides itself through its own flag, so the stack panel collapses to nothing
-        // when neither label applies.
-        pills.Children.Add(BuildPill(new Binding("HasTypeLabel"), new Binding("TypeLabel")));
-        // The primary label text is shared by all rows, so only its visibility comes from the
-        // item.
-        pills.Children.Add(BuildPill(new Binding("IsPrimary"), ViewModelBinding("PrimaryBarcodeLabel")));
+        // The pill hides itself through its own flag, so the stack panel collapses to nothing
+        // when the code is no pack's.
+        pills.Children.Add(BuildPill(new Binding("IsPackBarcode"), new Binding("PackText")));
         grid.Children.Add(pills);
 
         var remove = new Button();
@@ -72,11 +69,11 @@ public sealed partial class ProductPageView : UserControl
         remove.Classes.Add("compact");
         // The row's code rides on Tag so the shared click handler can tell which barcode to remove
         // without holding a reference to the item.
-        remove.Bind(TagProperty, new Binding("Code"));
+        remove.Bind(TagProperty, new Binding("Value"));
         remove.Click += OnRemoveBarcode;
         // Hidden rather than disabled, so read-only screens show no remove button at all while
         // column 4 stays defined.
-        remove.Bind(IsVisibleProperty, ViewModelBinding("IsEditable"));
+        remove.Bind(IsVisibleProperty, ViewModelBinding("IsWriteAllowed"));
         remove.Bind(AutomationProperties.NameProperty, ViewModelBinding("RemoveBarcodeLabel"));
         remove.Bind(ToolTip.TipProperty, ViewModelBinding("RemoveBarcodeLabel"));
 
