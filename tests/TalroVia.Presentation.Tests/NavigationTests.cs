@@ -803,9 +803,9 @@ public sealed class NavigationTests
             await StartTests.SeedShopAsync(host);
             Guid nestle = Guid.NewGuid();
             host.Brands.Add(new TalroVia.Domain.Catalog.Brand(nestle, "Nestle", string.Empty));
-            foreach (var (name, brand) in new[] { ("Milkpak 1L", (Guid?)nestle), ("Olpers 1L", null) })
+            foreach (var (name, brand, serials) in new[] { ("Milkpak 1L", (Guid?)nestle, TalroVia.Domain.Catalog.SerialCaptureMode.Off), ("Olpers 1L", null, TalroVia.Domain.Catalog.SerialCaptureMode.Off), ("Zenphone X5 128GB", null, TalroVia.Domain.Catalog.SerialCaptureMode.OneCode) })
                 await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
-                    { Name = name, Price = TalroVia.Core.Monetary.Money.FromDecimal(290m, host.BaseCurrency), UnitCode = "piece", BrandUid = brand });
+                    { Name = name, Price = TalroVia.Core.Monetary.Money.FromDecimal(290m, host.BaseCurrency), UnitCode = "piece", BrandUid = brand, SerialCaptureMode = serials });
             var (shown, shell, window) = StartTests.OpenShell(host);
             Assert.True(shell.NavigateTo(NavigationDestination.ProductsPromotions));
             window.Content = shown.Last();
@@ -820,6 +820,19 @@ public sealed class NavigationTests
             var brands = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<MultiPickerBox>().Single(box => box.BoxName == "Brand" && box.IsEffectivelyVisible);
             brands.SelectedOptions = [brands.Options.Single(option => option.Title == "Nestle")];
             await StartTests.Until(() => promotions.FoundRows.Select(row => row.Name).SequenceEqual(["Milkpak 1L"]), () => string.Join(", ", promotions.FoundRows.Select(row => row.Name)));
+            // The picked product's old and new prices show whole in the picked list.
+            promotions.FoundRows[0].IsPicked = true;
+            await StartTests.Until(() => promotions.HeldRows.Page.Count == 1);
+            window.UpdateLayout();
+            var picked = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<ItemsControl>().Single(list => ReferenceEquals(list.ItemsSource, promotions.HeldRows.Page));
+            TextBlock price = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(picked).OfType<TextBlock>().Single(block => block.Text == promotions.HeldRows.Page[0].Price);
+            TextBlock whole = new() { Text = price.Text };
+            whole.Measure(Avalonia.Size.Infinity);
+            Assert.True(price.Bounds.Width >= whole.DesiredSize.Width, price.Text + " cut to " + price.Bounds.Width);
+            // A shop that sells devices may limit the promotion to a condition from the finder.
+            var conditions = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<MultiPickerBox>().Single(box => box.BoxName == "Condition" && box.IsEffectivelyVisible);
+            conditions.SelectedOptions = [conditions.Options.Single(option => option.Title == "Used")];
+            Assert.True(promotions.HasConditionsNote);
             window.Close();
             host.Dispose();
         }
@@ -829,4 +842,59 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Opens a saved tea product with barcode 8964000123457 on the product form.</summary>
+    private static async Task OnASavedProductFormAsync(Func<ApplicationHost, ProductsPageViewModel, ProductPageView, Task> body)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Guid tea = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Tapal Danedar Tea 190g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(520m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457" })).Result.ProductUid;
+            shell.NavigateTo(NavigationDestination.ProductsProducts);
+            var model = Assert.IsType<ProductsPageViewModel>(shown[^1].DataContext);
+            await StartTests.Until(() => model.IsLoaded);
+            model.Page.BeginEdit(tea);
+            window.Content = shown[^1];
+            await StartTests.Until(() => model.Page.ProductUid == tea);
+            window.UpdateLayout();
+            await body(host, model, Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<ProductPageView>().Single());
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>On a price with 18 % tax in it, a typed cost gives the markup over the price without tax, and a typed markup gives the cost from it.</summary>
+    [AvaloniaFact]
+    public Task A_markup_on_a_price_with_tax_in_it_counts_on_the_price_without_tax() => OnASavedProductFormAsync((_, model, _) =>
+    {
+        model.Page.TaxRate = "18";
+        model.Page.PriceIncludesTax = true;
+        model.Page.Cost = "430";
+        Assert.Equal("2.5", model.Page.Markup);
+        model.Page.Markup = "10";
+        Assert.Equal("400.62", model.Page.Cost);
+        return Task.CompletedTask;
+    });
+
+    /// <summary>A saved barcode's row on the product form has its remove control, and the code it takes off stays off the product.</summary>
+    [AvaloniaFact]
+    public Task A_saved_barcode_is_taken_off_by_its_rows_remove_control() => OnASavedProductFormAsync(async (host, model, form) =>
+    {
+        var rows = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(form).OfType<ItemsControl>().Single(list => list.Name == "BarcodeRowList");
+        Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(rows).OfType<Button>().Single(button => button.IsEffectivelyVisible)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => model.Page.BarcodeRows.Count == 0, () => model.Page.Status);
+        Assert.Empty(host.Barcodes.ForProduct(model.Page.ProductUid!.Value));
+    });
 }
