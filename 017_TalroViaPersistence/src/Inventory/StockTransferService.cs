@@ -772,8 +772,11 @@ public sealed class StockTransferService : ITransferWriter
                                            IReadOnlyDictionary<Guid, StockedProduct> measured,
                                            NegativeStockPolicy policy)
     {
-        // The final argument is passed as true on every call here.
-        if (StockAvailability.FirstShortfallWithin(connection, movements, measured, policy, true) is { } shortfall)
+        // The final argument is passed as true on every call here. A batch never goes below zero
+        // whatever the policy (INV-BAT-006), so a take past its batch is refused with what the batch holds.
+        if ((StockAvailability.FirstShortfallWithin(connection, movements, measured, policy, true)
+             ?? StockAvailability.FirstShortfallWithin(connection, [.. movements.Where(each => each.BatchUid is not null)],
+                 measured, NegativeStockPolicy.Blocked, true)) is { } shortfall)
             throw new TransferStockShortException(shortfall.ProductUid, shortfall.Available);
     }
 
