@@ -262,7 +262,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
             movements.Add(new StockMovementRequest(
                 line.ProductUid, request.LocationUid, magnitude, direction, request.Reason,
                 StockSourceType.Adjustment, documentUid,
-                FallbackUnitCost: direction == MovementDirection.Increase ? line.UnitCost ?? product.DefaultPurchaseCostPerBaseUnit : null,
+                FallbackUnitCost: direction == MovementDirection.Increase ? line.UnitCost : null,
                 BatchUid: line.BatchUid));
             lines.Add(new DocumentLine(ids.NewId(), lines.Count + 1, index, line.ProductUid, delta, line.BatchUid, null));
         }
