@@ -43,7 +43,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
       // rather than showing zero.
       return resultUnit is not null
           ? new(this.formatter.QuantityPlain(Quantity.FromScaledUnits(sum, resultUnit)),
-                flags, row.Facts.UnitCode)
+                flags, resultUnit.Code)
           : this.Format(row, specs[this.onHandSpec],
               this.LoadedValueOf(r, this.onHandSpec), flags);
     }
@@ -59,7 +59,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     string text = this.formatter.QuantityPlain(value2);
     List<BulkEditStockEntry>? entries = this.stock[r];
     if (entries is not { Count: > 0 })
-      return new(text, flags, row.Facts.UnitCode);
+      return new(text, flags, value2.Unit.Code);
 
     // The net of all pending entries, so +5 and −3 show as +2; a net of zero still shows, as "+0".
     long change = 0;
@@ -79,7 +79,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
       style |= SheetCellFlags.Refused;
     // The pending figure rides in the suffix after the unit code, so the main text stays the plain
     // total.
-    return new(text, style, row.Facts.UnitCode + " " + pending);
+    return new(text, style, value2.Unit.Code + " " + pending);
   }
 
   /// <summary>
@@ -143,7 +143,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
     // pending change trailing.
     if (spec == this.onHandSpec)
       return this.LoadedValueOf(r, spec).Quantity is { IsSpecified: true } quantity
-          ? this.formatter.QuantityPlain(quantity) + " " + this.rows[r].Facts.UnitCode
+          ? this.formatter.QuantityPlain(quantity) + " " + quantity.Unit.Code
           : string.Empty;
     SheetCell cell = this.Format(this.rows[r], this.specs[spec], this.LoadedValueOf(r, spec), SheetCellFlags.None);
     return cell.Text + (cell.Suffix is { Length: > 0 } s2 ? " " + s2 : string.Empty);

@@ -402,8 +402,8 @@ public sealed partial class BulkEditGridViewModel
             case BulkEditValueKind.Quantity:
                 if (value.Quantity is not { IsSpecified: true } quantity)
                     return new SheetCell(wordEmpty, flags | SheetCellFlags.Muted);
-                // The unit is shown beside the number.
-                return new SheetCell(formatter.QuantityPlain(quantity), flags, row.Facts.UnitCode);
+                // The unit the figure is in is shown beside the number.
+                return new SheetCell(formatter.QuantityPlain(quantity), flags, quantity.Unit.Code);
             case BulkEditValueKind.Percent:
                 return value.Percent is { } percent
                     ? new SheetCell(
