@@ -257,8 +257,8 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         }
     }
 
-    /// <summary>Where the entry list and the name lookup read from.</summary>
-    public IProductPicking ProductSource => page.Reads.Picking;
+    /// <summary>Where the entry list and the name lookup read from, each row's stock read at the From place.</summary>
+    public IProductPicking ProductSource => field ??= new SourcePicking(this);
 
     /// <summary>The words the entry combobox answers with — this page's own not-matching sentence, and no
     ///   section title or create row.</summary>
@@ -1730,6 +1730,18 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
 
     /// <summary> The place the stock leaves: the stored transfer's source, else the chosen one, else none. </summary>
     private Guid SourceUid() => stored is { } transfer ? transfer.SourceLocationUid : from?.Uid ?? Guid.Empty;
+
+    /// <summary> The product search, with each row's on-hand figure the From place's. </summary>
+    private sealed class SourcePicking(TransferDocumentViewModel owner) : IProductPicking
+    {
+        public async Task<ProductPickResult> SearchAsync(string text, ProductPickScope scope, CancellationToken cancellationToken = default)
+        {
+            ProductPickResult found = await owner.page.Reads.Picking.SearchAsync(text, scope, cancellationToken).ConfigureAwait(true);
+            Guid source = owner.SourceUid();
+            return found with { Picks = [.. found.Picks.Select(pick => pick with
+                { OnHand = source != Guid.Empty ? owner.page.Reads.OnHandAt?.Invoke(pick.Uid, source) : null })] };
+        }
+    }
 
     /// <summary> The name of the place the stock leaves. </summary>
     private string PlaceNameOfSource() =>
