@@ -456,7 +456,7 @@ public sealed partial class ApplicationHost : IDisposable
                 Route = RouteToStockPage,
                 ScanInput = scanInput,
                 OpenReports = () => RouteToReportsPage(
-                    ReportsIntent.Report(NavigationDestination.Reports, "count-accuracy", null))
+                    ReportsIntent.Report(NavigationDestination.ReportsStock, "count-accuracy", null))
             }, Notifier, DraftLeave);
         // Bulk edit and approvals are wired before the intent is taken and loading starts, so an
         // intent can use them.
