@@ -1638,17 +1638,18 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
             Refuse(GuardSentence(outcome.Verdict));
             return CountExportOutcome.Refused(CountExportVerdict.UnknownCount);
         }
-        // Anything other than an export with lines is shown as nothing to export.
-        if (outcome.Result.Verdict == CountExportVerdict.Exported)
-        {
-            Say(Localiser.Text(StockCountStringKeys.Exported, Named(("lines", Formatter.Count(outcome.Result.Lines)))));
-        }
-        else
+        // Anything other than an export with lines is shown as nothing to export. An export with
+        // lines is said once its file is saved (SayExported).
+        if (outcome.Result.Verdict != CountExportVerdict.Exported)
         {
             Refuse(Localiser.Text(StockCountStringKeys.NothingToExport));
         }
         return outcome.Result;
     }
+
+    /// <summary>Says how many lines the sheet saved, once its file is written.</summary>
+    public void SayExported(CountExportOutcome sheet) =>
+        Say(Localiser.Text(StockCountStringKeys.Exported, Named(("lines", Formatter.Count(sheet.Lines)))));
 
     public async Task<CountImportVerdict> ImportAsync(string text, CancellationToken cancellationToken = default)
     {

@@ -182,6 +182,7 @@ public sealed partial class StockCountsPageView : UserControl
         if (stream.CanSeek) stream.SetLength(0); // перезапись – без хвоста прежнего файла
         var payload = Encoding.UTF8.GetBytes(sheet.Text);
         await stream.WriteAsync(payload).ConfigureAwait(true);
+        model.SayExported(sheet);
     }
 
     private async Task ImportAsync()
