@@ -719,13 +719,19 @@ public sealed class ProductsStockTests
     {
         using Shop shop = await OpenShopAsync();
         await shop.AddProductAsync("Sugar 1kg");
+        new UnitSeeder(shop.Host.Units).Seed([TalroVia.Domain.Catalog.ShippedUnits.ByCode("gram")!, TalroVia.Domain.Catalog.ShippedUnits.ByCode("kilogram")!]);
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Super Kernel Basmati Loose", Price = Money.FromDecimal(380m, shop.Host.BaseCurrency), UnitCode = "kilogram" });
         var view = shop.Open<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageView>(NavigationDestination.ProductsBulkEdit);
         var page = Assert.IsType<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageViewModel>(view.DataContext);
         page.Choose.Select(TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditStart.AllActive);
         Press(view, page.Choose.Words["add_all"]);
         await StartTests.Until(() => page.Choose.CanOpen);
         await page.OpenAsync();
-        await StartTests.Until(() => page.IsGrid);
+        await StartTests.Until(() => page.IsGrid && page.Grid.Sheet.RowCount == 2);
+        // The kilogram product's stock is held in grams and says so.
+        int onHand = page.Grid.Sheet.Columns.Select((column, index) => (column, index)).First(each => each.column.Header == "On hand").index;
+        Assert.Equal(["gram", "piece"], new[] { 0, 1 }.Select(row => page.Grid.Sheet.Cell(row, onHand).Suffix).Order());
     }
 
     [AvaloniaFact]
@@ -1274,6 +1280,10 @@ public sealed class ProductsStockTests
         Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == "6 piece");
         page.BeginApply();
         Assert.StartsWith("1 line changes,", page.ApplySentence);
+        // Count accuracy report opens that tab of the stock reports.
+        shop.Shown.Clear();
+        Assert.True(page.OpenAccuracy());
+        Assert.Equal("count-accuracy", Assert.IsType<ReportFamilyPageViewModel>(Assert.Single(shop.Shown).DataContext).SelectedKey);
     }
 
     [AvaloniaFact]
@@ -1352,6 +1362,14 @@ public sealed class ProductsStockTests
         Assert.Equal(14m, line.Received!.Value.ToDecimal());
         Assert.Equal(1m, line.Shortfall.ToDecimal());
         Assert.Equal(14m * 140m, shop.Host.StockPositions.At(product, room, unit).TotalValue.ToDecimal());
+        // A new transfer from the shop floor offers the product with the floor's 25, not every place's 39.
+        var draft = await shop.Host.CreateTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewTransferDocument(
+            floor, room, TransferOrigin.Source, null, null, [new TransferLineRequest(product, Quantity.FromDecimal(1m, unit))]));
+        var transfers = Assert.IsType<TransfersPageViewModel>(shop.Open<TransfersPageView>(NavigationDestination.StockTransfers).DataContext);
+        await StartTests.Until(() => transfers.IsListShowing);
+        Assert.True(transfers.OpenTransfer(draft.Result.TransferUid));
+        var found = await transfers.Document!.ProductSource.SearchAsync("Kolson", transfers.Document.ProductScope);
+        Assert.Equal(25m, Assert.Single(found.Picks).OnHand!.Value.ToDecimal());
     }
 
     /// <summary>A draft transfer from the shop floor to a back store, opened on the transfers page.</summary>
@@ -2088,6 +2106,19 @@ public sealed class ProductsStockTests
         var shown = view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.IsEffectivelyVisible).Select(text => text.Text).ToList();
         Assert.Contains("110.00", shown);
         Assert.Contains(shown, text => text == line.ValueText && text.EndsWith("440.00"));
+        // Stock already held at 110 each takes 2 more at that average, not at the raised cost price.
+        shop.NumberAdjustments();
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+        await shop.Host.Catalog.Edit.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            shop.Host.Products.Find(product)! with { CostPrice = Money.FromDecimal(150m, shop.Host.BaseCurrency) });
+        editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.Found);
+        line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
+        line.QuantityText = "2";
+        Assert.EndsWith("220.00", line.ValueText);
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+        Guid floor = shop.Host.Locations.ListOf(shop.Host.BranchUid).Single().Uid;
+        Assert.Equal(660m, shop.Host.StockPositions.At(product, floor, shop.Host.StockedProducts.Find(product)!.Value.BaseUnit).TotalValue.ToDecimal());
     }
 
     [AvaloniaFact]
@@ -2117,5 +2148,34 @@ public sealed class ProductsStockTests
         }
         Assert.Equal(1, till.Lines.Count);
         Assert.Equal("Batch HC-101 of Haleeb Cheese Slices 200g holds only 1 piece, and this line needs 2 piece. Sell the rest on a line from another batch.", said.LastOrDefault());
+    }
+
+    [AvaloniaFact]
+    public async Task A_transfer_past_what_its_batch_holds_is_refused_with_what_the_batch_holds()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockTransfer, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "TRF-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        Guid cheese = await AddCheeseAsync(shop), lot = Guid.NewGuid();
+        ((IBatchWriter)shop.Host.BatchRecords).Add(new Batch(lot, cheese, "HC-101", null, new DateOnly(2027, 3, 15), null, null, null, null, BatchState.Active));
+        var editor = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext).BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(cheese));
+        line.QuantityText = "3";
+        line.ChooseBatch(lot);
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+        Guid floor = shop.Host.Locations.ListOf(shop.Host.BranchUid).Single().Uid, room = Guid.NewGuid();
+        shop.Host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = room, BranchUid = shop.Host.BranchUid, Name = "Back storeroom" });
+        var unit = shop.Host.StockedProducts.Find(cheese)!.Value.BaseUnit;
+
+        var sent = await shop.Host.DispatchTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewTransfer(floor, room, null, null, [new TransferLineRequest(cheese, Quantity.FromDecimal(5m, unit), lot)]));
+
+        Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.RefusedStockShort, sent.Result.Verdict);
+        Assert.Equal(3m, sent.Result.Available!.Value.ToDecimal());
     }
 }
