@@ -541,4 +541,35 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    /// <summary>Customers, an account, Void on a payment: a typed reason enables "Void payment", which voids it.</summary>
+    [AvaloniaFact]
+    public async Task A_typed_reason_enables_void_payment_and_the_payment_is_voided()
+    {
+        var (page, host, close) = await CustomersPageAsync();
+        try
+        {
+            var customers = (CustomersViewModel)page.DataContext!;
+            Guid uid = (await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(), new CustomerEdit { Name = "Bilal Ahmed", Phone = "03001234567" })).Result.Uid;
+            await host.Khata.SetOpeningBalance.InvokeAsync(host.Permissions.BeginActionAs(),
+                new OpeningBalanceEntry(uid, Money.FromDecimal(1000m, host.BaseCurrency), true, host.Clock.Effective.AddDays(-2), string.Empty));
+            await customers.LoadAsync();
+            await customers.OpenCustomerAsync(uid);
+            CustomerAccountViewModel account = customers.Account!;
+            await account.ReceiveMoneyAsync();
+            account.ReceiveMoneyPanel!.AmountText = "200";
+            Assert.Equal(CustomerPaymentVerdict.Recorded, await account.ReceiveMoneyPanel.ReceiveAsync());
+            await StartTests.Until(() => account.Lines.Any(line => line.CanVoid));
+            account.BeginVoid(account.Lines.First(line => line.CanVoid));
+            account.VoidReasonField.Text = "Entered twice by mistake";
+            Assert.True(Shown<Avalonia.Controls.Button>(page).Single(button => Equals(button.Content, account.VoidConfirmLabel)).IsEnabled);
+            Assert.DoesNotContain(Shown<Avalonia.Controls.TextBlock>(page), text => text.Text == "Enter a reason.");
+            await account.ConfirmVoidAsync();
+            Assert.Equal(Money.FromDecimal(1000m, host.BaseCurrency), host.CustomerLedger.BalanceOf(uid, TalroVia.Domain.Customers.PartyKind.Customer).Amount);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

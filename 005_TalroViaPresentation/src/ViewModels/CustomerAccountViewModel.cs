@@ -125,6 +125,8 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         CorrectDirections = [];
         CorrectPurposes = [];
         VoidReasonField = new InputField(InputRules.For(InputKind.FreeText), localiser, isRequired: true);
+        // A typed reason enables the confirm and clears its prompt.
+        VoidReasonField.PropertyChanged += (_, _) => { Notify(nameof(CanConfirmVoid)); Notify(nameof(VoidDisabledReason)); };
         CorrectAmountField = new InputField(InputRules.Money(formatter.Profile), localiser, isRequired: true);
         CorrectNoteField = new InputField(InputRules.For(InputKind.FreeText), localiser, isRequired: true);
         // The statement period starts on any date, so an opened account shows whole until a range is chosen.
