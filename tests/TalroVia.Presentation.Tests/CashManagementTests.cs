@@ -118,4 +118,42 @@ public sealed class CashManagementTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Money, Statements: a balance sheet as on a past month's end shows none of the readings taken today, and the
+    /// trial balance re-reads for a period applied while it is open.</summary>
+    [AvaloniaFact]
+    public async Task A_past_balance_sheet_shows_no_readings_of_today_and_the_trial_balance_follows_an_applied_period()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shown.Clear();
+            shell.NavigateTo(NavigationDestination.MoneyStatements);
+            window.Content = shown.Last();
+            var statements = Assert.IsType<MoneyStatementsPageViewModel>(shown.Last().DataContext);
+            statements.SelectedPeriod = statements.Periods.Single(chip => chip.Key == "own");
+            await statements.LoadAsync();
+            Assert.True(statements.ShowSummaryCards);
+            statements.Picker.ChoosePreset(TalroVia.Application.Reporting.ReportPreset.PreviousMonth);
+            Assert.True(statements.Picker.Apply());
+            await StartTests.Until(() => statements.BalanceAsOf.Length > 0 && !statements.ShowSummaryCards);
+
+            await statements.OpenTrialBalanceAsync();
+            string past = statements.DemoPeriodLabel;
+            statements.Picker.ChoosePreset(TalroVia.Application.Reporting.ReportPreset.ThisMonth);
+            Assert.True(statements.Picker.Apply());
+            await StartTests.Until(() => statements.IsDemoMode && statements.DemoPeriodLabel.Length > 0 && statements.DemoPeriodLabel != past);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
 }

@@ -43,7 +43,7 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
         Picker = new DurationPickerViewModel(services.Localiser, services.Formatter, services.Today, services.FirstDayOfWeek, null,
             [ReportPreset.ThisMonth, ReportPreset.PreviousMonth, ReportPreset.ThisQuarter, ReportPreset.ThisYear, ReportPreset.LastYear],
             ReportPreset.ThisMonth, null, null, null);
-        Picker.Applied += (_, _) => _ = LoadAsync();
+        Picker.Applied += (_, _) => _ = trialMode ? OpenTrialBalanceAsync() : LoadAsync();
         Resolve();
         selected = Periods[0];
     }
@@ -160,7 +160,8 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
                     var ties = await services.ReadTies(actor, cancellationToken).ConfigureAwait(true);
                     if (mine != loadVersion) return;
                     position = Read(sheet.Verdict, sheet.Result.Statement);
-                    readings = ties;
+                    // The readings are taken now, so they stand beside a sheet as on today only.
+                    readings = position?.AsAt < services.Today() ? StatementTieReadings.None : ties;
                     PositionTies = services.ReadBooksCheck?.Invoke() ?? [];
                     break;
                 default:
