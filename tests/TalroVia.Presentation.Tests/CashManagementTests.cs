@@ -156,4 +156,65 @@ public sealed class CashManagementTests
         }
     }
 
+    /// <summary>The till, a credit sale past a refusing limit: the payment screen refuses it while still open, and the
+    /// cashier lowers the credit, adds cash and completes the sale without cancelling.</summary>
+    [AvaloniaFact]
+    public async Task A_credit_sale_over_a_refusing_limit_is_refused_in_the_payment_and_then_paid_with_cash_added()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var actor = host.Permissions.BeginActionAs();
+        PaymentMethod creditMethod = host.PaymentMethods.List().Single(method => method.BehaviourClass == PaymentBehaviourClass.Credit);
+        await host.ConfigurePaymentMethod.InvokeAsync(actor, creditMethod with { IsEnabled = true });
+        await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "Tapal Danedar 950g", Price = Money.FromDecimal(1850m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+        });
+        Guid uid = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Farah Naz", Phone = "03001234567" })).Result.Uid;
+        await host.Khata.SetOpeningBalance.InvokeAsync(actor, new TalroVia.Application.Customers.OpeningBalanceEntry(
+            uid, Money.FromDecimal(2500m, host.BaseCurrency), true, host.Clock.Effective.AddDays(-2), string.Empty));
+        await host.CustomerCredit.SetTerms.InvokeAsync(actor, new TalroVia.Application.Customers.CreditTermsEdit(
+            uid, Money.FromDecimal(3000m, host.BaseCurrency), 30, TalroVia.Domain.Customers.CreditBreachPolicy.Block, false));
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            // The shell stands on the till from the start, so the till is opened from another page.
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            shell.NavigateTo(NavigationDestination.Sales);
+            window.Content = shown.Last();
+            var till = Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+            till.EntryText = "8964000123457";
+            till.Submit();
+            await StartTests.Until(() => till.Lines.Count == 1);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.SelectCustomer);
+            await StartTests.Until(() => till.IsCustomerPickerOpen);
+            till.CustomerSearchTerm = "Farah";
+            till.ChooseCustomer(Assert.Single(till.CustomerMatches));
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => till.Payment is not null);
+            PaymentViewModel payment = till.Payment!;
+            payment.SelectMethod(creditMethod.Uid);
+            payment.ApplyEntered();
+            await payment.ConfirmAsync(CancellationToken.None);
+            Assert.Equal("This would take the customer over their credit limit.", payment.Refusal);
+
+            // Credit takes what is left, so cash is taken first and the rest, within the limit, goes on credit.
+            payment.SelectMethod(Assert.Single(payment.Methods, method => method.Method.BehaviourClass == PaymentBehaviourClass.Cash).Uid);
+            payment.AmountField.Text = "1350";
+            payment.ApplyEntered();
+            payment.AddTender();
+            payment.SelectMethod(creditMethod.Uid);
+            await payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => till.IsCompletionOpen, () => payment.Refusal);
+            Assert.Equal(Money.FromDecimal(3000m, host.BaseCurrency), host.CustomerLedger.BalanceOf(uid, TalroVia.Domain.Customers.PartyKind.Customer).Amount);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -7,6 +7,7 @@ using TalroVia.Application.Sales;
 using TalroVia.Core.Formatting;
 using TalroVia.Core.Input;
 using TalroVia.Core.Monetary;
+using TalroVia.Domain.Customers;
 using TalroVia.Domain.Payments;
 using TalroVia.Presentation.Localisation;
 
@@ -410,6 +411,8 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
             return;
         }
 
+        if (!await CreditAdmittedAsync(cancellationToken).ConfigureAwait(true)) return;
+
         var composition = Session.Confirm();
         if (composition is null)
         {
@@ -444,6 +447,28 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
             busy = false;
             Refresh();
         }
+    }
+
+    /// <summary>
+    /// Judges the credit on this payment against the customer's limit while the payment is still open: a refusing
+    /// policy says why, so the cashier can lower the credit or take the rest another way; an approving one asks.
+    /// </summary>
+    private async Task<bool> CreditAdmittedAsync(CancellationToken cancellationToken)
+    {
+        var onCredit = Session.Method.BehaviourClass == PaymentBehaviourClass.Credit ? current.Settled : Money.Zero(Session.Totals.Currency);
+        if (Credit is not { Evaluate: { } evaluate } credit || (onCredit.IsZero && Session.CreditTendered.IsZero)) return true;
+        var verdict = evaluate(onCredit);
+        if (verdict.Permits) return true;
+        if (verdict.Decision == CreditDecision.RequireApproval && credit.ApproveCredit is { } approve
+            && await approve(Session.CreditTendered + onCredit, verdict, null, cancellationToken).ConfigureAwait(true) is not null) return true;
+        Refusal = Localiser.Text(verdict.Decision switch
+        {
+            CreditDecision.ManuallyBlocked => PaymentStringKeys.BlockedCreditCustomerBlocked,
+            CreditDecision.RequireApproval => PaymentStringKeys.CreditOverLimitWarning,
+            _ => PaymentStringKeys.BlockedCreditLimit,
+        });
+        Refresh();
+        return false;
     }
 
     /// <summary>Removes the sale's bill discount from the payment screen; null when the host offers no way.</summary>
