@@ -439,9 +439,9 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
         }
 
         // A batch-tracked product never holds stock in no batch (a batch of it needs a number, and its
-        // sale names one), so its line needs a number whatever the owner's setting says.
-        if ((product.TracksConsignments && requireLotAndExpiry
-            && (string.IsNullOrWhiteSpace(line.BatchNo) || (product.ExpiryTracked && line.ExpiresOn is null)))
+        // sale names one), so its line needs a number whatever the owner's setting says. The setting
+        // asks an expiry-tracked line for its date; an expiry-only lot has no number to give.
+        if ((product.ExpiryTracked && requireLotAndExpiry && line.ExpiresOn is null)
             || (product.BatchTracked && string.IsNullOrWhiteSpace(line.BatchNo)))
         {
             return GoodsReceiptVerdict.LotOrExpiryRequired;
@@ -452,7 +452,7 @@ public sealed class GoodsReceiptService : IGoodsReceiptWriter
 
     // The finding that names what a line refused over its lot or expiry lacks.
     internal static LotExpiryFinding Finding(int index, GoodsReceiptLine line, StockedProduct product, bool requireLotAndExpiry)
-        => new(index, string.IsNullOrWhiteSpace(line.BatchNo),
+        => new(index, product.BatchTracked && string.IsNullOrWhiteSpace(line.BatchNo),
             requireLotAndExpiry && product.ExpiryTracked && line.ExpiresOn is null);
 
     // Whether the receipt fits the order it names: same supplier, still open, its lines on the
