@@ -157,9 +157,9 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
     /// <summary>Whether the page shows and takes a cost.</summary>
     public bool ShowsCost => showsCost;
 
-    /// <summary>Shown when the build keeps expiry dates and some line shows one.</summary>
+    /// <summary>Shown when the build keeps expiry dates and some line shows one or a batch box, which sits in this column.</summary>
     public bool ShowsExpiryColumn
-        => services.ExpiryInBuild && Lines.Any(static line => line.ShowsExpiry);
+        => services.ExpiryInBuild && Lines.Any(static line => line.ShowsExpiry || line.ShowsLot);
 
     /// <summary>The expiry column's name, held here so the table does not have to carry it as a word.</summary>
     public string ExpiryHeader => ShowsExpiryColumn ? Words["head_expires"] : string.Empty;

@@ -546,8 +546,8 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
 
     public bool ShowsCost => showsCost;
 
-    /// <summary>The Expiry column is only put up when the build has expiry and a line shows it.</summary>
-    public bool ShowsExpiryColumn => services.ExpiryInBuild && Lines.Any(line => line.ShowsExpiry);
+    /// <summary>The Expiry column, which holds the batch box too, is only put up when the build has expiry and a line shows either.</summary>
+    public bool ShowsExpiryColumn => services.ExpiryInBuild && Lines.Any(line => line.ShowsExpiry || line.ShowsLot);
 
     /// <summary>
     /// The header is empty, not hidden, when the column is off, so the layout binding needs no
