@@ -1306,4 +1306,55 @@ public sealed class PurchasesTests
         shop.Window.UpdateLayout();
         Assert.Single(view.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == "Pays on delivery" && block.IsEffectivelyVisible);
     }
+
+    [AvaloniaFact]
+    public async Task With_batch_numbers_needed_an_expiry_only_product_alone_on_quick_purchase_is_received_by_its_date()
+    {
+        using Shop shop = await OpenShopAsync();
+        var on = await shop.Host.SettingsAdministration.General.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.ReceiveRequiresLotAndExpiry.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+        Assert.Equal(GuardVerdict.Executed, on.Verdict);
+        Guid supplier = await shop.AddSupplierAsync("Ravi Dairy Distributors");
+        Guid yogurt = (await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Saffron Yogurt 500g", Price = Money.FromDecimal(240m, shop.Host.BaseCurrency), UnitCode = "piece", ExpiryTracked = true,
+        })).Result.ProductUid;
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick).DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        await quick.ChooseScanAsync(yogurt);
+        var line = Assert.Single(quick.Lines);
+        (line.Quantity.Text, line.Cost.Text) = ("6", "190");
+        line.ExpiryDate = new DateOnly(2027, 1, 20);
+        quick.PaidText = "0";
+        await quick.SaveAsync();
+        Assert.True(quick.IsDone, line.Problem + "|" + shop.Said());
+        Assert.Equal(6m, shop.OnHand(yogurt));
+    }
+
+    [AvaloniaFact]
+    public async Task A_batch_only_product_alone_on_receive_goods_shows_its_batch_box_and_is_received_into_the_number_typed()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Ravi Dairy Distributors");
+        Guid syrup = (await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Panadol Syrup 60ml", Price = Money.FromDecimal(150m, shop.Host.BaseCurrency), UnitCode = "piece", BatchTracked = true,
+        })).Result.ProductUid;
+        var receipts = Assert.IsType<GoodsReceivedPageViewModel>(shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts).DataContext);
+        var editor = await receipts.BeginNewAsync(supplier);
+        await editor.AddProductAsync(syrup);
+        var line = Assert.Single(editor.Lines);
+        shop.Window.UpdateLayout();
+        var lot = shop.Window.GetVisualDescendants().OfType<ProductLineGrid>().Single().GetVisualDescendants().OfType<TextBox>().Single(box => box.Classes.Contains("line-lot"));
+        Assert.True(lot.IsEffectivelyVisible);
+        lot.Text = "PX-301";
+        (line.Quantity.Text, line.Cost.Text) = ("3", "118");
+        await editor.SaveAsync();
+        while (receipts.Editor is { IsCostDialogOpen: true } asked)
+            await asked.AnswerCostAsync();
+        await StartTests.Until(() => receipts.IsDocument, () => "received: " + shop.Said() + "|" + receipts.Editor?.Refusal);
+        Assert.NotNull(shop.Host.BatchRecords.FindByNumber(syrup, "PX-301"));
+    }
 }
