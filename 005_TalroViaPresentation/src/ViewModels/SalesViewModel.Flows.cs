@@ -388,6 +388,8 @@ public sealed partial class SalesViewModel
         serialPrompt = pending;
         if (!layers.Contains(SalesOverlayKind.SerialCapture))
         {
+            // Each prompt opens empty, whatever the last one was left holding.
+            SerialDialogCode = SerialSecondImeiDraft = string.Empty;
             layers.Open(SalesOverlayKind.SerialCapture);
             CaptureOpened?.Invoke(this, CartCaptureKind.Serial);
         }

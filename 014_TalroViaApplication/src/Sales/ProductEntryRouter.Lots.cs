@@ -678,6 +678,9 @@ public sealed partial class ProductEntryRouter
             return ProductEntryOutcome.Ignored;
         }
 
+        // Each try answers for itself, so a serial taken after a refused one carries no refusal.
+        PricingRefusal = null;
+
         // A dual-SIM model that requires the second IMEI keeps the prompt open until it is given.
         if (offer.RequiresSecondImei && second.Length == 0)
         {
