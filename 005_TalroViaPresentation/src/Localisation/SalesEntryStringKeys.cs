@@ -69,6 +69,8 @@ public static class SalesEntryStringKeys
         ResourceKey.For("sales.stock_refused.unknown");
     public static readonly ResourceKey StockRefusedBatch =
         ResourceKey.For("sales.stock_refused.batch");
+    public static readonly ResourceKey StockRefusedLot =
+        ResourceKey.For("sales.stock_refused.lot");
 
     // -------------------------------------------------------------------------
     // The price capture: the price of a product set by the cashier as it is

@@ -622,7 +622,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
 
         if (feedback.CartRefusal == CartEntryVerdict.RefusedNegativeStock)
         {
-            SayStockRefusal(feedback.RefusedProductName, feedback.AvailableQuantity, feedback.RequiredQuantity);
+            SayStockRefusal(feedback.RefusedProductName, feedback.AvailableQuantity, feedback.RequiredQuantity, batch: feedback.RefusedBatchNo);
         }
     }
 
@@ -632,11 +632,11 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         ArgumentNullException.ThrowIfNull(product);
         string text;
         // Pack wording needs the levels and both quantities; without levels the plain figures are
-        // used. A line short in its chosen batch names that batch.
-        if (!string.IsNullOrEmpty(batch) && available is { } inBatch && required is { } taken)
+        // used. A line short in its chosen batch names that batch, or speaks of its lot when the lot has no number.
+        if (batch is not null && available is { } inBatch && required is { } taken)
         {
             text = Localiser.Text(
-                SalesEntryStringKeys.StockRefusedBatch,
+                batch.Length > 0 ? SalesEntryStringKeys.StockRefusedBatch : SalesEntryStringKeys.StockRefusedLot,
                 new Dictionary<string, string>(StringComparer.Ordinal) { ["product"] = product, ["batch"] = batch, ["available"] = QuantityOrEmpty(inBatch), ["need"] = QuantityOrEmpty(taken) });
         }
         else if (levels is not null && required is { } wanted && available is { } inStock)

@@ -80,6 +80,9 @@ public readonly record struct ProductEntryFeedback(
     /// </summary>
     public string RefusedProductName { get; init; } = "";
 
+    /// <summary>The number of the lot a refused line drew on, empty for a lot with none; null for a line on no lot.</summary>
+    public string? RefusedBatchNo { get; init; }
+
     /// <summary>
     /// When a pack bought with its variants refused over one of their tallies,
     /// which pack — so the page can offer the pack at the price a pack costs

@@ -66,10 +66,24 @@ public sealed partial class ProductEntryRouter
         // PendingBatch is set.
         PendingBatch = new PendingBatchChoice(product.Name, choices);
         // An automatic pick passes automatic: true, which skips the FEFO check; otherwise the
-        // prompt stays open for the cashier.
-        return AutomaticPick(product, choices) is { } automatic
-            ? PickBatch(automatic.Batch.Uid, string.Empty, automatic: true)
-            : ProductEntryOutcome.AwaitingInput;
+        // prompt stays open for the cashier. A lot the cart has already taken refuses the line,
+        // and the pick goes on to the next unexpired lot with the held line and offer put back.
+        HeldResolution? holding = held;
+        List<Guid> taken = [];
+        ProductEntryOutcome outcome = ProductEntryOutcome.AwaitingInput;
+        BatchChoice? next = AutomaticPick(product, choices);
+        while (next is { } automatic)
+        {
+            outcome = PickBatch(automatic.Batch.Uid, string.Empty, automatic: true);
+            taken.Add(automatic.Batch.Uid);
+            next = CartRefusal == CartEntryVerdict.RefusedNegativeStock ? AutomaticPick(product, choices, taken) : null;
+            if (next is not null)
+            {
+                (held, PendingBatch, CartRefusal) = (holding, new PendingBatchChoice(product.Name, choices), null);
+            }
+        }
+
+        return outcome;
     }
 
     /// <summary>Adds the held line from the picked lot, asking for the expiry or FEFO override where the lot needs one.</summary>
@@ -524,7 +538,7 @@ public sealed partial class ProductEntryRouter
     }
 
     /// <summary>The first unexpired lot of a product that is not batch-tracked; null when the cashier must choose.</summary>
-    private static BatchChoice? AutomaticPick(Product product, IReadOnlyList<BatchChoice> choices)
+    private static BatchChoice? AutomaticPick(Product product, IReadOnlyList<BatchChoice> choices, List<Guid>? taken = null)
     {
         // A batch-tracked product always needs the cashier's pick; a product that only tracks
         // consignments can take one automatically.
@@ -533,10 +547,11 @@ public sealed partial class ProductEntryRouter
             return null;
         }
 
-        // Takes the first lot in the order stock listed them that has not expired.
+        // Takes the first lot in the order stock listed them that has not expired, past any the
+        // cart has taken.
         foreach (BatchChoice choice in choices)
         {
-            if (choice.Status != ExpiryStatus.Expired)
+            if (choice.Status != ExpiryStatus.Expired && taken?.Contains(choice.Batch.Uid) != true)
             {
                 return choice;
             }

@@ -181,6 +181,9 @@ public sealed partial class ProductEntryRouter : IProductEntry
     /// <summary>The product a refusal names.</summary>
     public string CartRefusalProductName { get; private set; } = string.Empty;
 
+    /// <summary>The number of the lot a refused line drew on, empty for a lot with none; null for a line on no lot.</summary>
+    public string? CartRefusalBatchNo { get; private set; }
+
     public IReadOnlyList<FamilySummary>? SearchFamilies { get; private set; }
 
     public int? SearchTotalMatches { get; private set; }
@@ -222,6 +225,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         RequiredQuantity = CartRefusalRequiredQuantity,
         AvailableBreakdown = CartRefusalAvailableBreakdown,
         RefusedProductName = CartRefusalProductName,
+        RefusedBatchNo = CartRefusalBatchNo,
         RefusedParentUid = FamilyRefusalProductUid,
         RefusedProductUid = CartRefusalProductUid,
         RefusedIsDevice = CartRefusalIsDevice,
@@ -1100,6 +1104,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
             CartRefusalRequiredQuantity = added.Result.RequiredQuantity;
             CartRefusalAvailableBreakdown = added.Result.AvailableBreakdown;
             CartRefusalProductName = request.Description;
+            CartRefusalBatchNo = request.BatchUid is null ? null : request.BatchNo;
         }
 
         // Short stock opens an approval prompt with the line held, rather than discarding it — an authorised stock manager's confirm re-adds it.
@@ -1637,6 +1642,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         CartRefusalRequiredQuantity = null;
         CartRefusalAvailableBreakdown = null;
         CartRefusalProductName = string.Empty;
+        CartRefusalBatchNo = null;
         CartRefusalProductUid = Guid.Empty;
         CartRefusalIsDevice = false;
         FamilyRefusalProductUid = Guid.Empty;
