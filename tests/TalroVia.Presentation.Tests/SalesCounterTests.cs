@@ -2502,4 +2502,67 @@ public sealed class SalesCounterTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    [AvaloniaFact]
+    public async Task An_expiry_only_product_sells_on_from_its_next_lot_and_a_lot_that_holds_too_few_is_said_of_the_lot()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            Guid milk = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+                { Name = "Nurpur Fresh Milk 1L", Price = Money.FromDecimal(320m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000555018", ExpiryTracked = true })).Result.ProductUid;
+            Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+                Guid.Empty, string.Empty, "Ravi Dairy Distributors", null, null, null, "03214567890", null, null, null, null, null, 0, 0, null))).Result.SupplierUid;
+            // Two lots: 2 that expire first, then 1.
+            foreach (var (count, days) in new[] { (2m, 20), (1m, 40) })
+            {
+                var received = await host.Purchasing.Receive.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.ReceiveGoods(
+                    Guid.NewGuid(), supplier, null, host.Locations.ListOf(host.BranchUid).First().Uid, null, "DN-" + days, null,
+                    [new TalroVia.Domain.Procurement.GoodsReceiptLine(milk, TalroVia.Core.Quantities.Quantity.FromDecimal(count, host.StockedProducts.Find(milk)!.Value.BaseUnit),
+                        Money.FromDecimal(275m, host.BaseCurrency), ExpiresOn: DateOnly.FromDateTime(DateTime.Today).AddDays(days))]));
+                Assert.True(received.Result.Applied, received.Result.Verdict.ToString());
+            }
+        });
+        try
+        {
+            List<string> told = [];
+            screen.ToastRaised += (_, toast) => told.Add(toast.Text);
+            for (var scan = 0; scan < 4; scan++)
+                Enter(view, window, "8964000555018");
+            // The third goes on a line from the second lot; the fourth finds no lot holding it.
+            await StartTests.Until(() => screen.Lines.Count == 2, () => string.Join("|", told));
+            Assert.Equal("Total quantity: 3", screen.TotalQuantityText);
+            Assert.StartsWith("The lot of Nurpur Fresh Milk 1L on this line holds only 1", told.Last());
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_serial_prompt_after_a_refused_serial_and_a_sold_one_opens_empty_and_the_refusal_is_said_once()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(opened => StockTwoDevicesAsync(opened));
+        try
+        {
+            List<string> told = [];
+            screen.ToastRaised += (_, toast) => told.Add(toast.Text);
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            screen.SerialDialogCode = "NK105SN0009";
+            screen.ChooseSerialFromDialog();
+            Assert.True(screen.IsSerialDialogOpen);
+            screen.SerialDialogCode = "NK105SN0001";
+            screen.ChooseSerialFromDialog();
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            Assert.Equal(string.Empty, screen.SerialDialogCode);
+            Assert.Single(told, text => text == "This serial number is not registered.");
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
