@@ -44,9 +44,9 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         }
 
-        // Exchange credit is applied as store credit for the amount of the plan that goes to the
+        // Exchange credit is applied as its own credit for the amount of the plan that goes to the
         // sale, before confirming, so that the confirmed tenders include it.
-        payment.Result.Session.ApplyCredit(ExchangeCredit.MethodUid, ExchangeCreditName(), PaymentBehaviourClass.StoreCredit, 2100, plan.AppliedToSale);
+        payment.Result.Session.ApplyCredit(ExchangeCredit.MethodUid, ExchangeCreditName(), ExchangeCredit.Class, ExchangeCredit.AccountCode, plan.AppliedToSale);
         var tenders = payment.Result.Session.Confirm("", Guid.Empty);
         if (tenders is null)
         {

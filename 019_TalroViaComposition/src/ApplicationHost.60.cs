@@ -62,7 +62,7 @@ public sealed partial class ApplicationHost : IDisposable
         // payment screen is built, so its totals read the settle-up.
         if (exchange is not null)
             session.ApplyCredit(ExchangeCredit.MethodUid, ExchangeCreditName(),
-                PaymentBehaviourClass.Voucher, 2100, exchange.AppliedToSale);
+                ExchangeCredit.Class, ExchangeCredit.AccountCode, exchange.AppliedToSale);
         var confirmation = new SaleConfirmation(Checkout);
         // The scope carries this payment's state: the completion callback reads its credit grant
         // and exchange when it runs, so an approval granted on the screen reaches the sale.

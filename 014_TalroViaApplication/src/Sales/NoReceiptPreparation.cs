@@ -486,8 +486,8 @@ internal sealed class NoReceiptPreparation
             // to follow it.
             lines.Add(new ReturnSettlement(
                 ids.NewId(), 1, ExchangeCredit.MethodUid,
-                extra.ExchangeCreditName(), PaymentBehaviourClass.StoreCredit,
-                applied, string.Empty, 2100));
+                extra.ExchangeCreditName(), ExchangeCredit.Class,
+                applied, string.Empty, ExchangeCredit.AccountCode));
         }
 
         foreach (var owed in plan.Settlement)

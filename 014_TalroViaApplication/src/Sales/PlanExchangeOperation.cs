@@ -230,7 +230,7 @@ public sealed class PlanExchangeOperation : GuardedOperation<NewExchange, Exchan
         if (refundableGross.ScaledUnits > 0)
         {
             settlement.Add(new(ids.NewId(), 1, ExchangeCredit.MethodUid, exchangeCreditName(),
-                PaymentBehaviourClass.StoreCredit, refundableGross, string.Empty, 2100));
+                ExchangeCredit.Class, refundableGross, string.Empty, ExchangeCredit.AccountCode));
         }
 
         // The plan's own settlement rows follow, numbered on.

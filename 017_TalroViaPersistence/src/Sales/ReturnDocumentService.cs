@@ -389,6 +389,8 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                 statement => SecurityRowStamp.BindUid(statement, 1, side.MethodUid),
                 statement => new RefundLeg(raw.sqlite3_column_int(statement, 0), side.Amount, InventoryRead.OptionalUid(statement, 1)))
                 .FirstOrDefault();
+            // The exchange credit has no payment_method row; its leg posts to the account it carries.
+            if (account.AccountCode == 0) account = new RefundLeg(side.AccountCode, side.Amount);
             if (account.AccountCode != 0 && !side.Amount.IsZero)
             {
                 refunds.Add(account);
