@@ -44,8 +44,8 @@ public sealed partial class ApplicationHost : IDisposable
             HasCustomer = cart.CustomerUid != Guid.Empty,
             AcceptsVouchers = GivesStoreCredit(),
         });
-        // A guarded open that is not allowed returns without a message here.
-        if (opened.Verdict != GuardVerdict.Executed) return;
+        // A guarded open that is not allowed says so.
+        if (opened.Verdict != GuardVerdict.Executed) { Notifier.Danger(InterfaceLanguages.Text(PaymentStringKeys.RefusedNotPermitted)); return; }
         var outcome = opened.Result;
         if (outcome.Outcome != PaymentOpenOutcome.Opened)
         {
@@ -156,8 +156,8 @@ public sealed partial class ApplicationHost : IDisposable
             return null;
         }
         var request = flow.CurrentRequest();
-        // Without a current request there is nothing to plan, so the exchange is abandoned.
-        if (request is null) return null;
+        // Without a current request there is nothing to plan, so the exchange is abandoned and the cashier told why.
+        if (request is null) { Notifier.Danger(InterfaceLanguages.Text(SalesReturnStringKeys.NothingSelected)); return null; }
         await DefaultSalespersonFrom(cart, request.SaleUid).ConfigureAwait(true);
         var actor = Permissions.BeginActionAs();
         var exchange = new NewExchange(

@@ -446,6 +446,7 @@ public static class PaymentStringKeys
     /// </summary>
     public static readonly ResourceKey RefusedNoMethod = ResourceKey.For("payment.refused.no_method");
     public static readonly ResourceKey RefusedUnbalanced = ResourceKey.For("payment.refused.unbalanced");
+    public static readonly ResourceKey RefusedNotPermitted = ResourceKey.For("payment.refused.not_permitted");
 
     /// <summary>
     /// Maps each refusal outcome to its message. Opened, and any outcome added later, throw, so a

@@ -522,6 +522,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     private void ReleaseUnpaidBill()
     {
         UnpaidBill = null;
+        Notify(nameof(UnpaidBill));
     }
 
     /// <summary>Runs a routed shortcut/ribbon command: the counter's own commands here, every other command through the uniform launcher.</summary>

@@ -644,6 +644,8 @@ public sealed partial class SalesViewModel
     {
         if (!ReferenceEquals(sender, Payment) || e.Outcome.Completion is not { } completion) return;
         ClosePayment(false);
+        // An exchange ends with the sale that settled it, so the next sale pays as an ordinary one.
+        CloseReturnFlow(focusEntry: false);
         Completion = new CompletionViewModel(Localiser, Formatter, completion, e.ChangeDue, CompletionDocuments,
             mainKeystroke: SalesText.Chord(Localiser, ChordFor(SalesCommand.NewSale)));
         layers.Open(SalesOverlayKind.Completion);
