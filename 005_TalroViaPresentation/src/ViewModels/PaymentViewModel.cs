@@ -166,6 +166,8 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         {
             if (value is null || IsFrozen || value.Uid == Session.Method.Uid) return;
             current = Session.SelectMethod(value);
+            // A refusal was about the method left behind.
+            Refusal = string.Empty;
             RebuildMethods();
             ResetAmount();
             Refresh();
@@ -656,7 +658,18 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
             .Select(line => new PaymentTenderRow(line.LineNo, IconFor(line.MethodClass), line.MethodName, Formatter.Amount(line.Amount),
                 !IsFrozen && TradeInPanel is not null && Session.IsTradeInLine(line.LineNo), !Session.IsLocked(line.LineNo),
                 Localiser.Text(PaymentStringKeys.TradeInEdit), Localiser.Text(PaymentStringKeys.ActionRemoveTender),
-                Localiser.Text(PaymentStringKeys.LabelReference), line.Reference, line.Note))
+                ReferenceOf(line).Label, ReferenceOf(line).Value, line.Note))
             .ToArray();
+    }
+
+    // A kept line's stored reference reads as its boxes' labels and values; the first label leads the row.
+    private (string Label, string Value) ReferenceOf(PaymentLine line)
+    {
+        IReadOnlyDictionary<string, string> stored = PaymentReference.Decode(line.Reference);
+        (string Label, string Value)[] parts = [.. (Session.AvailableMethods.FirstOrDefault(each => each.Uid == line.MethodUid)?.ReferenceFields ?? [])
+            .OrderBy(each => each.Order).Where(each => stored.ContainsKey(each.Code))
+            .Select(each => (PaymentStringKeys.ReferenceLabel(each) is { } key ? Localiser.Text(key) : each.Code, stored[each.Code]))];
+        if (parts.Length == 0) return (Localiser.Text(PaymentStringKeys.LabelReference), line.Reference);
+        return (parts[0].Label, string.Join(" · ", [parts[0].Value, .. parts[1..].Select(each => each.Label + " " + each.Value)]));
     }
 }
