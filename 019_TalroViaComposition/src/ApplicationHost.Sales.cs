@@ -58,6 +58,8 @@ public sealed partial class ApplicationHost : IDisposable
             // discount, which the cashier is told about.
             screen.RecordUndoable(new RemoveLineUndoEntry(cart, selected, position));
             SayBillDiscountDroppedIfAny(screen, outcome.Result);
+            // The removed row held the keyboard; the entry takes it back so Ctrl+Z and the other keys still reach the counter.
+            screen.RequestEntryFocus();
         }
         else
         {

@@ -277,7 +277,7 @@ public sealed partial class SalesViewModel
     }
 
     /// <summary>Asks the view to put the keyboard on the entry line.</summary>
-    private void RequestEntryFocus() => FocusEntryRequested?.Invoke(this, EventArgs.Empty);
+    public void RequestEntryFocus() => FocusEntryRequested?.Invoke(this, EventArgs.Empty);
 
     /// <summary>Raises a toast for the host to show.</summary>
     private void RaiseToast(SalesToastKind kind, string text, StatusAlertSeverity severity, bool sticky = false)
