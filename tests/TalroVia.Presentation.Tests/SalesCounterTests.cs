@@ -2502,4 +2502,116 @@ public sealed class SalesCounterTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Issue 131 items 1 to 3: a till exchange posts its return through the exchange credit with no voucher, the
+    /// return search reads its match in words, and the next sale still opens its payment.</summary>
+    [AvaloniaFact]
+    public async Task An_exchange_at_the_till_keeps_the_books_agreeing_and_the_next_sale_opens_its_payment()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            async Task PayCashAsync()
+            {
+                window.UpdateLayout();
+                view.GetVisualDescendants().OfType<PaymentView>().Single().ApplyEntered();
+                view.GetVisualDescendants().OfType<PaymentView>().Single().TakePayment();
+                await StartTests.Until(() => screen.IsCompletionOpen);
+                screen.RequestCommand(SalesCommand.NewSale);
+                await StartTests.Until(() => !screen.IsCompletionOpen);
+                // Keys are dead for a moment after the counter changes screens.
+                await Task.Delay(500, TestContext.Current.CancellationToken);
+            }
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            await PayCashAsync();
+            // The new sale: a Blue and a Red Widget, against the Blue Widget taken back.
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Enter(view, window, StockedBarcode);
+            await StartTests.Until(() => screen.Lines.Count == 2);
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.SearchText = "Blue";
+            flow.SearchNow();
+            await StartTests.Until(() => flow.Receipts.Any(each => each.HasMatches));
+            window.UpdateLayout();
+            string[] words = [.. view.GetVisualDescendants().OfType<ReturnFlowView>().Single().GetVisualDescendants().OfType<TextBlock>().Select(each => each.Text ?? string.Empty)];
+            Assert.DoesNotContain(words, each => each.Contains("ReturnMatchViewModel", StringComparison.Ordinal));
+            Assert.Contains("Product", words);
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => screen.IsExchangeMode);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            await PayCashAsync();
+            Assert.Equal(0, host.FinancialLedger.NetOnAccount(2100));
+            Assert.True(host.BooksIntegrity.Run(TalroVia.Application.Finance.BooksCheckTrigger.OnDemand).IsClean);
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>Issue 127 item 5 and issue 131 item 3: a refusal goes with the method it was about, and a kept card line
+    /// reads its reference by its label.</summary>
+    [AvaloniaFact]
+    public async Task The_payment_screen_drops_a_refusal_on_a_change_of_method_and_reads_a_card_reference_by_its_label()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            PaymentViewModel payment = await PayForWidgetAsync(view, screen, window, "Bank transfer");
+            await payment.ConfirmAsync(TestContext.Current.CancellationToken);
+            Assert.Equal("Enter the reference for this payment.", payment.Refusal);
+            payment.SelectMethod(payment.Methods.Single(each => each.Name == "Card").Uid);
+            Assert.False(payment.HasRefusal, payment.Refusal);
+            payment.AmountField.Text = "40";
+            payment.CaptureReference("card_last4", "4821");
+            payment.ApplyEntered();
+            payment.AddTender();
+            PaymentTenderRow row = Assert.Single(payment.TenderLines);
+            Assert.Equal(("Last 4 digits of the card", "4821"), (row.ReferenceLabel, row.Reference));
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>Issue 131 item 4: after a line is removed the till keeps the keyboard, so Ctrl+Z brings it back at once.</summary>
+    [AvaloniaFact]
+    public async Task Ctrl_Z_straight_after_a_line_is_removed_brings_it_back()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            Enter(view, window, Barcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            window.UpdateLayout();
+            view.FindControl<ListBox>("CartLines")!.GetVisualDescendants().OfType<ListBoxItem>().First().Focus();
+            window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+            await StartTests.Until(() => screen.Confirm.IsOpen);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Lines.Count == 0);
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Z, RawInputModifiers.Control, PhysicalKey.Z, null);
+            await StartTests.Until(() => screen.Lines.Count == 1, () => window.FocusManager!.GetFocusedElement()?.ToString() ?? "none");
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
