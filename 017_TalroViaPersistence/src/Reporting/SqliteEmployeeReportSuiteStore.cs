@@ -647,11 +647,11 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
                 sign));
         }
 
-        int signedIn = 0, wrongPin = 0, lockedOut = 0, reset = 0;
+        int signedIn = 0, wrongPin = 0, lockedOut = 0, screenLocks = 0;
         int totalCount = 0;
         foreach (var row in audit.Tally(over))
         {
-            // totalCount adds every tallied action, including sign-outs and device locks that fall
+            // totalCount adds every tallied action, including sign-outs and credential changes that fall
             // into none of the four buckets. It is therefore at least the sum of the buckets.
             totalCount += row.Count;
             switch (row.Action)
@@ -660,7 +660,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
                 case AuditAction.Login or AuditAction.SessionUnlocked: signedIn += row.Count; break;
                 case AuditAction.LoginFailed: wrongPin += row.Count; break;
                 case AuditAction.Lockout: lockedOut += row.Count; break;
-                case AuditAction.PasswordChanged: reset += row.Count; break;
+                case AuditAction.SessionLocked: screenLocks += row.Count; break;
             }
         }
 
@@ -668,7 +668,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
             request.Range, null, totalCount > rows.Count, clock.Effective, currency)
         {
             SignInRows = rows,
-            SignInTotals = new SignInCounts(signedIn, wrongPin, lockedOut, reset, totalCount),
+            SignInTotals = new SignInCounts(signedIn, wrongPin, lockedOut, screenLocks, totalCount),
         };
     }
 

@@ -162,8 +162,6 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
             });
         SyncBasisChoices();
 
-
-        View = new SalesCommissionSettingsCard { DataContext = this };
         HoldChoice = new ChoiceField(
             () => holdCurrentDays.ToString(CultureInfo.InvariantCulture),
             value =>
@@ -173,6 +171,7 @@ public sealed class SalesCommissionSection : LocalisedViewModel, IPointOfSaleSec
             });
 
         SyncHoldChoices();
+        View = new SalesCommissionSettingsCard { DataContext = this };
 
         Notify(nameof(CommissionRow));
         Notify(nameof(BasisRow));

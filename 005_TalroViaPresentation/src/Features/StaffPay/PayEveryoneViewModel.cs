@@ -182,7 +182,7 @@ public sealed class PayEveryoneViewModel : PayFormViewModel, IDisposable
                 range,
                 Wording.Money(person.EarnedSince),
                 Wording.Money(person.Instalment),
-                Wording.Plain(person.EarnedSince),
+                Wording.Plain(person.EarnedSince - person.Instalment),
                 Accounts,
                 account,
                 Services.Localiser.Text(StaffPayStringKeys.AllAccountName),

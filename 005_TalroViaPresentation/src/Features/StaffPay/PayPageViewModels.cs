@@ -195,6 +195,7 @@ public sealed class GiveLoanViewModel : PayGiveViewModel
             // raised by hand on every path.
             Notify(nameof(InstalmentMessage));
             Notify(nameof(HasInstalmentMessage));
+            SetSentence(string.Empty, string.Empty);
             return;
         }
 
@@ -210,7 +211,7 @@ public sealed class GiveLoanViewModel : PayGiveViewModel
         Notify(nameof(HasInstalmentMessage));
         // An amount or instalment error stops the sentence, so no pay count is shown for inputs
         // that will be refused.
-        if (person is null || amount is null || instalmentMessage.Length > 0) { return; }
+        if (person is null || amount is null || instalmentMessage.Length > 0) { SetSentence(string.Empty, string.Empty); return; }
 
         // How many pays it takes. Where a pay stops partway there is one more, which is why this is a
         // ceiling and not a division.

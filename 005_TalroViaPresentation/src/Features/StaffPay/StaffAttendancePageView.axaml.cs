@@ -53,8 +53,8 @@ public sealed partial class StaffAttendancePageView : UserControl
             Margin = new Thickness(0, 0, 0, 12),
         };
 
-        row.Children.Add(BuildTimeField(0, "StartLabel", "StartText", "Start"));
-        row.Children.Add(BuildTimeField(1, "EndLabel", "EndText", "End"));
+        row.Children.Add(BuildTimeField(0, "CameInLabel", "CameInText", "CameInValue"));
+        row.Children.Add(BuildTimeField(1, "LeftLabel", "LeftText", "LeftValue"));
 
         Button remove = new Button
         {
@@ -65,8 +65,8 @@ public sealed partial class StaffAttendancePageView : UserControl
         // Hidden rather than disabled, so pairs that cannot be removed show no button at all.
         remove.Bind(Visual.IsVisibleProperty, new Binding("CanRemove"));
         remove.Click += OnRemoveBreak;
-        remove.Bind(AutomationProperties.NameProperty, new Binding("RemoveLabel"));
-        remove.Bind(ToolTip.TipProperty, new Binding("RemoveLabel"));
+        remove.Bind(AutomationProperties.NameProperty, new Binding("RemoveName"));
+        remove.Bind(ToolTip.TipProperty, new Binding("RemoveName"));
 
         SymbolIcon icon = new SymbolIcon
         {
@@ -236,6 +236,14 @@ public sealed partial class StaffAttendancePageView : UserControl
 
         CommitTimes();
         Observe(panel.SaveAsync());
+    }
+
+    private void OnStatus(object? sender, RoutedEventArgs e)
+    {
+        if (Model?.Panel is { } panel && (sender as Control)?.Tag is Views.DayStatusChoice status)
+        {
+            panel.Status = status;
+        }
     }
 
     private void OnAddBreak(object? sender, RoutedEventArgs e)

@@ -957,8 +957,8 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     // ---- Helpers.
 
-    /// <summary>The default until touched: yes by the day, no otherwise.</summary>
-    private bool DefaultPaysOffs() => basis?.Kind == PayBasisKind.Day;
+    /// <summary>The default until touched, as the pay reads an unset choice: yes by the month, no otherwise.</summary>
+    private bool DefaultPaysOffs() => basis?.Kind == PayBasisKind.Monthly;
 
     /// <summary>The first word of the person's name — the sentence's subject. The reading stays whole.</summary>
     private string FirstName()
