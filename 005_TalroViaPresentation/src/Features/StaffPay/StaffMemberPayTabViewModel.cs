@@ -290,7 +290,7 @@ public sealed partial class StaffMemberPayTabViewModel : LocalisedViewModel, ISt
 
     public bool PaysOffs
     {
-        get => paysOffsTouched ? paysOffs : DefaultPaysOffs();
+        get => paysOffsTouched || setup?.Profile.PaysIsDefault == false ? paysOffs : DefaultPaysOffs();
         set
         {
             if (PaysOffs == value)
