@@ -1175,4 +1175,129 @@ public sealed class CustomersMoneyStaffTests
         await SupplierAsync(shop, string.Empty, "0321 5556677");
         Assert.Equal("0321 5556677,,,,0321 5556677,,,,,", (await SuppliersFileAsync(shop))[1]);
     }
+
+    /// <summary>Staff, Pay: with a loan instalment standing, Pay everyone starts at what is earned less what it takes off,
+    /// and the payslip it makes names its person and what it did on its page.</summary>
+    [AvaloniaFact]
+    public async Task Pay_everyone_starts_at_earned_less_the_instalment_and_its_payslip_page_names_the_person()
+    {
+        using Shop shop = await SignedInAsync();
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(shop.Host.Permissions.UserUid!.Value, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
+        Control page = shop.Open(NavigationDestination.StaffPay);
+        var pay = (StaffPayPageViewModel)page.DataContext!;
+        await pay.LoadAsync();
+        pay.BeginOpening();
+        await StartTests.Until(() => pay.Opening.Rows.Count == 1);
+        pay.Opening.Rows[0].LoanText = "3000";
+        pay.Opening.Rows[0].InstalmentText = "1000";
+        await pay.Opening.SaveAsync();
+        pay.Escape();
+        await pay.LoadAsync();
+
+        pay.BeginPayEveryone();
+        await StartTests.Until(() => pay.Everyone.Rows.Count == 1);
+        static decimal Read(string text) => decimal.Parse(text.Replace("Rs.", string.Empty).Replace(",", string.Empty).Trim(), System.Globalization.CultureInfo.InvariantCulture);
+        PayEveryoneRowViewModel row = pay.Everyone.Rows[0];
+        Assert.Equal(1000m, Read(row.TakenText));
+        Assert.Equal(Read(row.EarnedText) - 1000m, Read(row.PayNowText));
+        row.PayNowText = "0";
+        await pay.Everyone.SaveAsync();
+        Assert.True(pay.Everyone.HasResult, pay.Everyone.Error);
+        pay.Escape();
+
+        pay.BeginRegister();
+        await StartTests.Until(() => pay.Register.Rows.Count == 1);
+        pay.Register.OpenRow(pay.Register.Rows[0]);
+        await StartTests.Until(() => pay.Slip.ShowsPayslip);
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        PayslipDetailView slip = page.GetVisualDescendants().OfType<PayslipDetailView>().Single();
+        Assert.Contains(slip.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == pay.Register.Rows[0].Person);
+        Assert.Contains(slip.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == pay.Slip.Did[^1].Value);
+    }
+
+    /// <summary>Staff, Attendance, Register: times typed in a day's panel, under their captions, are saved.</summary>
+    [AvaloniaFact]
+    public async Task Times_typed_in_the_register_day_panel_are_saved()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffAttendance);
+        var attendance = (StaffAttendancePageViewModel)page.DataContext!;
+        await attendance.LoadAsync();
+        attendance.SelectedTabIndex = 1;
+        await StartTests.Until(() => attendance.Register.People.Count == 1);
+        DateOnly today = attendance.Today.Day;
+        attendance.Register.OpenDay(attendance.Register.People[0].Cells.Single(cell => cell.Day == today));
+        await StartTests.Until(() => attendance.Panel is { ShowsForm: true });
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        AttendancePairEditor pair = attendance.Panel!.Pairs[0];
+        Assert.Contains(page.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == pair.CameInLabel);
+        TimeBox[] boxes = page.GetVisualDescendants().OfType<TimeBox>().Where(box => box.DataContext == pair).ToArray();
+        Assert.Equal(2, boxes.Length);
+        boxes[0].Value = new TimeOnly(10, 0);
+        boxes[1].Value = new TimeOnly(19, 0);
+        await attendance.Panel.SaveAsync();
+        Assert.NotEqual("Nothing was changed.", attendance.Notice);
+        await attendance.Register.RefreshAsync();
+        await StartTests.Until(() => attendance.Register.People[0].Cells.Single(cell => cell.Day == today).Kind == DayMarkKind.Present);
+    }
+
+    /// <summary>Setup, Point of sale: the Hold commission for box lists its choices with the hold in force chosen.</summary>
+    [AvaloniaFact]
+    public async Task The_commission_hold_box_lists_its_choices_with_the_hold_in_force_chosen()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.SetupPointOfSale);
+        await StartTests.Until(() => page.GetVisualDescendants().OfType<ComboBox>().Any(box => box.Name == "CommissionHoldBox"));
+        ComboBox hold = page.GetVisualDescendants().OfType<ComboBox>().Single(box => box.Name == "CommissionHoldBox");
+        Assert.Equal(4, hold.ItemCount);
+        Assert.NotNull(hold.SelectedItem);
+    }
+
+    /// <summary>Reports, Staff, Sign-ins: the Screen locks tile counts the screen being locked.</summary>
+    [AvaloniaFact]
+    public async Task The_screen_locks_tile_counts_a_screen_lock()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        await shop.Host.Lock.LockAsync(owner);
+        await shop.Host.Lock.UnlockAsync(owner);
+        var family = (ReportFamilyPageViewModel)shop.Open(NavigationDestination.ReportsStaff).DataContext!;
+        family.Select("rpt-emp-011");
+        var signIns = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => signIns.IsReady);
+        Assert.Equal("1", signIns.Tiles.Single(tile => tile.Label == "Screen locks").Text);
+    }
+
+    /// <summary>Staff, a person's Pay tab: on a daily basis the weekly days off box starts as the pay reads it, and a
+    /// ticked box is saved and shown ticked.</summary>
+    [AvaloniaFact]
+    public async Task Weekly_days_off_on_a_daily_basis_show_what_the_pay_applies()
+    {
+        using Shop shop = await SignedInAsync();
+        Control page = shop.Open(NavigationDestination.StaffMembers);
+        var members = (StaffMembersPageViewModel)page.DataContext!;
+        await members.LoadAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(owner, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Daily, Money.FromDecimal(1500m, shop.Host.BaseCurrency)));
+        for (int visit = 0; visit < 2; visit++)
+        {
+            Assert.True(await members.OpenPersonAsync(owner));
+            await StartTests.Until(() => members.Tabs.Any(tab => tab is StaffMemberPayTabViewModel));
+            var payTab = members.Tabs.OfType<StaffMemberPayTabViewModel>().Single();
+            members.SelectedTab = payTab;
+            await StartTests.Until(() => payTab.AmountField.Text?.Length > 0);
+            Assert.Equal(visit == 1, payTab.PaysOffs);
+            if (visit == 0)
+            {
+                payTab.PaysOffs = true;
+                await members.SaveAsync();
+            }
+        }
+    }
 }
