@@ -116,8 +116,8 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
         ContactField = new InputField(InputRules.For(InputKind.PersonName), localiser);
         AddressField = new InputField(InputRules.For(InputKind.PersonName), localiser);
         NtnField = new InputField(InputRules.For(InputKind.StateTaxNumber), localiser);
-        CodeField = new InputField(InputRules.For(InputKind.PersonName), localiser);
-        NoteField = new InputField(InputRules.For(InputKind.PersonName), localiser);
+        CodeField = new InputField(InputRules.For(InputKind.FreeText), localiser);
+        NoteField = new InputField(InputRules.For(InputKind.FreeText), localiser);
 
         OpeningAmountField = new InputField(InputRules.Money(formatter.Profile), localiser);
 

@@ -175,8 +175,8 @@ public enum InputKind
     /// <summary>A customer's national identity number.</summary>
     CustomerNationalId = ShopIdentity,
 
-    /// <summary>A sales tax registration number.</summary>
-    StateTaxNumber = Strn,
+    /// <summary>A supplier's national tax number.</summary>
+    StateTaxNumber = Ntn,
 
     /// <summary>A sales tax registration number.</summary>
     TaxNumber = Strn,
