@@ -345,11 +345,14 @@ public sealed partial class ProductsViewModel
         RaiseOpened();
     }
 
-    /// <summary>Opens the product just saved again, keeping the status line the save left.</summary>
+    /// <summary>Opens the product just saved again, keeping the status line the save left and the
+    /// suppliers tab when its save was refused.</summary>
     private void ReopenSaved(Guid productUid)
     {
         var keep = Status;
+        var suppliersRefused = SuppliersTab?.Retained(productUid) == true;
         BeginEdit(productUid);
+        if (suppliersRefused) SelectedTab = (int)ProductFormTab.Suppliers;
         Status = keep;
         Notify(nameof(Status));
         Notify(nameof(HasStatus));
