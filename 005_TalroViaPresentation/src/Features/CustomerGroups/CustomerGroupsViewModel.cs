@@ -1374,6 +1374,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         CreditLimitField.Clear();
         editorBanner = string.Empty;
         ColourChoices = GroupColourChoice.All(localiser.Text(CustomerGroupsStringKeys.ColourNone));
+        Notify(nameof(ColourChoices));
         // A stored colour that matches no choice falls back to the first choice, which is labelled
         // as no colour.
         SelectedColour = ColourChoices.FirstOrDefault(choice => choice.Hex == CustomerGroupColours.Normalise(editing?.Colour))
@@ -1916,7 +1917,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         EditorSubtitle = editing is null ? localiser.Text(CustomerGroupsStringKeys.EditorNewSubtitle) : string.Empty;
         // The field holds a percentage such as 12.5, which the formatter takes as the fraction 0.125.
         if (!DiscountField.TryGetNumber(out var percent) || percent <= 0)
-            EditorNotice = localiser.Text(CustomerGroupsStringKeys.EditorNoticeEmpty, Args(("name", name)));
+            EditorNotice = editing is not null && TotalRows > 0 ? string.Empty : localiser.Text(CustomerGroupsStringKeys.EditorNoticeEmpty, Args(("name", name)));
         else if (editing is null)
             EditorNotice = localiser.Text(CustomerGroupsStringKeys.EditorNoticeNew,
                 Args(("name", name), ("percent", formatter.Percent(percent / 100m))));
