@@ -153,8 +153,13 @@ public sealed class PurchasesTests
         Assert.Same(model.Editor.NameField, name.Field);
         Assert.Contains(panel.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == model.Editor.Words["save"]);
         model.Editor.NameField.Text = "Lahore Wholesale";
+        // The NTN box takes the NTN its hint gives as an example, and the note is kept as typed.
+        model.Editor.NtnField.Text = "1234567-8";
+        model.Editor.NoteField.Text = "Milk and ghee";
         Assert.True(await model.Editor.SaveAsync());
         Assert.Contains("Lahore Wholesale", shop.Said());
+        var saved = shop.Host.Suppliers.List(SupplierQuery.Active(10)).Single();
+        Assert.Equal(("12345678", "Milk and ghee"), (saved.Ntn, saved.Note));
     }
 
     [AvaloniaFact]
@@ -1305,5 +1310,64 @@ public sealed class PurchasesTests
         await StartTests.Until(() => orders.Editor?.SelectedSupplier is not null);
         shop.Window.UpdateLayout();
         Assert.Single(view.GetVisualDescendants().OfType<TextBlock>(), block => block.Text == "Pays on delivery" && block.IsEffectivelyVisible);
+    }
+
+    [AvaloniaFact]
+    public async Task A_refused_supplier_link_keeps_the_suppliers_tab_in_view_with_its_row()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Lahore Tea Depot");
+        Guid tea = await shop.AddProductAsync("Lipton Yellow Label 190g", "8964000123464");
+        var products = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext);
+        await StartTests.Until(() => products.IsLoaded);
+        ProductsViewModel page = products.Page;
+        page.BeginEdit(tea);
+        var tab = page.SuppliersTab!;
+        await tab.Loading;
+        tab.SelectedSupplierOption = tab.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        tab.AddChosen();
+        Assert.Single(tab.Rows).AgreedText = "0";
+        await page.SaveAsync();
+        Assert.Contains("That cost cannot be used", shop.Said());
+        Assert.Equal((int)ProductFormTab.Suppliers, page.SelectedTab);
+        Assert.Equal("0", Assert.Single(tab.Rows).AgreedText);
+    }
+
+    [AvaloniaFact]
+    public async Task A_group_s_price_grid_names_its_group_and_its_back_link_returns_to_the_price_lists()
+    {
+        using Shop shop = await OpenShopAsync();
+        var saved = await shop.Host.CustomerAdmin.SaveGroup.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Domain.Customers.CustomerGroup(Guid.Empty, "Kiryana Traders", string.Empty, null));
+        var view = shop.Open<TalroVia.Presentation.Features.PriceLists.PriceListsPageView>(NavigationDestination.ProductsPriceLists);
+        var page = Assert.IsType<TalroVia.Presentation.Features.PriceLists.PriceListsPageViewModel>(view.DataContext);
+        await page.OpenGroupAsync(saved.Result.Uid);
+        await StartTests.Until(() => page.HasGroup, () => page.GridRefusal + "|" + page.Refusal);
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        var header = view.GetVisualDescendants().OfType<RecordHeader>().Single(each => each.Name == "GridHeader");
+        Assert.Equal("Kiryana Traders", header.Title);
+        header.GetVisualDescendants().OfType<Button>().Single(button => button.IsEffectivelyVisible && Equals(button.Content, "Back to price lists"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => !page.IsGrid);
+    }
+
+    [AvaloniaFact]
+    public async Task A_group_s_editor_does_not_say_a_group_with_customers_has_none_and_shows_its_saved_colour()
+    {
+        using Shop shop = await OpenShopAsync();
+        var group = new TalroVia.Domain.Customers.CustomerGroup(Guid.NewGuid(), "Kiryana Traders", string.Empty, null, Colour: "#16A34A");
+        shop.Host.CustomerGroups.Add(group);
+        foreach (var (name, phone) in new[] { ("Bilal Ahmed", "03001112233"), ("Farah Naz", "03004445566") })
+            await shop.Host.CustomerAdmin.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Customers.CustomerEdit { Name = name, Phone = phone, GroupUid = group.Uid });
+        var view = shop.Open<TalroVia.Presentation.Features.CustomerGroups.CustomerGroupsView>(NavigationDestination.CustomerGroups);
+        var groups = Assert.IsType<TalroVia.Presentation.Features.CustomerGroups.CustomerGroupsViewModel>(view.DataContext);
+        await groups.OpenGroupAsync(group.Uid);
+        await StartTests.Until(() => groups.TotalRows == 2);
+        groups.BeginEditGroup();
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        Assert.DoesNotContain("No customers", groups.EditorNotice);
+        var colours = view.GetVisualDescendants().OfType<ListBox>().Single(list => ReferenceEquals(list.ItemsSource, groups.ColourChoices));
+        Assert.Equal("#16A34A", Assert.IsType<TalroVia.Presentation.Features.CustomerGroups.GroupColourChoice>(colours.SelectedItem).Hex);
     }
 }
