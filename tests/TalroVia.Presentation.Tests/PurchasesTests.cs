@@ -1369,5 +1369,11 @@ public sealed class PurchasesTests
         Assert.DoesNotContain("No customers", groups.EditorNotice);
         var colours = view.GetVisualDescendants().OfType<ListBox>().Single(list => ReferenceEquals(list.ItemsSource, groups.ColourChoices));
         Assert.Equal("#16A34A", Assert.IsType<TalroVia.Presentation.Features.CustomerGroups.GroupColourChoice>(colours.SelectedItem).Hex);
+        // Cancelling a typed change asks in words before it leaves.
+        groups.DiscountField.Text = "5";
+        groups.RequestCloseEditor();
+        Dispatcher.UIThread.RunJobs();
+        shop.Window.UpdateLayout();
+        Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), block => block.IsEffectivelyVisible && block.Text == "Leave without saving?");
     }
 }
