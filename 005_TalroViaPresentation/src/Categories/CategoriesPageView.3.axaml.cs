@@ -240,8 +240,15 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
         // page shortcuts never fire behind a dialog.
         if (model.IsEditorOpen)
         {
+            // Escape closes the editor, asking first over a typed name; over that question it keeps editing.
+            if (plain && e.Key == Key.Escape)
+            {
+                e.Handled = true;
+                if (model.LeaveQuestion.IsOpen) model.LeaveQuestion.Dismiss();
+                else model.RequestCloseEditor();
+            }
             // The page's save-and-add key saves and opens the next new category, as in the brand editor.
-            if (model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e))
+            else if (model.PageKeys.Matches(SalesCommand.PageSaveAndAdd, e))
             {
                 e.Handled = true;
                 Observe(model.SaveCategoryAsync(another: true));

@@ -123,6 +123,7 @@ public sealed class CategoriesPageViewModel : LocalisedViewModel, IKeyboardScree
         BrandNameField = new InputField(InputRules.For(InputKind.Name), localiser, true, null);
         PageKeys = new PageKeys(localiser, null, SalesCommand.PageFind, SalesCommand.PageNew,
             SalesCommand.PageSave, SalesCommand.PageSaveAndAdd);
+        LeaveQuestion = new DraftLeaveQuestion(localiser, CloseEditor);
         Resolve();
     }
 
@@ -132,6 +133,9 @@ public sealed class CategoriesPageViewModel : LocalisedViewModel, IKeyboardScree
     public event EventHandler? FindFocusRequested;
 
     public PageKeys PageKeys { get; }
+
+    /// <summary>Asked before Escape closes the category editor over a typed name.</summary>
+    public DraftLeaveQuestion LeaveQuestion { get; }
 
     /// <summary>The page's words by label name (<see cref="CategoriesPageStringKeys.Labels"/>).</summary>
     public IReadOnlyDictionary<string, string> Words { get; private set; } = new Dictionary<string, string>();
@@ -324,6 +328,15 @@ public sealed class CategoriesPageViewModel : LocalisedViewModel, IKeyboardScree
     public void IncreaseOrder() => EditOrder = editOrder + 1;
 
     public void DecreaseOrder() => EditOrder = editOrder - 1;
+
+    /// <summary>Escape: closes the editor, asking first when its name was changed.</summary>
+    public void RequestCloseEditor()
+    {
+        if (!string.Equals(EditName.Trim(), Find(editedUid)?.Category.Name ?? string.Empty, StringComparison.Ordinal))
+            LeaveQuestion.Ask(() => { });
+        else
+            CloseEditor();
+    }
 
     public void CloseEditor()
     {

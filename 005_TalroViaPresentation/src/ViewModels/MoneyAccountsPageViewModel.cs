@@ -52,6 +52,7 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
         this.services = services;
         Strings = new MoneyAccountsStrings(services.Localiser);
         PageKeys = new PageKeys(services.Localiser, "money-accounts", SalesCommand.PageNew);
+        LeaveQuestion = new DraftLeaveQuestion(services.Localiser, CancelAdd);
         Resolve();
         selectedChip = Chips[0];
     }
@@ -60,6 +61,9 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
 
     /// <summary>The page's key: a new account.</summary>
     public PageKeys PageKeys { get; }
+
+    /// <summary>Asked before Escape closes the add form over a typed name.</summary>
+    public DraftLeaveQuestion LeaveQuestion { get; }
 
     /// <summary>The chord that adds an account, as the keycap on the add button shows it.</summary>
     public string AddAccountShortcut => PageKeys.Label(SalesCommand.PageNew);

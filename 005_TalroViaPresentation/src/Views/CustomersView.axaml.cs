@@ -380,6 +380,13 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
             DispatcherPriority.Background);
         }
 
+        // An account shown, from a row or as its history closes back onto it, takes the keyboard, so
+        // Escape goes back to the list.
+        if (e.PropertyName is nameof(CustomersViewModel.IsAccountOpen) && model.IsAccountOpen && !model.IsHistoryOpen)
+        {
+            Dispatcher.UIThread.Post(() => Focus(), DispatcherPriority.Background);
+        }
+
         if (e.PropertyName is "" or nameof(CustomersViewModel.IsFormShowing))
         {
             // Posted so the name field is focused after the drawer has finished changing mode; it

@@ -23,7 +23,7 @@ public partial class MoneyAccountsPage : UserControl
 
     private MoneyAccountsPageViewModel? Model => DataContext as MoneyAccountsPageViewModel;
 
-    /// <summary>The page's key: a new account.</summary>
+    /// <summary>The page's keys: a new account, and Escape to close the add form, asking first over a typed name.</summary>
     private void OnPreviewKeyDown(object? sender, KeyEventArgs e)
     {
         if (Model is { IsAdding: false } model && model.PageKeys.Matches(SalesCommand.PageNew, e))
@@ -32,6 +32,13 @@ public partial class MoneyAccountsPage : UserControl
             model.BeginAdd();
             // Posted, so the name box is shown before it takes the keyboard.
             Avalonia.Threading.Dispatcher.UIThread.Post(() => NewNameBox.Focus(), Avalonia.Threading.DispatcherPriority.Loaded);
+        }
+        else if (Model is { IsAdding: true } adding && e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None)
+        {
+            e.Handled = true;
+            if (adding.LeaveQuestion.IsOpen) adding.LeaveQuestion.Dismiss();
+            else if (adding.NewName.Trim().Length > 0) adding.LeaveQuestion.Ask(() => Focus());
+            else OnCancelAdd(sender, e);
         }
     }
 
