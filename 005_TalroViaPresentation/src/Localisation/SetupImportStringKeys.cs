@@ -266,6 +266,7 @@ public static class SetupImportStringKeys
     public static readonly ResourceKey FormatPdf = ResourceKey.For("setup.import.format.pdf");
     public static readonly ResourceKey ExportNoteCsv = ResourceKey.For("setup.import.export.note_csv");
     public static readonly ResourceKey ExportNoteXlsx = ResourceKey.For("setup.import.export.note_xlsx");
+    public static readonly ResourceKey ExportNoteXlsxRead = ResourceKey.For("setup.import.export.note_xlsx_read");
     public static readonly ResourceKey ExportNotePdf = ResourceKey.For("setup.import.export.note_pdf");
 
     // ── Export — the button and the outcome messages ────────────────────────

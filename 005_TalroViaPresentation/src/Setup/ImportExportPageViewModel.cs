@@ -403,6 +403,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
             Notify();
             Notify(nameof(ExportButtonText));
             Notify(nameof(CanExportNow));
+            Notify(nameof(ExportNote));
         }
     }
 
@@ -434,7 +435,9 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
             {
                 ExportFormat.Csv => Localiser.Text(SetupImportStringKeys.ExportNoteCsv),
                 ExportFormat.Pdf => Localiser.Text(SetupImportStringKeys.ExportNotePdf),
-                _ => Localiser.Text(SetupImportStringKeys.ExportNoteXlsx),
+                // Only the product import reads a workbook; the customer and supplier imports take CSV.
+                _ => Localiser.Text(selectedExportTile is { Class: not DataClass.Products }
+                    ? SetupImportStringKeys.ExportNoteXlsxRead : SetupImportStringKeys.ExportNoteXlsx),
             };
         }
     }
