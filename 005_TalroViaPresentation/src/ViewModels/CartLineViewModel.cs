@@ -55,6 +55,9 @@ public sealed class CartLineViewModel : INotifyPropertyChanged
     public string PackSubline { get; private set; } = string.Empty;
     public string PackNote { get; private set; } = string.Empty;
     public bool HasPackText => PackSubline.Length > 0 || PackNote.Length > 0;
+
+    /// <summary>The device panel under a device line: its code, condition, PTA, battery and warranty; null on other lines.</summary>
+    public CartLineDeviceViewModel? Device { get; private set; }
     public bool IsSelected { get; private set; }
     public bool CanPoint { get; private set; }
     public bool HasNote { get; private set; }
@@ -112,6 +115,10 @@ public sealed class CartLineViewModel : INotifyPropertyChanged
         HasNote = line.HasNote;
         HasStockWarning = line.HasStockWarning;
         IsOtherItem = line.IsOtherItem;
+        if (line.Device is { } device)
+            (Device ??= new CartLineDeviceViewModel(localiser, formatter)).Bind(device, isSelected);
+        else
+            Device = null;
         Changed();
     }
 
@@ -182,12 +189,13 @@ public sealed class CartLineViewModel : INotifyPropertyChanged
         HasNote = false;
         HasStockWarning = false;
         IsOtherItem = false;
+        Device = null;
     }
 
     private void Changed()
     {
         Fingerprint = string.Join('\u001F', Name, Sku, QuantityText, UnitText, UnitPriceText, DiscountText, TotalText,
-            PackSubline, PackNote, IsSelected ? "1" : "0", HasNote ? "1" : "0", HasStockWarning ? "1" : "0",
+            PackSubline, PackNote, Device?.Code ?? string.Empty, IsSelected ? "1" : "0", HasNote ? "1" : "0", HasStockWarning ? "1" : "0",
             IsProvisional ? "1" : "0", Refused?.Key.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
             Refused?.Detail ?? string.Empty);
         PropertyChanged?.Invoke(this, EveryProperty);
