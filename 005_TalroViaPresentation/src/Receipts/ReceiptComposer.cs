@@ -168,7 +168,7 @@ public static class ReceiptComposer
         var rows = new List<(string, string)>();
         foreach (var trade in document.TradeIns)
         {
-            rows.Add((TradeInOnPaper.Headline(trade, localiser), SalesText.Amount(formatter, -trade.Value)));
+            rows.Add((TradeInOnPaper.Headline(trade, localiser), SalesText.Amount(formatter, trade.Value)));
             rows.AddRange(TradeInOnPaper.InvoiceLines(trade, localiser, formatter).Select(line => (line, string.Empty)));
         }
 
