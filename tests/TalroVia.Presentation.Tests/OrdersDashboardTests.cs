@@ -102,6 +102,10 @@ public sealed class OrdersDashboardTests
             Assert.Equal(("Galaxy A15", "356938035643031", DeviceCondition.Used, Rs(16500m), 87),
                 (traded.ProductName, traded.Code, traded.Condition, traded.Value, traded.Facts?.BatteryHealthPercent));
             Assert.Equal(Rs(15300m), Assert.Single(stored.Payouts).Amount);
+            // The receipt and the A4 invoice print the trade-in among the payments as the payment it is, not as a minus.
+            string tradeInFigure = TalroVia.Presentation.Receipts.ReceiptComposer.InvoiceTradeInRows(stored, (TalroVia.Presentation.Localisation.ILocaliser)host.InterfaceLanguages,
+                new TalroVia.Core.Formatting.ValueFormatter(TalroVia.Core.Formatting.FormatProfile.Default, TalroVia.Core.Time.BusinessTimeZone.Resolve("UTC")))[0].Item2;
+            Assert.True(tradeInFigure.Contains("16,500.00") && !tradeInFigure.Contains('-'), tradeInFigure);
 
             // The payment to the seller for the device is listed under purchase payments by that name.
             var (shown, shell, window) = StartTests.OpenShell(host);
@@ -153,12 +157,15 @@ public sealed class OrdersDashboardTests
                 screen.EntryText = code;
                 screen.Submit();
                 await StartTests.Until(() => screen.Lines.Count == 1);
+                window.UpdateLayout();
                 screen.RequestCommand(SalesCommand.OpenPayment);
                 await StartTests.Until(() => screen.Payment is not null);
                 window.UpdateLayout();
             }
             // The phone is sold by its IMEI for cash; the next sale's payment is offered the same IMEI in trade.
             await PayFor("352099001761481");
+            // Its cart line shows the device panel under it, with the unit's IMEI.
+            Assert.Contains(Under(view).OfType<CartLineDeviceView>(), panel => ((CartLineDeviceViewModel)panel.DataContext!).Code == "352099001761481");
             screen.Payment!.SelectMethod(screen.Payment.Methods.Single(each => each.Name == "Cash").Uid);
             PaymentView paying = Under(view).OfType<PaymentView>().Single();
             paying.ApplyEntered();
@@ -169,6 +176,7 @@ public sealed class OrdersDashboardTests
             screen.RequestCommand(SalesCommand.SelectCustomer);
             await StartTests.Until(() => screen.IsCustomerPickerOpen);
             screen.CustomerQuickAddName = "Farhan Malik";
+            screen.CustomerQuickAddPhone = "03001234567";
             await screen.CreateCustomerFromSearchAsync();
             await StartTests.Until(() => screen.CustomerName == "Farhan Malik", () => screen.CustomerName);
             await PayFor("8964000123457");
@@ -206,6 +214,16 @@ public sealed class OrdersDashboardTests
             await StartTests.Until(() => screen.IsCompletionOpen, () => screen.Payment?.Refusal ?? string.Empty);
             var unit = host.SerialRecords.FindByCode("352099001761481")!;
             Assert.Equal(("352099001761481", "352099001761481"), (unit.SerialNo, string.Join(", ", unit.Codes.Select(code => code.Code))));
+            // The till's Add a customer says why it refuses a phone already used by another customer.
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.BeginQuickAddCustomer();
+            (screen.CustomerQuickAddName, screen.CustomerQuickAddPhone) = ("Farhan Ali", "03001234567");
+            await screen.CreateCustomerFromSearchAsync();
+            window.UpdateLayout();
+            Assert.Contains(Said(), text => text == "This phone number already belongs to Farhan Malik.");
             window.Close();
         }
         finally
@@ -892,6 +910,54 @@ public sealed class OrdersDashboardTests
                 await asked.AnswerCostAsync();
             await StartTests.Until(() => receipts.IsDocument, () => receipts.Editor?.Refusal + "|" + editor.Lines[0].Problem);
             Assert.Equal(("1 line(s), 40 kg", "40 kg went into stock."), (receipts.DocumentLinesCaption, receipts.FooterNote));
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Escape closes the empty Add account form and the empty New category editor, and asks first over a typed name.</summary>
+    [AvaloniaFact]
+    public async Task Escape_closes_an_empty_add_form_and_asks_first_over_a_typed_name()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            void Escape()
+            {
+                Dispatcher.UIThread.RunJobs();
+                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Escape, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Escape, null);
+            }
+            shell.NavigateTo(NavigationDestination.MoneyAccounts);
+            window.Content = shown[^1];
+            var accounts = (MoneyAccountsPageViewModel)shown[^1].DataContext!;
+            window.UpdateLayout();
+            accounts.BeginAdd();
+            Escape();
+            Assert.False(accounts.IsAdding);
+            accounts.BeginAdd();
+            accounts.NewName = "HBL Saddar current";
+            Escape();
+            Assert.True(accounts.IsAdding && accounts.LeaveQuestion.IsOpen);
+
+            shell.NavigateTo(NavigationDestination.ProductsCategories);
+            window.Content = shown[^1];
+            var categories = (TalroVia.Presentation.Categories.CategoriesPageViewModel)shown[^1].DataContext!;
+            window.UpdateLayout();
+            categories.BeginNewCategory();
+            Escape();
+            Assert.False(categories.IsEditorOpen);
+            categories.BeginNewCategory();
+            categories.EditName = "Mobile Phones";
+            Escape();
+            Assert.True(categories.IsEditorOpen && categories.LeaveQuestion.IsOpen);
             window.Close();
         }
         finally
