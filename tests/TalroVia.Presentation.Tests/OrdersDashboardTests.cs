@@ -967,4 +967,39 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Devices: Filters opens the condition, carrier-lock and PTA filters, and a condition chosen there narrows the list.</summary>
+    [AvaloniaFact]
+    public async Task Devices_filters_open_and_a_chosen_condition_narrows_the_list()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid galaxy = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Galaxy A15", UnitCode = "piece",
+                Price = Money.FromDecimal(30000m, host.BaseCurrency), SerialCaptureMode = SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Phone })).Result.ProductUid;
+            await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(Guid.NewGuid(), host.Locations.ListOf(host.BranchUid).First().Uid,
+                [new TalroVia.Application.Inventory.DeviceIntakeRow(galaxy, [new DeviceCode("352099001761481", DeviceCodeKind.Imei)], DeviceCondition.Used),
+                    new TalroVia.Application.Inventory.DeviceIntakeRow(galaxy, [new DeviceCode("356938035643809", DeviceCodeKind.Imei)], DeviceCondition.NewSealed)], Reason: MovementReason.OpeningStock));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.ProductsDevices);
+            window.Content = shown[^1];
+            var devices = (SerialNumbersPageViewModel)shown[^1].DataContext!;
+            await StartTests.Until(() => devices.Rows.Count == 2);
+            devices.ToggleFilters();
+            window.UpdateLayout();
+            MultiPickerBox[] boxes = [.. Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(shown[^1]).OfType<MultiPickerBox>().Where(box => box.IsEffectivelyVisible)];
+            Assert.Equal([devices.ConditionOptions, devices.CarrierOptions, devices.PtaOptions], boxes.Select(box => box.Options));
+            boxes[0].SelectedOptions = [devices.ConditionOptions.Single(option => (DeviceCondition)option.Key == DeviceCondition.Used)];
+            await StartTests.Until(() => devices.Rows.Count == 1);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
