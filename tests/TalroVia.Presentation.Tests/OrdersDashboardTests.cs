@@ -920,7 +920,7 @@ public sealed class OrdersDashboardTests
         }
     }
 
-    /// <summary>Escape closes the empty Add account form and the empty New category editor, and asks first over a typed name.</summary>
+    /// <summary>Escape closes the empty Add account form and the empty New category editor, asks first over a typed name, and takes an open customer account back to the list.</summary>
     [AvaloniaFact]
     public async Task Escape_closes_an_empty_add_form_and_asks_first_over_a_typed_name()
     {
@@ -958,6 +958,19 @@ public sealed class OrdersDashboardTests
             categories.EditName = "Mobile Phones";
             Escape();
             Assert.True(categories.IsEditorOpen && categories.LeaveQuestion.IsOpen);
+
+            // A customer's account opened from its row takes the keyboard, so Escape goes back to the list.
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            window.Content = shown[^1];
+            var customers = (CustomersViewModel)shown[^1].DataContext!;
+            window.UpdateLayout();
+            customers.BeginCreate();
+            customers.Form.NameField.Text = "Farhan Qureshi";
+            Assert.True(await customers.SaveAsync());
+            await customers.OpenAsync(Assert.Single(customers.Rows, row => row.Name == "Farhan Qureshi"));
+            window.UpdateLayout();
+            Escape();
+            Assert.False(customers.IsAccountOpen);
             window.Close();
         }
         finally
