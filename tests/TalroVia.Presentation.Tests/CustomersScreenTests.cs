@@ -355,6 +355,8 @@ public sealed class CustomersScreenTests
         try
         {
             var categories = (Categories.CategoriesPageViewModel)ShownPage(shell, window, Navigation.NavigationDestination.ProductsCategories).DataContext!;
+            // A save while the page is still loading is dropped, so the key waits for the load.
+            await StartTests.Until(() => !categories.IsBusy);
             categories.BeginNewCategory();
             categories.EditName = "Tea and coffee";
             Press(window, Avalonia.Input.Key.Enter, Avalonia.Input.PhysicalKey.Enter);
