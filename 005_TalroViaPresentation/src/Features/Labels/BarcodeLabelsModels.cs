@@ -364,7 +364,17 @@ public sealed class BarcodeLabelsPrintRow : System.ComponentModel.INotifyPropert
     string weightText = string.Empty;
     public string WeightName { get; internal set; } = string.Empty;
     public string WeightLabel { get; internal set; } = string.Empty;
-    public string CopiesText { get; internal set; } = string.Empty;
+    /// <summary>The count box's text; a typed whole number becomes the row's count, as +/− would set it.</summary>
+    public string CopiesText
+    {
+        get;
+        set
+        {
+            field = value ?? string.Empty;
+            if (int.TryParse(new string(field.Where(char.IsAsciiDigit).ToArray()), out int typed))
+                Copies = typed;
+        }
+    } = string.Empty;
     public string CopiesName { get; internal set; } = string.Empty;
     public string FewerName { get; internal set; } = string.Empty;
     public string MoreName { get; internal set; } = string.Empty;

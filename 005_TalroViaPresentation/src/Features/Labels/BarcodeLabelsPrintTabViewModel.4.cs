@@ -253,7 +253,11 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         // int fails the parse and nothing changes.
         string digits = new(setAllText.Where(char.IsAsciiDigit).ToArray());
         if (!int.TryParse(digits, out int every) || every < 1 || Rows.Count == 0)
+        {
+            SetStatus(InputMessages.Text(localiser, SetAllRule.Validate(setAllText)) ?? string.Empty);
             return false;
+        }
+        SetStatus(string.Empty);
         foreach (BarcodeLabelsPrintRow row in Rows)
         {
             row.SetCopiesQuietly(every);
