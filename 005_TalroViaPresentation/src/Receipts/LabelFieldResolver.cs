@@ -43,7 +43,7 @@ public static partial class LabelFieldResolver
 
     /// <summary>
     /// Every field the subject can offer, naming it as the name mode asks; a field with no value is left out.
-    /// The product's own MRP is used only on the MRP format.
+    /// The product's own MRP is used only for a design's format, whose MRP rows print only where the design ticks the MRP.
     /// </summary>
     public static LabelFieldValues Resolve(LabelSubject subject, ILocaliser localiser, IValueFormatter formatter, LabelNameMode nameMode, LabelFormat? format = null)
     {
@@ -71,8 +71,8 @@ public static partial class LabelFieldResolver
             Put(text, LabelFieldKind.SellingPrice, formatter.Amount(sellingPrice));
         }
 
-        // The batch's own MRP; failing that, the product's, and only on the MRP format.
-        var mrp = subject.Batch?.Mrp ?? (format == LabelFormat.MrpAndPrice ? product.Mrp : null);
+        // The batch's own MRP; failing that, the product's, and only for a design's format.
+        var mrp = subject.Batch?.Mrp ?? (format is not null ? product.Mrp : null);
 
         // The MRP belongs to the single unit, so a pack level's label leaves it off.
         if (subject.Level is null && mrp is { } markedMrp)
