@@ -584,6 +584,7 @@ public sealed partial class ApplicationHost : IDisposable
         LinesOfSupplier = LabelRunLinesOfSupplier,
         Notifier = Notifier,
         ReadStockSource = NewLabelStockSource,
+        OpenDesign = OpenBarcodeLabelDesign,
         BusinessDay = () => BusinessCalendar().DayOf(Clock.Effective),
     };
 
