@@ -73,6 +73,9 @@ public interface ISheetSource
     bool TitleLocked(int row);
     SheetCell Cell(int row, int column);
 
+    /// <summary>The text an opened editor starts with. Default the cell's own text.</summary>
+    string EditText(int row, int column) => Cell(row, column).Text;
+
     /// <summary>True only where a written title would be refused and the widget
     /// must say why. Default false, so a source that never refuses paints
     /// nothing.</summary>

@@ -839,7 +839,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
             link?.LinkUid,
             ownPacks,
             facts.UnitFactors.GetValueOrDefault(uid, 1L),
-            IsMedicine: product.IsMedicine || product.CarriesMedicineDetails);
+            IsMedicine: product.IsMedicine || product.CarriesMedicineDetails, BaseUnitCode: baseUnit.Code);
         return new BulkEditRow(uid, product.ParentUid, options, product.Name, label, values, locks, rowFacts);
     }
 

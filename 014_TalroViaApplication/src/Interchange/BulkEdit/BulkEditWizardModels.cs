@@ -60,4 +60,5 @@ public sealed record BulkEditRowFacts(
     IReadOnlyList<BulkEditPackFact>? Packs = null,
     long UnitFactorToBase = 1,
     bool MedicineDetailsNotShown = false,
-    bool IsMedicine = false);
+    bool IsMedicine = false,
+    string? BaseUnitCode = null);

@@ -34,16 +34,16 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         };
     }
 
-    // One unit per (code, decimals), shared across rows.
+    // One unit per (code, decimals), shared across rows: the base unit the levels are read and stored in.
     private Unit UnitOf(BulkEditRow row)
     {
-        var key = (row.Facts.UnitCode, row.Facts.UnitDecimals);
+        var key = (row.Facts.BaseUnitCode ?? row.Facts.UnitCode, row.Facts.UnitDecimals);
         // The lock keeps two callers from each creating a unit for the same key.
         lock (units)
         {
             if (!units.TryGetValue(key, out var unit))
             {
-                unit = Unit.CreateBase(row.Facts.UnitCode, row.Facts.UnitDecimals);
+                unit = Unit.CreateBase(key.Item1, row.Facts.UnitDecimals);
                 units[key] = unit;
             }
             return unit;

@@ -345,6 +345,8 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
         /// </summary>
         public bool TitleLocked(int row) { int r = owner.visible[row]; return owner.nameSpec < 0 || owner.IsLocked(r, owner.nameSpec); }
         public SheetCell Cell(int row, int column) => owner.CellAt(row, column);
+        /// <summary>An empty cell's placeholder opens as an empty editor, as it copies.</summary>
+        public string EditText(int row, int column) => owner.CopyText(row, column);
         public bool TitleCapitalisesWords => true;
         public void RaiseInvalidated() => Invalidated?.Invoke(this, EventArgs.Empty);
     }
