@@ -547,4 +547,137 @@ public sealed class ReceiptComposerTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Barcode labels: a count typed into a row's box is the count the run prints.</summary>
+    [AvaloniaFact]
+    public async Task A_count_typed_in_a_label_row_is_the_count_printed() => await OnLabels(async (_, _, labels, page) =>
+    {
+        var row = labels.Rows.Single();
+        page.GetVisualDescendants().OfType<TextBox>().Single(box => box.DataContext == row && Avalonia.Automation.AutomationProperties.GetName(box) == row.CopiesName).Text = "4";
+        await StartTests.Until(() => row.Copies == 4 && labels.PrintingLabels == 4, () => row.Copies + "|" + labels.PrintingLabels);
+    });
+
+    /// <summary>Barcode labels: a Set-all count that is not a whole number of at least 1 is refused in words.</summary>
+    [AvaloniaFact]
+    public async Task A_bad_count_for_every_label_is_refused_in_words() => await OnLabels((_, _, labels, _) =>
+    {
+        labels.SetAllText = "0";
+        Assert.False(labels.SetAll());
+        Assert.Equal("This must be at least 1.", labels.Status);
+        return Task.CompletedTask;
+    });
+
+    /// <summary>Barcode labels: a design that shows the MRP prints the product's MRP.</summary>
+    [AvaloniaFact]
+    public async Task A_label_design_that_shows_the_mrp_prints_the_products_mrp() => await OnLabels(async (_, _, labels, _) =>
+    {
+        labels.SelectedRow = labels.Rows.Single();
+        await StartTests.Until(() => labels.PreviewPlan?.Plan.Drawings.Any(drawing => drawing.Field == TalroVia.Application.Printing.LabelFieldKind.MaximumRetailPrice && drawing.Text.Contains("190")) == true,
+            () => string.Join("|", labels.PreviewPlan?.Plan.Drawings.Select(drawing => drawing.Field + "=" + drawing.Text) ?? []));
+    });
+
+    /// <summary>Barcode labels: "Choose a bigger label" opens the row's design in the label designs editor.</summary>
+    [AvaloniaFact]
+    public async Task Choose_a_bigger_label_opens_the_design() => await OnLabels(async (_, shown, labels, page) =>
+    {
+        labels.Remove(labels.Rows.Single());
+        Assert.True(labels.EditDesign());
+        var window = (Window)TopLevel.GetTopLevel(page)!;
+        window.Content = shown[^1];
+        window.UpdateLayout();
+        await StartTests.Until(() => shown[^1].GetVisualDescendants().Select(each => (each as Control)?.DataContext)
+            .OfType<TalroVia.Presentation.Features.Labels.DesignsPageViewModel>().FirstOrDefault() is { Mode: TalroVia.Presentation.Features.Labels.DesignsMode.Editor });
+    });
+
+    /// <summary>Edit many products: a reorder level typed for a kilogram product stocked in grams reads in grams, as it is stored.</summary>
+    [AvaloniaFact]
+    public async Task A_reorder_level_typed_in_edit_many_products_is_labelled_in_the_unit_it_is_stored_in() => await OnBulkEdit((_, page, _, row, reorder) =>
+    {
+        page.Grid.CommitText(row, reorder, "8000");
+        Assert.Equal(("8,000", "gram"), (page.Grid.Sheet.Cell(row, reorder).Text, page.Grid.Sheet.Cell(row, reorder).Suffix));
+        return Task.CompletedTask;
+    });
+
+    /// <summary>Edit many products: Enter on an empty cell opens an empty editor, so a typed number is taken.</summary>
+    [AvaloniaFact]
+    public async Task A_number_typed_into_an_empty_edit_many_products_cell_is_taken() => await OnBulkEdit((window, page, sheet, row, reorder) =>
+    {
+        sheet.SelectCell(row, reorder);
+        sheet.Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "5");
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("5", page.Grid.Sheet.Cell(row, reorder).Text);
+        return Task.CompletedTask;
+    });
+
+    private static async Task OnLabels(Func<TalroVia.Composition.ApplicationHost, List<Control>, TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel, Control, Task> walk)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid biscuit = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+            {
+                Name = "Zafrani Biscuit 150g", Price = Money.FromDecimal(165m, host.BaseCurrency), Mrp = Money.FromDecimal(190m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000778899",
+            })).Result.ProductUid;
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.ProductsBarcodeLabels);
+            window.Content = shown[^1];
+            window.UpdateLayout();
+            var labels = shown[^1].GetVisualDescendants().Select(each => (each as Control)?.DataContext).OfType<TalroVia.Presentation.Features.Labels.BarcodeLabelsPrintTabViewModel>().First();
+            await StartTests.Until(() => labels.IsLoaded);
+            await labels.AddMatchAsync(new TalroVia.Presentation.Receipts.LabelRunProductMatch(biscuit, "Zafrani Biscuit 150g", true, Guid.Empty));
+            await StartTests.Until(() => labels.HasRows);
+            window.UpdateLayout();
+            await walk(host, shown, labels, shown[^1]);
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    private static async Task OnBulkEdit(Func<Window, TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageViewModel, TalroVia.Presentation.Views.BrarivanSheet, int, int, Task> walk)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            new UnitSeeder(host.Units).Seed([TalroVia.Domain.Catalog.ShippedUnits.ByCode("gram")!, TalroVia.Domain.Catalog.ShippedUnits.ByCode("kilogram")!]);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+                new NewProduct { Name = "Chana Daal Loose", Price = Money.FromDecimal(320m, host.BaseCurrency), UnitCode = "kilogram" });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.ProductsBulkEdit);
+            window.Content = shown[^1];
+            window.UpdateLayout();
+            var page = Assert.IsType<TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditPageViewModel>(shown[^1].DataContext);
+            page.Choose.Select(TalroVia.Presentation.Features.Interchange.BulkEdit.BulkEditStart.AllActive);
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            shown[^1].GetVisualDescendants().OfType<Button>().Last(button => button.IsEffectivelyVisible && Equals(button.Content, page.Choose.Words["add_all"]))
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            await StartTests.Until(() => page.Choose.CanOpen);
+            await page.OpenAsync();
+            await StartTests.Until(() => page.IsGrid && page.Grid.Sheet.RowCount == 1);
+            window.UpdateLayout();
+            int reorder = page.Grid.Sheet.Columns.Select((column, index) => (column, index)).First(each => each.column.Header == "Reorder at").index;
+            await walk(window, page, shown[^1].GetVisualDescendants().OfType<TalroVia.Presentation.Views.BrarivanSheet>().Single(), 0, reorder);
+            window.Close();
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
