@@ -1216,6 +1216,8 @@ public sealed class CustomersMoneyStaffTests
         PayslipDetailView slip = page.GetVisualDescendants().OfType<PayslipDetailView>().Single();
         Assert.Contains(slip.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == pay.Register.Rows[0].Person);
         Assert.Contains(slip.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == pay.Slip.Did[^1].Value);
+        // Nothing was paid on it, and none of what it did says so.
+        Assert.DoesNotContain(pay.Slip.Did, cell => cell.Value.Contains("paid", StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Staff, Attendance, Register: times typed in a day's panel, under their captions, are saved.</summary>

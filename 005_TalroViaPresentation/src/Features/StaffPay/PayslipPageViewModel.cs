@@ -430,7 +430,7 @@ public sealed class PayslipPageViewModel : LocalisedViewModel {
 		// The owed line is always added, with different wording for a zero and a non-zero amount.
 		did.Add(new IdentityCell(Words["slip_did_owed"],
 			read.BalancesAfter.Owed.IsZero
-				? wording.Text(StaffPayStringKeys.SlipDidOwedNone, ("amount", wording.Money(read.BalancesAfter.Owed)), ("first", first))
+				? wording.Text(StaffPayStringKeys.SlipDidOwedNone, ("amount", wording.Money(read.Payment?.Amount ?? read.BalancesAfter.Owed)), ("first", first))
 				: wording.Text(StaffPayStringKeys.SlipDidOwedSome, ("amount", wording.Money(read.BalancesAfter.Owed)), ("first", first))));
 		return did;
 	}
