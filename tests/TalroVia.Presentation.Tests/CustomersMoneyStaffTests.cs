@@ -1302,4 +1302,23 @@ public sealed class CustomersMoneyStaffTests
             }
         }
     }
+
+    /// <summary>Staff, Attendance, Register: under the shop's 12-hour clock, the times a day's boxes give as their
+    /// example are taken by those boxes.</summary>
+    [AvaloniaFact]
+    public async Task The_time_boxes_take_the_times_of_their_own_example()
+    {
+        using Shop shop = await SignedInAsync();
+        var attendance = (StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
+        await attendance.LoadAsync();
+        attendance.SelectedTabIndex = 1;
+        await StartTests.Until(() => attendance.Register.People.Count == 1);
+        attendance.Register.OpenDay(attendance.Register.People[0].Cells.Single(cell => cell.Day == attendance.Today.Day));
+        await StartTests.Until(() => attendance.Panel is { ShowsForm: true });
+        AttendancePairEditor pair = attendance.Panel!.Pairs[0];
+        Assert.True(pair.Rule.TwelveHourClock);
+        var examples = System.Text.RegularExpressions.Regex.Matches(pair.Placeholder, @"\d{1,2}:\d{2}( ?[ap]m)?");
+        Assert.Equal(2, examples.Count);
+        Assert.All(examples, example => Assert.True(pair.Rule.TryRead(example.Value, out _), example.Value));
+    }
 }
