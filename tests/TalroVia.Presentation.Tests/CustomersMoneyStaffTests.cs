@@ -1266,12 +1266,15 @@ public sealed class CustomersMoneyStaffTests
         using Shop shop = await SignedInAsync();
         Guid owner = shop.Host.Permissions.UserUid!.Value;
         await shop.Host.Lock.LockAsync(owner);
+        // Unlocking signs in again with the PIN, as the lock screen does, and counts once.
+        await shop.Host.Authentication.SignInAsync(owner, TalroVia.Core.Security.CredentialMethod.Pin, "2468".AsMemory());
         await shop.Host.Lock.UnlockAsync(owner);
         var family = (ReportFamilyPageViewModel)shop.Open(NavigationDestination.ReportsStaff).DataContext!;
         family.Select("rpt-emp-011");
         var signIns = Assert.IsType<ReportPageViewModel>(family.Current);
         await StartTests.Until(() => signIns.IsReady);
         Assert.Equal("1", signIns.Tiles.Single(tile => tile.Label == "Screen locks").Text);
+        Assert.Equal("2", signIns.Tiles.Single(tile => tile.Label == "Sign-ins").Text);
     }
 
     /// <summary>Staff, a person's Pay tab: on a daily basis the weekly days off box starts as the pay reads it, and a

@@ -656,8 +656,8 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
             totalCount += row.Count;
             switch (row.Action)
             {
-                // A device unlock counts as a sign-in alongside a login.
-                case AuditAction.Login or AuditAction.SessionUnlocked: signedIn += row.Count; break;
+                // An unlock signs in again and writes its own Login, so only the Login is counted.
+                case AuditAction.Login: signedIn += row.Count; break;
                 case AuditAction.LoginFailed: wrongPin += row.Count; break;
                 case AuditAction.Lockout: lockedOut += row.Count; break;
                 case AuditAction.SessionLocked: screenLocks += row.Count; break;
