@@ -1205,6 +1205,7 @@ public sealed class CustomersMoneyStaffTests
         row.PayNowText = "0";
         await pay.Everyone.SaveAsync();
         Assert.True(pay.Everyone.HasResult, pay.Everyone.Error);
+        Assert.StartsWith("Payslips made: 1,", pay.Everyone.ResultSummary);
         pay.Escape();
 
         pay.BeginRegister();
@@ -1323,5 +1324,31 @@ public sealed class CustomersMoneyStaffTests
         var examples = System.Text.RegularExpressions.Regex.Matches(pair.Placeholder, @"\d{1,2}:\d{2}( ?[ap]m)?");
         Assert.Equal(2, examples.Count);
         Assert.All(examples, example => Assert.True(pair.Rule.TryRead(example.Value, out _), example.Value));
+    }
+
+    /// <summary>Staff, Pay, the pay dialog with a loan of 3,000 paid back 1,000 a pay: the loan note leaves 2,000, and
+    /// paying all that is owed says nothing stays owed.</summary>
+    [AvaloniaFact]
+    public async Task The_pay_dialogs_loan_note_and_sentence_agree_with_its_figures()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(owner, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
+        var pay = (StaffPayPageViewModel)shop.Open(NavigationDestination.StaffPay).DataContext!;
+        await pay.LoadAsync();
+        pay.BeginOpening();
+        await StartTests.Until(() => pay.Opening.Rows.Count == 1);
+        pay.Opening.Rows[0].LoanText = "3000";
+        pay.Opening.Rows[0].InstalmentText = "1000";
+        await pay.Opening.SaveAsync();
+        pay.Escape();
+        await pay.LoadAsync();
+        pay.OpenPay(owner);
+        await StartTests.Until(() => pay.Pay.ShowsForm && pay.Pay.SentenceText.Length > 0);
+        Assert.Contains("2,000.00", Assert.Single(pay.Pay.InstalmentBreakdown));
+        Assert.Contains("is then owed nothing", pay.Pay.SentenceText);
+        Assert.DoesNotContain("The rest stays owed", pay.Pay.SentenceText);
     }
 }

@@ -1100,6 +1100,7 @@ public sealed partial class PayDialogViewModel : PayFormViewModel, IDisposable
         if (after.Owed.ScaledUnits > 0L)
         {
             parts.Add(Wording.Text(StaffPayStringKeys.SentWhoOwed, ("first", first), ("amount", Wording.Money(after.Owed))));
+            parts.Add(Wording.Text(StaffPayStringKeys.SentKept));
         }
 
         if (after.Advance.ScaledUnits > 0L)
@@ -1131,7 +1132,6 @@ public sealed partial class PayDialogViewModel : PayFormViewModel, IDisposable
             parts.Add(Wording.Text(StaffPayStringKeys.SentExtraAdvance, ("amount", Wording.Money(made.BecameAdvance))));
         }
 
-        parts.Add(Wording.Text(StaffPayStringKeys.SentKept));
         var text = string.Join(" ", parts);
         if (made.PaidNow.IsZero)
         {

@@ -82,13 +82,13 @@ public sealed class PayWorkingRows
 		foreach (var share in settlement.LoanShares)
 		{
 			// A share whose loan is not in the list is named as a carried balance, and what is
-			// left falls back to the share's own amount.
+			// left falls back to the share's own amount; a listed loan is left its balance less the share.
 			var loan = loans.FirstOrDefault(candidate => candidate.LoanUid == share.LoanUid);
 			lines.Add(wording.Text(
 				StaffPayRoundTwoStringKeys.LoanShareLine,
 				("loan", loan is null ? wording.Text(StaffPayRoundTwoStringKeys.LoanCarried) : LoanName(loan)),
 				("taken", wording.Money(share.Amount)),
-				("left", wording.Money(loan?.Outstanding ?? share.Amount))));
+				("left", wording.Money(loan is null ? share.Amount : loan.Outstanding - share.Amount))));
 		}
 
 		return lines;
