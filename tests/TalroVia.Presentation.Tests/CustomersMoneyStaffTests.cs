@@ -817,6 +817,23 @@ public sealed class CustomersMoneyStaffTests
             counter.RequestCommand(SalesCommand.NewSale);
         }
 
+        // One of the two sales comes back at the counter: its 12.50 is given back.
+        var till = (SalesViewModel)shop.Open(NavigationDestination.Sales).DataContext!;
+        till.RequestCommand(SalesCommand.StartReturn);
+        await StartTests.Until(() => till.IsReturnFlowOpen);
+        ReturnFlowViewModel flow = till.ReturnFlow!;
+        flow.SearchNow();
+        await StartTests.Until(() => flow.HasReceipts);
+        flow.OpenSale(flow.Receipts[0].Uid);
+        await StartTests.Until(() => flow.IsSelectStep);
+        flow.ToggleLine(Assert.Single(flow.Lines).Uid);
+        flow.Continue();
+        flow.ChooseReasonAt(0);
+        flow.Continue();
+        await StartTests.Until(() => flow.IsSettleStep);
+        flow.Confirm();
+        await StartTests.Until(() => till.IsCompletionOpen);
+
         Control payPage = shop.Open(NavigationDestination.StaffPay);
         var pay = (StaffPayPageViewModel)payPage.DataContext!;
         await pay.LoadAsync();
@@ -829,6 +846,7 @@ public sealed class CustomersMoneyStaffTests
         bool Shows(string text) => commissionView.GetVisualDescendants().OfType<TextBlock>().Any(block => block.IsEffectivelyVisible && block.Text == text);
         var row = commission.Rows[0];
         Assert.Contains("25.00", row.Earned);
+        Assert.Contains("12.50", row.GivenBack);
         Assert.True(Shows(row.Name));
         Assert.True(Shows(row.Earned));
         Assert.True(Shows(commission.ColEarned));

@@ -179,6 +179,14 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                     connection, document with { OccurredAtUtc = instant.OccurredAtUtc }, settlement,
                     context with { BusinessDay = instant.BusinessDay, EffectiveTime = instant.OccurredAtUtc },
                     instant, rows, chainTo, new DocumentOperation(key, null!), chainReason);
+                // A return on its own takes back the sale's commission as an exchange's return does, with no goods
+                // in its place; a correction leaves what the return it replaces took back.
+                if (chainTo == Guid.Empty)
+                {
+                    rows.AddRange(SalespersonCommission.CommissionRows.ForExchange(
+                        connection, document, 0, Guid.Empty, ids.NewId, instant, terminal.DeviceOrdinal));
+                }
+
                 return rows;
             },
             postCommit: (connection, instant, _) =>

@@ -15,7 +15,7 @@ namespace TalroVia.Persistence.SalespersonCommission;
 
 /// <summary>
 /// The <c>sales_commission_entry</c> rows a finalisation writes: the salesperson's earn row on a
-/// sale, and the reversal rows an exchange's returned goods take back from the sale they came from.
+/// sale, and the reversal rows returned goods take back from the sale they came from.
 /// </summary>
 [EditionFeature(Feature.Commission)]
 internal static class CommissionRows
@@ -67,7 +67,7 @@ internal static class CommissionRows
     }
 
     /// <summary>
-    /// The reversal rows an exchange's return writes against the sale the goods came from: per
+    /// The reversal rows an exchange's return, or a return on its own, writes against the sale the goods came from: per
     /// salesperson who earned on that sale and deducts on return, the share of the returned goods
     /// the replacement goods (<paramref name="replacementBaseScaled"/>) do not cover.
     /// </summary>
