@@ -1369,4 +1369,16 @@ public sealed class CustomersMoneyStaffTests
         Assert.Contains("is then owed nothing", pay.Pay.SentenceText);
         Assert.DoesNotContain("The rest stays owed", pay.Pay.SentenceText);
     }
+
+    /// <summary>Staff, Attendance, Register: a half day reads as a count with its half in the Present column.</summary>
+    [AvaloniaFact]
+    public async Task A_half_day_reads_as_half_a_day_in_the_registers_present_column()
+    {
+        using Shop shop = await SignedInAsync();
+        var attendance = (StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
+        await attendance.LoadAsync();
+        Assert.Single(attendance.Today.Rows).SelectedStatus = DayStatusChoice.HalfDay;
+        attendance.SelectedTabIndex = 1;
+        await StartTests.Until(() => attendance.Register.People.Count == 1 && attendance.Register.People[0].PresentText == "0.5");
+    }
 }
