@@ -817,6 +817,23 @@ public sealed class CustomersMoneyStaffTests
             counter.RequestCommand(SalesCommand.NewSale);
         }
 
+        // One of the two sales comes back at the counter: its 12.50 is given back.
+        var till = (SalesViewModel)shop.Open(NavigationDestination.Sales).DataContext!;
+        till.RequestCommand(SalesCommand.StartReturn);
+        await StartTests.Until(() => till.IsReturnFlowOpen);
+        ReturnFlowViewModel flow = till.ReturnFlow!;
+        flow.SearchNow();
+        await StartTests.Until(() => flow.HasReceipts);
+        flow.OpenSale(flow.Receipts[0].Uid);
+        await StartTests.Until(() => flow.IsSelectStep);
+        flow.ToggleLine(Assert.Single(flow.Lines).Uid);
+        flow.Continue();
+        flow.ChooseReasonAt(0);
+        flow.Continue();
+        await StartTests.Until(() => flow.IsSettleStep);
+        flow.Confirm();
+        await StartTests.Until(() => till.IsCompletionOpen);
+
         Control payPage = shop.Open(NavigationDestination.StaffPay);
         var pay = (StaffPayPageViewModel)payPage.DataContext!;
         await pay.LoadAsync();
@@ -829,6 +846,7 @@ public sealed class CustomersMoneyStaffTests
         bool Shows(string text) => commissionView.GetVisualDescendants().OfType<TextBlock>().Any(block => block.IsEffectivelyVisible && block.Text == text);
         var row = commission.Rows[0];
         Assert.Contains("25.00", row.Earned);
+        Assert.Contains("12.50", row.GivenBack);
         Assert.True(Shows(row.Name));
         Assert.True(Shows(row.Earned));
         Assert.True(Shows(commission.ColEarned));
@@ -1205,6 +1223,7 @@ public sealed class CustomersMoneyStaffTests
         row.PayNowText = "0";
         await pay.Everyone.SaveAsync();
         Assert.True(pay.Everyone.HasResult, pay.Everyone.Error);
+        Assert.StartsWith("Payslips made: 1,", pay.Everyone.ResultSummary);
         pay.Escape();
 
         pay.BeginRegister();
@@ -1216,6 +1235,8 @@ public sealed class CustomersMoneyStaffTests
         PayslipDetailView slip = page.GetVisualDescendants().OfType<PayslipDetailView>().Single();
         Assert.Contains(slip.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == pay.Register.Rows[0].Person);
         Assert.Contains(slip.GetVisualDescendants().OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == pay.Slip.Did[^1].Value);
+        // Nothing was paid on it, and none of what it did says so.
+        Assert.DoesNotContain(pay.Slip.Did, cell => cell.Value.Contains("paid", StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>Staff, Attendance, Register: times typed in a day's panel, under their captions, are saved.</summary>
@@ -1264,12 +1285,15 @@ public sealed class CustomersMoneyStaffTests
         using Shop shop = await SignedInAsync();
         Guid owner = shop.Host.Permissions.UserUid!.Value;
         await shop.Host.Lock.LockAsync(owner);
+        // Unlocking signs in again with the PIN, as the lock screen does, and counts once.
+        await shop.Host.Authentication.SignInAsync(owner, TalroVia.Core.Security.CredentialMethod.Pin, "2468".AsMemory());
         await shop.Host.Lock.UnlockAsync(owner);
         var family = (ReportFamilyPageViewModel)shop.Open(NavigationDestination.ReportsStaff).DataContext!;
         family.Select("rpt-emp-011");
         var signIns = Assert.IsType<ReportPageViewModel>(family.Current);
         await StartTests.Until(() => signIns.IsReady);
         Assert.Equal("1", signIns.Tiles.Single(tile => tile.Label == "Screen locks").Text);
+        Assert.Equal("2", signIns.Tiles.Single(tile => tile.Label == "Sign-ins").Text);
     }
 
     /// <summary>Staff, a person's Pay tab: on a daily basis the weekly days off box starts as the pay reads it, and a
@@ -1299,5 +1323,62 @@ public sealed class CustomersMoneyStaffTests
                 await members.SaveAsync();
             }
         }
+    }
+
+    /// <summary>Staff, Attendance, Register: under the shop's 12-hour clock, the times a day's boxes give as their
+    /// example are taken by those boxes.</summary>
+    [AvaloniaFact]
+    public async Task The_time_boxes_take_the_times_of_their_own_example()
+    {
+        using Shop shop = await SignedInAsync();
+        var attendance = (StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
+        await attendance.LoadAsync();
+        attendance.SelectedTabIndex = 1;
+        await StartTests.Until(() => attendance.Register.People.Count == 1);
+        attendance.Register.OpenDay(attendance.Register.People[0].Cells.Single(cell => cell.Day == attendance.Today.Day));
+        await StartTests.Until(() => attendance.Panel is { ShowsForm: true });
+        AttendancePairEditor pair = attendance.Panel!.Pairs[0];
+        Assert.True(pair.Rule.TwelveHourClock);
+        var examples = System.Text.RegularExpressions.Regex.Matches(pair.Placeholder, @"\d{1,2}:\d{2}( ?[ap]m)?");
+        Assert.Equal(2, examples.Count);
+        Assert.All(examples, example => Assert.True(pair.Rule.TryRead(example.Value, out _), example.Value));
+    }
+
+    /// <summary>Staff, Pay, the pay dialog with a loan of 3,000 paid back 1,000 a pay: the loan note leaves 2,000, and
+    /// paying all that is owed says nothing stays owed.</summary>
+    [AvaloniaFact]
+    public async Task The_pay_dialogs_loan_note_and_sentence_agree_with_its_figures()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(owner, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
+        var pay = (StaffPayPageViewModel)shop.Open(NavigationDestination.StaffPay).DataContext!;
+        await pay.LoadAsync();
+        pay.BeginOpening();
+        await StartTests.Until(() => pay.Opening.Rows.Count == 1);
+        pay.Opening.Rows[0].LoanText = "3000";
+        pay.Opening.Rows[0].InstalmentText = "1000";
+        await pay.Opening.SaveAsync();
+        pay.Escape();
+        await pay.LoadAsync();
+        pay.OpenPay(owner);
+        await StartTests.Until(() => pay.Pay.ShowsForm && pay.Pay.SentenceText.Length > 0);
+        Assert.Contains("2,000.00", Assert.Single(pay.Pay.InstalmentBreakdown));
+        Assert.Contains("is then owed nothing", pay.Pay.SentenceText);
+        Assert.DoesNotContain("The rest stays owed", pay.Pay.SentenceText);
+    }
+
+    /// <summary>Staff, Attendance, Register: a half day reads as a count with its half in the Present column.</summary>
+    [AvaloniaFact]
+    public async Task A_half_day_reads_as_half_a_day_in_the_registers_present_column()
+    {
+        using Shop shop = await SignedInAsync();
+        var attendance = (StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
+        await attendance.LoadAsync();
+        Assert.Single(attendance.Today.Rows).SelectedStatus = DayStatusChoice.HalfDay;
+        attendance.SelectedTabIndex = 1;
+        await StartTests.Until(() => attendance.Register.People.Count == 1 && attendance.Register.People[0].PresentText == "0.5");
     }
 }
