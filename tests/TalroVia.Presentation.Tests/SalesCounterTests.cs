@@ -2677,4 +2677,32 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 135 item 5: the serial prompt leaves out a unit already on a line, and a typed pick of it is refused in words.</summary>
+    [AvaloniaFact]
+    public async Task The_serial_prompt_leaves_out_a_unit_in_the_cart_and_a_pick_of_it_says_so()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(opened => StockTwoDevicesAsync(opened));
+        try
+        {
+            List<string> told = [];
+            screen.ToastRaised += (_, toast) => told.Add(toast.Text);
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            screen.SerialDialogCode = "NK105SN0001";
+            screen.ChooseSerialFromDialog();
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            Assert.Equal("NK105SN0002", Assert.Single(screen.SerialDialogItems).SerialNo);
+            screen.SerialDialogCode = "NK105SN0001";
+            screen.ChooseSerialFromDialog();
+            Assert.Equal("Already in the cart", told.Last());
+            Assert.Single(screen.Lines);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

@@ -433,6 +433,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             LinePricingVerdict.PrecisionRefused => SalesRefusedRowStringKeys.ToastQuantity,
             LinePricingVerdict.NoSellableVariant => SalesRefusedRowStringKeys.ToastNoVariant,
             LinePricingVerdict.SerialNotRegistered => SalesEntryStringKeys.SerialNotRegistered,
+            LinePricingVerdict.DeviceInCart => SalesEntryStringKeys.SerialInCart,
 
             _ => null as ResourceKey?,
         };

@@ -403,8 +403,9 @@ public sealed partial class SalesViewModel
         if (layers.Top == SalesOverlayKind.SerialCapture) layers.Escape();
     }
 
-    /// <summary>The units in stock the serial capture offers.</summary>
-    public IReadOnlyList<SerialOffer> SerialDialogItems => serialPrompt?.InStock ?? Array.Empty<SerialOffer>();
+    /// <summary>The units in stock the serial capture offers, less those already on a cart line.</summary>
+    public IReadOnlyList<SerialOffer> SerialDialogItems =>
+        [.. (serialPrompt?.InStock ?? []).Where(offer => !cart.Lines.Any(line => string.Equals(line.SerialNo, offer.SerialNo, StringComparison.Ordinal)))];
 
     /// <summary>Whether the serial capture offers units to pick from.</summary>
     public bool HasSerialDialogItems => SerialDialogItems.Count > 0;
