@@ -2705,4 +2705,37 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 135 item 6: a scan its lot holds too few for keeps its text, with no "No products match." under it.</summary>
+    [AvaloniaFact]
+    public async Task A_scan_refused_for_its_lot_shows_no_no_match_hint()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            Guid syrup = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+                { Name = "Calpol Syrup 60ml", Price = Money.FromDecimal(180m, host.BaseCurrency), UnitCode = "piece", Barcode = "7701234500028", ExpiryTracked = true })).Result.ProductUid;
+            Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+                Guid.Empty, string.Empty, "Mehran Pharma", null, null, null, "03011234567", null, null, null, null, null, 0, 0, null))).Result.SupplierUid;
+            var received = await host.Purchasing.Receive.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.ReceiveGoods(
+                Guid.NewGuid(), supplier, null, host.Locations.ListOf(host.BranchUid).First().Uid, null, "DN-0412", null,
+                [new TalroVia.Domain.Procurement.GoodsReceiptLine(syrup, TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(syrup)!.Value.BaseUnit),
+                    Money.FromDecimal(140m, host.BaseCurrency), ExpiresOn: DateOnly.FromDateTime(DateTime.Today).AddDays(30))]));
+            Assert.True(received.Result.Applied, received.Result.Verdict.ToString());
+        });
+        try
+        {
+            List<string> told = [];
+            screen.ToastRaised += (_, toast) => told.Add(toast.Text);
+            Enter(view, window, "7701234500028");
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Enter(view, window, "7701234500028");
+            await StartTests.Until(() => told.Any(text => text.StartsWith("The lot of Calpol Syrup 60ml", StringComparison.Ordinal)), () => string.Join("|", told));
+            Assert.Equal("7701234500028", screen.EntryText);
+            Assert.False(screen.HasBrowseNoMatchHint);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

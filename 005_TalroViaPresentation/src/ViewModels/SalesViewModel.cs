@@ -501,7 +501,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// a preview shows no hint, nor does text whose product was found and waits on a prompt or was refused for want of a lot.
     /// </summary>
     public bool HasBrowseNoMatchHint => EntryText.Length > 0 && !HasSearchResults && string.Equals(previewedText, entryText, StringComparison.Ordinal)
-        && lastEntryFeedback is { Outcome: not ProductEntryOutcome.AwaitingInput, PricingRefusal: null };
+        && lastEntryFeedback is { Outcome: not ProductEntryOutcome.AwaitingInput, PricingRefusal: null, RefusedBatchNo: null };
 
     bool IsSearchRebuilding => searchRebuild is { IsRunning: true };
 
