@@ -2738,4 +2738,29 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 135 item 9: a device's brand warranty reads once under its till line.</summary>
+    [AvaloniaFact]
+    public async Task A_devices_brand_warranty_is_named_once_under_its_till_line()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            var phone = await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+                { Name = "Zenvo Phone Z3", Price = Money.FromDecimal(38500m, host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = SerialCaptureMode.OneCode });
+            var facts = new DeviceFacts { CoverEnds = new Dictionary<string, DateOnly> { [DeviceWarranty.BrandWarrantyKey] = DateOnly.FromDateTime(DateTime.Now).AddMonths(7) } };
+            var intake = await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new SerialIntake(Guid.NewGuid(), host.Locations.ListOf(host.BranchUid).First().Uid,
+                [new DeviceIntakeRow(phone.Result.ProductUid, [new DeviceCode("ZNV3SN0001", DeviceCodeKind.SerialNumber)], DeviceCondition.Used, Facts: facts)], Reason: MovementReason.OpeningStock));
+            Assert.True(intake.Result!.Registered, intake.Result.Verdict.ToString());
+        });
+        try
+        {
+            Enter(view, window, "ZNV3SN0001");
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Assert.StartsWith("Brand warranty until ", screen.Lines[0].Device!.WarrantyText);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
