@@ -2763,4 +2763,31 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 136 item 5: Escape closes the till's Add a customer as Cancel does, and an empty Save says why.</summary>
+    [AvaloniaFact]
+    public async Task Escape_closes_the_tills_add_a_customer_and_an_empty_save_says_why()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.BeginQuickAddCustomer();
+            await screen.CreateCustomerFromSearchAsync();
+            Assert.Equal("Enter a name or a phone number.", screen.CustomerQuickAddError);
+            screen.CustomerQuickAddName = "Farah Naz";
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(screen.IsCustomerQuickAddOpen);
+            Assert.True(screen.IsCustomerPickerOpen);
+            Assert.Equal(string.Empty, screen.CustomerQuickAddName);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

@@ -286,6 +286,10 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             person.Dismiss();
             FocusEntry();
         }
+        else if (screen.IsCustomerQuickAddOpen)
+        {
+            screen.CancelQuickAddCustomer();
+        }
         else if (!VariantFilterCleared(screen))
         {
             // A filter the operator has typed into is stepped back out of

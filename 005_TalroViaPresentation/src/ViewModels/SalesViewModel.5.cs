@@ -457,9 +457,10 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public async Task CreateCustomerFromSearchAsync(CancellationToken cancellationToken = default)
     {
         Func<string, string, Guid?, Task<CounterCustomerViewModel?>>? quickAdd = customerQuickAdd;
-        // Nothing is sent without a quick-add host or with both fields blank after trimming.
+        // Nothing is sent without a quick-add host or with both fields blank after trimming; blank fields are said why.
         if (quickAdd is null || !CanSaveQuickAddCustomer)
         {
+            if (quickAdd is not null) ReportCustomerQuickAddRefusal(Localiser.Text(CustomersStringKeys.RefusedNameOrPhone));
             return;
         }
 
