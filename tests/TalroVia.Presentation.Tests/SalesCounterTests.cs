@@ -2677,4 +2677,117 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 135 item 5: the serial prompt leaves out a unit already on a line, and a typed pick of it is refused in words.</summary>
+    [AvaloniaFact]
+    public async Task The_serial_prompt_leaves_out_a_unit_in_the_cart_and_a_pick_of_it_says_so()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(opened => StockTwoDevicesAsync(opened));
+        try
+        {
+            List<string> told = [];
+            screen.ToastRaised += (_, toast) => told.Add(toast.Text);
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            screen.SerialDialogCode = "NK105SN0001";
+            screen.ChooseSerialFromDialog();
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            Assert.Equal("NK105SN0002", Assert.Single(screen.SerialDialogItems).SerialNo);
+            screen.SerialDialogCode = "NK105SN0001";
+            screen.ChooseSerialFromDialog();
+            Assert.Equal("Already in the cart", told.Last());
+            Assert.Single(screen.Lines);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>Issue 135 item 6: a scan its lot holds too few for keeps its text, with no "No products match." under it.</summary>
+    [AvaloniaFact]
+    public async Task A_scan_refused_for_its_lot_shows_no_no_match_hint()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            Guid syrup = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+                { Name = "Calpol Syrup 60ml", Price = Money.FromDecimal(180m, host.BaseCurrency), UnitCode = "piece", Barcode = "7701234500028", ExpiryTracked = true })).Result.ProductUid;
+            Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+                Guid.Empty, string.Empty, "Mehran Pharma", null, null, null, "03011234567", null, null, null, null, null, 0, 0, null))).Result.SupplierUid;
+            var received = await host.Purchasing.Receive.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.ReceiveGoods(
+                Guid.NewGuid(), supplier, null, host.Locations.ListOf(host.BranchUid).First().Uid, null, "DN-0412", null,
+                [new TalroVia.Domain.Procurement.GoodsReceiptLine(syrup, TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(syrup)!.Value.BaseUnit),
+                    Money.FromDecimal(140m, host.BaseCurrency), ExpiresOn: DateOnly.FromDateTime(DateTime.Today).AddDays(30))]));
+            Assert.True(received.Result.Applied, received.Result.Verdict.ToString());
+        });
+        try
+        {
+            List<string> told = [];
+            screen.ToastRaised += (_, toast) => told.Add(toast.Text);
+            Enter(view, window, "7701234500028");
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Enter(view, window, "7701234500028");
+            await StartTests.Until(() => told.Any(text => text.StartsWith("The lot of Calpol Syrup 60ml", StringComparison.Ordinal)), () => string.Join("|", told));
+            Assert.Equal("7701234500028", screen.EntryText);
+            Assert.False(screen.HasBrowseNoMatchHint);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>Issue 135 item 9: a device's brand warranty reads once under its till line.</summary>
+    [AvaloniaFact]
+    public async Task A_devices_brand_warranty_is_named_once_under_its_till_line()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            var phone = await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+                { Name = "Zenvo Phone Z3", Price = Money.FromDecimal(38500m, host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = SerialCaptureMode.OneCode });
+            var facts = new DeviceFacts { CoverEnds = new Dictionary<string, DateOnly> { [DeviceWarranty.BrandWarrantyKey] = DateOnly.FromDateTime(DateTime.Now).AddMonths(7) } };
+            var intake = await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new SerialIntake(Guid.NewGuid(), host.Locations.ListOf(host.BranchUid).First().Uid,
+                [new DeviceIntakeRow(phone.Result.ProductUid, [new DeviceCode("ZNV3SN0001", DeviceCodeKind.SerialNumber)], DeviceCondition.Used, Facts: facts)], Reason: MovementReason.OpeningStock));
+            Assert.True(intake.Result!.Registered, intake.Result.Verdict.ToString());
+        });
+        try
+        {
+            Enter(view, window, "ZNV3SN0001");
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Assert.StartsWith("Brand warranty until ", screen.Lines[0].Device!.WarrantyText);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>Issue 136 item 5: Escape closes the till's Add a customer as Cancel does, and an empty Save says why.</summary>
+    [AvaloniaFact]
+    public async Task Escape_closes_the_tills_add_a_customer_and_an_empty_save_says_why()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.BeginQuickAddCustomer();
+            await screen.CreateCustomerFromSearchAsync();
+            Assert.Equal("Enter a name or a phone number.", screen.CustomerQuickAddError);
+            screen.CustomerQuickAddName = "Farah Naz";
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(screen.IsCustomerQuickAddOpen);
+            Assert.True(screen.IsCustomerPickerOpen);
+            Assert.Equal(string.Empty, screen.CustomerQuickAddName);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
