@@ -2178,4 +2178,20 @@ public sealed class ProductsStockTests
         Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.RefusedStockShort, sent.Result.Verdict);
         Assert.Equal(3m, sent.Result.Available!.Value.ToDecimal());
     }
+
+    [AvaloniaFact]
+    public async Task The_product_header_sorts_the_list_by_name_both_ways()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Almond Oil 100ml", "8964000123461");
+        await shop.AddProductAsync("Zafran Tea 50g", "8964000123478");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var list = Assert.IsType<ProductsPageViewModel>(view.DataContext).List;
+        await StartTests.Until(() => list.Rows.Count == 2);
+        var header = view.GetVisualDescendants().OfType<Button>().Single(button => button.Tag is BrarivanTableColumn { SortMemberPath: "Name" });
+        header.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => list.Rows[0].Name == "Almond Oil 100ml");
+        header.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => list.Rows[0].Name == "Zafran Tea 50g");
+    }
 }

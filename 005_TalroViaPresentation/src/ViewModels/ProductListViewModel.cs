@@ -699,7 +699,7 @@ public sealed partial class ProductListViewModel : LocalisedViewModel
         }
     }
 
-    public string? SortColumn => EffectiveSort.Sort switch { ProductListSort.Created => nameof(ProductListRowViewModel.CreatedSort), ProductListSort.Price => nameof(ProductListRowViewModel.PriceSort), ProductListSort.OnHand => nameof(ProductListRowViewModel.OnHandSort), _ => null };
+    public string? SortColumn => EffectiveSort.Sort switch { ProductListSort.Name => nameof(ProductListRowViewModel.Name), ProductListSort.Created => nameof(ProductListRowViewModel.CreatedSort), ProductListSort.Price => nameof(ProductListRowViewModel.PriceSort), ProductListSort.OnHand => nameof(ProductListRowViewModel.OnHandSort), _ => null };
     public ListSortDirection SortDirection => EffectiveSort.Descending ? ListSortDirection.Descending : ListSortDirection.Ascending;
 
     // Best match has no column — the note under the grid says so.
