@@ -2194,4 +2194,32 @@ public sealed class ProductsStockTests
         header.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await StartTests.Until(() => list.Rows[0].Name == "Zafran Tea 50g");
     }
+
+    [AvaloniaFact]
+    public async Task New_variants_with_one_refused_row_name_it_and_keep_every_typed_figure_for_the_next_save()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Rooh Afza Sharbat");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var page = Assert.IsType<ProductsPageViewModel>(view.DataContext).Page;
+        page.BeginEdit(product);
+        await StartTests.Until(() => page.ShowsVariants && page.CanMakeVariantVocabulary);
+        page.BeginNewVariantAttribute();
+        page.NewAttributeName = "Bottle";
+        foreach (string value in new[] { "300ml", "800ml" })
+        {
+            page.NewAttributeTyped = value;
+            page.CommitNewAttributeToken();
+        }
+        Assert.True(await page.CreateVariantAttributeAsync(), page.NewAttributeProblem);
+        page.IssueVariantBarcodes = false;
+        foreach (var row in page.NewVariantRows)
+            (row.Price, row.Cost, row.MinPrice) = row.Name.EndsWith("800ml") ? ("220", "160", "250") : ("90", "70", "80");
+        Assert.Equal(CatalogEditVerdict.Applied, await page.GenerateVariantsAsync());
+        await StartTests.Until(() => shop.Shell.Toasts.Entries.Any(toast => toast.Text.StartsWith("Rooh Afza Sharbat 800ml: the price is below")));
+
+        page.VariantGrid!.Rows.Single(row => row.Name.EndsWith("800ml")).MinPrice = "200";
+        await page.VariantGrid.SaveConfirmedAsync();
+        Assert.Equal(Money.FromDecimal(70m, shop.Host.BaseCurrency), shop.Host.Products.VariantsOf(product, true).Single(each => each.Name.EndsWith("300ml")).CostPrice);
+    }
 }

@@ -186,6 +186,8 @@ public sealed class VariantGridViewModel : LocalisedViewModel
         if (any && HasEdits)
         {
             await SaveConfirmedAsync(cancellationToken).ConfigureAwait(true);
+            // A refused row is named; every typed row stays as typed to be corrected and saved again.
+            if (LastVerdict != GuardVerdict.Executed || LastResult.Refusals.Count > 0) notifier.Warning(Status);
         }
     }
 
@@ -340,10 +342,11 @@ public sealed class VariantGridViewModel : LocalisedViewModel
             ? localiser.Text(VariantGridStringKeys.Saved)
             : string.Join(Environment.NewLine, outcome.Result.Refusals.Select(RefusalText));
         Notify(nameof(Status));
-        // Saved rows take their new figures as loaded; refused ones keep what was typed.
-        var refused = outcome.Result.Refusals.Select(refusal => refusal.ProductUid).ToHashSet();
-        kept = (parentUid, [.. Rows.Where(row => refused.Contains(row.Uid))]);
-        foreach (var row in Rows.Where(row => row.HasChanged && !refused.Contains(row.Uid)))
+        // The save is all or nothing: saved rows take their new figures as loaded, and after a
+        // refusal no row was written, so every row keeps what was typed.
+        var refused = outcome.Result.Refusals.Count > 0;
+        kept = (parentUid, [.. Rows.Where(row => refused && row.HasChanged)]);
+        foreach (var row in Rows.Where(row => row.HasChanged && !refused))
         {
             row.LoadedPrice = row.Price;
             row.LoadedCost = row.Cost;
