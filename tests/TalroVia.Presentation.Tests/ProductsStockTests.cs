@@ -2222,4 +2222,30 @@ public sealed class ProductsStockTests
         await page.VariantGrid.SaveConfirmedAsync();
         Assert.Equal(Money.FromDecimal(70m, shop.Host.BaseCurrency), shop.Host.Products.VariantsOf(product, true).Single(each => each.Name.EndsWith("300ml")).CostPrice);
     }
+
+    /// <summary>The promotions page with a new campaign's details typed: its name, a week from today and the kind of discount.</summary>
+    private static async Task<(Control View, TalroVia.Presentation.Features.Promotions.PromotionsPageViewModel Page)> NewPromotionAsync(Shop shop, string name, bool amount)
+    {
+        var view = shop.Open<TalroVia.Presentation.Features.Promotions.PromotionsPageView>(NavigationDestination.ProductsPromotions);
+        var page = Assert.IsType<TalroVia.Presentation.Features.Promotions.PromotionsPageViewModel>(view.DataContext);
+        await page.LoadAsync();
+        page.StartNew();
+        page.NameText = name;
+        if (amount) page.SelectedKind = page.KindChoices.Single(choice => choice.Kind == TalroVia.Domain.Sales.PromotionKind.Amount);
+        DateOnly today = DateOnly.FromDateTime(DateTime.Now);
+        page.SetDays(today, today.AddDays(7));
+        return (view, page);
+    }
+
+    [AvaloniaFact]
+    public async Task A_promotion_saved_as_a_draft_shows_edit_on_its_page_at_once()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (view, page) = await NewPromotionAsync(shop, "Eid Sweets Week", amount: false);
+        page.ValueText = "12";
+        await page.SaveDraftAsync();
+        Assert.True(page.HasDetail);
+        view.UpdateLayout();
+        Assert.Contains(view.GetVisualDescendants().OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, page.Words["detail_edit"]));
+    }
 }

@@ -1275,6 +1275,9 @@ public sealed partial class PromotionsPageViewModel
                 // Notifications are skipped once disposed.
                 Notify(nameof(IsBusy));
                 Notify(nameof(CanActivate));
+                // The saved campaign's page opened while the save still held Edit and Stop back.
+                Notify(nameof(CanEdit));
+                Notify(nameof(CanStop));
             }
         }
     }
