@@ -2248,4 +2248,13 @@ public sealed class ProductsStockTests
         view.UpdateLayout();
         Assert.Contains(view.GetVisualDescendants().OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, page.Words["detail_edit"]));
     }
+
+    [AvaloniaFact]
+    public async Task An_amount_off_of_zero_is_refused_in_words_about_an_amount()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (_, page) = await NewPromotionAsync(shop, "Ramzan Dates Offer", amount: true);
+        page.ValueText = "0";
+        Assert.StartsWith("Enter an amount", page.ValueMessage);
+    }
 }

@@ -150,6 +150,7 @@ public static class PromotionsStringKeys
     /// </summary>
     public static readonly ResourceKey ValueRequired = ResourceKey.For("promotions.field.value.required");
     public static readonly ResourceKey ValueOutOfRange = ResourceKey.For("promotions.field.value.out_of_range");
+    public static readonly ResourceKey AmountOutOfRange = ResourceKey.For("promotions.field.value.amount_out_of_range");
     /// <summary>
     /// FieldStarts and DatesHint are the Details keys that cover the dates.
     /// </summary>

@@ -773,7 +773,7 @@ public sealed partial class PromotionsPageViewModel
             // A value typed for one kind has no meaning for the other. For example, 10 as a
             // percentage would not become 10 in currency.
             valueText = string.Empty;
-            Changed(nameof(SelectedKind), nameof(ValueText), nameof(IsPercentKind),
+            Changed(nameof(SelectedKind), nameof(ValueText), nameof(ValueMessage), nameof(IsPercentKind),
                 nameof(IsAmountKind), nameof(ValueLabel), nameof(ValueHint));
         }
     }
@@ -806,7 +806,7 @@ public sealed partial class PromotionsPageViewModel
     /// An empty value is not flagged here; DetailsReason still keeps Next disabled for it.
     /// </summary>
     public string ValueMessage => valueText.Trim().Length > 0 && !TryDiscount(out _, out _)
-        ? localiser.Text(PromotionsStringKeys.ValueOutOfRange)
+        ? localiser.Text(IsPercentKind ? PromotionsStringKeys.ValueOutOfRange : PromotionsStringKeys.AmountOutOfRange)
         : string.Empty;
 
     /// <summary>The currency the amount is typed in.</summary>
