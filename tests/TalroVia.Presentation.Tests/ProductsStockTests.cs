@@ -2178,4 +2178,83 @@ public sealed class ProductsStockTests
         Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.RefusedStockShort, sent.Result.Verdict);
         Assert.Equal(3m, sent.Result.Available!.Value.ToDecimal());
     }
+
+    [AvaloniaFact]
+    public async Task The_product_header_sorts_the_list_by_name_both_ways()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Almond Oil 100ml", "8964000123461");
+        await shop.AddProductAsync("Zafran Tea 50g", "8964000123478");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var list = Assert.IsType<ProductsPageViewModel>(view.DataContext).List;
+        await StartTests.Until(() => list.Rows.Count == 2);
+        var header = view.GetVisualDescendants().OfType<Button>().Single(button => button.Tag is BrarivanTableColumn { SortMemberPath: "Name" });
+        header.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => list.Rows[0].Name == "Almond Oil 100ml");
+        header.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await StartTests.Until(() => list.Rows[0].Name == "Zafran Tea 50g");
+    }
+
+    [AvaloniaFact]
+    public async Task New_variants_with_one_refused_row_name_it_and_keep_every_typed_figure_for_the_next_save()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Rooh Afza Sharbat");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var page = Assert.IsType<ProductsPageViewModel>(view.DataContext).Page;
+        page.BeginEdit(product);
+        await StartTests.Until(() => page.ShowsVariants && page.CanMakeVariantVocabulary);
+        page.BeginNewVariantAttribute();
+        page.NewAttributeName = "Bottle";
+        foreach (string value in new[] { "300ml", "800ml" })
+        {
+            page.NewAttributeTyped = value;
+            page.CommitNewAttributeToken();
+        }
+        Assert.True(await page.CreateVariantAttributeAsync(), page.NewAttributeProblem);
+        page.IssueVariantBarcodes = false;
+        foreach (var row in page.NewVariantRows)
+            (row.Price, row.Cost, row.MinPrice) = row.Name.EndsWith("800ml") ? ("220", "160", "250") : ("90", "70", "80");
+        Assert.Equal(CatalogEditVerdict.Applied, await page.GenerateVariantsAsync());
+        await StartTests.Until(() => shop.Shell.Toasts.Entries.Any(toast => toast.Text.StartsWith("Rooh Afza Sharbat 800ml: the price is below")));
+
+        page.VariantGrid!.Rows.Single(row => row.Name.EndsWith("800ml")).MinPrice = "200";
+        await page.VariantGrid.SaveConfirmedAsync();
+        Assert.Equal(Money.FromDecimal(70m, shop.Host.BaseCurrency), shop.Host.Products.VariantsOf(product, true).Single(each => each.Name.EndsWith("300ml")).CostPrice);
+    }
+
+    /// <summary>The promotions page with a new campaign's details typed: its name, a week from today and the kind of discount.</summary>
+    private static async Task<(Control View, TalroVia.Presentation.Features.Promotions.PromotionsPageViewModel Page)> NewPromotionAsync(Shop shop, string name, bool amount)
+    {
+        var view = shop.Open<TalroVia.Presentation.Features.Promotions.PromotionsPageView>(NavigationDestination.ProductsPromotions);
+        var page = Assert.IsType<TalroVia.Presentation.Features.Promotions.PromotionsPageViewModel>(view.DataContext);
+        await page.LoadAsync();
+        page.StartNew();
+        page.NameText = name;
+        if (amount) page.SelectedKind = page.KindChoices.Single(choice => choice.Kind == TalroVia.Domain.Sales.PromotionKind.Amount);
+        DateOnly today = DateOnly.FromDateTime(DateTime.Now);
+        page.SetDays(today, today.AddDays(7));
+        return (view, page);
+    }
+
+    [AvaloniaFact]
+    public async Task A_promotion_saved_as_a_draft_shows_edit_on_its_page_at_once()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (view, page) = await NewPromotionAsync(shop, "Eid Sweets Week", amount: false);
+        page.ValueText = "12";
+        await page.SaveDraftAsync();
+        Assert.True(page.HasDetail);
+        view.UpdateLayout();
+        Assert.Contains(view.GetVisualDescendants().OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, page.Words["detail_edit"]));
+    }
+
+    [AvaloniaFact]
+    public async Task An_amount_off_of_zero_is_refused_in_words_about_an_amount()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (_, page) = await NewPromotionAsync(shop, "Ramzan Dates Offer", amount: true);
+        page.ValueText = "0";
+        Assert.StartsWith("Enter an amount", page.ValueMessage);
+    }
 }
