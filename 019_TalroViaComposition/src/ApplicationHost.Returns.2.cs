@@ -32,6 +32,7 @@ public sealed partial class ApplicationHost : IDisposable
             RefundMethodUid = request.MethodUid,
             StoreCreditExpiry = request.Expiry,
             StoreCreditCustomerUid = request.CreditCustomerUid,
+            StoreCreditCustomerName = flow.CreditCustomer?.Name ?? string.Empty,
             WindowApprovedBy = flow.WindowApprover,
         };
 

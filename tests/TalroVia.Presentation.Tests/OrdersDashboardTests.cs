@@ -1015,4 +1015,178 @@ public sealed class OrdersDashboardTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Sales, a return: on a sale paid part cash, part card, a refund to Card goes to the card and the completion says so; a row the sale was not paid with says why it cannot be chosen.</summary>
+    [AvaloniaFact]
+    public async Task A_card_refund_on_a_cash_and_card_sale_goes_to_the_card_and_a_row_it_cannot_take_says_why() =>
+        await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
+        {
+            await SellAsync(view, screen, window, cashFirst: "300");
+            var (flow, _) = await ReturnLineAsync(screen, 0);
+            ReturnMethodViewModel off = flow.Methods.First(method => !method.IsAvailable);
+            flow.ChooseMethod(off.Index);
+            Assert.Contains(off.Name, flow.Notice);
+            flow.ChooseMethod(flow.Methods.Single(method => method.Name == "Card").Index);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            // The chai tin's 400 goes back to the card, which took 400 of the 700; the drawer keeps its 300.
+            Assert.Equal([("Card", "400.00")], screen.Completion!.PaidLines.Select(line => (line.MethodName, line.AmountText)));
+        });
+
+    /// <summary>Sales, a return from a walk-in sale given as store credit to a named customer: the return is filed under that customer.</summary>
+    [AvaloniaFact]
+    public async Task A_store_credit_return_from_a_walk_in_sale_is_filed_under_the_customer_who_got_the_credit() =>
+        await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
+        {
+            await SellAsync(view, screen, window, cashFirst: null);
+            var (flow, sale) = await ReturnLineAsync(screen, 1);
+            flow.ChooseMethod(flow.Methods.Single(method => method.Name == "Store credit").Index);
+            flow.ChooseCreditCustomer();
+            await PickZoyaAsync(screen);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            ReturnDocument filed = Assert.Single(host.ReturnDocuments.ForSale(sale));
+            Assert.Equal("Zoya Retvala", filed.CustomerName);
+            Assert.NotEqual(Guid.Empty, filed.CustomerUid);
+        });
+
+    /// <summary>Sales, the return without a receipt: a zero quantity is refused in words, the top total follows the lines, Review with no customer says one is needed, and a cancelled approval says the return was not taken.</summary>
+    [AvaloniaFact]
+    public async Task The_return_without_a_receipt_says_why_it_refuses_and_its_top_total_follows_its_lines() =>
+        await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
+        {
+            // Money back without a receipt, up to 500 a return.
+            foreach (var (setting, value) in new[] { (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptMode.Id, TalroVia.Application.Settings.SettingValue.FromText("money_back")),
+                (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptLimitPerReturn.Id, TalroVia.Application.Settings.SettingValue.FromNumber(5_000_000)) })
+                await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+                    setting, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true));
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.IsReturnFlowOpen);
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.BeginNoReceipt();
+            NoReceiptItemsViewModel items = flow.NoReceipt!;
+            items.SearchTerm = "Chai";
+            items.SearchNow();
+            await StartTests.Until(() => items.Hits.Count == 1);
+            items.AddAt(0);
+            await StartTests.Until(() => items.Rows.Count == 1);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            items.EditQuantity();
+            items.EditText = "0";
+            Assert.False(items.ApplyEdit());
+            Assert.Equal("Enter a quantity above zero.", items.EditError);
+            items.EditText = "2";
+            Assert.True(items.ApplyEdit());
+            window.UpdateLayout();
+            IEnumerable<Avalonia.Visual> drawn = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(view);
+            Assert.Contains(drawn.OfType<TextBlock>(), text => text.IsEffectivelyVisible && text.Text == flow.ReturnCreditText && text.Text.Contains("800.00", StringComparison.Ordinal));
+            Button review = drawn.OfType<Button>().Single(button => button.IsEffectivelyVisible && Equals(button.Content, items.ReviewLabel));
+            Assert.True(review.IsEffectivelyEnabled);
+            review.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Equal("Choose a customer for a return without a receipt.", items.Notice);
+            items.ChooseCustomer();
+            await PickZoyaAsync(screen);
+            // 800 is over the limit, so the return needs approval; cancelled, it is not taken.
+            await StartTests.Until(() => items.CanReview);
+            items.Review();
+            await StartTests.Until(() => screen.IsApprovalOpen);
+            screen.ApprovalPrompt!.Cancel();
+            await StartTests.Until(() => flow.HasNotice);
+            Assert.Equal("The return was not taken: it needs approval, and none was given.", flow.Notice);
+        });
+
+    /// <summary>The counter on a seeded shop with store credit on, two products of its own and Zoya Retvala with a phone.</summary>
+    private static async Task ReturnsAtTheCounterAsync(Func<ApplicationHost, TalroVia.Presentation.Sales.SalesView, SalesViewModel, Window, Task> use)
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            foreach (var (name, price, code) in new[] { ("Kashmiri Chai Tin", 400m, "8964000777001"), ("Sindhi Topi", 300m, "8964000777002") })
+                await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = name, Price = Money.FromDecimal(price, host.BaseCurrency),
+                    UnitCode = "piece", Barcode = code, Type = ProductType.NonStocked });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.SetupReturns);
+            var returns = (TalroVia.Presentation.Setup.ReturnsPageViewModel)shown[^1].DataContext!;
+            await returns.LoadAsync();
+            returns.AllowStoreCredit = true;
+            Assert.True(await returns.SaveAsync());
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            var customers = (CustomersViewModel)shown[^1].DataContext!;
+            customers.BeginCreate();
+            customers.Form.NameField.Text = "Zoya Retvala";
+            customers.Form.PhoneField.Text = "0321 7770003";
+            Assert.True(await customers.SaveAsync());
+            shell.NavigateTo(NavigationDestination.Sales);
+            TalroVia.Presentation.Sales.SalesView view = Assert.IsType<TalroVia.Presentation.Sales.SalesView>(shown[^1]);
+            window.Content = view;
+            window.UpdateLayout();
+            view.OnPageShown(true);
+            Dispatcher.UIThread.RunJobs();
+            await use(host, view, (SalesViewModel)view.DataContext!, window);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Sells both products, paying <paramref name="cashFirst"/> in cash and the rest by card, or all in cash.</summary>
+    private static async Task SellAsync(TalroVia.Presentation.Sales.SalesView view, SalesViewModel screen, Window window, string? cashFirst)
+    {
+        foreach (string code in new[] { "8964000777001", "8964000777002" })
+        {
+            Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(view).OfType<ProductSearchField>().Single())
+                .OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, code);
+            Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+            Dispatcher.UIThread.RunJobs();
+        }
+        await StartTests.Until(() => screen.Lines.Count == 2);
+        screen.RequestCommand(SalesCommand.OpenPayment);
+        await StartTests.Until(() => screen.Payment is not null);
+        PaymentViewModel payment = screen.Payment!;
+        if (cashFirst is not null)
+        {
+            payment.SelectMethod(payment.Methods.Single(each => each.Name == "Cash").Uid);
+            payment.AmountField.Text = cashFirst;
+            payment.ApplyEntered();
+            payment.AddTender();
+            payment.SelectMethod(payment.Methods.Single(each => each.Name == "Card").Uid);
+        }
+        payment.ApplyEntered();
+        await payment.ConfirmAsync(CancellationToken.None);
+        await StartTests.Until(() => screen.IsCompletionOpen, () => payment.Refusal);
+        screen.RequestCommand(SalesCommand.NewSale);
+        await StartTests.Until(() => !screen.IsCompletionOpen);
+    }
+
+    /// <summary>Opens the last sale in the return flow, takes the line at <paramref name="line"/> with a reason and goes on to the refund.</summary>
+    private static async Task<(ReturnFlowViewModel Flow, Guid Sale)> ReturnLineAsync(SalesViewModel screen, int line)
+    {
+        screen.RequestCommand(SalesCommand.StartReturn);
+        await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+        ReturnFlowViewModel flow = screen.ReturnFlow!;
+        Guid sale = flow.Receipts[0].Uid;
+        flow.OpenSale(sale);
+        await StartTests.Until(() => flow.IsSelectStep);
+        flow.ToggleLine(flow.Lines[line].Uid);
+        if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(2);
+        flow.Continue();
+        await StartTests.Until(() => flow.IsSettleStep);
+        return (flow, sale);
+    }
+
+    /// <summary>Chooses Zoya Retvala in the counter's customer picker.</summary>
+    private static async Task PickZoyaAsync(SalesViewModel screen)
+    {
+        await StartTests.Until(() => screen.IsCustomerPickerOpen);
+        screen.CustomerSearchTerm = "Zoya";
+        await StartTests.Until(() => screen.CustomerMatches.Count == 1);
+        screen.ChooseCustomer(screen.CustomerMatches[0]);
+    }
 }

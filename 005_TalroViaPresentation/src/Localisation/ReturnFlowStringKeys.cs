@@ -373,6 +373,9 @@ public static class ReturnFlowStringKeys
     /// <summary>The payments card heading.</summary>
     public static readonly ResourceKey PaidWith = ResourceKey.For("sales.return_flow.paid_with");
 
+    /// <summary>Why a refund row cannot be chosen.</summary>
+    public static readonly ResourceKey MethodUnavailable = ResourceKey.For("sales.return_flow.method_unavailable");
+
     /// <summary>The replacement items' heading.</summary>
     public static readonly ResourceKey ReplacementItems = ResourceKey.For("sales.return_flow.replacement_items");
 

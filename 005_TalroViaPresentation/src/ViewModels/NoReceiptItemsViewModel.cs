@@ -515,7 +515,7 @@ public sealed class NoReceiptItemsViewModel : LocalisedViewModel
         {
             if (EditRule is not NumericRule rule || !rule.TryRead(typed, out decimal count) || count <= 0m)
             {
-                editError = localiser.Text(NoReceiptStringKeys.EditQuantityCaption);
+                editError = localiser.Text(NoReceiptStringKeys.ErrorQuantity);
                 Refresh();
                 return false;
             }
@@ -525,7 +525,7 @@ public sealed class NoReceiptItemsViewModel : LocalisedViewModel
         {
             if (!formatter.TryParseAmount(typed, out Money price) || price.ScaledUnits <= 0)
             {
-                editError = localiser.Text(NoReceiptStringKeys.EditPriceCaption);
+                editError = localiser.Text(NoReceiptStringKeys.ErrorPrice);
                 Refresh();
                 return false;
             }
@@ -654,6 +654,8 @@ public sealed class NoReceiptItemsViewModel : LocalisedViewModel
             ShowNotice(localiser.Text(NoReceiptStringKeys.NeedsCustomer), isProblem: true);
         else if (customer is { Phone.Length: 0 })
             ShowNotice(localiser.Text(NoReceiptStringKeys.NeedsPhone), isProblem: true);
+        else if (entries.Any(each => each.Reason.Length == 0))
+            ShowNotice(localiser.Text(SalesReturnStringKeys.ReasonRequired), isProblem: true);
     }
     public string Notice => notice;
     public bool HasNotice => notice.Length > 0;

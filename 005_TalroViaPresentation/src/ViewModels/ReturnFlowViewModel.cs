@@ -703,11 +703,20 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
     /// <summary>Chooses the refund method at <paramref name="index"/> when it is available.</summary>
     public void ChooseMethod(int index)
     {
-        if (!IsSettleStep || IsBusy || index < 0 || index >= MethodCount() || !IsMethodAvailable(index))
+        if (!IsSettleStep || IsBusy || index < 0 || index >= MethodCount())
         {
             return;
         }
+        if (!IsMethodAvailable(index))
+        {
+            // A row that cannot take the refund says why rather than doing nothing.
+            SetNotice(refundOptions is { AllowMoneyBack: false } ? localiser.Text(RefundsStringKeys.RefusedMoneyBack)
+                : localiser.Text(ReturnFlowStringKeys.MethodUnavailable, Args("method", refundOptions!.Methods[index].Name)), true);
+            Refresh();
+            return;
+        }
         selectedMethod = index;
+        SetNotice(string.Empty, false);
         Refresh();
     }
 
@@ -819,7 +828,7 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
         }
         if (actions.NoReceiptOffered is { } offered && !offered())
         {
-            SetNotice(localiser.Text(SalesReturnStringKeys.NotPermitted), true);
+            SetNotice(localiser.Text(NoReceiptStringKeys.RefusedNotOffered), true);
             Refresh();
             return;
         }
@@ -831,7 +840,11 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
             };
             composer.ReasonRequested += OnNoReceiptReasonRequested;
             composer.ReviewRequested += OnNoReceiptReviewRequested;
-            composer.PropertyChanged += (_, _) => Notify(nameof(ReturnCredit));
+            composer.PropertyChanged += (_, _) =>
+            {
+                Notify(nameof(ReturnCredit));
+                Notify(nameof(ReturnCreditText));
+            };
             NoReceipt = composer;
         }
         sale = null;
@@ -1319,6 +1332,13 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
             ReturnVerdict.NeedsWindowApproval => ReturnFlowStringKeys.WindowNeedsApproval,
             ReturnVerdict.ApproverNotEntitled => ReturnFlowStringKeys.WindowApproverNotEntitled,
             ReturnVerdict.ApproverIsRequester => ReturnFlowStringKeys.WindowApproverIsRequester,
+            ReturnVerdict.NoReceiptNeedsApproval => NoReceiptStringKeys.RefusedNotApproved,
+            ReturnVerdict.NoReceiptNotOffered => NoReceiptStringKeys.RefusedNotOffered,
+            ReturnVerdict.PriceAboveToday => NoReceiptStringKeys.RefusedPriceAbove,
+            ReturnVerdict.CustomerRequired => NoReceiptStringKeys.RefusedCustomer,
+            ReturnVerdict.CustomerNeedsPhone => NoReceiptStringKeys.RefusedPhone,
+            ReturnVerdict.UnknownLot => NoReceiptStringKeys.RefusedLot,
+            ReturnVerdict.NoPriceToday => NoReceiptStringKeys.RefusedNoPrice,
             _ => SalesReturnStringKeys.NotPermitted,
         };
         return localiser.Text(key, args);

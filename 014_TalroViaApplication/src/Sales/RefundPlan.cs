@@ -16,8 +16,8 @@ public sealed record RefundPlanResult(
 public readonly record struct RefundSource(RefundMethod Method, Money Paid);
 
 /// <summary>
-/// Works out how a refund is settled: the Khata balance first, then the original tenders in the order they
-/// were paid, then cash for any remainder.
+/// Works out how a refund is settled: the Khata balance first, then the original tenders (the chosen one first,
+/// the rest in the order they were paid), then cash for any remainder.
 /// </summary>
 /// <remarks>
 /// <para><b>The Khata first.</b> What the customer still owes is settled before anything leaves the till,
@@ -114,8 +114,8 @@ public static class RefundPlan
         else
         {
             // ByMethod keeps the order in which each method was first paid, so earlier tenders are
-            // refunded first.
-            foreach ((RefundMethod method, long paid) in ByMethod(payments))
+            // refunded first; a chosen target goes first, as far as its cap takes it.
+            foreach ((RefundMethod method, long paid) in ByMethod(payments).OrderBy(each => each.Method.Uid != target || target == Guid.Empty))
             {
                 if (leftForReversal == 0)
                 {

@@ -110,6 +110,9 @@ public readonly record struct NewReturn(
     /// <summary>Whose store-credit account the credit goes to.</summary>
     public Guid StoreCreditCustomerUid { get; init; }
 
+    /// <summary>The name of that customer, under whom a walk-in sale's store-credit return is filed.</summary>
+    public string StoreCreditCustomerName { get; init; }
+
     /// <summary>Who approved the return after the return window had closed.</summary>
     public Guid? WindowApprovedBy { get; init; }
 }

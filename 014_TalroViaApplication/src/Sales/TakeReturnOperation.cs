@@ -409,13 +409,16 @@ public sealed class TakeReturnOperation : GuardedOperation<NewReturn, ReturnOutc
         var created = ids.NewId();
         var at = clock.Effective;
         var documents = series();
+        // A walk-in sale's store credit is filed under the customer who got it.
+        var filedUnder = source.Summary.CustomerUid == Guid.Empty && storeCreditMethod is not null
+            && creditedTo != Guid.Empty && request.StoreCreditCustomerName is { Length: > 0 };
         var document = new ReturnDocument(
             created,
             string.Empty,
             source.Summary.Uid,
             source.Summary.BusinessNumber,
-            source.Summary.CustomerUid,
-            source.Summary.CustomerName,
+            filedUnder ? creditedTo : source.Summary.CustomerUid,
+            filedUnder ? request.StoreCreditCustomerName! : source.Summary.CustomerName,
             DocumentReason(prepared.Lines, request.Reason),
             lines,
             goods,
