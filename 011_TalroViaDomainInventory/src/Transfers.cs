@@ -13,7 +13,7 @@ public sealed record TransferReceipt(Guid TransferUid, IReadOnlyList<TransferRec
 
 /// <summary>
 /// A transfer service operation's answer: the verdict, the transfer and its document number and status, how many
-/// lines moved, and — for a refusal — which product was refused and what was available.
+/// lines moved, and — for a refusal — which product (and batch, where the batch is short) was refused and what was available.
 /// </summary>
 [EditionFeature(Feature.Inventory)]
 public readonly record struct TransferOutcome(
@@ -23,5 +23,6 @@ public readonly record struct TransferOutcome(
   TransferStatus Status = TransferStatus.InTransit,
   int LinesMoved = 0,
   Guid RefusedProductUid = default,
-  Quantity? Available = null
+  Quantity? Available = null,
+  Guid? RefusedBatchUid = null
 );

@@ -897,4 +897,43 @@ public sealed class NavigationTests
         await StartTests.Until(() => model.Page.BarcodeRows.Count == 0, () => model.Page.Status);
         Assert.Empty(host.Barcodes.ForProduct(model.Page.ProductUid!.Value));
     });
+
+    /// <summary>A sent line past what its one batch holds, while the place holds enough of the product, is refused naming the batch.</summary>
+    [AvaloniaFact]
+    public async Task A_transfer_past_its_batch_is_refused_naming_the_batch()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid, room = Guid.NewGuid(), lot = Guid.NewGuid(), other = Guid.NewGuid();
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = room, BranchUid = host.BranchUid, Name = "Back storeroom" });
+            Guid syrup = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Calpol Syrup 60ml",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(180m, host.BaseCurrency), UnitCode = "piece", BatchTracked = true })).Result.ProductUid;
+            foreach (var (uid, number) in new[] { (lot, "CP-311"), (other, "CP-312") })
+                ((TalroVia.Application.Inventory.IBatchWriter)host.BatchRecords).Add(new TalroVia.Domain.Inventory.Batch(uid, syrup, number, null, null, null, null, null, null, TalroVia.Domain.Inventory.BatchState.Active));
+            var piece = host.StockedProducts.Find(syrup)!.Value.BaseUnit;
+            await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+                [new(syrup, TalroVia.Core.Quantities.Quantity.FromDecimal(4m, piece), lot), new(syrup, TalroVia.Core.Quantities.Quantity.FromDecimal(7m, piece), other)]));
+            var draft = await host.CreateTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewTransferDocument(floor, room,
+                TalroVia.Domain.Inventory.TransferOrigin.Source, null, null, [new TalroVia.Domain.Inventory.TransferLineRequest(syrup, TalroVia.Core.Quantities.Quantity.FromDecimal(6m, piece), lot)]));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockTransfers));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (TransfersPageViewModel)((Control)window.Content).DataContext!;
+            await StartTests.Until(() => page.IsListShowing);
+            Assert.True(page.OpenTransfer(draft.Result.TransferUid));
+            Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.RefusedStockShort, await page.Document!.DispatchAsync());
+            Assert.Equal("Batch CP-311 of Calpol Syrup 60ml holds only 4 piece at this place. Send less, or send the rest on a line from another batch.", page.Document.Refusal);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -267,6 +267,7 @@ public static class TransferStringKeys
     public static readonly ResourceKey EntryUnits = ResourceKey.For("transfers.entry.units");
     public static readonly ResourceKey EntryUnitsNone = ResourceKey.For("transfers.entry.units-none");
     public static readonly ResourceKey RefusedStockShort = ResourceKey.For("transfers.refused.stock-short");
+    public static readonly ResourceKey RefusedBatchShort = ResourceKey.For("transfers.refused.batch-short");
     public static readonly ResourceKey RefusedSerialUnits = ResourceKey.For("transfers.refused.serial-units");
     public static readonly ResourceKey RefusedDeviceVariantMoved = ResourceKey.For("transfers.refused.device-variant-moved");
     public static readonly ResourceKey RefusedPickProduct = ResourceKey.For("transfers.refused.pick-product");

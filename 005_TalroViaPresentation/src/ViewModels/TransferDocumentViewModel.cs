@@ -1252,7 +1252,8 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         {
             // Refusal wording may name a product. The name comes from the page's lines, and an
             // unknown product gets an empty name.
-            Refusal = page.RefusalFor(result, uid => Lines.FirstOrDefault(line => line.ProductUid == uid)?.ProductName ?? string.Empty);
+            Refusal = page.RefusalFor(result, uid => Lines.FirstOrDefault(line => line.ProductUid == uid)?.ProductName ?? string.Empty,
+                uid => page.Reads.Batches.Find(uid) is { } batch ? BatchTitle(batch, null) : string.Empty);
             // After a concurrent save or a transfer already done, the page holds stale data, so
             // the document is read again to show what the service now has.
             if (result.Verdict is TransferVerdict.RefusedRaced or TransferVerdict.RefusedNotPending && stored is not null)

@@ -187,9 +187,9 @@ public sealed class TransferPageContext
 
     /// <summary>
     /// Words the refusal of an outcome, naming the refused product where the
-    /// verdict concerns one.
+    /// verdict concerns one, and the batch where it is the batch that holds too few.
     /// </summary>
-    public string RefusalFor(TransferOutcome outcome, Func<Guid, string> productName)
+    public string RefusalFor(TransferOutcome outcome, Func<Guid, string> productName, Func<Guid, string>? batchName = null)
     {
         ArgumentNullException.ThrowIfNull(productName);
         // An empty product uid means the verdict names no product, so the name placeholder is left
@@ -200,6 +200,9 @@ public sealed class TransferPageContext
         // plain message.
         return outcome.Verdict switch
         {
+            TransferVerdict.RefusedStockShort when outcome.RefusedBatchUid is { } batch && batchName is not null =>
+                Text(TransferStringKeys.RefusedBatchShort, ("batch", batchName(batch)), ("product", product),
+                    ("available", outcome.Available is { } held ? Formatter.Quantity(held) : string.Empty)),
             TransferVerdict.RefusedStockShort => Text(TransferStringKeys.RefusedStockShort,
                 ("product", product), ("available",
                     outcome.Available is { } available ? Formatter.Quantity(available) : string.Empty)),

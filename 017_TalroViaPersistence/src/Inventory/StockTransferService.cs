@@ -230,7 +230,7 @@ public sealed class StockTransferService : ITransferWriter
         {
             journal.Abandon(operation, clock.Effective);
             return new(TransferVerdict.RefusedStockShort, Guid.Empty, "", TransferStatus.InTransit, 0,
-                @short.ProductUid, @short.Available);
+                @short.ProductUid, @short.Available, @short.BatchUid);
         }
         catch (TransferSerialException fault)
         {
@@ -750,7 +750,7 @@ public sealed class StockTransferService : ITransferWriter
         {
             journal.Abandon(operation, clock.Effective);
             return new(TransferVerdict.RefusedStockShort, Guid.Empty, "", TransferStatus.InTransit, 0,
-                @short.ProductUid, @short.Available);
+                @short.ProductUid, @short.Available, @short.BatchUid);
         }
         catch (TransferSerialException fault)
         {
@@ -772,12 +772,13 @@ public sealed class StockTransferService : ITransferWriter
                                            IReadOnlyDictionary<Guid, StockedProduct> measured,
                                            NegativeStockPolicy policy)
     {
-        // The final argument is passed as true on every call here. A batch never goes below zero
-        // whatever the policy (INV-BAT-006), so a take past its batch is refused with what the batch holds.
-        if ((StockAvailability.FirstShortfallWithin(connection, movements, measured, policy, true)
-             ?? StockAvailability.FirstShortfallWithin(connection, [.. movements.Where(each => each.BatchUid is not null)],
-                 measured, NegativeStockPolicy.Blocked, true)) is { } shortfall)
+        // The place is judged by the policy first. A batch never goes below zero whatever the policy
+        // (INV-BAT-006), so a take past its batch is then refused with what the batch holds, naming it.
+        if (StockAvailability.FirstShortfallWithin(connection, movements, measured, policy, false) is { } shortfall)
             throw new TransferStockShortException(shortfall.ProductUid, shortfall.Available);
+        List<StockMovementRequest> batched = [.. movements.Where(each => each.BatchUid is not null)];
+        if (StockAvailability.FirstShortfallWithin(connection, batched, measured, NegativeStockPolicy.Blocked, true) is { } lot)
+            throw new TransferStockShortException(lot.ProductUid, lot.Available, batched[lot.MovementIndex].BatchUid);
     }
 
     /// <summary>
@@ -803,12 +804,14 @@ public sealed class StockTransferService : ITransferWriter
     /// What the source location has on hand no longer covers the issue this dispatch was about to
     /// make (FR-INVENTORY-103).
     /// </summary>
-    private sealed class TransferStockShortException(Guid productUid, Quantity available)
+    private sealed class TransferStockShortException(Guid productUid, Quantity available, Guid? batchUid = null)
         : InvalidOperationException
     {
         public Guid ProductUid { get; } = productUid;
 
         public Quantity Available { get; } = available;
+
+        public Guid? BatchUid { get; } = batchUid;
     }
 
     /// <summary>
