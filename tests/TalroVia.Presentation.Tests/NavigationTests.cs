@@ -936,4 +936,57 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>A storekeeper's loss or theft asks the second person, is posted with the approver named, and is refused in words when nobody approves.</summary>
+    [AvaloniaFact]
+    public async Task A_loss_or_theft_is_posted_once_a_second_person_approves_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid owner = host.Permissions.BeginActionAs().UserUid, floor = host.Locations.ListOf(host.BranchUid).First().Uid;
+            Guid soap = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Lifebuoy Soap 98g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(120m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+                [new(soap, TalroVia.Core.Quantities.Quantity.FromDecimal(9m, host.StockedProducts.Find(soap)!.Value.BaseUnit))]));
+            var keeper = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(), new NewUser { Username = "tariq", DisplayName = "Tariq Mehmood" }, "6152".AsMemory());
+            host.UserRoles.Assign(keeper.UserUid!.Value, ShippedRoles.StorekeeperUid);
+            host.Permissions.SignIn(keeper.UserUid.Value);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockAdjustments));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (AdjustmentsPageViewModel)((Control)window.Content).DataContext!;
+            var editor = page.BeginNew();
+            editor.Reason = editor.Reasons.First(choice => choice.Reason == TalroVia.Domain.Inventory.MovementReason.LossOrTheft);
+            (await editor.AddProductAsync(soap))!.QuantityText = "2";
+            foreach (bool approve in new[] { false, true })
+            {
+                Task<AdjustmentPostResult> posting = editor.PostAsync();
+                await StartTests.Until(() => page.Approvals.Gate.IsOpen || posting.IsCompleted, () => editor.Refusal);
+                var prompt = Assert.IsType<ApprovalPromptViewModel>(page.Approvals.Gate.Prompt);
+                if (approve)
+                {
+                    prompt.Continue();
+                    prompt.SelectedUser = prompt.Users.Single(user => user.Uid == owner);
+                    prompt.Password = "correct-horse-9";
+                    prompt.Approve();
+                }
+                else prompt.Cancel();
+                await StartTests.Until(() => posting.IsCompleted);
+                Assert.Equal(approve ? AdjustmentPostResult.Posted : AdjustmentPostResult.Refused, await posting);
+                if (!approve) Assert.Equal("A second person must approve this adjustment.", editor.Refusal);
+            }
+            Assert.Equal(7m, host.StockPositions.At(soap, floor, host.StockedProducts.Find(soap)!.Value.BaseUnit).TotalQuantity.ToDecimal());
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -215,8 +215,10 @@ public sealed class AdjustmentEditorViewModel : LocalisedViewModel
             var actor = services.Actors.BeginActionAs();
             var attempt = new NewAdjustment(place.Uid, why.Reason, note.Trim(), requests, ClientKey: clientKey);
             var outcome = await services.Create.InvokeAsync(actor, attempt, cancellationToken).ConfigureAwait(true);
-            // Above the signed-in limit the broker is asked once, and the same adjustment is written with the approver it named.
-            if (outcome.Verdict == GuardVerdict.ApprovalRequired)
+            // Above the signed-in limit, or for a reason that always needs a second person, the broker is asked once, and
+            // the same adjustment is written with the approver it named.
+            if (outcome.Verdict == GuardVerdict.ApprovalRequired
+                || outcome is { Verdict: GuardVerdict.Executed, Result.Verdict: AdjustmentVerdict.RefusedSecondPersonRequired })
             {
                 var products = string.Join(", ", Lines.Select(line => line.ProductName));
                 var approval = AdjustmentReasons.AlwaysNeedsSecondPerson(why.Reason)
