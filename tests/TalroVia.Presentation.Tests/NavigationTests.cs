@@ -937,6 +937,39 @@ public sealed class NavigationTests
         }
     }
 
+    /// <summary>A refurbished tablet's intake row offers no battery or cycles boxes: a tablet's type holds only its cover dates.</summary>
+    [AvaloniaFact]
+    public async Task A_refurbished_tablets_intake_row_offers_no_battery_boxes()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            StartTests.SignInOwner(host);
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Shop floor" });
+            Guid tablet = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Lenovo Tab M9 64GB",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(38000m, host.BaseCurrency), UnitCode = "piece",
+                SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Tablet })).Result.ProductUid;
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.ProductsDevices));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (SerialNumbersPageViewModel)((Control)window.Content).DataContext!;
+            page.BeginAdd(tablet);
+            await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+            var group = page.Add.AllGroups[0];
+            group.SelectedCondition = group.Conditions.First(choice => choice.Value == TalroVia.Domain.Inventory.DeviceCondition.Refurbished);
+            Assert.False(group.ShowsConditionFacts);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>A storekeeper's loss or theft asks the second person, is posted with the approver named, and is refused in words when nobody approves.</summary>
     [AvaloniaFact]
     public async Task A_loss_or_theft_is_posted_once_a_second_person_approves_it()

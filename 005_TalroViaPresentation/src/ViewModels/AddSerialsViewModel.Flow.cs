@@ -147,6 +147,8 @@ public sealed partial class AddSerialsViewModel
         row.SetResult(string.Empty);
         row.SetState(IsComplete(row) ? DeviceRowState.Unchecked : DeviceRowState.Incomplete,
             IsComplete(row) ? string.Empty : IncompleteText(row), StatusTone.Neutral, null);
+        // A complete line is checked again at once, so it can be ready without its serial retyped.
+        if (row.State == DeviceRowState.Unchecked) _ = JudgeAsync();
     }
 
     /// <summary>One listed row as the device the store takes in.</summary>

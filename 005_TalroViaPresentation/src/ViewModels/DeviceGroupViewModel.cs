@@ -350,7 +350,7 @@ public sealed partial class DeviceGroupViewModel : INotifyPropertyChanged
 
     public bool ShowsConditionFacts
         => selectedCondition.Value != DeviceCondition.NewSealed
-            && (spec.Asks(DeviceFactKey.CoverStarts) || spec.Asks(DeviceFactKey.CoverEnds));
+            && spec.Asks(DeviceFactKey.BatteryHealth);
 
     public bool ShowsPta
         => spec.Asks(DeviceFactKey.PtaApproved) && asksPta;
