@@ -1022,4 +1022,87 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>A storekeeper's open count, which has no way into the bulk-edit grid, shows no blank button for it.</summary>
+    [AvaloniaFact]
+    public async Task A_storekeepers_open_count_shows_no_blank_button()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Shan Biryani Masala 50g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(150m, host.BaseCurrency), UnitCode = "piece" });
+            var keeper = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(), new NewUser { Username = "nadeem", DisplayName = "Nadeem Abbas" }, "7243".AsMemory());
+            host.UserRoles.Assign(keeper.UserUid!.Value, ShippedRoles.StorekeeperUid);
+            host.Permissions.SignIn(keeper.UserUid.Value);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockCounts));
+            window.Content = shown.Last();
+            var page = (StockCountsPageViewModel)((Control)window.Content).DataContext!;
+            page.BeginNew();
+            page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)TalroVia.Application.Inventory.CountScopeKind.Full);
+            page.IncludeZeroStock = true;
+            await page.OpenAsync();
+            await StartTests.Until(() => page.Lines.Count == 1, () => page.NewRefusal);
+            window.UpdateLayout();
+            Assert.Contains(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, page.ImportLabel));
+            Assert.DoesNotContain(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, string.Empty));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>The counts list keeps its columns after coming back from a count: a fit while the list is hidden measures nothing true.</summary>
+    [AvaloniaFact]
+    public async Task The_counts_list_keeps_its_columns_after_coming_back_from_a_count()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "National Karahi Masala 100g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(170m, host.BaseCurrency), UnitCode = "piece" });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockCounts));
+            window.Content = shown.Last();
+            var page = (StockCountsPageViewModel)((Control)window.Content).DataContext!;
+            List<double> widths = [];
+            async Task SettleAsync()
+            {
+                for (int pass = 0; pass < 10; pass++)
+                {
+                    await Task.Delay(50);
+                    Dispatcher.UIThread.RunJobs();
+                    window.UpdateLayout();
+                }
+            }
+            for (int count = 0; count < 2; count++)
+            {
+                page.BeginNew();
+                page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)TalroVia.Application.Inventory.CountScopeKind.Full);
+                page.IncludeZeroStock = true;
+                await page.OpenAsync();
+                await SettleAsync();
+                page.Back();
+                await SettleAsync();
+                widths.Add(BrarivanTableRowPanel.GetColumnWidths(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<BrarivanTable>().First())!.Leading(0));
+            }
+            Assert.Equal(widths[0], widths[1]);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -792,6 +792,9 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     /// <summary>Bulk-edit link label, read by the host each time the sheet changes.</summary>
     public string EditInBulkLabel => BulkEdit.Label;
 
+    /// <summary>Whether the bulk-edit link is offered: only on a sheet, and only where a route to the grid is attached.</summary>
+    public bool CanEditInBulk => CanExport && BulkEdit.IsAttached;
+
     /// <summary>Opens this sheet in the editable cell grid and reports whether the grid took it.</summary>
     public bool EditInBulk()
     {

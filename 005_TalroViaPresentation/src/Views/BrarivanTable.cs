@@ -707,6 +707,14 @@ public partial class BrarivanTable : TemplatedControl
         if (!AutoFitColumns || BrarivanTableRowPanel.GetColumnWidths(this) is not { } current)
             return;
 
+        // A table hidden with its page measures nothing true, so the fit waits until it shows.
+        if (!IsEffectivelyVisible)
+        {
+            LayoutUpdated -= FitWhenShown;
+            LayoutUpdated += FitWhenShown;
+            return;
+        }
+
         if (MeasureNatural() is not { Length: > 0 } natural)
         {
             // There is nothing to measure yet, but the list is not empty. Try
@@ -749,6 +757,14 @@ public partial class BrarivanTable : TemplatedControl
 
         if (changed)
             BrarivanTableRowPanel.SetColumnWidths(this, new BrarivanTableColumnWidths(widths, last));
+    }
+
+    void FitWhenShown(object? sender, EventArgs e)
+    {
+        if (!IsEffectivelyVisible)
+            return;
+        LayoutUpdated -= FitWhenShown;
+        ScheduleFit();
     }
 
     /// <summary>
