@@ -897,4 +897,212 @@ public sealed class NavigationTests
         await StartTests.Until(() => model.Page.BarcodeRows.Count == 0, () => model.Page.Status);
         Assert.Empty(host.Barcodes.ForProduct(model.Page.ProductUid!.Value));
     });
+
+    /// <summary>A sent line past what its one batch holds, while the place holds enough of the product, is refused naming the batch.</summary>
+    [AvaloniaFact]
+    public async Task A_transfer_past_its_batch_is_refused_naming_the_batch()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid, room = Guid.NewGuid(), lot = Guid.NewGuid(), other = Guid.NewGuid();
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = room, BranchUid = host.BranchUid, Name = "Back storeroom" });
+            Guid syrup = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Calpol Syrup 60ml",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(180m, host.BaseCurrency), UnitCode = "piece", BatchTracked = true })).Result.ProductUid;
+            foreach (var (uid, number) in new[] { (lot, "CP-311"), (other, "CP-312") })
+                ((TalroVia.Application.Inventory.IBatchWriter)host.BatchRecords).Add(new TalroVia.Domain.Inventory.Batch(uid, syrup, number, null, null, null, null, null, null, TalroVia.Domain.Inventory.BatchState.Active));
+            var piece = host.StockedProducts.Find(syrup)!.Value.BaseUnit;
+            await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+                [new(syrup, TalroVia.Core.Quantities.Quantity.FromDecimal(4m, piece), lot), new(syrup, TalroVia.Core.Quantities.Quantity.FromDecimal(7m, piece), other)]));
+            var draft = await host.CreateTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewTransferDocument(floor, room,
+                TalroVia.Domain.Inventory.TransferOrigin.Source, null, null, [new TalroVia.Domain.Inventory.TransferLineRequest(syrup, TalroVia.Core.Quantities.Quantity.FromDecimal(6m, piece), lot)]));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockTransfers));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (TransfersPageViewModel)((Control)window.Content).DataContext!;
+            await StartTests.Until(() => page.IsListShowing);
+            Assert.True(page.OpenTransfer(draft.Result.TransferUid));
+            Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.RefusedStockShort, await page.Document!.DispatchAsync());
+            Assert.Equal("Batch CP-311 of Calpol Syrup 60ml holds only 4 piece at this place. Send less, or send the rest on a line from another batch.", page.Document.Refusal);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A refurbished tablet's intake row offers no battery or cycles boxes: a tablet's type holds only its cover dates.</summary>
+    [AvaloniaFact]
+    public async Task A_refurbished_tablets_intake_row_offers_no_battery_boxes()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            StartTests.SignInOwner(host);
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Shop floor" });
+            Guid tablet = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Lenovo Tab M9 64GB",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(38000m, host.BaseCurrency), UnitCode = "piece",
+                SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode, DeviceType = TalroVia.Core.Devices.DeviceType.Tablet })).Result.ProductUid;
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.ProductsDevices));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (SerialNumbersPageViewModel)((Control)window.Content).DataContext!;
+            page.BeginAdd(tablet);
+            await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+            var group = page.Add.AllGroups[0];
+            group.SelectedCondition = group.Conditions.First(choice => choice.Value == TalroVia.Domain.Inventory.DeviceCondition.Refurbished);
+            Assert.False(group.ShowsConditionFacts);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A storekeeper's loss or theft asks the second person, is posted with the approver named, and is refused in words when nobody approves.</summary>
+    [AvaloniaFact]
+    public async Task A_loss_or_theft_is_posted_once_a_second_person_approves_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid owner = host.Permissions.BeginActionAs().UserUid, floor = host.Locations.ListOf(host.BranchUid).First().Uid;
+            Guid soap = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Lifebuoy Soap 98g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(120m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+                [new(soap, TalroVia.Core.Quantities.Quantity.FromDecimal(9m, host.StockedProducts.Find(soap)!.Value.BaseUnit))]));
+            var keeper = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(), new NewUser { Username = "tariq", DisplayName = "Tariq Mehmood" }, "6152".AsMemory());
+            host.UserRoles.Assign(keeper.UserUid!.Value, ShippedRoles.StorekeeperUid);
+            host.Permissions.SignIn(keeper.UserUid.Value);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockAdjustments));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (AdjustmentsPageViewModel)((Control)window.Content).DataContext!;
+            var editor = page.BeginNew();
+            editor.Reason = editor.Reasons.First(choice => choice.Reason == TalroVia.Domain.Inventory.MovementReason.LossOrTheft);
+            (await editor.AddProductAsync(soap))!.QuantityText = "2";
+            foreach (bool approve in new[] { false, true })
+            {
+                Task<AdjustmentPostResult> posting = editor.PostAsync();
+                await StartTests.Until(() => page.Approvals.Gate.IsOpen || posting.IsCompleted, () => editor.Refusal);
+                var prompt = Assert.IsType<ApprovalPromptViewModel>(page.Approvals.Gate.Prompt);
+                if (approve)
+                {
+                    prompt.Continue();
+                    prompt.SelectedUser = prompt.Users.Single(user => user.Uid == owner);
+                    prompt.Password = "correct-horse-9";
+                    prompt.Approve();
+                }
+                else prompt.Cancel();
+                await StartTests.Until(() => posting.IsCompleted);
+                Assert.Equal(approve ? AdjustmentPostResult.Posted : AdjustmentPostResult.Refused, await posting);
+                if (!approve) Assert.Equal("A second person must approve this adjustment.", editor.Refusal);
+            }
+            Assert.Equal(7m, host.StockPositions.At(soap, floor, host.StockedProducts.Find(soap)!.Value.BaseUnit).TotalQuantity.ToDecimal());
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A storekeeper's open count, which has no way into the bulk-edit grid, shows no blank button for it.</summary>
+    [AvaloniaFact]
+    public async Task A_storekeepers_open_count_shows_no_blank_button()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Shan Biryani Masala 50g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(150m, host.BaseCurrency), UnitCode = "piece" });
+            var keeper = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(), new NewUser { Username = "nadeem", DisplayName = "Nadeem Abbas" }, "7243".AsMemory());
+            host.UserRoles.Assign(keeper.UserUid!.Value, ShippedRoles.StorekeeperUid);
+            host.Permissions.SignIn(keeper.UserUid.Value);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockCounts));
+            window.Content = shown.Last();
+            var page = (StockCountsPageViewModel)((Control)window.Content).DataContext!;
+            page.BeginNew();
+            page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)TalroVia.Application.Inventory.CountScopeKind.Full);
+            page.IncludeZeroStock = true;
+            await page.OpenAsync();
+            await StartTests.Until(() => page.Lines.Count == 1, () => page.NewRefusal);
+            window.UpdateLayout();
+            Assert.Contains(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, page.ImportLabel));
+            Assert.DoesNotContain(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, string.Empty));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>The counts list keeps its columns after coming back from a count: a fit while the list is hidden measures nothing true.</summary>
+    [AvaloniaFact]
+    public async Task The_counts_list_keeps_its_columns_after_coming_back_from_a_count()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "National Karahi Masala 100g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(170m, host.BaseCurrency), UnitCode = "piece" });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockCounts));
+            window.Content = shown.Last();
+            var page = (StockCountsPageViewModel)((Control)window.Content).DataContext!;
+            List<double> widths = [];
+            async Task SettleAsync()
+            {
+                for (int pass = 0; pass < 10; pass++)
+                {
+                    await Task.Delay(50);
+                    Dispatcher.UIThread.RunJobs();
+                    window.UpdateLayout();
+                }
+            }
+            for (int count = 0; count < 2; count++)
+            {
+                page.BeginNew();
+                page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)TalroVia.Application.Inventory.CountScopeKind.Full);
+                page.IncludeZeroStock = true;
+                await page.OpenAsync();
+                await SettleAsync();
+                page.Back();
+                await SettleAsync();
+                widths.Add(BrarivanTableRowPanel.GetColumnWidths(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<BrarivanTable>().First())!.Leading(0));
+            }
+            Assert.Equal(widths[0], widths[1]);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
