@@ -1441,4 +1441,37 @@ public sealed class ReportsSetupTests
         int retail = tab.Sheet!.Headings.Select(column => column.Heading).ToList().IndexOf("Value at selling price");
         Assert.Equal(720m, tab.Sheet.Totals!.Value.Values[retail].Number);
     }
+
+    [AvaloniaFact]
+    public async Task The_dashboard_s_product_pick_narrows_its_sales_figures_and_clearing_it_brings_them_back()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        ApplicationHost host = shop.Host;
+        TalroVia.Core.Monetary.Money Rs(decimal amount) => TalroVia.Core.Monetary.Money.FromDecimal(amount, host.BaseCurrency);
+        async Task<Guid> SellAsync(string name, decimal price, decimal quantity)
+        {
+            Guid product = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = name, UnitCode = "piece", Price = Rs(price), Type = TalroVia.Domain.Catalog.ProductType.NonStocked })).Result.ProductUid;
+            TalroVia.Domain.Sales.CartLineInput line = new() { Id = 1L, ProductUid = product, ProductName = name, UnitPrice = Rs(price), Quantity = TalroVia.Core.Quantities.Quantity.FromDecimal(quantity, host.StockedProducts.Find(product)!.Value.BaseUnit), Discount = TalroVia.Domain.Sales.ManualDiscount.None };
+            var cart = TalroVia.Domain.Sales.CartCalculator.Recalculate([line], host.BaseCurrency, default, TalroVia.Core.Monetary.RoundOffPolicy.None, TalroVia.Domain.Sales.ManualDiscount.None, default);
+            var payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            await host.SaleFinalisation.FinaliseAsync(new TalroVia.Application.Sales.SaleDraft
+            {
+                Lines = [new TalroVia.Application.Sales.SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value);
+            return product;
+        }
+        Guid rice = await SellAsync("Sella Rice 5kg", 150m, 3m);
+        await SellAsync("Green Tea 100g", 420m, 1m);
+        var board = Assert.IsType<DashboardViewModel>(shop.Open(NavigationDestination.ReportsDashboard).DataContext);
+        string Sales() => board.Headline.FirstOrDefault(card => card.Caption == "Sales" && card.HasValue).Value;
+        await StartTests.Until(() => Sales() == "2");
+        ProductPicker picker = shop.Page.GetVisualDescendants().OfType<ProductPicker>().Single();
+        picker.Choose(new TalroVia.Application.Catalog.ProductPick(rice, "Sella Rice 5kg", string.Empty, [], string.Empty, "piece", null, null, null, false, default));
+        await StartTests.Until(() => Sales() == "1", () => "Sales " + Sales());
+        picker.ClearSelection();
+        Assert.Null(board.SelectedProduct);
+        await StartTests.Until(() => Sales() == "2");
+    }
 }

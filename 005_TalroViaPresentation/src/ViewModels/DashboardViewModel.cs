@@ -143,6 +143,7 @@ public sealed partial class DashboardViewModel : LocalisedViewModel, IKeyboardSc
         Localiser = localiser;
         PageKeys = new PageKeys(localiser, "dashboard", TalroVia.Application.Sales.SalesCommand.DashboardArrange);
         Formatter = formatter;
+        ProductWords = new ProductPickerWords(localiser, formatter);
         this.currency = currency;
         this.navigate = navigate;
         // The words, the period choices and the empty cards are there before the first refresh.
