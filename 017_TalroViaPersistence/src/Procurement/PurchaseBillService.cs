@@ -343,7 +343,7 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
                     occurredAt,
                     dueAt,
                     operation.Key.Value,
-                    BillStockSource.Bill,
+                    BillStockSource.QuickPurchase,
                     calendar.DayOf(occurredAt),
                     request.ClientKey), instant, branchUid, deviceOrdinal));
                 writes.Add(PurchaseBillRows.Link(linkUid, billUid, receiptUid));
