@@ -387,6 +387,8 @@ public sealed class PurchasesTests
         shop.Window.UpdateLayout();
         // The line grid's template draws each line with its quantity box.
         Assert.Equal(2, page.GetVisualDescendants().OfType<TextBox>().Count(box => box.Classes.Contains("line-quantity")));
+        // Products are found in the entry row's box alone; the grid draws no second scan box.
+        Assert.False(page.GetVisualDescendants().OfType<ProductLineGrid>().Single().Scan?.IsEffectivelyVisible ?? false);
         foreach (PurchaseOrderLineViewModel line in editor.Lines.Cast<PurchaseOrderLineViewModel>())
         {
             line.Quantity.Text = "12";
@@ -454,6 +456,10 @@ public sealed class PurchasesTests
         await orders.PrintFromOrderAsync();
         var printed = System.Text.RegularExpressions.Regex.Match(shop.Said(), @"Saved (\S+\.pdf) in (.+?), and");
         Assert.True(File.Exists(Path.Combine(printed.Groups[2].Value, printed.Groups[1].Value)), shop.Said());
+        byte[] paper = File.ReadAllBytes(Path.Combine(printed.Groups[2].Value, printed.Groups[1].Value));
+        int start = paper.AsSpan().IndexOf("stream\n"u8) + 7, end = start + paper.AsSpan(start).IndexOf("\nendstream"u8);
+        using (var content = new System.IO.Compression.ZLibStream(new MemoryStream(paper[start..end]), System.IO.Compression.CompressionMode.Decompress))
+            Assert.Contains("(Page 1 of 1)", new StreamReader(content, System.Text.Encoding.Latin1).ReadToEnd());
 
         // Received against the order, the rice counted by its barcode.
         Assert.True(orders.ReceiveTheRest());
@@ -1098,6 +1104,8 @@ public sealed class PurchasesTests
         await StartTests.Until(() => returns.IsEditor && returns.Lines.Count == 1, () => "return: " + shop.Said());
         var back = returns.Lines.Single();
         Assert.StartsWith("6 of 7", back.Detail);
+        // The return goes back at the bill's cost, drawn as words: no cost box the return would not read.
+        Assert.DoesNotContain(shop.Current<PurchaseReturnsPageView>().GetVisualDescendants().OfType<TextBox>(), box => box.Classes.Contains("line-cost") && box.IsEffectivelyVisible);
         back.Quantity.Text = "7";
         await StartTests.Until(() => back.Problem.Length > 0, () => "no words: " + returns.EditorRefusal);
         Assert.Contains("6", back.Problem);
@@ -1426,5 +1434,62 @@ public sealed class PurchasesTests
         Dispatcher.UIThread.RunJobs();
         shop.Window.UpdateLayout();
         Assert.Contains(view.GetVisualDescendants().OfType<TextBlock>(), block => block.IsEffectivelyVisible && block.Text == "Leave without saving?");
+    }
+
+    [AvaloniaFact]
+    public async Task A_quick_purchase_shows_under_quick_purchases_and_counts_as_one_delivery()
+    {
+        using Shop shop = await OwingShopAsync();
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open<ReportFamilyPageView>(NavigationDestination.ReportsSuppliers).DataContext);
+        async Task<string> TileAsync(string report, string label)
+        {
+            family.Select(report);
+            ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+            await StartTests.Until(() => tab.IsReady, () => tab.State.ToString());
+            return tab.Tiles.Single(tile => tile.Label == label).Text;
+        }
+        Assert.Contains("4,250", await TileAsync("rpt-sup-001", "Quick purchases"));
+        Assert.Equal("1", await TileAsync("rpt-sup-005", "Deliveries"));
+    }
+
+    [AvaloniaFact]
+    public async Task A_used_bill_number_is_said_in_words_a_voided_one_is_not_and_the_void_reads_as_one_on_the_statement()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills");
+        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
+        await shop.BuyOnCreditAsync(supplier, oil);
+        var received = await shop.Host.Purchasing.Receive.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new ReceiveGoods(
+            Guid.NewGuid(), supplier, null, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, null, "DN-502", null,
+            [new TalroVia.Domain.Procurement.GoodsReceiptLine(oil, TalroVia.Core.Quantities.Quantity.FromDecimal(4m, shop.Host.StockedProducts.Find(oil)!.Value.BaseUnit), Money.FromDecimal(425m, shop.Host.BaseCurrency))]));
+        var view = shop.Open<PurchaseBillsPageView>(NavigationDestination.PurchasesBills);
+        var bills = Assert.IsType<PurchaseBillsPageViewModel>(view.DataContext);
+        await bills.EnterForReceiptAsync(received.Result.ReceiptUid);
+        await StartTests.Until(() => bills.IsEnter && bills.EnterLines.Count == 1, () => "enter: " + shop.Said());
+        bills.TheirNumber = "kom-4410";
+        shop.Window.UpdateLayout();
+        InlineNotice notice = view.GetVisualDescendants().OfType<InlineNotice>().Single(shown => shown.Name == "EnterDuplicate");
+        Assert.True(notice.IsEffectivelyVisible);
+        Assert.Equal("A bill with this number from this supplier is already entered.", notice.Text);
+
+        // The quick purchase's bill voided, its number no longer stands.
+        bills.TheirNumber = "KOM-4411";
+        Assert.True(await bills.SaveAsync(), bills.EnterRefusal);
+        await bills.BackToListAsync();
+        await StartTests.Until(() => bills.Rows.Count == 2, () => "bills: " + shop.Said());
+        await bills.OpenAsync(bills.Rows.Single(row => row.Total.Contains("4,250")));
+        bills.BeginVoid();
+        Assert.True(await bills.VoidAsync(bills.VoidReasons[0]), bills.VoidRefusal);
+        Assert.Equal(string.Empty, shop.Host.Suppliers.EarlierBillWith(supplier, "KOM-4410"));
+
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open<ReportFamilyPageView>(NavigationDestination.ReportsSuppliers).DataContext);
+        family.Select("rpt-sup-004");
+        ReportPageViewModel statement = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => !statement.IsLoading && statement.FiltersPanel.Groups.Count > 0, () => statement.State.ToString());
+        statement.OpenFilters();
+        statement.FiltersPanel.Groups.SelectMany(group => group.Filters).Single(spec => spec.Key == "subject").Choose(new ReportFilterOption(supplier.ToString(), "Karachi Oil Mills"));
+        statement.FiltersPanel.Apply();
+        await StartTests.Until(() => statement.IsReady, () => statement.State.ToString());
+        Assert.Contains(statement.Sheet!.Body, row => row.Values[1].Text == "Bill voided");
     }
 }

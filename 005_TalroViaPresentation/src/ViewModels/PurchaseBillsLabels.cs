@@ -49,6 +49,7 @@ public sealed class PurchaseBillsLabels(ILocaliser localiser)
     public string ToPay => localiser.Text(PurchaseBillsStringKeys.ToPayButton);
     public string Enter => localiser.Text(PurchaseBillsStringKeys.EnterButton);
     public string OpenEarlier => localiser.Text(PurchaseBillsStringKeys.DuplicateOpen);
+    public string EnterDuplicate => localiser.Text(PurchaseBillsStringKeys.EnterDuplicate);
     public string BackToBills => localiser.Text(PurchaseBillsStringKeys.BackBills);
     public string WaitingTitle => localiser.Text(PurchaseBillsStringKeys.WaitingTitle);
     public string WaitingNote => localiser.Text(PurchaseBillsStringKeys.WaitingNote);

@@ -33,7 +33,7 @@ public interface ISupplierStore
 
     /// <summary>
     /// The already-keyed bill number the supplier has on this same (normalised) figure, or the
-    /// pure-empty string when this computer holds no bill of theirs under it. Archived suppliers are
+    /// pure-empty string when this computer holds no standing (unvoided) bill of theirs under it. Archived suppliers are
     /// included — a bill on file is a bill on file, so keying the number again still has to say so.
     /// Reached by uid alone (§56.6.7): one supplier's number means nothing to another.
     /// </summary>

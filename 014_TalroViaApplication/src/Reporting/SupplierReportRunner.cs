@@ -680,7 +680,7 @@ public sealed partial class SupplierReportRunner : IReportRunner
         LedgerEntryType.CreditSale => "reports.suppliers.entry.bill",
         LedgerEntryType.PaymentReceived => "reports.suppliers.entry.payment",
         LedgerEntryType.Return => "reports.suppliers.entry.return",
-        LedgerEntryType.ManualAdjustment when line.Reduced.ScaledUnits > 0 => "reports.suppliers.entry.voided-bill",
+        LedgerEntryType.ManualAdjustment or LedgerEntryType.DebitNote when line.Reduced.ScaledUnits > 0 => "reports.suppliers.entry.voided-bill",
         LedgerEntryType.ManualAdjustment when line.Billed.ScaledUnits > 0 => "reports.suppliers.entry.voided-payment",
         _ => "reports.suppliers.entry.other",
     };

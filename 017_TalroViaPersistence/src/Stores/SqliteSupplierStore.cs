@@ -161,7 +161,7 @@ public sealed class SqliteSupplierStore : ISupplierStore
         }
 
         return writer.Read(connection => CatalogRead.Many(connection,
-            "SELECT supplier_bill_number FROM purchase_bill WHERE supplier_uid = ?1 AND coalesce(supplier_bill_number, '') <> '' ORDER BY occurred_at_utc, uid;",
+            "SELECT supplier_bill_number FROM purchase_bill WHERE supplier_uid = ?1 AND coalesce(supplier_bill_number, '') <> '' AND NOT EXISTS (SELECT 1 FROM purchase_bill_void v WHERE v.bill_uid = purchase_bill.uid) ORDER BY occurred_at_utc, uid;",
             statement => SecurityRowStamp.BindUid(statement, 1, supplierUid),
             statement => sqlite3_column_text(statement, 0).utf8_to_string())
             .FirstOrDefault(number => Normalised(number) == wanted) ?? string.Empty);
