@@ -217,4 +217,145 @@ public sealed class CashManagementTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>The till, a credit sale past a "Warn and allow" limit: the payment says so on Confirm, and the next Confirm sells.</summary>
+    [AvaloniaFact]
+    public async Task A_credit_sale_over_a_warning_limit_is_warned_of_and_goes_through_on_the_next_confirm()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (uid, creditMethod) = await FarahOnCreditAsync(host, TalroVia.Domain.Customers.CreditBreachPolicy.WarnOnly);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            var (till, payment) = await CreditPaymentAsync(shown, shell, window, creditMethod);
+            await payment.ConfirmAsync(CancellationToken.None);
+            Assert.Equal("This is over the customer's credit limit of Rs. 3,000.00. Confirm again to sell on credit anyway.", payment.Refusal);
+            Assert.False(till.IsCompletionOpen);
+            await payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => till.IsCompletionOpen, () => payment.Refusal);
+            Assert.Equal(Money.FromDecimal(4350m, host.BaseCurrency), host.CustomerLedger.BalanceOf(uid, TalroVia.Domain.Customers.PartyKind.Customer).Amount);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>The till, a cashier whose shipped role may not sell on credit: the payment refuses the credit in words.</summary>
+    [AvaloniaFact]
+    public async Task A_cashier_whose_role_may_not_sell_on_credit_is_refused_the_credit_in_words()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (uid, creditMethod) = await FarahOnCreditAsync(host, TalroVia.Domain.Customers.CreditBreachPolicy.Block);
+        var cashier = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+            new NewUser { Username = "usman", DisplayName = "Usman Ghani" }, "7264".AsMemory());
+        host.UserRoles.Assign(cashier.UserUid!.Value, ShippedRoles.CashierUid);
+        host.Permissions.SignIn(cashier.UserUid.Value);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            var (till, payment) = await CreditPaymentAsync(shown, shell, window, creditMethod);
+            await payment.ConfirmAsync(CancellationToken.None);
+            Assert.Equal("You are not allowed to sell on credit.", payment.Refusal);
+            Assert.Equal(Money.FromDecimal(2500m, host.BaseCurrency), host.CustomerLedger.BalanceOf(uid, TalroVia.Domain.Customers.PartyKind.Customer).Amount);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Money, Cash: the cash a void pays back out of the drawer is listed in the shop's words.</summary>
+    [AvaloniaFact]
+    public async Task The_cash_a_void_pays_out_is_listed_as_a_voided_sale()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        await FarahOnCreditAsync(host, TalroVia.Domain.Customers.CreditBreachPolicy.Block);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            shell.NavigateTo(NavigationDestination.Sales);
+            var till = Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+            till.EntryText = "8964000123457";
+            till.Submit();
+            await StartTests.Until(() => till.Lines.Count == 1);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => till.Payment is not null);
+            Guid sale = Guid.Empty;
+            till.Payment!.Settled += (_, settled) => sale = settled.Outcome.Completion!.Value.Finalisation.DocumentUid;
+            till.Payment.ApplyEntered();
+            await till.Payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => sale != Guid.Empty);
+
+            // Taken with no till open, the void pays the cash out of the till opened since.
+            shell.NavigateTo(NavigationDestination.CashManagement);
+            CashManagementViewModel cash = (CashManagementViewModel)shown.Last().DataContext!;
+            cash.FloatAmount = "2000";
+            Assert.Equal(RegisterSessionVerdict.Applied, await cash.OpenAsync());
+            await host.Returns.Void.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Sales.SaleVoid(sale, "Wrong pack", null), TestContext.Current.CancellationToken);
+            await cash.ReloadMovementsAsync();
+            Assert.Equal("Voided sale", Assert.Single(cash.Movements).Reason);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Credit on, a Rs. 1,850 product, and Farah Naz owing Rs. 2,500 under a Rs. 3,000 limit kept by <paramref name="policy"/>.</summary>
+    private static async Task<(Guid Customer, PaymentMethod Credit)> FarahOnCreditAsync(ApplicationHost host, TalroVia.Domain.Customers.CreditBreachPolicy policy)
+    {
+        var actor = host.Permissions.BeginActionAs();
+        PaymentMethod creditMethod = host.PaymentMethods.List().Single(method => method.BehaviourClass == PaymentBehaviourClass.Credit);
+        await host.ConfigurePaymentMethod.InvokeAsync(actor, creditMethod with { IsEnabled = true });
+        await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "Tapal Danedar 950g", Price = Money.FromDecimal(1850m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+        });
+        Guid uid = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Farah Naz", Phone = "03001234567" })).Result.Uid;
+        await host.Khata.SetOpeningBalance.InvokeAsync(actor, new TalroVia.Application.Customers.OpeningBalanceEntry(
+            uid, Money.FromDecimal(2500m, host.BaseCurrency), true, host.Clock.Effective.AddDays(-2), string.Empty));
+        await host.CustomerCredit.SetTerms.InvokeAsync(actor, new TalroVia.Application.Customers.CreditTermsEdit(
+            uid, Money.FromDecimal(3000m, host.BaseCurrency), 30, policy, false));
+        return (uid, creditMethod);
+    }
+
+    /// <summary>The till with the product sold to Farah Naz and the payment open with the whole bill on credit.</summary>
+    private static async Task<(SalesViewModel Till, PaymentViewModel Payment)> CreditPaymentAsync(List<Control> shown, ShellViewModel shell, Window window, PaymentMethod creditMethod)
+    {
+        // The shell stands on the till from the start, so the till is opened from another page.
+        shell.NavigateTo(NavigationDestination.CustomerList);
+        shell.NavigateTo(NavigationDestination.Sales);
+        window.Content = shown.Last();
+        var till = Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+        till.EntryText = "8964000123457";
+        till.Submit();
+        await StartTests.Until(() => till.Lines.Count == 1);
+        till.RequestCommand(TalroVia.Application.Sales.SalesCommand.SelectCustomer);
+        await StartTests.Until(() => till.IsCustomerPickerOpen);
+        till.CustomerSearchTerm = "Farah";
+        till.ChooseCustomer(Assert.Single(till.CustomerMatches));
+        till.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+        await StartTests.Until(() => till.Payment is not null);
+        PaymentViewModel payment = till.Payment!;
+        payment.SelectMethod(creditMethod.Uid);
+        payment.ApplyEntered();
+        return (till, payment);
+    }
 }

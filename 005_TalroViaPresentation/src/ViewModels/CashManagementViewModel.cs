@@ -803,7 +803,8 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
         {
             Movements.Add(new CashMovementRowViewModel(movement.Uid,
                 Formatter.TimeOf(movement.OccurredAtUtc),
-                movement.Reason,
+                // A void's cash is stored under the reason "sale void", which reads in the shop's words.
+                movement.Reason == "sale void" ? Localiser.Text(MoneyAccountsPageStringKeys.SourceSaleVoid) : movement.Reason,
                 movement.Direction == CashDirection.In ? Format(movement.Amount) : string.Empty,
                 movement.Direction == CashDirection.Out ? Format(movement.Amount) : string.Empty));
         }

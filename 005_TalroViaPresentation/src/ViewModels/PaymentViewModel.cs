@@ -27,6 +27,7 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     private bool busy;
     private bool settled;
     private bool cancelled;
+    private Money? creditWarned;
 
     /// <param name="localiser">The interface language.</param>
     /// <param name="formatter">How figures are written.</param>
@@ -459,7 +460,25 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     {
         var onCredit = Session.Method.BehaviourClass == PaymentBehaviourClass.Credit ? current.Settled : Money.Zero(Session.Totals.Currency);
         if (Credit is not { Evaluate: { } evaluate } credit || (onCredit.IsZero && Session.CreditTendered.IsZero)) return true;
+        // A person whose role may not sell on credit is refused; the limit's approval would ask the same permission of them.
+        if (!credit.IsPermitted)
+        {
+            Refusal = Localiser.Text(PaymentStringKeys.BlockedCreditNotPermitted);
+            Refresh();
+            return false;
+        }
+
         var verdict = evaluate(onCredit);
+        // "Warn and allow" says so on the first Confirm; the next Confirm of the same credit goes through.
+        if (verdict.Decision == CreditDecision.Warn && creditWarned != Session.CreditTendered + onCredit)
+        {
+            creditWarned = Session.CreditTendered + onCredit;
+            Refusal = Localiser.Text(PaymentStringKeys.CreditOverLimitConfirm,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["limit"] = Formatter.Amount(verdict.Limit) });
+            Refresh();
+            return false;
+        }
+
         if (verdict.Permits) return true;
         if (verdict.Decision == CreditDecision.RequireApproval && credit.ApproveCredit is { } approve
             && await approve(Session.CreditTendered + onCredit, verdict, null, cancellationToken).ConfigureAwait(true) is not null) return true;
