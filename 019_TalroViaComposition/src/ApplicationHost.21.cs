@@ -477,7 +477,14 @@ public sealed partial class ApplicationHost : IDisposable
             BusinessCalendar(),
             NumberingAdministration,
             () => Permissions.BeginActionAs(),
-            numberingFormatter);
+            numberingFormatter)
+        {
+            // The audit row of the last applied "next number" save reads "next=85".
+            NextNumberSet = uid => new Persistence.Audit.AuditQueryStore(auditReader).Query(new Persistence.Audit.AuditQuery
+            {
+                EntityType = TalroVia.Core.Auditing.AuditEntityType.NumberingSeries, EntityUid = uid, ReasonPrefix = TalroVia.Application.Numbering.SaveNextNumberOperation.AuditReason, Limit = 1,
+            }) is [var last, ..] && long.TryParse(System.Text.Encoding.UTF8.GetString(last.AfterValue).Split('=')[^1], out long next) ? next : null,
+        };
         NumberingPageViewModel page = new(
             InterfaceLanguages,
             SetupNavigation,

@@ -574,4 +574,53 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    /// <summary>Settings, Numbering: a sales invoice series whose next number was set has given none yet, until a sale takes one.</summary>
+    [AvaloniaFact]
+    public async Task A_series_whose_next_number_was_set_reads_none_yet_as_last_given()
+    {
+        var (window, shell, _, _, close) = await CustomersInWindowAsync();
+        try
+        {
+            var numbering = (NumberingPageViewModel)ShownPage(shell, window, Navigation.NavigationDestination.SetupNumbering).DataContext!;
+            NumberingSeriesRowViewModel? Invoice() => numbering.Series.SingleOrDefault(row => row.Definition.DocumentType == TalroVia.Core.Numbering.NumberedDocumentType.SalesInvoice);
+            await StartTests.Until(() => Invoice() is not null);
+            numbering.Select(Invoice()!.SeriesUid);
+            numbering.NextNumberText = "340";
+            Assert.True(await numbering.SaveAsync());
+            await StartTests.Until(() => Invoice()!.NextNumber.Contains("000340", StringComparison.Ordinal), () => Invoice()!.NextNumber);
+            Assert.Equal("None yet", Invoice()!.LastGiven);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>Settings, Point of sale, More: Escape closes an empty Add a location form, and asks first over a typed name.</summary>
+    [AvaloniaFact]
+    public async Task Escape_closes_an_empty_add_a_location_form_and_asks_first_over_a_typed_name()
+    {
+        var (window, shell, _, _, close) = await CustomersInWindowAsync();
+        try
+        {
+            var page = (Views.PointOfSalePageView)ShownPage(shell, window, Navigation.NavigationDestination.SetupPointOfSale);
+            ((Setup.PointOfSalePageViewModel)page.DataContext!).SelectTab("more");
+            var view = Assert.IsType<Views.LocationSettingsView>(page.HostedContent("more"));
+            var locations = (LocationSettingsViewModel)view.DataContext!;
+            locations.BeginAdd();
+            window.UpdateLayout();
+            Shown<Avalonia.Controls.TextBox>(view).First().Focus();
+            Press(window, Avalonia.Input.Key.Escape, Avalonia.Input.PhysicalKey.Escape, control: false);
+            Assert.False(locations.IsFormOpen, "Escape left the empty form open");
+            locations.BeginAdd();
+            locations.Name = "Back godown";
+            Press(window, Avalonia.Input.Key.Escape, Avalonia.Input.PhysicalKey.Escape, control: false);
+            Assert.True(locations.IsFormOpen && locations.LeaveQuestion.IsOpen, "Escape over a typed name did not ask first");
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using TalroVia.Core.Editions;
 using TalroVia.Presentation.ViewModels;
@@ -20,6 +21,21 @@ public sealed partial class LocationSettingsView : UserControl
         ArgumentNullException.ThrowIfNull(viewModel);
         InitializeComponent();
         DataContext = viewModel;
+        // The page keeps the keyboard once a form or question it hid had it, so the next Escape still reaches it.
+        Focusable = true;
+    }
+
+    /// <summary>Escape closes the open form or question, one at a time; a form with something typed asks first.</summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && DataContext is LocationSettingsViewModel { IsAnyDialogOpen: true } viewModel)
+        {
+            e.Handled = true;
+            viewModel.RequestClose();
+            Focus();
+        }
+
+        base.OnKeyDown(e);
     }
 
     /// <summary>
