@@ -218,9 +218,9 @@ public sealed class CashManagementTests
         }
     }
 
-    /// <summary>The till, a credit sale past a "Warn and allow" limit: the payment says so on Confirm, and the next Confirm sells.</summary>
+    /// <summary>The till, a credit sale past a "Warn and allow" limit: the payment says so, and Confirm still sells.</summary>
     [AvaloniaFact]
-    public async Task A_credit_sale_over_a_warning_limit_is_warned_of_and_goes_through_on_the_next_confirm()
+    public async Task A_credit_sale_over_a_warning_limit_is_warned_of_and_goes_through()
     {
         var (folder, launch, host) = await StartTests.LaunchAsync();
         host.Prepare();
@@ -230,9 +230,7 @@ public sealed class CashManagementTests
         try
         {
             var (till, payment) = await CreditPaymentAsync(shown, shell, window, creditMethod);
-            await payment.ConfirmAsync(CancellationToken.None);
-            Assert.Equal("This is over the customer's credit limit of Rs. 3,000.00. Confirm again to sell on credit anyway.", payment.Refusal);
-            Assert.False(till.IsCompletionOpen);
+            Assert.Equal("This is over the customer's credit limit.", payment.Refusal);
             await payment.ConfirmAsync(CancellationToken.None);
             await StartTests.Until(() => till.IsCompletionOpen, () => payment.Refusal);
             Assert.Equal(Money.FromDecimal(4350m, host.BaseCurrency), host.CustomerLedger.BalanceOf(uid, TalroVia.Domain.Customers.PartyKind.Customer).Amount);

@@ -366,9 +366,6 @@ public static class PaymentStringKeys
     public static readonly ResourceKey CreditOverLimitWarning
         = ResourceKey.For("payment.credit.over-limit-warning");
 
-    /// <summary>The warning a "Warn and allow" limit gives before the credit goes through on the next Confirm.</summary>
-    public static readonly ResourceKey CreditOverLimitConfirm = ResourceKey.For("payment.credit.over-limit-confirm");
-
     /// <summary>The approval's missing-reason block.</summary>
     public static readonly ResourceKey BlockedApprovalReasonRequired
         = ResourceKey.For("payment.blocked.approval-reason-required");

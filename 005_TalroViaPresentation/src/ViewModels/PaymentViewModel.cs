@@ -27,7 +27,6 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     private bool busy;
     private bool settled;
     private bool cancelled;
-    private Money? creditWarned;
 
     /// <param name="localiser">The interface language.</param>
     /// <param name="formatter">How figures are written.</param>
@@ -203,9 +202,12 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public string TenderedText { get; private set; } = string.Empty;
     public string RemainingText { get; private set; } = string.Empty;
     public string ChangeText { get; private set; } = string.Empty;
-    /// <summary>Why the last step was refused, else why Confirm is off while something is still due.</summary>
-    public string Refusal { get => field.Length > 0 ? field : ConfirmBlocked; private set; } = string.Empty;
+    /// <summary>Why the last step was refused, else why Confirm is off while something is still due, else the credit limit's warning.</summary>
+    public string Refusal { get => field.Length > 0 ? field : ConfirmBlocked.Length > 0 ? ConfirmBlocked : CreditWarning; private set; } = string.Empty;
     public bool HasRefusal => Refusal.Length > 0;
+
+    // "Warn and allow": while the amount on credit runs over the customer's limit the payment says so, and Confirm still sells.
+    private string CreditWarning { get; set; } = string.Empty;
 
     // Only once something is taken: the amount the screen opens with is taken by Enter.
     private string ConfirmBlocked => IsFrozen || busy || IsPayingOut || CanConfirm || current.RemainingDue.ScaledUnits <= 0
@@ -469,16 +471,6 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
         }
 
         var verdict = evaluate(onCredit);
-        // "Warn and allow" says so on the first Confirm; the next Confirm of the same credit goes through.
-        if (verdict.Decision == CreditDecision.Warn && creditWarned != Session.CreditTendered + onCredit)
-        {
-            creditWarned = Session.CreditTendered + onCredit;
-            Refusal = Localiser.Text(PaymentStringKeys.CreditOverLimitConfirm,
-                new Dictionary<string, string>(StringComparer.Ordinal) { ["limit"] = Formatter.Amount(verdict.Limit) });
-            Refresh();
-            return false;
-        }
-
         if (verdict.Permits) return true;
         if (verdict.Decision == CreditDecision.RequireApproval && credit.ApproveCredit is { } approve
             && await approve(Session.CreditTendered + onCredit, verdict, null, cancellationToken).ConfigureAwait(true) is not null) return true;
@@ -698,6 +690,9 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
             + (current.Verdict == TenderVerdict.OverTenderRefused ? current.Settled : current.Tendered));
         RemainingText = Formatter.Amount(Session.ExceedsCeiling ? Session.Outstanding : current.RemainingDue);
         ChangeText = Formatter.Amount(ChangeDue);
+        CreditWarning = Session.Method.BehaviourClass == PaymentBehaviourClass.Credit && !current.Settled.IsZero
+            && Credit is { IsPermitted: true, Evaluate: { } evaluate } && evaluate(current.Settled).Decision == CreditDecision.Warn
+            ? Localiser.Text(PaymentStringKeys.CreditOverLimitWarning) : string.Empty;
         TenderLines = Session.SettledLines
             .Select(line => new PaymentTenderRow(line.LineNo, IconFor(line.MethodClass), line.MethodName, Formatter.Amount(line.Amount),
                 !IsFrozen && TradeInPanel is not null && Session.IsTradeInLine(line.LineNo), !Session.IsLocked(line.LineNo),
