@@ -202,9 +202,12 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     public string TenderedText { get; private set; } = string.Empty;
     public string RemainingText { get; private set; } = string.Empty;
     public string ChangeText { get; private set; } = string.Empty;
-    /// <summary>Why the last step was refused, else why Confirm is off while something is still due.</summary>
-    public string Refusal { get => field.Length > 0 ? field : ConfirmBlocked; private set; } = string.Empty;
+    /// <summary>Why the last step was refused, else why Confirm is off while something is still due, else the credit limit's warning.</summary>
+    public string Refusal { get => field.Length > 0 ? field : ConfirmBlocked.Length > 0 ? ConfirmBlocked : CreditWarning; private set; } = string.Empty;
     public bool HasRefusal => Refusal.Length > 0;
+
+    // "Warn and allow": while the amount on credit runs over the customer's limit the payment says so, and Confirm still sells.
+    private string CreditWarning { get; set; } = string.Empty;
 
     // Only once something is taken: the amount the screen opens with is taken by Enter.
     private string ConfirmBlocked => IsFrozen || busy || IsPayingOut || CanConfirm || current.RemainingDue.ScaledUnits <= 0
@@ -459,6 +462,14 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     {
         var onCredit = Session.Method.BehaviourClass == PaymentBehaviourClass.Credit ? current.Settled : Money.Zero(Session.Totals.Currency);
         if (Credit is not { Evaluate: { } evaluate } credit || (onCredit.IsZero && Session.CreditTendered.IsZero)) return true;
+        // A person whose role may not sell on credit is refused; the limit's approval would ask the same permission of them.
+        if (!credit.IsPermitted)
+        {
+            Refusal = Localiser.Text(PaymentStringKeys.BlockedCreditNotPermitted);
+            Refresh();
+            return false;
+        }
+
         var verdict = evaluate(onCredit);
         if (verdict.Permits) return true;
         if (verdict.Decision == CreditDecision.RequireApproval && credit.ApproveCredit is { } approve
@@ -679,6 +690,9 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
             + (current.Verdict == TenderVerdict.OverTenderRefused ? current.Settled : current.Tendered));
         RemainingText = Formatter.Amount(Session.ExceedsCeiling ? Session.Outstanding : current.RemainingDue);
         ChangeText = Formatter.Amount(ChangeDue);
+        CreditWarning = Session.Method.BehaviourClass == PaymentBehaviourClass.Credit && !current.Settled.IsZero
+            && Credit is { IsPermitted: true, Evaluate: { } evaluate } && evaluate(current.Settled).Decision == CreditDecision.Warn
+            ? Localiser.Text(PaymentStringKeys.CreditOverLimitWarning) : string.Empty;
         TenderLines = Session.SettledLines
             .Select(line => new PaymentTenderRow(line.LineNo, IconFor(line.MethodClass), line.MethodName, Formatter.Amount(line.Amount),
                 !IsFrozen && TradeInPanel is not null && Session.IsTradeInLine(line.LineNo), !Session.IsLocked(line.LineNo),
