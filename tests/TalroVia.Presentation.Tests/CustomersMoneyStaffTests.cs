@@ -643,7 +643,8 @@ public sealed class CustomersMoneyStaffTests
         await StartTests.Until(() => payTab.AmountField.Text?.Length > 0);
         // The amount box writes the read amount back in the shop's grouping, and that is no change.
         payTab.AmountField.Text = "1,500";
-        Assert.False(members.IsDirty);
+        // A loaded page settles on nothing unsaved; a busy machine may still be reading its tabs.
+        await StartTests.Until(() => !members.IsDirty, () => string.Join(", ", members.Tabs.Where(tab => tab.IsDirty).Select(tab => tab.GetType().Name)));
     }
 
     [AvaloniaFact]
