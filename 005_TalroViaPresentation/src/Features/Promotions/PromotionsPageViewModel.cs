@@ -1275,7 +1275,7 @@ public sealed partial class PromotionsPageViewModel
                 // Notifications are skipped once disposed.
                 Notify(nameof(IsBusy));
                 Notify(nameof(CanActivate));
-                // The saved campaign's page opened while the save still held Edit and Stop back.
+                // The saved campaign's page opens while the save runs, so Edit and Stop are announced as it ends.
                 Notify(nameof(CanEdit));
                 Notify(nameof(CanStop));
             }
