@@ -479,11 +479,25 @@ public sealed partial class ApplicationHost : IDisposable
             () => Permissions.BeginActionAs(),
             numberingFormatter)
         {
-            // The audit row of the last applied "next number" save reads "next=85".
-            NextNumberSet = uid => new Persistence.Audit.AuditQueryStore(auditReader).Query(new Persistence.Audit.AuditQuery
+            // The audit rows of the applied "next number" saves read "next=322" before and "next=400" after, newest
+            // first. A save made while the counter stood where the save before it put it reaches back to that one's before.
+            NextNumberSet = uid =>
             {
-                EntityType = TalroVia.Core.Auditing.AuditEntityType.NumberingSeries, EntityUid = uid, ReasonPrefix = TalroVia.Application.Numbering.SaveNextNumberOperation.AuditReason, Limit = 1,
-            }) is [var last, ..] && long.TryParse(System.Text.Encoding.UTF8.GetString(last.AfterValue).Split('=')[^1], out long next) ? next : null,
+                static long Next(byte[] value) => long.Parse(System.Text.Encoding.UTF8.GetString(value).Split('=')[^1], System.Globalization.CultureInfo.InvariantCulture);
+                var saves = new Persistence.Audit.AuditQueryStore(auditReader).Query(new Persistence.Audit.AuditQuery
+                {
+                    EntityType = TalroVia.Core.Auditing.AuditEntityType.NumberingSeries, EntityUid = uid, ReasonPrefix = TalroVia.Application.Numbering.SaveNextNumberOperation.AuditReason,
+                });
+                if (saves.Count == 0) return null;
+                long givenNext = Next(saves[0].BeforeValue);
+                foreach (var earlier in saves.Skip(1))
+                {
+                    if (Next(earlier.AfterValue) != givenNext) break;
+                    givenNext = Next(earlier.BeforeValue);
+                }
+
+                return (Next(saves[0].AfterValue), givenNext);
+            },
         };
         NumberingPageViewModel page = new(
             InterfaceLanguages,

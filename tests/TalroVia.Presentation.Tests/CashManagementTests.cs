@@ -356,4 +356,133 @@ public sealed class CashManagementTests
         payment.ApplyEntered();
         return (till, payment);
     }
+
+    /// <summary>Money, Accounts: Move money under Cash in hand below zero opens Money, Transfers.</summary>
+    [AvaloniaFact]
+    public async Task Move_money_under_an_account_below_zero_opens_the_transfers()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            // The float is not in the books, so cash taken out of it leaves Cash in hand below zero.
+            shell.NavigateTo(NavigationDestination.CashManagement);
+            CashManagementViewModel cash = (CashManagementViewModel)shown.Last().DataContext!;
+            cash.FloatAmount = "1000";
+            Assert.Equal(RegisterSessionVerdict.Applied, await cash.OpenAsync());
+            cash.MovementAmount = "250";
+            cash.MovementReason = cash.OutReasons[0];
+            Assert.Equal(CashMovementVerdict.Recorded, await cash.PayOutAsync());
+            shell.NavigateTo(NavigationDestination.MoneyAccounts);
+            MoneyAccountsPage page = Assert.IsType<MoneyAccountsPage>(shown.Last());
+            MoneyAccountsPageViewModel accounts = (MoneyAccountsPageViewModel)page.DataContext!;
+            window.Content = page;
+            await StartTests.Until(() => accounts.HasNegativeAccounts);
+            window.UpdateLayout();
+            Button move = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(page).OfType<Button>().Single(button => Equals(button.Content, accounts.PutMoneyInWord));
+            Avalonia.Point middle = Avalonia.VisualExtensions.TranslatePoint(move, new Avalonia.Point(move.Bounds.Width / 2, move.Bounds.Height / 2), window)!.Value;
+            Avalonia.Headless.HeadlessWindowExtensions.MouseDown(window, middle, Avalonia.Input.MouseButton.Left);
+            Avalonia.Headless.HeadlessWindowExtensions.MouseUp(window, middle, Avalonia.Input.MouseButton.Left);
+            await StartTests.Until(() => shown.Last() is MoneyTransfersPageView, () => shown.Last().GetType().Name);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Money, Transfers: the reasons offered for voiding a transfer read as their titles.</summary>
+    [AvaloniaFact]
+    public async Task A_transfers_void_reasons_read_as_their_titles()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(NavigationDestination.CashManagement);
+            CashManagementViewModel cash = (CashManagementViewModel)shown.Last().DataContext!;
+            cash.FloatAmount = "1000";
+            Assert.Equal(RegisterSessionVerdict.Applied, await cash.OpenAsync());
+            cash.MovementAmount = "900";
+            cash.MovementReason = cash.InReasons[0];
+            Assert.Equal(CashMovementVerdict.Recorded, await cash.PayInAsync());
+            shell.NavigateTo(NavigationDestination.MoneyTransfers);
+            MoneyTransfersPageView view = Assert.IsType<MoneyTransfersPageView>(shown.Last());
+            MoneyTransfersPageViewModel transfers = (MoneyTransfersPageViewModel)view.DataContext!;
+            window.Content = view;
+            await transfers.BeginNewAsync();
+            transfers.New.From = transfers.New.Accounts.First(account => account.Kind == AccountKindIcon.Cash);
+            transfers.New.To = transfers.New.Accounts.First(account => account.Kind == AccountKindIcon.Bank);
+            transfers.New.AmountText = "600";
+            Assert.True(await transfers.New.SubmitAsync());
+            await StartTests.Until(() => transfers.Rows.Count == 1);
+            await transfers.OpenTransferAsync(transfers.Rows[0].Uid);
+            transfers.Detail.BeginVoid();
+            transfers.Detail.SelectedVoidReason = transfers.Detail.VoidReasons[0];
+            window.UpdateLayout();
+            ComboBox reasons = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(view).OfType<ComboBox>().Single(box => ReferenceEquals(box.ItemsSource, transfers.Detail.VoidReasons));
+            Assert.Equal(["Wrong amount"], Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(reasons).OfType<TextBlock>().Select(text => text.Text).Where(text => !string.IsNullOrEmpty(text)));
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Settings, Numbering: a series that has given a number still reads it as the last given once its next number is moved on.</summary>
+    [AvaloniaFact]
+    public async Task A_used_series_whose_next_number_is_moved_on_reads_the_last_number_given()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "Shan Biryani Masala 50g", Price = Money.FromDecimal(180m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000543210", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+        });
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            shell.NavigateTo(NavigationDestination.Sales);
+            var till = Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+            till.EntryText = "8964000543210";
+            till.Submit();
+            await StartTests.Until(() => till.Lines.Count == 1);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => till.Payment is not null);
+            bool sold = false;
+            till.Payment!.Settled += (_, _) => sold = true;
+            till.Payment.ApplyEntered();
+            await till.Payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => sold);
+
+            shell.NavigateTo(NavigationDestination.SetupNumbering);
+            var numbering = (NumberingPageViewModel)shown.Last().DataContext!;
+            NumberingSeriesRowViewModel? Invoice() => numbering.Series.SingleOrDefault(row => row.Definition.DocumentType == TalroVia.Core.Numbering.NumberedDocumentType.SalesInvoice);
+            await StartTests.Until(() => Invoice()?.LastGiven == "1", () => Invoice()?.LastGiven ?? "no row");
+            numbering.Select(Invoice()!.SeriesUid);
+            numbering.NextNumberText = "400";
+            Assert.True(await numbering.SaveAsync());
+            await StartTests.Until(() => Invoice()!.NextNumber.Contains("000400", StringComparison.Ordinal), () => Invoice()!.NextNumber);
+            Assert.Equal("1", Invoice()!.LastGiven);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

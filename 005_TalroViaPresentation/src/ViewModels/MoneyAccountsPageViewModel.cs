@@ -128,6 +128,9 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
     /// <summary>The way out a below-zero account offers: move money in.</summary>
     public string PutMoneyInWord => services.Localiser.Text(MoneyAccountsPageStringKeys.MoveButton);
 
+    /// <summary>Opens Money, Transfers, where money is moved into a below-zero account.</summary>
+    public void OpenTransfers() => services.Open(Navigation.NavigationDestination.MoneyTransfers);
+
     /// <summary>The note under a below-zero account that money can be moved in.</summary>
     public string FixHint => services.Localiser.Text(MoneyAccountsPageStringKeys.InfoNote);
 

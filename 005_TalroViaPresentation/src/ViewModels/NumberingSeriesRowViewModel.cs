@@ -16,8 +16,10 @@ public sealed class NumberingSeriesRowViewModel : LocalisedViewModel
     private readonly ILocaliser localiser;
     private readonly IValueFormatter formatter;
     private readonly NumberingSeriesPreview preview;
+    private readonly long? givenNext;
 
-    public NumberingSeriesRowViewModel(ILocaliser localiser, IValueFormatter formatter, NumberingSeriesPreview preview)
+    /// <param name="givenNext">The next number as the series last gave one, where a "next number" save has moved it since.</param>
+    public NumberingSeriesRowViewModel(ILocaliser localiser, IValueFormatter formatter, NumberingSeriesPreview preview, long? givenNext = null)
     {
         ArgumentNullException.ThrowIfNull(localiser);
         ArgumentNullException.ThrowIfNull(formatter);
@@ -25,6 +27,7 @@ public sealed class NumberingSeriesRowViewModel : LocalisedViewModel
         this.localiser = localiser;
         this.formatter = formatter;
         this.preview = preview;
+        this.givenNext = givenNext;
         Group = NumberingGroups.For(preview.Definition.DocumentType);
         Resolve();
     }
@@ -93,7 +96,7 @@ public sealed class NumberingSeriesRowViewModel : LocalisedViewModel
             : DocumentNumberText.Isolate(preview.NextDocumentNumber);
         // The last counter given is one step behind the next, and only once the series has given
         // anything at all.
-        LastGiven = preview.HasAllocated && preview.NextNumber is { } next && next - definition.Increment >= definition.StartingNumber
+        LastGiven = preview.HasAllocated && (givenNext ?? preview.NextNumber) is { } next && next - definition.Increment >= definition.StartingNumber
             ? formatter.Count(next - definition.Increment)
             : localiser.Text(SetupNumberingStringKeys.NoneYet);
     }

@@ -46,8 +46,9 @@ public sealed class NumberingSettingsViewModel : LocalisedViewModel
     /// <summary>One row per stored series, in the store's order; a new list after every apply.</summary>
     public IReadOnlyList<NumberingSeriesRowViewModel> Rows { get; private set; } = [];
 
-    /// <summary>The next number the series' last "next number" save set, or null where none was set.</summary>
-    public Func<Guid, long?>? NextNumberSet { get; init; }
+    /// <summary>The next number the series' last "next number" save set, and the next number its counter stood at
+    /// when it last gave a number before that save; null where none was set.</summary>
+    public Func<Guid, (long Set, long GivenNext)?>? NextNumberSet { get; init; }
 
     /// <summary>The open draft, or null when no series is being edited.</summary>
     public NumberingSeriesEditorViewModel? Editor { get; private set; }
@@ -73,9 +74,10 @@ public sealed class NumberingSettingsViewModel : LocalisedViewModel
     {
         ArgumentNullException.ThrowIfNull(series);
         configured = series;
-        // A counter still standing where the series' last "next number" save put it has given no number since.
-        Rows = [.. series.Select(preview => new NumberingSeriesRowViewModel(localiser, formatter,
-            NextNumberSet?.Invoke(preview.Definition.Uid) is { } set && set == preview.NextNumber ? preview with { HasAllocated = false } : preview))];
+        // A counter still standing where the series' last "next number" save put it has given no number since,
+        // so the last number it gave is the one before that save.
+        Rows = [.. series.Select(preview => new NumberingSeriesRowViewModel(localiser, formatter, preview,
+            NextNumberSet?.Invoke(preview.Definition.Uid) is { } set && set.Set == preview.NextNumber ? set.GivenNext : null))];
         // An open draft whose series is gone has nothing left to save into.
         if (Editor is not null && Rows.All(row => row.SeriesUid != Editor.Draft.Uid))
         {
