@@ -1382,4 +1382,84 @@ public sealed class CustomersMoneyStaffTests
         attendance.SelectedTabIndex = 1;
         await StartTests.Until(() => attendance.Register.People.Count == 1 && attendance.Register.People[0].PresentText == "0.5");
     }
+
+    /// <summary>Staff, Pay, Pay everyone: with the owner paid up to today and listed as skipped, the result counts them
+    /// among the skipped.</summary>
+    [AvaloniaFact]
+    public async Task Pay_everyones_result_counts_the_people_it_lists_as_skipped()
+    {
+        using Shop shop = await SignedInAsync();
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        async Task MonthlyAsync(Guid person) => await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(person, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
+        await MonthlyAsync(owner);
+        var pay = (StaffPayPageViewModel)shop.Open(NavigationDestination.StaffPay).DataContext!;
+        await pay.LoadAsync();
+        pay.BeginPayEveryone();
+        await StartTests.Until(() => pay.Everyone.Rows.Count == 1);
+        pay.Everyone.Rows[0].PayNowText = "0";
+        await pay.Everyone.SaveAsync();
+        pay.Escape();
+
+        var keeper = await shop.Host.UserAdministration.CreateUserAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewUser { Username = "tariq", DisplayName = "Tariq Mehmood" }, "keeper-pass-7".AsMemory());
+        await MonthlyAsync(keeper.UserUid!.Value);
+        await pay.LoadAsync();
+        pay.BeginPayEveryone();
+        await StartTests.Until(() => pay.Everyone.Rows.Count == 1);
+        Assert.Single(pay.Everyone.Skipped);
+        pay.Everyone.Rows[0].PayNowText = "0";
+        await pay.Everyone.SaveAsync();
+        Assert.True(pay.Everyone.HasResult, pay.Everyone.Error);
+        Assert.StartsWith("Payslips made: 1, skipped: 1,", pay.Everyone.ResultSummary);
+    }
+
+    /// <summary>Staff, Pay, Pay everyone: a person holding an advance has it taken off their row, which offers what is
+    /// then owed, as the payslip settles it.</summary>
+    [AvaloniaFact]
+    public async Task Pay_everyone_takes_the_advance_off_what_it_offers()
+    {
+        using Shop shop = await SignedInAsync();
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(shop.Host.Permissions.UserUid!.Value, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
+        var pay = (StaffPayPageViewModel)shop.Open(NavigationDestination.StaffPay).DataContext!;
+        await pay.LoadAsync();
+        pay.BeginOpening();
+        await StartTests.Until(() => pay.Opening.Rows.Count == 1);
+        pay.Opening.Rows[0].AdvanceText = "700";
+        await pay.Opening.SaveAsync();
+        pay.Escape();
+        await pay.LoadAsync();
+
+        pay.BeginPayEveryone();
+        await StartTests.Until(() => pay.Everyone.Rows.Count == 1);
+        static decimal Read(string text) => decimal.Parse(text.Replace("Rs.", string.Empty).Replace(",", string.Empty).Trim(), System.Globalization.CultureInfo.InvariantCulture);
+        PayEveryoneRowViewModel row = pay.Everyone.Rows[0];
+        Assert.Equal(700m, Read(row.TakenText));
+        Assert.Equal(Read(row.EarnedText) - 700m, Read(row.PayNowText));
+    }
+
+    /// <summary>Staff, Pay, the pay dialog: a line added on top says in its boxes and its tick what each is for.</summary>
+    [AvaloniaFact]
+    public async Task A_line_added_in_the_pay_dialog_says_what_its_boxes_are_for()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(owner, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
+        Control page = shop.Open(NavigationDestination.StaffPay);
+        var pay = (StaffPayPageViewModel)page.DataContext!;
+        await pay.LoadAsync();
+        pay.OpenPay(owner);
+        await StartTests.Until(() => pay.Pay.ShowsForm);
+        pay.Pay.AddLine();
+        Dispatcher.UIThread.RunJobs();
+        page.UpdateLayout();
+        ItemsControl lines = page.GetVisualDescendants().OfType<ItemsControl>().Single(list => list.Name == "PayLines");
+        Assert.Equal(["What is this line for?", "Amount"], lines.GetVisualDescendants().OfType<TextBox>().Select(box => box.PlaceholderText));
+        Assert.Equal("Deduction", lines.GetVisualDescendants().OfType<CheckBox>().Single().Content);
+    }
 }

@@ -120,7 +120,7 @@ public sealed class PayEveryoneViewModel : PayFormViewModel, IDisposable
 
             ResultSummary = Wording.Text(StaffPayStringKeys.AllResultSummary,
                 ("made", Services.Formatter.Count(result.Made)),
-                ("skipped", Services.Formatter.Count(result.Skipped)),
+                ("skipped", Services.Formatter.Count(result.Skipped + Skipped.Count)),
                 ("total", Wording.Money(result.TotalPaid)));
             Host.Changed();
             Notify(string.Empty);
@@ -176,13 +176,15 @@ public sealed class PayEveryoneViewModel : PayFormViewModel, IDisposable
             }
 
             string range = Wording.Range(person.NextFrom!.Value, To);
+            // Taken off and paying as the payslip settles them: the advance held and the loan instalment come back first.
+            PaySettlements.Resolve(person.EarnedSince, person.Balances, person.Loans, null, null, null, out PaySettlement? made);
             Rows.Add(new PayEveryoneRowViewModel(
                 person.StaffUid,
                 person.Name,
                 range,
                 Wording.Money(person.EarnedSince),
-                Wording.Money(person.Instalment),
-                Wording.Plain(person.EarnedSince - person.Instalment),
+                Wording.Money(made is null ? person.Instalment : made.Recovered + made.Instalment),
+                Wording.Plain(made?.PaidNow ?? person.EarnedSince - person.Instalment),
                 Accounts,
                 account,
                 Services.Localiser.Text(StaffPayStringKeys.AllAccountName),
