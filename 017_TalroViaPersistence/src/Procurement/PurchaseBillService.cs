@@ -240,7 +240,8 @@ public sealed class PurchaseBillService : IPurchaseBillWriter, IWritesAuditWithi
         Guid billUid = ids.NewId();
         string receiptNumber = string.Empty;
         string billNumber = string.Empty;
-        string duplicateOf = string.Empty;
+        // A matching supplier bill number is reported in the outcome only, as on Enter a bill; it does not stop the purchase.
+        string duplicateOf = suppliers.EarlierBillWith(request.SupplierUid, request.SupplierBillNumber ?? string.Empty);
         string paymentNumber = string.Empty;
         Guid linkUid = ids.NewId();
         List<Guid> receiptLineUids = [.. receiptLines.Select(_ => ids.NewId())];
