@@ -1418,6 +1418,8 @@ public sealed partial class PurchaseOrdersPageViewModel : LocalisedViewModel, IK
 
     public DocumentBulkEditLink BulkEdit { get; }
     public string EditInBulkLabel => BulkEdit.Label;
+    /// <summary>Whether the bulk-edit link is offered: only on an order, and only where a route to the grid is attached.</summary>
+    public bool CanEditInBulk => detail is not null && BulkEdit.IsAttached;
     public bool EditInBulk() => detail?.OrderUid is { } uid && BulkEdit.Open(uid);
 
     void SetDetail(PurchaseOrderDetail? next)
