@@ -404,8 +404,8 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
     }
 
     /// <summary>A search-list pick carries a unit, and a unit carries a barcode: one of a pack's own,
-    /// which is the unit itself on the receipt.</summary>
-    public async Task AddPickedAsync(ProductPick pick, CancellationToken cancellationToken = default)
+    /// which is the unit itself on the receipt. A code <paramref name="typed"/> that the pick matched exactly may be such a barcode too.</summary>
+    public async Task AddPickedAsync(ProductPick pick, string typed = "", CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(pick);
         if (isDone)
@@ -413,7 +413,8 @@ public sealed partial class QuickPurchasePageViewModel : LocalisedViewModel, IKe
             return;
         }
         // The pack's own barcode finds the pack's unit, and the line is put together at its size at once.
-        ReceiptPackScan? packScan = pick.Pack is { IsBase: false } ? await Task.Run(() => services.Sources.ScanPackAsync(pick.Code, cancellationToken), cancellationToken).ConfigureAwait(true) : null;
+        string packCode = pick.Pack is { IsBase: false } ? pick.Code : pick.IsExactCode ? typed.Trim() : string.Empty;
+        ReceiptPackScan? packScan = packCode.Length > 0 ? await Task.Run(() => services.Sources.ScanPackAsync(packCode, cancellationToken), cancellationToken).ConfigureAwait(true) : null;
         if (packScan is not null)
         {
             if (packScan.IsArchived)

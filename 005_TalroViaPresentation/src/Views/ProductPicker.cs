@@ -28,6 +28,9 @@ public sealed class ProductPickedEventArgs : RoutedEventArgs
 
     /// <summary>Gets the chosen catalogue row.</summary>
     public ProductPick Pick { get; }
+
+    /// <summary>The text typed or scanned in the box when the row was chosen, such as a pack's own barcode.</summary>
+    public string Text { get; init; } = string.Empty;
 }
 
 /// <summary>The text the shop had read while the catalogue had no row to lift it into.</summary>

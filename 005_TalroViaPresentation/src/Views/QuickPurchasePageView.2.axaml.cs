@@ -272,7 +272,7 @@ public sealed partial class QuickPurchasePageView : UserControl
         // Cleared before the add starts, so the picker is empty for the next scan while the add
         // still runs.
         ProductPicker.ClearSelection();
-        Observe(model.AddPickedAsync(e.Pick));
+        Observe(model.AddPickedAsync(e.Pick, e.Text));
     }
 
     private void OnProductNotFound(object? sender, ProductNotFoundEventArgs e)
