@@ -1492,4 +1492,90 @@ public sealed class PurchasesTests
         await StartTests.Until(() => statement.IsReady, () => statement.State.ToString());
         Assert.Contains(statement.Sheet!.Body, row => row.Values[1].Text == "Bill voided");
     }
+
+    [AvaloniaFact]
+    public async Task A_quick_purchase_on_a_bill_number_already_used_names_the_earlier_bill_when_done()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Lahore Wholesale Traders");
+        Guid ghee = await shop.AddProductAsync("Kisan Ghee 1kg", "8964000551012");
+        await shop.BuyOnCreditAsync(supplier, ghee);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick).DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        await quick.ChooseScanAsync(ghee);
+        (Assert.Single(quick.Lines).Quantity.Text, quick.Lines[0].Cost.Text) = ("6", "640");
+        (quick.BillNumber, quick.PaidText) = ("kom-4410", "0");
+        await quick.SaveAsync();
+        Assert.True(quick.IsDone);
+        Assert.Equal("Bill kom-4410 looks like KOM-4410, entered earlier. Check that it was not entered twice.", quick.DoneWarning);
+    }
+
+    [AvaloniaFact]
+    public async Task A_carton_s_own_barcode_on_quick_purchase_adds_one_carton()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Hamid Traders");
+        Guid water = await shop.AddProductAsync("Aqua Water 500ml", "8964000111213");
+        var carton = new TalroVia.Domain.Catalog.PackLevel(Guid.NewGuid(), water, "carton", 24, Money.FromDecimal(1150m, shop.Host.BaseCurrency), null, true, true, false, false, false, 1);
+        shop.Host.PackLevels.Save([carton]);
+        await shop.Host.Catalog.AssignBarcode.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new AssignBarcodeRequest(water, "18964000111220", 1, carton.Uid));
+        var view = shop.Open<QuickPurchasePageView>(NavigationDestination.PurchasesQuick);
+        var quick = Assert.IsType<QuickPurchasePageViewModel>(view.DataContext);
+        await quick.LoadAsync();
+        quick.SelectedSupplier = quick.SupplierOptions.Single(option => Equals(option.Key, supplier));
+        shop.Window.UpdateLayout();
+        ProductPicker picker = view.GetVisualDescendants().OfType<ProductPicker>().Single();
+        picker.Box!.Focus();
+        picker.Box.Text = "18964000111220";
+        await StartTests.Until(() => picker.Model.Rows.Count == 1);
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        await StartTests.Until(() => quick.Lines.Count == 1, shop.Said);
+        Assert.Equal("carton", Assert.Single(quick.Lines).SelectedPackChoice.UnitCode);
+    }
+
+    [AvaloniaFact]
+    public async Task A_new_order_s_date_box_shows_the_order_s_date()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Faisalabad Grain Company");
+        var view = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(view.DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
+        shop.Window.UpdateLayout();
+        DatePickerBox box = view.GetVisualDescendants().OfType<DatePickerBox>().Single(each => each.Name == "OrderDate");
+        Assert.True(((TalroVia.Core.Input.DateRule)editor.DateRule).TryRead(box.Text ?? string.Empty, out DateOnly shown), box.Text);
+        Assert.Equal(editor.OrderDate, shown);
+    }
+
+    [AvaloniaFact]
+    public async Task A_storekeeper_s_purchase_order_shows_no_blank_button()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Multan Spice House");
+        Guid masala = await shop.AddProductAsync("Chaat Masala 100g", "8964000123471");
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders).DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
+        await editor.AddFoundAsync(new PurchaseFoundProduct(masala, "Chaat Masala 100g", string.Empty));
+        editor.Lines.Cast<PurchaseOrderLineViewModel>().Single().Quantity.Text = "6";
+        Assert.NotNull(await editor.SaveDraftAsync());
+        var keeper = await shop.Host.UserAdministration.CreateUserWithPinAsync(shop.Host.Permissions.BeginActionAs(), new NewUser { Username = "nadeem", DisplayName = "Nadeem Abbas" }, "7243".AsMemory());
+        shop.Host.UserRoles.Assign(keeper.UserUid!.Value, ShippedRoles.StorekeeperUid);
+        shop.Host.Permissions.SignIn(keeper.UserUid.Value);
+        var (shown, shell, window) = StartTests.OpenShell(shop.Host);
+        Assert.True(shell.NavigateTo(NavigationDestination.PurchasesOrders));
+        window.Content = shown.Last();
+        var page = (PurchaseOrdersPageViewModel)((Control)window.Content).DataContext!;
+        await page.OpenOrderAsync(editor.OrderUid!.Value);
+        window.UpdateLayout();
+        Assert.Contains(window.GetVisualDescendants().OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, page.PrintLabel));
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, string.Empty));
+        window.Close();
+    }
 }
