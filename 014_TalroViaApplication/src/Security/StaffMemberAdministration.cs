@@ -213,6 +213,20 @@ public sealed class StaffMemberAdministration
             }
         }
 
+        // Promotion goes before any role moves, so a refusal leaves the person's roles as they
+        // were; refused for someone else, it says that only an owner makes an owner.
+        if (becomesOwner && !person.IsAdministrator)
+        {
+            UserAdministrationOutcome promoted = await administration.PromoteToAdministratorAsync(
+                actor, userUid, cancellationToken).ConfigureAwait(false);
+            if (promoted.Verdict != UserAdministrationVerdict.Accepted)
+            {
+                return new RoleChangeOutcome(promoted.Verdict == UserAdministrationVerdict.SelfElevation && actor.UserUid != userUid
+                    ? StaffMemberVerdict.NotAdministrator
+                    : VerdictOf(promoted.Verdict));
+            }
+        }
+
         // Every other role is removed before the new one is added, so the person never holds the
         // old role and the new one together; the first refusal stops the loop and leaves earlier
         // removals in place.
@@ -235,18 +249,6 @@ public sealed class StaffMemberAdministration
             if (verdict is { } stopped)
             {
                 return new RoleChangeOutcome(stopped);
-            }
-        }
-
-        // Promotion comes last, after the role is in place, so a refusal here leaves the person
-        // holding the administrator role without the administrator flag.
-        if (becomesOwner && !person.IsAdministrator)
-        {
-            UserAdministrationOutcome promoted = await administration.PromoteToAdministratorAsync(
-                actor, userUid, cancellationToken).ConfigureAwait(false);
-            if (promoted.Verdict != UserAdministrationVerdict.Accepted)
-            {
-                return new RoleChangeOutcome(VerdictOf(promoted.Verdict));
             }
         }
 
