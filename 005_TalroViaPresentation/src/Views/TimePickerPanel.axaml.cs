@@ -465,12 +465,25 @@ public sealed partial class TimePickerPanel : TemplatedControl
         scope.Register(HoursPart, hours);
         scope.Register(MinutesPart, minutes);
         scope.Register(PeriodPart, period);
-        return new StackPanel
+        // The cells ask for no width of their own, so the panel gives the six columns room to read; a card of its
+        // own, as the date picker's is, so the pads never draw over the form beneath.
+        var card = new Border
         {
-            Spacing = 6,
-            Margin = new Thickness(12),
-            Children = { header, Label(HourLabelProperty), hours, Label(MinuteLabelProperty), minutes, period },
+            Padding = new Thickness(12),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(8),
+            Child = new StackPanel
+            {
+                Spacing = 6,
+                MinWidth = 264,
+                Children = { header, Label(HourLabelProperty), hours, Label(MinuteLabelProperty), minutes, period },
+            },
         };
+        card.Classes.Add("card");
+        card.Classes.Add("popover");
+        card.Bind(Border.BackgroundProperty, card.GetResourceObservable("SurfaceCardBrush"));
+        card.Bind(Border.BorderBrushProperty, card.GetResourceObservable("BorderSubtleBrush"));
+        return card;
     }
 
     /// <summary>The grid a cell belongs to, its cells and column count.</summary>

@@ -141,11 +141,12 @@ public sealed partial class AttendanceTodayView
         button.Click += now;
         cell.Children.Add(button);
 
-        var box = new TimeBox { Width = 120, VerticalAlignment = VerticalAlignment.Center };
+        var box = new TimeBox { Width = 150, VerticalAlignment = VerticalAlignment.Center };
         box.Bind(TimeBox.RuleProperty, new Binding("Rule"));
         box.Bind(TimeBox.TextProperty, new Binding(typedPath) { Mode = BindingMode.TwoWay });
         box.Bind(TimeBox.ValueProperty, new Binding(valuePath) { Mode = BindingMode.TwoWay });
         box.Bind(TimeBox.AccessibleNameProperty, new Binding(atPath));
+        box.Bind(TimeBox.PlaceholderProperty, new Binding(atPath));
         box.Bind(TimeBox.PickerLabelProperty, new Binding(atPath));
         box.Bind(IsVisibleProperty, new Binding(showsNowPath));
         box.Bind(IsEnabledProperty, new Binding("IsIdle"));
