@@ -623,4 +623,75 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    /// <summary>Staff, Pay: the menu's Pay chosen again on the commission page shows the Pay list.</summary>
+    [AvaloniaFact]
+    public async Task Pay_chosen_again_on_the_commission_page_shows_the_pay_list()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(Navigation.NavigationDestination.StaffPay);
+            var page = Assert.IsType<Features.StaffPay.StaffPayPageView>(shown[^1]);
+            window.Content = page;
+            var pay = (Features.StaffPay.StaffPayPageViewModel)page.DataContext!;
+            await StartTests.Until(() => pay.CanOpenCommission);
+            pay.BeginCommission();
+            await StartTests.Until(() => pay.ShowsCommissionView);
+
+            (page as Navigation.IPageViewLifecycle)?.OnPageChosenAgain();
+            Assert.True(pay.ShowsListView);
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Staff, Members, signed in as a manager: a cashier's role set to Owner is refused in words saying only the owner
+    /// may, and the cashier keeps the Cashier role.</summary>
+    [AvaloniaFact]
+    public async Task A_manager_making_a_cashier_the_owner_is_refused_and_the_cashier_keeps_the_role()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        async Task<Guid> PersonAsync(string username, string name, string pin, Guid role)
+        {
+            var made = await host.UserAdministration.CreateUserWithPinAsync(host.Permissions.BeginActionAs(),
+                new NewUser { Username = username, DisplayName = name }, pin.AsMemory());
+            host.UserRoles.Assign(made.UserUid!.Value, role);
+            return made.UserUid.Value;
+        }
+
+        Guid manager = await PersonAsync("hina", "Hina Malik", "7342", ShippedRoles.ManagerUid);
+        Guid cashier = await PersonAsync("kamran", "Kamran Shah", "3715", ShippedRoles.CashierUid);
+        host.Permissions.SignIn(manager);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(Navigation.NavigationDestination.StaffMembers);
+            var members = (StaffMembersPageViewModel)shown[^1].DataContext!;
+            await members.LoadAsync();
+            Assert.True(await members.OpenPersonAsync(cashier));
+            members.Person!.SelectedRole = members.Person.Roles.Single(role => role.Uid == ShippedRoles.AdministratorUid);
+            await members.SaveAsync();
+
+            Assert.Equal("Only the owner can do that.", members.Person.Error);
+            Assert.Equal([ShippedRoles.CashierUid], host.UserRoles.RolesOf(cashier).Select(role => role.Uid));
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

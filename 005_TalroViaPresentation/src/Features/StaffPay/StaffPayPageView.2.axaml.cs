@@ -10,7 +10,7 @@ using TalroVia.Presentation.Views;
 namespace TalroVia.Presentation.Features.StaffPay;
 
 [EditionFeature(Feature.StaffPay)]
-public sealed partial class StaffPayPageView : UserControl
+public sealed partial class StaffPayPageView : UserControl, TalroVia.Presentation.Navigation.IPageViewLifecycle
 {
     private StaffPayPageViewModel? watched;
 
@@ -50,6 +50,26 @@ public sealed partial class StaffPayPageView : UserControl
     }
 
     private StaffPayPageViewModel? Model => DataContext as StaffPayPageViewModel;
+
+    /// <inheritdoc/>
+    public void OnPageShown(bool firstTime)
+    {
+    }
+
+    /// <inheritdoc/>
+    public void OnPageHidden()
+    {
+    }
+
+    /// <summary>The menu's Pay chosen again shows the Pay list, from the commission overview or a salesperson's lines.</summary>
+    public void OnPageChosenAgain()
+    {
+        if (Model is not { IsAnyDialogOpen: false, CommissionSurface: { } commission })
+            return;
+        // Each close steps back one level, as the commission page's back link does.
+        while (commission.IsOpen)
+            commission.Close();
+    }
 
     protected override void OnDataContextChanged(EventArgs e)
     {
