@@ -642,7 +642,7 @@ public sealed class CustomersScreenTests
             pay.BeginCommission();
             await StartTests.Until(() => pay.ShowsCommissionView);
 
-            (page as Navigation.IPageViewLifecycle)?.OnPageChosenAgain();
+            (window.Content as Navigation.IPageViewLifecycle)?.OnPageChosenAgain();
             Assert.True(pay.ShowsListView);
         }
         finally
