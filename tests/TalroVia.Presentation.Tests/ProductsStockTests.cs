@@ -2257,4 +2257,22 @@ public sealed class ProductsStockTests
         page.ValueText = "0";
         Assert.StartsWith("Enter an amount", page.ValueMessage);
     }
+
+    [AvaloniaFact]
+    public async Task The_dashed_new_design_tile_starts_a_design_as_the_new_design_button_does()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.Labels.BarcodeDesignsPageView>(NavigationDestination.ProductsBarcodeDesigns);
+        var model = view.GetVisualDescendants().Select(each => (each as Control)?.DataContext).OfType<TalroVia.Presentation.Features.Labels.DesignsPageViewModel>().First();
+        await StartTests.Until(() => model.AllCards.Count > 0);
+        shop.Window.UpdateLayout();
+        var tile = view.GetVisualDescendants().OfType<Border>().First(border => border.DataContext is TalroVia.Presentation.Features.Labels.NewDesignTileViewModel);
+        tile.BringIntoView();
+        shop.Window.UpdateLayout();
+        var centre = Avalonia.VisualExtensions.TranslatePoint(tile, new Avalonia.Point(tile.Bounds.Width / 2, tile.Bounds.Height / 2), shop.Window)!.Value;
+        Avalonia.Headless.HeadlessWindowExtensions.MouseDown(shop.Window, centre, Avalonia.Input.MouseButton.Left);
+        Avalonia.Headless.HeadlessWindowExtensions.MouseUp(shop.Window, centre, Avalonia.Input.MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(model.IsPaper);
+    }
 }
