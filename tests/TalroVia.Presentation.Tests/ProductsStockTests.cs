@@ -2275,4 +2275,32 @@ public sealed class ProductsStockTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(model.IsPaper);
     }
+
+    [AvaloniaFact]
+    public async Task Leaving_after_new_variants_were_refused_on_save_asks_first_with_the_refusal_in_view()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Tapal Danedar Tea");
+        var page = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).Page;
+        page.BeginEdit(product);
+        await StartTests.Until(() => page.ShowsVariants && page.CanMakeVariantVocabulary);
+        page.BeginNewVariantAttribute();
+        page.NewAttributeName = "Pack";
+        foreach (string value in new[] { "Jar", "Pouch" })
+        {
+            page.NewAttributeTyped = value;
+            page.CommitNewAttributeToken();
+        }
+        Assert.True(await page.CreateVariantAttributeAsync(), page.NewAttributeProblem);
+        page.IssueVariantBarcodes = false;
+        foreach (var row in page.NewVariantRows)
+            (row.Price, row.Cost, row.MinPrice) = row.Name.EndsWith("Pouch") ? ("900", "800", "950") : ("500", "420", "470");
+        await page.SaveAsync();
+        await StartTests.Until(() => page.VariantGrid!.HasEdits);
+        Dispatcher.UIThread.RunJobs();
+
+        page.CancelForm();
+        Assert.True(page.IsLeaveOpen);
+        Assert.StartsWith("Tapal Danedar Tea Pouch: the price is below", page.VariantGrid!.Status);
+    }
 }

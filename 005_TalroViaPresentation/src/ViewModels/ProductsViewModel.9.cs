@@ -265,6 +265,7 @@ public sealed partial class ProductsViewModel: LocalisedViewModel
             else
             {
                 ReopenSaved(outcome.Result.ProductUid);
+                if(stagedVariantsFailed) SelectedTab = (int)ProductFormTab.Variants;
                 RestoreStagedBarcodes(staged);
                 RestorePackStaging(stagedPacks);
             }

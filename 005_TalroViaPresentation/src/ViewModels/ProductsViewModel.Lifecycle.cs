@@ -529,7 +529,7 @@ public sealed partial class ProductsViewModel
     }
 
     /// <summary>The form as text, to tell later whether anything was edited.</summary>
-    private string Signature(bool withVariants = true)
+    private string Signature(bool withVariants = true, bool gridTyped = true)
     {
         signature.Clear();
         foreach (var field in new[] { name, price, unitCode, sku, receiptName, cost, markup, minPrice, mrp, taxRate, description, tagsText,
@@ -556,7 +556,7 @@ public sealed partial class ProductsViewModel
         if (withVariants)
         {
             AppendField(signature, NewVariantRows.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            AppendFlag(signature, VariantGrid?.HasEdits == true);
+            AppendFlag(signature, gridTyped && VariantGrid?.HasEdits == true);
         }
 
         return signature.ToString();
@@ -564,7 +564,8 @@ public sealed partial class ProductsViewModel
 
     private void TakeBaseline()
     {
-        openedSignature = Signature();
+        // Grid rows kept as typed after a refused save are never what was opened, so leaving asks first.
+        openedSignature = Signature(gridTyped: false);
         openedSansVariants = Signature(withVariants: false);
         Notify(nameof(HasUnsavedChanges));
         Notify(nameof(BarText));

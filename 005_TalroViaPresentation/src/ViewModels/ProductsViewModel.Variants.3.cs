@@ -261,9 +261,9 @@ public sealed partial class ProductsViewModel
         {
             var starter = await GenerateVariantsForAsync(parentUid, cancellationToken);
             // Joined with |= so a grid save that failed earlier stays marked failed even when
-            // generation succeeds.
-            stagedVariantsFailed |= starter != CatalogEditVerdict.Applied
-                && starter != CatalogEditVerdict.NoChange;
+            // generation succeeds; figures the new rows could not start at stay typed on the grid.
+            stagedVariantsFailed |= (starter != CatalogEditVerdict.Applied
+                && starter != CatalogEditVerdict.NoChange) || VariantGrid.HasEdits;
         }
 
         // And the staged barcodes after those: they may belong to a variant

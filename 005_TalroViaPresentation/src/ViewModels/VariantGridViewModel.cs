@@ -511,6 +511,7 @@ public sealed class VariantGridViewModel : LocalisedViewModel
         showing = false;
         Status = Rows.Count == 0 ? localiser.Text(VariantGridStringKeys.Empty)
             : Rows.All(row => row.IsArchived) ? localiser.Text(VariantGridStringKeys.AllArchived)
+            : typed.Length > 0 ? Status
             : string.Empty;
         Notify(nameof(Status));
         Notify(nameof(WithoutBarcodeCount));
