@@ -2303,4 +2303,43 @@ public sealed class ProductsStockTests
         Assert.True(page.IsLeaveOpen);
         Assert.StartsWith("Tapal Danedar Tea Pouch: the price is below", page.VariantGrid!.Status);
     }
+
+    [AvaloniaFact]
+    public async Task Enter_on_a_focused_product_row_opens_it()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Shan Biryani Masala");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => model.List.Rows.Count == 1);
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<BrarivanTableBody>().First().ContainerFromIndex(0)!.Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        await StartTests.Until(() => model.IsPageOpen && model.Page.Name == "Shan Biryani Masala");
+    }
+
+    [AvaloniaFact]
+    public async Task Ctrl_n_starts_a_new_product_from_the_form_asking_first_and_from_the_list()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Shan Biryani Masala");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => model.List.Rows.Count == 1);
+        model.Page.BeginEdit(product);
+        model.Page.Name = "Shan Karahi Masala";
+        view.UpdateLayout();
+        view.Page!.FocusName();
+        Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.N, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.N, "n");
+        Assert.True(model.Page.IsLeaveOpen);
+        model.Page.ConfirmLeave();
+        Assert.True(model.IsPageOpen && model.Page.IsNew);
+
+        model.Page.CancelForm();
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<BrarivanTableBody>().First().ContainerFromIndex(0)!.Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.N, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.N, "n");
+        Assert.True(model.IsPageOpen && model.Page.IsNew);
+    }
 }

@@ -97,7 +97,8 @@ public partial class BrarivanTable
         body.SelectionChanged += OnBodySelectionChanged;
         body.DoubleTapped += OnBodyDoubleTapped;
         body.Tapped += OnBodyTapped;
-        body.KeyDown += OnBodyKeyDown;
+        // The list takes Enter to select the focused row; the row then opens on that same Enter.
+        body.AddHandler(KeyDownEvent, OnBodyKeyDown, handledEventsToo: true);
 
         var empty = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 24) };
         empty.Classes.Add("sellytable-empty");

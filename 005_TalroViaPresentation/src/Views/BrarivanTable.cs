@@ -466,8 +466,9 @@ public partial class BrarivanTable : TemplatedControl
     // other handlers.
     void OnBodyKeyDown(object? sender, KeyEventArgs e)
     {
-        // Only the selected row opens. Enter with no selection is not marked handled.
-        if (e.Key == Key.Enter && body?.SelectedItem is { } selected)
+        // Only the selected row opens. Enter with no selection is not marked handled, and one the
+        // list took opens only when it was pressed on the row itself.
+        if (e.Key == Key.Enter && body?.SelectedItem is { } selected && (!e.Handled || e.Source is ListBoxItem))
         {
             RaiseEvent(new BrarivanTableItemInvokedEventArgs(ItemInvokedEvent, selected));
             e.Handled = true;

@@ -1,6 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using TalroVia.Application.Sales;
 using TalroVia.Presentation.ViewModels;
 using System.ComponentModel;
 
@@ -18,6 +20,19 @@ public sealed partial class ProductsPageView : UserControl
         InitializeComponent();
 
         viewModel.PropertyChanged += OnModelChanged;
+        KeyDown += OnPageKeyDown;
+    }
+
+    // Ctrl+N starts a new product from the list and from the form; the form asks first when it holds edits.
+    private void OnPageKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (DataContext is ProductsPageViewModel model && model.PageKeys.Matches(SalesCommand.PageNew, e)
+            && model.List.IsWriteAllowed && !model.Page.IsDialogOpen)
+        {
+            e.Handled = true;
+            if (model.IsListOpen) model.List.New();
+            else model.Page.AskToLeave(model.List.New);
+        }
     }
 
     public ProductListView List => ListView;
