@@ -2257,4 +2257,89 @@ public sealed class ProductsStockTests
         page.ValueText = "0";
         Assert.StartsWith("Enter an amount", page.ValueMessage);
     }
+
+    [AvaloniaFact]
+    public async Task The_dashed_new_design_tile_starts_a_design_as_the_new_design_button_does()
+    {
+        using Shop shop = await OpenShopAsync();
+        var view = shop.Open<TalroVia.Presentation.Features.Labels.BarcodeDesignsPageView>(NavigationDestination.ProductsBarcodeDesigns);
+        var model = view.GetVisualDescendants().Select(each => (each as Control)?.DataContext).OfType<TalroVia.Presentation.Features.Labels.DesignsPageViewModel>().First();
+        await StartTests.Until(() => model.AllCards.Count > 0);
+        shop.Window.UpdateLayout();
+        var tile = view.GetVisualDescendants().OfType<Border>().First(border => border.DataContext is TalroVia.Presentation.Features.Labels.NewDesignTileViewModel);
+        tile.BringIntoView();
+        shop.Window.UpdateLayout();
+        var centre = Avalonia.VisualExtensions.TranslatePoint(tile, new Avalonia.Point(tile.Bounds.Width / 2, tile.Bounds.Height / 2), shop.Window)!.Value;
+        Avalonia.Headless.HeadlessWindowExtensions.MouseDown(shop.Window, centre, Avalonia.Input.MouseButton.Left);
+        Avalonia.Headless.HeadlessWindowExtensions.MouseUp(shop.Window, centre, Avalonia.Input.MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(model.IsPaper);
+    }
+
+    [AvaloniaFact]
+    public async Task Leaving_after_new_variants_were_refused_on_save_asks_first_with_the_refusal_in_view()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Tapal Danedar Tea");
+        var page = Assert.IsType<ProductsPageViewModel>(shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts).DataContext).Page;
+        page.BeginEdit(product);
+        await StartTests.Until(() => page.ShowsVariants && page.CanMakeVariantVocabulary);
+        page.BeginNewVariantAttribute();
+        page.NewAttributeName = "Pack";
+        foreach (string value in new[] { "Jar", "Pouch" })
+        {
+            page.NewAttributeTyped = value;
+            page.CommitNewAttributeToken();
+        }
+        Assert.True(await page.CreateVariantAttributeAsync(), page.NewAttributeProblem);
+        page.IssueVariantBarcodes = false;
+        foreach (var row in page.NewVariantRows)
+            (row.Price, row.Cost, row.MinPrice) = row.Name.EndsWith("Pouch") ? ("900", "800", "950") : ("500", "420", "470");
+        await page.SaveAsync();
+        await StartTests.Until(() => page.VariantGrid!.HasEdits);
+        Dispatcher.UIThread.RunJobs();
+
+        page.CancelForm();
+        Assert.True(page.IsLeaveOpen);
+        Assert.StartsWith("Tapal Danedar Tea Pouch: the price is below", page.VariantGrid!.Status);
+    }
+
+    [AvaloniaFact]
+    public async Task Enter_on_a_focused_product_row_opens_it()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Shan Biryani Masala");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => model.List.Rows.Count == 1);
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<BrarivanTableBody>().First().ContainerFromIndex(0)!.Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+        await StartTests.Until(() => model.IsPageOpen && model.Page.Name == "Shan Biryani Masala");
+    }
+
+    [AvaloniaFact]
+    public async Task Ctrl_n_starts_a_new_product_from_the_form_asking_first_and_from_the_list()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid product = await shop.AddProductAsync("Shan Biryani Masala");
+        var view = shop.Open<ProductsPageView>(NavigationDestination.ProductsProducts);
+        var model = Assert.IsType<ProductsPageViewModel>(view.DataContext);
+        await StartTests.Until(() => model.List.Rows.Count == 1);
+        model.Page.BeginEdit(product);
+        model.Page.Name = "Shan Karahi Masala";
+        view.UpdateLayout();
+        view.Page!.FocusName();
+        Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.N, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.N, "n");
+        Assert.True(model.Page.IsLeaveOpen);
+        model.Page.ConfirmLeave();
+        Assert.True(model.IsPageOpen && model.Page.IsNew);
+
+        model.Page.CancelForm();
+        view.UpdateLayout();
+        view.GetVisualDescendants().OfType<BrarivanTableBody>().First().ContainerFromIndex(0)!.Focus();
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.N, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.N, "n");
+        Assert.True(model.IsPageOpen && model.Page.IsNew);
+    }
 }
