@@ -180,12 +180,15 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                     context with { BusinessDay = instant.BusinessDay, EffectiveTime = instant.OccurredAtUtc },
                     instant, rows, chainTo, new DocumentOperation(key, null!), chainReason);
                 // A return on its own takes back the sale's commission as an exchange's return does, with no goods
-                // in its place; a correction leaves what the return it replaces took back.
-                if (chainTo == Guid.Empty)
+                // in its place; a correction gives back what the return it replaces took, and takes its own.
+                if (chainTo != Guid.Empty)
                 {
-                    rows.AddRange(SalespersonCommission.CommissionRows.ForExchange(
-                        connection, document, 0, Guid.Empty, ids.NewId, instant, terminal.DeviceOrdinal));
+                    rows.AddRange(SalespersonCommission.CommissionRows.ForUndoneReturn(
+                        connection, chainTo, document.Uid, ids.NewId, instant, terminal.DeviceOrdinal));
                 }
+
+                rows.AddRange(SalespersonCommission.CommissionRows.ForExchange(
+                    connection, document, 0, Guid.Empty, ids.NewId, instant, terminal.DeviceOrdinal, chainTo));
 
                 return rows;
             },

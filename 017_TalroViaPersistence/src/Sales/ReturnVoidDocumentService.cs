@@ -153,6 +153,9 @@ public sealed class ReturnVoidDocumentService : IReturnVoidDocumentWriter
         // The return's own journal is mirrored, as a sale's void mirrors the sale's.
         rows.AddRange(VoidDocumentService.MirroredJournal(connection, ids, terminal, (int)NumberedDocumentType.SalesReturn,
             record.ReturnUid, LedgerSourceTypes.ReturnVoid, record.Uid, record.BranchUid, record.Total.Currency, "return void", instant));
+        // What the return took back of the salespeople's commission is given back to them.
+        rows.AddRange(SalespersonCommission.CommissionRows.ForUndoneReturn(
+            connection, record.ReturnUid, record.Uid, ids.NewId, instant, terminal.DeviceOrdinal));
         rows.Add(new(TalroVia.Persistence.Sync.SalesDocumentEffects.ReturnVoidedSerial, statement => SecurityRowStamp.BindUid(statement, 1, record.ReturnUid)));
     }
 

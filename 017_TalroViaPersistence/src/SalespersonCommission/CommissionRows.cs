@@ -69,7 +69,8 @@ internal static class CommissionRows
     /// <summary>
     /// The reversal rows an exchange's return, or a return on its own, writes against the sale the goods came from: per
     /// salesperson who earned on that sale and deducts on return, the share of the returned goods
-    /// the replacement goods (<paramref name="replacementBaseScaled"/>) do not cover.
+    /// the replacement goods (<paramref name="replacementBaseScaled"/>) do not cover. A correction names the
+    /// return it <paramref name="replaces"/>, whose give-back then counts as not taken.
     /// </summary>
     internal static IEnumerable<FinalisationRow> ForExchange(
         DatastoreConnection connection,
@@ -78,7 +79,8 @@ internal static class CommissionRows
         Guid exchangeSaleUid,
         Func<Guid> newId,
         StockMovementInstant instant,
-        int deviceOrdinal)
+        int deviceOrdinal,
+        Guid replaces = default)
     {
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentNullException.ThrowIfNull(returned);
@@ -94,7 +96,7 @@ internal static class CommissionRows
             "SELECT coalesce(rounding_mode, 0), coalesce(currency_precision, 2) FROM sale WHERE uid = ?1;",
             statement => SecurityRowStamp.BindUid(statement, 1, returned.SaleUid),
             statement => ((RoundingMode)raw.sqlite3_column_int(statement, 0), raw.sqlite3_column_int(statement, 1)));
-        var holders = Holders(connection, returned.SaleUid);
+        var holders = Holders(connection, returned.SaleUid, replaces);
         var saleBaseE4 = holders.Sum(holder => holder.History.EarnedBaseE4);
         foreach (var holder in holders)
         {
@@ -162,10 +164,44 @@ internal static class CommissionRows
         return rows;
     }
 
+    /// <summary>
+    /// The rows that undo a return's give-back when the return is voided or replaced by a correction:
+    /// per salesperson, what the return took back is restored, under the voiding or replacing document.
+    /// </summary>
+    internal static IEnumerable<FinalisationRow> ForUndoneReturn(
+        DatastoreConnection connection,
+        Guid returnUid,
+        Guid sourceUid,
+        Func<Guid> newId,
+        StockMovementInstant instant,
+        int deviceOrdinal)
+    {
+        ArgumentNullException.ThrowIfNull(connection);
+        ArgumentNullException.ThrowIfNull(newId);
+        return CatalogRead.Many(
+            connection,
+            """
+            SELECT staff_uid, sale_uid, -sum(base_e4), max(rate_bp), -sum(amount_e4), -sum(rounding_e4),
+                   max(rounding_mode), max(basis)
+            FROM sales_commission_entry
+            WHERE source_uid = ?1 AND kind = 2
+            GROUP BY staff_uid, sale_uid
+            HAVING sum(amount_e4) <> 0;
+            """,
+            statement => SecurityRowStamp.BindUid(statement, 1, returnUid),
+            statement => Row(
+                newId(), Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
+                CommissionEntryKind.RestoredByCorrection, Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 1)),
+                sourceUid, instant.BusinessDay, raw.sqlite3_column_int64(statement, 2), raw.sqlite3_column_int(statement, 3),
+                raw.sqlite3_column_int64(statement, 4), raw.sqlite3_column_int64(statement, 5),
+                raw.sqlite3_column_int(statement, 6), deviceOrdinal, instant.Timestamps,
+                (CommissionBasis)raw.sqlite3_column_int(statement, 7), deduct: true));
+    }
+
     private sealed record Holder(Guid StaffUid, CommissionHistory History, CommissionBasis Basis, bool DeductOnReturn);
 
-    // Each salesperson's earned and already-reversed figures on one sale.
-    private static List<Holder> Holders(DatastoreConnection connection, Guid saleUid) =>
+    // Each salesperson's earned and already-reversed figures on one sale, less the give-back of a return being replaced.
+    private static List<Holder> Holders(DatastoreConnection connection, Guid saleUid, Guid replaces = default) =>
         [.. CatalogRead.Many(
             connection,
             """
@@ -180,11 +216,15 @@ internal static class CommissionRows
                    coalesce(max(CASE WHEN kind = 1 THEN basis END), 1),
                    coalesce(max(CASE WHEN kind = 1 THEN deduct_on_return END), 1)
             FROM sales_commission_entry
-            WHERE sale_uid = ?1
+            WHERE sale_uid = ?1 AND NOT (kind = 2 AND source_uid = ?2)
             GROUP BY staff_uid
             HAVING sum(CASE WHEN kind = 1 THEN 1 ELSE 0 END) > 0;
             """,
-            statement => SecurityRowStamp.BindUid(statement, 1, saleUid),
+            statement =>
+            {
+                SecurityRowStamp.BindUid(statement, 1, saleUid);
+                SecurityRowStamp.BindUid(statement, 2, replaces);
+            },
             statement =>
             {
                 var basis = (CommissionBasis)raw.sqlite3_column_int(statement, 6);

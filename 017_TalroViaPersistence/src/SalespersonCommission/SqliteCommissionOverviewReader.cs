@@ -47,10 +47,10 @@ public sealed class SqliteCommissionOverviewReader : ICommissionOverviewReader
         => writer.Read(connection =>
         {
             // Positive amounts are earned and negative amounts are given back, kept as two
-            // separate sums. An entry of 150000 and one of -20000 give earned 150000 and givenBack
-            // -20000, not a net 130000.
+            // separate sums; a restored give-back (kind 4) lessens what is given back. An entry of
+            // 150000 and one of -20000 give earned 150000 and givenBack -20000, not a net 130000.
             var net = CatalogRead.Many(connection,
-                "SELECT staff_uid,\n       coalesce(sum(CASE WHEN amount_e4 > 0 THEN amount_e4 ELSE 0 END), 0),\n       coalesce(sum(CASE WHEN amount_e4 < 0 THEN amount_e4 ELSE 0 END), 0)\nFROM sales_commission_entry\nWHERE business_day >= ?1 AND business_day <= ?2\nGROUP BY staff_uid;",
+                "SELECT staff_uid,\n       coalesce(sum(CASE WHEN amount_e4 > 0 AND kind <> 4 THEN amount_e4 ELSE 0 END), 0),\n       coalesce(sum(CASE WHEN amount_e4 < 0 OR kind = 4 THEN amount_e4 ELSE 0 END), 0)\nFROM sales_commission_entry\nWHERE business_day >= ?1 AND business_day <= ?2\nGROUP BY staff_uid;",
                 statement => BindRange(statement, firstDay, lastDay),
                 statement => (staff: Uid(statement, 0), earned: SQLitePCL.raw.sqlite3_column_int64(statement, 1), givenBack: SQLitePCL.raw.sqlite3_column_int64(statement, 2)));
             // Paid is grouped by the day of the settled entry, not the payslip's day, so it lines
