@@ -10,7 +10,7 @@ public readonly record struct ReturnVoidResult(
     ReturnVoidKind Kind,
     ReturnVoidVerdict Verdict = default,
     string Detail = "",
-    string Available = "");
+    TalroVia.Core.Quantities.Quantity? Available = null);
 
 /// <summary>A past return as the ledger lists it — the return, the sale it came from, and how it was
 /// settled.</summary>

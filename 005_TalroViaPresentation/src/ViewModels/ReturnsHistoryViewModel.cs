@@ -576,7 +576,7 @@ public sealed class ReturnsHistoryViewModel : LocalisedViewModel, IKeyboardScree
             ReturnVoidVerdict.LotShort => localiser.Text(ReturnVoidStringKeys.LotShort,
                 Pairs(("product", outcome.Detail))),
             ReturnVoidVerdict.StockShort => localiser.Text(ReturnVoidStringKeys.StockShort,
-                Pairs(("product", outcome.Detail), ("available", outcome.Available))),
+                Pairs(("product", outcome.Detail), ("available", outcome.Available is { } available ? formatter.Quantity(available) : string.Empty))),
             ReturnVoidVerdict.NoOpenSession => localiser.Text(ReturnVoidStringKeys.NoOpenSession),
             _ => localiser.Text(ReturnVoidStringKeys.Failed),
         };

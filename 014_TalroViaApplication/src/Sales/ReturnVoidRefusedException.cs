@@ -1,3 +1,5 @@
+using TalroVia.Core.Quantities;
+
 namespace TalroVia.Application.Sales;
 
 /// <summary>
@@ -6,12 +8,12 @@ namespace TalroVia.Application.Sales;
 /// </summary>
 public sealed class ReturnVoidRefusedException : Exception
 {
-    public ReturnVoidRefusedException(ReturnVoidVerdict verdict, string detail, string available = "")
+    public ReturnVoidRefusedException(ReturnVoidVerdict verdict, string detail, Quantity? available = null)
         : base(FormattableString.Invariant($"{verdict}: the return cannot be undone ({detail})."))
     {
         Verdict = verdict;
         Detail = detail ?? string.Empty;
-        Available = available ?? string.Empty;
+        Available = available;
     }
 
     public ReturnVoidVerdict Verdict { get; }
@@ -19,6 +21,6 @@ public sealed class ReturnVoidRefusedException : Exception
     /// <summary>What the refusal names — a product, a voucher or a document number.</summary>
     public string Detail { get; }
 
-    /// <summary>The quantity still on hand, for a stock refusal; empty otherwise.</summary>
-    public string Available { get; }
+    /// <summary>The quantity still on hand, for a stock refusal; null otherwise.</summary>
+    public Quantity? Available { get; }
 }

@@ -188,9 +188,9 @@ public sealed class VoidReturnOperation : GuardedOperation<ReturnVoidRequest, Re
         }
 
         // The record is returned only on success; every refusal carries null.
-        return new ReturnVoidOutcome(ReturnVoidVerdict.Voided, record, string.Empty, string.Empty, refundable);
+        return new ReturnVoidOutcome(ReturnVoidVerdict.Voided, record, string.Empty, null, refundable);
     }
 
     private static ReturnVoidOutcome Refused(ReturnVoidVerdict verdict) =>
-        new(verdict, null, string.Empty, string.Empty);
+        new(verdict, null, string.Empty, null);
 }

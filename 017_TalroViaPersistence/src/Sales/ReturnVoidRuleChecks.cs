@@ -127,7 +127,7 @@ internal static class ReturnVoidRuleChecks
         // A shortfall on a batch-tracked take is reported as the batch being unavailable,
         // otherwise as stock that cannot be remade; the product name falls back to empty when no
         // original line matches.
-        throw new ReturnVoidRefusedException(take.BatchUid is not null ? ReturnVoidVerdict.LotShort : ReturnVoidVerdict.StockShort, product, shortfall.Available.ToString());
+        throw new ReturnVoidRefusedException(take.BatchUid is not null ? ReturnVoidVerdict.LotShort : ReturnVoidVerdict.StockShort, product, shortfall.Available);
     }
 
     /// <summary>How much cash has been repaid against one return.</summary>
