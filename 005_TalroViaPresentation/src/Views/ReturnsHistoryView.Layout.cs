@@ -131,7 +131,9 @@ public sealed partial class ReturnsHistoryView
         var detail = BuildDetail();
         detail.Bind(IsVisibleProperty, new Binding("IsDetailOpen"));
 
+        // The original sale stands on the page's own background, over the return it was opened from.
         linked = new ContentControl { IsVisible = false };
+        linked.Bind(BackgroundProperty, linked.GetResourceObservable("SurfacePageBrush"));
         Content = new Grid { Children = { list, detail, linked } };
     }
 
