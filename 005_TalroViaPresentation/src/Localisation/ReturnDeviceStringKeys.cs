@@ -27,7 +27,7 @@ public static class ReturnDeviceStringKeys
     /// <summary> "✓ Matched" — the one header cue when the entered number is the sold unit's. </summary>
     public static readonly ResourceKey Matched = ResourceKey.For("sales.return_flow.device.matched");
 
-    /// <summary> "✗ Not matched — the sold unit is .... The return will record that if you continue, and will be flagged for review." — the header cue when it is not. </summary>
+    /// <summary> "✗ Not matched" — the header cue when it is not. </summary>
     public static readonly ResourceKey NotMatched = ResourceKey.For("sales.return_flow.device.not_matched");
 
     /// <summary> "IMEI" — the severity labels' way of naming the unit's own number when it is one's first (rest 21 D7). </summary>
@@ -36,13 +36,16 @@ public static class ReturnDeviceStringKeys
     /// <summary> "serial number" — the same, for the number's second chance. </summary>
     public static readonly ResourceKey CodeSerial = ResourceKey.For("sales.return_flow.device.code_serial");
 
-    /// <summary> "It has no serial number on record — only the IMEI." — the unit has no serial number beneath it. </summary>
+    /// <summary> A unit's two codes, each already named. </summary>
     public static readonly ResourceKey CodesEither = ResourceKey.For("sales.return_flow.device.codes_either");
 
     /// <summary> "✗ Not matched — sold to {0}; this is {1}." — the header cue in a return with no line box to touch, naming both. </summary>
     public static readonly ResourceKey MismatchLead = ResourceKey.For("sales.return_flow.device.mismatch_lead");
 
-    /// <summary> "{0} The return will record that if you continue, and will be flagged for review." — continues the cue with a start voice's sentence. </summary>
+    /// <summary>The header cue when the entered code is the unit sold on another line of the same sale.</summary>
+    public static readonly ResourceKey OtherLine = ResourceKey.For("sales.return_flow.device.other_line");
+
+    /// <summary> "The refund is taken only with the code of the unit sold on this line." — continues the mismatch cue. </summary>
     public static readonly ResourceKey MismatchText = ResourceKey.For("sales.return_flow.device.mismatch_text");
 
     /// <summary> "✓ Matched — sold to {0}, and {1}." — the matched cue's successful-identification sentence, with the unit's facts. </summary>

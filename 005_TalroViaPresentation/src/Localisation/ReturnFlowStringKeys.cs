@@ -119,6 +119,9 @@ public static class ReturnFlowStringKeys
     /// <summary>The whole line is already returned.</summary>
     public static readonly ResourceKey LineAllReturned = ResourceKey.For("sales.return_flow.line.all_returned");
 
+    /// <summary>A device line's name: the product, the unit's codes and the price it was sold at.</summary>
+    public static readonly ResourceKey LineUnit = ResourceKey.For("sales.return_flow.line.unit");
+
     // --- the reason picker + its disposition legs ---
 
     /// <summary>The reason picker's title.</summary>

@@ -26,6 +26,7 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
     private readonly Func<string> country;
     private readonly Func<string, string> strip;
     private readonly Action<string> observe;
+    private readonly Func<string, SaleHistoryLine?> soldOn;
     private readonly UnitFactsCopy soldFacts;
     private readonly SoldWarranty? soldWarranty;
 
@@ -39,7 +40,7 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
     public ReturnDeviceStepViewModel(
         SaleHistoryLine line, DateOnly saleDay, ILocaliser localiser,
         IValueFormatter formatter, Func<DateOnly> today, Func<string> country,
-        Func<string, string> strip, Action<string> observe)
+        Func<string, string> strip, Action<string> observe, Func<string, SaleHistoryLine?>? soldOn = null)
     {
         ArgumentNullException.ThrowIfNull(line);
         ArgumentNullException.ThrowIfNull(localiser);
@@ -57,6 +58,7 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
         this.country = country;
         this.strip = strip;
         this.observe = observe;
+        this.soldOn = soldOn ?? (_ => null);
         soldFacts = UnitFactsCopyJson.Read(line.UnitFactsJson);
         // A warranty already installed on the line wins over one rebuilt from the sale line's
         // warranty data and months.
@@ -92,9 +94,18 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
             }
             text = next;
             observe(next);
+            // A code of the unit sold on another line of the sale is said at once.
+            var code = strip(next).Trim();
+            if (code.Length > 0 && soldOn(code) is not null)
+            {
+                state = ReturnDeviceCodeState.Mismatch;
+                presented = code;
+                Resolve();
+                NotifyState();
+            }
             // Any edit after a verdict discards it, so a shown verdict always belongs to the code
             // that was confirmed.
-            if (state != ReturnDeviceCodeState.Waiting)
+            else if (state != ReturnDeviceCodeState.Waiting)
             {
                 state = ReturnDeviceCodeState.Waiting;
                 presented = string.Empty;
@@ -271,7 +282,13 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
             ReturnDeviceCodeState.Mismatch => localiser.Text(ReturnDeviceStringKeys.NotMatched),
             _ => string.Empty,
         };
-        if (state == ReturnDeviceCodeState.Mismatch)
+        if (state == ReturnDeviceCodeState.Mismatch && soldOn(presented) is { } other)
+        {
+            MismatchLead = localiser.Text(ReturnDeviceStringKeys.OtherLine,
+                new Dictionary<string, string>(StringComparer.Ordinal) { ["scanned"] = presented, ["product"] = other.ProductName });
+            MismatchText = string.Empty;
+        }
+        else if (state == ReturnDeviceCodeState.Mismatch)
         {
             MismatchLead = localiser.Text(ReturnDeviceStringKeys.MismatchLead,
                 new Dictionary<string, string>(StringComparer.Ordinal)

@@ -1153,7 +1153,10 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
                 : string.Empty;
             rows.Add(new ReturnLineChoiceViewModel(
                 line.Uid,
-                line.ProductName,
+                DeviceOf(line) is { } unit
+                    ? localiser.Text(ReturnFlowStringKeys.LineUnit, new Dictionary<string, string>(StringComparer.Ordinal)
+                        { ["product"] = line.ProductName, ["unit"] = unit.SoldCodes(), ["price"] = formatter.Amount(line.UnitPrice) })
+                    : line.ProductName,
                 detail,
                 units > 0,
                 i == focusedLine,
@@ -1181,9 +1184,11 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
 
         if (!devices.TryGetValue(line.Uid, out var device))
         {
+            var sold = sale.Lines;
             device = new ReturnDeviceStepViewModel(line, sale.Summary.BusinessDay, localiser, formatter,
                 () => DateOnly.FromDateTime(DateTime.Now), actions.ShopCountry ?? (() => string.Empty),
-                code => ScanInput.Affixes.Apply(new ScanEvent(code, ScanSource.Scanner, TimeSpan.Zero)).Text, _ => { });
+                code => ScanInput.Affixes.Apply(new ScanEvent(code, ScanSource.Scanner, TimeSpan.Zero)).Text, _ => { },
+                code => sold.FirstOrDefault(other => other.Uid != line.Uid && ReturnSerialMatch.Matches(other, code)));
             devices[line.Uid] = device;
         }
 
