@@ -1189,4 +1189,90 @@ public sealed class OrdersDashboardTests
         await StartTests.Until(() => screen.CustomerMatches.Count == 1);
         screen.ChooseCustomer(screen.CustomerMatches[0]);
     }
+    /// <summary>Issue 144 item 3: a voided return gives the salesperson's commission back, and a return corrected to more goods takes back what they carry.</summary>
+    [AvaloniaFact]
+    public async Task A_voided_return_gives_its_commission_back_and_a_corrected_one_takes_what_its_goods_carry() =>
+        await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
+        {
+            Guid owner = host.Permissions.UserUid!.Value;
+            await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+                TalroVia.Application.Settings.SettingsCatalog.SalespersonCommission.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+                TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+            host.Users.Update(host.Users.Find(owner)! with { IsSalesperson = true, CommissionRateBp = 500 });
+            screen.RequestCommand(SalesCommand.ChooseSalesperson);
+            await StartTests.Until(() => screen.SalespersonModal!.IsOpen && screen.SalespersonModal.Chooser.HasRows);
+            screen.SalespersonModal!.Enter();
+            await SellAsync(view, screen, window, cashFirst: null);
+            long Net() => host.CommissionLedger.EntriesUpTo(owner, DateOnly.MaxValue).Sum(entry => entry.Amount.ScaledUnits);
+            long earned = Net();
+            var (flow, sale) = await ReturnLineAsync(screen, 0);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            Assert.True(Net() < earned);
+            Assert.Equal(ReturnVoidVerdict.Voided, (await host.Returns.VoidReturn!.InvokeAsync(host.Permissions.BeginActionAs(),
+                new ReturnVoidRequest(Assert.Single(host.ReturnDocuments.ForSale(sale)).Uid, "Customer kept the tin"), TestContext.Current.CancellationToken)).Result.Verdict);
+            Assert.Equal(earned, Net());
+            var lines = host.SaleHistory.Find(sale)!.Lines;
+            NewReturn Back(int count) => new(sale, [.. lines.Take(count).Select(line => new ReturnedLine(line.Uid, line.Quantity) { Reason = "Wrong item" })],
+                string.Empty, string.Empty, null);
+            var taken = await host.Returns.Take.InvokeAsync(host.Permissions.BeginActionAs(), Back(1), TestContext.Current.CancellationToken);
+            Assert.Equal(ReturnCorrectionVerdict.Corrected, (await host.Returns.CorrectReturn!.InvokeAsync(host.Permissions.BeginActionAs(),
+                new ReturnCorrectionRequest(taken.Result.Document!.Uid, "Both came back", Back(2)), TestContext.Current.CancellationToken)).Result.Verdict);
+            // The whole sale is back, so nothing of its commission is left.
+            Assert.Equal(0, Net());
+        });
+
+    /// <summary>Issue 146 item 2: a return of two phones names each line's unit, and the other line's serial typed on a line is said at once.</summary>
+    [AvaloniaFact]
+    public async Task A_device_returns_lines_name_their_units_and_the_other_lines_serial_is_said_at_once() =>
+        await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
+        {
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = Guid.NewGuid(), BranchUid = host.BranchUid, Name = "Shop floor" });
+            var created = await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Zentel Z9",
+                Price = Money.FromDecimal(54000m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000777009", SerialCaptureMode = SerialCaptureMode.OneCode });
+            var (shown, shell, unitsWindow) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.ProductsDevices));
+            var page = Assert.IsType<SerialNumbersPageViewModel>(shown[^1].DataContext);
+            page.BeginAdd(created.Result.ProductUid);
+            await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+            page.Add.SelectedReason = page.Add.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+            page.Add.AllGroups[0].CostField.Text = "45000";
+            foreach (string serial in new[] { "ZT9A0001", "ZT9U0410" })
+            {
+                page.Add.AllGroups[0].ScanField.Text = serial;
+                page.Add.AllGroups[0].PromoteScan();
+            }
+            Assert.NotNull(await page.Add.PostAsync());
+            unitsWindow.Close();
+            foreach (string serial in new[] { "ZT9A0001", "ZT9U0410" })
+            {
+                Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(view).OfType<ProductSearchField>().Single())
+                    .OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+                Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "8964000777009");
+                Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+                await StartTests.Until(() => screen.IsSerialDialogOpen);
+                screen.SerialDialogCode = serial;
+                screen.ChooseSerialFromDialog();
+                await StartTests.Until(() => screen.Lines.Count == (serial == "ZT9A0001" ? 1 : 2));
+            }
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            screen.Payment!.ApplyEntered();
+            await screen.Payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => screen.IsCompletionOpen, () => screen.Payment?.Refusal ?? string.Empty);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            Assert.Contains("ZT9U0410", flow.Lines[1].Name);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            var device = Assert.IsType<ReturnDeviceStepViewModel>(flow.Lines[0].Device);
+            device.Text = "ZT9U0410";
+            Assert.True(device.IsMismatch);
+            Assert.Contains("another line", device.MismatchLead);
+        });
 }
