@@ -1275,4 +1275,38 @@ public sealed class OrdersDashboardTests
             Assert.True(device.IsMismatch);
             Assert.Contains("another line", device.MismatchLead);
         });
+    /// <summary>Issue 146 item 4: a return void refused for stock gives the quantity as the shop writes it.</summary>
+    [AvaloniaFact]
+    public async Task A_return_void_refused_for_stock_gives_the_quantity_in_the_shops_format() =>
+        await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
+        {
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct { Name = "Neem Soap",
+                Price = Money.FromDecimal(95m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000777010" });
+            Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(view).OfType<ProductSearchField>().Single())
+                .OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            Avalonia.Headless.HeadlessWindowExtensions.KeyTextInput(window, "8964000777010");
+            Avalonia.Headless.HeadlessWindowExtensions.KeyPress(window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.OpenPayment);
+            await StartTests.Until(() => screen.Payment is not null);
+            screen.Payment!.ApplyEntered();
+            await screen.Payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+            // The soap sold from none on hand comes back to the shelf, so voiding the return would take it below zero.
+            var (flow, sale) = await ReturnLineAsync(screen, 0);
+            flow.Confirm();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            var (shown, shell, pageWindow) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.Returns));
+            var returns = Assert.IsType<ReturnsHistoryViewModel>(shown[^1].DataContext);
+            await returns.LoadAsync();
+            await returns.OpenAsync(Assert.Single(host.ReturnDocuments.ForSale(sale)).Uid);
+            returns.BeginVoiding();
+            returns.VoidReason = "Soap was not opened after all";
+            await returns.ConfirmVoidAsync();
+            Assert.Equal("Only 0 piece of Neem Soap is in stock, too few to take back.", returns.ReceiptMessage);
+            pageWindow.Close();
+        });
 }
