@@ -1105,4 +1105,170 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>A draft transfer's value follows a line's changed quantity, as its left-at-the-source figure does.</summary>
+    [AvaloniaFact]
+    public async Task A_draft_transfers_value_follows_a_lines_changed_quantity()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid, room = Guid.NewGuid();
+            host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = room, BranchUid = host.BranchUid, Name = "Gulberg Branch" });
+            Guid tea = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Tapal Danedar 190g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(95m, host.BaseCurrency), CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(70m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            var piece = host.StockedProducts.Find(tea)!.Value.BaseUnit;
+            await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+                [new(tea, TalroVia.Core.Quantities.Quantity.FromDecimal(20m, piece))]));
+            var draft = await host.CreateTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewTransferDocument(floor, room,
+                TalroVia.Domain.Inventory.TransferOrigin.Source, null, null, [new TalroVia.Domain.Inventory.TransferLineRequest(tea, TalroVia.Core.Quantities.Quantity.FromDecimal(5m, piece))]));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockTransfers));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (TransfersPageViewModel)((Control)window.Content).DataContext!;
+            await StartTests.Until(() => page.IsListShowing);
+            Assert.True(page.OpenTransfer(draft.Result.TransferUid));
+            Assert.Contains("350.00", page.Document!.SummaryValue);
+            page.Document.Lines[0].QuantityText = "12";
+            Assert.Contains("840.00", page.Document.SummaryValue);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A finished count sits in Review alone: the Counting tab holds only the counts still being counted.</summary>
+    [AvaloniaFact]
+    public async Task A_finished_count_sits_in_one_tab()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Olpers Milk 1L",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(290m, host.BaseCurrency), UnitCode = "piece" });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockCounts));
+            window.Content = shown.Last();
+            var page = (StockCountsPageViewModel)((Control)window.Content).DataContext!;
+            for (int count = 0; count < 2; count++)
+            {
+                page.BeginNew();
+                page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)TalroVia.Application.Inventory.CountScopeKind.Full);
+                page.IncludeZeroStock = true;
+                await page.OpenAsync();
+                await StartTests.Until(() => page.Lines.Count == 1, () => page.NewRefusal);
+                if (count == 1)
+                {
+                    page.Lines[0].Entry = "4";
+                    Assert.True(page.Record(page.Lines[0]));
+                    await page.FinishAsync();
+                }
+                page.Back();
+            }
+            await page.LoadAsync();
+            Assert.Equal(["2", "1", "1", "0", "0"], page.Chips.Select(chip => chip.Count));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A count typed on the page's last line, a serial product's, is kept when Tab leaves it.</summary>
+    [AvaloniaFact]
+    public async Task A_count_typed_on_the_last_line_is_kept_when_Tab_leaves_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Lipton Yellow Label 95g",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(260m, host.BaseCurrency), UnitCode = "piece" });
+            await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Nokia 105 Phone",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(6500m, host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode });
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.StockCounts));
+            window.Content = shown.Last();
+            var page = (StockCountsPageViewModel)((Control)window.Content).DataContext!;
+            page.BeginNew();
+            page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)TalroVia.Application.Inventory.CountScopeKind.Full);
+            page.IncludeZeroStock = true;
+            await page.OpenAsync();
+            await StartTests.Until(() => page.PageLines.Count == 2, () => page.NewRefusal);
+            window.UpdateLayout();
+            var last = page.PageLines[1];
+            var box = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<ValidatedTextBox>().Single(each => ReferenceEquals(each.DataContext, last));
+            last.Entry = "1";
+            box.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Tab, Source = box });
+            Assert.Equal(1m, host.StockCounts.Find(page.OpenSheetUid)!.Sheet.Single(line => line.ProductUid == last.ProductUid).Counted?.ToDecimal());
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>The "already in stock" card on Add units closes on its × and on Escape, and leaves the line to be corrected.</summary>
+    [AvaloniaFact]
+    public async Task The_already_in_stock_card_closes_on_its_close_and_on_Escape_and_leaves_the_line()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid phone = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Zentel Z9 128GB",
+                Price = TalroVia.Core.Monetary.Money.FromDecimal(54000m, host.BaseCurrency), UnitCode = "piece", SerialCaptureMode = TalroVia.Domain.Catalog.SerialCaptureMode.OneCode })).Result.ProductUid;
+            var intake = await host.Serials.Register.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Inventory.SerialIntake(Guid.NewGuid(), host.Locations.ListOf(host.BranchUid).First().Uid,
+                [new TalroVia.Application.Inventory.DeviceIntakeRow(phone, [new TalroVia.Domain.Inventory.DeviceCode("ZT9A0001", TalroVia.Domain.Inventory.DeviceCodeKind.SerialNumber)])],
+                Reason: TalroVia.Domain.Inventory.MovementReason.OpeningStock));
+            Assert.True(intake.Result!.Registered);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.ProductsDevices));
+            window.Content = shown.Last();
+            window.UpdateLayout();
+            var page = (SerialNumbersPageViewModel)((Control)window.Content).DataContext!;
+            page.BeginAdd(phone);
+            await StartTests.Until(() => page.Add.AllGroups.Count == 1);
+            var group = page.Add.AllGroups[0];
+            page.Add.SelectedMode = page.Add.Modes[1];
+            group.Paste!.Text = "ZT9A0001";
+            await group.Paste.CheckAsync();
+            await StartTests.Until(() => group.Paste.Lines.Count == 1 && group.Paste.Lines[0].NeedsDecision);
+            foreach (bool escape in new[] { false, true })
+            {
+                page.Add.DecideLine(group.Paste.Lines[0], group.Paste);
+                window.UpdateLayout();
+                var card = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<DeviceConflictPanel>().Single(panel => panel.IsEffectivelyVisible);
+                var close = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(card).OfType<Button>().First(button => Equals(button.Content, "✕"));
+                if (escape) close.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Escape, Source = close });
+                else close.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+                Assert.False(page.Add.IsConflictOpen);
+                Assert.True(group.Paste.Lines[0].NeedsDecision);
+            }
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -137,6 +137,11 @@ public sealed partial class AddSerialsViewModel
         {
             CloseAdded();
         }
+        // Closing the conflict card makes no choice: the row stays as typed, to be corrected.
+        else if (IsConflictOpen)
+        {
+            conflict!.Release();
+        }
 
         NotifyDialogs();
     }

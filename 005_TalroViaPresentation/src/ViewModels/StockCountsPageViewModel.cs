@@ -545,7 +545,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     /// <summary>How a header status lands in its chip; each open chip holds two statuses.</summary>
     private static Func<StockCount, bool> InChip(string key) => key switch
     {
-        ChipCounting => count => count.Status is StockCountStatus.InProgress or StockCountStatus.Counted,
+        ChipCounting => count => count.Status is StockCountStatus.Draft or StockCountStatus.InProgress,
         ChipReview => count => count.Status is StockCountStatus.Counted or StockCountStatus.Reviewed,
         ChipApplied => count => count.Status == StockCountStatus.Applied,
         ChipCancelled => count => count.Status == StockCountStatus.Cancelled,

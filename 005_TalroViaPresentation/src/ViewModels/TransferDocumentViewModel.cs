@@ -1386,9 +1386,13 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
                 line.UsePack(picking, DescribeBase);
             }
         }
-        // Any edit marks the page unsaved and recomputes shortness and the per-product amount
-        // left.
-        line.Edited += (_, _) => { MarkDirty(); Notify(nameof(IsShort)); RefreshLeft(); };
+        // Any edit marks the page unsaved and recomputes shortness, the per-product amount left,
+        // and the preview's value and approval.
+        line.Edited += (_, _) =>
+        {
+            MarkDirty(); Notify(nameof(IsShort)); RefreshLeft();
+            ReadPreview(); ResolveSummary(); Notify(nameof(SummaryValue)); Notify(nameof(HasSummaryValue)); Notify(nameof(CanApprove));
+        };
         return line;
     }
 

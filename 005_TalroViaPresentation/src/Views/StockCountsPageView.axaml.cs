@@ -55,12 +55,12 @@ public sealed partial class StockCountsPageView : UserControl
     {
         var lines = model.PageLines;
         var next = lines.IndexOf(line) + (backwards ? -1 : 1);
+        model.RecordQuietly(line);
         if (next < 0 || next >= lines.Count)
         {
             return;
         }
 
-        model.RecordQuietly(line);
         var target = LinesList.GetVisualDescendants().OfType<TextBox>()
             .FirstOrDefault(candidate => ReferenceEquals(candidate.DataContext, lines[next]));
         if (target is not null)
