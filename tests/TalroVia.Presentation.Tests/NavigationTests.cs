@@ -1257,7 +1257,11 @@ public sealed class NavigationTests
                 window.UpdateLayout();
                 var card = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<DeviceConflictPanel>().Single(panel => panel.IsEffectivelyVisible);
                 var close = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(card).OfType<Button>().First(button => Equals(button.Content, "✕"));
-                if (escape) close.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Escape, Source = close });
+                if (escape)
+                {
+                    await StartTests.Until(() => window.FocusManager?.GetFocusedElement() is Avalonia.Visual focused && Avalonia.VisualTree.VisualExtensions.IsVisualAncestorOf(card, focused));
+                    ((Control)window.FocusManager!.GetFocusedElement()!).RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.Escape });
+                }
                 else close.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
                 Assert.False(page.Add.IsConflictOpen);
                 Assert.True(group.Paste.Lines[0].NeedsDecision);

@@ -64,12 +64,9 @@ public sealed partial class DeviceConflictPanel : UserControl
                     return;
                 }
 
-                // The first focusable element with a focus adorner in stack order, which here is
-                // the remove row.
-                var existing = FormPanel.FindFirstInStackOrder<Control>(
-                    Form,
-                    element => element.Focusable && element.IsEffectivelyEnabled && element.IsEffectivelyVisible && element.FocusAdorner is not null);
-                existing?.Focus();
+                // The remove row is the safe one; with the keyboard inside the card, Escape reaches
+                // the card's own close.
+                RemoveRow.Focus();
             },
             DispatcherPriority.Loaded);
     }
