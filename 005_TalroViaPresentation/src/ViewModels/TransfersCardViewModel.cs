@@ -104,6 +104,9 @@ public sealed class TransfersCardViewModel : LocalisedViewModel, IReportCard
                     ["count"] = Formatter.Count(route.Completed)
                 })));
         }
+
+        Notify(nameof(OpenTransferValue));
+        Notify(nameof(HasTransferFigures));
     }
 
     /// <summary>A route reads the source and destination location names.</summary>
