@@ -1474,4 +1474,57 @@ public sealed class ReportsSetupTests
         Assert.Null(board.SelectedProduct);
         await StartTests.Until(() => Sales() == "2");
     }
+
+    /// <summary>Issue 145 item 6: Reports → Stock → Transfers lists a transfer on the road in place of its "none" notice.</summary>
+    [AvaloniaFact]
+    public async Task The_transfers_report_lists_a_transfer_on_the_road_in_place_of_its_none_notice()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        ApplicationHost host = shop.Host;
+        host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockTransfer, BranchUid = host.BranchUid,
+            BranchCode = "MAIN", Prefix = "TRF-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        Guid soap = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Lux Soap 150g",
+            Price = TalroVia.Core.Monetary.Money.FromDecimal(120m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+        var unit = host.StockedProducts.Find(soap)!.Value.BaseUnit;
+        Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid, store = Guid.NewGuid();
+        host.Locations.Add(new TalroVia.Application.Settings.Location { Uid = store, BranchUid = host.BranchUid, Name = "Back store" });
+        await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor,
+            TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+            [new TalroVia.Domain.Inventory.AdjustmentLineRequest(soap, TalroVia.Core.Quantities.Quantity.FromDecimal(30m, unit))]));
+        var sent = await host.DispatchTransfer!.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewTransfer(floor, store, null, null,
+            [new TalroVia.Domain.Inventory.TransferLineRequest(soap, TalroVia.Core.Quantities.Quantity.FromDecimal(12m, unit))]));
+        Assert.Equal(TalroVia.Domain.Inventory.TransferVerdict.Applied, sent.Result.Verdict);
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsStock).DataContext);
+        family.Select(TalroVia.Presentation.Features.Reports.Stock.StockReports.TransfersTab);
+        await StartTests.Until(() => { shop.Page.UpdateLayout(); return shop.Page.GetVisualDescendants().OfType<TransfersCardView>().Any(); });
+        TransfersCardView view = shop.Page.GetVisualDescendants().OfType<TransfersCardView>().Single();
+        var card = (TransfersCardViewModel)view.DataContext!;
+        await StartTests.Until(() => card.OnTheRoad.Count == 1);
+        Assert.False(view.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Text == card.NoTransfersNotice).IsVisible);
+        Assert.True(view.GetVisualDescendants().OfType<TitledCard>().Single().IsVisible);
+    }
+
+    /// <summary>Issue 147 item 7: Escape on Customer credit's Remind dialog closes it, as its Cancel button names.</summary>
+    [AvaloniaFact]
+    public async Task Escape_closes_the_remind_dialog_on_customer_credit()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        Guid uid = (await shop.Host.CustomerAdmin.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.Customers.CustomerEdit { Name = "Zubair Anwar", Phone = "0300 7778811" })).Result.Uid;
+        await shop.Host.Khata.SetOpeningBalance.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Customers.OpeningBalanceEntry(uid,
+            TalroVia.Core.Monetary.Money.FromDecimal(1250m, shop.Host.BaseCurrency), true, shop.Host.Clock.Effective.AddDays(-2), string.Empty));
+        Control page = shop.Open(NavigationDestination.CustomerCredit);
+        var credit = (CreditPageViewModel)page.DataContext!;
+        await credit.LoadAsync();
+        credit.Remind(Assert.Single(credit.Rows, row => row.Uid == uid));
+        Assert.True(credit.IsRemindOpen);
+        var window = (Window)TopLevel.GetTopLevel(page)!;
+        window.UpdateLayout();
+        page.GetVisualDescendants().OfType<TextBox>().First(box => box.IsEffectivelyVisible && box.AcceptsReturn).Focus();
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(credit.IsRemindOpen);
+    }
 }
