@@ -84,4 +84,40 @@ public sealed class FirstRunTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Issue 146 item 8: signed out, the rail's foot leaves the sign-in form on screen, as the menu's Profile and Help do.</summary>
+    [AvaloniaFact]
+    public async Task Signed_out_the_rails_foot_leaves_the_sign_in_form_on_screen()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            Control start = host.ComposeSignInScreen(window.ShowScreen);
+            window.ShowScreen(start);
+            window.Show();
+            var signIn = Assert.IsType<SignInViewModel>(start.DataContext);
+            signIn.Pin = "2468";
+            Assert.Equal(AuthenticationVerdict.Authenticated, await signIn.SignInWithPinAsync());
+            Assert.True(shell.HasSessionActions);
+            shell.RequestSignOut();
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            await StartTests.Until(() => region.Current?.DataContext is SignInViewModel);
+            foreach (NavigationItemViewModel item in shell.Foot)
+                shell.Selected = item;
+            Dispatcher.UIThread.RunJobs();
+            Assert.IsType<SignInViewModel>(region.Current!.DataContext);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
