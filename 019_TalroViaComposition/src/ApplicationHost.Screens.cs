@@ -730,6 +730,9 @@ public sealed partial class ApplicationHost : IDisposable
             return;
         }
 
-        ComposeShell().NavigateTo(destination);
+        // A sales-only shell refuses every other destination; the refusal is said, as the till's
+        // other locked keys say theirs.
+        if (!ComposeShell().NavigateTo(destination) && ComposeShell().IsSalesOnly)
+            AnnounceLockedDestination();
     }
 }

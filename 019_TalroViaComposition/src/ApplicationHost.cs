@@ -107,8 +107,12 @@ public sealed partial class ApplicationHost : IDisposable
         var registerName = RegisterUid is { } registerUid ? Registers.Find(registerUid)?.Name : null;
         ApplySignedInSession(administratorUid, false, branchName, registerName, show);
         // Sale needs no navigation after the session is applied; any other destination returns
-        // whatever NavigateTo reports.
-        return destination == NavigationDestination.Sales || ComposeShell().NavigateTo(destination);
+        // whatever NavigateTo reports, and a sales-only shell's refusal is said on the till.
+        if (destination == NavigationDestination.Sales || ComposeShell().NavigateTo(destination))
+            return true;
+        if (ComposeShell().IsSalesOnly)
+            AnnounceLockedDestination();
+        return false;
     }
 
     private SetupChecklist SetupChecklistNow => new(Products, Users, Printers, DeviceOrdinal, OnboardingState,
