@@ -2790,4 +2790,52 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 147 item 7: Enter and Ctrl+S in the till's Add a customer save the customer onto the sale.</summary>
+    [AvaloniaFact]
+    public async Task Enter_and_Ctrl_S_in_the_tills_add_a_customer_save_the_customer_onto_the_sale()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            foreach (var (name, key, modifiers, physical) in new[] { ("Bilal Ahmed", Key.Enter, RawInputModifiers.None, PhysicalKey.Enter),
+                         ("Farah Naz", Key.S, RawInputModifiers.Control, PhysicalKey.S) })
+            {
+                screen.RequestCommand(SalesCommand.SelectCustomer);
+                await StartTests.Until(() => screen.IsCustomerPickerOpen);
+                screen.BeginQuickAddCustomer();
+                screen.CustomerQuickAddName = name;
+                window.UpdateLayout();
+                Dispatcher.UIThread.RunJobs();
+                window.KeyPress(key, modifiers, physical, null);
+                await StartTests.Until(() => screen.CustomerName == name, () => screen.CustomerName);
+                Assert.False(screen.IsCustomerQuickAddOpen);
+            }
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    /// <summary>Issue 147 item 6: in a sales-only shell, Ctrl+Alt+C's refused till day end says it is locked, as the till's other locked keys do.</summary>
+    [AvaloniaFact]
+    public async Task Open_or_close_the_till_in_a_sales_only_shell_says_it_is_locked()
+    {
+        ApplicationHost? held = null;
+        var (view, screen, window, close) = await OpenCounterAsync(host => { held = host; return Task.CompletedTask; });
+        try
+        {
+            ShellViewModel shell = held!.ComposeShell();
+            shell.RestrictToSales(true);
+            screen.RequestCommand(SalesCommand.OpenCashManagement);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal("The back office is locked until the licence is active.", shell.AlertText);
+            Assert.Equal(NavigationDestination.Sales, shell.Selected.Destination);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

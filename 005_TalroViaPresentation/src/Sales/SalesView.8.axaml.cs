@@ -452,6 +452,9 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             case "ChooseCustomer":
                 screen.ChooseSelectedCustomer();
                 break;
+            case "SaveQuickAddCustomer":
+                _ = screen.CreateCustomerFromSearchAsync();
+                break;
             case "RemoveCustomerFromPicker":
                 if (screen.CanRemoveCustomer)
                 {

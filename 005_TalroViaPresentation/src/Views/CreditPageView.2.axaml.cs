@@ -56,6 +56,14 @@ public sealed partial class CreditPageView : UserControl
             return;
         }
 
+        // Escape on a reminder dialog is its Cancel, as the button's tip names it.
+        if (e.Key == Key.Escape && e.KeyModifiers == KeyModifiers.None && model.IsRemindOpen)
+        {
+            e.Handled = true;
+            model.CancelRemind();
+            return;
+        }
+
         // Enter on a reminder dialog means "open WhatsApp" — but a focused button owns
         // Enter itself (it activates that button), so only step in when focus is not
         // on or inside a button.
