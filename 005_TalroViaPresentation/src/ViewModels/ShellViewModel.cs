@@ -685,6 +685,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
             if (!HasSessionActions && _foot.Contains(value))
             {
                 HideMenuOverlay();
+                NotifyScreenContext();
                 Notify(nameof(Selected));
                 return;
             }
