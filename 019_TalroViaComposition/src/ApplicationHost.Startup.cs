@@ -295,9 +295,11 @@ public sealed partial class ApplicationHost
         shell.ShutDownRequested += (_, _) => ShutDownAsync();
         shell.UseSetupCount(SetupChecklistLeftNow);
         // Navigation goes ahead only when the setup, product and draft guards all agree. The &&
-        // stops at the first refusal, so later guards are not asked.
+        // stops at the first refusal, so later guards are not asked. The rail's foot (Profile,
+        // Help) waits for a sign-in, as the menu's OpenProfile and OpenHelp do.
         shell.NavigationGuard = destination =>
-            SetupNavigation.MayLeaveFor(destination)
+            (Permissions.UserUid is not null || !shell.Foot.Any(item => item.Destination == destination))
+            && SetupNavigation.MayLeaveFor(destination)
             && ProductLeave.MayLeaveFor(destination)
             && DraftLeave.MayLeaveFor(destination);
         ComposeSetupSearch(shell);

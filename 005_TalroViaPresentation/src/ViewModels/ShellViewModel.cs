@@ -680,15 +680,6 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
             {
                 return;
             }
-            // The foot's Profile and Help wait for a sign-in, as OpenProfile and OpenHelp do, so the
-            // sign-in form stays on screen.
-            if (!HasSessionActions && _foot.Contains(value))
-            {
-                HideMenuOverlay();
-                NotifyScreenContext();
-                Notify(nameof(Selected));
-                return;
-            }
             // A navigation overlay closes on the way out; the guard's answer
             // decides whether this move survives at all.
             HideMenuOverlay();
