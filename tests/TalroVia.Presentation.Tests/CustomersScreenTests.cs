@@ -644,6 +644,10 @@ public sealed class CustomersScreenTests
 
             (window.Content as Navigation.IPageViewLifecycle)?.OnPageChosenAgain();
             Assert.True(pay.ShowsListView);
+            pay.BeginRegister();
+            await StartTests.Until(() => pay.ShowsRegisterView);
+            (window.Content as Navigation.IPageViewLifecycle)?.OnPageChosenAgain();
+            Assert.True(pay.ShowsListView);
         }
         finally
         {

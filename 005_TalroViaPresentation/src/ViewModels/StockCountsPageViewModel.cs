@@ -672,7 +672,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
 
     private static StatusTone ToneOf(StockCountStatus status) => status switch
     {
-        StockCountStatus.InProgress or StockCountStatus.Counted => StatusTone.Info,
+        StockCountStatus.InProgress => StatusTone.Info,
         StockCountStatus.Counted or StockCountStatus.Reviewed => StatusTone.Warn,
         StockCountStatus.Applied => StatusTone.Positive,
         _ => StatusTone.Neutral,

@@ -61,10 +61,15 @@ public sealed partial class StaffPayPageView : UserControl, TalroVia.Presentatio
     {
     }
 
-    /// <summary>The menu's Pay chosen again shows the Pay list, from the commission overview or a salesperson's lines.</summary>
+    /// <summary>The menu's Pay chosen again shows the Pay list, from a payslip, all payslips, the commission overview or a
+    /// salesperson's lines.</summary>
     public void OnPageChosenAgain()
     {
-        if (Model is not { IsAnyDialogOpen: false, CommissionSurface: { } commission })
+        if (Model is not { IsAnyDialogOpen: false } model)
+            return;
+        model.Slip.Close();
+        model.Register.Close();
+        if (model.CommissionSurface is not { } commission)
             return;
         // Each close steps back one level, as the commission page's back link does.
         while (commission.IsOpen)
