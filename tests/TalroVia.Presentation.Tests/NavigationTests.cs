@@ -1266,6 +1266,13 @@ public sealed class NavigationTests
                 Assert.False(page.Add.IsConflictOpen);
                 Assert.True(group.Paste.Lines[0].NeedsDecision);
             }
+            // The card's key 1 removes the line, as its Remove row says.
+            page.Add.DecideLine(group.Paste.Lines[0], group.Paste);
+            window.UpdateLayout();
+            await StartTests.Until(() => window.FocusManager?.GetFocusedElement() is Avalonia.Visual focused
+                && Avalonia.VisualTree.VisualExtensions.GetVisualAncestors(focused).OfType<DeviceConflictPanel>().Any());
+            ((Control)window.FocusManager!.GetFocusedElement()!).RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.D1 });
+            await StartTests.Until(() => !page.Add.IsConflictOpen && group.Paste.Lines.Count == 0);
             window.Close();
             host.Dispose();
         }
