@@ -2838,4 +2838,48 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 151 item 2: during an exchange the counter shows what comes back, its credit, and what the customer gets.</summary>
+    [AvaloniaFact]
+    public async Task An_exchange_counter_shows_the_goods_coming_back_the_credit_and_the_difference()
+    {
+        ApplicationHost? host = null;
+        var (view, screen, window, close) = await OpenCounterAsync(prepare: opened => { host = opened; return Task.CompletedTask; });
+        try
+        {
+            await host!.Sessions.Open.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenRegisterSession(
+                host.RegisterUid!.Value, Money.FromDecimal(1000m, host.BaseCurrency), string.Empty, string.Empty), TestContext.Current.CancellationToken);
+            await PayForWidgetAsync(view, screen, window, "Cash");
+            window.UpdateLayout();
+            view.GetVisualDescendants().OfType<PaymentView>().Single().ApplyEntered();
+            view.GetVisualDescendants().OfType<PaymentView>().Single().TakePayment();
+            await StartTests.Until(() => screen.IsCompletionOpen);
+            screen.RequestCommand(SalesCommand.NewSale);
+            await StartTests.Until(() => !screen.IsCompletionOpen);
+            await Task.Delay(500, TestContext.Current.CancellationToken);
+            Enter(view, window, StockedBarcode);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => screen.IsExchangeMode);
+            window.UpdateLayout();
+            string[] shown = [.. view.GetVisualDescendants().OfType<TextBlock>().Where(each => each.IsEffectivelyVisible).Select(each => each.Text ?? string.Empty)];
+            Assert.Contains("Coming back: 1", shown);
+            Assert.Contains("Blue Widget", shown);
+            Assert.Contains("Return credit", shown);
+            Assert.Contains(screen.ExchangeReturnCreditText, shown);
+            Assert.Contains("Refund due", shown);
+            Assert.Contains("50.00", shown);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
