@@ -2882,4 +2882,32 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 151 item 4: Enter on Cancel in the till's Add a customer cancels, and saves nobody.</summary>
+    [AvaloniaFact]
+    public async Task Enter_on_Cancel_in_the_tills_add_a_customer_cancels()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync();
+        try
+        {
+            screen.RequestCommand(SalesCommand.SelectCustomer);
+            await StartTests.Until(() => screen.IsCustomerPickerOpen);
+            screen.BeginQuickAddCustomer();
+            screen.CustomerQuickAddName = "Zubair Hassan";
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            view.GetVisualDescendants().OfType<ModalSurface>().Single(each => each.IsOpen && each.Title == screen.CustomerQuickAddHeading)
+                .GetVisualDescendants().OfType<Button>().Single(each => Equals(each.Content, screen.CustomerQuickAddCancelLabel)).Focus();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await Task.Delay(300, TestContext.Current.CancellationToken);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(screen.IsCustomerQuickAddOpen);
+            Assert.True(screen.IsCustomerPickerOpen);
+            Assert.NotEqual("Zubair Hassan", screen.CustomerName);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

@@ -452,6 +452,11 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             case "ChooseCustomer":
                 screen.ChooseSelectedCustomer();
                 break;
+            // Enter on a focused button is that button's own, as the program's other Enter keys leave it: Cancel cancels.
+            case "EnterQuickAddCustomer" when TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is Button button:
+                button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                break;
+            case "EnterQuickAddCustomer":
             case "SaveQuickAddCustomer":
                 _ = screen.CreateCustomerFromSearchAsync();
                 break;
