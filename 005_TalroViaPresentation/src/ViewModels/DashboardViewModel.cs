@@ -165,7 +165,16 @@ public sealed partial class DashboardViewModel : LocalisedViewModel, IKeyboardSc
 
     public ObservableCollection<DashboardPresetChoiceViewModel> Presets { get; } = [];
 
-    public DashboardPresetChoiceViewModel Preset { get; set; }
+    /// <summary>The period list sets this, so choosing "Choose dates" shows the From and To pickers.</summary>
+    public DashboardPresetChoiceViewModel Preset
+    {
+        get;
+        set
+        {
+            field = value;
+            Notify(nameof(IsCustomRange));
+        }
+    }
 
     public ObservableCollection<DashboardCardViewModel> Headline { get; } = [];
 
