@@ -17,7 +17,10 @@ public sealed partial class CreditLimitViewModel
         if (busy || credit.Customers.Find(customerUid) is not { } customer) return Task.CompletedTask;
 
         opened = customer;
-        owesNow = credit.Ledger.NetBefore(customer.Uid, null, PartyKind.Customer);
+        // A balance in the customer's favour is floored at zero, as the till's credit check does,
+        // so it never shows as room beyond the limit.
+        var net = credit.Ledger.NetBefore(customer.Uid, null, PartyKind.Customer);
+        owesNow = net.IsNegative ? Money.Zero(currency) : net;
         // What the limit would be if the customer inherited it, so the Inherit choice can name it.
         inheritedLimit = credit.Limits.Resolve(customer with { Credit = customer.Credit with { InheritsLimit = true } });
         inheritedGroupName = customer.GroupUid is { } groupUid && groups.Find(groupUid) is { } group ? group.Name : string.Empty;
