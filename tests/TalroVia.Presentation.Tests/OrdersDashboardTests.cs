@@ -1309,4 +1309,68 @@ public sealed class OrdersDashboardTests
             Assert.Equal("Only 0 piece of Neem Soap is in stock, too few to take back.", returns.ReceiptMessage);
             pageWindow.Close();
         });
+
+    /// <summary>Reports, Dashboard: "Choose dates" shows the From and To boxes, and the cards follow the dates chosen there.</summary>
+    [AvaloniaFact]
+    public async Task Choose_dates_on_the_dashboard_shows_the_date_boxes_and_the_cards_follow_them()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.ReportsDashboard);
+            window.Content = shown.Last();
+            var dashboard = Assert.IsType<DashboardViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => dashboard.HasTrend);
+            var view = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(shown.Last());
+            view.OfType<ComboBox>().First().SelectedItem = dashboard.Presets.Single(choice => choice.Preset == TalroVia.Application.Reporting.ReportPreset.Custom);
+            window.UpdateLayout();
+            var pickers = view.OfType<CalendarDatePicker>().ToList();
+            Assert.All(pickers, picker => Assert.True(picker.IsEffectivelyVisible));
+            DateOnly to = DateOnly.FromDateTime(DateTime.Today).AddDays(-20);
+            pickers[0].SelectedDate = to.AddDays(-6).ToDateTime(TimeOnly.MinValue);
+            pickers[1].SelectedDate = to.ToDateTime(TimeOnly.MinValue);
+            await StartTests.Until(() => dashboard.Trend.Count > 0 && dashboard.Trend[^1].Day == dashboard.Formatter.BusinessDate(to));
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Customers, Credit limit: a customer in credit is offered the limit the till allows, not the limit plus the credit.</summary>
+    [AvaloniaFact]
+    public async Task The_credit_limit_dialog_gives_a_customer_in_credit_only_the_limit_the_till_allows()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Guid uid = (await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(), new CustomerEdit { Name = "Nadia Rauf", Phone = "03451239876" })).Result.Uid;
+            await host.Khata.SetOpeningBalance.InvokeAsync(host.Permissions.BeginActionAs(),
+                new OpeningBalanceEntry(uid, Money.FromDecimal(300m, host.BaseCurrency), false, host.Clock.Effective.AddDays(-1), string.Empty));
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            var customers = Assert.IsType<CustomersViewModel>(shown.Last().DataContext);
+            await customers.OpenCustomerAsync(uid);
+            await customers.Account!.EditCreditLimitAsync();
+            CreditLimitViewModel limit = customers.Account.CreditLimitPanel!;
+            limit.SelectedMode = limit.Modes.Single(mode => mode.Mode == CreditLimitMode.Fixed);
+            limit.LimitText = "1000";
+            Assert.Equal("Nadia Rauf may owe up to Rs. 1,000.00. Owes Rs. 0.00 now, so Rs. 1,000.00 is still available.", limit.Sentence);
+            window.Close();
+        }
+        finally
+        {
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
