@@ -153,7 +153,7 @@ public sealed partial class ProductsViewModel
     public string UnitCode
     {
         get => unitCode;
-        set { unitCode = value ?? string.Empty; unitError = string.Empty; Notify(nameof(UnitCode)); NotifyEdited(); }
+        set { unitCode = value ?? string.Empty; unitError = string.Empty; Notify(nameof(UnitCode)); NotifyPackCard(); NotifyEdited(); }
     }
 
     public string Sku

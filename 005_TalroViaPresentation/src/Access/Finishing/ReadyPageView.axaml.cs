@@ -12,6 +12,8 @@ public sealed partial class ReadyPageView : Avalonia.Controls.UserControl
         ArgumentNullException.ThrowIfNull(viewModel);
         DataContext = viewModel;
         InitializeComponent();
+        // Tunnel routing lets the page see Enter before the list does.
+        Steps.AddHandler(KeyDownEvent, OnStepsPreviewKeyDown, RoutingStrategies.Tunnel);
     }
 
     private ReadyPageViewModel Model => (ReadyPageViewModel)DataContext!;
