@@ -120,4 +120,70 @@ public sealed class FirstRunTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Issue 151 item 5: a new product's unit words follow the unit chosen on General, not the one the form opened on.</summary>
+    [AvaloniaFact]
+    public async Task A_new_products_unit_words_follow_the_unit_chosen()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.PictureRenderer = new TalroVia.Presentation.Catalog.AvaloniaPictureRenderer();
+            host.Prepare();
+            StartTests.SignInOwner(host);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(TalroVia.Presentation.Navigation.NavigationDestination.ProductsProducts));
+            var model = Assert.IsType<ProductsPageViewModel>(shown.Last().DataContext);
+            await StartTests.Until(() => model.IsLoaded);
+            ProductsViewModel page = model.Page;
+            page.BeginCreate();
+            page.UnitCode = "piece";
+            List<string?> raised = [];
+            page.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+            page.UnitCode = "kilogram";
+            Assert.Contains(nameof(ProductsViewModel.PricingCostLabel), raised);
+            Assert.DoesNotContain("piece", page.PacksStartText, StringComparison.Ordinal);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Issue 151 item 6: Enter on a step of "Your shop is ready" opens it, as a click does.</summary>
+    [AvaloniaFact]
+    public async Task Enter_on_a_ready_page_step_opens_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            // The first run stopped on its Ready page, as it is stored after each step.
+            host.AccessSetupStore.Save(new AccessSetupState
+            {
+                Page = AccessPage.Ready, Route = IdentifyRoute.NewBusiness, GoogleEmail = "amna@example.com", GoogleSubject = "amna",
+                Ticket = new OnboardingTicket("ticket", DateTimeOffset.UtcNow.AddHours(1)),
+            }, DateTimeOffset.UtcNow);
+            List<Control> shown = [];
+            Window window = new() { Content = host.ComposeStartupScreen(shown.Add) };
+            window.Show();
+            await StartTests.Until(() => window.GetVisualDescendants().OfType<TalroVia.Presentation.Access.Finishing.ReadyPageView>().Any());
+            ListBox steps = window.GetVisualDescendants().OfType<ListBox>().Single(list => list.Name == "Steps");
+            steps.ContainerFromIndex(0)!.Focus();
+            window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => shown.Count > 0);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
