@@ -637,7 +637,8 @@ public sealed partial class SupplierReportRunner : IReportRunner
         {
             var cells = new List<ReportCell>
             {
-                ReportCell.Of(text.Formatter.DateAndTime(line.OccurredAtUtc), line.OccurredAtUtc),
+                // The row's place in the ledger is added as ticks, so lines at one instant sort in the order their balances were summed.
+                ReportCell.Of(text.Formatter.DateAndTime(line.OccurredAtUtc), line.OccurredAtUtc.AddTicks(rows.Count)),
                 ReportCell.Of(text.Of(EntryLabel(line))),
                 ReportCell.Of(line.DocumentNumber),
                 line.Billed.ScaledUnits != 0 ? Amount(line.Billed, text) : ReportCell.Empty,
