@@ -805,8 +805,14 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
                     }
                 }
 
-                // Return value settled against the customer's debt rather than paid out.
+                // Return value settled against the customer's debt rather than paid out: its own
+                // row, with no method name, which the sheet reads as against debt.
                 againstDebt = ReadReturnsAgainstDebt(connection, request.Filter);
+                if (againstDebt != 0)
+                {
+                    methods.Add(string.Empty);
+                    byMethod[string.Empty] = (0, 0, againstDebt);
+                }
             }
 
             Money collected = zero;
@@ -850,7 +856,7 @@ public sealed class SqliteSalesReportSuiteStore : ISalesReportSuiteStore
                 zero,
                 zero,
                 collected,
-                returnsAttributed ? Money.FromScaledUnits(refundsTotal + againstDebt, currency) : null,
+                returnsAttributed ? Money.FromScaledUnits(refundsTotal, currency) : null,
                 null,
                 0,
                 string.Empty,
