@@ -1527,4 +1527,71 @@ public sealed class ReportsSetupTests
         window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
         Assert.False(credit.IsRemindOpen);
     }
+
+    /// <summary>Issue 150 item 5: a quick purchase's bill and part payment, stored at one instant, are listed on the supplier
+    /// statement in the order their balances were summed, so the newest row's "Owed after" is the closing balance.</summary>
+    [AvaloniaFact]
+    public async Task A_supplier_statement_lists_a_quick_purchase_s_bill_and_payment_in_the_order_its_balance_runs()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        ApplicationHost host = shop.Host;
+        TalroVia.Core.Monetary.Money Rs(decimal amount) => TalroVia.Core.Monetary.Money.FromDecimal(amount, host.BaseCurrency);
+        Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+            Guid.Empty, string.Empty, "Pindi Grocery Wholesale", null, null, null, "03005556677", null, null, null, null, null, 0, 0, null))).Result.SupplierUid;
+        Guid knorr = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Knorr Noodles",
+            Price = Rs(45m), UnitCode = "piece" })).Result.ProductUid;
+        Guid account = (await host.MoneyAccounts.ListAsync(false)).First().Uid;
+        var bought = await host.Procurement.Record.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.RecordPurchase(
+            supplier, host.Locations.ListOf(host.BranchUid).First().Uid, "PGW-118", string.Empty,
+            [new TalroVia.Domain.Procurement.PurchaseLine(knorr, TalroVia.Core.Quantities.Quantity.FromDecimal(100m, host.StockedProducts.Find(knorr)!.Value.BaseUnit), Rs(37.8m), Rs(0m))],
+            Rs(0m), Rs(1000m), account, null, string.Empty, AllowOverdraft: true));
+        Assert.True(bought.Result.Applied, bought.Result.Verdict.ToString());
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsSuppliers).DataContext);
+        family.Select("rpt-sup-004");
+        var statement = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => statement.IsBlocked);
+        statement.FiltersPanel.Groups.SelectMany(group => group.Filters).Single(spec => spec.Key == "subject")
+            .Choose(new ReportFilterOption(supplier.ToString("D"), "Pindi Grocery Wholesale"));
+        statement.FiltersPanel.Apply();
+        await StartTests.Until(() => statement.IsReady);
+        Assert.Equal("Rs. 2,780", statement.Rows[0].Cells[5]);
+    }
+
+    /// <summary>Issue 152 item 3: a return settled against what its customer owes is a row of Sales by payment method,
+    /// so the rows' "Paid back" adds up to the footer's.</summary>
+    [AvaloniaFact]
+    public async Task Sales_by_payment_method_shows_a_return_settled_against_the_customer_s_debt_in_a_row()
+    {
+        await using Shop shop = await Shop.OpenAsync();
+        ApplicationHost host = shop.Host;
+        TalroVia.Core.Monetary.Money Rs(decimal amount) => TalroVia.Core.Monetary.Money.FromDecimal(amount, host.BaseCurrency);
+        Guid hina = (await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(),
+            new TalroVia.Application.Customers.CustomerEdit { Name = "Hina Baig", Phone = "0300 4445566" })).Result.Uid;
+        await host.Khata.SetOpeningBalance.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Customers.OpeningBalanceEntry(hina,
+            Rs(1500m), true, host.Clock.Effective.AddDays(-2), string.Empty));
+        Guid dish = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct { Name = "Zr Dish Liquid",
+            UnitCode = "piece", Price = Rs(370m), Type = TalroVia.Domain.Catalog.ProductType.NonStocked })).Result.ProductUid;
+        TalroVia.Domain.Sales.CartLineInput line = new() { Id = 1L, ProductUid = dish, ProductName = "Zr Dish Liquid", UnitPrice = Rs(370m),
+            Quantity = TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(dish)!.Value.BaseUnit), Discount = TalroVia.Domain.Sales.ManualDiscount.None };
+        var cart = TalroVia.Domain.Sales.CartCalculator.Recalculate([line], host.BaseCurrency, default, TalroVia.Core.Monetary.RoundOffPolicy.None, TalroVia.Domain.Sales.ManualDiscount.None, default);
+        var payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+        payment.Tender(payment.Totals.Total);
+        var sold = await host.SaleFinalisation.FinaliseAsync(new TalroVia.Application.Sales.SaleDraft
+        {
+            Lines = [new TalroVia.Application.Sales.SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+            LocationUid = host.Locations.ListOf(host.BranchUid).First().Uid, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value, CustomerUid = hina, CustomerName = "Hina Baig",
+        }, host.Permissions.UserUid!.Value);
+        Guid sale = sold.DocumentUid;
+        var sold1 = Assert.Single(host.SaleHistory.Find(sale)!.Lines);
+        var taken = await host.Returns.Take.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Sales.NewReturn(sale,
+            [new TalroVia.Application.Sales.ReturnedLine(sold1.Uid, sold1.Quantity) { Reason = "Wrong item" }], string.Empty, string.Empty, null));
+        Assert.Equal(370m, taken.Result.Document!.SettledToKhata.ToDecimal());
+        var family = Assert.IsType<ReportFamilyPageViewModel>(shop.Open(NavigationDestination.ReportsSales).DataContext);
+        family.Select("rpt-sal-009");
+        ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+        await StartTests.Until(() => tab.IsReady);
+        int back = tab.Sheet!.Headings.Select(column => column.Heading).ToList().IndexOf("Paid back");
+        Assert.Equal(370m, tab.Sheet.Totals!.Value.Values[back].Number);
+        Assert.Equal(370m, tab.Sheet.Body.Sum(row => row.Values[back].Number ?? 0m));
+    }
 }
