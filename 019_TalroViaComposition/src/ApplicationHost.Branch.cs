@@ -558,7 +558,7 @@ public sealed partial class ApplicationHost
         // Batch traces read audit history through this separate reader, which is disposed on
         // teardown.
         auditReader = DatastoreReader.Open(location.DatastorePath, DatastoreRole.BackgroundReader, monotonic);
-        BatchTraces = new SqliteBatchTraceStore(writer, new AuditQueryStore(auditReader));
+        BatchTraces = new SqliteBatchTraceStore(writer, new AuditQueryStore(auditReader), BusinessCalendar);
         FindConsignments = new FindConsignmentsOperation(BatchTraces, audit, BranchUid, RegisterUid);
         TraceBatch = new TraceBatchOperation(BatchTraces, audit, BranchUid, RegisterUid);
     }

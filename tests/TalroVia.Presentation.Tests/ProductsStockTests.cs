@@ -2342,4 +2342,86 @@ public sealed class ProductsStockTests
         Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.N, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.N, "n");
         Assert.True(model.IsPageOpen && model.Page.IsNew);
     }
+
+    /// <summary>Sets the shop's time zone to one whose day is not the UTC day at this hour (UTC+14 from 11:00 UTC, else UTC-11), and returns the zone.</summary>
+    private static async Task<TalroVia.Core.Time.BusinessTimeZone> ZoneOffTheUtcDayAsync(Shop shop)
+    {
+        string zone = DateTime.UtcNow.Hour >= 11 ? "Pacific/Kiritimati" : "Pacific/Pago_Pago";
+        var saved = await shop.Host.SettingsAdministration.General.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.BusinessTimeZoneId.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromText(zone), ConsequenceAccepted: true));
+        Assert.Equal(GuardVerdict.Executed, saved.Verdict);
+        return TalroVia.Core.Time.BusinessTimeZone.Resolve(zone);
+    }
+
+    /// <summary>Posts an opening stock of a product, in a batch when one is given, on the adjustments page (the adjustments' numbering is set first).</summary>
+    private static async Task OpeningStockAsync(Shop shop, Guid product, string quantity, Guid? batch = null)
+    {
+        var adjustments = Assert.IsType<AdjustmentsPageViewModel>(shop.Open<AdjustmentsPageView>(NavigationDestination.StockAdjustments).DataContext);
+        await StartTests.Until(() => adjustments.ShowsTable || adjustments.IsEmptyShop);
+        var editor = adjustments.BeginNew();
+        editor.Reason = editor.Reasons.First(choice => choice.Reason == MovementReason.OpeningStock);
+        var line = Assert.IsType<AdjustmentLineViewModel>(await editor.AddProductAsync(product));
+        line.QuantityText = quantity;
+        if (batch is { } lot) line.ChooseBatch(lot);
+        Assert.True(AdjustmentPostResult.Posted == await editor.PostAsync(), editor.Refusal);
+    }
+
+    [AvaloniaFact]
+    public async Task A_transfers_cancel_reason_box_is_labelled_as_why_it_is_cancelled()
+    {
+        using Shop shop = await OpenShopAsync();
+        var (view, page) = await OpenDraftTransferAsync(shop);
+        page.Document!.BeginCancel();
+        shop.Window.UpdateLayout();
+        var field = view.GetVisualDescendants().OfType<FormPanel>().Single(panel => panel.Name == "CancelReasonPanel").GetVisualDescendants().OfType<FormField>().Single();
+        Assert.Equal("Why cancelled", field.Label);
+    }
+
+    [AvaloniaFact]
+    public async Task A_transfer_note_gives_the_shops_day_of_dispatch()
+    {
+        using Shop shop = await OpenShopAsync();
+        var zone = await ZoneOffTheUtcDayAsync(shop);
+        shop.NumberAdjustments();
+        Guid product = await shop.AddProductAsync("Nimko Spicy Mix 400g", "8964000100011", 262m);
+        // The draft brings the back store and the transfers' numbering; the stock is then posted and sent.
+        await OpenDraftTransferAsync(shop);
+        await OpeningStockAsync(shop, product, "30");
+        Guid floor = shop.Host.Locations.ListOf(shop.Host.BranchUid).Single(place => place.Name == "Shop floor").Uid;
+        Guid store = shop.Host.Locations.ListOf(shop.Host.BranchUid).Single(place => place.Name == "Back store").Uid;
+        var sent = await shop.Host.DispatchTransfer!.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewTransfer(floor, store, null, null,
+            [new TransferLineRequest(product, Quantity.FromDecimal(2m, shop.Host.StockedProducts.Find(product)!.Value.BaseUnit))]));
+        var page = Assert.IsType<TransfersPageViewModel>(shop.Open<TransfersPageView>(NavigationDestination.StockTransfers).DataContext);
+        await StartTests.Until(() => page.IsListShowing);
+        Assert.True(page.OpenTransfer(sent.Result.TransferUid));
+        byte[] pdf = [];
+        Assert.True(await page.Document!.SaveNoteAsync((bytes, _) => { pdf = bytes; return Task.FromResult("note.pdf"); }));
+        var day = new TalroVia.Core.Formatting.ValueFormatter(TalroVia.Core.Formatting.FormatProfile.Default, zone).DateOf(shop.Host.Transfers!.Find(sent.Result.TransferUid).DispatchedAt!.Value);
+        // The page's words are in the note's first stream, Flate-compressed.
+        int start = pdf.AsSpan().IndexOf("stream\n"u8) + 7, end = pdf.AsSpan().IndexOf("\nendstream"u8);
+        using var words = new System.IO.Compression.ZLibStream(new MemoryStream(pdf[start..end]), System.IO.Compression.CompressionMode.Decompress);
+        Assert.Contains("Dispatched: " + day, new StreamReader(words, System.Text.Encoding.Latin1).ReadToEnd());
+    }
+
+    [AvaloniaFact]
+    public async Task A_batch_trace_gives_the_shops_day_it_was_received()
+    {
+        using Shop shop = await OpenShopAsync();
+        await ZoneOffTheUtcDayAsync(shop);
+        shop.NumberAdjustments();
+        var created = await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new NewProduct
+        {
+            Name = "Dalda Banaspati Tin 2.5kg", Price = Money.FromDecimal(1450m, shop.Host.BaseCurrency), UnitCode = "piece", BatchTracked = true, ExpiryTracked = true,
+        });
+        Guid product = created.Result.ProductUid, lot = Guid.NewGuid();
+        ((IBatchWriter)shop.Host.BatchRecords).Add(new Batch(lot, product, "DB-2611", null, DateOnly.FromDateTime(DateTime.Today.AddDays(40)), null, null, null, null, BatchState.Active));
+        await OpeningStockAsync(shop, product, "6", lot);
+        var page = Assert.IsType<BatchesPageViewModel>(shop.Open<BatchesPageView>(NavigationDestination.StockBatches).DataContext);
+        await StartTests.Until(() => page.IsReady);
+        page.SearchText = "DB-2611";
+        await page.SearchAsync();
+        await page.TraceRowAsync(Assert.Single(page.Rows, row => row.BatchUid == lot));
+        Assert.Equal(page.Formatter.DateOf(shop.Host.Clock.Effective), page.ReceivedOnText);
+    }
 }

@@ -498,6 +498,8 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
 
     /// <summary>TransferDocumentCancelReasonTitle.</summary>
     public string CancelReasonTitle { get; private set; } = string.Empty;
+    /// <summary>The cancel reason box's label, in the words the cancelled transfer's facts give its reason.</summary>
+    public string CancelReasonLabel { get; private set; } = string.Empty;
     /// <summary>TransferDocumentCancelReasonHint.</summary>
     public string CancelReasonHint { get; private set; } = string.Empty;
     /// <summary>TransferDocumentCancelNext.</summary>
@@ -1146,6 +1148,7 @@ public sealed partial class TransferDocumentViewModel : LocalisedViewModel
         WriteOffLine = l.Text(TransferStrings.ShortfallWriteOffLine);
         ReasonLabel = l.Text(TransferStrings.ReasonLabel);
         ReasonNoteLabel = l.Text(TransferStrings.ReasonNoteLabel);
+        CancelReasonLabel = l.Text(TransferStrings.FactCancelledWhy);
         CancelReasonHint = l.Text(TransferStrings.CancelReasonHint);
         CancelNextLabel = l.Text(TransferStrings.CancelNext);
         CancelBackLabel = l.Text(TransferStrings.CancelBack);

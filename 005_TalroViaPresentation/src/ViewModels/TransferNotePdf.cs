@@ -115,7 +115,7 @@ public sealed class TransferNotePdf
             shopName(),
             Pair(TransferStringKeys.NoteFrom, placeName(transfer.SourceLocationUid)),
             Pair(TransferStringKeys.NoteTo, placeName(transfer.DestinationLocationUid)),
-            Pair(TransferStringKeys.NoteDispatched, formatter.BusinessDate(DateOnly.FromDateTime(dispatched.UtcDateTime))),
+            Pair(TransferStringKeys.NoteDispatched, formatter.DateOf(dispatched)),
             Pair(TransferStringKeys.NoteDispatchedBy, localiser.Text(TransferStringKeys.NotePreparedBy))
         };
         if (!string.IsNullOrWhiteSpace(transfer.Reference))

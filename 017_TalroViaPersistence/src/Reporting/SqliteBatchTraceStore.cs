@@ -4,6 +4,7 @@ using TalroVia.Core.Auditing;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Identity;
 using TalroVia.Core.Quantities;
+using TalroVia.Core.Time;
 using TalroVia.Domain.Inventory;
 using TalroVia.Persistence.Audit;
 using TalroVia.Persistence.Engine;
@@ -23,14 +24,17 @@ public sealed class SqliteBatchTraceStore : IBatchTraceStore
 {
     private readonly DatastoreWriter writer;
     private readonly AuditQueryStore audit;
+    private readonly Func<BusinessDayCalendar> calendar;
 
-    /// <summary>Creates the batch-trace store over SQLite and the audit trail.</summary>
-    public SqliteBatchTraceStore(DatastoreWriter writer, AuditQueryStore audit)
+    /// <summary>Creates the batch-trace store over SQLite and the audit trail; <paramref name="calendar"/> gives the shop's business days.</summary>
+    public SqliteBatchTraceStore(DatastoreWriter writer, AuditQueryStore audit, Func<BusinessDayCalendar> calendar)
     {
         ArgumentNullException.ThrowIfNull(writer);
         ArgumentNullException.ThrowIfNull(audit);
+        ArgumentNullException.ThrowIfNull(calendar);
         this.writer = writer;
         this.audit = audit;
+        this.calendar = calendar;
     }
 
     /// <inheritdoc />
@@ -61,6 +65,8 @@ public sealed class SqliteBatchTraceStore : IBatchTraceStore
     /// <inheritdoc />
     public BatchTrace? Read(Guid batchUid)
     {
+        // The calendar is read before the connection is taken, because reading it reads the store.
+        var days = calendar();
         var trace = writer.Read(connection =>
         {
             // The batch lookup runs first, so an unknown uid stops the read before the origin,
@@ -73,7 +79,7 @@ public sealed class SqliteBatchTraceStore : IBatchTraceStore
 
             return new BatchTrace(
                 consignment.Value,
-                Origin(connection, batchUid),
+                Origin(connection, batchUid, days),
                 Movements(connection, batchUid),
                 Remaining(connection, batchUid),
                 Array.Empty<BatchOverrideEntry>());
@@ -102,7 +108,7 @@ public sealed class SqliteBatchTraceStore : IBatchTraceStore
         return values.Count > 0 ? values[0] : null;
     }
 
-    private static BatchOrigin Origin(DatastoreConnection connection, Guid batchUid)
+    private static BatchOrigin Origin(DatastoreConnection connection, Guid batchUid, BusinessDayCalendar days)
     {
         // A receipt uid may match a goods receipt or a purchase bill. The goods receipt number
         // wins when both exist, and the result is an empty string when neither does.
@@ -113,7 +119,7 @@ public sealed class SqliteBatchTraceStore : IBatchTraceStore
             statement => new BatchOrigin(
                 raw.sqlite3_column_text(statement, 0).utf8_to_string() ?? string.Empty,
                 raw.sqlite3_column_text(statement, 1).utf8_to_string() ?? string.Empty,
-                DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(statement, 2)).UtcDateTime)));
+                days.DayOf(DateTimeOffset.FromUnixTimeSeconds(raw.sqlite3_column_int64(statement, 2)))));
         // If the batch row is missing, this returns an empty origin with no date instead of
         // throwing.
         return rows.Count > 0 ? rows[0] : new BatchOrigin(string.Empty, string.Empty, null);
