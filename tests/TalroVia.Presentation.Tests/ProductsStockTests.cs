@@ -2424,4 +2424,31 @@ public sealed class ProductsStockTests
         await page.TraceRowAsync(Assert.Single(page.Rows, row => row.BatchUid == lot));
         Assert.Equal(page.Formatter.DateOf(shop.Host.Clock.Effective), page.ReceivedOnText);
     }
+
+    [AvaloniaFact]
+    public async Task Create_orders_with_nothing_ticked_orders_only_the_listed_rows()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.NumberAdjustments();
+        Guid surf = await shop.AddProductAsync("Surf Excel 1kg", "8964000123471");
+        Guid bonus = await shop.AddProductAsync("Bonus Tristar 1kg", "8964000123488");
+        await OpeningStockAsync(shop, surf, "18");
+        var page = Assert.IsType<ReorderPageViewModel>(shop.Open<ReorderPageView>(NavigationDestination.StockReorder).DataContext);
+        await StartTests.Until(() => page.IsNoLevels || page.HasList, () => page.Refusal);
+        page.OpenLevels();
+        foreach (string name in new[] { "Surf", "Bonus" })
+        {
+            page.Levels.AddText = name;
+            await page.Levels.SearchAsync();
+            page.Levels.Add(Assert.Single(page.Levels.Found));
+        }
+        foreach (var row in page.Levels.Rows) (row.Minimum, row.ReorderPoint, row.ReorderQuantity) = ("10", "20", "30");
+        Assert.True(await page.Levels.SaveAsync(), page.Levels.Notice);
+        await StartTests.Until(() => page.Rows.Any(listed => listed.ProductUid == bonus));
+        Assert.DoesNotContain(page.Rows, listed => listed.ProductUid == surf);
+
+        await page.CreateOrdersAsync();
+        // Neither has a supplier, so each product ordered is named as still on the list: Bonus alone.
+        Assert.StartsWith("Bonus Tristar 1kg", Assert.Single(page.OrdersNotPlaced));
+    }
 }

@@ -1007,7 +1007,7 @@ public sealed class ReorderPageViewModel : LocalisedViewModel, IKeyboardScreen, 
     public async Task CreateOrdersAsync(CancellationToken cancellationToken = default)
     {
         if (!CanCreateOrders || orders is not { } create || last is not { } page) return;
-        var rows = page.Rows.Where(row => selected.Count == 0 || selected.Contains(row.ProductUid))
+        var rows = (selected.Count == 0 ? filtered : page.Rows.Where(row => selected.Contains(row.ProductUid)))
             .Where(row => row.SuggestedQuantity.ScaledUnits > 0)
             .Select(row => new ReorderOrderLine(row.ProductUid, row.SuggestedQuantity))
             .ToList();
