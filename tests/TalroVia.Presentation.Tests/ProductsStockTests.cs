@@ -2451,4 +2451,31 @@ public sealed class ProductsStockTests
         // Neither has a supplier, so each product ordered is named as still on the list: Bonus alone.
         Assert.StartsWith("Bonus Tristar 1kg", Assert.Single(page.OrdersNotPlaced));
     }
+
+    [AvaloniaFact]
+    public async Task Counts_typed_in_two_rows_are_kept_and_stored_when_a_third_product_is_scanned()
+    {
+        using Shop shop = await OpenShopAsync();
+        await shop.AddProductAsync("Kiran Soap", "8964001100011");
+        await shop.AddProductAsync("Shan Masala", "8964001100035");
+        await shop.AddProductAsync("Tapal Tea", "8964001100042");
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockCount, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "CNT-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        var page = Assert.IsType<StockCountsPageViewModel>(shop.Open<StockCountsPageView>(NavigationDestination.StockCounts).DataContext);
+        page.BeginNew();
+        page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)CountScopeKind.Full);
+        page.IncludeZeroStock = true;
+        await page.OpenAsync();
+        await StartTests.Until(() => page.Lines.Count == 3, () => page.NewRefusal);
+        page.Lines.Single(line => line.ProductName == "Kiran Soap").Entry = "3";
+        page.Lines.Single(line => line.ProductName == "Shan Masala").Entry = "5";
+
+        page.ScanText = "8964001100042";
+        Assert.True(page.Scan());
+        // The sheet is painted again from the store, so the typed figures show as counted.
+        Assert.Equal(("3 piece", "5 piece"), (page.Lines.Single(line => line.ProductName == "Kiran Soap").Counted, page.Lines.Single(line => line.ProductName == "Shan Masala").Counted));
+    }
 }

@@ -1235,6 +1235,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     /// <summary>Counts the code in the scan box, with the typed quantity when there is one.</summary>
     public bool Scan()
     {
+        // Readings typed but not yet stored are recorded first, because the scan repaints the sheet.
+        FlushUnrecorded();
         if (sheet is not { AcceptsReadings: true } current)
         {
             return false;
