@@ -88,6 +88,8 @@ public sealed class PurchaseOrderService : IPurchaseOrderWriter
         // active supplier.
         if (draft.SupplierUid != Guid.Empty && supplier is not { Status: SupplierStatus.Active })
             return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.UnknownSupplier, currency, null);
+        if (draft.ExpectedDate < draft.OrderDate)
+            return PurchaseOrderOutcome.Refused(PurchaseOrderVerdict.ExpectedBeforeOrderDate, currency, null);
 
         var location = writer.Read(connection => CatalogRead.Count(connection,
             "SELECT count(*) FROM stock_location WHERE uid = ?1 AND is_active = 1;",
