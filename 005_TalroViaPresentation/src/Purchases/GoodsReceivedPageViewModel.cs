@@ -350,6 +350,9 @@ public sealed partial class GoodsReceivedPageViewModel(
     /// <summary>The caption of the bulk editing action.</summary>
     public string EditInBulkLabel => BulkEdit.Label;
 
+    /// <summary>Whether the bulk-edit link is offered: only where a route to the grid is attached.</summary>
+    public bool CanEditInBulk => BulkEdit.IsAttached;
+
     /// <summary>Opens this document for editing in the bulk editor.</summary>
     /// <returns>Whether the route was handed off.</returns>
     public bool EditInBulk()

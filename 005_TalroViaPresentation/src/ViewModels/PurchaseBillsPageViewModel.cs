@@ -79,6 +79,8 @@ public sealed partial class PurchaseBillsPageViewModel : LocalisedViewModel
 
     /// <summary>The link the posted bill's "Edit in bulk" opens through; the shell attaches it.</summary>
     public DocumentBulkEditLink BulkEdit { get; } = new();
+    /// <summary>Whether the bulk-edit link is offered: only where a route to the grid is attached.</summary>
+    public bool CanEditInBulk => BulkEdit.IsAttached;
 
     public ObservableCollection<PurchaseBillListRowViewModel> Rows { get; } = [];
     public ObservableCollection<WaitingReceiptRowViewModel> WaitingRows { get; } = [];

@@ -950,6 +950,9 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 
 	public string EditInBulkLabel => BulkEdit.Label;
 
+	/// <summary>Whether the bulk-edit link is offered: only where a route to the grid is attached.</summary>
+	public bool CanEditInBulk => BulkEdit.IsAttached;
+
 	/// <summary>
 	/// The bulk edit link opens only when a document is showing.
 	/// </summary>
