@@ -336,7 +336,7 @@ public sealed partial class GoodsReceivedPageView : UserControl
 	{
 		if (Model?.Editor is not { } editor) return;
 
-		editor.ChooseEntry(e.Pick);
+		editor.ChooseEntry(e.Pick, e.Text);
 
 		// Where the line takes its own quantity and cost, the cursor goes on to
 		// the quantity; otherwise the pick is added as it stands.

@@ -75,6 +75,7 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
     private int documentVersion;
 
     private ProductPick? entryPick;
+    private string entryCode = string.Empty;
     private readonly EntryPackState entryPacks;
     private readonly SupplierQuickAdd? supplierQuickAdd;
     private string entryQuantity = string.Empty;
@@ -748,10 +749,12 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
     /// <summary>The box's own rupee sign, written once in the business's currency.</summary>
     public MoneyAffix CostAffix => MoneyAffix.From(formatter);
 
-    public void ChooseEntry(ProductPick pick)
+    /// <summary>Holds the pick; the code <paramref name="typed"/> that it matched exactly may be a pack's own barcode.</summary>
+    public void ChooseEntry(ProductPick pick, string typed = "")
     {
         ArgumentNullException.ThrowIfNull(pick);
         entryPick = pick;
+        entryCode = typed.Trim();
         Notify(nameof(EntryPick));
         Notify(nameof(EntryUnit));
         entryPacks.Begin(pick.Uid);
@@ -817,9 +820,9 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
         ReceiptPackScan? scannedPack = null;
         // Only a picked exact code is tried as a pack code. A product picked by name goes straight
         // to the ordinary add.
-        if (pick.IsExactCode)
+        if (pick.IsExactCode && entryCode.Length > 0)
         {
-            scannedPack = await Task.Run(() => services.Sources.ScanPackAsync(pick.Code, cancellationToken), cancellationToken).ConfigureAwait(true);
+            scannedPack = await Task.Run(() => services.Sources.ScanPackAsync(entryCode, cancellationToken), cancellationToken).ConfigureAwait(true);
         }
 
         if (scannedPack is not null)

@@ -437,6 +437,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
     }
 
     private TalroVia.Application.Catalog.ProductPick? entryPick;
+    private string entryCode = string.Empty;
 
     /// <summary>The product picked in the entry fields, held until <i>Add</i>.</summary>
     public TalroVia.Application.Catalog.ProductPick? EntryPick { get { return entryPick; } }
@@ -481,11 +482,13 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
     /// <summary>The Cost box's trailing-cue value.</summary>
     public MoneyAffix CostAffix { get { return MoneyAffix.From(Formatter); } }
 
-    /// <summary>Hold the picked product in the entry fields until it is added, and start reading its packs.</summary>
-    public void ChooseEntry(TalroVia.Application.Catalog.ProductPick pick)
+    /// <summary>Hold the picked product in the entry fields until it is added, and start reading its packs.
+    /// The code <paramref name="typed"/> that the pick matched exactly may be a pack's own barcode.</summary>
+    public void ChooseEntry(TalroVia.Application.Catalog.ProductPick pick, string typed = "")
     {
         ArgumentNullException.ThrowIfNull(pick);
         entryPick = pick;
+        entryCode = typed.Trim();
         Notify(nameof(EntryPick));
         Notify(nameof(EntryUnit));
         entryPacks.Begin(pick.Uid);
@@ -543,9 +546,9 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
             return false;
         }
         // An exact code may be a printed pack code: it adds the product in that pack's unit.
-        if (pick.IsExactCode && services.ScanPack is not null)
+        if (pick.IsExactCode && entryCode.Length > 0 && services.ScanPack is not null)
         {
-            var packScan = await services.ScanPack(pick.Code, cancellationToken);
+            var packScan = await services.ScanPack(entryCode, cancellationToken);
             if (packScan is not null)
             {
                 // An archived pack, or one not bought, is refused rather than added in the

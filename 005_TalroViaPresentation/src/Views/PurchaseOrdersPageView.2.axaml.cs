@@ -329,7 +329,7 @@ public sealed partial class PurchaseOrdersPageView : UserControl
     private void OnProductPicked(object? sender, ProductPickedEventArgs e)
     {
         if (Model?.Editor is not { } editor) return;
-        editor.ChooseEntry(e.Pick);
+        editor.ChooseEntry(e.Pick, e.Text);
         // Loaded: the quantity box may only join the tree once the entry row is rebuilt.
         Dispatcher.UIThread.Post(FocusEntryQuantity, DispatcherPriority.Loaded);
     }
