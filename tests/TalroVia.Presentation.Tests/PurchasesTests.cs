@@ -1578,4 +1578,101 @@ public sealed class PurchasesTests
         Assert.DoesNotContain(window.GetVisualDescendants().OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, string.Empty));
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task A_storekeeper_s_delivery_shows_no_blank_button()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Gujranwala Soap Traders");
+        Guid soap = await shop.AddProductAsync("Lifebuoy Soap 100g", "8964000771018");
+        var received = await shop.Host.Purchasing.Receive.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new ReceiveGoods(
+            Guid.NewGuid(), supplier, null, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, null, "DN-771", null,
+            [new TalroVia.Domain.Procurement.GoodsReceiptLine(soap, TalroVia.Core.Quantities.Quantity.FromDecimal(12m, shop.Host.StockedProducts.Find(soap)!.Value.BaseUnit), Money.FromDecimal(95m, shop.Host.BaseCurrency))]));
+        Assert.Equal(GuardVerdict.Executed, received.Verdict);
+        var keeper = await shop.Host.UserAdministration.CreateUserWithPinAsync(shop.Host.Permissions.BeginActionAs(), new NewUser { Username = "imran", DisplayName = "Imran Yousaf" }, "5318".AsMemory());
+        shop.Host.UserRoles.Assign(keeper.UserUid!.Value, ShippedRoles.StorekeeperUid);
+        shop.Host.Permissions.SignIn(keeper.UserUid.Value);
+        var (shown, shell, window) = StartTests.OpenShell(shop.Host);
+        Assert.True(shell.NavigateTo(NavigationDestination.PurchasesReceipts));
+        window.Content = shown.Last();
+        var page = (GoodsReceivedPageViewModel)((Control)window.Content).DataContext!;
+        Assert.True(await page.OpenDocumentAsync(received.Result.ReceiptUid));
+        window.UpdateLayout();
+        Assert.True(page.IsDocument);
+        Assert.DoesNotContain(window.GetVisualDescendants().OfType<Button>(), button => button.IsEffectivelyVisible && Equals(button.Content, string.Empty));
+        window.Close();
+    }
+
+    /// <summary>Aqua Water 500ml with a carton of 24 on its own barcode 18964000111220.</summary>
+    private static async Task<Guid> WaterInCartonsAsync(Shop shop)
+    {
+        Guid water = await shop.AddProductAsync("Aqua Water 500ml", "8964000111213");
+        var carton = new TalroVia.Domain.Catalog.PackLevel(Guid.NewGuid(), water, "carton", 24, Money.FromDecimal(1150m, shop.Host.BaseCurrency), null, true, true, false, false, false, 1);
+        shop.Host.PackLevels.Save([carton]);
+        await shop.Host.Catalog.AssignBarcode.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new AssignBarcodeRequest(water, "18964000111220", 1, carton.Uid));
+        return water;
+    }
+
+    /// <summary>Types the carton's barcode in the view's entry box and presses Enter on the row it finds.</summary>
+    private static async Task PickCartonAsync(Shop shop, Control view)
+    {
+        ProductPicker picker = view.GetVisualDescendants().OfType<ProductPicker>().Single(each => each.Name == "EntryProduct");
+        picker.Box!.Focus();
+        picker.Box.Text = "18964000111220";
+        await StartTests.Until(() => picker.Model.Rows.Count == 1);
+        Avalonia.Headless.HeadlessWindowExtensions.KeyPress(shop.Window, Avalonia.Input.Key.Enter, Avalonia.Input.RawInputModifiers.None, Avalonia.Input.PhysicalKey.Enter, null);
+    }
+
+    [AvaloniaFact]
+    public async Task A_carton_s_own_barcode_on_goods_received_adds_one_carton()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Hamid Traders");
+        await WaterInCartonsAsync(shop);
+        var view = shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts);
+        var editor = await Assert.IsType<GoodsReceivedPageViewModel>(view.DataContext).BeginNewAsync(supplier);
+        shop.Window.UpdateLayout();
+        await PickCartonAsync(shop, view);
+        await StartTests.Until(() => editor.EntryPick is not null, shop.Said);
+        await editor.AddEntryAsync();
+        Assert.Equal("carton", Assert.Single(editor.Lines).SelectedPackChoice.UnitCode);
+    }
+
+    [AvaloniaFact]
+    public async Task A_carton_s_own_barcode_on_a_new_order_adds_one_carton()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Hamid Traders");
+        await WaterInCartonsAsync(shop);
+        var view = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(view.DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
+        shop.Window.UpdateLayout();
+        await PickCartonAsync(shop, view);
+        await StartTests.Until(() => editor.EntryPick is not null, shop.Said);
+        Assert.True(await editor.AddEntryAsync(), shop.Said());
+        Assert.Equal("carton", editor.Lines.Cast<PurchaseOrderLineViewModel>().Single().SelectedPackChoice?.UnitCode);
+    }
+
+    [AvaloniaFact]
+    public async Task An_order_expected_before_its_order_date_is_refused_in_words()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Sialkot Beverages Depot");
+        Guid juice = await shop.AddProductAsync("Shezan Apple Juice 1L", "8964000551029");
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders).DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
+        await editor.AddFoundAsync(new PurchaseFoundProduct(juice, "Shezan Apple Juice 1L", string.Empty));
+        editor.Lines.Cast<PurchaseOrderLineViewModel>().Single().Quantity.Text = "12";
+        editor.ExpectedOn = editor.OrderDate!.Value.AddDays(-7);
+        await editor.SaveDraftAsync();
+        Assert.Null(editor.OrderUid);
+        Assert.Contains("The expected date cannot be before the order date.", shop.Said());
+    }
 }
