@@ -45,6 +45,8 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
     private ChipOption? newKind;
     private string newName = string.Empty;
     private string addRefusal = string.Empty;
+    private string newOpening = string.Empty;
+    private DateOnly? newOpeningDate;
 
     public MoneyAccountsPageViewModel(MoneyAccountsServices services)
     {
@@ -240,6 +242,31 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
         }
     }
 
+    /// <summary>What the new account held on its opening date, as typed; blank is none.</summary>
+    public string NewOpening
+    {
+        get => newOpening;
+        set
+        {
+            newOpening = value ?? string.Empty;
+            Notify();
+        }
+    }
+
+    /// <summary>The date of the new account's opening balance.</summary>
+    public DateOnly? NewOpeningDate
+    {
+        get => newOpeningDate;
+        set
+        {
+            newOpeningDate = value;
+            Notify();
+        }
+    }
+
+    /// <summary>How the opening date is typed and read, in the shop's own date form.</summary>
+    public TalroVia.Core.Input.IInputRule DateRule => TalroVia.Application.Input.InputRules.Date(services.Formatter.Profile);
+
     /// <summary>Why the new account was not added, or empty.</summary>
     public string AddRefusal => addRefusal;
     public bool HasAddRefusal => addRefusal.Length > 0;
@@ -270,6 +297,8 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
         newSettlesInto = SettlementAccounts.Count > 0 ? SettlementAccounts[0] : null;
         newKind = KindChoices.FirstOrDefault(choice => choice.Key == "bank");
         newName = string.Empty;
+        newOpening = string.Empty;
+        newOpeningDate = services.Today();
         addRefusal = string.Empty;
         NotifyAdding();
     }
@@ -288,9 +317,21 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
         if (!isAdding)
             return false;
         var kind = NewKind;
+        Money? opening = null;
+        if (newOpening.Trim().Length > 0)
+        {
+            if (!services.Formatter.TryParseAmount(newOpening.Trim(), out Money typed))
+            {
+                addRefusal = services.Localiser.Text(MoneyAccountsPageStringKeys.OpeningInvalid);
+                NotifyAdding();
+                return false;
+            }
+            opening = typed;
+        }
         var outcome = await services.Save.InvokeAsync(services.Actors.BeginActionAs(),
             new SaveAccount(Guid.Empty, newName, kind, string.Empty, string.Empty,
-                SettlesIntoUid: kind == AccountKind.Card ? newSettlesInto?.Uid : null)).ConfigureAwait(true);
+                SettlesIntoUid: kind == AccountKind.Card ? newSettlesInto?.Uid : null, OpeningBalance: opening,
+                OpeningDate: newOpeningDate)).ConfigureAwait(true);
         var refused = outcome.Verdict != GuardVerdict.Executed ? MoneyAccountsPageStringKeys.PermissionDenied
             : MoneyAccountStringKeys.RefusalFor(outcome.Result.Verdict);
         if (refused is { } key)
@@ -537,6 +578,8 @@ public sealed class MoneyAccountsPageViewModel : LocalisedViewModel, IKeyboardSc
         Notify(nameof(KindChoices));
         Notify(nameof(SelectedKindChoice));
         Notify(nameof(NewName));
+        Notify(nameof(NewOpening));
+        Notify(nameof(NewOpeningDate));
         Notify(nameof(AddRefusal));
         Notify(nameof(HasAddRefusal));
         Notify(nameof(SettlementAccounts));
