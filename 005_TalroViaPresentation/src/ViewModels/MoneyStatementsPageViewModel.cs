@@ -354,8 +354,9 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
                 SummaryCards = Key == KeyProfit
                     ?
                     [
-                        new MoneyStatementTile(Localiser.Text(MoneyStatementsStringKeys.SoldTitle), formatter.Amount(made.NetRevenue), StatTone.Neutral),
-                        new MoneyStatementTile(Localiser.Text(MoneyStatementsStringKeys.SpentTitle), formatter.Amount(made.OperatingExpenses), StatTone.Neutral),
+                        new MoneyStatementTile(Localiser.Text(MoneyStatementsStringKeys.SoldTitle), formatter.Amount(made.NetRevenue + made.OtherIncome), StatTone.Neutral),
+                        new MoneyStatementTile(Localiser.Text(MoneyStatementsStringKeys.SpentTitle),
+                            formatter.Amount(made.OperatingExpenses + (made.CostOfGoodsSold ?? Money.Zero(made.NetRevenue.Currency))), StatTone.Neutral),
                     ]
                     : [];
                 if (Key == KeyProfit)
@@ -389,31 +390,7 @@ public sealed class MoneyStatementsPageViewModel : LocalisedViewModel
         services.Formatter.AmountPlain(line.Amount), string.Empty, string.Empty,
         line.IsSubtotal ? MoneyStatementRowKind.Subtotal : MoneyStatementRowKind.Line, line.AccountCode);
 
-    private string Label(string key) => key.Length == 0 ? string.Empty
-        : key.StartsWith(CashFlowSource, StringComparison.Ordinal) ? Localiser.Text(CashFlowLabel(key[CashFlowSource.Length..]))
-        : Localiser.Text(ResourceKey.For(key));
-
-    /// <summary>The prefix the cash statement names its lines by, one per kind of document the money moved on.</summary>
-    private const string CashFlowSource = "finance.cashflow.source.";
-
-    /// <summary>A cash line's words, by the kind of document (the ledger's source type) it moved on.</summary>
-    private static ResourceKey CashFlowLabel(string sourceType) => sourceType switch
-    {
-        "2" => MoneyStatementsStringKeys.CfSales,
-        "3" => MoneyStatementsStringKeys.CfRefunds,
-        "100" => MoneyStatementsStringKeys.CfRefundsUndone,
-        "4" => MoneyStatementsStringKeys.CfBills,
-        "5" => MoneyStatementsStringKeys.CfSuppliersBack,
-        "15" => MoneyStatementsStringKeys.CfCustomers,
-        "28" => MoneyStatementsStringKeys.CfCustomerRefunds,
-        "16" => MoneyStatementsStringKeys.CfSupplierPayments,
-        "17" or "93" => MoneyStatementsStringKeys.CfExpenses,
-        "25" => StatementStringKeys.AccountSalariesAndWages,
-        "21" => MoneyStatementsStringKeys.CfDrawer,
-        "91" or "92" => StatementStringKeys.AccountBankCharges,
-        "96" => MoneyStatementsStringKeys.CfOpening,
-        "101" => MoneyStatementsStringKeys.CfOwnerCapital,
-        "102" => MoneyStatementsStringKeys.CfOwnerDrawings,
-        _ => MoneyStatementsStringKeys.CfOther,
-    };
+    /// <summary>A line's words by its key; a cash line's key is the catalog's finance.cashflow.source. prefix and the
+    /// ledger source type of the documents the money moved on, so each kind reads in its own words.</summary>
+    private string Label(string key) => key.Length == 0 ? string.Empty : Localiser.Text(ResourceKey.For(key));
 }
