@@ -485,4 +485,72 @@ public sealed class CashManagementTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Money, Accounts: an account added with an opening balance holds it on the list.</summary>
+    [AvaloniaFact]
+    public async Task An_account_added_with_an_opening_balance_holds_it()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(NavigationDestination.MoneyAccounts);
+            var accounts = (MoneyAccountsPageViewModel)shown.Last().DataContext!;
+            await accounts.LoadAsync();
+            accounts.BeginAdd();
+            accounts.NewName = "Meezan Current 4410";
+            accounts.NewOpening = "25000";
+            Assert.True(await accounts.SaveAddAsync(), accounts.AddRefusal);
+            Assert.Contains(accounts.Rows, row => row.Name == "Meezan Current 4410" && row.BalanceText.Contains("25,000", StringComparison.Ordinal));
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Money, Statements, Cash flow: the fee of a transfer between accounts stands under the transfers' own words.</summary>
+    [AvaloniaFact]
+    public async Task A_transfers_fee_reads_as_a_transfer_between_accounts_on_the_cash_flow()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(NavigationDestination.CashManagement);
+            CashManagementViewModel cash = (CashManagementViewModel)shown.Last().DataContext!;
+            cash.FloatAmount = "1000";
+            Assert.Equal(RegisterSessionVerdict.Applied, await cash.OpenAsync());
+            cash.MovementAmount = "900";
+            cash.MovementReason = cash.InReasons[0];
+            Assert.Equal(CashMovementVerdict.Recorded, await cash.PayInAsync());
+            shell.NavigateTo(NavigationDestination.MoneyTransfers);
+            MoneyTransfersPageViewModel transfers = (MoneyTransfersPageViewModel)shown.Last().DataContext!;
+            await transfers.BeginNewAsync();
+            transfers.New.From = transfers.New.Accounts.First(account => account.Kind == AccountKindIcon.Cash);
+            transfers.New.To = transfers.New.Accounts.First(account => account.Kind == AccountKindIcon.Bank);
+            transfers.New.AmountText = "600";
+            transfers.New.FeeText = "20";
+            Assert.True(await transfers.New.SubmitAsync());
+            shell.NavigateTo(NavigationDestination.MoneyStatements);
+            var statements = (MoneyStatementsPageViewModel)shown.Last().DataContext!;
+            statements.SelectedPeriod = statements.Periods.Single(chip => chip.Key == "cash");
+            await statements.LoadAsync();
+            Assert.Contains(statements.ProfitCard!.Rows, row => row.Label == "Transfers between accounts" && row.Amount.Contains("20", StringComparison.Ordinal));
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
