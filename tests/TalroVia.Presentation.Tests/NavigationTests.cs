@@ -1282,4 +1282,81 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Orders → Returns opens a return taken without a receipt as store credit, one line damaged, with its lines, refund and customer.</summary>
+    [AvaloniaFact]
+    public async Task A_return_without_a_receipt_opens_on_the_returns_page()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var actor = host.Permissions.BeginActionAs();
+            foreach (var (setting, value) in new[] { (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptMode.Id, TalroVia.Application.Settings.SettingValue.FromText("money_back")),
+                (TalroVia.Application.Settings.SettingsCatalog.ReturnsAllowStoreCredit.Id, TalroVia.Application.Settings.SettingValue.FromFlag(true)),
+                (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptSoldCheck.Id, TalroVia.Application.Settings.SettingValue.FromFlag(false)) })
+                await host.SettingsAdministration.General.InvokeAsync(actor, new TalroVia.Application.Settings.SettingChange(setting, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true));
+            var lines = new List<TalroVia.Application.Sales.NoReceiptLine>();
+            foreach (var (name, price, reason) in new[] { ("Zr Mango Nectar 1L", 340m, "Changed mind"), ("Zr Dish Liquid 500ml", 185m, "Damaged or leaking") })
+            {
+                var price4 = TalroVia.Core.Monetary.Money.FromDecimal(price, host.BaseCurrency);
+                Guid product = (await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = name, Price = price4, CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(price / 2, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+                lines.Add(new(product, TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(product)!.Value.BaseUnit), price4, reason));
+            }
+            Guid omar = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Omar Sheikh", Phone = "03218700444" })).Result.Uid;
+            var taken = await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, new TalroVia.Application.Sales.NoInvoiceReturn(lines, omar, null), TestContext.Current.CancellationToken);
+            Assert.Equal(TalroVia.Application.Sales.ReturnVerdict.Recorded, taken.Result.Verdict);
+            var (shown, shell, window) = StartTests.OpenShell(host);
+            Assert.True(shell.NavigateTo(NavigationDestination.Returns));
+            var returns = Assert.IsType<ReturnsHistoryViewModel>(shown[^1].DataContext);
+            await returns.LoadAsync();
+            await returns.OpenAsync(taken.Result.Document!.Uid);
+            Assert.Equal(string.Empty, returns.Notice);
+            Assert.True(returns.Detail!.IsWithoutReceipt);
+            Assert.Equal(2, returns.Detail.Lines.Count);
+            Assert.Contains("525.00", returns.Detail.Total, StringComparison.Ordinal);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Escape on the till's "Return / Find the sale", with the cursor in its search box, goes back to the cart as Back to cart does.</summary>
+    [AvaloniaFact]
+    public async Task Escape_on_the_tills_return_goes_back_to_the_cart()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            await SignInAtTheWindowAsync(host, region);
+            var counter = (SalesViewModel)region.Current!.DataContext!;
+            counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.StartReturn);
+            await StartTests.Until(() => counter.IsReturnFlowOpen);
+            window.UpdateLayout();
+            await StartTests.Until(() => window.FocusManager?.GetFocusedElement() is Avalonia.Visual focused
+                && Avalonia.VisualTree.VisualExtensions.GetVisualAncestors(focused).OfType<ScanField>().Any(box => box.Name == "ReturnSearchBox"));
+            PressAt(window, Avalonia.Input.Key.Escape, Avalonia.Input.PhysicalKey.Escape, Avalonia.Input.RawInputModifiers.None);
+            Assert.False(counter.IsReturnFlowOpen);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -238,6 +238,15 @@ private void KeepHighlightInView()
     private void OnBackToCart(object? sender, RoutedEventArgs e) =>
         Flow?.RequestClose();
 
+    /// <summary>Escape goes back as Back to cart does (an open reason picker closes first); a key a box inside took stays its own.</summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Handled || e.Key != Key.Escape || e.KeyModifiers != KeyModifiers.None) return;
+        e.Handled = true;
+        Flow?.RequestClose();
+    }
+
     private void OnLinePressed(object? sender, PointerPressedEventArgs e)
     {
         if (sender is Control { Tag: Guid lineUid }

@@ -215,7 +215,8 @@ public sealed partial class SqliteReturnStore : IReturnStore, IReturnHistoryStor
                 return (new ReturnDocument(
                     uid,
                     raw.sqlite3_column_text(statement, 1).utf8_to_string(),
-                    Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 2)),
+                    // A return without a receipt has no sale (NULL), read as Guid.Empty as it was written.
+                    CatalogRead.NullableUid(statement, 2) ?? Guid.Empty,
                     raw.sqlite3_column_text(statement, 3).utf8_to_string(),
                     Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 4)),
                     raw.sqlite3_column_text(statement, 5).utf8_to_string(),
@@ -284,7 +285,7 @@ public sealed partial class SqliteReturnStore : IReturnStore, IReturnHistoryStor
                 return new ReturnLine(
                     Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)),
                     raw.sqlite3_column_int(statement, 1),
-                    Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 2)),
+                    CatalogRead.NullableUid(statement, 2) ?? Guid.Empty,
                     Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 3)),
                     raw.sqlite3_column_text(statement, 4).utf8_to_string(),
                     Quantity.FromScaledUnits(raw.sqlite3_column_int64(statement, 7), unit),
