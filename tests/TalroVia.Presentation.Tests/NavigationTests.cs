@@ -1305,7 +1305,7 @@ public sealed class NavigationTests
                 lines.Add(new(product, TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(product)!.Value.BaseUnit), price4, reason));
             }
             Guid omar = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Omar Sheikh", Phone = "03218700444" })).Result.Uid;
-            var taken = await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, new TalroVia.Application.Sales.NoInvoiceReturn(lines, omar, null), TestContext.Current.CancellationToken);
+            var taken = await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, new TalroVia.Application.Sales.NoInvoiceReturn(lines, omar, null) { IdempotencyKey = Guid.NewGuid() }, TestContext.Current.CancellationToken);
             Assert.Equal(TalroVia.Application.Sales.ReturnVerdict.Recorded, taken.Result.Verdict);
             var (shown, shell, window) = StartTests.OpenShell(host);
             Assert.True(shell.NavigateTo(NavigationDestination.Returns));

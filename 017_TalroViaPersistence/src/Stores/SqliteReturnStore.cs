@@ -230,11 +230,11 @@ public sealed partial class SqliteReturnStore : IReturnStore, IReturnHistoryStor
                     raw.sqlite3_column_int(statement, 12) == 1)
                 {
                     // A NULL tax treatment reads as an empty string, and a NULL client key reads
-                    // as Guid.Empty.
+                    // as Guid.Empty; the client key is stored as its text, as the writer binds it.
                     TaxTreatment = raw.sqlite3_column_type(statement, 13) == raw.SQLITE_NULL
                         ? string.Empty : raw.sqlite3_column_text(statement, 13).utf8_to_string(),
                     IdempotencyKey = raw.sqlite3_column_type(statement, 14) == raw.SQLITE_NULL
-                        ? Guid.Empty : Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 14)),
+                        ? Guid.Empty : Guid.Parse(raw.sqlite3_column_text(statement, 14).utf8_to_string()),
                 }, uid);
             });
 
