@@ -1347,7 +1347,7 @@ public sealed class NavigationTests
             await StartTests.Until(() => counter.IsReturnFlowOpen);
             window.UpdateLayout();
             await StartTests.Until(() => window.FocusManager?.GetFocusedElement() is Avalonia.Visual focused
-                && Avalonia.VisualTree.VisualExtensions.GetVisualAncestors(focused).OfType<ScanField>().Any(box => box.Name == "ReturnSearchBox"));
+                && Avalonia.VisualTree.VisualExtensions.GetVisualAncestors(focused).OfType<ScanField>().Any(box => box.Name == "ReturnSearchBox") && !counter.ShouldDiscardKeystroke());
             PressAt(window, Avalonia.Input.Key.Escape, Avalonia.Input.PhysicalKey.Escape, Avalonia.Input.RawInputModifiers.None);
             Assert.False(counter.IsReturnFlowOpen);
             window.Close();
