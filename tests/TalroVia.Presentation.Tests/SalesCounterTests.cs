@@ -2904,6 +2904,25 @@ public sealed class SalesCounterTests
             Assert.False(screen.IsCustomerQuickAddOpen);
             Assert.True(screen.IsCustomerPickerOpen);
             Assert.NotEqual("Zubair Hassan", screen.CustomerName);
+
+            // The same in Other item: Enter on Cancel adds nothing.
+            window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+            await StartTests.Until(() => !screen.IsCustomerPickerOpen);
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+                .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyPress(Key.I, RawInputModifiers.Control, PhysicalKey.I, null);
+            await StartTests.Until(() => screen.IsOtherItemOpen);
+            screen.OtherItemNameField.Text = "Brass lamp";
+            screen.OtherItemPriceField.Text = "900";
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            view.GetVisualDescendants().OfType<ModalSurface>().Single(each => each.IsOpen && each.Title == screen.OtherItemTitle)
+                .GetVisualDescendants().OfType<Button>().Single(each => Equals(each.Content, screen.OtherItemCancelLabel)).Focus();
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await Task.Delay(300, TestContext.Current.CancellationToken);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(screen.IsOtherItemOpen);
+            Assert.Empty(screen.Lines);
         }
         finally
         {

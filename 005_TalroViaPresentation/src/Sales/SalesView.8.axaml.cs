@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -158,6 +159,12 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
     /// <see cref="AffixBox"/>.</summary>
     private void AdvanceOtherItem(SalesViewModel screen)
     {
+        // Enter on a focused button is that button's own, as in Add a customer: Cancel cancels.
+        if (TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement() is Button button and not ToggleButton)
+        {
+            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            return;
+        }
         if (this.FindControl<ValidatedTextBox>("OtherItemNameBox") is { IsKeyboardFocusWithin: true })
         {
             if (this.FindControl<AffixBox>("OtherItemPriceBox") is {} box &&
