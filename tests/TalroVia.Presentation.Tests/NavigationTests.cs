@@ -1359,4 +1359,62 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+    /// <summary>A no-receipt return to store credit, sent twice with one key, records one return and replays it.</summary>
+    [AvaloniaFact]
+    public async Task A_no_receipt_return_sent_twice_with_one_key_is_replayed()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (actor, ask) = await NoReceiptStoreCreditAsync(host);
+            var first = await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, ask, TestContext.Current.CancellationToken);
+            var again = await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, ask, TestContext.Current.CancellationToken);
+            Assert.True(again.Result.Replayed);
+            Assert.Equal(first.Result.Document!.Uid, again.Result.Document!.Uid);
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A no-receipt return to store credit leaves no interrupted return behind it at the next start.</summary>
+    [AvaloniaFact]
+    public async Task A_no_receipt_return_to_store_credit_is_not_interrupted_at_the_next_start()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (actor, ask) = await NoReceiptStoreCreditAsync(host);
+            Assert.Equal(TalroVia.Application.Sales.ReturnVerdict.Recorded, (await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, ask, TestContext.Current.CancellationToken)).Result.Verdict);
+            host.Dispose();
+            launch.Dispose();
+            (_, launch, host) = await StartTests.LaunchAsync(folder);
+            Assert.Empty(launch.RecoverySummary!.InterruptedSales);
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    private static async Task<(UserActor, TalroVia.Application.Sales.NoInvoiceReturn)> NoReceiptStoreCreditAsync(ApplicationHost host)
+    {
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var actor = host.Permissions.BeginActionAs();
+        foreach (var (setting, value) in new[] { (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptMode.Id, TalroVia.Application.Settings.SettingValue.FromText("money_back")),
+            (TalroVia.Application.Settings.SettingsCatalog.ReturnsAllowStoreCredit.Id, TalroVia.Application.Settings.SettingValue.FromFlag(true)),
+            (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptSoldCheck.Id, TalroVia.Application.Settings.SettingValue.FromFlag(false)) })
+            await host.SettingsAdministration.General.InvokeAsync(actor, new TalroVia.Application.Settings.SettingChange(setting, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true));
+        var price = TalroVia.Core.Monetary.Money.FromDecimal(260m, host.BaseCurrency);
+        Guid tea = (await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = "Zq Green Tea 250g", Price = price, CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(150m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+        Guid noor = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Noor Ali", Phone = "03005551212" })).Result.Uid;
+        return (actor, new([new(tea, TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(tea)!.Value.BaseUnit), price, "Changed mind")],
+            noor, null, TalroVia.Application.Sales.RefundMode.StoreCredit) { IdempotencyKey = Guid.NewGuid() });
+    }
 }

@@ -197,6 +197,9 @@ public sealed class ReturnDocumentService : IReturnDocumentWriter, IReturnCorrec
                 oplog.Append(connection, OplogEntityKind.ReturnDocument, document.Uid,
                     document.IdempotencyKey == Guid.Empty ? OperationKey.None : OperationKey.FromStoredValue(document.IdempotencyKey),
                     instant.OccurredAtUtc);
+                // The store-credit operation opened for this return ends with it, in its transaction.
+                if (context.StoreCreditOperation is { } credit)
+                    new SqliteOperationStore(connection).RecordResolution(credit.Complete(document.Uid, instant.OccurredAtUtc));
                 return [];
             },
             cancellationToken: cancellationToken).ConfigureAwait(false);

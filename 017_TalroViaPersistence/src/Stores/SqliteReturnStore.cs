@@ -58,7 +58,7 @@ public sealed partial class SqliteReturnStore : IReturnStore, IReturnHistoryStor
             List<ReturnDocument> documents = ReadDocuments(
                 connection,
                 $"SELECT {DocumentColumns} FROM return_document WHERE client_key = ?1;",
-                statement => SecurityRowStamp.BindUid(statement, 1, clientKey));
+                statement => raw.sqlite3_bind_text(statement, 1, clientKey.ToString("N")));
             return documents.Count == 0 ? null : documents[0];
         });
 
