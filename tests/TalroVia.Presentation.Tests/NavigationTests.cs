@@ -833,6 +833,9 @@ public sealed class NavigationTests
             var conditions = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<MultiPickerBox>().Single(box => box.BoxName == "Condition" && box.IsEffectivelyVisible);
             conditions.SelectedOptions = [conditions.Options.Single(option => option.Title == "Used")];
             Assert.True(promotions.HasConditionsNote);
+            // The condition re-reads the held products in the background; that read ends before the host does.
+            await Task.Delay(500, TestContext.Current.CancellationToken);
+            Dispatcher.UIThread.RunJobs();
             window.Close();
             host.Dispose();
         }
