@@ -142,6 +142,8 @@ public sealed class TemplatesAndBindingsTests
     private static async Task<Features.Labels.BarcodeLabelsPrintTabViewModel> ListTwoAsync(Composition.ApplicationHost host, Control page)
     {
         var labels = Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(page).Select(each => (each as Control)?.DataContext).OfType<Features.Labels.BarcodeLabelsPrintTabViewModel>().First();
+        // The tab reads its printer and designs in the background; products are listed once it has.
+        await StartTests.Until(() => labels.IsLoaded);
         foreach (var product in host.Products.List(true, 10).Items.Take(2))
         {
             await labels.AddMatchAsync(new Receipts.LabelRunProductMatch(product.Uid, product.Name, true, Guid.Empty));
