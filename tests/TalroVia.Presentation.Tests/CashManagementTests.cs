@@ -553,4 +553,84 @@ public sealed class CashManagementTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Money, Statements, Profit: once the cost job's tick has posted a sale's cost of goods, Spent counts it, so Sold less
+    /// Spent is the profit under them.</summary>
+    [AvaloniaFact]
+    public async Task The_profit_tabs_spent_counts_the_cost_of_goods_the_cost_job_posts_so_sold_less_spent_is_the_profit()
+    {
+        LaterTime time = new();
+        string folder = Path.Combine(Path.GetTempPath(), "talrovia-start-" + Guid.NewGuid().ToString("N"));
+        var launch = await new TalroVia.Persistence.Startup.LaunchSequence(new TalroVia.Persistence.Startup.LaunchOptions
+        {
+            LocationGuard = TalroVia.Persistence.Location.DataLocationGuard.ForThisMachine(), ConfiguredDataFolder = folder,
+            Migrations = TalroVia.Persistence.Migrations.P0Migrations.All(), Clock = time.Clock, Monotonic = time.System, Ids = time.Ids,
+            AnchorEffectiveTime = time.Clock.Anchor, PlausibilityFloor = SystemIdentity.PlausibilityFloor, DeviceMaterial = _ => TalroVia.Persistence.Device.DeviceMaterial.None,
+            AppVersion = SystemIdentity.AppVersion, SystemActorUid = SystemIdentity.SystemActorUid, SystemBranchUid = SystemIdentity.UnconfiguredBranchUid,
+        }).RunAsync();
+        // The program's scheduler, on a time the test moves on, so the cost job's 15-minute tick comes when the test says.
+        var host = ApplicationHost.Bind(time.Clock, time.System, time.Ids, new BackgroundScheduler(time), launch, new LaunchAlertSink(), log: TalroVia.Core.Diagnostics.NullLog.Instance);
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        Assert.Equal(TalroVia.Application.Network.BranchRole.Coordinator, await host.BranchRole.CurrentAsync(TestContext.Current.CancellationToken));
+        Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid;
+        Guid rice = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "Guard Basmati 5kg", Price = Money.FromDecimal(2400m, host.BaseCurrency), CostPrice = Money.FromDecimal(1950m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000777015",
+        })).Result.ProductUid;
+        await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+            [new(rice, TalroVia.Core.Quantities.Quantity.FromDecimal(4m, host.StockedProducts.Find(rice)!.Value.BaseUnit))]));
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            shell.NavigateTo(NavigationDestination.Sales);
+            var till = Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+            till.EntryText = "8964000777015";
+            till.Submit();
+            await StartTests.Until(() => till.Lines.Count == 1);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => till.Payment is not null);
+            bool sold = false;
+            till.Payment!.Settled += (_, _) => sold = true;
+            till.Payment.ApplyEntered();
+            await till.Payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => sold);
+
+            // A quarter of an hour on: the scheduler runs the jobs then due, the cost job among them, and a job added after them.
+            time.Ahead = TalroVia.Application.Sync.CostFoldSchedule.LocalTickInterval;
+            TaskCompletionSource ticked = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            await using (host.Scheduler.SchedulePeriodic(TimeSpan.FromTicks(1), _ => { ticked.TrySetResult(); return Task.CompletedTask; }))
+                await ticked.Task.WaitAsync(TimeSpan.FromSeconds(60));
+
+            shell.NavigateTo(NavigationDestination.MoneyStatements);
+            var statements = (MoneyStatementsPageViewModel)shown.Last().DataContext!;
+            statements.SelectedPeriod = statements.Periods.Single(chip => chip.Key == "profit");
+            await statements.LoadAsync();
+            Assert.Equal("Sold Rs. 2,400.00, Spent Rs. 1,950.00, profit Rs. 450.00",
+                string.Join(", ", statements.SummaryCards.Select(tile => tile.Label + " " + tile.Text).Append("profit " + statements.BigFigure)));
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>The program's monotonic time, moved on by <see cref="Ahead"/>, with the clock and ids of a launch over the true one.</summary>
+    private sealed class LaterTime : TalroVia.Core.Capabilities.IMonotonicTime
+    {
+        public readonly SystemMonotonicTime System = new();
+        public readonly SystemClock Clock;
+        public readonly TalroVia.Core.Identity.Uuid7Generator Ids;
+        public TimeSpan Ahead;
+
+        public LaterTime() => Ids = new(Clock = new(System, SystemIdentity.PlausibilityFloor), new SystemRandom());
+
+        public TalroVia.Core.Time.BootSessionId Session => System.Session;
+
+        public TalroVia.Core.Time.MonotonicReading Read() => System.Read() with { Elapsed = System.Read().Elapsed + Ahead };
+    }
 }
