@@ -1675,4 +1675,40 @@ public sealed class PurchasesTests
         Assert.Null(editor.OrderUid);
         Assert.Contains("The expected date cannot be before the order date.", shop.Said());
     }
+
+    [AvaloniaFact]
+    public async Task A_carton_s_own_barcode_on_goods_received_takes_the_typed_count_of_cartons()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Faisal Dairy Traders");
+        await WaterInCartonsAsync(shop);
+        var view = shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts);
+        var editor = await Assert.IsType<GoodsReceivedPageViewModel>(view.DataContext).BeginNewAsync(supplier);
+        shop.Window.UpdateLayout();
+        await PickCartonAsync(shop, view);
+        await StartTests.Until(() => editor.EntryPick is not null, shop.Said);
+        editor.EntryQuantity = "2";
+        await editor.AddEntryAsync();
+        Assert.Equal("2", Assert.Single(editor.Lines).Quantity.Text);
+    }
+
+    [AvaloniaFact]
+    public async Task A_carton_s_own_barcode_on_a_new_order_takes_the_typed_count_of_cartons()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Faisal Dairy Traders");
+        await WaterInCartonsAsync(shop);
+        var view = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
+        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(view.DataContext);
+        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
+        orders.BeginNew(supplier);
+        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
+        await StartTests.Until(() => editor.SelectedSupplier is not null);
+        shop.Window.UpdateLayout();
+        await PickCartonAsync(shop, view);
+        await StartTests.Until(() => editor.EntryPick is not null, shop.Said);
+        editor.EntryQuantity = "3";
+        Assert.True(await editor.AddEntryAsync(), shop.Said());
+        Assert.Equal("3", editor.Lines.Cast<PurchaseOrderLineViewModel>().Single().Quantity.Text);
+    }
 }

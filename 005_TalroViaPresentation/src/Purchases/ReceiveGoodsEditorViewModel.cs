@@ -841,7 +841,8 @@ public sealed partial class ReceiveGoodsEditorViewModel : LocalisedViewModel
                 return !stepping;
             }
 
-            var addedPack = await AddProductAsync(scannedPack.ProductUid, scannedPack.UnitCode, true, cancellationToken, fromEntry: stepping).ConfigureAwait(true);
+            var addedPack = await AddProductAsync(scannedPack.ProductUid, scannedPack.UnitCode, true, cancellationToken, fromEntry: stepping,
+                enteredQuantity: stepping ? entryQuantity.Trim() : null, enteredCost: stepping ? entryCost.Trim() : null).ConfigureAwait(true);
             if (addedPack || !stepping)
             {
                 ResetEntry();

@@ -559,7 +559,7 @@ public sealed partial class PurchaseOrderEditorViewModel : LocalisedViewModel
                     return false;
                 }
                 var added = await AddProductAsync(packScan.ProductUid, packScan.ProductName, packScan.Sku, null, cancellationToken,
-                    packScan.UnitCode, unitDefined: true, fromEntry: true);
+                    packScan.UnitCode, unitDefined: true, fromEntry: true, enteredQuantity: entryQuantity.Trim(), enteredCost: entryCost.Trim());
                 // The entry fields are cleared only when a row was added, so a refusal leaves what
                 // was typed.
                 if (added) { ResetEntry(); }
