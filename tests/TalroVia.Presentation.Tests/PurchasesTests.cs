@@ -1624,7 +1624,7 @@ public sealed class PurchasesTests
     }
 
     [AvaloniaFact]
-    public async Task A_carton_s_own_barcode_on_goods_received_adds_one_carton()
+    public async Task A_carton_s_own_barcode_on_goods_received_adds_the_typed_count_of_cartons()
     {
         using Shop shop = await OpenShopAsync();
         Guid supplier = await shop.AddSupplierAsync("Hamid Traders");
@@ -1634,12 +1634,14 @@ public sealed class PurchasesTests
         shop.Window.UpdateLayout();
         await PickCartonAsync(shop, view);
         await StartTests.Until(() => editor.EntryPick is not null, shop.Said);
+        editor.EntryQuantity = "2";
         await editor.AddEntryAsync();
         Assert.Equal("carton", Assert.Single(editor.Lines).SelectedPackChoice.UnitCode);
+        Assert.Equal("2", editor.Lines[0].Quantity.Text);
     }
 
     [AvaloniaFact]
-    public async Task A_carton_s_own_barcode_on_a_new_order_adds_one_carton()
+    public async Task A_carton_s_own_barcode_on_a_new_order_adds_the_typed_count_of_cartons()
     {
         using Shop shop = await OpenShopAsync();
         Guid supplier = await shop.AddSupplierAsync("Hamid Traders");
@@ -1653,8 +1655,11 @@ public sealed class PurchasesTests
         shop.Window.UpdateLayout();
         await PickCartonAsync(shop, view);
         await StartTests.Until(() => editor.EntryPick is not null, shop.Said);
+        editor.EntryQuantity = "3";
         Assert.True(await editor.AddEntryAsync(), shop.Said());
-        Assert.Equal("carton", editor.Lines.Cast<PurchaseOrderLineViewModel>().Single().SelectedPackChoice?.UnitCode);
+        PurchaseOrderLineViewModel line = editor.Lines.Cast<PurchaseOrderLineViewModel>().Single();
+        Assert.Equal("carton", line.SelectedPackChoice?.UnitCode);
+        Assert.Equal("3", line.Quantity.Text);
     }
 
     [AvaloniaFact]
@@ -1674,41 +1679,5 @@ public sealed class PurchasesTests
         await editor.SaveDraftAsync();
         Assert.Null(editor.OrderUid);
         Assert.Contains("The expected date cannot be before the order date.", shop.Said());
-    }
-
-    [AvaloniaFact]
-    public async Task A_carton_s_own_barcode_on_goods_received_takes_the_typed_count_of_cartons()
-    {
-        using Shop shop = await OpenShopAsync();
-        Guid supplier = await shop.AddSupplierAsync("Faisal Dairy Traders");
-        await WaterInCartonsAsync(shop);
-        var view = shop.Open<GoodsReceivedPageView>(NavigationDestination.PurchasesReceipts);
-        var editor = await Assert.IsType<GoodsReceivedPageViewModel>(view.DataContext).BeginNewAsync(supplier);
-        shop.Window.UpdateLayout();
-        await PickCartonAsync(shop, view);
-        await StartTests.Until(() => editor.EntryPick is not null, shop.Said);
-        editor.EntryQuantity = "2";
-        await editor.AddEntryAsync();
-        Assert.Equal("2", Assert.Single(editor.Lines).Quantity.Text);
-    }
-
-    [AvaloniaFact]
-    public async Task A_carton_s_own_barcode_on_a_new_order_takes_the_typed_count_of_cartons()
-    {
-        using Shop shop = await OpenShopAsync();
-        Guid supplier = await shop.AddSupplierAsync("Faisal Dairy Traders");
-        await WaterInCartonsAsync(shop);
-        var view = shop.Open<PurchaseOrdersPageView>(NavigationDestination.PurchasesOrders);
-        var orders = Assert.IsType<PurchaseOrdersPageViewModel>(view.DataContext);
-        await StartTests.Until(() => orders.SupplierFilters.Count > 1);
-        orders.BeginNew(supplier);
-        PurchaseOrderEditorViewModel editor = Assert.IsType<PurchaseOrderEditorViewModel>(orders.Editor);
-        await StartTests.Until(() => editor.SelectedSupplier is not null);
-        shop.Window.UpdateLayout();
-        await PickCartonAsync(shop, view);
-        await StartTests.Until(() => editor.EntryPick is not null, shop.Said);
-        editor.EntryQuantity = "3";
-        Assert.True(await editor.AddEntryAsync(), shop.Said());
-        Assert.Equal("3", editor.Lines.Cast<PurchaseOrderLineViewModel>().Single().Quantity.Text);
     }
 }
