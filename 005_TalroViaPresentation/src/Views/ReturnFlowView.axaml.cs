@@ -238,7 +238,7 @@ private void KeepHighlightInView()
     private void OnBackToCart(object? sender, RoutedEventArgs e) =>
         Flow?.RequestClose();
 
-    /// <summary>Escape goes back as Back to cart does (an open reason picker closes first); a key a box inside took stays its own.</summary>
+    /// <summary>Escape goes back as Back to cart does; a key a box inside took stays its own.</summary>
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
