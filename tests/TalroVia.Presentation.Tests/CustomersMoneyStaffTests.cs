@@ -1378,7 +1378,9 @@ public sealed class CustomersMoneyStaffTests
         using Shop shop = await SignedInAsync();
         var attendance = (StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
         await attendance.LoadAsync();
-        Assert.Single(attendance.Today.Rows).SelectedStatus = DayStatusChoice.HalfDay;
+        var row = Assert.Single(attendance.Today.Rows);
+        row.SelectedStatus = DayStatusChoice.HalfDay;
+        await StartTests.Until(() => row.IsIdle);
         attendance.SelectedTabIndex = 1;
         await StartTests.Until(() => attendance.Register.People.Count == 1 && attendance.Register.People[0].PresentText == "0.5");
     }
