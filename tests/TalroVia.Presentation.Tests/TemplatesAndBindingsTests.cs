@@ -79,7 +79,7 @@ public sealed class TemplatesAndBindingsTests
         await StartTests.Until(() => labels.CanTestSheet);
         Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(page).OfType<ProductPicker>().First().Box!.Focus();
         Press(window, Avalonia.Input.Key.T, Avalonia.Input.PhysicalKey.T);
-        await StartTests.Until(() => host.PrintJobs.Pending().Count > 0, () => labels.DialogLead);
+        await StartTests.Until(() => host.PrintJobs.Pending().Count > 0 && !labels.IsSending, () => labels.DialogLead);
         labels.Dismiss();
         Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(page).OfType<ProductPicker>().First().Box!.Focus();
         Press(window, Avalonia.Input.Key.Delete, Avalonia.Input.PhysicalKey.Delete);
