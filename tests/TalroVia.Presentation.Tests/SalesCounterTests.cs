@@ -2929,4 +2929,42 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 155 item 3: a variant's own barcode typed at a person's pace, with its family showing in the search, adds that variant on Enter, as a scan does.</summary>
+    [AvaloniaFact]
+    public async Task A_variants_own_barcode_typed_with_its_family_showing_adds_that_variant_on_Enter()
+    {
+        Product tin = null!;
+        string code = string.Empty;
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            var actor = host.Permissions.BeginActionAs();
+            Guid parent = (await host.Catalog.Create.InvokeAsync(actor, new NewProduct
+            {
+                Name = "Kashmiri Chai 250g", Price = Money.FromDecimal(480m, host.BaseCurrency), UnitCode = "piece", Type = ProductType.NonStocked,
+            })).Result.ProductUid;
+            Guid pack = (await host.VariantAttributes!.InvokeAsync(actor, new ProductAttribute { Uid = Guid.Empty, Name = "Pack", Code = "PACK" })).Result.ProductUid;
+            Guid[] values = [.. await Task.WhenAll(new[] { "Tin", "Refill" }.Select(async name => (await host.VariantAttributeValues!.InvokeAsync(actor,
+                new ProductAttributeValue { Uid = Guid.Empty, AttributeUid = pack, Name = name, Code = name.ToUpperInvariant() })).Result.ProductUid))];
+            Assert.Equal(CatalogEditVerdict.Applied, (await host.VariantGeneration!.InvokeAsync(actor,
+                new GenerateVariantsRequest(parent, [new AttributeChoice(pack, values)], [], VariantSkuPattern.Default, IssueBarcodes: true))).Result.Verdict);
+            tin = host.Products.VariantsOf(parent, false).Single(each => each.Name.EndsWith("Tin", StringComparison.Ordinal));
+            code = host.Barcodes.ForProduct(tin.Uid).Single().Value;
+        });
+        try
+        {
+            view.GetVisualDescendants().OfType<ProductSearchField>().Single()
+                .GetVisualDescendants().OfType<TextBox>().Single(each => each.Name == "PART_Box").Focus();
+            window.KeyTextInput(code);
+            await StartTests.Until(() => screen.HasSearchResults && screen.Picker.SelectedKind == SearchRowKind.Family);
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            Assert.False(screen.IsVariantDialogOpen);
+            Assert.Equal(tin.Name, screen.Lines[0].Name);
+        }
+        finally
+        {
+            close();
+        }
+    }
 }

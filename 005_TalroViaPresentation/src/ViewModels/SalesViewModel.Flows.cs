@@ -33,9 +33,10 @@ public sealed partial class SalesViewModel
     // ---- Entry line ----
 
     /// <inheritdoc />
-    /// <remarks>With the results showing for what is typed, Enter adds the highlighted result.</remarks>
+    /// <remarks>With the results showing for what is typed, Enter adds the highlighted result; on a family row an exact code adds its own product, as a scan does.</remarks>
     public ProductEntryOutcome Submit() =>
-        HasSearchResults && previewedText == entryText && Picker.SelectedRowKey is { } picked ? Pick(picked) : SubmitCode(entryText);
+        HasSearchResults && previewedText == entryText && Picker.SelectedRowKey is { } picked
+            && !(Picker.SelectedKind == SearchRowKind.Family && entry.IsExactCode(entryText)) ? Pick(picked) : SubmitCode(entryText);
 
     /// <summary>Submits <paramref name="code"/> through product entry, exactly as if it had been scanned.</summary>
     private ProductEntryOutcome SubmitCode(string code)

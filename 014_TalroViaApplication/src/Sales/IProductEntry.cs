@@ -90,6 +90,9 @@ public interface IProductEntry
     /// <summary>The code a device find matched exactly; empty otherwise.</summary>
     string SearchExactDeviceCode => "";
 
+    /// <summary>Whether the text is a barcode or SKU that Enter adds outright, as a scan does; false on a desk that does not say.</summary>
+    bool IsExactCode(string text) => false;
+
     /// <summary>
     /// Adds the ranked match the cashier chose, or the <see cref="FamilySummary"/> a
     /// family reduces to when levels remain to choose between (SA-39 §43).

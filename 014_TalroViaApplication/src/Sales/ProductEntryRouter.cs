@@ -316,6 +316,16 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return Search(actor, code, multiplier, quantityGiven);
     }
 
+    /// <inheritdoc />
+    public bool IsExactCode(string text)
+    {
+        // Route's exact stages alone, adding nothing: an assigned or embedded barcode, or a live product's SKU.
+        string code = EntryText.Parse(text).Code;
+        return code.Length > 0
+            && (Settle(barcodes.InvokeAsync(actors.BeginActionAs(), code)).Result is { Found: true, Product: not null }
+                || products.FindBySku(code) is { State: ProductState.Active });
+    }
+
     /// <summary>The keypress preview: opens the merged search and reads its answer, and nothing else looks up an exact code.</summary>
     public ProductEntryOutcome PreviewSearch(string text)
     {
