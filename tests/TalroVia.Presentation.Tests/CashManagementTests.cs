@@ -619,6 +619,72 @@ public sealed class CashManagementTests
         }
     }
 
+    /// <summary>Issue 155 item 2: an exchange's payment opens as a plain sale's does, with no refusal though its credit is
+    /// already taken, and says the amount does not cover what is due only once the cashier takes too little.</summary>
+    [AvaloniaFact]
+    public async Task An_exchanges_payment_opens_with_no_refusal_and_refuses_only_an_amount_short_of_what_is_due()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var actor = host.Permissions.BeginActionAs();
+        await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "Shan Biryani Masala 50g", Price = Money.FromDecimal(250m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000555017", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+        });
+        await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "National Karahi Masala 100g", Price = Money.FromDecimal(275m, host.BaseCurrency), UnitCode = "piece", Barcode = "8964000555024", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+        });
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            shell.NavigateTo(NavigationDestination.Sales);
+            var till = Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+            till.EntryText = "8964000555017";
+            till.Submit();
+            await StartTests.Until(() => till.Lines.Count == 1);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => till.Payment is not null);
+            till.Payment!.ApplyEntered();
+            await till.Payment.ConfirmAsync(CancellationToken.None);
+            await StartTests.Until(() => till.IsCompletionOpen);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.NewSale);
+            await StartTests.Until(() => !till.IsCompletionOpen);
+
+            // The dearer masala goes out against the one sold, taken back.
+            till.EntryText = "8964000555024";
+            till.Submit();
+            await StartTests.Until(() => till.Lines.Count == 1);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.StartReturn);
+            await StartTests.Until(() => till.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = till.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => till.IsExchangeMode);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => till.Payment is { IsBusy: false });
+            PaymentViewModel payment = till.Payment!;
+            Assert.Equal(string.Empty, payment.Refusal);
+            payment.AmountField.Text = "10";
+            payment.ApplyEntered();
+            Assert.Equal("That does not cover what is due.", payment.Refusal);
+        }
+        finally
+        {
+            window.Close();
+            // The till's repaints still queued run before the host they read from goes.
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>The program's monotonic time, moved on by <see cref="Ahead"/>, with the clock and ids of a launch over the true one.</summary>
     private sealed class LaterTime : TalroVia.Core.Capabilities.IMonotonicTime
     {

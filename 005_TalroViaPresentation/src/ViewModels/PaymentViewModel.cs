@@ -209,9 +209,9 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     // "Warn and allow": while the amount on credit runs over the customer's limit the payment says so, and Confirm still sells.
     private string CreditWarning { get; set; } = string.Empty;
 
-    // Only once something is taken: the amount the screen opens with is taken by Enter.
+    // Only once the cashier takes something: the amount the screen opens with is taken by Enter, and an exchange's credit is settled by the screen itself.
     private string ConfirmBlocked => IsFrozen || busy || IsPayingOut || CanConfirm || current.RemainingDue.ScaledUnits <= 0
-        || (current.Tendered.IsZero && Session.SettledLines.Count == 0) ? string.Empty
+        || (current.Tendered.IsZero && Session.SettledLines.All(line => line.MethodClass == ExchangeCredit.Class)) ? string.Empty
         : Localiser.Text(Credit is { HasCreditMethod: false } credit && credit.CustomerUid != Guid.Empty
             ? PaymentStringKeys.BlockedNoCreditMethod : PaymentStringKeys.BlockedUnderpaid);
 
