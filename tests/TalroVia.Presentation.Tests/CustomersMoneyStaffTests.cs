@@ -1464,4 +1464,51 @@ public sealed class CustomersMoneyStaffTests
         Assert.Equal(["What is this line for?", "Amount"], lines.GetVisualDescendants().OfType<TextBox>().Select(box => box.PlaceholderText));
         Assert.Equal("Deduction", lines.GetVisualDescendants().OfType<CheckBox>().Single().Content);
     }
+
+    /// <summary>Issue 155 item 1: Money, Expenses: with an expense and a paid payslip in the month, the Spent tile's
+    /// line counts the payslip with the expense, and the Most spent on tile names the pay and takes its share of the
+    /// same total the Spent figure shows.</summary>
+    [AvaloniaFact]
+    public async Task The_expenses_tiles_read_the_payslip_in_the_spent_figure_its_line_and_the_share()
+    {
+        using Shop shop = await SignedInAsync();
+        var shell = new ShellWindow(shop.Shell);
+        shell.Show();
+        ModalSurface question = shell.GetVisualDescendants().OfType<ModalSurface>().Single(surface => surface.Name == "FundsSurface");
+        var expenses = (ExpensesPageViewModel)shop.Open(NavigationDestination.MoneyExpenses).DataContext!;
+        await expenses.BeginRecordAsync();
+        expenses.Form.AmountText = "120";
+        expenses.Form.SelectedCategory = expenses.Form.Categories[0];
+        Task<bool> saving = expenses.Form.SaveAndAddAnotherAsync();
+        await StartTests.Until(() => shop.Host.FundsGuidance.IsOpen && question.IsOpen);
+        shop.Host.FundsGuidance.Select(shop.Host.FundsGuidance.Choices.Single(choice => choice.Answer == FundsAnswer.PayAnyway));
+        shop.Host.FundsGuidance.Continue();
+        Assert.True(await saving);
+        shell.Close();
+        expenses.Escape();
+
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(shop.Host.Permissions.UserUid!.Value, today.AddDays(1 - today.Day), TalroVia.Domain.Finance.StaffPay.PayBasisKind.Monthly, Money.FromDecimal(30000m, shop.Host.BaseCurrency)));
+        var pay = (StaffPayPageViewModel)shop.Open(NavigationDestination.StaffPay).DataContext!;
+        await pay.LoadAsync();
+        pay.BeginPayEveryone();
+        await StartTests.Until(() => pay.Everyone.Rows.Count == 1);
+        pay.Everyone.Rows[0].PayNowText = "0";
+        await pay.Everyone.SaveAsync();
+        Assert.True(pay.Everyone.HasResult, pay.Everyone.Error);
+        pay.Escape();
+
+        expenses = (ExpensesPageViewModel)shop.Open(NavigationDestination.MoneyExpenses).DataContext!;
+        await expenses.LoadAsync();
+        await StartTests.Until(() => expenses.PayslipRows.Count == 1);
+        static decimal Read(string text) => decimal.Parse(text.Replace("Rs.", string.Empty).Replace(",", string.Empty).Trim(), System.Globalization.CultureInfo.InvariantCulture);
+        var spent = expenses.Tiles.Single(tile => tile.Key == "spent");
+        var biggest = expenses.Tiles.Single(tile => tile.Key == "biggest");
+        Assert.Equal(Read(expenses.PayslipRows[0].Amount) + 120m, Read(spent.Text));
+        Assert.StartsWith("2 expenses, ", spent.Description);
+        Assert.Equal("Most spent on Staff pay", biggest.Label);
+        Assert.Equal(Read(expenses.PayslipRows[0].Amount), Read(biggest.Text));
+        Assert.Equal($"{decimal.Round(Read(biggest.Text) / Read(spent.Text), 2, MidpointRounding.AwayFromZero) * 100m:0.##}% of the spending", biggest.Description);
+    }
 }

@@ -657,28 +657,35 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
             ["to"] = formatter.BusinessDate(shownTo),
         });
 
+        // Payslips count as expenses when they are made, so the period's pay joins what was spent,
+        // its count and the share, and is the biggest spend when it tops every category.
+        Core.Monetary.Money spentTotal = payslips is { } pay ? shown.PostedTotal + pay.Total : shown.PostedTotal;
+        int spentCount = shown.PostedCount + (payslips?.Count ?? 0);
+        bool payBiggest = payslips is { } paid && paid.Total > shown.BiggestCategoryTotal;
+        string biggestName = payBiggest ? localiser.Text(StaffMoneyStringKeys.ExpensesFlag) : shown.BiggestCategory;
+        Core.Monetary.Money biggestTotal = payBiggest ? payslips!.Total : shown.BiggestCategoryTotal;
+
         SummaryTileItem spent = new(
             "spent",
             month
                 ? localiser.Text(ExpensesStringKeys.TileSpentLabelMonth, new Dictionary<string, string> { ["month"] = localiser.Text(CalendarStringKeys.Month(shownFrom.Month)) })
                 : localiser.Text(ExpensesStringKeys.TileSpentLabelRange, new Dictionary<string, string> { ["from"] = formatter.BusinessDate(shownFrom), ["to"] = formatter.BusinessDate(shownTo) }),
-            // Payslips count as expenses when they are made, so the period's pay joins what was spent.
-            formatter.AmountPlain(payslips is { } pay ? shown.PostedTotal + pay.Total : shown.PostedTotal),
-            localiser.Plural(ExpensesStringKeys.TileSpentLine, shown.PostedCount, new Dictionary<string, string> { ["count"] = formatter.Count(shown.PostedCount), ["range"] = range }),
+            formatter.AmountPlain(spentTotal),
+            localiser.Plural(ExpensesStringKeys.TileSpentLine, spentCount, new Dictionary<string, string> { ["count"] = formatter.Count(spentCount), ["range"] = range }),
             StatTone.Neutral,
             Affix.Text,
             Affix.Before,
             false);
 
-        // With no biggest category or a zero posted total the tile shows its muted empty figure
+        // With no biggest spend or a zero spent total the tile shows its muted empty figure
         // instead of a share.
-        SummaryTileItem biggest = shown.BiggestCategory.Length == 0 || shown.PostedTotal.IsZero
+        SummaryTileItem biggest = biggestName.Length == 0 || spentTotal.IsZero
             ? new SummaryTileItem("biggest", localiser.Text(ExpensesStringKeys.TileBiggestNone), localiser.Text(ExpensesStringKeys.TileNoneFigure), string.Empty, StatTone.Muted, null, true, false)
             : new SummaryTileItem(
                 "biggest",
-                localiser.Text(ExpensesStringKeys.TileBiggestLabel, new Dictionary<string, string> { ["category"] = shown.BiggestCategory }),
-                formatter.AmountPlain(shown.BiggestCategoryTotal),
-                localiser.Text(ExpensesStringKeys.TileBiggestLine, new Dictionary<string, string> { ["share"] = ShareOf(shown.BiggestCategoryTotal, shown.PostedTotal) }),
+                localiser.Text(ExpensesStringKeys.TileBiggestLabel, new Dictionary<string, string> { ["category"] = biggestName }),
+                formatter.AmountPlain(biggestTotal),
+                localiser.Text(ExpensesStringKeys.TileBiggestLine, new Dictionary<string, string> { ["share"] = ShareOf(biggestTotal, spentTotal) }),
                 StatTone.Neutral,
                 Affix.Text,
                 Affix.Before,
