@@ -1420,4 +1420,64 @@ public sealed class NavigationTests
         return (actor, new([new(tea, TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(tea)!.Value.BaseUnit), price, "Changed mind")],
             noor, null, TalroVia.Application.Sales.RefundMode.StoreCredit) { IdempotencyKey = Guid.NewGuid() });
     }
+
+    /// <summary>Issue 155 item 4: a return without a receipt whose approval is cancelled says once, not twice, that it was not taken.</summary>
+    [AvaloniaFact]
+    public async Task A_refused_return_without_a_receipt_says_so_once()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var actor = host.Permissions.BeginActionAs();
+            foreach (var (setting, value) in new[] { (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptMode.Id, TalroVia.Application.Settings.SettingValue.FromText("money_back")),
+                (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptLimitPerReturn.Id, TalroVia.Application.Settings.SettingValue.FromNumber(2_000_000)),
+                (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptSoldCheck.Id, TalroVia.Application.Settings.SettingValue.FromFlag(false)) })
+                await host.SettingsAdministration.General.InvokeAsync(actor, new TalroVia.Application.Settings.SettingChange(setting, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true));
+            await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = "Zn Rose Petal Jam 450g", Price = TalroVia.Core.Monetary.Money.FromDecimal(650m, host.BaseCurrency),
+                CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(410m, host.BaseCurrency), UnitCode = "piece" });
+            await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Hina Durrani", Phone = "03457702219" });
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            await SignInAtTheWindowAsync(host, region);
+            var counter = (SalesViewModel)region.Current!.DataContext!;
+            counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.StartReturn);
+            await StartTests.Until(() => counter.IsReturnFlowOpen);
+            ReturnFlowViewModel flow = counter.ReturnFlow!;
+            flow.BeginNoReceipt();
+            NoReceiptItemsViewModel items = flow.NoReceipt!;
+            items.SearchTerm = "Rose";
+            items.SearchNow();
+            await StartTests.Until(() => items.Hits.Count == 1);
+            items.AddAt(0);
+            await StartTests.Until(() => items.Rows.Count == 1);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            items.ChooseCustomer();
+            await StartTests.Until(() => counter.IsCustomerPickerOpen);
+            counter.CustomerSearchTerm = "Hina";
+            await StartTests.Until(() => counter.CustomerMatches.Count == 1);
+            counter.ChooseCustomer(counter.CustomerMatches[0]);
+            // 650 is over the 200 limit, so the return needs approval; cancelled, it is not taken.
+            await StartTests.Until(() => items.CanReview);
+            items.Review();
+            await StartTests.Until(() => counter.IsApprovalOpen);
+            counter.ApprovalPrompt!.Cancel();
+            await StartTests.Until(() => flow.HasNotice && !flow.IsBusy);
+            window.UpdateLayout();
+            Assert.Single(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<TextBlock>(),
+                text => text.IsEffectivelyVisible && text.Text == "The return was not taken: it needs approval, and none was given.");
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -877,7 +877,6 @@ public sealed class ReturnFlowViewModel : LocalisedViewModel
     {
         var name = NoReceipt?.NameOfLine(lineIndex) ?? string.Empty;
         var text = RefusalText(guard, verdict, remainingOnLine, drawerHolds, name, todaysPrice);
-        NoReceipt?.ShowNotice(text, true);
         ShowNotice(text, error: true);
     }
 
