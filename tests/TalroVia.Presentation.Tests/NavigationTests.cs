@@ -1480,4 +1480,85 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Issue 158 item 3: a no-receipt return after one written off is judged on what is really left of the sale.</summary>
+    [AvaloniaFact]
+    public async Task A_return_without_a_receipt_counts_one_written_off_against_what_was_sold()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            var actor = host.Permissions.BeginActionAs();
+            foreach (var (setting, value) in new[] { (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptMode.Id, TalroVia.Application.Settings.SettingValue.FromText("money_back")),
+                (TalroVia.Application.Settings.SettingsCatalog.ReturnsAllowStoreCredit.Id, TalroVia.Application.Settings.SettingValue.FromFlag(true)),
+                (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptLimitPerReturn.Id, TalroVia.Application.Settings.SettingValue.FromNumber(200_000_000)),
+                (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptSoldCheck.Id, TalroVia.Application.Settings.SettingValue.FromFlag(true)) })
+                await host.SettingsAdministration.General.InvokeAsync(actor, new TalroVia.Application.Settings.SettingChange(setting, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true));
+            var price = TalroVia.Core.Monetary.Money.FromDecimal(310m, host.BaseCurrency);
+            Guid cream = (await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = "Zo Kulfa Cream 200ml", Price = price,
+                CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(255m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            Guid rubina = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Rubina Shafiq", Phone = "03127776543" })).Result.Uid;
+            var piece = host.StockedProducts.Find(cream)!.Value.BaseUnit;
+            TalroVia.Core.Quantities.Quantity Of(decimal count) => TalroVia.Core.Quantities.Quantity.FromDecimal(count, piece);
+            Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid;
+            await host.Adjustments.InvokeAsync(actor, new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+                [new TalroVia.Domain.Inventory.AdjustmentLineRequest(cream, Of(5m))]));
+            // Three are sold; one comes back without a receipt, written off, and one with its receipt, back on the shelf: one is left.
+            TalroVia.Domain.Sales.CartLineInput line = new() { Id = 1L, ProductUid = cream, ProductName = "Zo Kulfa Cream 200ml", UnitPrice = price, Quantity = Of(3m) };
+            var cart = TalroVia.Domain.Sales.CartCalculator.Recalculate([line], host.BaseCurrency, default, TalroVia.Core.Monetary.RoundOffPolicy.None, default, default);
+            var payment = (await host.PaymentOpen.InvokeAsync(actor, new TalroVia.Application.Payments.OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            Guid sale = (await host.SaleFinalisation.FinaliseAsync(new TalroVia.Application.Sales.SaleDraft
+            {
+                Lines = [new TalroVia.Application.Sales.SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = floor, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value)).DocumentUid;
+            Assert.Equal(TalroVia.Application.Sales.ReturnVerdict.Recorded, (await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, new TalroVia.Application.Sales.NoInvoiceReturn(
+                [new(cream, Of(1m), price, "Expired")], rubina, null, TalroVia.Application.Sales.RefundMode.StoreCredit) { IdempotencyKey = Guid.NewGuid() })).Result.Verdict);
+            var sold = host.SaleHistory.Find(sale)!.Lines[0];
+            Assert.Equal(TalroVia.Application.Sales.ReturnVerdict.Recorded, (await host.Returns.Take.InvokeAsync(actor, new TalroVia.Application.Sales.NewReturn(sale,
+                [new TalroVia.Application.Sales.ReturnedLine(sold.Uid, Of(1m)) { Reason = "Changed mind" }], string.Empty, string.Empty, null))).Result.Verdict);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            await SignInAtTheWindowAsync(host, region);
+            var counter = (SalesViewModel)region.Current!.DataContext!;
+            counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.StartReturn);
+            await StartTests.Until(() => counter.IsReturnFlowOpen);
+            ReturnFlowViewModel flow = counter.ReturnFlow!;
+            flow.BeginNoReceipt();
+            NoReceiptItemsViewModel items = flow.NoReceipt!;
+            items.SearchTerm = "Kulfa";
+            items.SearchNow();
+            await StartTests.Until(() => items.Hits.Count == 1, () => items.Hits.Count.ToString());
+            items.AddAt(0);
+            await StartTests.Until(() => items.Rows.Count == 1);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            await StartTests.Until(() => items.CanEditFocused);
+            items.EditQuantity();
+            items.EditText = "3";
+            Assert.True(items.ApplyEdit());
+            items.ChooseCustomer();
+            await StartTests.Until(() => counter.IsCustomerPickerOpen);
+            counter.CustomerSearchTerm = "Rubina";
+            await StartTests.Until(() => counter.CustomerMatches.Count == 1);
+            counter.ChooseCustomer(counter.CustomerMatches[0]);
+            await StartTests.Until(() => items.CanReview);
+            items.Review();
+            await StartTests.Until(() => counter.IsApprovalOpen);
+            Assert.Contains("3 coming back, but only 1 sold", items.WarningText);
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }

@@ -44,7 +44,8 @@ internal static class NoReceiptRuleChecks
     /// <summary>
     /// Per product, the base quantity sold and not brought back since <paramref name="fromDay"/>:
     /// the sale and return movements of the stock ledger netted (voids included, as their
-    /// reversal rows), leaving out the movements of <paramref name="exceptReturnUid"/>.
+    /// reversal rows), less the lines of live returns that made no movement (written off or
+    /// not restocked), leaving out <paramref name="exceptReturnUid"/>.
     /// Every asked product has an entry; none sold reads 0.
     /// </summary>
     internal static IReadOnlyDictionary<Guid, long> SoldNotReturned(
@@ -76,8 +77,27 @@ internal static class NoReceiptRuleChecks
                     SecurityRowStamp.BindUid(statement, 8, exceptReturnUid);
                 },
                 statement => raw.sqlite3_column_int64(statement, 0))[0];
+            // A return line that was not restocked has no ledger row, but it came back all the same.
+            var unstocked = CatalogRead.Many(connection,
+                $"""
+                SELECT coalesce(sum(return_line.qty_e6 * coalesce(return_line.unit_factor, 1)), 0)
+                  FROM return_line
+                  JOIN return_document ON return_document.uid = return_line.return_uid
+                 WHERE return_line.product_uid = ?1
+                   AND coalesce(return_line.restocked, 0) = 0
+                   AND return_document.business_day >= ?2
+                   AND return_document.uid <> ?3
+                   AND {ReturnStanding.Live("return_document.uid")};
+                """,
+                statement =>
+                {
+                    SecurityRowStamp.BindUid(statement, 1, product);
+                    raw.sqlite3_bind_int(statement, 2, fromDay.DayNumber);
+                    SecurityRowStamp.BindUid(statement, 3, exceptReturnUid);
+                },
+                statement => raw.sqlite3_column_int64(statement, 0))[0];
             // Sales leave stock as negative deltas, so what is still out is the negated net.
-            result[product] = Math.Max(0L, -net);
+            result[product] = Math.Max(0L, -net - unstocked);
         }
 
         return result;
