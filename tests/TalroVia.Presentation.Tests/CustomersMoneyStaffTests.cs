@@ -1511,4 +1511,28 @@ public sealed class CustomersMoneyStaffTests
         Assert.Equal(Read(expenses.PayslipRows[0].Amount), Read(biggest.Text));
         Assert.Equal($"{decimal.Round(Read(biggest.Text) / Read(spent.Text), 2, MidpointRounding.AwayFromZero) * 100m:0.##}% of the spending", biggest.Description);
     }
+
+    /// <summary>Issue 158 item 2: Staff, Pay, the pay dialog for a person paid 1,370 a day and marked a half day: the
+    /// half-day line's note gives the half day's rate, 685, the rate its amount is paid at.</summary>
+    [AvaloniaFact]
+    public async Task The_pay_dialogs_half_day_note_gives_the_rate_its_amount_is_paid_at()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        DateOnly today = DateOnly.FromDateTime(shop.Host.Clock.Effective.UtcDateTime);
+        await shop.Host.StaffPay.SetBasis.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.StaffPay.SetPayBasis(owner, today, TalroVia.Domain.Finance.StaffPay.PayBasisKind.Daily, Money.FromDecimal(1370m, shop.Host.BaseCurrency)));
+        var attendance = (StaffAttendancePageViewModel)shop.Open(NavigationDestination.StaffAttendance).DataContext!;
+        await attendance.LoadAsync();
+        var row = Assert.Single(attendance.Today.Rows);
+        row.SelectedStatus = DayStatusChoice.HalfDay;
+        await StartTests.Until(() => row.IsIdle);
+        var pay = (StaffPayPageViewModel)shop.Open(NavigationDestination.StaffPay).DataContext!;
+        await pay.LoadAsync();
+        pay.OpenPay(owner);
+        await StartTests.Until(() => pay.Pay.ShowsForm && pay.Pay.WorkingRows.Any(line => line.Label == "Half days: 1"));
+        WorkingRow half = pay.Pay.WorkingRows.Single(line => line.Label == "Half days: 1");
+        Assert.Equal("685.00", half.Amount);
+        Assert.Equal("Rs. 685 a half day", half.Note);
+    }
 }

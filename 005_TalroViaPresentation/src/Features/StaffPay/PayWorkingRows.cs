@@ -295,8 +295,9 @@ public sealed class PayWorkingRows
 			case PayLineKind.HolidayWork:
 				return (wording.Plural(TalroVia.Presentation.Localisation.StaffPayStringKeys.LineHolidayWork, wholeDays, ("count", formattedDays)), wording.Text(TalroVia.Presentation.Localisation.StaffPayStringKeys.LineHolidayWorkNote, ("rate", rate)));
 
+			// A half day is paid half the line's day rate, so the note gives that half.
 			case PayLineKind.HalfDay:
-				return (wording.Text(TalroVia.Presentation.Localisation.StaffPayStringKeys.LineHalfDays, ("days", formattedDays)), wording.Text(TalroVia.Presentation.Localisation.StaffPayStringKeys.LineHalfDaysNote, ("rate", rate)));
+				return (wording.Text(TalroVia.Presentation.Localisation.StaffPayStringKeys.LineHalfDays, ("days", formattedDays)), wording.Text(TalroVia.Presentation.Localisation.StaffPayStringKeys.LineHalfDaysNote, ("rate", wording.Rate(f.Rate / 2))));
 
 			case PayLineKind.PaidLeave:
 				return (wording.Text(TalroVia.Presentation.Localisation.StaffPayStringKeys.LinePaidLeave, ("days", formattedDays)), wording.Text(TalroVia.Presentation.Localisation.StaffPayStringKeys.LinePaidLeaveNote, ("rate", rate)));
