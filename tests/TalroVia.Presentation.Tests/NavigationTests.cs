@@ -1496,17 +1496,18 @@ public sealed class NavigationTests
                 (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptLimitPerReturn.Id, TalroVia.Application.Settings.SettingValue.FromNumber(200_000_000)),
                 (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptSoldCheck.Id, TalroVia.Application.Settings.SettingValue.FromFlag(true)) })
                 await host.SettingsAdministration.General.InvokeAsync(actor, new TalroVia.Application.Settings.SettingChange(setting, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true));
+            new TalroVia.Application.Catalog.UnitSeeder(host.Units).Seed([TalroVia.Domain.Catalog.ShippedUnits.ByCode("gram")!, TalroVia.Domain.Catalog.ShippedUnits.ByCode("kilogram")!]);
             var price = TalroVia.Core.Monetary.Money.FromDecimal(310m, host.BaseCurrency);
-            Guid cream = (await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = "Zo Kulfa Cream 200ml", Price = price,
-                CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(255m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+            Guid daal = (await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = "Loose Masoor Daal", Price = price,
+                CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(255m, host.BaseCurrency), UnitCode = "kilogram" })).Result.ProductUid;
             Guid rubina = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Rubina Shafiq", Phone = "03127776543" })).Result.Uid;
-            var piece = host.StockedProducts.Find(cream)!.Value.BaseUnit;
-            TalroVia.Core.Quantities.Quantity Of(decimal count) => TalroVia.Core.Quantities.Quantity.FromDecimal(count, piece);
+            var kilogram = host.StockedProducts.Find(daal)!.Value.ProductUnit!;
+            TalroVia.Core.Quantities.Quantity Of(decimal count) => TalroVia.Core.Quantities.Quantity.FromDecimal(count, kilogram);
             Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid;
             await host.Adjustments.InvokeAsync(actor, new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
-                [new TalroVia.Domain.Inventory.AdjustmentLineRequest(cream, Of(5m))]));
-            // Three are sold; one comes back without a receipt, written off, and one with its receipt, back on the shelf: one is left.
-            TalroVia.Domain.Sales.CartLineInput line = new() { Id = 1L, ProductUid = cream, ProductName = "Zo Kulfa Cream 200ml", UnitPrice = price, Quantity = Of(3m) };
+                [new TalroVia.Domain.Inventory.AdjustmentLineRequest(daal, Of(5m))]));
+            // Three kilograms are sold; one comes back without a receipt, written off, and one with its receipt, back on the shelf: one is left.
+            TalroVia.Domain.Sales.CartLineInput line = new() { Id = 1L, ProductUid = daal, ProductName = "Loose Masoor Daal", UnitPrice = price, Quantity = Of(3m) };
             var cart = TalroVia.Domain.Sales.CartCalculator.Recalculate([line], host.BaseCurrency, default, TalroVia.Core.Monetary.RoundOffPolicy.None, default, default);
             var payment = (await host.PaymentOpen.InvokeAsync(actor, new TalroVia.Application.Payments.OpenPaymentRequest(cart.Totals, null))).Result.Session!;
             payment.Tender(payment.Totals.Total);
@@ -1516,7 +1517,7 @@ public sealed class NavigationTests
                 LocationUid = floor, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
             }, host.Permissions.UserUid!.Value)).DocumentUid;
             Assert.Equal(TalroVia.Application.Sales.ReturnVerdict.Recorded, (await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, new TalroVia.Application.Sales.NoInvoiceReturn(
-                [new(cream, Of(1m), price, "Expired")], rubina, null, TalroVia.Application.Sales.RefundMode.StoreCredit) { IdempotencyKey = Guid.NewGuid() })).Result.Verdict);
+                [new(daal, Of(1m), price, "Expired")], rubina, null, TalroVia.Application.Sales.RefundMode.StoreCredit) { IdempotencyKey = Guid.NewGuid() })).Result.Verdict);
             var sold = host.SaleHistory.Find(sale)!.Lines[0];
             Assert.Equal(TalroVia.Application.Sales.ReturnVerdict.Recorded, (await host.Returns.Take.InvokeAsync(actor, new TalroVia.Application.Sales.NewReturn(sale,
                 [new TalroVia.Application.Sales.ReturnedLine(sold.Uid, Of(1m)) { Reason = "Changed mind" }], string.Empty, string.Empty, null))).Result.Verdict);
@@ -1533,7 +1534,7 @@ public sealed class NavigationTests
             ReturnFlowViewModel flow = counter.ReturnFlow!;
             flow.BeginNoReceipt();
             NoReceiptItemsViewModel items = flow.NoReceipt!;
-            items.SearchTerm = "Kulfa";
+            items.SearchTerm = "Masoor";
             items.SearchNow();
             await StartTests.Until(() => items.Hits.Count == 1, () => items.Hits.Count.ToString());
             items.AddAt(0);
@@ -1551,7 +1552,8 @@ public sealed class NavigationTests
             await StartTests.Until(() => items.CanReview);
             items.Review();
             await StartTests.Until(() => counter.IsApprovalOpen);
-            Assert.Contains("3 coming back, but only 1 sold", items.WarningText);
+            // Counted in grams, the base unit: 3 kg asked for, 1 kg left.
+            Assert.Contains("3000 coming back, but only 1000 sold", items.WarningText);
             window.Close();
             host.Dispose();
         }

@@ -77,10 +77,12 @@ internal static class NoReceiptRuleChecks
                     SecurityRowStamp.BindUid(statement, 8, exceptReturnUid);
                 },
                 statement => raw.sqlite3_column_int64(statement, 0))[0];
-            // A return line that was not restocked has no ledger row, but it came back all the same.
+            // A return line that was not restocked has no ledger row, but it came back all the same. A line in
+            // the product's own unit keeps a factor of 1 (PackFactor), so its unit's factor to base is read.
             var unstocked = CatalogRead.Many(connection,
                 $"""
-                SELECT coalesce(sum(return_line.qty_e6 * coalesce(return_line.unit_factor, 1)), 0)
+                SELECT coalesce(sum(return_line.qty_e6 * CASE WHEN return_line.unit_factor > 1 THEN return_line.unit_factor
+                       ELSE coalesce((SELECT unit.factor_to_base FROM unit WHERE unit.code = return_line.unit_name), 1) END), 0)
                   FROM return_line
                   JOIN return_document ON return_document.uid = return_line.return_uid
                  WHERE return_line.product_uid = ?1
