@@ -1304,6 +1304,83 @@ public sealed class ReportsSetupTests
         }
     }
 
+    /// <summary>Issue 158 item 1: a sale, a cost run, another sale and a second cost run of the same day leave Sales by product
+    /// with the cost of the three pieces sold, once each, and the profit under it, as the P&amp;L's cost of goods.</summary>
+    [AvaloniaFact]
+    public async Task Sales_by_product_counts_each_sale_s_cost_once_after_two_cost_runs_of_its_day()
+    {
+        LaterTime time = new();
+        string folder = Path.Combine(Path.GetTempPath(), "talrovia-start-" + Guid.NewGuid().ToString("N"));
+        var launch = await new TalroVia.Persistence.Startup.LaunchSequence(new TalroVia.Persistence.Startup.LaunchOptions
+        {
+            LocationGuard = TalroVia.Persistence.Location.DataLocationGuard.ForThisMachine(), ConfiguredDataFolder = folder,
+            Migrations = TalroVia.Persistence.Migrations.P0Migrations.All(), Clock = time.Clock, Monotonic = time.System, Ids = time.Ids,
+            AnchorEffectiveTime = time.Clock.Anchor, PlausibilityFloor = SystemIdentity.PlausibilityFloor, DeviceMaterial = _ => TalroVia.Persistence.Device.DeviceMaterial.None,
+            AppVersion = SystemIdentity.AppVersion, SystemActorUid = SystemIdentity.SystemActorUid, SystemBranchUid = SystemIdentity.UnconfiguredBranchUid,
+        }).RunAsync();
+        // The program's scheduler on a time the test moves on, so each 15-minute cost run comes when the test says.
+        var host = ApplicationHost.Bind(time.Clock, time.System, time.Ids, new BackgroundScheduler(time), launch, new LaunchAlertSink(), log: TalroVia.Core.Diagnostics.NullLog.Instance);
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        TalroVia.Core.Monetary.Money Rs(decimal amount) => TalroVia.Core.Monetary.Money.FromDecimal(amount, host.BaseCurrency);
+        Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid;
+        Guid oil = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "Dalda Cooking Oil 1L", Price = Rs(620m), CostPrice = Rs(480m), UnitCode = "piece",
+        })).Result.ProductUid;
+        var piece = host.StockedProducts.Find(oil)!.Value.BaseUnit;
+        await host.Adjustments.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+            [new(oil, TalroVia.Core.Quantities.Quantity.FromDecimal(10m, piece))]));
+        async Task SellAsync(decimal pieces)
+        {
+            TalroVia.Domain.Sales.CartLineInput[] lines = [new() { Id = 1L, ProductUid = oil, ProductName = "Dalda Cooking Oil 1L", UnitPrice = Rs(620m), Quantity = TalroVia.Core.Quantities.Quantity.FromDecimal(pieces, piece) }];
+            var cart = TalroVia.Domain.Sales.CartCalculator.Recalculate(lines, host.BaseCurrency, default, TalroVia.Core.Monetary.RoundOffPolicy.None, default, default);
+            var payment = (await host.PaymentOpen.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Payments.OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            var sale = await host.SaleFinalisation.FinaliseAsync(new TalroVia.Application.Sales.SaleDraft
+            {
+                Lines = [new TalroVia.Application.Sales.SaleDraftLine(lines[0], cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!,
+                CartTotals = cart.Totals, LocationUid = floor, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value);
+            Assert.Equal(TalroVia.Application.Sales.SaleFinalisationVerdict.Completed, sale.Verdict);
+        }
+        async Task CostRunAsync(int runs)
+        {
+            // The scheduler runs the jobs due a quarter of an hour on, the cost job among them, then a job added after them.
+            time.Ahead = runs * TalroVia.Application.Sync.CostFoldSchedule.LocalTickInterval;
+            TaskCompletionSource ticked = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            await using (host.Scheduler.SchedulePeriodic(TimeSpan.FromTicks(1), _ => { ticked.TrySetResult(); return Task.CompletedTask; }))
+                await ticked.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        }
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            await SellAsync(2m);
+            await CostRunAsync(1);
+            await SellAsync(1m);
+            await CostRunAsync(2);
+            shell.NavigateTo(NavigationDestination.ReportsFinancial);
+            var money = Assert.IsType<ReportPageViewModel>(Assert.IsType<ReportFamilyPageViewModel>(shown[^1].DataContext).Current);
+            await StartTests.Until(() => money.IsReady);
+            var goods = money.Sheet!.Body.Single(row => row.Values[0].Text == "Cost of goods sold").Values.Select(cell => cell.Number).OfType<decimal>().First();
+            shell.NavigateTo(NavigationDestination.ReportsSales);
+            var family = Assert.IsType<ReportFamilyPageViewModel>(shown[^1].DataContext);
+            family.Select("rpt-sal-004");
+            ReportPageViewModel tab = Assert.IsType<ReportPageViewModel>(family.Current);
+            await StartTests.Until(() => tab.IsReady);
+            // Net sales, cost and profit of the footer: three pieces at 620, costing 480 each.
+            var total = tab.Sheet!.Totals!.Value.Values;
+            Assert.Equal((1860m, 1440m, 420m, 1440m), (total[4].Number, total[5].Number, total[6].Number, goods));
+        }
+        finally
+        {
+            window.Close();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>The export dialog counts the rows it saves as rows, and each columns choice says what it exports.</summary>
     [AvaloniaFact]
     public async Task The_export_dialog_counts_the_rows_it_saves_and_says_what_each_columns_choice_exports()
@@ -1593,5 +1670,20 @@ public sealed class ReportsSetupTests
         int back = tab.Sheet!.Headings.Select(column => column.Heading).ToList().IndexOf("Paid back");
         Assert.Equal(370m, tab.Sheet.Totals!.Value.Values[back].Number);
         Assert.Equal(370m, tab.Sheet.Body.Sum(row => row.Values[back].Number ?? 0m));
+    }
+
+    /// <summary>The system's time, with the monotonic reading the scheduler goes by moved <see cref="Ahead"/>.</summary>
+    private sealed class LaterTime : TalroVia.Core.Capabilities.IMonotonicTime
+    {
+        public readonly SystemMonotonicTime System = new();
+        public readonly SystemClock Clock;
+        public readonly TalroVia.Core.Identity.Uuid7Generator Ids;
+        public TimeSpan Ahead;
+
+        public LaterTime() => Ids = new(Clock = new(System, SystemIdentity.PlausibilityFloor), new SystemRandom());
+
+        public TalroVia.Core.Time.BootSessionId Session => System.Session;
+
+        public TalroVia.Core.Time.MonotonicReading Read() => System.Read() with { Elapsed = System.Read().Elapsed + Ahead };
     }
 }

@@ -1,4 +1,5 @@
 using TalroVia.Application.Sync;
+using TalroVia.Core.Identity;
 using TalroVia.Core.Monetary;
 using TalroVia.Core.Sync;
 using TalroVia.Domain.Inventory;
@@ -10,10 +11,12 @@ namespace TalroVia.Persistence.Finance;
 
 /// <summary>
 /// Folds one business day's cost of goods and writes the fold's document on the caller's
-/// connection: the run (<c>cost_fold_run</c>), the cost each of the day's movements folded to
-/// (<c>cost_fold_input</c>), the replay count it was computed against
-/// (<c>cost_fold_horizon</c>), and the balanced Dr 5100 / Cr 1300 pair for what the day's
-/// cost moved since the last generation posted, sourced from the run (source type 9).
+/// connection: the run (<c>cost_fold_run</c>), what each of the day's movements' folded cost
+/// changed by since the day's earlier generations wrote it (<c>cost_fold_input</c>: a movement's
+/// first row holds its whole effect and a later row only a change, so its rows sum to its cost),
+/// the replay count it was computed against (<c>cost_fold_horizon</c>), and the balanced
+/// Dr 5100 / Cr 1300 pair for what the day's cost moved since the last generation posted,
+/// sourced from the run (source type 9).
 /// </summary>
 internal static class SqliteCostFoldPoster
 {
@@ -98,15 +101,38 @@ internal static class SqliteCostFoldPoster
                 CatalogRead.BindNullableUid(statement, 18, stamp.Operation?.Key.Value);
             });
 
+        var written = CatalogRead.Many(connection,
+                """
+                SELECT i.stock_ledger_uid, sum(i.cost_effect_e4)
+                FROM cost_fold_input AS i
+                JOIN cost_fold_run AS r ON r.uid = i.run_uid
+                WHERE r.outcome = 1 AND r.business_day = ?1
+                GROUP BY i.stock_ledger_uid;
+                """,
+                statement => raw.sqlite3_bind_int(statement, 1, businessDay),
+                statement => (Uid: Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, 0)), Effect: raw.sqlite3_column_int64(statement, 1)))
+            .ToDictionary(row => row.Uid, row => row.Effect);
         foreach (var effect in effects)
         {
+            // A movement an earlier generation wrote gets a row only for what its effect changed by.
+            var change = effect.CostEffect.ScaledUnits;
+            if (written.TryGetValue(effect.StockLedgerUid, out var before))
+            {
+                if (change == before)
+                {
+                    continue;
+                }
+
+                change -= before;
+            }
+
             SecurityRowStamp.Execute(connection,
                 "INSERT INTO cost_fold_input (run_uid, stock_ledger_uid, cost_effect_e4) VALUES (?1, ?2, ?3);",
                 statement =>
                 {
                     SecurityRowStamp.BindUid(statement, 1, stamp.RunUid);
                     SecurityRowStamp.BindUid(statement, 2, effect.StockLedgerUid);
-                    raw.sqlite3_bind_int64(statement, 3, effect.CostEffect.ScaledUnits);
+                    raw.sqlite3_bind_int64(statement, 3, change);
                 });
         }
 
