@@ -686,7 +686,7 @@ public sealed class CashManagementTests
     }
 
     /// <summary>The program's monotonic time, moved on by <see cref="Ahead"/>, with the clock and ids of a launch over the true one.</summary>
-    private sealed class LaterTime : TalroVia.Core.Capabilities.IMonotonicTime
+    internal sealed class LaterTime : TalroVia.Core.Capabilities.IMonotonicTime
     {
         public readonly SystemMonotonicTime System = new();
         public readonly SystemClock Clock;

@@ -1309,7 +1309,7 @@ public sealed class ReportsSetupTests
     [AvaloniaFact]
     public async Task Sales_by_product_counts_each_sale_s_cost_once_after_two_cost_runs_of_its_day()
     {
-        LaterTime time = new();
+        CashManagementTests.LaterTime time = new();
         string folder = Path.Combine(Path.GetTempPath(), "talrovia-start-" + Guid.NewGuid().ToString("N"));
         var launch = await new TalroVia.Persistence.Startup.LaunchSequence(new TalroVia.Persistence.Startup.LaunchOptions
         {
@@ -1670,20 +1670,5 @@ public sealed class ReportsSetupTests
         int back = tab.Sheet!.Headings.Select(column => column.Heading).ToList().IndexOf("Paid back");
         Assert.Equal(370m, tab.Sheet.Totals!.Value.Values[back].Number);
         Assert.Equal(370m, tab.Sheet.Body.Sum(row => row.Values[back].Number ?? 0m));
-    }
-
-    /// <summary>The system's time, with the monotonic reading the scheduler goes by moved <see cref="Ahead"/>.</summary>
-    private sealed class LaterTime : TalroVia.Core.Capabilities.IMonotonicTime
-    {
-        public readonly SystemMonotonicTime System = new();
-        public readonly SystemClock Clock;
-        public readonly TalroVia.Core.Identity.Uuid7Generator Ids;
-        public TimeSpan Ahead;
-
-        public LaterTime() => Ids = new(Clock = new(System, SystemIdentity.PlausibilityFloor), new SystemRandom());
-
-        public TalroVia.Core.Time.BootSessionId Session => System.Session;
-
-        public TalroVia.Core.Time.MonotonicReading Read() => System.Read() with { Elapsed = System.Read().Elapsed + Ahead };
     }
 }
