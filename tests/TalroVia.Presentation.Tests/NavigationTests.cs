@@ -1438,34 +1438,8 @@ public sealed class NavigationTests
             await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = "Zn Rose Petal Jam 450g", Price = TalroVia.Core.Monetary.Money.FromDecimal(650m, host.BaseCurrency),
                 CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(410m, host.BaseCurrency), UnitCode = "piece" });
             await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Hina Durrani", Phone = "03457702219" });
-            ShellViewModel shell = host.ComposeShell();
-            shell.ApplyPermissions(host.Permissions);
-            ShellWindow window = new(shell);
-            host.ComposeStartupScreen(window.ShowScreen);
-            window.Show();
-            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
-            await SignInAtTheWindowAsync(host, region);
-            var counter = (SalesViewModel)region.Current!.DataContext!;
-            counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.StartReturn);
-            await StartTests.Until(() => counter.IsReturnFlowOpen);
-            ReturnFlowViewModel flow = counter.ReturnFlow!;
-            flow.BeginNoReceipt();
-            NoReceiptItemsViewModel items = flow.NoReceipt!;
-            items.SearchTerm = "Rose";
-            items.SearchNow();
-            await StartTests.Until(() => items.Hits.Count == 1);
-            items.AddAt(0);
-            await StartTests.Until(() => items.Rows.Count == 1);
-            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
-            items.ChooseCustomer();
-            await StartTests.Until(() => counter.IsCustomerPickerOpen);
-            counter.CustomerSearchTerm = "Hina";
-            await StartTests.Until(() => counter.CustomerMatches.Count == 1);
-            counter.ChooseCustomer(counter.CustomerMatches[0]);
             // 650 is over the 200 limit, so the return needs approval; cancelled, it is not taken.
-            await StartTests.Until(() => items.CanReview);
-            items.Review();
-            await StartTests.Until(() => counter.IsApprovalOpen);
+            var (window, counter, flow, _) = await ReviewWithoutReceiptAsync(host, "Rose", null, "Hina");
             counter.ApprovalPrompt!.Cancel();
             await StartTests.Until(() => flow.HasNotice && !flow.IsBusy);
             window.UpdateLayout();
@@ -1521,37 +1495,7 @@ public sealed class NavigationTests
             var sold = host.SaleHistory.Find(sale)!.Lines[0];
             Assert.Equal(TalroVia.Application.Sales.ReturnVerdict.Recorded, (await host.Returns.Take.InvokeAsync(actor, new TalroVia.Application.Sales.NewReturn(sale,
                 [new TalroVia.Application.Sales.ReturnedLine(sold.Uid, Of(1m)) { Reason = "Changed mind" }], string.Empty, string.Empty, null))).Result.Verdict);
-            ShellViewModel shell = host.ComposeShell();
-            shell.ApplyPermissions(host.Permissions);
-            ShellWindow window = new(shell);
-            host.ComposeStartupScreen(window.ShowScreen);
-            window.Show();
-            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
-            await SignInAtTheWindowAsync(host, region);
-            var counter = (SalesViewModel)region.Current!.DataContext!;
-            counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.StartReturn);
-            await StartTests.Until(() => counter.IsReturnFlowOpen);
-            ReturnFlowViewModel flow = counter.ReturnFlow!;
-            flow.BeginNoReceipt();
-            NoReceiptItemsViewModel items = flow.NoReceipt!;
-            items.SearchTerm = "Masoor";
-            items.SearchNow();
-            await StartTests.Until(() => items.Hits.Count == 1, () => items.Hits.Count.ToString());
-            items.AddAt(0);
-            await StartTests.Until(() => items.Rows.Count == 1);
-            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
-            await StartTests.Until(() => items.CanEditFocused);
-            items.EditQuantity();
-            items.EditText = "3";
-            Assert.True(items.ApplyEdit());
-            items.ChooseCustomer();
-            await StartTests.Until(() => counter.IsCustomerPickerOpen);
-            counter.CustomerSearchTerm = "Rubina";
-            await StartTests.Until(() => counter.CustomerMatches.Count == 1);
-            counter.ChooseCustomer(counter.CustomerMatches[0]);
-            await StartTests.Until(() => items.CanReview);
-            items.Review();
-            await StartTests.Until(() => counter.IsApprovalOpen);
+            var (window, _, _, items) = await ReviewWithoutReceiptAsync(host, "Masoor", "3", "Rubina");
             // Counted in grams, the base unit: 3 kg asked for, 1 kg left.
             Assert.Contains("3000 coming back, but only 1000 sold", items.WarningText);
             window.Close();
@@ -1562,5 +1506,48 @@ public sealed class NavigationTests
             launch.Dispose();
             Directory.Delete(folder, recursive: true);
         }
+    }
+
+    /// <summary>Signs in at the composed window and asks at the till for a return without a receipt of the product found by
+    /// <paramref name="search"/>, in the quantity given (one if none), for the customer found by <paramref name="customer"/>, up to its approval.</summary>
+    private static async Task<(ShellWindow, SalesViewModel, ReturnFlowViewModel, NoReceiptItemsViewModel)> ReviewWithoutReceiptAsync(
+        ApplicationHost host, string search, string? quantity, string customer)
+    {
+        ShellViewModel shell = host.ComposeShell();
+        shell.ApplyPermissions(host.Permissions);
+        ShellWindow window = new(shell);
+        host.ComposeStartupScreen(window.ShowScreen);
+        window.Show();
+        PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+        await SignInAtTheWindowAsync(host, region);
+        var counter = (SalesViewModel)region.Current!.DataContext!;
+        counter.RequestCommand(TalroVia.Application.Sales.SalesCommand.StartReturn);
+        await StartTests.Until(() => counter.IsReturnFlowOpen);
+        ReturnFlowViewModel flow = counter.ReturnFlow!;
+        flow.BeginNoReceipt();
+        NoReceiptItemsViewModel items = flow.NoReceipt!;
+        items.SearchTerm = search;
+        items.SearchNow();
+        await StartTests.Until(() => items.Hits.Count == 1);
+        items.AddAt(0);
+        await StartTests.Until(() => items.Rows.Count == 1);
+        if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+        if (quantity is not null)
+        {
+            await StartTests.Until(() => items.CanEditFocused);
+            items.EditQuantity();
+            items.EditText = quantity;
+            Assert.True(items.ApplyEdit());
+        }
+
+        items.ChooseCustomer();
+        await StartTests.Until(() => counter.IsCustomerPickerOpen);
+        counter.CustomerSearchTerm = customer;
+        await StartTests.Until(() => counter.CustomerMatches.Count == 1);
+        counter.ChooseCustomer(counter.CustomerMatches[0]);
+        await StartTests.Until(() => items.CanReview);
+        items.Review();
+        await StartTests.Until(() => counter.IsApprovalOpen);
+        return (window, counter, flow, items);
     }
 }
