@@ -2478,4 +2478,31 @@ public sealed class ProductsStockTests
         // The sheet is painted again from the store, so the typed figures show as counted.
         Assert.Equal(("3 piece", "5 piece"), (page.Lines.Single(line => line.ProductName == "Kiran Soap").Counted, page.Lines.Single(line => line.ProductName == "Shan Masala").Counted));
     }
+
+    [AvaloniaFact]
+    public async Task A_box_scanned_into_a_count_says_in_words_what_the_count_took()
+    {
+        using Shop shop = await OpenShopAsync();
+        new UnitSeeder(shop.Host.Units).Seed([TalroVia.Domain.Catalog.ShippedUnits.ByCode("box")!]);
+        Guid tea = await shop.AddProductAsync("Tapal Danedar 95g", "8964001100059");
+        var box = new TalroVia.Domain.Catalog.PackLevel(Guid.NewGuid(), tea, "box", 6, Money.FromDecimal(560m, shop.Host.BaseCurrency), null, true, true, false, false, false, 1);
+        shop.Host.PackLevels.Save([box]);
+        await shop.Host.Catalog.AssignBarcode.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new AssignBarcodeRequest(tea, "8964001100066", 1, box.Uid));
+        shop.Host.NumberingSeries.Add(new TalroVia.Application.Numbering.NumberingSeriesDefinition
+        {
+            Uid = Guid.NewGuid(), DocumentType = TalroVia.Core.Numbering.NumberedDocumentType.StockCount, BranchUid = shop.Host.BranchUid,
+            BranchCode = "MAIN", Prefix = "CNT-", PaddedWidth = 6, ResetPeriod = TalroVia.Core.Numbering.NumberingResetPeriod.Never,
+        });
+        var page = Assert.IsType<StockCountsPageViewModel>(shop.Open<StockCountsPageView>(NavigationDestination.StockCounts).DataContext);
+        page.BeginNew();
+        page.ScopeKind = page.ScopeKinds.Single(kind => kind.Key == (int)CountScopeKind.Full);
+        page.IncludeZeroStock = true;
+        await page.OpenAsync();
+        await StartTests.Until(() => page.Lines.Count == 1, () => page.NewRefusal);
+
+        (page.ScanText, page.ScanQuantity) = ("8964001100066", "1");
+        Assert.True(page.Scan());
+        Assert.Equal("6 pieces", Assert.Single(page.Lines).Counted);
+        Assert.Equal(("Tapal Danedar 95g: a Box holds 6.", "A box added, counted by the piece."), (page.ScanInfoLead, page.ScanInfoText));
+    }
 }
