@@ -2967,4 +2967,35 @@ public sealed class SalesCounterTests
             close();
         }
     }
+
+    /// <summary>Issue 162 item 1: an exchange's "Coming back" row names the unit of the box coming back, as "Going out" does.</summary>
+    [AvaloniaFact]
+    public async Task An_exchanges_coming_back_row_names_the_box_coming_back()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(host => StockPackedAsync(host, "Treet Razor", "piece", 90m, "box", 12, 1020m, "144"));
+        try
+        {
+            await SellABoxAndOpenItsReturnAsync(view, screen, window);
+            screen.CloseReturnFlow();
+            screen.EntryText = Barcode;
+            screen.Submit();
+            await StartTests.Until(() => screen.Lines.Count == 1);
+            screen.RequestCommand(SalesCommand.StartReturn);
+            await StartTests.Until(() => screen.ReturnFlow is { HasReceipts: true });
+            ReturnFlowViewModel flow = screen.ReturnFlow!;
+            flow.OpenSale(flow.Receipts[0].Uid);
+            await StartTests.Until(() => flow.IsSelectStep);
+            flow.ToggleLine(flow.Lines[0].Uid);
+            if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+            flow.Continue();
+            await StartTests.Until(() => screen.IsExchangeMode);
+            window.UpdateLayout();
+            ItemsControl back = view.GetVisualDescendants().OfType<ItemsControl>().Single(each => ReferenceEquals(each.ItemsSource, screen.ExchangeReturningLines));
+            Assert.Contains("1 box", back.GetVisualDescendants().OfType<TextBlock>().Select(each => each.Inlines?.Text ?? each.Text));
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
