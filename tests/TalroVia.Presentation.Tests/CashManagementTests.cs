@@ -685,6 +685,57 @@ public sealed class CashManagementTests
         }
     }
 
+    /// <summary>Issue 162 item 2: store credit on, customer credit off; a customer with Rs. 400 of store credit pays part of a
+    /// Rs. 1,400 sale by it, and the payment says the rest is still due, not that no credit method is set up.</summary>
+    [AvaloniaFact]
+    public async Task Store_credit_short_of_the_bill_says_what_is_due_not_that_no_credit_method_is_set_up()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var actor = host.Permissions.BeginActionAs();
+        foreach (var (setting, value) in new[] { (SettingsCatalog.ReturnsNoReceiptMode.Id, SettingValue.FromText("money_back")),
+            (SettingsCatalog.ReturnsAllowStoreCredit.Id, SettingValue.FromFlag(true)), (SettingsCatalog.ReturnsNoReceiptSoldCheck.Id, SettingValue.FromFlag(false)) })
+            await host.SettingsAdministration.General.InvokeAsync(actor, new SettingChange(setting, SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true));
+        await host.ConfigurePaymentMethod.InvokeAsync(actor, host.PaymentMethods.List().Single(method => method.Code == "store_credit") with { IsEnabled = true });
+        Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+        Guid tin = (await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = "Dalda Ghee Tin 1kg", Price = Rs(400m), CostPrice = Rs(340m), UnitCode = "piece" })).Result.ProductUid;
+        await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct
+        {
+            Name = "Tapal Danedar Box", Price = Rs(1400m), UnitCode = "piece", Barcode = "8964000100062", Type = TalroVia.Domain.Catalog.ProductType.NonStocked,
+        });
+        Guid bilal = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Bilal Ahmed", Phone = "03214455667" })).Result.Uid;
+        await host.Returns.TakeWithoutInvoice.InvokeAsync(actor, new TalroVia.Application.Sales.NoInvoiceReturn([new(tin, TalroVia.Core.Quantities.Quantity.FromDecimal(1m,
+            host.StockedProducts.Find(tin)!.Value.BaseUnit), Rs(400m), "Changed mind")], bilal, null, TalroVia.Application.Sales.RefundMode.StoreCredit) { IdempotencyKey = Guid.NewGuid() }, TestContext.Current.CancellationToken);
+        var (shown, shell, window) = StartTests.OpenShell(host);
+        try
+        {
+            shell.NavigateTo(NavigationDestination.CustomerList);
+            shell.NavigateTo(NavigationDestination.Sales);
+            var till = Assert.IsType<SalesViewModel>(shown.Last().DataContext);
+            till.EntryText = "8964000100062";
+            till.Submit();
+            await StartTests.Until(() => till.Lines.Count == 1);
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.SelectCustomer);
+            await StartTests.Until(() => till.IsCustomerPickerOpen);
+            till.CustomerSearchTerm = "Bilal";
+            till.ChooseCustomer(Assert.Single(till.CustomerMatches));
+            till.RequestCommand(TalroVia.Application.Sales.SalesCommand.OpenPayment);
+            await StartTests.Until(() => till.Payment is not null);
+            PaymentViewModel payment = till.Payment!;
+            payment.SelectMethod(Assert.Single(payment.Methods, method => method.Method.BehaviourClass == PaymentBehaviourClass.CustomerStoreCredit).Uid);
+            Assert.Equal((Rs(400m), "That does not cover what is due."), (payment.Displayed.Tendered, payment.Refusal));
+        }
+        finally
+        {
+            window.Close();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
     /// <summary>The program's monotonic time, moved on by <see cref="Ahead"/>, with the clock and ids of a launch over the true one.</summary>
     internal sealed class LaterTime : TalroVia.Core.Capabilities.IMonotonicTime
     {

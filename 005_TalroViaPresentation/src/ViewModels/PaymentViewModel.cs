@@ -210,9 +210,11 @@ public sealed partial class PaymentViewModel : LocalisedViewModel
     private string CreditWarning { get; set; } = string.Empty;
 
     // Only once the cashier takes something: the amount the screen opens with is taken by Enter, and an exchange's credit is settled by the screen itself.
+    // Store credit on the payment is a credit method set up, so with it only what is still due is said.
     private string ConfirmBlocked => IsFrozen || busy || IsPayingOut || CanConfirm || current.RemainingDue.ScaledUnits <= 0
         || (current.Tendered.IsZero && Session.SettledLines.All(line => line.MethodClass == ExchangeCredit.Class)) ? string.Empty
-        : Localiser.Text(Credit is { HasCreditMethod: false } credit && credit.CustomerUid != Guid.Empty
+        : Localiser.Text(Credit is { HasCreditMethod: false } credit && credit.CustomerUid != Guid.Empty && Session.Method.BehaviourClass != PaymentBehaviourClass.CustomerStoreCredit
+            && Session.SettledLines.All(line => line.MethodClass != PaymentBehaviourClass.CustomerStoreCredit)
             ? PaymentStringKeys.BlockedNoCreditMethod : PaymentStringKeys.BlockedUnderpaid);
 
     /// <summary>The chosen method's reference boxes, in their order; the payment is confirmed only once the required ones are filled.</summary>
