@@ -59,10 +59,13 @@ public sealed partial class ApplicationHost : IDisposable
             // A product that cannot be found in the catalogue is treated as not tracking
             // consignments.
             bool tracksConsignments = product is not null && product.TracksConsignments;
-            // An empty level uid means the hit was not found through a pack.
+            // An empty level uid means the hit was not found through a pack. A pack's line counts in the pack's
+            // own unit over the product's unit, as a till sale of the pack does, so one carton holds its pieces.
             hits.Add(new NoReceiptHit(hit.Uid, hit.Pack?.LevelUid ?? Guid.Empty, name,
                 string.IsNullOrEmpty(hit.Sku) ? unit.Abbreviation : string.Concat(hit.Sku, " · ", unit.Abbreviation),
-                unit.ToUnit(code => Units.Find(code)), hit.RetailPrice, tracksConsignments));
+                hit.Pack?.LevelUid is { } level && PackLevels.Find(level) is { } pack && Units.Find(hit.UnitCode) is { } own
+                    ? pack.AsUnit(own.ToUnit(code => Units.Find(code)))
+                    : unit.ToUnit(code => Units.Find(code)), hit.RetailPrice, tracksConsignments));
         }
         return new NoReceiptSearchAnswer(hits, null) { Ambiguous = ambiguous };
     }

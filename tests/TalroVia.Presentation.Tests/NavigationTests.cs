@@ -1508,10 +1508,98 @@ public sealed class NavigationTests
         }
     }
 
+    /// <summary>Issue 161 item 1: a carton returned without a receipt to the shelf is taken, and stock goes up by its 24 pieces at their cost.</summary>
+    [AvaloniaFact]
+    public async Task A_pack_returned_without_a_receipt_to_the_shelf_comes_back_as_its_pieces_at_their_cost()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (slanty, _, floor) = await PackWithoutReceiptShopAsync(host, false, 48m);
+            var (window, counter, flow, _) = await ReviewWithoutReceiptAsync(host, "Slanty", null, "Rukhsana", "Changed mind", 1);
+            flow.ChooseMethod(flow.Methods.Single(method => method.Name == "Store credit").Index);
+            flow.Confirm();
+            await StartTests.Until(() => counter.IsCompletionOpen || flow.HasNotice, () => flow.Notice);
+            var held = host.StockPositions.At(slanty, floor, host.StockedProducts.Find(slanty)!.Value.BaseUnit);
+            Assert.Equal((72m, 72m * 32m), (held.TotalQuantity.ToDecimal(), held.TotalValue.ToDecimal()));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>Issue 161 item 2: a carton written off without a receipt counts as its 24 pieces in the check that it was sold here.</summary>
+    [AvaloniaFact]
+    public async Task The_sold_here_check_counts_a_pack_written_off_without_a_receipt_as_its_pieces()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (slanty, rukhsana, floor) = await PackWithoutReceiptShopAsync(host, true, 48m);
+            var actor = host.Permissions.BeginActionAs();
+            var piece = host.StockedProducts.Find(slanty)!.Value.BaseUnit;
+            var price = TalroVia.Core.Monetary.Money.FromDecimal(45m, host.BaseCurrency);
+            TalroVia.Domain.Sales.CartLineInput line = new() { Id = 1L, ProductUid = slanty, ProductName = "Zk Slanty Salted 22g", UnitPrice = price,
+                Quantity = TalroVia.Core.Quantities.Quantity.FromDecimal(30m, piece) };
+            var cart = TalroVia.Domain.Sales.CartCalculator.Recalculate([line], host.BaseCurrency, default, TalroVia.Core.Monetary.RoundOffPolicy.None, default, default);
+            var payment = (await host.PaymentOpen.InvokeAsync(actor, new TalroVia.Application.Payments.OpenPaymentRequest(cart.Totals, null))).Result.Session!;
+            payment.Tender(payment.Totals.Total);
+            await host.SaleFinalisation.FinaliseAsync(new TalroVia.Application.Sales.SaleDraft
+            {
+                Lines = [new TalroVia.Application.Sales.SaleDraftLine(line, cart.Lines[0], false)], Payment = payment.Confirm(string.Empty, Guid.Empty)!, CartTotals = cart.Totals,
+                LocationUid = floor, BranchUid = host.BranchUid, RegisterUid = host.RegisterUid!.Value,
+            }, host.Permissions.UserUid!.Value);
+            // Thirty pieces are sold and a carton of them is written off at the till without a receipt: six are left.
+            var (window, counter, flow, _) = await ReviewWithoutReceiptAsync(host, "Slanty", null, "Rukhsana", "Expired", 1);
+            flow.ChooseMethod(flow.Methods.Single(method => method.Name == "Store credit").Index);
+            flow.Confirm();
+            await StartTests.Until(() => counter.IsCompletionOpen || flow.HasNotice, () => flow.Notice);
+            var review = await host.Returns.ReviewWithoutReceipt.InvokeAsync(actor, new TalroVia.Application.Sales.NoInvoiceReturn(
+                [new(slanty, TalroVia.Core.Quantities.Quantity.FromDecimal(7m, piece), price, "Changed mind")], rukhsana, null, TalroVia.Application.Sales.RefundMode.StoreCredit));
+            var over = Assert.Single(review.Result.Facts!.OverSold);
+            Assert.Equal((7_000_000L, 6_000_000L), (over.RequestedBase, over.AvailableBase));
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    /// <summary>A seeded shop that gives money back without a receipt (checking it was sold here when <paramref name="soldCheck"/>), with Zk Slanty
+    /// Salted 22g sold by the piece at 45 (cost 32) in a carton of 24 at 1,020, <paramref name="opening"/> pieces of it on the shop floor, and Rukhsana Malik.</summary>
+    private static async Task<(Guid Product, Guid Customer, Guid Floor)> PackWithoutReceiptShopAsync(ApplicationHost host, bool soldCheck, decimal opening)
+    {
+        host.Prepare();
+        await StartTests.SeedShopAsync(host);
+        var actor = host.Permissions.BeginActionAs();
+        foreach (var (setting, value) in new[] { (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptMode.Id, TalroVia.Application.Settings.SettingValue.FromText("money_back")),
+            (TalroVia.Application.Settings.SettingsCatalog.ReturnsAllowStoreCredit.Id, TalroVia.Application.Settings.SettingValue.FromFlag(true)),
+            (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptLimitPerReturn.Id, TalroVia.Application.Settings.SettingValue.FromNumber(200_000_000)),
+            (TalroVia.Application.Settings.SettingsCatalog.ReturnsNoReceiptSoldCheck.Id, TalroVia.Application.Settings.SettingValue.FromFlag(soldCheck)) })
+            await host.SettingsAdministration.General.InvokeAsync(actor, new TalroVia.Application.Settings.SettingChange(setting, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty, value, ConsequenceAccepted: true));
+        new TalroVia.Application.Catalog.UnitSeeder(host.Units).Seed();
+        Guid slanty = (await host.Catalog.Create.InvokeAsync(actor, new TalroVia.Application.Catalog.NewProduct { Name = "Zk Slanty Salted 22g", Price = TalroVia.Core.Monetary.Money.FromDecimal(45m, host.BaseCurrency),
+            CostPrice = TalroVia.Core.Monetary.Money.FromDecimal(32m, host.BaseCurrency), UnitCode = "piece" })).Result.ProductUid;
+        host.PackLevels.Save([new TalroVia.Domain.Catalog.PackLevel(Guid.NewGuid(), slanty, "carton", 24, TalroVia.Core.Monetary.Money.FromDecimal(1020m, host.BaseCurrency), null, true, true, false, false, false, 1)]);
+        Guid rukhsana = (await host.CustomerAdmin.Create.InvokeAsync(actor, new TalroVia.Application.Customers.CustomerEdit { Name = "Rukhsana Malik", Phone = "03451237795" })).Result.Uid;
+        Guid floor = host.Locations.ListOf(host.BranchUid).First().Uid;
+        await host.Adjustments.InvokeAsync(actor, new TalroVia.Domain.Inventory.NewAdjustment(floor, TalroVia.Domain.Inventory.MovementReason.OpeningStock, string.Empty,
+            [new TalroVia.Domain.Inventory.AdjustmentLineRequest(slanty, TalroVia.Core.Quantities.Quantity.FromDecimal(opening, host.StockedProducts.Find(slanty)!.Value.BaseUnit))]));
+        return (slanty, rukhsana, floor);
+    }
+
     /// <summary>Signs in at the composed window and asks at the till for a return without a receipt of the product found by
-    /// <paramref name="search"/>, in the quantity given (one if none), for the customer found by <paramref name="customer"/>, up to its approval.</summary>
+    /// <paramref name="search"/> (its form at <paramref name="hit"/>), in the quantity given (one if none), for the reason given (the first if none), for the customer found by
+    /// <paramref name="customer"/>, up to its approval, or its refund when none is needed.</summary>
     private static async Task<(ShellWindow, SalesViewModel, ReturnFlowViewModel, NoReceiptItemsViewModel)> ReviewWithoutReceiptAsync(
-        ApplicationHost host, string search, string? quantity, string customer)
+        ApplicationHost host, string search, string? quantity, string customer, string? reason = null, int hit = 0)
     {
         ShellViewModel shell = host.ComposeShell();
         shell.ApplyPermissions(host.Permissions);
@@ -1528,10 +1616,10 @@ public sealed class NavigationTests
         NoReceiptItemsViewModel items = flow.NoReceipt!;
         items.SearchTerm = search;
         items.SearchNow();
-        await StartTests.Until(() => items.Hits.Count == 1);
-        items.AddAt(0);
+        await StartTests.Until(() => items.Hits.Count > hit);
+        items.AddAt(hit);
         await StartTests.Until(() => items.Rows.Count == 1);
-        if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(0);
+        if (flow.IsReasonPickerOpen) flow.ChooseReasonAt(reason is null ? 0 : flow.ReasonOptions.ToList().FindIndex(option => option.Name == reason));
         if (quantity is not null)
         {
             await StartTests.Until(() => items.CanEditFocused);
@@ -1547,7 +1635,7 @@ public sealed class NavigationTests
         counter.ChooseCustomer(counter.CustomerMatches[0]);
         await StartTests.Until(() => items.CanReview);
         items.Review();
-        await StartTests.Until(() => counter.IsApprovalOpen);
+        await StartTests.Until(() => counter.IsApprovalOpen || flow.IsSettleStep);
         return (window, counter, flow, items);
     }
 }
