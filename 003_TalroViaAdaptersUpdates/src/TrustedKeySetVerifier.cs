@@ -49,7 +49,7 @@ public sealed class TrustedKeySetVerifier : ISignatureVerifier
     /// With an empty keyset this returns true, so Verify runs no checks and answers Invalid rather
     /// than Unchecked.
     /// </summary>
-    public bool HasValidKeyInformation() => trusted.All(entry => entry.Checker.HasValidKeyInformation());
+    public bool HasValidKeyInformation() => trusted.Length == 0 || trusted.Any(entry => entry.Checker.HasValidKeyInformation());
 
     /// <summary>
     /// <see cref="ValidationResult.Valid"/> if any trusted key verifies <paramref name="signature"/>;
@@ -67,8 +67,8 @@ public sealed class TrustedKeySetVerifier : ISignatureVerifier
 
     private ValidationResult Verify(Func<Ed25519Checker, ValidationResult> verify)
     {
-        // One key lacking usable key information makes the whole set report Unchecked, even when
-        // other keys are fine.
+        // The set reports Unchecked only when no key has usable key information; unusable keys
+        // alongside usable ones are simply tried and fail individually.
         if (!HasValidKeyInformation())
         {
             return ValidationResult.Unchecked;
