@@ -43,7 +43,7 @@ public sealed class ReadyPageViewModel : LocalisedViewModel
         NextSteps = [];
         // The lambda reads the field, not a copy, so the checklist sees facts replaced by
         // RecordAnswer without being rebuilt.
-        Setup = new SetupChecklistViewModel(localiser, () => this.facts.Checklist,
+        Setup = new SetupChecklistViewModel(localiser, () => this.facts.Checklist ?? [],
             row => session.OpenChecklistRow(row, session.Finished?.AdministratorUid),
             RecordAnswer);
         Resolve();
@@ -176,7 +176,8 @@ public sealed class ReadyPageViewModel : LocalisedViewModel
         var steps = new List<ReadyNextStep>();
         // Only open rows become steps, in checklist order, so the first open row is the default
         // choice.
-        steps.AddRange(facts.Checklist.Where(item => !item.Done).Select(item => StepOf(item.Row)));
+        if (facts.Checklist is { } checklist)
+            steps.AddRange(checklist.Where(item => !item.Done).Select(item => StepOf(item.Row)));
         NextSteps = steps;
         Setup.Refresh();
     }
