@@ -198,10 +198,14 @@ namespace TalroVia.Presentation.Access.Recovery
             // A new source per attempt; Leave takes and disposes whichever one is current, so a
             // source is never reused after cancellation.
             var source = new CancellationTokenSource();
+            CancellationTokenSource? previous;
             lock (this.gate)
             {
+                previous = this.running;
                 this.running = source;
             }
+
+            previous?.Dispose();
 
             // Clears the previous attempt's refusal, start notice and open details before the
             // browser opens, so a retry never shows an old answer while waiting.
