@@ -69,6 +69,13 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
             // OnPageShown.
             if (attached)
             {
+                // A cached page shown again: hook the events dropped on detach and catch up.
+                model.PropertyChanged += OnModelChanged;
+                model.EditorOpened += OnEditorOpened;
+                model.BrandOpened += OnBrandOpened;
+                model.ArchiveOpened += OnArchiveOpened;
+                model.FindFocusRequested += OnFindFocusRequested;
+                SyncTaxColumn();
                 return;
             }
 
@@ -79,7 +86,8 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
             Dispatcher.UIThread.Post(() => FindBox.FocusInput(), DispatcherPriority.Background);
         };
 
-        // The reverse of attaching: the model's events hold this view, so unhook them and release the model.
+        // The reverse of attaching: the model's events hold this view, so unhook them; a later attach
+        // hooks them again.
         DetachedFromVisualTree += (_, _) =>
         {
             model.PropertyChanged -= OnModelChanged;
@@ -87,9 +95,6 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
             model.BrandOpened -= OnBrandOpened;
             model.ArchiveOpened -= OnArchiveOpened;
             model.FindFocusRequested -= OnFindFocusRequested;
-            // The model is disposed here, so this view must not use it after it leaves the visual
-            // tree.
-            model.Dispose();
         };
     }
 
