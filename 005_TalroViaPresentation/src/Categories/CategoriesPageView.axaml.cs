@@ -207,9 +207,15 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
         internal void OnAttached(object? sender, global::Avalonia.VisualTreeAttachmentEventArgs e)
         {
             // Re-attaching the view must not reload data or post focus again; the flag is never
-            // reset on detach.
+            // reset on detach. The model events dropped on detach are restored here.
             if (view.attached)
             {
+                model.PropertyChanged += view.OnModelChanged;
+                model.EditorOpened += view.OnEditorOpened;
+                model.BrandOpened += view.OnBrandOpened;
+                model.ArchiveOpened += view.OnArchiveOpened;
+                model.FindFocusRequested += view.OnFindFocusRequested;
+                view.SyncTaxColumn();
                 return;
             }
             view.attached = true;
@@ -223,8 +229,8 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
         }
 
         /// <summary>
-        /// Unsubscribes every model event before disposing the model so no handler runs against a
-        /// disposed model.
+        /// Unsubscribes every model event while the view is detached; the next attach subscribes
+        /// them again, so the model stays usable.
         /// </summary>
         internal void OnDetached(object? sender, global::Avalonia.VisualTreeAttachmentEventArgs e)
         {
@@ -233,7 +239,6 @@ public sealed partial class CategoriesPageView : UserControl, IPageViewLifecycle
             model.BrandOpened -= view.OnBrandOpened;
             model.ArchiveOpened -= view.OnArchiveOpened;
             model.FindFocusRequested -= view.OnFindFocusRequested;
-            model.Dispose();
         }
     }
 }
