@@ -49,7 +49,7 @@ public sealed class CustomerDisplayMainDisplayNotice : INotifyPropertyChanged
         _localiser = localiser;
         _opener = opener;
         _notify = notify;
-        // The command calls Open, which checks the opener itself, so a press from a stale binding
+        // The command calls Open, which checks CanOpen itself, so a press from a stale binding
         // does nothing rather than opening anyway.
         _openCommand = new SetupPartCommand(Open);
     }
@@ -98,7 +98,7 @@ public sealed class CustomerDisplayMainDisplayNotice : INotifyPropertyChanged
     {
         // The check is repeated here because the command runs this without looking at CanOpen
         // first.
-        if (!_opener.CanOpen)
+        if (!CanOpen)
             return;
 
         // A false return is shown to the cashier as a localised message through the notify
