@@ -925,7 +925,8 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
         var bytes = file.Bytes;
         // An empty or unreadable file is refused before the size check, so only an image the
         // decoder can read is ever reduced or stored.
-        if (bytes.Length == 0 || DecodeForPicker(bytes) is null)
+        using var probe = bytes.Length == 0 ? null : DecodeForPicker(bytes);
+        if (probe is null)
         {
             LogoPicker.Refuse(LogoPicker.ReadFailedText);
             return;
@@ -1291,8 +1292,15 @@ public sealed partial class CustomerDisplayTabViewModel : LocalisedViewModel, IS
 
     protected override void Resolve()
     {
-        // A language change re-reads the plain words and the main-display notice's own text.
+        // A language change re-reads the plain words, every list built from them, the preview
+        // summary and the main-display notice's own text.
         BuildWords();
+        BuildScaleChoices();
+        BuildTextSizeChoices();
+        BuildLogoSizeChoices();
+        ReloadMonitors();
+        BuildLayoutCards();
+        RebuildPreview();
         MainDisplayNotice.Reread();
     }
 
