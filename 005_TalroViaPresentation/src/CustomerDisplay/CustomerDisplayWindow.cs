@@ -41,6 +41,8 @@ namespace TalroVia.Presentation.CustomerDisplay
                 // focus from the POS; it becomes visible once it has been placed.
                 Opacity = 0;
                 ShowActivated = false;
+                ScalingChanged -= OnScalingChanged;
+                ScalingChanged += OnScalingChanged;
                 // Show must come before Place, because Place does nothing while the window is not
                 // visible.
                 Show();
