@@ -54,16 +54,22 @@ public partial class DesignsPage : UserControl
     private void NameEntry_OnLostFocus(object? sender, RoutedEventArgs e)
     {
         // A name of only whitespace counts as blank, since it is trimmed before the length test.
-        if (DataContext is not DesignsPageViewModel page
-            || page.AddSize.Name.Trim().Length > 0)
+        if (DataContext is not DesignsPageViewModel page)
         {
             return;
         }
 
-        // The border is only ever set here, never reset.
+        // The border is set here when blank and restored to its default once a name is entered.
         if (this.FindControl<TextBox>("NameEntry") is { } entry)
         {
-            entry.BorderBrush = (IBrush?)Resources["DangerBorder"];
+            if (page.AddSize.Name.Trim().Length > 0)
+            {
+                entry.ClearValue(TextBox.BorderBrushProperty);
+            }
+            else
+            {
+                entry.BorderBrush = (IBrush?)Resources["DangerBorder"];
+            }
         }
     }
 }
