@@ -215,6 +215,7 @@ public sealed partial class CustomerGroupsView : UserControl, IPageViewLifecycle
             if (model.PageKeys.Matches(SalesCommand.PageNew, e) && model.CanManage)
             {
                 e.Handled = true;
+                editorOpenedFrom = NewGroupButton;
                 model.BeginNewGroup();
             }
             return;
@@ -309,7 +310,7 @@ public sealed partial class CustomerGroupsView : UserControl, IPageViewLifecycle
         {
             e.Handled = true;
             // A cursor of -1 means no row yet and steps to row 0; a cursor of 3 resumes at row 3.
-            FocusCandidate(Math.Max(0, model.CandidateCursor));
+            FocusCandidate(Math.Clamp(model.CandidateCursor, 0, model.Candidates.Count - 1));
         }
         else if (e.Key == Key.Up && onResult && model.CandidateCursor <= 0)
         {
@@ -467,6 +468,10 @@ public sealed partial class CustomerGroupsView : UserControl, IPageViewLifecycle
             if (confirm)
             {
                 Dispatcher.UIThread.Post(() => ConfirmCancelButton.Focus(), DispatcherPriority.Loaded);
+            }
+            else if (model.IsGroupOpen && !model.IsEditorOpen)
+            {
+                Dispatcher.UIThread.Post(() => ArchiveGroupButton.Focus(), DispatcherPriority.Loaded);
             }
         }
     }
