@@ -1322,6 +1322,7 @@ public sealed partial class CustomerGroupsViewModel : LocalisedViewModel, IKeybo
         // Bumping the generation makes any member read still in flight discard its result instead
         // of refilling a closed pane.
         membersGeneration++;
+        isBusy = false;
         openGroupUid = null;
         membersPage = null;
         Members.Clear();
