@@ -221,7 +221,20 @@ public sealed class BulkCreateDraftStore : IDisposable
 
         if (pending is not null)
         {
-            Write(pending);
+            lock (fileGate)
+            {
+                // Rechecked under the file gate: a Clear, or a Flush of a newer draft, that came
+                // since the draft was taken has superseded it, and it is not written back.
+                lock (gate)
+                {
+                    if (!ReferenceEquals(latest, pending))
+                    {
+                        return;
+                    }
+                }
+
+                Write(pending);
+            }
         }
     }
 
