@@ -153,6 +153,7 @@ namespace TalroVia.Presentation.Features.Interchange.BulkCreate
             // Any open suggestion list is closed before the model is dropped, so no list is left
             // showing for a model this view no longer follows.
             attached.CancelSuggestions();
+            if (PopoverLayer.For(this) is { } layer) layer.Hide(suggestionOwner, false);
             Sheet.FormulaHelp = null;
             attached = null;
         }
