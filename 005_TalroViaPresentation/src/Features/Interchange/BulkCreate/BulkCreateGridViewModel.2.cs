@@ -497,9 +497,9 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         this.tickedKeys.RemoveWhere(made.Contains);
         this.undo.Clear();
         this.redo.Clear();
-        // The draft is marked as not held, so the SaveDraft below clears the store when the commit
+        // The draft is marked as held, so the SaveDraft below clears the store when the commit
         // leaves nothing to hold.
-        this.draftKept = false;
+        this.draftKept = true;
         this.verdicts = refusals;
         this.latest = null;
         this.refusalCount = refusals.Count;
