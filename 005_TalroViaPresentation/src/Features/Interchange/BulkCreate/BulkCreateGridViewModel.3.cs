@@ -554,6 +554,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         pieceUnit = unitName ?? string.Empty;
         categoryTaxes = taxByCategory ?? new Dictionary<string, decimal>();
         choices = choiceLists ?? BulkCreateChoiceLists.None;
+        typedNewVersion++;
         access = allowed;
         specs = BulkCreateColumns.Available(access);
         placeOfSpec = specs.Select(column => PlaceOf[column.Id]).ToArray();
