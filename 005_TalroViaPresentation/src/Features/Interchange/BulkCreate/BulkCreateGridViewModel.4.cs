@@ -510,7 +510,7 @@ public sealed partial class BulkCreateGridViewModel : LocalisedViewModel, IColum
         string normal = BulkCreateCellText.Normalise(BulkCreateCellKind.Quantity, text, currency);
         // Text that does not parse as a number still counts as a quantity, while zero or less does
         // not, so a 0 leaves the other kind of quantity open.
-        return normal.Length > 0 && (!decimal.TryParse(normal, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal amount) || amount > 0m);
+        return normal.Length > 0 && (!decimal.TryParse(normal, NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out decimal amount) || amount > 0m);
     }
 
     /// <summary>Marks the cell with what the last check said about it.</summary>
