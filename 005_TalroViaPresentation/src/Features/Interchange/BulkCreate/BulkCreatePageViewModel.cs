@@ -369,7 +369,8 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
             {
                 // The shop's own columns and the live access, so showing the page again shows what
                 // happens now, not what the heads on it were drawn with the last time.
-                GuardVerdict verdict = await Grid.PrimeShopAsync(CancellationTokenSource.CreateLinkedTokenSource(shownLifetime.Token, lifetime.Token).Token).ConfigureAwait(true);
+                using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(shownLifetime.Token, lifetime.Token);
+                GuardVerdict verdict = await Grid.PrimeShopAsync(linked.Token).ConfigureAwait(true);
                 if (verdict != GuardVerdict.Executed)
                 {
                     SetNotice(GuardText(verdict));
@@ -432,6 +433,7 @@ public sealed partial class BulkCreatePageViewModel : LocalisedViewModel, IKeybo
         // that has already been disposed.
         lifetime.Cancel();
         lifetime.Dispose();
+        shownLifetime.Cancel();
         shownLifetime.Dispose();
         creation?.Dispose();
         leaveRegistration?.Dispose();
