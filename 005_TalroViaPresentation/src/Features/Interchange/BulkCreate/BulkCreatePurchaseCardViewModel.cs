@@ -302,6 +302,12 @@ public sealed partial class BulkCreatePurchaseCardViewModel : LocalisedViewModel
     public void Need(int productCount, Money amount)
     {
         // A fresh need always leaves retry mode, so the supplier becomes changeable again.
+        if (isRetry)
+        {
+            // The retried figure no longer applies, so the paid figure follows the total again.
+            paidTouched = false;
+        }
+
         isRetry = false;
         isNeeded = productCount > 0;
         rows = productCount;
@@ -314,6 +320,12 @@ public sealed partial class BulkCreatePurchaseCardViewModel : LocalisedViewModel
 
     public void NotNeeded()
     {
+        if (isRetry)
+        {
+            // Leaving a retry here too, so the next bill's paid figure follows its own total.
+            paidTouched = false;
+        }
+
         isNeeded = false;
         isRetry = false;
         rows = 0;
