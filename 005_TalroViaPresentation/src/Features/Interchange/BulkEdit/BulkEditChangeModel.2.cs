@@ -119,10 +119,10 @@ public partial class BulkEditChangeModel : BindableBase
         // "set-hold". A field with no choices never offers it.
         _showsMrpChoice = field.Choices is [.., var last] && last.Value != "set-hold";
         // BuildCopySources passes no texts, so every source title here starts out empty. There is
-        // always at least "leg-self" for document price labels. Indexing [0] assumes the label
-        // names one.
+        // always at least "leg-self" for document price labels. A label that names no document
+        // leg gets no source, and the copy source then starts out empty.
         _copySources = BuildCopySources(field);
-        _copyFrom = _copySources[0];
+        _copyFrom = _copySources.FirstOrDefault()!;
         Intro = SetIntro(texts["what_to_do"], MoneyOperation.Title, BulkEditStrings.Lower(Field.Label),
           string.Empty);
         EnterKey = texts["value"];
@@ -481,7 +481,8 @@ public partial class BulkEditChangeModel : BindableBase
   /// <summary>Whether the entered change can be saved.</summary>
   public bool IsUsable => Field.Kind switch
   {
-    BulkEditKind.Text or BulkEditKind.Text1 => !string.IsNullOrWhiteSpace(ValueText),
+    BulkEditKind.Text => TextOperation.Value == "set" || !string.IsNullOrWhiteSpace(ValueText),
+    BulkEditKind.Text1 => !string.IsNullOrWhiteSpace(ValueText),
     BulkEditKind.Quantity =>
       int.TryParse(ValueText, NumberStyles.None, CultureInfo.InvariantCulture, out var quantity) &&
       quantity != -1,
@@ -557,7 +558,7 @@ public partial class BulkEditChangeModel : BindableBase
       return;
     // Any source other than "leg-self" counts as copying from another leg. Each property set below
     // raises its own change notifications and refreshes the sentence.
-    var copying = CopyFrom.Value != "leg-self";
+    var copying = CopyFrom is { Value: not "leg-self" };
     MoneyOperation = copying ? moneyOperationChoices[2] : moneyOperationChoices[0];
     ShowsMrpChoice = !copying;
     OnPropertyChanged(nameof(ShowsCopySource));
@@ -571,9 +572,9 @@ public partial class BulkEditChangeModel : BindableBase
     {
       case BulkEditKind.Money:
       {
-        // Here copying means the Copy source is "leg-self", the selection's own price.
-        // RefreshCopySource and BuildMoneyValue use the opposite test.
-        var copying = CopyFrom?.Value == "leg-self";
+        // Here copying means the Copy source is another leg, not the selection's own price, the
+        // same test RefreshCopySource and BuildMoneyValue use.
+        var copying = CopyFrom is { Value: not "leg-self" };
         var target = copying
           ? string.Format(CultureInfo.CurrentCulture, Texts.Get("ApplyCopyPrice"), moneyOperationChoices[2].Title)
           : MoneyOperation.Title;
@@ -637,7 +638,7 @@ public partial class BulkEditChangeModel : BindableBase
         }
         // The preview keeps the old held value only when the same three conditions as the saved
         // value hold. Otherwise the Now column is blank for rows that have an old value.
-        var hold = CopyFrom?.Value != "leg-self" && ShowsMrpChoice && HoldAtMrp;
+        var hold = (CopyFrom is null || CopyFrom.Value == "leg-self") && ShowsMrpChoice && HoldAtMrp;
         foreach (var row in _preview)
         {
           // Rows without an old value show their current value. Rows with one show it only when it
@@ -675,7 +676,7 @@ public partial class BulkEditChangeModel : BindableBase
   {
     // Copying from another leg overrides the chosen operation. Its operand is still written, with
     // a '-' sign, followed by "copy-from" and the source id.
-    var copying = CopyFrom.Value != "leg-self";
+    var copying = CopyFrom is { Value: not "leg-self" };
     var operation = copying ? moneyOperationChoices[2] : MoneyOperation;
     var operand = operation.Value == "set"
       ? string.Empty
@@ -731,8 +732,9 @@ public partial class BulkEditChangeModel : BindableBase
     Preview = [.. products.Select(row => new BulkEditChangePreviewRow
     {
       Before = row.Value,
-      OldValue = oldValues?[row.Key],
+      OldValue = oldValues?.GetValueOrDefault(row.Key),
     })];
+    RefreshApplyText();
   }
 
   private static IReadOnlyList<BulkEditChangeOption> BuildCopySources(BulkEditField field)
@@ -796,7 +798,7 @@ public partial class BulkEditChangeModel : BindableBase
     MatchCase,
     WholeWord,
     HoldAtMrp,
-    LeaveAtMrp: TextOperations?.Count > 2 ? !HoldAtMrp : null);
+    LeaveAtMrp: LeaveAtMrp);
 
   /// <summary>Puts the panel back to <paramref name="baseline"/>, clearing every box the user
   /// filled in and showing the sentence the panel began with.</summary>
@@ -806,7 +808,7 @@ public partial class BulkEditChangeModel : BindableBase
     {
       ValueText = baseline.ValueText ?? string.Empty;
       OperandText = baseline.OperandText ?? string.Empty;
-      CopyFrom = baseline.CopyFrom ?? _copySources[0];
+      CopyFrom = baseline.CopyFrom ?? _copySources.FirstOrDefault()!;
       // The operation always returns to Set, whatever the baseline held. The rounding is matched
       // by its localised title.
       MoneyOperation = moneyOperationChoices[0];
