@@ -384,6 +384,7 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 		rounding = this.Roundings[0];
 		direction = this.Directions[0];
 		BuildSources();
+		generation++;
 		isOpen = true;
 		Recompute();
 		RaiseAll();
@@ -448,6 +449,9 @@ public sealed class BulkEditChangeModel : INotifyPropertyChanged
 		// Each run takes a new generation number, so a plan that finishes after a newer run has
 		// started is dropped and only the latest settings reach the preview.
 		var mine = ++generation;
+		// Until this plan is presented the shown settings have no matching plan, so Apply waits.
+		canApply = false;
+		Raise(nameof(this.CanApply));
 		// Planning runs on the thread pool, but ConfigureAwait(true) brings the continuation back
 		// to the captured context, so Present updates the observable collections where they were
 		// created.
