@@ -186,9 +186,8 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
     /// <summary>Publishes language, then refreshes the UI sources.</summary>
     private void Resolve()
     {
-        // The selected card is remembered across the rebuild so that a change of language keeps
-        // the user on the same card; if that card is no longer offered, nothing is selected.
-        var before = Starts.FirstOrDefault(row => row.IsSelected)?.Start;
+        // The rows are marked from the selected field after the rebuild, so a change of language
+        // keeps the user on the same card.
         Starts.Clear();
         Starts.Add(new BulkEditStartRow(BulkEditStart.Filter,
             T(BulkEditPageStringKeys.ChooseKindFilter),
@@ -229,11 +228,10 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
             foreach (var each in Starts.Where(row => row.Start != BulkEditStart.Filter).ToList())
                 Starts.Remove(each);
         }
-        // If the card selected before is not offered any more, for example because the model was
-        // just bounded, no row is marked selected, while the selected field still keeps its old
-        // value.
+        // The row matching the selected field is marked, so a model just bounded, whose selection
+        // went back to Filter, shows the Filter card as selected.
         foreach (var row in Starts)
-            row.IsSelected = row.Start == (before ?? BulkEditStart.Filter);
+            row.IsSelected = row.Start == selected;
         ResolveFilterWords();
 
         ImportKinds = new[]
@@ -495,13 +493,13 @@ public sealed partial class BulkEditChooseModel : INotifyPropertyChanged
     public bool HasTickedDocuments => Documents.Any(row => row.IsTicked);
 
     /// <summary>
-    /// No count argument is passed, so this text can only choose its plural form by the number;
-    /// unlike ImportAddText it gets no figure to show.
+    /// The count argument is passed, so this text chooses its plural form by the number and,
+    /// like ImportAddText, shows the figure.
     /// </summary>
     public string DocumentAddText => localiser.Plural(
         BulkEditPageStringKeys.ChooseDocAdd,
         TickedProductCount,
-        null);
+        Args(("count", formatter.Count(TickedProductCount))));
 
     /// <summary>Codes — <see cref="ParseCodes"/> owns what counts as a break.</summary>
     public string CodesText
