@@ -182,6 +182,7 @@ public sealed class BulkEditColumnsPanelModel : INotifyPropertyChanged
             // next Open.
             if (isOpen)
             {
+                dirty = true;
                 Rebuild();
             }
             else
