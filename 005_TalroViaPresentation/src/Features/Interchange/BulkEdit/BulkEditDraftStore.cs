@@ -205,7 +205,19 @@ public sealed class BulkEditDraftStore : IDisposable
         }
 
         if (pending is not null)
-            try { Write(pending); }
+            try
+            {
+                // Rechecked under the file gate: a Flush or Clear that reached the file first has
+                // superseded this draft, and writing it now would put older state on disk.
+                lock (fileGate)
+                {
+                    lock (gate)
+                    {
+                        if (!ReferenceEquals(latest, pending)) return;
+                    }
+                    Write(pending);
+                }
+            }
             finally { Volatile.Write(ref timerWriting, 0); }
     }
 
