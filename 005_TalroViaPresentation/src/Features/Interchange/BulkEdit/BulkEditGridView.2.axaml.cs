@@ -286,7 +286,10 @@ public sealed partial class BulkEditGridView : UserControl
         // Without an On hand column (where lots are counted) there is no cell to anchor to, and nothing is shown.
         if (viewModel.TryGetColumn(BulkEditColumn.OnHand, out var column))
         {
-            Show(lotOwner, () => new BulkEditLotPopover(), viewModel.LotPopover, viewModel.LotPopover.VisibleRow, column, 560);
+            if (!Show(lotOwner, () => new BulkEditLotPopover(), viewModel.LotPopover, viewModel.LotPopover.VisibleRow, column, 560))
+            {
+                viewModel.LotPopover.Cancel();
+            }
         }
     }
 
