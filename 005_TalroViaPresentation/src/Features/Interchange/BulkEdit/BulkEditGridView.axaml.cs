@@ -172,9 +172,10 @@ public sealed partial class BulkEditGridView : UserControl
         }
         // The popover is only anchored when the HasLots column is present. If the column is hidden
         // there is no cell to place it over.
-        if (model.TryGetColumn(BulkEditColumn.HasLots, out var column))
-            Show(lotOwner, () => new BulkEditLotPopover(), model.LotPopover,
-                 model.LotPopover.VisibleRow, column, minimumWidth: 560);
+        if (!model.TryGetColumn(BulkEditColumn.HasLots, out var column)
+            || !Show(lotOwner, () => new BulkEditLotPopover(), model.LotPopover,
+                     model.LotPopover.VisibleRow, column, minimumWidth: 560))
+            model.LotPopover.Cancel();
     }
 
     /// <summary>Anchor and open a popover over a cell, whole and in view.</summary>
