@@ -307,7 +307,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
                     text.Append('\t');
                 text.Append(CopyText(r, c));
             }
-            if (r < range.Bottom)
+            if (r < range.Bottom && r < visible.Length - 1)
                 text.Append('\n');
         }
         return text.ToString();
@@ -507,7 +507,7 @@ public sealed partial class BulkEditGridViewModel : LocalisedViewModel, IColumnC
             FinishStep(step, moi);
         // Refusals are counted after every follow-up pass, from the final cell states, so a cell
         // refused and then settled later in the batch is not counted.
-        foreach ((int r, int s) in landed)
+        foreach ((int r, int s) in edited)
             if (cells[r * specCount + s] is { IsRefused: true })
                 outcome.Refused++;
         return outcome;
