@@ -361,8 +361,13 @@ public sealed partial class BulkEditGridViewModel
     {
         // Only the planning runs on the pool. ApplyEdits runs after the await, back on the UI
         // thread, so the edits land as one step.
+        var sheetBefore = set;
+        var rowsBefore = rows;
         var (edits, rowsLeft) = await System.Threading.Tasks.Task.Run(
             () => PlanPasteHere(block)).ConfigureAwait(true);
+        // The sheet can be closed or reloaded while the block is planned, and the planned rows
+        // then no longer match it.
+        if (set is null || !ReferenceEquals(set, sheetBefore) || !ReferenceEquals(rows, rowsBefore)) return;
 
         var outcome = ApplyEdits(edits, new BulkEditEditOutcome { RowsLeft = rowsLeft }, true, true);
         ToastPaste(outcome, block);
