@@ -215,6 +215,7 @@ public sealed class BulkEditReviewModel : INotifyPropertyChanged
         // The author's lines are shown before the slow re-read so the page is not blank while
         // checking.
         BuildLines();
+        FillLines();
         Resolve();
         Notify(string.Empty);
 
@@ -224,10 +225,10 @@ public sealed class BulkEditReviewModel : INotifyPropertyChanged
         Notify(nameof(IsSettled));
         var pending = grid.PendingChanges();
         var stock = grid.PendingStock();
-        // Lots are read only for products with a stock change that names no batch. The lot names
+        // Lots are read only for products with a stock change that names a batch. The lot names
         // read here are what LotName returns later, and a lot that is not found shows as empty
         // text.
-        var lotProducts = stock.Where(change => change.BatchUid == null)
+        var lotProducts = stock.Where(change => change.BatchUid != null)
             .Select(change => change.ProductUid).Distinct().ToArray();
         try
         {
