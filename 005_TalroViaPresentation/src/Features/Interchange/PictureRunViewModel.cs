@@ -416,7 +416,7 @@ public sealed class PictureRunViewModel : LocalisedViewModel
 
         if (run.Added > 0)
         {
-            lines.Add(localiser.Text(ProductPicturesImportStringKeys.DoneShown));
+            lines.Add(localiser.Plural(ProductPicturesImportStringKeys.DoneShown, run.Added, Count(run.Added)));
         }
 
         if (run.KeptOwn > 0)
