@@ -290,7 +290,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         var lines = variants
             .Where(uid => stock is null || noStock || held.ContainsKey(uid))
             .Select(uid => new LabelRunSourceLine(uid,
-                stock is null || noStock || listed.Contains(uid) ? 1 : held[uid]))
+                stock is null || noStock || listed.Contains(uid) ? 1 : Math.Max(1, held[uid])))
             .ToList();
 
         AddLines(lines, select: true,
