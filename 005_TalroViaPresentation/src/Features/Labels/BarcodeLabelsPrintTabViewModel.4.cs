@@ -25,7 +25,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
             BarcodeLabelsPrintRow? existing = Rows.FirstOrDefault(row => row.ProductUid == line.ProductUid
                 && row.BatchUid == line.BatchUid && row.PackUid == line.PackUid
                 && row.Device?.SerialUid == line.Device?.SerialUid
-                && (line.Promotion is null || row.Promotion?.Uid == line.Promotion?.Uid));
+                && row.Promotion?.Uid == line.Promotion?.Uid);
             if (existing is not null)
             {
                 // The existing count grows by the incoming count, with zero or negative counts
@@ -215,6 +215,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : LocalisedViewModel
         if (bootstrapped)
         {
             RebuildDesignChoices();
+            factory = services.NewFactory(chosenDesignUid);
             RebuildPackChoices();
             startLabel = StartLabelOf(selectedPack.Stock.Code);
         }
