@@ -39,7 +39,7 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : ObservableObject, I
     public string FootHeld
     {
         get => _footHeld;
-        private set => SetProperty(ref _footHeld, value);
+        private set { if (SetProperty(ref _footHeld, value)) OnPropertyChanged(nameof(HasFootHeld)); }
     }
 
     public bool HasFootHeld => _footHeld.Length != 0;
@@ -47,7 +47,15 @@ public sealed partial class BarcodeLabelsPrintTabViewModel : ObservableObject, I
     public string FootHint
     {
         get => _footHint;
-        private set { if (SetProperty(ref _footHint, value)) OnPropertyChanged(nameof(HasFooterLine)); }
+        private set
+        {
+            if (SetProperty(ref _footHint, value))
+            {
+                OnPropertyChanged(nameof(HasFooterLine));
+                OnPropertyChanged(nameof(FooterLead));
+                OnPropertyChanged(nameof(FooterRest));
+            }
+        }
     }
 
     public bool HasFooterLine => _footHint.Length != 0;
