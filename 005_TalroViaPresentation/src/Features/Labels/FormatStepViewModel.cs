@@ -193,6 +193,7 @@ public sealed class FormatStepViewModel : LocalisedViewModel
             Notify(nameof(SelectedTile));
             Notify(nameof(CanNext));
             Notify(nameof(NextDisabledReason));
+            SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 
