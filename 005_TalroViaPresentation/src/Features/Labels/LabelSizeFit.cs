@@ -63,7 +63,7 @@ public static class LabelSizeFit
 
         // — the serial code, fitted as a short number: the same two questions, on that number
         // rather than the raw serial code behind it.
-        var serialCode = LabelCodes.Choose(sample.Subject.Product.Sku, LabelCodeType.Code128, usable, dotsPerInch);
+        var serialCode = LabelCodes.Choose(new string('0', ShortCodeDigits), LabelCodeType.Code128, usable, dotsPerInch);
         if (serialCode is not null)
         {
             var need = words.Mm(serialCode.Fit.RequiredMicrometres);
