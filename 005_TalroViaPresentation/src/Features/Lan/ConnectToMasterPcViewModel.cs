@@ -600,6 +600,7 @@ public sealed class ConnectToMasterPcViewModel : LocalisedViewModel, IAccessPage
         Notify(nameof(IsChoosing));
         Notify(nameof(IsConnecting));
         Notify(nameof(IsConnected));
+        Notify(nameof(CanLook));
     }
 
     /// <summary>The found machine's name — or, when it has none, the name for an unnamed till.</summary>
