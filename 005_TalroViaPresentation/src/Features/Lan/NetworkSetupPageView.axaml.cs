@@ -79,7 +79,7 @@ public sealed partial class NetworkSetupPageView : UserControl, IPageViewLifecyc
 
     private void OnShowTest(object? sender, RoutedEventArgs e) => Model?.ShowTestTab();
 
-    private void OnTestAgain(object? sender, RoutedEventArgs e) => Model?.TestAgainAsync();
+    private void OnTestAgain(object? sender, RoutedEventArgs e) => Run(model => model.TestAgainAsync());
 
     private void OnSyncNow(object? sender, RoutedEventArgs e) => Run(model => model.SyncNowAsync());
 
