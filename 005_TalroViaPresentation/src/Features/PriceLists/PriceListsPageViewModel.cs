@@ -362,6 +362,7 @@ public sealed partial class PriceListsPageViewModel : LocalisedViewModel, IKeybo
             }
 
             refusal = string.Empty;
+            notice = string.Empty;
             summaries = rows;
             // Re-point the open group at its fresh summary — the grid's own captions read it — and
             // keep the old one if it is no longer on the list at all.
