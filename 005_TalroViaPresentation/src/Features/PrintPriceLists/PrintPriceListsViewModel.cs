@@ -969,8 +969,22 @@ public sealed partial class PrintPriceListsViewModel : LocalisedViewModel, IKeyb
         var who = actors.BeginActionAs();
         var request = RequestFor(tile, PriceListAction.Preview);
 
-        var guarded = await Task.Run(() => printing.RunAsync(who, request, cancellationToken), cancellationToken)
-            .ConfigureAwait(true);
+        GuardedOutcome<PriceListOutcome> guarded;
+        try
+        {
+            guarded = await Task.Run(() => printing.RunAsync(who, request, cancellationToken), cancellationToken)
+                .ConfigureAwait(true);
+        }
+        catch
+        {
+            // Only the latest request may clear busy, as on the normal path.
+            if (answer == sequence)
+            {
+                busy = false;
+                Refresh();
+            }
+            throw;
+        }
 
         // Only the latest request is honoured.
         if (answer != sequence)
