@@ -1413,6 +1413,7 @@ public sealed partial class PromotionsPageViewModel
             // A new filter starts again from the first page, since the old index may not exist
             // under it.
             listPageIndex = 0;
+            Notify(nameof(ListPageIndex));
             Observe(LoadAsync());
         }
     }
@@ -1557,6 +1558,7 @@ public sealed partial class PromotionsPageViewModel
         // The trimmed term is what the query and the empty-text choice both read.
         searched = searchText.Trim();
         listPageIndex = 0;
+        Notify(nameof(ListPageIndex));
         return LoadAsync(cancellationToken);
     }
 
