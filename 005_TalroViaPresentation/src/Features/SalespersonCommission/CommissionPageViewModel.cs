@@ -29,6 +29,7 @@ public sealed class CommissionPageViewModel : LocalisedViewModel, IPayPageSurfac
     private Guid openedStaff;
     private bool isOpen;
     private bool showsEntries;
+    private bool overviewStale;
     private int pageIndex;
     private int entriesPageIndex;
     private int generation;
@@ -163,6 +164,7 @@ public sealed class CommissionPageViewModel : LocalisedViewModel, IPayPageSurfac
             showsEntries = false;
             entries = null;
             NotifySurface();
+            if (overviewStale) _ = ReadOverviewAsync();
             return;
         }
 
@@ -234,9 +236,10 @@ public sealed class CommissionPageViewModel : LocalisedViewModel, IPayPageSurfac
         if (!isOpen) return;
 
         // A range change reloads only the view that is up; the overview is reread when the person
-        // drill is closed and the page opened again.
+        // drill is closed.
         if (showsEntries)
         {
+            overviewStale = true;
             await ReadEntriesAsync().ConfigureAwait(true);
             return;
         }
@@ -268,6 +271,7 @@ public sealed class CommissionPageViewModel : LocalisedViewModel, IPayPageSurfac
             if (refusal is null && outcome.Result?.Value is { } read)
             {
                 overview = read;
+                overviewStale = false;
                 Fill();
                 return true;
             }
@@ -307,9 +311,11 @@ public sealed class CommissionPageViewModel : LocalisedViewModel, IPayPageSurfac
             if (refusal is null && outcome.Result?.Value is { } read)
             {
                 entries = read;
-                // Resolve, not FillEntries, because the entries title carries the person's name
-                // and must be rebuilt along with the rows.
-                Resolve();
+                // The entries title carries the person's name and must be rebuilt along with the
+                // rows.
+                EntriesTitle = services.Localiser.Text(CommissionViewStringKeys.EntriesTitle,
+                    new Dictionary<string, string>(StringComparer.Ordinal) { ["name"] = read.Name });
+                FillEntries();
                 NotifySurface();
                 return true;
             }
