@@ -146,6 +146,7 @@ public sealed class SalespersonCounterModel : LocalisedViewModel, ISalespersonMo
             // After a failed read the model counts as loaded only if names already holds people
             // from an earlier success, so OnCartRefreshed can retry otherwise.
             loaded = loaded && names.Count > 0;
+            throw;
         }
         finally
         {
