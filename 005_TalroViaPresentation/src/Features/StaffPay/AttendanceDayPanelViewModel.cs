@@ -174,6 +174,7 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
         {
             note = value ?? string.Empty;
             Notify(nameof(Note));
+            Notify(nameof(IsDirty));
         }
     }
 
@@ -692,6 +693,11 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
         }
         catch (Exception fault) when (fault is not OutOfMemoryException)
         {
+            if (disposed || mine != effectGeneration)
+            {
+                return;
+            }
+
             effect = null;
         }
 
@@ -807,6 +813,7 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
         // Raised by name because no HasHours member exists on this class.
         Notify("HasHours");
         Notify(nameof(HoursText));
+        Notify(nameof(IsDirty));
     }
 
     private void NotifyChange()
@@ -821,5 +828,6 @@ public sealed class AttendanceDayPanelViewModel : LocalisedViewModel, IDisposabl
         Notify(nameof(ShowsAudit));
         Notify(nameof(PayText));
         Notify(nameof(ShowsPayNotice));
+        Notify(nameof(IsDirty));
     }
 }
