@@ -221,7 +221,14 @@ public sealed class AttendanceRegisterViewModel : LocalisedViewModel, IDisposabl
         Legend = LegendOf();
         // The rows hold localised text, so they are built again whenever the wording is resolved.
         // Before the first good read there is nothing to build.
-        if (read is not null) BuildPeople();
+        if (read is not null)
+        {
+            // The ringed cell is found again in the new rows by its person and day.
+            var ringed = selected is { } ringedCell ? (ringedCell.StaffUid, ringedCell.Day) : ((Guid, DateOnly)?)null;
+            BuildPeople();
+            if (ringed is { } ringedAt)
+                Select(People.SelectMany(person => person.Cells).FirstOrDefault(cell => cell.StaffUid == ringedAt.Item1 && cell.Day == ringedAt.Item2));
+        }
     }
 
     private void Select(AttendanceRegisterCellViewModel? cell)
