@@ -1,9 +1,11 @@
 using System;
 using System.Globalization;
 using System.Collections.ObjectModel;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using TalroVia.Core.Editions;
 
@@ -54,9 +56,13 @@ public sealed partial class AttendanceTodayView : UserControl
 
     private DispatcherTimer? _timer;
 
+    private T? FindNamed<T>(string name) where T : Control =>
+        this.FindControl<T>(name)
+        ?? this.GetLogicalDescendants().OfType<T>().FirstOrDefault(c => c.Name == name);
+
     private void TickDuration()
     {
-        var el = this.FindControl<TextBlock>("DurationText");
+        var el = FindNamed<TextBlock>("DurationText");
         if (el is null) return;
         if (_activeSessionId is null || _activeClockInLocal is null)
         {
@@ -71,12 +77,12 @@ public sealed partial class AttendanceTodayView : UserControl
 
     private async System.Threading.Tasks.Task LoadAsync()
     {
-        var list = this.FindControl<ItemsControl>("SessionsList");
-        var todayLabel = this.FindControl<TextBlock>("TodayLabel");
-        var status = this.FindControl<TextBlock>("StatusText");
-        var spinner = this.FindControl<Control>("Spinner");
-        var clockInBtn = this.FindControl<Button>("ClockInBtn");
-        var clockOutBtn = this.FindControl<Button>("ClockOutBtn");
+        var list = FindNamed<ItemsControl>("SessionsList");
+        var todayLabel = FindNamed<TextBlock>("TodayLabel");
+        var status = FindNamed<TextBlock>("StatusText");
+        var spinner = FindNamed<Control>("Spinner");
+        var clockInBtn = FindNamed<Button>("ClockInBtn");
+        var clockOutBtn = FindNamed<Button>("ClockOutBtn");
         // Only the list and date label are required. The other controls are optional and are
         // skipped when not found.
         if (list is null || todayLabel is null) return;
@@ -137,7 +143,7 @@ public sealed partial class AttendanceTodayView : UserControl
 
     private void SetStatus(string resourceKey)
     {
-        var status = this.FindControl<TextBlock>("StatusText");
+        var status = FindNamed<TextBlock>("StatusText");
         if (status is null) return;
         // A missing resource key yields null text, which leaves the status blank.
         status.Text = (string?)Avalonia.Application.Current?.FindResource(resourceKey);
