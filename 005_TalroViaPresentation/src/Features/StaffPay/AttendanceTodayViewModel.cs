@@ -876,9 +876,10 @@ public sealed partial class AttendanceTodayViewModel : LocalisedViewModel, IDisp
         try
         {
             var actor = services.Actors.BeginActionAs();
+            var shown = day;
             var read = await Task.Run(() => services.ReadDay.InvokeAsync(
                 actor,
-                new AttendanceDayRequest(row.StaffUid, day)));
+                new AttendanceDayRequest(row.StaffUid, shown)));
 
             var problem = wording.Refusal(read)
                 ?? (read.Result is { } view ? wording.Refusal(view.Verdict) : null);
@@ -917,7 +918,7 @@ public sealed partial class AttendanceTodayViewModel : LocalisedViewModel, IDisp
                 if (problem is null)
                 {
                     var outcome = await services.SetTimes.InvokeAsync(
-                        actor, new SetDayTimes(row.StaffUid, day, pairs, services.NewKey()));
+                        actor, new SetDayTimes(row.StaffUid, shown, pairs, services.NewKey()));
 
                     problem = wording.Refusal(outcome) ?? wording.Refusal(outcome.Result.Verdict);
                 }
