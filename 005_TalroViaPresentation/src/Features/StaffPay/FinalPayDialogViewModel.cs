@@ -286,7 +286,7 @@ public sealed class FinalPayDialogViewModel : PayFormViewModel, IDisposable
     /// allowed, and it still archives the login. Held days block it, as does any date message, a
     /// short account, wages the user may not pay, or a write-off with a blank reason.
     /// </summary>
-    public bool CanSave => ShowsForm && !IsBusy && !ShowsHeld && estimate is not null
+    public bool CanSave => ShowsForm && !IsBusy && !settled && !ShowsHeld && estimate is not null
                            && estimate.Refusal is null
                                or PayVerdict.RangeEmpty or PayVerdict.NothingOwed
                            && lastDayMessage.Length == 0
