@@ -21,7 +21,7 @@ public sealed partial class PayDialogView : UserControl
 
     /// <summary>Today's shortcut is offered only on working days that are not placeholders and not already today.</summary>
     public static bool ShouldOfferToday(bool isWorkingDay, bool isPlaceholder, bool isNotToday)
-        => isWorkingDay && !isPlaceholder && !isNotToday;
+        => isWorkingDay && !isPlaceholder && isNotToday;
 
     /// <summary>
     /// Click handlers forward to the view model only; the buttons' IsEnabled bindings decide when
