@@ -120,6 +120,9 @@ public sealed class PayslipPageViewModel : LocalisedViewModel {
 		} catch (OperationCanceledException) {
 			return false;
 		} catch (Exception exception) when (exception is not OutOfMemoryException) {
+			if (mine == generation) {
+				host.Failure(services.Localiser.Text(StaffPayStringKeys.PageFailed));
+			}
 			return false;
 		}
 	}
