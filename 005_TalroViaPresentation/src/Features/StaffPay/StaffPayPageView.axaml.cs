@@ -119,7 +119,8 @@ namespace TalroVia.Presentation.Features.StaffPay
                     PayRowViewModel? target = model.Person.FirstEditableRow;
                     if (target is not null)
                     {
-                        FocusInside(PersonDialog);
+                        FocusInside(PersonDialog.GetVisualDescendants().OfType<Control>()
+                            .FirstOrDefault(c => ReferenceEquals(c.DataContext, target)) ?? PersonDialog);
                     }
                 }, global::Avalonia.Threading.DispatcherPriority.Loaded);
             }
