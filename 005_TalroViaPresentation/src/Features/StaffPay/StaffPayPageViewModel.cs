@@ -385,7 +385,7 @@ public sealed class StaffPayPageViewModel : LocalisedViewModel, IKeyboardScreen,
 		// Nobody off the list opens the pay dialogue, and without pay permission the press does
 		// nothing.
 		PayListRow? row = people.FirstOrDefault(candidate => candidate.StaffUid == staffUid);
-		if (row is null || !services.Permissions.Has(Permissions.PayPay))
+		if (row is null || !services.Permissions.Has(Permissions.PayPay) || IsAnyDialogOpen)
 		{
 			return;
 		}
