@@ -692,10 +692,11 @@ public sealed class StaffStatementTabViewModel : LocalisedViewModel, IStaffPerso
 
         // The tab re-reads before settling, so a card that is out of date never seeds the final
         // dialog. A failed refresh leaves available true but sets the failure line, and the check
-        // below then reads the fresh snapshot.
+        // below then refuses the outdated snapshot.
         await ReadAsync(first: false).ConfigureAwait(true);
-        // A failed read leaves no picture to settle from.
-        if (!available || snapshot is not { } shown)
+        // A failed read leaves no picture to settle from; a closed tab or a dialog opened meanwhile
+        // leaves no room for this one.
+        if (disposed || dialog is not null || !available || HasFailure || snapshot is not { } shown)
         {
             return false;
         }
