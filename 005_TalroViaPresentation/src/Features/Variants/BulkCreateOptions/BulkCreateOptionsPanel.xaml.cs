@@ -16,7 +16,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
 {
     public BulkCreateOptionsPanel() => InitializeComponent();
 
-    private void OnLeaveOut(object? sender, RoutedEventArgs e)
+    private void OnRowLeaveOut(object? sender, RoutedEventArgs e)
     {
         // The button inherits the row's DataContext, so a click from any context other than a row
         // view model does nothing.
@@ -70,7 +70,7 @@ public sealed partial class BulkCreateOptionsPanel : UserControl
         leaveOut.Bind(IsVisibleProperty, new Binding("CanLeaveOut"));
         leaveOut.Bind(TagProperty, new Binding("Key"));
         leaveOut.Bind(AutomationProperties.NameProperty, new Binding("LeaveOutLabel"));
-        leaveOut.Click += OnLeaveOut;
+        leaveOut.Click += OnRowLeaveOut;
 
         // The star column takes the remaining width, so the text trims before the Auto-sized cross
         // is squeezed.
