@@ -239,6 +239,13 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
                 return false;
             }
 
+            // The save closes the screen when nothing is left off-variant, so there is nothing
+            // more to write off.
+            if (stock is null)
+            {
+                return true;
+            }
+
             // The breakdown is read again after the save, because the write-off must work on the
             // amount left after distribution, not on the screen's older copy.
             ParentStockBreakdown? read = await ReadAsync(parentUid).ConfigureAwait(true);
@@ -347,6 +354,7 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
 
     private async Task ReloadAsync()
     {
+        bool wasBusy = isBusy;
         IsBusy = true;
         try
         {
@@ -364,7 +372,7 @@ public sealed class DistributeStockViewModel : LocalisedViewModel
         }
         finally
         {
-            IsBusy = false;
+            IsBusy = wasBusy;
         }
     }
 
