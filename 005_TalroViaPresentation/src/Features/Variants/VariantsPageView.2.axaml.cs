@@ -128,6 +128,7 @@ public sealed partial class VariantsPageView : UserControl
         else if (model.PageKeys.Matches(Application.Sales.SalesCommand.PageNew, e))
         {
             e.Handled = true;
+            opener = null;
             if (model.IsUnitsMode)
                 model.BeginNewUnit();
             else
