@@ -20,7 +20,7 @@ namespace TalroVia.Presentation.Features.Variants;
 [EditionFeature(Feature.ProductVariants)]
 public sealed partial class VariantsPageView : UserControl
 {
-    private readonly VariantsPageViewModel model;
+    private VariantsPageViewModel model;
 
     // Origin-row memory: set only by opens that came from a specific table row, read the first
     // time a status change collapses the panel, then discarded — the next dismissal may find
@@ -46,11 +46,17 @@ public sealed partial class VariantsPageView : UserControl
         model.ValueEditStarted += OnValueEditStarted;
         AttachedToVisualTree += (_, _) =>
         {
-            // AttachedToVisualTree can fire again when the view is re-parented. The flag makes
-            // sure the initial load runs only on the first attach.
+            // AttachedToVisualTree can fire again when the view is re-parented. The previous
+            // model was disposed on detach, so a later attach binds and loads a fresh one.
             if (attached)
             {
-                return;
+                model = App.Services.GetRequiredService<VariantsPageViewModel>();
+                DataContext = model;
+                model.PropertyChanged += OnModelChanged;
+                model.UnitPanelOpened += OnUnitPanelOpened;
+                model.AttributeDialogOpened += OnAttributeDialogOpened;
+                model.ValueAdded += OnValueAdded;
+                model.ValueEditStarted += OnValueEditStarted;
             }
             attached = true;
             model.LoadAsync();
