@@ -481,7 +481,19 @@ public sealed partial class VariantsPageViewModel : LocalisedViewModel, IKeyboar
         var ownership = writeOwnership;
         // The ownership read runs off the UI thread; ConfigureAwait(true) brings the rest back to
         // it, where the bound state is changed.
-        var read = await Task.Run(() => ownership?.Read() ?? CoordinatorStanding.Solo, cancellationToken).ConfigureAwait(true);
+        CoordinatorStanding read;
+        try
+        {
+            read = await Task.Run(() => ownership?.Read() ?? CoordinatorStanding.Solo, cancellationToken).ConfigureAwait(true);
+        }
+        catch (Exception e) when (e is not OutOfMemoryException and not OperationCanceledException)
+        {
+            // A failed ownership read keeps what is on screen and shows the failure notice.
+            if (disposed) return;
+            notice = localiser.Text(VariantsPageStringKeys.Failed);
+            NotifyState();
+            return;
+        }
         // Disposal can happen during any await, so this is checked again after it.
         if (disposed) return;
         standing = read;
