@@ -35,9 +35,15 @@ public sealed class InvoicePicture : Image
    {
       base.OnPropertyChanged(change);
 
-      // Changes made before the control is attached are not decoded.
+      // Changes made before the control is attached are decoded once it is attached.
       if (change.Property == JpegProperty && VisualRoot is not null)
          ShowAsync(Jpeg);
+   }
+
+   protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+   {
+      base.OnAttachedToVisualTree(e);
+      ShowAsync(Jpeg);
    }
 
    // Decode ARKA İPLİKTE çözümlenir; UI iş parçacığı çizim hazırlığına bırakılır.
