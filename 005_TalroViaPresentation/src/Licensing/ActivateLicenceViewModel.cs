@@ -242,6 +242,7 @@ public sealed partial class ActivateLicenceViewModel : LocalisedViewModel
             // Reset in finally so a thrown check never leaves the button greyed; the exception
             // still reaches the caller.
             IsChecking = false;
+            Refresh();
         }
 
         answer = outcome;
