@@ -21,9 +21,10 @@ public static class NamedPlaceholders
         ArgumentNullException.ThrowIfNull(template);
         ArgumentNullException.ThrowIfNull(arguments);
 
-        // This shortcut returns the template untouched when it has no '{', so a stray '}}' is left
-        // as two braces here. Unescape folds those.
-        if (template.IndexOf('{', StringComparison.Ordinal) < 0)
+        // This shortcut returns the template untouched only when it has no brace at all, so a '}}'
+        // is still folded and a lone '}' still rejected by the loop below.
+        if (template.IndexOf('{', StringComparison.Ordinal) < 0
+            && template.IndexOf('}', StringComparison.Ordinal) < 0)
         {
             return template;
         }
