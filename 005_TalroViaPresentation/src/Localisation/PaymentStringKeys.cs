@@ -94,6 +94,8 @@ public static class PaymentStringKeys
         [MethodGiftCard.Value] = MethodGiftCard,
         [MethodStoreCredit.Value] = MethodStoreCredit,
         [MethodVoucher.Value] = MethodVoucher,
+        [MethodExchangeCredit.Value] = MethodExchangeCredit,
+        [MethodTradeIn.Value] = MethodTradeIn,
     };
 
     /// <summary>The resource for a method's own <see cref="PaymentMethod.NameKey"/>,
@@ -103,8 +105,7 @@ public static class PaymentStringKeys
         // A null method throws here rather than being reported as undeclared, so callers cannot
         // use a null return to mean "no method".
         ArgumentNullException.ThrowIfNull(method);
-        // Lookup is ordinal and case-sensitive on NameKey; only the nine keys in Declared resolve,
-        // so exchange credit and trade-in return null even though their keys are declared above.
+        // Lookup is ordinal and case-sensitive on NameKey; only the keys in Declared resolve.
         return Declared.TryGetValue(method.NameKey, out var key) ? key : null;
     }
 
