@@ -26,6 +26,7 @@ public static class TextInitials
 
         // The result is built from at most the first two usable words. Later words are never read.
         var initials = new System.Text.StringBuilder();
+        int taken = 0;
         // Only the space character separates words, so a tab or other whitespace stays inside a
         // word. RemoveEmptyEntries drops the empty pieces that runs of spaces would otherwise
         // produce.
@@ -43,9 +44,9 @@ public static class TextInitials
             // combining marks stay together.
             initials.Append(
                 System.Globalization.StringInfo.GetNextTextElement(word, 0));
-            // This stops at two characters in the builder. For example, "ada lovelace byron" gives
+            // This stops after two words have given a letter. For example, "ada lovelace byron" gives
             // "al" here, before upper-casing.
-            if (initials.Length >= 2)
+            if (++taken >= 2)
             {
                 break;
             }
