@@ -711,8 +711,9 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
             Core.Quantities.Quantity.Zero(Product.BaseUnit), showsCost, expiryInBuild, tolerancePercent, changed, supplierFacts,
             takesDevices, priceContext);
         // The cost text is copied after construction, overwriting the seeded cost, so a cost the
-        // cashier typed carries onto the copy.
-        line.Cost.Text = Cost.Text;
+        // cashier typed carries onto the copy; a per-pack cost stays behind, as the copy starts in the own unit.
+        if (selected.IsOwn)
+            line.Cost.Text = Cost.Text;
         // the badge follows onto the copy
         if (badge.Length > 0) line.MarkBadge(badge);
         if (CameWithMainProduct) line.MarkCameWithMainProduct();
@@ -741,6 +742,9 @@ public sealed class ReceiptLineViewModel : IProductLineRow, INotifyPropertyChang
     {
         order = basis;
         Recompute();
+        Raise(nameof(Order));
+        Raise(nameof(ReferenceBasis));
+        Raise(nameof(SupplierNote));
     }
 
     /// <summary>The screen refuses a line for a reason it read off the product, not the boxes — a pack the product does not have, say.</summary>
