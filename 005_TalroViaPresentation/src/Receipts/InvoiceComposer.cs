@@ -343,7 +343,7 @@ public static class InvoiceComposer
             // When an invoice-level cut is shown separately, the remainder is labelled as item
             // discount so the two rows are not read as one figure.
             rows.Add(new InvoiceTotal(
-                localiser.Text(invoiceDiscount.HasValue ? PrintingStringKeys.LabelItemDiscount : PrintingStringKeys.LabelDiscount),
+                localiser.Text(invoiceDiscount is { IsZero: false } ? PrintingStringKeys.LabelItemDiscount : PrintingStringKeys.LabelDiscount),
                 SalesText.Amount(formatter, itemDiscount), InvoiceTotalKind.Ordinary));
         }
         if (document.PromotionDiscount is { } promotion && !promotion.IsZero)
