@@ -89,7 +89,7 @@ public static class LabelRasteriser
         // left inside it, never less than one dot.
         int available = Math.Max(1, box.Width - 2 * padding);
 
-        MonochromeBitmap? ink = Shape(drawing, box, available, rightToLeft, dotsPerInch);
+        MonochromeBitmap? ink = Shape(drawing, box, available, rightToLeft, dpi);
 
         // The knockout does not need the ink — only the band — so an inverse label
         // whose text cannot be shaped still gets its block, just without the word
