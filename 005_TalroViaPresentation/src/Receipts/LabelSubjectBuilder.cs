@@ -37,6 +37,9 @@ public sealed class LabelSubjectBuilder
     private readonly RoundingMode promotionRounding;
     private readonly Func<Guid, string>? parentNameOf;
     private readonly LabelWeighedSources? weighedSources;
+    private readonly Func<int, MonochromeBitmap> logoAtDots;
+    // Drawn on the first label and then reused, so a run decodes the logo once.
+    private MonochromeBitmap? logo;
 
     /// <summary>
     /// Levels cached per product uid; a product with no levels holds an empty list, so a later
@@ -88,6 +91,7 @@ public sealed class LabelSubjectBuilder
         this.promotionRounding = promotionRounding;
         this.parentNameOf = parentNameOf;
         this.weighedSources = weighedSources;
+        this.logoAtDots = logoAtDots;
     }
 
     public LabelSubject Build(
@@ -129,7 +133,7 @@ public sealed class LabelSubjectBuilder
             categoryNameOverride
                 ?? (product.CategoryUid is { } category ? categoryName(category) : string.Empty),
             businessName,
-            null,
+            logo ??= logoAtDots(NominalLogoDots),
             product.BrandUid is { } brand ? brandName(brand) : string.Empty,
             string.Empty,
             shopPhone,
