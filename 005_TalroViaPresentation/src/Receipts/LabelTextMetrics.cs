@@ -57,13 +57,13 @@ public sealed class LabelTextMetrics : ILabelTextMetrics
         // limit.
         var widthDots = Math.Max(1, LabelCanvas.Dots(widthMicrometres, ResolvedDpi(dotsPerInch)));
 
-        // The wrapped block against the unconstrained one: wrapping adds a
-        // line exactly when the shaper had to break the run.
+        // The wrapped block against one line of the unconstrained one, in the run's own font:
+        // each wrapped or explicit line break adds one line height.
         var oneLine = LabelTextShaping.Shape(text, pointSizeHundredths, bold, dotsPerInch);
         var wrapped = LabelTextShaping.Shape(
             text, pointSizeHundredths, bold, dotsPerInch, maxWidthDots: widthDots);
 
-        var lineHeight = oneLine.Height;
+        var lineHeight = oneLine.Height / text.Split('\n').Length;
         if (lineHeight <= 0)
         {
             // A zero-height layout is counted as one line to avoid dividing by zero.
