@@ -41,7 +41,7 @@ internal static class WarrantyOnPaper
         {
             // A line missing from the pinned covers prints no warranty at all, so a reprint never
             // invents a cover the sale did not record.
-            return read(document.DocumentUid).TryGetValue(lineIndex, out var sold) ? sold : SoldWarranty.None;
+            return read(document.DocumentUid) is { } covers && covers.TryGetValue(lineIndex, out var sold) ? sold : SoldWarranty.None;
         }
 
         // No pinned covers: fall back on the legacy months the line carries.
