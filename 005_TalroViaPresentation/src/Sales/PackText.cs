@@ -195,8 +195,7 @@ public sealed class PackText
         Quantity pending, Quantity? available, PackBreakdownResult? breakdown)
     {
         // Spoken in the remainder's unit when one is specified, else in the pending quantity's.
-        ArgumentNullException.ThrowIfNull(breakdown);
-        Unit unit = breakdown.Remainder.IsSpecified ? breakdown.Remainder.Unit : pending.Unit;
+        Unit unit = breakdown is { Remainder.IsSpecified: true } ? breakdown.Remainder.Unit : pending.Unit;
         string line1 = Said(pending, pending.Unit);
         // The contents are added only when the two units differ and the conversion is exact;
         // otherwise line 1 stays as the bare pack quantity.
@@ -212,7 +211,8 @@ public sealed class PackText
             ? localiser.Text(SalesEntryStringKeys.PacksApprovalAvailable, new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["available"] = Said(have, unit),
-                ["breakdown"] = PackBreakdownText.SentenceForm(breakdown, Words, formatter),
+                ["breakdown"] = breakdown is null ? string.Empty
+                    : PackBreakdownText.SentenceForm(breakdown, Words, formatter),
             })
             : string.Empty;
         return (line1, line2);
