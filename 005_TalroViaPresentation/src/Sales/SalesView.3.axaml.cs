@@ -57,9 +57,9 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             return;
         }
         double priceWidth = MinPriceColumnWidth;
-        // The discount column is read from the header's column 3, with a floor of 135. For
+        // The discount column is read from the header's column 4, with a floor of 135. For
         // example, an actual width of 120 becomes 135 and 150 stays 150.
-        double discountWidth = Math.Max(headerGrid.ColumnDefinitions[3].ActualWidth, DiscountColumnMinWidth);
+        double discountWidth = Math.Max(headerGrid.ColumnDefinitions[4].ActualWidth, DiscountColumnMinWidth);
         FitFigure.SyncColumnPair(headerGrid, actionColumn: 2, priceColumn: 3, discountColumn: 4,
             priceWidth, discountWidth);
     }
@@ -399,7 +399,7 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
             return;
         }
 
-        // Keys that are not the focus-search shortcut only act when focus is outside a text box.
+        // Grid keys that are not the focus-search shortcut only act when focus is outside a text box.
         // Otherwise typing into the search or quantity box would add items or start edits.
         if (!IsShortcutEvent(e, "ItemSearch.FocusSearch"))
         {
@@ -427,12 +427,14 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
                     return;
                 }
             }
-
+        }
+        else
+        {
             return;
         }
 
-        // Arrow, Enter and Escape handling for the overlay runs only for the focus-search shortcut
-        // event, and only while the overlay is visible with a category to offer.
+        // Arrow, Enter and Escape handling for the overlay runs for keys other than the
+        // focus-search shortcut, and only while the overlay is visible with a category to offer.
         var category = _viewModel.NoResultsCategory;
 
         if (!_viewModel.IsNoResultsOverlayVisible ||
@@ -445,11 +447,13 @@ public sealed partial class SalesView : UserControl, IPageViewLifecycle
         {
             case Key.Down:
                 MoveNoResultsHighlight(_viewModel, 1);
+                UpdateNoResultsHighlight();
                 e.Handled = true;
                 break;
 
             case Key.Up:
                 MoveNoResultsHighlight(_viewModel, -1);
+                UpdateNoResultsHighlight();
                 e.Handled = true;
                 break;
 
