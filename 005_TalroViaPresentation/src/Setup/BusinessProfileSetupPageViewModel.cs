@@ -416,6 +416,11 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
     private async Task ApplyTypeChangeAsync(BusinessType target)
     {
         var verdict = await Shop.ChangeBusinessTypeAsync(target).ConfigureAwait(true);
+        // Pages, keys and the tax permission read the type, so they follow the change as in LoadAsync.
+        PagesInMenu?.Reload();
+        RefreshKeys();
+        Facts.RefreshPermission();
+        Notify(nameof(ShowsTaxRegistration));
         // The status is kept only when the change failed or could not be announced. A success that
         // was announced leaves the card without a status line.
         typeStatus = verdict && Announce(Shop.Status) ? string.Empty : Shop.Status;
@@ -526,6 +531,7 @@ public sealed class BusinessProfileSetupPageViewModel : SettingsPageViewModel
         Facts.Discard();
         Shop.Discard();
         SyncChoices();
+        Resolve();
         // An empty property name tells bindings that every property may have changed.
         Notify(string.Empty);
         Reevaluate();
