@@ -50,6 +50,7 @@ public sealed class DayStartField : INotifyPropertyChanged
             if (value is not TimeOnly chosen)
             {
                 // No time was given: re-read the stored time later so the field shows it again.
+                shown = null;
                 Dispatcher.UIThread.Post(Reselect);
                 return;
             }
