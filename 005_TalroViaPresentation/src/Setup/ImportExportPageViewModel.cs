@@ -788,6 +788,7 @@ public sealed class ImportExportPageViewModel : SettingsPageViewModel
         finally
         {
             historyLoading = false;
+            Notify(nameof(IsHistoryLoading));
         }
 
         // The list is replaced whole rather than merged, so two overlapping loads leave whichever
