@@ -798,9 +798,15 @@ public sealed partial class ImportFlowViewModel : LocalisedViewModel
         this.NotifyCheck();
         // Kept so that the import later sends exactly the text that was checked, not a fresh
         // remap.
-        this.remapped = this.Remap();
+        var text = this.Remap();
+        this.remapped = text;
         var checked_ = await this.services.Import[chosen]
-            .InvokeAsync(who, new ImportRequest(this.remapped, true), CancellationToken.None).ConfigureAwait(true);
+            .InvokeAsync(who, new ImportRequest(text, true), CancellationToken.None).ConfigureAwait(true);
+        // A check that was reset or replaced while it ran leaves the current state alone.
+        if (this.checkState != ImportFlowViewModel.CheckState.Running || !ReferenceEquals(this.remapped, text))
+        {
+            return;
+        }
         // The old lists and counts are cleared only after the await, so the previous result stays
         // in place while the check runs.
         this.ProblemRows.Clear();
