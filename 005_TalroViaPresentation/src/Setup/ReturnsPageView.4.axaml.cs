@@ -102,4 +102,10 @@ public sealed class ReasonRowViewModel
     /// The lookup runs on every read and is not cached.
     /// </summary>
     public string DisplayName => LocalizedReasonNames.Get(Code);
+
+    public ReasonRowViewModel(Guid id, string code)
+    {
+        Id = id;
+        Code = code;
+    }
 }
