@@ -194,6 +194,9 @@ public sealed partial class RoundingSettingsViewModel
     {
         formatter = formatterNow();
         RebuildSteps();
+        SettleStepChoice();
+        // A choice the rebuilt menu no longer offers falls back to the saved one, as Discard would.
+        if (stepCurrent != NoneToken && !steps.ContainsKey(stepCurrent)) stepCurrent = stepSavedToken;
     }
 
     /// <summary>The distinct change lines this session's pending edits will persist.</summary>
