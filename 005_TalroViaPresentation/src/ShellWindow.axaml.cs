@@ -370,8 +370,9 @@ public sealed partial class ShellWindow : Window
 
         // The minimum is fitted first so that it cannot hold the size above the room.
         FitMinimumToScreen();
-        Width = Math.Min(Width, room.Width);
-        Height = Math.Min(Height, room.Height);
+        var chrome = WindowChrome();
+        Width = Math.Min(Width, Math.Max(0, room.Width - chrome.Width));
+        Height = Math.Min(Height, Math.Max(0, room.Height - chrome.Height));
     }
 
     /// <summary>
