@@ -42,9 +42,9 @@ internal static partial class ToastPaths
             // A bare drive root such as "C:\" is 3 characters and gives no link.
             if (raw.Length < 4)
                 continue;
-            // A path whose last name carries an extension is treated as a file: its folder is
+            // A POSIX path whose last name carries an extension is treated as a file: its folder is
             // the target.
-            var asFile = isFile || System.IO.Path.HasExtension(raw);
+            var asFile = isFile || (raw[0] == '/' && System.IO.Path.HasExtension(raw));
             var normalized = raw.Replace('\\', System.IO.Path.DirectorySeparatorChar);
             string? dir = asFile ? System.IO.Path.GetDirectoryName(normalized) : normalized;
             // Trailing separators are trimmed first, so "C:\x\y\" is labelled "y" rather than "".
