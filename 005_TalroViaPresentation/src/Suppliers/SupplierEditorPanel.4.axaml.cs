@@ -12,6 +12,3 @@ public sealed partial class SupplierEditorPanel : UserControl
         InitializeComponent();
     }
 }
-
-/// <summary>A supplier was created.</summary>
-public sealed record SupplierCreated(Guid SupplierUid, string Name);
