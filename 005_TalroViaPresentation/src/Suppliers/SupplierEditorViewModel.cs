@@ -233,6 +233,8 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
             .ReadAsync(writeOwnership, cancellationToken).ConfigureAwait(true);
         standing = observed;
         Notify(nameof(ThisTerminalOriginates));
+        Notify(nameof(CoordinatorNotice));
+        Notify(nameof(HasCoordinatorNotice));
     }
 
     /// <summary>
@@ -458,6 +460,7 @@ public sealed class SupplierEditorViewModel : LocalisedViewModel
             // duplicate answer is ignored.
             isOpen = false;
             generation++;
+            PartyLink?.Hide();
             isSaving = false;
             Notify(string.Empty);
             Closed?.Invoke(this, EventArgs.Empty);
