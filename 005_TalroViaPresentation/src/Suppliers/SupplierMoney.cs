@@ -205,7 +205,7 @@ public sealed class SupplierMoney : ISupplierMoneySlice
 				// A bill with no due date falls through to the week count. A due date exactly
 				// seven days ahead is still inside the window, because only a strictly later date
 				// is skipped.
-				if (d.DueAtUtc is { } due && due > asOf.AddDays(SupplierMoney.WeekDays))
+				if (d.DueAtUtc is { } due && dayOf(due).DayNumber - dayOf(asOf).DayNumber > SupplierMoney.WeekDays)
 				{
 					continue;
 				}
