@@ -46,6 +46,10 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
             // attach.
             if (attached)
             {
+                model.PropertyChanged += OnModelChanged;
+                model.FindFocusRequested += OnFindFocusRequested;
+                model.SupplierShown += OnSupplierShown;
+                SyncOwedColumn();
                 return;
             }
 
@@ -61,7 +65,6 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
             model.PropertyChanged -= OnModelChanged;
             model.FindFocusRequested -= OnFindFocusRequested;
             model.SupplierShown -= OnSupplierShown;
-            model.Dispose();
         };
     }
 
