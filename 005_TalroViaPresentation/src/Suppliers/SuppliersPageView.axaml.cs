@@ -36,8 +36,8 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
     private bool attached;
 
     /// <summary>
-    /// The page subscribes to the model here and unsubscribes and disposes it on detach, so one
-    /// view owns one model for its whole life and a model must not be shared between views.
+    /// The page subscribes to the model on attach and unsubscribes on detach, so one view owns
+    /// one model for its whole life and a model must not be shared between views.
     /// </summary>
     public SuppliersPageView(SuppliersPageViewModel model)
     {
@@ -49,14 +49,15 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
         // The column is held in a field because SyncOwedColumn removes it from the table, after
         // which the generated field would be the only way back to it.
         owedColumn = OwedColumn;
-        model.PropertyChanged += OnModelChanged;
-        model.FindFocusRequested += OnFindFocusRequested;
-        model.SupplierShown += OnSupplierShown;
         SyncOwedColumn();
 
         // Load once the page is in the tree, then focus the find box.
         AttachedToVisualTree += (_, _) =>
         {
+            model.PropertyChanged += OnModelChanged;
+            model.FindFocusRequested += OnFindFocusRequested;
+            model.SupplierShown += OnSupplierShown;
+            SyncOwedColumn();
             // Attaching can happen more than once; the flag keeps the load and first focus to the
             // first attach only.
             if (attached) return;
@@ -68,12 +69,10 @@ public sealed partial class SuppliersPageView : UserControl, IPageViewLifecycle
         };
         DetachedFromVisualTree += (_, _) =>
         {
-            // Detaching ends the model, so a view detached and attached again keeps a disposed
-            // model and, by the flag, never reloads.
+            // Detaching only unsubscribes, so a view detached and attached again resubscribes.
             model.PropertyChanged -= OnModelChanged;
             model.FindFocusRequested -= OnFindFocusRequested;
             model.SupplierShown -= OnSupplierShown;
-            model.Dispose();
         };
     }
 
