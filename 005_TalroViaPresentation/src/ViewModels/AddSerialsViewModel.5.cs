@@ -313,6 +313,12 @@ public sealed partial class AddSerialsViewModel : LocalisedViewModel
             return;
         }
 
+        if (verdicts.Any(verdict => verdict.Kind == DeviceCodeVerdictKind.RepeatedInBatch))
+        {
+            line.Set(DevicePasteState.Fix, Localiser.Text(AddDevicesStringKeys.StatusTwice), null);
+            return;
+        }
+
         // The count shown is the number of SKU codes on the line; with none, the plain sentence is
         // used instead of a plural.
         int ready = line.Codes.Count(code => code.Kind == DeviceCodeKind.SerialNumber);
