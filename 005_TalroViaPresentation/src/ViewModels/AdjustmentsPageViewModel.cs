@@ -239,6 +239,9 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
     /// <summary>Counts list reads so that a stale answer never overwrites a newer one.</summary>
     private int listGeneration;
 
+    /// <summary>Counts document reads and mode changes so that a stale document answer is dropped.</summary>
+    private int documentGeneration;
+
     /// <summary>Only All-history emptiness may replace the whole page with the first-use prompt; a
     /// filtered empty list is never that case even in a shop with history.</summary>
     private bool? shopHasAdjustments;
@@ -583,6 +586,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
             OnPostedAsync,
             locationsRead ? locations : null,
             notifier);
+        documentGeneration++;
         mode = AdjustmentsPageMode.Editor;
 
         Refresh();
@@ -597,6 +601,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
     public async Task<bool> OpenDocumentAsync(Guid uid, CancellationToken cancellationToken = default)
     {
         var actor = services.Actors.BeginActionAs();
+        var generation = ++documentGeneration;
         var (outcome, packs) = await Task.Run(async () =>
         {
             var result = await services.Document.InvokeAsync(actor, uid, cancellationToken).ConfigureAwait(false);
@@ -607,6 +612,11 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
                 : services.PackStock.Read(found.Lines.Select(static line => line.ProductUid));
             return (result, read);
         }, cancellationToken).ConfigureAwait(true);
+        if (generation != documentGeneration)
+        {
+            return false;
+        }
+
         documentPacks = new PackStockLabels(packs, Formatter);
 
         // Any open resets the void banner. A banner from one document must not appear on another.
@@ -657,6 +667,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
     /// </summary>
     public Task BackToListAsync()
     {
+        documentGeneration++;
         mode = AdjustmentsPageMode.List;
         Editor = null;
         document = null;
@@ -684,6 +695,7 @@ public sealed class AdjustmentsPageViewModel : LocalisedViewModel, IKeyboardScre
 
     private void DiscardDraft()
     {
+        documentGeneration++;
         mode = AdjustmentsPageMode.List;
         Editor = null;
         document = null;
