@@ -654,6 +654,7 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
         // Cancels the read still running, so at most one evaluation is in flight; the caller's
         // token is linked so either side can stop this one.
         inFlight?.Cancel();
+        inFlight?.Dispose();
         var source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         inFlight = source;
         var token = source.Token;
@@ -1071,15 +1072,18 @@ public sealed partial class AlertCentrePageViewModel : LocalisedViewModel, IPage
         // state and renders.
         var mine = ++historyGeneration;
         historyInFlight?.Cancel();
+        historyInFlight?.Dispose();
         var source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         historyInFlight = source;
         var token = source.Token;
 
-        // With no signed-in person the read stops before setting historyLoading, so the previous
+        // With no signed-in person the read stops and clears historyLoading, so the previous
         // table stays as it was.
         var who = services.Actor();
         if (who is null)
         {
+            historyLoading = false;
+            Announce();
             return;
         }
 
