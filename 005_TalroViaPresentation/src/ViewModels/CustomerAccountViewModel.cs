@@ -972,8 +972,8 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
         CorrectPurposes.Add(new AccountOptionViewModel(2, Localiser.Text(CustomersStringKeys.AdjustmentGoodwill)));
         CorrectPurpose = CorrectPurposes.First(choice => choice.Value == purpose);
         // The figure's words carry its meaning, so a language swap rewrites
-        // them off the stored direction.
-        if (customer is not null) Render();
+        // them off the stored direction; a refused account shows none to rewrite.
+        if (customer is not null && read is not null) Render();
     }
 
     // ── Reading ──────────────────────────────────────────────────────────
@@ -1025,14 +1025,16 @@ public sealed partial class CustomerAccountViewModel : LocalisedViewModel
 
             customer = found;
             limitInForce = limit;
-            // A refused view or a deleted customer clears the lines and facts, so no earlier
-            // account's figures stay on screen beside the notice.
+            // A refused view or a deleted customer clears the lines, facts and headline texts, so
+            // no earlier account's figures stay on screen beside the notice.
             if (outcome.Verdict is not GuardVerdict.Executed || found is null)
             {
                 read = null;
                 allLines.Clear();
                 ShowLinesPage();
                 Facts.Clear();
+                Title = Badge = Aside = Sentence = Figure = string.Empty;
+                TruncatedText = OpeningText = ClosingText = string.Empty;
                 // A missing record takes priority over the refusal in choosing which notice to
                 // show.
                 Notice = Localiser.Text(found is null
