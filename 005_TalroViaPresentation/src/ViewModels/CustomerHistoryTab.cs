@@ -336,8 +336,10 @@ public abstract partial class CustomerHistoryTab : LocalisedViewModel, IDisposab
         disposed = true;
         reading?.Cancel();
         reading?.Dispose();
+        reading = null;
         opening?.Cancel();
         opening?.Dispose();
+        opening = null;
         GC.SuppressFinalize(this);
     }
 
