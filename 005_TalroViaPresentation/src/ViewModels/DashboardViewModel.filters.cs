@@ -909,7 +909,7 @@ public sealed partial class DashboardViewModel
         // Falls back to the first row, or to default when no widget could be arranged.
         ArrangeSelection = ArrangeRows.FirstOrDefault(
             row => row.Widget == select,
-            ArrangeRows.Count > 0 ? ArrangeRows[0] : default!);
+            ArrangeRows.Count > 0 ? ArrangeRows[0] : DashboardArrangeRowViewModel.Empty)!;
         IsRepopulating = false;
         Notify(nameof(ArrangeRows));
         Notify(nameof(ArrangeSelection));
