@@ -1310,6 +1310,14 @@ public sealed partial class DeviceCapturePanelViewModel : LocalisedViewModel, IB
 
         foreach (var (row, chunk, assessment) in judged)
         {
+            // A row whose codes changed while the check ran is left for one more round.
+            if (!row.Codes(SecondKind).Select(code => (code.Kind, code.Code)).SequenceEqual(
+                    items.First(item => ReferenceEquals(item.Row, row)).Codes.Select(code => (code.Kind, code.Code))))
+            {
+                judgeAgain = true;
+                continue;
+            }
+
             if (FromCustomer)
             {
                 // Findings are split by box: a code typed in the serial box gets its lines there,
