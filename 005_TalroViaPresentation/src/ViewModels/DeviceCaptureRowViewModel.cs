@@ -134,7 +134,11 @@ public sealed class DeviceCaptureRowViewModel : INotifyPropertyChanged
         {
             // Raised only on a real change, so setting the same answer again does not re-check the
             // panel.
-            if (Set(ref pta, value)) Changed?.Invoke(this, false);
+            if (Set(ref pta, value))
+            {
+                Notify(nameof(IsEmpty));
+                Changed?.Invoke(this, false);
+            }
         }
     }
 
@@ -152,7 +156,11 @@ public sealed class DeviceCaptureRowViewModel : INotifyPropertyChanged
         get => carrier;
         set
         {
-            if (Set(ref carrier, value)) Changed?.Invoke(this, false);
+            if (Set(ref carrier, value))
+            {
+                Notify(nameof(IsEmpty));
+                Changed?.Invoke(this, false);
+            }
         }
     }
 
@@ -161,7 +169,11 @@ public sealed class DeviceCaptureRowViewModel : INotifyPropertyChanged
         get => locksCleared;
         set
         {
-            if (Set(ref locksCleared, value)) Changed?.Invoke(this, false);
+            if (Set(ref locksCleared, value))
+            {
+                Notify(nameof(IsEmpty));
+                Changed?.Invoke(this, false);
+            }
         }
     }
 
@@ -342,12 +354,13 @@ public sealed class DeviceCaptureRowViewModel : INotifyPropertyChanged
         get => isForm;
         internal set
         {
-            // ShowsTick and ShowsEnds both read isForm. ShowsDetail is not raised here even though
+            // ShowsTick and ShowsEnds both read isForm. ShowsDetail is raised too because
             // ShowsEnds feeds it.
             if (Set(ref isForm, value))
             {
                 Notify(nameof(ShowsTick));
                 Notify(nameof(ShowsEnds));
+                Notify(nameof(ShowsDetail));
             }
         }
     }
