@@ -139,9 +139,8 @@ public sealed class DevicePassportViewModel : LocalisedViewModel
         Localiser = localiser;
         Formatter = formatter;
         facts = new DeviceFactsFormatter(localiser, formatter);
-        // This is a UTC date, so near midnight the warranty day can differ from the local business
-        // day.
-        this.today = today ?? (() => DateOnly.FromDateTime(DateTime.UtcNow));
+        // This is the local date, so the warranty day follows the local business day.
+        this.today = today ?? (() => DateOnly.FromDateTime(DateTime.Now));
         // Resolve runs from the constructor so that captions, TypeText and slots exist before
         // anything binds. With no passport yet this yields no lines and hides nothing.
         Resolve();
