@@ -157,6 +157,7 @@ public sealed class DeviceRowViewModel : INotifyPropertyChanged
             if (carrier == value) return;
             carrier = value;
             Notify(nameof(Carrier));
+            Notify(nameof(IsEmpty));
             // Nothing about any code changes with it, so no text is judged again.
             Changed?.Invoke(this, DeviceRowChange.Fact);
         }
