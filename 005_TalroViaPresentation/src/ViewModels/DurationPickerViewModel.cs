@@ -382,7 +382,13 @@ public sealed partial class DurationPickerViewModel : LocalisedViewModel
         // An empty end field is accepted only while the draft has no end. Once an end exists,
         // clearing the field is read as bad input.
         if (draftTo is null && string.IsNullOrWhiteSpace(text))
+        {
+            toInvalid = false;
+            toText = string.Empty;
+            RenderFooter();
+            NotifyDraft();
             return true;
+        }
 
         if (!TryReadDay(text, out var day))
         {
