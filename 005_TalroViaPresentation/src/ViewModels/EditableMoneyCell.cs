@@ -242,6 +242,8 @@ public sealed partial class EditableMoneyCell : INotifyPropertyChanged
             JudgeCeilingLive();
             Edited?.Invoke(this, EventArgs.Empty);
             Notify(nameof(IsEdited));
+            Notify(nameof(IsRefused));
+            Notify(nameof(Refusal));
         }
     }
 
