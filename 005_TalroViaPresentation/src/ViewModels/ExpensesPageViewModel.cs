@@ -426,6 +426,10 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
                     (ExpensePayslips? read, HashSet<Guid> salaries) = await Task
                         .Run(() => ReadWagesAsync(wages, view.Rows, from, to, cancellationToken), cancellationToken)
                         .ConfigureAwait(true);
+                    if (disposed || mine != generation)
+                    {
+                        return;
+                    }
                     payslips = read;
                     salaryCategories = salaries;
                 }
