@@ -269,6 +269,7 @@ public sealed partial class ExpirySettingsViewModel : LocalisedViewModel
         finally
         {
             saving = false;
+            Redraw();
         }
 
         if (refusals.Count == 0)
