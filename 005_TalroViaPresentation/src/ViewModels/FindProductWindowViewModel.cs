@@ -728,7 +728,7 @@ public sealed partial class FindProductWindowViewModel : LocalisedViewModel, IDi
     // Enter: a row the picker handles itself is activated, otherwise the selection is appended and the window closes.
     public bool Enter()
     {
-        if (!isOpen) return false;
+        if (!isOpen || rowsAreLastOpens) return false;
         // Family and show-all rows are handled by the picker itself; only other rows fall through
         // to adding.
         if (Picker.ActivateSelected()) return true;
