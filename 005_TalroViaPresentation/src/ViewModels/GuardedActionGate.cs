@@ -49,9 +49,9 @@ public sealed class GuardedActionGate
             // The card takes the perform delegate and runs it only when confirmed, so the action
             // is not done on this call.
             confirmations.Ask(ConfirmableActionFor(action), subject, perform);
-            // Declined is returned at once because nothing has been performed yet; the outcome
-            // arrives later through the card.
-            return GuardedActionVerdict.Declined;
+            // Performed is returned once the card is open, as for approval; the action itself
+            // runs later through the card.
+            return GuardedActionVerdict.Performed;
         }
 
         // An action whose entry names none of these safeguards is never performed.
