@@ -137,10 +137,22 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
     public string ConnectionSummary { get; private set; } = string.Empty;
 
     /// <summary>The format the form is building for.</summary>
-    public PrinterLanguage Language { get; set; } = PrinterLanguage.EscPos;
+    public PrinterLanguage Language
+    {
+        get => _language;
+        set { _language = value; Edited(); }
+    }
+
+    private PrinterLanguage _language = PrinterLanguage.EscPos;
 
     /// <summary>What the label printer reports it prints at, 203 when it does not say.</summary>
-    public int DotsPerInch { get; set; } = 203;
+    public int DotsPerInch
+    {
+        get => _dotsPerInch;
+        set { _dotsPerInch = value; Edited(); }
+    }
+
+    private int _dotsPerInch = 203;
 
     /// <summary>Outcome of the last save, in the form's own destination.
     /// Empty when nothing has been said, which until someone saves is every
@@ -306,7 +318,8 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
     /// been keyed" from "something has".</summary>
     public string FormFingerprint => string.Join('|',
         _name, _endpoint, _isEightyMillimetre, _charactersPerLine, _drawerAttached,
-        _isDefaultPrinter, (int)_cut, _feedLinesBeforeCut, _drawerPulseMilliseconds);
+        _isDefaultPrinter, (int)_cut, _feedLinesBeforeCut, _drawerPulseMilliseconds,
+        (int)_language, _dotsPerInch, _isLabelPrinter);
 
     private bool _quiet;
 
@@ -405,7 +418,13 @@ public sealed class HardwareSettingsViewModel : LocalisedViewModel
 
     /// <summary>Whether the printer being set up prints labels rather than
     /// receipts.</summary>
-    public bool IsLabelPrinter { get; set; }
+    public bool IsLabelPrinter
+    {
+        get => _isLabelPrinter;
+        set { _isLabelPrinter = value; Edited(); }
+    }
+
+    private bool _isLabelPrinter;
 
     /// <summary>The printer talks ESC/POS.</summary>
     public bool IsEscPos
