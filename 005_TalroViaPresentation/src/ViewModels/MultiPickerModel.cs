@@ -226,6 +226,7 @@ public sealed class MultiPickerModel : INotifyPropertyChanged
         {
             Raise(nameof(Query));
             Rebuild(highlightFirst: text.Length > 0);
+            if (text.Length == 0) { MoveTo(-1); }
         }
         else if (highlightedIndex >= 0 && text.Length == 0)
         {
