@@ -305,6 +305,13 @@ public sealed class NewerDataRefusalViewModel : LocalisedViewModel
         {
             outcome = NewerDataRestoreOutcome.Failed;
         }
+        catch
+        {
+            confirming = null;
+            SetBusy(false);
+            Notify(nameof(IsConfirming));
+            throw;
+        }
 
         // Only Staged relaunches. Busy is left set on this path so nothing else can start while
         // the window goes away.
