@@ -279,7 +279,8 @@ public sealed class NoReceiptItemsViewModel : LocalisedViewModel
         if (addOnSingle && hits.Count == 1 && device == null && !ambiguous)
         {
             addOnSingle = false;
-            Add(hits[0]);
+            ClearNotice();
+            await AddAsync(hits[0]).ConfigureAwait(true);
             return;
         }
         // Reset on every path, so a later click on Search never inherits an earlier Enter's
