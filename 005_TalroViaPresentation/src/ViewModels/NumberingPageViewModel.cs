@@ -283,6 +283,8 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
                     rebinding = false;
                 }
 
+                checkCommand.RaiseCanExecuteChanged();
+
                 ReassessCheck();
             },
             cancellationToken);
@@ -486,6 +488,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
             selectedMissingSeries = value;
             BuildPeriods();
             Notify(nameof(SelectedMissingSeries));
+            checkCommand.RaiseCanExecuteChanged();
             Notify(nameof(PeriodChoices));
             Notify(nameof(SelectedPeriod));
             _ = RunCheckAsync();
@@ -739,8 +742,8 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
 
     public async Task RunCheckAsync()
     {
-        // One check at a time; a selection change during a running check is dropped rather than
-        // queued.
+        // One check at a time; a selection change during a running check is picked up once that
+        // check finishes.
         if (checking || selectedMissingSeries is null || selectedPeriod is null)
         {
             return;
@@ -757,7 +760,7 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
         }
 
         checking = true;
-        Notify(nameof(CheckCommand));
+        checkCommand.RaiseCanExecuteChanged();
         var row = numbers.Rows.FirstOrDefault(candidate => candidate.SeriesUid == choice.Uid);
         try
         {
@@ -787,8 +790,12 @@ public sealed partial class NumberingPageViewModel : SettingsPageViewModel
         finally
         {
             checking = false;
-            Notify(nameof(CheckCommand));
+            checkCommand.RaiseCanExecuteChanged();
             NotifyMissing();
+            if (!Equals(choice, selectedMissingSeries) || !Equals(period, selectedPeriod))
+            {
+                _ = RunCheckAsync();
+            }
         }
     }
 
