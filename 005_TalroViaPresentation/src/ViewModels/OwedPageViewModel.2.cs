@@ -329,7 +329,7 @@ public sealed class OwedPageViewModel : LocalisedViewModel, IPageLifecycle, IDra
         // current.
         if (!firstTime)
         {
-            _ = LoadAsync();
+            _ = ReloadAsync();
         }
     }
 
@@ -690,6 +690,8 @@ public sealed class OwedPageViewModel : LocalisedViewModel, IPageLifecycle, IDra
     private void OnMoneyMoved(ResourceKey key, IReadOnlyDictionary<string, string> words)
     {
         notice = Localiser.Text(key, words);
+        Notify(nameof(Notice));
+        Notify(nameof(HasNotice));
         services.Notifier?.Info(notice);
         // The completed dialog's own change already reaches the layer through NotifyLayer. This
         // also refreshes the page-level flag.
