@@ -114,9 +114,9 @@ public sealed class PickerListRow : INotifyPropertyChanged
             return;
         }
 
-        // IsPlain is not raised here, so a change to it alone shows only once the row is rebuilt.
         option = replacement;
         Raise(nameof(Title));
+        Raise(nameof(IsPlain));
         Raise(nameof(Detail));
         Raise(nameof(HasDetail));
         Raise(nameof(Initials));
