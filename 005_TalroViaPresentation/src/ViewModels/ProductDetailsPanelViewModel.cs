@@ -426,9 +426,8 @@ public sealed class ProductDetailsPanelViewModel : LocalisedViewModel
     {
         // Skips a repeat of the same request, so a cursor that re-announces the row it already
         // sits on starts no new soak. It skips only while that request is still in flight or
-        // already shown; once a notice is showing for a different product, the same uid is read
-        // again.
-        if (!force && productUid is not null && productUid == requestedUid && preferredUnitUid == requestedPreferred && (state != PanelState.Showing || shownUid == productUid))
+        // already shown; once a notice is showing for it, the same uid is read again.
+        if (!force && productUid is not null && productUid == requestedUid && preferredUnitUid == requestedPreferred && (pending is not null || (state == PanelState.Showing && shownUid == productUid)))
         {
             return;
         }
@@ -536,6 +535,13 @@ public sealed class ProductDetailsPanelViewModel : LocalisedViewModel
         catch (OperationCanceledException)
         {
             // A later selection took over; the soak or the awaited read ended without drawing anything.
+        }
+        finally
+        {
+            if (pending == soak)
+            {
+                pending = null;
+            }
         }
     }
 
