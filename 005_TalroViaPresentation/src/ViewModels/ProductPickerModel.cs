@@ -186,7 +186,7 @@ public sealed class ProductPickerModel : INotifyPropertyChanged
             words = next;
             foreach (ProductPickRow row in rows)
             {
-                if (!row.IsCreate)
+                if (!row.IsCreate && !row.IsHeader && !row.IsMore)
                 {
                     row.Bind(row.Pick, words);
                 }
@@ -343,7 +343,23 @@ public sealed class ProductPickerModel : INotifyPropertyChanged
             return null;
         }
 
-        LibraryPick? byCode = await right.FindByCodeAsync(text).ConfigureAwait(true);
+        LibraryPick? byCode;
+        try
+        {
+            byCode = await right.FindByCodeAsync(text).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException)
+        {
+            byCode = null;
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            log.Write(LogLevel.Warning, "picker.library", "failed", [
+                LogField.Text("exception", ex.GetType().Name),
+                LogField.Number("query_length", text.Length),
+            ]);
+            byCode = null;
+        }
         // The await may have let a newer answer land; a stale library lookup must not add a
         // product.
         if (!string.Equals(answeredFor, query, StringComparison.Ordinal))
