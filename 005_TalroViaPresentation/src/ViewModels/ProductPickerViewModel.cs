@@ -505,19 +505,26 @@ public sealed class ProductPickerViewModel : LocalisedViewModel
         // A product's packs follow it and are never cut off from it by the cap.
         var visible = new List<ProductHit>();
         var start = 0;
-        while (start < hits.Count && visible.Count < MaxVisibleResults)
+        var shown = 0;
+        while (start < hits.Count && shown < MaxVisibleResults)
             {
             var end = start + 1;
             while (end < hits.Count && hits[end].Pack is not null && hits[end].Uid == hits[start].Uid) end++;
             for (var i = start; i < end; i++) visible.Add(hits[i]);
+            shown++;
             start = end;
+            }
+        var left = 0;
+        for (var i = start; i < hits.Count; i++)
+            {
+            if (i == start || hits[i].Pack is null || hits[i].Uid != hits[i - 1].Uid) left++;
             }
 
         IReadOnlyList<PlannedRow> rows =
             [.. visible.Select(hit => new PlannedRow(SearchRowKind.Product, hit, null, null, 0, 0, false, false, "", false))];
-        // The hidden count adds the caller's `beyond` to the hits the cap left out. For example, 9
-        // hits with 6 drawn and beyond 2 gives 5.
-        return new PickerPlan(rows, visible, totalMatches, hits, null, queryText, beyond + (hits.Count - visible.Count));
+        // The hidden count adds the caller's `beyond` to the products the cap left out. For example, 3
+        // products left out and beyond 2 gives 5.
+        return new PickerPlan(rows, visible, totalMatches, hits, null, queryText, beyond + left);
         }
 
     private PickerPlan PlanCounter(
