@@ -359,7 +359,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
         }
 
         AddRow(supplier, chosen.Name, archived: false);
-        ChosenSupplier = default!;
+        ChosenSupplier = Choices[0];
     }
 
     /// <summary>
