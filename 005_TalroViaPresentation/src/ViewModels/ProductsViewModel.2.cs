@@ -420,10 +420,11 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         {
             // Reset in finally so a failure or cancellation never leaves the button hidden.
             isGivingBarcodes = false;
+            Notify(nameof(ShowsGiveBarcodes));
         }
 
-        // The flag is cleared here but ShowsGiveBarcodes is raised again only through the refresh
-        // below.
+        // The flag is cleared and ShowsGiveBarcodes raised above; the refresh below raises it
+        // again with the new counts.
         if (given > 0)
         {
             notifier.Info(Localiser.Text(VariantsTabStringKeys.BarcodesGiven, new Dictionary<string, string>(StringComparer.Ordinal) { ["count"] = given.ToString(CultureInfo.InvariantCulture) }));
