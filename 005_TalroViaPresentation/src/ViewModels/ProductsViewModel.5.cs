@@ -119,7 +119,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
     public bool ShowsMedicineDetails => isMedicine;
 
     /// <summary>True once the untick was refused because a field is filled; flips to false the moment everything is empty again.</summary>
-    public bool ShowsMedicineUntickRefusal => medicineUntickRefused && isMedicine;
+    public bool ShowsMedicineUntickRefusal => medicineUntickRefused && HoldsMedicineDetails;
 
     /// <summary>True whenever any reason keeps the Medicine tick on: switch or a held detail.</summary>
     private bool MedicineIsOn => isMedicine || HoldsMedicineDetails;
