@@ -71,6 +71,15 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         {
             return true;
         }
+        // Another pack may have staged this value while the holder was being read.
+        if (PackRows.Any(other => !ReferenceEquals(other, row)
+                && string.Equals(other.StagedBarcode, value, StringComparison.Ordinal)))
+        {
+            row.BarcodeError = Localiser.Text(ProductsPageStringKeys.PackBarcodeTwice);
+            row.NotifyBarcode();
+            NotifyEdited();
+            return false;
+        }
         // A holder that is the product being edited is another pack of this same product, handled
         // below; a new product has no Uid, so Guid.Empty matches no holder.
         if (holder is { Uid: var holderUid } && holderUid != (editing ?? Guid.Empty))
