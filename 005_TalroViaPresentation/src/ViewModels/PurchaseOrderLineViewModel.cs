@@ -376,7 +376,9 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         Quantity.Text = count is { } n
             ? formatter.Editable(Core.Quantities.Quantity.FromDecimal(n, choice.EntryUnit))
             : string.Empty;
+        problem = WithdrawnText();
         RaisePack();
+        Raise(nameof(Problem));
         // Unlike a unit change from the picker, this overwrites the cost box even if the operator
         // typed into it.
         changed();
