@@ -109,6 +109,7 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
             {
                 state = ReturnDeviceCodeState.Waiting;
                 presented = string.Empty;
+                Resolve();
                 NotifyState();
             }
             Notify(nameof(Text));
@@ -163,6 +164,7 @@ public sealed partial class ReturnDeviceStepViewModel : LocalisedViewModel, IRet
         presented = string.Empty;
         state = ReturnDeviceCodeState.Waiting;
         Notify(nameof(Text));
+        Resolve();
         NotifyState();
     }
 
