@@ -79,6 +79,9 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
             bool closedNotice = ForgetEntryNotice();
             previewedText = string.Empty;
             CloseSearch();
+            // CloseSearch may only close an open family and leave the results up, so the picker is
+            // closed outright when results still show for text that is no longer a search.
+            if (HasSearchResults) { Picker.Close(); Refresh(); }
             if (closedPreview || closedNotice)
             {
                 // When results were closed, CloseSearch has already refreshed, so only the cases
@@ -95,7 +98,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         // While an approval is open the preview steps aside; the text stays put, so the ordinary preview paths below resume once it is answered.
         if (IsApprovalOpen)
         {
-            previewedText = entryText;
+            previewedText = string.Empty;
             return ProductEntryOutcome.Ignored;
         }
         // A preview already running against the same words must not be restarted.
