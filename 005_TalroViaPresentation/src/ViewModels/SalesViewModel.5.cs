@@ -413,6 +413,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     {
         customers?.SetCustomer(Guid.Empty, string.Empty);
         SayMrpLoweredByCustomer();
+        RepriceOpenSearch();
         CustomerNote = string.Empty;
         IsCustomerCreditBlocked = false;
     }
