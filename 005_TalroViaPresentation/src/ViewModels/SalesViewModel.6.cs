@@ -522,8 +522,8 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
 
     private void AnswerDiscountChoiceBestOnly()
     {
-        // The result is ignored here, and this path neither closes the overlay nor refreshes.
-        cart.SetDiscountChoice(DiscountSources.None);
+        // The best-only answer takes the same path as the other answer.
+        AcceptDiscountChoice(DiscountSources.None);
     }
 
     /// <summary>
