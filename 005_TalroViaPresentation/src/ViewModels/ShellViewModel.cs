@@ -231,8 +231,9 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         _selected = was == null
             ? null
             : _navigation.FirstOrDefault(item => item.Destination == was);
-        // The badge is recounted before Refresh so the new tiles carry it.
+        // The badges are recounted before Refresh so the new tiles carry them.
         RefreshSetupBadge();
+        RequestAlertsRefresh();
         Refresh();
         Notify(nameof(Selected));
     }
