@@ -437,6 +437,7 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 
 		Localiser.Keyboard.BeginCapturing(OnScreen);
 		RefreshRows();
+		NotifyFinding();
 	}
 
 	/// <summary>Whether the list is on screen right now.</summary>
@@ -1213,10 +1214,20 @@ public sealed class ShortcutEditorViewModel : LocalisedViewModel
 					break;
 
 				case ShortcutEditOutcome.Conflicts:
-					// When the store reports conflicts, they replace the local ones. Recompute
-					// then recomputes from pending, so the status comes from pending.
-					conflicts = result.Conflicts ?? [];
+					// Recompute first checks pending; when the store reports conflicts, they then
+					// replace the local ones and the status comes from the store.
 					Recompute();
+					if (result.Conflicts is { Count: > 0 } reported)
+					{
+						conflicts = reported;
+						statusKind = StatusKind.Conflict;
+						status = Localiser.Text(SettingsStringKeys.ShortcutsConflict, new Dictionary<string, string>
+						{
+							["key"] = SalesText.Chord(Localiser, reported[0].Chord),
+							["commands"] = string.Join(", ", reported[0].Commands.Select(NameOf)),
+						});
+						PublishState();
+					}
 					break;
 
 				case ShortcutEditOutcome.Unusable:
