@@ -1,3 +1,4 @@
+using System.Globalization;
 using FluentIcons.Common;
 using TalroVia.Application.Sales;
 using TalroVia.Presentation.Localisation;
@@ -98,7 +99,8 @@ public sealed class ShortcutGuideEntryViewModel : LocalisedViewModel
         // An empty query would match at 0 with zero length; forcing -1 keeps the name whole. The
         // culture-aware search must agree with Matches, or a row could match and show no
         // highlight.
-        int start = query.Length == 0 ? -1 : Name.IndexOf(query, StringComparison.CurrentCultureIgnoreCase);
+        int matchLength = 0;
+        int start = query.Length == 0 ? -1 : CultureInfo.CurrentCulture.CompareInfo.IndexOf(Name, query, CompareOptions.IgnoreCase, out matchLength);
 
         if (start < 0)
         {
@@ -108,11 +110,10 @@ public sealed class ShortcutGuideEntryViewModel : LocalisedViewModel
         else
         {
             NameBefore = Name[..start];
-            // Slicing by query.Length assumes the match spans as many characters as the query; a
-            // culture-aware match can differ in length from the query it found, so the split may
-            // be off by the difference.
-            NameMatch = Name.Substring(start, query.Length);
-            NameAfter = Name[(start + query.Length)..];
+            // Slicing by the match's own length, since a culture-aware match can differ in length
+            // from the query it found.
+            NameMatch = Name.Substring(start, matchLength);
+            NameAfter = Name[(start + matchLength)..];
         }
 
         // All three are raised together, because the view draws the name from the three pieces as
