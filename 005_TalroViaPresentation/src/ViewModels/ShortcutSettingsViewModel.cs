@@ -264,9 +264,12 @@ public sealed class ShortcutSettingsViewModel : LocalisedViewModel, IHostedSetti
         catch (System.Exception e) when (e is not System.OutOfMemoryException)
         {
             // A failed read drops any pending look instead of leaving the editor half in step with
-            // the store.
+            // the store, unless the screen began something while the store was being read.
             refreshFailed = true;
-            Editor.Abandon();
+            if (seen == edits && !HoldsUnsavedEdits)
+            {
+                Editor.Abandon();
+            }
         }
     }
 
