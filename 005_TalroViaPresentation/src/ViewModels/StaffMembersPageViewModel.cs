@@ -868,7 +868,8 @@ public sealed partial class StaffMembersPageViewModel : LocalisedViewModel, IKey
             open.Take(read);
             open.LoadFiguresAsync();
         }
-        foreach (var tab in tabs.Where(each => each.View is not null)) tab.OpenAsync(open.Uid, open.Title);
+        if (ReferenceEquals(person, open))
+            foreach (var tab in tabs.Where(each => each.View is not null)) tab.OpenAsync(open.Uid, open.Title);
         Refresh();
     }
 
