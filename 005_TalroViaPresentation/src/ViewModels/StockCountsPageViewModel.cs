@@ -507,6 +507,7 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     /// <summary>Re-reads the store after an open or a save; the one read the view model makes by itself.</summary>
     private void Reload()
     {
+        ++loadGeneration;
         Apply(services.Counts.List(ListLimit), services.Locations.ListOf(services.BranchUid));
     }
 
@@ -2305,8 +2306,10 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
     protected override void Resolve()
     {
         TableChrome = TableChromeText.From(Localiser, Formatter);
-        // Modes are added only once. Resolve runs again on a language change, and the lists must
+        // Modes are rebuilt on each call. Resolve runs again on a language change, and the lists must
         // keep exactly two items, which the selected-mode getters rely on.
+        ScanModes.Clear();
+        FindModes.Clear();
         if (ScanModes.Count == 0)
         {
             ScanModes.Add(new CountChoiceViewModel(ScanAdds, Guid.Empty, Text(StockCountStringKeys.ModeAdds), string.Empty));
@@ -2317,6 +2320,8 @@ public sealed partial class StockCountsPageViewModel : LocalisedViewModel, IKeyb
             FindModes.Add(new CountChoiceViewModel(FindByCode, Guid.Empty, Text(StockCountStringKeys.FindModeCode), string.Empty));
             FindModes.Add(new CountChoiceViewModel(FindByName, Guid.Empty, Text(StockCountStringKeys.FindModeName), string.Empty));
         }
+        Notify(nameof(SelectedScanMode));
+        Notify(nameof(SelectedFindMode));
     }
 
     private string Text(ResourceKey key) => Localiser.Text(key);
