@@ -44,6 +44,7 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
     private string refusal = string.Empty;
     private Guid? locationUid;
     private MovementReason? reason;
+    private int loadGeneration;
 
     /// <param name="movements">The single history query operation.</param>
     /// <param name="actor">Resolves the acting subject; the session owns it.</param>
@@ -280,6 +281,7 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
     /// <param name="cancellationToken">Cancels the aggregate work.</param>
     public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
+        var generation = ++loadGeneration;
         // With no acting subject, nothing is queried and the page shows the refusal.
         var current = actor();
         if (current is null)
@@ -303,6 +305,9 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
                 OldestFirst = oldestFirst,
             },
             cancellationToken);
+
+        if (generation != loadGeneration)
+            return;
 
         // A guard verdict other than Proceed, or a missing result, empties the page and keeps only
         // the refusal text.
@@ -328,6 +333,9 @@ public sealed class StockMovementsPageViewModel : LocalisedViewModel
         var pack = packStock is null
             ? PackStockView.None
             : await Task.Run(() => packStock.Read([ProductUid]), cancellationToken).ConfigureAwait(true);
+
+        if (generation != loadGeneration)
+            return;
 
         // The refusal is cleared before Refresh, so IsRefused is already false when the view
         // re-reads the page.
