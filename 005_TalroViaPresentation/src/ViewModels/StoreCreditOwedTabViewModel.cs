@@ -111,7 +111,7 @@ public sealed class StoreCreditOwedTabViewModel : LocalisedViewModel
         if (!HoldsKey)
         {
             report = null;
-            Slice();
+            Resolve();
             return;
         }
 
