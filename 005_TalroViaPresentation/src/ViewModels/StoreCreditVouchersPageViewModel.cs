@@ -530,7 +530,8 @@ public sealed partial class StoreCreditVouchersPageViewModel : LocalisedViewMode
         // Phones are compared digits to digits, so "012-345 6789" and "0123456789" find the same
         // holder.
         string digits = Digits(holder.Phone);
-        return digits.Length > 0 && digits.Contains(Digits(searched), StringComparison.Ordinal);
+        string wanted = Digits(searched);
+        return digits.Length > 0 && wanted.Length > 0 && digits.Contains(wanted, StringComparison.Ordinal);
     }
 
     /// <summary>The digits in <paramref name="text"/> and nothing else — a phone
