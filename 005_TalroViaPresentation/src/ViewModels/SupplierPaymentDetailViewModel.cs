@@ -323,7 +323,15 @@ public sealed class SupplierPaymentDetailViewModel : LocalisedViewModel
             // The number is read before the reload, so Voided carries the voided payment's number
             // even if the reload fails or replaces the row.
             string number = shown.DocumentNumber;
-            await OpenAsync(shown.PaymentUid).ConfigureAwait(true);
+            try
+            {
+                await OpenAsync(shown.PaymentUid).ConfigureAwait(true);
+            }
+            catch (Exception reloadError) when (reloadError is not OperationCanceledException
+                and not OutOfMemoryException)
+            {
+                Refresh();
+            }
             Voided?.Invoke(this, number);
             return true;
         }
