@@ -184,6 +184,9 @@ public sealed class TradeInNewCustomerViewModel : LocalisedViewModel
             return Refuse(TradeInStringKeys.CustomerCnicRequired);
         }
 
+        // Read before the create runs, so a cancel that clears the fields meanwhile cannot empty it.
+        string cnic = CustomerIdentifiers.NormaliseNationalId(CnicField.Text);
+
         isBusy = true;
         Notify(string.Empty);
 
@@ -215,7 +218,7 @@ public sealed class TradeInNewCustomerViewModel : LocalisedViewModel
             }
 
             // The CNIC is handed on only once the create above has gone through.
-            string cnic = CustomerIdentifiers.NormaliseNationalId(CnicField.Text);
+            bool wasOpen = isOpen;
 
             isOpen = false;
             isBusy = false;
@@ -227,7 +230,8 @@ public sealed class TradeInNewCustomerViewModel : LocalisedViewModel
             // The adopted seller is marked as having no CNIC on record; the keyed CNIC travels
             // beside it, normalised, so the step can attach it separately.
             Added?.Invoke(this, new TradeInCustomerAdded(seller with { HasCnic = false }, cnic));
-            Closed?.Invoke(this, EventArgs.Empty);
+            if (wasOpen)
+                Closed?.Invoke(this, EventArgs.Empty);
             return true;
         }
         finally
