@@ -41,6 +41,8 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
 
     private bool confirmOpen;
 
+    private bool confirmPending;
+
     private bool sessionOpen;
 
     private bool sessionTicked;
@@ -511,11 +513,12 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         // This stops a second press from opening the dialog twice while the session question is
         // still pending. The check alone does not cover that window, because confirmOpen is only
         // set after the await.
-        if (!CanUpdate || confirmOpen)
+        if (!CanUpdate || confirmOpen || confirmPending)
         {
             return;
         }
 
+        confirmPending = true;
         installNotice = string.Empty;
 
         bool open;
@@ -529,6 +532,10 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         {
             // When the question cannot be answered, a session is assumed open.
             open = true;
+        }
+        finally
+        {
+            confirmPending = false;
         }
 
         sessionOpen = open;
