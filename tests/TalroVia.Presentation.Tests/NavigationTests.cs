@@ -1638,4 +1638,44 @@ public sealed class NavigationTests
         await StartTests.Until(() => counter.IsApprovalOpen || flow.IsSettleStep);
         return (window, counter, flow, items);
     }
+
+    /// <summary>A Categories page kept by the page cache and shown again still saves a new category.</summary>
+    [AvaloniaFact]
+    public async Task A_categories_page_shown_again_from_the_cache_still_saves_a_category()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            host.PageCaching = PageCachePolicy.Allowing(NavigationDestination.ProductsCategories);
+            ShellViewModel shell = host.ComposeShell();
+            shell.ApplyPermissions(host.Permissions);
+            ShellWindow window = new(shell);
+            host.ComposeStartupScreen(window.ShowScreen);
+            window.Show();
+            PageHost region = window.FindControl<PageHost>("ContentRegion")!;
+            await SignInAtTheWindowAsync(host, region);
+            shell.NavigateTo(NavigationDestination.ProductsCategories);
+            await StartTests.Until(() => region.Current is Categories.CategoriesPageView);
+            Control page = region.Current!;
+            var categories = (Categories.CategoriesPageViewModel)page.DataContext!;
+            await StartTests.Until(() => !categories.IsBusy);
+            shell.NavigateTo(NavigationDestination.MoneyAccounts);
+            await StartTests.Until(() => region.Current is not null && region.Current != page);
+            shell.NavigateTo(NavigationDestination.ProductsCategories);
+            await StartTests.Until(() => region.Current == page && !categories.IsBusy);
+            categories.BeginNewCategory();
+            categories.EditName = "Spices";
+            await categories.SaveCategoryAsync();
+            Assert.Contains(categories.Categories, row => row.Name == "Spices");
+            window.Close();
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
