@@ -2505,4 +2505,26 @@ public sealed class ProductsStockTests
         Assert.Equal("6 pieces", Assert.Single(page.Lines).Counted);
         Assert.Equal(("Tapal Danedar 95g: a Box holds 6.", "A box added, counted by the piece."), (page.ScanInfoLead, page.ScanInfoText));
     }
+
+    [AvaloniaFact]
+    public async Task Creating_every_row_of_add_many_products_leaves_no_draft_to_bring_back()
+    {
+        using Shop shop = await OpenShopAsync();
+        shop.Host.BulkEditUserFolder = shop.Folder;
+        string draft = Path.Combine(shop.Folder, "bulk-create-draft.json");
+        var view = shop.Open<TalroVia.Presentation.Features.Interchange.BulkCreate.BulkCreatePageView>(NavigationDestination.ProductsBulkCreate);
+        var page = view.Model;
+        await StartTests.Until(() => page.IsSheet && page.IsUsable && page.Grid.Sheet.RowCount > 0);
+        var headers = page.Grid.Sheet.Columns.Select(column => column.Header).ToList();
+        page.Grid.CommitText(0, headers.IndexOf("Name"), "Zafran Tea 50g", null);
+        page.Grid.CommitText(0, headers.IndexOf("Selling price"), "250", null);
+        page.Grid.FlushDraft();
+        Assert.True(File.Exists(draft));
+        await page.ReviewAsync();
+        await StartTests.Until(() => page.CanCreate);
+        await page.CreateAsync();
+        await StartTests.Until(() => !page.IsCreating);
+        page.Grid.FlushDraft();
+        Assert.False(File.Exists(draft));
+    }
 }
