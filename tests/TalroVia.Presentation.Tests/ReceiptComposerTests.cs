@@ -680,4 +680,46 @@ public sealed class ReceiptComposerTests
             Directory.Delete(folder, recursive: true);
         }
     }
+    /// <summary>Barcode labels: after a run on another design is ended, the next product is labelled in the design the page shows.</summary>
+    [AvaloniaFact]
+    public async Task After_a_run_is_ended_the_next_label_is_in_the_design_shown() => await OnLabels(async (_, _, labels, _) =>
+    {
+        Guid biscuit = labels.Rows.Single().ProductUid;
+        labels.SelectedDesign = labels.DesignChoices.First(choice => choice.Uid != labels.SelectedDesign.Uid);
+        labels.EndRun();
+        await labels.AddMatchAsync(new TalroVia.Presentation.Receipts.LabelRunProductMatch(biscuit, "Zafrani Biscuit 150g", true, Guid.Empty));
+        await StartTests.Until(() => labels.HasRows);
+        Assert.Equal(labels.SelectedDesign.Uid, labels.Rows.Single().DesignUid);
+    });
+
+    /// <summary>A4 invoice: a sale read back with no invoice discount (stored as zero) calls its line discounts plain "Discount".</summary>
+    [AvaloniaFact]
+    public async Task An_invoice_with_no_invoice_discount_calls_its_line_discounts_discount()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            host.Prepare();
+            await StartTests.SeedShopAsync(host);
+            Money Rs(decimal amount) => Money.FromDecimal(amount, host.BaseCurrency);
+            var piece = Unit.CreateBase("piece", 0);
+            var sale = new FinalisedDocumentReceipt(Guid.NewGuid(), NumberedDocumentType.Sale, "INV-000043", new DateOnly(2026, 12, 15),
+                DocumentTotals.Compute(Rs(680m), Rs(0m), discounts: Rs(-45m)),
+                [new("Chana dal", null, Quantity.FromDecimal(2m, piece), Rs(340m), Rs(635m), "", "", "", "", OwnDiscount: Rs(45m))],
+                [])
+            { InvoiceDiscount = Rs(0m) };
+            var invoice = TalroVia.Presentation.Receipts.InvoiceComposer.Compose(host.InterfaceLanguages,
+                new TalroVia.Core.Formatting.ValueFormatter(TalroVia.Core.Formatting.FormatProfile.Default, TalroVia.Core.Time.BusinessTimeZone.Resolve("UTC")),
+                sale, new TalroVia.Presentation.Receipts.InvoiceSeller("Corner Mart", "", "", "", "", "", null!));
+            Assert.Contains("Discount", invoice.Totals.Select(total => total.Label));
+            Assert.DoesNotContain("Item discount", invoice.Totals.Select(total => total.Label));
+        }
+        finally
+        {
+            Dispatcher.UIThread.RunJobs();
+            host.Dispose();
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
