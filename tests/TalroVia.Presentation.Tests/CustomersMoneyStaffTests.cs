@@ -1535,4 +1535,23 @@ public sealed class CustomersMoneyStaffTests
         Assert.Equal("685.00", half.Amount);
         Assert.Equal("Rs. 685 a half day", half.Note);
     }
+
+    /// <summary>Settings, Hardware: a saved receipt printer switched to TSPL and nothing else counts as an edit, and the save
+    /// keeps the new language.</summary>
+    [AvaloniaFact]
+    public async Task A_printer_changed_only_to_another_language_is_saved_with_it()
+    {
+        using Shop shop = await SignedInAsync();
+        Guid printer = Guid.NewGuid();
+        Assert.Equal(GuardVerdict.Executed, (await shop.Host.ConfigurePrinter.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new TalroVia.Application.Printing.PrinterConfigurationRequest(printer, "Counter", "127.0.0.1:9100", TalroVia.Application.Printing.PaperWidth.Mm80, null, false, true, true))).Verdict);
+        var hardware = Assert.IsType<TalroVia.Presentation.Setup.HardwarePageViewModel>(shop.Open(NavigationDestination.SetupHardware).DataContext);
+        await hardware.LookAgainAsync();
+        hardware.OpenPrinter(printer);
+        hardware.Hardware.IsTspl = true;
+        Assert.True(hardware.IsPrinterEdited);
+        Assert.True(await hardware.SaveAsync());
+        hardware.OpenPrinter(printer);
+        Assert.True(hardware.Hardware.IsTspl);
+    }
 }
