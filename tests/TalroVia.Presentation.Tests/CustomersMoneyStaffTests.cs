@@ -1554,4 +1554,50 @@ public sealed class CustomersMoneyStaffTests
         hardware.OpenPrinter(printer);
         Assert.True(hardware.Hardware.IsTspl);
     }
+
+    /// <summary>Staff, Pay, Commission: a range moved to last month while a person's lines are open is the range the totals
+    /// show once the lines are closed.</summary>
+    [AvaloniaFact]
+    public async Task The_commission_totals_follow_a_range_moved_while_a_persons_lines_were_open()
+    {
+        using Shop shop = await SignedInAsync();
+        await shop.Host.SettingsAdministration.General.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+            TalroVia.Application.Settings.SettingsCatalog.SalespersonCommission.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+            TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+        Guid owner = shop.Host.Permissions.UserUid!.Value;
+        shop.Host.Users.Update(shop.Host.Users.Find(owner)! with { IsSalesperson = true, CommissionRateBp = 500 });
+        await shop.Host.Catalog.Create.InvokeAsync(shop.Host.Permissions.BeginActionAs(),
+            new NewProduct { Name = "Blue Widget", Price = Money.FromDecimal(250m, shop.Host.BaseCurrency), UnitCode = "piece", Barcode = "8964000123457", Type = ProductType.NonStocked });
+        var view = Assert.IsType<SalesView>(shop.Open(NavigationDestination.Sales));
+        var counter = (SalesViewModel)view.DataContext!;
+        view.OnPageShown(true);
+        counter.EntryText = "8964000123457";
+        Assert.Equal(ProductEntryOutcome.Added, counter.Submit());
+        await StartTests.Until(() => counter.Lines.Count == 1);
+        counter.OpenSalespersonChooser();
+        await StartTests.Until(() => counter.SalespersonModal!.IsOpen && counter.SalespersonModal.Chooser.HasRows);
+        Assert.True(counter.SalespersonModal!.Chooser.PickNumber(1));
+        counter.RequestCommand(SalesCommand.OpenPayment);
+        await StartTests.Until(() => counter.Payment is not null);
+        counter.Payment!.AmountField.Text = "250";
+        counter.Payment.ApplyEntered();
+        await counter.Payment.ConfirmAsync(CancellationToken.None);
+        await StartTests.Until(() => counter.IsCompletionOpen);
+
+        var pay = (StaffPayPageViewModel)shop.Open(NavigationDestination.StaffPay).DataContext!;
+        await pay.LoadAsync();
+        pay.BeginCommission();
+        var commission = (TalroVia.Presentation.Features.SalespersonCommission.CommissionPageViewModel)pay.CommissionSurface!;
+        await StartTests.Until(() => commission.ShowsOverview && commission.TotalsText.Contains("12.50", StringComparison.Ordinal));
+        string thisMonth = commission.TotalsText;
+        await commission.OpenPersonAsync(commission.Rows[0]);
+        Assert.True(commission.ShowsEntries);
+        commission.Duration.ChoosePreset(ReportPreset.PreviousMonth);
+        Assert.True(commission.Duration.Apply());
+        await StartTests.Until(() => commission.EntriesTotal == 0);
+        commission.Close();
+        // Last month earned nothing; what still waits is not bound to the range.
+        await StartTests.Until(() => commission.ShowsOverview && commission.TotalsText != thisMonth, () => commission.TotalsText);
+        Assert.Contains("Earned Rs. 0.00", commission.TotalsText);
+    }
 }
