@@ -1680,4 +1680,23 @@ public sealed class PurchasesTests
         Assert.Null(editor.OrderUid);
         Assert.Contains("The expected date cannot be before the order date.", shop.Said());
     }
+
+    [AvaloniaFact]
+    public async Task A_bill_due_on_the_seventh_day_ahead_later_in_the_day_counts_in_the_suppliers_week_tile()
+    {
+        using Shop shop = await OpenShopAsync();
+        Guid supplier = await shop.AddSupplierAsync("Karachi Oil Mills", termsDays: 8);
+        Guid oil = await shop.AddProductAsync("Cooking Oil 1L", "8964000123464");
+        var money = (decimal amount) => Money.FromDecimal(amount, shop.Host.BaseCurrency);
+        // Received yesterday a few minutes later in the day than now, so eight days of terms fall due seven days ahead.
+        var bought = await shop.Host.Procurement.Record.InvokeAsync(shop.Host.Permissions.BeginActionAs(), new RecordPurchase(
+            supplier, shop.Host.Locations.ListOf(shop.Host.BranchUid).First().Uid, "KOM-4411", string.Empty,
+            [new TalroVia.Domain.Procurement.PurchaseLine(oil, TalroVia.Core.Quantities.Quantity.FromDecimal(10m, shop.Host.StockedProducts.Find(oil)!.Value.BaseUnit), money(425m), money(0m))],
+            money(0m), money(0m), null, shop.Host.Clock.Effective.AddDays(-1).AddMinutes(5), string.Empty));
+        Assert.True(bought.Verdict == GuardVerdict.Executed && bought.Result.Applied);
+
+        var model = Assert.IsType<SuppliersPageViewModel>(shop.Open<SuppliersPageView>(NavigationDestination.PurchasesSuppliers).DataContext);
+        await StartTests.Until(() => model.HasTiles && model.Tiles.Any(tile => tile.Key == "week"));
+        Assert.Equal("4,250.00", model.Tiles.Single(tile => tile.Key == "week").Text);
+    }
 }
