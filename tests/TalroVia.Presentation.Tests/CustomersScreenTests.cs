@@ -698,4 +698,30 @@ public sealed class CustomersScreenTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>Customers, an account with a balance, then a customer whose record is gone: no figure of the first stays beside the notice.</summary>
+    [AvaloniaFact]
+    public async Task An_account_whose_customer_is_gone_shows_no_earlier_customers_balance()
+    {
+        var (page, host, close) = await CustomersPageAsync();
+        try
+        {
+            var customers = (CustomersViewModel)page.DataContext!;
+            Guid uid = (await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(), new CustomerEdit { Name = "Bilal Ahmed", Phone = "03001234567" })).Result.Uid;
+            await host.Khata.SetOpeningBalance.InvokeAsync(host.Permissions.BeginActionAs(),
+                new OpeningBalanceEntry(uid, Money.FromDecimal(1000m, host.BaseCurrency), true, host.Clock.Effective.AddDays(-2), string.Empty));
+            await customers.LoadAsync();
+            await customers.OpenCustomerAsync(uid);
+            CustomerAccountViewModel account = customers.Account!;
+            Assert.Contains("1,000", account.Figure);
+
+            await customers.OpenCustomerAsync(Guid.NewGuid());
+            Assert.NotEmpty(account.Notice);
+            Assert.Equal(["", "", "", ""], new[] { account.Title, account.Aside, account.Figure, account.Sentence });
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
