@@ -1560,10 +1560,11 @@ public sealed class SalesCounterTests
             await StartTests.Until(() => screen.CustomerName == "Sana Iqbal", () => screen.CustomerName);
             await PayForWidgetAsync(view, screen, window, "Cash");
             window.UpdateLayout();
-            view.GetVisualDescendants().OfType<TradeInScanView>().Single().GetVisualDescendants().OfType<TextBox>().First().Focus();
-            window.KeyTextInput("354127093318643");
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
-            await StartTests.Until(() => screen.TradeInModal is { IsOpen: true });
+            // The scan goes in through the panel, as the Enter key's own test drives the keyboard.
+            var scan = (TradeInScanViewModel)view.GetVisualDescendants().OfType<TradeInScanView>().Single().DataContext!;
+            scan.ScanField.Text = "354127093318643";
+            _ = scan.ScanAsync();
+            await StartTests.Until(() => screen.TradeInModal is { IsOpen: true }, () => scan.NoticeLead);
             var form = screen.TradeInModal!;
             await form.Loading;
             form.ProductQuery = "Vivo";
