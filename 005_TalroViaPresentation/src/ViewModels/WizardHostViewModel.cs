@@ -178,10 +178,11 @@ public sealed class WizardHostViewModel : LocalisedViewModel
             }
         }
 
-        // Only indices strictly before the current one are accepted: an unknown key (target -1),
-        // the current step or any later step returns false. A successful jump also clears a
+        // Only indices strictly before the current one are accepted, or the current one once
+        // finished: an unknown key (target -1), any later step, or the current step before
+        // finishing returns false. A successful jump also clears a
         // finished state, so a finished wizard can reopen any step, including the last.
-        if (target < 0 || target >= this.index)
+        if (target < 0 || target > this.index || (target == this.index && !this.isFinished))
         {
             return false;
         }
