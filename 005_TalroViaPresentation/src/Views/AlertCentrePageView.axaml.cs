@@ -93,7 +93,12 @@ public sealed partial class AlertCentrePageView : UserControl
     private async void OnCardHideFromStrip(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         if ((sender as Control)?.DataContext is AlertCardViewModel card && DataContext is AlertCentrePageViewModel vm)
-            await vm.HideCardForThisSessionAsync(card).ConfigureAwait(true);
+        {
+            if (sender is Avalonia.Controls.Primitives.ToggleButton { IsChecked: false })
+                await vm.UnhideCardAsync(card).ConfigureAwait(true);
+            else
+                await vm.HideCardForThisSessionAsync(card).ConfigureAwait(true);
+        }
     }
 
     private async void OnCardCheckAgain(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
