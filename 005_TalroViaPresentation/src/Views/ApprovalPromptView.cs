@@ -76,7 +76,7 @@ public sealed partial class ApprovalPromptView : UserControl
     public ApprovalPromptView(ApprovalPromptViewModel viewModel) : this()
     {
         ArgumentNullException.ThrowIfNull(viewModel);
-        Show(viewModel);
+        Bind(viewModel, followFocus: true);
     }
 
     /// <summary>
