@@ -1034,6 +1034,7 @@ public partial class BrarivanTable : TemplatedControl
         DisplayItems = ItemsSource is { } source && sortsLocally && !string.IsNullOrEmpty(SortColumn)
             ? BrarivanTableSort.Sort(source, SortColumn, SortDirection)
             : ItemsSource;
+        IsEmpty = DisplayItems is null || !DisplayItems.Cast<object>().Any();
     }
 
     BrarivanTableColumnWidths? InitialWidths()
