@@ -100,6 +100,8 @@ public sealed partial class CashManagementView : UserControl
         return grid;
     });
 
+    private CashManagementViewModel? _subscribedVm;
+
     public CashManagementView() { AvaloniaXamlLoader.Load(this); }
 
     /// <summary>
@@ -110,14 +112,23 @@ public sealed partial class CashManagementView : UserControl
     protected override async void OnDataContextChanged(System.EventArgs e)
     {
         base.OnDataContextChanged(e);
+        if (_subscribedVm != null)
+        {
+            _subscribedVm.RequestTransfer -= OnRequestTransferAsync;
+            _subscribedVm.PrintRequested -= OnPrintRequested;
+            _subscribedVm = null;
+        }
         if (DataContext is CashManagementViewModel vm)
         {
             vm.RequestTransfer += OnRequestTransferAsync;
+            _subscribedVm = vm;
             // Only a CashManagementViewModel gets the print handler, and it prints this view.
-            vm.PrintRequested += (_, _) => PrintHelper.Print(this);
+            vm.PrintRequested += OnPrintRequested;
             await vm.LoadAsync();
         }
     }
+
+    private void OnPrintRequested(object? sender, System.EventArgs e) => PrintHelper.Print(this);
 
     private async Task OnRequestTransferAsync()
     {
