@@ -9,6 +9,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TalroVia.Application.Interchange;
 using TalroVia.Application.Sales;
 using TalroVia.Presentation.Features.CustomerGroups;
@@ -31,8 +32,8 @@ namespace TalroVia.Presentation.Views;
 public sealed partial class CustomersView : UserControl, IPageViewLifecycle
 {
     /// <summary>
-    /// Resolved once in the constructor and disposed on detach; nothing on the page re-resolves it,
-    /// so a later re-attach reuses the same, already disposed model.
+    /// Resolved once in the constructor and disposed once the page leaves the tree for good;
+    /// nothing on the page re-resolves it, so a re-attach in the same pass reuses the same model.
     /// </summary>
     private readonly CustomersViewModel model;
 
@@ -207,6 +208,7 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
         // operator's search, sort or open record.
         if (attached)
         {
+            model.PropertyChanged += OnModelChanged;
             return;
         }
 
@@ -225,10 +227,11 @@ public sealed partial class CustomersView : UserControl, IPageViewLifecycle
 
     private void OnDetached(object? sender, VisualTreeAttachmentEventArgs _)
     {
-        // Unsubscribing before Dispose keeps OnModelChanged from running against a model being
-        // torn down.
+        // Unsubscribing keeps OnModelChanged from running while the page is off the tree; a
+        // re-attach subscribes again. The model is disposed only when no re-attach follows in the
+        // same pass.
         model.PropertyChanged -= OnModelChanged;
-        model.Dispose();
+        Dispatcher.UIThread.Post(() => { if (!this.IsAttachedToVisualTree()) model.Dispose(); });
     }
 
     private void OnItemInvoked(object? sender, BrarivanTableItemInvokedEventArgs e)
