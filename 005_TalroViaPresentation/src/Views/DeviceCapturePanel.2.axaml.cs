@@ -113,7 +113,8 @@ public sealed partial class DeviceCapturePanel : UserControl
             if (index < 0 && after is not null)
                 index = stops.FindIndex(box => box.GetVisualAncestors().Contains(after) || after.GetVisualAncestors().Contains(box));
             // Past the last field, or when nothing matched, focus goes back to the scanner.
-            if (index >= 0 && index + 1 < stops.Count) stops[index + 1].Focus(NavigationMethod.Tab);
+            var next = after is null ? index : index + 1;
+            if (index >= 0 && next < stops.Count) stops[next].Focus(NavigationMethod.Tab);
             else ScanBox.Focus(NavigationMethod.Tab);
         }, DispatcherPriority.Loaded);
     }
