@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -19,6 +20,8 @@ public sealed partial class DeviceConflictPanel : UserControl
 {
     private bool wasOpen;
 
+    private DeviceConflictViewModel? watched;
+
     /// <summary>
     /// Null whenever the DataContext is not a DeviceConflictViewModel, so every handler below
     /// checks it before acting.
@@ -28,28 +31,42 @@ public sealed partial class DeviceConflictPanel : UserControl
     public DeviceConflictPanel()
     {
         InitializeComponent();
-        // Each DataContext change subscribes again, and earlier handlers are never removed, so a
-        // reused model can carry several.
+        // Each DataContext change moves the single subscription from the previous model to the
+        // current one.
         DataContextChanged += (_, _) => Watch();
     }
 
     private void Watch()
     {
+        if (watched is not null)
+        {
+            watched.PropertyChanged -= OnModelChanged;
+            watched = null;
+        }
+
         if (Model is { } model)
         {
-            model.PropertyChanged += (_, change) =>
-            {
-                // When the panel opens, focus lands on the safe row.
-                if (model.IsOpen && string.IsNullOrEmpty(change.PropertyName) && !wasOpen)
-                {
-                    FocusSafeRow();
-                }
-
-                // Updated on every notification so the focus step runs once per closed-to-open
-                // transition, not on each refresh while open.
-                wasOpen = model.IsOpen;
-            };
+            watched = model;
+            model.PropertyChanged += OnModelChanged;
         }
+    }
+
+    private void OnModelChanged(object? sender, PropertyChangedEventArgs change)
+    {
+        if (sender is not DeviceConflictViewModel model)
+        {
+            return;
+        }
+
+        // When the panel opens, focus lands on the safe row.
+        if (model.IsOpen && string.IsNullOrEmpty(change.PropertyName) && !wasOpen)
+        {
+            FocusSafeRow();
+        }
+
+        // Updated on every notification so the focus step runs once per closed-to-open
+        // transition, not on each refresh while open.
+        wasOpen = model.IsOpen;
     }
 
     private void FocusSafeRow()
