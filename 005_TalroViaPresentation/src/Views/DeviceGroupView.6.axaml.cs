@@ -42,8 +42,14 @@ namespace TalroVia.Presentation.Views
         {
             base.OnDataContextChanged(e);
 
-            // Throws for any other DataContext, including null, so this view can only be hosted
-            // with a DeviceGroupViewModel.
+            // A null DataContext clears the view model. Any other non-DeviceGroupViewModel value
+            // throws, so this view can only be hosted with a DeviceGroupViewModel.
+            if (DataContext == null)
+            {
+                _viewModel = null!;
+                return;
+            }
+
             _viewModel = DataContext as DeviceGroupViewModel
                          ?? throw new InvalidOperationException("View requires DeviceGroupViewModel");
         }
@@ -93,14 +99,15 @@ namespace TalroVia.Presentation.Views
 
         /// <summary>
         /// async void override, so exceptions from the awaited requests surface on the UI
-        /// dispatcher. Handled is set only after each request completes, and base.OnKeyDown always
-        /// runs last in the finally.
+        /// dispatcher. Handled is set before each request is awaited, and base.OnKeyDown always
+        /// runs in the finally before the pending request is awaited.
         /// </summary>
         protected override async void OnKeyDown(KeyEventArgs e)
         {
             if (_viewModel == null)
                 return;
 
+            Task? pending = null;
             try
             {
                 // These shortcuts mirror the action menu. Plain F7 requests Ready from Edit or
@@ -111,24 +118,24 @@ namespace TalroVia.Presentation.Views
                     if (e.KeyModifiers == KeyModifiers.None
                         && _viewModel.State is DeviceEditState.Edit or DeviceEditState.Locked)
                     {
-                        await _viewModel.RequestStatusChangeAsync(DeviceEditState.Ready);
                         e.Handled = true;
+                        pending = _viewModel.RequestStatusChangeAsync(DeviceEditState.Ready);
                         return;
                     }
 
                     if (e.KeyModifiers == KeyModifiers.Shift
                         && _viewModel.State == DeviceEditState.Ready)
                     {
-                        await _viewModel.ConfigureGroupAsync();
                         e.Handled = true;
+                        pending = _viewModel.ConfigureGroupAsync();
                         return;
                     }
 
                     if (e.KeyModifiers == KeyModifiers.Alt
                         && _viewModel.State == DeviceEditState.Ready)
                     {
-                        await _viewModel.RequestCancelAsync();
                         e.Handled = true;
+                        pending = _viewModel.RequestCancelAsync();
                         return;
                     }
                 }
@@ -140,8 +147,8 @@ namespace TalroVia.Presentation.Views
                         && _viewModel.CanSearchForLink)
                     {
                         _viewModel.SearchStatus?.Clear();
-                        await _viewModel.RequestLinkToSaleAsync();
                         e.Handled = true;
+                        pending = _viewModel.RequestLinkToSaleAsync();
                         return;
                     }
                 }
@@ -149,6 +156,8 @@ namespace TalroVia.Presentation.Views
             finally
             {
                 base.OnKeyDown(e);
+                if (pending != null)
+                    await pending;
             }
         }
 
