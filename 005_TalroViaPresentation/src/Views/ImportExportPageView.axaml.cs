@@ -33,12 +33,13 @@ public sealed partial class ImportExportPageView : UserControl
         public Task<bool> SaveAsync(TableExportFormat format, string suggestedStem, byte[] bytes,
             CancellationToken cancellationToken)
         {
-            // Only PDF gets its own label here; CSV and every other format are labelled as XLSX.
+            // PDF and CSV get their own labels here; every other format is labelled as XLSX.
             return RecordFiles.SaveAsync(
                 owner,
                 format,
                 suggestedStem,
-                format == TableExportFormat.Pdf ? words.FormatPdf : words.FormatXlsx,
+                format == TableExportFormat.Pdf ? words.FormatPdf
+                    : format == TableExportFormat.Csv ? words.FormatCsv : words.FormatXlsx,
                 bytes,
                 cancellationToken);
         }
