@@ -339,8 +339,14 @@ public sealed partial class ModalLayer : ContentControl
         {
         }
 
+        var wasPanelShowing = IsSecondaryPanelShowing;
+        var panelOpener = panelOpenedFrom;
         IsSecondaryPanelShowing = false;
         Reconcile();
+        if (wasPanelShowing && IsSecondaryPanelShowing)
+        {
+            panelOpenedFrom = panelOpener;
+        }
     }
 
     private void RecomputeSecondaryWidths()
