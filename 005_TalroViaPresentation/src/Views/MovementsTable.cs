@@ -336,7 +336,9 @@ public sealed partial class MovementsTable : Border
         // The pill's text follows this control's Text, so a language change updates pills that
         // already exist without rebuilding the cell. A null Text or a null word leaves the pill
         // empty.
-        pill.Bind(StatusPill.TextProperty, this.GetObservable(TextProperty, word));
+        IDisposable? binding = pill.Bind(StatusPill.TextProperty, this.GetObservable(TextProperty, word));
+        pill.AttachedToVisualTree += (_, _) => binding ??= pill.Bind(StatusPill.TextProperty, this.GetObservable(TextProperty, word));
+        pill.DetachedFromVisualTree += (_, _) => { binding?.Dispose(); binding = null; };
 
         return pill;
     }
