@@ -23,6 +23,8 @@ public sealed partial class NoReceiptItemsView : UserControl
 
     bool wasEditing;
 
+    NoReceiptItemsViewModel? subscribed;
+
     public NoReceiptItemsView()
     {
         InitializeComponent();
@@ -41,6 +43,12 @@ public sealed partial class NoReceiptItemsView : UserControl
 
     void OnDataContextChanged(object? sender, System.EventArgs e)
     {
+        if (subscribed is { } old)
+        {
+            old.PropertyChanged -= OnItemsChanged;
+            old.LookupUnresolved -= OnLookupUnresolved;
+        }
+        subscribed = Items;
         if (Items is { } items)
         {
             items.PropertyChanged += OnItemsChanged;
