@@ -450,9 +450,9 @@ public sealed partial class PaymentView : UserControl
         RaiseEvent(new RoutedEventArgs(CustomerRequestedEvent));
 
     /// <summary>
-    /// The returned task is not awaited or observed here, unlike the calls that go through Run.
+    /// The returned task goes through Run, like the other asynchronous calls, so the shared observer sees it.
     /// </summary>
-    private void OnRemoveBillDiscount(object? sender, RoutedEventArgs e) => Tender?.RemoveBillDiscountAsync();
+    private void OnRemoveBillDiscount(object? sender, RoutedEventArgs e) => Run(model => model.RemoveBillDiscountAsync());
 
     private void OnBackToCart(object? sender, RoutedEventArgs e) =>
         this.FindControl<SalesStepSurface>("StepSurface")?.RequestBack();
