@@ -20,14 +20,20 @@ public sealed partial class ProductPageView
         panel.Bind(IsVisibleProperty, new Avalonia.Data.Binding(nameof(SupplierEditorViewModel.IsOpen)) { FallbackValue = false });
         SupplierPanelSlot.Content = panel;
 
+        var subscribed = Model;
+        void OnSuppliersChanged(object? sender, object? e) => ShowFromTheStart();
+
         void Follow()
         {
+            if (subscribed is { } previous)
+                previous.SuppliersChanged -= OnSuppliersChanged;
+            subscribed = Model;
             if (Model is { } current)
             {
                 _opening = current;
-                // A handler is added on each DataContext change and never removed, so a model
-                // shown again gets another subscription.
-                current.SuppliersChanged += (_, _) => ShowFromTheStart();
+                // The handler is taken off the previous model before it is added here, so each
+                // model holds at most one subscription.
+                current.SuppliersChanged += OnSuppliersChanged;
             }
         }
 
