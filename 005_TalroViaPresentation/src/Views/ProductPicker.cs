@@ -436,7 +436,7 @@ public sealed partial class ProductPicker : TemplatedControl, IPopoverOwner
         AutomationProperties.SetName(panel, string.IsNullOrEmpty(BoxName) ? model.Words.Text(ProductPickerStringKeys.Region) : BoxName!);
         // The open state and pseudo-class are set only when the layer accepts the panel, so a
         // refused show leaves the control closed.
-        if (layer.Show(this, this, panel, PopoverAlignment.Start, takesFocus: true, modal: false, interactive: false))
+        if (layer.Show(this, this, panel, PopoverAlignment.Start, takesFocus: false, modal: false, interactive: false))
         {
             isOpen = true;
             PseudoClasses.Set(OpenPseudoClass, true);
