@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TalroVia.Application.Sales;
 using TalroVia.Presentation.ViewModels;
@@ -18,6 +19,7 @@ public sealed partial class ProductsDashboardView : UserControl
 {
     private readonly ProductsDashboardViewModel model;
     private bool attached;
+    private bool inTree;
 
     public ProductsDashboardView(ProductsDashboardViewModel model)
     {
@@ -36,14 +38,20 @@ public sealed partial class ProductsDashboardView : UserControl
         CancelReadButton.Click += CancelReadButton_Click;
         KeyDown += OnKeyDown;
         AttachedToVisualTree += OnAttached;
-        // Leaving the visual tree disposes the model this view was handed.
-        DetachedFromVisualTree += (_, _) => model.Dispose();
+        // Leaving the visual tree, without being re-attached in the same pass, disposes the model
+        // this view was handed.
+        DetachedFromVisualTree += (_, _) =>
+        {
+            inTree = false;
+            Dispatcher.UIThread.Post(() => { if (!inTree) model.Dispose(); });
+        };
     }
 
     private void OnAttached(object? sender, VisualTreeAttachmentEventArgs e)
     {
         // Attach fires again whenever the view is re-parented, so only the first attach starts a
         // load.
+        inTree = true;
         if (attached) return;
         attached = true;
         // Started without awaiting so the attach handler returns at once.
