@@ -108,6 +108,32 @@ public sealed class QuantityStepper : TemplatedControl
         set => SetValue(IncreaseLabelProperty, value);
     }
 
+    private Button? _decreaseButton;
+    private Button? _increaseButton;
+
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        base.OnApplyTemplate(e);
+        if (_decreaseButton is not null)
+        {
+            _decreaseButton.Click -= OnDecreaseClicked;
+        }
+        if (_increaseButton is not null)
+        {
+            _increaseButton.Click -= OnIncreaseClicked;
+        }
+        _decreaseButton = e.NameScope.Find<Button>(DecreasePart);
+        _increaseButton = e.NameScope.Find<Button>(IncreasePart);
+        if (_decreaseButton is not null)
+        {
+            _decreaseButton.Click += OnDecreaseClicked;
+        }
+        if (_increaseButton is not null)
+        {
+            _increaseButton.Click += OnIncreaseClicked;
+        }
+    }
+
     private void OnDecreaseClicked(object? sender, RoutedEventArgs e)
         => Step(DecreasedEvent, DecreaseCommand, CanDecrease, e);
 
