@@ -334,6 +334,14 @@ public sealed partial class QuickPurchasePageView : UserControl
         // it is open.
         if (model.Product.IsOpen)
         {
+            // The variant chooser opens from this dialog, so while it is open it answers its own keys first.
+            var chooserOpen = false;
+            PreviewVariantKeys(model, e, ref chooserOpen);
+            if (chooserOpen)
+            {
+                return;
+            }
+
             // The Enter handled here is never seen by the control it came from. Buttons and
             // MultiPickerBox keep their own Enter. A variant-value box with text keeps it too, or
             // the product would be submitted twice.
