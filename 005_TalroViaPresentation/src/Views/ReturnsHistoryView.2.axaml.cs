@@ -92,7 +92,7 @@ public sealed partial class ReturnsHistoryView : UserControl, IPageViewLifecycle
         // Same guard as the replacement link: no view model or no original sale means no
         // navigation.
         if (viewModel is not { HasOriginalSale: true }) return;
-        Navigator?.Navigate(AppRouteSegments.Sales, AppModuleIds.Sales,
+        Navigator?.Navigate(AppPages.Sales, AppModuleIds.Sales,
             this.FindControl<Control>("OriginalPageHost"));
     }
 
