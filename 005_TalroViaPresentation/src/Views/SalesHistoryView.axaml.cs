@@ -12,6 +12,7 @@ public sealed partial class SalesHistoryView : UserControl
     {
         InitializeComponent();
         KeyDown += OnKeyDown;
+        AddHandler(Button.ClickEvent, OnEditorButtonClick);
         // Only DataContext changes matter here; the outgoing model has its dialog suppression
         // lifted before the incoming one is suppressed and wired.
         PropertyChanged += (_, args) =>
@@ -24,8 +25,8 @@ public sealed partial class SalesHistoryView : UserControl
             if (args.NewValue is SalesHistoryViewModel model)
             {
                 SuppressDialogs(model, true);
-                // Wiring happens only when the model is attached; if the editor opens later, the
-                // buttons stay unwired here.
+                // Wiring happens only when the model is attached; buttons created later are served
+                // by the view-level click handler.
                 BindEditor(model);
             }
         };
@@ -88,10 +89,38 @@ public sealed partial class SalesHistoryView : UserControl
         var confirm = this.FindControl<Button>("EditorConfirmButton");
 
         if (back is not null)
-            back.Click += (_, _) => vm.EditSale.CancelCommand.Execute(null);
+        {
+            back.Click -= OnEditorButtonClick;
+            back.Click += OnEditorButtonClick;
+        }
         if (cancel is not null)
-            cancel.Click += (_, _) => vm.EditSale.CancelCommand.Execute(null);
+        {
+            cancel.Click -= OnEditorButtonClick;
+            cancel.Click += OnEditorButtonClick;
+        }
         if (confirm is not null)
-            confirm.Click += async (_, _) => await vm.EditSale.ReturnSalesAsync();
+        {
+            confirm.Click -= OnEditorButtonClick;
+            confirm.Click += OnEditorButtonClick;
+        }
+    }
+
+    private async void OnEditorButtonClick(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not SalesHistoryViewModel vm || vm.EditSale is null)
+            return;
+
+        switch ((e.Source as Control)?.Name)
+        {
+            case "EditorBackButton":
+            case "EditorCancelButton":
+                e.Handled = true;
+                vm.EditSale.CancelCommand.Execute(null);
+                break;
+            case "EditorConfirmButton":
+                e.Handled = true;
+                await vm.EditSale.ReturnSalesAsync();
+                break;
+        }
     }
 }
