@@ -15,16 +15,33 @@ public sealed class ScrimBorder : Border
     // Styles and themes keyed on Border apply to this subclass as well.
     protected override Type StyleKeyOverride => typeof(Border);
 
+    // The child whose MaxWidth is managed here, and the MaxWidth it had of its own.
+    private Control? _cappedChild;
+    private double _childMaxWidth = double.PositiveInfinity;
+
     protected override Size MeasureOverride(Size availableSize)
     {
         // Skipped for infinite width, such as inside a horizontal scroller, where no cap can be
         // computed and the child keeps its own MaxWidth.
-        if (Child is { } child && double.IsFinite(availableSize.Width))
+        if (Child is { } child)
         {
-            Thickness pad = Padding;
-            // Clamped at zero: a padding wider than the space, e.g. 40 wide with 30 left and 30
-            // right padding, gives 0 rather than -20.
-            double cap = Math.Max(0, availableSize.Width - pad.Left - pad.Right);
+            if (!ReferenceEquals(child, _cappedChild))
+            {
+                if (_cappedChild is not null)
+                {
+                    _cappedChild.MaxWidth = _childMaxWidth;
+                }
+                _cappedChild = child;
+                _childMaxWidth = child.MaxWidth;
+            }
+            double cap = _childMaxWidth;
+            if (double.IsFinite(availableSize.Width))
+            {
+                Thickness pad = Padding;
+                // Clamped at zero: a padding wider than the space, e.g. 40 wide with 30 left and 30
+                // right padding, gives 0 rather than -20.
+                cap = Math.Min(cap, Math.Max(0, availableSize.Width - pad.Left - pad.Right));
+            }
             // Only writes on change, since setting MaxWidth invalidates measure and an
             // unconditional write would measure again on every pass.
             if (!child.MaxWidth.Equals(cap))
