@@ -186,6 +186,8 @@ public sealed partial class SearchField : TemplatedControl
     {
         if (BoxIsTabStop)
         {
+            box?.ClearValue(InputElement.IsTabStopProperty);
+            clear?.ClearValue(InputElement.IsTabStopProperty);
             return;
         }
 
