@@ -67,6 +67,15 @@ public static class SegmentedTabStop
 
     private static void Attach(ListBox list)
     {
+        for (int n = 0; n < list.ItemCount; n++)
+        {
+            if (list.ContainerFromIndex(n) is { } segment)
+            {
+                segment.PropertyChanged -= OnSegmentPropertyChanged;
+                segment.PropertyChanged += OnSegmentPropertyChanged;
+            }
+        }
+
         list.ContainerPrepared += OnContainerPrepared;
         list.ContainerClearing += OnContainerClearing;
         list.SelectionChanged += OnSelectionChanged;
@@ -77,6 +86,15 @@ public static class SegmentedTabStop
 
     private static void Detach(ListBox list)
     {
+        for (int n = 0; n < list.ItemCount; n++)
+        {
+            if (list.ContainerFromIndex(n) is { } segment)
+            {
+                segment.PropertyChanged -= OnSegmentPropertyChanged;
+                segment.ClearValue(InputElement.IsTabStopProperty);
+            }
+        }
+
         list.ContainerPrepared -= OnContainerPrepared;
         list.ContainerClearing -= OnContainerClearing;
         list.SelectionChanged -= OnSelectionChanged;
@@ -171,7 +189,10 @@ public static class SegmentedTabStop
             // The flag is cleared before refreshing, so a request raised during the refresh posts
             // a new one.
             list.SetValue(RefreshPendingProperty, false);
-            Refresh(list);
+            if (GetIsRoving(list))
+            {
+                Refresh(list);
+            }
         }, DispatcherPriority.Normal);
     }
 
