@@ -205,10 +205,10 @@ public sealed partial class StockCountsPageView : UserControl
     private void Run(Func<TalroVia.Presentation.ViewModels.StockCountsPageViewModel, Task> act)
     {
         // The continuation is scheduled on the captured UI context so FocusScanSoon runs after the
-        // action ends, even when the action faults or is cancelled; the outer task is what gets
-        // observed.
+        // action ends, even when the action faults or is cancelled; the unwrapped task carries the
+        // action's own outcome and is what gets observed.
         if (Model is { } model)
-            Observe(act(model).ContinueWith(_ => FocusScanSoon(), TaskScheduler.FromCurrentSynchronizationContext()));
+            Observe(act(model).ContinueWith(t => { FocusScanSoon(); return t; }, TaskScheduler.FromCurrentSynchronizationContext()).Unwrap());
     }
 
     /// <summary>
