@@ -15,7 +15,7 @@ namespace TalroVia.Presentation.Views;
 /// <summary>A token list editor; tokens with per-row remove and reordering, and add beside an
 /// entry box, which Enter also adds from.</summary>
 [TemplatePart(EntryPart, typeof(AffixBox))]
-public sealed class TokenListEditor : TemplatedControl
+public sealed partial class TokenListEditor : TemplatedControl
 {
     /// <summary>Add box state.</summary>
     public static readonly StyledProperty<InputField> EntryProperty =
