@@ -47,9 +47,11 @@ public sealed partial class TransferDocumentView : UserControl
 
     void OnModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Only a null or empty property name, which means every property changed, triggers a
-        // recut. A change to ShowsBatchColumn or ShowsValue alone leaves the columns as they were.
-        if (string.IsNullOrEmpty(e.PropertyName)) Recut();
+        // A null or empty property name, which means every property changed, triggers a recut,
+        // as does a change to ShowsBatchColumn or ShowsValue.
+        if (string.IsNullOrEmpty(e.PropertyName)
+            || e.PropertyName == nameof(TransferDocumentViewModel.ShowsBatchColumn)
+            || e.PropertyName == nameof(TransferDocumentViewModel.ShowsValue)) Recut();
     }
 
     /// <summary>
