@@ -484,6 +484,11 @@ namespace TalroVia.Presentation.Views
         {
             if (EffectiveRule is { MaxLength: > 0 } rule)
                 SetCurrentValue(MaxLengthProperty, rule.MaxLength);
+            else
+            {
+                var baseLength = GetBaseValue(MaxLengthProperty);
+                SetCurrentValue(MaxLengthProperty, baseLength.HasValue ? baseLength.Value : 0);
+            }
         }
 
         private async void OnPastingFromClipboard(object? sender, RoutedEventArgs e)
