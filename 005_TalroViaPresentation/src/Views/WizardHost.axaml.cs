@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using System.Collections.Generic;
 using System.Windows.Input;
@@ -151,4 +152,18 @@ public sealed class WizardHost : ContentControl
     /// </summary>
     private void OnBack(object? sender, RoutedEventArgs e) => RaiseEvent(new RoutedEventArgs(BackRequestedEvent, this));
     private void OnNext(object? sender, RoutedEventArgs e) => RaiseEvent(new RoutedEventArgs(NextRequestedEvent, this));
+
+    private Button? _back;
+    private Button? _next;
+
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        base.OnApplyTemplate(e);
+        if (_back != null) _back.Click -= OnBack;
+        if (_next != null) _next.Click -= OnNext;
+        _back = e.NameScope.Find<Button>(BackPart);
+        _next = e.NameScope.Find<Button>(NextPart);
+        if (_back != null) _back.Click += OnBack;
+        if (_next != null) _next.Click += OnNext;
+    }
 }
