@@ -40,6 +40,7 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
     private UdpClient? socket;
     private Task? listening;
     private Task? beaconing;
+    private CancellationTokenSource? running;
     private Guid selfUid;
 
     // The branch this computer announces; a nudge from another branch is ignored.
@@ -123,7 +124,8 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
 
         // One linked token lets either DisposeAsync, through stopping, or the caller's token stop
         // both loops. The linked source is never disposed, so it lives until the process ends.
-        var token = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token, cancellationToken).Token;
+        running = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token, cancellationToken);
+        var token = running.Token;
         listening = scheduler.Run(_ => ListenAsync(token), token);
         beaconing = scheduler.Run(_ => BeaconAsync(self, token), token);
         log.Write(LogLevel.Info, LogArea, "discovery_started", LogField.Number("port", BoundPort));
@@ -146,7 +148,8 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
             return Task.FromResult(failure);
         }
 
-        var token = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token, cancellationToken).Token;
+        running = CancellationTokenSource.CreateLinkedTokenSource(stopping.Token, cancellationToken);
+        var token = running.Token;
         listening = scheduler.Run(_ => ListenAsync(token), token);
         log.Write(LogLevel.Info, LogArea, "discovery_listening", LogField.Number("port", BoundPort));
         return Task.FromResult(DiscoveryStartVerdict.Started);
@@ -198,9 +201,13 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
 
     private DiscoveryStartVerdict? Bind()
     {
+        running?.Cancel();
+        socket?.Dispose();
+        socket = null;
+        UdpClient? client = null;
         try
         {
-            var client = new UdpClient(AddressFamily.InterNetwork);
+            client = new UdpClient(AddressFamily.InterNetwork);
             // ReuseAddress lets several processes on one computer bind the same discovery port and
             // all hear the broadcasts.
             client.Client.SetSocketOption(
@@ -214,6 +221,7 @@ public sealed class UdpPeerDiscovery : IPeerDiscovery, IAsyncDisposable, IManual
         }
         catch (SocketException failure)
         {
+            client?.Dispose();
             log.Write(
                 LogLevel.Warning,
                 LogArea,
