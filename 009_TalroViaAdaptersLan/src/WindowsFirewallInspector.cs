@@ -138,6 +138,10 @@ public sealed class WindowsFirewallInspector : IFirewallInspector
                 {
                     rules.Add(ReadRule(rule));
                 }
+                catch (TargetInvocationException ex) when (ex.InnerException is COMException)
+                {
+                    // Late-bound reads wrap the COM error; the rule is skipped the same way.
+                }
                 catch (COMException)
                 {
                     // A torn rule (e.g. RemoteAddresses not applicable to the protocol) skips
