@@ -82,7 +82,7 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
         // Both 201 and 200 count as success, so a repeated post with the same idempotency key that
         // the server answers with 200 still reads as created.
         return Answer<OnboardingBusinessResponse, BusinessCreated>(
-            "create_business", reply, success: [201, 200], sentTicket: request.Ticket is not null,
+            "create_business", reply, success: [201, 200], sentTicket: !string.IsNullOrEmpty(request.Ticket),
             map: AccessCloudMapping.FromWire);
     }
 
@@ -95,7 +95,7 @@ public sealed class AccessCloudHttpClient : IAccessCloudClient, IEditionNoticeCl
         var reply = await SendSignedAsync("onboarding/devices", body, request.IdempotencyKey, request.Ticket, cancellationToken)
             .ConfigureAwait(false);
         return Answer<OnboardingDeviceResponse, DeviceAdded>(
-            "add_device", reply, success: [201, 200], sentTicket: request.Ticket is not null,
+            "add_device", reply, success: [201, 200], sentTicket: !string.IsNullOrEmpty(request.Ticket),
             map: AccessCloudMapping.FromWire);
     }
 
