@@ -21,7 +21,11 @@ public static class DeviceEventFacts
     public static string Snapshot(Serial unit)
     {
         ArgumentNullException.ThrowIfNull(unit);
-        return Write(writer => WriteSnapshot(writer, unit));
+        using var buffer = new MemoryStream();
+        using var writer = new Utf8JsonWriter(buffer);
+        WriteSnapshot(writer, unit);
+        writer.Flush();
+        return Encoding.UTF8.GetString(buffer.ToArray());
     }
 
     public static string Change(Serial before, Serial after)
