@@ -96,14 +96,18 @@ public sealed record StockMovementRequest(
         return (from, to);
     }
 
+    // An entry that corrects another takes its direction from the entry it reverses, whatever
+    // reason the void carries, so only a fresh movement is checked.
+    private readonly bool _directionMatchesReason = CorrectsUid is not null || RequireDirectionMatchesReason(Reason, Direction);
+
     // The reason's direction is part of its meaning and survives into every report that
     // groups by reason. A request that asks for two genuinely different things at once is
     // refused here rather than carried on the ledger for years as exactly that (INV-LDG-006).
-    private void RequireDirectionMatchesReason()
+    private static bool RequireDirectionMatchesReason(MovementReason Reason, MovementDirection Direction)
     {
         // Correction and VoidReversal take their direction from the entry they reverse, so no
         // fixed direction can be checked for them here.
-        if (MovementReasons.RequiresCorrectedEntry(Reason)) return;
+        if (MovementReasons.RequiresCorrectedEntry(Reason)) return true;
 
         MovementDirection reasonDirection = MovementReasons.DirectionOf(Reason);
         // A reason whose direction is Either accepts both In and Out. Any other reason must match
@@ -120,6 +124,7 @@ public sealed record StockMovementRequest(
                 "VoidReversal and the entry it corrects (INV-LDG-004).",
                 nameof(Direction));
         }
+        return true;
     }
 
     /// <summary>
