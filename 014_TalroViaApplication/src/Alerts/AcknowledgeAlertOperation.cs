@@ -94,7 +94,7 @@ public sealed class AcknowledgeAlertOperation : GuardedOperation<AcknowledgeAler
                 AuditEntityType.Alert,
                 request.SubjectUid,
                 AuditValue.Absent,
-                AuditValue.FromText(request.Count == 0
+                AuditValue.FromText(request.Count <= 0
                     ? string.Create(
                         CultureInfo.InvariantCulture,
                         $"{request.AlertId} for {request.Occurrence:yyyy-MM-dd}, shown again")
