@@ -94,8 +94,9 @@ public sealed class ChangePackLevelOperation : PackLevelOperation<ChangePackLeve
             Cost = request.SetCost ? request.Cost : before.Cost,
             IsSold = request.IsSold ?? before.IsSold,
             IsBought = request.IsBought ?? before.IsBought,
-            IsDefaultSell = request.IsDefaultSell ?? before.IsDefaultSell,
-            IsDefaultBuy = request.IsDefaultBuy ?? before.IsDefaultBuy,
+            // A default left unspecified is carried forward only while the pack keeps that role.
+            IsDefaultSell = request.IsDefaultSell ?? (before.IsDefaultSell && (request.IsSold ?? before.IsSold)),
+            IsDefaultBuy = request.IsDefaultBuy ?? (before.IsDefaultBuy && (request.IsBought ?? before.IsBought)),
             Ordinal = request.Ordinal ?? before.Ordinal,
         };
 
