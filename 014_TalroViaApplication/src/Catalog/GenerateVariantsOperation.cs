@@ -224,6 +224,7 @@ public sealed class GenerateVariantsOperation(
         var assigned = request.BarcodesByKey ?? new Dictionary<string, string>();
         var assignedNow = new HashSet<string>(StringComparer.Ordinal);
         var barcodesIssued = 0;
+        var created = 0;
         foreach (var line in toCreate)
         {
             var uid = ids.NewId();
@@ -280,16 +281,35 @@ public sealed class GenerateVariantsOperation(
                 continue;
             }
 
-            // In row-by-row mode the variants written before a limit failure stay, yet the outcome
-            // reports zero created.
+            // In row-by-row mode the variants written before a limit failure stay, and the outcome
+            // reports how many were created.
             try
             {
                 products.Add(generated);
             }
             catch (ProductLimitReachedException)
             {
+                if (created > 0)
+                {
+                    await AuditAsync(
+                        actor,
+                        AuditAction.ProductCreated,
+                        AuditEntityType.Product,
+                        request.ParentUid,
+                        AuditValue.Absent,
+                        AuditValue.FromText(string.Create(
+                            System.Globalization.CultureInfo.InvariantCulture,
+                            $"variants generated: {created}; pack levels copied to each: {packLevelSource.Count}")),
+                        cancellationToken).ConfigureAwait(false);
+                }
+
                 return new VariantOutcome(
-                    CatalogEditVerdict.ProductLimitReached, 0, skipped, [], 0, false);
+                    CatalogEditVerdict.ProductLimitReached,
+                    created,
+                    skipped,
+                    [],
+                    barcode is null ? barcodesIssued : barcodesIssued - 1,
+                    false);
             }
 
             writeCoordinates(uid, line.Coordinates);
@@ -305,6 +325,8 @@ public sealed class GenerateVariantsOperation(
                 // the assignment.
                 products.Update(generated);
             }
+
+            created++;
         }
 
         // An empty batch skips the writers and the split audit but still writes the generation
