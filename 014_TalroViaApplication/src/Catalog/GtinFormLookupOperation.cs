@@ -92,15 +92,19 @@ public sealed class GtinFormLookupOperation : GuardedOperation<string, GtinFormL
         }
 
         var hits = new List<ProductHit>();
-        // Deduplicates by product only, so two packs of the same product collapse to the first
-        // row's pack in the Several list.
-        var seen = new HashSet<Guid>();
+        // Deduplicates by product and pack, so each distinct pack of a product keeps its own
+        // entry in the Several list and carries that pack to the pick.
+        var seen = new HashSet<(Guid, Guid?)>();
         foreach (var (assignment, result) in resolved) {
-            if (!seen.Add(assignment.ProductUid)) {
+            if (!seen.Add((assignment.ProductUid, assignment.PackUid))) {
                 continue;   // the label's GTIN-13 and GTIN-14 are one product's; EAN-8 likewise
             }
             // Rows in resolved all have Found set, so Product is taken as present here.
             var hit = result.Product!.Value with { GtinFormsAmbiguous = true };   // one value read two ways already resolved: flag it
+            if (result.Pack is { } level) {
+                // A pack's row carries the pack and its price, so picking it adds that pack.
+                hit = hit with { Pack = new PackRow(level.Uid, level.UnitCode, level.Factor, hit.UnitCode), RetailPrice = level.SellPrice ?? hit.RetailPrice };
+            }
             hits.Add(hit);
         }
 
