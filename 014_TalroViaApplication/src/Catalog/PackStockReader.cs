@@ -112,13 +112,17 @@ public sealed class PackStockReader
             if (productUnit is null || stocked.SerialTracked || stocked.Type is ProductType.Service)
                 continue;
 
-            levels[productUid] = new(
-                productUnit,
-                levelRows
-                    .Where(level => !level.IsArchived)
-                    .OrderByDescending(level => level.Factor)
-                    .ThenBy(level => level.Uid)
-                    .ToArray());
+            var activeLevels = levelRows
+                .Where(level => !level.IsArchived)
+                .OrderByDescending(level => level.Factor)
+                .ThenBy(level => level.Uid)
+                .ToArray();
+
+            // A product whose pack levels are all archived has no live packs and is left out.
+            if (activeLevels.Length == 0)
+                continue;
+
+            levels[productUid] = new(productUnit, activeLevels);
         }
 
         // The unit list is read only when at least one product is kept.
