@@ -102,9 +102,9 @@ internal static class CatalogueBuilder
             // Splitting on single spaces with empty entries removed means a term of runs of
             // spaces, or one word padded with spaces, still counts as a single word.
             var words = joined.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length == 1)
+            if (words.Length <= 1)
             {
-                var only = AddWordAndParts(words[0], ordinal, weight);
+                var only = AddWordAndParts(words.Length == 0 ? joined : words[0], ordinal, weight);
                 if (primary) singleFirst.Add(Pair(ordinal, only));
                 return;
             }
