@@ -29,7 +29,7 @@ internal sealed class TopMatches
 
         // Once full, the root is the worst held, so an arrival not better than it can never enter
         // the page.
-        if (MatchRanking.IsBetter(candidate, heap[0]))
+        if (count > 0 && MatchRanking.IsBetter(candidate, heap[0]))
         {
             heap[0] = candidate;
             SiftDown(0);
