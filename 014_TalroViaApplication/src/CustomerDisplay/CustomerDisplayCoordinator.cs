@@ -96,11 +96,11 @@ public sealed class CustomerDisplayCoordinator : ICustomerDisplayFrameSource, ID
             }
 
             // The completed receipt replaces the cart fields on the same frame.
-            if (_completed is not null && _lastCart is not null)
+            if (_completed is not null)
             {
-                // The receipt draws over the last projected cart, not the live cart, which may
-                // already be empty.
-                return Derive(_lastCart, CustomerDisplayFrameKind.Completed, _completed, _completedTradeIns);
+                // The receipt draws over the last projected cart when one is held, not the live
+                // cart, which may already be empty.
+                return Derive(_lastCart ?? CartFrame(), CustomerDisplayFrameKind.Completed, _completed, _completedTradeIns);
             }
 
             // While a tender or completed screen holds over a cart that has just emptied, the
