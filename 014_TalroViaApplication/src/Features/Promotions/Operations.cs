@@ -115,7 +115,7 @@ public sealed class SavePromotionOperation(
                 PromotionRules.Describe(promotion, string.Create(
                     CultureInfo.InvariantCulture,
                     $"{result.AfterProducts};+{result.Added}/-{result.Removed}")),
-                cancellationToken)
+                CancellationToken.None)
             .ConfigureAwait(false);
 
         // Publish only what has been committed: a listener that wakes here re-reads a store that has
