@@ -171,7 +171,7 @@ public sealed class ParentVariantsReader : IParentVariantSource
         return new ReadOnlyCollection<string>(words);
     }
 
-    /// <summary>One variant's coordinate <see cref="ProductAttributeValue.DisplayOrder"/>s in the reverse of its attribute order, used as its sort key.
+    /// <summary>One variant's coordinate <see cref="ProductAttributeValue.DisplayOrder"/>s in its attribute order, used as its sort key.
     /// THROWS: nothing; a missing value sorts as <c>int.MaxValue</c>.</summary>
     /// <param name="variantUid">The variant.</param>
     /// <param name="coordinates">Every coordinate by variant.</param>
@@ -183,6 +183,6 @@ public sealed class ParentVariantsReader : IParentVariantSource
         IReadOnlyDictionary<Guid, IReadOnlyList<VariantCoordinate>> coordinates,
         Dictionary<Guid, ProductAttribute> attributes,
         Dictionary<Guid, ProductAttributeValue> values) =>
-        [.. InAttributeOrder(variantUid, coordinates, attributes).Reverse()
+        [.. InAttributeOrder(variantUid, coordinates, attributes)
             .Select(coordinate => values.TryGetValue(coordinate.ValueUid, out ProductAttributeValue? value) ? value.DisplayOrder : int.MaxValue)];
 }
