@@ -185,6 +185,9 @@ public sealed class SaveAccountOperation(
                 {
                     CustomName = name2.Length > 0 ? name2 : linked.CustomName,
                     AccountCode = code, IsEnabled = desired,
+                    // Only a kind change re-derives the reference fields; a shipped method keeps its own.
+                    ReferenceFields = kind == stored!.Kind ? linked.ReferenceFields : AccountMethodBuilder.New(
+                        account, linked.CustomName, desired, linked.Uid, linked.DisplayOrder, request.OpensDrawer).ReferenceFields,
                     Behaviour = request.OpensDrawer is { } drawer
                         ? linked.Behaviour with { OpensDrawer = drawer } : linked.Behaviour,
                 };
