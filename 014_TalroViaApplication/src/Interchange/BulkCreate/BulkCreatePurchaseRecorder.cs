@@ -115,9 +115,9 @@ public sealed class BulkCreatePurchaseRecorder
         // Only the main computer records purchases; a client is refused.
         if (branchRole is not null && await branchRole(cancellationToken).ConfigureAwait(false) == BranchRole.Client)
             return Refused(BulkCreatePurchaseVerdict.NotMainComputer, terms.RunKey) with { Lines = lines };
-        // The expected total comes from the raw drawn lines, including any that RecordAsync later
-        // skips as unbillable, so the paid-amount check runs against that larger sum.
-        var refusal = Precheck(actor, terms, TotalOf(lines, currency));
+        // The expected total comes from the billable drawn lines only, leaving out any that RecordAsync
+        // skips as unbillable, so the paid-amount check runs against the sum actually billed.
+        var refusal = Precheck(actor, terms, TotalOf(lines.Where(line => LineOf(line, out _) is null), currency));
         return refusal is not null ? refusal with { Lines = lines } : await RecordAsync(actor, terms, lines, cancellationToken).ConfigureAwait(false);
     }
 
