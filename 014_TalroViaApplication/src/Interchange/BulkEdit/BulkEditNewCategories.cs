@@ -348,12 +348,16 @@ public static class BulkEditNewCategories
             string leaf = ImportText.Fold(segments[^1]);
             string pathKey = string.Join('>', segments.Select(ImportText.Fold));
             // A repeat of a seen leaf shares the first entry's refusal when the path matches, and
-            // is taken when not; its product still counts toward that entry.
+            // is taken when not; a matching row's product counts toward that entry.
             if (byLeaf.TryGetValue(leaf, out Entry? seen))
             {
                 bool samePath = seen.PathKey == pathKey;
                 rows.Add((change, samePath ? seen : null, samePath ? seen.Refusal : BulkEditRefusalReason.NewCategoryNameTaken));
-                seen.Direct.Add(change.ProductUid);
+                if (samePath)
+                {
+                    seen.Direct.Add(change.ProductUid);
+                }
+
                 continue;
             }
 
