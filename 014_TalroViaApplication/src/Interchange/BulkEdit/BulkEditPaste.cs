@@ -603,6 +603,9 @@ public static class BulkEditPaste
             trimmed = trimmed[1..].TrimStart();
         }
 
+        // A currency word written after the sign, as in "-Rs. 500", is stripped as well.
+        trimmed = StripCurrency(trimmed, currency);
+
         // Spaces are removed, so "1 200" reads as 1200 and "- 5" has already had its sign taken.
         trimmed = trimmed.Replace(" ", string.Empty, StringComparison.Ordinal);
         if (trimmed.Length == 0 || !HasValidGrouping(trimmed, out string plain))
