@@ -98,6 +98,7 @@ public sealed class ImportDataOperation : GuardedOperation<ImportRequest, Interc
         // Pass one: every row, validated, before anything is stored.
         List<RowResult> results = new List<RowResult>(rows.Count - 1);
         List<(int Line, IReadOnlyList<string> Row)> valid = new();
+        HashSet<string> seenMatches = new HashSet<string>(StringComparer.Ordinal);
         for (int lineIndex = 1; lineIndex < rows.Count; lineIndex++)
         {
             IReadOnlyList<string> cells = rows[lineIndex];
@@ -127,9 +128,10 @@ public sealed class ImportDataOperation : GuardedOperation<ImportRequest, Interc
                 continue;
             }
 
-            // An empty match value is never looked up, so such a row counts as valid and is
-            // created rather than treated as a duplicate.
-            if (match.Length > 0 && sink.Exists(dataClass, match))
+            // An empty match value is never looked up or compared, so such a row counts as valid and is
+            // created rather than treated as a duplicate. A match value repeated within the file
+            // counts as a duplicate after its first row.
+            if (match.Length > 0 && (sink.Exists(dataClass, match) || !seenMatches.Add(match)))
             {
                 results.Add(new RowResult(lineIndex + 1, RowVerdict.Duplicate, string.Empty, match));
                 continue;
