@@ -126,6 +126,13 @@ public sealed class AddAllFromLibraryOperation(
             }
             else
             {
+                // A single item already in the shop has nothing left to add, like an empty family.
+                if (request.Selected is null && library.IsInShop(item))
+                {
+                    skipped++;
+                    continue;
+                }
+
                 // The same cap rule as for families, with a single item counting as one.
                 if (request.Selected is null && (past > 0 || items.Count + 1 > MaximumItems))
                 {
