@@ -173,8 +173,14 @@ public static class CatalogueRouter
         internal bool IsFamily { get; set; }
 
         /// <summary>
-        /// Parents are looked up only one step up, so a grandchild's head is its direct parent.
+        /// Parents are followed up to the top of the family, so a grandchild's head is the family head.
         /// </summary>
-        internal Unit Head(Dictionary<Unit, Unit> familyOf) => familyOf.TryGetValue(this, out var parent) ? parent : this;
+        internal Unit Head(Dictionary<Unit, Unit> familyOf)
+        {
+            var head = this;
+            var seen = new HashSet<Unit> { this };
+            while (familyOf.TryGetValue(head, out var parent) && seen.Add(parent)) head = parent;
+            return head;
+        }
     }
 }
