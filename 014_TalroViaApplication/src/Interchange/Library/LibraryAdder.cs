@@ -793,7 +793,7 @@ public sealed class LibraryAdder
                 : each.ItemUid);
         }
 
-        return made.Count + result.Restored;
+        return made.Count;
     }
 
     /// <summary>A run that wrote nothing.</summary>
