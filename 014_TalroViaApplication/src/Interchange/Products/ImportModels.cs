@@ -350,9 +350,9 @@ public sealed class ImportSnapshot
     public bool HoldsBarcode(string barcode)
     {
         ArgumentNullException.ThrowIfNull(barcode);
-        // The exact set is probed with the untrimmed value and case-insensitively; only the
-        // canonical fallback trims.
-        if (Barcodes.Contains(barcode))
+        // The exact set is probed with the trimmed value and case-insensitively, matching how
+        // it was built.
+        if (Barcodes.Contains(barcode.Trim()))
         {
             return true;
         }
