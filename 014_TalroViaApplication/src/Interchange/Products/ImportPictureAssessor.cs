@@ -17,11 +17,11 @@ public sealed class ImportPictureAssessor
     private readonly IPictureFileProbe probe;
     private readonly string? folder;
     /// <summary>
-    /// Paths are compared without regard to case, so "A.jpg" and "a.jpg" in the same folder share
-    /// one probe result.
+    /// Paths are compared exactly, case included, so "A.jpg" and "a.jpg" in the same folder are
+    /// each probed on their own.
     /// </summary>
     private readonly Dictionary<string, (ImportPictureProblem Problem, long Bytes)> judged =
-        new(StringComparer.OrdinalIgnoreCase);
+        new(StringComparer.Ordinal);
 
     /// <summary>Builds an assessor over the folder the spreadsheet's pictures are relative to.</summary>
     public ImportPictureAssessor(IPictureFileProbe probe, string? folder)
