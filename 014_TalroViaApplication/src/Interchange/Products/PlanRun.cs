@@ -2123,6 +2123,8 @@ internal sealed class PlanRun(
                 // The row stops being a variant, so it is planned as a plain product, and no
                 // parent line or axes go with it.
                 builder.IsVariant = false;
+                builder.VariantParent = null;
+                builder.VariantParentUid = null;
                 // its name said variant, so the product it would have carried it to is gone.
                 if (builder.Typed.Name.Length is 0)
                 {
