@@ -183,6 +183,7 @@ internal sealed class TaxonomyRegistry
         }
 
         var attributeKey = ImportText.Fold(resolution.Attribute);
+        var attributeName = resolution.Attribute;
 
         // The attribute is counted only when it is itself new; a new value under an existing
         // attribute plans just the value.
@@ -195,6 +196,7 @@ internal sealed class TaxonomyRegistry
                 attributes.Add(planned);
             }
             planned.Use(line);
+            attributeName = planned.Name;
         }
 
         // The value key pairs the folded attribute and value with a control character between
@@ -203,7 +205,7 @@ internal sealed class TaxonomyRegistry
         var valueKey = attributeKey + "\x01" + ImportText.Fold(resolution.Value);
         if (!valuesByKey.TryGetValue(valueKey, out var planned2))
         {
-            planned2 = new PlannedValue(resolution.Attribute, resolution.Value);
+            planned2 = new PlannedValue(attributeName, resolution.Value);
             valuesByKey[valueKey] = planned2;
             values.Add(planned2);
         }
