@@ -77,7 +77,7 @@ public static class BatchOverrideAudit
         return new BatchOverrideFacts(
             kind,
             product,
-            fields.GetValueOrDefault("name", string.Empty),
+            Name(json, kind, fields),
             suggested,
             Day(fields, "suggested_expires_on"),
             Day(fields, "expired_on"));
@@ -98,6 +98,20 @@ public static class BatchOverrideAudit
         }
 
         return fields;
+    }
+
+    private static string Name(string text, BatchOverrideKind kind, Dictionary<string, string> fields)
+    {
+        const string marker = ";name=";
+        var start = text.IndexOf(marker, StringComparison.Ordinal);
+        var next = kind == BatchOverrideKind.Fefo ? ";chosen_expires_on=" : ";expired_on=";
+        var end = text.LastIndexOf(next, StringComparison.Ordinal);
+        if (start < 0 || end < start + marker.Length)
+        {
+            return fields.GetValueOrDefault("name", string.Empty);
+        }
+
+        return text[(start + marker.Length)..end];
     }
 
     /// <summary>
