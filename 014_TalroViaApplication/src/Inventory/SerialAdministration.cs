@@ -53,10 +53,10 @@ public sealed class SerialAdministration
         // operation of the register.
         FindForSale = new FindSerialForSaleOperation(serials, audit, branchUid, registerUid, saleLookup);
         ListForSale = new ListSerialsForSaleOperation(serials, audit, branchUid, registerUid);
-        // History's constructor throws ArgumentNullException on a null lookup, so building this
-        // class with a null saleLookup fails here, even though FindForSale accepts the lookup as
-        // absent.
-        History = new SerialHistoryOperation(serials, saleLookup!, audit, branchUid, registerUid);
+        // History's constructor throws ArgumentNullException on a null lookup, so it is built on
+        // first use; with a null saleLookup only that use fails, as FindForSale accepts the lookup
+        // as absent.
+        history = new Lazy<SerialHistoryOperation>(() => new SerialHistoryOperation(serials, saleLookup!, audit, branchUid, registerUid));
     }
 
     public RegisterSerialOperation Register { get; }
@@ -77,7 +77,9 @@ public sealed class SerialAdministration
 
     public ListSerialsForSaleOperation ListForSale { get; }
 
-    public SerialHistoryOperation History { get; }
+    private readonly Lazy<SerialHistoryOperation> history;
+
+    public SerialHistoryOperation History => history.Value;
 
 }
 
