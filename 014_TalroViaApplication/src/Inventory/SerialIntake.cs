@@ -49,9 +49,9 @@ public readonly record struct SerialIntakeLine(
             // The second code is always canonicalised as an IMEI, so the duplicate check compares
             // canonical forms: "123, 123" pasted after a primary of 123 adds nothing.
             var secondCode = DeviceCodes.Canonical(DeviceCodeKind.Imei, second);
-            // Only the primary is checked for repeats; two equal entries in the pasted list that
-            // differ from the primary are both added.
-            if (!string.Equals(secondCode, codes[0].Code, StringComparison.Ordinal))
+            // Every code already kept is checked for repeats, so two equal entries in the pasted
+            // list are added once.
+            if (!codes.Any(c => string.Equals(secondCode, c.Code, StringComparison.Ordinal)))
             {
                 codes.Add(new DeviceCode(secondCode, DeviceCodeKind.Imei));
             }
