@@ -114,7 +114,13 @@ public sealed class IdentityClashWatch : IIdentityClashWatch
             }
 
             // A place beyond the per-identity limit is dropped, but the identity's name, number
-            // and involvement have already been updated above.
+            // and involvement have already been updated above. Places that have gone stale are
+            // removed first so they do not hold the limit.
+            foreach (var stale in tracked.Places.Where(pair => heard - pair.Value.Last > this.freshness).Select(pair => pair.Key).ToList())
+            {
+                tracked.Places.Remove(stale);
+            }
+
             if (tracked.Places.Count >= this.maximumSightings)
             {
                 return;
