@@ -93,9 +93,9 @@ internal sealed class CashMovementRecorder(
             {
                 return new CashMovementOutcome(CashMovementVerdict.UnknownMovement, Guid.Empty, before, before);
             }
-            // The search covers the original's session, not the current one, so a reversal from a
-            // later session is still caught.
-            var already = movements.ForSession(original.SessionUid)
+            // The search covers every session, so a reversal recorded in any later session is still
+            // caught.
+            var already = movements.Matching(CashMovementFilter.Everything(0))
                 .Any(each => each.ReversesUid == reversed);
             if (already)
             {
