@@ -20,8 +20,8 @@ public sealed class CodePaymentMethodNaming : IPaymentMethodNaming
     public string NameOf(PaymentMethod method)
     {
         ArgumentNullException.ThrowIfNull(method);
-        // A whitespace-only custom name is still shown as is; only a null or empty one falls back
+        // A null, empty or whitespace-only custom name falls back
         // to the code.
-        return string.IsNullOrEmpty(method.CustomName) ? method.Code : method.CustomName;
+        return string.IsNullOrWhiteSpace(method.CustomName) ? method.Code : method.CustomName;
     }
 }
