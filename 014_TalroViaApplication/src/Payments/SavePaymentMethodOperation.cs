@@ -167,7 +167,7 @@ public sealed class SavePaymentMethodOperation
             // Naming an account the estate no longer has, or a class default
             // that is missing or inactive — a selectable method cannot be
             // saved without an account.
-            return (method, method.IsSelectable);
+            return (method.IsSelectable ? method : method with { AccountUid = null }, method.IsSelectable);
         }
 
         // A hidden method may keep an archived named account, since it cannot be tendered into it.
