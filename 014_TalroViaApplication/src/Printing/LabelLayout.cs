@@ -316,8 +316,8 @@ internal sealed class QrMainRecipeRow : CodeRecipeRow
             Place = (x, y, allocated, w) =>
             {
                 // The row is resized to the room actually allotted. If that room is too small, the
-                // earlier big square is reused and may overrun the cell.
-                var side = Side(context, matrix, w, allocated) ?? big.Value;
+                // smallest readable square is used instead.
+                var side = Side(context, matrix, w, allocated) ?? (3, quietSide);
                 // Centring by integer halving can leave the extra micrometre on the right or
                 // bottom edge.
                 int left = x + (w - side.Side) / 2;
