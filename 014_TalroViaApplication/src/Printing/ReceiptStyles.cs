@@ -18,10 +18,10 @@ public static class ReceiptStyles
     };
 
     /// <summary>Which style <paramref name="token"/> names, or <see cref="ReceiptStyle.Standard"/> for one this build does not know.</summary>
-    public static ReceiptStyle Parse(string? token) => StringComparer.Ordinal.Equals(token, "minimal") ? ReceiptStyle.Minimal
-        : StringComparer.Ordinal.Equals(token, "compact") ? ReceiptStyle.Compact
-        : StringComparer.Ordinal.Equals(token, "boxed") ? ReceiptStyle.Boxed
-        : StringComparer.Ordinal.Equals(token, "tax-column") ? ReceiptStyle.TaxColumn
+    public static ReceiptStyle Parse(string? token) => StringComparer.OrdinalIgnoreCase.Equals(token, "minimal") ? ReceiptStyle.Minimal
+        : StringComparer.OrdinalIgnoreCase.Equals(token, "compact") ? ReceiptStyle.Compact
+        : StringComparer.OrdinalIgnoreCase.Equals(token, "boxed") ? ReceiptStyle.Boxed
+        : StringComparer.OrdinalIgnoreCase.Equals(token, "tax-column") ? ReceiptStyle.TaxColumn
         : ReceiptStyle.Standard;
 
     /// <summary>Checks <paramref name="section"/> against what <paramref name="style"/> gives up, for whoever saves a receipt design.</summary>
