@@ -405,7 +405,7 @@ public sealed class ApplyProductSupplierChangesOperation : GuardedOperation<Appl
         // writes nothing.
         bool narrowing = agreedAfter.TryGetValue(end.SupplierUid, out AgreedCost? current)
             ? current is not null
-            : agreedBefore.ContainsKey(existing.Uid);
+            : agreedBefore.TryGetValue(existing.Uid, out AgreedCost? loaded) && loaded is not null;
         if (!narrowing)
         {
             return null;
