@@ -42,15 +42,6 @@ public sealed class ReceiveGoodsOperation : GuardedOperation<ReceiveGoods, Goods
     {
         ArgumentNullException.ThrowIfNull(actor);
         ArgumentNullException.ThrowIfNull(request);
-        // A receipt that carries devices is refused here, ahead of the transaction, rather than
-        // tearing a half-split line mid-post.
-        if (request.Lines is { Count: > 0 } splitLines && request.HasDevices)
-        {
-            var splitting = splitLines.Select((_, index) => index).First(index => request.DevicesOf(index) is not null);
-            return GoodsReceiptOutcome.Refused(
-                GoodsReceiptVerdict.DevicesNotPermitted, splitLines[0].UnitCost.Currency, splitting);
-        }
-
         if (request.Lines is { Count: > 0 } lines && request.HasDevices
             && !actor.Permissions.Has(Permissions.InventorySerialManage))
         {
