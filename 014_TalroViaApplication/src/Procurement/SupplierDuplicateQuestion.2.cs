@@ -169,7 +169,7 @@ public sealed class FindSupplierDuplicatesOperation
             // the same overseas number, or an old imported line that would not
             // parse when the shop first met it. Small numbers are deliberately not
             // compared this way, for the reason on MinimumDigitsToCompare.
-            if (!asked.IsMatchable
+            if ((!asked.IsMatchable || !held.IsMatchable)
                 && askedDigits.Length >= MinimumDigitsToCompare
                 && DigitsOf(held.Typed) == askedDigits)
             {
