@@ -123,7 +123,7 @@ public sealed class ViewCashReportOperation : FinancialReportOperation<CashRepor
         // store.
         return new CashReport(
             FinancialReportVerdict.Reported,
-            Permissions.ReportViewFinancial,
+            Permissions.FinanceView,
             request.Range,
             days,
             totalIn,
