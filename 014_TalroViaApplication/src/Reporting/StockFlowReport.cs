@@ -42,7 +42,7 @@ public readonly record struct StockFlowReport(
     /// True only when every shelf was counted and agrees to the unit. A shelf nobody counted is
     /// never mistaken for agreement.
     /// </summary>
-    public bool Ties => Groups.All(static group => group.Ties);
+    public bool Ties => !IsTruncated && Groups.All(static group => group.Ties);
 
     /// <summary>
     /// Every shelf that does not tie, taken from <see cref="Groups"/>, so the number of rows here
