@@ -26,7 +26,8 @@ public sealed class SupplierFigures
     {
         // Writing a key again replaces its earlier amount rather than adding to it. The set is
         // changed in place and no copy is made, so every holder of this instance sees the new
-        // figure.
+        // figure; only the shared None stays empty and yields a fresh set instead.
+        if (ReferenceEquals(this, None)) return new SupplierFigures().With(key, amount);
         amounts[key] = amount;
         return this;
     }
@@ -35,6 +36,7 @@ public sealed class SupplierFigures
     public SupplierFigures With(SupplierFigure key, long count)
     {
         // Like the money overload, a repeated key overwrites the earlier count in place.
+        if (ReferenceEquals(this, None)) return new SupplierFigures().With(key, count);
         counts[key] = count;
         return this;
     }
