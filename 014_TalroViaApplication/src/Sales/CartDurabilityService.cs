@@ -19,6 +19,10 @@ public sealed class CartDurabilityService : IDisposable
   /// continuations both touch.
   /// </summary>
   private readonly Lock gate = new();
+  /// <summary>
+  /// Lets one save reach the store at a time, so saves land in the order they were started.
+  /// </summary>
+  private readonly SemaphoreSlim saves = new(1, 1);
 
   private ISalesCart? attached;
   private Func<CartStateProjection>? capture;
@@ -83,9 +87,9 @@ public sealed class CartDurabilityService : IDisposable
                       // rewrite what is about to be written again.
     }
 
-    // This write runs alongside any background write already in flight, and an exception here
+    // This write waits for any background write already in flight, and an exception here
     // reaches the caller instead of onFailure.
-    await writer.SaveAsync(projection, cancellationToken).ConfigureAwait(false);
+    await SaveInOrderAsync(projection, cancellationToken).ConfigureAwait(false);
     lock (gate)
     {
       CompletedWrites++;
@@ -186,7 +190,7 @@ public sealed class CartDurabilityService : IDisposable
       }
     }
 
-    writer.SaveAsync(projection, CancellationToken.None)
+    SaveInOrderAsync(projection, CancellationToken.None)
       .ContinueWith(
         static (completed, state) =>
         {
@@ -218,6 +222,19 @@ public sealed class CartDurabilityService : IDisposable
         CancellationToken.None,
         TaskContinuationOptions.ExecuteSynchronously,
         TaskScheduler.Default);
+  }
+
+  private async Task SaveInOrderAsync(CartStateProjection projection, CancellationToken cancellationToken)
+  {
+    await saves.WaitAsync(cancellationToken).ConfigureAwait(false);
+    try
+    {
+      await writer.SaveAsync(projection, cancellationToken).ConfigureAwait(false);
+    }
+    finally
+    {
+      saves.Release();
+    }
   }
 
   private void Fail(Exception exception)
