@@ -57,7 +57,7 @@ public sealed class HoldOrderOperation : GuardedOperation<
 
         // Trimming first means a name of only spaces counts as empty, and the stored and audited
         // name never carries padding.
-        var name = request.Hold.Name.Trim();
+        var name = request.Hold.Name?.Trim() ?? string.Empty;
         // The requirement is read on every call rather than fixed at construction, so a change in
         // branch config takes effect on the next hold.
         if (nameRequired() && name.Length == 0)
