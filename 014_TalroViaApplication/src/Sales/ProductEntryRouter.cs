@@ -1747,7 +1747,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
                 return new FindProductAnswer(typed, ProductEntrySearch.Refused(settled.Permission), [], []);
             }
 
-            IReadOnlyList<DeviceTailMatch> units = devices?.Invoke() ?? [];
+            IReadOnlyList<DeviceTailMatch> units = RunDeviceLookup(devices);
             return new FindProductAnswer(
                 typed,
                 ProductEntrySearch.Found(settled.Result),
