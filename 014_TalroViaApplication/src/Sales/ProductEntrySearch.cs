@@ -33,7 +33,7 @@ public sealed record ProductEntrySearch(IReadOnlyList<ProductHit> Hits, bool Tru
     public static ProductEntrySearch Found(ProductSearchResult result)
         => new(result.Hits, result.Truncated, Refusal: null, HadText: true)
         {
-            Families = result.Families,
+            Families = result.Families ?? [],
             TotalMatches = result.TotalMatches,
         };
 
@@ -41,7 +41,7 @@ public sealed record ProductEntrySearch(IReadOnlyList<ProductHit> Hits, bool Tru
     /// The names that share the top hit, ranked the way the product search ranks them. What the sale
     /// picker shows as the sizes under the heading.
     /// </summary>
-    public IReadOnlyList<FamilySummary> Families { get; init; }
+    public IReadOnlyList<FamilySummary> Families { get; init; } = [];
 
     /// <summary>How many products in the whole catalogue matched, independent of how many fit in this answer.</summary>
     /// <remarks>
