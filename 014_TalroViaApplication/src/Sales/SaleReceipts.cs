@@ -143,7 +143,7 @@ public static class SaleReceipts
                 TaxRateScaled: TaxRateOf(line),
                 PromotionName: PromotionNameOf(line),
                 PromotionDiscount: line.Calculated.PromotionDiscount,
-                Facts: null,
+                Facts: UnitFactsOf(line.Input),
                 UnitMrp: unitMrp,
                 MrpSaving: MrpSavings.LineSaving(
                     unitMrp,
