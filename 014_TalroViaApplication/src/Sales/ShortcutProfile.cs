@@ -288,7 +288,7 @@ public static class ShortcutProfile
     /// page's own New button, consumed but done by nobody here. Help lists it like any other ready
     /// command, so the badge path serves it - without a key, since Practice means performing.
     /// </summary>
-    public static bool IsPerformedByNothing(SalesCommand command) => command == SalesCommand.NewSale;
+    public static bool IsPerformedByNothing(SalesCommand command) => command == SalesCommand.PageNew;
 
     /// <summary>
     /// Ctrl+Enter is also shipped for FindProductAddAndKeep and PageSaveAndAdd; the unpaid-bill
