@@ -59,7 +59,7 @@ public static class CommissionTerms
     /// default — a rate (bp) or a flat amount (e4), governed by the shop's deduct posture and
     /// by the setting being ON. The default rate deducts (<c>DEFAULT-DEDUCT</c>).
     /// </summary>
-    /// <returns>The credit, or nil when the setting is OFF, the id is empty, or the id names no user.</returns>
+    /// <returns>The credit, or nil when the setting is OFF, the id is empty, or the id names no user marked as a salesperson.</returns>
     public static SalespersonCredit? Resolve(Guid salespersonUid, bool switchOn, long shopDefaultBp,
         Func<Guid, User?> find)
     {
@@ -83,7 +83,7 @@ public static class CommissionTerms
         }
 
         var person = find(salespersonUid);
-        if (person is null)
+        if (person is null || !person.IsSalesperson)
         {
             return null;
         }
