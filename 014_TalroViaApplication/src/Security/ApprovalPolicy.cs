@@ -23,7 +23,7 @@ public static class ApprovalPolicies
         // The business toggle can only turn self-approval on. With it off the shipped row comes
         // back unchanged, so a row that already allows self-approval stays that way.
         var shipped = For(operation);
-        return !selfApprovalAllowedByBusiness ? shipped : shipped with { SelfApprovalAllowed = true };
+        return !selfApprovalAllowedByBusiness || operation != ApprovableOperation.PriceOverride ? shipped : shipped with { SelfApprovalAllowed = true };
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ public static class ApprovalPolicies
         ApprovableOperation.ReturnWithoutReceipt
             => new ApprovalPolicy(ApprovalMode.AlwaysRequire, SelfApprovalAllowed: false),
         ApprovableOperation.TradeIn
-            => new ApprovalPolicy(ApprovalMode.AlwaysRequire, SelfApprovalAllowed: true),
+            => new ApprovalPolicy(ApprovalMode.AlwaysRequire, SelfApprovalAllowed: false),
         ApprovableOperation.ReturnAfterWindow
             => new ApprovalPolicy(ApprovalMode.AlwaysRequire, SelfApprovalAllowed: false),
         ApprovableOperation.SellBelowMinimum
