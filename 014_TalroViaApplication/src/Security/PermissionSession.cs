@@ -52,9 +52,10 @@ public sealed class PermissionSession : IPermissionSet, IPermissionLimits, IActo
     public EffectivePermissionSet SignIn(Guid signedInUserUid)
     {
         userUid = signedInUserUid;
+        current = EffectivePermissionSet.None;
         stale = false;
         // A resolver exception here propagates and leaves userUid set, stale cleared and current
-        // unchanged.
+        // as None.
         current = resolve(signedInUserUid);
         return current;
     }
@@ -97,8 +98,8 @@ public sealed class PermissionSession : IPermissionSet, IPermissionLimits, IActo
             stale = false;
             try
             {
-                // On failure the previous set stays in current and is still returned below; only
-                // the stale flag records that it may be out of date.
+                // On failure the previous set stays in current but is not returned; the action gets
+                // None, and the stale flag records that current may be out of date.
                 current = resolve(uid);
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -106,6 +107,7 @@ public sealed class PermissionSession : IPermissionSet, IPermissionLimits, IActo
                 // A failed read must not mark the session current, so the next action retries
                 // rather than trusting a set the last attempt could not produce.
                 stale = true;
+                return EffectivePermissionSet.None;
             }
         }
 
