@@ -66,7 +66,7 @@ public static class RoleChangeDescription
             claimed.UnionWith(keptKeys);
 
             // The first doer key found in either string, and failing that the approver, is the key
-            // whose limit the item shows.
+            // whose limit a turned-off or limit-changed item shows.
             var doerBox = line.Pair is { } twoSided
                 ? twoSided.DoerKeys.Select(key => key.Name).Concat([twoSided.ApproverKey.Name])
                     .FirstOrDefault(name => before.ContainsKey(name) || after.ContainsKey(name))
@@ -122,7 +122,10 @@ public static class RoleChangeDescription
                 RoleChangeKind.TurnedOn,
                 line,
                 PermissionLimit.NotHeld,
-                LimitIn(after, doerBox),
+                LimitIn(after, line.Pair is { } gainedSide
+                    ? gainedSide.DoerKeys.Select(key => key.Name).Concat([gainedSide.ApproverKey.Name])
+                        .FirstOrDefault(name => after.ContainsKey(name))
+                    : null),
                 0));
         }
 
