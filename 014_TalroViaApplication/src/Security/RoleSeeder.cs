@@ -292,6 +292,7 @@ public sealed class RoleSeeder
             // A role with nothing rescaled gets no update and no audit row.
             if (rescaled.Count == 0) continue;
 
+            cancellationToken.ThrowIfCancellationRequested();
             roles.Update(stored with { Permissions = after });
 
             // The after dictionary holds every stored key, so indexing it by stored keys cannot
@@ -312,7 +313,7 @@ public sealed class RoleSeeder
                 AfterValue = AuditValue.FromText(Role.Render(afterChanged)),
                 BranchUid = branchUid,
                 OnlineState = AuditOnlineState.Offline,
-            }, cancellationToken).ConfigureAwait(false);
+            }, CancellationToken.None).ConfigureAwait(false);
 
             changed.AddRange(rescaled);
         }
