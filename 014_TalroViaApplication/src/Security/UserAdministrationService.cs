@@ -367,7 +367,7 @@ public sealed class UserAdministrationService
         }
 
         // An administrator's password is judged under the administrator floor.
-        var policy = request.IsAdministrator
+        var policy = isFirstUser || request.IsAdministrator
             ? AdministratorFloorPolicy(policies.Read())
             : policies.Read();
         // For a non-administrator, the stored policy is used, which may be below eight.
