@@ -104,9 +104,9 @@ public sealed class MoneyDefaultsRescaler
         foreach (var setting in ScaledAmounts)
         {
             var shipped = setting.Default;
-            // A row never stored counts as holding the raw default, so a fresh shop's defaults are
+            // A row never stored counts as holding the scaled default, so a fresh shop's defaults are
             // treated as untouched.
-            var stored = settings.StoredAt(Business(setting.Id))?.AsNumber() ?? setting.Default;
+            var stored = settings.StoredAt(Business(setting.Id))?.AsNumber() ?? leaving.Apply(shipped);
 
             // For example, a default of 200 scaled by the leaving currency gives the stored figure
             // an untouched shop holds; any other stored number was chosen by the shop and is left
