@@ -68,6 +68,7 @@ public sealed class ViewSalariesAndWagesOperation(
 				line.DocumentNumber, line.StaffName, line.From, line.To, line.At, line.ByName,
 				line.Amount, line.PayslipUid));
 		}
+		int wageCount = rows.Count;
 		// Skipping this read leaves only wage rows, matching the null Other total passed on below.
 		if (mayReadExpenses)
 		{
@@ -121,7 +122,7 @@ public sealed class ViewSalariesAndWagesOperation(
 			request.Range, ordered, totals.FromPayslips,
 			mayReadExpenses ? totals.HandTyped : null,
 			totals.Payslips, notYet, advances,
-			Truncated: rows.Count(row => row.Kind is not WageRowKind.HandTyped) >= RowLimit);
+			Truncated: wageCount >= RowLimit || rows.Count - wageCount >= RowLimit);
 		return new PayView<SalariesAndWages>(PayReadVerdict.Read, value);
 	}
 }
