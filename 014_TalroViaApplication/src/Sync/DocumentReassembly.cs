@@ -133,7 +133,7 @@ public sealed class DocumentReassembly
         int offset = 0;
         foreach (var slice in slices)
         {
-            if (slice is null)
+            if (slice is null || slice.Length > total - offset)
             {
                 return false;
             }
