@@ -135,7 +135,7 @@ public static class DocumentWire
             int from = first ? fromPart : 1;
             first = false;
 
-            if (parts == 1)
+            if (parts == 1 && from == 1)
             {
                 // Never starve a whole document off a page: when one cannot fit
                 // in what is left of an otherwise non-empty page, it waits for
