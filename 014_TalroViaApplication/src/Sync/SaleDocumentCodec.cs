@@ -486,7 +486,7 @@ public static partial class SaleDocumentCodec
 
                 // A negative length is refused before it is added to the position, so a length
                 // with the top bit set cannot move the read backwards.
-                if (length < 0 || at + length > source.Length)
+                if (length < 0 || length > source.Length - at)
                 {
                     return false;
                 }
