@@ -297,7 +297,7 @@ public static class SharedDatasetWire
                 || !TryReadInt32(source, ref at, out var payloadLength)) return false;
             // A negative length would slice backward, and a length past the end would throw. Both
             // are refused as a malformed page instead.
-            if (payloadLength < 0 || at + payloadLength > source.Length) return false;
+            if (payloadLength < 0 || payloadLength > source.Length - at) return false;
             // The payload is copied out of source, so the row does not depend on the caller's
             // buffer once decoding returns.
             rows.Add(new SharedRow((SharedEntityKind)kind, key, contentHash,
@@ -355,7 +355,7 @@ public static class SharedDatasetWire
                 // A zero length is refused because a definition can never be empty. The bounds
                 // check comes before Slice so that a length running past the end returns false
                 // instead of throwing.
-                if (definitionLength <= 0 || at + definitionLength > source.Length) return false;
+                if (definitionLength <= 0 || definitionLength > source.Length - at) return false;
                 // Any scope this revision does not define refuses the key. Storing it would write a row
                 // no scope of this computer can overlay, and then answer that it had synchronised.
                 if (scopeType is < 1 or > 4) return false;
@@ -806,7 +806,7 @@ public static class SharedRowCodec
         private void Require(int bytes)
         {
             // Example: in a 10-byte payload at position 8, asking for 4 fails, because 8 + 4 > 10.
-            if (_at + bytes > _payload.Length)
+            if (bytes > _payload.Length - _at)
                 throw new InvalidOperationException(FormattableString.Invariant(
                     $"A shared row payload ended after {_payload.Length} bytes with {bytes} more expected. A truncated payload is never decoded as far as it goes."));
         }
