@@ -48,9 +48,12 @@ public sealed record PackLevel(
     public long Factor
     {
         get => _factor;
-        // A with-expression goes through this init and skips the range check, so a copy can carry
-        // a factor the constructor would refuse.
-        init => _factor = value;
+        // A with-expression goes through this init, so it applies the same range check as the
+        // constructor.
+        init => _factor = IsValidFactor(value)
+            ? value
+            : throw new ArgumentOutOfRangeException(nameof(Factor), value,
+                FormattableString.Invariant($"A pack level holds a whole number from {MinimumFactor} to {MaximumFactor:N0} of its product's unit (BR3); {value} is outside that."));
     }
 
     /// <summary>Whether a value is a legal level factor (2..1,000,000).</summary>
