@@ -212,7 +212,7 @@ public sealed record Product
     /// What the stated warranty actually covers, verbatim — e.g.
     /// <c>["1 year manufacturing", "1 year accidental", "1 year loss"]</c>.
     /// </summary>
-    public IReadOnlyList<WarrantyCover> WarrantyCovers { get; init; }
+    public IReadOnlyList<WarrantyCover> WarrantyCovers { get; init; } = [];
 
     /// <summary>
     /// The free text printed after the warranty period, e.g.
