@@ -144,8 +144,8 @@ public static class EscPosRenderer
     /// </summary>
     private static byte[] Cut(CutBehaviour cut) => cut switch
     {
-        CutBehaviour.Full => [GroupSeparator, 0x56, 1],
-        CutBehaviour.Partial => [GroupSeparator, 0x56, 0],
+        CutBehaviour.Full => [GroupSeparator, 0x56, 0],
+        CutBehaviour.Partial => [GroupSeparator, 0x56, 1],
         _ => [],
     };
 
