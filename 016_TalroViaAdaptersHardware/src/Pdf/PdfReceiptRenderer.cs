@@ -85,7 +85,7 @@ public static class PdfReceiptRenderer
         double contentHeight = 2 * Margin
             + laid.Sum(item => item.Image is { } bitmap
                 ? leading + ImageHeight(bitmap)
-                : item.Modules is not null ? leading + barcodeHeight : leading * Math.Max(1, item.Scale));
+                : item.Modules is not null ? leading + barcodeHeight : leading * Math.Clamp(item.Scale, 1, 3));
 
         // PDF's origin is the bottom-left corner, so the cursor starts at the top, one margin and
         // one advance down, and moves downward.
