@@ -454,6 +454,11 @@ internal static class PurchaseSheetLayout
                 y += 14;
                 foreach (string line in lines)
                 {
+                    if (y + 12 > ContentBottom)
+                    {
+                        ContinuationPage();
+                    }
+
                     Text(Margin, y + 9, line, 9, false, Ink);
                     y += 12;
                 }
