@@ -337,14 +337,15 @@ public static class StatementLayout
 
             // The closing footer is kept together: opened on a new page
             // rather than started too close to the foot.
-            if (y + 30 > ContentBottom)
+            var footer = InvoiceLayout.Wrap(document.Footer, 8.5, InvoiceFont.Regular, ContentWidth);
+            if (y + 17 + footer.Count * 13 > ContentBottom)
             {
                 ContinuationPage();
             }
 
             y += 6;
             Box(Margin, y, ContentWidth, 0.6, InvoiceColour.Rule);
-            foreach (var line in InvoiceLayout.Wrap(document.Footer, 8.5, InvoiceFont.Regular, ContentWidth))
+            foreach (var line in footer)
             {
                 y += 13;
                 Text(Margin, y + 8, line, 8.5, InvoiceFont.Regular, InvoiceColour.Muted);
