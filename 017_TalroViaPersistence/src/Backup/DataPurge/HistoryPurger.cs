@@ -135,8 +135,8 @@ public static class HistoryPurger
                     // for the message, and a null falls back to the placeholder text.
                     string? offender = SqliteCall.ScalarText(
                         connection.Handle,
-                        $"SELECT k FROM (SELECT k FROM purge_before_{index} EXCEPT SELECT k FROM purge_after_{index} " +
-                        $"UNION SELECT k FROM purge_after_{index} EXCEPT SELECT k FROM purge_before_{index}) LIMIT 1;");
+                        $"SELECT k FROM (SELECT * FROM (SELECT k FROM purge_before_{index} EXCEPT SELECT k FROM purge_after_{index}) " +
+                        $"UNION SELECT * FROM (SELECT k FROM purge_after_{index} EXCEPT SELECT k FROM purge_before_{index})) LIMIT 1;");
                     throw new PurgeFailedException(
                         $"The purge would have changed '{checks[index].Name}' on {changed} row(s), for example {offender ?? "(a value, not a key)"}. Nothing was deleted.",
                         null);
