@@ -47,10 +47,9 @@ public static class DatastoreSnapshot
             // A bare file name has no folder part, and the current directory is used as it stands.
             if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
 
-            // Leftovers from an earlier attempt are cleared so the move at the end does not meet
-            // an existing file.
+            // Leftovers from an earlier attempt are cleared so the copy starts from an empty file;
+            // an earlier backup stays in place until the move at the end replaces it.
             Delete(partialPath);
-            Delete(artifactPath);
 
             // The source connection is closed before the move, so the copy is finished and
             // released when it gets its final name.
@@ -59,7 +58,7 @@ public static class DatastoreSnapshot
 
             // Written under a temporary name until complete, so nothing that trusts the name meets a copy
             // that is still being written.
-            File.Move(partialPath, artifactPath);
+            File.Move(partialPath, artifactPath, overwrite: true);
             return new SnapshotResult(artifactPath, new FileInfo(artifactPath).Length, string.Empty);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or SqliteOperationException
