@@ -229,6 +229,7 @@ public sealed class DatastoreWriter : IDisposable
         {
             // Blocking wait for the fallback read, which queues behind every earlier write;
             // calling this from the writer thread would hang.
+            ThrowIfOnWriterThread();
             return this.Submit(
                 connection => ReadOnly(connection, read),
                 CancellationToken.None)
@@ -247,6 +248,7 @@ public sealed class DatastoreWriter : IDisposable
         var reads = Volatile.Read(ref attachedReads);
         if (reads is null)
         {
+            ThrowIfOnWriterThread();
             return this.Submit(
                 connection => ReadOnly(connection, read),
                 CancellationToken.None)
