@@ -118,10 +118,7 @@ public sealed class StoreHealth
     {
         // Only Busy is cleared here, since one success does not disprove corruption, a read-only
         // store or a full disk.
-        if (this.Fault is StoreFault.Busy)
-        {
-            this.Clear();
-        }
+        Interlocked.CompareExchange(ref this.fault, (int)StoreFault.None, (int)StoreFault.Busy);
     }
 
     /// <summary>Clears every fault.</summary>
