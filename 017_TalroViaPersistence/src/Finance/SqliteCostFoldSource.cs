@@ -82,7 +82,9 @@ public static class SqliteCostFoldSource
                          JOIN unit AS b ON b.code = u.base_code
                          WHERE u.code = p.unit_code LIMIT 1), 0),
                p.cost_price_e4,
-               coalesce((SELECT u.factor_to_base FROM unit AS u WHERE u.code = p.unit_code LIMIT 1), 1)
+               coalesce((SELECT u.factor_to_base FROM unit AS u
+                         JOIN unit AS b ON b.code = u.base_code
+                         WHERE u.code = p.unit_code LIMIT 1), 1)
         FROM product AS p;
         """;
 
