@@ -22,6 +22,7 @@ public sealed class SqliteLibraryDeletion : ILibraryDeletion
     private const int KeptOutcomes = 64;
 
     private readonly ConcurrentDictionary<Guid, DeleteLibraryItemsOutcome> deletedByKey = new();
+    private readonly ConcurrentDictionary<Guid, Task<DeleteLibraryItemsOutcome>> runningByKey = new();
     private readonly DatastoreWriter writer;
     private readonly SqliteLibraryStore library;
     private readonly InTransactionAudit audit;
@@ -49,13 +50,27 @@ public sealed class SqliteLibraryDeletion : ILibraryDeletion
         {
             return kept with { Replayed = true };
         }
+        var mine = new TaskCompletionSource<DeleteLibraryItemsOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var running = runningByKey.GetOrAdd(request.ClientKey, mine.Task);
+        if (running != mine.Task)
+        {
+            // The same key is still being deleted; the first outcome is reported once it lands.
+            var first = await running.WaitAsync(cancellationToken).ConfigureAwait(false);
+            return first with { Replayed = true };
+        }
+        if (deletedByKey.TryGetValue(request.ClientKey, out var landed))
+        {
+            mine.TrySetResult(landed);
+            runningByKey.TryRemove(new KeyValuePair<Guid, Task<DeleteLibraryItemsOutcome>>(request.ClientKey, mine.Task));
+            return landed with { Replayed = true };
+        }
 
         var timestamps = stamp.Take();
         // Duplicate uids are dropped here so the asked count in the audit reflects distinct items.
         var asked = request.ItemUids.Distinct().ToArray();
         var description = request.Description ?? string.Empty;
 
-        var outcome = await writer.Submit(connection =>
+        var submitted = writer.Submit(connection =>
         {
             // IMMEDIATE takes the write lock up front, so the staging, deletes and recounts all
             // see one state and no other writer slips in between them.
@@ -71,7 +86,18 @@ public sealed class SqliteLibraryDeletion : ILibraryDeletion
                 TryRollback(connection);
                 throw;
             }
-        }, cancellationToken).ConfigureAwait(false);
+        }, cancellationToken);
+        DeleteLibraryItemsOutcome outcome;
+        try
+        {
+            outcome = await submitted.ConfigureAwait(false);
+        }
+        catch (Exception failure)
+        {
+            runningByKey.TryRemove(new KeyValuePair<Guid, Task<DeleteLibraryItemsOutcome>>(request.ClientKey, mine.Task));
+            mine.TrySetException(failure);
+            throw;
+        }
 
         // Only a completed transaction is cached and only then is the store told its contents
         // changed; a thrown failure leaves no outcome, so a retry runs afresh.
@@ -87,6 +113,8 @@ public sealed class SqliteLibraryDeletion : ILibraryDeletion
             }
             deletedByKey[request.ClientKey] = outcome;
         }
+        mine.TrySetResult(outcome);
+        runningByKey.TryRemove(new KeyValuePair<Guid, Task<DeleteLibraryItemsOutcome>>(request.ClientKey, mine.Task));
         return outcome;
     }
 
@@ -136,6 +164,10 @@ public sealed class SqliteLibraryDeletion : ILibraryDeletion
             + "  WHERE p.parent_uid IS NULL AND p.uid IN (SELECT uid FROM library_delete)\n"
             + "    AND EXISTS (SELECT 1 FROM library_item c\n"
             + "                WHERE c.parent_uid = p.uid AND c.uid NOT IN (SELECT uid FROM library_delete)));");
+        // Options whose match is no longer staged stay with it.
+        SqliteCall.Execute(handle,
+            "DELETE FROM library_delete WHERE uid IN (SELECT c.uid FROM library_item c "
+            + "WHERE c.parent_uid IS NOT NULL AND c.parent_uid NOT IN (SELECT uid FROM library_delete));");
 
         var deleting = SqliteCall.ScalarInteger(handle, "SELECT COUNT(*) FROM library_delete;") ?? 0L;
         if (deleting == 0)
