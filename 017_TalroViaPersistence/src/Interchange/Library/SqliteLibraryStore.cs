@@ -368,7 +368,7 @@ public sealed class SqliteLibraryStore(DatastoreWriter writer) : ILibraryStore, 
         return stocked;
     }
 
-    /// <summary>A shop-wide change counter for the never-stocked probe: the live product count, the catalogue's largest rowid, and every transaction table's largest rowid (its row count where the table has no rowid). Any write moves it; a read answer equal to it is the last probe's answer.</summary>
+    /// <summary>A shop-wide change counter for the never-stocked probe: the live product count, the catalogue's largest rowid, and every transaction table's largest rowid (its row count where the table has no rowid) with a sum over its product references. Any write moves it; a read answer equal to it is the last probe's answer.</summary>
     private static string FingerprintOf(Engine.DatastoreConnection connection)
     {
         // Reading sqlite_schema on each call means a table's rowid form is taken from the live
@@ -378,21 +378,23 @@ public sealed class SqliteLibraryStore(DatastoreWriter writer) : ILibraryStore, 
                    "SELECT name FROM sqlite_schema WHERE type = 'table' AND sql LIKE '%WITHOUT ROWID%';"))
             while (SqliteCall.Step(tables, connection.Handle)) withoutRowid.Add(Text(tables, 0));
         // On insert, MAX(rowid) grows, which moves the fingerprint more reliably than a count.
-        // WITHOUT ROWID tables have no rowid, so their row count stands in. A result looks like
-        // "120,340,0,…": two product gauges, then one gauge per entry in ChipTables.
+        // WITHOUT ROWID tables have no rowid, so their row count stands in. The sum over each
+        // table's product references moves when a line is deleted or its product changes. A result
+        // looks like "120,340,0,0,…": two product gauges, then two gauges per entry in ChipTables.
         var gauges = "SELECT (SELECT COUNT(*) FROM product WHERE state = 1), (SELECT COALESCE(MAX(rowid), 0) FROM product), "
-            + string.Join(", ", ChipTables.Select(table => withoutRowid.Contains(table)
+            + string.Join(", ", ChipTables.Select(table => (withoutRowid.Contains(table)
                 ? "(SELECT COUNT(*) FROM " + table + ")"
-                : "(SELECT COALESCE(MAX(rowid), 0) FROM " + table + ")"))
+                : "(SELECT COALESCE(MAX(rowid), 0) FROM " + table + ")")
+                + ", (SELECT COALESCE(SUM(" + UidSum + "), 0) FROM " + table + ")"))
             + ";";
         using var statement = SqliteCall.PrepareForRead(connection.Handle, gauges);
         // When no row comes back, the empty string becomes the fingerprint that is compared and
         // cached.
         if (!SqliteCall.Step(statement, connection.Handle)) return string.Empty;
         var counts = new List<string>();
-        // The column count is ChipTables.Length + 2: the two product gauges come first, then one
+        // The column count is ChipTables.Length * 2 + 2: the two product gauges come first, then two
         // per table in ChipTables order.
-        for (var column = 0; column < ChipTables.Length + 2; column++)
+        for (var column = 0; column < ChipTables.Length * 2 + 2; column++)
             counts.Add(raw.sqlite3_column_int64(statement, column).ToString(CultureInfo.InvariantCulture));
         return string.Join(',', counts);
     }
@@ -501,6 +503,11 @@ public sealed class SqliteLibraryStore(DatastoreWriter writer) : ILibraryStore, 
     /// promotion tables. Its order sets the fingerprint's column order.
     /// </summary>
     internal static readonly string[] ChipTables = [.. UseTables.Where(table => table is not ("group_price" or "promotion_product"))];
+
+    /// <summary>SQL for the value of a row's product_uid's last eight hex digits, summed per table in the fingerprint.</summary>
+    private static readonly string UidSum = string.Join(" + ", Enumerable.Range(0, 8).Select(shift =>
+        "((instr('0123456789ABCDEF', substr(hex(product_uid), " + (32 - shift).ToString(CultureInfo.InvariantCulture)
+        + ", 1)) - 1) << " + (4 * shift).ToString(CultureInfo.InvariantCulture) + ")"));
 
     /// <summary>Audit actions that record a product changing after creation.</summary>
     private static readonly int[] EditActions =
