@@ -883,7 +883,7 @@ public sealed class SqliteStockCountStore : IStockCountStore
     public IReadOnlyList<CountingLine> SheetForCounting(Guid countUid, string? section = null) =>
         writer.Read(connection => CatalogRead.Many(
             connection,
-            "SELECT product_uid, product_name, unit_name, counted_qty_e6\n" +
+            "SELECT product_uid, product_name, unit_name, counted_qty_e6, unit_precision\n" +
             "FROM stock_count_line\n" +
             "WHERE count_uid = ?1 AND (?2 IS NULL OR section = ?2)\n" +
             "ORDER BY product_name COLLATE NOCASE, uid;",
@@ -907,7 +907,9 @@ public sealed class SqliteStockCountStore : IStockCountStore
                     ? (Quantity?)null
                     : Quantity.FromScaledUnits(
                         raw.sqlite3_column_int64(statement, 3),
-                        Unit.CreateBase(raw.sqlite3_column_text(statement, 2).utf8_to_string(), 0)))));
+                        Unit.CreateBase(
+                            raw.sqlite3_column_text(statement, 2).utf8_to_string(),
+                            raw.sqlite3_column_int(statement, 4))))));
 
     private IReadOnlyList<StockCountLine> LinesOf(DatastoreConnection connection, Guid countUid) => CatalogRead.Many(
             connection,
