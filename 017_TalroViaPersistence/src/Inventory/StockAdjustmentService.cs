@@ -1178,6 +1178,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
         }
 
         var numbers = new List<string>();
+        var skipped = new Dictionary<Guid, OpenOperation>();
         try
         {
             await reads.Submit(connection =>
@@ -1189,11 +1190,15 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
                 {
                     foreach (var source in sources)
                     {
-                        // Sources already published are skipped. This makes a rerun harmless, but
-                        // their journal operations stay open and are not abandoned on success.
+                        // Sources already published are skipped. This makes a rerun harmless, and
+                        // their journal operations are abandoned once the batch commits.
                         if (!Published(connection, source))
                         {
                             numbers.Add(WriteEarlierSplitDocument(connection, numbering, source, operations[source]));
+                        }
+                        else
+                        {
+                            skipped[source] = operations[source];
                         }
                     }
 
@@ -1215,6 +1220,8 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
             AbandonAll(operations);
             throw;
         }
+
+        AbandonAll(skipped);
 
         // The count covers only documents written in this call, not the sources skipped as already
         // published.
