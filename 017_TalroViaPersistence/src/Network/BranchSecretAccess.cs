@@ -301,8 +301,19 @@ public static class BranchSecretAccess
                 continue;
             }
 
-            // The is_current flag is stored as granted, with no check here, so a grant can add a
-            // second current row next to one already held.
+            // A granted current key supersedes any other row held as current, so only one
+            // current row remains.
+            if (key.IsCurrent)
+            {
+                SecurityRowStamp.Execute(
+                    connection,
+                    "UPDATE receipt_qr_key SET is_current = 0 WHERE is_current = 1 AND generation <> ?1;",
+                    statement =>
+                    {
+                        raw.sqlite3_bind_int(statement, 1, key.Generation);
+                    });
+            }
+
             Insert(connection, key, stamp);
             added++;
         }
