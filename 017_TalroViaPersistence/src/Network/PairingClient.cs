@@ -137,6 +137,7 @@ public sealed class PairingClient
                 BranchAuthorityStore authorities = new(connection);
 
                 BranchAuthorityRecord current = authorities.ReadCurrent(grant.BranchUid);
+                Guid authorityUid = current?.Uid ?? Guid.Empty;
 
                 // A byte-for-byte match with the current authority skips the insert, so accepting
                 // the same grant twice adds no authority row.
@@ -146,8 +147,9 @@ public sealed class PairingClient
                     // Superseded, not duplicated. Only one authority is current per branch.
                     authorities.MarkSuperseded(grant.BranchUid);
 
+                    authorityUid = ids.NewId();
                     authorities.Insert(
-                        uid: ids.NewId(),
+                        uid: authorityUid,
                         branchUid: grant.BranchUid,
                         subject: authoritySubject,
                         certificate: grant.AuthorityCertificate,
@@ -185,7 +187,7 @@ public sealed class PairingClient
                 new DeviceCertificateStore(connection).Issue(
                     new DeviceCertificateRecord(
                         deviceUid: self.Uid,
-                        authorityUid: grant.BranchUid,
+                        authorityUid: authorityUid,
                         certificate: grant.DeviceCertificate,
                         serial: authoritySerial,
                         issuedAtUtc: clock.SystemUtc,
