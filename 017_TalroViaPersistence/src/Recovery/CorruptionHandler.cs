@@ -411,8 +411,20 @@ public static class CorruptionHandler
             return "x'" + Convert.ToHexString(SQLitePCL.raw.sqlite3_column_blob(statement, column)) + '\'';
         }
 
-        // TEXT and REAL both come back as text here, which keeps the export lossless for
-        // decimal values stored as TEXT while still being understandable for a REAL column.
+        if (type == SQLitePCL.raw.SQLITE_FLOAT)
+        {
+            var real = SQLitePCL.raw.sqlite3_column_double(statement, column);
+            if (double.IsInfinity(real))
+            {
+                return real > 0 ? "1e999" : "-1e999";
+            }
+
+            var digits = real.ToString("R", CultureInfo.InvariantCulture);
+            return digits.Contains('.') || digits.Contains('E') ? digits : digits + ".0";
+        }
+
+        // TEXT comes back as text here, which keeps the export lossless for decimal values
+        // stored as TEXT.
         var text = SQLitePCL.raw.sqlite3_column_text(statement, column).utf8_to_string()!;
         // Doubling single quotes is the only escape SQL string literals need, so O'Brien is
         // written as 'O''Brien'.
