@@ -66,6 +66,13 @@ public static class DatastorePreservation
         // The journal files move first and the database last. If the directory then refuses
         // the database, the database is still at its own path and the datastore is still
         // findable, rather than preserved but untracked.
+        if (File.Exists(CorruptName(datastorePath, stamp)))
+        {
+            // A taken database name is refused before any journal file leaves the datastore.
+            throw new IOException(FormattableString.Invariant(
+                $"'{CorruptName(datastorePath, stamp)}' already exists. Overwriting a preserved corrupt datastore to preserve another would destroy the evidence this path exists to keep."));
+        }
+
         foreach (var companion in Companions)
         {
             // Companions are the datastore path with the suffix appended, so "pos.db" pairs with
