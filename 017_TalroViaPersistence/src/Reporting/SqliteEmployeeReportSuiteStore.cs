@@ -649,11 +649,16 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
 
         int signedIn = 0, wrongPin = 0, lockedOut = 0, screenLocks = 0;
         int totalCount = 0;
+        int listable = 0;
         foreach (var row in audit.Tally(over))
         {
             // totalCount adds every tallied action, including sign-outs and credential changes that fall
             // into none of the four buckets. It is therefore at least the sum of the buckets.
             totalCount += row.Count;
+            if (EventOf(row.Action) is not null)
+            {
+                listable += row.Count;
+            }
             switch (row.Action)
             {
                 // An unlock signs in again and writes its own Login, so only the Login is counted.
@@ -665,7 +670,7 @@ public sealed partial class SqliteEmployeeReportSuiteStore : IEmployeeReportSuit
         }
 
         return new EmployeeReportSuite(EmployeeReportVerdict.Reported, request.Report,
-            request.Range, null, totalCount > rows.Count, clock.Effective, currency)
+            request.Range, null, listable > rows.Count, clock.Effective, currency)
         {
             SignInRows = rows,
             SignInTotals = new SignInCounts(signedIn, wrongPin, lockedOut, screenLocks, totalCount),
