@@ -938,7 +938,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
                             near += value.Value;
                         }
                     }
-                    else if (batch.ScaledReceivedCost is null)
+                    else if (includeValue && batch.ScaledReceivedCost is null)
                     {
                         withoutCost++;
                     }
