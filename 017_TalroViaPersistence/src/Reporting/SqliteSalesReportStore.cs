@@ -280,6 +280,7 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
         var costs = includeCost
             ? ReadProductCosts(connection, filter, ceiling: Ceiling)
             : new Dictionary<Guid, FoldedCost>();
+        var costed = costs.Keys.ToHashSet();
         var returned = ReadReturnedProducts(connection, filter);
         // The return movements' cost effects net into each product's folded cost.
         if (includeCost)
@@ -316,7 +317,9 @@ public sealed class SqliteSalesReportStore : ISalesReportStore
                 // units or factors; later rows add an empty FoldedCost.
                 if (multiForm.Add(productUid))
                 {
-                    productCost = costs.GetValueOrDefault(productUid);
+                    productCost = costed.Count > Ceiling && !costed.Contains(productUid)
+                        ? new FoldedCost(0, 1, 0)
+                        : costs.GetValueOrDefault(productUid);
                 }
             }
 
