@@ -50,7 +50,13 @@ public sealed class BranchAuthorityClaimVerifier : ICoordinatorClaimVerifier
 		try {
 			using X509Certificate2 cert = X509CertificateLoader.LoadCertificate(certificate);
 			ECDsa key = ECDsa.Create();
-			key.ImportSubjectPublicKeyInfo(cert.PublicKey.ExportSubjectPublicKeyInfo(), out _);
+			try {
+				key.ImportSubjectPublicKeyInfo(cert.PublicKey.ExportSubjectPublicKeyInfo(), out _);
+			}
+			catch {
+				key.Dispose();
+				throw;
+			}
 			return key;
 		}
 		catch (CryptographicException) {
