@@ -68,7 +68,7 @@ public sealed class LaunchSequence
     public async Task<LaunchResult> RunAsync(CancellationToken cancellationToken = default)
     {
         // Every phase output is cleared first so a second run on the same instance never reports a
-        // previous run's state; device and the device flags are not cleared here.
+        // previous run's state; device and DeviceRegistered are not cleared here.
         location = null;
         writer = null;
         applied = [];
@@ -82,6 +82,10 @@ public sealed class LaunchSequence
         highWaterMarks = null;
         FactoryReset = null;
         FactoryResetOrigin = null;
+        RestoreApplied = null;
+        RestoreOrigin = null;
+        PreMigrationBackup = null;
+        DeviceEpochAdvancedFrom = null;
         DeviceCarryResult = DeviceCarryOutcome.NoCarry;
 
         var verdicts = new List<LaunchVerdict>(LaunchPhases.Ordered.Count);
