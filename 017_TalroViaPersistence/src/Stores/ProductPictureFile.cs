@@ -325,6 +325,16 @@ public sealed class ProductPictureFile : IDisposable
             {
                 return work(connection);
             }
+            catch (SqliteOperationException failure) when (IsNotADatabase(failure))
+            {
+                // Damage found on a cached connection: the handle is closed and the file moved
+                // aside, so the next open builds it again.
+                ReportOpenFailure(failure, "ProductPictureFile.Read.Damaged");
+                connection.Dispose();
+                this.connection = null;
+                QuarantineDamagedFile();
+                return fallback;
+            }
             catch (SqliteOperationException)
             {
                 return fallback;
