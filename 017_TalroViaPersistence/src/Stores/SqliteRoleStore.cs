@@ -236,6 +236,8 @@ public sealed class SqliteRoleStore : IRoleStore
     {
         foreach (var (permission, limit) in role.Permissions)
         {
+            // A limit that is not held grants nothing, so no row is written for it.
+            if (!limit.IsHeld) continue;
             SecurityRowStamp.Execute(
                 connection,
                 "INSERT INTO role_permission (role_uid, permission, threshold_e4) VALUES (?1, ?2, ?3);",
@@ -244,7 +246,7 @@ public sealed class SqliteRoleStore : IRoleStore
                     SecurityRowStamp.BindUid(statement, 1, role.Uid);
                     raw.sqlite3_bind_text(statement, 2, permission.Name);
 
-                    // The bound magnitude is stored. An unbounded or absent limit stores NULL.
+                    // The bound magnitude is stored. An unbounded limit stores NULL.
                     if (limit.IsUnbounded || !limit.IsHeld) raw.sqlite3_bind_null(statement, 3);
                     else raw.sqlite3_bind_int64(statement, 3, limit.ScaledUnits);
                 });
