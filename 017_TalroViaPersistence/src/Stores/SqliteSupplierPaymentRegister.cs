@@ -87,10 +87,10 @@ public sealed class SqliteSupplierPaymentRegister : ISupplierPaymentRegister
         // Limit is clamped to 1..201, so a zero or negative limit still returns one row and an
         // oversized one is capped at 201.
         var bound = Math.Clamp(filter.Limit, 1, 201);
-        // The term is lowercased here and compared with lower() in SQL, so matching on document
-        // number or supplier name ignores case; a null term becomes empty and disables that
+        // The term is lowercased here in ASCII only, as lower() in SQL is, so matching on document
+        // number or supplier name ignores ASCII case; a null term becomes empty and disables that
         // filter.
-        var term = (filter.Term ?? string.Empty).Trim().ToLowerInvariant();
+        var term = AsciiLower((filter.Term ?? string.Empty).Trim());
         string sql =
             "SELECT " + PaymentColumns + "\n" +
             PaymentJoins + "\n" +
@@ -249,6 +249,11 @@ public sealed class SqliteSupplierPaymentRegister : ISupplierPaymentRegister
         // the lookup rather than a missing entry.
         rows.AddRange(heads.Select(head => head with { Bills = byPayment[head.PaymentUid].ToArray() }));
         return rows;
+    }
+
+    private static string AsciiLower(string value)
+    {
+        return new string(value.Select(c => c is >= 'A' and <= 'Z' ? (char)(c + 32) : c).ToArray());
     }
 
     private SupplierPaymentRow ReadHead(sqlite3_stmt statement)
