@@ -294,9 +294,8 @@ internal static class LotArrival
         {
             SQLitePCL.raw.sqlite3_bind_blob(statement, 1, alias);
             SQLitePCL.raw.sqlite3_bind_blob(statement, 2, lot);
-            // detectedAtUtc is divided by one million before storing. For example,
-            // 1_700_000_000_123_456 becomes 1_700_000_000.
-            SQLitePCL.raw.sqlite3_bind_int64(statement, 3, detectedAtUtc / 1_000_000L);
+            // detectedAtUtc is stored as given, in the same unit the incident log receives.
+            SQLitePCL.raw.sqlite3_bind_int64(statement, 3, detectedAtUtc);
             TalroVia.Persistence.Engine.SqliteCall.Step(statement, connection.Handle);
         }
         finally
