@@ -29,7 +29,7 @@ public sealed class SqlitePeerClaimStore : IPeerClaimStore
           claimed_latest_seq, outbox_depth, claimed_at_utc)
         VALUES (?1, ?2, ?3, ?4, ?5, ?6)
         ON CONFLICT (stream_device_ordinal, stream_install_epoch, source_device_ordinal) DO UPDATE SET
-          claimed_latest_seq = excluded.claimed_latest_seq,
+          claimed_latest_seq = max(excluded.claimed_latest_seq, peer_claim.claimed_latest_seq),
           outbox_depth = coalesce(excluded.outbox_depth, peer_claim.outbox_depth),
           claimed_at_utc = excluded.claimed_at_utc
         WHERE excluded.claimed_latest_seq > peer_claim.claimed_latest_seq
