@@ -127,9 +127,12 @@ public sealed class SqliteTaxGroupSharedHandler : ISharedEntityHandler
         for (var i = 0; i < members; i++)
         {
             var member = SharedTableRows.Decode(reader, Membership.Columns.Count);
-            // The member's group_uid is bound as it arrived and is not checked against the group's
-            // uid.
-            SharedTableRows.Execute(connection, "INSERT INTO tax_group_component (group_uid, ordinal, component_uid) VALUES (?1, ?2, ?3);", statement => SharedTableRows.Bind(statement, member, 1));
+            // The member's group_uid is rebound to the group's own uid, whatever the payload carried.
+            SharedTableRows.Execute(connection, "INSERT INTO tax_group_component (group_uid, ordinal, component_uid) VALUES (?1, ?2, ?3);", statement =>
+            {
+                SharedTableRows.Bind(statement, member, 1);
+                SecurityRowStamp.BindUid(statement, 1, uid);
+            });
         }
 
         return null;
