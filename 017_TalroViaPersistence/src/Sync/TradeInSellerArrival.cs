@@ -95,9 +95,9 @@ internal static class TradeInSellerArrival
                 && seller.Cnic.Length > 0
                 && CustomerIdentifiers.IsWellFormedNationalId(seller.Cnic))
             {
-                // The cnic = '' guard keeps the update from replacing a cnic that was set after
-                // the read above.
-                const string Sql = "UPDATE customer SET cnic = ?2 WHERE uid = ?1 AND cnic = '';";
+                // The empty-or-null cnic guard keeps the update from replacing a cnic that was set
+                // after the read above.
+                const string Sql = "UPDATE customer SET cnic = ?2 WHERE uid = ?1 AND IFNULL(cnic, '') = '';";
                 SecurityRowStamp.Execute(connection, Sql, statement =>
                 {
                     SecurityRowStamp.BindUid(statement, 1, seller.CustomerUid);
