@@ -724,4 +724,26 @@ public sealed class CustomersScreenTests
             close();
         }
     }
+
+    /// <summary>Customers, the page taken out of its window and put back in the same pass: a customer's history still opens on it.</summary>
+    [AvaloniaFact]
+    public async Task A_customers_history_opens_on_the_page_put_back_in_its_window()
+    {
+        var (page, host, close) = await CustomersPageAsync();
+        try
+        {
+            var customers = (CustomersViewModel)page.DataContext!;
+            var window = (Avalonia.Controls.Window)Avalonia.Controls.TopLevel.GetTopLevel(page)!;
+            var created = await host.CustomerAdmin.Create.InvokeAsync(host.Permissions.BeginActionAs(), new CustomerEdit { Name = "Hamid Raza", Phone = "03335551234" });
+            window.Content = null;
+            window.Content = page;
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            customers.OpenHistoryFor(created.Result.Uid);
+            Assert.Single(Shown<Views.CustomerHistoryView>(page));
+        }
+        finally
+        {
+            close();
+        }
+    }
 }
