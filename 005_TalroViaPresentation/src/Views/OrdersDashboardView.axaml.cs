@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TalroVia.Application.Sales;
 using TalroVia.Presentation.ViewModels;
 
@@ -91,8 +93,9 @@ public sealed partial class OrdersDashboardView : UserControl
     }
 
     /// <summary>
-    /// Detaching releases the model. The attached flag stays set, so a later attach will not load
-    /// again.
+    /// Detaching releases the model unless the view is re-attached in the same pass. The attached
+    /// flag stays set, so a later attach will not load again.
     /// </summary>
-    private void OnDetached(object? sender, VisualTreeAttachmentEventArgs e) => model.Dispose();
+    private void OnDetached(object? sender, VisualTreeAttachmentEventArgs e) =>
+        Dispatcher.UIThread.Post(() => { if (!this.IsAttachedToVisualTree()) model.Dispose(); });
 }
