@@ -48,9 +48,10 @@ public sealed partial class CustomerStatementsView : UserControl, IPageViewLifec
             e.Handled = true;
         };
 
-        // The model is disposed whenever the view leaves the visual tree, so re-attaching the same
-        // view instance would reuse a disposed model.
-        DetachedFromVisualTree += (_, _) => model.Dispose();
+        // The model is disposed once the view leaves the visual tree without a re-attach in the
+        // same pass.
+        DetachedFromVisualTree += (_, _) =>
+            Dispatcher.UIThread.Post(() => { if (!this.IsAttachedToVisualTree()) model.Dispose(); });
     }
 
     private static Control BuildBalanceCell()
