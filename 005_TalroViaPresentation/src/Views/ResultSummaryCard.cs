@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Input;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using FluentIcons.Common;
@@ -206,6 +207,13 @@ public sealed class ResultSummaryCard : TemplatedControl
         ResultTone.Danger => Symbol.ErrorCircle,
         _ => Symbol.Checkmark,
     };
+
+    protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
+    {
+        base.OnApplyTemplate(e);
+        if (e.NameScope.Find<Button>(PrimaryPart) is { } primary) primary.Click += OnPrimary;
+        if (e.NameScope.Find<Button>(SecondaryPart) is { } secondary) secondary.Click += OnSecondary;
+    }
 
     /// <summary>
     /// Re-raises a button click as the card's own routed event with the card as source, so handlers
