@@ -19,6 +19,10 @@ public sealed class ScrimBorder : Border
         get => typeof(Border);
     }
 
+    // The child whose MaxWidth is held here, and the MaxWidth it had of its own.
+    private Control? cappedChild;
+    private double childMaxWidth = double.PositiveInfinity;
+
     /// <summary>
     /// Holds the one child to the width the padding leaves it.
     /// </summary>
@@ -30,13 +34,27 @@ public sealed class ScrimBorder : Border
     {
         var child = Child;
 
-        // With endless width the child keeps whatever MaxWidth it was last given.
-        if (child is not null && double.IsFinite(availableSize.Width))
+        // The child's own MaxWidth is kept aside, so a smaller one still holds and endless width
+        // gives it back.
+        if (child is not null && !ReferenceEquals(child, cappedChild))
+        {
+            if (cappedChild is not null)
+            {
+                cappedChild.MaxWidth = childMaxWidth;
+            }
+
+            cappedChild = child;
+            childMaxWidth = child.MaxWidth;
+        }
+
+        if (child is not null)
         {
             var pad = Padding;
             // For example, a width of 300 with padding 16 on each side leaves 268. Padding wider
             // than the space yields 0, never a negative width.
-            var width = Math.Max(0, availableSize.Width - pad.Left - pad.Right);
+            var width = double.IsFinite(availableSize.Width)
+                ? Math.Min(childMaxWidth, Math.Max(0, availableSize.Width - pad.Left - pad.Right))
+                : childMaxWidth;
 
             // The value is written only when it differs, so a pass with an unchanged width leaves
             // the child's property untouched.
