@@ -50,9 +50,11 @@ public sealed partial class TransferDocumentView : UserControl
 
     private void OnModelChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // Only a notification with a null or empty name (everything changed) recuts. A change to
-        // ShowsBatchColumn or ShowsValue alone does not.
-        if (string.IsNullOrEmpty(e.PropertyName))
+        // A notification with a null or empty name (everything changed) recuts, as does a change to
+        // ShowsBatchColumn or ShowsValue.
+        if (string.IsNullOrEmpty(e.PropertyName)
+            || e.PropertyName == nameof(TransferDocumentViewModel.ShowsBatchColumn)
+            || e.PropertyName == nameof(TransferDocumentViewModel.ShowsValue))
             Recut();
     }
 
