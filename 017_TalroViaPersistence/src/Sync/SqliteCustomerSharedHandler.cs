@@ -183,12 +183,12 @@ public sealed class SqliteCustomerSharedHandler : ISharedEntityHandler
 
         // Phones are read before addresses because Rows appends them in that order, and the reader
         // is positional.
-        WriteChildren(Phone, reader, timestamps);
-        WriteChildren(Address, reader, timestamps);
+        WriteChildren(Phone, reader, timestamps, uid);
+        WriteChildren(Address, reader, timestamps, uid);
         return null;
     }
 
-    private void WriteChildren(SharedTable child, SharedRowCodec.Reader reader, DocumentTimestamps timestamps)
+    private void WriteChildren(SharedTable child, SharedRowCodec.Reader reader, DocumentTimestamps timestamps, Guid customerUid)
     {
         // A missing count is read as zero, so the customer ends with no rows of that child.
         var count = reader.ReadNumber().GetValueOrDefault();
@@ -206,6 +206,8 @@ public sealed class SqliteCustomerSharedHandler : ISharedEntityHandler
                 statement =>
                 {
                     SharedTableRows.Bind(statement, values);
+                    // The child's customer_uid is rebound to the customer's own uid, whatever the payload carried.
+                    SecurityRowStamp.BindUid(statement, 2, customerUid);
                     stamp.BindDeviceAndTime(statement, child.Columns.Count + 1, timestamps);
                 });
         }
