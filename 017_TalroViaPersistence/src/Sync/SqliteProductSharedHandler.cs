@@ -248,9 +248,9 @@ public sealed class SqliteProductSharedHandler : ISharedEntityHandler
                 statement => SecurityRowStamp.BindUid(statement, 1, productUid));
         }
 
-        ReadChildren(Barcode, reader, timestamps, 2);
-        ReadChildren(Tag, reader, timestamps, 0);
-        ReadChildren(VariantValue, reader, timestamps, 0);
+        ReadChildren(Barcode, reader, timestamps, 2, productUid);
+        ReadChildren(Tag, reader, timestamps, 0, productUid);
+        ReadChildren(VariantValue, reader, timestamps, 0, productUid);
         var packs = reader.ReadNumber() ?? 0L;
         if (packs > 0)
         {
@@ -285,7 +285,7 @@ public sealed class SqliteProductSharedHandler : ISharedEntityHandler
         // The warranty cover rows are replaced wholesale.
         SharedTableRows.Execute(connection, "DELETE FROM product_warranty_cover WHERE product_uid = ?1;",
             statement => SecurityRowStamp.BindUid(statement, 1, productUid));
-        ReadChildren(Cover, reader, timestamps, 0);
+        ReadChildren(Cover, reader, timestamps, 0, productUid);
         // Each cover row's audience trails as one number per row, in position order; an older peer
         // sends none.
         if (!reader.AtEnd)
@@ -327,7 +327,7 @@ public sealed class SqliteProductSharedHandler : ISharedEntityHandler
     }
 
     private void ReadChildren(SharedTable child, SharedRowCodec.Reader reader,
-        DocumentTimestamps timestamps, int stampColumns)
+        DocumentTimestamps timestamps, int stampColumns, Guid productUid)
     {
         var count = reader.ReadNumber() ?? 0L;
         for (var i = 0L; i < count; i++)
@@ -348,6 +348,8 @@ public sealed class SqliteProductSharedHandler : ISharedEntityHandler
                 statement =>
                 {
                     SharedTableRows.Bind(statement, values);
+                    // The child's product_uid is rebound to the product's own uid, whatever the payload carried.
+                    SecurityRowStamp.BindUid(statement, child.Columns.ToList().IndexOf(child.KeyColumn) + 1, productUid);
                     if (stampColumns == 2)
                     {
                         SQLitePCL.raw.sqlite3_bind_int(statement, child.Columns.Count + 1,
