@@ -119,4 +119,29 @@ public sealed class ReplicationTests
             Directory.Delete(root, recursive: true);
         }
     }
+
+    [Fact]
+    public async Task A_later_claim_with_a_lower_seq_and_a_new_outbox_depth_keeps_the_furthest_seq_claimed()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "talrovia-claim-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using LaunchResult a = await LaunchAsync(root);
+            StreamIdentity stream = new(4, 1);
+            PeerClaim held = await a.Writer!.Submit(c =>
+            {
+                SqlitePeerClaimStore claims = new(c);
+                claims.Record(new PeerClaim(stream, 5, 40, 3, 1));
+                claims.Record(new PeerClaim(stream, 5, 25, 7, 2));
+                return Assert.Single(claims.About(stream));
+            });
+
+            Assert.Equal((40L, (long?)7), (held.ClaimedLatestSeq, held.OutboxDepth));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
 }
