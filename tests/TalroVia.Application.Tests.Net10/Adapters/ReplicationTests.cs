@@ -144,4 +144,23 @@ public sealed class ReplicationTests
         }
     }
 
+    [Fact]
+    public void A_duplicate_answering_from_a_new_address_is_reported_once_the_old_addresses_went_quiet()
+    {
+        Guid branch = Guid.NewGuid();
+        Guid self = Guid.NewGuid();
+        PeerAdvertisement twin = new(branch, Guid.NewGuid(), 2, 1, 47708, "Till 2");
+        IdentityClashWatch watch = new(TimeSpan.FromSeconds(30), maximumSightingsPerDevice: 2);
+        DateTimeOffset start = new(2026, 1, 1, 9, 0, 0, TimeSpan.Zero);
+        watch.Note(twin, "192.168.1.20", start, self, branch, addressIsThisComputer: false);
+        watch.Note(twin, "192.168.1.21", start, self, branch, addressIsThisComputer: false);
+
+        // An hour later the same identity answers from two places at once: a second installation.
+        DateTimeOffset later = start.AddHours(1);
+        watch.Note(twin, "192.168.1.30", later, self, branch, addressIsThisComputer: false);
+        watch.Note(twin with { InstallEpoch = 2 }, "192.168.1.31", later, self, branch, addressIsThisComputer: false);
+
+        IdentityClash clash = Assert.Single(watch.Clashes(later));
+        Assert.Equal(2, clash.Sightings.Count);
+    }
 }
