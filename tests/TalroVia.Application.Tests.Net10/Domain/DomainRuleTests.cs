@@ -53,4 +53,18 @@ public sealed class DomainRuleTests
         Assert.Equal(PurchaseOrderStatus.Received, PurchaseOrderStatuses.AfterReceipts([(10, 12), (5, 5)]));
         Assert.Equal(PurchaseOrderStatus.Sent, PurchaseOrderStatuses.AfterReceipts([]));
     }
+
+    [Fact]
+    public void A_movement_whose_direction_contradicts_its_reason_is_refused_and_a_void_of_one_is_not()
+    {
+        Unit each = Unit.CreateBase("EA", 0);
+        Quantity three = Quantity.FromDecimal(3m, each);
+
+        Assert.Throws<ArgumentException>(() => new StockMovementRequest(Guid.NewGuid(), Guid.NewGuid(), three,
+            MovementDirection.Increase, MovementReason.Damage, StockSourceType.Adjustment, Guid.NewGuid()));
+
+        StockMovementRequest undo = new(Guid.NewGuid(), Guid.NewGuid(), three, MovementDirection.Increase,
+            MovementReason.Damage, StockSourceType.Adjustment, Guid.NewGuid(), CorrectsUid: Guid.NewGuid());
+        Assert.Equal(MovementDirection.Increase, undo.Direction);
+    }
 }
