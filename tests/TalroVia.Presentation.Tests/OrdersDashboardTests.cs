@@ -1222,6 +1222,24 @@ public sealed class OrdersDashboardTests
             Assert.Equal(0, Net());
         });
 
+    /// <summary>Issue 167: a salesperson chosen for a sale and unmarked before it is paid earns no commission on it.</summary>
+    [AvaloniaFact]
+    public async Task A_salesperson_unmarked_before_the_sale_is_paid_earns_no_commission_on_it() =>
+        await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
+        {
+            Guid owner = host.Permissions.UserUid!.Value;
+            await host.SettingsAdministration.General.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Settings.SettingChange(
+                TalroVia.Application.Settings.SettingsCatalog.SalespersonCommission.Id, TalroVia.Application.Settings.SettingScope.Business, Guid.Empty,
+                TalroVia.Application.Settings.SettingValue.FromFlag(true), ConsequenceAccepted: true));
+            host.Users.Update(host.Users.Find(owner)! with { IsSalesperson = true, CommissionRateBp = 500 });
+            screen.RequestCommand(SalesCommand.ChooseSalesperson);
+            await StartTests.Until(() => screen.SalespersonModal!.IsOpen && screen.SalespersonModal.Chooser.HasRows);
+            screen.SalespersonModal!.Enter();
+            host.Users.Update(host.Users.Find(owner)! with { IsSalesperson = false });
+            await SellAsync(view, screen, window, cashFirst: null);
+            Assert.Empty(host.CommissionLedger.EntriesUpTo(owner, DateOnly.MaxValue));
+        });
+
     /// <summary>Issue 146 item 2: a return of two phones names each line's unit, and the other line's serial typed on a line is said at once.</summary>
     [AvaloniaFact]
     public async Task A_device_returns_lines_name_their_units_and_the_other_lines_serial_is_said_at_once() =>
