@@ -388,14 +388,15 @@ public static class InvoiceLayout
                 return;
             }
 
-            if (y + 30 > ContentBottom)
+            var footer = Wrap(document.Footer, 8.5, InvoiceFont.Regular, ContentWidth);
+            if (y + 17 + footer.Count * 13 > ContentBottom)
             {
                 ContinuationPage();
             }
 
             y += 6;
             Box(Margin, y, ContentWidth, 0.6, InvoiceColour.Rule);
-            foreach (var line in Wrap(document.Footer, 8.5, InvoiceFont.Regular, ContentWidth))
+            foreach (var line in footer)
             {
                 y += 13;
                 Text(Margin, y + 8, line, 8.5, InvoiceFont.Regular, InvoiceColour.Muted);
