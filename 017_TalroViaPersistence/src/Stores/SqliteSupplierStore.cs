@@ -66,7 +66,8 @@ public sealed class SqliteSupplierStore : ISupplierStore
     /// <inheritdoc />
     public IReadOnlyList<Supplier> List(SupplierQuery query)
     {
-        var term = (query.Term ?? string.Empty).Trim().ToLowerInvariant();
+        // Lowercased in ASCII only, as lower() in SQL is, so a name typed exactly still matches.
+        var term = new string((query.Term ?? string.Empty).Trim().Select(c => c is >= 'A' and <= 'Z' ? (char)(c + 32) : c).ToArray());
         var limit = query.Limit > 0 ? query.Limit : int.MaxValue;
         return writer.Read(connection =>
         {
