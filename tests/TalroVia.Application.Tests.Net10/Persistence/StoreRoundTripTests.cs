@@ -169,4 +169,20 @@ public sealed class StoreRoundTripTests
         Assert.Equal(("Senior Cashier", "Runs the counter"), (roles.Find(cashier.Uid)?.Name, roles.Find(cashier.Uid)?.Description));
         Assert.Equal(cashier.Uid, roles.FindByName(cashier.NormalisedName)?.Uid);
     });
+
+    [Fact]
+    public Task A_role_saved_with_a_key_it_does_not_hold_reads_back_without_it() => InFreshStore("role-not-held", launch =>
+    {
+        SqliteRoleStore roles = new(launch.Writer!, new TestClock(), () => TimeConfidence.Trusted, launch.DeviceOrdinal);
+        Role cashier = new()
+        {
+            Uid = Guid.NewGuid(), Name = "Cashier",
+            Permissions = new Dictionary<PermissionKey, PermissionLimit> { [Permissions.SalesCreate] = PermissionLimit.Unbounded, [Permissions.SalesVoidLine] = PermissionLimit.NotHeld },
+        };
+        roles.Add(cashier);
+
+        Role read = roles.Find(cashier.Uid)!;
+        Assert.True(read.Permissions[Permissions.SalesCreate].IsUnbounded);
+        Assert.False(read.Permissions.GetValueOrDefault(Permissions.SalesVoidLine).IsHeld);
+    });
 }
