@@ -39,8 +39,8 @@ public sealed class CatalogPaymentMethodNaming : IPaymentMethodNaming
     {
         ArgumentNullException.ThrowIfNull(method);
 
-        // A typed shop name wins over any catalogue text; an empty name falls through.
-        if (method.CustomName.Length > 0)
+        // A typed shop name wins over any catalogue text; an empty or blank name falls through.
+        if (!string.IsNullOrWhiteSpace(method.CustomName))
         {
             return method.CustomName;
         }
