@@ -2541,6 +2541,36 @@ public sealed class SalesCounterTests
     }
 
     [AvaloniaFact]
+    public async Task A_phone_received_on_a_goods_receipt_with_its_serial_sells_at_the_till_by_that_serial()
+    {
+        var (view, screen, window, close) = await OpenCounterAsync(async host =>
+        {
+            Guid phone = (await host.Catalog.Create.InvokeAsync(host.Permissions.BeginActionAs(), new NewProduct
+                { Name = "Nokia 105", Price = Money.FromDecimal(6500m, host.BaseCurrency), UnitCode = "piece", Barcode = "6438409001002", SerialCaptureMode = SerialCaptureMode.OneCode })).Result.ProductUid;
+            Guid supplier = (await host.Procurement.Administration.Save.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.SaveSupplier(
+                Guid.Empty, string.Empty, "Hall Road Mobiles", null, null, null, "03214567891", null, null, null, null, null, 0, 0, null))).Result.SupplierUid;
+            var received = await host.Purchasing.Receive.InvokeAsync(host.Permissions.BeginActionAs(), new TalroVia.Application.Procurement.ReceiveGoods(
+                Guid.NewGuid(), supplier, null, host.Locations.ListOf(host.BranchUid).First().Uid, null, "DN-105", null,
+                [new TalroVia.Domain.Procurement.GoodsReceiptLine(phone, TalroVia.Core.Quantities.Quantity.FromDecimal(1m, host.StockedProducts.Find(phone)!.Value.BaseUnit),
+                    Money.FromDecimal(5000m, host.BaseCurrency))],
+                [[new DeviceUnitEntry([new DeviceCode("NK105SN0001", DeviceCodeKind.SerialNumber)])]]));
+            Assert.True(received.Result.Applied, received.Result.Verdict.ToString());
+        });
+        try
+        {
+            Enter(view, window, "6438409001002");
+            await StartTests.Until(() => screen.IsSerialDialogOpen);
+            screen.SerialDialogCode = "NK105SN0001";
+            screen.ChooseSerialFromDialog();
+            await StartTests.Until(() => screen.Lines.Count == 1);
+        }
+        finally
+        {
+            close();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task A_serial_prompt_after_a_refused_serial_and_a_sold_one_opens_empty_and_the_refusal_is_said_once()
     {
         var (view, screen, window, close) = await OpenCounterAsync(opened => StockTwoDevicesAsync(opened));
