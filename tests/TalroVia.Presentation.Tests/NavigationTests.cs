@@ -1678,4 +1678,27 @@ public sealed class NavigationTests
             Directory.Delete(folder, recursive: true);
         }
     }
+
+    /// <summary>A scanned code whose other digit forms name a product's piece and its carton lists both, the carton as a pack the cashier can pick.</summary>
+    [AvaloniaFact]
+    public async Task A_code_whose_other_forms_name_a_piece_and_its_carton_lists_both()
+    {
+        var (folder, launch, host) = await StartTests.LaunchAsync();
+        try
+        {
+            var (slanty, _, _) = await PackWithoutReceiptShopAsync(host, false, 48m);
+            Guid carton = host.PackLevels.ForProduct(slanty, false).Single().Uid;
+            host.Barcodes.Add(new TalroVia.Domain.Catalog.BarcodeAssignment("0036000291452", slanty, TalroVia.Domain.Catalog.BarcodeSymbology.Ean13));
+            host.Barcodes.Add(new TalroVia.Domain.Catalog.BarcodeAssignment("00036000291452", slanty, TalroVia.Domain.Catalog.BarcodeSymbology.Other, 1, carton));
+            var found = await host.GtinFormLookup.InvokeAsync(host.Permissions.BeginActionAs(), "036000291452");
+            Assert.Equal(TalroVia.Application.Catalog.GtinFormOutcome.Several, found.Result.Outcome);
+            Assert.Equal(new Guid?[] { null, carton }, found.Result.Products!.Select(hit => hit.Pack?.LevelUid).Order().ToArray());
+            host.Dispose();
+        }
+        finally
+        {
+            launch.Dispose();
+            Directory.Delete(folder, recursive: true);
+        }
+    }
 }
