@@ -97,7 +97,7 @@ public static class MrpCeiling
         ArgumentNullException.ThrowIfNull(rates);
 
         // A price already over the MRP before any tax is over it after.
-        if (price.ScaledUnits > mrp.ScaledUnits)
+        if (price.Currency == mrp.Currency && price.ScaledUnits > mrp.ScaledUnits)
         {
             return true;
         }
