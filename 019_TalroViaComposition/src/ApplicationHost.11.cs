@@ -364,13 +364,17 @@ public sealed partial class ApplicationHost : IDisposable
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "TelmeZo", "TalroVia");
 
+    // The client the reachability probe falls back to when no shared cloud client is set; made once.
+    private System.Net.Http.HttpClient? factoryResetHttpClient;
+
     private void ComposeFactoryResetStore(DataLocation location, DatastoreWriter datastore)
     {
         var cloudUrl = TalroVia.Adapters.Cloud.CloudEndpoint
             .Resolve(SystemIdentity.CloudApiBaseUrl, CloudEndpointOverride.Read());
-        // A shared cloud client is used when one is set. Otherwise a new client is made with the
-        // reachability timeout.
-        var httpClient = cloudHttpClient ?? new System.Net.Http.HttpClient { Timeout = ServerReachability.DefaultTimeout };
+        // A shared cloud client is used when one is set. Otherwise one client with the reachability
+        // timeout is made on first use, kept, and disposed with the host.
+        var httpClient = cloudHttpClient
+            ?? (factoryResetHttpClient ??= new System.Net.Http.HttpClient { Timeout = ServerReachability.DefaultTimeout });
         var probe = new ServerReachability(httpClient, cloudUrl);
 
         FactoryResetStore = new TalroVia.Persistence.Backup.FactoryReset.FactoryResetStore(

@@ -157,6 +157,8 @@ public sealed partial class ApplicationHost : IDisposable
         writer.Dispose();
         cloudHttpClient?.Dispose();
         cloudHttpClient = null;
+        factoryResetHttpClient?.Dispose();
+        factoryResetHttpClient = null;
         Launch.Dispose();
     }
 
