@@ -257,6 +257,12 @@ public sealed partial class ApplicationHost : IDisposable
     private async Task ShowSalesAsync(ReturnFlowViewModel flow, UserActor actor, SaleSearch request, string term)
     {
         var outcome = await SaleSearch.InvokeAsync(actor, request, CancellationToken.None).ConfigureAwait(true);
+        // A search the guard refused carries no result, so the refusal is reported instead.
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            flow.ReportSearchRefusal(SalesReturnStringKeys.NotPermitted);
+            return;
+        }
         var result = outcome.Result;
         // A search reaching past the retained history is refused with its typed reason.
         if (result.OutsideHistoryWindow)
