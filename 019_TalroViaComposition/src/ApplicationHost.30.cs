@@ -102,23 +102,31 @@ public sealed partial class ApplicationHost : IDisposable
             return -1;
         }
 
-        // One address is enough: the set is the branch's, so any member holds the same rows.
-        var target = targets[0];
-        return await RefreshCredentialsFromAsync(target.Address, target.DeviceUid, branch, cancellationToken).ConfigureAwait(false);
+        // One answering address is enough: the set is the branch's, so any member holds the same rows.
+        foreach (var target in targets)
+        {
+            var pulled = await RefreshCredentialsFromAsync(target.Address, target.DeviceUid, branch, cancellationToken).ConfigureAwait(false);
+            if (pulled is not null)
+            {
+                return pulled.Value;
+            }
+        }
+
+        return 0;
     }
 
-    private async System.Threading.Tasks.Task<int> RefreshCredentialsFromAsync(
+    private async System.Threading.Tasks.Task<int?> RefreshCredentialsFromAsync(
         string address,
         System.Guid deviceUid,
         System.Guid branch,
         System.Threading.CancellationToken cancellationToken)
     {
-        // A failed dial returns 0 rather than -1; only an empty target list yields -1 here. The peer
-        // answering must be the device asked for.
+        // A failed dial, or a peer that hands no set, returns null, so the next peer can be asked;
+        // only an empty target list yields -1 here. The peer answering must be the device asked for.
         var connection = await ConnectToPeerAsync(address, deviceUid, cancellationToken).ConfigureAwait(false);
         if (connection is null)
         {
-            return 0;
+            return null;
         }
 
         TalroVia.Application.Network.BranchCredentialSet? set;
@@ -127,7 +135,7 @@ public sealed partial class ApplicationHost : IDisposable
             set = await ReplicationExchange.FetchCredentialsAsync(connection, branch, cancellationToken).ConfigureAwait(false);
         }
 
-        return set is null ? 0 : await ApplyBranchCredentialsAsync(set, cancellationToken).ConfigureAwait(false);
+        return set is null ? null : await ApplyBranchCredentialsAsync(set, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -187,7 +187,7 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         // The master is passed as a single manually sourced peer, built from the probe's
         // advertisement and install epoch.
         var reconcile = await ReconcileSharedDatasetAmongAsync([peer], SharedReconcileReason.Join, cancellationToken).ConfigureAwait(false);
-        var credentials = await RefreshCredentialsFromAsync(address, master.Peer.DeviceUid, master.Peer.BranchUid, cancellationToken).ConfigureAwait(false);
+        var credentials = await RefreshCredentialsFromAsync(address, master.Peer.DeviceUid, master.Peer.BranchUid, cancellationToken).ConfigureAwait(false) ?? 0;
         // Adoption counts only when the identity refresh succeeded, reconciliation was not refused
         // and applied at least one change, and the credential refresh returned zero or more. A
         // reconcile that applies nothing reports false even when nothing was refused.
