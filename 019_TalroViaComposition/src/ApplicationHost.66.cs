@@ -62,8 +62,6 @@ public sealed partial class ApplicationHost : IDisposable
             Diagnostics,
             47707,
             BranchNudgeReceiver.Sink(nudgeAdmission, replicationWake, Diagnostics));
-        peerDiscovery = discovery;
-        nudgeSender = discovery;
 
         var branchUid = await CurrentBranchUidAsync(cancellationToken).ConfigureAwait(false);
         // Values read from the registry take precedence and the launch values are the fallback. If
@@ -87,7 +85,20 @@ public sealed partial class ApplicationHost : IDisposable
                 BusinessNameOf(BusinessProfiles.Read())));
         }
 
-        var verdict = await discovery.StartAsync(advertisement, cancellationToken).ConfigureAwait(false);
+        DiscoveryStartVerdict? verdict;
+        peerDiscovery = discovery;
+        nudgeSender = discovery;
+        try
+        {
+            verdict = await discovery.StartAsync(advertisement, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            peerDiscovery = null;
+            nudgeSender = null;
+            await discovery.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         // Replication starts only once per host: a later call finds replicating already set and
         // does not start a second schedule. The linked source stops it when the caller's token is
