@@ -103,8 +103,8 @@ public sealed partial class ApplicationHost
     {
         var documents = new List<LabelRunSourceDocument>();
         // As with goods receipts, four times the wanted number is read so that open counts can be
-        // dropped; the bound here is PictureMoveSlice.
-        var counts = this.StockCounts.List(System.Math.Clamp(recent * 4, 1, PictureMoveSlice));
+        // dropped; the bound here is LabelSourceChoices.
+        var counts = this.StockCounts.List(System.Math.Clamp(recent * 4, 1, LabelSourceChoices));
         documents.AddRange(counts
             .Where(count => count.Status == TalroVia.Domain.Inventory.StockCountStatus.Applied)
             .Take(recent)
