@@ -66,30 +66,41 @@ public sealed partial class ApplicationHost
         // Incident timestamps are microseconds: the effective clock's milliseconds times 1000, so
         // 1,700,000,000,000 ms is stored as 1,700,000,000,000,000.
         long detected = clock.Effective.ToUnixTimeMilliseconds() * 1000;
-        await writer.Submit(connection =>
+        try
         {
-            SqliteSyncIncidentLog log = new(connection, Ids);
-            foreach (SplitBrainFinding finding in fresh)
+            await writer.Submit(connection =>
             {
-                // Every kind other than DuplicateIdentity and TwoMasterPcs is recorded as
-                // ForeignMasterClaim.
-                SyncIncidentReason reason = finding.Kind switch
+                SqliteSyncIncidentLog log = new(connection, Ids);
+                foreach (SplitBrainFinding finding in fresh)
                 {
-                    SplitBrainKind.DuplicateIdentity => SyncIncidentReason.DuplicateIdentity,
-                    SplitBrainKind.TwoMasterPcs => SyncIncidentReason.TwoMasterPcs,
-                    _ => SyncIncidentReason.ForeignMasterClaim
-                };
-                // An ordinal below 1 is raised to 1, so the incident number is always at least 1.
-                int number = Math.Max(1, finding.Ordinal);
-                if (!log.AlreadyRecorded(reason, number, finding.DeviceUid))
-                    log.Record(new SyncIncident(
-                        SyncIncidentKind.ImpossibleStateDisclosed, reason, number, finding.DeviceUid, detected));
-            }
+                    // Every kind other than DuplicateIdentity and TwoMasterPcs is recorded as
+                    // ForeignMasterClaim.
+                    SyncIncidentReason reason = finding.Kind switch
+                    {
+                        SplitBrainKind.DuplicateIdentity => SyncIncidentReason.DuplicateIdentity,
+                        SplitBrainKind.TwoMasterPcs => SyncIncidentReason.TwoMasterPcs,
+                        _ => SyncIncidentReason.ForeignMasterClaim
+                    };
+                    // An ordinal below 1 is raised to 1, so the incident number is always at least 1.
+                    int number = Math.Max(1, finding.Ordinal);
+                    if (!log.AlreadyRecorded(reason, number, finding.DeviceUid))
+                        log.Record(new SyncIncident(
+                            SyncIncidentKind.ImpossibleStateDisclosed, reason, number, finding.DeviceUid, detected));
+                }
 
-            // The returned count is what the writer's Submit yields; the incidents themselves are
-            // written inside the callback.
-            return fresh.Count;
-        }, cancellationToken).ConfigureAwait(false);
+                // The returned count is what the writer's Submit yields; the incidents themselves are
+                // written inside the callback.
+                return fresh.Count;
+            }, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            // Findings that were not written are forgotten, so a later pass offers them again.
+            lock (splitBrainRecorded)
+                foreach (SplitBrainFinding finding in fresh)
+                    splitBrainRecorded.Remove((finding.Kind, finding.DeviceUid));
+            throw;
+        }
     }
 
     internal IDeviceCheckInStore CheckInStore => checkInStore ??= new SqliteDeviceCheckInStore(writer);
