@@ -188,10 +188,10 @@ public async Task<SaleCorrectionStart> BeginSaleCorrectionAsync(
         // advertisement and install epoch.
         var reconcile = await ReconcileSharedDatasetAmongAsync([peer], SharedReconcileReason.Join, cancellationToken).ConfigureAwait(false);
         var credentials = await RefreshCredentialsFromAsync(address, master.Peer.DeviceUid, master.Peer.BranchUid, cancellationToken).ConfigureAwait(false) ?? 0;
-        // Adoption counts only when the identity refresh succeeded, reconciliation was not refused
-        // and applied at least one change, and the credential refresh returned zero or more. A
-        // reconcile that applies nothing reports false even when nothing was refused.
-        return adopted && reconcile.Refusal is ReplicationRefusalReason.None && reconcile.Applied > 0 && credentials >= 0;
+        // Adoption counts only when the identity refresh succeeded, reconciliation was not refused,
+        // and the credential refresh returned zero or more. A reconcile that applies nothing still
+        // counts when nothing was refused.
+        return adopted && reconcile.Refusal is ReplicationRefusalReason.None && credentials >= 0;
     }
 
 
