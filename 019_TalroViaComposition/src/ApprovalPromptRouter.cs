@@ -34,8 +34,12 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
         var session = new Session();
         // Cancellation resolves with no credential, so callers read an abandoned prompt as a
         // refusal.
+        IApprovalSurface? opened = null;
         var registration = cancellationToken.Register(() =>
-            session.Answer.TrySetResult(null));
+        {
+            if (session.Answer.TrySetResult(null))
+                Marshal(() => opened?.CloseApproval());
+        });
         // Disposing the registration once answered stops a long-lived token from keeping the
         // session alive.
         session.Answer.Task.ContinueWith(_ => registration.Dispose(),
@@ -50,6 +54,8 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
                 session.Answer.TrySetResult(null);
                 return;
             }
+            if (session.Answer.Task.IsCompleted)
+                return;
             var prompt = new ApprovalPromptViewModel(localiser(), request,
                 credential => session.Answer.TrySetResult(credential),
                 () =>
@@ -62,6 +68,7 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
             // Only the most recent opened session can be retried; an earlier prompt's session is
             // replaced here.
             current = session;
+            opened = surface;
             surface.OpenApproval(prompt);
         });
         return session.Answer.Task;
