@@ -108,9 +108,11 @@ public sealed class BackgroundScheduler : IScheduler, System.IDisposable
         pending.Release();
         // Waits at most two seconds; a job still running past that keeps the thread alive, and the
         // process does not wait for it since the thread is a background one.
-        thread.Join(TimeSpan.FromSeconds(2));
-        shutdown.Dispose();
-        pending.Dispose();
+        if (thread.Join(TimeSpan.FromSeconds(2)))
+        {
+            shutdown.Dispose();
+            pending.Dispose();
+        }
     }
 
     private void Pump()
