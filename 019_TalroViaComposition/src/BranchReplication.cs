@@ -358,10 +358,9 @@ public sealed class BranchReplication
             if (stream.DeviceOrdinal == ownOrdinal && stream.InstallEpoch == ownEpoch) own = stream;
             else
             {
-                // The break ends the whole walk, not just the pulled list. Once the cap is
-                // reached, later streams are left out, including this node's own stream, whose
-                // position would then remain at seq 0.
-                if (pulled.Count >= ReplicationWire.MaximumStreams) break;
+                // Once the cap is reached, later peer streams are left out of the pulled list,
+                // but the walk goes on so this node's own stream is still found.
+                if (pulled.Count >= ReplicationWire.MaximumStreams) continue;
                 var cursor = cursors.Read(stream.DeviceOrdinal, stream.InstallEpoch, SyncDirection.Inbound);
                 pulled.Add(new StreamPosition(stream.DeviceOrdinal, stream.InstallEpoch, cursor.Seq));
             }
