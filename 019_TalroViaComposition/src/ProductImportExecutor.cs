@@ -393,17 +393,19 @@ public sealed partial class ProductImportExecutor(
             || head.Product.BarcodesExtra.Count > 0)
             return AllFailed(head, options, "import.write.family-refused");
         IPermissionSet held = run.Actor.Permissions;
-        // A family needs create rights, and the rights for reorder levels and opening stock an
-        // option carries; the head's own reorder is not checked here.
+        // A family needs create rights, the right for reorder levels any member carries, and the
+        // right for opening stock an option carries.
         if (!held.Has(Permissions.ProductCreate)
+            || NeedsReorder(head.Product) && !held.Has(Permissions.InventoryReplenishmentManage)
             || options.Any(option => NeedsReorder(option.Product)
                 && !held.Has(Permissions.InventoryReplenishmentManage)
                 || option.OpeningQuantity > 0m
                 && !held.Has(Permissions.InventoryAdjust)))
             return AllFailed(head, options, "import.write.permission-missing");
-        // Reorder levels and opening stock are written at the snapshot's default location, so an
-        // option carrying either needs one.
-        if (options.Any(option => NeedsReorder(option.Product) || option.OpeningQuantity > 0m)
+        // Reorder levels and opening stock are written at the snapshot's default location, so a
+        // member carrying either needs one.
+        if ((NeedsReorder(head.Product)
+                || options.Any(option => NeedsReorder(option.Product) || option.OpeningQuantity > 0m))
             && run.Snapshot.DefaultLocationUid == Guid.Empty)
             return AllFailed(head, options, "import.write.no-location");
         if (!TryResolveTaxonomy(run, head, out Guid? categoryUid, out Guid? brandUid))
@@ -472,6 +474,10 @@ public sealed partial class ProductImportExecutor(
             run.Created++;
             if (option.IsIncomplete) run.Defaulted++;
         }
+        // The head's reorder levels go first; it carries no opening stock here.
+        ImportWriteFailure? headFailure = await WriteLevelsAndStockAsync(
+            run, head, result.MainUid, head.UnitCode).ConfigureAwait(false);
+        if (headFailure is not null) failures.Add(headFailure);
         // Reorder and opening stock stay per option row, in file order.
         foreach (ImportWriteUnit unit in options)
         {
