@@ -362,8 +362,14 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
                         "pictures_fetch_declined",
                         LogField.Text("refusal", outcome.Refusal.ToString()),
                         LogField.Number("missing", after.Missing));
-                    // A declined answer logs and returns without stamping the back-off, so it is
-                    // asked again at the next accepted check, not held off for an hour.
+                    // A declined answer stamps the back-off like any other that moved nothing, so
+                    // it is held off for an hour rather than asked again at the next check.
+                    lock (this.gate)
+                    {
+                        this.backedOffAt = this.clock.Effective;
+                        this.backedOffMissing = after.Missing;
+                    }
+
                     return;
                 }
 
