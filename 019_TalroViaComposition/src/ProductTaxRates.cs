@@ -100,13 +100,14 @@ internal sealed class ProductTaxRates : IProductTaxRates
     public Guid? CategoryGroup(Guid? categoryUid)
     {
         Guid? uid = categoryUid;
+        Snapshot current = snapshot;
         // Walks at most five levels from the category up its parents, so a cycle or a very deep
         // chain ends with null rather than looping.
         for (int step = 0; step < MaximumCategoryDepth && uid.HasValue; step++)
         {
             // A category missing from the snapshot (unknown, inactive, or a dangling parent) ends
             // the walk with null instead of skipping to an ancestor.
-            if (!snapshot.Categories.TryGetValue(uid.Value, out CategoryEntry entry))
+            if (!current.Categories.TryGetValue(uid.Value, out CategoryEntry entry))
             {
                 return null;
             }
