@@ -71,6 +71,12 @@ public static class NumericInput
                 // accepted without any length check.
                 if (ch is ',' or '.')
                 {
+                    // Lakh-crore grouping puts two digits between marks, as in 1,25,000.
+                    if (AmbiguousGroup(sinceGroup) && !(profile.Grouping == GroupingStyle.LakhCrore && sinceGroup == 2))
+                    {
+                        return false;
+                    }
+
                     sinceGroup = 0;
                 }
             }
