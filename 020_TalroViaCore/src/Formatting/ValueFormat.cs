@@ -191,14 +191,14 @@ public static class ValueFormat
     private static FormatProfile Ungrouped(FormatProfile profile) => profile with { GroupSeparator = '\0' };
 
     /// <summary>
-    /// Formats a number: rounded to at most four decimals, grouped whole digits, the fraction, then localised
+    /// Formats a number: rounded to the given decimals, grouped whole digits, the fraction, then localised
     /// digits, and finally the negative form.
     /// </summary>
     private static string Number(decimal value, int decimals, bool trimFraction, FormatProfile profile)
     {
-        // Anything above four decimals is capped at four. The quantity editor asks for 6 and still
-        // gets 4.
-        int limit = Math.Clamp(decimals, 0, 4);
+        // The decimals are kept within what decimal rounding accepts, so the quantity editor's 6
+        // gets 6.
+        int limit = Math.Clamp(decimals, 0, 28);
         decimal rounded = Math.Round(value, limit, profile.Rounding == RoundingMode.ToEven ? MidpointRounding.ToEven : MidpointRounding.AwayFromZero);
         // The sign is taken after rounding, so -0.004 at two decimals prints as "0.00", with no
         // minus sign or parentheses.
@@ -378,9 +378,9 @@ public static class ValueFormat
 
         // With the parenthesised negative form the decoration goes inside the brackets, next to the digits.
         string gap = decoration.Space ? " " : string.Empty;
-        // The body arrives already bracketed by Number. The length check keeps the slice inside
-        // the string.
-        if (negative && profile.Negative == NegativeForm.Parentheses && body.Length >= 2)
+        // The body arrives bracketed by Number unless it rounded to zero. The checks keep the slice
+        // inside the string and on real brackets.
+        if (negative && profile.Negative == NegativeForm.Parentheses && body.Length >= 2 && body[0] == '(' && body[^1] == ')')
         {
             // Strips the brackets Number added, so the affix can go inside them.
             string digits = body[1..^1];
