@@ -117,7 +117,7 @@ public static class InputText
                     pendingSpace = true;
                     break;
                 default:
-                    pendingSpace = false;
+                    pendingSpace &= IsControl(c);
                     if (!IsControl(c))
                         builder.Append(c);
                     break;
