@@ -126,10 +126,13 @@ public sealed record NumberingGapReport
             else
             {
                 // With no issued documents, only the counter's last allocated number itself is
-                // emitted. When the counter equals the last document, the range is empty and
-                // nothing is emitted.
+                // emitted, unless the counter is still at zero and nothing was allocated. When the
+                // counter equals the last document, the range is empty and nothing is emitted.
                 var afterDocuments = docsEnd is { } d ? d + query.Step : comparable.LastAllocatedNumber;
-                Emit(gaps, afterDocuments, comparable.LastAllocatedNumber, query, scan);
+                if (docsEnd is not null || comparable.LastAllocatedNumber != 0)
+                {
+                    Emit(gaps, afterDocuments, comparable.LastAllocatedNumber, query, scan);
+                }
             }
         }
 
