@@ -175,12 +175,20 @@ public sealed class ChunkApplier
                 OplogCoordinate.None);
         }
 
-        // Without a fetcher the sink gets no documents and the batch rebuild is skipped, whatever
+        // Without a fetcher the sink gets no documents; the batch rebuild still follows whatever
         // the sink reports touching.
         if (documents is null)
         {
-            return await sink
+            ChunkApplyResult plain = await sink
                 .ApplyAsync(chunk, documents: null, cancellationToken);
+
+            if (batches is not null && plain.TouchedBatches.Count > 0)
+            {
+                await batches
+                    .RebuildAsync(plain.TouchedBatches, cancellationToken);
+            }
+
+            return plain;
         }
 
         // Operations arrive strictly ascending, so the first and last Seq bound the request; for
