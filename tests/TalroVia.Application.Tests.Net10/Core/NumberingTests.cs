@@ -71,4 +71,15 @@ public sealed class NumberingTests
         NumberingSeriesKey key = NumberingSeriesKey.For(NumberedDocumentType.SalesInvoice, NumberingSeriesScope.ForBranch("KHI"));
         Assert.Throws<ArgumentException>(() => NumberingSeries.Create(key, prefix, suffix, 6, 1, 1, NumberingResetRule.Never));
     }
+
+    [Fact]
+    public void A_counter_still_at_zero_reports_no_gap()
+    {
+        NumberingSeries series = Invoices(NumberingResetRule.Never);
+        NumberingGapQuery query = NumberingGapQuery.For(series, NumberingPeriod.Continuous);
+        NumberingCounter zero = NumberingCounter.For(series.Key, NumberingPeriod.Continuous, 0);
+        NumberingGapReport report = NumberingGapReport.Explain(query, new NumberingGapScan([], zero, [], NumberingArchiveCoverage.Complete));
+        Assert.Empty(report.Gaps);
+        Assert.False(report.HasUnexplainedGaps);
+    }
 }
