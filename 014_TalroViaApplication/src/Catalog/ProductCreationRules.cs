@@ -23,7 +23,8 @@ internal static class ProductCreationRules
     internal static bool IsNegative(Money? amount) => amount.HasValue && amount.Value.ScaledUnits < 0;
 
     internal static bool ExceedsMrp(Money? price, Money? mrp)
-        => price.HasValue && mrp.HasValue && price.Value.ScaledUnits > mrp.Value.ScaledUnits;
+        => price.HasValue && mrp.HasValue && price.Value.Currency == mrp.Value.Currency
+            && price.Value.ScaledUnits > mrp.Value.ScaledUnits;
 
     internal static bool BelowMinimum(Money? price, Money? minimum)
         => price.HasValue && minimum.HasValue && price.Value.ScaledUnits < minimum.Value.ScaledUnits;
