@@ -317,6 +317,26 @@ public sealed class ProductsStockTests
         Assert.Equal(png, shop.Host.Products.Find(product)?.Image);
     }
 
+    [Fact]
+    public async Task A_picture_fetch_the_main_computer_declines_waits_an_hour_and_says_the_pictures_are_missing_there()
+    {
+        var clock = new TalroVia.Application.Tests.Persistence.TestClock();
+        using var scheduler = new BackgroundScheduler(clock);
+        int asked = 0;
+        using var fetcher = new ProductPictureFetcher(_ => Task.FromResult(true), () => new ProductPictureCount(3, 1), (_, _) =>
+        {
+            asked++;
+            return Task.FromResult(new TalroVia.Sync.SharedReconcileOutcome(TalroVia.Sync.SharedReconcileReason.Join, 2, 0, 0, [],
+                TalroVia.Sync.ReplicationRefusalReason.CoordinatorDeclined));
+        }, clock, scheduler, TalroVia.Core.Diagnostics.NullLog.Instance);
+
+        await fetcher.RunAsync(CancellationToken.None);
+        await fetcher.RunAsync(CancellationToken.None);
+
+        Assert.Equal(1, asked);
+        Assert.Equal(TalroVia.Application.Sync.ProductPictureState.NotOnMainComputer, fetcher.Read().State);
+    }
+
     [AvaloniaFact]
     public async Task Reset_levels_asks_and_then_clears_the_stored_levels()
     {
