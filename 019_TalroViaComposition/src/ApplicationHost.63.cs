@@ -33,6 +33,11 @@ public sealed partial class ApplicationHost : IDisposable
                 actor,
                 new SaleSearch("", null, null, null, null, null, null, null, 5, "", SaleTextFields.None, 0, SaleSortColumn.Date, true, null, null, null, null),
                 CancellationToken.None).ConfigureAwait(true);
+            if (recent.Verdict != GuardVerdict.Executed)
+            {
+                flow.ReportSearchRefusal(SalesReturnStringKeys.NotPermitted);
+                return;
+            }
             // The matches list may be null, so an empty array stands in for it.
             flow.ShowMatches(recent.Result.Matches ?? Array.Empty<SaleSummary>(), recent.Result.NarrowedToOwn, query);
             return;
@@ -80,6 +85,12 @@ public sealed partial class ApplicationHost : IDisposable
             actor,
             new SaleSearch("", null, null, null, null, null, null, null, 10, query, fields, 0, SaleSortColumn.Date, true, null, null, null, null),
             CancellationToken.None).ConfigureAwait(true);
+        // A refused search refuses every later one too, so the refusal is reported at once.
+        if (outcome.Verdict != GuardVerdict.Executed)
+        {
+            flow.ReportSearchRefusal(SalesReturnStringKeys.NotPermitted);
+            return;
+        }
         var outsideHistoryWindow = outcome.Result.OutsideHistoryWindow;
 
         var firstMatches = outcome.Result.Matches;
