@@ -327,7 +327,7 @@ public sealed partial class ApplicationHost : IDisposable
                 .VariantsOf(parentUid, false)
                 .Where(variant => TradeInDeviceTypes.IsTradeInType(variant.DeviceType))
                 .Select(variant => new TradeInProduct(variant.Uid, variant.Name,
-                    host.DeviceVariantChoices.ChoicesFor(parentUid).FirstOrDefault(choice => choice.ProductUid == variant.Uid)?.Label ?? string.Empty,
+                    host.DeviceVariantChoices.ChoicesFor(variant.Uid).FirstOrDefault(choice => choice.ProductUid == variant.Uid)?.Label ?? string.Empty,
                     variant.DeviceType, false))
                 .ToArray(), cancellationToken);
 
