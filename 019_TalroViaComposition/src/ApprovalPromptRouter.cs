@@ -69,6 +69,7 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
             // replaced here.
             current = session;
             opened = surface;
+            session.Surface = surface;
             surface.OpenApproval(prompt);
         });
         return session.Answer.Task;
@@ -87,11 +88,18 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
             TaskCreationOptions.RunContinuationsAsynchronously);
         var answered = session.Answer.Task;
         var registration = cancellationToken.Register(() =>
-            session.Answer.TrySetResult(null));
+        {
+            if (session.Answer.TrySetResult(null))
+                Marshal(() => session.Surface?.CloseApproval());
+        });
         answered.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         // Reopens the same prompt with a refusal message rather than building a new one, so the
         // surface keeps its state.
-        Marshal(() => prompt.Reopen(ApprovalStringKeys.RefusedUnknown));
+        Marshal(() =>
+        {
+            if (!answered.IsCompleted)
+                prompt.Reopen(ApprovalStringKeys.RefusedUnknown);
+        });
         return answered;
     }
 
@@ -105,8 +113,12 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
     {
         var answer = new TaskCompletionSource<ApprovalConfirmation>(
             TaskCreationOptions.RunContinuationsAsynchronously);
+        IApprovalSurface? opened = null;
         var registration = cancellationToken.Register(() =>
-            answer.TrySetResult(ApprovalConfirmation.Stopped));
+        {
+            if (answer.TrySetResult(ApprovalConfirmation.Stopped))
+                Marshal(() => opened?.CloseApproval());
+        });
         answer.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         Marshal(() =>
         {
@@ -116,6 +128,8 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
                 answer.TrySetResult(ApprovalConfirmation.Stopped);
                 return;
             }
+            if (answer.Task.IsCompleted)
+                return;
             // The credential callback is ignored here; only continue, alternative or dismissal
             // decide the outcome, and each of them closes the prompt.
             var prompt = new ApprovalPromptViewModel(localiser(), request, _ => { },
@@ -135,6 +149,7 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
                     surface.CloseApproval();
                     answer.TrySetResult(ApprovalConfirmation.SellAtMinimum);
                 });
+            opened = surface;
             surface.OpenApproval(prompt);
         });
         return answer.Task;
@@ -166,5 +181,6 @@ public sealed class ApprovalPromptRouter : IApprovalPrompt
         public TaskCompletionSource<ApprovalCredential?> Answer { get; set; } =
             new(TaskCreationOptions.RunContinuationsAsynchronously);
         public ApprovalPromptViewModel? Prompt { get; set; }
+        public IApprovalSurface? Surface { get; set; }
     }
 }
