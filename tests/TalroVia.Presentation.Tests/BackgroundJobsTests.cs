@@ -255,6 +255,25 @@ public sealed class BackgroundJobsTests
         });
 
     [AvaloniaFact]
+    public Task An_approval_prompt_closes_when_its_caller_gives_up_and_never_opens_for_one_that_already_has()
+        => OnFreshHostAsync(async (host, folder) =>
+        {
+            PageApprovals page = new();
+            ApprovalPromptRouter router = new(() => host.InterfaceLanguages, () => page);
+            ApprovalRequest request = new(ApprovableOperation.RegisterClose, TalroVia.Application.Security.Permissions.RegisterClose,
+                TalroVia.Application.Security.Permissions.RegisterClose, 0, null, null, "Till");
+            using CancellationTokenSource leaving = new();
+            Task<ApprovalCredential?> asked = router.RequestAsync(request, leaving.Token);
+            Assert.True(page.Gate.IsOpen);
+            leaving.Cancel();
+            Assert.Null(await asked);
+            Assert.False(page.Gate.IsOpen);
+            Assert.Null(await router.RequestAsync(request, leaving.Token));
+            Assert.False(await router.ConfirmAsync(request, leaving.Token));
+            Assert.False(page.Gate.IsOpen);
+        });
+
+    [AvaloniaFact]
     public Task A_backup_is_restored_through_the_Start_button_and_its_typed_confirmation()
         => OnFreshHostAsync(async (host, folder) =>
         {
