@@ -227,6 +227,24 @@ public sealed class BackgroundJobsTests
         }
     }
 
+    [Fact]
+    public async Task A_periodic_job_outlasting_the_scheduler_s_disposal_ends_without_taking_the_program_down()
+    {
+        using ManualResetEventSlim running = new(), release = new();
+        BackgroundScheduler scheduler = new(new SystemMonotonicTime());
+        await using IAsyncDisposable job = scheduler.SchedulePeriodic(TimeSpan.FromMilliseconds(10), _ =>
+        {
+            running.Set();
+            release.Wait();
+            return Task.CompletedTask;
+        });
+        Assert.True(running.Wait(TimeSpan.FromSeconds(10)));
+        // Disposal waits two seconds for the job, then returns; the job ends after, and the pump with it.
+        scheduler.Dispose();
+        release.Set();
+        await Task.Delay(500);
+    }
+
     /// <summary>Runs <paramref name="work"/> over a prepared host on a fresh folder, and clears the folder after.</summary>
     private static async Task OnFreshHostAsync(Func<ApplicationHost, string, Task> work)
     {
