@@ -724,6 +724,11 @@ public sealed class SalesCounterTests
             window.UpdateLayout();
             TradeInScanView scan = view.GetVisualDescendants().OfType<TradeInScanView>().Single();
             Assert.True(scan.IsEffectivelyVisible);
+            // The payment takes the keyboard into its amount box as it opens; the cashier clicks into the scan box after,
+            // so no focus move the opening posted is left to run under the typing.
+            Control amount = view.GetVisualDescendants().OfType<PaymentView>().Single().FindControl<Control>("AmountBox")!;
+            await StartTests.Until(() => amount.IsKeyboardFocusWithin);
+            Dispatcher.UIThread.RunJobs();
             scan.GetVisualDescendants().OfType<TextBox>().First().Focus();
             window.KeyTextInput("356938035643809");
             window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
