@@ -293,7 +293,7 @@ public sealed partial class ApplicationHost : IDisposable
         return new DevDevicesPass(taken, sold, boughtBack, writtenOff, refused, string.Empty);
     }
 
-    // Moved here from .Reports.cs, .26.cs and .49.cs: the rest of the devices pass, out of the build with it.
+    // Moved here from .Reports.cs, .BulkEditAndLibrary.cs and .CachedLambdas.cs: the rest of the devices pass, out of the build with it.
     /// <summary>The dev seed's import pass merged with its catalogue devices pass.</summary>
     async Task<DevSeedOutcome> SeedAndMergeDevicesAsync(DevSeedOutcome import, string name, CancellationToken cancellationToken) {
         var devices = await DevDevicesPassAsync(name, cancellationToken).ConfigureAwait(false);

@@ -1,6 +1,6 @@
 namespace TalroVia.Composition;
 
-// Another version's label test-sheet folder (moved from ApplicationHost.22.cs): nothing reads it, and the sheet spooler it
+// Another version's label test-sheet folder (moved from ApplicationHost.StatusStrip.cs): nothing reads it, and the sheet spooler it
 // stores into is defined nowhere in this program.
 public sealed partial class ApplicationHost
 {

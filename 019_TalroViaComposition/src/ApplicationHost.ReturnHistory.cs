@@ -129,7 +129,7 @@ public sealed partial class ApplicationHost : IDisposable
             FirstDayOfWeek,
             () => saleHistoryWindow?.EarliestBusinessDay(),
             lookups);
-        // A return's receipt is reprinted from its loaded record (ApplicationHost.48.cs).
+        // A return's receipt is reprinted from its loaded record (ApplicationHost.StaffPayAndReprint.cs).
         view.AttachReprint(ReprintHistorySaleAsync);
         view.AttachCorrect((actor, uid, reason, token) => BeginReturnCorrectionAsync(actor, uid, reason, token));
         view.AttachVoid((actor, uid, reason, token) => VoidReturnFromHistoryAsync(actor, uid, reason, token));
