@@ -14,7 +14,7 @@ public readonly record struct ReplicationReply(ReplicationChunk? Chunk, Replicat
 
 /// <summary>
 /// What the host hands back for one <see cref="DocumentRequestDto"/>: the ordered
-/// documents (LAN-05) and their streams (LAN-06), or the reason the request was
+/// documents and their streams, or the reason the request was
 /// refused. Pure serving rules (document ids from the host's journal; own-scope
 /// gating; epoch check; the indivisibility guard) live in
 /// <see cref="ReplicationHost"/>; this wrapper carries either a bounded document
@@ -23,7 +23,7 @@ public readonly record struct ReplicationReply(ReplicationChunk? Chunk, Replicat
 public readonly record struct DocumentReply(DocumentChunk? Documents, ReplicationRefusal Refusal);
 
 /// <summary>
-/// What the host hands back for one <see cref="StreamSetRequestDto"/> (LAN-13c):
+/// What the host hands back for one <see cref="StreamSetRequestDto"/>:
 /// the requested stream versions and the blobs this store actually holds, or the
 /// reason the request was refused. Pure serving rules (scope derived from the
 /// columns, the epoch pin)
@@ -47,7 +47,7 @@ public readonly record struct SharedManifestReply(
 public readonly record struct SharedRowReply(SharedRowPage? Page, ReplicationRefusal Refusal);
 
 /// <summary>
-/// The serving policy the replication host runs with (LAN-7): a root serves
+/// The serving policy the replication host runs with: a root serves
 /// all chunks; a branch serves only the chunks it originated itself.
 /// </summary>
 public readonly record struct ReplicationServingRole(BranchRole Role, int OwnOrdinal)
@@ -56,9 +56,9 @@ public readonly record struct ReplicationServingRole(BranchRole Role, int OwnOrd
     public bool MayServe(int deviceOrdinal)
         => Role == BranchRole.Coordinator || deviceOrdinal == OwnOrdinal;
 
-    /// <summary>May relay a peer's directory to other peers (LAN-8): root only.</summary>
+    /// <summary>May relay a peer's directory to other peers: root only.</summary>
     public bool MayRelay => Role == BranchRole.Coordinator;
 
-    /// <summary>Arbitrates the offline case-2 scan-in race (LAN-9): the root only.</summary>
+    /// <summary>Arbitrates the offline case-2 scan-in race: the root only.</summary>
     public bool MayArbitrate => Role == BranchRole.Coordinator;
 }

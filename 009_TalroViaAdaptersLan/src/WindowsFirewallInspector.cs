@@ -8,7 +8,7 @@ using TalroVia.Application.Network;
 namespace TalroVia.Adapters.Lan;
 
 /// <summary>
-/// Read-only firewall-TRUTH adapter (firewall-autonomy.md §16.1): INetFwPolicy2 via LATE
+/// Read-only firewall-TRUTH adapter: INetFwPolicy2 via LATE
 /// BINDING (GetTypeFromProgID/CreateInstance + IDispatch) over the HNetCfg.FwPolicy2
 /// ProgID. No COM interop library is referenced - the late-bound dispatcher is a stable OS ABI.
 /// Returns null (caller falls to observed) when the COM surface is unavailable. Windows-only:

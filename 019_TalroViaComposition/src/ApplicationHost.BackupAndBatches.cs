@@ -174,7 +174,7 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     /// <summary>
-    /// The automatic alert's whole-branch snapshot (Ram 14 §5.5.3). The encrypted-device LAN guard runs for it as it
+    /// The automatic alert's whole-branch snapshot. The encrypted-device LAN guard runs for it as it
     /// does for a manual one; the completion sentence and the inaccessible message travel back to the Day View.
     /// </summary>
     async Task<bool> TakeAlertBackupAsync(CancellationToken cancellationToken)
@@ -234,7 +234,7 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     /// <summary>
-    /// Restore's open preview (Ram 14 §5.7.3×§12): decode-only, and an artifact that carries a schema number out of this
+    /// Restore's open preview: decode-only, and an artifact that carries a schema number out of this
     /// version's reach says so plainly — migrations only run forward over verified data, not in reverse. A family no
     /// migration reaches on either side stays readable.
     /// </summary>
@@ -250,7 +250,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The newest schema this build knows is the highest migration version. An artifact above
         // it can only be refused, because migrations run forward only.
         var latestSchema = P0Migrations.All().Max(migration => migration.Version);
-        // The snapshot's own schema version (Ram 14 §5.10.9 W-14.53): a database file you copy by hand cannot say what
+        // The snapshot's own schema version: a database file you copy by hand cannot say what
         // version it holds, but an encrypted snapshot announces it before anyone decrypts — read from the one seat
         // the snapshot verifier reads, without unlocking.
         var verification = SnapshotVerification.Verify(artifactPath, latestSchema);
@@ -265,7 +265,7 @@ public sealed partial class ApplicationHost : IDisposable
             preview.ArtifactProducts, preview.LiveSales, preview.LiveProducts, preview.ArtifactTakenOn);
     }
 
-    /// <summary>The Day View backup watcher's probe (Ram 14 §5.11): is the configured folder there, and what does its volume have left.</summary>
+    /// <summary>The Day View backup watcher's probe: is the configured folder there, and what does its volume have left.</summary>
     BackupTargetProbe ProbeBackupFolder()
     {
         try
@@ -298,7 +298,7 @@ public sealed partial class ApplicationHost : IDisposable
     public FindConsignmentsOperation FindConsignments { get; private set; }
     public TraceBatchOperation TraceBatch { get; private set; }
 
-    /// <summary>One batch trace card's wiring: the sales-reporting visibility seat (S-104f), names resolved from the
+    /// <summary>One batch trace card's wiring: the sales-reporting visibility seat, names resolved from the
     /// cached caches (the report's own journey, Ram 11 §9.8), the user's preferences for defaults and the name prompt.</summary>
     BatchTraceCardViewModel NewBatchTraceCard()
         => new(this.InterfaceLanguages, this.FormatterNow(), this.FindConsignments, this.TraceBatch, DisplayNameOf,
@@ -374,7 +374,7 @@ public sealed partial class ApplicationHost : IDisposable
         return customer;
     }
 
-    /// <summary>The Receivables age (S-155b) — running lazily and only while its page is pinned, like every live count.</summary>
+    /// <summary>The Receivables age — running lazily and only while its page is pinned, like every live count.</summary>
     internal ReceivablesAgeingQuery ReceivablesAgeing => this.receivablesAgeing ??= new ReceivablesAgeingQuery(
         new SqliteReceivablesAgeingStore(this.writer, this.BaseCurrency, this.ShopDefaultCreditLimitScaledUnits),
         this.Audit, this.BranchUid, this.RegisterUid);

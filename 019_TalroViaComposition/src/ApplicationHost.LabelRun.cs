@@ -58,7 +58,7 @@ public sealed partial class ApplicationHost
         return levels;
     }
 
-    /// <summary>A composer for the designed shelf label (<c>LABEL_RUN_ROADMAP.md</c> §3.6), over this run's services.</summary>
+    /// <summary>A composer for the designed shelf label, over this run's services.</summary>
     public DesignedLabelComposer NewDesignedLabelComposer()
     {
         var logo = this.BusinessProfiles.Read()?.Logo;
@@ -73,7 +73,7 @@ public sealed partial class ApplicationHost
 
     /// <summary>
     /// Goods receipts, the newest first up to <paramref name="recent"/>, each one a head choice its every line
-    /// counts as (<c>LABEL_RUN_ROADMAP.md</c> §5.1). Voided receipts are left out.
+    /// counts as. Voided receipts are left out.
     /// </summary>
     public IReadOnlyList<LabelRunSourceDocument> LabelRunGoodsReceived(int recent = 5)
     {
@@ -97,7 +97,7 @@ public sealed partial class ApplicationHost
 
     /// <summary>
     /// The closed stock counts, the newest first up to <paramref name="recent"/>, each one a head choice its
-    /// every line counts as (<c>LABEL_RUN_ROADMAP.md</c> §5.2).
+    /// every line counts as.
     /// </summary>
     public IReadOnlyList<LabelRunSourceDocument> LabelRunCounts(int recent = 5)
     {
@@ -119,7 +119,7 @@ public sealed partial class ApplicationHost
     }
 
     /// <summary>
-    /// A purchase’s own lines; none when the receipt is gone or voided (<c>LABEL_RUN_ROADMAP.md</c> §5.4).
+    /// A purchase’s own lines; none when the receipt is gone or voided.
     /// </summary>
     public IReadOnlyList<LabelRunSourceLine> LabelRunLinesOfGoodsReceived(System.Guid receiptUid)
     {
@@ -139,7 +139,7 @@ public sealed partial class ApplicationHost
     }
 
     /// <summary>
-    /// A stock count’s own lines, one per product it counted, the counted quantity read as written (§5.2);
+    /// A stock count’s own lines, one per product it counted, the counted quantity read as written;
     /// none when the count is gone.
     /// </summary>
     public IReadOnlyList<LabelRunSourceLine> LabelRunLinesOfCount(System.Guid countUid)
@@ -160,7 +160,7 @@ public sealed partial class ApplicationHost
         return this.LabelWithDeviceUnits(lines);
     }
 
-    /// <summary>A counted quantity read as a whole number of labels, rounded upward (§5.2).</summary>
+    /// <summary>A counted quantity read as a whole number of labels, rounded upward.</summary>
     private static int Copies(decimal quantity)
     {
         // Zero and negative quantities give no labels; any fraction rounds up, so 2.1 becomes 3

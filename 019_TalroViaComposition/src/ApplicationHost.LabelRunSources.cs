@@ -14,9 +14,9 @@ public sealed partial class ApplicationHost
 {
     /// <summary>
     /// The stock the human named a source of. The badge counts come from <see cref="ILabelRunReads.StockOf"/> —
-    /// one stock record per product at the location (§2.4, §2.7). Loaded on the sellable location and, by a
+    /// one stock record per product at the location. Loaded on the sellable location and, by a
     /// category or supplier’s name, those products, the per-product copies read with each of its units’ own
-    /// factor (§5.2). <see langword="null"/> without the inventory-view permission or a sellable location.
+    /// factor. <see langword="null"/> without the inventory-view permission or a sellable location.
     /// </summary>
     public BarcodeLabelsStockSource NewLabelStockSource()
     {
@@ -41,7 +41,7 @@ public sealed partial class ApplicationHost
 
     /// <summary>
     /// What one source held at a location, and each of those products as one line at its own copies. A
-    /// supplier’s Products are <i>offered</i>, not served (§3.0.1): what they <i>hold</i> is at §2.4, so the
+    /// supplier’s Products are <i>offered</i>, not served: what they <i>hold</i> is at §2.4, so the
     /// count and the quantity come from <see cref="ILabelRunReads.StockOf"/>.
     /// </summary>
     private LabelRunStockLines LabelRunLinesOfStock(System.Guid locationUid, System.Guid categoryUid, System.Guid supplierUid)
@@ -71,7 +71,7 @@ public sealed partial class ApplicationHost
         return new LabelRunStockLines([.. this.LabelWithDeviceUnits(lines)]);
     }
 
-    /// <summary>The copies of each held quantity, reading its unit’s <c>FactorToBase</c> off that product (§5.2).</summary>
+    /// <summary>The copies of each held quantity, reading its unit’s <c>FactorToBase</c> off that product.</summary>
     private Dictionary<System.Guid, int> LabelRunCopiesFromStock(System.Guid locationUid, IReadOnlyList<System.Guid> productUids)
     {
         return this.CopiesOfStock(this.LabelRunReads.StockOf(locationUid, productUids))
@@ -80,8 +80,8 @@ public sealed partial class ApplicationHost
     }
 
     /// <summary>
-    /// Each product’s held quantity read as whole copies, its own unit’s <c>FactorToBase</c> off that product
-    /// (§5.2); a unit not on file counts as a factor of one.
+    /// Each product’s held quantity read as whole copies, its own unit’s <c>FactorToBase</c> off that product;
+    /// a unit not on file counts as a factor of one.
     /// </summary>
     private List<(System.Guid ProductUid, int Copies)> CopiesOfStock(IReadOnlyList<LabelStockHeld> held)
     {
@@ -140,7 +140,7 @@ public sealed partial class ApplicationHost
     }
 
     /// <summary>
-    /// The active product that barcode names, as the picker’s candidate (§5.3); <see langword="null"/> when
+    /// The active product that barcode names, as the picker’s candidate; <see langword="null"/> when
     /// nothing active carries it: the code exactly as written, else the same code found in another
     /// GTIN form.
     /// </summary>

@@ -6,12 +6,12 @@ namespace TalroVia.Composition;
 
 public sealed partial class ApplicationHost
 {
-    /// <summary>The label-template definition store the quick toolbar action opens (<c>ACTION_DATA_AUDIT.md</c> B1, §3.1).</summary>
+    /// <summary>The label-template definition store the quick toolbar action opens.</summary>
     public ILabelTemplateStore LabelTemplates { get; private set; } = default!;
 
-    /// <summary>The label-template assignment store the quick toolbar action opens (<c>ACTION_DATA_AUDIT.md</c> B1, §3.1, §3.3).</summary>
+    /// <summary>The label-template assignment store the quick toolbar action opens.</summary>
     public ILabelTemplateAssignmentStore LabelTemplateAssignments { get; private set; } = default!;
 
-    /// <summary>The label-template change operation the label-template picker invokes (<c>ACTION_DATA_AUDIT.md</c> B1, §3.1.2).</summary>
+    /// <summary>The label-template change operation the label-template picker invokes.</summary>
     public ChangeLabelTemplateOperation ChangeLabelTemplate { get; private set; } = default!;
 }

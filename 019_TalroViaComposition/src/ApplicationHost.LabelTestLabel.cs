@@ -10,7 +10,7 @@ namespace TalroVia.Composition;
 public sealed partial class ApplicationHost
 {
     /// <summary>
-    /// The dots per inch a rendered label is composed for (<c>ACTION_DATA_AUDIT.md</c> D4, §2): the lowest of this
+    /// The dots per inch a rendered label is composed for: the lowest of this
     /// device's active label printers, else 203.
     /// </summary>
     public int LabelDotsPerInch()
@@ -24,11 +24,11 @@ public sealed partial class ApplicationHost
             .Min();
     }
 
-    /// <summary>The Work With Labels print operation the run print bar submits its one press to (D7, §4.5).</summary>
+    /// <summary>The Work With Labels print operation the run print bar submits its one press to.</summary>
     public PrintLabelsOperation PrintLabels { get; private set; } = default!;
 
     /// <summary>
-    /// The test label (D4, §2): a real Product rendered as a designed label, composed off the calling thread.
+    /// The test label: a real Product rendered as a designed label, composed off the calling thread.
     /// The stock's own first Product — the first the listing holds — else this run's sample product
     /// (<see cref="ReadLabelPreviewSample"/>); <see langword="null"/> when no design fits it.
     /// </summary>

@@ -24,11 +24,11 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>Integrity as a status chip — the one read the whole shell agrees on. Clean registers
     /// nothing; the chip appears on the first problem and clears when a later scan is clean. Pressing
     /// it goes to <see cref="NavigationDestination.SetupBackup"/>, which is where resetting the flag
-    /// lives (F-07) — the same door <c>RestoreAdvice</c> checks, so the two cannot disagree.</summary>
+    /// lives — the same door <c>RestoreAdvice</c> checks, so the two cannot disagree.</summary>
     private sealed partial class DataIntegrityChipSource : IStatusChipSource
     {
-        /// <summary>Most severe first (ADR 0045). A chip reports the worst finding only: one clear number
-        /// per chip (ADR 0062).</summary>
+        /// <summary>Most severe first. A chip reports the worst finding only: one clear number
+        /// per chip.</summary>
         private static readonly IntegrityFindingKind[] Severity =
         [
             IntegrityFindingKind.DatastoreCorrupt,
@@ -59,7 +59,7 @@ public sealed partial class ApplicationHost : IDisposable
             };
         }
 
-        /// <summary>Pressing the chip is how the operator finds a problem that has no other door (ADR 0045 C2).
+        /// <summary>Pressing the chip is how the operator finds a problem that has no other door.
         /// Corruption opens the backup destination; the other kinds have nothing to route to, so they stage
         /// a notice instead of pretending to be a button.</summary>
         public Task ActivateAsync(CancellationToken cancellationToken)
@@ -108,7 +108,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
     }
 
-    /// <summary>What the Categories destination needs (Procedure 5 §5.1): the products a category holds
+    /// <summary>What the Categories destination needs: the products a category holds
     /// come from a persistence reader over the host's writer, and the tax catalogue is already on the
     /// host.</summary>
     private sealed class CategoriesPageSources(ApplicationHost host) : ICategoriesPageSources
@@ -129,13 +129,13 @@ public sealed partial class ApplicationHost : IDisposable
         /// </summary>
         public IReadOnlyList<Guid> ProductsToMoveFrom(Guid categoryUid) => _reader.ProductsToMoveFrom(categoryUid);
 
-        /// <summary>A dialog changed the tax catalogue (Procedure 9 §9.1); the host rebuilds its copy.</summary>
+        /// <summary>A dialog changed the tax catalogue; the host rebuilds its copy.</summary>
         public void TaxCatalogueChanged() => host.RebuildTaxCatalogue();
     }
 
-    /// <summary>Everything Receiving needs beyond the session, behind the interface it consumes (CS-1).
+    /// <summary>Everything Receiving needs beyond the session, behind the interface it consumes.
     /// The host owns the stores and the audit trail; the surface gets reads and named actions, never a
-    /// handle (Procedure 7 §1.1's one-surface-point rule, ADR 0028).</summary>
+    /// handle.</summary>
     private sealed class GoodsReceivedSources(ApplicationHost host) : IGoodsReceivedSources
     {
         /// <summary>Resolved once when the sources are built.</summary>
@@ -170,7 +170,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
 
         /// <summary>Active, unarchived places of this branch that goods can arrive at (not in transit), the places the
-        /// shop sells from first and then by name, as a purchase order offers them (Procedure 18 §3.3, S10).</summary>
+        /// shop sells from first and then by name, as a purchase order offers them.</summary>
         public IReadOnlyList<ReceiptPlaceChoice> Places() =>
             [.. host.Locations.ListOf(host.BranchUid)
                 .Where(location => location.IsActive && !location.IsArchived && (global::TalroVia.Domain.Inventory.LocationKind)location.Kind != global::TalroVia.Domain.Inventory.LocationKind.InTransit)
@@ -215,7 +215,7 @@ public sealed partial class ApplicationHost : IDisposable
         public Task<ReceiptPackScan> ScanPackAsync(string barcode, CancellationToken cancellationToken) =>
             host.ScanPurchasePackAsync(barcode, cancellationToken);
 
-        /// <summary>Sets the product's default cost through the catalogue port that owns the card (S12, CS-1);
+        /// <summary>Sets the product's default cost through the catalogue port that owns the card;
         /// true only when the edit was allowed and saved.</summary>
         public async Task<bool> SetDefaultCostAsync(UserActor actor, Guid productUid, Money cost, CancellationToken cancellationToken)
         {
@@ -238,7 +238,7 @@ public sealed partial class ApplicationHost : IDisposable
         /// </summary>
         private readonly SqliteSupplierActivityReads activity = new(host.writer);
 
-        /// <summary>Last activity and value across the directory, read through the host's one seam (B-22).</summary>
+        /// <summary>Last activity and value across the directory, read through the host's one seam.</summary>
         public IReadOnlyDictionary<Guid, SupplierActivity> Activity(IReadOnlyList<Guid> supplierUids) =>
             activity.ForSuppliers(supplierUids);
 
@@ -307,7 +307,7 @@ public sealed partial class ApplicationHost : IDisposable
         public SettingScopeContext Scope { get; } = scope;
     }
 
-    /// <summary>The Trial balance as a status chip (ADR 0062), read from the host's in-memory check:
+    /// <summary>The Trial balance as a status chip, read from the host's in-memory check:
     /// a warning when the last check could not run or found the books disagreeing, hidden otherwise.
     /// </summary>
     private sealed partial class BooksCheckChipSource(ApplicationHost host, ShellViewModel shell) : IStatusChipSource

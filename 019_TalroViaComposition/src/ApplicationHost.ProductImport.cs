@@ -73,7 +73,7 @@ public sealed partial class ApplicationHost : IDisposable
             : new Dictionary<Guid, LibraryItemCells>();
     }
 
-    /// <summary>The price changes of one library source, or of every source (step 170).</summary>
+    /// <summary>The price changes of one library source, or of every source.</summary>
     private async Task<IReadOnlyList<LibraryPriceChange>> ReadLibraryPriceChangesAsync(
         Guid? sourceUid, CancellationToken cancellationToken)
     {
@@ -268,14 +268,14 @@ public sealed partial class ApplicationHost : IDisposable
     /// <summary>The operation behind the products window's import action.</summary>
     public ImportProductsOperation ImportProducts { get; private set; } = null!;
 
-    /// <summary>The picture import (step 177): one per process, its own admission.</summary>
+    /// <summary>The picture import: one per process, its own admission.</summary>
     public ProductPictureImportService PictureImport { get; private set; } = null!;
 
-    /// <summary>Whether another computer has written the picture store (step 178).</summary>
+    /// <summary>Whether another computer has written the picture store.</summary>
     public Func<bool> PictureOtherComputers { get; private set; } = null!;
 
     /// <summary>
-    /// The workbook the template action offers the user to save (step 182),
+    /// The workbook the template action offers the user to save,
     /// and an export audit record with the class and its row count (zero, it
     /// holds no products).
     /// </summary>
@@ -322,26 +322,26 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     /// <summary>
-    /// The problem-rows export's workbook (step 176): a local save, no
+    /// The problem-rows export's workbook: a local save, no
     /// audited event.
     /// </summary>
     internal byte[] BuildProblemRowsWorkbook(ProblemRowsTable table) =>
         ImportWorkbookBuilder.BuildProblemRows(table, ImportWorkbookWords);
 
     /// <summary>
-    /// The substitution report's workbook (step 177): one row per
+    /// The substitution report's workbook: one row per
     /// substitution; no audited event, a local save.
     /// </summary>
     internal byte[] BuildSubstitutionsWorkbook(ImportSelection selection) =>
         ImportWorkbookBuilder.BuildSubstitutionReport(selection, ImportWorkbookWords);
 
-    /// <summary>The current import edition view (step 183): the gate
+    /// <summary>The current import edition view: the gate
     /// states the edition's feature flags read.</summary>
     private static ImportEditionView CurrentImportEditionView() =>
         ImportEditionView.FromEdition(EditionFeatures.Has);
 
-    /// <summary>A label's wording, read from the current language at save time
-    /// (step 182): the workbook is a local saved file, not a screen.</summary>
+    /// <summary>A label's wording, read from the current language at save time:
+    /// the workbook is a local saved file, not a screen.</summary>
     private string ImportWorkbookWords(string key) =>
         InterfaceLanguages.Text(ResourceKey.For(key));
 
@@ -422,7 +422,7 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     /// <summary>
-    /// The move-to-library preview (step 165): what the block-move would do to
+    /// The move-to-library preview: what the block-move would do to
     /// the products, each with its protection refusal. Null where the read-
     /// only question cannot run here.
     /// </summary>
@@ -457,7 +457,7 @@ public sealed partial class ApplicationHost : IDisposable
             (ProductTidyUse)decision.Uses);
 
     /// <summary>
-    /// The block-move (step 165); see <see cref="MoveToLibrary"/>. A result of
+    /// The block-move; see <see cref="MoveToLibrary"/>. A result of
     /// zeros, not applied, where the action cannot run here.
     /// </summary>
     private async Task<ProductTidyResult?> ApplyTidyAsync(
@@ -477,14 +477,14 @@ public sealed partial class ApplicationHost : IDisposable
             : new ProductTidyResult(0, 0, 0, 0, false, false);
     }
 
-    /// <summary>The page-local history surface's exact read (step 167).</summary>
+    /// <summary>The page-local history surface's exact read.</summary>
     private InterchangeHistory NewInterchangeHistory() =>
         // A fresh reader per request over the datastore file.
         new(new InterchangeHistoryReader(() => DatastoreReader.Open(
             Location.DatastorePath, DatastoreRole.UiReader, Monotonic)));
 
     /// <summary>
-    /// The per-class export (step 184): an unavailable permission refuses before any
+    /// The per-class export: an unavailable permission refuses before any
     /// read or file; otherwise the class's rows go to the table exporter in the chosen
     /// format.
     /// </summary>

@@ -16,7 +16,7 @@ using TalroVia.Presentation.Views;
 namespace TalroVia.Composition;
 
 /// <summary>
-/// The production composition root (§19.3) — the single place concrete adapters and services are assembled. It
+/// The production composition root — the single place concrete adapters and services are assembled. It
 /// opens the datastore, seeds a fresh shop, ensures governed user devices, activates local licensing and wires sync,
 /// reporting, low-stock notifications and the main window. Injection is run-time (the presentation child cannot reference
 /// the Persistence assembly); tests assemble independently.
@@ -47,7 +47,7 @@ public sealed partial class ApplicationHost : IDisposable
     }
 
     /// <summary>
-    /// Opens a return for correction (§11.4): reasons first, then — with the cart and the return flow confirmed
+    /// Opens a return for correction: reasons first, then — with the cart and the return flow confirmed
     /// free — the original copy read for the lines and the prefilled edit, opened at the review step exactly as
     /// an ordinary return flow is. Every refusal leaves the counter untouched.
     /// </summary>
@@ -90,7 +90,7 @@ public sealed partial class ApplicationHost : IDisposable
         model.AttachExport(HistoryExporter());
     }
 
-    /// <summary>Wires the page-level Download invoice action (§11.10) — the return's readable record re-rendered as a PDF through the invoice composer; a vanished record or a guard refusal reads as NotAvailable, a remote record as Elsewhere.</summary>
+    /// <summary>Wires the page-level Download invoice action — the return's readable record re-rendered as a PDF through the invoice composer; a vanished record or a guard refusal reads as NotAvailable, a remote record as Elsewhere.</summary>
     private void AttachReturnHistoryInvoice(ReturnsHistoryViewModel model)
     {
         model.AttachInvoice(async (actor, uid, token) =>

@@ -58,7 +58,7 @@ namespace TalroVia.Composition;
 
 /// <summary>
 /// The composition root, and the single point through which the application's mutable state is
-/// reachable. The UI receives a <see cref="ApplicationHost"/>; it does not construct it (§6, §9.1, §9.3).
+/// reachable. The UI receives a <see cref="ApplicationHost"/>; it does not construct it.
 ///
 /// The graph exists ONLY for a launch that reached steady state. <c>Program</c> constructs one solely
 /// on <see cref="TalroVia.Persistence.Startup.LaunchResult.Started"/>; the refusals are shown through
@@ -142,7 +142,7 @@ public sealed partial class ApplicationHost : IDisposable
     public IHeldOrderStore HeldOrderStore { get; }
     public ICashMovementStore CashMovements { get; }
 
-    /// <summary>The receipt-print policy's current value (§9.7, §11.5).</summary>
+    /// <summary>The receipt-print policy's current value.</summary>
     public bool AlwaysPrintsReceipts =>
         PrintPolicyDecision.Parse(Settings.Effective(
             SettingsCatalog.PrintPolicy,
@@ -258,7 +258,7 @@ public sealed partial class ApplicationHost : IDisposable
     public ConfigurePrinterOperation ConfigurePrinter { get; }
     public TestPrintOperation TestPrint { get; }
 
-    /// <summary>The enumerate/connect seam behind the printer picker (§14.2), built once over the sources above.</summary>
+    /// <summary>The enumerate/connect seam behind the printer picker, built once over the sources above.</summary>
     public IPrinterDiscovery PrinterDiscovery
         => printerDiscovery ??= new PrinterDiscovery(UsbPrinters, BluetoothPrinters, WindowsPrinters);
     public IReceiptQrKeyStore ReceiptQrKeys { get; }
@@ -272,7 +272,7 @@ public sealed partial class ApplicationHost : IDisposable
     public Task<int> DrainPrintQueueAsync(CancellationToken cancellationToken = default)
         => printWorker.DrainAsync(cancellationToken);
 
-    /// <summary>Checkpoints the datastore's WAL on request (§12.6).</summary>
+    /// <summary>Checkpoints the datastore's WAL on request.</summary>
     public Task<WalCheckpointResult> CheckpointWalAsync(CancellationToken cancellationToken = default)
         => walCeiling.CheckpointAsync(cancellationToken);
     public ReprintService ReprintService { get; }

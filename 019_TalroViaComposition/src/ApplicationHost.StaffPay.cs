@@ -77,14 +77,14 @@ public sealed partial class ApplicationHost : IDisposable
             statementServices,
             model => { var view = new Presentation.Views.StaffStatementTabView(); view.DataContext = model; return view; });
 
-        // The figures the page reads are THIS operation's work, so the dependency inverts here (VE-241):
+        // The figures the page reads are THIS operation's work, so the dependency inverts here:
         // whoever publishes the fact the page follows performs its re-read, and the Application layer
         // names no Presentation type for the change to occur in.
         pay1.PayChanged += (_, _) => statement.ReassessAsync();
         tabs.Add(statement);
     }
 
-    /// <summary>The salesperson settings tab (VE-89): both facts, through the guarded application operations.</summary>
+    /// <summary>The salesperson settings tab: both facts, through the guarded application operations.</summary>
     private void AddStaffCommissionTab(Guid staffUid, List<Presentation.ViewModels.IStaffPersonTab> tabs)
     {
         var ownership = WriteOwnership.Read();
@@ -262,7 +262,7 @@ public sealed partial class ApplicationHost : IDisposable
         var holidays = new Persistence.StaffPay.SqlitePayHolidayStore(
             writer, Ids, Clock, clockConfidence, BusinessCalendar, BranchUid, DeviceOrdinal);
 
-        // The rules the day page judges against, sourced from branch/register settings (VE-26):
+        // The rules the day page judges against, sourced from branch/register settings:
         // one source, wired into the pay services and the rules operation alike.
         var rulesSource = new Application.StaffPay.SettingsPayRulesSource(
             Settings, new Application.Settings.SettingScopeContext(BranchUid, RegisterUid, null), BaseCurrency);
@@ -387,7 +387,7 @@ public sealed partial class ApplicationHost : IDisposable
     private Persistence.StaffPay.SqliteStaffPayMoneyReader StaffPayMoney =>
         staffPayMoney ??= new Persistence.StaffPay.SqliteStaffPayMoneyReader(writer, BaseCurrency);
 
-    /// <summary>The salaries & wages summary: the books joined with every member's position (VE-278).</summary>
+    /// <summary>The salaries & wages summary: the books joined with every member's position.</summary>
     private Application.StaffPay.ViewSalariesAndWagesOperation ViewSalariesAndWages =>
         viewSalariesAndWages ??= new Application.StaffPay.ViewSalariesAndWagesOperation(
             StaffPayMoney,
@@ -410,7 +410,7 @@ public sealed partial class ApplicationHost : IDisposable
             () => RegisterUid,
             new Application.Security.BranchRoleSource(token => BranchRole.CurrentAsync(token)));
 
-    /// <summary>Builds the page at its drilldown, when the link belongs to it and the shell's actor may open it (VE-291).</summary>
+    /// <summary>Builds the page at its drilldown, when the link belongs to it and the shell's actor may open it.</summary>
     private Presentation.Features.StaffPay.SalariesAndWagesViewModel? OpenSalariesAndWages(
         int accountCode,
         Application.Reporting.ReportRange range,

@@ -27,7 +27,7 @@ namespace TalroVia.Composition;
 
 public sealed partial class ApplicationHost
 {
-    /// <summary>The branch's locations a stock-adjustment batch may be recorded at, the settling location first (FEAT-INV-020).</summary>
+    /// <summary>The branch's locations a stock-adjustment batch may be recorded at, the settling location first.</summary>
     private IReadOnlyList<AdjustmentLocationChoice> AdjustmentLocations()
     {
         var branch = Locations.ListOf(BranchUid);
@@ -48,11 +48,11 @@ public sealed partial class ApplicationHost
         return choices.AsReadOnly();
     }
 
-    /// <summary>Table export for the On-Hand Report (FEAT-INV-027).</summary>
+    /// <summary>Table export for the On-Hand Report.</summary>
     private void AttachStockOnHandExport(StockOnHandViewModel model)
         => model.AttachExport(TableExporter(StockOnHandViewModel.ExportPermission));
 
-    /// <summary>The On-Hand Report screen (FEAT-INV-027): opens the product its arrival intent names and the chip a stock alert asks for.</summary>
+    /// <summary>The On-Hand Report screen: opens the product its arrival intent names and the chip a stock alert asks for.</summary>
     private StockOnHandView ComposeStockOnHandScreen(ReportIntent alert)
     {
         // The intent is taken as the screen is composed, so it is used once. An intent aimed at a
@@ -88,7 +88,7 @@ public sealed partial class ApplicationHost
         return new StockOnHandView(model);
     }
 
-    /// <summary>The Adjustments page (FEAT-INV-020): the list, the correction editor, a document and its void; an
+    /// <summary>The Adjustments page: the list, the correction editor, a document and its void; an
     /// inventory intent opens a prefilled correction or a document.</summary>
     private void ComposeStockAdjustmentsScreen(NavigationDestination destination, ref Avalonia.Controls.Control? screen)
     {
@@ -106,7 +106,7 @@ public sealed partial class ApplicationHost
         screen = new AdjustmentsPageView { DataContext = page };
     }
 
-    /// <summary>The Re-order List (FEAT-INV-061..065): the products below their levels, the levels panel and
+    /// <summary>The Re-order List: the products below their levels, the levels panel and
     /// Create orders, which drafts purchase orders.</summary>
     private void ComposeStockReorderScreen(NavigationDestination destination, ref Avalonia.Controls.Control? screen)
     {
@@ -168,29 +168,29 @@ public sealed partial class ApplicationHost
         return productUid;
     }
 
-    /// <summary>The stock pages' read models (FEAT-INV-027): the On-Hand Report, the ledger, position reads.</summary>
+    /// <summary>The stock pages' read models: the On-Hand Report, the ledger, position reads.</summary>
     public StockPageQueries StockPages { get; private set; } = null!;
 
-    /// <summary>The product-name directory the stock pages share (FEAT-INV-054/055).</summary>
+    /// <summary>The product-name directory the stock pages share.</summary>
     internal IStockNameDirectory StockNames { get; private set; } = null!;
 
-    /// <summary>The On-Hand/Below-Zero list source (FEAT-INV-027/028), shared by the page queries and the reorder list.</summary>
+    /// <summary>The On-Hand/Below-Zero list source, shared by the page queries and the reorder list.</summary>
     internal IStockListSource StockListSource { get; private set; } = null!;
 
-    /// <summary>The Expiry page's source (FEAT-INV-070/071).</summary>
+    /// <summary>The Expiry page's source.</summary>
     private void ConstructStockPageExpiry()
         => ExpiryList = new ViewExpiryListOperation(
             new SqliteExpiryListSource(writer, Units, BaseCurrency),
             () => BusinessCalendar().DayOf(Clock.Effective),
             audit, BranchUid, RegisterUid, searchCatalogueHost);
 
-    /// <summary>One serial unit's history card (FEAT-SER-015).</summary>
+    /// <summary>One serial unit's history card.</summary>
     public ViewSerialUnitHistoryOperation SerialUnitHistory { get; private set; } = null!;
 
-    /// <summary>Moves a device to or from its supplier (FEAT-SER-030).</summary>
+    /// <summary>Moves a device to or from its supplier.</summary>
     public DeviceSupplierMoveOperation DeviceSupplier { get; private set; } = null!;
 
-    /// <summary>The Serial Numbers page, the per-unit card, the Check Device worksheet and the device operations (FEAT-SER-012/015/016/030).</summary>
+    /// <summary>The Serial Numbers page, the per-unit card, the Check Device worksheet and the device operations.</summary>
     private void ConstructStockPageSerials(BranchRoleSource branchRole)
     {
         var serialListSource = new SqliteSerialListSource(writer, BaseCurrency);
@@ -218,7 +218,7 @@ public sealed partial class ApplicationHost
         DeviceVariantChoices = new SqliteDeviceVariantChoices(writer);
     }
 
-    /// <summary>The Re-order List worksheet and its Create-Orders action (FEAT-INV-061..065, FEAT-INV-068), plus the batch level save (FEAT-INV-026).</summary>
+    /// <summary>The Re-order List worksheet and its Create-Orders action, plus the batch level save.</summary>
     private void ConstructStockPageReorder(BranchRoleSource branchRole)
     {
         ReorderList = new ViewReorderListOperation(
@@ -236,7 +236,7 @@ public sealed partial class ApplicationHost
             audit, BaseCurrency, BranchUid, RegisterUid);
     }
 
-    /// <summary>The variant-distribution "rest out of main stock" planner (FEAT-PRD-025) and earlier-split publisher, plus the two variant pages.</summary>
+    /// <summary>The variant-distribution "rest out of main stock" planner and earlier-split publisher, plus the two variant pages.</summary>
     private void ConstructVariantDistribution(BranchRoleSource branchRole)
     {
         PublishEarlierVariantSplits = new PublishEarlierVariantSplitsOperation(
@@ -301,7 +301,7 @@ public sealed partial class ApplicationHost
         return intent;
     }
 
-    /// <summary>Adopts the stock pages' approval ticket (FEAT-INV-067) and gives its gate the interface localiser.</summary>
+    /// <summary>Adopts the stock pages' approval ticket and gives its gate the interface localiser.</summary>
     internal PageApprovals UseStockApprovals(PageApprovals approvals)
     {
         ArgumentNullException.ThrowIfNull(approvals);
@@ -459,7 +459,7 @@ public sealed partial class ApplicationHost
             business.Styling?.UnitName) with { Metrics = design };
     }
 
-    /// <summary>The invoice design's effective layout and logo switch at the document's scope (FEAT-SAL-126),
+    /// <summary>The invoice design's effective layout and logo switch at the document's scope,
     /// read only where the edition offers the layout picker.</summary>
     private void ReadInvoiceDesign(SettingScopeContext scope, ref InvoiceMetrics design, ref bool showLogo)
     {
@@ -470,7 +470,7 @@ public sealed partial class ApplicationHost
         showLogo = Settings.Effective(SettingsCatalog.InvoiceShowLogo, ref scope).Value;
     }
 
-    /// <summary>The designer's re-render (FEAT-SAL-127): the sample sale drawn at the given metrics and logo switch.</summary>
+    /// <summary>The designer's re-render: the sample sale drawn at the given metrics and logo switch.</summary>
     private InvoicePreview DrawSampleInvoice(SettingScopeContext scope, InvoiceMetrics metrics, bool? showLogo)
     {
         // The sample sale has an empty DocumentUid, so composing it takes the sample warranty and

@@ -7,7 +7,7 @@ namespace TalroVia.Composition;
 
 /// <summary>
 /// A development watcher that catches datastore work started on the UI thread. Depending on
-/// its mode, it counts, logs or throws on each such access (NFR-PERF-014, TRD 2.5).
+/// its mode, it counts, logs or throws on each such access.
 /// </summary>
 public sealed class DispatcherThreadObserver : IDatastoreThreadObserver
 {

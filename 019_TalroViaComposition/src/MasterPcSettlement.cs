@@ -5,7 +5,7 @@ namespace TalroVia.Composition;
 
 /// <summary>
 /// What a client writes to its own dataset the instant it settles against the
-/// Master (US30 AC1). Four statements, all of them the entitlement the Master
+/// Master. Four statements, all of them the entitlement the Master
 /// just agreed to sell.
 /// </summary>
 /// <remarks>

@@ -5,7 +5,7 @@ namespace TalroVia.Composition;
 
 /// <summary>
 /// A <see cref="ISaleFinalisation"/> that tells the replication service a sale just
-/// wrote new documents (US31 AC1).
+/// wrote new documents.
 /// </summary>
 /// <remarks>Lives here for the only reason any decorator here does: it has to see both edges.</remarks>
 [EditionFeature(Feature.NetworkCoordination)]

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Composition;
 
 /// <summary>
-/// How many products the lazy picture fetch has still to bring down (US14 AC4) – and how
+/// How many products the lazy picture fetch has still to bring down – and how
 /// much of the catalogue has one at all.
 /// </summary>
 /// <param name="Total">

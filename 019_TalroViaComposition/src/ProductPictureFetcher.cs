@@ -7,7 +7,7 @@ using TalroVia.Sync;
 namespace TalroVia.Composition;
 
 /// <summary>
-/// Asks the Master for the picture bytes a client's catalogue still lacks (US14 AC4).
+/// Asks the Master for the picture bytes a client's catalogue still lacks.
 /// </summary>
 /// <remarks>
 /// The second leg of the pull chain, and the reason it reconciles instead of copying in
@@ -60,7 +60,7 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
 
     /// <summary>
     /// How long the fetch pauses between objects, so that the sale last queued can always be
-    /// uploaded (US14 AC4).
+    /// uploaded.
     /// </summary>
     /// <remarks>
     /// A second and a half per 256 objects was legible in the all-flows loadtest's portal timings
@@ -91,7 +91,7 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
     /// <param name="isClient">
     /// Whether this workstation is a client – re-checked at the start of every cycle because the
     /// posture is configuration and an administrator may have changed it ahead of a run someone
-    /// queued (US14 AC5).
+    /// queued.
     /// </param>
     /// <param name="count"><see cref="ProductPictureCount"/>, read on the caller's context.</param>
     /// <param name="fetch">
@@ -280,7 +280,7 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
             SharedReconcileOutcome? outcome = null;
             try
             {
-                // Every object is named, each once: the reconciliation of record (US7 AC1),
+                // Every object is named, each once: the reconciliation of record,
                 // whose answer is the objects the Master holds that a client lacks or holds token
                 // short (US14 RC). A picture is not the value of any row – a record the client holds
                 // whose picture never arrived is precisely the object to ask for – so nothing else
@@ -318,7 +318,7 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
             if (outcome is not null && outcome.Refused is { Count: > 0 })
             {
                 // Said, not hidden: a named object the Master holds but whose address it no longer
-                // matches (US7 AC2). Left in the answer, the next pass names it again and asks for
+                // matches. Left in the answer, the next pass names it again and asks for
                 // bytes the Master does not have – a rebase before the first objects exist.
                 this.log.Write(
                     LogLevel.Warning,
@@ -345,9 +345,9 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
                 return;
             }
 
-            // Said for bytes that did not verify as themselves (US7 AC4), and for bytes this build
-            // cannot decode – a format it accepts no more than the Master's own upload gate did
-            // (US14 AC2). The same count comes back next cycle and nothing has moved: without
+            // Said for bytes that did not verify as themselves, and for bytes this build
+            // cannot decode – a format it accepts no more than the Master's own upload gate did.
+            // The same count comes back next cycle and nothing has moved: without
             // holding off here, that re-download is the entire cost of a product nobody will
             // photograph.
             if (outcome is not null && outcome.Reached)

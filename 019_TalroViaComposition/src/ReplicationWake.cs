@@ -23,7 +23,7 @@ namespace TalroVia.Composition;
 /// </para>
 /// <para>
 /// There is no carve-out here for traffic that has nothing to say. Every PC that can play
-/// Master is its own listener as a client (US4 AC6) and there is no safe pull earlier in the
+/// Master is its own listener as a client and there is no safe pull earlier in the
 /// order than a sale refresh: they raise after a local upload proves Master activity (US31),
 /// and a handover that lost that race simply waits – the monitor's own poll then reads the
 /// decision.
@@ -46,7 +46,7 @@ public sealed class ReplicationWake : IDisposable
     private readonly SemaphoreSlim pending = new(initialCount: 0, maxCount: 1);
 
     // 1 = a doorbell is ringing. Held apart from the permit because the permit can be
-    // dropped, and a doorbell that failed to ring must not stay rung (US26 AC6).
+    // dropped, and a doorbell that failed to ring must not stay rung.
     private int raised;
     private bool disposed;
 
@@ -57,19 +57,19 @@ public sealed class ReplicationWake : IDisposable
     /// <remarks>
     /// Read by the ask's history gate and nothing else. Without it, the first local upload can
     /// settle its whole carry batch with no Master in reach and write history before a document
-    /// has landed – recording an empty ask that every later wake is then refused as (US31 AC5).
+    /// has landed – recording an empty ask that every later wake is then refused as.
     /// </remarks>
     public bool IsRaised => Volatile.Read(ref this.raised) == 1;
 
     /// <summary>
-    /// The replicas the open short ask has heard no news from since its marker last landed (US31 AC13).
+    /// The replicas the open short ask has heard no news from since its marker last landed.
     /// </summary>
     /// <remarks>
-    /// A wake from one of these is the instance of the Master being asked (US31 AC15) – the short ask
+    /// A wake from one of these is the instance of the Master being asked – the short ask
     /// is the one question in the whole of replication that no instance the product depends on
     /// answers, so a sale it could not finish must not be carried to the next one that is refused. This
     /// holds names only: the document goes to the statement that fetches it, on success or not, so the
-    /// drain is the one place there is to write it (US31 AC14).
+    /// drain is the one place there is to write it.
     /// </remarks>
     private readonly ConcurrentDictionary<Guid, byte> asked = new();
 
@@ -78,7 +78,7 @@ public sealed class ReplicationWake : IDisposable
     /// </summary>
     /// <param name="peerDeviceUid">
     /// The replica the caller spoke to and has heard no answer from – what
-    /// SaleReplicationService.TickAsync drains with each wake (US31 AC15).
+    /// SaleReplicationService.TickAsync drains with each wake.
     /// </param>
     /// <remarks>
     /// Indifferent to repetition: a ring that arrives while the service is already due to
@@ -91,7 +91,7 @@ public sealed class ReplicationWake : IDisposable
         if (this.disposed)
         {
             // The process is ending: landing a little late is the whole contract, and the next
-            // run catches up by itself (US31 AC13).
+            // run catches up by itself.
             return;
         }
 
@@ -144,11 +144,11 @@ public sealed class ReplicationWake : IDisposable
 
     /// <summary>
     /// The replicas to drain with the rings that were just answered, each at most once, in
-    /// the order of their ids (US31 AC5, AC10 and AC15).
+    /// the order of their ids.
     /// </summary>
     /// <remarks>
     /// A ring that names its instance makes the cycle a short ask of that Master's drain rather
-    /// than a sweep of everyone (US31 AC7): only those instances gained a sale, and only their
+    /// than a sweep of everyone: only those instances gained a sale, and only their
     /// documents move. Empty when no ring named one – a manual nudge and the boot handover, whose
     /// cycle sweeps every known instance as before – which is a sweep no less. Two rings naming the
     /// same replica cost one turn of its cursor, not two: they answer for one batch of sales.

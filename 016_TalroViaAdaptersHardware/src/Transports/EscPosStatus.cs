@@ -4,7 +4,7 @@ using TalroVia.Application.Printing;
 namespace TalroVia.Adapters.Hardware.Transports;
 
 /// <summary>
-/// DLE EOT status queries for ESC/POS hardware receipt printers (IDEV-04).
+/// DLE EOT status queries for ESC/POS hardware receipt printers.
 /// </summary>
 /// <remarks>
 /// <para>

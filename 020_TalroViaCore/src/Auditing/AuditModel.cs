@@ -4,7 +4,7 @@ namespace TalroVia.Core.Auditing;
 
 /// <summary>
 /// A fixed set of actions, so the controlled vocabulary holds on the write path and no caller can
-/// mint an unlisted one (<c>audit-log.md</c> §7).
+/// mint an unlisted one.
 ///
 /// FROZEN where the store exists: the value is stored as its number and the chain hashes the same
 /// digits, so a renumbering invalidates every record already written. Append new actions with new
@@ -178,13 +178,13 @@ public enum AuditAction
     EvdeVelAccountLinkRefused = 823,
     HighWaterMarkCorrected = 824,
 
-    /// <summary>Denial because this station is not the coordinator (ADR 22 §7). Distinct from 810.</summary>
+    /// <summary>Denial because this station is not the coordinator. Distinct from 810.</summary>
     OperationRefusedNotCoordinator = 825,
     FirewallRepairRun = 826,
     FirewallRepairDeclined = 827,
-    /// <summary>Website reset: Google proved someone other than the enrolled account operator (ADR 20 §7.2).</summary>
+    /// <summary>Website reset: Google proved someone other than the enrolled account operator.</summary>
     GoogleReauthenticationDifferentAccount = 828,
-    /// <summary>Website reset: a matching account lets the chosen administrator be reset (ADR 20 §7.2).</summary>
+    /// <summary>Website reset: a matching account lets the chosen administrator be reset.</summary>
     AdministratorPasswordResetByGoogle = 829,
     /// <summary>The approval prompt's alternative-authority grants — permission or helper, not
     /// supervisor (<c>Phase06Prompting</c> F1).</summary>
@@ -225,7 +225,7 @@ public enum AuditAction
     TrainingModeToggled = 1107,
     /// <summary>A read of a figure from which gross profit is computed (finding #10).</summary>
     CostOrProfitViewed = 1108,
-    /// <summary>The high-water gate was satisfied by a recovery-phrase reset (ADR 20 v3 §7.2).</summary>
+    /// <summary>The high-water gate was satisfied by a recovery-phrase reset.</summary>
     OperationCompletedByRecovery = 1109,
     ApplicationLaunched = 1110,
     ApplicationLaunchRefused = 1111,
@@ -257,9 +257,9 @@ public enum AuditAction
     AccountTransferMade = 1205,
     AccountEdited = 1206,
     ExpenseRecorded = 1207,
-    /// <summary>… into gross profit (<c>expense-tracking.md</c> §7).</summary>
+    /// <summary>… into gross profit.</summary>
     CostFoldPosted = 1208,
-    /// <summary>… refused: a recognised cost must not also sit in expenses (<c>expense-tracking.md</c> §7).</summary>
+    /// <summary>… refused: a recognised cost must not also sit in expenses.</summary>
     CostFoldRefused = 1209,
     /// <summary>
     /// 1220 and 1215 sit among the 12xx financial block while 1210 to 1228 also hold staff pay;
@@ -274,14 +274,14 @@ public enum AuditAction
     /// </summary>
     CardSettlementSkipped = 1241,
 
-    /// <summary>Money movement NOT tied to a sale — "Money in" (CENTS §1.2): capital introduced,
+    /// <summary>Money movement NOT tied to a sale — "Money in": capital introduced,
     /// a refund from a supplier, petty recovered. A PERSON's name in the reason, never their
-    /// PIN/credential (§9.2); <see cref="AuditEntityType.AccountTransfer"/> / the destination
+    /// PIN/credential; <see cref="AuditEntityType.AccountTransfer"/> / the destination
     /// <see cref="AuditEntityType.Account"/>.</summary>
     AccountMoneyPutIn = 1250,
 
     /// <summary>Money movement NOT tied to a sale — "Money out" the store WITHDRAWS for an
-    /// amount that is not a cost to learn against gross profit (CENTS §1.2 / §6.2): owner's
+    /// amount that is not a cost to learn against gross profit: owner's
     /// drawings, a cash withdrawal to a bank account, supplier float.</summary>
     AccountMoneyTakenOut = 1251,
 
@@ -297,22 +297,22 @@ public enum AuditAction
     HolidayRemoved = 1218,
     PayslipMade = 1219,
     PayslipVoided = 1221,
-    /// <summary>"Paid" from the pay-slip screen (<c>staff-attendance.md</c> §10.4) — CENTS §4, money LEAVING
+    /// <summary>"Paid" from the pay-slip screen — CENTS §4, money LEAVING
     /// an account, not a figure being corrected; <see cref="AuditEntityType.CashMovement"/>.</summary>
     StaffPaymentMade = 1222,
-    /// <summary>A drawn advance (<c>staff-attendance.md</c> §10.2) — <see cref="AuditEntityType.StaffAdvance"/>.</summary>
+    /// <summary>A drawn advance — <see cref="AuditEntityType.StaffAdvance"/>.</summary>
     StaffAdvanceGiven = 1223,
-    /// <summary>A named lump the store expects back (<c>staff-attendance.md</c> §10.3) — <see cref="AuditEntityType.StaffAdvance"/>.</summary>
+    /// <summary>A named lump the store expects back — <see cref="AuditEntityType.StaffAdvance"/>.</summary>
     StaffLoanGiven = 1224,
     /// <summary>Money came back onto a loan — <see cref="AuditEntityType.CashMovement"/>.</summary>
     StaffLoanRepaid = 1225,
     StaffLoanInstalmentChanged = 1226,
-    /// <summary>Forgiving a balance is no different from taking money for one (CENTS §6.2).</summary>
+    /// <summary>Forgiving a balance is no different from taking money for one.</summary>
     StaffBalanceWrittenOff = 1227,
     /// <summary>The one-off "what they already owe/are owed the day we started on Brarivan" entry
-    /// (<c>staff-attendance.md</c> §10.5) — a dated record, not a calendar day of work.</summary>
+    /// — a dated record, not a calendar day of work.</summary>
     StaffOpeningBalancesEntered = 1228,
-    /// <summary>A pay-slip that was shared off the tablet (<c>staff-attendance.md</c> §10.9/§11.1).</summary>
+    /// <summary>A pay-slip that was shared off the tablet.</summary>
     PayslipShared = 1240,
     StaffFinalPayMade = 1235,
 
@@ -329,26 +329,26 @@ public enum AuditAction
     LicenceUnblocked = 1308,
     LicenceEditionApplied = 1309,
 
-    /// <summary>The enforcement layer's one refusal for billing states (<c>trial-and-grace.md</c> §5): a
+    /// <summary>The enforcement layer's one refusal for billing states: a
     /// money-out was stopped without an approval because the subscription is lapsed.</summary>
     OperationRefusedLicenceLocked = 1310,
 
-    /// <summary>The compatibility shield's last use (<c>issue-and-distribute.md</c> §2.3) — the window it rode
+    /// <summary>The compatibility shield's last use — the window it rode
     /// on is gone on this device, and the grant of it is logged.</summary>
     TelephoneGrantRetired = 1311,
 
     /// <summary>A business-name edit that would have reached the server is refused because the
-    /// device is entitled (<c>issue-and-distribute.md</c> §6.5) — a launch-cached entitlement not yet seen online
+    /// device is entitled — a launch-cached entitlement not yet seen online
     /// to be genuine counts (finding #8, v2: cached-entitlement-drift.md §6).</summary>
     BusinessRenameRefusedLicensed = 1312,
 
     /// <summary>A business-name edit is refused because the local record is missing or unreadable
-    /// (<c>issue-and-distribute.md</c> §6.5, <c>local-templates.md</c> §5.4) — a failure rule, distinct from
+    /// — a failure rule, distinct from
     /// 1312: this one refuses whatever the answer turned out to be.</summary>
     BusinessRenameRefused = 1313,
 
     /// <summary>Device-local monotonic memory could not be read, so the counter restarts from its
-    /// committed form (<c>transactional-monotonic-persistence-and-durable-licence-memory.md</c> §1) —
+    /// committed form —
     /// a settings-store fault, not a clock fraud, and its own number so analysis can tell them apart.</summary>
     LicenceMemoryRejected = 1314,
 
@@ -356,7 +356,7 @@ public enum AuditAction
     /// durable-licence-memory.md</c> §3) — one per imposition, so a repeat rejection is not re-logged.</summary>
     LicenceLockoutImposed = 1315,
 
-    /// <summary>The lockout observed at start-up, once per launch (§3).</summary>
+    /// <summary>The lockout observed at start-up, once per launch.</summary>
     LicenceLockedOutStart = 1316,
 
     /// <summary>
@@ -365,7 +365,7 @@ public enum AuditAction
     /// </summary>
     CatalogueLibraryUpdated = 1141,
 
-    /// <summary>Products left the shared library for this store (ADR 23 §5) — ONE entry per store
+    /// <summary>Products left the shared library for this store — ONE entry per store
     /// that was actually cleaned, never per row.</summary>
     ProductsMovedToLibrary = 1142,
 
@@ -381,8 +381,7 @@ public enum AuditAction
 }
 
 /// <summary>
-/// Where a named entity lives, so an entry can say what it is about rather than pointing at a `0`
-/// (<c>audit-log.md</c> §12 item d).
+/// Where a named entity lives, so an entry can say what it is about rather than pointing at a `0`.
 ///
 /// FROZEN the same way, and the same caution applies: append, never reorder or renumber.
 /// </summary>
@@ -475,7 +474,7 @@ public enum AuditEntityType
 
 /// <summary>
 /// The coarse area of the application an action belongs to, from which the recorded category is
-/// derived by construction (<c>audit-log.md</c> §7) rather than supplied by the caller.
+/// derived by construction rather than supplied by the caller.
 ///
 /// FROZEN like the others, and for the same reason: it is stored by number.
 /// </summary>
@@ -500,8 +499,7 @@ public enum AuditCategory
 }
 
 /// <summary>
-/// The state the till was in when the action began, captured in <see cref="AuditEvent"/>
-/// (<c>audit-log.md</c> §12 item k).
+/// The state the till was in when the action began, captured in <see cref="AuditEvent"/>.
 ///
 /// Unknown is its own value and is not the same as offline, because the two say different things —
 /// one states what was true, the other that the substrate could not say.

@@ -3,7 +3,7 @@ namespace TalroVia.Core.Auditing;
 /// <summary>
 /// The append-only trail records that something happened. This record records that an event could
 /// not be appended at all, so the two are never confused: the trail states because reconstructing
-/// it cannot be trusted, never because there is nothing to find (<c>audit-log.md</c> §11.4).
+/// it cannot be trusted, never because there is nothing to find.
 ///
 /// It is held apart from the trail's own entity type for two reasons. It belongs to no real record
 /// and its subject is the dropped event itself, and reusing a real entity type would ask a later

@@ -12,7 +12,7 @@ public interface IAuditWriter
     /// Does not block waiting for the drive to accept the write, and never throws for the database to
     /// be briefly unavailable. The write is serialised on its own scope rather than inserted into the
     /// caller's, so a failure erases nothing that caused it, and the order is the order of the chain
-    /// rather than of which connection happened to commit first (<c>audit-log.md</c> §6.1, §6.2).
+    /// rather than of which connection happened to commit first.
     /// </summary>
     void Enqueue(AuditEvent auditEvent);
 

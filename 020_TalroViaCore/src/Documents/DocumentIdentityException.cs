@@ -4,7 +4,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Core.Documents;
 
 /// <summary>
-/// A document whose parts do not add up to its total (X-INT-09 §4.1).
+/// A document whose parts do not add up to its total.
 /// </summary>
 /// <remarks>
 /// This is the refuse-don't-force stop. It is thrown rather than returned, because nothing can

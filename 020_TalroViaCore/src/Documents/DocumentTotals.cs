@@ -22,7 +22,7 @@ namespace TalroVia.Core.Documents;
 /// are therefore kept alongside these numbers rather than inside them.
 /// </para>
 /// <para>
-/// <b>The rounding residue has no identity rule backing it (OQ-P2FT-029).</b>
+/// <b>The rounding residue has no identity rule backing it.</b>
 /// <see cref="RoundOff"/> is carried here as a field and summed, but the grand total that finalisation
 /// is meant to record has no specified source. <b>This type does not invent one.</b>
 /// </para>
@@ -43,9 +43,9 @@ public sealed record DocumentTotals
     /// <param name="mode">How the tax was included, which decides how the lines net out to the total. Omitted, the default rounding.</param>
     /// <param name="discounts">The discounts. Zero or less.</param>
     /// <param name="charges">The charges and service fees. Zero or more.</param>
-    /// <param name="roundOff">The rounding residue (OQ-P2FT-029). Takes either sign.</param>
+    /// <param name="roundOff">The rounding residue. Takes either sign.</param>
     /// <param name="cashChangeRounding">
-    /// The amount a <i>cash</i> settlement rounds away on its way out (X-INT-09 §7.3). It is a
+    /// The amount a <i>cash</i> settlement rounds away on its way out. It is a
     /// settlement-tender field, not a sum over lines, so it is <b>not</b> one of the named parts and
     /// does not affect whether the identity holds. It is kept here because the money path that carries
     /// these totals carries it too.
@@ -189,14 +189,14 @@ public sealed record DocumentTotals
     /// <summary>The charges and service fees. Zero or more.</summary>
     public Money Charges { get; }
 
-    /// <summary>The rounding residue (OQ-P2FT-029).</summary>
+    /// <summary>The rounding residue.</summary>
     public Money RoundOff { get; }
 
     /// <summary>The grand total. This field is what the named parts must sum to.</summary>
     public Money Total { get; }
 
     /// <summary>
-    /// The amount a <i>cash</i> settlement rounded away on its way out (X-INT-09 §7.3). Settlement
+    /// The amount a <i>cash</i> settlement rounded away on its way out. Settlement
     /// state, not a sum over lines, so it is not one of the named parts and does not affect
     /// whether the identity holds. It is end-to-end rather than attached to a payment attempt:
     /// payments are not persisted in Core, so the change rounding a tender took is carried on

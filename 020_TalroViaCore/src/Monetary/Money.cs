@@ -13,8 +13,8 @@ namespace TalroVia.Core.Monetary;
 /// named step (<see cref="RoundLineTotal"/>, <see cref="RoundTaxComponent"/>).
 /// </para>
 /// <para>
-/// Amounts in two different currencies never combine: adding, subtracting or ordering them throws
-/// (X-MON-06). <c>default(Money)</c> is zero in no currency; it combines with an amount of any
+/// Amounts in two different currencies never combine: adding, subtracting or ordering them throws.
+/// <c>default(Money)</c> is zero in no currency; it combines with an amount of any
 /// currency as that currency's zero.
 /// </para>
 /// </remarks>
@@ -254,7 +254,7 @@ public readonly struct Money : IEquatable<Money>, IComparable<Money>, IComparabl
 
     /// <summary>
     /// This amount as the change a cash tender hands back, rounded to the step the shop's
-    /// <paramref name="policy"/> names (X-INT-09 §7.3); a half between two steps is settled by
+    /// <paramref name="policy"/> names; a half between two steps is settled by
     /// <paramref name="mode"/>.
     /// </summary>
     public RoundOffResult ApplyCashChangeRounding(RoundOffPolicy policy, RoundingMode mode) => policy.Apply(this, mode);
@@ -268,7 +268,7 @@ public readonly struct Money : IEquatable<Money>, IComparable<Money>, IComparabl
         policy.Apply(this, mode);
 
     /// <summary>Adds two amounts of one currency; an overflow raises rather than wraps.</summary>
-    /// <exception cref="InvalidOperationException">The currencies differ (X-MON-06).</exception>
+    /// <exception cref="InvalidOperationException">The currencies differ.</exception>
     public static Money operator +(Money left, Money right) =>
         new(checked(left._scaledUnits + right._scaledUnits), Common(left, right));
 
@@ -313,7 +313,7 @@ public readonly struct Money : IEquatable<Money>, IComparable<Money>, IComparabl
     public override int GetHashCode() => HashCode.Combine(_scaledUnits, _currency);
 
     /// <summary>Orders by amount.</summary>
-    /// <exception cref="InvalidOperationException">The currencies differ (X-MON-06).</exception>
+    /// <exception cref="InvalidOperationException">The currencies differ.</exception>
     public int CompareTo(Money other)
     {
         Common(this, other);

@@ -3,7 +3,7 @@ namespace TalroVia.Core.Monetary;
 /// <summary>
 /// A shop's round-off rule: the step amounts are rounded to, which way they move onto it, and the
 /// largest adjustment the rule may make. Used for a document's total and for the change a cash
-/// tender hands back (X-INT-09 §7.3).
+/// tender hands back.
 /// </summary>
 /// <remarks>
 /// <c>default(RoundOffPolicy)</c> is <see cref="None"/>: it rounds nothing.

@@ -2,7 +2,7 @@ namespace TalroVia.Core.Numbering;
 
 /// <summary>
 /// Where the <see cref="NumberingAllocator"/> keeps each series' running counter: one per
-/// <see cref="NumberingSeriesKey"/> (SYN-CFL-008).
+/// <see cref="NumberingSeriesKey"/>.
 /// </summary>
 public interface INumberingCounterStore
 {

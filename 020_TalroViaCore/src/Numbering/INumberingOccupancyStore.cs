@@ -2,7 +2,7 @@ namespace TalroVia.Core.Numbering;
 
 /// <summary>
 /// Reads which numbers of one series and period the documents occupy, with the records that excuse
-/// missing ones (CFG-NUM-007), for <see cref="NumberingGapReport.Explain"/> and the next-number floor.
+/// missing ones, for <see cref="NumberingGapReport.Explain"/> and the next-number floor.
 /// </summary>
 public interface INumberingOccupancyStore
 {

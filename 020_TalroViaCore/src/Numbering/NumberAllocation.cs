@@ -1,7 +1,7 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// One number, reserved (SYN-CFL-008) and rendered: the string that goes on the document (CFG-NUM-002) and the
+/// One number, reserved and rendered: the string that goes on the document and the
 /// integer beside it, together with the reset occasion that decided which counter it came from.
 /// </summary>
 public sealed record NumberAllocation

@@ -1,8 +1,8 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// Why an allocated number reads what it does (SYN-CFL-008), kept for the audit trail and for the
-/// continuity report, which reads a series opening or a rollover as a verified head (CFG-NUM-007).
+/// Why an allocated number reads what it does, kept for the audit trail and for the
+/// continuity report, which reads a series opening or a rollover as a verified head.
 /// </summary>
 public enum NumberAllocationCause
 {

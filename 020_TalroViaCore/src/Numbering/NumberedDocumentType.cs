@@ -1,7 +1,7 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// The kinds of document a numbering series numbers (CFG-NUM-001). The value is what the series
+/// The kinds of document a numbering series numbers. The value is what the series
 /// key, the counter row and the ledger's source type persist, so a member never changes its value.
 /// </summary>
 /// <remarks>

@@ -3,23 +3,23 @@ using TalroVia.Core.Time;
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// The numbering service: the one place a running integer becomes the document number a user sees (SYN-CFL-008),
+/// The numbering service: the one place a running integer becomes the document number a user sees,
 /// pure over a <see cref="INumberingCounterStore"/>.
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>Numeration is kept per series key, never per terminal (SYN-CFL-008).</b> A <see cref="NumberingSeriesKey"/>
+/// <b>Numeration is kept per series key, never per terminal.</b> A <see cref="NumberingSeriesKey"/>
 /// names the document type, branch and register, and the store holds one counter for each.
 /// </para>
 /// <para>
-/// <b>Each allocation is its own reservation (SYN-CFL-008).</b> <see cref="Allocate"/> reads the
+/// <b>Each allocation is its own reservation.</b> <see cref="Allocate"/> reads the
 /// counter, decides the next number, persists the advanced counter and returns - one allocation per call.
 /// A caller that mints several documents calls it several times, and every number it receives is reserved
 /// whether or not the document then completes: a cancellation leaves a permanent gap, it never hands a number
-/// back for reuse (SYN-CFL-008, CFG-AUD-604).
+/// back for reuse.
 /// </para>
 /// <para>
-/// <b>The series key is part of the reservation's identity (BR3, SYN-OFF-008).</b> <see cref="Allocate"/> checks
+/// <b>The series key is part of the reservation's identity.</b> <see cref="Allocate"/> checks
 /// that the counter it reads back is the one the key asked for, and refuses to proceed where it is not: a store
 /// that paired one series with another's counter would otherwise hand out the wrong series' number, silently.
 /// </para>
@@ -36,13 +36,13 @@ public sealed class NumberingAllocator
         _counters = counters;
     }
 
-    /// <summary>Reads the counter, resolves the reset occasion and the number as one decision (SYN-CFL-008), writes the advanced counter and returns the rendered number.</summary>
+    /// <summary>Reads the counter, resolves the reset occasion and the number as one decision, writes the advanced counter and returns the rendered number.</summary>
     /// <param name="series">The series to allocate from; the counter the store returns must belong to it, checked on every call.</param>
-    /// <param name="effectiveTime">The stamped effective time; the counter store cannot verify the caller has stamped it ( CFG-AUD-601 ).</param>
-    /// <param name="calendar">The calendar the reset rule reads ( CFG-TIM-401 ).</param>
+    /// <param name="effectiveTime">The stamped effective time; the counter store cannot verify the caller has stamped it.</param>
+    /// <param name="calendar">The calendar the reset rule reads.</param>
     /// <returns>The allocation, with the counter already written back to the store.</returns>
     /// <exception cref="ArgumentNullException">A reference argument is <see langword="null"/>.</exception>
-    /// <exception cref="InvalidOperationException">The counter store answered a request for a different series than the one asked (BR3, SYN-OFF-008).</exception>
+    /// <exception cref="InvalidOperationException">The counter store answered a request for a different series than the one asked.</exception>
     public NumberAllocation Allocate(NumberingSeries series, DateTimeOffset effectiveTime, BusinessDayCalendar calendar)
     {
         ArgumentNullException.ThrowIfNull(series);
@@ -59,7 +59,7 @@ public sealed class NumberingAllocator
         if (stored is not null && stored.Key != series.Key)
         {
             // The store returns exactly the series requested, or nothing at all: the allocator checks
-            // rather than trusting the store (SYN-CFL-008).
+            // rather than trusting the store.
             throw new InvalidOperationException(
                 FormattableString.Invariant(
                     $"The counter store answered a request for series {series.Key.DocumentType}/'{series.Key.Scope.BranchCode}' with a counter for {stored.Key.DocumentType}/'{stored.Key.Scope.BranchCode}' (BR3, SYN-OFF-008)."));

@@ -14,20 +14,20 @@ namespace TalroVia.Core.Numbering;
 //   - A GAP's CAUSE is DECLARED. A missing number may be entered only because the
 //     archive recorded an audited change to the numbering configuration, or an
 //     authorization override that allowed it; the reason is whatever that record
-//     says, at the resolution it was made at (CFG-NUM-008).
+//     says, at the resolution it was made at.
 //
 // These records carry numbers, not references, for the same reason
 // NumberingAnchor and NumberingSeriesIdentity do: everything is read from one
-// place (ADR-0016 section 2).
+// place.
 
 /// <summary>
 /// One maximal, unbroken run of issued numbers the archive records: the reader
-/// places this number at this journal position (ADR-0016 section 4), and every
+/// places this number at this journal position, and every
 /// number from <see cref="FirstNumber"/> through <see cref="LastNumber"/> is
 /// attested somewhere in the archive's extent (CFG-NUM-005 clause (b)).
 ///
-/// Nothing here says these numbers <i>should</i> be one contiguous attested run
-/// (CFG-NUM-004). Whether a number or a range between two runs is excused lies in
+/// Nothing here says these numbers <i>should</i> be one contiguous attested run.
+/// Whether a number or a range between two runs is excused lies in
 /// <see cref="NumberingGapExplanation"/>, never in the geometry of one side's run.
 /// </summary>
 public sealed record NumberingOccupiedRun
@@ -47,7 +47,7 @@ public sealed record NumberingOccupiedRun
 
     /// <summary>
     /// The cause the archive's own outcome record names for <see cref="FirstNumber"/>,
-    /// when it places that number at a file this run supplies (CFG-NUM-008, CFG-NUM-011);
+    /// when it places that number at a file this run supplies;
     /// <see langword="null"/> when no recorded cause applies to it. Whether an excused range
     /// lies inside this run lies in <see cref="NumberingGapExplanation"/>, never here.
     /// </summary>
@@ -107,8 +107,8 @@ public sealed record NumberingOccupiedRun
 /// <para>
 /// A record asserts only IssuanceSuspended and AuthorizationOverride (ADR-0016
 /// section 3): an audited configuration change to the series' custody or
-/// allocation mode (CFG-NUM-008), or a reading reached under an administrator
-/// override of the zero-retention block (CFG-NUM-011/012). The
+/// allocation mode, or a reading reached under an administrator
+/// override of the zero-retention block. The
 /// remaining causes are conclusions the report reaches from the archive's seal
 /// coverage, and no explanation carries them. The cause decides what a reader
 /// may say a missing number means; this type states that cause and exactly
@@ -182,7 +182,7 @@ public sealed record NumberingGapExplanation
 /// <summary>
 /// How much of the decanted archive the report could have read. A number missing
 /// from a run describes a verdict about other data only when the seals were in
-/// scope (ADR-0016 section 3).
+/// scope.
 /// </summary>
 public sealed record NumberingArchiveCoverage
 {
@@ -220,7 +220,7 @@ public sealed record NumberingArchiveCoverage
 
     /// <summary>
     /// How high a gap was entered as sealed rather than found sealed, because some
-    /// journal file was not decompressed (ADR-0016 section 3; CFG-NUM-010).
+    /// journal file was not decompressed.
     /// Null whenever the seals were read (<see cref="IsComplete"/>), and when no
     /// such height was recorded.
     /// </summary>

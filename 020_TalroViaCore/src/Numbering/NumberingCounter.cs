@@ -1,7 +1,7 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// The living running number of a numbering series (CFG-AUD-008, syn-catalogue.md §6.2): one per
+/// The living running number of a numbering series: one per
 /// branch-register pair, never one per terminal.
 /// </summary>
 public sealed record NumberingCounter
@@ -13,7 +13,7 @@ public sealed record NumberingCounter
         LastAllocatedNumber = lastAllocatedNumber;
     }
 
-    /// <summary>Series identity; persisted per branch-register pair, never per terminal ( SYN-CFL-008 ).</summary>
+    /// <summary>Series identity; persisted per branch-register pair, never per terminal.</summary>
     public NumberingSeriesKey Key { get; }
 
     /// <summary>The reset occasion the stored number was drawn under; a later stamping under a different occasion rolls the counter before reserving.</summary>
@@ -24,7 +24,7 @@ public sealed record NumberingCounter
 
     /// <summary>Builds a counter.</summary>
     /// <exception cref="ArgumentNullException">A reference argument is <see langword="null"/>.</exception>
-    /// <exception cref="ArgumentOutOfRangeException"><paramref name="lastAllocatedNumber"/> is negative: a numbering series never issues one (CFG-NUM-002).</exception>
+    /// <exception cref="ArgumentOutOfRangeException"><paramref name="lastAllocatedNumber"/> is negative: a numbering series never issues one.</exception>
     public static NumberingCounter For(NumberingSeriesKey key, NumberingPeriod period, long lastAllocatedNumber)
     {
         ArgumentNullException.ThrowIfNull(key);

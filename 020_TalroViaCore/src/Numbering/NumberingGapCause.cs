@@ -1,7 +1,7 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// Why a number is missing from a series (CFG-NUM-007). Only <see cref="IssuanceSuspended"/> and
+/// Why a number is missing from a series. Only <see cref="IssuanceSuspended"/> and
 /// <see cref="AuthorizationOverride"/> are asserted by a record (<see cref="NumberingGapExplanation"/>);
 /// the others are conclusions <see cref="NumberingGapReport"/> reaches from the archive's coverage.
 /// </summary>
@@ -17,10 +17,10 @@ public enum NumberingGapCause
     /// <summary>The archive's seals were not read, so the hole may be held by a document nobody searched.</summary>
     ArchiveNotSearched = 2,
 
-    /// <summary>An audited change to the series' configuration suspended issuance over these numbers (CFG-NUM-008).</summary>
+    /// <summary>An audited change to the series' configuration suspended issuance over these numbers.</summary>
     IssuanceSuspended = 3,
 
-    /// <summary>An administrator override allowed these numbers to be skipped (CFG-NUM-011).</summary>
+    /// <summary>An administrator override allowed these numbers to be skipped.</summary>
     AuthorizationOverride = 4,
 
     /// <summary>Another word for <see cref="ArchivedOutOfScope"/>.</summary>

@@ -3,7 +3,7 @@ namespace TalroVia.Core.Numbering;
 /// <summary>
 /// What an <see cref="INumberingOccupancyStore"/> read for one <see cref="NumberingGapQuery"/>: the
 /// runs of numbers the documents occupy, the series' counter, the records that excuse missing
-/// numbers, and how much of the archive could be read (CFG-NUM-007).
+/// numbers, and how much of the archive could be read.
 /// </summary>
 public sealed record NumberingGapScan
 {

@@ -2,7 +2,7 @@ namespace TalroVia.Core.Numbering;
 
 /// <summary>
 /// One period of a numbering series: the reset rule's kind and the business day the period begins
-/// on (CFG-NUM-004). Two periods are the same period exactly when both parts are equal.
+/// on. Two periods are the same period exactly when both parts are equal.
 /// </summary>
 public sealed record NumberingPeriod
 {

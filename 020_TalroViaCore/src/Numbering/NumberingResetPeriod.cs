@@ -1,7 +1,7 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// When a numbering series starts over (CFG-NUM-004). Persisted by value on the series definition
+/// When a numbering series starts over. Persisted by value on the series definition
 /// and on its counter, so a member never changes its value. Every period is measured in business
 /// days, read through the shop's <see cref="TalroVia.Core.Time.BusinessDayCalendar"/>.
 /// </summary>

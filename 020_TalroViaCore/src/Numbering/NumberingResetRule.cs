@@ -3,7 +3,7 @@ using TalroVia.Core.Time;
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// When a series starts over (CFG-NUM-004), and so which period an instant belongs to. Every
+/// When a series starts over, and so which period an instant belongs to. Every
 /// period is counted in business days, through the shop's <see cref="BusinessDayCalendar"/>.
 /// </summary>
 public sealed record NumberingResetRule

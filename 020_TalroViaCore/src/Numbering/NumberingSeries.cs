@@ -4,7 +4,7 @@ using TalroVia.Core.Time;
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// A numbering series as it numbers documents (CFG-NUM-002): its key, the prefix and suffix around
+/// A numbering series as it numbers documents: its key, the prefix and suffix around
 /// the number, the width the number is padded to, where each period starts, the step between two
 /// numbers, and when it starts over. Built only through <see cref="Create"/>, so every instance
 /// can render its own starting number.

@@ -1,8 +1,8 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// The identity of a numbering series: the document type it numbers and the scope it counts in
-/// (SYN-CFL-008). The counter store keeps exactly one counter per key.
+/// The identity of a numbering series: the document type it numbers and the scope it counts in.
+/// The counter store keeps exactly one counter per key.
 /// </summary>
 public sealed record NumberingSeriesKey
 {

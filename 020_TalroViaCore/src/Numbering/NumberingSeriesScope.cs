@@ -1,7 +1,7 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// Where a numbering series counts: a whole branch, or one register of it (SYN-CFL-008). Numeration
+/// Where a numbering series counts: a whole branch, or one register of it. Numeration
 /// is kept per branch-register pair, never per terminal.
 /// </summary>
 public sealed record NumberingSeriesScope

@@ -5,7 +5,7 @@ using System.Text;
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// The prefix or suffix of a numbering series as parsed from its text (CFG-NUM-002): literal text
+/// The prefix or suffix of a numbering series as parsed from its text: literal text
 /// with <see cref="NumberingToken"/> pieces written in braces, <c>INV-{BR}-{YY}{MM}-</c>.
 /// </summary>
 public sealed class NumberingTemplate

@@ -1,7 +1,7 @@
 namespace TalroVia.Core.Numbering;
 
 /// <summary>
-/// A piece a numbering template substitutes when a number is rendered (CFG-NUM-002): written
+/// A piece a numbering template substitutes when a number is rendered: written
 /// <c>{BR}</c>, <c>{RG}</c>, <c>{YY}</c>, <c>{MM}</c> and <c>{DD}</c> in a prefix or suffix.
 /// </summary>
 public enum NumberingToken

@@ -5,12 +5,12 @@ namespace TalroVia.Core.Quantities;
 
 /// <summary>
 /// An exact quantity of units of one <see cref="Unit"/>, stored as an <see langword="Int64"/> of one-millionth
-/// units (CFG-QTY-603, syn-catalogue.md §6.5).
+/// units.
 /// </summary>
 public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, IComparable
 {
     /// <summary>
-    /// The scale every quantity in the system is stored at (CFG-QTY-603). A single implementation-wide
+    /// The scale every quantity in the system is stored at. A single implementation-wide
     /// constant, never read from configuration: an <see langword="Int64"/> of millionths spans ±9.2e12 whole
     /// units.
     /// </summary>
@@ -39,20 +39,20 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
         _unit = unit;
     }
 
-    /// <summary>The quantity times 10⁶, as an <see langword="Int64"/>. This is the value the wire (CFG-QTY-605) and the ledger carry; formatting for display is a matter for the presentation boundary, not for <see cref="ToString"/>.</summary>
+    /// <summary>The quantity times 10⁶, as an <see langword="Int64"/>. This is the value the wire and the ledger carry; formatting for display is a matter for the presentation boundary, not for <see cref="ToString"/>.</summary>
     public long ScaledUnits => _scaledUnits;
 
     /// <summary>The unit this quantity is counted in.</summary>
-    /// <exception cref="InvalidOperationException">The quantity has no unit. <see langword="default(Quantity)"/> never passed a constructor and names no unit at all (PK-QTY-04); a caller that needs a unit must construct a quantity rather than guess one.</exception>
+    /// <exception cref="InvalidOperationException">The quantity has no unit. <see langword="default(Quantity)"/> never passed a constructor and names no unit at all; a caller that needs a unit must construct a quantity rather than guess one.</exception>
     public Unit Unit => _unit ?? throw NotSpecified();
 
-    /// <summary>False only for <see langword="default(Quantity)"/>, which names no unit and so has nothing to be a quantity of (PK-QTY-04).</summary>
+    /// <summary>False only for <see langword="default(Quantity)"/>, which names no unit and so has nothing to be a quantity of.</summary>
     public bool IsSpecified => _unit is not null;
 
     /// <summary>True when the quantity is exactly nothing.</summary>
     public bool IsZero => _scaledUnits == 0;
 
-    /// <summary>True when the quantity is below zero. A reversal records the negative of what it reverses; nothing is deleted (CFG-LED-103), so a negative quantity is an ordinary value, not a bookkeeping artefact.</summary>
+    /// <summary>True when the quantity is below zero. A reversal records the negative of what it reverses; nothing is deleted, so a negative quantity is an ordinary value, not a bookkeeping artefact.</summary>
     public bool IsNegative => _scaledUnits < 0;
 
     /// <summary>The zero quantity in <paramref name="unit"/>.</summary>
@@ -63,8 +63,7 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
     }
 
     /// <summary>
-    /// Converts an operator's entry to an exact quantity, refusing an amount the unit cannot represent exactly
-    /// (PK-QTY-03).
+    /// Converts an operator's entry to an exact quantity, refusing an amount the unit cannot represent exactly.
     /// </summary>
     /// <remarks>
     /// <para>
@@ -114,7 +113,7 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
         return new Quantity((long)scaled, unit);
     }
 
-    /// <summary>Constructs directly from <paramref name="scaledUnits"/>: no conversion and no rounding. Used by allocation and deserialisation; an operator enters a decimal (PK-QTY-08).</summary>
+    /// <summary>Constructs directly from <paramref name="scaledUnits"/>: no conversion and no rounding. Used by allocation and deserialisation; an operator enters a decimal.</summary>
     public static Quantity FromScaledUnits(long scaledUnits, Unit unit)
     {
         ArgumentNullException.ThrowIfNull(unit);
@@ -127,7 +126,7 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
     /// <summary>The quantity as a decimal in its own unit, not its base unit: <see cref="ToDecimal"/> under the name stock code reads it by.</summary>
     public decimal AsDecimalInUnit() => ToDecimal();
 
-    /// <summary>This quantity re-expressed in its unit's <see cref="Unit.BaseUnit"/>, by the factor alone (CFG-QTY-602). A base unit is returned unchanged. Reads nothing but this value and its own unit: no settings, no session, no device identity.</summary>
+    /// <summary>This quantity re-expressed in its unit's <see cref="Unit.BaseUnit"/>, by the factor alone. A base unit is returned unchanged. Reads nothing but this value and its own unit: no settings, no session, no device identity.</summary>
     public Quantity ToBase()
     {
         // Reading Unit first makes default(Quantity) throw here instead of being converted.
@@ -138,12 +137,12 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
             return this;
         }
 
-        // Overflow on a pathological factor never wraps silently (PK-QTY-09).
+        // Overflow on a pathological factor never wraps silently.
         return new Quantity(checked(_scaledUnits * unit.FactorToBase), unit.BaseUnit);
     }
 
-    /// <summary>Adds two quantities, reconciling their units through their common base (CFG-QTY-602); a total that overflows raises rather than wraps (PK-QTY-09).</summary>
-    /// <exception cref="InvalidOperationException">The units are unrelated, or either operand is <see langword="default(Quantity)"/> (PK-QTY-10).</exception>
+    /// <summary>Adds two quantities, reconciling their units through their common base; a total that overflows raises rather than wraps.</summary>
+    /// <exception cref="InvalidOperationException">The units are unrelated, or either operand is <see langword="default(Quantity)"/>.</exception>
     public static Quantity operator +(Quantity left, Quantity right)
     {
         (Quantity l, Quantity r) = Reconcile(left, right);
@@ -159,22 +158,22 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
         return new Quantity(checked(l._scaledUnits - r._scaledUnits), l.Unit);
     }
 
-    /// <summary>The quantity with its sign reversed — the shape a reversal document's quantity takes (PK-QTY-09).</summary>
+    /// <summary>The quantity with its sign reversed — the shape a reversal document's quantity takes.</summary>
     public static Quantity operator -(Quantity value) => new(checked(-value._scaledUnits), value.Unit);
 
     /// <summary>Returns <paramref name="value"/> unchanged.</summary>
     public static Quantity operator +(Quantity value) => value;
 
-    /// <summary>Named alias of <c>+</c> (PK-QTY-11).</summary>
+    /// <summary>Named alias of <c>+</c>.</summary>
     public static Quantity Add(Quantity left, Quantity right) => left + right;
 
-    /// <summary>Named alias of <c>-</c> (PK-QTY-11).</summary>
+    /// <summary>Named alias of <c>-</c>.</summary>
     public static Quantity Subtract(Quantity left, Quantity right) => left - right;
 
-    /// <summary>Named alias of the unary <c>-</c> (PK-QTY-11).</summary>
+    /// <summary>Named alias of the unary <c>-</c>.</summary>
     public static Quantity Negate(Quantity value) => -value;
 
-    /// <summary>Named alias of the unary <c>+</c> (PK-QTY-11).</summary>
+    /// <summary>Named alias of the unary <c>+</c>.</summary>
     public static Quantity Plus(Quantity value) => value;
 
     /// <summary>
@@ -243,7 +242,7 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
             : throw new ArgumentException("Object must be of type Quantity.", nameof(obj));
     }
 
-    /// <summary>Diagnostic text only: six fractional digits and the unit's code. It matches neither the wire's representation (CFG-QTY-605) nor any operator-facing format.</summary>
+    /// <summary>Diagnostic text only: six fractional digits and the unit's code. It matches neither the wire's representation nor any operator-facing format.</summary>
     public override string ToString() =>
         FormattableString.Invariant($"{ToDecimal().ToString("F6", CultureInfo.InvariantCulture)} {_unit?.Code ?? "(no unit)"}");
 
@@ -251,7 +250,7 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
     /// Brings the two quantities into one unit: equal units are untouched, units sharing a base are computed
     /// through that base, and units that share none are refused rather than added as numbers.
     /// </summary>
-    /// <exception cref="InvalidOperationException">Either operand is <see langword="default(Quantity)"/> (PK-QTY-10), or the units share no base.</exception>
+    /// <exception cref="InvalidOperationException">Either operand is <see langword="default(Quantity)"/>, or the units share no base.</exception>
     private static (Quantity Left, Quantity Right) Reconcile(Quantity left, Quantity right)
     {
         Unit leftUnit = left.Unit;
@@ -276,7 +275,7 @@ public readonly struct Quantity : IEquatable<Quantity>, IComparable<Quantity>, I
         return (left.ToBase(), right.ToBase());
     }
 
-    /// <summary>The exception for reading the unit of <c>default(Quantity)</c> (PK-QTY-04), which names no unit at all.</summary>
+    /// <summary>The exception for reading the unit of <c>default(Quantity)</c>, which names no unit at all.</summary>
     private static InvalidOperationException NotSpecified() =>
         new("The quantity has no unit. A default(Quantity) never passed a constructor; construct one with Quantity.FromDecimal or Quantity.Zero.");
 }

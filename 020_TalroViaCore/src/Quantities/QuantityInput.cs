@@ -4,11 +4,11 @@ namespace TalroVia.Core.Quantities;
 
 /// <summary>
 /// Operator entry for a quantity: what a numeric keystroke field may contain while it is being typed, and
-/// whether a finished entry is accepted (LST-SEL-107, syn-catalogue.md §6.5).
+/// whether a finished entry is accepted.
 /// </summary>
 /// <remarks>
 /// The rule follows the shipped entry field's pattern <c>^\d*\.?\d{0,6}$</c>, with the unit's own decimal
-/// places in place of the fixed six and a cap on whole digits (PK-QTY-07).
+/// places in place of the fixed six and a cap on whole digits.
 /// </remarks>
 public static class QuantityInput
 {
@@ -17,10 +17,10 @@ public static class QuantityInput
 
     /// <summary>
     /// Whether <paramref name="proposed"/> is a completion of a quantity entry allowing
-    /// <paramref name="decimalPlaces"/> after the dot (LST-SEL-107): empty, digits with at most
+    /// <paramref name="decimalPlaces"/> after the dot: empty, digits with at most
     /// <see cref="MaximumWholeDigits"/> whole, and at most <paramref name="decimalPlaces"/> after one dot. The
     /// regex is the shipped <c>^\d*\.?\d{0,6}$</c> with <c>{0,places}</c> and a whole-number cap carried in from
-    /// the spec, because the unit's own precision (PK-QTY-01) belongs here rather than in a highlighted constant.
+    /// the spec, because the unit's own precision belongs here rather than in a highlighted constant.
     /// </summary>
     public static bool Accepts(string proposed, int decimalPlaces)
     {

@@ -24,10 +24,10 @@ public sealed class Unit : IEquatable<Unit>
         FactorToBase = factorToBase;
     }
 
-    /// <summary>The unit's stable code, suffixed on screen per LST-SEL-109. Culture-invariant (CFG-QTY-603).</summary>
+    /// <summary>The unit's stable code, suffixed on screen per LST-SEL-109. Culture-invariant.</summary>
     public string Code { get; }
 
-    /// <summary>Declared fractional precision, 0–6. An entered amount with more places is refused (PK-QTY-03).</summary>
+    /// <summary>Declared fractional precision, 0–6. An entered amount with more places is refused.</summary>
     public int DecimalPlaces { get; }
 
     /// <summary>How many base units one of this unit is worth. A base unit's factor is 1.</summary>
@@ -41,7 +41,7 @@ public sealed class Unit : IEquatable<Unit>
 
     /// <summary>Creates a base unit.</summary>
     /// <param name="code">The unit's stable, culture-invariant code.</param>
-    /// <param name="decimalPlaces">Declared fractional precision, 0–6 ( CFG-QTY-601 ).</param>
+    /// <param name="decimalPlaces">Declared fractional precision, 0–6.</param>
     /// <exception cref="ArgumentNullException"><paramref name="code"/> is <see langword="null"/>.</exception>
     /// <exception cref="ArgumentException"><paramref name="code"/> is empty or whitespace.</exception>
     /// <exception cref="ArgumentOutOfRangeException"><paramref name="decimalPlaces"/> is outside 0–6.</exception>
@@ -52,9 +52,9 @@ public sealed class Unit : IEquatable<Unit>
         return new Unit(code, decimalPlaces, baseUnit: null, factorToBase: 1);
     }
 
-    /// <summary>Creates a unit defined against a base unit: one secondary unit to k base units (LST-SEL-104).</summary>
+    /// <summary>Creates a unit defined against a base unit: one secondary unit to k base units.</summary>
     /// <param name="code">The unit's stable, culture-invariant code.</param>
-    /// <param name="decimalPlaces">Declared fractional precision, 0–6 ( CFG-QTY-601 ).</param>
+    /// <param name="decimalPlaces">Declared fractional precision, 0–6.</param>
     /// <param name="baseUnit">The base unit this unit is defined against. A secondary unit is refused, which keeps the tree one level deep.</param>
     /// <param name="factorToBase">How many base units one of this unit is worth. CFG-QTY-601's integer factor persisted at creation so a later settings change cannot repoint historical documents; in code it is a positive <see langword="Int64"/>.</param>
     /// <exception cref="ArgumentNullException"><paramref name="code"/> or <paramref name="baseUnit"/> is <see langword="null"/>.</exception>

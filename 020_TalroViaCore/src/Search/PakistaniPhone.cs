@@ -1,10 +1,10 @@
 namespace TalroVia.Core.Search;
 
 /// <summary>
-/// Normalises typed phone numbers into comparable keys (ADR-0004).
+/// Normalises typed phone numbers into comparable keys.
 /// </summary>
 /// <remarks>
-/// The live search index is a domain adapter (ADR-0038). This helper stays core.
+/// The live search index is a domain adapter. This helper stays core.
 /// Phone discovery is anchored at the start of a normalised key, never matched
 /// as an arbitrary bounded substring, because suffix search over arbitrary
 /// substrings would require an n-squared index.

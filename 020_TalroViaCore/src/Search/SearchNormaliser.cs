@@ -34,7 +34,7 @@ public static class SearchNormaliser
 
 	/// <summary>
 	/// Dropped: navigation characters and rendering controls are how display
-	/// text and keyboard layouts diverge (ADR-0038).
+	/// text and keyboard layouts diverge.
 	/// </summary>
 	private const char ZeroWidthNonJoiner = '\u200C';
 	/// <summary>
@@ -44,7 +44,7 @@ public static class SearchNormaliser
 	private const char ZeroWidthJoiner = '\u200D';
 
 	/// <summary>
-	/// Prepended to every reversed suffix key (ADR-0109, ADR-0120) so a row
+	/// Prepended to every reversed suffix key so a row
 	/// whose whole key a user happens to supply can never share a band with
 	/// the key itself: U+0001 is in no lexical class any database uses,
 	/// which keeps join bands apart in both the forward and the reverse
@@ -66,7 +66,7 @@ public static class SearchNormaliser
 	/// read back to front, behind its sentinel. Querying it with the
 	/// sentinel plus a query's reversal is therefore a left-anchored prefix
 	/// range, which is the one join an ICU collation performs in time
-	/// proportional to the terms it returns (ADR-0109, ADR-0120).
+	/// proportional to the terms it returns.
 	/// </summary>
 	public static string SuffixKey(string term)
 	{
@@ -248,7 +248,7 @@ public static class SearchNormaliser
 	/// <summary>
 	/// Combining marks that are written over a host letter, namely the Arabic
 	/// tanween and fatha/kasra/damma family, superscript alef, and the Quranic
-	/// annotation marks (ADR-0038). Removing them from a canonical term does
+	/// annotation marks. Removing them from a canonical term does
 	/// not restore short vowels; an operator must type the written form to
 	/// reach a catalogue entry.
 	/// </summary>
@@ -260,7 +260,7 @@ public static class SearchNormaliser
 	/// Arabic-Indic and Extended Arabic-Indic digits to the ordinary ones,
 	/// Latin upper case to lower case, and Latin diacritics to their base so
 	/// that an unstressed-mark difference cannot split otherwise identical
-	/// words (ADR-0038). Other characters pass through untouched rather than
+	/// words. Other characters pass through untouched rather than
 	/// being blanket-folded.
 	/// </summary>
 	private static char Fold(char character) => character switch
@@ -294,7 +294,7 @@ public static class SearchNormaliser
 	/// <summary>
 	/// Latin characters carrying an accent decompose to their base letter plus
 	/// a combining mark, so matching away the mark yields exactly the unaccented
-	/// Latin letter for any diacritic (ADR-0038). Characters with no
+	/// Latin letter for any diacritic. Characters with no
 	/// decomposition come back unchanged.
 	/// </summary>
 	private static char StripLatinDiacritic(char character)

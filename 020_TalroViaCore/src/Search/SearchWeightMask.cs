@@ -8,7 +8,7 @@ namespace TalroVia.Core.Search;
 /// <remarks>
 /// <para>
 /// A mask is one <see langword="uint"/>, bit <c>n</c> meaning weight <c>n</c>. The catalogue sends one
-/// bit, the live answerability sweep sends all of them (LST-SRC-090).
+/// bit, the live answerability sweep sends all of them.
 /// </para>
 /// <para>
 /// The type is bounded at 32 weights. Callers name weights through <see cref="All"/> and <see cref="Of"/>
@@ -28,7 +28,7 @@ public readonly record struct SearchWeightMask(uint Bits)
 
     /// <summary>
     /// A mask admitting exactly <paramref name="weights"/> and no others. Order and duplicates are immaterial,
-    /// matching the wire's set semantics (LST-SRC-072).
+    /// matching the wire's set semantics.
     /// </summary>
     public static SearchWeightMask Of(params SearchTermWeight[] weights)
     {

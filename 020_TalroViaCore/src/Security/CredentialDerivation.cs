@@ -6,7 +6,7 @@ using static System.FormattableString;
 namespace TalroVia.Core.Security;
 
 /// <summary>
-/// How anything that authenticates is reached (ADR-0014, ADR-0020).
+/// How anything that authenticates is reached.
 /// </summary>
 /// <remarks>
 /// Every secret is derived by the same method and then split into two
@@ -68,7 +68,7 @@ public static class CredentialDerivation
 	}
 
 	/// <summary>
-	/// Derives the value a terminal sends with its identity challenge (ADR-0015).
+	/// Derives the value a terminal sends with its identity challenge.
 	/// The server stores only this, so even a full copy of its database does not
 	/// yield a credential that can be presented.
 	/// </summary>

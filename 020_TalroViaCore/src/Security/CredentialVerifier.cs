@@ -5,7 +5,7 @@ using static System.FormattableString;
 namespace TalroVia.Core.Security;
 
 /// <summary>
-/// A stored proof of a credential (ADR-0020).
+/// A stored proof of a credential.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -1,8 +1,7 @@
 namespace TalroVia.Core.Security;
 
 /// <summary>
-/// The Crockford base-32 alphabet, which is what device codes are spoken in
-/// (ADR-0015).
+/// The Crockford base-32 alphabet, which is what device codes are spoken in.
 /// </summary>
 /// <remarks>
 /// Crockford's alphabet omits I, L, O and U. Decoding is case-insensitive,

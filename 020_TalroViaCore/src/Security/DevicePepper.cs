@@ -7,8 +7,7 @@ namespace TalroVia.Core.Security;
 
 /// <summary>
 /// The secret that binds a device to a shop's own credentials, and the
-/// identifier that says which device a session or grant belongs to
-/// (ADR-0020).
+/// identifier that says which device a session or grant belongs to.
 /// </summary>
 /// <remarks>
 /// The pepper is what stops a stolen or copied device, or a device that has

@@ -1,8 +1,7 @@
 namespace TalroVia.Core.Support;
 
 /// <summary>
-/// The one published way to reach us about a shop's own use of the product
-/// (ADR-0061 §13).
+/// The one published way to reach us about a shop's own use of the product.
 /// </summary>
 /// <remarks>
 /// There is deliberately ONE of these and no value stored in the shop's

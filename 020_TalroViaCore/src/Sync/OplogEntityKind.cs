@@ -2,7 +2,7 @@ namespace TalroVia.Core.Sync;
 
 /// <summary>
 /// The kind of document an oplog entry, an operation and a replicated body are about: each names
-/// the root table the entry's entity uid points into (ADR-0075, SYN-LAN-019). The value travels as
+/// the root table the entry's entity uid points into. The value travels as
 /// one byte on the wire and is stored in the oplog and operation tables, so a member never changes
 /// its value; zero is no kind.
 /// </summary>

@@ -9,7 +9,7 @@ namespace TalroVia.Core.Time;
 /// a boot epoch, so the high-water mark's anchor is the monotonic clock. That makes checking
 /// <em>within</em> an epoch free: the wall clock is re-sampled and compared against the epoch's
 /// anchor. Detecting a jump <em>between</em> epochs is where it becomes probabilistic — and the
-/// model is deliberately not a loose-contact check (ADR-0010 section 4): boot time, being recovered
+/// model is deliberately not a loose-contact check: boot time, being recovered
 /// from stored wall time, carries base-clock error, so the gap check applies only where genuine
 /// persisted starts exist. The tolerances below are that base error.</para>
 /// </summary>
@@ -87,7 +87,7 @@ public sealed record ClockPlausibilityPolicy
         MaximumRemoteStampSkew = maximumRemoteStampSkew;
     }
 
-    /// <summary>How far behind the epoch anchor a disagreement is absorbed silently (ADR-0010 section 4).</summary>
+    /// <summary>How far behind the epoch anchor a disagreement is absorbed silently.</summary>
     public TimeSpan BehindTolerance { get; }
 
     /// <summary>Behind the anchor by more than this and the device is operated on only with a computed fact says so.</summary>

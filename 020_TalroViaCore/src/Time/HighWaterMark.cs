@@ -56,7 +56,7 @@ public readonly record struct HighWaterMark
         new(instant.ToUniversalTime(), anchor, true);
 
     /// <summary>
-    /// Re-anchors a mark established before a same-authority monotonic rebase (ADR-0010 section 9).
+    /// Re-anchors a mark established before a same-authority monotonic rebase.
     /// The instant is the durable sequence value and does not move — it is a property of the boot
     /// epoch the stamp was written under, base-accurate by the §7 instant rule; only its base is
     /// retired. Unestablished stays <see cref="None"/>.
@@ -68,7 +68,7 @@ public readonly record struct HighWaterMark
     /// Proposes an observed instant as the mark's next value, measured against a new monotonic
     /// reading. The decision separates cleanly from acting on it: the derivation uses Advanced
     /// to persist and bases to advance; a caller outside the derivation — the remote stamp path
-    /// (ADR-0023 section 7) — uses the outcome alone for its accept, reanchor and drop decisions.
+    /// — uses the outcome alone for its accept, reanchor and drop decisions.
     /// </summary>
     /// <param name="observed">The instant being proposed; candidates are expressed in UTC.</param>
     /// <param name="anchor">The monotonic reading to measure the mark from if the offer advances.</param>

@@ -59,7 +59,7 @@ public readonly record struct HybridClockReceipt(
 ///
 /// This stays a local clock rather than becoming a transaction allocator: it orders one device's
 /// own stamps and bounds the influence of other devices' wall clocks. Keeping that narrow is what
-/// lets it remain ready to front a central sequencer later (ADR-0003).
+/// lets it remain ready to front a central sequencer later.
 /// </remarks>
 public sealed class HybridLogicalClock
 {
