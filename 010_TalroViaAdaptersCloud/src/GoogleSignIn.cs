@@ -19,7 +19,7 @@ namespace TalroVia.Adapters.Cloud;
 /// <remarks>
 /// <para>
 /// <b>The flow this file implements: the system browser → a one-shot loopback redirect → the token endpoint → the
-/// claims, §23.</b> Google's <see href="https://developers.google.com/identity/protocols/oauth2/native-app">
+/// claims.</b> Google's <see href="https://developers.google.com/identity/protocols/oauth2/native-app">
 /// guidance for native apps</see>: open the operating system's browser, arrange a <c>127.0.0.1</c> address with an
 /// ephemeral port as the redirect URI, verify the random state value on the response, send the authorisation code
 /// and its PKCE verifier to the token endpoint, and validate the ID token the exchange returns before trusting a

@@ -299,7 +299,7 @@ public sealed partial class ApplicationHost : IDisposable
     public TraceBatchOperation TraceBatch { get; private set; }
 
     /// <summary>One batch trace card's wiring: the sales-reporting visibility seat, names resolved from the
-    /// cached caches (the report's own journey, Ram 11 §9.8), the user's preferences for defaults and the name prompt.</summary>
+    /// cached caches (the report's own journey), the user's preferences for defaults and the name prompt.</summary>
     BatchTraceCardViewModel NewBatchTraceCard()
         => new(this.InterfaceLanguages, this.FormatterNow(), this.FindConsignments, this.TraceBatch, DisplayNameOf,
             () => this.Permissions.UserUid is null ? null : this.Permissions.BeginActionAs());

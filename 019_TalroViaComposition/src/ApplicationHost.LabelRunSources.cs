@@ -41,7 +41,7 @@ public sealed partial class ApplicationHost
 
     /// <summary>
     /// What one source held at a location, and each of those products as one line at its own copies. A
-    /// supplier’s Products are <i>offered</i>, not served: what they <i>hold</i> is at §2.4, so the
+    /// supplier’s Products are <i>offered</i>, not served: what they <i>hold</i> is at the location, so the
     /// count and the quantity come from <see cref="ILabelRunReads.StockOf"/>.
     /// </summary>
     private LabelRunStockLines LabelRunLinesOfStock(System.Guid locationUid, System.Guid categoryUid, System.Guid supplierUid)

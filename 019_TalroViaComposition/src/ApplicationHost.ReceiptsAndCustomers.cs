@@ -271,9 +271,9 @@ public sealed partial class ApplicationHost : IDisposable
     private CustomersView ComposeCustomerList()
     {
         var model = new CustomersViewModel(InterfaceLanguages, FormatterNow(), CustomerBook, CustomerAdmin, Customers, Permissions, Permissions, BaseCurrency, WriteOwnership, Notifier, DraftLeave);
-        // § 138.16 A linked supplier opens on the purchasing page, at that supplier.
+        // A linked supplier opens on the purchasing page, at that supplier.
         model.UsePartyLink(new PartyLinkViewModel(InterfaceLanguages, FormatterNow(), PartyLinkSide.Customer, PartyLinks, Permissions, Permissions, Notifier, supplierUid => RouteToPurchasesPage(PurchasesIntent.Supplier(supplierUid))));
-        // § 138.11, 139.9b The pay action routes to the settlement page addressed at this party, and only where
+        // The pay action routes to the settlement page addressed at this party, and only where
         // this operator may reach it — the guard opens nothing they could then not act on.
         var shell = ComposeShell();
         model.UseCustomerSeller(new CustomerSellerViewModel(InterfaceLanguages, FormatterNow(), PartyLinks.CustomerSellers, Permissions, Permissions, Notifier, shell.CanNavigateTo(NavigationDestination.PurchasesPayments) ? supplierUid => RouteToPurchasesPage(PurchasesIntent.Pay(supplierUid)) : null));

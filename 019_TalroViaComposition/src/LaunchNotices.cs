@@ -73,7 +73,7 @@ public static class LaunchNotices
     /// operator, so the line names the receipts to check for rather than accusing the printer.
     /// </param>
     /// <param name="installation">
-    /// What the installer recorded (ADR-0205 A2a, <see cref="InstallerMarker"/>); <c>null</c>
+    /// What the installer recorded (<see cref="InstallerMarker"/>); <c>null</c>
     /// when there is nothing from the installer to report.</param>
     public static LaunchNoticeViewModel? Recovery(
         ILocaliser localiser,
@@ -269,8 +269,8 @@ public static class LaunchNotices
     };
 
     /// <summary>
-    /// What one interruption is reported as, named for the operation (ADR-0205 §7,
-    /// inverted): a sale is named as one, and a credit, a void, a return or a khata entry
+    /// What one interruption is reported as, named for the operation:
+    /// a sale is named as one, and a credit, a void, a return or a khata entry
     /// each by its own words; every other document family by the general document wording.
     /// Exhaustive and no fallback, like every other key this file names.
     /// </summary>
@@ -282,7 +282,7 @@ public static class LaunchNotices
         OplogEntityKind.SaleReturn => StringKeys.LaunchRecoveryInterruptedReturn,
         OplogEntityKind.CashSession => StringKeys.LaunchRecoveryInterruptedKhata,
 
-        // Every other family recovery can surface (ADR-0205 A3, group F): each is a document
+        // Every other family recovery can surface: each is a document
         // someone owes something on, worded as one rather than as the sale an entity name would
         // otherwise have it reported to be.
         OplogEntityKind.Purchase => StringKeys.LaunchRecoveryInterruptedDocument,

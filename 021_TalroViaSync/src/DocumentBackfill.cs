@@ -11,7 +11,7 @@ namespace TalroVia.Sync;
 /// <remarks>
 /// One slice is one request, one transfer and one apply: the application gathers the
 /// requested range from the peers holding it (one page, or several peers alternating)
-/// and the apply carries the range's known ceiling; <c>WholeSync.md</c> is how it
+/// and the apply carries the range's known ceiling, and it
 /// chains under a budget one smaller than a page. Resuming is reading the store's own
 /// contiguity and continuing from it, so a backfill that was killed part way resumes and
 /// one that has finished does nothing-network is never what proves completion.
@@ -33,7 +33,7 @@ public sealed class DocumentBackfill
     /// Takes the next slice of a cross-peer run: the next range any holder covers, from
     /// the peers holding it one page each, through the whole gathering - request,
     /// transfer, checks - and the apply. The slice it reports is what was applied, which
-    /// is what a resume keeps; the chain is <c>WholeSync.md</c>.
+    /// is what a resume keeps.
     /// </summary>
     public async Task<DocumentBackfillSlice> AdvanceAsync(
         DocumentBackfillRun run, IDocumentFetch peer, CancellationToken cancellationToken)

@@ -249,7 +249,7 @@ public enum AuditAction
     SearchIndexRebuilt = 1114,
     AlertAcknowledged = 1115,
 
-    // Financial periods, accounts and costs — <c>financial-reporting.md</c> §11.
+    // Financial periods, accounts and costs.
     PeriodClosed = 1201,
     PeriodReopened = 1202,
     AccountCreated = 1203,
@@ -285,7 +285,7 @@ public enum AuditAction
     /// drawings, a cash withdrawal to a bank account, supplier float.</summary>
     AccountMoneyTakenOut = 1251,
 
-    // Staff attendance and pay — staff-attendance.md §11.
+    // Staff attendance and pay.
     AttendanceMarked = 1210,
     /// <summary>… through an edit after the day's work is over (<see cref="AuditEntityType.Attendance"/>).</summary>
     AttendanceChangedAfterTheDay = 1211,
@@ -297,7 +297,7 @@ public enum AuditAction
     HolidayRemoved = 1218,
     PayslipMade = 1219,
     PayslipVoided = 1221,
-    /// <summary>"Paid" from the pay-slip screen — CENTS §4, money LEAVING
+    /// <summary>"Paid" from the pay-slip screen — money LEAVING
     /// an account, not a figure being corrected; <see cref="AuditEntityType.CashMovement"/>.</summary>
     StaffPaymentMade = 1222,
     /// <summary>A drawn advance — <see cref="AuditEntityType.StaffAdvance"/>.</summary>
@@ -316,7 +316,7 @@ public enum AuditAction
     PayslipShared = 1240,
     StaffFinalPayMade = 1235,
 
-    // Licence and entitlement — <c>licensing.md</c> §11.
+    // Licence and entitlement.
     LicenceActivated = 1301,
     LicenceReactivated = 1302,
     LicenceActivatedManually = 1303,
@@ -324,7 +324,7 @@ public enum AuditAction
     LicenceTierSwitched = 1305,
     LicenceDeviceRevoked = 1306,
 
-    /// <summary>The operator forced blocked state on or off — <c>issue-and-distribute.md</c> §3.1.</summary>
+    /// <summary>The operator forced blocked state on or off.</summary>
     LicenceBlocked = 1307,
     LicenceUnblocked = 1308,
     LicenceEditionApplied = 1309,
@@ -339,7 +339,7 @@ public enum AuditAction
 
     /// <summary>A business-name edit that would have reached the server is refused because the
     /// device is entitled — a launch-cached entitlement not yet seen online
-    /// to be genuine counts (finding #8, v2: cached-entitlement-drift.md §6).</summary>
+    /// to be genuine counts.</summary>
     BusinessRenameRefusedLicensed = 1312,
 
     /// <summary>A business-name edit is refused because the local record is missing or unreadable
@@ -369,7 +369,7 @@ public enum AuditAction
     /// that was actually cleaned, never per row.</summary>
     ProductsMovedToLibrary = 1142,
 
-    /// <summary>An import finished and its record was written (ADR 24 §3.2, F1). ONLY the completed
+    /// <summary>An import finished and its record was written. ONLY the completed
     /// write — a dry-run has committed nothing and writes nothing here.</summary>
     ImportRecordCompleted = 1143,
 

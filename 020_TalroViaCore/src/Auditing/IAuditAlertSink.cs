@@ -1,7 +1,7 @@
 namespace TalroVia.Core.Auditing;
 
 /// <summary>
-/// Where a dropped event becomes visible — <c>audit-log.md</c> §11.4, which requires the drop to be
+/// Where a dropped event becomes visible. The drop has to be
 /// visible on the tablet and not only in a diagnostic nobody reads. The host puts an indicator on
 /// the Security Centre and on the dashboard; Core states the rule and leaves the rendering to the
 /// host, since Core has no screens.

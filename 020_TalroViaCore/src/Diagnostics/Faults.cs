@@ -44,8 +44,8 @@ public static class Faults
     /// Reports a failure that the caller is about to absorb.
     /// </summary>
     /// <remarks>
-    /// Deliberately swallows anything the sink itself throws. GI-004 forbids swallowing a <b>domain
-    /// verdict</b>; this is not one, and letting a logging failure escape would turn a best-effort
+    /// Deliberately swallows anything the sink itself throws. Swallowing a <b>domain
+    /// verdict</b> is forbidden; this is not one, and letting a logging failure escape would turn a best-effort
     /// enqueue into a thrown domain call — which is precisely what the caller was absorbing. A caller
     /// who needs the verdict of a detached enqueue must route it themselves, not through this seam.
     /// </remarks>

@@ -115,7 +115,7 @@ public readonly record struct LogField : IEquatable<LogField>
     /// <remarks>
     /// This, rather than omitting an unsafe parameter or deriving partial text from it, is what keeps the
     /// redaction test direct: its input value is recoverable from no line, so a failing case compares
-    /// nothing derived from a secret. See ADR 0002.
+    /// nothing derived from a secret.
     /// </remarks>
     /// <param name="name">The field name.</param>
     public static LogField Sensitive(string name) =>

@@ -4,7 +4,7 @@ namespace TalroVia.Core.Documents;
 
 /// <summary>
 /// The named monetary parts of a document, interlocked so that they add up to its total.
-/// X-INT-09 §5.2 is the shape this takes: nothing records a figure the parts do not add up to.
+/// Nothing records a figure the parts do not add up to.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -36,7 +36,7 @@ public sealed record DocumentTotals
     /// Omitting a discount from the sum would fall into discrepancy recovery and record a wrong,
     /// non-zero bounded discrepancy; omitting the rounding residue does the same. They are parameters
     /// with neutral defaults rather than required arguments because a document with neither is the
-    /// common case, and X-INT-09 gives them a zero rather than allowing them to be unstated.
+    /// common case, and the identity gives them a zero rather than allowing them to be unstated.
     /// </remarks>
     /// <param name="lineSubtotal">The net of the lines, before the discounts, taxes and charges below.</param>
     /// <param name="taxes">The tax. Zero or more.</param>
@@ -110,7 +110,7 @@ public sealed record DocumentTotals
 
     /// <summary>
     /// Rebuilds totals from a stored row, where the grand total was written when the document was made
-    /// and has not been recomputed, and where §5.3 says the stored sums <b>must</b> satisfy the
+    /// and has not been recomputed, and where the stored sums <b>must</b> satisfy the
     /// identity — so a row that does not is refused by <see cref="Assert"/> rather than trusted, which is
     /// the point of carrying the parts on the row at all.
     /// </summary>
@@ -227,7 +227,7 @@ public sealed record DocumentTotals
     public bool IsBalanced => Discrepancy.IsZero;
 
     /// <summary>
-    /// Proves the document satisfies X-INT-09, and refuses when it does not. Refuse, don't force: this
+    /// Proves the document satisfies the identity, and refuses when it does not. Refuse, don't force: this
     /// never adjusts a part to make the sum work.
     /// </summary>
     /// <exception cref="DocumentIdentityException">

@@ -2,7 +2,7 @@ namespace TalroVia.Core.Numbering;
 
 /// <summary>
 /// Thrown when a proposed document number already exists in its branch-register pair — the "alloc_id uniqueness
-/// violation or explicit number collision" failure SYN-CFL-008 gives a named handling. It is a
+/// violation or explicit number collision" failure that has a named handling. It is a
 /// CRITICAL incident, never retried: resolution is a fully-audited reassignment.
 /// </summary>
 public sealed class DocumentNumberCollisionException : Exception

@@ -3,8 +3,7 @@ using System;
 namespace TalroVia.Core.Numbering;
 
 // The immutable records a continuity report is assembled from, and answers
-// computed from (docs/ADR.md ADR-0016 section 4, docs/SPEC.md CFG-NUM-007 /
-// CFG-NUM-005 clause (b)).
+// computed from.
 //
 // Two kinds of statement share these types, and neither may be read as the other.
 //
@@ -24,7 +23,7 @@ namespace TalroVia.Core.Numbering;
 /// One maximal, unbroken run of issued numbers the archive records: the reader
 /// places this number at this journal position, and every
 /// number from <see cref="FirstNumber"/> through <see cref="LastNumber"/> is
-/// attested somewhere in the archive's extent (CFG-NUM-005 clause (b)).
+/// attested somewhere in the archive's extent.
 ///
 /// Nothing here says these numbers <i>should</i> be one contiguous attested run.
 /// Whether a number or a range between two runs is excused lies in
@@ -102,11 +101,11 @@ public sealed record NumberingOccupiedRun
 /// <summary>
 /// A gap between two runs the archive reads, declared rather than observed: a
 /// range of numbers no record presents as issued, and the cause a record asserts
-/// for it (CFG-NUM-005 clause (c), ADR-0016 section 4).
+/// for it.
 ///
 /// <para>
-/// A record asserts only IssuanceSuspended and AuthorizationOverride (ADR-0016
-/// section 3): an audited configuration change to the series' custody or
+/// A record asserts only IssuanceSuspended and AuthorizationOverride:
+/// an audited configuration change to the series' custody or
 /// allocation mode, or a reading reached under an administrator
 /// override of the zero-retention block. The
 /// remaining causes are conclusions the report reaches from the archive's seal
@@ -198,7 +197,7 @@ public sealed record NumberingArchiveCoverage
 
     /// <summary>
     /// Every journal file was decanted and all of its blocks decompressed, so the
-    /// seals were read too (ADR-0016 section 6.1: the option decides the depth).
+    /// seals were read too (the option decides the depth).
     /// </summary>
     public static NumberingArchiveCoverage Complete { get; } = new(
         isComplete: true,

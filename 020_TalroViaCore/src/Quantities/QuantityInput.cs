@@ -77,7 +77,7 @@ public static class QuantityInput
         return true;
     }
 
-    /// <summary>Parses a finished entry if and only if it is accepted at <paramref name="decimalPlaces"/> AND strictly positive (LST-SEL-107: submit requires a strictly positive quantity). Culture invariant. `false` is a rejection, not a gap.</summary>
+    /// <summary>Parses a finished entry if and only if it is accepted at <paramref name="decimalPlaces"/> AND strictly positive (submit requires a strictly positive quantity). Culture invariant. `false` is a rejection, not a gap.</summary>
     public static bool TryParse(string text, int decimalPlaces, out decimal value)
     {
         ArgumentNullException.ThrowIfNull(text);

@@ -1,8 +1,8 @@
 namespace TalroVia.Core.Quantities;
 
 /// <summary>
-/// A unit of measure, either a base unit or one defined by its factor against a base unit (CFG-QTY-601,
-/// syn-catalogue.md §6.5). A one-level tree: every secondary unit's base is a base unit, so cross-unit
+/// A unit of measure, either a base unit or one defined by its factor against a base unit.
+/// A one-level tree: every secondary unit's base is a base unit, so cross-unit
 /// arithmetic is a single multiplication and never a chain of conversions.
 /// </summary>
 public sealed class Unit : IEquatable<Unit>
@@ -13,7 +13,7 @@ public sealed class Unit : IEquatable<Unit>
     /// </summary>
     private readonly Unit? _base;
 
-    /// <summary>Maximum decimal places a unit may declare (CFG-QTY-603: scale 6 is a single implementation-wide constant, never per-unit configuration).</summary>
+    /// <summary>Maximum decimal places a unit may declare (scale 6 is a single implementation-wide constant, never per-unit configuration).</summary>
     public const int MaximumDecimalPlaces = 6;
 
     private Unit(string code, int decimalPlaces, Unit? baseUnit, long factorToBase)
@@ -24,7 +24,7 @@ public sealed class Unit : IEquatable<Unit>
         FactorToBase = factorToBase;
     }
 
-    /// <summary>The unit's stable code, suffixed on screen per LST-SEL-109. Culture-invariant.</summary>
+    /// <summary>The unit's stable code, suffixed on screen. Culture-invariant.</summary>
     public string Code { get; }
 
     /// <summary>Declared fractional precision, 0–6. An entered amount with more places is refused.</summary>
@@ -56,7 +56,7 @@ public sealed class Unit : IEquatable<Unit>
     /// <param name="code">The unit's stable, culture-invariant code.</param>
     /// <param name="decimalPlaces">Declared fractional precision, 0–6.</param>
     /// <param name="baseUnit">The base unit this unit is defined against. A secondary unit is refused, which keeps the tree one level deep.</param>
-    /// <param name="factorToBase">How many base units one of this unit is worth. CFG-QTY-601's integer factor persisted at creation so a later settings change cannot repoint historical documents; in code it is a positive <see langword="Int64"/>.</param>
+    /// <param name="factorToBase">How many base units one of this unit is worth. An integer factor persisted at creation so a later settings change cannot repoint historical documents; in code it is a positive <see langword="Int64"/>.</param>
     /// <exception cref="ArgumentNullException"><paramref name="code"/> or <paramref name="baseUnit"/> is <see langword="null"/>.</exception>
     /// <exception cref="ArgumentException"><paramref name="code"/> is empty or whitespace, or <paramref name="baseUnit"/> is not a base unit.</exception>
     /// <exception cref="ArgumentOutOfRangeException"><paramref name="decimalPlaces"/> is outside 0–6.</exception>
@@ -84,7 +84,7 @@ public sealed class Unit : IEquatable<Unit>
         return new Unit(code, decimalPlaces, baseUnit, factorToBase);
     }
 
-    /// <summary>Whether this unit can be combined with <paramref name="other"/> at all. True when both sides are the same unit or reduce to the same base, in which case `[CFG-QTY-602]` combines them through that <see cref="BaseUnit"/>. False for unrelated bases and for <see langword="null"/>.</summary>
+    /// <summary>Whether this unit can be combined with <paramref name="other"/> at all. True when both sides are the same unit or reduce to the same base, in which case addition combines them through that <see cref="BaseUnit"/>. False for unrelated bases and for <see langword="null"/>.</summary>
     public bool SharesBaseWith(Unit other) => other is not null && BaseUnit.Equals(other.BaseUnit);
 
     /// <inheritdoc/>

@@ -7,7 +7,7 @@ namespace TalroVia.Core.Search;
 
 /// <summary>
 /// Puts searchable text into the single representation the domain search
-/// adapters depend on (ADR-0038: this neutral helper never owns live indexes,
+/// adapters depend on (this neutral helper never owns live indexes,
 /// field weights, or per-domain ranking, and never throws at arbitrary input —
 /// anything it cannot make searchable normalises to empty text instead).
 /// </summary>
@@ -15,7 +15,7 @@ public static class SearchNormaliser
 {
 	/// <summary>
 	/// Stored at <c>terms.normaliser_version</c>. Bumping this is what tells an
-	/// upgraded database which rows it must rebuild (ADR-0030's release recipe
+	/// upgraded database which rows it must rebuild (a release
 	/// preserves user data, so no later change can simply drop old caches).
 	/// <para>
 	/// History: 1 = lower-cased short keys; 2 = NFKC + full case folding;

@@ -2,7 +2,7 @@ namespace TalroVia.Core.Search;
 
 /// <summary>
 /// Which of the catalogue's <see cref="SearchTermWeight"/> values one search is willing to answer for
-/// (LST-SRC-090: "the mask as the orchestrator sees it — which product property any visible search term
+/// ("the mask as the orchestrator sees it — which product property any visible search term
 /// can be scored against").
 /// </summary>
 /// <remarks>

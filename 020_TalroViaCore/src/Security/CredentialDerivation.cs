@@ -28,7 +28,7 @@ public static class CredentialDerivation
 	/// <summary>
 	/// How the information string is built. Changing this value changes every
 	/// verifier and every server authenticator, and nothing records which rule
-	/// produced a given one, so it belongs with the ADR rather than being
+	/// produced a given one, so it belongs with the design record rather than being
 	/// revised alongside the code.
 	/// </summary>
 	public const int CurrentVersion = 1;

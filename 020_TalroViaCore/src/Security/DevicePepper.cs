@@ -44,7 +44,7 @@ public sealed class DevicePepper
 	/// <summary>Length of the device-visible identifier.</summary>
 	/// <remarks>
 	/// Long enough to name a device across every device a shop holds, and the
-	/// same width ADR-0020 gives it wherever it appears on the wire.
+	/// same width it has wherever it appears on the wire.
 	/// </remarks>
 	public const int IdentifierLength = 16;
 

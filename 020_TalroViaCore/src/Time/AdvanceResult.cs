@@ -15,8 +15,8 @@ public readonly record struct AdvanceResult(
 }
 
 /// <summary>
-/// The three ways an observation can meet a mark — the enumeration of outcomes ADR-0021 section 3
-/// forbids leaving implicit: a write that may only move the mark later cannot take a presentation
+/// The three ways an observation can meet a mark — the enumeration of outcomes that must not be
+/// left implicit: a write that may only move the mark later cannot take a presentation
 /// that does not already contain the mark and turn it into a negative span.
 /// </summary>
 public enum AdvanceOutcome
@@ -29,7 +29,7 @@ public enum AdvanceOutcome
 
     /// <summary>
     /// The observation's step from an established mark exceeds the plausible-step guard
-    /// (ADR-0023 section 7's 30 calendar days at the remote boundary) — a forward pull of the kind
+    /// (30 calendar days at the remote boundary) — a forward pull of the kind
     /// the high-water mark was designed to resist, so the caller must not extend it. Distinct from
     /// <see cref="NotLater"/> because conflating them would cause the forward-jump tolerance
     /// decision to discard evidence the host could otherwise use; the accept or record decision

@@ -2,7 +2,7 @@ namespace TalroVia.Core.Time;
 
 /// <summary>
 /// Governs how the time service reacts to a clock that cannot both be right.
-/// ADR-0010 sections 3 and 4 and ADR-0021 section 8 decide the mechanism; this is the calibration,
+/// The mechanism is decided elsewhere; this is the calibration,
 /// and the defaults are <b>provisional</b>.
 ///
 /// <para>The inconsistency "backwards and the process has been alive for months" only exists inside
@@ -133,7 +133,7 @@ public sealed record ClockPlausibilityPolicy
 
     /// <summary>
     /// Builds a validated policy. Every parameter is a test-and-local-calibration seam; the
-    /// defaults are ADR-0010's mechanism and provisional numbers.
+    /// defaults are the mechanism's provisional numbers.
     /// </summary>
     public static ClockPlausibilityPolicy Create(
         TimeSpan? behindTolerance = null,

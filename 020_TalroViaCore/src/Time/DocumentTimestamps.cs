@@ -1,8 +1,8 @@
 namespace TalroVia.Core.Time;
 
 /// <summary>
-/// The three instants every document carries. ADR-0021 section 5 decides the split, and the
-/// non-negotiable line in it is that system time is never written into the occurred-at field — so
+/// The three instants every document carries. The non-negotiable line in the split is
+/// that system time is never written into the occurred-at field — so
 /// the two records the legal artifact displays (occurred-at and system-clock) are written here,
 /// together, and this type cannot be built half-filled.
 ///
@@ -21,7 +21,7 @@ public readonly record struct DocumentTimestamps(
     /// reconstructs during an outage and fixes default report windows.
     ///
     /// <para>Only moves <em>on its own</em>, driven by <see cref="Monotonic"/> or by the mark. The
-    /// system clock never enters this value; that is ADR-0021 section 5 reading straight across.</para>
+    /// system clock never enters this value.</para>
     /// </summary>
     public DateTimeOffset OccurredAtUtc { get; init; } = OccurredAtUtc;
 

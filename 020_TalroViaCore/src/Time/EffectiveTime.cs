@@ -2,7 +2,7 @@ namespace TalroVia.Core.Time;
 
 /// <summary>
 /// The effective clock: the one function behind every "time now" in the system except the Z-report's
-/// own wall-clock line. ADR-0021 section 3 specifies it, and every property here is a hard
+/// own wall-clock line. Every property here is a hard
 /// requirement rather than a goal.
 ///
 /// <para>Two inputs, one output, and — deliberately — none of them is the system clock. The mark
@@ -66,7 +66,7 @@ public static class EffectiveTime
 
     /// <summary>
     /// Whether a derived instant is at or after its mark — the bootstrap's postcondition
-    /// (ADR-0010 section 9: at or one millisecond after the latest retained stamp) and
+    /// (at or one millisecond after the latest retained stamp) and
     /// subsystem 12's Tier 3 property. Always true for an unestablished mark, which is the
     /// derivation's monotone-above-the-floor contract.
     /// </summary>
@@ -74,7 +74,7 @@ public static class EffectiveTime
         !mark.IsEstablished || derived >= mark.Instant;
 
     /// <summary>
-    /// The mark-and-anchor half of ADR-0021 section 7. Monotonic on the same host: within a boot
+    /// The mark-and-anchor half of the effective clock. Monotonic on the same host: within a boot
     /// epoch the wall clock is disciplined, and the host never sets it backwards.
     /// </summary>
     /// <param name="mark">The session's established mark.</param>

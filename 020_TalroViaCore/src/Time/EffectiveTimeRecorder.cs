@@ -2,8 +2,7 @@ namespace TalroVia.Core.Time;
 
 /// <summary>
 /// Durable <see cref="EffectiveTime.Derive"/> for a labelled effective session: every named step
-/// through <see cref="HighWaterMark.Offer"/>, with each advance flushed before returning
-/// (ADR-0021 sections 2 and 7).
+/// through <see cref="HighWaterMark.Offer"/>, with each advance flushed before returning.
 ///
 /// <para>Must be constructed already holding the bootstrap mark. A non-advancement against that
 /// persisted mark is ordinary: the mark was read from disk first. A <em>persistence failure</em>,
@@ -22,7 +21,7 @@ public sealed class EffectiveTimeRecorder
     private HighWaterMark recorded;
 
     /// <summary>
-    /// Interval for <see cref="Start"/> between records. Five minutes per ADR-0021 section 2 —
+    /// Interval for <see cref="Start"/> between records. Five minutes —
     /// frequent enough that an outage's loss is bounded by a noise denomination, rare enough that
     /// one boundary per instant is harmless.
     /// </summary>
@@ -102,7 +101,7 @@ public sealed class EffectiveTimeRecorder
 
     /// <summary>
     /// Starts periodic <see cref="Record"/> on the host scheduler — the call that turns the
-    /// standalone bootstrap+record pair into ADR-0021 section 2's running policy.
+    /// standalone bootstrap+record pair into a running policy.
     /// </summary>
     public IAsyncDisposable Start(TalroVia.Core.Capabilities.IScheduler scheduler, TimeSpan? interval = null, System.Threading.CancellationToken cancellationToken = default)
     {

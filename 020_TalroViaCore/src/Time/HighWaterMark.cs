@@ -2,7 +2,7 @@ namespace TalroVia.Core.Time;
 
 /// <summary>
 /// A running record of the latest instant this device can justify, paired with the monotonic
-/// reading it was established against. ADR-0021 section 3 and ADR-0010 section 9, exactly: the mark
+/// reading it was established against. The mark
 /// only <em>advances</em>, and it is never advanced past anything the device has no evidence for.
 ///
 /// <para>Advancing by ordinary arithmetic is not idempotent —
@@ -48,7 +48,7 @@ public readonly record struct HighWaterMark
 
     /// <summary>
     /// A mark anchored at a real observation's monotonic reading — what bootstrap rule 1 carries when
-    /// the stamp postdates its own basis (ADR-0010 section 9, stamp-on-synced-boot amendment). Unlike
+    /// the stamp postdates its own basis (the stamp-on-synced-boot amendment). Unlike
     /// <see cref="Offer"/> there is no starting value to advance from: the evidence is taken at face
     /// value, exactly as any first reading after it would be. Unestablished stays <see cref="None"/>.
     /// </summary>
@@ -58,7 +58,7 @@ public readonly record struct HighWaterMark
     /// <summary>
     /// Re-anchors a mark established before a same-authority monotonic rebase.
     /// The instant is the durable sequence value and does not move — it is a property of the boot
-    /// epoch the stamp was written under, base-accurate by the §7 instant rule; only its base is
+    /// epoch the stamp was written under, base-accurate by the instant rule; only its base is
     /// retired. Unestablished stays <see cref="None"/>.
     /// </summary>
     public HighWaterMark ReanchorTo(MonotonicReading current) =>
