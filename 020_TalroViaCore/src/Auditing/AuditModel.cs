@@ -348,12 +348,10 @@ public enum AuditAction
     BusinessRenameRefused = 1313,
 
     /// <summary>Device-local monotonic memory could not be read, so the counter restarts from its
-    /// committed form —
-    /// a settings-store fault, not a clock fraud, and its own number so analysis can tell them apart.</summary>
+    /// committed form — a settings-store fault, not a clock fraud, and its own number so analysis can tell them apart.</summary>
     LicenceMemoryRejected = 1314,
 
-    /// <summary>The first rejected clock imposed a lockout (<c>transactional-monotonic-persistence-and-
-    /// durable-licence-memory.md</c> §3) — one per imposition, so a repeat rejection is not re-logged.</summary>
+    /// <summary>The first rejected clock imposed a lockout — one per imposition, so a repeat rejection is not re-logged.</summary>
     LicenceLockoutImposed = 1315,
 
     /// <summary>The lockout observed at start-up, once per launch.</summary>

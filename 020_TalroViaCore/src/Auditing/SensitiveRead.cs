@@ -1,6 +1,6 @@
 namespace TalroVia.Core.Auditing;
 
-/// <summary>A read that the store records when asked for — <c>authentication-and-access.md</c> §19.</summary>
+/// <summary>A read that the store records when asked for.</summary>
 public enum SensitiveReadKind
 {
     /// <summary>
