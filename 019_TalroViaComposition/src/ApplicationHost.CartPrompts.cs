@@ -124,12 +124,12 @@ public sealed partial class ApplicationHost : IDisposable
         }
         // The deviation: the unit price change times the whole quantity, counted
         // as at least one.
-        var dpi = price.ScaledUnits;
+        var newPriceUnits = price.ScaledUnits;
         // The difference is signed here; the absolute value is taken after multiplying.
-        var due = dpi - line.UnitPrice.ScaledUnits;
+        var priceChange = newPriceUnits - line.UnitPrice.ScaledUnits;
         // The quantity is truncated to a whole number and is never below 1. A change of 30 scaled
         // units on quantity 2.5 gives 60; on quantity 0.5 it gives 30.
-        var deviation = Math.Abs(due * (long)decimal.Truncate(Math.Max(1, line.Quantity.ToDecimal())));
+        var deviation = Math.Abs(priceChange * (long)decimal.Truncate(Math.Max(1, line.Quantity.ToDecimal())));
         var actor = Permissions.BeginActionAs();
         // The flag may have changed while the prompt stood open.
         if (!PriceChangeAllowedFor(line.ProductUid))
