@@ -32,7 +32,7 @@ public sealed partial class ApplicationHost : IDisposable
         // the currency, the notifier and this host's write-ownership query, and
         // its role predicates: writes follow product.create / product.edit and
         // import follows product.import.
-        var bus = new CatalogueLibraryPageViewModel(new LibraryPageServices(
+        var model = new CatalogueLibraryPageViewModel(new LibraryPageServices(
             Localiser: InterfaceLanguages, Formatter: FormatterNow(),
             Currency: BaseCurrency, Notifier: Notifier,
             IsMainComputer: () => WriteOwnership.Read().ThisTerminalOriginates,
@@ -85,7 +85,7 @@ public sealed partial class ApplicationHost : IDisposable
             // through the services.
             Sound = ScanSounds,
         });
-        screen = new CatalogueLibraryPageView(bus);
+        screen = new CatalogueLibraryPageView(model);
     }
 
     /// <summary>Adds the bulk create screen: the grid over the shop's checks, the library suggestions, the options panel and the
@@ -150,13 +150,13 @@ public sealed partial class ApplicationHost : IDisposable
         // Without a print tab there is no page: the screen stays unset and the view model is never
         // created.
         if (printTab is null) return;
-        var bus = new BarcodeLabelsPageViewModel(
+        var model = new BarcodeLabelsPageViewModel(
             localiser: InterfaceLanguages, formatter: FormatterNow(),
             printer: BarcodeLabelsPrinter, draftLeave: DraftLeave);
-        screen = new BarcodeLabelsPageView(bus, printTab);
+        screen = new BarcodeLabelsPageView(model, printTab);
         // Loading starts after the view is built and is not awaited, so composition returns before
         // the data arrives.
-        bus.LoadAsync();
+        model.LoadAsync();
     }
 
     /// <summary>Adds the barcode-design screen, open only with the label template permission.</summary>
@@ -174,9 +174,9 @@ public sealed partial class ApplicationHost : IDisposable
         ComposeBarcodeLabelsDesignsTab(intent, ref designTab);
         // Without a designs tab the screen stays unset.
         if (designTab is null) return;
-        var bus = new BarcodeDesignsPageViewModel(
+        var model = new BarcodeDesignsPageViewModel(
             localiser: InterfaceLanguages, draftLeave: DraftLeave);
-        screen = new BarcodeDesignsPageView(bus, designTab);
+        screen = new BarcodeDesignsPageView(model, designTab);
     }
 
     /// <summary>Adds the products workspace pages.</summary>

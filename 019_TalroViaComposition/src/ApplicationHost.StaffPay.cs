@@ -61,7 +61,7 @@ public sealed partial class ApplicationHost : IDisposable
         {
             Notifier = Notifier,
         };
-        var pay1 = new Presentation.Features.StaffPay.StaffMemberPayTabViewModel(
+        var payTab = new Presentation.Features.StaffPay.StaffMemberPayTabViewModel(
             services,
             model => { var view = new Presentation.Views.StaffMemberPayTabView(); view.DataContext = model; return view; },
             model =>
@@ -70,7 +70,7 @@ public sealed partial class ApplicationHost : IDisposable
                 view.DataContext = model;
                 return view;
             });
-        tabs.Add(pay1);
+        tabs.Add(payTab);
 
         var statementServices = BuildStaffStatementServices(administration);
         var statement = new Presentation.Features.StaffPay.StaffStatementTabViewModel(
@@ -80,7 +80,7 @@ public sealed partial class ApplicationHost : IDisposable
         // The figures the page reads are THIS operation's work, so the dependency inverts here:
         // whoever publishes the fact the page follows performs its re-read, and the Application layer
         // names no Presentation type for the change to occur in.
-        pay1.PayChanged += (_, _) => statement.ReassessAsync();
+        payTab.PayChanged += (_, _) => statement.ReassessAsync();
         tabs.Add(statement);
     }
 
