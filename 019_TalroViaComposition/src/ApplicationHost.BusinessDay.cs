@@ -163,7 +163,7 @@ public sealed partial class ApplicationHost : IDisposable
         => BusinessCalendar().DayOf(instant);
 
     /// <summary>A Location's printed name from its uid; empty where the uid names none.</summary>
-    private string TransferShowingLaw4(Guid uid) => Locations.Find(uid)?.Name ?? string.Empty;
+    private string TransferLocationNameOf(Guid uid) => Locations.Find(uid)?.Name ?? string.Empty;
 
     /// <summary>The shop name printed on a transfer note.</summary>
     private string ShopNameForPrintBox() => PrintedBusinessNameOf(BusinessProfiles.Read());
