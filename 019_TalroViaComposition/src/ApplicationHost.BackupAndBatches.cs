@@ -179,7 +179,7 @@ public sealed partial class ApplicationHost : IDisposable
     /// </summary>
     async Task<bool> TakeAlertBackupAsync(CancellationToken cancellationToken)
     {
-        // The action as the signed-in cashier or owner (Ram 8A S-153d): the acting user, the sticky device, the
+        // The action as the signed-in cashier or owner: the acting user, the sticky device, the
         // location producer. An alert only goes out post-login, so the user is always present here.
         if (Permissions.BeginActionAs() is not { } actor)
             return false;
@@ -228,7 +228,7 @@ public sealed partial class ApplicationHost : IDisposable
         // View alerts are refreshed.
         this.ClearPages();
         this.ComposeShell().RequestAlertsRefresh();
-        // The pruned journal's ledger entries left with it (Ram 15A S-046a): one mandatory sweep brings the verdict
+        // The pruned journal's ledger entries left with it: one mandatory sweep brings the verdict
         // back in line.
         _ = Task.Run(() => this.booksCheck.Run(BooksCheckTrigger.OnDemand));
     }
@@ -291,7 +291,7 @@ public sealed partial class ApplicationHost : IDisposable
 
     public BatchAdministration Batches { get; private set; }
 
-    /// <summary>Batches-cut-off seat for Find Consignments and Trace a Batch (Ram 15A S-014d).</summary>
+    /// <summary>Batches-cut-off seat for Find Consignments and Trace a Batch.</summary>
     public IBatchWriter BatchWriter { get; private set; }
     internal IBatchTraceStore BatchTraces { get; private set; }
 
@@ -351,7 +351,7 @@ public sealed partial class ApplicationHost : IDisposable
             SettingsAdministration, new SettingScopeContext(BranchUid, RegisterUid, null),
             () => Permissions.UserUid is null ? null : Permissions.BeginActionAs());
 
-    /// <summary>Expiry overview and its one branch-scoped query owner (Ram 15A S-006d).</summary>
+    /// <summary>Expiry overview and its one branch-scoped query owner.</summary>
     public ViewExpiryListOperation ExpiryList { get; private set; }
 
     /// <summary>

@@ -151,8 +151,8 @@ public sealed partial class ApplicationHost : IDisposable
 
         /// <summary>Every supplier, not a worked-out few: loose input checks an exact barcode, a
         /// supplier's code, a name, then a contains-search in that order, one hop per miss, so a
-        /// supplier the operator works has to be in reach however seldom (F268). 500 is far past
-        /// a working directory (F269).</summary>
+        /// supplier the operator works has to be in reach however seldom. 500 is far past
+        /// a working directory.</summary>
         private const int SupplierLimit = 500;
 
         public IReadOnlyList<ReceiptSupplierChoice> Suppliers()
@@ -161,7 +161,7 @@ public sealed partial class ApplicationHost : IDisposable
             // changed under it.
             var choices = new List<ReceiptSupplierChoice>();
             // Sorted here rather than by each surface's own take: the loose-input override keyed
-            // "when the match is unique", and a unique match is not decided by sort order (F259).
+            // "when the match is unique", and a unique match is not decided by sort order.
             choices.AddRange(host.Suppliers.List(SupplierQuery.Active(SupplierLimit)).OrderBy(supplier => supplier.DisplayName, StringComparer.CurrentCultureIgnoreCase)
                 .Select(supplier => new ReceiptSupplierChoice(supplier.Uid, supplier.DisplayName,
                     supplier.Phones.Count > 0 ? supplier.Phones[0].Typed : string.Empty)));
@@ -229,7 +229,7 @@ public sealed partial class ApplicationHost : IDisposable
         }
     }
 
-    /// <summary>The recent deliveries and order standing a Suppliers MODE shows (S157). Two bounded
+    /// <summary>The recent deliveries and order standing a Suppliers MODE shows. Two bounded
     /// asks through the guard, so a volume raised for History is never what the menu pays for.</summary>
     private sealed class SuppliersPageSources(ApplicationHost host) : ISuppliersPageSources
     {
@@ -253,7 +253,7 @@ public sealed partial class ApplicationHost : IDisposable
         /// </summary>
         public async Task<GoodsReceiptListPage?> ReceiptsAsync(UserActor who, Guid supplierUid, CancellationToken cancellationToken)
         {
-            // Every document, voided included (S155): a delivery the operator reversed still happened,
+            // Every document, voided included: a delivery the operator reversed still happened,
             // and struck out is the honest thing to show — the receipt register's own convention.
             var outcome = await Task.Run(() => host.Purchasing.Receipts.InvokeAsync(
                 who, new GoodsReceiptQuery { SupplierUid = supplierUid, Limit = ReceiptsShown }, cancellationToken), cancellationToken)
@@ -280,7 +280,7 @@ public sealed partial class ApplicationHost : IDisposable
             var orders = await Task.Run(() => host.Purchasing.Orders.InvokeAsync(
                 who, new PurchaseOrderQuery { Today = today, Limit = 1 }, cancellationToken), cancellationToken)
                 .ConfigureAwait(false);
-            // Voided deliveries left out (S167): the screen behind this tile shows active ones, so
+            // Voided deliveries left out: the screen behind this tile shows active ones, so
             // leading the shop menu with a struck-out sign-in stamp is a disagreement with it.
             var receipts = await Task.Run(() => host.Purchasing.Receipts.InvokeAsync(
                 who, new GoodsReceiptQuery { Limit = 5 }, cancellationToken), cancellationToken).ConfigureAwait(false);

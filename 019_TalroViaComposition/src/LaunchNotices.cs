@@ -69,7 +69,7 @@ public static class LaunchNotices
     /// <param name="localiser"><inheritdoc cref="Refusal(ILocaliser, LaunchResult)" path="/param[@name='localiser']"/></param>
     /// <param name="result">A completed launch.</param>
     /// <param name="alwaysPrintsReceipts">
-    /// The policy bit (BR3). When set, sales still owed a printed receipt are named to the
+    /// The policy bit. When set, sales still owed a printed receipt are named to the
     /// operator, so the line names the receipts to check for rather than accusing the printer.
     /// </param>
     /// <param name="installation">
@@ -188,7 +188,7 @@ public static class LaunchNotices
     }
 
     /// <summary>
-    /// The working state one pass restored, depth by depth, each its own line (BR1):
+    /// The working state one pass restored, depth by depth, each its own line:
     /// a discarded cart, a restored cart, held orders and an open session.
     /// </summary>
     private static void AddRestoredWork(List<LaunchNoticeLine> lines, RecoverySummary summary)

@@ -26,7 +26,7 @@ namespace TalroVia.Composition;
 /// range it just stored before it asks for more, and a range is committed only when every
 /// line applied. One 20 MB image is that line, so the better part of a thousand pictures
 /// would hold the catalogue back behind bytes it does not need. Pictures follow it in the
-/// same drain instead (US14 RC).
+/// same drain instead.
 /// </remarks>
 [EditionFeature(Feature.NetworkCoordination)]
 public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
@@ -44,7 +44,7 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
 
     /// <summary>
     /// How long a fetch that moved nothing waits before it asks the Master again for the same
-    /// objects (US14 RC).
+    /// objects.
     /// </summary>
     /// <remarks>
     /// Without holding off, any fetch that ends without finishing – the answer was declined, or
@@ -64,7 +64,7 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
     /// </summary>
     /// <remarks>
     /// A second and a half per 256 objects was legible in the all-flows loadtest's portal timings
-    /// as a p95 the gate could never reach (US14 RC). A fraction of a second is what the field
+    /// as a p95 the gate could never reach. A fraction of a second is what the field
     /// asked for: it still yields to a queued upload, and a thousand-product catalogue still takes
     /// a while – so the pause earns its keep over bytes a desk may be waiting on, unlike the pause
     /// between whole ranges, which earns nothing while it holds the catalogue back.
@@ -235,7 +235,7 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
     /// primitive and PLoop.
     /// </summary>
     /// <remarks>
-    /// At most one fetch per cycle. The answer is bounded at 256 objects (US14 RC), so one fetch is
+    /// At most one fetch per cycle. The answer is bounded at 256 objects, so one fetch is
     /// the reconciliation itself, and the pacing stops on the first answer that moved nothing. A
     /// catalogue over 256 products is many answers, and the loop does not turn the transfer into
     /// something it is not: the first answer that writes no picture – declined, or rebased past
@@ -264,7 +264,7 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
 
             // Already asked for this count and brought nothing. The Master's still offline, his
             // answer still stands against this PC, or these products' bytes were stale once
-            // already and have not come fresh since (US14 RC).
+            // already and have not come fresh since.
             if (this.IsBackedOff(before.Missing))
             {
                 return;
@@ -282,14 +282,14 @@ public sealed class ProductPictureFetcher : IProductPictureProgress, IDisposable
             {
                 // Every object is named, each once: the reconciliation of record,
                 // whose answer is the objects the Master holds that a client lacks or holds token
-                // short (US14 RC). A picture is not the value of any row – a record the client holds
+                // short. A picture is not the value of any row – a record the client holds
                 // whose picture never arrived is precisely the object to ask for – so nothing else
                 // here can say what is missing.
                 //
-                // It cannot be paced from here the way the pull is paced (US11): the declared work
+                // It cannot be paced from here the way the pull is paced: the declared work
                 // is 256 objects, so there are no answers to wait between. The pace is bought inside
                 // the scan instead – <see cref="SharedReconcileOptions.AfterPage"/> waits between the
-                // 256-object answers the Master pages through (US14 RC), so one request steps down a
+                // 256-object answers the Master pages through, so one request steps down a
                 // catalogue of any size instead of answering as one page for all of it, and a
                 // 65,536-object trailer yields to a queued upload.
                 outcome = await this.fetch(this.AfterPageAsync, cancellationToken).ConfigureAwait(false);

@@ -5,12 +5,12 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Composition;
 
 /// <summary>
-/// The doorbell between the Master and a client's replication service (US31).
+/// The doorbell between the Master and a client's replication service.
 /// </summary>
 /// <remarks>
-/// It is how the Master tells a self-connection (AC7) that a sale just wrote something: it
+/// It is how the Master tells a self-connection that a sale just wrote something: it
 /// must not wait out the sixty-second poll, because that posture owns no monitor to say
-/// he is there and the poll is what carries whatever is left over (AC9).
+/// he is there and the poll is what carries whatever is left over.
 /// </remarks>
 /// <remarks>
 /// <para>
@@ -19,12 +19,12 @@ namespace TalroVia.Composition;
 /// raise is the only one a permit is ever released for, so the bell rings exactly once no
 /// matter how many sales arrive over the next hour. The handover it starts reads every
 /// document stored up to that moment, so nothing those ten wrote is left waiting for the
-/// next poll (AC13).
+/// next poll.
 /// </para>
 /// <para>
 /// There is no carve-out here for traffic that has nothing to say. Every PC that can play
 /// Master is its own listener as a client and there is no safe pull earlier in the
-/// order than a sale refresh: they raise after a local upload proves Master activity (US31),
+/// order than a sale refresh: they raise after a local upload proves Master activity,
 /// and a handover that lost that race simply waits – the monitor's own poll then reads the
 /// decision.
 /// </para>
