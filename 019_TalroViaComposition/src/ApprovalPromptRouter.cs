@@ -6,8 +6,8 @@ using TalroVia.Presentation.ViewModels;
 namespace TalroVia.Composition;
 
 /// <summary>
-/// The composition root’s adapter between the application seam and the presentation veil
-/// (Slice 5.07): resolves the realm’s approval surface on every call and marshals onto its
+/// The composition root’s adapter between the application seam and the presentation veil:
+/// resolves the realm’s approval surface on every call and marshals onto its
 /// dispatcher. A cancelled request answers with no credential, so an abandoned realm
 /// degrades to a refusal rather than hanging the caller.
 /// </summary>
