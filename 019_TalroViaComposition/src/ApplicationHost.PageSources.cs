@@ -146,7 +146,7 @@ public sealed partial class ApplicationHost : IDisposable
 
         /// <summary>Rebuilt per destination: in ONE receiving session the operator can reach Units, add
         /// "carton" beside the seeded "box", and the choices the open session holds would still call
-        /// the pack by the old name (S15 + WD).</summary>
+        /// the pack by the old name.</summary>
         public void RefreshUnitNames() => host.RefreshPurchaseUnitNames();
 
         /// <summary>Every supplier, not a worked-out few: loose input checks an exact barcode, a

@@ -187,7 +187,7 @@ public enum AuditAction
     /// <summary>Website reset: a matching account lets the chosen administrator be reset.</summary>
     AdministratorPasswordResetByGoogle = 829,
     /// <summary>The approval prompt's alternative-authority grants — permission or helper, not
-    /// supervisor (<c>Phase06Prompting</c> F1).</summary>
+    /// supervisor.</summary>
     ApprovalAlternativeChosen = 830,
 
     // Settings and branding.
