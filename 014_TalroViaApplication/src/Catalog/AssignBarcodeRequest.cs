@@ -1,22 +1,22 @@
 namespace TalroVia.Application.Catalog;
 
 /// <summary>
-/// A barcode to add to a product (FEAT-CAT-019) — the value and its multiplier, read by the
-/// scanner, not typed. The operation checks each barcode against the GS1 check digit (BR-PRD-030),
-/// rejects one already held by any product (BR-PRD-011), and writes a
-/// <see cref="TalroVia.Domain.Catalog.BarcodeAssignment"/> (BR-PRD-027), holding one that is
-/// manufacturer-assigned (BR-PRD-026) and the only one on the product when `<see cref="PackUid"/>`
+/// A barcode to add to a product — the value and its multiplier, read by the
+/// scanner, not typed. The operation checks each barcode against the GS1 check digit,
+/// rejects one already held by any product, and writes a
+/// <see cref="TalroVia.Domain.Catalog.BarcodeAssignment"/>, holding one that is
+/// manufacturer-assigned and the only one on the product when `<see cref="PackUid"/>`
 /// is left without a pack level.
 /// </summary>
 /// <param name="ProductUid">The product to add the barcode to.</param>
 /// <param name="Value">The barcode, read by the scanner.</param>
 /// <param name="QuantityMultiplier">
-/// Units scanning one counts as against the product; must be a positive whole number (BR-PRD-025).
+/// Units scanning one counts as against the product; must be a positive whole number.
 /// One unless a <paramref name="PackUid"/> names a pack level, in which case the backend supplies
 /// that level's own multiplier and this value is not read.
 /// </param>
 /// <param name="PackUid">
-/// The pack level (FEAT-CAT-027) the barcode counts through (BR-PRD-028) — `null` for a loose item.
+/// The pack level the barcode counts through — `null` for a loose item.
 /// Entering a level's barcode shows the screen already on that level, and saves the level's own
 /// multiplier rather than whatever was typed.
 /// </param>

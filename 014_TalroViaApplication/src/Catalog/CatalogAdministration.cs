@@ -7,7 +7,7 @@ using TalroVia.Domain.Catalog;
 namespace TalroVia.Application.Catalog;
 
 /// <summary>
-/// The small personal catalogue's administration set (FEAT-CAT-017, FEAT-CAT-019): create,
+/// The small personal catalogue's administration set: create,
 /// edit, archive and restore a product, and hold its barcodes — each one a
 /// <see cref="GuardedOperation{TRequest,TOutcome}"/>. This is the only writer through those
 /// operations; a screen reaches the operation it uses.
@@ -27,22 +27,22 @@ public sealed class CatalogAdministration
     /// Composes the administration set over the store and the values its operations need.
     /// </summary>
     /// <param name="products">The catalogue to write through.</param>
-    /// <param name="barcodes">Checked for a barcode another product holds already (BR-PRD-011).</param>
-    /// <param name="sequences">The company sequence a generated barcode's code draws on (BR-PRD-033).</param>
-    /// <param name="units">The unit a product counts stock in (BR-PRD-008).</param>
-    /// <param name="stock">The remaining items, counted when archiving needs to know (BR-STK-058).</param>
-    /// <param name="movements">Checked by a product edit (BR-PRD-014).</param>
+    /// <param name="barcodes">Checked for a barcode another product holds already.</param>
+    /// <param name="sequences">The company sequence a generated barcode's code draws on.</param>
+    /// <param name="units">The unit a product counts stock in.</param>
+    /// <param name="stock">The remaining items, counted when archiving needs to know.</param>
+    /// <param name="movements">Checked by a product edit.</param>
     /// <param name="ids">Mints the new product's id.</param>
-    /// <param name="audit">The audit trail every change is written through (BR-AUD-002).</param>
+    /// <param name="audit">The audit trail every change is written through.</param>
     /// <param name="branchUid">The branch this runs at, fixed at composition.</param>
     /// <param name="registerUid">The session's register, when there is one — `null` otherwise.</param>
     /// <param name="branchRole">
-    /// Reads `branches.role` — the coordinator's authority to create here and nowhere else
-    /// (BR-PRD-037). `null` only from a test building this directly; the real composition reads it.
+    /// Reads `branches.role` — the coordinator's authority to create here and nowhere else.
+    /// `null` only from a test building this directly; the real composition reads it.
     /// </param>
     /// <param name="packLevels">The pack levels store; `null` leaves out the pack-level operations.</param>
     /// <param name="productWithBarcode">
-    /// Inserts a created product and its first barcode in one database transaction (FEAT-CAT-019, BR-PRD-027):
+    /// Inserts a created product and its first barcode in one database transaction:
     /// `null` only from a test building this directly (which falls back to the two writes in turn).
     /// </param>
     public CatalogAdministration(
@@ -107,39 +107,39 @@ public sealed class CatalogAdministration
         }
     }
 
-    /// <summary>Creates a product with its type, tax and barcode checks (FEAT-CAT-018).</summary>
+    /// <summary>Creates a product with its type, tax and barcode checks.</summary>
     public CreateProductOperation Create { get; }
 
-    /// <summary>Edits a product's own fields (FEAT-CAT-020, BR-PRD-014, BR-PRD-016, BR-PRD-017).</summary>
+    /// <summary>Edits a product's own fields.</summary>
     public EditProductOperation Edit { get; }
 
-    /// <summary>Archives a product (FEAT-CAT-017, BR-PRD-014, BR-PRD-017, BR-STK-058, BR-STK-059).</summary>
+    /// <summary>Archives a product.</summary>
     public ArchiveProductOperation Archive { get; }
 
-    /// <summary>Restores a product to selling (FEAT-CAT-017, BR-PRD-014).</summary>
+    /// <summary>Restores a product to selling.</summary>
     public RestoreProductOperation Restore { get; }
 
     /// <summary>Adds a barcode to a product (FEAT-CAT-019, BR-PRD-011, BR-PRD-025…BR-PRD-028).</summary>
     public AssignBarcodeOperation AssignBarcode { get; }
 
-    /// <summary>Removes a barcode, archiving it (FEAT-CAT-019, BR-PRD-014, BR-PRD-027).</summary>
+    /// <summary>Removes a barcode, archiving it.</summary>
     public RemoveBarcodeOperation RemoveBarcode { get; }
 
     /// <summary>
-    /// Builds a fresh company barcode for a product that has none (FEAT-CAT-023, BR-PRD-033).
+    /// Builds a fresh company barcode for a product that has none.
     /// </summary>
     public GenerateBarcodeOperation GenerateBarcode { get; }
 
     /// <summary>Adds a selling way to sell the product (FEAT-CAT-027, BR-PRD-028…BR-PRD-031); requires an <see cref="IPackLevelStore"/>.</summary>
     public AddPackLevelOperation AddPackLevel => addPackLevel ?? throw NoPackLevels();
 
-    /// <summary>Changes a selling way's own fields (FEAT-CAT-027, BR-PRD-030); requires an <see cref="IPackLevelStore"/>.</summary>
+    /// <summary>Changes a selling way's own fields; requires an <see cref="IPackLevelStore"/>.</summary>
     public ChangePackLevelOperation ChangePackLevel => changePackLevel ?? throw NoPackLevels();
 
-    /// <summary>Archives a selling way (FEAT-CAT-027, BR-PRD-029); requires an <see cref="IPackLevelStore"/>.</summary>
+    /// <summary>Archives a selling way; requires an <see cref="IPackLevelStore"/>.</summary>
     public ArchivePackLevelOperation ArchivePackLevel => archivePackLevel ?? throw NoPackLevels();
 
-    /// <summary>Restores an archived selling way (FEAT-CAT-027, BR-PRD-030); requires an <see cref="IPackLevelStore"/>.</summary>
+    /// <summary>Restores an archived selling way; requires an <see cref="IPackLevelStore"/>.</summary>
     public RestorePackLevelOperation RestorePackLevel => restorePackLevel ?? throw NoPackLevels();
 
     /// <summary>
@@ -167,7 +167,7 @@ public sealed class CatalogAdministration
 
     /// <summary>
     /// Hands every operation that needs to know what a tax group comes to a way of asking — resolved
-    /// against the tax on file as of the moment asked (BR-TAX-003). Unset until the service is
+    /// against the tax on file as of the moment asked. Unset until the service is
     /// composed, so a test that does not exercise it leaves it out.
     /// </summary>
     public void UseTaxRates(Func<Guid?, Guid?, IReadOnlyList<TaxRate>> taxRatesOf)
@@ -184,8 +184,8 @@ public sealed class CatalogAdministration
     }
 
     /// <summary>
-    /// Reads "every new product starts as medicine" (BR-PRD-031) from its one configuration
-    /// setting — lives in the host, since a setting is not a catalog concern (BR-CFG-006).
+    /// Reads "every new product starts as medicine" from its one configuration
+    /// setting — lives in the host, since a setting is not a catalog concern.
     /// </summary>
     public void UseMedicineDefault(Func<bool> startsAsMedicine)
     {
@@ -196,13 +196,13 @@ public sealed class CatalogAdministration
     }
 
     /// <summary>
-    /// Whether a product created now starts as medicine (BR-PRD-031), read afresh from the setting
+    /// Whether a product created now starts as medicine, read afresh from the setting
     /// each time; false when no setting was composed.
     /// </summary>
     public bool NewProductsStartAsMedicine() => Create.MedicineByDefault?.Invoke() ?? false;
 
     /// <summary>
-    /// The price-change default BR-PRD-032 a new product records (FEAT-CAT-021): read from
+    /// The price-change default BR-PRD-032 a new product records: read from
     /// configuration at the moment its record is first written.
     /// </summary>
     public void UsePriceChangeDefault(Func<bool> allowsPriceChange)
@@ -214,7 +214,7 @@ public sealed class CatalogAdministration
     }
 
     /// <summary>
-    /// Whether a product created now allows its price to be changed (BR-PRD-032), read afresh from
+    /// Whether a product created now allows its price to be changed, read afresh from
     /// the setting each time; true when no setting was composed.
     /// </summary>
     public bool NewProductsAllowPriceChange() => Create.PriceChangeByDefault?.Invoke() ?? true;

@@ -9,8 +9,8 @@ using TalroVia.Domain.Licensing;
 namespace TalroVia.Application.Catalog;
 
 /// <summary>
-/// Creates a product (FEAT-CAT-018, BR-PRD-019) with at most one barcode — company generated or
-/// manufacturer assigned (BR-PRD-026). More barcodes are added later (FEAT-CAT-019).
+/// Creates a product with at most one barcode — company generated or
+/// manufacturer assigned. More barcodes are added later.
 /// <para>
 /// The application layer rebuilds the product from its validated inputs rather than
 /// trusting the composer (<see cref="ProductCreationRules"/>): the checks all run here,
@@ -44,10 +44,10 @@ public sealed class CreateProductOperation : ProductOperation<NewProduct>
         this.withBarcode = withBarcode;
     }
 
-    /// <summary>Whether a new product starts as medicine (BR-PRD-031), when configured.</summary>
+    /// <summary>Whether a new product starts as medicine, when configured.</summary>
     internal Func<bool>? MedicineByDefault { get; set; }
 
-    /// <summary>Whether a new product allows its price to be changed (BR-PRD-032), when configured.</summary>
+    /// <summary>Whether a new product allows its price to be changed, when configured.</summary>
     internal Func<bool>? PriceChangeByDefault { get; set; }
 
     /// <inheritdoc/>

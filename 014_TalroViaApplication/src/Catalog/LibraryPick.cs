@@ -51,7 +51,7 @@ public sealed record LibraryPick(
     public string ScannedPackUnit { get; init; } = string.Empty;
 
     /// <summary>
-    /// THE BASE ITEM'S OWN UNIT WORDS — these govern every number on THIS pick (IS-38/§1.15).
+    /// THE BASE ITEM'S OWN UNIT WORDS — these govern every number on THIS pick.
     /// </summary>
     public string BaseUnitName { get; init; } = string.Empty;
 

@@ -5,7 +5,7 @@ using TalroVia.Core.Monetary;
 using TalroVia.Domain.Catalog;
 
 /// <summary>The product list as persisted products: one row per product the
-/// caller is shown (decision 0185).</summary>
+/// caller is shown.</summary>
 /// <param name="Name">The characters, as typed.</param>
 /// <param name="Sku">Display and filterable; <see langword="null"/> for a
 /// product without one.</param>

@@ -9,7 +9,7 @@ namespace TalroVia.Application.Catalog;
 /// <summary>
 /// The catalog operations' shared footing: the store they write through, plus the
 /// read-only comparisons the operations share. Subclasses own the lifecycle and integrity
-/// checks that differ per operation (BR-PRD-014, BR-STK-058).
+/// checks that differ per operation.
 /// </summary>
 /// <remarks>
 /// The refused-audit entity type is <see cref="AuditEntityType.Product"/> for every operation
@@ -21,12 +21,11 @@ public abstract class ProductOperation<TRequest> : GuardedOperation<TRequest, Ca
     /// Initializes the shared footing.
     /// </summary>
     /// <param name="products">The catalogue this writes through.</param>
-    /// <param name="audit">Audits every change and every refusal (BR-AUD-002).</param>
+    /// <param name="audit">Audits every change and every refusal.</param>
     /// <param name="branchUid">The branch this runs at.</param>
-    /// <param name="registerUid">The session's register (BR-BRN-010, BR-AUD-007), when there is one.</param>
+    /// <param name="registerUid">The session's register, when there is one.</param>
     /// <param name="branchRole">
-    /// Reads `branches.role` — `null` skips the coordinator-only gate this operation inherits
-    /// (BR-PRD-037).
+    /// Reads `branches.role` — `null` skips the coordinator-only gate this operation inherits.
     /// </param>
     protected ProductOperation(IProductStore products, IAuditWriter audit, Guid branchUid, Guid? registerUid , BranchRoleSource? branchRole = null) : base(audit, branchUid, registerUid, branchRole)
     {
@@ -42,7 +41,7 @@ public abstract class ProductOperation<TRequest> : GuardedOperation<TRequest, Ca
     /// <inheritdoc/>
     protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
-    /// <summary>Whether an amount falls below zero (BR-PRD-013, BR-PRD-024).</summary>
+    /// <summary>Whether an amount falls below zero.</summary>
     protected static bool IsNegative(Money? amount) => ProductCreationRules.IsNegative(amount);
 
     /// <summary>
@@ -57,8 +56,7 @@ public abstract class ProductOperation<TRequest> : GuardedOperation<TRequest, Ca
 
     /// <summary>
     /// Whether a price stated for a tax-inclusive answer comes out above a product's MRP once the
-    /// tax has been added — the same price crosses the line depending on how the rate enters it
-    /// (BR-PRD-012, BR-PRD-017, BR-TAX-004).
+    /// tax has been added — the same price crosses the line depending on how the rate enters it.
     /// </summary>
     protected bool ExceedsMrpWithTax(
         Money? price, bool priceIsTaxInclusive, Guid? taxGroupUid, Guid? categoryUid, Money? mrp) =>
@@ -66,7 +64,7 @@ public abstract class ProductOperation<TRequest> : GuardedOperation<TRequest, Ca
             price, priceIsTaxInclusive, taxGroupUid, categoryUid, mrp, TaxRatesOf);
 
     /// <summary>
-    /// The tax on file to each group, as of right now (BR-TAX-003) — one makes the MRP check work
+    /// The tax on file to each group, as of right now — one makes the MRP check work
     /// before tax and after, as set; <see cref="CatalogAdministration"/> hands one across.
     /// </summary>
     internal Func<Guid?, Guid?, IReadOnlyList<TaxRate>>? TaxRatesOf { get; set; }
@@ -75,13 +73,13 @@ public abstract class ProductOperation<TRequest> : GuardedOperation<TRequest, Ca
     protected static string Render(Product product) => ProductAuditShape.Render(product);
 
     /// <summary>
-    /// The device type to save once a product's serial capture is known (BR-PRD-021).
+    /// The device type to save once a product's serial capture is known.
     /// </summary>
     protected static DeviceType DeviceTypeFor(SerialCaptureMode mode, DeviceType requested) =>
         ProductCreationRules.DeviceTypeFor(mode, requested);
 
     /// <summary>
-    /// The warranty covers to save, trimmed of those that say nothing (BR-PRD-017).
+    /// The warranty covers to save, trimmed of those that say nothing.
     /// </summary>
     protected static IReadOnlyList<WarrantyCover> TrimmedCovers(IReadOnlyList<WarrantyCover> covers) =>
         ProductCreationRules.TrimmedCovers(covers);

@@ -24,7 +24,7 @@ namespace TalroVia.Application.Catalog;
 /// that slipped through unstripped would match nothing, because no word
 /// ends in Carriage Return.</para>
 ///
-/// <para><b>What a read is allowed to find</b> (Visibility.md §3). The
+/// <para><b>What a read is allowed to find</b>. The
 /// index holds every product on the register, and every one of them is
 /// findable, because a sale can begin with a barcode and continue with a
 /// keystroke. <b>Retired</b> products are the exception: they are seen
@@ -88,7 +88,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
     /// ounce query asks how many bottles hold that many ounces, one
     /// answer to one question. Several stay together and clearly
     /// related: a query that ends in a unit's precise measurement
-    /// (Phase 28) may also be sold as a pack with words of its own, and
+    /// may also be sold as a pack with words of its own, and
     /// a cashier who typed that measurement was shown that pack's row
     /// and nothing else — every bottle of it has to be a tap from
     /// there. A rank cap is not a cliff: matches past it strand the
@@ -182,7 +182,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
 
         var forms = request with { Query = collapsed };
         var second = SearchOnce(forms);
-        // A scanner's beep signals a SUCCESSFUL read (offline-first.md §4) —
+        // A scanner's beep signals a SUCCESSFUL read —
         // a read that still cannot find the product exactly falls back to
         // what the typed reading found.
         if (!second.Hits.Any(hit => hit.MatchTier == SearchMatchTier.Exact))
@@ -492,7 +492,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
     /// suggestion contract — the nearest distinct names, when the
     /// caller asked for them — or no hits and nothing else.
     ///
-    /// <para>The suggestions are a caller's request (Phase 27): the
+    /// <para>The suggestions are a caller's request: the
     /// item lookup asks, the barcode read never does. An empty
     /// <c>Suggest</c> returns no hits and nothing more — which is what
     /// the barcode read wants, and what a caller that asks for
@@ -683,7 +683,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
     }
 
     /// <summary>
-    /// A filtered read's ranking source (ProductSearch.md §8). The
+    /// A filtered read's ranking source. The
     /// constraints define the set, so there are no words to match
     /// against; the catalogue's filter fold applies them with the same
     /// posting indexes word reads use.
@@ -754,7 +754,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
     /// decomposition only walked whole words. Curated off-product words —
     /// a chip's label "chocolate" reaching what a 14-word bar contains —
     /// stay out: those are the false positives the sub-word rows exist to
-    /// defer, and the substrings need no partition directive (ADR-0027).
+    /// defer, and the substrings need no partition directive.
     /// </summary>
     private static bool IsLeadingTitleMatch(CatalogueMatch match)
     {
@@ -777,7 +777,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
         if (ProductSearchModes.ReadsSuffixTerms(request.Mode))
         {
             // A string that could be several things at once reads as every one of
-            // them (Phase 27): "20" also finds the products whose names and
+            // them: "20" also finds the products whose names and
             // skus end in 20.
             var suffixPrefix = SearchNormaliser.SuffixQueryPrefix(request.Query ?? string.Empty);
             if (suffixPrefix is not null)
@@ -1530,7 +1530,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
 
     /// <summary>
     /// One level priced at one unit, as a row of the page: its unit's
-    /// own words verbatim and its quantity in that unit (ProductSearch.md §5).
+    /// own words verbatim and its quantity in that unit.
     /// </summary>
     private readonly record struct PackCandidate(IReadOnlyList<string> Words, ProductHit Hit);
 }

@@ -13,7 +13,7 @@ public static class VariantGridPricing
 {
     /// <summary>
     /// <paramref name="price"/> moved by <paramref name="percent"/>, rounded to the currency's
-    /// decimal places (PRD-FIX-01 F-007).
+    /// decimal places.
     ///
     /// Under <see cref="RoundingMode.RetailRoundStrict"/> a midpoint goes to the even digit;
     /// otherwise it goes away from zero.

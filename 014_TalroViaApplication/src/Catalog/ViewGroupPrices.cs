@@ -221,7 +221,7 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
 /// </para>
 /// <para>
 /// <see cref="Mrp"/> is the gross posted MRP every surface's cut-out judges a
-/// price against — the same bar <c>SaleCommit</c> enforces (N-SL-14) — so the
+/// price against — the same bar <c>SaleCommit</c> enforces — so the
 /// group's price, its wholesale minimum and its pre-type samples are all read
 /// against one figure rather than being taken at three.
 /// </para>
@@ -289,7 +289,7 @@ public sealed record GroupPriceSheet(
 /// parser cannot produce is not constructible —
 /// <c>GroupPricing.ParseWholeSatang</c> is the only producer and refuses
 /// negatives, blanks and non-whole input — so a bad intent collides with no
-/// valid kind rather than with one of them (N-040).
+/// valid kind rather than with one of them.
 /// </summary>
 [EditionFeature(Feature.PricingTiers)]
 public readonly record struct GroupPriceWrite(Guid ProductUid, Money? Price);

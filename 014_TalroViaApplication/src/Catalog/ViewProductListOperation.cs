@@ -6,7 +6,7 @@ using TalroVia.Core.Auditing;
 using System.Linq;
 
 /// <summary>
-/// Paints the product list (decision 0185): one screen, always, in every scope.
+/// Paints the product list: one screen, always, in every scope.
 ///
 /// The catalogue is branch-free — the same shop's products at both its branches
 /// — so <c>branchUid</c> only sizes the stock rows read beside it; the screen is

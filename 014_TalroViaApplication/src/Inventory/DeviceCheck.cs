@@ -145,7 +145,7 @@ public sealed class CheckDeviceOperation :
         }
 
         // A facts change on a to-check unit amends its account exactly as a change on a stocked
-        // unit does (KOD-409): the facts prove admits the amend — and stamps the correction
+        // unit does: the facts prove admits the amend — and stamps the correction
         // number a re-stamp's ordinals count from — before the verdict is judged (an amend's
         // mutation rolls back when the verdict refuses, so no correction number leaks).
         if (request.SellingPrice is not { ScaledUnits: > 0 })
@@ -203,7 +203,7 @@ public sealed class CheckDeviceOperation :
     }
 
     /// <summary>
-    /// Renders one unit's account as the audit record's value (KOD-180): the lifecycle state in the
+    /// Renders one unit's account as the audit record's value: the lifecycle state in the
     /// descriptor's <c>key=value;</c> shape followed by the account's own audit lines, so the
     /// refused <see cref="AuditEntityType.Serial"/> gate row a guarded-refusal test reads carries a
     /// device-event intent's own fault even after the device event was discarded with its snapshot.

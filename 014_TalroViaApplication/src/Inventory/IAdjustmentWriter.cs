@@ -14,7 +14,7 @@ public interface IAdjustmentWriter
     /// that is a register's work (stock adjustment board §6.1) makes a backfill a named option and supplies
     /// this; every other posting site has no register of its own standing and keeps passing null here
     /// exactly as it did before this overload had a home — see the repository's own <c>ApplyAsync</c> for
-    /// why carrying no register does not, by itself, name the main computer (C-IM-10d).
+    /// why carrying no register does not, by itself, name the main computer.
     /// </summary>
     Task<Domain.Inventory.AdjustmentOutcome> ApplyAsync(
         Guid actorUid, Guid? registerUid, Domain.Inventory.NewAdjustment request, CancellationToken cancellationToken = default);

@@ -7,7 +7,7 @@ namespace TalroVia.Application.Inventory;
 /// choice of which box next, and the list's own idea of what the shelf holds. One read
 /// rather than two so there is one place a batch-held quantity is worked out at all.
 /// Held stock only: Product_Stock minus what Reservation has claimed
-/// (BATCHES_AND_STOCK.md §5) — the same number the sale path's own hold check
+/// — the same number the sale path's own hold check
 /// (posting batch activity).
 /// </summary>
 public interface IBatchPositionQuery

@@ -27,9 +27,9 @@ public interface IProductNameQuery
     /// The product's category and that category's display name (POLISH
     /// ITEM 4) — the report's CATEGORY column, and the divider a by-category
     /// group prints above its section, sharing one key so its totals
-    /// reconcile against the by-product view (REPORT-CAT-001). The name is
-    /// empty when the category was deleted or renamed away by backup replay
-    /// (BACKUP-ADDNEW-001), because RESTRICT blocks deletion only in this
+    /// reconcile against the by-product view. The name is
+    /// empty when the category was deleted or renamed away by backup replay,
+    /// because RESTRICT blocks deletion only in this
     /// database, never in an imported one.
     /// </summary>
     (Guid? CategoryUid, string CategoryName) CategoryOf(Guid productUid);

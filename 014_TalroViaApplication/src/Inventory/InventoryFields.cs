@@ -4,7 +4,7 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The inventory slice's sensitive-field declarations (PRD-04 §08.3).
+/// The inventory slice's sensitive-field declarations.
 /// </summary>
 public static class InventoryFields
 {

@@ -6,8 +6,8 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The catalog's current on-hand reads (PRD-01 §10.1) against the stock
-/// read side's location projections (PRD-02 §4): the business-wide valuation is
+/// The catalog's current on-hand reads against the stock
+/// read side's location projections: the business-wide valuation is
 /// the sum of the location valuations.
 ///
 /// The no-records answer is the valuation currency's own zero — never

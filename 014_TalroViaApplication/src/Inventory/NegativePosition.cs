@@ -27,14 +27,14 @@ namespace TalroVia.Application.Inventory;
 /// </list>
 /// </remarks>
 /// <param name="ProductUid">Which product.</param>
-/// <param name="LocationUid">Which counter — negative stock is per location, never a product total (INV-NEG-002).</param>
+/// <param name="LocationUid">Which counter — negative stock is per location, never a product total.</param>
 /// <param name="OnHand">The negative quantity ON HAND now.</param>
 /// <param name="WentNegativeAt">
 /// Movement time of the movement whose running balance went negative; null iff
 /// the ledger ITEM's QOH has never gone negative — including a row that went
 /// negative and was <see cref="IStockProductPositions.Correct"/>ed away, which
 /// keeps its <c>qty_on_hand_changed</c> evidence and so can never answer
-/// "when?" truthfully. The schema enforces the iff (OPEN-NEG-008);
+/// "when?" truthfully. The schema enforces the iff;
 /// <c>migration.md</c> proves the implication direction.
 /// </param>
 /// <param name="Causes">Movements that drove the running balance non-positive, with the time each crossed it.</param>

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// The verdict of asking whether a sale the master would allow is one the stock
-/// <em>at this particular counter</em> can support (INV-NEG-003).
+/// <em>at this particular counter</em> can support.
 /// </summary>
 /// <param name="Verdict">
 /// The policy verdict when the request is short; <see cref="NegativeStockVerdict.Sufficient"/>
@@ -30,12 +30,12 @@ public readonly record struct NegativeStockDecision(
 }
 
 /// <summary>
-/// The negative-stock rail (INV-NEG-001..005, migration 0023).
+/// The negative-stock rail.
 /// </summary>
 /// <remarks>
 /// The fourth deliberately pure seam of the time slice. Every enforcement point
 /// (point of sale, purchase entry, transfers, adjustments) asks one question the
-/// same way; the question is never asked in UI code (INV-NEG-003).
+/// same way; the question is never asked in UI code.
 ///
 /// Stock is tracked per location, never per business — on the books, stock is
 /// transferred, never created or destroyed, and a business total can be
@@ -90,7 +90,7 @@ public static class NegativeStock
     /// a transfer and a later sale.
     /// </summary>
     /// <param name="available">
-    /// What is at the location now — <c>null</c> (INV-NEG-005) when not tracked,
+    /// What is at the location now — <c>null</c> when not tracked,
     /// and then every policy is bypassed.
     /// </param>
     public static NegativeStockDecision Decide(

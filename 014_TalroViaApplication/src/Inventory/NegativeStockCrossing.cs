@@ -3,7 +3,7 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// Where a position's current minus began (Phase 003.4e). The owner's answer to
+/// Where a position's current minus began. The owner's answer to
 /// "how did it get like that" is not the present count — it is the movements since the
 /// running balance last went through zero.
 /// </summary>

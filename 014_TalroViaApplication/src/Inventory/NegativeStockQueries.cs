@@ -7,7 +7,7 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// One held quantity that is below zero, in scaled units (FEAT-CORE-036, BL-002).
+/// One held quantity that is below zero, in scaled units.
 /// </summary>
 public readonly record struct NegativeStockRow(Guid ProductUid, Guid LocationUid, long ScaledUnits);
 
@@ -28,7 +28,7 @@ public sealed record NegativeCause(
 {
     /// <summary>
     /// The entry a position's record shows: its facts, and its cost only to a holder of
-    /// FEAT-CORE-028 product.view_cost (BL-002).
+    /// FEAT-CORE-028 product.view_cost.
     /// </summary>
     public static NegativeCause From(StockLedgerEntry entry, bool mayViewCost)
     {
@@ -51,7 +51,7 @@ public sealed record NegativeCause(
 
 /// <summary>
 /// The list a need asks for: at most fifty positions that are below zero and whether there are
-/// more than that, with the cause a need names beside each (FEAT-CORE-036).
+/// more than that, with the cause a need names beside each.
 /// </summary>
 public readonly record struct NegativeStockReport(IReadOnlyList<NegativePosition> Positions, bool MoreThanReported)
 {
@@ -61,7 +61,7 @@ public readonly record struct NegativeStockReport(IReadOnlyList<NegativePosition
 
 /// <summary>
 /// Reads, on this device, the positions below zero and the movements that put each of them
-/// there (FEAT-CORE-036), on one branch, for one holder of FEAT-CORE-027 inventory.view.
+/// there, on one branch, for one holder of FEAT-CORE-027 inventory.view.
 /// Read only — an adjustment, a receipt, or a transfer from the order it names is a named
 /// later need.
 /// </summary>

@@ -3,8 +3,7 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The serials a device without a device register holds: none, and no way to record one
-/// (FEAT-CORE-012).
+/// The serials a device without a device register holds: none, and no way to record one.
 /// </summary>
 public sealed class NoSerialStore : ISerialStore
 {

@@ -4,7 +4,7 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// The store a build with no replenishment account has to hold (FEAT-CORE-033).
+/// The store a build with no replenishment account has to hold.
 /// </summary>
 /// <remarks>
 /// Reading through it reports nothing active, so nothing can ever recommend a purchase; writing

@@ -3,7 +3,7 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// What can be asked of held serials (FEAT-CORE-012, FEAT-CORE-031).
+/// What can be asked of held serials.
 /// </summary>
 /// <param name="ProductUid">The product whose units are asked for.</param>
 /// <param name="IncludeSold">
@@ -21,10 +21,10 @@ public readonly record struct SerialQuery(Guid ProductUid, bool IncludeSold = tr
 /// FEAT-CORE-031).
 /// </summary>
 /// <remarks>
-/// A serial is an individual unit, its code unique in the business (BL-013), which is what
+/// A serial is an individual unit, its code unique in the business, which is what
 /// finds it from a barcode scan. Its movement lives in the stock account (BL-002, D-006,
 /// FEAT-CORE-036), not here: this holds the unit itself. A serial has no branch of its own,
-/// so a reader judges which units are its from the record that brought each unit here (D-023).
+/// so a reader judges which units are its from the record that brought each unit here.
 ///
 /// <para>Code is searched within a product, not across products: a code is the product's
 /// observed label, and the same number can legitimately appear on two different products
@@ -36,24 +36,24 @@ public interface ISerialStore
     /// <summary>The serial with this identity, or <c>null</c> for one that was never recorded.</summary>
     Serial? Find(Guid uid);
 
-    /// <summary>The serial bearing this code, the unit a scan at the serial step names (BL-013).</summary>
+    /// <summary>The serial bearing this code, the unit a scan at the serial step names.</summary>
     Serial? FindByCode(string code);
 
-    /// <summary>Every serial a query names, ordered by code then identity (BL-001).</summary>
+    /// <summary>Every serial a query names, ordered by code then identity.</summary>
     IReadOnlyList<Serial> List(SerialQuery query);
 
     /// <summary>
     /// Records a new unit. The host owns identity: the uid comes with the record (ADR §4).
     /// A code that is already held raises a <see cref="ConcurrencyConflict"/>'s sibling
     /// <see cref="DuplicateDeviceCode"/>, since a code bearing two units makes a scan ambiguous
-    /// (BL-013) and no saved fact may do that.
+    /// and no saved fact may do that.
     /// </summary>
     void Add(Serial serial);
 
     /// <summary>
     /// Replaces a recorded unit whose reading has not moved. A reading that has moved since it
     /// was read raises a <see cref="ConcurrencyConflict"/>, so the one who looked first does
-    /// not retire a later sale (PLN-021).
+    /// not retire a later sale.
     /// </summary>
     void Update(Serial serial);
 

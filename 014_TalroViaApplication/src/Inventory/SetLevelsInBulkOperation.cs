@@ -69,7 +69,7 @@ public sealed class SetLevelsInBulkOperation(
 
     protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
 
-    // A closed day's stock does not move; reorder levels are not exempt (§7.19.7, §7.6).
+    // A closed day's stock does not move; reorder levels are not exempt.
     protected override bool BlockedWhileLocked => true;
 
     protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;

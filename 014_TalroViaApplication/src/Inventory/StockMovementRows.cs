@@ -5,7 +5,7 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// Turns ledger rows into reader-facing movement rows (Phase 003.4b). The catalogue's
+/// Turns ledger rows into reader-facing movement rows. The catalogue's
 /// vocabulary map (<see cref="MovementBuckets"/>) supplies the bucket sort key, and every
 /// money field is null unless <c>product.view.cost</c> was present, matching
 /// <c>ProductQuery.ReadCost</c>.
@@ -14,7 +14,7 @@ internal static class StockMovementRows
 {
     /// <summary>
     /// Names the rows against pre-fetched directories. The per-row adjustment wins over
-    /// the physical delta (Phase 003.4e).
+    /// the physical delta.
     /// </summary>
     /// <param name="names">The directory seam resolving document numbers and user names.</param>
     /// <param name="entries">Rows in ledger order, each with its adjustment (null for a non-adjustment row).</param>

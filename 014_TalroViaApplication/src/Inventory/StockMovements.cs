@@ -115,7 +115,7 @@ public sealed class ViewProductMovementsOperation : GuardedOperation<ProductMove
             ToBusinessDay: request.To));
 
         // Opening stock is everything dated before the window opens; the window's own buckets then start from zero, so the page's
-        // lines are exactly the difference between the two ends (INV-LDG-007).
+        // lines are exactly the difference between the two ends.
         long opening = 0;
         // There is one slot per MovementBucket value, indexed by the enum cast. BucketOf must
         // return a value inside this range, or the indexing throws.
@@ -147,7 +147,7 @@ public sealed class ViewProductMovementsOperation : GuardedOperation<ProductMove
             window.Add((line, closing));
         }
 
-        // Opening plus every bucketed line must equal the closing figure to the last unit (INV-LDG-007).
+        // Opening plus every bucketed line must equal the closing figure to the last unit.
         var linesTotal = checked(opening + buckets.Sum());
         // A mismatch throws instead of returning a report whose lines and totals disagree.
         if (linesTotal != closing)

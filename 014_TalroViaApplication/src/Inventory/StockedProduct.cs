@@ -11,11 +11,11 @@ namespace TalroVia.Application.Inventory;
 /// only by Uid.
 /// </summary>
 /// <param name="Type">
-/// The tracking type (INV-001). Escape-capable since TRACK-TYPE-ESCAPE; a
+/// The tracking type. Escape-capable since TRACK-TYPE-ESCAPE; a
 /// writer that never asks what the value was can never store the wrong one.
 /// </param>
 /// <param name="BaseUnit">
-/// The unit the ledger stores this product in (INV-STK-001); an unconverted
+/// The unit the ledger stores this product in; an unconverted
 /// quantity is rejected as a ledger error.
 /// </param>
 /// <param name="DefaultPurchaseCost">
@@ -46,12 +46,12 @@ namespace TalroVia.Application.Inventory;
 /// Null is exactly <c>factor_to_base = 1</c> — a base-unit product converted no
 /// times — so existing data (every row NULL) stays treated as base units and
 /// nothing changes (<c>migrate.md</c> "Converting an existing product", step 3).
-/// NEVER mutated by a movement (INV-REFER-001): what a receipt <i>cost</i> is a
+/// NEVER mutated by a movement: what a receipt <i>cost</i> is a
 /// stock decision, what a product master <i>is</i> is a sales decision.
 /// </param>
 /// <param name="ParentUid">
 /// The product this variant was derived from, or null for a product standing
-/// on its own (SP-VARIANT-001, migration 0051). Reuses the only
+/// on its own. Reuses the only
 /// product-to-product relation the schema ever had - the same slot
 /// <c>CreateFromInput.SourceUid</c> already wrote - so nothing new is stored
 /// and every row this was ever null on is unchanged. Which product STOCK
@@ -59,8 +59,8 @@ namespace TalroVia.Application.Inventory;
 /// </param>
 /// <param name="HasVariants">
 /// Whether this product is a parent other products vary from (SP-VARIANT-001,
-/// migration 0051). A PARENT is the thing a barcode can never scan
-/// (SP-PARITY-008): a scan falls through to AddByUidAsync regardless, so the
+/// migration 0051). A PARENT is the thing a barcode can never scan:
+/// a scan falls through to AddByUidAsync regardless, so the
 /// flag's one job — making a picker grey the row — has no writer rejecting it.
 /// </param>
 /// <param name="DeviceType">
@@ -92,7 +92,7 @@ public readonly record struct StockedProduct(
 
     /// <summary>
     /// Whether this product's serials are captured at all — a derived reading of
-    /// <see cref="SerialCaptureMode"/> (SP-SERIAL-002), kept so a consumer that
+    /// <see cref="SerialCaptureMode"/>, kept so a consumer that
     /// asks only "is this product serial-tracked?" still reads as a sentence.
     /// </summary>
     public bool SerialTracked => SerialCaptureMode != SerialCaptureMode.Off;

@@ -29,7 +29,7 @@ public sealed record BelowZeroView(
     bool ShowsCost);
 
 /// <summary>
-/// The owner's negative-stock headline (Phase 003.4e), backing the design's dashboard
+/// The owner's negative-stock headline, backing the design's dashboard
 /// tile and its filtered report. Read-only, under the same <c>inventory.view</c> gate as
 /// the report it links to. Opening writes no audit row: an answer to an owner naming which
 /// products oversold is not a record to justify afterwards, while a block under a lock is

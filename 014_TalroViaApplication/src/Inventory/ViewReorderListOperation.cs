@@ -47,10 +47,10 @@ public sealed class ViewReorderListOperation (
 
     protected override OriginationClass Originates => OriginationClass.None;
 
-    // A closed day's stock does not move; the page agrees (§7.19.7, §7.6).
+    // A closed day's stock does not move; the page agrees.
     protected override bool BlockedWhileLocked => true;
 
-    // A read with no single entity to point at (ADR-0055 §2).
+    // A read with no single entity to point at.
     protected override AuditEntityType RefusedEntityType => AuditEntityType.Product;
 
     protected override Task<ReorderListPage> ExecuteAsync(
@@ -59,7 +59,7 @@ public sealed class ViewReorderListOperation (
         ArgumentNullException.ThrowIfNull(actor);
         ArgumentNullException.ThrowIfNull(request);
 
-        // Which level list this is. The selector names a location of any kind (§7.21.1); the
+        // Which level list this is. The selector names a location of any kind; the
         // default is the branch's sell-from counter, because the operator speaks of the floor.
         var location = request.LocationUid ?? sellFromLocation();
 

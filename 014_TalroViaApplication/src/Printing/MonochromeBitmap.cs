@@ -4,7 +4,7 @@ namespace TalroVia.Application.Printing;
 /// A 1-bit raster, packed MSB-first with each row padded to a byte boundary.
 ///
 /// <para>
-/// This is the common currency of the image paths (doc 35 §3, §6.2, §6.3): every source is reduced
+/// This is the common currency of the image paths: every source is reduced
 /// into it once, and the printer command builders then turn it the same way.
 /// </para>
 /// </summary>
@@ -67,8 +67,8 @@ public sealed class MonochromeBitmap : IEquatable<MonochromeBitmap>
     /// Every pixel as this many of itself, in a straight integer scale.
     ///
     /// <para>
-    /// Nearest-neighbour, never a filtered resample: 1-bit art has no greys to be smooth with
-    /// (doc 35 §6.2). The caller owns the width accounting — a scaled ticket still has to fit the
+    /// Nearest-neighbour, never a filtered resample: 1-bit art has no greys to be smooth with.
+    /// The caller owns the width accounting — a scaled ticket still has to fit the
     /// printer's print area.
     /// </para>
     /// </summary>

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Printing;
 ///
 /// <para>
 /// Shared by the paths that reduce pixels to ink, so they cannot print to different thresholds.
-/// An anti-aliased logo must reduce to 1-bit art before printing (doc 35 §6.2).
+/// An anti-aliased logo must reduce to 1-bit art before printing.
 /// </para>
 ///
 /// <para>

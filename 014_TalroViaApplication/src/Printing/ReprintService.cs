@@ -4,7 +4,7 @@ namespace TalroVia.Application.Printing;
 
 /// <summary>
 /// Decides whether a reprint needs the excess authorisation as well as the ordinary one, runs
-/// whichever guards apply, and reports what actually came to print (spec §4.4).
+/// whichever guards apply, and reports what actually came to print.
 ///
 /// <para>The excess question turns on how many reprints already exist: once the logged count reaches
 /// the free allowance, every further copy wants <c>sales.reprint.excess</c>.</para>

@@ -43,13 +43,12 @@ public static class TransferNoteDocument
     public const string Value = "value";
 
     /// <summary>
-    /// The space the receiving clerk signs against (SB-INV-025).
+    /// The space the receiving clerk signs against.
     /// </summary>
     public const string ReceivedBy = "received-by";
 
     /// <summary>
-    /// Builds the note, localised through <paramref name="captions"/>
-    /// (GAP-7-PR-06-2026-88).
+    /// Builds the note, localised through <paramref name="captions"/>.
     ///
     /// <paramref name="documentNumber"/> is the transfer's own number, printed under the
     /// heading so the paper can be matched to the transfer later.

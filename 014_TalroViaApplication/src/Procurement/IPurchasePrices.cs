@@ -3,14 +3,14 @@ using TalroVia.Application.Security;
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// Re-prices stock already received, across many products at once (§56.4.6). Separate from
+/// Re-prices stock already received, across many products at once. Separate from
 /// <see cref="IProductWriter"/>, which saves one product wholesale from a form: this is the back-office
 /// job — fixing a run of purchases keyed at the wrong price.
 /// </summary>
 public interface IPurchasePrices
 {
     /// <summary>
-    /// Whether this computer is the one that re-prices — its sign-in says so (§40.7.2). Answered
+    /// Whether this computer is the one that re-prices — its sign-in says so. Answered
     /// advisorily, so an operator is not offered a run it will turn away; <see cref="ApplyAsync"/> asks
     /// again. The central store is not consulted: a licence absent locally simply has no entry.
     /// </summary>
@@ -25,7 +25,7 @@ public interface IPurchasePrices
         IReadOnlyCollection<Guid> productUids, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Re-prices each change. Per-row independent (§56.4.6): one row's refusal — a maximum below the
+    /// Re-prices each change. Per-row independent: one row's refusal — a maximum below the
     /// cost, a product left mid-way — never undoes another's success. Permission is the whole run's, so
     /// a user without Edit Stock Rate is refused before the first row is priced; the per-product checks
     /// (maximum against cost, shared-quantity product against supplier-sync control) run inside each

@@ -22,7 +22,7 @@ public interface IPurchaseReturnReads
     PurchaseReturnDetail Find(Guid returnUid);
 
     /// <summary>
-    /// Bills of a supplier that still have goods eligible to go back, newest first (§56.6.4).
+    /// Bills of a supplier that still have goods eligible to go back, newest first.
     /// </summary>
     IReadOnlyList<ReturnableBillChoice> BillsOf(Guid supplierUid, int limit);
 }

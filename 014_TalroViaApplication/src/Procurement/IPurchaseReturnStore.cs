@@ -2,7 +2,7 @@ namespace TalroVia.Application.Procurement;
 
 /// <summary>
 /// The bill-lines a return may be priced against, read by the supplier's database — never by the
-/// product's (§56.6.7). Adds nothing: the figures come from the bill.
+/// product's. Adds nothing: the figures come from the bill.
 /// </summary>
 public interface IPurchaseReturnStore
 {

@@ -3,7 +3,7 @@ using TalroVia.Domain.Procurement;
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// The application port the host's writer adapts — the credit leg Procurement does not own (§56.6). Kept
+/// The application port the host's writer adapts — the credit leg Procurement does not own. Kept
 /// here so Procurement names none of it.
 /// </summary>
 public interface IPurchaseReturnWriter

@@ -4,7 +4,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// Reads the supplier-payment register — the list, its search, and one payment in full (§56.6.12).
+/// Reads the supplier-payment register — the list, its search, and one payment in full.
 /// Read needs no editing permission: a user may look at the record of what was paid without being able
 /// to pay or void.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// The data the payment screen draws on: the recent money record with one supplier (§56.6.7).
+/// The data the payment screen draws on: the recent money record with one supplier.
 /// </summary>
 public interface ISupplierPaymentStore
 {

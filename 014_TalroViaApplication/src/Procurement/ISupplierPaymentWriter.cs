@@ -3,14 +3,14 @@ using TalroVia.Domain.Procurement;
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// The outlay that settles a supplier's bills — the cash payment, the cheque, and the opening leg
-/// (§56.6.12). Paying a supplier releases no goods and so owns neither a register nor a stock ledger:
+/// The outlay that settles a supplier's bills — the cash payment, the cheque, and the opening leg.
+/// Paying a supplier releases no goods and so owns neither a register nor a stock ledger:
 /// the money rows and the account entries the cash posting hands it are the whole of its write, in the
-/// one transaction that carries the required idempotent message (§32.3, §56.6.11).
+/// one transaction that carries the required idempotent message.
 ///
 /// Kept in Application so the host's writer — which composes the balance read, the money adapter, and
 /// the platform transaction boundary — is the single place that opens that boundary; the application
-/// command (§29.1) calls this and translates the verdict.
+/// command calls this and translates the verdict.
 /// </summary>
 public interface ISupplierPaymentWriter
 {

@@ -5,11 +5,11 @@ namespace TalroVia.Application.Procurement;
 /// <summary>The data the supplier screens draw on.</summary>
 public interface ISupplierStore
 {
-    /// <summary>The supplier, or <see langword="null"/>. Reached only by uid (§56.6.7).</summary>
+    /// <summary>The supplier, or <see langword="null"/>. Reached only by uid.</summary>
     Supplier? Find(Guid uid);
 
     /// <summary>
-    /// Suppliers matching <paramref name="query"/>, alphabetical by name (§18.3). The arrangement is
+    /// Suppliers matching <paramref name="query"/>, alphabetical by name. The arrangement is
     /// not the caller's choice to make — every surface wants the same order.
     /// </summary>
     IReadOnlyList<Supplier> List(SupplierQuery query);
@@ -35,7 +35,7 @@ public interface ISupplierStore
     /// The already-keyed bill number the supplier has on this same (normalised) figure, or the
     /// pure-empty string when this computer holds no standing (unvoided) bill of theirs under it. Archived suppliers are
     /// included — a bill on file is a bill on file, so keying the number again still has to say so.
-    /// Reached by uid alone (§56.6.7): one supplier's number means nothing to another.
+    /// Reached by uid alone: one supplier's number means nothing to another.
     /// </summary>
     string EarlierBillWith(Guid supplierUid, string supplierBillNumber);
 }

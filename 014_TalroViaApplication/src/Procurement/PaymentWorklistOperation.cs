@@ -8,7 +8,7 @@ namespace TalroVia.Application.Procurement;
 /// date is at or before `AsOfUtc` (overdue included), `Limit` rows.</summary>
 public readonly record struct PaymentWorklistQuery(DateTimeOffset AsOfUtc, int Limit)
 {
-    /// <summary>One run's bills: due by `asOfUtc`, overdue included (§7.6).</summary>
+    /// <summary>One run's bills: due by `asOfUtc`, overdue included.</summary>
     public static PaymentWorklistQuery DueBy(DateTimeOffset asOfUtc, int limit) => new(asOfUtc, limit);
 }
 

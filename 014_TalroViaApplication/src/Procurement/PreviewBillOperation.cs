@@ -14,7 +14,7 @@ namespace TalroVia.Application.Procurement;
 /// &lt;para&gt;
 /// The rule behind it is the whole of &lt;see cref="BillAgainstReceiptsPricing"/>, and the point of
 /// having this operation at all is that &lt;see cref="EnterBillOperation"/> obtains its prices from
-/// &lt;b&gt;this&lt;/b&gt; preview rather than deriving them again (&lt;c&gt;purchases-bill-against-receipt.md&lt;/c&gt;). A supplier
+/// &lt;b&gt;this&lt;/b&gt; preview rather than deriving them again. A supplier
 /// letter and a stored bill are not allowed to disagree about a resolved figure.
 /// &lt;/para&gt;
 /// &lt;para&gt;

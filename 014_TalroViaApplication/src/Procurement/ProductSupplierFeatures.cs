@@ -3,12 +3,12 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Procurement;
 
-/// <summary>The full supplier-link view — the per-element supplier partition pages (§8.6.6).</summary>
+/// <summary>The full supplier-link view — the per-element supplier partition pages.</summary>
 [EditionFeature(Feature.Procurement)]
 public sealed record ProductSuppliersQuery(Guid ProductUid);
 
 /// <summary>
-/// One change to a product's supplier links. The changes travel as one whole list (§8.6.6)
+/// One change to a product's supplier links. The changes travel as one whole list
 /// — the variants share a <c>Supplier</c> discriminator, which is what lets the supplier
 /// page stage the whole set as one edit and submit it together.
 /// </summary>

@@ -59,7 +59,7 @@ public enum ProductSupplierVerdict
     /// </summary>
     QuotedUnitInvalid,
 
-    /// <summary>Another writer changed the mapping meanwhile. The page says so plainly (§56.6.4).</summary>
+    /// <summary>Another writer changed the mapping meanwhile. The page says so plainly.</summary>
     Raced,
 
     /// <summary>The store refused the write: this branch may not change the product's suppliers.</summary>

@@ -5,7 +5,7 @@ using TalroVia.Domain.Procurement;
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// What the purchase ledger asks about (&lt;c&gt;business/reports/purchase-ledger.md&lt;/c&gt;).
+/// What the purchase ledger asks about.
 /// </summary>
 /// <remarks>
 /// &lt;see cref="AsOfUtc"/> is the moment the screen resolved against, and the list honours it: a bill settled
@@ -43,11 +43,11 @@ public sealed record PurchaseBillQuery
 
     /// <summary>
     /// Longest page a screen may ask for. The export asks for the same default list, so 100 is what the file
-    /// contains too (&lt;c&gt;screens/purchasing.md&lt;/c&gt;) — raise it and both change together.
+    /// contains too — raise it and both change together.
     /// </summary>
     public int Limit { get; init; } = 100;
 
-    /// <summary>Lists in this order: oldest bill first rather than newest (&lt;c&gt;business/reports/purchase-ledger.md&lt;/c&gt;).</summary>
+    /// <summary>Lists in this order: oldest bill first rather than newest.</summary>
     public bool OldestFirst { get; init; }
 
     /// <summary>Only the rows are wanted.</summary>

@@ -4,7 +4,7 @@ using TalroVia.Core.Quantities;
 
 namespace TalroVia.Application.Procurement;
 // SPEC-002 §8: کیفیت لیست خرید — «اطلاعات بیشتر»: «آیتم اول و تعداد خطوط».
-// تعداد خطوط همان <see cref="PurchaseBillItems.LineCount"/> (SPEC-005 §5)؛
+// تعداد خطوط همان <see cref="PurchaseBillItems.LineCount"/>؛
 // در هر خطی که به‌کالایی دارای سند پیوند یافته، دریافت آن کالا + تفاوت فاکتورِ تأمین‌کننده با دریافت.
 
 // ══════ «آیتم‌های فاکتور» در «اطلاعات بیشتر» ══════
@@ -37,7 +37,7 @@ public sealed record PurchaseBillLineView(
 }
 
 // مفهوم #8: «پرداختی‌های ثبت‌شده در این فاکتور». اطلاعات صرفاً نمایشی است؛
-// دستگاه در این قلمرو پرداختی ثبت نمی‌کند (SPEC-005 §10).
+// دستگاه در این قلمرو پرداختی ثبت نمی‌کند.
 [EditionFeature(Feature.ProcurementBuyerMin)]
 public sealed record PurchaseBillPayment(
     Guid PaymentUid, string DocumentNumber, Money Amount,

@@ -21,6 +21,6 @@ public enum PurchaseMoneyCheckTrigger
     /// <summary>The weekly scheduled run (sql/055).</summary>
     Scheduled = 3,
 
-    /// <summary>The Accounts and Automation screen's button (§32.10). No debt — never silent.</summary>
+    /// <summary>The Accounts and Automation screen's button. No debt — never silent.</summary>
     OnDemand = 4,
 }

@@ -14,7 +14,7 @@ namespace TalroVia.Application.Procurement;
 /// <see cref="Ordered"/>/<see cref="Received"/>/<see cref="StillToCome"/> are <see cref="Quantity"/>s
 /// in the product's own unit, not bare decimals — a 1.5 kg order line has to read 1.5 kg, not 1.5,
 /// and a decimal would carry no unit at all. <see cref="Pack"/> is how the operator TYPES the line's
-/// quantity (catalog-supplier-orders-debt.md §4.7): the 10 kg and 2 boxes in "2 boxes of 10 kg"
+/// quantity: the 10 kg and 2 boxes in "2 boxes of 10 kg"
 /// — which multiply to the 20 kg actually ordered, already normalised — never a log of how the quantity
 /// was entered, and <c>null</c> where the operator typed plainly.
 /// </para>

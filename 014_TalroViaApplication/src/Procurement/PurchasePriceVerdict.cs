@@ -16,7 +16,7 @@ public enum PurchasePriceVerdict
     NotPermitted,
 
     /// <summary>
-    /// The operator's sign-in says another computer changes prices for this shop (§40.7.2). Which
+    /// The operator's sign-in says another computer changes prices for this shop. Which
     /// computer that is, is deliberately not carried here.
     /// </summary>
     NotOnThisComputer,

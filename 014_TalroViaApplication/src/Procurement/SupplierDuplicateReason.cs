@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Procurement;
 
-/// <summary>Which rule an existing supplier was stopped by — for the operator's own words (§56.6.4).</summary>
+/// <summary>Which rule an existing supplier was stopped by — for the operator's own words.</summary>
 public enum SupplierDuplicateReason
 {
     /// <summary>

@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// What the branch owes its suppliers, one bill per row (&lt;c&gt;business/reports/purchases-to-pay.md&lt;/c&gt;). Not a
+/// What the branch owes its suppliers, one bill per row. Not a
 /// &lt;see cref="Reporting.SaleReport"/>: there is no type-dependent pair to leave out, and the report reads the
 /// bill table because that is where the figures live, not because of the exception.
 /// </summary>

@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// The purchase ledger (&lt;c&gt;business/reports/purchase-ledger.md&lt;/c&gt;): every bill the branch has recorded,
+/// The purchase ledger: every bill the branch has recorded,
 /// one row each, as the filter narrows it. It is not a &lt;see cref="Reporting.SaleReport"/>.
 /// </summary>
 [EditionFeature(Core.Editions.Feature.Purchasing)]

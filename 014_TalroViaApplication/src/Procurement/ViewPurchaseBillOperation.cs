@@ -9,7 +9,7 @@ namespace TalroVia.Application.Procurement;
 /// &lt;para&gt;
 /// The addressing is UID + as-of, like the customer sibling's, because an amendment or a closing can post after
 /// the screen was drawn: a detail resolved again *now* could contain one the screen never had. The screen holds
-/// the question it was opened with and hands it back unchanged (&lt;c&gt;screens/purchasing.md&lt;/c&gt;).
+/// the question it was opened with and hands it back unchanged.
 /// &lt;/para&gt;
 /// </summary>
 [EditionFeature(Core.Editions.Feature.Purchasing)]

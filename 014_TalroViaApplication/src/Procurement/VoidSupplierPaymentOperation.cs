@@ -5,9 +5,9 @@ using TalroVia.Domain.Procurement;
 
 namespace TalroVia.Application.Procurement;
 
-/// <summary>Void a supplier payment — money came back. A new accounting fact, never an edit
-/// (§3.1). Permission-gated (§3.17); not money out *of this branch's drawer* — refundable
-/// today — so `Originates` is `None` and a past day's payment can be corrected (§4.1, SP-05-01).</summary>
+/// <summary>Void a supplier payment — money came back. A new accounting fact, never an edit.
+/// Permission-gated; not money out *of this branch's drawer* — refundable
+/// today — so `Originates` is `None` and a past day's payment can be corrected.</summary>
 public sealed class VoidSupplierPaymentOperation(
     ISupplierPaymentWriter payments,
     IAuditWriter audit,
@@ -44,7 +44,7 @@ public sealed class VoidSupplierPaymentOperation(
             return SupplierPaymentOutcome.Refused(SupplierPaymentVerdict.ReasonRequired, currency);
         }
 
-        // Capability-based audit (§11.2): same in-database story as the post.
+        // Capability-based audit: same in-database story as the post.
         var auditsWithin = payments is IWritesAuditWithinTransaction w && w.AuditsWithinTransaction;
         // When the writer can audit inside its own transaction, the audit event is built from the
         // written outcome and handed in, so the void and its audit commit or fail together.

@@ -10,7 +10,7 @@ public enum CostAvailability
     /// <summary>A supplier price is on file and this user may see it.</summary>
     Projected = 2,
 
-    /// <summary>A price exists for this product and policy withheld it; the screen says so (§40.7.4).</summary>
+    /// <summary>A price exists for this product and policy withheld it; the screen says so.</summary>
     Withheld = 1,
 
     /// <summary>No purchase price had been keyed when the stock was booked — there is no number to show, which is not a zero.</summary>

@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Whole calendar months of the locale's own calendar — never a day arithmetic (§57.8.7).</summary>
+/// <summary>Whole calendar months of the locale's own calendar — never a day arithmetic.</summary>
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.StockCounts)]
 public enum CountAccuracyPeriod
 {

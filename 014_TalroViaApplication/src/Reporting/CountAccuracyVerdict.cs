@@ -7,6 +7,6 @@ public enum CountAccuracyVerdict
     /// <summary>A true report, with a stated basis and grain.</summary>
     Reported = 1,
 
-    /// <summary>The request came from the act of doing a count; none of that data was read (§57.8.5).</summary>
+    /// <summary>The request came from the act of doing a count; none of that data was read.</summary>
     StaffPerformanceRefused = 2,
 }

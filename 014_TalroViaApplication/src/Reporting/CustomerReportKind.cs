@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// The eight customer reports (§57.7.4, sql/087). They are read-only; whose money a user may see is
-/// another question, and a refusal says so (§57.7.3).
+/// another question, and a refusal says so.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]

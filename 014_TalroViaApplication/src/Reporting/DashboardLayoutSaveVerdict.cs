@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Reporting;
 
-/// <summary>The answer of a dashboard layout save — the screen's one sentence (§57.4.6).</summary>
+/// <summary>The answer of a dashboard layout save — the screen's one sentence.</summary>
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]
 public enum DashboardLayoutSaveVerdict
 {

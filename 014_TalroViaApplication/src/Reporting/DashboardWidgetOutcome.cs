@@ -1,15 +1,15 @@
 namespace TalroVia.Application.Reporting;
 
-/// <summary>What a tile's reader did with the selection (§51.9.2).</summary>
+/// <summary>What a tile's reader did with the selection.</summary>
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]
 public enum DashboardWidgetOutcome
 {
     /// <summary>A figure stands behind it.</summary>
     Read = 1,
 
-    /// <summary>No branch was chosen and the view is branch-scoped (§30.14) — no number is offered (§57.4.7).</summary>
+    /// <summary>No branch was chosen and the view is branch-scoped — no number is offered.</summary>
     Withheld = 2,
 
-    /// <summary>The store refused or failed; the tile says so, and the other tiles keep their figures (§57.4.7).</summary>
+    /// <summary>The store refused or failed; the tile says so, and the other tiles keep their figures.</summary>
     Failed = 3,
 }

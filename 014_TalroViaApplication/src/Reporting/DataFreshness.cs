@@ -22,7 +22,7 @@ namespace TalroVia.Application.Reporting;
 /// two stay consistent if, and only if, both were produced under the same
 /// qualification. A number that carried no qualifier would let a purely
 /// local figure present itself as whole, which is the one thing the contract
-/// (§11.6) says must not happen. A built report is built whole, so a reader
+/// says must not happen. A built report is built whole, so a reader
 /// must not learn of its incompleteness afterwards.
 ///
 /// <para>Each figure therefore gets its own push overload
@@ -105,14 +105,14 @@ public readonly record struct DataFreshness(int TerminalsKnown, int TerminalsOut
     /// are <b>receiver-derived</b>: the head office assigns no clock to a
     /// branch's events, so the one clock a window is bucketed against is a
     /// real point in time for the whole union with no single confidence that
-    /// honestly describes it (§12.2, §11.5). Those are reported as a range —
+    /// honestly describes it. Those are reported as a range —
     /// see the builder's <c>BucketClock</c> — because it is the union that
     /// spans, not any one source: each branch's own stamps remain sharp, while
     /// the instant that groups them is only known to lie inside the window.</para>
     ///
     /// <para>A receiver-derived clock corrected against the transmitter's is
     /// the single exception and is sound, not a gap: Lamport order makes a
-    /// transmitter-only total order available (§12.3), and that order
+    /// transmitter-only total order available, and that order
     /// <i>reconstructs</i> — rather than averages — the clock for the same
     /// bytes on every terminal. What receiver-derived time genuinely cannot
     /// do is be exact; it gets the second exception.</para>
@@ -125,7 +125,7 @@ public readonly record struct DataFreshness(int TerminalsKnown, int TerminalsOut
     /// </summary>
     /// <remarks>
     /// Shown faintly, distinguished from a hard reading <b>by colour or rule
-    /// only — the date and time digits are identical</b> (spec §12.2). The
+    /// only — the date and time digits are identical</b>. The
     /// figures themselves do not move; only how sure the report is that the
     /// instant it dates is the one the transmitter held.
     /// </remarks>

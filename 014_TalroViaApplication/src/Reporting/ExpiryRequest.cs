@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// What the <b>expiring soon</b> and <b>expired stock</b> reports
-/// (TalroVia §77) are asked. Built once; both queries read the same shape.
+/// are asked. Built once; both queries read the same shape.
 ///
 /// <para>The <i>horizon</i> of "expiring soon" is a parameter; it is never
 /// less than one day.</para>

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// Which part of the expiry report is being composed (§5.5).
+/// Which part of the expiry report is being composed.
 /// </summary>
 #pragma warning disable CA1040
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// How a financial-report run ended (§57.10).
+/// How a financial-report run ended.
 /// </summary>
 #pragma warning disable CA1040
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]
@@ -10,7 +10,7 @@ public enum FinancialReportVerdict
     /// <summary>A true answer.</summary>
     Reported = 1,
 
-    /// <summary>The user may not see this statement (§46.2).</summary>
+    /// <summary>The user may not see this statement.</summary>
     StatementRefused = 2,
 
     /// <summary>The report needs a subject — an account — and none was chosen; nothing was read.</summary>

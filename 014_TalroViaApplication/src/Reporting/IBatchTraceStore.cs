@@ -3,8 +3,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The traceability read (§5.5, §5.8) — one <see cref="Feature.BusinessRegister"/> feature
-/// serving both of its headings (§40).
+/// The traceability read — one <see cref="Feature.BusinessRegister"/> feature
+/// serving both of its headings.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.BusinessRegister)]
@@ -18,7 +18,7 @@ public interface IBatchTraceStore
 
     /// <summary>
     /// The flow under the caller's branch scope; <see langword="null"/> when the lot does not exist or
-    /// lies where the caller cannot look — the two are told apart by nothing (§31.5).
+    /// lies where the caller cannot look — the two are told apart by nothing.
     /// </summary>
     BatchTrace? Read(Guid batchUid);
 }

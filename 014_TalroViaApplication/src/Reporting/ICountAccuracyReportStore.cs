@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// Projects sql/086's per-line ledger down to counts only — no value is materialised unless
-/// includeValue is true (§57.8.5). Never implies a worker: the request carries no person (§57.8).
+/// includeValue is true. Never implies a worker: the request carries no person.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.StockCounts)]

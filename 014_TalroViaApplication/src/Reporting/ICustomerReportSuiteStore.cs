@@ -4,9 +4,9 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The customer report family's read side (§57.7.4) — eight reports, one shape (sql/087). Reads only:
+/// The customer report family's read side — eight reports, one shape (sql/087). Reads only:
 /// the tables the ledger owns are never touched from here, and the one canonical receivables read
-/// (§27.5.5) is the only source of a settlement or a debit.
+/// is the only source of a settlement or a debit.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]
@@ -23,9 +23,9 @@ public interface ICustomerReportSuiteStore
     CustomerReportPage<CustomerPurchaseRow> ReadPurchases(ReportFilter filter, int limit);
 
     /// <summary>
-    /// Profit by product over the reader's visible sales (§30.14). The total is the fold of the line
-    /// figures the rows display, so the table foots (§52.3.4). Returns net in by the same sums
-    /// (§27.10.3). The profit permission is the caller's to check (§57.7.4).
+    /// Profit by product over the reader's visible sales. The total is the fold of the line
+    /// figures the rows display, so the table foots. Returns net in by the same sums.
+    /// The profit permission is the caller's to check.
     /// </summary>
     CustomerReportPage<CustomerProfitRow> ReadProfitability(ReportFilter filter, int limit);
 
@@ -33,14 +33,14 @@ public interface ICustomerReportSuiteStore
     CustomerReportPage<CustomerExposureRow> ReadExposure(
         ReportFilter filter, DateOnly asAt, int limit, CreditBreachPolicy businessDefault);
 
-    /// <summary>The canonical position's receivable and due rows (§27.5.5, §57.7.6).</summary>
+    /// <summary>The canonical position's receivable and due rows.</summary>
     CustomerOverduePage ReadOverdue(ReportFilter filter, DateOnly asAt, int limit, bool includeContacts);
     /// <summary>
     /// Customers first seen within the filter, at most limit rows.
     /// </summary>
     CustomerReportPage<NewCustomerRow> ReadNewCustomers(ReportFilter filter, int limit);
 
-    /// <summary>The statement over the caller's own visibility (§27.5.8).</summary>
+    /// <summary>The statement over the caller's own visibility.</summary>
     CustomerStatementPage ReadStatement(ReportFilter filter, int limit);
 }
 #pragma warning restore CA1040

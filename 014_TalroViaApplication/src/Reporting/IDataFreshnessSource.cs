@@ -2,8 +2,8 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// The one place the reports screen learns whether a remote computer sent anything in since this one was
-/// opened (§57.4.6). Read only: the host's implementation owns the query and maps it into
-/// Application-owned words (§57.5).
+/// opened. Read only: the host's implementation owns the query and maps it into
+/// Application-owned words.
 /// </summary>
 #pragma warning disable CA1040
 public interface IDataFreshnessSource

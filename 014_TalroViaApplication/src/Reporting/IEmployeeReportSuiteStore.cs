@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The employee-report suite's read side (§57.9) — six lists, one shape (sql/090). Nothing here is
+/// The employee-report suite's read side — six lists, one shape (sql/090). Nothing here is
 /// derived: every column is a ledger fact (the acting user, the approver, a time, a reason, an amount) and
 /// every figure is a sum of those facts. Read-only; no table the ledger owns is touched from here.
 /// </summary>

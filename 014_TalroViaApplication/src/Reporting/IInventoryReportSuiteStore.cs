@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The inventory report family's read side (§57.6.3) — reports run against the one inventory
+/// The inventory report family's read side — reports run against the one inventory
 /// projection (sql/088).
 /// </summary>
 #pragma warning disable CA1040

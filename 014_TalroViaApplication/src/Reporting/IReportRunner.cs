@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// One report family, run — the family's runner mirrors its catalog (§57).
+/// One report family, run — the family's runner mirrors its catalog.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]
@@ -19,8 +19,8 @@ public interface IReportRunner
     bool Projects(ReportId id);
 
     /// <summary>
-    /// Every refusal is a verdict a test can hold to (§30.14.5, §31.10). <paramref name="text"/> carries
-    /// the pre-translated labels (§30.14.1, §51.8.3).
+    /// Every refusal is a verdict a test can hold to. <paramref name="text"/> carries
+    /// the pre-translated labels.
     /// </summary>
     Task<ReportRun> RunAsync(
         ReportDefinition definition,

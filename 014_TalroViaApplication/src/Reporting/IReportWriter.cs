@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// Writes one sheet to one file format. The exports service resolves a format to its writer and hands
-/// over a stream the shell has already opened (§57.5.4); the writer names no path and opens no file itself.
+/// over a stream the shell has already opened; the writer names no path and opens no file itself.
 /// </summary>
 /// <remarks>
 /// The destination stream is owned by the caller. <paramref name="cancellationToken"/> is honoured

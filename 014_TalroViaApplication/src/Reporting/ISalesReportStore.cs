@@ -5,7 +5,7 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The sales summary's own read. Returns are a separate folded figure, never spliced in (§27.10.6).
+/// The sales summary's own read. Returns are a separate folded figure, never spliced in.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]

@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// The sales detail reports §57.6.3 enables — one read per report (sql/092). Each says how many rows
-/// stood outside the limit (§57.6.4).
+/// stood outside the limit.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The transfer report's own read — every list the screen draws (§19.13.7). There is no financial
+/// The transfer report's own read — every list the screen draws. There is no financial
 /// figure to project: the items column is a unit count.
 /// </summary>
 #pragma warning disable CA1040

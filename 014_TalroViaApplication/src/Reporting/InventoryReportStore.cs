@@ -93,7 +93,7 @@ public readonly record struct TransferSummary(
 }
 
 /// <summary>
-/// The terminal transfer summary (BZ-6). Money values are scaled integers,
+/// The terminal transfer summary. Money values are scaled integers,
 /// <em>never floats</em>; value discrepancy is the shortfall divided by the
 /// value shipped.
 /// </summary>

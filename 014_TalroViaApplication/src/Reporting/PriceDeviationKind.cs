@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Which side of the allowed range a line was priced against (§32.1, §57.6.7).</summary>
+/// <summary>Which side of the allowed range a line was priced against.</summary>
 #pragma warning disable CA1040
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]
 public enum PriceDeviationKind
@@ -11,7 +11,7 @@ public enum PriceDeviationKind
     /// <summary>
     /// The price is below its effective floor: the promotion's own limit when an active promotion
     /// priced the line, otherwise the product's minimum selling price, which an unpromoted line
-    /// must hold (§29.10.11).
+    /// must hold.
     /// </summary>
     BelowMinimumSellingPrice = 2,
 

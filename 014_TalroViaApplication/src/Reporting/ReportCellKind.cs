@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The kind of value a report cell holds, which decides its format and its alignment (§57.1).
+/// The kind of value a report cell holds, which decides its format and its alignment.
 /// </summary>
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]
 public enum ReportCellKind

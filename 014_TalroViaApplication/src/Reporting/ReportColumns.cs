@@ -19,7 +19,7 @@ internal static class SalesReportIds
 /// <summary>
 /// The column labels catalogs
 /// and Ports share without each declaring its own copy — one place a translated
-/// key lives (§57.7.8).
+/// key lives.
 /// </summary>
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]
 public static class ReportColumns
@@ -138,7 +138,7 @@ public static class ReportColumns
     public const string SaleTypeTakeaway = "reports.port.sale-type.takeaway";
     public const string SaleTypeDelivery = "reports.port.sale-type.delivery";
 
-    /// <summary>Inventory columns (§57.4.2).</summary>
+    /// <summary>Inventory columns.</summary>
     public const string Location = "reports.port.column.location";
     /// <summary>
     /// OnHand and Expired are counted apart, so expired stock can be shown without being added to
@@ -191,13 +191,13 @@ public static class ReportColumns
     /// </summary>
     public const string InTransit = "reports.port.column.in-transit";
 
-    /// <summary>Count-accuracy columns (§57.8.5, §57.8.6).</summary>
+    /// <summary>Count-accuracy columns.</summary>
     public const string Unexplained = "reports.port.column.unexplained";
 
-    /// <summary>A label the shop left unset, said as one word in place of nothing (§57.8.6).</summary>
+    /// <summary>A label the shop left unset, said as one word in place of nothing.</summary>
     public const string Uncategorised = "reports.accuracy.uncategorised";
 
-    /// <summary>Financial columns (§57.10.4, §57.10.5).</summary>
+    /// <summary>Financial columns.</summary>
     public const string Account = "reports.port.column.account";
 
     /// <summary>
@@ -208,7 +208,7 @@ public static class ReportColumns
     public const string Source = "reports.port.column.source";
     public const string Payee = "reports.port.column.payee";
 
-    /// <summary>A till's own name (§39.4.3).</summary>
+    /// <summary>A till's own name.</summary>
     public const string Register = "reports.port.column.register";
 
     /// <summary>
@@ -237,7 +237,7 @@ public static class ReportColumns
     public const string SectionInvesting = "reports.port.section.investing";
     public const string SectionFinancing = "reports.port.section.financing";
 
-    /// <summary>Notices (§57.7.8).</summary>
+    /// <summary>Notices.</summary>
     public const string TruncatedNotice = "reports.port.notice.truncated";
 
     /// <summary>
@@ -281,7 +281,7 @@ public static class ReportColumns
     /// <summary>Counts from before sql/088 were excluded — never a silent absence.</summary>
     public const string LegacyCountsExcludedNotice = "reports.port.notice.legacy-counts-excluded";
 
-    /// <summary>The parts of the identity do not add up — never a silent force (§57.4.3).</summary>
+    /// <summary>The parts of the identity do not add up — never a silent force.</summary>
     public const string BooksDoNotBalanceNotice = "reports.port.notice.books-do-not-balance";
 
     /// <summary>

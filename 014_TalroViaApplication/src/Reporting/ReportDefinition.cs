@@ -9,8 +9,8 @@ namespace TalroVia.Application.Reporting;
 /// <para>
 /// The screen holds no report vocabulary of its own. It asks the catalogue
 /// whether <see cref="View"/> is held, it asks the catalogue how to designate a
-/// filter, and it asks the catalogue what happens when a row is pressed
-/// (FEAT-RPT-001 §3.1, RPT-PLT-002). A changed threshold, a renamed export key,
+/// filter, and it asks the catalogue what happens when a row is pressed.
+/// A changed threshold, a renamed export key,
 /// a new family — each is a change to this one place and to the pack.
 /// </para>
 /// </summary>
@@ -73,7 +73,7 @@ public sealed record ReportDefinition
     public Type OperationType { get; init; }
 
     /// <summary>
-    /// Where the one qualifying interaction (BR17) lands, or nothing (§7.2).
+    /// Where the one qualifying interaction (BR17) lands, or nothing.
     /// </summary>
     public ReportId? DrillTo { get; init; }
 
@@ -85,7 +85,7 @@ public sealed record ReportDefinition
 
     /// <summary>
     /// Set where a report exists in the catalogue but cannot be run from where it
-    /// is shown — its harness has not landed (RPT-PLT-005). The row is shown and
+    /// is shown — its harness has not landed. The row is shown and
     /// disabled; it is not omitted, so the next release changes a flag rather
     /// than a screen.
     /// </summary>
@@ -103,7 +103,7 @@ public sealed record ReportDefinition
 
     /// <summary>
     /// Set where a report that narrows by cashier shows a reader without
-    /// <c>report.view.staff_performance</c> only their own row (FEAT-RPT-017).
+    /// <c>report.view.staff_performance</c> only their own row.
     /// </summary>
     public bool NarrowsToOwnRow { get; init; }
 
@@ -172,7 +172,7 @@ public sealed record ReportDefinition
                 $"rather than its family's key (FEAT-RPT-006 §4.5), or narrow a reader without it to their own row (FEAT-RPT-017).");
         }
 
-        // BR7 — at most one exception, and only that one (RPT-PLT-007).
+        // BR7 — at most one exception, and only that one.
         if (View != PermissionFor(Family) && View != Permissions.ReportViewStaffPerformance)
         {
             throw new InvalidOperationException(

@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// The user-chosen widths a report accepts on its own request — declared once so the catalogue page,
-/// the Excel page and the open command all ask the same questions of the same report (§57). A report
+/// the Excel page and the open command all ask the same questions of the same report. A report
 /// that accepts none of these is a fixed-shape report, and the shell applies none it does not list.
 /// </summary>
 #pragma warning disable CA1040

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// How a sheet's file ended (§57.5.4) — never an exception for a dialog no one answered.
+/// How a sheet's file ended — never an exception for a dialog no one answered.
 /// </summary>
 #pragma warning disable CA1040
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]
@@ -13,7 +13,7 @@ public enum ReportExportVerdict
     /// <summary>The sheet had nothing to export; no file was created.</summary>
     NothingToExport = 2,
 
-    /// <summary>The computer would not serve the folder (§57.5.4); <see cref="ReportExportOutcome.Detail"/> says why.</summary>
+    /// <summary>The computer would not serve the folder; <see cref="ReportExportOutcome.Detail"/> says why.</summary>
     FolderRefused = 3,
 
     /// <summary>The operator closed the dialog; no file was created and nothing was reported as wrong.</summary>

@@ -1,8 +1,8 @@
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The dimensions a report may be narrowed by, over and above its date range
-/// (spec §16.3). Every member is optional, and an absent member means
+/// The dimensions a report may be narrowed by, over and above its date range.
+/// Every member is optional, and an absent member means
 /// <i>all</i> — it does not mean "unknown", and reports do not group a null
 /// into the data (which is what §16.5.6 calls out as the failure to avoid).
 /// </summary>

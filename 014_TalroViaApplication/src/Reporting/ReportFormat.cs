@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The three ways a filled sheet becomes a file (§57.5.4).
+/// The three ways a filled sheet becomes a file.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]

@@ -3,12 +3,12 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The opaque identity of one report (REP-02), compared without regard to case.
+/// The opaque identity of one report, compared without regard to case.
 /// </summary>
 [EditionFeature(Feature.Reports)]
 public readonly record struct ReportId(string Value)
 {
-    /// <param name="requirementId">A twin concept id such as "sales-purchase-by-customer" (REP-04).</param>
+    /// <param name="requirementId">A twin concept id such as "sales-purchase-by-customer".</param>
     public static ReportId For(string requirementId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(requirementId);

@@ -6,7 +6,7 @@ namespace TalroVia.Application.Reporting;
 /// </summary>
 /// <remarks>
 /// A range is never derived from a count of buckets — <i>always</i> asks for
-/// bucket keys, never a count (spec §11.3.5), and a range defined as "the
+/// bucket keys, never a count, and a range defined as "the
 /// last N days" by multiplying rather than by the real calendar is exactly
 /// what produces gaps and doubles when an event lands just inside or just
 /// outside a bucket boundary. Every range here is therefore two real
@@ -34,8 +34,7 @@ public readonly record struct ReportRange(DateOnly From, DateOnly To)
     /// <param name="today">
     /// The bucket-timezone calendar date the preset is anchored to. It is
     /// always supplied, never read from a clock here, so the same preset on
-    /// the same day resolves to the same range on every terminal
-    /// (spec §16.3.1).
+    /// the same day resolves to the same range on every terminal.
     /// </param>
     /// <param name="firstDayOfWeek">
     /// Which weekday opens a week, for the two week presets.

@@ -9,7 +9,7 @@ namespace TalroVia.Application.Reporting;
 [EditionFeature(Feature.AdvancedReporting)]
 public readonly record struct ReportRunRequest(ReportFilter Filter, int RowLimit)
 {
-    /// <summary>What a run over a preset carries besides the one range that defines it (§4.2.1).</summary>
+    /// <summary>What a run over a preset carries besides the one range that defines it.</summary>
     public ReportRange? CompareWith { get; init; }
 
     /// <summary>
@@ -19,7 +19,7 @@ public readonly record struct ReportRunRequest(ReportFilter Filter, int RowLimit
     public string? Subject { get; init; }
 
     /// <summary>
-    /// The one distinguishing value a drill-through may add (RPT-BRI-008) — a
+    /// The one distinguishing value a drill-through may add — a
     /// category or a stock bucket the qualifying interaction named, so the report
     /// it lands on opens about that, not about the whole catalogue.
     /// </summary>

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The worksheet shape of one report, labelled in the caller's language (REP-00).
+/// The worksheet shape of one report, labelled in the caller's language.
 /// </summary>
 [EditionFeature(Feature.Reports)]
 public static class ReportSheets

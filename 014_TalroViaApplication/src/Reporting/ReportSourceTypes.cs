@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The locale key of one posted journal's source type (REP-02). The key is resolved against the
+/// The locale key of one posted journal's source type. The key is resolved against the
 /// reporting user's locale.
 /// </summary>
 [EditionFeature(Feature.Reports)]

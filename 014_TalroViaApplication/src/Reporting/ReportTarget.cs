@@ -1,8 +1,8 @@
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// What a report is about, for permission purposes (§57.5.6) — one code all report families share,
-/// because a sheet about a supplier and a statement about one are the same question asked twice (§57.8.8).
+/// What a report is about, for permission purposes — one code all report families share,
+/// because a sheet about a supplier and a statement about one are the same question asked twice.
 /// </summary>
 #pragma warning disable CA1040
 public enum ReportTarget

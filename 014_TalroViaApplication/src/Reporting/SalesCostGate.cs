@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Decides whether a sales report returns cost and gross-profit at all (IC-404).</summary>
+/// <summary>Decides whether a sales report returns cost and gross-profit at all.</summary>
 /// <remarks>
 /// Grouped by product the report reads cost on the profit right (report:view_profit); every other grouping reads cost only in
 /// aggregate, and here it is withheld for anyone who cannot see a product's purchase price - the grouping does not establish it for them.

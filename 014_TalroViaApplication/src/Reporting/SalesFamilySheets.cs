@@ -331,7 +331,7 @@ internal static class SalesFamilySheets
     }
 
     /// <summary>
-    /// Sales day by day (REP-200): one row per business day, the day still trading marked as
+    /// Sales day by day: one row per business day, the day still trading marked as
     /// partial, with the period's headline tiles.
     /// </summary>
     internal static ReportSheet Daily(
@@ -380,7 +380,7 @@ internal static class SalesFamilySheets
     }
 
     /// <summary>
-    /// Sales by product (REP-202): what each product sold, with cost and profit beside it where
+    /// Sales by product: what each product sold, with cost and profit beside it where
     /// the reader may see cost, and each product's share of the period.
     /// </summary>
     internal static ReportSheet Product(
@@ -460,7 +460,7 @@ internal static class SalesFamilySheets
     }
 
     /// <summary>
-    /// Sales by category or by brand (REP-203): each one's net sales and share, with profit where
+    /// Sales by category or by brand: each one's net sales and share, with profit where
     /// the reader may see it, and a notice where the split changed during the period.
     /// </summary>
     internal static ReportSheet Category(
@@ -549,7 +549,7 @@ internal static class SalesFamilySheets
     }
 
     /// <summary>
-    /// Sales by cashier (REP-205): what each cashier sold and their share of the period.
+    /// Sales by cashier: what each cashier sold and their share of the period.
     /// </summary>
     internal static ReportSheet Cashiers(
         ReportDefinition definition,
@@ -606,7 +606,7 @@ internal static class SalesFamilySheets
     }
 
     /// <summary>
-    /// Sales by payment method (REP-206): what each method took and paid back. A sale taken
+    /// Sales by payment method: what each method took and paid back. A sale taken
     /// against credit is paid on no till method, so its bucket reads as against debt.
     /// </summary>
     internal static ReportSheet Methods(
@@ -664,7 +664,7 @@ internal static class SalesFamilySheets
     }
 
     /// <summary>
-    /// Sales by hour of the day (REP-207): each clock hour's trade, with the busiest and quietest
+    /// Sales by hour of the day: each clock hour's trade, with the busiest and quietest
     /// hours and the lunch and evening windows' share of the day.
     /// </summary>
     internal static ReportSheet Hourly(

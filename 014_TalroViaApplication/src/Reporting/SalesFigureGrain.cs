@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// What a grouping's figures count — named, so the one grain's shape is the same wherever it
-/// is produced or shown (§27.10.7, §57.6.7).
+/// is produced or shown.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]
@@ -16,7 +16,7 @@ public enum SalesFigureGrain
     Document = 1,
 
     /// <summary>
-    /// What was sold: the lines, and a group's units (§27.10.3.2).
+    /// What was sold: the lines, and a group's units.
     /// </summary>
     Line = 2,
 

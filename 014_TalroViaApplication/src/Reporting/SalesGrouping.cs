@@ -3,9 +3,9 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// Every key is expressed in the reader's locale and the business's timezone (§57.1): a day, a week, a
+/// Every key is expressed in the reader's locale and the business's timezone: a day, a week, a
 /// month, a quarter and a year mean the business's calendar, and the hour and the weekday the shop's
-/// own clock, never the server's (§57.6.4).
+/// own clock, never the server's.
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]
@@ -18,7 +18,7 @@ public enum SalesGrouping
     Category = 2,
     Brand = 3,
 
-    /// <summary>A sale's own customer, Unknown when absent (§27.10.3.1).</summary>
+    /// <summary>A sale's own customer, Unknown when absent.</summary>
     Customer = 4,
     /// <summary>
     /// The signed-in user who took the sale.
@@ -31,7 +31,7 @@ public enum SalesGrouping
     /// <summary>The sale's type (§25.6.3 item 8).</summary>
     SaleType = 7,
 
-    /// <summary>The shop's own business date (§57.6.4).</summary>
+    /// <summary>The shop's own business date.</summary>
     Day = 8,
 
     /// <summary>The business's Monday–Sunday week.</summary>
@@ -46,10 +46,10 @@ public enum SalesGrouping
     /// <summary>Business-date year.</summary>
     Year = 12,
 
-    /// <summary>Hour of the day (§57.6.4).</summary>
+    /// <summary>Hour of the day.</summary>
     HourOfDay = 13,
 
-    /// <summary>The shop's own clock, Monday first (§27.10.7), at the same timezone as the hour.</summary>
+    /// <summary>The shop's own clock, Monday first, at the same timezone as the hour.</summary>
     DayOfWeek = 14,
 }
 #pragma warning restore CA1040

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// What the stock the till has in hand is worth — the <b>stock valuation</b>
-/// report (TalroVia §77).
+/// report.
 ///
 /// <para>One row per <b>variant</b>, not per product: two sizes of a shirt are
 /// two different things on the shelf. The category-level rollup over the

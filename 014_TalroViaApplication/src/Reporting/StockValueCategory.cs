@@ -4,7 +4,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The <b>stock value by category</b> report (TalroVia §77) — what stock
+/// The <b>stock value by category</b> report — what stock
 /// is <i>worth</i>, working down the item-group tree. One
 /// <see cref="StockValueCategory"/> per group that actually holds stock, so
 /// the array is the answer in one call.

@@ -15,7 +15,7 @@ namespace TalroVia.Application.Reporting;
 /// Cost and gross-profit are read only by a person who also holds the product-cost right; a person without it still reads the whole run, cost-free.
 /// </para>
 ///
-/// <para>Live, so branch-scoped, and sales data leaves the selling branch never (RPT-BR-001).</para>
+/// <para>Live, so branch-scoped, and sales data leaves the selling branch never.</para>
 ///
 /// <para>
 /// The read itself is recorded as a sensitive read, whose audit row carries the evidence.

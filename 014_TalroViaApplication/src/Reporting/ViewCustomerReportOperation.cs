@@ -136,7 +136,7 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
         }
 
         // The tier is decided here, once: the late-population site receives a flag and does not get to
-        // re-derive who sees what. The recording is cut to match what was read (BR-RPT-009 §2.1.2) — a
+        // re-derive who sees what. The recording is cut to match what was read — a
         // list team that can act without the number still produces an artefact by which the gate can be
         // measured, which is the whole reason the overdue report exists.
         if (request.IsComparison)
@@ -201,7 +201,7 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
             return refused;
         }
 
-        // The in-app viewer (BR-RPT-002 §2.1.2) gets a bounded page and records against the customer
+        // The in-app viewer gets a bounded page and records against the customer
         // asked for, when one was named.
         return SensitiveReads.Record(
             audit,

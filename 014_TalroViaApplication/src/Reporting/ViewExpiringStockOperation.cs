@@ -6,7 +6,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The guarded front door of the expiring stock report (REP-02). Product cost columns answer
+/// The guarded front door of the expiring stock report. Product cost columns answer
 /// additionally to product.view.cost.
 /// </summary>
 [EditionFeature(Feature.Reports)]

@@ -4,12 +4,12 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads revenue, cost and gross-profit for a period, grouped - sales report (RPT-SAL-005) (R4.4.43.2).</summary>
+/// <summary>Reads revenue, cost and gross-profit for a period, grouped - sales report (R4.4.43.2).</summary>
 /// <remarks>
-/// Cost is gated on report:view_profit, not on the sales permission that ran the query (IC-404): the cost this report reads is the cost of
+/// Cost is gated on report:view_profit, not on the sales permission that ran the query: the cost this report reads is the cost of
 /// what was sold, so reading it is reading the margin.
 ///
-/// A refusal for lack of the profit right is audited.
+/// A refusal for lack of the profit right is audited.
 /// </remarks>
 [EditionFeature(Feature.MultiBranch)]
 public sealed class ViewGrossProfitOperation : SalesReportOperation<SalesGroupRequest, SalesGroupReport>

@@ -8,7 +8,7 @@ using TalroVia.Domain.Finance;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The guarded front door of the money owed report (REP-02). Customer money to collect against supplier
+/// The guarded front door of the money owed report. Customer money to collect against supplier
 /// money to pay, and the money held against both — each side its own operation and grant.
 /// </summary>
 [EditionFeature(Feature.Reports)]
@@ -81,7 +81,7 @@ public sealed class ViewMoneyOwedReportOperation : FinancialReportOperation<Mone
     }
 }
 
-/// <summary>The money owed envelope (REP-02).</summary>
+/// <summary>The money owed envelope.</summary>
 /// <remarks>Difference stands only when both sides are present.</remarks>
 [EditionFeature(Feature.Reports)]
 public sealed record MoneyOwedReport(FinancialReportVerdict Verdict, PermissionKey Required, PartyAgeingReport? Customers, PartyAgeingReport? Suppliers, Money? MoneyHeld)

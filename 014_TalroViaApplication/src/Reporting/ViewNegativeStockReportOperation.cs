@@ -6,7 +6,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The guarded front door of the negative stock report (REP-02). Every column answers to the same
+/// The guarded front door of the negative stock report. Every column answers to the same
 /// report.view.inventory.
 /// </summary>
 [EditionFeature(Feature.Reports)]

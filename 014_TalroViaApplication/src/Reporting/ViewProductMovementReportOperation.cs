@@ -6,7 +6,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The guarded front door of the product movement report (REP-02). Every column a report shows is one
+/// The guarded front door of the product movement report. Every column a report shows is one
 /// the user could already read through the movement view.
 /// </summary>
 [EditionFeature(Feature.Reports)]

@@ -4,18 +4,18 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads one day or month from the sales summaries, grouped - sales report (RPT-SAL-001, RPT-SAL-002, RPT-SAL-003) (R4.4.43.2).</summary>
+/// <summary>Reads one day or month from the sales summaries, grouped - sales report (R4.4.43.2).</summary>
 /// <remarks>
 /// <para>
 /// Whether cost and gross-profit are read at all is decided by the cost gate; a person it turns away still reads the whole run, cost-free.
 /// </para>
 ///
 /// <para>
-/// Grouping by the staff member who operated the till needs staff performance (RPT-RBAC-001): asked for without it the run is refused
-/// before anything is read, and the refusal is audited.
+/// Grouping by the staff member who operated the till needs staff performance: asked for without it the run is refused
+/// before anything is read, and the refusal is audited.
 /// </para>
 ///
-/// <para>Live, so branch-scoped, the sales permission, and sales data leaves the selling branch never (RPT-BR-001).</para>
+/// <para>Live, so branch-scoped, the sales permission, and sales data leaves the selling branch never.</para>
 /// </remarks>
 [EditionFeature(Feature.MultiBranch)]
 public sealed class ViewSalesByGroupOperation : SalesReportOperation<SalesGroupRequest, SalesGroupReport>

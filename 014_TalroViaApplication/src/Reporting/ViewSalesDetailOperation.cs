@@ -4,9 +4,9 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads one day or month from the sales summaries - sales report (RPT-SAL-001, RPT-SAL-002, RPT-SAL-003) (R4.4.43.2).</summary>
+/// <summary>Reads one day or month from the sales summaries - sales report (R4.4.43.2).</summary>
 /// <remarks>
-/// A cashier filter asked for without staff performance is refused before anything is read, and the refusal is audited.
+/// A cashier filter asked for without staff performance is refused before anything is read, and the refusal is audited.
 /// </remarks>
 [EditionFeature(Feature.MultiBranch)]
 public sealed class ViewSalesDetailOperation : SalesReportOperation<SalesDocumentRequest, SalesDetailReport>

@@ -6,7 +6,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The guarded front door of the stock flow report (REP-02). Product cost columns answer additionally to
+/// The guarded front door of the stock flow report. Product cost columns answer additionally to
 /// product.view.cost — a user without it receives a materially different report.
 /// </summary>
 [EditionFeature(Feature.Reports)]

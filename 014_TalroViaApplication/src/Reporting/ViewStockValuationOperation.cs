@@ -6,7 +6,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The guarded front door of the stock valuation report (REP-02). Product cost and estimated profit
+/// The guarded front door of the stock valuation report. Product cost and estimated profit
 /// columns answer additionally to product.view.cost and report.view.profit.
 /// </summary>
 [EditionFeature(Feature.Reports)]

@@ -46,7 +46,7 @@ public sealed record DiscountChoiceQuestion(
 /// <param name="LineId">The line the choice is for, keyed by its id.</param>
 /// <param name="Figure">The line's figure with the chosen alternative applied.</param>
 /// <param name="HeldAtMinimum">Where <c>true</c> the chosen figure is the line's floor
-/// (<see cref="HeldBy"/>), not the discount's own computed figure (technical-book §3.3).</param>
+/// (<see cref="HeldBy"/>), not the discount's own computed figure.</param>
 /// <param name="HeldBy">The floor it stops at when <paramref name="HeldAtMinimum"/> is <c>true</c>;
 /// otherwise <c>null</c>.</param>
 /// <param name="Applied">The alternative actually applied.</param>

@@ -4,7 +4,7 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The two decisions the order-type setting (FOO-002) turns on in the bill panel, kept in one
+/// The two decisions the order-type setting turns on in the bill panel, kept in one
 /// place so that every caller agrees about either.
 ///
 /// Only a restaurant has to answer the order type up front; every other business type is
@@ -22,7 +22,7 @@ public static class FoodServiceOrderTypeRules
         businessType == BusinessType.Restaurant;
 
     /// <summary>
-    /// Whether an item may be added to the bill right now (FOO-002-AC-2).
+    /// Whether an item may be added to the bill right now.
     ///
     /// False only while a restaurant has no order type. Any other business type, and a
     /// restaurant that has its order type chosen, always answers true.

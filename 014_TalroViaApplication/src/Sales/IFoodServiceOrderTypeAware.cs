@@ -3,8 +3,7 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The order type of the bill being sent, without binding the caller to the bill itself
-/// (FOO-002).
+/// The order type of the bill being sent, without binding the caller to the bill itself.
 ///
 /// <c>null</c> means the setting is off for this bill.
 /// </summary>

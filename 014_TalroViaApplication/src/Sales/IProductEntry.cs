@@ -19,8 +19,8 @@ public interface IProductEntry
     /// at search speed (PA-1, §S-3). A family is one row, not one per variant.
     /// </summary>
     /// <remarks>
-    /// 500, not fifty: the catalogue's population is not 50 (INV-215, SA-26 §43) and
-    /// a capped answer read as the whole truth (SA-30 §39) undercounted past the
+    /// 500, not fifty: the catalogue's population is not 50 and
+    /// a capped answer read as the whole truth undercounted past the
     /// ceiling. Raised to surface the cap rather than to print past it.
     /// </remarks>
     const int FindLimit = 500;
@@ -31,11 +31,11 @@ public interface IProductEntry
     /// <returns>
     /// What the lookup did, for the page to paint the rows or say there are
     /// none. The rows themselves are on <see cref="SearchResults"/>, which is
-    /// the only place a ranking may be read from (PA-5).
+    /// the only place a ranking may be read from.
     /// </returns>
     /// <remarks>
     /// A name is not a code the sale may rest on: identity is decided by the
-    /// Uid a <see cref="ProductHit"/> carries, never by what was typed (PA-5).
+    /// Uid a <see cref="ProductHit"/> carries, never by what was typed.
     /// </remarks>
     ProductEntryOutcome PreviewSearch(string text);
 
@@ -58,7 +58,7 @@ public interface IProductEntry
     ProductEntryOutcome AddFromBatch(Guid batchUid, string overrideReason);
 
     /// <summary>
-    /// Prepares a lookup so a caller can run it on a worker thread (INV-175): the
+    /// Prepares a lookup so a caller can run it on a worker thread: the
     /// business work happens there, and <see cref="ApplyPreview"/> is what stores its
     /// answer on the UI thread. Null when the desk does not prepare lookups.
     /// </summary>
@@ -95,7 +95,7 @@ public interface IProductEntry
 
     /// <summary>
     /// Adds the ranked match the cashier chose, or the <see cref="FamilySummary"/> a
-    /// family reduces to when levels remain to choose between (SA-39 §43).
+    /// family reduces to when levels remain to choose between.
     /// </summary>
     /// <param name="productUid">The product the cashier chose.</param>
     /// <param name="packUid">
@@ -108,8 +108,8 @@ public interface IProductEntry
             : ProductEntryOutcome.Unresolved;
 
     /// <summary>
-    /// Prepares a find to run on a worker thread, before its answer reaches the desk
-    /// (INV-209). Null when the desk does not prepare finds.
+    /// Prepares a find to run on a worker thread, before its answer reaches the desk.
+    /// Null when the desk does not prepare finds.
     /// </summary>
     Func<FindProductAnswer>? PrepareFind(string text) => null;
 
@@ -126,7 +126,7 @@ public interface IProductEntry
     void ApplyFind(FindProductAnswer answer) { }
 
     /// <summary>
-    /// Opens a found row (INV-9, INV-231, PA-18).
+    /// Opens a found row.
     /// </summary>
     /// <remarks>
     /// The members below default to the conservative answer — nothing found, no
@@ -137,14 +137,13 @@ public interface IProductEntry
         => ProductEntryOutcome.Unresolved;
 
     /// <summary>
-    /// Opens a found device by its code — the same decision as <see cref="Submit"/>
-    /// (INV-231).
+    /// Opens a found device by its code — the same decision as <see cref="Submit"/>.
     /// </summary>
     ProductEntryOutcome AddFoundDevice(string code)
         => ProductEntryOutcome.Unresolved;
 
     /// <summary>
-    /// Holds the batch the cashier chose from the find page (INV-219), with no
+    /// Holds the batch the cashier chose from the find page, with no
     /// override reason.
     /// </summary>
     ProductEntryOutcome AddFromBatch(Guid batchUid)
@@ -155,18 +154,18 @@ public interface IProductEntry
     /// </summary>
     PendingBatchOverride? PendingOverride => null;
 
-    /// <summary>Opens the chosen batch over the stop, with who approved and why (INV-220).</summary>
+    /// <summary>Opens the chosen batch over the stop, with who approved and why.</summary>
     ProductEntryOutcome AddFromBatchWithApproval(Guid approver, string reason)
         => ProductEntryOutcome.Ignored;
 
-    /// <summary>Clears a pending quantity prompt (PA-10).</summary>
+    /// <summary>Clears a pending quantity prompt.</summary>
     void DismissPendingQuantity() { }
 
     /// <summary>The quantity the sale is waiting on, or null.</summary>
     PendingQuantityPrompt? PendingQuantity { get; }
 
     /// <summary>
-    /// Completes the hold waiting on a quantity (INV-219, INV-231).
+    /// Completes the hold waiting on a quantity.
     /// </summary>
     ProductEntryOutcome AddWithQuantity(decimal quantity);
 
@@ -188,7 +187,7 @@ public interface IProductEntry
     /// <summary>The serial the sale is waiting on, or null.</summary>
     /// <remarks>
     /// Defaulted to nothing, so a stub that overrode only the members above keeps
-    /// compiling (INV-203).
+    /// compiling.
     /// </remarks>
     PendingSerialCapture? PendingSerial => null;
 

@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>Writes the void-return document (§19.4).</summary>
+/// <summary>Writes the void-return document.</summary>
 public interface IReturnVoidDocumentWriter
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>Answers the undo screen's open question — whether taking back what was returned still has somewhere to stand (§20).</summary>
+/// <summary>Answers the undo screen's open question — whether taking back what was returned still has somewhere to stand.</summary>
 public interface IReturnVoidSource
 {
     /// <summary>

@@ -8,7 +8,7 @@ namespace TalroVia.Application.Sales;
 /// rounding and tax configuration, the terms and calendar are re-checked, and the stock is checked
 /// against the SAME counter every movement uses. It is the only place that
 /// lands a SALE, a SETTLEMENT and its STOCK together, on one journal entry, and it names the row the
-/// thermal print is read from. The edition is NOT checked here (§24): stocking is all editions, an
+/// thermal print is read from. The edition is NOT checked here: stocking is all editions, an
 /// admitted sale must not become forbidden mid-life.
 /// </summary>
 [NoEntitlementCheck("LIC-ENT-004, PC-14")]

@@ -3,7 +3,7 @@ using TalroVia.Domain.Inventory;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// Reads a committed sale's per-line product-unit FACTS (PROD-NEXT-309, §18.1) for the sale drill-in (§21.4), which carries them through its own <see cref="ISaleHistoryStore.Detail"/>.
+/// Reads a committed sale's per-line product-unit FACTS for the sale drill-in, which carries them through its own <see cref="ISaleHistoryStore.Detail"/>.
 /// <para>
 /// The answer keeps one entry PER LINE that recorded any unit fact — a line whose product carried none is ABSENT, not reported empty.
 /// </para>

@@ -3,7 +3,7 @@ using TalroVia.Domain.Catalog;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// Reads a sale's warranties (PROD-NEXT-312, §6.6) for the sale drill-in (§21.4), which carries them through its own <see cref="ISaleHistoryStore.Detail"/>.
+/// Reads a sale's warranties for the sale drill-in, which carries them through its own <see cref="ISaleHistoryStore.Detail"/>.
 /// </summary>
 public interface ISaleWarrantyReader
 {

@@ -4,7 +4,7 @@ using TalroVia.Core.Capabilities;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The trade-in admission seam (§33.3, P4-6): consulted by <see cref="ISaleFinalisation"/> before any line is recorded.
+/// The trade-in admission seam: consulted by <see cref="ISaleFinalisation"/> before any line is recorded.
 /// </summary>
 public interface ITradeInAdmission
 {

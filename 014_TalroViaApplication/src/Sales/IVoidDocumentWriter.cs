@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>Writes the voided-copy receipt carrying the reason (§19.4).</summary>
+/// <summary>Writes the voided-copy receipt carrying the reason.</summary>
 public interface IVoidDocumentWriter
 {
     /// <summary>

@@ -6,7 +6,7 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// Everything that describes the order as a whole on its way to the kitchen (FOO-002).
+/// Everything that describes the order as a whole on its way to the kitchen.
 /// Kept apart from the lines themselves.
 /// </summary>
 /// <param name="OrderType">dine-in, takeaway or delivery - <c>null</c> where the setting is off.</param>

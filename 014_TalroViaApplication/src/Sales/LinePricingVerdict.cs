@@ -6,7 +6,7 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The resolution a scan step needs (Tech Spec §19.2 step 10) — every verdict but
+/// The resolution a scan step needs — every verdict but
 /// <see cref="Priced"/> names why the code could not be sold as scanned.
 /// </summary>
 public enum LinePricingVerdict

@@ -3,7 +3,7 @@ using TalroVia.Core.Quantities;
 
 namespace TalroVia.Application.Sales;
 
-/// <summary>The "how much?" question a held line waits on before it goes on the cart (INV-183):
+/// <summary>The "how much?" question a held line waits on before it goes on the cart:
 /// the product, the unit the quantity is typed in, and the unit price the amount is shown against.</summary>
 /// <param name="Description">The product's display name, for whatever surface asks.</param>
 /// <param name="Unit">The unit the typed quantity is read in; its places decide what may be typed.</param>

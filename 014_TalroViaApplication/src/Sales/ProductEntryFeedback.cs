@@ -22,7 +22,7 @@ public readonly record struct MrpCappedLine(string ProductName, Money Mrp, Money
 /// </summary>
 /// <remarks>
 /// The page never inspects cart lines, batch lists, or arithmetic to work out
-/// what happened — it reads this instead (INV-7).
+/// what happened — it reads this instead.
 /// </remarks>
 /// <param name="Outcome">What the entry did with the code.</param>
 /// <param name="Refusal">
@@ -42,7 +42,7 @@ public readonly record struct MrpCappedLine(string ProductName, Money Mrp, Money
 /// <param name="PendingMultiplier">
 /// When <paramref name="Outcome"/> awaits a quantity, the factor a bare number
 /// typed now would carry — so the page can show "{sold in} of {product}"
-/// (SA-34) instead of leaving the prompt unpainted.
+/// instead of leaving the prompt unpainted.
 /// </param>
 /// <param name="SearchTruncated">
 /// When <paramref name="Outcome"/> was a name lookup, whether the ranked
@@ -86,7 +86,7 @@ public readonly record struct ProductEntryFeedback(
     /// <summary>
     /// When a pack bought with its variants refused over one of their tallies,
     /// which pack — so the page can offer the pack at the price a pack costs
-    /// (SA-156) instead of stopping at "product is unknown". Empty otherwise.
+    /// instead of stopping at "product is unknown". Empty otherwise.
     /// </summary>
     public Guid RefusedParentUid { get; init; }
 
@@ -95,7 +95,7 @@ public readonly record struct ProductEntryFeedback(
 
     /// <summary>
     /// Whether the refused product is a serialised device rather than stock the
-    /// register counts — the two exhaust on different conditions (INV-53).
+    /// register counts — the two exhaust on different conditions.
     /// </summary>
     public bool RefusedIsDevice { get; init; }
 
@@ -113,7 +113,7 @@ public readonly record struct ProductEntryFeedback(
 
     /// <summary>
     /// The product whose minimum the withdrawal was clamped to — so the page can say so
-    /// rather than painting a withdrawal that did not happen (SA-135).
+    /// rather than painting a withdrawal that did not happen.
     /// </summary>
     public string? MinimumHeldProduct { get; init; }
 
@@ -125,12 +125,12 @@ public readonly record struct ProductEntryFeedback(
 
     /// <summary>
     /// When <see cref="Outcome"/> is awaiting a quantity, the prompt the page completes
-    /// once the cashier types it (INV-183).
+    /// once the cashier types it.
     /// </summary>
     public PendingQuantityPrompt? PendingQuantity { get; init; }
 
     /// <summary>
-    /// When <see cref="Outcome"/> is awaiting a variant's identity (SA-156).
+    /// When <see cref="Outcome"/> is awaiting a variant's identity.
     /// </summary>
     public PendingVariantChoice? PendingVariant { get; init; }
 

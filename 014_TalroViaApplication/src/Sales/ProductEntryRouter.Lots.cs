@@ -486,7 +486,7 @@ public sealed partial class ProductEntryRouter
         }
 
         // A batch-tracked product's line waits for the cashier's pick; any other takes the first unexpired
-        // lot automatically (plans/inventory-and-products.md, section 6.1).
+        // lot automatically.
         BatchChoice? picked = AutomaticPick(product, choices);
         if (picked is not { } automatic)
         {
@@ -505,8 +505,7 @@ public sealed partial class ProductEntryRouter
         };
 
         // The MRP the basket holds is restamped from the batch this unit now carries, and a line whose
-        // price or discount would now breach that MRP is set aside rather than silently violating it
-        // (plans/inventory-and-products.md, section 7.4).
+        // price or discount would now breach that MRP is set aside rather than silently violating it.
         if (chosen.Mrp is { } mrp && chosen.PriceSource != PriceSource.ReturnCredit &&
             ExceedsCeiling(chosen, basket))
         {
@@ -783,7 +782,7 @@ public sealed partial class ProductEntryRouter
     private CartEntryRequest WithUnit(CartEntryRequest priced, Serial unit, string second, Product? product)
     {
         // The unit's own terms — its price, its floor, its promotion — replace what the product
-        // carried (plans/inventory-and-products.md, section 6.4).
+        // carried.
         LinePromotion? promotion = PromotionForUnit(priced, unit, product);
         return priced with
         {

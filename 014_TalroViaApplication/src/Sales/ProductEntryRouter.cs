@@ -22,7 +22,7 @@ namespace TalroVia.Application.Sales;
 /// <summary>
 /// Routes what the cashier typed at the counter: an exact barcode or SKU adds the line, a barcode
 /// carrying a weight/price/code template resolves inside the template, and everything else opens
-/// the capped incremental search panel (plans/inventory-and-products.md, section 7.5).
+/// the capped incremental search panel.
 /// </summary>
 /// <remarks>Resolution is exact-only — the router never guesses between two matches.</remarks>
 public sealed partial class ProductEntryRouter : IProductEntry
@@ -690,7 +690,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
             return Unresolvable(actor, code);
         }
 
-        // Pack pricing and the quantity multiplier apply to the own-unit price (intellect.md, section 3.4).
+        // Pack pricing and the quantity multiplier apply to the own-unit price.
         Unit? own = ResolveUnit(barcoded);
         if (own is null)
         {
@@ -753,7 +753,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return null;
     }
 
-    /// <summary>A product packed above its own unit — refused with a clear verdict unless the level's factor is a root run count (intellect.md, section 3.4).</summary>
+    /// <summary>A product packed above its own unit — refused with a clear verdict unless the level's factor is a root run count.</summary>
     private static LinePricing PackPricing(Product product, PackLevel level, Unit ownUnit, decimal count)
     {
         // A level whose factor does not reduce to a whole count of the root unit is refused as
@@ -774,15 +774,14 @@ public sealed partial class ProductEntryRouter : IProductEntry
             return RefuseFamilyHoldingStock(product);
         }
 
-        // A product the register already knows as unavailable here is refused before it is priced
-        // (plans/inventory-and-products.md, section 5.4).
+        // A product the register already knows as unavailable here is refused before it is priced.
         if (availability is not null && !availability.IsAvailable(product.Uid))
         {
             return RefuseUnavailableProduct(product);
         }
 
         // A variant group opens its own chooser here, before everything below — a read on the group itself
-        // would otherwise price a line that never existed (plans/variant-redesign-plan-set/b-product-entry.md).
+        // would otherwise price a line that never existed.
         if (products.HasVariants(product.Uid))
         {
             return OfferVariantChooser(product, scannedCode, multiplier, askedFor);
@@ -825,7 +824,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         request = request with { MinimumUnitPrice = MinimumPerLineUnit(product, pricing) ?? request.MinimumUnitPrice };
 
         // A variant line's own picture wins; it falls back to the parent's, for a variant the best-effort
-        // stamp left empty (plans/variant-redesign-plan-set/b-product-entry.md).
+        // stamp left empty.
         if (request.ImageHash.Length == 0 || request.TileColour.Length == 0)
         {
             (string hash, string colour) = LookOf(product);
@@ -882,12 +881,11 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return Complete(actor, request, scannedCode);
     }
 
-    /// <summary>The per-own-unit selling ceiling re-priced for the line's own unit, so the capped-and-notified flow also covers barcodable, weighed and gun-repriced means (plans/inventory-and-products.md, section 7.4).</summary>
+    /// <summary>The per-own-unit selling ceiling re-priced for the line's own unit, so the capped-and-notified flow also covers barcodable, weighed and gun-repriced means.</summary>
     /// <returns>Null when the ceiling is not above zero, the line unit does not reduce to the product's unit, or the amount overflows.</returns>
     private Money? MrpPerLineUnit(Product product, Unit lineUnit, Money? mrpPerOwnUnit)
     {
-        // MrpCeiling.Positive is the one reading of "does not cap"
-        // (plans/inventory-and-promotions-polish/f-mrp-ceiling-boundary.md).
+        // MrpCeiling.Positive is the one reading of "does not cap".
         if (MrpCeiling.Positive(mrpPerOwnUnit) is not { } mrp)
         {
             return null;
@@ -913,7 +911,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
     }
 
     /// <summary>The per-own-unit price floor re-priced for the line's own unit, the floor counterpart of
-    /// <see cref="MrpPerLineUnit"/> (plans/inventory-reorder-activity/e-minimum-selling-price.md).</summary>
+    /// <see cref="MrpPerLineUnit"/>.</summary>
     /// <returns>Null when no positive floor is set, the line unit not reducing to the product's own unit, or the per-unit amount widening.</returns>
     private Money? MinimumPerLineUnit(Product product, LinePricing pricing)
     {
@@ -948,7 +946,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         }
     }
 
-    /// <summary>Refuses a sale of a product whose family holds stock of its own, naming the family's container (plans/inventory-and-products.md, section 3.13; plans/variant-redesign-plan-set/d-package-modes.md §9).</summary>
+    /// <summary>Refuses a sale of a product whose family holds stock of its own, naming the family's container.</summary>
     private ProductEntryOutcome RefuseFamilyHoldingStock(Product product)
     {
         // The container: a variant's own means resolve to the parent.
@@ -962,8 +960,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return ProductEntryOutcome.Unresolved;
     }
 
-    /// <summary>Refuses a product the register's availability read shows as not available here
-    /// (plans/inventory-and-products.md, section 5.4).</summary>
+    /// <summary>Refuses a product the register's availability read shows as not available here.</summary>
     private ProductEntryOutcome RefuseUnavailableProduct(Product product)
     {
         held = null;
@@ -972,7 +969,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return ProductEntryOutcome.Unresolved;
     }
 
-    /// <summary>Refuses a live price that resolved to zero with the product's own name (plans/inventory-and-products.md, section 6.3).</summary>
+    /// <summary>Refuses a live price that resolved to zero with the product's own name.</summary>
     private ProductEntryOutcome RefuseZeroPrice(Product product, LinePricing pricing)
     {
         held = null;
@@ -1006,7 +1003,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         }
 
         // The floor is the product's own per-own-unit figure re-priced for the entry's own unit, like the
-        // MRP path (plans/inventory-and-products.md, section 6.12).
+        // MRP path.
         if (promotions.Resolve(product.Uid, businessDay()) is not { } promoted)
         {
             return (null, null);
@@ -1029,8 +1026,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         {
             Money? floor = Catalog.PackPricing.MinimumFor(product.MinSellingPrice, multiplier);
 
-            // An amount promotion re-multiplies on a pack, so the amount scales by the same factor
-            // (plans/inventory-and-promotions-polish/g-promotion-re-multiplication.md).
+            // An amount promotion re-multiplies on a pack, so the amount scales by the same factor.
             LinePromotion carried = multiplier != 1 && promoted.Kind != PromotionKind.Percentage
                 ? LinePromotion.OfAmount(promoted.Uid, promoted.Name, promoted.AmountPerUnit.Multiply(multiplier, RoundingMode.HalfUp), promoted.EndsOn)
                 : promoted;
@@ -1096,7 +1092,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
             return ProductEntryOutcome.Unresolved;
         }
 
-        // Last read a positive price but saved zero since — never the stock figure (plans/inventory-and-products.md, section 6.3).
+        // Last read a positive price but saved zero since — never the stock figure.
         if (added.Result.Verdict == CartEntryVerdict.RefusedPriceIsZero)
         {
             CartRefusal = CartEntryVerdict.RefusedPriceIsZero;
@@ -1627,8 +1623,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
 
     private static bool IsExactCode(Product product, string typed)
     {
-        // Both sides are normalised the same way before they are compared
-        // (plans/inventory-and-products.md, section 5.2).
+        // Both sides are normalised the same way before they are compared.
         string normalised = SearchNormaliser.Normalise(typed);
         // Empty normalised text never matches, even when a product's code normalises to empty.
         return normalised.Length > 0
@@ -1816,7 +1811,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         return lastOutcome = outcome ?? ProductEntryOutcome.Unresolved;
     }
 
-    /// <summary>A variant line's picture and look, borrowed from its parent only when its own reading of either is empty (plans/variant-redesign-plan-set/b-product-entry.md).</summary>
+    /// <summary>A variant line's picture and look, borrowed from its parent only when its own reading of either is empty.</summary>
     private (string Hash, string Colour) LookOf(Product product)
     {
         // The parent is read only when the product's own image or colour is empty and the product
@@ -1842,7 +1837,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         ArgumentNullException.ThrowIfNull(lines);
 
         // A line restored from storage may carry no picture or colour of its own, so they are read back
-        // from the catalogue once per product (plans/inventory-and-products.md, section 8.4).
+        // from the catalogue once per product.
         List<Product> lookedUp = [.. products.FindMany([.. lines
             .Where(line => (line.ImageHash.Length == 0 || line.TileColour.Length == 0) && line.ProductUid != Guid.Empty)
             .Select(line => line.ProductUid)
@@ -1853,7 +1848,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         }
 
         // One read for every variant line's parent, never one a line; a variant line left empty inherits its
-        // parent's own stamped look (plans/variant-redesign-plan-set/b-product-entry.md).
+        // parent's own stamped look.
         Dictionary<Guid, Product> byUid = lookedUp.ToDictionary(product => product.Uid);
         List<Guid> parentUids = [.. byUid.Values.Where(product => product.ParentUid is not null).Select(product => product.ParentUid!.Value).Distinct()];
         Dictionary<Guid, Product> parents = parentUids.Count == 0
@@ -1980,7 +1975,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         }
     }
 
-    /// <summary>Prices one scanned or searched return — stock: the same product's and pack's live sell, through the one pricing the register's own scan path applies (ratio arithmetic, gross/net, promotions); price holders: the same product's live single retail price (plans/sales-returns-polish/bullets.md, section 1.8).</summary>
+    /// <summary>Prices one scanned or searched return — stock: the same product's and pack's live sell, through the one pricing the register's own scan path applies (ratio arithmetic, gross/net, promotions); price holders: the same product's live single retail price.</summary>
     public ReturnPricingResolution PriceForReturn(Guid productUid, Guid packLevelUid)
     {
         Quantity priced = default;

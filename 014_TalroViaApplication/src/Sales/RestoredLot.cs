@@ -4,8 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// One sold line's lot as a restore printed it, set against what the restored database holds now
-/// (§8.5).
+/// One sold line's lot as a restore printed it, set against what the restored database holds now.
 /// </summary>
 [EditionFeature(Feature.SerialAndVariant)]
 public sealed record RestoredLot
@@ -21,7 +20,7 @@ public sealed record RestoredLot
     public required IReadOnlyList<BatchChoice> Choices { get; init; }
 }
 
-/// <summary>Why a sold lot could not be sold from as printed (TD-23).</summary>
+/// <summary>Why a sold lot could not be sold from as printed.</summary>
 [EditionFeature(Feature.SerialAndVariant)]
 public enum RestoredLotReason
 {
@@ -35,7 +34,7 @@ public enum RestoredLotReason
     Unavailable = 3,
 }
 
-/// <summary>The three things a restore-mismatch screen offers for the line (TD-23).</summary>
+/// <summary>The three things a restore-mismatch screen offers for the line.</summary>
 [EditionFeature(Feature.SerialAndVariant)]
 public enum RestoredLotAction
 {

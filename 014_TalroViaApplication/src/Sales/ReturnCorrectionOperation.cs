@@ -11,14 +11,14 @@ namespace TalroVia.Application.Sales;
 /// <summary>
 /// One attempt to correct a recorded return: void it and, when the clerk also asked for a return
 /// (<see cref="ReturnCorrectionRequest.Replacement"/>), record it in its place — both halves or
-/// neither (ADR-0019).
+/// neither.
 /// </summary>
 /// <param name="Original">The return being corrected, restored read-only — its exact tenders feed minus-equals the refund's forms.</param>
 /// <param name="Reason">Why the clerk is correcting, already checked as not blank.</param>
-/// <param name="CashRefunded">The cash the original paid out, apportioned by each tender's behaviour class (ADR-0021).</param>
-/// <param name="CashInDrawer">The slice of <paramref name="CashRefunded"/> still drawn from the same session — nonzero ONLY when the original was cash-settled, in that session, and that session is still open (ADR-0027).</param>
-/// <param name="Reversal">What set the original's returned lines back on the shelf — the identical, otherwise-unused shape the replacement is written with (ADR-0032).</param>
-/// <param name="Writer">The port that durably makes the corrected state AND both new drawer events in one branch-serialized operation (ADR-0033).</param>
+/// <param name="CashRefunded">The cash the original paid out, apportioned by each tender's behaviour class.</param>
+/// <param name="CashInDrawer">The slice of <paramref name="CashRefunded"/> still drawn from the same session — nonzero ONLY when the original was cash-settled, in that session, and that session is still open.</param>
+/// <param name="Reversal">What set the original's returned lines back on the shelf — the identical, otherwise-unused shape the replacement is written with.</param>
+/// <param name="Writer">The port that durably makes the corrected state AND both new drawer events in one branch-serialized operation.</param>
 internal sealed record ReturnCorrectionBasis(
     ReturnDocument Original,
     string Reason,
@@ -27,12 +27,12 @@ internal sealed record ReturnCorrectionBasis(
     IReadOnlyList<StockMovementRequest> Reversal,
     IReturnCorrectionWriter Writer);
 
-/// <summary>What the clerk asked for — a request (ADR-0045).</summary>
+/// <summary>What the clerk asked for — a request.</summary>
 /// <param name="ReturnUid">The recorded return to put right.</param>
-/// <param name="Reason">Why — required, auditable (ADR-0019).</param>
+/// <param name="Reason">Why — required, auditable.</param>
 /// <param name="Replacement">
 /// The return to record in the same breath as the void: the original sale's lines, each quantity
-/// again that line's quantity not already returned (ADR-0019). Null when the clerk asked only to
+/// again that line's quantity not already returned. Null when the clerk asked only to
 /// void. A failed replacement refuses the correction.
 /// </param>
 public readonly record struct ReturnCorrectionRequest(
@@ -49,7 +49,7 @@ public readonly record struct ReturnCorrectionOutcome(
     ReturnOutcome Return,
     ReturnDocument Original);
 
-/// <summary>Voids a recorded return and, when asked, records its replacement (ADR-0019).</summary>
+/// <summary>Voids a recorded return and, when asked, records its replacement.</summary>
 public sealed class CorrectReturnOperation : GuardedOperation<
     ReturnCorrectionRequest,
     ReturnCorrectionOutcome>
@@ -90,19 +90,19 @@ public sealed class CorrectReturnOperation : GuardedOperation<
         this.currency = currency;
     }
 
-    /// <summary>Correcting a recorded return needs the document-correction permission (ADR-0019).</summary>
+    /// <summary>Correcting a recorded return needs the document-correction permission.</summary>
     protected override PermissionKey RequiredPermission => Permissions.SalesCorrectDocument;
 
     /// <summary>
     /// Correcting touches nothing over the wire: a void authored elsewhere is still the wrong
-    /// receipt, and a desktop that next pushes (ADR-0010, ADR-0030) carries the correction with it.
+    /// receipt, and a desktop that next pushes carries the correction with it.
     /// </summary>
     protected override OriginationClass Originates => OriginationClass.None;
 
-    /// <summary>Refused at the device while locked — correcting money is interaction (ADR-0029).</summary>
+    /// <summary>Refused at the device while locked — correcting money is interaction.</summary>
     protected override bool BlockedWhileLocked => true;
 
-    /// <summary>Refusals are audited as a return's are — one family of money facts (ADR-0034).</summary>
+    /// <summary>Refusals are audited as a return's are — one family of money facts.</summary>
     protected override AuditEntityType RefusedEntityType => AuditEntityType.ReturnDocument;
 
     /// <inheritdoc />
@@ -137,7 +137,7 @@ public sealed class CorrectReturnOperation : GuardedOperation<
 
         // A return already replaced is returned no further time — the customer can get in only
         // what the sale still held. Checked so the refusal surfaces as itself, not as a clamp
-        // mystery inside the take (ADR-0019).
+        // mystery inside the take.
         if (facts.ReplacedByReturnUid != Guid.Empty)
         {
             // Each refusal from here on carries the found original, so the caller can show which
@@ -155,8 +155,8 @@ public sealed class CorrectReturnOperation : GuardedOperation<
             return Refused(ReturnCorrectionVerdict.WithoutInvoice, original);
         }
 
-        // An exchange never issued purchasing power (ADR-0009): its net leaves between counters,
-        // where the supervisor's approval for a void does not reach (ADR-0034).
+        // An exchange never issued purchasing power: its net leaves between counters,
+        // where the supervisor's approval for a void does not reach.
         if (facts.IsExchange)
         {
             return Refused(ReturnCorrectionVerdict.IsExchange, original);
@@ -185,8 +185,8 @@ public sealed class CorrectReturnOperation : GuardedOperation<
                 return Refused(ReturnCorrectionVerdict.NotTheSameSale, original);
             }
 
-            // The cash out, apportioned by the ORIGINAL's own tenders (ADR-0021), and what of it
-            // the same session's drawer still holds to earn (ADR-0027).
+            // The cash out, apportioned by the ORIGINAL's own tenders, and what of it
+            // the same session's drawer still holds to earn.
             var settlement = returns.SettlementOf(original.Uid);
             // Only tenders of the cash class count; for example, a refund of 30 cash plus 20 card
             // gives 30 here.

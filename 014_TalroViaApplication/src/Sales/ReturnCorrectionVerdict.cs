@@ -3,7 +3,7 @@ namespace TalroVia.Application.Sales;
 /// <summary>Whether the old saving can become the new one — the preview's own verdict (§20, Rule 8).</summary>
 public enum ReturnCorrectionVerdict
 {
-    /// <summary>The correction was saved (TD-26).</summary>
+    /// <summary>The correction was saved.</summary>
     Corrected = 1,
 
     /// <summary>The preview's verdict only — nothing was written; the screen's confirm button waits on this.</summary>
@@ -23,13 +23,13 @@ public enum ReturnCorrectionVerdict
     WithoutInvoice,
     IssuedStoreCredit,
 
-    /// <summary>No cash session is open — a correction is never a reason to start one (§2.7, TD-19b).</summary>
+    /// <summary>No cash session is open — a correction is never a reason to start one.</summary>
     SessionClosed,
 
     NotTheSameSale,
     ReturnNotPermitted,
 
-    /// <summary>An exchange or credit was needed for the corrected line and refused — nothing was taken (TD-24).</summary>
+    /// <summary>An exchange or credit was needed for the corrected line and refused — nothing was taken.</summary>
     ReturnRefused,
 
     /// <summary>Something moved under the save — no part took, ask again (C12).</summary>

@@ -3,7 +3,7 @@ namespace TalroVia.Application.Sales;
 
 /// <summary>
 /// Raised when a return reuses a client key bound to a different transaction
-/// (X-DUP-01) — the exact same key retries the same sale, but a key naming sale B
+/// — the exact same key retries the same sale, but a key naming sale B
 /// while recorded against sale A is a fresh return the caller mislabeled.
 /// </summary>
 public sealed class ReturnKeyConflictException : Exception
@@ -26,7 +26,7 @@ public sealed class ReturnKeyConflictException : Exception
 
 /// <summary>
 /// Thrown when a rule that held before the transaction no longer holds inside
-/// it (X-INT-04). Carries the rule so an adapter can turn it into one fact to
+/// it. Carries the rule so an adapter can turn it into one fact to
 /// show rather than a bare refusal.
 /// </summary>
 public sealed class SaleRuleRefusedException : Exception

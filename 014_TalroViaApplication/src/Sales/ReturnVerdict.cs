@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>The outcome of one return save (§20, QV-32).</summary>
+/// <summary>The outcome of one return save.</summary>
 public enum ReturnVerdict
 {
     /// <summary>
@@ -29,7 +29,7 @@ public enum ReturnVerdict
     StoreCreditNeedsPhone,
     StoreCreditExpiryInvalid,
 
-    /// <summary>A device-linked line with no usable serial can go back in ONLY through the buyback swing (D2-3, §37.4).</summary>
+    /// <summary>A device-linked line with no usable serial can go back in ONLY through the buyback swing.</summary>
     SerialNeedsBuyback,
 
     NoReceiptNotOffered,
@@ -38,7 +38,7 @@ public enum ReturnVerdict
     ApproverIsRequester,
     PriceAboveToday,
 
-    /// <summary>The return needs a customer on the sale (PROD-NEXT-320).</summary>
+    /// <summary>The return needs a customer on the sale.</summary>
     CustomerRequired,
     CustomerNeedsPhone,
     UnknownLot,

@@ -2,7 +2,7 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Sales;
 
-/// <summary>One undone return, as the void-return document records it (§19.4).</summary>
+/// <summary>One undone return, as the void-return document records it.</summary>
 public sealed record ReturnVoidRecord(
     Guid Uid,
     Guid BranchUid,

@@ -29,15 +29,15 @@ public enum ReturnVoidVerdict
     /// </summary>
     StockShort,
 
-    /// <summary>No cash session is open — undoing a taking-back is never a reason to start one (§2.7, TD-19).</summary>
+    /// <summary>No cash session is open — undoing a taking-back is never a reason to start one.</summary>
     NoOpenSession,
 
-    /// <summary>The store-credit confirmation is with its own machine (D2-5).</summary>
+    /// <summary>The store-credit confirmation is with its own machine.</summary>
     StoreCreditNeedsProfessional,
 }
 
 /// <summary>
-/// Whether a FINALISED sale may be corrected beside itself (§19.2, TD-26) — the preview's verdict before
+/// Whether a FINALISED sale may be corrected beside itself — the preview's verdict before
 /// any screen renders it.
 /// </summary>
 public enum SaleCorrectionVerdict
@@ -56,7 +56,7 @@ public enum SaleCorrectionVerdict
     IsExchange,
     UsedStoreCredit,
 
-    /// <summary>No cash session is open — a correction is never a reason to start one (§2.7, TD-19b).</summary>
+    /// <summary>No cash session is open — a correction is never a reason to start one.</summary>
     SessionClosed,
 
     /// <summary>TD-26c — the sale can no longer be reopened.</summary>

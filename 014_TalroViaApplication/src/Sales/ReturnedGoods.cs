@@ -5,18 +5,18 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The folds a narrated origin pays before anything is FINALISED (ADR-0054) — the pure shaping
+/// The folds a narrated origin pays before anything is FINALISED — the pure shaping
 /// one mind shares between the core (the preview's lines and settlement, at its own wording, and
 /// the held outcome's reprint) and the devices: the DESKTOP's void feedback, and the MOBILE's held
-/// frame, which finalises what the core carries the way a reprint re-finalises a past print
-/// (ADR-0051). One mapping, so the line rows a carried return refuses and the lines it records are
+/// frame, which finalises what the core carries the way a reprint re-finalises a past print.
+/// One mapping, so the line rows a carried return refuses and the lines it records are
 /// the same lines.
 /// </summary>
 public static class ReturnedGoods
 {
     /// <summary>
     /// <paramref name="document"/>'s returned lines, as the receipt's printed rows, with
-    /// <paramref name="settlement"/>'s tenders (ADR-0021): every tender keeps its identity.
+    /// <paramref name="settlement"/>'s tenders: every tender keeps its identity.
     /// </summary>
     /// <param name="document">The fully read return.</param>
     /// <param name="settlement">Its tenders, in the order they were given.</param>
@@ -27,7 +27,7 @@ public static class ReturnedGoods
         ArgumentNullException.ThrowIfNull(document);
         ArgumentNullException.ThrowIfNull(settlement);
 
-        // The sale's invoice number is its printed reference number (ADR-0006).
+        // The sale's invoice number is its printed reference number.
         var saleNumber = document.SaleNumber;
 
         // One receipt row per returned line, in document order; an empty return gives no rows.
@@ -72,8 +72,8 @@ public static class ReturnedGoods
 }
 
 /// <summary>
-/// How the returned unit stands after an outcome — <see cref="ReturnedGoods.Of"/>'s twin for SERIAL lines
-/// (ADR-0046): one restocked unit returns to its shelf, one disposition states where it stays.
+/// How the returned unit stands after an outcome — <see cref="ReturnedGoods.Of"/>'s twin for SERIAL lines:
+/// one restocked unit returns to its shelf, one disposition states where it stays.
 /// Refunds and authority never ask the stock side.
 /// </summary>
 public static class ReturnedUnitState

@@ -9,7 +9,7 @@ namespace TalroVia.Application.Sales;
 
 /// <summary>
 /// What re-doing an edited voided sale needs, decided in one place whether or not a till
-/// will accept it (ADR-0038 §4).
+/// will accept it.
 /// </summary>
 /// <remarks>
 /// The UI decides two things from these types and nothing else: whether to offer the
@@ -62,13 +62,13 @@ public sealed record SaleCorrection(VoidRecord Void, VoidWriteContext Context)
 
 /// <summary>
 /// A sold bill whose edit the caller wants executed once, and the voided bill those lines
-/// came from (ADR-0038 §4).
+/// came from.
 /// </summary>
 /// <param name="Plan">
 /// The goods half's plan. Its inputs are the <em>voided</em> lines, never the edited ones.
 /// </param>
 /// <param name="CustomerUid">
-/// The one the bill loaded with — carried forward as loaded (INV-14).
+/// The one the bill loaded with — carried forward as loaded.
 /// <strong>The reopened surface MUST submit this as the sale's customer</strong>:
 /// the void reversed the voided bill's debt FOR these lines
 /// (<see cref="VoidWriteContext.CustomerUid"/>), so selling with the customer dropped or

@@ -32,7 +32,7 @@ public sealed record SaleTotals(
 }
 
 /// <summary>
-/// Everything the detail view (Spec §6) renders for one sale: the immutable
+/// Everything the detail view renders for one sale: the immutable
 /// document, its frozen totals, its <b>mutable</b> settlement, and where it was
 /// sold.
 ///
@@ -53,7 +53,7 @@ public sealed record SaleTotals(
 /// wrong on the new engine — which <b>prorates</b> invoice discounts across
 /// lines, so a line's <i>invoice</i>-side share needs the engine's own math.
 /// The display view therefore re-dispatches the persisted cart through
-/// the invoice cart dispatcher (§1.2) and reads the engine's
+/// the invoice cart dispatcher and reads the engine's
 /// <c>CartTotals</c>; re-dispatch is pure and byte-identical to finalisation,
 /// so this is the engine's retained view of the sale, not an approximation.
 /// </para>

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// How the durable write landed (§19.2 step 16) — and therefore what the till may call the journey.
+/// How the durable write landed — and therefore what the till may call the journey.
 /// Only <see cref="Completed"/> and <see cref="Replayed"/> COMPLETE the journey.
 /// </summary>
 public enum SaleFinalisationVerdict

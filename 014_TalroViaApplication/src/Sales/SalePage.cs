@@ -6,9 +6,9 @@ namespace TalroVia.Application.Sales;
 
 /// <summary>
 /// <see cref="SaleSummary"/> with the status dimensions the list's badges
-/// actually draw — reconciliation and settlement (Spec §2.1). Kept to these two
+/// actually draw — reconciliation and settlement. Kept to these two
 /// because the row does not show delivery or the fiscal lifecycle, and the
-/// detail view (§6) carries the full per-sale state.
+/// detail view carries the full per-sale state.
 /// </summary>
 public sealed record SaleListRow(SaleSummary Summary, SaleSettlement Settlement);
 

@@ -13,15 +13,15 @@ namespace TalroVia.Application.Sales;
 /// <see cref="SalespersonPriorAllocation"/> shape, lifted to where the cashier's
 /// intent lives.
 /// </summary>
-/// <param name="StaffUid">The salesperson (PP-6).</param>
+/// <param name="StaffUid">The salesperson.</param>
 /// <param name="RateBp">Credit rate in basis points (percent × 100).</param>
 /// <param name="FlatE4">Flat amount, base ×1e4. Meaningful only with
 /// <paramref name="UsesAmount"/>.</param>
 /// <param name="UsesAmount">Credit the flat amount instead of the rate.</param>
 /// <param name="DeductOnReturn">Whether a return claws this credit back.</param>
 /// <remarks>
-/// <b>Reports only, never money</b> (PP-7): credit is computed off the
-/// tax-exclusive total (INV-910-3) and appears in no drawer, settlement or tax
+/// <b>Reports only, never money</b>: credit is computed off the
+/// tax-exclusive total and appears in no drawer, settlement or tax
 /// return.
 /// </remarks>
 public sealed record SalespersonCredit(
@@ -159,7 +159,7 @@ public static class SaleValidation
         }
 
         // The retained schedule must name every component the engine's own
-        // dispatch reads (§1.2): a schedule short of the effective rates would
+        // dispatch reads: a schedule short of the effective rates would
         // let a component go un-cut.
         if (line.Calculated.ComponentTax.Count != input.TaxComponentRates.Count)
         {

@@ -15,11 +15,11 @@ using TalroVia.Domain.Sales;
 public static class SaleReceipts
 {
     /// <summary>
-    /// An unpaid bill — the cashier's table bill (POS-408). The slip shows what the buyer goes away with in exactly the layout of the paid
+    /// An unpaid bill — the cashier's table bill. The slip shows what the buyer goes away with in exactly the layout of the paid
     /// receipt: the per-rate tax summary, the MRP-savings line, every discount the engines produced, so the owner sees one receipt
     /// language for every printed document. It marks itself as a bill and carries the cart's token instead of a document number: a bill
     /// is not a sale, and the first number of the real sale's own series is not this cart's. The engines run for real, so the printed
-    /// subtotals and tax are not an estimate of what will be charged, they are what later will be (POS-408).
+    /// subtotals and tax are not an estimate of what will be charged, they are what later will be.
     /// </summary>
     public static FinalisedDocumentReceipt UnpaidBill(
         SalesCart cart, string token, DateOnly businessDay, DateTimeOffset issuedAt, string cashierName)
@@ -100,7 +100,7 @@ public static class SaleReceipts
     }
 
     /// <summary>
-    /// The printed view of a finalised sale, composed from the draft that was keyed in and the number it was booked under (POS-77).
+    /// The printed view of a finalised sale, composed from the draft that was keyed in and the number it was booked under.
     /// </summary>
     public static FinalisedDocumentReceipt For(SaleDraft draft, SaleFinalisationResult result)
     {
@@ -208,7 +208,7 @@ public static class SaleReceipts
         };
         return printed;
     }
-    /// <summary>The line's sellable unit facts as the value they print as, or null when the line sold no identified unit (POS-641).</summary>
+    /// <summary>The line's sellable unit facts as the value they print as, or null when the line sold no identified unit.</summary>
     private static UnitFactsCopy? UnitFactsOf(CartLineInput input)
     {
         // No device record and no serial means no identified unit, so nothing prints. A serial
@@ -227,7 +227,7 @@ public static class SaleReceipts
         }
         else
         {
-            // Codes keyed by hand (POS-726): the line's serial and second IMEI columns hold the values, and each code's kind is read
+            // Codes keyed by hand: the line's serial and second IMEI columns hold the values, and each code's kind is read
             // from the code itself.
             foreach (var fallback in new[] { input.SerialNo, input.Imei2 }.Where(text => text.Length > 0))
             {
@@ -245,7 +245,7 @@ public static class SaleReceipts
             codes);
     }
 
-    /// <summary>The invoice discount the operator typed before finalising, the only discount that lives on the bill rather than in a line (POS-110).</summary>
+    /// <summary>The invoice discount the operator typed before finalising, the only discount that lives on the bill rather than in a line.</summary>
     private static Money BillDiscount(SaleDraft draft)
     {
         var discount = Money.Zero(draft.Currency);
@@ -258,7 +258,7 @@ public static class SaleReceipts
     }
 
     /// <summary>
-    /// The trades taken at this sale, as the paper carries them (POS-190): the product, one identifying code, the condition and the
+    /// The trades taken at this sale, as the paper carries them: the product, one identifying code, the condition and the
     /// value it was accepted at.
     /// </summary>
     private static IReadOnlyList<FinalisedTradeIn> TradeInsOf(SaleDraft draft)
@@ -332,7 +332,7 @@ public static class SaleReceipts
         }), taxes);
     }
 
-    /// <summary>The promotion a line actually took, by name, for the paper line (POS-97); empty when the line held none.</summary>
+    /// <summary>The promotion a line actually took, by name, for the paper line; empty when the line held none.</summary>
     private static string PromotionNameOf(SaleDraftLine line)
     {
         return line.Calculated.PromotionOutcome == PromotionOutcome.Applied
@@ -340,7 +340,7 @@ public static class SaleReceipts
             : string.Empty;
     }
 
-    /// <summary>What the promotions took off the proceeds at finalisation, summed over the lines (POS-109).</summary>
+    /// <summary>What the promotions took off the proceeds at finalisation, summed over the lines.</summary>
     private static Money PromotionDiscountOf(IReadOnlyList<SaleDraftLine> lines)
     {
         // The currency is taken from the first line, so this throws on an empty line list. The
@@ -354,7 +354,7 @@ public static class SaleReceipts
         return total;
     }
 
-    /// <summary>What the customer's group took off the proceeds at finalisation, summed over the lines (POS-435).</summary>
+    /// <summary>What the customer's group took off the proceeds at finalisation, summed over the lines.</summary>
     private static Money GroupDiscountOf(SaleDraft draft)
     {
         var total = Money.Zero(draft.Currency);
@@ -368,7 +368,7 @@ public static class SaleReceipts
 
     /// <summary>
     /// Cash tendered greater than the settled total (the overpayment behind the CHANGE line) is what the receipt shows as TENDERED;
-    /// `null` when the payment was exact (POS-97).
+    /// `null` when the payment was exact.
     /// </summary>
     private static Money? TenderedOf(PaymentComposition payment)
     {
@@ -384,7 +384,7 @@ public static class SaleReceipts
         return tendered == payment.Settled ? null : tendered;
     }
 
-    /// <summary>An informational detail of the receipt line only; tax amounts come from the per-rate breakdown, never from this sum (POS-97).</summary>
+    /// <summary>An informational detail of the receipt line only; tax amounts come from the per-rate breakdown, never from this sum.</summary>
     private static long TaxRateOf(SaleDraftLine line)
     {
         // Component rates are added together, so two components of 5 and 12 scaled units show a

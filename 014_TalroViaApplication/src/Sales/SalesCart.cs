@@ -1788,7 +1788,7 @@ public sealed class SalesCart : ISalesCart, ICartLineEntry, ICartCustomerEntry
 
     /// <summary>
     /// What the chosen batch holds and what the cart would take of it, when that is more: a line draws on its one
-    /// batch and a batch never goes below zero (INV-BAT-006), whatever the stock policy. The line at
+    /// batch and a batch never goes below zero, whatever the stock policy. The line at
     /// <paramref name="replacing"/> is counted at <paramref name="quantity"/>.
     /// </summary>
     private (Quantity Held, Quantity Wanted)? LotShort(Guid? batchUid, Quantity quantity, int replacing)

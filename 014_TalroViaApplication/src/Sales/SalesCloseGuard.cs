@@ -9,7 +9,7 @@ namespace TalroVia.Application.Sales;
 /// Avalonia UI; the view keeps only the irreducible confirm-dialog wiring.
 ///
 /// <para>
-/// <b>Default is Hold, and never Discard (Spec §4.1).</b> On close-with-cart
+/// <b>Default is Hold, and never Discard.</b> On close-with-cart
 /// the safe default — the operator hits Return / Escape — is <b>not</b> the value that
 /// irreversibly destroys everything they rung up. The red button may exist, but it cannot
 /// be the default you get by lifting a finger.
@@ -17,7 +17,7 @@ namespace TalroVia.Application.Sales;
 ///
 /// <para>
 /// <b>Holding is the recovery.</b> "Hold this cart" is not a destructive act — it
-/// says exactly what Hold does (Spec §4.1): the sale lands on the held-carts rail where
+/// says exactly what Hold does: the sale lands on the held-carts rail where
 /// any cashier, this session or the next, presses Resume and continues.
 /// </para>
 /// </summary>

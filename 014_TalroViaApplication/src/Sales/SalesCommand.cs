@@ -6,7 +6,7 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// A named sales-counter command — the stable identity the shortcut map (Tech Spec §19.3, §25) binds
+/// A named sales-counter command — the stable identity the shortcut map binds
 /// a key combination to and the shortcut editor lists. Never a display label: a shortcut map must keep its identity across renames.
 /// </summary>
 public enum SalesCommand
@@ -16,7 +16,7 @@ public enum SalesCommand
     /// </summary>
     None = 0,
 
-    /// <summary>Start a new sale (§25).</summary>
+    /// <summary>Start a new sale.</summary>
     NewSale = 101,
     /// <summary>
     /// The numbering runs in ranges: 1xx are counter edits, 2xx payment, 3xx cash, 4xx navigation,
@@ -34,7 +34,7 @@ public enum SalesCommand
     DeleteSelectedLine = 110,
     ApplyDiscount = 112,
 
-    /// <summary>Move the selection one line toward the next line (§25). Clamps at the last line, never wrapping.</summary>
+    /// <summary>Move the selection one line toward the next line. Clamps at the last line, never wrapping.</summary>
     NextCartLine = 116,
 
     /// <summary>Move the selection one line back. Clamps at the first line, never wrapping.</summary>
@@ -42,16 +42,16 @@ public enum SalesCommand
     IncreaseQuantity = 118,
     DecreaseQuantity = 119,
 
-    /// <summary>One step back through the sale being built (§17.1).</summary>
+    /// <summary>One step back through the sale being built.</summary>
     UndoLastAction = 121,
 
-    /// <summary>Open the return browser (§20.5, P2-6).</summary>
+    /// <summary>Open the return browser.</summary>
     StartReturn = 123,
 
-    /// <summary>Return goods with no receipt present (P2-5-06).</summary>
+    /// <summary>Return goods with no receipt present.</summary>
     ReturnWithoutReceipt = 128,
 
-    /// <summary>Discount the whole sale (§25).</summary>
+    /// <summary>Discount the whole sale.</summary>
     ApplyInvoiceDiscount = 124,
     /// <summary>
     /// Values are stored identities, so a command's number is never reused or moved.
@@ -61,10 +61,10 @@ public enum SalesCommand
     /// <summary>Flip between the two search modes (§15.8, Rule 29).</summary>
     SwitchSearchMode = 126,
 
-    /// <summary>Assign or clear the sale's salesperson (P42-SALES-STAFF-01, PROD-NEXT-228).</summary>
+    /// <summary>Assign or clear the sale's salesperson.</summary>
     ChooseSalesperson = 127,
 
-    /// <summary>An item the catalogue does not carry, entered for this sale only (§15.6).</summary>
+    /// <summary>An item the catalogue does not carry, entered for this sale only.</summary>
     OtherItem = 129,
 
     /// <summary>Focus the one barcode field on the sales counter (Rule 29, P41-SCHED-09).</summary>
@@ -90,19 +90,19 @@ public enum SalesCommand
     ConfirmPayment = 202,
     FinishSale = 203,
 
-    /// <summary>Print the newest sale's receipt again (P2-15): a non-counting COPY (§17.4).</summary>
+    /// <summary>Print the newest sale's receipt again: a non-counting COPY.</summary>
     ReprintLastReceipt = 209,
 
-    /// <summary>Print the open sale as a BILL NOT YET PAID (§17.2, D3-7).</summary>
+    /// <summary>Print the open sale as a BILL NOT YET PAID.</summary>
     PrintUnpaidBill = 210,
 
-    /// <summary>Send that same unpaid bill as an image (D3-7, §19.7, §23.4).</summary>
+    /// <summary>Send that same unpaid bill as an image.</summary>
     SendUnpaidBillJpg = 211,
 
     /// <summary>Open the Cash page: open the till with a float, print an X report, close with a count.</summary>
     OpenCashManagement = 301,
 
-    /// <summary>A drawer pulse only — deliberately never a cash-movement recording (§25).</summary>
+    /// <summary>A drawer pulse only — deliberately never a cash-movement recording.</summary>
     OpenCashDrawer = 303,
     CloseDay = 304,
 
@@ -126,7 +126,7 @@ public enum SalesCommand
     /// <summary>Open the "More actions" overlay (§24, Mode S1, QV-28).</summary>
     MoreActions = 414,
 
-    /// <summary>The page's own FIND field (§15.10, §18.4).</summary>
+    /// <summary>The page's own FIND field.</summary>
     PageFind = 501,
 
     /// <summary>
@@ -158,7 +158,7 @@ public enum SalesCommand
     SignInSwitchUser = 707,
     LabelsTestPrint = 708,
 
-    /// <summary>Remove every row from the page's working list (§21.2, TD-24).</summary>
+    /// <summary>Remove every row from the page's working list.</summary>
     LabelsClearList = 710,
     /// <summary>
     /// 709, 723, 725 and 726 are left unused.
@@ -168,7 +168,7 @@ public enum SalesCommand
     VariantsFillDown = 713,
     DeviceCheck = 714,
 
-    /// <summary>Edit Selected on the devices surface (D2-3, §31.4).</summary>
+    /// <summary>Edit Selected on the devices surface.</summary>
     BulkEditMenus = 715,
     BulkEditFillDown = 716,
     BulkEditCopy = 717,
@@ -178,15 +178,15 @@ public enum SalesCommand
     BulkEditChangeSelected = 721,
     BulkEditNextRefusal = 722,
 
-    /// <summary>Scan into the catalogue library (P41-SCHED-20, §31.6).</summary>
+    /// <summary>Scan into the catalogue library.</summary>
     LibraryScan = 724,
 
-    /// <summary>The bulk-create chooser on the product catalogue page (P42-CTX-04).</summary>
+    /// <summary>The bulk-create chooser on the product catalogue page.</summary>
     BulkCreateOptions = 727,
 }
 
 /// <summary>
-/// How the shortcut guide groups its named commands (§18.4).
+/// How the shortcut guide groups its named commands.
 /// </summary>
 public enum SalesCommandGroup
 {

@@ -9,7 +9,7 @@ namespace TalroVia.Application.Sales;
 ///
 /// <para>
 /// <b>Why this is a pure decision.</b> The obvious alternative is a permission
-/// <i>element</i> on the Sales <c>NavigationItem</c> (Spec §8.2/§8.3) — exactly
+/// <i>element</i> on the Sales <c>NavigationItem</c> — exactly
 /// what <c>Inventory-screen-Spec-v1.md</c> NI-2 does — and it is the wrong tool
 /// here, for a reason Inventory never met: if the element denies, Sales simply
 /// vanishes and an operator with <c>register.view</c> but not
@@ -29,14 +29,14 @@ namespace TalroVia.Application.Sales;
 /// </summary>
 public static class SalesEntryPolicy
 {
-    /// <param name="permissions">The resolved, fully attenuated effective set
-    /// (PC-02). Checks the <b>literal</b> code — the factory's own release rule,
-    /// never a UI gate (Personnel-Roles-Spec-v2.md §3). Master implies all on the
+    /// <param name="permissions">The resolved, fully attenuated effective set.
+    /// Checks the <b>literal</b> code — the factory's own release rule,
+    /// never a UI gate. Master implies all on the
     /// client, a cap of view-only holds exactly the one code it holds.</param>
     /// <param name="registerSessionsRequired">
     /// The tenant setting from <c>RegisterSessionEnforcement.RequiredAsync</c> — the same seam
     /// <c>RegisterSessionGateState.Evaluate</c> takes. A single register is not
-    /// bypassed by a setting switch (Single-register-inventory-Spec-v1.md §6), so
+    /// bypassed by a setting switch, so
     /// the single-register auto-enforcement may be OR-ed in by the caller before
     /// it reaches here.
     /// </param>

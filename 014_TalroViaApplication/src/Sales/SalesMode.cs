@@ -19,7 +19,7 @@ public enum SaleMode
 
 /// <summary>
 /// Tech Spec §19.3 Mode S1, QV-28: the SELL counter's modal overlays, entered and left through ONE
-/// explicit mode transition (TD-20).
+/// explicit mode transition.
 /// </summary>
 public enum SalesOverlayKind
 {
@@ -49,7 +49,7 @@ public enum SalesOverlayKind
     ReturnReason = 22,
     UnpaidBill = 23,
 
-    /// <summary>The free-line box (§15.6): one description, quantity and price.</summary>
+    /// <summary>The free-line box: one description, quantity and price.</summary>
     OtherItem = 24,
 
     /// <summary>The sale counter's product search box (P41-SCHED-09, §15, Rule 24).</summary>
@@ -60,7 +60,7 @@ public enum SalesOverlayKind
 }
 
 /// <summary>
-/// One sales-counter edit the undo ledger can reverse (§17.1).
+/// One sales-counter edit the undo ledger can reverse.
 /// </summary>
 public enum SalesUndoAction
 {

@@ -16,18 +16,18 @@ public static class ShortcutScreens
     public const string Labels = "labels";
     public const string UnpaidBill = "unpaid-bill";
 
-    /// <summary>The sale counter's FIND PRODUCT overlay (P41-SCHED-09).</summary>
+    /// <summary>The sale counter's FIND PRODUCT overlay.</summary>
     public const string FindProduct = "find-product";
 
-    /// <summary>The product catalogue page (P42-CTX-04).</summary>
+    /// <summary>The product catalogue page.</summary>
     public const string Products = "products";
 
-    /// <summary>The devices surface (D2-3, §31.4).</summary>
+    /// <summary>The devices surface.</summary>
     public const string Devices = "devices";
 
-    /// <summary>Bulk Edit's own modal shortcuts (PROD-NEXT-313, §31.6).</summary>
+    /// <summary>Bulk Edit's own modal shortcuts.</summary>
     public const string BulkEdit = "bulk-edit";
 
-    /// <summary>The catalogue library route (P41-SCHED-20, §31.6), which carries <see cref="SalesCommand.LibraryScan"/>.</summary>
+    /// <summary>The catalogue library route, which carries <see cref="SalesCommand.LibraryScan"/>.</summary>
     public const string CatalogueLibrary = "catalogue-library";
 }

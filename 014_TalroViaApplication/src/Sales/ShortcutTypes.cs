@@ -19,7 +19,7 @@ public enum ShortcutEditOutcome
     /// <summary>A binding no PC keyboard delivers, or one that would strand the screen — nothing was saved.</summary>
     Unusable = 4,
 
-    /// <summary>A departure that would strip the shortcut off the method key used to unlock the screen (§23.5.1).</summary>
+    /// <summary>A departure that would strip the shortcut off the method key used to unlock the screen.</summary>
     MethodKeyRefused = 5,
     /// <summary>
     /// Saving failed for a reason none of the other values name.

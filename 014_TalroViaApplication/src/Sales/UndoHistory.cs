@@ -24,7 +24,7 @@ namespace TalroVia.Application.Sales;
 /// </remarks>
 public sealed class UndoHistory
 {
-    /// <summary>The deepest the undo stack may grow (Functional Specification §3.9).</summary>
+    /// <summary>The deepest the undo stack may grow.</summary>
     public const int MinimumDepth = 20;
 
     private readonly List<ICartUndoEntry> undoable = [];

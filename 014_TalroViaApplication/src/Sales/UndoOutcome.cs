@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>How one undo step on the sale being built ended (§17.1).</summary>
+/// <summary>How one undo step on the sale being built ended.</summary>
 public enum UndoOutcome
 {
     /// <summary>

@@ -6,7 +6,7 @@ namespace TalroVia.Application.Sales;
 /// <remarks>
 /// An <see cref="UndoOutcome.Applied"/> result also names what was REVERSED, so the
 /// cashier's words can say "remove item" against a removal and "edit item" against an
-/// edit — the two are told apart (Functional Specification §3.9), and saying so is how
+/// edit — the two are told apart, and saying so is how
 /// they stop pressing Undo hoping for the wrong one.
 /// </remarks>
 public readonly record struct UndoResult(UndoOutcome Outcome, SalesUndoAction Action);

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The question a code that matched nothing raises (Functional Specification §3.4).
+/// The question a code that matched nothing raises.
 /// </summary>
 /// <remarks>
 /// The flags say whether each choice exists, which depends on what the code looks

@@ -8,7 +8,7 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// Voids a finalised sale (§19.4): the voided copy is written with its reason, and the sale's stock,
+/// Voids a finalised sale: the voided copy is written with its reason, and the sale's stock,
 /// money and customer debt are reversed by the writer in one act.
 /// </summary>
 /// <remarks>

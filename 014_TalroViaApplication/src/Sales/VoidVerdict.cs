@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>The outcome of voiding a finalised sale (§19.4).</summary>
+/// <summary>The outcome of voiding a finalised sale.</summary>
 public enum VoidVerdict
 {
     Voided = 1,

@@ -3,7 +3,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The customer half a void is written with (ADR-0038 §4): whose khata the voided bill charged, and how
+/// The customer half a void is written with: whose khata the voided bill charged, and how
 /// much of it the void credits back.
 /// </summary>
 /// <param name="CustomerUid">The voided bill's customer; the empty uid on a walk-in.</param>

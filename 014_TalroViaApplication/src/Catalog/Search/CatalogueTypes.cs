@@ -4,7 +4,7 @@ namespace TalroVia.Application.Catalog.Search;
 
 /// <summary>
 /// Everything <see cref="SearchHandler"/> reads before it can run the query — supplied by
-/// the caller, not by the handler, so the handler stays a pure function (REQ-ARC-5).
+/// the caller, not by the handler, so the handler stays a pure function.
 /// </summary>
 public sealed record SearchCatalogueInput(
     IReadOnlyList<SearchTermRow> Terms,
@@ -38,7 +38,7 @@ public sealed record CatalogueResult(IReadOnlyList<CatalogueMatch> Matches, bool
 
 /// <summary>
 /// One contiguous run of matched characters inside a <see cref="FieldHighlight"/>'s text —
-/// positioned data rather than a mrkup string, so the shell decides how to mark it up (REQ-ARC-3).
+/// positioned data rather than a mrkup string, so the shell decides how to mark it up.
 /// </summary>
 public readonly record struct HighlightSpan(int Start, int Length)
 {

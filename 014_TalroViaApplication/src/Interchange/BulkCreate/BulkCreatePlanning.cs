@@ -259,7 +259,7 @@ internal sealed class BulkCreatePlanning
             .Select(_ => new List<BulkCreateCellVerdict>()).ToList();
         RowClass[] rowClasses = new RowClass[Entries.Count];
         DuplicateReason?[] reasons = new DuplicateReason?[Entries.Count];
-        // A line is still one product even with options (§1.11): a continuation row the planner
+        // A line is still one product even with options: a continuation row the planner
         // did not pass holds back the entry it belongs to, unless that entry is already a duplicate.
         HashSet<int> heldOption = [];
         for (int place = 0; place < Entries.Count; place++)
@@ -363,7 +363,7 @@ internal sealed class BulkCreatePlanning
             verdicts.Add(new BulkCreateRowVerdict(Entries[place].RowKey, cls, cells[place]));
         }
 
-        // What the import would write (§5.1.10): the write units of the ready lines, their packs,
+        // What the import would write: the write units of the ready lines, their packs,
         // and the opening stock they set up with its value at cost.
         int setUp = 0;
         decimal stock = 0;
@@ -429,7 +429,7 @@ internal sealed class BulkCreatePlanning
     }
 
     /// <summary>
-    /// One verdict per variant family (§1.11). A duplicate family is told once against its head
+    /// One verdict per variant family. A duplicate family is told once against its head
     /// regardless of how the options read.
     /// </summary>
     private List<BulkCreateFamilyVerdict> FamiliesOf(
@@ -482,7 +482,7 @@ internal sealed class BulkCreatePlanning
             List<int> heldOptions = [];
             decimal? lowest = null, highest = null;
             decimal opening = 0m, value = 0m;
-            // Bought is summed over the family's own readings, whatever held the row (§1.11).
+            // Bought is summed over the family's own readings, whatever held the row.
             decimal bought = 0m;
             decimal boughtValue = 0m;
             int missing = 0;

@@ -10,7 +10,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.Interchange.BulkCreate;
 
 /// <summary>
-/// Create products in bulk from the Smart Catalog Creator (SHOP-02) — the coordinator.
+/// Create products in bulk from the Smart Catalog Creator — the coordinator.
 ///
 /// It owns making the sales-tax groups a sheet needs, checking and recording the
 /// purchase of bought quantities, and the at-most-one-in-flight guard. The executor

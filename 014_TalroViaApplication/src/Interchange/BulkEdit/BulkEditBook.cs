@@ -63,10 +63,10 @@ public interface IBulkEditHistory
 
     /// <summary>The cells one save changed, one screen's slice of them in
     /// the save's order — a price list has thousands of cells, an account
-    /// names them one page at a time (FR-REPORT-196).</summary>
+    /// names them one page at a time.</summary>
     IReadOnlyList<BulkEditChangeRecord> ChangesOf(Guid bulkEditUid, int offset, int limit);
 
     /// <summary>When one save went to the register's memory, or absent for
-    /// one the register never answered (FR-WEB-071).</summary>
+    /// one the register never answered.</summary>
     DateTimeOffset? SavedAtOf(Guid clientKey) { return null; }
 }

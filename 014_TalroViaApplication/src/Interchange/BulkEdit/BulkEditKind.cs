@@ -9,7 +9,7 @@ namespace TalroVia.Application.Interchange.BulkEdit;
 /// <summary>
 /// The pricing sheet's rules about a product's kind: the word a row names,
 /// the guarding of a kind change, and the level columns that write a
-/// balance (FR-ROW-511).
+/// balance.
 /// </summary>
 [EditionFeature(Feature.DeepIntegrations)]
 public static class BulkEditKindRules
@@ -52,7 +52,7 @@ public static class BulkEditKindRules
     }
 
     /// <summary>Whether a column writes a stocked product's running balance,
-    /// the level and its two angles (FR-ROW-511).</summary>
+    /// the level and its two angles.</summary>
     public static bool IsLevelColumn(BulkEditColumn column) =>
         column is BulkEditColumn.OnHand
             or BulkEditColumn.AverageCost
@@ -70,7 +70,7 @@ public static class BulkEditKindRules
 
     /// <summary>Whether a product holds a stock movement queued for the next
     /// save: its kind cell or a level cell writes away, while its stored
-    /// kind would keep one (FR-ROW-511).</summary>
+    /// kind would keep one.</summary>
     public static bool HoldsPendingStock(ProductType? stored, BulkEditValue wanted, bool stockPending, bool levelPending)
     {
         ArgumentNullException.ThrowIfNull(wanted);
@@ -85,7 +85,7 @@ public static class BulkEditKindRules
     /// <summary>Whether one cell may keep its content in this save:
     /// <see cref="BulkEditVerdict.Ok"/> or
     /// <see cref="BulkEditRefusalReason.KindHoldsStockChange"/> when the
-    /// product's stock movement still waits in the hold (FR-ROW-507).</summary>
+    /// product's stock movement still waits in the hold.</summary>
     public static BulkEditVerdict Check(ProductType stored, BulkEditValue wanted, bool stockPending, bool levelPending)
     {
         // Refuses with the same reason Refusals uses, so a per-cell check agrees with the
@@ -98,7 +98,7 @@ public static class BulkEditKindRules
     /// stock movement waits in the hold — the stock restock line, or a level
     /// cell of this same save (both when both wait), since neither writes
     /// into a stock-free product — one per product, in the order the cells
-    /// were listed (FR-ROW-506, FR-ROW-507, FR-ROW-511).</summary>
+    /// were listed.</summary>
     public static IReadOnlyList<BulkEditRefusal> Refusals(IEnumerable<BulkEditChange> changes, IEnumerable<BulkEditStockChange> stock)
     {
         ArgumentNullException.ThrowIfNull(changes);

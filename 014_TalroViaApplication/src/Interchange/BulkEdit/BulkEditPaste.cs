@@ -15,14 +15,14 @@ namespace TalroVia.Application.Interchange.BulkEdit;
 /// cells holds as the <see cref="BulkEditValue"/> that column asks for: a number, a
 /// money, a quantity, a percentage, a yes/no, a word chosen from a list.
 /// <para>
-/// Nothing is ever guessed: a cell that cannot be read is refused with a reason
-/// (LOC-CAT-009), and nothing in this file is a write, so reading one never changes a
+/// Nothing is ever guessed: a cell that cannot be read is refused with a reason,
+/// and nothing in this file is a write, so reading one never changes a
 /// single product.
 /// </para>
 /// <para>
-/// A money cell is always read in the business's currency (LOC-CUR-001): the business's
+/// A money cell is always read in the business's currency: the business's
 /// own currency words are stripped, and a cell spelling another currency is refused
-/// rather than read as some other money (LOC-CAT-008).
+/// rather than read as some other money.
 /// </para>
 /// <para>
 /// What this file hands back is a value for a sheet cell (<see cref="BulkEditValue"/>),
@@ -147,7 +147,7 @@ public static class BulkEditPaste
 
     /// <summary>
     /// A value for <paramref name="column"/> from the words one cell holds — nothing
-    /// saved, only a possibility (LOC-CAT-008, LOC-CAT-009).
+    /// saved, only a possibility.
     /// <para>
     /// A blank cell means none, for any column.
     /// </para>
@@ -158,7 +158,7 @@ public static class BulkEditPaste
     /// <param name="unitDecimals">The catalogue's own limit on a sellable quantity.</param>
     /// <param name="currencyDecimals">The business currency's own limit on a money amount.</param>
     /// <param name="currency">
-    /// The business currency a money column is read in (LOC-CUR-001): required for a
+    /// The business currency a money column is read in: required for a
     /// money column, ignored for every other.
     /// </param>
     /// <param name="unit">
@@ -182,14 +182,14 @@ public static class BulkEditPaste
         string raw = (text ?? string.Empty).TrimEnd('\r');
 
         // A pack's size and stock are read as whole counts — the configured decimal
-        // places never apply to them (LOC-CAT-060).
+        // places never apply to them.
         if (column.Key.Column is BulkEditColumn.PackSize or BulkEditColumn.PackStock)
         {
             return ParseWholeCount(raw);
         }
 
         // A product's kind reads the same words the kind menu carries; a word it does
-        // not know is refused (LOC-CAT-020).
+        // not know is refused.
         if (column.Key.Column == BulkEditColumn.Kind)
         {
             return ParseKind(raw);
@@ -213,7 +213,7 @@ public static class BulkEditPaste
     }
 
     /// <summary>
-    /// The owner's product codes mapped to the products they name (LOC-BULK-009): codes
+    /// The owner's product codes mapped to the products they name: codes
     /// the answer did not know are skipped; when the answer holds one product per
     /// remaining code, they are paired in order, and otherwise
     /// <paramref name="lookOne"/> is asked once per code.
@@ -280,7 +280,7 @@ public static class BulkEditPaste
     }
 
     /// <summary>
-    /// Whether the copy's first column is the owner's product codes (LOC-BULK-003): at
+    /// Whether the copy's first column is the owner's product codes: at
     /// least two of its codes answer, and at least half of the cells that hold anything
     /// do, so a copy quoting one familiar code from a column that is otherwise its own
     /// codes is not the same column.
@@ -325,7 +325,7 @@ public static class BulkEditPaste
     }
 
     /// <summary>
-    /// A pack's two counts as whole numbers (LOC-CAT-060): a grouped number
+    /// A pack's two counts as whole numbers: a grouped number
     /// (<c>1,250</c>) and a negative one are read like any other, a word is refused
     /// (<see cref="BulkEditRefusalReason.NotANumber"/>), and a number with decimal places
     /// is refused (<see cref="BulkEditRefusalReason.TooManyDecimals"/>) — never rounded
@@ -534,8 +534,8 @@ public static class BulkEditPaste
 
     /// <summary>
     /// <paramref name="text"/> without any one of the currency's words at either end —
-    /// a copy from a spreadsheet brings its money's own currency symbol with it
-    /// (CA-040), and that symbol is never in the number.
+    /// a copy from a spreadsheet brings its money's own currency symbol with it,
+    /// and that symbol is never in the number.
     /// </summary>
     private static string StripCurrency(string text, Currency? currency)
     {
@@ -570,9 +570,9 @@ public static class BulkEditPaste
 
     /// <summary>
     /// A number as an office file writes it: an optional sign or accounting parentheses,
-    /// currency words at either end, and commas grouping three-digit blocks (CA-043), so
-    /// a pasted "95,000" is 95000. <paramref name="currency"/> is the business's money
-    /// (LOC-CUR-001), whose code is stripped as well, or <c>null</c> for the callers that
+    /// currency words at either end, and commas grouping three-digit blocks, so
+    /// a pasted "95,000" is 95000. <paramref name="currency"/> is the business's money,
+    /// whose code is stripped as well, or <c>null</c> for the callers that
     /// read no currency at all.
     /// </summary>
     private static bool TryNumber(string text, out decimal value, Currency? currency = null)
@@ -628,7 +628,7 @@ public static class BulkEditPaste
     /// The grouping commas of one pasted number, removed and checked: a comma only ever
     /// separates blocks of the whole part (7,000,000) and the last block is full length
     /// (999,999.50) — 95,00,00,000 never parses, which is the sureness that lets the
-    /// comma be accepted at all (CA-043) — while a number without commas passes through
+    /// comma be accepted at all — while a number without commas passes through
     /// unchanged.
     /// </summary>
     private static bool HasValidGrouping(string number, out string plain)

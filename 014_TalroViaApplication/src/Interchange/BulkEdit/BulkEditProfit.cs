@@ -7,7 +7,7 @@ namespace TalroVia.Application.Interchange.BulkEdit;
 
 /// <summary>
 /// A product's profit: what it sells for less what it costs to bring in — a derived
-/// point of reference, never a value saved (CA-047).
+/// point of reference, never a value saved.
 /// </summary>
 [EditionFeature(Feature.BulkProductEditing)]
 public static class BulkEditProfit

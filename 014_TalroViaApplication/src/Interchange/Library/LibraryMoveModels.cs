@@ -7,7 +7,7 @@ namespace TalroVia.Application.Interchange.Library;
 public sealed record MoveToLibraryRequest(IReadOnlyList<Guid> ProductUids);
 
 /// <summary>What happened, broken down honestly so the user sees exactly which record each count counts.</summary>
-/// <param name="Moved">Now shared with the team — edits from every computer reach them again (ADR-0045).</param>
+/// <param name="Moved">Now shared with the team — edits from every computer reach them again.</param>
 /// <param name="Archived">No longer sold; kept,<b>not</b> shared, so they stay off the other computers.</param>
 /// <param name="LeftAlone">Not in anyone's working copy: someone else shares them, so there's nothing here to take back.</param>
 /// <param name="Refused">It changed on this computer since you read the list or the circle needed settling — try again; nothing was lost.</param>
@@ -50,7 +50,7 @@ public sealed record MoveToLibraryPreview(
     public IReadOnlyList<MoveToLibraryDecision> Decisions { get; init; } = Decisions ?? [];
 }
 
-/// <summary>A page out of the imports folder — every import ever made, read only (ADR-0028).</summary>
+/// <summary>A page out of the imports folder — every import ever made, read only.</summary>
 [EditionFeature(Feature.Library)]
 public sealed record ImportRecordsRequest(int Skip = 0, int Take = 50);
 

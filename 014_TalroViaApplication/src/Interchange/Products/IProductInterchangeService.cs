@@ -14,7 +14,7 @@ public readonly record struct ImportVariantPair(string Attribute, string Value);
 public sealed record ParsedRow(ProductImportRow Row, IReadOnlyList<CellIssue> Issues);
 
 /// <summary>
-/// Runs a product import: validate, resolve, decide, write (doc 04 §13.4).
+/// Runs a product import: validate, resolve, decide, write.
 /// </summary>
 [EditionFeature(Feature.ProductImport)]
 public interface IProductImportExecutor
@@ -28,7 +28,7 @@ public interface IProductImportExecutor
         IProgress<ProductImportProgress>? progress, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Options-aware execution (doc 04 §16.3). Defaults so direct callers — every
+    /// Options-aware execution. Defaults so direct callers — every
     /// existing test — compile unchanged; the interface layer always uses this overload.
     /// </summary>
     public Task<ProductImportExecution> ExecuteWithOptionsAsync(

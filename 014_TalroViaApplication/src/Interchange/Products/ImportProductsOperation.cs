@@ -6,7 +6,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Interchange.Products;
 
-/// <summary>Imports the shop's products (REQUIREMENTS.md §18.15) — one undoable record.</summary>
+/// <summary>Imports the shop's products — one undoable record.</summary>
 [EditionFeature(Feature.DataInterchange)]
 public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequest, ProductImportOutcome>
 {
@@ -48,7 +48,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
     protected override bool BlockedWhileLocked => true;
     protected override AuditEntityType RefusedEntityType => AuditEntityType.ImportRecord;
 
-    /// <summary>The facts a file chooser dialog needs, without doing the import (§18.15.7).</summary>
+    /// <summary>The facts a file chooser dialog needs, without doing the import.</summary>
     /// <remarks>
     /// A read — no record to keep, no rows to write. It runs the printer's own
     /// assessment on the clerk's file, so the number is the number the import would act on.
@@ -74,9 +74,9 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
             outcome.Limit, outcome.RequestedScaledUnits);
     }
 
-    /// <summary>Whether the local file's copy of an attached picture is honest here (§18.15.7).</summary>
+    /// <summary>Whether the local file's copy of an attached picture is honest here.</summary>
     /// <remarks>
-    /// True only on a server (§34.3.2) or a standalone shop, where the client-only refusal does not
+    /// True only on a server or a standalone shop, where the client-only refusal does not
     /// apply. Local file, no database, no turn to take — so the file's picture control is live
     /// before any import has run.
     /// </remarks>
@@ -90,7 +90,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
         ArgumentNullException.ThrowIfNull(actor);
         ArgumentNullException.ThrowIfNull(request);
         // A preview does not take the turn: planning a file just to draw it must not refuse the
-        // button that opens it (§18.15.1).
+        // button that opens it.
         var takesTurn = !request.PreviewOnly;
         // Only one non-preview run at a time: the flag flips 0→1 atomically, and a second caller
         // who finds it already at 1 gets AlreadyRunning straight away instead of waiting. A
@@ -115,16 +115,15 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
         var progress = request.Progress;
             progress?.Report(new ProductImportProgress(ProductImportPhase.LoadingShop, 0, 0));
             var snapshot = snapshots.Load();
-            // The printer's own assessment of the clerk's file, serving the file picker (§18.15.7).
+            // The printer's own assessment of the clerk's file, serving the file picker.
             // Nothing between a chosen file and this figure — merged cells and number formats are
-            // where the old mirror drifted from the printer (§34.2.1).
+            // where the old mirror drifted from the printer.
             if (request.SummaryOnly)
                 return new ProductImportOutcome(ProductImportVerdict.SummaryReady, null, null,
                     null, ImportFileSummariser.Summarise(
                         request.SheetRows, snapshot, edition(), request.ExcludedLines));
 
-            // The library needs somewhere to record the file, and a client writes nothing to it
-            // (§34.5).
+            // The library needs somewhere to record the file, and a client writes nothing to it.
             var libraryAllowed = commit is not null &&
                 (branchRole is null || await branchRole(cancellationToken).ConfigureAwait(false) != BranchRole.Client);
 
@@ -170,7 +169,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
 
             // Nothing on the shop's side means an empty plan rather than None: the library-only file
             // must clear the fixed layout and the column rules above, so a clerk never saves the
-            // wrong file for the wrong place (§18.16.3). Only "nothing chosen" is forgiven — every
+            // wrong file for the wrong place. Only "nothing chosen" is forgiven — every
             // other row-level refusal still stands. The taxonomy flag rides through unchanged.
             ImportSelection? selection;
             if (empty)
@@ -188,12 +187,12 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
                     null) { Routing = routed };
 
             // An all-or-nothing import with any refusal writes nothing — the preview's reasons,
-            // again, so the dialog can name what stopped the file (REQUIREMENTS.md §18.15.5).
+            // again, so the dialog can name what stopped the file.
             if (selection is not null && selection.IsRefused)
                 return new ProductImportOutcome(ProductImportVerdict.RefusedRowsNotReady, planned, selection,
                     null) { Routing = routed };
 
-            // Picture work only where honesty allows it (REQUIREMENTS.md §18.15.7): a clerk without
+            // Picture work only where honesty allows it: a clerk without
             // product edit, or on a client, is told the law rather than offered a picker; a
             // pictureless file offers nothing.
             var hasPictureWork = selection is not null &&
@@ -230,7 +229,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
                 && librarySupplements.Count == 0)
             {
                 // The library rows were already written when the shop's plan turned out empty — say
-                // so rather than reporting that nothing was imported (§18.16.3).
+                // so rather than reporting that nothing was imported.
                 if (routing.ToLibrary == 0)
                     return new ProductImportOutcome(ProductImportVerdict.NothingToImport, planned, selection,
                         null, null, pictureAttach) { Routing = routed };
@@ -244,7 +243,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
             BeganImportRecord? began = null;
             if (libraryAllowed)
             {
-                // Written only once the rows are committed on this shop's turn (§18.16.14): a refused
+                // Written only once the rows are committed on this shop's turn: a refused
                 // §18.15.14 decision or a refused import leaves the library holding nothing.
                 var upsert = routableLibrary && routing.ToLibrary > 0
                     ? new CatalogueUpsert(request.Catalogue!, request.FileName ?? string.Empty,
@@ -337,10 +336,10 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
     {
         var permissions = actor.Permissions;
         var edit = permissions.Has(Permissions.ProductEdit);
-        // The executor honours the actor's own permissions on the chosen edition (§18.15.5), so the
+        // The executor honours the actor's own permissions on the chosen edition, so the
         // plan's notes and the written rows cannot disagree about what this clerk's account allows:
         // `product.view_cost` remains a consent to SHOW purchase price, while a sanctioned
-        // `InternalOnly` adjustment may import without it (REQUIREMENTS.md §18.16.8.20g).
+        // `InternalOnly` adjustment may import without it.
         return new ImportCapabilities(
             permissions.Has(Permissions.ProductCreate),
             permissions.Has(Permissions.ProductViewCost),

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Interchange.Products;
 
 /// <summary>
-/// One meaning the importer says in a language's own word (doc 04 §13.3, §15.5).
+/// One meaning the importer says in a language's own word.
 /// A token whose text equals its meaning is canonical.
 /// </summary>
 [EditionFeature(Feature.ProductImport)]

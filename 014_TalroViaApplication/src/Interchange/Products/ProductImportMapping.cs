@@ -3,7 +3,7 @@ using System.Text;
 namespace TalroVia.Application.Interchange.Products;
 
 /// <summary>
-/// How a file's headers map onto the catalogue (F03 §2.1 step 2). Case, spaces and hyphens do not
+/// How a file's headers map onto the catalogue. Case, spaces and hyphens do not
 /// matter; display order does not matter either — a column is found by its header, never by where it
 /// sits. A tenant may delete any column they do not want.
 /// </summary>
@@ -12,7 +12,7 @@ namespace TalroVia.Application.Interchange.Products;
 /// <param name="unknownHeaders">Headers that name no column at all (not addressable). Ignored, and reported.</param>
 /// <param name="notInThisEdition">Headers that name a real column the entitlements hold back here. Ignored, and reported.</param>
 /// <param name="duplicateHeaders">Repeat appearances of a header already used — only the first is read.</param>
-/// <param name="missing">Name<c>, </c>Price : an import without a chosen selling price creates nothing (CAT-PRC-001).</param>
+/// <param name="missing">Name<c>, </c>Price : an import without a chosen selling price creates nothing.</param>
 [TalroVia.Core.Editions.EditionFeature(Core.Editions.Feature.ProductImport)]
 public sealed class ProductImportMap
 {
@@ -175,7 +175,7 @@ public static class ProductImportMapping
     }
 
     /// <summary>
-    /// Case, spaces and hyphens do not matter (F03 §2.1 step 2). Underscores join words and stay.
+    /// Case, spaces and hyphens do not matter. Underscores join words and stay.
     /// Exposed because the header row must not disagree with another surface about what a header is.
     /// </summary>
     public static string NormaliseHeader(string header)

@@ -8,7 +8,7 @@ namespace TalroVia.Application.Interchange.Products;
 public sealed record ProductImportProblem(string Key, CellIssueSeverity Severity, bool Fixable, string DocumentedIn);
 
 /// <summary>
-/// The problem kinds a product-import cell can raise (F03 §2.2, §10.10). <see cref="ProductImportProblem.Fixable"/> is the
+/// The problem kinds a product-import cell can raise. <see cref="ProductImportProblem.Fixable"/> is the
 /// F03 §4.4 "which cells can the fill-in write" rule, checked against the file.
 /// </summary>
 [TalroVia.Core.Editions.EditionFeature(Core.Editions.Feature.ProductImport)]
@@ -86,7 +86,7 @@ public static class ProductImportProblems
     public static IReadOnlyList<ProductImportProblem> All => Catalogue;
 
     /// <summary>
-    /// The problem a code names, or <c>null</c> for an unknown code (impl-spec §6.5 R7).
+    /// The problem a code names, or <c>null</c> for an unknown code.
     /// </summary>
     public static ProductImportProblem? Find(string key)
     {

@@ -3,10 +3,10 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Interchange.Products;
 
 /// <summary>
-/// The problem keys a product write returns (doc 04 §15.3).
+/// The problem keys a product write returns.
 /// </summary>
 /// <remarks>
-/// API contract (doc 15 §3). The keys are the contract's own strings rather than
+/// API contract. The keys are the contract's own strings rather than
 /// references to it — application carries no dependency on the interface layer.
 /// </remarks>
 [EditionFeature(Feature.ProductImport)]
