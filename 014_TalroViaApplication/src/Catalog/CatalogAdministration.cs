@@ -119,7 +119,7 @@ public sealed class CatalogAdministration
     /// <summary>Restores a product to selling.</summary>
     public RestoreProductOperation Restore { get; }
 
-    /// <summary>Adds a barcode to a product (FEAT-CAT-019, BR-PRD-011, BR-PRD-025…BR-PRD-028).</summary>
+    /// <summary>Adds a barcode to a product.</summary>
     public AssignBarcodeOperation AssignBarcode { get; }
 
     /// <summary>Removes a barcode, archiving it.</summary>
@@ -130,7 +130,7 @@ public sealed class CatalogAdministration
     /// </summary>
     public GenerateBarcodeOperation GenerateBarcode { get; }
 
-    /// <summary>Adds a selling way to sell the product (FEAT-CAT-027, BR-PRD-028…BR-PRD-031); requires an <see cref="IPackLevelStore"/>.</summary>
+    /// <summary>Adds a selling way to sell the product; requires an <see cref="IPackLevelStore"/>.</summary>
     public AddPackLevelOperation AddPackLevel => addPackLevel ?? throw NoPackLevels();
 
     /// <summary>Changes a selling way's own fields; requires an <see cref="IPackLevelStore"/>.</summary>
@@ -202,7 +202,7 @@ public sealed class CatalogAdministration
     public bool NewProductsStartAsMedicine() => Create.MedicineByDefault?.Invoke() ?? false;
 
     /// <summary>
-    /// The price-change default BR-PRD-032 a new product records: read from
+    /// The price-change default a new product records: read from
     /// configuration at the moment its record is first written.
     /// </summary>
     public void UsePriceChangeDefault(Func<bool> allowsPriceChange)

@@ -6,12 +6,12 @@ namespace TalroVia.Application.Catalog;
 
 /// <summary>
 /// The register's single entry gate once a scan has missed: resolves a label's GS1 digit forms
-/// (SPEC_GAPS §3.20 d) — the same item scanned with or without its leading zero. "Lenient on
-/// inputs" (invariant 4): the stored canonical identity does not change; the alternate form of
-/// THIS code is resolved at the counters, as the §3.20 condition asks.
+/// — the same item scanned with or without its leading zero. "Lenient on
+/// inputs": the stored canonical identity does not change; the alternate form of
+/// THIS code is resolved at the counters, as that rule asks.
 ///
 /// A hit on a pack code is resolved WITH the pack's multiplier (pack-multiplier selects the line
-/// quantity, CASHIER_FLOW §3 step 11) and pack-priced — identical arithmetic to a direct hit.
+/// quantity) and pack-priced — identical arithmetic to a direct hit.
 /// A second distinct pack item on the alternate form is data to surface, not to guess.
 ///
 /// Guarded by Catalog.View; the lookup originates nothing.
@@ -60,7 +60,7 @@ public sealed class GtinFormLookupOperation : GuardedOperation<string, GtinFormL
         }
 
         // Resolve each candidate with its multiplier at ROW resolution, so an error in one row
-        // never erases a valid hit on another (SPEC_GAPS §2.16 / §3.20 d). Every row that is not
+        // never erases a valid hit on another. Every row that is not
         // found is discarded, never surfaced as a product.
         var resolved = new List<(BarcodeAssignment Assignment, BarcodeLookupResult Result)>();
         foreach (var assignment in candidates) {

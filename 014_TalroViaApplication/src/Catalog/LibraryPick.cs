@@ -4,9 +4,9 @@ using TalroVia.Core.Quantities;
 namespace TalroVia.Application.Catalog;
 
 /// <summary>
-/// One pickable product for the cashier's library tiles (CASHIER_FLOW §4 — buttons direct).
+/// One pickable product for the cashier's library tiles.
 /// `<see cref="IsSerialTracked"/>` drives outbound selection: serial-tracked items DIRECT to the
-/// serial picker (CATALOG §4.3) and never get a plain-quantity requirement layered on top.
+/// serial picker and never get a plain-quantity requirement layered on top.
 /// </summary>
 public sealed record LibraryPick(
     Guid ItemUid,
@@ -39,7 +39,7 @@ public sealed record LibraryPick(
     public bool TracksSerialsInFamily => this.IsSerialTracked || this.Options.Any(option => option.IsSerialTracked);
 
     /// <summary>
-    /// Parsed PACKS arrows (CASHIER_FLOW step 11). Empty when the row has none.
+    /// Parsed PACKS arrows. Empty when the row has none.
     /// </summary>
     public IReadOnlyList<LibraryPackPick> Packs { get; init; } = Array.Empty<LibraryPackPick>();
 
@@ -59,7 +59,7 @@ public sealed record LibraryPick(
     public string OwnUnitName { get; init; } = string.Empty;
 
     /// <summary>The pick's OWN note when <paramref name="packUnitCode"/> is empty — otherwise the
-    /// note of that row's pack (SPEC_GAPS §3.9: a note belongs to the row it describes).</summary>
+    /// note of that row's pack (a note belongs to the row it describes).</summary>
     public string NoteFor(string packUnitCode) =>
         string.IsNullOrEmpty(packUnitCode)
             ? this.Note

@@ -33,7 +33,7 @@ namespace TalroVia.Application.Catalog;
 ///
 /// <para><b>Four things a read must never do.</b> It never holds at the
 /// database. It never matches the middle of a word. It never returns a
-/// value nobody asked for. And (the second half of ADR-0092) it never reads
+/// value nobody asked for. And it never reads
 /// more than a screenful, because the set as a whole can outgrow the
 /// device that holds it.</para>
 ///
@@ -342,7 +342,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
         var heldById = stock?.Read(page)
                        ?? new Dictionary<Guid, CounterStock>();
         // Which of the page's products stand in for others — so their stock
-        // reads in the family's terms ("966 vs 350", ADR-0031).
+        // reads in the family's terms ("966 vs 350").
         var parents = products.ParentsAmong([.. page.Select(each => each.Uid)]);
         // Stock reads whole families only when packs are expanded. Otherwise every parent shows
         // only its own stock.
@@ -370,7 +370,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
             : variants.WordsOf(expanded, out variantAttributes);
 
         // One batched read each, over the main page and any out-of-page
-        // options folded in (ProductSearch.md §8: an option that landed on
+        // options folded in (an option that landed on
         // another screenful must not hang the word read on the first one).
         Dictionary<Guid, string> parentNames;
         if (family is not null)
@@ -455,12 +455,12 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
         // parents carry stands in for it, priced by that pack,
         // carrying its own words so the row belongs to its term. A level
         // whose path cannot be multiplied out is withheld — the parent
-        // still carries its own row. ADR-0005.
+        // still carries its own row.
         var expandable = request.ExpandPacks && packLevels is not null && unitsByCode is not null
             ? ExpandPacks(hits, page, heldById, unitsByCode, parentNames, normalised, request, ranking.Scores)
             : hits;
 
-        // Phase 38: when the page is within one hit of the screenful, the count headline would be a
+        // When the page is within one hit of the screenful, the count headline would be a
         // lie by omission: true truncation (or an index-only headline) is
         // still preferred; otherwise the count the search just settled is
         // the honest answer — the single hit never read as "2 results" at
@@ -487,8 +487,8 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
 
     /// <summary>
     /// A screenful is not computed for a search that matched nothing,
-    /// and not for the typed words either (CROSS_CUTTING_ADDITIONS
-    /// §3.1, binding 8c): a search that finds no product returns a
+    /// and not for the typed words either:
+    /// a search that finds no product returns a
     /// suggestion contract — the nearest distinct names, when the
     /// caller asked for them — or no hits and nothing else.
     ///
@@ -637,7 +637,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
             }
         }
 
-        // Phase 27: a title's own leading-word PREFIX — the book "creative"
+        // A title's own leading-word PREFIX — the book "creative"
         // under "creational" — is the same piece of evidence the exact title
         // matches above already are, and lost to a shipment that merely
         // mentioned the word. Curated off-product words (a chip's label) are
@@ -746,7 +746,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
     }
 
     /// <summary>
-    /// Phase 27: a product whose NAME the query only reaches through a
+    /// A product whose NAME the query only reaches through a
     /// sub-word's PREFIX is evidence of the same strength as one whole title
     /// word, and must outrank a product that merely mentions the word — the
     /// book "creative" under "creational" lost its ranking to a shipment
@@ -1515,7 +1515,7 @@ public sealed partial class ProductSearchOperation : GuardedOperation<ProductSea
     /// The family's headings and options and their stock, in one
     /// record — the only shape the page's enrichment cannot be handed
     /// as a bare dictionary: a caller that knows the page's parents are
-    /// there (TestDoc.md §6.5 — families rank by the stock they are read for).
+    /// there (families rank by the stock they are read for).
     /// </summary>
     private sealed record FamilyRead(
         IReadOnlyList<Product> Options, IReadOnlyDictionary<Guid, CounterStock> OptionStock,

@@ -3,8 +3,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.Catalog;
 
 /// <summary>
-/// The price arithmetic of the variant-matrix grid, kept as pure functions (PRD FR4.2-03,
-/// OQ-019).
+/// The price arithmetic of the variant-matrix grid, kept as pure functions.
 ///
 /// The grid's percentage buttons compute the new value here, so the grid - and its test -
 /// have one agreed answer.

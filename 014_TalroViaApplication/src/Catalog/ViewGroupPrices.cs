@@ -10,7 +10,7 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Catalog;
 
 /// <summary>
-/// The <c>ViewGroupPrices</c> operation (PricingGroups.md § 8) — the prices a
+/// The <c>ViewGroupPrices</c> operation — the prices a
 /// customer group actually pays, joined to the gross retail the bill refuses to
 /// go under. Read-only and, like <see cref="ViewGroupOperation"/>, re-reads the
 /// group at apply time and reports a deletion-race no-op as <c>GroupFound =
@@ -19,7 +19,7 @@ namespace TalroVia.Application.Catalog;
 /// <remarks>
 /// <para>
 /// Branch-agnostic by design: the group table is the chain's, the prices are the
-/// group's, and the minimum a price is judged against is `m1_min_price` (§ 14) —
+/// group's, and the minimum a price is judged against is `m1_min_price` —
 /// neither is branch-scoped, and every branch must price a customer walking into
 /// it identically. So nothing here reads the branch slot <c>GroupPriceStamper</c>
 /// stamps.
@@ -112,7 +112,7 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
         // A negative offset is treated as the first row rather than rejected.
         int offset = Math.Max(0, request.Offset);
         // Read once, here, and stamped on the page as well, so a single fetch's
-        // rows can never be judged against two different discounts (§ 10.4 AC 7);
+        // rows can never be judged against two different discounts;
         // and so the caller can print the same over-cost note the minimum grid
         // prints, without holding a TillState of its own.
         long percentage = group.DiscountScaledPercentage;
@@ -121,7 +121,7 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
         // for the search term.
         string search = request.Search ?? string.Empty;
 
-        // Held at minimum (PricingGroups.md § 10.4 / N-032) is judged here, in
+        // Held at minimum is judged here, in
         // the presenter, against the minimum the bill would floor at — not the
         // stored `m1_min_price`, which carries no price-include flag and would
         // leave a tax-inclusive row reading "free" while the cashier is lowering
@@ -166,7 +166,7 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
     /// <summary>
     /// One assignment against the group's discount, judged through
     /// <see cref="GroupPricing"/> — the same resolver the checkout applies, so
-    /// the figure cannot drift from what the group will be billed (§ 7.4). The
+    /// the figure cannot drift from what the group will be billed. The
     /// gross <c>Mrp</c> rides along so the caller computes the ceiling with
     /// <c>MrpCeiling</c> — through the same tax resolution the bill uses.
     /// </summary>
@@ -201,11 +201,10 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
 
 /// <summary>
 /// The product read the group-price operations are built from: the columns
-/// <c>GroupPricing.Resolve</c> judges on (PricingGroups.md § 2.1, § 5.3 — Set,
+/// <c>GroupPricing.Resolve</c> judges on (Set,
 /// Minimum, the tax-inclusive flag, <c>product_m1_p_in</c>) joined to the
 /// assignment's own columns. Products is an external catalog, so every column
-/// is nullable on read — an unpriced product reads as null and is skipped
-/// (PricingGroups.md § 2.4).
+/// is nullable on read — an unpriced product reads as null and is skipped.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -215,9 +214,8 @@ public sealed class ViewGroupPricesOperation : GuardedOperation<GroupPriceQuery,
 /// not here, and <c>GroupPricing.RoundedDown</c> strips the tax a tax-inclusive
 /// item carries before the clamp — so the of-cost floor is taken on the same
 /// side of tax as the price it clamps, and a tax-inclusive floor cannot
-/// under-recover (PricingGroups.md § 5.3, § 15). It rides along on every view so
-/// the caller can flag a group price that falls below cost (PricingGroups.md
-/// § 7.3 — a reportable condition, never a refusal).
+/// under-recover. It rides along on every view so
+/// the caller can flag a group price that falls below cost (a reportable condition, never a refusal).
 /// </para>
 /// <para>
 /// <see cref="Mrp"/> is the gross posted MRP every surface's cut-out judges a
@@ -250,7 +248,7 @@ public sealed record GroupPriceProduct(
 
 /// <summary>
 /// One product's group-price data: the resolved price the bill charges and the
-/// tag that explains it (<see cref="HeldAtMinimum"/> is § 8 step 7's negative
+/// tag that explains it (<see cref="HeldAtMinimum"/> is the resolver's negative
 /// answer — no price, the line charges retail — not a further source, so it
 /// rides as the flag rather than another <see cref="Source"/> value).
 /// </summary>
@@ -262,7 +260,7 @@ public readonly record struct GroupPrice(
 
 /// <summary>
 /// The group's full tinted-product set keyed by product uid — the one-fetch
-/// answer the pre-type hooks read (PricingGroups.md § 7.1P, § 7.1M). A second
+/// answer the pre-type hooks read. A second
 /// surface over the same <see cref="GroupPriceProduct"/> the list paginates,
 /// not a second resolver: presence is tint presence, and the price a product
 /// carries is <c>GroupPricing.Resolve</c> over the same read.
@@ -274,8 +272,7 @@ public readonly record struct GroupPrice(
 /// </param>
 /// <param name="GroupScaledPercentage">
 /// The group's <c>discount_pc</c> as one fetch read it, stamped on the sheet
-/// so the two hooks of one pre-type judge the same discount
-/// (PricingGroups.md § 10.4 AC 7).
+/// so the two hooks of one pre-type judge the same discount.
 /// </param>
 [EditionFeature(Feature.PricingTiers)]
 public sealed record GroupPriceSheet(
@@ -284,7 +281,7 @@ public sealed record GroupPriceSheet(
     IReadOnlyDictionary<Guid, GroupPriceProduct> Products);
 
 /// <summary>
-/// One intent in a bulk write (PricingGroups.md § 10.4 AC 4): the product and
+/// One intent in a bulk write: the product and
 /// its non-negative set price, or <c>null</c> for removal. A value the price
 /// parser cannot produce is not constructible —
 /// <c>GroupPricing.ParseWholeSatang</c> is the only producer and refuses

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// Whether an adjustment has been undone (stock adjustment board §7.3, advice §8). The record is kept either way —
+/// Whether an adjustment has been undone. The record is kept either way —
 /// voiding does not erase the document.
 /// </summary>
 public enum AdjustmentStatus
@@ -12,6 +12,6 @@ public enum AdjustmentStatus
     /// <summary>Undone by another adjustment; that one is the correcting document.</summary>
     Voided = 2,
 
-    /// <summary>An adjustment that displaces another one (wat advice §8.B) — itself a document column, not a timing fact.</summary>
+    /// <summary>An adjustment that displaces another one — itself a document column, not a timing fact.</summary>
     Void = 3
 }

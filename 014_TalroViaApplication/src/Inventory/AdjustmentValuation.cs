@@ -5,7 +5,7 @@ using TalroVia.Domain.Inventory;
 
 namespace TalroVia.Application.Inventory;
 
-/// Feature 085: the valuation of an adjustment, shared so every caller computes the identical figure.
+/// The valuation of an adjustment, shared so every caller computes the identical figure.
 public static class AdjustmentValuation
 {
     /// The valuation's own products→positions→`DefaultPurchaseCostPerBaseUnit` fallback chain, or `null` on an unknown product.

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Inventory;
 /// <summary>
 /// Which sale rule a signed override waives is part of what the signature means: the
 /// same approver, PIN and reason must not leave the shop with eighty-seven boxes moved
-/// more than once. The two are separate rules on purpose — see BATCHES_AND_STOCK.md §6.
+/// more than once. The two are separate rules on purpose.
 /// </summary>
 [EditionFeature(Feature.MedicineBatch)]
 public enum BatchOverrideKind

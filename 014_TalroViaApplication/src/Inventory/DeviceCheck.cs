@@ -9,21 +9,21 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// One product line's unit state at receipt, with the condition and the mean to buy the unit
-/// (<c>§11.2</c>, KOD-392 / KOD-411 intake): new goods enter <c>Serial.New</c> as new sealed, with
+/// (intake): new goods enter <c>Serial.New</c> as new sealed, with
 /// no cost; a refurbished or demo good carries its condition and, for the mean to buy it, its cost
-/// or margin in a kind; a resold one (<paramref name="ReadmitSerialUid"/>, KOD-411) carries no
+/// or margin in a kind; a resold one (<paramref name="ReadmitSerialUid"/>) carries no
 /// condition but re-enters by a previously sold unit's account; a used one carries a condition only
 /// (its cost enters the stock valuation the later time).
-/// A carried device's facts enter with it, so its electronic fiscal fault report can name them
-/// (<c>§11.2</c>, KOD-409); <see langword="null"/> for a non-device line.
+/// A carried device's facts enter with it, so its electronic fiscal fault report can name them;
+/// <see langword="null"/> for a non-device line.
 /// </summary>
 /// <param name="Facts">the device's three-part account, <see langword="null"/> for a non-device line.</param>
 /// <param name="ReadmitSerialUid">
-/// The identity of the unit the device is being <em>re-received</em> under (<c>§11.2</c>,
-/// KOD-411): a device sold back in an open session, received back wearing the <em>same</em> physical
+/// The identity of the unit the device is being <em>re-received</em> under:
+/// a device sold back in an open session, received back wearing the <em>same</em> physical
 /// serial. The row's own <paramref name="Codes"/> are the verbatim new receipt codes; put-away VERIFIES
 /// one of them is the SAME physical unit and transfers that unit's identity, preconditions and margin
-/// account to this receipt by the sale-return <c>§11.3</c> mechanic, so the receipt re-keys the refund
+/// account to this receipt by the sale-return mechanic, so the receipt re-keys the refund
 /// rather than adding stock. The audited flag of the source wizard's fiscal-return mode. <see langword="null"/>
 /// for a new or refurbished device, or a device received as itself.
 /// </param>
@@ -47,7 +47,7 @@ public sealed record DeviceIntakeRow(
 }
 
 /// <summary>
-/// The verdict on one serial line of a device check (<c>§11.2</c>, KOD-392 five-column table).
+/// The verdict on one serial line of a device check (a five-column table).
 /// </summary>
 [EditionFeature(Feature.Inventory)]
 public readonly record struct SerialLineResult(
@@ -60,7 +60,7 @@ public readonly record struct SerialLineResult(
 
 /// <summary>
 /// A device operation's verdict and, where checking was what <em>judged</em> it, the facts reasons
-/// it refused — what KOD-409's prove step turns into a rejected usage. A check's mutation writes
+/// it refused — what the warranty check's prove step turns into a rejected usage. A check's mutation writes
 /// the audit record itself and commits, while a guarded operation's writes nothing, so <see cref="Facts"/>
 /// is how the caller tells the two apart and knows whether a record needs writing.
 /// </summary>
@@ -70,7 +70,7 @@ public readonly record struct DeviceCheckOutcome(
     DeviceFactsOutcome Facts = default);
 
 /// <summary>
-/// Device verification (<c>§11.2</c>, KOD-392): every line checked must carry its selling price,
+/// Device verification: every line checked must carry its selling price,
 /// the table is validated whole — every line's code, every cross-conflict — before ANY unit is
 /// moved, and a refused table moves nothing (no partial move). A Blocked unit appears only on
 /// cross-conflict lines (two units asserting the same code with different verdicts), and those lines
@@ -90,7 +90,7 @@ public sealed class CheckDeviceOperation :
     /// Builds a check with its port graph. <paramref name="country"/> is the register's country
     /// (the validation context the warranty check's violations read the place in); the default is
     /// the empty place. <paramref name="warranty"/> is the warranty check's port
-    /// (<c>§11.2</c>, KOD-409; default: refusing). <paramref name="audit"/> is the one writer that
+    /// (default: refusing). <paramref name="audit"/> is the one writer that
     /// records this check's own gate-row refusals (a verb whose mutation writes the audit record
     /// itself).
     /// </summary>
@@ -170,7 +170,7 @@ public sealed class CheckDeviceOperation :
         }
 
         // The amended account (the request's verbatim identity codes) goes with the verdict,
-        // carrying the check's note — same device event, its facts account feeding KOD-409 and
+        // carrying the check's note — same device event, its facts account feeding the warranty check and
         // stamping the check-in's correction number.
         var checkedUnit = edited with { State = SerialState.InStock };
         var handled = _units.Check(

@@ -47,6 +47,6 @@ public enum DeviceCostVerdict
     /// <summary>The shop says the cost was different between showing it and answering — the correction refuses rather than writing a value the person never saw the move from.</summary>
     ChangedMeanwhile,
 
-    /// <summary>The unit's cost is set by a receipt whose value it shares (公 7.5 P3) — a change here would say one cost while the receipt, and every layer under it, still carried the other. The one route left is the trade-in document, which corrects them together and answers to its own activity.</summary>
+    /// <summary>The unit's cost is set by a receipt whose value it shares — a change here would say one cost while the receipt, and every layer under it, still carried the other. The one route left is the trade-in document, which corrects them together and answers to its own activity.</summary>
     CostFixedByTradeIn
 }

@@ -4,7 +4,7 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// Whose cover a device has today when the unit bought it before mig 027 added
-/// its own tracked cover (公 31, AGENTS.md コ.BT). Derived at read time — no new
+/// its own tracked cover. Derived at read time — no new
 /// column — from whether the unit has any cover at all and whether its product
 /// covers the device.
 /// </summary>
@@ -14,9 +14,9 @@ public enum DeviceCoversSource
     /// <summary>No cover in any form.</summary>
     None,
 
-    /// <summary>The unit has its own open cover — the model's own promise (Warranty and Purchase Models §1.2), the same notice a value product gets.</summary>
+    /// <summary>The unit has its own open cover — the model's own promise, the same notice a value product gets.</summary>
     SaleLine,
 
-    /// <summary>The cover is the product's own — a unit bought or made under it. The tracked-unit data model's own "what if a product said this is a promise too", implemented the way that file describes it rather than the way AT_MODELS.md/AGENTS.md now disagree about.</summary>
+    /// <summary>The cover is the product's own — a unit bought or made under it. The tracked-unit data model's own "what if a product said this is a promise too", implemented the way that file describes it rather than the way other notes now disagree about.</summary>
     Product
 }

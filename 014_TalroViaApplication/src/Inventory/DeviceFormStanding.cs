@@ -4,7 +4,7 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// What the form says will happen, decided once and shown in words
-/// (公 31 N2: a serial that is not in stock says straight that no new
+/// (a serial that is not in stock says straight that no new
 /// device will be created, while the document still saves).
 /// </summary>
 [EditionFeature(Feature.DeviceHistory)]

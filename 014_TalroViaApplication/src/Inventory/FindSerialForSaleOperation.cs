@@ -8,7 +8,7 @@ using SerialState = TalroVia.Domain.Inventory.SerialState;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// Looks up a registered unit the clerk scanned (product-perspectives §24.2) — powers the scan
+/// Looks up a registered unit the clerk scanned — powers the scan
 /// feedback the counter gives without a checkout: which product a registered unit is, on the spot,
 /// under a green or amber or red wash.
 /// </summary>

@@ -47,7 +47,7 @@ public interface IProductNameQuery
 
     /// <summary>
     /// Every product uid in scope — the "what SHOULD be there" side of the
-    /// expected-vs-counted diff (CC-015 No-change detection, Item 2 finding 4).
+    /// expected-vs-counted diff.
     /// Scope <c>StockedAt</c> is the products with a position at the location;
     /// scope <c>AllProducts</c> is every product known to this database,
     /// position-holding or not, because an in-scope product that was counted

@@ -21,7 +21,7 @@ public readonly record struct ProductBaseUnit(Guid ProductUid, Unit BaseUnit);
 public readonly record struct LocationStock(Guid LocationUid, StockValuation Valuation);
 
 /// <summary>
-/// The ledger explorer's filters (DATA-MODEL §9; PRD-02 §6.3).
+/// The ledger explorer's filters.
 /// </summary>
 /// <param name="ProductUid">Restrict to one product.</param>
 /// <param name="LocationUid">Restrict to one location.</param>
@@ -43,7 +43,7 @@ public sealed record StockLedgerQuery(
 
 /// <summary>
 /// One transaction-time reconciliation finding the nightly archive job
-/// wrote (PRD-02 §10 rule 3): a (product, location) the full ledger says
+/// wrote: a (product, location) the full ledger says
 /// should hold a position but no read-side row does, or whose cached figures
 /// disagree with it. The cached row is rebuilt the same tick, before the day
 /// can be sealed.

@@ -9,7 +9,7 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// Lists the registered units of one model that may be sold at this counter — the filtered list the
-/// clerk picks from when model identifiers collide (product-perspectives §24.3).
+/// clerk picks from when model identifiers collide.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -4,12 +4,12 @@ namespace TalroVia.Application.Inventory;
 
 /// <summary>
 /// The recovery list's row: one product at one location whose <b>current</b>
-/// on-hand quantity is negative (INV-NEG-004 — an operator must be shown the
+/// on-hand quantity is negative (an operator must be shown the
 /// list and must never have it mutated on their behalf).
 /// </summary>
 /// <remarks>
 /// An item-wise fold (the query:item UNION shape) of the ORIGIN ledger over
-/// the QOH quantity codec, n=1 width (INV-011 / item 2 — the same AS the 169-A
+/// the QOH quantity codec, n=1 width (the same AS the 169-A
 /// valuation widening reads): folding the QOH TEXT column instead (the
 /// pre-divergence sign test) reads "negative" for a magnitude-zero row
 /// "0.0000" alone — "-0.0000" byte-for-byte — which the ledger's exact-zero
@@ -35,7 +35,7 @@ namespace TalroVia.Application.Inventory;
 /// negative and was <see cref="IStockProductPositions.Correct"/>ed away, which
 /// keeps its <c>qty_on_hand_changed</c> evidence and so can never answer
 /// "when?" truthfully. The schema enforces the iff;
-/// <c>migration.md</c> proves the implication direction.
+/// the migration proves the implication direction.
 /// </param>
 /// <param name="Causes">Movements that drove the running balance non-positive, with the time each crossed it.</param>
 public sealed record NegativePosition(

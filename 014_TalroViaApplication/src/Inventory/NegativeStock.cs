@@ -9,7 +9,7 @@ namespace TalroVia.Application.Inventory;
 /// </summary>
 /// <param name="Verdict">
 /// The policy verdict when the request is short; <see cref="NegativeStockVerdict.Sufficient"/>
-/// when it is not — which every caller of INV-NEG-003 must check FIRST, because
+/// when it is not — which every caller of Decide must check FIRST, because
 /// the invariant is only about shortfall.
 /// </param>
 /// <param name="Available">What is at the location now — <c>null</c> when not tracked.</param>
@@ -59,7 +59,7 @@ public static class NegativeStock
     private const string ApprovalToken = "with_approval";
 
     /// <summary>
-    /// The policy that actually applies to a lookup (INV-NEG-002 — resolution is
+    /// The policy that actually applies to a lookup (resolution is
     /// exact-uid).
     /// </summary>
     /// <param name="isTracked">
@@ -83,7 +83,7 @@ public static class NegativeStock
             : productOverride ?? categoryOverride ?? business;
 
     /// <summary>
-    /// The decision INV-NEG-003 names: the one question every enforcement point
+    /// The decision itself: the one question every enforcement point
     /// asks. <paramref name="requested"/> and the two quantities it returns are
     /// all in the product's <em>stock</em> unit (re-read per
     /// <c>QuantityMath</c>), so a line's shortfall is directly comparable across

@@ -28,7 +28,7 @@ public sealed record NegativeCause(
 {
     /// <summary>
     /// The entry a position's record shows: its facts, and its cost only to a holder of
-    /// FEAT-CORE-028 product.view_cost.
+    /// product.view_cost.
     /// </summary>
     public static NegativeCause From(StockLedgerEntry entry, bool mayViewCost)
     {
@@ -61,7 +61,7 @@ public readonly record struct NegativeStockReport(IReadOnlyList<NegativePosition
 
 /// <summary>
 /// Reads, on this device, the positions below zero and the movements that put each of them
-/// there, on one branch, for one holder of FEAT-CORE-027 inventory.view.
+/// there, on one branch, for one holder of inventory.view.
 /// Read only — an adjustment, a receipt, or a transfer from the order it names is a named
 /// later need.
 /// </summary>
@@ -102,7 +102,7 @@ public sealed class ViewNegativeStockOperation : GuardedOperation<int, NegativeS
     }
 }
 
-/// <summary>The reading a holder of FEAT-CORE-027 inventory.view gets on this device.</summary>
+/// <summary>The reading a holder of inventory.view gets on this device.</summary>
 internal static class NegativeStockRead
 {
     /// <summary>At most a page of below-zero positions and the ordered movements that took each there.</summary>

@@ -12,9 +12,9 @@ namespace TalroVia.Application.Inventory;
 /// <summary>Count a <b>scope</b> into an OPEN sheet — the surface that fills the sheet. Scoped to
 /// INVENTORY_COUNT_CREATE and BLOCKED WHILE LOCKED (no backdating). For each in-scope stocked
 /// product × <see cref="LocationUid"/>: expected = current on-hand and the unit COST is snapshotted
-/// (the effective average — see procurement lot 24c J-24.9); batch-tracked products expand into
-/// one row per batch plus a residual row on the spot (lot 24c J-24.3).
-/// An EMPTY SCOPE is a refusal — the overview's Review step (D70) guards against it, but a
+/// (the effective average); batch-tracked products expand into
+/// one row per batch plus a residual row on the spot.
+/// An EMPTY SCOPE is a refusal — the overview's Review step guards against it, but a
 /// server-side guarantee is cheap too.</summary>
 [EditionFeature(Feature.StockCounting)]
 public sealed class OpenStockCountOperation
@@ -104,7 +104,7 @@ public sealed class OpenStockCountOperation
             // keeps every countable product even at zero on-hand.
             if (!request.IncludeZeroStock && scope.Kind != CountScopeKind.Products && expected.IsZero)
                 continue; // D70: a full-location count defaults to non-zero rows only
-            // COST = the effective AVERAGE, never the latest purchase price (lot 24c J-24.9) —
+            // COST = the effective AVERAGE, never the latest purchase price —
             // the counted-short line reports real profit the moment it is applied.
             Money? averageCost = valuation.IsSpecified ? valuation.AverageUnitCost : null;
             // With no valuation or no average cost, the product's default purchase cost fills in;

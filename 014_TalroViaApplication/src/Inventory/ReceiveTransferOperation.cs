@@ -6,7 +6,7 @@ using TalroVia.Application.Security;
 namespace TalroVia.Application.Inventory;
 
 /// <summary>
-/// Record what actually arrived (PRODUCT-SPEC FR-TR-007·009). Only a
+/// Record what actually arrived. Only a
 /// confirmed or partially received transfer can be received, and an
 /// empty line list is refused. A line reporting less than is still
 /// outstanding marks a discrepancy; one left awaiting a count needs a

@@ -7,23 +7,22 @@ namespace TalroVia.Application.Inventory;
 /// </summary>
 /// <param name="ProductUid">The product whose units are asked for.</param>
 /// <param name="IncludeSold">
-/// Whether a sold unit appears after those still on a shelf (BL-013's own answer, which only
+/// Whether a sold unit appears after those still on a shelf (the scan's own answer, which only
 /// names what is held).
 /// </param>
 /// <remarks>
-/// Units are not product children (ADR §10, D-012); the serials of a product are owned here,
+/// Units are not product children; the serials of a product are owned here,
 /// by the inventory capability that does the search, and not read off the product.
 /// </remarks>
 public readonly record struct SerialQuery(Guid ProductUid, bool IncludeSold = true);
 
 /// <summary>
-/// The serials this device holds, and the only way anything writes one (FEAT-CORE-012,
-/// FEAT-CORE-031).
+/// The serials this device holds, and the only way anything writes one.
 /// </summary>
 /// <remarks>
 /// A serial is an individual unit, its code unique in the business, which is what
-/// finds it from a barcode scan. Its movement lives in the stock account (BL-002, D-006,
-/// FEAT-CORE-036), not here: this holds the unit itself. A serial has no branch of its own,
+/// finds it from a barcode scan. Its movement lives in the stock account,
+/// not here: this holds the unit itself. A serial has no branch of its own,
 /// so a reader judges which units are its from the record that brought each unit here.
 ///
 /// <para>Code is searched within a product, not across products: a code is the product's
@@ -43,7 +42,7 @@ public interface ISerialStore
     IReadOnlyList<Serial> List(SerialQuery query);
 
     /// <summary>
-    /// Records a new unit. The host owns identity: the uid comes with the record (ADR §4).
+    /// Records a new unit. The host owns identity: the uid comes with the record.
     /// A code that is already held raises a <see cref="ConcurrencyConflict"/>'s sibling
     /// <see cref="DuplicateDeviceCode"/>, since a code bearing two units makes a scan ambiguous
     /// and no saved fact may do that.

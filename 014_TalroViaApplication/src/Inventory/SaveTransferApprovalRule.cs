@@ -17,7 +17,7 @@ namespace TalroVia.Application.Inventory;
 /// caller-supplied audit row nor supplies before/after values. It is guarded directly instead, matching the
 /// sibling storefront and printer gates, rather than added to the audit enum: changing <c>AuditEntityType</c>
 /// rewrites the numbers stored in the audit table, an irreversible schema break for a corner the directive
-/// does not ask the shape to reach (directive § G.2).
+/// does not ask the shape to reach.
 /// </para>
 /// <para>
 /// Writes NO ledger row and moves no stock - the <see cref="TransferApprovalRules"/> header carries the
@@ -150,7 +150,7 @@ public sealed class SaveTransferApprovalRuleOperation : GuardedOperation<SaveTra
 /// </para>
 /// <para>
 /// A removal changes FORMS, never a ledger row already carrying a prior form: an approval recorded under a
-/// rule that is later removed stays recorded as it was given (directive § C.3, § C.4).
+/// rule that is later removed stays recorded as it was given.
 /// </para>
 /// </remarks>
 [EditionFeature(Feature.StockTransfers)]

@@ -63,7 +63,7 @@ public sealed class SerialAdministration
 
     public ReadmitSerialOperation Readmit { get; }
 
-    // §24.6 — read-only confirm.
+    // Read-only confirm.
     public CheckDeviceCodesOperation CheckCodes { get; }
 
     // The same read, in the trade-in label's own wording.
@@ -83,14 +83,14 @@ public sealed class SerialAdministration
 
 }
 
-/// <summary>The effective-from date of a late installation (ID-18.3) — the day the serial's
+/// <summary>The effective-from date of a late installation — the day the serial's
 /// former owner gave it up, never the day the shop learned of it.</summary>
 /// <remarks>The shell gathers it as a day; this is the whole typed mutation, one field and
 /// nothing else it could touch.</remarks>
 [EditionFeature(Feature.Inventory)]
 public sealed record DeviceInstalledOn(Guid SerialUid, DateOnly InstalledOn);
 
-/// <summary>The result of recording a device's installation date (ID-18.3).</summary>
+/// <summary>The result of recording a device's installation date.</summary>
 /// <remarks>
 /// The problems the domain names as typed declines come back as answers.
 /// </remarks>

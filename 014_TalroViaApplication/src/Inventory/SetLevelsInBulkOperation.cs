@@ -38,7 +38,7 @@ public sealed record BulkLevelsOutcome(int Saved, IReadOnlyList<Guid> UnknownPro
 ///
 /// <para>
 /// <strong>The point of the change: it says what it did.</strong> AIOM's import said "done" and had
-/// partly failed (brief §7.19). One decision produces a list of what changed, in the shape
+/// partly failed. One decision produces a list of what changed, in the shape
 /// <c>PreviewProductImport</c> and <c>ImportProducts</c> set for Products: an id with no product is
 /// said, and the rest still go in&#8212;an import does not fail over one bad line. No line at all
 /// returns the rows unsaved, an empty outcome, and nothing written.
@@ -114,8 +114,8 @@ public sealed class SetLevelsInBulkOperation(
         {
             // One file replace for the whole page, and all of it or none: the old phase-4 file
             // persisted each save on its own, a crash between them left the page half saved under a
-            // message that said "Another till's copy" (the §7.17.1 defect named in the brief). One
-            // refusal for every line, as `ImportProducts` answers for the whole page (ADR-0029 §F8).
+            // message that said "Another till's copy". One
+            // refusal for every line, as `ImportProducts` answers for the whole page.
             batch.SaveAll([.. changes.Select(change => change.Updated)]);
         }
 

@@ -8,8 +8,8 @@ namespace TalroVia.Application.Inventory;
 /// <summary>What a caller asks of a product's movement report.</summary>
 public sealed record ProductMovementsRequest
 {
-    /// <summary>The server's ceiling on a rendered page; a caller asking for more is clamped here, not trusted
-    /// (<c>INV-MOV-002</c>).</summary>
+    /// <summary>The server's ceiling on a rendered page; a caller asking for more is clamped here, not trusted.
+    /// </summary>
     public const int MaximumPageSize = 500;
 
     public required Guid ProductUid { get; init; }
@@ -18,7 +18,7 @@ public sealed record ProductMovementsRequest
     public Guid? LocationUid { get; init; }
 
     /// <summary>An inclusive business-day window. Opening stock is computed up to <see cref="From"/>, so a page's window and its
-    /// opening balance are one query (<c>INV-LDG-007</c>).</summary>
+    /// opening balance are one query.</summary>
     public required DateOnly From { get; init; }
 
     public required DateOnly To { get; init; }
@@ -32,7 +32,7 @@ public sealed record ProductMovementsRequest
     public int PageSize { get; init; } = 100;
 
     /// <summary>Newest first, which is how a reviewer reads a journey; oldest first is the auditor's order. The opening balance and
-    /// the running total do not care which is chosen (<c>INV-MOV-001</c>).</summary>
+    /// the running total do not care which is chosen.</summary>
     public bool OldestFirst { get; init; }
 }
 
@@ -56,7 +56,7 @@ public sealed record ProductMovementsView(
     int TotalRows,
     bool ShowsCost);
 
-/// <summary>§12.4's report: every movement the product has, its attribution, and the running total per line — the lines tie exactly
+/// <summary>The movement report: every movement the product has, its attribution, and the running total per line — the lines tie exactly
 /// to opening plus the bucketed sums on the same page.</summary>
 public sealed class ViewProductMovementsOperation : GuardedOperation<ProductMovementsRequest, ProductMovementsView>
 {

@@ -20,16 +20,16 @@ namespace TalroVia.Application.Inventory;
 /// </param>
 /// <param name="DefaultPurchaseCost">
 /// What one <see cref="ProductUnit"/> costs, per the product master
-/// (COST-001 hangs off it): one CARTON, not one base unit, under a carton
-/// product. <em>Never</em> "what one base unit costs" (Item 3 finding 5).
+/// (the cost rule hangs off it): one CARTON, not one base unit, under a carton
+/// product. <em>Never</em> "what one base unit costs".
 /// </param>
 /// <param name="BatchTracked">
 /// Whether receipts should carry a batch number.
 /// </param>
 /// <param name="ExpiryTracked">Whether receipts may carry an expiry date.</param>
 /// <param name="SerialCaptureMode">
-/// Whether receipts and shipments carry named serials, and from where (66c6ce2,
-/// SP-SERIAL-001/002/003). The one default every consumer agrees on is
+/// Whether receipts and shipments carry named serials, and from where.
+/// The one default every consumer agrees on is
 /// <see cref="SerialCaptureMode.Off"/>.
 /// </param>
 /// <param name="WarrantyMonths">
@@ -40,12 +40,12 @@ namespace TalroVia.Application.Inventory;
 /// this.
 /// </param>
 /// <param name="ProductUnit">
-/// Which unit a receipt of this product is counted in (FUP-001,
+/// Which unit a receipt of this product is counted in (
 /// <c>products.product_unit_uid</c>). <b>The same key as the cost it scales</b>
 /// (<see cref="DefaultPurchaseCost"/>, which is "what ONE carton costs").
 /// Null is exactly <c>factor_to_base = 1</c> — a base-unit product converted no
 /// times — so existing data (every row NULL) stays treated as base units and
-/// nothing changes (<c>migrate.md</c> "Converting an existing product", step 3).
+/// nothing changes.
 /// NEVER mutated by a movement: what a receipt <i>cost</i> is a
 /// stock decision, what a product master <i>is</i> is a sales decision.
 /// </param>
@@ -58,8 +58,8 @@ namespace TalroVia.Application.Inventory;
 /// belongs to is still <c>ProductUid</c>, NEVER this.
 /// </param>
 /// <param name="HasVariants">
-/// Whether this product is a parent other products vary from (SP-VARIANT-001,
-/// migration 0051). A PARENT is the thing a barcode can never scan:
+/// Whether this product is a parent other products vary from.
+/// A PARENT is the thing a barcode can never scan:
 /// a scan falls through to AddByUidAsync regardless, so the
 /// flag's one job — making a picker grey the row — has no writer rejecting it.
 /// </param>
@@ -86,7 +86,7 @@ public readonly record struct StockedProduct(
 {
     /// <summary>
     /// Whether this product carries expiry or batch data at all — the same
-    /// question COST-EXP-001 binds the cost rule to.
+    /// question the expiry cost rule is bound to.
     /// </summary>
     public bool TracksConsignments => BatchTracked || ExpiryTracked;
 

@@ -9,7 +9,7 @@ namespace TalroVia.Application.Inventory;
 public readonly record struct TransferListRequest(TransferListScope Scope, int Limit);
 
 /// <summary>
-/// Read the transfer list (PRODUCT-SPEC FR-TR-010). Reading it is open to
+/// Read the transfer list. Reading it is open to
 /// anyone who can look at inventory at all.
 /// </summary>
 [EditionFeature(Feature.StockTransfer)]

@@ -7,7 +7,7 @@ using TalroVia.Domain.Inventory;
 
 namespace TalroVia.Application.Inventory;
 
-/// Spec 083: the header and lines of one adjustment — everything the read-only drilldown and its printed rendering show.
+/// The header and lines of one adjustment — everything the read-only drilldown and its printed rendering show.
 public sealed record AdjustmentDocumentLine(
     Guid ProductUid,
     string ProductName,
@@ -29,7 +29,7 @@ public sealed record AdjustmentDocumentDetail(
     bool ShowsCost);
 
 /// <summary>
-/// FR-028/FR-036: the read-only details for an adjustment — its header and lines. Under `Permissions.InventoryView` alone the header's
+/// The read-only details for an adjustment — its header and lines. Under `Permissions.InventoryView` alone the header's
 /// value and each line's cost effect are withheld; with `ProductViewCost` it attaches each line's cost effect — the same figure the
 /// ledger already shows the same privileged reader.
 /// </summary>
@@ -67,7 +67,7 @@ public sealed class ViewAdjustmentDocumentOperation(
     {
         ArgumentNullException.ThrowIfNull(actor);
 
-        // Feature 085: the header's single keyed-read source, and the gate location for its name/number lookups.
+        // The header's single keyed-read source, and the gate location for its name/number lookups.
         var showsCost = actor.Permissions.Has(Permissions.ProductViewCost);
         // Without `ProductViewCost` the header's value is withheld here rather than by the adjustment source.
         var page = source.Page(new AdjustmentListRequest { DocumentUid = request, PageSize = 1 });
@@ -83,7 +83,7 @@ public sealed class ViewAdjustmentDocumentOperation(
         // cleared, and the source's row is not modified.
         var header = showsCost ? page.Rows[0] : page.Rows[0] with { Value = null };
 
-        // Feature 085: THIS document's ledger rows by its own id — a bounded read.
+        // THIS document's ledger rows by its own id — a bounded read.
         var entries = ledger.Read(new StockLedgerQuery(SourceUid: request))
             .Where(entry => entry.SourceType == StockSourceType.Adjustment)
             .ToList();
@@ -136,7 +136,7 @@ public sealed class ViewAdjustmentDocumentOperation(
                 batch?.BatchNo ?? string.Empty,
                 batch?.ExpiresOn,
                 serial?.SerialNo ?? string.Empty,
-                // Feature 083: the document renders the RAW cost effect — the same sign convention as the ledger.
+                // The document renders the RAW cost effect — the same sign convention as the ledger.
                 // A lower-permissioned caller is never handed the figure.
                 showsCost ? entry.CostEffect : null));
         }

@@ -3,8 +3,8 @@ namespace TalroVia.Application.Printing;
 /// <summary>
 /// Where receipt-signing key material comes from.
 /// <para>
-/// Injected rather than read from the operating system, so the key stays testable and the code here keeps honouring
-/// <c>Security.paths.md</c>: the real source draws on the operating system's own generator and lives in System.Security. A
+/// Injected rather than read from the operating system, so the key stays testable:
+/// the real source draws on the operating system's own generator and lives in System.Security. A
 /// cryptographic random number generator is part of the platform, not a service answered over the network; nothing here
 /// declares an allow-listed hostname and nothing sends a byte.
 /// </para>

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Printing;
 /// <para>
 /// This is the one place a configured printer is driven outside the spooler. It does so to confirm reachability, and that
 /// justification is why this class alone of the printing code constructs a transport: the page bypasses the job store by
-/// design, because a failed test that enqueued a job would leave every restart trying to reprint it. See <c>Security.paths.md</c>.
+/// design, because a failed test that enqueued a job would leave every restart trying to reprint it.
 /// </para>
 /// </summary>
 public interface IPrinterTester

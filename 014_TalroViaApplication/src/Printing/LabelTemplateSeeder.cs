@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Printing;
 
 /// <summary>
-/// Seeds every shipped label preset exactly once (PRD BRD-LBL-022).
+/// Seeds every shipped label preset exactly once.
 ///
 /// A rebuilt database, a restored backup taken before a preset existed, or an
 /// upgrade that adds a label type must all leave the merchant with the full

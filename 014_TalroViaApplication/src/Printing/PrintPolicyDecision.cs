@@ -6,7 +6,7 @@ namespace TalroVia.Application.Printing;
 
 /// <summary>
 /// Parses the print policies sync delivers and decides whether a sale's slip goes straight to
-/// paper (doc 35 §6.4, finding 8 — a shop that set a policy to <c>never</c> must keep its slips
+/// paper (a shop that set a policy to <c>never</c> must keep its slips
 /// at the counter).
 ///
 /// <para>
@@ -34,7 +34,7 @@ public static class PrintPolicyDecision
     /// <summary>
     /// Throws for a word this build does not declare, rather than defaulting to <see cref="PrintPolicy.Always"/>:
     /// defaulting would make a shop that had configured <c>never</c> start printing after an upgrade,
-    /// which is precisely what CFG-SET-005 forbids.
+    /// which is precisely what must not happen.
     /// </summary>
     public static PrintPolicy Parse(string token) => token switch
     {

@@ -7,7 +7,7 @@ namespace TalroVia.Application.Printing;
 /// Clamping in the Domain entity would lose the stored number, and the settings screen would then
 /// show its own default and save it back over the shop's choice; clamping here at the single place
 /// the number is turned into a print keeps what storage was given while no service ever sees zero
-/// or a negative count (doc 35 §6.4, §11.2; finding 8).
+/// or a negative count.
 /// </summary>
 public static class ReceiptCopyCount
 {

@@ -13,6 +13,6 @@ public enum ReceiptQrKind
     /// <summary>Digital invoicing - registration number, invoice number, issuer, amount, time.</summary>
     FbrDigitalInvoicing = 2,
 
-    /// <summary>Point of sale - the FBR's own eight-section interchange code carried unaltered (decomposition.md section 1.3.3). A receipt seals the whole sale in one supply paragraph - one consolidated supply of the retailer's own, per section 5.6 case (b), and not an encapsulated consumer paragraph, which is when the code carries eighteen fields instead of eight (section 5.9.3); the wire position after that eighth section is the clearing code and stays blank, exactly as the FBR's own sample blanks it.</summary>
+    /// <summary>Point of sale - the FBR's own eight-section interchange code carried unaltered. A receipt seals the whole sale in one supply paragraph - one consolidated supply of the retailer's own, per section 5.6 case (b), and not an encapsulated consumer paragraph, which is when the code carries eighteen fields instead of eight (section 5.9.3); the wire position after that eighth section is the clearing code and stays blank, exactly as the FBR's own sample blanks it.</summary>
     FbrPointOfSale = 3,
 }

@@ -4,8 +4,8 @@ using TalroVia.Core.Auditing;
 namespace TalroVia.Application.Printing;
 
 /// <summary>
-/// Authorises one copy beyond the free limit. Kept apart from the reprint itself (`spec §4.4`:
-/// `sales.reprint.excess`) so a shop can grant reprints to the cashier without also granting
+/// Authorises one copy beyond the free limit. Kept apart from the reprint itself
+/// (`sales.reprint.excess`) so a shop can grant reprints to the cashier without also granting
 /// unlimited printing. Each authorisation is audited in its own right.
 /// </summary>
 public sealed class ReprintExcessAuthorisation : GuardedOperation<ReprintRequest, bool>

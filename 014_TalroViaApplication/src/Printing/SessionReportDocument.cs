@@ -5,7 +5,7 @@ using TalroVia.Domain.Payments;
 namespace TalroVia.Application.Printing;
 
 /// <summary>
-/// The open/close/Z-report documents (spec §4.4 `print/session-report.*`): opening float, sales,
+/// The open/close/Z-report documents (`print/session-report.*`): opening float, sales,
 /// cash and non-cash takings, cash put in, taken out and refunded, and the expected cash, followed
 /// on a final report by the counted amount and the variance.
 /// </summary>

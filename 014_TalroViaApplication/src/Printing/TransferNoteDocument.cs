@@ -6,8 +6,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Printing;
 
 /// <summary>
-/// The single definition of the document printed as a stock transfer note
-/// (PRD-INV-03 A2, SB-INV-025).
+/// The single definition of the document printed as a stock transfer note.
 ///
 /// <see cref="Note"/> builds it; the keys below are the captions the printed rows are
 /// looked up under.
@@ -132,7 +131,7 @@ public static class TransferNoteDocument
 
     /// <summary>
     /// A line's batch — batch number and expiry — or, for a serialised device, its
-    /// IMEI (PRD BRD-INV-054).
+    /// IMEI.
     ///
     /// Without the IMEI neither branch can tell which units were sent.
     /// </summary>

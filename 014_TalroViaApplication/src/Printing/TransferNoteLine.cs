@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Printing;
 
 /// <summary>
-/// One transferred product line on a transfer note (PRD SB-INV-025) - display parts only.
+/// One transferred product line on a transfer note - display parts only.
 /// </summary>
 /// <param name="ProductName">The product's display name.</param>
 /// <param name="Quantity">The quantity with its unit, already formatted.</param>

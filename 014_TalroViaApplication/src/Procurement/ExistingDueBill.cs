@@ -26,7 +26,7 @@ public readonly record struct DueBill(
 /// <para>
 /// A view shape for the same reason <see cref="DueBill"/> is one: the tab cards a
 /// bill even when the paying supplier has been deleted, so the name is optional and
-/// the row cannot come from the aggregate (business-rules §9.26).
+/// the row cannot come from the aggregate.
 /// </para>
 /// <para>
 /// <see cref="Status"/> and <see cref="DaysOverdue"/> are read against the SAME

@@ -40,7 +40,7 @@ public readonly record struct SupplierDuplicates(System.Collections.Generic.IRea
 public sealed class FindSupplierDuplicatesOperation
     : TalroVia.Application.Security.GuardedOperation<SupplierDuplicateQuestion, SupplierDuplicates>
 {
-    /// <summary>How many suppliers the directory is read up to — see DEDUPE-018.</summary>
+    /// <summary>How many suppliers the directory is read up to.</summary>
     private const int DirectoryBound = 2_000;
 
     /// <summary>

@@ -4,7 +4,7 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Application.Procurement;
 
-/// <summary>The shape of one payment run — read-only (Business Flow §7.6 step 2). Whose due
+/// <summary>The shape of one payment run — read-only. Whose due
 /// date is at or before `AsOfUtc` (overdue included), `Limit` rows.</summary>
 public readonly record struct PaymentWorklistQuery(DateTimeOffset AsOfUtc, int Limit)
 {
@@ -19,8 +19,8 @@ public readonly record struct PaymentWorklist(IReadOnlyList<DueBill> Bills, Mone
     public IReadOnlyList<DueBill> Rows => Bills ?? [];
 }
 
-/// <summary>Which bills need paying, and how much they come to (Build Plan §24 SP-05-07,
-/// Business Flow §7.6 step 2). Read-only — nothing is paid here and nothing is posted; the
+/// <summary>Which bills need paying, and how much they come to.
+/// Read-only — nothing is paid here and nothing is posted; the
 /// total adds up the outstanding balance of each bill listed.</summary>
 public sealed class ViewPaymentWorklistOperation : GuardedOperation<PaymentWorklistQuery, PaymentWorklist>
 {

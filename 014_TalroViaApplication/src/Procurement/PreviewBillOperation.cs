@@ -9,7 +9,7 @@ namespace TalroVia.Application.Procurement;
 
 /// <summary>
 /// What would this bill say, and would it be allowed to save? No bill is written, no number is taken and
-/// nothing is audited (&lt;c&gt;durable-state-matrix.md&lt;/c&gt;: a rejected preview persists nothing). The screen asks
+/// nothing is audited (a rejected preview persists nothing). The screen asks
 /// this as the cashier picks the receipts, so the figure on it is the figure the write then posts.
 /// &lt;para&gt;
 /// The rule behind it is the whole of &lt;see cref="BillAgainstReceiptsPricing"/>, and the point of

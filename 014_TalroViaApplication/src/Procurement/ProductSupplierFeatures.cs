@@ -55,7 +55,7 @@ public sealed record SetPreferredSupplier(Guid SupplierUid) : ProductSupplierCha
 }
 
 /// <summary>Clear the product's preferred supplier — sticky so the stage's queued
-/// unlink doesn't silently re-elect (§8.6.6 line 59). Applies to no supplier, so it
+/// unlink doesn't silently re-elect. Applies to no supplier, so it
 /// carries a null discriminator and the stage treats it as stage-wide.</summary>
 [EditionFeature(Feature.Procurement)]
 public sealed record ClearPreferredSupplier : ProductSupplierChange

@@ -3,7 +3,7 @@ using TalroVia.Core.Monetary;
 using TalroVia.Core.Quantities;
 
 namespace TalroVia.Application.Procurement;
-// SPEC-002 §8: کیفیت لیست خرید — «اطلاعات بیشتر»: «آیتم اول و تعداد خطوط».
+// کیفیت لیست خرید — «اطلاعات بیشتر»: «آیتم اول و تعداد خطوط».
 // تعداد خطوط همان <see cref="PurchaseBillItems.LineCount"/>؛
 // در هر خطی که به‌کالایی دارای سند پیوند یافته، دریافت آن کالا + تفاوت فاکتورِ تأمین‌کننده با دریافت.
 

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// The three events that ever start a money check (§32.10, sql/056). Restore and catch-up are the
+/// The three events that ever start a money check (sql/056). Restore and catch-up are the
 /// silent-damage cases — replaying an old history into a ledger meant for today — so those must check
 /// before anyone can act on a bill; the weekly run is what catches the satellite that was offline every
 /// one of those days. The single notice says <em>why</em> it ran, because a shopkeeper who restored a

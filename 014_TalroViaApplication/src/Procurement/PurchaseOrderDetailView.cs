@@ -45,7 +45,7 @@ public sealed record PurchaseOrderLineView(
 /// commercial document number (when this receipt carried one), the instant it happened, its financial
 /// total, and whether it has since been undone.
 /// <para>
-/// Per <c>catalog-supplier-orders-debt.md</c> §5.3: a void keeps the receipt row and its
+/// A void keeps the receipt row and its
 /// reference to the adjustment that reversed exactly its stock, so <see cref="IsVoided"/> is true
 /// once the receipt has been voided, and false otherwise.
 /// </para>

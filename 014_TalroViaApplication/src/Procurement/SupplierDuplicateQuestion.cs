@@ -2,7 +2,7 @@ namespace TalroVia.Application.Procurement;
 
 /// <summary>
 /// What the supplier editor asks, as a shopkeeper is naming a supplier —
-/// whether this is somebody already on file (A17).
+/// whether this is somebody already on file.
 /// </summary>
 /// <remarks>
 /// A supplier is deliberately NOT duplicate-checked by name, phone or NTN —

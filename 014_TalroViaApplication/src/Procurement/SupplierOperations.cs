@@ -8,7 +8,7 @@ using TalroVia.Domain.Procurement;
 namespace TalroVia.Application.Procurement;
 
 /// <summary>
-/// Records a supplier (A17) — the single commercial party for what we
+/// Records a supplier — the single commercial party for what we
 /// buy, substitute stock or credit-purchase. A new supplier is born
 /// Active (the archive and revival verbs live on <see cref="ArchiveSupplierOperation"/>);
 /// an edit preserves the file's uid, provenance and status through
@@ -180,7 +180,7 @@ public sealed class SaveSupplierOperation : GuardedOperation<SaveSupplier, Suppl
 
 /// <summary>
 /// Moves a supplier between <see cref="SupplierStatus.Active"/> and
-/// <see cref="SupplierStatus.Archived"/> (A17). There is deliberately no
+/// <see cref="SupplierStatus.Archived"/>. There is deliberately no
 /// hard-delete verb: a supplier already attached to a goods receipt still
 /// resolves for statements, byte-identical slip reprints and supplier
 /// returns after archival — only the default screen list stops showing
@@ -313,7 +313,7 @@ public readonly record struct SupplierDirectory(IReadOnlyList<Supplier>? Supplie
 /// leading zero, a country prefix or dashes — would otherwise get zero
 /// rows: the separators break the run of digits the store searches for.
 /// One rule, owned here, so the question the screen asks and the question
-/// the data tier answers cannot drift apart (A16).
+/// the data tier answers cannot drift apart.
 /// </remarks>
 public static class SupplierSearchTerms
 {

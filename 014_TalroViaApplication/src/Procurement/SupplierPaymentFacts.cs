@@ -26,8 +26,8 @@ public readonly record struct BillVoidFacts(
 // One row of a statement, newest movement first. Already signed: Amount
 // is what this row does to the balance.
 //
-// IsCredit is What Was Printed, kept on the row (plan-credit-reconciliation
-// §statement signing). Amount is never negated to express it — the signed
+// IsCredit is What Was Printed, kept on the row.
+// Amount is never negated to express it — the signed
 // amount and the printed direction are separate truths.
 public readonly record struct SupplierPaymentSummary(
     Guid PaymentUid,

@@ -17,7 +17,7 @@ public readonly record struct SupplierQuery(string Term, bool IncludeArchived, i
     /// <summary>Everyone — the master list, an admin's first reach for an archive.</summary>
     public static SupplierQuery All(int limit) => new(string.Empty, true, limit);
 
-    /// <summary>Active supplier-masters matching a word (§2.9's general resolver).</summary>
+    /// <summary>Active supplier-masters matching a word (the general resolver).</summary>
     public static SupplierQuery Matching(string term, int limit) =>
         new(term ?? string.Empty, false, limit);
 }

@@ -6,9 +6,9 @@ using TalroVia.Core.Time;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// Freshness read from the branch topology (X1) — the count of branches and
+/// Freshness read from the branch topology — the count of branches and
 /// how many of them are out of date. When the clock and confidence sources are
-/// wired, the read carries the report's AS-OF stamp and confidence (M5).
+/// wired, the read carries the report's AS-OF stamp and confidence.
 /// </summary>
 public sealed class BranchFreshness : IDataFreshnessSource
 {

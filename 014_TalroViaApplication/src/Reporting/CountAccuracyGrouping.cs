@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Reporting;
 
-/// <summary>The four honest breakdowns of the same collection of counts, §57.8 and §57.8.5.</summary>
+/// <summary>The four honest breakdowns of the same collection of counts.</summary>
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.StockCounts)]
 public enum CountAccuracyGrouping
 {

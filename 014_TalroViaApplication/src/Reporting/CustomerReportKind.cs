@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The eight customer reports (§57.7.4, sql/087). They are read-only; whose money a user may see is
+/// The eight customer reports (sql/087). They are read-only; whose money a user may see is
 /// another question, and a refusal says so.
 /// </summary>
 #pragma warning disable CA1040

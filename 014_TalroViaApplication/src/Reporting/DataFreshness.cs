@@ -16,7 +16,7 @@ namespace TalroVia.Application.Reporting;
 /// the figure already knows how sure it is.
 ///
 /// That is the shape the contract asks for — &quot;data must surpass
-/// itself&quot; — and it is the only shape that can survive §13.1's
+/// itself&quot; — and it is the only shape that can survive the
 /// additivity properties. Sales are additive and gross profit is additive,
 /// so &quot;too-low&quot; sales imply &quot;too-low&quot; gross profit and the
 /// two stay consistent if, and only if, both were produced under the same
@@ -52,7 +52,7 @@ public readonly record struct DataFreshness(int TerminalsKnown, int TerminalsOut
     /// wired.
     /// </summary>
     /// <remarks>
-    /// §28.1: every figure is built on the terminal's live data, and a
+    /// Every figure is built on the terminal's live data, and a
     /// terminal still hydrating has replayed only part of its branch, so a
     /// report drawn then is a true figure of a partial history. When a
     /// terminal's state cannot be read the figures must be <i>marked</i>
@@ -93,7 +93,7 @@ public readonly record struct DataFreshness(int TerminalsKnown, int TerminalsOut
     /// rule and only the transmitter-local one is given force over the wire:
     ///
     /// <para>Confidence <b>travels with the transmitter's instant</b>
-    /// (<c>SendAtUtcMs</c> / <c>SendAtConfidence</c>, §12.2). So a stamp a
+    /// (<c>SendAtUtcMs</c> / <c>SendAtConfidence</c>). So a stamp a
     /// terminal holds for its own branch — the branch is its
     /// <see cref="BranchSeeding"/> scope — may be rendered as a literal single
     /// &quot;when&quot; even while the window as a whole is unanswerable. That

@@ -7,10 +7,10 @@ namespace TalroVia.Application.Reporting;
 [TalroVia.Core.Editions.EditionFeature(TalroVia.Core.Editions.Feature.Reports)]
 public enum ExpiryScope
 {
-    /// <summary>§40.10.4's amber shelf read — on sale today, not yet due.</summary>
+    /// <summary>The amber shelf read — on sale today, not yet due.</summary>
     Warning = 1,
 
-    /// <summary>§40.10.3's red shelf read — past due in the business's own days.</summary>
+    /// <summary>The red shelf read — past due in the business's own days.</summary>
     Expired = 2,
 
     /// <summary>A chosen business-date window over both of the above; rows past due count once.</summary>

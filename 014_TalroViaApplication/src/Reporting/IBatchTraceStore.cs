@@ -12,7 +12,7 @@ public interface IBatchTraceStore
 {
     /// <summary>
     /// The lots a number could name, oldest first; the empty list when none does under the caller's
-    /// branch scope (§31.5 — a branch the caller cannot see is a branch that does not exist).
+    /// branch scope (a branch the caller cannot see is a branch that does not exist).
     /// </summary>
     IReadOnlyList<BatchTraceCandidate> FindByNumber(string batchNo);
 

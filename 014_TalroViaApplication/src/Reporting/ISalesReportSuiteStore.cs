@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The sales detail reports §57.6.3 enables — one read per report (sql/092). Each says how many rows
+/// The sales detail reports — one read per report (sql/092). Each says how many rows
 /// stood outside the limit.
 /// </summary>
 #pragma warning disable CA1040

@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// The supplier report suite's read — one request, one projection, its sections read from the same
-/// source (sql/091, §57.8.8).
+/// source (sql/091).
 /// </summary>
 #pragma warning disable CA1040
 [EditionFeature(Feature.Reports)]

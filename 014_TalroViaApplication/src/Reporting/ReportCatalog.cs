@@ -23,7 +23,7 @@ public static class ReportCatalog
     public static IReadOnlyList<ReportDefinition> All() => AllDefinitions;
 
     /// <summary>
-    /// Adds a report family behind the catalogue (H1, REP-00). A definition whose id is already listed
+    /// Adds a report family behind the catalogue. A definition whose id is already listed
     /// is skipped.
     /// </summary>
     public static void Register(IReportFamilyCatalog family)

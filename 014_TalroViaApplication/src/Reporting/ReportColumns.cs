@@ -264,7 +264,7 @@ public static class ReportColumns
     /// </summary>
     public const string NoMinimumsNotice = "reports.port.notice.no-minimums";
 
-    /// <summary>§57.4.3's sheets say when a column's ledger fact was not there to fold.</summary>
+    /// <summary>The stock sheets say when a column's ledger fact was not there to fold.</summary>
     public const string RowsWithoutCostNotice = "reports.port.notice.rows-without-cost";
     /// <summary>
     /// As with cost, rows without a retail price are left out of the fold, and the sheet says so.

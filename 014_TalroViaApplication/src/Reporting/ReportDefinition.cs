@@ -4,8 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// Everything a screen is allowed to know about one report — the contract of
-/// <b>RPT-PLT-001 … RPT-PLT-005</b>.
+/// Everything a screen is allowed to know about one report — the report contract.
 /// <para>
 /// The screen holds no report vocabulary of its own. It asks the catalogue
 /// whether <see cref="View"/> is held, it asks the catalogue how to designate a
@@ -43,7 +42,7 @@ public sealed record ReportDefinition
         this.UnavailableNoticeKey = UnavailableNoticeKey;
     }
 
-    /// <summary>Stable code (BR17). FEAT-RPT-006.</summary>
+    /// <summary>Stable code.</summary>
     public ReportId Id { get; init; }
 
     /// <summary>

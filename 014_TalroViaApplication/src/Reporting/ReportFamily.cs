@@ -15,7 +15,7 @@ public enum ReportFamily
     Financial = 5,
     Employee = 6,
 
-    /// <summary>§57.11.4 — a filing for another authority, never an accounting statement.</summary>
+    /// <summary>A filing for another authority, never an accounting statement.</summary>
     Tax = 7,
 }
 #pragma warning restore CA1040

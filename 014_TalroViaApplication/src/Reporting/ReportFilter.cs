@@ -4,7 +4,7 @@ namespace TalroVia.Application.Reporting;
 /// The dimensions a report may be narrowed by, over and above its date range.
 /// Every member is optional, and an absent member means
 /// <i>all</i> — it does not mean "unknown", and reports do not group a null
-/// into the data (which is what §16.5.6 calls out as the failure to avoid).
+/// into the data (which is the failure to avoid).
 /// </summary>
 public readonly partial record struct ReportFilter(
     ReportRange Range,
@@ -30,7 +30,7 @@ public readonly partial record struct ReportFilter(
     /// The supplier a purchase came from, when one is set and the surface
     /// has a supplier dimension to narrow. A purchase names a supplier by
     /// its uid on the bill and the source filters by exact match — what the
-    /// frozen value names is what narrows it (M3 §9.9).
+    /// frozen value names is what narrows it.
     /// </summary>
     public Guid? SupplierUid { get; init; }
 
@@ -39,7 +39,7 @@ public readonly partial record struct ReportFilter(
     /// has a brand dimension to narrow. The brand is a settable
     /// per-designation tag, so the host lifts it onto the source row at
     /// give-out and the source filters by equality to it — what the frozen
-    /// value names, <i>not</i> the brand's live remaining (M3 §9.1).
+    /// value names, <i>not</i> the brand's live remaining.
     /// </summary>
     public Guid? BrandUid { get; init; }
 
@@ -49,7 +49,7 @@ public readonly partial record struct ReportFilter(
     /// host lifts the bill's heading method onto every sale it funds at
     /// give-out — including a return of it, which carries the bill
     /// forward — so the filter keeps or drops a sale exactly as it keeps or
-    /// drops the bill's whole selling (M3 §9.4).
+    /// drops the bill's whole selling.
     /// </summary>
     public Guid? PaymentMethodUid { get; init; }
 
@@ -59,7 +59,7 @@ public readonly partial record struct ReportFilter(
     /// to read. Unlike every uid member above, the kind is not a
     /// master-data reference but a closed outcome: the host lifts the
     /// bill's outcome tag onto each sale at give-out, and the source
-    /// filters by equality to it. Absent, every sale counts (M3 §9.5).
+    /// filters by equality to it. Absent, every sale counts.
     /// </summary>
     public SaleTypeFilter? SaleType { get; init; }
 

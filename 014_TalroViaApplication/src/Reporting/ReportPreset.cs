@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// The named report periods (§57.7.5, sql/087). <see cref="Custom"/> is the caller's own range.
+/// The named report periods (sql/087). <see cref="Custom"/> is the caller's own range.
 /// </summary>
 public enum ReportPreset
 {

@@ -2,7 +2,7 @@ namespace TalroVia.Application.Reporting;
 
 /// <summary>
 /// A date range as a report sees one: both ends inclusive, both calendar
-/// dates, both in the bucket timezone (spec §16.3, M3 §1.2).
+/// dates, both in the bucket timezone.
 /// </summary>
 /// <remarks>
 /// A range is never derived from a count of buckets — <i>always</i> asks for

@@ -3,8 +3,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// What a caller asks for — a filter, and the most rows it will be given
-/// (BR26, FEAT-RPT-003 §4.3). Not a database query.
+/// What a caller asks for — a filter, and the most rows it will be given.
+/// Not a database query.
 /// </summary>
 [EditionFeature(Feature.AdvancedReporting)]
 public readonly record struct ReportRunRequest(ReportFilter Filter, int RowLimit)

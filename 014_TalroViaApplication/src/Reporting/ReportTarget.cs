@@ -29,7 +29,7 @@ public enum ReportTarget
     HeldOrders = 9,
     PendingWork = 10,
 
-    /// <summary>§57.7.6.</summary>
+    /// <summary>The supplier statement.</summary>
     SupplierStatement = 400,
 
     /// <summary>

@@ -9,7 +9,7 @@ using TalroVia.Domain.Security;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>P7: the SalesFamilySheets slice. Sales family: REP-200–209.</summary>
+/// <summary>The SalesFamilySheets slice of the sales family.</summary>
 [EditionFeature(Feature.CoreTill)]
 internal static class SalesFamilySheets
 {
@@ -908,7 +908,7 @@ internal static class SalesFamilySheets
         ];
     }
 
-    /// <summary>Margin is a fraction, and it rides along as one — see ADR-0009.</summary>
+    /// <summary>Margin is a fraction, and it rides along as one.</summary>
     private static ReportCell MarginCell(decimal fraction, ReportText text) =>
         ReportCell.Of(PercentText(fraction, text), fraction);
 }

@@ -28,7 +28,7 @@ public enum SalesGrouping
     /// <summary>The tender's payment method.</summary>
     PaymentMethod = 6,
 
-    /// <summary>The sale's type (§25.6.3 item 8).</summary>
+    /// <summary>The sale's type.</summary>
     SaleType = 7,
 
     /// <summary>The shop's own business date.</summary>

@@ -2,7 +2,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>P6: the SalesHours slice. Sales family: REP-200–209.</summary>
+/// <summary>The SalesHours slice of the sales family.</summary>
 [EditionFeature(Feature.CoreTill)]
 public static class SalesHours
 {

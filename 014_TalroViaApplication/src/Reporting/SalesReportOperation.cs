@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>The shape every live sales report operation takes (checklist R4.4.43.2).</summary>
+/// <summary>The shape every live sales report operation takes.</summary>
 /// <remarks>
 /// Live, so branch-scoped, and on the sales permission (the Profit report also requires profit). Sales data never leaves the selling branch.
 /// Narrowing a report to one cashier needs staff performance; asked for without it, the refusal is audited.

@@ -3,10 +3,10 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Stock report drill identities, decoded by the stock operations (checklist R4.4.47.10, R4.4.47.17).</summary>
+/// <summary>Stock report drill identities, decoded by the stock operations.</summary>
 /// <remarks>
-/// `shelf:{productUid}:{locationUid}` carries the pair a shelf-level ledger entry needs (checklist R4.4.47.17); the prefix
-/// distinguishes a shelf from a category, which carries only a category uid (R4.4.47.12). The decode lives beside
+/// `shelf:{productUid}:{locationUid}` carries the pair a shelf-level ledger entry needs; the prefix
+/// distinguishes a shelf from a category, which carries only a category uid. The decode lives beside
 /// the encode so the two cannot drift on separator or order.
 /// </remarks>
 [EditionFeature(Feature.MultiBranch)]

@@ -6,7 +6,7 @@ namespace TalroVia.Application.Reporting;
 /// <summary>
 /// The reports the Supplier family lists (RPT-SUP-001, RPT-SUP-002, RPT-SUP-003, RPT-SUP-004, RPT-SUP-005,
 /// RPT-SUP-006, RPT-SUP-007): goods received by supplier, supplier payments, amounts owed, a supplier statement,
-/// bought by product, purchase orders, and purchase returns (R4.4.59) - nothing else.
+/// bought by product, purchase orders, and purchase returns - nothing else.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -25,7 +25,7 @@ public sealed class SupplierReportCatalog : IReportFamilyCatalog
     /// </summary>
     private static readonly PermissionKey Export = ReportDefinition.ExportPermissionFor(ReportFamily.Supplier);
 
-    // Ids in registry order - entry identities stable across locales (R4.4.42.11).
+    // Ids in registry order - entry identities stable across locales.
     private static readonly ReportId Purchases = ReportId.For("RPT-SUP-001");
     /// <summary>
     /// The ids stay in registry order, and entries are identified by these ids rather than by their

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads the sales grouped by the staff member who operated the till, on the manager's authority - RPT-SAL-006's own permission key (R4.4.43.2).</summary>
+/// <summary>Reads the sales grouped by the staff member who operated the till, on the manager's authority - RPT-SAL-006's own permission key.</summary>
 /// <remarks>
 /// <para>
 /// The cashier summary is gated on <c>Permissions.ReportViewStaffPerformance</c> at its own distinct key, separate from the report family's browse key

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads sales lines for custom items, grouped by name - sales report (R4.4.43.2).</summary>
+/// <summary>Reads sales lines for custom items, grouped by name - sales report.</summary>
 [EditionFeature(Feature.MultiBranch)]
 public sealed class ViewCustomItemReportOperation : SalesReportOperation<SalesDocumentRequest, CustomItemReport>
 {

@@ -8,7 +8,7 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// Views one of the customer reports (BR-RPT-002 statements, BR-RPT-009 ageing/profit/exposure).
+/// Views one of the customer reports.
 ///
 /// <para>A profile without the balance right is refused the balance-bearing reports outright, and the
 /// overdue list discloses contacts only to a profile that also holds the personal-data right.</para>
@@ -224,7 +224,7 @@ public sealed class ViewCustomerReportOperation : GuardedOperation<CustomerRepor
         };
 
     private CustomerReport FromAgeing(CustomerAgeingPage page, CustomerReportRequest request) =>
-        // Shop-level only (BR-RPT-009 `ageing.drilldown_denied`): the per-customer detail is the
+        // Shop-level only (`ageing.drilldown_denied`): the per-customer detail is the
         // customer-profile page's to answer, never this list's.
         new(CustomerReportVerdict.Reported, request.Kind, request.Range, page.Listed,
             page.RowsFound, page.Shop.Total, page.Shop, ContactsDisclosed: false, clock.Effective, currency)

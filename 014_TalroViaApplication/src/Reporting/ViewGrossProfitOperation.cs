@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads revenue, cost and gross-profit for a period, grouped - sales report (R4.4.43.2).</summary>
+/// <summary>Reads revenue, cost and gross-profit for a period, grouped - sales report.</summary>
 /// <remarks>
 /// Cost is gated on report:view_profit, not on the sales permission that ran the query: the cost this report reads is the cost of
 /// what was sold, so reading it is reading the margin.

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads orders still sitting as held drafts in the till - sales report (R4.4.43.2).</summary>
+/// <summary>Reads orders still sitting as held drafts in the till - sales report.</summary>
 /// <remarks>
 /// Live: the report carries no period, because a held draft is only reported while it is still held.
 /// </remarks>

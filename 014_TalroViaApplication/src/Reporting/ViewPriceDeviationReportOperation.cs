@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads override/custom-price summary rows - sales report (R4.4.43.2).</summary>
+/// <summary>Reads override/custom-price summary rows - sales report.</summary>
 [EditionFeature(Feature.MultiBranch)]
 public sealed class ViewPriceDeviationReportOperation : SalesReportOperation<SalesDocumentRequest, PriceDeviationReport>
 {

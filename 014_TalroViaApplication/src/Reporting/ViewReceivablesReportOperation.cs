@@ -10,7 +10,7 @@ using TalroVia.Domain.Procurement;
 namespace TalroVia.Application.Reporting;
 
 /// <summary>
-/// RPT-SALES-013 / -014: the receivables ledger and the debtor ageing — the same boundaries as
+/// The receivables ledger and the debtor ageing — the same boundaries as
 /// the payables report, because a Credit Note is a Payment Out.
 /// </summary>
 [EditionFeature(Feature.Reports)]

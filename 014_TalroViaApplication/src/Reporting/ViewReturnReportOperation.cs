@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads sales returns by return date - sales report (R4.4.43.2).</summary>
+/// <summary>Reads sales returns by return date - sales report.</summary>
 [EditionFeature(Feature.MultiBranch)]
 public sealed class ViewReturnReportOperation : SalesReportOperation<SalesDocumentRequest, ReturnReport>
 {

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads one day or month from the sales summaries, grouped - sales report (R4.4.43.2).</summary>
+/// <summary>Reads one day or month from the sales summaries, grouped - sales report.</summary>
 /// <remarks>
 /// <para>
 /// Whether cost and gross-profit are read at all is decided by the cost gate; a person it turns away still reads the whole run, cost-free.

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads one day or month from the sales summaries - sales report (R4.4.43.2).</summary>
+/// <summary>Reads one day or month from the sales summaries - sales report.</summary>
 /// <remarks>
 /// A cashier filter asked for without staff performance is refused before anything is read, and the refusal is audited.
 /// </remarks>

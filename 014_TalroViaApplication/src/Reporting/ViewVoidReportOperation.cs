@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Reporting;
 
-/// <summary>Reads sales that were voided - sales report (R4.4.43.2).</summary>
+/// <summary>Reads sales that were voided - sales report.</summary>
 [EditionFeature(Feature.MultiBranch)]
 public sealed class ViewVoidReportOperation : SalesReportOperation<SalesDocumentRequest, VoidReport>
 {

@@ -55,8 +55,8 @@ public sealed class AddCustomItemOperation(
             return new CartEntryResult(CartEntryVerdict.Unavailable, -1, null, null, null);
         }
 
-        // "No price, cannot sell" is the structural rule the bucket item rides
-        // (#413's ADR-0016 §5): a free line is not a sale at all.
+        // "No price, cannot sell" is the structural rule the bucket item rides:
+        // a free line is not a sale at all.
         if (request.UnitPrice.ScaledUnits <= 0)
         {
             return new CartEntryResult(CartEntryVerdict.RefusedNoPrice, -1, null, null, null);

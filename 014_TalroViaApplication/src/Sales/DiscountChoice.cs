@@ -4,7 +4,7 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>A line that already carries a discount of its own
-/// (technical-book §3.3 / §8.5's "at most one for any one line").</summary>
+/// ("at most one for any one line").</summary>
 /// <param name="LineId">The line the operator is choosing for.</param>
 /// <param name="ProductName">For the confirmation screen.</param>
 /// <param name="Present">Which discounts the line already has.</param>
@@ -12,7 +12,7 @@ public sealed record DiscountConflict(
     long LineId, string ProductName, DiscountSources Present);
 
 /// <summary>One discountable line, with the figure each discount would give if it were the only one
-/// that could win (technical-book §3.3 / §8.5's "at most one per line").
+/// that could win ("at most one per line").
 /// <see cref="DiscountChoiceQuestion.Lines"/> is <c>null</c> when no line has a real alternative.</summary>
 /// <param name="LineId">Which line this alternative is about — the cart applies the
 /// corresponding <see cref="DiscountChoiceResult"/> to that line alone.</param>
@@ -52,8 +52,7 @@ public sealed record DiscountChoiceQuestion(
 /// <param name="Applied">The alternative actually applied.</param>
 public sealed record DiscountChoiceResult(long LineId, Money Figure, bool HeldAtMinimum, Money? HeldBy, DiscountSources Applied);
 
-/// <summary>What the operator stated, and the manager approval (if any) that goes with it —
-/// technical-book §7.2 / §8.4 step 5.</summary>
+/// <summary>What the operator stated, and the manager approval (if any) that goes with it.</summary>
 /// <param name="Discount">As stated.</param>
 /// <param name="PercentageScaledUnits">The bill figure of the discount in scaled units,
 /// computed by the caller.</param>

@@ -3,7 +3,7 @@ using TalroVia.Core.Auditing;
 
 namespace TalroVia.Application.Sales;
 
-/// <summary>Step 5 of the §8.4 invoice walk: an invoice discount on the cart's bill.</summary>
+/// <summary>An invoice discount on the cart's bill.</summary>
 /// <seealso cref="CartApplication"/>
 /// <seealso cref="ApprovalGrants"/>
 /// <seealso cref="ApprovableOperation.InvoiceDiscount"/>

@@ -3,7 +3,7 @@ using TalroVia.Domain.Payments;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// پ.ARC §21.2 — the system-managed payment method used to fund a refund in a
+/// The system-managed payment method used to fund a refund in a
 /// new sale. It is <i>not</i> in pت.1's appendix; it exists so the exchange
 /// credit is a posted liability rather than only a recomputed figure.
 /// </summary>

@@ -48,7 +48,7 @@ public sealed class FinalisationRules
 
     /// <summary>
     /// Determines whether each finalized line TRACKS STOCK — the input to the
-    /// no-physical-dispatch kinds (پ.ARC §22). <see langword="null"/> keeps the
+    /// no-physical-dispatch kinds. <see langword="null"/> keeps the
     /// conservative early-slice behaviour (every line stocked) used by the focused
     /// unit tests.
     /// </summary>

@@ -6,6 +6,6 @@ public enum FireOrderLinesVerdict
     /// <summary>A kitchen had something to make.</summary>
     Fired = 1,
 
-    /// <summary>No line was waiting to be sent - PR-FOO-002 §"Fire". Not an error.</summary>
+    /// <summary>No line was waiting to be sent. Not an error.</summary>
     NothingToFire = 2
 }

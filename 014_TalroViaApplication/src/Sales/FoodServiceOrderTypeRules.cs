@@ -13,8 +13,7 @@ namespace TalroVia.Application.Sales;
 public static class FoodServiceOrderTypeRules
 {
     /// <summary>
-    /// Whether the order type has to be answered before an item can be added (FOO-002,
-    /// FOO-002-AC-2).
+    /// Whether the order type has to be answered before an item can be added.
     ///
     /// A restaurant answers it up front. Any other business type never does.
     /// </summary>

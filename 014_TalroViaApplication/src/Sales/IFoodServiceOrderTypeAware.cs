@@ -9,6 +9,6 @@ namespace TalroVia.Application.Sales;
 /// </summary>
 public interface IFoodServiceOrderTypeAware
 {
-    /// <summary>DINE-IN, TAKEAWAY or DELIVERY - <c>null</c> when FOO-002 is off.</summary>
+    /// <summary>DINE-IN, TAKEAWAY or DELIVERY - <c>null</c> when order types are off.</summary>
     FoodServiceOrderType? OrderType { get; }
 }

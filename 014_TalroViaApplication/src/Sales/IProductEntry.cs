@@ -16,7 +16,7 @@ public interface IProductEntry
 
     /// <summary>
     /// How many rows a lookup returns at most — enough to choose from, bounded
-    /// at search speed (PA-1, §S-3). A family is one row, not one per variant.
+    /// at search speed. A family is one row, not one per variant.
     /// </summary>
     /// <remarks>
     /// 500, not fifty: the catalogue's population is not 50 and

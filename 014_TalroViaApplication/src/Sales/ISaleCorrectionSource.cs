@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>Answers a sale's slip (for correction, §19.2).</summary>
+/// <summary>Answers a sale's slip (for correction).</summary>
 public interface ISaleCorrectionSource
 {
     /// <param name="saleUid">The sale whose slip this is.</param>

@@ -1,12 +1,12 @@
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// A product-entry answer resolved to the units a pزMLS §5.F <b>tail</b> reaches,
+/// A product-entry answer resolved to the units a <b>tail</b> reaches,
 /// with the product fields the register needs so it never re-reads the snapshot it
 /// was handed.
 /// </summary>
 /// <remarks>
-/// Sales names no catalogue type (پ.ARC §6.1), so this carries flat fields rather
+/// Sales names no catalogue type, so this carries flat fields rather
 /// than a <see cref="Domain.Catalog.Product"/> or a monetary type from another project.
 /// </remarks>
 public sealed record DeviceTailMatch(

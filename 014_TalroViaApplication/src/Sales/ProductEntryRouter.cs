@@ -1782,7 +1782,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
         ArgumentNullException.ThrowIfNull(answer);
 
         // A family's own appearances ride this same list, so any of them can be placed into the cart like
-        // any other result (brief, change 5; plans/product-access-brief.md, section 1.1).
+        // any other result.
         foundRows = answer.Search.Families is { Count: > 0 } families
             ? [.. answer.Search.Hits, .. families.SelectMany(family => family.Options)]
             : answer.Search.Hits;

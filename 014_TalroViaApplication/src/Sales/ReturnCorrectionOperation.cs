@@ -178,8 +178,8 @@ public sealed class CorrectReturnOperation : GuardedOperation<
 
         if (request.Replacement is { } replacement)
         {
-            // ADR-0019 narrows the replacement to the same sale's lines: substituting a different
-            // sale's goods is sale reopening, which ADR-0017 defers without a revived trigger.
+            // The replacement is narrowed to the same sale's lines: substituting a different
+            // sale's goods is sale reopening, which stays deferred without a revived trigger.
             if (replacement.SaleUid != original.SaleUid)
             {
                 return Refused(ReturnCorrectionVerdict.NotTheSameSale, original);

@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>Whether the old saving can become the new one — the preview's own verdict (§20, Rule 8).</summary>
+/// <summary>Whether the old saving can become the new one — the preview's own verdict.</summary>
 public enum ReturnCorrectionVerdict
 {
     /// <summary>The correction was saved.</summary>
@@ -16,7 +16,7 @@ public enum ReturnCorrectionVerdict
     ReasonRequired,
     UnknownReturn,
 
-    /// <summary>The line already went out as an exchange (TD-26 rule 1).</summary>
+    /// <summary>The line already went out as an exchange.</summary>
     AlreadyReplaced,
 
     IsExchange,
@@ -32,7 +32,7 @@ public enum ReturnCorrectionVerdict
     /// <summary>An exchange or credit was needed for the corrected line and refused — nothing was taken.</summary>
     ReturnRefused,
 
-    /// <summary>Something moved under the save — no part took, ask again (C12).</summary>
+    /// <summary>Something moved under the save — no part took, ask again.</summary>
     Conflict,
 
     /// <summary>

@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Sales;
 
-/// <summary>Whether a sale's returns UNDO can stand (§20, Rule 22).</summary>
+/// <summary>Whether a sale's returns UNDO can stand.</summary>
 public enum ReturnVoidVerdict
 {
     /// <summary>The return was undone: the returned units are off the shelf again and the line is back to sell from.</summary>
@@ -59,7 +59,7 @@ public enum SaleCorrectionVerdict
     /// <summary>No cash session is open — a correction is never a reason to start one.</summary>
     SessionClosed,
 
-    /// <summary>TD-26c — the sale can no longer be reopened.</summary>
+    /// <summary>The sale can no longer be reopened.</summary>
     NotReopenable,
 
     /// <summary>

@@ -8,7 +8,7 @@ namespace TalroVia.Application.Sales;
 /// </summary>
 public static class ReturnWindow
 {
-    /// <summary>The integrity ceiling from sale-returns-and-exchanges.md — one year.</summary>
+    /// <summary>The integrity ceiling — one year.</summary>
     public const int MaximumDays = 365;
 
     /// <summary>

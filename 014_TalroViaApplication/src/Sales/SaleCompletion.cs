@@ -34,7 +34,7 @@ public readonly record struct SaleCompletionResult(
 /// </summary>
 /// <remarks>
 /// <para>
-/// The POS computes no totals of its own, so <see cref="ISaleFinalisation"/>
+/// The POS computes no totals of its own (ADR-0008), so <see cref="ISaleFinalisation"/>
 /// does the arithmetic and the write and this operation only decides what the cashier
 /// is shown. Its branches are the three questions the cashier is tapping a button over:
 /// did the build get past VNPT (it may be refused — a gap, a tax-code loss, a standing
@@ -55,7 +55,7 @@ public readonly record struct SaleCompletionResult(
 /// leaves no record behind.
 /// </para>
 /// <para>
-/// <b>Governance posture, equal to <see cref="SaleConfirmation"/>.</b> PC-1 row 14
+/// <b>Governance posture (ADR-0013), equal to <see cref="SaleConfirmation"/>.</b> PC-1 row 14
 /// records the decision as gated + LIC-ENT-004: the cliff is <c>sale.paid</c>, which
 /// <see cref="SaleFinalisation"/> evaluates at the finalisation seam. The
 /// <see cref="NoEntitlementCheckAttribute"/> records that this operation has no separate
@@ -194,7 +194,7 @@ public sealed class SaleCompletion : GuardedOperation<SaleCompletionRequest, Sal
 }
 
 /// <summary>
-/// What a payment submit resolved to, once package entitlement is enforced.
+/// What a payment submit resolved to, once package entitlement (INV-07a) is enforced.
 /// </summary>
 /// <param name="Accepted">
 /// The operation was admitted and reached its verdict. <c>false</c> means the payment gate
@@ -205,13 +205,13 @@ public readonly record struct SaleConfirmationOutcome(bool Accepted, SaleComplet
 
 /// <summary>
 /// The cashier's press of the payment button — the one place the package entitlement is
-/// enforced at payment submission, rather than each presentation host deciding to
+/// enforced at payment submission (INV-07a), rather than each presentation host deciding to
 /// consult the guard.
 /// </summary>
 /// <remarks>
 /// <para>
 /// The gate is not bolted on here; it is <see cref="SaleCompletion"/>'s own, which declares a
-/// cliff and rides the shared spine like every other guarded write. This type's job
+/// cliff and rides the shared spine like every other guarded write (INV-07). This type's job
 /// is the other half of the contract: the cashier must <i>see</i> a refusal without losing
 /// the sale.
 /// </para>

@@ -78,8 +78,7 @@ public sealed record SaleCorrection(VoidRecord Void, VoidWriteContext Context)
 /// </param>
 /// <param name="InvoiceDiscount">
 /// The voided bill's own header allowance. It is a FIXED money amount, not a per-line rate,
-/// so editing lines does not scale it — the same amount is reapplied rather than recomputed
-/// (ADR-0038 <em>Consequences</em>).
+/// so editing lines does not scale it — the same amount is reapplied rather than recomputed.
 /// </param>
 /// <remarks>
 /// This reopening seeds lines, discounts and a customer, so the new draft is built anew and

@@ -5,12 +5,12 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The aggregate totals of one sale (Spec §6.1 "Aggregate totals and
+/// The aggregate totals of one sale ("Aggregate totals and
 /// settlement"). Money is signed, so a return reads back negated.
 /// </summary>
 /// <remarks>
 /// <see cref="ItemDiscount"/> and <see cref="InvoiceDiscount"/> are unpacked
-/// rather than handed over as the aggregate <c>Discount</c>, because the §10.3
+/// rather than handed over as the aggregate <c>Discount</c>, because the
 /// retailer-reporting view splits item discount from invoice discount and the
 /// two columns have different engine-computed meanings. <see cref="Discount"/>
 /// is the sum, for the screen that wants the one figure.
@@ -38,7 +38,7 @@ public sealed record SaleTotals(
 ///
 /// <para>
 /// <b><see cref="Settlement"/> is a sibling, deliberately not a field of
-/// <see cref="Document"/>.</b> The document is immutable (EUTHY §5, §9.3) yet
+/// <see cref="Document"/>.</b> The document is immutable yet
 /// the settlement moves <i>after</i> it is stamped C2 — a return, an edit — so
 /// bundling them would either put a mutable record inside an immutable
 /// aggregate or force a fresh document every time a receipt stamp flips. They

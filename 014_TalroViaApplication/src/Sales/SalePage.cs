@@ -19,7 +19,7 @@ public sealed record SaleListRow(SaleSummary Summary, SaleSettlement Settlement)
 /// <see cref="TotalMatches"/> is the <b>unpaged</b> number of sales the query
 /// matched — it is what sizes the pager and the heading, and it is carried on
 /// the same call as the rows for the same reason
-/// <c>stock.Page.TotalMatches</c> is (the §32.2 design note): a count taken
+/// <c>stock.Page.TotalMatches</c> is: a count taken
 /// separately would race the page's own snapshot.
 /// </remarks>
 public sealed record SalePage(IReadOnlyList<SaleListRow> Rows, int TotalMatches);

@@ -9,7 +9,7 @@ using TalroVia.Domain.Tax;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// One salesperson's commission claim on a sale — the Phase 4 engine's
+/// One salesperson's commission claim on a sale — the commission engine's
 /// <see cref="SalespersonPriorAllocation"/> shape, lifted to where the cashier's
 /// intent lives.
 /// </summary>
@@ -32,8 +32,8 @@ public sealed record SalespersonCredit(
     bool DeductOnReturn = true);
 
 /// <summary>
-/// The sales pipeline's <b>pure</b> entry and exit checks (Phase 5 spec §4.4
-/// finalisation verdicts; §7 registration). Everything here is a function of
+/// The sales pipeline's <b>pure</b> entry and exit checks
+/// (finalisation verdicts and registration). Everything here is a function of
 /// its arguments — no store, no hardware — so the SLP-E2E journeys drive it
 /// directly and the <c>SalesFinalisationService</c> shell stays thin.
 /// </summary>
@@ -45,8 +45,8 @@ public sealed record SalespersonCredit(
 public static class SaleValidation
 {
     /// <summary>
-    /// Pre-flight checks run before the engine is touched, in §4.4
-    /// order. Returns the refusal to present, or <see langword="null"/> when
+    /// Pre-flight checks run before the engine is touched, in
+    /// a fixed order. Returns the refusal to present, or <see langword="null"/> when
     /// the draft is postable.
     /// </summary>
     public static SaleFinalisationResult? Validate(SaleDraft draft)

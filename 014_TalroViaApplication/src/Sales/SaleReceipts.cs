@@ -108,7 +108,7 @@ public static class SaleReceipts
         // Printing happens only once a document exists and its identity was captured.
         if (!result.HasPrintableDocument)
         {
-            // POS-219: composing a receipt for a refusal put a printed sale in the customer's hand with nothing behind it. POS-220: an
+            // Composing a receipt for a refusal put a printed sale in the customer's hand with nothing behind it. An
             // unreadable document's identity was never captured, so its receipt carried a blank invoice number. Either way there is no
             // document to be printed.
             throw new ArgumentException(
@@ -122,7 +122,7 @@ public static class SaleReceipts
         for (var index = 0; index < draft.Lines.Count; index++)
         {
             var line = draft.Lines[index];
-            // POS-103: the MRP is what the receipt saves the buyer against. POS-217: it is the stored cap the result carries for each
+            // The MRP is what the receipt saves the buyer against. It is the stored cap the result carries for each
             // line; where `result.LineMrps` holds none for this line, the line's own MRP is the fallback.
             var unitMrp = index < result.LineMrps.Count ? result.LineMrps[index] : MrpCeiling.Positive(line.Input.Mrp);
             lines[index] = new FinalisedReceiptLine(

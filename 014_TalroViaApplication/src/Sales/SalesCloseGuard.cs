@@ -3,8 +3,8 @@ using System;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The Phase 5 #4 cart-loss guard's <b>pure decision</b> (impl-deviations §66 —
-/// Sales-fixes-Spec-v1.md §4; companion to the §63 hold-nav guard). Kept here (KB
+/// The cart-loss guard's <b>pure decision</b>
+/// (companion to the hold-nav guard). Kept here (KB
 /// carve-out, like <see cref="SalesEntryPolicy"/>) so it is unit-testable without the
 /// Avalonia UI; the view keeps only the irreducible confirm-dialog wiring.
 ///

@@ -58,7 +58,7 @@ public enum SalesCommand
     /// </summary>
     FireToKitchen = 125,
 
-    /// <summary>Flip between the two search modes (§15.8, Rule 29).</summary>
+    /// <summary>Flip between the two search modes.</summary>
     SwitchSearchMode = 126,
 
     /// <summary>Assign or clear the sale's salesperson.</summary>
@@ -67,7 +67,7 @@ public enum SalesCommand
     /// <summary>An item the catalogue does not carry, entered for this sale only.</summary>
     OtherItem = 129,
 
-    /// <summary>Focus the one barcode field on the sales counter (Rule 29, P41-SCHED-09).</summary>
+    /// <summary>Focus the one barcode field on the sales counter.</summary>
     FindProduct = 130,
 
     /// <summary>Add the code and keep the field focused for the next code (Rule 29).</summary>
@@ -120,10 +120,10 @@ public enum SalesCommand
     ShortcutGuide = 411,
     LockOrSwitchUser = 412,
 
-    /// <summary>Toggle the slim navigation rail (§15.9 item 6).</summary>
+    /// <summary>Toggle the slim navigation rail.</summary>
     ToggleNavigation = 413,
 
-    /// <summary>Open the "More actions" overlay (§24, Mode S1, QV-28).</summary>
+    /// <summary>Open the "More actions" overlay.</summary>
     MoreActions = 414,
 
     /// <summary>The page's own FIND field.</summary>

@@ -4,13 +4,12 @@ using TalroVia.Application.Security;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// Where the Sales navigation should put the operator (Phase 5 spec §8 —
-/// <c>Sales-entry-nav-Spec-v2.md</c>, impl-deviations §54).
+/// Where the Sales navigation should put the operator.
 ///
 /// <para>
 /// <b>Why this is a pure decision.</b> The obvious alternative is a permission
 /// <i>element</i> on the Sales <c>NavigationItem</c> — exactly
-/// what <c>Inventory-screen-Spec-v1.md</c> NI-2 does — and it is the wrong tool
+/// what the Inventory screen does — and it is the wrong tool
 /// here, for a reason Inventory never met: if the element denies, Sales simply
 /// vanishes and an operator with <c>register.view</c> but not
 /// <c>sales.create</c> could not so much as <i>look</i> at yesterday's sales.
@@ -19,7 +18,7 @@ namespace TalroVia.Application.Sales;
 ///
 /// <para>
 /// <b>Pure on purpose.</b> This takes the two booleans the caller already has,
-/// rather than a service to be mocked, so every row of the Spec §8.1 table is a
+/// rather than a service to be mocked, so every row of the decision table is a
 /// one-line test (<c>SalesEntryPolicyTests</c>). It is also exactly what the
 /// <c>Sales</c> <c>IScreenFactory</c> passes to
 /// <c>SalesCheckoutViewModel.CreateSession(registerSessionsRequired,

@@ -18,7 +18,7 @@ public enum SaleMode
 }
 
 /// <summary>
-/// Tech Spec §19.3 Mode S1, QV-28: the SELL counter's modal overlays, entered and left through ONE
+/// The SELL counter's modal overlays, entered and left through ONE
 /// explicit mode transition.
 /// </summary>
 public enum SalesOverlayKind
@@ -52,7 +52,7 @@ public enum SalesOverlayKind
     /// <summary>The free-line box: one description, quantity and price.</summary>
     OtherItem = 24,
 
-    /// <summary>The sale counter's product search box (P41-SCHED-09, §15, Rule 24).</summary>
+    /// <summary>The sale counter's product search box.</summary>
     FindProduct = 25,
 
     /// <summary>The invoice-discount choice (Rule 21): percentage or flat amount.</summary>

@@ -27,7 +27,7 @@ public enum ShortcutEditOutcome
     Failed = 6,
 }
 
-/// <summary>The shortcut exceptions recorded for roles (Tech Spec §26, Part 25.2's settings page).</summary>
+/// <summary>The shortcut exceptions recorded for roles (the settings page).</summary>
 public interface IShortcutOverrideStore
 {
     /// <summary>

@@ -6,7 +6,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// Whether a trade-in line may post — RET-07: trade-in is a separate permission (not implied by
+/// Whether a trade-in line may post — trade-in is a separate permission (not implied by
 /// sale.complete), is bounded by the configured limit, and above it needs the standard
 /// second-person approval.
 /// </summary>

@@ -1,8 +1,7 @@
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// A sale cannot be voided because one of its traded devices cannot go back with it
-/// (PRD PAY-TRD-013).
+/// A sale cannot be voided because one of its traded devices cannot go back with it.
 /// </summary>
 public sealed class TradeInVoidRefusedException : Exception
 {

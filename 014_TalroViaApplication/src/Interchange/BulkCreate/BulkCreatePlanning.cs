@@ -143,10 +143,10 @@ internal sealed class BulkCreatePlanning
         }
 
         // A held option member is a row the sheet writes but the file read back will not send
-        // (§1.11 - the parent is held, so refusing only the option would place an option under a
+        // (the parent is held, so refusing only the option would place an option under a
         // parent that is not the row beside it). The parent's own refusal travels on as a copy
         // under the option's row, so the preview and the file report say the same thing on both
-        // rows instead of the option row going without a reason (INV-BULK-CREATE-THREE-REPRESENTATIONS).
+        // rows instead of the option row going without a reason.
         if (view.Variants)
         {
             AddFamilyHeldFindings(filled, columnIds, packFindings);

@@ -5,8 +5,8 @@ namespace TalroVia.Application.Interchange.BulkEdit;
 /// <summary>A category to add to the local catalog so an edit plan's moves go through.</summary>
 /// <remarks>
 /// <para>
-/// Why new categories are offered weaker than everything else in the proposal (per the
-/// bulk-edit sub-project 3 design, D5): an edit moving products into a new category is
+/// Why new categories are offered weaker than everything else in the proposal:
+/// an edit moving products into a new category is
 /// the single place this proposal invents catalog content rather than reassigning it. A
 /// plan that means to invent a category should say so in the preview rather than silently
 /// creating it.

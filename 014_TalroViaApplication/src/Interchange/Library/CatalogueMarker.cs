@@ -6,7 +6,7 @@ namespace TalroVia.Application.Interchange.Library;
 /// <summary>
 /// What a file calls itself, so that a catalogue the sector published can be told apart
 /// from one a shop exported, and be filed under its own name without anybody typing the
-/// name a second time (Decisions.md DEC-085 point 5).
+/// name a second time.
 /// </summary>
 /// <param name="Id">A stable key: a catalogue revised in place keeps its id and changes
 /// <paramref name="Version"/>, so the shop sees one catalogue and never two.</param>

@@ -4,7 +4,7 @@ using TalroVia.Core.Interchange;
 namespace TalroVia.Application.Interchange.Library;
 
 /// <summary>
-/// Reads and writes the marker a workbook carries about itself (DEC-085 point 5).
+/// Reads and writes the marker a workbook carries about itself.
 /// </summary>
 /// <remarks>
 /// <para>

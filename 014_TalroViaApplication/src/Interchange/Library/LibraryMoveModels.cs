@@ -26,7 +26,7 @@ public sealed record MoveToLibraryDecision(
 /// <summary>
 /// How the move will go if the user commits it now — for the dialog to show on opening,
 /// so the prompt can say "back into your working copy" or "put away" rather than naming
-/// two outcomes that won't both be real (ADR-0005: UI shows only what's possible).
+/// two outcomes that won't both be real (the UI shows only what's possible).
 /// </summary>
 /// <param name="Moving">Would be shared again — when applied, edits from every computer reach them.</param>
 /// <param name="Archiving">Would be kept, not shared, so they stay off the other computers.</param>

@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Interchange.Library;
 
 /// <summary>
-/// The list of every import this shop has kept, newest first (Agents.md s8.2 item 5).
+/// The list of every import this shop has kept, newest first.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -35,8 +35,8 @@ public sealed class PreviewMoveToLibraryOperation(
     {
         ArgumentNullException.ThrowIfNull(request);
 
-        // The proposal is only ever true on the station that owns the data
-        // (Agents.md s7.4). The client applies the same rule itself; this is the
+        // The proposal is only ever true on the station that owns the data.
+        // The client applies the same rule itself; this is the
         // answer for a caller that asks it anyway.
         if (role is not null && await role(cancellationToken).ConfigureAwait(false) == BranchRole.Client)
         {

@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Interchange.Library;
 
 /// <summary>
-/// Names an import by key first and number second (Decisions.md DEC-085 point 13): a key
+/// Names an import by key first and number second: a key
 /// is unique, a number is unique within a business day, and a caller that holds the key
 /// never gets the wrong one because two days shared a number.
 /// </summary>

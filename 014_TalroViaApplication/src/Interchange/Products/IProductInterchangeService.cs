@@ -39,8 +39,8 @@ public interface IProductImportExecutor
 }
 
 /// <param name="WriteFamiliesWhole">
-/// Doc 04 §17.7: within one file, whole families or none — a product and its
-/// *existing* variants commit together, judged jointly by doc 04 §13.7(g). Off,
+/// Within one file, whole families or none — a product and its
+/// *existing* variants commit together, judged jointly. Off,
 /// every row judges alone, exactly as the row-level contract before it.
 /// </param>
 [EditionFeature(Feature.ProductImport)]
@@ -66,7 +66,7 @@ public sealed record ProductImportExecution(
     bool Cancelled,
     IReadOnlyDictionary<int, Guid>? Written = null)
 {
-    /// <summary>Doc 04 §16.1: the stock requests a deferred pass holds for the caller.</summary>
+    /// <summary>The stock requests a deferred pass holds for the caller.</summary>
     public IReadOnlyList<PendingOpeningStock> PendingStock { get; init; } =
         Array.Empty<PendingOpeningStock>();
 }

@@ -212,10 +212,10 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
                 ? null
                 : new ImportPictureLaunch(0, false, !onClient, false, onClient);
 
-            // §18.16.8.3 — pictures attached to products already in the library are part of the
+            // Pictures attached to products already in the library are part of the
             // act that imported them, so they are gathered under this turn's own consent rather than
-            // waiting for the clerk to rediscover a control (Appendix A.120a). The gathering reuses
-            // the §34.2.10 society, which already skips a §21.3.9 automatic image.
+            // waiting for the clerk to rediscover a control. The gathering reuses
+            // the picture pass that already skips an automatic image.
             IReadOnlyList<ImportPictureItem> librarySupplements = !picturesHere || selection is null
                 ? Array.Empty<ImportPictureItem>()
                 : new List<ImportPictureItem>(
@@ -244,7 +244,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
             if (libraryAllowed)
             {
                 // Written only once the rows are committed on this shop's turn: a refused
-                // §18.15.14 decision or a refused import leaves the library holding nothing.
+                // decision or a refused import leaves the library holding nothing.
                 var upsert = routableLibrary && routing.ToLibrary > 0
                     ? new CatalogueUpsert(request.Catalogue!, request.FileName ?? string.Empty,
                         request.PictureFolder ?? string.Empty,
@@ -328,7 +328,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
         if (pictures is null || !hasPictureWork) return ImportPictureLaunch.NoPictures;
         var items = ImportPictureAssessor.BuildItems(
             selection, run.Written ?? EmptyWritten, request.PictureFolder);
-        if (items.Count != 0) return pictures.Start(actor, items); // carries its own §34.2.4 refusal
+        if (items.Count != 0) return pictures.Start(actor, items); // carries its own refusal
         return ImportPictureLaunch.NoPictures;
     }
 
@@ -336,7 +336,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
     {
         var permissions = actor.Permissions;
         var edit = permissions.Has(Permissions.ProductEdit);
-        // The executor honours the actor's own permissions on the chosen edition, so the
+        // The executor honours the actor's own permissions on the chosen edition (§18.15.5), so the
         // plan's notes and the written rows cannot disagree about what this clerk's account allows:
         // `product.view_cost` remains a consent to SHOW purchase price, while a sanctioned
         // `InternalOnly` adjustment may import without it.

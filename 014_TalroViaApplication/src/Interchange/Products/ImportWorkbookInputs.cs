@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Interchange.Products;
 
 /// <summary>
-/// The product import's inputs (F03 §2.1–§2.2; impl-spec §6.3) — the single signature the product
+/// The product import's inputs — the single signature the product
 /// preview worker and the re-import worker both take. <paramref name="Text"/> resolves the catalogue's
 /// visible German rule strings.
 /// </summary>

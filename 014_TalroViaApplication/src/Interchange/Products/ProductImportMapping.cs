@@ -113,8 +113,8 @@ public sealed class ProductImportMap
 }
 
 /// <summary>
-/// Reads a file's header row against <see cref="ProductImportColumns"/> (F03 §2.1 step 2; impl-spec
-/// §6.4). "Accept unknown columns and report them" is the stated rule — an unknown header is reported,
+/// Reads a file's header row against <see cref="ProductImportColumns"/>.
+/// "Accept unknown columns and report them" is the stated rule — an unknown header is reported,
 /// never fatal.
 /// </summary>
 [TalroVia.Core.Editions.EditionFeature(Core.Editions.Feature.ProductImport)]
@@ -191,7 +191,7 @@ public static class ProductImportMapping
 
         foreach (char character in header)
         {
-            if (character == '\uFEFF') continue; // BOM — never part of the text (F03 §4.5)
+            if (character == '\uFEFF') continue; // BOM — never part of the text
             if (char.IsWhiteSpace(character) || character is '-' or '_')
             {
                 // This is false while nothing has been written yet, which is what drops leading

@@ -1,15 +1,15 @@
 namespace TalroVia.Application.Interchange.Products;
 
 /// <summary>
-/// One problem kind a product-import cell can raise — a code and a default rule (F03 §2.2, §10.10;
-/// impl-spec §6.6). The re-import substitute and the code a fix maps notes onto are built from these.
+/// One problem kind a product-import cell can raise — a code and a default rule.
+/// The re-import substitute and the code a fix maps notes onto are built from these.
 /// </summary>
 [TalroVia.Core.Editions.EditionFeature(Core.Editions.Feature.ProductImport)]
 public sealed record ProductImportProblem(string Key, CellIssueSeverity Severity, bool Fixable, string DocumentedIn);
 
 /// <summary>
 /// The problem kinds a product-import cell can raise. <see cref="ProductImportProblem.Fixable"/> is the
-/// F03 §4.4 "which cells can the fill-in write" rule, checked against the file.
+/// "which cells can the fill-in write" rule, checked against the file.
 /// </summary>
 [TalroVia.Core.Editions.EditionFeature(Core.Editions.Feature.ProductImport)]
 public static class ProductImportProblems

@@ -32,7 +32,7 @@ public static class ProductImportWriteProblems
     public const string Unexpected = "import.write.unexpected";
 
     /// <summary>
-    /// Doc 04 §13.7(g) — the GTIN already belongs to another product's variant.
+    /// The GTIN already belongs to another product's variant.
     /// Deliberately separate from <see cref="BarcodeTaken"/>: a barcode that belongs to
     /// another *variant of the same product* is a valid pack barcode, not a conflict.
     /// </summary>

@@ -72,7 +72,7 @@ internal sealed class RowBuilder
     /// product is this variant's parent (null ⇒ use <see cref="VariantParentUid"/>).</summary>
     internal RowBuilder? VariantParent { get; set; }
 
-    /// <summary>Set when a variant's parent code duplicates the catalog (M5): the
+    /// <summary>Set when a variant's parent code duplicates the catalog: the
     /// existing catalog product is the variant's parent.</summary>
     internal Guid? VariantParentUid { get; set; }
 
