@@ -60,7 +60,7 @@ internal static class GroupPriceRules
 public sealed class SetGroupPricesOperation : GuardedOperation<SetGroupPricesRequest, GroupPriceChangeOutcome>
 {
     /// <summary>How many rows one request may carry.</summary>
-    private const int MaximumRows = 1000;
+    private const int MaximumRows = SetGroupPricesRequest.MaxChanges;
 
     private readonly IGroupPriceStore store;
     private readonly ICustomerGroupStore groups;

@@ -75,7 +75,7 @@ public static class SaleCorrectionLines
             }
 
             // A manual cut counts only when it is more than the currency's smallest unit.
-            var roundedScaled = (long)(currency.SmallestUnit() * 10_000m);
+            var roundedScaled = (long)(currency.SmallestUnit() * Money.ScaleFactor);
             // Scaled to four places like the stored amounts; a cut at or below one smallest unit
             // is treated as rounding, not as a manual choice.
             var manualOverStoredScaled = manualScaled > roundedScaled;

@@ -374,7 +374,7 @@ public static class BulkEditPaste
         // The amount is stored in millionths. The magnitude cap of 999,999,999,999 gives at most
         // about 1e18 scaled units, which fits in a long. The conversion truncates any digits past
         // the sixth decimal place.
-        return Read(BulkEditValue.OfQuantity(Quantity.FromScaledUnits(decimal.ToInt64(amount * 1_000_000m), unit)));
+        return Read(BulkEditValue.OfQuantity(Quantity.FromScaledUnits(decimal.ToInt64(amount * Quantity.ScaleFactor), unit)));
     }
 
     private static BulkEditParsed ParsePercent(string raw)

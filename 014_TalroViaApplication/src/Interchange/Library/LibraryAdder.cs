@@ -754,7 +754,7 @@ public sealed class LibraryAdder
         // The money is scaled to ten-thousandths and rounded away from zero, so the limit check
         // compares whole numbers. For example, 3 units at a cost of 12.3456 is 37.0368, which
         // becomes 370368. A line with no stock or no cost adds nothing.
-        return (long)Math.Round(total * 10000m, MidpointRounding.AwayFromZero);
+        return (long)Math.Round(total * Money.ScaleFactor, MidpointRounding.AwayFromZero);
     }
 
     /// <summary>
