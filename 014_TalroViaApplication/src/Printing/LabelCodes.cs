@@ -110,8 +110,7 @@ public static class LabelCodes
         var natural = LabelCanvas.FitCode(LabelCodeType.Qr, matrix.Size, int.MaxValue, dotsPerInch, moduleDots);
         // Setting available equal to required makes the result report exactly what the code needs
         // as what is available.
-        var needed = natural with { AvailableMicrometres = natural.RequiredMicrometres };
-        return needed;
+        return natural with { AvailableMicrometres = natural.RequiredMicrometres };
     }
 
     private static LabelCodeChoice? Attempt(string value, LabelCodeType type, int availableMicrometres, int dotsPerInch)
