@@ -467,7 +467,7 @@ public static class ProductListComputation
     {
         var category = product.CategoryUid is { } uid && categories.TryGetValue(uid, out var found) ? found : null;
         // The group is the category's parent, one level up only.
-        var group = category?.ParentUid is { } parent && categories.TryGetValue(parent, out var found2) ? found2 : null;
+        var group = category?.ParentUid is { } parent && categories.TryGetValue(parent, out var parentCategory) ? parentCategory : null;
         Money? price = product.Price;
         Money? priceTo = null;
         Quantity? onHand = null;

@@ -132,9 +132,9 @@ internal static class SalesFamilySheets
         {
             // ProfitCells returns cost, profit and margin. Cost was already added above, so only
             // items 1 and 2 are taken.
-            var cells2 = ProfitCells(rowCost, taxable, text);
-            cells.Add(cells2[1]);
-            cells.Add(cells2[2]);
+            var profitCells = ProfitCells(rowCost, taxable, text);
+            cells.Add(profitCells[1]);
+            cells.Add(profitCells[2]);
         }
     }
 

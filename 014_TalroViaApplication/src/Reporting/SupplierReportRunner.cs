@@ -414,7 +414,7 @@ public sealed partial class SupplierReportRunner : IReportRunner
                 continue;
             }
 
-            var cells2 = new List<ReportCell>
+            var rowCells = new List<ReportCell>
             {
                 ReportCell.Of(row.ProductName),
                 ReportCell.Of(row.Suppliers > 1
@@ -425,16 +425,16 @@ public sealed partial class SupplierReportRunner : IReportRunner
             };
             if (canSeeMoney)
             {
-                cells2.Add(MaybeAmount(row.AverageUnitCost, text));
-                cells2.Add(MaybeAmount(row.FirstUnitCost, text));
-                cells2.Add(MaybeAmount(row.LastUnitCost, text));
-                cells2.Add(row.CostChangePercent is decimal change
+                rowCells.Add(MaybeAmount(row.AverageUnitCost, text));
+                rowCells.Add(MaybeAmount(row.FirstUnitCost, text));
+                rowCells.Add(MaybeAmount(row.LastUnitCost, text));
+                rowCells.Add(row.CostChangePercent is decimal change
                     ? ReportCell.Of(Percent(text, change / 100m), change / 100m)
                     : ReportCell.Empty);
-                cells2.Add(new ReportCell(string.Empty, null) { Series = row.Trend });
-                cells2.Add(MaybeAmount(row.Net, text));
+                rowCells.Add(new ReportCell(string.Empty, null) { Series = row.Trend });
+                rowCells.Add(MaybeAmount(row.Net, text));
             }
-            rows.Add(new ReportRow(cells2));
+            rows.Add(new ReportRow(rowCells));
         }
 
         // The totals row counts distinct products; "Came in" stays blank, as units don't sum across products

@@ -10,7 +10,7 @@ internal static class CatalogueQuery
     {
         var count = catalogue.Uids.Length;
         var pool = System.Buffers.ArrayPool<uint>.Shared;
-        var pool8 = System.Buffers.ArrayPool<byte>.Shared;
+        var bytePool = System.Buffers.ArrayPool<byte>.Shared;
         var reach = new uint[typed.Length][];
         var used = new byte[typed.Length][];
         var counts = new int[typed.Length];
@@ -24,7 +24,7 @@ internal static class CatalogueQuery
         {
             reach[i] = pool.Rent(count);
             Array.Clear(reach[i], 0, count);
-            used[i] = pool8.Rent(count);
+            used[i] = bytePool.Rent(count);
             Array.Clear(used[i], 0, count);
         }
 
@@ -65,7 +65,7 @@ internal static class CatalogueQuery
         {
             // Null checks cover an exception thrown before every slot was rented.
             foreach (var buffer in reach) if (buffer != null) pool.Return(buffer);
-            foreach (var buffer in used) if (buffer != null) pool8.Return(buffer);
+            foreach (var buffer in used) if (buffer != null) bytePool.Return(buffer);
         }
     }
 

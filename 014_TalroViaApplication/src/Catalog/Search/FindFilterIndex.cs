@@ -121,7 +121,7 @@ public sealed partial class FindFilterIndex
             return new FindFilterMatch(Array.Empty<Guid>(), 0);
         }
 
-        var kept1 = new List<Guid>();
+        var keptUids = new List<Guid>();
         var total = 0;
 
         // Walking the prebuilt order rather than the entries keeps the page stable: the first
@@ -135,13 +135,13 @@ public sealed partial class FindFilterIndex
             }
 
             total++;
-            if (kept1.Count < limit)
+            if (keptUids.Count < limit)
             {
-                kept1.Add(uids[owner]);
+                keptUids.Add(uids[owner]);
             }
         }
 
-        return new FindFilterMatch(kept1, total);
+        return new FindFilterMatch(keptUids, total);
     }
 
     /// <summary>The name of an entry.</summary>

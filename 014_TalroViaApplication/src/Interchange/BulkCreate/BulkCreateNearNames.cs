@@ -175,11 +175,11 @@ public static class BulkCreateNearNames
         var longer = one.Length > other.Length ? one : other;
         var shorter = ReferenceEquals(longer, one) ? other : one;
         // Insertion: the longer is the shorter with one letter spliced in.
-        var index2 = 0;
-        while (index2 < shorter.Length && longer[index2] == shorter[index2]) index2++;
-        // With index2 at the first difference, skipping one letter of the longer word must leave
+        var firstDifference = 0;
+        while (firstDifference < shorter.Length && longer[firstDifference] == shorter[firstDifference]) firstDifference++;
+        // At the first difference, skipping one letter of the longer word must leave
         // the rest equal: "harvail"/"harvil" stops at 3 and compares "il" with "il".
-        return longer.AsSpan(index2 + 1).SequenceEqual(shorter.AsSpan(index2));
+        return longer.AsSpan(firstDifference + 1).SequenceEqual(shorter.AsSpan(firstDifference));
     }
 
     /// <summary>

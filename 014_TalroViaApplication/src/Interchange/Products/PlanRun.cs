@@ -1303,7 +1303,7 @@ internal sealed class PlanRun(
         if (row.MarkupBasisPoints is not { } written ||
             row.Cost is not { } cost ||
             cost <= decimal.Zero ||
-            row.Price is not { } price2)
+            row.Price is not { } markedUpPrice)
         {
             return;
         }
@@ -1311,7 +1311,7 @@ internal sealed class PlanRun(
         // a basis point either way is the extra decimal a markup can be carried at
         // while no price may be, so the rounded forms agreeing is not the disagreement
         // this warns, a written mark-up that does not get that far from its own cost.
-        if (Math.Abs(((price2 - cost) / cost * 10000m) - written) > 1m)
+        if (Math.Abs(((markedUpPrice - cost) / cost * 10000m) - written) > 1m)
         {
             builder.Issues.Add(Warning(
                 "markup_percent",

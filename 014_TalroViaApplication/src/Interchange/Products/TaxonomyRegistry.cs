@@ -203,13 +203,13 @@ internal sealed class TaxonomyRegistry
         // them, so the same value under two attributes stays two entries. For example, "Size" and
         // "M" give the key "size", then \x01, then "m".
         var valueKey = attributeKey + "\x01" + ImportText.Fold(resolution.Value);
-        if (!valuesByKey.TryGetValue(valueKey, out var planned2))
+        if (!valuesByKey.TryGetValue(valueKey, out var plannedValue))
         {
-            planned2 = new PlannedValue(attributeName, resolution.Value);
-            valuesByKey[valueKey] = planned2;
-            values.Add(planned2);
+            plannedValue = new PlannedValue(attributeName, resolution.Value);
+            valuesByKey[valueKey] = plannedValue;
+            values.Add(plannedValue);
         }
-        planned2.Use(line);
+        plannedValue.Use(line);
     }
 
     // ---- the creations, in catalog form -----------------------------------
