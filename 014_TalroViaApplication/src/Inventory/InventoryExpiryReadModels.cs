@@ -1,4 +1,4 @@
-// Expiry Tracking Dashboard (#167) — the expiry-report read models, in the
+// Expiry Tracking Dashboard — the expiry-report read models, in the
 // Application layer so the Domain projection (InventoryExpiryEntry) never
 // reaches the Presentation project: every projection is built in this layer
 // and mapped to a display row in the presentation layer. Each report sits

@@ -26,7 +26,7 @@ public readonly record struct FinalisedTradeIn(
 
     /// <summary>
     /// The owner of any one code identifies the reversed item — every lineage
-    /// invariant (#fA·79b/this slice) makes a code owned by exactly one.
+    /// invariant makes a code owned by exactly one.
     /// Device precedence when several are present — operators much more often
     /// recognise the IMEI — else the first code.
     /// </summary>

@@ -5,18 +5,18 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.Sales;
 
 /// <summary>
-/// The line the cashier types the till does not carry (#409).
+/// The line the cashier types the till does not carry.
 ///
 /// <para>The composition root supplies the part this class cannot know: whether
 /// the entered price already carries the tax, which is the catalogue's
-/// <c>tax_incl_by_default</c> — #469's toggle, the same source the priced-product
+/// <c>tax_incl_by_default</c> — the toggle, the same source the priced-product
 /// path reads. Taking a <see cref="Func{TResult}"/> rather than the setting's
 /// service keeps this class to <c>Application.Settings</c> + <c>Application.Sales</c>,
 /// which is what its project references say.</para>
 /// </summary>
 ///
 /// <param name="cart">The cart a cashier panel carries.</param>
-/// <param name="isOffered">The sale's flag (#385), re-read at invoke time; <c>null</c> = always offered.</param>
+/// <param name="isOffered">The sale's flag, re-read at invoke time; <c>null</c> = always offered.</param>
 public sealed class AddCustomItemOperation(
     ICartLineEntry cart,
     Func<bool> priceIsTaxInclusive,

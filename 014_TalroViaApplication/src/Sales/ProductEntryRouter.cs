@@ -533,7 +533,7 @@ public sealed partial class ProductEntryRouter : IProductEntry
     private ProductEntryOutcome Pick(Guid productUid, Guid? packUid)
     {
         // A family's own appearances are flattened into the one list a row can be picked out of, so every
-        // existing caller and every row each still pass through unchanged (brief, change 5).
+        // existing caller and every row each still pass through unchanged.
         IReadOnlyList<ProductHit> rows = SearchFamilies is { Count: > 0 } families
             ? [.. SearchResults, .. families.SelectMany(family => family.Options)]
             : SearchResults;

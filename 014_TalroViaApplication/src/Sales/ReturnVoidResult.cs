@@ -50,7 +50,7 @@ public enum SaleCorrectionVerdict
     UnknownSale,
     AlreadyVoided,
 
-    /// <summary>Rule 8 — a correction under a return would rewrite quantities whose credit already posted.</summary>
+    /// <summary>A correction under a return would rewrite quantities whose credit already posted.</summary>
     HasReturns,
 
     IsExchange,

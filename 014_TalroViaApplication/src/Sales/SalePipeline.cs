@@ -126,7 +126,7 @@ public static class SaleValidation
     }
 
     /// <summary>
-    /// Two consumers, one rule set (Spec R-PF9): the save gate asks this
+    /// Two consumers, one rule set: the save gate asks this
     /// before dispatch, and dispatch reaches the same questions as typed
     /// vouchers. A zero or absent quantity does not clear — a
     /// quantity is always present on the engine's wire, and legacy

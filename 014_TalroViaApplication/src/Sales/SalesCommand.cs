@@ -26,7 +26,7 @@ public enum SalesCommand
     ResumeHeldSale = 103,
     SelectCustomer = 104,
 
-    /// <summary>The floating product-search button: focus the one barcode field (Rule 29).</summary>
+    /// <summary>The floating product-search button: focus the one barcode field.</summary>
     ProductSearch = 106,
     ChangeQuantity = 107,
     ChangePrice = 108,
@@ -70,7 +70,7 @@ public enum SalesCommand
     /// <summary>Focus the one barcode field on the sales counter.</summary>
     FindProduct = 130,
 
-    /// <summary>Add the code and keep the field focused for the next code (Rule 29).</summary>
+    /// <summary>Add the code and keep the field focused for the next code.</summary>
     FindProductAddAndKeep = 131,
     ChangeUnit = 105,
     SplitLine = 111,
@@ -85,7 +85,7 @@ public enum SalesCommand
     FinishDialogue = 135,
     CancelDialogue = 136,
 
-    /// <summary>Finalise — permission-gated exactly like the SELL button (Rule 9).</summary>
+    /// <summary>Finalise — permission-gated exactly like the SELL button.</summary>
     OpenPayment = 201,
     ConfirmPayment = 202,
     FinishSale = 203,

@@ -55,7 +55,7 @@ public enum SalesOverlayKind
     /// <summary>The sale counter's product search box.</summary>
     FindProduct = 25,
 
-    /// <summary>The invoice-discount choice (Rule 21): percentage or flat amount.</summary>
+    /// <summary>The invoice-discount choice: percentage or flat amount.</summary>
     DiscountChoice = 26,
 }
 

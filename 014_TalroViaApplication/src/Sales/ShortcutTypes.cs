@@ -13,7 +13,7 @@ public enum ShortcutEditOutcome
     Saved = 1,
     NotPermitted = 2,
 
-    /// <summary>Another action may be reached by the pressed combination — the screen says which (Rule 25).</summary>
+    /// <summary>Another action may be reached by the pressed combination — the screen says which.</summary>
     Conflicts = 3,
 
     /// <summary>A binding no PC keyboard delivers, or one that would strand the screen — nothing was saved.</summary>

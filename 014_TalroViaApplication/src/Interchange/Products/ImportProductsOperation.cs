@@ -235,7 +235,7 @@ public sealed class ImportProductsOperation : GuardedOperation<ProductImportRequ
                         null, null, pictureAttach) { Routing = routed };
             }
 
-            // Appendix A.65, A.234d, A.234f: opening stock needs the ceiling an adjustment would.
+            // Opening stock needs the ceiling an adjustment would.
             if (libraryAllowed && selection is not null && ImportRecordFinisher.StockExceedsCeiling(actor, selection))
                 return new ProductImportOutcome(ProductImportVerdict.OpeningStockNeedsApproval, planned, selection,
                     null) { Routing = routed };
