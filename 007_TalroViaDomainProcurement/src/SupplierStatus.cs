@@ -1,13 +1,10 @@
 namespace TalroVia.Domain.Procurement;
 
-/// <summary>
-/// Whether a supplier may be bought from now.
-/// </summary>
 public enum SupplierStatus
 {
     /// <summary>
-    /// Status only; an inactive supplier's phones stay searchable.
+    /// Numbered from 1, so a zero value is neither active nor archived.
     /// </summary>
-    Active,
-    Inactive,
+    Active = 1,
+    Archived = 2,
 }
