@@ -1,16 +1,22 @@
 using TalroVia.Core.Editions;
+using TalroVia.Domain.Finance.StaffPay;
 
 namespace TalroVia.Application.StaffPay;
 
-/// <summary>Register grid input: a calendar month.</summary>
-[EditionFeature(Feature.Attendance)]
-public readonly record struct AttendanceRegisterRequest(int Year, int Month);
+/// <summary>
+/// Register for one date range: the listed people and holidays between From and To, with Today
+/// supplied so callers need not read the clock.
+/// </summary>
+[EditionFeature(Feature.StaffPayManage)]
+public sealed record AttendanceRegister(
+    DateOnly From,
+    DateOnly To,
+    DateOnly Today,
+    IReadOnlyList<AttendancePersonRow> People,
+    IReadOnlyList<AttendanceHoliday> Holidays);
 
-/// <summary>One staff member's row in the register — one cell per day of the month.</summary>
-[EditionFeature(Feature.Attendance)]
-public sealed record AttendancePersonRow(
-    Guid StaffUid,
-    string Name,
-    string JobTitle,
-    IReadOnlyList<AttendanceCell> Cells,
-    AttendanceTotals Totals);
+/// <summary>
+/// Key for asking about one person's single day.
+/// </summary>
+[EditionFeature(Feature.StaffPayManage)]
+public readonly record struct AttendanceDayRequest(Guid StaffUid, DateOnly Day);
