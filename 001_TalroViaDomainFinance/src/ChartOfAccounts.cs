@@ -1,7 +1,7 @@
 namespace TalroVia.Domain.Finance;
 
 /// <summary>
-/// The finance chart of accounts (doc 11 §5) — transcribed off the documents and test-held.
+/// The finance chart of accounts — transcribed off the documents and test-held.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -12,7 +12,7 @@ namespace TalroVia.Domain.Finance;
 /// </para>
 /// <para>
 /// Nothing in this file belongs to a database — the <c>accounts</c> table is reference
-/// vocabulary (doc 31 §2.1), arch 02 §4.3 — so it is part of the domain guarantee, not of the
+/// vocabulary, arch 02 §4.3 — so it is part of the domain guarantee, not of the
 /// infrastructure one.
 /// </para>
 /// </remarks>
@@ -65,43 +65,43 @@ public static class ChartOfAccounts
     // ---- named account codes the domain has to look up by — a credit sale and the customer
     // balance that feeds the shortfall rule both name the receivable ---------------------------
 
-    /// <summary>Trade receivables — the customer balance (doc 11 §5; docs 16, 23).</summary>
+    /// <summary>Trade receivables — the customer balance.</summary>
     public const int AccountsReceivable = 1200;
 
-    /// <summary>Supplier advances held as an asset until an open purchase claims them (doc 11 §5).</summary>
+    /// <summary>Supplier advances held as an asset until an open purchase claims them.</summary>
     public const int SupplierAdvances = 1500;
 
-    /// <summary>Cash movements that cannot be cash — the exchange-difference holding code (doc 11 §5, §9).</summary>
+    /// <summary>Cash movements that cannot be cash — the exchange-difference holding code.</summary>
     public const int CashMovementSuspense = 1900;
 
-    /// <summary>The intake spine between stage 1 and Stage 4 (doc 11 §5; doc 23 §9.3).</summary>
+    /// <summary>The intake spine between stage 1 and Stage 4.</summary>
     public const int TradeInClearing = 1950;
 
-    /// <summary>Customer deposits and exchange credit — old names "customer_advances" and "store_credit" (doc 11 §5, §20).</summary>
+    /// <summary>Customer deposits and exchange credit — old names "customer_advances" and "store_credit".</summary>
     public const int CustomerAdvances = 2100;
 
-    /// <summary>A gift-card balance — the one liability the drawer never carries, so no separate float (doc 11 §5, §20).</summary>
+    /// <summary>A gift-card balance — the one liability the drawer never carries, so no separate float.</summary>
     public const int GiftCardLiability = 2300;
 
-    /// <summary>The owner's direct capital movements (arch 03 §2.1; doc 11 §5).</summary>
+    /// <summary>The owner's direct capital movements.</summary>
     public const int OwnerCapital = 3000;
 
-    /// <summary>The owner's drawings — how money legitimately leaves the business out of the drawer (doc 11 §5).</summary>
+    /// <summary>The owner's drawings — how money legitimately leaves the business out of the drawer.</summary>
     public const int OwnerDrawings = 3100;
 
-    /// <summary>Retained earnings — the close entry's target; no account posts here directly (doc 11 §5).</summary>
+    /// <summary>Retained earnings — the close entry's target; no account posts here directly.</summary>
     public const int RetainedEarnings = 3200;
 
-    /// <summary>Write-up income — bought low, sold high (doc 11 §5; doc 23 §9.3).</summary>
+    /// <summary>Write-up income — bought low, sold high.</summary>
     public const int OtherIncome = 4500;
 
-    /// <summary>Write-off expense, minus any liquidator recovery (doc 11 §5; doc 23 §9.3).</summary>
+    /// <summary>Write-off expense, minus any liquidator recovery.</summary>
     public const int StockWriteOffs = 5300;
 
-    /// <summary>Uncollectible receivables, defaulted loans (doc 11 §5; doc 23 §9.3).</summary>
+    /// <summary>Uncollectible receivables, defaulted loans.</summary>
     public const int BadDebts = 5400;
 
-    /// <summary>Bank and merchant fees (doc 11 §5; doc 23 §9.3).</summary>
+    /// <summary>Bank and merchant fees.</summary>
     public const int BankCharges = 5500;
 
     /// <summary>Every account, lowest code first — the order the statements and recon read in.</summary>
@@ -110,7 +110,7 @@ public static class ChartOfAccounts
     /// <summary>The account for a code, or nothing for a code this chart does not use.</summary>
     public static LedgerAccount? Find(int code) => ByCode.TryGetValue(code, out var account) ? account : null;
 
-    /// <summary>Whether a code is a cash account — the drawer-facing set (doc 11 §5; doc 22 §2.1).</summary>
+    /// <summary>Whether a code is a cash account — the drawer-facing set.</summary>
     public static bool IsCash(int code) => Find(code) is { Section: StatementSection.CashAndBank };
 
     /// <summary>

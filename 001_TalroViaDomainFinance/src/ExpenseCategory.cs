@@ -1,9 +1,9 @@
 namespace TalroVia.Domain.Finance;
 
-/// <summary>One row of the expense category tree (<c>expense_categories</c>; doc 17 §4).</summary>
+/// <summary>One row of the expense category tree (<c>expense_categories</c>).</summary>
 /// <remarks>
 /// The tree is JOURNAL-ONLY for now: the operations that change it write a business-journal intent
-/// but no current-state row (<c>Logica.Etapa_19.md</c> ADR 73) — exactly as a new shift's
+/// but no current-state row — exactly as a new shift's
 /// compartments are journalled but not yet shaped as a compartment record.
 /// </remarks>
 /// <param name="Uid">Its stable identity.</param>

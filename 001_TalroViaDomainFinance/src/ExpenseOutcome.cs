@@ -2,18 +2,18 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Domain.Finance;
 
-/// <summary>The outcome of a cash expense (docs 23 §7, §14.7, §23.3).</summary>
+/// <summary>The outcome of a cash expense.</summary>
 /// <param name="Verdict">What happened.</param>
 /// <param name="ExpenseUid">The expense's identity — <see cref="Guid.Empty"/> unless it Applied or Replayed.</param>
 /// <param name="DocumentNumber">The printed reference — empty unless Applied or Replayed.</param>
 public readonly record struct ExpenseOutcome(ExpenseVerdict Verdict, Guid ExpenseUid, string DocumentNumber)
 {
-    /// <summary>A refusal — a verdict only (doc 24 §2.2). The named factory keeps the invariant
+    /// <summary>A refusal — a verdict only. The named factory keeps the invariant
     /// next to the record instead of restating it at every refusal site.</summary>
     public static ExpenseOutcome Refused(ExpenseVerdict verdict) => new(verdict, Guid.Empty, string.Empty);
 
     /// <summary>The overdrawn number when the verdict is <see cref="ExpenseVerdict.RefusedInsufficientCash"/>;
-    /// always <see langword="null"/> otherwise — a type cannot forbid something (arch 04 §1.4).</summary>
+    /// always <see langword="null"/> otherwise — a type cannot forbid something.</summary>
     public Money? OverdrawnFrom { get; init; }
 
     /// <summary>The amount available when the verdict is <see cref="ExpenseVerdict.RefusedInsufficientCash"/>;

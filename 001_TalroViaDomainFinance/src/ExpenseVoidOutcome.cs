@@ -2,13 +2,13 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Domain.Finance;
 
-/// <summary>The outcome of voiding an expense (docs 17 §5, §12.4; docs 23 §7, §14.7, §23.3).</summary>
+/// <summary>The outcome of voiding an expense.</summary>
 /// <param name="Verdict">What happened.</param>
 /// <param name="VoidUid">The <i>void</i>'s identity — <see cref="Guid.Empty"/> unless voided.</param>
 /// <param name="ExpenseNumber">The EXPENSE's printed reference — empty unless voided.</param>
 /// <param name="AccountName">The display name of the expense account — empty unless voided. The UI must not
-/// look this up itself: an account is never retired (doc 11 §5) and the chart is ported, so the mapping
-/// would survive — but the rule that books against a name belongs to the core (arch 09 §1.11).</param>
+/// look this up itself: an account is never retired and the chart is ported, so the mapping
+/// would survive — but the rule that books against a name belongs to the core.</param>
 /// <param name="Amount">What the void booked — the expense's taxed total.</param>
 public readonly record struct ExpenseVoidOutcome(
     ExpenseVoidVerdict Verdict,
@@ -17,7 +17,7 @@ public readonly record struct ExpenseVoidOutcome(
     string AccountName,
     Money Amount)
 {
-    /// <summary>A refusal — a verdict only (doc 24 §2.2), with no amount to report.</summary>
+    /// <summary>A refusal — a verdict only, with no amount to report.</summary>
     public static ExpenseVoidOutcome Refused(ExpenseVoidVerdict verdict, Currency currency) =>
         new(verdict, Guid.Empty, string.Empty, string.Empty, Money.Zero(currency));
 

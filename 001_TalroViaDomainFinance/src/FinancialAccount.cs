@@ -3,8 +3,8 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Domain.Finance;
 
-// The Money & Treasury account — a numbered store-level fund store
-// (architecture §6.1.1.2). Generalised from the old CashDrawer: one account
+// The Money & Treasury account — a numbered store-level fund store.
+// Generalised from the old CashDrawer: one account
 // holds the currency per tender family (one per bank for MobileWallet), with a
 // settlement lifecycle (AWAITING per SALES.md §2.4) for the delay modes. Pure
 // domain — `Money` math and the currency are applied by the service layer.
@@ -19,19 +19,19 @@ public sealed record FinancialAccount(
     AccountStatus Status)
 {
     /// <summary>Settles-into link. Null means "self-settle". Circular links
-    /// are rejected at Save; depth uncapped (architecture §6.1.1.2).</summary>
+    /// are rejected at Save; depth uncapped.</summary>
     public Guid? SettlesIntoUid { get; init; }
 
     /// <summary>Fee percentage in 1/100 %. Local kinds always 0.</summary>
     public int CardFeeHundredths { get; init; } = 0;
 
-    /// <summary>Settlement delay in days. 0 = immediate, positive = business-day delay (architecture §6.1.1.2).</summary>
+    /// <summary>Settlement delay in days. 0 = immediate, positive = business-day delay.</summary>
     public int SettleAfterDays { get; init; } = 1;
 
-    /// <summary>How settlements are triggered (architecture §6.1.1.2).</summary>
+    /// <summary>How settlements are triggered.</summary>
     public CardSettleMode SettleMode { get; init; } = CardSettleMode.Automatic;
 
-    /// <summary>System key identifying model-owned auto-maintained accounts (eg "CARDS_FEES"). Empty for user accounts (architecture §6.1.1.2).</summary>
+    /// <summary>System key identifying model-owned auto-maintained accounts (eg "CARDS_FEES"). Empty for user accounts.</summary>
     public string SystemKey { get; init; } = string.Empty;
 
     public bool IsActive => Status == AccountStatus.Active;
@@ -40,16 +40,16 @@ public sealed record FinancialAccount(
 // A fund account and its current position (signed balance — negative = overdrawn).
 public readonly record struct AccountPosition(FinancialAccount Account, Money Balance);
 
-/// <summary>Card-fee deduction and settle-due-day rules (architecture §6.1.1.2) — pure, shared by the sale-save write and the register-close settlement run.</summary>
+/// <summary>Card-fee deduction and settle-due-day rules — pure, shared by the sale-save write and the register-close settlement run.</summary>
 public static class CardSettlementRules
 {
-    /// <summary>Fee cap = 20.00% (SALES.md §2.4).</summary>
+    /// <summary>Fee cap = 20.00%.</summary>
     public const int MaxFeeHundredths = 2000;
 
-    /// <summary>Settlement delay cap = 10 business days (architecture §6.1.1.2).</summary>
+    /// <summary>Settlement delay cap = 10 business days.</summary>
     public const int MaxDelayDays = 10;
 
-    /// <summary>Default settlement delay = 1 business day (architecture §6.1.1.2).</summary>
+    /// <summary>Default settlement delay = 1 business day.</summary>
     public const int DefaultDelayDays = 1;
 
     /// <summary>Fee deducted from a gross card sale: round HALF UP to the cents the till actually moves; nothing when the account has no fee.</summary>

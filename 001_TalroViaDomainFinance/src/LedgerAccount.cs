@@ -1,9 +1,9 @@
 namespace TalroVia.Domain.Finance;
 
 /// <summary>
-/// One account on the chart (doc 11 §5) — everything later work needs to know about it:
+/// One account on the chart — everything later work needs to know about it:
 /// where it sits, which side it grows on, where it lands on the statements, and whether
-/// it is a door posting code (arch 02 §2.3) or only ever reached through a domain path.
+/// it is a door posting code or only ever reached through a domain path.
 /// </summary>
 /// <param name="Code">The stable numeric code.</param>
 /// <param name="Type">Kind.</param>

@@ -21,10 +21,10 @@ public sealed record RegisterSession
     /// <summary>Who opened it.</summary>
     public required Guid OpenedByUid { get; init; }
 
-    /// <summary>When it opened. PAY-REG-002.</summary>
+    /// <summary>When it opened.</summary>
     public required DateTimeOffset OpenedAtUtc { get; init; }
 
-    /// <summary>What was put into the drawer. PAY-REG-001.</summary>
+    /// <summary>What was put into the drawer.</summary>
     public required Money OpeningFloat { get; init; }
 
     /// <summary>The last closed session's counted close, the figure opening difference
@@ -34,7 +34,7 @@ public sealed record RegisterSession
 
     /// <summary>The opening float minus the previous close: what the shift started with that
     /// the last shift did not leave behind. It is diagnostic and never used to change, net, or
-    /// correct any sale. PAY-REG-003.</summary>
+    /// correct any sale.</summary>
     public Money OpeningVariance => OpeningFloat - PreviousClose;
 
     /// <summary>Why the opening float differs from the previous close.</summary>
@@ -54,7 +54,7 @@ public sealed record RegisterSession
     public Money? Counted { get; init; }
 
     /// <summary>Opening float, plus cash takings, less change and cash refunds, plus
-    /// movements. PAY-REG-006.</summary>
+    /// movements.</summary>
     public Money? Expected { get; init; }
 
     /// <summary>Counted minus expected: negative for short, positive for over.

@@ -7,11 +7,10 @@ namespace TalroVia.Domain.Payments;
 /// Subsequent pages read these codes rather than hard-coding literals.</summary>
 public static class ShippedPaymentMethods
 {
-    /// <summary>Cash takings, cash refunds and the drawer variance all follow this single method
-    /// (PAY-REG-018).</summary>
+    /// <summary>Cash takings, cash refunds and the drawer variance all follow this single method.</summary>
     public const string CashCode = "cash";
 
-    /// <summary>The method a mobile wallet reference belongs to (PAY-MET-001, PAY-MET-002).</summary>
+    /// <summary>The method a mobile wallet reference belongs to.</summary>
     public const string MobileWalletCode = "mobile_wallet";
 
     /// <summary>

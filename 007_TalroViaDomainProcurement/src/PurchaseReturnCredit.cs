@@ -7,7 +7,7 @@ namespace TalroVia.Domain.Procurement;
 /// The value one line's returned quantity gives back — the same
 /// ProportionalThenCapped rule the sale-return refund uses, adapted to the
 /// debit-note side: the cost of the units NOT YET given back, so a line never
-/// credits more cost than its received side carries (PUR-RET-041).
+/// credits more cost than its received side carries.
 ///
 /// <para>
 /// The BASIS is the received quantity, not the net-of-previous-returns

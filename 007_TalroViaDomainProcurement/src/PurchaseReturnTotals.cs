@@ -11,7 +11,7 @@ public readonly record struct PurchaseReturnTotals(Money Total)
 {
     /// <summary>
     /// The totals of these lines — in MONEY, never quantity×cost: the lines'
-    /// own debits, so the sum and the parts cannot diverge (PUR-RET-036).
+    /// own debits, so the sum and the parts cannot diverge.
     /// </summary>
     public static PurchaseReturnTotals From(IReadOnlyList<PurchaseReturnLine> lines, Currency currency)
     {

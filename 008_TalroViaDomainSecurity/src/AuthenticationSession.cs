@@ -44,8 +44,7 @@ public sealed class AuthenticationSession
 
     /// <summary>
     /// Records a PIN authentication. On its own, with no account signed in, this is the first
-    /// authentication and the session carries <see cref="AuthenticationLevel.Pin"/>
-    /// (LIC-CRD-009, SEC-AUT-002).
+    /// authentication and the session carries <see cref="AuthenticationLevel.Pin"/>.
     /// </summary>
     public void RecordPinAuthentication(Guid userUid)
     {
@@ -61,7 +60,7 @@ public sealed class AuthenticationSession
     }
 
     /// <summary>
-    /// Records a PIN switch to <paramref name="userUid"/>'s account (SEC-AUT-004).
+    /// Records a PIN switch to <paramref name="userUid"/>'s account.
     ///
     /// <para>A switch is refused unless a password-level authentication stands.</para>
     /// </summary>

@@ -6,30 +6,30 @@ namespace TalroVia.Domain.Security;
 /// The limits a deployment places on credentials and on failed attempts.
 ///
 /// <para>None of these values is fixed by the specification; the defaults below fall inside the
-/// advised ranges (LIC-CRD-011). They are a record so the policy can be validated, passed around,
+/// advised ranges. They are a record so the policy can be validated, passed around,
 /// and compared as one value.</para>
 /// </summary>
 /// <param name="PasswordMinimumLength">
-/// The fewest characters a password may have once set (LIC-CRD-011). Never below one.
+/// The fewest characters a password may have once set. Never below one.
 /// </param>
 /// <param name="PasswordExpiryDays">
-/// The days a password may go unchanged before it expires (LIC-CRD-011, UXR-STF-009).
+/// The days a password may go unchanged before it expires.
 /// <c>0</c> disables expiry; anything lower is refused.
 /// </param>
 /// <param name="PasswordReuseDepth">
-/// The past passwords a change may not restate, most recent first (LIC-CRD-011, UXR-STF-010).
+/// The past passwords a change may not restate, most recent first.
 /// <c>0</c> permits reuse; anything lower is refused.
 /// </param>
 /// <param name="PinMinimumLength">
-/// The fewest digits a PIN may have once set (LIC-CRD-010, UXR-STF-012). Never below four, even
+/// The fewest digits a PIN may have once set. Never below four, even
 /// against a misconfigured installation.
 /// </param>
 /// <param name="LockoutThreshold">
-/// The consecutive failed attempts that trigger the temporary lockout (LIC-CRD-011, UXR-STF-011).
+/// The consecutive failed attempts that trigger the temporary lockout.
 /// Never below one, because a threshold of zero would lock every account before its first use.
 /// </param>
 /// <param name="LockoutWindow">
-/// How long the temporary lockout endures once triggered (LIC-CRD-011, UXR-STF-011). Always a
+/// How long the temporary lockout endures once triggered. Always a
 /// positive span.
 /// </param>
 public readonly record struct CredentialPolicy(
@@ -51,12 +51,12 @@ public readonly record struct CredentialPolicy(
 
     /// <summary>The standalone defaults.</summary>
     public static CredentialPolicy Default { get; } = new(
-        PasswordMinimumLength: 6,     // advised 6–8 (LIC-CRD-011)
+        PasswordMinimumLength: 6,     // advised 6–8
         PasswordExpiryDays: 0,        // expiry disabled
-        PasswordReuseDepth: 5,        // advised 0–24 (LIC-CRD-011)
+        PasswordReuseDepth: 5,        // advised 0–24
         PinMinimumLength: PinAbsoluteMinimumLength,
-        LockoutThreshold: 20,         // advised 5–20 (LIC-CRD-011)
-        LockoutWindow: TimeSpan.FromMinutes(15));  // advised 5–15 minutes (LIC-CRD-011)
+        LockoutThreshold: 20,         // advised 5–20
+        LockoutWindow: TimeSpan.FromMinutes(15));  // advised 5–15 minutes
 
     /// <summary>
     /// Refuses a policy whose values would make the screen's own rules unreachable.

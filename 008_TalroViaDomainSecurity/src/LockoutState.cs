@@ -2,7 +2,7 @@ namespace TalroVia.Domain.Security;
 
 /// <summary>
 /// The lockout-relevant state of one user, persisted so that the count of consecutive failed
-/// attempts survives a restart (LIC-CRD-011). Immutable: each change produces a new state.
+/// attempts survives a restart. Immutable: each change produces a new state.
 /// </summary>
 /// <param name="ConsecutiveFailures">Failed attempts since the last success or cleared lockout; never negative.</param>
 /// <param name="LockedUntilEffectiveUtc">When the current lockout ends, or <c>null</c> if it has ended or never began.</param>
@@ -57,7 +57,7 @@ public readonly record struct LockoutState(
     }
 
     /// <summary>
-    /// The state after a successful attempt, which clears the count and any lockout (LIC-CRD-011).
+    /// The state after a successful attempt, which clears the count and any lockout.
     /// A state with no failures and no lockout is returned unchanged so a successful login writes
     /// nothing it need not.
     /// </summary>

@@ -7,13 +7,13 @@ namespace TalroVia.Domain.Security;
 /// A password's presentation rule: the ceiling on how many characters it holds, and the consequence
 /// of a password left too short when it is set.
 ///
-/// <para>Unlike a username, a password admits whitespace, space included (UXR-STF-035, LIC-CRD-013).
+/// <para>Unlike a username, a password admits whitespace, space included.
 /// No filter is applied; the only refusals are a disallowed control character and the ceiling
 /// below.</para>
 ///
-/// <para>A password is otherwise unrestricted as to what it contains or its shape
-/// (UXR-STF-035, LIC-CRD-013). <see cref="MaximumLength"/> is a safety bound and nothing more. Too
-/// short is refused only when a password is being set (UXR-STF-012); an empty entry is not
+/// <para>A password is otherwise unrestricted as to what it contains or its shape.
+/// <see cref="MaximumLength"/> is a safety bound and nothing more. Too
+/// short is refused only when a password is being set; an empty entry is not
 /// judged.</para>
 ///
 /// <para>The screen applies no per-field transformation to a password, such as case folding or
@@ -30,7 +30,7 @@ public sealed class PasswordRule : IInputRule
 
     /// <param name="policy">The deployment's credential policy, whose <see cref="CredentialPolicy.PasswordMinimumLength"/> judges the password.</param>
     /// <param name="settingNew">
-    /// Whether a new password is being set or a stored value checked (LIC-CRD-013). Only the former
+    /// Whether a new password is being set or a stored value checked. Only the former
     /// can be too short.
     /// </param>
     public PasswordRule(CredentialPolicy policy, bool settingNew)
@@ -60,7 +60,7 @@ public sealed class PasswordRule : IInputRule
     {
         ArgumentNullException.ThrowIfNull(pasted);
 
-        // The character set is unrestricted (LIC-CRD-013), so only a clipboard's own terminator is
+        // The character set is unrestricted, so only a clipboard's own terminator is
         // removed rather than becoming part of the password.
         return pasted.TrimEnd('\r', '\n');
     }

@@ -7,12 +7,12 @@ namespace TalroVia.Domain.Security;
 /// A PIN's presentation rule: the ceiling on how many digits it holds, and the consequence of a
 /// PIN left too short when it is set.
 ///
-/// <para>A PIN is digits and nothing else (LIC-CRD-010): no sign, no decimal, no grouping, no
+/// <para>A PIN is digits and nothing else: no sign, no decimal, no grouping, no
 /// exponent.</para>
 ///
 /// <para>This carries no policy values. The shortest acceptable PIN is the deployment's own
-/// setting (LIC-CRD-010) and arrives by constructor, as the <see cref="CredentialPolicy"/> that
-/// judges it. Too short is refused only when a PIN is being set (UXR-STF-012); an empty entry is
+/// setting and arrives by constructor, as the <see cref="CredentialPolicy"/> that
+/// judges it. Too short is refused only when a PIN is being set; an empty entry is
 /// not judged.</para>
 /// </summary>
 public sealed class PinRule : IInputRule
@@ -23,14 +23,14 @@ public sealed class PinRule : IInputRule
     private readonly CredentialPolicy _policy;
     private readonly bool _settingNew;
 
-    // Digits and nothing else (LIC-CRD-010), leading zeros included.
+    // Digits and nothing else, leading zeros included.
     private readonly DigitsRule _digits = new(
         kind: InputKind.Pin,
         maxLength: MaximumLength);
 
     /// <param name="policy">The deployment's credential policy, whose <see cref="CredentialPolicy.PinMinimumLength"/> judges the PIN.</param>
     /// <param name="settingNew">
-    /// Whether a new PIN is being set or a stored one checked (LIC-CRD-010). Only the former can be
+    /// Whether a new PIN is being set or a stored one checked. Only the former can be
     /// too short.
     /// </param>
     public PinRule(CredentialPolicy policy, bool settingNew)

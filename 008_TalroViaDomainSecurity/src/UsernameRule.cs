@@ -7,10 +7,10 @@ namespace TalroVia.Domain.Security;
 /// for the interface's per-field input control the same way <see cref="PinRule"/> and
 /// <see cref="PasswordRule"/> are.
 ///
-/// <para>A username is unrestricted apart from its length and its whitespace (UXR-STF-034): a
+/// <para>A username is unrestricted apart from its length and its whitespace: a
 /// username may contain punctuation, and pinning <see cref="DigitsRule"/> or a name-character
-/// allow-list to it would contradict that directly. Whitespace is the one class named prohibited
-/// (UXR-STF-034, LIC-CLU-011), and a control character is treated no differently: neither is text a
+/// allow-list to it would contradict that directly. Whitespace is the one class named prohibited,
+/// and a control character is treated no differently: neither is text a
 /// username can carry, so neither belongs in a keystroke.</para>
 ///
 /// <para>Stateless and immutable; a single instance serves every username entry.</para>
@@ -39,7 +39,7 @@ public sealed class UsernameRule : IInputRule
         // proposal, not only one at either end.
         foreach (var c in proposed)
         {
-            // Whitespace is the one class named prohibited (UXR-STF-034, LIC-CLU-011); a control
+            // Whitespace is the one class named prohibited; a control
             // character can no more occur in a username, so it is refused as plainly.
             if (char.IsWhiteSpace(c) || char.IsControl(c))
             {
@@ -78,7 +78,7 @@ public sealed class UsernameRule : IInputRule
             UsernameVerdict.TooLong =>
                 InputVerdict.Refuse(InputProblem.TooLong, null, MaxLength),
 
-            // Whitespace is named prohibited (UXR-STF-034, LIC-CLU-011), and a control character is
+            // Whitespace is named prohibited, and a control character is
             // refused the same way, as neither can occur in a username.
             UsernameVerdict.ContainsWhitespaceOrControl =>
                 InputVerdict.Refuse(InputProblem.UsernameWhitespace),

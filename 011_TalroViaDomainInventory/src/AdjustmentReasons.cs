@@ -3,7 +3,7 @@ using System.Linq;
 namespace TalroVia.Domain.Inventory;
 
 /// <summary>
-/// Which reasons may carry a plain inventory adjustment (ADR-022).
+/// Which reasons may carry a plain inventory adjustment.
 ///
 /// This is the single set the write boundary, the cashier's entry screen and the sidebar's
 /// rubbish ledger all read from. The boundary and the entry disagreed before: the entry offered
@@ -59,7 +59,7 @@ public static class AdjustmentReasons
 
     /// <summary>
     /// Reasons that always need a second person, whatever the amount. Loss and theft is the one
-    /// the ticket names (ADR-009); everything else is decided against the amount.
+    /// the ticket names; everything else is decided against the amount.
     /// </summary>
     public static bool AlwaysNeedsSecondPerson(MovementReason reason) =>
         reason == MovementReason.LossOrTheft;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using TalroVia.Core.Editions;
 using TalroVia.Core.Quantities;
 
-// STOCK transfers: commands the Transfer aggregate accepts (FR-008). A command
+// STOCK transfers: commands the Transfer aggregate accepts. A command
 // never carries a persisted entity — the orchestrator resolves the transfer and
 // its lines first.
 

@@ -1,7 +1,7 @@
 namespace TalroVia.Domain.Inventory;
 
 /// <summary>
-/// The expiry tolerance classification of a batch (CSDD §7.6) — a <b>pure</b> function of engine
+/// The expiry tolerance classification of a batch — a <b>pure</b> function of engine
 /// configuration and the batch's expiry date, derived at read time and never persisted on the
 /// lot. The boundaries are <em>inclusive</em> and (from CSD-25 v1.1.0) configurable independently
 /// per mechanism: the return window and the discount window are two different parameters that
@@ -48,7 +48,7 @@ public static class ExpiryClassification
         return ExpiryStatus.Fresh;
     }
 
-    /// <summary>The locale resource key for a classification (CSD-4 / ADR-0006).</summary>
+    /// <summary>The locale resource key for a classification (CSD-4).</summary>
     public static string ResourceKeyOf(ExpiryStatus status) => status switch
     {
         ExpiryStatus.NotTracked => "inventory.expiry-status.not-tracked",

@@ -17,7 +17,7 @@ public static class LocationKinds
   /// <summary>The seven kinds, in declaration order.</summary>
   public static IReadOnlyList<LocationKind> All => AllKinds;
 
-  /// <summary>A resource key for the kind's name, or for the declared-range error (NFR-011).</summary>
+  /// <summary>A resource key for the kind's name, or for the declared-range error.</summary>
   /// <exception cref="ArgumentOutOfRangeException"><paramref name="kind"/> is outside the declared seven.</exception>
   public static string ResourceKeyOf(LocationKind kind) => "inventory.location-kind." + kind switch
   {
@@ -32,7 +32,7 @@ public static class LocationKinds
   };
 
   /// <summary>Whether a location of this kind is an <i>accountable stock location</i> — whether a unit of stock can
-  /// be physically in it (INV-LOC-001).</summary>
+  /// be physically in it.</summary>
   /// <remarks>
   /// Every declared kind holds stock. Being able to hold stock is not the same as being able to sell it — see
   /// <see cref="IsSellableByDefault"/>.
@@ -45,10 +45,9 @@ public static class LocationKinds
     _ => throw Undeclared(kind),
   };
 
-  /// <summary>The <i>default</i> sellability of a kind — INV-LOC-001's defaults (INV-LOC-007).</summary>
+  /// <summary>The <i>default</i> sellability of a kind — INV-LOC-001's defaults.</summary>
   /// <remarks>
-  /// Only the shop floor, the storeroom and the warehouse are sellable-from by default; the Quarantine never is
-  /// (INV-QAR-002).
+  /// Only the shop floor, the storeroom and the warehouse are sellable-from by default; the Quarantine never is.
   /// </remarks>
   /// <exception cref="ArgumentOutOfRangeException"><paramref name="kind"/> is outside the declared seven.</exception>
   public static bool IsSellableByDefault(LocationKind kind) => kind switch
@@ -63,7 +62,7 @@ public static class LocationKinds
   /// </summary>
   /// <remarks>
   /// A number this build does not declare is refused rather than guessed: an unknown kind might be a Shop Floor
-  /// (sellable-from, INV-LOC-001) or a Quarantine (not, INV-QAR-002), so the gate fails <b>closed</b>.
+  /// (sellable-from) or a Quarantine (not), so the gate fails <b>closed</b>.
   /// </remarks>
   /// <exception cref="ArgumentOutOfRangeException"><paramref name="stored"/> is not a kind this build declares.</exception>
   public static LocationKind FromStored(int stored) =>

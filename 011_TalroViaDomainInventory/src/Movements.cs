@@ -34,7 +34,7 @@ public enum MovementReason
   /// <summary>A transfer that arrived short: the difference between the issue and what arrived.</summary>
   TransferLoss = 9,
 
-  /// <summary>A count reconciliation's result (INV-APP-001).</summary>
+  /// <summary>A count reconciliation's result.</summary>
   CountAdjustment = 10,
 
   /// <summary>Stock written off as damaged.</summary>
@@ -55,7 +55,7 @@ public enum MovementReason
   /// <summary>Stock found where no unit was expected.</summary>
   Found = 16,
 
-  /// <summary>A correction of an earlier movement (INV-LDG-007).</summary>
+  /// <summary>A correction of an earlier movement.</summary>
   Correction = 17,
 
   /// <summary>An assembly's component consumption.</summary>
@@ -142,7 +142,7 @@ public static class MovementReasons
   /// <summary>The reason set, in declaration order.</summary>
   public static IReadOnlyList<MovementReason> All => AllReasons;
 
-  /// <summary>A resource key for the reason's name, or for the declared-range error (NFR-011).</summary>
+  /// <summary>A resource key for the reason's name, or for the declared-range error.</summary>
   public static string ResourceKeyOf(MovementReason reason) => "inventory.reason." + reason switch
   {
     MovementReason.OpeningStock => "opening-stock",
@@ -174,7 +174,7 @@ public static class MovementReasons
     _ => throw Undeclared(reason),
   };
 
-  /// <summary>The direction a movement with this reason changes a quantity on hand (INV-LDG-007).</summary>
+  /// <summary>The direction a movement with this reason changes a quantity on hand.</summary>
   public static MovementDirection DirectionOf(MovementReason reason) => reason switch
   {
     MovementReason.OpeningStock or MovementReason.SaleReturn or MovementReason.VoidReversal
@@ -197,7 +197,7 @@ public static class MovementReasons
   };
 
   /// <summary>
-  /// Whether a movement with this reason must name the specific prior movement it corrects (INV-LDG-007).
+  /// Whether a movement with this reason must name the specific prior movement it corrects.
   /// </summary>
   public static bool RequiresCorrectedEntry(MovementReason reason) =>
     reason is MovementReason.VoidReversal or MovementReason.Correction;

@@ -2,7 +2,7 @@ namespace TalroVia.Domain.Inventory;
 
 /// <summary>
 /// What the cashier's tick asks to write. The <see cref="ClientKey" /> IS the document uid — the
-/// hard invariant that makes a retry harmless: the outbox drain (ADR-014) will submit again, and a
+/// hard invariant that makes a retry harmless: the outbox drain will submit again, and a
 /// second attempt under the same key must find the first instead of posting a second ±30.
 /// </summary>
 /// <param name="ApprovedBy">
@@ -13,7 +13,7 @@ namespace TalroVia.Domain.Inventory;
 /// ("จ่าย์/ผ่ายะ— ยังไม่ระบุ") rather than inventing one — that is a state, not a failure.
 /// </param>
 /// <param name="ReversesUid">
-/// The adjustment this one voids, when that is what it is (ADR-022). The reversal reasons used to
+/// The adjustment this one voids, when that is what it is. The reversal reasons used to
 /// ride in <see cref="Note" /> as free text and the reports claimed "returned by voiding a receipt"
 /// over data that could not say so. Stamped onto the document and checked at the boundary: a
 /// reversal that names no receipt is <see cref="AdjustmentVerdict.ReversalNoAnchor" /> — an

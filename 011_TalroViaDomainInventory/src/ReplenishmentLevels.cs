@@ -3,10 +3,10 @@ using TalroVia.Core.Quantities;
 
 namespace TalroVia.Domain.Inventory;
 
-/// <summary>An operator's <i>intent</i> for one product's stock at one stock location (INV-APP-032).</summary>
+/// <summary>An operator's <i>intent</i> for one product's stock at one stock location.</summary>
 /// <remarks>
 /// Minimum, reorder point and reorder quantity are three separate values: the point below which a shop wants more
-/// and the quantity that brings it back are not the same thing (INV-STK-020).
+/// and the quantity that brings it back are not the same thing.
 /// </remarks>
 public sealed record ReplenishmentLevels(
   Guid ProductUid,
@@ -16,30 +16,30 @@ public sealed record ReplenishmentLevels(
   Quantity ReorderQuantity
 );
 
-/// <summary>The classification of on-hand against a minimum stock level (INV-APP-009, INV-STK-020).</summary>
+/// <summary>The classification of on-hand against a minimum stock level.</summary>
 [EditionFeature(Feature.StockManagement)]
 public enum StockCondition
 {
-  /// <summary>On hand is above the minimum, or nothing is set at all (INV-APP-009).</summary>
+  /// <summary>On hand is above the minimum, or nothing is set at all.</summary>
   InStock = 1,
 
   /// <summary>
-  /// On hand is above zero and at or below the minimum — an operator warning, never a sales gate (INV-APP-009).
+  /// On hand is above zero and at or below the minimum — an operator warning, never a sales gate.
   /// </summary>
   LowStock = 2,
 
-  /// <summary>On hand is zero or negative (INV-APP-009).</summary>
+  /// <summary>On hand is zero or negative.</summary>
   OutOfStock = 3,
 }
 
-/// <summary>The rules that act on stock levels — a pure function of on-hand against a minimum (INV-STK-020).</summary>
+/// <summary>The rules that act on stock levels — a pure function of on-hand against a minimum.</summary>
 public static class Replenishment
 {
   /// <summary>INV-APP-009's three-state classification, evaluated most-severe-first.</summary>
   /// <remarks>
   /// OUT OF STOCK wins over LOW STOCK, and a shop with no minimum set reads IN STOCK.
   /// </remarks>
-  /// <exception cref="InvalidOperationException"><paramref name="onHand"/> names no unit (CAT-UOM-005).</exception>
+  /// <exception cref="InvalidOperationException"><paramref name="onHand"/> names no unit.</exception>
   public static StockCondition Classify(Quantity onHand, Quantity? minimum)
   {
     // A quantity with no unit cannot be put into base units, so it is refused before any
@@ -71,13 +71,13 @@ public static class Replenishment
       return StockCondition.InStock;
     }
 
-    // Normalise both to base units before comparing (INV-STK-020).
+    // Normalise both to base units before comparing.
     return onHand.ToBase().ScaledUnits > set.ToBase().ScaledUnits
       ? StockCondition.InStock
       : StockCondition.LowStock;
   }
 
-  /// <summary>A resource key for the condition, or for the declared-range error (NFR-011).</summary>
+  /// <summary>A resource key for the condition, or for the declared-range error.</summary>
   /// <exception cref="ArgumentOutOfRangeException"><paramref name="condition"/> is not a declared condition.</exception>
   public static string ResourceKeyOf(StockCondition condition) => "inventory.stock-condition." + condition switch
   {

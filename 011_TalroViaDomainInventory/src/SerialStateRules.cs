@@ -1,18 +1,17 @@
 namespace TalroVia.Domain.Inventory;
 
-/// <summary>Whether a serial state is a holding one — whether the shop holds a unit in it (INV-VAL-013).</summary>
+/// <summary>Whether a serial state is a holding one — whether the shop holds a unit in it.</summary>
 /// <remarks>
 /// The held set is computed once from the enumeration and consulted through here, rather than each caller holding
 /// its own list.
 /// </remarks>
 public static class SerialStateRules
 {
-  /// <summary>The fates that hold a unit, computed once from the enumeration (INV-VAL-013, DEC-266).</summary>
+  /// <summary>The fates that hold a unit, computed once from the enumeration.</summary>
   public static IReadOnlyList<SerialState> Held { get; } = [.. Enum.GetValues<SerialState>().Where(IsHeld)];
 
   /// <summary>
-  /// Whether this fate holds the unit — <c>InStock</c>, <c>ToCheck</c>, <c>InRepair</c> or <c>WithSupplier</c>
-  /// (INV-VAL-013).
+  /// Whether this fate holds the unit — <c>InStock</c>, <c>ToCheck</c>, <c>InRepair</c> or <c>WithSupplier</c>.
   /// </summary>
   public static bool IsHeld(SerialState state) =>
     state switch

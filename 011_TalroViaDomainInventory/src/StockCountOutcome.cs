@@ -5,7 +5,7 @@ namespace TalroVia.Domain.Inventory;
 /// <summary>
 /// What <c>DocumentNumberingService.PostStockCountAsync</c> found — captured and
 /// returned like <c>TransferOutcome</c>, not thrown: "OUT and BUS do not abort a
-/// posting — they record a no-op" (INV-DOC-001), and a throw inside the posting's
+/// posting — they record a no-op", and a throw inside the posting's
 /// transaction would roll it back (Ctl Closeout Lesson #3).
 /// </summary>
 /// <remarks>

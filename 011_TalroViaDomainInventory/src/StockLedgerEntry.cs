@@ -8,7 +8,7 @@ namespace TalroVia.Domain.Inventory;
 /// One signed row of the append-only stock ledger (the heart of the module).
 /// You never update or delete one: any correction is a new entry (CorrectsUid)
 /// whose signed quantity undoes the original. RuleLedgerIsSourceOfTruth
-/// (docs/business-rules.md §2) verifies "current stock = Σ ledger
+/// verifies "current stock = Σ ledger
 /// quantities" and holds without exception, mistakes and corrections
 /// included: a void without compensation or a blind edit would break it.
 /// QuantityDelta and CostEffect carry THIS entry's own sign: positive on

@@ -45,13 +45,13 @@ public sealed record StockMovementRequest(
     /// <summary>
     /// A transfer is two ledger movements under one <see cref="TransferPairKey"/> — one
     /// negative out of the source location (<c>reason_code = 7</c>) and one positive into
-    /// the destination (<c>reason_code = 8</c>) (INV-TRF-001).
+    /// the destination (<c>reason_code = 8</c>).
     /// </summary>
     /// <remarks>
     /// Both legs share one quantity: what comes off the warehouse shelf is what goes on the
-    /// van, and a count taken in between is a different movement (INV-TRF-005) posted later.
-    /// The pair is one atomic posting — inventory_transfers owns its own transaction
-    /// (inv_bus_rules_contract.md §4.2), so no half-transfer is ever observable there. The
+    /// van, and a count taken in between is a different movement posted later.
+    /// The pair is one atomic posting — inventory_transfers owns its own transaction,
+    /// so no half-transfer is ever observable there. The
     /// ledger's transaction does not span the call, hence the handler holds both entries
     /// under one <c>SP_POST_LOCK</c> per location and commits them together.
     /// </remarks>
@@ -102,7 +102,7 @@ public sealed record StockMovementRequest(
 
     // The reason's direction is part of its meaning and survives into every report that
     // groups by reason. A request that asks for two genuinely different things at once is
-    // refused here rather than carried on the ledger for years as exactly that (INV-LDG-006).
+    // refused here rather than carried on the ledger for years as exactly that.
     private static bool RequireDirectionMatchesReason(MovementReason Reason, MovementDirection Direction)
     {
         // Correction and VoidReversal take their direction from the entry they reverse, so no
@@ -155,7 +155,7 @@ public sealed record StockMovementRequest(
         // when it is posted.
         bool wasDelivery = original.QuantityDelta.IsNegative;
         // Lot to lot, serial to serial: the compensating entry must consume its own lot's
-        // inventory position (INV-LOT-002), and the pairing is what makes the cost invertible.
+        // inventory position, and the pairing is what makes the cost invertible.
         return new StockMovementRequest(
             original.ProductUid,
             original.LocationUid,

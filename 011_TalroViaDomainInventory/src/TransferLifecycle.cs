@@ -11,8 +11,8 @@ namespace TalroVia.Domain.Inventory;
 /// It collapses no arrow. <c>InvalidOperationException</c> names "the rows are <i>not</i>
 /// in the expected state — a concurrency race that escaped the <c>WHERE status = …</c>
 /// guard", while <see cref="TransferVerdict.IllegalMove"/> names "the verb was applied to a
-/// state it cannot move FROM". A lost race needs a human with two devices (INV-TRF-005);
-/// an illegal move needs nothing and is refused with <c>min_version = 0</c> (INV-SYNC-005).
+/// state it cannot move FROM". A lost race needs a human with two devices;
+/// an illegal move needs nothing and is refused with <c>min_version = 0</c>.
 /// </summary>
 [EditionFeature(Feature.Transfers)]
 public static class TransferLifecycle

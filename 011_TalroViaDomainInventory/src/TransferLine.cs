@@ -24,11 +24,11 @@ public sealed record TransferLine(
     string DiscrepancyReason,
     Money? UnitCost,
     Quantity? Requested = null,
-    /// <summary>Which batch the stock belongs to — the source leg's only (INV-TRF-003). The
-    /// destination re-creates the batch under its own <c>(product, number)</c> key
-    /// (INV-TRF-001), so naming the source's would mean nothing and collide.</summary>
+    /// <summary>Which batch the stock belongs to — the source leg's only. The
+    /// destination re-creates the batch under its own <c>(product, number)</c> key,
+    /// so naming the source's would mean nothing and collide.</summary>
     Guid? BatchUid = null,
-    /// <summary>Which serial unit travels (INV-TRF-008) — the source's only, for the same
+    /// <summary>Which serial unit travels — the source's only, for the same
     /// reason. A serialised unit is one row, so this and a <see cref="Dispatched"/> of 1 are
     /// two statements of the same fact (<c>CompleteTransferUnitDataLossRule</c>).</summary>
     Guid? SerialUid = null)

@@ -2,16 +2,16 @@ using TalroVia.Core;
 
 namespace TalroVia.Domain.Inventory;
 
-/// <summary>How stock is valued (ADR-0003 §1).</summary>
+/// <summary>How stock is valued.</summary>
 public enum ValuationMethod
 {
     /// <summary>
     /// One running unit cost per variant, blended on each incoming costed unit
-    /// (ADR-0003 §1 Option A — <b>P0</b>, INV-VAL-001).
+    /// (ADR-0003 §1 Option A — <b>P0</b>).
     /// </summary>
     WeightedAverage = 1,
 
-    /// <summary><c>FIFO</c> (INV-VAL-003) — <b>P1/Standard</b> (ADR-0003 §1 Option E).</summary>
+    /// <summary><c>FIFO</c> — <b>P1/Standard</b> (ADR-0003 §1 Option E).</summary>
     Fifo = 2,
 }
 

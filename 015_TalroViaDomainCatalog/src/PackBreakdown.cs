@@ -24,7 +24,7 @@ public static class PackBreakdown
     // it is rejected with an ArgumentException.
     /// <param name="productUnit">The product's unit code: a level counts whole packs
     /// only as a multiple of that unit's base, never of the stock figure's unit. The
-    /// figure's unit and the product's unit must share one base (CAT-UOM-005); otherwise
+    /// figure's unit and the product's unit must share one base; otherwise
     /// an <see cref="ArgumentException"/> is thrown.</param>
     public static PackBreakdownResult Of(
         Quantity onHand,

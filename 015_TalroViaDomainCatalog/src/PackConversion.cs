@@ -5,8 +5,8 @@ namespace TalroVia.Domain.Catalog;
 // THRESHOLD-UI-004 (039): the pack-level arithmetic behind the strip/carton
 // entry rows is pure domain, never ViewModel code. A selected level's unit is
 // the one the counter types in; the typed count converts to base units through
-// the level's computed factor (×10^6, CAT-PKG-004), and a sum of entries across
-// units normalizes to base before it compares or accumulates (EXIT-PLAN-004).
+// the level's computed factor (×10^6), and a sum of entries across
+// units normalizes to base before it compares or accumulates.
 
 /// <summary>
 /// Pack-level entry conversions: a typed level count normalizes to base units,
@@ -29,7 +29,7 @@ public static class PackConversion
 
     /// <summary>
     /// Normalize a typed level count to base units: the count scaled by the
-    /// level's factor ×10^6 into the product's base unit (CAT-PKG-004). False when
+    /// level's factor ×10^6 into the product's base unit. False when
     /// the count is negative, out of range or too large to hold (overflow).
     /// </summary>
     public static bool TryToBase(decimal typed, PackLevel? level, Unit productUnit, out Quantity quantity)

@@ -4,10 +4,10 @@ using TalroVia.Core.Quantities;
 namespace TalroVia.Domain.Catalog;
 
 /// <summary>
-/// One pack level a product is stocked and sold in (CAT-BR-006 / DEC-BR-004): a unit that
+/// One pack level a product is stocked and sold in: a unit that
 /// is an exact whole number of the product's base unit. 24 bottles may be "a case" costing
 /// more than selling 24 separately (a volume price), so a level's factor is a whole count
-/// the formats' quantities carry at their scaled steps (CAT-PKG-004).
+/// the formats' quantities carry at their scaled steps.
 /// </summary>
 public sealed record PackLevel(
     Guid Uid,
@@ -26,7 +26,7 @@ public sealed record PackLevel(
     /// <summary>The smallest legal level: two of the base unit (a pack of one is the unit itself).</summary>
     public const long MinimumFactor = 2;
 
-    /// <summary>The largest legal level (CAT-PKG-002).</summary>
+    /// <summary>The largest legal level.</summary>
     public const long MaximumFactor = 1_000_000;
 
     // The largest root factor whose reference quantity still fits in an i64 once
@@ -62,7 +62,7 @@ public sealed record PackLevel(
 
     /// <summary>
     /// A level's reference quantity in the product's base unit: the level factor times the
-    /// unit's factor base (CAT-PKG-004). False when the factor or the unit's factor base is
+    /// unit's factor base. False when the factor or the unit's factor base is
     /// below one, or when that reference, scaled by 10^6, would not fit in an i64.
     /// </summary>
     /// <remarks>
@@ -96,14 +96,14 @@ public sealed record PackLevel(
     }
 
     /// <summary>
-    /// The reference quantity in base units (CAT-PKG-004): how many base units one of this
+    /// The reference quantity in base units: how many base units one of this
     /// level's packs holds. The Unit it belongs to is carried by <see cref="AsUnit"/> (its
-    /// code and base-relative factor, CAT-UOM-004). Throws where
+    /// code and base-relative factor). Throws where
     /// <see cref="TryGetRootFactor"/> would not hold.
     /// </summary>
     /// <remarks>
-    /// Exact: Factor is 2..10^6 (CAT-PKG-002), so the product stays far inside i64 against
-    /// the unit's factor base (CAT-UOM-003); the scaled remainder rule (CAT-QTY-003) still
+    /// Exact: Factor is 2..10^6, so the product stays far inside i64 against
+    /// the unit's factor base; the scaled remainder rule still
     /// governs the quantities stocked in the level.
     /// </remarks>
     public long RootFactor(Unit productUnit)
@@ -116,8 +116,8 @@ public sealed record PackLevel(
     }
 
     /// <summary>
-    /// The Unit a quantity stocked in this level carries (CAT-PKG-004): its own code at
-    /// its base-relative factor (CAT-QTY-003), whole packs only, derived from the
+    /// The Unit a quantity stocked in this level carries: its own code at
+    /// its base-relative factor, whole packs only, derived from the
     /// product's base unit.
     /// </summary>
     public Unit AsUnit(Unit productUnit)

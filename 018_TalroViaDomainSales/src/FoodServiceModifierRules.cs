@@ -7,7 +7,7 @@ namespace TalroVia.Domain.Sales;
 /// modifier each selection sits under, or a Depth-1 selection orphans under the wrong
 /// parent when the tree shape changes.
 ///
-/// A modifier tree has at most two levels (UX-BIZ-043). `ParentName` is only
+/// A modifier tree has at most two levels. `ParentName` is only
 /// meaningful at Depth 1, naming the depth-0 modifier this selection is reached
 /// from; it is empty at Depth 0.
 /// </summary>
@@ -28,7 +28,7 @@ public readonly record struct CartLineModifier(
 	string ParentName = ""
 );
 
-/// <summary>The domain rules a modifier tree and its required groups have to satisfy (UX-BIZ-043).</summary>
+/// <summary>The domain rules a modifier tree and its required groups have to satisfy.</summary>
 /// <remarks>
 /// These are about the *shape* of a chosen modifier list.
 /// Kept pure (no database) so the rule is exercised without standing up a whole database.
@@ -36,7 +36,7 @@ public readonly record struct CartLineModifier(
 public static class FoodServiceModifierRules
 {
 	/// <summary>
-	/// Rejects a modifier list whose tree is deeper than the two-level bound (UX-BIZ-043),
+	/// Rejects a modifier list whose tree is deeper than the two-level bound,
 	/// or whose depth-1 entries name no parent.
 	/// </summary>
 	/// <param name="modifiers">The modifier list to check, before any row is written.</param>

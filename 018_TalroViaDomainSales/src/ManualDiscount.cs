@@ -61,7 +61,7 @@ public readonly record struct ManualDiscount : IEquatable<ManualDiscount>
         return new ManualDiscount(isPercentage: false, scaledPercentage: 0L, amount);
     }
 
-    /// <summary>What is left taxable out of an extension once this discount has been taken off (RET-007).</summary>
+    /// <summary>What is left taxable out of an extension once this discount has been taken off.</summary>
     public Money RemainderOf(Money extension, RoundingMode mode)
     {
         if (IsNone)

@@ -4,7 +4,7 @@ using TalroVia.Core.Quantities;
 namespace TalroVia.Domain.Sales;
 
 /// <summary>
-/// The total a quantity of a product may not be charged beyond (CART-004.7, CAT-MRP-003).
+/// The total a quantity of a product may not be charged beyond (CART-004.7).
 /// </summary>
 /// <remarks>
 /// <para>MRP is the product's tax-inclusive ceiling. It is enforced on the calculated figure

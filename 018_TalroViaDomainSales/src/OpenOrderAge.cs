@@ -1,8 +1,7 @@
 namespace TalroVia.Domain.Sales;
 
 /// <summary>
-/// How long a held order has been sitting, for the order monitor's caution flag
-/// (UX-BIZ-035).
+/// How long a held order has been sitting, for the order monitor's caution flag.
 /// </summary>
 /// <remarks>
 /// The monitor UI is presentation only; keeping the arithmetic here lets it be proven without a UI run.

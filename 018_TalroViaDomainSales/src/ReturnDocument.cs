@@ -9,11 +9,11 @@ namespace TalroVia.Domain.Sales;
 /// (its UID and number), the customer as the sale carried it, the reason, how much
 /// was settled against the customer's khata and how much was refunded, whether it
 /// was made without an invoice, and its tax treatment — so that the credit note and
-/// the reconciliation never have to work any of it back out afterwards (POS-296).
+/// the reconciliation never have to work any of it back out afterwards.
 /// </summary>
 public sealed record ReturnDocument(
     Guid Uid,
-    // The return's own number (POS-360). An empty string for every return written
+    // The return's own number. An empty string for every return written
     // before it existed: there is never a number to guess.
     string BusinessNumber,
     Guid SaleUid,
@@ -23,12 +23,12 @@ public sealed record ReturnDocument(
     Guid CustomerUid,
     string CustomerName,
     string Reason,
-    // Request.cs's `ReturnLine`. What each item was billed at the time (POS-243) —
+    // Request.cs's `ReturnLine`. What each item was billed at the time —
     // not derived from the item's price now, which can differ or be missing.
     IReadOnlyList<ReturnLine> Lines,
     Money Goods,
     Money Tax,
-    // Folded back against an open Udhaar bill rather than refunded (POS-243) —
+    // Folded back against an open Udhaar bill rather than refunded —
     // neither value writes anything; only the caller knows what it actually did.
     Money SettledToKhata,
     Money Refunded,

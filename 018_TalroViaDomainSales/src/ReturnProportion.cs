@@ -29,11 +29,11 @@ public static class ReturnProportion
 
     /// <summary>
     /// POS-190: what `units` out of the line's sold quantity is worth, as seen by a return
-    /// that already gave `returnedBefore` back (POS-243).
+    /// that already gave `returnedBefore` back.
     ///
     /// Proportional shares are taken off the *cumulative* fraction through every return against
     /// the line rather than each one on its own — taken independently they can come to one
-    /// money unit over the whole (POS-237). The tax is divided from what was charged, not
+    /// money unit over the whole. The tax is divided from what was charged, not
     /// from the discounted goods.
     ///
     /// POS-243: a return is not capped at the sold quantity — only at what is left of it once
@@ -76,7 +76,7 @@ public static class ReturnProportion
         // before it has been checked against the line.
         if (before > sold - units)
         {
-            // A second return never sells back what the first already handed over (POS-243).
+            // A second return never sells back what the first already handed over.
             throw new ArgumentOutOfRangeException(nameof(returningQuantity), units,
                 "More would come back than the line sold (POS-243).");
         }
@@ -105,16 +105,16 @@ public static class ReturnProportion
             ? whole
             : Money.FromScaledUnits(Proportion(whole.ScaledUnits, units, sold), whole.Currency);
 
-    // Each amount exactly as it was billed (POS-287): one unit's price against the units
+    // Each amount exactly as it was billed: one unit's price against the units
     // returned, scaled back down once and then rounded half away from zero to money, rather
-    // than rounding a per-unit factor first and multiplying afterwards (POS-292).
+    // than rounding a per-unit factor first and multiplying afterwards.
     static long Multiply(long priceScaled, long quantityScaled) =>
         (long)Round(
             (System.Int128)priceScaled * quantityScaled,
             1_000_000);
 
     // What a line's figures scale to: the whole is taken as a single fraction of the sold
-    // quantity before rounding, rather than rounding each unit's share first (POS-190).
+    // quantity before rounding, rather than rounding each unit's share first.
     static long Proportion(long amountScaled, long part, long whole) =>
         (long)Round((System.Int128)amountScaled * part, whole);
 

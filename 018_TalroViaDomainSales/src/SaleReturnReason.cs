@@ -19,7 +19,7 @@ public static class SaleReturnReasons
         "Defective:quarantine|Wrong item:sellable|Changed mind:sellable|Damaged:quarantine|Incorrect quantity:sellable|Warranty:quarantine|Expired:write-off|Other:sellable";
 
     /// <summary>
-    /// The receipt dialog's reason list (POS-340), read from the `sale_return_reasons`
+    /// The receipt dialog's reason list, read from the `sale_return_reasons`
     /// setting. A blank setting yields no reasons; blank entries and entries whose name is
     /// blank are skipped.
     /// </summary>

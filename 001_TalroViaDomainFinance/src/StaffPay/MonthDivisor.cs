@@ -12,7 +12,7 @@ namespace TalroVia.Domain.Finance.StaffPay;
 /// <param name="Mode">The <see cref="PayRules.Split"/> mode this divisor came from.</param>
 /// <param name="DaysInMonth">The month's day count; 0 under <see cref="MonthSplitMode.Fixed26"/>.</param>
 /// <param name="WeeklyHolidayDays">Days of the month whose weekday is in <see cref="PayRules.WeeklyHolidays"/>;
-/// 0 under <see cref="MonthSplitMode.Fixed26"/> (BR-PAY-06).</param>
+/// 0 under <see cref="MonthSplitMode.Fixed26"/>.</param>
 /// <param name="Value">The divisor: 26, or <c>DaysInMonth − WeeklyHolidayDays</c>.</param>
 [EditionFeature(TalroVia.Core.Editions.Feature.StaffPay)]
 public readonly record struct MonthDivisor(

@@ -4,9 +4,9 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Domain.Finance.StaffPay;
 
 /// <summary>
-/// One line of a staff pay statement or estimate (Doc 28 §5) — the fact itself, kind-specific time
+/// One line of a staff pay statement or estimate — the fact itself, kind-specific time
 /// fields (hours/Minutes/Days, WorkingDays, the adjustment axes), the Decimal value saved on a <c>pay_run_line</c>,
-/// and <c>Amount</c> only where a rule defines a rounding step. The formula trail lives in the audit log (Doc 28 §5),
+/// and <c>Amount</c> only where a rule defines a rounding step. The formula trail lives in the audit log,
 /// not here.
 /// </summary>
 /// <remarks>

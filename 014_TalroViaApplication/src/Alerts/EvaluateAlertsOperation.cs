@@ -122,7 +122,7 @@ public sealed class EvaluateAlertsOperation(
         await EvaluateSourcesAsync(actor, request, now, pass, cancellationToken)
             .ConfigureAwait(false);
 
-        // Reconcile BEFORE acknowledgements merge in (CLAUDE.md §46.4): the stream
+        // Reconcile BEFORE acknowledgements merge in: the stream
         // records that a condition is TRUE, and an answer must never reach in and
         // change what has been observed. An acknowledged alert still has to close
         // cleanly when its stock comes back, or the strip would hide the end of it.
@@ -182,7 +182,7 @@ public sealed class EvaluateAlertsOperation(
             if (open.TryGetValue(key, out var memory))
             {
                 // An alert's own occurrence stands for the WHOLE period it has
-                // been true, not its weekday (CLAUDE.md §46.5) — so a condition
+                // been true, not its weekday — so a condition
                 // that began on a Monday still says Monday on Friday, and only
                 // the clock says how long it has gone on.
                 since[key] = memory.Since;
@@ -250,7 +250,7 @@ public sealed class EvaluateAlertsOperation(
             {
                 Add(pass, definition, occurrence, answered.Count, answered.Items);
             }
-            // Not ANSWERED is not FOUND (CLAUDE.md §46.3): a source that could not
+            // Not ANSWERED is not FOUND: a source that could not
             // read stays out of the answered set, so its open episodes stay open.
         }
     }

@@ -14,14 +14,14 @@ namespace TalroVia.Application.Customers;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>It skips, it does not refuse</b> (spec §5.9/§29.1). A selection is only a picture of the
+/// <b>It skips, it does not refuse</b> (spec §5.9). A selection is only a picture of the
 /// directory as the screen saw it: one walk-in customer cannot join a business group, an archived
 /// group takes no new members, and one that died or was taken between the screen and the write is
 /// the same thing. Every chosen customer lands in exactly one of two counts, so the screen can say
 /// "3 added, 1 had a walk-in account" instead of failing the whole move.
 /// </para>
 /// <para>
-/// <b>The credit gate is the single-customer write's, once for the whole selection</b> (§26.2): an
+/// <b>The credit gate is the single-customer write's, once for the whole selection</b>: an
 /// operator without <see cref="Permissions.CustomerEditCredit"/> may move customers when nobody the
 /// group would hand a limit to is being moved. The refusal is one verdict, not a per-customer list —
 /// deciding which got in while the other did not would open the method the gate exists to close.

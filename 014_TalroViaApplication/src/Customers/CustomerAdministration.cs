@@ -64,7 +64,7 @@ public sealed class CustomerAdministration
     /// <summary>Edit a customer at Counter — credit limit, credit block and archive are withheld here.</summary>
     public EditCustomerOperation Edit { get; }
 
-    /// <summary>Generate a missing code to carry a draft (§6.2) — null when the scheme service is not composed.</summary>
+    /// <summary>Generate a missing code to carry a draft — null when the scheme service is not composed.</summary>
     public GenerateCustomerCodeOperation? GenerateCode { get; }
 
     /// <summary>The composed customer-code scheme, absent without it.</summary>
@@ -82,6 +82,6 @@ public sealed class CustomerAdministration
     /// <summary>Create or replace a customer group.</summary>
     public SaveCustomerGroupOperation SaveGroup { get; }
 
-    /// <summary>First-boot seeding (§6.1) — called before the first SignIn.</summary>
+    /// <summary>First-boot seeding — called before the first SignIn.</summary>
     public CustomerSeeding Seeding { get; }
 }

@@ -29,7 +29,7 @@ internal static class CustomerBusinessDay
     }
 }
 
-/// <summary>The outcome of a receipt attempt — the verdict, and the ledger state it left (UX-16).</summary>
+/// <summary>The outcome of a receipt attempt — the verdict, and the ledger state it left.</summary>
 public readonly record struct CustomerPaymentOutcome(
     CustomerPaymentVerdict Verdict,
     Guid EntryUid,
@@ -50,9 +50,9 @@ public readonly record struct CustomerPayment(
 /// <summary>
 /// The customer CLAIMS-PAYMENT lane: a receipt toward the oldest chronological credit
 /// (<c>TEST-RAMP.md</c> 13.4 — not globally older than any invoice, which would wrongly starve
-/// newer debt) — a money event FROM the customer's perspective (<c>ARCHITECTURE.md</c> §7.4),
+/// newer debt) — a money event FROM the customer's perspective,
 /// amount positive and DIRECTION carried. Receiving one never
-/// touches a drawer: that journal is credited at SETTLEMENT, on its own switch (ADR-0017).
+/// touches a drawer: that journal is credited at SETTLEMENT, on its own switch.
 /// </summary>
 public sealed class CustomerPaymentService
 {
@@ -158,7 +158,7 @@ public sealed class ReceiveCustomerPaymentOperation
         // one dated 2 minutes ago is.
         var normalReceiptWindow = clock.Effective.AddMinutes(-1);
         // 73-GOV-3: receipt recency is judged on the dated UTC MOMENT (the operation boundary),
-        // never on a wall-clock day compared with local UtcNow.Date (ADR-0056).
+        // never on a wall-clock day compared with local UtcNow.Date.
         var backdated = receivedAt < normalReceiptWindow;
         // Backdating without the permission returns before an id is drawn or anything is appended,
         // so a refused receipt leaves no ledger entry and no receipt audit.
@@ -205,7 +205,7 @@ public sealed class ReceiveCustomerPaymentOperation
             SalesPostings.CustomerPayment(request.Amount, new LedgerAccountRef(request.AccountCode, wallet)),
             new[] { ids.NewId(), ids.NewId() },
             NumberedDocumentType.CustomerPayment,
-            // 61-DOC-2 / 73-GOV-3: the dated moment's UTC CALENDAR date (ADR-0056).
+            // 61-DOC-2 / 73-GOV-3: the dated moment's UTC CALENDAR date.
             businessDay: receiptBusinessDay);
 
         // The balance is read after the append so the audit text and the outcome show the state

@@ -4,7 +4,7 @@ namespace TalroVia.Application.Customers;
 
 /// <summary>
 /// One customer history return row plus the nested returned-line rows (USERS.md
-/// §5.2, feature-surface-map.md) — the returned lines under the row, disclosed
+/// §5.2) — the returned lines under the row, disclosed
 /// by navigation alone.
 /// </summary>
 public sealed record CustomerReturnRow(

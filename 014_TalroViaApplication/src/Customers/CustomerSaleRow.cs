@@ -20,7 +20,7 @@ public sealed record CustomerSaleRow(SaleListRow Row, CustomerSaleFacts Facts);
 ///
 /// <list type="bullet">
 ///   <item><see cref="NarrowedToOwn"/> — the rows were clamped to the holder's own
-///   from a request for all-terminal history (§8.1). Distinct from the tab being
+///   from a request for all-terminal history. Distinct from the tab being
 ///   unavailable, and says so: Sales with no recent sale, versus Returns not held.</item>
 ///   <item><see cref="WindowStart"/> — the start of the history window the query
 ///   actually searched, or <c>null</c> when it searched all of it. A customer who

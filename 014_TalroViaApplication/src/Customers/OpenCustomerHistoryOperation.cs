@@ -116,14 +116,14 @@ public sealed class OpenCustomerHistoryOperation(
         var tabs = TabsFor(held);
 
         // Name first, then Urdu, then code — the app-wide order every label
-        // takes (interactions-and-ui-journeys.md §4.3).
+        // takes.
         var label = customer.Name.Length > 0
             ? customer.Name
             : customer.NameUrdu.Length > 0
                 ? customer.NameUrdu
                 : customer.Code;
 
-        // The phone only where the holder sees customer PII (§8.4); the code is
+        // The phone only where the holder sees customer PII; the code is
         // enough to keep two same-named customers apart.
         var identity = held.Has(Permissions.CustomerViewPii)
             ? customer.PrimaryPhone?.Typed is { Length: > 0 } typed

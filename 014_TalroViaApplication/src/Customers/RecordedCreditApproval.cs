@@ -4,7 +4,7 @@ namespace TalroVia.Application.Customers;
 
 /// <summary>
 /// A record of a manager overriding the credit ceiling at the till
-/// (PRD PAY-KHATA-004 FR-002 step 3, FR-010), as read back by reporting.
+/// (PRD PAY-KHATA-004 FR-002 step 3), as read back by reporting.
 /// </summary>
 /// <remarks>
 /// The domain value carries who authorised the approval and why; reporting also needs the

@@ -52,7 +52,7 @@ public sealed class ViewCustomerReturnsOperation
         ArgumentNullException.ThrowIfNull(request);
 
         // An empty customer matches nothing — and the anonymous / walk-in party is defined as
-        // having NO returns (UX-37). Both answers are certain without another read.
+        // having NO returns. Both answers are certain without another read.
         if (request.CustomerUid == Guid.Empty || request.CustomerUid == CustomerSeeding.WalkInUid)
         {
             return CustomerReturnsPage.Empty;

@@ -40,7 +40,7 @@ public sealed class ViewCustomerSalesOperation(
     /// </summary>
     protected override PermissionKey RequiredPermission => Permissions.SalesViewOwn;
 
-    // A query. Never writes, never originates (guarded-operation.md §6.4).
+    // A query. Never writes, never originates.
     protected override OriginationClass Originates => OriginationClass.None;
 
     protected override bool BlockedWhileLocked => true;

@@ -12,7 +12,7 @@ public readonly record struct LedgerJournal(IReadOnlyList<LedgerPosting> Posting
     /// </summary>
     public IReadOnlyList<LedgerPosting> Lines => Postings ?? Array.Empty<LedgerPosting>();
 
-    /// <summary>Checks the invariants the posting must uphold before it is written (FIN-MDL-005).</summary>
+    /// <summary>Checks the invariants the posting must uphold before it is written.</summary>
     /// <remarks>A defect, not a refusal to offer — a programme wrote the lines, and a throw says so where a returned string would not.</remarks>
     public LedgerJournal Assert(string documentType)
     {
@@ -126,8 +126,8 @@ public static class SalesPostings
             if (!refund.Amount.IsZero)
             {
                 // A leg naming an account the chart does not hold would put a phantom
-                // balance on the trial balance. The settlement snapshots these codes
-                // (PAY-003), so a refund books against the method's own account.
+                // balance on the trial balance. The settlement snapshots these codes,
+                // so a refund books against the method's own account.
                 _ = ChartOfAccounts.Find(refund.AccountCode)
                     ?? throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"A refund of {refund.Amount} names account {refund.AccountCode}, which is not in the chart (FIN-MDL-002). " +
@@ -259,18 +259,18 @@ public static class SalesPostings
         }).Assert("stock adjustment");
     }
 
-    /// <summary>A khata payment (S-FUN-020, CUS-FUN-008): debit where the money arrived, credit the receivable it settles.</summary>
+    /// <summary>A khata payment (S-FUN-020): debit where the money arrived, credit the receivable it settles.</summary>
     /// <remarks>
     /// The legs are the payment's methods' own codes, carried on the settlement rows
-    /// at the moment of payment (PAY-003) — a payment taken in Mobile Wallet posts to
+    /// at the moment of payment — a payment taken in Mobile Wallet posts to
     /// 1110, so the cashier sees digital funds grow and the khata shrink at once,
-    /// rather than a control account with its own movements netted away (NOTE-2012).
+    /// rather than a control account with its own movements netted away.
     /// </remarks>
     /// <param name="amount">The amount of the receipt.</param>
     /// <param name="toAccount">The code of the account that received it.</param>
     public static LedgerJournal CustomerPayment(Money amount, LedgerAccountRef toAccount)
     {
-        // Refused here as well as at the model and the table (FIN-MDL-002).
+        // Refused here as well as at the model and the table.
         _ = ChartOfAccounts.Find(toAccount.Code)
             ?? throw new InvalidOperationException(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"A customer payment of {amount} names account {toAccount.Code}, which is not in the chart (FIN-MDL-002). " +
@@ -287,7 +287,7 @@ public static class SalesPostings
 
     /// <summary>
     /// An adjustment to a customer's khata, debiting or crediting the receivable against
-    /// the account its purpose names (S-PRE-026, SEC-VOC-004).
+    /// the account its purpose names (S-PRE-026).
     /// </summary>
     /// <param name="amount">The increase against the receivable, or its negation for a decrease.</param>
     public static LedgerJournal KhataAdjustment(Money amount,
@@ -377,7 +377,7 @@ public static class TransferPostings
     }
 
     /// <summary>
-    /// A void's lines (FIN-MDL-003): the source account up by the amount, the
+    /// A void's lines: the source account up by the amount, the
     /// destination down by it — exactly the original with its sides exchanged, so
     /// the void restores every account the original moved.
     /// </summary>

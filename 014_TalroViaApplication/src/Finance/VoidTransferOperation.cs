@@ -8,10 +8,10 @@ namespace TalroVia.Application.Finance;
 
 /// <summary>Voids one transfer between own accounts — FIN-FUN-007.</summary>
 /// <remarks>
-/// Reversed rather than re-edited (FIN-MDL-003), and never refused on the
+/// Reversed rather than re-edited, and never refused on the
 /// destination's balance: the counter may have been spent since, and the
 /// destination then simply goes below zero — which the ledger already permits and
-/// the void may not forbid (FIN-PRE-007). What a void owes the money that has left
+/// the void may not forbid. What a void owes the money that has left
 /// is recoverable by its own transfer, not a void that could never have happened.
 /// </remarks>
 public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, TransferOutcome>
@@ -46,7 +46,7 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
 
     protected override bool BlockedWhileLocked => true;
 
-    /// <summary>A void is an entry the journal never deletes (FIN-MDL-003).</summary>
+    /// <summary>A void is an entry the journal never deletes.</summary>
     protected override AuditEntityType RefusedEntityType => AuditEntityType.AccountTransfer;
 
     protected override async Task<TransferOutcome> ExecuteAsync(UserActor actor,
@@ -60,8 +60,7 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
             return Refused(TransferVerdict.ReasonRequired);
         }
 
-        // The uid names nothing: a guess or a stale screen, not a Manager's mistake
-        // (FIN-FUN-007).
+        // The uid names nothing: a guess or a stale screen, not a Manager's mistake.
         var original = transfers.Find(request.TransferUid);
         if (original is null)
         {
@@ -92,7 +91,7 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
         if (!from.IsActive)
         {
             // An account archived since the transfer cannot be debited again. The
-            // model's own refusal, and the one case a void is refused (FIN-PRE-007).
+            // model's own refusal, and the one case a void is refused.
             return Refused(TransferVerdict.AccountArchived);
         }
 

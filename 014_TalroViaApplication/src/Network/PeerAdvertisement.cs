@@ -50,7 +50,7 @@ public sealed record PeerAdvertisement(
     /// </summary>
     /// <remarks>
     /// No certificate, and no version: those travel on their own, after the mutual handshake
-    /// authenticates both ends (§14.3, §14.4).
+    /// authenticates both ends.
     /// </remarks>
     /// <returns>
     /// <see langword="false"/> rather than truncating, because half an identity is not a smaller
@@ -96,7 +96,7 @@ public sealed record PeerAdvertisement(
     /// understands.
     /// </summary>
     /// <remarks>
-    /// "Not understood" covers a newer <see cref="ProtocolVersion"/> as well as garbage (§14.8).
+    /// "Not understood" covers a newer <see cref="ProtocolVersion"/> as well as garbage.
     /// The wrong branch is not rejected here.
     /// </remarks>
     public static bool TryDecode(ReadOnlySpan<byte> source, out PeerAdvertisement? advertisement)

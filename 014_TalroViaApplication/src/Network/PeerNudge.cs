@@ -9,7 +9,7 @@ namespace TalroVia.Application.Network;
 /// <summary>
 /// A datagram that means "your catch-up is due" and says nothing else.
 /// It is not a synchronisation message: it carries no ingredient, and acting on it irreversibly
-/// is forbidden because it has no authentication (§2.8).
+/// is forbidden because it has no authentication.
 /// </summary>
 [EditionFeature(Feature.PeerDiscovery)]
 public sealed record PeerNudge(Guid BranchUid, Guid DeviceUid, long InstallEpoch)
@@ -54,7 +54,7 @@ public sealed record PeerNudge(Guid BranchUid, Guid DeviceUid, long InstallEpoch
     /// understands.
     /// </summary>
     /// <remarks>
-    /// "Not understood" covers a newer <see cref="ProtocolVersion"/> as well as garbage (§14.8).
+    /// "Not understood" covers a newer <see cref="ProtocolVersion"/> as well as garbage.
     /// The wrong branch is not rejected here.
     /// </remarks>
     public static bool TryDecode(ReadOnlySpan<byte> source, out PeerNudge? nudge)

@@ -8,8 +8,7 @@ namespace TalroVia.Application.Network;
 /// Who a client certificate names, read out of it.
 /// </summary>
 /// <remarks>
-/// The common name carries the device and the organisational unit carries the branch
-/// (§14.3).
+/// The common name carries the device and the organisational unit carries the branch.
 /// </remarks>
 [EditionFeature(Feature.PeerDiscovery)]
 public sealed record PeerIdentity(Guid DeviceUid, Guid BranchUid);

@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Network;
 
 /// <summary>
-/// The version word on the magic port's frames (§14.7).
+/// The version word on the magic port's frames.
 /// </summary>
 /// <remarks>
 /// A version that once had to be broadcast to be heard is now spoken over the connection the

@@ -1,6 +1,6 @@
 namespace TalroVia.Application.Parties;
 
-/// <summary>Which way the device went between the seller and the customer (PAY-TRD-011).</summary>
+/// <summary>Which way the device went between the seller and the customer.</summary>
 public enum CustomerSellerDeviceDirection
 {
     /// <summary>The seller was buying the customer's phone.</summary>

@@ -62,7 +62,7 @@ public sealed record CustomerSellerView(Guid SupplierUid, LedgerBalance? Owed);
 /// <param name="OtherUid">The linked identity, on the viewed party's ledger kind.</param>
 /// <param name="OtherName">The linked identity's card label at the moment of the read.</param>
 /// <param name="OtherBalance">The net balance between the two, from the other side's ledger; <c>null</c> with it held back.</param>
-/// <param name="CustomerSeller">The linked identity also sells (ST-10) — the mark, viewed from a customer card: it is that identity's seller side, e.g. for the account-3 pair arm excluding it (4-AU.a, 4418).</param>
+/// <param name="CustomerSeller">The linked identity also sells — the mark, viewed from a customer card: it is that identity's seller side, e.g. for the account-3 pair arm excluding it (4-AU.a, 4418).</param>
 public readonly record struct PartyLinkView(
 	Guid LinkUid,
 	Guid OtherUid,

@@ -6,7 +6,7 @@ using TalroVia.Domain.Procurement;
 
 namespace TalroVia.Application.Parties;
 
-/// <summary>One supplier as the purchase picker needs it (ADR 46).</summary>
+/// <summary>One supplier as the purchase picker needs it.</summary>
 /// <param name="Uid">
 /// The supplier's own uid - it is what the purchase entity (workspace id, bill, return) still
 /// counts and credit is still recorded against.
@@ -15,7 +15,7 @@ namespace TalroVia.Application.Parties;
 /// <param name="HasCnic">
 /// Whether the linked customer's CNIC is on file, so the cashier is asked for it before checkout.
 /// It rides on the <i>customer</i> because a seller row is a date-bounded relationship and not the
-/// party (ADR 46) - this form returns where the CNIC lives at the talking minute.
+/// party - this form returns where the CNIC lives at the talking minute.
 /// </param>
 /// <param name="Cnic">Formatted like the identity screen; empty without the purchase-bill permission.</param>
 public readonly record struct SellerChoice(
@@ -30,7 +30,7 @@ public readonly record struct SellerChoice(
     string Cnic = "");
 
 /// <summary>
-/// One customer's CNIC state, for the purchase workspace to ask a linked seller for it (ADR 107).
+/// One customer's CNIC state, for the purchase workspace to ask a linked seller for it.
 /// A <see cref="record struct"/> with a <c>default</c> so the not-found path has a symbol of its
 /// own rather than passing nulls back across the seam. <c>HasCnic</c> is the whole of it as far
 /// as the <i>screen</i> goes; <c>Number</c> additionally needs the trade-in permission and stays
@@ -54,7 +54,7 @@ public readonly record struct SellerResolution(
     BecomeSupplierVerdict? Refusal);
 
 /// <summary>
-/// The purchase picker's "who are you buying from" list (ADR 46) - the piece ADR 45 named as owed.
+/// The purchase picker's "who are you buying from" list - the piece ADR 45 named as owed.
 /// A side-syscall assembly like <see cref="CustomerEligibilityQuery"/>: the inputs are other
 /// stores, the caller is another screen's constructor, and packing any of that into the
 /// application <c>Commands</c> assembly would be presentation, not ownership.
@@ -85,15 +85,15 @@ public sealed class SellerList
 
     /// <summary>
     /// Suppliers only by default; with <paramref name="includeCustomers"/> the <b>customers
-    /// registered as suppliers</b> (ADR 46), each under its supplier's uid - which is what the
+    /// registered as suppliers</b>, each under its supplier's uid - which is what the
     /// workspace, the bill and the ledger all go on counting. The combined list is one bill's
     /// worth, duplicates by phone or name included by design.
     ///
     /// <para>
-    /// DATA.md A.4 BOUND (ADR 78): the supplier list takes <paramref name="bound"/> as the
+    /// DATA.md A.4 BOUND: the supplier list takes <paramref name="bound"/> as the
     /// projection ceiling; the customer list takes the same figure as its limit; the link map is
     /// deliberately whole because it bounds <i>itself</i> - a party has at most one live link per
-    /// side at a time (ADR 46) - and is skipped entirely when the answer cannot need it.
+    /// side at a time - and is skipped entirely when the answer cannot need it.
     /// </para>
     /// </summary>
     public IReadOnlyList<SellerChoice> Choices(bool includeCustomers, int bound, IPermissionSet permissions)
@@ -155,7 +155,7 @@ public sealed class SellerList
         // up to twice that many rows before filtering.
         foreach (Customer customer in customers.List(string.Empty, includeArchived: false, limit: bound))
         {
-            // The walk-in is a placeholder, never a counterparty (ADR 33) - the same exclusion
+            // The walk-in is a placeholder, never a counterparty - the same exclusion
             // every mutation here already applies, so a sale cannot hang off a seller that
             // refuses it. A customer already listed under its supplier is not listed twice.
             if (customer.IsWalkIn || merged.Contains(customer.Uid))
@@ -186,7 +186,7 @@ public sealed class SellerList
                 IsCustomer: true,
                 CustomerUid: customer.Uid,
                 SupplierUid: sellerUid,
-                // The flag only (ADR 107): the screen asks before its first print and again when a
+                // The flag only: the screen asks before its first print and again when a
                 // different seller is picked, so the answer can change while this list is open.
                 HasCnic: customer.Cnic.Length > 0,
                 // Dropped without the purchase-bill right - a number the caller may not see is
@@ -203,7 +203,7 @@ public sealed class SellerList
     }
 
     /// <summary>
-    /// #90 - the single-customer CNIC-on-file answer the linked-seller flow asks for (ADR 107).
+    /// #90 - the single-customer CNIC-on-file answer the linked-seller flow asks for.
     /// Same right and same masking <c>CustomerEligibilityQuery.CustomerCnic</c> uses for a bill's
     /// customer, so the one fact never has two rights attached to it across this assembly.
     /// </summary>
@@ -276,7 +276,7 @@ public sealed class SellerList
 
     /// <summary>
     /// Turns "buy from this party" into a usable supplier uid: the one fact AND the one operation,
-    /// owned (ADR 92). `IsCustomer == false` is NOT "search by name" - every arm here has already
+    /// owned. `IsCustomer == false` is NOT "search by name" - every arm here has already
     /// picked a real member - it means the party is already a supplier. Without a linked customer,
     /// or with neither a cnic nor an address to record, its own uid is the answer: the applied
     /// no-op that says what is true. Otherwise the linked customer goes through the operation.

@@ -26,7 +26,7 @@ public readonly record struct OpenPaymentRequest(DocumentTotals Totals, Guid? Pr
     public bool HasCustomer { get; init; }
 
     /// <summary>
-    /// Whether this build takes vouchers in payment at all (task 08, ADR-0057). When it does, the
+    /// Whether this build takes vouchers in payment at all (task 08). When it does, the
     /// store credit tender is offered even without a positive balance.
     /// </summary>
     public bool AcceptsVouchers { get; init; }
@@ -72,7 +72,7 @@ public sealed class OpenPaymentOperation : GuardedOperation<OpenPaymentRequest, 
     protected override PermissionKey RequiredPermission => Permissions.SalesCreate;
 
     /// <summary>
-    /// Opening a dialog for a sale creates nothing on its own (ADR-0089) - only confirming it
+    /// Opening a dialog for a sale creates nothing on its own - only confirming it
     /// can.
     /// </summary>
     protected override OriginationClass Originates => OriginationClass.None;
@@ -191,7 +191,7 @@ public sealed class OpenPaymentOperation : GuardedOperation<OpenPaymentRequest, 
 }
 
 /// <summary>
-/// The configuration an opened dialog takes for one sale, and for the whole of it (ADR-0075) -
+/// The configuration an opened dialog takes for one sale, and for the whole of it -
 /// let it change mid-sale and two legs would not be rounding the same way, and the receipt
 /// printed after the sale would quietly be able to disagree about what change actually was.
 /// </summary>

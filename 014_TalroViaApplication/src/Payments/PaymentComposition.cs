@@ -6,18 +6,18 @@ using TalroVia.Domain.Payments;
 namespace TalroVia.Application.Payments;
 
 /// <summary>Discharges a bill by one or more <see cref="PaymentLine"/>s — the composition of tenders the
-/// document owes (ADR-0043 D1, D4; PAY-041).
+/// document owes (ADR-0043 D1, D4).
 ///
 /// <para>The sum of the line amounts must equal the document's own <c>totals</c>.Total: a
-/// document cannot be under-paid (PAY-042) nor over-paid (PAY-070), and no adjustment is made to force the
+/// document cannot be under-paid nor over-paid, and no adjustment is made to force the
 /// sum to work. <b>Change is never part of that sum</b> — it is derived from what the <c>Cash</c> tender was
 /// tendered against the cash obligation, and what the shop could not return exactly lands in
 /// <see cref="ChangeRoundOff"/> (PAY-062 "a document cannot be finalised while anything is
-/// outstanding", PAY-054, SYS-383).</para>
+/// outstanding").</para>
 ///
 /// <para>A sale composes every tender above zero and <b>debits</b> each account by its amount; a
-/// <b>return</b> or a negative line — a store credit being paid out (PAY-TRD-008) — <b>credits</b> the
-/// account instead (PAY-008, PAY-071). Direction is the application service's to decide (ADR-0043 D5);
+/// <b>return</b> or a negative line — a store credit being paid out — <b>credits</b> the
+/// account instead. Direction is the application service's to decide (ADR-0043 D5);
 /// this value only guarantees the lines settle the total and agree with the trade-ins they carry.</para>
 /// </summary>
 public sealed record PaymentComposition
@@ -78,7 +78,7 @@ public sealed record PaymentComposition
     ///
     /// <para><paramref name="changeGiven"/> is the document currency; <paramref name="changeRoundOff"/> is
     /// what the shop conceded — the two are reported side by side so "the shop gave 50 p and wrote off
-    /// 45 p" (PAY-054) survives.</para>
+    /// 45 p" survives.</para>
     ///
     /// <para><paramref name="tradeIns"/> is the trade the customer traded in toward this bill
     /// (PAY-TRD-001..013, ADR-0164 D9) — its every figure a documented default in the register's modal,

@@ -13,7 +13,7 @@ namespace TalroVia.Application.Payments;
 /// lines, each with a method and a received amount, whose running total settles the sale. When the
 /// received amounts sum to more than the balance the difference is change; when they fall short the
 /// remainder is still due. Both are allowed here -- the old process modules refused any transaction
-/// that did not balance to the cent, which produced entries that could not be posted (PAY-063).
+/// that did not balance to the cent, which produced entries that could not be posted.
 /// </summary>
 public sealed partial class PaymentSession
 {
@@ -22,21 +22,21 @@ public sealed partial class PaymentSession
     private readonly List<PaymentLine> settled = new();
 
     /// <summary>
-    /// The method a surplus is paid out by, where the sale is not paying out entirely in cash
-    /// (PAY-TRD-009 ELSE). Null until the cashier has chosen it when more than one method refunds.
+    /// The method a surplus is paid out by, where the sale is not paying out entirely in cash.
+    /// Null until the cashier has chosen it when more than one method refunds.
     /// </summary>
     private PaymentMethod? chosenPayoutMethod;
 
-    /// <summary>The shop's own names for its methods (PAY-903).</summary>
+    /// <summary>The shop's own names for its methods.</summary>
     private readonly IPaymentMethodNaming naming;
 
-    /// <summary>The committed line denominations (X-MON-03), for CASH change only (PAY-090).</summary>
+    /// <summary>The committed line denominations (X-MON-03), for CASH change only.</summary>
     private readonly RoundOffPolicy changeRounding;
     private readonly RoundingMode roundingMode;
     private readonly IReadOnlyList<decimal> quickTenderSteps;
     private readonly IReadOnlyList<decimal> quickTenderDenominations;
 
-    /// <summary>The cashier confirming, who alone authorises a refund charged to the cash drawer (PAY-034).</summary>
+    /// <summary>The cashier confirming, who alone authorises a refund charged to the cash drawer.</summary>
     private readonly Guid userUid;
 
     /// <summary>The method subsequent tenders are recorded against.</summary>
@@ -50,26 +50,26 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// Each method's captured reference fields, keyed by the method's uid and then the field's
-    /// per-method position (PAY-005). Held per method rather than as the dialog's current set so
-    /// keying one method's account never has to remember to clear another's (PAY-130): they were
+    /// per-method position. Held per method rather than as the dialog's current set so
+    /// keying one method's account never has to remember to clear another's: they were
     /// never one set.
     /// </summary>
     private readonly Dictionary<Guid, Dictionary<string, string>> references = new();
 
 
     /// <summary>
-    /// The methods whose lines an exchange's credit wrote (POS-271): settled already and not the
+    /// The methods whose lines an exchange's credit wrote: settled already and not the
     /// cashier's to take off.
     /// </summary>
     private readonly HashSet<Guid> lockedMethods = new();
 
     /// <summary>
-    /// Each method's ceiling on what may be settled on it, in the sale's currency (CUS-STC-002).
+    /// Each method's ceiling on what may be settled on it, in the sale's currency.
     /// Its absence is no ceiling: every other method may settle what remains, change included.
     /// </summary>
     private readonly Dictionary<Guid, Money> ceilings = new();
 
-    /// <summary>The cashier's acknowledgements of the popup about each method (PAY-008).</summary>
+    /// <summary>The cashier's acknowledgements of the popup about each method.</summary>
     private readonly List<UnavailableMethod> unavailable = new();
 
     internal PaymentSession(OpenOperation operation, DocumentTotals totals, IReadOnlyList<PaymentMethod> methods,
@@ -88,15 +88,15 @@ public sealed partial class PaymentSession
         method = selected;
         prefilledTender = prefilled;
 
-        // The keypad opens on the selected method's default tender (PAY-008).
+        // The keypad opens on the selected method's default tender.
         tendered = DefaultTenderFor(selected, continuing: false);
     }
 
     /// <summary>
-    /// Settles part of the balance on a system method, with the account's captured fields (PAY-035).
+    /// Settles part of the balance on a system method, with the account's captured fields.
     /// The sale's own method list is the TenderApplication's concern -- this adds the line and
     /// carries the reference to the ledger, which finds the account over the same shape it reads
-    /// from a cashier's hand (FND-015).
+    /// from a cashier's hand.
     /// </summary>
     public void ApplyCredit(Guid methodUid, string methodName, PaymentBehaviourClass methodClass, int accountCode,
         Money amount)
@@ -111,7 +111,7 @@ public sealed partial class PaymentSession
         {
             // The only caller takes Outstanding first, so this states the invariant rather than
             // clamping: a credit line that settled more than the sale owes would be change, and
-            // change is never given in credit (POS-272).
+            // change is never given in credit.
             throw new InvalidOperationException(
                 "A credit cannot settle more than is outstanding. The rest of the returned value is a refund, and a refund " +
                 "leaves through the return, never as change on this sale (POS-272).");
@@ -125,16 +125,16 @@ public sealed partial class PaymentSession
         lockedMethods.Add(methodUid);
 
         // The balance the next method would otherwise be handed is this credit's: a stack opening
-        // after the credit was applied must default to what is still owed, not to the whole
-        // (POS-250). A hand-typed tender is left alone -- this changes the default, never the entry.
+        // after the credit was applied must default to what is still owed, not to the whole.
+        // A hand-typed tender is left alone -- this changes the default, never the entry.
         tendered = DefaultTenderFor(method, continuing: false);
     }
 
-    /// <summary>Whether the line may not be taken off (POS-271).</summary>
+    /// <summary>Whether the line may not be taken off.</summary>
     public bool IsLocked(int lineNo) => lineNo >= 1 && lineNo <= settled.Count && lockedMethods.Contains(settled[lineNo - 1].MethodUid);
 
     /// <summary>
-    /// Caps what may be settled on one method, in the sale's currency (CUS-STC-002). Like the
+    /// Caps what may be settled on one method, in the sale's currency. Like the
     /// trade-in and the credit, the cap is the caller's -- the session carries it, offers the rest
     /// as the default tender, and reports when the amount typed goes past it.
     /// </summary>
@@ -145,7 +145,7 @@ public sealed partial class PaymentSession
         // Install-time, before the cursor has moved (the cashier's credit is itemised from a
         // credit note carried into the sale): the default tender is computed from the ceiling,
         // and the session was built before the ceiling existed. Once the cursor is off a method,
-        // re-defaulting it would undo a key the cashier owns (PAY-090).
+        // re-defaulting it would undo a key the cashier owns.
         if (methodUid == method.Uid)
         {
             tendered = DefaultTenderFor(method, continuing: false);
@@ -154,18 +154,18 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// The class of method the keypad opens on what is owed, usable from the adapter that cannot
-    /// see the session's private methods (PAY-306): card, credit and store credit.
+    /// see the session's private methods: card, credit and store credit.
     /// </summary>
     public static bool FillsTender(PaymentMethod candidate)
         => candidate.BehaviourClass is PaymentBehaviourClass.Card or PaymentBehaviourClass.Credit
             or PaymentBehaviourClass.CustomerStoreCredit;
 
-    /// <summary>A method whose cursor does not move to another (an exchange's credit, PAY-060).</summary>
+    /// <summary>A method whose cursor does not move to another (an exchange's credit).</summary>
     public static bool LocksTender(PaymentMethod candidate) => candidate.BehaviourClass == PaymentBehaviourClass.Credit;
 
     /// <summary>
     /// What the keypad shows for <paramref name="chosen"/>: what is still owing the moment the
-    /// cursor arrives, then nothing, where the shop's flag refuses the default (PAY-089).
+    /// cursor arrives, then nothing, where the shop's flag refuses the default.
     /// </summary>
     private Money DefaultTenderFor(PaymentMethod chosen, bool continuing)
     {
@@ -185,7 +185,7 @@ public sealed partial class PaymentSession
             case PaymentBehaviourClass.CustomerStoreCredit:
                 // The ceiling, net of what the session itself has already settled on it: a prefilled
                 // store-credit tender, or a second stack's, must not restate the first's amount and
-                // step over the remaining balance (CUS-STC-002).
+                // step over the remaining balance.
                 if (!ceilings.TryGetValue(chosen.Uid, out Money ceiling))
                 {
                     return left;
@@ -211,18 +211,18 @@ public sealed partial class PaymentSession
                 return remaining >= left.ScaledUnits ? left : Money.FromScaledUnits(remaining, Totals.Currency);
 
             default:
-                // Cash is the one place the keypad's on-open amount is optional (PAY-090): the
+                // Cash is the one place the keypad's on-open amount is optional: the
                 // setting defaults on, and a keypad that opens empty is where turning it off shows.
                 // The first caller passes the prefilled flag; a method the cashier reaches later is
-                // dialled in like any label-less method (PAY-006).
+                // dialled in like any label-less method.
                 return (continuing || !prefilledTender) ? zero : left;
         }
     }
 
-    /// <summary>The method's ceiling this session enforces, if one was set (PAY-306).</summary>
+    /// <summary>The method's ceiling this session enforces, if one was set.</summary>
     public Money? CeilingFor(Guid methodUid) => ceilings.TryGetValue(methodUid, out Money ceiling) ? ceiling : null;
 
-    /// <summary>Whether the amount typed settles more than the customer holds on the method (CUS-STC-002).</summary>
+    /// <summary>Whether the amount typed settles more than the customer holds on the method.</summary>
     public bool ExceedsCeiling
     {
         get
@@ -254,15 +254,15 @@ public sealed partial class PaymentSession
     /// <summary>What the bill says about what is owed, and what rounding was settled off (X-MON-03).</summary>
     public DocumentTotals Totals { get; }
 
-    /// <summary>The eligible methods, cash first (PAY-001).</summary>
+    /// <summary>The eligible methods, cash first.</summary>
     public IReadOnlyList<PaymentMethod> AvailableMethods { get; }
 
-    /// <summary>The cashier's acknowledgements of the method popup (PAY-008).</summary>
+    /// <summary>The cashier's acknowledgements of the method popup.</summary>
     public IReadOnlyList<UnavailableMethod> UnavailableMethods => unavailable;
 
     /// <summary>
     /// Records the cashier's acknowledgement of the popup, for the trail: a method made unavailable
-    /// by the till or by the licence (PAY-008), and one set aside for a cash takings drawer (PAY-107).
+    /// by the till or by the licence, and one set aside for a cash takings drawer.
     /// </summary>
     public void MarkUnavailable(PaymentMethod method, MethodUnavailableReason reason)
     {
@@ -280,19 +280,19 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// The trade-in lines applied so far, in the order they went in. They are committed to the
-    /// sale already (TRD-004), so they are displayed but not editable in any way (PAY-TRD-010).
+    /// sale already, so they are displayed but not editable in any way.
     /// </summary>
     public IReadOnlyList<TradeInEntry> TradeIns => tradeIns;
 
     /// <summary>
     /// Whether the line is the device's credit rather than a tender the cashier took, because
-    /// its method is the trade-in's one shop-configured method (PAY-TRD-010).
+    /// its method is the trade-in's one shop-configured method.
     /// </summary>
     public bool IsTradeInLine(int lineNo)
         => lineNo >= 1 && lineNo <= settled.Count && Sales.TradeInTender.Is(settled[lineNo - 1].MethodUid);
 
     /// <summary>
-    /// The trade-in detail the line carries (PAY-TRD-010, PAY-TRD-014), or null for a line that
+    /// The trade-in detail the line carries, or null for a line that
     /// is not one. A caller that printed a line instead would have to know that not every line
     /// in the list has a detail, which is an invariant nothing enforces.
     /// </summary>
@@ -311,13 +311,13 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// Offsets the device's value against the order, within PAY-TRD-009's else-branch: the
-    /// allocation is a cap on it (TRD-006). Re-allocates the whole sale's trade-in lines, because
+    /// allocation is a cap on it. Re-allocates the whole sale's trade-in lines, because
     /// the else-branch's earlier lines are the ones whose amounts depend on what comes after them.
     /// </summary>
     public TradeInVerdict ApplyTradeIn(TradeInEntry entry) => ApplyOrReplaceTradeIn(entry, replacing: -1);
 
     /// <summary>
-    /// Replaces an already-applied trade-in with a corrected one (PAY-TRD-007), in place so the
+    /// Replaces an already-applied trade-in with a corrected one, in place so the
     /// sale keeps the one line, re-checking against the ceiling every line reserves.
     /// </summary>
     public TradeInVerdict ReplaceTradeIn(int lineNo, TradeInEntry entry)
@@ -350,7 +350,7 @@ public sealed partial class PaymentSession
                 nameof(entry));
         }
 
-        // Every device is one record (R1) and is found by its code (TRD-003), so a device the
+        // Every device is one record (R1) and is found by its code, so a device the
         // caller did not name has no code to look itself up by.
         if (entry.Device is null || entry.Device.Codes is not { Count: > 0 })
         {
@@ -381,7 +381,7 @@ public sealed partial class PaymentSession
         }
 
         // The sale's ceiling is its total less what the non-trade-in lines settled: cash against the
-        // total is not credited, the same arithmetic the else-branch's reservation uses (TRD-007).
+        // total is not credited, the same arithmetic the else-branch's reservation uses.
         long ceiling = Totals.Total.ScaledUnits - OtherLinesSettled();
 
         // The trade-in's own lines are what is being redistributed, not what the ceiling reserves.
@@ -395,7 +395,7 @@ public sealed partial class PaymentSession
         long held_ = TradeInValue.ScaledUnits - (replacing >= 0 ? tradeIns[replacing].Value.ScaledUnits : 0);
 
         // A surplus beyond the sale's ceiling is paid out, and no payout is made where a credit line
-        // settles part of the sale: change is never given in credit (POS-272).
+        // settles part of the sale: change is never given in credit.
         if (held_ + entry.Value.ScaledUnits > ceiling &&
             settled.Any(static line => line.MethodClass == PaymentBehaviourClass.Credit))
         {
@@ -405,7 +405,7 @@ public sealed partial class PaymentSession
         if (replacing >= 0)
         {
             // The codes, the operator and the times are the new decision's, and only the money is
-            // redistributed: the clocked step times belong to the device (TRD-005).
+            // redistributed: the clocked step times belong to the device.
             int position = 0;
             // Only the approver is copied onto the line. The amount is set by ReallocateTradeIns
             // just below, because a line's share depends on every trade-in ahead of it.
@@ -428,9 +428,9 @@ public sealed partial class PaymentSession
             return TradeInVerdict.Applied;
         }
 
-        // At zero nothing has been committed, any more than a credit before it is (POS-272) --
+        // At zero nothing has been committed, any more than a credit before it is --
         // and nothing has been committed at all yet when the walk-in prices the sale before
-        // writing the taking-in (TRD-008), so that case builds the settled list's entries fresh.
+        // writing the taking-in, so that case builds the settled list's entries fresh.
         Money zero = Money.Zero(Totals.Currency);
         tradeIns.Add(entry);
         // The line goes in at zero and takes its real share from ReallocateTradeIns. Working out
@@ -452,9 +452,8 @@ public sealed partial class PaymentSession
         => [.. AvailableMethods.Where(IsPayoutMethod).OrderBy(candidate => PayoutKindRank(candidate))];
 
     /// <summary>
-    /// The method the refund's payout settles through (PAY-063): the cashier's own choice where one
-    /// was made, else the till's cash method, else the one method that pays out at all
-    /// (PAY-TRD-009 ELSE).
+    /// The method the refund's payout settles through: the cashier's own choice where one
+    /// was made, else the till's cash method, else the one method that pays out at all.
     /// </summary>
     public PaymentMethod? PayoutMethod => chosenPayoutMethod ?? DefaultCashPayoutMethod() ?? OnlyPayoutMethod();
 
@@ -489,7 +488,7 @@ public sealed partial class PaymentSession
         return count != 1 ? cashCoded : first;
     }
 
-    /// <summary>True when the cashier's choice cannot be defaulted out of hand (PAY-PA-007).</summary>
+    /// <summary>True when the cashier's choice cannot be defaulted out of hand.</summary>
     public bool PayoutNeedsChoice => PayoutMethod is null && PayoutMethods.Count > 1;
 
     /// <summary>The one payout method offered, or null where there is none or more than one.</summary>
@@ -514,7 +513,7 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// A method a payout can leave through: one that holds money — a drawer or a bank account — and
-    /// that the shop wired to an account, so the surplus it pays is credited somewhere (PAY-PA-010).
+    /// that the shop wired to an account, so the surplus it pays is credited somewhere.
     /// </summary>
     private static bool IsPayoutMethod(PaymentMethod candidate)
         => candidate.HoldsMoney && candidate.AccountCode != 0;
@@ -532,7 +531,7 @@ public sealed partial class PaymentSession
         };
 
     /// <summary>
-    /// Records the cashier's choice of the payout method (PAY-TRD-009 ELSE). The choice is the
+    /// Records the cashier's choice of the payout method. The choice is the
     /// method's shop configuration, so choosing one the shop did not wire to an account would
     /// credit the sale's surplus to nothing (PAY-PA-010's reasoning, which is per-method).
     /// </summary>
@@ -555,7 +554,7 @@ public sealed partial class PaymentSession
         return TradeInPayoutVerdict.Selected;
     }
 
-    // ---- THE PAYOUT'S REFERENCE (POS-277) --------------------------------------------------
+    // ---- THE PAYOUT'S REFERENCE --------------------------------------------------
 
     /// <summary>The payout method's captured reference fields, field code to value.</summary>
     public IReadOnlyDictionary<string, string> CapturedPayoutReference
@@ -572,14 +571,14 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// The first reference field the chosen payout method requires and the cashier has left empty,
-    /// in the method's entry order (POS-277). A chosen card refund must name a card, or nothing can
+    /// in the method's entry order. A chosen card refund must name a card, or nothing can
     /// be paid out against it (PAY-PA-011's reasoning). Null where nothing is owed on it.
     /// </summary>
     public PaymentReferenceField? MissingPayoutReference
         => IsPayingOut && PayoutMethod is { } method ? PaymentReference.FirstMissing(method, CapturedPayoutReference) : null;
 
     /// <summary>
-    /// Captures one reference field of the chosen payout method (POS-277), by its position in the
+    /// Captures one reference field of the chosen payout method, by its position in the
     /// method's own field list. A code it does not carry is ignored: the dialog renders what the
     /// method carries, so an unknown code is a stale label.
     /// </summary>
@@ -605,7 +604,7 @@ public sealed partial class PaymentSession
     /// <summary>
     /// The unit the trade-in value is moved in: the sale is priced at four decimal places, and a
     /// step finer than the currency's own places cannot name an amount in it. The client's own
-    /// scale, which also prices the else-branch's reservation (TRD-007).
+    /// scale, which also prices the else-branch's reservation.
     /// </summary>
     private long UnitStep
     {
@@ -627,7 +626,7 @@ public sealed partial class PaymentSession
     private long OtherLinesSettled()
         => settled.Where(line => !Sales.TradeInTender.Is(line.MethodUid)).Sum(line => line.Amount.ScaledUnits);
 
-    /// <summary>Whether the two trade-ins name a code of the same device (PAY-TRD-014, TRD-009).</summary>
+    /// <summary>Whether the two trade-ins name a code of the same device.</summary>
     private static bool SharesACode(TradeInEntry held, TradeInEntry candidate)
     {
         foreach (Domain.Inventory.DeviceCode code in candidate.Device.Codes)
@@ -653,7 +652,7 @@ public sealed partial class PaymentSession
     public Money TradeInApplied
         => settled.Where(line => Sales.TradeInTender.Is(line.MethodUid)).Aggregate(Money.Zero(Totals.Currency), (running, line) => running + line.Amount);
 
-    /// <summary>What the device is worth beyond the order (POS-272): a refund, and the reason this session prices it.</summary>
+    /// <summary>What the device is worth beyond the order: a refund, and the reason this session prices it.</summary>
     public Money Payout => TradeInValue - TradeInApplied;
 
     /// <summary>True when the sale is one whose trade-in leaves something to pay out, not a sale to settle.</summary>
@@ -661,9 +660,9 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// Gives each trade-in line its share of the else-branch's ceiling, front to back: what happens
-    /// to the order first, then what comes back (PAY-TRD-009). Amount and tendered move together --
-    /// a credit tendered is a credit settled through the ledger, and the two have never differed
-    /// (POS-272). Gives a line zero, not the line, where the order has nothing left to absorb.
+    /// to the order first, then what comes back. Amount and tendered move together --
+    /// a credit tendered is a credit settled through the ledger, and the two have never differed.
+    /// Gives a line zero, not the line, where the order has nothing left to absorb.
     /// </summary>
     private void ReallocateTradeIns()
     {
@@ -698,7 +697,7 @@ public sealed partial class PaymentSession
     }
 
     /// <summary>
-    /// Takes out any trade-in line that ended up settling nothing (PAY-TRD-009 ELSE).
+    /// Takes out any trade-in line that ended up settling nothing.
     /// </summary>
     private static void DropEmptyTradeInLines(List<PaymentLine> lines)
     {
@@ -717,7 +716,7 @@ public sealed partial class PaymentSession
     }
 
     /// <summary>
-    /// Every trade-in applied to the sale and what it costs to apply (PAY-TRD-010, PAY-TRD-020).
+    /// Every trade-in applied to the sale and what it costs to apply.
     /// A device with nothing left over still yields its one settlement, whose payout is null:
     /// the line in PAY-040 is the single point at which the cashier decided to take the device at
     /// all, so it is written whether or not the arithmetic had anything left to do.
@@ -732,7 +731,7 @@ public sealed partial class PaymentSession
         Money payout = Payout;
 
         // One payout for what the device leaves, through the payout method: the cashier's choice
-        // where the shop offered one (PAY-TRD-020).
+        // where the shop offered one.
         TradeInPayoutMethod? payout_method = null;
         if (payout.ScaledUnits > 0 && PayoutMethod is { } method)
         {
@@ -744,7 +743,7 @@ public sealed partial class PaymentSession
         }
 
         // Only the trade-in's own method settles the order's share: a line the cashier took by hand
-        // is money, and the tendered model has always treated it as such (POS-272).
+        // is money, and the tendered model has always treated it as such.
         PaymentLine[] creditLines = settled
             .Where(line => Sales.TradeInTender.Is(line.MethodUid))
             .ToArray();
@@ -764,23 +763,23 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// True when the sale is paying out a trade-in surplus and there is no payout method to pay it
-    /// through, or that method still lacks a reference it requires (PAY-TRD-009 ELSE, POS-277).
+    /// through, or that method still lacks a reference it requires.
     /// </summary>
     private void PayoutIsIncomplete(ref bool incomplete)
     {
         // No method at all, or the one refund the dialog will settle through is missing a field
-        // the method requires (POS-277): nothing may be confirmed until both are resolved.
+        // the method requires: nothing may be confirmed until both are resolved.
         incomplete = PayoutMethod is null || MissingPayoutReference is not null;
     }
 
     /// <summary>What the lines entered so far have settled.</summary>
     public Money SettledSoFar
         => settled.Aggregate(Money.Zero(Totals.Currency), (running, line) => running + line.Amount);
-    /// <summary>What is still owed on the bill, before any change is given back (PAY-064).</summary>
+    /// <summary>What is still owed on the bill, before any change is given back.</summary>
     public Money Outstanding => Totals.Total - SettledSoFar;
 
     /// <summary>
-    /// What the credit lines have settled so far (POS-250). Zero where none has been applied.
+    /// What the credit lines have settled so far. Zero where none has been applied.
     /// </summary>
     public Money CreditTendered
     {
@@ -817,14 +816,14 @@ public sealed partial class PaymentSession
     private readonly bool prefilledTender;
 
     /// <summary>
-    /// The quick-tender buttons for the balance being settled (PAY-101): steps resting on a
+    /// The quick-tender buttons for the balance being settled: steps resting on a
     /// denomination, not below the balance, dropping the one equal to it.
     /// </summary>
     public IReadOnlyList<QuickTenderOption> QuickTenderOptions
         => QuickTender.For(Outstanding, quickTenderSteps, quickTenderDenominations);
 
     /// <summary>
-    /// What this method's enforceable fields have captured so far, field code to value (PAY-005).
+    /// What this method's enforceable fields have captured so far, field code to value.
     /// Empty where nothing has been captured for it.
     /// </summary>
     public IReadOnlyDictionary<string, string> CapturedReference
@@ -832,11 +831,11 @@ public sealed partial class PaymentSession
             ? new Dictionary<string, string>(captured, StringComparer.Ordinal)
             : new Dictionary<string, string>(StringComparer.Ordinal);
 
-    /// <summary>The first enforceable field Confirm() is waiting on, or null where there is none (PAY-005).</summary>
+    /// <summary>The first enforceable field Confirm() is waiting on, or null where there is none.</summary>
     public PaymentReferenceField? MissingReference => PaymentReference.FirstMissing(method, CapturedReference);
 
     /// <summary>
-    /// Captures one of the selected method's enforceable fields (PAY-005), keyed by the field's own
+    /// Captures one of the selected method's enforceable fields, keyed by the field's own
     /// per-method code. A value for a code the method does not carry is ignored: the dialog renders
     /// what the method carries, so an unknown code is a stale label or a reordered vocabulary --
     /// neither of which may be mistyped against another field holding a different kind of value.
@@ -871,12 +870,12 @@ public sealed partial class PaymentSession
 
         // A method whose cursor does not move keeps its own amount whatever arrives: the
         // keypad is a card terminal's, and revisiting the line (Tab out, Tab back) re-entered
-        // the sale's due instead (PAY-006).
+        // the sale's due instead.
         tendered = LocksTender(method) ? DefaultTenderFor(method, continuing: true) : amount;
 
-        // Nothing changes hands on a sale being paid out (PAY-TRD-008): a typed payout would put a
+        // Nothing changes hands on a sale being paid out: a typed payout would put a
         // figure on the receipt nothing was taken for, while every received amount is a transfer
-        // from the device's record into the sale (POS-272).
+        // from the device's record into the sale.
         if (IsPayingOut)
         {
             tendered = Money.Zero(Totals.Currency);
@@ -897,9 +896,9 @@ public sealed partial class PaymentSession
         if (IsPayingOut)
         {
             // PAY-TRD-008's every-other-verb clause, here: the dialog holds the Pay button down and
-            // a caller can still reach this verb (PAY-271), and a tender line here would move money
+            // a caller can still reach this verb, and a tender line here would move money
             // across the order that nothing else owes and put a payout row with no account behind
-            // it -- the clause that refuses a non-cash Payment Account payout (PAY-PA-010).
+            // it -- the clause that refuses a non-cash Payment Account payout.
             throw new InvalidOperationException(
                 "Nothing is due: the traded-in device is worth more than the sale owes, so no other tender is taken while " +
                 "the surplus is paid out (PAY-TRD-008).");
@@ -939,14 +938,14 @@ public sealed partial class PaymentSession
         settled.Add(LineFrom(current, settled.Count + 1, note: string.Empty, default));
 
         // The next method's keypad opens on what is still owed; the ones that do not (a stored-value or
-        // Payment Account line's amount is its own and nobody is handed change) open empty (PAY-090).
+        // Payment Account line's amount is its own and nobody is handed change) open empty.
         tendered = DefaultTenderFor(method, continuing: true);
         return Current;
     }
 
     /// <summary>
     /// Puts what is still owed onto the customer's account through the shop's credit method, and
-    /// goes back to the method the cashier was on (POS-274). A tender already keyed in is added as
+    /// goes back to the method the cashier was on. A tender already keyed in is added as
     /// its own line first; the keypad is left empty afterwards.
     /// </summary>
     public CreditResidualVerdict PutRemainderOnAccount(Guid customerUid)
@@ -960,7 +959,7 @@ public sealed partial class PaymentSession
             return CreditResidualVerdict.NothingOutstanding;
         }
 
-        // Anonymous has no account for the residual to be put on (POS-274).
+        // Anonymous has no account for the residual to be put on.
         if (customerUid == Guid.Empty)
         {
             return CreditResidualVerdict.CustomerRequired;
@@ -1001,7 +1000,7 @@ public sealed partial class PaymentSession
     }
 
     /// <summary>
-    /// Takes off a line the cashier entered (PAY-061): the display and the receipt show the movements
+    /// Takes off a line the cashier entered: the display and the receipt show the movements
     /// that took place, which is why a line is a real line a cashier can see and do this.
     /// </summary>
     public TenderComputation RemoveTender(int lineNo)
@@ -1039,11 +1038,11 @@ public sealed partial class PaymentSession
             settled[i] = settled[i] with { LineNo = i + 1 };
         }
 
-        // What the removed share owed, and what still owes, is recomputed behind it (PAY-TRD-009).
+        // What the removed share owed, and what still owes, is recomputed behind it.
         ReallocateTradeIns();
 
         // The balance just came back, and the cursor still sits on the method the cashier used to pay
-        // it, so the figure is put where the cashier can see it to be corrected or re-entered (PAY-061).
+        // it, so the figure is put where the cashier can see it to be corrected or re-entered.
         if (FillsTender(method))
         {
             tendered = DefaultTenderFor(method, continuing: true);
@@ -1080,7 +1079,7 @@ public sealed partial class PaymentSession
 
     /// <summary>
     /// Confirms the settlement if the composition so far is valid. A trade-in surplus is resolved
-    /// first (PAY-TRD-008, PAY-TRD-009): the device's remainder is the register's to pay back.
+    /// first: the device's remainder is the register's to pay back.
     /// </summary>
     public PaymentComposition? Confirm(string note = "", Guid approverUid = default)
     {
@@ -1089,7 +1088,7 @@ public sealed partial class PaymentSession
         TenderComputation current = Current;
         if (IsPayingOut)
         {
-            // Nothing is received and the whole device payout is owed (PAY-TRD-008).
+            // Nothing is received and the whole device payout is owed.
             current = TenderComputation.Compute(Outstanding, Money.Zero(Totals.Currency),
                 method.Behaviour, changeRounding, roundingMode);
 
@@ -1114,7 +1113,7 @@ public sealed partial class PaymentSession
         if (!current.Settled.IsZero && ExceedsCeiling)
         {
             // The same refusal AddTender gives, on the path that just confirmed instead: a line that
-            // would settle past the ceiling is never the last line (CUS-STC-002).
+            // would settle past the ceiling is never the last line.
             return null;
         }
 

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.PurchaseDocuments;
 
 /// <summary>
-/// Makes a purchase document's PDF and an order's share text (§56.7.4). One interface, so the
+/// Makes a purchase document's PDF and an order's share text. One interface, so the
 /// "one English template" invariant has exactly one home to live in and one place a host swaps text.
 /// </summary>
 public interface IPurchaseDocumentPdf
@@ -15,7 +15,7 @@ public interface IPurchaseDocumentPdf
     PurchasePdfResult RenderOrder(PurchaseOrderPdfInput order);
 
     /// <summary>
-    /// The words a share sends with this order (§56.7.4) — the order's own number and its money.
+    /// The words a share sends with this order — the order's own number and its money.
     /// </summary>
     string OrderShareMessage(PurchaseOrderPdfInput order);
 }

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 namespace TalroVia.Application.Security;
 
 /// <summary>
-/// What a granted approval applies to, within a (WKF-RTL-045) cart. A grant for one line is not a licence to spend twenty — the refusal this exists
+/// What a granted approval applies to, within a cart. A grant for one line is not a licence to spend twenty — the refusal this exists
 /// for is void-every-line, then finalise a sale that was supposed to cost money.
 /// </summary>
 public readonly record struct ApprovalGrantScope

@@ -6,8 +6,7 @@ using TalroVia.Core.Time;
 namespace TalroVia.Application.Security;
 
 /// <summary>
-/// The approvals a supervisor has granted on this till, keyed so that each one applies exactly once, to exactly what was quoted, and runs out
-/// (WKF-RTL-045).
+/// The approvals a supervisor has granted on this till, keyed so that each one applies exactly once, to exactly what was quoted, and runs out.
 /// </summary>
 public sealed class ApprovalGrants
 {
@@ -28,7 +27,7 @@ public sealed class ApprovalGrants
     }
 
     /// <summary>
-    /// Mint a cart's identifier from the operating system's cryptographically secure generator (OWASP-VUL-038, PRIN-OVR-013).
+    /// Mint a cart's identifier from the operating system's cryptographically secure generator.
     /// </summary>
     public static Guid NewCartToken() => new(RandomNumberGenerator.GetBytes(16));
 
@@ -68,7 +67,7 @@ public sealed class ApprovalGrants
 
     /// <summary>
     /// True the first time, false thereafter: the grant is removed on the check that uses it. Two refusals for one approval were the loss, and the
-    /// repeat is the avoidable product (WKF-RTL-045).
+    /// repeat is the avoidable product.
     /// </summary>
     public bool TryConsume(Guid requesterUid, ApprovableOperation operation, ApprovalGrantScope scope, Guid claimedApproverUid, long requestedScaledUnits)
     {

@@ -1,7 +1,6 @@
 namespace TalroVia.Application.Security;
 
-/// <summary>The verdict of an approval and the approving identity, if any
-/// (SEC-PRM-007; SEC-RLC-002).</summary>
+/// <summary>The verdict of an approval and the approving identity, if any.</summary>
 public readonly record struct ApprovalOutcome(ApprovalVerdict Verdict, Guid? ApproverUid = null)
 {
     /// <summary>

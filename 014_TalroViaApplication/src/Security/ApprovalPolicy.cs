@@ -1,12 +1,12 @@
 namespace TalroVia.Application.Security;
 
 /// <summary>
-/// The settled (WKF-RTL-045) question an operation asks before it proceeds: what is the approval for this operation.
+/// The settled question an operation asks before it proceeds: what is the approval for this operation.
 /// </summary>
 public readonly record struct ApprovalPolicy(ApprovalMode Mode, bool SelfApprovalAllowed);
 
 /// <summary>
-/// The shipped baseline for each <see cref="ApprovableOperation"/> (SEC-APR-007), taken from SEC-APR-009's table.
+/// The shipped baseline for each <see cref="ApprovableOperation"/>, taken from SEC-APR-009's table.
 ///
 /// The table is binding where it exists — RF Void, Option A, reopening a session, batch override, stock loss, PO receipt, return without receipt and
 /// self-approval of a value-carrying trade-in are highest-gravity rows an implementation may not soften — while where it says "optional" this is the

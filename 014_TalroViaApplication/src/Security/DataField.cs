@@ -2,7 +2,7 @@ namespace TalroVia.Application.Security;
 
 /// <summary>
 /// One column a report endpoint can project, and the permission that admits it
-/// (docs/tasks_33.md Task 9; 30-client-spec.md §9.16).
+/// (docs/tasks_33.md Task 9).
 ///
 /// <para>
 /// The two declarations travel together: citing the field and naming the permission it needs
@@ -11,7 +11,7 @@ namespace TalroVia.Application.Security;
 ///
 /// <para>
 /// <see cref="Name"/> is the wire name. <see cref="Read"/> projects the value out of a source
-/// row, so a field that is declared here and not granted is simply never read (SEC-PRM-007).
+/// row, so a field that is declared here and not granted is simply never read.
 /// </para>
 /// </summary>
 public sealed record DataField<TSource>(string Name, PermissionKey? RequiredPermission, Func<TSource, object?> Read);
@@ -21,7 +21,7 @@ public sealed record DataField<TSource>(string Name, PermissionKey? RequiredPerm
 ///
 /// A requested column readable by nobody is <em>absent</em>, not null — "the report has no cost
 /// column" and "the report has a cost column that happens to be empty" are different statements
-/// and only one of them is true for the unauthorised caller (SEC-PRM-007).
+/// and only one of them is true for the unauthorised caller.
 /// </summary>
 public sealed class PermittedRow
 {

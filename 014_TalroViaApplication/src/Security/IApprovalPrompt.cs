@@ -4,7 +4,7 @@ namespace TalroVia.Application.Security;
 /// Asks a manager to authorize an override — the cross-layer seam behind which the
 /// presentation layer renders the override dialog and collects the credentials
 /// (overview.md §3.2: the application layer depends on interfaces, the presentation binary
-/// provides them; contracts.md §3).
+/// provides them).
 /// </summary>
 /// <remarks>
 /// The credential's secret is the caller's to clear: the implementation hands it to the

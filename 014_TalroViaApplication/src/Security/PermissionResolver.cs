@@ -7,9 +7,9 @@ namespace TalroVia.Application.Security;
 /// Administrator invariant — nothing else, and nothing derived from case, spelling, or origin.
 ///
 /// <para>
-/// The most-permissive merge (30-client-spec.md §7.7) is deliberate. A role can only add; there
+/// The most-permissive merge is deliberate. A role can only add; there
 /// is no deny list, no override, and no precedence between roles. Removing access is done by
-/// taking the role off and re-evaluating (SEC-PRM-008).
+/// taking the role off and re-evaluating.
 /// </para>
 ///
 /// <para>

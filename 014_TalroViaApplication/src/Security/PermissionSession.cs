@@ -74,7 +74,7 @@ public sealed class PermissionSession : IPermissionSet, IPermissionLimits, IActo
     /// Note that something affecting the signed-in person's permissions has changed, so that the
     /// next <see cref="BeginAction"/> re-evaluates before anything runs.
     ///
-    /// Deliberately re-evaluates rather than signing the person out (SEC-PRM-008).
+    /// Deliberately re-evaluates rather than signing the person out.
     /// </summary>
     public void Invalidate() => stale = true;
 
@@ -82,7 +82,7 @@ public sealed class PermissionSession : IPermissionSet, IPermissionLimits, IActo
     /// Re-evaluate if anything has been invalidated since the set was last computed, then return
     /// the set that must be used for the action about to run.
     ///
-    /// The whole of the revocation behaviour (SEC-PRM-008) is in calling this at the start of
+    /// The whole of the revocation behaviour is in calling this at the start of
     /// every guarded action, and returning what it returns rather than <see cref="Current"/>, so
     /// the decision of whether to proceed and the permissions the action carries come out of the
     /// same evaluation rather than two that can disagree.

@@ -37,7 +37,7 @@ public static class Permissions
     public static PermissionKey ReportViewEmployee { get; } = PermissionKey.For("report.view.employee");
     public static PermissionKey ReportViewTax { get; } = PermissionKey.For("report.view.tax");
 
-    // Report exports (SEC-PRM-024).
+    // Report exports.
     public static PermissionKey ReportExportSales { get; } = PermissionKey.For("report.export.sales");
     public static PermissionKey ReportExportInventory { get; } = PermissionKey.For("report.export.inventory");
     public static PermissionKey ReportExportCustomer { get; } = PermissionKey.For("report.export.customer");
@@ -46,7 +46,7 @@ public static class Permissions
     public static PermissionKey ReportExportEmployee { get; } = PermissionKey.For("report.export.employee");
     public static PermissionKey ReportExportTax { get; } = PermissionKey.For("report.export.tax");
 
-    // Alert visibility (SEC-PRM-026).
+    // Alert visibility.
     public static PermissionKey AlertViewStock { get; } = PermissionKey.For("alert.view.stock");
     public static PermissionKey AlertViewCredit { get; } = PermissionKey.For("alert.view.credit");
     public static PermissionKey AlertViewCash { get; } = PermissionKey.For("alert.view.cash");
@@ -79,7 +79,7 @@ public static class Permissions
     public static PermissionKey LabelTemplateManage { get; } = PermissionKey.For("label.template.manage");
     public static PermissionKey ProductImport { get; } = PermissionKey.For("product.import");
 
-    // Export (SEC-PRM-034).
+    // Export.
     public static PermissionKey ProductExport { get; } = PermissionKey.For("product.export");
     public static PermissionKey CustomerExport { get; } = PermissionKey.For("customer.export");
     public static PermissionKey SupplierExport { get; } = PermissionKey.For("supplier.export");
@@ -111,7 +111,7 @@ public static class Permissions
     // Kitchen (31) — read the merged queue.
     public static PermissionKey OrderView { get; } = PermissionKey.For("order.view");
 
-    // Printing and cash drawer (13/30 §7.11, §7.12).
+    // Printing and cash drawer (13/30 §7.11).
     public static PermissionKey SalesReprint { get; } = PermissionKey.For("sales.reprint");
     /// <summary>
     /// Kept apart from SalesReprint so ordinary reprints and reprints past the allowed count can be
@@ -120,11 +120,11 @@ public static class Permissions
     public static PermissionKey SalesReprintExcess { get; } = PermissionKey.For("sales.reprint_excess");
     public static PermissionKey CashOpenDrawer { get; } = PermissionKey.For("cash.open_drawer");
 
-    // Petty cash (30-client-spec.md §10.7).
+    // Petty cash.
     public static PermissionKey CashIn { get; } = PermissionKey.For("cash.in");
     public static PermissionKey CashOut { get; } = PermissionKey.For("cash.out");
 
-    // Returns (15 §8.16, 30 §7.5, SEC-PRM-021).
+    // Returns (15 §8.16, 30 §7.5).
     public static PermissionKey SalesReturn { get; } = PermissionKey.For("sales.return");
     /// <summary>
     /// Starting a return without an invoice is its own key; approving one is
@@ -137,7 +137,7 @@ public static class Permissions
 
     /// <summary>
     /// Approving a no-receipt return, kept apart from starting one so that the person who starts
-    /// the return is not by that alone able to approve it (SEC-PRM-021).
+    /// the return is not by that alone able to approve it.
     /// </summary>
     public static PermissionKey ApproveReturnNoInvoice { get; } = PermissionKey.For("approve.return_no_invoice");
 
@@ -219,10 +219,10 @@ public static class Permissions
     public static PermissionKey ApproveTradeIn { get; } = PermissionKey.For("approve.trade_in");
     public static PermissionKey ApproveBelowMinimumPrice { get; } = PermissionKey.For("approve.below_minimum_price");
 
-    // Replenishment (SEC-PRM-018, SEC-PRM-025).
+    // Replenishment.
     public static PermissionKey InventoryReplenishmentManage { get; } = PermissionKey.For("inventory.replenishment.manage");
 
-    // The supplier link of a product (SEC-PRM-025).
+    // The supplier link of a product.
     public static PermissionKey ProductSupplierManage { get; } = PermissionKey.For("product.supplier.manage");
 
     // Stock valuation and finance.
@@ -236,21 +236,21 @@ public static class Permissions
     public static PermissionKey FinanceAccountManage { get; } = PermissionKey.For("finance.account.manage");
     public static PermissionKey FinanceTransfer { get; } = PermissionKey.For("finance.transfer");
 
-    // Expenses (30 §7.16, §9.4).
+    // Expenses (30 §7.16).
     public static PermissionKey ExpenseCreate { get; } = PermissionKey.For("expense.create");
     public static PermissionKey ExpenseView { get; } = PermissionKey.For("expense.view");
     public static PermissionKey ExpenseVoid { get; } = PermissionKey.For("expense.void");
 
-    // Suppliers (37-suppliers-purchasing.md §2).
+    // Suppliers.
     public static PermissionKey SupplierView { get; } = PermissionKey.For("supplier.view");
     public static PermissionKey SupplierCreate { get; } = PermissionKey.For("supplier.create");
     public static PermissionKey SupplierArchive { get; } = PermissionKey.For("supplier.archive");
     public static PermissionKey SupplierEdit { get; } = PermissionKey.For("supplier.edit");
 
-    /// <summary>Supplier statements and balances (SEC-PRM-032).</summary>
+    /// <summary>Supplier statements and balances.</summary>
     public static PermissionKey SupplierViewBalance { get; } = PermissionKey.For("supplier.view_balance");
 
-    // Purchasing (37-suppliers-purchasing.md §3).
+    // Purchasing.
     public static PermissionKey PurchaseBillCreate { get; } = PermissionKey.For("purchase.bill.create");
     public static PermissionKey PurchaseOrderCreate { get; } = PermissionKey.For("purchase.po.create");
     /// <summary>
@@ -269,24 +269,24 @@ public static class Permissions
     public static PermissionKey InventorySerialManage { get; } = PermissionKey.For("inventory.serial.manage");
     public static PermissionKey InventoryRevalue { get; } = PermissionKey.For("inventory.revalue");
 
-    // The two pharmacy overrides (SEC-PRM-019).
+    // The two pharmacy overrides.
     public static PermissionKey SalesOverrideExpiry { get; } = PermissionKey.For("sales.override_expiry");
     public static PermissionKey SalesOverrideFefo { get; } = PermissionKey.For("sales.override_fefo");
 
-    // Attendance (26-attendance-and-payroll.md §11).
+    // Attendance.
     public static PermissionKey AttendanceMark { get; } = PermissionKey.For("attendance.mark");
     public static PermissionKey AttendanceEditPast { get; } = PermissionKey.For("attendance.edit_past");
 
-    // Payroll (26-attendance-and-payroll.md §11).
+    // Payroll.
     public static PermissionKey PayView { get; } = PermissionKey.For("pay.view");
     public static PermissionKey PaySetup { get; } = PermissionKey.For("pay.setup");
     public static PermissionKey PayPay { get; } = PermissionKey.For("pay.pay");
     public static PermissionKey PayAdvance { get; } = PermissionKey.For("pay.advance");
 
-    /// <summary>Reverses a posted pay (SEC-PRM-035).</summary>
+    /// <summary>Reverses a posted pay.</summary>
     public static PermissionKey PayVoid { get; } = PermissionKey.For("pay.void");
 
-    // Synchronisation (27-network-sync-and-conflicts.md §10.3).
+    // Synchronisation.
     public static PermissionKey SyncResolveConflict { get; } = PermissionKey.For("sync.resolve_conflict");
 
     // Store credit.

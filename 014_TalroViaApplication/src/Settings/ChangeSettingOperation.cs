@@ -7,7 +7,7 @@ using TalroVia.Core.Auditing;
 
 namespace TalroVia.Application.Settings;
 
-// THE NUMBERS BELOW THE COUNTER (CFG-SET-006, DAT-CFG-009).
+// THE NUMBERS BELOW THE COUNTER.
 //
 // One operation per governed permission, all of them derived the one way. The
 // change walks its doors in a fixed order, and the order is the contract: the
@@ -159,7 +159,7 @@ public abstract class ChangeSettingOperation : GuardedOperation<SettingChange, S
         }
 
         // A client branch refuses coordinator-owned settings; only the coordinator
-        // changes them (CFG-SET-007, NET-TOP-008).
+        // changes them.
         if (definition.IsCoordinatorOwned && branchRole is not null
             && await branchRole(cancellationToken).ConfigureAwait(false) == BranchRole.Client)
         {
@@ -266,7 +266,7 @@ public abstract class ChangeSettingOperation : GuardedOperation<SettingChange, S
 
     // The currency and its minor units are frozen once a finalised document
     // exists: changing them could leave balances converted under one scale and
-    // displayed under another (CFG-SET-004, BRD-CUR-005).
+    // displayed under another.
     private static readonly FrozenSet<string> LockedOnceTrading = FrozenSet.ToFrozenSet(
         [SettingsCatalog.BusinessCurrency.Id, SettingsCatalog.BusinessCurrencyMinorUnits.Id],
         StringComparer.Ordinal);
@@ -292,7 +292,7 @@ public sealed class ChangeGeneralSettingOperation : ChangeSettingOperation
     protected override PermissionKey RequiredPermission => Permissions.SettingsManage;
 
     // Any origination may open this door, so that a management client's display is
-    // governed rather than laissez-faire (CFG-SET-006, CLI-TOP-006).
+    // governed rather than laissez-faire.
     protected override OriginationClass Originates => OriginationClass.Any;
 
     protected override bool BlockedWhileLocked => true;

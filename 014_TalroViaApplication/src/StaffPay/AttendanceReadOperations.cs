@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.StaffPay;
 
-/// <summary>The day board — the cashier's ground truth (ST-005): today's facts
+/// <summary>The day board — the cashier's ground truth: today's facts
 /// next to every active salaried person, plus how many still carry an open
 /// entry from an earlier day and how many are not marked at all. Read-first: a
 /// day with nobody marked still answers with the complete list.</summary>
@@ -105,7 +105,7 @@ public sealed class ViewAttendanceTodayOperation
 
         // A person the coverage already ledgers is one the branch knows —
         // exempt from the unmarked count exactly as the wage roll is exempt
-        // from the attendance needing it (SCHED-011).
+        // from the attendance needing it.
         var paid = rows.Count(row => row.Day is { Kind: AttendanceDayKind.NotMarked, FirstInMinute: null }
             && StaffPayChecks.IsPaidByTheHourOn(services, row.StaffUid, day));
 
@@ -121,7 +121,7 @@ public sealed class ViewAttendanceTodayOperation
 }
 
 /// <summary>The whole month as the register sheet the accountant takes home —
-/// names, codes, day costs and totals (ST-006) — together with the holidays
+/// names, codes, day costs and totals — together with the holidays
 /// that fall within the month.</summary>
 [EditionFeature(Feature.StaffServices)]
 public sealed class ViewAttendanceRegisterOperation
@@ -203,9 +203,9 @@ public sealed class ViewAttendanceRegisterOperation
 }
 
 /// <summary>One person's day opened up — the facts, the computed day, every
-/// correction and punch behind it with who made each (SCHED-008), and the
+/// correction and punch behind it with who made each, and the
 /// payslip that already covers it. The read the coordinator lands on before
-/// changing a fact (SCHED-005).</summary>
+/// changing a fact.</summary>
 [EditionFeature(Feature.StaffServices)]
 public sealed class ViewAttendanceDayOperation
     : GuardedOperation<AttendanceDayRequest, StaffPayView<AttendanceDayDetail>>
@@ -316,7 +316,7 @@ public sealed class ViewAttendanceDayOperation
 }
 
 /// <summary>The exceptions book — every day in the range on which an arrival
-/// stands with no departure written (SCHED-007), ordered by day and then by
+/// stands with no departure written, ordered by day and then by
 /// name.</summary>
 [EditionFeature(Feature.StaffServices)]
 public sealed class ViewMissingExitsOperation

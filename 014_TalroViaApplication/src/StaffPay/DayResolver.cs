@@ -6,7 +6,7 @@ namespace TalroVia.Application.StaffPay;
 /// <summary>One calendar day, fully interpreted — the PRESENT-tab unit.</summary>
 /// <param name="StatusIsDerived">
 /// <see langword="true"/> when <see cref="Fact"/>'s status was DERIVED from punch lengths rather than set by the
-/// owner (a stored mark always wins, doc 2 §4.6).
+/// owner (a stored mark always wins).
 /// </param>
 /// <param name="Kind">
 /// Granular outcome — what the Staff Pay screen colours (in service / off day / holiday / present / half day /
@@ -21,18 +21,18 @@ public sealed record ResolvedDay(
     int? LastOutMinute,
     bool HasOpenEntry,
     string Note,
-    /// <summary>In-service window contains the day (doc 2 §7.2) — false for pre-service ghost cells.</summary>
+    /// <summary>In-service window contains the day — false for pre-service ghost cells.</summary>
     bool IsInService);
 
 /// <summary>
-/// The ONE <see cref="DayFact"/> constructor for Staff Pay (doc 2 §3.1): the UI (extended Phase 13), the
+/// The ONE <see cref="DayFact"/> constructor for Staff Pay: the UI (extended Phase 13), the
 /// exporter (Phase 16a) and <see cref="PayComputation"/> all classify through here, so a day renders, exports and
 /// pays identically — the same contract <c>StaffAttendanceApp.derive/classify</c> provides.
 /// <para/>Punch folding ports the archive's get_attendance: per <c>slot</c>, earliest In vs latest Out;
 /// an In without an Out → an open entry. A stored mark always wins
 /// (<c>StatusIsDerived=false</c>); otherwise the status is DERIVED (<see cref="PayRules.DeriveStatus"/>: both in &amp;
 /// out → by <c>min_present_minutes</c>; an in without an out → Present).
-/// Unworked not-in-service days and no-punch days (100% default, doc 2 §7.4) carry NO status.
+/// Unworked not-in-service days and no-punch days (100% default) carry NO status.
 /// </summary>
 [EditionFeature(Feature.StaffPayroll)]
 public static class DayResolver
@@ -119,7 +119,7 @@ public static class DayResolver
         }
 
         // granular classify (archive classify), plus GHOST days, which carry no stored status
-        // (doc 2 §7.4) yet are real outcomes: unworked → not marked unless a weekly off day or holiday
+        // yet are real outcomes: unworked → not marked unless a weekly off day or holiday
         var pastOpen = hasOpen && day < today && status is DayStatus.Present or DayStatus.HalfDay;
         // A past day whose open entry ended up Present or HalfDay is flagged as stayed. Today and
         // later days are not flagged, because the entry may still be closed.

@@ -3,10 +3,10 @@ using TalroVia.Domain.Finance.StaffPay;
 
 namespace TalroVia.Application.StaffPay;
 
-/// <param name="StaffUid">The person's immutable identity (doc 4 §23).</param>
+/// <param name="StaffUid">The person's immutable identity.</param>
 /// <param name="Name">Display name — what the payroll-set UI shows beside the toggle.</param>
 /// <param name="Profile">The staff settings record (pay type, rate/salary, rounding).</param>
-/// <param name="Rules">The branch attendance rules (doc 2 §4.4).</param>
+/// <param name="Rules">The branch attendance rules.</param>
 /// <param name="From">Inclusive UTC+7 period start.</param>
 /// <param name="To">Inclusive UTC+7 period end.</param>
 /// <param name="Days">This person's InService day facts for the period, one per in-service date (no repeats).</param>

@@ -2,7 +2,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.StaffPay;
 
-/// <summary>Declares a holiday range on this business's branch (RE-PLAN-01 §2.10).
+/// <summary>Declares a holiday range on this business's branch.
 /// Without <see cref="LastDay"/> the holiday is the single <see cref="FirstDay"/>.</summary>
 [EditionFeature(Feature.Billing)]
 public sealed record AddHoliday(
@@ -11,7 +11,7 @@ public sealed record AddHoliday(
     DateOnly? LastDay = null,
     Guid RequestUid = default);
 
-/// <summary>Removes a declared holiday (RE-PLAN-01 §2.10), with an optional reason.</summary>
+/// <summary>Removes a declared holiday, with an optional reason.</summary>
 [EditionFeature(Feature.Billing)]
 public sealed record RemoveHoliday(
     Guid HolidayUid,

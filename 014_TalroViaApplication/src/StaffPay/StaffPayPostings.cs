@@ -14,7 +14,7 @@ namespace TalroVia.Application.StaffPay;
 public static class StaffPayPostings
 {
     /// <summary>
-    /// The pay run's journal (STF-POST-002).
+    /// The pay run's journal.
     /// Dr 5600 lines + 5700 commission / Cr 2400 net (Dr 1600 when negative) / recoveries Dr 2400, Cr 1600,1610.
     /// <para>The lines and the commission must add up to the net the slip shows — a slip
     /// whose lines do not is a corrupt payslip and is refused, never posted out of
@@ -92,7 +92,7 @@ public static class StaffPayPostings
     }
 
     /// <summary>
-    /// A payment TO the staff (STF-POST-004): <paramref name="towardOwed"/> settles what
+    /// A payment TO the staff: <paramref name="towardOwed"/> settles what
     /// they are owed, and the rest is a new advance. The payment is credited to
     /// <paramref name="account"/>.
     /// </summary>
@@ -192,7 +192,7 @@ public static class StaffPayPostings
     }
 
     /// <summary>
-    /// A payslip void's journal (STF-POST-010): the original legs reversed, and the
+    /// A payslip void's journal: the original legs reversed, and the
     /// reclassification from the advance back to the obligation
     /// (<paramref name="reclassified"/>, zero when none was in play).
     /// </summary>

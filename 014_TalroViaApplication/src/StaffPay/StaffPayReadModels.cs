@@ -11,7 +11,7 @@ public sealed record StaffPayView<T>(StaffPayReadVerdict Verdict, T Value)
     where T : class;
 
 /// <summary>
-/// The register cell the month grid paints (STF-ATT-005).
+/// The register cell the month grid paints.
 /// </summary>
 [EditionFeature(Feature.Staff)]
 public sealed record AttendanceCell(

@@ -7,7 +7,7 @@ using TalroVia.Domain.Finance.StaffPay;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// <b>PF-2 (RE-PLAN-01 §2.15) — the opening statement: the "how we stand now" an owner
+/// <b>PF-2 — the opening statement: the "how we stand now" an owner
 /// looks at to understand how the feature affects them. Read-only, no MCS origination,
 /// blocked while the drawer is Locked (MD-3(2)).</b>
 ///

@@ -11,7 +11,7 @@ namespace TalroVia.Application.Sync;
 /// the coordinate in the gatherer's outstanding set, so advancing
 /// <c>applied_through_seq</c> past it would orphan it and
 /// <c>ReplicationOperationGatherer.GatherAsync()</c> would never re-request it
-/// again (ADR-0116 §Decision 4, ADR-0003 §6).
+/// again (ADR-0116 §Decision 4).
 /// </summary>
 [EditionFeature(Feature.MultiDeviceSync)]
 public static class DeferralPolicy

@@ -119,7 +119,7 @@ public static class CashMovementDocumentTables
 
 /// <summary>
 /// The lot-edit document's table set, declared once and checked against the registry at
-/// load (OW-001b).
+/// load.
 /// </summary>
 [EditionFeature(Feature.MultiDeviceSales)]
 public static class BatchUpdateDocumentTables

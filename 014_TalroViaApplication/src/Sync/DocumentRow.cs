@@ -89,7 +89,7 @@ public readonly struct DocumentValue : IEquatable<DocumentValue>
   public static bool operator !=(DocumentValue left, DocumentValue right) => !left.Equals(right);
 }
 
-/// <summary>One row of one register table carried inside a document (ADR-0083 §2).</summary>
+/// <summary>One row of one register table carried inside a document.</summary>
 /// <remarks>Editions tier: Enterprise (First). A value rather than a persisted entity: a document is a picture of a subtree, so the row it carries needs no identity of its own. Each field is aligned with one register column (SBDF2 Spec 31 §4.3, FEAT-SYN-013 rule 7).</remarks>
 [EditionFeature(Feature.Sync)]
 public sealed record DocumentRow
@@ -152,11 +152,11 @@ public sealed record DocumentRow
   }
 }
 
-/// <summary>A captured subtree: one sale, read or applied as a whole (ADR-0083 §2).</summary>
-/// <remarks>Editions tier: Enterprise (First). The receiver-facing name for what SaleDocumentReader and SaleDocumentApplier read and write. A subtree rather than a whole domain: one arrived document never starts a second generation of anything (ADR-0075 §1).</remarks>
+/// <summary>A captured subtree: one sale, read or applied as a whole.</summary>
+/// <remarks>Editions tier: Enterprise (First). The receiver-facing name for what SaleDocumentReader and SaleDocumentApplier read and write. A subtree rather than a whole domain: one arrived document never starts a second generation of anything.</remarks>
 [EditionFeature(Feature.Sync)]
 public sealed record SaleDocument(Guid SaleUid, IReadOnlyList<DocumentRow> Rows)
 {
-  /// <summary>Every row of one register table, in the order the document lists them. Empty rather than null for a table the subtree holds none of: the answer "0 rows" and the answer "not attempted" must not share an encoding (SBDF2 Spec 45 §2.1, SYN-LAN-002).</summary>
+  /// <summary>Every row of one register table, in the order the document lists them. Empty rather than null for a table the subtree holds none of: the answer "0 rows" and the answer "not attempted" must not share an encoding (SBDF2 Spec 45 §2.1).</summary>
   public IReadOnlyList<DocumentRow> Of(DocumentTable table) => [.. Rows.Where(row => row.Table == table)];
 }

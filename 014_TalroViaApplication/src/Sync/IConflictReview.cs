@@ -3,7 +3,7 @@ using TalroVia.Core.Identity;
 
 namespace TalroVia.Application.Sync;
 
-/// <summary>An unresolved conflict, for the replica process's own review surface (SET-002)</summary>
+/// <summary>An unresolved conflict, for the replica process's own review surface</summary>
 [EditionFeature(Feature.SyncUnderConflictStatus)]
 public interface IConflictReview
 {

@@ -7,12 +7,12 @@ namespace TalroVia.Application.Sync;
 
 /// <summary>
 /// Frames a replicated document as a documents wire body, and reads one back for
-/// the document kind it is expected to be (REPLICATION-SELECTION-01).
+/// the document kind it is expected to be.
 /// </summary>
 [EditionFeature(Feature.Replication)]
 public static partial class SaleDocumentCodec
 {
-    /// <summary>The leading byte of a documents payload (REPLICATION-SELECTION-01).</summary>
+    /// <summary>The leading byte of a documents payload.</summary>
     public const byte FormatVersion = 1;
 
     /// <summary>
@@ -21,7 +21,7 @@ public static partial class SaleDocumentCodec
     /// </summary>
     public const int HeaderLength = 1 + 2;
 
-    /// <summary>The largest body (REPLICATION-SELECTION-01).</summary>
+    /// <summary>The largest body.</summary>
     public static int MaximumBody => DocumentWire.MaximumDocument;
 
     /// <summary>Writes a document as a documents wire body.</summary>

@@ -111,10 +111,10 @@ public static class SaleDocumentTables
                 // only, so reading it back cannot silently undo the report that
                 // motivated it.
                 "category_uid", "category_name", "brand_uid", "brand_name",
-                // FEAT-CAT-027 (migration 0444, ADR-0134): the factor to base,
+                // FEAT-CAT-027 (migration 0444): the factor to base,
                 // appended where its sibling sits, same rule as the four above.
                 "unit_factor",
-                // HW-RCP-003 (migration 0473, ADR-0139): the barcode the
+                // HW-RCP-003 (migration 0473): the barcode the
                 // product bore at the sale, appended where its siblings went
                 // (ADR-0075 D6). Re-read by a peer or a sync import, the
                 // receipt's second copy would print whatever the product bore
@@ -139,7 +139,7 @@ public static class SaleDocumentTables
                 // before 0477; a peer that predates them reads the row without
                 // them.
                 "warranty_json", "unit_facts_json",
-                // CAT-MRP-003 (migration 0499, ADR-0143): the maximum retail
+                // CAT-MRP-003 (migration 0499): the maximum retail
                 // price that governed the line, tax included and already
                 // scaled to the line's unit, and what it gave the customer
                 // against it. Written once at finalisation, appended after
@@ -149,7 +149,7 @@ public static class SaleDocumentTables
                 // copy -- a peer recomputing the saving against a current
                 // product definition could read a different price list than
                 // the one the customer stood at the till looking at, so it
-                // takes these rather than recomputing (CAT-MRP-011). NULL on a
+                // takes these rather than recomputing. NULL on a
                 // line finalised before 0499 and on every line with no MRP; a
                 // peer that predates them reads the row without them.
                 "mrp_e4", "mrp_saving_e4"],
@@ -205,8 +205,8 @@ public static class SaleDocumentTables
                 // and the change the rounding booked (ADR-0138 D14),
                 // appended where their siblings went, so a peer's receipt
                 // prints what the origin's copy did and a till's day-end
-                // total is the same whether or not the payment travels
-                // (SYN-CFL-004). NULL / 0 on every tender before 0478.
+                // total is the same whether or not the payment travels.
+                // NULL / 0 on every tender before 0478.
                 "currency_code", "change_round_off_e4",
                 // FIN-ACC-009 (migration 0428): the payment's account, carried
                 // where a server trigger and its mirror disagree (ADR-0138 D7),
@@ -242,7 +242,7 @@ public static class SaleDocumentTables
                 "source_uid", "user_uid", "register_uid", "business_day", "device_ordinal",
                 "occurred_at_utc", "sys_clock_utc", "boot_session_id", "mono_ticks",
                 "time_confidence", "cost_basis", "corrects_uid",
-                // INV-VAL-003 (migration 0445, ADR-0135): which layer the line was
+                // INV-VAL-003 (migration 0445): which layer the line was
                 // costed against, so a return or a void reinstates the cost
                 // instead of manufacturing a new layer. Appended where its
                 // sibling sits, reading back from the first column (ADR-0075 D6).
@@ -305,8 +305,8 @@ public static class SaleDocumentTables
                 "device_ordinal", "occurred_at_utc", "sys_clock_utc", "boot_session_id",
                 "mono_ticks", "time_confidence",
                 // Appended -- ADR-0075 D6 reads back from the FIRST column.
-                // `basis` is what the amount was calculated on
-                // (FEAT-STF-012): which part of the sale it leaned on and how
+                // `basis` is what the amount was calculated on:
+                // which part of the sale it leaned on and how
                 // many pieces that was, and it is what a points programme
                 // reading these rows relies on, so it travels like the amount
                 // it explains. `deduct_on_return` is the rate's own
@@ -338,7 +338,7 @@ public static class SaleDocumentTables
             // the receiver demands, and a soft reference never starves it
             // (ADR-0132 D3's predicate, which is this field's meaning). A
             // trade-in reaching a branch that never held its purchase bill is a
-            // document arriving not-yet-checkable (PAY-TRD-027).
+            // document arriving not-yet-checkable.
             RequiredReferences = [new("bill_uid", "purchase_bill", "uid"),
                 new("settlement_payment_uid", "supplier_payment", "uid")]
         },

@@ -7,7 +7,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// Message bodies for the shared-dataset exchange (ADR-031). The operation code in the frame header
+/// Message bodies for the shared-dataset exchange. The operation code in the frame header
 /// says which exchange a body belongs to.
 /// </summary>
 /// <remarks>
@@ -441,7 +441,7 @@ public static class SharedDatasetWire
 }
 
 /// <summary>
-/// Names one shared row without depending on a table's key shape (ADR-031).
+/// Names one shared row without depending on a table's key shape.
 /// </summary>
 /// <remarks>
 /// <para>

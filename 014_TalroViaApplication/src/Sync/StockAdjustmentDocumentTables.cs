@@ -6,8 +6,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// The stock-adjustment subsystem's own declaration (ADR-032) -- the document, its lot
-/// catalogue (CAT-VAR-028) and its line.
+/// The stock-adjustment subsystem's own declaration -- the document, its lot
+/// catalogue and its line.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Training;
 
 /// <summary>
-/// Requests removal of the existing practice data (BR-CFG-031, CFG-TRN-003). The confirmation step
+/// Requests removal of the existing practice data. The confirmation step
 /// lives in the shell; the request itself carries nothing.
 /// </summary>
 public readonly record struct ClearTrainingDataRequest;

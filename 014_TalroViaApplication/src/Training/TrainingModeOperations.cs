@@ -66,7 +66,7 @@ public abstract class TrainingEntryOperation : GuardedOperation<TrainingModeRequ
         var result = apply(effective.Wanted, effective.Mode);
 
         // The operation is the authority, so the audit is too: a change made by whichever shell's
-        // control is bound to it cannot then be missed (DEC-AR-005). The record is written whether
+        // control is bound to it cannot then be missed. The record is written whether
         // or not the change was accepted — a refusal is still something the till asked for.
         var before = Describe(!effective.Wanted);
         // When the delegate refuses the change, after repeats before, so the audit shows no
@@ -187,7 +187,7 @@ public sealed class ResumeTrainingOperation : TrainingEntryOperation
         if (!request.Wanted)
         {
             // A resume that carried a leave would ask for training.resume to stand down from
-            // practice; that decision belongs to training.toggle (CFG-TRN-001).
+            // practice; that decision belongs to training.toggle.
             throw new ArgumentOutOfRangeException(
                 nameof(request), request.Wanted,
                 "Leaving training mode goes through SetTrainingModeOperation, which requires 'training.toggle' (CFG-TRN-001).");

@@ -2,7 +2,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Features.Promotions;
 
-/// <summary>Reports that the promotion list changed (INV-32, INV-33).
+/// <summary>Reports that the promotion list changed.
 /// Mutations call it after the commit lands.
 /// </summary>
 [EditionFeature(Feature.Promotions)]

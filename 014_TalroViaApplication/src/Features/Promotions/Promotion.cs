@@ -5,7 +5,7 @@ using TalroVia.Domain.Sales;
 
 namespace TalroVia.Application.Features.Promotions;
 
-/// <summary>A stored promotion (INV-34 §2.4), the row the catalogue,
+/// <summary>A stored promotion, the row the catalogue,
 /// GUI, and execute mutations share.
 /// </summary>
 /// <remarks><para><paramref name="ScaledPercentage"/> is the scale-4
@@ -30,11 +30,11 @@ public sealed record Promotion(
 	int DeviceConditions = 0)
 {
 	/// <summary>Whether this promotion admits a unit by the *unit's*
-	/// recorded condition (INV-34 §2.2, INV-36 §7.2).</summary>
+	/// recorded condition.</summary>
 	public bool AppliesToUnit(DeviceCondition? condition) =>
 		PromotionConditions.Admits(DeviceConditions, condition);
 
-	/// <summary>The one wall-date rule (INV-32 §4.1): active and
+	/// <summary>The one wall-date rule: active and
 	/// <paramref name="day"/> within the date range.</summary>
 	public bool RunsOn(DateOnly day) =>
 		State is PromotionState.Active && day >= StartsOn && day <= EndsOn;

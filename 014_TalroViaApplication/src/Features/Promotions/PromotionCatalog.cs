@@ -18,7 +18,7 @@ public readonly record struct PromotedProduct(Guid ProductUid, Promotion Promoti
 /// the current snapshot without taking the gate.
 /// </summary>
 /// <remarks>
-/// <para>New rows land with the next successful build (INV-32 §6.2). On
+/// <para>New rows land with the next successful build. On
 /// a calendar turnover the already built day remains visible to resolve
 /// those rows; the first successful post-turnover build replaces the
 /// whole snapshot. At most one day-changed build is requested per loaded
@@ -29,11 +29,11 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 {
 	/// <summary>The debounce window after the last change signal before the
 	/// catalogue reloads — a restore or sync of thousands of rows reloads
-	/// once, not per row (INV-32 §6.3, INV-33 §7).</summary>
+	/// once, not per row.</summary>
 	public static readonly TimeSpan QuietWindow = TimeSpan.FromMilliseconds(250);
 
 	/// <summary>The delay after <see cref="Start"/> before the first timer
-	/// build (INV-32 §6.3).
+	/// build.
 	/// </summary>
 	public static readonly TimeSpan FirstBuildDelay = TimeSpan.FromSeconds(2);
 
@@ -52,8 +52,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 	/// debounce after it ends instead of starting an overlapping build.
 	/// </summary>
 	private bool building;
-	/// <summary>A change signal arrived that the latest build may not reflect
-	/// (INV-32 §6.3).</summary>
+	/// <summary>A change signal arrived that the latest build may not reflect.</summary>
 	private bool wanted;
 	public PromotionCatalogue(IPromotedProductSource source, Func<DateOnly> businessDay, TimeProvider time, ILog log)
 	{
@@ -73,7 +72,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 	private volatile int turnoverRequested;
 
 	/// <summary>How many distinct products the loaded snapshot holds — the
-	/// GUI's growth guard (INV-34 §2.4) and a diagnostic datum.</summary>
+	/// GUI's growth guard and a diagnostic datum.</summary>
 	public int ProductCount => current.ByProduct.Count;
 
 	/// <summary>The business day the loaded snapshot was built for — the INV-34 §6.2
@@ -126,7 +125,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 	}
 
 	/// <summary>Called by mutations that changed a promotion or any of its
-	/// inventory lines, after the commit (INV-33 §7). Waits out the quiet
+	/// inventory lines, after the commit. Waits out the quiet
 	/// window; during a build the running build re-arms it. A disposed
 	/// instance and one not yet started ignore it.</summary>
 	public void PromotionsChanged()
@@ -208,7 +207,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 
 	/// <summary>The winner among promotions for one product: the bigger
 	/// percentage wins, then the bigger amount, then the lower
-	/// <c>promotion_uid</c> (INV-34 §2.4), never the one sorted first by
+	/// <c>promotion_uid</c>, never the one sorted first by
 	/// name.</summary>
 	private static bool Outranks(Promotion candidate, Promotion chosen)
 	{
@@ -283,8 +282,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 	}
 
 	/// <summary>One build: rows → snapshot → swap. A failed read
-	/// keeps the previous snapshot and reports the fault
-	/// (INV-34 §7.7).</summary>
+	/// keeps the previous snapshot and reports the fault.</summary>
 	private void Build()
 	{
 		var started = time.GetTimestamp();
@@ -357,7 +355,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 	}
 
 	/// <summary>One immutable map: every product with its non-expired
-	/// active promotions, ready for lock-free lookups (INV-34 §2.4).
+	/// active promotions, ready for lock-free lookups.
 	/// </summary>
 	private sealed class Snapshot(DateOnly builtFor, IReadOnlyDictionary<Guid, Promotion[]> byProduct)
 	{

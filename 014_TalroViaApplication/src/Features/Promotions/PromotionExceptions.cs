@@ -8,7 +8,7 @@ namespace TalroVia.Application.Features.Promotions;
 
 /// <summary>One product that could not join because it already has an active promotion.
 /// <see cref="Other"/> names that promotion and carries the rule that fired — a product holds at
-/// most one at a time (SALES-11) — so a caller can tell which campaign to turn off.</summary>
+/// most one at a time — so a caller can tell which campaign to turn off.</summary>
 [EditionFeature(Feature.MultiPriceLists)]
 public sealed record PromotionSaveConflict(Guid ProductUid, string ProductName, PromotionConflict Other);
 

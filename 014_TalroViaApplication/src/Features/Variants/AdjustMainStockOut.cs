@@ -10,7 +10,7 @@ namespace TalroVia.Application.Features.Variants;
 /// <summary>
 /// A product's standing stock taken out of the building as a whole. Every place it stands at (the main
 /// store, a shop) has reported what stood there and which pieces could and could not be moved. The operator
-/// names a reason, and one signed adjustment per place is put through the spine. GAP-0151.
+/// names a reason, and one signed adjustment per place is put through the spine.
 /// </summary>
 /// <remarks>
 /// There is one document for each place, not one for the product, because a document is filed where the
@@ -218,6 +218,6 @@ public sealed class AdjustMainStockOut
 public sealed record ParentStockLot(Guid BatchUid, string BatchNo, DateOnly? ExpiresOn, Quantity Quantity);
 
 /// <summary>One piece that is physically here. <see cref="CanMove"/> is whether it can be taken off the
-/// shelf (GAP-0151).</summary>
+/// shelf.</summary>
 [EditionFeature(Feature.Procurement)]
 public sealed record ParentStockUnit(Guid SerialUid, string SerialNo, SerialState State, bool CanMove);

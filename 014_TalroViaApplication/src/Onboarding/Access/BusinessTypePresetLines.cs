@@ -15,7 +15,7 @@ namespace TalroVia.Application.Onboarding.Access;
 /// <see cref="BusinessTypePreset.For"/> say nothing on this screen: what they do is invisible until a counter
 /// screen reads it, and a wall of strings that mean nothing to the clerk is not a wall the clerk reads.
 /// <para>
-/// Two screens show this in different places: the choice page under the picker (UX-ICO-023) and the
+/// Two screens show this in different places: the choice page under the picker and the
 /// confirmation step beside it. Both read from here so there is one list of words and not two that drift.
 /// </para>
 /// </remarks>

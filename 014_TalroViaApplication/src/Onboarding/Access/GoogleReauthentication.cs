@@ -114,7 +114,7 @@ public sealed class GoogleReauthenticationResult
 }
 
 /// <summary>
-/// The one shared "is this the account that owns this installation?" check (MF-208)
+/// The one shared "is this the account that owns this installation?" check
 /// every re-entry prompt uses.
 ///
 /// Compares the presented account by Google's <c>sub</c>, never by email (that can change). A
