@@ -98,8 +98,8 @@ public readonly record struct TenderComputation(
         // orders or subtracts the two amounts.
         if (totalPayable.Currency != tendered.Currency)
         {
-            // There is no operation that subtracts or orders two differently-denominated amounts
-            // (X-MON-06), so a mismatch here is caller-side state corruption, not
+            // There is no operation that subtracts or orders two differently-denominated amounts,
+            // so a mismatch here is caller-side state corruption, not
             // a condition this operation can recover from.
             throw new InvalidOperationException(FormattableString.Invariant(
                 $"A tender of {tendered} cannot settle a total of {totalPayable}: X-MON-06 forbids cross-currency arithmetic."));

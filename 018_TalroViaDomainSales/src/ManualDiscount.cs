@@ -2,7 +2,7 @@ using TalroVia.Core.Monetary;
 
 namespace TalroVia.Domain.Sales;
 
-/// <summary>A manual, pre-tax discount on a line or the whole bill (CS-4-DISC-001). At most one
+/// <summary>A manual, pre-tax discount on a line or the whole bill. At most one
 /// basis in use at a time — a percentage and an amount are never both set at once.</summary>
 /// <remarks>
 /// <para>A percentage is held at scale 4, so 42% is 420000.</para>

@@ -4,7 +4,7 @@ using TalroVia.Core.Quantities;
 namespace TalroVia.Domain.Sales;
 
 /// <summary>
-/// The total a quantity of a product may not be charged beyond (CART-004.7).
+/// The total a quantity of a product may not be charged beyond.
 /// </summary>
 /// <remarks>
 /// <para>MRP is the product's tax-inclusive ceiling. It is enforced on the calculated figure
@@ -26,7 +26,7 @@ public static class MrpCeiling
     }
 
     /// <summary>
-    /// The figure a line of this quantity may not be charged beyond (CART-004.7).
+    /// The figure a line of this quantity may not be charged beyond.
     /// </summary>
     /// <remarks>
     /// An MRP sits per base unit, so its total over the quantity is the product of the two, rounded
@@ -87,7 +87,7 @@ public static class MrpCeiling
     }
 
     /// <summary>
-    /// Whether a price being saved is over its MRP (CART-004.8), once its tax is added.
+    /// Whether a price being saved is over its MRP, once its tax is added.
     /// </summary>
     /// <remarks>
     /// A price and a ceiling in different currencies have no comparable total, as a line's do not.
@@ -137,7 +137,7 @@ public static class MrpCeiling
 
     /// <summary>
     /// A copy of the line now put through at its MRP, tax-inclusive — what a line that exceeds the
-    /// ceiling is repriced to (CART-004.8, CART-004.7.c).
+    /// ceiling is repriced to.
     /// </summary>
     /// <exception cref="InvalidOperationException"><see cref="CartLineInput.Mrp"/> is not set.</exception>
     public static CartLineInput PricedAtMrp(CartLineInput line)

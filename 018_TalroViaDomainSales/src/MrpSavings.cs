@@ -4,7 +4,7 @@ using TalroVia.Core.Quantities;
 namespace TalroVia.Domain.Sales;
 
 /// <summary>
-/// How much a line saves against its product's MRP (CFG-S3-830, CFG-S3-516) — one figure per line,
+/// How much a line saves against its product's MRP — one figure per line,
 /// so nothing counts twice and a line already at or above its MRP adds nothing.
 /// </summary>
 public static class MrpSavings
@@ -37,7 +37,7 @@ public static class MrpSavings
 
     /// <returns>
     /// What a line saves beyond what the bill discount takes off it, or <c>null</c> when nothing is
-    /// left (CFG-S3-830, CFG-S3-516). The bill's reach is <paramref name="invoiceDiscount"/> less
+    /// left. The bill's reach is <paramref name="invoiceDiscount"/> less
     /// <paramref name="wholeDiscount"/>.
     /// </returns>
     public static Money? Extra(Money? lineSaving, Money wholeDiscount, Money invoiceDiscount)

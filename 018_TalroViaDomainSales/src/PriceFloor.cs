@@ -21,14 +21,14 @@ public readonly partial record struct PriceFloor : IEquatable<PriceFloor>
     /// <summary>Whether the line has a floor at all: <see cref="None"/> has none.</summary>
     public bool HasFloor => Line is not null;
 
-    /// <summary>The per-unit minimum the line floor is derived from (CS-4-VALIDATE-010).</summary>
+    /// <summary>The per-unit minimum the line floor is derived from.</summary>
     public Money? UnitMinimum { get; }
 
     /// <summary>The unit minimum over the quantity, rounded the way the line's own totals are.</summary>
     public Money? Line { get; }
 
     /// <summary>
-    /// The line figure the operator has approved below the floor (CS-4-VALIDATE-008.2).
+    /// The line figure the operator has approved below the floor.
     /// </summary>
     public Money? Approved { get; }
 
@@ -64,7 +64,7 @@ public readonly partial record struct PriceFloor : IEquatable<PriceFloor>
         return new PriceFloor(minimum, line, null);
     }
 
-    /// <summary>The floor over a live line — the operator's approval carried (CS-4-VALIDATE-008.2).</summary>
+    /// <summary>The floor over a live line — the operator's approval carried.</summary>
     public static PriceFloor For(CartLineInput line, RoundingMode mode)
     {
         ArgumentNullException.ThrowIfNull(line);

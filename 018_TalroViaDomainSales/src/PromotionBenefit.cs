@@ -3,8 +3,8 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Domain.Sales;
 
 /// <summary>
-/// What an attached promotional tier does to a line's unit price (P-PC-041, CS-4-REGISTER-025).
-/// A percentage is read against 1000000 as the whole, as manual discounts are (CS-4-DISC-001).
+/// What an attached promotional tier does to a line's unit price.
+/// A percentage is read against 1000000 as the whole, as manual discounts are.
 /// </summary>
 public static class PromotionBenefit
 {
@@ -17,7 +17,7 @@ public static class PromotionBenefit
     /// <param name="productUnits">Product units: base quantity times conversion factor.</param>
     /// <param name="floorExtension">
     /// The floor over the same units. When the promotion would take the total below it, the total is
-    /// the lower of the floor and the extension before the promotion (CS-4-VALIDATE-005).
+    /// the lower of the floor and the extension before the promotion.
     /// </param>
     public static (Money Total, bool Held) RemainderOf(
         Money extension,

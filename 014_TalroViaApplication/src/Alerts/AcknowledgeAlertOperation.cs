@@ -7,7 +7,7 @@ using TalroVia.Application.Security;
 namespace TalroVia.Application.Alerts;
 
 /// <summary>
-/// Marks an alert seen (ADR-0159 D1), and audits the mark itself — but only the first time.
+/// Marks an alert seen, and audits the mark itself — but only the first time.
 /// </summary>
 [EditionFeature(Feature.OmnichannelSync)]
 public sealed class AcknowledgeAlertOperation : GuardedOperation<AcknowledgeAlertRequest, AlertAcknowledgement>

@@ -3,7 +3,7 @@ using TalroVia.Domain.Finance;
 
 namespace TalroVia.Application.Finance;
 
-/// <summary>A journal's postings, kept together until they are known to balance (FIN-MDL-005, X-INT-09).</summary>
+/// <summary>A journal's postings, kept together until they are known to balance.</summary>
 public readonly record struct LedgerJournal(IReadOnlyList<LedgerPosting> Postings)
 {
     /// <summary>
@@ -57,13 +57,12 @@ public readonly record struct LedgerJournal(IReadOnlyList<LedgerPosting> Posting
 }
 
 /// <summary>
-/// One of a document's balances, resolved from its writer's actual return
-/// (ADR-0141 DD11, X-INT-09).
+/// One of a document's balances, resolved from its writer's actual return.
 /// </summary>
 /// <remarks>
 /// Construction checks nothing and asserts no document balances: a sale may
-/// arrive with only a change supplement against a gross it explicitly kept
-/// (S-PRE-025). A journal is asserted before a line is persisted; a balances
+/// arrive with only a change supplement against a gross it explicitly kept.
+/// A journal is asserted before a line is persisted; a balances
 /// store records what did persist and the actual resulting balance by source.
 /// </remarks>
 public readonly record struct DocumentBalance(int SourceType, Guid SourceUid, long Debits, long Credits)
@@ -71,12 +70,12 @@ public readonly record struct DocumentBalance(int SourceType, Guid SourceUid, lo
     public bool Balances => Debits == Credits;
 }
 
-/// <summary>One leg of a sale's or a sale return's settlement, carrying the method's account code (PAY-003, ADR-0132 D21).</summary>
+/// <summary>One leg of a sale's or a sale return's settlement, carrying the method's account code.</summary>
 /// <param name="AccountCode">The chart account the method posts to, named from the settlement's snapshot.</param>
 /// <param name="Amount">The leg's share of the total.</param>
 public readonly record struct RefundLeg(int AccountCode, Money Amount, Guid? AccountUid = null);
 
-/// <summary>Journal inputs for sales (ADR-0132 D21, D22).</summary>
+/// <summary>Journal inputs for sales.</summary>
 public static class SalesPostings
 {
     /// <summary>
@@ -195,7 +194,7 @@ public static class SalesPostings
         }).Assert("sale return restock");
     }
 
-    /// <summary>Opening Balances for an account, debit against Opening Balance Equity (FIN-FUN-006, S-FUN-018).</summary>
+    /// <summary>Opening Balances for an account, debit against Opening Balance Equity.</summary>
     /// <remarks>A negative opening credits the account against equity.</remarks>
     public static LedgerJournal Opening(int accountCode, Money amount) =>
         Opening(LedgerAccountRef.Of(accountCode), amount);
@@ -223,7 +222,7 @@ public static class SalesPostings
         {
             // ADR-0137 DD9: the account instance goes on the money leg, so
             // this leg carries the same invariant the general posting obeys
-            // (ADR-0138 D5) rather than a second site losing it.
+            // rather than a second site losing it.
             Credited(account, -amount),
             Debited(3000, -amount),
         }).Assert("opening balance");
@@ -232,7 +231,7 @@ public static class SalesPostings
     /// <summary>
     /// The non-sale approved change to a carried item quantity — count variance, identified
     /// waste, or a correction — debiting or crediting the surplus account (5300) against
-    /// Inventory by the cost it carries (INV-FUN-023, X-INT-03).
+    /// Inventory by the cost it carries.
     /// </summary>
     public static LedgerJournal StockAdjustment(Money cost)
     {
@@ -259,7 +258,7 @@ public static class SalesPostings
         }).Assert("stock adjustment");
     }
 
-    /// <summary>A khata payment (S-FUN-020): debit where the money arrived, credit the receivable it settles.</summary>
+    /// <summary>A khata payment: debit where the money arrived, credit the receivable it settles.</summary>
     /// <remarks>
     /// The legs are the payment's methods' own codes, carried on the settlement rows
     /// at the moment of payment — a payment taken in Mobile Wallet posts to
@@ -287,7 +286,7 @@ public static class SalesPostings
 
     /// <summary>
     /// An adjustment to a customer's khata, debiting or crediting the receivable against
-    /// the account its purpose names (S-PRE-026).
+    /// the account its purpose names.
     /// </summary>
     /// <param name="amount">The increase against the receivable, or its negation for a decrease.</param>
     public static LedgerJournal KhataAdjustment(Money amount,
@@ -352,7 +351,7 @@ public static class TransferPostings
     /// </summary>
     /// <remarks>
     /// Postings name the account instances as well as their codes (ADR-0137 DD9,
-    /// carried by <see cref="LedgerAccountRef"/>, ADR-0140 DD5), so two methods'
+    /// carried by <see cref="LedgerAccountRef"/>), so two methods'
     /// balances are never pooled — GAP-008.
     /// </remarks>
     public static LedgerJournal Move(LedgerAccountRef from, LedgerAccountRef to,

@@ -96,7 +96,7 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
         }
 
         // The exact accounts the original moved between, not a retyping of its
-        // sides (ADR-0137 DD8).
+        // sides.
         var journal = TransferPostings.Reversal(LedgerAccountRef.Of(from),
             LedgerAccountRef.Of(to), original.Amount, original.Fee);
         var reversalUid = ids.NewId();
@@ -104,7 +104,7 @@ public sealed class VoidTransferOperation : GuardedOperation<VoidTransfer, Trans
         // line at the same index; two lines without a fee, four with one.
         var lineUids = journal.Lines.Select(_ => ids.NewId()).ToArray();
 
-        // In the same transaction as the reversal and the original's balances (ADR-0140 DD7).
+        // In the same transaction as the reversal and the original's balances.
         var auditsWithin = transfers is IWritesAuditWithinTransaction
             { AuditsWithinTransaction: true };
         var written = transfers.Reverse(new TransferReversalWrite(

@@ -25,7 +25,7 @@ public enum RestoreShippedVerdict
     /// <summary>
     /// This edition has no supplied numbering set: there is nothing that was
     /// ever shipped to put back. Waterfall's shipped set is the franchise
-    /// <c>001</c> (#57); until then a Waterfall database carries only what its
+    /// <c>001</c>; until then a Waterfall database carries only what its
     /// operator created, and that is a legitimate shape rather than a fault.
     /// </summary>
     NoShippedNumbering = 4,

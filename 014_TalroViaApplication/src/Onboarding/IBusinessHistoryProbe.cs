@@ -3,7 +3,7 @@ namespace TalroVia.Application.Onboarding;
 /// <summary>
 /// Whether the business already has any history of its own.
 ///
-/// Re-casing a country's defaults (issue #33) deliberately refuses once this is
+/// Re-casing a country's defaults deliberately refuses once this is
 /// true: a back-office that starts writing tax rates against a database the cashier
 /// has already closed down for the night would swap tax rules while a receipt can
 /// still be printed. It is shown a notice and a guided path instead.

@@ -36,7 +36,7 @@ public interface IOnboardingStateStore
     ///
     /// Every resume point passed in is validated against the emitted-step set
     /// (Rule 12) before anything is written: an unreorderable tax boundary
-    /// (Rule 17, issue #111) must never be resumable, however
+    /// (Rule 17) must never be resumable, however
     /// plausible its placeholder id reads.
     /// </summary>
     void RecordStep(OnboardingStep answered, OnboardingStepStatus status, OnboardingStep resumeAt);

@@ -6,7 +6,7 @@ using TalroVia.Domain.Payments;
 namespace TalroVia.Application.Payments;
 
 /// <summary>Discharges a bill by one or more <see cref="PaymentLine"/>s — the composition of tenders the
-/// document owes (ADR-0043 D1, D4).
+/// document owes.
 ///
 /// <para>The sum of the line amounts must equal the document's own <c>totals</c>.Total: a
 /// document cannot be under-paid nor over-paid, and no adjustment is made to force the
@@ -17,7 +17,7 @@ namespace TalroVia.Application.Payments;
 ///
 /// <para>A sale composes every tender above zero and <b>debits</b> each account by its amount; a
 /// <b>return</b> or a negative line — a store credit being paid out — <b>credits</b> the
-/// account instead. Direction is the application service's to decide (ADR-0043 D5);
+/// account instead. Direction is the application service's to decide;
 /// this value only guarantees the lines settle the total and agree with the trade-ins they carry.</para>
 /// </summary>
 public sealed record PaymentComposition
@@ -43,7 +43,7 @@ public sealed record PaymentComposition
         TradeIns = tradeIns;
     }
 
-    /// <summary>The command this composition was built by — its correlation, actor and kind (ADR-0041 D4).
+    /// <summary>The command this composition was built by — its correlation, actor and kind.
     /// The composition consumes it: <see cref="OpenOperation.Complete"/> / <c>Fail</c> is called exactly
     /// once, by the orchestrator, when the work lands or does not land.</summary>
     public OpenOperation Operation { get; }
@@ -81,7 +81,7 @@ public sealed record PaymentComposition
     /// 45 p" survives.</para>
     ///
     /// <para><paramref name="tradeIns"/> is the trade the customer traded in toward this bill
-    /// (PAY-TRD-001..013, ADR-0164 D9) — its every figure a documented default in the register's modal,
+    /// — its every figure a documented default in the register's modal,
     /// carried as it was confirmed; empty where the customer traded in nothing.</para>
     /// </summary>
     public static PaymentComposition Create(
@@ -147,7 +147,7 @@ public sealed record PaymentComposition
 
     /// <summary>
     /// A trade-in's three figures must account for what its tender line credits and what its payout line
-    /// debits — one figure each, not two reached by different roads (ADR-0164 D9).
+    /// debits — one figure each, not two reached by different roads.
     /// </summary>
     /// <param name="lines">The composition's tenders.</param>
     /// <param name="trades">The trade-ins this bill carries — empty where the customer traded in nothing.</param>

@@ -3,7 +3,7 @@ using TalroVia.Domain.Payments;
 
 namespace TalroVia.Application.Payments;
 
-/// <summary>How a bill is paid is a <b>composition</b> of tenders (ADR-0043 D4), and each tender is a line
+/// <summary>How a bill is paid is a <b>composition</b> of tenders, and each tender is a line
 /// carrying the tender's own currency. <see cref="Amount"/> is what the bill is debited in the
 /// document's currency; <see cref="Tendered"/> and <see cref="Change"/> are what the customer handed over
 /// and received back in <b>the tender's</b> currency, and they differ whenever the two are not the same.

@@ -9,7 +9,7 @@ using TalroVia.Domain.Payments;
 namespace TalroVia.Application.Payments;
 
 /// <summary>
-/// Allocates tendered value across the sale's outstanding balance (PAY-060..065): a list of tender
+/// Allocates tendered value across the sale's outstanding balance: a list of tender
 /// lines, each with a method and a received amount, whose running total settles the sale. When the
 /// received amounts sum to more than the balance the difference is change; when they fall short the
 /// remainder is still due. Both are allowed here -- the old process modules refused any transaction
@@ -30,7 +30,7 @@ public sealed partial class PaymentSession
     /// <summary>The shop's own names for its methods.</summary>
     private readonly IPaymentMethodNaming naming;
 
-    /// <summary>The committed line denominations (X-MON-03), for CASH change only.</summary>
+    /// <summary>The committed line denominations, for CASH change only.</summary>
     private readonly RoundOffPolicy changeRounding;
     private readonly RoundingMode roundingMode;
     private readonly IReadOnlyList<decimal> quickTenderSteps;
@@ -251,7 +251,7 @@ public sealed partial class PaymentSession
     /// <summary>The ULID whose tender is being negotiated (X-INT-06, BR8).</summary>
     public OpenOperation Operation { get; }
 
-    /// <summary>What the bill says about what is owed, and what rounding was settled off (X-MON-03).</summary>
+    /// <summary>What the bill says about what is owed, and what rounding was settled off.</summary>
     public DocumentTotals Totals { get; }
 
     /// <summary>The eligible methods, cash first.</summary>
@@ -804,7 +804,7 @@ public sealed partial class PaymentSession
     /// <summary>
     /// True once the session has ended one way or the other and must not be entered into again. A
     /// fresh one is minted for the next attempt, because the ULID is what links the attempt to its
-    /// tender (X-INT-06).
+    /// tender.
     /// </summary>
     public bool IsResolved { get; private set; }
     /// <summary>The live arithmetic for the method currently selected, recomputed on each read.</summary>

@@ -7,7 +7,7 @@ using TalroVia.Domain.Security;
 
 namespace TalroVia.Application.SalespersonCommission;
 
-/// <summary>The name a report or ticket shows for a person (<b>ED-SP-013</b>).</summary>
+/// <summary>The name a report or ticket shows for a person.</summary>
 /// <remarks>
 /// Display name when set, else full name, else the username. One spelling for every surface, so the
 /// report's salesperson names and the receipt's MUST line are the same words.
@@ -55,7 +55,7 @@ public static class CommissionTerms
 
     /// <summary>
     /// Resolve who is credited on a sale and under what terms (<b>ED-SP-005</b>,
-    /// <b>ED-SP-007</b>, <b>ED-FINDEN-034</b>): the per-person override wins, else the shop
+    /// <b>ED-SP-007</b>): the per-person override wins, else the shop
     /// default — a rate (bp) or a flat amount (e4), governed by the shop's deduct posture and
     /// by the setting being ON. The default rate deducts (<c>DEFAULT-DEDUCT</c>).
     /// </summary>
@@ -108,7 +108,7 @@ public static class CommissionTerms
     }
 }
 
-/// <summary>The shop's commission posture (<b>ED-FINDEN-034</b>).</summary>
+/// <summary>The shop's commission posture.</summary>
 /// <param name="DefaultRateBp">The default rate (bp) that applies when neither the sale nor the person sets one.</param>
 /// <param name="DefaultFlatE4">The default flat amount (e4) — the rate's counterpart.</param>
 /// <param name="DefaultIsAmount">Which figure the default uses — false: the rate, true: the amount.</param>
@@ -122,14 +122,14 @@ public sealed record CommissionShopTerms(
     bool DeductRate,
     bool DeductAmount);
 
-/// <summary>The result of a salesperson setting change (<b>BIZ-USR-001</b>).</summary>
+/// <summary>The result of a salesperson setting change.</summary>
 [EditionFeature(Feature.Payments)]
 public readonly record struct SalespersonOutcome(SalespersonVerdict Verdict, Guid? UserUid)
 {
     /// <summary>True when the change was made.</summary>
     public bool Applied => Verdict is SalespersonVerdict.Accepted or SalespersonVerdict.NoChange;
 
-    /// <summary>Map a guard pipeline's verdict onto the settlement verdict (<b>ED-SP-010</b>).</summary>
+    /// <summary>Map a guard pipeline's verdict onto the settlement verdict.</summary>
     public static SalespersonOutcome Settle(GuardedOutcome<SalespersonOutcome> outcome, Guid? userUid)
     {
         // Any guard verdict not listed here, including permission failures, maps to
@@ -144,13 +144,13 @@ public readonly record struct SalespersonOutcome(SalespersonVerdict Verdict, Gui
     }
 }
 
-/// <summary>Flip a person's salesperson mark (<b>ED-SP-003</b>).</summary>
+/// <summary>Flip a person's salesperson mark.</summary>
 /// <param name="UserUid">The person's uid.</param>
 /// <param name="IsSalesperson">The new mark.</param>
 [EditionFeature(Feature.Payments)]
 public sealed record SalespersonMarkChange(Guid UserUid, bool IsSalesperson);
 
-/// <summary>Set a person's own commission terms (<b>ED-SP-004</b>, <b>ED-SP-010</b>).</summary>
+/// <summary>Set a person's own commission terms.</summary>
 /// <param name="UserUid">The person's uid.</param>
 /// <param name="RateBp">The rate (bp), 0..10 000, or nil to clear the override.</param>
 /// <param name="FlatE4">The flat amount (e4), 0 or more, or nil to clear — the rate's counterpart.</param>
@@ -164,7 +164,7 @@ public sealed record CommissionRateChange(
 
 /// <summary>
 /// The shared shape of the salesperson mutations: the authority floor, the open-only gate, the
-/// person's audited edit (<b>SEC-009</b>).
+/// person's audited edit.
 /// </summary>
 /// <typeparam name="TRequest">The mutation's parameters.</typeparam>
 [EditionFeature(Feature.Payments)]
@@ -186,7 +186,7 @@ public abstract class SalespersonOperation<TRequest> : GuardedOperation<TRequest
     /// <inheritdoc />
     protected override AuditEntityType RefusedEntityType => AuditEntityType.User;
 
-    /// <summary>Record one person's edit shape — before/after (<b>SEC-009</b>).</summary>
+    /// <summary>Record one person's edit shape — before/after.</summary>
     protected Task AuditPersonAsync(UserActor actor, Guid userUid, string before, string after,
         CancellationToken cancellationToken) =>
         AuditAsync(actor, AuditAction.UserEdited, AuditEntityType.User, userUid,
@@ -194,9 +194,8 @@ public abstract class SalespersonOperation<TRequest> : GuardedOperation<TRequest
 }
 
 /// <summary>
-/// Flip a person's salesperson mark (<b>ED-SP-003</b>, <b>SEC-005</b>). The mark makes the person
-/// eligible to be credited — the switch alone credits no one who is not so marked
-/// (<b>EDGE-SP-001</b>).
+/// Flip a person's salesperson mark. The mark makes the person
+/// eligible to be credited — the switch alone credits no one who is not so marked.
 /// </summary>
 [EditionFeature(Feature.Payments)]
 public sealed class SetSalespersonMarkOperation : SalespersonOperation<SalespersonMarkChange>

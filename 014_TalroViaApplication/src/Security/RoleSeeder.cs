@@ -17,7 +17,7 @@ namespace TalroVia.Application.Security;
 /// so a caller can tell a first seed or an upgrade apart from a quiet startup.</param>
 /// <param name="UndeclaredPermissions">Permission names a stored role carries that the
 /// <em>running</em> build does not declare -- stale names the seeder deliberately leaves
-/// in place (ADR-0137 D9), surfaced here so a caller can log them rather than discover
+/// in place, surfaced here so a caller can log them rather than discover
 /// them at enrolment. Empty on every ordinary run.</param>
 /// <param name="Widened">Named roles held from before an additive version that now carry
 /// a permission they did not. Listed one per line as <c>role: permission</c> so a caller can
@@ -36,8 +36,8 @@ public readonly record struct RoleSeedResult(
 
 /// <summary>Seeds the shipped roles and keeps the recorded catalog version honest.</summary>
 /// <remarks>
-/// The one writer of the shipped role grants (ADR-0098 D2, ADR-0111 D5, ADR-0125 D3): nothing
-/// else composes those sets, so the sole-Owner invariant (ADR-0125 D1) rests on this single
+/// The one writer of the shipped role grants: nothing
+/// else composes those sets, so the sole-Owner invariant rests on this single
 /// seeding path.
 ///
 /// <para><b>What does not happen on an ordinary run.</b> A role that already exists is never
@@ -94,7 +94,7 @@ public sealed class RoleSeeder
         {
             // An existing uid is skipped whatever it now holds, so a role an owner has edited
             // keeps its edits across restarts.
-            if (roles.Find(role.Uid) is not null) continue;  // never re-seed -- an owner's edit is not undone (ADR-0125 D3)
+            if (roles.Find(role.Uid) is not null) continue;  // never re-seed -- an owner's edit is not undone
             roles.Add(role);
             // Only a role actually added here is audited, so a quiet startup writes no creation
             // rows.
@@ -121,7 +121,7 @@ public sealed class RoleSeeder
         return new RoleSeedResult(created, changed, roles.UndeclaredPermissionNames(), widened, AuditRoleMerges());
     }
 
-    /// <summary>Audits each pending role merge and marks it complete (ADR-0139 D2). A no-op with
+    /// <summary>Audits each pending role merge and marks it complete. A no-op with
     /// no store: the merge row is written first, then, where the flag was set, the flag change.</summary>
     private List<string> AuditRoleMerges()
     {
@@ -180,7 +180,7 @@ public sealed class RoleSeeder
     ///
     /// <para><b>Narrow by construction.</b> A permission already offered once on this database is
     /// not granted again -- a deployment that deliberately strips a shipped grant has expressed
-    /// that intent and must not be pushed (ADR-0139 D13). A permission the role already carries is
+    /// that intent and must not be pushed. A permission the role already carries is
     /// recorded as offered and left exactly alone; a missing one is added unbounded.</para>
     ///
     /// <para><b>Self-healing.</b> A database that ran this version before a permission joined the
@@ -250,7 +250,7 @@ public sealed class RoleSeeder
     /// <summary>Rewrite each named role that carries any of
     /// <see cref="ShippedRoles.MoneyCeilingPermissions"/> at exactly the
     /// <paramref name="from"/>-rendered ceiling to the <paramref name="to"/>-rendered one,
-    /// preserving its per-permission scope (ADR-0139 D5, ADR-0138 D4). A custom role and a
+    /// preserving its per-permission scope. A custom role and a
     /// shipped role at another ceiling are never touched.</summary>
     public async Task<IReadOnlyList<string>> RescaleMoneyCeilingsAsync(
         MoneyDefaultScale from,

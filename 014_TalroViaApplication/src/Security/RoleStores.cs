@@ -5,9 +5,9 @@ using TalroVia.Domain.Security;
 namespace TalroVia.Application.Security;
 
 /// <summary>
-/// Persistence of roles (ADR-0098 D6).
+/// Persistence of roles.
 ///
-/// <para><b>Matching by name requires normalised names (ADR-0126 D5).</b>
+/// <para><b>Matching by name requires normalised names.</b>
 /// <see cref="FindByName"/> matches the already-normalised name, which is correct only because
 /// the names in question pass through <see cref="Role.ValidateName"/> at the one place a name
 /// is made. A backup or a hand-built <c>roles.json</c> can carry a spelling the seeder would
@@ -22,7 +22,7 @@ public interface IRoleStore
     /// Find a role by its normalised name, or <c>null</c>. Exact
     /// <see cref="string.Equals(string?, string?, StringComparison)"/> against the
     /// already-normalised name: every stored name passed <see cref="Role.ValidateName"/> at the
-    /// one place a name is made (ADR-0126 D5).
+    /// one place a name is made.
     /// </summary>
     Role? FindByName(string normalisedName);
 
@@ -35,12 +35,12 @@ public interface IRoleStore
     /// <summary>Replace a stored role's definition (same uid).</summary>
     void Update(Role role);
 
-    /// <summary>How many users currently hold a role -- the Delete guard (ADR-0101 D3).</summary>
+    /// <summary>How many users currently hold a role -- the Delete guard.</summary>
     int CountHolders(Guid roleUid);
 
     /// <summary>
     /// Permission names held by one or more stored roles that the running build does not
-    /// declare (ADR-0137 D9) -- a name that can match no declared permission but is still
+    /// declare -- a name that can match no declared permission but is still
     /// persisted, the leftover a recode or a retirement leaves behind. Reported rather than
     /// guessed at. The seeder reports these at startup. Unique and name-ordinal-sorted for a
     /// deterministic report.
@@ -48,7 +48,7 @@ public interface IRoleStore
     IReadOnlyList<string> UndeclaredPermissionNames();
 
     /// <summary>
-    /// Resolve a batch of role uids to their definitions (ADR-0152 D4). Uids with no stored
+    /// Resolve a batch of role uids to their definitions. Uids with no stored
     /// role are absent from the result. The default implementation is a loop over
     /// <see cref="Find"/>, correct for any store.
     /// </summary>
@@ -70,7 +70,7 @@ public interface IRoleStore
 }
 
 /// <summary>
-/// One pending role merge (ADR-0139 D2): the user merged, the retired role and the
+/// One pending role merge: the user merged, the retired role and the
 /// Administrator role it was merged into, as the merge audit reads it.
 /// </summary>
 /// <param name="UserUid">The user merged.</param>
@@ -88,9 +88,8 @@ public readonly record struct RoleMergeRecord(
     bool FlagSet);
 
 /// <summary>
-/// The user-to-role assignment store (ADR-0098 D6). Kept as its own seam from
-/// <see cref="IUserStore"/> so the <see cref="Users.UserService"/> constructor stays untouched
-/// (ADR-0099 D7).
+/// The user-to-role assignment store. Kept as its own seam from
+/// <see cref="IUserStore"/> so the <see cref="Users.UserService"/> constructor stays untouched.
 /// </summary>
 public interface IUserRoleStore
 {
@@ -109,7 +108,7 @@ public interface IUserRoleStore
     IReadOnlyList<Guid> HoldersOf(Guid roleUid);
 
     /// <summary>
-    /// Roles by user over a set of users (ADR-0099 D7). Users without grants map to an empty
+    /// Roles by user over a set of users. Users without grants map to an empty
     /// list. The default implementation is a loop over <see cref="RolesOf"/>.
     /// </summary>
     IReadOnlyDictionary<Guid, IReadOnlyList<Role>> RolesOfMany(IReadOnlyCollection<Guid> userUids)

@@ -11,7 +11,7 @@ namespace TalroVia.Application.Sync;
 /// the coordinate in the gatherer's outstanding set, so advancing
 /// <c>applied_through_seq</c> past it would orphan it and
 /// <c>ReplicationOperationGatherer.GatherAsync()</c> would never re-request it
-/// again (ADR-0116 §Decision 4).
+/// again.
 /// </summary>
 [EditionFeature(Feature.MultiDeviceSync)]
 public static class DeferralPolicy
@@ -27,14 +27,14 @@ public static class DeferralPolicy
     /// PR #222).
     /// </para>
     /// <para>
-    /// Out of order, not merely absent (Copilot review, PR #222): an incomplete
+    /// Out of order, not merely absent (Copilot review): an incomplete
     /// multi-operation document fan-out can be MIXED with another operation (e.g.
     /// a tax_rate.upsert) before its terminal part arrives, so a batch can carry a
     /// coordinate <i>below</i> one already queued. The walk goes by sequence: the
     /// expected sequence advances only when an operation's seq is EXACTLY the next
     /// expected (heldThroughSeq + 1, then the seq after each joined one); an
     /// operation below it is passed on as ready for the ordered pipeline to judge
-    /// (ReceivePipelineService, ADR-0116 §Decision 4), and a gap stops the walk
+    /// (ReceivePipelineService), and a gap stops the walk
     /// dead, so nothing after it is ready.
     /// </para>
     /// </remarks>
@@ -97,7 +97,7 @@ public static class DeferralPolicy
     /// <remarks>
     /// This is the operation-level rule; the document-DEPENDENCY rule (a
     /// receivable/credit_payment/return_document waiting for its sale's applied
-    /// financial_ledger entry, ADR-0078 decision 7) belongs where that dependency
+    /// financial_ledger entry) belongs where that dependency
     /// is resolved, not here.
     /// </remarks>
     public static DependencyDisposition For(OplogCoordinate coordinate, long heldThroughSeq)

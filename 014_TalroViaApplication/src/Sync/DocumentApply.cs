@@ -18,7 +18,7 @@ public static class AccountTransferDocumentTables
     [
         // The document root. A void is a row of this table too: it names the posting it
         // reverses, and the reversing lines travel with it, so every computer puts the
-        // money back through the same rows it took it out through (FIN-TRF-006, X-INT-01).
+        // money back through the same rows it took it out through.
         new(
             DocumentTable.AccountTransfer,
             "account_transfer",
@@ -57,7 +57,7 @@ public static class ExpenseVoidDocumentTables
 {
     private static readonly SaleDocumentTable[] Entries =
     [
-        // The document root: the expense taken back, as its own row (X-INT-01). The two
+        // The document root: the expense taken back, as its own row. The two
         // reversing financial_ledger legs it posted travel with it, so a void made on the
         // coordinator puts the money back in the account on every computer and not only on
         // its own.
@@ -130,7 +130,7 @@ public static class BatchUpdateDocumentTables
     /// </summary>
     private static readonly SaleDocumentTable[] Entries =
     [
-        // The document root: one edit of a lot, immutable (X-INT-01). Its uid is a
+        // The document root: one edit of a lot, immutable. Its uid is a
         // time-ordered <see cref="TalroVia.Core.Identifiers.Uuid7Generator"/> id, which is
         // how a receiver tells which of two edits is the later one on every computer. Days
         // are day numbers, money is scale 4.
@@ -330,7 +330,7 @@ public readonly record struct StreamPosition(int DeviceOrdinal, long InstallEpoc
 
     /// <summary>
     /// A position is possible only when it names a device, an install epoch of at least 1,
-    /// and a sequence that is not negative (X-HIS-03).
+    /// and a sequence that is not negative.
     /// </summary>
     public bool IsPossible =>
         DeviceOrdinal >= 1
@@ -340,7 +340,7 @@ public readonly record struct StreamPosition(int DeviceOrdinal, long InstallEpoc
     /// <summary>
     /// Whether two positions name the same stream — the same device AND the same install.
     /// A bare ordinal pin would let a push from an unrelated computer that reused an
-    /// ordinal drop a legitimate batch before any proof existed (X-HIS-03), which is
+    /// ordinal drop a legitimate batch before any proof existed, which is
     /// exactly what the headers' install epoch is carried for.
     /// </summary>
     public bool SameStreamAs(StreamPosition other) =>

@@ -3,17 +3,17 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// A replayable backfill of one stream's document history. ADR-0116 §Decision 5.
+/// A replayable backfill of one stream's document history.
 /// </summary>
 /// <remarks>
 /// <para>
 /// The <i>range</i> comes from the stream's own <c>applied_through_seq</c> -- the
-/// <i>target</i> from the sender's advertised tip. Neither is a local operation count
-/// (ADR-0116 decisions 1 and 8): the first local count -- Copilot review, PR #224 --
+/// <i>target</i> from the sender's advertised tip. Neither is a local operation count:
+/// the first local count -- Copilot review, PR #224 --
 /// mistook local holdings for sender history, so after any routine relay of B's
 /// sales, opening backfill asked A to re-serve every sale B had applied, and A
 /// correctly refused <c>document_unknown</c> for each -- leaving the stream in
-/// perpetual PartialReceived (Architecture audit, PR #224, ADR-0116 §Decision 7).  <c>NextSeq</c> is the cursor,
+/// perpetual PartialReceived (Architecture audit).  <c>NextSeq</c> is the cursor,
 /// advanced only past operations each new document is known to reference -- so a
 /// replay cannot skip a document merely because the layer already holds its operation.
 /// </para>

@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// Goods receipt's own field-by-field declaration (ADR-032 section 3).
+/// Goods receipt's own field-by-field declaration.
 /// </summary>
 /// <remarks>
 /// <para>

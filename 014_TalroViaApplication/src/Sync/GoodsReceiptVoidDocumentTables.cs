@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// The goods-receipt VOID's own declaration (ADR-032 section 3) -- its own document, never an edit of the
+/// The goods-receipt VOID's own declaration -- its own document, never an edit of the
 /// receipt's amounts.
 /// </summary>
 /// <remarks>

@@ -2,7 +2,7 @@
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// One table a sale document carries (ADR-0075 D3, D5, X-DUP-02), with the
+/// One table a sale document carries, with the
 /// references it makes to rows that live outside the document.
 /// </summary>
 /// <remarks>
@@ -48,7 +48,7 @@ public sealed record SoftReference(string Column, string ParentTable, string Par
 /// The tables a sale document carries, and how each one travels. The register
 /// tables live in <see cref="ReplicationCatalog"/>; this holds one per document
 /// table and puts every Sale document table on those registers rather than on
-/// a second list (ADR-0075 D5).
+/// a second list.
 /// </summary>
 public static class SaleDocumentTables
 {
@@ -107,7 +107,7 @@ public static class SaleDocumentTables
                 "serial_no", "imei2", "warranty_months", "group_discount_e4",
                 "group_price_source",
                 // FEAT-RPT-008 (migration 0424): the shelf, named on the wire
-                // now, appended where its siblings went (ADR-0075 D6). Named here
+                // now, appended where its siblings went. Named here
                 // only, so reading it back cannot silently undo the report that
                 // motivated it.
                 "category_uid", "category_name", "brand_uid", "brand_name",
@@ -115,8 +115,8 @@ public static class SaleDocumentTables
                 // appended where its sibling sits, same rule as the four above.
                 "unit_factor",
                 // HW-RCP-003 (migration 0473): the barcode the
-                // product bore at the sale, appended where its siblings went
-                // (ADR-0075 D6). Re-read by a peer or a sync import, the
+                // product bore at the sale, appended where its siblings went.
+                // Re-read by a peer or a sync import, the
                 // receipt's second copy would print whatever the product bore
                 // *now* -- the wrong code on the customer's record of the sale.
                 "barcode",
@@ -202,17 +202,17 @@ public static class SaleDocumentTables
                 "amount_e4", "tendered_e4", "change_e4", "surcharge_e4", "reference",
                 "account_code", "device_ordinal", "user_uid", "approver_uid", "note",
                 // FEAT-POS-132 (migration 0478): a foreign tender's currency
-                // and the change the rounding booked (ADR-0138 D14),
+                // and the change the rounding booked,
                 // appended where their siblings went, so a peer's receipt
                 // prints what the origin's copy did and a till's day-end
                 // total is the same whether or not the payment travels.
                 // NULL / 0 on every tender before 0478.
                 "currency_code", "change_round_off_e4",
                 // FIN-ACC-009 (migration 0428): the payment's account, carried
-                // where a server trigger and its mirror disagree (ADR-0138 D7),
-                // appended where its sibling went (ADR-0075 D7). A peer reads
+                // where a server trigger and its mirror disagree,
+                // appended where its sibling went. A peer reads
                 // the origin's account and books its own copy of it, so the
-                // shelf and the books keyed to it are the same (X-INT-02). NULL
+                // shelf and the books keyed to it are the same. NULL
                 // on a tender from a peer that predates it, which reads as
                 // its code's default account exactly as the trigger does.
                 "account_uid"],
@@ -245,7 +245,7 @@ public static class SaleDocumentTables
                 // INV-VAL-003 (migration 0445): which layer the line was
                 // costed against, so a return or a void reinstates the cost
                 // instead of manufacturing a new layer. Appended where its
-                // sibling sits, reading back from the first column (ADR-0075 D6).
+                // sibling sits, reading back from the first column.
                 "layer_uid", "layer_receipt_uid", "layer_remaining_e6"],
             "Signed-delta ledger, keyed by (source_type, source_uid) with no "
             + "foreign key to sale. Two offline tills each selling 3 converge to "
@@ -264,15 +264,15 @@ public static class SaleDocumentTables
                 "occurred_at_utc", "sys_clock_utc", "boot_session_id", "mono_ticks",
                 "time_confidence",
                 // FIN-ACC-009 (migration 0428): the account identity, carried
-                // where a server trigger and its mirror disagree (ADR-0138 D6).
+                // where a server trigger and its mirror disagree.
                 // account_code alone cannot keep a trial balance balanced during
                 // a cross-site during-sync rename (the ledger cannot be an
-                // origin for the chart file -- ADR-0072, ADR-0075 D6); the uid
+                // origin for the chart file -- ADR-0072); the uid
                 // is the identity X-INT-02 keys a report by, and the code only
-                // what the seller sees. Appended where its sibling went
-                // (ADR-0075 D7). NULLABLE, unlike its siblings: a peer that
+                // what the seller sees. Appended where its sibling went.
+                // NULLABLE, unlike its siblings: a peer that
                 // predates this column ships none, and a NULL here reads as
-                // the account's current code (ADR-0138 D5).
+                // the account's current code.
                 "account_uid"],
             "Signed-delta ledger, keyed by (source_type, source_uid) -- the SAME "
             + "key shape as stock_ledger, so a reconciliation joining the two "

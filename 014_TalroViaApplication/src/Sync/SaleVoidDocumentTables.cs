@@ -6,7 +6,7 @@ namespace TalroVia.Application.Sync;
 /// <summary>
 /// The Void document's table set: the document root and its one conditional
 /// child, which pairs the void with its correction
-/// (<see cref="DocumentTable.VoidRecord"/>, ADR-0061 Decision 4). The one place
+/// (<see cref="DocumentTable.VoidRecord"/>). The one place
 /// a void's schema order is set down.
 /// </summary>
 [EditionFeature(Feature.Replication)]

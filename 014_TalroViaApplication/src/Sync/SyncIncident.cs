@@ -2,7 +2,7 @@ namespace TalroVia.Application.Sync;
 
 using TalroVia.Core.Editions;
 
-/// <summary>One detected sync incident, before the ledger stamps it (issue #24).</summary>
+/// <summary>One detected sync incident, before the ledger stamps it.</summary>
 /// <remarks>
 /// Records rather than the audit entities: a detector emits these synchronously without
 /// touching the store, and the separation keeps the detectors honest — they describe what
@@ -27,7 +27,7 @@ public sealed record SyncIncidentRow(
     Guid? EntityUid,
     long DetectedAtUtc);
 
-/// <summary>Outcome of writing the local log bundle (issue #24).</summary>
+/// <summary>Outcome of writing the local log bundle.</summary>
 [EditionFeature(Feature.SyncRealTime)]
 public readonly record struct SyncLogExportResult(
     SyncLogExportVerdict Verdict, string Path, int Lines);

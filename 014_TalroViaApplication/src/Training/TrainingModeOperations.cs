@@ -4,7 +4,7 @@ using TalroVia.Core.Auditing;
 namespace TalroVia.Application.Training;
 
 /// <summary>
-/// Acts on training mode (FEAT-CFG-013, CFG-TRN-001..003): enter and leave it, or resume a practice
+/// Acts on training mode: enter and leave it, or resume a practice
 /// session. <see cref="ClearTrainingDataOperation" /> removes the practice data.
 ///
 /// <para>The operations touch no ledger. They apply the wanted state through the delegate they are
