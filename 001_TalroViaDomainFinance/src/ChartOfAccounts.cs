@@ -5,20 +5,20 @@ namespace TalroVia.Domain.Finance;
 /// </summary>
 /// <remarks>
 /// <para>
-/// The codes, kinds, normal sides and statement sections below are doc 11 §5 word for word;
+/// The codes, kinds, normal sides and statement sections below are the documents' word for word;
 /// nothing here is chosen, and a label key here could not be missing without a test in the
 /// localization slice breaking. Keep it that way: the chart is where every statement figure is
 /// filed, so an account that drifted from the documents would file the whole period wrong.
 /// </para>
 /// <para>
 /// Nothing in this file belongs to a database — the <c>accounts</c> table is reference
-/// vocabulary, arch 02 §4.3 — so it is part of the domain guarantee, not of the
+/// vocabulary — so it is part of the domain guarantee, not of the
 /// infrastructure one.
 /// </para>
 /// </remarks>
 public static class ChartOfAccounts
 {
-    /// <summary>The label-key prefix every account here shares (doc 14 — "finance.account.cash", …).</summary>
+    /// <summary>The label-key prefix every account here shares ("finance.account.cash", …).</summary>
     private const string Prefix = "finance.account.";
 
     /// <summary>Every account on the chart, in the order the documents list them.</summary>

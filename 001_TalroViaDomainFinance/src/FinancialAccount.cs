@@ -6,7 +6,7 @@ namespace TalroVia.Domain.Finance;
 // The Money & Treasury account — a numbered store-level fund store.
 // Generalised from the old CashDrawer: one account
 // holds the currency per tender family (one per bank for MobileWallet), with a
-// settlement lifecycle (AWAITING per SALES.md §2.4) for the delay modes. Pure
+// settlement lifecycle (AWAITING) for the delay modes. Pure
 // domain — `Money` math and the currency are applied by the service layer.
 public sealed record FinancialAccount(
     Guid Uid,

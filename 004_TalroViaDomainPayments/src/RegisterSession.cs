@@ -46,8 +46,7 @@ public sealed record RegisterSession
     /// <summary>Who closed it; null while it is open.</summary>
     public Guid? ClosedByUid { get; init; }
 
-    /// <summary>When the counted close was confirmed. Once set it is never updated.
-    /// PAY-REG-009.</summary>
+    /// <summary>When the counted close was confirmed. Once set it is never updated.</summary>
     public DateTimeOffset? ClosedAtUtc { get; init; }
 
     /// <summary>What the cashier counted.</summary>
@@ -57,8 +56,7 @@ public sealed record RegisterSession
     /// movements.</summary>
     public Money? Expected { get; init; }
 
-    /// <summary>Counted minus expected: negative for short, positive for over.
-    /// PAY-REG-007.</summary>
+    /// <summary>Counted minus expected: negative for short, positive for over.</summary>
     public Money? Variance { get; init; }
 
     /// <summary>Why the counted close differs from what was expected.</summary>

@@ -35,7 +35,7 @@ public static class ShippedPaymentMethods
     private const int AccountPrepaid = 2100;
     private const int AccountStoreCredit = 2300;
 
-    // PAY-MET-003's suggested shortcut keys.
+    // The suggested shortcut keys.
     private const string CardShortcut = "ctrl+f5";
     private const string BankTransferShortcut = "ctrl+f6";
     private const string CreditShortcut = "ctrl+f7";

@@ -50,7 +50,7 @@ public static class AdjustmentReasons
     public static bool Permits(MovementReason reason) => Allowed.Contains(reason);
 
     /// <summary>
-    /// ADR-023: may <paramref name="reason" /> be chosen for a <b>new</b> document — as distinct
+    /// May <paramref name="reason" /> be chosen for a <b>new</b> document — as distinct
     /// from one being revised. Beyond what <see cref="Permits" /> refuses, only
     /// <see cref="MovementReason.PurchaseReceipt" /> is excluded.
     /// </summary>

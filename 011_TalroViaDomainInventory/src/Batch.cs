@@ -3,7 +3,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Domain.Inventory;
 
 /// <summary>
-/// Batch / lot identity — a <b>record</b> per CSD-25 §3.1 and CSDD §7.2: a
+/// Batch / lot identity — a <b>record</b>: a
 /// unit of purchase/receipt, not a HAS-A aggregate (no behaviour). A product is <b>singular or
 /// batched</b> (<see cref="Product.TracksBatches"/>); when batched, every batch carries expiry and
 /// per-batch costing/pricing.

@@ -3,7 +3,7 @@ namespace TalroVia.Domain.Inventory;
 /// <summary>
 /// The expiry tolerance classification of a batch — a <b>pure</b> function of engine
 /// configuration and the batch's expiry date, derived at read time and never persisted on the
-/// lot. The boundaries are <em>inclusive</em> and (from CSD-25 v1.1.0) configurable independently
+/// lot. The boundaries are <em>inclusive</em> and configurable independently
 /// per mechanism: the return window and the discount window are two different parameters that
 /// happen to share a shape. Either may be <b>disabled</b> by being unconfigured — a deployment
 /// without the expiry-return policy has no return window, and a deployment without the markdown

@@ -1,7 +1,6 @@
 namespace TalroVia.Domain.Inventory;
 
-/// <summary>The kinds of location, and what they say about accountability and sellability (INV-LOC-001,
-/// INV-LOC-007).</summary>
+/// <summary>The kinds of location, and what they say about accountability and sellability.</summary>
 /// <remarks>
 /// The two defaults below are not read from storage: they are computed from the kind.
 /// </remarks>
@@ -45,7 +44,7 @@ public static class LocationKinds
     _ => throw Undeclared(kind),
   };
 
-  /// <summary>The <i>default</i> sellability of a kind — INV-LOC-001's defaults.</summary>
+  /// <summary>The <i>default</i> sellability of a kind.</summary>
   /// <remarks>
   /// Only the shop floor, the storeroom and the warehouse are sellable-from by default; the Quarantine never is.
   /// </remarks>

@@ -3,7 +3,7 @@ using TalroVia.Core.Quantities;
 
 namespace TalroVia.Domain.Inventory;
 
-/// <summary>Why a stock movement happened — INV-LDG-003's reasons.</summary>
+/// <summary>Why a stock movement happened.</summary>
 [EditionFeature(Feature.Inventory)]
 public enum MovementReason
 {
@@ -86,7 +86,7 @@ public enum MovementReason
   CostCorrection = 26,
 }
 
-/// <summary>Which way a movement with this reason changes a quantity on hand — INV-LDG-007's reconstruction scopes.</summary>
+/// <summary>Which way a movement with this reason changes a quantity on hand — the reconstruction scopes.</summary>
 public enum MovementDirection
 {
   /// <summary>The reason as such adds to stock on hand — an inflow.</summary>

@@ -35,7 +35,7 @@ public enum StockCondition
 /// <summary>The rules that act on stock levels — a pure function of on-hand against a minimum.</summary>
 public static class Replenishment
 {
-  /// <summary>INV-APP-009's three-state classification, evaluated most-severe-first.</summary>
+  /// <summary>The three-state classification, evaluated most-severe-first.</summary>
   /// <remarks>
   /// OUT OF STOCK wins over LOW STOCK, and a shop with no minimum set reads IN STOCK.
   /// </remarks>

@@ -14,7 +14,7 @@ namespace TalroVia.Domain.Inventory;
 /// QuantityDelta and CostEffect carry THIS entry's own sign: positive on
 /// IN/AdjustIn/a sale's returned portion (which undoes the sale's OUT) and
 /// negative on OUT/AdjustOut/WasteRecorded/a returned vested portion.
-/// BusinessDay is deterministic: the close routine (Phase 4) takes the
+/// BusinessDay is deterministic: the close routine takes the
 /// canonical UTC instant and the site's tz and computes it (13.1); the
 /// entity reads OccurredAt/BusinessDay as given, no clock.
 /// </summary>

@@ -5,10 +5,10 @@ namespace TalroVia.Domain.Inventory;
 
 /// <summary>
 /// What the floor did, before the floor has been given the two answers it must not be
-/// allowed to supply: <b>which price</b> this stock earned (a favourable quote wins under
-/// INV-COST-001 and a void that lost the cost must land on the surplus row), and
+/// allowed to supply: <b>which price</b> this stock earned (a favourable quote wins
+/// and a void that lost the cost must land on the surplus row), and
 /// <b>whether the dose was in hand or on tap</b> (the two cost methods then part company).
-/// It does not carry a posting sequence for the same reason — INV-LDG-005 owns
+/// It does not carry a posting sequence for the same reason — the ledger owns
 /// <c>SP_AllocatePostingSequence</c>, a counter that is inside the posting transaction, and
 /// every other request gets it before it is written.
 /// </summary>
@@ -128,7 +128,7 @@ public sealed record StockMovementRequest(
     }
 
     /// <summary>
-    /// The mirror image of an entry, linked back to it (INV-LDG-004: <c>corrects_uid</c>
+    /// The mirror image of an entry, linked back to it (<c>corrects_uid</c>
     /// references the movement this one reverses, and is otherwise null).
     /// </summary>
     public static StockMovementRequest Compensating(

@@ -5,7 +5,7 @@ namespace TalroVia.Domain.Inventory;
 /// <summary>
 /// The condition, battery, <c>PTA</c> and serial details a seller taps in
 /// <em>once</em>, when a second-hand phone is sold — and the
-/// copy of them that is kept on the sale line (§8.1, invariant 11).
+/// copy of them that is kept on the sale line.
 /// </summary>
 /// <remarks>
 /// <para>

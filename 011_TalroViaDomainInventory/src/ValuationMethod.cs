@@ -7,21 +7,20 @@ public enum ValuationMethod
 {
     /// <summary>
     /// One running unit cost per variant, blended on each incoming costed unit
-    /// (ADR-0003 §1 Option A — <b>P0</b>).
+    /// (<b>P0</b>).
     /// </summary>
     WeightedAverage = 1,
 
-    /// <summary><c>FIFO</c> — <b>P1/Standard</b> (ADR-0003 §1 Option E).</summary>
+    /// <summary><c>FIFO</c> — <b>P1/Standard</b>.</summary>
     Fifo = 2,
 }
 
 /// <summary>
-/// The stored identifier <c>inventory.valuation_method</c> travels as (FEAT-CFG-001 §6.6;
-/// FEAT-INV-001 §16.1).
+/// The stored identifier <c>inventory.valuation_method</c> travels as.
 /// </summary>
 /// <remarks>
 /// <para>
-/// <c>fifo</c> is representable, but until INV-VAL-003 ships a catalogue that says
+/// <c>fifo</c> is representable, but until FIFO valuation ships a catalogue that says
 /// <c>fifo</c> is <em>refused</em>: valuing a FIFO-managed catalogue by weighted average
 /// would silently restate every sale's COGS, every margin report and the balance-sheet
 /// inventory figure, without warning anyone.
@@ -36,7 +35,7 @@ public static class ValuationMethods
     /// <summary>The stored <see cref="SlotKeys.Inventory.ValuationMethod"/> value.</summary>
     public const string WeightedAverageToken = "weighted_average";
 
-    /// <summary>The <c>FIFO</c> value — representable, refused until INV-VAL-003 ships.</summary>
+    /// <summary>The <c>FIFO</c> value — representable, refused until FIFO valuation ships.</summary>
     public const string FifoToken = "fifo";
 
     /// <summary>

@@ -5,7 +5,7 @@ namespace TalroVia.Domain.Customers;
 
 /// <summary>
 /// The customer list's <b>national identifier</b> input rule, composed from a document
-/// recipe (<see cref="NationalIdPreset"/>, stamp #464).
+/// recipe (<see cref="NationalIdPreset"/>).
 /// </summary>
 /// <remarks>
 /// The sanitiser's lane, hyphen tolerance and refusal are the recipe's own; this rule only

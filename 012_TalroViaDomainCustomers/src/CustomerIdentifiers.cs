@@ -113,7 +113,7 @@ public static class CustomerIdentifiers
 
     /// <summary>
     /// Whether <paramref name="typed"/> is blank (no NTN) or the NTN shape — between 7 and 13
-    /// ASCII digits once everything else is dropped (stamp #840).
+    /// ASCII digits once everything else is dropped.
     /// </summary>
     public static bool IsWellFormedNtn(string? typed)
     {

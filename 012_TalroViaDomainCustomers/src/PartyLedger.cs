@@ -6,7 +6,7 @@ namespace TalroVia.Domain.Customers;
 /// One entry in the merged khata book — the single source of truth for what a
 /// customer owes the shop and what a supplier is owed. There is one ledger
 /// per (tenant, branch, party); there is no "shop-wide" aggregate and no
-/// "today's receivables" cache (PRD §3 decision 4). Every party-impacting
+/// "today's receivables" cache. Every party-impacting
 /// event from every module — a sale into credit, a wholesale return, a loan
 /// taken, a rent payment, tax paid — appends a row here and updates nothing
 /// else.
@@ -47,7 +47,7 @@ public sealed partial record PartyLedgerEntry(
 
 /// <summary>
 /// The merged khata balance at a point in time — one ledger for customers
-/// and suppliers alike (PRD §3 decision 4): <b>customer</b> (the party owes
+/// and suppliers alike: <b>customer</b> (the party owes
 /// the shop) or <b>supplier</b> (the shop owes the party), read off the
 /// party ledger's running balance, never stored (PRD M4 §4.2 — "no
 /// "today's receivables" cached aggregate exists"). <see cref="Direction"/>
@@ -78,7 +78,7 @@ public readonly record struct LedgerBalance(BalanceDirection Direction, Money Am
 /// <summary>
 /// One row of a <see cref="Khata"/> window: the ledger entry as it was
 /// appended, and the running balance as it stood immediately after it
-/// applied (spec §5 "the running party balance"). A consumer renders both —
+/// applied ("the running party balance"). A consumer renders both —
 /// the date/branch/source off <see cref="Entry"/> and the running figure
 /// off <see cref="BalanceAfter"/> — without re-deriving either.
 /// </summary>
@@ -124,7 +124,7 @@ public readonly record struct Khata(
 	IReadOnlyList<KhataLine> Lines,
 	LedgerBalance Closing,
 	bool Truncated,
-	// SPEC-26 §4.2: the manual "other"-only memo lines,
+	// The manual "other"-only memo lines,
 	// NOT <see cref="KhataLine"/>s — a memo is not a ledger entry (the
 	// party ledger is unchanged), so a second shape rather than a
 	// forced-onto-the-same-type one. <b>Optional, defaulting to

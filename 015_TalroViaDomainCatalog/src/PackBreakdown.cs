@@ -6,7 +6,7 @@ namespace TalroVia.Domain.Catalog;
 public sealed record PackBreakdownResult(IReadOnlyList<PackShare> Levels, Quantity Remainder);
 
 /// <summary>
-/// Converting a stock figure into the product's pack levels (CAT-PKG-005, render only).
+/// Converting a stock figure into the product's pack levels (render only).
 /// </summary>
 public static class PackBreakdown
 {

@@ -2,7 +2,7 @@ using TalroVia.Core.Quantities;
 
 namespace TalroVia.Domain.Catalog;
 
-// THRESHOLD-UI-004 (039): the pack-level arithmetic behind the strip/carton
+// The pack-level arithmetic behind the strip/carton
 // entry rows is pure domain, never ViewModel code. A selected level's unit is
 // the one the counter types in; the typed count converts to base units through
 // the level's computed factor (×10^6), and a sum of entries across
@@ -17,7 +17,7 @@ public static class PackConversion
     /// <summary>
     /// The Unit the counter types a level's whole-pack count in: the level's own
     /// unit when the plan carries a level, the product's base unit on the
-    /// single-base path (CAT-PKG-004, BR3).
+    /// single-base path.
     /// </summary>
     public static Unit UnitOf(PackLevel? level, Unit productUnit)
     {
@@ -56,7 +56,7 @@ public static class PackConversion
 
     /// <summary>
     /// Sum entries, each already normalized to base units, in base units: the
-    /// compare-in-base accumulator of EXIT-PLAN-004. False when there are no
+    /// compare-in-base accumulator. False when there are no
     /// entries or the total overflows.
     /// </summary>
     public static bool TrySum(IEnumerable<Quantity> parts, out Quantity total)

@@ -11,8 +11,6 @@ namespace TalroVia.Domain.Sales;
 /// built</em>, and by this calculator a percentage line is exactly a manual one. This flag is for
 /// the invoice, where a cashier turning <em>every</em> discount off is a different instruction
 /// from turning off only the ones the cart carries by hand.
-///
-/// Owner: design/data-model/tax-regime.md §4.2 and §8.1, design/modules/03-sales.md §4.4.
 /// </remarks>
 [Flags]
 public enum DiscountSources

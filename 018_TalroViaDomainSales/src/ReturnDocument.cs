@@ -3,7 +3,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Domain.Sales;
 
 /// <summary>
-/// POS-291: what a return has to be kept as, because the lines alone cannot be.
+/// What a return has to be kept as, because the lines alone cannot be.
 ///
 /// Besides the goods, the tax and the total, a return carries the sale it cancels
 /// (its UID and number), the customer as the sale carried it, the reason, how much

@@ -3,11 +3,11 @@ using TalroVia.Core.Quantities;
 
 namespace TalroVia.Domain.Sales;
 
-/// <summary>POS-190/243: scales a line's figures down to a fraction of its sale.</summary>
+/// <summary>Scales a line's figures down to a fraction of its sale.</summary>
 public static class ReturnProportion
 {
     /// <summary>
-    /// POS-243: each item's amount exactly as billed — the unit price stated on the receipt
+    /// Each item's amount exactly as billed — the unit price stated on the receipt
     /// times the quantity returned, rounded half away from zero to money. Recomputing it from
     /// the item price later pairs a receipt's amount with an item price that may have moved
     /// since the sale, or is missing altogether.
@@ -28,7 +28,7 @@ public static class ReturnProportion
     }
 
     /// <summary>
-    /// POS-190: what `units` out of the line's sold quantity is worth, as seen by a return
+    /// What `units` out of the line's sold quantity is worth, as seen by a return
     /// that already gave `returnedBefore` back.
     ///
     /// Proportional shares are taken off the *cumulative* fraction through every return against
@@ -36,7 +36,7 @@ public static class ReturnProportion
     /// money unit over the whole. The tax is divided from what was charged, not
     /// from the discounted goods.
     ///
-    /// POS-243: a return is not capped at the sold quantity — only at what is left of it once
+    /// A return is not capped at the sold quantity — only at what is left of it once
     /// what came back before is taken out.
     /// </summary>
     public static (Money Discount, Money Tax, Money Net, Money Gross) Of(

@@ -5,7 +5,7 @@ public readonly record struct SaleReturnReason(string Name, ReturnDisposition Di
 /// <summary>The sellable/unsellable convention only takes effect when the admin configures it.</summary>
 public static class SaleReturnReasons
 {
-    /// <summary>POS-213: joins entries in the single `sale_return_reasons` setting.</summary>
+    /// <summary>Joins entries in the single `sale_return_reasons` setting.</summary>
     public const char EntrySeparator = '|';
 
     public const char DispositionSeparator = ':';
@@ -13,7 +13,7 @@ public static class SaleReturnReasons
     // "|" separated so a reason can itself contain commas. A name with no ":disposition"
     // maps to Sellable.
     //
-    // POS-294 §B: the shipped profile carries a disposition for each of its reasons;
+    // The shipped profile carries a disposition for each of its reasons;
     // `app/src/ui/pages/settings.js`'s `RETURN_REASON_PROFILES` has to match it.
     public const string Shipped =
         "Defective:quarantine|Wrong item:sellable|Changed mind:sellable|Damaged:quarantine|Incorrect quantity:sellable|Warranty:quarantine|Expired:write-off|Other:sellable";

@@ -3,9 +3,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Domain.Finance.StaffPay;
 
 /// <summary>
-/// The day divisor a salary month resolves to under <see cref="PayRules"/>
-/// (docs/00-speckit/Specs/064-staff-leave-pay/spec.md §12,
-/// FR-LP-009/010/011): <see cref="MonthSplitMode.Fixed26"/> → 26 flat; <see cref="MonthSplitMode.MonthLessWeeklyHoliday"/>
+/// The day divisor a salary month resolves to under <see cref="PayRules"/>:
+/// <see cref="MonthSplitMode.Fixed26"/> → 26 flat; <see cref="MonthSplitMode.MonthLessWeeklyHoliday"/>
 /// → the month's days minus the month's occurrences of <see cref="PayRules.WeeklyHolidays"/> (the calendar's
 /// whole-day public holidays are not weekdays, so they never subtract again).
 /// </summary>

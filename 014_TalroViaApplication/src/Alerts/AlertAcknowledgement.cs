@@ -2,7 +2,7 @@ using TalroVia.Core.Editions;
 
 namespace TalroVia.Application.Alerts;
 
-/// <summary>The durable form of "seen" ADR-0159 decides (D1), and what a read-back returns.</summary>
+/// <summary>The durable form of "seen", and what a read-back returns.</summary>
 [EditionFeature(Feature.OmnichannelSync)]
 public readonly record struct AlertAcknowledgement(
     string AlertId,

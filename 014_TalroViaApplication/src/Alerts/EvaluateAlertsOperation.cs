@@ -619,7 +619,7 @@ public sealed class EvaluateAlertsOperation(
     }
 
     /// <summary>
-    /// CLAUDE.md rule 8: a threshold that controls visible business behaviour
+    /// A threshold that controls visible business behaviour
     /// belongs to the setting role. An alert definition naming a setting the
     /// catalogue does not hold is a definition that cannot be shipped — so this
     /// fails loudly rather than quietly treating the policy as zero.

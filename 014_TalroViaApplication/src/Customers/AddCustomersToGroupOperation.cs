@@ -14,7 +14,7 @@ namespace TalroVia.Application.Customers;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>It skips, it does not refuse</b> (spec §5.9). A selection is only a picture of the
+/// <b>It skips, it does not refuse</b> . A selection is only a picture of the
 /// directory as the screen saw it: one walk-in customer cannot join a business group, an archived
 /// group takes no new members, and one that died or was taken between the screen and the write is
 /// the same thing. Every chosen customer lands in exactly one of two counts, so the screen can say
@@ -117,7 +117,7 @@ public sealed class AddCustomersToGroupOperation
         }
 
         // Once, for the selection as one: a per-customer outcome would tell the caller exactly
-        // which of their chosen customers landed on a limited group (spec §26.2), and the covered
+        // which of their chosen customers landed on a limited group, and the covered
         // member behind the limited descendant is the one they did not know was there.
         if (!actor.Permissions.Has(Permissions.CustomerEditCredit)
             && (destination.CreditLimitScaledUnits is not null
@@ -142,7 +142,7 @@ public sealed class AddCustomersToGroupOperation
         {
             // Saying Applied with a count of zero would claim an action happened on every
             // selection that was entirely skipped. Not audited either — a write that changed
-            // nothing is not one of the linked members (spec §27.3).
+            // nothing is not one of the linked members.
             return new AddCustomersToGroupOutcome(
                 CustomerVerdict.NoChange, 0, result.Skipped);
         }

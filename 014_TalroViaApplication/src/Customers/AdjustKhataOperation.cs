@@ -11,7 +11,7 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Customers;
 
 /// <summary>
-/// Posts a customer khata adjustment — **PM-208 E18.5**.
+/// Posts a customer khata adjustment.
 /// <para>
 /// A correction is recorded beside the original and the
 /// sale's snapshot is never edited. Both directions, because a wrong amount is as often a thing the

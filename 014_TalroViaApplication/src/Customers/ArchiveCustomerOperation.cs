@@ -4,7 +4,7 @@ using TalroVia.Domain.Customers;
 
 namespace TalroVia.Application.Customers;
 
-/// <summary>Flips whether a customer takes postings — the one v1 signal behind picker filtering (§6.8 A5).</summary>
+/// <summary>Flips whether a customer takes postings — the one v1 signal behind picker filtering.</summary>
 public sealed class ArchiveCustomerOperation : GuardedOperation<(Guid Uid, bool Archived), CustomerOutcome>
 {
     private readonly ICustomerStore customers;

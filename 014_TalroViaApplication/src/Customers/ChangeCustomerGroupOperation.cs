@@ -23,7 +23,7 @@ namespace TalroVia.Application.Customers;
 /// therefore needs the credit permission when its new or current group carries one.
 /// </para>
 /// <para>
-/// <b>The destination is read from the directory the customer's branch mirrors</b> (spec §5.3).
+/// <b>The destination is read from the directory the customer's branch mirrors</b>.
 /// </para>
 /// </remarks>
 [EditionFeature(Feature.Customers)]
@@ -87,8 +87,8 @@ public sealed class ChangeCustomerGroupOperation : GuardedOperation<ChangeCustom
         if (before.GroupUid == request.GroupUid)
         {
             // An Applied with nothing changed would pair a success verdict with an unchanged record
-            // (the close-out NoChange rule, spec §18.2), and an audited action that changed nothing
-            // is not one of the linked members (spec §27.3).
+            // (the close-out NoChange rule), and an audited action that changed nothing
+            // is not one of the linked members.
             return new CustomerOutcome(CustomerVerdict.NoChange, before.Uid, null);
         }
 
@@ -110,7 +110,7 @@ public sealed class ChangeCustomerGroupOperation : GuardedOperation<ChangeCustom
 
         // Checked against the destination first, then the current group: a customer already
         // inheriting a limited group is gated by that group today, even though this operation
-        // names no amount (spec §26.2).
+        // names no amount.
         if (before.Credit.InheritsLimit
             && !actor.Permissions.Has(Permissions.CustomerEditCredit)
             && (destination?.CreditLimitScaledUnits

@@ -2,13 +2,13 @@ using TalroVia.Domain.Customers;
 
 namespace TalroVia.Application.Customers;
 
-/// <summary>The editable part of a customer, as drafted (§6.8 A7).</summary>
+/// <summary>The editable part of a customer, as drafted.</summary>
 public sealed record CustomerEdit
 {
-    /// <summary>Which customer is being edited (§6.8 A5); the standalone Customers surface's own edit path addresses it. <see cref="Guid.Empty" /> only posts a new one.</summary>
+    /// <summary>Which customer is being edited; the standalone Customers surface's own edit path addresses it. <see cref="Guid.Empty" /> only posts a new one.</summary>
     public Guid Uid { get; init; }
 
-    /// <summary>The customer code being set — blank when the draft carries none (generated after validation, §6.8 A7).</summary>
+    /// <summary>The customer code being set — blank when the draft carries none (generated after validation).</summary>
     public string Code { get; init; } = string.Empty;
 
     /// <summary>The name being set.</summary>
@@ -50,6 +50,6 @@ public sealed record CustomerEdit
     /// <summary>The optional note.</summary>
     public string Note { get; init; } = string.Empty;
 
-    /// <summary>Whether the customer is blocked from credit sales (§6.8 A8); naming it requires the permission.</summary>
+    /// <summary>Whether the customer is blocked from credit sales; naming it requires the permission.</summary>
     public bool IsCreditBlocked { get; init; }
 }

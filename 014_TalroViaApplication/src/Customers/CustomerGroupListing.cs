@@ -7,9 +7,9 @@ namespace TalroVia.Application.Customers;
 /// How many customers belong to a group, active and archived.
 /// </summary>
 /// <remarks>
-/// Counted from the same branch-scoped rows a device holds (spec §5.3), so the count agrees with
+/// Counted from the same branch-scoped rows a device holds, so the count agrees with
 /// what that screen is showing — and a group that is empty on this branch counts zero here even
-/// when it has members on another one, since every branch mirrors the full directory (spec §5.9).
+/// when it has members on another one, since every branch mirrors the full directory.
 /// </remarks>
 [EditionFeature(Feature.Customers)]
 public readonly record struct GroupCustomerCounts(int Active, int Archived)

@@ -3,7 +3,7 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Customers;
 
 /// <summary>
-/// Reads credit approvals back for reporting (PRD REPORT-OPS-04).
+/// Reads credit approvals back for reporting.
 /// </summary>
 public interface ICreditApprovalStore
 {

@@ -6,7 +6,7 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Customers;
 
 /// <summary>
-/// What the receivables report can ask for — **PM-208 Phase F**.
+/// What the receivables report can ask for.
 /// </summary>
 [EditionFeature(Feature.CustomerKhata)]
 public readonly record struct ReceivablesAgeingRequest(ReceivablesView View, string Search, int Offset, int PageSize, DateOnly Today,

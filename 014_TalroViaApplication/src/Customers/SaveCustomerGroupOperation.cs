@@ -6,7 +6,7 @@ using TalroVia.Domain.Customers;
 
 namespace TalroVia.Application.Customers;
 
-/// <summary>Creates or replaces a customer group (§6.4, R5): validates the name, the arrangeable discount, and the optional credit limit.</summary>
+/// <summary>Creates or replaces a customer group: validates the name, the arrangeable discount, and the optional credit limit.</summary>
 public sealed class SaveCustomerGroupOperation : GuardedOperation<CustomerGroup, CustomerOutcome>
 {
     private readonly ICustomerGroupStore groups;

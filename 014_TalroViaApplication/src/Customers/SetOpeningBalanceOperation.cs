@@ -11,7 +11,7 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Customers;
 
 /// <summary>
-/// Sets a customer's single opening balance — **PM-208 E18.3**.
+/// Sets a customer's single opening balance.
 /// <para>
 /// Two directions: what the shop already gave, and is owed
 /// (a <see cref="OpeningBalanceEntry.CustomerOwes"/> opening debit), or what the customer already paid on account

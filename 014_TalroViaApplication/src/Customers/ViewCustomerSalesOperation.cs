@@ -18,7 +18,7 @@ namespace TalroVia.Application.Customers;
 /// <para><b>What this adds is narrow, and reads.</b> It asks the list for the
 /// sales carrying the customer's uid (<see cref="SaleSearch.CustomerPartyUid"/>)
 /// and adds the per-row facts of this tab. It never re-implements a filter or a
-/// clamp: a refused policy is the verdict SaleListQuery chose (I-68).</para>
+/// clamp: a refused policy is the verdict SaleListQuery chose.</para>
 /// </summary>
 public sealed class ViewCustomerSalesOperation(
     SaleListQuery list,
@@ -82,7 +82,7 @@ public sealed class ViewCustomerSalesOperation(
         // after this one admitted the call.
         var outcome = await list.InvokeAsync(actor, search, cancellationToken).ConfigureAwait(false);
 
-        // A refusal returns before anything below reads the result (I-68).
+        // A refusal returns before anything below reads the result.
         if (outcome.Verdict != GuardVerdict.Executed)
             return CustomerSalesPage.Empty;
 

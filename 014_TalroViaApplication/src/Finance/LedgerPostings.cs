@@ -79,7 +79,7 @@ public readonly record struct RefundLeg(int AccountCode, Money Amount, Guid? Acc
 public static class SalesPostings
 {
     /// <summary>
-    /// The reversal of a sale, in four purposes (S-FUN-044, DD1): what people owe, the tax the
+    /// The reversal of a sale, in four purposes: what people owe, the tax the
     /// authority had been credited, the settlements, and the cost of value handed back.
     /// </summary>
     /// <param name="goods">The gross value at which the sale entered revenue.</param>
@@ -87,7 +87,7 @@ public static class SalesPostings
     /// <param name="tax">VAT (2200) given back. Never negative.</param>
     /// <param name="toKhata">What returns to the customer's khata (1200).</param>
     /// <param name="refunds">One leg per settlement taken back, each named by the code the method posts to.</param>
-    /// <remarks>Bad Debt Written Off (5400) is not debited and no loss is recorded (S-FUN-044 j).</remarks>
+    /// <remarks>Bad Debt Written Off (5400) is not debited and no loss is recorded.</remarks>
     public static LedgerJournal Return(Money goods, Money discount, Money tax,
         Money toKhata, IReadOnlyList<RefundLeg> refunds)
     {
@@ -174,7 +174,7 @@ public static class SalesPostings
     }
 
     /// <summary>
-    /// The return's restock journal (S-FUN-044, DD3): goods coming back into
+    /// The return's restock journal: goods coming back into
     /// inventory against the cost of goods sold.
     /// </summary>
     /// <param name="cost">The summed restock value across units.</param>
@@ -220,7 +220,7 @@ public static class SalesPostings
 
         return new LedgerJournal(new[]
         {
-            // ADR-0137 DD9: the account instance goes on the money leg, so
+            // The account instance goes on the money leg, so
             // this leg carries the same invariant the general posting obeys
             // rather than a second site losing it.
             Credited(account, -amount),
@@ -350,9 +350,9 @@ public static class TransferPostings
     /// the source down by the fee.
     /// </summary>
     /// <remarks>
-    /// Postings name the account instances as well as their codes (ADR-0137 DD9,
-    /// carried by <see cref="LedgerAccountRef"/>), so two methods'
-    /// balances are never pooled — GAP-008.
+    /// Postings name the account instances as well as their codes,
+    /// carried by <see cref="LedgerAccountRef"/>, so two methods'
+    /// balances are never pooled.
     /// </remarks>
     public static LedgerJournal Move(LedgerAccountRef from, LedgerAccountRef to,
         Money amount, Money fee)

@@ -3,7 +3,7 @@ namespace TalroVia.Application.Finance;
 using TalroVia.Core.Monetary;
 
 /// <summary>
-/// MoveMoney (Phase 15.2).
+/// MoveMoney.
 /// </summary>
 public readonly record struct MoveMoney(
     Guid RequestKey,

@@ -3,7 +3,7 @@ namespace TalroVia.Application.Finance;
 using TalroVia.Core.Monetary;
 
 /// <summary>
-/// TransferOutcome (Phase 15.2).
+/// TransferOutcome.
 /// </summary>
 public readonly record struct TransferOutcome(
     TransferVerdict Verdict,
@@ -14,7 +14,7 @@ public readonly record struct TransferOutcome(
     /// <summary>
     /// The source's balance at the refusal — a rejected draw can be politely explained
     /// only if the number that refused it travels out too (the same discipline as
-    /// <c>PaymentOutcome.InsufficientTender</c>, Phase 14.5).
+    /// <c>PaymentOutcome.InsufficientTender</c>).
     /// </summary>
     public Money? Available { get; init; }
 

@@ -3,7 +3,7 @@ namespace TalroVia.Application.Finance;
 using TalroVia.Core.Monetary;
 
 /// <summary>
-/// TransferRecord (Phase 15.2).
+/// TransferRecord.
 /// </summary>
 public sealed record TransferRecord(
     Guid Uid,
@@ -23,7 +23,7 @@ public sealed record TransferRecord(
     Boolean IsVoided,
     /// <summary>
     /// The document number of the transfer this one reverses — the missing half of
-    /// <see cref="IsReversal"/> (Phase 15.3.2). A reversal can now say what it modified
+    /// <see cref="IsReversal"/>. A reversal can now say what it modified
     /// instead of only <i>that</i> it did; empty for an ordinary transfer and for
     /// contributed rows whose "reversed by" number was not filled.
     /// </summary>
@@ -32,7 +32,7 @@ public sealed record TransferRecord(
 {
     /// <summary>
     /// The day a sale moved by this transfer is settled — card only, and only when the
-    /// tenant has a statement cycle configured (Phase 15.3.2). Null for cash, which
+    /// tenant has a statement cycle configured. Null for cash, which
     /// settles the day it is taken; gets <c>= default</c> rather than a changed
     /// constructor so every transfer written before this phase re-reads unchanged.
     /// </summary>
@@ -41,7 +41,7 @@ public sealed record TransferRecord(
     /// <summary>
     /// Whether this is a reversal — the row that came out of voiding another transfer.
     /// Derived rather than stored, because <see cref="ReversesUid"/> already carries the
-    /// whole fact (Phase 15.3.1); this is the home's counterpart of
+    /// whole fact; this is the home's counterpart of
     /// <c>PaymentRecord.IsSettled</c>.
     /// </summary>
     public Boolean IsReversal => ReversesUid.HasValue;

@@ -6,7 +6,7 @@ using TalroVia.Domain.Security;
 
 namespace TalroVia.Application.Finance;
 
-/// <summary>Voids one transfer between own accounts — FIN-FUN-007.</summary>
+/// <summary>Voids one transfer between own accounts.</summary>
 /// <remarks>
 /// Reversed rather than re-edited, and never refused on the
 /// destination's balance: the counter may have been spent since, and the

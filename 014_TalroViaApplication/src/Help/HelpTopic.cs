@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Help;
 
 /// <summary>
-/// Every topic of the offline help manual (PRD-HELP-01 F3).
+/// Every topic of the offline help manual.
 ///
 /// Numbered in the order the manual's contents list gives them. It is not
 /// alphabetical and does not try to be.

@@ -116,7 +116,7 @@ public sealed record HeldMasterLicence(
 
     /// <summary>
     /// Private storage only: it carries this device's name for the master and
-    /// so must never cross the single connected-device listener (§Q4). The
+    /// so must never cross the single connected-device listener. The
     /// single relayed licence authorises this data, whereas this field stores
     /// the counterparty name rather than authority.
     /// </summary>

@@ -26,7 +26,7 @@ public sealed record PeerAdvertisement(
 
     /// <summary>
     /// The layout. A datagram this peer does not recognise is not understood and is therefore
-    /// dropped rather than guessed at — the same conservative reading §14.8 gives a newer version.
+    /// dropped rather than guessed at — the same conservative reading a newer version gets.
     /// </summary>
     public const byte ProtocolVersion = 2;
 

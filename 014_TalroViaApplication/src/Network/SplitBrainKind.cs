@@ -28,7 +28,7 @@ public enum SplitBrainKind
     /// <summary>
     /// A computer presents authority for a different branch, or the wrong one.
     /// Only ever an observation in this slice; acting on it so that this
-    /// computer stops acting on that one is #27.
+    /// computer stops acting on that one is separate.
     /// </summary>
     ForeignMasterClaim,
 }

@@ -7,7 +7,7 @@ namespace TalroVia.Application.Numbering;
 
 /// <summary>
 /// A read-only request for the numbering gaps a period has left behind
-/// (phase 21 design §9.4) -- a skipped or missing number that has to be
+/// -- a skipped or missing number that has to be
 /// explained before a document type can be certified.
 /// </summary>
 public sealed record GapReportRequest(
@@ -25,7 +25,7 @@ public sealed record GapReportOutcome(
 
 /// <summary>
 /// The guarded use case that reports the numbering gaps a period has left
-/// behind (design §9.4). Like the series query it is read-only and
+/// behind. Like the series query it is read-only and
 /// forbiddable by policy: an environment where gaps are not a concern
 /// revokes the right from the relevant role.
 /// </summary>

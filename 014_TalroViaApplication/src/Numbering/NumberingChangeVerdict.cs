@@ -2,7 +2,7 @@ namespace TalroVia.Application.Numbering;
 
 /// <summary>
 /// What accepting the editor's input did, for the screen to present. The first two
-/// are the ordinary outcomes; the rest are the refusals issue #30 names in its
+/// are the ordinary outcomes; the rest are the refusals named in its
 /// acceptance, each carrying what the confirmation card needs in order to say what
 /// it refused rather than failing silently.
 /// </summary>

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Numbering;
 
 /// <summary>
 /// What a numbering series looks like before it is built -- the persisted
-/// form (design §9.3a), as a plain record the repository maps straight to
+/// form, as a plain record the repository maps straight to
 /// a row and the presentation layer straight to a request.
 /// </summary>
 /// <remarks>
@@ -243,7 +243,7 @@ public sealed record NumberingSeriesDefinition
                 {
                     // A month or day the calendar does not have goes to the
                     // operator as an answer, never an exception reaching the
-                    // presentation layer raw (design §9.3b-9).
+                    // presentation layer raw.
                     fault = NumberingSeriesFault.FinancialYearStartInvalid;
                     rule = null;
                     return false;

@@ -4,7 +4,7 @@ namespace TalroVia.Application.Numbering;
 
 /// <summary>
 /// Which numbering series a (document type, branch, register) tuple
-/// should number from -- design §9.1/§9.3.
+/// should number from.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -19,7 +19,7 @@ public static class NumberingSeriesResolver
     /// The most specific <b>ACTIVE</b> series applicable to
     /// (<paramref name="documentType"/>, <paramref name="branchUid"/>,
     /// <paramref name="registerUid"/>), falling back to the most
-    /// specific active branch-wide series (design §9.3);
+    /// specific active branch-wide series;
     /// <see langword="null"/> when no active series is assigned at either
     /// level.
     /// </summary>

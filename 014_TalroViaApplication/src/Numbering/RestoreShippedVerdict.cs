@@ -11,7 +11,7 @@ namespace TalroVia.Application.Numbering;
 [EditionFeature(Feature.NumberingSeries)]
 public enum RestoreShippedVerdict
 {
-    /// <summary>Everything shipped is back, and the set is what #56 ships.</summary>
+    /// <summary>Everything shipped is back, and the set is what ships.</summary>
     Applied = 1,
 
     /// <summary>

@@ -29,11 +29,11 @@ public enum FoundationSettingVerdict
     /// </summary>
     HistoryExists,
 
-    /// <summary>#130 rule 19: a completed business's tax behaviour is not edited through this path.</summary>
+    /// <summary>A completed business's tax behaviour is not edited through this path.</summary>
     OnboardingComplete,
 
     /// <summary>
-    /// #130 rule 11: changing currency recomputes the business and transactions
+    /// Changing currency recomputes the business and transactions
     /// have no source-evidence representation to recompute, so an unsupported
     /// change is refused rather than applied as a bare code swap.
     /// </summary>

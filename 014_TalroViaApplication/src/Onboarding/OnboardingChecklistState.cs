@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Onboarding;
 
 /// <summary>
-/// Where one guided-setup step stands (PRD-ONB-01 F-005, F-009).
+/// Where one guided-setup step stands.
 ///
 /// Three states and no fourth.
 /// </summary>

@@ -2,7 +2,7 @@ namespace TalroVia.Application.Onboarding;
 
 /// <summary>
 /// One thing in the installed firm's own setup that does not match the merchant's
-/// declared situation (PRD-ONB-01 F-008).
+/// declared situation.
 /// </summary>
 /// <remarks>
 /// The checklist records <em>intent</em> - this control is set up or it was skipped - and an

@@ -20,7 +20,7 @@ public enum OnboardingVerdict
     NoBootstrapAuthority,
 
     /// <summary>
-    /// #130 rule 17: a switch this page would perform under a confirmed tax
+    /// A switch this page would perform under a confirmed tax
     /// boundary would leave this page but not the phase it creates - unreachable
     /// from anywhere later. Nothing was written yet, and the operator's context
     /// was left untouched; crossing is their decision and changing context

@@ -54,7 +54,7 @@ public readonly record struct SellerResolution(
     BecomeSupplierVerdict? Refusal);
 
 /// <summary>
-/// The purchase picker's "who are you buying from" list - the piece ADR 45 named as owed.
+/// The purchase picker's "who are you buying from" list.
 /// A side-syscall assembly like <see cref="CustomerEligibilityQuery"/>: the inputs are other
 /// stores, the caller is another screen's constructor, and packing any of that into the
 /// application <c>Commands</c> assembly would be presentation, not ownership.
@@ -203,7 +203,7 @@ public sealed class SellerList
     }
 
     /// <summary>
-    /// #90 - the single-customer CNIC-on-file answer the linked-seller flow asks for.
+    /// The single-customer CNIC-on-file answer the linked-seller flow asks for.
     /// Same right and same masking <c>CustomerEligibilityQuery.CustomerCnic</c> uses for a bill's
     /// customer, so the one fact never has two rights attached to it across this assembly.
     /// </summary>
@@ -233,7 +233,7 @@ public sealed class SellerList
                 : string.Empty);
     }
 
-    /// <summary>#89 - the registered seller's full record, on the same gates <see cref="CnicOnFile"/> reads with.</summary>
+    /// <summary>The registered seller's full record, on the same gates <see cref="CnicOnFile"/> reads with.</summary>
     public CustomerEdit? RecordForEdit(Guid customerUid, IPermissionSet permissions)
     {
         // This matches the null check in CnicOnFile.

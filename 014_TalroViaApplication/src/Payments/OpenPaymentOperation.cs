@@ -136,7 +136,7 @@ public sealed class OpenPaymentOperation : GuardedOperation<OpenPaymentRequest, 
         // or withheld by this build.
         if (selectableArray.Length == 0)
         {
-            // ADR-0042: tender is data, and data can say nowhere to pick from. The overlay has
+            // Tender is data, and data can say nowhere to pick from. The overlay has
             // to draw this rather than throw.
             return Task.FromResult(new PaymentOpenResult(
                 PaymentOpenOutcome.RefusedNoSelectableMethod, null, Money.Zero(totals.Currency)));

@@ -57,15 +57,15 @@ public sealed record PaymentComposition
     /// <summary>What went back to the customer — the document currency, 0 where no cash was returned.</summary>
     public Money ChangeGiven { get; }
 
-    /// <summary>The change the shop could not make up and conceded — <c>CF:5102</c>, SYS-383.</summary>
+    /// <summary>The change the shop could not make up and conceded — <c>CF:5102</c>.</summary>
     public Money ChangeRoundOff { get; }
 
     /// <summary>Whether any leg of the composition is a cash tender, which is the only thing that ever
-    /// releases the drawer (DRW-002, DRW-010, DRW-011 — ADR-0142 D1).</summary>
+    /// releases the drawer.</summary>
     public bool OpensDrawer { get; }
 
-    /// <summary>The trade the customer traded in toward this bill, one per trade-in (PAY-TRD-001..013,
-    /// ADR-0164 D9) — the defaults of the register's modal, carried as they were confirmed; empty where the
+    /// <summary>The trade the customer traded in toward this bill, one per trade-in
+    /// — the defaults of the register's modal, carried as they were confirmed; empty where the
     /// bill has none.</summary>
     public IReadOnlyList<TradeInSettlement> TradeIns { get; }
 
@@ -115,7 +115,7 @@ public sealed record PaymentComposition
             Money.Zero(totals.Currency),
             static (running, line) => running + line.Amount);
 
-        // PAY-061 / PAY-062: the tenders settle exactly the bill, in its currency. No adjustment is made to
+        // The tenders settle exactly the bill, in its currency. No adjustment is made to
         // make the sum work, and a sale cannot be accepted while anything is outstanding.
         if (settled != totals.Total)
         {
@@ -238,7 +238,7 @@ public sealed record PaymentComposition
         if (payout > 0 && lines.Any(static line =>
                 line.MethodClass == Domain.Payments.PaymentBehaviourClass.ManualCredit))
         {
-            // PAY-TRD-008 — a residual paid out as a credit would hand the shop's money to a customer who
+            // A residual paid out as a credit would hand the shop's money to a customer who
             // still owes it.
             throw new InvalidOperationException(
                 "A payout cannot coexist with a credit line: the shop would hand money to a customer who " +

@@ -248,7 +248,7 @@ public sealed partial class PaymentSession
         }
     }
 
-    /// <summary>The ULID whose tender is being negotiated (X-INT-06, BR8).</summary>
+    /// <summary>The ULID whose tender is being negotiated.</summary>
     public OpenOperation Operation { get; }
 
     /// <summary>What the bill says about what is owed, and what rounding was settled off.</summary>
@@ -310,7 +310,7 @@ public sealed partial class PaymentSession
     }
 
     /// <summary>
-    /// Offsets the device's value against the order, within PAY-TRD-009's else-branch: the
+    /// Offsets the device's value against the order, within the trade-in's else-branch: the
     /// allocation is a cap on it. Re-allocates the whole sale's trade-in lines, because
     /// the else-branch's earlier lines are the ones whose amounts depend on what comes after them.
     /// </summary>
@@ -371,10 +371,10 @@ public sealed partial class PaymentSession
             return TradeInVerdict.ValueNotInCurrencyUnits;
         }
 
-        // PAY-TRD-014: a device is sold once and traded in once, both operations naming its own
+        // A device is sold once and traded in once, both operations naming its own
         // master record (R1), so a second trade-in of it would write the record twice and count
         // its takeaway into the else-branch's cost once for each. Before anything else prices
-        // the sale, for the reason PAY-TRD-009 gives its bands the same treatment.
+        // the sale, for the reason the bands get the same treatment.
         if (tradeIns.Where((_, position) => position != replacing).Any(held => SharesACode(held, entry)))
         {
             return TradeInVerdict.DeviceAlreadyApplied;
@@ -422,8 +422,7 @@ public sealed partial class PaymentSession
             ReallocateTradeIns();
 
             // THE balance that reached the keypad was the one the replaced decision left owing, so
-            // the tender in it is dialled in against a balance that no longer exists (PAY-006,
-            // PAY-090).
+            // the tender in it is dialled in against a balance that no longer exists.
             tendered = DefaultTenderFor(method, continuing: true);
             return TradeInVerdict.Applied;
         }
@@ -533,7 +532,7 @@ public sealed partial class PaymentSession
     /// <summary>
     /// Records the cashier's choice of the payout method. The choice is the
     /// method's shop configuration, so choosing one the shop did not wire to an account would
-    /// credit the sale's surplus to nothing (PAY-PA-010's reasoning, which is per-method).
+    /// credit the sale's surplus to nothing (a reasoning which is per-method).
     /// </summary>
     public TradeInPayoutVerdict SelectPayoutMethod(PaymentMethod selected)
     {
@@ -572,7 +571,7 @@ public sealed partial class PaymentSession
     /// <summary>
     /// The first reference field the chosen payout method requires and the cashier has left empty,
     /// in the method's entry order. A chosen card refund must name a card, or nothing can
-    /// be paid out against it (PAY-PA-011's reasoning). Null where nothing is owed on it.
+    /// be paid out against it. Null where nothing is owed on it.
     /// </summary>
     public PaymentReferenceField? MissingPayoutReference
         => IsPayingOut && PayoutMethod is { } method ? PaymentReference.FirstMissing(method, CapturedPayoutReference) : null;

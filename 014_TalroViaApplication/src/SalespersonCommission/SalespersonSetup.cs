@@ -31,8 +31,7 @@ public static class SalespersonNames
 }
 
 /// <summary>
-/// Resolves one person's commission terms at the moment a sale settles (<b>ED-SP-005</b>,
-/// <b>SEC-005</b>).
+/// Resolves one person's commission terms at the moment a sale settles.
 /// </summary>
 /// <remarks>
 /// Its own rule, the same shape as <c>DiscountLimit.For</c>: a per-person figure overrides the
@@ -54,8 +53,8 @@ public static class CommissionTerms
     }
 
     /// <summary>
-    /// Resolve who is credited on a sale and under what terms (<b>ED-SP-005</b>,
-    /// <b>ED-SP-007</b>): the per-person override wins, else the shop
+    /// Resolve who is credited on a sale and under what terms:
+    /// the per-person override wins, else the shop
     /// default — a rate (bp) or a flat amount (e4), governed by the shop's deduct posture and
     /// by the setting being ON. The default rate deducts (<c>DEFAULT-DEDUCT</c>).
     /// </summary>
@@ -253,8 +252,8 @@ public sealed class SetSalespersonMarkOperation : SalespersonOperation<Salespers
 }
 
 /// <summary>
-/// Set (or clear) one person's own commission terms (<b>ED-SP-004</b>, <b>ED-SP-007</b>,
-/// <b>ED-FINDEN-034</b>) — the rate (bp) or the flat amount (e4), the person's alone. The same
+/// Set (or clear) one person's own commission terms
+/// — the rate (bp) or the flat amount (e4), the person's alone. The same
 /// ranges the shop default holds.
 /// </summary>
 [EditionFeature(Feature.Payments)]

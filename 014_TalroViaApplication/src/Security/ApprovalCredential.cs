@@ -5,9 +5,9 @@ namespace TalroVia.Application.Security;
 /// <summary>
 /// What a manager typed in to authorize something: how they entered it, the username, and
 /// the secret — PIN digits or a password — held as a read-only memory the caller must clear
-/// the moment the exchange ends (CLAUDE.md §5; the carried-forward plaintext-PIN fix).
+/// the moment the exchange ends (the carried-forward plaintext-PIN fix).
 /// The secret is never logged, never persisted, never placed in a failure message; an
-/// implementation transmits it and discards it (operational-hardening.md principle 8).
+/// implementation transmits it and discards it.
 /// </summary>
 public readonly record struct ApprovalCredential(
     ApprovalMethod Method,

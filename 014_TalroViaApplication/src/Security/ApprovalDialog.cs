@@ -20,8 +20,8 @@ public readonly record struct ApprovalFact(string Label, string Value, bool IsHi
 /// lacks it — authorization is exact, never escalating), and the amounts when there are any.
 /// </summary>
 /// <remarks>
-/// Only the magnitudes cross the layer boundary — never a recorded amount or a tax figure
-/// (operational-hardening.md principle 8): the operation, the permissions, a quantity, the
+/// Only the magnitudes cross the layer boundary — never a recorded amount or a tax figure:
+/// the operation, the permissions, a quantity, the
 /// original and proposed amounts of an override, and a description of the subject. Money is
 /// the domain's exact value (integer minor units), carried presentation-agnostically.
 /// </remarks>
@@ -92,7 +92,7 @@ public readonly record struct ApprovalRequest(
     /// The people whose PIN or password may answer the prompt — the operation's approvers
     /// (admin, and the supervisor where the matrix trusts them) — so the prompt can swap
     /// among the protected people signed in at this shared register rather than type a
-    /// username (authentication.md §10: one shared login, changed often, is unattributable).
+    /// username (one shared login, changed often, is unattributable).
     /// Without it the request falls back on the current user's own signed-in roles.
     /// </summary>
     public IReadOnlyList<SignInCandidate>? Approvers

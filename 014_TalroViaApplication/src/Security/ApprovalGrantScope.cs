@@ -9,7 +9,7 @@ namespace TalroVia.Application.Security;
 public readonly record struct ApprovalGrantScope
 {
     /// <summary>
-    /// The cart the grant was issued for. WKF-RTL-045: a cart's approvals live only as long as the cart.
+    /// The cart the grant was issued for. A cart's approvals live only as long as the cart.
     /// </summary>
     public Guid Cart { get; init; }
 

@@ -6,11 +6,11 @@ namespace TalroVia.Application.Security;
 public readonly record struct ApprovalPolicy(ApprovalMode Mode, bool SelfApprovalAllowed);
 
 /// <summary>
-/// The shipped baseline for each <see cref="ApprovableOperation"/>, taken from SEC-APR-009's table.
+/// The shipped baseline for each <see cref="ApprovableOperation"/>.
 ///
 /// The table is binding where it exists — RF Void, Option A, reopening a session, batch override, stock loss, PO receipt, return without receipt and
 /// self-approval of a value-carrying trade-in are highest-gravity rows an implementation may not soften — while where it says "optional" this is the
-/// required default SEC-APR-007 asks for: value-carrying above the threshold, life-safety always.
+/// required default: value-carrying above the threshold, life-safety always.
 /// </summary>
 public static class ApprovalPolicies
 {

@@ -18,7 +18,7 @@ namespace TalroVia.Application.Security;
 /// <para>This is the single seam both the engine (destructive actions) and
 /// the back-office (every supervised surface) reach. A cloud identity can
 /// fill the same seam later with no engine change — the caller holds an
-/// approver uid either way (Confidence Ledger: D-010/U-010).</para>
+/// approver uid either way.</para>
 /// </remarks>
 public sealed class ApproverVerification : IApproverVerification
 {

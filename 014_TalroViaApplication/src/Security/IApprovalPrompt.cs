@@ -3,7 +3,7 @@ namespace TalroVia.Application.Security;
 /// <summary>
 /// Asks a manager to authorize an override — the cross-layer seam behind which the
 /// presentation layer renders the override dialog and collects the credentials
-/// (overview.md §3.2: the application layer depends on interfaces, the presentation binary
+/// (the application layer depends on interfaces, the presentation binary
 /// provides them).
 /// </summary>
 /// <remarks>
@@ -38,7 +38,7 @@ public interface IApprovalPrompt
 
     /// <summary>
     /// Asks for confirmation with no protected person — the confirm-only alternative a
-    /// policy that offers one (authorization.md §5: "plus confirm" when the minimum tier
+    /// policy that offers one ("plus confirm" when the minimum tier
     /// cannot perform the action) allows the approver to take. True when confirmed, false
     /// when declined, backed out or unavailable; the caller changes nothing on anything but
     /// True. The default declines: a surface that cannot confirm offers no alternative.

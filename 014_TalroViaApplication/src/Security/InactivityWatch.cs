@@ -3,7 +3,7 @@ using TalroVia.Core.Time;
 namespace TalroVia.Application.Security;
 
 /// <summary>
-/// What the idle watch does at a moment, per the authentication and sessions PRD §4.4:
+/// What the idle watch does at a moment, per the authentication and sessions rules:
 /// sessions time out after an idle interval (five minutes by default) with a warning,
 /// the checkout protecting itself by confirming cash handling with PIN/password.
 /// </summary>
@@ -20,8 +20,8 @@ public enum InactivityVerdict
 /// <summary>
 /// The inactivity decision, pure: given how long the sign-in has sat idle and the
 /// configured timeout, whether to warn, lock, or do nothing — the PRD's five-minute
-/// default with a warning (authentication.md §9, the inactivity lock). Pure in the
-/// application's sense (CLAUDE.md Non-negotiable rule 1): no clock, no UI, no state — the
+/// default with a warning (the inactivity lock). Pure in the
+/// application's sense: no clock, no UI, no state — the
 /// presentation host reads the idle interval from the shell's monotonic clock and asks
 /// this, so the policy is unit-tested without Avalonia.
 /// </summary>

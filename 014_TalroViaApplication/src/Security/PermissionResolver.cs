@@ -28,7 +28,7 @@ public static class PermissionResolver
     /// <summary>
     /// <paramref name="isAdministrator"/> is stated separately rather than inferred from a role
     /// named "Administrator", because a role carries no claim to that status
-    /// (10-users-roles-security-audit.md §9.1 — a flag, not a name).
+    /// (a flag, not a name).
     /// </summary>
     /// <remarks>
     /// <paramref name="roles"/> is the person's assigned roles. The caller must supply every

@@ -3,7 +3,7 @@ namespace TalroVia.Application.Security;
 /// <summary>
 /// Every permission an operation checks, as a preverified key.
 ///
-/// These are the names 10-users-roles-security-audit.md §4 assigns, grouped the same way. They
+/// These are the names the security design assigns, grouped the same way. They
 /// exist as a class rather than a list of strings because the set is closed, and a list of
 /// strings is not: a misspelt string compiles and gates nothing, whereas every key here is
 /// checked against the catalog by <see cref="PermissionKey.For"/> when it is created.
@@ -105,13 +105,13 @@ public static class Permissions
     public static PermissionKey RoleManage { get; } = PermissionKey.For("role.manage");
     public static PermissionKey AuditView { get; } = PermissionKey.For("audit.view");
 
-    // Document numbering counters (15 §8.4).
+    // Document numbering counters.
     public static PermissionKey SettingsNumbering { get; } = PermissionKey.For("settings.numbering");
 
     // Kitchen (31) — read the merged queue.
     public static PermissionKey OrderView { get; } = PermissionKey.For("order.view");
 
-    // Printing and cash drawer (13/30 §7.11).
+    // Printing and cash drawer.
     public static PermissionKey SalesReprint { get; } = PermissionKey.For("sales.reprint");
     /// <summary>
     /// Kept apart from SalesReprint so ordinary reprints and reprints past the allowed count can be
@@ -124,7 +124,7 @@ public static class Permissions
     public static PermissionKey CashIn { get; } = PermissionKey.For("cash.in");
     public static PermissionKey CashOut { get; } = PermissionKey.For("cash.out");
 
-    // Returns (15 §8.16, 30 §7.5).
+    // Returns.
     public static PermissionKey SalesReturn { get; } = PermissionKey.For("sales.return");
     /// <summary>
     /// Starting a return without an invoice is its own key; approving one is
@@ -167,7 +167,7 @@ public static class Permissions
 
     public static PermissionKey IntegrationManage { get; } = PermissionKey.For("integration.manage");
 
-    // Customers & Credit (30 §7.15).
+    // Customers & Credit.
     public static PermissionKey CustomerCreate { get; } = PermissionKey.For("customer.create");
     public static PermissionKey CustomerEdit { get; } = PermissionKey.For("customer.edit");
     /// <summary>
@@ -190,7 +190,7 @@ public static class Permissions
     // Reversing a received payment is kept separate from receiving one.
     public static PermissionKey CustomerVoidPayment { get; } = PermissionKey.For("customer.void_payment");
 
-    // Register / till (30 §7.12).
+    // Register / till.
     public static PermissionKey RegisterOpen { get; } = PermissionKey.For("register.open");
     public static PermissionKey RegisterClose { get; } = PermissionKey.For("register.close");
     /// <summary>
@@ -201,13 +201,13 @@ public static class Permissions
     public static PermissionKey CashView { get; } = PermissionKey.For("cash.view");
     public static PermissionKey RegisterViewOthers { get; } = PermissionKey.For("register.view_others");
 
-    // Stocktake (30 §7.13).
+    // Stocktake.
     public static PermissionKey InventoryCountCreate { get; } = PermissionKey.For("inventory.count.create");
     public static PermissionKey InventoryCountEnter { get; } = PermissionKey.For("inventory.count.enter");
     public static PermissionKey InventoryCountReview { get; } = PermissionKey.For("inventory.count.review");
     public static PermissionKey InventoryCountApply { get; } = PermissionKey.For("inventory.count.apply");
 
-    // Stock transfer (30 Appendix D, 15 §9.3).
+    // Stock transfer.
     public static PermissionKey InventoryTransferCreate { get; } = PermissionKey.For("inventory.transfer.create");
     public static PermissionKey InventoryTransferReceive { get; } = PermissionKey.For("inventory.transfer.receive");
 
@@ -229,14 +229,14 @@ public static class Permissions
     public static PermissionKey InventoryViewValuation { get; } = PermissionKey.For("inventory.view_valuation");
     public static PermissionKey FinanceView { get; } = PermissionKey.For("finance.view");
 
-    // Finance reports (30 §9.2).
+    // Finance reports.
     public static PermissionKey FinanceViewProfitAndLoss { get; } = PermissionKey.For("finance.view_pl");
     public static PermissionKey FinanceViewBalanceSheet { get; } = PermissionKey.For("finance.view_bs");
     public static PermissionKey FinanceViewCashFlow { get; } = PermissionKey.For("finance.view_cf");
     public static PermissionKey FinanceAccountManage { get; } = PermissionKey.For("finance.account.manage");
     public static PermissionKey FinanceTransfer { get; } = PermissionKey.For("finance.transfer");
 
-    // Expenses (30 §7.16).
+    // Expenses.
     public static PermissionKey ExpenseCreate { get; } = PermissionKey.For("expense.create");
     public static PermissionKey ExpenseView { get; } = PermissionKey.For("expense.view");
     public static PermissionKey ExpenseVoid { get; } = PermissionKey.For("expense.void");

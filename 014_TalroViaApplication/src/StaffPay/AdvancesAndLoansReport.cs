@@ -13,7 +13,7 @@ namespace TalroVia.Application.StaffPay;
 public sealed record AdvanceLoanRow(string Name, AdvanceLoanLine Line);
 
 /// <summary>
-/// The STF-RPT-003 Advances &amp; loans register: staff advances and
+/// The Advances &amp; loans register: staff advances and
 /// staff loans, with its <see cref="Rows"/> and the
 /// <see cref="Advance"/>/<see cref="Loan"/> grand totals. <see cref="AsAt"/> is the day
 /// this snapshot was cut.

@@ -25,8 +25,8 @@ public sealed record ResolvedDay(
     bool IsInService);
 
 /// <summary>
-/// The ONE <see cref="DayFact"/> constructor for Staff Pay: the UI (extended Phase 13), the
-/// exporter (Phase 16a) and <see cref="PayComputation"/> all classify through here, so a day renders, exports and
+/// The ONE <see cref="DayFact"/> constructor for Staff Pay: the UI, the
+/// exporter and <see cref="PayComputation"/> all classify through here, so a day renders, exports and
 /// pays identically — the same contract <c>StaffAttendanceApp.derive/classify</c> provides.
 /// <para/>Punch folding ports the archive's get_attendance: per <c>slot</c>, earliest In vs latest Out;
 /// an In without an Out → an open entry. A stored mark always wins

@@ -4,7 +4,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// Make a payslip (PAY-6 §2) – a staff uid, the period's end date, lines and
+/// Make a payslip – a staff uid, the period's end date, lines and
 /// choices.
 /// </summary>
 /// <remarks>
@@ -43,7 +43,7 @@ public sealed record MakePayslip(
     /// </summary>
     public Core.Monetary.Money? PayNow { get; init; }
 
-    /// <summary>Which account the cash comes out of (Finance §5).</summary>
+    /// <summary>Which account the cash comes out of.</summary>
     public Guid? AccountUid { get; init; }
 
     /// <summary>
@@ -52,7 +52,7 @@ public sealed record MakePayslip(
     public bool IncludeNotMarkedDays { get; init; } = true;
 }
 
-/// <summary>What a payslip did (PAY-6 §2) – its number and the verdict.</summary>
+/// <summary>What a payslip did – its number and the verdict.</summary>
 [EditionFeature(Feature.StaffPay)]
 public readonly record struct PayOutcome(
     PayVerdict Verdict,

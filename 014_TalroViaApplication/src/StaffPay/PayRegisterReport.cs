@@ -5,7 +5,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// STF-RPT-002 — the Pay register report: its <see cref="PayRegisterRow"/> rows over the
+/// The Pay register report: its <see cref="PayRegisterRow"/> rows over the
 /// report's date range, plus a grand <see cref="Total"/>.
 /// The shape carries the tie's inputs the way <see cref="AdvanceLoanReport"/> does: the
 /// governing period's <see cref="LedgerWages"/> (null when no period's wages have been

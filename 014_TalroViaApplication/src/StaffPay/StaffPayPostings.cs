@@ -7,7 +7,7 @@ using LedgerPosting = TalroVia.Application.Finance.LedgerPosting;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// The postings STF-POST-001..007 require of the expense decision, as pure journals
+/// The postings the expense decision requires, as pure journals
 /// ready for the one ledger write.
 /// </summary>
 [EditionFeature(Feature.Staff)]
@@ -124,11 +124,11 @@ public static class StaffPayPostings
         return new LedgerJournal(legs).Assert("staff payment");
     }
 
-    /// <summary>STF-POST-005: an advance — the asset grows, the till/bank credits.</summary>
+    /// <summary>An advance — the asset grows, the till/bank credits.</summary>
     public static LedgerJournal Advance(string staffName, LedgerAccountRef account, Money amount) =>
         Lend(staffName, account, amount, assetCode: 1600, "staff advance");
 
-    /// <summary>STF-POST-006: a loan — as the advance, on the loans account.</summary>
+    /// <summary>A loan — as the advance, on the loans account.</summary>
     public static LedgerJournal Loan(string staffName, LedgerAccountRef account, Money amount) =>
         Lend(staffName, account, amount, assetCode: 1610, "staff loan");
 
@@ -149,7 +149,7 @@ public static class StaffPayPostings
         ]).Assert("loan repayment");
     }
 
-    /// <summary>STF-POST-005/006: a receivable written back off — the asset goes, an expense is booked.</summary>
+    /// <summary>A receivable written back off — the asset goes, an expense is booked.</summary>
     public static LedgerJournal WriteOff(string staffName, Money amount, bool loan)
     {
         var zero = Money.Zero(amount.Currency);
@@ -161,7 +161,7 @@ public static class StaffPayPostings
     }
 
     /// <summary>
-    /// STF-POST-007: the opening legs that set the standing the staff member carried in
+    /// The opening legs that set the standing the staff member carried in
     /// with. They come out of the opening-balance suspense account because the money was
     /// already somewhere before the cut-over: it does not invent money.
     /// </summary>

@@ -5,8 +5,8 @@ using TalroVia.Application.Security;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// The Employee (STF-) family's report catalog: STF-RPT-001 — Attendance summary —,
-/// STF-RPT-002 — the Pay register — and STF-RPT-003 — Advances &amp; loans. Each report's
+/// The Employee family's report catalog: Attendance summary,
+/// the Pay register and Advances &amp; loans. Each report's
 /// name and description are resource keys.
 /// </summary>
 [EditionFeature(Feature.PayrollRace)]

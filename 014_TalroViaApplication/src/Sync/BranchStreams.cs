@@ -42,7 +42,7 @@ public sealed record BranchStreamRow(
 }
 
 /// <summary>
-/// The SS-52 branch-stream merge as a pure function of INPUT.
+/// The branch-stream merge as a pure function of INPUT.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -5,7 +5,7 @@ namespace TalroVia.Application.Sync;
 
 /// <summary>A single cell inside a row whose shape comes from a register row rather than from the runtime schema.</summary>
 /// <remarks>Editions tier: Enterprise (First). A typed variant rather than object: the wire decoder reads the declared column kind at that column index, so no dapper round trip or class-name switch stands between a BLOB coordinate and its ordinal equality key (SBDF2 Spec 45 §2.2).
-/// ADR-0083 §2.A: this is the value the whole capture layer speaks.</remarks>
+/// This is the value the whole capture layer speaks.</remarks>
 [EditionFeature(Feature.Sync)]
 public readonly struct DocumentValue : IEquatable<DocumentValue>
 {
@@ -26,7 +26,7 @@ public readonly struct DocumentValue : IEquatable<DocumentValue>
     Bytes = bytes;
   }
 
-  /// <summary>Which kind of value this cell holds (SBDF2 Spec 31 §4.3).</summary>
+  /// <summary>Which kind of value this cell holds.</summary>
   public DocumentValueKind Kind { get; }
 
   /// <summary>The integer. Zero unless Kind is Number.</summary>
@@ -50,11 +50,11 @@ public readonly struct DocumentValue : IEquatable<DocumentValue>
     return new DocumentValue(DocumentValueKind.Text, 0, text, ReadOnlyMemory<byte>.Empty);
   }
 
-  /// <summary>A bytes cell. The bytes are not copied: callers pass memory no one else writes (SBDF2 Spec 31 §4.3).</summary>
+  /// <summary>A bytes cell. The bytes are not copied: callers pass memory no one else writes.</summary>
   public static DocumentValue Of(ReadOnlyMemory<byte> bytes) => new(DocumentValueKind.Blob, 0, null, bytes);
 
   /// <summary>Compares two cells by what they hold.</summary>
-  /// <remarks>Stated rather than derived, because the default comparison of the bytes is reference-based (ADR-0083 §2.C).</remarks>
+  /// <remarks>Stated rather than derived, because the default comparison of the bytes is reference-based.</remarks>
   public bool Equals(DocumentValue other)
   {
     // Every field is compared whatever the Kind. Two Null cells are equal, Text of "" is not equal
@@ -121,7 +121,7 @@ public sealed record DocumentRow
     Fields = fields;
   }
 
-  /// <summary>One field read by its column's name rather than its position -- the other access path a self-describing value offers (ADR-0083 §2.A). Throws when the register has no such column.</summary>
+  /// <summary>One field read by its column's name rather than its position -- the other access path a self-describing value offers. Throws when the register has no such column.</summary>
   public DocumentValue? Field(string column)
   {
     // The lookup is ordinal and case-sensitive. A column name that differs only in case is treated

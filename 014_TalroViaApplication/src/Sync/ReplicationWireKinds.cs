@@ -104,7 +104,7 @@ public static class ReplicationWireKinds
     // The comparison is ordinal, so a root spelled with different case counts as not carried.
     foreach (var entry in Entries)
     {
-      // ADR-0075 §2: "a body naming an entity_uid for a table that body does not root is rejected". A root the kind does not carry is a registration error, because no body of this kind could ever hold the row the coordinate names.
+      // "A body naming an entity_uid for a table that body does not root is rejected". A root the kind does not carry is a registration error, because no body of this kind could ever hold the row the coordinate names.
       if (!entry.CarriedTables.Contains(entry.RootTable, StringComparer.Ordinal))
         throw new InvalidOperationException($"{entry.Kind} is rooted at '{entry.RootTable}' and does not carry it, so its coordinate names a row no body of that kind contains.");
     }

@@ -285,7 +285,7 @@ public static class SaleDocumentTables
             ["uid", "customer_uid", "direction", "amount_e4", "document_uid",
                 "document_number", "user_uid", "business_day", "device_ordinal",
                 "occurred_at_utc",
-                // Appended -- ADR-0075 D6 reads back from the FIRST column. The
+                // Appended -- a reader reads back from the FIRST column. The
                 // last three explain why an entry arrived without its document: a
                 // redemption is an operation of its own, and can reach a peer
                 // ahead of the issue it drew on (whose expires_at, reason, holder
@@ -304,7 +304,7 @@ public static class SaleDocumentTables
                 "base_e4", "rate_bp", "amount_e4", "rounding_e4", "rounding_mode",
                 "device_ordinal", "occurred_at_utc", "sys_clock_utc", "boot_session_id",
                 "mono_ticks", "time_confidence",
-                // Appended -- ADR-0075 D6 reads back from the FIRST column.
+                // Appended -- a reader reads back from the FIRST column.
                 // `basis` is what the amount was calculated on:
                 // which part of the sale it leaned on and how
                 // many pieces that was, and it is what a points programme
@@ -313,7 +313,7 @@ public static class SaleDocumentTables
                 // instruction, travelling with it (migration 0497,
                 // FEAT-STF-013); the ABSENCE of a carried column is the
                 // reversal rule, never a reader's own reading of whether the
-                // documents happen to be linked (ADR-0075 D6, ADR-0148 2.6).
+                // documents happen to be linked.
                 "basis", "deduct_on_return"],
             "Child, conditional: the commission a sale earned for its "
             + "salesperson, and - in a return's or a void's document - what the "

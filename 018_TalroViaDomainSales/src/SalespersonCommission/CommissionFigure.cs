@@ -4,7 +4,7 @@ using TalroVia.Core.Monetary;
 namespace TalroVia.Domain.Sales.SalespersonCommission;
 
 /// <summary>
-/// POS-332's computed figure, in the reference's own representation:
+/// The computed commission figure, in the reference's own representation:
 /// `sales-commission.js` rounds to *four* decimal places, not to money, because a
 /// redemption is computed again at cash-out from the stored value and a figure
 /// rounded to two there drifted from what was reserved. Held as raw four-decimal units

@@ -14,7 +14,7 @@ namespace TalroVia.Application.Features.Variants;
 /// </summary>
 /// <remarks>
 /// There is one document for each place, not one for the product, because a document is filed where the
-/// stock it removes was. GAP-0032: no person is supplied into an outcome after the fact. The approvals are
+/// stock it removes was. No person is supplied into an outcome after the fact. The approvals are
 /// the operator's own decision, asked once and answered out loud.
 /// </remarks>
 [EditionFeature(Feature.Procurement)]

@@ -7,7 +7,7 @@ namespace TalroVia.Application.Onboarding.Access;
 
 /// <summary>
 /// What a business type change means for a business that already has data in it — the words the
-/// confirmation in <c>UX-ICO-023</c> and its review screen both present.
+/// confirmation on the choice page and its review screen both present.
 /// </summary>
 public sealed record BusinessTypeChangeSummary(
     IReadOnlyList<string> PagesTuckedAway,

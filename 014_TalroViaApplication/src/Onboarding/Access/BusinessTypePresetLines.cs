@@ -21,7 +21,7 @@ namespace TalroVia.Application.Onboarding.Access;
 /// </remarks>
 public static class BusinessTypePresetLines
 {
-    /// <remarks>Five is UX-ICO-046's line budget — past it the clerk is reading the preset, not choosing a type.</remarks>
+    /// <remarks>Five is the line budget — past it the clerk is reading the preset, not choosing a type.</remarks>
     public const int Limit = 5;
 
     /// <summary>

@@ -17,7 +17,7 @@ public enum GoogleReauthenticationVerdict
     /// <summary>The same Google account this installation signed in with first.</summary>
     SameAccount,
 
-    /// <summary>A different Google account — MF-208. The refusal is audited.</summary>
+    /// <summary>A different Google account. The refusal is audited.</summary>
     DifferentAccount,
 
     /// <summary>The person closed the browser page or declined the sign-in.</summary>
