@@ -7,14 +7,12 @@ namespace TalroVia.Application.Sync;
 /// <summary>
 /// Where a cost fold's own rows ride the cost fold's operation -- both the run row the
 /// receiver writes (<see cref="ApplyCostFold"/>) and the posting that receiver produces.
-/// ADR-0163 decision 10.
 /// </summary>
 [EditionFeature(Feature.MultiDeviceSync)]
 public static class CostFoldDocumentTables
 {
     // A list in the order the sending device's transaction inserted them, because
-    // DocumentWire.Write refuses to guess that order (ADR-0081 decision 1,
-    // DocumentTableContractTests).
+    // DocumentWire.Write refuses to guess that order (DocumentTableContractTests).
     private static readonly SaleDocumentTable[] Entries =
     [
         new SaleDocumentTable(

@@ -4,8 +4,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// The customer refund's one table (<see cref="DocumentTable.CustomerRefund"/>,
-/// ADR-0061 Decision 4: one root, no children).
+/// The customer refund's one table (<see cref="DocumentTable.CustomerRefund"/>:
+/// one root, no children).
 /// </summary>
 [EditionFeature(Feature.Replication)]
 public static class CustomerRefundDocumentTables

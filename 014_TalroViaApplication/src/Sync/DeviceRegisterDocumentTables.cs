@@ -8,15 +8,13 @@ namespace TalroVia.Application.Sync;
 /// Where a device and its non-stock event ride the register operation's document -- both
 /// the send side (<see cref="DeviceRegisterDocumentSource"/>) and the receive side
 /// (<see cref="DeviceRegisterDocumentReader"/>) take their columns from here, so a change
-/// cannot be made on one side only (ADR-0081 decision 1, DocumentTableContractTests).
-/// ADR-0163.
+/// cannot be made on one side only (DocumentTableContractTests).
 /// </summary>
 [EditionFeature(Feature.MultiDeviceSync)]
 public static class DeviceRegisterDocumentTables
 {
     // A list in the order the sending device's ledger inserted them, because
-    // DocumentWire.Write refuses to guess that order (ADR-0081 decision 1,
-    // DocumentTableContractTests).
+    // DocumentWire.Write refuses to guess that order (DocumentTableContractTests).
     private static readonly SaleDocumentTable[] Entries =
     [
         new SaleDocumentTable(

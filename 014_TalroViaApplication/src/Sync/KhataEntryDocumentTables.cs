@@ -4,8 +4,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// The khata entry's one table (<see cref="DocumentTable.KhataDocument"/>, ADR-0061
-/// Decision 4). A ledger row has no schema children.
+/// The khata entry's one table (<see cref="DocumentTable.KhataDocument"/>).
+/// A ledger row has no schema children.
 /// </summary>
 [EditionFeature(Feature.Replication)]
 public static class KhataEntryDocumentTables

@@ -4,8 +4,8 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>
-/// The return void's one table (<see cref="DocumentTable.ReturnVoid"/>, ADR-0061
-/// Decision 4). There is no <c>sale_correction</c> sibling.
+/// The return void's one table (<see cref="DocumentTable.ReturnVoid"/>).
+/// There is no <c>sale_correction</c> sibling.
 /// </summary>
 [EditionFeature(Feature.Replication)]
 public static class ReturnVoidDocumentTables

@@ -79,13 +79,13 @@ public static class SaleDocumentTables
                 "boot_session_id", "mono_ticks", "time_confidence",
                 "group_discount_e4", "customer_group_uid", "customer_group_name",
                 "group_discount_pct_e4",
-                // FEAT-CAT-004 (migration 0475): the promotions' part of
-                // item_discount_e4, appended the same way ADR-0132's four
-                // group-discount columns were (ADR-0130's purity: no new wire
+                // Migration 0475: the promotions' part of
+                // item_discount_e4, appended the same way the four
+                // group-discount columns were (no new wire
                 // format, every existing field keeps its offset). 0 on a sale
                 // that predates it.
                 "promotion_discount_e4",
-                // FEAT-STF-011 (migration 0491): the person the sale is
+                // Migration 0491: the person the sale is
                 // credited to, appended the same way (NULL on a sale from
                 // before 0491 and on one credited to nobody).
                 "salesperson_uid"],
@@ -106,46 +106,46 @@ public static class SaleDocumentTables
                 "cost_basis", "device_ordinal", "invoice_discount_e4", "batch_no",
                 "serial_no", "imei2", "warranty_months", "group_discount_e4",
                 "group_price_source",
-                // FEAT-RPT-008 (migration 0424): the shelf, named on the wire
+                // Migration 0424: the shelf, named on the wire
                 // now, appended where its siblings went. Named here
                 // only, so reading it back cannot silently undo the report that
                 // motivated it.
                 "category_uid", "category_name", "brand_uid", "brand_name",
-                // FEAT-CAT-027 (migration 0444): the factor to base,
+                // Migration 0444: the factor to base,
                 // appended where its sibling sits, same rule as the four above.
                 "unit_factor",
-                // HW-RCP-003 (migration 0473): the barcode the
+                // Migration 0473: the barcode the
                 // product bore at the sale, appended where its siblings went.
                 // Re-read by a peer or a sync import, the
                 // receipt's second copy would print whatever the product bore
                 // *now* -- the wrong code on the customer's record of the sale.
                 "barcode",
-                // FEAT-CAT-004 (migration 0475): the promotion the line was
-                // sold under, as it read at the moment of sale (ADR-0075 D6 --
-                // master-record data, re-read by a peer or a sync import, makes
+                // Migration 0475: the promotion the line was
+                // sold under, as it read at the moment of sale
+                // (master-record data, re-read by a peer or a sync import, makes
                 // the first copy the wrong copy), and what it took off (a
                 // disjoint part of discount_e4), and promotion_floor_e4 the
-                // minimum selling price it was held at (ADR-0132 D3's rule,
+                // minimum selling price it was held at (the rule,
                 // extended: a line's own memories all travel on the line). NULL
                 // / 0 on a line finalised before 0475.
                 "promotion_uid", "promotion_name", "promotion_kind",
                 "promotion_value_e4", "promotion_ends_day",
                 "promotion_discount_e4", "promotion_floor_e4",
-                // FEAT-CAT-038 / INV-SER-009 (migration 0477): the product's
+                // Migration 0477: the product's
                 // warranty covers as they read at finalisation and the unit's
-                // facts at the hand-over (ADR-0075 D6; X-INT-02 -- the first
+                // facts at the hand-over (the first
                 // copy is the printed copy). Both added by the same migration,
                 // so no later one touches sale_line. NULL on a line finalised
                 // before 0477; a peer that predates them reads the row without
                 // them.
                 "warranty_json", "unit_facts_json",
-                // CAT-MRP-003 (migration 0499): the maximum retail
+                // Migration 0499: the maximum retail
                 // price that governed the line, tax included and already
                 // scaled to the line's unit, and what it gave the customer
                 // against it. Written once at finalisation, appended after
                 // unit_facts_json exactly as the migration applies it (0306's
                 // rule), so the wire meets whichever column a peer names
-                // first. X-INT-02: the first copy of the sale is the printed
+                // first. The first copy of the sale is the printed
                 // copy -- a peer recomputing the saving against a current
                 // product definition could read a different price list than
                 // the one the customer stood at the till looking at, so it
@@ -201,14 +201,14 @@ public static class SaleDocumentTables
             ["uid", "sale_uid", "line_no", "method_uid", "method_name", "method_class",
                 "amount_e4", "tendered_e4", "change_e4", "surcharge_e4", "reference",
                 "account_code", "device_ordinal", "user_uid", "approver_uid", "note",
-                // FEAT-POS-132 (migration 0478): a foreign tender's currency
+                // Migration 0478: a foreign tender's currency
                 // and the change the rounding booked,
                 // appended where their siblings went, so a peer's receipt
                 // prints what the origin's copy did and a till's day-end
                 // total is the same whether or not the payment travels.
                 // NULL / 0 on every tender before 0478.
                 "currency_code", "change_round_off_e4",
-                // FIN-ACC-009 (migration 0428): the payment's account, carried
+                // Migration 0428: the payment's account, carried
                 // where a server trigger and its mirror disagree,
                 // appended where its sibling went. A peer reads
                 // the origin's account and books its own copy of it, so the
@@ -242,7 +242,7 @@ public static class SaleDocumentTables
                 "source_uid", "user_uid", "register_uid", "business_day", "device_ordinal",
                 "occurred_at_utc", "sys_clock_utc", "boot_session_id", "mono_ticks",
                 "time_confidence", "cost_basis", "corrects_uid",
-                // INV-VAL-003 (migration 0445): which layer the line was
+                // Migration 0445: which layer the line was
                 // costed against, so a return or a void reinstates the cost
                 // instead of manufacturing a new layer. Appended where its
                 // sibling sits, reading back from the first column.
@@ -263,12 +263,12 @@ public static class SaleDocumentTables
                 "branch_uid", "description", "business_day", "device_ordinal",
                 "occurred_at_utc", "sys_clock_utc", "boot_session_id", "mono_ticks",
                 "time_confidence",
-                // FIN-ACC-009 (migration 0428): the account identity, carried
+                // Migration 0428: the account identity, carried
                 // where a server trigger and its mirror disagree.
                 // account_code alone cannot keep a trial balance balanced during
                 // a cross-site during-sync rename (the ledger cannot be an
-                // origin for the chart file -- ADR-0072); the uid
-                // is the identity X-INT-02 keys a report by, and the code only
+                // origin for the chart file); the uid
+                // is the identity a report is keyed by, and the code only
                 // what the seller sees. Appended where its sibling went.
                 // NULLABLE, unlike its siblings: a peer that
                 // predates this column ships none, and a NULL here reads as
@@ -310,8 +310,8 @@ public static class SaleDocumentTables
                 // many pieces that was, and it is what a points programme
                 // reading these rows relies on, so it travels like the amount
                 // it explains. `deduct_on_return` is the rate's own
-                // instruction, travelling with it (migration 0497,
-                // FEAT-STF-013); the ABSENCE of a carried column is the
+                // instruction, travelling with it (migration 0497);
+                // the ABSENCE of a carried column is the
                 // reversal rule, never a reader's own reading of whether the
                 // documents happen to be linked.
                 "basis", "deduct_on_return"],
@@ -334,9 +334,9 @@ public static class SaleDocumentTables
             + "their own documents under the sale's operation, with no "
             + "foreign key. Absent is not empty.")
         {
-            // D3, D5 and X-DUP-02 over REQUIRED_REFERENCES: the walk reads what
+            // Over REQUIRED_REFERENCES: the walk reads what
             // the receiver demands, and a soft reference never starves it
-            // (ADR-0132 D3's predicate, which is this field's meaning). A
+            // (the predicate which is this field's meaning). A
             // trade-in reaching a branch that never held its purchase bill is a
             // document arriving not-yet-checkable.
             RequiredReferences = [new("bill_uid", "purchase_bill", "uid"),

@@ -6,8 +6,7 @@ namespace TalroVia.Application.Sync;
 /// <summary>
 /// The Return document's table set: the return root and its four children --
 /// what was returned, how the refund was given back, the correction pairing and
-/// the exchange link (<see cref="DocumentTable.ReturnDocument"/>, ADR-0061
-/// Decision 4).
+/// the exchange link (<see cref="DocumentTable.ReturnDocument"/>).
 /// </summary>
 [EditionFeature(Feature.Replication)]
 public static class SaleReturnDocumentTables
