@@ -3,8 +3,7 @@ using System.Text.Json;
 namespace TalroVia.Domain.Inventory;
 
 /// <summary>
-/// Writes and reads the <see cref="UnitFactsCopy"/> a sale line carries
-/// (FEAT-INV-002 §5.7, §8.1; invariant 11).
+/// Writes and reads the <see cref="UnitFactsCopy"/> a sale line carries.
 /// </summary>
 /// <remarks>
 /// <para>

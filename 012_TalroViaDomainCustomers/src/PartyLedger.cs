@@ -14,13 +14,12 @@ namespace TalroVia.Domain.Customers;
 /// <remarks>
 /// A line is either a <b>debit</b> — the shop gains a claim on the party
 /// (a credit sale's gross amount) — or a <b>credit</b> — the claim is
-/// released (the customer pays cash, or stock comes back on a return), per
-/// <b>PRD M4 §4.2</b>.
+/// released (the customer pays cash, or stock comes back on a return).
 /// Attribution — which document, which branch, which user — is recorded
 /// alongside the amount. Corrections are modelled as
 /// <i>new, corrective entries</i> — the module appending one writes an
-/// Adjustment row; nothing here mutates or deletes a row already present
-/// (M4 spec §4.5). <see cref="Movement"/> is the signed
+/// Adjustment row; nothing here mutates or deletes a row already present.
+/// <see cref="Movement"/> is the signed
 /// net of the two: positive grows what the shop is owed (a debit), negative
 /// grows what the shop owes (a credit).
 /// </remarks>
@@ -49,7 +48,7 @@ public sealed partial record PartyLedgerEntry(
 /// The merged khata balance at a point in time — one ledger for customers
 /// and suppliers alike: <b>customer</b> (the party owes
 /// the shop) or <b>supplier</b> (the shop owes the party), read off the
-/// party ledger's running balance, never stored (PRD M4 §4.2 — "no
+/// party ledger's running balance, never stored ("no
 /// "today's receivables" cached aggregate exists"). <see cref="Direction"/>
 /// is what the amount answers to: <see cref="BalanceDirection.CustomerOwes"/>
 /// / <see cref="BalanceDirection.ShopOwes"/>, or <see cref="BalanceDirection.Settled"/>
@@ -57,8 +56,8 @@ public sealed partial record PartyLedgerEntry(
 /// </summary>
 public readonly record struct LedgerBalance(BalanceDirection Direction, Money Amount)
 {
-	/// <summary>Classifies a signed net running total (debit is positive, per
-	///     M4 §4.2): a positive net means <see cref="BalanceDirection.CustomerOwes"/>
+	/// <summary>Classifies a signed net running total (debit is positive):
+	///     a positive net means <see cref="BalanceDirection.CustomerOwes"/>
 	///     (the amount), a negative one means <see cref="BalanceDirection.ShopOwes"/>
 	///     (its negation), zero means <see cref="BalanceDirection.Settled"/>.</summary>
 	public static LedgerBalance FromNet(Money net) =>
@@ -95,13 +94,12 @@ public readonly record struct KhataLine(PartyLedgerEntry Entry, LedgerBalance Ba
 /// oldest-first lines within the caller's date range, the direction-signed
 /// running balance after each one applied, and the balance as it stood
 /// before the first of them. A customer ledger and a supplier ledger are the
-/// same "khata" now — there is no separate supplier ledger type
-/// (PRD §3 decision 4, M4 §4.2).
+/// same "khata" now — there is no separate supplier ledger type.
 /// </summary>
 /// <remarks>
 /// A window can start partway through a party's ledger — the rows before it
 /// are only ever summed here, returned once as <see cref="Opening"/>,
-/// rather than re-walked per call (PRD Part 3 §3.3 — a windowed read, never
+/// rather than re-walked per call (a windowed read, never
 /// an unbounded re-walk of the whole ledger on every redisplay). Each
 /// <see cref="KhataLine.BalanceAfter"/> is the running direction-signed
 /// total computed during that one walk; a consumer needs only this type —

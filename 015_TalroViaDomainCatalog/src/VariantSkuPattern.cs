@@ -39,7 +39,7 @@ public static class VariantSkuPattern
     /// null/empty when the parent has none) and <paramref name="codes"/> the axis member codes in
     /// axis-priority order (Size then Color; a blank entry collapses). Blank pattern ⇒ the wire
     /// <see cref="Default"/>. The result is uppercased like a barcode and never keeps a dangling
-    /// token or separator; it may be empty (no parent SKU, no codes — but then the §6.1 tri-state's
+    /// token or separator; it may be empty (no parent SKU, no codes — but then the tri-state's
     /// iv.b cannot fire, since the {CODES} form is structurally invalid for a coded template).
     /// </summary>
     public static string Render(string? pattern, string? parentSku, IReadOnlyList<string> codes)
@@ -75,7 +75,7 @@ public static class VariantSkuPattern
 
     /// <summary>
     /// <c>true</c> when the (blank⇒default) pattern names the axis member codes — i.e. a coded
-    /// template makes a missing axis code loud (FR-4.2.1, the §6.1 tri-state's iv.b fires for
+    /// template makes a missing axis code loud (the tri-state's iv.b fires for
     /// exactly this template shape — a colour-only leg under the wire default is the plain
     /// {PARENT} case and stays valid). A {PARENT}-only pattern ignores the codes by design, so no
     /// template makes the codes missing.

@@ -8,7 +8,7 @@ namespace TalroVia.Application.Customers;
 
 /// <summary>
 /// Moves the chosen customers into one group, as a <b>bulk action from the group screen</b> (manual,
-/// RBAC-gated; spec §18.5): the screen's multi-select is where consent is expressed, and it is why
+/// RBAC-gated): the screen's multi-select is where consent is expressed, and it is why
 /// only the coordinator may run this — a sync loser would move customers the operator never saw,
 /// and one customer per loser could sweep the branch without the screen.
 /// </summary>

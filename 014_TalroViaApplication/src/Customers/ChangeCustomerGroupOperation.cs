@@ -8,7 +8,7 @@ namespace TalroVia.Application.Customers;
 
 /// <summary>
 /// Moves one customer into a group (or out of one), as a <b>standalone manual write</b> (manual,
-/// RBAC-gated; spec §4.10).
+/// RBAC-gated).
 /// </summary>
 /// <remarks>
 /// <para>

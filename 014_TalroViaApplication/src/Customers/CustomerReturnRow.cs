@@ -3,8 +3,8 @@ using TalroVia.Application.Sales;
 namespace TalroVia.Application.Customers;
 
 /// <summary>
-/// One customer history return row plus the nested returned-line rows (USERS.md
-/// §5.2) — the returned lines under the row, disclosed
+/// One customer history return row plus the nested returned-line rows
+/// — the returned lines under the row, disclosed
 /// by navigation alone.
 /// </summary>
 public sealed record CustomerReturnRow(
@@ -27,7 +27,7 @@ public sealed record CustomerReturnsPage(
 {
     /// <summary>
     /// The walk-in answer, kept here rather than in the composition root
-    /// (vision §9.10, "one more customer history operation"): the walk-in owns
+    /// ("one more customer history operation"): the walk-in owns
     /// no returns.
     /// </summary>
     public static CustomerReturnsPage Empty { get; } =

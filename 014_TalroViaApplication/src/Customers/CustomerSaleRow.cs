@@ -35,7 +35,7 @@ public sealed record CustomerSalesPage(
     DateOnly? WindowStart)
 {
     /// <summary>
-    /// The walk-in answer, kept here (vision §9.10's "one more customer history
+    /// The walk-in answer, kept here ("one more customer history
     /// operation") for the same reason the inventory history's is on the
     /// operation that owns it: the walk-in owns nothing to ask about.
     /// </summary>

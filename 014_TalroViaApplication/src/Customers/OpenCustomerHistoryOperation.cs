@@ -9,8 +9,8 @@ using TalroVia.Domain.Payments;
 namespace TalroVia.Application.Customers;
 
 /// <summary>
-/// Opens a customer's history: their identity (interactions-and-ui-journeys.md
-/// §5.2's subject strip), which tabs the holder may open, and enough for the
+/// Opens a customer's history: their identity (the
+/// subject strip), which tabs the holder may open, and enough for the
 /// heading to say whose shelves it is.
 ///
 /// <para>It answers "what may I see of this customer", which is why the tabs

@@ -3,8 +3,8 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Customers;
 
 /// <summary>
-/// A record of a manager overriding the credit ceiling at the till
-/// (PRD PAY-KHATA-004 FR-002 step 3), as read back by reporting.
+/// A record of a manager overriding the credit ceiling at the till,
+/// as read back by reporting.
 /// </summary>
 /// <remarks>
 /// The domain value carries who authorised the approval and why; reporting also needs the

@@ -8,8 +8,8 @@ using TalroVia.Domain.Sales;
 namespace TalroVia.Application.Customers;
 
 /// <summary>
-/// Pages the Sales tab of a customer's history (interactions-and-ui-journeys.md
-/// §5.2, "sales most recent first").
+/// Pages the Sales tab of a customer's history
+/// ("sales most recent first").
 ///
 /// <para>It delegates the listing to <see cref="SaleListQuery"/> — the same shape,
 /// the same clamping to the holder's own work, the same defences — because this

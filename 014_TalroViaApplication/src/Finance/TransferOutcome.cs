@@ -20,7 +20,7 @@ public readonly record struct TransferOutcome(
 
     /// <summary>
     /// How far below zero the source would have gone — the overdraft's shape, reported
-    /// for a sale but refused for a transfer (see <c>transfers.md</c>: overdraw is
+    /// for a sale but refused for a transfer (overdraw is
     /// unrepresentable between two wallets).
     /// </summary>
     public Money? OverdrawnFrom { get; init; }

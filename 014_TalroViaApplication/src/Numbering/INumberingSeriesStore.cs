@@ -12,7 +12,7 @@ namespace TalroVia.Application.Numbering;
 /// next to the shop's NS one) is a different series rather than a branch choice.
 ///
 /// The reads that a counter needs are here although no counter is mutated in this
-/// slice: #31's screen and the later seeding work consume them, and putting them
+/// slice: the numbering screen and the later seeding work consume them, and putting them
 /// behind the store rather than reading inside the Data project is what keeps the
 /// rule "if the series identity moves, one Data codec moves and no caller does".
 /// </summary>

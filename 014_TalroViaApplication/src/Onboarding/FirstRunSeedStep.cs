@@ -2,7 +2,7 @@ namespace TalroVia.Application.Onboarding;
 
 /// <summary>
 /// One durable write of first-run, named as <c>afterStep(...)</c> names them in
-/// <c>doc/issues/English/130-official-business-type-foundation-contract.md</c>.
+/// the business-type foundation contract.
 ///
 /// The order is the numbered sequence the contract itself fixes, because
 /// <c>afterStep(2)</c>, <c>afterStep(4)</c> and <c>afterStep(6)</c> are telemetry

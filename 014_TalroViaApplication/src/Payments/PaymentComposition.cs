@@ -12,7 +12,7 @@ namespace TalroVia.Application.Payments;
 /// document cannot be under-paid nor over-paid, and no adjustment is made to force the
 /// sum to work. <b>Change is never part of that sum</b> — it is derived from what the <c>Cash</c> tender was
 /// tendered against the cash obligation, and what the shop could not return exactly lands in
-/// <see cref="ChangeRoundOff"/> (PAY-062 "a document cannot be finalised while anything is
+/// <see cref="ChangeRoundOff"/> ("a document cannot be finalised while anything is
 /// outstanding").</para>
 ///
 /// <para>A sale composes every tender above zero and <b>debits</b> each account by its amount; a

@@ -325,7 +325,7 @@ public sealed partial class PaymentSession
         ArgumentNullException.ThrowIfNull(entry);
         RequireOpen();
 
-        // PAY-TRD-007's own words: what changed was a decision, and either that decision was a
+        // In the rule's own words: what changed was a decision, and either that decision was a
         // line on this sale or there was nothing to change.
         if (!IsTradeInLine(lineNo))
         {
@@ -357,7 +357,7 @@ public sealed partial class PaymentSession
             throw new ArgumentException("A trade-in names the device's codes: one device is one record, and it is found by its code (R1).", nameof(entry));
         }
 
-        // TRD-009's bands on their own, checked before anything that prices the sale: a trade-in the
+        // The bands on their own, checked before anything that prices the sale: a trade-in the
         // sale never reads cannot become a verdict that said something else happened to the order.
         if (entry.Value.ScaledUnits <= 0)
         {
@@ -717,7 +717,7 @@ public sealed partial class PaymentSession
     /// <summary>
     /// Every trade-in applied to the sale and what it costs to apply.
     /// A device with nothing left over still yields its one settlement, whose payout is null:
-    /// the line in PAY-040 is the single point at which the cashier decided to take the device at
+    /// the line is the single point at which the cashier decided to take the device at
     /// all, so it is written whether or not the arithmetic had anything left to do.
     /// </summary>
     private void SettleTradeIns(List<TradeInSettlement> into)
@@ -894,7 +894,7 @@ public sealed partial class PaymentSession
 
         if (IsPayingOut)
         {
-            // PAY-TRD-008's every-other-verb clause, here: the dialog holds the Pay button down and
+            // The every-other-verb clause, here: the dialog holds the Pay button down and
             // a caller can still reach this verb, and a tender line here would move money
             // across the order that nothing else owes and put a payout row with no account behind
             // it -- the clause that refuses a non-cash Payment Account payout.
@@ -1097,7 +1097,7 @@ public sealed partial class PaymentSession
             PayoutIsIncomplete(ref missingPayout);
             if (missingPayout)
             {
-                // TRD-009's ELSE, in the one place every path to the sale can reach it: without a
+                // The trade-in's ELSE, in the one place every path to the sale can reach it: without a
                 // method to pay the surplus through, or with its reference still missing, the sale
                 // is not sealed.
                 return null;

@@ -6,7 +6,7 @@ namespace TalroVia.Application.Security;
 /// discount, and any other figure an operation's authorization carries.
 /// </summary>
 /// <remarks>
-/// The resulting price is the security fact of a price override (authorization.md §5 — discount
+/// The resulting price is the security fact of a price override (discount
 /// fraud is priced, not guessed): the approver shown only "override needed" could approve a
 /// discount that loses money, so the facts carry the loss and the prompt writes it plainly. The
 /// list is built where the authorization is known; the UI only renders it, so an operation having

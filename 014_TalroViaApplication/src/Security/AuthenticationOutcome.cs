@@ -6,7 +6,7 @@ namespace TalroVia.Application.Security;
 /// <summary>
 /// The outcome of an override-approval attempt, as the caller learns it: whether a
 /// protected person has been identified (the identity assertion carried forward — not a
-/// security boundary, PRD §4.8), the method it was checked with (the audit fact
+/// security boundary), the method it was checked with (the audit fact
 /// "overridden by PIN/password approval"), and the lockout facts a surface needs to explain
 /// a refusal.
 /// </summary>

@@ -1,8 +1,7 @@
 namespace TalroVia.Application.Security;
 
 /// <summary>
-/// One column a report endpoint can project, and the permission that admits it
-/// (docs/tasks_33.md Task 9).
+/// One column a report endpoint can project, and the permission that admits it.
 ///
 /// <para>
 /// The two declarations travel together: citing the field and naming the permission it needs

@@ -252,7 +252,7 @@ public sealed class GoogleAdministratorRecovery : IGoogleAdministratorRecovery
             lockoutCleared = false;
         }
 
-        // SEC-BLK-006's own countable action - no secret anywhere on it.
+        // Its own countable action - no secret anywhere on it.
         await audit.WriteAsync(new()
         {
             Action = AuditAction.AdministratorPasswordResetByGoogle,

@@ -19,7 +19,7 @@ public enum InactivityVerdict
 
 /// <summary>
 /// The inactivity decision, pure: given how long the sign-in has sat idle and the
-/// configured timeout, whether to warn, lock, or do nothing — the PRD's five-minute
+/// configured timeout, whether to warn, lock, or do nothing — the five-minute
 /// default with a warning (the inactivity lock). Pure in the
 /// application's sense: no clock, no UI, no state — the
 /// presentation host reads the idle interval from the shell's monotonic clock and asks

@@ -6,7 +6,7 @@ namespace TalroVia.Application.Sync;
 /// <summary>
 /// Splits a gathered batch at the first gap above the persisted horizon, so the
 /// applied horizon can never move past an operation that has not arrived --
-/// including the failed <c>document_unknown</c> case (CodeRabbit review on #220):
+/// including the failed <c>document_unknown</c> case:
 /// <c>ApplyReceivedAsync</c> treats a failed operation as still absent and leaves
 /// the coordinate in the gatherer's outstanding set, so advancing
 /// <c>applied_through_seq</c> past it would orphan it and
@@ -23,8 +23,7 @@ public static class DeferralPolicy
     /// <remarks>
     /// <para>
     /// This holds regardless of whether the upstream gatherer passes one device's
-    /// batch or several -- it never assumes a single sender (Copilot review,
-    /// PR #222).
+    /// batch or several -- it never assumes a single sender.
     /// </para>
     /// <para>
     /// Out of order, not merely absent (Copilot review): an incomplete

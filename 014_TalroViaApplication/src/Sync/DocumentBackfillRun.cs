@@ -9,7 +9,7 @@ namespace TalroVia.Application.Sync;
 /// <para>
 /// The <i>range</i> comes from the stream's own <c>applied_through_seq</c> -- the
 /// <i>target</i> from the sender's advertised tip. Neither is a local operation count:
-/// the first local count -- Copilot review, PR #224 --
+/// the first local count --
 /// mistook local holdings for sender history, so after any routine relay of B's
 /// sales, opening backfill asked A to re-serve every sale B had applied, and A
 /// correctly refused <c>document_unknown</c> for each -- leaving the stream in
@@ -23,8 +23,7 @@ namespace TalroVia.Application.Sync;
 /// NOT the chunk's first DELIVERED operation: backfill exists precisely because
 /// the stream applied operations whose documents never arrived, so anchoring the
 /// cursor on deliveries UNDER it skipped those coordinates and conflated "cursor
-/// has covered the range" with "stream is caught up" (ADR-0116 §Decision 7,
-/// doc-level code review). Stream-contiguous-prefix seeding means a locally held
+/// has covered the range" with "stream is caught up" (doc-level code review). Stream-contiguous-prefix seeding means a locally held
 /// LATER operation can never terminate the replay.
 /// This record is also the replay identity: the request is a pure function of
 /// <c>(NextSeq, ThroughSeq)</c>, so a sender answers a retry identically (<c>T9</c>).

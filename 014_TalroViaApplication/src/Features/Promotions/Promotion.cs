@@ -40,8 +40,8 @@ public sealed record Promotion(
 		State is PromotionState.Active && day >= StartsOn && day <= EndsOn;
 
 	/// <summary>What the GUI list shows as STATUS on <paramref name="today"/>'s
-	/// date — one definition shared by the widget and the screens (INV-32
-	/// §2.4). <see cref="PromotionStatus.Running"/> here means *in range
+	/// date — one definition shared by the widget and the screens.
+	/// <see cref="PromotionStatus.Running"/> here means *in range
 	/// today*.
 	/// </summary>
 	public PromotionStatus StatusOn(DateOnly today) => (State, today) switch

@@ -75,7 +75,7 @@ public sealed class PromotionCatalogue : IPromotionLookup, IPromotionChangeSigna
 	/// GUI's growth guard and a diagnostic datum.</summary>
 	public int ProductCount => current.ByProduct.Count;
 
-	/// <summary>The business day the loaded snapshot was built for — the INV-34 §6.2
+	/// <summary>The business day the loaded snapshot was built for — the
 	/// readiness status reports its turnover freshness from this.</summary>
 	public DateOnly BuiltFor => current.BuiltFor;
 
