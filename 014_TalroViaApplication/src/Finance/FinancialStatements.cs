@@ -244,20 +244,20 @@ public static class FinancialStatements
 
             // The merged group is rebuilt as one movement, so its net uses the same rule as a
             // single source.
-            var m2 = new CashMovementBySource(g.Key, inFlow, outFlow);
-            Money net2 = Money.FromScaledUnits(m2.Net, currency);
+            var merged = new CashMovementBySource(g.Key, inFlow, outFlow);
+            Money groupNet = Money.FromScaledUnits(merged.Net, currency);
             // Every group counts toward the net before the zero check, so skipping a zero line
             // never changes the total.
-            net = net + net2;
-            if (net2.IsZero)
+            net = net + groupNet;
+            if (groupNet.IsZero)
             {
                 continue;
             }
 
             // The label key is built from the source type. Under grouping, all staff pay uses the
             // key of type 25.
-            var line = new StatementLine(0, CashFlowKey(m2.SourceType), net2);
-            switch (SectionFor(m2.SourceType))
+            var line = new StatementLine(0, CashFlowKey(merged.SourceType), groupNet);
+            switch (SectionFor(merged.SourceType))
             {
                 case CashFlowSection.Investing: investing.Add(line); break;
                 case CashFlowSection.Financing: financing.Add(line); break;
