@@ -163,7 +163,7 @@ public static class BranchCredentialWire
 
         // The size is only known after writing, so the bound is checked last; for example, 4096
         // rows with 64-octet salts come to about 600 KiB, under the limit.
-        ArgumentOutOfRangeException.ThrowIfGreaterThan((long)ms.Length, MaximumPayload, nameof(set));
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(ms.Length, MaximumPayload, nameof(set));
         return ms.ToArray();
     }
 

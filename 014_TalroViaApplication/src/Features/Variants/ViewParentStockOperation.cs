@@ -134,7 +134,7 @@ public sealed class ViewParentStockOperation : GuardedOperation<Guid, ParentStoc
 
             // Plain = on-hand − every lot's on-hand − 1.000000 per serial unit; a serial-less,
             // lot-less product's whole on-hand lands here unsplit.
-            long plainScaled = position.OnHand.ScaledUnits - lotSum - (long)unitRows.Count * 1_000_000L;
+            long plainScaled = position.OnHand.ScaledUnits - lotSum - unitRows.Count * 1_000_000L;
             places.Add(new ParentStockPlace(
                 position.LocationUid,
                 locationNames.TryGetValue(position.LocationUid, out var locationName) ? locationName : string.Empty,
