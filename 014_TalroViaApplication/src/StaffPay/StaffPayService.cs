@@ -6,12 +6,12 @@ using TalroVia.Domain.Payments;
 
 namespace TalroVia.Application.StaffPay;
 
-/// <param name="RangeDays">El fetch del intervalo (congelado en el dueño, §3.F). Basta de
+/// <param name="RangeDays">El fetch del intervalo (congelado en el dueño). Basta de
 /// sourceId: el dueño lo trajo del origen — sin bootstrap cruzado.</param>
 /// <param name="ActorUid">Quien paga (sesión humana) — el pagador del cuaderno.</param>
-/// <param name="Basis">Opcional: lo personalizado del nómina (§4.H).
+/// <param name="Basis">Opcional: lo personalizado del nómina.
 /// null = snapshot del congelado (compat / abonos antiguos).</param>
-/// <param name="Commission">Comisión de ventas del intervalo (§4.K.4.1): remuneración net
+/// <param name="Commission">Comisión de ventas del intervalo: remuneración net
 /// del motor — null/vacía = compat (sin comisión). El dueño la congela
 /// (CommissionLine) dentro del nómina; momento del acto = al cerrar.</param>
 [EditionFeature(Feature.Reporting)]

@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.Sync;
 
 /// <summary>A single cell inside a row whose shape comes from a register row rather than from the runtime schema.</summary>
-/// <remarks>Editions tier: Enterprise (First). A typed variant rather than object: the wire decoder reads the declared column kind at that column index, so no dapper round trip or class-name switch stands between a BLOB coordinate and its ordinal equality key (SBDF2 Spec 45 §2.2).
+/// <remarks>Editions tier: Enterprise (First). A typed variant rather than object: the wire decoder reads the declared column kind at that column index, so no dapper round trip or class-name switch stands between a BLOB coordinate and its ordinal equality key.
 /// This is the value the whole capture layer speaks.</remarks>
 [EditionFeature(Feature.Sync)]
 public readonly struct DocumentValue : IEquatable<DocumentValue>
@@ -90,7 +90,7 @@ public readonly struct DocumentValue : IEquatable<DocumentValue>
 }
 
 /// <summary>One row of one register table carried inside a document.</summary>
-/// <remarks>Editions tier: Enterprise (First). A value rather than a persisted entity: a document is a picture of a subtree, so the row it carries needs no identity of its own. Each field is aligned with one register column (SBDF2 Spec 31 §4.3, FEAT-SYN-013 rule 7).</remarks>
+/// <remarks>Editions tier: Enterprise (First). A value rather than a persisted entity: a document is a picture of a subtree, so the row it carries needs no identity of its own. Each field is aligned with one register column.</remarks>
 [EditionFeature(Feature.Sync)]
 public sealed record DocumentRow
 {
@@ -157,6 +157,6 @@ public sealed record DocumentRow
 [EditionFeature(Feature.Sync)]
 public sealed record SaleDocument(Guid SaleUid, IReadOnlyList<DocumentRow> Rows)
 {
-  /// <summary>Every row of one register table, in the order the document lists them. Empty rather than null for a table the subtree holds none of: the answer "0 rows" and the answer "not attempted" must not share an encoding (SBDF2 Spec 45 §2.1).</summary>
+  /// <summary>Every row of one register table, in the order the document lists them. Empty rather than null for a table the subtree holds none of: the answer "0 rows" and the answer "not attempted" must not share an encoding.</summary>
   public IReadOnlyList<DocumentRow> Of(DocumentTable table) => [.. Rows.Where(row => row.Table == table)];
 }
