@@ -6,7 +6,7 @@ namespace TalroVia.Domain.Inventory;
 /// What <c>DocumentNumberingService.PostStockCountAsync</c> found — captured and
 /// returned like <c>TransferOutcome</c>, not thrown: "OUT and BUS do not abort a
 /// posting — they record a no-op", and a throw inside the posting's
-/// transaction would roll it back (Ctl Closeout Lesson #3).
+/// transaction would roll it back.
 /// </summary>
 /// <remarks>
 /// <para><b>Refusal does not publish.</b> A refused posting has nothing to transmit.

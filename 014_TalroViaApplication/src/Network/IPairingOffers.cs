@@ -14,7 +14,7 @@ namespace TalroVia.Application.Network;
 /// listener that carries it is the same seam LAN sync will use, so building a
 /// second one for pairing now would be replaced the moment sync is built.
 /// What this service does is the whole decision for whatever that seam hands
-/// it, which is what makes the rest of #32 reachable without it.
+/// it, which is what makes the rest of pairing reachable without it.
 /// </summary>
 [EditionFeature(Feature.LanSync)]
 public interface IPairingOffers

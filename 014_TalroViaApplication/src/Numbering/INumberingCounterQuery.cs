@@ -7,15 +7,15 @@ namespace TalroVia.Application.Numbering;
 /// number this computer issued.
 ///
 /// Local, for the same reason <c>ILicenceRuntimeStore.View()</c> is: the confirm
-/// card reads this while it is being shown, and the issue fixes the live read at
+/// card reads this while it is being shown, and the live read is held to
 /// under fifty milliseconds. Anything that counted LAN peers here would move that
-/// from local to networked, which is what #8 names as its only acceptable cost.
+/// from local to networked, a cost only the networked counters may bring.
 ///
 /// <para><b>The seed belongs to the coordinator, not to every register.</b> The
 /// id namespace is branch-wide, so each computer keeping its own copy points the
 /// interval the confirm card names at results no register here can have. Nothing
 /// in this slice fills the seed at all: it needs the master PC's counters, whose
-/// synchronisation is #8's.
+/// synchronisation belongs to the networked counters.
 /// </para>
 /// </summary>
 public interface INumberingCounterQuery

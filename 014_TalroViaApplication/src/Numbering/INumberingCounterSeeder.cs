@@ -5,18 +5,18 @@ namespace TalroVia.Application.Numbering;
 /// one transaction: the duplicate check is the one <c>017_numbering_counters.sql</c>
 /// promises belongs here rather than into a schema.
 ///
-/// <para>The <c>general</c> franchise of #7 is the reason this is not "save a row":
+/// <para>The <c>general</c> franchise of issuance is the reason this is not "save a row":
 /// <c>HighestUsed</c> names a series and not a branch, and two branches are
 /// entitled to reuse series text, so each of them has one counter under the same
 /// key and the second must read theirs rather than overwrite it. Which means a
 /// number can only ever be <em>issued from</em> a seeded counter, because the
 /// write protects the rows it found and saves nothing where one already exists.
-/// Issuance is #7's half; this is the half that makes issuance survive a restart.
+/// Issuance is the other half; this is the half that makes issuance survive a restart.
 /// </para>
 ///
 /// <para>Seeding the coordinator's row is safe while every register issues
-/// locally, for the same reason #7's half of issuance is: a counter no register
-/// reads from is a write nothing observes. It becomes real with #8.</para>
+/// locally, for the same reason the issuing half is: a counter no register
+/// reads from is a write nothing observes. It becomes real with networked counters.</para>
 /// </summary>
 public interface INumberingCounterSeeder
 {

@@ -12,7 +12,7 @@ namespace TalroVia.Application.Onboarding;
 /// keep it that way. A draft is still being worked on, parking one carries a receipt
 /// on screen, and an open day has no receipts yet - counting any of those as history
 /// would refuse a correction the first evening of testing, which is exactly when the
-/// business defaults are wrong. #33 names this "any finalised document or closed
+/// business defaults are wrong. The rule names this "any finalised document or closed
 /// day"; a closed day that held nothing is not history, because there is nothing in
 /// it for switching the country to misrepresent.
 ///

@@ -1,10 +1,10 @@
 namespace TalroVia.Application.Onboarding;
 
 /// <summary>
-/// First-run seeding: the plan in #130, wired (its named successor lands this).
+/// First-run seeding: the business-type foundation plan, wired.
 ///
 /// Service-owned by Core Rule 23. The wizard classes are a presentation and have
-/// no database reference by design (<c>OnboardingLifetime.cs</c>), so what #130
+/// no database reference by design (<c>OnboardingLifetime.cs</c>), so what the plan
 /// called <c>FirstRunSeedService</c> lives here instead - called once, on the
 /// click that reaches the final step, with the whole answer in hand.
 ///

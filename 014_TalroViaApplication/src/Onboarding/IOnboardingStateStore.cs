@@ -12,7 +12,7 @@ namespace TalroVia.Application.Onboarding;
 /// (<c>AuditedSynchronisableEntityWriter</c>, "compare active → archived for
 /// half-archive recovery") is mandatory for <i>synchronisable entities</i> - a
 /// settings row is not one, and SQLite settings today have no compare-and-swap
-/// at all. #130 names resumption a <i>workflow state</i> owned by explicit
+/// at all. The foundation contract names resumption a <i>workflow state</i> owned by explicit
 /// phases (Rule 24), not by reconstructing foundation rows: so the question "did
 /// onboarding get finished" and the question "where was the operator when they
 /// left" are separate things, and the second one is allowed to be stale - a
@@ -31,7 +31,7 @@ public interface IOnboardingStateStore
 
     /// <summary>
     /// Starting is not a finish line: pressing back past step 3 is not a
-    /// completion request (#130 Rule 24), so "started" is recorded only when
+    /// completion request (Rule 24), so "started" is recorded only when
     /// there is somewhere to come back <i>to</i>.
     ///
     /// Every resume point passed in is validated against the emitted-step set

@@ -45,7 +45,7 @@ public enum OnboardingVerdict
     /// <summary>
     /// After the two seeding steps already committed, so the operator's business
     /// is exactly as they configured it; only the sign-in (a second, bounded
-    /// action, #130 point 18) failed. Carries the account verdict's own wording
+    /// action) failed. Carries the account verdict's own wording
     /// rather than a second phrasing of it here.
     /// </summary>
     AccountSignInUnavailable,
