@@ -6,7 +6,7 @@ namespace TalroVia.Application.Onboarding;
 ///
 /// The order is the numbered sequence the contract itself fixes, because
 /// <c>afterStep(2)</c>, <c>afterStep(4)</c> and <c>afterStep(6)</c> are telemetry
-/// milestones, not storage phases (Rule 4) and must never read as database writes.
+/// milestones, not storage phases and must never read as database writes.
 /// Numbered deliberately: renaming one of these is a telemetry change, not a
 /// refactor, and the sequence is the thing that keeps the two from being confused.
 /// </summary>

@@ -2,7 +2,7 @@ namespace TalroVia.Application.Onboarding;
 
 /// <summary>
 /// What <c>ApplyFoundationSetting</c> did with one row. The barrier is not one
-/// bool (Rule 3): a wrong-named kind is <see cref="WrongKind"/> and its own
+/// bool: a wrong-named kind is <see cref="WrongKind"/> and its own
 /// fault, which "the barrier held" must never stand in for.
 /// </summary>
 public enum FoundationSettingVerdict

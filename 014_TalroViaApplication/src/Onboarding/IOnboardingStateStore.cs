@@ -1,7 +1,7 @@
 namespace TalroVia.Application.Onboarding;
 
 /// <summary>
-/// Restart-safe wizard progress. Two rows behind one small interface (AGENTS.md:
+/// Restart-safe wizard progress. Two rows behind one small interface (a
 /// small contract, Business and Data stay ignorant of each other - and what is
 /// here does not even need the UI/Data split, it is <c>Data.SettingsStore</c>
 /// underneath with a shape of its own, not a schema dependency).
@@ -13,7 +13,7 @@ namespace TalroVia.Application.Onboarding;
 /// half-archive recovery") is mandatory for <i>synchronisable entities</i> - a
 /// settings row is not one, and SQLite settings today have no compare-and-swap
 /// at all. The foundation contract names resumption a <i>workflow state</i> owned by explicit
-/// phases (Rule 24), not by reconstructing foundation rows: so the question "did
+/// phases, not by reconstructing foundation rows: so the question "did
 /// onboarding get finished" and the question "where was the operator when they
 /// left" are separate things, and the second one is allowed to be stale - a
 /// stale <i>resume point</i> costs the operator a re-confirmation, a stale
@@ -31,12 +31,12 @@ public interface IOnboardingStateStore
 
     /// <summary>
     /// Starting is not a finish line: pressing back past step 3 is not a
-    /// completion request (Rule 24), so "started" is recorded only when
+    /// completion request, so "started" is recorded only when
     /// there is somewhere to come back <i>to</i>.
     ///
     /// Every resume point passed in is validated against the emitted-step set
-    /// (Rule 12) before anything is written: an unreorderable tax boundary
-    /// (Rule 17) must never be resumable, however
+    /// before anything is written: an unreorderable tax boundary
+    /// must never be resumable, however
     /// plausible its placeholder id reads.
     /// </summary>
     void RecordStep(OnboardingStep answered, OnboardingStepStatus status, OnboardingStep resumeAt);

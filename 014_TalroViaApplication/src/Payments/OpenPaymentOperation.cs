@@ -14,26 +14,26 @@ namespace TalroVia.Application.Payments;
 public readonly record struct OpenPaymentRequest(DocumentTotals Totals, Guid? PreferredMethodUid = null)
 {
     /// <summary>
-    /// What the customer this sale is for can still draw on, when there is one (task 04). The
+    /// What the customer this sale is for can still draw on, when there is one. The
     /// operation deliberately does not ask the ledger: the caller has already read it, from the
     /// same place the matching tile showed it, so the dialog and the ceiling cannot disagree.
     /// </summary>
     public Money StoreCreditBalance { get; init; }
 
     /// <summary>
-    /// Whether a customer has been chosen for this sale at all (task 04).
+    /// Whether a customer has been chosen for this sale at all.
     /// </summary>
     public bool HasCustomer { get; init; }
 
     /// <summary>
-    /// Whether this build takes vouchers in payment at all (task 08). When it does, the
+    /// Whether this build takes vouchers in payment at all. When it does, the
     /// store credit tender is offered even without a positive balance.
     /// </summary>
     public bool AcceptsVouchers { get; init; }
 }
 
 /// <summary>
-/// Opens a payment dialog for a confirmable document's totals (create-sale slice, task 02).
+/// Opens a payment dialog for a confirmable document's totals.
 ///
 /// <para>A refusal returns before anything reaches the operation journal; an opened dialog
 /// reserves its row there when the session is created.</para>
@@ -90,8 +90,8 @@ public sealed class OpenPaymentOperation : GuardedOperation<OpenPaymentRequest, 
         // even when the till session is also closed.
         if (!totals.IsBalanced)
         {
-            // The screen can already show this inline the moment the sale is drafted (task 02
-            // acceptance); reaching the dialog unsettled would mean it sat open.
+            // The screen can already show this inline the moment the sale is drafted;
+            // reaching the dialog unsettled would mean it sat open.
             return Task.FromResult(new PaymentOpenResult(PaymentOpenOutcome.RefusedTotalsUnbalanced, null, totals.Discrepancy));
         }
 
@@ -204,7 +204,7 @@ public readonly record struct PaymentTenderConfiguration(
     bool TenderPrefilled);
 
 /// <summary>
-/// The path a dialog leaves by without confirming anything (create-sale slice, task 02): it
+/// The path a dialog leaves by without confirming anything: it
 /// abandons the session's journal row and changes no document.
 /// </summary>
 public sealed class PaymentDialogs

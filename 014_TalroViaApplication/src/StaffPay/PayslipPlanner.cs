@@ -51,7 +51,7 @@ public sealed class PayslipPlanner
         if (basis is null)
             return PlanCommissionOnly(person, parked.Count == 0 ? null : parked.Max(p => p.To), to);
 
-        // The point the person has been paid through (Rule 3 of the Staff Pay design): their
+        // The point the person has been paid through (a rule of the Staff Pay design): their
         // parked payslip's To date, so the plan starts the day after it; otherwise on
         // appointment / their basis.
         DateOnly? paidThrough = parked.Count == 0 ? null : parked.Max(p => p.To);

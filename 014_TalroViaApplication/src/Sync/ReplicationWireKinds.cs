@@ -16,63 +16,63 @@ public static class ReplicationWireKinds
     // Editions.Enterprise, First: the sale_document wave. A kind carries one root table, so every table the finalisation path writes that may travel is named under the sale header's coordinate.
     new ReplicationWireKind(OplogEntityKind.Sale, "sale", SaleDocumentTables.Names, "The finalised Sale. Its coordinate's entity_uid is sale.uid, and beneath it travel the ten tables the finalisation path writes that are neither a cache (Class Dv), device-local (Class G) nor an allocator (Class F)."),
 
-    // Runbook O1331: the purchase_bill document, with the receipt a Quick purchase wrote with it, the lots and serial rows that receipt created, and the stock, party and financial legs the bill posted.
+    // The purchase_bill document, with the receipt a Quick purchase wrote with it, the lots and serial rows that receipt created, and the stock, party and financial legs the bill posted.
     new ReplicationWireKind(OplogEntityKind.PurchaseBill, "purchase_bill", ["operation", "purchase_bill", "purchase_bill_line", "trade_in_seller", "goods_receipt", "batch", "goods_receipt_line", "purchase_bill_receipt", "serial_event", "goods_receipt_line_unit", "serial", "serial_code", "stock_ledger", "party_ledger", "financial_ledger"],
       "A booked purchase bill. Beneath it travels the cost basis every later sale of that stock is valued from (FEAT-SYN-013 §3.1), and -- since runbook O1331 -- the legs the bill posted: the receipt a Quick purchase wrote with it, the lots that receipt created (FEAT-SYN-019), the stock that receipt moved, the supplier's payable and the books' journal. A bill raised against receipts names receipts that travel as their own documents."),
-    // Runbook O1331: a void is its own document, never an edit of the bill it voids; it carries the receipt it voided, the serial rows that moved back, the payable the void reduced and the reversing journal.
+    // A void is its own document, never an edit of the bill it voids; it carries the receipt it voided, the serial rows that moved back, the payable the void reduced and the reversing journal.
     new ReplicationWireKind(OplogEntityKind.PurchaseBillVoid, "purchase_bill_void", ["operation", "purchase_bill_void", "goods_receipt_void", "serial_event", "serial", "serial_code", "stock_ledger", "party_ledger", "financial_ledger"],
       "A purchase bill void -- its own document, never an edit of the bill it voids (X-INT-01, FEAT-SYN-013 §3.1) -- with the receipt void, the stock it took back, the payable's reduction and the reversing journal it posted (runbook O1331)."),
-    // Runbook O1331: a purchase return is a return to the supplier -- what went back, at the cost it went back at, the serial rows and stock that left, the debit note on the supplier's account and the reversing journal.
+    // A purchase return is a return to the supplier -- what went back, at the cost it went back at, the serial rows and stock that left, the debit note on the supplier's account and the reversing journal.
     new ReplicationWireKind(OplogEntityKind.PurchaseReturn, "purchase_return", ["operation", "purchase_return", "purchase_return_line", "serial_event", "serial", "serial_code", "stock_ledger", "party_ledger", "financial_ledger"],
       "A purchase return. Beneath it travels what went back to the supplier, with the cost it went back at (FEAT-SYN-013 §3.1), the stock that left, the debit note on the supplier's account and the journal (runbook O1331)."),
-    // Runbook O1331: a supplier payment settling bills -- supplier_payment_allocation carries which bills it settled, with its cash_movement, the party_ledger entry and the journal the payment posted.
+    // A supplier payment settling bills -- supplier_payment_allocation carries which bills it settled, with its cash_movement, the party_ledger entry and the journal the payment posted.
     new ReplicationWireKind(OplogEntityKind.SupplierPayment, "supplier_payment", ["operation", "supplier_payment", "supplier_payment_allocation", "cash_movement", "party_ledger", "financial_ledger"],
       "A supplier payment. Commits with which bills it settled and its cash_movement in one transaction (FEAT-SYN-013 §3.1). cash_movement has been a table of its own on the wire since runbook O340 closed, and the payment's party_ledger entry and its journal travel with it, so the supplier's balance and the account the money left are the same on every computer (runbook O1331). A payment's void is a supplier_payment row naming the payment it reverses and travels the same way."),
-    // Runbook O1331: the expense and the two financial-ledger legs it posted move the account the money left.
+    // The expense and the two financial-ledger legs it posted move the account the money left.
     new ReplicationWireKind(OplogEntityKind.Expense, "expense", ["operation", "expense", "financial_ledger"],
       "A recorded expense (FEAT-SYN-013 §3.1) and the two financial_ledger legs it posted, which are what move the account the money left (runbook O1331)."),
-    // Runbook O1332: the cost_fold_run document, whose financial_ledger travels with it.
+    // The cost_fold_run document, whose financial_ledger travels with it.
     new ReplicationWireKind(OplogEntityKind.CostFoldRun, "cost_fold_run", ["operation", "cost_fold_run", "financial_ledger"],
       "A cost fold generation: one business day's folded cost of goods, posted by the coordinator (ADR-0078 decision 3). Without it travelling, a client's post-anchor P&L loses its cost-of-sales line entirely -- materially wrong rather than disclosed, which is why wave 5 sits after fan-out. ⚠\uFE0F A REFUSAL travels too: a peer that saw only the postings would find days with no cost and nothing saying why (FIN-MDL-014). ⚠\uFE0F cost_fold_line is deliberately NOT carried -- decision 4 keeps the COMPUTATION local and universal, and any till re-runs it from stock_ledger."),
-    // Runbook O1332: the store_credit_entry document, migration 0441.
+    // The store_credit_entry document, migration 0441.
     new ReplicationWireKind(OplogEntityKind.StoreCreditEntry, "store_credit_entry", ["operation", "store_credit_entry"],
       "A store credit's issue -- the voucher a refund hands over (migration 0441)."),
-    // Runbook O1332: a sale's void, with the sale_correction a corrective void links, the store credit it released, the sales_commission_entry it reverses and the stock, party and financial legs it posted.
+    // A sale's void, with the sale_correction a corrective void links, the store credit it released, the sales_commission_entry it reverses and the stock, party and financial legs it posted.
     new ReplicationWireKind(OplogEntityKind.VoidRecord, "void_record", ["operation", "void_record", "sale_correction", "store_credit_entry", "sales_commission_entry", "stock_ledger", "party_ledger", "financial_ledger"],
       "A sale's void: the record, the stock it put back, the khata credit and the mirrored postings, the store credit it gave back to a customer whose sale had spent some (O1335), and the sale_correction link where the void was made inside a correction (POS-281, POS-395)."),
-    // Runbook O1332: a sale return, with its lines, its settlement, the return_correction and exchange_link rows, the sales_commission_entry and the stock, party and financial legs it posted.
+    // A sale return, with its lines, its settlement, the return_correction and exchange_link rows, the sales_commission_entry and the stock, party and financial legs it posted.
     new ReplicationWireKind(OplogEntityKind.ReturnDocument, "return_document", ["operation", "return_document", "return_line", "return_settlement", "return_correction", "exchange_link", "sales_commission_entry", "stock_ledger", "party_ledger", "financial_ledger"],
       "A sale return: the document, its lines and settlement, the goods back on the shelf, the khata credit and the postings; and, for a correction's replacement, the reversal of the return it replaces (POS-249, POS-399, POS-273)."),
-    // Runbook O1332: a customer's standalone khata entry -- a payment received, the void of one, an opening balance, a manual adjustment -- with the journal it posted.
+    // A customer's standalone khata entry -- a payment received, the void of one, an opening balance, a manual adjustment -- with the journal it posted.
     new ReplicationWireKind(OplogEntityKind.KhataDocument, "khata_document", ["operation", "khata_document", "party_ledger", "financial_ledger"],
       "A customer's standalone account entry -- a payment received, the void of one, an opening balance, a manual adjustment -- with the postings it made (CUS-PAY-002, CUS-PAY-006, CUS-LDG-007)."),
 
-    // Editions.Enterprise, First: the goods receipt (runbook O633). The body that creates a goods receipt carries the resulting receipt state, the stock it moved, its serial rows and every lot the receipt created.
+    // Editions.Enterprise, First: the goods receipt. The body that creates a goods receipt carries the resulting receipt state, the stock it moved, its serial rows and every lot the receipt created.
     new ReplicationWireKind(OplogEntityKind.GoodsReceipt, "goods_receipt", ["operation", "goods_receipt", "batch", "goods_receipt_line", "serial_event", "goods_receipt_line_unit", "serial", "serial_code", "stock_ledger"],
       "A goods receipt written on the Goods received page, with the lots it created and the stock it moved in (PUR-RCV-001, runbook O633, FEAT-SYN-019)."),
-    // Runbook O1332: a goods-receipt void writes no lot row, so it carries its own body kind with no lot in it, only the serial rows that moved back and the stock.
+    // A goods-receipt void writes no lot row, so it carries its own body kind with no lot in it, only the serial rows that moved back and the stock.
     new ReplicationWireKind(OplogEntityKind.GoodsReceiptVoid, "goods_receipt_void", ["operation", "goods_receipt_void", "serial_event", "serial", "serial_code", "stock_ledger"],
       "A goods receipt's void, with the stock it took back (PUR-RCV-013, X-INT-01)."),
-    // Runbook O1332: Editions.Enterprise, First: the adjustment_document wave -- adjustments, opening balance and catalog-opening, stock counts which land additively, serial intake, adjustment void, and the stock handoff to variants. The body carries the lots its lines move and the stock that moved, plus the adjustment's own journal write and its lines' serial events.
+    // Editions.Enterprise, First: the adjustment_document wave -- adjustments, opening balance and catalog-opening, stock counts which land additively, serial intake, adjustment void, and the stock handoff to variants. The body carries the lots its lines move and the stock that moved, plus the adjustment's own journal write and its lines' serial events.
     new ReplicationWireKind(OplogEntityKind.AdjustmentDocument, "adjustment_document", ["operation", "adjustment_document", "batch", "adjustment_line", "serial_event", "serial", "serial_code", "stock_ledger", "financial_ledger"],
       "A stock adjustment -- or an opening balance, the adjustment a count applied, a serial intake, an adjustment's void, or the stock a main product gave its variants -- with the lots its lines name, the stock it moved and the journal it posted (INV-ADJ-*, INV-CNT-010, O184, CAT-VAR-028)."),
-    // Runbook O1332: Class B. One dispatch or one receipt, with the serial rows and the stock it moved.
+    // Class B. One dispatch or one receipt, with the serial rows and the stock it moved.
     new ReplicationWireKind(OplogEntityKind.TransferEvent, "transfer_event", ["operation", "transfer_event", "serial_event", "serial", "serial_code", "stock_ledger"],
       "One dispatch or one receipt of a stock transfer, with the stock it moved into or out of transit (INV-TRF-*)."),
-    // Runbook O1332: a move between two accounts, in or out of the books: it moves two money accounts, so it is carried whole rather than as the two legs a receiving peer could never recognise as one move -- and a balance sheet built on a tablet that saw only the till's half would not foot.
+    // A move between two accounts, in or out of the books: it moves two money accounts, so it is carried whole rather than as the two legs a receiving peer could never recognise as one move -- and a balance sheet built on a tablet that saw only the till's half would not foot.
     new ReplicationWireKind(OplogEntityKind.AccountTransfer, "account_transfer", ["operation", "account_transfer", "financial_ledger"],
       "Money moved between two of the shop's accounts -- or the void of such a move -- with the legs it posted (FIN-TRF-004, FIN-TRF-006)."),
-    // Runbook O1332: an expense taken back, with the two reversing legs that put the money back.
+    // An expense taken back, with the two reversing legs that put the money back.
     new ReplicationWireKind(OplogEntityKind.ExpenseVoid, "expense_void", ["operation", "expense_void", "financial_ledger"],
       "An expense taken back, with the two reversing legs that put the money back (FIN-EXP-008, runbook O744)."),
-    // Runbook O1332: a customer refund carries its cash_movement, so the document lands with its own cash legs, plus the khata entry and the financial legs.
+    // A customer refund carries its cash_movement, so the document lands with its own cash legs, plus the khata entry and the financial legs.
     new ReplicationWireKind(OplogEntityKind.CustomerRefund, "customer_refund", ["operation", "customer_refund", "cash_movement", "party_ledger", "financial_ledger"],
       "A refund of a customer's credit, or its void, with the cash it took out of (or put back into) the drawer, the khata entry and the financial legs (CUS-PAY-005, CUS-PAY-006, PAY-RFD-005)."),
 
-    // Runbook O1332: an individual device's history (SerialHistory); a device update is not a stock movement, so no ledger leg travels with it.
+    // An individual device's history (SerialHistory); a device update is not a stock movement, so no ledger leg travels with it.
     new ReplicationWireKind(OplogEntityKind.SerialEvent, "serial_event", ["operation", "serial_event", "serial", "serial_code"],
       "A change to a device: the event(s) it wrote, the unit as the change left it, and its codes. A device update is not a stock movement (INV-VAL-013), so no ledger leg travels with it (INV-SER-016)."),
-    // Editions.Enterprise, First: one edit of a lot, carried whole as the lot row the edit left (runbook O1361). STK-EDT-003 and STK-EDT-005 emit the adjustment movement only when quantity or cost actually changes, and the adjustment row holds the stock_ledger rows it posts -- which is why this kind carries no stock_ledger and the adjustment_document kind carries one.
+    // Editions.Enterprise, First: one edit of a lot, carried whole as the lot row the edit left. The lot edits emit the adjustment movement only when quantity or cost actually changes, and the adjustment row holds the stock_ledger rows it posts -- which is why this kind carries no stock_ledger and the adjustment_document kind carries one.
     new ReplicationWireKind(OplogEntityKind.BatchEvent, "batch_event", ["operation", "batch_event", "batch"],
       "One edit of a lot (EditBatchOperation): the event holding the lot as the edit left it, and the lot row for a computer that has none. A lot edit is not a stock movement, so no ledger leg travels with it (FEAT-SYN-019, SYN-LAN-019)."),
     // ---- Sale return.
