@@ -6,13 +6,13 @@ using TalroVia.Domain.Customers;
 namespace TalroVia.Application.Parties;
 
 /// <summary>
-/// The seller side of a customer that sells too (Parties spec ST-9/ST-10 — a
+/// The seller side of a customer that sells too (a
 /// "customer-seller", an ordinary <see cref="Domain.Procurement.Supplier"/> with the mark
 /// 4428; see <see cref="Domain.Procurement.Supplier.CustomerSeller"/>). The seller side is
 /// a <see cref="Domain.Procurement.Supplier"/>, not a third money or party kind, and the
-/// credit the customer extends him rides the supplier ledger (ST-10(b)) — so this service
+/// credit the customer extends him rides the supplier ledger — so this service
 /// writes no money at all, and what it does write is a guarded membership reclassification
-/// (ST-10(c)) under <c>supplier-create</c>.
+/// under <c>supplier-create</c>.
 /// </summary>
 public sealed class CustomerSellerService
 {
@@ -22,9 +22,9 @@ public sealed class CustomerSellerService
 	private readonly ICustomerSellerReads reads;
 
 	/// <summary>
-	/// <paramref name="reads"/> is the catalog hide-set read (ST-10(d)); left unset it is
+	/// <paramref name="reads"/> is the catalog hide-set read; left unset it is
 	/// empty, so the part alone is unchanged. <paramref name="makeSupplier"/> is its guarded
-	/// write (ST-10(c)), reached here through <see cref="MakeSupplier"/>.
+	/// write, reached here through <see cref="MakeSupplier"/>.
 	/// </summary>
 	public CustomerSellerService(
 		IPartyLinkStore links,
@@ -46,11 +46,11 @@ public sealed class CustomerSellerService
 		MakeSupplier = makeSupplier;
 	}
 
-	/// <summary>The ST-10(c) reclassification — interactive, guarded (<c>supplier-create</c>).</summary>
+	/// <summary>The reclassification — interactive, guarded (<c>supplier-create</c>).</summary>
 	public MakeSupplierOperation MakeSupplier { get; }
 
 	/// <summary>
-	/// The seller <i>viewed from the customer ledger</i> (ST-9) — the seller's identity
+	/// The seller <i>viewed from the customer ledger</i> — the seller's identity
 	/// through their link, and (only for a viewer holding <c>supplier_view_balance</c>) what
 	/// they are owed from that side, on the ordinary supplier ledger. <c>null</c> when the
 	/// customer has no seller identity, or the viewer lacks <c>customer-view</c>.
@@ -84,7 +84,7 @@ public sealed class CustomerSellerService
 	}
 
 	/// <summary>
-	/// The supplier identities a catalog read must keep out of its result (ST-10(d)). Nothing
+	/// The supplier identities a catalog read must keep out of its result. Nothing
 	/// here decides: the answer is whatever the catalog hide-set read returns — empty when
 	/// no such read was given.
 	/// </summary>

@@ -5,9 +5,9 @@ using TalroVia.Core.Auditing;
 namespace TalroVia.Application.Parties;
 
 /// <summary>
-/// The ST-10(c) reclassification of a customer-seller's seller-membership bit (ledger 4428):
+/// The reclassification of a customer-seller's seller-membership bit (ledger 4428):
 /// an ordinary <see cref="Domain.Procurement.Supplier"/> write under <c>supplier-create</c>, guarded like every
-/// coordinator command (BL-3) and recorded domain-natively (ST-8(b)). It reuses the existing
+/// coordinator command and recorded domain-natively. It reuses the existing
 /// supplier write entirely — nothing here is a new code path — and it is the one place the
 /// mark is written.
 /// </summary>
@@ -29,18 +29,18 @@ public sealed class MakeSupplierOperation : GuardedOperation<Guid, MakeSupplierO
 		this.suppliers = suppliers;
 	}
 
-	/// <summary>ST-10(c): <c>supplier-create</c>, held by owner and manager, off by default for the rest.</summary>
+	/// <summary><c>supplier-create</c>, held by owner and manager, off by default for the rest.</summary>
 	protected override PermissionKey RequiredPermission => Permissions.SupplierCreate;
 
 	/// <summary>
 	/// CoordinatorOnly (AC-7) — the ST-3(f) UI-anchored rule: an ST-3(f) manual Supplier
 	/// create already exists under <c>supplier-create</c>, so the reclassification lives in
-	/// the same coordinator, anchored on the customer detail (ST-3(h)).
+	/// the same coordinator, anchored on the customer detail.
 	/// </summary>
 	protected override OriginationClass Originates => OriginationClass.CoordinatorOnly;
 
 	/// <summary>
-	/// BL-3: blocked while the cash register is locked — classified <b>implicitly</b> EOD-4
+	/// Blocked while the cash register is locked — classified <b>implicitly</b> EOD-4
 	/// under the membership deferral (EOD-1/2 net nothing), the same shape as the rest of
 	/// the supplier write surface.
 	/// </summary>
@@ -48,7 +48,7 @@ public sealed class MakeSupplierOperation : GuardedOperation<Guid, MakeSupplierO
 
 	/// <summary>
 	/// The register-blocked refusal records on the supplier kind — the write it guards —
-	/// keeping the refusals queryable as the operations they refused, ST-10(c).
+	/// keeping the refusals queryable as the operations they refused.
 	/// </summary>
 	protected override AuditEntityType RefusedEntityType => AuditEntityType.Supplier;
 
@@ -79,7 +79,7 @@ public sealed class MakeSupplierOperation : GuardedOperation<Guid, MakeSupplierO
 			return new MakeSupplierOutcome(MakeSupplierVerdict.AlreadyASupplier, stored.Uid);
 		}
 
-		// Host-resolved (ST-7) — nothing keyboard-entered: the old value is the stored mark
+		// Host-resolved — nothing keyboard-entered: the old value is the stored mark
 		// about to be cleared; the new value the new truth (not a seller).
 		suppliers.Update(stored with { CustomerSeller = false });
 		await AuditAsync(

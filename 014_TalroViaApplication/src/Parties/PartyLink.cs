@@ -5,10 +5,10 @@ using TalroVia.Domain.Procurement;
 namespace TalroVia.Application.Parties;
 
 /// <summary>
-/// The pure 1:1 customer ↔ supplier pair of the opt-in party link (ST-9): the seller side
+/// The pure 1:1 customer ↔ supplier pair of the opt-in party link: the seller side
 /// is an ordinary <see cref="Supplier"/>, not a third money or party kind, so the pair is a
 /// registration pairing and nothing more — its existence changes not one owed figure on
-/// either side (ST-10(b): the credit the customer extends him rides the supplier ledger).
+/// either side (the credit the customer extends him rides the supplier ledger).
 /// </summary>
 /// <param name="Uid">The link's stable identity.</param>
 /// <param name="CustomerUid">The buying identity's customer party.</param>
@@ -17,7 +17,7 @@ public sealed record PartyLink(Guid Uid, Guid CustomerUid, Guid SupplierUid);
 
 /// <summary>
 /// The explicit two-party input of the opt-in party link — both identities already
-/// exist (ST-9); nothing is created. Link creation is the coordinator's, guarded
+/// exist; nothing is created. Link creation is the coordinator's, guarded
 /// (<see cref="LinkPartiesOperation"/>).
 /// </summary>
 /// <param name="CustomerUid">The buying identity, the customer's party.</param>
@@ -27,9 +27,9 @@ public readonly record struct PartyLinkRequest(
 	Guid SupplierUid);
 
 /// <summary>
-/// The fate of a guarded link write that reached the coordinator (BL-3) (ST-9): <see cref="Applied"/>
-/// carries the link's identity; the rest are host-resolved refusals the adapter names (ST-7)
-/// and record (ST-8(b)) — a success path never adopts rule text.
+/// The fate of a guarded link write that reached the coordinator: <see cref="Applied"/>
+/// carries the link's identity; the rest are host-resolved refusals the adapter names
+/// and record — a success path never adopts rule text.
 /// </summary>
 /// <param name="Verdict">The outcome.</param>
 /// <param name="CustomerUid">The customer side the verdict was decided on.</param>
@@ -44,7 +44,7 @@ public readonly record struct PartyLinkOutcome(
 }
 
 /// <summary>
-/// The seller identity as seen from the customer ledger (ST-9) — the identity and (for a
+/// The seller identity as seen from the customer ledger — the identity and (for a
 /// viewer holding <c>supplier_view_balance</c>) what the customer is owed from the supplier
 /// side, which lives on the supplier ledger. The seller side is a <see cref="Supplier"/>,
 /// so its mark (4428) is the read — never a role list.
@@ -54,7 +54,7 @@ public readonly record struct PartyLinkOutcome(
 public sealed record CustomerSellerView(Guid SupplierUid, LedgerBalance? Owed);
 
 /// <summary>
-/// One link viewed from one side (ST-9 item 8) — the party the viewer is <i>not</i> on, and
+/// One link viewed from one side — the party the viewer is <i>not</i> on, and
 /// (for a viewer holding the balance permission) what the pair is owed from the other side's
 /// ledger, read in its own unit.
 /// </summary>
@@ -71,9 +71,9 @@ public readonly record struct PartyLinkView(
 	bool CustomerSeller = false);
 
 /// <summary>
-/// The fate of a MakeSupplier write that reached the coordinator (BL-3) (ST-10(c)) —
+/// The fate of a MakeSupplier write that reached the coordinator —
 /// <see cref="Applied"/> carries the supplier's identity; the rest are host-resolved
-/// refusals the adapter names (ST-7) and records (ST-8(b)).
+/// refusals the adapter names and records.
 /// </summary>
 /// <param name="Verdict">The outcome.</param>
 /// <param name="SupplierUid">The identity the verdict was decided on — the customer's seller when reached from the customer card; empty when the customer has no link.</param>
