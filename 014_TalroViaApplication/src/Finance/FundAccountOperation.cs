@@ -167,10 +167,9 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
         }
 
         // the journal is built from the account and the direction of the movement
-        var note1 = note;
         var journal = request.Direction == AccountFundingDirection.In
-            ? AccountFundingPostings.PutIn(LedgerAccountRef.Of(account), request.Amount, note1)
-            : AccountFundingPostings.TakeOut(LedgerAccountRef.Of(account), request.Amount, note1);
+            ? AccountFundingPostings.PutIn(LedgerAccountRef.Of(account), request.Amount, note)
+            : AccountFundingPostings.TakeOut(LedgerAccountRef.Of(account), request.Amount, note);
 
         // One ledger uid per journal line, in line order. This keeps LedgerUids matched one-to-one
         // with the postings in Journal.

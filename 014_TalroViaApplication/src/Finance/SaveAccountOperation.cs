@@ -163,13 +163,13 @@ public sealed class SaveAccountOperation(
 
         if (methods is not null)
         {
-            var name2 = (request.CounterName ?? string.Empty).Trim();
+            var counterName = (request.CounterName ?? string.Empty).Trim();
             if (linked is null)
             {
                 // A blank counter name falls back to the account name, and a new method is used at
                 // the counter unless the request says otherwise.
                 fresh = AccountMethodBuilder.New(
-                    account, name2.Length > 0 ? name2 : name, request.UsedAtCounter ?? true,
+                    account, counterName.Length > 0 ? counterName : name, request.UsedAtCounter ?? true,
                     ids.NewId(), NextDisplayOrder(everyMethod), request.OpensDrawer);
                 // One new id per reference field is drawn for the store to use.
                 freshGroupUids = fresh.ReferenceFields.Select(_ => ids.NewId()).ToArray();
@@ -183,7 +183,7 @@ public sealed class SaveAccountOperation(
 
                 var changed = linked with
                 {
-                    CustomName = name2.Length > 0 ? name2 : linked.CustomName,
+                    CustomName = counterName.Length > 0 ? counterName : linked.CustomName,
                     AccountCode = code, IsEnabled = desired,
                     // Only a kind change re-derives the reference fields; a shipped method keeps its own.
                     ReferenceFields = kind == stored!.Kind ? linked.ReferenceFields : AccountMethodBuilder.New(

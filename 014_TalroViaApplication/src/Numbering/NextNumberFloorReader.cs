@@ -75,7 +75,7 @@ public sealed class NextNumberFloorReader
         // A counter counts only when it binds to the current period. A counter left over from an
         // earlier monthly period is ignored, so its high number cannot raise the new period's
         // floor.
-        var counter0 = counter is not null && NumberingNextNumberRules.Binds(counter, occasion.Period)
+        var boundCounter = counter is not null && NumberingNextNumberRules.Binds(counter, occasion.Period)
             ? counter
             : null;
         var scan = occupancy.Scan(NumberingGapQuery.For(built, occasion.Period));
@@ -87,12 +87,12 @@ public sealed class NextNumberFloorReader
             : null;
         // With a counter at 41 and occupancy up to 45, lastNumber is 45 and the next number is
         // Advance(45), for example 46 with increment 1, while regimeNow stays Advance(41), or 42.
-        var lastNumber = Max(counter0?.LastAllocatedNumber, lastOccupied);
+        var lastNumber = Max(boundCounter?.LastAllocatedNumber, lastOccupied);
 
         // This is the counter-only next number. It differs from nextNumber when documents occupy
         // numbers past the counter.
-        var regimeNow = counter0 is not null
-            ? built.Advance(counter0.LastAllocatedNumber)
+        var regimeNow = boundCounter is not null
+            ? built.Advance(boundCounter.LastAllocatedNumber)
             : built.StartingNumber;
         var nextNumber = lastNumber is { } last
             ? built.Advance(last)

@@ -112,9 +112,9 @@ public static class DocumentGathering
             any = true;
             // TryComplete can still fail if the slices do not add up to the declared length; then
             // building stays set and the next request resumes at its missing part.
-            if (verdict == DocumentReassemblyVerdict.Complete && building.TryComplete(out var whole2))
+            if (verdict == DocumentReassemblyVerdict.Complete && building.TryComplete(out var completed))
             {
-                whole.Add(whole2!);
+                whole.Add(completed!);
                 building = null;
             }
         }

@@ -170,7 +170,7 @@ public sealed class DistributeVariantStockOperation
             }
         }
 
-        var request2 = new VariantStockDistribution(
+        var distribution = new VariantStockDistribution(
             request.ParentUid,
             request.ClientKey,
             moves,
@@ -185,7 +185,7 @@ public sealed class DistributeVariantStockOperation
             OwnRegisterUid == Guid.Empty
                 ? (Guid?)null
                 : OwnRegisterUid,
-            request2,
+            distribution,
             cancellationToken
         ).ConfigureAwait(false);
 
