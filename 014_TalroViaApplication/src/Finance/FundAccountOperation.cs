@@ -139,7 +139,7 @@ public sealed class FundAccountOperation : GuardedOperation<FundAccount, Account
         // A null note counts as empty. The length is measured after trimming, so surrounding
         // whitespace never counts towards the 500-character limit.
         var note = (request.Note ?? string.Empty).Trim();
-        if (note.Length > 500)
+        if (note.Length > AccountFundingRules.MaxNoteLength)
         {
             return Refused(AccountFundingVerdict.NoteTooLong, zero);
         }
