@@ -48,7 +48,7 @@ public static class ExpiryClassification
         return ExpiryStatus.Fresh;
     }
 
-    /// <summary>The locale resource key for a classification (CSD-4).</summary>
+    /// <summary>The locale resource key for a classification.</summary>
     public static string ResourceKeyOf(ExpiryStatus status) => status switch
     {
         ExpiryStatus.NotTracked => "inventory.expiry-status.not-tracked",

@@ -1,7 +1,7 @@
 namespace TalroVia.Domain.Catalog;
 
 /// <summary>
-/// A product brand — the research's brand & manufacturer master (FR-4.1.7): the 'Brand' free-text
+/// A product brand — the research's brand & manufacturer master: the 'Brand' free-text
 /// label becomes a real referenced record. A manufacturer-owned brand and a label-only private
 /// brand are both a row here (<c>v1_0_13__brand_manufacturer_master.sql</c>).
 /// </summary>
@@ -25,7 +25,7 @@ namespace TalroVia.Domain.Catalog;
 /// <param name="NameUrdu">The design's <c>value_brand_label_secondary</c> — the Urdu name shown
 /// alongside the English name (<c>v_imex_product_description</c> precedent).</param>
 /// <param name="IsArchived">The design's <c>value_brand_archived</c> — archived, not deleted, once
-/// the brand is on a product (FR-4.1.7).</param>
+/// the brand is on a product.</param>
 public sealed record Brand(
     Guid Uid,
     string Name,

@@ -1,10 +1,10 @@
 namespace TalroVia.Domain.Catalog;
 
 /// <summary>
-/// A product category — the research's retail tree (FR-4.1.1): a nestable (Department → Category →
+/// A product category — the research's retail tree: a nestable (Department → Category →
 /// Family), limited-depth tree a cashier picks or scans lands on, with a fast tile-grid view, a
-/// colour for the tile, one-shot expiry defaults for the products inside it (FR-4.2.2), and, at the
-/// root, a default tax group (FR-4.1.5). A category "use-count"/"recently used" memory lives on
+/// colour for the tile, one-shot expiry defaults for the products inside it, and, at the
+/// root, a default tax group. A category "use-count"/"recently used" memory lives on
 /// the device, not on the record.
 /// </summary>
 /// <remarks>
@@ -17,9 +17,9 @@ namespace TalroVia.Domain.Catalog;
 /// the <c>v_category.colour</c> the <c>v1_2_02__categories.sql</c> migration adds; <c>DisplayOrder</c>
 /// → <c>value_category_ordinal</c>; <c>DefaultTaxGroupUid</c> → <c>id_tax_group_default</c>; and
 /// <c>IsArchived</c> → <c>value_category_archived</c> — a category with products assigned cannot be
-/// deleted (FR-4.1.1), so it is archived instead, and hidden from sale but kept for reference.
+/// deleted, so it is archived instead, and hidden from sale but kept for reference.
 /// <para><b>What is deliberately deferred:</b> the <c>v_product_category</c> junction itself
-/// (multi-category memberships) — ships with the variant and category-maintenance slice (FR-4.2.1),
+/// (multi-category memberships) — ships with the variant and category-maintenance slice,
 /// and its own bund for links — and the POS tile-grid view, which is a PO-delivery concern (the
 /// <c>UIPaths</c> comment: "the POS tile-grid view is a PO-delivery concern"). <c>v_category</c> has
 /// no <c>value_barcode</c> column in the design: the category <i>barcode prefix</i> FR-4.1.1 asks
@@ -36,9 +36,9 @@ namespace TalroVia.Domain.Catalog;
 /// <param name="DefaultTaxGroupUid">The design's <c>id_tax_group_default</c> — the default tax
 /// group for products in this category; an absent 3-tuple leaf falls back up the tree.</param>
 /// <param name="IsArchived">The design's <c>value_category_archived</c> — archived, not deleted: a
-/// category with products cannot be hard-deleted (FR-4.1.1).</param>
+/// category with products cannot be hard-deleted.</param>
 /// <param name="Expiry">The design's flat <c>value_category_*</c> expiry group folded into one
-/// value (FR-4.2.2); <see langword="null"/> ⇒ "not overriding" (total inheritance: <see cref="ExpiryDefaults"/>
+/// value; <see langword="null"/> ⇒ "not overriding" (total inheritance: <see cref="ExpiryDefaults"/>
 /// reads <see cref="CategoryExpiryDefaults.None"/>).</param>
 public sealed record Category(
     Guid Uid,
@@ -56,6 +56,6 @@ public sealed record Category(
 
     /// <summary>The category's expiry defaults, treating <see langword="null"/> as
     /// <see cref="CategoryExpiryDefaults.None"/> — the shape every architect consumer needs
-    /// (FR-4.2.2 total inheritance: a category that says nothing lets the rung above decide).</summary>
+    /// (total inheritance: a category that says nothing lets the rung above decide).</summary>
     public CategoryExpiryDefaults ExpiryDefaults => Expiry ?? CategoryExpiryDefaults.None;
 }

@@ -1,7 +1,7 @@
 namespace TalroVia.Domain.Catalog;
 
 /// <summary>
-/// One category-ladder expiry rung (FR-4.2.2): the four design-flat "value kind" attributes a
+/// One category-ladder expiry rung: the four design-flat "value kind" attributes a
 /// <c>v_category</c> carries, folded into one value as <c>Category.Expiry</c> so the inheritance
 /// that consumes them is trivial (PO signal 12.05.2026). <c>null</c> on a
 /// <see cref="Category"/> is the same "not overriding" as every field being <c>null</c> here.
@@ -32,7 +32,7 @@ namespace TalroVia.Domain.Catalog;
 /// is <b>nullable</b> — <c>NULL</c> (pre-existing or set by <c>EnsureBatchForItem</c>) means
 /// the base expired-stock default, which for still-expiry flows is
 /// <see cref="ExpiryAction.Hold"/>; the expired adopt path records <c>Discard</c> and
-/// disables tracking (FR-4.2.4 — the flag-NULL lesson). <c>Hold</c> therefore RESOLVES to
+/// disables tracking (the flag-NULL lesson). <c>Hold</c> therefore RESOLVES to
 /// <c>null</c> (inherit — and a weaker sibling below never overrides up), never writes
 /// <c>0</c>.</item>
 /// </list></para>

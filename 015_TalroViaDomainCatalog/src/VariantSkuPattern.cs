@@ -4,7 +4,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Domain.Catalog;
 
 /// <summary>
-/// The variant SKU auto-derive rule (FR-4.2.1(4)): a tenant-configurable naming pattern rendered
+/// The variant SKU auto-derive rule: a tenant-configurable naming pattern rendered
 /// into each generate-all cell's SKU — the working precedent is the MSSQL apparel reference,
 /// <c>[Sku_Number]-S</c>: the parent's SKU plus a size-code suffix. The pattern defaults to
 /// <c>{PARENT}-{CODES}</c>, wire-compatible with 1.1 preview (the parent SKU plus the axis member
@@ -13,7 +13,7 @@ namespace TalroVia.Domain.Catalog;
 /// dangling separators remain; a leading/trailing separator is trimmed.
 /// </summary>
 /// <remarks>Edition: Rich — the derive rule is intensity that prices with the variant
-/// stack (FR-4.2.1); the UI entry points are edition-gated alongside the catalog variant
+/// stack; the UI entry points are edition-gated alongside the catalog variant
 /// editors. Pure functions, no I/O.</remarks>
 [EditionFeature(Feature.Rich)]
 public static class VariantSkuPattern

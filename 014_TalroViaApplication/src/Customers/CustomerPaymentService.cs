@@ -157,7 +157,7 @@ public sealed class ReceiveCustomerPaymentOperation
         // The one-minute allowance means a receipt dated 30 seconds ago is not backdated, while
         // one dated 2 minutes ago is.
         var normalReceiptWindow = clock.Effective.AddMinutes(-1);
-        // 73-GOV-3: receipt recency is judged on the dated UTC MOMENT (the operation boundary),
+        // Receipt recency is judged on the dated UTC MOMENT (the operation boundary),
         // never on a wall-clock day compared with local UtcNow.Date.
         var backdated = receivedAt < normalReceiptWindow;
         // Backdating without the permission returns before an id is drawn or anything is appended,
@@ -205,7 +205,7 @@ public sealed class ReceiveCustomerPaymentOperation
             SalesPostings.CustomerPayment(request.Amount, new LedgerAccountRef(request.AccountCode, wallet)),
             new[] { ids.NewId(), ids.NewId() },
             NumberedDocumentType.CustomerPayment,
-            // 61-DOC-2 / 73-GOV-3: the dated moment's UTC CALENDAR date.
+            // The dated moment's UTC CALENDAR date.
             businessDay: receiptBusinessDay);
 
         // The balance is read after the append so the audit text and the outcome show the state

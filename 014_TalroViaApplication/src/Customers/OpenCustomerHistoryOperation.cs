@@ -98,7 +98,7 @@ public sealed class OpenCustomerHistoryOperation(
     {
         ArgumentNullException.ThrowIfNull(actor);
 
-        // The walk-in has no history by intent (CF-7.4); a nil uid names no
+        // The walk-in has no history by intent; a nil uid names no
         // customer, and a live uid that names a supplier must not open this
         // screen's customer history.
         if (request == Guid.Empty || request == CustomerSeeding.WalkInUid)
@@ -135,7 +135,7 @@ public sealed class OpenCustomerHistoryOperation(
         Guid? linkedSupplier = links.OfCustomer(customer.Uid)?.SupplierUid;
 
         // No ViewAll (CashierBasic) means the tabs will clamp to this device's
-        // own work and everything in them says so plainly (CF-7.2).
+        // own work and everything in them says so plainly.
         var viewsOwnOnly = !held.Has(SaleHistoryQuery.ViewAll);
 
         // A null header means there is nothing to open; a header is returned even when no tab is

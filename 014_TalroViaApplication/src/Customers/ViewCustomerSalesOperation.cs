@@ -55,7 +55,7 @@ public sealed class ViewCustomerSalesOperation(
         ArgumentNullException.ThrowIfNull(actor);
         ArgumentNullException.ThrowIfNull(request);
 
-        // The walk-in's bills are everyone's and named to none (CF-7.9) — there
+        // The walk-in's bills are everyone's and named to none — there
         // is no individual history to show — and there is no customer to credit.
         // No sale lists that honestly credit this customer: say nothing rather
         // than page at a uid nothing carries.

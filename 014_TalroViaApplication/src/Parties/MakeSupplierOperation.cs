@@ -33,7 +33,7 @@ public sealed class MakeSupplierOperation : GuardedOperation<Guid, MakeSupplierO
 	protected override PermissionKey RequiredPermission => Permissions.SupplierCreate;
 
 	/// <summary>
-	/// CoordinatorOnly (AC-7) — the ST-3(f) UI-anchored rule: an ST-3(f) manual Supplier
+	/// CoordinatorOnly — the ST-3(f) UI-anchored rule: an ST-3(f) manual Supplier
 	/// create already exists under <c>supplier-create</c>, so the reclassification lives in
 	/// the same coordinator, anchored on the customer detail.
 	/// </summary>

@@ -17,7 +17,7 @@ namespace TalroVia.Application.Settings;
 // "unchanged", which costs nothing and opens nothing; then the trading latch and
 // the consequence class.
 //
-// The permission must not know which doors exist (LAW-3): widening the catalogue
+// The permission must not know which doors exist: widening the catalogue
 // widens only these four operations, in one place, and
 // `Settings*Operation.RequiredPermission` already names the four keys.
 //
@@ -142,7 +142,7 @@ public abstract class ChangeSettingOperation : GuardedOperation<SettingChange, S
         }
 
         // 1. The door. Applied before the value is inspected: which doors are
-        //    permitted is the identity of the value (LAW-3).
+        //    permitted is the identity of the value.
         if (!definition.PermitsScope(request.Scope))
         {
             return Refuse(SettingChangeVerdict.ScopeNotPermitted, definition);

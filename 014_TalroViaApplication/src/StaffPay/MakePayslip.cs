@@ -27,13 +27,13 @@ public sealed record MakePayslip(
     public IReadOnlyList<PayLineInput> Deductions { get; init; } = [];
 
     /// <summary>
-    /// How much advance is recovered on this payslip (PAY-7). Null when not
+    /// How much advance is recovered on this payslip. Null when not
     /// given.
     /// </summary>
     public Core.Monetary.Money? RecoverAdvance { get; init; }
 
     /// <summary>
-    /// How much loan is installed on this payslip (PAY-7). Null when not
+    /// How much loan is installed on this payslip. Null when not
     /// given.
     /// </summary>
     public Core.Monetary.Money? LoanInstalment { get; init; }

@@ -3,7 +3,7 @@ using TalroVia.Core.Editions;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// Pay what is owed (PAY-6) – one staff member's owed balance, out of an
+/// Pay what is owed – one staff member's owed balance, out of an
 /// account.
 /// </summary>
 [EditionFeature(Feature.StaffPay)]
@@ -14,7 +14,7 @@ public sealed record PayOwed(
     Guid RequestUid = default);
 
 /// <summary>
-/// One row of a pay-everyone sweep (PAY-6) – the staff uid and optional
+/// One row of a pay-everyone sweep – the staff uid and optional
 /// overrides.
 /// </summary>
 /// <remarks>

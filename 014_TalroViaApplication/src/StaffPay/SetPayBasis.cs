@@ -5,7 +5,7 @@ using TalroVia.Domain.Finance.StaffPay;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// <b>PF-2 — the set-basis command:</b> the kind of pay basis a staff
+/// <b>The set-basis command:</b> the kind of pay basis a staff
 /// member is on from <see cref="EffectiveFrom"/> onward, and the amount that goes with it.
 /// <see cref="Amount"/> is always a <see cref="Money"/>.
 /// </summary>

@@ -7,9 +7,9 @@ using TalroVia.Domain.Finance.StaffPay;
 namespace TalroVia.Application.StaffPay;
 
 /// <summary>
-/// <b>PF-2 — the opening statement: the "how we stand now" an owner
+/// <b>The opening statement: the "how we stand now" an owner
 /// looks at to understand how the feature affects them. Read-only, no MCS origination,
-/// blocked while the drawer is Locked (MD-3(2)).</b>
+/// blocked while the drawer is Locked.</b>
 ///
 /// <para><b>Shape, and why:</b> <see cref="OpeningStateRequest"/> is the command (does not
 /// flow to persistence); <see cref="OpeningState"/> is the answer. Built on
