@@ -3,7 +3,7 @@ using TalroVia.Persistence.Sync;
 
 namespace TalroVia.Persistence;
 
-/// <summary>The outbound visibility of a durable work item, by kind (ADR-0166 D10).</summary>
+/// <summary>The outbound visibility of a durable work item, by kind.</summary>
 public static class PendingWorkPolicy
 {
     /// <summary>Every kind is visible: sync, LAN, FBR, backup, message and rollup.</summary>

@@ -9,7 +9,7 @@ namespace TalroVia.Persistence;
 /// </summary>
 /// <remarks>
 /// <para>
-/// The same <c>sync_backfill</c> ledger a restore keeps (ADR-0166 D7a) is read for the branch's seeding
+/// The same <c>sync_backfill</c> ledger a restore keeps is read for the branch's seeding
 /// runs. A branch with no runs is <c>complete</c> outright — it owes nothing, and converging with master is
 /// what the workflow was for. One with open runs is <c>seeding</c>; one with an unacknowledged deferred
 /// incident is <c>incomplete</c>.

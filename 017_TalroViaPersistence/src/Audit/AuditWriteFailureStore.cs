@@ -7,7 +7,7 @@ using static SQLitePCL.raw;
 
 namespace TalroVia.Persistence.Audit;
 
-/// <summary>Owns the small, separate file that holds records of <i>failed</i> audit writes (plan §17.5). It
+/// <summary>Owns the small, separate file that holds records of <i>failed</i> audit writes. It
 /// opens no connection of its own: every operation runs on the datastore's single connection, through the
 /// datastore's serialized writer. This keeps the serialization invariant absolute — two connections, two pagers,
 /// two writers, which is exactly what makes SQLite return SQLITE_BUSY the moment both want the file — and it
@@ -88,7 +88,7 @@ public sealed class AuditWriteFailureStore
 
     /// <summary>Reads the unacknowledged failures, oldest first, at most <paramref name="limit"/>. This is what the
     /// administrator alert surface (task 15) reads back when the recording instant was offline: "raise an alert;
-    /// <i>or</i> queue for at-next-online administrator notification" (plan §17.5) — and because the record is
+    /// <i>or</i> queue for at-next-online administrator notification" — and because the record is
     /// durable, the alert still happens.</summary>
     /// <param name="limit">The maximum number of failures to return.</param>
     /// <param name="cancellationToken">Cancels the wait for the serialized writer.</param>

@@ -8,7 +8,7 @@ using static SQLitePCL.raw;
 
 namespace TalroVia.Persistence.Audit;
 
-/// <summary>Runs destructive maintenance inside the serialized writer with the append-only guard lowered (plan §20.9).</summary>
+/// <summary>Runs destructive maintenance inside the serialized writer with the append-only guard lowered.</summary>
 public sealed class MaintenanceGuardScope
 {
     private readonly DatastoreWriter writer;

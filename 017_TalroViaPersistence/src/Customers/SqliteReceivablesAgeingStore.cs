@@ -12,7 +12,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Customers;
 
 /// <summary>
-/// The receivables schedule (CUS-035, CUS-051), as a report: who owes, how much, and how old the money is.
+/// The receivables schedule, as a report: who owes, how much, and how old the money is.
 ///
 /// One read answers all three. Each party's debits are walked oldest first, with a running total of the debits up to
 /// each one. Each debit is allowed only what is left of the credits once the older debits have been paid (first in,
@@ -29,7 +29,7 @@ public sealed class SqliteReceivablesAgeingStore : IReceivablesAgeingStore
     private readonly Func<long>? shopDefaultLimit;
 
     /// <param name="currency">
-    /// The shop's own currency (SHP-055). Every amount is an exact count of scaled units and is shown in this currency.
+    /// The shop's own currency. Every amount is an exact count of scaled units and is shown in this currency.
     /// </param>
     public SqliteReceivablesAgeingStore(DatastoreWriter writer, Currency currency, Func<long>? shopDefaultLimit = null)
     {
@@ -155,7 +155,7 @@ public sealed class SqliteReceivablesAgeingStore : IReceivablesAgeingStore
         // -1 is the only value that means unlimited.
         var shopDefault = Math.Max(0, shopDefaultLimit?.Invoke() ?? 0);
 
-        // The search is bound, never concatenated (SEC-023): the filter is optional rather than a dynamic SQL fragment.
+        // The search is bound, never concatenated: the filter is optional rather than a dynamic SQL fragment.
         void BindFilter(sqlite3_stmt statement)
         {
             SQLitePCL.raw.sqlite3_bind_int(statement, 1, (int)PartyKind.Customer);
@@ -201,7 +201,7 @@ public sealed class SqliteReceivablesAgeingStore : IReceivablesAgeingStore
                 },
                 ReadRow);
 
-            // The age buckets are mutually exclusive (SAL-029), so summing them needs no guard against double-counting.
+            // The age buckets are mutually exclusive, so summing them needs no guard against double-counting.
             var total = CatalogRead.Many(
                 connection,
                 With + """
@@ -247,7 +247,7 @@ public sealed class SqliteReceivablesAgeingStore : IReceivablesAgeingStore
     }
 
     /// <summary>
-    /// Binds a uid, or NULL when the filter is to be open (CUS-050), so one predicate serves both the whole book and a
+    /// Binds a uid, or NULL when the filter is to be open, so one predicate serves both the whole book and a
     /// filter to one party or one group.
     /// </summary>
     private static void BindOptionalUid(sqlite3_stmt statement, int index, Guid? uid)

@@ -13,7 +13,7 @@ namespace TalroVia.Persistence.Engine;
 /// <see cref="DatastoreWriter"/> exists to guarantee for the writer and what
 /// <see cref="DatastoreReads"/> guarantees for each reader. Sharing one value
 /// between threads without that discipline is a defect, because the connection
-/// is opened without SQLite's own mutex (ADR-0002 section 5).
+/// is opened without SQLite's own mutex.
 /// </para>
 /// <para>
 /// The handle is exposed only as the internal <see cref="Handle"/> so that no
@@ -72,7 +72,7 @@ public sealed class DatastoreConnection : IDisposable
 
         // THREADSAFE=2 (multi-thread) makes each native connection the owning
         // thread's sole property; concurrency across threads comes from many
-        // connections, never one (ADR-0002 section 5).
+        // connections, never one.
         flags |= SQLitePCL.raw.SQLITE_OPEN_NOMUTEX;
 
         var result = SQLitePCL.raw.sqlite3_open_v2(path, out var db, flags, null);

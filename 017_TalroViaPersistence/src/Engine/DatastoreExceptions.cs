@@ -48,7 +48,7 @@ public sealed class DatastoreEngineException : InvalidOperationException
 /// <remarks>
 /// SQLite accepts an unsupported or misspelled pragma <i>silently</i> and returns
 /// no error, so the value read back is the only evidence that a durability
-/// setting is actually in force (ADR-0002 section 2).
+/// setting is actually in force.
 /// </remarks>
 public sealed class DatastorePragmaException : InvalidOperationException
 {

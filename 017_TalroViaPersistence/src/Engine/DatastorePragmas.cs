@@ -13,7 +13,7 @@ public static class DatastorePragmas
     /// <summary>Lets an incremental vacuum hand free pages back rather than letting the file grow.</summary>
     public const int AutoVacuumIncremental = 2;
 
-    /// <summary>Syncs the WAL on commit, so acknowledged work survives power loss (PC-03).</summary>
+    /// <summary>Syncs the WAL on commit, so acknowledged work survives power loss.</summary>
     public const int SynchronousFull = 2;
 
     /// <summary>Automatic checkpointing is off, so the WAL is checkpointed only when explicitly asked to.</summary>

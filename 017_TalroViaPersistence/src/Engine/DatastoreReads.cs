@@ -4,7 +4,7 @@ namespace TalroVia.Persistence.Engine;
 
 /// <summary>
 /// The read graph beside the one writer: a UI reader and a background reader,
-/// each on its own connection (ADR-0002 section 5).
+/// each on its own connection.
 /// </summary>
 public sealed class DatastoreReads : IDisposable
 {
@@ -131,18 +131,17 @@ public sealed class DatastoreReads : IDisposable
 
     // The whole read rides one transaction, because the C# read is composed of
     // several SQL reads and an interleaved commit must never be seen between
-    // two of them (BR4). A single read was already its own snapshot in SQLite;
+    // two of them. A single read was already its own snapshot in SQLite;
     // the explicit transaction is what carries that across a sequence.
     //
     // BEGIN, not BEGIN IMMEDIATE: IMMEDIATE acquires the write lock before any
     // read work exists, which serialises every read behind the writer — the
-    // exact wrong trade for the UI read path (DATA-006, ADR-0002 section 3).
+    // exact wrong trade for the UI read path.
     //
     // A completed transaction is released immediately rather than left open on
     // the connection: a reader that holds its state open stops the WAL being
     // checkpointed, and an unbounded read would grow the log and cost the
-    // counter its NFR-PERF-009 startup budget after an unclean shutdown
-    // (ADR-0002 section 3).
+    // counter its NFR-PERF-009 startup budget after an unclean shutdown.
     private static TResult Snapshot<TResult>(
         DatastoreReader reader,
         Func<DatastoreConnection, TResult> read)

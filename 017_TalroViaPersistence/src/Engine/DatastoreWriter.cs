@@ -10,9 +10,9 @@ namespace TalroVia.Persistence.Engine;
 /// <remarks>
 /// <para>
 /// Every persistent state change is submitted here and executed <i>in submission
-/// order</i>, because the audit hash chain (DATA-004) and FIFO stock cost are
+/// order</i>, because the audit hash chain and FIFO stock cost are
 /// order-sensitive. The writer is never the UI thread: a blocked write path
-/// presents as an application-not-responding dialog (ADR-0004).
+/// presents as an application-not-responding dialog.
 /// </para>
 /// </remarks>
 public sealed class DatastoreWriter : IDisposable
@@ -263,7 +263,7 @@ public sealed class DatastoreWriter : IDisposable
         DatastoreConnection connection,
         Func<DatastoreConnection, TResult> read)
     {
-        // A read run on the writer must still not modify the datastore (BR4),
+        // A read run on the writer must still not modify the datastore,
         // so the write connection is query-only for the read's duration.
         SqliteCall.Execute(connection.Handle, "PRAGMA query_only = ON;");
         try

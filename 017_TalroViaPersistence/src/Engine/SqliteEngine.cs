@@ -4,14 +4,13 @@ namespace TalroVia.Persistence.Engine;
 
 /// <summary>
 /// Binds the bundled engine and enforces its version pin before any connection
-/// is opened (PC-03, ADR-0002 section 1).
+/// is opened.
 /// </summary>
 public static class SqliteEngine
 {
     /// <summary>
     /// SQLite 3.51.3, the version that contains the WAL-reset durability fix.
-    /// A lower build is refused because it carries a known data-loss defect
-    /// (NFR-REL-001).
+    /// A lower build is refused because it carries a known data-loss defect.
     /// </summary>
     public const int MinimumVersionNumber = 3_051_003;
 
@@ -45,7 +44,7 @@ public static class SqliteEngine
         if (versionNumber < MinimumVersionNumber)
         {
             // A durability defect, distinct from a feature mismatch: this
-            // refuses rather than warns (ADR-0002 section 1, NFR-REL-001).
+            // refuses rather than warns.
             throw DatastoreEngineException.BelowFloor(version, versionNumber);
         }
 
@@ -55,8 +54,7 @@ public static class SqliteEngine
         {
             // A newer build is a durability improvement, but NFR-REL-003's
             // randomised-kill evidence is evidence about one build, so a machine
-            // running a different one is untested however new that build is
-            // (ADR-0002 section 1, NFR-MNT-010).
+            // running a different one is untested however new that build is.
             throw DatastoreEngineException.NotPinned(version);
         }
 

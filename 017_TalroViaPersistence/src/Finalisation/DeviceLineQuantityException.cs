@@ -1,7 +1,7 @@
 namespace TalroVia.Persistence.Finalisation;
 
 /// <summary>
-/// A device line whose quantity is not exactly 1 (INV-SER-005).
+/// A device line whose quantity is not exactly 1.
 /// </summary>
 internal sealed class DeviceLineQuantityException : Exception
 {

@@ -9,7 +9,7 @@ namespace TalroVia.Persistence.Finalisation;
 /// One atomic finalisation request: every row the document, its lines, its movements and
 /// its journal postings need, plus the operation key and the sequence to draw.
 ///
-/// The command carries ids that have already been drawn (PC-32): <see cref="DocumentUid"/> is
+/// The command carries ids that have already been drawn: <see cref="DocumentUid"/> is
 /// the document's own id, and the builder draws a child id for every line and every other row
 /// before calling in.
 /// </summary>

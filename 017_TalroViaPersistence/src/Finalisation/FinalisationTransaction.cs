@@ -12,13 +12,13 @@ namespace TalroVia.Persistence.Finalisation;
 /// The one transaction that finalises any operational document: check the operation store,
 /// allocate the number, write the rows, note the operation complete.
 ///
-/// <para>The gate is the order inside this method on the single sanctioned writer (ARC-08):
+/// <para>The gate is the order inside this method on the single sanctioned writer:
 /// a replay is answered from the stored result before anything else runs, so a retry can
-/// neither burn a second number nor write the rows twice (OFF-S-07, IDEM-AC-05).</para>
+/// neither burn a second number nor write the rows twice.</para>
 ///
 /// <para>This method never updates an operational document: a document that had already been
 /// finalised by <i>this</i> operation comes back as a replay, so no path re-finalises a
-/// non-draft document by mutation (FIN-AC-02, PC-49).</para>
+/// non-draft document by mutation.</para>
 /// </summary>
 [Core.Capabilities.NoEntitlementCheck("LIC-ENT-004, PC-14")]
 public sealed class FinalisationTransaction
@@ -83,7 +83,7 @@ public sealed class FinalisationTransaction
     {
         var allocator = new NumberingAllocator(new SqliteNumberingCounterStore(connection, deviceOrdinal));
 
-        // As late as possible (IDEM-INT-03): a refusal has already returned before this point
+        // As late as possible: a refusal has already returned before this point
         // and burned nothing.
         var allocation = allocator.Allocate(command.Series, command.EffectiveTime, command.Calendar);
 
@@ -99,7 +99,7 @@ public sealed class FinalisationTransaction
         // document rows.
         var appended = oplog.Append(connection, OplogEntityKind.Sale, command.DocumentUid, command.Key, command.EffectiveTime);
 
-        // The seam the sync engine opens at (ARC-10, C4, XS-09 §10): a committed write of an
+        // The seam the sync engine opens at: a committed write of an
         // operational document enqueues a LanUpstreamItem onto this same connection, so the
         // outbox change commits atomically with the document and a rolled-back write enqueues
         // nothing.
@@ -139,8 +139,8 @@ public sealed class FinalisationTransaction
 
     static FinalisationResult Refused(DatastoreConnection connection, RefuseFinalisation refusal)
     {
-        // Nothing was written: no number was drawn and no operation was recorded (IDEM-AC-02).
-        // The caller surfaces the typed refusal, not an exception (PC-32): a refused
+        // Nothing was written: no number was drawn and no operation was recorded.
+        // The caller surfaces the typed refusal, not an exception: a refused
         // finalisation is an outcome.
         SqliteCall.Execute(connection.Handle, "COMMIT;");
 

@@ -5,6 +5,6 @@ namespace TalroVia.Persistence.Finalisation;
 ///
 /// The child ids travel back with the prepared draft so a queued finalisation replays
 /// with the same ids — a replay, or a queue resent after a lost acknowledgement, must not
-/// mint rows a second time (OFF-S-07, PC-32). <see cref="LineUids"/> follows line order.
+/// mint rows a second time. <see cref="LineUids"/> follows line order.
 /// </summary>
 public sealed record SaleDocumentBuild(IReadOnlyList<FinalisationRow> Rows, IReadOnlyList<Guid> LineUids);

@@ -1018,8 +1018,8 @@ public sealed class SaleFinalisationService : ISaleFinalisation
             "The sale's movements cannot be matched to its lines, so no line can be given its own cost (INV-VAL-004).");
     }
 
-    // One sale-reason movement per cart line that names a product
-    // (SAL-ENG-009), in line order so the costs can be paired back to lines.
+    // One sale-reason movement per cart line that names a product,
+    // in line order so the costs can be paired back to lines.
     private static List<StockMovementRequest> MovementsOf(SaleDraft draft, Guid documentUid)
     {
         var requests = new List<StockMovementRequest>(draft.Lines.Count);

@@ -7,7 +7,7 @@ namespace TalroVia.Persistence.Inventory;
 /// </summary>
 /// <remarks>
 /// Kept out of the stores themselves: the platform stays separate from the distribution
-/// features (§8.2), so these are internal and nothing depends on them outside the assembly.
+/// features, so these are internal and nothing depends on them outside the assembly.
 /// </remarks>
 [EditionFeature(Feature.Distribution)]
 internal static class DistributionReads

@@ -5,7 +5,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Inventory;
 
 /// <summary>
-/// Shared column decoders and SQL builders for the inventory reads (INV-PC-003, INV-PC-005).
+/// Shared column decoders and SQL builders for the inventory reads.
 /// </summary>
 /// <remarks>
 /// Scoped to the inventory adapters: the decoding of uid columns, nullable uid columns, and the positional filter
@@ -13,7 +13,7 @@ namespace TalroVia.Persistence.Inventory;
 /// </remarks>
 internal static class InventoryRead
 {
-    /// <summary>Decodes a 16-byte BLOB column as a UUID7 value (PER-DB-003).</summary>
+    /// <summary>Decodes a 16-byte BLOB column as a UUID7 value.</summary>
     /// <param name="statement">The statement positioned on a row.</param>
     /// <param name="index">The column index.</param>
     /// <returns>The decoded UUID7 value.</returns>

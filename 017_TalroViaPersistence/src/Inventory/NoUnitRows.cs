@@ -8,7 +8,7 @@ namespace TalroVia.Persistence.Inventory;
 
 /// <summary>
 /// The table set of a build that ships no device register, which is every build
-/// until the register's own feature lands (FEAT-CORE-012).
+/// until the register's own feature lands.
 /// </summary>
 /// <remarks>
 /// Every write is refused, and every read reports that no unit is known.

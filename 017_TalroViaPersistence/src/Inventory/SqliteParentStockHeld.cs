@@ -9,11 +9,11 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Inventory;
 
 /// <summary>
-/// The SQLite adapter for the variants holding's held-stock read (INV-DB-033).
+/// The SQLite adapter for the variants holding's held-stock read.
 /// </summary>
 /// <remarks>
 /// One EXISTS over the hierarchy and the stock ledger's materialised total, so the question costs no more than the sale
-/// it guards and writes nothing (INV-PC-004).
+/// it guards and writes nothing.
 /// </remarks>
 public sealed class SqliteParentStockHeld : IParentStockHeld
 {
@@ -43,7 +43,7 @@ public sealed class SqliteParentStockHeld : IParentStockHeld
     }
 
     /// <summary>
-    /// Whether the sale of the product named in <paramref name="productUid"/> is blocked (INV-DB-033): the product it
+    /// Whether the sale of the product named in <paramref name="productUid"/> is blocked: the product it
     /// resolves to, its parent for a variant and itself otherwise, holds stock of its own while having variants.
     /// </summary>
     /// <remarks>
@@ -73,7 +73,7 @@ public sealed class SqliteParentStockHeld : IParentStockHeld
     }
 
     /// <summary>
-    /// The subset of the named products that have variants and hold stock of their own (INV-PC-008).
+    /// The subset of the named products that have variants and hold stock of their own.
     /// </summary>
     /// <param name="connection">The connection of an enclosing read.</param>
     /// <param name="productUids">The products being checked.</param>

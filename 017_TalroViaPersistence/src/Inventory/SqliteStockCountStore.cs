@@ -431,7 +431,7 @@ public sealed class SqliteStockCountStore : IStockCountStore
     /// <remarks>
     /// Used inside the adjustment's own write transaction, on ITS connection,
     /// so the load and the link stamping cannot be separated by another
-    /// session applying or cancelling the same count (§DL 6 rule 16).
+    /// session applying or cancelling the same count.
     /// </remarks>
     internal static bool IsOpenWithin(DatastoreConnection connection, Guid countUid) =>
         CatalogRead.Many(
@@ -535,7 +535,7 @@ public sealed class SqliteStockCountStore : IStockCountStore
     {
         // One connection for both reads: the sheet cannot change between them,
         // which is the only way a workbook can promise the rows it wrote are
-        // the same rows a counter keys back (§DL 6 rule 8).
+        // the same rows a counter keys back.
         return writer.ReadInBackground(connection =>
         {
             // A blind count's expected figures are shown only when the caller

@@ -164,7 +164,7 @@ public sealed class SqliteStockLedgerStore : IStockLedgerQuery, IProductMovement
         });
 
         // Each product's BASE unit, needed to type its quantities. A product is archived rather
-        // than deleted (CAT-LFC-004), so a ledger row's product always exists - a miss is an
+        // than deleted, so a ledger row's product always exists - a miss is an
         // integrity failure and is not recovered from.
         var unitsByProduct = new Dictionary<Guid, Unit>();
         // Each distinct product is looked up once, however many rows it has.

@@ -86,7 +86,7 @@ WHERE p.type = 1
         foreach (RawProduct raw in found.Products)
         {
             // A unit that is not catalogued cannot be sized, which makes it
-            // an integrity breach (CAT-UOM-002, CAT-UOM-005) rather than a
+            // an integrity breach rather than a
             // display default. Fail at the boundary that reads the row.
             if (!units_.TryGetValue(raw.UnitCode, out TalroVia.Core.Quantities.Unit? unit))
             {

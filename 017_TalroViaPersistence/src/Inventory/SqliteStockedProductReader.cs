@@ -12,11 +12,10 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Inventory;
 
 /// <summary>
-/// The SQLite adapter for the holding's read of the stocked product (INV-ARC-002).
+/// The SQLite adapter for the holding's read of the stocked product.
 /// </summary>
 /// <remarks>
-/// It reads the full <c>product</c> row and resolves the unit the product names through the unit catalogue
-/// (CAT-UOM-005).
+/// It reads the full <c>product</c> row and resolves the unit the product names through the unit catalogue.
 /// </remarks>
 public sealed class SqliteStockedProductReader : IStockedProductQuery
 {
@@ -160,7 +159,7 @@ public sealed class SqliteStockedProductReader : IStockedProductQuery
 
     /// <summary>
     /// Assembles the holding's stocked product from one product row and its catalogue unit, converting the scaled
-    /// cost to money (CAT-UOM-005).
+    /// cost to money.
     /// </summary>
     private StockedProduct Build(
         Guid productUid,
@@ -209,13 +208,13 @@ public sealed class SqliteStockedProductReader : IStockedProductQuery
     /// <param name="Type">The product kind.</param>
     /// <param name="UnitCode">The catalogue unit the product was declared in.</param>
     /// <param name="Cost">The unit cost in its scaled amount, present exactly when the database stored one.</param>
-    /// <param name="BatchTracked">Whether stock is received and issued under a batch of that product (INV-GDS-018).</param>
-    /// <param name="ExpiryTracked">Whether batches carry an expiry date (INV-GDS-018).</param>
-    /// <param name="SerialCaptureMode">How serialised units are captured (VAR-SR-STK-012).</param>
+    /// <param name="BatchTracked">Whether stock is received and issued under a batch of that product.</param>
+    /// <param name="ExpiryTracked">Whether batches carry an expiry date.</param>
+    /// <param name="SerialCaptureMode">How serialised units are captured.</param>
     /// <param name="WarrantyMonths">The warranty in months, present exactly when the database stored one.</param>
-    /// <param name="DeviceType">The device class captured IMEIs describe (VAR-SR-STK-014).</param>
-    /// <param name="ParentUid">The product this one is a variant of, if any (VAR-SR-LVL-002).</param>
-    /// <param name="HasVariants">Whether other products are variants of this one (VAR-SR-STK-025).</param>
+    /// <param name="DeviceType">The device class captured IMEIs describe.</param>
+    /// <param name="ParentUid">The product this one is a variant of, if any.</param>
+    /// <param name="HasVariants">Whether other products are variants of this one.</param>
     private readonly record struct ProductRow(
         ProductType Type,
         string UnitCode,

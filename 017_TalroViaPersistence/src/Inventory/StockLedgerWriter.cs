@@ -187,7 +187,7 @@ public sealed class StockLedgerWriter
             }));
             if (entry.BatchUid is { } lot)
             {
-                // A batch never goes below zero (INV-BAT-006): a take beyond what the lot holds at its place
+                // A batch never goes below zero: a take beyond what the lot holds at its place
                 // aborts the whole write, as the CHECK on batch_position did.
                 var inLot = (lots.TryGetValue((lot, entry.LocationUid), out var held) ? held : ReadLot(connection, lot, entry.LocationUid))
                     + entry.QuantityDelta.ScaledUnits;

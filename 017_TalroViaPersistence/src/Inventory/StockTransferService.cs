@@ -21,8 +21,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Inventory;
 
 /// <summary>
-/// Raises, amends, cancels, approves, dispatches and receives the stores' movements of stock
-/// (FR-INVENTORY-101).
+/// Raises, amends, cancels, approves, dispatches and receives the stores' movements of stock.
 ///
 /// <para>A dispatch issues stock from the source location and puts the same quantity in an
 /// in-transit location. A receipt issues from that location into the destination, and an
@@ -30,7 +29,7 @@ namespace TalroVia.Persistence.Inventory;
 /// writer in one transaction with the document's rows and its replication event.</para>
 ///
 /// <para>A serialised product moves one unit per movement, and each unit's location follows it in
-/// the same transaction (FR-INVENTORY-608).</para>
+/// the same transaction.</para>
 /// </summary>
 [EditionFeature(Feature.InterStoreShare)]
 public sealed class StockTransferService : ITransferWriter
@@ -434,7 +433,7 @@ public sealed class StockTransferService : ITransferWriter
     }
 
     /// <summary>
-    /// Raises a transfer without moving anything yet (FR-INVENTORY-607, FR-INVENTORY-109): an
+    /// Raises a transfer without moving anything yet: an
     /// internal movement, or a demand replenishment that waits for approval.
     /// </summary>
     public async Task<TransferOutcome> CreateAsync(Guid actorUid,
@@ -483,7 +482,7 @@ public sealed class StockTransferService : ITransferWriter
     }
 
     /// <summary>
-    /// Replaces an amendable transfer's reference, note and lines (FR-INVENTORY-607).
+    /// Replaces an amendable transfer's reference, note and lines.
     /// </summary>
     public async Task<TransferOutcome> AmendAsync(Guid actorUid,
                                                   StockTransfer transfer,
@@ -532,7 +531,7 @@ public sealed class StockTransferService : ITransferWriter
             : new(TransferVerdict.RefusedRaced, Guid.Empty, "", TransferStatus.InTransit, 0);
     }
 
-    /// <summary>Cancels an unshipped transfer with a recorded reason (FR-INVENTORY-607).</summary>
+    /// <summary>Cancels an unshipped transfer with a recorded reason.</summary>
     public async Task<TransferOutcome> CancelAsync(Guid actorUid,
                                                    StockTransfer transfer,
                                                    string reason,
@@ -571,7 +570,7 @@ public sealed class StockTransferService : ITransferWriter
             : new(TransferVerdict.RefusedRaced, Guid.Empty, "", TransferStatus.InTransit, 0);
     }
 
-    /// <summary>Approves a transfer that awaits approval (FR-INVENTORY-109).</summary>
+    /// <summary>Approves a transfer that awaits approval.</summary>
     public async Task<TransferOutcome> ApproveAsync(Guid approverUid,
                                                     StockTransfer transfer,
                                                     Guid? ruleUid,
@@ -615,8 +614,8 @@ public sealed class StockTransferService : ITransferWriter
     /// <summary>
     /// Dispatches a raised transfer: each dispatched line's issue and in-transit receipt land in one
     /// ledger transaction together with the document's status change, and lines left out of the
-    /// dispatch are dropped (FR-INVENTORY-107). A serialised line's unit must still be held at the
-    /// source location (FR-INVENTORY-608).
+    /// dispatch are dropped. A serialised line's unit must still be held at the
+    /// source location.
     /// </summary>
     public async Task<TransferOutcome> DispatchPreparedAsync(Guid actorUid,
                                                              Guid? registerUid,
@@ -765,15 +764,15 @@ public sealed class StockTransferService : ITransferWriter
 
     /// <summary>
     /// Throws when what the source location has on hand no longer covers the issues about to be
-    /// written (FR-INVENTORY-103).
+    /// written.
     /// </summary>
     private static void EnsureSourceCovers(DatastoreConnection connection,
                                            IReadOnlyList<StockMovementRequest> movements,
                                            IReadOnlyDictionary<Guid, StockedProduct> measured,
                                            NegativeStockPolicy policy)
     {
-        // The place is judged by the policy first. A batch never goes below zero whatever the policy
-        // (INV-BAT-006), so a take past its batch is then refused with what the batch holds, naming it.
+        // The place is judged by the policy first. A batch never goes below zero whatever the policy,
+        // so a take past its batch is then refused with what the batch holds, naming it.
         if (StockAvailability.FirstShortfallWithin(connection, movements, measured, policy, false) is { } shortfall)
             throw new TransferStockShortException(shortfall.ProductUid, shortfall.Available);
         List<StockMovementRequest> batched = [.. movements.Where(each => each.BatchUid is not null)];
@@ -783,8 +782,7 @@ public sealed class StockTransferService : ITransferWriter
 
     /// <summary>
     /// A serialised unit that is no longer where the dispatch expects it, or that now belongs to another
-    /// product; the refusal names the product so the screen can say which line went wrong
-    /// (FR-INVENTORY-608).
+    /// product; the refusal names the product so the screen can say which line went wrong.
     /// </summary>
     private sealed class TransferSerialException(Guid productUid, bool variantMoved) : InvalidOperationException
     {
@@ -802,7 +800,7 @@ public sealed class StockTransferService : ITransferWriter
 
     /// <summary>
     /// What the source location has on hand no longer covers the issue this dispatch was about to
-    /// make (FR-INVENTORY-103).
+    /// make.
     /// </summary>
     private sealed class TransferStockShortException(Guid productUid, Quantity available, Guid? batchUid = null)
         : InvalidOperationException
@@ -816,7 +814,7 @@ public sealed class StockTransferService : ITransferWriter
 
     /// <summary>
     /// The document moved out of the status this write expects between the screen's read and the
-    /// write (X-DUP-05).
+    /// write.
     /// </summary>
     private sealed class TransferRaceException(Guid transferUid)
         : InvalidOperationException(FormattableString.Invariant(
@@ -846,7 +844,7 @@ public sealed class StockTransferService : ITransferWriter
 
     /// <summary>
     /// The statuses a transfer may move to <paramref name="to"/> from, taken from
-    /// <c>TransferLifecycle.Precursors</c> so the writers' conditions follow the lifecycle (X-INV-15).
+    /// <c>TransferLifecycle.Precursors</c> so the writers' conditions follow the lifecycle.
     /// </summary>
     private static string StatusesThatPermit(TransferStatus to)
         => string.Join(",", TransferLifecycle.Precursors(to).Select(status => ((int)status).ToString(
@@ -901,7 +899,7 @@ public sealed class StockTransferService : ITransferWriter
     }
 
     /// <summary>
-    /// Resolves each requested line against the product's serial capture (FR-INVENTORY-608): a
+    /// Resolves each requested line against the product's serial capture: a
     /// serialised product moves one unit per movement, every other product one movement at the asked
     /// quantity, and anything that cannot be satisfied is refused before a connection is taken.
     /// </summary>
@@ -983,7 +981,7 @@ public sealed class StockTransferService : ITransferWriter
     }
 
     /// <summary>
-    /// Stamps both legs of a serialised line's movement with the same unit (FR-INVENTORY-608); the
+    /// Stamps both legs of a serialised line's movement with the same unit; the
     /// legs of a line without a unit pass through unchanged.
     /// </summary>
     private static (StockMovementRequest Issue, StockMovementRequest Receipt) WithUnit(
@@ -994,7 +992,7 @@ public sealed class StockTransferService : ITransferWriter
 
     /// <summary>
     /// Every unit a leg names is held at the location it leaves from and still belongs to the line's
-    /// product (FR-INVENTORY-608).
+    /// product.
     /// </summary>
     private static void EnsureUnitsAt(TalroVia.Persistence.Engine.DatastoreConnection connection,
                                       IEnumerable<(Guid ProductUid, Guid? SerialUid)> units,
@@ -1026,7 +1024,7 @@ public sealed class StockTransferService : ITransferWriter
            && productUid != lineProductUid;
 
     /// <summary>
-    /// Every unit a receipt line receives still belongs to the line's own product (FR-INVENTORY-608),
+    /// Every unit a receipt line receives still belongs to the line's own product,
     /// the same check <see cref="EnsureUnitsAt"/> makes before a dispatch's movements land.
     /// </summary>
     private static void EnsureReceivedUnitsAreTheirLinesProduct(

@@ -12,7 +12,7 @@ using SQLitePCL;
 // It reports codes that resolve to two devices, because such a migration would
 // either refuse on a constraint error or, written carelessly, coin a second
 // unit and assign it to the device - which is how the count and the IMEI
-// column came to disagree (PM-022).
+// column came to disagree.
 
 namespace TalroVia.Persistence.Migrations;
 
@@ -41,7 +41,7 @@ internal static class DeviceCodesPreflight
         "ORDER BY a.serial_no, b.serial_no;";
 
     /// <summary>The refusal detail when the datastore holds a code that
-    /// resolves to two devices (INV-SER-011), or <c>null</c> when it does not.
+    /// resolves to two devices, or <c>null</c> when it does not.
     /// Migration 0478 would otherwise refuse on a raw constraint error, which
     /// names nothing an operator can act on.</summary>
     /// <param name="connection">The datastore under migration.</param>

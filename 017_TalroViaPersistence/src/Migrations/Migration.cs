@@ -16,7 +16,7 @@ namespace TalroVia.Persistence.Migrations;
 /// the SQL, inside no transaction of its own (the runner's whole-step rollback
 /// covers it): the refusal detail to report when the datastore holds data this
 /// migration's constraints or shape changes could not accept, or <c>null</c> to
-/// let it run (migrations.md section 8; NFR-MNT-009). Most migrations carry none.</param>
+/// let it run. Most migrations carry none.</param>
 public sealed record Migration(
     int Version,
     string Name,

@@ -13,7 +13,7 @@ namespace TalroVia.Persistence.Migrations;
 /// This is an exception for the host to match on, not the IOperationResult
 /// boundary shape: migration failure never crosses the PC-05 boundary to client
 /// UI - feature code against a pending or failed migration hits the runner's gate
-/// first, never a partially-migrated datastore (migrations.md section 6).
+/// first, never a partially-migrated datastore.
 /// </remarks>
 public sealed class MigrationFailedException : System.Exception
 {
@@ -24,7 +24,7 @@ public sealed class MigrationFailedException : System.Exception
     /// checked its own precondition and wrote nothing; any other means the SQL
     /// itself failed mid-way. Either way the migration ran no SQL past its
     /// rollback boundary, so the datastore is exactly as it was at that version's
-    /// start and the refusal names the recovery (FR-MNT-013) - never a down-path.</param>
+    /// start and the refusal names the recovery - never a down-path.</param>
     public MigrationFailedException(Migration migration, System.Exception innerException)
         : base(BuildMessage(migration, innerException), innerException)
     {

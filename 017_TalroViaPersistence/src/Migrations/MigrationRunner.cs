@@ -6,13 +6,13 @@ namespace TalroVia.Persistence.Migrations;
 
 /// <summary>
 /// Applies the registry's migrations in version order, each in its own transaction, recording every applied version in
-/// <c>schema_version</c> so an already-applied version is never applied twice (CD-DATA-018). Work runs on the
-/// <c>DatastoreWriter</c> thread, so migration transactions and ordinary writes never overlap (CD-DATA-017).
+/// <c>schema_version</c> so an already-applied version is never applied twice. Work runs on the
+/// <c>DatastoreWriter</c> thread, so migration transactions and ordinary writes never overlap.
 /// </summary>
 /// <remarks>
-/// Applied versions are the only facts trusted (CD-DATA-008). <see cref="PendingAsync"/> and
+/// Applied versions are the only facts trusted. <see cref="PendingAsync"/> and
 /// <see cref="UnknownAppliedVersionsAsync"/> are the read-only half of the
-/// startup coordinator (CD-DATA-016); <see cref="ApplyAsync"/> is the applying half. Backups, minimum-recognized-version checks
+/// startup coordinator; <see cref="ApplyAsync"/> is the applying half. Backups, minimum-recognized-version checks
 /// and disk-policy decisions are the caller's business because each needs an external fact this class does not own.
 /// </remarks>
 public sealed class MigrationRunner
@@ -68,7 +68,7 @@ public sealed class MigrationRunner
         }, cancellationToken);
 
     /// <summary>
-    /// Applied versions no registered migration owns — a downgrade (CD-DATA-008). Never altered; the caller refuses to write.
+    /// Applied versions no registered migration owns — a downgrade. Never altered; the caller refuses to write.
     /// </summary>
     public Task<IReadOnlyList<int>> UnknownAppliedVersionsAsync(CancellationToken cancellationToken = default) =>
         writer.Submit(connection =>
@@ -116,7 +116,7 @@ public sealed class MigrationRunner
         SqliteCall.Execute(connection.Handle, "BEGIN IMMEDIATE;");
         try
         {
-            // A preflight may say "stop", in the caller's language, before any schema change runs (CD-DATA-020/023).
+            // A preflight may say "stop", in the caller's language, before any schema change runs.
             var refusal = migration.Preflight?.Invoke(connection);
             if (refusal is not null)
             {
@@ -137,7 +137,7 @@ public sealed class MigrationRunner
         }
         catch (Exception exception)
         {
-            // Every failure rolls the whole transaction back and surfaces recovery language (CD-DATA-021) — refusal included.
+            // Every failure rolls the whole transaction back and surfaces recovery language — refusal included.
             Rollback(connection);
             // Migrations committed earlier in this batch stay applied. The exception discards the
             // applied list, so the caller learns the current state from PendingAsync.
@@ -184,6 +184,6 @@ public sealed class MigrationRunner
 /// <summary>What the runner is about to do: which migration, where it sits in the batch, and whether its class warrants a warning.</summary>
 public sealed record MigrationProgress(Migration Migration, int Index, int Total)
 {
-    /// <summary>Heavy migrations warn first (CD-DATA-022); normal ones report progress without a pre-action warning.</summary>
+    /// <summary>Heavy migrations warn first; normal ones report progress without a pre-action warning.</summary>
     public bool RequiresWarning => Migration.Classification == MigrationClassification.Heavy;
 }

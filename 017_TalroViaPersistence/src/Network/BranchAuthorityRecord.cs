@@ -1,7 +1,7 @@
 namespace TalroVia.Persistence.Network;
 
 /// <summary>
-/// One Branch authority certificate, as the schema holds it (v0.1.48).
+/// One Branch authority certificate, as the schema holds it.
 /// The store hands records back as this type so a read never leaks the
 /// SQLite row it came from.
 /// </summary>

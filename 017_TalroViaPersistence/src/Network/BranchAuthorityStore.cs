@@ -17,8 +17,8 @@ namespace TalroVia.Persistence.Network;
 /// The Branch's own X.509 authority – one row per Branch (v0.1.48 migration 029).
 ///
 /// <para>For the Server it is the whole point of the network: the key that signs every
-/// server leaf names one of the rows here. A row is written once and never prunable
-/// (ADR-0005 §"certificates and keys"), and every re-enrolment adds a new one under a
+/// server leaf names one of the rows here. A row is written once and never prunable,
+/// and every re-enrolment adds a new one under a
 /// new UID, so a device can trust two authorities across the rotation while new leaves
 /// are signed by the most recent.</para>
 ///
@@ -98,8 +98,8 @@ public sealed class BranchAuthorityStore
     }
 
     /// <summary>
-    /// Marks a row the Branch's current authority, stamped the single process-local way
-    /// (ADR-0001). The caller is responsible for superseding the one it displaces first:
+    /// Marks a row the Branch's current authority, stamped the single process-local way.
+    /// The caller is responsible for superseding the one it displaces first:
     /// inserting over a current row is exactly what the one-current index exists to stop.
     /// </summary>
     public BranchAuthorityRecord Insert(
@@ -162,7 +162,7 @@ public sealed class BranchAuthorityStore
     /// <summary>
     /// Retires one authority: no longer current, but never deleted -- a server leaf
     /// already issued names it, and a device still trusting that leaf must keep
-    /// resolving its issuer (ADR-0005).
+    /// resolving its issuer.
     /// </summary>
     public void Retire(Guid uid)
     {

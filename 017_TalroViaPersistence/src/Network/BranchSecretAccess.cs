@@ -18,21 +18,21 @@ namespace TalroVia.Persistence.Network;
 /// Reading and writing the two per-Branch secrets a Branch must already share before the
 /// two things that depend on them can be good.
 ///
-/// <para>The <b>PIN salt</b> derives every credential the Branch verifies (ADR-0024, v0.1.25).
+/// <para>The <b>PIN salt</b> derives every credential the Branch verifies.
 /// On a Branch with more than one device a Client needing its PIN checked before it has
 /// opened a Shift must check it as well as the Server does, against the same salt. Without
 /// this a second device still has 0028's <i>unset => B1</i> default, and "a credential
 /// enrolled on one device does not verify on its Branch's other devices".</para>
 ///
-/// <para>The <b>receipt QR keys</b> are how a Branch's money documents get signed
-/// (ADR-0005). A data row that syncs between two devices of one Branch but whose keys do
+/// <para>The <b>receipt QR keys</b> are how a Branch's money documents get signed.
+/// A data row that syncs between two devices of one Branch but whose keys do
 /// not is worse than not syncing it: the other device's own receipts still hash to the
-/// same root it printed, and every customer question is about <i>that</i> receipt
-/// (ADR-0043). Migration 029 already reserved the row shape and the B2 default.</para>
+/// same root it printed, and every customer question is about <i>that</i> receipt.
+/// Migration 029 already reserved the row shape and the B2 default.</para>
 ///
-/// <para>Neither secret is a protocol document (ADR-0007) and neither crosses
+/// <para>Neither secret is a protocol document and neither crosses
 /// <c>PullCommandLine</c> or <c>DeviceWire</c>: the authenticated transport carries the
-/// one credential information web already shares (ADR-0035), on a deployment choice the
+/// one credential information web already shares, on a deployment choice the
 /// LAN the customer chose has already authenticated.</para>
 /// </summary>
 public static class BranchSecretAccess
@@ -68,7 +68,7 @@ public static class BranchSecretAccess
     /// The Branch's PIN salt, created where it does not yet exist.
     ///
     /// <para>The Server is where a Branch's salt comes into being, because the Server is
-    /// the device whose clients need it (ADR-0022) and the device that can hand the bytes
+    /// the device whose clients need it and the device that can hand the bytes
     /// onwards before anyone has logged in. A device that already holds one is never
     /// overwritten: two salts for one Branch would make the credential one device enrolled
     /// stop opening on the device that generated a second one.</para>
@@ -77,7 +77,7 @@ public static class BranchSecretAccess
     /// policy would otherwise hand a freshly enrolled Client nothing to stop it opening a
     /// Shift instantiating another salt of its own -- and a Branch with more than one of
     /// its devices on B2, which is most of them, is exactly the deployment that cannot
-    /// open a second Shift before syncing (ADR-0023).</para>
+    /// open a second Shift before syncing.</para>
     /// </summary>
     public static byte[] CreatePinSalt(DatastoreConnection connection, Guid branchUid)
     {
@@ -121,7 +121,7 @@ public static class BranchSecretAccess
     ///   under B2 when its first exchange arrived. Those credentials were never verifiable on
     ///   the Server, because the Server could not compute them; the credential that <i>is</i>
     ///   verifiable is the one re-derived from the granted salt at the next login, and lands
-    ///   here the way any re-enrolment does (ADR-0024);</item>
+    ///   here the way any re-enrolment does;</item>
     /// <item>the <b>same salt is already held</b> -- a second response for a Branch this
     ///   device reported twice, which the Server is entitled to repeat (whole-file transport).
     ///   Treating it as a conflict would turn a crash-loop into an alarm.</item>
@@ -169,7 +169,7 @@ public static class BranchSecretAccess
     ///
     /// <para>All of them, not only current: a receipt printed before a rotation still
     /// carries an argument that would verify here if its key were absent, so dropping a
-    /// superseded generation would make an honest receipt forgeable looking (ADR-0005).</para>
+    /// superseded generation would make an honest receipt forgeable looking.</para>
     /// </summary>
     public static IReadOnlyList<ReceiptQrKey> ReadReceiptQrKeys(DatastoreConnection connection)
     {
@@ -255,7 +255,7 @@ public static class BranchSecretAccess
     /// every one is worth keeping forever: an old generation is what makes a receipt
     /// printed before a rotation still verifiable. A generation already held under different
     /// bytes is a divergence -- the device signed with whatever it had before the adoption,
-    /// and reports it rather than quietly overwriting the row (ADR-0005).</para>
+    /// and reports it rather than quietly overwriting the row.</para>
     /// </summary>
     public static BranchSecretAdoption AdoptReceiptQrKeys(
         DatastoreConnection connection,
@@ -326,7 +326,7 @@ public static class BranchSecretAccess
 
     private static ReceiptQrKey Current(DatastoreConnection connection)
     {
-        // `is_current` is 0/1; SQLitePCL's int32 read is checked (ADR-0026, v0.1.06), and a
+        // `is_current` is 0/1; SQLitePCL's int32 read is checked, and a
         // boolean column holds exactly what the column constraint allows.
         var statement = PrepareForRead(
             connection.Handle,

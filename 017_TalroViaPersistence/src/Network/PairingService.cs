@@ -28,7 +28,7 @@ namespace TalroVia.Persistence.Network;
 /// ordinal, grants the block that device's rows need and counts the grant where
 /// the device's own snapshot already records it - all in the one write
 /// transaction, so a device with its certificate is a device with its ordinal
-/// and its block (PAIR-10).
+/// and its block.
 /// </summary>
 [EditionFeature(Feature.Sync)]
 public sealed class PairingService
@@ -118,7 +118,7 @@ public sealed class PairingService
             foreach (var earlier in store.Offered(branchUid))
             {
                 // Superseded in the same transaction the new offer commits in:
-                // two live codes for one branch are never both real (PAIR-02).
+                // two live codes for one branch are never both real.
                 store.Update(earlier with { State = PairingState.Closed });
                 live.TryRemove(earlier.Uid, out _);
             }
@@ -141,9 +141,9 @@ public sealed class PairingService
         ArgumentNullException.ThrowIfNull(claim);
         ArgumentNullException.ThrowIfNull(serverCertificateHash);
 
-        // Only the branch that runs the roster may issue (SEC-DEV-009): a common
+        // Only the branch that runs the roster may issue: a common
         // role is a device of this branch, and the claim is refused as not
-        // offered here (NET-10). The refusal is audited like every other,
+        // offered here. The refusal is audited like every other,
         // so a misrouted claim is visible rather than silent.
         var role = branchRole is null
             ? Application.Network.BranchRole.Coordinator
@@ -157,8 +157,8 @@ public sealed class PairingService
 
         // The licence relay is fetched before the write transaction opens, and
         // only once the branch is certainly the coordinator: the master token
-        // never crosses a network inside a write transaction (NET-06), and a
-        // misrouted claim does not pay the master's licence (NET-10).
+        // never crosses a network inside a write transaction, and a
+        // misrouted claim does not pay the master's licence.
         var relay = claim.RequestsMasterLicence && masterLicence is not null
             ? await masterLicence(cancellationToken).ConfigureAwait(false)
             : null;

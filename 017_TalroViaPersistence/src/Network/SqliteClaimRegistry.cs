@@ -10,7 +10,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Network;
 
 /// <summary>
-/// Commercial on-server claim registry (spec 047 T022): leases over the
+/// Commercial on-server claim registry: leases over the
 /// datastore's <c>held_order_claim</c> rows, where every till can reach them.
 /// </summary>
 /// <remarks>

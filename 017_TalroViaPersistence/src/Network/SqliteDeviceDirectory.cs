@@ -9,7 +9,7 @@ namespace TalroVia.Persistence.Network;
 
 /// <summary>
 /// Commercial <see cref="IDeviceDirectory"/> over the database that owns the
-/// certificate registry (spec 047 T023): on the branch server, the tills
+/// certificate registry: on the branch server, the tills
 /// admitted there.
 /// </summary>
 /// <remarks>

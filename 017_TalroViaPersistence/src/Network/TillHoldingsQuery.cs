@@ -7,7 +7,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Network;
 
 /// <summary>
-/// This till's own holdings behind a HELLO (spec 047 T026). The holdings are
+/// This till's own holdings behind a HELLO. The holdings are
 /// complete only when at least one stream matched and every matching stream's
 /// origin claim is known.
 /// </summary>

@@ -5,41 +5,40 @@ using TalroVia.Core.Capabilities;
 using TalroVia.Persistence.Stores;
 using SQLitePCL;
 
-// PaymentRows builds the payment rows of one fixed action (CA-06): a paid
+// PaymentRows builds the payment rows of one fixed action: a paid
 // finalisation writes a payment record for each tender, keyed to the sale by
 // the trusted committed header rather than the wire. The rows ride inside the
 // same transaction as the sale, the stock and the serial movements, so a
 // tender cannot survive an abandoned horizon or a refusal any more than the
-// stock it pays for can (PC-14). Execution entitlements are checked before the
-// action begins (LIC-ENT-004).
+// stock it pays for can. Execution entitlements are checked before the
+// action begins.
 
 namespace TalroVia.Persistence.Payments;
 
 /// <summary>
 /// Builds the trusted payment-row list of a finalisation. Public because the
 /// Application-layer caller must supply them: <see cref="SaleFinalizer"/>
-/// refuses a paid action whose rows it is not handed (PC-14), and the host
-/// adapter is the single supplier (PC-18). Carries no permission of its own -
+/// refuses a paid action whose rows it is not handed, and the host
+/// adapter is the single supplier. Carries no permission of its own -
 /// the sale's invocation gate and the list's own, checked in that order, are
-/// the wall (REF-ADR-11). No execution entitlement is checked here; this
+/// the wall. No execution entitlement is checked here; this
 /// pure row builder is a helper reached only from entitled actions - recording
 /// a finalised sale's tenders and building a refunded return's negation - so
-/// the entitlement check lives at those actions, before they begin
-/// (LIC-ENT-004).
+/// the entitlement check lives at those actions, before they begin.
 /// </summary>
 [TalroVia.Core.Capabilities.NoEntitlementCheck("LIC-ENT-004, PC-14")]
 public static class PaymentRows
 {
     /// <summary>Builds the trusted payment rows of one paid action: one row per
-    /// client-ordered tender (PC-14), each with a fresh row identity from the
+    /// client-ordered tender, each with a fresh row identity from the
     /// caller's generator and the device ordinal of the machine that recorded
     /// it - every other column stamped verbatim from the accepted tender. Trusted
     /// writer plumbing reached only from entitled actions - recording a finalised
     /// sale's tenders and building a refunded return's negation - so it checks no
-    /// permission of its own beyond the parent write's and no execution entitlement
-    /// (LIC-ENT-004). The caller must hand the result to
+    /// permission of its own beyond the parent write's and no execution entitlement.
+    /// The caller must hand the result to
     /// <see cref="SaleFinalizer"/>: a trusted action's reconciling send refuses
-    /// zero payment rows outright rather than writing an unpaid sale (PC-14).</summary>
+    /// zero payment rows outright rather than writing an unpaid sale.</summary>
     /// <param name="saleUid">The trusted local identity of the sale the
     /// tenders belong to, from the committed header rather than the wire.</param>
     /// <param name="tenders">The accepted payment lines, in send order.</param>
@@ -64,7 +63,7 @@ public static class PaymentRows
         foreach (var tender in tenders)
         {
             // A fresh row identity per tender, from the caller's own generator
-            // rather than a placeholder (PC-14).
+            // rather than a placeholder.
             rows.Add(Row(saleUid, tender, ids.NewId(), deviceOrdinal));
         }
         return rows;

@@ -114,7 +114,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
 
         if (query.CostsToConfirmOnly)
         {
-            // Documents still in play that hold at least one line whose cost is unknown (X-PROC-06).
+            // Documents still in play that hold at least one line whose cost is unknown.
             conditions.Add(
                 "o.status IN (1,2,3) AND EXISTS (SELECT 1 FROM purchase_order_line cl WHERE cl.order_uid = o.uid AND cl.cost_unknown = 1)");
         }
@@ -528,7 +528,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
         return found;
     }
 
-    /// <summary>Money still to be delivered: each line's undelivered quantity at its own price (D3).</summary>
+    /// <summary>Money still to be delivered: each line's undelivered quantity at its own price.</summary>
     private Money StillToCome(PurchaseOrderStatus status, List<LineAmounts>? lines)
     {
         Money total = Money.Zero(currency);
@@ -550,7 +550,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
         return total;
     }
 
-    /// <summary>How many outstanding lines of an order are owed no price of any kind (X-PROC-06).</summary>
+    /// <summary>How many outstanding lines of an order are owed no price of any kind.</summary>
     private static int UnpricedOutstanding(PurchaseOrderStatus status, List<LineAmounts>? lines)
     {
         // Only lines not yet fully received count; an over-received line does not.

@@ -16,7 +16,7 @@ namespace TalroVia.Persistence.Procurement;
 /// <summary>
 /// The SQLite read side of Purchase Returns, browse. Branch-scoped like every purchase surface.
 /// Rows and the detail read in priced units, a bill return echoing the bill line, so the printed
-/// document reads the exact unit the original purchase used (PUC-10, PUC-13).
+/// document reads the exact unit the original purchase used.
 /// </summary>
 [EditionFeature(Feature.Returns)]
 public sealed class SqlitePurchaseReturnReads : IPurchaseReturnReads
@@ -398,7 +398,7 @@ public sealed class SqlitePurchaseReturnReads : IPurchaseReturnReads
         }
     }
 
-    /// <summary>The unit a return line was originally written in, echoed from the purchase bill (PUC-10).</summary>
+    /// <summary>The unit a return line was originally written in, echoed from the purchase bill.</summary>
     private WrittenPack ReturnedAs(LineRow line)
         => PackedLines.IsOwnUnit(line.UnitCode) || line.UnitFactor < 2
             ? WrittenPack.None

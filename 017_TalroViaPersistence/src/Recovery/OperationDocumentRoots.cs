@@ -17,14 +17,14 @@ namespace TalroVia.Persistence.Recovery;
 /// Where an operation produces several committed rows, recovery classifies on the
 /// <c>sale</c> row rather than only the <c>sale_line</c> rows. A document can commit fewer
 /// rows than the payload held, when the amount-bearing lines committed and the inert ones were
-/// outnumbered and aggregated (ADR-0111 and ADR-0100), so classifying on a subset would misread
+/// outnumbered and aggregated, so classifying on a subset would misread
 /// such an operation as the engine's signature. The document row is also the one a
 /// business-number allocation orphans, which makes it the row whose presence the completed
 /// row's absence contradicts.
 /// </para>
 /// <para>
 /// Some kinds have no such table. Their durable witness is the operation row itself, because
-/// their accounting is recorded inside it (ADR-0100, ADR-0108, ADR-0112): a
+/// their accounting is recorded inside it: a
 /// <c>CostFoldRun</c>'s split rows and its fold columns are produced by one statement, a failed
 /// backward translation writes its <c>StoreCreditEntry</c> inside the fold transaction, and
 /// the three inventory provenance tables are populated synchronously with the adjusting
@@ -68,8 +68,8 @@ public static class OperationDocumentRoots
         // The split rows and the fold columns are produced by one statement, so the run
         // row is the witness for both of them.
         new(OplogEntityKind.CostFoldRun, "cost_fold_run", "uid", null),
-        // A failed backward translation writes this row inside the fold transaction
-        // (ADR-0112), so the credit and the run commit or abandon together and the run
+        // A failed backward translation writes this row inside the fold transaction,
+        // so the credit and the run commit or abandon together and the run
         // row is the witness.
         new(OplogEntityKind.StoreCredit, "store_credit_entry", "uid", "document_number"),
         new(OplogEntityKind.SaleVoid, "void_record", "uid", "sale_number"),
@@ -86,8 +86,8 @@ public static class OperationDocumentRoots
         // ExecuteSqlRaw as its inventory rows. serial_event.uid is the operation uid
         // itself, so the column back-links to the registered operation rather than to
         // a document uid the engine allocated separately. business_number is null
-        // because no movement carries one: correlation is by the operation key
-        // (ADR-0108). The accounting those serials carry is the operation's, so a proof
+        // because no movement carries one: correlation is by the operation key.
+        // The accounting those serials carry is the operation's, so a proof
         // that does not reach recovery's full gate also reaches ADR-0100's reintegration
         // from serial_event's own columns.
         new(OplogEntityKind.SerialEvent, "serial_event", "uid", null),
@@ -95,8 +95,8 @@ public static class OperationDocumentRoots
         // ExecuteSqlRaw as its inventory rows: batch_event.uid is the operation uid
         // itself, so the column back-links to the registered operation rather than to
         // a document uid the engine allocated separately. business_number is null
-        // because no movement carries one: correlation is by the operation key
-        // (ADR-0110). The accounting those batches carry is the operation's, so a
+        // because no movement carries one: correlation is by the operation key.
+        // The accounting those batches carry is the operation's, so a
         // proof that does not reach recovery's full gate also reaches ADR-0100's
         // reintegration from batch_event's own columns.
         new(OplogEntityKind.BatchEvent, "batch_event", "uid", null),

@@ -11,7 +11,7 @@ namespace TalroVia.Persistence.Recovery;
 /// <remarks>
 /// <para>
 /// The write path records a conflict when a second operation lands on an identity the log
-/// already holds with a different operation key (ADR-0017), which is what makes a twin of the
+/// already holds with a different operation key, which is what makes a twin of the
 /// single write path a repairable fact rather than a silent half. Until recovery reads the
 /// table, that fact is visible in no surface at all, which is the state ADR-0129 names as the
 /// reason a stored defect class cannot be left unscanned.

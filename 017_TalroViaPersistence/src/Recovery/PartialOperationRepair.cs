@@ -18,8 +18,8 @@ namespace TalroVia.Persistence.Recovery;
 /// because no peer, no outbox, and no projection ever saw it. Classifying a half-committed
 /// operation as committed is what <c>.SaveChanges()</c> containing both the cost fold and the
 /// operation row promised before recovery was built, and is sound because the document is
-/// present: a record is accepted within its allocation window and held for review outside it
-/// (ADR-0029 and ADR-0069), so a document row exists only for a date its authoring move accepted.
+/// present: a record is accepted within its allocation window and held for review outside it,
+/// so a document row exists only for a date its authoring move accepted.
 /// </para>
 /// <para>
 /// The state write is a plain <c>UPDATE</c> gated on <c>state = 1</c>. "Recovery holds the only
@@ -29,7 +29,7 @@ namespace TalroVia.Persistence.Recovery;
 /// </remarks>
 public static class PartialOperationRepair
 {
-    // A repair is auditable (ADR-0099). Both actions are registered against the Operation
+    // A repair is auditable. Both actions are registered against the Operation
     // category and aggregate kind: neither changes a balance, which makes the Stock category
     // the wrong one, and the Operation aggregate is the row being repaired.
     private const AuditAction RepairAction = AuditAction.OperationCompletedByRecovery;
@@ -117,7 +117,7 @@ public static class PartialOperationRepair
     /// retries and supplies no external key would hold that row forever, and recovery's stale
     /// pass is the designed backstop. This is that
     /// backstop, same-row rather than rekey because no peer can hold the key being cleared
-    /// (ADR-0013) and this device's own participation is witnessed by the audit row below.
+    /// and this device's own participation is witnessed by the audit row below.
     /// </para>
     /// <para>
     /// The cutoff is evaluated by the caller over the one normalised coordinate rather than
@@ -257,7 +257,7 @@ public static class PartialOperationRepair
         }
 
         // Zero affected rows means the row was no longer eligible: another device's pairing
-        // landed under the recovery lock (ADR-0129), or the row was already terminal. Either
+        // landed under the recovery lock, or the row was already terminal. Either
         // way the audit row below must not be written, or it would describe a repair that
         // did not happen.
         if (raw.sqlite3_changes(connection.Handle) == 0)

@@ -13,8 +13,8 @@ public sealed record RecoveryPhaseOutcome(
 
 // The phase order NFR-REL-011 / FR-R-3 require.
 //
-// Two bands, in this order: startup recovery must complete before the first operation is accepted
-// (FR-R-3, RULE-CONTRACT-009), and background recovery covers what can wait until input is already
+// Two bands, in this order: startup recovery must complete before the first operation is accepted,
+// and background recovery covers what can wait until input is already
 // available. Which phases belong to which band is decided here, once, rather than re-derived at each
 // call site.
 public static class RecoveryPhases
@@ -36,7 +36,7 @@ public static class RecoveryPhases
         RecoveryPhase.PresentSummary,
     ];
 
-    // Run after input-ready, and never blocking it (RULE-CONTRACT-009).
+    // Run after input-ready, and never blocking it.
     public static readonly IReadOnlyList<RecoveryPhase> Background =
     [
         RecoveryPhase.VerifyAuditChain,

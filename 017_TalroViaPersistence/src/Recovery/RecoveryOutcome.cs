@@ -3,9 +3,9 @@ using TalroVia.Core.Idempotency;
 namespace TalroVia.Persistence.Recovery;
 
 /// <summary>
-/// The figures startup restored from the register's counter (SYN-REC-004): the in-progress sale and the
+/// The figures startup restored from the register's counter: the in-progress sale and the
 /// held orders that would otherwise be silently lost. They reach the cashier through <see cref="RecoverySummary"/>; nothing synchronised ever carries a
-/// count, so recovery restores nothing that would have to travel (SYN-SYNC-015).
+/// count, so recovery restores nothing that would have to travel.
 /// </summary>
 public readonly record struct RestoredCounter(
     int? CartLineCount,
@@ -22,7 +22,7 @@ public readonly record struct RestoredCounter(
 }
 
 /// <summary>
-/// The cash session recovery reopened (SYN-REC-004). Cash is counted, never reconciled; what recovery
+/// The cash session recovery reopened. Cash is counted, never reconciled; what recovery
 /// decides is where the session things stood, so the cashier is not made to open a session the counter
 /// says is closed. Carried beside the summary the same way, and for the same reason.
 /// </summary>
@@ -34,19 +34,19 @@ public sealed record RestoredSession(
 
 /// <summary>
 /// Everything one run of <see cref="StartupRecovery"/> produced: the phase-by-phase trace, every operation
-/// it classified, and the summary the UI is handed (SYN-REC-009).
+/// it classified, and the summary the UI is handed.
 /// </summary>
 /// <remarks>
 /// <para>
-/// The phase trace is what exercises reusability (SYN-REC-005): the specification is run whole once per
+/// The phase trace is what exercises reusability: the specification is run whole once per
 /// interrupted operation, and each run contributes its five coverage phases bound to that operation, with
 /// the bootstrap phases by the operations they served. <see cref="Phases"/> is that list, in order, and it
 /// is the acceptance an implementation is judged by — not the final state alone, though that is checked as
 /// well. Every error a phase returned is classified by <see cref="StartupErrorKind"/>; a value there that
-/// belongs to no class stops recovery rather than defaulting to tolerance (SYN-REC-003).
+/// belongs to no class stops recovery rather than defaulting to tolerance.
 /// </para>
 /// <para>
-/// <see cref="Summary"/> states nothing a later phase tells it (SYN-SYNC-005, SYN-REC-001, SYN-REC-005):
+/// <see cref="Summary"/> states nothing a later phase tells it:
 /// <c>PrintReconciliation</c> decides whether a sale is shown as completed, and
 /// <c>OperationIntegrityVerification</c> decides whether an applied publisher is recorded within the three
 /// documents of one finalisation, so the classification names no counterpart and says nothing about either.
@@ -57,9 +57,9 @@ public sealed record RestoredSession(
 /// SYN-SYNC-054).
 /// </para>
 /// <para>
-/// <see cref="Operations"/> is complete: every pending operation is classified before anything is reverted
-/// (SYN-REC-001), because the completed set is what stops verification treating recovery's own work as
-/// corruption (SYN-SYNC-005).
+/// <see cref="Operations"/> is complete: every pending operation is classified before anything is reverted,
+/// because the completed set is what stops verification treating recovery's own work as
+/// corruption.
 /// </para>
 /// </remarks>
 public sealed record StartupRecoveryResult(
@@ -68,7 +68,7 @@ public sealed record StartupRecoveryResult(
     IReadOnlyList<ClassifiedOperation> Operations,
     RecoverySummary Summary)
 {
-    /// <summary>The sum of every phase's own measured duration: what startup cost, in the only form the specification allows (SYN-REC-010).</summary>
+    /// <summary>The sum of every phase's own measured duration: what startup cost, in the only form the specification allows.</summary>
     public TimeSpan Elapsed
     {
         // Recomputed on every read from Phases rather than cached, so it always matches the trace

@@ -28,7 +28,7 @@ public sealed class RecoveryPass
     private DateTimeOffset? interruptedSessionOpenedAtUtc;
     // The classified operations of the open pass. Empty until the pass has run.
     private IReadOnlyList<ClassifiedOperation> operations = [];
-    // The sales the unclean-shutdown scan found committed but never receipted (REQ-DATA-054).
+    // The sales the unclean-shutdown scan found committed but never receipted.
     private UnprintedSaleScanResult unprinted = UnprintedSaleScanResult.Empty;
     private RestoredCounter counter = RestoredCounter.Nothing;
     private readonly List<IntegrityFinding> findings = [];
@@ -86,7 +86,7 @@ public sealed class RecoveryPass
         summary = null;
         // Cleared first: a pass run twice on one instance must not be told the last pass's scan. Seeded
         // only on an unclean shutdown; an empty scan on the others is correct — a marked predecessor
-        // means every record graduated, so there is nothing unreceipted to find (REQ-DATA-054).
+        // means every record graduated, so there is nothing unreceipted to find.
         unprinted = UnprintedSaleScanResult.Empty;
         counter = RestoredCounter.Nothing;
         session = null;
@@ -105,7 +105,7 @@ public sealed class RecoveryPass
         return new StartupRecoveryResult(previousShutdown, outcomes, operations, summary);
     }
 
-    // The background band, run after input-ready (RULE-CONTRACT-009). Never blocks.
+    // The background band, run after input-ready. Never blocks.
     public async Task<BackgroundRecoveryResult> RunBackgroundAsync(CancellationToken cancellationToken = default)
     {
         // Background phases are handed ShutdownKind.Unclean regardless of the startup decision;
@@ -121,7 +121,7 @@ public sealed class RecoveryPass
         }
 
         // The named, operator-visible record of what the phases found. Measurements alone would answer
-        // NFR-REL-011 while saying nothing about the data a cashier is about to trade on (REQ-RESIL-010).
+        // NFR-REL-011 while saying nothing about the data a cashier is about to trade on.
         // Every corruption incident lands here (ADR-DATA-013 §D13.8).
         return new BackgroundRecoveryResult(outcomes, [.. findings]);
     }
@@ -241,7 +241,7 @@ public sealed class RecoveryPass
             case RecoveryPhase.ReconcilePositions:
             case RecoveryPhase.CheckIntegrity:
                 // Deep scans, so they are deferrable and run here. A null datastore path leaves these
-                // phases recorded not-implemented (REQ-DATA-007).
+                // phases recorded not-implemented.
                 findings.AddRange(BackgroundIntegrity.RunOnReads(phase, writer, integrityDatastorePath));
                 return false;
 

@@ -1,7 +1,7 @@
 namespace TalroVia.Persistence.Recovery;
 
 /// <summary>
-/// The messages startup hands to the UI once recovery has settled the database (SYN-REC-009).
+/// The messages startup hands to the UI once recovery has settled the database.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -13,11 +13,11 @@ namespace TalroVia.Persistence.Recovery;
 /// the phases the run reported as unimplemented.
 /// </para>
 /// <para>
-/// Nothing local is ever called lost (SYN-REC-004, SYN-REC-009): an interrupted sale is undone and
+/// Nothing local is ever called lost: an interrupted sale is undone and
 /// re-entrable, and that is what <see cref="InterruptedSales"/> says.
 /// </para>
 /// </remarks>
-/// <param name="PreviousShutdown">How the previous session ended (SYN-REC-001).</param>
+/// <param name="PreviousShutdown">How the previous session ended.</param>
 /// <param name="CompletedSales">
 /// Operations shown as sales that completed; each carries the document identifier and the business
 /// number the cashier uses to identify the sale.
@@ -27,30 +27,29 @@ namespace TalroVia.Persistence.Recovery;
 /// SYN-REC-004).
 /// </param>
 /// <param name="Incidents">
-/// Every defect detected (SYN-REC-006): the oplog conflicts reported by the scan, and each completed
+/// Every defect detected: the oplog conflicts reported by the scan, and each completed
 /// operation whose finalisation was not atomic (<see cref="IntegrityIncidentKind.FinalisationNotAtomic"/>).
 /// </param>
 /// <param name="NotExamined">
-/// Phases the run reported as unimplemented, so their part was not examined (SYN-REC-007). Normally
+/// Phases the run reported as unimplemented, so their part was not examined. Normally
 /// empty.
 /// </param>
-/// <param name="Elapsed">The sum of every phase's own measured duration (SYN-REC-009, SYN-REC-010).</param>
+/// <param name="Elapsed">The sum of every phase's own measured duration.</param>
 /// <param name="UnprintedSales">
-/// Completed documents whose print acknowledgement is absent from the oplog, as reported by the scan
-/// (SYN-REC-009).
+/// Completed documents whose print acknowledgement is absent from the oplog, as reported by the scan.
 /// </param>
 /// <param name="MoreUnprintedThanReported">
-/// Whether further unacknowledged completions exist beyond those reported (SYN-REC-009).
+/// Whether further unacknowledged completions exist beyond those reported.
 /// </param>
 /// <param name="Counter">
-/// The figures restored from the register's counter that recovery handed back (SYN-REC-004): the
+/// The figures restored from the register's counter that recovery handed back: the
 /// line count of a sale the cashier entered but never finished, and the number of held orders
 /// restored. <see cref="RestoredCounter.Nothing"/> when there was nothing, which is the ordinary
 /// case.
 /// </param>
 /// <param name="Session">
 /// The cash session recovery reopened, so the cashier starts in a session that is still open
-/// rather than one the counter says is closed; <c>null</c> when none was reopened (SYN-REC-004).
+/// rather than one the counter says is closed; <c>null</c> when none was reopened.
 /// </param>
 /// <param name="MoreOplogConflictsThanReported">
 /// Whether the oplog conflict scan found more conflicts than it reported.
@@ -68,7 +67,7 @@ public sealed record RecoverySummary(
     RestoredSession? Session,
     bool MoreOplogConflictsThanReported = false)
 {
-    /// <summary>True when nothing was skipped and so nothing further can surface later (SYN-REC-007).</summary>
+    /// <summary>True when nothing was skipped and so nothing further can surface later.</summary>
     public bool Examined => NotExamined.Count == 0;
 
     /// <summary>True when a first launch, or a clean launch against an empty database, left nothing to tell.</summary>

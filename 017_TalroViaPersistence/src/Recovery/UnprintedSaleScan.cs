@@ -7,7 +7,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Recovery;
 
 /// <summary>One finalised sale with its business number and effective UTC
-/// occurrence, for the cross-restart printed-history recovery (PC-28).</summary>
+/// occurrence, for the cross-restart printed-history recovery.</summary>
 /// <param name="DocumentUid">The sale's local identity.</param>
 /// <param name="BusinessNumber">The business sale number.</param>
 /// <param name="OccurredAtEffectiveUtc">The effective UTC occurrence.</param>
@@ -19,7 +19,7 @@ public sealed record UnprintedSale(
 /// <summary>The bounded output of one unprinted-sale scan: the page (at most
 /// <see cref="UnprintedSaleScan.Limit"/> rows, occurrence-ordered) and whether
 /// the page was full - more qualifying rows exist below it, so the caller
-/// reports a truncated page rather than imply the list is complete (PC-28).</summary>
+/// reports a truncated page rather than imply the list is complete.</summary>
 /// <param name="Sales">The occurrence-ordered page of unprinted sales.</param>
 /// <param name="MoreThanReported">True when the page hit its row bound; the
 /// caller must report a truncated page, never a complete list.</param>
@@ -27,13 +27,13 @@ public readonly record struct UnprintedSaleScanResult(
     IReadOnlyList<UnprintedSale> Sales,
     bool MoreThanReported)
 {
-    /// <summary>No resolved anchor, so no trusted bound to scan from (PC-28).</summary>
+    /// <summary>No resolved anchor, so no trusted bound to scan from.</summary>
     public static UnprintedSaleScanResult Empty { get; }
         = new(System.Array.Empty<UnprintedSale>(), false);
 }
 
 /// <summary>The bounded scan behind the cross-restart printed-history recovery
-/// finding (PC-28): finalised sales with no print history, oldest first, from
+/// finding: finalised sales with no print history, oldest first, from
 /// trusted local facts only - a single range of sales whose occurrence is at or
 /// after a caller-resolved anchor, each checked for a print-history row in the
 /// same read.</summary>
@@ -57,7 +57,7 @@ public static class UnprintedSaleScan
     /// The scan is a single bounded range over <c>occurred_at_utc &gt;= anchor</c>
     /// with the print-history probe inside it, never a whole-history scan and
     /// never a per-day loop - the caller resolves the anchor from the verified
-    /// snapshot and switches days only on operator intent (PC-28). Any print
+    /// snapshot and switches days only on operator intent. Any print
     /// row counts as printed history here, whether or not it is synced.
     /// The same anchor on a backdated original day finds bills printed only in
     /// a later session, because the probe spans the whole history.</summary>

@@ -5,11 +5,11 @@ using global::TalroVia.Core.Editions;
 using global::TalroVia.Domain.Payments;
 using SQLitePCL;
 
-/// <summary>Finalised + billed-time predicates shared by the reporting queries, so sales / lines / margin / the backfill total agree to the unit (ADR-032). Every bind is positional and appended in lockstep with its predicate, so a predicate can never read an unbound value.</summary>
+/// <summary>Finalised + billed-time predicates shared by the reporting queries, so sales / lines / margin / the backfill total agree to the unit. Every bind is positional and appended in lockstep with its predicate, so a predicate can never read an unbound value.</summary>
 [EditionFeature(Feature.ExtendedReporting)]
 static class SalesReportPredicates
 {
-    /// <summary>The one valid <c>sale.status</c> for reporting: a sale is sellable exactly when it is Finalised — Draft, Parked, Cancelled and Deleted are never sellable (ADR-032, ADR-051). Status is on the row, not derived from events; this names the only sellable state.</summary>
+    /// <summary>The one valid <c>sale.status</c> for reporting: a sale is sellable exactly when it is Finalised — Draft, Parked, Cancelled and Deleted are never sellable. Status is on the row, not derived from events; this names the only sellable state.</summary>
     internal const int Finalised = 0;
 
     /// <summary>The WHERE clause with one numbered bind per predicate — never one bare placeholder shared across several positions (a bare <c>?</c> reuses the statement's current index and would overwrite every earlier occurrence with the last value).</summary>
@@ -45,7 +45,7 @@ static class SalesReportPredicates
             binds[index](statement, index + 1);
     }
 
-    /// <summary>Bill time is the persisted inclusive business-day interval (ADR-054): facts are projected with the shop clock and timezone effective at their occurrence and frozen, so filtering is a persisted interval comparison rather than converting instants at query time.</summary>
+    /// <summary>Bill time is the persisted inclusive business-day interval: facts are projected with the shop clock and timezone effective at their occurrence and frozen, so filtering is a persisted interval comparison rather than converting instants at query time.</summary>
     internal static void Days(List<string> predicates, List<Action<sqlite3_stmt, int>> binds, string table, ReportRange range)
     {
         ArgumentNullException.ThrowIfNull(predicates);
@@ -86,7 +86,7 @@ static class SalesReportPredicates
         Days(predicates, binds, "sale", range);
     }
 
-    /// <summary>The reports' dimension filters (ADR-032): location, register, cashier, customer, and — when the query is line-grained — product / category / brand. A level-scoped query (per-customer report) passes <paramref name="lineGrain"/> = false and gets the whole-sale predicate instead, so a product filter never collapses a customer's sales to one product. Payment method and sale type always filter the whole sale.</summary>
+    /// <summary>The reports' dimension filters: location, register, cashier, customer, and — when the query is line-grained — product / category / brand. A level-scoped query (per-customer report) passes <paramref name="lineGrain"/> = false and gets the whole-sale predicate instead, so a product filter never collapses a customer's sales to one product. Payment method and sale type always filter the whole sale.</summary>
     internal static void SaleDimensions(List<string> predicates, List<Action<sqlite3_stmt, int>> binds, ReportFilter filter, bool lineGrain)
     {
         ArgumentNullException.ThrowIfNull(predicates);

@@ -349,7 +349,7 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
                     ? null
                     : Uuid7Storage.FromBytes(raw.sqlite3_column_blob(statement, index: 17))));
 
-    /// <summary>How many applied sheets in the window carry a window invented by migration 0045 (BR7).</summary>
+    /// <summary>How many applied sheets in the window carry a window invented by migration 0045.</summary>
     private static int LegacyCounts(DatastoreConnection connection, CountAccuracyRequest request)
     {
         var query = CatalogRead.Many(

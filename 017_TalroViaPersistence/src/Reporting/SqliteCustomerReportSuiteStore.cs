@@ -21,7 +21,7 @@ namespace TalroVia.Persistence.Reporting;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>Figures reconcile across reports</b> (RPT-CUS-006): purchases and profit
+/// <b>Figures reconcile across reports</b>: purchases and profit
 /// draw on finalised, unvoided sales, returns count only while standing, and
 /// payments and exposure read the customer ledger.
 /// </para>
@@ -32,7 +32,7 @@ namespace TalroVia.Persistence.Reporting;
 /// <para>
 /// <b>The ageing buckets come from the one engine</b>
 /// (<see cref="IReceivablesAgeingStore"/>), so they reconcile with the
-/// receivables report and the customer's balance screen exactly (RPT-CUS-002).
+/// receivables report and the customer's balance screen exactly.
 /// </para>
 /// </remarks>
 [EditionFeature(Feature.BasicReporting)]
@@ -105,7 +105,7 @@ public sealed class SqliteCustomerReportSuiteStore(
     {
         int bound = Bound(limit);
 
-        // The top customer is the engine's top of the worst-first sort (RPT-CUS-005).
+        // The top customer is the engine's top of the worst-first sort.
         ReceivablesAgeing byAge = receivables.Read(RequestFor(
             ReceivablesView.Overdue, filter, asAt, bound, ReceivablesSort.MostOverdue));
         ReceivablesAgeing byWait = receivables.Read(RequestFor(
@@ -126,7 +126,7 @@ public sealed class SqliteCustomerReportSuiteStore(
             OldestDays: byWait.Rows.Count > 0 ? byWait.Rows[0].OldestDays ?? 0 : 0,
             LastPaidUtc: null);
 
-        // The contact columns are filled only when asked for (RPT-AUD-003).
+        // The contact columns are filled only when asked for.
         IReadOnlyList<OverdueCustomerRow> rows = [.. byAge.Rows.Select(row => new OverdueCustomerRow(
             row.CustomerUid, row.Name, string.Empty, row.GroupName, Ageing(row),
             includeContacts ? row.Phone : string.Empty))];
@@ -214,7 +214,7 @@ public sealed class SqliteCustomerReportSuiteStore(
             binds.Add((statement, index) => SQLitePCL.raw.sqlite3_bind_int(statement, index, bound));
 
             // Only customer parties are read, so a supplier's outgoing payment
-            // is never a customer payment (CUS-LDG-002).
+            // is never a customer payment.
             IReadOnlyList<CustomerPaymentRow> loaded = CatalogRead.Many(
                 connection,
                 Compose(
@@ -249,7 +249,7 @@ public sealed class SqliteCustomerReportSuiteStore(
                 });
 
             // Names are resolved from the directory, not from the posting, so
-            // a renamed customer reads the same everywhere (CUS-ID-002).
+            // a renamed customer reads the same everywhere.
             Dictionary<Guid, CustomerIdentity> identities =
                 ReadIdentities(connection, filter);
             // A payment whose party is outside the directory read keeps an empty name and code.
@@ -259,7 +259,7 @@ public sealed class SqliteCustomerReportSuiteStore(
                 return row with { CustomerName = named.Name, CustomerCode = named.Code };
             })];
 
-            // The credit given in the same scope (RPT-CUS-003).
+            // The credit given in the same scope.
             Money creditGiven = ReadCreditGiven(connection, filter);
             return new CustomerPaymentsPage(
                 page,
@@ -275,7 +275,7 @@ public sealed class SqliteCustomerReportSuiteStore(
     }
 
     // The credit given to customers in scope, on the ledger's own amounts:
-    // the debits of entry type 2 less the credits of entry type 6 (RPT-CUS-003).
+    // the debits of entry type 2 less the credits of entry type 6.
     private Money ReadCreditGiven(DatastoreConnection connection, ReportFilter filter)
     {
         // Credit given is the entry type 2 debits less the entry type 6 credits. For example,
@@ -398,9 +398,9 @@ public sealed class SqliteCustomerReportSuiteStore(
         return writer.ReadInBackground(connection =>
         {
             // Exposure is the balance each customer owes, set against the
-            // effective credit limit (CUS-LIM-001): an explicit per-customer
+            // effective credit limit: an explicit per-customer
             // limit, a group default, or the shop default. Every customer in
-            // scope is listed, with or without a balance (RPT-CUS-004).
+            // scope is listed, with or without a balance.
             Dictionary<Guid, CustomerCredit> terms = ReadCreditTerms(
                 connection, filter, shopDefault);
             Dictionary<Guid, (long Balance, Guid LastBranch)> balances =
@@ -478,7 +478,7 @@ public sealed class SqliteCustomerReportSuiteStore(
             binds.Add((statement, index) => SQLitePCL.raw.sqlite3_bind_int(statement, index, bound));
 
             // Only whether a phone exists is read, never the number, so
-            // contact data never leaves this query (RPT-AUD-003).
+            // contact data never leaves this query.
             IReadOnlyList<NewCustomerRow> rows = CatalogRead.Many(
                 connection,
                 Compose(
@@ -604,7 +604,7 @@ public sealed class SqliteCustomerReportSuiteStore(
     }
 
     // What was sold, per finalised line, and at what cost - the one calculation
-    // that every profitability figure reconciles to (REPORTS.md §10.2).
+    // that every profitability figure reconciles to.
     //
     // Both money figures are line arithmetic, which is the line-level property
     // RPT-CUS-004 asks for. The quantity is scaled by the unit factor before
@@ -652,7 +652,7 @@ public sealed class SqliteCustomerReportSuiteStore(
     }
 
     // The credit terms of every customer in scope, so a customer with no
-    // outstanding balance still appears (CUS-LIM-001). The limit is resolved
+    // outstanding balance still appears. The limit is resolved
     // up the effective-limit chain here (customer, else group, else the
     // shop default).
     private Dictionary<Guid, CustomerCredit> ReadCreditTerms(
@@ -1039,8 +1039,8 @@ public sealed class SqliteCustomerReportSuiteStore(
             CalendarBound(range.To, start: false)));
     }
 
-    // The instant a business day begins and the one at which the next begins
-    // (DOMAIN.md §19.11), as the owner's calendar reads them.
+    // The instant a business day begins and the one at which the next begins,
+    // as the owner's calendar reads them.
     private long CalendarBound(DateOnly day, bool start)
     {
         BusinessDayRange bounds = calendar.Bounds(day);
@@ -1072,7 +1072,7 @@ public sealed class SqliteCustomerReportSuiteStore(
         ReportRange range)
     {
         // A day is a business day, never the day the event fell on the wall
-        // clock (REPORTS.md §6).
+        // clock.
         predicates.Add(FormattableString.Invariant($"{table}.business_day >= "));
         // Business days are compared as inclusive day numbers on both ends, unlike instants, whose
         // upper bound is exclusive.
@@ -1081,7 +1081,7 @@ public sealed class SqliteCustomerReportSuiteStore(
         predicates.Add(FormattableString.Invariant($"{table}.business_day <= "));
         binds.Add((statement, index) => SQLitePCL.raw.sqlite3_bind_int(statement, index, range.To.DayNumber));
 
-        // Only standing returns count (RET-005).
+        // Only standing returns count.
         if (table is "return_document" or "rd")
         {
             string live = ReturnStanding.Live(table + ".uid");

@@ -13,7 +13,7 @@ using static SQLitePCL.raw;
 namespace TalroVia.Persistence.Reporting;
 
 /// <summary>
-/// The SQSA-5250 reports' one journey into the file (SQSA-5254, ADR-0052) —
+/// The SQSA-5250 reports' one journey into the file —
 /// stock summary, stock flow, stock valuation, expiring stock and the stock
 /// check.
 ///
@@ -22,18 +22,18 @@ namespace TalroVia.Persistence.Reporting;
 ///
 /// Every report here is a read of what the stamping rule already recorded, and
 /// none re-derives anything. The two balances a report is built from are the
-/// ledger — whose cost-effect is the figure the receipt stamped (ADR-0011) —
+/// ledger — whose cost-effect is the figure the receipt stamped —
 /// and the position's latest snapshots, which ADR-0011 keeps equal to the
 /// ledger's own running tally. The stock check reads the replenishment
 /// policies, which no movement rewrites: its column is the stock on hand, and
 /// the quantities the store sold are summed straight off the ledger.
 ///
-/// Quantities ride the raw scaled scale (ADR-0019), so summing them is exact;
+/// Quantities ride the raw scaled scale, so summing them is exact;
 /// a money column is left out the moment any input to it was, rather than
 /// summed wrongly.
 ///
 /// Gate-bypass: this store answers no sale's availability question and sits
-/// behind no gate (ADR-0030, ADR-0048).
+/// behind no gate.
 /// </summary>
 [EditionFeature(Feature.InventoryReports)]
 public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
@@ -248,7 +248,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
             JOIN location l ON l.uid = own.location_uid
             """;
 
-        // Same holding rule as the page (ADR-0011, ADR-0019, ADR-0048).
+        // Same holding rule as the page.
         var predicates = new List<SqlPredicate>
         {
             SqlPredicate.Constant(HoldsSomething),
@@ -391,7 +391,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
             if (!Enum.IsDefined(typeof(MovementReason), row.Reason))
             {
                 // A newer writer's reason this binary has no name for: counted,
-                // never invented (ADR-0011, ADR-0019).
+                // never invented.
                 unknown += row.Entries;
                 continue;
             }
@@ -431,7 +431,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
         bool includeValue)
     {
         // One row per (product, location, reason). The cost effect is the
-        // value column's figure and never derived (ADR-0011) — but read only
+        // value column's figure and never derived — but read only
         // when money is shown.
         string sql =
             $"""
@@ -488,8 +488,8 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
         DateOnly upTo,
         bool includeValue)
     {
-        // Read off the ledger's running tally — the figures the position carries
-        // (ADR-0011); value is the running sum of cost effects, exact at the
+        // Read off the ledger's running tally — the figures the position carries;
+        // value is the running sum of cost effects, exact at the
         // scaled scale, and unread when money is not shown.
         string sql =
             $"""
@@ -785,7 +785,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
         // Each holding is summed off the ledger up to the as-at day: the cost
         // is the summed cost effect, the retail the product's own price. A
         // column is bare when its tier is off, which keeps it out of the read
-        // rather than out of the layout (ADR-0007).
+        // rather than out of the layout.
         string sql =
             $"""
             SELECT p.uid, p.name, l.uid, l.name,
@@ -1182,7 +1182,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
 
                 // Lowest cover first (an uncovered line last), the alphabetic
                 // floor settling the ties: the number the screen sorts the
-                // take by is the one the take prints (ADR-0014).
+                // take by is the one the take prints.
                 rows = [.. rows
                     .OrderBy(row => !row.DaysOfCover.HasValue)
                     .ThenBy(row => row.DaysOfCover ?? 0)
@@ -1210,7 +1210,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
     /// How many days the stock on hand lasts at the trailing window's net
     /// sales: <c>null</c> unless something was actually sold (the screen's
     /// dash) — a forecast is never printed where no sale exists to forecast
-    /// from (ADR-0011).
+    /// from.
     /// </summary>
     private static decimal? DaysOfCover(Quantity onHand, Quantity netSold)
         => !netSold.IsSpecified || netSold.ScaledUnits <= 0
@@ -1426,7 +1426,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
 
         if (filter.BranchUid is { } branch)
         {
-            // Every branch location's rows, not a named one (ADR-0019).
+            // Every branch location's rows, not a named one.
             predicates.Add(SqlPredicate.Bound("l.branch_uid = "));
 
             binds.Add((statement, index) => SecurityRowStamp.BindUid(statement, index, branch));

@@ -10,7 +10,7 @@ namespace TalroVia.Persistence.Startup;
 /// </summary>
 /// <remarks>
 /// <para>The row name is devised rather than existing data #E26: no foundation table holds one.
-/// For the same reason the origin note (§B.5) is consumed only once the row is in hand -- deleting it first would leave a completed reset with nothing saying who asked, and recording from memory would let one failed write lose that for good.</para>
+/// For the same reason the origin note is consumed only once the row is in hand -- deleting it first would leave a completed reset with nothing saying who asked, and recording from memory would let one failed write lose that for good.</para>
 /// <para>A failed write keeps the note, so the next launch retries it; the shell reports anything that leaves the file behind.</para>
 /// </remarks>
 public static class FactoryResetAudit

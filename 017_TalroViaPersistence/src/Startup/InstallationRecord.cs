@@ -4,7 +4,7 @@ namespace TalroVia.Persistence.Startup;
 
 /// <summary>What the installer left behind, in the three ways Settings shows #H7.</summary>
 /// <remarks>
-/// <para>A record either exists or it does not: the installer publishes it in the one step that turns it on (§4).
+/// <para>A record either exists or it does not: the installer publishes it in the one step that turns it on.
 /// Absence and malformation render the same way, because "the files are there but nothing finished" is exactly what a broken record means, and a customer relaying one would otherwise see two different problems for one state.</para>
 /// <para>No "last run" date is stored or shown, and none is to be added casually: the request contract re-executes the installer on every servicing, so such a field would advance without any install having happened.</para>
 /// </remarks>

@@ -7,7 +7,7 @@ namespace TalroVia.Persistence.Stores;
 /// names: the shared -1, the fallback -2, or a disclosed limit that is zero or more.
 ///
 /// Every other writer of the column writes Unlimited and no reader distinguishes the states, so this is
-/// indistinguishable from today's behaviour until a caller passes a limit (CRD-02).
+/// indistinguishable from today's behaviour until a caller passes a limit.
 /// </summary>
 internal static class CreditLimitStorage
 {

@@ -8,7 +8,7 @@ using TalroVia.Domain.Sales;
 
 /// <summary>
 /// A customer's group assignment as the coordinate plus two snapshot columns TM-05 records on the sales
-/// that snapshot it, so the three customer stores bind and read it in one way (CRD-03, CRD-04).
+/// that snapshot it, so the three customer stores bind and read it in one way.
 ///
 /// The NULL pair is the default group, the schema's own rule for a sale: "NULL means today's standard
 /// rate", which the empty name and zero percentage describe too, so the migration that adds the columns
@@ -28,7 +28,7 @@ internal static class CustomerGroupColumns
         if (customerUid == Guid.Empty)
         {
             // A customer's own column is NOT NULL, so there is nothing to assign it, and the free text
-            // the projection used to admit here is the shape that produced an unrunnable list (CRD-02).
+            // the projection used to admit here is the shape that produced an unrunnable list.
             sqlite3_bind_null(statement, firstIndex);
             group = CustomerGroupDiscount.None;
         }

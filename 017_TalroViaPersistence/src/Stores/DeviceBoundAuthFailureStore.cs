@@ -10,7 +10,7 @@ namespace TalroVia.Persistence.Stores;
 ///
 /// Reads take the device's word alone. When the device holds no record, or its keyring refuses to
 /// answer, the account reads as not locked and the absence is audited once per account, carrying the
-/// failure count the datastore still holds (SEC-18, DS-05).
+/// failure count the datastore still holds.
 ///
 /// Writes go both places, because the shadow is also what device approval and the flat list count
 /// consult. A device that cannot write its lockout file is audited the same way and still writes the

@@ -8,7 +8,7 @@ using TalroVia.Domain.Sales;
 
 /// <summary>
 /// A manual discount as its two TM-07 snapshot columns, so every sales store that binds or reads one
-/// measures it the same way (SEC-14, GAP-12).
+/// measures it the same way.
 ///
 /// None is kind 0 and value 0: what a line and a sale had before either column existed is exactly what
 /// the migration's own defaults say it was, so backfilling the snapshot with None is true rather than

@@ -7,7 +7,7 @@ namespace TalroVia.Persistence.Stores;
 /// The business-day window of a numbering period, taken from its first business day.
 ///
 /// <para>
-/// Every reset period below answers from its own rule; a reset period without one is refused (CFG-NUM-004).
+/// Every reset period below answers from its own rule; a reset period without one is refused.
 /// </para>
 /// </summary>
 [EditionFeature(Feature.NumberingIntegrity)]

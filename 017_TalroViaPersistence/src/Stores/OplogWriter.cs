@@ -24,17 +24,17 @@ public sealed record OplogAppendResult(
     OplogPlacement Placement = OplogPlacement.Inserted)
 {
     /// <summary>
-    /// Whether the clock was taken forward from the time it read and the datastore's last clock (PRO-02 §14).
+    /// Whether the clock was taken forward from the time it read and the datastore's last clock.
     ///
     /// Surfaced from the same receipt the conflict-free path would otherwise discard, so a caller that
-    /// materialises an applied bundle can carry the device fact up to the replicated clock fact
-    /// (GAP-04, SYN-REC-012). A normal local stamp never sets it.
+    /// materialises an applied bundle can carry the device fact up to the replicated clock fact.
+    /// A normal local stamp never sets it.
     /// </summary>
     public bool StampClamped { get; init; }
 }
 
 /// <summary>
-/// Appends to the local oplog (D10, PRO-02): the one row the sync server drains and stores
+/// Appends to the local oplog: the one row the sync server drains and stores
 /// verbatim.
 ///
 /// <b>The stream belongs to the device that holds it. It never belongs to the desk that happened to
@@ -43,7 +43,7 @@ public sealed record OplogAppendResult(
 /// three coordinates into the oplog that exists but four coordinates into the one that does not, and
 /// the manifest's per-origin accepted ranges — the thing that makes a resend harmless — would be
 /// placing the sender's work under this device's history. A server that accepted one would re-send it
-/// forever, and one that refused the sender's own row would wedge that peer (SYN-REC-012, PRO-02 §10).
+/// forever, and one that refused the sender's own row would wedge that peer.
 /// </summary>
 public sealed class OplogWriter
 {
@@ -94,9 +94,9 @@ public sealed class OplogWriter
         // entity row and the oplog entry describe the same change and must never diverge.
         var stamp = clock.Tick();
 
-        // The stream this entry belongs to (D01): the device whose work it records and that device's
+        // The stream this entry belongs to: the device whose work it records and that device's
         // install epoch. The desk that wrote it above is the actor on those bytes; it is not the
-        // stream. See the class summary for why the two must never be confused (SYN-REC-012).
+        // stream. See the class summary for why the two must never be confused.
         var (streamOrdinal, streamEpoch) = SelfStream(connection);
 
         // The next sequence is the stream's current maximum plus one, 1 for an empty stream;
@@ -117,7 +117,7 @@ public sealed class OplogWriter
     ///
     /// <b>This is the whole of what D10 requires of peer replication:</b> a row shipped verbatim takes
     /// its origin ordinal, install epoch and sequence, which is why the receiving device's manifest can
-    /// only name the device whose stream the entry is in (SE-SYN-1). The numbers are the datastore's to
+    /// only name the device whose stream the entry is in. The numbers are the datastore's to
     /// place and are never re-numbered by who happened to receive the bundle.
     ///
     /// The stamp is the constraint and the one thing that violates it is a bundle authored under a
@@ -142,7 +142,7 @@ public sealed class OplogWriter
         // PRO-02 §14, materialised rather than discarded: the clamp is the datastore's own last-seen
         // clock taking the time it read from ahead of a stamp that already carries one, and
         // Receive below is what keeps the entity row and this entry from disagreeing. The
-        // receipt is the only thing that says whether that happened (GAP-04, SYN-REC-012) — and Place's
+        // receipt is the only thing that says whether that happened — and Place's
         // three returns construct the same record, so this is the single place to carry the
         // fact out of rather than one per branch.
         var receipt = clock.Receive(stamp);
@@ -160,7 +160,7 @@ public sealed class OplogWriter
     ///
     /// <b>Resend is the common case, and it is what the design promises:</b> the coordinate is the
     /// entity's position, so shipping it a second time names the same place and must not mint a second
-    /// row (PRO-02 §11). What is held there is the <i>entity</i>, not its content — columns that have
+    /// row. What is held there is the <i>entity</i>, not its content — columns that have
     /// since moved on are the LWW apply's business, downstream of this one — so the three meaningful
     /// outcomes are <i>absent</i> (insert), <i>present, same entity</i> (the stream already has it;
     /// acknowledge) and <i>present, other entity</i> (refuse). The last is PRO-02 §10's collision, and
@@ -191,8 +191,7 @@ public sealed class OplogWriter
         if (occupant == entityUid)
         {
             // The same entity at the same position is the same fact arriving twice, and the place is
-            // already where it belongs; the HLC gate against the live column is the apply path's job
-            // (SE-MERGE-9).
+            // already where it belongs; the HLC gate against the live column is the apply path's job.
             return new OplogAppendResult(coordinate, stamp, null, OplogPlacement.AlreadyHeld);
         }
 
@@ -204,7 +203,7 @@ public sealed class OplogWriter
     }
 
     /// <summary>
-    /// The entity held at this coordinate, or null when the coordinate is free (PRO-02 §11).
+    /// The entity held at this coordinate, or null when the coordinate is free.
     /// </summary>
     private static Guid? OccupantOf(DatastoreConnection connection, OplogCoordinate coordinate)
     {
@@ -231,7 +230,7 @@ public sealed class OplogWriter
     }
 
     /// <summary>
-    /// Record the collision this write found, in the datastore's own book (SYN-REC-012).
+    /// Record the collision this write found, in the datastore's own book.
     ///
     /// Nothing here materialises: surfacing the disagreement while publishing again is exactly what the
     /// conflict-free path refuses to do, and the row is what the operator's halt and the diagnostics

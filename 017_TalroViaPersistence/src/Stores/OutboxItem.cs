@@ -3,7 +3,7 @@ using System;
 namespace TalroVia.Persistence.Stores;
 
 /// <summary>
-/// A stored outbox item read back out (OF-SYN-001).
+/// A stored outbox item read back out.
 /// </summary>
 public sealed record OutboxItem(
     Guid Uid,

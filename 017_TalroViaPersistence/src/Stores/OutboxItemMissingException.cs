@@ -4,7 +4,7 @@ namespace TalroVia.Persistence.Stores;
 
 /// <summary>
 /// A state change was asked for an outbox item that does not exist — the
-/// state must not be altered as if successful (SYN-REC-005).
+/// state must not be altered as if successful.
 /// </summary>
 public sealed class OutboxItemMissingException : InvalidOperationException
 {

@@ -7,7 +7,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Stores;
 
 /// <summary>
-/// The device's outbox of outgoing envelopes, in insertion order (OF-SYN-001).
+/// The device's outbox of outgoing envelopes, in insertion order.
 /// The caller composes and signs the envelope; this store holds the stored,
 /// already-signed bytes and tracks drain state.
 /// </summary>
@@ -124,9 +124,9 @@ public sealed class OutboxRepository
     }
 
     /// <summary>
-    /// Marks an item as delivered (done) (OF-SYN-001). If no item with that
+    /// Marks an item as delivered (done). If no item with that
     /// uid exists, throws — never report work as landed when the item is
-    /// absent (SYN-REC-005).
+    /// absent.
     /// </summary>
     public void MarkDone(Guid uid)
     {
@@ -165,7 +165,7 @@ public sealed class OutboxRepository
 
     /// <summary>
     /// The next sequence number for deviceOrdinal: max(seq) + 1, or 1 if
-    /// none exist for that ordinal (OF-SYN-002, SEC-IDS-004). Never
+    /// none exist for that ordinal. Never
     /// decreasing — computed from the persisted max. Sequence is per-ordinal;
     /// there is no global counter.
     /// </summary>

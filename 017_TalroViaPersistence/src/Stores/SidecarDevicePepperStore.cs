@@ -6,7 +6,7 @@ namespace TalroVia.Persistence.Stores;
 
 /// <summary>The device-pepper sidecar.</summary>
 /// <remarks>
-/// The pepper is the device's secret half of every at-rest hash (PRD-0001 §8.1). It lives in an
+/// The pepper is the device's secret half of every at-rest hash. It lives in an
 /// application-local file beside the datastore — the same place as the OS-machine key — and
 /// <c>DevicePepperService</c> reads it once at start-up and never again.
 /// <para>

@@ -9,7 +9,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Stores;
 
 /// <summary>
-/// Reads the queries that shape the bulk label print run (T-0929): the products in a category, the stock a location still holds, and the merchandise a supplier has delivered.
+/// Reads the queries that shape the bulk label print run: the products in a category, the stock a location still holds, and the merchandise a supplier has delivered.
 /// Licensed with <see cref="Feature.Printing"/>, since label printing is the feature these answers serve; the print run's own writes stay unlicensed, like any print.
 /// All four reads run on the store's serial writer thread, so every read sees committed data and no connection drifts out of scope while its statement is still open.
 /// </summary>

@@ -355,7 +355,7 @@ public sealed class SqlitePurchaseBillStore : IPurchaseBillStore, ISupplierPayme
     /// rather than treating a missing bill as settled.</summary>
     internal static Money? OutstandingOn(DatastoreConnection connection, Guid billUid, Currency currency)
     {
-        // Allocation net of reversal, so un-recording a payment restores what the bill still owes (BR2).
+        // Allocation net of reversal, so un-recording a payment restores what the bill still owes.
         IReadOnlyList<(long Total, long Allocated)> rows = CatalogRead.Many(
             connection,
             string.Format(
@@ -404,7 +404,7 @@ public sealed class SqlitePurchaseBillStore : IPurchaseBillStore, ISupplierPayme
             return BillStatus.Overdue;
         }
 
-        // Payment state is orthogonal to the calendar (BR2). Without an explicit figure
+        // Payment state is orthogonal to the calendar. Without an explicit figure
         // the balance's own payments decide.
         return (paidByPayments ?? balance.PaidByPayments).ScaledUnits > 0
             ? BillStatus.PartiallyPaid

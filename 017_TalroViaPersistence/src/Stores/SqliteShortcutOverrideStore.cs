@@ -6,7 +6,7 @@ using TalroVia.Persistence.Engine;
 
 namespace TalroVia.Persistence.Stores;
 
-/// <summary>The per-role shortcut overrides, persisted (PRD-0004 §6.11, FR-22).</summary>
+/// <summary>The per-role shortcut overrides, persisted.</summary>
 /// <remarks>
 /// Rows are departures only: a command whose row is absent is on its default chord for that role, and the
 /// registry is never mirrored into here. A role's edit is delete-then-insert of that role's rows inside one

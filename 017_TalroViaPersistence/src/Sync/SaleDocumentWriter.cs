@@ -13,10 +13,10 @@ namespace TalroVia.Persistence.Sync;
 /// <summary>
 /// Writes the rows of a <see cref="SaleDocument"/> on the joining device. A dependency miss
 /// throws, so the caller's transaction rolls the whole document back and never keeps a partial
-/// one (SYN-DAT-005a).
+/// one.
 ///
 /// Stock lines are not written here but handed back as pending deltas, and a row this device
-/// already holds is counted as success rather than treated as a conflict (SYN-DAT-007).
+/// already holds is counted as success rather than treated as a conflict.
 /// </summary>
 [EditionFeature(Feature.MultiDevice)]
 public sealed class SaleDocumentWriter
@@ -36,7 +36,7 @@ public sealed class SaleDocumentWriter
     /// This is the same machinery as <see cref="Write"/>, exposed per row for the purchase
     /// document (Sync.CONTRATO.purchases §4.4): its register stream and its document stream share
     /// one OplogCursor, and interleaving them row by row, the way the server delivered it, is the
-    /// only order that satisfies the references (SYN-DAT-006, SYN-DAT-007). Reordering by document
+    /// only order that satisfies the references. Reordering by document
     /// would fetch a vendor bill before the serial it claims. The caller supplies the surrounding
     /// transaction.
     /// </summary>
@@ -46,7 +46,7 @@ public sealed class SaleDocumentWriter
 
         var table = DocumentTables.Of(row.Table);
 
-        // SYN-SYN-005 names the columns whose value IS the document's identity (BR1). An absent
+        // SYN-SYN-005 names the columns whose value IS the document's identity. An absent
         // one, or one that is neither text nor blob, is a malformed document and is rejected
         // before anything is written.
         var keyColumns = new[] { table.KeyColumn }.Concat(table.AlsoKeyedBy).ToArray();
@@ -70,7 +70,7 @@ public sealed class SaleDocumentWriter
             keys[at] = key.Value;
         }
 
-        // SYN-DAT-007, and the restore rule with it (SYN-SYN-025): a row this device already
+        // SYN-DAT-007, and the restore rule with it: a row this device already
         // holds is success, not a conflict. Without asking that first, re-joining over the same
         // data fails against the table's own primary key.
         if (Holds(table.Name, keyColumns, keys))
@@ -90,7 +90,7 @@ public sealed class SaleDocumentWriter
 
         // A row whose required parent is not on this device is not a duplicate and is not
         // malformed, it is incomplete, and the payload carries the parent's identifier for
-        // exactly that (FEAT-DATA-005 §5.4).
+        // exactly that.
         foreach (var reference in table.RequiredReferences)
         {
             var value = row.Fields[row.IndexOf(reference.Column)];
@@ -234,14 +234,14 @@ public sealed class SaleDocumentWriter
     public bool HoldsDocument(Guid saleUid) => HoldsDocument(OplogEntityKind.Sale, saleUid);
 
     /// <summary>
-    /// <paramref name="rootUid"/> is the document's UID (BR-UUID-1). It is bound as a blob, the
+    /// <paramref name="rootUid"/> is the document's UID. It is bound as a blob, the
     /// way the root table of that kind is keyed.
     /// </summary>
     public bool HoldsDocument(OplogEntityKind kind, Guid rootUid)
         => Holds(DocumentTables.Of(DocumentTables.RootTableFor(kind)), Uid(rootUid));
 
     /// <summary>
-    /// Probes a table by its own key column, bound as 16 bytes (BR-UUID-1).
+    /// Probes a table by its own key column, bound as 16 bytes.
     /// </summary>
     private bool Holds(SaleDocumentTable table, ReadOnlySpan<byte> key) => Holds(table.Name, table.KeyColumn, key);
 
@@ -271,7 +271,7 @@ public sealed class SaleDocumentWriter
     /// Named by the document's own columns, and by nothing else.
     ///
     /// A lot is identified by its product and its batch number; the local surrogate <c>lot_id</c>
-    /// differs per device, so it cannot answer whether the lot is already here (OPEN-PIPE-SYNC-3, P1).
+    /// differs per device, so it cannot answer whether the lot is already here.
     /// </summary>
     private bool HoldsLotNumber(DocumentRow lot)
     {
@@ -383,7 +383,7 @@ public sealed class SaleDocumentWriter
     }
 
     /// <summary>
-    /// A peer row's UID is a 16 byte blob everywhere it is an identity (BR-UUID-1).
+    /// A peer row's UID is a 16 byte blob everywhere it is an identity.
     /// </summary>
     private static byte[] Uid(Guid uid)
     {

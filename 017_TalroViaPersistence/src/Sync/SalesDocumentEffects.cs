@@ -24,7 +24,7 @@ internal static class SalesDocumentEffects
 {
     internal static bool Admits(DatastoreConnection connection, OplogEntityKind kind, IReadOnlyList<DocumentRow> rows)
     {
-        // Own system row (SYN-DAT-009 §14, step 16): admitted by the row shape alone, and never
+        // Own system row: admitted by the row shape alone, and never
         // two rows under one device UID, whatever the producer put.
         if (!DeviceRegisterEffects.Admits(connection, rows))
         {
@@ -60,7 +60,7 @@ internal static class SalesDocumentEffects
                     && NoConflict(connection, rows, DocumentTable.ReturnCorrection,
                     "replacement_return_uid", "replaces_return_uid",
                     // And a voided return cannot be corrected (BR19): the pipe would otherwise
-                    // file a conflict whose real face is a rule (SYN-SYN-053, FEAT-DATA-005 §6.37).
+                    // file a conflict whose real face is a rule.
                     "SELECT 1 FROM return_void WHERE return_uid = ?1 AND ?2 = ?2;")
                     && NoConflict(connection, rows, DocumentTable.ExchangeLink,
                     "return_uid", "sale_uid",
@@ -108,8 +108,8 @@ internal static class SalesDocumentEffects
     }
 
     /// <summary>
-    /// Records a document refused for a missing reference, once per reason, peer and root
-    /// (SYN-SYN-048): asking again later is the same incident and is not recorded twice.
+    /// Records a document refused for a missing reference, once per reason, peer and root:
+    /// asking again later is the same incident and is not recorded twice.
     /// </summary>
     internal static void Refused(
         DatastoreConnection connection,
@@ -364,7 +364,7 @@ internal static class SalesDocumentEffects
     // The guarded transition of SYN-SYN-027 and SYN-SYN-037. The WHERE restates whole-event
     // ordering in SQL against our own table rather than against the cache, so a serial whose
     // sale already has its void or return never becomes Sold behind either of them: stable
-    // under any application order (TEST-SYN-113, TEST-SYN-127).
+    // under any application order.
     private static readonly string SoldSerial = FormattableString.Invariant(
         $@"UPDATE serial
    SET state = {TalroVia.Domain.Inventory.SerialState.Sold:D}, sold_sale_line_uid = ?2
@@ -382,21 +382,21 @@ internal static class SalesDocumentEffects
  WHERE state = {TalroVia.Domain.Inventory.SerialState.Sold:D}
    AND sold_sale_line_uid IN (SELECT uid FROM sale_line WHERE sale_uid = ?1);");
 
-    // A return is exact or it is nothing (SYN-SYN-027). Only rows still sold by this sale line
+    // A return is exact or it is nothing. Only rows still sold by this sale line
     // move, so a re-applied return leaves every serial exactly as it is. The WHERE restates the
     // return-void ordering rule itself, against our own table rather than the cache: a return
-    // whose void is already here never moves the serial (TEST-SYN-113).
+    // whose void is already here never moves the serial.
     private static readonly string ReturnedSerial = FormattableString.Invariant(
         $@"UPDATE serial
    SET state = ?3, sold_sale_line_uid = NULL, location_uid = coalesce(?2, location_uid)
  WHERE sold_sale_line_uid = ?1 AND state = {TalroVia.Domain.Inventory.SerialState.Sold:D}
    AND NOT EXISTS (SELECT 1 FROM return_void WHERE return_uid = ?4);");
 
-    // Compensating for a return, restoring exactly and only what it released (SYN-SYN-037).
+    // Compensating for a return, restoring exactly and only what it released.
     // The target is the return's own lines rather than any line still sold, so whichever of the
     // return and its void runs first, the serial ends sold again by the line the return named.
     // The WHERE excludes a serial that is sold by another line already, since a transition never
-    // overwrites one that has happened (SYN-SYN-027, TEST-SYN-113).
+    // overwrites one that has happened.
     // The unit goes back to the place its sale took it from; the till's own return void runs the same update.
     internal static readonly string ReturnVoidedSerial = FormattableString.Invariant(
         $@"UPDATE serial

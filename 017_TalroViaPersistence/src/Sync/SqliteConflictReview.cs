@@ -9,7 +9,7 @@ namespace TalroVia.Persistence.Sync;
 /// <summary>Reads <c>oplog_conflict</c> for the register that owns this database (F22.С-1):
 /// every row except the ones a <c>CONFLICT.KEEP</c> or <c>CONFLICT.REPLACE</c> verb has already
 /// decided, newest first, bounded by the given limit. It joins <c>sync_resolution</c>
-/// rather than reading a flag <c>oplog_conflict</c> does not have (F8.PF-6, F20.OV-3).</summary>
+/// rather than reading a flag <c>oplog_conflict</c> does not have.</summary>
 [EditionFeature(Feature.AdvancedSync)]
 public sealed class SqliteConflictReview : IConflictReview
 {

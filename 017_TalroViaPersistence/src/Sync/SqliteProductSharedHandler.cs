@@ -16,7 +16,7 @@ namespace TalroVia.Persistence.Sync;
 ///
 /// <para>Eleven tables travel under one manifest, and nothing here is a mirror of them. A product
 /// is one row of <c>product</c> plus its barcodes, tags, variant values, packs and cover in one
-/// envelope (§"The product is one envelope"). Stock, batches, serials and movements are each one
+/// envelope. Stock, batches, serials and movements are each one
 /// store's own and are not in the manifest at all: a sale in Peshawar must not arrive in Karachi
 /// as a Karachi sale.</para>
 /// </summary>

@@ -7,17 +7,17 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Sync;
 
 /// <summary>
-/// Applies one per-aggregate <c>COUNTER_ADD</c> (MNT-011, IND-DMN-012).<br/>
+/// Applies one per-aggregate <c>COUNTER_ADD</c>.<br/>
 ///
 /// Integer, commutative and idempotent, so the ordering of partitions
-/// never changes the result (INV-LDG-007). The projection is written
+/// never changes the result. The projection is written
 /// here, inside the calling transaction, and never reaches the
 /// services layer's transaction lock or the writer actor's queue.<br/>
 ///
 /// The ledger row and the position it feeds move together or not at all,
 /// and only when the ledger row was genuinely new: a redelivered
 /// movement adds nothing (the INSERT did not persist it), and rebuilding
-/// the position from the surviving ledger (TP-STK-010) gives the same
+/// the position from the surviving ledger gives the same
 /// answer a replay would.
 /// </summary>
 [EditionFeature(Feature.MultiDeviceSync)]

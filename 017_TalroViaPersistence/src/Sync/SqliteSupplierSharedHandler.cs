@@ -8,10 +8,10 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Sync;
 
 /// <summary>
-/// Convergence for the supplier directory (DM-SPD-001, DM-SPD-003). A
+/// Convergence for the supplier directory. A
 /// supplier is named by its own uid and is plainly the kind of row two
 /// registers edit independently; the lowest content hash holds, so both
-/// arrive with the same body (SYNC-020).<br/>
+/// arrive with the same body.<br/>
 ///
 /// The row carries its phones with it. A supplier without its phone list
 /// and a phone list without its supplier each answer a question with

@@ -7,9 +7,9 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Sync;
 
 /// <summary>
-/// The per-peer cursor table (MNT-002). Advanced inside the apply
+/// The per-peer cursor table. Advanced inside the apply
 /// transaction, after rows and co-writes, so the cursor names truly
-/// applied data and redelivery is a no-op (IND-MEA-022, DM-SYC-055).
+/// applied data and redelivery is a no-op.
 /// </summary>
 [EditionFeature(Feature.MultiDeviceSync)]
 public sealed class SqliteSyncCursorStore : ISyncCursorStore

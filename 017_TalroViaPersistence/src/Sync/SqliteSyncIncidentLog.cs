@@ -8,7 +8,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Sync;
 
 /// <summary>
-/// The sync-incident table writer (IND-SEC-013). One insert per
+/// The sync-incident table writer. One insert per
 /// detection event. Gated by <see cref="Feature.MultiDeviceSync"/>: the
 /// Retail base build has no sync edition, hence no incident table and
 /// no incident writer.

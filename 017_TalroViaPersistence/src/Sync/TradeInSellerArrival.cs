@@ -13,7 +13,7 @@ using TalroVia.Persistence.Stores;
 namespace TalroVia.Persistence.Sync;
 
 /// <summary>
-/// How a <c>trade_in_seller</c> delta is applied on the arriving branch (ADR-0164 D11b).
+/// How a <c>trade_in_seller</c> delta is applied on the arriving branch.
 /// </summary>
 /// <remarks>
 /// <para>
