@@ -6,7 +6,7 @@ using TalroVia.Persistence.Engine;
 
 namespace TalroVia.Persistence.Audit;
 
-/// <summary>Owns the single background audit writer of plan §17.7. Callers enqueue accepted events and observe
+/// <summary>Owns the single background audit writer. Callers enqueue accepted events and observe
 /// completed writes; they do not wait for SQLite to include an event in the chain.</summary>
 public sealed class AuditWriterService : IAuditWriter, IDisposable
 {

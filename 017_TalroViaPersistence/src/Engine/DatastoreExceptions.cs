@@ -29,7 +29,7 @@ public sealed class DatastoreEngineException : InvalidOperationException
                 + $"datastore is not opened (ADR-0002 section 1, PC-03, NFR-REL-001).",
             loadedVersion);
 
-    /// <summary>NFR-REL-003's randomised-kill evidence is evidence about one engine build, so the pin is exact rather than a floating range.</summary>
+    /// <summary>The randomised-kill evidence is evidence about one engine build, so the pin is exact rather than a floating range.</summary>
     public static DatastoreEngineException NotPinned(string loadedVersion) =>
         new(
             FormattableString.Invariant(

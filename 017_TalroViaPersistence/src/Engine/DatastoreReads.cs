@@ -141,7 +141,7 @@ public sealed class DatastoreReads : IDisposable
     // A completed transaction is released immediately rather than left open on
     // the connection: a reader that holds its state open stops the WAL being
     // checkpointed, and an unbounded read would grow the log and cost the
-    // counter its NFR-PERF-009 startup budget after an unclean shutdown.
+    // counter its startup budget after an unclean shutdown.
     private static TResult Snapshot<TResult>(
         DatastoreReader reader,
         Func<DatastoreConnection, TResult> read)

@@ -159,7 +159,7 @@ public sealed class DatastoreWriter : IDisposable
     /// Attempts to take the write reservation without disturbing a reader.
     /// </summary>
     /// <remarks>
-    /// A failure to begin the transaction means a competing writer holds BR2's
+    /// A failure to begin the transaction means a competing writer holds the
     /// reservation. The probe rolls back immediately.
     /// </remarks>
     public async Task<bool> ProbeWriteAsync(CancellationToken cancellationToken = default)

@@ -52,7 +52,7 @@ public static class SqliteEngine
         // older or newer.
         if (!string.Equals(version, PinnedVersion, StringComparison.Ordinal))
         {
-            // A newer build is a durability improvement, but NFR-REL-003's
+            // A newer build is a durability improvement, but the
             // randomised-kill evidence is evidence about one build, so a machine
             // running a different one is untested however new that build is.
             throw DatastoreEngineException.NotPinned(version);

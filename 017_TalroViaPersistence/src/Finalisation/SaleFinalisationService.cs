@@ -49,7 +49,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
     private readonly FinalisationRules? rules;
     private readonly Func<ISaleTradeIns?>? tradeIns;
 
-    // SAL-ENG-013: the unit facts each serial line carries, read once before
+    // The unit facts each serial line carries, read once before
     // the rows are built.
     private static Dictionary<int, string> UnitFactsOf(DatastoreConnection connection, SaleDraft draft, string country)
     {
@@ -73,7 +73,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         return result;
     }
 
-    // SAL-ENG-031: before any row is written, whether each serial this sale
+    // Before any row is written, whether each serial this sale
     // names is the one box it claims to be. The state says the unit is on the
     // shelf; the location says <i>this</i> shelf; the product says it is this
     // product's box. A serial may appear once per sale, and a serial line
@@ -626,7 +626,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
                 context.BusinessDay,
                 context.Timestamps));
 
-        // SAL-ENG-013: the unit facts each serial line's row carries, read
+        // The unit facts each serial line's row carries, read
         // once here; the rows dispatch below is synchronous and needs them in
         // hand.
         var unitFacts = new Dictionary<int, string>();
@@ -719,7 +719,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         // The stock ledger rows come after every document row they may reference.
         rows.AddRange(movements.Rows);
 
-        // SAL-ENG-033: this sale's commission rows, after its movements.
+        // This sale's commission rows, after its movements.
         AddCommissionRows(connection, draft, context, rows);
 
         // The sale's audit row, last.
@@ -902,7 +902,7 @@ public sealed class SaleFinalisationService : ISaleFinalisation
         basis = SqliteSerialStore.WarrantyBasisWithin(connection, unit);
     }
 
-    // SAL-ENG-028: the row linking an exchange's return to the sale it was
+    // The row linking an exchange's return to the sale it was
     // settled against; the return's rows are emitted first, so the link
     // references a return that already exists.
     private static FinalisationRow ExchangeLinkRow(

@@ -12,11 +12,10 @@ using TalroVia.Persistence.Stores;
 namespace TalroVia.Persistence.Inventory;
 
 /// <summary>
-/// SQLite-backed source for the expiry listing (<c>INV-UC-012.BR-2</c>). A
+/// SQLite-backed source for the expiry listing. A
 /// consignment is held where it has quantity; its product is the product
 /// that holds it; its return and discount windows are the product's own,
-/// falling back to its category's (<c>INV-UC-012.BR-3</c>,
-/// <c>INV-UC-012.BR-5</c>). Layer 3 builds the list.
+/// falling back to its category's. Layer 3 builds the list.
 /// </summary>
 /// <remarks>
 /// Reads <c>ix_batch_product_expiry</c> on <c>batch</c> (one index both

@@ -20,15 +20,15 @@ namespace TalroVia.Persistence.Inventory;
 /// </summary>
 /// <remarks>
 /// <para>
-/// One connection, every call through the datastore's single writer (ADR
-/// DL-3): the portal edits a count while a till operator records against
+/// One connection, every call through the datastore's single writer:
+/// the portal edits a count while a till operator records against
 /// the same one, and the "is it open?" check and the write must not be
 /// separated by another request.
 /// </para>
 ///
 /// <para>
-/// <b>The document number comes from the document's own series</b>
-/// (<c>docs/domain/10-numbering-series-contract.md</c>). The write resolves
+/// <b>The document number comes from the document's own series</b>.
+/// The write resolves
 /// the series the create screen offered from the branch and allocates the
 /// number inside the SAME write transaction as the count and its sheet.
 /// </para>
@@ -46,7 +46,7 @@ public sealed class SqliteStockCountStore : IStockCountStore
     private readonly Guid branchUid;
     private readonly int deviceOrdinal;
 
-    /// <param name="writer">The datastore's single writer (ADR DL-3).</param>
+    /// <param name="writer">The datastore's single writer.</param>
     /// <param name="series">Where the document series live.</param>
     /// <param name="ids">Key generator for reading UIDs.</param>
     /// <param name="clock">Clock for the reading timestamps.</param>

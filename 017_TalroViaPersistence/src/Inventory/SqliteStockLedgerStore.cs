@@ -10,7 +10,7 @@ using TalroVia.Persistence.Stores;
 namespace TalroVia.Persistence.Inventory;
 
 /// <summary>
-/// The stock ledger, ADR-004 &#167;3.
+/// The stock ledger.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -18,8 +18,7 @@ namespace TalroVia.Persistence.Migrations;
 
 /// <summary>The disagreement checks migration 0478 runs before it changes
 /// anything: a migration cannot refuse against a constant - there is none by
-/// design - so it refuses against the declared rule instead (migrations.md
-/// section 8; NFR-MNT-009).</summary>
+/// design - so it refuses against the declared rule instead.</summary>
 internal static class DeviceCodesPreflight
 {
     /// <summary>How many offenders to name before the rest are counted: a

@@ -5,8 +5,7 @@ namespace TalroVia.Persistence.Migrations;
 /// path. The declared shape is version, name, classification, and the SQL to
 /// apply. The SQL lives as an embedded resource -
 /// one file per migration named NNNN_snake_case.sql - so it is reviewable text
-/// rather than a string buried in code (migrations.md - migration SQL is embedded
-/// resources, not inline strings).
+/// rather than a string buried in code.
 /// </summary>
 /// <param name="Version">The migration number: its position in the schema history.</param>
 /// <param name="Name">The stable snake_case name, used in the resource and the log.</param>

@@ -4,14 +4,13 @@ namespace TalroVia.Persistence.Migrations;
 /// Raised when a migration's SQL fails and the runner rolls it back whole - the
 /// datastore is left exactly as it was at the migration's start, the previous
 /// version stays usable, and the failure is reversible by recovery and never by a
-/// down-migration, which does not exist (hard rule 3; NFR-MNT-009; SYN-UPG-002 -
-/// failure is a supported shipped state, migrations.md section 8). Carries the
+/// down-migration, which does not exist (failure is a supported shipped state). Carries the
 /// migration that failed as audit context for the caller and the log, so the host
 /// can name the failure honestly rather than only a detail string.
 /// </summary>
 /// <remarks>
 /// This is an exception for the host to match on, not the IOperationResult
-/// boundary shape: migration failure never crosses the PC-05 boundary to client
+/// boundary shape: migration failure never crosses the boundary to client
 /// UI - feature code against a pending or failed migration hits the runner's gate
 /// first, never a partially-migrated datastore.
 /// </remarks>

@@ -14,7 +14,7 @@ using static TalroVia.Persistence.Engine.SqliteCall;
 namespace TalroVia.Persistence.Network;
 
 /// <summary>
-/// The Branch's own X.509 authority – one row per Branch (v0.1.48 migration 029).
+/// The Branch's own X.509 authority – one row per Branch (migration 029).
 ///
 /// <para>For the Server it is the whole point of the network: the key that signs every
 /// server leaf names one of the rows here. A row is written once and never prunable,

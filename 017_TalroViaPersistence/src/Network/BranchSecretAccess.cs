@@ -113,7 +113,7 @@ public static class BranchSecretAccess
     /// <summary>
     /// Adopts the salt a pin-salt exchange handed this device, exactly once.
     ///
-    /// <para>ADR-0024 is explicit that it is <i>never</i> overwritten: any two holders resolve
+    /// <para>It is <i>never</i> overwritten: any two holders resolve
     /// to the one the Server sent. So the conflict cases are instructive, not exceptional:</para>
     /// <list type="bullet">
     /// <item>no row yet -- the common case, and the only one a device is ever meant to see;</item>

@@ -10,7 +10,7 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Network;
 
 /// <summary>
-/// Commercial on-server store over <c>device_pairing</c>, spec 047 T020. It
+/// Commercial on-server store over <c>device_pairing</c>. It
 /// works directly on the datastore connection it is given; callers serialize
 /// access to that connection.
 /// </summary>
@@ -40,7 +40,7 @@ public sealed class PairingSessionStore
         this.connection = connection;
     }
 
-    /// <summary>Persists a newly offered session with its UTC creation time (T022).</summary>
+    /// <summary>Persists a newly offered session with its UTC creation time.</summary>
     /// <exception cref="ArgumentNullException">A dependency is null.</exception>
     public void Insert(
         PairingSessionRecord session,

@@ -7,7 +7,7 @@ using TalroVia.Persistence.Sync;
 namespace TalroVia.Persistence.Network;
 
 /// <summary>
-/// Commercial on-server composition of spec 047's <see cref="IBranchStreamQuery"/>:
+/// Commercial on-server composition of the <see cref="IBranchStreamQuery"/>:
 /// every client stream this database has provably applied, merged with the
 /// peer claims and scoped to the identity of this datastore's own device.
 /// </summary>

@@ -108,7 +108,7 @@ public static class PaymentRows
         });
 
     // The payment-row column order, one definition the SQL and the binder share
-    // (PC-04 shape). account_uid is the finance account the tender settled into;
+    // account_uid is the finance account the tender settled into;
     // a tender naming none stores null.
     internal static readonly string[] Columns =
     [

@@ -6,7 +6,7 @@ using TalroVia.Persistence.Engine;
 namespace TalroVia.Persistence.Recovery;
 
 /// <summary>
-/// Implements <c>SYN-REC-008</c>: corruption or a failed integrity check must produce a
+/// Corruption or a failed integrity check must produce a
 /// plain-language warning, <em>restore from a verified backup</em>, repair, and — where
 /// possible — export readable records. <b>A corrupted file is preserved for inspection and
 /// <em>never</em> silently overwritten.</b>
@@ -148,7 +148,7 @@ public static class CorruptionHandler
     /// </remarks>
     /// <exception cref="IOException">
     /// <paramref name="destinationPath"/> already exists. Writing over it could destroy an
-    /// earlier salvage attempt, which is the one thing <c>SYN-REC-008</c>'s preservation rule
+    /// earlier salvage attempt, which is the one thing the preservation rule
     /// forbids.
     /// </exception>
     /// <exception cref="SqliteOperationException">The source could not be read far enough to rebuild it.</exception>
@@ -244,7 +244,7 @@ public static class CorruptionHandler
     /// </summary>
     /// <remarks>
     /// <para>
-    /// Each table is copied row by row as stored: SYN-REC-008 calls for export
+    /// Each table is copied row by row as stored: the rule calls for export
     /// <em>where possible</em>, and trying to be smarter than "the table as stored" would only
     /// make the readable copy less trustworthy.
     /// </para>
@@ -433,7 +433,7 @@ public static class CorruptionHandler
 
     /// <summary>
     /// Refuses to write where something already is, so neither tool can overwrite a file
-    /// <c>SYN-REC-008</c> requires this product to preserve.
+    /// this product is required to preserve.
     /// </summary>
     private static void RefuseExistingDestination(string destinationPath)
     {

@@ -1,7 +1,7 @@
 namespace TalroVia.Persistence.Recovery;
 
 /// <summary>One option the corruption screen may offer, and whether it is actually usable.</summary>
-/// <param name="Response">The response (<c>SYN-REC-008</c>).</param>
+/// <param name="Response">The response.</param>
 /// <param name="Available">
 /// Whether it is available <em>now</em>. <c>RestoreFromVerifiedBackup</c> is the only one
 /// that can be missing, and then <em>must</em> explain why rather than be hidden or greyed

@@ -15,7 +15,7 @@ public sealed record PreservedDatastore(string OriginalPath, IReadOnlyList<strin
 /// </summary>
 /// <remarks>
 /// <para>
-/// ADR-0036 route 6 leaves retrieval to the operator and names the campaign, which means the
+/// The chosen recovery route leaves retrieval to the operator and names the campaign, which means the
 /// database file has to survive the quarantine. <see cref="CorruptDatastoreQuarantine.Quarantine"/>
 /// deletes it and its journals outright, which destroys exactly the evidence that campaign needs.
 /// Moving rather than copying keeps the disc cost at zero, which matters on the small media a

@@ -4,10 +4,10 @@ namespace TalroVia.Persistence.Recovery;
 
 /// <summary>
 /// One row of <c>datastore_session</c>: a single prior or current launch of the product, for
-/// the local journal (<c>SYN-TIME-008</c>).
+/// the local journal.
 /// </summary>
 /// <param name="Kind">Clean or unclean. Open until shutdown has actually been verified.</param>
-/// <param name="BootSession">The boot session this launch is bound to (<c>SYN-TIME-009</c>).</param>
+/// <param name="BootSession">The boot session this launch is bound to.</param>
 /// <param name="OpenedAtEffectiveUtc">When the launch was recorded, on the <em>effective</em> clock.</param>
 /// <param name="ClosedAtEffectiveUtc">Null while the session is open, i.e. while its kind is <see cref="ShutdownKind.Unclean"/>.</param>
 public sealed record DatastoreSession(

@@ -1,8 +1,8 @@
 namespace TalroVia.Persistence.Recovery;
 
 /// <summary>
-/// The stored <c>datastore_session</c> row contradicts the invariants of the journal
-/// (<c>SYN-TIME-008</c>): an open-or-closed <c>state</c> that is neither 1 nor 2, or a
+/// The stored <c>datastore_session</c> row contradicts the invariants of the journal:
+/// an open-or-closed <c>state</c> that is neither 1 nor 2, or a
 /// <c>state</c> that disagrees with whether <c>closed_at_utc</c> is set — see <see cref="DatastoreSession.Restore"/>.
 /// </summary>
 public sealed class DatastoreSessionCorruptException : Exception

@@ -2,7 +2,7 @@ namespace TalroVia.Persistence.Recovery;
 
 /// <summary>
 /// What <see cref="CorruptionHandler.ExportReadableRecords"/> managed to salvage, and what it
-/// could not (<c>SYN-REC-008</c>).
+/// could not.
 /// </summary>
 /// <param name="Path">The readable plain-SQL copy that was written.</param>
 /// <param name="ExportedTables">Tables whose rows are in that copy.</param>

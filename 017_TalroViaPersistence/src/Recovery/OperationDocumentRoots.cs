@@ -7,7 +7,7 @@ namespace TalroVia.Persistence.Recovery;
 /// </summary>
 /// <remarks>
 /// <para>
-/// The log has no column holding a document uid, and it must not gain one: ADR-0010 earned a
+/// The log has no column holding a document uid, and it must not gain one: the design earned a
 /// generic log by refusing per-kind columns, a new operation kind renews the ServiceState case,
 /// and one reference is as structural as a column. The back-link therefore runs the other way,
 /// from the document back to the operation, which is also the direction
@@ -88,7 +88,7 @@ public static class OperationDocumentRoots
         // a document uid the engine allocated separately. business_number is null
         // because no movement carries one: correlation is by the operation key.
         // The accounting those serials carry is the operation's, so a proof
-        // that does not reach recovery's full gate also reaches ADR-0100's reintegration
+        // that does not reach recovery's full gate also reaches the reintegration
         // from serial_event's own columns.
         new(OplogEntityKind.SerialEvent, "serial_event", "uid", null),
         // A batch movement is recorded once per movement group, inside the same
@@ -97,7 +97,7 @@ public static class OperationDocumentRoots
         // a document uid the engine allocated separately. business_number is null
         // because no movement carries one: correlation is by the operation key.
         // The accounting those batches carry is the operation's, so a
-        // proof that does not reach recovery's full gate also reaches ADR-0100's
+        // proof that does not reach recovery's full gate also reaches the
         // reintegration from batch_event's own columns.
         new(OplogEntityKind.BatchEvent, "batch_event", "uid", null),
         new(OplogEntityKind.SaleReturnVoid, "return_void", "uid", "return_number"),

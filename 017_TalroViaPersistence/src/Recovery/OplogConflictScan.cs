@@ -13,13 +13,13 @@ namespace TalroVia.Persistence.Recovery;
 /// The write path records a conflict when a second operation lands on an identity the log
 /// already holds with a different operation key, which is what makes a twin of the
 /// single write path a repairable fact rather than a silent half. Until recovery reads the
-/// table, that fact is visible in no surface at all, which is the state ADR-0129 names as the
+/// table, that fact is visible in no surface at all, which is the state named as the
 /// reason a stored defect class cannot be left unscanned.
 /// </para>
 /// <para>
 /// The conflict record does not carry the entity type or uid the colliding row named, so the
-/// incident identifies the operation key that tried to write. Two-way replication (the
-/// <c>2026-09-11</c> plan) is the first writer able to produce one, so the reader is here
+/// incident identifies the operation key that tried to write. Two-way replication
+/// is the first writer able to produce one, so the reader is here
 /// before the writer rather than the reverse.
 /// </para>
 /// </remarks>

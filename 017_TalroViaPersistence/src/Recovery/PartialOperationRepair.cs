@@ -10,7 +10,7 @@ using TalroVia.Persistence.Engine;
 namespace TalroVia.Persistence.Recovery;
 
 /// <summary>
-/// Recovery's two repairs over the operation states (ADR-0099's correction).
+/// Recovery's two repairs over the operation states.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -111,7 +111,7 @@ public static class PartialOperationRepair
     /// </summary>
     /// <remarks>
     /// <para>
-    /// ADR-0099's invariant relies on an absent operation row only ever meaning an unobserved
+    /// The invariant relies on an absent operation row only ever meaning an unobserved
     /// crash, and that only holds if every caller re-presents the same key until it reads
     /// <c>Completed</c>. The orchestrator API closes the gap differently: a caller that never
     /// retries and supplies no external key would hold that row forever, and recovery's stale

@@ -13,5 +13,5 @@ public sealed record RecoveredSale(OperationKey Key, Guid DocumentUid, string Bu
 // rows it owns as the producer does, as a low-level layer with no dependency on the domain layers.
 // The two MUST be constructed from the same underlying identity values so the schema's coexistence
 // rules — which compare these columns byte-for-byte across every row a commit touches — cannot
-// reject a recovery write (REQ-DATA-018, ADR-DATA-009 §D9.1).
+// reject a recovery write.
 public sealed record RecoveryActor(byte[] ActorUid, byte[] BranchUid, int DeviceOrdinal, string? AppVersion);

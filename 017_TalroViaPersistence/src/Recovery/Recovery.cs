@@ -11,7 +11,7 @@ public sealed record RecoveryPhaseOutcome(
     public RecoveryPhaseBand Band => RecoveryPhases.BandOf(Phase);
 }
 
-// The phase order NFR-REL-011 / FR-R-3 require.
+// The phase order recovery requires.
 //
 // Two bands, in this order: startup recovery must complete before the first operation is accepted,
 // and background recovery covers what can wait until input is already
@@ -19,7 +19,7 @@ public sealed record RecoveryPhaseOutcome(
 // call site.
 public static class RecoveryPhases
 {
-    // The startup band, in the order ADR-DATA-013 §D13.1 fixes. Every phase here must complete before
+    // The startup band, in its fixed order. Every phase here must complete before
     // input is accepted.
     //
     // OpenDatastore and AssertPragmas are recorded even though the open already ran at construction:

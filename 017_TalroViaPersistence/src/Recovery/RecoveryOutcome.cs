@@ -53,8 +53,7 @@ public sealed record RestoredSession(
 /// The work it defers is named instead — <c>FullLogicalVerification</c> and <c>DeepSkuVerification</c> (the
 /// latter no longer of the essential specification, retained as the lightweight check startup prescribes)
 /// plus <c>AssumedIsolationRepublication</c> (the cessation decision lives outside startup core). Nothing
-/// there is indexed as confirmed, so claiming their absence or effect would be false (SYN-SYNC-020,
-/// SYN-SYNC-054).
+/// there is indexed as confirmed, so claiming their absence or effect would be false.
 /// </para>
 /// <para>
 /// <see cref="Operations"/> is complete: every pending operation is classified before anything is reverted,

@@ -3,7 +3,7 @@ using TalroVia.Persistence.Engine;
 
 namespace TalroVia.Persistence.Recovery;
 
-// The whole of NFR-REL-011 / FR-R-3, in the order it must run.
+// The whole of recovery, in the order it must run.
 //
 // This class submits work to the writer and so takes its dependency; the order of the phases is carried
 // by RecoveryPhases and is what its tests pin.
@@ -56,14 +56,13 @@ public sealed class RecoveryPass
         this.ids = ids;
         this.actor = actor;
 
-        // Null means the datastore is behind a seam no background phase can reach (NFR-TEST-002's rule), so
+        // Null means the datastore is behind a seam no background phase can reach, so
         // each integrity phase records NotImplemented rather than reading a file it does not have. A deep
-        // corruption scan cannot belong here: NFR-REL-011 bounds background recovery to 30 s
-        // (ADR-DATA-013 §D13.4 reasons 5 and 6, REQ-RESIL-009).
+        // corruption scan cannot belong here: background recovery is bounded to 30 s.
         this.integrityDatastorePath = integrityDatastorePath;
     }
 
-    // Whether the startup phases are required to complete before input. ADR-DATA-013 §D13.1 / NFR-REL-011.
+    // Whether the startup phases are required to complete before input.
     public static bool Required(ShutdownKind previousShutdown) => previousShutdown switch
     {
         ShutdownKind.Unclean => true,
@@ -121,14 +120,13 @@ public sealed class RecoveryPass
         }
 
         // The named, operator-visible record of what the phases found. Measurements alone would answer
-        // NFR-REL-011 while saying nothing about the data a cashier is about to trade on.
-        // Every corruption incident lands here (ADR-DATA-013 §D13.8).
+        // the time bound while saying nothing about the data a cashier is about to trade on.
+        // Every corruption incident lands here.
         return new BackgroundRecoveryResult(outcomes, [.. findings]);
     }
 
-    // Runs one phase and measures it. The measurement is of the phase as executed — for NFR-PERF-009's
-    // budget for the open pass, and as the datum the deferral boundary is drawn from in the field
-    // (ADR-DATA-013 §D13.4 reason 6).
+    // Runs one phase and measures it. The measurement is of the phase as executed — for the startup
+    // budget for the open pass, and as the datum the deferral boundary is drawn from in the field.
     //
     // The boot-session reading cannot be absent here: the timeline's session is initialised before the
     // process can construct this class (BootSession's contract). An absent reading would be a defect in
@@ -163,7 +161,7 @@ public sealed class RecoveryPass
         {
             case RecoveryPhase.OpenDatastore:
                 // Open() already ran at construction — the only moment the key material exists in
-                // plaintext (ADR-DATA-011 §D11.3). Nothing remains to do, and the step is recorded anyway
+                // plaintext. Nothing remains to do, and the step is recorded anyway
                 // so the rehearsal's ordering assertions hold against every path.
                 return false;
 

@@ -23,8 +23,7 @@ namespace TalroVia.Persistence.Recovery;
 /// number the cashier uses to identify the sale.
 /// </param>
 /// <param name="InterruptedSales">
-/// Operations shown as sales that did not complete and are re-entrable (SYN-REC-002,
-/// SYN-REC-004).
+/// Operations shown as sales that did not complete and are re-entrable.
 /// </param>
 /// <param name="Incidents">
 /// Every defect detected: the oplog conflicts reported by the scan, and each completed

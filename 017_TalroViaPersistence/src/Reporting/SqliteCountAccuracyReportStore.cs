@@ -16,27 +16,27 @@ namespace TalroVia.Persistence.Reporting;
 /// Count accuracy from what was counted, under the snapshot that was used.
 ///
 /// <para>
-/// <b>BR1, BR2.</b> This reads the applied sheets and nothing else. It does not read the live
+/// This reads the applied sheets and nothing else. It does not read the live
 /// balance: every figure here is a function of the recorded lines and of ledger movements inside
 /// the window of a count, never a read of live state, so the same request answers the same way
 /// on any later day.
 /// </para>
 ///
 /// <para>
-/// <b>BR4, BR5.</b> Every line that was counted is read and shown. A line whose counted quantity
+/// Every line that was counted is read and shown. A line whose counted quantity
 /// equals its snapshot is not merged away and is not omitted, because a run of perfect counts
 /// reported as empty is indistinguishable from a report that was never run. And when several rounds
 /// were taken the counter is the one of the reading that stands: the final round's.
 /// </para>
 ///
 /// <para>
-/// <b>BR7.</b> The sheets migration 0045 marked with <c>legacy_window</c> are excluded from every
+/// The sheets migration 0045 marked with <c>legacy_window</c> are excluded from every
 /// figure: their window was invented by a backfill, so ranking a location on them ranks a backfill.
 /// They are counted and the report says plainly how many were excluded.
 /// </para>
 ///
 /// <para>
-/// <b>BR10.</b> The rows are read whole in one background read, and the grouping is a fold over
+/// The rows are read whole in one background read, and the grouping is a fold over
 /// that read.
 /// </para>
 /// </summary>
@@ -88,7 +88,7 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
         var rows = writer.ReadInBackground(connection =>
             (Lines: Lines(connection, request), Legacy: LegacyCounts(connection, request)));
 
-        // BR2: what happened to a product inside a sheet's window, from the ledger alone — never a
+        // What happened to a product inside a sheet's window, from the ledger alone — never a
         // balance, which is the live number the count already compared against.
         var units = new Dictionary<Guid, Unit>();
         // The tally holds each group's running fold. kept records the first-seen order and
@@ -270,7 +270,7 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
     /// Every line of every applied sheet in the window, with the counter beside it.
     ///
     /// <para>
-    /// <b>BR5.</b> The counter is the one recorded by the latest reading of the line: the highest
+    /// The counter is the one recorded by the latest reading of the line: the highest
     /// round, and within it the highest sequence.
     /// </para>
     /// </summary>
@@ -406,7 +406,7 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
     /// <param name="BatchUid">The batch, when the product tracks batches.</param>
     /// <param name="CategoryUid">The product's category, when it has one.</param>
     /// <param name="CategoryName">The category's name at the count, for grouping.</param>
-    /// <param name="CounterUid">BR5: the person recorded by the final round's reading.</param>
+    /// <param name="CounterUid">The person recorded by the final round's reading.</param>
     private sealed record CountedLine(
         Guid CountUid,
         Guid LocationUid,

@@ -607,7 +607,7 @@ public sealed class SqliteCustomerReportSuiteStore(
     // that every profitability figure reconciles to.
     //
     // Both money figures are line arithmetic, which is the line-level property
-    // RPT-CUS-004 asks for. The quantity is scaled by the unit factor before
+    // the report asks for. The quantity is scaled by the unit factor before
     // it meets the unit cost.
     private Dictionary<Guid, (Money Net, Money Cost)> ReadLineCosts(
         DatastoreConnection connection,
@@ -1056,7 +1056,7 @@ public sealed class SqliteCustomerReportSuiteStore(
         predicates.Add("s.status = ");
         binds.Add((statement, index) => SQLitePCL.raw.sqlite3_bind_int(statement, index, Finalised));
 
-        // RPT-AGG-03 / REPORTS.md §10.2: a voided sale is never counted.
+        // A voided sale is never counted.
         predicates.Add("NOT EXISTS (SELECT 1 FROM void_record vr WHERE vr.sale_uid = s.uid AND 1 = )");
         // The comparison 1 = ?N is always true. It exists only so this subquery takes a
         // placeholder like every other predicate.

@@ -13,7 +13,7 @@ using static SQLitePCL.raw;
 namespace TalroVia.Persistence.Reporting;
 
 /// <summary>
-/// The SQSA-5250 reports' one journey into the file —
+/// The stock reports' one journey into the file —
 /// stock summary, stock flow, stock valuation, expiring stock and the stock
 /// check.
 ///
@@ -23,7 +23,7 @@ namespace TalroVia.Persistence.Reporting;
 /// Every report here is a read of what the stamping rule already recorded, and
 /// none re-derives anything. The two balances a report is built from are the
 /// ledger — whose cost-effect is the figure the receipt stamped —
-/// and the position's latest snapshots, which ADR-0011 keeps equal to the
+/// and the position's latest snapshots, which are kept equal to the
 /// ledger's own running tally. The stock check reads the replenishment
 /// policies, which no movement rewrites: its column is the stock on hand, and
 /// the quantities the store sold are summed straight off the ledger.
@@ -1507,7 +1507,7 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
     }
 
     /// <summary>
-    /// One ledger running tally: the position's figures under ADR-0011, so
+    /// One ledger running tally: the position's figures, so
     /// everything the fold divides by is a subtraction over the stamped
     /// journal and never a derived rate.
     /// </summary>

@@ -2,7 +2,7 @@ using TalroVia.Core.Auditing;
 
 namespace TalroVia.Persistence.Startup;
 
-/// <summary>Maps a launch's device-identity outcomes onto audit obligations (T4): registration and recovery are rows, not log lines.</summary>
+/// <summary>Maps a launch's device-identity outcomes onto audit obligations: registration and recovery are rows, not log lines.</summary>
 public static class DeviceAudit
 {
     /// <summary>Records what the launch just did to the device identity, in the same transaction as its first write.</summary>

@@ -6,10 +6,10 @@ using TalroVia.Persistence.Backup.FactoryReset;
 namespace TalroVia.Persistence.Startup;
 
 /// <summary>
-/// Records a completed factory reset after the fresh datastore exists (#E10).
+/// Records a completed factory reset after the fresh datastore exists.
 /// </summary>
 /// <remarks>
-/// <para>The row name is devised rather than existing data #E26: no foundation table holds one.
+/// <para>The row name is devised rather than existing data: no foundation table holds one.
 /// For the same reason the origin note is consumed only once the row is in hand -- deleting it first would leave a completed reset with nothing saying who asked, and recording from memory would let one failed write lose that for good.</para>
 /// <para>A failed write keeps the note, so the next launch retries it; the shell reports anything that leaves the file behind.</para>
 /// </remarks>

@@ -37,7 +37,7 @@ public static class LaunchPhases
                 + "does not run, and the phase most likely to go missing is the recovery pass.");
         }
 
-        // BR1: the migrations must precede the recovery pass. If the first migration is killed mid-way, no
+        // The migrations must precede the recovery pass. If the first migration is killed mid-way, no
         // datastore_session table exists, and reading the recovery marker inside the recovery pass would query
         // a table that does not exist, so the application could not start at all.
         if (IndexOf(LaunchPhase.ApplyMigrations) >= IndexOf(LaunchPhase.RunRecovery))

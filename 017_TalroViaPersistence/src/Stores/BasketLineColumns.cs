@@ -34,7 +34,7 @@ internal static class BasketLineColumns
     }
 
     /// <summary>
-    /// The MRP of a profit-split line (H42, 35125); NULL for a line with no real MRP. This is the
+    /// The MRP of a profit-split line; NULL for a line with no real MRP. This is the
     /// figure the first-sale rule's floor is derived from, so on restore the cashier must get it
     /// back: without it the reseller's share would be shown and sold as a discount against ~0.
     /// </summary>

@@ -7,7 +7,7 @@ namespace TalroVia.Persistence.Stores;
 using TalroVia.Domain.Sales;
 
 /// <summary>
-/// A customer's group assignment as the coordinate plus two snapshot columns TM-05 records on the sales
+/// A customer's group assignment as the coordinate plus two snapshot columns recorded on the sales
 /// that snapshot it, so the three customer stores bind and read it in one way.
 ///
 /// The NULL pair is the default group, the schema's own rule for a sale: "NULL means today's standard

@@ -7,7 +7,7 @@ namespace TalroVia.Persistence.Stores;
 using TalroVia.Domain.Sales;
 
 /// <summary>
-/// A manual discount as its two TM-07 snapshot columns, so every sales store that binds or reads one
+/// A manual discount as its two snapshot columns, so every sales store that binds or reads one
 /// measures it the same way.
 ///
 /// None is kind 0 and value 0: what a line and a sale had before either column existed is exactly what

@@ -13,7 +13,7 @@ using TalroVia.Core.Time;
 /// <summary>
 /// What <see cref="OplogWriter.Append"/> found at the coordinate and left the disagreement behind as.
 ///
-/// PRO-02 §10: the row is what the server will drain on pairing, so one written on a conflict would
+/// The row is what the server will drain on pairing, so one written on a conflict would
 /// replicate the very disagreement the local stream refused to take on. On a conflict the record names
 /// the entity the coordinate already holds.
 /// </summary>
@@ -68,7 +68,7 @@ public sealed class OplogWriter
     }
 
     /// <summary>
-    /// Stream state (SYNSIGN-09's own rule, applied to production): a caller that stamped the entity's
+    /// Stream state: a caller that stamped the entity's
     /// own row and this oplog row from one stamp supplies a value far above this writer's clock, and
     /// every write after it would inherit that stamp and lose every remaining conflict resolution —
     /// which in a multi-writer datastore is every resolution.
@@ -82,7 +82,7 @@ public sealed class OplogWriter
         // Checked before the clock ticks, so a rejected call does not advance the clock.
         if (entityUid == Guid.Empty)
         {
-            // X-05 / PRO-02 §10 / D10: the reference is the whole of what an oplog entry stores, so an
+            // The reference is the whole of what an oplog entry stores, so an
             // empty one names no document — and a stream holding one could not be drained past, because
             // it would place its one row twice in the manifest, replacing a real entry and orphaning it.
             throw new ArgumentOutOfRangeException(nameof(entityUid),
@@ -90,7 +90,7 @@ public sealed class OplogWriter
                 + "whole of what it stores.");
         }
 
-        // PRO-02 §14: every local write, under any label, takes its stamp from the one clock — the
+        // Every local write, under any label, takes its stamp from the one clock — the
         // entity row and the oplog entry describe the same change and must never diverge.
         var stamp = clock.Tick();
 
@@ -112,10 +112,9 @@ public sealed class OplogWriter
     }
 
     /// <summary>
-    /// Apply a bundle's oplog row under its origin's own numbers and stamp (SYNSIGN-12, SYN-REC-016,
-    /// PRO-02 §14).
+    /// Apply a bundle's oplog row under its origin's own numbers and stamp.
     ///
-    /// <b>This is the whole of what D10 requires of peer replication:</b> a row shipped verbatim takes
+    /// <b>This is the whole of what peer replication requires:</b> a row shipped verbatim takes
     /// its origin ordinal, install epoch and sequence, which is why the receiving device's manifest can
     /// only name the device whose stream the entry is in. The numbers are the datastore's to
     /// place and are never re-numbered by who happened to receive the bundle.
@@ -139,7 +138,7 @@ public sealed class OplogWriter
         ArgumentOutOfRangeException.ThrowIfLessThan(coordinate.InstallEpoch, 1L);
         ArgumentOutOfRangeException.ThrowIfLessThan(coordinate.Seq, 1L);
 
-        // PRO-02 §14, materialised rather than discarded: the clamp is the datastore's own last-seen
+        // The clock rule, materialised rather than discarded: the clamp is the datastore's own last-seen
         // clock taking the time it read from ahead of a stamp that already carries one, and
         // Receive below is what keeps the entity row and this entry from disagreeing. The
         // receipt is the only thing that says whether that happened — and Place's
@@ -163,7 +162,7 @@ public sealed class OplogWriter
     /// row. What is held there is the <i>entity</i>, not its content — columns that have
     /// since moved on are the LWW apply's business, downstream of this one — so the three meaningful
     /// outcomes are <i>absent</i> (insert), <i>present, same entity</i> (the stream already has it;
-    /// acknowledge) and <i>present, other entity</i> (refuse). The last is PRO-02 §10's collision, and
+    /// acknowledge) and <i>present, other entity</i> (refuse). The last is a collision, and
     /// its answer is to halt this stream rather than choose a side.
     /// </summary>
     private OplogAppendResult Place(

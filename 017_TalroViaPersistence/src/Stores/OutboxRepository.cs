@@ -24,7 +24,7 @@ public sealed class OutboxRepository
     /// <summary>
     /// Appends an item with the next sequence number for device_ordinal
     /// (max seq + 1 within that ordinal, first = 1, starting from the current
-    /// max — never decreasing, SEC-IDS-004). attempts = 0, state = 1.
+    /// max — never decreasing). attempts = 0, state = 1.
     /// Returns the assigned sequence.
     /// </summary>
     public long Enqueue(Guid uid, OutboxKind kind, byte[] payload, int deviceOrdinal, long occurredAtUtc)

@@ -3,7 +3,7 @@ using TalroVia.Core.Quantities;
 namespace TalroVia.Persistence.Stores;
 using System;
 
-/// <summary>The expressions that read a stored line's unit choice per invariant S23.</summary>
+/// <summary>The expressions that read a stored line's unit choice.</summary>
 internal static class PackLineReads
 {
     /// <summary>The product's own unit, joined into a line.</summary>
@@ -37,7 +37,7 @@ internal static class PackLineReads
 
     /// <summary>
     /// The scaled quantity re-expressed in the product's own unit. Packed: the
-    /// down-side number truncated at that scale (S26). The own unit pseudo-pack
+    /// down-side number truncated at that scale. The own unit pseudo-pack
     /// stays a pack: a number in the root's own scale means the root's own unit,
     /// so it re-expresses at factor 1.
     /// </summary>

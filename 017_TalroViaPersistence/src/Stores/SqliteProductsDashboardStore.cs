@@ -11,24 +11,23 @@ namespace TalroVia.Persistence.Stores;
 
 /// <summary>
 /// Reads the whole canvas's ranked catalog leaders over one
-/// local‑business‑day range (ADR 2 D4) on the datastore's serialised path of
-/// its own – catalog‑owned figures only, each kept to its proper own unit
-/// (ADR 10 D4): the stock one right‑side figure (ADR 2 D6, ADR 8 D3), the
-/// sold and returned quantities with the unit they are counted in (ADR 10
-/// D3), and the sold and returned values.
+/// local‑business‑day range on the datastore's serialised path of
+/// its own – catalog‑owned figures only, each kept to its proper own unit:
+/// the stock one right‑side figure, the
+/// sold and returned quantities with the unit they are counted in, and the sold and returned values.
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>Held vs sold basis (ADR 5 D3).</b> The held figure and its in‑stock
+/// <b>Held vs sold basis.</b> The held figure and its in‑stock
 /// count are an account‑derived snapshot "right now" under the caller's
 /// stock scope; the ranked leaders, their value and quantity figures, the
 /// sold series, and the cost figures are changes over the range.
 /// </para>
 /// <para>
-/// <b>Net of returns (ADR 5 D4, ADR 8 D3).</b> The leaders are ordered by the
+/// <b>Net of returns.</b> The leaders are ordered by the
 /// sold figures net of what a live return document took back, and their
 /// value and cost figures carry the same reduction; the quantity figures
-/// carry the quantity a return line credits back too (ADR 10 D3).
+/// carry the quantity a return line credits back too.
 /// </para>
 /// </remarks>
 public sealed class SqliteProductsDashboardStore : IProductsDashboardStore
@@ -68,7 +67,7 @@ public sealed class SqliteProductsDashboardStore : IProductsDashboardStore
 
     /// <summary>
     /// The lines are grouped per unit the receipt line reported its quantity
-    /// in (ADR 10 D3); the product's figure then takes the unit most recently
+    /// in; the product's figure then takes the unit most recently
     /// reported and counts every row's quantity in the product's own unit.
     /// </summary>
     private static readonly string SoldGroup =
@@ -132,7 +131,7 @@ public sealed class SqliteProductsDashboardStore : IProductsDashboardStore
                 connection, search.SoldSince, money);
 
             // The held side reads the account snapshot under the caller's
-            // stock scope (ADR 2 D4); `null` means the caller's identity
+            // stock scope; `null` means the caller's identity
             // holds no stock right anywhere, and the canvas shows no stock
             // figure then.
             var heldScope = search.Stock;
@@ -158,8 +157,7 @@ public sealed class SqliteProductsDashboardStore : IProductsDashboardStore
             // ranks by its net figure rather than its gross one.
             var soldRows = ProductsDashboardComputation.NetOfReturns(Sold(connection, Range), Returned(connection, Range));
 
-            // The ranked set – both charts read from the same set
-            // (ADR 2 D6).
+            // The ranked set – both charts read from the same set.
             var leaders = ProductsDashboardComputation.Ranked(soldRows, snapshot)
                 .Take(search.Leaders)
                 .Select(row => row.ProductUid)
@@ -321,7 +319,7 @@ public sealed class SqliteProductsDashboardStore : IProductsDashboardStore
 
     /// <summary>
     /// The ranked leaders' per‑day series: only the products that made the
-    /// ranked set (ADR 2 D6).
+    /// ranked set.
     /// </summary>
     private List<ProductSoldDay> Days(
         DatastoreConnection connection, ProductsDashboardSearch search, List<Guid> leaders)

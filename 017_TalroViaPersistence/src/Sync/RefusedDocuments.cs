@@ -2,7 +2,7 @@ namespace TalroVia.Persistence.Sync;
 
 /// <summary>
 /// Keeps what can never become a held row: a document whose entity uid does not satisfy its line
-/// takes no place in it (docs/13-data-model.md, "A half without its stream"). What arrived is
+/// takes no place in it. What arrived is
 /// kept here, addressed by exactly what the stream says about where it belongs, so a relay that
 /// passes the bytes along still carries it and a reader can ask what was refused and from whom.
 /// The oplog decision is unchanged wherever this is called from: the coordinate is still spent

@@ -34,7 +34,7 @@ public sealed class SaleDocumentWriter
     /// Writes one row and reports whether it was new.
     ///
     /// This is the same machinery as <see cref="Write"/>, exposed per row for the purchase
-    /// document (Sync.CONTRATO.purchases §4.4): its register stream and its document stream share
+    /// document: its register stream and its document stream share
     /// one OplogCursor, and interleaving them row by row, the way the server delivered it, is the
     /// only order that satisfies the references. Reordering by document
     /// would fetch a vendor bill before the serial it claims. The caller supplies the surrounding
@@ -46,7 +46,7 @@ public sealed class SaleDocumentWriter
 
         var table = DocumentTables.Of(row.Table);
 
-        // SYN-SYN-005 names the columns whose value IS the document's identity. An absent
+        // The table names the columns whose value IS the document's identity. An absent
         // one, or one that is neither text nor blob, is a malformed document and is rejected
         // before anything is written.
         var keyColumns = new[] { table.KeyColumn }.Concat(table.AlsoKeyedBy).ToArray();
@@ -70,7 +70,7 @@ public sealed class SaleDocumentWriter
             keys[at] = key.Value;
         }
 
-        // SYN-DAT-007, and the restore rule with it: a row this device already
+        // As the restore rule has it, a row this device already
         // holds is success, not a conflict. Without asking that first, re-joining over the same
         // data fails against the table's own primary key.
         if (Holds(table.Name, keyColumns, keys))
@@ -80,7 +80,7 @@ public sealed class SaleDocumentWriter
         }
 
         // A lot equals a distinct (product, batch) and lot_id is a local surrogate, so two UIDs for
-        // one number are the SAME lot arriving from two devices. OPEN-PIPE-SYNC-3, P1.
+        // one number are the SAME lot arriving from two devices.
         if (row.Table == DocumentTable.Batch && HoldsLotNumber(row))
         {
             // Checked after the UID probe, so a lot that arrives under a different UID but has the
@@ -119,7 +119,7 @@ public sealed class SaleDocumentWriter
 
             if (value == null)
             {
-                // FEAT-DATA-005 §6.4: a column NOT NULL in the target cannot be satisfied by an
+                // A column NOT NULL in the target cannot be satisfied by an
                 // absent field. Normalizing it to a default, an amount to zero or a key to an
                 // empty blob, would manufacture a confident wrong record, so it fails the stream
                 // and the caller aborts. An absent nullable column is left to its default.
@@ -134,7 +134,7 @@ public sealed class SaleDocumentWriter
                 continue;
             }
 
-            // Rule of FEAT-DATA-005 §5.10: a soft reference (a plain identifier column, NOT an
+            // A soft reference (a plain identifier column, NOT an
             // SQL foreign key) whose parent does not live here yet is NOT a constraint
             // violation, the child may arrive before its parent. The column is stored as NULL
             // instead of blocking the document.
@@ -169,7 +169,7 @@ public sealed class SaleDocumentWriter
                 Bind(statement, at + 1, values[at]);
             }
 
-            // No duplicate branch: the keys were probed just above, and SYN-DAT-007 says a
+            // No duplicate branch: the keys were probed just above, and a
             // row already held is success and not a conflict.
             SqliteCall.Step(statement, connection.Handle);
             return true;
@@ -190,7 +190,7 @@ public sealed class SaleDocumentWriter
     /// <summary>
     /// The whole stream form: one peer's rows. Used by the sales document, which arrives after the
     /// purchase stream has applied, and by anything else that has the entire set in hand. The
-    /// cross-stream interleave of SYN-DAT-006 needs <see cref="WriteRow"/> instead, since a single
+    /// cross-stream interleave needs <see cref="WriteRow"/> instead, since a single
     /// stream call cannot reach back across to the other stream's rows.
     /// </summary>
     public SaleDocumentWriteResult Write(IReadOnlyList<DocumentRow> rows)
@@ -203,8 +203,8 @@ public sealed class SaleDocumentWriter
         foreach (var row in rows)
         {
             // A stock line adjusts the timeline instead of landing on it, because two devices
-            // sell the same stock independently without ever holding each other's row (BR3,
-            // OPEN-PIPE-SYNC-2 P0). It is not a duplicate and is not written yet.
+            // sell the same stock independently without ever holding each other's row.
+            // It is not a duplicate and is not written yet.
             if (row.Table == DocumentTable.StockLedger)
             {
                 // Stock lines are returned to the caller to apply later and are counted neither as
@@ -229,7 +229,7 @@ public sealed class SaleDocumentWriter
     }
 
     /// <summary>
-    /// SYN-DAT-007's probe for a sale: whether this device already holds the sale with this UID.
+    /// The probe for a sale: whether this device already holds the sale with this UID.
     /// </summary>
     public bool HoldsDocument(Guid saleUid) => HoldsDocument(OplogEntityKind.Sale, saleUid);
 

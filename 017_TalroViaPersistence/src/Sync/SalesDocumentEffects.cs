@@ -13,8 +13,7 @@ using TalroVia.Persistence.Engine;
 namespace TalroVia.Persistence.Sync;
 
 /// <summary>
-/// The side effects the generic document pipe owes each entity it carries (FEAT-DATA-005 §5.1,
-/// §5.5), kept here so the pipe itself stays temporal rather than commercial.
+/// The side effects the generic document pipe owes each entity it carries, kept here so the pipe itself stays temporal rather than commercial.
 ///
 /// A sale line that names a serial marks it sold; a void, a return and a return's void move it
 /// back, each guarded in SQL so the order in which the documents arrive does not matter.
@@ -41,7 +40,7 @@ internal static class SalesDocumentEffects
                     "uid", "sale_uid", "SELECT 1 FROM void_record WHERE sale_uid = ?1 AND uid <> ?2;");
 
             // A return is voided at most once, and a return that has been corrected cannot be
-            // voided (BR19).
+            // voided.
             case OplogEntityKind.ReturnVoid:
                 // The second query has no second condition: "?2 = ?2" exists only to use the bound
                 // second parameter. Any correction of the return refuses the void, whatever its
@@ -59,7 +58,7 @@ internal static class SalesDocumentEffects
                     "SELECT 1 FROM return_correction WHERE replaces_return_uid = ?1 AND replacement_return_uid <> ?2;")
                     && NoConflict(connection, rows, DocumentTable.ReturnCorrection,
                     "replacement_return_uid", "replaces_return_uid",
-                    // And a voided return cannot be corrected (BR19): the pipe would otherwise
+                    // And a voided return cannot be corrected: the pipe would otherwise
                     // file a conflict whose real face is a rule.
                     "SELECT 1 FROM return_void WHERE return_uid = ?1 AND ?2 = ?2;")
                     && NoConflict(connection, rows, DocumentTable.ExchangeLink,
@@ -361,7 +360,7 @@ internal static class SalesDocumentEffects
         }
     }
 
-    // The guarded transition of SYN-SYN-027 and SYN-SYN-037. The WHERE restates whole-event
+    // The guarded transition to Sold. The WHERE restates whole-event
     // ordering in SQL against our own table rather than against the cache, so a serial whose
     // sale already has its void or return never becomes Sold behind either of them: stable
     // under any application order.

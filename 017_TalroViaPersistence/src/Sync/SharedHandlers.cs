@@ -8,8 +8,8 @@ using TalroVia.Persistence.Stores;
 namespace TalroVia.Persistence.Sync;
 
 /// <summary>The kernel's full owned-table coverage for one register: products, groups, customers,
-/// suppliers, users, settings, product images, promotions and the money directory
-/// (F20.СС-4). A terminal with no role passes none; each refuses a row it does not own,
+/// suppliers, users, settings, product images, promotions and the money directory.
+/// A terminal with no role passes none; each refuses a row it does not own,
 /// so handing the registers the whole list is safe and lets a standalone ECR subscribe to all.</summary>
 [EditionFeature(Feature.AdvancedSync)]
 public static class SharedHandlers

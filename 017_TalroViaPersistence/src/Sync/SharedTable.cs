@@ -10,18 +10,18 @@ using SQLitePCL;
 namespace TalroVia.Persistence.Sync;
 
 /// <summary>One shared data table, named by the columns a SHARED_TABLE_BRIDGE verb writes —
-/// identity and stamps first, in the handler's fixed order (F20.СС-1).</summary>
+/// identity and stamps first, in the handler's fixed order.</summary>
 [EditionFeature(Feature.AdvancedSync)]
 public sealed record SharedTable(string Name, string KeyColumn, IReadOnlyList<string> Columns);
 
 /// <summary>The value translation and the write statement the shared handlers share, so every
 /// entity crosses over the way every other one does and the kernel's recorder adds the stamps it
-/// owns centrally (F20.СС-1).</summary>
+/// owns centrally.</summary>
 [EditionFeature(Feature.AdvancedSync)]
 public static class SharedTableRows
 {
     /// <summary>Reads one live row's columns out in <paramref name="columns"/> order for
-    /// <see cref="SharedRowCodec.Writer"/> (F20.СС-1): NULL stays NULL, an integer stays an
+    /// <see cref="SharedRowCodec.Writer"/>: NULL stays NULL, an integer stays an
     /// integer, text stays text and anything else is written as a blob.</summary>
     public static void Encode(sqlite3_stmt statement, int columns, SharedRowCodec.Writer writer)
     {

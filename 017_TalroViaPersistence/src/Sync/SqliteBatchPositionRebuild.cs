@@ -7,10 +7,10 @@ using SQLitePCL;
 
 namespace TalroVia.Persistence.Sync;
 
-/// <summary>Implements F18's projection rebuild: one read of
+/// <summary>Implements the projection rebuild: one read of
 /// <c>stock_ledger</c>'s covering index per pair, one upsert per result, in one submission so a
 /// concurrent reader never sees one ingress's rows projected and the next ingress's not. This
-/// writes no journal row — replaying the body left the journal untouched (F18.ОП-8), and a
+/// writes no journal row — replaying the body left the journal untouched, and a
 /// rebuild is recomputable from the ledger, so journaling it would add rows that say nothing no
 /// recomputation says.</summary>
 [EditionFeature(Feature.AdvancedSync)]

@@ -6,7 +6,7 @@ using SQLitePCL;
 
 namespace TalroVia.Persistence.Sync;
 
-/// <summary>Reads <c>oplog_conflict</c> for the register that owns this database (F22.С-1):
+/// <summary>Reads <c>oplog_conflict</c> for the register that owns this database:
 /// every row except the ones a <c>CONFLICT.KEEP</c> or <c>CONFLICT.REPLACE</c> verb has already
 /// decided, newest first, bounded by the given limit. It joins <c>sync_resolution</c>
 /// rather than reading a flag <c>oplog_conflict</c> does not have.</summary>

@@ -11,8 +11,7 @@ namespace TalroVia.Persistence.Sync;
 
 /// <summary>
 /// The one catalogue region the sync flag unlocks together, since a product's variant values and
-/// prices mean nothing without the attributes and the packs they point at (MULTI-STORE.md
-/// §"What a store stamps for itself").
+/// prices mean nothing without the attributes and the packs they point at.
 ///
 /// <para>Eleven tables travel under one manifest, and nothing here is a mirror of them. A product
 /// is one row of <c>product</c> plus its barcodes, tags, variant values, packs and cover in one

@@ -9,7 +9,7 @@ namespace TalroVia.Persistence.Training;
 /// <summary>Training mode: an in-place copy-on-enter sandbox kept inside the same data folder, so turning it off is a file delete rather than a switch of identity or placement.</summary>
 /// <remarks>
 /// <para>The intent file sits in the live folder, not in the sandbox, because it decides which folder opens and so cannot itself live inside one being decided about.</para>
-/// <para>Sandboxing a device is safe precisely because exporting one is refused #A29: one device's <c>event_uid</c> counter must never run ahead of another's sharing a branch store.</para>
+/// <para>Sandboxing a device is safe precisely because exporting one is refused: one device's <c>event_uid</c> counter must never run ahead of another's sharing a branch store.</para>
 /// </remarks>
 public static class TrainingMode
 {
@@ -19,7 +19,7 @@ public static class TrainingMode
     /// <summary>The file whose presence selects the folder at the next launch. The whole of the state machine: there is no setting for this.</summary>
     public const string IntentFileName = "training.active";
 
-    /// <summary>The mark that makes a half-written invoice number recognisable as fiction #A29.</summary>
+    /// <summary>The mark that makes a half-written invoice number recognisable as fiction.</summary>
     public const string SeriesPrefix = "TRN-";
 
     /// <summary>
@@ -112,9 +112,9 @@ public static class TrainingMode
 
     /// <summary>Turns training mode on by writing its one piece of state, copying the live datastore in the same motion.</summary>
     /// <remarks>Replaces the sandbox rather than resuming it. The two-argument call is unchanged from before resume existed, and means what it always meant.</remarks>
-    /// <param name="liveFolder">The live data folder #R22.</param>
+    /// <param name="liveFolder">The live data folder.</param>
     /// <param name="liveDatastorePath">The live datastore in it; copied, never touched.</param>
-    /// <param name="monotonicTime">The boot-epoch clock the copy's freshness duty runs on #R8.</param>
+    /// <param name="monotonicTime">The boot-epoch clock the copy's freshness duty runs on.</param>
     /// <returns>Whether the intent file was written.</returns>
     public static bool Enter(string liveFolder, string liveDatastorePath, IMonotonicTime monotonicTime)
         => Enter(liveFolder, liveDatastorePath, monotonicTime, TrainingEntryMode.Refresh).Applied;
@@ -122,13 +122,13 @@ public static class TrainingMode
     /// <summary>
     /// Turns training mode on, either discarding the old sandbox or resuming it.
     /// </summary>
-    /// <param name="liveFolder">The live data folder #R22.</param>
+    /// <param name="liveFolder">The live data folder.</param>
     /// <param name="liveDatastorePath">The live datastore in it; copied, never touched.</param>
-    /// <param name="monotonicTime">The boot-epoch clock the copy's freshness duty runs on #R8.</param>
-    /// <param name="mode">What to do with an existing sandbox #N4.</param>
+    /// <param name="monotonicTime">The boot-epoch clock the copy's freshness duty runs on.</param>
+    /// <param name="mode">What to do with an existing sandbox.</param>
     /// <returns>Whether the mode was entered, and how to put that in writing.</returns>
     /// <remarks>
-    /// Resume reattaches the saved copy without copying the live datastore over it #T1:
+    /// Resume reattaches the saved copy without copying the live datastore over it:
     /// the copy is the whole point of the sandbox, and overwriting it silently would let
     /// a casual tap destroy a trial invitation's progress. Replacing stays available as an
     /// explicit choice, because a sandbox from weeks ago that has drifted from the live
@@ -168,7 +168,7 @@ public static class TrainingMode
             return new TrainingEntryResult(TrainingEntryOutcome.CopyFailed, copied.Failure);
         }
 
-        // A copied sandbox's series are marked, so a printed TRN number and a live one can never be the indistinguishable pair #A29 exists to prevent.
+        // A copied sandbox's series are marked, so a printed TRN number and a live one can never be the indistinguishable pair the mark exists to prevent.
         // Converging on the path rather than inside the copy is deliberate: the copy is raw bytes, and Discard has already removed its sidecars.
         ConvergeSeriesPrefix(trainingPath);
         // The pepper is copied before the intent file exists, so a launch never opens a sandbox
@@ -227,7 +227,7 @@ public static class TrainingMode
         return Converge(datastore);
     }
 
-    /// <summary>The converge, submitted to a writer's own queue #T5 -- the one a running shell passes.</summary>
+    /// <summary>The converge, submitted to a writer's own queue -- the one a running shell passes.</summary>
     /// <param name="writer">The shell's <see cref="DatastoreWriter"/>.</param>
     /// <param name="cancellationToken">The launch's.</param>
     /// <returns>How many rows still read as live numbers.</returns>
@@ -270,7 +270,7 @@ public static class TrainingMode
     /// when the two differ the resume is refused, because overwriting either one risks a
     /// counter that runs backwards.</para>
     /// <para>Reading the pepper adds a file dependency: training resume <b>requires
-    /// maintained peppers</b>, which the shell ensures before a first use #C6.</para>
+    /// maintained peppers</b>, which the shell ensures before a first use.</para>
     /// </remarks>
     private static TrainingEntryResult Resume(string liveFolder, string trainingFolder)
     {
@@ -301,7 +301,7 @@ public static class TrainingMode
         // copied and the resume still goes ahead.
         if (!File.Exists(trainingPepper))
         {
-            // The live copy is maintained on every launch #C6; this restores the equivalent original without rewinding it.
+            // The live copy is maintained on every launch; this restores the equivalent original without rewinding it.
             CopyPepper(liveFolder, trainingFolder);
             return true;
         }
@@ -314,12 +314,12 @@ public static class TrainingMode
             return true;
         }
 
-        // Compare by content, never by name #A34.
+        // Compare by content, never by name.
         return File.ReadAllBytes(trainingPepper).AsSpan().SequenceEqual(File.ReadAllBytes(livePepper));
     }
 
     /// <summary>Copies the maintained pepper in beside the copied datastore, so the sandbox numbers against the same counter the live install does.</summary>
-    /// <remarks>The copy happens while training mode is <i>off</i> -- the shell's launch decision reads the intent file (#C16) -- which is exactly why the same locking rule that covers the datastore covers this file #C17.</remarks>
+    /// <remarks>The copy happens while training mode is <i>off</i> -- the shell's launch decision reads the intent file -- which is exactly why the same locking rule that covers the datastore covers this file.</remarks>
     private static void CopyPepper(string liveFolder, string trainingFolder)
     {
         string livePepper = Path.Combine(liveFolder, "device.pepper");
@@ -327,7 +327,7 @@ public static class TrainingMode
         {
             Directory.CreateDirectory(trainingFolder);
 
-            // An extra copy of the same secret, not the original (#A34): the two registries both advance the counter against whichever file they find, so the sandbox gets its own.
+            // An extra copy of the same secret, not the original: the two registries both advance the counter against whichever file they find, so the sandbox gets its own.
             File.Copy(livePepper, Path.Combine(trainingFolder, "device.pepper"), overwrite: true);
         }
     }
