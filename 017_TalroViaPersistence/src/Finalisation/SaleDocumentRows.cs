@@ -250,16 +250,16 @@ internal static class SaleDocumentRows
                 OptionalText(statement, 31, warrantyJson);
                 raw.sqlite3_bind_int64(statement, 32, calculated.GroupDiscount.ScaledUnits);
                 raw.sqlite3_bind_int(statement, 33, (int)calculated.GroupPricing);
-                if (promotion is { } applied2 && applied2.Uid != Guid.Empty)
+                if (promotion is { } appliedPromotion && appliedPromotion.Uid != Guid.Empty)
                 {
-                    SecurityRowStamp.BindUid(statement, 34, applied2.Uid);
+                    SecurityRowStamp.BindUid(statement, 34, appliedPromotion.Uid);
                     raw.sqlite3_bind_int64(statement, 35, calculated.PromotionDiscount.ScaledUnits);
-                    raw.sqlite3_bind_text(statement, 36, applied2.Name);
-                    raw.sqlite3_bind_int(statement, 37, (int)applied2.Kind);
-                    raw.sqlite3_bind_int64(statement, 38, applied2.ScaledPercentage != 0
-                        ? applied2.ScaledPercentage
-                        : applied2.AmountPerUnit.ScaledUnits);
-                    raw.sqlite3_bind_int(statement, 39, applied2.EndsOn.DayNumber);
+                    raw.sqlite3_bind_text(statement, 36, appliedPromotion.Name);
+                    raw.sqlite3_bind_int(statement, 37, (int)appliedPromotion.Kind);
+                    raw.sqlite3_bind_int64(statement, 38, appliedPromotion.ScaledPercentage != 0
+                        ? appliedPromotion.ScaledPercentage
+                        : appliedPromotion.AmountPerUnit.ScaledUnits);
+                    raw.sqlite3_bind_int(statement, 39, appliedPromotion.EndsOn.DayNumber);
                 }
                 else
                 {

@@ -143,16 +143,16 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         {
             var lots = new List<BulkEditLot>();
             var arguments = new SqlArguments();
-            var product0 = arguments.Add(productUid);
-            var location0 = arguments.Add(locationUid);
+            var productMarker = arguments.Add(productUid);
+            var locationMarker = arguments.Add(locationUid);
 
             // Positive position only — a batch holding nothing offers no lot.
             Read(connection, FormattableString.Invariant($"""
                 SELECT b.uid, b.batch_no, b.expires_on, bp.qty_e6, r.document_number
                 FROM batch b
-                JOIN batch_position bp ON bp.batch_uid = b.uid AND bp.location_uid = {location0}
+                JOIN batch_position bp ON bp.batch_uid = b.uid AND bp.location_uid = {locationMarker}
                 LEFT JOIN goods_receipt r ON r.uid = b.receipt_uid
-                WHERE b.product_uid = {product0} AND bp.qty_e6 > 0
+                WHERE b.product_uid = {productMarker} AND bp.qty_e6 > 0
                 ORDER BY (b.expires_on IS NULL), b.expires_on, b.batch_no, b.uid;
                 """), arguments, row => lots.Add(new BulkEditLot(
                     Uid(row, 0), Text(row, 1), OptionalDay(row, 2),
@@ -293,9 +293,9 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
 
         // The name of the location the set is read at.
         var arguments = new SqlArguments();
-        var location0 = arguments.Add(location);
+        var locationMarker = arguments.Add(location);
         // If the location row does not exist, the name stays empty and no error is raised.
-        Read(connection, FormattableString.Invariant($"SELECT name FROM location WHERE uid = {location0};"),
+        Read(connection, FormattableString.Invariant($"SELECT name FROM location WHERE uid = {locationMarker};"),
             arguments, row => facts.LocationName = Text(row, 0));
     }
 
@@ -373,10 +373,10 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         var arguments = new SqlArguments();
         // Each uid becomes its own bound parameter. The 500-uid chunk keeps the parameter count of
         // one statement bounded, plus at most one for the location.
-        var in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+        var inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
 
         Read(connection, FormattableString.Invariant(
-            $"SELECT DISTINCT product_uid FROM stock_ledger WHERE product_uid IN {in0};"), arguments,
+            $"SELECT DISTINCT product_uid FROM stock_ledger WHERE product_uid IN {inList};"), arguments,
             row => moved.Add(Uid(row, 0)));
     }
 
@@ -388,29 +388,29 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         // Every pack unit these goods have been used in — on a sale, a return, a cart, a held order, a
         // receipt, an order or a bill.
         var arguments = new SqlArguments();
-        var in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+        var inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
         var used = new HashSet<(Guid Product, string Unit, long Factor)>();
 
         // The same parameter list is reused in all seven branches, so the statement still binds
         // one parameter per uid. UNION drops duplicate (product, unit, factor) triples.
         Read(connection, FormattableString.Invariant($"""
-            SELECT product_uid, unit_name, unit_factor FROM sale_line WHERE unit_factor > 1 AND product_uid IN {in0}
-            UNION SELECT product_uid, unit_name, unit_factor FROM return_line WHERE unit_factor > 1 AND product_uid IN {in0}
+            SELECT product_uid, unit_name, unit_factor FROM sale_line WHERE unit_factor > 1 AND product_uid IN {inList}
+            UNION SELECT product_uid, unit_name, unit_factor FROM return_line WHERE unit_factor > 1 AND product_uid IN {inList}
             UNION SELECT product_uid, unit_code, unit_factor_to_base FROM cart_state_line WHERE unit_factor_to_base > 1
-                AND product_uid IN {in0}
+                AND product_uid IN {inList}
             UNION SELECT product_uid, unit_code, unit_factor_to_base FROM held_order_line WHERE unit_factor_to_base > 1
-                AND product_uid IN {in0}
+                AND product_uid IN {inList}
             UNION SELECT product_uid, unit_code, unit_factor FROM goods_receipt_line WHERE unit_code IS NOT NULL
-                AND unit_factor > 1 AND product_uid IN {in0}
+                AND unit_factor > 1 AND product_uid IN {inList}
             UNION SELECT product_uid, unit_code, unit_factor FROM purchase_order_line WHERE unit_code IS NOT NULL
-                AND unit_factor > 1 AND product_uid IN {in0}
+                AND unit_factor > 1 AND product_uid IN {inList}
             UNION SELECT product_uid, unit_code, unit_factor FROM purchase_bill_line WHERE unit_code IS NOT NULL
-                AND unit_factor > 1 AND product_uid IN {in0};
+                AND unit_factor > 1 AND product_uid IN {inList};
             """), arguments, row => used.Add((Uid(row, 0), Text(row, 1), raw.sqlite3_column_int64(row, 2))));
 
         // Every pack, whether a column over it is showing or not.
         arguments = new SqlArguments();
-        in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+        inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
 
         Read(connection, FormattableString.Invariant($"""
             SELECT p.product_uid, p.uid, p.unit_code, p.factor, p.sell_price_e4, p.is_sold, u.name, pu.factor_to_base
@@ -418,7 +418,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
             LEFT JOIN unit u ON u.code = p.unit_code
             LEFT JOIN product owner ON owner.uid = p.product_uid
             LEFT JOIN unit pu ON pu.code = owner.unit_code
-            WHERE p.is_archived = 0 AND p.product_uid IN {in0}
+            WHERE p.is_archived = 0 AND p.product_uid IN {inList}
             ORDER BY p.product_uid, p.ordinal, p.factor, p.uid;
             """), arguments, row =>
         {
@@ -454,12 +454,12 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
     private static void ReadBarcodes(DatastoreConnection connection, Guid[] chunk, Dictionary<Guid, string> primary)
     {
         var arguments = new SqlArguments();
-        var in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+        var inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
 
         // The earliest product-level code in each product's collection — the goods' primary.
         Read(connection, FormattableString.Invariant($"""
             SELECT product_uid, value FROM product_barcode
-            WHERE pack_uid IS NULL AND product_uid IN {in0}
+            WHERE pack_uid IS NULL AND product_uid IN {inList}
             ORDER BY product_uid, occurred_at_utc, value;
             """), arguments, row => primary.TryAdd(Uid(row, 0), Text(row, 1)));
     }
@@ -468,12 +468,12 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         Dictionary<Guid, (long Qty, long Value)> positions)
     {
         var arguments = new SqlArguments();
-        var location0 = arguments.Add(location);
-        var in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+        var locationMarker = arguments.Add(location);
+        var inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
 
         Read(connection, FormattableString.Invariant($"""
             SELECT product_uid, total_qty_e6, total_value_e4 FROM stock_position
-            WHERE location_uid = {location0} AND product_uid IN {in0};
+            WHERE location_uid = {locationMarker} AND product_uid IN {inList};
             """), arguments,
             row => positions[Uid(row, 0)] = (raw.sqlite3_column_int64(row, 1), raw.sqlite3_column_int64(row, 2)));
     }
@@ -486,16 +486,16 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         Dictionary<Guid, List<(long Qty, long Value)>> optionPositions)
     {
         var arguments = new SqlArguments();
-        var location0 = arguments.Add(location);
-        var in0 = "(" + string.Join(",", heads.Select(arguments.Add)) + ")";
+        var locationMarker = arguments.Add(location);
+        var inList = "(" + string.Join(",", heads.Select(arguments.Add)) + ")";
 
         // Only variants that have a position row at this location appear, one list entry per
         // variant.
         Read(connection, FormattableString.Invariant($"""
             SELECT p.parent_uid, sp.total_qty_e6, sp.total_value_e4
             FROM product p
-            JOIN stock_position sp ON sp.product_uid = p.uid AND sp.location_uid = {location0}
-            WHERE p.parent_uid IN {in0};
+            JOIN stock_position sp ON sp.product_uid = p.uid AND sp.location_uid = {locationMarker}
+            WHERE p.parent_uid IN {inList};
             """), arguments, row =>
         {
             var head = Uid(row, 0);
@@ -513,12 +513,12 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         Dictionary<Guid, (long Minimum, long Reorder, long Quantity)> levels)
     {
         var arguments = new SqlArguments();
-        var location0 = arguments.Add(location);
-        var in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+        var locationMarker = arguments.Add(location);
+        var inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
 
         Read(connection, FormattableString.Invariant($"""
             SELECT product_uid, minimum_e6, reorder_point_e6, reorder_quantity_e6 FROM replenishment
-            WHERE location_uid = {location0} AND product_uid IN {in0};
+            WHERE location_uid = {locationMarker} AND product_uid IN {inList};
             """), arguments,
             row => levels[Uid(row, 0)] = (raw.sqlite3_column_int64(row, 1), raw.sqlite3_column_int64(row, 2), raw.sqlite3_column_int64(row, 3)));
     }
@@ -530,11 +530,11 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         Dictionary<(Guid Product, Guid Group), long> prices)
     {
         var arguments = new SqlArguments();
-        var in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+        var inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
 
         Read(connection, FormattableString.Invariant($"""
             SELECT product_uid, group_uid, price_e4 FROM group_price
-            WHERE price_e4 IS NOT NULL AND product_uid IN {in0};
+            WHERE price_e4 IS NOT NULL AND product_uid IN {inList};
             """), arguments, row => prices[(Uid(row, 0), Uid(row, 1))] = raw.sqlite3_column_int64(row, 2));
     }
 
@@ -545,7 +545,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         Dictionary<Guid, PreferredLink> preferred)
     {
         var arguments = new SqlArguments();
-        var in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+        var inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
 
         Read(connection, FormattableString.Invariant($"""
             SELECT ps.product_uid, ps.uid, ps.supplier_uid, ps.supplier_code, c.cost_e4
@@ -555,7 +555,7 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
                 WHERE n.product_supplier_uid = ps.uid
                 ORDER BY n.effective_day DESC, n.occurred_at_utc DESC, n.uid DESC
                 LIMIT 1)
-            WHERE ps.is_preferred = 1 AND ps.is_archived = 0 AND ps.product_uid IN {in0};
+            WHERE ps.is_preferred = 1 AND ps.is_archived = 0 AND ps.product_uid IN {inList};
             """), arguments, row =>
         {
             // Should a product have more than one preferred, unarchived link, the last row read
@@ -575,14 +575,14 @@ public sealed partial class SqliteBulkEditSetQuery : IBulkEditSetQuery
         foreach (var chunk in uids.Chunk(Chunk))
         {
             var arguments = new SqlArguments();
-            var in0 = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
+            var inList = "(" + string.Join(",", chunk.Select(arguments.Add)) + ")";
 
             Read(connection, FormattableString.Invariant($"""
                 SELECT v.product_uid, val.name
                 FROM variant_attribute_value v
                 JOIN product_attribute a ON a.uid = v.attribute_uid
                 JOIN product_attribute_value val ON val.uid = v.value_uid
-                WHERE v.product_uid IN {in0}
+                WHERE v.product_uid IN {inList}
                 ORDER BY v.product_uid, a.display_order, v.attribute_uid;
                 """), arguments, row =>
             {

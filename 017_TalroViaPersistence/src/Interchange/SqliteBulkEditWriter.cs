@@ -421,9 +421,9 @@ public sealed class SqliteBulkEditWriter : IBulkEditWriter
                     product = BulkEditCurrent.Apply(product, column, after);
                     rowChanged = true;
                 }
-                else if (column == BulkEditColumn.GroupPrice && change.Key.Qualifier is { } group2)
+                else if (column == BulkEditColumn.GroupPrice && change.Key.Qualifier is { } groupUid)
                 {
-                    SqliteGroupPriceStore.WriteOn(connection, group2, product.Uid, after.Money, stamp, timestamps);
+                    SqliteGroupPriceStore.WriteOn(connection, groupUid, product.Uid, after.Money, stamp, timestamps);
                 }
                 else if (IsLevel(column))
                 {

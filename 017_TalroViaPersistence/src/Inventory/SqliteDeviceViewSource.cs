@@ -751,9 +751,9 @@ public sealed class SqliteDeviceViewSource : IDeviceViewSource
                 : new UnitFactsCopy(after.Condition, after.Battery, after.Cycles, after.Note, after.Facts.CarrierLocked, after.Facts.PtaApproved, null),
             Note = evt.Note,
             FromProductUid = from,
-            FromProductName = from is { } before2 ? details.ProductNames.GetValueOrDefault(before2, string.Empty) : string.Empty,
+            FromProductName = from is { } fromUid ? details.ProductNames.GetValueOrDefault(fromUid, string.Empty) : string.Empty,
             ToProductUid = to,
-            ToProductName = to is { } after2 ? details.ProductNames.GetValueOrDefault(after2, string.Empty) : string.Empty,
+            ToProductName = to is { } toUid ? details.ProductNames.GetValueOrDefault(toUid, string.Empty) : string.Empty,
         };
     }
 

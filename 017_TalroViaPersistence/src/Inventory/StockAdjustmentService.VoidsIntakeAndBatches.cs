@@ -125,7 +125,7 @@ public sealed partial class StockAdjustmentService
             }
         }
 
-        var request2 = new NewAdjustment(
+        var voidAdjustment = new NewAdjustment(
             request.LocationUid,
             request.Reason,
             request.Note ?? string.Empty,
@@ -134,7 +134,7 @@ public sealed partial class StockAdjustmentService
             ClientKey: request.DocumentUid,
             ReversesUid: request.DocumentUid);
 
-        return PrepareOutcome.Ready(new PreparedAdjustment(document, request2, series, movements, lines, serialMoves));
+        return PrepareOutcome.Ready(new PreparedAdjustment(document, voidAdjustment, series, movements, lines, serialMoves));
     }
 
     /// <summary>

@@ -1350,11 +1350,11 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
 
         // The 6 here matches the five fixed binders above. If the fixed markers are changed, this
         // number must change with them, or the filter's markers will collide with the window's.
-        string text2 = Compose(text, predicates, $"ORDER BY p.name, l.name, p.uid, l.uid\nLIMIT ?{ceilingIndex};", 6);
+        string composedText = Compose(text, predicates, $"ORDER BY p.name, l.name, p.uid, l.uid\nLIMIT ?{ceilingIndex};", 6);
 
         return CatalogRead.Many(
             connection,
-            text2,
+            composedText,
             statement => Bind(statement, binds),
             statement =>
             {

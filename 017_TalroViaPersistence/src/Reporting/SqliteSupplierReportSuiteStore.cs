@@ -1347,12 +1347,12 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
             var suppliers = 0;
 
             {
-                var arguments1 = new SqlArguments();
-                var where1 = new List<string>();
-                Days(where1, arguments1, "r", filter.Range);
-                Dimensions(where1, arguments1, "r", filter);
+                var totalArguments = new SqlArguments();
+                var totalWhere = new List<string>();
+                Days(totalWhere, totalArguments, "r", filter.Range);
+                Dimensions(totalWhere, totalArguments, "r", filter);
 
-                if (lines) LineScope(where1, arguments1, "rl", filter);
+                if (lines) LineScope(totalWhere, totalArguments, "rl", filter);
 
                 var amount = lines
                     ? "rl.line_total_e4"
@@ -1363,9 +1363,9 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
                     Invariant($"""
                     SELECT coalesce(sum({amount}), 0), count(DISTINCT r.uid), count(DISTINCT r.supplier_uid)
                     FROM {source}
-                    {WhereOf(where1)};
+                    {WhereOf(totalWhere)};
                     """),
-                    arguments1,
+                    totalArguments,
                     row =>
                     {
                         totalE4 = sqlite3_column_int64(row, 0);

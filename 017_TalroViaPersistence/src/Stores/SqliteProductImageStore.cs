@@ -138,8 +138,8 @@ public sealed class SqliteProductImageStore : IProductImageStore
             }
             // The bytes are read back from the file and compared before the row is deleted, so the
             // database copy is erased only once an identical file exists.
-            var held2 = pictures.Find(hash);
-            if (held2 is null || !held2.Bytes.AsSpan().SequenceEqual(image.Bytes))
+            var fromFile = pictures.Find(hash);
+            if (fromFile is null || !fromFile.Bytes.AsSpan().SequenceEqual(image.Bytes))
             {
                 return false;
             }

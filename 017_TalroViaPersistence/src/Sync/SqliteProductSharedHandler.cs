@@ -467,9 +467,9 @@ public sealed class SqliteProductSharedHandler : ISharedEntityHandler
         writer.Write(rows.Count);
         foreach (var row in rows)
         {
-            foreach (var value2 in row)
+            foreach (var cell in row)
             {
-                switch (value2)
+                switch (cell)
                 {
                     case null:
                         writer.WriteNull();
@@ -481,7 +481,7 @@ public sealed class SqliteProductSharedHandler : ISharedEntityHandler
                         writer.Write(text);
                         break;
                     default:
-                        writer.WriteBlob((byte[])value2);
+                        writer.WriteBlob((byte[])cell);
                         break;
                 }
             }
