@@ -541,17 +541,17 @@ public sealed class SaleFinalisationService : ISaleFinalisation
     // on, which surface as the medium's constraint violation rather than
     // through the operation store.
     private static bool IsCorrectionConflict(SqliteOperationException failure) =>
-        failure.ResultCode == 19 && (failure.Message.Contains("void_record.sale_uid", StringComparison.Ordinal)
+        failure.ResultCode == raw.SQLITE_CONSTRAINT && (failure.Message.Contains("void_record.sale_uid", StringComparison.Ordinal)
             || failure.Message.Contains("sale_correction.", StringComparison.Ordinal));
 
     private static bool IsReturnKeyConflict(SqliteOperationException failure) =>
-        failure.ResultCode == 19 && failure.Message.Contains(
+        failure.ResultCode == raw.SQLITE_CONSTRAINT && failure.Message.Contains(
             "return_document.client_key", StringComparison.Ordinal);
 
     // The medium's refusals a full SD card produces as well as a broken one:
     // read-only, I/O error, full, and cannot-open.
     private static bool IsMediumFailure(SqliteOperationException failure) =>
-        failure.ResultCode is 13 or 10 or 14 or 8;
+        failure.ResultCode is raw.SQLITE_FULL or raw.SQLITE_IOERR or raw.SQLITE_CANTOPEN or raw.SQLITE_READONLY;
 
     private List<FinalisationRow> BuildRows(
         DatastoreConnection connection,

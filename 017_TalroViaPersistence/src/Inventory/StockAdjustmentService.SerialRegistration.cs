@@ -163,7 +163,7 @@ public sealed partial class StockAdjustmentService
 
             return new SerialIntakeWrite(outcome, uids, false);
         }
-        catch (SqliteOperationException exception) when (exception.ResultCode == 19)
+        catch (SqliteOperationException exception) when (exception.ResultCode == Constraint)
         {
             return new SerialIntakeWrite(
                 new AdjustmentOutcome(AdjustmentVerdict.RefusedStockMoved, default, string.Empty, 0, -1, false, null), [], Conflicted: true);

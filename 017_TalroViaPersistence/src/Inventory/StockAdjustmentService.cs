@@ -154,7 +154,7 @@ public sealed partial class StockAdjustmentService : IDeviceCostCorrector, IDevi
 
             return committed.Outcomes[0];
         }
-        catch (SqliteOperationException exception) when (exception.ResultCode == 19
+        catch (SqliteOperationException exception) when (exception.ResultCode == Constraint
             && document.Request.ClientKey is { } key && Replay(key) is { } raced)
         {
             // Another writer recorded the same client key first: answer with its document.

@@ -40,5 +40,5 @@ public sealed class PurchasedDeviceIntake : IPurchasedDevices
     /// </summary>
     public bool IsRace(Exception failure) =>
         failure is PurchasedDevices.DeviceRace
-            || failure is Engine.SqliteOperationException sqlite && sqlite.ResultCode == 19;
+            || failure is Engine.SqliteOperationException sqlite && sqlite.ResultCode == SQLitePCL.raw.SQLITE_CONSTRAINT;
 }

@@ -317,7 +317,7 @@ public sealed class LaunchSequence
 
     // SQLITE_BUSY (5) or SQLITE_LOCKED (6).
     private static bool IsInUse(SqliteOperationException failure) =>
-        failure.ResultCode is 5 or 6;
+        failure.ResultCode is SQLitePCL.raw.SQLITE_BUSY or SQLitePCL.raw.SQLITE_LOCKED;
 
     private async Task<LaunchVerdict> ApplyMigrationsAsync(CancellationToken cancellationToken)
     {

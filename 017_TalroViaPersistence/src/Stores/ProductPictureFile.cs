@@ -363,7 +363,7 @@ public sealed class ProductPictureFile : IDisposable
     /// itself is damaged.
     /// </summary>
     private static bool IsNotADatabase(SqliteOperationException failure) =>
-        failure.ResultCode is 11 or 26;
+        failure.ResultCode is SQLITE_CORRUPT or SQLITE_NOTADB;
 
     private DatastoreConnection? Open()
     {

@@ -198,7 +198,7 @@ public sealed class SqliteDocumentSink : IDocumentSink
                     break;
                 }
                 catch (SqliteOperationException exception)
-                    when (exception.ExtendedResultCode == 787)
+                    when (exception.ExtendedResultCode == raw.SQLITE_CONSTRAINT_FOREIGNKEY)
                 {
                     // This extended result code is handled the same way as a missing dependency:
                     // undo this document, keep the earlier ones, and end the run.
