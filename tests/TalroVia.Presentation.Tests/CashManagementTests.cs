@@ -619,7 +619,7 @@ public sealed class CashManagementTests
         }
     }
 
-    /// <summary>Issue 155 item 2: an exchange's payment opens as a plain sale's does, with no refusal though its credit is
+    /// <summary>An exchange's payment opens as a plain sale's does, with no refusal though its credit is
     /// already taken, and says the amount does not cover what is due only once the cashier takes too little.</summary>
     [AvaloniaFact]
     public async Task An_exchanges_payment_opens_with_no_refusal_and_refuses_only_an_amount_short_of_what_is_due()
@@ -685,7 +685,7 @@ public sealed class CashManagementTests
         }
     }
 
-    /// <summary>Issue 162 item 2: store credit on, customer credit off; a customer with Rs. 400 of store credit pays part of a
+    /// <summary>Store credit on, customer credit off; a customer with Rs. 400 of store credit pays part of a
     /// Rs. 1,400 sale by it, and the payment says the rest is still due, not that no credit method is set up.</summary>
     [AvaloniaFact]
     public async Task Store_credit_short_of_the_bill_says_what_is_due_not_that_no_credit_method_is_set_up()

@@ -1465,7 +1465,7 @@ public sealed class CustomersMoneyStaffTests
         Assert.Equal("Deduction", lines.GetVisualDescendants().OfType<CheckBox>().Single().Content);
     }
 
-    /// <summary>Issue 155 item 1: Money, Expenses: with an expense and a paid payslip in the month, the Spent tile's
+    /// <summary>Money, Expenses: with an expense and a paid payslip in the month, the Spent tile's
     /// line counts the payslip with the expense, and the Most spent on tile names the pay and takes its share of the
     /// same total the Spent figure shows.</summary>
     [AvaloniaFact]
@@ -1512,7 +1512,7 @@ public sealed class CustomersMoneyStaffTests
         Assert.Equal($"{decimal.Round(Read(biggest.Text) / Read(spent.Text), 2, MidpointRounding.AwayFromZero) * 100m:0.##}% of the spending", biggest.Description);
     }
 
-    /// <summary>Issue 158 item 2: Staff, Pay, the pay dialog for a person paid 1,370 a day and marked a half day: the
+    /// <summary>Staff, Pay, the pay dialog for a person paid 1,370 a day and marked a half day: the
     /// half-day line's note gives the half day's rate, 685, the rate its amount is paid at.</summary>
     [AvaloniaFact]
     public async Task The_pay_dialogs_half_day_note_gives_the_rate_its_amount_is_paid_at()

@@ -85,7 +85,7 @@ public sealed class FirstRunTests
         }
     }
 
-    /// <summary>Issue 146 item 8: signed out, the rail's foot leaves the sign-in form on screen, as the menu's Profile and Help do.</summary>
+    /// <summary>Signed out, the rail's foot leaves the sign-in form on screen, as the menu's Profile and Help do.</summary>
     [AvaloniaFact]
     public async Task Signed_out_the_rails_foot_leaves_the_sign_in_form_on_screen()
     {
@@ -121,7 +121,7 @@ public sealed class FirstRunTests
         }
     }
 
-    /// <summary>Issue 151 item 5: a new product's unit words follow the unit chosen on General, not the one the form opened on.</summary>
+    /// <summary>A new product's unit words follow the unit chosen on General, not the one the form opened on.</summary>
     [AvaloniaFact]
     public async Task A_new_products_unit_words_follow_the_unit_chosen()
     {
@@ -153,7 +153,7 @@ public sealed class FirstRunTests
         }
     }
 
-    /// <summary>Issue 151 item 6: Enter on a step of "Your shop is ready" opens it, as a click does.</summary>
+    /// <summary>Enter on a step of "Your shop is ready" opens it, as a click does.</summary>
     [AvaloniaFact]
     public async Task Enter_on_a_ready_page_step_opens_it()
     {

@@ -49,7 +49,7 @@ public sealed class LayoutLoadTests
         Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
     }
 
-    /// <summary>Issue 98: on the till, Ctrl+Plus zooms the whole window a step and says "Zoom 110%"; F11 turns full screen on
+    /// <summary>On the till, Ctrl+Plus zooms the whole window a step and says "Zoom 110%"; F11 turns full screen on
     /// with its cue in the status strip and off again. The machine's zoom file is put back as it was.</summary>
     [AvaloniaFact]
     public async Task The_zoom_and_full_screen_keys_act_on_the_whole_window()

@@ -1421,7 +1421,7 @@ public sealed class NavigationTests
             noor, null, TalroVia.Application.Sales.RefundMode.StoreCredit) { IdempotencyKey = Guid.NewGuid() });
     }
 
-    /// <summary>Issue 155 item 4: a return without a receipt whose approval is cancelled says once, not twice, that it was not taken.</summary>
+    /// <summary>A return without a receipt whose approval is cancelled says once, not twice, that it was not taken.</summary>
     [AvaloniaFact]
     public async Task A_refused_return_without_a_receipt_says_so_once()
     {
@@ -1455,7 +1455,7 @@ public sealed class NavigationTests
         }
     }
 
-    /// <summary>Issue 158 item 3: a no-receipt return after one written off is judged on what is really left of the sale.</summary>
+    /// <summary>A no-receipt return after one written off is judged on what is really left of the sale.</summary>
     [AvaloniaFact]
     public async Task A_return_without_a_receipt_counts_one_written_off_against_what_was_sold()
     {
@@ -1508,7 +1508,7 @@ public sealed class NavigationTests
         }
     }
 
-    /// <summary>Issue 161 item 1: a carton returned without a receipt to the shelf is taken, and stock goes up by its 24 pieces at their cost.</summary>
+    /// <summary>A carton returned without a receipt to the shelf is taken, and stock goes up by its 24 pieces at their cost.</summary>
     [AvaloniaFact]
     public async Task A_pack_returned_without_a_receipt_to_the_shelf_comes_back_as_its_pieces_at_their_cost()
     {
@@ -1532,7 +1532,7 @@ public sealed class NavigationTests
         }
     }
 
-    /// <summary>Issue 161 item 2: a carton written off without a receipt counts as its 24 pieces in the check that it was sold here.</summary>
+    /// <summary>A carton written off without a receipt counts as its 24 pieces in the check that it was sold here.</summary>
     [AvaloniaFact]
     public async Task The_sold_here_check_counts_a_pack_written_off_without_a_receipt_as_its_pieces()
     {

@@ -1189,7 +1189,7 @@ public sealed class OrdersDashboardTests
         await StartTests.Until(() => screen.CustomerMatches.Count == 1);
         screen.ChooseCustomer(screen.CustomerMatches[0]);
     }
-    /// <summary>Issue 144 item 3: a voided return gives the salesperson's commission back, and a return corrected to more goods takes back what they carry.</summary>
+    /// <summary>A voided return gives the salesperson's commission back, and a return corrected to more goods takes back what they carry.</summary>
     [AvaloniaFact]
     public async Task A_voided_return_gives_its_commission_back_and_a_corrected_one_takes_what_its_goods_carry() =>
         await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
@@ -1222,7 +1222,7 @@ public sealed class OrdersDashboardTests
             Assert.Equal(0, Net());
         });
 
-    /// <summary>Issue 167: a salesperson chosen for a sale and unmarked before it is paid earns no commission on it.</summary>
+    /// <summary>A salesperson chosen for a sale and unmarked before it is paid earns no commission on it.</summary>
     [AvaloniaFact]
     public async Task A_salesperson_unmarked_before_the_sale_is_paid_earns_no_commission_on_it() =>
         await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
@@ -1240,7 +1240,7 @@ public sealed class OrdersDashboardTests
             Assert.Empty(host.CommissionLedger.EntriesUpTo(owner, DateOnly.MaxValue));
         });
 
-    /// <summary>Issue 146 item 2: a return of two phones names each line's unit, and the other line's serial typed on a line is said at once.</summary>
+    /// <summary>A return of two phones names each line's unit, and the other line's serial typed on a line is said at once.</summary>
     [AvaloniaFact]
     public async Task A_device_returns_lines_name_their_units_and_the_other_lines_serial_is_said_at_once() =>
         await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>
@@ -1293,7 +1293,7 @@ public sealed class OrdersDashboardTests
             Assert.True(device.IsMismatch);
             Assert.Contains("another line", device.MismatchLead);
         });
-    /// <summary>Issue 146 item 4: a return void refused for stock gives the quantity as the shop writes it.</summary>
+    /// <summary>A return void refused for stock gives the quantity as the shop writes it.</summary>
     [AvaloniaFact]
     public async Task A_return_void_refused_for_stock_gives_the_quantity_in_the_shops_format() =>
         await ReturnsAtTheCounterAsync(async (host, view, screen, window) =>

@@ -1304,7 +1304,7 @@ public sealed class ReportsSetupTests
         }
     }
 
-    /// <summary>Issue 158 item 1: a sale, a cost run, another sale and a second cost run of the same day leave Sales by product
+    /// <summary>A sale, a cost run, another sale and a second cost run of the same day leave Sales by product
     /// with the cost of the three pieces sold, once each, and the profit under it, as the P&amp;L's cost of goods.</summary>
     [AvaloniaFact]
     public async Task Sales_by_product_counts_each_sale_s_cost_once_after_two_cost_runs_of_its_day()
@@ -1552,7 +1552,7 @@ public sealed class ReportsSetupTests
         await StartTests.Until(() => Sales() == "2");
     }
 
-    /// <summary>Issue 145 item 6: Reports → Stock → Transfers lists a transfer on the road in place of its "none" notice.</summary>
+    /// <summary>Reports → Stock → Transfers lists a transfer on the road in place of its "none" notice.</summary>
     [AvaloniaFact]
     public async Task The_transfers_report_lists_a_transfer_on_the_road_in_place_of_its_none_notice()
     {
@@ -1584,7 +1584,7 @@ public sealed class ReportsSetupTests
         Assert.True(view.GetVisualDescendants().OfType<TitledCard>().Single().IsVisible);
     }
 
-    /// <summary>Issue 147 item 7: Escape on Customer credit's Remind dialog closes it, as its Cancel button names.</summary>
+    /// <summary>Escape on Customer credit's Remind dialog closes it, as its Cancel button names.</summary>
     [AvaloniaFact]
     public async Task Escape_closes_the_remind_dialog_on_customer_credit()
     {
@@ -1605,7 +1605,7 @@ public sealed class ReportsSetupTests
         Assert.False(credit.IsRemindOpen);
     }
 
-    /// <summary>Issue 150 item 5: a quick purchase's bill and part payment, stored at one instant, are listed on the supplier
+    /// <summary>A quick purchase's bill and part payment, stored at one instant, are listed on the supplier
     /// statement in the order their balances were summed, so the newest row's "Owed after" is the closing balance.</summary>
     [AvaloniaFact]
     public async Task A_supplier_statement_lists_a_quick_purchase_s_bill_and_payment_in_the_order_its_balance_runs()
@@ -1634,7 +1634,7 @@ public sealed class ReportsSetupTests
         Assert.Equal("Rs. 2,780", statement.Rows[0].Cells[5]);
     }
 
-    /// <summary>Issue 152 item 3: a return settled against what its customer owes is a row of Sales by payment method,
+    /// <summary>A return settled against what its customer owes is a row of Sales by payment method,
     /// so the rows' "Paid back" adds up to the footer's.</summary>
     [AvaloniaFact]
     public async Task Sales_by_payment_method_shows_a_return_settled_against_the_customer_s_debt_in_a_row()

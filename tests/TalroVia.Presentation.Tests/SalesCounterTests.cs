@@ -2602,7 +2602,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 131 items 1 to 3: a till exchange posts its return through the exchange credit with no voucher, the
+    /// <summary>A till exchange posts its return through the exchange credit with no voucher, the
     /// return search reads its match in words, and the next sale still opens its payment.</summary>
     [AvaloniaFact]
     public async Task An_exchange_at_the_till_keeps_the_books_agreeing_and_the_next_sale_opens_its_payment()
@@ -2663,7 +2663,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 127 item 5 and issue 131 item 3: a refusal goes with the method it was about, and a kept card line
+    /// <summary>A refusal goes with the method it was about, and a kept card line
     /// reads its reference by its label.</summary>
     [AvaloniaFact]
     public async Task The_payment_screen_drops_a_refusal_on_a_change_of_method_and_reads_a_card_reference_by_its_label()
@@ -2689,7 +2689,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 131 item 4: after a line is removed the till keeps the keyboard, so Ctrl+Z brings it back at once.</summary>
+    /// <summary>After a line is removed the till keeps the keyboard, so Ctrl+Z brings it back at once.</summary>
     [AvaloniaFact]
     public async Task Ctrl_Z_straight_after_a_line_is_removed_brings_it_back()
     {
@@ -2714,7 +2714,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 135 item 5: the serial prompt leaves out a unit already on a line, and a typed pick of it is refused in words.</summary>
+    /// <summary>The serial prompt leaves out a unit already on a line, and a typed pick of it is refused in words.</summary>
     [AvaloniaFact]
     public async Task The_serial_prompt_leaves_out_a_unit_in_the_cart_and_a_pick_of_it_says_so()
     {
@@ -2742,7 +2742,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 135 item 6: a scan its lot holds too few for keeps its text, with no "No products match." under it.</summary>
+    /// <summary>A scan its lot holds too few for keeps its text, with no "No products match." under it.</summary>
     [AvaloniaFact]
     public async Task A_scan_refused_for_its_lot_shows_no_no_match_hint()
     {
@@ -2775,7 +2775,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 135 item 9: a device's brand warranty reads once under its till line.</summary>
+    /// <summary>A device's brand warranty reads once under its till line.</summary>
     [AvaloniaFact]
     public async Task A_devices_brand_warranty_is_named_once_under_its_till_line()
     {
@@ -2800,7 +2800,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 136 item 5: Escape closes the till's Add a customer as Cancel does, and an empty Save says why.</summary>
+    /// <summary>Escape closes the till's Add a customer as Cancel does, and an empty Save says why.</summary>
     [AvaloniaFact]
     public async Task Escape_closes_the_tills_add_a_customer_and_an_empty_save_says_why()
     {
@@ -2827,7 +2827,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 147 item 7: Enter and Ctrl+S in the till's Add a customer save the customer onto the sale.</summary>
+    /// <summary>Enter and Ctrl+S in the till's Add a customer save the customer onto the sale.</summary>
     [AvaloniaFact]
     public async Task Enter_and_Ctrl_S_in_the_tills_add_a_customer_save_the_customer_onto_the_sale()
     {
@@ -2854,7 +2854,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 147 item 6: in a sales-only shell, Ctrl+Alt+C's refused till day end says it is locked, as the till's other locked keys do.</summary>
+    /// <summary>In a sales-only shell, Ctrl+Alt+C's refused till day end says it is locked, as the till's other locked keys do.</summary>
     [AvaloniaFact]
     public async Task Open_or_close_the_till_in_a_sales_only_shell_says_it_is_locked()
     {
@@ -2875,7 +2875,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 151 item 2: during an exchange the counter shows what comes back, its credit, and what the customer gets.</summary>
+    /// <summary>During an exchange the counter shows what comes back, its credit, and what the customer gets.</summary>
     [AvaloniaFact]
     public async Task An_exchange_counter_shows_the_goods_coming_back_the_credit_and_the_difference()
     {
@@ -2919,7 +2919,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 151 item 4: Enter on Cancel in the till's Add a customer cancels, and saves nobody.</summary>
+    /// <summary>Enter on Cancel in the till's Add a customer cancels, and saves nobody.</summary>
     [AvaloniaFact]
     public async Task Enter_on_Cancel_in_the_tills_add_a_customer_cancels()
     {
@@ -2966,7 +2966,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 155 item 3: a variant's own barcode typed at a person's pace, with its family showing in the search, adds that variant on Enter, as a scan does.</summary>
+    /// <summary>A variant's own barcode typed at a person's pace, with its family showing in the search, adds that variant on Enter, as a scan does.</summary>
     [AvaloniaFact]
     public async Task A_variants_own_barcode_typed_with_its_family_showing_adds_that_variant_on_Enter()
     {
@@ -3004,7 +3004,7 @@ public sealed class SalesCounterTests
         }
     }
 
-    /// <summary>Issue 162 item 1: an exchange's "Coming back" row names the unit of the box coming back, as "Going out" does.</summary>
+    /// <summary>An exchange's "Coming back" row names the unit of the box coming back, as "Going out" does.</summary>
     [AvaloniaFact]
     public async Task An_exchanges_coming_back_row_names_the_box_coming_back()
     {
