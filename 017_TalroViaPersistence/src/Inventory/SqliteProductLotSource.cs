@@ -57,7 +57,7 @@ public sealed class SqliteProductLotSource : IProductLotSource
             LotRow row = group.First();
             // The quantity is stored in millionths of the base unit and divided by the unit factor
             // to give sale units, e.g. 3_000_000 with factor 2 gives 1.5.
-            decimal qty = (decimal)group.Sum(item => item.Qty) / 1_000_000m / row.UnitFactor;
+            decimal qty = group.Sum(item => item.Qty) / 1_000_000m / row.UnitFactor;
             DateOnly? expires = row.ExpiresOn is { } ticks ? DateOnly.FromDayNumber((int)ticks) : null;
             // The product's own setting wins over its category's; when both are null there is no
             // return threshold.

@@ -63,8 +63,8 @@ public sealed class SqliteGoodsReceiptReads : IGoodsReceiptReads
         if (query.LocationUid is { } location) { conditions.Add($"r.location_uid = {arguments.Add(location)}"); }
         // Business days compare as day numbers, and both ends are inclusive. From 100 to 102
         // matches days 100, 101 and 102.
-        if (query.From is { } from) { conditions.Add($"r.business_day >= {arguments.Add((long)from.DayNumber)}"); }
-        if (query.To is { } to) { conditions.Add($"r.business_day <= {arguments.Add((long)to.DayNumber)}"); }
+        if (query.From is { } from) { conditions.Add($"r.business_day >= {arguments.Add(from.DayNumber)}"); }
+        if (query.To is { } to) { conditions.Add($"r.business_day <= {arguments.Add(to.DayNumber)}"); }
         if (query.WaitingForBillOnly) { conditions.Add(waiting); }
         string search = (query.Search ?? string.Empty).Trim();
         if (search.Length > 0)

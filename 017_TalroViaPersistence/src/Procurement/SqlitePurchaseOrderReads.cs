@@ -82,12 +82,12 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
 
         if (query.From is { } from)
         {
-            conditions.Add($"o.order_day >= {arguments.Add((long)from.DayNumber)}");
+            conditions.Add($"o.order_day >= {arguments.Add(from.DayNumber)}");
         }
 
         if (query.To is { } to)
         {
-            conditions.Add($"o.order_day <= {arguments.Add((long)to.DayNumber)}");
+            conditions.Add($"o.order_day <= {arguments.Add(to.DayNumber)}");
         }
 
         if (query.MinimumTotal is { } minimum)
@@ -103,7 +103,7 @@ public sealed class SqlitePurchaseOrderReads : IPurchaseOrderReads, IOpenOrderQu
         if (query.LateOnly)
         {
             // Open, expected in the past. Delivered and ended are closed on their own terms.
-            conditions.Add($"o.status IN (2,3) AND o.expected_day IS NOT NULL AND o.expected_day < {arguments.Add((long)query.Today.DayNumber)}");
+            conditions.Add($"o.status IN (2,3) AND o.expected_day IS NOT NULL AND o.expected_day < {arguments.Add(query.Today.DayNumber)}");
         }
 
         if (query.DemandListsOnly)

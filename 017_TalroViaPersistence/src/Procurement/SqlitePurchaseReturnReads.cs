@@ -60,12 +60,12 @@ public sealed class SqlitePurchaseReturnReads : IPurchaseReturnReads
 
         if (query.From is { } from)
         {
-            conditions.Add("r.business_day >= " + arguments.Add((long)from.DayNumber));
+            conditions.Add("r.business_day >= " + arguments.Add(from.DayNumber));
         }
 
         if (query.To is { } to)
         {
-            conditions.Add("r.business_day <= " + arguments.Add((long)to.DayNumber));
+            conditions.Add("r.business_day <= " + arguments.Add(to.DayNumber));
         }
 
         // Search is a case-insensitive substring match on the document number, the supplier
@@ -95,7 +95,7 @@ public sealed class SqlitePurchaseReturnReads : IPurchaseReturnReads
         // search, so it always totals the whole branch from MonthFrom onward, whatever the list is
         // filtered to.
         string tileWhere = " WHERE r.branch_uid = " + tileArguments.Add(this.branchUid)
-            + " AND r.business_day >= " + tileArguments.Add((long)query.MonthFrom.DayNumber);
+            + " AND r.business_day >= " + tileArguments.Add(query.MonthFrom.DayNumber);
 
         (List<HeaderRow> rows, int count, long monthSum, int monthRows, long listed) = this.writer.Read(connection =>
         {

@@ -145,7 +145,7 @@ public sealed class SqliteCountAccuracyReportStore : ICountAccuracyReportStore
 
             // The unit cost comes back as a four-place scaled integer, so 12500 becomes 1.25. A
             // missing cost was coalesced to zero in the query, which values that line at nothing.
-            var unitCost = (decimal)row.UnitCostScaled / MoneyScale;
+            var unitCost = row.UnitCostScaled / MoneyScale;
 
             // The snapshot and the difference are both measured in the base unit.
             tally[key] = running.With(

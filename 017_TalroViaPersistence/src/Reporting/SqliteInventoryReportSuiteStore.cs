@@ -749,8 +749,8 @@ public sealed class SqliteInventoryReportSuiteStore : IInventoryReportSuiteStore
         // Category order is greatest cost first, then greatest retail. With a tier off, its key is
         // 0 for every line.
         return [.. line
-            .OrderByDescending(category => (long)(category.CostValue?.ScaledUnits ?? 0))
-            .ThenByDescending(category => (long)(category.RetailValue?.ScaledUnits ?? 0))
+            .OrderByDescending(category => category.CostValue?.ScaledUnits ?? 0)
+            .ThenByDescending(category => category.RetailValue?.ScaledUnits ?? 0)
             .ThenBy(category => category.Name, StringComparer.Ordinal)
             .ThenBy(category => category.CategoryUid)];
     }

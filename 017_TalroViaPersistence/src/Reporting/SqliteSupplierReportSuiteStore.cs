@@ -233,12 +233,12 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
         var figures = new SupplierFigures()
             .With(SupplierFigure.OwedNow, totals.Outstanding)
             .With(SupplierFigure.OwedAtStart, Money.FromScaledUnits(openingOwed, currency))
-            .With(SupplierFigure.OwingSuppliers, (long)positions.Count)
+            .With(SupplierFigure.OwingSuppliers, positions.Count)
             .With(SupplierFigure.ActiveSuppliers, activeSuppliers)
             .With(SupplierFigure.OwedOverFirstBand, overdue)
-            .With(SupplierFigure.FirstBandDays, (long)lateDays)
+            .With(SupplierFigure.FirstBandDays, lateDays)
             .With(SupplierFigure.Paid, paidIn.Total)
-            .With(SupplierFigure.PaidCount, (long)paidIn.Count);
+            .With(SupplierFigure.PaidCount, paidIn.Count);
 
         return Suite(request, page.Count, totals.Outstanding,
                 truncated || ranked.Count > limit, Ageing: page)
@@ -514,14 +514,14 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
             var waiting = WaitingFor(connection, filter);
 
             var figures = new SupplierFigures()
-                .With(SupplierFigure.Suppliers, (long)ranked.Count)
+                .With(SupplierFigure.Suppliers, ranked.Count)
                 .With(SupplierFigure.Bought, Money.FromScaledUnits(total.Net, currency))
-                .With(SupplierFigure.Bills, (long)total.Bills)
-                .With(SupplierFigure.Deliveries, (long)deliveries)
+                .With(SupplierFigure.Bills, total.Bills)
+                .With(SupplierFigure.Deliveries, deliveries)
                 .With(SupplierFigure.Quick, Money.FromScaledUnits(total.Quick, currency))
-                .With(SupplierFigure.QuickBills, (long)total.QuickBills)
+                .With(SupplierFigure.QuickBills, total.QuickBills)
                 .With(SupplierFigure.Waiting, Money.FromScaledUnits(waiting.Value, currency))
-                .With(SupplierFigure.WaitingCount, (long)waiting.Count)
+                .With(SupplierFigure.WaitingCount, waiting.Count)
                 .With(SupplierFigure.SentBack, Money.FromScaledUnits(total.Returns, currency));
 
             return Suite(request, page.Count, Money.FromScaledUnits(total.Net, currency),
@@ -748,13 +748,13 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
             var deliveries = DeliveriesIn(connection, filter).Count;
 
             var figures = new SupplierFigures()
-                .With(SupplierFigure.Products, (long)byProduct.Count)
-                .With(SupplierFigure.Deliveries, (long)deliveries);
+                .With(SupplierFigure.Products, byProduct.Count)
+                .With(SupplierFigure.Deliveries, deliveries);
 
             if (includeCost)
                 figures
                     .With(SupplierFigure.Bought, Money.FromScaledUnits(lineTotal, currency))
-                    .With(SupplierFigure.CostsWentUp, (long)risen);
+                    .With(SupplierFigure.CostsWentUp, risen);
 
             return Suite(request, page.Count,
                     Money.FromScaledUnits(lineTotal, currency),
@@ -872,7 +872,7 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
 
             var figures = new SupplierFigures()
                 .With(SupplierFigure.Paid, paidTotal.Total)
-                .With(SupplierFigure.PaidCount, (long)paidTotal.Count)
+                .With(SupplierFigure.PaidCount, paidTotal.Count)
                 .With(SupplierFigure.PaidInCash, paidTotal.Cash)
                 .With(SupplierFigure.PaidByBank, paidTotal.Bank)
                 .With(SupplierFigure.PaidByWallet, paidTotal.Wallet);
@@ -1087,8 +1087,8 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
                 .With(SupplierFigure.OwedNow, book.Closing)
                 .With(SupplierFigure.Billed, book.Billed)
                 .With(SupplierFigure.Reduced, book.Reduced)
-                .With(SupplierFigure.Bills, (long)billCount)
-                .With(SupplierFigure.PaidCount, (long)paymentCount);
+                .With(SupplierFigure.Bills, billCount)
+                .With(SupplierFigure.PaidCount, paymentCount);
 
             return Suite(request, page.Count, book.Closing,
                     entries.Count > limit, Statement: page)
@@ -1159,11 +1159,11 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
             var toPlace = Money.Zero(currency);
             foreach (var row in drafts.Items.Where(static row => !row.IsDemandList)) toPlace += row.Total;
             var figures = new SupplierFigures()
-                .With(SupplierFigure.OrdersMade, (long)inPeriod.Items.Count(row => row.Status != PurchaseOrderStatus.Draft && row.Status != PurchaseOrderStatus.Cancelled))
-                .With(SupplierFigure.OrdersOpen, (long)open.Items.Count)
+                .With(SupplierFigure.OrdersMade, inPeriod.Items.Count(row => row.Status != PurchaseOrderStatus.Draft && row.Status != PurchaseOrderStatus.Cancelled))
+                .With(SupplierFigure.OrdersOpen, open.Items.Count)
                 .With(SupplierFigure.OrdersStillToCome, inTransit)
-                .With(SupplierFigure.OrdersLate, (long)open.Items.Count(row => row.DaysLate > 0))
-                .With(SupplierFigure.Drafts, (long)drafts.Items.Count(static row => !row.IsDemandList))
+                .With(SupplierFigure.OrdersLate, open.Items.Count(row => row.DaysLate > 0))
+                .With(SupplierFigure.Drafts, drafts.Items.Count(static row => !row.IsDemandList))
                 .With(SupplierFigure.DraftValue, toPlace)
                 .With(SupplierFigure.Ordered, orderedValue)
                 .With(SupplierFigure.Arrived, arrived);
@@ -1376,8 +1376,8 @@ public sealed partial class SqliteSupplierReportSuiteStore : ISupplierReportSuit
 
             var figures = new SupplierFigures()
                 .With(SupplierFigure.SentBack, Money.FromScaledUnits(totalE4, currency))
-                .With(SupplierFigure.Returns, (long)returns)
-                .With(SupplierFigure.ReturnedSuppliers, (long)suppliers);
+                .With(SupplierFigure.Returns, returns)
+                .With(SupplierFigure.ReturnedSuppliers, suppliers);
 
             return Suite(request, rows.Count,
                     Money.FromScaledUnits(totalE4, currency),

@@ -194,7 +194,7 @@ public sealed class SqliteTransferReportStore : ITransferReportStore
                     // Timestamps are taken as seconds, so 129600 seconds between dispatch and
                     // receipt adds 1.5 days. TransitDays is a running sum over completed
                     // transfers, not an average.
-                    accumulator.TransitDays += (decimal)(receivedAtUtc - line.DispatchedAtUtc) / 86400m;
+                    accumulator.TransitDays += (receivedAtUtc - line.DispatchedAtUtc) / 86400m;
                 }
             }
         }

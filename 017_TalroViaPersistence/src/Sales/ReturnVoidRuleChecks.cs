@@ -97,7 +97,7 @@ internal static class ReturnVoidRuleChecks
             var expected = ReturnedUnitState.For(line.Restocked, line.Disposition);
             var unitState = CatalogRead.Many(connection, "SELECT state, sold_sale_line_uid IS NOT NULL, location_uid, serial_no FROM serial WHERE uid = ?1;",
                 statement => SecurityRowStamp.BindUid(statement, 1, unit),
-                statement => (State: (int)raw.sqlite3_column_int(statement, 0), Sold: raw.sqlite3_column_int(statement, 1) == 1,
+                statement => (State: raw.sqlite3_column_int(statement, 0), Sold: raw.sqlite3_column_int(statement, 1) == 1,
                               Location: CatalogRead.NullableUid(statement, 2), Number: raw.sqlite3_column_text(statement, 3).utf8_to_string()));
             if (unitState.Count == 0)
                 continue;

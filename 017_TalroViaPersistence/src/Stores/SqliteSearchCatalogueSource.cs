@@ -205,7 +205,7 @@ public sealed class SqliteSearchCatalogueSource : ISearchCatalogueSource, IFindF
                         NullableUid(statement, 3),
                         raw.sqlite3_column_type(statement, 4) == raw.SQLITE_NULL
                             ? null
-                            : (decimal)raw.sqlite3_column_int64(statement, 4) / 10_000m,
+                            : raw.sqlite3_column_int64(statement, 4) / 10_000m,
                         Text(statement, 5)));
                 }
             }

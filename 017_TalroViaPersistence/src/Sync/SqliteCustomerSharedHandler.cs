@@ -267,7 +267,7 @@ public sealed class SqliteCustomerSharedHandler : ISharedEntityHandler
         // A customer without children still writes a count of 0, so the reader always finds a
         // count where it expects one.
         var rows = children.TryGetValue(customerUid, out var found) ? found : new();
-        writer.Write((long)rows.Count);
+        writer.Write(rows.Count);
         foreach (var row in rows)
         {
             foreach (var value in row)

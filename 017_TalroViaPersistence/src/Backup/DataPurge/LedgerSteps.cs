@@ -215,7 +215,7 @@ internal static class LedgerSteps
             + "WHERE NOT EXISTS (SELECT 1 FROM purge_lf_go g WHERE g.source_type = f.source_type AND g.source_uid = f.source_uid);");
         // Opening day is the day before the earlier of the cutoff and the first kept day. With
         // cutoff day N and the first kept row on day N-3, the opening day is N-4.
-        var openingDay = (firstKeptDay > 0 ? Math.Min((long)ctx.CutoffDay, firstKeptDay) : ctx.CutoffDay) - 1;
+        var openingDay = (firstKeptDay > 0 ? Math.Min(ctx.CutoffDay, firstKeptDay) : ctx.CutoffDay) - 1;
         // Midnight UTC of the opening day, in microseconds since 1970. There are 86,400,000,000 µs
         // in a day.
         var openingDayMicros = (openingDay - EpochDayNumber) * 86_400_000_000L;
