@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-using TalroVia.Core.Editions;
-
-namespace TalroVia.Presentation.Views;
-
-public sealed partial class MoneyStatementsPageView : UserControl
-{
-}
