@@ -3,7 +3,7 @@ namespace TalroVia.Presentation.Views;
 /// <summary>
 /// Which of the three zones of a <see cref="FormGrid"/> a field lives in. It carries no
 /// layout arithmetic on its own — the grid is what turns a zone into a column and a
-/// row (FormGrid.md §2 decision 1).
+/// row.
 /// </summary>
 public enum FormZone
 {

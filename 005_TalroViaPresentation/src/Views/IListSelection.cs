@@ -8,7 +8,7 @@ namespace TalroVia.Presentation.Views;
 /// </summary>
 /// <remarks>
 /// A snapshot of the screens that share the shape: ticked staff, and the catalogue until today. Held under
-/// the name every one of them already used (FormVertical.md §8 decision 1).
+/// the name every one of them already used.
 /// </remarks>
 public interface IListSelection : INotifyPropertyChanged
 {

@@ -76,7 +76,7 @@ public sealed partial class PaymentView : UserControl
 
     /// <summary>
     /// Builds the trade-in slot and the payout panel once, just above the amount label, so
-    /// they mount exactly once and then rebind ({TH-TRADE}, {D-34}).
+    /// they mount exactly once and then rebind.
     /// </summary>
     private void AttachTradeInSections()
     {
@@ -100,7 +100,7 @@ public sealed partial class PaymentView : UserControl
     }
 
     /// <summary>
-    /// Focuses the payout choice while the model is paying out {TH-TRADE-25}, trying once more a
+    /// Focuses the payout choice while the model is paying out, trying once more a
     /// turn later when the panel could not take focus yet.
     /// </summary>
     private void FocusPayoutChoice()
@@ -128,7 +128,7 @@ public sealed partial class PaymentView : UserControl
             DispatcherPriority.Background);
     }
 
-    /// <summary>Builds the voucher entry above its status line and balance block {TH-VOUCHERUI}, {D-36c}.</summary>
+    /// <summary>Builds the voucher entry above its status line and balance block.</summary>
     private void AttachStoreCreditSections()
     {
         // The voucher entry, status line and card list are inserted in that order at the balance
@@ -137,7 +137,7 @@ public sealed partial class PaymentView : UserControl
         voucherEntry = new VoucherEntry();
         CentreColumn.Children.Insert(balanceIndex, voucherEntry);
         CentreColumn.Children.Insert(balanceIndex + 1, new VoucherStatusLine());
-        // The voucher card list sits under the status line, ahead of the balance (D-36d).
+        // The voucher card list sits under the status line, ahead of the balance.
         CentreColumn.Children.Insert(balanceIndex + 2, new VoucherCardList());
     }
 
@@ -150,11 +150,11 @@ public sealed partial class PaymentView : UserControl
             model.VoucherRefused -= OnVoucherRefused;
     }
 
-    /// <summary>A refused voucher reads the same Refused tone {TH-VOUCHERUI-07}.</summary>
+    /// <summary>A refused voucher reads the same Refused tone.</summary>
     private void OnVoucherRefused(object? sender, EventArgs e) =>
         ScanSound.ReportIfScanned(this, ProductEntryOutcome.Unavailable);
 
-    /// <summary>Relanding in voucher mode focuses the entry, same frame as the amount box {TH-VOUCHERUI-14}.</summary>
+    /// <summary>Relanding in voucher mode focuses the entry, same frame as the amount box.</summary>
     private void FocusVoucherBox() => voucherEntry?.FocusBox();
 
     /// <summary>
@@ -165,13 +165,13 @@ public sealed partial class PaymentView : UserControl
     {
         ArgumentNullException.ThrowIfNull(viewModel);
         Bind(viewModel);
-        // Focus the amount on a later dispatcher turn, at Input priority {TH-POSKB-02}.
+        // Focus the amount on a later dispatcher turn, at Input priority.
         Dispatcher.UIThread.Post(FocusAmount, DispatcherPriority.Input);
     }
 
     /// <summary>
     /// Drops the handlers and the data context and scrolls the method list back to the top, so
-    /// none of it rides the retained stack (shell-presentation.md §Views are transient).
+    /// none of it rides the retained stack (views are transient).
     /// </summary>
     public void Release()
     {
@@ -185,8 +185,8 @@ public sealed partial class PaymentView : UserControl
     }
 
     /// <summary>
-    /// Lays the view out ahead of visibility for the given working area
-    /// (visual-language.md {AH-58}-{AH-59}); skipped while bound or for an empty area.
+    /// Lays the view out ahead of visibility for the given working area;
+    /// skipped while bound or for an empty area.
     /// </summary>
     public void Warm(Size area)
     {
@@ -227,7 +227,7 @@ public sealed partial class PaymentView : UserControl
         }
     }
 
-    /// <summary>Brings the selected method into view once per change burst, rather than once per row {V-c}.</summary>
+    /// <summary>Brings the selected method into view once per change burst, rather than once per row.</summary>
     private void OnMethodsChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
         if (_scrollQueued)
@@ -355,11 +355,11 @@ public sealed partial class PaymentView : UserControl
     /// <summary>The voucher box's Apply button: the match test's yes, entered value and all.</summary>
     public void ApplyVoucher() => Tender?.ApplyVoucher();
 
-    /// <summary>Whether Enter at the takings should feed the trade-in slot instead {D-34}.</summary>
+    /// <summary>Whether Enter at the takings should feed the trade-in slot instead.</summary>
     public bool ShowsTradeInScan => Tender?.ShowsTradeInScan ?? false;
 
     /// <summary>
-    /// Appraises the scanned or typed trade-in code {TH-TRADE-11..12}; settle-time resolution
+    /// Appraises the scanned or typed trade-in code; settle-time resolution
     /// owns every reason the code may not be taken.
     /// </summary>
     public void ScanTradeIn() => Run(model => model.ScanTradeInAsync());
@@ -380,7 +380,7 @@ public sealed partial class PaymentView : UserControl
 
     /// <summary>
     /// Selects a method by its shortcut chord; otherwise Alt with a digit applies the matching
-    /// quick tender (0 for the tenth) {D-04}.
+    /// quick tender (0 for the tenth).
     /// </summary>
     private void OnQuickTenderKey(object? sender, KeyEventArgs e)
     {

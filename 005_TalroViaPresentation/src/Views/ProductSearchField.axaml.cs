@@ -187,7 +187,7 @@ public partial class ProductSearchField : UserControl
         return true;
     }
 
-    // rad-advanced-editing.md, Behaviours 1–4. Runs before the navigation, submit and clear checks on purpose:
+    // Runs before the navigation, submit and clear checks on purpose:
     // ModeBarKeys already claims Control+Arrow before the entry sees it, so matching here first is what stops
     // this box from ever reaching count mode by accident — wherever the cockpit's table grows a column on top.
     public bool HandleModeKey(KeyEventArgs e)

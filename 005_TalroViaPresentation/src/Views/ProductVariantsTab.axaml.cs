@@ -13,10 +13,10 @@ namespace TalroVia.Presentation.Views;
 
 /// <summary>
 /// The product form's Variants tab <c>Edits</c> tier — the variant matrix workspace (Pro). The VIEW
-/// half of the D7 tier-swap seam (REDESIGN_PLAN §23.4): Lite's tab binds <see cref="VariantsTab"/>;
+/// half of the tier-swap seam: Lite's tab binds <see cref="VariantsTab"/>;
 /// Pro's binds this. Removed from Lite. The view owns what no command can: the focused-pill move
-/// (clicking a chip re-edits it in place while the grid stays put — §12.1.1 X-7l), the out-of-band
-/// in-view adjust, and the zero-allocation grid-edit gesture router.
+/// (clicking a chip re-edits it in place while the grid stays put), the out-of-band
+/// in-view adjust, and the zero-allocation grid-edit gesture router.
 /// </summary>
 [EditionFeature(Feature.VariantMatrix)]
 public sealed partial class ProductVariantsTab : UserControl
@@ -44,10 +44,10 @@ public sealed partial class ProductVariantsTab : UserControl
     private void OnManageAttributes(object? sender, RoutedEventArgs e) => Model?.ManageOptions();
 
     /// <summary>
-    /// The add-attribute chip's single responsibility (§12.1.1 X-7l): with attributes to take —
+    /// The add-attribute chip's single responsibility: with attributes to take —
     /// everything real the workspace doesn't already have — open the picker; in a shop that has
     /// none, open the inline define strip (the whole left side). Every add-another-way is the
-    /// picker's own footer (X-7j-c) — no choice is pushed on the merchant before they ask.
+    /// picker's own footer — no choice is pushed on the merchant before they ask.
     /// </summary>
     private void OnAddAttribute(object? sender, RoutedEventArgs e)
     {
@@ -75,7 +75,7 @@ public sealed partial class ProductVariantsTab : UserControl
 
     /// <summary>
     /// Take an attribute off the product from the pill itself — the BrarivanCross sits at the pill's
-    /// end (§12.2 / X-7l). Taking it off retires its options, which is what <c>IsOnProduct</c> does.
+    /// end. Taking it off retires its options, which is what <c>IsOnProduct</c> does.
     /// </summary>
     private void OnTakeOffAttribute(object? sender, RoutedEventArgs e)
     {
@@ -101,7 +101,7 @@ public sealed partial class ProductVariantsTab : UserControl
         }
     }
 
-    /// <summary>Take an <c>Out</c> combination back in — from its struck line (X-7n).</summary>
+    /// <summary>Take an <c>Out</c> combination back in — from its struck line.</summary>
     private void OnPutBack(object? sender, RoutedEventArgs e)
     {
         if ((sender as Control)?.DataContext is VariantCombinationViewModel combination)
@@ -113,14 +113,14 @@ public sealed partial class ProductVariantsTab : UserControl
     private void OnDistributeStock(object? sender, RoutedEventArgs e) => Model?.OpenDistributeStock();
 
     /// <summary>
-    /// The extra's own single responsibility (§12.5.6 · X-9): give the visible rows missing a
-    /// scan-code a generated one (<c>VAR-…</c>), staged meanwhile (X-4c), all on · BC35 · DO85.
+    /// The extra's own single responsibility: give the visible rows missing a
+    /// scan-code a generated one (<c>VAR-…</c>), staged meanwhile.
     /// Only this tab's host offers it (Lite never renders this path).
     /// </summary>
     private void OnGiveBarcodes(object? sender, RoutedEventArgs e) => Model?.VariantGrid.StageAllMissingBarcodes();
 
     /// <summary>
-    /// A row's own single responsibility (§12.5.6 · X-9): stage one generated scan-code, blank rows
+    /// A row's own single responsibility: stage one generated scan-code, blank rows
     /// only — an assigned one is never touched. The row is the button's hand-off payload.
     /// </summary>
     private void OnGiveRowBarcode(object? sender, RoutedEventArgs e)
@@ -142,7 +142,7 @@ public sealed partial class ProductVariantsTab : UserControl
     }
 
     /// <summary>
-    /// The toolbar's <c>Cancel adjust</c> (STOCK-ADJUST-1c2 · A7): drops the out-of-band adjust
+    /// The toolbar's <c>Cancel adjust</c>: drops the out-of-band adjust
     /// inputs and every matrix-cell edit — the panel's Cancel with the panel not in the way. No
     /// write. Applies only after the product is saved (gated by <c>CanAdjustStock</c>); the panel
     /// also offers the same Cancel inside its own thread.
@@ -150,7 +150,7 @@ public sealed partial class ProductVariantsTab : UserControl
     private void OnVariantGridCancelAdjust(object? sender, RoutedEventArgs e) => Model?.VariantGrid.DiscardMatrixEdits();
 
     /// <summary>
-    /// The toolbar's <c>Adjust</c> (STOCK-3H · §12.1.1 X-3): the one out-of-band stock write from the
+    /// The toolbar's <c>Adjust</c>: the one out-of-band stock write from the
     /// matrix — the visible rows' <c>Adjust ±</c> cells, applied as one prompt-driven ledger write
     /// (prompt &amp; record, never gate). Gated by <c>CanAdjustStock</c> (Edit + Adjust stock).
     /// </summary>

@@ -38,7 +38,7 @@ public sealed class SheetEditCommittedEventArgs : EventArgs
 }
 
 /// <summary>An F7-style lookup panel asked for its suggestions. The reply re-anchors the
-/// panel on its text cell (#647) — the values cell may sit far off to the right.</summary>
+/// panel on its text cell — the values cell may sit far off to the right.</summary>
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetChoiceRequestedEventArgs : EventArgs
 {
@@ -53,7 +53,7 @@ public sealed class SheetChoiceRequestedEventArgs : EventArgs
     /// The panel anchors on the text cell, since the values cell may sit well off to the right.
     /// </summary>
     public Rect Anchor { get; }
-    /// <summary>The editor's text at F7 (#854) — lets the host rank suggestions by it.</summary>
+    /// <summary>The editor's text at F7 — lets the host rank suggestions by it.</summary>
     public string TypedText { get; }
 }
 
@@ -70,7 +70,7 @@ public sealed class SheetTickToggledEventArgs : EventArgs
     public int Column { get; }
 }
 
-/// <summary>F8 / Alt+Down on a relation cell (#530) — the host opens its lookup panel.</summary>
+/// <summary>F8 / Alt+Down on a relation cell — the host opens its lookup panel.</summary>
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetCellActionEventArgs : EventArgs
 {
@@ -85,7 +85,7 @@ public sealed class SheetCellActionEventArgs : EventArgs
     public Rect Anchor { get; }
 }
 
-/// <summary>Ctrl+Delete — a 2D range underneath the active cell (#509).</summary>
+/// <summary>Ctrl+Delete — a 2D range underneath the active cell.</summary>
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetClearRequestedEventArgs : EventArgs
 {
@@ -95,7 +95,7 @@ public sealed class SheetClearRequestedEventArgs : EventArgs
 }
 
 /// <summary>The grid filled a range down / right — the mouse fill-handle, or
-/// Ctrl+D / Ctrl+R (#476) — and asks the handler to write the model. <see cref="Source"/>
+/// Ctrl+D / Ctrl+R — and asks the handler to write the model. <see cref="Source"/>
 /// is the rectangle being filled from (range-values convention); <see cref="Target"/>
 /// the whole rectangle after the fill.</summary>
 [EditionFeature(Feature.SheetView)]
@@ -115,7 +115,7 @@ public sealed class SheetFillEventArgs : EventArgs
 }
 
 /// <summary>A label cell's &lt;title&gt; glyph was clicked or swallowed by F8 / Alt+Down — expand or
-/// collapse its sub-rows, exactly like F2 (#503 phase 2).</summary>
+/// collapse its sub-rows, exactly like F2.</summary>
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetTitleToggleEventArgs : EventArgs
 {
@@ -124,7 +124,7 @@ public sealed class SheetTitleToggleEventArgs : EventArgs
     public int Row { get; }
 }
 
-/// <summary>The whole-row tick at a row's right edge was clicked (#533) — writes (or,
+/// <summary>The whole-row tick at a row's right edge was clicked — writes (or,
 /// on a block, cascades through) the row's tick validators. Handlers who never
 /// <see cref="SheetView.SetBlockState"/>-populate the column just see the `Ticked`
 /// flag flip the square's disabled state; the event still fires so the host
@@ -145,7 +145,7 @@ public sealed class SheetRowTickEventArgs : EventArgs
     public bool Ticked { get; }
 }
 
-/// <summary>Block-select row ticking (#622/#627) — the super-row ticks of every row from
+/// <summary>Block-select row ticking — the super-row ticks of every row from
 /// <see cref="FirstRow"/> through <see cref="LastRow"/> set to <see cref="Ticked"/> in one
 /// gesture. The host fans each row out onto its own row tick (the per-row cascade), the way
 /// the built-in report's select-all tick does; the grid paints each square optimistically
@@ -170,7 +170,7 @@ public sealed class SheetRowRangeTickEventArgs : EventArgs
     public bool Ticked { get; }
 }
 
-/// <summary>All-rows tick (#628) — ctrl+click or ctrl+space on a super cell ticks EVERY row.
+/// <summary>All-rows tick — ctrl+click or ctrl+space on a super cell ticks EVERY row.
 /// The host fans out exactly as for a range.</summary>
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetAllRowsTickEventArgs : EventArgs
@@ -180,7 +180,7 @@ public sealed class SheetAllRowsTickEventArgs : EventArgs
     public bool Ticked { get; }
 }
 
-/// <summary>Gesture-driven rearrange (#524): a column header was dragged to a new index.
+/// <summary>Gesture-driven rearrange: a column header was dragged to a new index.
 /// <see cref="From"/>/<see cref="To"/> are editor-visible indexes the way the rest of the
 /// selection API speaks (0 = datum); the zero-width begin column never reports, and a
 /// drop inside it resolves to index 0.</summary>
@@ -200,8 +200,8 @@ public sealed class SheetColumnMovedEventArgs : EventArgs
     public int To { get; }
 }
 
-/// <summary>A column's width changed by drag — or by double-click auto-fit (#761)
-/// — so a host can persist the grid's layout (#529); the per-run loader pass never
+/// <summary>A column's width changed by drag — or by double-click auto-fit
+/// — so a host can persist the grid's layout; the per-run loader pass never
 /// raises this. <see cref="Column"/> is an editor-visible index the way the rest of the
 /// selection API speaks; <see cref="Width"/> is the committed pixel width. A drag reports
 /// its settled width once, on release, so persistence never writes the mouse delta by
@@ -222,7 +222,7 @@ public sealed class SheetColumnResizedEventArgs : EventArgs
     public double Width { get; }
 }
 
-/// <summary>A header splitter was double-clicked (#761) — the built-in auto-fit ran
+/// <summary>A header splitter was double-clicked — the built-in auto-fit ran
 /// (header plus visible-run rows). No width rides; the new width arrives with
 /// SheetColumnResizedEventArgs. <see cref="Column"/> is an editor-visible index.</summary>
 [EditionFeature(Feature.SheetView)]
@@ -236,7 +236,7 @@ public sealed class SheetColumnAutoFitEventArgs : EventArgs
     public int Column { get; }
 }
 
-/// <summary>Cancellable "an editor is about to open at this cell" (#568). Set
+/// <summary>Cancellable "an editor is about to open at this cell". Set
 /// <see cref="Cancel"/> to keep the cell display-only.</summary>
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetEditStartingEventArgs : EventArgs
@@ -255,7 +255,7 @@ public sealed class SheetEditStartingEventArgs : EventArgs
 }
 
 /// <summary>The grid's ACTIVE cell (the keyboard cursor the next Enter opens) moved
-/// (#585) — additive to CellSelected, which stays the mouse signal. Row and column are
+/// — additive to CellSelected, which stays the mouse signal. Row and column are
 /// editor-visible (0 = the datum column); (0, 0) is the banner and means nothing active.</summary>
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetActiveCellEventArgs : EventArgs
@@ -273,7 +273,7 @@ public sealed class SheetActiveCellEventArgs : EventArgs
     public int Column { get; }
 }
 
-/// <summary>The grid's selection rectangle changed (#564) — fires on every change,
+/// <summary>The grid's selection rectangle changed — fires on every change,
 /// explicit or recomputed.</summary>
 [EditionFeature(Feature.SheetView)]
 public sealed class SheetSelectionEventArgs : EventArgs

@@ -10,7 +10,7 @@ namespace TalroVia.Presentation.Views;
 
 /// <summary>The pay-history' sortable table and the "changes the pay" link; code-behind owns both
 /// because the table's request-a-sort seam and the row model stay code - no bindings box in
-/// BrarivanTable (SHELL-025, the precedent TerminalProductListTabView and StaffWorkHistoryView keep).</summary>
+/// BrarivanTable (the precedent TerminalProductListTabView and StaffWorkHistoryView keep).</summary>
 [EditionFeature(Feature.Staff)]
 public sealed partial class StaffMemberPayTabView : UserControl
 {

@@ -5,6 +5,6 @@ namespace TalroVia.Presentation.Views;
 /// thing below.
 /// </summary>
 /// <remarks>
-/// A switch here would put a density decision at every place the note is placed, which is the drift §1.4 exists to stop.
+/// A switch here would put a density decision at every place the note is placed, which is the drift this type exists to stop.
 /// </remarks>
 public enum SupportDensity { Inline, Emphasised }
