@@ -382,10 +382,10 @@ public static partial class ComboBoxSearch
 
         private void ApplyWords()
         {
-            var L = PopoverLayer.For(combo)?.Localiser;
-            box!.PlaceholderText = L?.Text(Localisation.ComboBoxSearchStringKeys.Placeholder);
-            AutomationProperties.SetName(box, L?.Text(Localisation.ComboBoxSearchStringKeys.Name));
-            empty.Text = L?.Text(Localisation.PickerBoxStringKeys.NoResults);
+            var localiser = PopoverLayer.For(combo)?.Localiser;
+            box!.PlaceholderText = localiser?.Text(Localisation.ComboBoxSearchStringKeys.Placeholder);
+            AutomationProperties.SetName(box, localiser?.Text(Localisation.ComboBoxSearchStringKeys.Name));
+            empty.Text = localiser?.Text(Localisation.PickerBoxStringKeys.NoResults);
         }
 
         private void FocusBox()
