@@ -1,7 +1,9 @@
-using Avalonia.Controls; using Avalonia.Input;
+using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using TalroVia.Application.Sales;
-using TalroVia.Core.Editions; using TalroVia.Presentation.ViewModels;
+using TalroVia.Core.Editions;
+using TalroVia.Presentation.ViewModels;
 
 namespace TalroVia.Presentation.Views;
 

@@ -1,7 +1,10 @@
 using Avalonia.Controls;
 using TalroVia.Presentation.Setup;
 using System;
-namespace TalroVia.Presentation.Views; public sealed partial class PointOfSalePageView : UserControl
+
+namespace TalroVia.Presentation.Views;
+
+public sealed partial class PointOfSalePageView : UserControl
 {
     protected override void OnDataContextChanged(EventArgs e)
     {
