@@ -41,13 +41,13 @@ public static class SignedFigures
         _ => digits,
     };
 
-    /// <summary>The adjustments grid's value cell (T224) — "+8.00"
+    /// <summary>The adjustments grid's value cell — "+8.00"
     /// beside the VALUE header, RM's own sign discipline (+45.00 /
     /// −20.00): any POSITIVE money wears "+" (an increase AND the
     /// fabricated zero-cost carry — a $0 row reads as free stock),
     /// any negative the U+2212 in that one shape, zero bare. Money
     /// is formatter-separated like every other figure. C#, not
-    /// DisplayFormat — founder style preference (feedback_code_style).</summary>
+    /// DisplayFormat — founder style preference.</summary>
     public static string OfMoney(IValueFormatter formatter, Core.Monetary.Money amount)
     {
         // Only the formatter is checked. The amount's own sign tests decide the prefix.
@@ -61,8 +61,8 @@ public static class SignedFigures
 }
 
 /// <summary>
-/// The Adjustments screen's honest words in PUBLIC Text forms (T121.2 —
-/// the TrialPageText / ReceivingPageText contract). The contract beside
+/// The Adjustments screen's honest words in PUBLIC Text forms (the
+/// TrialPageText / ReceivingPageText contract). The contract beside
 /// ViewModel.Verdict's branch list: a new AdjustmentVerdict member, a
 /// new AdjustmentVoidVerdict member, or a new GuardVerdict/ApprovalVerdict
 /// member would fall to the otherwise arm here and, silently inside the
@@ -155,7 +155,7 @@ public static class AdjustmentsPageText
         });
     }
 
-    /// <summary>The whole-document void verdict (T165.2): the referenced
+    /// <summary>The whole-document void verdict: the referenced
     /// instruction's own words, each case distinct — a repeat names the
     /// original's number, stock since moved names the product + live levels.</summary>
     public static string Void(
@@ -191,7 +191,7 @@ public static class AdjustmentsPageText
 }
 
 /// <summary>
-/// One line of the adjustments grid (T121.2) — every column's DISPLAY TEXT
+/// One line of the adjustments grid — every column's DISPLAY TEXT
 /// decided upstream (the reporting no-top-projection discipline, slice 118):
 /// the localised status+origin form, the value's signed formatted form.
 /// Layout/columns/tone stay in the view.
@@ -206,20 +206,20 @@ public sealed record AdjustmentListRowViewModel(
     string By,
     string Value,
     /// <summary>The value's sign beyond the amount's own — an ALL-outflow
-    /// corrective's sale ORIGIN (money INTO the till, RM's +23.97, founder
-    /// T189) wears +; an inflow's own sign governs the digits it carries
+    /// corrective's sale ORIGIN (money INTO the till, RM's +23.97)
+    /// wears +; an inflow's own sign governs the digits it carries
     /// (formatters forbid manual signs — the StockCountRows rule).</summary>
     QuantitySign ValueSign,
     string Approver,
     string Status,
     StatusTone StatusTone,
     bool IsFaded,
-    /// <summary>Slim ingest's first-audit sort key (PC-0136 founder TASK,
-    /// T128) — the dedicated Row precedent (TaxAndDiscountsRow's exact
-    /// discipline). LOCAL offset kept (feedback_audit_local_tz).</summary>
+    /// <summary>Slim ingest's first-audit sort key —
+    /// the dedicated Row precedent (TaxAndDiscountsRow's exact
+    /// discipline). LOCAL offset kept.</summary>
     DateTimeOffset At = default);
 
-/// <summary>One line under the expanded adjustment-head row (T121.2). The
+/// <summary>One line under the expanded adjustment-head row. The
 /// change cell's figure + unit are split like every quantity cell (numeral
 /// alone, word a Run — the unit-inside-one-figure trap, MEMORY); the value
 /// wears the sign the view reads as a Run.</summary>
@@ -235,7 +235,7 @@ public sealed record AdjustmentDetailLineViewModel(
     string Value,
     QuantitySign ValueSign,
     /// <summary>The change's own size in CASE rows beside what the cell
-    /// leads with — "+36 (3 CASEs)" (T229 / PC-148 / founder): the block
+    /// leads with — "+36 (3 CASEs)": the block
     /// the line draws when the unit is pieces, the per-case span when it
     /// is already a case unit, empty when no integral canonical pack
     /// count exists (the step's Point Two rule).</summary>

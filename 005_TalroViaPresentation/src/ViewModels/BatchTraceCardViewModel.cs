@@ -10,7 +10,7 @@ namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
 /// What one batch put on the shelf, and how that holding changed which was not a sale at the till, tried by
-/// the owner from <c>/Reports</c> (TK-240, P11-I37-b, TD-212; §8.2.3, §8.3.1, §23.16).
+/// the owner from <c>/Reports</c>.
 /// </summary>
 /// <remarks>
 /// <para>The lot number on a note is almost never unique, two mills put up "BATCH-001" in the same month,
@@ -20,7 +20,7 @@ namespace TalroVia.Presentation.ViewModels;
 /// holding, received, sold, given away, written off, each dated, each naming the register or godown, and on
 /// a consignment the customer who bought it, then what is left and in which godown, then every override
 /// with who took it, who agreed, and the words.</para>
-/// <para>Edition-gated alongside the consignment list that is its starting point (§27.12, TD-125).</para>
+/// <para>Edition-gated alongside the consignment list that is its starting point.</para>
 /// </remarks>
 [EditionFeature(Feature.GeneralCatalogue)]
 public sealed class BatchTraceCardViewModel : LocalisedViewModel, IReportCard

@@ -35,8 +35,8 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
     /// <summary>Rows per page. Deliberately modest — this is a daily worklist, not a report.</summary>
     public const int PageSize = 20;
 
-    /// <summary>How many stock movements a batch trace reads. Read operations bound memory by design
-    /// (architecture.md §15); the newest movements are the ones a stocktake needs, so the detail
+    /// <summary>How many stock movements a batch trace reads. Read operations bound memory by design;
+    /// the newest movements are the ones a stocktake needs, so the detail
     /// shows that many and says when it declined to show the whole history.</summary>
     public const int MovementLimit = 100;
 
@@ -184,12 +184,12 @@ public sealed class BatchesPageViewModel : LocalisedViewModel, IKeyboardScreen, 
     public IValueFormatter Formatter { get; }
 
     /// <summary>
-    /// The currency affix each cost cell repeats (architecture.md §12.3): empty when the user's
+    /// The currency affix each cost cell repeats: empty when the user's
     /// preference asks for the glyph once per column, whose heading <see cref="TableChrome"/> carries.
     /// </summary>
     public MoneyAffix Affix { get; }
 
-    /// <summary>The locale's row-tile sizing, resolved by the row itself (architecture.md §12.7).</summary>
+    /// <summary>The locale's row-tile sizing, resolved by the row itself.</summary>
     public TableChromeText TableChrome { get; private set; }
 
     /// <summary>The worklist rows on the current page.</summary>

@@ -8,7 +8,7 @@ using TalroVia.Presentation.Receipts;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// The device panel under a cart line (FR-160): carrier lock, PTA, condition, battery health,
+/// The device panel under a cart line: carrier lock, PTA, condition, battery health,
 /// valid warranties and notices. Read-only — usually empty, and the detail calls for no
 /// sub-flow. A view model, not a formatter: the strings depend on the active locale, so
 /// <see cref="Resolve"/> reads them once per culture and <see cref="LocalisedViewModel"/> keeps

@@ -85,7 +85,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
     private string note = string.Empty;
 
     /// <summary>Why a sensitive action needs a second person's name — read by the sheet hosted on
-    /// the screen (D12/A-2).</summary>
+    /// the screen.</summary>
     public ApprovalGate Approval { get; } = new();
     public string SessionsHeading { get; private set; } = string.Empty;
     public string SessionsEmpty { get; private set; } = string.Empty;
@@ -346,7 +346,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
     /// <summary>Whether any past till matches the filters in effect.</summary>
     public bool HasSessions => Sessions.Count > 0;
 
-    /// <summary>Puts the reason question up; the screen lays it over everything (D12/A-2).</summary>
+    /// <summary>Puts the reason question up; the screen lays it over everything.</summary>
     public void OpenApproval(ApprovalPromptViewModel prompt) => Approval.Open(prompt);
 
     public void CloseApproval() => Approval.Close();
@@ -400,7 +400,7 @@ public sealed partial class CashManagementViewModel : LocalisedViewModel, IAppro
     }
 
     /// <summary>The spoken sentence for a guard verdict that is neither success nor approval: tills use
-    /// the shared back-office-locked sentence but otherwise keep the "not permitted" wording (DP-1.3f).</summary>
+    /// the shared back-office-locked sentence but otherwise keep the "not permitted" wording.</summary>
     private string NotPermittedSentence(GuardVerdict verdict)
         => Localiser.Text(verdict == GuardVerdict.LicenceLocked ? AccessStringKeys.LockedBackOffice : CashStringKeys.NotPermitted);
 

@@ -6,7 +6,7 @@ using TalroVia.Presentation.Localisation;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>One returned item in <see cref="ReturnCompletionContent"/>'s list.
-/// Read from the return's common surface (§6f), so a sale return and a purchase return cannot
+/// Read from the return's common surface, so a sale return and a purchase return cannot
 /// present differently in their own words.</summary>
 public readonly record struct ReturnCompletionLine(
     string Name,
@@ -15,12 +15,11 @@ public readonly record struct ReturnCompletionLine(
     bool InPack = false);
 
 /// <summary>One of the ways a return's value comes back (a refund destination, or a debit right):
-/// how much via which method — the same reading PAY-06's settlement line lists.</summary>
+/// how much via which method — the same reading the settlement line lists.</summary>
 public readonly record struct ReturnCompletionSettlement(string Name, Money Amount, Symbol Icon);
 
-/// <summary>One labelled amount the return names on its own line (§6f).</summary>
+/// <summary>One labelled amount the return names on its own line.</summary>
 public readonly record struct CompletionReturnLineViewModel(string Label, string AmountText);
 
-/// <summary>One document the overlay names — a destination facet the sale or the purchase made,
-/// `#presentation/views.md`'s destination facets (§6dd).</summary>
+/// <summary>One document the overlay names — a destination facet the sale or the purchase made.</summary>
 public readonly record struct CompletionDocumentLinkViewModel(string Label, string Number);

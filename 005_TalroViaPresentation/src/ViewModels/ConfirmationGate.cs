@@ -3,9 +3,9 @@ using System.ComponentModel;
 
 namespace TalroVia.Presentation.ViewModels;
 
-/// <summary>Opens and closes the one confirmation card over the work — at most one is ever open
-/// (<c>#apps/frontpos/shell.md</c> “One card at a time”), and it asks before any sale, line, cash
-/// movement, product, or setting is touched (<c>#presentation/overlays.md</c> X-CFM-04).</summary>
+/// <summary>Opens and closes the one confirmation card over the work — at most one is ever open,
+/// and it asks before any sale, line, cash
+/// movement, product, or setting is touched.</summary>
 public sealed class ConfirmationGate : INotifyPropertyChanged
 {
     /// <summary>PropertyChanged's event args, shared: every raise below names one of two properties
@@ -29,15 +29,15 @@ public sealed class ConfirmationGate : INotifyPropertyChanged
     public event PropertyChangedEventHandler? PropertyChanged;
 
     /// <summary>The open confirmation card, or <see langword="null"/> when none is open
-    /// (<c>#apps/frontpos/shell.md</c> — at most one card open at a time).</summary>
+    /// (at most one card open at a time).</summary>
     public ConfirmationPromptViewModel? Prompt { get; private set; }
 
-    /// <summary>Whether the card occupies the window (<c>#apps/frontpos/shell.md</c> — at most one
+    /// <summary>Whether the card occupies the window (at most one
     /// card open at a time).</summary>
     public bool IsOpen => Prompt is not null;
 
     /// <summary>Puts the card over the window; whatever the window was showing stays where it is
-    /// (<c>#apps/frontpos/shell.md</c> — Cancel closes it with nothing changed).</summary>
+    /// (Cancel closes it with nothing changed).</summary>
     /// <param name="action">The action the card asks about.</param>
     /// <param name="subject">The member's own noun for what the action is about — his product's, his
     /// customer's, the day's.</param>
@@ -57,9 +57,9 @@ public sealed class ConfirmationGate : INotifyPropertyChanged
         Raise();
     }
 
-    /// <summary>Closes the card without doing anything (<c>#apps/frontpos/shell.md</c> —
-    /// Esc/Cancel). Asking again afterwards is a new confirmation and asks again, since there is
-    /// none remembered (<c>#presentation/overlays.md</c> X-CFM-06).</summary>
+    /// <summary>Closes the card without doing anything (Esc/Cancel).
+    /// Asking again afterwards is a new confirmation and asks again, since there is
+    /// none remembered.</summary>
     public void Close()
     {
         // With no card open, closing changes nothing, so no events are raised.
@@ -69,7 +69,7 @@ public sealed class ConfirmationGate : INotifyPropertyChanged
     }
 
     /// <summary>Retranslates the open card; <see cref="Ask"/>'s argument is the member's own noun
-    /// and is not retranslated, per <c>#presentation/localisation.md</c>'s boundary.</summary>
+    /// and is not retranslated.</summary>
     public void Refresh() => Prompt?.Refresh();
 
     /// <summary>Two property raises — the host re-reads both the card and the scrim on every one.</summary>

@@ -3,13 +3,13 @@ using TalroVia.Presentation.Localisation;
 
 namespace TalroVia.Presentation.ViewModels;
 
-/// <summary>The one confirmation card whatever it asks (<c>#presentation/overlays.md</c> X-CFM-01,
-/// X-CFM-02). One instance per <see cref="ConfirmationGate.Ask"/>; subjects travel as runtime
-/// arguments (<c>#presentation/localisation.md</c> — the member's own noun is rendered around, never
+/// <summary>The one confirmation card whatever it asks.
+/// One instance per <see cref="ConfirmationGate.Ask"/>; subjects travel as runtime
+/// arguments (the member's own noun is rendered around, never
 /// interpolated).</summary>
 public sealed class ConfirmationPromptViewModel : LocalisedViewModel
 {
-    /// <summary>Which of the card's controls the arrows' selection is on (XI-09, V-157).</summary>
+    /// <summary>Which of the card's controls the arrows' selection is on.</summary>
     private enum ConfirmChoice { Cancel, Confirm, Print }
 
     private readonly Func<Task> confirm;
@@ -21,16 +21,16 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
     private ConfirmChoice choice;
 
     /// <summary>What <see cref="Consequence"/> reads while the member's own figures arrive after
-    /// the card opened (X-CFM-08) — never cleared, so a translation the chrome demands rereads it.</summary>
+    /// the card opened — never cleared, so a translation the chrome demands rereads it.</summary>
     private string consequenceOverride = string.Empty;
 
     /// <summary>Builds the card for one action and resolves its texts at once.</summary>
-    /// <param name="localiser">The member's layered lookup surface (`#presentation/localisation.md`).</param>
+    /// <param name="localiser">The member's layered lookup surface.</param>
     /// <param name="action">The action the card asks about.</param>
     /// <param name="subject">The member's own noun for what the action is about — his product's,
     /// his customer's, the day's.</param>
     /// <param name="confirm">Runs when Confirm is invoked.</param>
-    /// <param name="cancel">Closes the card with nothing changed (<c>#apps/frontpos/shell.md</c>).</param>
+    /// <param name="cancel">Closes the card with nothing changed.</param>
     /// <param name="confirmAndPrint">Runs when Confirm-and-print is invoked. Honoured
     /// for <see cref="ConfirmableAction.HoldSale"/> only; on any other action, or left null, the
     /// card offers no third control.</param>
@@ -83,23 +83,21 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
     /// <summary>The lookup surface the card's texts are resolved from.</summary>
     public ILocaliser Localiser { get; }
 
-    /// <summary>Which action this confirms — the host reads it for the photograph of the act
-    /// (<c>#presentation/a11y-testing.md</c> X-TST-08).</summary>
+    /// <summary>Which action this confirms — the host reads it for the photograph of the act.</summary>
     public ConfirmableAction Action { get; }
 
-    /// <summary>The member's own noun, as supplied — runtime text, never a resource key
-    /// (<c>#presentation/localisation.md</c>).</summary>
+    /// <summary>The member's own noun, as supplied — runtime text, never a resource key.</summary>
     public string Subject { get; }
 
-    /// <summary>Resolved key per <c>#presentation/overlays.md</c> X-CFM-02; refreshed on switch.</summary>
+    /// <summary>Resolved key; refreshed on switch.</summary>
     public string Title { get; private set; }
 
     /// <summary>The one question — the member's noun rendered around, never interpolated. Resolved
-    /// per <see cref="Action"/> from the per-product keys (X-CFM-02).</summary>
+    /// per <see cref="Action"/> from the per-product keys.</summary>
     public string Question { get; private set; }
 
     /// <summary>What confirming does, stated before the act; the member's own figures supply later
-    /// (<see cref="Restate"/>) for a remove-line confirmation (X-CFM-08).</summary>
+    /// (<see cref="Restate"/>) for a remove-line confirmation.</summary>
     public string Consequence { get; private set; }
 
     /// <summary>The Confirm control's label.</summary>
@@ -111,7 +109,7 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
     /// <summary>The hint telling how the arrows move the selection.</summary>
     public string ArrowHint { get; private set; } = string.Empty;
 
-    /// <summary>Confirm carries the destructive role (X-CFM-02) for every action except
+    /// <summary>Confirm carries the destructive role for every action except
     /// <see cref="ConfirmableAction.HoldSale"/>, whose Confirm names nothing lost.</summary>
     public bool IsDestructive => Action != ConfirmableAction.HoldSale;
 
@@ -135,7 +133,7 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
     public bool HasPrintChoice => confirmAndPrint is not null;
 
     /// <summary>Whether the arrows' selection is on Confirm — the card's surface reads it for the
-    /// highlight (XI-09, V-157, XII-01); the other two read their own, so exactly one of the three
+    /// highlight; the other two read their own, so exactly one of the three
     /// is highlighted at any moment.</summary>
     public bool IsConfirmHighlighted => choice == ConfirmChoice.Confirm;
 
@@ -146,7 +144,7 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
     public bool IsPrintHighlighted => choice == ConfirmChoice.Print;
 
     /// <summary>Moves the arrows' selection one control right (forward) or left (behind),
-    /// wrapping, over Cancel, Confirm, and Confirm-and-print where offered — XI-09. All three
+    /// wrapping, over Cancel, Confirm, and Confirm-and-print where offered. All three
     /// highlights are notified; moving onto the current control notifies nothing.</summary>
     public void MoveSelection(int direction = 1)
     {
@@ -191,18 +189,18 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
     }
 
     /// <summary>Invokes the confirm-and-print contract, or the plain confirm one where none was
-    /// supplied (`#presentation/overlays.md` X-CFM-04).</summary>
+    /// supplied.</summary>
     public Task ConfirmAndPrintAsync() => (confirmAndPrint ?? confirm)();
 
-    /// <summary>Invokes the origin's confirm contract (`#presentation/overlays.md` X-CFM-04).</summary>
+    /// <summary>Invokes the origin's confirm contract.</summary>
     public Task ConfirmAsync() => confirm();
 
-    /// <summary>Invokes the origin's cancel contract (`#presentation/overlays.md` X-CFM-04).</summary>
+    /// <summary>Invokes the origin's cancel contract.</summary>
     public void Cancel() => cancel();
 
-    /// <summary>Fills in the member's own figures once the origin has them (X-CFM-08) — a
-    /// remove-line read's amount is owned by the sale's own read, never derived here (SAL-04,
-    /// FND-09), so "any sum is formed in the domain, not the presentation".</summary>
+    /// <summary>Fills in the member's own figures once the origin has them — a
+    /// remove-line read's amount is owned by the sale's own read, never derived here,
+    /// so "any sum is formed in the domain, not the presentation".</summary>
     /// <param name="consequence">The sentence with the amount rendered around — the caller's, since
     /// the amount's own reading (<c>MoneyDisplay.Format</c>) is theirs to hold.</param>
     public void Restate(string consequence)
@@ -216,8 +214,8 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
     }
 
     /// <summary>Pre-selects (overtypable) the name field with "Order {number}" — the sales
-    /// workspace's hold button does this after the prompt opens (`#presentation/views.md` X-01b,
-    /// SAL-07). A no-op on every other action, whose cards carry no field.</summary>
+    /// workspace's hold button does this after the prompt opens.
+    /// A no-op on every other action, whose cards carry no field.</summary>
     /// <param name="nextNumber">The number the hold will take, read when the member asks to hold.</param>
     public void SetHoldNameDefault(int nextNumber)
     {
@@ -235,8 +233,7 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
 
     /// <inheritdoc />
     /// <remarks>Title, the per-action question and consequence, and the controls' labels rebase
-    /// on a switch (X-CFM-02), keeping any own-figures consequence already supplied
-    /// (<c>#presentation/localisation.md</c>).</remarks>
+    /// on a switch, keeping any own-figures consequence already supplied.</remarks>
     protected override void Resolve()
     {
         Title = Localiser.Text(ConfirmationStringKeys.Title);
@@ -258,7 +255,7 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
             : Localiser.Text(ConsequenceKey(Action));
     }
 
-    /// <summary>The question's resource for an action — one per product (X-CFM-02).</summary>
+    /// <summary>The question's resource for an action — one per product.</summary>
     /// <exception cref="ArgumentOutOfRangeException"><paramref name="action"/> has no question
     /// here.</exception>
     private static ResourceKey QuestionKey(ConfirmableAction action) => action switch
@@ -280,7 +277,7 @@ public sealed class ConfirmationPromptViewModel : LocalisedViewModel
             "That action has no question, so the card cannot name what it is about to do (X-CFM-01). Add the sentence with the member."),
     };
 
-    /// <summary>The consequence's resource for an action — one per product (X-CFM-02).</summary>
+    /// <summary>The consequence's resource for an action — one per product.</summary>
     /// <exception cref="ArgumentOutOfRangeException"><paramref name="action"/> is missing here —
     /// see <see cref="QuestionKey"/>.</exception>
     private static ResourceKey ConsequenceKey(ConfirmableAction action) => action switch

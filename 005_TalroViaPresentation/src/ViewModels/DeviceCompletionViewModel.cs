@@ -12,7 +12,7 @@ using TalroVia.Presentation.Status;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// The <see cref="CompleteDeviceCardView"/> (flow.md §12.2, ParkedCompletionLedDevices.md §6). It owns the card's own UI
+/// The <see cref="CompleteDeviceCardView"/>. It owns the card's own UI
 /// state — busy, the stated <see cref="Message"/> — and the resolved sentences; a later unit supplies the running sale's
 /// pointer and its submit/clear, and the shell composes it above the cart.
 /// </summary>
@@ -63,7 +63,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
         Resolve();
     }
 
-    /// <summary>Raised after the completion's fields are saved (interface.md §17). A later unit's running cart submits on it.</summary>
+    /// <summary>Raised after the completion's fields are saved. A later unit's running cart submits on it.</summary>
     public event EventHandler? Saved;
 
     /// <summary>Raised when the audited input should take focus — <em>Yes</em> on the dialog's choice.</summary>
@@ -78,7 +78,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
     /// <summary>The currency's affix.</summary>
     public MoneyAffix Affix { get; }
 
-    /// <summary>The audited price — the required-stars field's outline and hover sentence are flow.md §6.3.</summary>
+    /// <summary>The audited price, with the required-stars field's outline and hover sentence.</summary>
     public InputField PriceField { get; }
 
     /// <summary>The optional lowest acceptable price.</summary>
@@ -132,7 +132,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
         get => message.Length > 0;
     }
 
-    /// <summary>True when the sale's held device has gaps to complete (§2).</summary>
+    /// <summary>True when the sale's held device has gaps to complete.</summary>
     public bool IsVisible
     {
         get => open is not null
@@ -140,7 +140,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
             && permissions.Has(Permissions.InventorySerialManage);
     }
 
-    /// <summary>True when the cart has a card to host — the held device's own, or the line's Product card (1572 §5).</summary>
+    /// <summary>True when the cart has a card to host — the held device's own, or the line's Product card.</summary>
     public bool ShowsCard
     {
         get => IsVisible || ShowsProductLine;
@@ -158,20 +158,20 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
         get => CostText.Length > 0;
     }
 
-    /// <summary>True when a gap in the held device's Product line is open to complete here too (1572 §5.2).</summary>
+    /// <summary>True when a gap in the held device's Product line is open to complete here too.</summary>
     public bool ShowsProductLine
     {
         get => ProductLine.Length > 0;
     }
 
-    /// <summary>True when completing it is granted (1572 §5.3) and the hosting surface has routed the pointer.</summary>
+    /// <summary>True when completing it is granted and the hosting surface has routed the pointer.</summary>
     public bool CanCompleteProduct
     {
         get => ShowsProductLine && productRoute is not null;
     }
 
     /// <summary>
-    /// The hosting surface's seam for the Product card's pointer button (1572 §5.3): route it to the same
+    /// The hosting surface's seam for the Product card's pointer button: route it to the same
     /// <c>ShowCard</c> act the cart line's Product button uses.
     /// </summary>
     public void AttachProductRoute(Func<Guid, bool> route)
@@ -186,7 +186,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
             && (productRoute?.Invoke(open.Passport.ProductUid) == true);
 
     /// <summary>
-    /// Show the card for a device the sale holds incomplete (flow.md §12.2) — re-showing it is idempotent, so holding the
+    /// Show the card for a device the sale holds incomplete — re-showing it is idempotent, so holding the
     /// device again does not reset what the cashier typed. <paramref name="cameIn"/> is its plain reading of where the
     /// incomplete purchase came in, empty when there is none.
     /// </summary>
@@ -235,7 +235,7 @@ public sealed class DeviceCompletionViewModel : LocalisedViewModel
     /// <summary>
     /// Save the audited price and floor onto the held serial through <see cref="UpdateDeviceFactsOperation"/> — the
     /// operation decides (the price must be positive and no lower than the floor, the serial stays IMEI-first), and
-    /// the completion's arithmetic is not this view's to repeat (flow.md §14.1, sales-project.md §5.3).
+    /// the completion's arithmetic is not this view's to repeat.
     /// </summary>
     public async Task<bool> SaveAsync(CancellationToken cancellationToken = default)
     {

@@ -17,10 +17,10 @@ using TalroVia.Presentation.Views;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// Money · Expenses (A10.11): record and void shop expenses, browse the recent ones,
-/// see what the money went on. No balances, no deletion, no editing (A10.9 contracts 3–4).
+/// Money · Expenses: record and void shop expenses, browse the recent ones,
+/// see what the money went on. No balances, no deletion, no editing.
 /// Reads go off the UI thread once per load; the form, detail and void mutate only on
-/// the UI thread (A10.11 contracts 3–7).
+/// the UI thread.
 /// </summary>
 [EditionFeature(Feature.FinanceExpenses)]
 public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboardScreen, IPageLifecycle, IDraftSource, IDisposable
@@ -64,7 +64,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
 
     /// <summary>
     /// Build against resolved services. The form and the open record's own model are
-    /// constructed here once and reused (A10.11 contract 5).
+    /// constructed here once and reused.
     /// </summary>
     public ExpensesPageViewModel(ExpensesServices services)
     {
@@ -94,19 +94,19 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
         Resolve();
     }
 
-    /// <summary>The pending form's "keep editing or leave" question (A10.16 contract 6).</summary>
+    /// <summary>The pending form's "keep editing or leave" question.</summary>
     public DraftLeaveQuestion LeaveQuestion { get; }
 
-    /// <summary>This screen's destination (A10.16 contract 5).</summary>
+    /// <summary>This screen's destination.</summary>
     public NavigationDestination Destination => NavigationDestination.MoneyExpenses;
 
-    /// <summary>A pending form awaiting its save or cancel (A10.16 contract 5).</summary>
+    /// <summary>A pending form awaiting its save or cancel.</summary>
     public bool IsDirty => Form.IsDirty;
 
-    /// <summary>Ask about the unsaved form before <paramref name="proceed"/> runs (A10.16 contract 6).</summary>
+    /// <summary>Ask about the unsaved form before <paramref name="proceed"/> runs.</summary>
     public void AskToLeave(Action proceed) => LeaveQuestion.Ask(proceed);
 
-    /// <summary>Close the form through its own guard, asking first if need be (A10.16 contract 6).</summary>
+    /// <summary>Close the form through its own guard, asking first if need be.</summary>
     public void RequestCloseForm()
     {
         // A dirty form asks first; the question's own proceed path cancels the form, so the empty
@@ -131,8 +131,8 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
     private void Say(string sentence)
     {
         notice = sentence;
-        // A transient "Saved · …" / "Voided · …": a toast, not a static line (A10.19
-        // contract 8).  Empty clears rather than toasts anything.
+        // A transient "Saved · …" / "Voided · …": a toast, not a static line.
+        // Empty clears rather than toasts anything.
         if (sentence.Length > 0)
         {
             services.Notifier?.Info(sentence);
@@ -159,7 +159,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
 
     public string FindKey { get; private set; } = string.Empty;
 
-    /// <summary>Beside the amount column and every tile (A10.11 contracts 5, 12).</summary>
+    /// <summary>Beside the amount column and every tile.</summary>
     public TableChromeText TableChrome { get; private set; }
 
     /// <summary>The amount field's currency prefix or suffix, and its measured minimum width.</summary>
@@ -168,7 +168,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
     /// <summary>The date the store takes on a record's date.</summary>
     public IInputRule DateRule { get; }
 
-    /// <summary>Named strings by wire key, for each child's loader (A10.09 contract 3).</summary>
+    /// <summary>Named strings by wire key, for each child's loader.</summary>
     public IReadOnlyDictionary<string, string> Words { get; private set; } = new Dictionary<string, string>();
 
     /// <summary>The period's staff pay paid out as expenses, for the section above the list.</summary>
@@ -227,14 +227,14 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
 
     public string TruncatedText { get; private set; } = string.Empty;
 
-    /// <summary>The search box's own text until Search is pressed (A10.11 contract 6).</summary>
+    /// <summary>The search box's own text until Search is pressed.</summary>
     public string SearchText
     {
         get => searchText;
         set => searchText = value ?? string.Empty;
     }
 
-    /// <summary>The quiet "From and to" control is open — a preference, not data (A10.11 contract 6).</summary>
+    /// <summary>The quiet "From and to" control is open — a preference, not data.</summary>
     public bool IsFiltersOpen => isFiltersOpen;
 
     /// <summary>The start of the range read. Empty reads from the first of this month.</summary>
@@ -302,7 +302,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
     /// </summary>
     public int PageCount => Math.Max(1, (TotalRows + PageSize - 1) / PageSize);
 
-    /// <summary>The view holds the store's window of expenses, not all of them (A10.11 contract 5).</summary>
+    /// <summary>The view holds the store's window of expenses, not all of them.</summary>
     public bool IsTruncated => truncated;
 
     public string Notice => notice;
@@ -330,7 +330,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
 
     public bool ShowsList => !IsEmptyShop && !IsRefused;
 
-    /// <summary>The open record is on screen and the list is not (A10.3 contract 5).</summary>
+    /// <summary>The open record is on screen and the list is not.</summary>
     public bool IsDetail => Detail.IsOpen;
 
     public bool IsList => !Detail.IsOpen;
@@ -341,7 +341,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
 
     public bool IsFormShown => Form.IsOpen && !LeaveQuestion.IsOpen;
 
-    /// <summary>The form to the inline end; the void question over the quieter scrim (A10.3 contract 12).</summary>
+    /// <summary>The form to the inline end; the void question over the quieter scrim.</summary>
     public ModalDialogPlacement DialogPlacement =>
         IsFormShown ? ModalDialogPlacement.InlineEnd : ModalDialogPlacement.Centre;
 
@@ -510,7 +510,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
         return (read, salaries);
     }
 
-    /// <summary>Apply the search box (A10.11 contract 6).</summary>
+    /// <summary>Apply the search box.</summary>
     public Task SearchAsync()
     {
         searched = searchText.Trim();
@@ -518,7 +518,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
         return LoadAsync();
     }
 
-    /// <summary>Show or hide the date-range control (A10.11 contract 6).</summary>
+    /// <summary>Show or hide the date-range control.</summary>
     public void ToggleFilters()
     {
         isFiltersOpen = !isFiltersOpen;
@@ -540,8 +540,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
     }
 
     /// <summary>
-    /// Open the record form, unless recording is not allowed or a record is open
-    /// (A10.11 contract 9).
+    /// Open the record form, unless recording is not allowed or a record is open.
     /// </summary>
     public async Task BeginRecordAsync()
     {
@@ -555,7 +554,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
         Refresh();
     }
 
-    /// <summary>Open one expense's record through its own model (A10.11 contract 5).</summary>
+    /// <summary>Open one expense's record through its own model.</summary>
     public async Task<bool> OpenExpenseAsync(Guid expenseUid)
     {
         notice = string.Empty;
@@ -566,7 +565,7 @@ public sealed partial class ExpensesPageViewModel : LocalisedViewModel, IKeyboar
 
     /// <summary>
     /// Escape steps back up to here and no further: the question first, then a void
-    /// question, the open form, the open record, and not the screen (A10.11 contract 10).
+    /// question, the open form, the open record, and not the screen.
     /// </summary>
     public bool Escape()
     {

@@ -159,7 +159,7 @@ public sealed partial class OrdersDashboardViewModel
     public string LegendCurrent { get; private set; } = null!;
 
     /// <summary>Empty when the comparison is out of policy — the page then shows no
-    /// comparison line and no comparison reading, rather than an invented one (§7 inv.2).</summary>
+    /// comparison line and no comparison reading, rather than an invented one.</summary>
     public string LegendComparison { get; private set; } = null!;
     public string LegendReturns { get; private set; } = null!;
     public bool HasReturns { get; private set; }
@@ -174,7 +174,7 @@ public sealed partial class OrdersDashboardViewModel
     public double XMin { get; private set; }
     public double XMax { get; private set; }
 
-    /// <summary>The y axis always reaches <see cref="Money.Zero"/> (§10.2): an absent
+    /// <summary>The y axis always reaches <see cref="Money.Zero"/>: an absent
     /// period contributes nothing, never less.</summary>
     public double YMax { get; private set; }
 
@@ -186,7 +186,7 @@ public sealed partial class OrdersDashboardViewModel
 
     /// <summary>One entry per plotted value, at that value's own moment — the gestures
     /// resolve the nearest one from the position the presenter handed them, so every
-    /// element must carry its own instants and money (§7 inv.6).</summary>
+    /// element must carry its own instants and money.</summary>
     public IReadOnlyList<ChartSnap> Snaps { get; private set; } = null!;
 
     /// <summary>Whether the last day of a multi-day chart is today and so still open;
@@ -196,7 +196,7 @@ public sealed partial class OrdersDashboardViewModel
     public string? EndLabel { get; private set; }
 
     /// <summary>Whether the open end draws its guide and its moment — false on a full past
-    /// day, which is a closed series and has no moment of its own (§9.2, §9.6).</summary>
+    /// day, which is a closed series and has no moment of its own.</summary>
     public bool ShowEndGuide { get; private set; }
 
     /// <summary>The hour-of-day now, on today only, while nothing has been sold yet.
@@ -239,7 +239,7 @@ public sealed partial class OrdersDashboardViewModel
     public string ProvenanceText { get; private set; } = null!;
     public ProvenanceTone ProvenanceTone { get; private set; }
 
-    /// <summary>Visible only when the host narrowed an over–self request (§7 inv.1).</summary>
+    /// <summary>Visible only when the host narrowed an over–self request.</summary>
     public string ScopeNotice { get; private set; } = null!;
 
     /// <summary>Shown beside the figures when the out-of-policy comparison was dropped.</summary>
@@ -273,7 +273,7 @@ public sealed partial class OrdersDashboardViewModel
     // --- drill ------------------------------------------------------------------------
 
     /// <summary>Raised when the actor asks to see the bills behind the shown period — the
-    /// host sets the range, says which totals to compare and shows Sale Orders ⇒ Sales History (§9.3).</summary>
+    /// host sets the range, says which totals to compare and shows Sale Orders ⇒ Sales History.</summary>
     public event EventHandler<OrdersDrill>? DrillRequested;
 
     public async Task LoadAsync(CancellationToken cancellationToken = default)
@@ -404,7 +404,7 @@ public sealed partial class OrdersDashboardViewModel
         // reload here.
         if (firstTime || disposed) return;
 
-        // An open-ended choice has no range of its own (§7 inv.5), so re-entering the
+        // An open-ended choice has no range of its own, so re-entering the
         // page re-resolves the still-held choice against the fresh clock when the day
         // turned — otherwise the page would show yesterday named Today. Custom still
         // waits for Apply: only Today and the open-ended presets slide on their own.
@@ -551,7 +551,7 @@ public sealed partial class OrdersDashboardViewModel
         => OrdersDashboardPeriods.ComparisonOf(range, today(), firstDayOfWeek());
 
     /// <summary>Describe a range — one day reads as the day, a period as its endpoints —
-    /// through the duration the picker shows (§9.8).</summary>
+    /// through the duration the picker shows.</summary>
     private string? Describe(ReportRange range)
         => Duration is null ? null
             : range.Days == 1 ? Duration.DescribeDay(range.From) : Duration.DescribeRange(range);
@@ -604,7 +604,7 @@ public sealed partial class OrdersDashboardViewModel
         ScopeNotice = result.NarrowedToOwn ? Words["narrowed"] : string.Empty;
         ComparisonNotice = result.ComparisonDropped ? Words["comparison_dropped"] : string.Empty;
 
-        // Cards (§9.2). Average is the one figure with its own rounding rule — half
+        // Cards. Average is the one figure with its own rounding rule — half
         // away from zero over the whole figure. Negative Sales or Returns pass through
         // unchanged rather than being clamped.
         SalesText = formatter.AmountPlain(read.Sales);
@@ -687,7 +687,7 @@ public sealed partial class OrdersDashboardViewModel
         {
             var ratio = Ratio(amount, paid);
 
-            // A share is a rate and says itself as one (§10.2).
+            // A share is a rate and says itself as one.
             var percent = formatter.Percent(decimal.Round(ratio, 2, MidpointRounding.AwayFromZero));
             var totalText = formatter.AmountPlain(amount);
 
@@ -901,7 +901,7 @@ public sealed partial class OrdersDashboardViewModel
         ChartSummary = SummaryOf();
     }
 
-    /// <summary>Draw the whole period as days (§9.2): one current point per date, compared
+    /// <summary>Draw the whole period as days: one current point per date, compared
     /// one-to-one with the same request's previous days the moment there are as many.</summary>
     private void PaintDays(OrdersDashboardResult result, ReportRange range)
     {
@@ -1027,7 +1027,7 @@ public sealed partial class OrdersDashboardViewModel
         : Text("chart_summary_alone", ("title", ChartTitle), ("name", LegendCurrent));
 
     /// <summary>The change the current value makes against the comparison — the
-    /// polarity grading the footer (§7 inv.6), `null` with no previous value. A change
+    /// polarity grading the footer, `null` with no previous value. A change
     /// under one percent reads as flat, not as −0 %; every other change is signed on its
     /// own side and never clamped, and the percent reads its magnitude.</summary>
     private (string? Text, ChartFooterTone Tone) Delta(Money current, Money previous)
@@ -1053,7 +1053,7 @@ public sealed partial class OrdersDashboardViewModel
         var (interval, top) = ChartScale.Nice(highest);
 
         // A clean, exactly representable bottom for the interval and the guide placement,
-        // negative only when the selected data carries it (§10.2/§10.4).
+        // negative only when the selected data carries it.
         var (interval2, upper, bottom) = ChartScale.Range(highest, lowest);
 
         // With no negative bottom the axis is the zero-based nice scale of the highest value.
@@ -1102,7 +1102,7 @@ public sealed partial class OrdersDashboardViewModel
 
     /// <summary>The local hours of <paramref name="curve"/>, every second hour from its
     /// first to its last with the closing hour always present, each read as the locale's
-    /// clock reads it (§10.2).</summary>
+    /// clock reads it.</summary>
     private List<ChartTick> HourTicks(HourlyCurve curve)
     {
         var ticks = new List<ChartTick>();
@@ -1120,7 +1120,7 @@ public sealed partial class OrdersDashboardViewModel
     }
 
     /// <summary>The hour of a marker on <paramref name="day"/> as the locale's own clock
-    /// reads it, meridiem included (§10.2).</summary>
+    /// reads it, meridiem included.</summary>
     private string HourLabel(DateOnly day, int hour)
     {
         // The hour is built at a zero offset from the day's date and wraps past midnight with %

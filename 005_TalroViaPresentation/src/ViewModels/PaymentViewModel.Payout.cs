@@ -5,7 +5,7 @@ namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
 /// The payout part of the payment screen: when trade-ins are worth more than the sale, the shop pays the
-/// difference out on a payout method, with that method's references ({TH-TRADE-25}).
+/// difference out on a payout method, with that method's references.
 /// </summary>
 public sealed partial class PaymentViewModel
 {

@@ -7,7 +7,7 @@ using TalroVia.Core.Editions;
 using TalroVia.Presentation.Localisation;
 
 /// <summary>
-/// The Settings → Pending work surface (SEQ-1472). A localised view of the Core's
+/// The Settings → Pending work surface. A localised view of the Core's
 /// pending-work read model: the outgoing-sale queue, the mirrored licence log, and
 /// an inbound peer owed an action (a transfer or a dispute). It reads counts and
 /// timestamps, never raw message bodies.

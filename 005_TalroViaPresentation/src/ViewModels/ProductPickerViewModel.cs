@@ -12,14 +12,14 @@ using TalroVia.Presentation.Localisation;
 using TalroVia.Presentation.Sales;
 
 /// <summary>
-/// One product-search result list, shared by Manage Inventory's picker (`UI/PickerList.md`), the
-/// counter's Find Product popup (`UI/Counter.md`), and the Buy/Sell "Item not scanned?" picker
-/// (`UI/PackDetection.md`, `UI/SearchList.md`). Holds the result rows and the keyboard-highlight position; it
+/// One product-search result list, shared by Manage Inventory's picker, the
+/// counter's Find Product popup, and the Buy/Sell "Item not scanned?" picker.
+/// Holds the result rows and the keyboard-highlight position; it
 /// performs no search of its own and no I/O.
 ///
 /// Two list modes. The capped mode (the default) shows at most `MaxVisibleResults` products with their
-/// packs run on after them, and says how many more it found (`UI/SearchList.md`). The counter's mode
-/// (`counterList: true`, `UI/FamilyShowAll.md`) groups the hits under their families, whose options open on
+/// packs run on after them, and says how many more it found. The counter's mode
+/// (`counterList: true`) groups the hits under their families, whose options open on
 /// request, highlighted against `queryText`, the words the cashier typed for this search.
 /// </summary>
 public sealed class ProductPickerViewModel : LocalisedViewModel
@@ -66,13 +66,12 @@ public sealed class ProductPickerViewModel : LocalisedViewModel
 
     /// <summary>
     /// Builds a picker over a localiser, the value formatter for the counts its lines name, and, where the
-    /// list can draw them, the pack words (`UI/PackDetection.md`). The counter's list passes no pack words.
+    /// list can draw them, the pack words. The counter's list passes no pack words.
     /// </summary>
     /// <param name="localiser">Turns the "+ N more …" line's keys into text.</param>
     /// <param name="formatter">Formats the counts the "+ N more …" and "See All" lines name.</param>
     /// <param name="packWords">The "pill" word for a pack's unit; null for the counter's list.</param>
-    /// <param name="counterList">Whether this list groups its results under their families
-    /// (`UI/FamilyShowAll.md`).</param>
+    /// <param name="counterList">Whether this list groups its results under their families.</param>
     /// <param name="inWindow">Whether the results are on the window itself: families open in place.</param>
     public ProductPickerViewModel(
         ILocaliser localiser,
@@ -103,13 +102,13 @@ public sealed class ProductPickerViewModel : LocalisedViewModel
 
     /// <summary>
     /// Whether the open caller has nothing for this kind of list to show with no search run: the counter asks
-    /// whether it was opened on an empty sale, and `UI/FamilyShowAll.md`'s rule is that an empty list
+    /// whether it was opened on an empty sale, and the rule is that an empty list
     /// refuses. Asked again on every rebuild rather than once, because emptying the sale while the list is
     /// still drawn must close it the same way.
     /// </summary>
     public Func<bool>? RefusesWhenEmpty { get; set; }
 
-    /// <summary>Turns the picker's own fixed text and its "+ N more …" line into the current language (`UI/Language.md`).</summary>
+    /// <summary>Turns the picker's own fixed text and its "+ N more …" line into the current language.</summary>
     public ILocaliser Localiser { get; }
 
     /// <summary>Formats the counts the "+ N more …" and "See All" lines name.</summary>
@@ -219,7 +218,7 @@ public sealed class ProductPickerViewModel : LocalisedViewModel
     /// <summary>True when the See All button has somewhere to go.</summary>
     public bool HasSeeAllKey => SeeAllKey.Length > 0;
 
-    /// <summary>True on the counter's popup list once it has results (`UI/SearchList.md`); the list drawn
+    /// <summary>True on the counter's popup list once it has results; the list drawn
     /// on the window shows no legend.</summary>
     public bool HasLegend => counterList && HasResults && !inWindow;
 
@@ -247,7 +246,7 @@ public sealed class ProductPickerViewModel : LocalisedViewModel
     /// <summary>
     /// Which search the See All button reruns, so a search the cashier has since changed does not fetch a
     /// list that no longer matches it. The caller sets it when it shows the sentence and advances it when it
-    /// re-searches (`UI/SearchList.md`).
+    /// re-searches.
     /// </summary>
     public void SetFindProductKey(string key)
         {

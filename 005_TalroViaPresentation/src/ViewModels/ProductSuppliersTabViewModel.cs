@@ -20,7 +20,7 @@ using TalroVia.Presentation.Views;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// The Suppliers tab (A2.3). One product&apos;s supplier list with each one&apos;s
+/// The Suppliers tab. One product&apos;s supplier list with each one&apos;s
 /// product code and agreed cost; dirty-tracked — the tab saves with the
 /// product in one act (the purchasing handoff rule — one save, one refusal,
 /// purchasing never rereads a half-saved product).
@@ -98,13 +98,13 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
 
     public ObservableCollection<DeliveredSupplierItem> Missing { get; } = new();
 
-    // The supplier picker's own list (A8.3 builder pickers): active suppliers
+    // The supplier picker's own list: active suppliers
     // not yet on the list; the placeholder stays out of it.
     public ObservableCollection<PickerOption> SupplierOptions { get; } = new();
 
     public Task Loading { get; private set; } = Task.CompletedTask;
 
-    // Copy — computed properties, one set per culture (A4.5).
+    // Copy — computed properties, one set per culture.
     public string TabTitle { get; private set; } = string.Empty;
 
     public string ListTitle { get; private set; } = string.Empty;
@@ -177,7 +177,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     public bool IsEmpty => Rows.Count == 0 && !isLoading;
 
     /// <summary>
-    /// Dirty is value comparison against the state at show (A8.3): a list
+    /// Dirty is value comparison against the state at show: a list
     /// that ends as it began isn&apos;t a pending change.
     /// </summary>
     public bool IsDirty => loaded && Signature() != baseline;
@@ -237,7 +237,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    /// Wires the no-match action (V1.5 A8.7): &quot;New supplier &apos;X&apos;&quot; (the
+    /// Wires the no-match action: &quot;New supplier &apos;X&apos;&quot; (the
     /// create right; picking it opens the one dialog) then the link right.
     /// </summary>
     public void UseSupplierQuickAdd(SupplierQuickAdd quickAdd)
@@ -250,8 +250,8 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     public string SupplierActionText => supplierQuickAdd?.ActionText ?? string.Empty;
 
     /// <summary>
-    /// The action row: creates the supplier (one dialog, A8.3) then links —
-    /// one act for the operator, a second audit entry underneath (A8.7).
+    /// The action row: creates the supplier (one dialog) then links —
+    /// one act for the operator, a second audit entry underneath.
     /// </summary>
     public bool RequestAddSupplier(string typed) => supplierQuickAdd is not null && canEdit
         && supplierQuickAdd.Begin(typed);
@@ -259,7 +259,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     public bool ShowsListLock => !costsShown && !isNew;
 
     /// <summary>
-    /// Count strip over the list (A8.3 list pages carry a live count).
+    /// Count strip over the list (list pages carry a live count).
     /// </summary>
     public string ListCount => Localiser.Plural(
         ProductSuppliersStringKeys.ListCount,
@@ -268,7 +268,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
 
     /// <summary>
     /// The delivered-not-listed box says so when it has nothing to add
-    /// (A8.3 all-clear).
+    /// (all-clear).
     /// </summary>
     public bool ShowsDeliveredNone => Missing.Count == 0;
 
@@ -282,7 +282,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     public MoneyAffix Affix => MoneyAffix.From(Formatter);
 
     /// <summary>
-    /// Sets the suppliers the picker offers (A8.3), e.g. after one was
+    /// Sets the suppliers the picker offers, e.g. after one was
     /// created on another tab.
     /// </summary>
     public void SetSuppliers(IReadOnlyList<Supplier> suppliers)
@@ -380,7 +380,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    /// &quot;Also add…&quot; one tap (A2.3): adds the listed supplier with a
+    /// &quot;Also add…&quot; one tap: adds the listed supplier with a
     /// blank code.
     /// </summary>
     public void AddExisting(Guid supplierUid)
@@ -435,7 +435,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    /// Toggles a row&apos;s agreed-cost history (A2.3), reading it off the UI
+    /// Toggles a row&apos;s agreed-cost history, reading it off the UI
     /// thread on first open; a refusal shows as no history.
     /// </summary>
     public async Task ToggleHistoryAsync(ProductSupplierRowViewModel row, CancellationToken cancellationToken = default)
@@ -481,7 +481,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    /// The editor&apos;s save step (A8.3): applies the list&apos;s changes in one
+    /// The editor&apos;s save step: applies the list&apos;s changes in one
     /// act. False retains the edits for the next save — the handoff rule
     /// (one save, one refusal).
     /// </summary>
@@ -780,7 +780,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    /// The product&apos;s supplier links as the edit&apos;s ordered changes (A2.3):
+    /// The product&apos;s supplier links as the edit&apos;s ordered changes:
     /// removals, then per row a new link or a code change, then the
     /// preferred flip. False when a pending cost edit won&apos;t decode.
     /// </summary>
@@ -829,7 +829,7 @@ public sealed partial class ProductSuppliersTabViewModel : LocalisedViewModel
             }
         }
 
-        // Survived-and-cleared is the lock's only preferred signal (A2.3);
+        // Survived-and-cleared is the lock's only preferred signal;
         // removing the preferred row alone isn't an intent to clear.
         if (baselineRows.Any(was => was.IsPreferred && now.ContainsKey(was.SupplierUid))
             && !Rows.Any(row => row.IsPreferred))

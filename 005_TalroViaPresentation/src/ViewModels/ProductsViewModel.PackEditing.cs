@@ -80,7 +80,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         Notify(nameof(SelectedBrandOption));
     }
 
-    // --- Medicine details and medicine reminders (products.md B.3) ---
+    // --- Medicine details and medicine reminders ---
 
     public bool IsMedicine
     {
@@ -198,7 +198,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
             });
     }
 
-    // --- Packs on this product card (products.md B.4: setting-up-product.md §10.8) ---
+    // --- Packs on this product card ---
 
     public bool ShowsPacksCard => PacksUnavailableReason == PacksUnavailable.None && packLevels is not null && IsFormOpen;
     public bool ShowsPacksStart => ShowsPacksCard && PackRows.Count == 0;
@@ -281,7 +281,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         }
     }
 
-    // --- Pack pricing (products.md B.5 / products-page.md many-pack-card.md C.6) ---
+    // --- Pack pricing ---
 
     /// <summary>True when at least one live pack row is priced here — the reason to show the card.</summary>
     public bool ShowsPackPricing => ShowsPacksCard && PackRows.Any(row => !row.IsMarkedArchived);
@@ -306,7 +306,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
 
     public bool HasTaxPackHint => TaxPackHint.Length > 0;
 
-    // --- Stock by pack (products-page.md §13) ---
+    // --- Stock by pack ---
 
     /// <summary>True when the product holds packs and at least one of them is still active.</summary>
     public bool ShowsStockByPack => ShowsPacksCard && editing is not null && openedLevels.Any(level => !level.IsArchived);

@@ -1,7 +1,7 @@
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// One product matching a find in the purchase order builder (ADR-0054).
+/// One product matching a find in the purchase order builder.
 ///
 /// <para><see cref="Detail"/> is what tells like-named products apart; <see cref="Uid"/> is what guarantees the
 /// right one is the one added.</para>

@@ -13,8 +13,7 @@ using TalroVia.Presentation.Purchases;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// One product in a purchase order being edited: what was asked for, and what it will cost now
-/// (ADR-0053).
+/// One product in a purchase order being edited: what was asked for, and what it will cost now.
 ///
 /// A line saved as a pack comes back in that pack. Nothing swaps a cost the operator typed out from under them
 /// when the unit changes; only an untouched cost box follows the unit it is about. The base unit is the fallback
@@ -62,7 +61,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         this.productUnit = productUnit;
         this.productCost = productCost;
         choices = PackEntry.ChoicesOf(unit, productUnit, packs, written);
-        // A line saved as a pack is typed back as that pack (ADR-0063) — the count and the cost per pack exactly as
+        // A line saved as a pack is typed back as that pack — the count and the cost per pack exactly as
         // they were written, which never survived the conversion back to base units. One saved before the record
         // carried that fact reads as units.
         selected = written.IsPack
@@ -111,7 +110,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         }
     }
 
-    /// <summary>What the supplier's record of this product says, read for the unit in hand (ADR-0063).</summary>
+    /// <summary>What the supplier's record of this product says, read for the unit in hand.</summary>
     public string? SupplierNote => SupplierLineNote.For(localiser, formatter, supplierFacts, showsCost, selected.RootFactor);
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -223,7 +222,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         Domain.Catalog.UnitPlural.For(HasPacks || selected.RootFactor > 1 ? selected.Abbreviation : BaseUnit.Code,
             TypedCount ?? 1m);
 
-    /// <summary>Whether the product has a pack larger than its base unit (ADR-0060), so offering them is worth a control.</summary>
+    /// <summary>Whether the product has a pack larger than its base unit, so offering them is worth a control.</summary>
     public bool HasPacks => choices.Count > 1;
 
     /// <summary>The units the row can be typed in — the base unit, then each pack.</summary>
@@ -245,7 +244,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
     }
 
     /// <summary>What the cost box is for — the pack the cost applies to, or a reminder that a cost is still to be
-    /// confirmed while the box is blank (ADR-0056).</summary>
+    /// confirmed while the box is blank.</summary>
     public string CostUnitText => showsCost
         ? (Cost.Text.Trim().Length == 0
             ? localiser.Text(PurchaseOrdersStringKeys.CostToConfirm)
@@ -266,11 +265,11 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         }
     }
 
-    /// <summary>Accessibility only (ADR-0056): says which product a generic control on this line acts on.</summary>
+    /// <summary>Accessibility only: says which product a generic control on this line acts on.</summary>
     public string PackName => localiser.Text(PurchasePackStringKeys.UnitName, Named(ProductName));
 
-    /// <summary>The cost for one unit of this line's product, exactly as keyed (ADR-0056); present but left blank while
-    /// showing the cost is turned off (ADR-0078).</summary>
+    /// <summary>The cost for one unit of this line's product, exactly as keyed; present but left blank while
+    /// showing the cost is turned off.</summary>
     public InputField Cost { get; }
 
     /// <summary>
@@ -322,11 +321,11 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         return true;
     }
 
-    /// <summary>Whether no cost is known for this line — left blank at entry, or never quoted at all (ADR-0053).</summary>
+    /// <summary>Whether no cost is known for this line — left blank at entry, or never quoted at all.</summary>
     public bool HasNoCost =>
         showsCost ? Cost.Text.Trim().Length == 0 : hiddenCost == null;
 
-    /// <summary>The line total once the quantity and cost are both keyed; blank (ADR-0056) until then, and whenever
+    /// <summary>The line total once the quantity and cost are both keyed; blank until then, and whenever
     /// showing the cost is turned off.</summary>
     public string TotalText =>
         showsCost && TryRead(out var line) && line.LineTotal is { } total
@@ -348,7 +347,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
 
     public void AddOne() => AddCount(1m);
 
-    /// <summary>Adjusts the count in whichever unit is being typed (ADR-0066) — recounting more or fewer of it.</summary>
+    /// <summary>Adjusts the count in whichever unit is being typed — recounting more or fewer of it.</summary>
     public void AddCount(decimal count)
     {
         // A count that cannot be read yet is taken as zero, so adding one to a blank box gives 1.
@@ -357,7 +356,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
     }
 
     /// <summary>Points the row at another unit, fills its cost box with the given cost or, failing that, the default
-    /// cost for that unit (ADR-0066), and sets the count.</summary>
+    /// cost for that unit, and sets the count.</summary>
     public void SetPack(PackChoice choice, decimal? count, Money? packCost = null)
     {
         ArgumentNullException.ThrowIfNull(choice);
@@ -390,23 +389,23 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
 
     public string QuantityName => localiser.Text(PurchaseOrdersStringKeys.QuantityName, Named(ProductName));
 
-    /// <summary>Accessibility only (ADR-0055): names the cost box per product.</summary>
+    /// <summary>Accessibility only: names the cost box per product.</summary>
     public string CostName => localiser.Text(PurchaseOrdersStringKeys.CostName, Named(ProductName));
 
-    /// <summary>Accessibility only (ADR-0055): names the remove-from-order entry per product.</summary>
+    /// <summary>Accessibility only: names the remove-from-order entry per product.</summary>
     public string RemoveName => localiser.Text(PurchaseOrdersStringKeys.RemoveName, Named(ProductName));
 
     /// <summary>What the row says is wrong with it — an impossible quantity, or a withdrawn unit; empty once both are
     /// fine.</summary>
     public string Problem => problem;
 
-    /// <summary>Whether the line was one of the package's own products rather than one asked for (ADR-0078).</summary>
+    /// <summary>Whether the line was one of the package's own products rather than one asked for.</summary>
     public bool CameWithMainProduct { get; private set; }
 
     /// <summary>Marks this line as having come with the package's own products rather than having been asked for.</summary>
     public void MarkCameWithMainProduct() => CameWithMainProduct = true;
 
-    /// <summary>No quantity has been keyed at all (ADR-0053), or it came out as zero.</summary>
+    /// <summary>No quantity has been keyed at all, or it came out as zero.</summary>
     public bool HasNoQuantity =>
         Quantity.Text.Trim().Length == 0
         || (Quantity.TryGetQuantity(selected.EntryUnit, out var quantity) && quantity.ScaledUnits == 0);
@@ -417,7 +416,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
             ? PackEntry.ToBase(quantity, selected)
             : null;
 
-    /// <summary>Fills in what the supplier says about this product (ADR-0058).</summary>
+    /// <summary>Fills in what the supplier says about this product.</summary>
     public void ApplyFacts(PurchaseLineFacts facts)
     {
         ArgumentNullException.ThrowIfNull(facts);
@@ -439,7 +438,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
 
     private static string DashText => "—";
 
-    /// <summary>Why the selected unit should not be ordered, or empty when it is fine (ADR-0060(c)). A withdrawn unit
+    /// <summary>Why the selected unit should not be ordered, or empty when it is fine. A withdrawn unit
     /// stays in the chain, but should not be ordered in any more.</summary>
     private string WithdrawnText() =>
         selected.IsWithdrawn
@@ -464,7 +463,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         var followsUnit = string.Equals(Cost.Text, defaultCostText, StringComparison.Ordinal) || Cost.Text.Length == 0;
         selected = choice;
         Quantity.Rule = InputRules.Quantity(formatter.Profile, choice.EntryUnit);
-        // The cost box follows the unit the operator has chosen (ADR-0053, ADR-0060, ADR-0066).
+        // The cost box follows the unit the operator has chosen.
         var defaultCost = DefaultCostText(choice, null);
         defaultCostText = defaultCost;
         if (showsCost && followsUnit)
@@ -479,7 +478,7 @@ public sealed partial class PurchaseOrderLineViewModel : IProductLineRow, INotif
         changed();
     }
 
-    /// <summary>The cost entry pre-filled for a unit (ADR-0066) — the given cost first, else the default cost for that
+    /// <summary>The cost entry pre-filled for a unit — the given cost first, else the default cost for that
     /// unit from the product record and the supplier's agreed price; an empty field when none is known.</summary>
     private string DefaultCostText(PackChoice choice, Money? given)
     {

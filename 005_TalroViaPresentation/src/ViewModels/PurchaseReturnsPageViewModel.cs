@@ -660,7 +660,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 			Limit = PageSize,
 		};
 
-		// The override rule (POS-042).
+		// The override rule.
 		var actor = actors.BeginActionAs();
 		var outcome = await reads.List.InvokeAsync(actor, query, cancellationToken).ConfigureAwait(true);
 
@@ -964,7 +964,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 	/// <summary>Opens one returned document: guarded path, refusals lead. The document is read-only - there is no void.</summary>
 	public async Task OpenDocumentAsync(Guid returnUid, CancellationToken cancellationToken = default)
 	{
-		// The override rule (POS-042).
+		// The override rule.
 		var actor = actors.BeginActionAs();
 		var outcome = await reads.Detail.InvokeAsync(actor, new PurchaseReturnReference(returnUid), cancellationToken).ConfigureAwait(true);
 		if (outcome.Verdict != GuardVerdict.Executed)
@@ -1373,7 +1373,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 
 		if (supplierUid is { } supplier)
 		{
-			// The override rule (POS-042).
+			// The override rule.
 			var actor = actors.BeginActionAs();
 			var loaded = await reads.Bills.InvokeAsync(actor, new ReturnableBillsQuery(supplier, BillLimit), cancellationToken).ConfigureAwait(true);
 			// A refusal leaves billOptions empty, so HasNoBills and the refusal text show
@@ -1561,7 +1561,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 
 		try
 		{
-		// The override rule (POS-042).
+		// The override rule.
 		var actor = actors.BeginActionAs();
 		var operation = await record.InvokeAsync(
 			actor,
@@ -1751,7 +1751,7 @@ public sealed class PurchaseReturnsPageViewModel : LocalisedViewModel, IKeyboard
 	/// <summary>Loads one bill's lines (guarded path) and builds their rows; refusals and an unknown bill read as an editor refusal.</summary>
 	private async Task LoadBillAsync(Guid billUid, CancellationToken cancellationToken)
 	{
-		// The override rule (POS-042).
+		// The override rule.
 		var actor = actors.BeginActionAs();
 		var loaded = await reads.Bill.InvokeAsync(actor, new ReturnableBillReference(billUid), cancellationToken).ConfigureAwait(true);
 		if (loaded.Verdict != GuardVerdict.Executed)

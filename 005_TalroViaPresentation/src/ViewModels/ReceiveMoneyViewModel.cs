@@ -312,7 +312,7 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
     /// <summary>
     /// Whether this cashier may take the payment at all.
     /// <see cref="Permissions.CustomerReceivePayment"/>, read on entry
-    /// (<c>CLAUDE.md</c> "Section Context") — and then nothing else here reads a
+    /// — and then nothing else here reads a
     /// permission again.
     /// </summary>
     public bool CanReceiveMoney => permissions.Has(Permissions.CustomerReceivePayment);
@@ -330,8 +330,8 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
     /// <remarks>
     /// The methods are read from <see cref="methods"/> here rather than in
     /// the constructor, for the same reason the price line reads the currency on
-    /// entry: the catalogue of accounts is read once per sale
-    /// (<c>CLAUDE.md</c> "Catalogue Reads Happen Once Per Sale"), so one handed
+    /// entry: the catalogue of accounts is read once per sale,
+    /// so one handed
     /// in at construction is stale the first time a shop adds a wallet.
     /// </remarks>
     public Task BeginAsync(Guid customerUid)
@@ -441,13 +441,13 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
 
         try
         {
-            // Ceremony-free (CLAUDE.md "Cashier Per Scan"): no dialog between the
+            // Ceremony-free: no dialog between the
             // cashier and the press, and the standing the press read is the permit.
             UserActor actor = actors.BeginActionAs();
 
             // The money rides in as a CustomerPayment and "now", "when" and "who"
-            // come back as the outcome (CLAUDE.md "Database Timestamps Are Set By
-            // The Service"). The account is the method's own code — resolved from
+            // come back as the outcome.
+            // The account is the method's own code — resolved from
             // the catalogue when the drawer opened, not hard-coded — and its uid
             // rides along, because the posting claims a CODE at command time and
             // the printer needs the ID only the catalogue can give back.
@@ -550,7 +550,7 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
         CancelLabel = Localiser.Text(CreditPageStringKeys.Cancel);
 
         // The keys the drawer answers on, said where the cashier is about to use
-        // them (CLAUDE.md "Touch-First Sales Page" — the invoice's pattern).
+        // them (the invoice's pattern).
         EscapeKey = Localiser.Text(CreditPageStringKeys.KeyEscape);
         EnterKey = Localiser.Text(CreditPageStringKeys.KeyEnter);
         PrintReceiptLabel = Localiser.Text(CreditPageStringKeys.PrintReceipt);
@@ -563,8 +563,8 @@ public sealed partial class ReceiveMoneyViewModel : LocalisedViewModel
         // the two can never describe different amounts.
         bool readable = TryReadAmount(amountText, out Money received);
 
-        // The verb of what will happen (CLAUDE.md "Ceremony Rises With Blast
-        // Radius" ledger): "Receive 50.000 IQD" says the money in words, is
+        // The verb of what will happen:
+        // "Receive 50.000 IQD" says the money in words, is
         // pressed on a steady hand, and needs no re-typed figure beside it.
         ReceiveLabel = readable
             ? Localiser.Text(CreditPageStringKeys.ReceiveSubmitAmount, new Dictionary<string, string>

@@ -10,7 +10,7 @@ using TalroVia.Presentation.Localisation;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// A row in the reorder page. Selecting it puts its suggested quantity into the draft purchase order (§20.8).
+/// A row in the reorder page. Selecting it puts its suggested quantity into the draft purchase order.
 /// Its selection cannot be changed while a draft is loaded.
 /// </summary>
 [EditionFeature(Feature.InventoryForecasting)]
@@ -112,12 +112,12 @@ public sealed class ReorderRowViewModel : INotifyPropertyChanged
     /// <summary>Why the suggestion reads as it does.</summary>
     public string SuggestedRule { get; }
 
-    /// <summary>The suggestion read in cases beside the pieces the count carries (case-only; §24.30.63.3).</summary>
+    /// <summary>The suggestion read in cases beside the pieces the count carries (case-only).</summary>
     public string SuggestedPacks { get; }
 
     public bool HasSuggestedPacks => SuggestedPacks.Length > 0;
 
-    /// <summary>The reorder level read in cases beside the pieces (case-only; §24.30.63.3).</summary>
+    /// <summary>The reorder level read in cases beside the pieces (case-only).</summary>
     public string ReorderQuantityPacks { get; }
 
     public string OnHandPacks { get; }
@@ -136,7 +136,7 @@ public sealed class ReorderRowViewModel : INotifyPropertyChanged
     public string ReorderQuantityShown =>
         HasReorderQuantityPacks ? ReorderQuantity + "\n" + ReorderQuantityPacks : ReorderQuantity;
 
-    /// <summary>The reason, with the cases it counts in above it (§24.30.63.3).</summary>
+    /// <summary>The reason, with the cases it counts in above it.</summary>
     public string SuggestedNote =>
         HasSuggestedPacks ? SuggestedPacks + "\n" + SuggestedRule : SuggestedRule;
 
@@ -146,7 +146,7 @@ public sealed class ReorderRowViewModel : INotifyPropertyChanged
 
     public bool HasSupplier { get; }
 
-    /// <summary>False while a draft is loaded (§20.8.4); the selection then stays as it is.</summary>
+    /// <summary>False while a draft is loaded; the selection then stays as it is.</summary>
     public bool CanSelect { get; }
 
     /// <summary>The checkbox's accessible name.</summary>

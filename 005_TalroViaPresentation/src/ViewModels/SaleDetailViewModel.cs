@@ -5,7 +5,7 @@ using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.ViewModels;
 
-/// <summary>The full picture of one recorded sale (§4.15).</summary>
+/// <summary>The full picture of one recorded sale.</summary>
 public sealed class SaleDetailViewModel
 {
     /// <summary>Builds the screen's texts from the recorded sale.</summary>
@@ -163,7 +163,7 @@ public sealed class SaleDetailViewModel
     /// <summary>The business receipt number.</summary>
     public string Receipt { get; }
 
-    /// <summary>The header's status word (§4.15.1).</summary>
+    /// <summary>The header's status word.</summary>
     public string StatusText { get; }
 
     /// <summary>The tone for <see cref="StatusText"/>.</summary>
@@ -172,7 +172,7 @@ public sealed class SaleDetailViewModel
     /// <summary>Drives which action the screen offers on a sale that already has one.</summary>
     public SaleSettlement Settlement { get; }
 
-    /// <summary>The six read-back cells (§4.15.1).</summary>
+    /// <summary>The six read-back cells.</summary>
     public IReadOnlyList<IdentityCell> Cells { get; }
 
     /// <summary>Item, quantity, prices, amount.</summary>
@@ -184,10 +184,10 @@ public sealed class SaleDetailViewModel
     /// <summary>The amount due in big numerals.</summary>
     public string TotalText { get; }
 
-    /// <summary>The settlement records (§4.15.3). Change belongs to tendered, not here.</summary>
+    /// <summary>The settlement records. Change belongs to tendered, not here.</summary>
     public IReadOnlyList<SalePaymentViewModel> Payments { get; }
 
-    /// <summary>Back returns to the results the worker left (§4.15.7).</summary>
+    /// <summary>Back returns to the results the worker left.</summary>
     public string BackLabel { get; }
 
     /// <summary>Column header, line item.</summary>

@@ -3,7 +3,7 @@ using TalroVia.Presentation.Views;
 
 namespace TalroVia.Presentation.ViewModels;
 
-/// <summary>One sale's record-detail row (§4.14.1).</summary>
+/// <summary>One sale's record-detail row.</summary>
 /// <remarks>
 /// <para>
 /// Receipt, Date, Customer, Payment, ServedBy, Items and Total are the row's columns.

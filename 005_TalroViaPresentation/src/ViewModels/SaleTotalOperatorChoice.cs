@@ -3,8 +3,7 @@ using TalroVia.Presentation.Sales;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// One arithmetic sense the Calculate column's single commit control offers
-/// (<see href="docs/03-ux-and-flows/ux-guidelines.md">§2.3</see>).
+/// One arithmetic sense the Calculate column's single commit control offers.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -5,10 +5,7 @@ using TalroVia.Presentation.Sales;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// One shared-command control's labels, keystroke, enabled state and count badge
-/// (<see href="docs/07-module-sales-and-pos/sales-shortcuts-and-drawer.md">§4.8</see>,
-/// <see href="docs/07-module-sales-and-pos/sales-ux-blueprint.md">§10.2</see>,
-/// <see href="docs/03-ux-and-flows/ux-guidelines.md">§3.3</see>).
+/// One shared-command control's labels, keystroke, enabled state and count badge.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -67,7 +64,7 @@ public sealed class SalesCommandButtonViewModel : LocalisedViewModel
     public ShortcutChord Chord { get; }
 
     /// <summary>
-    /// Whether the control is the view's single `Button.primary` (blueprint <see href="docs/07-module-sales-and-pos/sales-ux-blueprint.md">§10.2</see>).
+    /// Whether the control is the view's single `Button.primary`.
     /// </summary>
     public bool IsPrimary { get; }
 
@@ -78,8 +75,8 @@ public sealed class SalesCommandButtonViewModel : LocalisedViewModel
     public bool IsDrawnInRail => Command is SalesCommand.ChangeQuantity or SalesCommand.ApplyDiscount;
 
     /// <summary>
-    /// Whether the control is drawn at the bar's trailing edge rather than its start
-    /// (blueprint <see href="docs/07-module-sales-and-pos/sales-ux-blueprint.md">§10.2</see>): Void,
+    /// Whether the control is drawn at the bar's trailing edge rather than its start:
+    /// Void,
     /// the one destructive action on a document in progress.
     /// </summary>
     public bool IsTrailing => Command == SalesCommand.ClearSale;
@@ -92,7 +89,7 @@ public sealed class SalesCommandButtonViewModel : LocalisedViewModel
 
     /// <summary>
     /// Whether the worker may invoke the command now. A disabled control stays in place with its
-    /// keystroke shown — never removed (<see href="docs/07-module-sales-and-pos/sales-ux-blueprint.md">§10.2</see>).
+    /// keystroke shown — never removed.
     /// </summary>
     public bool IsEnabled { get; private set; }
 
@@ -110,7 +107,7 @@ public sealed class SalesCommandButtonViewModel : LocalisedViewModel
     }
 
     /// <summary>
-    /// The "where did it go" count (<see href="docs/07-module-sales-and-pos/sales-ux-blueprint.md">§10.2 and §10.6</see>).
+    /// The "where did it go" count.
     /// Empty at zero, so a `TextBlock` bound to it collapses rather than showing `0`.
     /// </summary>
     public string BadgeText { get; private set; } = string.Empty;

@@ -188,7 +188,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public event System.EventHandler? ApprovalSurfaceChanged;
 
     /// <summary>What Close Register should do, given the cart's lines and any in-progress capture — resume,
-    /// discard, or close (#106).</summary>
+    /// discard, or close.</summary>
     public CloseWithCartAction CloseAction => SalesCloseGuard.Decide(cart);
 
     /// <summary>The depth the surface's overlays stand at — nothing, one panel, or several: below one supervisor
@@ -214,7 +214,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public string DrawerCancelLabel { get; private set; }
 
     /// <summary>The drawer prompt's last outcome, worded for the toast — the open's reason code, or the room
-    /// the cut happened in (#141, soh_till.md §12(g)/§13). Once its toast is up the drawer is off the
+    /// the cut happened in. Once its toast is up the drawer is off the
     /// cashier's screen; this is what settles the question. Empty when the open was confirmed at the
     /// printer — the printed cut is the record there, and the common case stays a single toast.</summary>
     public string ToastDrawerOutcome { get; private set; } = string.Empty;
@@ -228,35 +228,35 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>What line the price override applies to.</summary>
     public string PriceTitle { get; private set; } = string.Empty;
 
-    /// <summary>The prompt's captioned field label — "Unit price" (#177).</summary>
+    /// <summary>The prompt's captioned field label — "Unit price".</summary>
     public string PriceLabel { get; private set; } = string.Empty;
 
     /// <summary>The canonical money affix of the active currency — its prefix leads the entry, its suffix
-    /// trails it (ux_canon.md §9.4).</summary>
+    /// trails it.</summary>
     public MoneyAffix PriceMoneyMark => MoneyAffix.From(Formatter);
 
     /// <summary>The line's current unit price, shown so the barber knows what they are changing.</summary>
     public string PriceCurrentText { get; private set; } = string.Empty;
 
-    /// <summary>Confirm button label — the flat qty × price = total wording (ux_canon.md §9.3, #177).</summary>
+    /// <summary>Confirm button label — the flat qty × price = total wording.</summary>
     public string PriceSetUnitLabel { get; private set; } = string.Empty;
 
-    /// <summary>Confirm-as-total button label — the flat qty × price = total wording (ux_canon.md §9.3, #177).</summary>
+    /// <summary>Confirm-as-total button label — the flat qty × price = total wording.</summary>
     public string PriceSetTotalLabel { get; private set; } = string.Empty;
 
-    /// <summary>The prompt's Cancel tile label (ux_canon.md §9.5, #177).</summary>
+    /// <summary>The prompt's Cancel tile label.</summary>
     public string PriceCancelLabel { get; private set; } = string.Empty;
 
-    /// <summary>The ↑/↓ hint beside the box (ux_canon.md §9.2, #177).</summary>
+    /// <summary>The ↑/↓ hint beside the box.</summary>
     public string PriceArrowHint { get; private set; } = string.Empty;
 
-    /// <summary>The discount prompt's ↑/↓ hint beside the box (ux_canon.md §9.2, #177).</summary>
+    /// <summary>The discount prompt's ↑/↓ hint beside the box.</summary>
     public string DiscountArrowHint => PriceArrowHint;
 
     /// <summary>The override the cashier has typed.</summary>
     public string PriceText { get => PriceField.Text; set => PriceField.Text = value; }
 
-    /// <summary>The touch-choice model (ux_canon.md §5a.7): Return fires the highlighted button, ↑/↓ move
+    /// <summary>The touch-choice model: Return fires the highlighted button, ↑/↓ move
     /// between the three. Price mode has no Remove — 0 is Cancel.</summary>
     public InputField PriceField { get; }
 
@@ -286,7 +286,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     }
 
     /// <summary>Runs the highlighted touch-choice for a Return: Cancel closes, Set-total confirms as the
-    /// frozen total, Set-unit confirms as the unit price (ux_canon.md §5a.7, #177).</summary>
+    /// frozen total, Set-unit confirms as the unit price.</summary>
     public Task PerformHighlightedPriceChoiceAsync()
         => PriceSelectedIndex switch
         {
@@ -380,10 +380,10 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>True while the per-line qty prompt is open.</summary>
     public bool IsLineQuantityPromptOpen => layers.Top == SalesOverlayKind.LineQuantity;
 
-    /// <summary>The prompt's own heading phrase (#177).</summary>
+    /// <summary>The prompt's own heading phrase.</summary>
     public string LineQuantityTitle { get; private set; } = string.Empty;
 
-    /// <summary>The prompt's captioned field label — "Quantity" (#177).</summary>
+    /// <summary>The prompt's captioned field label — "Quantity".</summary>
     public string LineQuantityLabel { get; private set; } = string.Empty;
 
     /// <summary>The line's current quantity, shown so the barber knows what they are changing.</summary>
@@ -398,7 +398,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>The replacement quantity the barber has typed.</summary>
     public string LineQuantityText { get => LineQuantityField.Text; set => LineQuantityField.Text = value; }
 
-    /// <summary>The prompt's value (ux_canon.md §5c.3) — its rule set when the prompt opens, from the
+    /// <summary>The prompt's value — its rule set when the prompt opens, from the
     /// line's own unit.</summary>
     public InputField LineQuantityField { get; }
 
@@ -495,13 +495,13 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>What the discount is being confirmed for, the line's name in view.</summary>
     public string DiscountTitle { get; private set; } = string.Empty;
 
-    /// <summary>The entry's field label (ux_canon.md §9, #177).</summary>
+    /// <summary>The entry's field label.</summary>
     public string DiscountLabel { get; private set; } = string.Empty;
 
     /// <summary>The line's extended total, so the barber knows what they are taking off.</summary>
     public string DiscountCurrentText { get; private set; } = string.Empty;
 
-    /// <summary>The floor's headroom beside the prompt — empty when none was given (#531).</summary>
+    /// <summary>The floor's headroom beside the prompt — empty when none was given.</summary>
     public string DiscountHeadroomText { get; private set; } = string.Empty;
 
     /// <summary>Whether a floor-headroom line stands on this prompt — the per-line discount prompts only.</summary>
@@ -510,11 +510,11 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>The amount the cashier has typed.</summary>
     public string DiscountText { get => DiscountField.Text; set => DiscountField.Text = value; }
 
-    /// <summary>The prompt's value — its rule reseeded on every mode flip (§5c.8).</summary>
+    /// <summary>The prompt's value — its rule reseeded on every mode flip.</summary>
     public InputField DiscountField { get; }
 
     /// <summary>True for a percentage discount, false for a money amount — the same box, its unit switched
-    /// on here (ux_canon.md §5c.8).</summary>
+    /// on here.</summary>
     public bool IsDiscountPercentage
     {
         get => isDiscountPercentage;
@@ -540,14 +540,14 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         }
     }
 
-    /// <summary>The entry's field label (ux_canon.md §9, #177) — money amount vs percent off.</summary>
+    /// <summary>The entry's field label — money amount vs percent off.</summary>
     public string DiscountFieldLabel => Localiser.Text(
         IsDiscountPercentage
             ? SalesEntryStringKeys.DiscountFieldLabelPercentage
             : SalesEntryStringKeys.DiscountFieldLabelAmount);
 
     /// <summary>The entry's canonical money affix — the currency on a money amount, <c>%</c> on a percent —
-    /// drawn by whichever side the prefix rules name (ux_canon.md §9.4).</summary>
+    /// drawn by whichever side the prefix rules name.</summary>
     public MoneyAffix DiscountAffix => IsDiscountPercentage
         ? new MoneyAffix("%", Before: true)
         : MoneyAffix.From(Formatter);
@@ -598,7 +598,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     }
 
     /// <summary>Runs the highlighted choice for a Return — money amount or percentage confirms via the
-    /// normal confirm path; the Cancel row closes the prompt (ux_canon.md §5a.7).</summary>
+    /// normal confirm path; the Cancel row closes the prompt.</summary>
     public Task PerformHighlightedDiscountChoiceAsync()
     {
         if (discountCancelHighlighted)
@@ -701,7 +701,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         }
     }
 
-    /// <summary>Opens the till-level discount prompt, its point taken in money or in percent (ux_canon.md §5c.8). <paramref name="billTotal"/> is the bill in view, shown like the per-line prompt shows its line.</summary>
+    /// <summary>Opens the till-level discount prompt, its point taken in money or in percent. <paramref name="billTotal"/> is the bill in view, shown like the per-line prompt shows its line.</summary>
     public void OpenInvoiceDiscountPrompt(string billTotal, Func<string, Task> confirm)
     {
         // Unlike the per-line prompt, a null bill total throws instead of showing empty. This path
@@ -771,20 +771,20 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public string AttachCodeOffer { get; private set; } = string.Empty;
 
     /// <summary>The kept-but-missing note for the unresolved line — shown above the attach/create
-    /// affordances (#453). Empty when the desk didn't surface one.</summary>
+    /// affordances. Empty when the desk didn't surface one.</summary>
     public string UnresolvedInternalNote { get; private set; } = string.Empty;
 
     /// <summary>Whether the unresolved line carries a kept-but-missing note for the saver.</summary>
     public bool HasUnresolvedInternalNote => UnresolvedInternalNote.Length > 0;
 
-    /// <summary>The retained entry notice's action label — empty when the notice offers none (#243).</summary>
+    /// <summary>The retained entry notice's action label — empty when the notice offers none.</summary>
     public string EntryNoticeActionLabel { get; private set; } = string.Empty;
 
     /// <summary>Whether the retained notice stands with an action a press should fire.</summary>
     public bool HasEntryNoticeAction => entryNoticeAction is not null && EntryNoticeActionLabel.Length > 0;
 
     /// <summary>Offers the host's action beside the retained entry notice — the desk suspended a mid-careful
-    /// barcode field and the host holds the code to retype (#243).</summary>
+    /// barcode field and the host holds the code to retype.</summary>
     public void OfferEntryNoticeAction(string label, Action action)
     {
         ArgumentNullException.ThrowIfNull(label);
@@ -795,8 +795,8 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
         Notify(nameof(HasEntryNoticeAction));
     }
 
-    /// <summary>Invokes the retained entry notice's action — the host's retype path for a suspended code
-    /// (#243). A stale press (the notice already left) is a no-op inside the host's action.</summary>
+    /// <summary>Invokes the retained entry notice's action — the host's retype path for a suspended code.
+    /// A stale press (the notice already left) is a no-op inside the host's action.</summary>
     public void RunEntryNoticeAction() => entryNoticeAction?.Invoke();
 
     /// <summary>Whether the in-panel new-product form is open.</summary>
@@ -822,7 +822,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     public string CounterProductPriceLabel { get; private set; } = string.Empty;
 
     /// <summary>The canonical money affix of the active currency — its prefix leads the entry, its suffix
-    /// trails it (ux_canon.md §9.4).</summary>
+    /// trails it.</summary>
     public MoneyAffix CounterProductPriceMark => MoneyAffix.From(Formatter);
 
     /// <summary>The new product's selling unit label.</summary>
@@ -839,7 +839,7 @@ public sealed partial class SalesViewModel : LocalisedViewModel, IVariantChoiceB
     /// <summary>The price the cashier has typed.</summary>
     public string CounterProductPriceText { get => CounterProductPriceField.Text; set => CounterProductPriceField.Text = value; }
 
-    /// <summary>The counter price's money entry as a field (ux_canon.md §5c.5).</summary>
+    /// <summary>The counter price's money entry as a field.</summary>
     public InputField CounterProductPriceField { get; }
 
     /// <summary>The choosable units, the catalogue's own requirement for the list.</summary>

@@ -574,7 +574,7 @@ public string ShowAllLinkText { get; private set; } = string.Empty;
         if (planned.Kind is SearchRowKind.Family)
         {
             // Always wears its count — "4 OPTIONS", or "2 OF 4 OPTIONS MATCH" for a
-            // partial one — so a product and a family never look alike (section 3.12 §1).
+            // partial one — so a product and a family never look alike.
             this.FamilyChip = planned.IsPartial
                 ? this.Localiser.Text(
                       FindProductStringKeys.FamilyOptionsMatch,

@@ -105,7 +105,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     {
     }
 
-    /// <summary>The shell with an alert rail and a toast passage (issue #152).</summary>
+    /// <summary>The shell with an alert rail and a toast passage.</summary>
     public ShellViewModel(
         ILocaliser localiser,
         IPermissionSet permissions,
@@ -551,7 +551,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
             ?.SetBadge(count, null);
     }
 
-    /// <summary>The same gate <see cref="Selected" /> shows the screens under (issue #673).</summary>
+    /// <summary>The same gate <see cref="Selected" /> shows the screens under.</summary>
     public bool NavigateTo(NavigationDestination destination)
     {
         // A Sales window shows one screen and lets none be left by key.
@@ -570,27 +570,27 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         return true;
     }
 
-    /// <summary>The same gate <see cref="NavigateTo" /> applies, without navigating (issue #1047).</summary>
+    /// <summary>The same gate <see cref="NavigateTo" /> applies, without navigating.</summary>
     public bool CanNavigateTo(NavigationDestination destination) =>
         !IsChromeless &&
             (!IsSalesOnly || destination == NavigationDestination.Sales) &&
             _navigation.Any(entry => entry.Destination == destination);
 
-    /// <summary>The rail's landmark, resolved on refresh (issue #84).</summary>
+    /// <summary>The rail's landmark, resolved on refresh.</summary>
     public string NavigationLandmark { get; private set; } = string.Empty;
 
     /// <summary>The setup search slot's accessible name, resolved on refresh.</summary>
     public string SetupSearchSlotName { get; private set; } = string.Empty;
 
-    /// <summary>The toggle's accessible name, resolved on refresh like every advertised string here (issue #84).</summary>
+    /// <summary>The toggle's accessible name, resolved on refresh like every advertised string here.</summary>
     public string NavigationToggleLabel { get; private set; } = string.Empty;
 
-    /// <summary>The status bar's landmark, resolved on refresh (issue #84).</summary>
+    /// <summary>The status bar's landmark, resolved on refresh.</summary>
     public string StatusLandmark { get; private set; } = string.Empty;
 
     /// <summary>
-    /// The status bar's full-screen cue (issue #557), with the toggle key's
-    /// own legend since it is keyboard-only, resolved on refresh (issue #84).
+    /// The status bar's full-screen cue, with the toggle key's
+    /// own legend since it is keyboard-only, resolved on refresh.
     /// </summary>
     public string FullScreenLabel { get; private set; } = string.Empty;
 
@@ -630,7 +630,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// </summary>
     public bool HasSubMenu => IsNavigationVisible && (ActiveCategory?.HasChildren ?? false);
 
-    /// <summary>The same screens as a flat list, for selection tracking (issue #41).</summary>
+    /// <summary>The same screens as a flat list, for selection tracking.</summary>
     public IReadOnlyList<NavigationItemViewModel> Navigation => _navigation;
 
     /// <summary>Where the app opens: Sales while restricted to Sales, else the landing screen for the permissions.</summary>
@@ -771,7 +771,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     }
 
     /// <summary>
-    /// The live screen's title (issue #907): the destination's own label
+    /// The live screen's title: the destination's own label
     /// — the same text the rail shows for it — and empty on a window with
     /// nothing selected, so the header that binds it collapses then. While
     /// nobody is signed in the window shows the sign-in page, so its title.
@@ -779,7 +779,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     public string ScreenTitle => HasSessionIdentity ? _selected?.Label ?? string.Empty : Localiser.Text(SignInStringKeys.Title);
 
     /// <summary>
-    /// The rail tile above the live screen (issue #907), empty when the
+    /// The rail tile above the live screen, empty when the
     /// screen stands alone in the window: a screen held under another
     /// level (TalroVia#649 — Employees under People) reads "People" over
     /// its own title, while a top-level tile repeating its own name would
@@ -921,7 +921,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         Notify(nameof(ClockText));
     }
 
-    /// <summary>The clock's accessible name: what it is, not its ticking value (issue #84).</summary>
+    /// <summary>The clock's accessible name: what it is, not its ticking value.</summary>
     public string ClockAccessibleName { get; private set; } = string.Empty;
 
     /// <summary>The clock's current reading.</summary>
@@ -972,10 +972,10 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// </summary>
     public void SetConditionAlert(StatusAlert alert) => _alertSlot.SetCondition(alert);
 
-    /// <summary>The toast passage for notices outside Sales (issue #152).</summary>
+    /// <summary>The toast passage for notices outside Sales.</summary>
     public ToastHost Toasts { get; }
 
-    /// <summary>Whether the Sales screen is showing — toasts hide there (issue #152).</summary>
+    /// <summary>Whether the Sales screen is showing — toasts hide there.</summary>
     public bool IsSalesActive => _selected?.Destination == NavigationDestination.Sales;
 
     /// <summary>
@@ -1037,7 +1037,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// <summary>
     /// Shows the session's business, register and user in their
     /// <see cref="TalroVia.Presentation.Status.StatusElementViewModel" />
-    /// slots (issue #41). A null or empty name leaves its slot standing.
+    /// slots. A null or empty name leaves its slot standing.
     /// </summary>
     public void ApplySession(string businessName, string registerName, string userDisplayName)
     {
@@ -1068,7 +1068,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     /// <summary>The lock screen while it covers the shell, else null.</summary>
     public SignInViewModel? LockScreen { get; private set; }
 
-    /// <summary>True while the lock screen covers the shell (issue #646).</summary>
+    /// <summary>True while the lock screen covers the shell.</summary>
     public bool IsLocked => LockScreen is not null;
 
     /// <summary>
@@ -1132,7 +1132,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
         }
     }
 
-    /// <summary>The operator asked to sign out from the menu (issue #646).</summary>
+    /// <summary>The operator asked to sign out from the menu.</summary>
     public event EventHandler? SignOutRequested;
 
     /// <summary>Preferred. Behind the menu item; raised only while session actions are available.</summary>
@@ -1146,7 +1146,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
     }
 
     /// <summary>
-    /// The operator asked to lock the screen (issue #646) — the platform's
+    /// The operator asked to lock the screen — the platform's
     /// answer drives <see cref="ShowLock"/> or <see cref="HideLock"/>.
     /// </summary>
     public event EventHandler? LockRequested;
@@ -1287,7 +1287,7 @@ public sealed partial class ShellViewModel : LocalisedViewModel, IDisposable
                 ["register"] = RegisterName
             });
 
-    /// <summary>The head's initials (issue #840): empty while signed out.</summary>
+    /// <summary>The head's initials: empty while signed out.</summary>
     public string UserInitials => HasSessionIdentity
         ? TextInitials.From(UserName)
         : string.Empty;

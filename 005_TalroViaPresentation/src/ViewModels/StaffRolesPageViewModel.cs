@@ -103,7 +103,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
     /// <summary>
     /// Pages hold <c>int ListTab</c> in this codebase. 0 = Roles &amp;
     /// permissions, 1 = Approval limits. The shipped page's flat list had none;
-    /// the tabs (grand_cru.md §15) are the overlay.
+    /// the tabs are the overlay.
     /// </summary>
     public int ListTab
     {
@@ -126,7 +126,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
     public string CoordinatorNotice => CoordinatorSentence.For(standing, services.Localiser);
     public bool HasCoordinatorNotice => CoordinatorNotice.Length > 0;
 
-    /// <summary>New-role exists only beside the roles table (grand_cru.md §14).</summary>
+    /// <summary>New-role exists only beside the roles table.</summary>
     public bool ShowsNewRole => IsWriteAllowed && !IsLimitsTab;
     public bool ShowsLimitsSave => IsWriteAllowed && IsLimitsTab;
     public bool CanSaveLimits => Limits?.HasChanges == true;
@@ -199,7 +199,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
             ("name", newName.Trim().Length > 0 ? newName.Trim() : words.T(StaffRolesStringKeys.NewDefaultName)),
             ("source", newSource.Name));
 
-    /// <summary>CODE.md §6.6 — <c>New_Role_Confirm</c>'s binding, on the viewmodel.</summary>
+    /// <summary><c>New_Role_Confirm</c>'s binding, on the viewmodel.</summary>
     public bool CanMakeRole => newName.Trim().Length > 0 && newSource is not null;
 
     public StaffRolesPageViewModel(StaffRolesServices services)
@@ -233,7 +233,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
     /// <summary>
     /// Goes back, asking first when an open role has unsaved changes — new-role
     /// is a dialog over the list, never navigation, so ending it goes straight
-    /// back with no prompt (grand_cru.md §14, CODE.md §4.3).
+    /// back with no prompt.
     /// </summary>
     public void RequestBack()
     {
@@ -315,7 +315,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
 
     private async Task<RolesRead> ReadAsync(UserActor actor, CancellationToken cancellationToken)
     {
-        // Every Read this screen needs is an ADR 0025 Read — nothing to claim.
+        // Every Read this screen needs is a plain Read — nothing to claim.
         var nowStanding = services.WriteOwnership?.Read() ?? CoordinatorStanding.Solo;
         var ordered = Ordered(services.Roles.List());
 
@@ -519,7 +519,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         }
     }
 
-    /// <summary>A load resolves held people against the read taken in this generation first — grand_cru.md §30.</summary>
+    /// <summary>A load resolves held people against the read taken in this generation first.</summary>
     private List<RolePersonRow> People(IEnumerable<Guid> uids, bool fromLoad = false)
     {
         return uids
@@ -567,7 +567,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         Notify(string.Empty);
     }
 
-    /// <summary>Save shows the preview first — grand_cru.md §17. No built-in confirm.</summary>
+    /// <summary>Save shows the preview first. No built-in confirm.</summary>
     public void BeginSave()
     {
         // Read-only roles and a second save while any dialog is open are ignored.
@@ -580,7 +580,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
             return;
         }
 
-        // Null is the refusal a typed limit carries — never a reset to none. CODE.md §4.3.
+        // Null is the refusal a typed limit carries — never a reset to none.
         var edits = role.Edits();
         // Null from Edits means a typed limit failed to parse; InvalidRow says whether the message
         // should speak of a percentage or of money.
@@ -605,7 +605,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         AffectedPeople.Clear();
         var who = words.PersonPill(preview.Items);
         // The roster line shows what this edit stops requiring — so an archived
-        // account, who counts on no role (grand_cru.md §17), is left out, or the
+        // account, who counts on no role, is left out, or the
         // preview names more people than the role actually ends up covering.
         foreach (var person in People(preview.Affected).Where(person => !person.IsArchived))
             AffectedPeople.Add(new AffectedPersonRow(person.Name, who));
@@ -628,7 +628,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         if (dialog != Dialog.Save || preview is null || Role is not { } open) return;
 
         // By identity, both ways through the suspension: this generation's preview
-        // can be replaced by the next one (ADR 0018), and a second confirm must not
+        // can be replaced by the next one, and a second confirm must not
         // edit on a stale one.
         var sent = preview;
         // The preview is cleared before the await, so a second confirm while the edit is in flight
@@ -643,7 +643,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
 
         if (outcome.Verdict == GuardVerdict.Executed && outcome.Result.Verdict == RoleEditVerdict.Applied)
         {
-            // After the dialog closes, in one window — grand_cru.md §17.
+            // After the dialog closes, in one window.
             await LoadAsync(cancellationToken);
             // OpenRole clears messages, so the notice is set after it or it would be wiped at
             // once.
@@ -823,7 +823,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
         Open(Dialog.InUse);
     }
 
-    /// <summary>Stated, not teased — CODE.md §4.3. A cancelled still is room for "Try again".</summary>
+    /// <summary>Stated, not teased. A cancelled still is room for "Try again".</summary>
     private string RefusalOf(GuardedOutcome<RoleEditOutcome> outcome) => outcome.Verdict switch
     {
         GuardVerdict.Executed => outcome.Result.Verdict switch
@@ -907,7 +907,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
 
     /// <summary>
     /// Escape: close the dialog → leave the search grid → undo the role's edits →
-    /// back to the list. True when something was handled — grand_cru.md §17.
+    /// back to the list. True when something was handled.
     /// </summary>
     public bool Escape()
     {
@@ -929,7 +929,7 @@ public sealed class StaffRolesPageViewModel : LocalisedViewModel, IKeyboardScree
     }
 
     /// <summary>
-    /// A new role with its name already typed asks first — CODE.md §4.3.
+    /// A new role with its name already typed asks first.
     /// </summary>
     public void CloseDialog()
     {

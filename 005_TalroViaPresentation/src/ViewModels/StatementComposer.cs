@@ -16,7 +16,7 @@ namespace TalroVia.Presentation.ViewModels;
 #pragma warning disable CS1591 // presentation surface — rows, prints and messages a customer reads
 
 /// <summary>
-/// Words and figures for statements printed and sent by hand (P-5.9): the on-screen fortnight statement
+/// Words and figures for statements printed and sent by hand: the on-screen fortnight statement
 /// and the fuller one covering what a running ledger cannot show. Both read what the ledger wrote — the
 /// direction of an entry says whose side it moved, and the closing figure is written on each line, so
 /// nobody does arithmetic here.
@@ -39,7 +39,7 @@ public sealed class StatementComposer
     /// <summary>
     /// The part of a worded statement sentence that is the customer's own name, from which
     /// <see cref="SentenceRuns"/> takes the run the name is set in. A marker rather than real text, so each
-    /// localised sentence may place its parts in its own order (SRS §17.3).
+    /// localised sentence may place its parts in its own order.
     /// </summary>
     private const char NameMark = '\uE001';
 
@@ -73,17 +73,17 @@ public sealed class StatementComposer
         longDays = new ValueFormatter(formatter.Profile with { DatePattern = LongPattern }, formatter.TimeZone, formatter.Calendar);
     }
 
-    /// <summary>A day without its year (S-05.05) — the form a line inside one window takes.</summary>
+    /// <summary>A day without its year — the form a line inside one window takes.</summary>
     public string ShortDay(DateOnly day) => shortDays.BusinessDate(day);
 
-    /// <summary>A day with its year (S-05.05) — the form a word that stands alone takes.</summary>
+    /// <summary>A day with its year — the form a word that stands alone takes.</summary>
     public string LongDay(DateOnly day) => longDays.BusinessDate(day);
 
     /// <summary>The period with both of its days given in full, years included.</summary>
     public string Period(ReportRange range) =>
         Text(CustomerStatementsStringKeys.PeriodRange, ("from", LongDay(range.From)), ("to", LongDay(range.To)));
 
-    /// <summary>The period as the badge pair the title shows as the worded statements use it (S-05.08).</summary>
+    /// <summary>The period as the badge pair the title shows as the worded statements use it.</summary>
     /// <remarks>
     /// Within one year the first day drops its year: "8 Oct – 22 Nov 2025". When the window crosses a New
     /// Year both days carry their year, as in <see cref="Period"/>, so a statement read months later never
@@ -92,7 +92,7 @@ public sealed class StatementComposer
     public string PeriodBadge(ReportRange range) =>
         range.From.Year == range.To.Year ? Text(CustomerStatementsStringKeys.PeriodRange, ("from", ShortDay(range.From)), ("to", LongDay(range.To))) : Period(range);
 
-    /// <summary>Whose side a balance sits on, in the worded statement's terms (S-05.06).</summary>
+    /// <summary>Whose side a balance sits on, in the worded statement's terms.</summary>
     public static StatementDirection DirectionOf(LedgerBalance balance) => balance.Direction switch
     {
         BalanceDirection.CustomerOwes => StatementDirection.OwesYou,
@@ -100,7 +100,7 @@ public sealed class StatementComposer
         _ => StatementDirection.Settled,
     };
 
-    /// <summary>The caption a figure wears (S-05.06); settled carries none (S-05.11).</summary>
+    /// <summary>The caption a figure wears; settled carries none.</summary>
     public string Caption(StatementDirection direction) => direction switch
     {
         StatementDirection.OwesYou => localiser.Text(CustomerStatementsStringKeys.DirectionOwesYou),
@@ -108,10 +108,10 @@ public sealed class StatementComposer
         _ => string.Empty,
     };
 
-    /// <summary>An amount in the used currency (SRS §2.29, S-05.11).</summary>
+    /// <summary>An amount in the used currency.</summary>
     public string Money(Money amount) => formatter.Amount(amount);
 
-    /// <summary>The balance as a sentence (S-05.06) — the one the fuller statement repeats.</summary>
+    /// <summary>The balance as a sentence — the one the fuller statement repeats.</summary>
     public string BalanceText(LedgerBalance balance) => balance.Direction switch
     {
         BalanceDirection.CustomerOwes => Text(CustomerStatementsStringKeys.BalanceOwesYou, ("amount", Money(balance.Amount))),
@@ -120,7 +120,7 @@ public sealed class StatementComposer
     };
 
     /// <summary>
-    /// The figures a customer reads off the statement (SRS §2.125, §2.4, S-05.05): what the customer owed
+    /// The figures a customer reads off the statement: what the customer owed
     /// at the start, what went one way in the period, what came back, and what they owed when it ended.
     /// Opening and closing carry the direction of their balance; the period's movements carry none.
     /// </summary>
@@ -160,7 +160,7 @@ public sealed class StatementComposer
 
     /// <summary>
     /// The sentence the worded statements close with — "Their balance in your khata is 6,730, as on
-    /// 1 Nov" and its other language forms (S-05.06): the direction is the balance's own, the customer's
+    /// 1 Nov" and its other language forms: the direction is the balance's own, the customer's
     /// name, the amount and the period's last day each come as a run of their own carrying the closing
     /// balance's direction, and the plain text between them carries none.
     /// </summary>
@@ -218,7 +218,7 @@ public sealed class StatementComposer
     }
 
     /// <summary>
-    /// What one ledger entry is, in words (S-05.05), with its document number and description beside it.
+    /// What one ledger entry is, in words, with its document number and description beside it.
     /// Every entry type is spelled out rather than falling to a catch-all: an unknown type is refused
     /// rather than guessed at.
     /// </summary>
@@ -399,7 +399,7 @@ public sealed class StatementComposer
     /// moved it.
     /// </summary>
     /// <remarks>
-    /// Every word passes the one localiser, so every language reaches the paper copy (S-05.11) — the
+    /// Every word passes the one localiser, so every language reaches the paper copy — the
     /// figures themselves already flow through the formatter's own profile.
     /// </remarks>
     public StatementDocument Document(
@@ -482,7 +482,7 @@ public sealed class StatementComposer
     }
 
     /// <summary>
-    /// The note that travels with the statement (P-5.9): named for the shop so the customer knows who sent
+    /// The note that travels with the statement: named for the shop so the customer knows who sent
     /// it, naming the period the statement itself is headed under so no old statement answers for a new
     /// month, and leaving every figure on the image.
     /// </summary>

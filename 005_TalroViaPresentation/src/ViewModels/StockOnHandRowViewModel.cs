@@ -4,10 +4,10 @@ using TalroVia.Presentation.Views;
 namespace TalroVia.Presentation.ViewModels;
 
 /// <summary>
-/// One row of the owner's Stock hub table [formal-pos.md §4.6 · StockPage · SPEC #22 · SKIN 01-05].
+/// One row of the owner's Stock hub table.
 ///
 /// Colours stay semantic: OnHand and Value sort and display on magnitude, NOT colour — the negative
-/// maroon and low amber are semantic stock rules [SPEC #22 §3.2.3].
+/// maroon and low amber are semantic stock rules.
 ///
 /// OnHandSort and ValueSort are the numeric values sorted BY; the text strings are what is shown.
 /// Keeping them apart is deliberate: the unit and grouping can carry text characters that would
@@ -16,23 +16,22 @@ namespace TalroVia.Presentation.ViewModels;
 /// <param name="ProductUid">Product identifier; the table's scroll-restore anchor.</param>
 /// <param name="Name">Sorted product name.</param>
 /// <param name="VariantLabel">Variant value when this pool is a category value pool, else empty.</param>
-/// <param name="Detail">Muted continuation line where identity collapsed [SPEC #22 §2.2.2].</param>
+/// <param name="Detail">Muted continuation line where identity collapsed.</param>
 /// <param name="Tracking">Tracking policy; selects the Kind pill's tone.</param>
-/// <param name="TrackingText">Localized Kind canon: Normal or Counting from the server code
-///     [SPEC #22 §2.2.2]; the view maps the canon to its localized label.</param>
+/// <param name="TrackingText">Localized Kind canon: Normal or Counting from the server code;
+/// the view maps the canon to its localized label.</param>
 /// <param name="Location">Location name; empty when untracked. Empty (not dash) so filtering can
 ///     tell "unset" apart from the shop-wide bucket.</param>
 /// <param name="LocationUid">Location identifier for the open flow; null when untracked.</param>
-/// <param name="Category">Category canon; full product scope, not only the visible table
-///     [SPEC #22 §2.2.2].</param>
+/// <param name="Category">Category canon; full product scope, not only the visible table.</param>
 /// <param name="OnHand">Loose on-hand as "qty unit"; negative carries a leading minus and the
-///     maroon tone [SPEC #22 §2.2.2].</param>
+///     maroon tone.</param>
 /// <param name="IsNegative">True when on hand is below zero.</param>
 /// <param name="IsShort">True when on hand is below the reorder threshold.</param>
 /// <param name="ReorderAt">Reorder threshold; empty when none is set.</param>
 /// <param name="Value">What is tied up: on-hand quantity × current cost, in money; empty when
-///     untracked or when cost is unknown or zero [SPEC #22 §2.2.2].</param>
-/// <param name="Status">Plain status sentence [SPEC #22 §2.2.2] — labels are plain text, nobody
+///     untracked or when cost is unknown or zero.</param>
+/// <param name="Status">Plain status sentence — labels are plain text, nobody
 ///     infers meaning from colour alone.</param>
 /// <param name="StatusTone">Drives the pill tone; a sorted table otherwise carries no colour.</param>
 /// <param name="OnHandSort">On-hand quantity as a number, for numeric sort.</param>

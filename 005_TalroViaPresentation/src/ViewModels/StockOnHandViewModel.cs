@@ -28,7 +28,7 @@ using StockSourceType = TalroVia.Domain.Inventory.StockSourceType;
 using TrackingKind = TalroVia.Presentation.Views.TrackingKind;
 
 /// <summary>
-/// The screen where the shop checks what it owns (INV-WH-001, INV-SCR-024, docs/09-ux-spec.md §3.6).
+/// The screen where the shop checks what it owns.
 /// The list reads out stock levels; the below-zero report sits beside it. Counting and adjusting hand
 /// off to their own pages.
 /// </summary>
@@ -42,7 +42,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
     /// <summary>The rows one export read asks for at a time.</summary>
     private const int ExportPageSize = 200;
 
-    /// <summary>INV-SEC-015 — without it the export action does not render.</summary>
+    /// <summary>Without it the export action does not render.</summary>
     public static PermissionKey ExportPermission { get; } = PermissionKey.For("report.export.inventory");
 
     private readonly ViewStockListOperation list;
@@ -173,16 +173,16 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
     public string ExportSaveAnywayLabel { get; private set; } = string.Empty;
     public string ExportCancelLabel { get; private set; } = string.Empty;
 
-    /// <summary>INV-SCR-024 — the page's own refusal sentence, empty while the list may be read.</summary>
+    /// <summary>The page's own refusal sentence, empty while the list may be read.</summary>
     public string Refusal => refusal;
 
-    /// <summary>The sentence for the screen the shop tried to open — the read's own refusal word (INV-PERM-006, SEC-ERR-005).</summary>
+    /// <summary>The sentence for the screen the shop tried to open — the read's own refusal word.</summary>
     internal static string RefusalFor(GuardVerdict verdict, ILocaliser localiser) =>
         verdict == GuardVerdict.LicenceLocked
             ? localiser.Text(AccessStringKeys.LockedBackOffice)
             : localiser.Text(StockOnHandStringKeys.Refused);
 
-    /// <summary>CAT-RULE-008 — the wording a row names when the variant has a control.</summary>
+    /// <summary>The wording a row names when the variant has a control.</summary>
     internal static string TrackingTextOf(TrackingKind tracking, ILocaliser localiser) => tracking switch
     {
         TrackingKind.Expiry => localiser.Text(StockStringKeys.TrackingExpiry),
@@ -191,7 +191,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         _ => string.Empty,
     };
 
-    /// <summary>docs/09-ux-spec.md §6.4.2 — an adjustment and a remainder carry their sign; a sale's line reads "−3" (INV-BH-147).</summary>
+    /// <summary>An adjustment and a remainder carry their sign; a sale's line reads "−3".</summary>
     internal static string SignedText(IValueFormatter formatter, Quantity change) =>
         change.IsZero
             ? formatter.QuantityPlain(change)
@@ -239,7 +239,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         }
     }
 
-    /// <summary>A refusal renders through the one guarded block (INV-BH-147, §5.1) — never this grid.</summary>
+    /// <summary>A refusal renders through the one guarded block — never this grid.</summary>
     public bool IsBelowZero => chip == StockListChip.BelowZero && !IsRefused && !IsEmptyShop;
 
     public bool IsList => chip != StockListChip.BelowZero && !IsRefused && !IsEmptyShop && last is not null;
@@ -293,7 +293,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
     public bool ShowsLevels => last?.ShowsLevels ?? false;
     public bool IsRefused => refusal.Length > 0;
 
-    /// <summary>Nothing on hand, under no search and no chip — the first-use state, not the filtered one (§17.1).</summary>
+    /// <summary>Nothing on hand, under no search and no chip — the first-use state, not the filtered one.</summary>
     public bool IsEmptyShop => last is { } page
         && !IsRefused
         && searched.Length == 0
@@ -303,7 +303,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
 
     public bool HasBelowMore => BelowMore.Length > 0;
 
-    /// <summary>docs/09-ux-spec.md §6.4.2 — an action the shape can't perform doesn't render.</summary>
+    /// <summary>An action the shape can't perform doesn't render.</summary>
     public bool IsExportAvailable => export is not null && (actor()?.Permissions.Has(ExportPermission) ?? false);
 
     public bool IsExportConfirming => pendingUnrepresentable > 0;
@@ -420,7 +420,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         return Task.WhenAll(LoadAsync(cancellationToken), movementsRefresh);
     }
 
-    /// <summary>The header interchange's "save anyway" re-exports with lossy text allowed (§13.5.4).</summary>
+    /// <summary>The header interchange's "save anyway" re-exports with lossy text allowed.</summary>
     public void AttachExport(Func<TableExportFormat, RecordExportData, Func<byte[], CancellationToken, Task<bool>>,
         bool, CancellationToken, Task<RecordExportOutcome>> exporter)
     {
@@ -429,7 +429,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         Notify(nameof(IsExportAvailable));
     }
 
-    /// <summary>docs/09-ux-spec.md §6.4.2 — the current grid, walked to its end and capped.</summary>
+    /// <summary>The current grid, walked to its end and capped.</summary>
     public async Task ExportAsync(TableExportFormat format, Func<byte[], CancellationToken, Task<bool>> save,
         bool acceptUnrepresentable = false, CancellationToken cancellationToken = default)
     {
@@ -518,7 +518,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         Notify(nameof(ExportConfirmText));
     }
 
-    /// <summary>docs/09-ux-spec.md §6.4.2 — the name that goes at the Done line's end.</summary>
+    /// <summary>The name that goes at the Done line's end.</summary>
     public string ExportFormatName(TableExportFormat format) => format switch
     {
         TableExportFormat.Pdf => TableChrome.ExportPdf,
@@ -550,7 +550,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         return LoadAsync();
     }
 
-    /// <summary>docs/09-ux-spec.md §6.4.2 — a stat tile's drill-down: this grid's own chip.</summary>
+    /// <summary>A stat tile's drill-down: this grid's own chip.</summary>
     public void ShowChip(StockListChip narrowTo)
     {
         // Only sets the chip and page; no load starts here, so the caller has to load for the grid
@@ -567,7 +567,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         OpenMovements(productUid, name?.Name ?? string.Empty, name?.Sku ?? string.Empty, TrackingKind.None, locationUid);
     }
 
-    /// <summary>DOCS-022 — a row's product and quantity columns open that product's movements.</summary>
+    /// <summary>A row's product and quantity columns open that product's movements.</summary>
     public void Open(StockOnHandRowViewModel row)
     {
         ArgumentNullException.ThrowIfNull(row);
@@ -595,7 +595,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
             links.Route(StockIntent.Page(NavigationDestination.StockCounts));
     }
 
-    /// <summary>docs/09-ux-spec.md §6.4.2 — a tile with a target answers by moving to that page.</summary>
+    /// <summary>A tile with a target answers by moving to that page.</summary>
     public void OpenTile(StockTileViewModel tile)
     {
         ArgumentNullException.ThrowIfNull(tile);
@@ -748,11 +748,11 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         NavigationDestination? target = null) =>
         new(Localiser.Text(label), Formatter.Count(count), description, tone, string.Empty, false, Target: target);
 
-    /// <summary>The tile's drill-down, dropped when this shape cannot reach it — INV-PERM-006 hides, never disables.</summary>
+    /// <summary>The tile's drill-down, dropped when this shape cannot reach it — hidden, never disabled.</summary>
     private NavigationDestination? Reachable(NavigationDestination destination) =>
         links.CanReach(destination) ? destination : null;
 
-    /// <summary>docs/09-ux-spec.md §6.4.2, §17.1 — each chip names its own count, and the load that moves it moves those too (§6.13).</summary>
+    /// <summary>Each chip names its own count, and the load that moves it moves those too.</summary>
     private void ReconcileChips()
     {
         // Rebuilding the chips fires selection changes from the view; the flag makes SelectedChip
@@ -797,7 +797,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         Notify(nameof(SelectedChip));
     }
 
-    /// <summary>INV-STK-004 through INV-STK-006 — the location filter shows only where the read splits by location.</summary>
+    /// <summary>The location filter shows only where the read splits by location.</summary>
     private void ReconcileLocations()
     {
         reconciling = true;
@@ -831,7 +831,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         Notify(nameof(SelectedLocation));
     }
 
-    /// <summary>INV-BH-141, INV-DAT-016 — value and place show only when the shape allows them.</summary>
+    /// <summary>Value and place show only when the shape allows them.</summary>
     private void ReconcileRows()
     {
         if (last is not { } page || IsRefused)
@@ -876,7 +876,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         KeptPageRefresh.Replace(Rows, rows);
     }
 
-    /// <summary>INV-BH-149, INV-DAT-014..015 — a new location or search returns the grid to its first page.</summary>
+    /// <summary>A new location or search returns the grid to its first page.</summary>
     private void ReconcileBelow()
     {
         // Cleared first so that a refused, empty or fully reported view never keeps an old "more"
@@ -1058,7 +1058,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         Refresh();
     }
 
-    /// <summary>INV-DAT-037 — the Done line and the save refusal, not silence.</summary>
+    /// <summary>The Done line and the save refusal, not silence.</summary>
     private void SayExport(string message, bool problem = false)
     {
         // An empty message is never sent, so a missing translation produces no blank notice.
@@ -1094,7 +1094,7 @@ public sealed class StockOnHandViewModel : LocalisedViewModel, IKeyboardScreen
         _ => TrackingKind.None,
     };
 
-    /// <summary>docs/09-ux-spec.md §6.4.2 — the key each chip carries.</summary>
+    /// <summary>The key each chip carries.</summary>
     private static string KeyOf(StockListChip chip) => chip switch
     {
         StockListChip.Low => "low",

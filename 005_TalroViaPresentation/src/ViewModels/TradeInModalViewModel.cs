@@ -21,12 +21,12 @@ namespace TalroVia.Presentation.ViewModels;
 /// One layer at a time (sheet 4): the seller chooser, the add-customer form,
 /// the add-product form and a picker suggestion each stand in for their parent
 /// rather than stacking, and Escape goes down one level at a time before it
-/// goes back to the cart (§6.1).
+/// goes back to the cart.
 ///
 /// The product question: a product without variants is chosen at once; a
 /// parent with variants lists them and asks which one.
 ///
-/// Editing (§5.9.3) re-enters the same form over a line already taken.
+/// Editing re-enters the same form over a line already taken.
 /// Product, seller and CNIC start where that line is.
 /// </summary>
 [EditionFeature(Feature.TradeIns)]
@@ -49,7 +49,7 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
     private bool busy;
 
     /// <summary>0 while a line is being taken; the ordinal of the line under
-    /// edit otherwise (§5.9.3.2).</summary>
+    /// edit otherwise.</summary>
     private int editingLine;
 
     private TradeInEntry editing;
@@ -313,13 +313,13 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
     public bool ShowsSellerList => choosingSeller && SellerResults.Count > 0;
     public bool ShowsSellerNone => choosingSeller && SellerResults.Count == 0;
 
-    /// <summary>CNIC shown as one read-only column (§5.2.6.15.5): not
+    /// <summary>CNIC shown as one read-only column: not
     /// editable, and not a removable box.</summary>
     public bool CnicOnRecord =>
         !choosingSeller && !cnicLoading && cnicOnFile.HasCnic;
 
     /// <summary>The CNIC is typed rather than read from the seller's record.
-    /// The modal shows it as an ordinary labelled input (§5.2.6.15).</summary>
+    /// The modal shows it as an ordinary labelled input.</summary>
     public bool CnicIsTyped => !choosingSeller && !CnicOnRecord;
 
     /// <summary>The seller chooser is open; the CNIC waits for the seller.</summary>
@@ -345,7 +345,7 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
                     ["name"] = seller?.Name ?? string.Empty
                 });
 
-    /// <summary>Why Accept is off, named where it is off (§5.11), the same
+    /// <summary>Why Accept is off, named where it is off, the same
     /// line the panel's own Accept shows.</summary>
     public string Reason => ReasonNow().Text;
     public bool ReasonIsOk => ReasonNow().Ready;
@@ -401,7 +401,7 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
         return OpenCore(payment, codes, comingBack, 0, null);
     }
 
-    /// <summary>Opens it over a line already taken (§5.9.3): the product,
+    /// <summary>Opens it over a line already taken: the product,
     /// seller, value and CNIC come from that line, and the device is reopened
     /// with its codes and facts so only what is wrong is retyped. Returns the
     /// task the loading runs as, so a test can wait for it.</summary>
@@ -963,7 +963,7 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
         }
 
         // A key that raced the button's gate ends here; the footer line
-        // already says why (§5.11).
+        // already says why.
         if (ReasonNow() is not { Ready: true } || product is not { } chosen || seller is not { } selling)
         {
             Notify(nameof(Reason));
@@ -1231,7 +1231,7 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
         ChooseProduct(created);
     }
 
-    /// <summary>Opens the chooser over the shop's customers (§5.2.6.15),
+    /// <summary>Opens the chooser over the shop's customers,
     /// starting from an empty search.</summary>
     public void ChangeSeller()
     {
@@ -1302,7 +1302,7 @@ public sealed partial class TradeInModalViewModel : LocalisedViewModel, ITradeIn
 
     /// <summary>Escape, one level at a time: an open layer first, then the
     /// chooser, then the product stage — only at the top level does it reach
-    /// the sale (§6.1.11.1.3).</summary>
+    /// the sale.</summary>
     public bool Dismiss()
     {
         if (!isOpen)

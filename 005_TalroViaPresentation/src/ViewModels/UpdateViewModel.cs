@@ -11,14 +11,14 @@ namespace TalroVia.Presentation.ViewModels;
 /// hero card and its buttons, the result banners, the details list and
 /// its four rows, the confirm dialog and its three steps, and the progress
 /// dialog and its three stages — and that binds it to the snapshot the
-/// <see cref="IUpdateFlow"/> holds (ARCHBOOK §12.14.1).
+/// <see cref="IUpdateFlow"/> holds.
 ///
 /// <see cref="OnFlowChanged"/> may arrive on another thread; the snapshot is
 /// applied on the dispatcher's thread.
 /// </summary>
 /// <remarks>
 /// Every rendering of a value goes through the <see cref="IValueFormatter"/>
-/// this screen is handed (ARCHBOOK §12.14.1.5). The formatter defaults to the
+/// this screen is handed. The formatter defaults to the
 /// shipped defaults, so a view does not have to be handed one; turning
 /// automatic checking on or off writes a preference, and a failure is reported
 /// in the notice line.
@@ -117,15 +117,14 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     public string WhatsNewHeading { get; private set; } = string.Empty;
 
     /// <summary>What changed in it — the offer's summary, or empty when the
-    /// publisher has nothing to write (ARCHBOOK §12.14.1.4).</summary>
+    /// publisher has nothing to write.</summary>
     public string WhatsNewText { get; private set; } = string.Empty;
 
     /// <summary><em>Install now</em>, on the hero, and the confirm dialog's
     /// confirm.</summary>
     public string InstallCaption { get; private set; } = string.Empty;
 
-    /// <summary>The secondary button — <em>Remind me tomorrow</em>
-    /// (ARCHBOOK §12.14.1.1).</summary>
+    /// <summary>The secondary button — <em>Remind me tomorrow</em>.</summary>
     public string RemindCaption { get; private set; } = string.Empty;
 
     /// <summary>The secondary button — <em>Skip this version</em>.</summary>
@@ -139,14 +138,14 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     public string CashierNote { get; private set; } = string.Empty;
 
     /// <summary><em>The update did not finish.</em> — the first line of the
-    /// failed result banner (ARCHBOOK §12.14.1.3).</summary>
+    /// failed result banner.</summary>
     public string FailureLead { get; private set; } = string.Empty;
 
     /// <summary>Why the update did not finish and what to do next.</summary>
     public string FailureText { get; private set; } = string.Empty;
 
     /// <summary><em>Update not started:</em> — the first line of the unchanged
-    /// notice (ARCHBOOK §12.14.1.6).</summary>
+    /// notice.</summary>
     public string NotStartedLead { get; private set; } = string.Empty;
 
     /// <summary>One sentence that names why and points where to go from here.</summary>
@@ -156,8 +155,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     /// results when another backup may be taken.</summary>
     public string NotStartedRetryCaption { get; private set; } = string.Empty;
 
-    /// <summary><em>Backup settings</em> — the button on an unfinished update
-    /// (ARCHBOOK §12.14.1.4).</summary>
+    /// <summary><em>Backup settings</em> — the button on an unfinished update.</summary>
     public string OpenBackupSettingsCaption { get; private set; } = string.Empty;
 
     /// <summary><em>Check for packages automatically</em></summary>
@@ -182,22 +180,21 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     public string ReportDate { get; private set; } = string.Empty;
 
     /// <summary>The words at the top of the report's card when it shows a hero:
-    /// still checking, or all fine (ARCHBOOK §12.14.1.3).</summary>
+    /// still checking, or all fine.</summary>
     public string ReportHeroTitle { get; private set; } = string.Empty;
 
     /// <summary>The sentence under that title.</summary>
     public string ReportHeroText { get; private set; } = string.Empty;
 
     /// <summary>The banner's first line — for instance
-    /// <em>"{version}" is not installed — the update did not finish.</em>
-    /// (ARCHBOOK §12.14.1.3).</summary>
+    /// <em>"{version}" is not installed — the update did not finish.</em></summary>
     public string ReportBannerLead { get; private set; } = string.Empty;
 
     /// <summary>What happened and what to do next.</summary>
     public string ReportBannerText { get; private set; } = string.Empty;
 
     /// <summary>The report card's heading over what changed in the version it
-    /// carries (ARCHBOOK §12.14.1.4).</summary>
+    /// carries.</summary>
     public string ReportWhatsNewHeading { get; private set; } = string.Empty;
 
     /// <summary>What it changed — empty when the publisher has nothing to write
@@ -212,8 +209,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     /// backups.</summary>
     public string OpenBackupsCaption { get; private set; } = string.Empty;
 
-    /// <summary><em>Hide</em> — the report's button
-    /// (ARCHBOOK §12.14.1.1).</summary>
+    /// <summary><em>Hide</em> — the report's button.</summary>
     public string HideReportCaption { get; private set; } = string.Empty;
 
     /// <summary>The confirm dialog's heading: <em>Install package "{version}"
@@ -224,8 +220,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     /// numbered steps.</summary>
     public string ConfirmIntro { get; private set; } = string.Empty;
 
-    /// <summary>The three steps the confirm dialog binds to
-    /// (ARCHBOOK §12.14.1.3).</summary>
+    /// <summary>The three steps the confirm dialog binds to.</summary>
     public IReadOnlyList<UpdateConfirmStep> ConfirmSteps { get; private set; } = [];
 
     /// <summary><em>If you are serving a customer now, accept the sale
@@ -284,30 +279,27 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     /// <summary>True when an offer is there but this user may not install it.</summary>
     public bool ShowsCashierNote { get; private set; }
 
-    /// <summary>True when the last run ended unfinished (ARCHBOOK §12.14.1.3).</summary>
+    /// <summary>True when the last run ended unfinished.</summary>
     public bool HasFailure { get; private set; }
 
     /// <summary>True when the last check could not run because a guard stopped
     /// it.</summary>
     public bool HasNotStartedWarning { get; private set; }
 
-    /// <summary>True when the informative form of the notice shows
-    /// (ARCHBOOK §12.14.1.6).</summary>
+    /// <summary>True when the informative form of the notice shows.</summary>
     public bool HasNotStartedInfo { get; private set; }
 
     /// <summary>True when either notice form is showing.</summary>
     public bool HasNotStarted => HasNotStartedWarning || HasNotStartedInfo;
 
-    /// <summary>True when the cashier is allowed to take another backup
-    /// (ARCHBOOK §12.14.1.5).</summary>
+    /// <summary>True when the cashier is allowed to take another backup.</summary>
     public bool ShowsNotStartedRetry { get; private set; }
 
     /// <summary>True when the cashier can be given a way to reach backup
-    /// recovery (ARCHBOOK §12.14.1.4).</summary>
+    /// recovery.</summary>
     public bool ShowsOpenBackupSettings { get; private set; }
 
-    /// <summary>The one line the last decision added below the banners
-    /// (ARCHBOOK §12.14.1.6).</summary>
+    /// <summary>The one line the last decision added below the banners.</summary>
     public string InstallNotice => installNotice;
 
     /// <summary>True when <see cref="InstallNotice"/> has a line.</summary>
@@ -320,7 +312,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     public bool CanChangeAutoCheck { get; private set; }
 
     /// <summary>Whether the packages are asked for automatically. Assigning asks
-    /// the flow to write the setting (ARCHBOOK §12.14.1.5).</summary>
+    /// the flow to write the setting.</summary>
     public bool AutoCheckOn
     {
         get => current.AutoCheck;
@@ -343,14 +335,14 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
 
     /// <summary>True when the Check button is available — not while a check or an
     /// update is running, nor while the confirm dialog is up or an install has
-    /// been requested (ARCHBOOK §12.8.7).</summary>
+    /// been requested.</summary>
     public bool CanCheck { get; private set; }
 
     /// <summary>True when the last update is shown on the screen.</summary>
     public bool HasReport { get; private set; }
 
     /// <summary>True when the report's card shows a hero: still checking, or all
-    /// fine (ARCHBOOK §12.14.1.3).</summary>
+    /// fine.</summary>
     public bool ReportHasHero { get; private set; }
 
     /// <summary>True when the report's card shows that nothing is wrong.</summary>
@@ -381,7 +373,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     /// Each row shows only when its line is present.</summary>
     public IReadOnlyList<UpdateReportRow> ReportRows => reportRows;
 
-    /// <summary>True when either dialog is up (ARCHBOOK §12.8.7).</summary>
+    /// <summary>True when either dialog is up.</summary>
     public bool IsDialogOpen => confirmOpen || ProgressStage > 0;
 
     /// <summary>True when the confirm dialog is up.</summary>
@@ -421,7 +413,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     public IReadOnlyList<UpdateProgressRow> ProgressRows => progressRows;
 
     /// <summary>True while the package is still being fetched — the dialog's
-    /// cancel button ends the download (ARCHBOOK §12.14.1.3).</summary>
+    /// cancel button ends the download.</summary>
     public bool CanCancelDownload => ProgressStage == 1;
 
     /// <summary>Which dialog stage belongs on the screen: 0 none, 1 downloading,
@@ -449,8 +441,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     // --- operations ---------------------------------------------------------
 
     /// <summary>Hands the screen the two ends of the backup recovery flow — one
-    /// the banner's Open backups button reads, one it invokes
-    /// (ARCHBOOK §12.14.1.3).</summary>
+    /// the banner's Open backups button reads, one it invokes.</summary>
     public void UseBackupsLink(Func<bool> canOpen, Func<bool> open)
     {
         ArgumentNullException.ThrowIfNull(canOpen);
@@ -460,7 +451,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     }
 
     /// <summary>Uses the shared formatter for dates, versions, sizes, and
-    /// percentages (ARCHBOOK §12.14.1.5).</summary>
+    /// percentages.</summary>
     /// <exception cref="ArgumentNullException"><paramref name="value"/> is null.</exception>
     public void UseFormatter(IValueFormatter value)
     {
@@ -472,7 +463,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
 
     /// <summary>
     /// Puts the screen where its job is decided: the permissions are re-read
-    /// before the snapshot is painted (ARCHBOOK §12.8.7).
+    /// before the snapshot is painted.
     /// </summary>
     public void Show()
     {
@@ -482,7 +473,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         Apply(flow.Snapshot, force: true);
     }
 
-    /// <summary>Opens the backup recovery flow (ARCHBOOK §12.14.1.3).</summary>
+    /// <summary>Opens the backup recovery flow.</summary>
     /// <returns>True when the backup recovery flow was opened.</returns>
     public bool OpenBackups()
     {
@@ -490,7 +481,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     }
 
     /// <summary>Asks the flow whether a newer build is out, unless a check or an
-    /// update is already running (ARCHBOOK §12.14.1.4).</summary>
+    /// update is already running.</summary>
     public async Task CheckAsync(CancellationToken cancellationToken = default)
     {
         if (current.IsBusy)
@@ -506,8 +497,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     }
 
     /// <summary>The hero's button — first asks whether a session is open, then
-    /// opens the confirm dialog, with the session warning when one is
-    /// (ARCHBOOK §12.8.7, ARCHBOOK §12.14.1.3).</summary>
+    /// opens the confirm dialog, with the session warning when one is.</summary>
     public async Task OpenConfirmAsync()
     {
         // This stops a second press from opening the dialog twice while the session question is
@@ -548,7 +538,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     }
 
     /// <summary>The secondary button, the Escape key and the dialog's backdrop:
-    /// the dialog closes, the database untouched (ARCHBOOK §12.14.1.3).</summary>
+    /// the dialog closes, the database untouched.</summary>
     public void CancelConfirm()
     {
         if (!confirmOpen)
@@ -563,9 +553,9 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
 
     /// <summary>
     /// The confirm button: closes the dialog, opens the progress dialog in its
-    /// downloading stage and runs the install (ARCHBOOK §12.8.7,
-    /// ARCHBOOK §12.14.1.6). A refusal over an open session reopens the confirm
-    /// dialog (ARCHBOOK §12.14.1.3).
+    /// downloading stage and runs the install.
+    /// A refusal over an open session reopens the confirm
+    /// dialog.
     /// <see cref="InstallNotice"/> carries the line the screen shows beneath the
     /// results afterwards.
     /// </summary>
@@ -648,7 +638,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
 
     /// <summary>The progress dialog's cancel button: ends the download
     /// while the package is still being fetched, and does nothing once backing
-    /// up has begun (ARCHBOOK §12.8.7, ARCHBOOK §12.14.1.3).</summary>
+    /// up has begun.</summary>
     public void CancelDownload()
     {
         if (CanCancelDownload)
@@ -658,8 +648,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     }
 
     /// <summary>Escape and the backdrop on either dialog: the confirm dialog
-    /// closes, while a download that can be stopped is stopped
-    /// (ARCHBOOK §12.14.1.3).</summary>
+    /// closes, while a download that can be stopped is stopped.</summary>
     public void Dismiss()
     {
         // While the confirm dialog is up, Escape only closes it. Otherwise it stops a download,
@@ -704,7 +693,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     }
 
     /// <summary>Hide: dismiss this report and its banners. The next update
-    /// writes a new one (ARCHBOOK §12.14.1.3).</summary>
+    /// writes a new one.</summary>
     public async Task HideReportAsync()
     {
         if (!CanHideReport)
@@ -759,8 +748,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     }
 
     /// <summary>The resolution that depends only on the language — they change
-    /// rarely, so they are not re-run on every event from the flow
-    /// (ARCHBOOK §12.14.1).</summary>
+    /// rarely, so they are not re-run on every event from the flow.</summary>
     private void ResolveWords()
     {
         Title = Localiser.Text(HelpStringKeys.UpdateTitle);
@@ -887,7 +875,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         ResolveDialogs(state);
     }
 
-    /// <summary>The result banners off the last run that did not start (ARCHBOOK §12.14.1.3-6): a declined
+    /// <summary>The result banners off the last run that did not start: a declined
     /// update is told plainly; one stopped for its backup names the reason and offers another backup or
     /// the backup settings; any other is the failure banner.</summary>
     private void ResolveBanners(UpdateSnapshot state)
@@ -938,8 +926,8 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         _ => UpdateStringKeys.NotStartedStart,
     };
 
-    /// <summary>Picks the backup line for a reason the update did not start
-    /// (ARCHBOOK §12.14.1.5). One sentence per outcome, never the wording of the
+    /// <summary>Picks the backup line for a reason the update did not start.
+    /// One sentence per outcome, never the wording of the
     /// error it came from.</summary>
     private static ResourceKey BackupReason(UpdateDidNotStart why) => why.Reason switch
     {
@@ -955,7 +943,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
 
     /// <summary>
     /// The report's screen: picks the card and the banners out of the newest
-    /// report visible to this user (ARCHBOOK §12.14.1.3).
+    /// report visible to this user.
     /// </summary>
     private void ResolveReport(UpdateSnapshot s)
     {
@@ -965,7 +953,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         HasReport = shown is not null;
 
         // Everything is reset first: nothing from the previous report survives
-        // into the next one (ARCHBOOK §12.8.7).
+        // into the next one.
         ReportHasHero = false;
         ReportHeroIsOk = false;
         ReportIsProblem = false;
@@ -1024,8 +1012,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
                     ("running", shown.RunningVersion.ToString()));
             }
 
-            // Its checks are still shown below, since each is its own proof
-            // (ARCHBOOK §12.14.1.3).
+            // Its checks are still shown below, since each is its own proof.
         }
         else if (shown.HasProblem)
         {
@@ -1039,8 +1026,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         else if (shown.IsComplete && shown.HasUnchecked)
         {
             // Nothing wrong was found, but not everything that can break a sale
-            // was proven: the screen says so instead of showing that all is fine
-            // (ARCHBOOK §12.14.1.3).
+            // was proven: the screen says so instead of showing that all is fine.
             ReportIsUnchecked = true;
             ReportBannerLead = Text(UpdateStringKeys.ReportUncheckedTitle, ("version", toVersion));
             ReportBannerText = Localiser.Text(UpdateStringKeys.ReportUncheckedText);
@@ -1061,8 +1047,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
             ReportHeroText = Localiser.Text(UpdateStringKeys.ReportOkSub);
         }
 
-        // Each check shows only when its line is in the report (ARCHBOOK
-        // §12.14.1.3).
+        // Each check shows only when its line is in the report.
         foreach (var row in reportRows)
         {
             // Only the first line for each check is used. A check missing from the report hides
@@ -1084,8 +1069,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         }
     }
 
-    /// <summary>The title and the sentence of one check's row in its outcome
-    /// (ARCHBOOK §12.14.1.3, ARCHBOOK §12.14.1.4).</summary>
+    /// <summary>The title and the sentence of one check's row in its outcome.</summary>
     private (string Title, string Detail) LineWords(
         UpdateReportLine line,
         UpdateReport report,
@@ -1136,7 +1120,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
     }
 
     /// <summary>The two dialogs' words, the version and the size each offer
-    /// names (ARCHBOOK §12.14.1.3), the progress dialog's stages, highlighted
+    /// names, the progress dialog's stages, highlighted
     /// exactly as the flow moves.</summary>
     private void ResolveDialogs(UpdateSnapshot s)
     {
@@ -1161,8 +1145,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         };
 
         // Stage one: the download is the only stage with a measured share of
-        // its own — the bar, its percentage and the bytes come off the flow
-        // (ARCHBOOK §12.14.1.1).
+        // its own — the bar, its percentage and the bytes come off the flow.
         var download = progressRows[0];
         // Before the download the bar reads 0, during it the bar shows the flow's figure, and once
         // a later stage has begun it is pinned at 100, so the row reads as finished.
@@ -1195,7 +1178,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         download.PercentText = stage == 1 ? formatter.Percent(percent / 100m) : string.Empty;
 
         // Stage two: the backup is measured against nothing, hence the
-        // indeterminate bar (ARCHBOOK §12.14.1.3).
+        // indeterminate bar.
         var backup = progressRows[1];
         Stage(backup, stage, 2);
         backup.Title = Localiser.Text(stage > 2 ? UpdateStringKeys.BackupDone : UpdateStringKeys.BackupTitle);
@@ -1209,7 +1192,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         backup.ShowsBar = stage == 2;
         backup.IsIndeterminate = stage == 2;
 
-        // Stage three: closing (ARCHBOOK §12.8.7).
+        // Stage three: closing.
         var close = progressRows[2];
         Stage(close, stage, 3);
         close.Title = Localiser.Text(UpdateStringKeys.CloseTitle);
@@ -1294,7 +1277,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
         }
 
         // A progress tick changes nothing but the percentage of the download
-        // stage: only the dialogs are re-resolved for it (ARCHBOOK §12.14.1.1).
+        // stage: only the dialogs are re-resolved for it.
         if (!force && snapshot.Phase == UpdatePhase.Downloading
             && previous with { DownloadPercent = snapshot.DownloadPercent } == snapshot)
         {
@@ -1306,8 +1289,7 @@ public sealed partial class UpdateViewModel : LocalisedViewModel
 
         ResolveState();
 
-        // The empty string tells every binding the whole view model changed
-        // (ARCHBOOK §12.8.6).
+        // The empty string tells every binding the whole view model changed.
         Notify(string.Empty);
     }
 }

@@ -3,7 +3,7 @@ namespace TalroVia.Presentation.ViewModels.Locations;
 using TalroVia.Core.Editions;
 
 /// <summary>
-/// One value in the Location-kind picker (DW-LOC-1, SEQ-1177). Pairs a
+/// One value in the Location-kind picker. Pairs a
 /// location kind's numeric value with its localised name. Exposed so the XAML data
 /// template can resolve the record member accessors.
 /// </summary>

@@ -12,11 +12,11 @@ using TalroVia.Core.Editions;
 /// <param name="Uid">The row's UID. Used by edit, archive, and restore commands to locate the source Location.</param>
 /// <param name="Name">User-facing name. Bold in the manage table.</param>
 /// <param name="Code">Short identifier shown next to the name. Empty when not set.</param>
-/// <param name="Address">Postal address; empty when not captured (DW-LOC-1).</param>
+/// <param name="Address">Postal address; empty when not captured.</param>
 /// <param name="KindName">Localised name of the Location's kind.</param>
 /// <param name="IsSellableFrom">True when this Location has from-now selling enabled.</param>
 /// <param name="IsArchived">True when the Location is archived (editable, but not on new documents).</param>
-/// <param name="IsKeptByTransfers">True when the Location is held only because in-flight stock transfers reference it (WF-26).</param>
+/// <param name="IsKeptByTransfers">True when the Location is held only because in-flight stock transfers reference it.</param>
 /// <param name="HeldText">The localised "held by N transfers" wording; empty when the row is not held.</param>
 /// <param name="ShowEdit">True when the row exposes the Edit button.</param>
 /// <param name="ShowArchive">True when the row exposes the Archive button.</param>
