@@ -11,7 +11,7 @@ public sealed class DateCalendarModel
     /// Indexed by day of month, so slot 0 is never filled and slots 1 to 31 hold the preformatted
     /// day numbers.
     /// </summary>
-    private readonly string[] dayTexts = new string[32];
+    private readonly string[] dayTexts = new string[DayTextSlots];
     private FormatProfile profile;
     private BusinessTimeZone zone;
     private CalendarNames names;
