@@ -27,8 +27,7 @@ public sealed partial class ProductsViewModel : LocalisedViewModel
         {
             // A brand with no Uid matches the option keyed Guid.Empty, as built in
             // RebuildGroupOptions.
-            var match = BrandOptions.FirstOrDefault(option => Equals(option.Key, Brand.Uid ?? Guid.Empty));
-            return match;
+            return BrandOptions.FirstOrDefault(option => Equals(option.Key, Brand.Uid ?? Guid.Empty));
         }
         set
         {
