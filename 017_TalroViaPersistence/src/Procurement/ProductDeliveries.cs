@@ -5,13 +5,8 @@ namespace TalroVia.Persistence.Procurement;
 
 /// <summary>Deliveries of one product, by the supplier that delivered them.</summary>
 
-/// <summary>ProductDeliveries exposes the related behavior.</summary>
 internal static class ProductDeliveries
 {
-	/// <summary>Read method.</summary>
-	/// <param name="connection">The database connection.</param>
-	/// <param name="productUid">The unique identifier used to load the record.</param>
-	/// <returns>The value produced by this operation.</returns>
 	internal static Dictionary<Guid, List<Delivery>> Read(DatastoreConnection connection, Guid productUid)
 	{
 		// Each row keeps its supplier beside it because Delivery does not carry one.

@@ -5,15 +5,8 @@ namespace TalroVia.Persistence.Procurement;
 
 /// <summary>The supplier's named agreement per product, and the quote and pack now in force.</summary>
 /// <param name="ProductUid">The unique identifier used to load the record.</param>
-/// <param name="Code">The code value used by the operation.</param>
-/// <param name="IsPreferred">The value value used by the operation.</param>
-/// <param name="CostE4">The value value used by the operation.</param>
-/// <param name="QuotedCostE4">The value value used by the operation.</param>
-/// <param name="QuotedFactor">The integer factor used by the operation.</param>
 /// <param name="PackUid">The unique identifier of the quoted pack.</param>
-/// <param name="EffectiveDay">The value value used by the operation.</param>
 
-/// <summary>SupplierAgreement implementation.</summary>
 internal sealed record SupplierAgreement(
 	Guid ProductUid,
 	string Code,
@@ -24,14 +17,8 @@ internal sealed record SupplierAgreement(
 	Guid? PackUid,
 	int EffectiveDay);
 
-/// <summary>SupplierAgreements exposes the related behavior.</summary>
 internal static class SupplierAgreements
 {
-	/// <summary>Read method.</summary>
-	/// <param name="connection">The database connection.</param>
-	/// <param name="supplierUid">The unique identifier used to load the record.</param>
-	/// <param name="productUids">The unique identifiers used to load related records.</param>
-	/// <returns>The value produced by this operation.</returns>
 	internal static Dictionary<Guid, SupplierAgreement> Read(
 		DatastoreConnection connection, Guid supplierUid, IReadOnlyList<Guid> productUids)
 	{
@@ -83,10 +70,6 @@ internal static class SupplierAgreements
 		return found;
 	}
 
-	/// <summary>Nullable method.</summary>
-	/// <param name="row">The row value used by the operation.</param>
-	/// <param name="column">The column value used by the operation.</param>
-	/// <returns>The value produced by this operation.</returns>
 	private static long? Nullable(sqlite3_stmt row, int column)
 		=> raw.sqlite3_column_type(row, column) == raw.SQLITE_NULL
 			? null

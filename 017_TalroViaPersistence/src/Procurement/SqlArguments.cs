@@ -4,7 +4,6 @@ using SQLitePCL;
 
 namespace TalroVia.Persistence.Procurement;
 
-/// <summary>SqlArguments implementation.</summary>
 internal sealed class SqlArguments
 {
 	/// <summary>
@@ -13,21 +12,10 @@ internal sealed class SqlArguments
 	/// </summary>
 	private readonly List<Action<sqlite3_stmt, int>> binders = new();
 
-	/// <summary>Add method.</summary>
-	/// <param name="value">The value value used by the operation.</param>
-	/// <returns>The value produced by this operation.</returns>
 	internal string Add(Guid value) => Next((statement, index) => SecurityRowStamp.BindUid(statement, index, value));
-	/// <summary>Add method.</summary>
-	/// <param name="value">The value value used by the operation.</param>
-	/// <returns>The value produced by this operation.</returns>
 	internal string Add(long value) => Next((statement, index) => raw.sqlite3_bind_int64(statement, index, value));
-	/// <summary>Add method.</summary>
-	/// <param name="value">The value value used by the operation.</param>
-	/// <returns>The value produced by this operation.</returns>
 	internal string Add(string value) => Next((statement, index) => raw.sqlite3_bind_text(statement, index, value));
 
-	/// <summary>Bind method.</summary>
-	/// <param name="statement">The statement value used by the operation.</param>
 	internal void Bind(sqlite3_stmt statement)
 	{
 		// SQLite parameter indexes start at 1, hence position + 1; Bind must run on a statement
@@ -38,9 +26,6 @@ internal sealed class SqlArguments
 		}
 	}
 
-	/// <summary>Next method.</summary>
-	/// <param name="binder">The binder value used by the operation.</param>
-	/// <returns>The value produced by this operation.</returns>
 	private string Next(Action<sqlite3_stmt, int> binder)
 	{
 		this.binders.Add(binder);

@@ -7,11 +7,7 @@ namespace TalroVia.Persistence.Procurement;
 /// <summary>Deliveries: the stock a product has received, for the supplier page's movement.</summary>
 /// <param name="ProductUid">The unique identifier used to load the record.</param>
 /// <param name="DocumentUid">The unique identifier used to load the record.</param>
-/// <param name="ReceivedAtUtc">The value value used by the operation.</param>
-/// <param name="CostE4">The value value used by the operation.</param>
-/// <param name="QuantityE6">The value value used by the operation.</param>
 
-/// <summary>Delivery implementation.</summary>
 internal sealed record Delivery(
 	Guid ProductUid,
 	Guid DocumentUid,
@@ -19,23 +15,14 @@ internal sealed record Delivery(
 	long CostE4,
 	long QuantityE6)
 {
-	/// <summary>UnitCost method.</summary>
-	/// <param name="currency">The currency value used by the operation.</param>
-	/// <returns>The value produced by this operation.</returns>
 	internal Money UnitCost(Currency currency) => this.QuantityE6 > 0
 		? Money.FromScaledUnits(this.CostE4, currency)
 			.Divide(this.QuantityE6 / 1_000_000m, RoundingMode.TiesToEven)
 		: Money.Zero(currency);
 }
 
-/// <summary>SupplierDeliveries exposes the related behavior.</summary>
 internal static class SupplierDeliveries
 {
-	/// <summary>Read method.</summary>
-	/// <param name="connection">The database connection.</param>
-	/// <param name="supplierUid">The unique identifier used to load the record.</param>
-	/// <param name="productUids">The unique identifiers used to load related records.</param>
-	/// <returns>The value produced by this operation.</returns>
 	internal static List<Delivery> Read(
 		DatastoreConnection connection,
 		Guid supplierUid,
@@ -89,9 +76,6 @@ internal static class SupplierDeliveries
 		return rows;
 	}
 
-	/// <summary>ByProduct method.</summary>
-	/// <param name="rows">The rows collection.</param>
-	/// <returns>The value produced by this operation.</returns>
 	internal static Dictionary<Guid, List<Delivery>> ByProduct(IEnumerable<Delivery> rows)
 		=> rows
 			.GroupBy(row => new { row.ProductUid, row.DocumentUid })
