@@ -207,7 +207,7 @@ public sealed partial class ApplicationHost : IDisposable
             FormatterNow(),
             () => Permissions.UserUid is null ? null : Permissions.BeginActionAs(),
             () => BusinessCalendar().DayOf(Clock.Effective),
-            FirstDayOfWeek1,
+            FirstDayOfWeek,
             () => saleHistoryWindow?.EarliestBusinessDay(),
             () => Clock.Effective,
             instant => BusinessCalendar().TimeZone.ToBusinessLocal(instant),

@@ -268,7 +268,7 @@ public sealed partial class ApplicationHost : IDisposable
 			Func<ReportRange, bool>? reportRoute = null;
 			ProductsDashboardRankingRoute(ref reportRoute);
 			var dashboard = new ProductsDashboardViewModel(ProductsDashboardRead, InterfaceLanguages, FormatterNow(),
-				() => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null, () => saleHistoryWindow?.EarliestBusinessDay(), () => BusinessCalendar().DayOf(Clock.Effective), FirstDayOfWeek1, () => Clock.Effective,
+				() => Permissions.UserUid is not null ? Permissions.BeginActionAs() : null, () => saleHistoryWindow?.EarliestBusinessDay(), () => BusinessCalendar().DayOf(Clock.Effective), FirstDayOfWeek, () => Clock.Effective,
 				new ProductsDashboardLinks(
 					RouteToProductsPage, target => ComposeShell().CanNavigateTo(target), target => ComposeShell().NavigateTo(target),
 					ReadDashboardCoverage, reportRoute));
@@ -309,7 +309,7 @@ public sealed partial class ApplicationHost : IDisposable
 			});
 		productsModel.AttachHistory(new ProductHistoryViewModel(
 			InterfaceLanguages, FormatterNow(), ProductHistory, StockPages.Movements, actors,
-			() => BusinessCalendar().DayOf(Clock.Effective), FirstDayOfWeek1,
+			() => BusinessCalendar().DayOf(Clock.Effective), FirstDayOfWeek,
 			new StockPageLinks(
 				RouteToStockPage,
 				target => ComposeShell().CanNavigateTo(target),

@@ -256,7 +256,7 @@ public sealed partial class ApplicationHost : IDisposable
         var shell = ComposeShell();
         // Each navigation callback is passed as null when the shell cannot reach its destination,
         // so the tab offers no link the operator could not follow.
-        var model = new CustomerHistoryViewModel(InterfaceLanguages, FormatterNow(), OpenCustomerHistory, Permissions, keys, () => BusinessCalendar().DayOf(Clock.Effective), () => FirstDayOfWeek1(), shell.CanNavigateTo(NavigationDestination.CustomerStatements) ? (customerUid, from, to) => RouteToCustomerPage(CustomerIntent.Statement(customerUid, from, to)) : null);
+        var model = new CustomerHistoryViewModel(InterfaceLanguages, FormatterNow(), OpenCustomerHistory, Permissions, keys, () => BusinessCalendar().DayOf(Clock.Effective), () => FirstDayOfWeek(), shell.CanNavigateTo(NavigationDestination.CustomerStatements) ? (customerUid, from, to) => RouteToCustomerPage(CustomerIntent.Statement(customerUid, from, to)) : null);
         model.UseTab(new CustomerHistorySalesTab(InterfaceLanguages, FormatterNow(), Permissions, Notifier, CustomerSales, SaleDetails, shell.CanNavigateTo(NavigationDestination.SalesHistory) ? RouteToSale : null));
         model.UseTab(new CustomerHistoryReturnsTab(InterfaceLanguages, FormatterNow(), Permissions, Notifier, CustomerReturns, ReturnDetails, shell.CanNavigateTo(NavigationDestination.Returns) ? RouteToReturn : null));
         AttachBoughtFromTab(model, shell.CanNavigateTo(NavigationDestination.PurchasesBills) ? uid => RouteToPurchasesPage(PurchasesIntent.Bill(uid)) : null);
