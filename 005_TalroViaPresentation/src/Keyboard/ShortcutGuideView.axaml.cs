@@ -24,7 +24,7 @@ public sealed partial class ShortcutGuideView : UserControl
 {
     public ShortcutGuideView()
     {
-        // The rows are built in code (ShortcutGuideView.2), and the layout finds their templates by key.
+        // The rows are built in code (ShortcutGuideView.Templates.axaml.cs), and the layout finds their templates by key.
         Resources["KeyCapTemplate"] = CreateKeyCapTemplate();
         Resources["EntryTemplate"] = CreateEntryTemplate();
         Resources["BlockTemplate"] = CreateBlockTemplate();
